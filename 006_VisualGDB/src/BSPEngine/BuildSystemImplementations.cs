@@ -1,0 +1,23 @@
+using BSPEngine;
+using Microsoft.VisualStudio.Shell;
+using ZalmeZa.Commands;
+using System.Windows;
+using System.Windows.Controls;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.LinuxKernel;
+using VisualGDB.LinuxKernel.Core.Commands;
+using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Build;
+using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Kernel;
+using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Kernel.Dialogs;
+using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Kernel.Modules;
+using VisualGDB.LinuxKernel.Subsystems;
+using VisualGDB.LinuxKernel.Utils;
+using VisualGDBExtensibility;
+using VisualGDBProjectHelpers;
+using VisualGDBUtils;
+using VisualGDBUtils.ActionsLog;
+
+namespace BSPEngine
+{
+}

@@ -1,0 +1,10 @@
+using BSPEngine;
+using VisualGDB;
+using VisualGDB.LinuxKernel.Subsystems;
+using VisualGDBExtensibility;
+using VisualGDBUtils;
+using VisualGDBUtils.Paths;
+
+namespace BSPEngine
+{
+}

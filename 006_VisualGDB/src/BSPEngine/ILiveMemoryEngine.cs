@@ -1,0 +1,7 @@
+namespace BSPEngine
+{
+	public interface ILiveMemoryEngine
+	{
+		ILiveMemoryEvaluator CreateLiveMemoryEvaluator(LoadedBSP.ConfiguredMCU mcu, ConfiguredDebugMethod method);
+	} 
+}

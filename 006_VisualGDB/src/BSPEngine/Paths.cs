@@ -1,0 +1,7 @@
+using VisualGDB.LinuxKernel;
+using VisualGDB.LinuxKernel.Subsystems;
+using VisualGDBUtils;
+
+namespace BSPEngine
+{
+}

@@ -1,0 +1,7 @@
+namespace BSPEngine
+{
+	public struct SystemDirectories
+	{
+		public string Base, TestFWBase, EFPBase;
+	}
+}

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.Linq;
+
+/// <summary>
+/// Board node that places the board's own configuration entry right after the first folder child.
+/// </summary>
+class BoardBspNode : BspNodeBase, IBootItem
+{
+    public BoardBspNode(CMakeProjectBase owner, di.ComponentRef header, bool isLocked = false)
+        : base(owner, header, isLocked)
+    {
+    }
+
+    protected override void AddChildren(ref IEnumerable<HierarchyItem> akx)
+    {
+        base.AddChildren(ref akx);
+
+        if (h.h1 is CMakeTargetModels.BspBoardInfo l && l.b && ((CMakeTargetModels.BspConfiguration)l).b != null)
+        {
+            var items = akx.ToList();
+            // With no folder child the entry is inserted at the top.
+            int insertPos = 0;
+            for (int i = 0; i < items.Count; i++)
+                if (items[i] is di.FolderComponent)
+                {
+                    insertPos = i + 1;
+                    break;
+                }
+            items.Insert(insertPos, (HierarchyItem)((CMakeTargetModels.BspConfiguration)l).b);
+            akx = items;
+        }
+    }
+}

@@ -1,0 +1,214 @@
+using MeldeTia.Tools;
+using System.Linq;
+
+/// <summary>
+/// Tree node for a board support package. It wraps a BspItemData and exposes its build target
+/// through ITargetHolder.
+/// </summary>
+class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>, DataItem
+{
+    private BspItemData data;
+
+    object DataItem.ModelItem { get { return this.data; } }
+
+    public ProjectModel.BuildTarget Target
+    {
+        get
+        {
+            return data.f;
+        }
+    }
+    public BspPackageItem(BuildDefaults defaults, BspItemData itemData)
+        : base(defaults, true)
+    {
+        this.data = itemData;
+        // MatchesSource sets the path, name, icon and children here, so the node is complete
+        // before the command handler is attached.
+        MatchesSource(itemData);
+        Context = new BspCommandHandler(this);
+    }
+
+    /// <summary>
+    /// Returns false when the new source is not a BspItemData or its b differs from the current
+    /// one, so a node is only rebound to data with the same b. On a match it adopts the new data
+    /// and rebuilds the label and children.
+    /// </summary>
+    public override bool MatchesSource(object source)
+    {
+        BspItemData other = source as BspItemData;
+
+        // When source is not a BspItemData, other is null and other?.b is null. Unless data.b is
+        // also null, this comparison rejects the source.
+        if (other?.b != data.b)
+        {
+            return false;
+        }
+
+        data = other;
+        ItemPath = new FilePath(other.UniqueID);
+        this.ShortName = other.b;
+        // The suffix depends on the state of the LoadedConfiguration, checked in this order:
+        // IsEnabled adds " (inactive)", then HasBspPath adds " (Stand-alone)", then a non-null
+        // DisplayName is added in parentheses. Only the first match applies.
+        if (other.f.Host is ProjectConfigurations.LoadedConfiguration config)
+        {
+            if (config.IsEnabled)
+            {
+                this.ShortName += " (inactive)";
+            }
+            else if (config.HasBspPath)
+            {
+                this.ShortName += " (Stand-alone)";
+            }
+            else if (config.DisplayName != null)
+            {
+                this.ShortName += " (" + config.DisplayName + ")";
+            }
+        }
+        Metadata = ProjectHost.ImageIndex.Chip;
+        // Children are rebuilt from a snapshot of data.g each time the node is rebound.
+        UpdateChildren(data.g.ToArray());
+        return true;
+    }
+
+    public override BrowseObjectBase Validate()
+    {
+        return new ItemSet(new BrowseObject(this), Label, "BSP Properties")
+        {
+            Entries = Project.c5.d(this, null, out _)
+        };
+    }
+
+    /// <summary>
+    /// If any selected item is not a BspPackageItem the result is e, otherwise c. An empty
+    /// selection therefore gives c.
+    /// </summary>
+    public SetupOptions EvaluateSupport(System.Collections.Generic.IEnumerable<DataItem> items)
+    {
+        DataItem other = items.FirstOrDefault((DataItem item) => !(item is BspPackageItem));
+
+        if (other != null)
+        {
+            return SetupOptions.e;
+        }
+
+        return SetupOptions.c;
+    }
+
+    private class BspCommandHandler : CommandHandler
+    {
+        private readonly BspPackageItem item;
+
+        public BspCommandHandler(BspPackageItem item)
+        {
+
+            this.item = item;
+        }
+
+        public object CommandId { get { return global::CommandId.x; } }
+
+        /// <summary>
+        /// CommandId values run BSP actions against data.f. A ResultCode of ve is forwarded to the
+        /// project's b1 for the same target. Anything else is ignored.
+        /// </summary>
+        public void Execute(CommandContext context, object command)
+        {
+            if (command is global::CommandId)
+            {
+                global::CommandId id = (global::CommandId)command;
+                // This cast throws if the item's project is not an EmbeddedCMakeProject.
+                EmbeddedCMakeProject project = (EmbeddedCMakeProject)(object)this.item.Project;
+
+                switch (id)
+                {
+                    case global::CommandId.k2:
+                        VisualGDB.Common_GUI.WPF.Embedded.Classic.BSPRetargetWindow.Run(project, this.item.data.f);
+                        break;
+                    case global::CommandId.i:
+                        VisualGDB.Common_GUI.WPF.Embedded.Classic.ManageFrameworkReferencesWindow.Run(project, this.item.data.f);
+                        break;
+                    case global::CommandId.s2:
+                        project.Model.u(this.item.data.f);
+                        break;
+                    case global::CommandId.z1:
+                        project.Model.w(this.item.data.f);
+                        break;
+                    case global::CommandId.e:
+                        project.Model.q(this.item.data.f);
+                        break;
+                }
+            }
+            else if (command is ResultCode)
+            {
+                ResultCode code = (ResultCode)command;
+                if (code == ResultCode.ve)
+                {
+                    this.item.Project.b1(this.item.data.f);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns null for commands this handler does not decide, so other handlers can answer
+        /// them.
+        /// </summary>
+        public bool? QueryStatus(object command)
+        {
+            if (command is global::CommandId)
+            {
+                global::CommandId id = (global::CommandId)command;
+
+                switch (id)
+                {
+                    case global::CommandId.k2:
+                        return !(this.item.data.f.Host is ProjectConfigurations.ManagedConfiguration);
+                    case global::CommandId.i:
+                        return true;
+                    case global::CommandId.s2:
+                        // s2 requires the Admin feature and a LoadedConfiguration with no BSP path
+                        // that is not a ManagedConfiguration. When the host is not a
+                        // LoadedConfiguration, the ?. yields null and null == false is false.
+                        return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && (this.item.data.f.Host as ProjectConfigurations.LoadedConfiguration)?.HasBspPath == false && !(this.item.data.f.Host is ProjectConfigurations.ManagedConfiguration);
+                    case global::CommandId.z1:
+                        // z1 is the counterpart of s2: it needs a LoadedConfiguration that has a
+                        // BSP path.
+                        return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && (this.item.data.f.Host as ProjectConfigurations.LoadedConfiguration)?.HasBspPath == true;
+                    case global::CommandId.e:
+                        // e additionally requires an empty or null OutputPath.
+                        return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && this.item.data.f.Host is ProjectConfigurations.LoadedConfiguration config && !config.HasBspPath && string.IsNullOrEmpty(config.OutputPath) && !(config is ProjectConfigurations.ManagedConfiguration);
+                }
+            }
+            else if (command is ResultCode)
+            {
+                ResultCode code = (ResultCode)command;
+                if (code == ResultCode.ve)
+                {
+                    return true;
+                }
+            }
+
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Property-page view of the BSP. Every property tolerates a missing target, host or loaded BSP
+    /// and returns null in that case.
+    /// </summary>
+    public class BrowseObject
+    {
+        private readonly BspPackageItem _Item;
+
+        public BrowseObject(BspPackageItem item)
+        {
+            _Item = item;
+        }
+        public string Alias { get { return _Item.data.b; } }
+        private ProjectConfigurations.LoadedConfiguration Extension { get { return _Item.data.f?.Host as ProjectConfigurations.LoadedConfiguration; } }
+        public string ID { get { return Extension?.LoadedBsp?.BSP?.PackageID; } }
+        public string Name { get { return Extension?.LoadedBsp?.BSP?.PackageDescription; } }
+        public string Version { get { return Extension?.LoadedBsp?.BSP?.PackageVersion; } }
+        public string Location { get { return Extension?.LoadedBsp?.Directory; } }
+        public string DeviceName { get { return Extension?.DisplayName; } }
+    }
+}

@@ -1,0 +1,115 @@
+internal class BuildModeNode : BuildModeNodeBase
+{
+	public BuildModeNode(KernelProject project) : base(project, new BuildModeCommandHandler(project))
+	{
+	}
+
+	public void SetMode(BuildMode mode)
+	{
+		// Only one action is ever shown; a mode other than Running or Idle leaves the list empty.
+		Actions.Clear();
+		switch (mode)
+		{
+			case BuildMode.Running:
+				Actions.Add(new DebugBuildModeItem(Handler));
+				return;
+			case BuildMode.Idle:
+				Actions.Add(new ReleaseBuildModeItem(Handler));
+				return;
+		}
+	}
+
+	private class DebugBuildModeItem : BuildModeNodeBase.BuildModeItemBase
+	{
+		public DebugBuildModeItem(CommandHandlerBase handler) : base(handler)
+		{
+		}
+
+		public override IconReference ItemIcon
+		{
+			get { return IconReference.FromIndex(1); }
+		}
+
+		public override bool Activate()
+		{
+			// The action is started and disposed straight away; the using block has no body.
+			using (Services.ConnectionFactory.Instance.StartAction(SessionAction.Debug, true))
+			{
+			}
+			return true;
+		}
+	}
+
+	private class ReleaseBuildModeItem : BuildModeNodeBase.BuildModeActionBase
+	{
+		public ReleaseBuildModeItem(CommandHandlerBase handler) : base(handler)
+		{
+		}
+
+		public override IconReference ItemIcon
+		{
+			get { return IconReference.FromIndex(2); }
+		}
+
+		public override bool Activate()
+		{
+			// This starts SessionAction.Debug as well, the same action as the debug item.
+			using (Services.ConnectionFactory.Instance.StartAction(SessionAction.Debug, true))
+			{
+			}
+			return true;
+		}
+	}
+
+	private class BuildModeCommandHandler : CommandHandlerBase
+	{
+		public BuildModeCommandHandler(KernelProject project)
+		{
+			m_Project = project;
+		}
+
+		public object CommandKey { get { return CommandId2.BuildMode; } }
+
+		public void HandleCommand(CommandContext context, object command)
+		{
+			if (command is CommandId2)
+			{
+				switch ((CommandId2)command)
+				{
+					case CommandId2.Cancel:
+						m_Project.Cancel();
+						return;
+					case CommandId2.Reset:
+						m_Project.ResetBuild();
+						return;
+					case CommandId2.StartDebugging:
+						// Either the factory instance or the started action may be null; the chain
+						// skips disposal in that case.
+						Services.ConnectionFactory.Instance?.StartAction(SessionAction.Debug, true)?.Dispose();
+						return;
+				}
+			}
+		}
+
+		public bool? QueryCommandState(object command)
+		{
+			if (command is CommandId2)
+			{
+				switch ((CommandId2)command)
+				{
+					case CommandId2.Cancel:
+						// Cancel and Reset are mutually exclusive: Cancel only while a build runs,
+						// Reset only while none does.
+						return m_Project.BuildStatus.Mode == BuildMode.Running;
+					case CommandId2.StartDebugging:
+						return true;
+					case CommandId2.Reset:
+						return m_Project.BuildStatus.Mode != BuildMode.Running;
+				}
+			}
+			return null;
+		}
+
+		readonly KernelProject m_Project;
+	}
+}

@@ -1,0 +1,1980 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using BSPEngine;
+using MeldeTia.Tools;
+using ZalmeZa.Commands;
+using GalleRio.CppEngine;
+using VisualGDB;
+using VisualGDB.Backend.AdvancedProjectHelpers;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Core.CMakeClient;
+using VisualGDB.GUI.WPF;
+using VisualGDBProjectHelpers;
+using CMakeCodeModel = CMakeFileApi.Message.Reply.CodeModel;
+using ProjectTreeNode = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>;
+using ProjectTreeItem = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor;
+
+internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectFeature, IProjectLifecycle, oh2, IProjectTree<CMakeFileApi.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
+{
+	yh2 _ServerLink;
+	f _StatusReporter;
+	PipelineTargetItem _StartupTarget;
+	Dictionary<string, CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> _TargetSettings;
+	StartupTargetProperties _StartupTargetProperties;
+	rf.a1 _BuildDirectoryInfo;
+	string _BuildDirectory;
+	Exception _LastError;
+	bool _Refreshing;
+	bool _OldCMakeWarningShown;
+
+	public ImageList ProjectImageList => z4.b;
+
+	public Guid ProjectGuid { get; private set; }
+
+	public Type[] SupportedItemTypes { get; }
+
+	static internal IProjectInstance CreateProject(CMakeIcons cmakeExtension, VisualGDB.VisualGDBProjectSettings2 settings)
+	{
+		if (settings.Build is CMakeBuildSubsystemSettings build2 && build2.ProjectModeSettings?.AndroidExtension is CMakeBuildSubsystemSettings.AndroidSettings android)
+			return new AndroidProject(cmakeExtension, settings, android);
+
+		if (settings.Build is CMakeBuildSubsystemSettings build3 && build3.ProjectModeSettings?.ESPIDFExtension is CMakeBuildSubsystemSettings.ESPIDFSettings esp)
+			return new EspIdfProject(cmakeExtension, settings, esp);
+
+		return new CMakeProject(cmakeExtension, settings);
+	}
+
+	internal void StartDebugging()
+	{
+		c7 configuration = j4;
+		var info = new IDELevelProjectInfoForDebugging();
+		PipelineTargetItem target = _StartupTarget;
+		if (target == null)
+			target = new PipelineTargetItem(this, new CMakeCodeModel.Target { name = "dummy.elf", fullName = "dummy.elf", sourceDirectory = "/" }, false);
+		PrepareDebugInfo(target, configuration, info);
+		int port = Services.ConnectionFactory.z.CMake.CMakeDebuggerPort;
+		Reload(false, false, port);
+		string host = bmj?.e3?.HostName ?? "localhost";
+		var options = new GDBSessionLaunchOptions
+		{
+			MainSettingsFile = new ProjectSettingsFileInfo(bmh.SavedFileName),
+			ProjectInfo = info,
+			CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = host, Port = port }
+		};
+		Services.ConnectionFactory.q.a_2(options, false);
+	}
+
+	public void AddCMakeDirectoryReference(CommandId type)
+	{
+		string path;
+		if (bmj?.y1 ?? false)
+		{
+			using (RemoteSession session = Services.ConnectionFactory.i.s1(RemoteHost))
+				path = Services.o(new oz1(session.w2), null, null, null, or2.c1.a, false);
+		}
+		else
+		{
+			var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "CMake Files|*.cmake", Title = "Add a CMake directory" };
+			if (dlg.ShowDialog() != true)
+				throw new OperationCanceledException();
+			path = Path.GetDirectoryName(dlg.FileName).Replace('\\', '/');
+		}
+		if (type == CommandId.i)
+			k2.ExtraPrefixDirectories = k2.ExtraPrefixDirectories.EnsureNotNull().AppendSlow(path).ToArray();
+		else
+			k2.ExtraModuleDirectories = k2.ExtraModuleDirectories.EnsureNotNull().AppendSlow(path).ToArray();
+		r1();
+		Reload(false, false, 0);
+		ErrorReporter.LogInfo("Successfully added a reference to " + path + " to project settings.");
+	}
+
+	internal void AddDebugOnlyTarget()
+	{
+		if (bmj == null)
+			throw new Exception("No project context");
+
+		RemoteHostSettings host = bmj.m1 ? bmj.h1 : bmj.e3;
+		string path = null;
+		if (RemoteHostSettings.IsValid(host))
+			path = y52.h2(null, host, "/", or2.c1.a);
+		else
+		{
+			var dlg = new OpenFileDialog { Title = "Locate an executable to debug ", Filter = "All files|*.*" };
+			if (dlg.ShowDialog() == DialogResult.OK)
+				path = dlg.FileName.Replace('\\', '/');
+		}
+		if (path == null)
+			throw new OperationCanceledException();
+		var newTarget = new DebugOnlyTarget { Path = path };
+		ProjectModeSettings.DebugOnlyTargets = ProjectModeSettings.DebugOnlyTargets.EnsureNotNull().AppendSlow(newTarget).ToArray();
+		OnClosing();
+		r1();
+	}
+
+	public void RefreshProject(bool rediscoverHeaders = false)
+	{
+		if (rediscoverHeaders)
+		{
+			new Thread(DiscoverHeadersInBackground).Start();
+			return;
+		}
+		if (CodeModelCache == null)
+			return;
+		UpdateState();
+	}
+
+	public void Reconfigure(bool force)
+	{
+		// If the CMake session is already live and the reload is not forced, the link is asked to
+		// refresh in place instead of starting a new session.
+		if (m1_2.c == BuildMode.e && _ServerLink != null && !force)
+		{
+			_ServerLink.h();
+			return;
+		}
+		Reload(force, false, 0);
+	}
+
+	protected static IEnumerable<PipelineTargetItem> EnumerateTargets(ContextAction action)
+	{
+		if (action is PipelineTargetItem target)
+		{
+			yield return target;
+			// Recursion stops at an ordinary target, but Espressif targets can contain nested
+			// targets, so their children are walked as well.
+			if (!(target is IEspressifTarget))
+				yield break;
+		}
+		foreach (var child in action.v.EnsureNotNull())
+			foreach (var t in EnumerateTargets(child))
+				yield return t;
+	}
+
+	public override IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo()
+	{
+		var result = new IDELevelProjectInfoForPropertyEditing();
+		PopulateProjectInfo(result, j4);
+		return result;
+	}
+
+	public string MapLocalPathToTarget(string localHostPath)
+	{
+		ProjectContext context = bmj;
+		if (context == null)
+			throw new Exception("Failed to map path. Missing project context.");
+		string mappedDir = context.i1.LocalSourcePathToGDBSourcePath(localHostPath, context.b2, true);
+		if (mappedDir != null)
+			return mappedDir;
+
+		if (context.i1.PathStyle != GDBPathStyle.RemoteUnix)
+			mappedDir = context.i1.LocalSourcePathToGDBSourcePath(localHostPath, context.b2, false);
+
+		if (mappedDir == null)
+			throw new Exception("Don't know how to map " + localHostPath + " to the path on the target system. Please select another location.");
+		return mappedDir;
+	}
+
+	public override void OnProjectReopened()
+	{
+		base.OnProjectReopened();
+		Reload(false, false, 0);
+	}
+
+	private void UpdateState(StatusMessage? newState = null)
+	{
+		if (newState.HasValue)
+			m1_2 = newState.Value;
+		BuildMode mode = m1_2.c;
+		yh2.aka cache = CodeModelCache;
+		CMakeCodeModel codeModel = cache?.a;
+		codeModel?.DiscoverReferencesAndExtraOutputs(ProjectItemSettings.RedundantTargetMode);
+		if (mode == BuildMode.b && _LastError != null)
+			_StatusReporter?.b_2(_LastError.ToString());
+		CacheProjectInfo(bmj, _BuildDirectoryInfo, mode);
+		if (codeModel != null)
+		{
+			bool debugTargetsAdded = false;
+			if (ProjectModeSettings.DebugOnlyTargets != null)
+			{
+				foreach (var project in codeModel.configurations.EnsureNotNull().SelectMany(c => c.projects.EnsureNotNull()))
+				{
+					// The debug-only targets are added only to the first project of the first
+					// configuration, because the flag is set after one pass. Any debug-only
+					// entries already there are removed first, so repeated UpdateState calls do
+					// not duplicate them.
+					if (!debugTargetsAdded && ProjectModeSettings?.DebugOnlyTargets != null)
+					{
+						project.targets = project.targets.EnsureNotNull()
+							.Where(t => t.AssociatedDebugOnlyTarget == null)
+							.Concat(ProjectModeSettings.DebugOnlyTargets.Select(CreateDebugOnlyTarget))
+							.WhereNotNull()
+							.ToArray();
+						debugTargetsAdded = true;
+					}
+				}
+			}
+
+			ProjectState state;
+			// When the analyzer reports a renamed target, the startup target name, the per-target
+			// settings key and the virtual folders are moved to the new name so they are not lost.
+			var renamedTarget = d5.k2(codeModel, out state);
+			if (renamedTarget != null)
+			{
+				if (k2.MainCMakeTarget == PipelineTargetItem.GetTargetNameOrNull(renamedTarget.c))
+				{
+					k2.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(renamedTarget.a);
+					r1();
+				}
+				if (_TargetSettings.TryGetValue(PipelineTargetItem.GetTargetName(renamedTarget.c), out var targetSettings))
+				{
+					// The settings are added under the new key before the old key is removed. If
+					// the old and new names were the same, this order would remove the entry that
+					// was just added.
+					_TargetSettings[PipelineTargetItem.GetTargetName(renamedTarget.a)] = targetSettings;
+					_TargetSettings.Remove(PipelineTargetItem.GetTargetName(renamedTarget.c));
+					r1();
+				}
+				if (renamedTarget.b(k2.ProjectModeSettings.VirtualFolders))
+					r1();
+			}
+
+			bool failed = mode == BuildMode.b;
+			PipelineTargetItem startupTarget = SelectTargetContext(codeModel, failed, state);
+			if (failed)
+				_StatusReporter?.a_2();
+			// The old startup target is cleared before the new one is flagged, so only one target
+			// ever carries the enabled flag.
+			_StartupTarget?.SetEnabledFlag(false);
+			_StartupTarget = startupTarget;
+			startupTarget?.SetEnabledFlag(true);
+		}
+		else
+		{
+			if (!(h_2 is ConfigurationSelector))
+				h_2 = new ConfigurationSelector(this);
+			(h_2 as ConfigurationSelector)?.SetMode(mode);
+		}
+
+		if (mode == BuildMode.b)
+		{
+			ProjectStateChanged?.Invoke(this, _ServerLink?.k);
+			return;
+		}
+		ProjectStateChanged?.Invoke(this, null);
+	}
+
+	protected virtual PipelineTargetItem SelectTargetContext(CMakeCodeModel codeModel, bool failed, ProjectState state)
+	{
+		// The tree root is rebuilt only when the current item does not accept this code model.
+		// Otherwise it is reused, which keeps the existing tree state.
+		if ((h_2 as CMakeProjectItem)?.Accepts(codeModel) != true)
+			h_2 = new CMakeProjectItem(this, codeModel);
+		var item = h_2 as CMakeProjectItem;
+		if (item.IsFailed != failed)
+			item.IsFailed = failed;
+		PipelineTargetItem[] targets = EnumerateTargets(h_2).ToArray();
+		// The saved MainCMakeTarget name wins. If it is missing or no longer matches a target, the
+		// first executable becomes the startup target, and with none the result is null.
+		PipelineTargetItem result = targets.FirstOrDefault(t => PipelineTargetItem.GetTargetNameOrNull(t.Target) == k2.MainCMakeTarget);
+		if (result == null)
+			result = targets.FirstOrDefault(t => t.IsExecutable);
+		return result;
+	}
+
+	public void ActivateFile(ItemLocation location, bool activate = false)
+	{
+		y1(location.p(), activate);
+	}
+
+	public override void OnClosing()
+	{
+		base.OnClosing();
+		RefreshProject(false);
+		bmk.e();
+	}
+
+	public void UploadAndRefresh(CMakeTargetItem item)
+	{
+		ItemLocation location = item.z;
+		try
+		{
+			if ((bmj?.y1 ?? false) && bmi == null)
+			{
+				if (!(bmj.n4?.l is LxssTarget))
+				{
+					_StatusReporter?.b_2("Uploading " + location.g + " to " + location.a + "...");
+					if (!bmj.n4.x2(location.a, location.g, null))
+						throw new Exception("Failed to upload " + location.g + " to " + location.a);
+				}
+			}
+		}
+		catch (Exception ex)
+		{
+			ErrorReporter.LogException(ex);
+		}
+
+		if (!_Refreshing)
+		{
+			try
+			{
+				_Refreshing = true;
+				p2.c_2(a => (a as CMakeTargetItem)?.IsAvailable?.c is CMakeFilesGroup);
+			}
+			finally
+			{
+				_Refreshing = false;
+			}
+			d5.h2();
+			Reload(false, false, 0);
+		}
+	}
+
+	public DiscoveredHeaderDirectoryAddContext[] GetSupportedAddContexts(string headerPath)
+	{
+		var allTargets = new List<object>();
+		object firstMatchingTarget = null;
+		if (headerPath != null)
+			foreach (var t in Targets)
+			{
+				allTargets.Add(t);
+				foreach (var s in t.Target.AllSources)
+				{
+					// Paths are compared ignoring case, and only the first matching source in each
+					// target is used. Every target is still added to allTargets.
+					if (b2(t.Target.sourceDirectory + "/" + s).g.ToLower() == headerPath.ToLower())
+					{
+						Diagnostics2.z.h("Found " + headerPath + " in the source file list for " + t.c_4 + ".");
+
+						firstMatchingTarget = t;
+						break;
+					}
+				}
+			}
+		// With exactly one target, that target is preselected even when the header did not match
+		// any of its sources.
+		if (allTargets.Count == 1)
+			firstMatchingTarget = allTargets[0];
+		return new DiscoveredHeaderDirectoryAddContext[] { new DiscoveredHeaderDirectoryAddContext.SpecificTarget(DiscoveredHeaderDirectoryAddContext.TargetType.CMake, allTargets.ToArray(), firstMatchingTarget) };
+	}
+
+	public void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> directories, DiscoveredHeaderDirectoryAddContext context)
+	{
+		if (!(context is DiscoveredHeaderDirectoryAddContext.SpecificTarget sp && sp.SelectedTarget is PipelineTargetItem target))
+			throw new Exception("Cannot add CMake include directory without a known target");
+
+		var vprops = new VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages.CppGeneral(target);
+		string original = vprops.IncludeDirectories.a_2?.ToString() ?? "";
+		var lst = new List<string> { original };
+		foreach (var d in directories)
+		{
+			string path = d.BuildPath;
+			string fullPath;
+			bool isAbsoluteWindowsPath;
+			if (PathCombiner.e(path))
+			{
+				// A relative path is resolved against the source directory e3. If e3 starts with a
+				// drive letter, such as C:, Windows path rules are used; otherwise the path is
+				// combined in Unix style.
+				if (e3.Length >= 2 && e3[1] == ':')
+				{
+					fullPath = Path.GetFullPath(Path.Combine(e3, path));
+					isAbsoluteWindowsPath = true;
+				}
+				else
+				{
+					fullPath = PathCombiner.k(PathCombiner.a(e3, path));
+					isAbsoluteWindowsPath = false;
+				}
+			}
+			else
+			{
+				fullPath = path;
+				isAbsoluteWindowsPath = (fullPath.Length >= 2 && fullPath[1] == ':');
+			}
+
+			if (isAbsoluteWindowsPath)
+				path = FileNameSanitizer.j(target.Target.sourceDirectory, fullPath, false).Replace('\\', '/');
+			else
+				path = PathCombiner.i(target.Target.sourceDirectory, fullPath, true);
+			lst.Add(path.Replace('\\', '/'));
+		}
+		// The existing value and each new directory are joined with ';', and empty entries are
+		// dropped, so an empty original does not leave a leading separator.
+		original = string.Join(";", lst.ToArray().Where(str => !string.IsNullOrEmpty(str)));
+		vprops.IncludeDirectories.a_2 = original;
+		vprops.BeginCommit();
+		vprops.EndCommit();
+		p2.c_2(a => true);
+	}
+
+	public override string[] GetMatchingExtraFiles(string projectItemPath)
+	{
+		string projectDirectory = Path.GetDirectoryName(p1_2);
+		return k2.ProjectModeSettings.ExtraFiles.EnsureNotNull().Where(f => f.EndsWith(projectItemPath, StringComparison.InvariantCultureIgnoreCase))
+			.Select(f => Path.Combine(projectDirectory, f)).ToArray();
+	}
+
+	public ChildNodeList RenameSourceFile(ProjectTreeItem file, string newFilePath)
+	{
+		ChildNodeList result;
+		if (file.c is NatvisGroup group)
+			result = group.RenameItem(file, newFilePath);
+		else if (file.c is PipelineTargetItem target)
+			result = d5.t1(target.Target, file, newFilePath);
+		else
+			throw new NotSupportedException("Don't know how to rename a source file from " + file.c);
+		return result;
+	}
+
+	public bool SourceFileExists(ItemLocation sourceFile)
+	{
+		if (sourceFile.l == LocationType.c || bmi == null)
+			return File.Exists(sourceFile.g);
+		return bmi.b1(sourceFile.g);
+	}
+
+	public ChildNodeList DeleteSourceFile(ProjectTreeItem item)
+	{
+		ChildNodeList result = default(ChildNodeList);
+		if (item.c is NatvisGroup group)
+			group.RemoveItem(item);
+		else if (item.c is PipelineTargetItem target)
+			result = d5.t1(target.Target, item, null);
+		else
+			throw new NotSupportedException("Don't know how to delete a source file from " + item.c);
+		return result;
+	}
+
+	public void RaiseBuildEvent(CMakeCodeModel.Target target, BuildKind kind, bool install = false, bool disconnectRawTerminal = false)
+	{
+		EventHandler<ProjectEventArgs> handler = BuildRequested;
+		if (handler == null)
+			return;
+		var args = new BuildRequestEventArgs { Target = target, Install = install, DisconnectRawTerminal = disconnectRawTerminal };
+		args.a = kind;
+		handler.Invoke(this, args);
+	}
+
+	public bool HasTarget(ProjectTreeItem item)
+	{
+		return item.c != null;
+	}
+
+	protected virtual CMakeSubsystemBase CreateCodeModelAnalyzer()
+	{
+		return new CMakeSubsystemBase(this);
+	}
+
+	public CMakeProject(CMakeIcons cmakeExtension, VisualGDB.VisualGDBProjectSettings2 settings) : base(settings)
+	{
+		SupportedItemTypes = new Type[] { typeof(CommandId), typeof(ItemCommand) };
+		ProjectFeatures = new HandlerFactory();
+		z4 = cmakeExtension;
+		_StartupTargetProperties = new StartupTargetProperties(this);
+		d5 = CreateCodeModelAnalyzer();
+		k2 = bmh.Build as CMakeBuildSubsystemSettings;
+		if (k2 == null)
+			throw new Exception(bmh.SavedFileName + " is not a CMake-based project");
+		_StatusReporter = Services.ConnectionFactory.q?.a2_2(SessionAction.c, true);
+		h_2 = new ConfigurationSelector(this);
+		// A project with no GUID gets a new one that is saved right away, so ProjectGuid stays the
+		// same across later loads.
+		if ((k2.ProjectModeSettings?.ProjectGUID ?? default(Guid)) == default(Guid))
+		{
+			if (k2.ProjectModeSettings == null)
+				k2.ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings();
+			k2.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
+			bmh.SaveOrThrow();
+		}
+		ProjectGuid = k2.ProjectModeSettings.ProjectGUID;
+		ProjectItemSettings = k2.ProjectModeSettings.ProjectItemSettings;
+		// An overriding dictionary is used, so when two settings entries share a TargetID the
+		// later one wins. A null TargetID is stored under the empty key.
+		_TargetSettings = k2.ProjectModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
+		base.r2 = ProjectBase.c1<IBuildConfiguration>(CreateConfigurations());
+		_StatusReporter?.b_2("Loaded " + bmh.SavedFileName + ". Waiting for VS to set the active configuration...");
+		UpdateState(StatusMessage.a(BuildMode.a));
+	}
+
+	protected virtual IBuildConfiguration[] CreateConfigurations()
+	{
+		IBuildConfiguration[] configs = new c7[] { new c7(this, "Debug", true), new c7(this, "Release", false), new c7(this, "RelWithDebInfo", false), new c7(this, "MinSizeRel", false) };
+		return configs;
+	}
+
+	public void SetExtraFiles(ExtraSettingsFileSource source)
+	{
+		k2.ProjectModeSettings.ExtraFiles = source.Entries.ToArray();
+		r1();
+	}
+
+	public virtual IEnumerable<BuildTarget> GetSourceFileProviders()
+	{
+		return new BuildTarget[] { CodeModelCache.b, new ExtraSettingsFileSource(Path.GetDirectoryName(bmh.SavedFileName), k2.ProjectModeSettings.ExtraFiles) };
+	}
+
+	public static void ReportMissingCMakeSourceLocations()
+	{
+		if (ErrorReporter.m("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
+			HelpLinks.a(HelpLinks.HelpTopic.f);
+		throw new OperationCanceledException();
+	}
+
+	public void SetStartupTarget(PipelineTargetItem target)
+	{
+		if (_StartupTarget != null)
+			_StartupTarget.e_2 = false;
+		_StartupTarget = target;
+		k2.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(target?.Target);
+		// A null target is dereferenced here, so callers must pass a target even though the line
+		// above accepts null.
+		target.e_2 = true;
+		r1();
+	}
+
+	public SettingItem[] GetPropertyPages()
+	{
+		SettingItem[] pages = new SettingItem[]
+		{
+			new SettingItem { a = new SolutionExplorerPropertyWrapper(this), b = z4.a.e }
+		};
+		if (IsRemoteProject)
+			pages = pages.AppendSlow(new SettingItem { a = new DeploymentSettingsWrapper(this), b = z4.a.k }).ToArray();
+		return pages;
+	}
+
+	protected override IDELevelProjectInfoForBuilding GetBuildInfo(IBuildConfiguration c, ProjectEventArgs baseArgs)
+	{
+		var config = c as c7;
+		if (config == null)
+			throw new Exception("Invalid CMake configuration object");
+
+		var info = new IDELevelProjectInfoForBuilding();
+		PopulateProjectInfo(info, config);
+
+		info.CMakeInfo.ReconfigureProjectCallback = ContinueWithConfiguration;
+
+		if (baseArgs is BuildRequestEventArgs se)
+		{
+			if (se.Target != null)
+			{
+				// With Ninja the build runs from the top-level directory; other generators build
+				// from the target's own build directory.
+				bool isNinja = k2.CMakeMakefileType == "Ninja";
+				if (!isNinja)
+					info.CMakeInfo.BuildDirectoryOverride = se.Target.buildDirectory;
+				if (!ProjectItemSettings.BuildAllTargetsInSubdir)
+					info.CMakeInfo.SpecificTargetName = se.Target.fullName;
+				// AlternateNameForBuilding overrides the target name only when it is not empty,
+				// and this override applies even when BuildAllTargetsInSubdir is set.
+				if (_TargetSettings.TryGetValue(PipelineTargetItem.GetTargetName(se.Target), out var ts) && !string.IsNullOrEmpty(ts.AlternateNameForBuilding))
+					info.CMakeInfo.SpecificTargetName = ts.AlternateNameForBuilding;
+
+				info.CMakeInfo.DisconnectRawTerminal = se.DisconnectRawTerminal;
+			}
+
+			info.CMakeInfo.Install = se.Install;
+		}
+
+		return info;
+	}
+
+	protected override void OnDisposeContext()
+	{
+		_ServerLink?.u1();
+		if (m1_2.c == BuildMode.b)
+			Services.w(() => Reload(false, false, 0), false);
+	}
+
+	public bool IsUpToDate(bool currentStateBuilding, IBuildConfiguration config)
+	{
+		if (!k2.ProjectModeSettings.ProjectItemSettings.UseCMakeUpToDateCheck)
+			return false;
+
+		yh2 link = _ServerLink;
+		if (link == null || m1_2.c != BuildMode.e)
+			return false;
+
+		// Waits at most 300 ms for the link. If it does not respond in that time, the project is
+		// treated as out of date and gets built.
+		if (!link.w(300))
+			return false;
+
+		if (!link.f)
+			return false;
+
+		ProjectContext context = bmj;
+		if (context?.y1 == true)
+		{
+			if (((ProjectContext2)context).s?.f() != true)
+				return false;
+		}
+		return true;
+	}
+
+	public event ContextChangedHandler ProjectStateChanged;
+
+	public event EventHandler<ProjectEventArgs> BuildRequested;
+
+	public void SetActiveConfiguration(IBuildConfiguration configuration)
+	{
+		var config = configuration as c7;
+		if (config == null)
+			return;
+		if (j4 == configuration)
+			return;
+		_StatusReporter?.b_2(bmh?.SavedFileName + ": active configuration changed to " + config.c_2);
+		j4 = config;
+		Reload(false, false, 0);
+	}
+
+	protected virtual void PopulateProjectInfo(IDELevelProjectInfoForBuilding info, c7 configuration)
+	{
+		if (configuration == null)
+			return;
+		info.ConfigurationNameOverride = configuration.c_2;
+		info.ExplicitPlatformName = configuration.f_2;
+		var cmakeInfo = new CMakeSpecificIDEInfo { CurrentConfiguration = configuration.k(k2.ProjectModeSettings.ConfigurationNameCase) };
+		info.ProjectSpecificInfo = cmakeInfo;
+		foreach (var variable in CMakeCacheVariables.EnsureNotNull())
+		{
+			if (variable.a.ToUpper() == "CMAKE_INSTALL_PREFIX")
+				cmakeInfo.InstallPrefix = variable.b;
+			else if (variable.a.ToUpper() == "CMAKE_STAGING_PREFIX")
+				cmakeInfo.StagingPrefix = variable.b;
+		}
+
+		if (_StartupTarget != null)
+		{
+			var variables = new Dictionary<string, string> { [SelectedTargetPathVariable] = _StartupTarget?.z.a };
+			info.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(variables);
+		}
+	}
+
+	public virtual PipelineTargetItem[] Targets => EnumerateTargets(h_2).ToArray();
+
+	public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => k2.ProjectModeSettings;
+
+	public ProjectTreeItem[] SolutionItems => h_2.v.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetBuildFileItems() ?? new ProjectTreeItem[0];
+
+	protected virtual void ConfigureDebugInfo(IDELevelProjectInfoForDebugging info, c7 configuration, PipelineTargetItem target)
+	{
+		PopulateProjectInfo(info, configuration);
+		string projectDirectory = Path.GetDirectoryName(bmh.SavedFileName);
+		info.AllNatvisFiles = k2.ProjectModeSettings.ExtraFiles?.Select(f => Path.Combine(projectDirectory, f))?.ToArray();
+
+		if (target == null)
+			throw new CMakeProjectException("No startup target defined for " + bmh.SavedFileName + ". Please select a startup target via VisualKernel Project Properties");
+
+		var targetSettings = _TargetSettings.GetOrDefault(target.Name2);
+		string workingDirectory = PathCombiner.d(target.z.a);
+
+		if (IsRemoteProject || k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
+		{
+			var referencedTargets = new HashSet<CMakeCodeModel.Target> { target.Target };
+			int count;
+			// This computes a transitive closure: each pass adds the targets referenced by those
+			// already in the set, and the loop stops when a pass adds nothing. For example,
+			// A->B->C takes three passes, and the last adds nothing.
+			do
+			{
+				count = referencedTargets.Count;
+				foreach (var t in referencedTargets.ToArray())
+					foreach (var reference in (t.ParsedReferences?.References).EnsureNotNull())
+						if (reference.RelatedTarget != null)
+							referencedTargets.Add(reference.RelatedTarget);
+			} while (referencedTargets.Count != count);
+
+			if (IsRemoteProject)
+			{
+				info.FirstDependentArtifactIsPrimaryTarget = true;
+				info.DeploymentDirectory = k2.ProjectModeSettings.DeploymentDirectory ?? bmj?.t?.c ?? "/tmp";
+			}
+
+			var libraryPaths = new List<string>();
+			foreach (var t in Targets)
+			{
+				var settings = _TargetSettings.GetOrDefault(t.Name2);
+				if (settings.Deployment.DeployIfNotSpecificallyReferenced || referencedTargets.Contains(t.Target))
+				{
+					if (IsRemoteProject)
+					{
+						var artifact = new DependentArtifact();
+						artifact.BuildHost = bmj.e3;
+						artifact.DeploymentHost = bmj.h1;
+						DebugOnlyTarget debugOnlyTarget;
+						if ((debugOnlyTarget = t.Target.AssociatedDebugOnlyTarget) != null)
+						{
+							// Debug-only targets already live on the target machine, so they are
+							// never deployed and their build and deploy paths are the same.
+							artifact.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
+							artifact.BuildPath = artifact.DeploymentPath = debugOnlyTarget.Path;
+						}
+						else
+						{
+							artifact.DeploymentCondition = settings.Deployment.Mode;
+							artifact.BuildPath = t.z.a;
+							// %(FileName) is replaced with the artifact file name. With the
+							// default path, an artifact named libfoo.so deploys to
+							// $(DeployDir)/libfoo.so.
+							artifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", t.z.c);
+						}
+
+						if (t == target)
+						{
+							// The startup target is inserted at index 0 because
+							// FirstDependentArtifactIsPrimaryTarget is set for remote projects,
+							// and the debugger then takes the first artifact as the program to
+							// launch.
+							info.DependentArtifacts.Insert(0, artifact);
+							// On a remote host the program runs from the deploy directory, so the
+							// default working directory follows it there instead of the local
+							// build output folder.
+							workingDirectory = "$(DeployDir)";
+						}
+						else
+						{
+							libraryPaths.Add(artifact.DeploymentPath);
+							info.DependentArtifacts.Add(artifact);
+						}
+
+						if (!settings.Deployment.DoNotDeployVersionedBinaries)
+						{
+							foreach (var otherPath in t.Target.OtherPathsGuessedFromReferences.EnsureNotNull())
+							{
+								var extraArtifact = artifact.Clone();
+								extraArtifact.BuildPath = otherPath;
+								extraArtifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", PathCombiner.l(otherPath));
+								info.DependentArtifacts.Add(extraArtifact);
+							}
+
+							foreach (var library in t.Target.UnverifiedReferencedLibraries.EnsureNotNull())
+							{
+								try
+								{
+									// Extra libraries are only checked on the local file system,
+									// so on a remote build host (y1) none are added. Errors from
+									// individual paths are swallowed so one bad path does not stop
+									// the debug setup.
+									if (!bmj.y1 && File.Exists(library))
+									{
+										var libraryArtifact = artifact.Clone();
+										libraryArtifact.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
+										libraryArtifact.BuildPath = library;
+										libraryArtifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", PathCombiner.l(library));
+										info.DependentArtifacts.Add(libraryArtifact);
+									}
+								}
+								catch
+								{
+								}
+							}
+						}
+					}
+					else if (t != target)
+						libraryPaths.Add(t.z.a);
+				}
+			}
+
+			if (k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
+				info.ExtraLibrariesForLDLibraryPath = libraryPaths.ToArray();
+		}
+
+		// The default working directory is written back into the shared target settings object, so
+		// it persists for later launches unless the user sets one.
+		if (targetSettings.Debug.WorkingDirectory.IsNullOrEmpty())
+			targetSettings.Debug.WorkingDirectory = workingDirectory;
+
+		var variables = new Dictionary<string, string>
+		{
+			[SelectedTargetPathVariable] = target.z.a,
+			[SelectedTargetArgsVariable] = targetSettings.Debug.Arguments,
+			[SelectedTargetLaunchDirVariable] = targetSettings.Debug.WorkingDirectory
+		};
+		info.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(variables);
+	}
+
+	public void Reload(bool deleteBuildDirectory, bool isRetry = false, int debuggerPort = 0)
+	{
+		try
+		{
+			c7 configuration = j4;
+			if (configuration == null)
+				return;
+
+			if (_ServerLink != null)
+			{
+				// The old link is unhooked and disposed before a new one is made, so only one
+				// CMake session feeds this project at a time.
+				_ServerLink.p -= OnCodeModelDiscovered;
+				_ServerLink.Dispose();
+				_ServerLink = null;
+			}
+
+			_StatusReporter?.a_2();
+			var projectInfo = new IDELevelProjectInfoForBuilding();
+			PopulateProjectInfo(projectInfo, configuration);
+			bmj?.Dispose();
+			bmj = new ProjectContext(bmh, Services.ConnectionFactory.i, null, ProjectContext.g2.b, ProjectContextOptions.e, projectInfo);
+			var bs = bmh.Build as BuildSubsystemSettingsWithToolchain;
+			// If the toolchain has no ID yet, one is resolved and saved, and the context is
+			// rebuilt so that it sees the new ID.
+			if (bs?.Toolchain != null && bs.ToolchainID.ID == null)
+			{
+				bs.ToolchainID = Services.h.x.n1(bmj.e3, bs.Toolchain, bmj.w2);
+				base.f();
+				bmj = new ProjectContext(bmh, Services.ConnectionFactory.i, null, ProjectContext.g2.b, ProjectContextOptions.c, projectInfo);
+			}
+
+			if (bmj.p2 == null && bmj.l4.ID != null)
+			{
+				ProjectContext context = bmj;
+				ToolchainKey toolchainKey = Services.h.x.l(context.l4, context.e3, context.w2, null, null);
+				// The resolved key can differ from the stored one, for example when the toolchain
+				// has moved. In that case the settings are updated and saved before the context is
+				// rebuilt.
+				if (!toolchainKey.Equals(context.l4))
+				{
+					bs.ToolchainID = toolchainKey;
+					base.f();
+					context.g1<ec2>()?.o(toolchainKey);
+				}
+				bmj = new ProjectContext(bmh, Services.ConnectionFactory.i, null, ProjectContext.g2.b, ProjectContextOptions.c, projectInfo);
+			}
+
+			j();
+
+			string buildSubdirectory = bmj.b2.c_2(k2.BinaryDirectory ?? DefaultBuildDirectoryName);
+			_BuildDirectory = Path.Combine(bmj.b1 ?? bmj.h, buildSubdirectory);
+			Directory.CreateDirectory(_BuildDirectory);
+			// If no cached code model exists on disk, the one already in memory is kept, so the
+			// tree does not go blank while CMake reconfigures.
+			CodeModelCache = LoadCachedCodeModel(_BuildDirectory) ?? CodeModelCache;
+
+			rf.a1 directories = bmj.u1<rf>(false).v(bmj, true);
+			_BuildDirectoryInfo = directories;
+			UpdateState(StatusMessage.a(BuildMode.a));
+			if (deleteBuildDirectory)
+			{
+				_StatusReporter?.b_2("Deleting " + directories.g + "...");
+				bmj.n4.r2(directories.g);
+			}
+
+			bool isCygwin = bmj.e()?.IsCygwin ?? false;
+
+			var args = new yh2.g
+			{
+				e = directories.c,
+				d = directories.g,
+				b = tm2.j(bmj.b2.c_2(k2.CMakeCommand.Arguments))
+					.Where(arg => arg.StartsWith("-D"))
+					.Select(rf.a1.d.c)
+					.Concat(directories.a)
+					.Select(definition => definition.a(false))
+					.ToArray(),
+				a = k2.CMakeMakefileType ?? Services.ConnectionFactory.z.CMake.DefaultCMakeGenerator,
+				c = debuggerPort
+			};
+			// Full paths are only computed for local, non-Cygwin builds. Remote and Cygwin paths
+			// use a different style that Path.GetFullPath would corrupt.
+			if (!bmj.y1 && !isCygwin)
+			{
+				args.e = Path.GetFullPath(args.e);
+				args.d = Path.GetFullPath(args.d);
+			}
+
+			e3 = args.e;
+
+			var environment = k2.CMakeCommand.Environment?.Clone() ?? new ModifiedEnvirionment();
+			// The toolchain environment is merged with the project's own environment, then the
+			// directory variables are added and the whole set is expanded with the project's
+			// variables.
+			environment = ModifiedEnvirionment.Merge(bmj?.p2?.ComputedToolchain?.Environment, environment, true);
+			foreach (var v in directories.f.EnsureNotNull())
+				environment.Records.Add(new ModifiedEnvirionment.Record(v.b, v.dvx));
+			environment = bmj.b2.g(environment, true);
+
+			kx2 link;
+
+			if (bmj.y1)
+				link = new qq2(bmj.n4, bmj.b2.c_2(k2.CMakeCommand.Command), environment);
+			else if (isCygwin)
+				link = new gq1(bmj.e().Location, bmj.b2.c_2(k2.CMakeCommand.Command), environment);
+			else
+				link = new cv(Services.w1(Services.i.d, false), environment);
+
+			_ServerLink = new yh2(link, args, bmj.y1) { t = g || !ProjectItemSettings.AutoRefreshProject };
+			_ServerLink.b1 += line => _StatusReporter?.b_2(line);
+			var messageRegex = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMakeMessage.Regex;
+			_ServerLink.h2 += (sender, e) =>
+			{
+				e.b = ao.f(messageRegex, bmj, e.a);
+				e.c = true;
+			};
+			_ServerLink.b += OnFileChanged;
+			_ServerLink.a1 += OnServerStateChanged;
+			((CMakeFileApi)_ServerLink).g += (sender, e) => Services.w(() =>
+			{
+				if (!e.b && !string.IsNullOrEmpty(e.d))
+				{
+					Services.ConnectionFactory.q?.b3("CMake: " + e.d, e.a, e.c);
+					return;
+				}
+				Services.ConnectionFactory.q?.b3(null, 0, 0);
+			}, false);
+			_ServerLink.g2 += (server, error, canRetry) =>
+			{
+				_StatusReporter?.b_2(error.Message);
+				if (canRetry)
+				{
+					if (server.i != null)
+					{
+						// The warning is shown for CMake versions below 3.8 or when server.p is
+						// set, and at most once per project instance because of
+						// _OldCMakeWarningShown.
+						if (l5.d(server.i, "3.8", false) < 0 || server.p)
+						{
+							if (!_OldCMakeWarningShown)
+							{
+								if (bmj?.y1 ?? false)
+								{
+									string version = server.i;
+									_OldCMakeWarningShown = true;
+									Services.w(() =>
+									{
+										if (ErrorReporter.m("Looks like you are using an old CMake build (" + version + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
+											HelpLinks.a(HelpLinks.HelpTopic.f);
+									}, false);
+								}
+							}
+						}
+					}
+					// This runs on a new thread because uploading sources to the build host can be
+					// slow; the follow-up Reload or error report goes back through Services.w.
+					new Thread(() =>
+					{
+						try
+						{
+							// The upload-and-retry happens once only: the retry passes
+							// isRetry=true, so a second failure goes to ReportError instead of
+							// looping.
+							if (!isRetry && UploadSourcesToBuildHost())
+								Services.w(() => Reload(false, true, 0), false);
+							else
+							{
+								_LastError = error;
+								Services.w(ReportError, false);
+							}
+						}
+						catch (Exception retryError)
+						{
+							_LastError = retryError;
+							Services.w(ReportError, false);
+						}
+					}).Start();
+				}
+			};
+			_ServerLink.p += OnCodeModelDiscovered;
+			_ServerLink.h1();
+		}
+		catch (Exception ex)
+		{
+			_LastError = ex;
+			UpdateState(StatusMessage.a(BuildMode.b));
+		}
+	}
+
+	protected virtual void CacheProjectInfo(ProjectContext context, rf.a1 directories, BuildMode mode)
+	{
+	}
+
+	private void OnServerStateChanged(object sender, EventArgs e)
+	{
+	}
+
+	private bool UploadSourcesToBuildHost()
+	{
+		ProjectContext context = bmj;
+		if (context?.y1 != true)
+			return false;
+
+		_StatusReporter?.b_2("Uploading sources to the build machine to initialize CMake Server...");
+		var info = new IDELevelProjectInfoForBuilding();
+		PopulateProjectInfo(info, CurrentConfiguration);
+		using (he2 op = new he2(bmh, Services.ConnectionFactory.i, info, new ProjectContextOutputHandler(this)))
+		{
+			bool changed;
+			op.j.n(false, out changed);
+		}
+		return true;
+	}
+
+	private void OnFileChanged(object sender, CMakeFileApi.s e)
+	{
+		if (e != null)
+		{
+			if (e.a?.path != null)
+			{
+				if (e.a?.name == "fileChange")
+					_StatusReporter?.b_2(e.a.path + " has changed");
+			}
+		}
+	}
+
+	private yh2.aka LoadCachedCodeModel(string directory)
+	{
+		try
+		{
+			string codeModelPath = Path.Combine(directory, "CodeModel.json");
+			string buildFilesPath = Path.Combine(directory, "BuildFiles.json");
+			string cachePath = Path.Combine(directory, "Cache.json");
+			CMakeCodeModel codeModel = null;
+			CMakeFileApi.Message.Reply.BuildFiles buildFiles = null;
+			CMakeFileApi.Message.Reply.Cache cache = null;
+			if (File.Exists(codeModelPath))
+				codeModel = kh.f(typeof(CMakeCodeModel), cl2.c(File.ReadAllText(codeModelPath))) as CMakeCodeModel;
+			if (File.Exists(buildFilesPath))
+				buildFiles = kh.f(typeof(CMakeFileApi.Message.Reply.BuildFiles), cl2.c(File.ReadAllText(buildFilesPath))) as CMakeFileApi.Message.Reply.BuildFiles;
+			if (File.Exists(cachePath))
+				cache = kh.f(typeof(CMakeFileApi.Message.Reply.Cache), cl2.c(File.ReadAllText(cachePath))) as CMakeFileApi.Message.Reply.Cache;
+			if (codeModel != null)
+				return new yh2.aka(codeModel, buildFiles, cache);
+			return null;
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.z.m(ex, "Failed to load cached code model");
+			return null;
+		}
+	}
+
+	private void ReportError()
+	{
+		UpdateState(StatusMessage.a(BuildMode.b));
+	}
+
+	public void Dispose2()
+	{
+		if (_ServerLink != null)
+		{
+			_ServerLink.Dispose();
+			_ServerLink = null;
+		}
+		UpdateState(StatusMessage.a(BuildMode.b));
+	}
+
+	private void DiscoverExtraHeaderFiles(CMakeCodeModel codeModel)
+	{
+		if (codeModel == null)
+			return;
+
+		using (Diagnostics2.z.k("Locating headers for CMake targets...", -1))
+		{
+			foreach (var t in codeModel.AllTargets)
+			{
+				try
+				{
+					var directorySources = new List<HeaderDiscoveryBase>();
+					SubdirectoryHeaderDiscovery sameDirectorySources = null;
+					var matcher = new PathMatcher(t.sourceDirectory, Paths.b);
+					var mode = ProjectModeSettings.DefaultHeaderDiscoveryMode;
+					string[] headerDirectories = null;
+
+					if (_TargetSettings.TryGetValue(PipelineTargetItem.GetTargetName(t), out var tss))
+					{
+						headerDirectories = tss.AlternateHeaderDirectories;
+						if (tss.HeaderDiscoveryMode != default(CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode))
+							mode = tss.HeaderDiscoveryMode;
+
+						foreach (var rd in tss.ResourceDirectories.EnsureNotNull())
+							directorySources.Add(new ResourceHeaderDiscovery(matcher, rd, t));
+					}
+
+					// When the mode is None or left at its default, only the resource directories
+					// are scanned.
+					if (mode != CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None && mode != default(CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode))
+					{
+						// With no header directories configured, the target's own source directory
+						// is scanned.
+						if (headerDirectories == null || headerDirectories.Length == 0)
+							headerDirectories = new string[] { matcher.f };
+						else
+							headerDirectories = headerDirectories.Select(dir => matcher.d(dir)).ToArray();
+
+						directorySources.Add(sameDirectorySources = new SubdirectoryHeaderDiscovery(matcher, headerDirectories, mode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.HeaderDirectoryAndSubdirectories, ProjectModeSettings.HeaderExtensions ?? DefaultHeaderExtensions.Split(';')));
+					}
+
+					foreach (var source in directorySources)
+					{
+						foreach (var dir in source.Directories)
+						{
+							// If bmi is null, directories are listed through the local file system
+							// after mapping them to local paths. Otherwise they are listed through
+							// bmi.
+							if (bmi == null)
+							{
+								string localDirPath = bmj.i1.GDBSourcePathToLocalSourcePath(dir, bmj.b2, bmj.y1, false);
+								if (localDirPath != null && Directory.Exists(localDirPath))
+								{
+									var files = Directory.GetFiles(localDirPath, "*", source.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+									foreach (var file in files)
+									{
+										if (source.IsMatch(file))
+										{
+											var relPath = FileNameSanitizer.j(localDirPath, file, false);
+											source.Found.Add(source.Matcher.b(PathCombiner.a(dir, relPath)));
+										}
+									}
+								}
+							}
+							else
+							{
+								ComponentSource[] found;
+								if (source.Recursive)
+									found = bmi.x(dir).Where(source.IsMatch).Select(file => source.Matcher.b(file)).ToArray();
+								else
+									found = bmi.a_2(new string[] { bmi.z + "/" + dir })[0].b.EnsureNotNull()
+										.Where(entry => source.IsMatch(entry.a))
+										.Select(entry => source.Matcher.b(PathCombiner.a(dir, entry.a)))
+										.ToArray();
+								source.Found.AddRange(found);
+							}
+						}
+					}
+
+					int? headerCount = sameDirectorySources?.Found?.Count;
+					// DiscoveredHeaders is replaced only when the scan found headers, so an empty
+					// scan keeps any earlier result.
+					if ((headerCount ?? 0) > 0)
+						t.DiscoveredHeaders = sameDirectorySources.Found.ToArray();
+
+					t.ResourceDirectories = directorySources.OfType<ResourceHeaderDiscovery>().Select(r => r.CreateReference()).ToArray();
+				}
+				catch (Exception ex)
+				{
+					Diagnostics2.z.m(ex, "failed to discover headers for " + t.name);
+				}
+			}
+		}
+	}
+
+	private void OnCodeModelDiscovered(object sender, yh2.aka cache)
+	{
+		try
+		{
+			// Header discovery runs on the calling thread before the UI update, and a failure
+			// there does not block applying the code model.
+			DiscoverExtraHeaderFiles(cache?.a);
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.z.m(ex, "failed to discover headers for targets");
+		}
+
+		Services.w(() =>
+		{
+			try
+			{
+				// Callbacks from a link that Reload has since replaced are dropped here, so a late
+				// reply from an old CMake session never overwrites the current code model or cache
+				// files.
+				if (sender != _ServerLink)
+					return;
+				try
+				{
+					SaveCacheFile("CodeModel.json", cache.a?.OriginalText, true);
+					SaveCacheFile("BuildFiles.json", cache.b?.OriginalText, false);
+					SaveCacheFile("Cache.json", cache.c?.OriginalText, false);
+				}
+				catch (Exception saveError)
+				{
+					Diagnostics2.z.m(saveError, "Failed to store CMake code model");
+				}
+				m1_2 = new StatusMessage(BuildMode.e, true);
+				CodeModelCache = cache;
+				d5.q();
+				UpdateState();
+			}
+			catch (Exception updateError)
+			{
+				_LastError = updateError;
+				UpdateState(StatusMessage.a(BuildMode.b));
+			}
+		}, false);
+	}
+
+	private void SaveCacheFile(string fileName, string contents, bool report = false)
+	{
+		string path = Path.Combine(_BuildDirectory, fileName);
+		if (contents == null)
+		{
+			// A null payload means the reply lacked that part, so any stale cache file is deleted
+			// rather than left to be reloaded next time.
+			if (report)
+				_StatusReporter?.b_2("Deleting " + path + "...");
+			if (File.Exists(path))
+				File.Delete(path);
+		}
+		else
+		{
+			if (report)
+				_StatusReporter?.b_2("Saving " + path + "...");
+			File.WriteAllText(path, contents);
+		}
+	}
+
+	public void Dispose()
+	{
+		_StatusReporter?.b_2("Shutting down CMake project for " + bmh.SavedFileName + "...");
+		_ServerLink?.Dispose();
+		bmi?.Dispose();
+		bmj?.Dispose();
+		_StatusReporter?.Dispose();
+	}
+
+	public bool f5()
+	{
+		return false;
+	}
+
+	public void w_2(string a)
+	{
+	}
+
+	void IProjectFeature.SaveProjectSettings(string path, bool a)
+	{
+		k2.ProjectModeSettings.ProjectItemSettings = ProjectItemSettings;
+		k2.ProjectModeSettings.TargetSpecificSettings = _TargetSettings.Values.ToArray();
+		p(path, a);
+	}
+
+	public bool IsCMakeConfiguration(IBuildConfiguration configuration)
+	{
+		return configuration is c7;
+	}
+
+	public c7 CurrentConfiguration => j4;
+
+	public void SetConfiguration(IBuildConfiguration configuration, bool launchInBackground)
+	{
+		StartDebuggingWithOptions(configuration, launchInBackground, false, null);
+	}
+
+	public sealed override IDELevelProjectInfoForDebugging GetDebuggingInfo()
+	{
+		var prj = new IDELevelProjectInfoForDebugging();
+		ConfigureDebugInfo(prj, CurrentConfiguration, _StartupTarget);
+		return prj;
+	}
+
+	internal void StartDebuggingWithOptions(IBuildConfiguration configuration, bool launchInBackground, bool launchFlag, PipelineTargetItem target)
+	{
+		var config = configuration as c7;
+		var info = new IDELevelProjectInfoForDebugging();
+		if (t_2)
+		{
+			base.f();
+			t_2 = false;
+		}
+		PrepareDebugInfo(target, config, info);
+		if (bmh.Debug is DirectDebugSubsystemSettingsBase debugSettings)
+		{
+			var launchSettings = debugSettings.LaunchGDBSettings as GDBLaunchParametersWithMainEXE;
+			// Only a fixed DebuggedProgram is reported. The macros $(TargetPath) and
+			// $(SelectedCMakeTarget) and Python launch settings are left unchanged.
+			if (launchSettings != null && launchSettings.DebuggedProgram != null && launchSettings.DebuggedProgram != "$(TargetPath)" && launchSettings.DebuggedProgram != "$(SelectedCMakeTarget)" && !(launchSettings is GDBLaunchParametersPython) && ErrorReporter.s("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
+			{
+				launchSettings.DebuggedProgram = "$(TargetPath)";
+				base.f();
+			}
+
+			if (debugSettings.LaunchGDBSettings is GDBLaunchParametersNewInstance newInstance)
+			{
+				if (newInstance.WorkingDirectory != "$(SelectedCMakeTargetLaunchDir)" || newInstance.ProgramArguments != "$(SelectedCMakeTargetArgs)")
+				{
+					if (ErrorReporter.s("The project debug settings are not configured to inherit the per-target working directory/program arguments specified via VS Properties. Do you want to fix the debug settings?"))
+					{
+						newInstance.WorkingDirectory = "$(SelectedCMakeTargetLaunchDir)";
+						newInstance.ProgramArguments = "$(SelectedCMakeTargetArgs)";
+						r1();
+						base.f();
+					}
+				}
+			}
+		}
+
+		var options = new GDBSessionLaunchOptions { MainSettingsFile = new ProjectSettingsFileInfo(bmh.SavedFileName), ProjectInfo = info };
+		if (launchInBackground)
+		{
+			new Thread(() =>
+			{
+				SessionContext session = null;
+				try
+				{
+					using (session = new SessionContext(bmh, Services.ConnectionFactory.i, options, null, true))
+					{
+						var sessionState = session.q;
+						var handler = new j23();
+						sessionState.i = handler;
+						session.x(handler);
+					}
+				}
+				catch (Exception ex)
+				{
+					var failedSessionState = session?.q;
+					Services.w(() =>
+					{
+						ErrorReporter.f(ex);
+						if (!(ex is OperationCanceledException))
+							Services.ShowModal(new DebuggingFailedWindow(ex, failedSessionState));
+					}, false);
+				}
+			}).Start();
+			return;
+		}
+		Services.ConnectionFactory.q.a_2(options, launchFlag);
+	}
+
+	protected virtual void PrepareDebugInfo(PipelineTargetItem target, c7 configuration, IDELevelProjectInfoForDebugging info)
+	{
+		PipelineTargetItem startupTarget = target ?? _StartupTarget;
+		if (startupTarget == null)
+		{
+			// For Python launch settings with no startup target, the first target in the tree is
+			// used, and First throws if the tree is empty.
+			if ((bmh.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings is GDBLaunchParametersPython)
+				startupTarget = EnumerateTargets(h_2).First();
+		}
+		if (startupTarget == null)
+			throw new CMakeProjectException("No startup target defined for CMake project. Please define a startup target by right-clicking on it.");
+		ConfigureDebugInfo(info, configuration, startupTarget);
+	}
+
+	public void OnConfigurationAdded(IBuildConfiguration configuration)
+	{
+	}
+
+	public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get; private set; }
+
+	public HandlerFactory ProjectFeatures { get; protected set; }
+
+	public override ItemLocation MainSourceFile => b2(e3);
+
+	internal yh2.aka CodeModelCache
+	{
+		get
+		{
+			return w1;
+		}
+		set
+		{
+			// Targets are sorted before the provider is rebuilt, so the tree and the source list
+			// see the same order.
+			SortCodeModel(value?.a);
+			w1 = value;
+			SourceFileProviderBase provider = null;
+			if (value?.a != null)
+				provider = new CodeModelSourceProvider(this, value.a, bmj);
+			bmk.b(provider);
+		}
+	}
+
+	private void SortCodeModel(CMakeCodeModel codeModel)
+	{
+		if (codeModel?.configurations == null)
+			return;
+		foreach (var configuration in codeModel.configurations)
+		{
+			if (configuration.projects != null && ProjectItemSettings.SortTargetsByName)
+			{
+				configuration.projects = configuration.projects.OrderBy(p => p.name ?? "").ToArray();
+				foreach (var project in configuration.projects)
+				{
+					if (project.targets != null)
+						project.targets = project.targets.OrderBy(t => t.name ?? "").ToArray();
+				}
+			}
+		}
+	}
+
+	private CMakeCodeModel.Target CreateDebugOnlyTarget(DebugOnlyTarget target)
+	{
+		if (string.IsNullOrEmpty(target?.Path))
+			return null;
+		string directory = PathCombiner.d(target.Path).ReplaceIfNullOrEmpty("/");
+		var result = new CMakeCodeModel.Target();
+		result.buildDirectory = directory;
+		result.sourceDirectory = directory;
+		result.type = "EXECUTABLE";
+		result.name = PathCombiner.l(target.Path);
+		result.fullName = PathCombiner.l(target.Path);
+		result.artifacts = new string[] { target.Path };
+		result.AssociatedDebugOnlyTarget = target;
+		result.MatchingArtifactFullPath = target.Path;
+		return result;
+	}
+
+	public f GetBuildEngine(bool a = true)
+	{
+		return Services.ConnectionFactory.q?.a2_2(SessionAction.c, a);
+	}
+
+	public override string ConfigurationName => j4?.c_2;
+
+	public bool IsRemoteProject => bmj?.m1 ?? false;
+
+	public RemoteHostSettings RemoteHost => bmj.e3;
+
+	public mu1[] CMakeCacheVariables
+	{
+		get
+		{
+			CMakeFileApi.Message.Reply.Cache cache = w1?.c;
+			if (cache?.cache == null)
+				return null;
+			return cache.cache.Select(v => new mu1 { a = v.key, b = v.value }).Where(v => v.a != null).ToArray();
+		}
+	}
+
+	public override SccInformation SourceControlInfo
+	{
+		get
+		{
+			return ProjectModeSettings.SourceControl;
+		}
+		set
+		{
+			ProjectModeSettings.SourceControl = value;
+			r1();
+		}
+	}
+
+	public Type ProjectType => null;
+
+	d11<CMakeCodeModel.Target> IProjectTree<CMakeCodeModel.Target>.r3 => d5;
+
+	public Paths Platform => Paths.d;
+
+	public q2 DisplayOptions => new q2 { c = ProjectItemSettings.SortSourcesByName, b = ProjectItemSettings.FoldSingleItemPathLevels };
+
+	public override IProjectContext CreateProjectInfo()
+	{
+		return new IProjectContext(base.i2, null, GetPropertyEditingInfo(), false, null, ProjectContextOptions.e);
+	}
+
+	public virtual string GetSourceFolderPath(CMakeCodeModel.Target target, string relativeFile, bool nullIsDefaultFile)
+	{
+		if (!relativeFile.IsNullOrEmpty())
+			return target.sourceDirectory + "/" + relativeFile;
+		if (!nullIsDefaultFile)
+			return target.sourceDirectory;
+		try
+		{
+			var files = target.AllSources.Select(n => PathCombiner.d(PathCombiner.i(target.sourceDirectory, n, true))).Distinct().ToArray();
+			if (files.Length == 1)
+				return PathCombiner.a(target.sourceDirectory, files[0]);
+			else if (files.Length > 1)
+			{
+				var sorted = files.OrderBy(f => f.Length).ToArray();
+				// The shortest directory is used only if every other directory begins with it;
+				// otherwise the target's source directory is returned. For example, src and src/a
+				// give src, while src and lib give the source directory.
+				if (!sorted.Skip(1).Any(f => !f.StartsWith(sorted[0])))
+					return PathCombiner.a(target.sourceDirectory, sorted[0]);
+			}
+		}
+		catch
+		{
+		}
+		return target.sourceDirectory;
+	}
+
+	public override bool TryGetVirtualFolder(s23 target, out VirtualSourceFolder root, bool autoCreate = false)
+	{
+		if (target is CMakeCodeModel.Target codeModelTarget)
+		{
+			if (_TargetSettings.TryGetValue(PipelineTargetItem.GetTargetName(codeModelTarget), out var settings))
+			{
+				root = settings.RootVirtualSourceFolder;
+				if (root == null && autoCreate)
+					root = settings.RootVirtualSourceFolder = new VirtualSourceFolder();
+			}
+			else
+			{
+				if (autoCreate)
+					_TargetSettings[PipelineTargetItem.GetTargetName(codeModelTarget)] = new CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings { RootVirtualSourceFolder = root = new VirtualSourceFolder(), TargetID = PipelineTargetItem.GetTargetName(codeModelTarget) };
+				else
+					root = null;
+			}
+			return true;
+		}
+
+		return base.TryGetVirtualFolder(target, out root, autoCreate);
+	}
+
+	public override string GetDisplayName(object item)
+	{
+		if (item is ProjectTreeItem descriptor)
+			return descriptor.i;
+		return base.GetDisplayName(item);
+	}
+
+	private void DiscoverHeadersInBackground()
+	{
+		try
+		{
+			var codeModel = w1?.a;
+			if (codeModel != null)
+				DiscoverExtraHeaderFiles(codeModel);
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.z.m(ex, "failed to discover headers for targets");
+		}
+		finally
+		{
+			Services.g(() => RefreshProject(false));
+		}
+	}
+
+	private bool ContinueWithConfiguration(ProjectContext context)
+	{
+		if (m1_2.c == BuildMode.b)
+			return false;
+		_ServerLink?.u(context);
+		return true;
+	}
+
+	private class BuildRequestEventArgs : ProjectEventArgs
+	{
+		public CMakeCodeModel.Target Target;
+		public bool Install;
+		public bool DisconnectRawTerminal;
+	}
+
+	private class StartupTargetProperties : CompilerOption
+	{
+		readonly CMakeProject _Project;
+
+		public StartupTargetProperties(CMakeProject project)
+		{
+			_Project = project;
+		}
+
+		public object[] r_2
+		{
+			get
+			{
+				object[] targets = _Project.Targets.Where(t => t.IsExecutable).ToArray();
+				return targets;
+			}
+		}
+
+		public object a_2
+		{
+			get
+			{
+				return _Project._StartupTarget;
+			}
+			set
+			{
+				if (value is PipelineTargetItem target)
+				{
+					_Project.SetStartupTarget(target);
+					return;
+				}
+				throw new Exception("Invalid property value");
+			}
+		}
+
+		public bool n_2 => false;
+
+		public bool e_2(object value)
+		{
+			return false;
+		}
+	}
+
+	private class SolutionExplorerPropertyWrapper : SettingsPageBase
+	{
+		readonly CMakeProject _Project;
+		CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings _Settings;
+
+		[Category("Sorting/Grouping")]
+		[PropertyDescription("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
+		public bool GroupSourcesByTypes
+		{
+			get { return _Settings.GroupSourcesByTypes; }
+			set { _Settings.GroupSourcesByTypes = value; }
+		}
+
+		[PropertyDescription("Group Sources By Paths", "If enabled, sources from multiple directories will be grouped according to their directories.")]
+		[Category("Sorting/Grouping")]
+		public bool GroupSourcesByPaths
+		{
+			get { return _Settings.GroupSourcesByPaths; }
+			set { _Settings.GroupSourcesByPaths = value; }
+		}
+
+		[PropertyDescription("Group Targets By Paths", "If enabled, targets from multiple directories will be grouped according to their directories.")]
+		[Category("Sorting/Grouping")]
+		public bool GroupTargetsByPaths
+		{
+			get { return _Settings.GroupTargetsByPaths; }
+			set { _Settings.GroupTargetsByPaths = value; }
+		}
+
+		[PropertyDescription("Sort Targets By Name", "If enabled, targets will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+		[Category("Sorting/Grouping")]
+		public bool SortTargetsByNames
+		{
+			get { return _Settings.SortTargetsByName; }
+			set { _Settings.SortTargetsByName = value; }
+		}
+
+		[PropertyDescription("Sort Sources By Name", "If enabled, sources will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+		[Category("Sorting/Grouping")]
+		public bool SortSourcesByNames
+		{
+			get { return _Settings.SortSourcesByName; }
+			set { _Settings.SortSourcesByName = value; }
+		}
+
+		[PropertyDescription("Combine Trivial Folder Nodes", "If enabled, nested folder nodes with only 1 child will be automatically combined (e.g. 2x '..' into '../..').")]
+		[Category("Sorting/Grouping")]
+		public bool FoldSingleItemPathLevels
+		{
+			get { return _Settings.FoldSingleItemPathLevels; }
+			set { _Settings.FoldSingleItemPathLevels = value; }
+		}
+
+		[PropertyDescription("Reload Project Automatically", "Automatically reload the project if CMake reports it as outdated.")]
+		[Category("Up-to-date Checks")]
+		public bool AutoRefreshProject
+		{
+			get { return _Settings.AutoRefreshProject; }
+			set { _Settings.AutoRefreshProject = value; }
+		}
+
+		[PropertyDescription("Rely on CMake up-to-date Check", "If this option is enabled, VisualKernel will query CMake whether the project is up-to-date and will skip the build if it is.")]
+		[Category("Up-to-date Checks")]
+		public bool UseCMakeUpToDateCheck
+		{
+			get { return _Settings.UseCMakeUpToDateCheck; }
+			set { _Settings.UseCMakeUpToDateCheck = value; }
+		}
+
+		[PropertyDescription("Hide Redundant Targets", "This option allows hiding CMake targets that are reported multiple types within different projects (this normally happens when one CMake-level project references another one)")]
+		[Category("Usability")]
+		public CMakeBuildSubsystemSettings.RedundantTargetHideMode RedundantTargetMode
+		{
+			get { return _Settings.RedundantTargetMode; }
+			set { _Settings.RedundantTargetMode = value; }
+		}
+
+		[PropertyDescription("Build all Targets in a Target's subdirectory", "If enabled, selecting 'Build Target' on a target in Solution Explorer will build all targets in that directory.")]
+		[Category("Usability")]
+		public bool BuildAllTargetsInSubdir
+		{
+			get { return _Settings.BuildAllTargetsInSubdir; }
+			set { _Settings.BuildAllTargetsInSubdir = value; }
+		}
+
+		public SolutionExplorerPropertyWrapper(CMakeProject project)
+		{
+			_Project = project;
+			_Settings = _Project.ProjectItemSettings;
+		}
+
+		public void BeginCommit()
+		{
+		}
+
+		public void EndCommit()
+		{
+			// The settings are applied and saved only when something changed, so an unchanged
+			// property page does not trigger a refresh.
+			if (!_Settings.Equals(_Project.ProjectItemSettings))
+			{
+				_Project.ProjectItemSettings = _Settings;
+				_Project.RefreshProject(false);
+				_Project.r1();
+			}
+		}
+	}
+
+	private class DeploymentSettingsWrapper : SettingsPageBase
+	{
+		readonly CMakeProject _Project;
+
+		public string DeploymentDirectory { get; set; }
+
+		public bool SetLDLibraryPathFromDependentArtifacts { get; set; }
+
+		public DeploymentSettingsWrapper(CMakeProject project)
+		{
+			_Project = project;
+			DeploymentDirectory = _Project.k2.ProjectModeSettings.DeploymentDirectory;
+			SetLDLibraryPathFromDependentArtifacts = _Project.k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts;
+		}
+
+		public void BeginCommit()
+		{
+		}
+
+		public void EndCommit()
+		{
+			if (_Project.k2.ProjectModeSettings.DeploymentDirectory != DeploymentDirectory || _Project.k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts != SetLDLibraryPathFromDependentArtifacts)
+			{
+				_Project.k2.ProjectModeSettings.DeploymentDirectory = DeploymentDirectory;
+				_Project.k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
+				_Project.r1();
+			}
+		}
+	}
+
+	private class ProjectContextOutputHandler : e33
+	{
+		readonly CMakeProject _Project;
+
+		public ProjectContextOutputHandler(CMakeProject project)
+		{
+			_Project = project;
+		}
+
+		public void HandleProjectContextOutputLine(string line, out bool handled)
+		{
+			_Project._StatusReporter?.b_2(line);
+			handled = false;
+		}
+
+		public EventWaitHandle TryGetAbortEvent()
+		{
+			return null;
+		}
+	}
+
+	private abstract class HeaderDiscoveryBase
+	{
+		public readonly List<ComponentSource> Found;
+		public readonly PathMatcher Matcher;
+		public readonly string[] Directories;
+		public readonly bool Recursive;
+
+		protected HeaderDiscoveryBase(PathMatcher matcher, string[] directories, bool recursive)
+		{
+			Found = new List<ComponentSource>();
+			Matcher = matcher;
+			Directories = directories;
+			Recursive = recursive;
+		}
+
+		public abstract bool IsMatch(string path);
+	}
+
+	private class SubdirectoryHeaderDiscovery : HeaderDiscoveryBase
+	{
+		readonly HashSet<string> _Extensions;
+
+		public SubdirectoryHeaderDiscovery(PathMatcher matcher, string[] directories, bool recursive, string[] extensions) : base(matcher, directories, recursive)
+		{
+			_Extensions = extensions.ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+		}
+
+		public override bool IsMatch(string path)
+		{
+			return _Extensions.Contains(PathCombiner.b(path));
+		}
+	}
+
+	private partial class ResourceHeaderDiscovery : HeaderDiscoveryBase
+	{
+		public override bool IsMatch(string path)
+		{
+			// With no patterns, every file in a resource directory matches.
+			if (_Patterns.Count == 0)
+				return true;
+			string fileName = PathCombiner.l(path);
+			foreach (Regex pattern in _Patterns)
+			{
+				if (pattern.IsMatch(fileName))
+					return true;
+			}
+			return false;
+		}
+
+		public FallbackHandler CreateReference()
+		{
+			return new FallbackHandler { b = Found.ToArray(), a = Recursive, c = Directories };
+		}
+	}
+
+	protected class CMakeProjectException : Exception
+	{
+		public CMakeProjectException(string message) : base(message)
+		{
+		}
+	}
+
+	private partial class CodeModelSourceProvider : SourceFileProviderBase
+	{
+		public CodeModelSourceProvider(CMakeProject project, CMakeCodeModel codeModel, ProjectContext context)
+		{
+			_Project = project;
+			_CodeModel = codeModel;
+			_Context = context;
+			if (context?.y1 == true)
+			{
+				try
+				{
+					string hostName;
+					if (RemoteHostSettings.ExtractHostName(context.e3, out hostName))
+						_HostInfo = new kf().d(hostName, true);
+				}
+				catch
+				{
+				}
+			}
+		}
+
+		public void f_2(SourceFileCollection files, Dictionary<string, bool> states)
+		{
+			foreach (var target in (_CodeModel?.AllTargets).EnsureNotNull())
+			{
+				if (target.fileGroups != null)
+				{
+					foreach (var group in target.fileGroups)
+					{
+						if (group.sources != null)
+						{
+							foreach (var source in group.sources)
+							{
+								try
+								{
+									string path = _Project.b2(target.sourceDirectory + "/" + source).g;
+									bool value;
+									((Dictionary<string, bool>)files)[path] = states.TryGetValue(PathCombiner.b(path), out value) && value;
+								}
+								catch
+								{
+								}
+							}
+						}
+					}
+					AddGeneratedSources(files, target, states);
+				}
+			}
+		}
+
+		public void g(SourceFileCollection files, Dictionary<string, bool> states)
+		{
+			if (!_Project.d5.j)
+			{
+				foreach (var target in (_CodeModel?.AllTargets).EnsureNotNull())
+					AddGeneratedSources(files, target, states);
+			}
+		}
+
+		private void AddGeneratedSources(SourceFileCollection files, CMakeCodeModel.Target target, Dictionary<string, bool> states)
+		{
+			CMakeSubsystemBase.ChangeSet changes = _Project.d5.g2(target);
+			if (changes == null)
+				return;
+			foreach (var source in changes.c)
+			{
+				string path = _Project.b2(target.sourceDirectory + "/" + source).g;
+				((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathCombiner.b(path)) : true;
+			}
+			foreach (var renamed in changes.e)
+			{
+				((Dictionary<string, bool>)files).Remove(_Project.b2(target.sourceDirectory + "/" + renamed.Key).g);
+				if (renamed.Value.a != null)
+				{
+					string path = _Project.b2(target.sourceDirectory + "/" + renamed.Value.a).g;
+					((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathCombiner.b(path)) : true;
+				}
+			}
+		}
+
+		public bool c_2(string path)
+		{
+			return _Context?.n3(path, _HostInfo) ?? false;
+		}
+
+		public na2 b_2(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> states, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
+		{
+			var flagSets = new List<op>();
+			var flagsByFile = new Dictionary<string, op>(StringComparer.InvariantCultureIgnoreCase);
+			foreach (var target in (_CodeModel?.AllTargets).EnsureNotNull())
+			{
+				if (target.fileGroups != null)
+				{
+					foreach (var group in target.fileGroups)
+					{
+						if (group.sources != null)
+						{
+							// Every file group gets its own flag set; a language other than "C" is
+							// marked as C++ for IntelliSense.
+							var flags = new op(filters) { f = group.language != "C" };
+							flagSets.Add(flags);
+							foreach (var define in group.defines.EnsureNotNull())
+								flags.h.Add(PreprocessorMacro.FromAEqualsBForm(define, true));
+							foreach (var include in group.includePath.EnsureNotNull())
+								flags.m.Add(new xh.k { e = PathCombiner.k(include.path), b = (xh.e)(include.isSystem ? 1 : 0) });
+							if (!target.sysroot.IsNullOrEmpty())
+								((xh)flags).b.Add("--sysroot=" + target.sysroot);
+							flags.i(tm2.j(group.compileFlags), false);
+							foreach (var source in group.sources)
+							{
+								try
+								{
+									string path = _Project.b2(target.sourceDirectory + "/" + source).g;
+									flagsByFile[path] = flags;
+									bool value = false;
+									if (files != null)
+										((Dictionary<string, bool>)files)[path] = (states?.TryGetValue(PathCombiner.b(path), out value) ?? false) & value;
+								}
+								catch
+								{
+								}
+							}
+						}
+					}
+				}
+			}
+			// Generated sources are added later through Services.y2 instead of inline with the
+			// other sources.
+			if (files != null)
+				Services.y2(() => g(files, states));
+			// The reattach mode is chosen by the status flag m1_2.b.
+			return new na2 { d = flagsByFile, e = flagSets, b = _Project.m1_2.b ? (ExistingFileReattachingMode)1 : (ExistingFileReattachingMode)0 };
+		}
+	}
+
+	public class ExtraSettingsFileSource : BuildTarget
+	{
+		readonly PathMatcher _Matcher;
+		public readonly List<string> Entries;
+
+		public ExtraSettingsFileSource(string projectDir, IEnumerable<string> entries)
+		{
+			_Matcher = new PathMatcher(projectDir, Paths.c);
+			Entries = entries?.ToList() ?? new List<string>();
+		}
+
+		public string UniqueID => "<settings file list>";
+
+		public List<ProjectTreeItem> b(ProjectTreeNode rootNode)
+		{
+			return Entries.EnsureNotNull().Select(e => new ProjectTreeItem(_Matcher.b(e), rootNode) { b = 15 }).ToList();
+		}
+	}
+}

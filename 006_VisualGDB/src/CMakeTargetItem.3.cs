@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using System.Linq;
+
+/// <summary>
+/// Tree node for a CMake target; removing or renaming children is passed on to the project
+/// instance.
+/// </summary>
+class CMakeTargetItem : ProjectNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>, IProjectNode
+{
+    public CMakeTargetItem(CMakeProject instance, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, HandlerFactory handlerFactory)
+        : base(instance, descriptor, handlerFactory)
+    {
+    }
+
+    protected override bool IsAvailable => Instance.HasTarget(Item);
+
+    protected override ChildNodeList CreateChildren(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor)
+    {
+        return Instance.DeleteSourceFile(descriptor);
+    }
+
+    protected override ChildNodeList CreateNamedChild(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, string name)
+    {
+        return Instance.RenameSourceFile(descriptor, name);
+    }
+
+    public override void OnNameChanged(string name)
+    {
+        base.OnNameChanged(name);
+        // Only targets in a CMake files group upload and refresh after a rename; other groups
+        // change only the tree.
+        if (Item.Group is CMakeFilesGroup)
+            Instance.UploadAndRefresh(this);
+    }
+
+    public DropEffect GetDropEffect(IEnumerable<IProjectNode> items)
+    {
+        // A target that belongs to no group cannot take drops.
+        if (Item.Group == null)
+            return DropEffect.None;
+        if (items.FirstOrDefault(IsFromOtherGroup) != null)
+            return DropEffect.None;
+        return DropEffect.Move;
+    }
+
+    bool IsFromOtherGroup(IProjectNode node)
+    {
+        // An item that is not a CMake target has a null group, so it counts as another group
+        // unless this target's group is also null, which was already turned away above.
+        return !ReferenceEquals((node as CMakeTargetItem)?.Descriptor?.Group, Item.Group);
+    }
+}

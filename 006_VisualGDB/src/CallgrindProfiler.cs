@@ -1,0 +1,387 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Diagnostics;
+using System.Threading;
+using MeldeTia.Tools;
+
+partial class CallgrindProfiler : ProfilerBase
+{
+    /// <summary>
+    /// Shared by all instances: each constructor rebuilds it, so the last profiler created decides
+    /// the arguments every instance reports.
+    /// </summary>
+    static string toolArguments;
+    LanlaLix.LanlaLixSettings settings;
+    private string logPath;
+    private string reportPath;
+    private bool instrumentationOn;
+    private bool outputSeen;
+    private ManualResetEvent outputStarted;
+    private bool isLxss;
+    Services.ProfilingSnapshot logFile;
+    protected override string ToolArguments
+    {
+        get
+        {
+            return toolArguments;
+        }
+    }
+    protected override int GdbPort
+    {
+        get
+        {
+            return this.settings.Linux.GDBPort;
+        }
+    }
+    public static void RunProfiling(VisualGDB.VisualGDBProjectSettings2 projectSettings, VisualGDB.GDBSessionLaunchOptions options)
+    {
+        if (options.ProfilingSettings?.Linux == null)
+        {
+            throw new ArgumentNullException("Linux profiling settings not specified");
+        }
+        using (var context = new SessionContext(projectSettings, Services.ConnectionFactory.i, options, null, true))
+        {
+            using (var profiler = new CallgrindProfiler(context, options.ProfilingSettings))
+            {
+                profiler.ShowProgressWindow();
+            }
+        }
+    }
+    protected override void ReleaseLogReader()
+    {
+        base.ReleaseLogReader();
+        logFile?.Dispose();
+    }
+    /// <summary>
+    /// A remote target gets a FIFO that valgrind writes and "cat" drains; a WSL (LXSS) target gets
+    /// a local snapshot file that valgrind writes through its mapped path.
+    /// </summary>
+    public CallgrindProfiler(SessionContext context, LanlaLix.LanlaLixSettings settings) : base(context)
+    {
+        this.instrumentationOn = true;
+        this.outputStarted = new ManualResetEvent(false);
+        this.isLxss = ShellExecutor.l is LxssTarget;
+        if (!this.isLxss)
+        {
+            this.logPath = bly + "/callgrind.out";
+            // mkfifo fails if the path already exists, so a leftover callgrind.out in that
+            // directory stops construction.
+            if (!ShellExecutor.i2("mkfifo", "\"" + this.logPath + "\""))
+            {
+                throw new Exception("Failed to a FIFO for callgrind log in " + bly);
+            }
+        }
+        else
+        {
+            this.logFile = Services.y1();
+            this.logPath = PathHelper.a(logFile.a);
+        }
+        toolArguments = (@"--tool=callgrind --callgrind-out-file=""" + this.logPath + @"""");
+        // Zero or negative leaves --separate-callers to valgrind's default.
+        if (settings.Linux.SeparateCallers > 0)
+            toolArguments += string.Format(" --separate-callers={0}", settings.Linux.SeparateCallers);
+        if (!DataExtensions.IsNullOrEmpty(settings.Linux.ExtraValgrindFlags))
+            toolArguments += " " + settings.Linux.ExtraValgrindFlags;
+        this.reportPath = Path.Combine(settings.SessionFileDirectory, FileNameSanitizer.o(settings.SessionName) + ".sprofreport");
+        // Assigned last; the lines above read the parameter, not this field.
+        this.settings = settings;
+    }
+    public event InstrumentationHandler InstrumentationToggled;
+    /// <summary>
+    /// Setting the value stores it even with no debugger session, but sends "mon instrumentation"
+    /// and raises InstrumentationToggled only while m1 is set.
+    /// </summary>
+    public bool InstrumentationEnabled
+    {
+        get
+        {
+            return this.instrumentationOn;
+        }
+        set
+        {
+            this.instrumentationOn = value;
+            using (m1?.q1(false))
+            {
+                this.m1?.t5("mon instrumentation " + (value ? "on" : "off"));
+                if (this.m1 != null)
+                    this.InstrumentationToggled?.Invoke(this, value);
+            }
+        }
+    }
+    public override void OnStarting(b8 debugger, ProjectContext context)
+    {
+        base.OnStarting(debugger, context);
+        // In this mode the program starts with instrumentation off, so nothing is collected until
+        // it is switched on.
+        if (this.settings.Linux.Mode == LanlaLix.LinuxProfilingMode.DebugAndPrepareProfiling)
+        {
+            this.InstrumentationEnabled = false;
+        }
+    }
+    /// <summary>
+    /// Streams the callgrind log into the converter's stdin, starting the converter only on the
+    /// first non-empty chunk. Up to 5 reads are tried, so a read that ends before any data arrives
+    /// can be retried; once the converter starts, the loop ends after that read.
+    /// </summary>
+    protected override void ReadCallgrindOutput()
+    {
+        Process converter = null;
+        FileStream rawCopy = null;
+        try
+        {
+            for (int attempt = 0; attempt < 5 && converter == null; attempt++)
+            {
+                // 1 MiB per read; a new buffer is made on each attempt.
+                byte[] buffer = new byte[1048576];
+                string path = this.logPath;
+                int read;
+                if (isLxss)
+                {
+                    var localLog = this.logFile?.a;
+                    if (localLog == null)
+                        throw new Exception("Log file not created");
+
+                    using (FileStream stream = new FileStream(localLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        while (true)
+                        {
+                            read = stream.Read(buffer, 0, buffer.Length);
+                            // The file grows while valgrind runs, so end of data means wait,
+                            // unless h1 or f1 is already set. This spins on Read with no delay.
+                            if (read == 0)
+                            {
+                                if (h1 || f1)
+                                    break;
+                                continue;
+                            }
+
+                            if (!this.outputSeen)
+                            {
+                                this.outputSeen = true;
+                                this.outputStarted.Set();
+                            }
+                            if (converter == null)
+                            {
+                                Directory.CreateDirectory(Path.GetDirectoryName(this.reportPath));
+                                converter = this.StartConverter("-", null);
+                                Services.g(new ThreadStart(() => Services.ConnectionFactory.q.b_2("Analyzing profiler output...")));
+                                if (Services.ConnectionFactory.z.Common.Profiling.KeepRawValgrindReports)
+                                    rawCopy = File.Create(Path.ChangeExtension(this.reportPath, ".callgrind"));
+                            }
+                            if (rawCopy != null)
+                                rawCopy.Write(buffer, 0, read);
+                            converter.StandardInput.BaseStream.Write(buffer, 0, read);
+                        }
+                        // This skips the SSH branch and the throw below; only the loop condition
+                        // decides whether to read again.
+                        continue;
+                    }
+                }
+                SshTarget target;
+                if ((target = ShellExecutor.l as SshTarget) != null)
+                {
+                    using (var command = target.w_2.n1("cat \"" + path + "\"", null, CommandOptions.d))
+                    {
+                        int received;
+                        while (!((RemoteCommandBase)command).l)
+                        {
+                            received = command.i.Read(buffer, 0, buffer.Length);
+                            if (received > 0)
+                            {
+                                // If f1 is set before any output has arrived, the method returns
+                                // without starting a converter or reporting.
+                                if (f1 && !outputSeen)
+                                    return;
+                                if (!outputSeen)
+                                {
+                                    outputSeen = true;
+                                    outputStarted.Set();
+                                }
+                                if (converter == null)
+                                {
+                                    Directory.CreateDirectory(Path.GetDirectoryName(this.reportPath));
+                                    converter = this.StartConverter("-", null);
+                                    Services.g(new ThreadStart(() => Services.ConnectionFactory.q.b_2("Analyzing profiler output...")));
+                                    if (Services.ConnectionFactory.z.Common.Profiling.KeepRawValgrindReports)
+                                        rawCopy = File.Create(Path.ChangeExtension(this.reportPath, ".callgrind"));
+                                }
+                                if (rawCopy != null)
+                                    rawCopy.Write(buffer, 0, received);
+                                converter.StandardInput.BaseStream.Write(buffer, 0, received);
+                            }
+                        }
+                        // Example: "attempt #0 exited with code 0, valgrind process has exited, no
+                        // output detected".
+                        var message = string.Format("Valgrind reader process (attempt #{0}) exited with code {1}, valgrind process ", attempt, command.j1);
+                        if (h1)
+                            message += "has exited";
+                        else
+                            message += "is still running";
+                        message += ", ";
+                        if (converter == null)
+                            message += "no output detected";
+                        else
+                            message += "report conversion started";
+                        Diagnostics2.r1.h(message);
+                        // Reaching here without output lets the next attempt reopen the FIFO;
+                        // after 5 such attempts the check below throws.
+                        continue;
+                    }
+                }
+                throw new Exception("Don't know how to fetch " + path + " for this target");
+            }
+            if (converter == null)
+                throw new Exception("Failed to read any meaningful callgrind output from " + this.logPath);
+
+            // Closing stdin marks end of input so the converter can finish; WaitForExit before
+            // this would hang.
+            converter.StandardInput.BaseStream.Close();
+            Diagnostics2.r1.h("Finished sending data to profiler report converter");
+            Services.g(new ThreadStart(this.ReportBuilding));
+            converter.WaitForExit();
+            Diagnostics2.r1.h("Profiler report converter exited with code " + converter.ExitCode);
+            if (converter.ExitCode != 0)
+                Services.ConnectionFactory.f_2(@"Failed to convert profiler report. Use View->Other Windows->VisualKernel Diagnostics Console to view details.");
+            Services.g(new ThreadStart(ReportCreated));
+        }
+        finally
+        {
+            rawCopy?.Dispose();
+        }
+    }
+    /// <summary>
+    /// input "-" makes the converter read stdin; otherwise it is a quoted file path. The 64-bit
+    /// executable is picked when PlatformInfo.b() is true.
+    /// </summary>
+    private Process StartConverter(string input = "-", string outputPath = null)
+    {
+        Process process = new Process();
+        process.StartInfo = new ProcessStartInfo()
+        {
+            FileName = Services.d1(PlatformInfo.b() ? "valgrind2sprof64.exe" : "valgrind2sprof32.exe"),
+            Arguments = input + " \"" + (outputPath ?? this.reportPath) + "\" \"" + settings.SessionName + "\"",
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            WindowStyle = ProcessWindowStyle.Hidden,
+            RedirectStandardInput = true,
+            RedirectStandardError = true,
+            RedirectStandardOutput = true
+        };
+        Diagnostics2.r1.h("Starting profiling report converter: " + process.StartInfo.FileName + " " + process.StartInfo.Arguments);
+        process.Start();
+        // Handlers are attached after Start; BeginOutputReadLine and BeginErrorReadLine come after
+        // them, so no line is missed.
+        process.OutputDataReceived += this.OnConverterOutput;
+        process.ErrorDataReceived += this.OnConverterOutput;
+        process.BeginErrorReadLine();
+        process.BeginOutputReadLine();
+        return process;
+    }
+    private void OnConverterOutput(object sender, DataReceivedEventArgs e)
+    {
+        if (e.Data != null)
+        {
+            Diagnostics2.r1.h(e.Data);
+        }
+    }
+    public void ShowProgressWindow()
+    {
+        var window = new VisualGDB.WPF.Profiler.LinuxProfilingProgressWindow(this);
+        this.p(window.ValgrindInstanceCallabcks, window.ValgrindLogReaderCallbacks, false);
+        Services.ShowModal(window);
+    }
+    /// <summary>
+    /// Asks valgrind to dump its state, locates the new file by comparing directory listings before
+    /// and after, copies it locally and converts it into a new snapshot. The caller owns the
+    /// returned snapshot; on failure it is disposed.
+    /// </summary>
+    public Services.ProfilingSnapshot CaptureSnapshot()
+    {
+        if (this.m1 == null)
+            throw new Exception("Cannot build a profiling state snapshot without an active session");
+
+        Services.ProfilingSnapshot result = Services.y1();
+        using (Services.ProfilingSnapshot dump = Services.y1())
+        {
+            try
+            {
+                using (this.m1.q1(false))
+                {
+                    List<string> before = ShellExecutor.y1("ls", @"-1 """ + bly + @"""", null, null, 10000, true);
+                    if (before == null)
+                        throw new Exception("Failed to list " + bly);
+                    // A null reply is treated the same as a failed dump.
+                    if (this.m1.t5("monitor dump")?.d != true)
+                        throw new Exception("Failed to dump valgrind state");
+                    List<string> after = ShellExecutor.y1("ls", @"-1 """ + bly + @"""", null, null, 10000, true);
+                    if (after == null)
+                        throw new Exception("Failed to list " + bly);
+                    // Exactly one new entry starting with p is expected; zero or several means the
+                    // dump cannot be identified.
+                    string[] created = after.Except(before).Where(s => s.StartsWith(p)).ToArray();
+                    if (created.Length != 1)
+                    {
+                        if (this.isLxss)
+                            throw new Exception("Live snapshots are not supported on LXSS targets yet");
+                        else
+                            throw new Exception("Failed to locate the newly created dump file in " + bly);
+                    }
+                    string error;
+                    if (!ShellExecutor.s2(PathCombiner.a(bly, created[0]), dump.a, out error, null))
+                        throw new Exception("Failed to fetch " + bly + "/" + created[0] + ": " + error);
+                    Process converter = this.StartConverter($"\"{dump}\"", result.a);
+                    // Fast conversions finish without a dialog; slower ones show a cancellable
+                    // progress window whose cancel kills the converter.
+                    if (!converter.WaitForExit(500))
+                    {
+                        Services.w2(new ThreadStart(() => converter.WaitForExit()), "Converting Valgrind report", "Converting Valgrind report...", true, new ThreadStart(() => converter.Kill()));
+                    }
+
+                    if (converter.ExitCode != 0)
+                        throw new Exception("Profiler report converter exited with code " + converter.ExitCode);
+                    return result;
+                }
+            }
+            catch
+            {
+                result?.Dispose();
+                throw;
+            }
+        }
+    }
+    protected override void OnStopping()
+    {
+        // If valgrind never produced output, a reader may still be blocked opening the FIFO;
+        // writing to it from a separate thread releases that reader.
+        if (!this.outputStarted.WaitOne(2000))
+        {
+            if (!this.isLxss)
+            {
+                new Thread(new ThreadStart(UnblockFifo)).Start();
+            }
+        }
+        base.OnStopping();
+    }
+    private void ReportBuilding()
+    {
+        Services.ConnectionFactory.q.b_2("Building " + reportPath + "...");
+    }
+    private void ReportCreated()
+    {
+        Services.ConnectionFactory.q.b_2("Profiling report created.");
+        Services.ConnectionFactory?.p?.a(reportPath, settings.SessionName, true);
+    }
+    private void UnblockFifo()
+    {
+        try
+        {
+            // Errors are ignored: this only serves to unblock a reader.
+            ShellExecutor.i2("echo", "> " + logPath);
+        }
+        catch
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// The output comes with a success flag.
+/// </summary>
+public struct CommandResult {
+    public string Output;
+    public bool Succeeded;
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Values follow the order of a connection, from Disconnected through Connected.
+/// </summary>
+internal enum ConnectionState : int {
+    Disconnected = 0,
+    Connecting = 1,
+    Connected = 2,
+}

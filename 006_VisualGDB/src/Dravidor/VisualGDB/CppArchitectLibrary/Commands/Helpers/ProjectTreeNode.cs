@@ -1,0 +1,267 @@
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Runtime.CompilerServices;
+using MeldeTia.Tools;
+using Dravidor.VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
+using Dravidor.VisualGDB.Hardware.Resources;
+using Dravidor.Win32;
+
+namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
+{
+    /// <summary>
+    /// Root tree node for a project. Its label is the project file name without extension.
+    /// </summary>
+    internal class ProjectTreeNode : ISessionState, IProjectNode2, CommandHandler
+    {
+        public event LogMessageHandler StateChanged;
+        protected readonly ProjectBase project;
+        protected readonly CommandHandler handler;
+        readonly ObservableCollection<IProjectNode2> items = new ObservableCollection<IProjectNode2>();
+
+        public ProjectTreeNode(ProjectBase project, CommandHandler handler)
+        {
+            this.project = project;
+            this.handler = handler;
+        }
+
+        protected void RaiseChanged(string message)
+        {
+            this.StateChanged?.Invoke(this, message);
+        }
+
+        #region IProjectNode2 members
+
+        public object Tag { get; set; }
+
+        public string Label
+        {
+            get { return Path.GetFileNameWithoutExtension(this.Parent.Path); }
+        }
+
+        public SourcedPath Parent
+        {
+            get { return new SourcedPath(this.project.p4); }
+        }
+
+        public LogSeverity Source
+        {
+            get { return LogSeverity.f; }
+        }
+
+        public ObservableCollection<IProjectNode2> Items
+        {
+            get { return this.items; }
+        }
+
+        public virtual OptionalInt Metadata
+        {
+            get { return OptionalInt.FromInt(0); }
+        }
+
+        public bool IsEnabled
+        {
+            get { return true; }
+        }
+
+        public CommandHandler Context
+        {
+            get { return this; }
+        }
+
+        public object Data
+        {
+            get { return null; }
+        }
+
+        public bool IsRunning
+        {
+            get { return false; }
+        }
+
+        public Decoration Toolchain
+        {
+            get { return null; }
+        }
+
+        public BrowseObjectBase Validate()
+        {
+            return null;
+        }
+
+        #endregion
+
+        /// <summary>
+        /// ActionValue.c is always allowed on the project node; other commands go to the wrapped
+        /// handler.
+        /// </summary>
+        public bool? CanSelect(object command)
+        {
+            if (command is ActionValue)
+            {
+                var ac = (ActionValue)command;
+                    if (ac == ActionValue.c)
+                        return true;
+            }
+
+            return this.handler.CanSelect(command);
+        }
+
+        public void Execute(CommandContext context, object command)
+        {
+            if (command is ActionValue)
+            {
+                var ac = (ActionValue)command;
+                    if (ac == ActionValue.c)
+                    {
+                        this.project.k4();
+                        return;
+                }
+            }
+
+            // Forwards only when the handler answers true; a null or false answer means the
+            // command is dropped.
+            if (this.handler.CanSelect(command) == true)
+                this.handler.Execute(context, command);
+        }
+
+        public bool Validate2()
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// Placeholder child shown while loading. It is disabled, has no children and a fixed stub
+        /// location.
+        /// </summary>
+        protected abstract class LoadingNodeBase : ISessionState, IProjectNode2
+        {
+            public abstract OptionalInt Metadata { get; }
+
+            public LoadingNodeBase(CommandHandler handler)
+            {
+                this.Context = handler;
+            }
+
+            public object Tag { get; set; }
+
+            public string Label
+            {
+                get { return "Loading..."; }
+            }
+
+            public SourcedPath Parent
+            {
+                get { return new SourcedPath("stub://loading", PathKind.d); }
+            }
+
+            public LogSeverity Source
+            {
+                get { return LogSeverity.g; }
+            }
+
+            public ObservableCollection<IProjectNode2> Items
+            {
+                get { return null; }
+            }
+
+            public abstract bool Validate2();
+
+            public event LogMessageHandler StateChanged;
+
+            public BrowseObjectBase Validate()
+            {
+                return null;
+            }
+
+            public bool IsEnabled
+            {
+                get { return false; }
+            }
+
+            public CommandHandler Context { get; private set; }
+
+            public bool IsRunning
+            {
+                get { return false; }
+            }
+
+            public Decoration Toolchain
+            {
+                get { return null; }
+            }
+        }
+
+        /// <summary>
+        /// Placeholder child shown after a failed load. A null message falls back to the default
+        /// text.
+        /// </summary>
+        internal abstract class ErrorNodeBase : ISessionState, IProjectNode2
+        {
+            private readonly string message;
+
+            public ErrorNodeBase(CommandHandler handler, string message = null)
+            {
+                this.Context = handler;
+                this.message = message ?? "Load failed. Double-click for details.";
+            }
+
+            public object Tag { get; set; }
+
+            public string Label
+            {
+                get { return message; }
+            }
+
+            public SourcedPath Parent
+            {
+                get { return new SourcedPath("stub://error", PathKind.d); }
+            }
+
+            public LogSeverity Source
+            {
+                get { return LogSeverity.g; }
+            }
+
+            public ObservableCollection<IProjectNode2> Items
+            {
+                get { return null; }
+            }
+
+            /// <summary>
+            /// The activation action for the error node; it always reports handled.
+            /// </summary>
+            public virtual bool Validate2()
+            {
+                HostHelpers.AppServices.ProjectRegistry.f2();
+                return true;
+            }
+
+            public event LogMessageHandler StateChanged;
+
+            public BrowseObjectBase Validate()
+            {
+                return null;
+            }
+
+            public bool IsEnabled
+            {
+                get { return false; }
+            }
+
+            public CommandHandler Context { get; private set; }
+
+            public bool IsRunning
+            {
+                get { return false; }
+            }
+
+            public Decoration Toolchain
+            {
+                get { return null; }
+            }
+
+            public abstract OptionalInt Metadata { get; }
+        }
+    }
+}

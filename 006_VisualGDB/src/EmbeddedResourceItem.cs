@@ -1,0 +1,213 @@
+using System.IO;
+
+/// <summary>
+/// Node for an embedded resource file. Its label and icon differ depending on whether the
+/// resource's target is a linked file.
+/// </summary>
+class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>, IBrowsable
+{
+	private SourceFileEntry2 resource;
+
+	public SourceFileEntry2 Resource
+	{
+		get
+		{
+			return resource;
+		}
+		private set
+		{
+			resource = value;
+		}
+	}
+	public EmbeddedResourceItem(EmbeddedCMakeProject project, SourceFileEntry2 entry) : base(project, false)
+	{
+		this.Resource = entry;
+		MatchesSource(entry);
+		Metadata = ProjectHost.ImageIndex.File_Generic;
+		Context = new ResourceCommandHandler(this);
+	}
+
+	public ProjectModel.BuildTarget Target
+	{
+		get
+		{
+			return Resource.c;
+		}
+	}
+
+	public ProjectModel.BuildTarget LinkedFile
+	{
+		get
+		{
+			return (Resource?.c?.Host as ProjectConfigurations.LinkedConfiguration)?.LinkedFile;
+		}
+	}
+
+	public override bool MatchesSource(object source)
+	{
+		if (source is SourceFileEntry2 entry)
+		{
+			this.Resource = entry;
+
+			// entry.f.m is the full file path. The second argument is derived from it through
+			// PathUtils.j.
+			this.ItemPath = new FilePath(entry.f.m, PathUtils.j(entry.f.m), false);
+
+			if (LinkedFile != null)
+			{
+				this.ShortName = LinkedFile.Info.name;
+				this.Metadata = ProjectHost.ImageIndex.File_Application;
+			}
+			else
+			{
+				this.Metadata = ProjectHost.ImageIndex.File_Generic;
+
+				// A display mode of 0 shows the resource name. Any other value shows entry.f.q.
+				if (HostHelpers.AppServices.AppSettings.CMake.ResourceDisplayMode == 0)
+				{
+					this.ShortName = entry.d;
+				}
+				else
+				{
+					this.ShortName = entry.f.q;
+				}
+			}
+
+			return true;
+		}
+
+		return false;
+	}
+
+	public ConfigureResult Kind
+	{
+		get
+		{
+			if (LinkedFile == null)
+			{
+				return ConfigureResult.d;
+			}
+			else
+			{
+				return ConfigureResult.e;
+			}
+		}
+	}
+
+	public string Items { get { return this.Resource.d; } }
+
+	/// <summary>
+	/// Unregisters the resource's target first, then optionally deletes the file. File.Delete
+	/// throws if the directory is missing, but not if the file alone is missing.
+	/// </summary>
+	public void RemoveResource(bool deleteFile)
+	{
+		Project.c5.r2(Resource?.c, false);
+		if (deleteFile)
+		{
+			File.Delete(Resource.f.m);
+		}
+	}
+
+	public bool Toolchain { get { return LinkedFile == null; } }
+
+	public override bool Validate2()
+	{
+		return false;
+	}
+
+	public void Rename(string newName)
+	{
+		Project.c5.f(Resource?.c, newName);
+	}
+	public void NotifyRenamed(string newName) { }
+	public override BrowseObjectBase Validate()
+	{
+		return new ItemSet(new BrowseObject(this), Label, "Resource Properties")
+		{
+			Entries = Project.c5.d(this, null, out _)
+		};
+	}
+	public class BrowseObject
+	{
+		private readonly EmbeddedResourceItem _Item;
+
+		public BrowseObject(EmbeddedResourceItem embeddedResourceItem)
+		{
+			_Item = embeddedResourceItem;
+		}
+
+		public string Path { get { return _Item.Resource?.f?.m; } }
+		public string Name { get { return _Item.Resource?.d; } }
+		public string ResourceHeader { get { return _Item.Resource?.e; } }
+		public string Section { get { return _Item.Resource?.b; } }
+	}
+
+	private class ResourceCommandHandler : CommandHandler
+	{
+		private readonly EmbeddedResourceItem item;
+
+		public ResourceCommandHandler(EmbeddedResourceItem item)
+		{
+			this.item = item;
+		}
+
+		public object CommandId { get { return global::CommandId.a; } }
+
+		public void Execute(CommandContext context, object command)
+		{
+			if (command is global::CommandId)
+			{
+				global::CommandId id = (global::CommandId)command;
+				switch (id)
+				{
+					case global::CommandId.o:
+						{
+							// Opens the resource header, with -1 for both position arguments.
+							HostHelpers.AppServices.ProjectRegistry.o1(PathUtils.j(this.item.Resource.e), -1, -1, ExportFlags.b);
+							break;
+						}
+					case global::CommandId.k:
+						{
+							// If no symbol navigator is registered, nothing happens and no message
+							// is shown.
+							if (HostHelpers.AppServices.ProjectRegistry.z4(AnnotationCommandIds.b) is ISymbolNavigator navigator && !navigator.NavigateToSymbol(this.item.Resource.d))
+							{
+								MessageDialogs.ShowInfo("Could not find the '" + this.item.Resource.d + "' symbol in the project output. Make sure the code explicitly uses the resource, or enable the 'Link When not Used' option.", new object[0]);
+							}
+							break;
+						}
+				}
+			}
+			else if (command is ResultCode code)
+			{
+				if (code == ResultCode.ve)
+				{
+					this.item.Project.b1(this.item.Resource?.c);
+				}
+			}
+		}
+
+		public bool? QueryStatus(object command)
+		{
+			if (command is global::CommandId id)
+			{
+				switch (id)
+				{
+					case global::CommandId.o:
+					case global::CommandId.k:
+						return true;
+				}
+			}
+			else if (command is ResultCode code)
+			{
+				if (code == ResultCode.ve)
+				{
+					return true;
+				}
+			}
+
+			return null;
+		}
+	}
+}

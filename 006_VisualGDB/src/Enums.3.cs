@@ -1,0 +1,203 @@
+using System;
+using System.Runtime.InteropServices;
+
+public enum ItemKind2
+{
+	Kind0 = 0,
+	Kind1 = 1,
+	Kind2 = 2,
+	Kind3 = 3,
+	Kind4 = 4,
+	Kind5 = 5,
+	Kind6 = 6,
+	Kind7 = 7,
+	Kind8 = 8,
+	Kind9 = 9,
+	Kind10 = 10,
+	Kind11 = 11,
+	Kind12 = 12,
+	Kind13 = 13,
+	Kind14 = 14,
+	Kind15 = 15,
+	Kind16 = 16,
+	Kind17 = 17,
+	Kind18 = 18,
+	Kind19 = 19,
+	Kind20 = 20,
+	Kind21 = 21,
+	Kind22 = 22,
+	Kind23 = 23,
+	Kind24 = 24,
+	Kind25 = 25,
+	Kind26 = 26,
+	Kind27 = 27,
+	Kind28 = 28,
+	Kind29 = 29,
+	Kind30 = 30,
+	Kind31 = 31,
+	Kind32 = 32,
+	Kind33 = 33,
+}
+
+public enum OperationMode
+{
+	Mode0 = 0,
+	Mode1 = 1,
+	Mode2 = 2,
+	Mode3 = 3,
+}
+
+internal enum SessionState
+{
+	State0 = 0,
+	State1 = 1,
+}
+
+public enum VisibilityMode
+{
+	Mode0 = 0,
+	Mode1 = 1,
+}
+
+public enum DeploymentStage
+{
+	Stage0 = 0,
+	Stage1 = 1,
+	Stage2 = 2,
+	Stage3 = 3,
+}
+
+[Flags]
+public enum ExportFlags
+{
+	None = 0,
+	Flag1 = 1,
+	Flag2 = 2,
+	Flag4 = 4,
+	Flag8 = 8,
+}
+
+[Flags]
+public enum AccessFlags6
+{
+	None = 0,
+	Flag1 = 1,
+}
+
+public enum ErrorKind
+{
+	Kind0 = 0,
+	Kind1 = 1,
+	Kind2 = 2,
+	Kind3 = 3,
+	Kind4 = 4,
+	Kind5 = 5,
+	Kind6 = 6,
+	Kind7 = 7,
+}
+
+/// <summary>
+/// The Guid fixes this enum's identity for interop; changing the values can break callers that
+/// depend on it.
+/// </summary>
+[Guid("A0C8A1CE-51C0-41DC-AF27-E896DCBCDB1E")]
+public enum ProcessorMode
+{
+	Mode0 = 0,
+	Mode1 = 1,
+	Mode2 = 2,
+	Mode3 = 3,
+	Mode4 = 4,
+}
+
+/// <summary>
+/// Basic is 7, the union of Flag1, Flag2 and Flag4, so checking for Basic means all three bits are
+/// set, while Flag8 stays outside it.
+/// </summary>
+[Flags]
+public enum ServiceFlags
+{
+	/// <summary>
+	/// Declared first with the value 7, so converting 7 to text yields "Basic" rather than a list
+	/// of three flags.
+	/// </summary>
+	Basic = 7,
+	Flag1 = 1,
+	Flag2 = 2,
+	Flag4 = 4,
+	Flag8 = 8,
+}
+
+public enum VerificationMode
+{
+	Mode0 = 0,
+	Mode1 = 1,
+}
+
+/// <summary>
+/// Values are powers of two but the type has no Flags attribute, so combined values print as plain
+/// numbers.
+/// </summary>
+public enum SetupOptions
+{
+	None = 0,
+	Option1 = 1,
+	Option2 = 2,
+	Option4 = 4,
+}
+
+/// <summary>
+/// The type is exposed to COM, so its numeric values are part of the interop contract and must not
+/// be renumbered.
+/// </summary>
+[Guid("35F1A0D0-3E9A-11D2-8499-005345000000")]
+[ComVisible(true)]
+public enum RegistrationState
+{
+	/// <summary>
+	/// Unknown is -1 so that it stays apart from the non-negative states.
+	/// </summary>
+	Unknown = -1,
+	State0 = 0,
+	State1 = 1,
+	State2 = 2,
+	State3 = 3,
+}
+
+[Flags]
+public enum DeviceCapabilities
+{
+	None = 0,
+	Flag1 = 1,
+	Flag2 = 2,
+	Flag4 = 4,
+	Flag8 = 8,
+	Flag16 = 16,
+	Flag32 = 32,
+	Flag64 = 64,
+	Flag128 = 128,
+	Flag256 = 256,
+	Flag512 = 512,
+	Flag1024 = 1024,
+	Flag2048 = 2048,
+	Flag4096 = 4096,
+	/// <summary>
+	/// Basic is 7, the same as Flag1 | Flag2 | Flag4; a value of 7 reads back as Basic.
+	/// </summary>
+	Basic = 7,
+}
+
+public enum UpdateChannel
+{
+	Channel0 = 0,
+	Channel1 = 1,
+	Channel2 = 2,
+}
+
+[Flags]
+public enum OptionFlags
+{
+	None = 0,
+	Flag1 = 1,
+	Flag2 = 2,
+}

@@ -1,0 +1,204 @@
+using System;
+
+public enum ToggleState : int
+{
+	Off = 0,
+	On = 1,
+}
+
+/// <summary>
+/// Bit flags that may be combined. Value 8 is skipped, so Resources is 16 rather than the next
+/// power of two.
+/// </summary>
+[Flags]
+public enum ContentFlags : int
+{
+	Symbols = 1,
+	Sources = 2,
+	Headers = 4,
+	Resources = 16,
+	Libraries = 32,
+}
+
+public enum NoteKind : int
+{
+	Info = 0,
+	Warning = 1,
+	Error = 2,
+	Hint = 3,
+}
+
+public enum SortOrder : int
+{
+	Ascending = 0,
+	Descending = 1,
+}
+
+public enum BuildState : int
+{
+	NotStarted = 0,
+	Running = 1,
+	Succeeded = 2,
+	Failed = 3,
+}
+
+public enum PathTransform : int
+{
+	None = 0,
+	ToLocal = 1,
+	ToRemote = 2,
+	ToRelative = 3,
+}
+
+public enum LogSeverity : int
+{
+	Verbose = 0,
+	Info = 1,
+	Warning = 2,
+	Error = 3,
+	Fatal = 4,
+}
+
+public enum NavigationMode : int
+{
+	Forward = 0,
+	Backward = 1,
+}
+
+public enum ConnectionState : int
+{
+	Disconnected = 0,
+	Connecting = 1,
+	Connected = 2,
+	Failed = 3,
+}
+
+public enum SplitMode : int
+{
+	None = 0,
+	Horizontal = 1,
+	Vertical = 2,
+}
+
+/// <summary>
+/// Values are explicit and have gaps (6 is absent, Extended is 256), so new members must not take a
+/// skipped value by accident.
+/// </summary>
+public enum FileCommand : int
+{
+	Open = 1,
+	Close = 2,
+	Read = 3,
+	Write = 4,
+	Seek = 5,
+	Flush = 7,
+	Stat = 8,
+	Delete = 9,
+	Rename = 10,
+	List = 11,
+	Create = 12,
+	Truncate = 13,
+	Lock = 14,
+	Unlock = 15,
+	Extended = 256,
+}
+
+/// <summary>
+/// Special is 224, which equals Compressed | Encrypted | Temporary (32 + 64 + 128). A test against
+/// Special matches any of those three bits.
+/// </summary>
+[Flags]
+public enum ItemFlags : int
+{
+	None = 0,
+	Hidden = 1,
+	ReadOnly = 2,
+	System = 4,
+	Archive = 8,
+	Directory = 16,
+	Compressed = 32,
+	Encrypted = 64,
+	Temporary = 128,
+	Special = 224,
+}
+
+/// <summary>
+/// Values are powers of two, but the type has no Flags attribute, so combined values will not print
+/// as names.
+/// </summary>
+public enum BuildConfigurations : int
+{
+	None = 0,
+	Debug = 1,
+	Release = 2,
+	Custom = 4,
+}
+
+public enum Priority : int
+{
+	Lowest = 0,
+	Low = 1,
+	Normal = 2,
+	High = 3,
+	Highest = 4,
+}
+
+internal enum CoverageUpdateKind : int
+{
+	Full = 0,
+	Incremental = 1,
+}
+
+public enum AnnotationCommandIds : int
+{
+	None = 0,
+	Add = 1,
+	Remove = 2,
+	Edit = 3,
+	Next = 4,
+	Previous = 5,
+	Clear = 6,
+}
+
+public enum Alignment : int
+{
+	Left = 0,
+	Center = 1,
+	Right = 2,
+}
+
+public enum Direction : int
+{
+	Input = 0,
+	Output = 1,
+}
+
+public enum BuildCommandKind : int
+{
+	Build = 0,
+	Clean = 1,
+	Rebuild = 2,
+}
+
+public enum TraceCommand : int
+{
+	Start = 0,
+	Stop = 1,
+}
+
+public enum DisassemblyOptions : int
+{
+	Default = 0,
+	WithSource = 1,
+}
+
+public enum ItemKind : int
+{
+	Unknown = 0,
+	File = 1,
+	Folder = 2,
+	Project = 3,
+	Solution = 4,
+	Reference = 5,
+	Filter = 6,
+}

@@ -1,0 +1,16 @@
+/// <summary>
+/// Named by number only; the numeric values are what callers compare.
+/// </summary>
+internal enum ErrorCode2
+{
+    Value0 = 0,
+    Value1 = 1,
+    Value2 = 2,
+    Value3 = 3,
+    Value4 = 4,
+    Value5 = 5,
+    Value6 = 6,
+    Value7 = 7,
+    Value8 = 8,
+    Value9 = 9,
+}

@@ -1,0 +1,6 @@
+using System;
+
+/// <summary>
+/// Receives a message together with the exception that caused it.
+/// </summary>
+public delegate void ErrorHandler(string message, Exception exception);

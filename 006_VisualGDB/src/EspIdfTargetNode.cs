@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
+
+internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
+{
+	public override CMakeSubsystemBase.TargetEditSession GetTargetModel()
+	{
+		return Project.Subsystem.BeginEdit(m_MainComponent.Target);
+	}
+
+	/// <summary>
+	/// The main target is required; a missing one throws before the base constructor runs.
+	/// </summary>
+	public EspIdfTargetNode(EspIdfProject project, EspIdfTargetInfo info) : base(project, info.MainTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
+	{
+		// The component node is created before TrySetTarget, which depends on it.
+		m_MainComponent = new StaticLibraryTargetNode(project, info.ComponentTarget, false);
+		AutoExpand = true;
+		m_Info = info;
+		ImageIndex = CMakeIcons.ImageIndex.Espressif;
+		TrySetTarget(info);
+	}
+
+	public override ConfigSource ConfigurationSource
+	{
+		get { return new ConfigSource(Project.ProjectDirectory); }
+	}
+
+	protected override void AddCustomPropertyPages(List<SettingItem> pages)
+	{
+		base.AddCustomPropertyPages(pages);
+		for (int i = 0; i < pages.Count; i++)
+		{
+			// The index is stepped back after each removal so the following element is not
+			// skipped.
+			if (pages[i].SettingsObject is TargetSettingsObject.LinkerGeneral || pages[i].SettingsObject is PipelineTargetItem.TargetDebugSettingsObject)
+				pages.RemoveAt(i--);
+		}
+		// Project pages are inserted at the front, ahead of all target pages.
+		pages.InsertRange(0, Project.GetPropertyPages());
+	}
+
+	public override bool TrySetTarget(object obj)
+	{
+		EspIdfTargetInfo info = obj as EspIdfTargetInfo;
+		if (info == null)
+			return false;
+		// The info is stored before the null checks, so PrependPseudoItems can use it even when
+		// setting the target fails.
+		m_Info = info;
+		if (info.MainTarget == null || info.ComponentTarget == null)
+			return false;
+		HardMinimize = PathCombiner.GetFileNameWithoutExtension(info.MainTarget.name);
+		// The component is set first; if that fails, the main target is not set.
+		return m_MainComponent.TrySetTarget(info.ComponentTarget) && base.TrySetTarget(info.MainTarget);
+	}
+
+	protected override void PrependPseudoItems(ref IEnumerable<BuildTarget> items)
+	{
+		// Replaces the base items instead of extending them. Order is configuration, components,
+		// main component sources, SDK, then provider nodes.
+		items = new BuildTarget[] { m_Info.ConfigurationNode, m_Info.ComponentsNode }
+			.Concat(m_MainComponent.CollectSourceItems())
+			.Concat(new BuildTarget[] { m_Info.SdkNode })
+			.Concat(Project.GetSourceFileProviders());
+	}
+
+	public void SetHighlighted(bool highlighted)
+	{
+		ImageIndex = highlighted ? CMakeIcons.ImageIndex.EspressifActive : CMakeIcons.ImageIndex.Espressif;
+	}
+
+	protected override PipelineTargetItem.TargetCommandHandler CreateCommandHandler()
+	{
+		return new EspIdfCommandHandler(this);
+	}
+
+	protected class EspIdfCommandHandler : StaticLibraryTargetNode.LibraryTargetCommandHandler
+	{
+		public EspIdfCommandHandler(EspIdfTargetNode target) : base(target)
+		{
+			m_Target = target;
+		}
+
+		public override bool? QueryCommandState(object command)
+		{
+			if (command is CommandId)
+			{
+				switch ((CommandId)command)
+				{
+					case CommandId.Stop:
+						return Project.BuildStatus.Mode == BuildMode.Running;
+					case CommandId.Program:
+						return true;
+					case CommandId.Reconfigure:
+					case CommandId.StartDebugging:
+						return Project.BuildStatus.Mode != BuildMode.Running;
+					case CommandId.FullReconfigure:
+						// A full reconfigure needs Idle, which is stricter than not Running.
+						return Project.BuildStatus.Mode == BuildMode.Idle;
+				}
+			}
+			else if (command is ItemCommand)
+				return ((EspIdfProject)m_Target.Project).ShouldEnable((ItemCommand)command, null);
+
+			return base.QueryCommandState(command);
+		}
+
+		public override void HandleCommand(CommandContext context, object command)
+		{
+			if (command is CommandId)
+			{
+				switch ((CommandId)command)
+				{
+					case CommandId.Stop:
+						Project.Dispose2();
+						return;
+					case CommandId.Reconfigure:
+						Project.Reload(false, false, 0);
+						return;
+					case CommandId.FullReconfigure:
+						Project.Reload(true, false, 0);
+						return;
+					case CommandId.Program:
+						Services.ConnectionFactory.Instance?.StartAction(SessionAction.Program, true)?.Dispose();
+						return;
+					case CommandId.EditComponent:
+						// Editing acts on the component target, not on the main target.
+						Project.Subsystem.EditTarget(m_Target.m_MainComponent.Target);
+						return;
+					case CommandId.StartDebugging:
+						Project.StartDebugging();
+						return;
+				}
+			}
+			else if (command is ItemCommand)
+			{
+				((EspIdfProject)m_Target.Project).HandleAction((ItemCommand)command, null);
+				return;
+			}
+			base.HandleCommand(context, command);
+		}
+
+		private readonly EspIdfTargetNode m_Target;
+	}
+
+	private readonly StaticLibraryTargetNode m_MainComponent;
+	private EspIdfTargetInfo m_Info;
+}

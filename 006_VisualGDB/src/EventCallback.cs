@@ -1,0 +1,4 @@
+/// <summary>
+/// A callback that receives one untyped state object.
+/// </summary>
+public delegate void EventCallback(object state);

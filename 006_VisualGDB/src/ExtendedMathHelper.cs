@@ -1,0 +1,5 @@
+/// <summary>
+/// Declares no members; everything comes from vf1.
+/// </summary>
+sealed class ExtendedMathHelper : vf1 {
+}

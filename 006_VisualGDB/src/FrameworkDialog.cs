@@ -1,0 +1,6 @@
+public class FrameworkDialog : BaseForm2
+{
+	public FrameworkDialog()
+	{
+	}
+}

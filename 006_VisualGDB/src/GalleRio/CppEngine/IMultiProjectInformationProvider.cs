@@ -1,0 +1,10 @@
+namespace GalleRio.CppEngine
+{
+	public interface IMultiProjectInformationProvider
+	{
+		bool HasKernelReleaseProjects 
+		{
+			get;
+		}
+	}
+}

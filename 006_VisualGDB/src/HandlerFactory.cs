@@ -1,0 +1,57 @@
+internal class HandlerFactory
+{
+  /// <summary>
+  /// Returns null for any request that is none of the listed node kinds, so callers must handle a
+  /// null handler.
+  /// </summary>
+  public IProjectNode2 CreateHandler(KernelProject project, BuildRequest3 request)
+  {
+    // Each check is an "as" cast, so a request matching several types gets the first match; if any
+    // of these types derive from one another, keep derived types above their bases.
+    ItemNode itemNode = (object) request as ItemNode;
+    if (itemNode != null)
+    {
+      // Only item nodes get no factory reference, so their handler cannot create handlers for
+      // children.
+      return new FinalNode(project, itemNode, false);
+    }
+
+    SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode fileNode = (object) request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode;
+    if (fileNode != null)
+    {
+      return new LeafHandler(project, fileNode, this);
+    }
+
+    SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FilterCategoryNode filterNode = (object) request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FilterCategoryNode;
+    if (filterNode != null)
+    {
+      return new ProjectFolderTree(project, filterNode, this);
+    }
+
+    SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FolderGroupNode folderNode = (object) request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FolderGroupNode;
+    if (folderNode != null)
+    {
+      return new RangeHandler(project, folderNode, this);
+    }
+
+    ReferenceListNode referenceListNode = (object) request as ReferenceListNode;
+    if (referenceListNode != null)
+    {
+      return new ValueHandler(project, referenceListNode);
+    }
+
+    ModuleReferenceNode moduleReferenceNode = (object) request as ModuleReferenceNode;
+    if (moduleReferenceNode != null)
+    {
+      return new ClauseHandler(project, moduleReferenceNode);
+    }
+
+    KernelReleaseNode releaseNode = (object) request as KernelReleaseNode;
+    if (releaseNode != null)
+    {
+      return new SequenceHandler(project, releaseNode);
+    }
+
+    return null;
+  }
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// Create requires a parameterless constructor; the toggle state defaults to Off.
+/// </summary>
+internal interface IComponentHost : IDetailsHost
+{
+    IProjectConfiguration Owner { get; }
+    ProjectBase Settings { get; }
+    void Initialize(object source, ErrorCode2 code, IRepairable repairable, ToggleState3 state = ToggleState3.Off);
+    _Ty Create<_Ty>() where _Ty : IProjectSource2, new();
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Returns text describing the implementer.
+/// </summary>
+internal interface IHasDescription
+{
+    string GetDescription();
+}

@@ -1,0 +1,88 @@
+using System.Windows.Threading;
+
+/// <summary>
+/// Central access point for host state, the UI dispatcher and project services.
+/// </summary>
+public interface IHostServices
+{
+    int RetryCount
+    {
+        get;
+    }
+
+    bool IsEnabled
+    {
+        get;
+    }
+
+    void Configure(ConfigurationDescriptor descriptor, string name, bool flag);
+
+    void Log(string message);
+
+    /// <summary>
+    /// Execute reports failures through errorHandler, while ExecuteSafe takes a timeout instead.
+    /// </summary>
+    _ResultType Execute<_ResultType>(IOperationCallback<_ResultType> callback, string title, ErrorHandler2 errorHandler, params string[] arguments);
+
+    _ResultType ExecuteSafe<_ResultType>(IOperationCallback<_ResultType> callback, string title, int timeout, params string[] arguments);
+
+    /// <summary>
+    /// WPF dispatcher for the UI thread; UI objects must be touched through it.
+    /// </summary>
+    Dispatcher UiDispatcher
+    {
+        get;
+    }
+
+    bool IsAvailable
+    {
+        get;
+    }
+
+    ConnectionFactory ProjectSettings
+    {
+        get;
+    }
+
+    IGdbSessionHost Context
+    {
+        get;
+    }
+
+    /// <summary>
+    /// Creates a new context, unlike Context, which returns the current one.
+    /// </summary>
+    IGdbSessionHost CreateContext();
+
+    VisualGDB.VisualGDBSettings GlobalSettings
+    {
+        get;
+    }
+
+    IBuildNotifier Toolchain
+    {
+        get;
+    }
+
+    ActiveProjectContext Platform
+    {
+        get;
+    }
+
+    bool IsDebugging
+    {
+        get;
+    }
+
+    IBuildCommandRunner Resolve(BuildLogRequest request);
+
+    OutgoingTransferGate Device
+    {
+        get;
+    }
+
+    IDebugHost Session
+    {
+        get;
+    }
+}

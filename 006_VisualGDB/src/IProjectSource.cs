@@ -1,0 +1,9 @@
+using System;
+
+/// <summary>
+/// Debug session that also exposes its project.
+/// </summary>
+internal interface IProjectSource : IDebugSession2, IDisposable
+{
+	ProjectContext Project { get; }
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// A one-method readiness query.
+/// </summary>
+public interface IReadyCheck
+{
+    bool IsReady();
+}

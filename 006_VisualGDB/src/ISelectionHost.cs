@@ -1,0 +1,6 @@
+public interface ISelectionHost {
+    GridNode SelectedNode {
+        get;
+        set;
+    }
+}

@@ -1,0 +1,159 @@
+using System;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+
+public interface IDebugValueInfo
+{
+    string Name { get; }
+    string UniqueID { get; }
+    string TypeName { get; }
+    ChangeFlags Source { get; }
+    DebugValue Value { get; }
+    DebugValueOwner Owner { get; }
+    VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.ITracedDataValueView ValueView { get; }
+}
+
+internal interface IAddressResolver2 : IValueConverter2
+{
+    IProjectDeployer CreateDebugSession(ProjectInfo2 projectInfo, IRemoteSession session, IBuildStepHost host);
+}
+
+internal interface IDataSink
+{
+    ProjectContext3 Context { get; }
+    void Add(IPropertyPageProvider2 provider);
+}
+
+public interface IConfiguratorResources
+{
+    System.Windows.ResourceDictionary LoadConfiguratorResources();
+    bool UseVsThemeColors { get; }
+}
+
+public interface IPipeEventListener
+{
+    void PipeCreated(ISession session);
+    void TextReceived(string text, ReceiveSource source);
+    /// <summary>
+    /// exitCode is null when no exit code is available.
+    /// </summary>
+    void PipeClosed(int? exitCode);
+}
+
+public interface IMethodLookup
+{
+    ArgumentModel.ParsedName[] FindMethods(string name);
+    string GetMethodName(ArgumentModel.ParsedName method);
+}
+
+public interface IGroupProvider
+{
+    IContentSource GetGroup();
+}
+
+public interface ITraceProgramFactory
+{
+    BSPEngine.Tracing.ICompiledTraceProgram CreateTraceProgram(LayoutItem[] items, ulong baseAddress);
+}
+
+internal interface IDebugSessionCommands : IDetailsHost
+{
+    IProjectConfiguration CurrentSession { get; }
+    /// <summary>
+    /// Start can be called without an argument, in which case it uses RepairOutcome.Default.
+    /// </summary>
+    void Start(RepairOutcome outcome = RepairOutcome.Default);
+    void Stop(RepairOutcome outcome);
+    void Attach(Action<IDebugSessionCommands> action, ErrorCode2 errorCode);
+    IProjectSettingsSource[] GetBreakpoints();
+    void Refresh(VisualGDB.Backend.DownloadablePackageCatalog.PackageSummary summary);
+    void Execute(PackageListViewModel.IPackageViewItem item);
+}
+
+public interface IDisposableSession : IVirtualMachineFileOpener, IDisposable
+{
+    void Begin();
+    void End();
+}
+
+public interface ICommitScopeProvider
+{
+    IDisposable CreateCommitScope();
+}
+
+public interface IDebugLogSink : IProgressReporter2, IDisposable
+{
+    void ReportDebugLine(string line);
+    void AttachException(Exception exception);
+}
+
+internal interface IDebugEventSource : IDisposable
+{
+    IReplyHandler Session { get; }
+    /// <summary>
+    /// The context argument is optional and defaults to null.
+    /// </summary>
+    void Attach(EventWaitHandle waitHandle, bool wait, object context = null);
+    bool IsActive { get; }
+    event EventHandler<CMakeErrorEventArgs> LineReceived;
+    event CommandCallback StatusChanged;
+    event EventHandler<ProgressEventArgs> DataReceived;
+}
+
+public interface IProjectOperations
+{
+    string ProjectName { get; }
+    IDisposableSession CreateSession(string name);
+    IVirtualMachineFileOpener OpenSession(string name);
+    void Configure(AuxiliaryPackageKind kind);
+    void Remove(string name);
+    string Describe(HostEntry host);
+    void Update(IBspSettings settings, string name);
+}
+
+internal interface ICodeCoverageSource : IBuildStepHost, IResourceHolder, IDisposable
+{
+    VisualGDB.Backend.Subsystems.CodeCoverageInfo GetCoverage(ProjectContext4 context);
+}
+
+/// <summary>
+/// Only data[offset] up to data[offset + length - 1] is meant to be covered; offset plus length
+/// must not go past data.Length.
+/// </summary>
+public interface IChecksumCalculator
+{
+    int Checksum(ulong initialValue, byte[] data, int offset, int length);
+}
+
+internal interface IValueResolver
+{
+    ITimingInfo LookupValue(DataPoint point);
+    /// <summary>
+    /// Returns the values whose position lies between start and end.
+    /// </summary>
+    object[] GetValues(double start, double end);
+}
+
+internal interface IKernelSessionConfigurator
+{
+    bool IsConfigured { get; }
+    void Configure(VisualGDB.LinuxKernel.KernelRelease release, VisualGDB.LinuxKernel.Subsystems.LinuxKernelSessionSettings settings, GDBController.GDBSettings gdbSettings);
+}
+
+internal interface IIntegralValueSource
+{
+    byte[] GetBytes();
+    VisualGDBExpressions.ExpressionValue.Integral GetIntegralValue();
+    VisualGDBExpressions.ExpressionValue.Integral GetIntegralBaseValue();
+}
+
+public interface IWindowHost
+{
+    void ProcessKey(IProjectInfo project, Keys keys);
+    Control HostControl { get; }
+    string Title { get; }
+    void ProcessMessage(Message message);
+    Rectangle Bounds { get; }
+    void SetVisible(bool visible);
+}

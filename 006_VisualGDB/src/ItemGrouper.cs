@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using System.Linq;
+
+/// <summary>
+/// Reorders children so BSP packages come first, then other components, test frameworks and the
+/// rest.
+/// </summary>
+class ItemGrouper : ItemGroupingBase
+{
+    public ItemGrouper(CMakeProjectBase owner, di.FolderComponent header)
+        : base(owner, header)
+    {
+    }
+
+    protected override void GroupItems(ref IEnumerable<HierarchyItem> akx)
+    {
+        base.GroupItems(ref akx);
+
+        var allItems = new List<HierarchyItem>();
+        var nonBSPEntries = new List<HierarchyItem>();
+        var frameworkEntries = new List<HierarchyItem>();
+        var restEntries = new List<HierarchyItem>();
+        foreach (var item in akx)
+        {
+            di.ComponentData data = (item as di.ComponentWrapper)?.c?.h1;
+            if (data is CMakeTargetModels.BspPackage)
+                allItems.Add(item);
+            else if (data is CMakeTargetModels.FrameworkReferenceTarget)
+                frameworkEntries.Add(item);
+            else if (data is CMakeTargetModels.BspComponent && !(data is CMakeTargetModels.FrameworkReference))
+                nonBSPEntries.Add(item);
+            else
+                restEntries.Add(item);
+        }
+        // When any BSP package is present, other BSP components are hidden.
+        if (allItems.Count > 0)
+            nonBSPEntries.Clear();
+        // Without packages or frameworks the base order is kept unchanged.
+        if (allItems.Count > 0 || frameworkEntries.Count > 0)
+            akx = allItems.Concat(nonBSPEntries).Concat(frameworkEntries).Concat(restEntries);
+    }
+}

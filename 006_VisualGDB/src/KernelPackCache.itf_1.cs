@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+
+public partial class KernelPackCache : IDisposable
+{
+	public partial class CacheStreamSource : IStreamProvider, IDisposable
+	{
+		private class TempFileStream : StreamWrapperBase
+		{
+			public TempFileStream(string path)
+				: base(new FileStream(path, FileMode.Create), true)
+			{
+				this.a = path;
+			}
+
+			protected override void Dispose(bool disposing)
+			{
+				// The wrapped stream is disposed before the file is deleted, so its handle is
+				// released first.
+				base.Dispose(disposing);
+				FileHelper.DeleteFileIfExists(this.a);
+			}
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace LanlaLix
+{
+	public enum LinuxProfilingMode
+	{
+		ProfileWithoutDebugging,
+		DebugAndProfile,
+		DebugAndPrepareProfiling,
+	}
+}

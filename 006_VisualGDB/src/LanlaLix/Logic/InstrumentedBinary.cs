@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using LanlaLix.Logic;
+using MeldeTia.Tools;
+
+namespace LanlaLix.Logic
+{
+	/// <summary>
+	/// Filter of function names that must never receive instrumentation hooks. Any of the three
+	/// arrays may be null and is then treated as empty.
+	/// </summary>
+	public struct NonInstrumentableFunctionCollection
+	{
+		public string[] Names;
+		public string[] Prefixes;
+		public string[] Substrings;
+
+		public bool IsFunctionInstrumentable(string func, FunctionFilter optionalConfig = null)
+		{
+			// The profiler hooks themselves are always excluded, even when no name lists are
+			// given, since instrumenting them would make every hook call re-enter a hook.
+			if (func == InstrumentedBinary.InstrumentingProfilerHookName || func == InstrumentedBinary.TimingRecorderHookName || func == InstrumentedBinary.StackVerifierHookName || func == InstrumentedBinary.TimingRecorderAndStackVerifierHookName)
+				return false;
+
+			foreach (var k in Names.EnsureNotNull())
+				if (func == k)
+					return false;
+
+			foreach (var i in Prefixes.EnsureNotNull())
+				if (func.StartsWith(i))
+					return false;
+
+			foreach (var k in Substrings.EnsureNotNull())
+				if (func.Contains(k))
+					return false;
+
+			// The lists can only exclude; the optional filter gets the final say only for names
+			// none of them matched.
+			if (optionalConfig == null)
+				return true;
+			return optionalConfig.a(func);
+		}
+
+		/// <summary>
+		/// A missing right side returns this instance unchanged; otherwise the lists are
+		/// concatenated, so duplicates are kept and only cost repeated comparisons.
+		/// </summary>
+		public NonInstrumentableFunctionCollection CombineWith(NonInstrumentableFunctionCollection? right)
+		{
+			if (!right.HasValue)
+				return this;
+			return new NonInstrumentableFunctionCollection
+			{
+				Names = Names.EnsureNotNull().Concat(right.Value.Names.EnsureNotNull()).ToArray(),
+				Prefixes = Prefixes.EnsureNotNull().Concat(right.Value.Prefixes.EnsureNotNull()).ToArray(),
+				Substrings = Substrings.EnsureNotNull().Concat(right.Value.Substrings.EnsureNotNull()).ToArray()
+			};
+		}
+	}
+}
+
+/// <summary>
+/// Copies an ELF file next to itself as "&lt;name&gt;_instrumented.elf" and collects the symbols,
+/// the reserved stack size and the debug-info offsets the profiler needs.
+/// </summary>
+public class InstrumentedBinary
+{
+	public const string InstrumentingProfilerHookName = "DravidorInstrumentingProfilerHook";
+	public const string TimingRecorderHookName = "DravidorTimingRecorderHook";
+	public const string StackVerifierHookName = "DravidorStackVerifierHook";
+	public const string TimingRecorderAndStackVerifierHookName = "DravidorTimingRecorderAndStackVerifierHook";
+	protected DwarfReader.SymbolIndex symbolResolver;
+	private readonly ushort machine;
+	protected readonly ulong stackReservedSize;
+	protected readonly NonInstrumentableFunctionCollection nonInstrumentableFunctions;
+	protected readonly InstrumentationEngine.IInstrumentationSink host;
+
+	protected bool IsArm
+	{
+		get
+		{
+			// 40 is the ELF machine code for ARM, which the stack-overflow step-out later uses to
+			// clear the Thumb bit of return addresses.
+			return this.machine == 40;
+		}
+	}
+
+	protected Dictionary<string, SymbolEntry> symbolsByName = new Dictionary<string, SymbolEntry>();
+	private string instrumentedPath;
+
+	/// <exception cref="T:System.Exception">File already instrumented: please rebuild your project</exception>
+	public InstrumentedBinary(string path, InstrumentationEngine.IInstrumentationSink host, NonInstrumentableFunctionCollection nonInstrumentableFunctions, bool loadSymbolIndex = false, DebugInfoBinding[] bindings = null)
+	{
+		this.host = host;
+		this.nonInstrumentableFunctions = nonInstrumentableFunctions;
+		// For "fw.elf" this yields "fw_instrumented.elf"; the trim removes the trailing dot
+		// ChangeExtension leaves behind.
+		InstrumentedPath = System.IO.Path.ChangeExtension(path, "").TrimEnd('.') + "_instrumented.elf";
+		System.IO.File.Copy(path, InstrumentedPath, true);
+		using (var f = new DwarfReader(path, null, null))
+		{
+			machine = f.f1.i1;
+			// A binary that already has a ".profiler_stubs" section was produced by an earlier
+			// run, so instrumenting it again is refused.
+			if (f.v(".profiler_stubs") != null)
+				throw new System.Exception("File already instrumented: please rebuild your project");
+			if (loadSymbolIndex)
+				symbolResolver = f.CreateSymbolIndex();
+			foreach (var k in f.o1())
+				symbolsByName[k.Name] = k;
+			var j = f.v(".reserved_for_stack");
+			// A dedicated section size takes priority; the __StackTop/__StackLimit difference is
+			// only a fallback, and with neither the size stays 0.
+			if (j != null)
+				stackReservedSize = j.x;
+			else
+			{
+				SymbolEntry stackTop, stackLimit;
+				if (symbolsByName.TryGetValue("__StackTop", out stackTop) && symbolsByName.TryGetValue("__StackLimit", out stackLimit))
+					stackReservedSize = stackTop.Address - stackLimit.Address;
+			}
+			if (bindings != null)
+			{
+				var debugInfo = f.ReadDebugData((CacheFlags.f | CacheFlags.a), null);
+				var types = new Dictionary<string, DataType>();
+				foreach (var t in debugInfo.n.f)
+				{
+					// Struct declarations with no members are skipped so they cannot replace the
+					// full definition with the same name; unnamed types share the "" key.
+					if (!(t is DataType.DebugStructType) || (t as DataType.DebugStructType).e.Count != 0)
+						types[t.e ?? ""] = t;
+				}
+				foreach (var q in bindings)
+				{
+					if (q is DebugInfoBinding.DebugInfoFieldOffsetBinding)
+					{
+						var h = q as DebugInfoBinding.DebugInfoFieldOffsetBinding;
+						DataType type;
+						if (!types.TryGetValue(h.StructName, out type))
+							throw new System.Exception("Could not find debug information for the following type: " + h.StructName);
+						DataType.DebugStructType s = type as DataType.DebugStructType;
+						if (s == null)
+							throw new System.Exception(h.StructName + " is not a structure type");
+						var n = s.e.FirstOrDefault(l => l.p == h.Field);
+						// The member is a value type here, so a missing field shows up as a
+						// default entry whose name is null rather than as null itself.
+						if (n.p == null)
+							throw new System.Exception(h.StructName + " does not contain a member called " + h.Field);
+						h.ResolvedOffset = n.z;
+					}
+				}
+			}
+		}
+	}
+
+	public SymbolEntry GetSymbol(string name)
+	{
+		SymbolEntry value;
+		symbolsByName.TryGetValue(name, out value);
+		return value;
+	}
+
+	public string InstrumentedPath
+	{
+		get
+		{
+			return this.instrumentedPath;
+		}
+		private set
+		{
+			this.instrumentedPath = value;
+		}
+	}
+}

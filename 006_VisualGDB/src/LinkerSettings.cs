@@ -1,0 +1,51 @@
+using System.Collections.Generic;
+using MeldeTia.Tools;
+
+internal struct LinkerSettings
+{
+    public TargetCompilerOptions CompilerOptions;
+    public ProjectRecord[] Items;
+    public ToggleFlags ExtraOptions;
+    public pa Flag;
+
+    public static LinkerSettings Create(string[] linkerInputs, string[] librarySearchDirectories, string[] libraryNames)
+    {
+        LinkerSettings result = new LinkerSettings
+        {
+            CompilerOptions = new TargetCompilerOptions { d = linkerInputs, f = librarySearchDirectories, h = libraryNames }
+        };
+
+        List<ProjectRecord> records = new List<ProjectRecord>();
+        // One "Ld" record per non-empty list, values joined with ';', e.g. {"a","b"} becomes
+        // "a;b".
+        if (!DataExtensions.IsNullOrEmpty<string>(linkerInputs))
+            records.Add(new ProjectRecord { Name = "Ld", Path = "AdditionalLinkerInputs", Version = string.Join(";", linkerInputs), Settings = VerificationMode.a });
+        if (!DataExtensions.IsNullOrEmpty<string>(librarySearchDirectories))
+            records.Add(new ProjectRecord { Name = "Ld", Path = "LibrarySearchDirectories", Version = string.Join(";", librarySearchDirectories), Settings = VerificationMode.a });
+        if (!DataExtensions.IsNullOrEmpty<string>(libraryNames))
+            records.Add(new ProjectRecord { Name = "Ld", Path = "AdditionalLibraryNames", Version = string.Join(";", libraryNames), Settings = VerificationMode.a });
+
+        result.Items = records.ToArray();
+        return result;
+    }
+
+    /// <summary>
+    /// Preset that turns on gcc stack usage dumps with -fstack-usage.
+    /// </summary>
+    public static readonly LinkerSettings StackUsageSettings = new LinkerSettings
+    {
+        CompilerOptions = new TargetCompilerOptions { g = "-fstack-usage" },
+        Items = new ProjectRecord[] { new ProjectRecord { Name = "Gcc", Path = "DumpStackUsage", Version = "true", Settings = VerificationMode.c } },
+        Flag = new pa("cc.dumpstack", true) { b = true }
+    };
+
+    /// <summary>
+    /// Preset that keeps relocation records in the linked output with -Wl,-q.
+    /// </summary>
+    public static readonly LinkerSettings RelocationSettings = new LinkerSettings
+    {
+        CompilerOptions = new TargetCompilerOptions { a = "-Wl,-q" },
+        Items = new ProjectRecord[] { new ProjectRecord { Name = "Ld", Path = "ProduceRelocationRecords", Version = "true", Settings = VerificationMode.c } },
+        Flag = new pa("ld.relocs", true)
+    };
+}

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// Shared base for kernel-project container nodes; every subclass gets a fresh NodeFactory and
+/// passes false as the final base flag.
+/// </summary>
+internal abstract class ContainerNodeBase<TUnderlying> : ItemNodeBase<TUnderlying, KernelProject, Icons.ImageIndex, ProjectItem> where TUnderlying : class
+{
+	protected ContainerNodeBase(KernelProject project, string name, Icons.ImageIndex closedIcon, Icons.ImageIndex openIcon, TUnderlying underlying) : base(project, name, closedIcon, openIcon, new NodeFactory(), underlying, false)
+	{
+	}
+}
+
+///<summary>Represents "References" folder inside kernel projects</summary>
+internal class ReferencedKernelNode : ContainerNodeBase<KernelSource>
+{
+	/// <summary>
+	/// The node text is "Referenced Kernel" here, but GetDisplayName below shows "References".
+	/// </summary>
+	public ReferencedKernelNode(KernelProject project, KernelSource source) : base(project, "Referenced Kernel", Icons.ImageIndex.Reference, Icons.ImageIndex.Reference, source) {BaseFilePath = new ItemLocation("vkrnl://references");}
+
+	protected override string GetDisplayName(KernelSource source) => "References";
+
+	/// <summary>
+	/// Yields nothing when the source has no kernel or the kernel has no release, so the folder
+	/// shows up empty instead of throwing.
+	/// </summary>
+	protected override IEnumerable<BuildTarget> GetChildren(KernelSource source)
+	{
+		if (source.Kernel?.Release != null)
+			yield return source.Kernel.Release;
+	}
+}

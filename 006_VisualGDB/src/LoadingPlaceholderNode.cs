@@ -1,0 +1,15 @@
+internal class LoadingPlaceholderNode : SourceItemBase
+{
+	/// <summary>
+	/// Stands in for a target in the tree while it loads and never expands.
+	/// </summary>
+	public LoadingPlaceholderNode(EspIdfProject project, UtilityTarget target) : base(project, false)
+	{
+		// Reuses the target's ID so the real node can take its place in the tree.
+		UniqueID = new ItemLocation(target.UniqueID);
+		Name = target.Name + " (loading...)";
+		ImageIndex = CMakeIcons.ImageIndex.Package;
+	}
+
+	public override bool CanExpand(object context) => false;
+}

@@ -1,0 +1,11 @@
+using System.Net.Sockets;
+
+namespace ManagedLibSSH2
+{
+	public enum PublicKeyType
+	{
+		Auto,
+		RSA,
+		DSA
+	}
+}

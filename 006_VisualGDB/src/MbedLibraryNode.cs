@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Linq;
+
+class MbedLibraryNode : ProjectNode, IProjectNodeExtension
+{
+	public vy Library { get => (h as c81).f?.h as vy; }
+
+	public MbedLibraryNode(ProjectHost host, c81 library) : base(host, library, true, false)
+	{
+		((ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>)this).l_2 = IconCatalog.ImageIndex.Package;
+		this.y = new MbedLibraryCommandHandler(host, library);
+	}
+
+	protected override ProjectItemProvider[] CreateChildren()
+	{
+		return new ProjectItemProvider[0];
+	}
+
+	protected override object CreateBrowseObject()
+	{
+		return new MbedLibraryBrowseObject((ProjectHost)this.u, this);
+	}
+
+	public override u51 Kind
+	{
+		get
+		{
+			// A library with no path is reported as u51.a, and deleting it is refused.
+			if (Library?.a == null)
+				return u51.a;
+			return u51.c;
+		}
+	}
+
+	public override void Delete(bool deleteFiles)
+	{
+		var path = Library?.a;
+		if (path == null)
+			throw new Exception("Cannot delete a library");
+
+		((ProjectHost)this.u).o.RemoveLibrary(Path.GetFileNameWithoutExtension(path), deleteFiles);
+	}
+
+	private class MbedLibraryBrowseObject : ProjectNode.BrowseObject
+	{
+		private readonly ProjectHost _Host;
+		private readonly MbedLibraryNode _Node;
+
+		public MbedLibraryBrowseObject(ProjectHost host, MbedLibraryNode node) : base(host, node)
+		{
+			this._Host = host;
+			this._Node = node;
+		}
+
+		public string LibraryPath { get => this._Node?.Library?.a; }
+
+		public string Description
+		{
+			get
+			{
+				try
+				{
+					if (this.LibraryPath == null)
+						return "";
+
+					var o = File.ReadAllLines(this.LibraryPath)?.FirstOrDefault() ?? "";
+
+					// Only the first line is shown, cut to 1024 characters. Read errors are shown
+					// in parentheses instead of being thrown.
+					if (o.Length > 1024)
+						o = o.Substring(0, 1024);
+					return o;
+				}
+				catch (Exception ex)
+				{
+					return "(" + ex.Message + ")";
+				}
+			}
+		}
+	}
+
+	private class MbedLibraryCommandHandler : ProjectNode.ProjectNodeFactory
+	{
+		private readonly ProjectHost _Host;
+		private readonly c81 _Library;
+
+		public MbedLibraryCommandHandler(ProjectHost host, c81 library) : base(host, library, default(ProjectDisplayMode?))
+		{
+			_Host = host;
+			_Library = library;
+		}
+
+		public override bool? CanExecute(object command)
+		{
+			if (command is ProjectDisplayMode mode && mode == ProjectDisplayMode.a)
+				return true;
+			return base.CanExecute(command);
+		}
+
+		public override void Execute(EventSender sender, object command)
+		{
+			if (command is ProjectDisplayMode mode && mode == ProjectDisplayMode.a)
+			{
+				// The command fails with an error when the library data is not a vy.
+				_Host.o.UpdateLibraryVersion(_Library.f.h as vy ?? throw new Exception("Invalid mbed library"));
+				return;
+			}
+			base.Execute(sender, command);
+		}
+	}
+}

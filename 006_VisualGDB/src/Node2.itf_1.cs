@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+
+public abstract class Node2
+{
+	public class ElementNode : Node2
+	{
+		public abstract class ElementBase
+		{
+			public class NamedElement : ElementBase
+			{
+				public override NodeKind Category
+				{
+					get
+					{
+						// A NamedElement always reports the List category, whatever its title and
+						// description are.
+						return NodeKind.List;
+					}
+				}
+
+				public NamedElement(string title, string description)
+				{
+					this.a = title;
+					this.b = description;
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,44 @@
+using VelmeNex.WPF.FilesAndLists;
+
+/// <summary>
+/// Converts paths between absolute and relative to a base directory using one of two helper sets.
+/// </summary>
+internal class ProjectPathTransformer : IPathTransformer
+{
+    private readonly string _BaseDirectory;
+    private readonly bool _UsePathHelper;
+
+    public ProjectPathTransformer(string baseDirectory, bool usePathHelper)
+    {
+        _BaseDirectory = baseDirectory;
+        _UsePathHelper = usePathHelper;
+    }
+
+    public void MapPath(MapPathEventArgs args)
+    {
+        if (args.Direction == PathMappingDirection.AbsoluteToRelative)
+        {
+            if (_UsePathHelper)
+            {
+                args.Path = PathHelper.b(_BaseDirectory, args.Path, true);
+                return;
+            }
+            args.Path = PathUtils.n(_BaseDirectory, args.Path, false);
+            return;
+        }
+
+        if (_UsePathHelper)
+        {
+            args.Path = PathHelper.d(_BaseDirectory, args.Path);
+            return;
+        }
+        args.Path = PathUtils.a(new string[] { _BaseDirectory, args.Path });
+    }
+
+    /// <summary>
+    /// Rebasing is deliberately left as a no-op.
+    /// </summary>
+    public void RebasePath(RebasePathEventArgs args)
+    {
+    }
+}

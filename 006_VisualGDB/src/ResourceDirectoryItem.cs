@@ -1,0 +1,142 @@
+using System.Collections.Generic;
+using System.Linq;
+using Dravidor;
+using MeldeTia;
+using MeldeTia.Tools;
+using VisualGDB.Core.CMakeClient;
+using v01 = VisualGDBExtensibility.v01;
+
+partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
+{
+	public ResourceDirectoryItem(ze1 owner, eg vsf) : base(owner, vsf.Definition?.Name, du2.ImageIndex.Folder_Resource_Closed, du2.ImageIndex.Folder_Resource_Open, vsf)
+	{
+		AccessStrategy = new ProjectPath(vsf.UniqueID);
+	}
+
+	public override bool MatchesState(object state)
+	{
+		// Besides the type, the name must still match, so a renamed directory gets a new node.
+		if (!(state is eg retained))
+			return false;
+
+		if (Text != retained.Definition.Name)
+			return false;
+
+		// The base check still runs after the name check, so both must agree.
+		return base.MatchesState(state);
+	}
+
+	public ResourceDirectoryReference ResourceDirectory => _RepresentedItem.Definition;
+	public u51 CommandGroup => u51.b;
+	public string Label => null;
+	public bool IsReadOnly => false;
+
+	protected override string GetProjectLabel(eg list) => list.Definition.Name;
+
+	protected override GroupNodeBase<eg, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+
+	TreeItemRecord[] PopulateItems(eg ri)
+	{
+		return ri.VirtualFiles.Select(f => new TreeItemRecord(f, this) {Image = du2.ImageIndex.Resource_Regular}).ToArray();
+	}
+
+	/// <summary>
+	/// A null array is passed on as null rather than an empty list, letting the base tell "nothing
+	/// to show" from "no files".
+	/// </summary>
+	protected override IEnumerable<ProjectItemProvider> GetChildItems(eg ri)
+	{
+		var array = PopulateItems(ri);
+		if (array == null)
+			return null;
+
+		return Map(array, null, _owner.SyncManager, null);
+	}
+
+	public TreeItemRecord[] GetFileEntryArray()
+	{
+		return PopulateItems(_RepresentedItem);
+	}
+
+	public partial class BrowseObject : GroupNodeBase<eg, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject
+	{
+		public string Name
+		{
+			get => _Item.ResourceDirectory.Name;
+			// Each setter saves the settings and asks for a full refresh at once, so setting four
+			// fields costs four saves.
+			set
+			{
+				_Item.ResourceDirectory.Name = value;
+				_Item.SaveConfigAndRefresh();
+			}
+		}
+
+		public string RelativePath
+		{
+			get => _Item.ResourceDirectory.RelativePath;
+			set
+			{
+				_Item.ResourceDirectory.RelativePath = value;
+				_Item.SaveConfigAndRefresh();
+			}
+		}
+
+		public string FileMasks
+		{
+			get => _Item.ResourceDirectory.FileMasks;
+			set
+			{
+				_Item.ResourceDirectory.FileMasks = value;
+				_Item.SaveConfigAndRefresh();
+			}
+		}
+
+		public bool IncludeSubdirectories
+		{
+			get => _Item.ResourceDirectory.IncludeSubdirectories;
+			set
+			{
+				_Item.ResourceDirectory.IncludeSubdirectories = value;
+				_Item.SaveConfigAndRefresh();
+			}
+		}
+
+		public BrowseObject(ResourceDirectoryItem item) : base(item)
+		{
+			_Item = item;
+		}
+	}
+
+	/// <summary>
+	/// The flag is ignored; removal always edits the per-target settings.
+	/// </summary>
+	public void RemoveResourceDirectory(bool removeOnlyInManager)
+	{
+		var perTgt = _owner.TargetSpecificSettings.GetOrDefault(qj1.GetSettingsKey(_RepresentedItem.FullConfigurationPath));
+		// With no settings for the target, or no directory list, nothing is changed or saved.
+		if (perTgt?.ResourceDirectories != null)
+		{
+			perTgt.ResourceDirectories.Remove(ResourceDirectory);
+			SaveConfigAndRefresh();
+		}
+	}
+
+	/// <summary>
+	/// Save must come first so the refresh reads the updated configuration.
+	/// </summary>
+	void SaveConfigAndRefresh()
+	{
+		_owner.SaveSubsystemConfiguration();
+		_owner.RequestProjectRefresh(true);
+	}
+
+	public void RenameUnsupported(string absolutePath)
+	{
+		throw new System.NotSupportedException();
+	}
+
+	public void NotifyRenamed(string changesDescription)
+	{
+	}
+}

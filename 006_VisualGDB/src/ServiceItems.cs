@@ -1,0 +1,201 @@
+using System.Collections.Generic;
+using System.Linq;
+using VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
+using static CMakeFileApi;
+
+internal class TargetFolderNode : hq<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+{
+    public TargetFolderNode(CMakeProject support, BackendObject<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target> owner, a51<CMakeProject> project) : base(support, owner, project, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
+    {
+    }
+
+    public override DropEffect GetState(IEnumerable<IProjectNode> selection)
+    {
+        var target = b.Target;
+        // Dropping is refused when any selected item belongs to a different target or is not a
+        // target item; it is allowed only when all of them come from this target.
+        if (selection.FirstOrDefault(i => ((i as TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor)?.c as PipelineTargetItem)?.Target != target) != null)
+            return DropEffect.a;
+
+        return DropEffect.d;
+    }
+}
+
+internal class ProjectGroupNode : wu<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+{
+    public ProjectGroupNode(CMakeProject support, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemGroup group, HandlerFactory factory) : base(support, group, factory, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
+    {
+    }
+
+    protected override void UpdateChild(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemGroup group)
+    {
+        // When the group has a d value, the same handler serves both roles; otherwise both are
+        // cleared so no stale handler remains from an earlier update.
+        if (group.d != null)
+        {
+            var handler = new ItemCommandBase<CMakeProject, Message.Reply.CodeModel.Target>(s, group.d, null) { f = c_4 };
+            r_2 = handler;
+            q_2 = handler;
+            return;
+        }
+
+        r_2 = null;
+        q_2 = null;
+    }
+}
+
+internal class TargetGroupNode : yk<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+{
+    public TargetGroupNode(CMakeProject support, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemEvent itemEvent, HandlerFactory factory) : base(support, itemEvent, factory, CMakeIcons.ImageIndex.Folder_Normal_Closed, CMakeIcons.ImageIndex.Folder_Normal_Open)
+    {
+    }
+
+    protected override void UpdateContent(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemEvent itemEvent)
+    {
+        z = s.b2(itemEvent.l);
+        // An explicit j takes priority over the target-based node created below.
+        if (itemEvent.j != null)
+        {
+            var handler = new ItemCommandBase<CMakeProject, Message.Reply.CodeModel.Target>(s, itemEvent.j, itemEvent.d);
+            r_2 = handler;
+            q_2 = handler;
+            return;
+        }
+
+        // A node handler is made only when at least one item is a Target; in every other case both
+        // handlers are cleared.
+        if (itemEvent.g.FirstOrDefault(i => i is Message.Reply.CodeModel.Target) != null)
+        {
+            var node = new ProjectItemNode2(s, z);
+            r_2 = node;
+            q_2 = node;
+            return;
+        }
+
+        r_2 = null;
+        q_2 = null;
+    }
+}
+
+internal class ConfigurationSelector : BuildModeNodeBase
+{
+    public ConfigurationSelector(CMakeProject project) : base(project, new CommandHandler(project))
+    {
+    }
+
+    public void SetMode(BuildMode mode)
+    {
+        // At most one action is kept at a time. A mode other than a or b leaves the list empty.
+        v.Clear();
+        switch (mode)
+        {
+            case BuildMode.a:
+                v.Add(new PrimaryModeAction(bmd));
+                return;
+            case BuildMode.b:
+                v.Add(new SecondaryModeAction(bmd));
+                return;
+        }
+    }
+
+    private class PrimaryModeAction : BuildModeItemBase
+    {
+        public PrimaryModeAction(CommandHandlerBase handler) : base(handler)
+        {
+        }
+
+        public override IconReference Icon => IconReference.d(1);
+
+        public override bool Activate()
+        {
+            // The object returned by a2_2 is disposed right away; the call happens only for its
+            // side effect.
+            using (Services.ConnectionFactory.q.a2_2(SessionAction.c, true))
+            {
+            }
+            return true;
+        }
+    }
+
+    private class SecondaryModeAction : BuildModeActionBase
+    {
+        public SecondaryModeAction(CommandHandlerBase handler) : base(handler)
+        {
+        }
+
+        public override IconReference Icon => IconReference.d(2);
+
+        public override bool Activate()
+        {
+            using (Services.ConnectionFactory.q.a2_2(SessionAction.c, true))
+            {
+            }
+            return true;
+        }
+    }
+
+    private class CommandHandler : CommandHandlerBase
+    {
+        readonly CMakeProject project;
+
+        public CommandHandler(CMakeProject project)
+        {
+            this.project = project;
+        }
+
+        public object Command => CommandId.g;
+
+        public void Execute(CommandContext context, object parameter)
+        {
+            if (parameter is CommandId id)
+            {
+                switch (id)
+                {
+                    case CommandId.q:
+                        project.Dispose2();
+                        return;
+                    case CommandId.h:
+                        project.Reload(false, false, 0);
+                        return;
+                    case CommandId.j:
+                        project.Reload(true, false, 0);
+                        return;
+                    case CommandId.o:
+                        project.StartDebugging();
+                        return;
+                    case CommandId.a:
+                        // Unlike in the mode actions, a null q or a null result is tolerated here.
+                        Services.ConnectionFactory.q?.a2_2(SessionAction.c, true)?.Dispose();
+                        return;
+                }
+            }
+        }
+
+        public bool? CanExecute(object parameter)
+        {
+            if (parameter is CommandId id)
+            {
+                switch (id)
+                {
+                    case CommandId.q:
+                        // q is available only in mode a, while h and o are available in every
+                        // other mode. j requires mode b exactly, so a third mode would allow h and
+                        // o but not j.
+                        return project.m1_2.c == BuildMode.a;
+                    case CommandId.a:
+                        return true;
+                    case CommandId.h:
+                    case CommandId.o:
+                        return project.m1_2.c != BuildMode.a;
+                    case CommandId.j:
+                        return project.m1_2.c == BuildMode.b;
+                    default:
+                        // Returning null means this handler does not decide the command, as
+                        // opposed to returning false.
+                        return null;
+                }
+            }
+            return null;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using CodeModel = CMakeFileApi.Message.Reply.CodeModel;
+
+internal class TargetNodeFactory : HandlerFactory
+{
+	public override ContextAction CreateHandler(CMakeProject project, BuildTarget target)
+	{
+		// The cast throws if the project is not an EspIdfProject.
+		EspIdfProject espProject = (EspIdfProject)project;
+		if (target != null)
+		{
+			CodeModel.Target cmakeTarget = target as CodeModel.Target;
+			if (cmakeTarget != null)
+			{
+				// CMake targets of any other type fall through to the base factory.
+				if (cmakeTarget.type == "STATIC_LIBRARY")
+					return new StaticLibraryTargetNode(espProject, cmakeTarget, false);
+			}
+			else if (target is ExecutableTarget)
+				return new ComponentGroupNode(espProject, (ExecutableTarget)target);
+			else if (target is UtilityTarget)
+				return new LoadingPlaceholderNode(espProject, (UtilityTarget)target);
+		}
+		return base.CreateHandler(project, target);
+	}
+}

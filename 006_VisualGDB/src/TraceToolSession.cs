@@ -1,0 +1,18 @@
+using System;
+using VisualGDB.Backend.Subsystems;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
+
+public interface ITraceEventViewer : ITraceViewingSession, ITracingSession, IDisposable
+{
+	ITraceEvent CurrentEvent { get; }
+}
+
+/// <summary>
+/// A tracing session that can be started again with restart set and that reports to a GUI host.
+/// </summary>
+public interface ITracingSession : IDisposable
+{
+	void Start(bool restart = false);
+	ITracingGUIHost Host { get; set; }
+}

@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+using VisualGDBExtensibility;
+using AlviVia;
+using VisualGDB.Options;
+using System.Windows.Threading;
+using GalleRio.Backend;
+using VisualGDB.Backend.ProjectManager;
+using VisualGDB.Backend.Subsystems;
+using MeldeTia.ToonStrudel;
+using VisualGDB.RemoteFS;
+using Dravidor;
+
+namespace VisualGDB.Add_In.Tool_Windows.WPF
+{
+	/// <summary>
+	/// The three panes the diagnostics view can switch between.
+	/// </summary>
+	public enum ClangDiagnosticsViewMode
+	{
+		EngineLog,
+		ProjectStatus,
+		RemoteFSStatus,
+	}
+}

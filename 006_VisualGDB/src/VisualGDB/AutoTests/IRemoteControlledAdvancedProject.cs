@@ -1,0 +1,10 @@
+namespace VisualGDB.AutoTests
+{
+	/// <summary>
+	/// Remote view of a project, reached through its root node.
+	/// </summary>
+	public interface IRemoteControlledAdvancedProject
+	{
+		IRemoteControlledProjectNode RootNode { get; }
+	}
+}

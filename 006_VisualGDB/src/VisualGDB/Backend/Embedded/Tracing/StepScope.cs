@@ -1,0 +1,11 @@
+namespace VisualGDB.Backend.Embedded.Tracing
+{
+	/// <summary>
+	/// The step unit.
+	/// </summary>
+	public enum StepScope
+	{
+		Instruction,
+		Line,
+	}
+}

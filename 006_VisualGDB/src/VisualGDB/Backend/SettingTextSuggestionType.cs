@@ -1,0 +1,13 @@
+namespace VisualGDB.Backend
+{
+	/// <summary>
+	/// Which kind of completion a settings text box offers.
+	/// </summary>
+	public enum SettingTextSuggestionType
+	{
+		Variable,
+		EnvVariable,
+		File,
+		Folder,
+	}
+}

@@ -1,0 +1,12 @@
+namespace VisualGDB.Backend.Subsystems.Debugging
+{
+	/// <summary>
+	/// Semihosting mode.
+	/// </summary>
+	public enum SemihostingMode
+	{
+		Enabled,
+		Disabled,
+		Auto,
+	}
+}

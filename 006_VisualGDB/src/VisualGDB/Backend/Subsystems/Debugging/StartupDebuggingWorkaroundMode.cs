@@ -1,0 +1,13 @@
+namespace VisualGDB.Backend.Subsystems.Debugging
+{
+	/// <summary>
+	/// Workarounds for debugging from startup.
+	/// </summary>
+	public enum StartupDebuggingWorkaroundMode
+	{
+		FixedBreakpoint,
+		SoftBreakpoint,
+		HardBreakopint,
+		TimedBreakIn,
+	}
+}

@@ -1,0 +1,11 @@
+namespace VisualGDB.Backend.Subsystems.Debugging
+{
+	/// <summary>
+	/// Whether state machines run or stop.
+	/// </summary>
+	public enum StateMachineHandling
+	{
+		Run,
+		Stop,
+	}
+}

@@ -1,0 +1,70 @@
+using BSPEngine;
+using System.Collections.Generic;
+using System.Xml.Serialization;
+
+namespace VisualGDB.Backend.Subsystems.Settings
+{
+    /// <summary>
+    /// Holds per-host data that is stored on disk; AutoHostKey and FilePath are not serialized and
+    /// are filled in again each time the sheet is loaded.
+    /// </summary>
+    public class VisualGDBPropertySheet
+    {
+        [XmlIgnore]
+        public HostFormatter.HostIdentity AutoHostKey;
+        [XmlIgnore]
+        public string FilePath;
+        public string UniqueID;
+        public List<Project.SynchronizedDirectory> SynchronizedDirectories;
+    }
+
+    public class BuildCustomizationSettings
+    {
+        public VisualGDBProjectHelpers.CustomActionList PreSyncActions = new VisualGDBProjectHelpers.CustomActionList();
+        public VisualGDBProjectHelpers.CustomActionList PreBuildActions = new VisualGDBProjectHelpers.CustomActionList();
+        public VisualGDBProjectHelpers.CustomActionList PostBuildActions = new VisualGDBProjectHelpers.CustomActionList();
+        public VisualGDBProjectHelpers.CustomActionList PreCleanActions = new VisualGDBProjectHelpers.CustomActionList();
+        public VisualGDBProjectHelpers.CustomActionList PostCleanActions = new VisualGDBProjectHelpers.CustomActionList();
+    }
+
+    public class DebugCustomizationSettings
+    {
+        public VisualGDBProjectHelpers.CustomActionList PreDebugActions = new VisualGDBProjectHelpers.CustomActionList();
+        public VisualGDBProjectHelpers.CustomActionList PostDebugActions = new VisualGDBProjectHelpers.CustomActionList();
+        public VisualGDBProjectHelpers.CustomActionList DebugStopActions = new VisualGDBProjectHelpers.CustomActionList();
+        public VisualGDBProjectHelpers.InferiorBreakMode BreakMode;
+        public ZalmeZa.Commands.CommandLineAction CustomBreakCommand;
+        public ZalmeZa.Commands.CommandLineAction RemoteConsoleCommand;
+
+        /// <summary>
+        /// Layers the given settings over this object. Action lists are merged, and a non-null
+        /// command or a non-Default break mode in the argument wins. When the argument is null, the
+        /// result is null rather than this object.
+        /// </summary>
+        public DebugCustomizationSettings OverrideWith(DebugCustomizationSettings settings)
+        {
+            if (settings == null)
+                return settings;
+            // Builds a new object, so neither input is modified by the override.
+            return new DebugCustomizationSettings()
+            {
+                PreDebugActions = VisualGDBProjectHelpers.CustomActionList.Merge(this.PreDebugActions, settings.PreDebugActions),
+                PostDebugActions = VisualGDBProjectHelpers.CustomActionList.Merge(this.PostDebugActions, settings.PostDebugActions),
+                DebugStopActions = VisualGDBProjectHelpers.CustomActionList.Merge(this.DebugStopActions, settings.DebugStopActions),
+                BreakMode = settings.BreakMode == VisualGDBProjectHelpers.InferiorBreakMode.Default ? this.BreakMode : settings.BreakMode,
+                CustomBreakCommand = settings.CustomBreakCommand ?? this.CustomBreakCommand,
+                RemoteConsoleCommand = settings.RemoteConsoleCommand ?? this.RemoteConsoleCommand
+            };
+        }
+    }
+
+    /// <summary>
+    /// ShowMessageAfterExecuting starts as true, so a sheet that leaves it out of its XML keeps the
+    /// message on.
+    /// </summary>
+    public class CustomShortcutSettings
+    {
+        public List<VisualGDBProjectHelpers.NamedCustomActionList> Shortcuts = new List<VisualGDBProjectHelpers.NamedCustomActionList>();
+        public bool ShowMessageAfterExecuting = true;
+    }
+}

@@ -1,0 +1,12 @@
+using ZalmeZa;
+
+namespace VisualGDB.Builder
+{
+	/// <summary>
+	/// Sink for formatted lines; the structured message defaults to empty.
+	/// </summary>
+	public interface IFormattedBuildLogLineSink
+	{
+		void OutputBuildMessage(string originalLine, string vsFriendlyLine, ParsedBuildMessage equivalentStructuredMessage = default(ParsedBuildMessage));
+	}
+}

@@ -1,0 +1,10 @@
+namespace VisualGDB.Builder
+{
+	/// <summary>
+	/// Sink for simple build messages.
+	/// </summary>
+	public interface ISimpleFormattedBuildLogLineSink
+	{
+		void OutputBuildMessage(SimpleBuildMessage msg);
+	}
+}

@@ -1,0 +1,13 @@
+namespace VisualGDB.Builder
+{
+	/// <summary>
+	/// Simple message kinds.
+	/// </summary>
+	public enum SimpleBuildMessageType
+	{
+		Raw,
+		Error,
+		Warning,
+	}
+
+}

@@ -1,0 +1,12 @@
+namespace VisualGDB.Common_GUI.WPF
+{
+	/// <summary>
+	/// KConfig dialects.
+	/// </summary>
+	public enum KConfigSemantics
+	{
+		Default,
+		ESPIDF,
+		NRFConnect,
+	}
+}

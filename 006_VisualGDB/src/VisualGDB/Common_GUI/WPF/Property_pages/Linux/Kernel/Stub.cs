@@ -1,0 +1,33 @@
+using System.Xml.XPath;
+using System.Drawing;
+using Dravidor;
+using Dravidor.ExtensionMethods;
+using Microsoft.Win32;
+using VisualGDBExtensibility;
+using VisualGDB;
+using VisualGDB.ToolchainSupport;
+using VisualGDB.ToolchainSupport.LLVM;
+using VisualGDB.Formats;
+using Dravidor.VsBasedUI;
+
+namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
+{
+	/// <summary>
+	/// Factory for the kernel build settings page.
+	/// </summary>
+	internal class Stub : SettingsAccessors.PropertyPageFactory, IPropertyPageFactory
+	{
+		public int SortOrder => 0x200000;
+		public Image Icon => Properties.Resources.basic_build_32;
+		public string Title => "Kernel build settings";
+
+		public IPropertyPage CreatePropertyPage(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+		{
+			var probe = new CustomLinuxKernelBuildSettingsPage();
+			// The controller gets both contexts before it is returned, so callers receive a page
+			// bound to the current project.
+			probe.Controller.TryUpdateProjectContext(newProjectContext, ctx2);
+			return probe.Controller;
+		}
+	}
+}

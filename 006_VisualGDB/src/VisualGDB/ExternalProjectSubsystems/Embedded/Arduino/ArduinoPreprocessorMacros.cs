@@ -1,0 +1,19 @@
+using System.Xml.Serialization;
+using ZalmeZa;
+using VisualGDB.ExternalProjectSubsystems.Embedded;
+using EmbeddedCommon;
+using VisualGDB.Backend.NewToolchainEngine;
+using VisualGDB.Common_GUI.WPF;
+using System.Security.Cryptography;
+using VisualGDBXmlEditor.DataModel;
+
+namespace VisualGDB.ExternalProjectSubsystems.Embedded.Arduino
+{
+	/// <summary>
+	/// Macros shared by all builds plus ones for Debug or Release only.
+	/// </summary>
+	public struct ArduinoPreprocessorMacros
+	{
+		public string[] Common, DebugOnly, ReleaseOnly;
+	}
+}

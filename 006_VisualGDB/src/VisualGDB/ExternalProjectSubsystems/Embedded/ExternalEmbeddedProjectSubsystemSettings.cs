@@ -1,0 +1,9 @@
+namespace VisualGDB.ExternalProjectSubsystems.Embedded {
+	using VisualGDB.Backend.Subsystems;
+	using VisualGDB.VisualGDBSettings;
+
+	public class ExternalEmbeddedProjectSubsystemSettings : ProjectSubsystemSettingsBase, ILinuxSettingsSource {
+		public Backend.Subsystems.Build.CMake.SccInformation SourceControl;
+		public string MCUDefinitionFile;
+	}
+}

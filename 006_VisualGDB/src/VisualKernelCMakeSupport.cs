@@ -1,0 +1,508 @@
+using MeldeTia.Tools;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using static CMakeFileApi;
+
+internal abstract class SourceItemBase : TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+{
+    protected SourceItemBase(CMakeProject support, bool manual = true) : base(support, support.ProjectFeatures, manual) { }
+}
+
+internal class FolderItem : SourceItemBase
+{
+    public class FolderEntry : BuildTarget
+    {
+        public Predicate<ChildDescriptor> Filter;
+        public string Name;
+        public string Path;
+        public CMakeIcons.ImageIndex? Icon;
+
+        public string UniqueID => Path;
+    }
+
+    public class ChildDescriptor
+    {
+        public bool IsFolder;
+        public string Name;
+    }
+
+    public class BrowseObject
+    {
+        public readonly FolderItem _Item;
+
+        public BrowseObject(FolderItem item) { _Item = item; }
+
+        [g3(DescriptionKey = "AbsolutePath", DisplayNameKey = "AbsolutePath", Order = -100, ReadOnly = true, PropertyNameKey = "Path", ValueKey = "Path")]
+        public string Path
+        {
+            get => _Item.entry.Path;
+        }
+    }
+
+    readonly FolderEntry entry;
+
+    public FolderItem(CMakeProject support, FolderEntry entry) : base(support, true)
+    {
+        this.entry = entry;
+        if (entry.Icon.HasValue)
+            p_2 = entry.Icon.Value;
+        else
+        {
+            p_2 = CMakeIcons.ImageIndex.Folder_Normal_Closed;
+            // The open-state icon is set only for the default folder icon; a custom icon from the
+            // entry has no separate open variant.
+            bmf = CMakeIcons.ImageIndex.Folder_Normal_Open;
+        }
+        z = support.b2(entry.Path);
+        h1 = entry.Name;
+        // Running Matches on its own entry fills the children once at construction; it returns
+        // true here because the paths are equal.
+        Matches(this.entry);
+    }
+
+    public override bool Matches(object subItem)
+    {
+        // Any other object, or a folder entry with a different path, is rejected before the
+        // directory is scanned, so a rebuild only happens for this folder's own path.
+        if ((subItem as FolderEntry)?.Path != entry.Path)
+            return false;
+
+        var item = new List<BuildTarget>();
+
+        try
+        {
+            // Subfolders are listed before files, so they come first in the child list handed to
+            // q. Listing errors such as a missing or inaccessible directory are swallowed, so the
+            // folder just shows fewer children.
+            foreach (var path in System.IO.Directory.GetDirectories(entry.Path))
+            {
+                // The same filter is passed down to each subfolder entry, so it applies at every
+                // depth; a null filter admits everything.
+                if (entry.Filter == null || entry.Filter(new ChildDescriptor { IsFolder = true, Name = System.IO.Path.GetFileName(path) }))
+                    item.Add(new FolderEntry { Filter = entry.Filter, Path = path });
+            }
+        }
+        catch { }
+        // Files are listed in a separate try, so a failure here still keeps the subfolders already
+        // collected.
+        try
+        {
+            var matcher = new PathMatcher(entry.Path, Paths.c);
+            foreach (var path in System.IO.Directory.GetFiles(matcher.f))
+            {
+                if (entry.Filter == null || entry.Filter(new ChildDescriptor { IsFolder = false, Name = System.IO.Path.GetFileName(path) }))
+                {
+                    item.Add(new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(matcher.b(path), null)
+                    { b = CMakeIcons.ImageIndex.File_Text_Normal });
+                }
+            }
+        }
+        catch { }
+
+        // q runs even when both listings failed, so the node is refreshed with an empty list
+        // rather than keeping stale children.
+        q(item);
+        return true;
+    }
+
+    public override BrowseNode CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Folder Properties");
+}
+
+internal class ArtifactItem : SourceItemBase
+{
+    public class BrowseObject
+    {
+        public readonly ArtifactItem _Item;
+
+        public BrowseObject(ArtifactItem sourceFileItem)
+        {
+            _Item = sourceFileItem;
+        }
+
+        public string FullPath => _Item.output?.FullPath;
+    }
+
+    readonly Message.Reply.CodeModel.Artifact output;
+
+    public ArtifactItem(CMakeProject support, Message.Reply.CodeModel.Artifact output) : base(support, false)
+    {
+        f_6 = ItemCategory.f;
+        p_2 = CMakeIcons.ImageIndex.File_Gear;
+        z = support.b2(output.FullPath);
+        this.output = output;
+        Matches(output);
+    }
+
+    public override bool Matches(object subItem)
+    {
+        // Two artifacts are treated as the same node only when their full paths are equal; no
+        // other field is compared.
+        if (!(subItem is Message.Reply.CodeModel.Artifact a))
+            return false;
+
+        if (a.FullPath != output.FullPath)
+            return false;
+
+        return true;
+    }
+
+    public override BrowseNode CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Additional Output");
+}
+
+internal abstract class CodeModelGroup<_UnderlyingType> : ItemNodeBase<_UnderlyingType, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+    where _UnderlyingType : class
+{
+    protected CodeModelGroup(CMakeProject support, string name, CMakeIcons.ImageIndex imageIndex, CMakeIcons.ImageIndex selectedImageIndex, _UnderlyingType parent)
+        : base(support, name, imageIndex, selectedImageIndex, support.ProjectFeatures, parent, false)
+    {
+
+    }
+}
+
+internal class ArtifactListGroup : CodeModelGroup<Message.Reply.CodeModel.ArtifactList>
+{
+    public ArtifactListGroup(CMakeProject support, Message.Reply.CodeModel.ArtifactList parent)
+        : base(support, "Additional Outputs", CMakeIcons.ImageIndex.Folder_Output_Closed, CMakeIcons.ImageIndex.Folder_Output_Open, parent)
+    {
+        z = new ItemLocation($"cmake://{parent.RelatedTarget?.FullPath}/outputs");
+    }
+
+    protected override string GetName(Message.Reply.CodeModel.ArtifactList target) => target.RelatedTarget?.name;
+
+    protected override IEnumerable<BuildTarget> LoadChildren(Message.Reply.CodeModel.ArtifactList item)
+    {
+        // The primary artifact is excluded because this group lists only the additional outputs.
+        // An Artifacts list that is null would throw here.
+        return item.Artifacts.Where(a => !a.IsPrimary).Cast<BuildTarget>();
+    }
+}
+
+internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.ReferenceList>, CommandHandlerBase
+{
+    public ReferenceListGroup(CMakeProject support, Message.Reply.CodeModel.ReferenceList parent)
+        : base(support, "References", CMakeIcons.ImageIndex.Reference, CMakeIcons.ImageIndex.Reference, parent)
+    {
+        z = new ItemLocation($"cmake://{parent.RelatedTarget?.FullPath}/references");
+        r_2 = this;
+    }
+
+    public object Command => CommandId.t;
+
+    public void Execute(CommandContext b, object a)
+    {
+        switch (a)
+        {
+            case CommandId paction when paction == CommandId.e:
+                s.d5.p1(bme.RelatedTarget);
+                break;
+        }
+    }
+
+    public bool? CanExecute(object a)
+    {
+        switch (a)
+        {
+            case CommandId paction when paction == CommandId.e:
+                return true;
+        }
+        return null;
+    }
+
+
+    protected override string GetName(Message.Reply.CodeModel.ReferenceList a)
+    {
+        return a.RelatedTarget?.name;
+    }
+
+    protected override IEnumerable<BuildTarget> LoadChildren(Message.Reply.CodeModel.ReferenceList a)
+    {
+        // With no override data from g2, the raw reference list is shown as is, and a null list or
+        // parent yields null.
+        var g = s.d5.g2(a.RelatedTarget);
+        if (g == null)
+            return a?.References?.ToArray();
+
+        // References whose path appears in g.g are hidden, and the entries in g.f are appended, so
+        // replaced references show up once under their new form.
+        return a.References.EnsureNotNull().Where(r => !g.g.Contains(r.FullPath)).Concat(g.f.Values)?.ToArray();
+    }
+}
+
+internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource>, CommandHandlerBase, yy, VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.INewProjectWindowItemCallbacks, INodeMetadata
+{
+    public object Command => null;
+
+    public NatvisGroup(CMakeProject support, CMakeProject.ExtraSettingsFileSource parent) : base(support, "Natvis Files", CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open, parent)
+    {
+        q_2 = this;
+        r_2 = this;
+        z = new ItemLocation($"cmake://natvis_files");
+    }
+
+    protected override string GetName(CMakeProject.ExtraSettingsFileSource target) => ((ProjectBase)s).h_2?.c_4;
+
+    protected override IEnumerable<BuildTarget> LoadChildren(CMakeProject.ExtraSettingsFileSource item) => item.b(this).ToArray();
+
+    public bool? CanExecute(object a)
+    {
+        switch (a)
+        {
+            case k62.il:
+            case k62.v4:
+                return true;
+            default:
+                return null;
+        }
+    }
+
+    public void Execute(CommandContext b, object a)
+    {
+        switch (a)
+        {
+            case k62.il: //Add new item
+                AddCreatedItem(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(new[] { new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item
+            {
+                Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.GenericFile,
+            }}, System.IO.Path.GetDirectoryName(s.p1_2), this));
+                break;
+            case k62.v4: //Add existing items
+                var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Natvis files (*.natvis)|*.natvis", InitialDirectory = System.IO.Path.GetDirectoryName(s.p1_2), Title = "Add Natvis files", Multiselect = true };
+                if (dlg.ShowDialog() == true)
+                    AddExistingItem(dlg.FileNames);
+                break;
+        }
+    }
+
+    void AddExistingItem(string[] paths)
+    {
+        var directory = System.IO.Path.GetDirectoryName(s.p1_2);
+        // Paths are normalized against the project file's directory before the duplicate check, so
+        // the same file added twice is stored once. Duplicates within one selection are not
+        // filtered against each other.
+        bme.a.AddRange(paths.Select(p => FileNameSanitizer.j(directory, p, false)).Where(p => !bme.a.Contains(p)));
+        // The list is saved before Matches re-reads it, so the tree reflects the persisted state.
+        s.SetExtraFiles(bme);
+        Matches(bme);
+    }
+
+    void AddCreatedItem(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.RunResult res)
+    {
+        var fullPath = System.IO.Path.Combine(res.Location, res.FinalName);
+        // This overwrites any existing file at the chosen location with an empty visualizer
+        // document, then registers it like an existing file.
+        System.IO.File.WriteAllText(fullPath, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<AutoVisualizer xmlns=\"http://schemas.microsoft.com/vstudio/debugger/natvis/2010\">\n</AutoVisualizer>");
+        AddExistingItem(new[] { fullPath });
+    }
+
+    public void RemoveItem(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor item)
+    {
+        // The comparison is culture-invariant and case-sensitive, so a path that differs only in
+        // letter case is not removed. Settings are saved and the tree is refreshed only when
+        // something was actually removed.
+        if (bme.a.RemoveAll(a => StringComparer.InvariantCulture.Compare(a, item.i) == 0) > 0)
+        {
+            s.SetExtraFiles(bme);
+            Matches(bme);
+        }
+    }
+    public ChildNodeList RenameItem(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor item, string fileName)
+    {
+        for (int i = 0; i < bme.a.Count; i++)
+        {
+            if (StringComparer.InvariantCulture.Compare(bme.a[i], item.i) == 0)
+            {
+                string oldPath = bme.a[i];
+                string newPath = oldPath;
+                // Only the last path segment is replaced, keeping the directory; for
+                // "dir/a.natvis" renamed to "b.natvis" the result is "dir/b.natvis". A path with
+                // no separator becomes just the new name.
+                if (newPath.LastIndexOfAny(new[] { '\\', '/' }) is int j && j != -1)
+                    newPath = newPath.Substring(0, j + 1) + fileName;
+                else
+                    newPath = fileName;
+                bme.a[i] = newPath;
+                // This changes only the stored path. The file on disk is not moved here.
+                item.a(newPath);
+                s.SetExtraFiles(bme);
+                return new ChildNodeList { b = ItemLocation.j((bme.d).d(oldPath)), a = ItemLocation.j((bme.d).d(newPath)) };
+            }
+        }
+        // A path that is not in the list returns the default value, meaning nothing was renamed.
+        return default;
+    }
+
+    public bool FileExists(string newPath) => System.IO.File.Exists((bme.d).d(newPath));
+    public string GetUniqueItemName(string prefix, string extension)
+    {
+        return s.z1(prefix, extension, true);
+    }
+
+    public string BrowseForFolder(string initialPath)
+    {
+        return s.i1(new ItemLocation(initialPath, initialPath, false)).a;
+    }
+
+    public bool AcceptsItem(object parameter)
+    {
+        return true;
+    }
+}
+
+internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
+{
+    public CMakeFilesGroup(CMakeProject support, Message.Reply.BuildFiles parent)
+        : base(support, "CMake Files", CMakeIcons.ImageIndex.Folder_CMake_Closed, CMakeIcons.ImageIndex.Folder_CMake_Open, parent)
+    {
+        z = new ItemLocation($"cmake://cmake_files");
+    }
+
+    protected override string GetName(Message.Reply.BuildFiles item) => ((ProjectBase)s).h_2?.c_4;
+
+    TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] CreateItems(Message.Reply.BuildFiles item)
+    {
+        // A missing reply or source directory yields null, which LoadChildren passes on as "no
+        // children".
+        if (item == null || item.sourceDirectory == null)
+            return null;
+        var path = new PathMatcher(item.sourceDirectory, s.Platform);
+
+        // CMake's own modules and temporary files are skipped, leaving only the project's scripts.
+        // Paths are resolved against the source directory.
+        return item.buildFiles.EnsureNotNull().Where(b => !b.isCMake && !b.isTemporary).SelectMany(b => b.sources.Select(s => new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(path.b(s), this){b = CMakeIcons.ImageIndex.CPP_File})).ToArray();
+    }
+
+    protected override IEnumerable<BuildTarget> LoadChildren(Message.Reply.BuildFiles item)
+    {
+        var children = CreateItems(item);
+        if (children == null)
+            return null;
+
+        return TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.x(children, null, s.DisplayOptions, null);
+    }
+
+    public TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] GetBuildFileItems() => CreateItems(bme);
+}
+
+internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderActions
+{
+    public ResourceDirectoryItem(CMakeProject support, FallbackHandler parent) : base(support, parent.a?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
+    {
+        z = new ItemLocation(parent.UniqueID);
+    }
+
+    public override bool Matches(object a)
+    {
+        if (!(a is FallbackHandler ci))
+            return false;
+
+        // Groups are told apart by name first, so renaming a directory makes the old node stop
+        // matching.
+        if (h1 != ci.a.Name)
+            return false;
+        return base.Matches(a);
+    }
+
+    public VisualGDB.Core.CMakeClient.ResourceDirectoryReference ResourceDirectory => bme.a;
+    public ItemStyle Category => ItemStyle.c;
+    public string Tooltip => null;
+    public bool IsReadOnly => false;
+
+    protected override string GetName(FallbackHandler a) => a.a.Name;
+
+    protected override ItemNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+
+    public class BrowseObject : ItemNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
+    {
+        public readonly ResourceDirectoryItem _Item;
+
+        public BrowseObject(ResourceDirectoryItem item) : base(item) { _Item = item; }
+
+        [f8(ValueKey = "Name", PropertyNameKey = "Name", Order = 15, DescriptionKey = "ResourceDirectoryName", DisplayNameKey = "ResourceDirectoryName")]
+        public string Name
+        {
+            get => _Item.ResourceDirectory.Name;
+            set
+            {
+                // Each setter applies its change at once, which regenerates and reloads the
+                // project, so editing several properties triggers several reloads.
+                _Item.ResourceDirectory.Name = value;
+                _Item.ApplyChanges();
+            }
+        }
+
+        [f8(ValueKey = "RelativePath", PropertyNameKey = "RelativePath", Order = 20, DescriptionKey = "RelativePath", DisplayNameKey = "RelativePath")]
+        public string RelativePath
+        {
+            get => _Item.ResourceDirectory.RelativePath;
+            set
+            {
+                _Item.ResourceDirectory.RelativePath = value;
+                _Item.ApplyChanges();
+            }
+        }
+
+        [f8(ValueKey = "FileMasks", PropertyNameKey = "FileMasks", Order = 25, DescriptionKey = "FileMasks", DisplayNameKey = "FileMasks")]
+        public string FileMasks
+        {
+            get => _Item.ResourceDirectory.FileMasks;
+            set
+            {
+                _Item.ResourceDirectory.FileMasks = value;
+                _Item.ApplyChanges();
+            }
+        }
+
+        [f8(ValueKey = "IncludeSubdirectories", PropertyNameKey = "IncludeSubdirectories", Order = 30, DescriptionKey = "IncludeSubdirectories", DisplayNameKey = "IncludeSubdirectories")]
+        public bool IncludeSubdirectories
+        {
+            get => _Item.ResourceDirectory.IncludeSubdirectories;
+            set
+            {
+                _Item.ResourceDirectory.IncludeSubdirectories = value;
+                _Item.ApplyChanges();
+            }
+        }
+    }
+
+    public void RemoveFromTarget(bool a)
+    {
+        var settings = s.s4.GetOrDefault(PipelineTargetItem.GetTargetName(bme.c));
+        // GetOrDefault may return settings without a directory list; in that case nothing is
+        // removed and no reload happens.
+        if (settings.ResourceDirectories != null)
+        {
+            settings.ResourceDirectories.Remove(bme.a);
+            ApplyChanges();
+        }
+    }
+
+    void ApplyChanges()
+    {
+        // r1 runs before the project refresh, in this order on every edit.
+        s.r1();
+        s.RefreshProject(true);
+    }
+
+    /// <summary>
+    /// This directory cannot be renamed through the tree; the name is changed through the Name
+    /// property instead. SetLabel ignores the label.
+    /// </summary>
+    public void Rename(string a) => throw new NotSupportedException();
+    public void SetLabel(string a) { }
+
+    protected override IEnumerable<BuildTarget> LoadChildren(FallbackHandler item)
+    {
+        var children = GetItems();
+        if (children == null)
+            return null;
+
+        return TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.x(children, null, s.DisplayOptions, null);
+    }
+
+    public TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] GetItems() => CreateItems(bme);
+    TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] CreateItems(FallbackHandler item)
+    {
+        return item.b.Select(e => new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(e, this) {b = CMakeIcons.ImageIndex.File_Text_Normal}).ToArray();
+    }
+}

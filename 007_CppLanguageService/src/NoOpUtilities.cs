@@ -1,0 +1,9 @@
+static class NoOpUtilities
+{
+    /// <summary>
+    /// Takes no arguments, returns nothing and has no side effects.
+    /// </summary>
+    public static void DoNothing()
+    {
+    }
+}

@@ -1,0 +1,88 @@
+using System;
+
+/// <summary>
+/// Builds coloured error text for the editor: an optional "file(line, col): " prefix followed by
+/// the source line with the flagged part highlighted.
+/// </summary>
+public static class ErrorTextExtensions
+{
+	public static GalleRio.IntelliSense.HighlightBrushType GetHighlightBrush(this TokenFlags flags)
+	{
+		// Decides whether the token counts as a property; which query gives the kind depends on
+		// CodeQueries.j.
+		bool flag = CodeQueries.j(flags) ? (CodeQueries.g(flags) == ReferenceKind.Property) : (CodeQueries.e(flags) == ModifierKind.Property);
+		// Picks one of four brushes, combining static or instance with field or property.
+		if (!flags.HasFlag(TokenFlags.Static))
+		{
+			if (!flag)
+			{
+				return GalleRio.IntelliSense.HighlightBrushType.ScopeField;
+			}
+			return GalleRio.IntelliSense.HighlightBrushType.ScopeProperty;
+		}
+		if (!flag)
+		{
+			return GalleRio.IntelliSense.HighlightBrushType.ScopeFieldStatic;
+		}
+		return GalleRio.IntelliSense.HighlightBrushType.ScopePropertyStatic;
+	}
+
+	public static GalleRio.IntelliSense.ColoredTextBlockCollection BuildErrorBlocks(this ParseResult span, ListMode target_lang, string dont_parse_just_to_hint = null)
+	{
+		GalleRio.IntelliSense.ColoredTextBlock prefix = default(GalleRio.IntelliSense.ColoredTextBlock);
+		string text = span.b.d;
+		// With ListMode.None, a null path or an empty path, the prefix stays default and only the
+		// message text appears.
+		if (text != null && target_lang != ListMode.None && !string.IsNullOrEmpty(text))
+		{
+			// Line and offset are zero-based, so both get +1; a caret at line 0, offset 4 prints
+			// as "(1, 5): ".
+			prefix = new GalleRio.IntelliSense.ColoredTextBlock(((target_lang == ListMode.FullPath) ? text : PathUtilities2.g(text)) + $"({span.f().Line + 1}, {span.f().CharOffset + 1}): ");
+		}
+		// A hint string skips the source highlighting and is shown as given after the prefix.
+		if (dont_parse_just_to_hint != null)
+		{
+			return new GalleRio.IntelliSense.ColoredTextBlockCollection(new GalleRio.IntelliSense.ColoredTextBlock[2]
+			{
+				prefix,
+				new GalleRio.IntelliSense.ColoredTextBlock(dont_parse_just_to_hint)
+			});
+		}
+		return ErrorTextExtensions.HighlightSpan(span.c(), prefix, ErrorTextExtensions.GetHighlightBrush(span.b.b));
+	}
+
+	public static GalleRio.IntelliSense.ColoredTextBlockCollection HighlightSpan(this IncludeLocation doc, GalleRio.IntelliSense.ColoredTextBlock prefix, GalleRio.IntelliSense.HighlightBrushType highlight_type)
+	{
+		if (string.IsNullOrEmpty(doc.b))
+		{
+			return new GalleRio.IntelliSense.ColoredTextBlockCollection(new GalleRio.IntelliSense.ColoredTextBlock[1] { prefix });
+		}
+		// An out-of-range start or length falls back to an empty highlight at offset 0 rather than
+		// failing.
+		if (doc.f < 0 || doc.f >= doc.b.Length || doc.f + doc.e > doc.b.Length)
+		{
+			doc.f = 0;
+			doc.e = 0;
+		}
+		try
+		{
+			string text = doc.b.Trim();
+			// The start is shifted left by the leading whitespace removed by Trim; for "   foo",
+			// start 3 becomes 0.
+			int num = doc.f - (doc.b.Length - doc.b.TrimStart().Length);
+			return new GalleRio.IntelliSense.ColoredTextBlockCollection(new GalleRio.IntelliSense.ColoredTextBlock[4]
+			{
+				prefix,
+				new GalleRio.IntelliSense.ColoredTextBlock(text.Substring(0, num)),
+				new GalleRio.IntelliSense.ColoredTextBlock(text.Substring(num, doc.e), highlight_type),
+				new GalleRio.IntelliSense.ColoredTextBlock(text.Substring(num + doc.e))
+			});
+		}
+		catch
+		{
+			// Substring throws when the shifted start is negative, so the catch falls back to the
+			// prefix text, ": " and the raw line.
+			return new GalleRio.IntelliSense.ColoredTextBlockCollection(prefix.Text + ": " + doc.b);
+		}
+	}
+}

@@ -1,0 +1,2546 @@
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.TextManager.Interop;
+using MeldeTia.Tools;
+using Dravidor.LanguageServices.Interfaces;
+using ZalmeZa;
+using GalleRio.CppEngine;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Threading;
+
+internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposable, y22
+{
+    private readonly string databaseDirectory;
+    private string packedDatabaseUrl;
+    private CompilerFlagChunkForJalsaVio cFlags, cxxFlags;
+    private Dictionary<string, CompilerFlagsForJalsaVio> perFileFlags;
+    private readonly CppLanguageService.CppLanguageServiceObject languageService;
+    private readonly string[] downloadablePackageRoots;
+    private RemoteObjectHolder<DirectoryMatcher> database;
+    private SourceFileCollection sourceFiles;
+    private SourceFileCollection externalSourceFiles;
+    private readonly string projectFile;
+    private readonly bool suppressClangMacros;
+    public readonly EngineLogger.ILogScope ProjectBackendLog;
+    public readonly EngineLogger.ILogScope HeaderDiscoveryLog;
+    public readonly EngineLogger.ILogScope CodeGenerationLog;
+    public readonly EngineLogger.ILogScope PreprocessorLog;
+    private readonly vn2 tooltipFormatter;
+    private readonly List<string> externalSourceSetFiles;
+    private readonly JalsaVioProfile.JalsaVioDataBlock rawDataBlock;
+    public HeaderDiscoveryMode DiscoveryMode;
+    public readonly IRemoteFSServerStatisticsObject statisticsObject;
+    private CompilerFlagsCache flagsCache;
+    public readonly DomainSpecificLanguageExtension languageExtension;
+    public readonly IClangJalsaVioCompatibleProject clangProject;
+    public readonly GalleRio.ISymbolCacheFile symbolCacheFile;
+    private Thread taskScanThread;
+    private bool disposed;
+    private Dictionary<string, bool> extraOpenFiles = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+    private Dictionary<string, OpenDocument> openDocuments = new Dictionary<string, OpenDocument>(StringComparer.InvariantCultureIgnoreCase);
+    private Dictionary<string, string> openBufferTexts = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase);
+    private PrototypeInjector.InjectionPoint arduinoInjectionPoint;
+    private int preprocessRequestId;
+    private PerProjectJalsaVioSettings settings;
+    private string[] systemDirectoryPrefixes;
+    private readonly bool isVcppBased;
+    private bq1 remoteFileCache;
+
+    public CppLanguageService.CppLanguageServiceObject BackendObject => languageService;
+
+    /// <summary>
+    /// URLs are returned unchanged. When GetFullPath throws, the input is returned as is.
+    /// </summary>
+    public static string NormalizePath(string path)
+    {
+        try
+        {
+            if (!IsUrl(path))
+            {
+                return Path.GetFullPath(path);
+            }
+        }
+        catch
+        {
+        }
+        return path;
+    }
+
+    private static Dictionary<string, CompilerFlagsForJalsaVio> LoadPerFileFlags(string projectDir, JalsaVioProfile profile)
+    {
+        var result = new Dictionary<string, CompilerFlagsForJalsaVio>(StringComparer.InvariantCultureIgnoreCase);
+        if (profile != null && profile.PerFileConfigurations != null)
+        {
+            foreach (var config in profile.PerFileConfigurations)
+            {
+                try
+                {
+                    string path = config.FilePathRelativeToProject;
+                    if (!IsUrl(path))
+                    {
+                        path = NormalizePath(Path.Combine(projectDir, config.FilePathRelativeToProject));
+                    }
+                    // When several per-file entries map to the same path, the later one wins.
+                    // Entries that fail to resolve are skipped.
+                    result[path] = config.CompilerArgumentsOverride;
+                }
+                catch
+                {
+                }
+            }
+        }
+        return result;
+    }
+
+    public bool ContainsFile(string path)
+    {
+        var root = remoteFileCache?.k?.b_2();
+        if (root == null)
+        {
+            return false;
+        }
+        // Ownership is a plain, case-sensitive prefix test against the remote root.
+        return path?.StartsWith(root) ?? false;
+    }
+
+    public ProjectJalsaVioBackend(CppLanguageService.CppLanguageServiceObject service, string projectFilePath, string databaseDir, SourceFileCollection sources, JalsaVioProfile profile, FileSystemAccessor fileSystem, IClangJalsaVioCompatibleProject project)
+    {
+        languageExtension = project?.LanguageExtension;
+        clangProject = project;
+        flagsCache = new CompilerFlagsCache(service);
+        tooltipFormatter = new vn2(service.Settings.CodeCompletion.MaxHintLineLength, service.Settings.CodeCompletion.MaxPrecedingCommentLines, service.Settings.CodeCompletion.MaxFollowingCommentLines, service.Settings.CodeCompletion.MaxDeclarationLines);
+        systemDirectoryPrefixes = profile?.SystemTUDirectoryPrefixes?.Select(AppendDirectorySeparator).ToArray();
+        isVcppBased = profile.IsVCPPBased;
+        ProjectBackendLog = service.LogManager.CreateContext(EngineLogger.Component.ProjectBackend, null, false);
+        HeaderDiscoveryLog = service.LogManager.CreateContext(EngineLogger.Component.HeaderDiscovery, null, false);
+        CodeGenerationLog = service.LogManager.CreateContext(EngineLogger.Component.CodeGeneration, null, false);
+        PreprocessorLog = service.LogManager.CreateContext(EngineLogger.Component.Preprocessor, null, false);
+        languageService = service;
+        settings = profile?.Settings ?? default(PerProjectJalsaVioSettings);
+        suppressClangMacros = profile.SuppressClangMacros;
+        databaseDirectory = databaseDir;
+        packedDatabaseUrl = profile?.PackedDatabaseURL;
+        externalSourceSetFiles = ResolveExternalSourceSetFiles(projectFilePath, profile?.ExternalSourceSetFiles);
+        symbolCacheFile = service.Host.CreateSymbolCacheFile(Path.Combine(databaseDir, "KnownDeclarationCache.dat"));
+        rawDataBlock = profile?.RawDataBlock;
+        cFlags = flagsCache.FilterChunk(profile?.DefaultCFLAGS, true, null);
+        cxxFlags = flagsCache.FilterChunk(profile?.DefaultCXXFLAGS, false, null);
+        perFileFlags = LoadPerFileFlags(Path.GetDirectoryName(projectFilePath), profile);
+        sourceFiles = sources;
+        projectFile = projectFilePath;
+        if (fileSystem != null)
+        {
+            remoteFileCache = new bq1(fileSystem, languageService.Settings.Other.RemoteDirectoryRefreshPeriod);
+            remoteFileCache.a(new ThreadStart(OnRemoteDirectoriesUpdated));
+            statisticsObject = new StatisticsObject(this);
+        }
+        downloadablePackageRoots = profile?.DownloadablePackageRoots;
+        DiscoveryMode = settings.DiscoverySettings?.Mode ?? default(HeaderDiscoveryMode);
+        // The database is created lazily through the factory with retry. CreateDatabase runs on
+        // the engine side with the remote cache, if any.
+        database = new RemoteObjectHolder<DirectoryMatcher>(service.CodeDBFactory.executionManager, () => service.CodeDBFactory.ExecuteWithRetry<DirectoryMatcher>(db => CreateDatabase(db, remoteFileCache), FeatureState.Default2), true);
+        if (languageService.Settings.Comments.ScanEntireProjectForComments)
+        {
+            // Task scanning is skipped for pre-packed databases and when the profile turns it off.
+            if ((profile == null || !profile.SuppressTaskScanning) && packedDatabaseUrl == null)
+            {
+                // The file list is copied so the scan thread does not read the collection while it
+                // changes.
+                var files = sourceFiles.ToArray();
+                taskScanThread = new Thread(() => ScanForTaskComments(files));
+                taskScanThread.Start();
+            }
+        }
+        if (languageExtension is DomainSpecificLanguageExtension.Arduino arduino)
+        {
+            try
+            {
+                SourceText sketchText = b1(arduino.MainSketchPath);
+                arduinoInjectionPoint = PrototypeInjector.FindInjectionPoint(arduino.MainSketchPath, sketchText, arduino.PrototypeMacroName, ProjectBackendLog);
+                database.Execute(ApplyArduinoPrototypes, FeatureState.Default2);
+            }
+            catch (Exception ex)
+            {
+                ProjectBackendLog.LogException(ex, "while trying to insert Arduino function prototypes");
+            }
+        }
+    }
+
+    public SymbolMatch[] GetSourceFileInfos(DocumentHandle document, string path, string[] files)
+    {
+        return cv2.f<SymbolMatch[]>(database.ExecuteWithRetry<byte[]>(k => k.w(document, path, files), FeatureState.Default2), 0, default(t4.d));
+    }
+
+    public class ClangFormatConfig : IDisposable
+    {
+        public readonly string FormatFilePath;
+        private CppLanguageService.CppLanguageServiceObject languageService;
+        private RemoteObjectHolder<CompletionContext> formatter;
+        private DateTime lastWriteTime;
+
+        public byte[] FormatBytes(string path, byte[] data, int start, int length, ref int cursor, out byte[] result, int flags = 0)
+        {
+            // Ref parameters cannot be captured by the lambda, so a copy is used instead.
+            int cursorValue = cursor;
+            byte[] output = null;
+            try
+            {
+                return formatter.ExecuteWithRetry<byte[]>(k =>
+                {
+                    if (!k.a())
+                    {
+                        throw new RemoteObjectUnusableException();
+                    }
+                    if (FormatFilePath != null)
+                    {
+                        try
+                        {
+                            DateTime timestamp = File.GetLastWriteTime(FormatFilePath);
+                            // The format file is reloaded only when its timestamp changes. Read
+                            // errors keep the previous settings.
+                            if (timestamp != lastWriteTime)
+                            {
+                                lastWriteTime = timestamp; //Update the field
+                                k.c(languageService.PreprocessClangFormatFile(File.ReadAllText(FormatFilePath)));
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+                    return k.e(path, data, start, length, ref cursorValue, out output, flags);
+                }, FeatureState.Default2);
+            }
+            finally
+            {
+                // result is assigned even when formatting throws. It is then null or the partial
+                // output.
+                result = output;
+            }
+        }
+
+        public void Dispose()
+        {
+            formatter.TryRelease();
+        }
+
+        public ClangFormatConfig(CppLanguageService.CppLanguageServiceObject service, ExecutionManager manager, string formatFilePath, ExecutionDelegate<CompletionContext> factory)
+        {
+            languageService = service;
+            formatter = new RemoteObjectHolder<CompletionContext>(manager, factory, true);
+            FormatFilePath = formatFilePath;
+            try
+            {
+                if (FormatFilePath != null)
+                {
+                    lastWriteTime = File.GetLastWriteTime(FormatFilePath);
+                }
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    internal ClangFormatConfig CreateFormattingConfig(string path)
+    {
+        using (ProjectBackendLog.BeginOperation("Determining code formatting settings for " + path, Array.Empty<object>()))
+        {
+            bool checkForClangFormatFiles = settings.CheckForClangFormatFiles ?? languageService.Settings.FormattingEngine.CheckForClangFormatFiles;
+            CppCodeFormattingEngine engine = settings.FormattingEngine ?? languageService.Settings.FormattingEngine.DefaultFormattingEngine;
+            string clangFormatFile = null;
+            if (checkForClangFormatFiles && !IsUrl(path))
+            {
+                try
+                {
+                    string dir = Path.GetDirectoryName(path);
+                    while (true)
+                    {
+                        string candidate = Path.Combine(dir, ".clang-format");
+                        if (File.Exists(candidate))
+                        {
+                            clangFormatFile = candidate;
+                            break;
+                        }
+                        string parent = Path.GetDirectoryName(dir);
+                        // The search stops at the filesystem root, where the parent is empty or no
+                        // shorter than the current directory.
+                        if (string.IsNullOrEmpty(parent) || (parent.Length >= dir.Length))
+                            break;
+                        dir = parent;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectBackendLog.LogException(ex, "while trying to locate .clang-format file for " + path);
+                }
+            }
+            // With no .clang-format nearby and another engine selected, no config is returned. The
+            // explicit project file is checked only after this.
+            if (clangFormatFile == null && engine != CppCodeFormattingEngine.ClangFormat)
+            {
+                return null;
+            }
+            //Allow to override .clang-format within this project
+            if (clangFormatFile == null && !string.IsNullOrEmpty(settings.ExplicitClangFormatFile))
+            {
+                try
+                {
+                    string explicitFile = Path.Combine(Path.GetDirectoryName(projectFile), settings.ExplicitClangFormatFile);
+                    if (!File.Exists(explicitFile))
+                        throw new Exception("Missing " + explicitFile);
+                    clangFormatFile = explicitFile;
+                }
+                catch (Exception ex)
+                {
+                    ProjectBackendLog.LogException(ex, "while trying to check the explicit .clang-format file for " + path);
+                }
+            }
+            if (clangFormatFile == null)
+                clangFormatFile = languageService.Host.ClangFormatSettingsSynchronizer.SettingsFile;
+            return new ClangFormatConfig(languageService, database.executionManager, clangFormatFile, () =>
+            {
+                CompletionContext context = languageService.CodeDBFactory.ExecuteWithRetry<CompletionContext>(k => k.f(), FeatureState.Default2);
+                try
+                {
+                    if (clangFormatFile != null && File.Exists(clangFormatFile))
+                    {
+                        string text = b1(clangFormatFile).r;
+                        context.c(languageService.PreprocessClangFormatFile(text));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ProjectBackendLog.LogException(ex, "while trying load " + clangFormatFile);
+                }
+                return context;
+            });
+        }
+    }
+
+    private string AppendDirectorySeparator(string path)
+    {
+        if (IsUrl(path))
+        {
+            // A single trailing separator makes prefix checks stop at directory boundaries.
+            // "C:\inc\" does not match "C:\include\x.h".
+            return path.TrimEnd(new char[] { '/' }) + '/';
+        }
+        return path.TrimEnd(new char[] { '\\' }) + '\\';
+    }
+
+    private static List<string> ResolveExternalSourceSetFiles(string projectFilePath, string[] files)
+    {
+        var result = new List<string>();
+        if (files != null)
+        {
+            foreach (var file in files)
+            {
+                if (string.IsNullOrEmpty(file))
+                {
+                    continue;
+                }
+                string path;
+                // Only relative, non-URL entries are resolved against the project directory.
+                if (IsUrl(file) || Path.IsPathRooted(file))
+                {
+                    path = file;
+                }
+                else
+                {
+                    path = Path.Combine(Path.GetDirectoryName(projectFilePath), file);
+                }
+                result.Add(path);
+            }
+        }
+        return result;
+    }
+
+    private void ScanForTaskComments(IEnumerable<KeyValuePair<string, bool>> files)
+    {
+        try
+        {
+            var classifier = new CharClassifier((string)null, false);
+            var keywords = (languageService.Settings.Comments.TaskKeywords ?? "").Split(new[] { ';' }).ToHashSet2<string>(StringComparer.InvariantCultureIgnoreCase);
+            var cacheFile = Path.Combine(databaseDirectory, "CommentTasks.dat");
+            var collections = new Dictionary<string, CommentBasedTaskCollection>();
+            var serializer = new DataContractSerializer(typeof(CommentBasedTaskCollection[]));
+            try
+            {
+                if (File.Exists(cacheFile))
+                {
+                    using (var stream = File.OpenRead(cacheFile))
+                    {
+                        foreach (var cached in (CommentBasedTaskCollection[])serializer.ReadObject(stream))
+                        {
+                            // Every cached entry starts unmatched. An entry stays matched only
+                            // when its file is visited in this scan, so entries for removed files
+                            // are dropped below.
+                            cached.Matched = false;
+                            collections[cached.FilePath] = cached;
+                        }
+                    }
+                }
+            }
+            catch
+            {
+            }
+            languageService.LogEvent("Scanning source/header files for tasks...");
+            int taskCount = 0, fileCount = files.Count(), fileIndex = 0;
+            DateTime lastReport = DateTime.Now;
+            foreach (var file in files)
+            {
+                try
+                {
+                    fileIndex++;
+                    // Dispose sets this flag. The scan thread checks it per file and per line with
+                    // comments, so it stops soon after the project closes.
+                    if (disposed)
+                    {
+                        return;
+                    }
+                    if ((DateTime.Now - lastReport).TotalMilliseconds > 1000)
+                    {
+                        lastReport = DateTime.Now;
+                        languageService.LogEvent(string.Format("Scanning {0} ({1}/{2}) for task comments...", file.Key, fileIndex, fileCount));
+                    }
+                    DateTime timestamp;
+                    if (remoteFileCache != null && file.Key.Contains("://"))
+                    {
+                        timestamp = remoteFileCache.u(file.Key);
+                    }
+                    else
+                    {
+                        timestamp = File.GetLastWriteTime(file.Key);
+                    }
+                    // An entry is reused only when the stored timestamp equals the file's current
+                    // one exactly.
+                    if (collections.TryGetValue(file.Key, out var collection) && collection.Timestamp == timestamp)
+                    {
+                        collection.Matched = true;
+                        taskCount += collection.Tasks.Count;
+                        continue;
+                    }
+                    var state = CharClassifier.KeywordCategory.Code;
+                    collection = new CommentBasedTaskCollection()
+                    {
+                        FilePath = file.Key,
+                        Matched = true,
+                        Timestamp = timestamp
+                    };
+                    foreach (var line in b1(file.Key).m())
+                    {
+                        var matches = classifier.n(line.b, ref state, true);
+                        if (matches == null)
+                        {
+                            continue;
+                        }
+                        if (disposed)
+                        {
+                            return;
+                        }
+                        foreach (var match in matches.Where(k => k.f == CharClassifier.KeywordCategory.Comment))
+                        {
+                            var comment = line.b.Substring(match.g, match.d());
+                            int wordStart = -1, wordEnd = comment.Length;
+                            for (int pos = 0; pos < comment.Length; pos++)
+                            {
+                                if (wordStart == -1 && CharClassifier.b(comment[pos]))
+                                {
+                                    wordStart = pos;
+                                }
+                                if (wordStart != -1 && !CharClassifier.b(comment[pos]))
+                                {
+                                    wordEnd = pos;
+                                    break;
+                                }
+                            }
+                            if (wordStart >= 0)
+                            {
+                                var keyword = comment.Substring(wordStart, wordEnd - wordStart);
+                                if (keywords.Contains(keyword))
+                                {
+                                    collection.Tasks.Add(new CommentBasedTaskCollection.Task()
+                                    {
+                                        Line = line.c,
+                                        Character = wordStart + match.g,
+                                        Text = comment.Trim(' ', '\t', '*', '/')
+                                    });
+                                    taskCount++;
+                                }
+                            }
+                        }
+                    }
+                    collections[collection.FilePath] = collection;
+                }
+                catch
+                {
+                }
+            }
+            foreach (var stale in collections.Where(k => !k.Value.Matched).ToArray<KeyValuePair<string, CommentBasedTaskCollection>>())
+            {
+                collections.Remove(stale.Key);
+            }
+            try
+            {
+                using (var stream = File.Create(cacheFile))
+                {
+                    serializer.WriteObject(stream, collections.Values.ToArray<CommentBasedTaskCollection>());
+                }
+            }
+            catch
+            {
+            }
+            languageService.LogEvent(string.Format("Found {0} tasks after scanning {1} files.", taskCount, fileCount));
+            ServiceHost.u1(() =>
+            {
+                try
+                {
+                    languageService.ServiceWrapper.v(ProjectPath, collections.Values.ToArray<CommentBasedTaskCollection>());
+                }
+                catch
+                {
+                }
+            }, false);
+        }
+        catch (Exception ex)
+        {
+            languageService.LogException(ex, "while trying to scan project for comments");
+        }
+    }
+
+    private void OnRemoteDirectoriesUpdated()
+    {
+        try
+        {
+            database?.Execute(k => k.w1(), FeatureState.Default2);
+        }
+        catch
+        {
+        }
+    }
+
+    public QuoteResolverType CreateSourceTextProvider()
+    {
+        return new SourceTextProvider(this);
+    }
+
+    private class SourceTextProvider : QuoteResolverType
+    {
+        private ProjectJalsaVioBackend backend;
+        private CharClassifier classifier = new CharClassifier((string)null, false);
+        private Dictionary<string, SourceText> cache = new Dictionary<string, SourceText>(StringComparer.InvariantCultureIgnoreCase);
+
+        public SourceTextProvider(ProjectJalsaVioBackend owner)
+        {
+            backend = owner;
+        }
+
+        public string GetTokenText(string path, int start, int end)
+        {
+            SourceText text = cache.GetOrInsert<string, SourceText>(path ?? throw new Exception("Unspecified source file"), p => backend.b1(p));
+            if (text == null)
+            {
+                throw new Exception("Failed to load " + path);
+            }
+            return text.d(start, end, classifier);
+        }
+    }
+
+    public ScriptDetails[] QueryHeaderInfos(DocumentHandle document, string path, string[] headers)
+    {
+        return bc.f(database.ExecuteWithRetry<byte[]>(k => k.h2(document, path, headers), FeatureState.Default2) ?? throw new Exception("Failed to query data object"), headers);
+    }
+
+    public bool IsFileInIndex(DocumentHandle document)
+    {
+        return database.ExecuteWithRetry<bool>(k => k.a2(document), FeatureState.Default2);
+    }
+
+    private bool IsSourceFile(string path)
+    {
+        return languageService.IsSourceFileExtension(Path.GetExtension(path));
+    }
+
+    private DirectoryMatcher CreateDatabase(CodeDatabase factory, bq1 remoteCache)
+    {
+        // External source lists are read before the factory call because an "args=" line replaces
+        // cFlags and cxxFlags. Those replaced flags are the ones passed to i below.
+        var externalSources = LoadExternalSources();
+        DirectoryMatcher db = null;
+        // The factory is retried up to five times, 100 ms apart, while q1 reports a nonzero
+        // status. Each rejected instance is disposed before the next try.
+        for (int attempt = 0; attempt < 5; attempt++)
+        {
+            db = factory.i(packedDatabaseUrl ?? databaseDirectory, cFlags?.Flags, cxxFlags?.Flags, remoteCache?.g1(), Path.GetFileNameWithoutExtension(projectFile), languageService.RouteDatabaseLogEvents, languageExtension is DomainSpecificLanguageExtension.Arduino);
+            if (db.q1() != 0)
+            {
+                ((h82)db).Dispose();
+                Thread.Sleep(100);
+                continue;
+            }
+            // A packed database with zero o2 is treated as a failed load, and a regular database
+            // is built instead.
+            if (packedDatabaseUrl != null && db.o2() == 0)
+            {
+                languageService.LogManager.WriteAt(EngineLogger.EntryType.Warning, EngineLogger.Component.CodeDatabase, "Failed to load pre-packed code database from " + packedDatabaseUrl + ". Will create a regular code database instead.", DateTime.Now);
+                packedDatabaseUrl = null;
+                ((h82)db).Dispose();
+                // The packed-database fallback does not use up one of the five attempts.
+                // packedDatabaseUrl is now null, so this branch cannot run again and the loop
+                // still ends.
+                attempt--;
+                continue;
+            }
+            break;
+        }
+        // A pre-built block is sent only when all three tables are present. Otherwise the sources
+        // are listed one by one.
+        if (rawDataBlock?.ArgumentTable != null && rawDataBlock?.Data != null && rawDataBlock?.StringTable != null)
+        {
+            using (ProjectBackendLog.BeginOperation("Reporting pre-built source configuration block to Clang engine...", Array.Empty<object>()))
+            {
+                db.f4(new DirectoryMatcher.c1()
+                {
+                    a = rawDataBlock.ArgumentTable,
+                    b = rawDataBlock.StringTable,
+                    c = rawDataBlock.Data
+                });
+            }
+        }
+        else
+        {
+            using (ProjectBackendLog.BeginOperation(string.Format("Reporting {0} + {1} extra sources to Clang engine...", sourceFiles?.Count ?? 0, externalSources?.Count ?? 0), Array.Empty<object>()))
+            {
+                CFLAGSFilters filters = flagsCache.GetCurrentFilters();
+                var sources = new r1.a();
+                if (sourceFiles != null)
+                {
+                    foreach (KeyValuePair<string, bool> file in sourceFiles)
+                    {
+                        if (file.Value)
+                        {
+                            // A project source also named by an external list is skipped here. It
+                            // is added once, below, with the external flags.
+                            if (externalSources == null || externalSourceFiles?.ContainsKey(file.Key) != true)
+                            {
+                                CompilerFlagsForJalsaVio flags = null;
+                                perFileFlags?.TryGetValue(file.Key, out flags);
+                                // The ".c" suffix alone decides between C and C++ filtering.
+                                flags = flagsCache.FilterFlags(flags, file.Key.EndsWith(".c", StringComparison.CurrentCultureIgnoreCase), filters);
+                                if (IsSourceFile(file.Key))
+                                {
+                                    sources.j(file.Key, flags);
+                                }
+                            }
+                        }
+                    }
+                }
+                if (externalSources != null)
+                {
+                    ProjectBackendLog.Log("Adding {0} external source files from {1} external files", new object[]
+                    {
+                        externalSources.Count,
+                        externalSourceSetFiles == null ? 0 : externalSourceSetFiles.Count
+                    });
+                    foreach (var source in externalSources)
+                    {
+                        sources.j(source.Key, source.Value);
+                    }
+                }
+                var submitted = db.f4(sources.b());
+                ProjectBackendLog.Info2("Code model submitted to Clang engine: " + submitted.ToString());
+            }
+        }
+        // The filter cache is only needed while building the initial source list.
+        flagsCache.ClearCache();
+        ApplyEngineSettings(db);
+        var discovery = settings.DiscoverySettings ?? new HeaderDiscoverySettings();
+        // Discovery runs only when both the project mode and the global setting allow it.
+        if (DiscoveryMode != HeaderDiscoveryMode.NoDiscovery && languageService.Settings.Other.EnableHeaderDiscovery)
+        {
+            List<string> searchDirs = new List<string>();
+            if (discovery.SearchInProjectDir)
+            {
+                searchDirs.Add(Path.GetDirectoryName(ProjectPath));
+            }
+            if (discovery.ExtraSearchDirs != null)
+            {
+                searchDirs.AddRange(discovery.ExtraSearchDirs);
+            }
+            db.m2(true, searchDirs.ToArray(), discovery.SearchInSourceDirs, discovery.SearchInIncludeSubdirs, downloadablePackageRoots);
+            db.v2(true, discovery.IgnoredHeaders, false);
+            db.v2(false, discovery.IgnoredDirs, false);
+        }
+        var tuning = CppEngine.ClangEngineTuningInfo.Load(ServiceHost.h3());
+        db.i3(tuning.SmartPointers, tuning.Allocators, tuning.Deallocators);
+        // Without a remote cache a4 runs now. Otherwise it is handed to the cache as a callback.
+        if (remoteCache == null)
+        {
+            db.a4();
+        }
+        else
+        {
+            remoteCache.c1(new ThreadStart(db.a4));
+        }
+        // Extra keywords come from a semicolon-separated setting with empty entries removed.
+        db.o1((languageService.Settings.CodeCompletion.ExtraSuggestedCPPKeywords ?? "").Split(new char[] { ';' }).ArrayWhere<string>(s => !string.IsNullOrEmpty(s)));
+        return db;
+    }
+
+    private List<KeyValuePair<string, CompilerFlagsForJalsaVio>> LoadExternalSources()
+    {
+        List<KeyValuePair<string, CompilerFlagsForJalsaVio>> result = null;
+        foreach (var listFile in externalSourceSetFiles ?? new List<string>())
+        {
+            try
+            {
+                if (result == null)
+                {
+                    result = new List<KeyValuePair<string, CompilerFlagsForJalsaVio>>();
+                }
+                if (externalSourceFiles == null)
+                {
+                    externalSourceFiles = new SourceFileCollection();
+                }
+                var baseDir = Path.GetDirectoryName(listFile);
+                bool baseDirIsUrl = false;
+                foreach (var line in File.ReadAllLines(listFile))
+                {
+                    // "basedir=" is 8 characters, so the rest of the line becomes the base for the
+                    // paths that follow. A URL base switches path joining to the URL form.
+                    if (line.StartsWith("basedir="))
+                    {
+                        baseDir = line.Substring(8);
+                        baseDirIsUrl = IsUrl(baseDir);
+                        continue;
+                    }
+                    else if (line.StartsWith("args="))
+                    {
+                        // An "args=" line replaces both the C and C++ default flags. This affects
+                        // every later "|+" line and the database defaults. $(ProjectDir) expands
+                        // to the current basedir.
+                        cFlags = cxxFlags = new CompilerFlagChunkForJalsaVio(line.Substring(5).Replace("$(ProjectDir)", baseDir).Split(' '));
+                        continue;
+                    }
+                    var separator = line.IndexOf('|');
+                    KeyValuePair<string, CompilerFlagsForJalsaVio> entry;
+                    if (separator == -1)
+                    {
+                        entry = new KeyValuePair<string, CompilerFlagsForJalsaVio>(CombineBasePath(baseDir, line, baseDirIsUrl), null);
+                    }
+                    else if ((line.Length > (separator + 1)) && (line[separator + 1] == '+'))
+                    {
+                        var path = CombineBasePath(baseDir, line.Substring(0, separator), baseDirIsUrl);
+                        var baseFlags = path.EndsWith(".c", StringComparison.CurrentCultureIgnoreCase) ? cFlags : cxxFlags;
+                        entry = new KeyValuePair<string, CompilerFlagsForJalsaVio>(path, new CompilerFlagChunkForJalsaVio(line.Substring(separator + 2).Replace("$(ProjectDir)", baseDir).Split(' '), baseFlags).ToFlagCollection());
+                    }
+                    else
+                    {
+                        entry = new KeyValuePair<string, CompilerFlagsForJalsaVio>(CombineBasePath(baseDir, line.Substring(0, separator), baseDirIsUrl), new CompilerFlagChunkForJalsaVio(line.Substring(separator + 1).Replace("$(ProjectDir)", baseDir).Split(' ')).ToFlagCollection());
+                    }
+                    result.Add(entry);
+                    // Recording the path here lets CreateDatabase skip the project's own entry for
+                    // it, so the external flags win. It also lets BelongsToProject accept the
+                    // file.
+                    externalSourceFiles[entry.Key] = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectBackendLog.LogException(ex, "while trying to load source file list from " + listFile);
+            }
+        }
+        return result;
+    }
+
+    private static string CombineBasePath(string baseDir, string relativePath, bool isUrl)
+    {
+        if (isUrl)
+        {
+            return PathUtilities.d(baseDir, relativePath);
+        }
+        return Path.Combine(baseDir, relativePath);
+    }
+
+    public void RetryHeaderDiscovery()
+    {
+        try
+        {
+            languageService.CodeDBFactory.Execute(k => k.p(), FeatureState.Default2);
+        }
+        catch (Exception ex)
+        {
+            HeaderDiscoveryLog.LogException(ex, "while trying to retry header discovery");
+        }
+    }
+
+    public void CancelHeaderSearch(bool disableDiscovery)
+    {
+        try
+        {
+            languageService.CodeDBFactory.Execute(k => k.f1(), FeatureState.Default2);
+            if (disableDiscovery)
+            {
+                database.Execute(k => k.m2(false, null, false, false, null), FeatureState.Default2);
+            }
+        }
+        catch (Exception ex)
+        {
+            HeaderDiscoveryLog.LogException(ex, "while trying to cancel header search");
+        }
+    }
+
+    public void UpdateIgnoredHeaders(bool headers, string[] entries, bool replace)
+    {
+        try
+        {
+            database.ExecuteWithRetry<int>(k =>
+            {
+                k.v2(headers, entries, replace);
+                return 0;
+            }, FeatureState.Default2);
+        }
+        catch (Exception ex)
+        {
+            HeaderDiscoveryLog.LogException(ex, "while trying to update ignored header list");
+        }
+    }
+
+    public void AddHeaderDiscoveryDirectory(string directory, bool recursive)
+    {
+        try
+        {
+            database.ExecuteWithRetry<int>(k =>
+            {
+                k.j2(directory, recursive);
+                return 0;
+            }, FeatureState.Default2);
+        }
+        catch (Exception ex)
+        {
+            HeaderDiscoveryLog.LogException(ex, "while trying to add a new header discovery directory");
+        }
+    }
+
+    public void ReportTuChange(DocumentHandle document, string path)
+    {
+        try
+        {
+            database.ExecuteWithRetry<int>(k =>
+            {
+                k.q(document, path, true);
+                return 0;
+            }, FeatureState.Default2);
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to report TU change");
+        }
+    }
+
+    private static void SetFlag(ref RelationKind flags, bool clear, RelationKind flag)
+    {
+        if (clear)
+        {
+            flags |= flag;
+        }
+        else
+        {
+            flags &= ~flag;
+        }
+    }
+
+    private void ApplyEngineSettings(DirectoryMatcher db)
+    {
+        var options = wq1.b;
+        options.a.a = languageService.Settings.Indexing.PrecompiledHeaders.MaxPrecompiledHeadersPerFile;
+        options.a.e = languageService.Settings.Indexing.PrecompiledHeaders.PrecompiledHeaderRefThreshold;
+        options.a.c = languageService.Settings.Indexing.PrecompiledHeaders.PreambleThresholdInSeconds;
+        options.a.d = ya2.UntilReparse;
+        options.d.c = languageService.Settings.Indexing.GlobalCache.EnableMultithreadedParsing;
+        options.d.f = languageService.Settings.Indexing.GlobalCache.MinValidFileFractionPerChunk;
+        options.d.a = languageService.Settings.Indexing.GlobalCache.MinCoverageForFirstChunk;
+        options.d.i = languageService.Settings.Indexing.GlobalCache.MinFilesInLinkedChunk;
+        options.d.g = languageService.Settings.Indexing.GlobalCache.DefinitionLinkerMemorySoftLimitMB;
+        options.d.b = languageService.Settings.Indexing.GlobalCache.MaxParseThreads;
+        options.d.e = languageService.Settings.Indexing.GlobalCache.MultiThreadParserMemoryLimit;
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexSymbolDefinitions, RelationKind.flNoSymbolDefinitions);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexSymbolReferences, RelationKind.flNoSymbolReferences);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexMacroReferences, RelationKind.flNoSymbolReferences);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexInheritanceTree, RelationKind.flNoInheritanceTree);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexOverrideTree, RelationKind.flNoOverrideTree);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexDataUses, RelationKind.flNoDataUses);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexCallTree, RelationKind.flNoCallTree);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexFunctionPointerAssignments, RelationKind.flNoFunctionPointerAssignments);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexTypeLifecycle, RelationKind.flNoTypeSourceBuffers);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexIndirectTypeInstances, RelationKind.flNoLocalVariables);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexTypeLifecycle, RelationKind.flNoTypeFields);
+        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexLocalVariables, RelationKind.flNoLocalVariables);
+        options.c(yb2.bReportUnverifiedCalls, languageService.Settings.Indexing.GlobalCache.RecordUnverifiedCalls);
+        options.c(yb2.bHideMessagesInSystemHeaderFiles, settings.HideErrorsInSystemHeaders);
+        options.c(yb2.bReportVariableSizes, settings.ShowVariableSizes);
+        options.c(yb2.bQuietParseMode, suppressClangMacros);
+        options.c(yb2.bEvaluateConstantExpressions, languageService.Settings.Other.ShowEvaluatedConstantValues);
+        db.e(options, languageService.Settings.Indexing.Other.EnableHeaderFileOptimization, languageService.Settings.Other.DiagnoseTULookup);
+        // A missing IntelliSense-only PCH is logged, and the rest of the settings stay applied.
+        if (!settings.IntelliSenseOnlyPCH.IsNullOrEmpty())
+        {
+            string pchFile = Path.Combine(Path.GetDirectoryName(projectFile), settings.IntelliSenseOnlyPCH);
+            if (!File.Exists(pchFile))
+            {
+                languageService.LogEvent("IntelliSense-only PCH file (" + pchFile + ") does not exist", EngineLogger.EntryType.Error);
+                return;
+            }
+            db.f1(pchFile);
+        }
+    }
+
+    public void MergeFlags(CompilerFlagChunkForJalsaVio newCFlags, CompilerFlagChunkForJalsaVio newCxxFlags)
+    {
+        // The flags are filtered and stored inside the engine call, so the stored flags always
+        // match the ones sent to the engine. Open files are reparsed afterwards.
+        database?.ExecuteWithRetry<int>(k =>
+        {
+            newCFlags = flagsCache.FilterChunk(newCFlags, true, null);
+            newCxxFlags = flagsCache.FilterChunk(newCxxFlags, false, null);
+            cFlags = newCFlags;
+            cxxFlags = newCxxFlags;
+            k.v3(newCFlags?.Flags, newCxxFlags?.Flags);
+            return 0;
+        }, FeatureState.Default2);
+        Invalidate();
+    }
+
+    public void Invalidate()
+    {
+        database?.Execute(k => k.e4(), FeatureState.Default2);
+        languageService.BeginInvoke(new ThreadStart(ReparseOpenFiles));
+    }
+
+    private void ReparseOpenFiles()
+    {
+        try
+        {
+            languageService.ServiceWrapper.c1(new FileFilter(BelongsToProject), new MessageHandler(LogFlagReparse));
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to handle project flag changes for " + projectFile);
+        }
+    }
+
+    public string[] GetOpenFilePaths()
+    {
+        return CollectionHelpers.p1<string>(CollectionHelpers.r<KeyValuePair<string, bool>, string>(sourceFiles, kvp => kvp.Key, kvp => kvp.Value));
+    }
+
+    public void SetProjectFlags(List<KeyValuePair<string, CompilerFlagsForJalsaVio>> flags)
+    {
+        if (flags == null)
+        {
+            return;
+        }
+        try
+        {
+            var updatedFiles = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+            database.Execute(k =>
+            {
+                foreach (var entry in flags)
+                {
+                    try
+                    {
+                        var path = NormalizePath(entry.Key);
+                        var fileFlags = entry.Value;
+                        // Every normalized path is collected, even ones the engine rejects, and
+                        // those files are reparsed below.
+                        updatedFiles.Add(path);
+                        bool isCFile = path.EndsWith(".c", StringComparison.CurrentCultureIgnoreCase);
+                        fileFlags = flagsCache.FilterFlags(fileFlags, isCFile, null);
+                        // Per-file flags keep the filtered value, which later lookups reuse.
+                        perFileFlags[path] = fileFlags;
+                        if (!k.n4(path, fileFlags?.AllFlags))
+                        {
+                            ProjectBackendLog.LogWarning("Cannot update arguments for {0}: file not in project", new object[]
+                            {
+                                path
+                            });
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ProjectBackendLog.LogException(ex, null);
+                    }
+                }
+            }, FeatureState.Default2);
+            languageService.ServiceWrapper.c1(new FileFilter(c =>
+            {
+                return updatedFiles.Contains(c);
+            }), new MessageHandler(c =>
+            {
+                ProjectBackendLog.Log("Reparsing {0} due to updated flags", new object[]
+                {
+                    c
+                });
+            }));
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, null);
+        }
+    }
+
+    public void SetFileState(string path, bool attached)
+    {
+        try
+        {
+            if (attached && IsSourceFile(path))
+            {
+                database.ExecuteWithRetry<int>(k =>
+                {
+                    k.j(path, null);
+                    return 0;
+                }, FeatureState.Default2);
+            }
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to attach a new file to a project");
+        }
+    }
+
+    public void RemoveFile(string path)
+    {
+        try
+        {
+            database.ExecuteWithRetry<int>(k =>
+            {
+                k.c2(path);
+                return 0;
+            }, FeatureState.Default2);
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to remove a file from a project");
+        }
+    }
+
+    public void AddIncludes(List<string> files)
+    {
+        try
+        {
+            if (files != null)
+            {
+                foreach (var file in files)
+                    extraOpenFiles[file] = true;
+            }
+            // Both language service registrations are swapped for this project's files, including
+            // previously opened extra files.
+            languageService.ServiceWrapper.j2(CppLanguageService.CppLanguageServiceObject.guidVcLanguageService, typeof(CppLanguageService.CppLanguageServiceObject).GUID, new FileFilter(BelongsToProject), new MessageHandler(LogVcServiceReplaced));
+            languageService.ServiceWrapper.j2(new Guid("F92A9961-F535-4F5C-A350-3C929D33C8F8"), typeof(CppLanguageService.CppLanguageServiceObject).GUID, new FileFilter(BelongsToProject), new MessageHandler(LogServiceReplaced));
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to hook previously open files belonging to " + projectFile);
+        }
+    }
+
+    private bool BelongsToProject(string path)
+    {
+        if (!sourceFiles.ContainsKey(path))
+        {
+            if (externalSourceFiles?.ContainsKey(path) != true)
+            {
+                return extraOpenFiles.ContainsKey(path);
+            }
+        }
+        return true;
+    }
+
+    public void Dispose()
+    {
+        try
+        {
+            // Open files are unhooked before the disposed flag is set and the remote cache and
+            // database are released. Clearing the task list happens last.
+            if (isVcppBased)
+            {
+                languageService.ServiceWrapper.j2(typeof(CppLanguageService.CppLanguageServiceObject).GUID, CppLanguageService.CppLanguageServiceObject.guidVcLanguageService, new FileFilter(BelongsToProject), new MessageHandler(LogVcServiceRestored));
+            }
+            else
+            {
+                languageService.ServiceWrapper.a2(this);
+            }
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to unhook open files belonging to " + projectFile);
+        }
+        // This flag makes the background task scan stop at its next check.
+        disposed = true;
+        remoteFileCache?.Dispose();
+        remoteFileCache = null;
+        database?.TryRelease();
+        database = null;
+        languageService.ServiceWrapper.v(ProjectPath, null);
+    }
+
+    public void SetIncludeEnabled(string path, bool enabled)
+    {
+        if (enabled)
+        {
+            database.ExecuteWithRetry<int>(k =>
+            {
+                if (enabled && IsSourceFile(path))
+                {
+                    k.j(path, null);
+                }
+                else
+                {
+                    k.c2(path);
+                }
+                return 0;
+            }, FeatureState.Default2);
+        }
+    }
+
+    public LookupWorker OpenTranslationUnit(string path, bool background, DocumentHandle document, bool wait = true, bool create = true)
+    {
+        return database.ExecuteWithRetry<LookupWorker>(k => k.z2(path, true, !background, false, document, wait, create), FeatureState.Default2);
+    }
+
+    public ISourceFileHandler CreateTuHandle(string path, bool background)
+    {
+        LookupWorker worker = null;
+        try
+        {
+            var session = BackendObject.ServiceWrapper.r() as SourceFileSession;
+            // The active session's document is used only if the session belongs to this backend.
+            // Otherwise a default handle is passed.
+            if ((object)session?.CodeEngine != this)
+            {
+                session = null;
+            }
+            worker = OpenTranslationUnit(path, background, session?.g5 ?? default(DocumentHandle), true, true);
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to lookup a TU for " + path);
+        }
+        // Files outside the project are recorded so that BelongsToProject treats them as this
+        // project's open files.
+        if (!sourceFiles.ContainsKey(path))
+        {
+            extraOpenFiles[path] = true;
+        }
+        if (worker == null)
+        {
+            return null;
+        }
+        return new SourceFileSession(languageService, projectFile, this, path, worker);
+    }
+
+    public DocumentHandle LookupTranslationUnit(string path, bool background, DocumentHandle document, out bool created)
+    {
+        DocumentHandle handle = default(DocumentHandle);
+        bool wasCreated = false;
+        var worker = database.ExecuteWithRetry<LookupWorker>(k =>
+        {
+            var lookup = k.z2(path, true, !background, false, document, true, true);
+            // Waits up to 100 for the lookup. If no valid handle arrives and the worker is still
+            // busy, a progress form is shown and the wait is repeated.
+            lookup.v(100, out handle, out wasCreated);
+            return lookup;
+        }, FeatureState.Default2);
+        if (!handle.f() && worker.x())
+        {
+            HeaderLookupProgressForm.ShowProgress(path, worker);
+            worker.v(100, out handle, out wasCreated);
+        }
+        created = wasCreated;
+        return handle;
+    }
+
+    public DocumentHandle GetTranslationUnit(string path)
+    {
+        return database.ExecuteWithRetry<DocumentHandle>(k => k.k3(path), FeatureState.Default2);
+    }
+
+    public class ResolvedSymbol
+    {
+        public SymbolLookup Symbol;
+        public readonly uint Hash;
+        public DirectoryMatcher.a[] Overloads;
+
+        public ResolvedSymbol(SymbolLookup symbol, uint hash)
+        {
+            Symbol = symbol;
+            Hash = hash;
+        }
+
+        public string SymbolText => Symbol.f();
+        /// <summary>
+        /// A definition is a symbol whose low four bits of e equal 5.
+        /// </summary>
+        public bool IsDefinition => ((int)Symbol.e & 15) == 5;
+    }
+
+    internal ParseResult2 CreateCompletionList(DocumentHandle document, string path, int line, int column, CodeReference reference, bool includeGlobals, bool includeKeywords, bool exactMatch, ImmediateCompletionPoint immediate)
+    {
+        tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments;
+        if (includeGlobals)
+        {
+            flags |= tp3.IncludeGlobals;
+        }
+        if (includeKeywords)
+        {
+            flags |= tp3.IncludeKeywords;
+        }
+        if (exactMatch)
+        {
+            flags |= tp3.ExactMatch;
+        }
+        NoOpUtilities.DoNothing();
+        string immediateText = null;
+        ne list;
+        int lineShift = 0, columnShift = 0;
+        if (immediate != null)
+        {
+            immediateText = BuildImmediateCompletionText(path, ref line, ref column, immediate, out lineShift, out columnShift);
+        }
+        qc chainSpan = default(qc);
+        if (languageService.Settings.CodeCompletion.AutoInsertTemplateBrackets && immediateText == null && reference.Text != null)
+        {
+            try
+            {
+                // Template bracket insertion is tried only right after "." or "->", and only when
+                // an expression chain can be read before it.
+                if (reference.Text.EndsWith(".") || reference.Text.EndsWith("->"))
+                {
+                    var tokens = new TokenSource(reference.Text, reference.Location);
+                    var chain = CppIntelliSenseSource.ExpressionChainReader.ReadChain(tokens, tokens.Tokens.Reverse<PreprocessorLines.TokenSpan>(), true);
+                    if (chain != null)
+                    {
+                        flags |= tp3.TemplateBrackets;
+                        chainSpan = new qc(chain.GetSpan());
+                    }
+                }
+            }
+            catch
+            {
+            }
+        }
+        list = database.ExecuteWithRetry<ne>(k => k.m4(document, path, line, column, (int)flags, immediateText), FeatureState.Default2);
+        if (list == null)
+        {
+            return null;
+        }
+        if (immediate == null || immediateText == null)
+        {
+            // -1 for the line and column marks a list made without immediate text.
+            return new ParseResult2(list, null, -1, -1) { g = chainSpan };
+        }
+        return new ParseResult2(list, immediateText, line, column) { g = chainSpan };
+    }
+
+    private class TokenSource : PreprocessorLines.ITokenTextSource
+    {
+        public string GetTokenText(PreprocessorLines.TokenSpan span)
+        {
+            return span.Token.b(text);
+        }
+
+        public IEnumerable<PreprocessorLines.TokenSpan> Tokens => tokens.Select(k => new PreprocessorLines.TokenSpan()
+        {
+            Line = 0,
+            Token = k
+        });
+
+        private readonly CharClassifier.KeywordMatch[] tokens;
+        private readonly string text;
+
+        public TokenSource(string text, CharClassifier.KeywordCategory category)
+        {
+            tokens = new CharClassifier((string)null, false).n(text, ref category, false);
+            this.text = text;
+        }
+    }
+
+    private string BuildImmediateCompletionText(string path, ref int line, ref int column, ImmediateCompletionPoint point, out int insertLine, out int insertColumn)
+    {
+        SourceText text = b1(path);
+        int originalColumn = column;
+        if (point.Position.Valid)
+        {
+            insertLine = point.Position.Line;
+            insertColumn = point.Position.CharOffset;
+        }
+        else
+        {
+            insertLine = point.Column;
+            insertColumn = 0;
+        }
+        int offset = text.b(insertLine) + insertColumn;
+        // An offset past the text end means the insert position does not belong to this buffer.
+        if (offset > text.r.Length)
+        {
+            throw new Exception("Invalid immediate completion location");
+        }
+        // The immediate text is the buffer up to the insert point, then the typed text, then three
+        // blank CRLF lines. For example, offset 40 and FilePath "foo" give 40 chars + "foo" +
+        // "\r\n\r\n\r\n".
+        string result = text.r.Substring(0, offset) + point.FilePath + "\r\n\r\n\r\n";
+        line = insertLine;
+        // The caret is moved inside the inserted text but never past its end. With insertColumn 4,
+        // an original column 10 and a 3-char FilePath, the column becomes 7.
+        column = insertColumn + Math.Min(originalColumn, point.FilePath.Length);
+        return result;
+    }
+
+    public class ImmediateCompletionPoint
+    {
+        public SourceCoordinates Position;
+        public int Column;
+        public string FilePath;
+    }
+
+    public d31 GetArgumentHints(DocumentHandle document, string path, int line, int column, ImmediateCompletionPoint immediate)
+    {
+        bool resolveTemplateTypes = languageService.Settings.ArgumentHints.ResolveTemplateTypes;
+        bool qualifyTypedefs = languageService.Settings.ArgumentHints.QualifyTypedefs;
+        string immediateText = null;
+        int lineShift = 0, columnShift = 0;
+        if (immediate != null)
+        {
+            immediateText = BuildImmediateCompletionText(path, ref line, ref column, immediate, out lineShift, out columnShift);
+        }
+        d31 hints = database.ExecuteWithRetry<d31>(k => k.d4(document, path, line, column, resolveTemplateTypes, qualifyTypedefs, immediateText), FeatureState.Default2);
+        if (immediateText != null)
+        {
+            // Hint positions are moved back by the insert line. The column shift applies only to
+            // positions that end up on line 1. A zero line value is left untouched.
+            if (hints.i != 0)
+            {
+                hints.i -= lineShift;
+                if (hints.i == 1)
+                {
+                    hints.b -= columnShift;
+                }
+            }
+            if (hints.f != 0)
+            {
+                hints.f -= lineShift;
+                if (hints.f == 1)
+                {
+                    hints.h -= columnShift;
+                }
+            }
+        }
+        return hints;
+    }
+
+    public ResolvedSymbol[] ResolveSymbols(DocumentHandle document, string path, SearchEngineHandle engine, SourceCoordinates coordinates, CharClassifier.KeywordCategory category, string macroName, bool includeOverloads, CodeCompletionMode mode, ExpressionMode expressionMode)
+    {
+        // Preprocessor keywords search in Member mode. Only identifiers keep the macro name.
+        if (category == CharClassifier.KeywordCategory.PreprocessorKeyword)
+        {
+            mode |= CodeCompletionMode.Member;
+        }
+        else if (category != CharClassifier.KeywordCategory.Identifier)
+        {
+            macroName = null;
+        }
+        NoOpUtilities.DoNothing();
+        return database.ExecuteWithRetry<ResolvedSymbol[]>(k =>
+        {
+            int offset = engine.Context.GetOffset(coordinates, default(AdornmentSet.ParseOptions));
+            // The open buffer's offset is preferred. The engine offset is used when the file
+            // cannot be loaded.
+            int bufferOffset = b1(path)?.f(coordinates) ?? offset;
+            SymbolLookup[] symbols = k.q2(document, path, offset, macroName, (int)mode, engine.GetEngine(), bufferOffset);
+            if (symbols == null || symbols.Length < 1)
+            {
+                return null;
+            }
+            ResolvedSymbol[] result = new ResolvedSymbol[symbols.Length];
+            for (int index = 0; index < symbols.Length; index++)
+            {
+                var details = engine.GetEngine().h(symbols[index], path, includeOverloads, (int)expressionMode);
+                result[index] = new ResolvedSymbol(symbols[index], details.a());
+                if (details != null)
+                {
+                    result[index].Overloads = details.d();
+                }
+            }
+            return result;
+        }, FeatureState.Default2);
+    }
+
+    public ResolvedSymbol ResolveSymbol(DocumentHandle document, SymbolLookup symbol, ExpressionMode mode, bool flag = false)
+    {
+        return database.ExecuteWithRetry<ResolvedSymbol>(k =>
+        {
+            var details = k.j3(document, null, symbol, false, (int)mode, flag);
+            var overloads = details?.d();
+            if (overloads == null || overloads.Length < 1)
+            {
+                return null;
+            }
+            return new ResolvedSymbol(symbol, details.a()) { Overloads = overloads };
+        }, FeatureState.Default2);
+    }
+
+    public vn2.d GetTooltip(DocumentHandle document, string path, SearchEngineHandle engine, SourceCoordinates position, CharClassifier.KeywordCategory category, string name, SourceFileSession session, ITextBuffer buffer, out ResolvedSymbol[] symbols)
+    {
+        symbols = ResolveSymbols(document, path, engine, position, category, name, true, default(CodeCompletionMode), default(ExpressionMode));
+        NoOpUtilities.DoNothing();
+        if (languageService.Settings.CodeCompletion.PreprocessorMacroTipMode != CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.Disabled && !string.IsNullOrEmpty(name))
+        {
+            var candidates = symbols;
+            ResolvedSymbol macro = candidates != null ? candidates.FirstOrDefault(k => k.IsDefinition && k.Symbol.i == name) : null;
+            if (macro != null && macro.Symbol.c != null)
+            {
+                SourceText text = b1(path);
+                switch (languageService.Settings.CodeCompletion.PreprocessorMacroTipMode)
+                {
+                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.PreprocessedLine:
+                    {
+                        var lineRange = new SourceRange(new SourceCoordinates(position.Line, 0), new SourceCoordinates(position.Line, 0));
+                        var nodes = Preprocess(engine, path, text, lineRange, null, false);
+                        if (nodes != null && nodes.Length > 0)
+                        {
+                            return vn2.d.b(PreprocessedTextWriter.d(nodes, false));
+                        }
+                    }
+                    break;
+                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.DebuggerExpression:
+                    {
+                        var expression = ServiceHost.u2<string>(() =>
+                        {
+                            SourceCoordinates end = position.AddChars(name.Length);
+                            using (var tokenizer = new PreprocessorLines.LineTokenizer(session, text.r.Split(new char[] { '\n' }), position.Line, position.CharOffset, buffer))
+                            {
+                                int depth = 0;
+                                foreach (var token in tokenizer.EnumerateTokens(true, position.CharOffset, -1, false).Skip(1))
+                                {
+                                    string tokenText = tokenizer.GetTokenText(token);
+                                    if (tokenText == "(")
+                                    {
+                                        depth++;
+                                    }
+                                    else
+                                    {
+                                        if (tokenText == ")")
+                                        {
+                                            // A ')' closes a nested '(' while depth is positive.
+                                            // An unmatched ')' ends the expression just before
+                                            // itself.
+                                            if (depth-- > 0)
+                                            {
+                                                continue;
+                                            }
+                                            end = new SourceCoordinates(token.Line, token.Token.g);
+                                            break;
+                                        }
+                                        // At depth zero, the first token that is not a parenthesis
+                                        // ends the expression. This keeps "M(x)" whole but stops a
+                                        // bare "M" at the next token.
+                                        if (depth <= 0)
+                                        {
+                                            end = new SourceCoordinates(token.Line, token.Token.g);
+                                            break;
+                                        }
+                                    }
+                                }
+                            }
+                            var span = new SourceRange(position, end);
+                            int startOffset = text.b(span.k.Line) + span.k.CharOffset;
+                            int endOffset = text.b(span.n.Line) + span.n.CharOffset;
+                            return text.r.Substring(startOffset, endOffset - startOffset);
+                        }, false);
+                        if (expression != null)
+                        {
+                            return vn2.d.b(languageService.TryPreprocessDebuggerExpression(expression, path, position.Line, session, false));
+                        }
+                    }
+                    break;
+                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.Definition:
+                    {
+                        var definitionText = b1(macro.Symbol.c);
+                        var definitionOffset = definitionText.j(macro.Symbol.k);
+                        var definition = new StringBuilder();
+                        bool found = false;
+                        foreach (var sourceLine in definitionText.m())
+                        {
+                            // The definition starts at the line holding the macro's offset. It
+                            // continues while each line ends in a backslash continuation.
+                            if (!found && definitionOffset >= sourceLine.a && definitionOffset < (sourceLine.a + sourceLine.b.Length))
+                                found = true;
+                            if (found)
+                            {
+                                definition.AppendLine(sourceLine.b.TrimEnd());
+                                if (!sourceLine.b.TrimEnd().EndsWith("\\"))
+                                    break;
+                            }
+                        }
+                        return vn2.d.b(definition.ToString().TrimEnd('\r', '\n'));
+                    }
+                }
+            }
+        }
+        var completions = CreateCompletionList(document, path, position.Line, position.CharOffset, default(CodeReference), false, false, true, null);
+        if (completions == null || completions.j() == 0)
+        {
+            return null;
+        }
+        var nameIndex = new Dictionary<string, int>();
+        if (symbols != null)
+        {
+            for (int symbolIndex = 0; symbolIndex < symbols.Length; symbolIndex++)
+            {
+                var symbolText = symbols[symbolIndex].SymbolText;
+                if (!string.IsNullOrEmpty(symbolText))
+                {
+                    string shortName = null;
+                    int scopeIndex;
+                    if (symbolText.EndsWith(")"))
+                    {
+                        int parens = 0;
+                        // Trailing argument lists are removed by matching parentheses back from
+                        // the end. "ns::f(int (*)(char))" becomes "ns::f".
+                        for (int pos = symbolText.Length - 2; pos >= 0; pos--)
+                        {
+                            if (symbolText[pos] == ')')
+                            {
+                                parens++;
+                            }
+                            else if (symbolText[pos] == '(')
+                            {
+                                if (--parens <= 0)
+                                {
+                                    symbolText = symbolText.Substring(0, pos);
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                    if (symbolText.EndsWith(">"))
+                    {
+                        int brackets = 0;
+                        // Trailing template arguments are removed the same way. "a::b<c<d>>"
+                        // becomes "a::b".
+                        for (int pos = symbolText.Length - 2; pos >= 0; pos--)
+                        {
+                            if (symbolText[pos] == '>')
+                            {
+                                brackets++;
+                            }
+                            else if (symbolText[pos] == '<')
+                            {
+                                if (--brackets <= 0)
+                                {
+                                    symbolText = symbolText.Substring(0, pos);
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                    // The short name is the part after the last "::". Symbols with the same short
+                    // name overwrite earlier ones, so the last symbol wins.
+                    scopeIndex = symbolText.LastIndexOf("::");
+                    if (scopeIndex == -1)
+                    {
+                        shortName = symbolText;
+                    }
+                    else
+                    {
+                        shortName = symbolText.Substring(scopeIndex + 2);
+                    }
+                    nameIndex[shortName] = symbolIndex;
+                }
+            }
+        }
+        vn2.d tip = null;
+        int count = completions.j();
+        for (int index = 0; index < count; index++)
+        {
+            string qualifiedName = null;
+            if (symbols == null || symbols.Length == 0)
+            {
+                // Without resolved symbols, a completion item must match the name exactly, checked
+                // by length first.
+                if (completions.a[index].b != name.Length)
+                    continue;
+                if (completions.b(index) != name)
+                    continue;
+            }
+            else
+            {
+                if (!nameIndex.TryGetValue(completions.b(index), out var matchedIndex))
+                    continue;
+                qualifiedName = symbols[matchedIndex].Symbol.i;
+            }
+            SnippetExpansionRef expansion;
+            var itemTip = GetOverloadTip(path, position.Line, position.CharOffset, false, completions, index, false, out expansion, qualifiedName, false);
+            if (itemTip != null)
+            {
+                if (tip == null)
+                {
+                    tip = itemTip;
+                }
+                else
+                {
+                    tip.a(itemTip);
+                }
+            }
+        }
+        return tip;
+    }
+
+    internal void ClearOpenBuffer(SourceFileSession session, bool keepParsed = true)
+    {
+        var path = session.FilePath;
+        lock (openDocuments)
+            openDocuments.Remove(path);
+        lock (openBufferTexts)
+            openBufferTexts.Remove(path);
+        // When the sketch buffer is closed, the injection point is recomputed from the disk text.
+        // If that fails, prototypes are cleared.
+        if (languageExtension is DomainSpecificLanguageExtension.Arduino arduino && StringComparer.InvariantCultureIgnoreCase.Compare(NormalizePath(path), arduino.MainSketchPath) == 0)
+        {
+            try
+            {
+                SourceText sketchText = b1(path);
+                arduinoInjectionPoint = PrototypeInjector.FindInjectionPoint(path, sketchText, arduino.PrototypeMacroName, ProjectBackendLog);
+            }
+            catch
+            {
+                arduinoInjectionPoint = null;
+            }
+        }
+        try
+        {
+            session.RefreshTopBarModel(null);
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, $"while trying to check {session?.FilePath} for inconsistent line endings");
+        }
+        database?.ExecuteWithRetry<int>(k =>
+        {
+            k.t2(path, keepParsed);
+            // Prototypes are reapplied after t2 so they match the buffer state the engine now
+            // holds.
+            ApplyArduinoPrototypes(k);
+            return 0;
+        }, FeatureState.Default2);
+    }
+
+    private void ApplyArduinoPrototypes(DirectoryMatcher db)
+    {
+        if (languageExtension is DomainSpecificLanguageExtension.Arduino)
+        {
+            var point = arduinoInjectionPoint;
+            if (point != null)
+            {
+                db.a3(point.FilePath, point.ByteOffset, point.Content);
+            }
+            else
+            {
+                // A null path with offset -1 tells the engine to remove injected prototypes.
+                db.a3(null, -1, null);
+            }
+        }
+    }
+
+    internal void RegisterOpenBuffer(string path, IVsTextLines lines, SourceFileSession session)
+    {
+        lock (openDocuments)
+        {
+            openDocuments[path] = new OpenDocument()
+            {
+                Context = session,
+                TextLines = lines
+            };
+        }
+    }
+
+    private struct OpenDocument
+    {
+        public override string ToString()
+        {
+            return Context.ToString();
+        }
+
+        public IVsTextLines TextLines;
+        public SourceFileSession Context;
+    }
+
+    internal void RefreshOpenBuffers()
+    {
+        List<KeyValuePair<string, OpenDocument>> documents;
+        lock (openDocuments)
+        {
+            // The open documents are snapshotted and cleared under the lock, so buffer text is
+            // read and sent to the engine without holding it.
+            documents = new List<KeyValuePair<string, OpenDocument>>(openDocuments);
+            openDocuments.Clear();
+        }
+        var updatedTexts = new List<KeyValuePair<string, string>>();
+        foreach (var document in documents)
+        {
+            string text = null;
+            IVsTextLines lines = document.Value.TextLines;
+            // The whole buffer is read from line 0 to the end of the last line. If reading the
+            // text fails after the counts succeed, the text stays null.
+            if (ErrorHandler.Succeeded(lines.GetLineCount(out int lineCount)) && ErrorHandler.Succeeded(lines.GetLengthOfLine(lineCount - 1, out int lastLineLength)) && !ErrorHandler.Succeeded(lines.GetLineText(0, 0, lineCount - 1, lastLineLength, out text)))
+            {
+                text = null;
+            }
+            document.Value.Context.RefreshTopBarModel(text);
+            if (languageExtension is DomainSpecificLanguageExtension.Arduino arduino && StringComparer.InvariantCultureIgnoreCase.Compare(NormalizePath(document.Key), arduino.MainSketchPath) == 0)
+            {
+                arduinoInjectionPoint = PrototypeInjector.FindInjectionPoint(document.Key, new SourceText(text), arduino.PrototypeMacroName, ProjectBackendLog);
+            }
+            // Empty or unreadable buffers are not stored, so b1 falls back to the file on disk for
+            // them.
+            if (!string.IsNullOrEmpty(text))
+            {
+                updatedTexts.Add(new KeyValuePair<string, string>(document.Key, text));
+            }
+        }
+        if (updatedTexts.Count != 0)
+        {
+            lock (openBufferTexts)
+            {
+                foreach (var updated in updatedTexts)
+                {
+                    openBufferTexts[updated.Key] = updated.Value;
+                }
+            }
+            database.ExecuteWithRetry<int>(k =>
+            {
+                foreach (var updated in updatedTexts)
+                {
+                    k.y1(updated.Key, updated.Value);
+                }
+                ApplyArduinoPrototypes(k);
+                return 0;
+            }, FeatureState.Default2);
+        }
+    }
+
+    internal vn2.d GetOverloadTip(string path, int line, int column, bool includeGlobals, ParseResult2 completions, int index, bool h, out SnippetExpansionRef expansion, string qualifiedName = null, bool f = false)
+    {
+        tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments | tp3.TooltipMode;
+        if (includeGlobals)
+        {
+            flags |= tp3.IncludeGlobals;
+        }
+        flags |= tp3.TemplateBrackets;
+        string itemName = completions.b(index);
+        ItemFlagsKind kind = completions.a[index].e;
+        int commentLines = completions.a[index].f;
+        if (completions.n != null)
+        {
+            line = completions.l;
+            column = completions.c;
+        }
+        if (qualifiedName != null)
+        {
+            // With a qualified name, preceding comment lines are not counted.
+            commentLines = 0;
+        }
+        expansion = database.ExecuteWithRetry<SnippetExpansionRef>(k => k.q4(completions.k, path, line, column, (int)flags, itemName, (int)kind, completions.n, qualifiedName), FeatureState.Default2);
+        return tooltipFormatter.h(expansion, commentLines, h, languageService.Settings.CodeCompletion.ParseStructuredCommentsInTooltips, languageService.Settings.CodeCompletion.ShowFunctionDeclarationInTooltips);
+    }
+
+    public DirectoryMatcher.b3 QueryDeclarationInfo(DocumentHandle document, string path, int line, int column, string b, string c)
+    {
+        tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments | tp3.DeclarationInfo;
+        return database.ExecuteWithRetry<DirectoryMatcher.b3>(k => k.v(document, path, line, column, (int)flags, b, c), FeatureState.Default2);
+    }
+
+    internal string[] GetSuggestedNames(DocumentHandle document)
+    {
+        return database.ExecuteWithRetry<string[]>(k => k.o4(document), FeatureState.Default2);
+    }
+
+    public DocumentHandle GetTranslationUnitByPath(string path)
+    {
+        return database.ExecuteWithRetry<DocumentHandle>(k => k.g2(path, default(DocumentHandle)), FeatureState.Default2);
+    }
+
+    internal void HandleSourceFileClosed(DocumentHandle document, SourceFileSession session)
+    {
+        try
+        {
+            var path = session.FilePath;
+            ProjectBackendLog.Info2("Closed source file: " + path);
+            lock (openDocuments)
+            {
+                openDocuments.Remove(path);
+            }
+            // The file leaves the extra open set, so BelongsToProject stops claiming it unless the
+            // project lists it.
+            extraOpenFiles.Remove(path);
+            // keepParsed is false here, so the engine may drop the parsed state for the closed
+            // file.
+            ClearOpenBuffer(session, false);
+            database.ExecuteWithRetry<int>(k =>
+            {
+                k.q(document, path, false);
+                return 0;
+            }, FeatureState.Default2);
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to handle source file close event");
+        }
+    }
+
+    public void NotifyTuRenamed(DocumentHandle document, string path)
+    {
+        if (database == null)
+        {
+            return;
+        }
+        database.ExecuteWithRetry<int>(k =>
+        {
+            k.n(document, path);
+            return 0;
+        }, FeatureState.Default2);
+    }
+
+    internal void HandleActiveDocumentChanged(string path, DocumentHandle document)
+    {
+        try
+        {
+            ProjectBackendLog.Info2("Active document changed to " + path);
+            // Buffers are refreshed first, so the engine has current text before it switches the
+            // active document.
+            RefreshOpenBuffers();
+            database.ExecuteWithRetry<int>(k =>
+            {
+                k.y(document);
+                return 0;
+            }, FeatureState.Default2);
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to handle source file activation event");
+        }
+    }
+
+    internal SearchEngineHandle ParseFile(DocumentHandle document, string path, ParseFlags flags, SourceText text)
+    {
+        bool outlineBrackets = languageService.Settings.BracketHighlight.OutlineCurlyBrackets;
+        if (database == null)
+        {
+            return null;
+        }
+        NoOpUtilities.DoNothing();
+        nb parsed = null;
+        try
+        {
+            parsed = database.ExecuteWithRetry<nb>(k => k.l1(document, path, true, flags), FeatureState.Default2);
+            if (parsed == null)
+            {
+                return null;
+            }
+            nb.b results;
+            using (ProjectBackendLog.BeginOperation("Exporting parse results", Array.Empty<object>()))
+            {
+                results = database.ExecuteWithRetry<nb.b>(k => parsed.j(), FeatureState.Default2);
+            }
+            ProjectBackendLog.Log("Checked {0}: {1} error records", new object[]
+            {
+                path,
+                results.h?.Length ?? 0
+            });
+            SourceInsights insights = new SourceInsights(this, path, text, results, outlineBrackets, document, ProjectBackendLog);
+            SearchEngineHandle handle = new SearchEngineHandle(this, insights, parsed);
+            // Clearing the local hands ownership of the parse result to the handle, so the finally
+            // block disposes it only on early exits and failures.
+            parsed = null;
+            return handle;
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to parse " + path);
+            return null;
+        }
+        finally
+        {
+            try
+            {
+                if (parsed != null)
+                {
+                    ((h82)parsed).Dispose();
+                }
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    public void ClearCache()
+    {
+        database?.Execute(k => k.l3(), FeatureState.Default2);
+    }
+
+    public static bool IsUrl(string path)
+    {
+        return path?.Contains("://") ?? false;
+    }
+
+    public FileSystemAccessor RemoteFileSystem => remoteFileCache?.k;
+
+    public string i2(string[] directories, string relativePath)
+    {
+        // Remote directories are searched before local ones. Any folder part of the relative path
+        // is added to each remote base, and the file name is matched in the listing.
+        if (remoteFileCache != null)
+        {
+            var remoteDirs = directories.Where(IsUrl).ToArray<string>();
+            directories = directories.Except(remoteDirs).ToArray<string>();
+            int slash = relativePath.LastIndexOf('/');
+            string fileName = relativePath;
+            if (slash != -1)
+            {
+                fileName = relativePath.Substring(slash + 1);
+                remoteDirs = remoteDirs.Select(k => k + "/" + relativePath.Substring(0, slash)).ToArray<string>();
+            }
+            foreach (var folder in remoteFileCache.k.g_2(remoteDirs))
+            {
+                if (folder.b?.FirstOrDefault(k => k.a == fileName).a != null)
+                {
+                    return folder.a + "/" + fileName;
+                }
+            }
+        }
+        foreach (var dir in directories)
+        {
+            try
+            {
+                string candidate = Path.Combine(dir, relativePath);
+                if (File.Exists(candidate))
+                {
+                    return candidate;
+                }
+            }
+            catch
+            {
+            }
+        }
+        return null;
+    }
+
+    public SourceText b1(string path)
+    {
+        // An open buffer's text takes precedence over disk and remote contents. Lookups use the
+        // normalized path that RegisterOpenBuffer callers must also store under.
+        path = NormalizePath(path);
+        lock (openBufferTexts)
+        {
+            if (openBufferTexts.TryGetValue(path, out var bufferText))
+            {
+                return new SourceText(bufferText);
+            }
+        }
+        if (path.Contains("://"))
+        {
+            if (remoteFileCache == null)
+            {
+                // Without its own remote cache, this backend forwards the URL to whichever project
+                // owns it. It fails if no project has a remote file system.
+                var owner = languageService.ProjectManager.f1(path, null) as ProjectJalsaVioBackend;
+                if (owner?.RemoteFileSystem == null)
+                {
+                    throw new Exception("Could not find the project for " + path);
+                }
+                return owner.b1(path);
+            }
+            byte[] data = database.ExecuteWithRetry<byte[]>(k => k.b(path), FeatureState.Default2);
+            return new SourceText(data);
+        }
+        return new SourceText(File.ReadAllBytes(path));
+    }
+
+    public static int CountUtf8Chars(byte[] data, int length)
+    {
+        // The length is clamped to the buffer, so an oversized length counts the whole array.
+        if (length > data.Length)
+        {
+            length = data.Length;
+        }
+        return Encoding.UTF8.GetCharCount(data, 0, length);
+    }
+
+    public TextRange GetLineColumn(string path, int offset)
+    {
+        if (string.IsNullOrEmpty(path))
+        {
+            return null;
+        }
+        SourceText text = b1(path);
+        int line = 0;
+        offset = text.j(offset);
+        int lineStart = 0;
+        while (lineStart < text.r.Length)
+        {
+            int lineEnd = text.r.IndexOf('\n', lineStart);
+            if (lineEnd == -1)
+            {
+                lineEnd = text.r.Length;
+            }
+            else
+            {
+                lineEnd++;
+            }
+            if (offset < lineEnd)
+            {
+                return new TextRange()
+                {
+                    StartLine = line,
+                    StartColumn = line,
+                    EndLine = offset - lineStart,
+                    EndColumn = offset - lineStart
+                };
+            }
+            lineStart = lineEnd;
+            line++;
+        }
+        return null;
+    }
+
+    public IncludeLocation[] GetLineInfos(string path, int[] offsets)
+    {
+        if (string.IsNullOrEmpty(path) || offsets == null)
+        {
+            return null;
+        }
+        NoOpUtilities.DoNothing();
+        IncludeLocation[] result = new IncludeLocation[offsets.Length];
+        SourceText text = b1(path);
+        int line = 0;
+        int index = 0;
+        // The offsets are copied so LineMarker.h adjustments never change the caller's array.
+        offsets = (int[])offsets.Clone();
+        if (text.p)
+        {
+            LineMarker.h(text.n, offsets);
+        }
+        int lineStart = 0;
+        while (lineStart < text.r.Length)
+        {
+            int lineEnd = text.r.IndexOf('\n', lineStart);
+            if (lineEnd == -1)
+            {
+                lineEnd = text.r.Length;
+            }
+            else
+            {
+                lineEnd++;
+            }
+            // Offsets are consumed in array order, so results line up only when the offsets are
+            // ascending. Entries past the text end keep default values.
+            while (offsets[index] < lineEnd)
+            {
+                result[index].a = line;
+                result[index].f = offsets[index] - lineStart;
+                result[index].b = text.r.Substring(lineStart, lineEnd - lineStart).TrimEnd();
+                int start = offsets[index];
+                int length = 1;
+                // The reported length is at least 1, then grows over following identifier
+                // characters. For "abc+" at offset 0 it is 3.
+                for (; (start + length) < text.r.Length; length++)
+                {
+                    if (!CharClassifier.b(text.r[start + length]))
+                    {
+                        break;
+                    }
+                }
+                result[index].e = length;
+                if (++index >= offsets.Length)
+                {
+                    return result;
+                }
+            }
+            lineStart = lineEnd;
+            line++;
+        }
+        return result;
+    }
+
+    public bool IsWindowOpen(IntPtr window)
+    {
+        return languageService.ServiceWrapper.j1(window);
+    }
+
+    public CodeCompletionVisualSettings GetCompletionVisualSettings()
+    {
+        return languageService.FontsAndColors.GetCompletionVisualSettings();
+    }
+
+    public IVsTextView ShowDocument(string path, TextRange range)
+    {
+        if (path == null)
+        {
+            languageService.DTE.ActiveDocument?.Activate();
+            return null;
+        }
+        return languageService.ServiceWrapper.k1(path, range, true);
+    }
+
+    public System.Windows.Forms.ImageList ImageList => languageService.ServiceWrapper.GetImageList();
+
+    public _Interface GetService<_Service, _Interface>()
+    {
+        return languageService.GetService<_Service, _Interface>();
+    }
+
+    public void PreprocessSelection(DocumentHandle document, string path, SourceFileSession session, SourceRange range, SelectionInfo selection = null)
+    {
+        using (PreprocessorLog.BeginOperation("Preprocessing selection", Array.Empty<object>()))
+        {
+            SourceText text = b1(path);
+            CodeModel.CodeNode[] nodes;
+            using (SearchEngineHandle.HandleReference reference = session.GetOrParse(SourceFileSession.ParseTrigger.Default, false))
+            {
+                nodes = Preprocess(reference.Handle, path, text, range, selection, false);
+            }
+            NoOpUtilities.DoNothing();
+            languageService.BeginInvoke(new ThreadStart(() =>
+            {
+                try
+                {
+                    fg2 display = fg2.c?.Invoke();
+                    if (display != null)
+                    {
+                        display.h(nodes, GetCodeVisualSettings(), languageService);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    PreprocessorLog.LogException(ex, "while trying to display preprocessing result");
+                }
+            }));
+        }
+    }
+
+    public CodeModel.CodeNode[] Preprocess(SearchEngineHandle engine, string path, SourceText text, SourceRange range, SelectionInfo selection, bool f = false)
+    {
+        PreprocessedTextWriter.i source = new PreprocessedTextWriter.i(path, text.r);
+        PreprocessedTextWriter writer = new PreprocessedTextWriter();
+        NoOpUtilities.DoNothing();
+        int start, end;
+        // A selection is widened to whole lines. The end is the start of the line after the last
+        // selected line.
+        if (range.d())
+        {
+            start = text.b(range.k.Line);
+            end = text.b(range.n.Line + 1);
+        }
+        else
+        {
+            start = 0;
+            end = text.r.Length;
+        }
+        List<CodeModel.CodeNode> nodes = writer.h(source, start, end, f, true);
+        // Each definition file is loaded once per Preprocess call, however many macros point into
+        // it.
+        var loadedFiles = new Dictionary<string, KeyValuePair<SourceText, PreprocessedTextWriter.i>>();
+        return writer.c(nodes.ToArray(), new PreprocessedTextWriter.j((macroName, definitionLine) =>
+        {
+            SelectionInfo target = selection;
+            if (target?.Text != null)
+            {
+                path = selection.Text;
+            }
+            else if (definitionLine is CodeModel.c)
+            {
+                target = new SelectionInfo() { Text = path, Line = definitionLine.c };
+            }
+            else
+            {
+                target = new SelectionInfo();
+            }
+            int position;
+            // When the target is the parsed file, the engine's own offset mapping is used.
+            // Otherwise the offset comes from this buffer's text, or is 0.
+            if (DirectoryMatcher.j1(target.Text, engine.Context.FilePath))
+            {
+                position = engine.Context.GetOffset(new SourceCoordinates(target.Line, 0), default(AdornmentSet.ParseOptions));
+            }
+            else if (text != null && target.Text != null)
+            {
+                position = text.f(new SourceCoordinates(target.Line, 0));
+            }
+            else
+            {
+                position = 0;
+            }
+            // The macro definition is looked up at the start of the target line.
+            DirectoryMatcher.s3 definition = database.ExecuteWithRetry<DirectoryMatcher.s3>(k => engine.GetEngine().r(target.Text, position, macroName), FeatureState.Default2);
+            if (definition.a == null)
+            {
+                return null;
+            }
+            try
+            {
+                if (!loadedFiles.TryGetValue(definition.a, out var loaded))
+                {
+                    SourceText definitionText = b1(definition.a);
+                    loaded = new KeyValuePair<SourceText, PreprocessedTextWriter.i>(definitionText, new PreprocessedTextWriter.i(definition.a, definitionText.r));
+                    loadedFiles[definition.a] = loaded;
+                }
+                // The definition offset is converted into the loaded text's coordinates before
+                // reading it.
+                engine.Context.TryConvertPosition(definition.a, ref definition.b, loaded.Key);
+                return writer.m(loaded.Value, loaded.Key.j(definition.b), macroName);
+            }
+            catch (Exception ex)
+            {
+                PreprocessorLog.LogException(ex, "while trying to parse the definition of " + macroName);
+                return null;
+            }
+        }));
+    }
+
+    private CodeVisualSettings GetCodeVisualSettings()
+    {
+        try
+        {
+            return languageService.ServiceWrapper.b.GetCodeVisualSettings();
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to query code colors");
+            return default(CodeVisualSettings);
+        }
+    }
+
+    internal void ScheduleSelectionPreprocess(DocumentHandle document, string path, SourceRange range, SourceFileSession session)
+    {
+        // Only the most recently scheduled request runs. Older ones see a newer id and return, so
+        // fast selection changes do not queue up work.
+        int requestId = Interlocked.Increment(ref preprocessRequestId);
+        ServiceHost.m1(() =>
+        {
+            if (preprocessRequestId != requestId || disposed)
+            {
+                return;
+            }
+            PreprocessSelection(document, path, session, range, null);
+        }, e => PreprocessorLog.LogException(e, "while trying to preprocess selected text"), default(c4));
+    }
+
+    internal DirectoryMatcher.d3 SearchEntities(SearchFlags flags, IEnumerable<GlobalSymbolSearch.SearchGroupKey> groups, tb2 callback)
+    {
+        languageService.OnGlobalEntitySearchStarting(this, flags);
+        if (database == null)
+        {
+            throw new OperationCanceledException("Code database for this project has been closed");
+        }
+        // A request with both cached and uncached groups is rejected. Each kind needs a different
+        // engine call.
+        bool relationSearch = groups.Any(k => k.HasCache);
+        bool regularSearch = groups.Any(k => !k.HasCache);
+        if (relationSearch && regularSearch)
+        {
+            throw new InvalidOperationException("Cannot combine relation search and regular search into the same search operation");
+        }
+        if (relationSearch)
+        {
+            return database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.k1(flags, groups.SelectMany<GlobalSymbolSearch.SearchGroupKey, DirectoryMatcher.NodeDescriptor>(g => g.Filters.EnsureNotNull()).ToArray(), callback), FeatureState.Default2);
+        }
+        else
+        {
+            return database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.x1(flags, groups.Select(g => new DirectoryMatcher.k4()
+            {
+                b = g.ProjectId,
+                a = g.Kind
+            }).ToArray(), callback), FeatureState.Default2);
+        }
+    }
+
+    internal string[] GetDependencies() => BackendObject.GetDepenedncies(projectFile);
+
+    internal DebugData GetRdbDataBlock(DocumentHandle document, string path, ParseFlags flags, bool extended)
+    {
+        try
+        {
+            var data = database.ExecuteWithRetry<byte[]>(k => k.p2(document, path, flags, extended), FeatureState.Default2);
+            if (data == null)
+            {
+                throw new Exception("Cannot fetch extended RDB data block - no further information available");
+            }
+            return DebugData.r(data);
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to get advanced RDB data block");
+            throw;
+        }
+    }
+
+    public SymbolLookup GetSymbolAt(DocumentHandle document, string path, uint offset, bool flag = false)
+    {
+        return database.ExecuteWithRetry<SymbolLookup>(k => k.h4(document, path, offset, flag), FeatureState.Default2);
+    }
+
+    public CodeModel2 GetFunctionStubInfo(DocumentHandle document, string path, int a, int d, int b, int c)
+    {
+        // Open buffer text is pushed to the engine before stub data is gathered.
+        RefreshOpenBuffers();
+        byte[] data = database.ExecuteWithRetry<byte[]>(k => k.u1(document, path, a, d, b, c), FeatureState.Default2);
+        if (data == null)
+        {
+            throw new Exception("Failed to collect information required to build a function/method stub");
+        }
+        return cv2.f<CodeModel2>(data, 0, default(t4.d));
+    }
+
+    public ClassSymbol GetFunctionStubSource(DocumentHandle document, string path, int offset)
+    {
+        RefreshOpenBuffers();
+        byte[] data = database.ExecuteWithRetry<byte[]>(k => k.h3(document, path, offset), FeatureState.Default2);
+        if (data == null)
+        {
+            throw new Exception("Failed to collect information required to build a function/method stub");
+        }
+        return cv2.f<ClassSymbol>(data, 0, default(t4.d));
+    }
+
+    internal VariableInfo GetMethodStubInfo(DocumentHandle document, string path, int d, int f, int a, int b, int g)
+    {
+        RefreshOpenBuffers();
+        byte[] data = database.ExecuteWithRetry<byte[]>(k => k.f3(document, path, d, f, a, b, g), FeatureState.Default2);
+        if (data == null)
+        {
+            throw new Exception("Failed to collect information required to build a function/method stub");
+        }
+        return cv2.f<VariableInfo>(data, 0, default(t4.d));
+    }
+
+    public string ProjectPath => projectFile;
+    public bool IsValid => isVcppBased;
+    /// <summary>
+    /// Only cached data is used here, so reading the summary does not wait on engine work.
+    /// </summary>
+    public DatabaseLogEntry.DatabaseStatus CodeModelSummary => database?.ExecuteWithRetry<DatabaseLogEntry.DatabaseStatus>(k => k.m(), FeatureState.CachedOnly);
+    public bool IsOpenInProject => languageService.ProjectManager.g(projectFile);
+    public string[] IncludePaths => cxxFlags?.Flags;
+    public bool SupportsLightweightAnalysis => settings.SupportLightweightReferenceAnalysis;
+
+    public void AddDefine(string oldPath, string newPath)
+    {
+        try
+        {
+            if (!languageService.ServiceWrapper.z(oldPath, newPath))
+            {
+                ProjectBackendLog.LogWarning("Cannot replace backend for renamed {0}. Please reopen the file.", new object[]
+                {
+                    oldPath
+                });
+            }
+        }
+        catch (Exception ex)
+        {
+            ProjectBackendLog.LogException(ex, "while trying to reinitialize the backend for a renamed file");
+        }
+    }
+
+    public List<string> GetDefines()
+    {
+        return new List<string>(extraOpenFiles.Keys);
+    }
+
+    public bool ApplySettings(PerProjectJalsaVioSettings newSettings)
+    {
+        // Unchanged settings cause no engine call and return false.
+        if (settings.Equals(newSettings))
+        {
+            return false;
+        }
+        settings = newSettings;
+        database.ExecuteWithRetry<int>(ReapplyEngineSettings, FeatureState.Default2);
+        return true;
+    }
+
+    public bool IsSystemHeader(string path)
+    {
+        if (systemDirectoryPrefixes == null || path == null)
+        {
+            return false;
+        }
+        foreach (var prefix in systemDirectoryPrefixes)
+        {
+            // System header prefixes are compared without regard to case.
+            if (path.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase))
+            {
+                return true;
+            }
+        }
+        return false;
+    }
+
+    public bool IsTuValid(nb tu)
+    {
+        try
+        {
+            return database.ExecuteWithRetry<bool>(k => tu.u(), FeatureState.Default2);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    public ClassDeclaration GetIncludeInfo(DocumentHandle document, string path, int offset)
+    {
+        return cv2.f<ClassDeclaration>(database.ExecuteWithRetry<byte[]>(k => k.o(document, path, offset), FeatureState.Default2), 0, default(t4.d));
+    }
+
+    public int GetTuState(vf3 state)
+    {
+        return database.ExecuteWithRetry<int>(k => state.q(k, SearchFlags.Persistent), FeatureState.Default2);
+    }
+
+    private void LogFlagReparse(string path)
+    {
+        ProjectBackendLog.Log("Reparsing {0} due to updated flags", new object[]
+        {
+            path
+        });
+    }
+
+    private void LogVcServiceReplaced(string path)
+    {
+        ProjectBackendLog.Log("Replacing VC++ language service for {0}", new object[]
+        {
+            path
+        });
+    }
+
+    private void LogServiceReplaced(string path)
+    {
+        ProjectBackendLog.Log("Replacing VisualGDB language service for {0}", new object[]
+        {
+            path
+        });
+    }
+
+    private void LogVcServiceRestored(string path)
+    {
+        ProjectBackendLog.Log("Restoring VC++ language service for {0}", new object[]
+        {
+            path
+        });
+    }
+
+    private int ReapplyEngineSettings(DirectoryMatcher db)
+    {
+        ApplyEngineSettings(db);
+        return 0;
+    }
+
+    public class SelectionInfo
+    {
+        public string Text;
+        public int Line;
+    }
+
+    private class FlagPairAccessor : LineMarker.l<DebugData.LineTable.LineRange>
+    {
+        /// <summary>
+        /// Two values are exposed: index 0 maps to e and any other index maps to a.
+        /// </summary>
+        public int c => 2;
+
+        public int d(ref DebugData.LineTable.LineRange range, int index)
+        {
+            if (index == 0)
+            {
+                return range.e;
+            }
+            return range.a;
+        }
+
+        public void b(ref DebugData.LineTable.LineRange range, int index, int value)
+        {
+            if (index == 0)
+            {
+                range.e = value;
+                return;
+            }
+            range.a = value;
+        }
+    }
+
+    private class StatisticsObject : IRemoteFSServerStatisticsObject, INotifyPropertyChanged
+    {
+        private readonly ProjectJalsaVioBackend _Backend;
+
+        public StatisticsObject(ProjectJalsaVioBackend mgr)
+        {
+            _Backend = mgr;
+            mgr.remoteFileCache.l(new EventHandler(_FSAccessServer_CachedDirectoriesUpdated));
+        }
+
+        private void _FSAccessServer_CachedDirectoriesUpdated(object sender, EventArgs e)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("CachedDirectories"));
+        }
+
+        public void RecomputeMetrics()
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Metrics"));
+        }
+
+        public CachedDirectorySnapshot[] CachedDirectories => _Backend.remoteFileCache.h().Select(d => new CachedDirectorySnapshot
+        {
+            Path = d.b.a,
+            LastUpdateTime = d.f,
+            Files = d.b.b?.Select(f => new CachedDirectorySnapshot.CachedFileSnapsnot
+            {
+                Name = f.a,
+                Size = (long)f.e,
+                IsFolder = f.f(),
+                LastUpdateTime = DateTime.FromFileTime((long)f.g)
+            }).ToArray()
+        }).ToArray();
+
+        public RemoteFSServerStatisticalMetric[] Metrics
+        {
+            get
+            {
+                ft2 stats = _Backend.database.ExecuteWithRetry<ft2>(db => db.g(), FeatureState.Default2);
+                return ((_Backend.RemoteFileSystem as IRemoteFSServerStatisticsProvider)?.Metrics).EnsureNotNull().Concat(new RemoteFSServerStatisticalMetric[]
+                {
+                    new RemoteFSServerStatisticalMetric("Total cache updates", RemoteFSServerStatisticalMetric.FormatCountAndTime(_Backend.remoteFileCache.s(), _Backend.remoteFileCache.q())),
+                    new RemoteFSServerStatisticalMetric("Low-level download requests", string.Format("{0} ({1} msec total)", stats.a, stats.b / 10000ul)),
+                    new RemoteFSServerStatisticalMetric("Low-level list requests", string.Format("{0} ({1} msec total)", stats.d, stats.c / 10000ul))
+                }).ToArray();
+            }
+        }
+
+        public string ProjectName => Path.GetFileName(_Backend.projectFile);
+
+        public event PropertyChangedEventHandler PropertyChanged;
+    }
+
+    private struct PackedRange
+    {
+        public int Start;
+        public int End;
+        public int Line;
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+/// <summary>
+/// Stack of nested command scopes. CurrentScope is the innermost one, or null when the stack is
+/// empty.
+/// </summary>
+class ParseTracker
+{
+  public class ScopeInfo
+  {
+    public readonly Guid commandSetId;
+    public readonly uint commandId, flags;
+    public readonly IntPtr owner, parent;
+    public bool isActive;
+    public dm1 context;
+    public char keyChar;
+    public ScopeInfo(Guid commandSetId, uint commandId, uint flags, IntPtr owner, IntPtr parent)
+    {
+      this.commandSetId = commandSetId;
+      this.commandId = commandId;
+      this.flags = flags;
+      this.owner = owner;
+      this.parent = parent;
+    }
+  }
+  class ScopeHandle : IDisposable
+  {
+    public readonly ScopeInfo info;
+    private ParseTracker tracker;
+    private int disposed;
+    public ScopeHandle(ParseTracker tracker, ScopeInfo info)
+    {
+      this.tracker = tracker;
+      this.info = info;
+      this.tracker.scopes.Add(this);
+    }
+    public void Dispose()
+    {
+      // Only the first Dispose has an effect. It pops every scope above this one and then this
+      // one, so disposing an outer scope also ends inner scopes still open.
+      if (Interlocked.Exchange(ref disposed, 1) != 0)
+        return;
+      while (tracker.scopes.Count > 0)
+      {
+        var last = tracker.scopes[tracker.scopes.Count - 1];
+        tracker.scopes.RemoveAt(tracker.scopes.Count - 1);
+        if (last == this)
+          break;
+      }
+    }
+  }
+  List<ScopeHandle> scopes = new List<ScopeHandle>();
+  public IDisposable PushScope(Guid commandSetId, uint commandId, uint flags, IntPtr owner, IntPtr parent)
+  {
+    var info = new ScopeInfo(commandSetId, commandId, flags, owner, parent);
+    return new ScopeHandle(this, info);
+  }
+
+  public ScopeInfo CurrentScope()
+  {
+    int count = this.scopes.Count;
+    if (count == 0)
+      return null;
+    return this.scopes[count - 1].info;
+  }
+}
