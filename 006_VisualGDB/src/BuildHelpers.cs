@@ -595,7 +595,7 @@ class BuildHelpers
         {
             try
             {
-                using (TargetController controller = HostHelpers.AppServices.HostConnectionFactory.OpenSession(host, AccessFlags8.None, null))
+                using (TargetController controller = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(host, AccessFlags8.None, null))
                 {
                     string localDir = GetLocalDirectory(remoteDir, true);
                     if (localDir == null)
@@ -627,7 +627,7 @@ class BuildHelpers
                     if (task != null)
                         stats = SyncWithStatistics(controller, plan, task, statsFile, outcome);
                     else
-                        stats = HostHelpers.AppServices.RunOperation<SourceLocation>(t => SyncWithStatistics(controller, plan, t, statsFile, outcome),
+                        stats = HostHelpers.AppServices.ExecuteSafe<SourceLocation>(t => SyncWithStatistics(controller, plan, t, statsFile, outcome),
                             "Synchronizing " + remoteDir + "...", null, new string[] { "Synchronizing " + remoteDir + "..." });
 
                     // Written only after a successful sync. IsSynchronized and GetSyncTime rely on

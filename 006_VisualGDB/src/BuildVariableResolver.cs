@@ -73,9 +73,9 @@ internal class BuildVariableResolver : VariableManager, IStringTransformer
 				SetVariable(variable.Name, variable.EffectiveValue);
 				if (variable.PromoteToEnvironment)
 				{
-					if (byp == null)
-						byp = new List<BuildVariable>();
-					byp.Add(variable);
+					if (PromotedVariables == null)
+						PromotedVariables = new List<BuildVariable>();
+					PromotedVariables.Add(variable);
 				}
 			}
 		}

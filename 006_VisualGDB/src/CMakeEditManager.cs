@@ -154,7 +154,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 		if (config.HostServices != null)
 		{
-			using (var connection = HostHelpers.AppServices.HostConnectionFactory.OpenSession(config.SettingsObject, AccessFlags8.None, null))
+			using (var connection = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(config.SettingsObject, AccessFlags8.None, null))
 			{ 
 				tp = HostHelpers.ExecuteAndCache(new MessageHandler(connection.OpenSession), null, cmakeFolder.Path, config.SettingsObject.HostName, RemoteFileDialog.DialogMode.Open, false);
 

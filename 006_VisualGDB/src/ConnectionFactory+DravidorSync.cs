@@ -30,7 +30,7 @@ partial class ConnectionFactory
     {
         TargetController ownedController = null;
         if (controller == null)
-            controller = ownedController = HostHelpers.AppServices.HostConnectionFactory.OpenSession(hostId, AccessFlags8.None, null);
+            controller = ownedController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(hostId, AccessFlags8.None, null);
 
         using (ownedController)
         {

@@ -56,8 +56,8 @@ class CoverageReportBuilder : GcovConverterBase
 			string jobFile = Path.Combine(jobDir, "job.txt");
 			LogLine("Downloading coverage files...");
 			using (var fs = File.CreateText(jobFile))
-			using (var targetConnection = HostHelpers.AppServices.HostConnectionFactory.OpenSession(targetHost, AccessFlags8.None, null))
-			using (var nativeConnection = HostHelpers.AppServices.HostConnectionFactory.OpenSession(buildHost, AccessFlags8.None, null))
+			using (var targetConnection = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(targetHost, AccessFlags8.None, null))
+			using (var nativeConnection = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(buildHost, AccessFlags8.None, null))
 			{
 				foreach (var set in _DirectorySets)
 				{

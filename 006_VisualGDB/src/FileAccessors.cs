@@ -39,7 +39,7 @@ public class RemoteFSAccessor : IFSAccessor
 	public string BrowseFolder(FolderBrowseRequest request)
 	{
 		// The session is opened per browse call and disposed when the folder picker returns.
-		using (var shell = HostHelpers.AppServices.HostConnectionFactory.OpenSession(Settings, AccessFlags8.None, null))
+		using (var shell = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(Settings, AccessFlags8.None, null))
 			return HostHelpers.ResolveAndCache(new MessageHandler(shell.OpenSession), false, request.InitialValue, Settings.HostName, null);
 	}
 

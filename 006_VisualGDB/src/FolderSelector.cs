@@ -367,7 +367,7 @@ public class FolderSelector: FileSelectorBase
 					root = currentName;
 				// The session is disposed as soon as the picker returns, whether or not a folder
 				// was chosen.
-				using (TargetController session = HostHelpers.AppServices.HostConnectionFactory.OpenSession(hostSettings, AccessFlags8.None, null))
+				using (TargetController session = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(hostSettings, AccessFlags8.None, null))
 				{
 					string selected = HostHelpers.ResolveAndCache(new MessageHandler(session.OpenSession), false, root, hostSettings.HostName, null);
 					if (selected == null)

@@ -75,7 +75,7 @@ internal class GDBModuleQueryHandler : IDependencyResolver
 
 	public List<KernelModuleInfo> GetDependencies(IDebugSession session)
 	{
-		return HostHelpers.AppServices.RunWithProgress<List<KernelModuleInfo>>(task => PopulateModuleList(task, session),
+		return HostHelpers.AppServices.ExecuteSafe<List<KernelModuleInfo>>(task => PopulateModuleList(task, session),
 			"Preparing Linux Kernel Debug Session", 0,
 			new string[] { "Detecting kernel settings", "Indexing kernel modules", "Loading module information" });
 	}
@@ -152,7 +152,7 @@ internal class GDBModuleQueryHandler : IDependencyResolver
 	public bool TryResolve(IDebugSession connection, KernelModuleInfo module, SectionCallbackDelegate callback, bool calledInInit)
 	{
 		if (calledInInit)
-			return HostHelpers.AppServices.RunWithProgress<bool>(task => CustomizedRunPopulateSections(connection, module, callback, task),
+			return HostHelpers.AppServices.ExecuteSafe<bool>(task => CustomizedRunPopulateSections(connection, module, callback, task),
 				"Loading section information", 0, new string[] { "Loading sections" });
 		return CustomizedRunPopulateSections(connection, module, callback, null);
 	}

@@ -471,7 +471,7 @@ internal partial class GdbDebugSession2 : global::o
         {
             try
             {
-                HostHelpers.AppServices.l1<object>(callback => DeployItems(callback, items),
+                HostHelpers.AppServices.ExecuteSafe<object>(callback => DeployItems(callback, items),
                     "Deploying project output...",
                     HostHelpers.AppServices.AppSettings.Common.GUI.SilentDeploymentTimeoutMsec,
                     CollectionUtilities.ToArray<string>(CollectionUtilities.Select<DeploymentItem, string>(items, i => PathHelper.e(i.Action2.DestinationFilePath))));

@@ -35,7 +35,7 @@ public static class HostHelpers
     /// </summary>
     public static void WaitForCondition(ConditionWaitContext context)
     {
-        if (DefaultContext.IsDebugging)
+        if (DefaultContext.IsUnattended)
         {
             Console.WriteLine(context.Text ?? "Waiting for background operation...");
 
@@ -156,7 +156,7 @@ public static class HostHelpers
     }
     public static string GetProjectTemplateDirectory(bool createIfMissing)
     {
-        string res = DefaultContext.GlobalSettings.Common.Directories.ProjectTemplateDirectory.OverrideIfDefault(Path.Combine(LocalDataDirectory, "CustomProjectTemplates"));
+        string res = DefaultContext.AppSettings.Common.Directories.ProjectTemplateDirectory.OverrideIfDefault(Path.Combine(LocalDataDirectory, "CustomProjectTemplates"));
         if (createIfMissing)
             Directory.CreateDirectory(res);
         return res;
@@ -212,7 +212,7 @@ public static class HostHelpers
                 if (hide)
                 {
                     cacheSettingInSubkey = res ? VisualGDBSettings.YesNoAsk.Yes : VisualGDBSettings.YesNoAsk.No;
-                    DefaultContext.GlobalSettings.Save();
+                    DefaultContext.AppSettings.Save();
                 }
 
                 return res;
@@ -266,8 +266,8 @@ public static class HostHelpers
 
                 // Without a session host, or with IsAvailable true, the manager is built inline on
                 // this thread. Otherwise it is built on the STA helper thread.
-                if (DefaultContext?.Context == null || !DefaultContext.IsAvailable)
-                    m_Manager = new BspPriorityComparer(DefaultContext?.Context != null, true);
+                if (DefaultContext?.ProjectRegistry == null || !DefaultContext.IsAvailable)
+                    m_Manager = new BspPriorityComparer(DefaultContext?.ProjectRegistry != null, true);
                 else
                 {
                     StartBspThread();
@@ -302,7 +302,7 @@ public static class HostHelpers
                     try
                     {
                         m_Manager?.Dispose();
-                        m_Manager = new BspPriorityComparer(DefaultContext?.Context != null, true);
+                        m_Manager = new BspPriorityComparer(DefaultContext?.ProjectRegistry != null, true);
                     }
                     catch (Exception ex)
                     {
@@ -491,7 +491,7 @@ public static class HostHelpers
         {
             // Surrounding spaces and quotes are stripped so that a pasted quoted path still works.
             // An empty result falls back to the local data folder.
-            string dir = DefaultContext.GlobalSettings.Common.Test.TestFrameworkDirectory?.Trim(' ', '\"');
+            string dir = DefaultContext.AppSettings.Common.Test.TestFrameworkDirectory?.Trim(' ', '\"');
             if (!string.IsNullOrEmpty(dir))
                 return dir;
 
@@ -630,12 +630,12 @@ public static class HostHelpers
 
     public static IWebProxy CreateProxy()
     {
-        if (!string.IsNullOrEmpty(DefaultContext.GlobalSettings.Common.Other.Proxy))
+        if (!string.IsNullOrEmpty(DefaultContext.AppSettings.Common.Other.Proxy))
         {
-            if (!string.IsNullOrEmpty(DefaultContext.GlobalSettings.Common.Other.ProxyUserName))
-                return new WebProxy(DefaultContext.GlobalSettings.Common.Other.Proxy, true, null, new NetworkCredential(DefaultContext.GlobalSettings.Common.Other.ProxyUserName, DefaultContext.GlobalSettings.Common.Other.ProxyPassword));
+            if (!string.IsNullOrEmpty(DefaultContext.AppSettings.Common.Other.ProxyUserName))
+                return new WebProxy(DefaultContext.AppSettings.Common.Other.Proxy, true, null, new NetworkCredential(DefaultContext.AppSettings.Common.Other.ProxyUserName, DefaultContext.AppSettings.Common.Other.ProxyPassword));
             else
-                return new WebProxy(DefaultContext.GlobalSettings.Common.Other.Proxy);
+                return new WebProxy(DefaultContext.AppSettings.Common.Other.Proxy);
         }
 
         return null;
@@ -834,7 +834,7 @@ public static class HostHelpers
         {
             // Entries are separated by semicolons. Entries that fail to parse, and zeros, are
             // dropped, so "9600;x;0;115200" gives [9600, 115200].
-            return (DefaultContext.GlobalSettings.Common.GUI.SuggestedBaudRates ?? "").Split(';').Select(s =>
+            return (DefaultContext.AppSettings.Common.GUI.SuggestedBaudRates ?? "").Split(';').Select(s =>
             {
                 int value;
                 if (int.TryParse(s, out value))
@@ -858,6 +858,10 @@ public static class HostHelpers
     #region Data members
 
     public static IHostServices DefaultContext = new HostContext(null, null);
+    /// <summary>
+    /// The services of the current host: its settings, projects and connections.
+    /// </summary>
+    public static IHostServices AppServices => DefaultContext;
     public static readonly HostRoles GlobalServices = new HostRoles();
     public static MessageRelay Messages = new MessageRelay();
     private static readonly RegistryStore m_DefaultRemoteDirectories = new RegistryStore("DefaultRemoteDirectories");
@@ -886,7 +890,7 @@ public static class HostHelpers
         Nullable<bool> _IsBackgroundMode;
         Action<string> m_OutputHandler;
 
-        public ConnectionFactory ProjectSettings
+        public ConnectionFactory HostConnectionFactory
         {
             get { return _ProjectSettings; }
         }
@@ -916,26 +920,40 @@ public static class HostHelpers
         /// <summary>
         /// Returns true if the current instance of VisualKernel is running in the background
         /// </summary>
-        public bool IsDebugging
+        public bool IsUnattended
         {
             get
             {
                 // Computed once per context: true when the unattended build variable is set or the
                 // process is MSBuild.
                 if (_IsBackgroundMode == null)
-                    _IsBackgroundMode = ((Environment.GetEnvironmentVariable(HostHelpers.DefaultContext.GlobalSettings.Common.Build.UnattendedBuildVariable) != null) || Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().ProcessName).ToLower() == "msbuild");
+                    _IsBackgroundMode = ((Environment.GetEnvironmentVariable(HostHelpers.DefaultContext.AppSettings.Common.Build.UnattendedBuildVariable) != null) || Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().ProcessName).ToLower() == "msbuild");
 
                 return _IsBackgroundMode.Value;
             }
         }
         public int RetryCount { get { return 0; } }
 
+        public bool ShowDiagnostics
+        {
+            get { return HostHelpers.IsDiagnosticsEnabled; }
+        }
+
+        /// <summary>
+        /// This context runs outside any IDE, so it reports no IDE version; callers treat 0 as
+        /// "not hosted".
+        /// </summary>
+        public int Major2
+        {
+            get { return 0; }
+        }
+
         public bool IsAvailable
         {
             get { return true; }
         }
 
-        public IGdbSessionHost Context
+        public IGdbSessionHost ProjectRegistry
         {
             get { return null; }
         }
@@ -945,7 +963,7 @@ public static class HostHelpers
             return null;
         }
 
-        public VisualGDBSettings GlobalSettings
+        public VisualGDBSettings AppSettings
         {
             get { return _Settings; }
         }
@@ -1123,7 +1141,7 @@ public static class HostHelpers
         {
             try
             {
-                if (m_Host.IsDebugging)
+                if (m_Host.IsUnattended)
                 {
                     string str;
                     // Unknown or finished totals print a generic marker. For example, 30 of 120

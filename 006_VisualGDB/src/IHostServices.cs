@@ -39,12 +39,12 @@ public interface IHostServices
         get;
     }
 
-    ConnectionFactory ProjectSettings
+    ConnectionFactory HostConnectionFactory
     {
         get;
     }
 
-    IGdbSessionHost Context
+    IGdbSessionHost ProjectRegistry
     {
         get;
     }
@@ -54,7 +54,7 @@ public interface IHostServices
     /// </summary>
     IGdbSessionHost CreateContext();
 
-    VisualGDB.VisualGDBSettings GlobalSettings
+    VisualGDB.VisualGDBSettings AppSettings
     {
         get;
     }
@@ -69,7 +69,7 @@ public interface IHostServices
         get;
     }
 
-    bool IsDebugging
+    bool IsUnattended
     {
         get;
     }
@@ -82,6 +82,22 @@ public interface IHostServices
     }
 
     IDebugHost Session
+    {
+        get;
+    }
+
+    /// <summary>
+    /// True when diagnostic messages are to be shown to the user.
+    /// </summary>
+    bool ShowDiagnostics
+    {
+        get;
+    }
+
+    /// <summary>
+    /// Major version of the hosting IDE, or 0 when no IDE hosts the program.
+    /// </summary>
+    int Major2
     {
         get;
     }

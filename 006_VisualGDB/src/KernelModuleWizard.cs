@@ -362,7 +362,7 @@ public class KernelModuleWizard : ProjectWizardBase
             // ones, since the remote copy is the one used.
             if (state.SourceDisposition.RemoteDirectoryForDirectAccess != null)
             {
-                using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenSession(state.HostSettings.BuildHost, AccessFlags8.None, null))
+                using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(state.HostSettings.BuildHost, AccessFlags8.None, null))
                 {
                     DeploymentPlan deploymentPlan = new DeploymentPlan
                     {

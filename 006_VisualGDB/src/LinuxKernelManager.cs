@@ -36,7 +36,7 @@ class LinuxKernelManager : IDisposable
     {
         // The build machine session is opened eagerly here. The target machine session is only
         // opened the first time RemoteTarget is read.
-        _Target = HostHelpers.AppServices.HostConnectionFactory.OpenSession(buildMachine, accessFlags, null);
+        _Target = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(buildMachine, accessFlags, null);
         _AdvancedLog = logger;
         _FailureLogging = def;
         SourceMachine = buildMachine;
@@ -62,7 +62,7 @@ class LinuxKernelManager : IDisposable
             if (TargetMachine == null)
                 return null;
             if (_EffectiveTarget == null)
-                _EffectiveTarget = HostHelpers.AppServices.HostConnectionFactory.OpenSession(TargetMachine, AccessFlags8.None, null);
+                _EffectiveTarget = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(TargetMachine, AccessFlags8.None, null);
 
             return _EffectiveTarget;
         }
@@ -618,14 +618,14 @@ class LinuxKernelManager : IDisposable
     public static long DownloadKernelData(TargetController target, string kernel, string sourceDir, string localKernel, string localDir, bool includeModules)
     {
         var downloader = new KernelFilesDownloader(target, kernel, sourceDir, localKernel, localDir, includeModules);
-        return HostHelpers.AppServices.RunOperation(new IOperationCallback<long>(downloader.DownloadKernelFiles), "Downloading kernel data", 0,
+        return HostHelpers.AppServices.ExecuteSafe(new IOperationCallback<long>(downloader.DownloadKernelFiles), "Downloading kernel data", 0,
             new[] { "Downloading kernel image", includeModules ? "Downloading sources and kernel modules" : "Downloading source files" });
     }
 
     private static long Transfer(RemoteFileSystem source, RemoteFileSystem target, KernelSymbolsInfo prep, string kernelImage, string sourceDir, string moduleDir)
     {
         var transferrer = new KernelSymbolTransferrer(source, target, prep, kernelImage, sourceDir, moduleDir);
-        return HostHelpers.AppServices.RunOperation(new IOperationCallback<long>(transferrer.TransferSymbols), "Transferring kernel symbols", 0, new[] { "Transferring kernel image", "Transferring kernel sources", "Transferring kernel modules" });
+        return HostHelpers.AppServices.ExecuteSafe(new IOperationCallback<long>(transferrer.TransferSymbols), "Transferring kernel symbols", 0, new[] { "Transferring kernel image", "Transferring kernel sources", "Transferring kernel modules" });
     }
 
     /// <summary>
@@ -702,7 +702,7 @@ class LinuxKernelManager : IDisposable
         if (provider.UsePackedFiles)
             using (var action = new KernelSymbolDownloader(_Target, prep, summary.KernelBinary, summary.KernelSourceDirectory, summary.KernelModuleDirectory, tempRelease.TemporaryDirectory, useFullMachineMode))
             {
-                totalSize = HostHelpers.AppServices.RunOperation(new IOperationCallback<long>(action.DownloadSymbols), "Downloading kernel symbols", 0, new[] { "Downloading kernel image", "Downloading kernel sources", "Downloading kernel modules" });
+                totalSize = HostHelpers.AppServices.ExecuteSafe(new IOperationCallback<long>(action.DownloadSymbols), "Downloading kernel symbols", 0, new[] { "Downloading kernel image", "Downloading kernel sources", "Downloading kernel modules" });
             }
         else
         {
@@ -1088,6 +1088,6 @@ class LinuxKernelManager : IDisposable
         if (TargetMachine != null)
             ActionDisposable.DisposeAndClear(ref _EffectiveTarget);
 
-        _Target = HostHelpers.AppServices.HostConnectionFactory.OpenSession(SourceMachine, AccessFlags8.None, null);
+        _Target = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(SourceMachine, AccessFlags8.None, null);
     }
 }

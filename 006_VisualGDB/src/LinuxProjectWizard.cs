@@ -161,7 +161,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
                     // opened only when there is at least one.
                     if (specs.ForcedIncludeFiles != null && specs.ForcedIncludeFiles.Count > 0)
                     {
-                        using (TargetController handle = HostHelpers.AppServices.HostConnectionFactory.OpenSession(buildHost, AccessFlags8.None, null))
+                        using (TargetController handle = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(buildHost, AccessFlags8.None, null))
                         {
                             foreach (string forcedInclude in specs.ForcedIncludeFiles)
                             {
@@ -232,7 +232,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 // directory and always overwrite what is there.
                 if (state.SourceDispositionSettings.RemoteDirectoryForDirectAccess != null)
                 {
-                    using (TargetController handle = HostHelpers.AppServices.HostConnectionFactory.OpenSession(state.BuildHost, AccessFlags8.None, null))
+                    using (TargetController handle = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(state.BuildHost, AccessFlags8.None, null))
                     {
                         DeploymentPlan syncRequest = new DeploymentPlan()
                         {
@@ -302,7 +302,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
             }
 
             if (generator.wizardState.UseMSBuild) {
-                using (TargetController handle = HostHelpers.AppServices.HostConnectionFactory.OpenSession(generator.wizardState.TargetSettings.BuildHost, AccessFlags8.None, null)) {
+                using (TargetController handle = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(generator.wizardState.TargetSettings.BuildHost, AccessFlags8.None, null)) {
                     ProjectWizardBase.BuildRequest request = new ProjectWizardBase.BuildRequest();
                     // When there is no toolchain test result, the flag is passed as false.
                     request.c = new MSBuildProjectConfigurator.r(generator.wizardState.TargetSettings.ManagedToolchain, handle, generator.wizardState.TargetSettings.BuildHost, new BuildVariableResolver(), generator.wizardState.TargetSettings.ToolchainTestResult?.a ?? false, generator.wizardState.UseNinja);

@@ -207,7 +207,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
     {
         Dictionary<string, PackageCandidate> result = new Dictionary<string, PackageCandidate>();
 
-        using (TargetController sshClient = HostHelpers.AppServices.HostConnectionFactory.OpenSession(Settings, AccessFlags8.None, null))
+        using (TargetController sshClient = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(Settings, AccessFlags8.None, null))
         {
             PackageDatabase aptfile = null;
 
@@ -375,7 +375,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
             if (packageContainers.Length > 0)
             {
                 progress.UpdateProgress("Installing packages...", -1);
-                using (HostHelpers.AppServices.HostConnectionFactory.OpenSession(Settings, AccessFlags8.None, null))
+                using (HostHelpers.AppServices.HostConnectionFactory.OpenTarget(Settings, AccessFlags8.None, null))
                 {
                     // Runs on the UI thread because the installer is interactive.
                     int installed = HostHelpers.InvokeOnUiThread<int>(new HostHelpers.ResultFunc<int>(() =>
@@ -415,7 +415,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
                 var oc = FindMissingItems(circular, c => c.Leaf);
 
                 string lastUsedLdsoConfDir = null;
-                using (TargetController sshClient = HostHelpers.AppServices.HostConnectionFactory.OpenSession(Settings, AccessFlags8.None, null))
+                using (TargetController sshClient = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(Settings, AccessFlags8.None, null))
                 {
                     // Each root gets one sync restricted to its leaves through include masks.
                     foreach (var grp in oc.GroupBy(o => o.Root))

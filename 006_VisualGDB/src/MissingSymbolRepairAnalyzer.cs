@@ -286,7 +286,7 @@ internal class MissingSymbolRepairAnalyzer
 	{
 		foreach (var info in m_LibrariesByHostAndToolchain.Values)
 		{
-			using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenSession(info.Host, AccessFlags8.None, null))
+			using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(info.Host, AccessFlags8.None, null))
 				foreach (var dir in info.Directories.Values)
 					if (dir.Alias == null)
 					{
@@ -440,7 +440,7 @@ internal class MissingSymbolRepairAnalyzer
 	{
 		try
 		{
-			using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenSession(host, AccessFlags8.None, null))
+			using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(host, AccessFlags8.None, null))
 			{
 				var compiler = new CompilerProbe(session, null, variables, toolchain, new BSPEngine.ToolFlags(), null, null, null, null, true);
 				var specs = compiler.GetSpecs("c++");
@@ -681,7 +681,7 @@ internal class MissingSymbolRepairAnalyzer
 							if (dir.Alias != null)
 								continue;
 
-							using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenSession(m_Host, AccessFlags8.None, null))
+							using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(m_Host, AccessFlags8.None, null))
 							{
 								var allRemoteDirs = m_Parent.m_Cache.RemoteDirectoryCache.GetOrInsertNew(m_Host?.HostName ?? "");
 
@@ -738,7 +738,7 @@ internal class MissingSymbolRepairAnalyzer
 					using (var symbolFile = HostHelpers.CreateTempFile())
 					{
 						using (var outputFile = new StreamWriter(symbolFile.FilePath))
-						using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenSession(m_Host, AccessFlags8.None, null))
+						using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(m_Host, AccessFlags8.None, null))
 						{
 							if (session.IsLocal)
 								EnumerateSymbolsInFilesManualy(toCheck, demangler, outputFile);

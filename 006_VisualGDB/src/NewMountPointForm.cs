@@ -79,7 +79,7 @@ public class NewMountPointForm : BaseForm
             if (!m_MountPointControl.Text.StartsWith("/")) throw new Exception("Please specify the absolute mount point");
             HostHelpers.AppServices.HostConnectionFactory.PathMapper.SetupSSHAlias(rhs, true);
 
-            using (var remote = HostHelpers.AppServices.HostConnectionFactory.OpenSession(rhs, AccessFlags8.None, null))
+            using (var remote = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(rhs, AccessFlags8.None, null))
             {
                 // Mounts only when the mapping does not already verify, so pressing OK twice does
                 // not mount the share twice.
@@ -107,7 +107,7 @@ public class NewMountPointForm : BaseForm
         try
         {
             RemoteHostSettings rhs = m_MachineControl.Settings;
-            using (TargetController remote = HostHelpers.AppServices.HostConnectionFactory.OpenSession(rhs, AccessFlags8.None, null))
+            using (TargetController remote = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(rhs, AccessFlags8.None, null))
             {
                 string selectedName = null;
                 string ssh_client = remote.ExecuteFirstLine("echo", "${SSH_CLIENT}", null, null, -1, true);

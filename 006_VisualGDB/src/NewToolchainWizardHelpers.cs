@@ -288,7 +288,7 @@ class YoctoToolchainProvider : IToolchainProvider2
 		string yoctoScript = detectionResult.Prefix;
 		ModifiedEnvirionment envFile = new ModifiedEnvirionment { EnvironmentSetupFiles = new[] { yoctoScript }.ToList() };
 
-		using (TargetController exec = HostHelpers.DefaultContext.HostConnectionFactory.OpenSession(_remoteHost, AccessFlags8.None, null))
+		using (TargetController exec = HostHelpers.DefaultContext.HostConnectionFactory.OpenTarget(_remoteHost, AccessFlags8.None, null))
 		{
 			List<string> lines = exec.ExecuteLines("echo", "VisualGDB_YOCTO_GCC=${CC}", null, envFile, -1, true);
 			if (lines == null)

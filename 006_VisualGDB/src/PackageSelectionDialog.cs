@@ -84,7 +84,7 @@ public class PackageSelectionDialog : BaseForm
 		{
 			// pkg-config is installed first because the listing below runs it.
 			Checker.InstallMissingPackages(new TestableLinuxPackage[] { LinuxPackages.Pkg_config }, task);
-			using (TargetController controller = HostHelpers.AppServices.HostConnectionFactory.OpenSession(HostSettings, AccessFlags8.None, null))
+			using (TargetController controller = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(HostSettings, AccessFlags8.None, null))
 				return controller.ExecuteLines("pkg-config", "--list-all", null, null, -1, true);
 		}
 	}

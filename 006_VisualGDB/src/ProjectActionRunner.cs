@@ -945,7 +945,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
             }
 
             var actionNames = actionList.List.Select(a => a.ToString());
-            int failedCount = HostHelpers.AppServices.RunWithProgress<int>(task => ExecuteActions(task, actionList.List), "Executing actions...", 0, actionNames.ToArray());
+            int failedCount = HostHelpers.AppServices.ExecuteSafe<int>(task => ExecuteActions(task, actionList.List), "Executing actions...", 0, actionNames.ToArray());
 
             if (m_Context.Settings.CustomShortcuts?.ShowMessageAfterExecuting ?? false)
             {

@@ -762,7 +762,7 @@ public class QemuVirtualMachineProvider : IProjectOperations
 
         public string[] RunMonitorCommandWithProgress(string command, string title, bool transformResults = true)
         {
-            return HostHelpers.AppServices.ExecuteWithProgress<string[]>(delegate (IBuildTask task)
+            return HostHelpers.AppServices.Execute<string[]>(delegate (IBuildTask task)
             {
                 task.ReportTaskProgress(-1, -1, null);
                 task.AppendLogLine(command);

@@ -430,7 +430,7 @@ class RemoteFileIndex : IDisposable, IFileSystemEditor, FileSystemProvider, IRem
 				_connection?.Dispose();
 				try
 				{
-					_connection = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_settings, AccessFlags8.Read, null);
+					_connection = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_settings, AccessFlags8.Read, null);
 				}
 				catch (Exception ex)
 				{

@@ -23,9 +23,9 @@ internal class SettingsSerializers
     public SettingsSerializers(params IValueConverter2[] subsystems)
     {
         LicenseManager2.Instance.Refresh();
-        LicenseClient.f.p(null);
+        LicenseClient.Instance.InstallExternalCommandProvider(null);
         jg checker = new jg();
-        if (!LicenseClient.f.a && TrialClock.b && !LicenseManager2.Instance.IsLicensed)
+        if (!LicenseClient.Instance.IsDebuggerStub && TrialClock.IsConsoleProcess && !LicenseManager2.Instance.IsLicensed)
         {
             string status = checker.a();
             if (status?.StartsWith("e") == true)

@@ -57,7 +57,7 @@ public class DirectoryListEditControl : ListEditControl
 			ea =  new ListEditorControl.EditorState() { Handled = doNotAsk };
 		}
 		else
-			using (TargetController controller = HostHelpers.AppServices.HostConnectionFactory.OpenSession(threadHost, AccessFlags8.None, null))
+			using (TargetController controller = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(threadHost, AccessFlags8.None, null))
 			{
 				string selItem = null;
 				// An empty current value is passed as null, so the remote browser starts without a
@@ -107,7 +107,7 @@ public class DirectoryListEditControl : ListEditControl
 		{
 			try
 			{
-				using (TargetController controller = HostHelpers.AppServices.HostConnectionFactory.OpenSession(threadHost, AccessFlags8.None, null))
+				using (TargetController controller = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(threadHost, AccessFlags8.None, null))
 				{
 					// Handled starts true, and the browser may clear it. Its final value is passed
 					// to PathChosen handlers.

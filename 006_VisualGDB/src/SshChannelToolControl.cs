@@ -58,7 +58,7 @@ public class SshChannelToolControl : CodeToolWindow
             if (_session != null)
                 return _session;
 
-            var controller = HostHelpers.AppServices.HostConnectionFactory.OpenSession(HostSettings, AccessFlags8.None, null) ?? throw new Exception("Failed to connect to target");
+            var controller = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(HostSettings, AccessFlags8.None, null) ?? throw new Exception("Failed to connect to target");
             _session = (controller.Backend as IHostConnectionInfo)?.HostName ?? throw new Exception("Failed to obtain the SSH session");
             _logFileName = (controller.Backend as IHostConnectionInfo)?.SshSettings?.FileName;
             Controller = controller;

@@ -15,7 +15,7 @@ class SymbolTable
 
 	public SymbolTable(ProjectContext4 context)
 	{
-		using (var remote = HostHelpers.AppServices.HostConnectionFactory.OpenSession(context.AlternateRemoteHost, AccessFlags8.None, null))
+		using (var remote = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(context.AlternateRemoteHost, AccessFlags8.None, null))
 		{
 			int sudoResult;
 			// Runs through sudo. Without privileges, kallsyms usually shows every address as zero.

@@ -33,7 +33,7 @@ internal class SyncDirectoriesCheck : IPathMapper2
 				foreach (var hostAndRequests in Requests.GroupBy(r => r.Host))
 					try
 					{
-						using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenSession(hostAndRequests.Key, AccessFlags8.None, null))
+						using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(hostAndRequests.Key, AccessFlags8.None, null))
 						{
 							// The same directory queued twice is synced only once per host,
 							// compared through the directory comparer.

@@ -76,7 +76,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
             // Dispose leaves the fields readable, so RemoteSettings is still available to open the
             // new session.
             controller.Dispose();
-            controller = HostHelpers.AppServices.HostConnectionFactory.OpenSession(controller.RemoteSettings, AccessFlags8.Read, null);
+            controller = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(controller.RemoteSettings, AccessFlags8.Read, null);
         }
     }
 

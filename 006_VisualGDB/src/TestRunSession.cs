@@ -70,7 +70,7 @@ public class TestRunSession : IDisposable
             throw new Exception("Test framework unknown or not compatible with this project type");
         // The non-short-circuit & evaluates both sides; the result is the same as with &&.
         if (ddk?.Framework != null & hasIntegrationTests)
-            HostHelpers.AppServices.LogWarning("Integration tests inside a unit test project will be ignored. Please add them to a separate application project.");
+            HostHelpers.AppServices.Log("Integration tests inside a unit test project will be ignored. Please add them to a separate application project.");
 
         DiscoveryContext.InitializeCommonFirmware(targetInfo, context);
 

@@ -54,7 +54,7 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
 
         // A separate remote session, used only to host the long-running Valgrind and log reader
         // processes.
-        RemoteShell = HostHelpers.AppServices.HostConnectionFactory.OpenSession(LinuxEngine.Session.RemoteSettings, AccessFlags8.None, null);
+        RemoteShell = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(LinuxEngine.Session.RemoteSettings, AccessFlags8.None, null);
         DebugSubsystem = settingsCallback;
     }
      

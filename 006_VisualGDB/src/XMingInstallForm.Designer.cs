@@ -52,7 +52,7 @@ public class XMingInstallForm : BaseForm {
                 System.IO.Directory.CreateDirectory(fsInstDir.Text);
 
                 string installDir = fsInstDir.Text;
-                HostHelpers.AppServices.l1<bool>(
+                HostHelpers.AppServices.ExecuteSafe<bool>(
                     delegate(IBuildTask currentTask) {
                         return InstallXMingLocal(currentTask, installDir);
                     },

@@ -172,7 +172,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				// The image is saved under a relative local path built from the project name,
 				// while the remote path uses forward slashes.
 				string a0=c.ProjectName+@"\vmlinux",a1=c.ProjectPath+"/vmlinux";
-				AppServices.RunOperation<int>(new IOperationCallback<int>(a2=>
+				AppServices.ExecuteSafe<int>(new IOperationCallback<int>(a2=>
 				{
 					string a3;
 					if(!b.DefaultHostContext.DownloadFile(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))

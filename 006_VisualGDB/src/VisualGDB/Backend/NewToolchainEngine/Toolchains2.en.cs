@@ -272,7 +272,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
       string str;
       if (flag1)
       {
-        using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenSession(remoteHostSettings, AccessFlags8.None, null))
+        using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(remoteHostSettings, AccessFlags8.None, null))
           str = HostHelpers.ExecuteAndCache(new MessageHandler(targetController.OpenSession), null, null, remoteHostSettings.HostName, RemoteFileDialog.DialogMode.Open, false);
         if (str == null)
           throw new OperationCanceledException();
@@ -402,10 +402,10 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
   {
     try
     {
-      using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenSession(rss, AccessFlags8.None, null))
+      using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(rss, AccessFlags8.None, null))
       {
         ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetHostKey(rss)), new ToolFlags(), true);
-        ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.RunWithProgress<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
+        ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.ExecuteSafe<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
         c.Version.GCC = gccAndGdbVersions.Gcc?.Version;
         c.Version.GDB = gccAndGdbVersions.Gdb?.Version;
         c.Target = gccAndGdbVersions.Gcc?.Target;
@@ -457,7 +457,7 @@ public class MultiStepToolchainImporter :
       string path;
       if (flag1)
       {
-        using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenSession(remoteHostSettings, AccessFlags8.None, null))
+        using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(remoteHostSettings, AccessFlags8.None, null))
           path = HostHelpers.ExecuteAndCache(new MessageHandler(targetController.OpenSession), null, null, remoteHostSettings.HostName, RemoteFileDialog.DialogMode.Open, false);
         if (path == null)
           throw new OperationCanceledException();
@@ -509,10 +509,10 @@ public class MultiStepToolchainImporter :
   {
     try
     {
-      using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenSession(rss, AccessFlags8.None, null))
+      using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(rss, AccessFlags8.None, null))
       {
         ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetHostKey(rss)), new ToolFlags(), true);
-        ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.RunWithProgress<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
+        ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.ExecuteSafe<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
         c.Version.GCC = gccAndGdbVersions.Gcc?.Version;
         c.Version.GDB = gccAndGdbVersions.Gdb?.Version;
         c.Target = gccAndGdbVersions.Gcc?.Target;

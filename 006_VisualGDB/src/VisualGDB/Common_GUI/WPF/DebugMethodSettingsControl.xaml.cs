@@ -628,7 +628,7 @@ namespace VisualGDB.Common_GUI.WPF
 						if (effectiveHostSettings != null)
 						{
 							LoadProgressMessage = new BasicStatusMessage("Connecting to " + effectiveHostSettings.HostName + "...", -1);
-							HostHelpers.RunBackgroundOpWithInvokedCompleter(Dispatcher.CurrentDispatcher, () => HostHelpers.AppServices.HostConnectionFactory.OpenSession(
+							HostHelpers.RunBackgroundOpWithInvokedCompleter(Dispatcher.CurrentDispatcher, () => HostHelpers.AppServices.HostConnectionFactory.OpenTarget(
 								effectiveHostSettings, AccessFlags8.None, null), x =>
 							{
 								LoadProgressMessage = null;

@@ -255,7 +255,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
         if (m_AdvSubsystem.IsDisposed)
         {
             fileNameSent = m_AdvSubsystem.ProjectPath + "/" + m_Settings.MakeFilePathRelativeToSourceDir;
-            using (TargetController host = HostHelpers.AppServices.HostConnectionFactory.OpenSession(m_AdvSubsystem.HostSettings, AccessFlags8.None, null))
+            using (TargetController host = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(m_AdvSubsystem.HostSettings, AccessFlags8.None, null))
                 ret = new Makefile(fileNameSent, host.DownloadText(fileNameSent).Split('\n'));
         }
         else

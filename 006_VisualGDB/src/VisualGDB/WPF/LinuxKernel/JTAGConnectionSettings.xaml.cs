@@ -171,7 +171,7 @@ namespace VisualGDB.WPF.LinuxKernel
 				// Prepare.
 				if (_DebugHelper != null && _Context.TargetHost != null && HostHelpers.AppServices.AppSettings.Kernel.AutoEnableJTAGPins)
 				{
-					using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_Context.TargetHost, AccessFlags8.None, null))
+					using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_Context.TargetHost, AccessFlags8.None, null))
 						_DebugHelper.Prepare(ctx);
 				}
 			}

@@ -121,7 +121,7 @@ namespace VisualGDB.WPF.LinuxKernel
                 var dir = EffectiveDirectory;
                 if (RemoteHostSettings.IsValid(_RemoteHost))
                 {
-                    using (var p = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_RemoteHost, AccessFlags8.None, null))
+                    using (var p = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.None, null))
                     {
                         string quotedDir = QuoteForShell(dir);
                         p.Succeeds("mkdir", $"-p {quotedDir}", null, null, null, -1, CommandFlags.None);

@@ -66,7 +66,7 @@ namespace VisualGDB.WPF.LinuxKernel
             /// </summary>
             private void ReloadKernelReleaseList(bool rescanIncompleteReleases)
             {
-                using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenSession(RemoteHost, AccessFlags8.None, null))
+                using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(RemoteHost, AccessFlags8.None, null))
                 using (var lrm = new KernelReleaseStore(ctx))
                     _NormalReleases = lrm.ListReleases().ArraySelect(r => new KernelReleaseItem(r));
                 ApplyFilter();
@@ -138,7 +138,7 @@ namespace VisualGDB.WPF.LinuxKernel
                     // the UI thread that replaces _NormalReleases cannot change what this loop
                     // walks over.
                     var normalReleases = _NormalReleases.EnsureNotNull().ToArray(); 
-                    using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenSession(host, AccessFlags8.None, null))
+                    using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(host, AccessFlags8.None, null))
                     using (var lrm = new KernelReleaseStore(ctx))
                     {
                         dirs = lrm.ListAbandonedReleaseDirs();
@@ -460,7 +460,7 @@ namespace VisualGDB.WPF.LinuxKernel
                 public List<Exception> DeleteReleases(IBuildTask reporter)
                 {
                     var exceptions = new List<Exception>();
-                    using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_RemoteHost, AccessFlags8.None, null))
+                    using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.None, null))
                     using (var lrm = new KernelReleaseStore(ctx))
                         foreach (var rel in _ReleasesToDelete)
                         {
@@ -541,7 +541,7 @@ namespace VisualGDB.WPF.LinuxKernel
                 {
                     // An invalid host yields a null session, which is passed on as is to the store
                     // for the local case.
-                    using (var ctx = (RemoteHostSettings.IsValid(RemoteHost) ? HostHelpers.AppServices.HostConnectionFactory.OpenSession(RemoteHost, AccessFlags8.None, null) : null))
+                    using (var ctx = (RemoteHostSettings.IsValid(RemoteHost) ? HostHelpers.AppServices.HostConnectionFactory.OpenTarget(RemoteHost, AccessFlags8.None, null) : null))
                     {
                         KernelImporter.Execute(new KernelReleaseStore(ctx), null);
                     }
@@ -557,7 +557,7 @@ namespace VisualGDB.WPF.LinuxKernel
 
             public void RepairIncompleteReleases(KernelReleaseItem[] items)
             {
-                using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_RemoteHost, AccessFlags8.None, null))
+                using (var ctx = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.None, null))
                 using (var lrm = new KernelReleaseStore(ctx))
                     foreach (var release in items)
                     {

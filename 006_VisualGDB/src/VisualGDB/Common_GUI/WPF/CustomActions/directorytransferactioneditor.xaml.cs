@@ -192,7 +192,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 				if(mrc == null)
 					throw new Exception("Missing project context");
 
-				using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenSession(mrc.DefaultRemoteHost, AccessFlags8.None, null))
+				using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(mrc.DefaultRemoteHost, AccessFlags8.None, null))
 				{
 					// Syncs the current unsaved editor state after macro expansion, not the action
 					// stored in the bound property.

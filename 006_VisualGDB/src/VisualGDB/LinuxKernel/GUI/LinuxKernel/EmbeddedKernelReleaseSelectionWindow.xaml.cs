@@ -253,7 +253,7 @@ namespace VisualGDB.LinuxKernel.GUI.LinuxKernel
 
                 // The step titles here must match the order of the reporter steps that Install and
                 // InstallBuildDependencies go through.
-                _Result = HostHelpers.AppServices.ExecuteWithProgress<Result>(r => kobj.Install(r, releaseDir, _Parameters.Target, _Parameters.Builder), "Installing kernel package", MessageDialogs.ReportAndFlag, "Downloading kernel package", "Unpacking kernel package", "Installing build environment", "Installing kernel modules", "Installing kernel image", "Restarting target");
+                _Result = HostHelpers.AppServices.Execute<Result>(r => kobj.Install(r, releaseDir, _Parameters.Target, _Parameters.Builder), "Installing kernel package", MessageDialogs.ReportAndFlag, "Downloading kernel package", "Unpacking kernel package", "Installing build environment", "Installing kernel modules", "Installing kernel image", "Restarting target");
             }
         }
 

@@ -88,7 +88,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			/// </summary>
 			private static PythonCheckResult CheckPython(TargetController tgt, string executableName, string toolchainLocation, ModifiedEnvirionment toolchainEnv)
 			{
-				return AppServices.Run<PythonCheckResult>(p =>
+				return AppServices.ExecuteSafe<PythonCheckResult>(p =>
 				{
 					// Captures major.minor only: "Python 3.8.10" gives "3.8", so the guessed
 					// directory becomes /usr/include/python3.8.
@@ -231,7 +231,7 @@ namespace VisualGDB.WPF.Wizards.Common
 						directory = IncludeDirectory;
 					else
 					{
-						using (var tgt = AppServices.HostConnectionFactory.OpenSession(_PythonHost, AccessFlags8.None, null))
+						using (var tgt = AppServices.HostConnectionFactory.OpenTarget(_PythonHost, AccessFlags8.None, null))
 						{
 							var result = CheckPython(tgt, PythonExe, _Toolchain.Location, _Toolchain.Environment);
 							if (result.VerifiedIncludeDirectory == null || result.SymbolsVerified == false)

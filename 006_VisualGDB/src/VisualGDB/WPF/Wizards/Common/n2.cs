@@ -167,7 +167,7 @@ namespace VisualGDB.WPF.Wizards.Common
 				}
 				else
 				{
-					using (var fetcher = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_BuildHost, AccessFlags8.None, null))
+					using (var fetcher = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_BuildHost, AccessFlags8.None, null))
 					{
 						contents = fetcher.DownloadText(path);
 						if (contents == null)
@@ -207,8 +207,8 @@ namespace VisualGDB.WPF.Wizards.Common
 			/// </summary>
 			private BSPEngine.RawGCCSpecs TestParsedToolchain(VisualGDB.Backend.NewToolchainEngine.ManagedToolchain toolchain)
 			{
-				using (var buildOps = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_BuildHost, AccessFlags8.None, null))
-				using (var deployOps = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_DeployHost, AccessFlags8.None, null))
+				using (var buildOps = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_BuildHost, AccessFlags8.None, null))
+				using (var deployOps = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_DeployHost, AccessFlags8.None, null))
 				{
 					var resolver = new BuildVariableResolver();
 					if (EmbeddedMCU != null)

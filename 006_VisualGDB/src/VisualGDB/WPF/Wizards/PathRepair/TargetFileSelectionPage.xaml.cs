@@ -102,7 +102,7 @@ namespace VisualGDB.WPF.Wizards.PathRepair
                 try
                 {
                     if (ExpectedTargetPath != null && RemoteHostSettings.IsValid(gdbHost))
-                    using (var rh = HostHelpers.AppServices.HostConnectionFactory.OpenSession(gdbHost, AccessFlags8.None, null))
+                    using (var rh = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(gdbHost, AccessFlags8.None, null))
                     {
                         fileExistsOnTarget = rh.PathExists(ExpectedTargetPath);
                     }

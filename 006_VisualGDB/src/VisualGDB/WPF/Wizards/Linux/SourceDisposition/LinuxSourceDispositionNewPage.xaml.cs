@@ -329,7 +329,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
             {
               // Each commit opens its own session, and the using block disposes it before the
               // permission check below opens another one.
-              using (var engine = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_RemoteHost, AccessFlags8.Default2, null))
+              using (var engine = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.Default2, null))
               {
                 var op = new DeploymentPlan()
                 {
@@ -359,7 +359,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
           // repeated commit.
           if (remoteDirToVerify.IndexOf('$') == -1 && remoteDirToVerify != _LastCheckedDirectory)
           {
-            using (var engine = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_RemoteHost, AccessFlags8.Default2, null))
+            using (var engine = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.Default2, null))
             {
               if (!PermissionChecker.IsWritable(engine, remoteDirToVerify))
               {

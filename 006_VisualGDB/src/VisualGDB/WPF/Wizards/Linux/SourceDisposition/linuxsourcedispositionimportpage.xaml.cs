@@ -382,7 +382,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 					if (_LastCopyResult != null && _LastCopyResult.SourceLinuxDir == LinuxSourceDirectory && _LastCopyResult.DestinationWindowsDir == _LocalSourceDirectory && Directory.Exists(_LocalSourceDirectory))
 						return;
 
-					using (var target = HostHelpers.AppServices.HostConnectionFactory.OpenSession(_RemoteHost, AccessFlags8.None, null))
+					using (var target = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.None, null))
 					{
 						// The local directory is created before the sync, so the download has a
 						// destination even on the first run.

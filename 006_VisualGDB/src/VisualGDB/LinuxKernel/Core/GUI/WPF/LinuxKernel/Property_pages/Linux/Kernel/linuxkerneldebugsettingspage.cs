@@ -280,7 +280,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 						// A remote session is opened only for projects with a build host.
 						// Otherwise null is passed and the release store works locally. Both are
 						// disposed when the lookup ends.
-						using (var target = _Project.HasBuildHost ? HostHelpers.AppServices.HostConnectionFactory.OpenSession(_NewProjectContext.SourceFSAccessor, AccessFlags8.None, null) : null)
+						using (var target = _Project.HasBuildHost ? HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_NewProjectContext.SourceFSAccessor, AccessFlags8.None, null) : null)
 						using (var fs = new KernelReleaseStore(target))
 						{
 							string gdbPath = null;

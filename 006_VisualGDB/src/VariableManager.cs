@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using VisualGDBProjectHelpers;
+
+/// <summary>
+/// Holds build variables and expands $(Name) references to them. Subclasses store the variables;
+/// each overrides one member of each pair below (Transform or ExpandMacros, SetValue or
+/// SetVariable, ToVariableReference or ToMacroPath, GetResolvedValues or GetAllVariables) and the
+/// other member of the pair forwards to it.
+/// </summary>
+public abstract class VariableManager
+{
+    /// <summary>
+    /// Name of the variable that holds the path of the LLDB machine interface tool.
+    /// </summary>
+    public const string m = "LLDB_MI";
+
+    /// <summary>
+    /// Name of the variable that holds the directory of the Arduino build tools.
+    /// </summary>
+    public const string f1 = "ARDUINO_TOOLS_DIR";
+
+    /// <summary>
+    /// Variables that are also exported to the environment of the build tools.
+    /// </summary>
+    public List<BuildVariable> PromotedVariables;
+
+    public virtual string Transform(string input) => ExpandMacros(input);
+
+    public virtual string ExpandMacros(string input) => Transform(input);
+
+    public virtual void SetValue(string name, string value) => SetVariable(name, value);
+
+    public virtual void SetVariable(string name, string value) => SetValue(name, value);
+
+    public virtual string ToVariableReference(string path, params string[] excludedVariables) => ToMacroPath(path, excludedVariables);
+
+    public virtual string ToMacroPath(string path, params string[] excludedVariables) => ToVariableReference(path, excludedVariables);
+
+    public virtual IEnumerable<KeyValuePair<string, string>> GetResolvedValues() => GetAllVariables();
+
+    public virtual IEnumerable<KeyValuePair<string, string>> GetAllVariables() => GetResolvedValues();
+
+    public string ExpandVariables(string input) => Transform(input);
+
+    public string ResolveMacros(string input) => Transform(input);
+
+    public void SetReplacementVariable(string name, string value) => SetValue(name, value);
+
+    /// <summary>
+    /// Returns a copy of obj whose public string fields and properties have their variables
+    /// expanded; with recursive set, nested objects (other than strings) are copied and expanded
+    /// the same way. A string is expanded directly; null stays null.
+    /// </summary>
+    public T ExpandVariables<T>(T obj, bool recursive = false)
+    {
+        return (T)ExpandObject(obj, recursive, 0);
+    }
+
+    object ExpandObject(object obj, bool recursive, int depth)
+    {
+        if (obj == null)
+            return null;
+        if (obj is string s)
+            return Transform(s);
+        var type = obj.GetType();
+        if (type.IsPrimitive || type.IsEnum || depth > 16)
+            return obj;
+
+        object copy = s_MemberwiseClone.Invoke(obj, null);
+        foreach (var fld in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
+        {
+            if (fld.IsInitOnly)
+                continue;
+            object value = fld.GetValue(copy);
+            if (value is string str)
+                fld.SetValue(copy, Transform(str));
+            else if (recursive && value != null && !fld.FieldType.IsValueType && !fld.FieldType.IsArray)
+                fld.SetValue(copy, ExpandObject(value, true, depth + 1));
+        }
+        foreach (var prop in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+        {
+            if (prop.PropertyType == typeof(string) && prop.CanRead && prop.CanWrite && prop.GetIndexParameters().Length == 0)
+                prop.SetValue(copy, Transform((string)prop.GetValue(copy)));
+        }
+        return copy;
+    }
+
+    static readonly MethodInfo s_MemberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.NonPublic | BindingFlags.Instance);
+}
