@@ -501,7 +501,7 @@ public class DataItemTree
                 }
             }
 
-            public class DynamicArrayView : VisualGDB.NotifyPropertyChangedImpl, ITraceableDataItemViewWithReferences
+            public class DynamicArrayView : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl, ITraceableDataItemViewWithReferences
             {
                 readonly TraceableDataItemReferenceDescriptor[] descriptors = new[]
                 {

@@ -20,7 +20,7 @@ using DirectoryLocation = ProjectContext4.DirectoryLocation;
 /// uncached directories, resynchronize outdated ones, or install the packages providing them.
 /// Discovery and repair each run on their own background thread.
 /// </summary>
-internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemoteFileLocator, IDisposable
+internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl, IRemoteFileLocator, IDisposable
 {
     readonly VariableManager _VariableManager;
     SourceDirMapping _DirectoryMapping;

@@ -55,7 +55,7 @@ class GlobalSymbolStore : IDisposable, IGlobalSymbolPersistenceManager
 		}
 	}
 
-	class FilterSuggestionManager : VisualGDB.NotifyPropertyChangedImpl, IFilterSuggestionManager
+	class FilterSuggestionManager : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl, IFilterSuggestionManager
 	{
 		readonly string _PersistenceFile;
 

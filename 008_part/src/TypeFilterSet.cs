@@ -10,7 +10,7 @@ class TypeFilterSet<NodeType, NodeTypeEnum>
 	readonly Func<NodeType, NodeTypeEnum> GlobalNodeTypeProvider;
 	readonly Func<NodeType, NodeTypeEnum[]> InheritenceBasedNodeTypeProvider;
 
-	class TypeFilter : VisualGDB.NotifyPropertyChangedImpl, ISimpleTypeBasedFilter
+	class TypeFilter : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl, ISimpleTypeBasedFilter
 	{
 		public readonly uint typeMask;
 		bool _LastIsVisible;

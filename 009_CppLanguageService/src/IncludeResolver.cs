@@ -286,7 +286,7 @@ class IncludeResolver : IHierarchyNode
 
     public override string ToString() => "Search common headers for '" + symbolName + "'";
 
-    class DeclarationSearch : VisualGDB.NotifyPropertyChangedImpl, IDeclarationSearchBarModel, ITopSourceBarModel
+    class DeclarationSearch : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl, IDeclarationSearchBarModel, ITopSourceBarModel
     {
         private string statusText = "Preparing...", missingSymbol;
         private bool isRelevant = true;

@@ -3166,7 +3166,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		FileOperationsLog.Log("Reparsing {0} after discovering more header directories", new object[] { file });
 	}
 
-	private class LineEndingFixModel : VisualGDB.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
+	private class LineEndingFixModel : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
 	{
 		private SourceFileSession session;
 
@@ -3195,7 +3195,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		}
 	}
 
-	private class EncodingFixModel : VisualGDB.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
+	private class EncodingFixModel : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
 	{
 		private SourceFileSession session;
 
@@ -3224,7 +3224,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		}
 	}
 
-	private class DetachedSourceTipModel : VisualGDB.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
+	private class DetachedSourceTipModel : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl, IBasicTopBarFixModel, ITopSourceBarModel, IDisposable, IHighLevelHeaderDiscoveryTip
 	{
 		private SourceFileSession session;
 		private readonly string text;

@@ -405,7 +405,7 @@ public class SymbolFindResultsManager : IFileEventSink
         ApplyFilters();
     }
 
-    private abstract class ResultNodeBase : VisualGDB.NotifyPropertyChangedImpl
+    private abstract class ResultNodeBase : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl
     {
         private string _fileName;
         public string FilePath { get { return _fileName; } private set { _fileName = value; } }

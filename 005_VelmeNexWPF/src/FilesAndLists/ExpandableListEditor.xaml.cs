@@ -200,13 +200,13 @@ namespace VelmeNex.WPF.FilesAndLists
         }
 
         /// <summary>
-        /// Rebases a path between file-relative and project-relative form through resources found
+        /// Rebases a path between absolute and relative form (to relative when isRelative is set) through resources found
         /// by key. With no transformer resource the path comes back unchanged.
         /// </summary>
         private string TransformPath(string arg1, bool isRelative)
         {
             var transformer = TryFindResource(PathTransformerKey) as IPathTransformer;
-            var args = new RebasePathEventArgs { Accessor = TryFindResource(FSAccessorKey) as IFSAccessor, Direction = isRelative ? RelativePathTransformDirection.FileToProjectRelative : RelativePathTransformDirection.ProjectToFileRelative, Path = arg1 };
+            var args = new RebasePathEventArgs { Accessor = TryFindResource(FSAccessorKey) as IFSAccessor, Direction = isRelative ? RelativePathTransformDirection.AbsoluteToRelative : RelativePathTransformDirection.RelativeToAbsolute, Path = arg1 };
             if (transformer != null)
                 transformer.RebasePath(args);
             return args.Path;

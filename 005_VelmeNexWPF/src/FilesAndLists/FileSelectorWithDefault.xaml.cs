@@ -165,9 +165,9 @@ namespace VelmeNex.WPF.FilesAndLists
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            // Sets the value through BindingTarget with local-value priority so the switch to
+            // Sets the value through BindingTarget as the current value so the switch to
             // custom mode is applied through the binding path.
-            BindingTarget.ApplyDependencyValue(this, CustomModeEnabledProperty, true, SetValueOptions.LocalValuePriority);
+            BindingTarget.SetValueOrBind(this, CustomModeEnabledProperty, true, SetValueOptions.Current);
         }
 
         private void FileSelector_MapPath(object sender, MapPathEventArgs e)

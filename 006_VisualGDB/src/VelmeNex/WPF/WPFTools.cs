@@ -12,7 +12,7 @@ namespace VelmeNex.WPF
 		/// <summary>
 		/// The start object itself is checked first, so it is returned if it already matches.
 		/// </summary>
-		public static _Ty FindVisualParent<_Ty>(DependencyObject obj) where _Ty : class
+		public static _Ty FindVisualParent<_Ty>(this DependencyObject obj) where _Ty : class
 		{
 			while (obj != null)
 			{
@@ -45,7 +45,7 @@ namespace VelmeNex.WPF
 		/// Yields the start object, then each visual ancestor up to the root; lazy, so the tree is
 		/// read as it is enumerated.
 		/// </summary>
-		public static IEnumerable<DependencyObject> WalkVisualStack(DependencyObject obj)
+		public static IEnumerable<DependencyObject> WalkVisualStack(this DependencyObject obj)
 		{
 			while (obj != null)
 			{

@@ -23,7 +23,7 @@ using GalleRio.CppEngine;
 
 namespace CppLanguageService.SourceBars
 {
-    class HeaderDiscoveryBarModel : VisualGDB.NotifyPropertyChangedImpl, IHeaderDiscoveryBarModel
+    class HeaderDiscoveryBarModel : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl, IHeaderDiscoveryBarModel
     {
         public readonly SourceFileSession SourceFile;
         HeaderDiscoveryState _LastKnownState;

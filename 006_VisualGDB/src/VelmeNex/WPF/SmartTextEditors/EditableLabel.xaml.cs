@@ -285,7 +285,7 @@ namespace VelmeNex.WPF.SmartTextEditors
 
 		void AttachToListItem()
 		{
-			foreach (DependencyObject vis in Dravidor.WPFTools.WalkVisualStack(VisualParent))
+			foreach (DependencyObject vis in WPFTools.WalkVisualStack(VisualParent))
 			{
 				ListBoxItem item = vis as ListBoxItem;
 				if (item != null)

@@ -228,7 +228,7 @@ namespace VisualGDB.Common_GUI.WPF
 
 		#endregion
 
-		public class ControllerImpl : VisualGDB.Common_GUI.WPF.NotifyPropertyChangedImpl
+		public class ControllerImpl : VelmeNex.WPF.Basics.NotifyPropertyChangedImpl
 		{
 			System.Threading.Thread _UpdateThread;
 			ArduinoSettings _Settings;
