@@ -42,7 +42,7 @@ class ArduinoBoardIndex
             }
             catch (Exception eb)
             {
-                Logger.ErrorLog.h(eb, "failed to scan " + root);
+                Logger.ErrorLog.LogException(eb, "failed to scan " + root);
             }
         }
 
@@ -79,7 +79,7 @@ class ArduinoBoardIndex
             }
             catch (Exception eb)
             {
-                Logger.ErrorLog.h(eb, "failed to scan " + root);
+                Logger.ErrorLog.LogException(eb, "failed to scan " + root);
             }
         }
     }

@@ -234,7 +234,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				// project outdated.
 				if (File.GetLastWriteTime(record.Key) != record.Value)
 				{
-					Logger.Logger4.b("Arduino project is outdated due to " + record.Key);
+					Logger.Logger4.Log("Arduino project is outdated due to " + record.Key);
 					return false;
 				}
 				knownFiles.Add(record.Key);
@@ -251,7 +251,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 						// checklist. The comparison ignores case.
 						if (!knownFiles.Contains(file))
 						{
-							Logger.Logger4.b("Arduino project is outdated due to new file: " + file);
+							Logger.Logger4.Log("Arduino project is outdated due to new file: " + file);
 							return false;
 						}
 					}
@@ -259,14 +259,14 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			}
 			catch (Exception ex)
 			{
-				Logger.Logger4.h(ex, "Failed to check for new sources in source directories");
+				Logger.Logger4.LogException(ex, "Failed to check for new sources in source directories");
 				return false;
 			}
 
 			// Fewer than 16 records is treated as an incomplete checklist and so as out of date.
 			if (recordCount < 16)
 			{
-				Logger.Logger4.b("Arduino project has too little dependency records: " + recordCount.ToString());
+				Logger.Logger4.Log("Arduino project has too little dependency records: " + recordCount.ToString());
 				return false;
 			}
 			return true;
@@ -529,7 +529,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 					}
 					catch (Exception ex)
 					{
-						Logger.ErrorLog.h(ex, "failed to parse additional Arduino inputs");
+						Logger.ErrorLog.LogException(ex, "failed to parse additional Arduino inputs");
 					}
 				}
 				entry.BuildGraph = new BuildGraph();
@@ -628,7 +628,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				}
 				catch (Exception ex2)
 				{
-					Logger.ErrorLog.h(ex2, "failed to locate outdated packages");
+					Logger.ErrorLog.LogException(ex2, "failed to locate outdated packages");
 				}
 
 				var target = new BuildGraph.BuildNode
@@ -744,7 +744,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 						Input = input,
 						Rule = new BuildGraph.BuildCommand(input, input.k(input.q + ".o"), new[] { "-include", compilerInputFile }.Concat((firstInvocation?.Arguments).EnsureNotNull())),
 					};
-					Logger.ErrorLog.b($"Attaching {compilerInputFile} to {input}...");
+					Logger.ErrorLog.Log($"Attaching {compilerInputFile} to {input}...");
 					result.Add(entry);
 					WriteIfChanged(file, compilerInputFile);
 					file.WriteLine("#include \"" + input.m.Replace('\\', '/') + "\"");
@@ -767,7 +767,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			}
 			catch (Exception ex)
 			{
-				Logger.Logger4.h(ex, "Failed to discover headers for " + library.Name);
+				Logger.Logger4.LogException(ex, "Failed to discover headers for " + library.Name);
 			}
 			var result = new BuildGraph.BuildNode
 			{
@@ -950,7 +950,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				}
 				catch (Exception ex)
 				{
-					Logger.Logger4.h(ex, "failed to detect GCC");
+					Logger.Logger4.LogException(ex, "failed to detect GCC");
 				}
 			}
 		}
@@ -1005,7 +1005,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			}
 			catch (Exception ex)
 			{
-				Logger.ErrorLog.h(ex, "failed to analyze gcc path");
+				Logger.ErrorLog.LogException(ex, "failed to analyze gcc path");
 			}
 		}
 		// The MKSPIFFS directory is set only for esptool-based uploads.
@@ -1129,7 +1129,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 		}
 		catch (Exception ex)
 		{
-			Logger.Logger4.h(ex, "failed to perform a quick up-to-date check");
+			Logger.Logger4.LogException(ex, "failed to perform a quick up-to-date check");
 		}
 		return base.IsUpToDate(flag, configuration);
 	}

@@ -28,7 +28,7 @@ public class BspAlreadyExistsForm : BaseForm
 
     #region Events
 
-    protected override void OnOkClicked(object sender, EventArgs e)
+    protected override void OnAccept(object sender, EventArgs e)
     {
         // The Skip choice deletes the folder at path, so the user must confirm; declining keeps
         // the dialog open.
@@ -38,7 +38,7 @@ public class BspAlreadyExistsForm : BaseForm
             return;
         }
 
-        base.OnOkClicked(sender, e);
+        base.OnAccept(sender, e);
     }
 
     #endregion

@@ -85,7 +85,7 @@ internal class BspPriorityComparer : IDisposable
 	/// </summary>
 	public void RegisterImportedBsp(string toolchainID, string bspID, string directory)
 		{
-		Logger.w1.b("Registering BSP(" + bspID + ") for " + toolchainID + " in " + directory + "...");
+		Logger.Default.Log("Registering BSP(" + bspID + ") for " + toolchainID + " in " + directory + "...");
 		var target = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\VisualGDB\ImportedBSPs\" + toolchainID);
 		target.SetValue(bspID, directory);
 		}
@@ -124,7 +124,7 @@ internal class BspPriorityComparer : IDisposable
 		if(toolchain.Toolchain.Subtype == ToolchainSubtype.ARMCC || toolchain.Toolchain.Subtype == ToolchainSubtype.ARMClang)
 			{
 			var synthesizer = new wk3();
-			using(Logger.w1.i("Synthesizing BSPs from Keil packs", -1))
+			using(Logger.Default.Log("Synthesizing BSPs from Keil packs", -1))
 				return synthesizer.q(toolchain);
 			}
 
@@ -138,7 +138,7 @@ internal class BspPriorityComparer : IDisposable
 				if(bsp != null)
 					return new List<LoadedBSP> { bsp };
 				}
-			using(Logger.w1.i("Synthesizing BSPs from IAR device lists", -1))
+			using(Logger.Default.Log("Synthesizing BSPs from IAR device lists", -1))
 				return s.LoadAll(toolchain);
 			}
 
@@ -164,7 +164,7 @@ internal class BspPriorityComparer : IDisposable
 				}
 			catch(Exception ex)
 				{
-				Logger.w1.h(ex, "failed to load BSP from " + bsp?.Directory);
+				Logger.Default.LogException(ex, "failed to load BSP from " + bsp?.Directory);
 				}
 			}
 		return result;
@@ -702,7 +702,7 @@ internal class BspPriorityComparer : IDisposable
 			}
 		catch(Exception ex)
 			{
-			Logger.Logger7.h(ex, "failed to update framework list file");
+			Logger.Logger7.LogException(ex, "failed to update framework list file");
 			}
 		}
 
@@ -831,13 +831,13 @@ internal class BspPriorityComparer : IDisposable
 					}
 				catch(Exception ex)
 					{
-					Logger.d.h(ex, "failed to load " + f);
+					Logger.Default.LogException(ex, "failed to load " + f);
 					}
 				}
 			}
 		catch(Exception ex)
 			{
-			Logger.d.h(ex, "failed to create a list of importers");
+			Logger.Default.LogException(ex, "failed to create a list of importers");
 			}
 		return importers;
 		}
@@ -914,7 +914,7 @@ internal class BspPriorityComparer : IDisposable
 						using(var sub = key.OpenSubKey(name))
 							if(sub != null)
 								{
-								Logger.w1.b(string.Format("Loading imported BSPs for {0}...", sub));
+								Logger.Default.Log(string.Format("Loading imported BSPs for {0}...", sub));
 								// Imported BSPs are appended after the sorted on-disk entries and
 								// are not re-sorted.
 								var bsps = bspsByTarget.GetOrInsertNew(name);
@@ -925,30 +925,30 @@ internal class BspPriorityComparer : IDisposable
 										string dir = sub.GetValue(valueName) as string;
 										if(string.IsNullOrEmpty(dir) || !Directory.Exists(dir))
 											{
-											Logger.w1.b("Invalid/empty imported SDK location for " + valueName + ": " + dir);
+											Logger.Default.Log("Invalid/empty imported SDK location for " + valueName + ": " + dir);
 											continue;
 											}
 										var loaded = LoadedBSP.Load(new BSPEngine.BSPSummary(dir), null, LoadedBSP.BSPSource.Package);
 										if(loaded != null)
 											{
-											Logger.w1.b("Loaded imported BSP for " + name + " from " + dir);
+											Logger.Default.Log("Loaded imported BSP for " + name + " from " + dir);
 											// The tag records the registry value and subkey that
 											// this BSP came from.
 											bsps.Add(new ExtendedBSPSummary(loaded, null) { ImportedTag = new ImportedBSPTag { ID = valueName, Target = name } });
 											}
 										else
-											Logger.w1.b("Empty imported BSP for " + name + " in " + dir);
+											Logger.Default.Log("Empty imported BSP for " + name + " in " + dir);
 										}
 									catch(Exception ex)
 										{
-										Logger.w1.h(ex, "failed to load imported BSP: " + valueName);
+										Logger.Default.LogException(ex, "failed to load imported BSP: " + valueName);
 										}
 									}
 								}
 						}
 					catch(Exception ex)
 						{
-						Logger.w1.h(ex, "failed to enumerate imported BSPs");
+						Logger.Default.LogException(ex, "failed to enumerate imported BSPs");
 						}
 					}
 		}

@@ -59,7 +59,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 			{
 				if (lineSink != null)
 					BuildLogExtensions.Error(lineSink, "failed to create an advanced output sink: " + ex.Message);
-				Logger.ExceptionLogger.h(ex, "failed to create an advanced output sink");
+				Logger.ExceptionLogger.LogException(ex, "failed to create an advanced output sink");
 			}
 		}
 		if (mode.Value == ProjectBuildLogMode.Advanced && this.advancedSink != null)
@@ -125,13 +125,13 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 		{
 			if (path != null && File.Exists(path))
 			{
-				Logger.t1.b("Loading build message templates from " + path + "...");
+				Logger.Default.Log("Loading build message templates from " + path + "...");
 				result = RegularExpressionCollection.Instance.BuildMessages.OverrideWith(XmlTools.LoadObject<RegularExpressionCollection.BuildMessageRegexes>(path, new Type[0]));
 			}
 		}
 		catch (Exception ex)
 		{
-			Logger.t1.h(ex, "Failed to load custom build message templates");
+			Logger.Default.LogException(ex, "Failed to load custom build message templates");
 		}
 		// A missing or failed template, or one without a GCC detailed message, falls back to the
 		// built-in set.

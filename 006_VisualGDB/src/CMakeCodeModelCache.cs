@@ -90,7 +90,7 @@ class CMakeCodeModelCache : IReplyHandler
         }
         catch (Exception e)
         {
-            Logger.Logger4.h(e, "Failed to load cached code model");
+            Logger.Logger4.LogException(e, "Failed to load cached code model");
             return null;
         }
     }
@@ -121,7 +121,7 @@ class CMakeCodeModelCache : IReplyHandler
         }
         catch (Exception e)
         {
-            Logger.Logger4.h(e, "Failed to store CMake code model");
+            Logger.Logger4.LogException(e, "Failed to store CMake code model");
         }
 
         var ev = modelLoaded;
@@ -138,7 +138,7 @@ class CMakeCodeModelCache : IReplyHandler
         if (contents == null)
         {
             if (verbose)
-                Logger.Logger4.b($"Deleting {p}...");
+                Logger.Logger4.Log($"Deleting {p}...");
 
             if (File.Exists(p))
                 File.Delete(p);
@@ -146,7 +146,7 @@ class CMakeCodeModelCache : IReplyHandler
         else
         {
             if (verbose)
-                Logger.Logger4.b($"Saving {p}...");
+                Logger.Logger4.Log($"Saving {p}...");
             File.WriteAllText(p, contents);
         }
     }
@@ -353,7 +353,7 @@ class CMakeCodeModelCache : IReplyHandler
         }
         catch (Exception ex)
         {
-            Logger.Logger4.h(ex, "failed to load CMake file list");
+            Logger.Logger4.LogException(ex, "failed to load CMake file list");
         }
 
         return null;
@@ -370,7 +370,7 @@ class CMakeCodeModelCache : IReplyHandler
         }
         catch (Exception ex)
         {
-            Logger.Logger4.h(ex, "failed to load CMake cache state");
+            Logger.Logger4.LogException(ex, "failed to load CMake cache state");
         }
 
         return null;
@@ -390,7 +390,7 @@ class CMakeCodeModelCache : IReplyHandler
         }
         catch (Exception e)
         {
-            Logger.Logger4.h(e, "Failed to store CMake code model");
+            Logger.Logger4.LogException(e, "Failed to store CMake code model");
         }
 
 

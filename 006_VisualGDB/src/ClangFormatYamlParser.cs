@@ -30,7 +30,7 @@ internal class ClangFormatYamlParser
 
         if (index == lines.Length)
         {
-            Logger.Logger5.b("Warning: clang-format file is missing the '---' line");
+            Logger.Logger5.Log("Warning: clang-format file is missing the '---' line");
             index = 0;
         }
 

@@ -140,9 +140,9 @@ internal class CrossQMakeSettingsForm : BaseForm
         lblQtBinaryDir.Enabled = fsQtBinaryDir.Enabled = rbReuseBinaries.Checked;
     }
 
-    protected override void ValidateSettings(object sender, EventArgs e)
+    protected override void OnAccept(object sender, EventArgs e)
 	{
-        base.ValidateSettings(sender, e);
+        base.OnAccept(sender, e);
 
         try
         {

@@ -56,14 +56,6 @@ public struct ProjectDescriptor2
 	public byte[] Data;
 }
 
-public struct ErrorRecord
-{
-	public Logger2 Logger;
-	public DateTime Time;
-	public string Message;
-	public Exception Exception;
-}
-
 internal struct ItemPathGroup
 {
 	public string Name;

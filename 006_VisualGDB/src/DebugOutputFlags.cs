@@ -71,7 +71,7 @@ class DebugOutputFlags
     {
         public void HandleLogEntry(ErrorRecord entry)
         {
-            Console.WriteLine(entry.Text);
+            Console.WriteLine(entry.Message);
         }
     }
 }

@@ -10,7 +10,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 	public DeviceTerminalControl()
 	{
 		InitializeComponent();
-		FormBase.i(toolStrip, true);
+		FormBase.TweakToolStrip(toolStrip, true);
 
 		// The connection is not a designer component, so it has to be released here on its own.
 		Disposed += (x, y) =>

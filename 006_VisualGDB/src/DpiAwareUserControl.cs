@@ -58,7 +58,7 @@ public class DpiAwareUserControl : UserControl
 	/// </summary>
 	private void ScaleIfNeeded()
 	{
-		if (!FormBase.z || scaled)
+		if (!FormBase.DpiScalingEnabled || scaled)
 		{
 			return;
 		}
@@ -80,7 +80,7 @@ public class DpiAwareUserControl : UserControl
 			}
 			parent = parent.Parent;
 		}
-		if ((form != null && form.a) || alwaysScale || hostedInWpf)
+		if ((form != null && form.IsDpiScaled) || alwaysScale || hostedInWpf)
 		{
 			ApplyScaling();
 		}
@@ -103,14 +103,14 @@ public class DpiAwareUserControl : UserControl
 		{
 			Dock = DockStyle.None;
 		}
-		Scale(FormBase.h);
+		Scale(FormBase.DpiScaleFactor);
 		if (dock != DockStyle.None)
 		{
 			Dock = dock;
 		}
 		foreach (object control in base.Controls)
 		{
-			FormBase.g((Control)control);
+			FormBase.ScaleChildDetails((Control)control);
 		}
 		scaled = true;
 	}

@@ -452,7 +452,7 @@ class EmbeddedCMakeProject : BuildDefaults
         {
             // Any failure while classifying targets falls back to the plain CMake model. The
             // project still loads, just without the embedded extras.
-            Logger.Logger4.h(ex, "Failed to build Embedded CMake target model");
+            Logger.Logger4.LogException(ex, "Failed to build Embedded CMake target model");
             return base.BuildTargetModel(database, liveUpdate, request, paths);
         }
     }
@@ -698,7 +698,7 @@ class EmbeddedCMakeProject : BuildDefaults
             }
             catch (Exception ex)
             {
-                Logger.Logger4.h(ex, "failed to load " + file);
+                Logger.Logger4.LogException(ex, "failed to load " + file);
             }
             // A failed load is cached as null, so it is retried only after the file changes.
             frameworkCache[file] = new FrameworkCacheEntry { Framework = framework, LastModified = File.GetLastWriteTime(file) };

@@ -27,7 +27,7 @@ public class ErrorLabelFormBase : BaseForm
 	public ErrorLabelFormBase()
 	{
 		InitializeComponent();
-		base.c().Controls.Add(label1);
+		base.GetButtonPanel().Controls.Add(label1);
 		label1.Location = new Point(12, 2);
 		label1.Hide();
 	}
@@ -57,7 +57,7 @@ public class ErrorLabelFormBase : BaseForm
 					}
 				}
 				base.Height -= label1.Height + 3;
-				base.c().Size = new Size(base.c().Width, base.c().Height - (label1.Height + 3));
+				base.GetButtonPanel().Size = new Size(base.GetButtonPanel().Width, base.GetButtonPanel().Height - (label1.Height + 3));
 				isErrorVisible = false;
 			}
 			return;
@@ -76,7 +76,7 @@ public class ErrorLabelFormBase : BaseForm
 				}
 			}
 			base.MinimumSize = new Size(MinimumSize.Width, base.Height + (label1.Height + 3));
-			base.c().Size = new Size(base.c().Width, base.c().Height + (label1.Height + 3));
+			base.GetButtonPanel().Size = new Size(base.GetButtonPanel().Width, base.GetButtonPanel().Height + (label1.Height + 3));
 			label1.Show();
 			isErrorVisible = true;
 		}

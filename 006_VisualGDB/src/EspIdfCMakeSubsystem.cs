@@ -86,7 +86,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 		}
 		catch (Exception ex)
 		{
-			Logger.Logger4.h(ex, "Failed to check the ESP-IDF project parameters consistency");
+			Logger.Logger4.LogException(ex, "Failed to check the ESP-IDF project parameters consistency");
 		}
 	}
 
@@ -105,7 +105,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 		}
 		catch (Exception ex)
 		{
-			Logger.Logger4.h(ex, "Failed to query ESP-IDF-specific CMake info");
+			Logger.Logger4.LogException(ex, "Failed to query ESP-IDF-specific CMake info");
 		}
 	}
 
@@ -180,7 +180,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 		}
 		catch (Exception ex)
 		{
-			Logger.Logger4.h(ex, "failed to save cached ESP-IDF CMake project info");
+			Logger.Logger4.LogException(ex, "failed to save cached ESP-IDF CMake project info");
 		}
 	}
 
@@ -239,7 +239,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 		}
 		catch (Exception ex2)
 		{
-			Logger.Logger4.h(ex2, "Failed to build ESP-IDF-specific CMake target model");
+			Logger.Logger4.LogException(ex2, "Failed to build ESP-IDF-specific CMake target model");
 			// Any failure in the ESP-IDF-specific parsing falls back to the generic CMake target
 			// tree.
 			return base.BuildTargetModel(c, b, d, a);
@@ -318,7 +318,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 		}
 		catch (Exception ex)
 		{
-			Logger.Logger4.h(ex, "failed to parse additional ESP-IDF project structures");
+			Logger.Logger4.LogException(ex, "failed to parse additional ESP-IDF project structures");
 		}
 		try
 		{
@@ -331,7 +331,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 		}
 		catch (Exception ex2)
 		{
-			Logger.Logger4.h(ex2, "failed to parse " + g.k);
+			Logger.Logger4.LogException(ex2, "failed to parse " + g.k);
 		}
 		// This throw is outside any local try. A project without an EXECUTABLE target therefore
 		// always ends in the base model fallback.
@@ -402,7 +402,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 		}
 		catch (Exception ex3)
 		{
-			Logger.Logger4.h(ex3, "failed to parse flasher args");
+			Logger.Logger4.LogException(ex3, "failed to parse flasher args");
 		}
 		foreach (ProjectModel.BuildTarget cq in d.AllTargets)
 		{
@@ -430,7 +430,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 				}
 				catch (Exception ex4)
 				{
-					Logger.Logger4.h(ex4, "failed to determine target type for " + cq.Title);
+					Logger.Logger4.LogException(ex4, "failed to determine target type for " + cq.Title);
 					flag = false;
 				}
 				if (flag)

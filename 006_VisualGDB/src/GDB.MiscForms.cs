@@ -29,9 +29,9 @@ internal class RemoteHostExecutableForm : BaseForm, ProjectContextProvider, IPro
 	/// Checked after the base validation. Text that does not parse as variable=value pairs is
 	/// rejected.
 	/// </summary>
-	protected override void ValidateEnvironment(object sender, EventArgs e)
+	protected override void OnAccept(object sender, EventArgs e)
 	{
-		base.ValidateEnvironment(sender, e);
+		base.OnAccept(sender, e);
 
 		ZalmeZa.Commands.ModifiedEnvirionment env;
 		if(!ZalmeZa.Commands.ModifiedEnvirionment.TestConversionFromSingleString(this.env.Text, out env))

@@ -9,7 +9,7 @@ internal class GcovConverterBase
 {
 	protected void LogLine(string Content)
 	{
-		Logger.Log2.b(Content);
+		Logger.Log2.Log(Content);
 		outputBuilder.AppendLine(Content);
 	}
 

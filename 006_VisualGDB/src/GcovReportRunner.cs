@@ -97,7 +97,7 @@ internal class GcovReportRunner : IDisposable
 
 		public void LogOutput(IConnection connection, ReceiveSource source, string line)
 		{
-			Logger.Log2.b(line);
+			Logger.Log2.Log(line);
 		}
 
 		public void OnProcessExited(IConnection connection, int? exitCode)

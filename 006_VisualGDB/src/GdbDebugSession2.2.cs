@@ -352,7 +352,7 @@ partial class GdbDebugSession2
                 // parenthesis. Under Double mode, each quoted part "x" becomes "'x'".
                 if (args.IndexOfAny(new char[] { '"', '(', ')' }) != -1)
                 {
-                    Logger.DefaultLogHandlers.b("Determining gdbserver argument escaping syntax...");
+                    Logger.DefaultLogHandlers.Log("Determining gdbserver argument escaping syntax...");
                     VisualGDBProjectHelpers.GDBServerArgumentEscapingMode escapingMode = m_Settings.ArgumentEscapingMode;
                     if (escapingMode == VisualGDBProjectHelpers.GDBServerArgumentEscapingMode.Autodetect)
                         escapingMode = HostHelpers.AppServices.HostConnectionFactory.h2(a.Connection, gdbServerCommandKey, m_Settings.GDBServerPort, a.Host);

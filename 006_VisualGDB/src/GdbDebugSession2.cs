@@ -111,11 +111,11 @@ internal partial class GdbDebugSession2 : global::o
 
         VisualGDBProjectHelpers.CommonGDBServerSettings settings = context.b;
 
-        using (LoggingRouter.DebugLog logger = Logger.Log3.k())
+        using (LoggingRouter.DebugLog logger = Logger.Log3.CreateDebugLog())
         {
             if (settings == null || settings.StartTimeout == 0)
                 return;
-            logger?.b($"Waiting for gdb server to start (up to {settings.StartTimeout} msec)...");
+            logger?.Log($"Waiting for gdb server to start (up to {settings.StartTimeout} msec)...");
             DateTime start = DateTime.Now;
             Regex rx = null;
             try
@@ -136,7 +136,7 @@ internal partial class GdbDebugSession2 : global::o
             {
                 HostHelpers.WaitForCondition(waitContext);
             }
-            logger?.b($"GDBServer started in {(DateTime.Now - start).TotalMilliseconds:f0} msec. IsRunning = {context.f.IsRunning}, TriggerMatched = {rx?.IsMatch(context.f.AllText)}");
+            logger?.Log($"GDBServer started in {(DateTime.Now - start).TotalMilliseconds:f0} msec. IsRunning = {context.f.IsRunning}, TriggerMatched = {rx?.IsMatch(context.f.AllText)}");
 
             // A group index of 0 or less turns off port detection. When it is on, the matched
             // group is parsed as the port and stored in context.e. For example, with group 1 and
@@ -502,8 +502,8 @@ internal partial class GdbDebugSession2 : global::o
 
     private object DeployItems(IBuildTask callback, List<DeploymentItem> items)
     {
-        LoggingRouter.DebugLog logger = Logger.m.k();
-        logger?.b($"Deploying {items?.Count ?? 0} items...");
+        LoggingRouter.DebugLog logger = Logger.Default.CreateDebugLog();
+        logger?.Log($"Deploying {items?.Count ?? 0} items...");
 
         foreach (DeploymentItem item in items)
         {
@@ -511,10 +511,10 @@ internal partial class GdbDebugSession2 : global::o
             // this throws because it reads item.ProjectName.
             if (item?.Action2 == null)
             {
-                logger?.b("Missing deployment action from " + item.ProjectName + ". Skipping...");
+                logger?.Log("Missing deployment action from " + item.ProjectName + ". Skipping...");
                 continue;
             }
-            logger?.b("Deploying output of " + item.ProjectName + "...");
+            logger?.Log("Deploying output of " + item.ProjectName + "...");
 
             TargetController targetHost = ccm.b1(item.Action2.DestinationHost, true);
             TargetController sourceHost = ccm.b1(item.Action2.SourceHost, true);
@@ -527,7 +527,7 @@ internal partial class GdbDebugSession2 : global::o
 
             string str = string.Format("Checking if {0} needs deployment {1} on {2}...", (object)item.Action2.SourceFilePath, (object)item.Action2.DestinationFilePath, (object)RemoteHostSettings.GetUserFriendlyComputerName(item.Action2.DestinationHost));
 
-            logger?.b(str);
+            logger?.Log(str);
             ((ProjectInfo2)ccm).t(str, OutputLineType.Info);
 
             // This loop retries the transfer only after ProcessKiller has stopped a running copy
@@ -536,7 +536,7 @@ internal partial class GdbDebugSession2 : global::o
             {
                 try
                 {
-                    logger?.b("Querying stat for " + item.Action2.SourceFilePath);
+                    logger?.Log("Querying stat for " + item.Action2.SourceFilePath);
                     FileSnapshot stat = FileSystemExtensions.RunOrDefault<FileSnapshot>(sourceHost.Provider.s(item.Action2.SourceFilePath));
 
                     if (item.Condition == RemoteDebugSubsystemSettings.DeploymentCondition.IfNotExists)
@@ -554,7 +554,7 @@ internal partial class GdbDebugSession2 : global::o
                             }
                         }
                     }
-                    logger?.b("Starting deployment of " + item.Action2.SourceFilePath + "...");
+                    logger?.Log("Starting deployment of " + item.Action2.SourceFilePath + "...");
                     if (callback != null)
                         FileTransferHelper.TransferFileWithProgress(item.Action2, ccm.CommandTransformer, sourceHost, targetHost, new OutputLineHandler2(new OutputCapture(callback).g), (done, total) => callback.ReportTaskProgress(done, total, (string)null));
                     else
@@ -566,7 +566,7 @@ internal partial class GdbDebugSession2 : global::o
                         FileSystemExtensions.TryRun(targetHost.Provider.l_2(item.Action2.DestinationFilePath, stat.ModifiedTime));
                         if (HostHelpers.AppServices.AppSettings.Common.SSH.ValidateDeployedFiles)
                         {
-                            logger?.b("Verifying deployed item...");
+                            logger?.Log("Verifying deployed item...");
                             Exception error;
                             FileSnapshot deployedStat = FileSystemExtensions.RunWithError<FileSnapshot>(targetHost.Provider.s(item.Action2.DestinationFilePath), out error);
                             long? nullable = deployedStat?.Size;
@@ -581,7 +581,7 @@ internal partial class GdbDebugSession2 : global::o
                     }
 
 
-                    logger?.b("Deployment complete");
+                    logger?.Log("Deployment complete");
                     break;
                 }
                 catch (Exception ex)
@@ -615,7 +615,7 @@ internal partial class GdbDebugSession2 : global::o
             if (callback != null)
                 callback.ReportTaskCompletion(true);
         }
-        logger?.b("Deployed all items.");
+        logger?.Log("Deployed all items.");
         return null;
     }
 

@@ -325,8 +325,8 @@ static class EnvironmentChecker {
                 if (index!=-1) result[line.Substring(0,index)]=line.Substring(index+1);
             }
         }
-        Logger.ErrorLog2.b("Unexpected output from 'env':");
-        foreach(string line in lines) Logger.ErrorLog2.b("  "+line);
+        Logger.ErrorLog2.Log("Unexpected output from 'env':");
+        foreach(string line in lines) Logger.ErrorLog2.Log("  "+line);
         throw new Exception("Cannot parse the output of env - missing start/end marker");
     }
 
@@ -365,11 +365,11 @@ static class EnvironmentChecker {
                     // Byte 3 is Ctrl-C, which interrupts whatever the shell is still running
                     // before the channel is closed.
                     channel.b1.Write(new byte[] {3},0,1);
-                    Logger.TraceLog.b("Environment validation failed");
-                    Logger.TraceLog.b("Environment validation command line: "+command.TrimEnd());
+                    Logger.TraceLog.Log("Environment validation failed");
+                    Logger.TraceLog.Log("Environment validation command line: "+command.TrimEnd());
                     string response=collector.Output ?? "";
-                    Logger.TraceLog.b(string.Format("Environment validation response ({0} characters, timeout={1}): ",response.Length,timeout));
-                    foreach(string line in response.Split('\n')) Logger.TraceLog.b("  "+line.TrimEnd());
+                    Logger.TraceLog.Log(string.Format("Environment validation response ({0} characters, timeout={1}): ",response.Length,timeout));
+                    foreach(string line in response.Split('\n')) Logger.TraceLog.Log("  "+line.TrimEnd());
                     throw new TimeoutException("Timed out waiting for 'env' command");
                 }
                 interactiveVariables=EnvironmentChecker.ParseEnvOutput(startMarker,endMarker,collector.Output.Split('\n'));

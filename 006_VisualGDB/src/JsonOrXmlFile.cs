@@ -19,7 +19,7 @@ public class JsonOrXmlFile<_Ty> : RelativeFile
     public  _Ty TryLoad()
     {
         try { return XmlTools.LoadObject<_Ty>(FullPath); }
-        catch (Exception ex) { Logger.BuildMessageLog.h(ex, "failed to load " + FullPath); return default(_Ty); }
+        catch (Exception ex) { Logger.BuildMessageLog.LogException(ex, "failed to load " + FullPath); return default(_Ty); }
     }
     /// <summary>
     /// A file that exists but deserializes to null also counts as missing.

@@ -10,7 +10,7 @@ using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDBExtensibility;
 using VisualGDBJson;
 using VisualGDBProjectHelpers;
-using VisualGDBUtils;
+using VisualGDB.Utils;
 using VisualKernelCommon;
 using static VisualGDB.LinuxKernel.Core.DebugHelperProvider;
 

@@ -8,10 +8,10 @@ using VisualGDB.Connections.DeploymentSubsystems.Linux.AutoDetect;
 using VisualGDB.Connections.DeploymentSubsystems.Linux.Core;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDBExtensibility;
-using VisualGDBUtils;
-using VisualGDBUtils.buildLogging.impl;
-using VisualGDBUtils.ExternalTools;
-using VisualGDBUtils.Global_settings;
+using VisualGDB.Utils;
+using VisualGDB.Utils.buildLogging.impl;
+using VisualGDB.Utils.ExternalTools;
+using VisualGDB.Utils.Global_settings;
 using WinSCP;
 
 class KernelModuleTools

@@ -23,15 +23,15 @@ using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.LinuxKernel.Utils;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
-using VisualGDBUtils;
-using VisualGDBUtils.DebuggerCore.Gdb;
-using VisualGDBUtils.DebuggerCore.Gdb.MIParsing;
-using VisualGDBUtils.ExternalTools;
-using VisualGDBUtils.Global_settings;
+using VisualGDB.Utils;
+using VisualGDB.Utils.DebuggerCore.Gdb;
+using VisualGDB.Utils.DebuggerCore.Gdb.MIParsing;
+using VisualGDB.Utils.ExternalTools;
+using VisualGDB.Utils.Global_settings;
 using VisualKernelDebugGdb.Commands;
 using static VisualGDB.LinuxKernel.Utils.ConnectKernelByPipeCommand;
-using static VisualGDBUtils.Global_settings.EDPSetting;
-using static VisualGDBUtils.Global_settings.GlobalSettings;
+using static VisualGDB.Utils.Global_settings.EDPSetting;
+using static VisualGDB.Utils.Global_settings.GlobalSettings;
 
 /// <summary>
 /// Maps paths both ways between the kernel build tree, the remote or local source directory and a

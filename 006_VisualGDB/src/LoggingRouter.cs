@@ -24,10 +24,12 @@ public static class LoggingRouter
 			sink?.HandleLogEntry(new ErrorRecord
 			{
 				Message = message,
-				Source = logger,
-				Timestamp = DateTime.Now
+				Logger = logger,
+				Time = DateTime.Now
 			});
 		}
+
+		public void WriteLine(string message) => Log(message);
 
 		public void LogException(Exception exception, string message)
 		{
@@ -35,8 +37,8 @@ public static class LoggingRouter
 			{
 				Message = message,
 				Exception = exception,
-				Source = logger,
-				Timestamp = DateTime.Now
+				Logger = logger,
+				Time = DateTime.Now
 			});
 		}
 	}
@@ -100,8 +102,8 @@ public static class LoggingRouter
 		sink?.HandleLogEntry(new ErrorRecord
 		{
 			Message = message,
-			Source = logger,
-			Timestamp = DateTime.Now
+			Logger = logger,
+			Time = DateTime.Now
 		});
 	}
 
@@ -130,8 +132,8 @@ public static class LoggingRouter
 		{
 			Message = message,
 			Exception = exception,
-			Source = logger,
-			Timestamp = DateTime.Now
+			Logger = logger,
+			Time = DateTime.Now
 		});
 	}
 
@@ -157,6 +159,53 @@ public static class LoggingRouter
 		{
 			newSink.HandleLogEntry(item);
 		}
+	}
+
+	/// <summary>
+	/// Sends each entry to every listener added so far and to the display that asked for verbose
+	/// output, if any.
+	/// </summary>
+	private class SinkList : ILogSink
+	{
+		public readonly List<ILogSink> Sinks = new List<ILogSink>();
+		public ILogSink Display;
+
+		public SinkList(ILogSink first)
+		{
+			if (first != null)
+				Sinks.Add(first);
+		}
+
+		public void HandleLogEntry(ErrorRecord entry)
+		{
+			ILogSink[] all;
+			lock (Sinks)
+				all = Sinks.ToArray();
+			foreach (ILogSink s in all)
+				s.HandleLogEntry(entry);
+			Display?.HandleLogEntry(entry);
+		}
+	}
+
+	/// <summary>Adds one more listener beside the current sink; buffered records go to it too.</summary>
+	public static void AddListener(ILogSink listener)
+	{
+		ILogSink current = sink;
+		SinkList list = current as SinkList ?? new SinkList(current);
+		lock (list.Sinks)
+			list.Sinks.Add(listener);
+		if (list != current)
+			Initialize(list);
+	}
+
+	/// <summary>Makes <paramref name="display"/> receive every entry; null stops the display that had asked.</summary>
+	public static void SetBulkActiveVerboseDisplayRequest(ILogSink display)
+	{
+		ILogSink current = sink;
+		SinkList list = current as SinkList ?? new SinkList(current);
+		list.Display = display;
+		if (list != current)
+			Initialize(list);
 	}
 
 	public static PerformanceTimer StartTimer(Logger2 logger, string operation, int thresholdMsec)

@@ -106,7 +106,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
             }
             catch (Exception ex)
             {
-                Logger.o.h(ex, "failed to discover missing headers on " + Settings?.HostName);
+                Logger.Default.LogException(ex, "failed to discover missing headers on " + Settings?.HostName);
                 DiscoveryStatus = null;
             }
 
@@ -181,7 +181,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
         if (HostHelpers.AppServices.AppSettings.Common.SSH.LocateMissingHeadersInPackages)
         {
             DiscoveryStatus = "Checking for missing packages on " + Settings.HostName + "...";
-            Logger.o.b("Checking for missing packages...");
+            Logger.Default.Log("Checking for missing packages...");
             var missingFiles = FindMissingDependencyPackages(files);
             if (missingFiles.Count > 0)
             {
@@ -243,7 +243,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
 
                 Hint = new six.RemoteFileLocatorHint() { Text = "Installing apt-file...", ShowProgressBar = true };
 
-                if (!sshClient.Succeeds("apt-get", "install -y apt-file", null, null, (s, _) => Logger.o.b(s), -1, CommandFlags.UseSUDO))
+                if (!sshClient.Succeeds("apt-get", "install -y apt-file", null, null, (s, _) => Logger.Default.Log(s), -1, CommandFlags.UseSUDO))
                 {
                     HostHelpers.TryPostToDispatcher(() => MessageDialogs.ShowError("Failed to install apt-file. Please check the VisualKernel diagnostics console for details.", new object[0]));
                     // ProcessMissingHeaderFiles catches this, logs it and clears DiscoveryStatus.
@@ -317,7 +317,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
                         // A file that already exists locally is only logged and is not offered for
                         // download.
                         if (File.Exists(localAssetDir))
-                            Logger.o.b(file + " found in " + localAssetDir + " despite being reported missing by Clang");
+                            Logger.Default.Log(file + " found in " + localAssetDir + " despite being reported missing by Clang");
                         else
                             result.GetOrInsertNew(projectContext.Location).Add(file);
                     }
@@ -530,7 +530,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
 
         public void OnWarning(SyncError params_)
         {
-            Logger.d1.b(params_.ToString());
+            Logger.Default.Log(params_.ToString());
         }
     }
 }

@@ -67,7 +67,7 @@ public class NewMountPointForm : BaseForm
         }
     }
 
-    protected override void OnOK(object sender, EventArgs e)
+    protected override void OnAccept(object sender, EventArgs e)
     {
         RemoteHostSettings rhs = m_MachineControl.Settings;
         try

@@ -218,7 +218,7 @@ public class NewSharedFolderForm : BaseForm
         lblShare.Enabled = cbSharedFolder.Enabled = rbExistingSharedFolder.Checked;
     }
 
-    protected override void OnOK(object sender, EventArgs e)
+    protected override void OnAccept(object sender, EventArgs e)
     {
         if (rbExistingSharedFolder.Checked && !(cbSharedFolder.SelectedItem is NetShareManager.ShareInfo))
         {

@@ -65,14 +65,14 @@ public class PackageSelectionDialog : BaseForm
 
 	List<string> m_LostPackages = new List<string>(), m_SelectedPackages = new List<string>();
 
-	protected override void OnAccepted(object sender, EventArgs e)
+	protected override void OnAccept(object sender, EventArgs e)
 	{
 		m_SelectedPackages.Clear();
 		foreach (ListViewItem item in lvPackages.CheckedItems)
 			m_SelectedPackages.Add(item.Text);
 		// Appended so that earlier choices not found on the host survive acceptance.
 		m_SelectedPackages.AddRange(m_LostPackages);
-		base.OnAccepted(sender, e);
+		base.OnAccept(sender, e);
 	}
 
 	private sealed class PackageListLoader

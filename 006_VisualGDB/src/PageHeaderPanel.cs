@@ -244,7 +244,7 @@ public class PageHeaderPanel : Panel
 			try
 			{
 				// Logging failures are swallowed so they never stop the main page from being set.
-				Logger.Logger6.b("New main page control: " + value);
+				Logger.Logger6.Log("New main page control: " + value);
 			}
 			catch
 			{

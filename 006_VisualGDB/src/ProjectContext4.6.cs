@@ -45,7 +45,7 @@ partial class ProjectContext4 : ProjectInfo2 {
                 }
             }
         }
-        catch(System.Exception ex) {Logger.BuildMessageLog.h(ex, "failed to determine toolchain sysroot path for "+this.f1?.SavedFileName); }
+        catch(System.Exception ex) {Logger.BuildMessageLog.LogException(ex, "failed to determine toolchain sysroot path for "+this.f1?.SavedFileName); }
         return false;
     }
 }

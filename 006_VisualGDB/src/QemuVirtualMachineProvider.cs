@@ -489,7 +489,7 @@ public class QemuVirtualMachineProvider : IProjectOperations
                 }
                 catch (Exception ex)
                 {
-                    Logger.Logger.ReportException(ex, "failed to load VM state for " + this.ConfigPath);
+                    Logger.Default.ReportException(ex, "failed to load VM state for " + this.ConfigPath);
                 }
                 return runInfo;
             }
@@ -662,7 +662,7 @@ public class QemuVirtualMachineProvider : IProjectOperations
             }
             catch (Exception ex)
             {
-                Logger.Logger.ReportException(ex, "failed to check for installation media");
+                Logger.Default.ReportException(ex, "failed to check for installation media");
             }
         }
 
@@ -715,7 +715,7 @@ public class QemuVirtualMachineProvider : IProjectOperations
                 if (command == null)
                     return null;
 
-                Logger.Logger.TraceLine(">>> " + command);
+                Logger.Default.TraceLine(">>> " + command);
                 tc.ReceiveTimeout = 0;
                 var cmd = Encoding.UTF8.GetBytes(command + "\r\n");
                 s.Send(cmd, cmd.Length, SocketFlags.None);
@@ -746,7 +746,7 @@ public class QemuVirtualMachineProvider : IProjectOperations
                             tr = tr.TrimEnd();
                             if (showAction != null)
                                 showAction(tr);
-                            Logger.Logger.TraceLine("<<< " + tr);
+                            Logger.Default.TraceLine("<<< " + tr);
 
                             lines.Add(tr);
                         }
@@ -800,7 +800,7 @@ public class QemuVirtualMachineProvider : IProjectOperations
                 }
                 catch (Exception ex)
                 {
-                    Logger.Logger.ReportException(ex, "failed to load snapshots for " + Name);
+                    Logger.Default.ReportException(ex, "failed to load snapshots for " + Name);
                 }
                 return new QemuSnapshot[0];
             }

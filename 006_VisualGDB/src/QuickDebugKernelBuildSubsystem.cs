@@ -5,7 +5,7 @@ using VisualGDB.LinuxKernel.Core.Packaging;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
-using VisualGDBUtils;
+using VisualGDB.Utils;
 
 /// <summary>
 /// Debug-only build subsystem bound to one kernel project config; it resolves the kernel release

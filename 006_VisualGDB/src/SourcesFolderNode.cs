@@ -56,7 +56,7 @@ class SourcesFolderNode : ProjectItemNode2 {
                 }
             }
             catch (Exception ex) {
-                Logger.ErrorLog.h(ex, "failed to create SPIFFS node");
+                Logger.ErrorLog.LogException(ex, "failed to create SPIFFS node");
             }
         }
 

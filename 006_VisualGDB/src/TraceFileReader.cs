@@ -41,7 +41,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         catch (Exception ex)
         {
             // A missing or unreadable title is only logged, and the caller gets null.
-            Logger.p.h(ex, "failed to read title for " + path);
+            Logger.Default.LogException(ex, "failed to read title for " + path);
         }
 
         return null;
@@ -187,7 +187,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
             {
                 // A corrupt view state is only logged, so the trace still opens with a fresh
                 // default state.
-                Logger.p.h(ex, "failed to load trace file view state");
+                Logger.Default.LogException(ex, "failed to load trace file view state");
             }
         }
 

@@ -15,7 +15,7 @@ public class TrackedObjectCollection<Ty> : SerializableObjectCollection<Ty> wher
 
     static FileExceptionHandler exceptionHandler = (fileName, ex) =>
         {
-            Logger.BuildMessageLog.h(ex, "failed to process" + fileName);
+            Logger.BuildMessageLog.LogException(ex, "failed to process" + fileName);
         };
 
 }

@@ -47,7 +47,7 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 	{
 		get
 		{
-			Logger.k.b("Virtual thread IDs requested.");
+			Logger.Default.Log("Virtual thread IDs requested.");
 
 			this.EnsureThreadsLoaded();
 			if (threads == null)
@@ -86,12 +86,12 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 		var result = new Dictionary<int, IVirtualThread>();
 		try
 		{
-			Logger.k.b("Querying thread list from the thread provider...");
+			Logger.Default.Log("Querying thread list from the thread provider...");
 			reported = this.threadProvider.GetVirtualThreads(this);
 		}
 		catch (Exception ex)
 		{
-			Logger.k.h(ex, "failed to query thread list");
+			Logger.Default.LogException(ex, "failed to query thread list");
 		}
 		bool needCpuThread = true;
 		int maxId = 0;
@@ -262,18 +262,18 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 
 	public ulong? EvaluateIntegralExpression(string expression)
 	{
-		Logger.Log3.b("Evaluating " + expression + " for virtual thread plugin...");
+		Logger.Log3.Log("Evaluating " + expression + " for virtual thread plugin...");
 		string result = session.EvaluateExpression(expression, -1, -1, true);
-		Logger.Log3.b("Result: " + result);
+		Logger.Log3.Log("Result: " + result);
 		if (result == null)
 			return null;
 		var value = ExpressionEvaluator.r(result, new ValueFormat.ExpressionParseOptions(), session.PrimitiveTypes.i) as VisualGDBExpressions.ExpressionValue.Integral;
 		if (value == null)
 		{
-			Logger.Log3.b("Failed to parse result");
+			Logger.Log3.Log("Failed to parse result");
 			return null;
 		}
-		Logger.Log3.b($"Parsed result: 0x{value.Value:x8}");
+		Logger.Log3.Log($"Parsed result: 0x{value.Value:x8}");
 		return value.Value;
 	}
 
@@ -349,7 +349,7 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 
 	public void InvalidateThreads()
 	{
-		Logger.k.b($"Resetting cached virtual threads ({this.threads != null})");
+		Logger.Default.Log($"Resetting cached virtual threads ({this.threads != null})");
 		this.threads = null;
 	}
 

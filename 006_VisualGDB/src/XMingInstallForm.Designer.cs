@@ -31,7 +31,7 @@ public class XMingInstallForm : BaseForm {
         rbInstallNew.Checked = true;
     }
 
-    protected override void f_2(object sender, System.EventArgs e) {
+    protected override void OnAccept(object sender, System.EventArgs e) {
         try {
             if (rbUseExisting.Checked) {
                 if (string.IsNullOrEmpty(fsExistingEXE.Text) || !System.IO.File.Exists(fsExistingEXE.Text)) {

@@ -15,8 +15,8 @@ using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.LinuxKernel.Utils;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
-using VisualGDBUtils;
-using VisualGDBUtils.ActionsLog;
+using VisualGDB.Utils;
+using VisualGDB.Utils.ActionsLog;
 
 namespace BSPEngine
 {

@@ -5,7 +5,7 @@ using VisualGDB.Connections.Subsystems;
 using VisualGDB.LinuxKernel;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
-using VisualGDBUtils;
+using VisualGDB.Utils;
 using WinSCP;
 using static VisualGDB.Connections.Subsystems.RemoteFileSystem;
 

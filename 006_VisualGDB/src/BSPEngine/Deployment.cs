@@ -2,8 +2,8 @@ using BSPEngine;
 using VisualGDB;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDBExtensibility;
-using VisualGDBUtils;
-using VisualGDBUtils.Paths;
+using VisualGDB.Utils;
+using VisualGDB.Utils.Paths;
 
 namespace BSPEngine
 {

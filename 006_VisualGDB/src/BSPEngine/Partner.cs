@@ -3,9 +3,9 @@ using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDBProjectHelpers;
-using VisualGDBUtils;
-using VisualGDBUtils.Connections.Linux;
-using VisualGDBUtils.Paths;
+using VisualGDB.Utils;
+using VisualGDB.Utils.Connections.Linux;
+using VisualGDB.Utils.Paths;
 
 namespace BSPEngine
 {

@@ -1,6 +1,6 @@
 using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.Subsystems;
-using VisualGDBUtils;
+using VisualGDB.Utils;
 
 namespace BSPEngine
 {

@@ -69,7 +69,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				}
 				catch (Exception ex)
 				{
-					Logger.ExceptionLogger.h(ex, "failed to import external errors");
+					Logger.ExceptionLogger.LogException(ex, "failed to import external errors");
 				}
 			}
 
@@ -507,7 +507,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 			}
 			catch (Exception ex)
 			{
-				Logger.ExceptionLogger.h(ex, "failed to process build log events");
+				Logger.ExceptionLogger.LogException(ex, "failed to process build log events");
 			}
 		}
 

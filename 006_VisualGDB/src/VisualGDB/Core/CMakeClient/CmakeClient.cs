@@ -128,7 +128,7 @@ internal class CMakeApiClient : IDebugEventSource, IDisposable
         }
         catch (Exception ex)
         {
-            Logger.Logger4.h(ex, "failed to query CMake code model");
+            Logger.Logger4.LogException(ex, "failed to query CMake code model");
         }
         finally
         {

@@ -5,14 +5,14 @@ using System.Xml.Serialization;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
-using VisualGDBUtils;
+using VisualGDB.Utils;
 using VisualGDB.Connections.DeploymentSubsystems.Linux.AutoDetect;
 using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Kernel;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
-using VisualGDBUtils.ExternalTools;
-using VisualGDBUtils.Paths;
+using VisualGDB.Utils.ExternalTools;
+using VisualGDB.Utils.Paths;
 using VisualKernelCommon;
 using System.Management;
 

@@ -249,7 +249,7 @@ namespace VisualGDB.WPF.Qemu
 				}
 				catch (Exception ex)
 				{
-					Logger.Logger.LogException(ex, "failed to refresh Qemu VMs");
+					Logger.Default.LogException(ex, "failed to refresh Qemu VMs");
 				}
 			}
 

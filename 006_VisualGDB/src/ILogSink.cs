@@ -1,0 +1,7 @@
+/// <summary>
+/// Receives the entries that LoggingRouter dispatches.
+/// </summary>
+public interface ILogSink
+{
+	void HandleLogEntry(ErrorRecord entry);
+}

@@ -1,0 +1,171 @@
+using System;
+using System.Linq;
+using System.Text;
+
+namespace MeldeTia.Tools
+{
+	/// <summary>
+	/// Path helpers for local (Windows) and remote (Unix) paths; string work only, as in
+	/// PathUtils. The *Unix* members always give '/' separators.
+	/// </summary>
+	public static class PathHelper
+	{
+		static readonly char[] Separators = { '\\', '/' };
+
+		public static string GetFileName(string path) => PathUtils.GetFileName(path);
+		public static string GetLastComponent(string path) => PathUtils.GetLastPathComponent(path);
+		public static string GetLastPathComponent(string path) => PathUtils.GetLastPathComponent(path);
+		public static string GetDirectoryName(string path) => PathUtils.GetDirectoryName(path);
+		public static string GetParentDirectory(string path) => PathUtils.GetParentDirectoryPath(path);
+
+		/// <summary>The part before the last separator; "" when there is none or only the root is left, so that parent + "/" + name rebuilds a path.</summary>
+		public static string GetParentPath(string path)
+		{
+			if (path == null)
+				return null;
+			int idx = path.LastIndexOfAny(Separators);
+			return idx < 0 ? "" : path.Substring(0, idx);
+		}
+
+		public static string GetFileNameWithoutExtension(string path)
+		{
+			string name = GetFileName(path);
+			int idx = name?.LastIndexOf('.') ?? -1;
+			return idx <= 0 ? name : name.Substring(0, idx);
+		}
+
+		/// <summary>The extension with its dot (".c"), "" when the file name has none.</summary>
+		public static string GetExtension(string path)
+		{
+			string name = GetFileName(path);
+			if (name == null)
+				return null;
+			int idx = name.LastIndexOf('.');
+			return idx < 0 ? "" : name.Substring(idx);
+		}
+
+		/// <summary>Replaces the extension of the file name (or adds one); <paramref name="extension"/> starts with a dot.</summary>
+		public static string ChangeExtension(string path, string extension)
+		{
+			if (path == null)
+				return null;
+			int idx = path.LastIndexOf('.');
+			if (idx <= path.LastIndexOfAny(Separators))
+				return path + extension;
+			return path.Substring(0, idx) + extension;
+		}
+
+		static readonly string[] KnownExtensions = { ".gcda", ".gcno", ".o", ".obj" };
+
+		/// <summary>Swaps the extension when it is one of the build-output ones (.gcda, .gcno, .o, .obj); any other name gets the new extension added.</summary>
+		public static string ChangeExtensionFromKnownSet(string path, string extension)
+		{
+			string known = KnownExtensions.FirstOrDefault(e => path.EndsWith(e, StringComparison.OrdinalIgnoreCase));
+			return (known == null ? path : path.Substring(0, path.Length - known.Length)) + extension;
+		}
+
+		/// <summary>The form used to compare names: trimmed, lower case.</summary>
+		public static string NormalizeName(string name) => name?.Trim().ToLowerInvariant();
+
+		/// <summary>Replaces the file name at the end of <paramref name="path"/>, keeping its directory.</summary>
+		public static string ReplaceFileName(string path, string newName)
+		{
+			int idx = path?.LastIndexOfAny(Separators) ?? -1;
+			return idx < 0 ? newName : path.Substring(0, idx + 1) + newName;
+		}
+
+		public static string Combine(string a, string b) => PathUtils.Combine(a, b);
+		public static string CombinePaths(string a, string b) => PathUtils.Combine(a, b);
+
+		/// <summary>Joins with '/', turning any '\' into '/'; a rooted second part starts over.</summary>
+		public static string CombineUnixPaths(string a, string b) => ToUnixPath(PathUtils.Combine(ToUnixPath(a), ToUnixPath(b)));
+
+		/// <summary>Joins with the separator of <paramref name="dir"/> and leaves the separators in <paramref name="path"/> as they are.</summary>
+		public static string SafeCombinePathDontCheckInboundSlashes(string dir, string path)
+		{
+			if (string.IsNullOrEmpty(dir))
+				return path;
+			return dir.TrimEnd(Separators) + PathUtils.SeparatorOf(dir) + path;
+		}
+
+		public static string Normalize(string path) => PathUtils.NormalizePath(path);
+		public static string NormalizePath(string path) => PathUtils.NormalizePath(path);
+		public static string NormalizeFilePath(string path) => PathUtils.NormalizePath(path);
+		public static string NormalizeDirectoryPath(string path) => PathUtils.NormalizePath(path);
+
+		/// <summary>A normalized Unix path: '/' separators, "." and ".." resolved.</summary>
+		public static string NormalizeUnixPath(string path) => ToUnixPath(PathUtils.NormalizePath(ToUnixPath(path)));
+		public static string GetFullSanitizedUnixPath(string path) => NormalizeUnixPath(path);
+		public static string GetUnixDirectoryName(string path) => GetParentPath(ToUnixPath(path));
+		public static string GetUnixContainingDirectory(string path) => GetUnixDirectoryName(path);
+
+		public static string ToUnixPath(string path) => path?.Replace('\\', '/');
+		public static string ToPosixPath(string path) => ToUnixPath(path);
+		public static string DosPathToPosix(string path) => ToUnixPath(path);
+		public static string NormalizeSlashes(string path) => ToUnixPath(path);
+		public static string NormalizeSlashDirection(string path) => ToUnixPath(path);
+		public static string ConvertUnixPathToNormal(string path) => path?.Replace('/', '\\');
+
+		public static string GetPathWithoutFinalSlash(string path) => PathUtils.TrimTrailingSeparator(path);
+
+		public static bool IsRelative(string path) => !PathUtils.IsAbsolutePath(path);
+		public static bool IsRelativePath(string path) => IsRelative(path);
+
+		/// <summary>True for a path on the remote (Unix) side: one starting with '/' or a URL such as sftp://host/dir.</summary>
+		public static bool IsRemotePath(string path) => path != null && ((path.StartsWith("/") && !path.StartsWith("//")) || path.Contains("://"));
+
+		/// <summary>True when <paramref name="path"/> is <paramref name="baseDir"/> or lies below it, at a separator boundary; case is ignored.</summary>
+		public static bool StartsWithPath(string path, string baseDir) => PathUtils.IsPathInside(path, baseDir);
+
+		/// <summary>Like StartsWithPath; with <paramref name="caseSensitive"/> the case must match too.</summary>
+		public static bool IsWithinDirectory(string path, string baseDir, bool caseSensitive)
+		{
+			if (!PathUtils.IsPathInside(path, baseDir))
+				return false;
+			return !caseSensitive || ToUnixPath(PathUtils.NormalizePath(path)).StartsWith(ToUnixPath(PathUtils.NormalizePath(baseDir)).TrimEnd('/'), StringComparison.Ordinal);
+		}
+
+		public static bool IsSubPathOf(string path, string baseDir, bool caseSensitive) => IsWithinDirectory(path, baseDir, caseSensitive);
+		public static bool IsLocalPathWithin(string path, string baseDir, bool caseSensitive) => IsWithinDirectory(path, baseDir, caseSensitive);
+
+		public static bool AreEqual(string a, string b, bool caseSensitive)
+		{
+			if (!caseSensitive || a == null || b == null)
+				return PathUtils.ArePathsEqual(a, b);
+			return ToUnixPath(PathUtils.NormalizePath(a)) == ToUnixPath(PathUtils.NormalizePath(b));
+		}
+
+		public static string GetRelativePath(string baseDir, string path, bool forwardSlashes) => PathUtils.GetRelativePath(baseDir, path, forwardSlashes);
+		public static string MakeRelative(string baseDir, string path, bool forwardSlashes) => PathUtils.GetRelativePath(baseDir, path, forwardSlashes);
+
+		/// <summary>Letters, digits, '.', '_' and '-' stay; every other character becomes '-'.</summary>
+		public static string MakeSafeName(string name)
+		{
+			if (name == null)
+				return null;
+			var sb = new StringBuilder(name.Length);
+			foreach (char c in name)
+				sb.Append(char.IsLetterOrDigit(c) && c < 128 || c == '.' || c == '_' || c == '-' ? c : '-');
+			return sb.ToString();
+		}
+
+		/// <summary>
+		/// Escapes a path for a C/shell string: '\', '"', and characters outside printable ASCII
+		/// become octal escapes (\ooo) of their UTF-8 bytes.
+		/// </summary>
+		public static string ToOctalEscapedString(string text)
+		{
+			if (text == null)
+				return null;
+			var sb = new StringBuilder();
+			foreach (byte b in Encoding.UTF8.GetBytes(text))
+			{
+				if (b < 0x20 || b >= 0x7f || b == '\\' || b == '"')
+					sb.Append('\\').Append(Convert.ToString(b, 8).PadLeft(3, '0'));
+				else
+					sb.Append((char)b);
+			}
+			return sb.ToString();
+		}
+	}
+}
