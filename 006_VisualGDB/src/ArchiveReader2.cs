@@ -161,7 +161,7 @@ public partial class ArchiveReader2 : IDisposable
             {
                 StorageFormat.EntryRecord record = ArchiveReader2.ReadRecord(descriptors, recordIndex, buffer);
                 string entryName = this.stringTable.d(record.o);
-                if (matchFullPath ? entryName != name : PathHelper.e(entryName) != name)
+                if (matchFullPath ? entryName != name : PathHelper.GetFileName(entryName) != name)
                 {
                     continue;
                 }
@@ -462,7 +462,7 @@ public partial class ArchiveReader2 : IDisposable
         {
             get
             {
-                return PathHelper.e(this.Name);
+                return PathHelper.GetFileName(this.Name);
             }
         }
         public System.DateTime LastModified

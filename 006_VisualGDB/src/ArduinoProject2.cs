@@ -439,7 +439,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				entry.Toolchain = new DebugContext(cek.s, ItemSortOrder.c);
 				var targetFile = (string)null;
 
-				var linkerCommandLine = SizeFormatter.o(data.LinkerCommandLine);
+				var linkerCommandLine = SizeFormatter.SplitCommandLine(data.LinkerCommandLine);
 				// The loop stops one short of the end because both "-o" and "-T" read the
 				// following argument. Scanning stops at the first "-o", so a "-T" placed after it
 				// is not seen.
@@ -498,7 +498,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				{
 					var ino = data.Sketch.Invocations.FirstOrDefault(a => a.InputFile.EndsWith(".ino.cpp", StringComparison.InvariantCultureIgnoreCase));
 					if (ino == null)
-						ino = data.Sketch.Invocations.FirstOrDefault(a => PathHelper.e(a.InputFile).ContainsInsensitive(".ino."));
+						ino = data.Sketch.Invocations.FirstOrDefault(a => PathHelper.GetFileName(a.InputFile).ContainsInsensitive(".ino."));
 					if (ino != null)
 						data.Sketch.Invocations = data.Sketch.Invocations.Except(new[] { ino }).PrependSlow(ino).ToArray();
 				}
@@ -519,7 +519,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				{
 					try
 					{
-						var file = entry.Toolchain.g(project.SketchSettings.SketchSubdirectory + "/" + PathHelper.e(inv.InputFile));
+						var file = entry.Toolchain.g(project.SketchSettings.SketchSubdirectory + "/" + PathHelper.GetFileName(inv.InputFile));
 						// Invocations whose source does not exist under the sketch subdirectory,
 						// such as generated files, are skipped.
 						if (!File.Exists(file.m))
@@ -689,7 +689,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.h_2(budSettings.OutputSubdirectory));
 			var mainSketch = project.SketchSettings.MainSketchFile;
 			// Falls back to "output.elf" when no main sketch file is set.
-			var targetFile = Path.Combine(actionRoot, (PathHelper.e(mainSketch) ?? "output") + ".elf");
+			var targetFile = Path.Combine(actionRoot, (PathHelper.GetFileName(mainSketch) ?? "output") + ".elf");
 			return targetFile;
 		}
 		/// <summary>
@@ -1080,7 +1080,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 
 	public void AddLibraryDirectory(string dir)
 	{
-		var rp = PathUtils.n(PathUtils.m(p4), dir, false);
+		var rp = PathUtils.GetRelativePath(PathUtils.m(p4), dir, false);
 		var bld = (ArduinoBuildSubsystemSettings)b5.Build;
 		bld.AdditionalLibraryDirectories = bld.AdditionalLibraryDirectories.EnsureNotNull().AppendSlow(rp).ToArray();
 		w3();

@@ -632,7 +632,7 @@ internal static class BspCMakeImporter
 	{
 		if (string.IsNullOrEmpty(flags))
 			return null;
-		return SizeFormatter.o(flags).ArraySelect(v => SizeFormatter.y(v));
+		return SizeFormatter.SplitCommandLine(flags).ArraySelect(v => SizeFormatter.Unquote(v));
 	}
 
 	private static string NonPortable(string path)

@@ -161,7 +161,7 @@ internal partial class BuildGraph
             var m1 = overrideCmdLines.Match(line);
             if (m1.Success)
             {
-                var parts = SizeFormatter.o(m1.Groups[1].Value).Select(s => ResponseFile.UnquoteArgument(s)).ToList();
+                var parts = SizeFormatter.SplitCommandLine(m1.Groups[1].Value).Select(s => ResponseFile.UnquoteArgument(s)).ToList();
                 var outputIndex = -1;
                 ChildItemNode outputPath = null, inputPath = null;
                 
@@ -212,13 +212,13 @@ internal partial class BuildGraph
                     // Arguments starting with '@' are response files. They are expanded through
                     // resolveResponseFile, with line breaks flattened to spaces. With no resolver,
                     // or a null result, the reference is silently dropped.
-                    foreach (var _ in SizeFormatter.o(m1.Groups[2].Value).Select(s => ResponseFile.UnquoteArgument(s)))
+                    foreach (var _ in SizeFormatter.SplitCommandLine(m1.Groups[2].Value).Select(s => ResponseFile.UnquoteArgument(s)))
                         if (_.StartsWith("@"))
                         {
                             var resolved = resolveResponseFile?.Invoke(_.Substring(1));
                             if (resolved != null)
                                 parts.AddRange(
-                                    SizeFormatter.o(resolved.Replace('\r', ' ')
+                                    SizeFormatter.SplitCommandLine(resolved.Replace('\r', ' ')
                                         .Replace('\n', ' '))
                                         .Select(s => ResponseFile.UnquoteArgument(s)));
                         }
@@ -550,7 +550,7 @@ internal class EsptoolCommand
 
     public static EsptoolCommand Parse(string commandLine, string scriptPath)
     {
-        var args = new TokenReader(SizeFormatter.o(commandLine));
+        var args = new TokenReader(SizeFormatter.SplitCommandLine(commandLine));
         var rv = new EsptoolCommand() { CommandLine = commandLine, ScriptPath = scriptPath };
 
         while (true)

@@ -190,7 +190,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
             
             var id = Project.f1.ConfigurationName;
             notFirstRunConfigurationValue = params_.p;
-            var adjusted = "$(BuildDir)\\" + PathUtils.n(buildDir, params_.h, false);
+            var adjusted = "$(BuildDir)\\" + PathUtils.GetRelativePath(buildDir, params_.h, false);
             // Backslashes are normalized first, so the segment search below works on "/" only.
             adjusted = adjusted.Replace('\\', '/');
             if (!string.IsNullOrEmpty(id))

@@ -342,7 +342,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                         {
                             string target = resolver.ResolveLocalPath(unit.gzh);
 
-                            string rel = PathUtils.n(projectInfo.s, target, false);
+                            string rel = PathUtils.GetRelativePath(projectInfo.s, target, false);
                             // Files ending in ".c" (any case) get the default C flags appended;
                             // every other extension, including headers, gets the C++ defaults.
                             bool isCSource = rel.EndsWith(".c", StringComparison.CurrentCultureIgnoreCase);
@@ -392,7 +392,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                     profile.PerFileConfigurations = LoadedBSP.Combine(profile.PerFileConfigurations, configs.ToArray());
                     // Recording the compile-commands file as a dependency ties the profile to that
                     // file, whether it was imported here or is still missing.
-                    profile.DependenciesRelativeToProject = LoadedBSP.Combine(profile.DependenciesRelativeToProject, new[] { PathUtils.n(projectInfo.s, cflags, false) });
+                    profile.DependenciesRelativeToProject = LoadedBSP.Combine(profile.DependenciesRelativeToProject, new[] { PathUtils.GetRelativePath(projectInfo.s, cflags, false) });
                 }
             }
             else if (!string.IsNullOrEmpty(cflags))
@@ -400,7 +400,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                 try
                 {
                     languageService.ReportLogLine(false, cflags + " not found. CMake build flags will be imported when you build the project...");
-                    profile.DependenciesRelativeToProject = LoadedBSP.Combine(profile.DependenciesRelativeToProject, new[] { PathUtils.n(projectInfo.s, cflags, false) });
+                    profile.DependenciesRelativeToProject = LoadedBSP.Combine(profile.DependenciesRelativeToProject, new[] { PathUtils.GetRelativePath(projectInfo.s, cflags, false) });
                 }
                 catch { }
             }

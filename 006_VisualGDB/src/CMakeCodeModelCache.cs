@@ -348,7 +348,7 @@ class CMakeCodeModelCache : IReplyHandler
                 return null;
             return new BuildFileSet(files.paths.source, files.inputs.ArraySelect((input) => new Files.Input(input)
             {
-                path = PathHelper.d(files.paths.source, input.path)
+                path = PathHelper.Combine(files.paths.source, input.path)
             }));
         }
         catch (Exception ex)

@@ -44,7 +44,7 @@ internal class CMakeConfigBuilder
         if (rv == null)
             rv = alternativeVersion;
         if (rv == null)
-            rv = SizeFormatter.t(name, ' ', name, null).Key;
+            rv = SizeFormatter.SplitString(name, ' ', name, null).Key;
 
         // UpcaseFirstLetter has no case here, so it returns the name as resolved.
         switch (caseOption)
@@ -142,7 +142,7 @@ internal class CMakeConfigBuilder
         if (m_Settings.BinaryDirectory != null && m_Settings.BinaryDirectory.IndexOfAny(new[] { '\\', '/' }) != -1)
         {
             var adjustedDirectory = PathHelper.a(buildDir.Replace('\\', '/'));
-            relativeToolchainRootDir = (PathUtils.n(adjustedDirectory, sourceDir, false)).Replace('\\', '/');
+            relativeToolchainRootDir = (PathUtils.GetRelativePath(adjustedDirectory, sourceDir, false)).Replace('\\', '/');
         }
 
         var hostPrefix = m_Settings.PrefixOnBuildMachine;

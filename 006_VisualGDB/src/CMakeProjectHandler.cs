@@ -533,7 +533,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         // Per-target settings are looked up by DisplayName, while the settings dictionary was
         // built from TargetID.
         var startupSettings = this.z3.GetOrDefault(startupTarget.DisplayName);
-        string workingDir = PathHelper.g(startupTarget.k.i);
+        string workingDir = PathHelper.GetExtension(startupTarget.k.i);
         // This block computes the transitive references of the startup target, repeating until the
         // set stops growing. For example, if app references libA and libA references libB, the
         // first pass adds libA, the second adds libB, and the third adds nothing and ends the
@@ -1092,7 +1092,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         try {
             // The guess returns the shortest source directory when all others start with it. For
             // example, "src" and "src/a" give "src". Any error falls back to sourceDirectory.
-            var allDirs = target.AllSources.Select(x => PathHelper.g(PathHelper.c(target.sourceDirectory, x))).Distinct().ToArray();
+            var allDirs = target.AllSources.Select(x => PathHelper.GetExtension(PathHelper.c(target.sourceDirectory, x))).Distinct().ToArray();
             if (allDirs.Length == 1)
                 return PathHelper.f(target.sourceDirectory, allDirs[0]);
             if (allDirs.Length > 1) {
@@ -1312,7 +1312,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
                                     var path = this.h.t(target.sourceDirectory + "/" + source).o;
                                     // A file is marked excluded only when excludedFiles has an
                                     // entry for it whose value is true.
-                                    files[path] = excludedFiles.TryGetValue(PathHelper.e(path), out var excluded) && excluded;
+                                    files[path] = excludedFiles.TryGetValue(PathHelper.GetFileName(path), out var excluded) && excluded;
                                 }
                                 catch {
                                 }
@@ -1387,7 +1387,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
                                         // The & evaluates both sides, so excluded is read only
                                         // after TryGetValue has run. A missing entry means not
                                         // excluded.
-                                        files[path] = (excludedFiles?.TryGetValue(PathHelper.e(path), out excluded) ?? false) & excluded;
+                                        files[path] = (excludedFiles?.TryGetValue(PathHelper.GetFileName(path), out excluded) ?? false) & excluded;
                                     } //if
                                 }
                                 catch {

@@ -870,7 +870,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 					if (!text.EndsWith(".S", StringComparison.InvariantCultureIgnoreCase))
 					{
 						bool value = false;
-						if ((flags?.TryGetValue(PathHelper.g(text), out value) ?? false) && value)
+						if ((flags?.TryGetValue(PathHelper.GetExtension(text), out value) ?? false) && value)
 						{
 							files[text] = true;
 						}
@@ -916,7 +916,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 							bool value = false;
 							// The flag is true only when a lookup table is given and holds true
 							// for the normalized path. Otherwise it is false.
-							files[text] = ((flags?.TryGetValue(PathHelper.g(text), out value) ?? false) & value);
+							files[text] = ((flags?.TryGetValue(PathHelper.GetExtension(text), out value) ?? false) & value);
 						}
 						if (!text.EndsWith(".S", StringComparison.InvariantCultureIgnoreCase))
 						{

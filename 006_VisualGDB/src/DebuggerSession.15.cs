@@ -655,7 +655,7 @@ public partial class DebuggerSession : GdbSessionBase
                         // last resort before giving up.
                         if (fullPath == null && attempt == 0 && host.Settings.UseRelativePathsOnly)
                         {
-                            fullPath = PathHelper.e(file);
+                            fullPath = PathHelper.GetFileName(file);
                             if (bp != null)
                                 DeleteBreakpoint(bp);
                             bp = InsertBreakpoint(Path.GetFileName(fullPath), line, condition, false, false);

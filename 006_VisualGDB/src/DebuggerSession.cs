@@ -102,7 +102,7 @@ public partial class DebuggerSession : GdbSessionBase
 		foreach (KeyValuePair<string, string> entry in base.FullPathMap)
 		{
 			var candidate = NormalizePath(entry.Value, true, true);
-			if (comparer.Compare(PathHelper.e(candidate.Replace('\\', '/')), fileName) != 0) continue;
+			if (comparer.Compare(PathHelper.GetFileName(candidate.Replace('\\', '/')), fileName) != 0) continue;
 
 			// The first entry matching any form wins, and its mapped value is returned, not the
 			// normalized one.

@@ -358,7 +358,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				insertionPoint = parser.g_2(mainTarget.Session.c.a - 1);
 
 		// The path is stored relative to the CMake file's directory, using forward slashes.
-		var args = new List<string> { "NAME", summary.LibraryName, "PATH", PathUtils.n(Path.GetDirectoryName(cmakeFile), summary.Location, false).Replace('\\', '/') };
+		var args = new List<string> { "NAME", summary.LibraryName, "PATH", PathUtils.GetRelativePath(Path.GetDirectoryName(cmakeFile), summary.Location, false).Replace('\\', '/') };
 		// BSP_ALIAS is needed only when the owner is not named with the default name BSP.
 		if (((ProjectConfigurations.ConfigurationBase)framework).ConfigOwner.Info.name != "BSP")
 		{
@@ -416,7 +416,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				var job = new BspCopyJob(bspConfig.LoadedBsp.Directory, bsp);
 				HostHelpers.RunWithProgress(job.RunCopy, "Copying BSP", "Copying BSP...", true, job.RequestCancel);
 				var config = GetTargetPropertyList(target);
-				ConfigValueParser.c(config.a("bsp.explicit_path", true), PathUtils.n(project.r2.DisplayPath, bsp, false).Replace('\\', '/'));
+				ConfigValueParser.c(config.a("bsp.explicit_path", true), PathUtils.GetRelativePath(project.r2.DisplayPath, bsp, false).Replace('\\', '/'));
 			}
 			else
 			{
@@ -430,7 +430,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 					var job = new BspCopyJob(testConfig.TestName, tfw);
 					HostHelpers.RunWithProgress(job.RunCopy, "Copying Test Framework", "Copying Test Framework...", true, job.RequestCancel);
 					var config = GetTargetPropertyList(target);
-					ConfigValueParser.c(config.a("tests.fwref.explicit_path", true), PathUtils.n(project.r2.DisplayPath, tfw, false).Replace('\\', '/'));
+					ConfigValueParser.c(config.a("tests.fwref.explicit_path", true), PathUtils.GetRelativePath(project.r2.DisplayPath, tfw, false).Replace('\\', '/'));
 				}
 				else
 					throw new Exception("Don't know how to copy this type of target under source control");
@@ -471,7 +471,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			var sources = new List<string>();
 			foreach (ChildItemNode file in files)
 			{
-				var relativePath = PathUtils.n(baseDir, file.m, false);
+				var relativePath = PathUtils.GetRelativePath(baseDir, file.m, false);
 				// Anything that resolves outside the framework directory is rejected, because
 				// entries are stored relative to FRAMEWORK_ROOT.
 				if (Path.IsPathRooted(relativePath) || relativePath.StartsWith(".."))
@@ -538,7 +538,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		var entries = ConfigValueParser.e(values);
 		// Stored entries use the form key=value; when a key repeats, the later entry overrides the
 		// earlier one.
-		var result = EditFrameworkPropertiesWindow.Run(definition, entries.Select(r => SizeFormatter.t(r, '=', r, "")).ToOverridingDictionary(r => r.Key, r => r.Value, null));
+		var result = EditFrameworkPropertiesWindow.Run(definition, entries.Select(r => SizeFormatter.SplitString(r, '=', r, "")).ToOverridingDictionary(r => r.Key, r => r.Value, null));
 		// A null result means the dialog was cancelled, and the values are left unchanged.
 		if (result != null)
 			ConfigValueParser.d(values, result.Select(r => r.Key + "=" + r.Value).ToArray());
@@ -642,7 +642,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		if (framework != null)
 		{
 			string baseDir = framework.StandaloneName ?? throw new Exception($"Unknown base directory for {target.Info.name}");
-			string relativePath = PathUtils.n(baseDir, file.FullPath, false);
+			string relativePath = PathUtils.GetRelativePath(baseDir, file.FullPath, false);
 			if (Path.IsPathRooted(relativePath) || relativePath.StartsWith(".."))
 				throw new Exception("Embedded Frameworks can only contain sources inside the framework directory (i.e. " + baseDir + ")");
 			string frameworkPath = "$$SYS:FRAMEWORK_ROOT$$/" + relativePath.Replace('\\', '/');

@@ -740,7 +740,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 				.SelectMany((KeyValuePair<string, string> kv) => new string[]
 				{
 					kv.Key,
-					string.IsNullOrEmpty(kv.Value) ? "" : PathHelper.d(buildDir.Replace('\\', '/'), kv.Value)
+					string.IsNullOrEmpty(kv.Value) ? "" : PathHelper.Combine(buildDir.Replace('\\', '/'), kv.Value)
 				})
 				.Where((string s) => s != "")
 				.Concat(write_flash_args.EnsureNotNull())

@@ -25,7 +25,7 @@ public static class FileHelper
                                      {
                                          // The GUID prefix keeps backups of files with the same
                                          // name from colliding in one backup folder.
-                                         FileOperationRunner.t(InstallPath.g(item.c), InstallPath.e(string.Format("{0}\\{1}-{2}", backupFolderPath, Guid.NewGuid(), PathHelper.e(item.c))), FileOperationRunner.j.g);
+                                         FileOperationRunner.t(InstallPath.g(item.c), InstallPath.e(string.Format("{0}\\{1}-{2}", backupFolderPath, Guid.NewGuid(), PathHelper.GetFileName(item.c))), FileOperationRunner.j.g);
                                          // A backed-up item was moved away, so it is not added to
                                          // the leftover list.
                                          return;
@@ -65,7 +65,7 @@ public static class FileHelper
             Directory.CreateDirectory(destinationDirectory);
             // For a source of C:\a and destination C:\a\b\c, the relative path is b\c, so b is the
             // folder to skip.
-            var tmpPath = PathUtils.n(sourceDirectory, destinationDirectory, false).Split('\\').FirstOrDefault();
+            var tmpPath = PathUtils.GetRelativePath(sourceDirectory, destinationDirectory, false).Split('\\').FirstOrDefault();
             if (tmpPath == null || tmpPath == "..")
             {
                 throw new Exception("Invalid path while trying to move " + sourceDirectory + " to " + destinationDirectory);

@@ -1006,7 +1006,7 @@ public class FileManagerControl : DpiAwareUserControl
                         if (remotePath != null)
                         {
                             System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
-                            saveFileDialog.FileName = PathHelper.e(remotePath);
+                            saveFileDialog.FileName = PathHelper.GetFileName(remotePath);
                             if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                             {
                                 string fileName = saveFileDialog.FileName;
@@ -1025,7 +1025,7 @@ public class FileManagerControl : DpiAwareUserControl
                                 string itemPath = item.Info.FullPath;
                                 if (itemPath != null)
                                 {
-                                    this.downloadHandler(itemPath, System.IO.Path.Combine(targetFolder, PathHelper.e(itemPath)));
+                                    this.downloadHandler(itemPath, System.IO.Path.Combine(targetFolder, PathHelper.GetFileName(itemPath)));
                                 }
                             }
                         }

@@ -149,12 +149,12 @@ internal class GcovReportRunner : IDisposable
 				controller.SubscribeOutput(cmd.WorkingDirectory, null);
 				// The object path is given relative to the parent, because the working directory
 				// is one level below it.
-				cmd.Arguments = "-i \"../" + PathHelper.e(objectFilePath) + "\"";
+				cmd.Arguments = "-i \"../" + PathHelper.GetFileName(objectFilePath) + "\"";
 			}
 			else
 			{  
 				controller.IsDirectory(Source.ToString() + DefaultGCOVJsonExtension);
-				cmd.Arguments = "-i \"" + PathHelper.e(objectFilePath) + "\"";
+				cmd.Arguments = "-i \"" + PathHelper.GetFileName(objectFilePath) + "\"";
 			}
 			m_GCovReportFolder = cmd.WorkingDirectory;
 			m_Task = controller.StartProcess(this, cmd, CommandFlags.None);

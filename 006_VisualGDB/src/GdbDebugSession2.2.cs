@@ -166,7 +166,7 @@ partial class GdbDebugSession2
                     if(controller.Toolchain2?.ComputedToolchain?.ArgumentEscapingMode == BSPEngine.ArgumentEscapingMode.Advanced)
                     {
                         var config = controller.CommandTransformer.h_2(arguments);
-                        var args = SizeFormatter.o(config);
+                        var args = SizeFormatter.SplitCommandLine(config);
                         // Under advanced escaping, each argument that contains a space is quoted
                         // first. Then its backslashes and quotes are escaped, and the whole thing
                         // is quoted again for gdb's --args. For example, a b becomes "\"a b\"".
@@ -358,7 +358,7 @@ partial class GdbDebugSession2
                         escapingMode = HostHelpers.AppServices.HostConnectionFactory.h2(a.Connection, gdbServerCommandKey, m_Settings.GDBServerPort, a.Host);
                     if (escapingMode == VisualGDBProjectHelpers.GDBServerArgumentEscapingMode.Double)
                     {
-                        var parts = SizeFormatter.o(args).ToArray();
+                        var parts = SizeFormatter.SplitCommandLine(args).ToArray();
                         for (int i = 0; i < parts.Length; i++)
                         {
                             if (!parts[i].StartsWith("\"") && parts[i].IndexOfAny(new char[] { ' ', '(', ')' }) != -1)

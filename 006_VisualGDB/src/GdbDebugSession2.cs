@@ -474,7 +474,7 @@ internal partial class GdbDebugSession2 : global::o
                 HostHelpers.AppServices.l1<object>(callback => DeployItems(callback, items),
                     "Deploying project output...",
                     HostHelpers.AppServices.AppSettings.Common.GUI.SilentDeploymentTimeoutMsec,
-                    CollectionUtilities.ToArray<string>(CollectionUtilities.Select<DeploymentItem, string>(items, i => PathHelper.e(i.Action2.DestinationFilePath))));
+                    CollectionUtilities.ToArray<string>(CollectionUtilities.Select<DeploymentItem, string>(items, i => PathHelper.GetFileName(i.Action2.DestinationFilePath))));
             }
             catch (Exception ex)
             {
@@ -623,9 +623,9 @@ internal partial class GdbDebugSession2 : global::o
     {
         string message;
         if (targetSize != null)
-            message = string.Format("The size of {0} after deployment ({1}) does not match the expected size ({2}).\r\nThis could be caused by insufficient permissions or SSH server errors.", PathHelper.e(filePath), targetSize.Value, sourceSize);
+            message = string.Format("The size of {0} after deployment ({1}) does not match the expected size ({2}).\r\nThis could be caused by insufficient permissions or SSH server errors.", PathHelper.GetFileName(filePath), targetSize.Value, sourceSize);
         else
-            message = "VisualKernel could not verify the size of " + PathHelper.e(filePath) + " after deployment.\r\nMost likely, the target is missing the 'stat' tool.";
+            message = "VisualKernel could not verify the size of " + PathHelper.GetFileName(filePath) + " after deployment.\r\nMost likely, the target is missing the 'stat' tool.";
 
         AdvancedMessageBox mbox = new AdvancedMessageBox(message, "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Warning, "Disable automatic verification of deployed files", new AdvancedMessageBox.ButtonDescription[] { System.Windows.Forms.DialogResult.Ignore, System.Windows.Forms.DialogResult.Cancel }) { CheckBoxIsChecked = !HostHelpers.AppServices.AppSettings.Common.SSH.ValidateDeployedFiles };
         HostHelpers.ShowWindowDialog(mbox);
@@ -660,8 +660,8 @@ internal partial class GdbDebugSession2 : global::o
         public string TargetPath { get { return Action?.DestinationFilePath; } }
         public string TargetHost { get { return RemoteHostSettings.GetUserFriendlyComputerName(Action?.DestinationHost); } }
 
-        public string ShortName { get { return PathHelper.e(Action?.SourceFilePath); } }
-        public string ProjectSuffix => string.IsNullOrEmpty(Project) ? null : " (from " + PathHelper.e(Project) + ")";
+        public string ShortName { get { return PathHelper.GetFileName(Action?.SourceFilePath); } }
+        public string ProjectSuffix => string.IsNullOrEmpty(Project) ? null : " (from " + PathHelper.GetFileName(Project) + ")";
 
         public string LocalError { get { return _LocalError; } set { _LocalError = value; OnPropertyChanged(nameof(LocalError)); } }
         public string RemoteError { get { return _RemoteError; } set { _RemoteError = value; OnPropertyChanged(nameof(RemoteError)); } }

@@ -306,7 +306,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
         int quoteIndex = text.IndexOf('"');
         if (quoteIndex != -1)
         {
-            return SizeFormatter.y(text.Substring(quoteIndex));
+            return SizeFormatter.Unquote(text.Substring(quoteIndex));
         }
         return null;
     }
@@ -476,7 +476,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             if (line.Contains("You may have requested too many hardware breakpoints"))
             {
                 this.hardwareBreakpointError = true;
-                this.HandleAsyncRecord(SizeFormatter.y(line.Trim(new char[]
+                this.HandleAsyncRecord(SizeFormatter.Unquote(line.Trim(new char[]
                 {
                     '&',
                     ' '

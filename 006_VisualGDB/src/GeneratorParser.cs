@@ -189,7 +189,7 @@ public class GeneratorParser
       this.ReportError("Expected ';'");
     else
       this.reader.NextToken();
-    return new TemplateDefinition.Statement.ErrorStatement() { Location = location, Message = SizeFormatter.y(message) };
+    return new TemplateDefinition.Statement.ErrorStatement() { Location = location, Message = SizeFormatter.Unquote(message) };
   }
 
   private TemplateDefinition.Statement.AssignStatement ParseSet()
@@ -349,7 +349,7 @@ public class GeneratorParser
         {
           try
           {
-            result = new Expression.StringDefault(SizeFormatter.y(token.Text))
+            result = new Expression.StringDefault(SizeFormatter.Unquote(token.Text))
             {
               e = location
             };

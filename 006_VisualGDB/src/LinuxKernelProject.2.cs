@@ -694,7 +694,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 	/// </summary>
 	public string ResolvePath(ProjectNode b, string a, bool c)
 	{
-		string text = PathHelper.g(b.h);
+		string text = PathHelper.GetExtension(b.h);
 		if (string.IsNullOrEmpty(text) || PathHelper.a(text))
 		{
 			text = PathHelper.f(BuildPath.i, text);
@@ -907,7 +907,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 						continue;
 					}
 					// Files missing from the lookup are recorded as false.
-					b[text] = ((a != null && a.TryGetValue(PathHelper.e(text), out var value3)) ? value3 : false);
+					b[text] = ((a != null && a.TryGetValue(PathHelper.GetFileName(text), out var value3)) ? value3 : false);
 				}
 			}
 		}
@@ -936,7 +936,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 				string text = (fl as ProjectNode.KernelReferenceItem)?.e;
 				if (text != null)
 				{
-					text = PathHelper.g(text);
+					text = PathHelper.GetExtension(text);
 				}
 				foreach (ProjectSources.c o in a2.f.Concat(a2.a.SelectMany(entry => entry.Value.beq).Select(record => record.b)))
 				{
@@ -950,7 +950,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 						bool value4 = false;
 						// Every file, assembly ones too, gets an entry here before the .S filter
 						// below.
-						e[text2] = (b?.TryGetValue(PathHelper.e(text2), out value4) ?? false) && value4;
+						e[text2] = (b?.TryGetValue(PathHelper.GetFileName(text2), out value4) ?? false) && value4;
 					}
 					if (text2.EndsWith(".S", StringComparison.InvariantCultureIgnoreCase))
 					{

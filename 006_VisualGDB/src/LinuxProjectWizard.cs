@@ -618,7 +618,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
             // directory. Its relative form, when it has one, is stored under $(ProjectDir).
             if (!ZalmeZa.Commands.RemoteHostSettings.IsValid(this.wizardState.BuildHost)) {
                 this.wizardState.SourceDispositionSettings.AlternativeSourceDirectory_Local = this.cmakeController.SourceRootDirectory;
-                string temp = PathUtils.n(this.wizardState.VSProjectDirectory, this.cmakeController.SourceRootDirectory, false);
+                string temp = PathUtils.GetRelativePath(this.wizardState.VSProjectDirectory, this.cmakeController.SourceRootDirectory, false);
                 if (!System.IO.Path.IsPathRooted(temp))
                     temp = "$(ProjectDir)\\" + temp;
                 this.wizardState.SourceDispositionSettings.AlternativeBuildDirectoryEncodedWithVars = temp;

@@ -157,7 +157,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
 
         // Keys carry the same _dCache.a prefix that FindMissingItems adds before lookup. Both
         // sides must build keys identically or no directory will match.
-        var candidates = _dCache.g_2(_projectContexts.SelectMany(c => requestedKnownFiles.Select(f => PathHelper.d(c.Source, f))).Select(p => _dCache.a + p).ToArray())
+        var candidates = _dCache.g_2(_projectContexts.SelectMany(c => requestedKnownFiles.Select(f => PathHelper.Combine(c.Source, f))).Select(p => _dCache.a + p).ToArray())
             .EnsureNotNull().ToDictionary(d => d.Name);
 
         // Offers directories that contain the requested file remotely but lack it in the local
@@ -297,14 +297,14 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
         foreach (var file in files.EnsureNotNull())
         {
             var remoteDir = PathHelper.j(file);
-            var remoteFilename = PathHelper.e(file);
+            var remoteFilename = PathHelper.GetFileName(file);
 
             foreach (var projectContext in _projectContexts)
             {
                 if (projectContext.Location == null || projectContext.Source == null || projectContext.Destination == null)
                     continue;
 
-                var expectedRemotePath = PathHelper.d(projectContext.Source, remoteDir);
+                var expectedRemotePath = PathHelper.Combine(projectContext.Source, remoteDir);
 
                 if (candidates.TryGetValue(_dCache.a + expectedRemotePath, out var item))
                 {
@@ -313,7 +313,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
                     if (item.Items.EnsureNotNull().FirstOrDefault(fi => fi.Name == remoteFilename).Name != null)
                     {
                         //The file exists on the remote side, but may be missing in the local cache.
-                        var localAssetDir = PathHelper.d(projectContext.Destination, file);
+                        var localAssetDir = PathHelper.Combine(projectContext.Destination, file);
                         // A file that already exists locally is only logged and is not offered for
                         // download.
                         if (File.Exists(localAssetDir))

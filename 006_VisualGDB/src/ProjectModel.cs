@@ -143,7 +143,7 @@ internal partial class ProjectModel : BuildRequest3
 			{
 				// A single fragment may hold several libraries; each piece is normalised to
 				// forward slashes before it is resolved.
-				foreach (string fragment in SizeFormatter.o(library).Select((string a) => a.Replace('\\', '/')))
+				foreach (string fragment in SizeFormatter.SplitCommandLine(library).Select((string a) => a.Replace('\\', '/')))
 				{
 					// Paths that PathHelper.n flags are resolved against this target's build
 					// directory; all others are only normalised. This matches how targetsByPath
@@ -316,7 +316,7 @@ internal partial class ProjectModel
 			// IsInternal holds when the artifact's q value equals what PathHelper.e derives from
 			// the target's full name. OutputList.HasExternalOutput looks for artifacts where it
 			// does not hold.
-			this.IsInternal = path.q == PathHelper.e(fullName);
+			this.IsInternal = path.q == PathHelper.GetFileName(fullName);
 		}
 		public string UniqueID
 		{
@@ -688,8 +688,8 @@ internal partial class ProjectModel
 			this.Sources = sources;
 			// A missing relative path is treated as ".", so the directory resolves to the
 			// project's own root.
-			this.SourceDirectory = PathHelper.a(PathHelper.d(project.Paths.source, info.paths.source ?? "."));
-			this.BuildDirectory = PathHelper.a(PathHelper.d(project.Paths.build, info.paths.build ?? "."));
+			this.SourceDirectory = PathHelper.a(PathHelper.Combine(project.Paths.source, info.paths.source ?? "."));
+			this.BuildDirectory = PathHelper.a(PathHelper.Combine(project.Paths.build, info.paths.build ?? "."));
 			if (this.Sources.Artifacts != null)
 			{
 				this.Outputs = new OutputList
@@ -705,7 +705,7 @@ internal partial class ProjectModel
 		}
 
 		public BuildTarget(ProjectNode2 prj, VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Target target)
-			: this(prj, target, new TargetSources(target, prj.Paths, PathHelper.a(PathHelper.d(prj.Paths.source, target.paths.source ?? "."))))
+			: this(prj, target, new TargetSources(target, prj.Paths, PathHelper.a(PathHelper.Combine(prj.Paths.source, target.paths.source ?? "."))))
 		{
 			// Backtrace expansion uses backtraceGraph from the file model, so Info must be fully
 			// set before this point.
@@ -948,8 +948,8 @@ internal partial class ProjectModel
 			// The project's first directory index gives its source and build roots; with no
 			// indexes, directory 0 is used.
 			CodeModel.Directory directory = configuration.directories.TryGet(project.directoryIndexes?.FirstOrDefault() ?? 0);
-			this.SourceDirectory = PathHelper.a(PathHelper.d(codeModel.paths.source, directory.source));
-			this.BuildDirectory = PathHelper.a(PathHelper.d(codeModel.paths.build, directory.build));
+			this.SourceDirectory = PathHelper.a(PathHelper.Combine(codeModel.paths.source, directory.source));
+			this.BuildDirectory = PathHelper.a(PathHelper.Combine(codeModel.paths.build, directory.build));
 			this.Paths = codeModel.paths;
 			// Target indexes that do not resolve to a loaded target are skipped instead of
 			// failing.

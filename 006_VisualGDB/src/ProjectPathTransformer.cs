@@ -23,13 +23,13 @@ internal class ProjectPathTransformer : IPathTransformer
                 args.Path = PathHelper.b(_BaseDirectory, args.Path, true);
                 return;
             }
-            args.Path = PathUtils.n(_BaseDirectory, args.Path, false);
+            args.Path = PathUtils.GetRelativePath(_BaseDirectory, args.Path, false);
             return;
         }
 
         if (_UsePathHelper)
         {
-            args.Path = PathHelper.d(_BaseDirectory, args.Path);
+            args.Path = PathHelper.Combine(_BaseDirectory, args.Path);
             return;
         }
         args.Path = PathUtils.a(new string[] { _BaseDirectory, args.Path });

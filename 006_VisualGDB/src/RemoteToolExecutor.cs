@@ -57,7 +57,7 @@ internal class LinuxTargetAccessor : IBuildSettingsAccess, IGuiDispatcher
     public void WriteSetting(string path, string text)
     {
         // Unlike BackgroundRunner.WriteSetting, a failed upload here throws.
-        if (!controller.UploadTextFile(PathHelper.j(path), PathHelper.e(path), text))
+        if (!controller.UploadTextFile(PathHelper.j(path), PathHelper.GetFileName(path), text))
             throw new Exception("Failed to upload " + path);
     }
 
@@ -407,7 +407,7 @@ internal class BackgroundRunner : IBuildSettingsAccess, IGuiDispatcher
     public void WriteSetting(string path, string text)
     {
         // The upload result is not checked here.
-        controller.UploadTextFile(PathHelper.j(path), PathHelper.e(path), text);
+        controller.UploadTextFile(PathHelper.j(path), PathHelper.GetFileName(path), text);
     }
 
     public int RunCommand(string command, string arguments, string directory = null)

@@ -106,7 +106,7 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 		public RuleDefinition(string definition)
 		{
 			definition = definition.Trim();
-			var pair = SizeFormatter.t(definition, '=', definition, null);
+			var pair = SizeFormatter.SplitString(definition, '=', definition, null);
 			key = pair.Key;
 			values = null;
 			defaultValue = null;

@@ -40,8 +40,8 @@ partial class SourceNode : ItemNodeBase<LinuxKernelProject, Icons.ImageIndex, Pr
             switch (a as CommandId2?)
             {
                 // Commands run in the directory that holds the file, not on the file itself.
-                case CommandId2.c: _Node.ayv.RunMakefile(PathHelper.g(_Node.f.m)); break;
-                case CommandId2.g: _Node.ayv.ExecuteCommand(PathHelper.g(_Node.f.m)); break;
+                case CommandId2.c: _Node.ayv.RunMakefile(PathHelper.GetExtension(_Node.f.m)); break;
+                case CommandId2.g: _Node.ayv.ExecuteCommand(PathHelper.GetExtension(_Node.f.m)); break;
             }
         }
 

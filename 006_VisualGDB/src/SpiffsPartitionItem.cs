@@ -141,7 +141,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 				string baseDir = _Item.Project.ResolveComponentSource(_Item._Selection.Project, null, false);
 				// Stored relative to the component's source directory with forward slashes, so it
 				// can go into a CMake file.
-				string rel = PathUtils.n(baseDir, value, false).Replace('\\', '/');
+				string rel = PathUtils.GetRelativePath(baseDir, value, false).Replace('\\', '/');
 				ConfigValueParser.c(v.a("spiffs.source", true), rel);
 			}
 		}

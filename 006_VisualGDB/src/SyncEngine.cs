@@ -657,12 +657,12 @@ internal class SyncEngine : IDisposable, IScanPlanner
 				{
 					// A queued symlink is a key and value joined by a newline; missing either part
 					// stops the whole run.
-					KeyValuePair<string, string> keyValuePair = SizeFormatter.t(item.c, '\n', null, null);
+					KeyValuePair<string, string> keyValuePair = SizeFormatter.SplitString(item.c, '\n', null, null);
 					if (keyValuePair.Key == null || keyValuePair.Value == null)
 					{
 						throw new Exception("Invalid queued symlink: " + item.c);
 					}
-					string text = PathHelper.e(keyValuePair.Key);
+					string text = PathHelper.GetFileName(keyValuePair.Key);
 					if (relay.symlinks != null)
 					{
 						lock (relay.symlinks)

@@ -143,7 +143,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 			public PendingDirectory Directory;
 			public string Name;
 			public string Target;
-			public string ResolvedPath{get{return PathHelper.a(PathHelper.d(Directory.FullPath, Target));}}
+			public string ResolvedPath{get{return PathHelper.a(PathHelper.Combine(Directory.FullPath, Target));}}
 			public PendingLink(PendingDirectory directory, string name, string target){Directory=directory; Name=name; Target=target;}
 		}
 		Dictionary<string, PendingDirectory> directoriesByPath = new Dictionary<string, PendingDirectory>();
@@ -287,7 +287,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 								}
 							}
 						}
-						else if(info.Kind == RemoteDirectoryReader.EntryKind.RegularFile && file.Directory.IsIncluded && MatchesFilters(PathHelper.e(file.Name), plan.Excludes))
+						else if(info.Kind == RemoteDirectoryReader.EntryKind.RegularFile && file.Directory.IsIncluded && MatchesFilters(PathHelper.GetFileName(file.Name), plan.Excludes))
 						{
 							var remoteTargetDirName = file.ResolvedPath;
 							if(owner.IsMirrorMode)
@@ -301,9 +301,9 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 								// directory was scanned and included and the target's name passes
 								// the excludes. In every other case the target is listed as a
 								// plain file under the link's name.
-								if(directoriesByPath.TryGetValue(PathHelper.j(remoteTargetDirName), out existing) && existing.IsIncluded && MatchesFilters(PathHelper.e(file.Target), plan.Excludes))
+								if(directoriesByPath.TryGetValue(PathHelper.j(remoteTargetDirName), out existing) && existing.IsIncluded && MatchesFilters(PathHelper.GetFileName(file.Target), plan.Excludes))
 								{
-									file.Directory.Result.Links.Add(new RemoteFileSet.RemoteDirectory.RemoteLink { IsDirectory = false, Name = file.Name, Target = PathHelper.b("/" + file.Directory.RemotePath.ToString(), "/" + existing.RemotePath.ToString() + "/" + PathHelper.e(file.Target), false)});
+									file.Directory.Result.Links.Add(new RemoteFileSet.RemoteDirectory.RemoteLink { IsDirectory = false, Name = file.Name, Target = PathHelper.b("/" + file.Directory.RemotePath.ToString(), "/" + existing.RemotePath.ToString() + "/" + PathHelper.GetFileName(file.Target), false)});
 								}
 								else
 								{
@@ -509,7 +509,7 @@ class FileByFileSyncEngine : SyncEngine2
 						// The destination path is tracked locally so that each cd can use an
 						// absolute path. Because of that, a failed cd does not affect the cd
 						// commands that follow.
-						currentDirectory = PathHelper.d(currentDirectory,j.c);
+						currentDirectory = PathHelper.Combine(currentDirectory,j.c);
 						writer.WriteLine(string.Format ("cd \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(currentDirectory),i));
 						break;
 					case ep1.ActionType.GoToParentDirectory:
@@ -517,7 +517,7 @@ class FileByFileSyncEngine : SyncEngine2
 						writer.WriteLine("cd \"" + EscapeForDoubleQuotes(currentDirectory) + "\"");
 						break;
 					case ep1.ActionType.TransferFile:
-						ffs[j.b].TargetPath = PathHelper.d(currentDirectory,j.c);
+						ffs[j.b].TargetPath = PathHelper.Combine(currentDirectory,j.c);
 						break;
 					case ep1.ActionType.DeleteTargetFile:
 						writer.WriteLine(string.Format ("rm -f \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(j.c), i));
@@ -577,7 +577,7 @@ class FileByFileSyncEngine : SyncEngine2
 				{
 					case ep1.ActionType.CreateAndEnterDirectory:
 					case ep1.ActionType.EnterDirectory:
-						currentDirectory = PathHelper.d(currentDirectory,j.c);
+						currentDirectory = PathHelper.Combine(currentDirectory,j.c);
 						writer.WriteLine(string.Format ("cd \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(currentDirectory),i));
 						break;
 					case ep1.ActionType.GoToParentDirectory:
@@ -585,7 +585,7 @@ class FileByFileSyncEngine : SyncEngine2
 						writer.WriteLine("cd \"" + EscapeForDoubleQuotes(currentDirectory) + "\"");
 						break;
 					case ep1.ActionType.TransferFile:
-						files[j.b].TargetPath = PathHelper.d(currentDirectory,j.c);
+						files[j.b].TargetPath = PathHelper.Combine(currentDirectory,j.c);
 						// Without a FileModeManager, files are set to octal 755.
 						var mode=(fileModeManager!=null?fileModeManager.b(sources[j.b]):Convert.ToInt32("755",8));
 						writer.WriteLine("chmod " + Convert.ToString(mode, 8) + " \"" + EscapeForDoubleQuotes(j.c) + "\"");
@@ -595,8 +595,8 @@ class FileByFileSyncEngine : SyncEngine2
 						// The action text holds a link path and a link target separated by '\n'.
 						// Only the file name of the path is used, since the script has already
 						// changed into that link's directory.
-						var symlink = SizeFormatter.t(j.c,'\n', null, null);
-						string symlinkPath = PathHelper.e(symlink.Key);
+						var symlink = SizeFormatter.SplitString(j.c,'\n', null, null);
+						string symlinkPath = PathHelper.GetFileName(symlink.Key);
 						if(symlink.Key == null || symlink.Value == null)
 							throw new Exception("Invalid queued symlink: " + j.c);
 						// Any existing entry is removed first, because ln -s fails when the name

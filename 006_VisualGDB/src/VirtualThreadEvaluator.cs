@@ -285,7 +285,7 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 		// A quoted result is handed over directly. Otherwise the text is taken from the integral
 		// value's suffix, with any leading <symbol> part removed.
 		if (result.StartsWith("\"") && result.EndsWith("\""))
-			return SizeFormatter.y(result);
+			return SizeFormatter.Unquote(result);
 
 		var value = ExpressionEvaluator.r(result, new ValueFormat.ExpressionParseOptions(), session.PrimitiveTypes.i) as VisualGDBExpressions.ExpressionValue.Integral;
 		if (value?.Suffix == null)
@@ -294,9 +294,9 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 		{
 			int end = value.Suffix.IndexOf(">");
 			if (end != -1)
-				return SizeFormatter.y(value.Suffix.Substring(end + 1).Trim());
+				return SizeFormatter.Unquote(value.Suffix.Substring(end + 1).Trim());
 		}
-		return SizeFormatter.y(value.Suffix.Trim());
+		return SizeFormatter.Unquote(value.Suffix.Trim());
 	}
 
 	public SimpleInstruction[] DisassembleMemory(string expression, int count)

@@ -43,7 +43,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         {
             Info = b;
             ItemPath = new FilePath(b.Name, PathUtils.j(b.Name), false);
-            ShortName = PathHelper.e(b.Name);
+            ShortName = PathHelper.GetFileName(b.Name);
             return (true);
         }
 
@@ -239,7 +239,7 @@ partial class ArduinoProject : FolderNodeBase
     /// </summary>
     private static bool IsSourceFile(string a)
     {
-        string b = PathHelper.g(a).ToLower();
+        string b = PathHelper.GetExtension(a).ToLower();
         return (b == ".c" || b == ".cxx" || b == ".cpp");
     }
 
@@ -355,7 +355,7 @@ partial class ArduinoProject : FolderNodeBase
         {
             // Only the last part of the new name is used, so the folder is renamed in place and
             // stays under the same parent.
-            System.IO.Directory.Move(f, PathHelper.c(f, PathHelper.e(c)));
+            System.IO.Directory.Move(f, PathHelper.c(f, PathHelper.GetFileName(c)));
         }
     }
     protected override string GetTargetPath(BuildTargetNode a)
@@ -403,7 +403,7 @@ partial class ArduinoProject : FolderNodeBase
             // .ino references live in the virtual sketch folders relative to the sketch directory;
             // other files live in OtherFiles relative to the project directory. A null c removes
             // the entry and a non-null c renames it.
-            if (PathHelper.g(a.FullPath).ToLower() == ".ino")
+            if (PathHelper.GetExtension(a.FullPath).ToLower() == ".ino")
             {
                 ChildItemNode i = k.g(a.FullPath);
                 o.SketchSettings.RootSketchFolder.RemoveOrRenameAllReferencesToFileRecursively(i.l, c);
@@ -550,7 +550,7 @@ partial class ArduinoProject : FolderNodeBase
             // kept; each key that matches is taken out of f so it is not added again.
             for (h = 0; h < g.Count; h++)
             {
-                var i = SizeFormatter.t(g[h], '=', null, null);
+                var i = SizeFormatter.SplitString(g[h], '=', null, null);
                 string j;
                 if (i.Key != null && i.Value != null && f.TryGetValue(i.Key, out j))
                 {
@@ -656,7 +656,7 @@ partial class ArduinoProject : FolderNodeBase
                 {
                     foreach (var u in System.IO.File.ReadAllLines(t))
                     {
-                        var v = SizeFormatter.t(u, '=', null, null);
+                        var v = SizeFormatter.SplitString(u, '=', null, null);
                         // A library.properties "includes" line wins; the headers listed there are
                         // separated by commas and trimmed.
                         if (v.Key?.Trim()?.ToLower() == "includes")

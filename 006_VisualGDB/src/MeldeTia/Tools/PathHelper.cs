@@ -27,6 +27,9 @@ namespace MeldeTia.Tools
 			return idx < 0 ? "" : path.Substring(0, idx);
 		}
 
+		/// <summary>The parent of a relative Unix path: "a/b/c" gives "a/b", "a" gives "".</summary>
+		public static string GetParentDirectoryForUnixRelativePath(string path) => GetParentPath(ToUnixPath(path));
+
 		public static string GetFileNameWithoutExtension(string path)
 		{
 			string name = GetFileName(path);

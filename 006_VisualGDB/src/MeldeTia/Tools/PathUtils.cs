@@ -306,6 +306,19 @@ namespace MeldeTia.Tools
 			return "\"" + path + "\"";
 		}
 
+		[System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+		static extern int GetShortPathName(string longPath, StringBuilder shortPath, int bufferSize);
+
+		/// <summary>The 8.3 form of an existing Windows path (no spaces), for tools that can't take spaces; elsewhere, or when the system has none, the path as given.</summary>
+		public static string GetShortWindowsPath(string path)
+		{
+			if (string.IsNullOrEmpty(path) || Environment.OSVersion.Platform != PlatformID.Win32NT)
+				return path;
+			var sb = new StringBuilder(1024);
+			int len = GetShortPathName(path, sb, sb.Capacity);
+			return len > 0 && len < sb.Capacity ? sb.ToString() : path;
+		}
+
 		/// <summary>Upper-cases a leading drive letter, so that "c:\x" and "C:\x" read the same.</summary>
 		public static string NormalizeDriveLetter(string path)
 		{

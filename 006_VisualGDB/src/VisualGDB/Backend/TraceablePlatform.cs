@@ -36,7 +36,7 @@ namespace VisualGDB.Backend
             int current = 0;
             foreach (var part in list.Split(';'))
             {
-                var parts = SizeFormatter.t(part, '=', null, part);
+                var parts = SizeFormatter.SplitString(part, '=', null, part);
                 if (parts.Key != null)
                 {
                     var idx = SizeFormatter.m(parts.Key);
@@ -45,7 +45,7 @@ namespace VisualGDB.Backend
                     current = (int)idx.Value;
                 }
 
-                parts = SizeFormatter.t(parts.Value, '-', parts.Value, null);
+                parts = SizeFormatter.SplitString(parts.Value, '-', parts.Value, null);
                 if (parts.Value == null)
                 {
                     while (result.Count <= current)

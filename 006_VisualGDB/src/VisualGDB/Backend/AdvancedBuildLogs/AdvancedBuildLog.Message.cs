@@ -81,8 +81,8 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				var suffix = Scope?.Info.b;
 				// Shows the scope's file when it differs from the message's file, compared
 				// case-insensitively after PathHelper.e.
-				if (suffix != null && message.Location.b != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathHelper.e(suffix), PathHelper.e(message.Location.b)) != 0)
-					TranslationUnitInfo = "(" + PathHelper.e(suffix) + ")";
+				if (suffix != null && message.Location.b != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathHelper.GetFileName(suffix), PathHelper.GetFileName(message.Location.b)) != 0)
+					TranslationUnitInfo = "(" + PathHelper.GetFileName(suffix) + ")";
 
 				OriginalOrder = _Log.OnMessageCompleted(this, linesToRollBack);
 				_MessageCompleted?.Invoke(this);
@@ -100,7 +100,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 
 			public MessageEntityType EntityType { get; private set; }
 
-			public string FileName => PathHelper.e(Record.Location.b);
+			public string FileName => PathHelper.GetFileName(Record.Location.b);
 
 			public SourceLocation4[] InclusionStack => (Record.Locations);
 

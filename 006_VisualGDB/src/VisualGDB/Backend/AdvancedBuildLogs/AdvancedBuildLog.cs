@@ -834,9 +834,9 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				}
 			}
 
-			public string ErrorCountText => SizeFormatter.s(ErrorCount, "error", false);
-			public string WarningCountText => SizeFormatter.s(WarningCount, "warning", false);
-			public string NoteCountText => SizeFormatter.s(NoteCount, "message", false);
+			public string ErrorCountText => SizeFormatter.Pluralize(ErrorCount, "error", false);
+			public string WarningCountText => SizeFormatter.Pluralize(WarningCount, "warning", false);
+			public string NoteCountText => SizeFormatter.Pluralize(NoteCount, "message", false);
 		}
 
 		private struct MessageAndScope

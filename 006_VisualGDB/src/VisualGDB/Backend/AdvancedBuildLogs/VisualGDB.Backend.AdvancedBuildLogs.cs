@@ -208,7 +208,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
                 // With exactly one project in flight its name is shown; zero or several show a
                 // count, e.g. "Building 3 projects...".
                 lock (_CurrentlyBuiltProjects)
-                    SummaryLine = FormatOngoingOperation(OperationType) + " " + (_CurrentlyBuiltProjects.Count == 1 ? _CurrentlyBuiltProjects.First().ShortName : SizeFormatter.s(_CurrentlyBuiltProjects.Count, "project", false)) + "...";
+                    SummaryLine = FormatOngoingOperation(OperationType) + " " + (_CurrentlyBuiltProjects.Count == 1 ? _CurrentlyBuiltProjects.First().ShortName : SizeFormatter.Pluralize(_CurrentlyBuiltProjects.Count, "project", false)) + "...";
                 return;
             }
             else
@@ -254,8 +254,8 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
                     // The skipped count is appended only when nonzero; failed is always shown,
                     // even as zero.
                     if (skipped > 0)
-                        skippedSuffix = ", " + SizeFormatter.s(skipped, noun, false);
-                    SummaryLine = "Successfully " + FormatOperationVerb(OperationType) + " " + SizeFormatter.s(succeeded, noun, false) + ", " + SizeFormatter.s(failed, noun, false) + " failed" + skippedSuffix + " in " + timeSuffix + ".";
+                        skippedSuffix = ", " + SizeFormatter.Pluralize(skipped, noun, false);
+                    SummaryLine = "Successfully " + FormatOperationVerb(OperationType) + " " + SizeFormatter.Pluralize(succeeded, noun, false) + ", " + SizeFormatter.Pluralize(failed, noun, false) + " failed" + skippedSuffix + " in " + timeSuffix + ".";
                 }
             }
         }

@@ -182,7 +182,7 @@ namespace VisualGDB.Core.CMakeClient
                         {
                             // File paths in the graph may be relative, so they are combined with
                             // the optional base directory.
-                            entry.RawFilePath = PathHelper.d(optionalBaseDirectory, files[nodes[i].file]);
+                            entry.RawFilePath = PathHelper.Combine(optionalBaseDirectory, files[nodes[i].file]);
                         }
                     }
 

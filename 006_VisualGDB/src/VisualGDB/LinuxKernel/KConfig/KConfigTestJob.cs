@@ -19,7 +19,7 @@ namespace VisualGDB.LinuxKernel.KConfig
 
             foreach (var v in Variables.EnsureNotNull())
             {
-                var kv = SizeFormatter.t(v, '=');
+                var kv = SizeFormatter.SplitString(v, '=');
                 parser.o1(kv.Key, kv.Value);
             }
             // Subscribed before parsing so every error raised while reading RootFile is counted.

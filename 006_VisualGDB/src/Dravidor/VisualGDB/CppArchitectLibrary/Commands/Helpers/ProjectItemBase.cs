@@ -43,7 +43,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
         {
             var _ProjectDir = this.Context.f;
             foreach (var p in paths)
-                ApplyPathChange(null, PathUtils.n(_ProjectDir, p, false));
+                ApplyPathChange(null, PathUtils.GetRelativePath(_ProjectDir, p, false));
         }
 
         public event System.EventHandler<StatusEventArgs> ItemChanged;
@@ -53,7 +53,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             if (ItemPaths == null)
                 return false;
 
-            var full = PathUtils.n(this.Context.f, _Relative, false);
+            var full = PathUtils.GetRelativePath(this.Context.f, _Relative, false);
             if (!ApplyPathChange(full, null))
                 return false;
 
@@ -74,7 +74,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             if (ItemPaths == null)
                 return new FileOperation();
             var _ProjectDir = this.Context.f;
-            var oldFullPath = PathUtils.n(_ProjectDir, _Relative, false);
+            var oldFullPath = PathUtils.GetRelativePath(_ProjectDir, _Relative, false);
             newRelativePath = PathUtils.d(oldFullPath, newRelativeDir);
             if (ApplyPathChange(oldFullPath, newRelativePath))
                 return FileOperation.Create(_Relative, newRelativeDir);

@@ -73,7 +73,7 @@ class IntelliSenseProfileBuilder
 		{
 			Array.Resize(ref profile.DependenciesRelativeToProject, profile.DependenciesRelativeToProject.Length + 1);
 			profile.DependenciesRelativeToProject[profile.DependenciesRelativeToProject.Length - 1] =
-				PathUtils.n(Path.GetDirectoryName(configuration.Item.b1), projectSettings.SavedFileName, false);
+				PathUtils.GetRelativePath(Path.GetDirectoryName(configuration.Item.b1), projectSettings.SavedFileName, false);
 		}
 		// When one language has no flags it borrows the other's, so a C-only or C++-only project
 		// still gets defaults for both; both empty leaves them as they are.
