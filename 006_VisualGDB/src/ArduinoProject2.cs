@@ -234,7 +234,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				// project outdated.
 				if (File.GetLastWriteTime(record.Key) != record.Value)
 				{
-					Logger.Logger4.b("Arduino project is outdated due to " + record.Key);
+					Logger.Logger4.Log("Arduino project is outdated due to " + record.Key);
 					return false;
 				}
 				knownFiles.Add(record.Key);
@@ -251,7 +251,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 						// checklist. The comparison ignores case.
 						if (!knownFiles.Contains(file))
 						{
-							Logger.Logger4.b("Arduino project is outdated due to new file: " + file);
+							Logger.Logger4.Log("Arduino project is outdated due to new file: " + file);
 							return false;
 						}
 					}
@@ -259,14 +259,14 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			}
 			catch (Exception ex)
 			{
-				Logger.Logger4.h(ex, "Failed to check for new sources in source directories");
+				Logger.Logger4.LogException(ex, "Failed to check for new sources in source directories");
 				return false;
 			}
 
 			// Fewer than 16 records is treated as an incomplete checklist and so as out of date.
 			if (recordCount < 16)
 			{
-				Logger.Logger4.b("Arduino project has too little dependency records: " + recordCount.ToString());
+				Logger.Logger4.Log("Arduino project has too little dependency records: " + recordCount.ToString());
 				return false;
 			}
 			return true;
@@ -439,7 +439,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				entry.Toolchain = new DebugContext(cek.s, ItemSortOrder.c);
 				var targetFile = (string)null;
 
-				var linkerCommandLine = SizeFormatter.o(data.LinkerCommandLine);
+				var linkerCommandLine = SizeFormatter.SplitCommandLine(data.LinkerCommandLine);
 				// The loop stops one short of the end because both "-o" and "-T" read the
 				// following argument. Scanning stops at the first "-o", so a "-T" placed after it
 				// is not seen.
@@ -498,7 +498,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				{
 					var ino = data.Sketch.Invocations.FirstOrDefault(a => a.InputFile.EndsWith(".ino.cpp", StringComparison.InvariantCultureIgnoreCase));
 					if (ino == null)
-						ino = data.Sketch.Invocations.FirstOrDefault(a => PathHelper.e(a.InputFile).ContainsInsensitive(".ino."));
+						ino = data.Sketch.Invocations.FirstOrDefault(a => PathHelper.GetFileName(a.InputFile).ContainsInsensitive(".ino."));
 					if (ino != null)
 						data.Sketch.Invocations = data.Sketch.Invocations.Except(new[] { ino }).PrependSlow(ino).ToArray();
 				}
@@ -519,7 +519,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				{
 					try
 					{
-						var file = entry.Toolchain.g(project.SketchSettings.SketchSubdirectory + "/" + PathHelper.e(inv.InputFile));
+						var file = entry.Toolchain.g(project.SketchSettings.SketchSubdirectory + "/" + PathHelper.GetFileName(inv.InputFile));
 						// Invocations whose source does not exist under the sketch subdirectory,
 						// such as generated files, are skipped.
 						if (!File.Exists(file.m))
@@ -529,7 +529,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 					}
 					catch (Exception ex)
 					{
-						Logger.ErrorLog.h(ex, "failed to parse additional Arduino inputs");
+						Logger.ErrorLog.LogException(ex, "failed to parse additional Arduino inputs");
 					}
 				}
 				entry.BuildGraph = new BuildGraph();
@@ -628,7 +628,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				}
 				catch (Exception ex2)
 				{
-					Logger.ErrorLog.h(ex2, "failed to locate outdated packages");
+					Logger.ErrorLog.LogException(ex2, "failed to locate outdated packages");
 				}
 
 				var target = new BuildGraph.BuildNode
@@ -689,7 +689,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.h_2(budSettings.OutputSubdirectory));
 			var mainSketch = project.SketchSettings.MainSketchFile;
 			// Falls back to "output.elf" when no main sketch file is set.
-			var targetFile = Path.Combine(actionRoot, (PathHelper.e(mainSketch) ?? "output") + ".elf");
+			var targetFile = Path.Combine(actionRoot, (PathHelper.GetFileName(mainSketch) ?? "output") + ".elf");
 			return targetFile;
 		}
 		/// <summary>
@@ -744,7 +744,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 						Input = input,
 						Rule = new BuildGraph.BuildCommand(input, input.k(input.q + ".o"), new[] { "-include", compilerInputFile }.Concat((firstInvocation?.Arguments).EnsureNotNull())),
 					};
-					Logger.ErrorLog.b($"Attaching {compilerInputFile} to {input}...");
+					Logger.ErrorLog.Log($"Attaching {compilerInputFile} to {input}...");
 					result.Add(entry);
 					WriteIfChanged(file, compilerInputFile);
 					file.WriteLine("#include \"" + input.m.Replace('\\', '/') + "\"");
@@ -767,7 +767,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			}
 			catch (Exception ex)
 			{
-				Logger.Logger4.h(ex, "Failed to discover headers for " + library.Name);
+				Logger.Logger4.LogException(ex, "Failed to discover headers for " + library.Name);
 			}
 			var result = new BuildGraph.BuildNode
 			{
@@ -950,7 +950,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				}
 				catch (Exception ex)
 				{
-					Logger.Logger4.h(ex, "failed to detect GCC");
+					Logger.Logger4.LogException(ex, "failed to detect GCC");
 				}
 			}
 		}
@@ -1005,7 +1005,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			}
 			catch (Exception ex)
 			{
-				Logger.ErrorLog.h(ex, "failed to analyze gcc path");
+				Logger.ErrorLog.LogException(ex, "failed to analyze gcc path");
 			}
 		}
 		// The MKSPIFFS directory is set only for esptool-based uploads.
@@ -1080,7 +1080,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 
 	public void AddLibraryDirectory(string dir)
 	{
-		var rp = PathUtils.n(PathUtils.m(p4), dir, false);
+		var rp = PathUtils.GetRelativePath(PathUtils.m(p4), dir, false);
 		var bld = (ArduinoBuildSubsystemSettings)b5.Build;
 		bld.AdditionalLibraryDirectories = bld.AdditionalLibraryDirectories.EnsureNotNull().AppendSlow(rp).ToArray();
 		w3();
@@ -1129,7 +1129,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 		}
 		catch (Exception ex)
 		{
-			Logger.Logger4.h(ex, "failed to perform a quick up-to-date check");
+			Logger.Logger4.LogException(ex, "failed to perform a quick up-to-date check");
 		}
 		return base.IsUpToDate(flag, configuration);
 	}

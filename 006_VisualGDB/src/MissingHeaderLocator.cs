@@ -106,7 +106,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
             }
             catch (Exception ex)
             {
-                Logger.o.h(ex, "failed to discover missing headers on " + Settings?.HostName);
+                Logger.Default.LogException(ex, "failed to discover missing headers on " + Settings?.HostName);
                 DiscoveryStatus = null;
             }
 
@@ -157,7 +157,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
         // Keys carry the same _dCache.a prefix that FindMissingItems adds before lookup. Both
         // sides must build keys identically or no directory will match.
-        var candidates = _dCache.g_2(_projectContexts.SelectMany(c => requestedKnownFiles.Select(f => PathHelper.d(c.Source, f))).Select(p => _dCache.a + p).ToArray())
+        var candidates = _dCache.g_2(_projectContexts.SelectMany(c => requestedKnownFiles.Select(f => PathHelper.Combine(c.Source, f))).Select(p => _dCache.a + p).ToArray())
             .EnsureNotNull().ToDictionary(d => d.Name);
 
         // Offers directories that contain the requested file remotely but lack it in the local
@@ -181,7 +181,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
         if (HostHelpers.AppServices.AppSettings.Common.SSH.LocateMissingHeadersInPackages)
         {
             DiscoveryStatus = "Checking for missing packages on " + Settings.HostName + "...";
-            Logger.o.b("Checking for missing packages...");
+            Logger.Default.Log("Checking for missing packages...");
             var missingFiles = FindMissingDependencyPackages(files);
             if (missingFiles.Count > 0)
             {
@@ -243,7 +243,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
                 Hint = new six.RemoteFileLocatorHint() { Text = "Installing apt-file...", ShowProgressBar = true };
 
-                if (!sshClient.Succeeds("apt-get", "install -y apt-file", null, null, (s, _) => Logger.o.b(s), -1, CommandFlags.UseSUDO))
+                if (!sshClient.Succeeds("apt-get", "install -y apt-file", null, null, (s, _) => Logger.Default.Log(s), -1, CommandFlags.UseSUDO))
                 {
                     HostHelpers.TryPostToDispatcher(() => MessageDialogs.ShowError("Failed to install apt-file. Please check the VisualKernel diagnostics console for details.", new object[0]));
                     // ProcessMissingHeaderFiles catches this, logs it and clears DiscoveryStatus.
@@ -297,14 +297,14 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
         foreach (var file in files.EnsureNotNull())
         {
             var remoteDir = PathHelper.j(file);
-            var remoteFilename = PathHelper.e(file);
+            var remoteFilename = PathHelper.GetFileName(file);
 
             foreach (var projectContext in _projectContexts)
             {
                 if (projectContext.Location == null || projectContext.Source == null || projectContext.Destination == null)
                     continue;
 
-                var expectedRemotePath = PathHelper.d(projectContext.Source, remoteDir);
+                var expectedRemotePath = PathHelper.Combine(projectContext.Source, remoteDir);
 
                 if (candidates.TryGetValue(_dCache.a + expectedRemotePath, out var item))
                 {
@@ -313,11 +313,11 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
                     if (item.Items.EnsureNotNull().FirstOrDefault(fi => fi.Name == remoteFilename).Name != null)
                     {
                         //The file exists on the remote side, but may be missing in the local cache.
-                        var localAssetDir = PathHelper.d(projectContext.Destination, file);
+                        var localAssetDir = PathHelper.Combine(projectContext.Destination, file);
                         // A file that already exists locally is only logged and is not offered for
                         // download.
                         if (File.Exists(localAssetDir))
-                            Logger.o.b(file + " found in " + localAssetDir + " despite being reported missing by Clang");
+                            Logger.Default.Log(file + " found in " + localAssetDir + " despite being reported missing by Clang");
                         else
                             result.GetOrInsertNew(projectContext.Location).Add(file);
                     }
@@ -530,7 +530,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
         public void OnWarning(SyncError params_)
         {
-            Logger.d1.b(params_.ToString());
+            Logger.Default.Log(params_.ToString());
         }
     }
 }

@@ -69,7 +69,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				}
 				catch (Exception ex)
 				{
-					Logger.ExceptionLogger.h(ex, "failed to import external errors");
+					Logger.ExceptionLogger.LogException(ex, "failed to import external errors");
 				}
 			}
 
@@ -507,7 +507,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 			}
 			catch (Exception ex)
 			{
-				Logger.ExceptionLogger.h(ex, "failed to process build log events");
+				Logger.ExceptionLogger.LogException(ex, "failed to process build log events");
 			}
 		}
 
@@ -834,9 +834,9 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				}
 			}
 
-			public string ErrorCountText => SizeFormatter.s(ErrorCount, "error", false);
-			public string WarningCountText => SizeFormatter.s(WarningCount, "warning", false);
-			public string NoteCountText => SizeFormatter.s(NoteCount, "message", false);
+			public string ErrorCountText => SizeFormatter.Pluralize(ErrorCount, "error", false);
+			public string WarningCountText => SizeFormatter.Pluralize(WarningCount, "warning", false);
+			public string NoteCountText => SizeFormatter.Pluralize(NoteCount, "message", false);
 		}
 
 		private struct MessageAndScope
