@@ -1,14 +1,3 @@
-using System.ComponentModel.Design;
-using System.Xml.Serialization;
-using MeldeTia;
-using Dravidor;
-using MeldeTia.EventAnalysis;
-using BSPEngine.ComponentDescriptors;
-using MeldeTia.Tasks;
-using BSPEngine.Properties;
-using BSPEngine.Tracing;
-using Dravidor.Logging;
-
 namespace BSPEngine
 {
 	public enum ToolchainType

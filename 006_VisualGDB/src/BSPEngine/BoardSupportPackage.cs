@@ -1,0 +1,32 @@
+namespace BSPEngine
+{
+	/// <summary>
+	/// The contents of BSP.xml: the package's identity, its MCU families and MCUs, and the frameworks
+	/// it ships.
+	/// </summary>
+	public class BoardSupportPackage
+	{
+		public string PackageID;
+		public string PackageDescription;
+		public string PackageVersion;
+		public string GNUTargetID;
+		/// <summary>
+		/// The engine version the package was made for; cached packages of another version are rebuilt.
+		/// </summary>
+		public string MinimumEngineVersion;
+		/// <summary>
+		/// When set, the BSP works only with the toolchain of this ID.
+		/// </summary>
+		public string ToolchainID;
+		public string GeneratedMakFileName;
+		public string IntelliSenseSetupFile;
+		public string BSPSourceFolderName;
+		public MCUFamily[] MCUFamilies;
+		public MCU[] SupportedMCUs;
+		public EmbeddedFramework[] Frameworks;
+		/// <summary>
+		/// Sample folders, relative to the BSP folder.
+		/// </summary>
+		public string[] Examples;
+	}
+}

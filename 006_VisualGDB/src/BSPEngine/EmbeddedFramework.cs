@@ -1,0 +1,38 @@
+using System.Xml.Serialization;
+
+namespace BSPEngine
+{
+	/// <summary>
+	/// A framework (library) that a BSP or a framework package offers to projects.
+	/// </summary>
+	public class EmbeddedFramework
+	{
+		public string ID;
+		/// <summary>
+		/// Frameworks of one class are alternatives; a project takes one of them.
+		/// </summary>
+		public string ClassID;
+		public string UserFriendlyName;
+		public string ProjectFolderName;
+		/// <summary>
+		/// Matched against the MCU ID; null means every MCU.
+		/// </summary>
+		public string MCUFilterRegex;
+		public string[] RequiredFrameworks;
+		public string[] AdditionalSourceFiles;
+		public string[] AdditionalHeaderFiles;
+		public string[] AdditionalIncludeDirs;
+		public string[] AdditionalForcedIncludes;
+		public string[] AdditionalPreprocessorMacros;
+		public string[] AdditionalLibraries;
+		public SysVarEntry[] AdditionalSystemVars;
+
+		/// <summary>
+		/// The package the framework was loaded from, when it came from one.
+		/// </summary>
+		[XmlIgnore]
+		public LoadedBSP.LoadedEFP RelatedEFP;
+
+		public override string ToString() => UserFriendlyName ?? ID;
+	}
+}

@@ -1,0 +1,47 @@
+using System.Xml.Serialization;
+
+namespace BSPEngine
+{
+	/// <summary>
+	/// A memory-mapped register of a device, as its register list describes it.
+	/// </summary>
+	public class HardwareRegister
+	{
+		public string Name;
+		/// <summary>
+		/// The address as hex text ("0x40021000").
+		/// </summary>
+		public string Address;
+		public int SizeInBits;
+		public bool ReadOnly;
+		public HardwareSubRegister[] SubRegisters;
+		/// <summary>
+		/// How to read and write a register that is not memory-mapped (a CPU register).
+		/// </summary>
+		public HardwareRegisterExtension Extension;
+
+		/// <summary>
+		/// The expression GDB reads the register with: the address cast to an unsigned type of the
+		/// register's size.
+		/// </summary>
+		[XmlIgnore]
+		public string GDBExpression
+		{
+			get
+			{
+				string type;
+				if (SizeInBits <= 8)
+					type = "unsigned char";
+				else if (SizeInBits <= 16)
+					type = "unsigned short";
+				else if (SizeInBits <= 32)
+					type = "unsigned int";
+				else
+					type = "unsigned long long";
+				return $"*(({type} *){Address})";
+			}
+		}
+
+		public override string ToString() => Name;
+	}
+}

@@ -1,0 +1,46 @@
+using System.Xml.Serialization;
+
+namespace BSPEngine
+{
+	/// <summary>
+	/// A toolchain's definition, read from toolchain.xml in its folder.
+	/// </summary>
+	public class Toolchain
+	{
+		public string ToolchainID;
+		public string ToolchainName;
+		public ToolchainType ToolchainType;
+		public ToolchainSubtype Subtype;
+		public string GNUTargetID;
+		/// <summary>
+		/// A second target ID whose BSPs this toolchain can use too.
+		/// </summary>
+		public string CompatibleTargetID;
+		public string Prefix;
+		public string BinaryDirectory;
+		public string GCCVersion;
+		public string GDBVersion;
+		public int Revision;
+		public string RelativeSysrootPath;
+		public string RelativeCygwinRoot;
+		public bool IsCygwinBased;
+		public bool RequiresExplicitSysrootSpecification;
+		public EmbeddedToolchainPathStyle PathStyle;
+		public string EnvironmentSetupFile;
+		public string[] AdditionalPathDirectories;
+		public string[] Comments;
+		public string Workarounds;
+		public string CompatibleSDCardImage;
+		public int TargetSpecificLayoutVersion;
+		public ToolFlags CompilationFlags;
+		/// <summary>
+		/// BSP folders shipped inside the toolchain, relative to its folder.
+		/// </summary>
+		public string[] BuiltInBSPs;
+
+		[XmlIgnore]
+		public ToolchainVersion Version => new ToolchainVersion(GCCVersion, GDBVersion, Revision);
+
+		public Toolchain ShallowClone() => (Toolchain)MemberwiseClone();
+	}
+}

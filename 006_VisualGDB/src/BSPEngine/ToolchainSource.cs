@@ -1,0 +1,59 @@
+using System.IO;
+
+namespace BSPEngine
+{
+	/// <summary>
+	/// Where a toolchain was found; Directory is its folder.
+	/// </summary>
+	public abstract class ToolchainSource
+	{
+		public abstract string Directory { get; }
+
+		public virtual bool IsValid => Directory != null && System.IO.Directory.Exists(Directory);
+
+		public override string ToString() => Directory;
+
+		/// <summary>
+		/// A folder given directly (by the user or by a caller that knows it).
+		/// </summary>
+		public class Other : ToolchainSource
+		{
+			readonly string _Directory;
+			public Other(string directory) { _Directory = directory; }
+			public override string Directory => _Directory;
+		}
+
+		/// <summary>
+		/// A toolchain whose files live in its own per-user data folder.
+		/// </summary>
+		public class AppdataDirectory : Other
+		{
+			public readonly string AppdataDir;
+			public AppdataDirectory(string appdataDir, string directory) : base(directory) { AppdataDir = appdataDir; }
+		}
+
+		/// <summary>
+		/// A folder recorded as a registry value.
+		/// </summary>
+		public class RegistryKey : ToolchainSource
+		{
+			readonly string _Directory;
+
+			public RegistryKey(Microsoft.Win32.RegistryKey key, string valueName)
+			{
+				var value = key?.GetValue(valueName) as string;
+				_Directory = string.IsNullOrEmpty(value) ? null : Path.GetFullPath(value.TrimEnd('\\', '/'));
+			}
+
+			public override string Directory => _Directory;
+		}
+
+		/// <summary>
+		/// A folder that another program registered for us.
+		/// </summary>
+		public class ThirdPartyRegistryKey : RegistryKey
+		{
+			public ThirdPartyRegistryKey(Microsoft.Win32.RegistryKey key, string valueName) : base(key, valueName) { }
+		}
+	}
+}
