@@ -1,4 +1,4 @@
-using VisualGDBExtensibility.LiveWatch;
+namespace VisualGDBExtensibility.LiveWatch {
 
 /// <summary>
 /// A pinned variable that has child variables and a value that can be set.
@@ -6,4 +6,5 @@ using VisualGDBExtensibility.LiveWatch;
 public interface IPinnedVariableGroup : IPinnedVariable {
     IPinnedVariable[] GetChildren();
     object Value { get; set; }
+}
 }

@@ -623,32 +623,32 @@ public abstract class GdbSessionBase : MiSession {
         }
     }
     
-    private VisualGDBExtensibility.FileAndOneBasedLine LookupLineByAddress(ulong address) {
+    private VisualGDBExtensibility.FileAndLine LookupLineByAddress(ulong address) {
         try {
             MiResponse response = this.ExecuteCliCommandChecked(this.workarounds.FindLineByAddr.CommandFormat, new object[] {
                 address
             });
             return this.ParseLineResponse(response);
         } catch {
-            return default(VisualGDBExtensibility.FileAndOneBasedLine);
+            return default(VisualGDBExtensibility.FileAndLine);
         }
     }
     
-    private VisualGDBExtensibility.FileAndOneBasedLine ParseLineResponse(MiResponse response) {
+    private VisualGDBExtensibility.FileAndLine ParseLineResponse(MiResponse response) {
         if (response == null) {
-            return default(VisualGDBExtensibility.FileAndOneBasedLine);
+            return default(VisualGDBExtensibility.FileAndLine);
         }
         string text = string.Join(" ", response.OutputLines.ToArray()).Replace('\n', ' ');
         string file;
         int line;
         if (!this.workarounds.FindLineByAddr.Parse(text, out file, out line)) {
-            return default(VisualGDBExtensibility.FileAndOneBasedLine);
+            return default(VisualGDBExtensibility.FileAndLine);
         }
         file = this.HasRegister(file);
-        return new VisualGDBExtensibility.FileAndOneBasedLine(file, line);
+        return new VisualGDBExtensibility.FileAndLine(file, line);
     }
 
-    public VisualGDBExtensibility.FileAndOneBasedLine GetLineForAddress(ulong address) {
+    public VisualGDBExtensibility.FileAndLine GetLineForAddress(ulong address) {
         return this.lookupCache.GetLineCached(address, this.LookupLineByAddress);
     }
 
@@ -656,10 +656,10 @@ public abstract class GdbSessionBase : MiSession {
     /// Tries the location string first and falls back to the cached lookup by address when it gives
     /// no valid line.
     /// </summary>
-    public VisualGDBExtensibility.FileAndOneBasedLine GetLocation(string location, ulong fallbackAddress) {
+    public VisualGDBExtensibility.FileAndLine GetLocation(string location, ulong fallbackAddress) {
         try {
             MiResponse response = this.ExecuteCliCommandChecked("info line " + location, new object[0]);
-            VisualGDBExtensibility.FileAndOneBasedLine line = this.ParseLineResponse(response);
+            VisualGDBExtensibility.FileAndLine line = this.ParseLineResponse(response);
             if (line.IsValid) {
                 return line;
             }
@@ -691,7 +691,7 @@ public abstract class GdbSessionBase : MiSession {
             Function = this.GetSymbolName(address, out offset), 
             Level = 0
         };
-        VisualGDBExtensibility.FileAndOneBasedLine line = this.GetLineForAddress(address);
+        VisualGDBExtensibility.FileAndLine line = this.GetLineForAddress(address);
         frame.FullName = line.File;
         frame.Line = line.Line;
         return frame;
@@ -875,11 +875,11 @@ public abstract class GdbSessionBase : MiSession {
             this.symbols.Clear();
         }
 
-        public VisualGDBExtensibility.FileAndOneBasedLine GetLineCached(ulong address, Func<ulong, VisualGDBExtensibility.FileAndOneBasedLine> lookup) {
+        public VisualGDBExtensibility.FileAndLine GetLineCached(ulong address, Func<ulong, VisualGDBExtensibility.FileAndLine> lookup) {
             if (this.lines.Count > MaxEntries) {
                 this.lines.Clear();
             }
-            VisualGDBExtensibility.FileAndOneBasedLine line;
+            VisualGDBExtensibility.FileAndLine line;
             if (!this.lines.TryGetValue(address, out line)) {
                 line = lookup(address);
                 this.lines[address] = line;
@@ -906,10 +906,10 @@ public abstract class GdbSessionBase : MiSession {
 
         public void AddLine(string file, int line, ulong address) {
             // AddLine and AddSymbol lock the map, but the Get methods do not take the lock.
-            System.Collections.Generic.Dictionary<ulong, VisualGDBExtensibility.FileAndOneBasedLine> syncRoot = this.lines;
+            System.Collections.Generic.Dictionary<ulong, VisualGDBExtensibility.FileAndLine> syncRoot = this.lines;
             System.Threading.Monitor.Enter(syncRoot);
             try {
-                this.lines[address] = new VisualGDBExtensibility.FileAndOneBasedLine(file, line);
+                this.lines[address] = new VisualGDBExtensibility.FileAndLine(file, line);
             } finally {
                 System.Threading.Monitor.Exit(syncRoot);
             }
@@ -928,7 +928,7 @@ public abstract class GdbSessionBase : MiSession {
             }
         }
 
-        private Dictionary<ulong, VisualGDBExtensibility.FileAndOneBasedLine> lines = new Dictionary<ulong, VisualGDBExtensibility.FileAndOneBasedLine>();
+        private Dictionary<ulong, VisualGDBExtensibility.FileAndLine> lines = new Dictionary<ulong, VisualGDBExtensibility.FileAndLine>();
         
         private Dictionary<ulong, GdbSessionBase.LookupCache.SymbolEntry> symbols = new Dictionary<ulong, GdbSessionBase.LookupCache.SymbolEntry>();
         

@@ -1,4 +1,4 @@
-namespace VisualGDB.Backend.Annotations.Public
+namespace VisualGDBExtensibility
 {
 	/// <summary>
 	/// Describes a file and line number.
@@ -26,5 +26,10 @@ namespace VisualGDB.Backend.Annotations.Public
 		/// 1-baseed line number (1 selects the first line in the file).
 		/// </summary>
 		public readonly int Line;
+
+		/// <summary>
+		/// True when a file is named and the line is 1 or more.
+		/// </summary>
+		public bool IsValid => !string.IsNullOrEmpty(File) && Line > 0;
 	}
 }

@@ -1,6 +1,6 @@
 using System;
 
-namespace VisualGDB.Backend.Subsystems.Debugging
+namespace VisualGDBExtensibility.LiveWatch
 {
     /// <summary>
     /// Invalid is first so a default value means unset.
@@ -24,6 +24,14 @@ namespace VisualGDB.Backend.Subsystems.Debugging
         SInt64,
         HexInt64,
         Float32,
-        Float64
+        Float64,
+        /// <summary>
+        /// A character array shown as text.
+        /// </summary>
+        String,
+        /// <summary>
+        /// No scalar view applies (e.g. an array of records); the same value as Invalid.
+        /// </summary>
+        None = Invalid
     }
 }

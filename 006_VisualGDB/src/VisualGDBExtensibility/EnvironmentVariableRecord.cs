@@ -1,0 +1,8 @@
+namespace VisualGDBExtensibility
+{
+	public struct EnvironmentVariableRecord
+	{
+		public string Key;
+		public string Value;
+	}
+}

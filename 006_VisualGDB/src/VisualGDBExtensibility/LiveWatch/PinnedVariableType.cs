@@ -1,0 +1,8 @@
+namespace VisualGDBExtensibility.LiveWatch
+{
+	public enum PinnedVariableType
+	{
+		Scalar,
+		Array,
+	}
+}
