@@ -1,5 +1,5 @@
 using BSPEngine;
-using Dravidor.Eclipse;
+using BSPEngine.Eclipse;
 using ZalmeZa.Commands;
 using VisualGDB;
 using VisualGDB.Backend;

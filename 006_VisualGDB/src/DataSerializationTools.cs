@@ -8,7 +8,7 @@ using VisualGDB.Common_DataModel;
 using VisualGDB.Common_GUI.Controls;
 using System.IO;
 using VisualGDB.Backend;
-using Dravidor.Eclipse;
+using BSPEngine.Eclipse;
 using MeldeTia.Tools;
 
 class PathMapper

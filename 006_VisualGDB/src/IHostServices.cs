@@ -15,7 +15,7 @@ public interface IHostServices
         get;
     }
 
-    void Configure(ConfigurationDescriptor descriptor, string name, bool flag);
+    void Configure(LogVerbosity verbosity, string text, bool useNewLine);
 
     void Log(string message);
 

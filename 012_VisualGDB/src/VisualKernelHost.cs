@@ -1,7 +1,7 @@
 internal class VisualKernelHost : AddInBase, System.IDisposable {
 	private readonly VisualGDB.VSPackage.VisualGDBPackageCommon package;
 	private System.Windows.Forms.Timer cleanupTimer = null;
-	private readonly HostContext context = null;
+	private readonly HostHelpers.HostContext context = null;
 	private bool guiTestingEnabled = false;
 	private int initialDelay = 0;
 	private readonly SessionNotifier sshSessions;
@@ -12,12 +12,12 @@ internal class VisualKernelHost : AddInBase, System.IDisposable {
 	private InitializationGate initializationGate = new InitializationGate();
 	private System.Collections.Generic.List<System.Action> pendingInitActions = new System.Collections.Generic.List<System.Action>();
 	private readonly CommandRegistry registry = new CommandRegistry();
-	public HostContext Context {
+	public HostHelpers.HostContext Context {
 		get {
 			return this.context;
 		}
 	}
-	public VisualKernelHost(VisualGDB.VSPackage.VisualGDBPackageCommon package, VisualKernelHost.DelayPair delays, HostContext context) {
+	public VisualKernelHost(VisualGDB.VSPackage.VisualGDBPackageCommon package, VisualKernelHost.DelayPair delays, HostHelpers.HostContext context) {
 		this.context = context;
 		this.package = package;
 		this.Lifetime = new ResourceScope(false, null);

@@ -249,7 +249,7 @@ public class CoverageClient : IDisposable
 			throw new Exception("Coverage server failed to initialize correctly");
 		}
 
-		SharedHeader header = (SharedHeader)Marshal.PtrToStructure(this.sharedMemory.a, typeof(SharedHeader));
+		SharedHeader header = (SharedHeader)Marshal.PtrToStructure(this.sharedMemory.BaseAddress, typeof(SharedHeader));
 		if (header.Version != ServerVersion)
 		{
 			throw new Exception("Unexpected coverage server version: " + header.Version.ToString());
@@ -272,7 +272,7 @@ public class CoverageClient : IDisposable
 	/// </summary>
 	private IntPtr GetPointer(int offset)
 	{
-		return this.sharedMemory.c(offset - this.blockOffset);
+		return this.sharedMemory.PointerAt(offset - this.blockOffset);
 	}
 
 	/// <summary>
@@ -370,7 +370,7 @@ public class CoverageClient : IDisposable
 	{
 		// Writing 1 to the first request-header field (Flags), then releasing the request
 		// semaphore, asks the server to exit before the mapping is closed.
-		Marshal.WriteInt32(this.sharedMemory.a, this.headerSize, 1);
+		Marshal.WriteInt32(this.sharedMemory.BaseAddress, this.headerSize, 1);
 		this.requestSemaphore.Release();
 		this.serverProcess.WaitForExit(this.options.ResponseTimeout);
 		this.sharedMemory.Dispose();

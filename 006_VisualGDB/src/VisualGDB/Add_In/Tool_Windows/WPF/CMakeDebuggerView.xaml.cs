@@ -1,4 +1,5 @@
 using System.Xml.Schema;
+using GalleRio.GUI;
 using System.Windows.Controls;
 using System.Windows;
 using System.Diagnostics;
