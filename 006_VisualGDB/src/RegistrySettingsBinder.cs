@@ -35,7 +35,8 @@ public static class RegistrySettingsBinder
                 continue;
             try
             {
-                fld.SetValue(settings, FromStored(raw, fld.FieldType));
+                object value = FromStored(raw, fld.FieldType);
+                fld.SetValue(settings, CallBinding(fld, "ReadField", value));
             }
             catch (FormatException)
             {
@@ -58,6 +59,8 @@ public static class RegistrySettingsBinder
         {
             string name = StoredName(fld);
             object value = fld.GetValue(settings);
+            if (!IsNested(fld.FieldType))
+                value = CallBinding(fld, "WriteField", value);
             object def = defaults == null ? null : fld.GetValue(defaults);
             if (IsNested(fld.FieldType))
             {
@@ -88,6 +91,22 @@ public static class RegistrySettingsBinder
         var all = settings.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance);
         var reflectable = settings as IReflectableSettings;
         return Array.FindAll(all, f => !f.IsInitOnly && !f.IsLiteral && (reflectable == null || !reflectable.ShouldSkipReflectingField(f)));
+    }
+
+    /// <summary>
+    /// A field marked with TargetTypeAttribute names a binding (an IFieldValueAccessor) that
+    /// passes the value to or from live program state: ReadField after loading, WriteField before
+    /// saving. The binding may replace the value.
+    /// </summary>
+    static object CallBinding(FieldInfo fld, string method, object value)
+    {
+        var attr = (TargetTypeAttribute)Attribute.GetCustomAttribute(fld, typeof(TargetTypeAttribute));
+        var accessor = attr?.TargetType?.GetMethod(method, new[] { typeof(FieldInfo), typeof(object).MakeByRefType() });
+        if (accessor == null)
+            return value;
+        var args = new object[] { fld, value };
+        accessor.Invoke(Activator.CreateInstance(attr.TargetType, true), args);
+        return args[1];
     }
 
     static string StoredName(FieldInfo fld)
