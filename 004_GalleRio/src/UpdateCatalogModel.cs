@@ -4,6 +4,7 @@ using System.Linq;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
+using GalleRio;
 
 /// <summary>
 /// An immutable key/value pair; a null value is stored as "".
@@ -44,15 +45,15 @@ public class NameValue
 /// A catalog entry. Apart from the links array, its properties are plain fields and raise no change
 /// notifications.
 /// </summary>
-public class UpdateItem : ListItem
+public class UpdateItem : IPackageItem
 {
 	string m_Title, m_Details, m_Version, m_Location;
-	ItemCategory m_ItemType;
+	PackageItemType m_ItemType;
 	string m_UpdateVersion;
 	bool m_IsHiddenUpdate;
 	ICommand m_Command;
 	string m_UniqueID;
-	ItemSubCategory m_ItemSubType;
+	PackageItemSubtype m_ItemSubType;
 	bool m_Checked;
 	bool m_IsOldVersion;
 	bool m_SupportsMultiversioning;
@@ -62,12 +63,12 @@ public class UpdateItem : ListItem
 	public string Details {  get { return m_Details; } set { m_Details = value; } }
 	public string Version {  get { return m_Version; } set { m_Version = value; } }
 	public string Location {  get { return m_Location; } set { m_Location = value; } }
-	public ItemCategory ItemType { get { return m_ItemType; } set { m_ItemType = value; } }
+	public PackageItemType ItemType { get { return m_ItemType; } set { m_ItemType = value; } }
 	public string UpdateVersion { get { return m_UpdateVersion; } set { m_UpdateVersion = value; } }
 	public bool IsHiddenUpdate { get { return m_IsHiddenUpdate; } set { m_IsHiddenUpdate = value; } }
 	public ICommand Command {  get { return m_Command; } set { m_Command = value; } }
 	public string UniqueID { get { return m_UniqueID; } set { m_UniqueID = value; } }
-	public ItemSubCategory ItemSubType { get { return m_ItemSubType; } set { m_ItemSubType = value; } }
+	public PackageItemSubtype ItemSubType { get { return m_ItemSubType; } set { m_ItemSubType = value; } }
 	public bool Checked { get { return m_Checked; } set { m_Checked = value; } }
 	public bool IsOldVersion { get { return m_IsOldVersion; } set { m_IsOldVersion = value; } }
 	public bool SupportsMultiversioning { get { return m_SupportsMultiversioning; } set { m_SupportsMultiversioning = value; } }
@@ -92,12 +93,12 @@ public class ItemFilter : INotifyPropertyChanged
 			PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
 	}
  
-	List<ListItem> m_Packages = new List<ListItem>();
-	public IEnumerable<ListItem> Items { get { return m_Packages; } }
+	List<IPackageItem> m_Packages = new List<IPackageItem>();
+	public IEnumerable<IPackageItem> Items { get { return m_Packages; } }
 	string m_Filter;
-	ListItem[] m_FilteredItems;
+	IPackageItem[] m_FilteredItems;
 	bool m_Loading;
-	ListItem m_SelectedItem;
+	IPackageItem m_SelectedItem;
 	string m_LoadingText = "Loading...";
 
 	/// <summary>
@@ -120,7 +121,7 @@ public class ItemFilter : INotifyPropertyChanged
 		FilteredItems = m_Packages.Where(PackageMatchesFilter).ToArray();
 	}
 
-	public ListItem[] FilteredItems
+	public IPackageItem[] FilteredItems
 	{
 		get { return m_FilteredItems; }
 		set
@@ -133,15 +134,15 @@ public class ItemFilter : INotifyPropertyChanged
 	/// <summary>
 	/// Loading takes priority; otherwise the state depends only on the unfiltered package count.
 	/// </summary>
-	public ListState State
+	public PackageListState State
 	{
 		get
 		{
 			if (m_Loading)
-				return ListState.Loading;
+				return PackageListState.Loading;
 			if(m_Packages.Count > 0)
-				return ListState.Available;
-			return ListState.Empty;
+				return PackageListState.Normal;
+			return PackageListState.Empty;
 		}
 	}
 
@@ -174,7 +175,7 @@ public class ItemFilter : INotifyPropertyChanged
 		}
 	}
 
-	public ListItem SelectedItem
+	public IPackageItem SelectedItem
 	{
 		get { return m_SelectedItem; }
 		set
@@ -187,7 +188,7 @@ public class ItemFilter : INotifyPropertyChanged
 	/// <summary>
 	/// Appends the new packages and refilters all of them; State is notified after FilteredItems.
 	/// </summary>
-	public void AddItems(IEnumerable<ListItem> newPackages)
+	public void AddItems(IEnumerable<IPackageItem> newPackages)
 	{
 		m_Packages.AddRange(newPackages);
 		UpdateFilteredList();
@@ -199,14 +200,14 @@ public class ItemFilter : INotifyPropertyChanged
 	/// unless it returns null. Otherwise the text is searched for in Details, Title and Version,
 	/// ignoring case, with nulls treated as "".
 	/// </summary>
-	bool PackageMatchesFilter(ListItem pkg)
+	bool PackageMatchesFilter(IPackageItem pkg)
 	{
 		if(string.IsNullOrEmpty(m_Filter) || pkg == null)
 			return true;
 
-		if(pkg is FilterableListItem)
+		if(pkg is ICustomFilterablePackage)
 		{
-			bool? matches = ((FilterableListItem) pkg).MatchesFilter(m_Filter);
+			bool? matches = ((ICustomFilterablePackage) pkg).MatchesFilter(m_Filter);
 			if(matches != null)
 				return matches.Value;
 		}

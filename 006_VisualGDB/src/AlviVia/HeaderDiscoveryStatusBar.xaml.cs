@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Markup;
 using System.Security;
 using System.Linq;
-using GalleRio.Configuration;
 using GalleRio.IntelliSense;
 using System.Threading;
 using System.IO;
@@ -139,7 +138,7 @@ namespace AlviVia
 		{
 			try
 			{
-				var data = ((FrameworkElement)sender).DataContext as FoundDirectoryEntry;
+				var data = ((FrameworkElement)sender).DataContext as DiscoveredDirEntry;
 				if (data == null) return;
 				IgnoreFoundDir?.Invoke(data.DirPath, false);
 			}
@@ -150,7 +149,7 @@ namespace AlviVia
 		{
 			try
 			{
-				var data = ((FrameworkElement)sender).DataContext as FoundDirectoryEntry;
+				var data = ((FrameworkElement)sender).DataContext as DiscoveredDirEntry;
 				if (data == null) return;
 				IgnoreFoundDir?.Invoke(data.DirPath, true);
 			}

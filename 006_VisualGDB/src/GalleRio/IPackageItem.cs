@@ -43,8 +43,8 @@ namespace GalleRio
 		bool IsOldVersion { get; }
 		bool SupportsMultiversioning { get; }
 		bool EnableMultiversioning { get; set; }
-		SideBySideInstallationContext SideBySideContext { get; }
-		KeyValue[] ExtendedInfo { get; }
+		EnableableItem SideBySideContext { get; }
+		NameValue[] ExtendedInfo { get; }
 	}
 
 	/// <summary>

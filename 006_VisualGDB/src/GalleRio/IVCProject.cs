@@ -1,5 +1,4 @@
 using LanlaLix.Logic;
-using GalleRio.AddressSpace;
 using GalleRio.CppEngine;
 using System;
 using System.Collections.Generic;
@@ -89,7 +88,7 @@ namespace GalleRio
 		void RequestBreakIn(string message);
 		void AddToVisualWatch(ulong start, int count, MemoryWindowDataWidth dataWidth, MemoryWindowDataFormat dataFormat);
 		void AddToLiveVariables(ulong start, MemoryWindowDataWidth dataWidth, MemoryWindowDataFormat dataFormat);
-		void GoToLocation(AddressSpace.AnnotatedMemoryRegion annotation);
+		void GoToLocation(AnnotatedMemoryRegion annotation);
 	}
 
 	public interface IBackgroundMemoryAccessorEx : IBackgroundMemoryAccessor, ISimpleBackgroundMemoryReader
@@ -141,7 +140,7 @@ namespace GalleRio
 		int SkippedBytes { get; }
 		int RequestedLength { get; }
 		object Tag { get; set; }
-		AddressSpace.AnnotatedMemoryRegion[] RegionAnnotations { get; }
+		AnnotatedMemoryRegion[] RegionAnnotations { get; }
 		void Cancel();
 		EditableByteState[] ByteStates { get; }
 		void RunSynchronously();

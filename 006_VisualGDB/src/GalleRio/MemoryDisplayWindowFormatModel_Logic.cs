@@ -1,5 +1,3 @@
-using GalleRio.AddressSpace;
-using GalleRio.PeripheralIntegration;
 using System;
 
 namespace GalleRio

@@ -1,4 +1,3 @@
-using GalleRio.BuildIntegration;
 using GalleRio.CppEngine;
 
 namespace GalleRio.CppEngine

@@ -1,5 +1,4 @@
 using GalleRio;
-using GalleRio.DebugTargetDiscovery;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,7 +1,5 @@
-using GalleRio.LowLevelGUI;
 using GalleRio.CppEngine;
 using GalleRio.GUI;
-using GalleRio.SolutionModel.Logic;
 using System;
 using System.Linq;
 using System.Windows;

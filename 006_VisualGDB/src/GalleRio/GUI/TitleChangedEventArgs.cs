@@ -1,0 +1,9 @@
+using System;
+
+namespace GalleRio.GUI
+{
+	public class TitleChangedEventArgs : EventArgs
+	{
+		public string NewText { get; set; }
+	}
+}
