@@ -66,7 +66,7 @@ namespace AlviVia
 				// Walks the chosen path upward, matching each segment of the include name from
 				// last to first, case-insensitively. For "sys/types.h" and "C:\inc\sys\types.h",
 				// rootDir ends as "C:\inc", the folder to add as an explicit directory.
-				foreach (var part in parts.Reverse())
+				foreach (var part in Enumerable.Reverse(parts))
 				{
 					rootDir = Path.GetDirectoryName(cand);
 					// Any mismatching segment rejects the file, so only a folder that reproduces

@@ -53,7 +53,7 @@ namespace VelmeNex.WPF.SmartTextEditors
         {
             // Sets the value through the helper rather than SetValue, so a two-way binding on Text
             // receives the cleared value.
-            DependencyPropertyHelper.SetValue(this, TextProperty, null, PropertyUpdateMode.Default);
+            BindingTarget.SetValueOrBind(this, TextProperty, null, SetValueOptions.Current);
         }
 
         public void FocusOnTextBox()

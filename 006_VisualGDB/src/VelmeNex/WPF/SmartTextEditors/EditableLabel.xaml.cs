@@ -144,7 +144,7 @@ namespace VelmeNex.WPF.SmartTextEditors
 			{
 				// With UpdateSourceImmediately set, each keystroke is pushed to the bound Text
 				// source. The inequality check keeps an unchanged value from being written back.
-				DependencyPropertyHelper.SetValueInTwoWayBindings(this, EditableLabel.TextProperty, Controller.EditText);
+				BindingTarget.SetValueOrBind(this, EditableLabel.TextProperty, Controller.EditText, SetValueOptions.Current);
 			}
 		}
 
@@ -271,7 +271,7 @@ namespace VelmeNex.WPF.SmartTextEditors
 				BeginEdit(null, SmartTextBox.CaretAction.SelectAll, true);
 				// Written through two-way bindings so the bound source is cleared too. Otherwise a
 				// reload would start editing again.
-				DependencyPropertyHelper.SetValueInTwoWayBindings(this, EditOnLoadProperty, false);
+				BindingTarget.SetValueOrBind(this, EditOnLoadProperty, false, SetValueOptions.Current);
 			}
 		}
 
@@ -396,7 +396,7 @@ namespace VelmeNex.WPF.SmartTextEditors
 			}
 
 			if (commit)
-				DependencyPropertyHelper.SetValueInTwoWayBindings(this, TextProperty, a.FinalTextIfCommitting = Controller.EditText);
+				BindingTarget.SetValueOrBind(this, TextProperty, a.FinalTextIfCommitting = Controller.EditText, SetValueOptions.Current);
 			var handler = EditCompleted;
 			if (handler != null)
 				handler(this, a);

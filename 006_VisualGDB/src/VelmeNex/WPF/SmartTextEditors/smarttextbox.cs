@@ -391,7 +391,7 @@ namespace VelmeNex.WPF.SmartTextEditors
 
 				// Writing through the helper keeps the TextBox's binding to Text in place, so the
 				// committed text still flows back to the bound source.
-				global::DependencyPropertyHelper.SetPropertyValue(textBox, TextBox.TextProperty, text, PropertyUpdateMode.PreserveBinding);
+				BindingTarget.SetValueOrBind(textBox, TextBox.TextProperty, text, SetValueOptions.Current);
 				// The caret is set after the text, because replacing the text resets the caret
 				// position.
 				textBox.CaretIndex = caretIndex;
