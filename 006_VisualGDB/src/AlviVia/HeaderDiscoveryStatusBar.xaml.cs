@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Markup;
 using System.Security;
 using System.Linq;
-using GalleRio.Configuration;
 using GalleRio.IntelliSense;
 using System.Threading;
 using System.IO;
@@ -67,7 +66,7 @@ namespace AlviVia
 				// Walks the chosen path upward, matching each segment of the include name from
 				// last to first, case-insensitively. For "sys/types.h" and "C:\inc\sys\types.h",
 				// rootDir ends as "C:\inc", the folder to add as an explicit directory.
-				foreach (var part in parts.Reverse())
+				foreach (var part in Enumerable.Reverse(parts))
 				{
 					rootDir = Path.GetDirectoryName(cand);
 					// Any mismatching segment rejects the file, so only a folder that reproduces
@@ -139,7 +138,7 @@ namespace AlviVia
 		{
 			try
 			{
-				var data = ((FrameworkElement)sender).DataContext as FoundDirectoryEntry;
+				var data = ((FrameworkElement)sender).DataContext as DiscoveredDirEntry;
 				if (data == null) return;
 				IgnoreFoundDir?.Invoke(data.DirPath, false);
 			}
@@ -150,7 +149,7 @@ namespace AlviVia
 		{
 			try
 			{
-				var data = ((FrameworkElement)sender).DataContext as FoundDirectoryEntry;
+				var data = ((FrameworkElement)sender).DataContext as DiscoveredDirEntry;
 				if (data == null) return;
 				IgnoreFoundDir?.Invoke(data.DirPath, true);
 			}
