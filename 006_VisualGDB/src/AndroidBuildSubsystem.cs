@@ -15,6 +15,7 @@ using VisualGDB.Backend.Subsystems.Build;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
 using VisualGDB.Android.Frameworks;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Build runner for Android projects: the NDK step builds native code, then, unless the project is

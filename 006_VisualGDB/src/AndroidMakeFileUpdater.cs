@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using VisualGDBExtensibility;
 using VisualGDB;
 using VisualGDB.Android;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Keeps an Android.mk in step with the project: rewrites the marked LOCAL_SRC_FILES line, keeps a

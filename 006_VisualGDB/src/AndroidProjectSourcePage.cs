@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using VisualGDB.Android.Frameworks;
+using MeldeTia.Tools;
 
 internal class AndroidProjectSourcePage : PageBase
 {

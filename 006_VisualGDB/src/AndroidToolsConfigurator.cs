@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.ComponentModel;
+using MeldeTia.Tools;
 
 class AndroidToolsConfigurator : FormBase
 {

@@ -12,6 +12,7 @@ using VisualGDB.Common_GUI.WPF.Property_pages;
 using ZalmeZa.Commands;
 using VisualGDBExtensibility;
 using VisualGDB.Common_GUI.WPF.Property_pages.Build;
+using MeldeTia.Tools;
 
 class MakeBuildSubsystem : IRequestHandler, IValueConverter2, IBuildSettingsProvider
 {

@@ -11,6 +11,7 @@ using VelmeNex.WPF.FilesAndLists;
 using System.Collections;
 using static ZalmeZa.Commands.BuildCommandGenerator;
 using System.Runtime.Remoting.Messaging;
+using MeldeTia.Tools;
 
 internal class BuildVariableExpander : VariableManager, IVariableExpander2
 {

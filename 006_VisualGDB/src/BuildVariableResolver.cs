@@ -14,6 +14,7 @@ using System.Xml.Serialization;
 using VisualGDB;
 using ExecTarget;
 using System.Windows.Forms;
+using MeldeTia.Tools;
 
 internal class BuildVariableResolver : VariableManager, IStringTransformer
 {

@@ -11,6 +11,7 @@ using VisualGDB.Common_GUI.WPF.Property_pages;
 using VisualGDB.Common_GUI.WPF.Property_pages.Build;
 using VisualGDB.Common_GUI.WPF.Property_pages.Embedded;
 using VisualGDBProjectHelpers;
+using MeldeTia.Tools;
 
 class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostInitializable, IPropertyPageProvider
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using v01.Message.Reply;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
+using MeldeTia.Tools;
 
 class TargetPageProvider : TargetPageProviderBase
 {

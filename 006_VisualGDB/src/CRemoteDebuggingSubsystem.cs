@@ -4,6 +4,7 @@ using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using VisualGDB.Common_GUI.WPF.Property_pages.Debug;
 using VisualGDBProjectHelpers;
+using MeldeTia.Tools;
 
 public class DeployedItemsException : Exception
 {

@@ -77,7 +77,7 @@ internal class ClangFormatYamlParser
             // Lines with no colon and no leading dash, such as blank lines, produce no node.
             if (isListEntry || valueSep != -1)
             {
-                string untrimmed = SizeFormatter.c1(line);
+                string untrimmed = SizeFormatter.ExtractIndentation(line);
                 if (minPrefix != null)
                 {
                     if (!untrimmed.StartsWith(minPrefix) || untrimmed.Length <= minPrefix.Length)

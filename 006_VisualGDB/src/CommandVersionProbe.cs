@@ -4,6 +4,7 @@ using MeldeTia;
 using ZalmeZa.Commands;
 using VisualGDB.Backend;
 using VisualGDBExtensibility;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Runs a tool with a version argument and reads its version and, optionally, its target from the

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Reads a line-based text file into SourceLines whose Indent counts nesting levels, applying

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using VisualGDB.WPF.LinuxKernel;
 using ZalmeZa.Commands;
 using System.IO;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Lets the user pick a remote host, create a new Samba share or choose an existing one, pick guest

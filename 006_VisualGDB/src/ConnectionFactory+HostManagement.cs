@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using VisualTTY;
 using ZalmeZa.Commands;
 using VisualGDBExtensibility;
+using MeldeTia.Tools;
 
 public partial class ConnectionFactory
 {

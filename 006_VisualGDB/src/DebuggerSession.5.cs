@@ -1,4 +1,5 @@
 using System;
+using MeldeTia.Tools;
 
 public partial class DebuggerSession : GdbSessionBase
 {

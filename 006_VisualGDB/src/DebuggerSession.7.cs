@@ -1,6 +1,7 @@
 using System;
 using MeldeTia;
 using Microsoft.Win32.SafeHandles;
+using MeldeTia.Tools;
 
 public partial class DebuggerSession : GdbSessionBase
 {

@@ -3,6 +3,7 @@ using MeldeTia;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using MeldeTia.Tools;
 
 public partial class DebuggerSession : GdbSessionBase
 {

@@ -1,4 +1,5 @@
 using System.IO;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Tree node for an embedded resource file; a resource with no owning target is shown as declared

@@ -1,4 +1,5 @@
 using System.IO;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Node for an embedded resource file. Its label and icon differ depending on whether the

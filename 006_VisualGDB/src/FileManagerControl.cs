@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using MeldeTia;
 using VisualGDB.Backend;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Tree panel over a remote Linux file system. Every shell command runs on the queued worker

@@ -2,6 +2,7 @@ using BSPEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using MeldeTia.Tools;
 
 class FileSystem : IFileStore, IDisposable
 {

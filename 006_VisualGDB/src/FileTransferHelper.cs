@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Copies one file between the local disk and remote hosts, choosing local copy, direct relay,

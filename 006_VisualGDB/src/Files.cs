@@ -1,6 +1,7 @@
 using System.IO;
 using VisualGDB.Common_GUI.WPF;
 using Microsoft.Win32;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Each helper returns null when the descriptor is null, otherwise passes the underscore-joined key

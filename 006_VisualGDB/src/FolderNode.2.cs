@@ -1,6 +1,7 @@
 using System.Xml.Serialization;
 
 using TreeNodeInfo = ProjectTree<LinuxKernelProject, Icons.ImageIndex, ProjectNode>.TreeNodeInfo;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Folder node for the kernel project tree; it gets a command handler only when its tree info

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Windows.Forms;
+using MeldeTia.Tools;
 
 
 [DefaultEvent("FilePathChanged")]

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using VisualGDB.Backend;
 using ZalmeZa.Commands;
 using VisualGDB.Wizard.Toolchains;
+using MeldeTia.Tools;
 
 partial class GdbDebugSession2
 {

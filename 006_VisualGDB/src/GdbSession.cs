@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using MeldeTia.Tools;
 
 public partial class GdbSession : ControllerBase, IDisposable {
     private IConnection connection;

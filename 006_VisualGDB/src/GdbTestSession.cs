@@ -29,6 +29,7 @@ using ArgumentBasedTestSelection = VisualGDB.TestEngine.TestSelectionModeBase.Ar
 using HookBasedTestSelection = VisualGDB.TestEngine.TestSelectionModeBase.HookBasedTestSelection;
 using HookBasedTestSelectionViaNames = VisualGDB.TestEngine.TestSelectionModeBase.HookBasedTestSelectionViaNames;
 using TestIDType = VisualGDB.TestEngine.TestSelectionModeBase.TestIDType;
+using MeldeTia.Tools;
 
 internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Linq;
+using MeldeTia.Tools;
 
 class IgnoreMatcher {
     public readonly string FileName;

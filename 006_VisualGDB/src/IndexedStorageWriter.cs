@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using MeldeTia.Collections;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Writes the archive. A placeholder header comes first, then stream data, then the stream

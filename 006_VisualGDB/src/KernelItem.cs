@@ -4,6 +4,7 @@ using System.Xml.Serialization;
 using VisualGDB.Backend;
 
 using KernelTree = ProjectTree<LinuxKernelProject, Icons.ImageIndex, ProjectNode>;
+using MeldeTia.Tools;
 
 partial class KernelItem : ConfigTreeBase, IFolderItem, IPropertySource
 {

@@ -6,6 +6,7 @@ using VisualGDB.LinuxKernel.Subsystems;
 using ZalmeZa.Commands;
 using VisualGDBExtensibility;
 using System.Threading;
+using MeldeTia.Tools;
 
 class KernelModuleTester
 {

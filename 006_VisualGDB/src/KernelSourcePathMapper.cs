@@ -32,6 +32,7 @@ using VisualKernelDebugGdb.Commands;
 using static VisualGDB.LinuxKernel.Utils.ConnectKernelByPipeCommand;
 using static VisualGDB.Utils.Global_settings.EDPSetting;
 using static VisualGDB.Utils.Global_settings.GlobalSettings;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Maps paths both ways between the kernel build tree, the remote or local source directory and a

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using MeldeTia.Tools;
 
 class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension
 {

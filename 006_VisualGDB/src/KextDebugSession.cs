@@ -7,6 +7,7 @@ using VisualGDB;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDBExtensibility;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Copies the built extension to the target Mac, starts GDB on the GDB host over the kernel debug

@@ -1,3 +1,4 @@
+using MeldeTia.Tools;
 public class LicenseForm : BaseForm2 {
     private System.ComponentModel.IContainer components;
     private FolderSelector fsInstallDir;

@@ -1,4 +1,5 @@
 using System.IO;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Tree node for a linker script, which is either the default from the BSP or a custom file.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using VisualGDB.Backend.Subsystems.Project;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Edits a linker script in place, keeping generated external memories and sections between marker

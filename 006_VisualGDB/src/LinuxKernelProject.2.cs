@@ -14,6 +14,7 @@ using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDBExtensibility;
 using ConfigMode = VisualGDB.VisualGDBSettings.ConfigMode;
+using MeldeTia.Tools;
 
 #nullable enable
 

@@ -16,6 +16,7 @@ using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.Wizard.Toolchains;
 using KernelItems = ListItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
+using MeldeTia.Tools;
 
 internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorkspaceProject, IDisposable, IKernelProject, IImageListSource, IItemTreeProvider<ProjectItem>
 {

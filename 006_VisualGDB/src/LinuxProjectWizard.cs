@@ -1,4 +1,5 @@
 using System.Linq;
+using MeldeTia.Tools;
 
 public class LinuxProjectWizard : ProjectWizardBase {
     private bool generateSourceCache;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Creates editors that let the user edit lists of directories.

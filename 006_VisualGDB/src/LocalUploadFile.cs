@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using VisualGDBExtensibility;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Uploads a local file. It reopens the file on sharing violations while the retry context allows

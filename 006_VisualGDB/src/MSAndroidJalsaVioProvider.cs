@@ -12,6 +12,7 @@ using System.Threading;
 using VisualGDBExtensibility;
 using BSPEngine;
 using VisualGDB.Backend.Subsystems.Build;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Supplies IntelliSense settings for MSBuild-based Android projects; building itself is not done

@@ -9,6 +9,7 @@ using System.Threading;
 using VisualGDB.Backend;
 using VisualGDB.Backend.Subsystems.Build.MSBuild;
 using VisualGDBExtensibility;
+using MeldeTia.Tools;
 
 class MSBuildSubsystem : BuildInstanceBase, BuildRunner, IDisposable
 {

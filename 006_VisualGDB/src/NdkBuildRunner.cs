@@ -8,6 +8,7 @@ using GalleRio;
 using VisualGDBProjectHelpers;
 using VisualGDBExtensibility;
 using VisualGDB.Backend.Subsystems.Build;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Runs ndk-build and keeps the manifest's debuggable flag in line with the configuration.

@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using ZalmeZa;
 using VisualGDB.Mount_Manager;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Dialog that picks an existing disk share or creates a new one, and collects the account Linux

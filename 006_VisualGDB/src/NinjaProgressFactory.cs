@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ZalmeZa.Commands;
 using VisualGDB.Backend.RegularExpressionCollection;
 using VisualGDB.Interfaces;
+using MeldeTia.Tools;
 
 internal class NinjaProgressFactory : BuildMessageParserBase, ISymbolResolver
 {

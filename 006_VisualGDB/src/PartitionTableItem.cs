@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using VisualGDB.ProjectEngine;
 using VisualGDB.WPF.Embedded;
+using MeldeTia.Tools;
 
 partial class PartitionTableItem : ProjectItemNode
 {

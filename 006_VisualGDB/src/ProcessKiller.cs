@@ -5,6 +5,7 @@ using VisualGDBExtensibility;
 using System.Windows.Forms;
 using System.IO;
 using System.Text.RegularExpressions;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Finds remote processes that hold the target file and, once the user agrees, kills them so the

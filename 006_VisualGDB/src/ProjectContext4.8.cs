@@ -6,6 +6,7 @@ using VisualGDB.Backend.Subsystems.Project;
 using VisualGDBExtensibility;
 using ZalmeZa.Commands;
 using GalleRio;
+using MeldeTia.Tools;
 
 partial class ProjectContext4 : ProjectInfo2
 {

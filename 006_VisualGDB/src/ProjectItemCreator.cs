@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using VisualGDB.Common_GUI.WPF;
+using MeldeTia.Tools;
 
 class ProjectItemCreator : ItemHandlerBase<CMakeProject>, CommandHandlerBase, IItemCommands
 {

@@ -1,3 +1,4 @@
+using MeldeTia.Tools;
 /// <summary>
 /// Carries only outputs and a toolchain; Nodes and FindNode always return null.
 /// </summary>

@@ -1,4 +1,5 @@
 using KernelItems = ListItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
+using MeldeTia.Tools;
 
 internal class NodeFactory
 {

@@ -1,4 +1,5 @@
 using VelmeNex.WPF.FilesAndLists;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Converts paths between absolute and relative to a base directory using one of two helper sets.

@@ -8,6 +8,7 @@ using System.Reflection;
 using System.ServiceProcess;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBProjectHelpers;
+using MeldeTia.Tools;
 
 partial class PythonDebugSession : GDBDebugSession
 {

@@ -19,6 +19,7 @@ using VisualGDBExtensibility;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Common_GUI.WPF.Property_pages.Build;
 using VisualGDB.Backend.Subsystems.Build.Custom;
+using MeldeTia.Tools;
 
 
 class QMakeBuildSubsystem2 : IBuildStepHost, IResourceHolder, IDisposable

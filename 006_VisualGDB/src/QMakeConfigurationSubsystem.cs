@@ -3,6 +3,7 @@ using System.IO;
 using GalleRio;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.QMake;
+using MeldeTia.Tools;
 
 class QMakeConfigurationSubsystem : ConfigurationSettings
 {

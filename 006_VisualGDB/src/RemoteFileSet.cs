@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ManagedLibSSH2.QuickSync;
+using MeldeTia.Tools;
 
 public class RemoteFileSet
 {

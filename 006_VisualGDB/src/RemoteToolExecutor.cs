@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows;
 using VisualGDBExtensibility;
 using System.Collections;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Only read by ReportProgress: IsCompleted wins over Progress, and a Progress outside 0 to 1 is

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Always-on-top tool window that rebuilds the session list on every timer tick.

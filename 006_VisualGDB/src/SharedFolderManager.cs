@@ -8,6 +8,7 @@ using VisualGDB.Backend;
 using VisualGDB.Linux_Packages;
 using VisualGDB.Mount_Manager;
 using VisualGDBExtensibility;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Keeps Windows shares in one SharedFolders.xml and each remote host's mount and share settings in

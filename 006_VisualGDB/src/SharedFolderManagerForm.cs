@@ -5,6 +5,7 @@ using System.Collections.Generic;
 
 using ZalmeZa.Commands;
 using VisualGDB.Mount_Manager;
+using MeldeTia.Tools;
 
 public class SharedFolderManagerForm : BaseForm2
 {

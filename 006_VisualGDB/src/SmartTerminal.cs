@@ -6,6 +6,7 @@ using System.Text;
 using System.Windows.Forms;
 using VisualTTY;
 using TextPosition = TextBuffer.TextPosition;
+using MeldeTia.Tools;
 
 public class SmartTerminal : TerminalEmulatorControl2
 {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Caches source files pulled from a target under a per-host folder, remembering each download both

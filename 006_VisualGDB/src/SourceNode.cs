@@ -1,6 +1,7 @@
 using System.Xml.Serialization;
 
 using TreeFileItem = ProjectTree<LinuxKernelProject, Icons.ImageIndex, ProjectNode>.TreeFileItem;
+using MeldeTia.Tools;
 
 partial class SourceNode : ItemNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectNode>
 {

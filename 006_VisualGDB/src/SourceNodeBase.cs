@@ -6,6 +6,7 @@ using System.Linq;
 using System.ComponentModel;
 using System.IO;
 using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Base of filter and folder nodes: owns the observable child list and reconciles it with newly

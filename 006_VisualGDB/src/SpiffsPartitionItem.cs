@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using MeldeTia.Tools;
 
 partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 {

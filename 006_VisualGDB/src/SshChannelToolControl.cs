@@ -10,6 +10,7 @@ using ZalmeZa.Commands;
 using GalleRio.CppEngine;
 using VisualGDB;
 using VisualTTY;
+using MeldeTia.Tools;
 
 public class SshChannelToolControl : CodeToolWindow
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using ManagedLibSSH2.QuickSync;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Drives one remote helper process over a single SSH channel: waits for its ready banner, sends a

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using VisualGDBExtensibility;
 using VisualGDB.Backend;
+using MeldeTia.Tools;
 
 class TarArchiveWriter
 {

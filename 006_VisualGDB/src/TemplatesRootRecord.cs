@@ -5,6 +5,7 @@ using ZalmeZa.Commands;
 using System.IO;
 using BSPEngine;
 using GalleRio;
+using MeldeTia.Tools;
 
 class ProjectTemplateBase : TemplateProcessor
 {

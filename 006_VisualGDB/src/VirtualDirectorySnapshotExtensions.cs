@@ -1,6 +1,7 @@
 using System.Linq;
 using BSPEngine;
 using View = BSPEngine.ImportedExternalProject.VirtualDirectory;
+using MeldeTia.Tools;
 
 internal static class VirtualDirectorySnapshotExtensions
 {

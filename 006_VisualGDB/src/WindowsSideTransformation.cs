@@ -1,3 +1,4 @@
+using MeldeTia.Tools;
 public class WindowsSideTransformation
 {
 	public string BaseDirectory;

@@ -3,6 +3,7 @@ using VisualGDB;
 using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.Wizard.Linux;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Values gathered by the wizard pages and the source of the final project settings.

@@ -7,6 +7,7 @@ using BSPEngine;
 using GalleRio.CppEngine;
 using VisualGDB;
 using VisualGDB.LinuxKernel.Subsystems;
+using MeldeTia.Tools;
 
 public partial class NamespaceDeclaration:Statement2
 {

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.TextManager.Interop;
+using MeldeTia.Tools;
 
 internal partial class ObjectCompletionList : CompletionListBase {
     public ObjectCompletionList(CompletionContext context, int line, int column, List<object> items, CompletionFilterSource imageKind) : base(context, line, column) {

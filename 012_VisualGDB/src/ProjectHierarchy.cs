@@ -17,7 +17,7 @@ using GalleRio.CppEngine;
 using VisualGDB.Backend.AdvancedBuildLogs;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.GUI.WPF.AdvancedMessageBox;
+using static VisualGDB.GUI.WPF.AdvancedMessageBox;
 using VisualGDB.ProjectEngine;
 using VsOle = Microsoft.VisualStudio.OLE.Interop;
 

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Serialization;
+using MeldeTia.Tools;
 
 namespace VisualGDBProjectHelpers {
     public class GDBLaunchParametersNewInstanceBase : GDBLaunchParametersWithMainEXEAndOptionalGDBServer {

@@ -8,6 +8,7 @@ using System.Drawing;
 using System.Text.RegularExpressions;
 using System.ComponentModel;
 using VisualTTY;
+using MeldeTia.Tools;
 
 		public class RemoteFileDialog : FormBase
 		{

@@ -8,6 +8,7 @@ using System.Text;
 using LanlaLix.Interfaces;
 using LanlaLix.Helpers;
 using LanlaLix.Code;
+using MeldeTia.Tools;
 
 namespace LanlaLix.GUI
 {

@@ -120,6 +120,17 @@ namespace MeldeTia.Tools
 
 		public static string GetExtension(string text, char separator, string defaultValue) => GetLastToken(text, separator, defaultValue);
 
+		/// <summary>The leading spaces and tabs of a line; "" for null.</summary>
+		public static string ExtractIndentation(string line)
+		{
+			if (line == null)
+				return "";
+			int n = 0;
+			while (n < line.Length && (line[n] == ' ' || line[n] == '\t'))
+				n++;
+			return line.Substring(0, n);
+		}
+
 		/// <summary>Joins the non-empty parts; null for a null list.</summary>
 		public static string Join(string separator, IEnumerable<string> parts) => parts == null ? null : string.Join(separator, parts.Where(p => !string.IsNullOrEmpty(p)));
 		public static string Merge(string separator, IEnumerable<string> parts) => Join(separator, parts);

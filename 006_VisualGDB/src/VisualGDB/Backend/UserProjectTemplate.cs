@@ -14,6 +14,7 @@ using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
 using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDB.Linux_Packages;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Backend
 {

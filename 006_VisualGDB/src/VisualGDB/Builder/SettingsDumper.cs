@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BSPEngine;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Builder
 {

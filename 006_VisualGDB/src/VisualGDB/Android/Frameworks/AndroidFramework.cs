@@ -4,6 +4,7 @@ using Microsoft.Win32;
 using System.IO;
 using System.Xml;
 using VisualGDB;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Android.Frameworks
 {

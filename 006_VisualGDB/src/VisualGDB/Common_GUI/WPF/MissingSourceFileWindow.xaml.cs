@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Input;
 using VisualGDB.GUI.WPF;
 using VisualGDB.WPF.Wizards.PathRepair;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Common_GUI.WPF
 {

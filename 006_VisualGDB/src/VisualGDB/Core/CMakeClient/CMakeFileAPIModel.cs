@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Dravidor.PropertyEngine;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Core.CMakeClient
 {

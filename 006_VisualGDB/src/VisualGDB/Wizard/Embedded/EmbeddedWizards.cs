@@ -20,6 +20,7 @@ using VisualGDB.Wizard.Common;
 using VisualGDB.Wizard.Linux;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDB.Wizard.Windows;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Wizard.Embedded
 {

@@ -20,6 +20,7 @@ using VisualGDB.Wizard.Linux;
 using VisualGDB.Wizard.Windows;
 using VisualGDB.WPF.Wizards.Common;
 using VisualGDB.Backend.NewToolchainEngine;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Wizard.Windows
 {

@@ -12,6 +12,7 @@ using VisualGDB.Common_GUI.WPF;
 using VisualTTY.DeviceTerminal;
 using COMPortWrapper = VisualGDB.Common_GUI.WPF.COMPortSelector.COMPortWrapper;
 using AdvancedSerialPortSettings = VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using VisualGDBExtensibility;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Backend.Subsystems.Build
 {

@@ -10,6 +10,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Backend.Subsystems.Build
 {

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.Backend.TeamSettings;
 using VisualGDB.GUI.WPF;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Common_GUI.WPF.Embedded
 {

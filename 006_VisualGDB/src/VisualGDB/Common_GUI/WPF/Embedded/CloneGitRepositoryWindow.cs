@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using ZalmeZa.Commands;
 using VisualGDB.GUI.WPF;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Common_GUI.WPF.Embedded
 {

@@ -25,6 +25,7 @@ using VisualGDB.WPF.Common;
 using VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
 using VisualGDBExtensibility;
 using VisualKernel;
+using MeldeTia.Tools;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF
 {

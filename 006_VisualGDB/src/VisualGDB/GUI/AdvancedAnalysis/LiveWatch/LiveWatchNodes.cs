@@ -12,6 +12,7 @@ using VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch;
 using VisualGDBExtensibility;
 using VisualGDBExtensibility.LiveWatch;
 using Adornments = VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Adornments;
+using MeldeTia.Tools;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 {

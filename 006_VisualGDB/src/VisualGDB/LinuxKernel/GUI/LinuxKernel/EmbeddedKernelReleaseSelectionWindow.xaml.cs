@@ -11,6 +11,7 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.WPF;
 using VisualGDB.LinuxKernel.GUI.KernelReleaseWizard;
 using VisualGDB.WPF.LinuxKernel;
+using MeldeTia.Tools;
 
 namespace VisualGDB.LinuxKernel.GUI.LinuxKernel
 {

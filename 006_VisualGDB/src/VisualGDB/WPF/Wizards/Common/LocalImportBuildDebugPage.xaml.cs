@@ -5,6 +5,7 @@ using System.IO;
 using Dravidor;
 using ZalmeZa.Commands;
 using VisualGDB.Backend.NewToolchainEngine;
+using MeldeTia.Tools;
 
 namespace VisualGDB.WPF.Wizards.Common
 {

@@ -11,6 +11,7 @@ using Dravidor;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDB.Wizard.Linux;
 using VisualTTY;
+using MeldeTia.Tools;
 
 namespace VisualGDB.WPF.Wizards.Linux
 {

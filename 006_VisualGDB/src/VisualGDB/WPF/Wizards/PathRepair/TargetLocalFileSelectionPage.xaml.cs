@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 using Dravidor;
+using MeldeTia.Tools;
 
 namespace VisualGDB.WPF.Wizards.PathRepair
 {

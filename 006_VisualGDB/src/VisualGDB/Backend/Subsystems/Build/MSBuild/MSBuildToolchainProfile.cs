@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml.Serialization;
 using System.IO;
 using VisualGDB.Backend.NewToolchainEngine;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Backend.Subsystems.Build.MSBuild
 {

@@ -1,6 +1,7 @@
 using BSPEngine;
 using VelmeNex.WPF.FilesAndLists;
 using VisualGDB.GUI.WPF;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 {

@@ -6,6 +6,7 @@ using System.ComponentModel;
 using VelmeNex.WPF.FilesAndLists;
 using VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Cache;
 using VisualGDB.Core.CMakeClient.CMakeIncludes;
+using MeldeTia.Tools;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 {

@@ -7,6 +7,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using System.Windows;
 using VelmeNex.WPF;
 using Dravidor;
+using MeldeTia.Tools;
 
 namespace VisualGDB.WPF.Wizards.Embedded.Arduino
 {

@@ -1,3 +1,4 @@
+using MeldeTia.Tools;
 namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Kernel
 {
 	using System.Linq;
