@@ -114,9 +114,9 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 			componentPath = selectedFile;
 			// Only the folder that contains the selected CMakeLists.txt is registered, with
 			// forward slashes as CMake expects.
-			componentPath = PathCombiner.d(componentPath).Replace('\\', '/');
+			componentPath = PathHelper.GetParentPath(componentPath).Replace('\\', '/');
 		}
-		string items = PathCombiner.d(componentPath);
+		string items = PathHelper.GetParentPath(componentPath);
 		// ESP-IDF scans the project's "components" folder without being told, so it is never
 		// listed. An entry that is already listed is not added a second time.
 		if (items != "components" && (existingComponentDirs == null || !existingComponentDirs.Contains(items))) {
@@ -135,7 +135,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		}
 		// The component is remembered until the next reset. This keeps HasPendingChanges true and
 		// is reported by GetSavedComponents.
-		_virtualComponents.Add(PathCombiner.l(componentPath));
+		_virtualComponents.Add(PathHelper.GetFileName(componentPath));
 		Env.Reconfigure();
 	}
 
@@ -161,7 +161,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		PathMatcher mainDirectory = new PathMatcher(mainSourceDirectory, Paths.d);
 		CMakeFile cMakeListsTxt = v1(string.Format("{0}/CMakeLists.txt", mainDirectory));
 		string componentDirectory = Env.b2(target.sourceDirectory).g;
-		string componentPath = PathCombiner.d(PathLocal(Env.b2(mainDirectory.f).g, componentDirectory));
+		string componentPath = PathHelper.GetParentPath(PathLocal(Env.b2(mainDirectory.f).g, componentDirectory));
 		CMakeVariable extraComponentDirs = cMakeListsTxt.g("EXTRA_COMPONENT_DIRS", false, 0);
 		string[] componentDirectories;
 		if (extraComponentDirs == null) {
@@ -237,7 +237,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 
 	private CMakeVariable GetOrCreateSourceList(ref CMakeFileApi.Message.Reply.CodeModel.Target target) {
 		ResolveMainComponent(ref target);
-		CMakeFile topLevelCMakeListsTxt = v1(PathCombiner.a(target.sourceDirectory, "CMakeLists.txt"));
+		CMakeFile topLevelCMakeListsTxt = v1(PathHelper.Combine(target.sourceDirectory, "CMakeLists.txt"));
 
 		// Adding or removing sources needs an explicit COMPONENT_SRCS list. A component that uses
 		// COMPONENT_SRCDIRS or has no list is converted only after the user agrees; declining

@@ -390,7 +390,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 				}
 				else
 				{
-					fullPath = PathCombiner.k(PathCombiner.a(e3, path));
+					fullPath = PathCombiner.k(PathHelper.Combine(e3, path));
 					isAbsoluteWindowsPath = false;
 				}
 			}
@@ -675,7 +675,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			throw new CMakeProjectException("No startup target defined for " + bmh.SavedFileName + ". Please select a startup target via VisualKernel Project Properties");
 
 		var targetSettings = _TargetSettings.GetOrDefault(target.Name2);
-		string workingDirectory = PathCombiner.d(target.z.a);
+		string workingDirectory = PathHelper.GetParentPath(target.z.a);
 
 		if (IsRemoteProject || k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
 		{
@@ -752,7 +752,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 							{
 								var extraArtifact = artifact.Clone();
 								extraArtifact.BuildPath = otherPath;
-								extraArtifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", PathCombiner.l(otherPath));
+								extraArtifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.GetFileName(otherPath));
 								info.DependentArtifacts.Add(extraArtifact);
 							}
 
@@ -769,7 +769,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 										var libraryArtifact = artifact.Clone();
 										libraryArtifact.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
 										libraryArtifact.BuildPath = library;
-										libraryArtifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", PathCombiner.l(library));
+										libraryArtifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.GetFileName(library));
 										info.DependentArtifacts.Add(libraryArtifact);
 									}
 								}
@@ -1130,7 +1130,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 										if (source.IsMatch(file))
 										{
 											var relPath = FileNameSanitizer.j(localDirPath, file, false);
-											source.Found.Add(source.Matcher.b(PathCombiner.a(dir, relPath)));
+											source.Found.Add(source.Matcher.b(PathHelper.Combine(dir, relPath)));
 										}
 									}
 								}
@@ -1143,7 +1143,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 								else
 									found = bmi.a_2(new string[] { bmi.z + "/" + dir })[0].b.EnsureNotNull()
 										.Where(entry => source.IsMatch(entry.a))
-										.Select(entry => source.Matcher.b(PathCombiner.a(dir, entry.a)))
+										.Select(entry => source.Matcher.b(PathHelper.Combine(dir, entry.a)))
 										.ToArray();
 								source.Found.AddRange(found);
 							}
@@ -1409,13 +1409,13 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 	{
 		if (string.IsNullOrEmpty(target?.Path))
 			return null;
-		string directory = PathCombiner.d(target.Path).ReplaceIfNullOrEmpty("/");
+		string directory = PathHelper.GetParentPath(target.Path).ReplaceIfNullOrEmpty("/");
 		var result = new CMakeCodeModel.Target();
 		result.buildDirectory = directory;
 		result.sourceDirectory = directory;
 		result.type = "EXECUTABLE";
-		result.name = PathCombiner.l(target.Path);
-		result.fullName = PathCombiner.l(target.Path);
+		result.name = PathHelper.GetFileName(target.Path);
+		result.fullName = PathHelper.GetFileName(target.Path);
 		result.artifacts = new string[] { target.Path };
 		result.AssociatedDebugOnlyTarget = target;
 		result.MatchingArtifactFullPath = target.Path;
@@ -1478,9 +1478,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			return target.sourceDirectory;
 		try
 		{
-			var files = target.AllSources.Select(n => PathCombiner.d(PathCombiner.i(target.sourceDirectory, n, true))).Distinct().ToArray();
+			var files = target.AllSources.Select(n => PathHelper.GetParentPath(PathCombiner.i(target.sourceDirectory, n, true))).Distinct().ToArray();
 			if (files.Length == 1)
-				return PathCombiner.a(target.sourceDirectory, files[0]);
+				return PathHelper.Combine(target.sourceDirectory, files[0]);
 			else if (files.Length > 1)
 			{
 				var sorted = files.OrderBy(f => f.Length).ToArray();
@@ -1488,7 +1488,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 				// otherwise the target's source directory is returned. For example, src and src/a
 				// give src, while src and lib give the source directory.
 				if (!sorted.Skip(1).Any(f => !f.StartsWith(sorted[0])))
-					return PathCombiner.a(target.sourceDirectory, sorted[0]);
+					return PathHelper.Combine(target.sourceDirectory, sorted[0]);
 			}
 		}
 		catch
@@ -1802,7 +1802,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			// With no patterns, every file in a resource directory matches.
 			if (_Patterns.Count == 0)
 				return true;
-			string fileName = PathCombiner.l(path);
+			string fileName = PathHelper.GetFileName(path);
 			foreach (Regex pattern in _Patterns)
 			{
 				if (pattern.IsMatch(fileName))

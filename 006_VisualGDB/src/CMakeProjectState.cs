@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Common_GUI.WPF;
+using MeldeTia.Tools;
 
 internal partial class SourceFilterItem : SourceItemBase, IFolderActions, ICommandTarget, IRootItem
 {
@@ -265,7 +266,7 @@ internal class ProjectItemNode2 : ProjectContextProvider<CMakeProject>, CommandH
 			_UsedNames = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 			foreach (PipelineTargetItem target in Project.Targets)
 			{
-				string name = PathCombiner.NormalizeName(target.DisplayName);
+				string name = PathHelper.NormalizeName(target.DisplayName);
 				_UsedNames.Add(name);
 				// A target shown as "libFoo" also reserves "Foo", since a library named Foo yields
 				// a file named libFoo; this keeps a new "Foo" from clashing with it.
@@ -274,7 +275,7 @@ internal class ProjectItemNode2 : ProjectContextProvider<CMakeProject>, CommandH
 			}
 		}
 
-		if (!_UsedNames.Contains(PathCombiner.NormalizeName(baseName)))
+		if (!_UsedNames.Contains(PathHelper.NormalizeName(baseName)))
 			return baseName;
 
 		// Suffixes begin at 2, e.g. "Executable" taken gives "Executable2", then "Executable3", up
@@ -282,7 +283,7 @@ internal class ProjectItemNode2 : ProjectContextProvider<CMakeProject>, CommandH
 		for (int i = 2; i < 10000; i++)
 		{
 			string candidate = baseName + i;
-			if (!_UsedNames.Contains(PathCombiner.NormalizeName(candidate)))
+			if (!_UsedNames.Contains(PathHelper.NormalizeName(candidate)))
 				return candidate;
 		}
 

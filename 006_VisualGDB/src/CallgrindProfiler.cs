@@ -329,7 +329,7 @@ partial class CallgrindProfiler : ProfilerBase
                             throw new Exception("Failed to locate the newly created dump file in " + bly);
                     }
                     string error;
-                    if (!ShellExecutor.s2(PathCombiner.a(bly, created[0]), dump.a, out error, null))
+                    if (!ShellExecutor.s2(PathHelper.Combine(bly, created[0]), dump.a, out error, null))
                         throw new Exception("Failed to fetch " + bly + "/" + created[0] + ": " + error);
                     Process converter = this.StartConverter($"\"{dump}\"", result.a);
                     // Fast conversions finish without a dialog; slower ones show a cancellable

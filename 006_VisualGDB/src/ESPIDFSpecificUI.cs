@@ -9,6 +9,7 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 using static MeldeTia.Tools.DataExtensions;
 using CMakeCodeModel = CMakeFileApi.Message.Reply.CodeModel;
+using MeldeTia.Tools;
 
 /// <summary>
 /// Groups the components or the extra targets of an ESP-IDF project
@@ -140,7 +141,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 			// with forward slashes; empty strings are dropped, then write_flash_args follow. A
 			// pair ("0x1000", "bootloader.bin") with build dir C:\b gives "0x1000
 			// C:/b/bootloader.bin".
-			var flashArgs = string.Join(" ", flasherArgs.flash_files.EnsureNotNull().SelectMany(h => new[] { h.Key, string.IsNullOrEmpty(h.Value) ? "" : PathCombiner.Combine(buildDir.Replace('\\', '/'), h.Value) }).Where(g => g != "").
+			var flashArgs = string.Join(" ", flasherArgs.flash_files.EnsureNotNull().SelectMany(h => new[] { h.Key, string.IsNullOrEmpty(h.Value) ? "" : PathHelper.Combine(buildDir.Replace('\\', '/'), h.Value) }).Where(g => g != "").
 											Concat(flasherArgs.write_flash_args.EnsureNotNull()).ToArray());
 			var variables = EmbeddedVariableSet.Parse(flashArgs, "");
 			var subsystem = Project?.GetSubsystem<CMakeBuildSubsystem>(false);

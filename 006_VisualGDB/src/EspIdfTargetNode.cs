@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
+using MeldeTia.Tools;
 
 internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 {
@@ -52,7 +53,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 		m_Info = info;
 		if (info.MainTarget == null || info.ComponentTarget == null)
 			return false;
-		HardMinimize = PathCombiner.GetFileNameWithoutExtension(info.MainTarget.name);
+		HardMinimize = PathHelper.GetFileNameWithoutExtension(info.MainTarget.name);
 		// The component is set first; if that fails, the main target is not set.
 		return m_MainComponent.TrySetTarget(info.ComponentTarget) && base.TrySetTarget(info.MainTarget);
 	}

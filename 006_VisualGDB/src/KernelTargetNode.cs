@@ -4,6 +4,7 @@ using System.Linq;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using KernelItemDescriptor = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemDescriptor;
 using KernelItemGroup = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemGroup;
+using MeldeTia.Tools;
 
 internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 {
@@ -85,7 +86,7 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 		SourceFileCategories.SourceFileCategory fallback = SourceFileCategories.SourceFileCategory.MakeFallbackCategory(12);
 		foreach (KernelItemDescriptor descriptor in descriptors)
 		{
-			SourceFileCategories.SourceFileCategory category = Project.Settings.SourceCategories.FindCategory(PathCombiner.GetExtension(descriptor.Path)) ?? fallback;
+			SourceFileCategories.SourceFileCategory category = Project.Settings.SourceCategories.FindCategory(PathHelper.GetExtension(descriptor.Path)) ?? fallback;
 			KernelItemGroup group;
 			// Groups are keyed by filter name, so categories that share a filter name merge into
 			// one group.

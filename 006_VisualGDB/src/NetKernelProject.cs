@@ -24,6 +24,7 @@ using ItemGroup = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.Ite
 using LoadResult = ProjectItem.LoadResult;
 using KernelItem = ProjectItem.KernelItem;
 using TranslatedPath = ProjectItem.TranslatedPath;
+using MeldeTia.Tools;
 
 /// <summary>An instance of a VisualGDB Kernel-mode Project.</summary>
 internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectLifecycle, IProjectFeature, IProjectTree<ProjectItem>
@@ -277,7 +278,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
     {
         try
         {
-            string path = PathCombiner.Combine(directory, "Makefile");
+            string path = PathHelper.Combine(directory, "Makefile");
             ItemLocation location = Locate(path);
             ConfigSource source = location.GetSource();
             bool exists;
@@ -301,7 +302,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
 
     public bool HasItem(ItemDescriptor item) => item.Owner != null;
 
-    public static bool IsMakefile(ItemDescriptor item) => PathCombiner.GetFileName(item?.Path) == "Makefile";
+    public static bool IsMakefile(ItemDescriptor item) => PathHelper.GetFileName(item?.Path) == "Makefile";
 
     public void UploadFile(ItemDescriptor item)
     {
@@ -558,15 +559,15 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
 
     public string ResolveItemPath(ProjectItem item, string relativePath, bool forBuild)
     {
-        string ret = PathCombiner.GetFullPath(item.FullPath);
+        string ret = PathHelper.GetFullPath(item.FullPath);
         // Empty paths and Unix paths are taken as relative to the layout root.
-        if (string.IsNullOrEmpty(ret) || PathCombiner.IsUnixPath(ret))
-            ret = PathCombiner.Combine(Layout.RootDirectory, ret);
+        if (string.IsNullOrEmpty(ret) || PathHelper.IsUnixPath(ret))
+            ret = PathHelper.Combine(Layout.RootDirectory, ret);
 
         if (string.IsNullOrEmpty(relativePath))
             return ret;
 
-        return PathCombiner.Combine(ret, relativePath);
+        return PathHelper.Combine(ret, relativePath);
     }
 
     public ChildNodeList RenameSourceFile(ItemDescriptor item, string newName)
@@ -749,7 +750,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
                         bool exists = false;
                         // A file counts as existing only when the remote check has an entry for
                         // its normalized path and that entry is true.
-                        files[path] = (remoteChecks != null && remoteChecks.TryGetValue(PathCombiner.Normalize(path), out exists)) & exists;
+                        files[path] = (remoteChecks != null && remoteChecks.TryGetValue(PathHelper.Normalize(path), out exists)) & exists;
                     }
                 }
             }
@@ -779,7 +780,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
                 ProjectModel model = result.Model;
                 string sourceRoot = (result as KernelItem)?.SourcePath;
                 if (sourceRoot != null)
-                    sourceRoot = PathCombiner.GetFullPath(sourceRoot);
+                    sourceRoot = PathHelper.GetFullPath(sourceRoot);
 
                 foreach (ProjectModel.SourceFile file in model.Files.Concat(model.Groups.SelectMany(g => g.Value.Records).Select(r => r.File)))
                 {
@@ -792,7 +793,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
                         bool exists = false;
                         // Unlike CollectSourceFiles, .S files are still recorded in the file list
                         // here; they only get no flag set below.
-                        files[path] = (remoteChecks?.TryGetValue(PathCombiner.Normalize(path), out exists) ?? false) & exists;
+                        files[path] = (remoteChecks?.TryGetValue(PathHelper.Normalize(path), out exists) ?? false) & exists;
                     }
 
                     if (!path.EndsWith(".S", StringComparison.InvariantCultureIgnoreCase))
@@ -803,7 +804,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
                         {
                             // Unix paths in flags are mapped to local paths; mapped entries that
                             // were Default become Project paths.
-                            if (PathCombiner.IsUnixPath(flagSet.Entries[j].Value))
+                            if (PathHelper.IsUnixPath(flagSet.Entries[j].Value))
                             {
                                 FlagParser.Entry entry = flagSet.Entries[j];
                                 TranslatedPath translated = result.TranslatePath(entry.Value, true);
@@ -938,7 +939,7 @@ internal class FileTreeNode : DirectoryNodeBase<KernelProject, Icons.ImageIndex,
         {
         }
 
-        string FullPath => PathCombiner.Combine(Item?.Directory, RelativePath);
+        string FullPath => PathHelper.Combine(Item?.Directory, RelativePath);
 
         public override void ExecuteAction(CommandContext context, object command)
         {

@@ -163,7 +163,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 
 		foreach (var file in items)
 		{
-			var category = _Browser.Resources.Categories.GetByExtension(PathCombiner.GetExtension(file.Path)) ?? fallbackCategory;
+			var category = _Browser.Resources.Categories.GetByExtension(PathHelper.GetExtension(file.Path)) ?? fallbackCategory;
 
 			// Groups are keyed by filter name, so categories that share a filter name are merged
 			// into one group.

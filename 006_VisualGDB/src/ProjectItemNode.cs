@@ -1,4 +1,5 @@
 using KernelItemDescriptor = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemDescriptor;
+using MeldeTia.Tools;
 
 internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
 {
@@ -57,10 +58,10 @@ internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex
 					case CommandId2.OpenMakefile:
 						// The command acts on the directory that contains the item, not on the
 						// item itself.
-						m_Node.Project.OpenMakefile(PathCombiner.GetDirectory(m_Node.Entry.Path));
+						m_Node.Project.OpenMakefile(PathHelper.GetDirectory(m_Node.Entry.Path));
 						return;
 					case CommandId2.RunCommand:
-						m_Node.Project.ExecuteCommand(PathCombiner.GetDirectory(m_Node.Entry.Path));
+						m_Node.Project.ExecuteCommand(PathHelper.GetDirectory(m_Node.Entry.Path));
 						return;
 				}
 			}

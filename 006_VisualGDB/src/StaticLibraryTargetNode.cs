@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using CodeModel = CMakeFileApi.Message.Reply.CodeModel;
+using MeldeTia.Tools;
 
 internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 {
@@ -19,7 +20,7 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 		if (!base.TrySetTarget(obj))
 			return false;
 		ItemLocation location = BaseFilePath;
-		string name = PathCombiner.GetFileNameWithoutExtension(location.GetFullPath());
+		string name = PathHelper.GetFileNameWithoutExtension(location.GetFullPath());
 		// Strips a "lib" prefix, so "libfoo.a" shows as "foo".
 		if (name?.StartsWith("lib") == true)
 			name = name.Substring(3);

@@ -17,6 +17,10 @@ namespace MeldeTia.Tools
 		public static string GetLastPathComponent(string path) => PathUtils.GetLastPathComponent(path);
 		public static string GetDirectoryName(string path) => PathUtils.GetDirectoryName(path);
 		public static string GetParentDirectory(string path) => PathUtils.GetParentDirectoryPath(path);
+		public static string GetDirectory(string path) => PathUtils.GetDirectoryName(path);
+
+		/// <summary>The normalized path; nothing is looked up on disk.</summary>
+		public static string GetFullPath(string path) => PathUtils.NormalizePath(path);
 
 		/// <summary>The part before the last separator; "" when there is none or only the root is left, so that parent + "/" + name rebuilds a path.</summary>
 		public static string GetParentPath(string path)
@@ -115,6 +119,9 @@ namespace MeldeTia.Tools
 		public static bool IsRelativePath(string path) => IsRelative(path);
 
 		/// <summary>True for a path on the remote (Unix) side: one starting with '/' or a URL such as sftp://host/dir.</summary>
+		/// <summary>True for a path written the Unix way: starting with '/', or holding '/' and no '\' or drive letter.</summary>
+		public static bool IsUnixPath(string path) => path != null && PathUtils.SeparatorOf(path) == '/' && !(path.Length >= 2 && path[1] == ':');
+
 		public static bool IsRemotePath(string path) => path != null && ((path.StartsWith("/") && !path.StartsWith("//")) || path.Contains("://"));
 
 		/// <summary>True when <paramref name="path"/> is <paramref name="baseDir"/> or lies below it, at a separator boundary; case is ignored.</summary>
