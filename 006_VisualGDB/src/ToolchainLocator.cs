@@ -226,7 +226,7 @@ class ToolchainLocator
                     t = LoadedToolchain.Load(layout, null);
                     if (t != null)
                     {
-                        if (t.Toolchain.ToolchainType == ToolchainType.Invalid || type == ToolchainType.Linux)  //Depending on the architecture, some toolchains might be reported as generic Windows toolchains
+                        if (t.Toolchain.ToolchainType == ToolchainType.Unknown || type == ToolchainType.Linux)  //Depending on the architecture, some toolchains might be reported as generic Windows toolchains
                             t.Toolchain.ToolchainType = type;
                         ToolchainsByDirectory[layout.Directory] = t;
                         Logger.Instance.WriteLine($"Loaded a {t.Toolchain.ToolchainType} toolchain in {layout.Directory} from registry ({arch}\\{subKey})");

@@ -1,0 +1,8 @@
+namespace VisualGDBExpressions
+{
+	public enum DataOrCode
+	{
+		Data,
+		Code,
+	}
+}
