@@ -2,7 +2,7 @@ using System.Xml.Serialization;
 using VisualGDBProjectHelpers;
 using VisualGDB.VSIntegration.Shared;
 using VisualGDB.Add_In;
-using BSPEngine.XmlTools;
+using static BSPEngine.XmlTools;
 
 /// <summary>
 /// Lets XmlSerializer write and read the derived settings types through this base-typed field.

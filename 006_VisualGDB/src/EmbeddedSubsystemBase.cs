@@ -1,5 +1,5 @@
 using BSPEngine;
-using BSPEngine.LoadedBSP;
+using static BSPEngine.LoadedBSP;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Settings;

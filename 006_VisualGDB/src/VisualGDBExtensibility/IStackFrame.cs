@@ -18,5 +18,14 @@ namespace VisualGDBExtensibility
 		/// A frame shown for information (e.g. a marker between stacks) that has no code behind it.
 		/// </summary>
 		bool IsPseudoFrame { get; }
+
+		RawSourceLocation FileAndLine { get; }
+
+		/// <summary>
+		/// The module the frame's code is in, when known.
+		/// </summary>
+		IDebugModule OptionalModule { get; }
+
+		DebugLanguageInfo GetLanguageNameAndGUID();
 	}
 }

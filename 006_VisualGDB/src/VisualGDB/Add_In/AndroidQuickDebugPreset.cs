@@ -1,4 +1,4 @@
-using BSPEngine.XmlTools;
+using static BSPEngine.XmlTools;
 using System.Xml.Serialization;
 using VisualGDBProjectHelpers;
 using VisualGDB.Backend.Subsystems.Debugging;

@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 using VisualGDB.Backend.Subsystems.Settings;
 using VisualGDBProjectHelpers;
 using System.Xml;
-using BSPEngine.XmlTools;
+using static BSPEngine.XmlTools;
 using System.ComponentModel;
 using System.Windows.Controls;
 
