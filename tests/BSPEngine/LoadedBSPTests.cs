@@ -94,6 +94,12 @@ namespace Core.Tests.BSPEngine
             Assert.Null(bsp.MCUs[1].Family);
             Assert.Null(bsp.MCUs[1].ExpandedMCU.CompilationFlags);
 
+            // Without a memory list the FLASH fields give the layout; RAM of size 0 is left out.
+            var memories = mcu.GetEffectiveMemoryMap().Memories;
+            Assert.Single(memories);
+            Assert.Equal(134217728UL, memories[0].Address);
+            Assert.False(new LoadedBSP.ConfiguredMCU(bsp.MCUs[1], null).HasMemoryLayout);
+
             var configured = new LoadedBSP.ConfiguredMCU(bsp.MCUs[0], new Dictionary<string, string>());
             var flags = configured.ExpandToolFlags(mcu.CompilationFlags);
             Assert.Equal(new[] { bspDir + "/include" }, flags.IncludeDirectories);

@@ -145,6 +145,11 @@ namespace BSPEngine
 			public MCU ExpandedMCU => MCU.ExpandedMCU;
 
 			/// <summary>
+			/// True when the device's memories are known (listed or given by FLASH/RAM sizes).
+			/// </summary>
+			public bool HasMemoryLayout => ExpandedMCU?.GetEffectiveMemoryMap() != null;
+
+			/// <summary>
 			/// The $$NAME$$ variables of this MCU: the BSP, toolchain and shared folders (SYS:...), the
 			/// MCU's own system variables, then the chosen settings, which win over the rest.
 			/// </summary>
