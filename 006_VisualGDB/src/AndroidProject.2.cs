@@ -20,14 +20,14 @@ internal class AndroidProject : CMakeProject
 	public AndroidProject(CMakeIcons icons, VisualGDBProjectSettings2 project, CMakeBuildSubsystemSettings.AndroidSettings settings) : base(icons, project)
 	{
 		_Settings = settings;
-		_IgnoredSubfolders = new IgnoredSubfoldersFilter(Services.ConnectionFactory.Globals.CMake.IngoredCMakeSubfolders);
+		_IgnoredSubfolders = new IgnoredSubfoldersFilter(HostHelpers.AppServices.AppSettings.CMake.IngoredCMakeSubfolders);
 	}
 
 	protected override IBuildConfiguration[] CreateConfigurations()
 	{
 		try
 		{
-			var ndkPath = Services.ConnectionFactory.Globals.Android.Tools.NDKPath;
+			var ndkPath = HostHelpers.AppServices.AppSettings.Android.Tools.NDKPath;
 			// The ABI list is read from the subfolder names of the STL library folders in the NDK,
 			// trying stlport first and then llvm-libc++.
 			string platformsPath = Path.Combine(ndkPath, "sources\\cxx-stl\\stlport\\libs");

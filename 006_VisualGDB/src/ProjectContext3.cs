@@ -1,0 +1,17 @@
+/// <summary>
+/// Project context built while project properties are edited. It is made from the settings being
+/// edited and, when there is one, the context it replaces, whose connections it shares.
+/// </summary>
+internal class ProjectContext3 : ProjectContext4
+{
+    /// <summary>
+    /// The context this one replaces, or null.
+    /// </summary>
+    public readonly ProjectContext3 PreviousContext;
+
+    public ProjectContext3(VisualGDB.VisualGDBProjectSettings2 settings, ProjectContext3 previousContext, VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding projectInfo, bool reuseConnections, IBuildOutputSink outputSink, DeploymentStage stage, VisualGDB.AlternateDebuggerSetup alternateDebugger)
+        : base(settings, previousContext?.connectionFactory ?? HostHelpers.AppServices.HostConnectionFactory, outputSink, reuseConnections ? ConstructionFlags.Removed : ConstructionFlags.None, stage, projectInfo, alternateDebugger)
+    {
+        PreviousContext = previousContext;
+    }
+}
