@@ -18,7 +18,7 @@ internal class AndroidDebugLauncher : IDisposable
 		{
 			if (!File.Exists(str))
 			{
-				HostHelpers.AppServices.ReportWarning("Cannot find " + str + ". Android Startup debugging won't work.");
+				HostHelpers.AppServices.Log("Cannot find " + str + ". Android Startup debugging won't work.");
 				return false;
 			}
 		}

@@ -236,7 +236,7 @@ class AndroidNDKBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, A
 			{
 				try
 				{
-					res = HostHelpers.AppServices.TimeFunction<RawGCCSpecs>(d.Do, "VisualGDB is testing the selected toolchain", DetailedErrorDialog.HandleToolchainException, GCCSpecsGetter.Title);
+					res = HostHelpers.AppServices.Execute<RawGCCSpecs>(d.Do, "VisualGDB is testing the selected toolchain", DetailedErrorDialog.HandleToolchainException, GCCSpecsGetter.Title);
 					if (res == null)
 						throw new Exception("No additional information available. Please contact support@vendor.example");
 

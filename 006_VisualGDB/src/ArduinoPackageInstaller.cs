@@ -9,7 +9,7 @@ public static int InstallPackages(IEnumerable<ArduinoPackageDownload> items)
 {
 // Two progress steps per package, matching the completion reports made for each item.
 var strings = items.SelectMany(x => new[] { "Downloading " + x.PackageName + "...", "Installing " + x.PackageName + "..." }).ToArray();
-return HostHelpers.AppServices.WithActivityLog<int>(new IOperationCallback<int>(log => InstallPackagesCore(log, items)), "Installing Arduino packages...", new ErrorHandler2((Exception ex, ref bool handled) => PackageDownloader.OnDownloadError(ex, ref handled)), strings);
+return HostHelpers.AppServices.Execute<int>(new IOperationCallback<int>(log => InstallPackagesCore(log, items)), "Installing Arduino packages...", new ErrorHandler2((Exception ex, ref bool handled) => PackageDownloader.OnDownloadError(ex, ref handled)), strings);
 }
 public static int InstallPackagesCore(IBuildTask log, IEnumerable<ArduinoPackageDownload> items)
 {

@@ -30,7 +30,7 @@ internal class BspExporter
 	/// </summary>
 	public static void ExportBsp(EmbeddedProfile Profile, LoadedBSP.ConfiguredMCU mcu, string existingPath, BSPExportWindow.Parameters p)
 	{
-		HostHelpers.DefaultContext.RunLongTask<int>(new IOperationCallback<int>(progress =>
+		HostHelpers.DefaultContext.ExecuteSafe<int>(new IOperationCallback<int>(progress =>
 		{
 			var dir = p.TargetDirectory;
 

@@ -73,7 +73,7 @@ public static class BspLocationManager
                 case BspAlreadyExistsForm.RelocationAction.Merge:
                     // Each step reports or skips one of the two progress stages listed below, so
                     // both branches must advance the task count once before the move.
-                    HostHelpers.DefaultContext.ExecuteTaskWithProgress(w =>
+                    HostHelpers.DefaultContext.ExecuteSafe(w =>
                     {
                         if (response != BspAlreadyExistsForm.RelocationAction.DeleteAndReplace)
                             w.SkipCurrentTask();
@@ -192,7 +192,7 @@ public static class BspLocationManager
         var extraDirs = Directory.GetDirectories(newDir).Where(a => a.ToLower() != bsp.Directory.ToLower()).ToArray();
         var bspLinkFiles = Directory.GetFiles(newDir, "*.bsplink");
         if (extraDirs.Length > 0 || bspLinkFiles.Length > 0)
-            HostHelpers.DefaultContext.ExecuteTask(w =>
+            HostHelpers.DefaultContext.Execute(w =>
             {
                 foreach (var d in extraDirs)
                 {

@@ -339,7 +339,7 @@ class BuildHelpers
 
             // Without a build task, this runs as a standalone operation with a 300 timeout.
             if (wnd == null)
-                HostHelpers.AppServices.RunOperationWithTimeout<object>(callback, "Caching remote include directories...", 300, dirs.ToArray());
+                HostHelpers.AppServices.ExecuteSafe<object>(callback, "Caching remote include directories...", 300, dirs.ToArray());
             else
             {
                 (wnd as IHeaderPrefetcher)?.Prefetch(dirs.ToArray());

@@ -9,7 +9,6 @@ using System.Reflection;
 using ZalmeZa.Commands;
 using VelmeNex.WPF.FilesAndLists;
 using System.Collections;
-using static ZalmeZa.Commands.BuildCommandGenerator;
 using System.Runtime.Remoting.Messaging;
 
 internal class BuildVariableExpander : VariableManager, IVariableExpander2

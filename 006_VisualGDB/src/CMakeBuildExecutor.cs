@@ -394,7 +394,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         conext.NotifyFormatted("Successfully " + action + " the file to " + outputFile, OutputLineType.Raw);
         if (conext.DefaultHostContext.IsLocal)
         {
-            HostHelpers.DefaultContext.PlatformUI?.OpenLocalDocument(PathUtils.GetShortWindowsPath(outputFile), -1, -1, ExportFlags.Active);
+            HostHelpers.DefaultContext.ProjectRegistry?.OpenLocalDocument(PathUtils.GetShortWindowsPath(outputFile), -1, -1, ExportFlags.Active);
         }
         else
         {
@@ -404,7 +404,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             string localOutput = Path.Combine(conext.LocalFilesystemBaseDirectory, PathHelper.GetFileName(outputFile));
             if(!conext.DefaultHostContext.TryDownload(outputFile, localOutput, out var error, null))
                 throw new Exception(error);
-            HostHelpers.DefaultContext.PlatformUI?.OpenLocalDocument(PathUtils.GetShortWindowsPath(localOutput), -1, -1, ExportFlags.Active);
+            HostHelpers.DefaultContext.ProjectRegistry?.OpenLocalDocument(PathUtils.GetShortWindowsPath(localOutput), -1, -1, ExportFlags.Active);
         }
     }
 
@@ -558,7 +558,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 				// Progress is scaled to a 0–1000 range for the status bar, so a completion ratio
 				// of 0.5 shows as 500 of 1000. UI errors are ignored so they cannot abort the
 				// upload.
-				HostHelpers.DefaultContext.PlatformUI?.SetStatusText("Uploading to " + _nameToReport + "...", (int)(info.CompletionRatio * 1000), 1000);
+				HostHelpers.DefaultContext.ProjectRegistry?.SetStatusText("Uploading to " + _nameToReport + "...", (int)(info.CompletionRatio * 1000), 1000);
 			}
 			catch
 			{

@@ -39,7 +39,7 @@ internal class CustomKernelBuilder : EmbeddedReleaseInfo, IStepHost, IBuildStepH
         // indexed for.
         int architecture = GetKernelArchitecture(context.ProjectDirectory, context.AlternateHostContext);
 
-        var result = HostHelpers.AppServices.PerformTaskInBackground<JalsaVioIndex.ScanResult>(
+        var result = HostHelpers.AppServices.ExecuteSafe<JalsaVioIndex.ScanResult>(
             task => KernelReleaseStore.IndexSources(architecture, task, new ScanOptions(fileStore, context.ProjectDirectory)),
             "Indexing kernel sources...", 0, new string[] { "Indexing kernel sources" });
 

@@ -156,7 +156,7 @@ internal class GdbDebugSession : IDisposable
             if (waitSynchronously)
                 success = stub.WaitForToolToStart(finishedEvent);
             else
-                success = HostHelpers.DefaultContext.RunProgressOperation<bool>(delegate (IBuildTask t)
+                success = HostHelpers.DefaultContext.ExecuteSafe<bool>(delegate (IBuildTask t)
                 {
                     t.Aborted += () => finishedEvent.Set();
                     return stub.WaitForToolToStart(finishedEvent);

@@ -494,7 +494,7 @@ public class HostManagerForm : BaseForm2
 
             // The operation result is always 0; the list is refreshed once RunAsyncOperation
             // returns.
-            HostHelpers.AppServices.RunAsyncOperation<int>(new IOperationCallback<int>(task =>
+            HostHelpers.AppServices.ExecuteSafe<int>(new IOperationCallback<int>(task =>
             {
                 VagrantManager.RunCommand(vm, command, task);
                 return 0;

@@ -345,7 +345,7 @@ public class LinuxKernelProjectWizard : ProjectWizardBase
         if (!System.IO.File.Exists(tags))
         {
             int kernelArch = CustomKernelBuilder.GetKernelArchitecture(source.Target, target);
-            var scanResult = HostHelpers.AppServices.RunInteractively<JalsaVioIndex.ScanResult>(new IOperationCallback<JalsaVioIndex.ScanResult>(task => KernelReleaseStore.IndexSources(kernelArch, task, new ScanOptions(new FileSystem(), source.Target))), "Indexing kernel sources...", 0, new[] { "Indexing kernel sources" });
+            var scanResult = HostHelpers.AppServices.ExecuteSafe<JalsaVioIndex.ScanResult>(new IOperationCallback<JalsaVioIndex.ScanResult>(task => KernelReleaseStore.IndexSources(kernelArch, task, new ScanOptions(new FileSystem(), source.Target))), "Indexing kernel sources...", 0, new[] { "Indexing kernel sources" });
             if (scanResult != null)
                 System.IO.File.WriteAllText(tags, scanResult.ToSenseFile());
         }
@@ -438,7 +438,7 @@ public struct KernelTargetSettings
             {
                 try
                 {
-                    result = HostHelpers.AppServices.RunWithErrorHandling<KernelGccSpecsDetector.DetectionResult>(new IOperationCallback<KernelGccSpecsDetector.DetectionResult>(trial.DetectCompilerSpecs), "Detecting kernel module settings...", new ErrorHandler2(DetailedErrorDialog.HandleToolchainException), KernelGccSpecsDetector.ProgressSteps);
+                    result = HostHelpers.AppServices.Execute<KernelGccSpecsDetector.DetectionResult>(new IOperationCallback<KernelGccSpecsDetector.DetectionResult>(trial.DetectCompilerSpecs), "Detecting kernel module settings...", new ErrorHandler2(DetailedErrorDialog.HandleToolchainException), KernelGccSpecsDetector.ProgressSteps);
                     break;
                 }
                 catch (DialogException e)

@@ -100,7 +100,7 @@ internal class MSBuildPropsWriter
                 propertyPages[i] = Path.Combine(MSBuildDirectory, propertyPages[i]);
             PropertyPageBuilder builder = new PropertyPageBuilder(controller, variables, toolchain, propertyPages, switchList);
             // The two step names are shown as progress stages while BuildProfile runs.
-            MSBuildToolchainProfile profile = HostHelpers.AppServices.ExecuteSafe(new IOperationCallback<MSBuildToolchainProfile>(builder.BuildProfile), "Preparing toolchain for MSBuild...", new ErrorHandler2(DetailedErrorDialog.HandleToolchainException), new string[]
+            MSBuildToolchainProfile profile = HostHelpers.AppServices.Execute(new IOperationCallback<MSBuildToolchainProfile>(builder.BuildProfile), "Preparing toolchain for MSBuild...", new ErrorHandler2(DetailedErrorDialog.HandleToolchainException), new string[]
             {
                 "Detecting standard settings",
                 "Detecting conditional settings"

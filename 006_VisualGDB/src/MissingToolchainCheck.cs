@@ -80,7 +80,7 @@ internal class MissingToolchainCheck : IPathMapper2
 			{
 				newKey = custom.Key;
 			}
-			else if (HostHelpers.AppServices.AutomatedMode)
+			else if (HostHelpers.AppServices.IsUnattended)
 			{
 				// In automated mode only local toolchains are downloaded; a missing toolchain on a
 				// valid remote host is an error.

@@ -18,7 +18,7 @@ public class PackageSelectionDialog : BaseForm
 		var loader = new PackageListLoader();
 		loader.HostSettings = hostSettings;
 		loader.Checker = new PackageInstaller(loader.HostSettings, HostHelpers.AppServices.HostConnectionFactory);
-		var list = HostHelpers.AppServices.ShowModal<List<string>>(new IOperationCallback<List<string>>(loader.ListInstalledPackages),
+		var list = HostHelpers.AppServices.ExecuteSafe<List<string>>(new IOperationCallback<List<string>>(loader.ListInstalledPackages),
             "Checking for pkg-config",
             500,
             new string[] { "Checking pkg-config...", "Listing installed packages..." });

@@ -69,7 +69,7 @@ class ProcessTaskRunner {
 		if (activateOutputPane)
 			log = HostHelpers.DefaultContext.ProjectRegistry?.ActivateOutputPane(ProjectSettingsKeys.Build, HostHelpers.DefaultContext.AppSettings.Embedded.Other.ActivateOutputPaneWhenProgramming);
 
-		HostHelpers.DefaultContext.ShowOperationProgress<int>(context => {
+		HostHelpers.DefaultContext.Execute<int>(context => {
 			foreach (var task in tasks) {
 				context.ReportTaskProgress(-1, -1, null);
 
@@ -114,7 +114,7 @@ class ProcessTaskRunner {
 	}
 
 	public static void RunCommandWithProgress(CommandLineAction command, string title, string errorMessage, HelpLauncher.HelpTopic? helpTopic = null) {
-		HostHelpers.DefaultContext.ShowOperationProgress<int>(context => {
+		HostHelpers.DefaultContext.Execute<int>(context => {
 			RunCommandOrThrow(command, context, errorMessage, helpTopic);
 			return 0;
 		}, title, HandleTaskError, new string[] { title });

@@ -642,7 +642,7 @@ public class SharedFolderManager
 	public bool CheckDirectoryMapping(RemoteHostSettings settings, string localPath, string hostPath)
 	{
 		using (var connection = _services.GetConnectionForHost(settings, AccessFlags8.None, null))
-			return HostHelpers.AppServices.InvokeHostOperationWithProgressDialog_ResultOnly<bool>(
+			return HostHelpers.AppServices.ExecuteSafe<bool>(
 				new IOperationCallback<bool>(progress => VerifyMapping(connection, localPath, hostPath, new OutputLineHandler2(new OutputCapture(progress).SimpleReceive), progress)),
 				"Checking directory mapping", 0, TestingStages);
 	}

@@ -248,7 +248,7 @@ public class SshChannelToolControl : CodeToolWindow
             ctl.Start();
             try
             {
-                HostHelpers.AppServices.RunCancellableOperation<int>(task =>
+                HostHelpers.AppServices.ExecuteSafe<int>(task =>
                 {
                     // Polls every 100 ms so the cancellable operation can notice an abort; the
                     // event is set on completion or when ErrorText becomes non-null.

@@ -810,7 +810,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
         if (itemNames == null || itemNames.Length != requests.Length)
             itemNames = DataExtensions.ArraySelect(requests, r => r.Destination);
 
-        var finalResult = HostHelpers.AppServices.RunWithProgressWindow(transfer, title, null, itemNames);
+        var finalResult = HostHelpers.AppServices.Execute(transfer, title, null, itemNames);
         if (showProgressMessageBoxOnSuccess)
         {
             var alert = new AdvancedMessageBox("Synchronization complete. " + finalResult.Summarize(), "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Info, null, new AdvancedMessageBox.ButtonDescription[] { (AdvancedMessageBox.ButtonDescription)DialogResult.OK });

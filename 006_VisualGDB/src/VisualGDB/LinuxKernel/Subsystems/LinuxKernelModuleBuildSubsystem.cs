@@ -137,7 +137,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
                         using (KernelIntelliSenseConfiguration dlg = new KernelIntelliSenseConfiguration())
                             if (dlg.ShowDialog() != DialogResult.OK) return null;
 
-                    var ss = HostHelpers.AppServices.BlockingWaitOperation<JalsaVioIndex.ScanResult>(task => kernelSources.PrepareIntelliSense(vks, task), "Indexing kernel sources...", 0, new string[] { "Indexing kernel sources" });
+                    var ss = HostHelpers.AppServices.ExecuteSafe<JalsaVioIndex.ScanResult>(task => kernelSources.PrepareIntelliSense(vks, task), "Indexing kernel sources...", 0, new string[] { "Indexing kernel sources" });
                     // A null scan result leaves customifiedHeaders null, so the caller gets null
                     // rather than a path to a file that was never written.
                     if (ss != null)
@@ -627,7 +627,7 @@ internal class LinuxKernelModuleBuildEnvironment : IToolchainConfigurator, IStat
         BuildSettings2 def = GetCompilerFlags();
         KernelGccSpecsDetector detector = new KernelGccSpecsDetector(m_Adv.DefaultHostContext,
             def, m_Adv.CommandTransformer.GetFlattenedMacroValue(m_LKM.KernelHeaderPath), m_LKM.CrossCompilationSettings);
-        var res = HostHelpers.AppServices.StartLongGUIOperation<KernelGccSpecsDetector.DetectionResult>(detector.DetectCompilerSpecs,
+        var res = HostHelpers.AppServices.Execute<KernelGccSpecsDetector.DetectionResult>(detector.DetectCompilerSpecs,
             "Detecting kernel module settings...", new ErrorHandler2(DetailedErrorDialog.HandleToolchainException), KernelGccSpecsDetector.ProgressSteps);
         return res == null ? null : res.Specs;
     }

@@ -515,7 +515,7 @@ namespace VisualGDB.WPF.LinuxKernel
 
                 try
                 {
-                    var exceptions = HostHelpers.AppServices.RunWithWaitIndicator<List<Exception>>(new ReleaseDeleteHelper(releasesToDelete, RemoteHost).DeleteReleases, "Deleting kernel releases", 0, descriptions.ToArray());
+                    var exceptions = HostHelpers.AppServices.ExecuteSafe<List<Exception>>(new ReleaseDeleteHelper(releasesToDelete, RemoteHost).DeleteReleases, "Deleting kernel releases", 0, descriptions.ToArray());
                     if (exceptions.Count > 0)
                         MessageDialogs.ShowError($"Failed to delete {exceptions.Count} release(s):\r\n" + string.Join("\r\n", exceptions.Select(e2 => e2.ToString()).ToArray()));
                 }

@@ -911,7 +911,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 					var parser = new ElfFile(path, null);
 					var sections = parser.Sections.Where(s => s.SectionHeader.ShouldLoadMemory && s.SectionHeader.IsAllocatable).ToArray();
-					var report = HostHelpers.AppServices.RunWithProgressDialog<VisualGDB.WPF.MemoryComparisonReport>(r => 
+					var report = HostHelpers.AppServices.ExecuteSafe<VisualGDB.WPF.MemoryComparisonReport>(r => 
 					{
 						using (_SessionWrapper.Session.RequestStopLease(false))
 							return new VisualGDB.WPF.MemoryComparisonReport(parser, sections, _SessionWrapper, r);
