@@ -17,6 +17,8 @@ namespace Core.Tests.Settings
             public bool Enabled = true;
             [SettingName("StoredMode")]
             public Mode Mode;
+            [TargetType(typeof(LiveValueBinding))]
+            public int LiveValue;
 
             public struct ToolSettings
             {
@@ -28,6 +30,14 @@ namespace Core.Tests.Settings
             public object GetDefaultSettings() => new SampleSettings();
         }
 
+        public class LiveValueBinding
+        {
+            public static int Current;
+
+            public void ReadField(FieldInfo field, ref object value) => Current = (int)value;
+            public void WriteField(FieldInfo field, ref object value) => value = Current;
+        }
+
         [Fact]
         public void SavedSettingsLoadAgainAndDefaultsAreNotStored()
         {
@@ -36,6 +46,7 @@ namespace Core.Tests.Settings
             {
                 var saved = new SampleSettings { Timeout = 250, Enabled = false, Mode = Mode.Second };
                 saved.Tools.SDKPath = "/opt/sdk";
+                LiveValueBinding.Current = 7;
                 using (var key = Registry.CurrentUser.CreateSubKey(path))
                     RegistrySettingsBinder.SaveToReg(saved, key, null, saved.GetDefaultSettings());
 
@@ -49,6 +60,11 @@ namespace Core.Tests.Settings
                 Assert.False(loaded.Enabled);
                 Assert.Equal(Mode.Second, loaded.Mode);
                 Assert.Equal("/opt/sdk", loaded.Tools.SDKPath);
+                Assert.Equal(7, loaded.LiveValue);
+                LiveValueBinding.Current = 0;
+                using (var key = Registry.CurrentUser.OpenSubKey(path))
+                    RegistrySettingsBinder.LoadFromReg(new SampleSettings(), key, null);
+                Assert.Equal(7, LiveValueBinding.Current);
 
                 saved.Timeout = 100;
                 using (var key = Registry.CurrentUser.CreateSubKey(path))
