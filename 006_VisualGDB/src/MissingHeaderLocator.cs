@@ -28,9 +28,9 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
     readonly ProjectContext4.IncludePathEntry2[] _projectContexts;
     RemoteFileIndex _dCache;
     string _DiscoveryStatus;
-    six.DiscoveredRemoteFilesSummary _DiscoveredFiles;
-    six.RemoteFileLocatorHint _Hint;
-    six.IntelliSenseSetupProgressObject _RepairStatus;
+    GalleRio.CppEngine.DiscoveredRemoteFilesSummary _DiscoveredFiles;
+    GalleRio.CppEngine.RemoteFileLocatorHint _Hint;
+    GalleRio.CppEngine.IntelliSenseSetupProgressObject _RepairStatus;
     string[] _MissingHeaderFileList;
     Thread _MissingHeaderFileNamesThread;
     bool _DismissAptFileAutoInstallPrompt;
@@ -50,16 +50,16 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
     public string DiscoveryStatus { get => _DiscoveryStatus; set { _DiscoveryStatus = value; OnPropertyChanged(nameof(DiscoveryStatus)); } }
 
-    public six.DiscoveredRemoteFilesSummary DiscoveredFiles
+    public GalleRio.CppEngine.DiscoveredRemoteFilesSummary DiscoveredFiles
     {
         get { return _DiscoveredFiles; }
         set { _DiscoveredFiles = value; OnPropertyChanged(nameof(DiscoveredFiles)); }
     }
 
-    public six.RemoteFileLocatorHint Hint { get => _Hint; set { _Hint = value; OnPropertyChanged(nameof(Hint)); } }
+    public GalleRio.CppEngine.RemoteFileLocatorHint Hint { get => _Hint; set { _Hint = value; OnPropertyChanged(nameof(Hint)); } }
 
 
-    public six.IntelliSenseSetupProgressObject RepairStatus { get => _RepairStatus; set { _RepairStatus = value; OnPropertyChanged(nameof(RepairStatus)); } }
+    public GalleRio.CppEngine.IntelliSenseSetupProgressObject RepairStatus { get => _RepairStatus; set { _RepairStatus = value; OnPropertyChanged(nameof(RepairStatus)); } }
 
     public void Dispose() => _dCache.Dispose();
 
@@ -135,7 +135,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
         {
             var missingTempDirs = FindMissingItems(tempDirs, a => a.Value);
 
-            DiscoveredFiles = new six.DiscoveredRemoteFilesSummary("Download selected directories",
+            DiscoveredFiles = new GalleRio.CppEngine.DiscoveredRemoteFilesSummary("Download selected directories",
                 "The following header directories on " + Settings.HostName + " are missing in the local IntelliSense cache:",
                 missingTempDirs.Select(m => new OutdatedDirectoryItem(new KeyValuePair<DirectoryLocation, List<string>>(m, new List<string>()))).ToArray());
 
@@ -166,7 +166,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
         if (obsoleteDirs.Count > 0)
         {
-            DiscoveredFiles = new six.DiscoveredRemoteFilesSummary("Resynchronize selected directories",
+            DiscoveredFiles = new GalleRio.CppEngine.DiscoveredRemoteFilesSummary("Resynchronize selected directories",
                                 "IntelliSense accuracy is reduced by the following outdated directories:", obsoleteDirs.Select(od => new OutdatedDirectoryItem(od)).ToArray());
 
             if (obsoleteDirs.Count == 1)
@@ -185,7 +185,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
             var missingFiles = FindMissingDependencyPackages(files);
             if (missingFiles.Count > 0)
             {
-                DiscoveredFiles = new six.DiscoveredRemoteFilesSummary("Install selected packages",
+                DiscoveredFiles = new GalleRio.CppEngine.DiscoveredRemoteFilesSummary("Install selected packages",
                                     "Missing header files can be installed via the following packages:", missingFiles.Select(od => new MissingPackageItem(od.Value)).ToArray());
 
                 if (missingFiles.Count == 1)
@@ -224,7 +224,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
                 // pass installs the tool instead of prompting again.
                 if (!_DismissAptFileAutoInstallPrompt)
                 {
-                    Hint = new six.RemoteFileLocatorHint()
+                    Hint = new GalleRio.CppEngine.RemoteFileLocatorHint()
                     {
                         Text = "Install the 'apt-file' tool to automatically find missing headers in Linux packages.",
                         ButtonText = "Install",
@@ -241,7 +241,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
                     return result;
                 }
 
-                Hint = new six.RemoteFileLocatorHint() { Text = "Installing apt-file...", ShowProgressBar = true };
+                Hint = new GalleRio.CppEngine.RemoteFileLocatorHint() { Text = "Installing apt-file...", ShowProgressBar = true };
 
                 if (!sshClient.Succeeds("apt-get", "install -y apt-file", null, null, (s, _) => Logger.o.b(s), -1, CommandFlags.UseSUDO))
                 {
@@ -258,7 +258,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
             foreach (var file in files)
             {
-                Hint = new six.RemoteFileLocatorHint() { Text = "Searching packages for '" + file + "'...", ShowProgressBar = true };
+                Hint = new GalleRio.CppEngine.RemoteFileLocatorHint() { Text = "Searching packages for '" + file + "'...", ShowProgressBar = true };
 
                 // Keyed by the package's remote file path. This lets each project context check
                 // the single path where it would expect the header.
@@ -359,7 +359,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
         return requestedItems.ToArray();
     }
 
-    private void RepairSelectedItemsInBackground(six.DiscoveredHeaderContainer[] discoveredContainers)
+    private void RepairSelectedItemsInBackground(GalleRio.CppEngine.DiscoveredHeaderContainer[] discoveredContainers)
     {
         try
         {
@@ -447,18 +447,18 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
         }
     }
 
-    public void RepairSelectedItems(six.DiscoveredHeaderContainer[] discoveredContainers)
+    public void RepairSelectedItems(GalleRio.CppEngine.DiscoveredHeaderContainer[] discoveredContainers)
     {
         // Only one repair runs at a time. RepairStatus is set here and cleared only in the
         // background method's finally block.
         if (discoveredContainers == null || RepairStatus != null)
             return;
 
-        RepairStatus = new six.IntelliSenseSetupProgressObject();
+        RepairStatus = new GalleRio.CppEngine.IntelliSenseSetupProgressObject();
         new Thread(() => RepairSelectedItemsInBackground(discoveredContainers)).Start();
     }
 
-    private class OutdatedDirectoryItem : six.DiscoveredHeaderContainer
+    private class OutdatedDirectoryItem : GalleRio.CppEngine.DiscoveredHeaderContainer
     {
         public readonly DirectoryLocation Directory;
         public OutdatedDirectoryItem(KeyValuePair<DirectoryLocation, List<string>> directory)
@@ -472,7 +472,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
         public override bool ShowCancelButton => false;
     }
 
-    private class MissingPackageItem : six.DiscoveredHeaderContainer
+    private class MissingPackageItem : GalleRio.CppEngine.DiscoveredHeaderContainer
     {
         public readonly string pkg;
         public readonly List<DirectoryLocation> LocalPaths;
@@ -511,10 +511,10 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
     /// </summary>
     private class SysrootSyncLogger : IBuildLogHost
     {
-        six.IntelliSenseSetupProgressObject _progress;
+        GalleRio.CppEngine.IntelliSenseSetupProgressObject _progress;
         readonly IFileModeManager _fileMgr = new TargetController.FileModeResolver();
 
-        public SysrootSyncLogger(six.IntelliSenseSetupProgressObject progress)
+        public SysrootSyncLogger(GalleRio.CppEngine.IntelliSenseSetupProgressObject progress)
         {
             _progress = progress;
         }

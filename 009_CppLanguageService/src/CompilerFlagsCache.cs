@@ -221,7 +221,7 @@ class CompilerFlagsCache
             }
 
             bool isSkipCandidate = false;
-            if (filters.ShouldSkipFlag(flag, ref isSkipCandidate))
+            if (filters.ShouldSkipFlag(flag, out isSkipCandidate))
                 continue;
 
             if (flag.StartsWith("-I//"))
