@@ -87,7 +87,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         }
     }
 
-    public static string ToDisplayName(string a) => PathUtils.b(a, PathUtils.c.g).Replace(".", " ");
+    public static string ToDisplayName(string a) => PathUtils.GetFileName(a, PathUtils.c.g).Replace(".", " ");
 
     public partial class ConfigurationSet : s82, m6
     {

@@ -580,13 +580,13 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 					{
 						runtimePath = Path.GetFullPath(runtimePath);
 						ArduinoSettingsProvider.e.c(false);
-						var pkg = ArduinoSettingsProvider.e.n.FirstOrDefault(a => a.Value != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathUtils.q(a.Value), runtimePath) == 0);
+						var pkg = ArduinoSettingsProvider.e.n.FirstOrDefault(a => a.Value != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathUtils.NormalizePath(a.Value), runtimePath) == 0);
 						var key = pkg.Key;
 						if (key.Name != null)
 							packages.Dependencies.Add(new ArduinoDependencyCollection.Dependency { Key = key, Type = ArduinoDependencyCollection.DependencyType.Platform });
 					}
 					foreach (var library in data.Libraries.EnsureNotNull())
-						if (library.SourceDirectory != null && (runtimePath == null || !PathUtils.o(library.SourceDirectory, runtimePath)))
+						if (library.SourceDirectory != null && (runtimePath == null || !PathUtils.IsPathInside(library.SourceDirectory, runtimePath)))
 						{
 							// Library lookups are cached per source directory for the project's
 							// lifetime, so a library.properties file that changes later is not
@@ -738,7 +738,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 					var input = context.g(project.SketchSettings.SketchSubdirectory + "/" + sketch);
 					// The index is formatted with two digits, e.g. "context_03_Foo.h", which keeps
 					// the names unique and sorted when sketch file names share a base name.
-					var compilerInputFile = Path.Combine(actionDir, string.Format("context_{0:d2}_{1}.h", index, PathHelper.o(sketch)));
+					var compilerInputFile = Path.Combine(actionDir, string.Format("context_{0:d2}_{1}.h", index, PathHelper.GetFileNameWithoutExtension(sketch)));
 					var entry = new BuildGraph.BuildInput
 					{
 						Input = input,

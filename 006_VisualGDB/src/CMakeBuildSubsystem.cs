@@ -337,7 +337,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
                 // first upload failure gets one retry after the parent directory is created.
                 if (config.EvaluateOptionalFlag() != false && !config.DefaultHostContext.t1(remotePath, tempLocal, null))
                 {
-                    config.DefaultHostContext.v2(PathHelper.j(remotePath), null);
+                    config.DefaultHostContext.v2(PathHelper.GetDirectoryName(remotePath), null);
                     if (!config.DefaultHostContext.t1(remotePath, tempLocal, null))
                     {
                         // The local file is deleted before throwing, so the ".id" file no longer

@@ -46,7 +46,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
     {
         string old = buildSettings.RelativeSourceDirectory + "\\CMakeLists.txt", mapped = old;
         MakeBuildSubsystem2.ComputeRelativePath(mainProjectLocation, importingProjectLocation, old, ref mapped);
-        (settings as CMakeBuildSubsystemSettings).RelativeSourceDirectory = PathHelper.j(mapped);
+        (settings as CMakeBuildSubsystemSettings).RelativeSourceDirectory = PathHelper.GetDirectoryName(mapped);
     }
 
     public CMakeBuildSubsystem.CMakeFileInfo ResolveBuildParameters()

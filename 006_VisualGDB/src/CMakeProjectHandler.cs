@@ -256,7 +256,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
                     string fullPath = Path.GetFullPath(Path.Combine(this.m5, dir));
                     dir = PathDisplayHelper.i(owner.Target.sourceDirectory, fullPath, false).Replace('\\', '/');
                 } else {
-                    string combined = PathHelper.i(PathHelper.f(this.m5, dir));
+                    string combined = PathHelper.i(PathHelper.Combine(this.m5, dir));
                     dir = PathHelper.c(owner.Target.sourceDirectory, combined);
                 } //if
             } //if
@@ -1094,11 +1094,11 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             // example, "src" and "src/a" give "src". Any error falls back to sourceDirectory.
             var allDirs = target.AllSources.Select(x => PathHelper.GetExtension(PathHelper.c(target.sourceDirectory, x))).Distinct().ToArray();
             if (allDirs.Length == 1)
-                return PathHelper.f(target.sourceDirectory, allDirs[0]);
+                return PathHelper.Combine(target.sourceDirectory, allDirs[0]);
             if (allDirs.Length > 1) {
                 var sorted = allDirs.OrderBy(x => x.Length).ToArray();
                 if (sorted.Skip(1).FirstOrDefault(x => !x.StartsWith(sorted[0])) == null)
-                    return PathHelper.f(target.sourceDirectory, sorted[0]);
+                    return PathHelper.Combine(target.sourceDirectory, sorted[0]);
             }
         } catch {
         }

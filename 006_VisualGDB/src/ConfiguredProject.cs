@@ -949,7 +949,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 						// toolchain. Each struct entry is copied, changed and stored back.
 						for (int j = 0; j < parsed.j.Count; j++)
 						{
-							if (PathHelper.n(parsed.j[j].f))
+							if (PathHelper.IsRelative(parsed.j[j].f))
 							{
 								CflagsParser.CflagsEntry entry = parsed.j[j];
 								entry.f = group.Toolchain.c(entry.f);
@@ -1018,7 +1018,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 		private EventHandler highLevelFixAttempted;
 
-		public string Text => "Updating IntelliSense for " + PathHelper.o(project.p4) + "...";
+		public string Text => "Updating IntelliSense for " + PathHelper.GetFileNameWithoutExtension(project.p4) + "...";
 
 		public string ButtonText => null;
 

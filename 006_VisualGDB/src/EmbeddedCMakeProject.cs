@@ -417,7 +417,7 @@ class EmbeddedCMakeProject : BuildDefaults
                                 res = new SourceFileEntry2
                                 {
                                     d = referenced,
-                                    f = loc.g(PathUtils.q(rawLocation)),
+                                    f = loc.g(PathUtils.NormalizePath(rawLocation)),
                                     a = target,
                                     c = allTargets.GetOrDefault(referenced),
                                     e = ExtensionsJoin.JoinPair(t2, referenced, "RESOURCE_HEADER"),

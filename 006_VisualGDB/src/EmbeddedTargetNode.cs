@@ -35,7 +35,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 
 		public NonEditableFlag ResolvePackage(string path)
 		{
-			if (PathUtils.o(path, Path.GetDirectoryName(HostHelpers.ExecutablePath)))
+			if (PathUtils.IsPathInside(path, Path.GetDirectoryName(HostHelpers.ExecutablePath)))
 				return new NonEditableFlag { IsNonEditable = true };
 			else
 				return default(NonEditableFlag);

@@ -103,8 +103,8 @@ internal partial class EspIdfComponentProvider : q72
 			componentMakefile = first;
 		}
 
-		string newComponentDir = PathUtils.i(componentMakefile.s);
-		string parentDir = PathUtils.i(newComponentDir);
+		string newComponentDir = PathUtils.GetDirectoryName(componentMakefile.s);
+		string parentDir = PathUtils.GetDirectoryName(newComponentDir);
 		// Components under "components" or a listed extra directory are found by the build
 		// already; only others are added to SRCDIRS, placed ahead of the project.mk include.
 		if (!(parentDir == "components") && !extraDirs.Contains(parentDir))
@@ -115,7 +115,7 @@ internal partial class EspIdfComponentProvider : q72
 
 		// Remembered so PrepareItems can hand the directory to every b42 group until
 		// ResetDirectories clears it.
-		sourceDirs.Add(PathUtils.b(newComponentDir));
+		sourceDirs.Add(PathUtils.GetFileName(newComponentDir));
 		host.z1(true);
 	}
 
@@ -253,12 +253,12 @@ internal partial class EspIdfComponentProvider : q72
 
 		handled = false;
 		ComponentInfo info = GetComponentInfo((item.b as ProjectNode)?.h);
-		string folderName = PathUtils.i(item.c);
+		string folderName = PathUtils.GetDirectoryName(item.c);
 		// Collects other files of the component in the same folder as the deleted one; if any
 		// remain, the folder stays in the source list.
 		string[] otherFiles = info.component.f(fz2.c.c)
 			.Select(entry => entry.b.a)
-			.Where(file => StringComparer.InvariantCultureIgnoreCase.Compare(PathUtils.i(file.e), folderName) == 0)
+			.Where(file => StringComparer.InvariantCultureIgnoreCase.Compare(PathUtils.GetDirectoryName(file.e), folderName) == 0)
 			.Select(file => file.e)
 			.Except(new string[] { item.c }, StringComparer.InvariantCultureIgnoreCase)
 			.ToArray();
@@ -320,7 +320,7 @@ internal partial class EspIdfComponentProvider : q72
 		if (newName == null)
 			m52.z(fullPath);
 		else
-			Directory.Move(fullPath, PathUtils.e(fullPath, PathUtils.b(newName)));
+			Directory.Move(fullPath, PathUtils.e(fullPath, PathUtils.GetFileName(newName)));
 
 		string[] values = srcDirs.Values;
 		bool changed = false;
@@ -431,7 +431,7 @@ internal partial class EspIdfComponentProvider : q72
 		if (!base.IsEditableItem(item, out info))
 			return false;
 
-		string name = PathUtils.b(item.c).ToLower();
+		string name = PathUtils.GetFileName(item.c).ToLower();
 		// Makefiles are excluded from editing as source items, matched case-insensitively through
 		// ToLower.
 		if (name == "makefile" || name.EndsWith(".mk"))

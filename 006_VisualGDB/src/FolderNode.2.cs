@@ -29,7 +29,7 @@ class FolderNode : FolderNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectN
     {
         public FolderCommandHandler(LinuxKernelProject c, ProjectNode b, string a = null) : base(c, b, a) { }
 
-        string FolderPath { get { return PathHelper.f(h?.f, c); } }
+        string FolderPath { get { return PathHelper.Combine(h?.f, c); } }
 
         public override void HandleCommand(CommandContext a, object b)
         {

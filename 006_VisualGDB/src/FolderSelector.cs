@@ -341,7 +341,7 @@ public class FolderSelector: FileSelectorBase
 			{
 				string root = null;
 				if (!string.IsNullOrEmpty(currentName))
-					root = PathHelper.j(currentName);
+					root = PathHelper.GetDirectoryName(currentName);
 				AdbCommand.CommandResult cfg = AdbCommand.CommandResult.d(sessionKey);
 				string selected = HostHelpers.ResolveAndCache(new MessageHandler(cfg.e), _UseRemoteHost, root, cfg.g, null);
 				// A null result from ResolveAndCache means nothing was picked, so the current text

@@ -91,7 +91,7 @@ class FrameworkFixer
             this.referencedFrameworks = subsystem.Profile.ReferencedFrameworks.EnsureNotNull().ToHashSet();
             this.frameworkProperties = subsystem.Profile.FrameworkProperties?.ToDictionary() ?? new Dictionary<string, string>();
             this.Mcu = mcu;
-            this.IncludeDirectoriesByName = this.Database.IncludeDirectories.Where(d => !d.ObjectName.IsNullOrEmpty()).ToOverridingDictionary(d => PathUtils.q(d.ObjectName.Replace("$$SYS:BSP_ROOT$$", bspRoot)), StringComparer.InvariantCultureIgnoreCase);
+            this.IncludeDirectoriesByName = this.Database.IncludeDirectories.Where(d => !d.ObjectName.IsNullOrEmpty()).ToOverridingDictionary(d => PathUtils.NormalizePath(d.ObjectName.Replace("$$SYS:BSP_ROOT$$", bspRoot)), StringComparer.InvariantCultureIgnoreCase);
         }
 
         public static FixDatabase LoadFor(EmbeddedProjectSubsystem subsystem, ProjectContext4 context)

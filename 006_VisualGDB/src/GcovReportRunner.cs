@@ -138,7 +138,7 @@ internal class GcovReportRunner : IDisposable
 			{
 				Command = gcovPath,
 				Environment = gcovEnvironment,
-				WorkingDirectory = PathHelper.j(objectFilePath)
+				WorkingDirectory = PathHelper.GetDirectoryName(objectFilePath)
 			};
 			if (m_GCovCompatible)
 			{

@@ -140,7 +140,7 @@ partial class GdbDebugSession2
                 string str = Context.CommandTransformer.h_2(action.Command).Replace('\\', '/');
                 // The command is expanded and backslashes become slashes before the file name is
                 // checked, so a Windows path to lldb-mi is still recognized.
-                return PathHelper.o(str).StartsWith("lldb-mi", StringComparison.InvariantCultureIgnoreCase);
+                return PathHelper.GetFileNameWithoutExtension(str).StartsWith("lldb-mi", StringComparison.InvariantCultureIgnoreCase);
             }
             catch
             {

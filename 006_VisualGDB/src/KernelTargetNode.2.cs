@@ -99,7 +99,7 @@ class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension
 		{
 			// Files whose extension matches no known category go into a single fallback group
 			// rather than being dropped.
-			var category = u.h2.d.b(PathUtils.b(file.a)) ?? fallbackCategory;
+			var category = u.h2.d.b(PathUtils.GetFileName(file.a)) ?? fallbackCategory;
 
 			if (!groups.TryGetValue(category.FilterName, out var group))
 				group = groups[category.FilterName] = new ListItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>.h1(category, item);

@@ -364,7 +364,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 	{
 		try
 		{
-			string a2 = PathHelper.f(a, "Makefile");
+			string a2 = PathHelper.Combine(a, "Makefile");
 			FilePath path = t(a2);
 			vz1 k = path.k();
 			bool flag;
@@ -698,13 +698,13 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		string text = PathHelper.GetExtension(b.h);
 		if (string.IsNullOrEmpty(text) || PathHelper.a(text))
 		{
-			text = PathHelper.f(BuildPath.i, text);
+			text = PathHelper.Combine(BuildPath.i, text);
 		}
 		if (string.IsNullOrEmpty(a))
 		{
 			return text;
 		}
-		return PathHelper.f(text, a);
+		return PathHelper.Combine(text, a);
 	}
 
 	public TreeNode RenameSource(ProjectTree<LinuxKernelProject, Icons.ImageIndex, ProjectNode>.TreeFileItem a, string b)

@@ -44,7 +44,7 @@ partial class MbedLibrariesNode : q72
 		}
 
 		if (outsideFiles.Count > 0)
-			UserPrompt.q("The following files are outside the source directory for " + PathUtils.b(configuration.FullPath) + " and will be ignored by mbed:\r\n" + string.Join("\r\n", outsideFiles.Select(file => "\t" + file.e).ToArray()), new object[0]);
+			UserPrompt.q("The following files are outside the source directory for " + PathUtils.GetFileName(configuration.FullPath) + " and will be ignored by mbed:\r\n" + string.Join("\r\n", outsideFiles.Select(file => "\t" + file.e).ToArray()), new object[0]);
 
 		this.e(sourcePath, insideFiles);
 		_Host.l1();
@@ -61,7 +61,7 @@ partial class MbedLibrariesNode : q72
 		}
 
 		// Renaming moves the folder to a sibling named after the last part of the new name.
-		Directory.Move(directory, PathUtils.e(directory, PathUtils.b(newName)));
+		Directory.Move(directory, PathUtils.e(directory, PathUtils.GetFileName(newName)));
 	}
 
 	public void SelectPlatforms()
@@ -237,7 +237,7 @@ partial class MbedLibrariesNode : q72
 				return;
 			}
 			// The last part of the URL is used as the pending library name.
-			RunLibraryCommand(PathUtils.b(text), "add " + QuoteArgument(text), null);
+			RunLibraryCommand(PathUtils.GetFileName(text), "add " + QuoteArgument(text), null);
 		}
 		catch (Exception ex)
 		{

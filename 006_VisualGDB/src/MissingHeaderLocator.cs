@@ -151,8 +151,8 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
 
         foreach (var file in files.EnsureNotNull())
         {
-            if (PathHelper.n(file))
-                requestedKnownFiles.Add(PathHelper.j(file));
+            if (PathHelper.IsRelative(file))
+                requestedKnownFiles.Add(PathHelper.GetDirectoryName(file));
         }
 
         // Keys carry the same _dCache.a prefix that FindMissingItems adds before lookup. Both
@@ -296,7 +296,7 @@ internal class MissingHeaderLocator : VisualGDB.NotifyPropertyChangedImpl, IRemo
 
         foreach (var file in files.EnsureNotNull())
         {
-            var remoteDir = PathHelper.j(file);
+            var remoteDir = PathHelper.GetDirectoryName(file);
             var remoteFilename = PathHelper.GetFileName(file);
 
             foreach (var projectContext in _projectContexts)

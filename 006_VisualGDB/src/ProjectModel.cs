@@ -148,7 +148,7 @@ internal partial class ProjectModel : BuildRequest3
 					// Paths that PathHelper.n flags are resolved against this target's build
 					// directory; all others are only normalised. This matches how targetsByPath
 					// keys were built.
-					string fullPath = PathHelper.n(fragment) ? PathHelper.a(target.BuildDirectory + "/" + fragment) : PathHelper.a(fragment);
+					string fullPath = PathHelper.IsRelative(fragment) ? PathHelper.a(target.BuildDirectory + "/" + fragment) : PathHelper.a(fragment);
 					string key = fullPath;
 					BuildTarget dependency = targetsByPath.GetOrDefault(key);
 					if (dependency == null)

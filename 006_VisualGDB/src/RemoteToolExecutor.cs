@@ -58,7 +58,7 @@ internal class LinuxTargetAccessor : IBuildSettingsAccess, IGuiDispatcher
     public void WriteSetting(string path, string text)
     {
         // Unlike BackgroundRunner.WriteSetting, a failed upload here throws.
-        if (!controller.UploadTextFile(PathHelper.j(path), PathHelper.GetFileName(path), text))
+        if (!controller.UploadTextFile(PathHelper.GetDirectoryName(path), PathHelper.GetFileName(path), text))
             throw new Exception("Failed to upload " + path);
     }
 
@@ -408,7 +408,7 @@ internal class BackgroundRunner : IBuildSettingsAccess, IGuiDispatcher
     public void WriteSetting(string path, string text)
     {
         // The upload result is not checked here.
-        controller.UploadTextFile(PathHelper.j(path), PathHelper.GetFileName(path), text);
+        controller.UploadTextFile(PathHelper.GetDirectoryName(path), PathHelper.GetFileName(path), text);
     }
 
     public int RunCommand(string command, string arguments, string directory = null)

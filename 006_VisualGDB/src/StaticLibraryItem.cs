@@ -27,7 +27,7 @@ class StaticLibraryItem : CMakeTargetItem
 
 		var u = ItemPath;
 
-		string disp = PathHelper.o(u.GetFileName());
+		string disp = PathHelper.GetFileNameWithoutExtension(u.GetFileName());
 
 		// A "lib" prefix is dropped from the shown name, e.g. "libfoo" is shown as "foo".
 		if (disp?.StartsWith("lib") == true)
@@ -58,11 +58,11 @@ class StaticLibraryItem : CMakeTargetItem
 				{
 					string path = Path.GetFullPath(Target2.SourceDirectory);
 					string basePath = ((EspIdfCMakeSubsystem)Project).ProjectModel?.g;
-					if (basePath != null && PathUtils.o(path, basePath))
+					if (basePath != null && PathUtils.IsPathInside(path, basePath))
 						return ConfigureResult.c;
 
 					string sysPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-					if (PathUtils.o(path, sysPath))
+					if (PathUtils.IsPathInside(path, sysPath))
 						return ConfigureResult.c;
 				}
 				return ConfigureResult.d;

@@ -301,7 +301,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 								// directory was scanned and included and the target's name passes
 								// the excludes. In every other case the target is listed as a
 								// plain file under the link's name.
-								if(directoriesByPath.TryGetValue(PathHelper.j(remoteTargetDirName), out existing) && existing.IsIncluded && MatchesFilters(PathHelper.GetFileName(file.Target), plan.Excludes))
+								if(directoriesByPath.TryGetValue(PathHelper.GetDirectoryName(remoteTargetDirName), out existing) && existing.IsIncluded && MatchesFilters(PathHelper.GetFileName(file.Target), plan.Excludes))
 								{
 									file.Directory.Result.Links.Add(new RemoteFileSet.RemoteDirectory.RemoteLink { IsDirectory = false, Name = file.Name, Target = PathHelper.b("/" + file.Directory.RemotePath.ToString(), "/" + existing.RemotePath.ToString() + "/" + PathHelper.GetFileName(file.Target), false)});
 								}
@@ -513,7 +513,7 @@ class FileByFileSyncEngine : SyncEngine2
 						writer.WriteLine(string.Format ("cd \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(currentDirectory),i));
 						break;
 					case ep1.ActionType.GoToParentDirectory:
-						currentDirectory = PathHelper.j(currentDirectory);
+						currentDirectory = PathHelper.GetDirectoryName(currentDirectory);
 						writer.WriteLine("cd \"" + EscapeForDoubleQuotes(currentDirectory) + "\"");
 						break;
 					case ep1.ActionType.TransferFile:
@@ -581,7 +581,7 @@ class FileByFileSyncEngine : SyncEngine2
 						writer.WriteLine(string.Format ("cd \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(currentDirectory),i));
 						break;
 					case ep1.ActionType.GoToParentDirectory:
-						currentDirectory = PathHelper.j(currentDirectory);
+						currentDirectory = PathHelper.GetDirectoryName(currentDirectory);
 						writer.WriteLine("cd \"" + EscapeForDoubleQuotes(currentDirectory) + "\"");
 						break;
 					case ep1.ActionType.TransferFile:

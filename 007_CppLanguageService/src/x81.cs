@@ -68,7 +68,7 @@ internal class IncludeFileCompletion : CompletionListBase
             {
                 // Local directories are joined with Path.Combine, but remote and empty ones use a
                 // forward slash, so remote paths never pick up a backslash.
-                dirs = dirs.Select(dir => (!string.IsNullOrEmpty(dir) && !PathHelper.s(dir))
+                dirs = dirs.Select(dir => (!string.IsNullOrEmpty(dir) && !PathHelper.IsRemotePath(dir))
                     ? Path.Combine(dir, prefix)
                     : string.Format("{0}/{1}", dir, prefix)).ToArray();
             }
@@ -87,7 +87,7 @@ internal class IncludeFileCompletion : CompletionListBase
                 try
                 {
                     string fullDir = dir;
-                    if (!PathHelper.s(dir))
+                    if (!PathHelper.IsRemotePath(dir))
                         fullDir = Path.GetFullPath(dir);
                     // Comparison ignores case, so "C:\Inc" and "c:\inc" are scanned only once
                     // across both passes.
@@ -102,7 +102,7 @@ internal class IncludeFileCompletion : CompletionListBase
                 try
                 {
                     string[] files, subdirs;
-                    if (PathHelper.s(dir))
+                    if (PathHelper.IsRemotePath(dir))
                     {
                         // A remote directory with no listing returned is skipped; it is not
                         // treated as an error.
@@ -242,7 +242,7 @@ internal class IncludeFileCompletion : CompletionListBase
         string text = path + "\r\n";
         // Remote entries show only their path, because local file system calls would not reach
         // them.
-        if (!PathHelper.s(path))
+        if (!PathHelper.IsRemotePath(path))
         {
             if (entries[index].IsDirectory)
             {

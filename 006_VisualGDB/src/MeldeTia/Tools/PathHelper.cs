@@ -13,6 +13,27 @@ namespace MeldeTia.Tools
 		static readonly char[] Separators = { '\\', '/' };
 
 		public static string GetFileName(string path) => PathUtils.GetFileName(path);
+		public static string GetName(string path) => PathUtils.GetFileName(path);
+		public static string GetLeafFileName(string path) => PathUtils.GetFileName(path);
+		public static string FileName(string path) => PathUtils.GetFileName(path);
+		public static string GetFilePath(string path) => PathUtils.GetDirectoryName(path);
+		public static string TrimFileName(string path) => PathUtils.GetDirectoryName(path);
+		public static string TrimLastComponent(string path) => GetParentPath(path);
+		public static string GetSiblingPath(string path, string name) => ReplaceFileName(path, name);
+		public static string GetCanonicalPath(string path) => PathUtils.NormalizeForComparison(path);
+		public static string NormalizeForDictionaryKey(string path) => PathUtils.NormalizeForComparison(path);
+		public static string MakeSafeVariableName(string name) => PathUtils.MakeValidName(name, PathUtils.NameKind.Identifier);
+		public static string AddSuffix(string path, string suffix) => path + suffix;
+
+		/// <summary>Escapes spaces with a backslash, as gdb's command line wants for file names.</summary>
+		public static string EscapeSpaces(string path) => path?.Replace(" ", "\\ ");
+
+		/// <summary>The last component of a repository URL without a ".git" ending: "https://host/x/repo.git/" gives "repo".</summary>
+		public static string GetRepositoryNameFromURL(string url)
+		{
+			string name = PathUtils.GetFileName(url?.TrimEnd('/', '\\'));
+			return name != null && name.EndsWith(".git", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - 4) : name;
+		}
 		public static string GetLastComponent(string path) => PathUtils.GetLastPathComponent(path);
 		public static string GetLastPathComponent(string path) => PathUtils.GetLastPathComponent(path);
 		public static string GetDirectoryName(string path) => PathUtils.GetDirectoryName(path);

@@ -64,6 +64,36 @@ namespace MeldeTia.Tools
 			return true;
 		}
 
+		/// <summary>Decimal text, or hex with "0x"; null when empty or malformed.</summary>
+		public static long? ParseNumber(string text)
+		{
+			text = text?.Trim();
+			long value;
+			if (text != null && text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
+				return FromHexInvariant(text);
+			return long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value) ? value : (long?)null;
+		}
+
+		public static string RemoveAllChars(string text, char c, string defaultValue) => text == null ? defaultValue : text.Replace(c.ToString(), "");
+
+		/// <summary>"MaxItemCount" or "Max_item_count" gives "Max item count".</summary>
+		public static string MakeFriendlyName(string name)
+		{
+			if (string.IsNullOrEmpty(name))
+				return name;
+			var sb = new StringBuilder();
+			for (int i = 0; i < name.Length; i++)
+			{
+				char c = name[i];
+				if (c == '_')
+					c = ' ';
+				else if (i > 0 && char.IsUpper(c) && !char.IsUpper(name[i - 1]) && name[i - 1] != '_')
+					sb.Append(' ');
+				sb.Append(i > 0 && char.IsUpper(c) && (i + 1 >= name.Length || !char.IsUpper(name[i + 1])) ? char.ToLowerInvariant(c) : c);
+			}
+			return sb.ToString();
+		}
+
 		/// <summary>Hex text with or without "0x"; null when empty or not hex.</summary>
 		public static long? FromHexInvariant(string text)
 		{

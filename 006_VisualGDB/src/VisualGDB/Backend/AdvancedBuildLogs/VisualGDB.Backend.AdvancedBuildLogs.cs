@@ -74,7 +74,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
             // reuses its monitor and keeps accumulating TotalBuildTime.
             lock (_MonitorsByShortName)
             {
-                var ret = _MonitorsByShortName.GetOrInsert(PathHelper.o(projectName), n => new ProjectBuildMonitor(this, projectName));
+                var ret = _MonitorsByShortName.GetOrInsert(PathHelper.GetFileNameWithoutExtension(projectName), n => new ProjectBuildMonitor(this, projectName));
                 ret.OnBuildStarting(operationType);
                 return ret;
             }
@@ -316,7 +316,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
             log.AppendLine(new BuildCommand("========== Project " + FormatOperationName(OperationType) + " Summary ==========", UpdateMode.Auto, default(SourceLocation4)), null, null, null, null);
             // The widest short name sets the column width so status texts line up; at least one
             // monitor exists here, so Max has input.
-            var nameWidth = monitors.Max(s => PathHelper.o(s.ShortName).Length);
+            var nameWidth = monitors.Max(s => PathHelper.GetFileNameWithoutExtension(s.ShortName).Length);
             // Unfinished monitors are listed too; a monitor with no output lines reads "skipped".
             foreach (var m in monitors)
                 log.AppendLine(new BuildCommand("    " + m.ShortName.PadRight(nameWidth + 1) + " " + m.StatusSummary, UpdateMode.Auto, default(SourceLocation4)), null, null, null, null);
@@ -338,7 +338,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
             public SimpleBuildOperationType LastOperationType { get; private set; }
 
             public bool? Succeeded { get; private set; }
-            public string ShortName => PathHelper.o(_ProjectName);
+            public string ShortName => PathHelper.GetFileNameWithoutExtension(_ProjectName);
             /// <summary>
             /// Minutes are total minutes, so a 1 h 5 min build shows "65:00".
             /// </summary>

@@ -28,7 +28,7 @@ namespace VisualGDB.Backend.ProjectLoadChecks
 			// The project list is built only when several projects have actions, with each project
 			// listed once; otherwise the property stays null.
 			if (multipleProjectsHaveActions)
-				AffectedProjectsText = string.Join(", ", actions.Select(action => PathHelper.o(action.c)).Distinct().ToArray());
+				AffectedProjectsText = string.Join(", ", actions.Select(action => PathHelper.GetFileNameWithoutExtension(action.c)).Distinct().ToArray());
 		}
 
 		/// <summary>
