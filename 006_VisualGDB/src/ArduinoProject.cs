@@ -487,7 +487,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
                             continue;
                         // Libraries located under the platform's own directory ship with the
                         // platform and are not listed as separate dependencies.
-                        if (host_platform_path != null && PathUtils.g(ab.SourceDirectory, host_platform_path))
+                        if (host_platform_path != null && PathUtils.IsPathInside(ab.SourceDirectory, host_platform_path))
                             continue;
                         // Dependencies are cached on the project by library source directory, so
                         // each library's properties file is read at most once per project

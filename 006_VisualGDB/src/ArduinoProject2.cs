@@ -987,7 +987,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				// gives the prefix "avr-".
 				result.ToolchainPrefix = file.Substring(0, file.Length - 3);
 			}
-			else if (PathUtils.g(file)?.EndsWith("stm8", StringComparison.InvariantCultureIgnoreCase) ?? false)
+			else if (PathUtils.GetFileName(file)?.EndsWith("stm8", StringComparison.InvariantCultureIgnoreCase) ?? false)
 			{
 				result.ToolchainSubtype = ToolchainSubtype.CXSTM8;
 			}

@@ -467,7 +467,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 			this.reporter = reporter;
 			this.sink = sink;
 			this.unitName = unitName;
-			shortName = PathUtils.g(unitName);
+			shortName = PathUtils.GetFileName(unitName);
 		}
 
 		public IProjectNotifier OnUnitProgress(DebugEntry entry, int index, int count, ref bool abort)

@@ -605,7 +605,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 					}
 				}
 			}
-			return owner.MapSourcePath(PathHelper.a(path.Replace('\\', '/')));
+			return owner.MapSourcePath(PathHelper.NormalizeUnixPath(path.Replace('\\', '/')));
 		}
 	}
 

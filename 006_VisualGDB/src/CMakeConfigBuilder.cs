@@ -124,7 +124,7 @@ internal class CMakeConfigBuilder
         // It is recomputed below when the binary directory contains a separator.
         string relativeToolchainRootDir = "..";
 
-        string sourceDir = PathHelper.a(m_Project.ExecutablePath.Replace('\\', '/'));
+        string sourceDir = PathHelper.NormalizeUnixPath(m_Project.ExecutablePath.Replace('\\', '/'));
 
         if (m_Project.Toolchain2?.ComputedToolchain?.Location?.IsNullOrEmpty() == false && m_MacroResolver.IsPlainCMakeProject)
             outputVariables.Add(new BuildPaths.CMakeVariable("TOOLCHAIN_ROOT", m_Project.Toolchain2.ComputedToolchain.Location.Replace('\\', '/')));
@@ -141,7 +141,7 @@ internal class CMakeConfigBuilder
         // source directory is computed instead of assuming "..".
         if (m_Settings.BinaryDirectory != null && m_Settings.BinaryDirectory.IndexOfAny(new[] { '\\', '/' }) != -1)
         {
-            var adjustedDirectory = PathHelper.a(buildDir.Replace('\\', '/'));
+            var adjustedDirectory = PathHelper.NormalizeUnixPath(buildDir.Replace('\\', '/'));
             relativeToolchainRootDir = (PathUtils.GetRelativePath(adjustedDirectory, sourceDir, false)).Replace('\\', '/');
         }
 

@@ -139,7 +139,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         if (a4.a_6 != null)
             relative = PathNames.c(dir.h, PathNames.n(path), true);
         else
-            relative = PathUtils.p(dir.n, Path.GetDirectoryName(path), false).Replace('\\', '/');
+            relative = PathUtils.GetRelativePath(dir.n, Path.GetDirectoryName(path), false).Replace('\\', '/');
 
         gu model = a4.c_2;
         ItemUri listsFile = ((l03)a4).o(dir.h + "/CMakeLists.txt");
@@ -236,7 +236,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
                     }
 
                     if (isAbsoluteFilePath)
-                        path = PathUtils.p(c.p, sourceFolder, false).Replace('\\', '/');
+                        path = PathUtils.GetRelativePath(c.p, sourceFolder, false).Replace('\\', '/');
                     else
                         path = PathNames.c(c.p, sourceFolder, true);
                 }
@@ -1371,7 +1371,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         gu model = a4.c_2;
         ItemUri listsFile = ((l03)a4).o(cmakeFile);
         c8 listOfCMakeStatements = ((dp1)model).a_4(listsFile.p(), true);
-        var files = w.Contents.AllFilesRecursively.ArraySelect(t => PathUtils.p(w.FinalPath, t, false).Replace('\\', '/'));
+        var files = w.Contents.AllFilesRecursively.ArraySelect(t => PathUtils.GetRelativePath(w.FinalPath, t, false).Replace('\\', '/'));
         var includeDirs = files.Select(t => PathNames.n(t)).Distinct().ToArray();
         // The check comes before writing because WriteTargetStatement closes the parenthesis on
         // the last file line.

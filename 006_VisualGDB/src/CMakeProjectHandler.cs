@@ -588,7 +588,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
                                 foreach (var otherPath in target.Target.OtherPathsGuessedFromReferences) {
                                     var copy = artifact.Clone();
                                     copy.BuildPath = otherPath;
-                                    copy.DeploymentPath = (targetSettings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.b(otherPath));
+                                    copy.DeploymentPath = (targetSettings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", PathHelper.GetFileName(otherPath));
                                     info.DependentArtifacts.Add(copy);
                                 } //for
                             } //if

@@ -114,7 +114,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
             // Files whose extension matches no known category go to the shared "Other Files"
             // group. Groups are keyed by filter name, so two categories with the same filter name
             // share one group.
-            var category = ((el2)ayv.m2).b.a(PathHelper.b(f.e)) ?? other;
+            var category = ((el2)ayv.m2).b.a(PathHelper.GetFileName(f.e)) ?? other;
 
             if (!otherFiles.TryGetValue(category.FilterName, out var list))
                 list = otherFiles[category.FilterName] = new TargetTree.SourceGroup(category, target);

@@ -76,7 +76,7 @@ partial class CallgrindProfiler : ProfilerBase
         else
         {
             this.logFile = Services.y1();
-            this.logPath = PathHelper.a(logFile.a);
+            this.logPath = PathHelper.NormalizeUnixPath(logFile.a);
         }
         toolArguments = (@"--tool=callgrind --callgrind-out-file=""" + this.logPath + @"""");
         // Zero or negative leaves --separate-callers to valgrind's default.

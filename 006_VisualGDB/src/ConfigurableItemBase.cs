@@ -36,13 +36,13 @@ partial class ConfigurableItemBase : CMakeTargetItem
 		{
 			// This runs even when the earlier filter was skipped. If files is null at this point
 			// it is passed to ArrayWhere unchanged.
-			files = files.ArrayWhere(node => node.FullPath != null && !PathUtils.h(node.FullPath, fileConfig.FileName));
+			files = files.ArrayWhere(node => node.FullPath != null && !PathUtils.ArePathsEqual(node.FullPath, fileConfig.FileName));
 		}
 
 		var print = Project.t2?.a_2("DUMMY_SOURCE_FILE");
 		if (print != null)
 		{
-			files = files.ArrayWhere(node => !PathUtils.h(node.FullPath, print));
+			files = files.ArrayWhere(node => !PathUtils.ArePathsEqual(node.FullPath, print));
 		}
 	}
 

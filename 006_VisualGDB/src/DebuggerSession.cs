@@ -109,7 +109,7 @@ public partial class DebuggerSession : GdbSessionBase
 			// normalized one.
 			if (comparer.Compare(candidate, forwardSlashPath) == 0)
 				return entry.Value;
-			if (comparer.Compare(candidate, normalizedPath) == 0 || comparer.Compare(ToDriveLetterPath(candidate), ToDriveLetterPath(normalizedPath)) == 0 || comparer.Compare(PathHelper.a(candidate), ToDriveLetterPath(normalizedPath)) == 0)
+			if (comparer.Compare(candidate, normalizedPath) == 0 || comparer.Compare(ToDriveLetterPath(candidate), ToDriveLetterPath(normalizedPath)) == 0 || comparer.Compare(PathHelper.NormalizeUnixPath(candidate), ToDriveLetterPath(normalizedPath)) == 0)
 				return entry.Value;
 		}
 

@@ -71,7 +71,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				if (kind != null && !((command.e?.definition.k == kind) || (command.e?.definition.k == alternativeKind)))
 					continue;
 
-				if (command.d.d.LineNumber == reference.Location.LineNumber && PathUtils.h(command.d.d.RawFilePath, reference.Location.RawFilePath))
+				if (command.d.d.LineNumber == reference.Location.LineNumber && PathUtils.ArePathsEqual(command.d.d.RawFilePath, reference.Location.RawFilePath))
 					result = item;
 			}
 		}

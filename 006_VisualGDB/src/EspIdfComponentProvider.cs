@@ -320,7 +320,7 @@ internal partial class EspIdfComponentProvider : q72
 		if (newName == null)
 			m52.z(fullPath);
 		else
-			Directory.Move(fullPath, PathUtils.e(fullPath, PathUtils.GetFileName(newName)));
+			Directory.Move(fullPath, PathUtils.Combine(fullPath, PathUtils.GetFileName(newName)));
 
 		string[] values = srcDirs.Values;
 		bool changed = false;

@@ -18,7 +18,7 @@ public struct FilePath
     public FilePath(string path, string displayPath, bool caseSensitive)
     {
         // Throws on a null path because Replace is called before any check.
-        this.Path = PathHelper.a(path.Replace('\\', '/'));
+        this.Path = PathHelper.NormalizeUnixPath(path.Replace('\\', '/'));
         this.DisplayPath = displayPath;
         this.caseSensitive = caseSensitive;
         this.Kind = PathKind.d;

@@ -220,7 +220,7 @@ internal class IdfComponentManager : CMakeEditManager
     {
         // A relative path is normalized to forward slashes for CMake; a path still rooted goes to
         // the context's s conversion.
-        string relativePath = PathUtils.p(baseDir, path, false);
+        string relativePath = PathUtils.GetRelativePath(baseDir, path, false);
         if (Path.IsPathRooted(relativePath))
             return _context.s(relativePath);
         return relativePath.Replace('\\', '/');
@@ -349,7 +349,7 @@ internal class IdfComponentManager : CMakeEditManager
         di.ComponentRef mainComponent = _context.c.h ?? throw new Exception("Unknown main component");
         // The partition directory is written relative to the main component's directory, with
         // forward slashes.
-        string relativeDir = PathUtils.p(_context.o8(mainComponent, null, false), directory, false).Replace('\\', '/');
+        string relativeDir = PathUtils.GetRelativePath(_context.o8(mainComponent, null, false), directory, false).Replace('\\', '/');
         wd project = LoadCMakeProject(mainComponent.v.dvw.a.RawFilePath);
         kw statement = new kw
         {

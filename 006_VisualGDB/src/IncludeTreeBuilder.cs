@@ -42,7 +42,7 @@ public class IncludeTreeBuilder
 		{
 			get
 			{
-				return string.Format("{0} @{1} -> {2}", PathUtils.g(File), Line, PathUtils.g(DisplayName));
+				return string.Format("{0} @{1} -> {2}", PathUtils.GetFileName(File), Line, PathUtils.GetFileName(DisplayName));
 			}
 		}
 		public bool IsRoot { get { return string.IsNullOrEmpty(File) || Line == Int32.MaxValue; } }

@@ -80,7 +80,7 @@ partial class KernelItem : ConfigTreeBase, IFolderItem, IPropertySource
         {
             // Files whose extension matches no known category go to the "Other Files" group with
             // icon 12.
-            var cat = ayv.g.b.a(PathHelper.b(q.e)) ?? otherFiles;
+            var cat = ayv.g.b.a(PathHelper.GetFileName(q.e)) ?? otherFiles;
 
             KernelTree.SourceGroup b;
             // One group per filter name; the first file of a category creates its group.
@@ -108,7 +108,7 @@ partial class KernelItem : ConfigTreeBase, IFolderItem, IPropertySource
     string ResolvePath(string a, string b)
     {
         // Rooted paths are kept as given; relative ones are joined to the base directory.
-        return PathHelper.a(b) ? b : PathHelper.c(a, b);
+        return !PathHelper.IsRelative(b) ? b : PathHelper.Combine(a, b);
     }
 
     object GetBrowseObject() { return new BrowseObject(ayv, this); }

@@ -402,7 +402,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 
 	public static bool IsMakefileNode(ProjectTree<LinuxKernelProject, Icons.ImageIndex, ProjectNode>.TreeFileItem a)
 	{
-		return PathHelper.b(a?.m) == "Makefile";
+		return PathHelper.GetFileName(a?.m) == "Makefile";
 	}
 
 	public void UploadFile(ProjectTree<LinuxKernelProject, Icons.ImageIndex, ProjectNode>.TreeFileItem a)

@@ -150,7 +150,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
                     // is converted by PathHelper.a and fetched from the build host by
                     // SyncDirectories, so the result holds the kept paths first and then the
                     // synced ones.
-                    result = dirs.Where(dir => PathHelper.IsRelative(dir)).Concat(helpers.SyncDirectories(buildHost, dirs.Where(dir => !PathHelper.IsRelative(dir)).Select(dir => PathHelper.a(dir)), AdvancedSettings.RefetchIncludeDirs ? BuildHelpers.SyncMode.Default : BuildHelpers.SyncMode.Incremental, AdvancedSettings.AlternativeSourceDirMapping, variableResolver, null, false)).ToList();
+                    result = dirs.Where(dir => PathHelper.IsRelative(dir)).Concat(helpers.SyncDirectories(buildHost, dirs.Where(dir => !PathHelper.IsRelative(dir)).Select(dir => PathHelper.NormalizeUnixPath(dir)), AdvancedSettings.RefetchIncludeDirs ? BuildHelpers.SyncMode.Default : BuildHelpers.SyncMode.Incremental, AdvancedSettings.AlternativeSourceDirMapping, variableResolver, null, false)).ToList();
                     // The message tells the user to review the Advanced page, because
                     // ImportedIncludeDirectories set there replaces the list detected from the
                     // specs.

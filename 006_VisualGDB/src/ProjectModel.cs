@@ -112,7 +112,7 @@ internal partial class ProjectModel : BuildRequest3
 				// Titles are keyed with forward slashes and passed through PathHelper.a, so every
 				// path looked up in targetsByPath must get the same treatment or the lookups will
 				// miss.
-				targetsByPath[PathHelper.a(target.Title.Replace('\\', '/'))] = target;
+				targetsByPath[PathHelper.NormalizeUnixPath(target.Title.Replace('\\', '/'))] = target;
 			}
 			if (target.Info.type == "OBJECT_LIBRARY" && target.Outputs?.Outputs != null)
 			{
@@ -148,7 +148,7 @@ internal partial class ProjectModel : BuildRequest3
 					// Paths that PathHelper.n flags are resolved against this target's build
 					// directory; all others are only normalised. This matches how targetsByPath
 					// keys were built.
-					string fullPath = PathHelper.IsRelative(fragment) ? PathHelper.a(target.BuildDirectory + "/" + fragment) : PathHelper.a(fragment);
+					string fullPath = PathHelper.IsRelative(fragment) ? PathHelper.NormalizeUnixPath(target.BuildDirectory + "/" + fragment) : PathHelper.NormalizeUnixPath(fragment);
 					string key = fullPath;
 					BuildTarget dependency = targetsByPath.GetOrDefault(key);
 					if (dependency == null)
@@ -688,8 +688,8 @@ internal partial class ProjectModel
 			this.Sources = sources;
 			// A missing relative path is treated as ".", so the directory resolves to the
 			// project's own root.
-			this.SourceDirectory = PathHelper.a(PathHelper.Combine(project.Paths.source, info.paths.source ?? "."));
-			this.BuildDirectory = PathHelper.a(PathHelper.Combine(project.Paths.build, info.paths.build ?? "."));
+			this.SourceDirectory = PathHelper.NormalizeUnixPath(PathHelper.Combine(project.Paths.source, info.paths.source ?? "."));
+			this.BuildDirectory = PathHelper.NormalizeUnixPath(PathHelper.Combine(project.Paths.build, info.paths.build ?? "."));
 			if (this.Sources.Artifacts != null)
 			{
 				this.Outputs = new OutputList
@@ -705,7 +705,7 @@ internal partial class ProjectModel
 		}
 
 		public BuildTarget(ProjectNode2 prj, VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Target target)
-			: this(prj, target, new TargetSources(target, prj.Paths, PathHelper.a(PathHelper.Combine(prj.Paths.source, target.paths.source ?? "."))))
+			: this(prj, target, new TargetSources(target, prj.Paths, PathHelper.NormalizeUnixPath(PathHelper.Combine(prj.Paths.source, target.paths.source ?? "."))))
 		{
 			// Backtrace expansion uses backtraceGraph from the file model, so Info must be fully
 			// set before this point.
@@ -948,8 +948,8 @@ internal partial class ProjectModel
 			// The project's first directory index gives its source and build roots; with no
 			// indexes, directory 0 is used.
 			CodeModel.Directory directory = configuration.directories.TryGet(project.directoryIndexes?.FirstOrDefault() ?? 0);
-			this.SourceDirectory = PathHelper.a(PathHelper.Combine(codeModel.paths.source, directory.source));
-			this.BuildDirectory = PathHelper.a(PathHelper.Combine(codeModel.paths.build, directory.build));
+			this.SourceDirectory = PathHelper.NormalizeUnixPath(PathHelper.Combine(codeModel.paths.source, directory.source));
+			this.BuildDirectory = PathHelper.NormalizeUnixPath(PathHelper.Combine(codeModel.paths.build, directory.build));
 			this.Paths = codeModel.paths;
 			// Target indexes that do not resolve to a loaded target are skipped instead of
 			// failing.
@@ -972,7 +972,7 @@ internal partial class ProjectModel
 		public int Line;
 		public SourceLocation(Dravidor.PropertyEngine.TargetBacktraceEntry entry)
 		{
-			this.File = PathHelper.a(entry.RawFilePath);
+			this.File = PathHelper.NormalizeUnixPath(entry.RawFilePath);
 			this.Line = entry.LineNumber;
 		}
 

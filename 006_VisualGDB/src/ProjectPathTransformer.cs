@@ -21,7 +21,7 @@ internal class ProjectPathTransformer : IPathTransformer
         {
             if (_UsePathHelper)
             {
-                args.Path = PathHelper.b(_BaseDirectory, args.Path, true);
+                args.Path = PathHelper.GetRelativePath(_BaseDirectory, args.Path, true);
                 return;
             }
             args.Path = PathUtils.GetRelativePath(_BaseDirectory, args.Path, false);

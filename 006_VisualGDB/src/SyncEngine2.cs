@@ -143,7 +143,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 			public PendingDirectory Directory;
 			public string Name;
 			public string Target;
-			public string ResolvedPath{get{return PathHelper.a(PathHelper.Combine(Directory.FullPath, Target));}}
+			public string ResolvedPath{get{return PathHelper.NormalizeUnixPath(PathHelper.Combine(Directory.FullPath, Target));}}
 			public PendingLink(PendingDirectory directory, string name, string target){Directory=directory; Name=name; Target=target;}
 		}
 		Dictionary<string, PendingDirectory> directoriesByPath = new Dictionary<string, PendingDirectory>();
@@ -277,7 +277,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 								}
 								else if(directoriesByPath.TryGetValue(file.ResolvedPath, out existingDir))
 								{
-									file.Directory.Result.Links.Add(new RemoteFileSet.RemoteDirectory.RemoteLink { IsDirectory = true, Name = file.Name, Target = PathHelper.b("/" + file.Directory.RemotePath.ToString(), "/" + existingDir.RemotePath.ToString(), false) });
+									file.Directory.Result.Links.Add(new RemoteFileSet.RemoteDirectory.RemoteLink { IsDirectory = true, Name = file.Name, Target = PathHelper.GetRelativePath("/" + file.Directory.RemotePath.ToString(), "/" + existingDir.RemotePath.ToString(), false) });
 								}
 								else
 								{
@@ -303,7 +303,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 								// plain file under the link's name.
 								if(directoriesByPath.TryGetValue(PathHelper.GetDirectoryName(remoteTargetDirName), out existing) && existing.IsIncluded && MatchesFilters(PathHelper.GetFileName(file.Target), plan.Excludes))
 								{
-									file.Directory.Result.Links.Add(new RemoteFileSet.RemoteDirectory.RemoteLink { IsDirectory = false, Name = file.Name, Target = PathHelper.b("/" + file.Directory.RemotePath.ToString(), "/" + existing.RemotePath.ToString() + "/" + PathHelper.GetFileName(file.Target), false)});
+									file.Directory.Result.Links.Add(new RemoteFileSet.RemoteDirectory.RemoteLink { IsDirectory = false, Name = file.Name, Target = PathHelper.GetRelativePath("/" + file.Directory.RemotePath.ToString(), "/" + existing.RemotePath.ToString() + "/" + PathHelper.GetFileName(file.Target), false)});
 								}
 								else
 								{
@@ -385,7 +385,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 								PendingDirectory existing;
 								if(directoriesByPath.TryGetValue(fullName, out existing))
 								{
-									current.Result.Links.Add(new RemoteFileSet.RemoteDirectory.RemoteLink { IsDirectory = true, Name = entry.Name, Target = PathHelper.b("/" + current.RemotePath.ToString(), "/" + existing.RemotePath.ToString(), false) });
+									current.Result.Links.Add(new RemoteFileSet.RemoteDirectory.RemoteLink { IsDirectory = true, Name = entry.Name, Target = PathHelper.GetRelativePath("/" + current.RemotePath.ToString(), "/" + existing.RemotePath.ToString(), false) });
 								}
 								else
 								{

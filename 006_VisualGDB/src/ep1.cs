@@ -598,12 +598,12 @@ internal class SyncActionList
                         // lies inside the scanned source tree. Otherwise it falls through and is
                         // treated as a real directory.
                         if (sourceDirectories.TryGetValue(fullLocalPath.h, out pathMap))
-                            symlinkTarget = PathHelper.b("/" + relativePath.Value, "/" + pathMap.RelativePath, false);
+                            symlinkTarget = PathHelper.GetRelativePath("/" + relativePath.Value, "/" + pathMap.RelativePath, false);
                     }
                     else if (sourceDirectories.TryGetValue(fullLocalPath.d().h, out pathMap) && pathMap.FilterPassed &&
                              IsIncluded(fullLocalPath.c, plan.Excludes))
                     {
-                        var bareSourceSymlinkPath = PathHelper.b("/" + relativePath.Value, "/" + pathMap.RelativePath, false);
+                        var bareSourceSymlinkPath = PathHelper.GetRelativePath("/" + relativePath.Value, "/" + pathMap.RelativePath, false);
                         var symlinkName = fullLocalPath.c;
                         // Example: a link in "a/b" pointing to "a/c/x" gives target "../c/x"; a
                         // target in the same directory gives just "x".

@@ -46,7 +46,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             // Entries are compared after combining with the project folder, so relative and full
             // forms of the same file match.
             for (var ix = 0; ix < StoredPaths.Length; ix++)
-                if (PathUtils.h(Path.Combine(_ProjectDir, StoredPaths[ix]), Path.Combine(_ProjectDir, oldPath)))
+                if (PathUtils.ArePathsEqual(Path.Combine(_ProjectDir, StoredPaths[ix]), Path.Combine(_ProjectDir, oldPath)))
                 {
                     if (newPath != null)
                         StoredPaths[ix] = newPath;
