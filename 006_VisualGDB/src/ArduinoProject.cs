@@ -1095,7 +1095,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
             // Example: "avr-gcc" gives the prefix "avr-".
             if (e.EndsWith("-gcc") || e.EndsWith("-g++"))
                 pi.ToolchainPrefix = e.Substring(0, e.Length - 3);
-            else if (PathUtils.j(e)?.EndsWith("stm8", StringComparison.InvariantCultureIgnoreCase) == true)
+            else if (PathUtils.NormalizePath(e)?.EndsWith("stm8", StringComparison.InvariantCultureIgnoreCase) == true)
                 pi.ToolchainSubtype = BSPEngine.ToolchainSubtype.CXSTM8;
         }
         else if (a != null)

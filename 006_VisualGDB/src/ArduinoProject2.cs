@@ -1080,7 +1080,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 
 	public void AddLibraryDirectory(string dir)
 	{
-		var rp = PathUtils.GetRelativePath(PathUtils.m(p4), dir, false);
+		var rp = PathUtils.GetRelativePath(PathUtils.GetDirectoryName(p4), dir, false);
 		var bld = (ArduinoBuildSubsystemSettings)b5.Build;
 		bld.AdditionalLibraryDirectories = bld.AdditionalLibraryDirectories.EnsureNotNull().AppendSlow(rp).ToArray();
 		w3();

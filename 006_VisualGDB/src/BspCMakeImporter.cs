@@ -617,7 +617,7 @@ internal static class BspCMakeImporter
 	{
 		// A value is taken only when the variable has exactly one entry that parses. Otherwise the
 		// field keeps its current value.
-		if (dict.TryGetValue(key, out var values) && values != null && values.Length == 1 && SizeFormatter.a(values[0], out ulong value))
+		if (dict.TryGetValue(key, out var values) && values != null && values.Length == 1 && SizeFormatter.TryParse(values[0], out ulong value))
 			field = (T)Convert.ChangeType(value, typeof(T));
 	}
 
@@ -625,7 +625,7 @@ internal static class BspCMakeImporter
 	{
 		if (flags == null)
 			return "";
-		return string.Join(" ", flags.Select(s => SizeFormatter.r(s)).ToArray());
+		return string.Join(" ", flags.Select(s => SizeFormatter.QuoteArgument(s)).ToArray());
 	}
 
 	private static string[] FlagsToArray(string flags)

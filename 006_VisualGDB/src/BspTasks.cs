@@ -583,7 +583,7 @@ internal class EsptoolCommand
             else if (entry.StartsWith("0x"))
             {
                 ulong address;
-                if (SizeFormatter.a(entry, out address))
+                if (SizeFormatter.TryParse(entry, out address))
                 {
                     var file = args.NextToken();
                     if (file == null)

@@ -1361,7 +1361,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             TargetName = b,
             CreateNewTarget = true,
         });
-        var cmakeFile = PathUtils.l(w.FinalPath + "/CMakeLists.txt");
+        var cmakeFile = PathUtils.NormalizePath(w.FinalPath + "/CMakeLists.txt");
         if (File.Exists(cmakeFile) && !MessageService.v(cmakeFile + " already exists. Replace?"))
             throw new OperationCanceledException();
         // The file is truncated after confirmation, so its old contents are lost before new

@@ -678,7 +678,7 @@ public struct DataSize
     public override string ToString()
     {
         if (Value > 0)
-            return SizeFormatter.g1(Value, false);
+            return SizeFormatter.FormatSize(Value, false);
         else
             return "";
     }

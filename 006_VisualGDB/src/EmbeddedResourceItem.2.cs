@@ -40,7 +40,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
         {
             Resource = ext;
             // The URI uses the resource file path, so renaming the file changes the node identity.
-            v = new ItemUri(ext.d.c, PathUtils.l(ext.d.c), false);
+            v = new ItemUri(ext.d.c, PathUtils.NormalizePath(ext.d.c), false);
             if (OwnerItem != null)
             {
                 c1 = OwnerItem.dwf.name;
@@ -164,7 +164,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
                 if (c == ItemCommand.NavigateToResourceHeader)
                 {
                     // Opens the resource header; -1 passes no line or column.
-                    IdeHost.h2.a1.g1_2(PathUtils.l(_Item.Resource.a), -1, -1, EditorFlags.Auto);
+                    IdeHost.h2.a1.g1_2(PathUtils.NormalizePath(_Item.Resource.a), -1, -1, EditorFlags.Auto);
                     return;
                 }
                 else if (c == ItemCommand.NavigateToResourceString)

@@ -52,7 +52,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 
 			// entry.f.m is the full file path. The second argument is derived from it through
 			// PathUtils.j.
-			this.ItemPath = new FilePath(entry.f.m, PathUtils.j(entry.f.m), false);
+			this.ItemPath = new FilePath(entry.f.m, PathUtils.NormalizePath(entry.f.m), false);
 
 			if (LinkedFile != null)
 			{
@@ -165,7 +165,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 					case global::CommandId.o:
 						{
 							// Opens the resource header, with -1 for both position arguments.
-							HostHelpers.AppServices.ProjectRegistry.o1(PathUtils.j(this.item.Resource.e), -1, -1, ExportFlags.b);
+							HostHelpers.AppServices.ProjectRegistry.o1(PathUtils.NormalizePath(this.item.Resource.e), -1, -1, ExportFlags.b);
 							break;
 						}
 					case global::CommandId.k:

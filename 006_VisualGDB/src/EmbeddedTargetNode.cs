@@ -627,7 +627,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				if (newName == null)
 					entries[index] = null;
 				else
-					entries[index] = PathHelper.c(entries[index], newName);
+					entries[index] = PathHelper.ReplaceFileName(entries[index], newName);
 				found = true;
 			}
 
@@ -656,13 +656,13 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			FileOperation operation = new FileOperation
 			{
 				Source = FilePath.FromRaw(file.FullPath),
-				Target = !string.IsNullOrEmpty(newName) ? FilePath.FromRaw(PathHelper.c(file.FullPath, newName)) : default(FilePath)
+				Target = !string.IsNullOrEmpty(newName) ? FilePath.FromRaw(PathHelper.ReplaceFileName(file.FullPath, newName)) : default(FilePath)
 			};
 			// An empty newName is treated as a delete: the file is marked removed and no target
 			// path is set.
 			if (!string.IsNullOrEmpty(newName))
 			{
-				string newRelativePath = PathHelper.c(file.RelativePath, newName);
+				string newRelativePath = PathHelper.ReplaceFileName(file.RelativePath, newName);
 				((CMakeEditManager.TargetEditSettings)editable).a.GetOrInsertNew(file.RelativePath).c = newRelativePath;
 				file.ExtendPath(newRelativePath, true);
 				((CMakeEditManager.TargetEditSettings)editable).c.Add(newRelativePath);

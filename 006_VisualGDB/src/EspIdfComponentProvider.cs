@@ -787,7 +787,7 @@ internal partial class EspIdfComponentProvider : q72
 			string name = spec.Name;
 			// A relative path under scope b goes to the first alias when one exists, matching the
 			// split in CanRemoveItem.
-			if (spec.Scope == o.b && !PathUtils.k(value) && spec.Aliases.FirstOrDefault() != null)
+			if (spec.Scope == o.b && !PathUtils.IsAbsolutePath(value) && spec.Aliases.FirstOrDefault() != null)
 				name = spec.Aliases[0];
 
 			zs1 item = session.GetOrAddVariable(name, kind, null, true, null).ToLines();
@@ -817,7 +817,7 @@ internal partial class EspIdfComponentProvider : q72
 			if (spec.Scope != o.b || name == null)
 				return base.CanRemoveItem(item, value);
 
-			bool isRelative = !PathUtils.k(value);
+			bool isRelative = !PathUtils.IsAbsolutePath(value);
 			// Under scope b a value can be removed only from the list that can hold it: absolute
 			// under the name, relative under the first alias.
 			if (name == spec.Name)

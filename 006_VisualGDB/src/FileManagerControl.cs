@@ -934,7 +934,7 @@ public class FileManagerControl : DpiAwareUserControl
                     long num;
                     if (!string.IsNullOrEmpty(node.Info.Size) && long.TryParse(node.Info.Size, out num))
                     {
-                        e.Value = SizeFormatter.g1(num, true);
+                        e.Value = SizeFormatter.FormatSize(num, true);
                     }
                 }
                 else if (this.permissionsColumn.Index == e.ColumnIndex)

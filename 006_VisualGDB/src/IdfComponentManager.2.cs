@@ -187,7 +187,7 @@ internal class IdfComponentManager : CMakeEditManager
         string sourceDir = component.p;
         if (sourceDir == null)
             return sourceDir;
-        return PathUtils.j(sourceDir);
+        return PathUtils.NormalizePath(sourceDir);
     }
 
     public void EditDependencies(di.ComponentRef component)

@@ -33,7 +33,7 @@ public class LicenseForm : BaseForm2 {
         if (size == -1L) {
             this.lblSizeValue.Text = "Unknown";
         } else {
-            this.lblSizeValue.Text = SizeFormatter.g1(size, true);
+            this.lblSizeValue.Text = SizeFormatter.FormatSize(size, true);
         }
         // The label and folder picker are shown or hidden together.
         this.lblInstallDir.Visible = this.fsInstallDir.Visible = showInstallDir;

@@ -33,7 +33,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditabl
         if (ext != null)
         {
             Script = ext;
-            v = new ItemUri(ext.c, PathUtils.l(ext.c), false);
+            v = new ItemUri(ext.c, PathUtils.NormalizePath(ext.c), false);
             c1 = PathNames.a(ext.c);
             return true;
         }
@@ -115,7 +115,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditabl
                 }
             }
 
-            IdeHost.h2.a1.g1_2(PathUtils.l(Script.c), -1, -1, EditorFlags.Auto);
+            IdeHost.h2.a1.g1_2(PathUtils.NormalizePath(Script.c), -1, -1, EditorFlags.Auto);
             return true;
         }
 

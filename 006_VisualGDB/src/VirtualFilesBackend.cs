@@ -138,7 +138,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 			GetOrCreateFolderData(root).ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(path).a = newName == null ? null : file.Location.k(newName);
 			if (newName != null)
 			{
-				res.Target = m_Project.i4(PathHelper.c(file.FullPath, newName));
+				res.Target = m_Project.i4(PathHelper.ReplaceFileName(file.FullPath, newName));
 				res.Scope = m_Project.h2(res.Source.DisplayPath, res.Target.DisplayPath);
 			}
 			else
@@ -167,8 +167,8 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		DebugContext baseDir = folder.Target.Toolchain ?? throw new Exception("Cannot rename/remove folders without a base directory");
 
 		var oldPath = folder.RelativePath;
-		var newPath = name == null ? null : PathHelper.c(oldPath, name);
-		var newFullPath = name == null ? null : PathHelper.c(folder.FullPath, name);
+		var newPath = name == null ? null : PathHelper.ReplaceFileName(oldPath, name);
+		var newFullPath = name == null ? null : PathHelper.ReplaceFileName(folder.FullPath, name);
 
 		// Separators are unified and a slash appended, so matching C:\src\a as "C:/src/a/" does
 		// not also pick up "C:/src/ab/..." siblings.
@@ -184,7 +184,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		returnObj.Root.Source = m_Project.i4(folder.FullPath);
 		if (name != null)
 		{
-			returnObj.Root.Target = m_Project.i4(PathHelper.c(folder.FullPath, name));
+			returnObj.Root.Target = m_Project.i4(PathHelper.ReplaceFileName(folder.FullPath, name));
 		}
 
 		// A folder added through CreateFolder is listed in FileSet; it moves with the rename or

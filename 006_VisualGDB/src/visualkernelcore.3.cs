@@ -42,7 +42,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         if (b != null)
         {
             Info = b;
-            ItemPath = new FilePath(b.Name, PathUtils.j(b.Name), false);
+            ItemPath = new FilePath(b.Name, PathUtils.NormalizePath(b.Name), false);
             ShortName = PathHelper.GetFileName(b.Name);
             return (true);
         }
@@ -132,7 +132,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
             }
         }
 
-        HostHelpers.AppServices.k1.o1(PathUtils.j(Info.Name), -1, -1, ExportFlags.b);
+        HostHelpers.AppServices.k1.o1(PathUtils.NormalizePath(Info.Name), -1, -1, ExportFlags.b);
         return true;
     }
     public void Rename(string a)
@@ -141,7 +141,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         // property already holds the new name.
         ConfigValueParser.c(Configuration.GetTargetPropertyList(Info.Project).a("ld.script", true), a);
         
-        string c = PathHelper.c(Info.Name, a);
+        string c = PathHelper.ReplaceFileName(Info.Name, a);
         System.IO.File.Move(Info.Name, c);
         Project.h2(Info.Name, c);
         // Info.Name is updated only after the project has been told about the old and new paths,
@@ -355,7 +355,7 @@ partial class ArduinoProject : FolderNodeBase
         {
             // Only the last part of the new name is used, so the folder is renamed in place and
             // stays under the same parent.
-            System.IO.Directory.Move(f, PathHelper.c(f, PathHelper.GetFileName(c)));
+            System.IO.Directory.Move(f, PathHelper.ReplaceFileName(f, PathHelper.GetFileName(c)));
         }
     }
     protected override string GetTargetPath(BuildTargetNode a)

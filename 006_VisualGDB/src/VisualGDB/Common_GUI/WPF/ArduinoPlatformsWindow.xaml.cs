@@ -204,7 +204,7 @@ namespace VisualGDB.Common_GUI.WPF
 						{
 							if (r != "")
 								r += ", ";
-							r += "max. code size: " + SizeFormatter.g1(size, false);
+							r += "max. code size: " + SizeFormatter.FormatSize(size, false);
 						}
 						// An absent or non-integer value leaves that part out; with no parts at
 						// all the text is "No details specified".
@@ -212,7 +212,7 @@ namespace VisualGDB.Common_GUI.WPF
 						{
 							if (r != "")
 								r += ", ";
-							r += "max. data size: " + SizeFormatter.g1(sizeram, false);
+							r += "max. data size: " + SizeFormatter.FormatSize(sizeram, false);
 						}
 						if (r == "")
 							r = "No details specified";

@@ -277,7 +277,7 @@ public class TracepointCache
 
 		HostHelpers.AppServices.ProjectRegistry?.h();
 		String cacheDirectory = ProjectInfo2.i(settings, projectInfo, true) ?? fallbackDirectory ?? throw new Exception("Failed to determine cache directory");
-		return new TracepointCache(Path.Combine(PathUtils.m(settings.SavedFileName) ?? fallbackDirectory ?? throw new Exception("Failed to determine report directory"), "TraceReports"),
+		return new TracepointCache(Path.Combine(PathUtils.GetDirectoryName(settings.SavedFileName) ?? fallbackDirectory ?? throw new Exception("Failed to determine report directory"), "TraceReports"),
 			cacheDirectory);
 	}
 	public void UpdateCache(PersistentTracepointLocation location, CachedTracepointInfo cache)
