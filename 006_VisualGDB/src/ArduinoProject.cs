@@ -87,7 +87,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         }
     }
 
-    public static string ToDisplayName(string a) => PathUtils.b(a, PathUtils.c.g).Replace(".", " ");
+    public static string ToDisplayName(string a) => PathUtils.GetFileName(a, PathUtils.c.g).Replace(".", " ");
 
     public partial class ConfigurationSet : s82, m6
     {
@@ -487,7 +487,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
                             continue;
                         // Libraries located under the platform's own directory ship with the
                         // platform and are not listed as separate dependencies.
-                        if (host_platform_path != null && PathUtils.g(ab.SourceDirectory, host_platform_path))
+                        if (host_platform_path != null && PathUtils.IsPathInside(ab.SourceDirectory, host_platform_path))
                             continue;
                         // Dependencies are cached on the project by library source directory, so
                         // each library's properties file is read at most once per project
@@ -1095,7 +1095,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
             // Example: "avr-gcc" gives the prefix "avr-".
             if (e.EndsWith("-gcc") || e.EndsWith("-g++"))
                 pi.ToolchainPrefix = e.Substring(0, e.Length - 3);
-            else if (PathUtils.j(e)?.EndsWith("stm8", StringComparison.InvariantCultureIgnoreCase) == true)
+            else if (PathUtils.NormalizePath(e)?.EndsWith("stm8", StringComparison.InvariantCultureIgnoreCase) == true)
                 pi.ToolchainSubtype = BSPEngine.ToolchainSubtype.CXSTM8;
         }
         else if (a != null)

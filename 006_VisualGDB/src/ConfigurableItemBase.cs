@@ -27,22 +27,22 @@ partial class ConfigurableItemBase : CMakeTargetItem
 		{
 			// Paths are normalised through PathUtils.q and compared without regard to case, so
 			// differences in casing or form still match.
-			var hide = config.ConfigFiles.Select(file => PathUtils.q(file.f.m)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+			var hide = config.ConfigFiles.Select(file => PathUtils.NormalizePath(file.f.m)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
 			// Nodes without a FullPath are dropped here as well.
-			files = files.ArrayWhere(node => node.FullPath != null && !hide.Contains(PathUtils.q(node.FullPath)));
+			files = files.ArrayWhere(node => node.FullPath != null && !hide.Contains(PathUtils.NormalizePath(node.FullPath)));
 		}
 
 		if (this.Target2.Host is ProjectConfigurations.FileConfiguration2 fileConfig && fileConfig.FileName != null)
 		{
 			// This runs even when the earlier filter was skipped. If files is null at this point
 			// it is passed to ArrayWhere unchanged.
-			files = files.ArrayWhere(node => node.FullPath != null && !PathUtils.h(node.FullPath, fileConfig.FileName));
+			files = files.ArrayWhere(node => node.FullPath != null && !PathUtils.ArePathsEqual(node.FullPath, fileConfig.FileName));
 		}
 
 		var print = Project.t2?.a_2("DUMMY_SOURCE_FILE");
 		if (print != null)
 		{
-			files = files.ArrayWhere(node => !PathUtils.h(node.FullPath, print));
+			files = files.ArrayWhere(node => !PathUtils.ArePathsEqual(node.FullPath, print));
 		}
 	}
 
