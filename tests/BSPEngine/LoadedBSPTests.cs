@@ -51,6 +51,20 @@ namespace Core.Tests.BSPEngine
         <COMMONFLAGS>-mthumb</COMMONFLAGS>
         <LinkerScript>$$SYS:BSP_ROOT$$/EX1A.lds</LinkerScript>
       </CompilationFlags>
+      <ConfigurableProperties>
+        <PropertyGroups>
+          <PropertyGroup>
+            <UniqueID>com.example.</UniqueID>
+            <Properties>
+              <PropertyEntry xsi:type=""Enumerated"">
+                <UniqueID>clock</UniqueID>
+                <SuggestionList><Suggestion><InternalValue>HSE</InternalValue></Suggestion><Suggestion><InternalValue>HSI</InternalValue></Suggestion></SuggestionList>
+                <DefaultEntryIndex>1</DefaultEntryIndex>
+              </PropertyEntry>
+            </Properties>
+          </PropertyGroup>
+        </PropertyGroups>
+      </ConfigurableProperties>
       <FLASHBase>134217728</FLASHBase>
       <FLASHSize>65536</FLASHSize>
     </MCU>
@@ -59,6 +73,12 @@ namespace Core.Tests.BSPEngine
       <FamilyID>unknown</FamilyID>
     </MCU>
   </SupportedMCUs>
+  <Frameworks>
+    <EmbeddedFramework>
+      <ID>com.example.fw</ID>
+      <MCUFilterRegex>EX1.*</MCUFilterRegex>
+    </EmbeddedFramework>
+  </Frameworks>
 </BoardSupportPackage>");
         }
 
@@ -93,6 +113,12 @@ namespace Core.Tests.BSPEngine
             // An MCU whose family is not listed keeps its own (empty) settings.
             Assert.Null(bsp.MCUs[1].Family);
             Assert.Null(bsp.MCUs[1].ExpandedMCU.CompilationFlags);
+
+            var clock = (PropertyEntry.Enumerated)mcu.ConfigurableProperties.PropertyGroups[0].Properties[0];
+            Assert.Equal("HSI", clock.SuggestionList[clock.DefaultEntryIndex].InternalValue);
+            // The framework's MCU filter must match the whole ID.
+            Assert.True(bsp.BSP.Frameworks[0].IsCompatibleWithMCU("EX1A"));
+            Assert.False(bsp.BSP.Frameworks[0].IsCompatibleWithMCU("EX2"));
 
             // Without a memory list the FLASH fields give the layout; RAM of size 0 is left out.
             var memories = mcu.GetEffectiveMemoryMap().Memories;

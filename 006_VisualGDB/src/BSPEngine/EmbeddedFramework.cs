@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 
 namespace BSPEngine
@@ -26,12 +27,23 @@ namespace BSPEngine
 		public string[] AdditionalPreprocessorMacros;
 		public string[] AdditionalLibraries;
 		public SysVarEntry[] AdditionalSystemVars;
+		public PropertyList ConfigurableProperties;
 
 		/// <summary>
 		/// The package the framework was loaded from, when it came from one.
 		/// </summary>
 		[XmlIgnore]
 		public LoadedBSP.LoadedEFP RelatedEFP;
+
+		/// <summary>
+		/// True when the framework has no MCU filter or the filter matches the whole MCU ID.
+		/// </summary>
+		public bool IsCompatibleWithMCU(string mcuID)
+		{
+			if (string.IsNullOrEmpty(MCUFilterRegex))
+				return true;
+			return mcuID != null && Regex.IsMatch(mcuID, "^(" + MCUFilterRegex + ")$");
+		}
 
 		public override string ToString() => UserFriendlyName ?? ID;
 	}

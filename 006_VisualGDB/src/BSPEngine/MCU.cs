@@ -16,6 +16,7 @@ namespace BSPEngine
 		/// The register list of the device, relative to the BSP folder.
 		/// </summary>
 		public string MCUDefinitionFile;
+		public PropertyList ConfigurableProperties;
 		public ulong FLASHBase;
 		public ulong FLASHSize;
 		public ulong RAMBase;

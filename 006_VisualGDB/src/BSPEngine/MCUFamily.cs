@@ -11,5 +11,6 @@ namespace BSPEngine
 		public string[] AdditionalSourceFiles;
 		public string[] AdditionalHeaderFiles;
 		public SysVarEntry[] AdditionalSystemVars;
+		public PropertyList ConfigurableProperties;
 	}
 }

@@ -37,6 +37,7 @@ namespace BSPEngine
 		/// BSP folders shipped inside the toolchain, relative to its folder.
 		/// </summary>
 		public string[] BuiltInBSPs;
+		public PropertyList ConfigurableProperties;
 
 		[XmlIgnore]
 		public ToolchainVersion Version => new ToolchainVersion(GCCVersion, GDBVersion, Revision);

@@ -1,0 +1,66 @@
+using System;
+using System.Xml.Serialization;
+
+namespace BSPEngine
+{
+	/// <summary>
+	/// One setting of a PropertyGroup. The kinds below are the ones definition files may use.
+	/// </summary>
+	[XmlInclude(typeof(String))]
+	[XmlInclude(typeof(Integral))]
+	[XmlInclude(typeof(Boolean))]
+	[XmlInclude(typeof(Enumerated))]
+	public abstract class PropertyEntry
+	{
+		public string Name;
+		public string UniqueID;
+		public string Description;
+
+		/// <summary>
+		/// The derived kinds, for loading files whose entries are written with xsi:type.
+		/// </summary>
+		public static readonly Type[] EntryTypes = { typeof(String), typeof(Integral), typeof(Boolean), typeof(Enumerated) };
+
+		public override string ToString() => Name ?? UniqueID;
+
+		public class String : PropertyEntry
+		{
+			public string DefaultValue;
+		}
+
+		public class Integral : PropertyEntry
+		{
+			public int DefaultValue;
+			public int MinValue;
+			public int MaxValue;
+		}
+
+		/// <summary>
+		/// A check box; its variable becomes ValueForTrue or ValueForFalse.
+		/// </summary>
+		public class Boolean : PropertyEntry
+		{
+			public bool DefaultValue;
+			public string ValueForTrue;
+			public string ValueForFalse;
+		}
+
+		/// <summary>
+		/// A choice of listed values; with AllowFreeEntry other text may be typed too.
+		/// </summary>
+		public class Enumerated : PropertyEntry
+		{
+			public class Suggestion
+			{
+				public string InternalValue;
+				public string UserFriendlyName;
+
+				public override string ToString() => UserFriendlyName ?? InternalValue;
+			}
+
+			public Suggestion[] SuggestionList;
+			public int DefaultEntryIndex;
+			public bool AllowFreeEntry;
+		}
+	}
+}
