@@ -6,13 +6,9 @@ using System.Xml.Serialization;
 using MeldeTia;
 using Dravidor;
 using GetArg = System.Func<object, string>;
-using MeldeTia.VisualStudioTasks;
 using BSPEngine.AdvancedPackages;
 using System.Threading;
-using MeldeTia.EventAnalysis;
-using BSPEngine.ComponentDescriptors;
 using MeldeTia.Tasks;
-using BSPEngine.Properties;
 using BSPEngine.Tracing;
 
 namespace BSPEngine
@@ -179,8 +175,8 @@ namespace BSPEngine
 	public struct VendorSampleConfiguration
 	{
 		public string[] Frameworks;
-		public PropertyDictionary2 Configuration;
-		public PropertyDictionary2 MCUConfiguration;
+		public VisualGDBProjectHelpers.PropertyDictionary Configuration;
+		public VisualGDBProjectHelpers.PropertyDictionary MCUConfiguration;
 	}
 
 	public interface ILoadProgressReporter : IDisposable

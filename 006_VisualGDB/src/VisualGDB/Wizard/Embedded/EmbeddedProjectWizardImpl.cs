@@ -733,10 +733,10 @@ namespace VisualGDB.Wizard.Embedded
 
             // Vendor sample MCU configuration entries overwrite the selected MCU's configuration
             // before the system variables are built from that MCU below.
-            PropertyDictionary2.KeyValue[] mcuConfiguration = data.SelectedVendorSample?.Configuration.MCUConfiguration?.Entries;
+            VisualGDBProjectHelpers.PropertyDictionary.KeyValue[] mcuConfiguration = data.SelectedVendorSample?.Configuration.MCUConfiguration?.Entries;
             if (mcuConfiguration != null)
             {
-                foreach (PropertyDictionary2.KeyValue entry in mcuConfiguration)
+                foreach (VisualGDBProjectHelpers.PropertyDictionary.KeyValue entry in mcuConfiguration)
                     data.MCUSettings.SelectedMCU.Configuration[entry.Key] = entry.Value;
             }
 
