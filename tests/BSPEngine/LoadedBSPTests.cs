@@ -79,6 +79,18 @@ namespace Core.Tests.BSPEngine
       <MCUFilterRegex>EX1.*</MCUFilterRegex>
     </EmbeddedFramework>
   </Frameworks>
+  <ConditionalFlags>
+    <ConditionalToolFlags>
+      <FlagCondition xsi:type=""And"">
+        <Arguments>
+          <Condition xsi:type=""Equals""><Expression>$$com.example.clock$$</Expression><ExpectedValue>hse</ExpectedValue><IgnoreCase>true</IgnoreCase></Condition>
+          <Condition xsi:type=""Not""><Argument xsi:type=""MatchesRegex""><Expression>$$SYS:MCU_ID$$</Expression><Regex>^EX2</Regex></Argument></Condition>
+          <Condition xsi:type=""ReferencesFramework""><FrameworkID>com.example.fw</FrameworkID></Condition>
+        </Arguments>
+      </FlagCondition>
+      <Flags><PreprocessorMacros><string>USE_HSE</string></PreprocessorMacros></Flags>
+    </ConditionalToolFlags>
+  </ConditionalFlags>
 </BoardSupportPackage>");
         }
 
@@ -116,7 +128,7 @@ namespace Core.Tests.BSPEngine
 
             var clock = (PropertyEntry.Enumerated)mcu.ConfigurableProperties.PropertyGroups[0].Properties[0];
             Assert.Equal("HSI", clock.SuggestionList[clock.DefaultEntryIndex].InternalValue);
-            // The framework's MCU filter must match the whole ID.
+            // The framework's MCU filter is searched for in the MCU ID.
             Assert.True(bsp.BSP.Frameworks[0].IsCompatibleWithMCU("EX1A"));
             Assert.False(bsp.BSP.Frameworks[0].IsCompatibleWithMCU("EX2"));
 
@@ -130,6 +142,22 @@ namespace Core.Tests.BSPEngine
             var flags = configured.ExpandToolFlags(mcu.CompilationFlags);
             Assert.Equal(new[] { bspDir + "/include" }, flags.IncludeDirectories);
             Assert.Equal(bspDir + "/EX1A.lds", flags.LinkerScript);
+        }
+
+        [Fact]
+        public void ConditionalFlagsApplyOnlyWhenEveryPartHolds()
+        {
+            var bsp = LoadedBSP.Load(new BSPSummary(Path.Combine(_Dir, "bsp")), null, LoadedBSP.BSPSource.Package);
+            var condition = bsp.BSP.ConditionalFlags[0].FlagCondition;
+            var frameworks = new Dictionary<string, EmbeddedFramework> { { "com.example.fw", bsp.BSP.Frameworks[0] } };
+            var hse = new Dictionary<string, string> { { "com.example.clock", "HSE" } };
+            Dictionary<string, string> Sys(int mcu) => new LoadedBSP.ConfiguredMCU(bsp.MCUs[mcu], null).BuildSystemDictionary(new SystemDirectories());
+
+            Assert.Equal(new[] { "USE_HSE" }, bsp.BSP.ConditionalFlags[0].Flags.PreprocessorMacros);
+            Assert.True(condition.IsTrue(Sys(0), hse, frameworks));
+            Assert.False(condition.IsTrue(Sys(0), new Dictionary<string, string> { { "com.example.clock", "HSI" } }, frameworks));
+            Assert.False(condition.IsTrue(Sys(1), hse, frameworks));
+            Assert.False(condition.IsTrue(Sys(0), hse, null));
         }
 
         [Fact]

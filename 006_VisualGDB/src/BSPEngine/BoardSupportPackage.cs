@@ -24,6 +24,8 @@ namespace BSPEngine
 		public MCUFamily[] MCUFamilies;
 		public MCU[] SupportedMCUs;
 		public EmbeddedFramework[] Frameworks;
+		public FileCondition[] FileConditions;
+		public ConditionalToolFlags[] ConditionalFlags;
 		/// <summary>
 		/// Sample folders, relative to the BSP folder.
 		/// </summary>

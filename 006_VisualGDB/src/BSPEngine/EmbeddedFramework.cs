@@ -36,13 +36,14 @@ namespace BSPEngine
 		public LoadedBSP.LoadedEFP RelatedEFP;
 
 		/// <summary>
-		/// True when the framework has no MCU filter or the filter matches the whole MCU ID.
+		/// True when the framework has no MCU filter or the filter is found in the MCU ID (the same
+		/// test the generated CMake files make with MATCHES).
 		/// </summary>
 		public bool IsCompatibleWithMCU(string mcuID)
 		{
 			if (string.IsNullOrEmpty(MCUFilterRegex))
 				return true;
-			return mcuID != null && Regex.IsMatch(mcuID, "^(" + MCUFilterRegex + ")$");
+			return mcuID != null && Regex.IsMatch(mcuID, MCUFilterRegex);
 		}
 
 		public override string ToString() => UserFriendlyName ?? ID;

@@ -10,5 +10,6 @@ namespace BSPEngine
 		public string PackageVersion;
 		public string GNUTargetsRegex;
 		public EmbeddedFramework[] Frameworks;
+		public FileCondition[] FileConditions;
 	}
 }

@@ -173,7 +173,7 @@ namespace BSPEngine
 
 			static readonly Regex VariableReference = new Regex(@"\$\$([^$]+)\$\$");
 
-			static string Expand(string text, Dictionary<string, string> variables)
+			internal static string Expand(string text, Dictionary<string, string> variables)
 			{
 				if (text == null)
 					return null;
