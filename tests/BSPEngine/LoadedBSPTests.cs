@@ -51,6 +51,20 @@ namespace Core.Tests.BSPEngine
         <COMMONFLAGS>-mthumb</COMMONFLAGS>
         <LinkerScript>$$SYS:BSP_ROOT$$/EX1A.lds</LinkerScript>
       </CompilationFlags>
+      <ConfigurableProperties>
+        <PropertyGroups>
+          <PropertyGroup>
+            <UniqueID>com.example.</UniqueID>
+            <Properties>
+              <PropertyEntry xsi:type=""Enumerated"">
+                <UniqueID>clock</UniqueID>
+                <SuggestionList><Suggestion><InternalValue>HSE</InternalValue></Suggestion><Suggestion><InternalValue>HSI</InternalValue></Suggestion></SuggestionList>
+                <DefaultEntryIndex>1</DefaultEntryIndex>
+              </PropertyEntry>
+            </Properties>
+          </PropertyGroup>
+        </PropertyGroups>
+      </ConfigurableProperties>
       <FLASHBase>134217728</FLASHBase>
       <FLASHSize>65536</FLASHSize>
     </MCU>
@@ -59,6 +73,24 @@ namespace Core.Tests.BSPEngine
       <FamilyID>unknown</FamilyID>
     </MCU>
   </SupportedMCUs>
+  <Frameworks>
+    <EmbeddedFramework>
+      <ID>com.example.fw</ID>
+      <MCUFilterRegex>EX1.*</MCUFilterRegex>
+    </EmbeddedFramework>
+  </Frameworks>
+  <ConditionalFlags>
+    <ConditionalToolFlags>
+      <FlagCondition xsi:type=""And"">
+        <Arguments>
+          <Condition xsi:type=""Equals""><Expression>$$com.example.clock$$</Expression><ExpectedValue>hse</ExpectedValue><IgnoreCase>true</IgnoreCase></Condition>
+          <Condition xsi:type=""Not""><Argument xsi:type=""MatchesRegex""><Expression>$$SYS:MCU_ID$$</Expression><Regex>^EX2</Regex></Argument></Condition>
+          <Condition xsi:type=""ReferencesFramework""><FrameworkID>com.example.fw</FrameworkID></Condition>
+        </Arguments>
+      </FlagCondition>
+      <Flags><PreprocessorMacros><string>USE_HSE</string></PreprocessorMacros></Flags>
+    </ConditionalToolFlags>
+  </ConditionalFlags>
 </BoardSupportPackage>");
         }
 
@@ -94,6 +126,12 @@ namespace Core.Tests.BSPEngine
             Assert.Null(bsp.MCUs[1].Family);
             Assert.Null(bsp.MCUs[1].ExpandedMCU.CompilationFlags);
 
+            var clock = (PropertyEntry.Enumerated)mcu.ConfigurableProperties.PropertyGroups[0].Properties[0];
+            Assert.Equal("HSI", clock.SuggestionList[clock.DefaultEntryIndex].InternalValue);
+            // The framework's MCU filter is searched for in the MCU ID.
+            Assert.True(bsp.BSP.Frameworks[0].IsCompatibleWithMCU("EX1A"));
+            Assert.False(bsp.BSP.Frameworks[0].IsCompatibleWithMCU("EX2"));
+
             // Without a memory list the FLASH fields give the layout; RAM of size 0 is left out.
             var memories = mcu.GetEffectiveMemoryMap().Memories;
             Assert.Single(memories);
@@ -104,6 +142,22 @@ namespace Core.Tests.BSPEngine
             var flags = configured.ExpandToolFlags(mcu.CompilationFlags);
             Assert.Equal(new[] { bspDir + "/include" }, flags.IncludeDirectories);
             Assert.Equal(bspDir + "/EX1A.lds", flags.LinkerScript);
+        }
+
+        [Fact]
+        public void ConditionalFlagsApplyOnlyWhenEveryPartHolds()
+        {
+            var bsp = LoadedBSP.Load(new BSPSummary(Path.Combine(_Dir, "bsp")), null, LoadedBSP.BSPSource.Package);
+            var condition = bsp.BSP.ConditionalFlags[0].FlagCondition;
+            var frameworks = new Dictionary<string, EmbeddedFramework> { { "com.example.fw", bsp.BSP.Frameworks[0] } };
+            var hse = new Dictionary<string, string> { { "com.example.clock", "HSE" } };
+            Dictionary<string, string> Sys(int mcu) => new LoadedBSP.ConfiguredMCU(bsp.MCUs[mcu], null).BuildSystemDictionary(new SystemDirectories());
+
+            Assert.Equal(new[] { "USE_HSE" }, bsp.BSP.ConditionalFlags[0].Flags.PreprocessorMacros);
+            Assert.True(condition.IsTrue(Sys(0), hse, frameworks));
+            Assert.False(condition.IsTrue(Sys(0), new Dictionary<string, string> { { "com.example.clock", "HSI" } }, frameworks));
+            Assert.False(condition.IsTrue(Sys(1), hse, frameworks));
+            Assert.False(condition.IsTrue(Sys(0), hse, null));
         }
 
         [Fact]
