@@ -16,7 +16,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Common_GUI.WPF.QuickDebug;
 using VisualGDB.GUI.WPF;
-using VisualGDB.VisualGDBSettings;
+using static VisualGDB.VisualGDBSettings;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
 

@@ -16,7 +16,7 @@ using VisualGDB.GUI.WPF;
 using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.Linux_Packages;
-using VisualGDB.VisualGDBSettings;
+using static VisualGDB.VisualGDBSettings;
 using VisualGDB.Wizard.Toolchains;
 using ItemDescriptor = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemDescriptor;
 using ItemEvent = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemEvent;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 using VisualGDBExtensibility;
-using VisualGDB.VisualGDBSettings;
+using static VisualGDB.VisualGDBSettings;
 using VisualGDB.ProjectEngine;
 using MeldeTia.Tools;
 

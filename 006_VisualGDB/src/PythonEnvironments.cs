@@ -3,7 +3,7 @@ using System.IO;
 using Microsoft.Win32;
 using ZalmeZa.Commands;
 using VisualGDB.GUI.WPF;
-using VisualGDB.VisualGDBSettings;
+using static VisualGDB.VisualGDBSettings;
 
 /// <summary>
 /// Helpers for python and mbed tools

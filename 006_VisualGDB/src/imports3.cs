@@ -130,7 +130,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		kernelSettings=projectSettings.Project as LinuxKernelProjectSubsystemSettings;
 		if(kernelSettings==null)
 			throw new Exception(projectSettings.SavedFileName+" is not a Linux Kernel-mode project");
-		eventLog=AppServices.ProjectRegistry?.CreateOutputPane(ProjectSettingsKeys.KernelEventsPane,true);
+		eventLog=HostHelpers.AppServices.ProjectRegistry?.CreateOutputPane(ProjectSettingsKeys.KernelEventsPane,true);
 		rootNode=new LoadingNode(this);
 		// A missing or all-empty project GUID is replaced by a new one and saved right away, so
 		// the project keeps one identity across loads.
@@ -172,7 +172,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				// The image is saved under a relative local path built from the project name,
 				// while the remote path uses forward slashes.
 				string a0=c.ProjectName+@"\vmlinux",a1=c.ProjectPath+"/vmlinux";
-				AppServices.ExecuteSafe<int>(new IOperationCallback<int>(a2=>
+				HostHelpers.AppServices.ExecuteSafe<int>(new IOperationCallback<int>(a2=>
 				{
 					string a3;
 					if(!b.DefaultHostContext.DownloadFile(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))
@@ -229,7 +229,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		}
 	}
 	public void SendCommand(string a)
-		=>AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.RawCommand(a),null);
+		=>HostHelpers.AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.RawCommand(a),null);
 	public void NotifyBuildRequested(KernelProject.BuildScope a)
 		=>Progress?.Invoke(this,new KernelProject.BuildRequestArgs{BuildType=VisualGDB.ProjectEngine.VirtualProjectBuildType.Build,Request=a});
 	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource b,BuildEventArgs a)
@@ -416,8 +416,8 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		try
 		{
 			buildLog?.Dispose();
-			buildLog=AppServices.ProjectRegistry.CreateBuildLog(new BuildLogRequest(VisualGDB.AdvancedBuildLogSinkRequestType.Configure,projectSettings,projectFilePath));
-			projectContext=new ProjectContext4(projectSettings,AppServices.HostConnectionFactory,buildLog?.Writer,ProjectContext4.ConstructionFlags.None,DeploymentStage.Configuration,null,null);
+			buildLog=HostHelpers.AppServices.ProjectRegistry.CreateBuildLog(new BuildLogRequest(VisualGDB.AdvancedBuildLogSinkRequestType.Configure,projectSettings,projectFilePath));
+			projectContext=new ProjectContext4(projectSettings,HostHelpers.AppServices.HostConnectionFactory,buildLog?.Writer,ProjectContext4.ConstructionFlags.None,DeploymentStage.Configuration,null,null);
 			AttachBuildLog(projectContext,buildLog);
 			Directory.CreateDirectory(projectContext.ProjectDirectory);
 			UpdateState(null,null);
@@ -434,7 +434,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	internal void LaunchGdbSession(IFileSource b,bool a,bool c)
 	{
 		var a0=new GDBSessionLaunchOptions{MainSettingsFile=new VisualGDB.ProjectSettingsFileInfo(projectSettings.SavedFileName)};
-		AppServices.ProjectRegistry.LaunchDebugSession(a0,c);
+		HostHelpers.AppServices.ProjectRegistry.LaunchDebugSession(a0,c);
 	}
 	public void SetOpened(IFileSource b,bool a)
 		=>LaunchGdbSession(b,a,false);
@@ -483,7 +483,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	}
 	public void ConfigureKernel()
 	{
-		var a=AppServices.AppSettings.Kernel.DefaultConfigMode;
+		var a=HostHelpers.AppServices.AppSettings.Kernel.DefaultConfigMode;
 		// The configurator choice is asked for only while no default is stored; closing or
 		// cancelling the dialog aborts through OperationCanceledException.
 		if(a==VisualGDB.VisualGDBSettings.ConfigMode.Undefined)
@@ -496,8 +496,8 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				a=b;
 				if(a1.CheckBoxIsChecked)
 				{
-					AppServices.AppSettings.Kernel.DefaultConfigMode=b;
-					AppServices.AppSettings.Save();
+					HostHelpers.AppServices.AppSettings.Kernel.DefaultConfigMode=b;
+					HostHelpers.AppServices.AppSettings.Save();
 				}
 			}else
 				throw new OperationCanceledException();
@@ -519,7 +519,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			b1="cd "+QuoteShellArgument(ProjectLocation.Path)+" && make xconfig"+v;
 			PackageInstaller.InstallPackages(RemoteHost,new[ ]{LinuxPackages.BuildEssential,LinuxPackages.QtDevelopment});
 		}
-		AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.ShellCommand(b1),null);
+		HostHelpers.AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.ShellCommand(b1),null);
 	}
 	/// <summary>
 	/// Wraps the value in single quotes for a POSIX shell; each embedded quote becomes '\'' (close,

@@ -7,7 +7,7 @@ using Microsoft.VisualStudio.Shell.Interop;
 using MeldeTia.Tools;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.VisualGDBSettings.CommonSettings;
+using static VisualGDB.VisualGDBSettings.CommonSettings;
 
 /// <summary>
 /// Caches one ProjectContext per loaded hierarchy. The cache is rebuilt lazily: project load events

@@ -16,7 +16,7 @@ namespace VisualGDB
 	/// Plugin-wide settings root. Defaults are filled in by the constructor; registry values, when
 	/// loaded, overwrite them. Every public field is reflected by the settings binder.
 	/// </summary>
-	public class VisualGDBSettings: IReflectableSettings
+	public partial class VisualGDBSettings: IReflectableSettings
 	{
 		/// <summary>
 		/// Returns a fresh instance holding only the constructor defaults, with no registry read.

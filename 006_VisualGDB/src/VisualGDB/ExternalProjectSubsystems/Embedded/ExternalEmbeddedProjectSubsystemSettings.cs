@@ -1,6 +1,6 @@
 namespace VisualGDB.ExternalProjectSubsystems.Embedded {
 	using VisualGDB.Backend.Subsystems;
-	using VisualGDB.VisualGDBSettings;
+	using static VisualGDB.VisualGDBSettings;
 
 	public class ExternalEmbeddedProjectSubsystemSettings : ProjectSubsystemSettingsBase, ILinuxSettingsSource {
 		public Backend.Subsystems.Build.CMake.SccInformation SourceControl;

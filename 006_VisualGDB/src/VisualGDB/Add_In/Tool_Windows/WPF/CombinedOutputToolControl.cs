@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.IO;
 using Microsoft.Win32;
-using static HostHelpers.AppServices;
 using VisualGDB.Common_GUI.WPF;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
@@ -123,11 +122,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			public bool UseBlackAndWhiteColors
 			{
-				get { return AppSettings.Common.GUI.UseBlackWhiteConsoleColorScheme; }
+				get { return HostHelpers.AppServices.AppSettings.Common.GUI.UseBlackWhiteConsoleColorScheme; }
 				set
 				{
-					AppSettings.Common.GUI.UseBlackWhiteConsoleColorScheme = value;
-					AppSettings.Save();
+					HostHelpers.AppServices.AppSettings.Common.GUI.UseBlackWhiteConsoleColorScheme = value;
+					HostHelpers.AppServices.AppSettings.Save();
 					OnPropertyChanged("UseBlackAndWhiteColors");
 				}
 			}
@@ -214,7 +213,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			CodeVisualSettings vs = codeVisualSettingsProvider.GetCodeVisualSettings();
 			
-			if (AppSettings.Common.GUI.UseBlackWhiteConsoleColorScheme)
+			if (HostHelpers.AppServices.AppSettings.Common.GUI.UseBlackWhiteConsoleColorScheme)
 			{
 				programConsoleControl1.BackColor = System.Drawing.Color.Black;
 				programConsoleControl1.ForeColor = System.Drawing.Color.White;
@@ -227,7 +226,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			
 			// The control keeps its current font unless the setting is enabled and the provider
 			// actually supplies a command window font.
-			if (vs.CommandWindowFont != null && AppSettings.Common.GUI.UseCommandWindowFont)
+			if (vs.CommandWindowFont != null && HostHelpers.AppServices.AppSettings.Common.GUI.UseCommandWindowFont)
 				programConsoleControl1.Font = vs.CommandWindowFont;				
 		}
 
@@ -328,7 +327,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		private void ManageToolWindows_Click(object sender, RoutedEventArgs e)
 		{
-			ToolWindowManagerWindow.Run(ProjectRegistry.WindowManager, typeof(ConsoleActivationReason));
+			ToolWindowManagerWindow.Run(HostHelpers.AppServices.ProjectRegistry.WindowManager, typeof(ConsoleActivationReason));
 		}
 	}
 }

@@ -34,7 +34,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded
 				var selectedItems = _Items.ArrayWhere(i => i.IsChecked);
 				var taskNames = selectedItems.ArraySelect(p => "Deleting " + p.Name + " " + p.Version + "...");
 
-				AppServices.Execute<int>(progressReporter =>
+				HostHelpers.AppServices.Execute<int>(progressReporter =>
 				{
 					var errorCount = 0;
 					// A failure on one package does not stop the rest; every selected package

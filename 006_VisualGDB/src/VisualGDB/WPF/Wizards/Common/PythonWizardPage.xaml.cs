@@ -88,7 +88,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			/// </summary>
 			private static PythonCheckResult CheckPython(TargetController tgt, string executableName, string toolchainLocation, ModifiedEnvirionment toolchainEnv)
 			{
-				return AppServices.ExecuteSafe<PythonCheckResult>(p =>
+				return HostHelpers.AppServices.ExecuteSafe<PythonCheckResult>(p =>
 				{
 					// Captures major.minor only: "Python 3.8.10" gives "3.8", so the guessed
 					// directory becomes /usr/include/python3.8.
@@ -231,7 +231,7 @@ namespace VisualGDB.WPF.Wizards.Common
 						directory = IncludeDirectory;
 					else
 					{
-						using (var tgt = AppServices.HostConnectionFactory.OpenTarget(_PythonHost, AccessFlags8.None, null))
+						using (var tgt = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_PythonHost, AccessFlags8.None, null))
 						{
 							var result = CheckPython(tgt, PythonExe, _Toolchain.Location, _Toolchain.Environment);
 							if (result.VerifiedIncludeDirectory == null || result.SymbolsVerified == false)
@@ -244,7 +244,7 @@ namespace VisualGDB.WPF.Wizards.Common
 
 								if (MessageDialogs.AskWarning("The following packages are missing on {0}:\r\n\t{1}\r\nDo you want to install them automatically?", _PythonHost?.HostName, string.Join("\r\n\t", missing.Select(p => p.UserFriendlyName))))
 								{
-									var installed = new PackageInstaller(_PythonHost, AppServices.HostConnectionFactory).InstallPackagesInteractive(missing, null);
+									var installed = new PackageInstaller(_PythonHost, HostHelpers.AppServices.HostConnectionFactory).InstallPackagesInteractive(missing, null);
 									// The check is re-run after installing so the final decision
 									// reflects what is actually present now.
 									result = CheckPython(tgt, PythonExe, _Toolchain.Location, _Toolchain.Environment);
