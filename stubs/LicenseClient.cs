@@ -2,7 +2,6 @@
 // It accepts no key: every activation or validation request is refused.
 using System;
 using System.Diagnostics;
-using System.IO;
 
 public class LicenseClient
 {
@@ -16,7 +15,7 @@ public class LicenseClient
     /// </summary>
     public bool IsDebuggerStub
     {
-        get { return Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().MainModule?.FileName ?? "").IndexOf("stub", StringComparison.OrdinalIgnoreCase) >= 0; }
+        get { return Process.GetCurrentProcess().ProcessName.IndexOf("stub", StringComparison.OrdinalIgnoreCase) >= 0; }
     }
 
     /// <summary>
