@@ -4,8 +4,9 @@ using System.Threading;
 namespace VisualGDB.Common_GUI.WPF
 {
     /// <summary>
-    /// A wait that ends when IsCompleted returns true, the time limit passes or the alternate event
-    /// is set. Once started, a background thread polls the condition and sets WaitConditionMet.
+    /// A wait that is done when IsCompleted returns true or the alternate event is set. Once
+    /// started, a background thread polls the condition and sets WaitConditionMet when it is done,
+    /// the time limit has passed or the user cancelled.
     /// </summary>
     public class ConditionWaitContext : SimpleWaitContext
     {
@@ -15,8 +16,6 @@ namespace VisualGDB.Common_GUI.WPF
         {
             get
             {
-                if (TimedOut || CancelPressed)
-                    return true;
                 if (AlternateWaitConditionEvent != null && AlternateWaitConditionEvent.WaitOne(0))
                     return true;
                 return IsCompleted != null && IsCompleted();
@@ -27,7 +26,7 @@ namespace VisualGDB.Common_GUI.WPF
         {
             var thread = new Thread(() =>
             {
-                while (!IsDone)
+                while (!IsDone && !TimedOut && !CancelPressed)
                     Thread.Sleep(ConditionCheckInterval);
                 WaitConditionMet.Set();
             }) { IsBackground = true, Name = "Wait condition poller" };
