@@ -32,7 +32,7 @@ public class SshDiagnosticsForm : BaseForm2
         // The list is rebuilt from scratch each tick, so row selection and scroll position do not
         // survive a refresh.
         lvSessions.Items.Clear();
-        foreach (SshSessionInfo session in HostHelpers.AppServices.HostConnectionFactory.ListActiveSessions())
+        foreach (SshSessionInfo session in HostHelpers.AppServices.HostConnectionFactory.GetPoolEntries())
         {
             ListViewItem item = new ListViewItem(session.SessionName);
             item.SubItems.Add(session.IsMainSession.ToString());

@@ -300,7 +300,7 @@ public class SharedFolderManagerForm : BaseForm2
             if (MessageDialogs.AskYesNo("Unmount '{0}' now?", spec.MountPoint))
             {
                 // The connection is disposed as soon as the unmount command finishes.
-                using (TargetController connection = HostHelpers.AppServices.HostConnectionFactory.ConnectToHost(spec.HostName, true))
+                using (TargetController connection = HostHelpers.AppServices.HostConnectionFactory.OpenRootConnection(spec.HostName, true))
                 {
                     SambaShareManager.Unmount(connection, spec.MountPoint);
                 }
@@ -339,7 +339,7 @@ public class SharedFolderManagerForm : BaseForm2
             {
                 try
                 {
-                    using (TargetController connection = HostHelpers.AppServices.HostConnectionFactory.ConnectToHost(spec.HostName, true))
+                    using (TargetController connection = HostHelpers.AppServices.HostConnectionFactory.OpenRootConnection(spec.HostName, true))
                     {
                         // The mapping is checked first, and a repair is offered only if the check
                         // fails. After mounting, the mapping is verified again, so a mount that
@@ -412,7 +412,7 @@ public class SharedFolderManagerForm : BaseForm2
                 if (mount == null)
                     continue;
 
-                using (TargetController connection = HostHelpers.AppServices.HostConnectionFactory.ConnectToHost(mount.HostName, true))
+                using (TargetController connection = HostHelpers.AppServices.HostConnectionFactory.OpenRootConnection(mount.HostName, true))
                 {
                     SambaShareManager.Unmount(connection, mount.MountPoint);
                     // The failure icon is set only after Unmount has returned without throwing. If
@@ -488,7 +488,7 @@ public class SharedFolderManagerForm : BaseForm2
 
                 try
                 {
-                    using (TargetController connection = HostHelpers.AppServices.HostConnectionFactory.ConnectToHost(folder.HostName, true))
+                    using (TargetController connection = HostHelpers.AppServices.HostConnectionFactory.OpenRootConnection(folder.HostName, true))
                     {
                         // Here the local path comes first and the remote directory second. This is
                         // the same order as in the Windows-share test, which passes the local

@@ -264,7 +264,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
   public ToolchainKey Import(string selectedPath)
   {
     ToolchainImportSource progress = new ToolchainImportSource() { Directory = selectedPath };
-    RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveHostSettings(this.hostSettings, true);
+    RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveAlias(this.hostSettings, true);
     bool flag1 = RemoteHostSettings.IsValid(remoteHostSettings);
     bool isXmlFile = false;
     if (selectedPath == null)
@@ -449,7 +449,7 @@ public class MultiStepToolchainImporter :
   /// </summary>
   public ToolchainKey Import(string selectedPath)
   {
-    RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveHostSettings(this.hostSettings, true);
+    RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveAlias(this.hostSettings, true);
     bool flag1 = RemoteHostSettings.IsValid(remoteHostSettings);
     MultiStepToolchainImporter.ImportToken token;
     if (selectedPath == null)
@@ -532,7 +532,7 @@ public class MultiStepToolchainImporter :
 
   public IImportableToolchainToken Load(string path)
   {
-    RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveHostSettings(this.hostSettings, true);
+    RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveAlias(this.hostSettings, true);
     return (IImportableToolchainToken) this.CreateToken(path, remoteHostSettings);
   }
 
@@ -618,7 +618,7 @@ public class MultiStepToolchainImporter :
         Toolchain = toolchainDefinition1,
         Type = this.parent.toolchainType
       };
-      RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveHostSettings(this.parent.hostSettings, true);
+      RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveAlias(this.parent.hostSettings, true);
       candidate.Toolchain.UniqueID = !RemoteHostSettings.IsValid(remoteHostSettings) ? HostHelpers.BspLocator.ToolchainProviders.CreateUniqueKey(candidate.Name, remoteHostSettings) : HostHelpers.BspLocator.ToolchainProviders.CreateUniqueKey(PathHelper.MakeSafeName(this.Definition.Identifier.TrimEnd('/')).TrimEnd('-'), remoteHostSettings);
       this.Toolchain = (IImportedToolchainContainer) new ImportedCustomToolchainContainer(candidate, this.hostSettings, this.Definition, true);
     }
