@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Core.Tests.Licensing
 {
+    [Collection("Registry")]
     public class LicenseManager2Tests
     {
         const string SettingsKeyPath = "SOFTWARE\\Dravidor\\VisualGDB\\VisualKernel\\Settings";

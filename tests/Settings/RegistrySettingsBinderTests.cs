@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Core.Tests.Settings
 {
+    [Collection("Registry")]
     public class RegistrySettingsBinderTests
     {
         public enum Mode { First, Second }
