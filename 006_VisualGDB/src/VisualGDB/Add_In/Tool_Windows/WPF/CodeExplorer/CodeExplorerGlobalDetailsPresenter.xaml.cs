@@ -15,7 +15,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 		/// The XAML binds the list's items and its selection through this property, by element
 		/// name.
 		/// </summary>
-		public static readonly DependencyProperty ViewProperty = DependencyProperty.Register("View", typeof(MeldeTia.ICodeExplorerGlobalDetailsView), typeof(CodeExplorerGlobalDetailsPresenter));
+		public static readonly DependencyProperty ViewProperty = DependencyProperty.Register("View", typeof(ICodeExplorerGlobalDetailsView), typeof(CodeExplorerGlobalDetailsPresenter));
 
 		public CodeExplorerGlobalDetailsPresenter()
 		{
@@ -56,9 +56,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 			}
 		}
 
-		public MeldeTia.ICodeExplorerGlobalDetailsView View
+		public ICodeExplorerGlobalDetailsView View
 		{
-			get => (MeldeTia.ICodeExplorerGlobalDetailsView)GetValue(ViewProperty);
+			get => (ICodeExplorerGlobalDetailsView)GetValue(ViewProperty);
 			set => SetValue(ViewProperty, value);
 		}
 
