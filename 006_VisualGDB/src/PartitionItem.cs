@@ -220,7 +220,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 			{
 				try
 				{
-					var offset = SizeFormatter.h1(value);
+					var offset = SizeFormatter.ParseNumber(value);
 
 					if (offset == null)
 						throw new Exception("Invalid offset value.");
@@ -296,7 +296,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 			{
 				try
 				{
-					var size = SizeFormatter.h1(value);
+					var size = SizeFormatter.ParseNumber(value);
 
 					if (size == null)
 						throw new Exception("Invalid size value.");

@@ -233,7 +233,7 @@ partial class PartitionTableItem : ProjectItemNode
 			set
 			{
 				// Parsing failure aborts before any config change.
-				ulong offset = SizeFormatter.m(value) ?? throw new Exception("Invalid value");
+				ulong offset = SizeFormatter.ParseNumber(value) ?? throw new Exception("Invalid value");
 				// Stored as hex with at least four digits, e.g. 32768 becomes "0x8000".
 				_Item.SetKConfigValue("PARTITION_TABLE_OFFSET", new s71.f(string.Format("0x{0:x4}", offset), s71.m1.f), true);
 				_Item.TableSource.b = (int)offset;

@@ -124,7 +124,7 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 			// With nothing overwritten, the live $pc is the executing thread's PC. Otherwise the
 			// live registers hold another thread's values, so the saved original is used.
 			if (this.savedRegisters.Count == 0)
-				return SizeFormatter.m(session.EvaluateExpression("$pc", -1, -1, true));
+				return SizeFormatter.ParseNumber(session.EvaluateExpression("$pc", -1, -1, true));
 
 			ulong pc;
 			if (!this.savedRegisters.TryGetValue("pc", out pc) && !this.savedRegisters.TryGetValue("r15", out pc))

@@ -35,7 +35,21 @@ namespace MeldeTia.Tools
 		public static string ToHumanFriendlySize(long size, bool appendBytes) => FormatSize(size, appendBytes);
 		public static string FormatByteCountWithLengthSuffix(long size, bool appendBytes) => FormatSize(size, appendBytes);
 		public static string FormatByteCount(long size) => FormatSize(size, true);
-		public static string FormatFloatingPointNumberWithSIPrefix(double size, bool appendBytes) => FormatSize((long)size, appendBytes);
+		/// <summary>Like FormatSize, but in steps of 1000 ("1.5 k", "12 M"), as SI prefixes go.</summary>
+		public static string FormatFloatingPointNumberWithSIPrefix(double value, bool appendBytes)
+		{
+			string[] prefixes = { "", "k", "M", "G", "T" };
+			string sign = value < 0 ? "-" : "";
+			value = Math.Abs(value);
+			int prefix = 0;
+			while (value >= 1000 && prefix < prefixes.Length - 1)
+			{
+				value /= 1000;
+				prefix++;
+			}
+			string number = value >= 10 ? Math.Round(value).ToString(CultureInfo.InvariantCulture) : value.ToString("0.#", CultureInfo.InvariantCulture);
+			return sign + number + " " + prefixes[prefix] + (appendBytes ? "B" : "");
+		}
 
 		/// <summary>
 		/// Reads "0x1000" (hex) or "4096" / "64K" / "1M" (decimal with a 1024-based suffix).
@@ -64,15 +78,18 @@ namespace MeldeTia.Tools
 			return true;
 		}
 
-		/// <summary>Decimal text, or hex with "0x"; null when empty or malformed.</summary>
-		public static long? ParseNumber(string text)
+		/// <summary>
+		/// The number at the start of the text, read as TryParse does ("0x8000", "4096", "64K"); what
+		/// follows the first white space (as in gdb's "0x8000 &lt;main&gt;") is ignored. Null when there is none.
+		/// </summary>
+		public static ulong? ParseNumber(string text)
 		{
-			text = text?.Trim();
-			long value;
-			if (text != null && text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-				return FromHexInvariant(text);
-			return long.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value) ? value : (long?)null;
+			string first = text?.Trim().Split(new[] { ' ', '\t' }, 2)[0];
+			ulong value;
+			return TryParse(first, out value) ? value : (ulong?)null;
 		}
+
+		public static ulong? TryParseByteSize(this string text) => ParseNumber(text);
 
 		public static string RemoveAllChars(string text, char c, string defaultValue) => text == null ? defaultValue : text.Replace(c.ToString(), "");
 

@@ -39,7 +39,7 @@ namespace VisualGDB.Backend
                 var parts = SizeFormatter.SplitString(part, '=', null, part);
                 if (parts.Key != null)
                 {
-                    var idx = SizeFormatter.m(parts.Key);
+                    var idx = SizeFormatter.ParseNumber(parts.Key);
                     if (!idx.HasValue)
                         throw new Exception("Invalid index: " + parts.Key);
                     current = (int)idx.Value;
