@@ -26,6 +26,9 @@ namespace Core.Tests.Tools
             Assert.False(SizeFormatter.TryParse("", out value));
             Assert.Equal((long?)0x9000, SizeFormatter.FromHexInvariant("0x9000"));
             Assert.Null(SizeFormatter.FromHexInvariant(""));
+            Assert.Equal(0x80001a4UL, SizeFormatter.ParseNumber("0x80001a4 <main+4>"));
+            Assert.Equal(1048576UL, SizeFormatter.ParseNumber(" 1M"));
+            Assert.Null(SizeFormatter.ParseNumber("main"));
         }
 
         [Fact]
