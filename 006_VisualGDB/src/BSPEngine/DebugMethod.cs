@@ -10,6 +10,10 @@ namespace BSPEngine
 		public string UserFriendlyName;
 		public string[] GDBStartupCommands;
 		/// <summary>
+		/// The settings the user gives for this method (stub path, port, ...).
+		/// </summary>
+		public PropertyList AdditionalProperties;
+		/// <summary>
 		/// Milliseconds to wait after starting the GDB server before GDB connects to it.
 		/// </summary>
 		public int GDBServerDelay;

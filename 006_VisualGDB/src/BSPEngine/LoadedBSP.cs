@@ -214,6 +214,16 @@ namespace BSPEngine
 			public string Directory;
 			public DebugMethod Method;
 
+			/// <summary>
+			/// Adds each method of the package file to result, with the package's folder.
+			/// </summary>
+			public static void LoadMethodsFromPackage(string directory, string packageFile, List<LoadedDebugMethod> result)
+			{
+				var package = XmlTools.LoadObject<EmbeddedDebugPackage>(packageFile, PropertyEntry.EntryTypes);
+				foreach (var method in package.SupportedDebugMethods ?? new DebugMethod[0])
+					result.Add(new LoadedDebugMethod { Directory = directory, Method = method });
+			}
+
 			public override string ToString() => Method?.ToString();
 		}
 

@@ -1,0 +1,18 @@
+namespace BSPEngine
+{
+	/// <summary>
+	/// The contents of EDP.xml: debug methods and the BSPs and toolchains they apply to (each
+	/// filter is a regex; a missing filter admits everything).
+	/// </summary>
+	public class EmbeddedDebugPackage
+	{
+		public string PackageID;
+		public string PackageDescription;
+		public string PackageVersion;
+		public string GNUTargetFilter;
+		public string ToolchainIDFilter;
+		public string BSPFilter;
+		public string NegativeBSPFilter;
+		public DebugMethod[] SupportedDebugMethods;
+	}
+}
