@@ -5,9 +5,8 @@ namespace BSPEngine
 	/// <summary>
 	/// A toolchain's definition, read from toolchain.xml in its folder.
 	/// </summary>
-	public class Toolchain
+	public class Toolchain : ToolchainLoader
 	{
-		public string ToolchainID;
 		public string ToolchainName;
 		public ToolchainType ToolchainType;
 		public ToolchainSubtype Subtype;

@@ -33,6 +33,22 @@ namespace BSPEngine
 		}
 
 		/// <summary>
+		/// A folder found by a ToolchainLoader rule; RegistryPathComponents is the registry key the
+		/// path came from, split at '\', so versions can be read from it.
+		/// </summary>
+		public class AutoDetected : Other
+		{
+			public readonly string[] RegistryPathComponents;
+			public readonly string RegistryKeyName;
+
+			public AutoDetected(string directory, string[] registryPathComponents, string registryKeyName) : base(directory)
+			{
+				RegistryPathComponents = registryPathComponents;
+				RegistryKeyName = registryKeyName;
+			}
+		}
+
+		/// <summary>
 		/// A folder recorded as a registry value.
 		/// </summary>
 		public class RegistryKey : ToolchainSource
