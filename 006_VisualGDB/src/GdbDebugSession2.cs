@@ -1,5 +1,6 @@
 using Dravidor;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using System;
 using System.Collections.Generic;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.FilesAndLists;
 using ZalmeZa.Commands;
 using VisualGDB;

@@ -2,6 +2,7 @@ using MeldeTia.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 using VisualGDBExtensibility;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;

@@ -1231,7 +1231,7 @@ internal class ClangProjectRegistry : IDisposable, IVsUpdateSolutionEvents, IMul
 						backEnd?.AttachFile(file, true);
 					}
 
-					if (args.ActionForPreviouslyOpenedFiles == ExistingFileReattachingMode.ReattachAll || (removedFiles.Length + addedFiles.Length > 0 && args.ActionForPreviouslyOpenedFiles == ExistingFileReattachingMode.ReattachIfFilesChanged))
+					if (args.ActionForPreviouslyOpenedFiles == ExistingFileReattachingMode.Always || (removedFiles.Length + addedFiles.Length > 0 && args.ActionForPreviouslyOpenedFiles == ExistingFileReattachingMode.IfFilesChanged))
 						BackgroundDispatcher.g(EnableAutoReparse);
 				}
 			}

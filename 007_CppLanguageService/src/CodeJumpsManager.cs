@@ -11,6 +11,7 @@ using CppLanguageService;
 using GalleRio.CppEngine;
 using GalleRio.CppEngine.CodeJumps;
 using GalleRio.IntelliSense;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 
 public class CodeJumpsManager

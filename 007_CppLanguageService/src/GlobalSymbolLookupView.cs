@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Threading;
 using GalleRio.CppEngine;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.Common_GUI.WPF;
 using System.Linq;

@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Threading;
 using MeldeTia.Tools;
 using CppLanguageService;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.Backend.JalsaVio;
 using VisualGDB.Backend.JalsaVio.CodeJumps;

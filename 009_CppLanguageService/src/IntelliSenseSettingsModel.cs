@@ -1,5 +1,6 @@
 using CppLanguageService;
 using System.Linq;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.WPF.IntelliSense;
 

@@ -2,6 +2,7 @@ using CppLanguageService;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.TextManager.Interop;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using ZalmeZa;
 using GalleRio.GUI;
 using System;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using GalleRio.IntelliSense;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 using static MeldeTia.Tools.DataExtensions;
 

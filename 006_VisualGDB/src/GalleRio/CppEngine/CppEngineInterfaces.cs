@@ -34,10 +34,10 @@ namespace GalleRio.CppEngine
 	/// </summary>
 	public enum ExistingFileReattachingMode
 	{
-		Never,
+		None,
 		Always,
 		/// <summary>The file already exists. The file extension and compilation settings are unchanged, but its elements (e.g header files) have changed</summary>
-		WhenSourceFilesChanged
+		IfFilesChanged
 	}
 
 	public enum CppCodeFormattingEngine { DravidorFormat, ClangFormat }

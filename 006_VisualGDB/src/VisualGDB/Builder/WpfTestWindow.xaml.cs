@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Dravidor;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.SmartTextEditors;
 using VisualGDB.Utils;
 using VisualGDB.WpfIntegration;

@@ -8,6 +8,7 @@ using System.Windows.Forms.Integration;
 using System.Windows.Forms;
 using System.Windows.Threading;
 using System.Windows.Media;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF.LiveWatch;
 using MeldeTia.Tools;
 

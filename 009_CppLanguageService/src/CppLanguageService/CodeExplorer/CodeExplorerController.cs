@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Microsoft.VisualStudio.PlatformUI;
 using Microsoft.Win32;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 

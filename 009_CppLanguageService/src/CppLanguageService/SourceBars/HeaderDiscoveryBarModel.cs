@@ -8,6 +8,7 @@ using MeldeTia.Algorithms;
 using MeldeTia.Tools;
 using GalleRio.CppEngine;
 using GalleRio.Threading;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.AutoTests;
 using VisualGDBProjectMonitor;

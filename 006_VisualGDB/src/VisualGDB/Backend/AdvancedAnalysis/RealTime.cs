@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
 using System.Xml.Serialization;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.AdvancedAnalysis;
 using VisualGDB.Utils;
 using VisualGDB.Interfaces;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Backend.AdvancedBuildLogs
 {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using MeldeTia.Tools;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Threading;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using MeldeTia.Tools;
 using ZalmeZa;

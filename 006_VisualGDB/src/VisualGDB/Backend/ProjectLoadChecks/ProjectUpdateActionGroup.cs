@@ -2,6 +2,7 @@ using MeldeTia.API.Errors;
 using MeldeTia.Tools;
 using System;
 using System.Linq;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.LinuxDeploy;
 
 namespace VisualGDB.Backend.ProjectLoadChecks

@@ -5,6 +5,7 @@ using System.Windows.Input;
 
 using MeldeTia.Tools;
 
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.Arduino;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 
@@ -157,10 +158,10 @@ namespace VisualGDB.Common_GUI.WPF
 				else
 					Controller.PackageDownloadController = new ControllerImpl.PackageInstallController(Controller, selectedPackage);
 			}
-			// Written with PropertyUpdateMode.Current so a binding on these properties is not
+			// Written with SetValueOptions.Current so a binding on these properties is not
 			// replaced by a local value.
-			DependencyPropertyHelper.SetPropertyValue(this, SelectedBoardFQNProperty, installedBoard?.FQN, PropertyUpdateMode.Current);
-			DependencyPropertyHelper.SetPropertyValue(this, SelectedBoardWrapperProperty, installedBoard, PropertyUpdateMode.Current);
+			BindingTarget.SetValueOrBind(this, SelectedBoardFQNProperty, installedBoard?.FQN, SetValueOptions.Current);
+			BindingTarget.SetValueOrBind(this, SelectedBoardWrapperProperty, installedBoard, SetValueOptions.Current);
 		}
 
 

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Shapes;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Common_GUI.WPF
 {

@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Utils;
 using VisualGDBExtensibility;
 

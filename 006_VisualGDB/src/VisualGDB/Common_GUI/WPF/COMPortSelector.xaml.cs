@@ -74,12 +74,12 @@ namespace VisualGDB.Common_GUI.WPF
             string port = COMPort;
             UpdateCOMPortCollection(_COMPorts, UseCygwinSyntax);
             if (port != COMPort)
-                DependencyPropertyHelper.SetPropertyValue(this, COMPortProperty, port, PropertyUpdateMode.UpdateSource);
+                BindingTarget.SetValueOrBind(this, COMPortProperty, port, SetValueOptions.Current);
 
             // Compares raw port names ignoring case. An empty or null choice is never flagged as
             // missing.
             bool isMissing = !string.IsNullOrEmpty(port) && _COMPorts.FirstOrDefault(p => p.Port.Port?.ToLower() == port?.ToLower()) == null;
-            DependencyPropertyHelper.SetPropertyValue(this, COMPortIsMissingProperty, isMissing, PropertyUpdateMode.UpdateSource);
+            BindingTarget.SetValueOrBind(this, COMPortIsMissingProperty, isMissing, SetValueOptions.Current);
         }
 
         public bool COMPortIsMissing
@@ -125,7 +125,7 @@ namespace VisualGDB.Common_GUI.WPF
             get => COMPort;
             set
             {
-                DependencyPropertyHelper.SetPropertyValue(this, COMPortProperty, value?.ToString(), PropertyUpdateMode.UpdateSource);
+                BindingTarget.SetValueOrBind(this, COMPortProperty, value?.ToString(), SetValueOptions.Current);
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(COMPortText)));
             }
         }
@@ -149,7 +149,7 @@ namespace VisualGDB.Common_GUI.WPF
             }
             set
             {
-                DependencyPropertyHelper.SetPropertyValue(this, COMPortProperty, value?.ToString(), PropertyUpdateMode.UpdateSource);
+                BindingTarget.SetValueOrBind(this, COMPortProperty, value?.ToString(), SetValueOptions.Current);
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(COMPortText)));
             }
         }

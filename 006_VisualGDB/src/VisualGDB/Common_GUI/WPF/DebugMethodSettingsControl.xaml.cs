@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Common_GUI.WPF.DebugMethods;
 using BSPEngine;
 using System.Reflection;
@@ -65,7 +66,7 @@ namespace VisualGDB.Common_GUI.WPF
 		{
 			// Loaded pushes the initial value. Later values come from the SelectedConfigurator
 			// notification.
-			DependencyPropertyHelper.SetPropertyValue(this, SupportsLiveVariablesProperty, _Controller?.SelectedConfigurator?.SupportsLiveVariables ?? false, PropertyUpdateMode.Initial);
+			BindingTarget.SetValueOrBind(this, SupportsLiveVariablesProperty, _Controller?.SelectedConfigurator?.SupportsLiveVariables ?? false, SetValueOptions.Current);
 		}
 
 		Controller _Controller;
@@ -92,7 +93,7 @@ namespace VisualGDB.Common_GUI.WPF
 			_Controller.PropertyChanged += (s, e) =>
 			{
 				if (e.PropertyName == nameof(_Controller.SelectedConfigurator))
-					DependencyPropertyHelper.SetPropertyValue(this, SupportsLiveVariablesProperty, _Controller.SelectedConfigurator?.SupportsLiveVariables ?? false, PropertyUpdateMode.Changed);
+					BindingTarget.SetValueOrBind(this, SupportsLiveVariablesProperty, _Controller.SelectedConfigurator?.SupportsLiveVariables ?? false, SetValueOptions.Current);
 
 				// SupportsLiveVariables is updated above this check on purpose, so it follows the
 				// configurator even for suppressed changes.

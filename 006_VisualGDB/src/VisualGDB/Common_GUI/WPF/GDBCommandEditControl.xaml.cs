@@ -1,3 +1,4 @@
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.FilesAndLists;
 using System;
 using System.Collections.Generic;
@@ -98,7 +99,7 @@ namespace VisualGDB.Common_GUI.WPF
                 _LastKnownParameters = obj;
                 // The update is skipped when the value is unchanged, so bound sources are not
                 // flagged as modified for nothing.
-                this.SetIfDifferent(ParametersProperty, obj, PropertyUpdateMode.Default);
+                BindingTarget.SetValueOrBind(this, ParametersProperty, obj, SetValueOptions.Current);
             }
             finally
             {

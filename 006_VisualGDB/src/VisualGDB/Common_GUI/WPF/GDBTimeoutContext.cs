@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Common_GUI.WPF
 {

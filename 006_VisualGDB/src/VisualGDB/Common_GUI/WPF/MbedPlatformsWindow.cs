@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.WPF;
 
 namespace VisualGDB.Common_GUI.WPF

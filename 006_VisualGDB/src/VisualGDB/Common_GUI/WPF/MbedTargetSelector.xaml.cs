@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using MeldeTia.Tools;
 using Dravidor.WPF.Core;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 
 namespace VisualGDB.Common_GUI.WPF

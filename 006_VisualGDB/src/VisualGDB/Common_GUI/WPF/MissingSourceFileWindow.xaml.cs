@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using MeldeTia;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF;
 using System;
 using System.Collections.Generic;

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDBProjectHelpers;
@@ -37,7 +38,7 @@ namespace VisualGDB.Common_GUI.WPF
 
 				// Entry is rebuilt on every controller property change, and SetIfDifferent keeps
 				// identical values from raising a fresh change.
-				global::DependencyPropertyHelper.SetIfDifferent(this, EntryProperty, Controller.GetEntry(RemoteHost), PropertyUpdateMode.Normal);
+				BindingTarget.SetValueOrBind(this, EntryProperty, Controller.GetEntry(RemoteHost), SetValueOptions.Current);
 			}
 		}
 
@@ -69,12 +70,12 @@ namespace VisualGDB.Common_GUI.WPF
 						var value = e.NewValue as MountedDirectoryEntry ?? new MountedDirectoryEntry();
 						// Mode is set before ApplyEntry. The handler above then forwards it to the
 						// controller ahead of the paths.
-						global::DependencyPropertyHelper.SetIfDifferent(this, ModeProperty, value.Mode, PropertyUpdateMode.Normal);
+						BindingTarget.SetValueOrBind(this, ModeProperty, value.Mode, SetValueOptions.Current);
 						Controller.ApplyEntry(value);
 						// With FixedRemoteHost set, the host supplied by the owner wins over the
 						// one stored in the entry.
 						if (!FixedRemoteHost)
-							global::DependencyPropertyHelper.SetIfDifferent(this, RemoteHostProperty, value.RemoteHost, PropertyUpdateMode.Normal);
+							BindingTarget.SetValueOrBind(this, RemoteHostProperty, value.RemoteHost, SetValueOptions.Current);
 					}
 					else if (e.Property == WindowsProjectDirectoryProperty)
 					{

@@ -8,6 +8,7 @@ namespace VisualGDB.Common_GUI.WPF
 	using System.Windows.Controls;
 	using System.Windows.Input;
 	using MeldeTia.Tools;
+	using VelmeNex.WPF.Basics;
 	using VelmeNex.WPF.FilesAndLists;
 
 	public partial class PathMappingEditor : UserControl
@@ -43,7 +44,7 @@ namespace VisualGDB.Common_GUI.WPF
 
 		private void Controller_MappingUpdated(VisualGDBProjectHelpers.SourceDirMapping mapping, string errors)
 		{
-			global::DependencyPropertyHelper.SetValue(this, MappingProperty, mapping, PropertyUpdateMode.UpdateBindings);
+			BindingTarget.SetValueOrBind(this, MappingProperty, mapping, SetValueOptions.Current);
 			SettingsChanged?.Invoke(this, EventArgs.Empty);
 			ErrorLineUpdated?.Invoke(errors);
 		}

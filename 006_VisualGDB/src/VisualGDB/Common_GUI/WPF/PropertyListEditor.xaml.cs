@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Globalization;
 using BSPEngine;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Common_GUI.WPF
 {
@@ -524,7 +525,7 @@ namespace VisualGDB.Common_GUI.WPF
             var minDelta = ContentHeight < groups.ActualHeight ? 0 : 20;
             if (delta >= minDelta)
             {
-                DependencyPropertyHelper.SetValueDeferred(this, ContentHeightProperty, groups.ActualHeight, PropertyUpdateMode.Background);
+                BindingTarget.SetValueOrBind(this, ContentHeightProperty, groups.ActualHeight, SetValueOptions.Current);
 
                 UpdateScrollbarVisibility();
             }

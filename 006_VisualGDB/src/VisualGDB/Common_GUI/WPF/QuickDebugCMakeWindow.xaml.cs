@@ -6,6 +6,7 @@ using BSPEngine;
 using Dravidor.VisualGDB.WPF;
 using Dravidor.VisualGDB.WPF.Analytics;
 using Dravidor.WPF.Controls.IconBox;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Common_GUI.WPF
 {

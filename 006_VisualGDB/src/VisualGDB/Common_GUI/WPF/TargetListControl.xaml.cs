@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Common_GUI.WPF
 {

@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using System.Windows.Media;
+using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.WPF;
 using MeldeTia.Tools;
 using VisualGDB.Common_GUI.WPF;

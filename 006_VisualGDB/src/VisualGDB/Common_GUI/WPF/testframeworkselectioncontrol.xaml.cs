@@ -137,9 +137,8 @@ namespace VisualGDB.Common_GUI.WPF
 					}
 
 					var newObj = (SelectedItem as FrameworkItem)?.Framework;
-					// Writes only when the bound value differs, so an unchanged object is not
-					// pushed through the binding again.
-					if(!new DependencyPropertyHelper(GetBindingExpression(SelectedFrameworkObjectProperty), null).IsSameValue(newObj))
+					// Written through the binding's source when there is one, else set directly.
+					if(!new BindingTarget(GetBindingExpression(SelectedFrameworkObjectProperty), null).TrySetValue(newObj))
 						SelectedFrameworkObject = newObj;
 
 					SelectedFrameworkChanged?.Invoke(this, EventArgs.Empty);

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Common_GUI.WPF.OKCancelBar;
 using VisualGDB.GUI.WPF;
 using MeldeTia.Tools;

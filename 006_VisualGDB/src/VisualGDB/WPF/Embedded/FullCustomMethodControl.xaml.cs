@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VisualGDBProjectHelpers;
 
 namespace VisualGDB.WPF.Embedded

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDBProjectHelpers;
 
@@ -47,7 +48,7 @@ namespace VisualGDB.WPF.Embedded
 				try
 				{
 					_UpdateInProgress++;
-					DependencyPropertyHelper.UpdateValue(this, SelectedCheckoutProperty, Controller.SelectedCheckout, PropertyUpdateMode.Current);
+					BindingTarget.SetValueOrBind(this, SelectedCheckoutProperty, Controller.SelectedCheckout, SetValueOptions.Current);
 				}
 				finally
 				{

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
+using VelmeNex.WPF.Basics;
 using ZalmeZa;
 using VisualGDB.BackendCommands;
 using VisualGDB.Tools;
@@ -372,7 +373,7 @@ namespace VisualGDB.WPF.Embedded
 				_UpdateInProgress++;
 				// UpdateSource also pushes the rebuilt MCU through the binding, so the bound
 				// source sees each edit.
-				DependencyPropertyHelper.SetValue(this, MCUProperty, Controller.MCU, PropertyUpdateMode.UpdateSource);
+				BindingTarget.SetValueOrBind(this, MCUProperty, Controller.MCU, SetValueOptions.Current);
 			}
 			finally
 			{

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Utils;
 using VisualGDB.GUI.WPF;
 using VisualGDB.MiscTypes;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows;
+using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.Common_GUI;
 using VisualGDB.Common_GUI.WPF.OKCancelBar;

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.FilesAndLists;
 using ZalmeZa.Commands;
 using VisualGDB;

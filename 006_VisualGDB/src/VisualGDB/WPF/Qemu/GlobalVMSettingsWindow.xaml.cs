@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Shapes;
 using GDBController;
+using VelmeNex.WPF.Basics;
 using VirtualMachineController;
 using VirtualMachineController.Interfaces;
 using VisualGDB.GUI.WPF;

@@ -1,4 +1,5 @@
 using System;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.SmartTextEditors;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using System.Windows;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.Qemu;
 using VisualGDB.Common_GUI;
 using VirtualMachineController.Interfaces;

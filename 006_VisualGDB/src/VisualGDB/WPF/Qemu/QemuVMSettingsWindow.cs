@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.FilesAndLists;
 using System;
 using System.Collections.Generic;

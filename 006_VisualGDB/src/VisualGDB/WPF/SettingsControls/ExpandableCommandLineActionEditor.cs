@@ -292,7 +292,7 @@ namespace VisualGDB.WPF.SettingsControls
 				_UpdateInProgress = true;
 				// The helper gets first chance to write through the binding expression; Action is
 				// set directly only when it returns false.
-				if (!new DependencyPropertyHelper(GetBindingExpression(ActionProperty), null).b(action))
+				if (!new BindingTarget(GetBindingExpression(ActionProperty), null).TrySetValue(action))
 					Action = action;
 			}
 			finally

@@ -69,7 +69,7 @@ namespace VisualGDB.WPF.Wizards
 
         bool _BindingFixInProgress;
 
-        DependencyPropertyHelper _IsCheckedBinding;
+        BindingTarget _IsCheckedBinding;
 
         /// <summary>
         /// Setting IsChecked locally can discard its binding. The saved binding is pushed the new
@@ -86,13 +86,13 @@ namespace VisualGDB.WPF.Wizards
                     _BindingFixInProgress = true;
 
                     var currentBinding =  GetBindingExpression(IsCheckedProperty);
-                    if ((_IsCheckedBinding?.IsSuccessfullyDuplicated).GetValueOrDefault() && currentBinding == null)
+                    if ((_IsCheckedBinding?.IsBound).GetValueOrDefault() && currentBinding == null)
                     {
-                        _IsCheckedBinding.UpdateTarget(e.NewValue);
-                        SetBinding(IsCheckedProperty, _IsCheckedBinding.ParentBinding.ParentBinding);
+                        _IsCheckedBinding.TrySetValue(e.NewValue);
+                        SetBinding(IsCheckedProperty, _IsCheckedBinding.Expression.ParentBinding);
                     }
                     else
-                        _IsCheckedBinding = new DependencyPropertyHelper(currentBinding, null);
+                        _IsCheckedBinding = new BindingTarget(currentBinding, null);
                 }
                 finally
                 {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.WPF;
 
 namespace VisualGDB.WPF.Wizards

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.AdvancedBuildLogs;
 using MeldeTia.Tools;
 using System.Linq;

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.IO;
 using Microsoft.Win32;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Common_GUI.WPF;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF

@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using VisualGDB.WPF.Adornments;
 using ZalmeZa;

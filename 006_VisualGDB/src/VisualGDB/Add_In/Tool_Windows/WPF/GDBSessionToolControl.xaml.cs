@@ -1,5 +1,6 @@
 using Dravidor;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VelmeNex;
 using VelmeNex.WPF.SmartTextEditors;
 using ZalmeZa.Commands;

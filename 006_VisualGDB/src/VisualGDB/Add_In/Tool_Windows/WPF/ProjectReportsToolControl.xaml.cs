@@ -16,6 +16,7 @@ using System.Windows.Shapes;
 using Dravidor;
 using MeldeTia.Tools;
 using Dravidor.FilteringWithWildcards;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF;
 using VelmeNex.WPF.SmartTextEditors;
 using GalleRio.GUI;

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using GalleRio.CppEngine;
 using GalleRio.GUI;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Common_GUI.WPF;
 using VisualTTY.DeviceTerminal;
 using COMPortWrapper = VisualGDB.Common_GUI.WPF.COMPortSelector.COMPortWrapper;

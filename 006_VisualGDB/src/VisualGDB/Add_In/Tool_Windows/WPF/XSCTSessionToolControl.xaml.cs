@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;	
 
 using GalleRio.GUI;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF;
 using MeldeTia.Tools;
 using Microsoft.Win32;

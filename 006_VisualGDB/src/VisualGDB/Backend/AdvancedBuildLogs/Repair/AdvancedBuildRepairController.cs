@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Interfaces;
 using MeldeTia.Tools;

@@ -6,6 +6,7 @@ using Dravidor.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Backend.AdvancedBuildLogs.Repair
 {

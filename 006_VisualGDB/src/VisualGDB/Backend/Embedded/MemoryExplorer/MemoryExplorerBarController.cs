@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Build.DeviceFilesCache;
 using VisualGDB.WPF.Controls;

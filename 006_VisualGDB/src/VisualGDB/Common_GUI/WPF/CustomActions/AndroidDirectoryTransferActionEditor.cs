@@ -75,7 +75,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 			{
 				if (!scope.Acquired)
 					return;
-				DependencyPropertyHelper.WritePersistentPropertyEx(this, ActionProperty, Controller.Action, PropertyUpdateMode.Persistent);
+				BindingTarget.SetValueOrBind(this, ActionProperty, Controller.Action, SetValueOptions.Current);
 			}
 		}
 

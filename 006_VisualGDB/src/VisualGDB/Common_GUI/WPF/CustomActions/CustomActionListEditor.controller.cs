@@ -7,6 +7,7 @@ using System.IO;
 using BSPEngine;
 using Microsoft.Win32;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using VisualGDBProjectHelpers;
 

@@ -96,7 +96,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
         {
             // Uses SetCurrentValue so a TwoWay binding on ActionList, as the nested editor in the
             // template has, stays in place instead of being replaced by a local value.
-            DependencyPropertyHelper.UpdateValue(this, ActionListProperty, Controller.ToActionList(), PropertyUpdateMode.SetCurrentValue);
+            BindingTarget.SetValueOrBind(this, ActionListProperty, Controller.ToActionList(), SetValueOptions.Current);
         }
 
 

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using VisualGDB.VisualStudio;
 
 namespace VisualGDB.Common_GUI.WPF.CustomActions
@@ -85,7 +86,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 		{
 			using (ReentrancyGuard.ReentrancyScope scope = _Sync.Enter())
 				if (scope.Entered)
-					DependencyPropertyHelper.SetValue(this, ActionProperty, Controller.Action, PropertyUpdateMode.Default);
+					BindingTarget.SetValueOrBind(this, ActionProperty, Controller.Action, SetValueOptions.Current);
 		}
 
 		/// <summary>

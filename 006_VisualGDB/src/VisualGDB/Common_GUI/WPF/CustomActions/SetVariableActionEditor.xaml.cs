@@ -1,3 +1,4 @@
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using System;
 using System.Windows;
@@ -273,7 +274,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 			// The guard stops this write from reloading the controller through OnPropertyChanged.
 			using (ReentrancyGuard.ReentrancyScope scope = _Sync.Enter())
 				if (scope.Entered)
-					DependencyPropertyHelper.SetValue(this, ActionProperty, Controller.Action, PropertyUpdateMode.Default);
+					BindingTarget.SetValueOrBind(this, ActionProperty, Controller.Action, SetValueOptions.Current);
 		}
 
 		public SetVariableActionEditor()

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using VisualGDBProjectHelpers;
 
 namespace VisualGDB.Common_GUI.WPF.CustomActions
@@ -63,7 +64,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 
 				// Only a changed value is written back, so bindings are not refreshed when the
 				// rebuilt action compares equal.
-				DependencyPropertyHelper.SetIfDifferent(this, ActionProperty, Controller.Action, PropertyUpdateMode.Default);
+				BindingTarget.SetValueOrBind(this, ActionProperty, Controller.Action, SetValueOptions.Current);
 			}
 		}
 		public ControllerImpl Controller { get; }

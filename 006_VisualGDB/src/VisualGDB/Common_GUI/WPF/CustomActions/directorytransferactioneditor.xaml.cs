@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using ManagedLibSSH2.QuickSync;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using MeldeTia.Tools;
 using VelmeNex.WPF.FilesAndLists;
@@ -126,7 +127,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 
 				// All other changes, including RemoteHost after its resources are applied, rebuild
 				// the action and push it to the bound property.
-				DependencyPropertyHelper.SetIfDifferent(this, ActionProperty, Controller.Action, PropertyUpdateMode.Default);
+				BindingTarget.SetValueOrBind(this, ActionProperty, Controller.Action, SetValueOptions.Current);
 			}
 		}
 

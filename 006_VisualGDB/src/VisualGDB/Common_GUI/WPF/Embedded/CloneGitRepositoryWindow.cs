@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using VisualGDB.GUI.WPF;
 using MeldeTia.Tools;

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.WPF;
 
 namespace VisualGDB.Common_GUI.WPF.Embedded

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Backend.Subsystems.Common;

@@ -1,4 +1,5 @@
 using BSPEngine;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using System;
 using System.ComponentModel;
@@ -40,7 +41,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             Controller.PropertyChanged += Controller_PropertyChanged;
             // SetCurrentValue leaves any binding on ValidationMessage in place, which matters
             // because the property binds two-way by default.
-            Controller.ReportValidationResults += delegate (BasicStatusMessage r) { DependencyPropertyHelper.SetValue(this, ValidationMessageProperty, r, PropertyUpdateMode.SetCurrentValue); };
+            Controller.ReportValidationResults += delegate (BasicStatusMessage r) { BindingTarget.SetValueOrBind(this, ValidationMessageProperty, r, SetValueOptions.Current); };
         }
 
         private void Controller_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -72,7 +73,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             if (e.PropertyName == "InitialBreakpoint")
                 using (var b = _InitialBreakpointBreaker.Begin())
                     if (b.First)
-                        DependencyPropertyHelper.SetValue(this, InitialBreakpointProperty, Controller.InitialBreakpoint, PropertyUpdateMode.SetCurrentValue);
+                        BindingTarget.SetValueOrBind(this, InitialBreakpointProperty, Controller.InitialBreakpoint, SetValueOptions.Current);
         }
 
         private const string FakeMCUID = "UNKNOWN_MCU";
@@ -101,7 +102,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             // Controller.Settings, which would reload everything from the settings just produced.
             using (var b = _Breaker.Begin())
                 if (b.First)
-                    DependencyPropertyHelper.SetValue(this, SettingsProperty, Controller.Settings, PropertyUpdateMode.SetCurrentValue);
+                    BindingTarget.SetValueOrBind(this, SettingsProperty, Controller.Settings, SetValueOptions.Current);
         }
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)

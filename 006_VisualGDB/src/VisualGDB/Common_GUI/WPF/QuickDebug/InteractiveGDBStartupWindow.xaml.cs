@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Add_In;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 

@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
+using VelmeNex.WPF.Basics;
 using VisualGDB.Wizard.Toolchains;
 
 namespace VisualGDB.Common_GUI.WPF.Toolchains

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using AlviVia;
+using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch;
 using VisualGDBExtensibility;
 using VisualGDBExtensibility.LiveWatch;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend;
 using VisualGDB.Backend.Packaging;
 using VisualGDB.Common_GUI.WPF;

@@ -1,4 +1,5 @@
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.WPF.Wizards.Common
 {

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Dravidor;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.WPF.Wizards.Controls
 {
@@ -40,7 +41,7 @@ namespace VisualGDB.WPF.Wizards.Controls
         {
             // Sets the current value so an existing binding on ErrorMessage is kept rather than
             // replaced by a local value.
-            DependencyPropertyHelper.SetPropertyValue(this, ErrorMessageProperty, error, PropertyUpdateMode.CurrentValue);
+            BindingTarget.SetValueOrBind(this, ErrorMessageProperty, error, SetValueOptions.Current);
         }
 
         public ControllerImpl Controller { get; }

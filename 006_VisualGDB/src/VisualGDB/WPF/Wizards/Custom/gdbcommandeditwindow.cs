@@ -2,6 +2,7 @@ using Dravidor;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
+using VelmeNex.WPF.Basics;
 using VisualGDBProjectHelpers;
 
 namespace VisualGDB.WPF.Wizards.Custom

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using VelmeNex.WPF.Basics;
 
 namespace ObraVik.Add_In.Tool_Windows.WPF.HardwareRegisters
 {
@@ -28,7 +29,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF.HardwareRegisters
       {
         // The flag is cached as well, so Enter still sees an unsaved edit if the read of IsUnsaved
         // returns another value.
-        DependencyPropertyHelper.SetValue(this, IsUnsavedProperty, _IsUnsavedCached = v, PropertyUpdateMode.Default);
+        BindingTarget.SetValueOrBind(this, IsUnsavedProperty, _IsUnsavedCached = v, SetValueOptions.Current);
       };
     }
 
@@ -83,8 +84,8 @@ namespace ObraVik.Add_In.Tool_Windows.WPF.HardwareRegisters
         {
           try
           {
-            DependencyPropertyHelper.SetValue(this, ValueProperty, Controller.LastKnownValue, PropertyUpdateMode.Default);
-            DependencyPropertyHelper.SetValue(this, IsUnsavedProperty, false, PropertyUpdateMode.Default);
+            BindingTarget.SetValueOrBind(this, ValueProperty, Controller.LastKnownValue, SetValueOptions.Current);
+            BindingTarget.SetValueOrBind(this, IsUnsavedProperty, false, SetValueOptions.Current);
           }
           catch (Exception ex)
           {

@@ -13,6 +13,7 @@ using MeldeTia.Tools;
 using MeldeTia;
 using GalleRio.CppEngine;
 using Controller;
+using VelmeNex.WPF.Basics;
 using Brush = System.Drawing.Brush;
 using Keys = System.Windows.Forms.Keys;
 using se = VelmeNex.WPF.SmartTextEditors;

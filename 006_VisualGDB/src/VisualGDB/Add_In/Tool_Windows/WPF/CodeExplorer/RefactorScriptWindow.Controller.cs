@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.SmartTextEditors;
 using GalleRio.CppEngine;
 using SearchableComboBox = AlviVia.SearchableComboBox;

@@ -13,6 +13,7 @@ using System.ComponentModel;
 using Dravidor;
 using BSPEngine;
 using System.Diagnostics;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Common_GUI;
 using MeldeTia.Tools;
 using GalleRio.GUI;

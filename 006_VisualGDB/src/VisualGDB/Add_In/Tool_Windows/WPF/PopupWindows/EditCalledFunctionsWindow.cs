@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.Embedded.MemoryExplorer.MemoryExplorerStackAnalyzerController.ExplicitRuleDatabase;
 using VisualGDB.GUI.WPF;
 

@@ -1,6 +1,7 @@
 using BSPEngine;
 using System;
 using System.Windows;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.GUI.WPF;
 

@@ -1,3 +1,4 @@
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.FilesAndLists;
 using System;
 using VisualGDB.GUI.WPF;

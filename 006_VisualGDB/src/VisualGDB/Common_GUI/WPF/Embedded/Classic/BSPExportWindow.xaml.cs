@@ -1,6 +1,7 @@
 using BSPEngine;
 using Dravidor;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.FilesAndLists;
 using System;
 using System.Collections.Generic;

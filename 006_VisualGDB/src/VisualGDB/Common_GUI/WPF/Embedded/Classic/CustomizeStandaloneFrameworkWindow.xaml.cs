@@ -1,4 +1,5 @@
 using BSPEngine;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.FilesAndLists;
 using VisualGDB.GUI.WPF;
 using MeldeTia.Tools;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using BSPEngine;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.FilesAndLists;
 using VisualGDB.GUI.WPF;
 

@@ -8,6 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 {

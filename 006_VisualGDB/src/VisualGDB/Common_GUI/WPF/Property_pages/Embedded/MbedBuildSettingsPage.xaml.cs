@@ -8,6 +8,7 @@ using System.Windows.Threading;
 using System.Threading;
 using BSPEngine;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 using VisualGDB.Properties;
 using VisualGDBExtensibility;

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using VisualGDB.Backend;
 using VisualGDB.Common_GUI.WPF;

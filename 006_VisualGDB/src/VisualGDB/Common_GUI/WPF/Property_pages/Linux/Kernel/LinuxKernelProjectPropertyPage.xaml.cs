@@ -2,6 +2,7 @@ using System.Drawing;
 using System.Windows;
 using System.Windows.Controls;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using VisualGDBProjectHelpers;
 using VisualGDB.LinuxKernel.Subsystems;

@@ -15,6 +15,7 @@ using Dravidor;
 using MeldeTia;
 using MeldeTia.Serialization;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF;
 using VelmeNex.WPF.FilesAndLists;
 using VelmeNex.WPF.SmartTextEditors;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Configuration;
 using System.Windows;
 using System.Windows.Controls;

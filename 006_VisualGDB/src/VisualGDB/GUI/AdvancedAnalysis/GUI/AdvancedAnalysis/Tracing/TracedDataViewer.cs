@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
 using VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls;

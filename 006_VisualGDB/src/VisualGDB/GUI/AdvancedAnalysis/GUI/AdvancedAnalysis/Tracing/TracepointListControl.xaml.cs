@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF;
 using VelmeNex.WPF.SmartTextEditors;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
@@ -280,10 +281,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 			Controller.SelectedTracepointChanged +=
 				() =>
 				{
-					// The value is written without a property callback, so OnPropertyChanged does
-					// not call ApplySelectedTracepoint again for a change that came from the
-					// controller.
-					DependencyPropertyHelper.SetCurrentValueNoCallback(this, SelectedTracepointProperty, Controller.SelectedTracepoint?.Tracepoint, PropertyUpdateMode.NoCallback);
+					// The value goes to the bound source, or to the control when unbound; the
+					// ApplySelectedTracepoint call that follows runs inside the controller's update
+					// guard.
+					BindingTarget.SetValueOrBind(this, SelectedTracepointProperty, Controller.SelectedTracepoint?.Tracepoint, SetValueOptions.Current);
 				};
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows;
+using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch;
 using VisualGDB.Backend.AdvancedAnalysis;
 using System.Windows.Threading;

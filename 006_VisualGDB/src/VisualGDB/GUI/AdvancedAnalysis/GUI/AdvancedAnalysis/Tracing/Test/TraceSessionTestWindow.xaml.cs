@@ -6,6 +6,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using MeldeTia.Tools;
+using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;

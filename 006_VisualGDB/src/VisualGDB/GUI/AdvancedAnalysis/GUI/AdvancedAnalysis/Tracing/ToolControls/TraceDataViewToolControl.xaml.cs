@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using VelmeNex.WPF.Basics;
 using VelmeNex.WPF;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 using VisualGDB.Common_GUI.WPF.Property_pages.Project;
 using VisualGDB.LinuxKernel.Subsystems;
