@@ -17,7 +17,7 @@ internal class ProjectPathTransformer : IPathTransformer
 
     public void MapPath(MapPathEventArgs args)
     {
-        if (args.Direction == PathMappingDirection.AbsoluteToRelative)
+        if (args.Direction == PathMapDirection.BrowseToTextBox)
         {
             if (_UsePathHelper)
             {
@@ -33,7 +33,7 @@ internal class ProjectPathTransformer : IPathTransformer
             args.Path = PathHelper.Combine(_BaseDirectory, args.Path);
             return;
         }
-        args.Path = PathUtils.a(new string[] { _BaseDirectory, args.Path });
+        args.Path = PathUtils.Combine(new string[] { _BaseDirectory, args.Path });
     }
 
     /// <summary>

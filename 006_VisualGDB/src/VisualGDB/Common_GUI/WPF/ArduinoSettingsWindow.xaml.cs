@@ -47,7 +47,7 @@ namespace VisualGDB.Common_GUI.WPF
 				var settings = _Window.DataContext as ArduinoSettings;
 				var ide = settings?.IDEDirectory;
 
-				if (args.Direction == MappingDirection.LocalToGlobal)
+				if (args.Direction == PathMapDirection.BrowseToTextBox)
 				{
 					args.Path = args.Path.Replace('\\', '/');
 					if (ide != null)
@@ -84,7 +84,7 @@ namespace VisualGDB.Common_GUI.WPF
 		{
 			// The user picks the executable but only its folder is stored; reading back appends
 			// "arduino.exe".
-			if (e.Direction == MappingDirection.LocalToGlobal)
+			if (e.Direction == PathMapDirection.BrowseToTextBox)
 				e.Path = Path.GetDirectoryName(e.Path).Replace('\\', '/');
 			else
 				e.Path = Path.Combine(e.Path, "arduino.exe");

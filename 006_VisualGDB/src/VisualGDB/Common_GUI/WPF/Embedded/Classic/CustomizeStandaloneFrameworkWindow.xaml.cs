@@ -74,7 +74,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 
 			public void MapPath(MapPathEventArgs args)
 			{
-				if (args.Direction == MapPathDirection.ToModel)
+				if (args.Direction == PathMapDirection.BrowseToTextBox)
 				{
 					// Paths inside baseDir are stored as "$$SYS:FRAMEWORK_ROOT$$/" plus a
 					// forward-slash relative path, e.g. baseDir\inc\a becomes
