@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Xml.Serialization;
 using System.Security.Policy;
-using GalleRio.IntelliSense.Formatting;
 
 namespace GalleRio.CppEngine
 {

@@ -1,6 +1,5 @@
 using LanlaLix.Logic;
 using GalleRio;
-using GalleRio.DebugTargetDiscovery;
 using GalleRio.CppEngine;
 
 namespace GalleRio.CppEngine

@@ -1,4 +1,3 @@
-using GalleRio.UDT;
 using GalleRio;
 using GalleRio.CppEngine;
 using System;

@@ -1,7 +1,5 @@
 using LanlaLix.Logic;
 using GalleRio;
-using GalleRio.LowLevelGUI;
-using GalleRio.PeripheralIntegration;
 using GalleRio.CppEngine;
 using GalleRio.GUI;
 using System.Drawing.Drawing2D;
