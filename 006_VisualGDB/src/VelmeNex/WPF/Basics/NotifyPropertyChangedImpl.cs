@@ -1,5 +1,3 @@
-// Many files of all parts use this base class without importing its namespace.
-global using VelmeNex.WPF.Basics;
 using System.ComponentModel;
 
 namespace VelmeNex.WPF.Basics
