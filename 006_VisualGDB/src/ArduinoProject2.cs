@@ -980,7 +980,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 		if (TryResolveVariable(props, vars.CompilerCommand, out var command) && TryResolveVariable(props, vars.CompilerPath, out var dir))
 		{
 			result.ToolchainBinaryDir = dir;
-			var file = PathHelper.k(command, "");
+			var file = PathHelper.ChangeExtension(command, "");
 			if (file.EndsWith("-gcc") || file.EndsWith("-g++"))
 			{
 				// Drops the trailing "gcc" or "g++", keeping the dash. For example, "avr-gcc"
@@ -998,7 +998,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			{
 				var fullPath = Path.GetFullPath(computedToolchain.ComputedToolchain.GCC);
 				var actualDir = Path.GetDirectoryName(fullPath);
-				var file = PathHelper.k(Path.GetFileName(fullPath), "");
+				var file = PathHelper.ChangeExtension(Path.GetFileName(fullPath), "");
 				result.ToolchainBinaryDir = actualDir;
 				if (file.EndsWith("-gcc") || file.EndsWith("-g++"))
 					result.ToolchainPrefix = file.Substring(0, file.Length - 3);

@@ -509,7 +509,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 		// Takes the value of the first -mcpu= flag in the Clang flags for this Keil CPU type; for
 		// example "-mcpu=cortex-m4 -mfpu=x" gives cortex-m4.
 		if (cpuType != null)
-			profile.ARMClangProcessor = SizeFormatter.SplitIntoTwo(KnownFiles.KeilCpuTypes.Definitions?.FirstOrDefault(t => t.ID == cpuType)?.ClangFlags?.Split(' ')?.FirstOrDefault(f => f.StartsWith("-mcpu=")), '=', null);
+			profile.ARMClangProcessor = SizeFormatter.GetRemainder(KnownFiles.KeilCpuTypes.Definitions?.FirstOrDefault(t => t.ID == cpuType)?.ClangFlags?.Split(' ')?.FirstOrDefault(f => f.StartsWith("-mcpu=")), '=', null);
 	}
 
 	public static bool IsEmbeddedSettings(ProjectSubsystemSettingsBase settings)

@@ -236,7 +236,7 @@ internal partial class EspIdfComponentProvider : q72
 	{
 		dq record = component.h as dq ?? throw new Exception("Could not locate an IDF component record");
 		string directory = record.d.c;
-		ProjectPath makefile = host.n(PathUtils.a(directory, "component.mk"));
+		ProjectPath makefile = host.n(PathUtils.Combine(directory, "component.mk"));
 		return new ComponentInfo { component = component, c = record, name = directory, makefile = makefile };
 	}
 

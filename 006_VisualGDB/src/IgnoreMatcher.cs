@@ -46,7 +46,7 @@ class IgnoreMatcher {
         bool result = false;
         // Walks the '/' positions from last to first, so the nearest folder is tested first; each
         // step splits the path into a folder and the path relative to it.
-        foreach (int separator in SizeFormatter.l(path, '/').Reverse()) {
+        foreach (int separator in SizeFormatter.IndexesOf(path, '/').Reverse()) {
             string directory = path.Substring(0, separator);
             string relativePath = path.Substring(separator+1);
             // A match marks the path ignored, yet the walk goes on when matches is given, so rule

@@ -29,9 +29,6 @@ using VisualGDB.Utils.DebuggerCore.Gdb.MIParsing;
 using VisualGDB.Utils.ExternalTools;
 using VisualGDB.Utils.Global_settings;
 using VisualKernelDebugGdb.Commands;
-using static VisualGDB.LinuxKernel.Utils.ConnectKernelByPipeCommand;
-using static VisualGDB.Utils.Global_settings.EDPSetting;
-using static VisualGDB.Utils.Global_settings.GlobalSettings;
 using MeldeTia.Tools;
 
 /// <summary>

@@ -58,7 +58,7 @@ public class LocalUploadFile : QueuedUploadedFile
         }
     }
 
-    public LocalUploadFile(string remotePath, string localPath) : base(remotePath, PathHelper.ApplyBaseslashCase(remotePath))
+    public LocalUploadFile(string remotePath, string localPath) : base(remotePath, PathHelper.GetFileName(remotePath))
     {
         this.localPath = localPath;
     }

@@ -98,7 +98,7 @@ class MsBuildPropsWriter : IToolchainSession, IDisposable
 			catch (Exception ex)
 			{
 				// A bad rule file is logged and skipped, and the remaining files are still read.
-				Logger.b.LogException(ex, "Failed to parse a tool flag file " + file);
+				Logger.Instance.LogException(ex, "Failed to parse a tool flag file " + file);
 			}
 		}
 

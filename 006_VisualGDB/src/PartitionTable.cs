@@ -134,7 +134,7 @@ class PartitionTable
         public static CsvPartitionEntry ParseLine(string fn, int lineNum, string stringContents)
         {
             stringContents = stringContents?.Trim();
-            stringContents = SizeFormatter.beforeFirst(stringContents, '#', stringContents);
+            stringContents = SizeFormatter.TakeBeforeFirst(stringContents, '#', stringContents);
             if (stringContents.IsNullOrEmpty())
                 return new CsvPartitionEntry();
             var split = stringContents.Split(',');

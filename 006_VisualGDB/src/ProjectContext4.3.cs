@@ -91,14 +91,14 @@ internal partial class ProjectContext4 : ProjectInfo2
 					if(string.IsNullOrEmpty(dp))
 						dp = DefaultRemoteOutputPath;
 					vars.SetVariable("DeployPath", dp);
-					vars.SetTransformedVariable("DeployDir", PathHelper.j, "DeployPath");
+					vars.SetTransformedVariable("DeployDir", PathHelper.GetUnixDirectoryName, "DeployPath");
 				}
 			}
 			else if (extras is le1)
 			{
 				var ExpectedDP = extras.j;
 				vars.SetVariable("DeployPath", ExpectedDP);
-				vars.SetTransformedVariable("DeployDir", PathHelper.j, "DeployPath");
+				vars.SetTransformedVariable("DeployDir", PathHelper.GetUnixDirectoryName, "DeployPath");
 			}
 		}
 

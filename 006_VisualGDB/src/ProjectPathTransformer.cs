@@ -33,7 +33,7 @@ internal class ProjectPathTransformer : IPathTransformer
             args.Path = PathHelper.Combine(_BaseDirectory, args.Path);
             return;
         }
-        args.Path = PathUtils.a(new string[] { _BaseDirectory, args.Path });
+        args.Path = PathUtils.Combine(new string[] { _BaseDirectory, args.Path });
     }
 
     /// <summary>

@@ -39,9 +39,9 @@ internal class IncludeFileCompletion : CompletionListBase
         foreach (string ext in (catalog.b4.CodeCompletion.ExcludedExtensionsForIncludeFileCompletion ?? "").Split(';'))
             excludedExtensions.Add("." + ext.TrimStart('.'));
 
-        // The first search directory that PathHelper.s accepts is treated as the remote root;
+        // The first search directory that is a remote path is treated as the remote root;
         // absolute prefixes starting with "/" are resolved against its scheme and host part only.
-        string remoteDir = searchDirs.FirstOrDefault(PathHelper.s);
+        string remoteDir = searchDirs.FirstOrDefault(PathHelper.IsRemotePath);
         // Pass 0 scans the configured search directories and pass 1 scans only fallbackDir; names
         // already found in pass 0 are not added again, so configured directories win over the
         // fallback.
@@ -75,7 +75,7 @@ internal class IncludeFileCompletion : CompletionListBase
 
             Dictionary<string, nz1> remoteListings = null;
             if (project != null)
-                remoteListings = project.r1(dirs.Where(PathHelper.s).ToArray()).ToOverridingDictionary<string, nz1>(listing => listing.b, null);
+                remoteListings = project.r1(dirs.Where(PathHelper.IsRemotePath).ToArray()).ToOverridingDictionary<string, nz1>(listing => listing.b, null);
 
             foreach (string dir in dirs)
             {

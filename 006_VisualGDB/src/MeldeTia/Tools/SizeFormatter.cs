@@ -286,5 +286,28 @@ namespace MeldeTia.Tools
 		}
 
 		public static string Quote(string text) => QuoteArgument(text);
+
+		/// <summary>The positions of every <paramref name="c"/> in the text, first to last; none for null.</summary>
+		public static IEnumerable<int> IndexesOf(string text, char c)
+		{
+			for (int i = text == null ? -1 : text.IndexOf(c); i >= 0; i = text.IndexOf(c, i + 1))
+				yield return i;
+		}
+
+		public enum HexOptions
+		{
+			/// <summary>"0x" and lower-case digits, e.g. "0x9000".</summary>
+			Default,
+		}
+
+		/// <summary>The value as hex text in the invariant culture; the reverse of <see cref="FromHexInvariant"/>.</summary>
+		public static string ToHexInvariant(ulong value, HexOptions options) => "0x" + value.ToString("x", CultureInfo.InvariantCulture);
+
+		/// <summary>A NUL-terminated string stored in the data from <paramref name="offset"/>; without a NUL it runs to the end.</summary>
+		public static string ReadUtf8String(byte[] data, int offset, Encoding encoding)
+		{
+			int end = Array.IndexOf(data, (byte)0, offset);
+			return (encoding ?? Encoding.UTF8).GetString(data, offset, (end < 0 ? data.Length : end) - offset);
+		}
 	}
 }

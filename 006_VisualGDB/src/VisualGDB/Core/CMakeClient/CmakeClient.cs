@@ -110,7 +110,7 @@ internal class CMakeApiClient : IDebugEventSource, IDisposable
                 activeInstance.QueryHandle = m_Launcher.Execute(activeInstance, out activeInstance.CommandAction);
                 DoCallStatus("Running CMake", false, activeInstance.CommandAction);
 
-                Logger.Logger4.m(activeInstance.CommandAction, null);
+                Logger.Logger4.FixCommandAction(activeInstance.CommandAction, null);
 
                 // Index 0 is ReplyReceived, set only by OnExited, so the reply is read only after
                 // CMake has exited.

@@ -125,7 +125,7 @@ namespace VisualGDB.VM.ManualVMWizard
 					// Any failure is logged and treated as port 0, so polling just goes on at the
 					// next tick.
 					try { port = helpers.DetectDebugPort(_Request.Name, _Request.IsEnabled); }
-					catch (Exception ex) { Logger.Logger3.ex(ex, "failed to extract GDB port for " + _Request.Name); }
+					catch (Exception ex) { Logger.Logger3.LogException(ex, "failed to extract GDB port for " + _Request.Name); }
 
 					// Zero means no port reported yet.
 					if (port != 0)
