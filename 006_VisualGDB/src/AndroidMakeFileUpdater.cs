@@ -291,9 +291,9 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
             }
             bool flag4 = false;
             bool flag5 = false;
-            // The configuration name goes through PathUtils.p so it can be part of a make variable
+            // The configuration name goes through PathUtils.MakeValidName so it can be part of a make variable
             // name.
-            this.excludedFilesVariable = string.Format("VISUALGDB_VS_EXCLUDED_FILES_{0}", PathUtils.p(configurationName, PathUtils.NameKind.b));
+            this.excludedFilesVariable = string.Format("VISUALGDB_VS_EXCLUDED_FILES_{0}", PathUtils.MakeValidName(configurationName, PathUtils.NameKind.b));
             for (int i = 0; i < this.makefile.Lines.Count; i++)
             {
                 Makefile.Line2 line = this.makefile.Lines[i];

@@ -849,7 +849,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 
 	public static string ToPlatformDisplayName(string boardName)
 	{
-		return PathUtils.p(boardName, PathUtils.NameKind.f).Replace(".", " ");
+		return PathUtils.MakeValidName(boardName, PathUtils.NameKind.f).Replace(".", " ");
 	}
 
 	public void BuildAndProgram(bool? wasRebuilt = null)

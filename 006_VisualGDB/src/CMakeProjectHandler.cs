@@ -246,9 +246,9 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         entries.Add(includeDirs);
         foreach (AutoDiscoveredDirectory directory in directories) {
             string dir = directory.BuildPath;
-            // Only directories that PathHelper.a accepts are rewritten relative to the target's
+            // Only relative directories are rewritten relative to the target's
             // source directory. Other directories are added unchanged.
-            if (PathHelper.a(dir)) {
+            if (PathHelper.IsRelative(dir)) {
                 // A drive letter at index 1 (such as "C:\...") marks m5 as a Windows path. That
                 // path goes through Path.GetFullPath and gets forward slashes. Any other path goes
                 // through PathHelper.

@@ -455,10 +455,10 @@ public class ConnectShareDialog : BaseForm
         if (string.IsNullOrEmpty(location))
             return;
         List<string> locationPath = new List<string>();
-        // This builds the location followed by each ancestor returned by PathHelper.GetParent,
+        // This builds the location followed by each ancestor returned by PathHelper.GetParentPath,
         // stopping when it returns null or empty. For example, /home/u/src yields /home/u/src,
         // /home/u, /home and so on, so the user may share the folder itself or any parent of it.
-        for (string cur = location; !string.IsNullOrEmpty (cur); cur = PathHelper.GetParent (cur))
+        for (string cur = location; !string.IsNullOrEmpty (cur); cur = PathHelper.GetParentPath (cur))
 			locationPath.Add(cur);
 		txtDirName.Items = locationPath.ToArray ();
 		// Once a mounted path is given, the directory can only be that path or one of its

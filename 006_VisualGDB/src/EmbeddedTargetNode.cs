@@ -784,7 +784,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			var usedNames = project.u5?.a?.AllTargets?.Select(r => r.Info.name ?? "").ToHashSet(null) ?? new HashSet<string>();
 			foreach (var file in files)
 			{
-				var name = PathUtils.p(file.q, PathUtils.NameKind.b);
+				var name = PathUtils.MakeValidName(file.q, PathUtils.NameKind.b);
 
 				// Tries name, then name2 through name98. If all are taken, the base name is used
 				// even though it clashes.

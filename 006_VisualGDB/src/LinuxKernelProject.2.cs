@@ -696,7 +696,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 	public string ResolvePath(ProjectNode b, string a, bool c)
 	{
 		string text = PathHelper.GetExtension(b.h);
-		if (string.IsNullOrEmpty(text) || PathHelper.a(text))
+		if (string.IsNullOrEmpty(text) || PathHelper.IsRelative(text))
 		{
 			text = PathHelper.Combine(BuildPath.i, text);
 		}
@@ -964,7 +964,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 						// Relative include paths are remapped through the item and flagged when
 						// the mapping says so. Absolute paths under the referenced kernel root are
 						// flagged only when no flag is set yet.
-						if (PathHelper.a(((y4)yw).d[num].b))
+						if (PathHelper.IsRelative(((y4)yw).d[num].b))
 						{
 							y4.f value5 = ((y4)yw).d[num];
 							ProjectNode.g g2 = fl.c_2(value5.b, true);

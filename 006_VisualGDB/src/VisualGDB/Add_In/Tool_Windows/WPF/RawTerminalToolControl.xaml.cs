@@ -466,7 +466,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                         // anything else is read as hex bytes.
                         if (data.StartsWith("\""))
                         {
-                            data = SizeFormatter.ParseQuotedString(data);
+                            data = SizeFormatter.ParseCString(data);
                             var bb = System.Text.Encoding.ASCII.GetBytes(data);
                             port.Write(bb, 0, bb.Length);
                         }

@@ -299,7 +299,7 @@ namespace VisualGDB.WPF.Wizards.PathRepair
 						else
 						{
 							parentLocal = PathUtils.GetParentDirectoryPath(local);
-							parentTarget = PathHelper.GetParentDirectoryPath2(target);
+							parentTarget = PathUtils.GetParentDirectoryPath(target);
 
 							if (parentLocal.Length >= local.Length || parentTarget.Length >= target.Length)
 								break;
