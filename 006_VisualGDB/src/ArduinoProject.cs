@@ -476,7 +476,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
                         // ue.i.f(false) appears to refresh the installed package list before it is
                         // matched by normalized path. If no package matches, p is default and
                         // key.Name is null, so no platform dependency is recorded.
-                        var p = ue.i.l.FirstOrDefault(kv => kv.Value != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathUtils.e(kv.Value), host_platform_path) == 0);
+                        var p = ue.i.l.FirstOrDefault(kv => kv.Value != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathUtils.NormalizePath(kv.Value), host_platform_path) == 0);
                         VisualGDB.Backend.Arduino.ArduinoPackageTypes.PackageKey key = p.Key;
                         if (key.Name != null)
                             idm.Dependencies.Add(new Dependency { Key = key, Type = DependencyType.Platform });
@@ -1192,7 +1192,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         var e = ue.e();
         using (var h = this.b4())
         {
-            return e.LibraryDirectories.Select(ip => h.b4.b_2(ip)).Concat(((ArduinoBuildSubsystemSettings)base.w.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(dir => te1.f(h, dir))).Select(p => PathUtils.e(p)).ToArray();
+            return e.LibraryDirectories.Select(ip => h.b4.b_2(ip)).Concat(((ArduinoBuildSubsystemSettings)base.w.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(dir => te1.f(h, dir))).Select(p => PathUtils.NormalizePath(p)).ToArray();
         }
     }
 

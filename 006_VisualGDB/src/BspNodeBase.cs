@@ -29,17 +29,17 @@ partial class BspNodeBase : ProjectItem
             {
                 // Paths are normalised and compared case-insensitively, so differently cased paths
                 // of the same resource still match.
-                var ignoredProperties = c.dvc.Select((ResourceEntry x) => PathUtils.e(x.d.c)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+                var ignoredProperties = c.dvc.Select((ResourceEntry x) => PathUtils.NormalizePath(x.d.c)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
                 // Entries without a path are dropped as well.
-                akx = akx.ArrayWhere(x => x.l != null && !ignoredProperties.Contains(PathUtils.e(x.l)));
+                akx = akx.ArrayWhere(x => x.l != null && !ignoredProperties.Contains(PathUtils.NormalizePath(x.l)));
             }
         }
 
         if (h.h1 is CMakeTargetModels.BspBoardInfo board && board.d != null)
-            akx = akx.ArrayWhere(x => x.l != null && !PathUtils.r(x.l, board.d));
+            akx = akx.ArrayWhere(x => x.l != null && !PathUtils.ArePathsEqual(x.l, board.d));
         var dummy = ccw.f5?.e("DUMMY_SOURCE_FILE");
         if (dummy != null)
-            akx = akx.ArrayWhere(x => !PathUtils.r(x.l, dummy));
+            akx = akx.ArrayWhere(x => !PathUtils.ArePathsEqual(x.l, dummy));
     }
 
     /// <summary>

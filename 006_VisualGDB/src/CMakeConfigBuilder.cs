@@ -195,7 +195,7 @@ internal class CMakeConfigBuilder
             // A relative toolchain path is anchored here. A generated file goes under the build
             // directory and is written now. Any other relative file goes under the source
             // directory.
-            if (!PathUtils.e(resolvedToolchainPath.Path) && resolvedToolchainPath.Path[0] != '/')
+            if (!PathUtils.IsAbsolutePath(resolvedToolchainPath.Path) && resolvedToolchainPath.Path[0] != '/')
             {
                 if (resolvedToolchainPath.UseSourcePath && CMakeBuildSubsystem.IsFlagSet(m_Project))
                 {
