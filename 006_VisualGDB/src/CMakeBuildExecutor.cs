@@ -548,7 +548,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
 		public void LogInternalEvent(InternalEvent evt)
 		{
-			Logger.RecordEvent(evt);
+			Logger.LogInternalEvent(evt);
 		}
 
 		public void OnProgressUpdated(ProgressInfo info)

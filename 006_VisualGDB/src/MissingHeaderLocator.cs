@@ -521,7 +521,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
         public IFileModeManager FileModeManager => _fileMgr;
 
-        public void LogInternalEvent(InternalEvent params_) => Logger.u(params_);
+        public void LogInternalEvent(InternalEvent params_) => Logger.LogInternalEvent(params_);
 
         public void OnProgressUpdated(ProgressInfo params_)
         {
