@@ -586,7 +586,7 @@ internal partial class GdbDebugSession2 : global::o
                 }
                 catch (Exception ex)
                 {
-                    logger?.a(ex, "Deployment exception");
+                    logger?.LogException(ex, "Deployment exception");
                     // If a local source file does not exist, that becomes the reported error,
                     // since the transfer failure is only a result of it.
                     if (sourceHost.IsLocal && !File.Exists(item.Action2.SourceFilePath))

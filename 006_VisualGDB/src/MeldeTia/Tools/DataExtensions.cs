@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 
 namespace MeldeTia.Tools
@@ -18,7 +19,12 @@ namespace MeldeTia.Tools
 
 		public static IList EnsureNotNull(this IList list) => list ?? new object[0];
 
+		/// <summary>For collections that are both a list and a sequence (ObservableCollection...), which the two above can't tell apart.</summary>
+		public static IEnumerable<T> EnsureNotNull<T>(this Collection<T> collection) => (IEnumerable<T>)collection ?? Enumerable.Empty<T>();
+
 		public static bool IsNullOrEmpty<T>(this ICollection<T> collection) => collection == null || collection.Count == 0;
+
+		public static bool IsNullOrEmpty(this string str) => string.IsNullOrEmpty(str);
 
 		public static string NullIfEmpty(this string str) => string.IsNullOrEmpty(str) ? null : str;
 
