@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using v01.Message.Reply;
+using static CMakeServerClient.Message.Reply;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using MeldeTia.Tools;
 

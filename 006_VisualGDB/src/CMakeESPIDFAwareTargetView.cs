@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
-using v01.Message.Reply;
+using static CMakeServerClient.Message.Reply;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 
 class IdfGroupPage : GroupItem<TargetGroup>

@@ -3,7 +3,7 @@ using System.Linq;
 using Dravidor;
 using MeldeTia;
 using MeldeTia.Tools;
-using v01 = VisualGDBExtensibility.v01;
+using v01 = CMakeServerClient;
 
 class CMakeFilesItem : GroupItem<v01.Message.Reply.BuildFiles>
 {

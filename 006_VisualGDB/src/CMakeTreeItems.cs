@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Dravidor;
 using MeldeTia;
-using v01 = VisualGDBExtensibility.v01;
+using v01 = CMakeServerClient;
 
 /// <summary>
 /// Base for tree nodes backed by a file or folder; every such node shares the owner's configuration

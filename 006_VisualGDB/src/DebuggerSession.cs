@@ -142,7 +142,7 @@ public partial class DebuggerSession : GdbSessionBase
 
 	SerializableRegex nameValueRegex = new SerializableRegex(@"^([^ \t]+)[ \t]+([^ \t].*)$");
 
-	public DebuggerSession(GDBController.GDBSettings settings, MiPatterns patterns)
+	public DebuggerSession(VisualGDBProjectHelpers.GDBSettings settings, MiPatterns patterns)
 		: base(patterns)
 	{
 		if (settings != null)

@@ -47,13 +47,13 @@ public class GdbSettingsEditor : DpiAwareUserControl
 	/// Current settings.
 	/// </summary>
 	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-	public GDBController.GDBSettings IsScaled
+	public VisualGDBProjectHelpers.GDBSettings IsScaled
 	{
 		// Builds a new settings object on every read, so changes made to the returned object do
 		// not reach the controls; assign it back to apply them.
 		get
 		{
-			var settings = new GDBController.GDBSettings();
+			var settings = new VisualGDBProjectHelpers.GDBSettings();
 			settings.FilterSpuriousStoppedNotifications = _chbIgnoreSpuriousStops.Checked;
 			settings.ForceSingleThreadedMode = _chbForceSingleThreaded.Checked;
 			settings.UseAppleExtensions = _appleExtensions.Checked;
@@ -139,7 +139,7 @@ public class GdbSettingsEditor : DpiAwareUserControl
 		_desiredHeight = this.Height;
 		// Each control assignment in the setter raises its change event, so SettingsChanged
 		// subscribers attached before this point would see these initial writes.
-		IsScaled = new GDBController.GDBSettings();
+		IsScaled = new VisualGDBProjectHelpers.GDBSettings();
 	}
 	#endregion
 

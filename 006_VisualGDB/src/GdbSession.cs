@@ -69,7 +69,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
     private ManualResetEvent runningEvent = new ManualResetEvent(false);
     private Thread pollingThread;
 
-    protected GDBController.GDBSettings Settings = new GDBController.GDBSettings();
+    protected VisualGDBProjectHelpers.GDBSettings Settings = new VisualGDBProjectHelpers.GDBSettings();
     private bool sessionEnded;
     private Dictionary<int, bool> knownThreads = new Dictionary<int, bool>();
     private object channelLock = new object();
@@ -187,7 +187,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
         }
         if (this.version.HasVersion) {
             if (!this.Settings.Features.DisableAutoDetection) {
-                this.Settings.Features = new GDBController.GDBFeatures(this.version.VersionText, this.version.IsTagged);
+                this.Settings.Features = new VisualGDBProjectHelpers.GDBFeatures(this.version.VersionText, this.version.IsTagged);
             }
             if (!this.version.IsTagged && VersionComparer.b(this.version.VersionText, "7.2", false) < 0) {
                 this.HandleAsyncRecord("Warning: you are using an old GDB (" + this.version.ToString() + ") that has known issues. Please update to a newer version.", true, TokenKind.EndOfInput, null, default(DateTime));

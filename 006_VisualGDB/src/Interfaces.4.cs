@@ -138,7 +138,7 @@ internal interface IValueResolver
 internal interface IKernelSessionConfigurator
 {
     bool IsConfigured { get; }
-    void Configure(VisualGDB.LinuxKernel.KernelRelease release, VisualGDB.LinuxKernel.Subsystems.LinuxKernelSessionSettings settings, GDBController.GDBSettings gdbSettings);
+    void Configure(VisualGDB.LinuxKernel.KernelRelease release, VisualGDB.LinuxKernel.Subsystems.LinuxKernelSessionSettings settings, VisualGDBProjectHelpers.GDBSettings gdbSettings);
 }
 
 internal interface IIntegralValueSource

@@ -5,7 +5,7 @@ using System.Linq;
 using Microsoft.Win32;
 using Dravidor;
 using VisualGDB.Common_GUI.WPF;
-using v01 = VisualGDBExtensibility.v01;
+using v01 = CMakeServerClient;
 
 class NatvisFilesItem: GroupItem<ze1.p3>, ICommandHandler, nj1, AddNewProjectItemWindow.INewProjectWindowItemCallbacks, IBrowsable
 {

@@ -4,7 +4,7 @@ using Dravidor;
 using MeldeTia;
 using MeldeTia.Tools;
 using VisualGDB.Core.CMakeClient;
-using v01 = VisualGDBExtensibility.v01;
+using v01 = CMakeServerClient;
 
 partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 {

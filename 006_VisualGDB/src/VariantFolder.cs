@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Dravidor;
 using MeldeTia.Tools;
-using v01 = VisualGDBExtensibility.v01;
+using v01 = CMakeServerClient;
 
 abstract class GroupItem<_UnderlyingType> : GroupNodeBase<_UnderlyingType, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target> where _UnderlyingType : class
 {

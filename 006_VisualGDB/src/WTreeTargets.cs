@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Dravidor;
 using VisualGDB.Backend.AdvancedProjectHelpers;
-using v01 = VisualGDBExtensibility.v01;
+using v01 = CMakeServerClient;
 
 class VirtualFolderItem : na<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>
 {

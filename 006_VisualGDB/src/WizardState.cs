@@ -76,7 +76,7 @@ internal class WizardState
 		{
 			KernelConnection = ConnectionSettings,
 			GDBCommandTemplate = HostSettings.GdbAction,
-			AdditionalGDBSettings = new GDBController.GDBSettings
+			AdditionalGDBSettings = new VisualGDBProjectHelpers.GDBSettings
 			{
 				UseRelativePathsOnly = true,
 				EnableSmartStepping = true

@@ -8,6 +8,8 @@ namespace VisualGDBExpressions
 	/// </summary>
 	public abstract class ExpressionValue
 	{
+		public virtual string ToString(ValueFormattingOptions options) => ToString();
+
 		public class Integral : ExpressionValue
 		{
 			public readonly ulong Value;
@@ -18,6 +20,19 @@ namespace VisualGDBExpressions
 			}
 
 			public override string ToString() => Value.ToString();
+
+			/// <summary>
+			/// Radix 16 gives "0x" and hex digits, followed by the decimal value in brackets when
+			/// ShowHexAndDecValues is set; any other radix gives decimal digits.
+			/// </summary>
+			public override string ToString(ValueFormattingOptions options)
+			{
+				string dec = InsertGroupSeparator(Value.ToString(), 10, options.GroupSeparator);
+				if (options.Radix != 16)
+					return dec;
+				string hex = InsertGroupSeparator("0x" + Value.ToString("x"), 16, options.GroupSeparator);
+				return options.ShowHexAndDecValues ? hex + " (" + dec + ")" : hex;
+			}
 		}
 
 		public class Custom : ExpressionValue
@@ -30,6 +45,23 @@ namespace VisualGDBExpressions
 			}
 
 			public override string ToString() => Text;
+
+			/// <summary>
+			/// With Unescape8BitChars, runs of octal escapes of bytes 0x80 and above (as in
+			/// "\303\251") are read as UTF-8 and shown as the characters they make.
+			/// </summary>
+			public override string ToString(ValueFormattingOptions options)
+			{
+				if (!options.Unescape8BitChars)
+					return Text;
+				return System.Text.RegularExpressions.Regex.Replace(Text, @"(\\[2-3][0-7]{2})+", m =>
+				{
+					var bytes = new byte[m.Length / 4];
+					for (int i = 0; i < bytes.Length; i++)
+						bytes[i] = System.Convert.ToByte(m.Value.Substring(i * 4 + 1, 3), 8);
+					return Encoding.UTF8.GetString(bytes);
+				});
+			}
 		}
 
 		/// <summary>

@@ -618,7 +618,7 @@ namespace VisualGDBProjectHelpers {
 
         public BuilderDependentSettingsBase Settings;
 
-        public GDBController.GDBSettings DefaultGDBSettings = new GDBController.GDBSettings();
+        public VisualGDBProjectHelpers.GDBSettings DefaultGDBSettings = new VisualGDBProjectHelpers.GDBSettings();
 
         public string PathOfMainBinary = null;
 

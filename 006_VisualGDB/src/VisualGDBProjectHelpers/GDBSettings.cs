@@ -38,6 +38,10 @@ namespace VisualGDBProjectHelpers
 		/// </summary>
 		public GDBFeatures Features;
 		public int MaxBreakpointLimit { get; set; }
+		public int TemporaryBreakConsolidationTimeout { get; set; }
+		public bool AsyncModeSupportsBreakpoints { get; set; } = true;
+		public bool EnablePrettyPrinters { get; set; }
+		public bool EnableVerboseMode { get; set; } = true;
 		public bool EnableSmartStepping;
 
 		/// <summary>

@@ -21,7 +21,7 @@ namespace VisualGDB.Add_In
     {
         public string InitialBreakpoint;
         public bool InteractiveStartup;
-        public GDBController.GDBSettings GDBSettings;
+        public VisualGDBProjectHelpers.GDBSettings GDBSettings;
         public string Name;
         public string[] SavedStartupCommands;
         public DebugSettingsBase Settings;

@@ -19,7 +19,7 @@ namespace VisualGDB.LinuxKernel
 		public KernelVersion KernelVersion;
 		public LinuxKernelCrossCompilationSettings CrossCompilationSettings;
 		public ZalmeZa.Commands.CommandLineAction GDBCommandTemplate;
-		public GDBController.GDBSettings AdditionalGDBSettings;
+		public VisualGDBProjectHelpers.GDBSettings AdditionalGDBSettings;
 		public GDBStartup AdditionalStartupCommands;
 		public bool RunWithSudo;
 		/// <summary>

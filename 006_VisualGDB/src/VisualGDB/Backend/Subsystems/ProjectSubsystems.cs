@@ -81,7 +81,7 @@ namespace VisualGDB.Backend.Subsystems
         /// <summary>
         /// Created up front so callers can read it without a null check on a freshly built object.
         /// </summary>
-        public GDBController.GDBSettings AdditionalGDBSettings = new GDBController.GDBSettings();
+        public VisualGDBProjectHelpers.GDBSettings AdditionalGDBSettings = new VisualGDBProjectHelpers.GDBSettings();
     }
 
     public class DirectDebugSubsystemSettingsBase : DebugSubsystemSettingsBase

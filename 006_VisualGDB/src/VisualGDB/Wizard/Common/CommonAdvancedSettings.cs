@@ -12,7 +12,7 @@ namespace VisualGDB.Wizard.Common
 		public List<string> ImportedIncludeDirectories;
 		public bool RefetchIncludeDirs;
 		public GDBStartup GDBStartup;
-		public GDBSettings AdvancedGDBSettings;
+		public VisualGDBProjectHelpers.GDBSettings AdvancedGDBSettings;
 		public SourceDirMapping AlternativeSourceDirMapping;
 	}
 }

@@ -180,7 +180,7 @@ namespace VisualGDB.WPF.Wizards.Common
 								}
 							};
 							p.Aborted += abortAction;
-							using (var session = new DebuggerSession(new GDBController.GDBSettings(), RegularExpressionCollection.BuildGDBSessionProfile()))
+							using (var session = new DebuggerSession(new VisualGDBProjectHelpers.GDBSettings(), RegularExpressionCollection.BuildGDBSessionProfile()))
 							{
 								session.RawOutputReceived += (s, d, l, ll, t, o) => p.AppendLogLine(ll);
 								cmd = tgt.StartSession(session, new CommandLineAction() { Command = "gdb", Arguments = "--interpreter mi " + executableName }, CommandFlags.EnableTerminalEmulation | CommandFlags.DisableCharacterEchoing);
