@@ -28,6 +28,12 @@ namespace BSPEngine
 		public string[] AdditionalLibraries;
 		public SysVarEntry[] AdditionalSystemVars;
 		public PropertyList ConfigurableProperties;
+		public GeneratedConfigurationFile[] GeneratedConfigurationFiles;
+		/// <summary>
+		/// Named pieces that generated files merge or count; pieces of the same name from several
+		/// frameworks add up.
+		/// </summary>
+		public GeneratedConfigurationFile[] GeneratedConfigurationFragments;
 
 		/// <summary>
 		/// The package the framework was loaded from, when it came from one.

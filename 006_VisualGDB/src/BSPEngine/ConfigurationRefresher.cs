@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace BSPEngine
+{
+	/// <summary>
+	/// Writes the configuration files that the frameworks of a project describe.
+	/// </summary>
+	public static class ConfigurationRefresher
+	{
+		/// <summary>
+		/// Fragments of every framework are generated first (fragments with the same name add up),
+		/// then each file whose condition holds is written under projectDir. Returns the paths of
+		/// the files written.
+		/// </summary>
+		public static IEnumerable<string> GenerateConfigurationFiles(string projectDir, IEnumerable<EmbeddedFramework> frameworks, Dictionary<string, string> systemVariables, Dictionary<string, string> frameworkParameters)
+		{
+			frameworks = frameworks?.Where(f => f != null).ToArray() ?? new EmbeddedFramework[0];
+			var fragments = new Dictionary<string, FragmentOutputContext>();
+			foreach (var def in frameworks.SelectMany(f => f.GeneratedConfigurationFragments ?? new GeneratedConfigurationFile[0]))
+			{
+				if (def.Name == null || def.Condition?.IsTrue(systemVariables, frameworkParameters) == false)
+					continue;
+				if (!fragments.TryGetValue(def.Name, out var ctx))
+					ctx = new FragmentOutputContext(systemVariables, frameworkParameters, fragments);
+				ctx.ThisFragmentID = def.Name;
+				ctx.UndefinedVariableValue = def.UndefinedVariableValue;
+				foreach (var fragment in def.Contents ?? new GeneratedConfigurationFile.Fragment[0])
+					fragment.Output(ctx);
+				fragments[def.Name] = ctx;
+			}
+
+			var result = new List<string>();
+			foreach (var def in frameworks.SelectMany(f => f.GeneratedConfigurationFiles ?? new GeneratedConfigurationFile[0]))
+			{
+				if (def.Name == null || def.Condition?.IsTrue(systemVariables, frameworkParameters) == false)
+					continue;
+				var ctx = new FragmentOutputContext(systemVariables, frameworkParameters, fragments) { UndefinedVariableValue = def.UndefinedVariableValue };
+				foreach (var fragment in def.Contents ?? new GeneratedConfigurationFile.Fragment[0])
+					fragment.Output(ctx);
+				string path = Path.Combine(projectDir, def.Name);
+				Directory.CreateDirectory(Path.GetDirectoryName(path));
+				File.WriteAllLines(path, ctx.Lines);
+				result.Add(path);
+			}
+			return result;
+		}
+	}
+}
