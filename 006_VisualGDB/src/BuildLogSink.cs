@@ -44,16 +44,16 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 		this.completionHandle = completionHandle;
 		lineSink = sink;
 		string templateFile = null;
-		ProjectBuildLogMode? mode = request.a;
+		ProjectBuildLogMode? mode = request.LogMode;
 		if (mode == null)
 			mode = HostHelpers.AppServices.AppSettings.AdvancedBuild.BuildLogMode;
 		if (advancedSink != null)
 			this.advancedSink = advancedSink;
-		else if (mode.Value != ProjectBuildLogMode.Disabled && request.c != AdvancedBuildLogSinkRequestType.None)
+		else if (mode.Value != ProjectBuildLogMode.Disabled && request.RequestType != AdvancedBuildLogSinkRequestType.Invalid)
 		{
 			try
 			{
-				this.advancedSink = HostHelpers.AppServices.c1(request);
+				this.advancedSink = HostHelpers.AppServices.Resolve(request);
 			}
 			catch (Exception ex)
 			{
@@ -64,15 +64,15 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 		}
 		if (mode.Value == ProjectBuildLogMode.Advanced && this.advancedSink != null)
 		{
-			if (request.c != AdvancedBuildLogSinkRequestType.Auxiliary && request.c != AdvancedBuildLogSinkRequestType.Configure && sink != null)
+			if (request.RequestType != AdvancedBuildLogSinkRequestType.Auxiliary && request.RequestType != AdvancedBuildLogSinkRequestType.Configure && sink != null)
 			{
 				BuildLogExtensions.Error(sink, "Advanced build logging is enabled for this project. Use View->VisualKernel Build Results to see the detailed build log.");
 			}
 			// In advanced mode, after the one notice above, lines go only to the advanced sink.
 			lineSink = null;
 		}
-		if (!string.IsNullOrEmpty(request.d) && !string.IsNullOrEmpty(request.b))
-			templateFile = Path.Combine(Path.GetDirectoryName(request.b), request.d);
+		if (!string.IsNullOrEmpty(request.MessageTemplateFile) && !string.IsNullOrEmpty(request.ProjectFile))
+			templateFile = Path.Combine(Path.GetDirectoryName(request.ProjectFile), request.MessageTemplateFile);
 		regexes = LoadRegexes(templateFile);
 		InitializeParsers(ToolchainSubtype.GCC);
 	}

@@ -425,8 +425,8 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		{
 			commandOutput?.Dispose();
 			BuildLogRequest request = new BuildLogRequest(AdvancedBuildLogSinkRequestType.Configure, cdk, p4);
-			request.f |= flags;
-			commandOutput = HostHelpers.AppServices.ProjectRegistry.b5(request);
+			request.Flags |= flags;
+			commandOutput = HostHelpers.AppServices.ProjectRegistry.Resolve(request);
 			l2 = new ProjectContext4(cdk, HostHelpers.AppServices.HostConnectionFactory, commandOutput?.Context, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, GetBuildInfo(activeConfiguration, null), null);
 			v3(l2, commandOutput);
 			// The output folder must exist before the configure process starts, because the

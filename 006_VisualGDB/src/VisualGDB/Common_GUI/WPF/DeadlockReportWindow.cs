@@ -57,7 +57,7 @@ namespace VisualGDB.Common_GUI.WPF
                 _Period = HostHelpers.AppServices.AppSettings.Common.Other.DeadlockCheckTimeout;
                 _Provider = provider;
                 // Prefixes the trace with the product version string.
-                Backtrace = "VisualKernel version " + VersionInfo.GetVersionString() + "\r\n" + trace.ToString();
+                Backtrace = "VisualKernel version " + VersionInfo.GetVersion() + "\r\n" + trace.ToString();
 
                 _Timer = new System.Windows.Threading.DispatcherTimer();
                 _Timer.Tick += _Timer_Tick;
@@ -100,7 +100,7 @@ namespace VisualGDB.Common_GUI.WPF
             internal void UpdateBacktrace()
             {
                 // If the provider returns no trace, only the version line is shown.
-                Backtrace = "VisualKernel version " + VersionInfo.GetVersionString() + "\r\n" + _Provider.GetUpdatedStackTrace()?.ToString();
+                Backtrace = "VisualKernel version " + VersionInfo.GetVersion() + "\r\n" + _Provider.GetUpdatedStackTrace()?.ToString();
                 PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs("Backtrace"));
             }
         }
