@@ -192,7 +192,7 @@ internal class KernelJalsaVioProvider
 								string sourcePath = Path.Combine(text, text2.TrimStart('/'));
 								Services.SyncDirectoryWithReporter(new DeploymentPlan
 								{
-									Source = SyncDirection.FromBuildMachine,
+									Source = SyncDirection.Download,
 									Target = sourcePath,
 									Destination = text2,
 									OverwriteTrigger = QuickSyncOverwriteTrigger.Stat,
@@ -230,7 +230,7 @@ internal class KernelJalsaVioProvider
 							{
 								Services.SyncDirectoryWithReporter(new DeploymentPlan
 								{
-									Source = SyncDirection.FromBuildMachine,
+									Source = SyncDirection.Download,
 									Target = sourcePath2,
 									Destination = matchingDirForAutoconfPath,
 									OverwriteTrigger = QuickSyncOverwriteTrigger.Stat,

@@ -421,7 +421,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
                     foreach (var grp in oc.GroupBy(o => o.Root))
                     {
                         lastUsedLdsoConfDir = grp.First().Root;
-                        var cmd = new DeploymentPlan() { Source = SyncDirection.c, Destination = "/", Target = lastUsedLdsoConfDir, OverwriteTrigger = QuickSyncOverwriteTrigger.Stat, Includes = PathMask.CreateIncludeMasks(grp.Select(g => g.Leaf), false) };
+                        var cmd = new DeploymentPlan() { Source = SyncDirection.Download, Destination = "/", Target = lastUsedLdsoConfDir, OverwriteTrigger = QuickSyncOverwriteTrigger.Stat, Includes = PathMask.CreateIncludeMasks(grp.Select(g => g.Leaf), false) };
                         sshClient.SyncDirectory(cmd, new SysrootSyncLogger(progress), null, null);
                     }
                 }

@@ -142,7 +142,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
                 string[] excludedRemotePatterns = new string[] { "*.o", "*.cmd" };
                 SyncPlan plan = new SyncPlan
                 {
-                    Direction = SyncDirection.ToLocal,
+                    Direction = SyncDirection.Download,
                     Host = context.Host,
                     RemoteDirectory = config.RemoteSourceDir,
                     Filter = FileFilter.Create(excludedRemotePatterns, false),

@@ -425,7 +425,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
         // swapped over. Every file is overwritten regardless of timestamps.
         var req = new DeploymentPlan()
         {
-            Source = SyncDirection.LocalToRemote,
+            Source = SyncDirection.Upload,
             Target = action.DestinationDirectoryPath,
             Destination = action.SourceDirectoryPath,
             OverwriteTrigger = QuickSyncOverwriteTrigger.Always

@@ -71,7 +71,7 @@ internal class QMakeBuildTasks : BuildInstanceBase, BuildRunner, IDisposable
 
                 Services.WriteLine("Downloading generated headers from " + buildDirOnGDBServer + "...", OutputLineType.Raw);
                 Directory.CreateDirectory(buildDirOnDevelopmentHost);
-                DeploymentPlan copy = new DeploymentPlan { Source = SyncDirection.FromRemote, Destination = buildDirOnGDBServer, Target = buildDirOnDevelopmentHost, Excludes = PathMask.FromRules(new string[] { "*.c", "*.cpp", "*.h" }, false) };
+                DeploymentPlan copy = new DeploymentPlan { Source = SyncDirection.Download, Destination = buildDirOnGDBServer, Target = buildDirOnDevelopmentHost, Excludes = PathMask.FromRules(new string[] { "*.c", "*.cpp", "*.h" }, false) };
 
                 ItemLocation2 transferResult = Services.DefaultHostContext.TransferFiles(new DeploymentPlan[] { copy }, Services.GetOutputWriter(), null, ITransferOptionsSource.Defaults.Standard, null);
                 // Every step is null-conditional, so nothing is refreshed when there is no

@@ -198,7 +198,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
     {
         switch (d)
         {
-            case SyncDirection.RemoteToLocal: return "<=";
+            case SyncDirection.Download: return "<=";
             default: return "=>";
         }
     }

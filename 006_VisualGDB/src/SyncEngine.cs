@@ -550,7 +550,7 @@ internal class SyncEngine : IDisposable, IScanPlanner
 		this.fileSink = fileSink;
 		this.toolPath = toolPath;
 		IDescribable description = null;
-		if ((plan.Options & OverwriteMode.e) != 0)
+		if ((plan.Options & OverwriteMode.UseSyncHooks) != 0)
 		{
 			description = resolver?.ResolveExpression(this.toolPath);
 		}

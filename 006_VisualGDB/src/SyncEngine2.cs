@@ -9,7 +9,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 	public const string SyncFallbackPrefix = "DravidorSyncFallback-";
 	protected readonly SshConnectionWorker session;
 	/// <summary>
-	/// When Options includes OverwriteMode.e, a resolved hook replaces the command text with its
+	/// When Options includes OverwriteMode.UseSyncHooks, a resolved hook replaces the command text with its
 	/// Description and is given the channel before the output is read.
 	/// </summary>
 	protected readonly DeploymentPlan options;
@@ -53,7 +53,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 		try
 		{
 			IDescribable hook=null;
-			if((options.Options&OverwriteMode.e)!=0)
+			if((options.Options&OverwriteMode.UseSyncHooks)!=0)
 				hook=syncHooks?.ResolveExpression(command);
 			using(var stream=session.l2((hook!=null?hook.Description:null)??command, null, SortOrder2.Ascending))
 			{
@@ -391,11 +391,11 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 								{
 									var child = current.CreateChild(entry.Name, entry.Mode);
 									current.Result.Subdirectories.Add(child.Result);
-									// When OverwriteMode.f is set, a subdirectory is only
+									// When OverwriteMode.SkipMountPoints is set, a subdirectory is only
 									// descended into if its mode equals the parent's stored mode,
 									// or if the parent's stored value is 0. The subdirectory is
 									// still added to the tree either way.
-									if((plan.Options & OverwriteMode.f) != OverwriteMode.f || current.Generation == 0 || entry.Mode == current.Generation)
+									if((plan.Options & OverwriteMode.SkipMountPoints) != OverwriteMode.SkipMountPoints || current.Generation == 0 || entry.Mode == current.Generation)
 										burbles.Add(child); //Going into a subdirectory
 								}
 							}

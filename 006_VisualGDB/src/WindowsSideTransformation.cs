@@ -9,12 +9,12 @@ public class WindowsSideTransformation
 
 	public string ResolveRelativePath(VariableManager variableManager)
 	{
-		return PathUtils.Normalize(variableManager.FillPath<string>(this.RelativePath));
+		return PathUtils.Normalize(variableManager.ExpandVariables<string>(this.RelativePath));
 	}
 
 	public string ResolveCombinedPath(VariableManager variableManager)
 	{
 		// If the filled file name is rooted, Path.Combine drops the base directory entirely.
-		return PathUtils.Normalize(System.IO.Path.Combine(variableManager.FillPath<string>(this.BaseDirectory), variableManager.FillPath<string>(this.FileName)));
+		return PathUtils.Normalize(System.IO.Path.Combine(variableManager.ExpandVariables<string>(this.BaseDirectory), variableManager.ExpandVariables<string>(this.FileName)));
 	}
 }

@@ -347,7 +347,7 @@ internal class SyncActionList
 
             // Deleting unmatched local entries only happens when this option bit is set. The same
             // filters apply, so excluded entries survive.
-            if ((plan.Options & OverwriteMode.h) != 0)
+            if ((plan.Options & OverwriteMode.DeleteMissingFiles) != 0)
                 foreach (var remainder in existingFiles)
                 {
                     if (remainder.Value.l(FileAttributes.Directory))
@@ -722,7 +722,7 @@ internal class SyncActionList
 
             // Remote leftovers are deleted only when the option bit is set and this directory
             // passed the include filter. Otherwise entries outside the filter could be removed.
-            if ((plan.Options & OverwriteMode.h) != OverwriteMode.h || !getExistingFilesResult.DirectoryFilterPassed) return;
+            if ((plan.Options & OverwriteMode.DeleteMissingFiles) != OverwriteMode.DeleteMissingFiles || !getExistingFilesResult.DirectoryFilterPassed) return;
             foreach (var file in files)
                 DeleteOldEntry(file.Value, oldDir, file.Key);
             // Names still listed in the local cache are also deleted remotely, using absolute

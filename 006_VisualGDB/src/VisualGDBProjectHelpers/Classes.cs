@@ -618,7 +618,7 @@ namespace VisualGDBProjectHelpers {
 
         public BuilderDependentSettingsBase Settings;
 
-        public GDBController.GDBSettings DefaultGDBSettings = new GDBController.GDBSettings();
+        public GDBSettings DefaultGDBSettings = new GDBSettings();
 
         public string PathOfMainBinary = null;
 

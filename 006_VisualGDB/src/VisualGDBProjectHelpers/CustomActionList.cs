@@ -189,7 +189,7 @@ namespace VisualGDBProjectHelpers
 			}
 
 			if (DeleteDisappearedFiles)
-				rq.Options |= OverwriteMode.DeleteDisappearedFiles;
+				rq.Options |= OverwriteMode.DeleteMissingFiles;
 			if (ext.SkipMountPoints)
 				rq.Options |= OverwriteMode.SkipMountPoints;
 

@@ -65,7 +65,7 @@ namespace ZalmeZa.Commands {
                 return true;
             }
         }
-        public static string GetUserFriendlyComputerName(RemoteHostSettings settings) {
+        public static string GetUserFriendlyComputerName(RemoteHostSettings settings = null) {
             if (settings == null || string.IsNullOrEmpty(settings.HostName)) {
                 return "local computer";
             }

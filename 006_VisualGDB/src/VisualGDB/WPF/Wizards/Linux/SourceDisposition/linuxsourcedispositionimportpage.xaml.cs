@@ -392,7 +392,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 						{
 							var frq = new DeploymentPlan()
 							{
-								Source = SyncDirection.LinuxToWindows,
+								Source = SyncDirection.Download,
 								Target = _LocalSourceDirectory,
 								Destination = LinuxSourceDirectory,
 								OverwriteTrigger = QuickSyncOverwriteTrigger.Always
