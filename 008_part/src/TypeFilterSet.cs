@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MeldeTia.Tools;
-using DravidorIntelliSenseInterop;
 using GalleRio.IntelliSense;
 using VisualGDB;
 

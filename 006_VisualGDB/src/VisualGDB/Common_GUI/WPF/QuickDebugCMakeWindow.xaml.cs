@@ -3,7 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using BSPEngine;
-using Dravidor.VisualGDB.WPF;
+using VisualGDB.WPF;
 using Dravidor.VisualGDB.WPF.Analytics;
 using Dravidor.WPF.Controls.IconBox;
 

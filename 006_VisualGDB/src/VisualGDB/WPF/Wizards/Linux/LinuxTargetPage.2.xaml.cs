@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.Backend.NewToolchainEngine;
-using ZalmeZa.Logic;
 using ZalmeZa.Commands;
 using VisualGDB.Backend;
 

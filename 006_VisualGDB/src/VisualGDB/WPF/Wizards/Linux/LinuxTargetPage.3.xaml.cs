@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.ServiceProcess;
 
 using ZalmeZa.Commands;
-using ZalmeZa.Discovery;
 
 using Microsoft.Win32;
 using VisualGDB.Utils;

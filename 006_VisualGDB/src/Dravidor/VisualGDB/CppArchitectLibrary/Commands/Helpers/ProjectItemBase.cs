@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
-using Dravidor.VisualGDB.Common_GUI.WPF;
+using VisualGDB.Common_GUI.WPF;
 using Dravidor.VisualGDB.CppArchitectLibrary.Commands.ExternallyManagedItems;
 using VisualKernelCore.ExtractSymbolData;
 

@@ -1,4 +1,3 @@
-using DravidorWpfGUI;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
 {
