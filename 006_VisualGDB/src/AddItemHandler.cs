@@ -5,7 +5,7 @@ using System.IO;
 using MeldeTia.Tools;
 using VisualGDB.Common_GUI.WPF;
 
-class AddItemHandler : ProjectItemCallbacks<BuildDefaults>, CommandHandler, Decoration
+class AddItemHandler : ProjectItemCallbacks<ProjectBase>, CommandHandler, Decoration
 {
 	readonly FilePath _Location;
 	/// <summary>
@@ -14,7 +14,7 @@ class AddItemHandler : ProjectItemCallbacks<BuildDefaults>, CommandHandler, Deco
 	/// </summary>
 	HashSet<string> _ExistingNames;
 
-	public AddItemHandler(BuildDefaults project, FilePath location) : base(project)
+	public AddItemHandler(ProjectBase project, FilePath location) : base(project)
 	{
 		_Location = location;
 	}

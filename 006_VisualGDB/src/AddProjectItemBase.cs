@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using MeldeTia.Tools;
 using VisualGDB.Common_GUI.WPF;
 
-internal class AddProjectItemBase : PackageItem<CMakeProjectBase>, Command, IProvidesCommandsForProjectItem
+internal class AddProjectItemBase : PackageItem<ProjectBase>, Command, IProvidesCommandsForProjectItem
 {
-	public AddProjectItemBase(CMakeProjectBase manager, ItemUri targetFolder) : base(manager)
+	public AddProjectItemBase(ProjectBase manager, ItemUri targetFolder) : base(manager)
 	{
 		m_Folder = targetFolder;
 	}

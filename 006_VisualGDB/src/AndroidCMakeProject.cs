@@ -10,7 +10,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using BSPEngine;
 
-partial class AndroidCMakeProject : BuildDefaults
+partial class AndroidCMakeProject : ProjectBase
 {
 	readonly CMakeBuildSubsystemSettings.AndroidSettings _Settings;
 	readonly IgnoredSubfolderSet _IgnoredFolders;
@@ -99,16 +99,16 @@ partial class AndroidCMakeProject : BuildDefaults
 		}
 	}
 
-	private SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode CreateAndroidFilesItem()
+	private SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode CreateAndroidFilesItem()
 	{
 		string dir = AndroidProjectDirectory?.Path;
-		var rootFolder = new SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode(new DebugContext(dir, ItemSortOrder.Default).GetChild("."), (BuildRequest3[])null, (IItemExpandable)null)
+		var rootFolder = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode(new DebugContext(dir, ItemSortOrder.Default).GetChild("."), (BuildRequest3[])null, (IItemExpandable)null)
 		{
 			Provider = new SourceFileFilter2(this),
 			CustomIcon = ProjectHost.ImageIndex.Android,
 			Label = "Android Files",
 		};
-		AddLocalLocation<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>(rootFolder, true);
+		AddLocalLocation<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>(rootFolder, true);
 		return rootFolder;
 	}
 
@@ -161,7 +161,7 @@ partial class AndroidCMakeProject : BuildDefaults
 	{
 		readonly string _Abi;
 
-		public AbiConfiguration(BuildDefaults project, string configuration, string abi) : base(project, configuration, null)
+		public AbiConfiguration(ProjectBase project, string configuration, string abi) : base(project, configuration, null)
 		{
 			_Abi = abi;
 		}

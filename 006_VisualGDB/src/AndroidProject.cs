@@ -10,7 +10,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 
-internal class AndroidProject : CMakeProjectBase
+internal class AndroidProject : ProjectBase
 {
 	public AndroidProject(BuildSolutionBrowserItem parent, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.AndroidSettings systemIndependentSettings) : base(parent, settings)
 	{
@@ -94,10 +94,10 @@ internal class AndroidProject : CMakeProjectBase
 		}
 	}
 
-	private HierarchyNode<CMakeProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderNode GetAndroidLocalFiles()
+	private HierarchyNode<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderNode GetAndroidLocalFiles()
 	{
 		string projectPath = VSSolution?.SolutionFilePath;
-		var item = new HierarchyNode<CMakeProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
+		var item = new HierarchyNode<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
 		{
 			Filter = new AndroidFileFilter(this),
 			Icon = BuildSolutionBrowserItem.ImageIndex.Android,
@@ -164,7 +164,7 @@ internal class AndroidProject : CMakeProjectBase
 
 	private class AndroidConfigurationItem : CMakeConfiguration
 	{
-		public AndroidConfigurationItem(CMakeProjectBase parent, string name, string abi) : base(parent, name, null)
+		public AndroidConfigurationItem(ProjectBase parent, string name, string abi) : base(parent, name, null)
 		{
 			m_EffectiveABI = abi;
 		}

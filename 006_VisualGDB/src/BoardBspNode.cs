@@ -6,7 +6,7 @@ using System.Linq;
 /// </summary>
 class BoardBspNode : BspNodeBase, IBootItem
 {
-    public BoardBspNode(CMakeProjectBase owner, di.ComponentRef header, bool isLocked = false)
+    public BoardBspNode(ProjectBase owner, di.ComponentRef header, bool isLocked = false)
         : base(owner, header, isLocked)
     {
     }

@@ -21,7 +21,7 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
         get { return _Value.b; }
     }
 
-    public BspItem(CMakeProjectBase owner, ComponentConfig extension)
+    public BspItem(ProjectBase owner, ComponentConfig extension)
         : base(owner, true)
     {
         _Value = extension;

@@ -18,7 +18,7 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
             return data.f;
         }
     }
-    public BspPackageItem(BuildDefaults defaults, BspItemData itemData)
+    public BspPackageItem(ProjectBase defaults, BspItemData itemData)
         : base(defaults, true)
     {
         this.data = itemData;

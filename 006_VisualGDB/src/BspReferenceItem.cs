@@ -2,7 +2,7 @@ class BspReferenceItem : TargetReferenceNode
 {
 	private bool isFrameworkReference;
 
-	public BspReferenceItem(BuildDefaults defaults, ProjectModel.TargetReference reference) : base(defaults, reference)
+	public BspReferenceItem(ProjectBase defaults, ProjectModel.TargetReference reference) : base(defaults, reference)
 	{
 	}
 

@@ -279,7 +279,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
 
         if (storage.Overrides != null)
         {
-            var defaults = context.c.GetReport() as BuildDefaults;
+            var defaults = context.c.GetReport() as ProjectBase;
             if (defaults != null)
             {
                 foreach (var entry in storage.Overrides)
@@ -506,7 +506,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
 
     public LinkerInputs ReadValue(IProjectConfiguration configuration, string name)
     {
-        var defaults = configuration.GetReport() as BuildDefaults;
+        var defaults = configuration.GetReport() as ProjectBase;
         if (defaults == null)
             return new LinkerInputs(GetCMakeCompilerFlags(), null);
 

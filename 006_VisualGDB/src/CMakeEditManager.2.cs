@@ -33,7 +33,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return a4.k8(target, file, relative);
     }
 
-    public virtual void SetHeaderFileOnly(HierarchyNode<CMakeProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry item, bool headerOnly)
+    public virtual void SetHeaderFileOnly(HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry item, bool headerOnly)
     {
         di.ComponentRef target = item.g as di.ComponentRef ?? throw new Exception("Could not locate a target that defines " + item.l);
         EditableTarget editable = GetOrCreateEditableTarget(ref target, x1.d, k.a);
@@ -350,7 +350,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         if (((TargetEditState)editable).e != null)
             throw new UnsavedChangesException("Cannot modify a target that has unsaved name changes.");
         if (target.z.IsNullOrEmpty())
-            CMakeProjectBase.m();
+            ProjectBase.m();
         // Structured properties are built lazily on first use. Callers passing the k.b flag get
         // the bare edit state without initialization.
         if (editable.a?.k() != true && (mode & k.b) == 0)
@@ -458,7 +458,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return false;
     }
 
-    public virtual cx1 RenameSourceFile(di.ComponentRef c, HierarchyNode<CMakeProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry r, string k)
+    public virtual cx1 RenameSourceFile(di.ComponentRef c, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry r, string k)
     {
         var baseName = r.f;
         var stripped = GetSourcePath(c, r.v1, true) ?? baseName;
@@ -588,7 +588,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         else
             comparer = StringComparer.InvariantCulture;
 
-        Dictionary<string, HierarchyNode<CMakeProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry> knownFiles = a4.h7.ToOverridingDictionary(t => PathNames.m(t.l), comparer);
+        Dictionary<string, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry> knownFiles = a4.h7.ToOverridingDictionary(t => PathNames.m(t.l), comparer);
 
         if (!knownFiles.ContainsKey(listsFile.h))
         {
@@ -1609,7 +1609,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             TargetType = target.dwf.type;
             if (target.dwf.nameOnDisk != null)
                 PathHint = "(" + target.dwf.nameOnDisk + ")";
-            if (CMakeProjectBase.l4(target))
+            if (ProjectBase.l4(target))
                 Icon = ProjectReferenceIcon.TestFramework;
         }
 

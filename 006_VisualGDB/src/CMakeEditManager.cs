@@ -52,7 +52,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 	/// Excludes a file from the build (enabled == true) or re-includes it, by editing unconditional
 	/// HEADER_FILE_ONLY statements in the file that defines the target.
 	/// </summary>
-	public virtual void ApplySourceProperty(SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode sourceFile, bool enabled)
+	public virtual void ApplySourceProperty(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode sourceFile, bool enabled)
 	{
 		var target = sourceFile.Category as ProjectModel.BuildTarget ?? throw new Exception("Could not locate a target that defines " + sourceFile.FullPath);
 
@@ -435,7 +435,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			throw new UnsavedChangesException("Cannot modify a target that has unsaved name changes.");
 
 		if (target.Backtrace.IsNullOrEmpty())
-			BuildDefaults.WarnMissingBacktrace();
+			ProjectBase.WarnMissingBacktrace();
 
 		// Properties are loaded again while they are incomplete, unless the caller explicitly
 		// accepts a partial set.
@@ -564,7 +564,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 	/// Renames the file when newPath is non-empty and deletes it otherwise. Only one pending rename
 	/// or delete per file is allowed before the project is saved.
 	/// </summary>
-	public virtual FileOperation RenameSourceFile(ProjectModel.BuildTarget targetSpec, SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode sourceFile, string newPath)
+	public virtual FileOperation RenameSourceFile(ProjectModel.BuildTarget targetSpec, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode sourceFile, string newPath)
 	{
 		var file = sourceFile.RelativePath;
 		var properNewPath = DescribeFileReference(targetSpec, sourceFile.Location, true) ?? file;
@@ -1724,7 +1724,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			TargetType = target.Info.type;
 			if (target.Info.nameOnDisk != null)
 				PathHint = "(" + target.Info.nameOnDisk + ")";
-			if (BuildDefaults.IsTestFramework(target))
+			if (ProjectBase.IsTestFramework(target))
 				Icon = ProjectReferenceIcon.TestFramework;
 		}
 

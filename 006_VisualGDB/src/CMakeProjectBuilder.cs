@@ -127,7 +127,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 		var ret2 = new CMakeBuildSubsystemSettings()
 		{
 			ConfigurationType = isDebug ? CMakeBuildSubsystemSettings.CMakeBuildType.Debug : CMakeBuildSubsystemSettings.CMakeBuildType.Release,
-			BinaryDirectory = (cfg?.Name?.Replace(' ', '_') ?? BuildDefaults.l),
+			BinaryDirectory = (cfg?.Name?.Replace(' ', '_') ?? ProjectBase.l),
 			ToolchainID = Toolchain.Key,
 			MakeCommandTemplate = CreateMakeCommand(Toolchain),
 			CMakeMakefileType = CMakeMakefileType,

@@ -11,7 +11,7 @@ using VisualGDB.ProjectEngine;
 /// </summary>
 class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 {
-	public CMakeProjectItem(CMakeProjectBase engine, CMakeUpdatedProjectModel model) : base(engine, true)
+	public CMakeProjectItem(ProjectBase engine, CMakeUpdatedProjectModel model) : base(engine, true)
 	{
 		Location = new ItemUri(engine.ProjectPath, engine.ProjectPath, false);
 		ItemKind = HierarchyItemKind.Project;
@@ -119,7 +119,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		return true;
 	}
 
-	protected virtual ProjectCommandHandler CreateCommandHandler(CMakeProjectBase engine)
+	protected virtual ProjectCommandHandler CreateCommandHandler(ProjectBase engine)
 	{
 		return new ProjectCommandHandler(engine);
 	}
@@ -156,7 +156,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		_Engine.RetriggerConfigurationRefresh(false);
 		var firstItem = items.OfType<ProjectItem>().FirstOrDefault();
 		if (firstItem != null)
-			_Engine.NavigateToItem(((HierarchyNode<CMakeProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>)firstItem).Location, false);
+			_Engine.NavigateToItem(((HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>)firstItem).Location, false);
 	}
 
 	public class BrowseObject
@@ -187,7 +187,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 
 	protected class ProjectCommandHandler : AddProjectItemBase, IItemCommandProvider, Command
 	{
-		public ProjectCommandHandler(CMakeProjectBase engine) : base(engine, default(ItemUri))
+		public ProjectCommandHandler(ProjectBase engine) : base(engine, default(ItemUri))
 		{
 		}
 

@@ -31,7 +31,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 
 	public VisualGDBSettings.CMakeAPIType CodeModelApi { get; private set; }
 
-	public CMakeProjectItem(BuildDefaults root, ProjectModel model)
+	public CMakeProjectItem(ProjectBase root, ProjectModel model)
 		: base(root, true)
 	{
 		ItemPath = new FilePath(((ProjectBase)root).ProjectFilePath, ((ProjectBase)root).ProjectFilePath, false);
@@ -122,7 +122,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 		return true;
 	}
 
-	protected virtual CMakeProjectCommands CreateCommandTarget(BuildDefaults root)
+	protected virtual CMakeProjectCommands CreateCommandTarget(ProjectBase root)
 	{
 		return new CMakeProjectCommands(root);
 	}
@@ -167,7 +167,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 
 		CMakeTargetItem target = items.OfType<CMakeTargetItem>().FirstOrDefault();
 		if (target != null)
-			Project.SelectItem(((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath, false);
+			Project.SelectItem(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath, false);
 	}
 
 	public class BrowseObject
@@ -195,7 +195,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 
 	protected class CMakeProjectCommands : AddItemHandler, ICommandQueryHandler, CommandHandler
 	{
-		public CMakeProjectCommands(BuildDefaults root)
+		public CMakeProjectCommands(ProjectBase root)
 			: base(root, default(FilePath))
 		{
 		}

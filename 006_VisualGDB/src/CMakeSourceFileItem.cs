@@ -6,9 +6,9 @@ using VisualGDB.ProjectEngine;
 /// <summary>
 /// Tree node for one source file under a CMake target, with per-file build commands.
 /// </summary>
-internal class CMakeSourceFileItem : SourceFileItemBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>, DataItem, ITargetHolder<ProjectModel.BuildTarget>
+internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>, DataItem, ITargetHolder<ProjectModel.BuildTarget>
 {
-	public CMakeSourceFileItem(BuildDefaults root, FileNode node, ItemViewFactory viewFactory)
+	public CMakeSourceFileItem(ProjectBase root, FileNode node, ItemViewFactory viewFactory)
 		: base(root, node, viewFactory)
 	{
 		Context = new CMakeSourceFileCommands(this);
@@ -56,7 +56,7 @@ internal class CMakeSourceFileItem : SourceFileItemBase<BuildDefaults, ProjectHo
 		TypeBinding[] properties = Project.Backend.GetFileProperties(this, Item.Location, out commandInfo);
 		if (!properties.IsNullOrEmpty())
 		{
-			ItemSet result = new ItemSet(new SourceFileItemBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.BrowseObject(this), Label, "Source File Properties");
+			ItemSet result = new ItemSet(new SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.BrowseObject(this), Label, "Source File Properties");
 			result.Entries = properties;
 			return result;
 		}
@@ -86,17 +86,17 @@ internal class CMakeSourceFileItem : SourceFileItemBase<BuildDefaults, ProjectHo
 			if (command is FileCommandIds)
 			{
 				if ((FileCommandIds)command == FileCommandIds.Compile)
-					_Item.Project.BuildSingleFile(((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Compile);
+					_Item.Project.BuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Compile);
 			}
 			else if (command is CommandId)
 			{
 				switch ((CommandId)command)
 				{
 					case CommandId.Assemble:
-						_Item.Project.BuildSingleFile(((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Assemble);
+						_Item.Project.BuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Assemble);
 						return;
 					case CommandId.Preprocess:
-						_Item.Project.BuildSingleFile(((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Preprocess);
+						_Item.Project.BuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Preprocess);
 						return;
 					case CommandId.ExcludeFromBuild:
 						_Item.Project.Backend.SetExcludedFromBuild(_Item.Item, true);
@@ -133,9 +133,9 @@ internal class CMakeSourceFileItem : SourceFileItemBase<BuildDefaults, ProjectHo
 				switch ((CommandId)command)
 				{
 					case CommandId.Assemble:
-						return IsBuildable && _Item.Project.CanBuildSingleFile(((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Assemble);
+						return IsBuildable && _Item.Project.CanBuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Assemble);
 					case CommandId.Preprocess:
-						return IsBuildable && _Item.Project.CanBuildSingleFile(((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Preprocess);
+						return IsBuildable && _Item.Project.CanBuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Preprocess);
 					case CommandId.ExcludeFromBuild:
 						// The Read flag marks the file as excluded: exclude needs it false,
 						// include needs it true. A null Item disables both.
@@ -158,7 +158,7 @@ internal class CMakeSourceFileItem : SourceFileItemBase<BuildDefaults, ProjectHo
 			if (command is FileCommandIds)
 			{
 				if ((FileCommandIds)command == FileCommandIds.Compile)
-					return _Item.Project.CanBuildSingleFile(((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Compile);
+					return _Item.Project.CanBuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Compile);
 				return null;
 			}
 

@@ -7,7 +7,7 @@ class CMakeTargetItem : ProjectItemBase
 {
 	CMakeUpdatedProjectModel.CMakeTargetReference _Target;
 
-	public CMakeTargetItem(CMakeProjectBase engine, CMakeUpdatedProjectModel.CMakeTargetReference target) : base(engine, true)
+	public CMakeTargetItem(ProjectBase engine, CMakeUpdatedProjectModel.CMakeTargetReference target) : base(engine, true)
 	{
 		Location = ((CMakeProject)engine).CreateLocation(target.WorkingDirectory);
 		// A location without a local path becomes ItemUri.Null, so later reloads fail the path

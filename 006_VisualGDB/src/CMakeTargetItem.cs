@@ -54,7 +54,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 
 	object DataItem.ModelItem => Target2;
 
-	public CMakeTargetItem(BuildDefaults project, ProjectModel.BuildTarget target, bool recursive = false)
+	public CMakeTargetItem(ProjectBase project, ProjectModel.BuildTarget target, bool recursive = false)
 		: base(project, true)
 	{
 		ItemPath = project.ParseTargetPath(target.Title);
@@ -74,7 +74,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 				break;
 			case TypeStaticLibrary:
 			case TypeObjectLibrary:
-				if (BuildDefaults.IsUnitTestTarget(target))
+				if (ProjectBase.IsUnitTestTarget(target))
 					Metadata = ProjectHost.ImageIndex.UnitTest;
 				else
 					Metadata = ProjectHost.ImageIndex.File_StaticLibrary;
@@ -139,7 +139,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		base.Toolchain = cmds;
 
 		string customTestFrameworkName = null;
-		if (BuildDefaults.IsUnitTestTarget(target) && Project.TestFramework != null)
+		if (ProjectBase.IsUnitTestTarget(target) && Project.TestFramework != null)
 			customTestFrameworkName = ExtensionsJoin.JoinPrefixed(Project.TestFramework, target.Info.name, "TEST_FRAMEWORK_NAME");
 
 		if (customTestFrameworkName != null)
@@ -539,7 +539,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		}
 
 		[PropertyDisplay("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
-		public string DebuggedApplication => ((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Target).ItemPath.Path;
+		public string DebuggedApplication => ((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Target).ItemPath.Path;
 
 		[PropertyDisplay("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
 		public string DebugArguments { get { return _Settings.Arguments; } set { _Settings.Arguments = value; } }
@@ -702,7 +702,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		}
 
 		[PropertyDisplay("Build Path", "Specifies the path to the target on the build machine.")]
-		public string BuildPath => ((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Target).ItemPath.Path;
+		public string BuildPath => ((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Target).ItemPath.Path;
 
 		[PropertyDisplay("Deployment Path", "Specifies the path where the target will be deployed.")]
 		public string DeploymentPath { get { return _Settings.Path ?? "$(DeployDir)/%(FileName)"; } set { _Settings.Path = value; } }
@@ -732,7 +732,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		}
 	}
 
-	protected partial class TargetCommands : ItemCommandHandler<BuildDefaults, ProjectModel.BuildTarget>, ICommandQueryHandler, CommandHandler
+	protected partial class TargetCommands : ItemCommandHandler<ProjectBase, ProjectModel.BuildTarget>, ICommandQueryHandler, CommandHandler
 	{
 		public TargetCommands(CMakeTargetItem item)
 			: base(item.Project, item.Target2, null)
@@ -783,7 +783,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 
 		public override void HandleCommand(CommandContext context, object command)
 		{
-			BuildDefaults project = Project;
+			ProjectBase project = Project;
 			if (command is CommandId commandId)
 			{
 				switch (commandId)

@@ -7,7 +7,7 @@ internal class CMakeTargetItem2 : ProjectItemNode
 {
 	private ProjectModel.ProjectNode2 _ProjectNode;
 
-	public CMakeTargetItem2(BuildDefaults root, ProjectModel.ProjectNode2 node)
+	public CMakeTargetItem2(ProjectBase root, ProjectModel.ProjectNode2 node)
 		: base(root, true)
 	{
 		ItemPath = root.MakeItemPath(node.SourceDirectory);

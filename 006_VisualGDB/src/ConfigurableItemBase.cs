@@ -4,7 +4,7 @@ using System.Linq;
 
 partial class ConfigurableItemBase : CMakeTargetItem
 {
-	public ConfigurableItemBase(BuildDefaults defaults, ProjectModel.BuildTarget target, bool isGroup = false)
+	public ConfigurableItemBase(ProjectBase defaults, ProjectModel.BuildTarget target, bool isGroup = false)
 		: base(defaults, target, isGroup)
 	{
 	}
@@ -19,7 +19,7 @@ partial class ConfigurableItemBase : CMakeTargetItem
 	/// Hides the configuration's own config files, the file named by a FileConfiguration2, and the
 	/// path recorded under "DUMMY_SOURCE_FILE", in that order.
 	/// </summary>
-	protected override void FilterSourceFiles(ref SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] files)
+	protected override void FilterSourceFiles(ref SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] files)
 	{
 		base.FilterSourceFiles(ref files);
 

@@ -3,11 +3,11 @@
 /// </summary>
 class DefaultCommandSet : SearchFolderNode
 {
-	public DefaultCommandSet(BuildDefaults defaults, SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode category, ItemViewFactory factory) : base(defaults, category, factory)
+	public DefaultCommandSet(ProjectBase defaults, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode category, ItemViewFactory factory) : base(defaults, category, factory)
 	{
 	}
 
-	protected override void ApplyFilter(SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode category)
+	protected override void ApplyFilter(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode category)
 	{
 		// Rebuilt on every ApplyFilter, as in LinkedFileCommands.
 		Context = new DefaultCommandHandler(this);

@@ -13,7 +13,7 @@ using yd2;
 using System.Linq;
 using MeldeTia.Tools;
 
-internal partial class EmbeddedCMakeProject : CMakeProjectBase {
+internal partial class EmbeddedCMakeProject : ProjectBase {
   public EmbeddedCMakeProject(zz a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b) {
     this.frameworkLoader = new FrameworkLoader();
     this.itemViewFactory = new ItemViewFactory();
@@ -49,10 +49,10 @@ internal partial class EmbeddedCMakeProject : CMakeProjectBase {
       // vanish once a list exists. If it is renamed, the old name is removed and the new one is
       // added to the solution.
       if (c.Count == 0) {
-        f = CMakeProjectBase.h;
-        if (a.NewMainPlatformName != null && a.NewMainPlatformName != CMakeProjectBase.h) {
+        f = ProjectBase.h;
+        if (a.NewMainPlatformName != null && a.NewMainPlatformName != ProjectBase.h) {
           f = a.NewMainPlatformName;
-          e.Add(CMakeProjectBase.h);
+          e.Add(ProjectBase.h);
           d.Add(a.NewMainPlatformName);
         }
         c.Add(new VisualGDB.VisualGDBConfiguration { PlatformName = f });
@@ -394,7 +394,7 @@ internal partial class EmbeddedCMakeProject : CMakeProjectBase {
   }
 
   public override bool ShouldShowItem(
-      HierarchyNode<CMakeProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
     if (!base.ShouldShowItem(a))
       return false;
     if (a.g is di.ComponentRef q) {
@@ -469,7 +469,7 @@ internal partial class EmbeddedCMakeProject : CMakeProjectBase {
   }
 
   public override bool IsEditableItem(
-      HierarchyNode<CMakeProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
     if (a.g is di.ComponentRef q) {
       if (q.h1 is CMakeTargetModels.BspPackage || q.h1 is CMakeTargetModels.BspComponent)
         return true;
@@ -479,7 +479,7 @@ internal partial class EmbeddedCMakeProject : CMakeProjectBase {
   }
 
   public override void CopyItemToProject(
-      HierarchyNode<CMakeProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
     // A file can be copied only when its package is referenced by an executable. The first
     // executable that references that BSP receives the copy.
     var bsp =
@@ -511,7 +511,7 @@ internal partial class EmbeddedCMakeProject : CMakeProjectBase {
   }
 
   private class ItemViewFactory : ItemOptions {
-    public override hs2 CreateViewModel(CMakeProjectBase a, HierarchyItem b) {
+    public override hs2 CreateViewModel(ProjectBase a, HierarchyItem b) {
       var c = (EmbeddedCMakeProject)a;
       // Case order matters: FrameworkReference must be tested before BspComponent, because the
       // reference is matched as a component below.

@@ -15,7 +15,7 @@ using MeldeTia.Tools;
 using BSPEngine;
 using AddNewProjectItemWindow = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 
-class EmbeddedCMakeProject : BuildDefaults
+class EmbeddedCMakeProject : ProjectBase
 {
     private readonly BspPackageLoader BSPFramework;
 
@@ -472,7 +472,7 @@ class EmbeddedCMakeProject : BuildDefaults
         MessageDialogs.ShowInfo("The project structure has been updated successfully.");
     }
 
-    public override bool IsSelectableItem(SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode item)
+    public override bool IsSelectableItem(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode item)
     {
         if (!base.IsSelectableItem(item))
             return false;
@@ -546,7 +546,7 @@ class EmbeddedCMakeProject : BuildDefaults
         return base.GetItemDirectory(t, originalLocation, AllowToCreateProjectFromBSP);
     }
 
-    public override bool IsReferenceableItem(SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode w)
+    public override bool IsReferenceableItem(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode w)
     {
         if (w.Category is ProjectModel.BuildTarget src)
         {
@@ -556,7 +556,7 @@ class EmbeddedCMakeProject : BuildDefaults
         return false;
     }
 
-    public override void AddFileToExecutable(SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode w)
+    public override void AddFileToExecutable(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode w)
     {
 		var source = ((w.Category as ProjectModel.BuildTarget)?.Host as ConfigurationBase)?.ConfigOwner;
         if (source == null)
@@ -587,7 +587,7 @@ class EmbeddedCMakeProject : BuildDefaults
 
     private class NodeViewFactory : ItemViewFactory
     {
-        public override IProjectNode2 CreateView(BuildDefaults defaults, BuildRequest3 request)
+        public override IProjectNode2 CreateView(ProjectBase defaults, BuildRequest3 request)
         {
             var project = (EmbeddedCMakeProject)defaults;
             // BSP package items are tested first. After that the target Host decides the view,

@@ -49,7 +49,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 
 	protected override PropertyRuleSet GetDefinitionSet()
 	{
-		return new PropertyRuleSet(Path.Combine(((BuildDefaults)project).t.b.a, "embedded"), base.GetDefinitionSet());
+		return new PropertyRuleSet(Path.Combine(((ProjectBase)project).t.b.a, "embedded"), base.GetDefinitionSet());
 	}
 
 	private CMakeTargetItem FindTarget(CMakeTargetReference reference, string kind, string alternativeKind = null)
@@ -636,7 +636,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		return found;
 	}
 
-	public override FileOperation RenameSourceFile(ProjectModel.BuildTarget target, SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode file, string newName)
+	public override FileOperation RenameSourceFile(ProjectModel.BuildTarget target, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode file, string newName)
 	{
 		var framework = target.Host as ProjectConfigurations.StandaloneConfiguration;
 		if (framework != null)

@@ -11,11 +11,11 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 
-internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
+internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 {
 	private class NamedBuildConfiguration : BuildConfiguration
 	{
-		public NamedBuildConfiguration(BuildDefaults b, string a) : base(b, ProjectBase.c4(a), null)
+		public NamedBuildConfiguration(ProjectBase b, string a) : base(b, ProjectBase.c4(a), null)
 		{
 		}
 	}
@@ -261,7 +261,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 						string text2 = ResolveComponentSource(item.Project, null, false);
 						// The SPIFFS source path is resolved relative to the component's source
 						// folder. The node shows it under that image entry.
-						item.b = new SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode(new DebugContext(text2, ItemSortOrder.c).g(text), null, item)
+						item.b = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode(new DebugContext(text2, ItemSortOrder.c).g(text), null, item)
 						{
 							OverlayIcon = ProjectHost.ImageIndex.File_Generic
 						};
@@ -563,7 +563,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 	{
 		b1.MainComponentName = a;
 		w3();
-		q(BuildDefaults.ProjectEvent.a, 0);
+		q(ProjectBase.ProjectEvent.a, 0);
 	}
 
 	public string ToGdbSourcePath(string n)
@@ -686,7 +686,7 @@ internal partial class EspIdfCMakeSubsystem : BuildDefaults, IFlagHolder
 			return;
 		}
 		a4();
-		q(BuildDefaults.ProjectEvent.a, 0);
+		q(ProjectBase.ProjectEvent.a, 0);
 	}
 
 	public bool UpdateEnabledUnitTests(string[] a, bool b)

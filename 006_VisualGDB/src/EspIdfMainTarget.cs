@@ -190,10 +190,10 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 						project.CancelBuild();
 						return;
 					case CommandId.Build:
-						project.RaiseEvent(BuildDefaults.ProjectEvent.Build, 0);
+						project.RaiseEvent(ProjectBase.ProjectEvent.Build, 0);
 						return;
 					case CommandId.Clean:
-						project.RaiseEvent(BuildDefaults.ProjectEvent.Clean, 0);
+						project.RaiseEvent(ProjectBase.ProjectEvent.Clean, 0);
 						return;
 					case CommandId.EditConfiguration:
 						// The settings window handle is disposed at once; opening the page is the

@@ -68,7 +68,7 @@ class FrameworkItem : BspNodeBase
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<CMakeProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
         // CubeMX files get a fixed label and icon and skip the inactive suffix.
         if (h.h1 is CMakeTargetModels.CubeMxFile)
         {

@@ -7,7 +7,7 @@ using System.Linq;
 /// </summary>
 class ItemGrouper : ItemGroupingBase
 {
-    public ItemGrouper(CMakeProjectBase owner, di.FolderComponent header)
+    public ItemGrouper(ProjectBase owner, di.FolderComponent header)
         : base(owner, header)
     {
     }

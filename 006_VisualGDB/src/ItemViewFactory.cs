@@ -7,16 +7,16 @@ using VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
 /// </summary>
 internal class ItemViewFactory
 {
-	public virtual IProjectNode2 CreateView(BuildDefaults defaults, BuildRequest3 item)
+	public virtual IProjectNode2 CreateView(ProjectBase defaults, BuildRequest3 item)
 	{
 		// Cases are tested top to bottom and the first type match wins, so a more derived type
 		// must stay above its base, or its objects would get the base's node.
 		switch (item)
 		{
 			// Passing this factory lets the node build views for its own children the same way.
-			case SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode vf: return new CMakeSourceFileItem(defaults, vf, this);
-			case SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode tb: return new SearchFolderNode(defaults, tb, this);
-			case SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode tm: return new DependencyGroupNode(defaults, tm, this);
+			case SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode vf: return new CMakeSourceFileItem(defaults, vf, this);
+			case SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode tb: return new SearchFolderNode(defaults, tb, this);
+			case SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode tm: return new DependencyGroupNode(defaults, tm, this);
 			case ProjectModel.ProjectNode2 projectNode: return new CMakeTargetItem2(defaults, projectNode);
 			// The false argument is fixed for every target built here.
 			case ProjectModel.BuildTarget f: return new CMakeTargetItem(defaults, f, false);
@@ -27,8 +27,8 @@ internal class ItemViewFactory
 			case IItemBase itemBase: return new SourceFolderNode(defaults, itemBase);
 			case BuildFileSet fileSet: return new CMakeFilesNode(defaults, fileSet);
 			case SourceFileItem.VirtualFolder folder: return new SourceFileItem(defaults, folder);
-			case SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode k1: return new ProjectFolderNode(defaults, k1);
-			case BackendObject<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget> backendObject: return new VirtualFolderNode(defaults, backendObject, this);
+			case SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode k1: return new ProjectFolderNode(defaults, k1);
+			case BackendObject<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget> backendObject: return new VirtualFolderNode(defaults, backendObject, this);
 			case ProjectModel.ResourceDirectory q92: return new ResourceDirectoryNode(defaults, q92);
 			case PendingItem pending: return new LoadingPackageNode(defaults, pending);
 			// Callers must handle null, since unknown objects get no node.

@@ -3,11 +3,11 @@
 /// </summary>
 class LinkedFileCommands : SearchFolderNode
 {
-	public LinkedFileCommands(BuildDefaults defaults, SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode category, ItemViewFactory factory) : base(defaults, category, factory)
+	public LinkedFileCommands(ProjectBase defaults, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode category, ItemViewFactory factory) : base(defaults, category, factory)
 	{
 	}
 
-	protected override void ApplyFilter(SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode category)
+	protected override void ApplyFilter(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode category)
 	{
 		// The command handler is attached and Toolchain cleared each time a filter is applied, not
 		// once in the constructor.

@@ -4,7 +4,7 @@ using System.Linq;
 
 class PackageFolderItem : ConfigurableItemBase, dl
 {
-	public PackageFolderItem(BuildDefaults defaults, ProjectModel.BuildTarget target, bool isGroup = false) : base(defaults, target, isGroup) { }
+	public PackageFolderItem(ProjectBase defaults, ProjectModel.BuildTarget target, bool isGroup = false) : base(defaults, target, isGroup) { }
 
 	protected override void AddExtraItems(ref System.Collections.Generic.IEnumerable<BuildRequest3> items)
 	{

@@ -49,7 +49,7 @@ class PackageItem : BspNodeBase
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<CMakeProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
         // Example: name "app" with friendly name "HAL" gives "app (HAL)"; a missing name leaves an
         // empty part before the bracket.
         node.c1 = $"{(aValue as di.ComponentRef)?.dwf?.name} ({_Component.b?.UserFriendlyName ?? _Component.a ?? node.c1})";

@@ -12,9 +12,9 @@ using static MeldeTia.Tools.DataExtensions;
 /// Tree node for a plain project directory; the open and closed folder icons are passed to the base
 /// in that order.
 /// </summary>
-internal class ProjectFolderNode : ProjectItemNode4<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
+internal class ProjectFolderNode : ProjectItemNode4<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
 {
-    public ProjectFolderNode(BuildDefaults directory, SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode parent) : base(directory, directory.d2, parent, ProjectHost.ImageIndex.Folder_Normal_Open, ProjectHost.ImageIndex.Folder_Normal_Closed)
+    public ProjectFolderNode(ProjectBase directory, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode parent) : base(directory, directory.d2, parent, ProjectHost.ImageIndex.Folder_Normal_Open, ProjectHost.ImageIndex.Folder_Normal_Closed)
     {
     }
 }
@@ -27,7 +27,7 @@ class SourceFileNode : ProjectItemNode
 {
     internal ProjectModel.OutputArtifact Output;
 
-    public SourceFileNode(BuildDefaults host, ProjectModel.OutputArtifact output) : base(host, false)
+    public SourceFileNode(ProjectBase host, ProjectModel.OutputArtifact output) : base(host, false)
     {
         Source = LogSeverity.g;
         Metadata = ProjectHost.ImageIndex.File_Gear;
@@ -80,16 +80,16 @@ class SourceFileNode : ProjectItemNode
 /// Base for CMake-backed folders. It passes the closed icon before the open icon, and editing is
 /// always disabled.
 /// </summary>
-abstract class CMakeFolderNode<_UnderlyingType> : FileItemBase<_UnderlyingType, BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget> where _UnderlyingType : class
+abstract class CMakeFolderNode<_UnderlyingType> : FileItemBase<_UnderlyingType, ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget> where _UnderlyingType : class
 {
-    protected CMakeFolderNode(BuildDefaults host, string defaultName, ProjectHost.ImageIndex closedIcon, ProjectHost.ImageIndex openIcon, _UnderlyingType item) : base(host, defaultName, closedIcon, openIcon, host.d2, item, false)
+    protected CMakeFolderNode(ProjectBase host, string defaultName, ProjectHost.ImageIndex closedIcon, ProjectHost.ImageIndex openIcon, _UnderlyingType item) : base(host, defaultName, closedIcon, openIcon, host.d2, item, false)
     {
     }
 }
 
 class AdditionalOutputsNode : CMakeFolderNode<ProjectModel.OutputList>
 {
-    public AdditionalOutputsNode(BuildDefaults host, ProjectModel.OutputList target) : base(host, "Additional Outputs", ProjectHost.ImageIndex.Folder_Output_Closed, ProjectHost.ImageIndex.Folder_Output_Open, target)
+    public AdditionalOutputsNode(ProjectBase host, ProjectModel.OutputList target) : base(host, "Additional Outputs", ProjectHost.ImageIndex.Folder_Output_Closed, ProjectHost.ImageIndex.Folder_Output_Open, target)
     {
         ItemPath = new FilePath("cmake://" + target.Target?.Title + "/outputs");
     }
@@ -106,7 +106,7 @@ class AdditionalOutputsNode : CMakeFolderNode<ProjectModel.OutputList>
 
 class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHandler
 {
-    public ReferencesNode(BuildDefaults host, ProjectModel.ReferenceList2 group) : base(host, "References", ProjectHost.ImageIndex.Reference, ProjectHost.ImageIndex.Reference, group)
+    public ReferencesNode(ProjectBase host, ProjectModel.ReferenceList2 group) : base(host, "References", ProjectHost.ImageIndex.Reference, ProjectHost.ImageIndex.Reference, group)
     {
         // Same synthetic-path rule as the outputs folder, but with a "/references" suffix so the
         // two folders never collide for one target.
@@ -181,7 +181,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandler, De
 {
     public object ItemTypeTag => null;
 
-    public SourceFolderNode(BuildDefaults host, IItemBase filesConfig) : base(host, filesConfig.q, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open, filesConfig)
+    public SourceFolderNode(ProjectBase host, IItemBase filesConfig) : base(host, filesConfig.q, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open, filesConfig)
     {
         Toolchain = this;
         Context = this;
@@ -194,7 +194,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandler, De
     {
         // Every child file takes the ordering key of its parent set, so files from one set sort
         // together.
-        return parentItem.e_2().Select(f => new SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(f, parentItem, AccessFlags4.None) { Order = parentItem.j }).ToArray();
+        return parentItem.e_2().Select(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(f, parentItem, AccessFlags4.None) { Order = parentItem.j }).ToArray();
     }
 
     public bool? QueryCommandState(object a)
@@ -301,14 +301,14 @@ class CMakeFilesNode : CMakeFolderNode<BuildFileSet>, INamed
 {
     public string Label2 => "cmake://cmake_files";
 
-    public CMakeFilesNode(BuildDefaults host, BuildFileSet files) : base(host, "CMake Files", ProjectHost.ImageIndex.Folder_CMake_Closed, ProjectHost.ImageIndex.Folder_CMake_Open, files)
+    public CMakeFilesNode(ProjectBase host, BuildFileSet files) : base(host, "CMake Files", ProjectHost.ImageIndex.Folder_CMake_Closed, ProjectHost.ImageIndex.Folder_CMake_Open, files)
     {
         ItemPath = new FilePath(Label2);
     }
 
     protected override string GetName(BuildFileSet item) => Project.m2?.m_2;
 
-    SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] CreateFileItems(BuildFileSet files)
+    SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] CreateFileItems(BuildFileSet files)
     {
         // A null set or a null b yields null, and GetChildItems passes that null on instead of an
         // empty array.
@@ -318,19 +318,19 @@ class CMakeFilesNode : CMakeFolderNode<BuildFileSet>, INamed
         DebugContext conv = new DebugContext(files.b, Project.c);
         // Duplicates are removed before building nodes, and entries flagged isCMake are skipped.
         // Each remaining path is converted through DebugContext and given order 24.
-        return (from f in files.a.EnsureNotNull().Distinct() where !f.isCMake select f).ArraySelect(f => new SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(conv.g(f.path), source, AccessFlags4.None) { Order = 24 });
+        return (from f in files.a.EnsureNotNull().Distinct() where !f.isCMake select f).ArraySelect(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(conv.g(f.path), source, AccessFlags4.None) { Order = 24 });
     }
 
     protected override IEnumerable<BuildRequest3> GetChildItems(BuildFileSet chld)
     {
-        SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] filtered = CreateFileItems(chld);
+        SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] filtered = CreateFileItems(chld);
         if (filtered == null)
             return null;
 
-        return SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ArrangeItemsWithOptions(filtered, null, Project.j2, null, this);
+        return SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ArrangeItemsWithOptions(filtered, null, Project.j2, null, this);
     }
 
-    public SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] GetFileItems()
+    public SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] GetFileItems()
     {
         return CreateFileItems(source);
     }
@@ -348,7 +348,7 @@ class ResourceDirectoryNode : CMakeFolderNode<ProjectModel.ResourceDirectory>, I
     public bool Toolchain => false;
     public string Label2 => "rsrc://" + base.ItemPath.Path;
 
-    public ResourceDirectoryNode(BuildDefaults host, ProjectModel.ResourceDirectory dir) : base(host, dir.Reference?.Name, ProjectHost.ImageIndex.Folder_Resource_Closed, ProjectHost.ImageIndex.Folder_Resource_Open, dir)
+    public ResourceDirectoryNode(ProjectBase host, ProjectModel.ResourceDirectory dir) : base(host, dir.Reference?.Name, ProjectHost.ImageIndex.Folder_Resource_Closed, ProjectHost.ImageIndex.Folder_Resource_Open, dir)
     {
         ItemPath = new FilePath(dir.UniqueID);
     }
@@ -369,12 +369,12 @@ class ResourceDirectoryNode : CMakeFolderNode<ProjectModel.ResourceDirectory>, I
 
     protected override string GetName(ProjectModel.ResourceDirectory item) => item.Reference.Name;
 
-    protected override FileItemBase<ProjectModel.ResourceDirectory, BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.BrowseObject CreateBrowseObjectInstance()
+    protected override FileItemBase<ProjectModel.ResourceDirectory, ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.BrowseObject CreateBrowseObjectInstance()
     {
         return new BrowseObject(this);
     }
 
-    public class BrowseObject : FileItemBase<ProjectModel.ResourceDirectory, BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.BrowseObject
+    public class BrowseObject : FileItemBase<ProjectModel.ResourceDirectory, ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.BrowseObject
     {
         private readonly ResourceDirectoryNode _Item;
 
@@ -428,21 +428,21 @@ class ResourceDirectoryNode : CMakeFolderNode<ProjectModel.ResourceDirectory>, I
         }
     }
 
-    SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] CreateFileItems(ProjectModel.ResourceDirectory dir)
+    SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] CreateFileItems(ProjectModel.ResourceDirectory dir)
     {
         return dir.Directories.Select(CreateFileItem).ToArray();
     }
 
     protected override IEnumerable<BuildRequest3> GetChildItems(ProjectModel.ResourceDirectory chld)
     {
-        SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] filtered = CreateFileItems(chld);
+        SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] filtered = CreateFileItems(chld);
         if (filtered == null)
             return null;
 
-        return SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ArrangeItemsWithOptions(filtered, null, Project.j2, null, this);
+        return SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ArrangeItemsWithOptions(filtered, null, Project.j2, null, this);
     }
 
-    public SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] GetChildItems()
+    public SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] GetChildItems()
     {
         return CreateFileItems(source);
     }
@@ -475,10 +475,10 @@ class ResourceDirectoryNode : CMakeFolderNode<ProjectModel.ResourceDirectory>, I
 
     }
 
-    SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode CreateFileItem(ChildItemNode item)
+    SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode CreateFileItem(ChildItemNode item)
     {
         // Order 17 places resource files before the CMake script entries, which use order 24.
-        return new SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(item, source, AccessFlags4.None) { Order = 17 };
+        return new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(item, source, AccessFlags4.None) { Order = 17 };
     }
 }
 
@@ -488,7 +488,7 @@ class ResourceDirectoryNode : CMakeFolderNode<ProjectModel.ResourceDirectory>, I
 /// </summary>
 class LoadingPackageNode : ProjectItemNode
 {
-    public LoadingPackageNode(BuildDefaults host, PendingItem placeholder) : base(host,false)
+    public LoadingPackageNode(ProjectBase host, PendingItem placeholder) : base(host,false)
     {
         ItemPath = new FilePath(placeholder.UniqueID);
         base.ShortName = $"{placeholder.Key} (loading...)";
@@ -501,16 +501,16 @@ class LoadingPackageNode : ProjectItemNode
     }
 }
 
-abstract class ProjectItemNode : SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
+abstract class ProjectItemNode : SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
 {
-    protected ProjectItemNode(BuildDefaults host, bool allowEditing = true) : base(host, host.d2, allowEditing)
+    protected ProjectItemNode(ProjectBase host, bool allowEditing = true) : base(host, host.d2, allowEditing)
     {
     }
 }
 
-class VirtualFolderNode : VirtualFolderNode2<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
+class VirtualFolderNode : VirtualFolderNode2<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
 {
-    public VirtualFolderNode(BuildDefaults host, VirtualSourceFolder.BackendObject<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget> folder, IProjectBuilder<BuildDefaults> window) : base(host, folder, window, folder.Folder.ClosedImage, folder.Folder.OpenImage)
+    public VirtualFolderNode(ProjectBase host, VirtualSourceFolder.BackendObject<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget> folder, IProjectBuilder<ProjectBase> window) : base(host, folder, window, folder.Folder.ClosedImage, folder.Folder.OpenImage)
     {
     }
 
@@ -519,7 +519,7 @@ class VirtualFolderNode : VirtualFolderNode2<BuildDefaults, ProjectHost.ImageInd
         var target = Backend.Target;
         // Drops are refused when any item is not a file node of this folder's target. A non-file
         // item yields a null category and so blocks the drop.
-        if (items.FirstOrDefault(i => !ReferenceEquals((i as SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode)?.Category as ProjectModel.BuildTarget, target)) != null)
+        if (items.FirstOrDefault(i => !ReferenceEquals((i as SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode)?.Category as ProjectModel.BuildTarget, target)) != null)
             return SetupOptions.c;
         else
             return SetupOptions.e;
@@ -565,19 +565,19 @@ class VirtualFolderNode : VirtualFolderNode2<BuildDefaults, ProjectHost.ImageInd
     }
 }
 
-class SearchFolderNode : SourceFilterNode<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
+class SearchFolderNode : SourceFilterNode<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
 {
-    public SearchFolderNode(BuildDefaults host, SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode folder, ItemViewFactory known) : base(host,folder,known, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open)
+    public SearchFolderNode(ProjectBase host, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode folder, ItemViewFactory known) : base(host,folder,known, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open)
     {
     }
 
-    protected override void ApplyFilter(SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode og2)
+    protected override void ApplyFilter(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FilterCategoryNode og2)
     {
         // Command handlers are attached only for filters tied to a target. Without one, commands
         // are cleared so stale handlers do not run.
         if (og2.Target != null)
         {
-            var idecr = new ItemCommandHandler<BuildDefaults, ProjectModel.BuildTarget>(Project, og2.Target, null) { itemName = Label };
+            var idecr = new ItemCommandHandler<ProjectBase, ProjectModel.BuildTarget>(Project, og2.Target, null) { itemName = Label };
             Context = idecr;
             Toolchain = idecr;
         }
@@ -589,19 +589,19 @@ class SearchFolderNode : SourceFilterNode<BuildDefaults, ProjectHost.ImageIndex,
     }
 }
 
-class DependencyGroupNode : SourceFolderNode2<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
+class DependencyGroupNode : SourceFolderNode2<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
 {
-    public DependencyGroupNode(BuildDefaults host, SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode menuItem, ItemViewFactory window) : base(host,menuItem,window, ProjectHost.ImageIndex.Folder_Normal_Closed, ProjectHost.ImageIndex.Folder_Normal_Open)
+    public DependencyGroupNode(ProjectBase host, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode menuItem, ItemViewFactory window) : base(host,menuItem,window, ProjectHost.ImageIndex.Folder_Normal_Closed, ProjectHost.ImageIndex.Folder_Normal_Open)
     {
     }
 
-    protected override void ApplyFolder(SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode menuItem)
+    protected override void ApplyFolder(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode menuItem)
     {
         ItemPath = Project.u4(menuItem.FullPath, menuItem.Target, menuItem.ParentFolder);
 
         if (menuItem.Target != null)
         {
-            var handler = new ItemCommandHandler<BuildDefaults, ProjectModel.BuildTarget>(Project, menuItem.Target, menuItem.RelativePath);
+            var handler = new ItemCommandHandler<ProjectBase, ProjectModel.BuildTarget>(Project, menuItem.Target, menuItem.RelativePath);
             Context = handler;
             Toolchain = handler;
         }
@@ -621,7 +621,7 @@ class DependencyGroupNode : SourceFolderNode2<BuildDefaults, ProjectHost.ImageIn
 
 class ProjectNodeActions : ProjectTreeNode
 {
-    public ProjectNodeActions(BuildDefaults host) : base(host,new ProjectCommandHandler(host))
+    public ProjectNodeActions(ProjectBase host) : base(host,new ProjectCommandHandler(host))
     {
     }
 
@@ -637,9 +637,9 @@ class ProjectNodeActions : ProjectTreeNode
                 break;
             case BuildState.d:
                 Items.Add(new SecondaryAction(handler));
-                BuildFileSet files = ((BuildDefaults)project).g();
+                BuildFileSet files = ((ProjectBase)project).g();
                 if (files != null)
-                    Items.Add(new CMakeFilesNode((BuildDefaults)project, files));
+                    Items.Add(new CMakeFilesNode((ProjectBase)project, files));
                 break;
         }
     }
@@ -674,9 +674,9 @@ class ProjectNodeActions : ProjectTreeNode
 
     class ProjectCommandHandler : CommandHandler
     {
-        private readonly BuildDefaults Host;
+        private readonly ProjectBase Host;
 
-        public ProjectCommandHandler(BuildDefaults host)
+        public ProjectCommandHandler(ProjectBase host)
         {
             Host = host;
         }
@@ -694,10 +694,10 @@ class ProjectNodeActions : ProjectTreeNode
                     Host.w2();
                     return;
                 case CommandId.l1:
-                    Host.q(BuildDefaults.ProjectEvent.a, 0);
+                    Host.q(ProjectBase.ProjectEvent.a, 0);
                     return;
                 case CommandId.q1:
-                    Host.q(BuildDefaults.ProjectEvent.d, 0);
+                    Host.q(ProjectBase.ProjectEvent.d, 0);
                     return;
                 case CommandId.r:
                     // Null-conditional calls keep this command harmless when no registry exists.

@@ -1,6 +1,6 @@
 class ProjectNodeFactory : ItemViewFactory
 {
-	public override IProjectNode2 CreateView(BuildDefaults defaults, BuildRequest3 item)
+	public override IProjectNode2 CreateView(ProjectBase defaults, BuildRequest3 item)
 	{
 		EspIdfCMakeSubsystem subsystem = (EspIdfCMakeSubsystem)defaults;
 		ProjectModel.BuildTarget target = item as ProjectModel.BuildTarget;

@@ -4,7 +4,7 @@ using System.Linq;
 
 class ReferenceGroupingFilter : ReferencesNode
 {
-	public ReferenceGroupingFilter(BuildDefaults defaults, ProjectModel.ReferenceList2 references) : base(defaults, references)
+	public ReferenceGroupingFilter(ProjectBase defaults, ProjectModel.ReferenceList2 references) : base(defaults, references)
 	{
 	}
 

@@ -5,7 +5,7 @@ class SourceFileItem : ReferenceItemBase
 {
     private bool _IsReference;
 
-    public SourceFileItem(CMakeProjectBase owner, di.ComponentWrapper childIncludesData)
+    public SourceFileItem(ProjectBase owner, di.ComponentWrapper childIncludesData)
         : base(owner, childIncludesData)
     {
     }

@@ -37,7 +37,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 		}
 	}
 
-	public SourceFileItem(BuildDefaults project, VirtualFolder folder) : base(project, true)
+	public SourceFileItem(ProjectBase project, VirtualFolder folder) : base(project, true)
 	{
 		Source = LogSeverity.None;
 		ShortName = folder.Folder.Name;
@@ -128,7 +128,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 		// Only the first dragged target is reselected, after RefreshTree has rebuilt the nodes.
 		CMakeTargetItem target = items.OfType<CMakeTargetItem>().FirstOrDefault();
 		if (target != null)
-			Project.SelectItem(((SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath, false);
+			Project.SelectItem(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath, false);
 	}
 
 	/// <summary>
@@ -208,7 +208,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 	{
 		readonly SourceFileItem _Owner;
 
-		public FolderCreationHandler(BuildDefaults project, SourceFileItem owner) : base(project, default(FilePath))
+		public FolderCreationHandler(ProjectBase project, SourceFileItem owner) : base(project, default(FilePath))
 		{
 			_Owner = owner;
 		}

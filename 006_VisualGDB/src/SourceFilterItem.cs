@@ -11,7 +11,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 
 	public bool CanEdit => true;
 
-	public SourceFilterItem(CMakeProjectBase parent, SourceFilter info) : base(parent, true)
+	public SourceFilterItem(ProjectBase parent, SourceFilter info) : base(parent, true)
 	{
 		ObjectType = EnvDTEProjectItemKinds.Folder;
 		DisplayName = info.NestedItem.Name;
@@ -158,7 +158,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 
 	private class SourceFilterActions : AddProjectItemBase
 	{
-		public SourceFilterActions(CMakeProjectBase manager, SourceFilterItem item) : base(manager, default(ItemUri))
+		public SourceFilterActions(ProjectBase manager, SourceFilterItem item) : base(manager, default(ItemUri))
 		{
 			m_Item = item;
 		}

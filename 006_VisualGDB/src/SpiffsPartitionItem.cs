@@ -78,13 +78,13 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 	public void Refresh()
 	{
 		if (_Selection.b != null)
-			ProjectCommands.c<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>(_Selection.b, true);
+			ProjectCommands.c<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>(_Selection.b, true);
 	}
 	void UpdateMenu()
 	{
 		UpdateChildren(_Selection?.b?.Children ?? new BuildRequest3[0]);
 	}
-	private void Selection_Changed(SourceNodeBase<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode item, BuildRequest3[] props)
+	private void Selection_Changed(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode item, BuildRequest3[] props)
 	{
 		if ((object)item == _Selection?.b)
 			UpdateMenu();
@@ -92,11 +92,11 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 
 	private class SpiffsCommandHandler : PartitionItem.PartitionCommandHandler
 	{
-		readonly ProjectItemNode4<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ContextMenuHandler _FolderHandler;
+		readonly ProjectItemNode4<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ContextMenuHandler _FolderHandler;
 
 		public SpiffsCommandHandler(SpiffsPartitionItem owner) : base(owner)
 		{
-			_FolderHandler = new ProjectItemNode4<BuildDefaults, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ContextMenuHandler(owner);
+			_FolderHandler = new ProjectItemNode4<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ContextMenuHandler(owner);
 		}
 
 		/// <summary>

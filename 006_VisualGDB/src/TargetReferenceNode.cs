@@ -12,7 +12,7 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
 {
     private ProjectModel.TargetReference reference;
 
-    public TargetReferenceNode(BuildDefaults host, ProjectModel.TargetReference cmakeTargetReference) : base(host,false)
+    public TargetReferenceNode(ProjectBase host, ProjectModel.TargetReference cmakeTargetReference) : base(host,false)
     {
         Source = LogSeverity.g;
         ShortName = cmakeTargetReference.TargetName;
@@ -32,7 +32,7 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
         if (input.Key != reference?.Key)
             return false;
 
-        if (BuildDefaults.z5(input.To))
+        if (ProjectBase.z5(input.To))
         {
             Metadata = ProjectHost.ImageIndex.UnitTest;
             var testInfo = Project.t2;

@@ -295,7 +295,7 @@ internal class SourceFileCollector
 
 internal class BuildConfiguration : IFileSource
 {
-    public BuildConfiguration(BuildDefaults defaults, string name, string publisher = null)
+    public BuildConfiguration(ProjectBase defaults, string name, string publisher = null)
     {
         Title = name;
         Description = publisher ?? "VisualGDB";

@@ -273,7 +273,7 @@ namespace VisualGDB.Wizard.Embedded
 						ProjectGUID = Guid.NewGuid(),
 					},
 					ToolchainID = MCUSettings.SelectedMCU.BSP.Toolchain.Key,
-					BinaryDirectory = BuildDefaults.BuildDirectoryPlaceholderIDE,
+					BinaryDirectory = ProjectBase.BuildDirectoryPlaceholderIDE,
 					MakeCommandTemplate = new CommandLineAction { Command = "$(VISUALGDB_DIR)/ninja.exe", WorkingDirectory = "$(BuildDir)" },
 					CMakeCommand = new CommandLineAction { Command = "$(DRAVIDOR_CMAKE_PATH)" },
 					CMakeMakefileType = "Ninja",

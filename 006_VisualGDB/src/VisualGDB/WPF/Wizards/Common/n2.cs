@@ -42,7 +42,7 @@ namespace VisualGDB.WPF.Wizards.Common
 				// Falls back to an empty string so the file selector always gets a non-null
 				// initial directory.
 				ToolchainFileInitialDirectory = HostHelpers.AppServices.AppSettings.CMake.DefaultCMakeToolchainDirectory ?? "";
-				BuildSubdirectory = BuildDefaults.DefaultCMakeDebugSubdirectory;
+				BuildSubdirectory = ProjectBase.DefaultCMakeDebugSubdirectory;
 			}
 
 			public void Initialize(VisualGDB.Wizard.Toolchains.ToolchainDefinition toolchain, string projectDir, ZalmeZa.Commands.RemoteHostSettings buildHost, ZalmeZa.Commands.RemoteHostSettings deployHost, string deployDir, string mainSourceDirectory = null, bool useCmakeProjectSubsystem = false)

@@ -50,7 +50,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                 IsAndroidProject = ctx?.Common<AndroidProjectSubsystem>() != null;
                 IsESPIDFProject = ctx?.Common<EspIdfProjectSubsystem>() != null;
                 IsCrossCompiled = ctx?.HasValidSecondaryHost ?? false;
-                _Project = ctx2.First?.GetProject() as BuildDefaults;
+                _Project = ctx2.First?.GetProject() as ProjectBase;
                 try
                 {
                     PendingChanges config = ctx?.Configuration?.Payload as PendingChanges;
