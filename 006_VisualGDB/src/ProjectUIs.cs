@@ -46,13 +46,13 @@ internal class ReferenceGroup : GroupItemBase<nm.Message.Reply.CodeModel.Referen
 
 	public int Flags => 4112;
 
-	public void ExecuteCommand(CommandContext context, object command)
+	public void HandleCommand(CommandContext context, object command)
 	{
 		if (command is CommandId id && id == CommandId.a)
 			ayv.c2.l(ayu.RelatedTarget);
 	}
 
-	public bool? QueryState(object command)
+	public bool? QueryCommandState(object command)
 	{
 		if (command is CommandId id && id == CommandId.a)
 			return true;
@@ -101,7 +101,7 @@ internal class NatvisGroup : GroupItemBase<CMakeProject.SettingsFileList>, Comma
 		return files.e(this).ToArray();
 	}
 
-	public bool? QueryState(object command)
+	public bool? QueryCommandState(object command)
 	{
 		// Only the two add commands are claimed here; null lets other handlers decide the rest.
 		if (command is ItemActionKind kind && (kind == ItemActionKind.ob || kind == ItemActionKind.e5))
@@ -109,7 +109,7 @@ internal class NatvisGroup : GroupItemBase<CMakeProject.SettingsFileList>, Comma
 		return null;
 	}
 
-	public void ExecuteCommand(CommandContext context, object command)
+	public void HandleCommand(CommandContext context, object command)
 	{
 		if (!(command is ItemActionKind kind))
 			return;

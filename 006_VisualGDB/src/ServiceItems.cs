@@ -145,7 +145,7 @@ internal class ConfigurationSelector : BuildModeNodeBase
 
         public object Command => CommandId.g;
 
-        public void Execute(CommandContext context, object parameter)
+        public void HandleCommand(CommandContext context, object parameter)
         {
             if (parameter is CommandId id)
             {
@@ -171,7 +171,7 @@ internal class ConfigurationSelector : BuildModeNodeBase
             }
         }
 
-        public bool? CanExecute(object parameter)
+        public bool? QueryCommandState(object parameter)
         {
             if (parameter is CommandId id)
             {

@@ -46,7 +46,7 @@ partial class SourceNode : ItemNodeBase<LinuxKernelProject, Icons.ImageIndex, Pr
             }
         }
 
-        public bool? QueryState(object a)
+        public bool? QueryCommandState(object a)
         {
             // When the parent is not a kernel item, node stays null and running the makefile is
             // not offered.

@@ -58,7 +58,7 @@ partial class ViewModeNode : ChildItemsBase
             }
         }
 
-        public bool? QueryState(object a)
+        public bool? QueryCommandState(object a)
         {
             switch (a as CommandId2?)
             {

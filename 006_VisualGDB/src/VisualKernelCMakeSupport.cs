@@ -189,7 +189,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
 
     public object Command => CommandId.t;
 
-    public void Execute(CommandContext b, object a)
+    public void HandleCommand(CommandContext b, object a)
     {
         switch (a)
         {
@@ -199,7 +199,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
         }
     }
 
-    public bool? CanExecute(object a)
+    public bool? QueryCommandState(object a)
     {
         switch (a)
         {
@@ -244,7 +244,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
 
     protected override IEnumerable<BuildTarget> LoadChildren(CMakeProject.ExtraSettingsFileSource item) => item.b(this).ToArray();
 
-    public bool? CanExecute(object a)
+    public bool? QueryCommandState(object a)
     {
         switch (a)
         {
@@ -256,7 +256,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
         }
     }
 
-    public void Execute(CommandContext b, object a)
+    public void HandleCommand(CommandContext b, object a)
     {
         switch (a)
         {
