@@ -762,7 +762,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				// Recursively collects the headers under the library directory. Failure only logs,
 				// so the node is still created with no headers.
 				foreach (var f in Directory.GetFiles(StripQuotes(library.SourceDirectory), "*.*", SearchOption.AllDirectories))
-					if (ProjectBase.n2(f))
+					if (ProjectBase.IsHeaderFile(f))
 						headers.Add(context.g(f));
 			}
 			catch (Exception ex)

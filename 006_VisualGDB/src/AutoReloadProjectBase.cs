@@ -154,7 +154,7 @@ internal abstract class AutoReloadProjectBase : ConfiguredProject
             {
                 if (!Directory.Exists(s)) return false;
                 foreach (string file in Directory.GetFiles(s))
-                    if (ProjectBase.IsBuildableSourceFile(file) && !allFiles.Contains(file)) { Logger.Logger4.LogMessage("External project is outdated due to a new source file:" + file); return false; }
+                    if (ProjectBase.IsSourceFile(file) && !allFiles.Contains(file)) { Logger.Logger4.LogMessage("External project is outdated due to a new source file:" + file); return false; }
             }
 
             return true;

@@ -588,8 +588,8 @@ internal static class BspCMakeImporter
 
 		var altMCU = new MCU
 		{
-			AdditionalSourceFiles = RemapPolluted(fileRefs?.ArrayWhere(f => !ProjectBase.n2(f))),
-			AdditionalHeaderFiles = RemapPolluted(fileRefs?.ArrayWhere(f => ProjectBase.n2(f))),
+			AdditionalSourceFiles = RemapPolluted(fileRefs?.ArrayWhere(f => !ProjectBase.IsHeaderFile(f))),
+			AdditionalHeaderFiles = RemapPolluted(fileRefs?.ArrayWhere(f => ProjectBase.IsHeaderFile(f))),
 			ID = dict.GetOrDefault("_core_ID")?.FirstOrDefault(),
 			AdditionalSystemVars = dict.GetOrDefault("_core_internal_vars")?.Select(SysVarEntry.FromAEqualsBForm)?.ToArray(),
 			MCUDefinitionFile = dict.GetOrDefault("_core_hwregister_list_file")?.FirstOrDefault(),
