@@ -1,6 +1,4 @@
 using ZalmeZa.Commands;
-using ZalmeZa.Commands.BuiltinActions;
-using ZalmeZa.LinuxABI;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;

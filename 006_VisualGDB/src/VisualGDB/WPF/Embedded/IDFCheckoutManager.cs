@@ -1,7 +1,5 @@
 using ZalmeZa;
 using ZalmeZa.Commands;
-using ZalmeZa.Exceptions;
-using ZalmeZa.Messaging;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -10,7 +10,6 @@ using VisualGDBScripting.Messaging;
 using VisualGDB.Backend;
 using System.Runtime.CompilerServices;
 using ZalmeZaBinDependencies;
-using ZalmeZa.Messaging;
 using VisualGDB.Utils;
 using SD = ZalmeZa;
 using static VisualGDBScripting.Messaging.VSMessages;
