@@ -160,7 +160,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
 
         public override object DefaultTag => null;
 
-        public override void ExecuteItem(CommandContext context, object arg)
+        public override void HandleCommand(CommandContext context, object arg)
         {
             if (arg is CommandId command)
             {
@@ -210,10 +210,10 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                 return;
             }
 
-            base.ExecuteItem(context, arg);
+            base.HandleCommand(context, arg);
         }
 
-        public override bool? QueryEnabled(object arg)
+        public override bool? QueryCommandState(object arg)
         {
             if (arg is CommandId cmd)
                 switch (cmd)
@@ -236,13 +236,13 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                     case CommandId.BuildAll:
                         return CurrentInstance.BuildState.Mode == BuildMode.Ready;
                     default:
-                        return base.QueryEnabled(arg);
+                        return base.QueryCommandState(arg);
                 }
 
             if (arg is BuildConfig config && config == BuildConfig.Default)
                 return true;
 
-            return base.QueryEnabled(arg);
+            return base.QueryCommandState(arg);
         }
     }
 }

@@ -168,7 +168,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 			_Filter = filter;
 		}
 
-		public override bool? QueryEnabled(object command)
+		public override bool? QueryCommandState(object command)
 		{
 			if (command is CommandId id && id == CommandId.NewFolder)
 				return true;
@@ -177,10 +177,10 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 			if (command is ProjectCommand projectCommand && projectCommand == ProjectCommand.AddNewItem)
 				return false;
 
-			return base.QueryEnabled(command);
+			return base.QueryCommandState(command);
 		}
 
-		public override void ExecuteItem(CommandContext context, object command)
+		public override void HandleCommand(CommandContext context, object command)
 		{
 			if (command is CommandId id && id == CommandId.NewFolder)
 			{
@@ -197,7 +197,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 				return;
 			}
 
-			base.ExecuteItem(context, command);
+			base.HandleCommand(context, command);
 		}
 	}
 }
@@ -214,7 +214,7 @@ internal class ProjectItemNode2 : ProjectContextProvider<CMakeProject>, CommandH
 
 	public virtual object DefaultTag => null;
 
-	public virtual void ExecuteItem(CommandContext context, object command)
+	public virtual void HandleCommand(CommandContext context, object command)
 	{
 		if (command is ProjectCommand projectCommand && projectCommand == ProjectCommand.AddNewItem)
 		{
@@ -290,7 +290,7 @@ internal class ProjectItemNode2 : ProjectContextProvider<CMakeProject>, CommandH
 		throw new Exception("Failed to compute a unique target name");
 	}
 
-	public virtual bool? QueryEnabled(object command)
+	public virtual bool? QueryCommandState(object command)
 	{
 		if (command is ProjectCommand projectCommand && projectCommand == ProjectCommand.AddNewItem)
 			return true;

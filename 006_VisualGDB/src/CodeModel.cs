@@ -154,7 +154,7 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 
 		public override int SortOrder => 0;
 
-		public override void ExecuteAddItem(CommandContext context, object command)
+		public override void HandleCommand(CommandContext context, object command)
 		{
 			if (command is CommandId commandId)
 			{
@@ -191,10 +191,10 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 				ProjectActions.StartDebugSession();
 				return;
 			}
-			base.ExecuteAddItem(context, command);
+			base.HandleCommand(context, command);
 		}
 
-		public override bool? GetCheckedState(object command)
+		public override bool? QueryCommandState(object command)
 		{
 			if (command is CommandId commandId)
 			{
@@ -216,7 +216,7 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 			else if (command is SecondaryCommandId secondaryId && secondaryId == SecondaryCommandId.StartDebugging)
 				return true;
 
-			return base.GetCheckedState(command);
+			return base.QueryCommandState(command);
 		}
 	}
 }

@@ -60,7 +60,7 @@ internal class ComponentGroupNode : CodeModelGroup<ExecutableTarget>
 
 		public object Kind => ItemCommand.ComponentGroupCommands;
 
-		public void ApplyValue(CommandContext context, object cmdId)
+		public void HandleCommand(CommandContext context, object cmdId)
 		{
 			if (cmdId is ContextCommandID)
 			{
@@ -71,7 +71,7 @@ internal class ComponentGroupNode : CodeModelGroup<ExecutableTarget>
 			}
 		}
 
-		public bool? GetCheckState(object cmdID)
+		public bool? QueryCommandState(object cmdID)
 		{
 			if (cmdID is ContextCommandID)
 			{

@@ -50,7 +50,7 @@ internal class MainSketchFilter : ProjectRootNode, IProjectNode
 			}
 		}
 
-		public void ApplyState(CommandContext context, object b)
+		public void HandleCommand(CommandContext context, object b)
 		{
 			if (b is ItemCommand)
 			{
@@ -63,7 +63,7 @@ internal class MainSketchFilter : ProjectRootNode, IProjectNode
 			}
 		}
 
-		public bool? ShouldSuppress(object item)
+		public bool? QueryCommandState(object item)
 		{
 			if (item is ItemCommand)
 			{

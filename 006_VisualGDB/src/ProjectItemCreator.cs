@@ -25,7 +25,7 @@ class ProjectItemCreator : ItemHandlerBase<CMakeProject>, CommandHandlerBase, II
     /// Lets the user pick a target type and location, then adds the matching CMake target command
     /// with starter source.
     /// </summary>
-    public virtual void ExecuteAddItem(CommandContext context, object command)
+    public virtual void HandleCommand(CommandContext context, object command)
     {
         if (command is ItemActionKind kind && kind == ItemActionKind.AddNewTarget)
         {
@@ -95,7 +95,7 @@ class ProjectItemCreator : ItemHandlerBase<CMakeProject>, CommandHandlerBase, II
         throw new Exception("Failed to compute a unique target name");
     }
 
-    public virtual bool? GetCheckedState(object command)
+    public virtual bool? QueryCommandState(object command)
     {
         if (command is ItemActionKind kind && kind == ItemActionKind.AddNewTarget)
             return true;

@@ -171,7 +171,7 @@ partial class SourceFilterItem : FileItemBase, IPropertySource, IItemCommands, I
             _Owner = owner;
         }
 
-        public override bool? GetCheckedState(object command)
+        public override bool? QueryCommandState(object command)
         {
             // New Folder is reported as available for folder nodes, while adding a new target is
             // hidden here.
@@ -181,10 +181,10 @@ partial class SourceFilterItem : FileItemBase, IPropertySource, IItemCommands, I
             if (command is ItemActionKind kind && kind == ItemActionKind.AddNewTarget)
                 return false;
 
-            return base.GetCheckedState(command);
+            return base.QueryCommandState(command);
         }
 
-        public override void ExecuteAddItem(CommandContext context, object command)
+        public override void HandleCommand(CommandContext context, object command)
         {
             if (command is CommandId id && id == CommandId.NewFolder)
             {
@@ -201,7 +201,7 @@ partial class SourceFilterItem : FileItemBase, IPropertySource, IItemCommands, I
                 return;
             }
 
-            base.ExecuteAddItem(context, command);
+            base.HandleCommand(context, command);
         }
     }
 }
