@@ -125,15 +125,6 @@ internal interface IToolchainProvider3
 	VisualGDB.Wizard.Toolchains.ToolchainDefinition GetToolchain();
 }
 
-public interface IFieldValueAccessor
-{
-	/// <summary>
-	/// Value is passed by ref for both read and write so one signature serves either direction.
-	/// </summary>
-	void ReadField(FieldInfo field, ref object value);
-	void WriteField(FieldInfo field, ref object value);
-}
-
 public interface ISourceControlProvider
 {
 	VisualGDB.Backend.Subsystems.Build.CMake.SccInformation SccInfo { get; set; }
