@@ -25,5 +25,9 @@ namespace BSPEngine
 		/// </summary>
 		public string[] BinaryFiles;
 		public AdditionalSourceFile[] AdditionalSourcesToCopy;
+		/// <summary>
+		/// Files referenced from the BSP folder instead of being copied into the project.
+		/// </summary>
+		public VirtualSourceDir AdditionalSourcesFromBSP;
 	}
 }

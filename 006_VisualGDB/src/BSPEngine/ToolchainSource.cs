@@ -24,6 +24,14 @@ namespace BSPEngine
 		}
 
 		/// <summary>
+		/// A folder the user imported a toolchain from.
+		/// </summary>
+		public class Imported : Other
+		{
+			public Imported(string directory) : base(directory) { }
+		}
+
+		/// <summary>
 		/// A toolchain whose files live in its own per-user data folder.
 		/// </summary>
 		public class AppdataDirectory : Other

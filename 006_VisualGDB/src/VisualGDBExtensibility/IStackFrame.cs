@@ -27,5 +27,24 @@ namespace VisualGDBExtensibility
 		IDebugModule OptionalModule { get; }
 
 		DebugLanguageInfo GetLanguageNameAndGUID();
+
+		int ThreadID { get; }
+
+		/// <summary>
+		/// The local variables of the frame; null when the debugger could not list them.
+		/// </summary>
+		VisualGDBExpressions.IExpression[] GetLocals();
+
+		/// <summary>
+		/// The argument list shown after the function name in the call stack, with names, values or
+		/// both.
+		/// </summary>
+		string BuildArgumentsHint(bool includeNames, bool includeValues);
+
+		/// <summary>
+		/// Creates an expression object evaluated in this frame; expressionID tells apart objects made
+		/// from the same text. Returns null and sets error when the expression is invalid.
+		/// </summary>
+		object CreateExpressionObject(string expression, string expressionID, out string error);
 	}
 }
