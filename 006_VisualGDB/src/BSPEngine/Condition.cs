@@ -19,6 +19,11 @@ namespace BSPEngine
 	{
 		public abstract bool IsTrue(Dictionary<string, string> systemDictionary, Dictionary<string, string> configuration, Dictionary<string, EmbeddedFramework> frameworks = null);
 
+		/// <summary>
+		/// Tests the condition against one set of variables.
+		/// </summary>
+		public bool IsTrue(Dictionary<string, string> variables) => IsTrue(variables, null);
+
 		protected static string Expand(string text, Dictionary<string, string> systemDictionary, Dictionary<string, string> configuration)
 		{
 			var vars = new Dictionary<string, string>();
