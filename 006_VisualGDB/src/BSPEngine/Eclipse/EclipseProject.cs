@@ -205,7 +205,7 @@ namespace BSPEngine.Eclipse
                 /// Options are keyed by superClass. If two options share a superClass, the later
                 /// one overwrites the earlier.
                 /// </summary>
-                Dictionary<string, CConfiguration.Option> _OptionsBySuperclass = new Dictionary<string, Option>();
+                Dictionary<string, Option> _OptionsBySuperclass = new Dictionary<string, Option>();
 
                 protected OptionContainer(EclipseProject.CConfiguration cfg, XmlElement node)
                 {
