@@ -7,7 +7,7 @@ using GalleRio;
 /// A named project and its file items. Assigning Selected always raises SelectionChanged, even if
 /// the same item is assigned again.
 /// </summary>
-public class ProjectNode
+public partial class ProjectNode
 {
 	string m_Name;
 	ProjectSettings m_Settings;
