@@ -23,7 +23,6 @@ using VisualGDB.Backend.Subsystems.Project;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems.ToolchainWarnings;
 using ZalmeZa;
-using GalleRio.Text;
 using VisualGDB.Backend.Subsystems.Settings;
 using LanlaLix.Logic;
 using VisualGDB.Backend;

@@ -1,6 +1,6 @@
 using System;
 using MeldeTia.Tools;
-using GalleRio.CppEngine.CodeJumps;
+using VisualGDB.Backend.JalsaVio;
 
 internal static class CodeJumpHelpers
 {

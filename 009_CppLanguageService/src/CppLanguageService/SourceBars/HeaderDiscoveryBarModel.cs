@@ -7,7 +7,6 @@ using CppLanguageService.ReportIssueAssistant;
 using MeldeTia.Algorithms;
 using MeldeTia.Tools;
 using GalleRio.CppEngine;
-using GalleRio.Threading;
 using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.AutoTests;

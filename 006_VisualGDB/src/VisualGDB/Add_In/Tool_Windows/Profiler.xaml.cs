@@ -5,7 +5,6 @@ using VisualGDB.RemoteFS;
 using VisualGDB.Options;
 using Dravidor;
 using System.Windows.Threading;
-using GalleRio.Backend;
 using VisualGDB.Backend.ProjectManager;
 using GalleRio.GUI;
 using MeldeTia;

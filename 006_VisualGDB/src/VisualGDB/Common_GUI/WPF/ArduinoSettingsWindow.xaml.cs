@@ -6,7 +6,6 @@ using System.Web;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using VelmeNex.Shared;
 using VelmeNex.WPF.FilesAndLists;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VisualGDB.Utils;

@@ -4,7 +4,6 @@ using VisualGDBExtensibility;
 using AlviVia;
 using VisualGDB.Options;
 using System.Windows.Threading;
-using GalleRio.Backend;
 using VisualGDB.Backend.ProjectManager;
 using VisualGDB.Backend.Subsystems;
 using MeldeTia.ToonStrudel;

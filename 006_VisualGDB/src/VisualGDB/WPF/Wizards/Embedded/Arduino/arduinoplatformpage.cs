@@ -1,4 +1,4 @@
-using VelmeNex.WPF.Controls;
+using static PageBase;
 using System.Windows.Markup;
 using VelmeNex.WPF.FilesAndLists;
 using VisualGDB.GUI.WPF;

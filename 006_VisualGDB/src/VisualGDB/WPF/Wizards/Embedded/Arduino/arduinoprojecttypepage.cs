@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Markup;
 using Dravidor;
-using VelmeNex.WPF.Controls;
+using static PageBase;
 using VisualGDB.GUI.WPF;
 using VelmeNex.WPF.FilesAndLists;
 using System.Windows;

@@ -15,7 +15,7 @@ using static VisualGDBProjectHelpers;
 using Dravidor.Common.Tools;
 using static VelmeNex.WPF.FilesAndLists.BasicListEditor;
 using VisualGDB.WPF.Wizards.Linux.SourceDisposition;
-using static VelmeNex.WPF.WizardMountSetupControl;
+using static VisualGDB.WPF.Wizards.Linux.SourceDisposition.WizardMountSetupControl;
 using static VisualGDB.Common_GUI.WPF.FolderMappingVisualizer;
 
 namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition

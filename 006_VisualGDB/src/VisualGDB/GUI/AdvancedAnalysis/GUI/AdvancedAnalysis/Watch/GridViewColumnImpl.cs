@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using VelmeNex.WPF.AttachedProperties;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch
 {
