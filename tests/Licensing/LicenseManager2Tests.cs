@@ -7,7 +7,7 @@ namespace Core.Tests.Licensing
     [Collection("Registry")]
     public class LicenseManager2Tests
     {
-        const string SettingsKeyPath = "SOFTWARE\\Dravidor\\VisualGDB\\VisualKernel\\Settings";
+        static readonly string SettingsKeyPath = (string)typeof(LicenseManager2).GetField("SettingsKeyPath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
 
         [Fact]
         public void StoredKeyIsRefusedAndLicensedUseIsStopped()
