@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Win32;
+
+/// <summary>
+/// The Linux subsystem distributions installed for the current user, as Windows registers them
+/// under the Lxss key (one subkey a distribution, with its name and base folder).
+/// </summary>
+public class HostRoles
+{
+    const string LxssKey = @"Software\Microsoft\Windows\CurrentVersion\Lxss";
+    ISourceMapper[] m_Distributions;
+
+    /// <summary>
+    /// Returns the installed distributions, read from the registry on the first call or when
+    /// reload is set. An empty array means none are installed.
+    /// </summary>
+    public ISourceMapper[] i(bool reload)
+    {
+        if (m_Distributions != null && !reload)
+            return m_Distributions;
+
+        var result = new List<ISourceMapper>();
+        using (var key = Registry.CurrentUser.OpenSubKey(LxssKey))
+        {
+            foreach (var id in key?.GetSubKeyNames() ?? new string[0])
+                using (var sub = key.OpenSubKey(id))
+                {
+                    if (sub?.GetValue("DistributionName") is string name && !string.IsNullOrEmpty(name))
+                        result.Add(new ISourceMapper(name, sub.GetValue("BasePath") as string));
+                }
+        }
+        return m_Distributions = result.ToArray();
+    }
+}

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+
+/// <summary>
+/// Maps paths between Windows and one installed Linux subsystem distribution: Windows drives are
+/// seen under /mnt/&lt;letter&gt; in the distribution, and the distribution's own files under
+/// \\wsl$\&lt;name&gt; on Windows.
+/// </summary>
+public class ISourceMapper
+{
+    public readonly string Name;
+    public readonly string BasePath;
+
+    public ISourceMapper(string name, string basePath)
+    {
+        Name = name;
+        BasePath = basePath;
+    }
+
+    string ShareRoot => @"\\wsl$\" + Name;
+
+    /// <summary>
+    /// C:\dir\file becomes /mnt/c/dir/file. Returns null for a path without a drive letter.
+    /// </summary>
+    public static string WindowsPathToLinuxPath(string path)
+    {
+        if (path == null || path.Length < 2 || path[1] != ':' || !char.IsLetter(path[0]))
+            return null;
+        return "/mnt/" + char.ToLower(path[0]) + path.Substring(2).Replace('\\', '/').TrimEnd('/');
+    }
+
+    /// <summary>
+    /// Linux path to the Windows path that shows the same file; null for a relative path.
+    /// </summary>
+    public string h(string linuxPath)
+    {
+        if (linuxPath == null || !linuxPath.StartsWith("/"))
+            return null;
+        var parts = linuxPath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length >= 2 && parts[0] == "mnt" && parts[1].Length == 1 && char.IsLetter(parts[1][0]))
+            return char.ToUpper(parts[1][0]) + @":\" + string.Join(@"\", parts, 2, parts.Length - 2);
+        return ShareRoot + @"\" + string.Join(@"\", parts);
+    }
+
+    /// <summary>
+    /// Windows path to the path the distribution sees; null when neither a drive path nor one
+    /// inside this distribution's share.
+    /// </summary>
+    public string p(string windowsPath)
+    {
+        if (windowsPath == null)
+            return null;
+        if (windowsPath.StartsWith(ShareRoot, StringComparison.InvariantCultureIgnoreCase))
+        {
+            string rest = windowsPath.Substring(ShareRoot.Length).Replace('\\', '/');
+            if (rest == "" || rest.StartsWith("/"))
+                return rest == "" ? "/" : rest;
+            return null;
+        }
+        return WindowsPathToLinuxPath(windowsPath);
+    }
+
+    public override string ToString() => Name;
+}
