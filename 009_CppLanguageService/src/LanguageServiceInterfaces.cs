@@ -439,7 +439,7 @@ public interface IProjectEvents
     event Action Shutdown;
 }
 
-public delegate void MessageHandler(string message);
+// MessageHandler stands in 006_*/src/MessageHandler.cs with the signature its callers use.
 
 internal interface ICodeExplorerWindow : VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ICodeExplorerView, System.ComponentModel.INotifyPropertyChanged, IDisposable
 {
