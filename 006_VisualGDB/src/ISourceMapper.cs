@@ -32,7 +32,7 @@ public class ISourceMapper
     /// <summary>
     /// Linux path to the Windows path that shows the same file; null for a relative path.
     /// </summary>
-    public string h(string linuxPath)
+    public string WSLPathToWindows(string linuxPath)
     {
         if (linuxPath == null || !linuxPath.StartsWith("/"))
             return null;
@@ -46,7 +46,7 @@ public class ISourceMapper
     /// Windows path to the path the distribution sees; null when neither a drive path nor one
     /// inside this distribution's share.
     /// </summary>
-    public string p(string windowsPath)
+    public string WindowsPathToWSL(string windowsPath)
     {
         if (windowsPath == null)
             return null;

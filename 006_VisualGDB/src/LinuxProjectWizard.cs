@@ -555,10 +555,10 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 string remodir, localdir;
                 if (this.importedSourceSettings.MainSourceDirectoryIsRemote) {
                     remodir = this.importedSourceSettings.MainSourceDirectory;
-                    localdir = distro.h(remodir) ?? throw new System.Exception("Could not find the Windows path corresponding to " + remodir);
+                    localdir = distro.WSLPathToWindows(remodir) ?? throw new System.Exception("Could not find the Windows path corresponding to " + remodir);
                 } else {
                     localdir = this.importedSourceSettings.MainSourceDirectory;
-                    remodir = distro.p(localdir) ?? throw new System.Exception("Could not find the LXSS path corresponding to " + localdir);
+                    remodir = distro.WindowsPathToWSL(localdir) ?? throw new System.Exception("Could not find the LXSS path corresponding to " + localdir);
                 }
                 this.wizardState.SourceDispositionSettings = new VisualGDB.Wizard.Linux.LinuxSourceDispositionSettings() { AlternativeSourceDirectory_Local = localdir, UnexpandedRemoteSourceDirectory = remodir, MountRecord = new VisualGDBProjectHelpers.MountedDirectoryEntry() { LocalDirectory = localdir, RemoteDirectory = remodir, Mode = VisualGDBProjectHelpers.MountMode.UserProvidedMount, RemoteHost = this.wizardState.TargetSettings.BuildHost } };
             }
