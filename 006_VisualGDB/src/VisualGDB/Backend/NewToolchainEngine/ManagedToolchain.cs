@@ -8,7 +8,6 @@ using MeldeTia.Tools;
 using ZalmeZa.Commands;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
-using VisualGDBProjectHelpers.Ipc;
 using VisualGDB;
 
 namespace VisualGDB.Backend.NewToolchainEngine

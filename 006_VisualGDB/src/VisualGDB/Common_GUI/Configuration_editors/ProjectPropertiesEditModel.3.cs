@@ -1,6 +1,5 @@
 using System;
 using VisualGDBExtensibility;
-using VisualGDBExtensibility.Wizards;
 using VisualGDB.Navigation;
 using System.Windows;
 using VisualGDB.Wizards;

@@ -16,7 +16,6 @@ using VisualGDB.Backend.Qemu;
 using VisualGDB.Common_GUI;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.WPF;
-using VisualGDB.Toolchain;
 
 namespace VisualGDB.WPF.Qemu
 {

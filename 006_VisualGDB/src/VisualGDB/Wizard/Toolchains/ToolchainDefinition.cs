@@ -129,7 +129,7 @@ namespace VisualGDB.Wizard.Toolchains
 		/// </summary>
 		public string ConvertPathForExecution(string path)
 		{
-			if (path != null && IsCygwin && ShellMode != CygwinShellMode.Disabled && !UnixSystem)	//Unix on unix shouldn't be 'converted'
+			if (path != null && IsCygwin && ShellMode != CygwinShellMode.DontUse && !UnixSystem)	//Unix on unix shouldn't be 'converted'
 			{
 				string locationInBin = Location + "\\bin";
 				if (path.StartsWith(locationInBin, StringComparison.InvariantCultureIgnoreCase))

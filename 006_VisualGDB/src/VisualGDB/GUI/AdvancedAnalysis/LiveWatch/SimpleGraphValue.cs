@@ -1,12 +1,9 @@
 using System.Linq;
 using VisualGDBExtensibility.LiveWatch;
-using VisualGDBExtensibility.VisualStudio;
 using Dravidor;
 using MeldeTia.Tools;
 using VisualGDBExtensibility;
-using VisualGDB.UserObjects;
 using System.Windows.Forms;
-using VisualGDBExtensibility.LiveWatch.Native;
 using Dravidor.Win32;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch

@@ -7,7 +7,6 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Core.CMakeClient;
 using VisualGDB.Core.Utils;
-using VisualGDB.Toolchain.Android;
 using VisualGDB.WPF.Embedded;
 using VisualGDBProjectHelpers;
 

@@ -11,7 +11,7 @@ using VelmeNex.WPF;
 using System.Windows;
 using VisualGDB.Common_GUI;
 using System.Windows.Forms;
-using static VisualGDBProjectHelpers;
+using VisualGDBProjectHelpers;
 using Dravidor.Common.Tools;
 using static VelmeNex.WPF.FilesAndLists.BasicListEditor;
 using VisualGDB.WPF.Wizards.Linux.SourceDisposition;

@@ -17,7 +17,6 @@ using VisualGDBAdvanced.Extensibility;
 using System.IO;
 using System.Xml.Serialization;
 using VisualGDB.EventLogging;
-using VisualGDBExtensibility.AdvancedAnalysis.Tracing;
 using DataExtensions = MeldeTia.Tools.DataExtensions;
 using VisualGDB.Add_In;
 

@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+/// <summary>
+/// Splits a line of debugger machine-interface output (e.g. done,a="1",b={c=["x","y"]}) into
+/// tokens: names, quoted constants and single punctuation characters. Open and close delimiters
+/// are paired, so a parser can jump from an opening token straight past its group.
+/// </summary>
+public class iq {
+    private readonly iq.k rules;
+
+    public iq(iq.k rules) {
+        this.rules = rules;
+    }
+
+    /// <summary>
+    /// The characters that make up names and which characters open and close groups.
+    /// </summary>
+    public interface k {
+        string AllowedNameChars { get; }
+        string OpenDelimiters { get; }
+        string CloseDelimiters { get; }
+    }
+
+    public enum e {
+        /// <summary>A single punctuation or delimiter character such as = , { ].</summary>
+        a,
+        /// <summary>A run of name characters.</summary>
+        e,
+        /// <summary>A double-quoted constant.</summary>
+        g,
+        /// <summary>A single-quoted constant.</summary>
+        h,
+    }
+
+    public delegate bool g(iq.d token);
+
+    public class d {
+        public iq.e f;
+        /// <summary>The name, the punctuation character, or the constant without its quotes.</summary>
+        public string h;
+        /// <summary>For a paired delimiter, the index of its partner; otherwise -1.</summary>
+        public int e = -1;
+
+        public bool b(string text) {
+            return this.f == iq.e.a && this.h == text;
+        }
+
+        public bool dwf(char c) {
+            return this.f == iq.e.a && this.h.Length == 1 && this.h[0] == c;
+        }
+
+        public override string ToString() {
+            return this.h;
+        }
+    }
+
+    /// <summary>
+    /// Tokenizes text. An unterminated constant or a close delimiter that does not match the
+    /// innermost open one sets hasErrors; unless tolerant, the lexer then gives up and returns null.
+    /// Open delimiters left without a partner keep e = -1. With unescape, C escapes in constants
+    /// (\n, \", \\, \NNN octal...) are decoded; otherwise the constant keeps them as written.
+    /// </summary>
+    public iq.d[] c(string text, ref bool hasErrors, bool unescape, bool tolerant) {
+        List<iq.d> tokens = new List<iq.d>();
+        Stack<int> open = new Stack<int>();
+        int pos = 0;
+        while (pos < text.Length) {
+            char ch = text[pos];
+            if (char.IsWhiteSpace(ch)) {
+                pos++;
+            } else if (this.rules.AllowedNameChars.IndexOf(ch) != -1) {
+                int start = pos;
+                while (pos < text.Length && this.rules.AllowedNameChars.IndexOf(text[pos]) != -1)
+                    pos++;
+                tokens.Add(new iq.d() { f = iq.e.e, h = text.Substring(start, pos - start) });
+            } else if (ch == '"' || ch == '\'') {
+                bool terminated;
+                string value = iq.ReadConstant(text, ref pos, unescape, out terminated);
+                if (!terminated) {
+                    hasErrors = true;
+                    if (!tolerant)
+                        return null;
+                }
+                tokens.Add(new iq.d() { f = ch == '"' ? iq.e.g : iq.e.h, h = value });
+            } else {
+                iq.d token = new iq.d() { f = iq.e.a, h = ch.ToString() };
+                int closeKind = this.rules.CloseDelimiters.IndexOf(ch);
+                if (this.rules.OpenDelimiters.IndexOf(ch) != -1) {
+                    open.Push(tokens.Count);
+                } else if (closeKind != -1) {
+                    if (open.Count > 0 && this.rules.OpenDelimiters.IndexOf(tokens[open.Peek()].h[0]) == closeKind) {
+                        int partner = open.Pop();
+                        tokens[partner].e = tokens.Count;
+                        token.e = partner;
+                    } else {
+                        hasErrors = true;
+                        if (!tolerant)
+                            return null;
+                    }
+                }
+                tokens.Add(token);
+                pos++;
+            }
+        }
+        return tokens.ToArray();
+    }
+
+    // pos is at the opening quote and is left after the closing one (or at the end of text).
+    private static string ReadConstant(string text, ref int pos, bool unescape, out bool terminated) {
+        char quote = text[pos++];
+        StringBuilder value = new StringBuilder();
+        terminated = false;
+        while (pos < text.Length) {
+            char ch = text[pos++];
+            if (ch == quote) {
+                terminated = true;
+                break;
+            }
+            if (ch != '\\' || pos >= text.Length) {
+                value.Append(ch);
+                continue;
+            }
+            char esc = text[pos++];
+            if (!unescape) {
+                value.Append('\\').Append(esc);
+                continue;
+            }
+            switch (esc) {
+                case 'n': value.Append('\n'); break;
+                case 't': value.Append('\t'); break;
+                case 'r': value.Append('\r'); break;
+                case 'a': value.Append('\a'); break;
+                case 'b': value.Append('\b'); break;
+                case 'f': value.Append('\f'); break;
+                case 'v': value.Append('\v'); break;
+                case 'e': value.Append('\x1b'); break;
+                default:
+                    if (esc >= '0' && esc <= '7') {
+                        int code = esc - '0';
+                        for (int i = 0; i < 2 && pos < text.Length && text[pos] >= '0' && text[pos] <= '7'; i++)
+                            code = code * 8 + (text[pos++] - '0');
+                        value.Append((char)code);
+                    } else {
+                        value.Append(esc);
+                    }
+                    break;
+            }
+        }
+        return value.ToString();
+    }
+
+    /// <summary>
+    /// Index of the first token from first to last that is the punctuation text, not counting
+    /// tokens inside paired groups; -1 when there is none.
+    /// </summary>
+    public static int l(iq.d[] tokens, int first, int last, string text) {
+        return iq.m(tokens, first, last, t => t.b(text));
+    }
+
+    /// <summary>
+    /// Like l, with a predicate instead of fixed text.
+    /// </summary>
+    public static int m(iq.d[] tokens, int first, int last, iq.g matcher) {
+        for (int i = first; i <= last && i < tokens.Length; i++) {
+            if (matcher(tokens[i]))
+                return i;
+            if (tokens[i].e > i)
+                i = tokens[i].e;
+        }
+        return -1;
+    }
+}
