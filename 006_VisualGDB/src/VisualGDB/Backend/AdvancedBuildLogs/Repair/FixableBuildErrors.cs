@@ -1,8 +1,5 @@
 using Dravidor;
-using Dravidor.Configuration;
 using MeldeTia.Tools;
-using Dravidor.EmbeddedSymbols;
-using Dravidor.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;

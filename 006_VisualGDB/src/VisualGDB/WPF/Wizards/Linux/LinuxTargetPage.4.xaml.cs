@@ -8,7 +8,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 	/// </summary>
 	internal partial class LinuxTargetPage : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
 	{
-		public partial class ControllerImpl : ZalmeZa.WPFWizardPageController
+		public partial class ControllerImpl : VisualGDB.WPF.Wizards.WPFWizardPageController
 		{
 			/// <summary>
 			/// Runs after the base handler so the new value is already stored; each case refreshes

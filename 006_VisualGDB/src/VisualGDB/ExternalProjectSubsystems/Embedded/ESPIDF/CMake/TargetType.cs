@@ -1,8 +1,6 @@
-using EmbeddedCommon;
 using VelmeNex.WPF.SmartTextEditors;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using Dravidor.DelegateCommands;
 using VelmeNex.WPF;
 using System.Windows.Controls;
 
