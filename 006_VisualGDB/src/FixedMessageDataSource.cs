@@ -11,7 +11,7 @@ using GDBInterfaces;
 using System.Xml.Serialization;
 using ZalmeZa;
 using ZalmeZa.Commands;
-using VisualGDB.Backend.RegularExpressionCollection;
+using static VisualGDB.Backend.RegularExpressionCollection;
 using VisualGDB.Embedded;
 
 /// <summary>

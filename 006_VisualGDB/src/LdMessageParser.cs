@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using VisualGDB.Backend.AdvancedBuildLogs;
-using VisualGDB.Backend.RegularExpressionCollection;
+using static VisualGDB.Backend.RegularExpressionCollection;
 
 internal class LdMessageParser : BuildMessageParserBase, IOutputProvider
 {

@@ -1,6 +1,6 @@
 using System;
 using VisualGDB.Backend.AdvancedBuildLogs;
-using VisualGDB.Backend.RegularExpressionCollection;
+using static VisualGDB.Backend.RegularExpressionCollection;
 
 internal class LintMessageParser : BuildMessageParserBase, IOutputProvider
 {

@@ -1,5 +1,5 @@
 using ZalmeZa.Commands;
-using VisualGDB.Backend.RegularExpressionCollection;
+using static VisualGDB.Backend.RegularExpressionCollection;
 
 internal class LintScopeFactory : BuildMessageParserBase, ISymbolResolver
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ZalmeZa.Commands;
-using VisualGDB.Backend.RegularExpressionCollection;
+using static VisualGDB.Backend.RegularExpressionCollection;
 using VisualGDB.Interfaces;
 using MeldeTia.Tools;
 
