@@ -36,21 +36,21 @@ class AndroidFrameworkInstallForm : BaseForm2
                 if (!string.IsNullOrEmpty(p.ThirdPartyPackageURL))
                     jobs.Add(new PackageDownloader.DownloadEntry
                         {
-                            CandidateURLs = URLWithParameters.FromSingleURL(p.ThirdPartyPackageURL),
-                            Description = p.PackageDescription,
-                            LocalDirectory = packageDir,
-                            SkippedDirectoryLevels = p.SkippedDirectoryLevels,
+                            DownloadURLs = URLWithParameters.FromSingleURL(p.ThirdPartyPackageURL),
+                            FriendlyName = p.PackageDescription,
+                            TargetDirectory = packageDir,
+                            SkipTopDirectories = p.SkippedDirectoryLevels,
                             SilentMode = true
                         });
                 if (!string.IsNullOrEmpty(p.PackageURL))
                     jobs.Add(new PackageDownloader.DownloadEntry
                     {
-                        CandidateURLs = URLWithParameters.FromSingleURL(p.PackageURL),
-                        Description = p.PackageDescription + " project templates",
-                        LocalDirectory = packageDir
+                        DownloadURLs = URLWithParameters.FromSingleURL(p.PackageURL),
+                        FriendlyName = p.PackageDescription + " project templates",
+                        TargetDirectory = packageDir
                     });
             }
-            int installedPackages = PackageDownloader.InstallOrUpdatePackages(jobs, false).Count;
+            int installedPackages = PackageDownloader.InstallPackages(jobs, false).Count;
             if (installedPackages == 0)
             {
                 MessageDialogs.ShowError("Could not install any packages.");

@@ -1254,10 +1254,10 @@ class AndroidToolsConfigurator : FormBase
             if (!(string.IsNullOrEmpty(package.ThirdPartyPackageURL)))
                 packagesToInstall.Add(new PackageDownloader.DownloadEntry()
                 {
-                    TargetFolder = useCloud ? form.InstallPath : Path.Combine(form.InstallPath, package.ToolSubdirectory),
-                    DirectURL = new BSPEngine.URLWithParameters[] { new BSPEngine.URLWithParameters { URL = package.ThirdPartyPackageURL } },
+                    TargetDirectory = useCloud ? form.InstallPath : Path.Combine(form.InstallPath, package.ToolSubdirectory),
+                    DownloadURLs = new BSPEngine.URLWithParameters[] { new BSPEngine.URLWithParameters { URL = package.ThirdPartyPackageURL } },
                     SkipTopDirectories = package.SkippedDirectoryLevels,
-                    DisplayName = package.PackageDescription,
+                    FriendlyName = package.PackageDescription,
                     PackageType = PackageDownloader.DownloadKind.ZIP,
                     RecreateDirectory = true
                 });
@@ -1265,16 +1265,16 @@ class AndroidToolsConfigurator : FormBase
             if (!(string.IsNullOrEmpty(package.PackageURL)))
                 packagesToInstall.Add(new PackageDownloader.DownloadEntry()
                 {
-                    TargetFolder = useCloud ? form.InstallPath : Path.Combine(form.InstallPath, package.ToolSubdirectory),
-                    DirectURL = new BSPEngine.URLWithParameters[] { new BSPEngine.URLWithParameters { URL = package.PackageURL } },
+                    TargetDirectory = useCloud ? form.InstallPath : Path.Combine(form.InstallPath, package.ToolSubdirectory),
+                    DownloadURLs = new BSPEngine.URLWithParameters[] { new BSPEngine.URLWithParameters { URL = package.PackageURL } },
                     SkipTopDirectories = package.SkippedDirectoryLevels,
-                    DisplayName = package.PackageDescription,
+                    FriendlyName = package.PackageDescription,
                     PackageType = PackageDownloader.DownloadKind.ZIP,
                     RecreateDirectory = true
                 });
         }
 
-        PackageDownloader.Install(packagesToInstall, false);
+        PackageDownloader.InstallPackages(packagesToInstall, false);
 
         foreach (var package in packages)
         {

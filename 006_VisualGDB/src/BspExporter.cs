@@ -37,7 +37,7 @@ internal class BspExporter
 			// Any existing target directory is deleted first, so everything already in it is lost.
 			if (Directory.Exists(dir))
 			{
-				PackageDownloader.DeleteDirectoryTree(dir);
+				PackageDownloader.DeleteDirectory(dir);
 				progress.ReportTaskCompletion(true);
 			}
 			else

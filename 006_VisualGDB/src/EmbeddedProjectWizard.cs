@@ -1012,7 +1012,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
                     }
                     else
                     {
-                        int successfulCount = PackageDownloader.TryInstallingSeriesOfPackages(installations.Keys.Select(p => p.ToInstallationJob(null)).ToList(), false).Count;
+                        int successfulCount = PackageDownloader.InstallPackages(installations.Keys.Select(p => p.ToInstallationJob(null)).ToList(), false).Count;
                         if (successfulCount > 0)
                         {
                             HostHelpers.InitializeStatics();

@@ -135,14 +135,14 @@ internal class EmbeddedSourceResolver : SourcePathMapper
 					{
 						var act = new PackageDownloader.DownloadEntry()
 						{
-							URLs = itm.BuildURLList(),
-							DownloadFile = package.Name + " " + package.Version,
-							DestinationDirectory = packageBase,
+							DownloadURLs = itm.BuildURLList(),
+							FriendlyName = package.Name + " " + package.Version,
+							TargetDirectory = packageBase,
 							UnpackIfDownloadSucceedes = true
 						};
 						actsToFetch.Add(act);
 					}
-					int n = PackageDownloader.DownloadAndUnpack(actsToFetch, false).Count;
+					int n = PackageDownloader.InstallPackages(actsToFetch, false).Count;
 					if (n == 0)
 					{
 						MessageDialogs.ShowError("Could not install any packages.", n);

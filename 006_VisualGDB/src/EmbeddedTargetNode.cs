@@ -719,7 +719,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				{
 					throw new Exception("Could not locate TinyEmbeddedTest package");
 				}
-				PackageDownloader.h(new PackageDownloader.DownloadEntry[] { tfpsummary.ToInstallationJob(null) }.ToList<PackageDownloader.DownloadEntry>(), false);
+				PackageDownloader.InstallPackages(new PackageDownloader.DownloadEntry[] { tfpsummary.ToInstallationJob(null) }.ToList<PackageDownloader.DownloadEntry>(), false);
 				framework = HostHelpers.EnumerateTestFrameworks().FirstOrDefault(r => r.Key.ID == "com.dravidor.unittest.tinyembtest").Key;
 				if (framework == null)
 				{

@@ -31,7 +31,7 @@ static class PythonEnvironments {
 		// Python 2.7 and 3 go to separate data directories, and the downloaded one becomes the
 		// configured Python.
 		string extractTo = Path.Combine(HostHelpers.UnnormalizedDataDirectory, type == PackageDownloader.AuxiliaryPackageType.python27 ? "Python27" : "Python3");
-		PackageDownloader.DownloadPackage(type, extractTo);
+		PackageDownloader.InstallPackage(type, extractTo);
 		HostHelpers.DefaultContext.AppSettings.Common.Tools.PythonLocation = extractTo;
 		HostHelpers.DefaultContext.AppSettings.Save();
 		return new PythonEnvironment(extractTo);

@@ -1044,7 +1044,7 @@ namespace VisualGDB.Common_GUI.WPF
 
 					var job = _Package.ToInstallationJob(null);
 
-					PackageDownloader.DownloadAndInstall(new List<PackageDownloader.DownloadEntry> { job }, false);
+					PackageDownloader.InstallPackages(new List<PackageDownloader.DownloadEntry> { job }, false);
 					throw new PackageInstalledException(Method);
 				}
 			}

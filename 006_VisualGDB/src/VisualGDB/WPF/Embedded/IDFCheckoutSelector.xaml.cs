@@ -320,7 +320,7 @@ namespace VisualGDB.WPF.Embedded
 						// The directory is deleted only when the checkbox is ticked. The entry is
 						// removed from the database in either case.
 						if (mb.CheckBoxIsChecked)
-							HostHelpers.RunWithProgress(() => PackageDownloader.DeleteDirectoryRecursively(windowsPath), "Removing checkout", "Removing " + windowsPath, true, null);
+							HostHelpers.RunWithProgress(() => PackageDownloader.DeleteDirectory(windowsPath), "Removing checkout", "Removing " + windowsPath, true, null);
 
 						var dbPath = System.IO.Path.Combine(_Context.ToolchainDir, "IDFCheckouts.xml");
 						IDFCheckoutDatabase db;

@@ -162,7 +162,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded
                         if (!MessageDialogs.AskYesNo("Delete the previous contents of " + absDir + "?"))
 							return;
 
-						HostHelpers.RunWithProgress(() => PackageDownloader.RecursivelyDeleteDirectory(absDir), "VisualKernel", "Deleting " + absDir + "...", true, null);
+						HostHelpers.RunWithProgress(() => PackageDownloader.DeleteDirectory(absDir), "VisualKernel", "Deleting " + absDir + "...", true, null);
 					}
 				}
 
