@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using MeldeTia.Tools;
-using Dravidor.VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 
 /// <summary>
 /// Path value whose Path always uses forward slashes; DisplayPath keeps the caller's form.

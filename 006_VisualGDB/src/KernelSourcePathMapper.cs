@@ -4,7 +4,6 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Renci.SshNet.Common;
 using ZalmeZa.Commands;
-using ZalmeZa.LinuxABI;
 using System;
 using System.IO;
 using System.Runtime.ExceptionServices;

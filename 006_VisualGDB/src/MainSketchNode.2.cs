@@ -12,12 +12,10 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Management;
 using System.Runtime.CompilerServices;
-using DravidorWpfGUIK.Controls;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Linq;
-using Dravidor.Expressions;
 
 internal class MainSketchNode : SketchTabBase, ISketchTab
 {

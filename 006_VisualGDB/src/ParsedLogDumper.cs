@@ -6,7 +6,6 @@ using Dravidor;
 using VisualGDB.Backend;
 using ZalmeZa.Commands;
 using VisualGDB.ProjectEngine;
-using Dravidor.Parsing.GCC;
 
 /// <summary>
 /// Re-parses each sample log folder's log.txt and writes the parsed commands and messages to

@@ -6,7 +6,6 @@ using MeldeTia.API.Errors;
 using MeldeTia.Tools;
 using System.IO;
 using VisualGDB.DeviceGroups;
-using Dravidor.Drawing;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using Dravidor;

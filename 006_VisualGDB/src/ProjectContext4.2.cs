@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using PluginManager;
 using ZalmeZa.Commands;
-using ZalmeZa.VSIXUtils.ExtensionMethods;
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.Backend.NewToolchainEngine.InternalGenericCommandRunner;
 using VisualGDBProjectHelpers;
 
 internal partial class ProjectContext4 : ProjectInfo2

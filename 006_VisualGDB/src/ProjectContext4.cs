@@ -1,6 +1,5 @@
 using BSPEngine;
 using ZalmeZa.Commands;
-using ZalmeZa.Utils;
 using System;
 using System.Threading;
 using VisualGDBProjectHelpers;

@@ -193,7 +193,7 @@ class ClipboardHistory
         // Prefers restoring the full OLE data object and falls back to plain text when none was
         // stored or setting it fails.
         if (entry.Data == null || ErrorHandler.Failed(OleSetClipboard(entry.Data)))
-            ClipboardUtilities.SetClipboardFromHwnd(IntPtr.Zero, entry.Text);
+            ClipboardHelper.SetText(IntPtr.Zero, entry.Text);
         // Moves the pasted entry to the end so it becomes the newest.
         _entries.Remove(entry);
         _entries.Add(entry);
@@ -230,7 +230,7 @@ class ClipboardHistory
         if (!_languageService.Settings.TypingAssist.TrackClipboardHistory)
             return;
 
-        var sysClipboardText = Dravidor.ClipboardUtilities.GetClipboardFromHwnd((IntPtr)0);
+        var sysClipboardText = ClipboardHelper.GetText((IntPtr)0);
 
         // Text handed in that differs from the system clipboard is stored first, so the system
         // clipboard entry ends up newest.

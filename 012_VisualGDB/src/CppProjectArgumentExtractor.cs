@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using GalleRio.CppEngine;
 using EnvDTE;
-using ZalmeZa.FileLocators;
 using GalleRio;
 using VisualGDB;
 using VisualGDB.Backend;
@@ -359,7 +358,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 						return null;
 					}
 
-					return new VCProjectRemoteFileLocator(commandInfo, discoveredDirectories, mps);
+					return new MissingHeaderLocator(commandInfo, discoveredDirectories, mps);
 				}
 				else
 				{
@@ -368,7 +367,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 					{
 						return null;
 					}
-					return new VCProjectRemoteFileLocator(commandInfo, discoveredDirectories, mps);
+					return new MissingHeaderLocator(commandInfo, discoveredDirectories, mps);
 				}
 			}
 			catch (Exception E)

@@ -1,4 +1,3 @@
-using DravidorWpfGUI.PropertyGridHelpers;
 using System.Collections.Generic;
 
 namespace VisualGDB.Backend.AdvancedProjectHelpers

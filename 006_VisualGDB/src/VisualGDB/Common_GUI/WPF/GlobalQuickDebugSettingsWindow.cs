@@ -8,7 +8,6 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend;
 using VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
 using ZalmeZa.Commands;
-using DravidorWpfGUI.Converters;
 using VisualGDB.Common_GUI.WPF;
 
 namespace VisualGDB.Common_GUI.WPF

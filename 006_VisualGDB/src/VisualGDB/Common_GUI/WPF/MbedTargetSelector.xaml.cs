@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using MeldeTia.Tools;
-using Dravidor.WPF.Core;
 using VelmeNex.WPF.Basics;
 using ZalmeZa.Commands;
 

@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using BSPEngine;
 using VisualGDB.WPF;
-using Dravidor.VisualGDB.WPF.Analytics;
-using Dravidor.WPF.Controls.IconBox;
 using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Common_GUI.WPF

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using ZalmeZa.Commands;
-using DravidorParsersCPP.SyntaxTree;
 using GalleRio;
 using VisualGDB;
 using VisualGDB.Backend;

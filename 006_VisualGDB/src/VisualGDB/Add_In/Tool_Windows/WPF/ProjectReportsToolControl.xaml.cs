@@ -15,7 +15,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using Dravidor;
 using MeldeTia.Tools;
-using Dravidor.FilteringWithWildcards;
 using VelmeNex.WPF.Basics;
 using VelmeNex.WPF;
 using VelmeNex.WPF.SmartTextEditors;

@@ -1,4 +1,3 @@
-using Dravidor.DownloadCache;
 using ZalmeZa.Commands;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using Dravidor;
 using MeldeTia.Tools;
 using VisualGDBExtensibility;
 using System.Windows.Forms;
-using Dravidor.Win32;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 {

@@ -7,7 +7,6 @@ using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Common_GUI.Wizard;
 using VisualGDB.Common_GUI.WPF;
 using ZalmeZa.Commands;
-using ZalmeZa.Helpers;
 using System.IO.Ports;
 using ZalmeZa;
 using VisualGDB.Backend;

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Dravidor.VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
-using Dravidor.Win32;
 
 namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
 using VisualGDB.Common_GUI.WPF;
-using Dravidor.VisualGDB.CppArchitectLibrary.Commands.ExternallyManagedItems;
 using VisualKernelCore.ExtractSymbolData;
 
 namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers

@@ -1,8 +1,6 @@
 using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
-using Dravidor.VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
-using Dravidor.Win32;
 
 namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 {

@@ -3,9 +3,6 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Runtime.CompilerServices;
 using MeldeTia.Tools;
-using Dravidor.VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
-using Dravidor.VisualGDB.Hardware.Resources;
-using Dravidor.Win32;
 
 namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 {

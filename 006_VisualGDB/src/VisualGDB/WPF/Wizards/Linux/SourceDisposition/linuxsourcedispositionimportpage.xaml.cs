@@ -12,7 +12,6 @@ using System.Windows;
 using VisualGDB.Common_GUI;
 using System.Windows.Forms;
 using VisualGDBProjectHelpers;
-using Dravidor.Common.Tools;
 using static VelmeNex.WPF.FilesAndLists.BasicListEditor;
 using VisualGDB.WPF.Wizards.Linux.SourceDisposition;
 using static VisualGDB.WPF.Wizards.Linux.SourceDisposition.WizardMountSetupControl;

@@ -1,14 +1,12 @@
 using System.Xml.XPath;
 using System.Drawing;
 using Dravidor;
-using Dravidor.ExtensionMethods;
 using Microsoft.Win32;
 using VisualGDBExtensibility;
 using VisualGDB;
 using VisualGDB.ToolchainSupport;
 using VisualGDB.ToolchainSupport.LLVM;
 using VisualGDB.Formats;
-using Dravidor.VsBasedUI;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 {

@@ -19,7 +19,6 @@ using VelmeNex.WPF.Basics;
 using VelmeNex.WPF;
 using VelmeNex.WPF.FilesAndLists;
 using VelmeNex.WPF.SmartTextEditors;
-using Dravidor.Serialization;
 using GalleRio;
 using GalleRio.GUI;
 using AlviVia;

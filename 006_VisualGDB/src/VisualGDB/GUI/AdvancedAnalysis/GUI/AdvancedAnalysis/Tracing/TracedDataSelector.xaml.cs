@@ -11,7 +11,6 @@ using MeldeTia.Tools;
 using VelmeNex.WPF;
 using VelmeNex.WPF.SmartTextEditors;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
-using Dravidor.Serialization;
 using VisualGDBExtensibility;
 using VisualGDBAdvanced.Extensibility;
 using System.IO;
