@@ -75,6 +75,12 @@ class DebugMethodController : IDebugMethodController
             return new GdbStubInstance(service.LaunchCommandLineTool(info), Method, service, variables);
     }
 
+    /// <summary>
+    /// The generic controller has no settings control of its own; with null the host uses the
+    /// method's extension, or a property list made from the method's definition.
+    /// </summary>
+    public ICustomDebugMethodConfigurator CreateConfigurator(LoadedBSP.LoadedDebugMethod method, IBSPConfiguratorHost host) => null;
+
     public object TryConvertLegacyConfiguration(IBSPConfiguratorHost host, string boardPackagePath, Dictionary<string, string> variables)
     {
         return variables;

@@ -8,7 +8,6 @@ using Dravidor;
 using GetArg = System.Func<object, string>;
 using BSPEngine.AdvancedPackages;
 using System.Threading;
-using MeldeTia.Tasks;
 using BSPEngine.Tracing;
 
 namespace BSPEngine

@@ -9,7 +9,7 @@ namespace BSPEngine
 	/// <summary>
 	/// A BSP read from its folder's BSP.xml, with each MCU's settings joined to its family's.
 	/// </summary>
-	public class LoadedBSP
+	public partial class LoadedBSP
 	{
 		public const string DefinitionFileName = "BSP.xml";
 
@@ -209,7 +209,7 @@ namespace BSPEngine
 			public override string ToString() => MCU?.ToString();
 		}
 
-		public class LoadedDebugMethod
+		public partial class LoadedDebugMethod
 		{
 			public string Directory;
 			public DebugMethod Method;

@@ -1,0 +1,13 @@
+namespace BSPEngine
+{
+	/// <summary>
+	/// A debug interface found on the host: the USB device (or COM port) it is reached through and
+	/// the object it was registered with.
+	/// </summary>
+	public struct KnownInterfaceInstance
+	{
+		public USBDeviceReference Device;
+		public string COMPortNumber;
+		public object Context;
+	}
+}
