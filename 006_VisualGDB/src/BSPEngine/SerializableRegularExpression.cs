@@ -30,7 +30,5 @@ namespace BSPEngine
 				return _Regex;
 			}
 		}
-
-		public override string ToString() => Expression;
 	}
 }
