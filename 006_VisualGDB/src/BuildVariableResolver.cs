@@ -9,10 +9,8 @@ using System.Reflection;
 using VisualGDBExtensibility;
 using System.Collections;
 using VisualGDBProjectHelpers;
-using DeleteFilesOrFolders;
 using System.Xml.Serialization;
 using VisualGDB;
-using ExecTarget;
 using System.Windows.Forms;
 using MeldeTia.Tools;
 
@@ -33,7 +31,7 @@ internal class BuildVariableResolver : VariableManager, IStringTransformer
 
 	public static string NormalizePath(string path)
 	{
-		path = PathUtils.r(path);
+		path = PathUtils.NormalizePath(path);
 		if (path == null)
 			return null;
 

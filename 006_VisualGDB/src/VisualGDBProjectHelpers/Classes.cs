@@ -258,7 +258,7 @@ namespace VisualGDBProjectHelpers {
                 // inside /usr/lib. The root's usr\lib folder is preferred, and its lib folder is
                 // used otherwise.
                 if (fileName.StartsWith("/usr/lib/") && !String.IsNullOrEmpty(resultForAbsolutePaths)) {
-                    string resolvedSoftLink = PathHelper.ResolveLinks(fileName);
+                    string resolvedSoftLink = PathHelper.NormalizeUnixPath(fileName);
                     if (resolvedSoftLink.StartsWith("/usr/lib/")) {
                         string relativeWindowsPath = fileName.Substring("/usr/lib/".Length).TrimStart(new char[] { '/' });
                         string combinedPath;
@@ -320,8 +320,8 @@ namespace VisualGDBProjectHelpers {
             string normalized = PathUtils.NormalizeASCII1234Path(basicResult);
             //Try to do the forward mapping on the normalized path to see if it would be mapped and return normalized version
             foreach (var t in WindowsSideTransformations) {
-                string windows = t.BuildDirForWindows(varManager);
-                string gdbside = t.BuildDirForGDB(varManager);
+                string windows = t.ResolveCombinedPath(varManager);
+                string gdbside = t.ResolveRelativePath(varManager);
                 if (ReplaceAndCheckIfExists(ref normalized, gdbside, windows))
                     return normalized;
             }
@@ -365,8 +365,8 @@ namespace VisualGDBProjectHelpers {
             if (WindowsSideTransformations.Count > 0 && varManager != null) {
                 string normalized = PathUtils.NormalizeASCII1234Path(fileName);
                 foreach (var t in WindowsSideTransformations) {
-                    var wd = t.BuildDirForWindows(varManager);
-                    var gd = t.BuildDirForGDB(varManager);
+                    var wd = t.ResolveCombinedPath(varManager);
+                    var gd = t.ResolveRelativePath(varManager);
                     if (ReplaceAndCheckIfExists(ref normalized, wd, gd)) {
                         fileName = normalized;
                         break;
