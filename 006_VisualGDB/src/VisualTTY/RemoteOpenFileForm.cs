@@ -93,7 +93,7 @@ using MeldeTia.Tools;
 			protected bool LongListing;
 			private WaitProgressPanel iwcProgress;
 			private Timer worker;
-			private FileListView lvFiles;
+			private FlickerFreeListView lvFiles;
 			private Label lblErrorInfo;
 			ILogSession listCommand;
 
@@ -771,7 +771,7 @@ using MeldeTia.Tools;
 				this.lFileName = new System.Windows.Forms.Label ();
 				this.worker = new System.Windows.Forms.Timer (this.components);
 				this.iwcProgress = new WaitProgressPanel ();
-				this.lvFiles = new FileListView ();
+				this.lvFiles = new FlickerFreeListView ();
 				this.chName = new System.Windows.Forms.ColumnHeader ();
 				this.lblErrorInfo = new System.Windows.Forms.Label ();
 				this.tsControls.SuspendLayout ();
