@@ -43,7 +43,7 @@ namespace VisualGDB.Builder
 		{
 			// Unrecognised messages are echoed verbatim, since they carry no reliable file or line
 			// to format.
-			if (Type == BuildMessageType.Unknown)
+			if (Type == BuildMessageType.Invalid)
 				return this.OriginalLine;
 			else if (Type == BuildMessageType.InclusionPoint)
 			{
