@@ -32,4 +32,22 @@ public class HostRoles
         }
         return m_Distributions = result.ToArray();
     }
+
+    /// <summary>
+    /// The distribution Windows starts by default (the subkey named by the DefaultDistribution
+    /// value of the Lxss key), else the first installed one; null when none is installed.
+    /// </summary>
+    public ISourceMapper GetDefaultSourceMapper()
+    {
+        var all = i(false);
+        string defaultName = null;
+        using (var key = Registry.CurrentUser.OpenSubKey(LxssKey))
+            if (key?.GetValue("DefaultDistribution") is string id)
+                using (var sub = key.OpenSubKey(id))
+                    defaultName = sub?.GetValue("DistributionName") as string;
+        foreach (var d in all)
+            if (d.Name == defaultName)
+                return d;
+        return all.Length > 0 ? all[0] : null;
+    }
 }

@@ -241,7 +241,7 @@ namespace VisualGDBProjectHelpers {
                 if (!fileName.StartsWith("/"))
                     return varManager.ResolveMacros("$(ProjectDir)/" + fileName).Replace('/', '\\');
 
-                var connection = varManager?.GetProject() ?? HostHelpers.ConnectionFactory.GetDefaultSourceMapper();
+                var connection = HostHelpers.GlobalServices.GetDefaultSourceMapper();
                 if (connection != null)
                     return connection.WSLPathToWindows(varManager.ResolveMacros(fileName));
             }
@@ -402,7 +402,7 @@ namespace VisualGDBProjectHelpers {
             }
 
             if (PathStyle == GDBPathStyle.Win10LXSS) {
-                var connection = varManager?.GetProject() ?? HostHelpers.ConnectionFactory.GetDefaultSourceMapper();
+                var connection = HostHelpers.GlobalServices.GetDefaultSourceMapper();
                 if (connection != null)
                     return connection.WindowsPathToWSL(varManager.ResolveMacros(fileName));
             }
