@@ -133,6 +133,11 @@ internal class BuildVariableExpander : VariableManager, IVariableExpander2
 		return valueToReplaceWith != null;
 	}
 
+	/// <summary>
+	/// Callers expand through all passes, so a variable whose value names another is resolved too.
+	/// </summary>
+	public override string Transform(string s) => ExpandVariables(s);
+
 	string ExpandVariables(string s)
 	{
 		if (s == null)
