@@ -1,0 +1,34 @@
+using System;
+
+/// <summary>
+/// A stop of the debugged program as the session reports it to its listeners: built from a
+/// *stopped record, or made up by the session for stops it deduces itself (forced stops, the
+/// entry point, failed resumes).
+/// </summary>
+public class StopRecord
+{
+    /// <summary>The breakpoint the stop is attributed to; null when none is.</summary>
+    public DebuggerSession.BreakpointManager.Breakpoint2 b;
+    public GDBController.KnownStopReason c;
+    /// <summary>The function of the frame the program stopped in, when the record names it.</summary>
+    public string d;
+    /// <summary>The message shown for the stop; null when there is none.</summary>
+    public string e;
+    /// <summary>The reason text of the *stopped record (breakpoint-hit, signal-received...).</summary>
+    public string f;
+    /// <summary>The *stopped record; null for stops the session made up.</summary>
+    public MiResultParser.MiRecord g;
+    public int h;
+
+    public GDBController.KnownStopReason Reason => this.c;
+    public GDBController.KnownStopReason ReturnReason => this.c;
+    public GDBController.KnownStopReason Category => this.c;
+    public int ThreadId => this.h;
+    public DebuggerSession.BreakpointManager.Breakpoint2 Breakpoint => this.b;
+
+    /// <summary>A stop with no record behind it, for the given thread and reason.</summary>
+    public static StopRecord a(int threadId, GDBController.KnownStopReason reason)
+    {
+        return new StopRecord { h = threadId, c = reason };
+    }
+}
