@@ -25,7 +25,7 @@ public class BufferedLogger : ControllerBase
 	/// Messages are locked because output may arrive from several threads; the callback runs
 	/// outside the lock.
 	/// </summary>
-	public void WriteMessage(IConnection connection, ReceiveSource source, string message)
+	public void OnTextReceived(IConnection connection, ReceiveSource source, string message)
 	{
 		lock (this.messages)
 		{
@@ -48,7 +48,7 @@ public class BufferedLogger : ControllerBase
 	/// <summary>
 	/// ExitCode is set before the event, so waiters see it once WaitForCompletion returns true.
 	/// </summary>
-	public void Complete(IConnection connection, int? code)
+	public void OnPipeClosed(IConnection connection, int? code)
 	{
 		this.ExitCode = code;
 		this.CompletedEvent.Set();

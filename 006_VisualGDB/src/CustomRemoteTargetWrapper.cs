@@ -118,7 +118,7 @@ class CustomRemoteTargetWrapper : ICommandContext, IDisposable
 				// is stripped so CRLF output yields the same text as LF output. Example: "a\r\nb"
 				// reports "a" and keeps "b" buffered.
 				string t = this.m_Line[index].Substring(start, end - start).TrimEnd('\r');
-                this.m_Console.ReportOutputLine(this, source, t);
+                this.m_Console.OnTextReceived(this, source, t);
 				start = end + 1;
 				end = this.m_Line[index].IndexOf('\n', end + 1);
 			}

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Linq;
 using System.Security.AccessControl;
-using DrWPF.Windows.Data;
 
 public partial class DebuggerSession : GdbSessionBase
 {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using MeldeTia.Tools;
+using static MiResultParser;
 
 public partial class DebuggerSession : GdbSessionBase
 {
@@ -490,7 +491,7 @@ public partial class DebuggerSession : GdbSessionBase
                         {
                             // Backslashes are doubled so that Windows paths survive GDB's CLI
                             // argument parsing.
-                            if (policy.a(library.Function))
+                            if (policy.ShouldLoadSymbols(library.Function))
                                 host.ExecuteCliCommand("sharedlibrary {0}", new object[] { library.Function.Replace("\\", "\\\\") });
                             else
                                 host.c8(TokenKind.Whitespace, "Skipping symbol loading for " + library.Function + " due to project configuration...");

@@ -21,7 +21,7 @@ public partial class DebuggerSession : GdbSessionBase
 
             private object userData;
 
-            private hl3 owner;
+            private IBreakpointOwner owner;
 
             private int baseHitCount;
 
@@ -95,7 +95,7 @@ public partial class DebuggerSession : GdbSessionBase
                 }
             }
 
-            public hl3 Owner
+            public IBreakpointOwner Owner
             {
                 get
                 {
@@ -827,7 +827,7 @@ public partial class DebuggerSession : GdbSessionBase
                 set;
             }
 
-            hl3 Owner
+            IBreakpointOwner Owner
             {
                 get;
                 set;

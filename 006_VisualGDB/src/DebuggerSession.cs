@@ -130,6 +130,18 @@ public partial class DebuggerSession : GdbSessionBase
 		return false;
 	}
 
+	/// <summary>The loaded module whose file is path; null when none is loaded from there.</summary>
+	public override Symbol FindSymbolByName(string path)
+	{
+		return Options?.Provider?.FindBreakpointByPath(path);
+	}
+
+	/// <summary>The loaded module whose range holds address; null when none does.</summary>
+	public override Symbol FindSymbolByAddress(ulong address)
+	{
+		return Options?.Provider?.FindBreakpointByAddress(address);
+	}
+
 	readonly List<BreakpointRequest2> breakpointRequests = new List<BreakpointRequest2>();
 
 	internal ExecutionState execState = new ExecutionState() { IsActive = true, IsLocked = false };

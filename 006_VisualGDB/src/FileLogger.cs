@@ -24,7 +24,7 @@ public class FileLogger : ControllerBase, IDisposable
 		this.stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
 	}
 
-	public void WriteMessage(IConnection connection, ReceiveSource source, string message)
+	public void OnTextReceived(IConnection connection, ReceiveSource source, string message)
 	{
 		// LineCount also counts empty messages; lastMessage keeps only the last non-empty one.
 		this.LineCount++;
@@ -46,7 +46,7 @@ public class FileLogger : ControllerBase, IDisposable
 		}
 	}
 
-	public void Complete(IConnection connection, int? code)
+	public void OnPipeClosed(IConnection connection, int? code)
 	{
 		this.ExitCode = code;
 		this.CompletedEvent.Set();

@@ -95,12 +95,12 @@ internal class GcovReportRunner : IDisposable
 			m_Task?.Dispose();
 		}
 
-		public void LogOutput(IConnection connection, ReceiveSource source, string line)
+		public void OnTextReceived(IConnection connection, ReceiveSource source, string line)
 		{
 			Logger.Log2.Log(line);
 		}
 
-		public void OnProcessExited(IConnection connection, int? exitCode)
+		public void OnPipeClosed(IConnection connection, int? exitCode)
 		{
 			m_GCovExitCode = exitCode;
 			// IsCompleted is set before the event is signalled so that a woken waiter sees the

@@ -280,7 +280,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             return this.gdbExited && !this.targetExited;
         }
     }
-    public void OnGdbExited(IConnection transport, int? exitCode) {
+    public void OnPipeClosed(IConnection transport, int? exitCode) {
         this.EndSession();
 
         lock (this.channelLock) {
@@ -335,7 +335,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             this.stopCount = value;
         }
     }
-    public void ProcessOutputLine(IConnection transport, ReceiveSource source, string line) {
+    public void OnTextReceived(IConnection transport, ReceiveSource source, string line) {
         if (string.IsNullOrEmpty(line)) {
             return;
         }
@@ -789,7 +789,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             if (this.VirtualThreads != null)
             {
                 this.LogMessage("Sending virtual thread events...");
-                this.VirtualThreads?.f();
+                this.VirtualThreads?.InvalidateThreads();
 
                 new Thread(() => this.ReportVirtualThreadStop(stop)).Start();
                 return;
@@ -843,7 +843,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
     private void ReportVirtualThreadStop(StopRecord stop) {
         ThreadPluginBase plugin = this.VirtualThreads;
         if (plugin != null) {
-            stop.h = plugin.g_2();
+            stop.h = plugin.GetCurrentThreadId();
             this.virtualStopThreadId = new int?(stop.h);
             lock (this.knownThreads)
             {
@@ -873,7 +873,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
         ThreadPluginBase plugin = this.VirtualThreads;
         if (plugin != null)
         {
-            return plugin.g_2();
+            return plugin.GetCurrentThreadId();
         }
         return thread.Id;
     }
@@ -1079,7 +1079,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 }
             }
         }
-        if (this.VirtualThreads != null && !this.VirtualThreads.b_2())
+        if (this.VirtualThreads != null && !this.VirtualThreads.ResetThreadState())
         {
             cancel = true;
         }
@@ -1552,11 +1552,11 @@ public partial class GdbSession : ControllerBase, IDisposable {
         if (this.VirtualThreads != null) {
             try {
                 if (thread.IsExplicit) {
-                    this.VirtualThreads.a_2(thread.Id);
+                    this.VirtualThreads.SelectThread(thread.Id);
                     return new MiResponse(){RawOutput="^done"};
                 }
                 else {
-                    this.VirtualThreads.b_2();
+                    this.VirtualThreads.ResetThreadState();
                     lock (this.selection) {
                         if (this.selection.ThreadId == thread.Id) {
                             return new MiResponse(){RawOutput="^done"};
@@ -1969,7 +1969,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 return false;
             }
             this.WaitForTargetStop();
-            return this.stopHandler.b_2(this.connection, this.commandScopeCount > 0);
+            return this.stopHandler.Execute(this.connection, this.commandScopeCount > 0);
         }
     }
     public bool RequestBreakIn(bool immediate = false) {
@@ -2706,7 +2706,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                     this.waiters.Add(waiter);
                 }
                 owner.WaitForTargetStop();
-                if (handler == null || !handler.b_2(connection, true)) {
+                if (handler == null || !handler.Execute(connection, true)) {
                     lock (this.waiters) {
                         this.waiters.Remove(waiter);
                     }

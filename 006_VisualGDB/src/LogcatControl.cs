@@ -183,12 +183,12 @@ public class LogcatControl : CodeToolWindow, ControllerBase
         return lvi;
     }
 
-    public void OnOutputReceived(IConnection connection, ReceiveSource source, string line)
+    public void OnTextReceived(IConnection connection, ReceiveSource source, string line)
     {
         AddLine(line);
     }
 
-    public void OnCommandFinished(IConnection connection, int? exitCode)
+    public void OnPipeClosed(IConnection connection, int? exitCode)
     {
     }
 

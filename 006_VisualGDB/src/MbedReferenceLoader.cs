@@ -80,7 +80,7 @@ public partial class MbedReferenceLoader
         /// <summary>
         /// Every output line is kept for the completion event and also echoed to both logs.
         /// </summary>
-        public virtual void AppendLine(IConnection connection, ReceiveSource source, string line)
+        public virtual void OnTextReceived(IConnection connection, ReceiveSource source, string line)
         {
             _Lines.Add(line);
             _Loader.Log(line);
@@ -91,7 +91,7 @@ public partial class MbedReferenceLoader
         /// The connection is closed even when nobody is subscribed. A missing exit code is reported
         /// as -1.
         /// </summary>
-        public virtual void OnCompleted(IConnection connection, int? exitCode)
+        public virtual void OnPipeClosed(IConnection connection, int? exitCode)
         {
             connection.Close();
             var handler = Completed;

@@ -867,7 +867,7 @@ internal class MissingSymbolRepairAnalyzer
 				Finished.Close();
 			}
 
-			public void ReceiveLine(IConnection connection, ReceiveSource source, string line)
+			public void OnTextReceived(IConnection connection, ReceiveSource source, string line)
 			{
 				if (line.StartsWith(MarkerPrefix))
 				{
@@ -910,7 +910,7 @@ internal class MissingSymbolRepairAnalyzer
 				}
 			}
 
-			public void ReceiveCommandCompletion(IConnection connection, int? exitCode)
+			public void OnPipeClosed(IConnection connection, int? exitCode)
 			{
 				Finished.Set();
 			}

@@ -183,13 +183,13 @@ class ProcessTaskRunner {
 		public ProcessOutputCollector(IBuildTask context) {
 			m_Context = context;
 		}
-		public void OnOutputLine(IConnection sender, ReceiveSource source, string line) {
+		public void OnTextReceived(IConnection sender, ReceiveSource source, string line) {
 			m_Context.AppendLogLine(line);
 			lock (m_Lines)
 				m_Lines.Add(line);
 		}
 
-		public void OnProcessExited(IConnection sender, int? exitCode) {
+		public void OnPipeClosed(IConnection sender, int? exitCode) {
 			this.ExitCode = exitCode;
 			this.Finished.Set();
 		}

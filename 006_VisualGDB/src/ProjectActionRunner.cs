@@ -847,7 +847,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
             m_DisposeOnExit = disposeOnExit;
         }
 
-        public void OnOutputLine(IConnection connection, ReceiveSource source, string line)
+        public void OnTextReceived(IConnection connection, ReceiveSource source, string line)
         {
             if (line == null)
                 return;
@@ -855,7 +855,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
             m_Output?.Invoke(line, source == ReceiveSource.StandardOutput ? (OutputLineType)5 : (OutputLineType)4);
         }
 
-        public void OnCompleted(IConnection connection, int? code)
+        public void OnPipeClosed(IConnection connection, int? code)
         {
             if (code.HasValue)
                 exitCode = code.Value;

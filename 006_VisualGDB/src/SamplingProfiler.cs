@@ -430,9 +430,9 @@ public class SamplingProfiler : IProfilerHost, IBufferWriter, IDisposable
 
 	class ProfilerEventSink : ControllerBase
 	{
-		public void OnChange(IConnection connection, ReceiveSource source, string text) { }
+		public void OnTextReceived(IConnection connection, ReceiveSource source, string text) { }
 
-		public void OnSignal(IConnection connection, int? code)
+		public void OnPipeClosed(IConnection connection, int? code)
 		{
 			m_ExecutedSuccessfully.Set();
 		}

@@ -197,7 +197,7 @@ class ShellFileSystem : IRemoteFileOps
 			try
 			{
 				connection = shell.context.StartProcess(this, command.Command, command.Arguments, command.WorkingDirectory, null, flags);
-				// Waits until OnExit has stored the exit code.
+				// Waits until OnPipeClosed has stored the exit code.
 				exitEvent.WaitOne();
 			}
 			finally
@@ -225,14 +225,14 @@ class ShellFileSystem : IRemoteFileOps
 			throw new ShellCommandException(command, output, ExitCode, true);
 		}
 
-		public void OnOutput(IConnection sender, ReceiveSource source, string line)
+		public void OnTextReceived(IConnection sender, ReceiveSource source, string line)
 		{
 			// Lines from every source go into the parsed output, stderr included.
 			Notified?.Invoke(source, line);
 			output.Add(line);
 		}
 
-		public void OnExit(IConnection sender, int? exitCode)
+		public void OnPipeClosed(IConnection sender, int? exitCode)
 		{
 			ExitCode = exitCode;
 			exitEvent.Set();

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Collections.Generic;
+using static MiResultParser;
 
 /// <summary>
 /// Session over the GDB machine interface. Derived classes supply symbol lookup, address formatting

@@ -146,6 +146,24 @@ namespace VisualGDB.Backend
 			public SerializableRegex GCCTarget, GCCVersion, GDBTarget, GDBVersion, GNUMakeVersion;
 		}
 
+		/// <summary>
+		/// The patterns a debugger session reads the debugger's console and CLI output with. Console
+		/// lines come quoted as the machine interface sends them (~"..."), CLI output lines without.
+		/// </summary>
+		public static MiPatterns BuildGDBSessionProfile()
+		{
+			return new MiPatterns
+			{
+				a = new SerializableRegex(@"^[^`\s]*`(.+?):?\s*$"),
+				b = new SerializableRegex(@"^(=>)?\s*(0x[0-9a-fA-F]+)\s*(<[^>]*>)?:\s*(.*)$"),
+				c = new SerializableRegex(@"^~?""?(GNU gdb|gdb) +([0-9][^ \\""]*)"),
+				d = new SerializableRegex(@"^~""\[(New|Switching to) ([Tt]hread [^\]]*)\]"),
+				e = new SerializableRegex(@"^~?""?GNU gdb (\([^)]*\) )?([0-9][^ \\""]*)"),
+				f = new SerializableRegex(@"^(->)?\s*(\S+)\s*<\+([0-9]+)>:\s*(.*)$"),
+				g = new SerializableRegex(@"lldb(?:-mi)? version ([0-9]+)\.([0-9]+)\.([0-9]+)"),
+			};
+		}
+
 		static object Merge(object builtIn, object overrides)
 		{
 			foreach (var field in builtIn.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))

@@ -106,13 +106,13 @@ internal class CMakeApiClient : IDebugEventSource, IDisposable
                 m_Instance = activeInstance;
 
                 // The session is passed as the callback target, so output and exit arrive through
-                // OnOutputLine and OnExited.
+                // OnTextReceived and OnPipeClosed.
                 activeInstance.QueryHandle = m_Launcher.Execute(activeInstance, out activeInstance.CommandAction);
                 DoCallStatus("Running CMake", false, activeInstance.CommandAction);
 
                 Logger.Logger4.FixCommandAction(activeInstance.CommandAction, null);
 
-                // Index 0 is ReplyReceived, set only by OnExited, so the reply is read only after
+                // Index 0 is ReplyReceived, set only by OnPipeClosed, so the reply is read only after
                 // CMake has exited.
                 switch (WaitHandle.WaitAny(DataExtensions.WhereNotNullArray(new WaitHandle[] { activeInstance.ReplyReceived, m_ManualCompletedEvent, cancellationEvent })))
                 {
@@ -236,7 +236,7 @@ internal class CMakeApiClient : IDebugEventSource, IDisposable
         /// <summary>
         /// Lines that arrive after disposal or with null text are dropped.
         /// </summary>
-        public void OnOutputLine(IConnection sender, ReceiveSource streamType, string strOutput)
+        public void OnTextReceived(IConnection sender, ReceiveSource streamType, string strOutput)
         {
             if (m_Closed || strOutput == null)
                 return;
@@ -260,7 +260,7 @@ internal class CMakeApiClient : IDebugEventSource, IDisposable
             }
         }
 
-        public void OnExited(IConnection sender, int? code)
+        public void OnPipeClosed(IConnection sender, int? code)
         {
             this.ExitCode = code;
             ReplyReceived.Set();

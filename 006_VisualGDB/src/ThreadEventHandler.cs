@@ -1,0 +1,1 @@
+public delegate void ThreadEventHandler(GdbSession session, int threadId, string groupId);

@@ -1,0 +1,18 @@
+/// <summary>
+/// Threads that the session shows in place of the debugger's own (RTOS tasks and the like).
+/// </summary>
+public interface ThreadPluginBase
+{
+	int[] ThreadIds { get; }
+
+	string GetThreadName(int thread);
+
+	int GetCurrentThreadId();
+
+	void SelectThread(int threadId);
+
+	/// <summary>Puts the real registers back; false when that failed.</summary>
+	bool ResetThreadState();
+
+	void InvalidateThreads();
+}
