@@ -59,7 +59,7 @@ class AndroidGdbSession : DebuggerSession
 			// thread so the stop handler does not block while it issues commands.
 			if (e.Origin?.Properties?.GetValue("frame.func") == "??")
 			{
-				var scope = e.Frame.AcquireScope(false);
+				var scope = e.Frame.Begin(false);
 				new Thread(() => PerformDynamicLibraryWorkaround(e.Thread, scope)).Start();
 			}
 		}
@@ -93,7 +93,7 @@ class AndroidGdbSession : DebuggerSession
 					return;
 
 				bf.Mode = DebuggerSession.BreakpointManager.StepMode.Finish;
-				v.ResumeExecution();
+				v.Release();
 			}
 		}
 		catch
@@ -260,7 +260,7 @@ class AndroidGdbSession : DebuggerSession
 
 		// Bit 0 is masked on both sides so a Thumb address and its even form compare equal.
 		if(((uint)addr&0xfffffffeU) == (linkerBreakpointAddress&0xfffffffeU))
-			new Thread(RetryLinuxDebugBreakpoint).Start(e.Frame.AcquireScope(true));
+			new Thread(RetryLinuxDebugBreakpoint).Start(e.Frame.Begin(true));
 	}
 
 	private void RetryLinuxDebugBreakpoint(object op)

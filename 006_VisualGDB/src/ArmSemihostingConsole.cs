@@ -101,7 +101,7 @@ internal class ArmSemihostingConsole : ConsoleProcess, ITerminalSession, IDispos
 		// The call is handled on its own thread so that GDB memory reads and the user prompt do
 		// not block the stop handler.
 		Thread instructionRead = new Thread(scope => Process(frameAddr, (CommandScope)scope, args.Thread));
-		instructionRead.Start(args.Frame.BeginCommandScope(false));
+		instructionRead.Start(args.Frame.Begin(false));
 	}
 
 	private void Process(ulong frameAddr, CommandScope session, ThreadId threadInfo)

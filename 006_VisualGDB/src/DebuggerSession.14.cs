@@ -15,7 +15,7 @@ public partial class DebuggerSession : GdbSessionBase
 
         if (record != null && record.Results != null)
         {
-            ulong frameAddress = record.Results.h("frame.addr");
+            ulong frameAddress = record.Results.GetULong("frame.addr");
             // Bit 0 is masked off both sides so the compare ignores it, e.g. 0x08000101 and
             // 0x08000100 match.
             ulong[] locationAddresses = current.Locations
@@ -54,6 +54,6 @@ public partial class DebuggerSession : GdbSessionBase
         StopRecord stopRecord = StopRecord.a(stopEvent.Thread.a, GDBController.KnownStopReason.EntryPoint);
         stopRecord.b = current;
         stopEvent.StopReason = GDBController.KnownStopReason.EntryPoint;
-        this.n7(stopRecord);
+        this.SetPendingStop(stopRecord);
     }
 }

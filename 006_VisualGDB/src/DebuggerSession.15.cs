@@ -212,7 +212,7 @@ public partial class DebuggerSession : GdbSessionBase
             Expression = expression;
             // Null info, or a dynamic value other than 1, gives false.
             IsDynamicNode = info?.GetIntOrDefault("dynamic", 0) == 1;
-            if (owner.Version.e)
+            if (owner.Version.IsTagged)
                 DisplayName = expression;
             else
                 DisplayName = SizeFormatter.z(expression);

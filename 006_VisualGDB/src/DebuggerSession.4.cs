@@ -79,7 +79,7 @@ public partial class DebuggerSession : GdbSessionBase
 	internal string EvaluateCore(string expression, GdbSession.ThreadContext context, int frame, out string varId, bool flag = true)
 	{
 		MiResultParser.MiRecord record;
-		if (!this.Version.e)
+		if (!this.Version.IsTagged)
 		{
 			expression = Regex.Escape(expression);
 		}

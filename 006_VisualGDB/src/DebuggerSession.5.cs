@@ -11,7 +11,7 @@ public partial class DebuggerSession : GdbSessionBase
     {
         string str = variable.Expression + "." + text;
         // The path is passed through SizeFormatter.z only when Version.e is false.
-        if (!this.Version.e)
+        if (!this.Version.IsTagged)
         {
             str = SizeFormatter.z(str);
         }

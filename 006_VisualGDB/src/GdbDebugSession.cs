@@ -375,7 +375,7 @@ internal class GdbDebugSession : IDisposable
             // The stop counts as a hit only when gdb reports a breakpoint stop whose index equals
             // this breakpoint's number; any other first stop still removes the breakpoint.
             bool hitThisBreakpoint = stopEvent.StopReason == GDBController.KnownStopReason.Breakpoint && stopEvent.Index == breakpoint.Number;
-            var scope = stopEvent.Frame.CreateScope(hitThisBreakpoint);
+            var scope = stopEvent.Frame.Begin(hitThisBreakpoint);
             // The delete runs on a new thread because this handler is called from the stop event,
             // and issuing a gdb command there could block on the same session; the scope stays
             // open until the delete has finished.

@@ -1746,12 +1746,12 @@ public partial class GdbSession : ControllerBase, IDisposable {
                         return null;
                     }
 
-                    if (this.activeChannel is e1)
+                    if (this.activeChannel is CommandResponseChannel)
                     {
-                        ((e1)this.activeChannel).i(context, this.version.IsTagged);
+                        ((CommandResponseChannel)this.activeChannel).Restart(context, this.version.IsTagged);
                     }
                     else {
-                        this.activeChannel = new e1(context, this.version.IsTagged, this.connection);
+                        this.activeChannel = new CommandResponseChannel(context, this.version.IsTagged, this.connection);
                     }
                 }
 
@@ -1805,7 +1805,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 }
                 lock (this.channelLock)
                 {
-                    MiResponse result = (this.activeChannel as e1).a();
+                    MiResponse result = (this.activeChannel as CommandResponseChannel).TakeResponse();
                     if (result == null)
                     {
                         this.LogMessage("GDB command: no result");
@@ -1858,7 +1858,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                         this.LogMessage("Cannot accept command: gdb exited");
                         return null;
                     }
-                    activeChannel = new c7(this.nextToken, (uint)commands.Length);
+                    activeChannel = new ParallelResponseChannel(this.nextToken, (uint)commands.Length);
                 }
 
                 foreach (string text in commands) {
@@ -1875,7 +1875,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                     }
                 }
                 lock (channelLock) {
-                    MiResponse[] results = (activeChannel as c7).a();
+                    MiResponse[] results = (activeChannel as ParallelResponseChannel).TakeResponses();
                     activeChannel = null;
                     return results;
                 }
@@ -2091,6 +2091,26 @@ public partial class GdbSession : ControllerBase, IDisposable {
     }
     public void EndSession() {
         this.sessionEnded = true;
+    }
+    /// <summary>
+    /// Stops waiting for the command in progress, so its caller gets no response and the session
+    /// can go on shutting down.
+    /// </summary>
+    public void CancelPendingCommands() {
+        lock (this.channelLock) {
+            this.activeChannel?.Cancel();
+        }
+    }
+    /// <summary>Lets go of the debugger's process once it was told to exit.</summary>
+    protected void DisposeProcess() {
+        this.connection?.Dispose();
+    }
+    /// <summary>The thread last selected in the debugger; null when none is.</summary>
+    public int? SelectedThreadId {
+        get {
+            int threadId = this.selection.ThreadId;
+            return threadId == -1 ? (int?)null : threadId;
+        }
     }
     public bool IsTargetRunning {
         get {

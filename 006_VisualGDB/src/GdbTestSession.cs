@@ -489,7 +489,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
                     // With code coverage on, the target is resumed after the tests finish,
                     // presumably so it can exit normally; otherwise the session ends at once.
                     if ((m_Context.DebugSubsystem as RemoteGdbDebugSubsystem)?.IsCodeCoverageEnabled ?? false)
-                        us.Resume();
+                        us.Release();
                     else
                         (session as DebuggerSession).EndSession();
                     break;
@@ -501,7 +501,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
                     // stopped and shown as a signal so the user sees the failing call stack.
                     if (!m_stopOnFailure)
                     {
-                        us.Resume();
+                        us.Release();
                         break;
                     }
                     var visualScannerPacket = us.GetExecutionContext();
@@ -511,7 +511,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
                         m_breakpointStartContext = new BreakpointStartContext { SkipInFront = hook.SkippedFrames, InitialPrompt = visualScannerPacket.Frame };
                     break;
                 default:
-                    us.Resume();
+                    us.Release();
                     break;
             }
         }

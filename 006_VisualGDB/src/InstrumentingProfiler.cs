@@ -332,7 +332,7 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 		{
 			// The command scope is opened on the stop thread and passed to a worker, which sets
 			// the variables and then ends the scope.
-			CommandScope scope = session.Frame.BeginCommandScope(true);
+			CommandScope scope = session.Frame.Begin(true);
 			new Thread(() =>
 			{
 				using (scope)
@@ -354,7 +354,7 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 			var errorMethod = session.Origin?.Context?.Evaluate("frame.func");
 			if (errorMethod == "DravidorInstrumentingProfiler::RaiseError")
 			{
-				CommandScope scope = session.Frame.BeginCommandScope(false);
+				CommandScope scope = session.Frame.Begin(false);
 				new Thread(() =>
 				{
 					using (scope)

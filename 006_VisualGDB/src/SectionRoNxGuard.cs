@@ -26,7 +26,7 @@ class SectionRoNxGuard : IDisposable
 		// The work runs on a separate thread, which keeps the stop handler from blocking while it
 		// issues debugger commands.
 		if (e.Index == _Breakpoint.Number)
-			new Thread(ThreadProc).Start(e.Frame.CreateCommandScope(true));
+			new Thread(ThreadProc).Start(e.Frame.Begin(true));
 	}
 
 	void ProcessModuleInit(CommandScope scope)

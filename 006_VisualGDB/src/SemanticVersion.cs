@@ -12,6 +12,11 @@ public struct SemanticVersion
     public readonly bool IsTagged;
     public bool HasVersion => this.Major != 0 || this.Minor != 0 || this.Patch != 0;
 
+    /// <summary>
+    /// Whether machine-interface commands take --thread: LLDB's interface does, GDB from 7.0 on.
+    /// </summary>
+    public bool SupportsThreadOption => this.IsTagged || this.Major >= 7;
+
     public SemanticVersion(int major, int minor, int patch, bool isTagged)
     {
         this.Major = major;

@@ -113,7 +113,7 @@ class StopWorkaround
 			{
 				// Computed before the thread starts, while activeBreakpoint is known to be
 				// non-null.
-				bool hitOwnBreakpoint = reason == KnownStopReason.BreakpointHit && breakpointNumber == activeBreakpoint.Number;
+				bool hitOwnBreakpoint = reason == KnownStopReason.Breakpoint && breakpointNumber == activeBreakpoint.Number;
 				new Thread(delegate ()
 				{
 					using (scope)
@@ -149,7 +149,7 @@ class StopWorkaround
 						if (frameInfo != null && frameInfo.Address == context.FrameBase)
 						{
 							//Still deeper inside the original function: keep going until the breakpoint is hit in its own frame
-							scope.ContinueExecution();
+							scope.Release();
 							return;
 						}
 					}

@@ -609,7 +609,7 @@ public abstract class MiSession : GdbSession
         // makes this happen once even if stops race.
         if (Interlocked.Exchange(ref this._have_been_attached, 0) != 0)
         {
-            _stop_info.Frame.BeginScope(true)?.Dispose();
+            _stop_info.Frame.Begin(true)?.Dispose();
         }
         this._threads = null;
         base.PopulateStopInfo(_program_state, _stop_info);
@@ -781,19 +781,19 @@ public abstract class MiSession : GdbSession
                 this.ExecuteUserCommand(command);
             }
         }
-        if (this.Settings.ExitAction == GDBController.ExitAction.KillApp)
+        if (this.Settings.ExitAction == VisualGDBProjectHelpers.ExitAction.KillApp)
         {
             this.ExecuteCliCommand("kill", new object[] {});
         }
         else
         {
-            if (this.Settings.ExitAction == GDBController.ExitAction.Disconnect)
+            if (this.Settings.ExitAction == VisualGDBProjectHelpers.ExitAction.Disconnect)
             {
                 ExecuteCommand("-target-disconnect", new object[] {});
             }
             else
             {
-                if (this.Settings.ExitAction == GDBController.ExitAction.Detach)
+                if (this.Settings.ExitAction == VisualGDBProjectHelpers.ExitAction.Detach)
                 {
                     ExecuteCommand("-target-detach", new object[] {});
                 }

@@ -148,7 +148,7 @@ using MeldeTia.Tools;
                 // The command scope is opened here on the stop thread but disposed by the worker,
                 // so it stays held until the reparse and resume finish. Exceptions from the worker
                 // are swallowed.
-                var tt = stop.Frame.BeginCommandScope(true);
+                var tt = stop.Frame.Begin(true);
                 new global::System.Threading.Thread(() => {
                     try
                     {

@@ -754,10 +754,10 @@ public abstract class GdbSessionBase : MiSession {
     
     internal bool SetSignalHandling(string signal, bool? stop, bool? print, bool? pass) {
         string command;
-        // Version.e picks the LLDB-style "process handle -s/-n/-p" form over "handle ...
+        // Version.IsTagged picks the LLDB-style "process handle -s/-n/-p" form over "handle ...
         // stop/print/pass"; options left null are not sent, so the debugger keeps its current
         // setting.
-        if (!this.Version.e) {
+        if (!this.Version.IsTagged) {
             command = "handle " + signal;
             if (stop.HasValue) {
                 command += stop.Value ? " stop" : " nostop";
