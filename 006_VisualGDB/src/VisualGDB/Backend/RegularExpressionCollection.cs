@@ -156,9 +156,9 @@ namespace VisualGDB.Backend
 			{
 				a = new SerializableRegex(@"^[^`\s]*`(.+?):?\s*$"),
 				b = new SerializableRegex(@"^(=>)?\s*(0x[0-9a-fA-F]+)\s*(<[^>]*>)?:\s*(.*)$"),
-				c = new SerializableRegex(@"^~?""?(GNU gdb|gdb) +([0-9][^ \\""]*)"),
+				c = new SerializableRegex(@"^~?""?(GNU gdb|gdb) +([0-9]+(?:\.[0-9]+)*)"),
 				d = new SerializableRegex(@"^~""\[(New|Switching to) ([Tt]hread [^\]]*)\]"),
-				e = new SerializableRegex(@"^~?""?GNU gdb (\([^)]*\) )?([0-9][^ \\""]*)"),
+				e = new SerializableRegex(@"^~?""?GNU gdb (\([^)]*\) )?([0-9]+(?:\.[0-9]+)*)"),
 				f = new SerializableRegex(@"^(->)?\s*(\S+)\s*<\+([0-9]+)>:\s*(.*)$"),
 				g = new SerializableRegex(@"lldb(?:-mi)? version ([0-9]+)\.([0-9]+)\.([0-9]+)"),
 			};
