@@ -76,9 +76,26 @@ public partial class DebuggerSession : GdbSessionBase
 	}
 	public DisassembledInstruction[] GetSourceLines(ulong a, int b)
 	{
-		// Version.e chooses which reader handles the request.
-		if (Version.e)
+		// Version.IsTagged chooses which reader handles the request.
+		if (Version.IsTagged)
 			return ReadInstructions(a, b);
 		return ReadDisassembly(a, b);
+	}
+	/// <summary>
+	/// One instruction of -data-disassemble output (address, func-name, offset, inst); null when
+	/// it has no address.
+	/// </summary>
+	static DisassembledInstruction ParseInstruction(MiResultParser.MiTuple insn)
+	{
+		ulong address;
+		if (!insn.TryGetULong("address", out address))
+			return null;
+		return new DisassembledInstruction
+		{
+			Address = address,
+			Function = insn.GetValueText("inst"),
+			Arguments = insn.GetValueText("func-name"),
+			Level = insn.GetIntOrDefault("offset", 0)
+		};
 	}
 }

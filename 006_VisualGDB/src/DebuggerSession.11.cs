@@ -56,7 +56,7 @@ public partial class DebuggerSession : GdbSessionBase
                         int a7 = int.Parse(a5.Groups[3].a);
                         string a8 = a5.Groups[4].ToString().Trim();
                         DisassembledInstruction a9 = new DisassembledInstruction() { Address = a6, Function = a8, Arguments = a2, Level = a7 };
-                        a5 = lineRegex.Match(a8);
+                        a5 = nameValueRegex.Match(a8);
                         if (a5.Success)
                         {
                             a9.Module = a5.Groups[1].ToString();
@@ -68,5 +68,16 @@ public partial class DebuggerSession : GdbSessionBase
             }
         }
         return a1.ToArray();
+    }
+    // LLDB names the disassembly flavor in its complaint about a "-F" option it does not take.
+    private static bool IsFlavorHeader(string line)
+    {
+        return line != null && line.IndexOf("flavor", System.StringComparison.OrdinalIgnoreCase) != -1;
+    }
+
+    // An output entry may hold several lines.
+    private static IEnumerable<string> SplitLines(string text)
+    {
+        return text.Split('\n').Select(line => line.TrimEnd('\r'));
     }
 }

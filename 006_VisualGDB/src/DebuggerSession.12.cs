@@ -82,7 +82,7 @@ public partial class DebuggerSession : GdbSessionBase
                 Arguments = text2,
                 Level = num4
             };
-            match = this.lineRegex.Match(text3);
+            match = this.nameValueRegex.Match(text3);
             if (match.Success)
             {
                 instruction.Module = match.Groups[1].ToString();
@@ -126,7 +126,7 @@ public partial class DebuggerSession : GdbSessionBase
         {
             return null;
         }
-        return record.Results.e("path_expr");
+        return record.Results.GetValueText("path_expr");
     }
 
     public bool DisassemblyDisabled

@@ -51,7 +51,7 @@ public partial class DebuggerSession : GdbSessionBase
                 return;
         }
 
-        StopRecord stopRecord = StopRecord.a(stopEvent.Thread.a, GDBController.KnownStopReason.EntryPoint);
+        StopRecord stopRecord = StopRecord.a(stopEvent.Thread.Id, GDBController.KnownStopReason.EntryPoint);
         stopRecord.b = current;
         stopEvent.StopReason = GDBController.KnownStopReason.EntryPoint;
         this.SetPendingStop(stopRecord);

@@ -47,12 +47,12 @@ public partial class DebuggerSession : GdbSessionBase
     {
         // Step and Next arm the stepping helper with false and Finish arms it with true. Any other
         // step kind goes straight to the base class without arming.
-        if (session != null)
+        if (stopWorkaround != null)
         {
             if (kind == MiSession.StepKind2.Step || kind == MiSession.StepKind2.Next)
-                session.Arm(this, threadId, false);
+                stopWorkaround.Arm(this, threadId, false);
             else if (kind == MiSession.StepKind2.Finish)
-                session.Arm(this, threadId, true);
+                stopWorkaround.Arm(this, threadId, true);
         }
         return base.ExecuteStep(kind, threadId, flag, out error);
     }
@@ -60,18 +60,18 @@ public partial class DebuggerSession : GdbSessionBase
     protected override void PopulateStopInfo(StopRecord record, StopEvent stopEvent)
     {
         base.PopulateStopInfo(record, stopEvent);
-        if (session == null)
+        if (stopWorkaround == null)
             return;
 
         // When a continue is already queued, the stop is only passed to StartWatch, and OnStopped
         // is not called for it.
         if (HasQueuedContinue())
         {
-            session.StartWatch(this, record.h);
+            stopWorkaround.StartWatch(this, record.h);
             return;
         }
 
-        session.OnStopped(this, record.h, record.c, stopEvent.Index);
+        stopWorkaround.OnStopped(this, record.h, record.c, stopEvent.Index);
     }
 
     public static string TrimAfterLastQuote(string text)
@@ -117,7 +117,7 @@ public partial class DebuggerSession : GdbSessionBase
         {
             // Only live breakpoints are disabled. The caller disposes the returned scope, and null
             // means there was nothing to disable.
-            var live = DataExtensions.ArrayWhere(Options.GetBreakpoints(true), CompletionCache.Instance.IsLive);
+            var live = DataExtensions.ArrayWhere(Options.GetBreakpoints(true), b => b.IsActive);
             if (!DataExtensions.IsNullOrEmpty(live))
                 return Options.DisableBreakpoints(live);
             return null;
@@ -215,17 +215,17 @@ public partial class DebuggerSession : GdbSessionBase
             if (owner.Version.IsTagged)
                 DisplayName = expression;
             else
-                DisplayName = SizeFormatter.z(expression);
+                DisplayName = expression.Replace("\"", "\\\"");
             Type3 = type;
             if (track)
             {
-                // Writes to owner.entries take a lock on the list itself, so they share one lock
+                // Writes to owner.sourceEntries take a lock on the list itself, so they share one lock
                 // with any other code that locks the list.
-                lock (owner.entries)
+                lock (owner.sourceEntries)
                 {
                     var newEntry = new SourceEntry2 { Name = DisplayName };
                     entry = newEntry;
-                    owner.entries.Add(newEntry);
+                    owner.sourceEntries.Add(newEntry);
                 }
             }
         }
@@ -246,7 +246,7 @@ public partial class DebuggerSession : GdbSessionBase
 
     public class RegisterState
     {
-        public int Index;
+        public int PointerSize;
         public int Offset;
         public int Flags;
         public int Generation;
@@ -345,29 +345,34 @@ public partial class DebuggerSession : GdbSessionBase
 
         private void OnStopped(GdbSession gdbSession, StopEvent stopEvent)
         {
-            var binding = new BindingContext();
-            binding.Model = this;
-            binding.Owner = gdbSession;
             MiRecord record = stopEvent.Origin;
             IAsyncOperation operation = stopEvent.Frame;
             GDBController.KnownStopReason reason = stopEvent.StopReason;
             // Pending variable requests are taken and cleared on every stop, so each request is
             // handed to exactly one stop.
-            binding.Requests = host.variables.ToArray();
-            host.variables.Clear();
+            BreakpointRequest2[] requests = host.breakpointRequests.ToArray();
+            host.breakpointRequests.Clear();
 
             // A stopCounter of 1 means exactly one output line has arrived since the
             // shared-library-event message. In that case, or on an explicit shared library stop,
             // the bindings are applied on a separate thread so the stop handler is not blocked.
             if (stopCounter == 1u || reason == GDBController.KnownStopReason.SharedLibraryEvent)
             {
-                var apply = new ApplyBindingClosure { Binding = binding };
-                apply.Args = operation.Begin(stopEvent.Index == -1);
-                new Thread(apply.Run).Start();
+                CommandScope scope = operation.Begin(stopEvent.Index == -1);
+                new Thread(() =>
+                {
+                    RecordLibraryEvents(requests);
+                    OnSharedLibrariesLoaded(scope, requests);
+                }).Start();
             }
-            else if (binding.Requests.Length != 0)
+            else if (requests.Length != 0)
             {
-                new Thread(new RecordContextClosure { Binding = binding, Args = operation.Begin(false) }.Execute).Start();
+                CommandScope scope = operation.Begin(false);
+                new Thread(() =>
+                {
+                    using (scope)
+                        RecordLibraryEvents(requests);
+                }).Start();
             }
 
             sessionState.StartLoadingInBackground(operation, host);
@@ -423,24 +428,22 @@ public partial class DebuggerSession : GdbSessionBase
 
             if (number != -1)
             {
-                var step = new StepClosure();
-                step.Binding = binding;
+                Breakpoint3 hit;
                 stopEvent.Index = number;
-                step.Breakpoint = null;
                 lock (breakpointsById)
                 {
-                    breakpointsById.TryGetValue(number, out step.Breakpoint);
+                    breakpointsById.TryGetValue(number, out hit);
                     string disposition = record?.GetResult("disp")?.AsString();
-                    if (step.Breakpoint != null)
+                    if (hit != null)
                     {
                         // Temporary breakpoints, and those whose disposition is "del", are dropped
                         // here because GDB deletes them after this hit.
-                        if (step.Breakpoint.isTemporary || disposition == "del")
+                        if (hit.isTemporary || disposition == "del")
                             breakpointsById.Remove(number);
                     }
                 }
 
-                if (step.Breakpoint == null)
+                if (hit == null)
                 {
                     // A number with no breakpoint entry may belong to a catchpoint. The loop does
                     // not break, so if several names share the number, the last one's message
@@ -459,21 +462,56 @@ public partial class DebuggerSession : GdbSessionBase
                     return;
                 }
 
-                step.Breakpoint.IncrementHitCount();
+                hit.IncrementHitCount();
                 // Breakpoints that need a condition or hit-count sync, or that have a stepping
                 // mode, are handled on a worker thread. They return before setting
                 // stopEvent.Context.
-                if (step.Breakpoint.NeedsSync)
+                if (hit.NeedsSync)
                 {
-                    new Thread(new ConditionClosure { Closure = step, Args = operation.Begin(false) }.Run).Start();
+                    CommandScope scope = operation.Begin(false);
+                    new Thread(() =>
+                    {
+                        using (scope)
+                            hit.ApplyToDebugger(host, scope);
+                    }).Start();
                     return;
                 }
-                if (step.Breakpoint.Mode != StepMode.None)
+                if (hit.Mode != StepMode.None)
                 {
-                    new Thread(new ExecuteStepClosure { Closure = step, Args = operation.Begin(false) }.Run).Start();
+                    CommandScope scope = operation.Begin(false);
+                    int threadId = stopEvent.Thread.Id;
+                    new Thread(() =>
+                    {
+                        // The step is queued while the stop is held and goes out when the hold ends.
+                        using (scope)
+                        {
+                            string error;
+                            host.ExecuteStep(StepKindOf(hit.Mode), threadId, false, out error);
+                        }
+                    }).Start();
                     return;
                 }
-                stopEvent.Context = step.Breakpoint;
+                stopEvent.Context = hit;
+            }
+        }
+
+        // Library loads and unloads reported since the last stop go into the list of loaded modules.
+        private void RecordLibraryEvents(BreakpointRequest2[] libraries)
+        {
+            foreach (BreakpointRequest2 library in libraries)
+                HandleSharedLibraryEvent(library);
+        }
+
+        private static MiSession.StepKind2 StepKindOf(StepMode mode)
+        {
+            switch (mode)
+            {
+                case StepMode.StepInstruction:
+                    return MiSession.StepKind2.StepInstruction;
+                case StepMode.Finish:
+                    return MiSession.StepKind2.Finish;
+                default:
+                    return MiSession.StepKind2.Step;
             }
         }
 
@@ -494,7 +532,7 @@ public partial class DebuggerSession : GdbSessionBase
                             if (policy.ShouldLoadSymbols(library.Function))
                                 host.ExecuteCliCommand("sharedlibrary {0}", new object[] { library.Function.Replace("\\", "\\\\") });
                             else
-                                host.c8(TokenKind.Whitespace, "Skipping symbol loading for " + library.Function + " due to project configuration...");
+                                host.HandleAsyncRecord("Skipping symbol loading for " + library.Function + " due to project configuration...", true, TokenKind.Whitespace, null, DateTime.Now);
                         }
                     }
                 }
@@ -619,7 +657,7 @@ public partial class DebuggerSession : GdbSessionBase
 
                     // Fallback order: the resolved full path first, then the bare file name, with
                     // a one-time warning when only the name-only form works.
-                    string fullPath = host.ActiveCommands(file);
+                    string fullPath = host.ResolveSourcePath(file);
                     if (fullPath != null)
                     {
                         if (bp != null)

@@ -45,7 +45,7 @@ public partial class DebuggerSession : GdbSessionBase
             int pointerSize;
             // Pointer size is the probe for a usable target: -1 means the query failed, so an
             // empty RegisterState is returned and nothing is cached, letting a later read retry.
-            types.Index = pointerSize = GetTypeSize("void *", false);
+            types.PointerSize = pointerSize = GetTypeSize("void *", false);
             if (pointerSize == -1)
                 return new RegisterState();
 

@@ -17,9 +17,9 @@ public partial class DebuggerSession : GdbSessionBase
 		e = null;
 
 		string ae = c;
-		// Embedded double quotes are escaped only when Version.e is false, so the expression stays
+		// Embedded double quotes are escaped only when Version.IsTagged is false, so the expression stays
 		// inside the quoted MI argument.
-		if (!Version.e)
+		if (!Version.IsTagged)
 			ae = ae.Replace("\"", "\\\"");
 
 		// Returns null when the command produced no record; the error text, if any, is already in
@@ -29,17 +29,17 @@ public partial class DebuggerSession : GdbSessionBase
 
 		if (am.Payload == "done" && am.Results != null)
 		{
-			if ((ap = am.Results.e("name")) != null)
+			if ((ap = am.Results.GetValueText("name")) != null)
 				return new VariableObject(this, ap, b != null ? b : c, true, a, d, am.Results)
 				{
-					Info = { Name = am.Results.e("value"), DetailValue = am.Results.e("type"), ChildInfo = new ChildCount(am.Results) }
+					Info = { Name = am.Results.GetValueText("value"), DetailValue = am.Results.GetValueText("type"), ChildInfo = new ChildCount(am.Results) }
 				};
 
 			return null;
 		}
 
 		if (am.Results != null)
-			e = am.Results.e("msg");
+			e = am.Results.GetValueText("msg");
 
 		return null;
 	}
@@ -61,7 +61,7 @@ public partial class DebuggerSession : GdbSessionBase
 			if (bb.Items == null)
 				return null;
 
-			return bb.Items.ArraySelect(x5 => x5);
+			return bb.Items.ArraySelect(x5 => x5.AsString());
 		}
 		else
 		{

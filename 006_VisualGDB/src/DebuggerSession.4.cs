@@ -24,7 +24,7 @@ public partial class DebuggerSession : GdbSessionBase
 		VariableObject resultVariable = null;
 		// The pending result variable is put first in the list, and only for the innermost frame
 		// of the thread it was recorded for.
-		if (frame == 0 && this.ResultVariable.b != null && this.ResultVariable.a == threadId)
+		if (frame == 0 && this.ResultVariable.Variable != null && this.ResultVariable.ThreadId == threadId)
 		{
 			resultVariable = this.CreateFromPending();
 		}
@@ -107,16 +107,16 @@ public partial class DebuggerSession : GdbSessionBase
 	public void DeletePendingVariables()
 	{
 		List<string> list = new List<string>();
-		lock (this.entries)
+		lock (this.sourceEntries)
 		{
-			for (int i = 0; i < this.entries.Count; i++)
+			for (int i = 0; i < this.sourceEntries.Count; i++)
 			{
-				if (this.entries[i].Invalidated)
+				if (this.sourceEntries[i].Invalidated)
 				{
-					list.Add(this.entries[i].Name);
+					list.Add(this.sourceEntries[i].Name);
 					// The index is decremented after removal so the element that shifts into slot
 					// i is checked too; without it, adjacent invalidated entries would be skipped.
-					this.entries.RemoveAt(i--);
+					this.sourceEntries.RemoveAt(i--);
 				}
 			}
 		}
@@ -131,9 +131,9 @@ public partial class DebuggerSession : GdbSessionBase
 	public string GetVariableType(VariableObject v)
 	{
 		MiResultParser.MiRecord record;
-		if (v.Info.c != null)
+		if (v.Info.DetailValue != null)
 		{
-			return v.Info.c;
+			return v.Info.DetailValue;
 		}
 		record = this.ParseCommandResult(ExecuteCommand("-var-info-type {0}", new object[1] { v.DisplayName }), true, false);
 		// Anything other than a "done" payload with results gives null, and nothing is cached.
@@ -142,6 +142,6 @@ public partial class DebuggerSession : GdbSessionBase
 			return null;
 		}
 		// The type is cached on the variable, so later calls skip the back-end command.
-		return v.Info.c = record.Results.GetValueText("type");
+		return v.Info.DetailValue = record.Results.GetValueText("type");
 	}
 }

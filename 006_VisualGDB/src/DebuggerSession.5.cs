@@ -10,10 +10,10 @@ public partial class DebuggerSession : GdbSessionBase
     public string GetExpressionValue(VariableObject variable, string text)
     {
         string str = variable.Expression + "." + text;
-        // The path is passed through SizeFormatter.z only when Version.e is false.
+        // The path is has its quotes escaped only when Version.IsTagged is false.
         if (!this.Version.IsTagged)
         {
-            str = SizeFormatter.z(str);
+            str = str.Replace("\"", "\\\"");
         }
         MiResultParser.MiRecord record = this.ExecuteDoneCommand("-var-evaluate-expression {0}", new object[]
         {
@@ -23,6 +23,6 @@ public partial class DebuggerSession : GdbSessionBase
         {
             return null;
         }
-        return record.Results.e("value");
+        return record.Results.GetValueText("value");
     }
 }

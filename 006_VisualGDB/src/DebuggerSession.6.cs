@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MeldeTia.Tools;
+using static MiResultParser;
 
 public partial class DebuggerSession : GdbSessionBase
 {

@@ -60,6 +60,17 @@ public partial class DebuggerSession : GdbSessionBase
 		else
 			return WriteMemory2(address, buf, count);
 	}
+	// Debuggers without -data-write-memory-bytes take one byte per -data-write-memory command.
+	bool WriteMemory2(ulong address, byte[] buf, int count)
+	{
+		for (int x = 0; x < count; x++)
+		{
+			MiResultParser.MiRecord res = this.ParseCommandResult(ExecuteCommand("-data-write-memory 0x{0:x} x 1 {1}", new object[] { address + (ulong)x, buf[x] }), true, false);
+			if (res == null || res.Payload != "done")
+				return false;
+		}
+		return true;
+	}
 	bool WriteMemoryBytes(ulong address, byte[] buf, int count)
 	{
 		StringBuilder sb = new StringBuilder();

@@ -36,9 +36,13 @@ public partial class DebuggerSession : GdbSessionBase
 
             using (host.RequestStopLease(false))
             {
-                AddBreakpointsClosure collector = new AddBreakpointsClosure();
-                collector.Breakpoints = new List<Breakpoint2>();
-                BreakpointsChangedHandler handler = new BreakpointsChangedHandler(collector.Run);
+                List<Breakpoint2> collected = new List<Breakpoint2>();
+                BreakpointsChangedHandler handler = (hit, scope, refreshed) =>
+                {
+                    if (hit != null)
+                        lock (collected)
+                            collected.AddRange(hit);
+                };
                 // The handler is attached only while "sharedlibrary" runs, to catch breakpoints
                 // that resolve during the symbol load, and detached before the table is read.
                 host.Options.BreakpointHit += handler;
@@ -48,8 +52,8 @@ public partial class DebuggerSession : GdbSessionBase
                 NotifyBreakpointsChanged(breakpoints, true);
                 // The collected breakpoints are added to the table read afterwards. Distinct drops
                 // entries that are the same object; equal objects still appear twice.
-                if (collector.Breakpoints.Count > 0)
-                    breakpoints = DataExtensions.EnsureNotNull(breakpoints).Concat(collector.Breakpoints).Distinct().ToList();
+                if (collected.Count > 0)
+                    breakpoints = DataExtensions.EnsureNotNull(breakpoints).Concat(collected).Distinct().ToList();
             }
         }
 
@@ -584,13 +588,11 @@ public partial class DebuggerSession : GdbSessionBase
 
         internal IDisposable DisableBreakpoints(Breakpoint2[] breakpoints)
         {
-            BreakpointDisableScope scope = new BreakpointDisableScope();
-            scope.Model = this;
             // All numbers are joined by spaces into one "-break-disable 1 2 3" command; the
-            // returned disposable re-enables them through the scope when it is disposed.
-            scope.BreakpointId = string.Join(" ", DataExtensions.ArraySelect<Breakpoint2, string>(breakpoints, DelegateCache.Instance.FormatNumber));
-            host.ExecuteDoneCommand("-break-disable {0}", scope.BreakpointId);
-            return new ActionDisposable(scope.Run);
+            // returned disposable re-enables them when it is disposed.
+            string numbers = string.Join(" ", DataExtensions.ArraySelect<Breakpoint2, string>(breakpoints, b => b.Number.ToString()));
+            host.ExecuteDoneCommand("-break-disable {0}", numbers);
+            return new ActionDisposable(() => host.ExecuteDoneCommand("-break-enable {0}", numbers));
         }
 
         public bool DeleteBreakpoint(Breakpoint2 breakpoint)
@@ -819,9 +821,9 @@ public partial class DebuggerSession : GdbSessionBase
             catchpointSlots.UpdateSlot(this, ref catchpointSlots.SecondaryBreakpoint, summary.Fork, "fork");
             catchpointSlots.UpdateSlot(this, ref catchpointSlots.FallbackBreakpoint, summary.Vfork, "vfork");
 
-            IEnumerable<string> syscalls = DataExtensions.EnsureNotNull<string>(summary.Syscalls).Select<string, string>(DelegateCache.Instance.FormatSyscall);
+            IEnumerable<string> syscalls = DataExtensions.EnsureNotNull<string>(summary.Syscalls).Select<string, string>(name => "syscall " + name);
             List<CXXCatchpoint> exceptions = summary.CXXCatchpoints;
-            IEnumerable<string> exceptionNames = exceptions?.Select<CXXCatchpoint, string>(DelegateCache.Instance.FormatCatchpoint);
+            IEnumerable<string> exceptionNames = exceptions?.Select<CXXCatchpoint, string>(c => c.Request);
 
             // Syscall and C++ exception catchpoints share one slot collection keyed by their
             // formatted names.

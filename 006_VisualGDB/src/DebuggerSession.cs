@@ -10,20 +10,20 @@ public partial class DebuggerSession : GdbSessionBase
 	public readonly BreakpointManager Options;
 	public readonly SignalManager Signals;
 	StopWorkaround stopWorkaround;
-	BreakpointManager.Breakpoint2 breakpoint;
-	RegisterState registerState;
+	BreakpointManager.Breakpoint2 current;
+	RegisterState cachedType;
 
-	bool? optionalState;
+	bool? initialized;
 
 	public EventHandler<ResultEventArgs> VariableUpdated;
 	public MemoryReadHook readHook;
-	bool flagA;
+	bool isLoaded;
 	public StackFrameCache Steps;
 
 
 	public bool Initialized;
-	private bool flagB;
-	private readonly bool flagC;
+	private bool paused;
+	private readonly bool isAsync;
 
 	public virtual bool IsLocal { get { return false; } }
 

@@ -1,0 +1,20 @@
+using System;
+
+/// <summary>
+/// Runs an action when disposed, once; for scopes whose end is a single step (re-enabling what
+/// the scope disabled, and the like).
+/// </summary>
+public class ActionDisposable : IDisposable
+{
+	Action _Action;
+
+	public ActionDisposable(Action action)
+	{
+		_Action = action;
+	}
+
+	public void Dispose()
+	{
+		System.Threading.Interlocked.Exchange(ref _Action, null)?.Invoke();
+	}
+}
