@@ -10,20 +10,20 @@ public partial class DebuggerSession : GdbSessionBase
 	public readonly BreakpointManager Options;
 	public readonly SignalManager Signals;
 	StopWorkaround stopWorkaround;
-	BreakpointManager.Breakpoint2 breakpoint;
-	RegisterState registerState;
+	BreakpointManager.Breakpoint2 current;
+	RegisterState cachedType;
 
-	bool? optionalState;
+	bool? initialized;
 
 	public EventHandler<ResultEventArgs> VariableUpdated;
 	public MemoryReadHook readHook;
-	bool flagA;
+	bool isLoaded;
 	public StackFrameCache Steps;
 
 
 	public bool Initialized;
-	private bool flagB;
-	private readonly bool flagC;
+	private bool paused;
+	private readonly bool isAsync;
 
 	public virtual bool IsLocal { get { return false; } }
 
@@ -128,6 +128,18 @@ public partial class DebuggerSession : GdbSessionBase
 			return base.TryGetLineAddress(resolvedPath, line, out start, out end);
 
 		return false;
+	}
+
+	/// <summary>The loaded module whose file is path; null when none is loaded from there.</summary>
+	public override Symbol FindSymbolByName(string path)
+	{
+		return Options?.Provider?.FindBreakpointByPath(path);
+	}
+
+	/// <summary>The loaded module whose range holds address; null when none does.</summary>
+	public override Symbol FindSymbolByAddress(ulong address)
+	{
+		return Options?.Provider?.FindBreakpointByAddress(address);
 	}
 
 	readonly List<BreakpointRequest2> breakpointRequests = new List<BreakpointRequest2>();

@@ -280,7 +280,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             return this.gdbExited && !this.targetExited;
         }
     }
-    public void OnGdbExited(IConnection transport, int? exitCode) {
+    public void OnPipeClosed(IConnection transport, int? exitCode) {
         this.EndSession();
 
         lock (this.channelLock) {
@@ -335,7 +335,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             this.stopCount = value;
         }
     }
-    public void ProcessOutputLine(IConnection transport, ReceiveSource source, string line) {
+    public void OnTextReceived(IConnection transport, ReceiveSource source, string line) {
         if (string.IsNullOrEmpty(line)) {
             return;
         }
@@ -789,7 +789,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             if (this.VirtualThreads != null)
             {
                 this.LogMessage("Sending virtual thread events...");
-                this.VirtualThreads?.f();
+                this.VirtualThreads?.InvalidateThreads();
 
                 new Thread(() => this.ReportVirtualThreadStop(stop)).Start();
                 return;
@@ -843,7 +843,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
     private void ReportVirtualThreadStop(StopRecord stop) {
         ThreadPluginBase plugin = this.VirtualThreads;
         if (plugin != null) {
-            stop.h = plugin.g_2();
+            stop.h = plugin.GetCurrentThreadId();
             this.virtualStopThreadId = new int?(stop.h);
             lock (this.knownThreads)
             {
@@ -873,7 +873,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
         ThreadPluginBase plugin = this.VirtualThreads;
         if (plugin != null)
         {
-            return plugin.g_2();
+            return plugin.GetCurrentThreadId();
         }
         return thread.Id;
     }
@@ -1079,7 +1079,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 }
             }
         }
-        if (this.VirtualThreads != null && !this.VirtualThreads.b_2())
+        if (this.VirtualThreads != null && !this.VirtualThreads.ResetThreadState())
         {
             cancel = true;
         }
@@ -1552,11 +1552,11 @@ public partial class GdbSession : ControllerBase, IDisposable {
         if (this.VirtualThreads != null) {
             try {
                 if (thread.IsExplicit) {
-                    this.VirtualThreads.a_2(thread.Id);
+                    this.VirtualThreads.SelectThread(thread.Id);
                     return new MiResponse(){RawOutput="^done"};
                 }
                 else {
-                    this.VirtualThreads.b_2();
+                    this.VirtualThreads.ResetThreadState();
                     lock (this.selection) {
                         if (this.selection.ThreadId == thread.Id) {
                             return new MiResponse(){RawOutput="^done"};
@@ -1746,12 +1746,12 @@ public partial class GdbSession : ControllerBase, IDisposable {
                         return null;
                     }
 
-                    if (this.activeChannel is e1)
+                    if (this.activeChannel is CommandResponseChannel)
                     {
-                        ((e1)this.activeChannel).i(context, this.version.IsTagged);
+                        ((CommandResponseChannel)this.activeChannel).Restart(context, this.version.IsTagged);
                     }
                     else {
-                        this.activeChannel = new e1(context, this.version.IsTagged, this.connection);
+                        this.activeChannel = new CommandResponseChannel(context, this.version.IsTagged, this.connection);
                     }
                 }
 
@@ -1805,7 +1805,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 }
                 lock (this.channelLock)
                 {
-                    MiResponse result = (this.activeChannel as e1).a();
+                    MiResponse result = (this.activeChannel as CommandResponseChannel).TakeResponse();
                     if (result == null)
                     {
                         this.LogMessage("GDB command: no result");
@@ -1858,7 +1858,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                         this.LogMessage("Cannot accept command: gdb exited");
                         return null;
                     }
-                    activeChannel = new c7(this.nextToken, (uint)commands.Length);
+                    activeChannel = new ParallelResponseChannel(this.nextToken, (uint)commands.Length);
                 }
 
                 foreach (string text in commands) {
@@ -1875,7 +1875,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                     }
                 }
                 lock (channelLock) {
-                    MiResponse[] results = (activeChannel as c7).a();
+                    MiResponse[] results = (activeChannel as ParallelResponseChannel).TakeResponses();
                     activeChannel = null;
                     return results;
                 }
@@ -1969,7 +1969,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 return false;
             }
             this.WaitForTargetStop();
-            return this.stopHandler.b_2(this.connection, this.commandScopeCount > 0);
+            return this.stopHandler.Execute(this.connection, this.commandScopeCount > 0);
         }
     }
     public bool RequestBreakIn(bool immediate = false) {
@@ -2091,6 +2091,26 @@ public partial class GdbSession : ControllerBase, IDisposable {
     }
     public void EndSession() {
         this.sessionEnded = true;
+    }
+    /// <summary>
+    /// Stops waiting for the command in progress, so its caller gets no response and the session
+    /// can go on shutting down.
+    /// </summary>
+    public void CancelPendingCommands() {
+        lock (this.channelLock) {
+            this.activeChannel?.Cancel();
+        }
+    }
+    /// <summary>Lets go of the debugger's process once it was told to exit.</summary>
+    protected void DisposeProcess() {
+        this.connection?.Dispose();
+    }
+    /// <summary>The thread last selected in the debugger; null when none is.</summary>
+    public int? SelectedThreadId {
+        get {
+            int threadId = this.selection.ThreadId;
+            return threadId == -1 ? (int?)null : threadId;
+        }
     }
     public bool IsTargetRunning {
         get {
@@ -2706,7 +2726,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                     this.waiters.Add(waiter);
                 }
                 owner.WaitForTargetStop();
-                if (handler == null || !handler.b_2(connection, true)) {
+                if (handler == null || !handler.Execute(connection, true)) {
                     lock (this.waiters) {
                         this.waiters.Remove(waiter);
                     }
