@@ -187,7 +187,7 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
 
         public override object ExtraInfo => null;
 
-        public override void ExecuteCommand(CommandContext context, object command)
+        public override void HandleCommand(CommandContext context, object command)
         {
             if (command is ProjectCommand projectCommand)
             {
@@ -235,10 +235,10 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
                 return;
             }
 
-            base.ExecuteCommand(context, command);
+            base.HandleCommand(context, command);
         }
 
-        public override bool? CanExecuteCommand(object command)
+        public override bool? QueryCommandState(object command)
         {
             if (command is ProjectCommand projectCommand)
             {
@@ -266,7 +266,7 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
             else if (command is StandardCommand standardCommand && standardCommand == StandardCommand.Properties)
                 return true;
 
-            return base.CanExecuteCommand(command);
+            return base.QueryCommandState(command);
         }
     }
 }

@@ -287,7 +287,7 @@ class CMakeProject : FileItemBase, IDropTargetItem
 
 		public override object ParentObject => null;
 
-		public override void ExecuteCommand(EventSender sender, object command)
+		public override void HandleCommand(CommandContext sender, object command)
 		{
 			if (command is CommandID cmd)
 			{
@@ -336,10 +336,10 @@ class CMakeProject : FileItemBase, IDropTargetItem
 				return;
 			}
 
-			base.ExecuteCommand(sender, command);
+			base.HandleCommand(sender, command);
 		}
 
-		public override bool? QueryCommandStatus(object command)
+		public override bool? QueryCommandState(object command)
 		{
 			if (command is CommandID cmd)
 			{
@@ -367,7 +367,7 @@ class CMakeProject : FileItemBase, IDropTargetItem
 			else if (command is StandardCommand standardCommand && standardCommand == StandardCommand.Refresh)
 				return true;
 
-			return base.QueryCommandStatus(command);
+			return base.QueryCommandState(command);
 		}
 	}
 }

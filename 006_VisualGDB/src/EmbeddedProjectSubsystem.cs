@@ -540,7 +540,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 
     public void Build(ProjectContext4 context, ProjectContext3.IToolchainRegistrar transaction, ManagedToolchain tc)
     {
-        transaction.EnsureToolchainInserted(new BuildTarget(ToolchainType.Embedded, tc?.BSPToolchain), DefaultSettings.FromKey(tc?.Key ?? default(ToolchainKey)));
+        transaction.Register(new BuildTarget(ToolchainType.Embedded, tc?.BSPToolchain), DefaultSettings.FromKey(tc?.Key ?? default(ToolchainKey)));
     }
 
 	public IEnumerable<ISettingsResolver> GetFiles(ProjectContext4 context) => null;

@@ -199,54 +199,54 @@ class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension
 		public bool GroupSourcesByTypes { get => _Project.ModeSettings.GroupSourcesByTypes; set { if (_Project.ModeSettings.GroupSourcesByTypes == value) return; _Project.ModeSettings.GroupSourcesByTypes = value; _Project.Reload(); } }
 	}
 
-	private class TargetCommandHandler : CommandHandlerBase<LinuxKernelProject, ProjectItem>
+	private class TargetCommandHandler : ItemCommandHandler<LinuxKernelProject, ProjectItem>
 	{
 		public TargetCommandHandler(LinuxKernelProject project, ProjectItem item) : base(project, item, null)
 		{
 		}
 
-		public override void Execute(EventSender sender, object command)
+		public override void HandleCommand(CommandContext sender, object command)
 		{
 			switch (command)
 			{
-				case ToolbarCommand argument when argument == ToolbarCommand.m: bmy.ReloadConfiguration(); break;
-				case ToolbarCommand argument when argument == ToolbarCommand.b: bmy.Stop(); break;
-				case ToolbarCommand argument when argument == ToolbarCommand.k: bmy.ConfigureKernel(); break;
-				case ToolbarCommand argument when argument == ToolbarCommand.h: bmy.NotifyChanged(LinuxKernelProject.aet.b); break;
-				case ToolbarCommand argument when argument == ToolbarCommand.g: bmy.NotifyChanged(LinuxKernelProject.aet.c); break;
-				case ToolbarCommand argument when argument == ToolbarCommand.c: bmy.DownloadKernelImage(); break;
-				case ToolbarCommand argument when argument == ToolbarCommand.f: bmy.DownloadKernelTree(); break;
+				case ToolbarCommand argument when argument == ToolbarCommand.m: project.ReloadConfiguration(); break;
+				case ToolbarCommand argument when argument == ToolbarCommand.b: project.Stop(); break;
+				case ToolbarCommand argument when argument == ToolbarCommand.k: project.ConfigureKernel(); break;
+				case ToolbarCommand argument when argument == ToolbarCommand.h: project.NotifyChanged(LinuxKernelProject.aet.b); break;
+				case ToolbarCommand argument when argument == ToolbarCommand.g: project.NotifyChanged(LinuxKernelProject.aet.c); break;
+				case ToolbarCommand argument when argument == ToolbarCommand.c: project.DownloadKernelImage(); break;
+				case ToolbarCommand argument when argument == ToolbarCommand.f: project.DownloadKernelTree(); break;
 			}
 
 			// Runs even after a matching toolbar command; the x03.e case returns early and skips
 			// the base handler.
 			if (command is x03 extraCommand && extraCommand == x03.e)
 			{
-				bmy.c();
+				project.c();
 				return;
 			}
 
-			base.Execute(sender, command);
+			base.HandleCommand(sender, command);
 		}
 
-		public override bool? CanExecute(object command)
+		public override bool? CanHandleCommand(object command)
 		{
 			switch (command)
 			{
 				case ToolbarCommand argument when argument == ToolbarCommand.m:
-					return !(bmy.r2_2.a == KernelMode.d);
+					return !(project.r2_2.a == KernelMode.d);
 				case ToolbarCommand argument when argument == ToolbarCommand.b:
-					return bmy.IsRunning;
+					return project.IsRunning;
 				case ToolbarCommand argument when argument == ToolbarCommand.k:
-					return bmz is ProjectItem.g;
+					return target is ProjectItem.g;
 				case ToolbarCommand argument1 when argument1 == ToolbarCommand.h:
 				case ToolbarCommand argument2 when argument2 == ToolbarCommand.g:
-					return bmz is ProjectItem.g && !bmy.IsRemoteBuildEnabled;
+					return target is ProjectItem.g && !project.IsRemoteBuildEnabled;
 				case ToolbarCommand argument3 when argument3 == ToolbarCommand.c:
 				case ToolbarCommand argument4 when argument4 == ToolbarCommand.f:
 					// Downloads are offered only for module targets, with local builds, while t_2
 					// is null.
-					return bmz is ProjectItem.g && !bmy.IsRemoteBuildEnabled && bmy.t_2 == null;
+					return target is ProjectItem.g && !project.IsRemoteBuildEnabled && project.t_2 == null;
 			}
 
 			if (command is x03 extraCommand && extraCommand == x03.e)

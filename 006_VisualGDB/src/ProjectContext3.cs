@@ -2,7 +2,7 @@
 /// Project context built while project properties are edited. It is made from the settings being
 /// edited and, when there is one, the context it replaces, whose connections it shares.
 /// </summary>
-internal class ProjectContext3 : ProjectContext4
+internal partial class ProjectContext3 : ProjectContext4
 {
     /// <summary>
     /// The context this one replaces, or null.

@@ -65,7 +65,7 @@ internal class FilterFolderNode : FilterNodeBase<LinuxKernelProject, Icons.Image
     {
         if (filter.Item != null)
         {
-            CommandHandlerBase<LinuxKernelProject, ProjectItem> handler = new CommandHandlerBase<LinuxKernelProject, ProjectItem>(Project, filter.Item, null);
+            ItemCommandHandler<LinuxKernelProject, ProjectItem> handler = new ItemCommandHandler<LinuxKernelProject, ProjectItem>(Project, filter.Item, null);
             CommandHandler = handler;
             ToolbarHandler = handler;
             return;
@@ -97,7 +97,7 @@ internal class SourceFolderNode : FolderNodeBase<LinuxKernelProject, Icons.Image
         ToolbarHandler = null;
     }
 
-    private class SourceFolderItem : CommandHandlerBase<LinuxKernelProject, ProjectItem>
+    private class SourceFolderItem : ItemCommandHandler<LinuxKernelProject, ProjectItem>
     {
         public SourceFolderItem(LinuxKernelProject project, ProjectItem item, string subPath = null) : base(project, item, subPath)
         {
@@ -105,20 +105,20 @@ internal class SourceFolderNode : FolderNodeBase<LinuxKernelProject, Icons.Image
 
         private string FolderPath
         {
-            get { return PathUtils.Combine(Item?.Directory, SubPath); }
+            get { return PathUtils.Combine(target?.Directory, initialFolder); }
         }
 
-        public override void HandleCommand(EventSender sender, object command)
+        public override void HandleCommand(CommandContext sender, object command)
         {
             if (command is ToolbarCommand)
             {
                 switch ((ToolbarCommand)command)
                 {
                     case ToolbarCommand.Build:
-                        OwnerProject.RunMakefile(FolderPath);
+                        project.RunMakefile(FolderPath);
                         break;
                     case ToolbarCommand.OpenTerminal:
-                        OwnerProject.RegisterFile(FolderPath);
+                        project.RegisterFile(FolderPath);
                         break;
                 }
             }
@@ -130,9 +130,9 @@ internal class SourceFolderNode : FolderNodeBase<LinuxKernelProject, Icons.Image
         /// Build is offered only for kernel source trees and module folders, and a terminal is
         /// offered for every folder; other commands go to the base class.
         /// </summary>
-        public override bool? CanExecute(object command)
+        public override bool? CanHandleCommand(object command)
         {
-            bool isBuildable = Item is ProjectItem.KernelSourceTree || Item is ProjectItem.ModuleFolder;
+            bool isBuildable = target is ProjectItem.KernelSourceTree || target is ProjectItem.ModuleFolder;
             if (command is ToolbarCommand)
             {
                 ToolbarCommand toolbarCommand = (ToolbarCommand)command;
@@ -142,7 +142,7 @@ internal class SourceFolderNode : FolderNodeBase<LinuxKernelProject, Icons.Image
                     return true;
             }
 
-            return base.CanExecute(command);
+            return base.CanHandleCommand(command);
         }
     }
 }

@@ -33,7 +33,7 @@ class ProxyFolderItem: p01<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Targ
 		// stays attached.
 		if (b.Item != null)
 		{
-			var handler = new CommandHandlerBase<ze1, v01.Message.Reply.CodeModel.Target>(_owner, b.Item, null) { ParentImageList = ImageList };
+			var handler = new ItemCommandHandler<ze1, v01.Message.Reply.CodeModel.Target>(_owner, b.Item, null) { ParentImageList = ImageList };
 			_SelectionCallback = handler;
 			_DragCallback = handler;
 		}
@@ -58,7 +58,7 @@ class ChildFolderItem : wx1<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Tar
 
 		if (b.Item != null)
 		{
-			var handler = new CommandHandlerBase<ze1, v01.Message.Reply.CodeModel.Target>(_owner, b.Item, b.Context);
+			var handler = new ItemCommandHandler<ze1, v01.Message.Reply.CodeModel.Target>(_owner, b.Item, b.Context);
 			_SelectionCallback = handler;
 			_DragCallback = handler;
 		}

@@ -259,7 +259,7 @@ namespace VisualGDB.Backend
                 // With no target folder there is nothing to unpack into, so the archive format is
                 // set to None.
                 if (targetDir == null)
-                    job.ArchiveFormat = PackageDownloader.DownloadKind.None;
+                    job.PackageType = PackageDownloader.DownloadKind.None;
                 return job;
             }
 
