@@ -22,7 +22,7 @@ using CMakeCodeModel = CMakeFileApi.Message.Reply.CodeModel;
 using ProjectTreeNode = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>;
 using ProjectTreeItem = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor;
 
-internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectFeature, IProjectLifecycle, oh2, IProjectTree<CMakeFileApi.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
+internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeFileApi.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {
 	yh2 _ServerLink;
 	f _StatusReporter;
@@ -1459,7 +1459,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public Type ProjectType => null;
 
-	d11<CMakeCodeModel.Target> IProjectTree<CMakeCodeModel.Target>.r3 => d5;
+	ITargetWriter<CMakeCodeModel.Target> ITargetAdapter<CMakeCodeModel.Target>.Handler => d5;
 
 	public Paths Platform => Paths.d;
 
@@ -1470,7 +1470,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return new IProjectContext(base.i2, null, GetPropertyEditingInfo(), false, null, ProjectContextOptions.e);
 	}
 
-	public virtual string GetSourceFolderPath(CMakeCodeModel.Target target, string relativeFile, bool nullIsDefaultFile)
+	public virtual string GetTargetName(CMakeCodeModel.Target target, string relativeFile, bool nullIsDefaultFile)
 	{
 		if (!relativeFile.IsNullOrEmpty())
 			return target.sourceDirectory + "/" + relativeFile;

@@ -32,7 +32,7 @@ class EmbeddedCMakeProject : ProjectBase
 
     public EmbeddedTargetNode Model
     {
-        get { return (EmbeddedTargetNode)c5; }
+        get { return (EmbeddedTargetNode)EditManager; }
     }
 
     public BspReference GetBspReference(ProjectModel.BuildTarget t)
@@ -530,7 +530,7 @@ class EmbeddedCMakeProject : ProjectBase
         return res.ToArray();
     }
 
-    public override string GetItemDirectory(ProjectModel.BuildTarget t, string originalLocation, bool AllowToCreateProjectFromBSP)
+    public override string GetTargetName(ProjectModel.BuildTarget t, string originalLocation, bool AllowToCreateProjectFromBSP)
     {
         // BSPs open in their package directory and standalone frameworks in their own directory.
         // Executables and libraries use the folder of the CMake file that defines them.
@@ -543,7 +543,7 @@ class EmbeddedCMakeProject : ProjectBase
             if (t.Session?.c.b != null)
                 return Path.GetDirectoryName(t.Session.c.b);
         }
-        return base.GetItemDirectory(t, originalLocation, AllowToCreateProjectFromBSP);
+        return base.GetTargetName(t, originalLocation, AllowToCreateProjectFromBSP);
     }
 
     public override bool IsReferenceableItem(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode w)

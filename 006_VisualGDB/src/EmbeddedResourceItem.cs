@@ -103,7 +103,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 	/// </summary>
 	public void RemoveResource(bool deleteFile)
 	{
-		Project.c5.r2(Resource?.c, false);
+		Project.EditManager.r2(Resource?.c, false);
 		if (deleteFile)
 		{
 			File.Delete(Resource.f.m);
@@ -119,14 +119,14 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 
 	public void Rename(string newName)
 	{
-		Project.c5.f(Resource?.c, newName);
+		Project.EditManager.f(Resource?.c, newName);
 	}
 	public void NotifyRenamed(string newName) { }
 	public override BrowseObjectBase Validate()
 	{
 		return new ItemSet(new BrowseObject(this), Label, "Resource Properties")
 		{
-			Entries = Project.c5.d(this, null, out _)
+			Entries = Project.EditManager.d(this, null, out _)
 		};
 	}
 	public class BrowseObject

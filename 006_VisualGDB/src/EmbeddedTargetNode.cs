@@ -777,7 +777,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 	public void AddResourceDirectory(ProjectModel.BuildTarget target)
 	{
 		string[] selectedPaths;
-		var files = project.s4(project.i4(target.SourceDirectory), "All Files|*.*", project.i4(project.GetItemDirectory(target, null, false)), out selectedPaths);
+		var files = project.s4(project.i4(target.SourceDirectory), "All Files|*.*", project.i4(project.GetTargetName(target, null, false)), out selectedPaths);
 		if (!files.IsNullOrEmpty())
 		{
 			var parser = LoadCMakeFile(target.Session.c.b) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.c.b}");
@@ -823,7 +823,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 	public void SetLinkerScript(ProjectModel.BuildTarget target)
 	{
 		string[] selectedPaths;
-		var files = project.s4(project.i4(target.SourceDirectory), "Linker Scripts|*.ld;*.lds", project.i4(project.GetItemDirectory(target, null, false)), out selectedPaths);
+		var files = project.s4(project.i4(target.SourceDirectory), "Linker Scripts|*.ld;*.lds", project.i4(project.GetTargetName(target, null, false)), out selectedPaths);
 		string script = files.FirstOrDefault()?.l;
 		if (script != null)
 		{

@@ -117,10 +117,10 @@ class FrameworkItem : ConfigurableItemBase
 					case CommandId.b2:
 						return this.item.configuration is ProjectConfigurations.ManagedConfiguration;
 					case CommandId.f2:
-						// f2 and n1 ask c5.f_2 with false and true respectively.
-						return this.project.c5.f_2(this.d, false, null);
+						// f2 and n1 ask EditManager.f_2 with false and true respectively.
+						return this.project.EditManager.f_2(this.d, false, null);
 					case CommandId.n1:
-						return this.project.c5.f_2(this.d, true, null);
+						return this.project.EditManager.f_2(this.d, true, null);
 					case CommandId.e:
 						return this.item.configuration is ProjectConfigurations.TestConfiguration;
 				}

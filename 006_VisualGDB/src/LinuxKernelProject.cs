@@ -18,7 +18,7 @@ using VisualGDB.Wizard.Toolchains;
 using KernelItems = ListItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
 using MeldeTia.Tools;
 
-internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorkspaceProject, IDisposable, IKernelProject, IImageListSource, IItemTreeProvider<ProjectItem>
+internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorkspaceProject, IDisposable, IKernelProject, IImageListSource, ITargetAdapter<ProjectItem>
 {
     public class DefaultConfiguration : BaseProjectConfiguration
     {
@@ -653,7 +653,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
 
     public override SccInformation SourceControlInfo { get; set; }
 
-    IItemTree<ProjectItem> IItemTreeProvider<ProjectItem>.ItemTree
+    ITargetWriter<ProjectItem> ITargetAdapter<ProjectItem>.Handler
     {
         get { return _itemProvider; }
     }
@@ -749,7 +749,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return new string[0];
     }
 
-    public string GetFullFilePath(ProjectItem item, string fileName, bool flag)
+    public string GetTargetName(ProjectItem item, string fileName, bool flag)
     {
         string directory = PathUtils.GetDirectoryName(item.FullPath);
         if (string.IsNullOrEmpty(directory) || PathUtils.IsRelativePath(directory))

@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 /// item identifiers and results the IDE's project interfaces use, and the rules that tell source,
 /// header and linker script files apart.
 /// </summary>
-public abstract partial class ProjectBase
+internal abstract partial class ProjectBase
 {
     /// <summary>
     /// Item identifier of the project node itself in the IDE's hierarchy.
@@ -37,6 +37,13 @@ public abstract partial class ProjectBase
     {
         Build,
         Clean,
+    }
+
+    /// <summary>
+    /// Marks the root node that a project shows in its tree.
+    /// </summary>
+    public interface IProjectTreeHost
+    {
     }
 
     static readonly string[] SourceExtensions = { ".c", ".cpp", ".cc", ".cxx", ".c++", ".s", ".asm" };

@@ -124,7 +124,7 @@ class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHand
         var cmd = (CommandId)b;
         if (cmd == CommandId.z)
         {
-            Project.c5.ManageReferences(source.target);
+            Project.EditManager.ManageReferences(source.target);
             return;
         }
     }
@@ -149,7 +149,7 @@ class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHand
         // Edits not yet written are applied over the links reported by CMake: keys listed in f are
         // removed and the values in h are appended. Example: links {A,B} with f={B} and h={C} show
         // as A, C.
-        var settings = Project.c5.GetEditableTarget(item.target);
+        var settings = Project.EditManager.GetEditableTarget(item.target);
         IEnumerable<BuildRequest3> children;
         // With no editable target, the raw links are shown as they are. A null item or null links
         // yields null rather than an empty list.
@@ -532,7 +532,7 @@ class VirtualFolderNode : VirtualFolderNode2<ProjectBase, ProjectHost.ImageIndex
         // The CMake source group is renamed first. The base rename then runs in every case, even
         // when this folder is not a CMake group.
         if (host != null && Backend.Folder is CMakeSourceFolder vsf2 && Backend.Target != null)
-            host.c5.RenameSourceGroup(Backend.Target, vsf2, name);
+            host.EditManager.RenameSourceGroup(Backend.Target, vsf2, name);
         base.Rename(name);
     }
 
@@ -545,7 +545,7 @@ class VirtualFolderNode : VirtualFolderNode2<ProjectBase, ProjectHost.ImageIndex
             // drop handling is skipped. Other item types are dropped silently.
             if (Backend.Folder is CMakeSourceFolder vsf && Backend.Target != null)
             {
-                host.c5.AddFilesToSourceGroup(Backend.Target, vsf, items.OfType<CMakeSourceFileItem>().Select(i => i.Item.Location).ToArray());
+                host.EditManager.AddFilesToSourceGroup(Backend.Target, vsf, items.OfType<CMakeSourceFileItem>().Select(i => i.Item.Location).ToArray());
                 return;
             }
         }
@@ -560,7 +560,7 @@ class VirtualFolderNode : VirtualFolderNode2<ProjectBase, ProjectHost.ImageIndex
         if (host != null)
         {
             if (Backend.Folder is CMakeSourceFolder vsf && Backend.Target != null)
-                host.c5.RenameSourceGroup(Backend.Target, vsf, null);
+                host.EditManager.RenameSourceGroup(Backend.Target, vsf, null);
         }
     }
 }
