@@ -179,9 +179,9 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
     /// Commands for the root node. Unhandled commands and anything that is not a project command go
     /// to the base handler.
     /// </summary>
-    class CodeModelCommands : CommandHandlerBase
+    class CodeModelCommands : ProjectItemCreator
     {
-        public CodeModelCommands(CMakeProject project) : base(project, default(NodeIdentifier))
+        public CodeModelCommands(CMakeProject project) : base(project, default(FilePath))
         {
         }
 
