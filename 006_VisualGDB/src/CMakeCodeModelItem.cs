@@ -179,15 +179,15 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
     /// Commands for the root node. Unhandled commands and anything that is not a project command go
     /// to the base handler.
     /// </summary>
-    class CodeModelCommands : CommandHandlerBase
+    class CodeModelCommands : ProjectItemCreator
     {
-        public CodeModelCommands(CMakeProject project) : base(project, default(NodeIdentifier))
+        public CodeModelCommands(CMakeProject project) : base(project, default(FilePath))
         {
         }
 
         public override object ExtraInfo => null;
 
-        public override void ExecuteCommand(CommandContext context, object command)
+        public override void HandleCommand(CommandContext context, object command)
         {
             if (command is ProjectCommand projectCommand)
             {
@@ -235,10 +235,10 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
                 return;
             }
 
-            base.ExecuteCommand(context, command);
+            base.HandleCommand(context, command);
         }
 
-        public override bool? CanExecuteCommand(object command)
+        public override bool? QueryCommandState(object command)
         {
             if (command is ProjectCommand projectCommand)
             {
@@ -266,7 +266,7 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
             else if (command is StandardCommand standardCommand && standardCommand == StandardCommand.Properties)
                 return true;
 
-            return base.CanExecuteCommand(command);
+            return base.QueryCommandState(command);
         }
     }
 }
