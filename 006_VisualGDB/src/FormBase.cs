@@ -69,4 +69,7 @@ public class FormBase : Form
 
 	public static void ApplyToolStripTheme(ToolStrip toolStrip, bool flat) => TweakToolStrip(toolStrip, flat);
 	public static void SetControlStyle(ToolStrip toolStrip, bool flat) => TweakToolStrip(toolStrip, flat);
+
+	/// <summary>Shows the form as a modal dialog over the active window.</summary>
+	public DialogResult ShowModal() => ShowDialog();
 }
