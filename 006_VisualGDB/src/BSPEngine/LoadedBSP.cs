@@ -25,6 +25,8 @@ namespace BSPEngine
 		public LoadedToolchain Toolchain;
 		public string Directory;
 		public BSPSource Source;
+		/// <summary>The multi-version folder this BSP's folder is one version of; null for a plain BSP folder.</summary>
+		public MultiVersionContext MultiVersionContext;
 		public LoadedMCU[] MCUs = new LoadedMCU[0];
 		public List<LoadedDebugMethod> KnownDebugMethods = new List<LoadedDebugMethod>();
 
@@ -43,7 +45,9 @@ namespace BSPEngine
 			var tc = toolchain?.Toolchain;
 			if (tc != null && !string.IsNullOrEmpty(bsp.GNUTargetID) && bsp.GNUTargetID != tc.GNUTargetID && bsp.GNUTargetID != tc.CompatibleTargetID)
 				throw new Exception($"The BSP in {summary.Directory} is for {bsp.GNUTargetID}, not for the {tc.GNUTargetID} toolchain");
-			return Create(toolchain, summary.Directory, bsp, source);
+			var result = Create(toolchain, summary.Directory, bsp, source);
+			result.MultiVersionContext = (summary as ExtendedBSPSummary)?.MultiVersionContext;
+			return result;
 		}
 
 		/// <summary>
