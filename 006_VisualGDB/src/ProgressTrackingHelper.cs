@@ -10,14 +10,15 @@ using System.Windows.Forms;
 internal static class ProgressTrackingHelper
 {
 	/// <summary>
-	/// Where no message loop runs, the action runs right on the calling thread. On the UI thread it
-	/// runs on a worker while a progress dialog keeps the UI responsive; closing the dialog before
-	/// the end calls abortAction when aborting is enabled. Either way the call returns once the
-	/// action has ended, and an exception of the action is thrown again to the caller.
+	/// Off the UI thread (one with no dispatcher and no message loop) the action runs right on the
+	/// calling thread. On the UI thread it runs on a worker while a progress dialog keeps the UI
+	/// responsive; closing the dialog before the end calls abortAction when aborting is enabled.
+	/// Either way the call returns once the action has ended, and an exception of the action is
+	/// thrown again to the caller.
 	/// </summary>
 	public static void RunSynchronouslyOrAsynchronouslyOnMainThread(ThreadStart action, string operationName, string initialText, bool enableAbortButton, ThreadStart abortAction)
 	{
-		if (!Application.MessageLoop)
+		if (!Application.MessageLoop && System.Windows.Threading.Dispatcher.FromThread(Thread.CurrentThread) == null)
 		{
 			action();
 			return;
