@@ -23,7 +23,7 @@ public class ApkSelectForm : FormBase
     ApkSelectForm()
     {
         InitializeComponent();
-        ControlLayout.ReplacePlaceholdersInLabels(new Control[] { label1 });
+        ControlLayout.ApplyProductName(new Control[] { label1 });
     }
 
     /// <summary>
@@ -204,7 +204,7 @@ internal class ResumeAppForm : FormBase
     {
         InitializeComponent();
 
-        ControlLayout.ReplacePlaceholdersInLabels(new Control[] { label1 });
+        ControlLayout.ApplyProductName(new Control[] { label1 });
 
         this.results = results;
     }

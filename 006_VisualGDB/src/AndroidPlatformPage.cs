@@ -108,7 +108,7 @@ internal class AndroidPlatformPage : PageBase
     public AndroidPlatformPage()
     {
         InitializeComponent();
-        ControlLayout.AdjustCheckBoxes(new Control[] { rbOneLib });
+        ControlLayout.ApplyProductName(new Control[] { rbOneLib });
         Text = "Platform";
         cbDebuggerType.SelectedIndex = 0;
 

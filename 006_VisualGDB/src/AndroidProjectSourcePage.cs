@@ -111,7 +111,7 @@ internal class AndroidProjectSourcePage : PageBase
     public AndroidProjectSourcePage()
     {
         this.InitializeComponent();
-        ControlLayout.ReplaceProductName(new Control[]
+        ControlLayout.ApplyProductName(new Control[]
         {
             this.rbCopySources, 
             this.lblProjectNames

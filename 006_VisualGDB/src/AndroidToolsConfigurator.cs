@@ -534,7 +534,7 @@ class AndroidToolsConfigurator : FormBase
 
         InitializeComponent();
 
-        ControlLayout.AddToolTips(new Control[] { label6 });
+        ControlLayout.ApplyProductName(new Control[] { label6 });
 
         var vgdbSettings = HostHelpers.AppServices.AppSettings;
 

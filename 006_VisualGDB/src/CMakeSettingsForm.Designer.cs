@@ -11,7 +11,7 @@ public class CMakeSettingsForm : BaseForm
     public CMakeSettingsForm(RemoteHostSettings remoteHost)
     {
         this.InitializeComponent();
-        ControlLayout.FixLabelSizes(new System.Windows.Forms.Control[] { this.label1 });
+        ControlLayout.ApplyProductName(new System.Windows.Forms.Control[] { this.label1 });
         this.fsCmake.RemoteHost = remoteHost;
     }
 

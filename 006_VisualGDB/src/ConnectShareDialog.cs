@@ -439,7 +439,7 @@ public class ConnectShareDialog : BaseForm
 	public ConnectShareDialog (SharedFolderManager manager)
 	{
 		InitializeComponent ();
-		ControlLayout.ApplyProductName (new Control[] { lblNewRights });
+		ControlLayout.ApplyProductName(new Control[] { lblNewRights });
 		mgr = manager;
 		// Calling each handler with null brings the enabled state of the controls in line with the
 		// radio buttons checked by default.

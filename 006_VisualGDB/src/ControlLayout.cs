@@ -5,9 +5,10 @@ using System.Windows.Forms;
 /// </summary>
 public static class ControlLayout
 {
-	/// <summary>Puts the product's name in place of the {ProductName} placeholder of the control's text.</summary>
-	public static void Pluralize(Control control)
+	/// <summary>Puts the product's name in place of the {ProductName} placeholder of each control's text.</summary>
+	public static void ApplyProductName(params Control[] controls)
 	{
-		control.Text = control.Text.Replace("{ProductName}", VisualGDBVersion.Constants.ProductName);
+		foreach (var control in controls)
+			control.Text = control.Text.Replace("{ProductName}", VisualGDBVersion.Constants.ProductName);
 	}
 }

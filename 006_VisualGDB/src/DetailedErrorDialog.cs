@@ -55,7 +55,7 @@ internal class DetailedErrorDialog : BaseForm2
     public DetailedErrorDialog(string headingText, string descriptionText, string summaryText, string action, string[] lines, string bugReportingUrlTemplate = null, params string[] contextValueValues)
     {
         InitializeComponent();
-        ControlLayout.FixDialogForCurrentTheme(lblDescription);
+        ControlLayout.ApplyProductName(lblDescription);
         Text = lblHeading.Text = headingText;
         lblDescription.Text = descriptionText;
         lblInfo.Text = summaryText;

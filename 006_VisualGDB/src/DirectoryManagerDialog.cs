@@ -24,7 +24,7 @@ public class DirectoryManagerDialog : FormBase
 	{
 		InitializeComponent();
 		_tracker = new BuildHelpers();
-		ControlLayout.ApplyProductNameToAllControls(this, _lblDescription);
+		ControlLayout.ApplyProductName(this, _lblDescription);
 		RefreshList();
 	}
 

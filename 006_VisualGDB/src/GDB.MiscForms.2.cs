@@ -43,7 +43,7 @@ public class ProjectPathDialog : BaseForm
 	public ProjectPathDialog(ZalmeZa.Commands.RemoteHostSettings project, bool enableRemoteSetting, VariableManager site, string alreadySelectedItem)
 	{
 		InitializeComponent();
-		ControlLayout.ApplyWindowBackdrop(new Control[] { this.infoText });
+		ControlLayout.ApplyProductName(new Control[] { this.infoText });
 		// An empty preselection keeps the default initial path.
 		if(!string.IsNullOrEmpty(alreadySelectedItem))
 			miGDB.InitialPath = alreadySelectedItem;

@@ -86,7 +86,7 @@ public class HostManagerForm : BaseForm2
         if (!FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
             MainTabControl.TabPages.Remove(this.AliasesPage);
 
-        ControlLayout.AdjustControls(new Control[] { this.DescriptionLabel });
+        ControlLayout.ApplyProductName(new Control[] { this.DescriptionLabel });
     }
 
     protected void RefreshConnections()

@@ -20,7 +20,7 @@ internal partial class ImportFrameworkForm : BaseForm
         // The ID is made once per form, so the install directory and the registered framework
         // always share the same key.
         uniqueID = "{" + Guid.NewGuid().ToString() + "}";
-        ControlLayout.AdjustCheckBoxes(new Control[] { cbCopyFramework });
+        ControlLayout.ApplyProductName(new Control[] { cbCopyFramework });
     }
 
     //Save data and close the form

@@ -29,7 +29,7 @@ internal class LaunchErrorForm : FormBase
 	public LaunchErrorForm(AndroidDebugPlatform.LaunchErrorInfo errDescription)
 	{			
 		InitializeComponent();
-		ControlLayout.OverrideVisibleProductName(new Control[] { lblTitle, lblErrDescription });
+		ControlLayout.ApplyProductName(new Control[] { lblTitle, lblErrDescription });
 		this.errDescription = errDescription;
 		chbSubmitBugreport.Checked = HostHelpers.AppServices.AppSettings.Android.Tweaking.SubmitBugreportsByDefault;
 

@@ -388,7 +388,7 @@ public class MakeProjectSetupForm : BaseForm
     public MakeProjectSetupForm(String directory, BSPEngine.ToolchainType toolchainType, RemoteHostSettings host, bool showToolchainSelection, VisualGDB.Backend.NewToolchainEngine.ManagedToolchain toolchain)
     {
         this.InitializeComponent();
-        ControlLayout.ExpandProductName(new System.Windows.Forms.Control[] { this.label1 });
+        ControlLayout.ApplyProductName(new System.Windows.Forms.Control[] { this.label1 });
         this.projectDirectory = directory;
         this.fsExisting.BaseDirectory = this.fsNew.BaseDirectory = directory;
         // An existing Makefile in the project folder preselects reuse; otherwise a new file at

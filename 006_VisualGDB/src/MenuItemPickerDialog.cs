@@ -14,7 +14,7 @@ public class MenuItemPickerDialog : FormBase
     private MenuItemPickerDialog()
     {
         InitializeComponent();
-        ControlLayout.ExpandProductName(new Control[] { label1 });
+        ControlLayout.ApplyProductName(new Control[] { label1 });
         // Starts from the choice made last time, which is shared across all instances.
         cbSubmit.Checked = _LastSubmitChoice;
     }

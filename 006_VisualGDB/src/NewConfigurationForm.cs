@@ -17,7 +17,7 @@ internal class NewConfigurationForm : BaseForm
   public NewConfigurationForm(ProjectContext3 context, IProjectConfigurationView baseOnConfiguration)
   {
     InitializeComponent();
-    ControlLayout.SetFontForLabels(new Control[] { label3 });
+    ControlLayout.ApplyProductName(new Control[] { label3 });
 
     try
     {

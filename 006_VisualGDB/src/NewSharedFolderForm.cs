@@ -74,7 +74,7 @@ public class NewSharedFolderForm : BaseForm
     public NewSharedFolderForm()
     {
         InitializeComponent();
-        ControlLayout.PrepareControlsForDarkMode(new Control[] {lblDomain});
+        ControlLayout.ApplyProductName(new Control[] {lblDomain});
         GetSharedFolders();
         GetLocalUserList();
         // Both handlers run once so the enabled state of the controls matches the default radio

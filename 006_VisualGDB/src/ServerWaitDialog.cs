@@ -22,7 +22,7 @@ public class ServerWaitDialog : FormBase
 	private ServerWaitDialog()
 	{
 		InitializeComponent();
-		ControlLayout.Pluralize(label1);
+		ControlLayout.ApplyProductName(label1);
 	}
 
 	/// <summary>

@@ -23,7 +23,7 @@ public class XMingInstallForm : BaseForm {
 
     public XMingInstallForm(System.Net.Sockets.TcpClient testClient, IAsyncResult r, string detectedExecutable) {
         InitializeComponent();
-        ControlLayout.n(new System.Windows.Forms.Control[] { lblError });
+        ControlLayout.ApplyProductName(new System.Windows.Forms.Control[] { lblError });
         m_testClient = testClient;
         m_clientConnectionResult = r;
         fsExistingEXE.Text = detectedExecutable;
