@@ -252,7 +252,7 @@ internal class BspPriorityComparer : IDisposable
 			{
 			if(a.ID != b.ID)
 				return a.ID.CompareTo(b.ID);
-			return VersionComparer.b(a.Version, b.Version, false);
+			return VersionComparer.Compare(a.Version, b.Version, false);
 			}
 		}
 
@@ -262,7 +262,7 @@ internal class BspPriorityComparer : IDisposable
 			{
 			if(a.BSP.PackageID != b.BSP.PackageID)
 				return a.BSP.PackageID.CompareTo(b.BSP.PackageID);
-			return VersionComparer.b(a.BSP.PackageVersion, b.BSP.PackageVersion, false);
+			return VersionComparer.Compare(a.BSP.PackageVersion, b.BSP.PackageVersion, false);
 			}
 		}
 
@@ -375,7 +375,7 @@ internal class BspPriorityComparer : IDisposable
 		if(string.IsNullOrEmpty(version))
 			{
 			var matches = pkgs.Where(b => b.ID == packageId).ToList();
-			matches.Sort((x, y) => VersionComparer.b(y.Version, x.Version, false));
+			matches.Sort((x, y) => VersionComparer.Compare(y.Version, x.Version, false));
 			summary = matches.FirstOrDefault();
 			}
 		else
@@ -511,7 +511,7 @@ internal class BspPriorityComparer : IDisposable
 			if(string.IsNullOrEmpty(version))
 				{
 				var matches = pkgs.Where(b => b.ID == packageId).ToList();
-				matches.Sort((x, y) => VersionComparer.b(y.Version, x.Version, false));
+				matches.Sort((x, y) => VersionComparer.Compare(y.Version, x.Version, false));
 				summary = matches.FirstOrDefault();
 				}
 			else

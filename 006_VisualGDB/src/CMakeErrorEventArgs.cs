@@ -11,7 +11,7 @@ public class CMakeErrorEventArgs : EventArgs
         Exception = error;
         // Compatibility mode only when a version is known and is below 3.8, or reconfiguration is
         // forced. A null version never enables it.
-        IsCompatibilityMode = versionString != null && (VersionComparer.b(versionString, "3.8", false) < 0 || forceReconfigure);
+        IsCompatibilityMode = versionString != null && (VersionComparer.Compare(versionString, "3.8", false) < 0 || forceReconfigure);
         // A missing version is shown as "???".
         Version = versionString ?? "???";
     }

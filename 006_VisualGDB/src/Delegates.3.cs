@@ -9,8 +9,6 @@ public delegate _ReturnTy ParameterizedCallback<_ReturnTy, _Arg1, _Arg2, _Arg3, 
 
 public delegate void StatusChangedHandler(ChartSource source, ChartMouseEventArgs e);
 
-public delegate void LogEntryHandler(GdbSession session, ToggleState state, TokenKind kind, string text, object tag, DateTime time);
-
 public delegate void ItemMoveHandler(ProcessFlags flags, int oldIndex, int newIndex);
 
 public delegate void ValueCallback<_Arg1>(_Arg1 value);

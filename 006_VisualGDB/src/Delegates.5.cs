@@ -1,14 +1,6 @@
 using System;
 using System.Threading;
 
-public delegate void PipeDataHandler(GdbSession session, StopRecord record);
-
-/// <summary>
-/// The handler sets handled to true to claim the message; the wait handle and timeout are passed so
-/// the handler can wait for completion itself.
-/// </summary>
-public delegate void PipeMessageHandler(GdbSession session, string text, bool isError, EventWaitHandle doneEvent, TimeSpan timeout, ref bool handled);
-
 internal delegate TargetController RemoteSettingsFactory(ZalmeZa.Commands.RemoteHostSettings settings);
 
 public delegate TResult Func4Delegate<TResult, TArg1, TArg2, TArg3, TArg4>(TArg1 arg1, TArg2 arg2, TArg3 arg3, TArg4 arg4);

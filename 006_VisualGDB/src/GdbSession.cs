@@ -189,12 +189,12 @@ public partial class GdbSession : ControllerBase, IDisposable {
             if (!this.Settings.Features.DisableAutoDetection) {
                 this.Settings.Features = new VisualGDBProjectHelpers.GDBFeatures(this.version.VersionText, this.version.IsTagged);
             }
-            if (!this.version.IsTagged && VersionComparer.b(this.version.VersionText, "7.2", false) < 0) {
+            if (!this.version.IsTagged && VersionComparer.Compare(this.version.VersionText, "7.2", false) < 0) {
                 this.HandleAsyncRecord("Warning: you are using an old GDB (" + this.version.ToString() + ") that has known issues. Please update to a newer version.", true, TokenKind.EndOfInput, null, default(DateTime));
             }
         }
         if (this.version.IsTagged) {
-            if (VersionComparer.b(this.version.VersionText, "3.7", false) < 0) {
+            if (VersionComparer.Compare(this.version.VersionText, "3.7", false) < 0) {
                 this.HandleAsyncRecord("LLDB " + this.version.VersionText + " is not supported. Please update to LLDB 3.7 or later", true, TokenKind.Literal, null, DateTime.Now);
             } else {
                 this.HandleAsyncRecord("Detected LLDB " + this.version.VersionText, true, TokenKind.Whitespace, null, DateTime.Now);

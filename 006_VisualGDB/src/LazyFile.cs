@@ -6,7 +6,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VisualGDB.Backend;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.Backend.ClangFormat;
-using VisualGDB.Backend.UserProjectTemplate;
+using static VisualGDB.Backend.UserProjectTemplate;
 using VisualGDB.Wizard.Windows;
 using VisualGDB;
 using VisualGDB.TestEngine;

@@ -176,7 +176,6 @@ internal interface IDebugSettingsProvider : IAddressResolver2, IValueConverter2
     /// </summary>
     bool GetSettings(DebugSubsystemSettingsBase parent);
 }
-public delegate void SettingsChangedHandler2(GdbSession session);
 /// <summary>
 /// A test report stream both feeds the protocol reader and owns resources released on Dispose.
 /// StreamClosed lets listeners drop the stream once it ends.
@@ -235,26 +234,6 @@ public struct TypeBinding
 {
     public Type TargetType;
     public ICommitScopeProvider Converter;
-}
-/// <summary>
-/// Unknown is 0 and is therefore what an uninitialized TokenKind holds.
-/// </summary>
-public enum TokenKind
-{
-    Unknown = 0,
-    Identifier = 1,
-    Keyword = 2,
-    Number = 3,
-    String = 4,
-    Comment = 5,
-    Operator = 6,
-    Punctuation = 7,
-    Whitespace = 8,
-    Newline = 9,
-    Literal = 10,
-    Error = 11,
-    EndOfInput = 12,
-    Invalid = 13,
 }
 public struct ShellLinkInfo
 {

@@ -1,0 +1,1 @@
+public delegate void PipeDataHandler(GdbSession session, StopRecord record);

@@ -1,0 +1,20 @@
+/// <summary>
+/// Unknown is 0 and is therefore what an uninitialized TokenKind holds.
+/// </summary>
+public enum TokenKind
+{
+    Unknown = 0,
+    Identifier = 1,
+    Keyword = 2,
+    Number = 3,
+    String = 4,
+    Comment = 5,
+    Operator = 6,
+    Punctuation = 7,
+    Whitespace = 8,
+    Newline = 9,
+    Literal = 10,
+    Error = 11,
+    EndOfInput = 12,
+    Invalid = 13,
+}
