@@ -187,7 +187,7 @@ public class PageHeaderPanel : Panel
 
 		// The header is rendered once into CachedImage and reused on later paints; every setter
 		// that changes what the header shows clears the cache so the next paint redraws it.
-		PanelPainter.c(e.Graphics, CachedImage, pos, e.ClipRectangle, this.DisplayRectangle, this.Padding);
+		PanelPainter.DrawClippedWithPadding(e.Graphics, CachedImage, pos, e.ClipRectangle, this.DisplayRectangle, this.Padding);
 	}
 
 	/// <summary>
@@ -199,7 +199,7 @@ public class PageHeaderPanel : Panel
 
 		if (_DesignMode)
 		{
-			PanelPainter.d(e.Graphics, this.ClientRectangle);
+			PanelPainter.DrawDashedRectangle(e.Graphics, this.ClientRectangle);
 		}
 	}
 

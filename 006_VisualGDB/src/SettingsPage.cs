@@ -41,7 +41,7 @@ public class SettingsPage : DpiAwareUserControl
 		{
 			// The pattern is painted only in the designer, over the normal background, to mark the
 			// page area at design time.
-			PanelPainter.d(e.Graphics, this.ClientRectangle);
+			PanelPainter.DrawDashedRectangle(e.Graphics, this.ClientRectangle);
 		}
 	}
 
