@@ -12,7 +12,7 @@ public struct CallHierarchyNode
     /// <summary>
     /// An edge is outgoing unless it was inverted, so a false Inverted reads forward.
     /// </summary>
-    public bool IsOutgoing { [Tag] get { return !Inverted; } }
+    public bool IsOutgoing { [MethodTag] get { return !Inverted; } }
 
     public CallHierarchyNode(EdgeDef def, bool inverted)
     {

@@ -10,8 +10,6 @@ public delegate void StateChangeHandler(GdbSession session);
 /// </summary>
 public delegate _ReturnTy ValueFactory<_ReturnTy>();
 
-public delegate bool ItemFilterHandler(Evaluator evaluator, Scope2 scope, string name, string[] arguments);
-
 /// <summary>
 /// Counts are int while byte totals are long, so transfers larger than 2 GB still report correctly;
 /// bytesTotal may be compared with bytesDone to give a fraction.

@@ -9,5 +9,3 @@ public delegate TResult Func4Delegate<TResult, TArg1, TArg2, TArg3, TArg4>(TArg1
 /// Setting handled to true tells the caller that the exception was dealt with.
 /// </summary>
 public delegate void ErrorHandler2(Exception exception, ref bool handled);
-
-public delegate string StringTransformer(Evaluator evaluator, Scope2 scope, string name, string[] args);

@@ -12,7 +12,7 @@ public class ErrorLog
         string _Text;
 
         /// <summary>Warning or error message that describes the error.</summary>
-        public string Text { [Tag] get => _Text; set => _Text = value; }
+        public string Text { [MethodTag] get => _Text; set => _Text = value; }
 
         /// <summary>Line number (one-based) from which the error or the warning originated.</summary>
         public int OneBasedLine { get => Location.Line + 1; }

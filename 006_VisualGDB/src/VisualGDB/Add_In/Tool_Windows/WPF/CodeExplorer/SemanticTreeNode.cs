@@ -49,7 +49,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 
 		protected virtual void DoCopy(TextCopyWriter writer, object context)
 		{
-			writer.AppendLine(Name);
+			writer.WriteLine(Name);
 		}
 
 

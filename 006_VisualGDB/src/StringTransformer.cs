@@ -1,0 +1,1 @@
+public delegate string StringTransformer(Evaluator evaluator, Scope2 scope, string name, string[] args);
