@@ -144,7 +144,7 @@ internal class GDBModuleQueryHandler : IDependencyResolver
 
 		var result = new KernelModuleInfo { Name = name, Address = addr };
 		result.Length = size;
-		result.ID = moduleAddress;
+		result.ModuleAddress = moduleAddress;
 		result.FileName = name + ".ko";
 		return result;
 	}
@@ -159,7 +159,7 @@ internal class GDBModuleQueryHandler : IDependencyResolver
 
 	bool CustomizedRunPopulateSections(IDebugSession connection, KernelModuleInfo module, SectionCallbackDelegate callback, IBuildTask loggedTask)
 	{
-		if (!GDBWorkaroundDatabase.ParseAddr(connection.EvaluateExpression(string.Format("(void *)((struct module *)0x{0:x})->sect_attrs", module.ID), -1, -1, true), out var attrs))
+		if (!GDBWorkaroundDatabase.ParseAddr(connection.EvaluateExpression(string.Format("(void *)((struct module *)0x{0:x})->sect_attrs", module.ModuleAddress), -1, -1, true), out var attrs))
 		{
 			connection.LogError("Cannot find section information for module " + module.Name);
 			return false;
@@ -274,11 +274,11 @@ internal class GDBModuleQueryHandler : IDependencyResolver
 				return null;
 			}
 
-			var result = new ModuleHookResult { Event = LaunchMode.None, ID = addr, Info = PopulateSingleModule(connection, addr) };
+			var result = new ModuleHookResult { Kind = LaunchMode.None, ModuleAddress = addr, Module = PopulateSingleModule(connection, addr) };
 
 			// A module that cannot be resolved, or whose name contains a NUL, cancels the hook
 			// event.
-			if (result.Info == null || result.Info.Name == null || result.Info.Name.IndexOf('\0') != -1)
+			if (result.Module == null || result.Module.Name == null || result.Module.Name.IndexOf('\0') != -1)
 			{
 				abort = true;
 				return null;
@@ -306,7 +306,7 @@ internal class GDBModuleQueryHandler : IDependencyResolver
 			}
 
 			// Unload events carry only the module address; no module info is read.
-			return new ModuleHookResult { Event = LaunchMode.First, ID = addr };
+			return new ModuleHookResult { Kind = LaunchMode.First, ModuleAddress = addr };
 		}
 		public DebuggerSession.BreakpointManager.Breakpoint2 Snapshot { get; set; }
 	}
@@ -327,7 +327,7 @@ internal class GDBModuleQueryHandler : IDependencyResolver
 				return null;
 			}
 
-			return new ModuleHookResult { Event = LaunchMode.Second, ID = addr };
+			return new ModuleHookResult { Kind = LaunchMode.Second, ModuleAddress = addr };
 		}
 		public DebuggerSession.BreakpointManager.Breakpoint2 Snapshot { get; set; }
 	}

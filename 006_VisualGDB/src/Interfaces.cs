@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Threading;
 using BSPEngine;
@@ -35,8 +34,8 @@ public interface RefactorContext
 {
 	Value Data { get; }
 	ICodeInserter CodeInserter { get; }
-	IQuoteResolver QuoteResolver { get; }
-	IScriptManager ScriptManager { get; }
+	EvaluatorContext QuoteResolver { get; }
+	SourceSearch ScriptManager { get; }
 	IErrorInfo SelectedScript { get; }
 }
 
@@ -308,12 +307,12 @@ internal interface IResourceHolder : IDisposable
 
 internal interface IScanPlanner : IDisposable
 {
-	IPageReader BuildPlan(IEnumerable<ScanPlan.Entry> entries);
+	IPageReader BuildPlan(IEnumerable<SyncActionList.SyncAction> entries);
 	RemoteFileSet GetResult();
 	/// <summary>
 	/// Location is passed by ref so the planner can advance it while collecting.
 	/// </summary>
-	void CollectItems(List<ScanPlan.Entry> entries, List<InstallPath> paths, ref SourceLocation location, IBuildGraphService graph);
+	void CollectItems(List<SyncActionList.SyncAction> entries, List<InstallPath> paths, ref SourceLocation location, IBuildGraphService graph);
 }
 
 public interface IVirtualBoxProbe

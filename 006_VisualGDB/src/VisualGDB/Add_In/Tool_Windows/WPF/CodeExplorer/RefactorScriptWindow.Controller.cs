@@ -304,7 +304,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 
             void ReloadScripts(string fn)
             {
-                AllScripts = _Context.ScriptManager.GetScriptFiles(true).Select(s => new ScriptFile(this, s)).OrderBy(s => s.FullPath).ToArray();
+                AllScripts = _Context.ScriptManager.ScanEntries(true).Select(s => new ScriptFile(this, s)).OrderBy(s => s.FullPath).ToArray();
                 var sel = _Context.SelectedScript;
 
                 ScriptFile choice = null;
@@ -557,7 +557,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
                     // it always goes through the save dialog.
                     if (saveAs || !CanSave)
                     {
-                        var dir = _Controller._Context.ScriptManager.RootDirectory ?? throw new Exception("Unknown script dir");
+                        var dir = _Controller._Context.ScriptManager.PrimaryPath ?? throw new Exception("Unknown script dir");
                         if (!Directory.Exists(dir))
                             Directory.CreateDirectory(dir);
 

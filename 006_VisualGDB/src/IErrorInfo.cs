@@ -1,0 +1,9 @@
+/// <summary>
+/// An entry found on disk: Title is its full path; IsFatal marks an entry that came from a
+/// reference location and is therefore not to be overwritten.
+/// </summary>
+public interface IErrorInfo
+{
+	string Title { get; }
+	bool IsFatal { get; }
+}
