@@ -527,7 +527,7 @@ internal abstract class KernelBuildEnvironment
 
         // Groups without a main package, or whose version failed to parse, give a default entry
         // and are filtered out here.
-        return packgeVariants.Values.Select(p => p.ToKernelPackageInfo()).Where(p => p.NameBeforeVersion != null).ToArray();
+        return packgeVariants.Values.Select(p => p.ToKernelPackageInfo()).Where(p => p.PackageID != null).ToArray();
     }
 
     public void InstallOrRemovePackage(IBuildSettingsAccess linux, KernelPackage pkg, Mode2 operation)
@@ -545,10 +545,10 @@ internal abstract class KernelBuildEnvironment
             return;
 
         var tryResult = Invoke(linux, useDnf, tool,
-            pkg.NameBeforeVersion + "-" + pkg.AdvertisedVersion, null, true, true, new DefaultProcessCallback());
+            pkg.PackageID + "-" + pkg.Version, null, true, true, new DefaultProcessCallback());
 
         if (!tryResult.Success)
-            throw new Exception("Cannot install/remove " + pkg.NameBeforeVersion + " " + pkg.AdvertisedVersion);
+            throw new Exception("Cannot install/remove " + pkg.PackageID + " " + pkg.Version);
     }
 
     public void CleanPackageCache(IBuildSettingsAccess linux, AccessFlags5 tasks)
@@ -682,7 +682,7 @@ internal abstract class KernelBuildEnvironment
             string variant;
             // A package matches when this version starts with the package version followed by a
             // dot, and both agree on whether it is a debug kernel.
-            return this.value.ToString().StartsWith(pkg.PackageVersion.ToString() + ".") && IsDebugKernelName(this.value.Suffix, out variant) == pkg.HasFlag(TraceFlags2.Execute);
+            return this.value.ToString().StartsWith(pkg.PackageVersion.ToString() + ".") && IsDebugKernelName(this.value.Suffix, out variant) == pkg.HasFlags(TraceFlags2.Execute);
         }
 
         public override string ToString()

@@ -187,7 +187,7 @@ internal abstract class KernelPackageManagerBase
             foreach (var kernel in installedKernels)
             {
                 // Only installed kernels other than the one matching SourceKey are removed.
-                if (!kernel.HasFlag(TraceFlags2.Read) || SourceKey.Matches(kernel))
+                if (!kernel.HasFlags(TraceFlags2.Read) || SourceKey.Matches(kernel))
                     continue;
 				var image = kernelPackages.FirstOrDefault(p => p.Name == kernel.PackageID);
                 // Images apt marked "automatic" are kept; only explicitly installed ones and their
@@ -199,7 +199,7 @@ internal abstract class KernelPackageManagerBase
                     {
                         if (p.Name.StartsWith("linux-"))
                         {
-                            if (p.Name.EndsWith(kernel.Architecture.ToString()) && p.Name != kernel.PackageID)
+                            if (p.Name.EndsWith(kernel.PackageVersion.ToString()) && p.Name != kernel.PackageID)
                                 packagesToRemove.Add(p.Name);
                         }
                     }
@@ -233,7 +233,7 @@ internal abstract class KernelPackageManagerBase
         public bool Matches(KernelPackage package)
         {
             // Equality needs both version and flavor to agree.
-            return package.Flavor == m_Flavor && StructuredVersion.Equality(package.Architecture, m_Version);
+            return package.Flavor == m_Flavor && StructuredVersion.Equality(package.PackageVersion, m_Version);
         }
 
         public override string ToString()
