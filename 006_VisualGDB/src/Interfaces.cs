@@ -239,15 +239,6 @@ internal interface IProjectSource2 : IRepairable
 	ErrorCode2 ProjectSettings { get; }
 }
 
-public interface IAsyncOperation
-{
-	/// <summary>
-	/// Exclusive asks for sole access; the returned scope is paired with Complete.
-	/// </summary>
-	CommandScope Begin(bool exclusive);
-	void Complete();
-}
-
 public interface IBeforeLoadHook : ICommitScopeProvider
 {
 	void BeforeLoad();
