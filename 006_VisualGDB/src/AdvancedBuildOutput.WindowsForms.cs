@@ -272,7 +272,7 @@ internal class BuildLogOutputView : ConsoleTextOperations
 	{
 		try
 		{
-			HostHelpers.AppServices.ProjectRegistry?.OpenFileInVisualStudio(loc.FilePath, loc.Line.Line, loc.Line.CharOffset, ExportFlags.Default);
+			HostHelpers.AppServices.ProjectRegistry?.OpenFileInVisualStudio(loc.File, loc.Position.Line, loc.Position.CharOffset, ExportFlags.Default);
 		}
 		catch (Exception exc)
 		{

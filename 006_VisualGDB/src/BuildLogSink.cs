@@ -549,10 +549,10 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 	{
 		BuildRequest request = new BuildRequest
 		{
-			b = name,
-			d = workingDirectory,
-			c = type,
-			a = new CommandLineAction { Command = startInfo.FileName, Arguments = startInfo.Arguments, WorkingDirectory = startInfo.WorkingDirectory }
+			Name = name,
+			WorkingDirectory = workingDirectory,
+			Type = type,
+			Action = new CommandLineAction { Command = startInfo.FileName, Arguments = startInfo.Arguments, WorkingDirectory = startInfo.WorkingDirectory }
 		};
 		return advancedSink?.CreateContext(request);
 	}

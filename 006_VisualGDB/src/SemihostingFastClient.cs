@@ -23,7 +23,7 @@ internal class SemihostingFastClient : IDisposable
 			}, false);
 			return;
 		}
-		device.Halt();
+		device.Start();
 		bufferSize = BitConverter.ToUInt32(((IMemoryAccessor)device).Read(memoryBase, 4, false), 0);
 		writeHandlerThread = new Thread(WriteHandlerThreadProc);
 		writeHandlerThread.Start();

@@ -15,13 +15,13 @@ public struct MessageNote
         {
             switch (this.Kind)
             {
-                case NoteKind.d:
+                case NoteKind.RequiredFrom:
                     return "required from ";
 
-                case NoteKind.a:
+                case NoteKind.InOperator:
                     return "in ";
 
-                case NoteKind.e:
+                case NoteKind.Definition:
                     return "first declared ";
 
                 default:
@@ -39,7 +39,7 @@ public struct MessageNote
     /// </summary>
     public string ToLogString()
     {
-        string[] strArr = new string[] { Kind.ToString(), Location.c(), Detail, Symbol };
+        string[] strArr = new string[] { Kind.ToString(), Location.ToString(), Detail, Symbol };
         return string.Format("{0} {1} {2} {3}", strArr);
     }
 
@@ -83,14 +83,14 @@ public struct ParsedBuildMessage
         this.MessageType,
         this.FileName,
         this.ErrorCode,
-        this.Location.c(),
+        this.Location.ToString(),
         this.Body
     }));
         // Null Locations or Notes are treated as empty, so only the header line is written.
         foreach (var line in (this.Locations ?? new SourceLocation4[0]))
         {
             // Each extra location and note goes on its own tab-indented line under the header.
-            a.AppendLine("\t" + line.c());
+            a.AppendLine("\t" + line.ToString());
         }
         foreach (var line in (this.Notes ?? new MessageNote[0]))
         {

@@ -79,7 +79,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 						HasDetails = true;
 				}
 
-				var suffix = Scope?.Info.b;
+				var suffix = Scope?.Info.Name;
 				// Shows the scope's file when it differs from the message's file, compared
 				// case-insensitively after PathHelper.e.
 				if (suffix != null && message.Location.b != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathHelper.GetFileName(suffix), PathHelper.GetFileName(message.Location.b)) != 0)
@@ -101,7 +101,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 
 			public MessageEntityType EntityType { get; private set; }
 
-			public string FileName => PathHelper.GetFileName(Record.Location.b);
+			public string FileName => PathHelper.GetFileName(Record.Location.File);
 
 			public SourceLocation4[] InclusionStack => (Record.Locations);
 
@@ -128,7 +128,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 			/// Converts the zero-based line to one-based text; it is empty when there is no file or
 			/// the line is negative.
 			/// </summary>
-			public string LineNumberText => (Record.Location.b == null || Record.Location.d.Line < 0) ? "" : (Record.Location.d.Line + 1).ToString();
+			public string LineNumberText => (Record.Location.File == null || Record.Location.Position.Line < 0) ? "" : (Record.Location.Position.Line + 1).ToString();
 		}
 
 		public enum MessageEntityType

@@ -37,13 +37,13 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 
 
 			/// <summary>
-			/// Only when Info.e has AccessFlags3.Allow does a message with the same type, location
+			/// Only when Info.Flags has AccessFlags3.Allow does a message with the same type, location
 			/// and body replace the previously recorded one; the newest one always becomes the
 			/// stored entry.
 			/// </summary>
 			public Message GetOverriddenMessage(Message msg)
 			{
-				if ((Info.e & AccessFlags3.Allow) == 0)
+				if ((Info.Flags & AccessFlags3.Allow) == 0)
 					return null;
 				var key = new MessageKey(msg.Record);
 				Message result;

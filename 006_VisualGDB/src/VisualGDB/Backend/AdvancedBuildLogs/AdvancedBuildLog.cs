@@ -146,7 +146,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				var rec = message.Record;
 				// Only messages whose location has the a flag set are grouped by location; the
 				// others always count as first occurrences.
-				if (rec.Location.a)
+				if (rec.Location.IsValid)
 				{
 					Message firstMessage;
 					if (_FirstMessagePerLocation.TryGetValue(message.Record.Location, out firstMessage))
@@ -260,11 +260,11 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 					result = StringComparer.InvariantCultureIgnoreCase.Compare(x.ProjectName, y.ProjectName);
 					break;
 				case MessageSortMode.FileLine:
-					result = StringComparer.InvariantCultureIgnoreCase.Compare(x.Record.Location.b, y.Record.Location.b);
+					result = StringComparer.InvariantCultureIgnoreCase.Compare(x.Record.Location.File, y.Record.Location.File);
 					// Same file, so order by line; for example lines 10 and 4 give 6, which puts
 					// line 4 first.
 					if (result == 0)
-						result = x.Record.Location.d.Line - y.Record.Location.d.Line;
+						result = x.Record.Location.Position.Line - y.Record.Location.Position.Line;
 					break;
 				case MessageSortMode.Description:
 					result = StringComparer.InvariantCultureIgnoreCase.Compare(x.Description, y.Description);
@@ -611,7 +611,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 						if (_SelectedProjectScope?.IsMatch(_PermanentLines[ctx.LastPermanentLineCount].Project) ?? true)
 						{
 							ctx.FilteredLines.Add(_PermanentLines[ctx.LastPermanentLineCount]);
-							doc.j(_PermanentLines[ctx.LastPermanentLineCount].Data.a);
+							doc.j(_PermanentLines[ctx.LastPermanentLineCount].Data.Text);
 						}
 
 						ctx.LastPermanentLineCount++;
@@ -622,7 +622,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 					ctx.FilteredLines = null;
 					while (ctx.LastPermanentLineCount < _PermanentLines.Count)
 					{
-						doc.j(_PermanentLines[ctx.LastPermanentLineCount].Data.a);
+						doc.j(_PermanentLines[ctx.LastPermanentLineCount].Data.Text);
 						ctx.LastPermanentLineCount++;
 					}
 				}
@@ -635,7 +635,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				foreach (var l in _UncommittedLines)
 				{
 					var line = l;
-					doc.j(line.Data.a);
+					doc.j(line.Data.Text);
 				}
 
 				doc.j("");

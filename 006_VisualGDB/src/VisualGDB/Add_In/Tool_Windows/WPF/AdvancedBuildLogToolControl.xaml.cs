@@ -277,7 +277,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					loc = ((MessageNote)obj).Location;
 
 				if (loc.IsValid)
-					HostHelpers.AppServices.ProjectRegistry?.OpenFile(loc.FilePath, loc.FileLocation.Line, loc.FileLocation.CharOffset, ExportFlags.Normal);
+					HostHelpers.AppServices.ProjectRegistry?.OpenFile(loc.File, loc.Position.Line, loc.Position.CharOffset, ExportFlags.Normal);
 			}
 			catch (Exception ex)
 			{
@@ -555,7 +555,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					var loc = msg.Record.Location;
 					try
 					{
-						HostHelpers.AppServices.ProjectRegistry?.OpenFile(loc.FilePath, loc.FileLocation.Line, loc.FileLocation.CharOffset, ExportFlags.Normal);
+						HostHelpers.AppServices.ProjectRegistry?.OpenFile(loc.File, loc.Position.Line, loc.Position.CharOffset, ExportFlags.Normal);
 					}
 					catch (FileOpenException ex)
 					{
