@@ -71,7 +71,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		: base(settings)
 	{
 		ProjectServices = services;
-		log = HostHelpers.AppServices.ProjectRegistry?.a4(ProjectSettingsKeys.d, true);
+		log = HostHelpers.AppServices.ProjectRegistry?.a4(ProjectSettingsKeys.CMake, true);
 		Provider = new StatusUpdate("Loading Project...");
 	}
 

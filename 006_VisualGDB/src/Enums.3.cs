@@ -71,6 +71,7 @@ public enum DeploymentStage
 public enum ExportFlags
 {
 	None = 0,
+	Default = None,
 	Flag1 = 1,
 	Flag2 = 2,
 	Flag4 = 4,

@@ -50,7 +50,7 @@ public class IncludeTreeBuilder
 		{
 			if (log == null)
 				return;
-			log.Write(LogLevel2.e, Description);
+			log.Write(LogLevel2.IncludeTree, Description);
 			using (log.BeginScope())
 			{
 				foreach (var i in Children)
@@ -64,7 +64,7 @@ public class IncludeTreeBuilder
 		Stack<IncludeEntry> stack = new Stack<IncludeEntry>();
 		List<IncludeEntry> rv = new List<IncludeEntry>();
 		if (log != null)
-			log.Write(LogLevel2.b, string.Format("Raw include log contains {0} entries:", ilr.b.Length));
+			log.Write(LogLevel2.RawIncludes, string.Format("Raw include log contains {0} entries:", ilr.b.Length));
 		int uid = 0;
 		for (int i = 0; i < ilr.b.Length; i++)
 		{
@@ -73,7 +73,7 @@ public class IncludeTreeBuilder
 			//"pop" case
 			{
 				if (log != null)
-					log.Write(LogLevel2.b,string.Format("[{0,4}] <POP>", i));
+					log.Write(LogLevel2.RawIncludes,string.Format("[{0,4}] <POP>", i));
 				if (stack.Count > 0)
 					stack.Pop();
 			}
@@ -86,7 +86,7 @@ public class IncludeTreeBuilder
 				var lineNo = ilr.b[i + 1];
 				var r = new IncludeEntry(autoPCH, null, (int)lineNo, uid++);
 				if (log != null)
-					log.Write(LogLevel2.b,string.Format("[{0,4}] <AutoPCH> @{1}", i, r.Line));
+					log.Write(LogLevel2.RawIncludes,string.Format("[{0,4}] <AutoPCH> @{1}", i, r.Line));
 				rv.Add(r);
 				stack.Push(r);
 				i++;
@@ -104,7 +104,7 @@ public class IncludeTreeBuilder
 					throw new Exception("Unbalanced end of AutoPCH at " + i);
 				stack.Pop().DisplayName = ilr.c[(int)col];
 				if (log != null)
-					log.Write(LogLevel2.b,string.Format("[{0,4}] <POP AutoPCH> [{1}]", i, ilr.c[(int)col]));
+					log.Write(LogLevel2.RawIncludes,string.Format("[{0,4}] <POP AutoPCH> [{1}]", i, ilr.c[(int)col]));
 				i++;
 			}
 			else
@@ -121,7 +121,7 @@ public class IncludeTreeBuilder
 					throw new Exception("Include tree corrupt at #" + (i + 1));
 				var v = new IncludeEntry(ilr.c[(int)colFile], ilr.c[(int)ofsPlus1], (int)colTarget, uid++);
 				if (log != null)
-					log.Write(LogLevel2.b,string.Format("[{0,4}] {1}", i, v.Description));
+					log.Write(LogLevel2.RawIncludes,string.Format("[{0,4}] {1}", i, v.Description));
 				// Entries that report IsRoot, such as line Int32.MaxValue, stay at top level even
 				// when nested.
 				if (stack.Count == 0 || v.IsRoot)
@@ -146,7 +146,7 @@ public class IncludeTreeBuilder
 		nodeList.Sort((x, y) => x.Line.CompareTo(y.Line));
 		if (log != null)
 		{
-			log.Write(LogLevel2.e,"Raw include tree:");
+			log.Write(LogLevel2.IncludeTree,"Raw include tree:");
 			foreach (var i in nodeList)
 				i.Dump(log);
 		}

@@ -21,7 +21,7 @@ public partial class OutlineTree
 			// outer block is met before the blocks it encloses.
 			_NodesByStart = ranges.EnsureNotNull().OrderBy(r => r.u, coordinateComparer).ThenByDescending(r => r.p, coordinateComparer).ToArray();
 			if (_Log != null)
-				_Log.Write(LogLevel2.f,"Merging outline trees");
+				_Log.Write(LogLevel2.OutlineMerging,"Merging outline trees");
 		}
 
 		/// <summary>
@@ -36,7 +36,7 @@ public partial class OutlineTree
 		public void MergeRegular(List<OutlineDocument.OutlineNode> sortedNodes, int sortedStart, int sortedEnd, List<OutlineNode> tree, TextRange context, int nestingLevel)
 		{
 			if (_Log != null)
-				_Log.Write(LogLevel2.f,string.Format("Regular merge pass: {0} [{1}..{2}]", context.DisplayText, sortedStart, sortedEnd));
+				_Log.Write(LogLevel2.OutlineMerging,string.Format("Regular merge pass: {0} [{1}..{2}]", context.DisplayText, sortedStart, sortedEnd));
 
 			using (_Log != null ? _Log.BeginScope() : null)
 			{
@@ -49,12 +49,12 @@ public partial class OutlineTree
 				{
 					var node = sortedNodes[i];
 					if (_Log != null)
-						_Log.Write(LogLevel2.f,string.Format("Processing outline node #{0} - {1} ({2} .. {3})", i, node, node.q.n.OneBasedText, node.q.a.OneBasedText));
+						_Log.Write(LogLevel2.OutlineMerging,string.Format("Processing outline node #{0} - {1} ({2} .. {3})", i, node, node.q.n.OneBasedText, node.q.a.OneBasedText));
 					// Blocks that end before the outline node starts become siblings placed ahead
 					// of it.
 					AddRealNodesBetweenFileBoundaries(curPos, node.q.n, tree, "Inserting blocks before the node...", true);
 					if (_Log != null)
-						_Log.Write(LogLevel2.f,"Skipping overlapping blocks...");
+						_Log.Write(LogLevel2.OutlineMerging,"Skipping overlapping blocks...");
 
 					while (CurrentRealNode != null)
 					{
@@ -64,7 +64,7 @@ public partial class OutlineTree
 						if (RangeExtensions.IsOverlapping(thisBlock.x.Compare(node.q.m)))
 						{
 							if (_Log != null)
-								_Log.Write(LogLevel2.f,string.Format("Skipping block {0} because it overlaps {1}", CurrentRealNode, node.q.m.DisplayText));
+								_Log.Write(LogLevel2.OutlineMerging,string.Format("Skipping block {0} because it overlaps {1}", CurrentRealNode, node.q.m.DisplayText));
 							NextNode();
 							continue;
 						}
@@ -75,7 +75,7 @@ public partial class OutlineTree
 						if (cb != null && cb.p.Coordinates == node.q.a)
 						{
 							if (_Log != null)
-								_Log.Write(LogLevel2.f,string.Format("Skipping block {0} because it's a curly bracket block ending at the same location as {1}", CurrentRealNode, node));
+								_Log.Write(LogLevel2.OutlineMerging,string.Format("Skipping block {0} because it's a curly bracket block ending at the same location as {1}", CurrentRealNode, node));
 							NextNode();
 							continue;
 						}
@@ -93,7 +93,7 @@ public partial class OutlineTree
 						if (k > i)
 						{
 							if (_Log != null)
-								_Log.Write(LogLevel2.f,string.Format("{0} nodes starting from {1} are fully enclosed in {2}", k - i, sortedNodes[i], CurrentRealNode.x.DisplayText));
+								_Log.Write(LogLevel2.OutlineMerging,string.Format("{0} nodes starting from {1} are fully enclosed in {2}", k - i, sortedNodes[i], CurrentRealNode.x.DisplayText));
 							var newNode = AddRealNodeToTree(tree, NextNode());
 							MergeRegular(sortedNodes, i, k, newNode.Children, newNode.Range, nestingLevel + 1);
 
@@ -124,25 +124,25 @@ public partial class OutlineTree
 		void AddRealNodesBetweenFileBoundaries(SourceCoordinates curPos, SourceCoordinates newPos, List<OutlineNode> tree, string logMessage, bool alsoAddPartiallyEnclosedBlocks = false, int nestingLevel = 0)
 		{
 			if (_Log != null)
-				_Log.Write(LogLevel2.f,"Leaf merge pass for " + curPos.OneBasedText + " .. " + newPos.OneBasedText);
+				_Log.Write(LogLevel2.OutlineMerging,"Leaf merge pass for " + curPos.OneBasedText + " .. " + newPos.OneBasedText);
 
 			using (_Log != null ? _Log.BeginScope() : null)
 			{
 				if (_Log != null)
-					_Log.Write(LogLevel2.f,"Skipping blocks before " + curPos.OneBasedText + "...");
+					_Log.Write(LogLevel2.OutlineMerging,"Skipping blocks before " + curPos.OneBasedText + "...");
 				while (CurrentRealNode != null && CurrentRealNode.u.Coordinates < curPos)
 					NextNode();
 				while (true)
 				{
 					var actualNode = CurrentRealNode;
 					if (_Log != null)
-						_Log.Write(LogLevel2.f,string.Format("Checking {0} within leaf context ({1} .. {2})...", actualNode, curPos.OneBasedText, newPos.OneBasedText));
+						_Log.Write(LogLevel2.OutlineMerging,string.Format("Checking {0} within leaf context ({1} .. {2})...", actualNode, curPos.OneBasedText, newPos.OneBasedText));
 					// Stops on a block that starts at or after newPos, or runs past it, without
 					// consuming it, so an outer level can still place it.
 					if (actualNode == null || actualNode.u.Coordinates >= newPos || actualNode.p.Coordinates > newPos)
 					{
 						if (_Log != null)
-							_Log.Write(LogLevel2.f,"Reached end: " + (actualNode?.ToString() ?? "(end)"));
+							_Log.Write(LogLevel2.OutlineMerging,"Reached end: " + (actualNode?.ToString() ?? "(end)"));
 						break;
 					}
 					NextNode();
@@ -152,13 +152,13 @@ public partial class OutlineTree
 					if (actualNode.p.Coordinates < newPos || (alsoAddPartiallyEnclosedBlocks && actualNode.p.Coordinates == newPos))
 					{
 						if (_Log != null)
-							_Log.Write(LogLevel2.f,string.Format("Inserting {0} recursively", actualNode));
+							_Log.Write(LogLevel2.OutlineMerging,string.Format("Inserting {0} recursively", actualNode));
 						var wrapper = AddRealNodeToTree(tree, actualNode);
 						AddRealNodesBetweenFileBoundaries(actualNode.u.Coordinates, actualNode.p.Coordinates, wrapper.Children, "recursing", true, nestingLevel + 1);
 					}
 					else
 						if (_Log != null)
-							_Log.Write(LogLevel2.f,"Block stretches beyond end. Skipping.");
+							_Log.Write(LogLevel2.OutlineMerging,"Block stretches beyond end. Skipping.");
 				}
 			}
 		}
@@ -175,7 +175,7 @@ public partial class OutlineTree
 			// Post-increment returns the current block and moves the cursor forward by one.
 			var rv = _NodesByStart == null ? null : _NodesByStart.TryGet(_CurrentRealNodeIndex++);
 			if (_Log != null)
-				_Log.Write(LogLevel2.f,"***BLK=" + _CurrentRealNodeIndex + " " + (rv?.ToString() ?? "(end)"));
+				_Log.Write(LogLevel2.OutlineMerging,"***BLK=" + _CurrentRealNodeIndex + " " + (rv?.ToString() ?? "(end)"));
 			return rv;
 		}
 	}
@@ -210,7 +210,7 @@ public partial class OutlineTree
 	void GroupNodesByScope(List<OutlineNode> nodes, ScopeName curScope, IProjectWriter log)
 	{
 		if (log != null)
-			log.Write(LogLevel2.d, string.Format("Grouping nodes within '{0}' by scope...", curScope));
+			log.Write(LogLevel2.ScopeGrouping, string.Format("Grouping nodes within '{0}' by scope...", curScope));
 		foreach (var node in nodes)
 			GroupNodesByScope(node.Children, (node as OutlineItemNode)?.f?.r ?? curScope, log);
 
@@ -226,7 +226,7 @@ public partial class OutlineTree
 				if (externalScope == null)
 					continue;
 				if (log != null)
-					log.Write(LogLevel2.d, string.Format("{0} got extra '{1}' scope. Checking subsequent nodes...", cur.f.r, externalScope));
+					log.Write(LogLevel2.ScopeGrouping, string.Format("{0} got extra '{1}' scope. Checking subsequent nodes...", cur.f.r, externalScope));
 				int lastMatchingCandidate = -1;
 				int matchingCount = 1;
 				for (int j = i + 1; j < nodes.Count; j++)
@@ -239,14 +239,14 @@ public partial class OutlineTree
 					if (candidateScope == externalScope)
 					{
 						if (log != null)
-							log.Write(LogLevel2.d, string.Format("{0}: extra scope '{1} matches", candidate.f.r, candidateScope));
+							log.Write(LogLevel2.ScopeGrouping, string.Format("{0}: extra scope '{1} matches", candidate.f.r, candidateScope));
 						lastMatchingCandidate = j;
 						matchingCount++;
 					}
 					else
 					{
 						if (log != null)
-							log.Write(LogLevel2.d, string.Format("{0}: extra scope '{1} doesn't match", candidate.f.r, candidateScope));
+							log.Write(LogLevel2.ScopeGrouping, string.Format("{0}: extra scope '{1} doesn't match", candidate.f.r, candidateScope));
 						break;
 					}
 				}
@@ -257,7 +257,7 @@ public partial class OutlineTree
 
 				var wrapper = new GroupNode2(externalScope, nodes, i, lastMatchingCandidate);
 				if (log != null)
-					log.Write(LogLevel2.d, string.Format("Inserting a node for '{0}' with {1} children instead of {2}", wrapper.c, lastMatchingCandidate - i + 1, cur.f.r));
+					log.Write(LogLevel2.ScopeGrouping, string.Format("Inserting a node for '{0}' with {1} children instead of {2}", wrapper.c, lastMatchingCandidate - i + 1, cur.f.r));
 
 				// The run is swapped for the wrapper in place, so i then points at the wrapper and
 				// the loop goes on after it.

@@ -656,7 +656,7 @@ class ProjectNodeActions : ProjectTreeNode
         {
             // The handle is taken and released immediately; only the call itself matters, not
             // holding the handle.
-            using (HostHelpers.AppServices.ProjectRegistry.a4(ProjectSettingsKeys.d, true))
+            using (HostHelpers.AppServices.ProjectRegistry.a4(ProjectSettingsKeys.CMake, true))
             {
             }
             return true;
@@ -701,7 +701,7 @@ class ProjectNodeActions : ProjectTreeNode
                     return;
                 case CommandId.r:
                     // Null-conditional calls keep this command harmless when no registry exists.
-                    HostHelpers.AppServices.ProjectRegistry?.a4(ProjectSettingsKeys.d, true)?.Dispose();
+                    HostHelpers.AppServices.ProjectRegistry?.a4(ProjectSettingsKeys.CMake, true)?.Dispose();
                     return;
                 case CommandId.v:
                 case CommandId.w:

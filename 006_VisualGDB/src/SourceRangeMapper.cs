@@ -77,7 +77,7 @@ public class SourceRangeMapper
 		var addresses = new List<AddressedItem<int, RangeMarker>>();
 		var ranges = new List<Segment>();
 		if (log != null)
-			log.Write(LogLevel2.k, string.Format("Translating {0} entity ranges...", unit.x.d.Count));
+			log.Write(LogLevel2.RangeMapping, string.Format("Translating {0} entity ranges...", unit.x.d.Count));
 		foreach (var e in unit.x.d)
 		{
 			var range = new Segment(unit, e);
@@ -98,7 +98,7 @@ public class SourceRangeMapper
 		if (log != null)
 		{
 			foreach (var i in ranges)
-				log.Write(LogLevel2.k, string.Format("    ({0,6} .. {1,6}) => ({2}) | {3} (0x{4:x8})", i.Span.gdi, i.Span.a, i.Range.DisplayText, i.Source, i.Span.f));
+				log.Write(LogLevel2.RangeMapping, string.Format("    ({0,6} .. {1,6}) => ({2}) | {3} (0x{4:x8})", i.Span.gdi, i.Span.a, i.Range.DisplayText, i.Source, i.Span.f));
 		}
 		return ranges.ToArray();
 	}

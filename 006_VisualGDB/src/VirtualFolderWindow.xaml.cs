@@ -65,7 +65,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 		/// </summary>
 		public override bool Validate2()
 		{
-			using (HostHelpers.AppServices.k1.a4(ProjectSettingsKeys.d, true))
+			using (HostHelpers.AppServices.k1.a4(ProjectSettingsKeys.CMake, true))
 			{
 			}
 			return true;
@@ -113,7 +113,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 						m_Handler.Finish();
 						break;
 					case RegisterId.i:
-						HostHelpers.AppServices.k1?.a4(ProjectSettingsKeys.d, true)?.Dispose();
+						HostHelpers.AppServices.k1?.a4(ProjectSettingsKeys.CMake, true)?.Dispose();
 						break;
 				}
 			}

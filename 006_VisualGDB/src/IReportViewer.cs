@@ -1,0 +1,6 @@
+/// <summary>
+/// A control that shows a profiling report.
+/// </summary>
+public interface IReportViewer
+{
+}
