@@ -695,7 +695,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		StringComparer comparer;
 		// Windows paths are compared case-insensitively, so "C:\Proj" and "c:\proj" count as the
 		// same loaded file.
-		if (cmakeFile.Kind == PathKind.Windows)
+		if (cmakeFile.Kind == PathKind.Local)
 			comparer = StringComparer.InvariantCultureIgnoreCase;
 		else
 			comparer = StringComparer.InvariantCulture;

@@ -106,7 +106,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 		terminalEmulatorControl1.r3 = LineEndingString(settings.LineEnding);
 		echoColor = hexTerminalControl1.q = new SolidBrush(this.settings.Colors.Echo);
 		// Any display mode other than ASCII counts as hex.
-		DisplayMode = (this.settings.DisplayMode != DeviceTerminalSettings.ApplicationDisplayMode.ASCII);
+		DisplayMode = (this.settings.DisplayMode != DeviceTerminalSettings.DisplayModeType.ASCII);
 		echoTypedCharactersToolStripMenuItem.Checked = this.settings.EchoTypedCharacters;
 		if (DisplayMode)
 		{

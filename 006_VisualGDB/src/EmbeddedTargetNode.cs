@@ -85,7 +85,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		var cmakeProfile = profile as ya3 ?? throw new Exception("Cannot commit embedded profile that was not derived from CMake");
 		var bspTarget = FindTarget(cmakeProfile.c, "bsp", "standalone_bsp") ?? throw new Exception($"No BSP target matches {cmakeProfile.c.Location.RawFilePath}:{cmakeProfile.c.Location.LineNumber}");
 		var bspScope = CreateScope(bspTarget, null);
-		BspCMakeImporter.WriteBspProperties(bspScope, profile, project.r2.ToLocation().a, LoadCMakeFile, null);
+		BspCMakeImporter.WriteBspProperties(bspScope, profile, project.r2.ToLocation().Path, LoadCMakeFile, null);
 		var mainTarget = project.u2(false);
 
 		var config = mainTarget == null ? null : CreateScope(mainTarget, null);

@@ -20,15 +20,15 @@ public struct FilePath
         this.Path = PathHelper.NormalizeUnixPath(path.Replace('\\', '/'));
         this.DisplayPath = displayPath;
         this.caseSensitive = caseSensitive;
-        this.Kind = PathKind.d;
+        this.Kind = PathKind.Default;
         // A display path with "://" counts as a URL kind, any other as a local kind, and a null
         // one keeps the default kind.
         if (displayPath != null)
         {
             if (displayPath.Contains("://"))
-                this.Kind = PathKind.a;
+                this.Kind = PathKind.Remote;
             else
-                this.Kind = PathKind.c;
+                this.Kind = PathKind.Local;
         }
     }
 
@@ -45,7 +45,7 @@ public struct FilePath
     public FilePath(string path)
     {
         this.Path = this.DisplayPath = path;
-        this.Kind = PathKind.d;
+        this.Kind = PathKind.Default;
         this.caseSensitive = true;
     }
 
@@ -82,7 +82,7 @@ public struct FilePath
     {
         // Path always gets "/", while the display path gets "\\" only for the local kind. For
         // example "C:\\a" plus "b" gives "C:\\a\\b".
-        var separator = this.Kind == PathKind.c ? "\\" : "/";
+        var separator = this.Kind == PathKind.Local ? "\\" : "/";
         return new FilePath(this.Path + "/" + name, this.DisplayPath + separator + name, this.caseSensitive); 
     }
 

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.ComponentModel;
 
-using VisualTTY.DeviceTerminal.DeviceTerminalSettings;
+using static VisualTTY.DeviceTerminal.DeviceTerminalSettings;
 
 /// <summary>
 /// TTY-like terminal control showing received data as hex and as text.

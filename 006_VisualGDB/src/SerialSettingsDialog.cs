@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Drawing;
 
-using VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
+using static VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings.Serial;
 
 /// <summary>
 /// COM port settings chooser

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
-using VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings;
+using static VisualTTY.DeviceTerminal.DeviceTerminalSettings.ConnectionSettings;
 
 class TcpConnection : IContentSource, IDisposable
 {

@@ -684,7 +684,7 @@ partial class ArduinoProject : FolderNodeBase
         }
         // Only the open document whose path matches the main sketch, compared in lower case, is
         // given to t.
-        o.i5.t(it => it.Parent.a?.ToLower() == e.ToLower());
+        o.i5.t(it => it.Parent.Path?.ToLower() == e.ToLower());
     }
     protected override ConditionalPropertyGroup LoadEntries(ITargetHolder<BuildTargetNode> a, ChildItemNode c, out FolderState b)
     {

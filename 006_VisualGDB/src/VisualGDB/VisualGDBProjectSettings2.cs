@@ -7,7 +7,6 @@ using VisualGDBProjectHelpers;
 using VisualGDB.Backend.Subsystems;
 using System.Xml.XPath;
 using VisualGDB.Backend.Subsystems.Settings;
-using VisualGDB.ArduinoBoardManager;
 using System.Text.RegularExpressions;
 
 namespace VisualGDB
@@ -73,28 +72,28 @@ namespace VisualGDB
 
         /// <summary>
         /// Bit set of the override and extension sections that are non-null, so an empty
-        /// configuration yields ComponentSet.None.
+        /// configuration yields ConfigurationComponents.None.
         /// </summary>
         [XmlIgnore]
-        public ComponentSet DefinedComponents
+        public ConfigurationComponents DefinedComponents
         {
             get
             {
-                ComponentSet s = ComponentSet.None;
+                ConfigurationComponents s = ConfigurationComponents.None;
                 if (this.ProjectSettingsOverride != null)
-                    s |= ComponentSet.Project;
+                    s |= ConfigurationComponents.ProjectSettings;
                 if (this.BuildSettingsOverride != null)
-                    s |= ComponentSet.Build;
+                    s |= ConfigurationComponents.BuildSettings;
                 if (this.DebugSettingsOverride != null)
-                    s |= ComponentSet.Debug;
+                    s |= ConfigurationComponents.DebugSettings;
                 if (this.ProjectSettingsExtension != null)
-                    s |= ComponentSet.ProjectExtension;
+                    s |= ConfigurationComponents.ProjectExtension;
                 if (this.MergeableBuildSettingsExtension != null)
-                    s |= ComponentSet.MergeableBuildExtension;
+                    s |= ConfigurationComponents.MergeableBuildExtension;
                 if (this.DebugSettingsExtension != null)
-                    s |= ComponentSet.DebugExtension;
+                    s |= ConfigurationComponents.DebugExtension;
                 if (this.BuildSettingsExtension != null)
-                    s |= ComponentSet.BuildExtension;
+                    s |= ConfigurationComponents.BuildExtension;
                 return s;
             }
         }

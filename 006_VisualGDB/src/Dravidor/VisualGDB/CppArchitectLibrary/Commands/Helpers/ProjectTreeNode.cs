@@ -149,7 +149,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 
             public SourcedPath Parent
             {
-                get { return new SourcedPath("stub://loading", PathKind.d); }
+                get { return new SourcedPath("stub://loading", PathKind.Default); }
             }
 
             public LogSeverity Source
@@ -212,7 +212,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 
             public SourcedPath Parent
             {
-                get { return new SourcedPath("stub://error", PathKind.d); }
+                get { return new SourcedPath("stub://error", PathKind.Default); }
             }
 
             public LogSeverity Source
