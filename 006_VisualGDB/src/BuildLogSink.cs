@@ -286,7 +286,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 	{
 		action = null;
 		// When the active context returns Enabled for a line, it ends and its scope is disposed.
-		if (activeContext?.b_2(line, out action) == LoadMode.Enabled)
+		if (activeContext?.ParseLine(line, out action) == LoadMode.Enabled)
 		{
 			activeContext = null;
 			activeScope?.Dispose();
@@ -301,7 +301,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 				BuildContext context = matcher.Resolve(line, ref resolvedDirectory);
 				if (context != null)
 				{
-					LoadMode mode = context.b_2(line, out action);
+					LoadMode mode = context.ParseLine(line, out action);
 					// A newly resolved context is kept only if it returns Disabled for the very
 					// line that started it.
 					if (mode != LoadMode.Disabled)
@@ -312,7 +312,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 				{
 					activeScope?.Dispose();
 					activeContext = context;
-					activeScope = advancedSink?.CreateContext(context.a);
+					activeScope = advancedSink?.CreateContext(context.Request);
 					activeContextPriority = matcher.Priority;
 				}
 			}
@@ -551,8 +551,8 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 		{
 			Name = name,
 			WorkingDirectory = workingDirectory,
-			Type = type,
-			Action = new CommandLineAction { Command = startInfo.FileName, Arguments = startInfo.Arguments, WorkingDirectory = startInfo.WorkingDirectory }
+			ToolType = type,
+			Command = new CommandLineAction { Command = startInfo.FileName, Arguments = startInfo.Arguments, WorkingDirectory = startInfo.WorkingDirectory }
 		};
 		return advancedSink?.CreateContext(request);
 	}

@@ -9,14 +9,14 @@ using ZalmeZa.Commands;
 [Serializable]
 public struct BuildRequest
 {
-	public CommandLineAction Action;
+	public CommandLineAction Command;
 	public string Name;
-	public ParsedBuildToolType Type;
+	public ParsedBuildToolType ToolType;
 	public string WorkingDirectory;
 	/// <summary>
 	/// With Allow set, a message repeated in the scope replaces the one recorded before.
 	/// </summary>
 	public AccessFlags3 Flags;
 	public string SourceFile;
-	public string TargetFile;
+	public string OutputFile;
 }

@@ -225,8 +225,8 @@ namespace VisualGDB.Backend.AdvancedBuildLogs.Repair
 						string target = null;
 						// Only linker (GCCLD) scopes supply a target file; other errors are
 						// grouped under a null target for their project.
-						if (m.Scope?.Info.Type == ParsedBuildToolType.GCCLD && m.Scope.Info.TargetFile != null)
-							target = m.Scope.Info.TargetFile;
+						if (m.Scope?.Info.ToolType == ParsedBuildToolType.GCCLD && m.Scope.Info.OutputFile != null)
+							target = m.Scope.Info.OutputFile;
 						// Groups symbols by project and target; the first capture group of the
 						// undefined-reference pattern holds the symbol name.
 						filesByName.GetOrInsert(new ProjectAndTarget(m.ProjectName, target), k => new FixableProjectErrorBuilder(k.ProjectName, k.TargetName)).UndefinedSymbols.Add(mr.Groups[1].Value);
