@@ -1,10 +1,9 @@
 /// <summary>
-/// Live access to the memory of a running target. Start brings up the evaluator behind it; it is
-/// safe to call more than once.
+/// A target whose memory can be reached while it runs (live memory): Start brings the evaluator
+/// up once, Write puts bytes into target memory at an address.
 /// </summary>
 public interface EvaluationResult
 {
 	void Start();
-
 	void Write(ulong address, byte[] data);
 }
