@@ -1024,17 +1024,6 @@ public struct IndexedFlag
 }
 
 /// <summary>
-/// Default is 0, so an unset field reads as Default. High (1) is numerically below Low (2), so
-/// ordering by the raw value does not rank by priority.
-/// </summary>
-public enum Priority : int
-{
-    Default = 0,
-    High = 1,
-    Low = 2,
-}
-
-/// <summary>
 /// This enum is serializable, so its numeric values may be stored. Renumbering changes what
 /// previously saved data means.
 /// </summary>
@@ -1082,6 +1071,8 @@ public enum LogSeverity : int
     Error = 3,
     Critical = 4,
     Silent = 5,
+    // Fatal is another name for Critical.
+    Fatal = 4,
 }
 
 public enum ConnectionKind : int
@@ -1189,14 +1180,10 @@ public enum ToolchainFlags : int
     ExtendedLast = 263,
 }
 
-public enum Alignment : int
-{
-    Near = 0,
-    Far = 1,
-}
-
 public enum Direction : int
 {
     Forward = 0,
     Backward = 1,
+    Input = 2,
+    Output = 3,
 }

@@ -501,7 +501,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
 
     public ToolFlagsResult GetFlagsSnapshot()
     {
-        return new ToolFlagsResult { a = GetCMakeCompilerFlags() };
+        return new ToolFlagsResult { ToolFlags = GetCMakeCompilerFlags() };
     }
 
     public LinkerInputs ReadValue(IProjectConfiguration configuration, string name)

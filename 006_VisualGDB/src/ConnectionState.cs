@@ -5,4 +5,5 @@ internal enum ConnectionState : int {
     Disconnected = 0,
     Connecting = 1,
     Connected = 2,
+    Failed = 3,
 }

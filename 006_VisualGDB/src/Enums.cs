@@ -1,11 +1,5 @@
 using System;
 
-public enum ToggleState : int
-{
-	Off = 0,
-	On = 1,
-}
-
 /// <summary>
 /// Bit flags that may be combined. Value 8 is skipped, so Resources is 16 rather than the next
 /// power of two.
@@ -18,14 +12,6 @@ public enum ContentFlags : int
 	Headers = 4,
 	Resources = 16,
 	Libraries = 32,
-}
-
-public enum NoteKind : int
-{
-	Info = 0,
-	Warning = 1,
-	Error = 2,
-	Hint = 3,
 }
 
 public enum SortOrder : int
@@ -50,27 +36,10 @@ public enum PathTransform : int
 	ToRelative = 3,
 }
 
-public enum LogSeverity : int
-{
-	Verbose = 0,
-	Info = 1,
-	Warning = 2,
-	Error = 3,
-	Fatal = 4,
-}
-
 public enum NavigationMode : int
 {
 	Forward = 0,
 	Backward = 1,
-}
-
-public enum ConnectionState : int
-{
-	Disconnected = 0,
-	Connecting = 1,
-	Connected = 2,
-	Failed = 3,
 }
 
 public enum SplitMode : int
@@ -104,25 +73,6 @@ public enum FileCommand : int
 }
 
 /// <summary>
-/// Special is 224, which equals Compressed | Encrypted | Temporary (32 + 64 + 128). A test against
-/// Special matches any of those three bits.
-/// </summary>
-[Flags]
-public enum ItemFlags : int
-{
-	None = 0,
-	Hidden = 1,
-	ReadOnly = 2,
-	System = 4,
-	Archive = 8,
-	Directory = 16,
-	Compressed = 32,
-	Encrypted = 64,
-	Temporary = 128,
-	Special = 224,
-}
-
-/// <summary>
 /// Values are powers of two, but the type has no Flags attribute, so combined values will not print
 /// as names.
 /// </summary>
@@ -134,8 +84,12 @@ public enum BuildConfigurations : int
 	Custom = 4,
 }
 
+/// <summary>
+/// Default is 0, so an unset field reads as Default (the same value as Lowest).
+/// </summary>
 public enum Priority : int
 {
+	Default = 0,
 	Lowest = 0,
 	Low = 1,
 	Normal = 2,
@@ -165,12 +119,8 @@ public enum Alignment : int
 	Left = 0,
 	Center = 1,
 	Right = 2,
-}
-
-public enum Direction : int
-{
-	Input = 0,
-	Output = 1,
+	Near = Left,
+	Far = Right,
 }
 
 public enum BuildCommandKind : int

@@ -439,7 +439,7 @@ internal class MakeBuildSubsystem2 : IPathResolver2, IToolchainConfigurator, ISt
 
 	public ToolFlagsResult GetFlagsSnapshot()
 	{
-		ToolFlagsResult result = new ToolFlagsResult { Flags = GetExtendedToolFlags() };
+		ToolFlagsResult result = new ToolFlagsResult { ToolFlags = GetExtendedToolFlags() };
 		switch (GetMakeVariables()?.LinkerOverride)
 		{
 			case "STATIC":

@@ -124,20 +124,20 @@ internal partial class ProjectContext4 : ProjectInfo2
         return bspContext.CreateTestHost(this, (this as ProjectContext3)?.z1?.c, framework);
     }
 
-    public static ProjectContext4 Create(IProjectConfiguration configuration, VisualGDB.ProjectSettingsFileInfo settingsFile, BuildConfigurations options = BuildConfigurations.e)
+    public static ProjectContext4 Create(IProjectConfiguration configuration, VisualGDB.ProjectSettingsFileInfo settingsFile, BuildConfigurations options = BuildConfigurations.None)
     {
         VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing editingInfo = null;
-        // Property-editing info is created unless flag c is set. Flag a yields the ProjectContext3
+        // Property-editing info is created unless Custom is set. Debug yields the ProjectContext3
         // form, which takes no connection factory.
-        if ((options & BuildConfigurations.c) == 0)
+        if ((options & BuildConfigurations.Custom) == 0)
             editingInfo = ProjectInfoFactory.CreatePropertyEditingInfo(configuration, false);
-        VisualGDB.VisualGDBProjectSettings2 settings = SettingsSerializers.LoadProjectSettingsInternal(settingsFile, (options & BuildConfigurations.b) != 0);
-        if ((options & BuildConfigurations.a) != 0)
+        VisualGDB.VisualGDBProjectSettings2 settings = SettingsSerializers.LoadProjectSettingsInternal(settingsFile, (options & BuildConfigurations.Release) != 0);
+        if ((options & BuildConfigurations.Debug) != 0)
             return new ProjectContext3(settings, null, editingInfo, false, null, DeploymentStage.c, null);
         return new ProjectContext4(settings, HostHelpers.AppServices.HostConnectionFactory, null, ConstructionFlags.None, DeploymentStage.c, editingInfo);
     }
 
-    public static ProjectContext4 CreateForProject(IProjectConfiguration configuration, BuildConfigurations options = BuildConfigurations.e) =>
+    public static ProjectContext4 CreateForProject(IProjectConfiguration configuration, BuildConfigurations options = BuildConfigurations.None) =>
         Create(configuration, configuration.GetSettingsFile(null), options);
 
     public ProjectContext4(VisualGDB.VisualGDBProjectSettings2 settings, ConnectionFactory connectionFactory, IBuildOutputSink outputSink, ConstructionFlags flags, DeploymentStage stage, VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding projectInfo, VisualGDB.AlternateDebuggerSetup alternateDebugger = null) : base(settings, connectionFactory, outputSink, projectInfo, (flags & ConstructionFlags.Removed) != 0, alternateDebugger)

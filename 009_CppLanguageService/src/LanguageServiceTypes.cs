@@ -11,15 +11,6 @@ public struct SearchResult
     public bool IsMatch;
 }
 
-public enum Priority : int
-{
-    Lowest = 1,
-    Low = 2,
-    Normal = 3,
-    High = 4,
-    Highest = 5,
-}
-
 public struct CodeReference
 {
     public string Text;

@@ -896,7 +896,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				{
 					try
 					{
-						using (var bs = ProjectContext4.CreateForProject(_Project, BuildConfigurations.Default))
+						using (var bs = ProjectContext4.CreateForProject(_Project, BuildConfigurations.None))
 							return bs.GetExpandedPath();
 					}
 					catch

@@ -388,7 +388,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs.Repair
 					if (!projectsByShortName.TryGetValue(ProjectName, out p))
 						throw new Exception("Could not find a project corresponding to '" + ProjectName + "'");
 
-					var ctx = (ProjectContext3)ProjectContext4.CreateForProject(p, BuildConfigurations.Normal);
+					var ctx = (ProjectContext3)ProjectContext4.CreateForProject(p, BuildConfigurations.Debug);
 					return new FixableBuildErrors(ProjectName, ctx, p, TargetName, UndefinedSymbols);
 				}
 				catch (Exception ex)
