@@ -71,7 +71,7 @@ internal class AndroidProject : CMakeProject
 		PopulateProjectInfo(projectInfo, config);
 	}
 
-	internal void AddGdbserverLauncher(ProjectCommandArgs args)
+	internal void AddGdbserverLauncher(CommandContext args)
 	{
 		try
 		{

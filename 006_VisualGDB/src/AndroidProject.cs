@@ -60,7 +60,7 @@ internal class AndroidProject : ProjectBase
 		ConfigureGDBServerLauncher(projectInfo, s);
 	}
 
-	internal void AddGdbserverLauncher(ProjectCommandContext c)
+	internal void AddGdbserverLauncher(CommandContext c)
 	{
 		try
 		{

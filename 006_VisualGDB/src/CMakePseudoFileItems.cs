@@ -279,15 +279,15 @@ class CMakeProject : FileItemBase, IDropTargetItem
 			_Sps.SelectItem(first._FilePath, false);
 	}
 
-	private class ProjectCommandHandler : CommandHandlerBase
+	private class ProjectCommandHandler : AddProjectItemBase
 	{
-		public ProjectCommandHandler(ConnectionAugmentedPluginService sps) : base(sps, default(ProjectPath))
+		public ProjectCommandHandler(ConnectionAugmentedPluginService sps) : base(sps, default(ItemUri))
 		{
 		}
 
-		public override object ParentObject => null;
+		public override object DefaultTag => null;
 
-		public override void HandleCommand(CommandContext sender, object command)
+		public override void ExecuteAction(CommandArgs sender, object command)
 		{
 			if (command is CommandID cmd)
 			{
@@ -336,10 +336,10 @@ class CMakeProject : FileItemBase, IDropTargetItem
 				return;
 			}
 
-			base.HandleCommand(sender, command);
+			base.ExecuteAction(sender, command);
 		}
 
-		public override bool? QueryCommandState(object command)
+		public override bool? GetCheckedState(object command)
 		{
 			if (command is CommandID cmd)
 			{
@@ -367,7 +367,7 @@ class CMakeProject : FileItemBase, IDropTargetItem
 			else if (command is StandardCommand standardCommand && standardCommand == StandardCommand.Refresh)
 				return true;
 
-			return base.QueryCommandState(command);
+			return base.GetCheckedState(command);
 		}
 	}
 }

@@ -357,7 +357,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
     {
         private readonly CMakeTargetItem _Item;
 
-        public override bool? IsEnabled(object commandID)
+        public override bool? CanHandleCommand(object commandID)
         {
             if (commandID is CommandId c2)
             {
@@ -393,7 +393,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
                     return true;
             }
 
-            return base.IsEnabled(commandID);
+            return base.CanHandleCommand(commandID);
         }
 
         public TargetCommandHandler(CMakeTargetItem item) : base(item.ayv, item.Target, null)
@@ -402,7 +402,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
             e = 4102;
         }
 
-        public override void ExecuteCommand(CommandContext context, object commandID)
+        public override void HandleCommand(CommandContext context, object commandID)
         {
             if (commandID is CommandId c2)
             {
@@ -465,7 +465,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
 
             // The base handler always runs after the command-specific action, including for
             // commands already handled above.
-            base.ExecuteCommand(context, commandID);
+            base.HandleCommand(context, commandID);
         }
     }
 }

@@ -114,7 +114,7 @@ abstract class EmbeddedSubsystemBase : IBspBuildContext, IRemoteSession, IResour
     public void Build(ProjectContext4 bhal, ProjectContext3.IToolchainRegistrar registrar, ManagedToolchain toolchain)
     {
         registrar.Register(
-            new BuildTarget(ToolchainType.Embedded, toolchain?.BSPToolchain), DefaultSettings.FromToolchainKey(toolchain?.Key ?? default(ToolchainKey)));
+            new BuildTarget(ToolchainType.Embedded, toolchain?.BSPToolchain), DefaultSettings.FromKey(toolchain?.Key ?? default(ToolchainKey)));
     }
 
     public IEnumerable<ISettingsResolver> GetFiles(ProjectContext4 bhal) => null;

@@ -187,15 +187,15 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 		public CMakeAPIType UsedAPI { get { return _Item.ApiType; } }
 	}
 
-	protected class CMakeProjectCommandHandler : ProjectCommandHandlerBase, ICommandItemProvider, ICommandTarget
+	protected class CMakeProjectCommandHandler : AddProjectItemBase, ICommandItemProvider, ICommandTarget
 	{
-		public CMakeProjectCommandHandler(ProjectContext project) : base(project, default(ItemPath))
+		public CMakeProjectCommandHandler(ProjectContext project) : base(project, default(ItemUri))
 		{
 		}
 
-		public override object CommandTarget { get { return null; } }
+		public override object DefaultTag { get { return null; } }
 
-		public override void ExecuteCommand(IKeyBindingContext ctx, object command)
+		public override void ExecuteAction(CommandArgs ctx, object command)
 		{
 			if(command is CommandId)
 			{
@@ -245,7 +245,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 				((IReloadableProject)Project).Reload();
 				return;
 			}
-			base.ExecuteCommand(ctx, command);
+			base.ExecuteAction(ctx, command);
 		}
 
 		public CommandItem[] GetCommandItems(object group)
@@ -255,7 +255,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 			return null;
 		}
 
-		public override bool? QueryCommandState(object command)
+		public override bool? GetCheckedState(object command)
 		{
 			if(command is CommandId)
 			{
@@ -284,7 +284,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 			}
 			else if(command is UtilityCommands && (UtilityCommands)command == UtilityCommands.Reload)
 				return true;
-			return base.QueryCommandState(command);
+			return base.GetCheckedState(command);
 		}
 	}
 } //CMakeProjectItem

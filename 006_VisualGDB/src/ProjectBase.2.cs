@@ -16,6 +16,12 @@ internal abstract partial class ProjectBase : ITargetAdapter<ProjectModel.BuildT
     /// </summary>
     protected virtual CMakeEditManager CreateModel() => throw new NotSupportedException(GetType().Name + " keeps no CMake targets");
 
+    /// <summary>
+    /// The built-in settings of the project's C (or, with cxx, C++) compiler. Projects that pick
+    /// no toolchain of their own have no compiler to ask.
+    /// </summary>
+    public virtual BSPEngine.RawGCCSpecs DetectCompilerSpecs(ProjectContext3 context, ToolchainContext toolchain, bool cxx) => throw new NotSupportedException(GetType().Name + " picks no toolchain of its own");
+
     ITargetWriter<ProjectModel.BuildTarget> ITargetAdapter<ProjectModel.BuildTarget>.Handler => EditManager;
 
     /// <summary>

@@ -127,7 +127,7 @@ internal class QuickDebugKernelBuildSubsystem : EmbeddedReleaseInfo, IStepHost, 
     /// Quick debug configurations only attach to an existing kernel, so any request to build fails
     /// here.
     /// </summary>
-    public ZalmeZa.Commands.CommandLineAction CreateBuildCommand(BuildCommandContext context)
+    public ZalmeZa.Commands.CommandLineAction CreateBuildCommand(KernelBuildCommandArguments context)
     {
         throw new NotSupportedException("Quick Debug Configurations do not support building");
     }

@@ -91,7 +91,7 @@ class WindowsProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
         // Windows targets carry no remote host settings.
         var target = new BuildTarget(ToolchainType.Windows, (RemoteHostSettings)null);
         ToolchainKey key = toolchain == null ? default(ToolchainKey) : toolchain.Key;
-        registrar.Register(target, DefaultSettings.ForToolchain(key));
+        registrar.Register(target, DefaultSettings.FromKey(key));
     }
 
     public IEnumerable<ISettingsResolver> GetFiles(ProjectContext4 project)

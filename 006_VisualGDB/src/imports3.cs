@@ -310,7 +310,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		selectedConfiguration=a;
 		ResetConfiguration();
 	}
-	public override RawGCCSpecs CreateToolchain(ProjectContext3 a,ToolchainContext b,bool c)
+	public override RawGCCSpecs DetectCompilerSpecs(ProjectContext3 a,ToolchainContext b,bool c)
 	{
 		// The compiler is the cross-compilation prefix plus "gcc"; a prefix "arm-linux-gnueabihf-"
 		// gives "arm-linux-gnueabihf-gcc", and a null prefix gives plain "gcc".
