@@ -70,41 +70,6 @@ public interface IComDispatchInfo
     }
 }
 
-public interface IValueConverter2
-{
-    string Name
-    {
-        get;
-    }
-    Type[] SupportedTypes
-    {
-        get;
-    }
-    Type TargetType
-    {
-        get;
-    }
-    object Convert(object value);
-}
-
-public interface ILogSession : IDisposable
-{
-    int Count
-    {
-        get;
-    }
-    bool TryWrite(int index);
-    List<string> Entries
-    {
-        get;
-    }
-    string FilePath
-    {
-        get;
-    }
-    void Append(string text);
-}
-
 /// <summary>
 /// This is an IUnknown-only interface, so calls go through vtable slots in declaration order.
 /// Reordering, inserting or removing methods shifts every slot and calls the wrong native function.
@@ -175,16 +140,6 @@ internal interface IRemoteHostValidator
 /// Delegate that produces a byte array when given a count and a flag.
 /// </summary>
 public delegate byte[] DataProducer(int count, bool flag);
-
-public interface IProjectWriter
-{
-    void Write(LogLevel2 level, string text);
-    /// <summary>
-    /// The returned IDisposable ends the scope. Callers are expected to dispose it, typically with
-    /// a using block.
-    /// </summary>
-    IDisposable BeginScope();
-}
 
 public interface ITracepointSource
 {
@@ -303,39 +258,6 @@ public interface IStreamReader : IDisposable
     /// </summary>
     int Read(byte[] buffer, int offset, int count);
     int ReadRange(byte[] buffer, int offset, int count);
-}
-
-public interface IBuildTask : IGuiDispatcher
-{
-    /// <summary>
-    /// A call with no arguments binds to this overload. Passing a single string also binds here,
-    /// because the other overload needs two numbers.
-    /// </summary>
-    void ReportTaskProgress(string text = null);
-    /// <summary>
-    /// The done and total parameters are longs, so progress over byte counts larger than 2 GB does
-    /// not overflow.
-    /// </summary>
-    void ReportTaskProgress(long done, long total, string text = null);
-    int CurrentStage
-    {
-        get;
-        set;
-    }
-    void SkipCurrentTask();
-    void ReportTaskCompletion(bool success);
-    void FlagTaskAsSkipped(int index);
-    void AppendLogLine(string line);
-    bool IsAborted
-    {
-        get;
-    }
-    event System.Threading.ThreadStart Aborted;
-    bool ThrowIfCanceled
-    {
-        get;
-        set;
-    }
 }
 
 /// <summary>

@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using VisualGDB;
 using VisualGDBExtensibility;
 
-partial class DebugSession : SessionBase
+public partial class DebugSession : SessionBase
 {
     protected override ITransport CreateConnection()
     {
