@@ -194,28 +194,9 @@ public interface IColorScheme
     bool IsHighContrast { get; }
     string ThemeName { get; }
 }
-/// <summary>
-/// Only None (0) is defined, so every value of this type is currently zero.
-/// </summary>
-[Flags]
-public enum ProjectOptionFlags
-{
-    None = 0,
-}
 public interface IProjectDebugExtension : IAdvancedProjectDebugService
 {
     void ApplyProperties(DwarfReader reader, Dictionary<string, string> properties);
-}
-public enum ToggleState2
-{
-    Off = 0,
-    On = 1,
-}
-public enum Priority3
-{
-    Low = 0,
-    Normal = 1,
-    High = 2,
 }
 internal interface ISymbolNavigator
 {
@@ -335,17 +316,6 @@ public interface IRegisterValues
     ulong Value { get; set; }
 }
 /// <summary>
-/// None (0) is the default for an unset job. The remaining values run in lifecycle order from
-/// Pending to Completed.
-/// </summary>
-internal enum JobState
-{
-    None = 0,
-    Pending = 1,
-    Running = 2,
-    Completed = 3,
-}
-/// <summary>
 /// This is IUnknown-based, with no IDispatch. Calls bind purely by vtable slot, so member order
 /// here must match the native layout.
 /// </summary>
@@ -365,12 +335,6 @@ public interface IBinaryBuffer
     /// than count, so callers must use it rather than count.
     /// </summary>
     int ReadBytes([Out][MarshalAs(UnmanagedType.LPArray)] byte[] buffer, int count);
-}
-public enum UpdateMode
-{
-    Auto = 0,
-    Manual = 1,
-    Always = 2,
 }
 /// <summary>
 /// Every array in a default ProjectTree is null, not empty, so readers must check before

@@ -480,12 +480,12 @@ partial class ArduinoProject : FolderNodeBase
             }
 
             // Each affected configuration is handled once, even when several boards share it.
-            foreach (var item in c.Select(it => it.e).Distinct())
+            foreach (var item in c.Select(it => it.Platform).Distinct())
             {
                 HostHelpers.AppServices.k1?.g.i(item, null, false);
             }
 
-            var e = d.Select(it => it.e).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+            var e = d.Select(it => it.Platform).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
             HostHelpers.AppServices.k1?.i(f => e.Contains(f));
         }
     }

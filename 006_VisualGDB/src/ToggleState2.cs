@@ -1,0 +1,5 @@
+public enum ToggleState2
+{
+    Off = 0,
+    On = 1,
+}
