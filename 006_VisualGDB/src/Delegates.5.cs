@@ -5,7 +5,3 @@ internal delegate TargetController RemoteSettingsFactory(ZalmeZa.Commands.Remote
 
 public delegate TResult Func4Delegate<TResult, TArg1, TArg2, TArg3, TArg4>(TArg1 arg1, TArg2 arg2, TArg3 arg3, TArg4 arg4);
 
-/// <summary>
-/// Setting handled to true tells the caller that the exception was dealt with.
-/// </summary>
-public delegate void ErrorHandler2(Exception exception, ref bool handled);

@@ -1,0 +1,6 @@
+/// <summary>
+/// The result of an operation that gives back no value.
+/// </summary>
+public struct Unit
+{
+}

@@ -1,0 +1,4 @@
+namespace VisualGDBExtensibility
+{
+	public delegate void LineReceivedHandler(IAsyncProcess sender, StandardStreamType stream, string line);
+}
