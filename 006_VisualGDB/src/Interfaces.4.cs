@@ -31,25 +31,10 @@ public interface IConfiguratorResources
     bool UseVsThemeColors { get; }
 }
 
-public interface IPipeEventListener
-{
-    void PipeCreated(ISession session);
-    void TextReceived(string text, ReceiveSource source);
-    /// <summary>
-    /// exitCode is null when no exit code is available.
-    /// </summary>
-    void PipeClosed(int? exitCode);
-}
-
 public interface IMethodLookup
 {
     ArgumentModel.ParsedName[] FindMethods(string name);
     string GetMethodName(ArgumentModel.ParsedName method);
-}
-
-public interface IGroupProvider
-{
-    IContentSource GetGroup();
 }
 
 public interface ITraceProgramFactory

@@ -99,6 +99,15 @@ class LocalTarget : ICommandContext, IDisposable
 		return null;
 	}
 
+	/// <summary>
+	/// Like CreateSession, a local target gives no captured session: local processes run through
+	/// StartProcess, and callers treat null as a command that did not start.
+	/// </summary>
+	public ISession LaunchCommand(IPipeEventListener listener, string command, string arguments, string directory, ExpandedEnvironment environment, CommandFlags flags)
+	{
+		return null;
+	}
+
 	public void Dispose()
 	{
 	}

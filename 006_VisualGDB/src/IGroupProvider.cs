@@ -1,0 +1,4 @@
+public interface IGroupProvider
+{
+    IContentSource GetGroup();
+}
