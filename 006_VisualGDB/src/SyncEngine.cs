@@ -463,7 +463,7 @@ internal class SyncEngine : IDisposable, IScanPlanner
 				// The file id sent is shifted by baseOffset so it matches the numbering the reader
 				// used.
 				WriteInt(operation.g + baseOffset);
-				int? mode = logHost?.FileModeManager?.b(localFile);
+				int? mode = logHost?.FileModeManager?.GetFileMode(localFile);
 				// Uses mode 493 when no per-file mode is known.
 				int value = (mode.HasValue ? mode.GetValueOrDefault() : 493);
 				WriteInt(value);

@@ -587,7 +587,7 @@ class FileByFileSyncEngine : SyncEngine2
 					case ep1.ActionType.TransferFile:
 						files[j.b].TargetPath = PathHelper.Combine(currentDirectory,j.c);
 						// Without a FileModeManager, files are set to octal 755.
-						var mode=(fileModeManager!=null?fileModeManager.b(sources[j.b]):Convert.ToInt32("755",8));
+						var mode=(fileModeManager!=null?fileModeManager.GetFileMode(sources[j.b]):Convert.ToInt32("755",8));
 						writer.WriteLine("chmod " + Convert.ToString(mode, 8) + " \"" + EscapeForDoubleQuotes(j.c) + "\"");
 						writer.WriteLine(string.Format("touch -d @{0} \"{1}\"", new FileOperationRunner.RemoteOperation(0, files[j.b].Size + options.Timeout.b).g, EscapeForDoubleQuotes(j.c)));
 						break;

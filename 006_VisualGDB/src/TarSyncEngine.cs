@@ -179,7 +179,7 @@ internal class TarSyncEngine : SyncEngine2
 									warningIfCannotTransfer = QuickSyncWarningType.CannotCreateTargetFile;
 
 									int index = action.Index;
-									int posixPermissions = permManager != null ? permManager.GetPosixMode(actionsData[index]) : defaultPermissions;
+									int posixPermissions = permManager != null ? permManager.GetFileMode(actionsData[index]) : defaultPermissions;
 									results[index] = new FileOperationRunner.RemoteOperation(fileSize, mtime);
 
 									int paddingLength;
