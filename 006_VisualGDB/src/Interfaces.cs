@@ -201,11 +201,6 @@ internal interface IValueComparer
 	bool AreEqual(ref ScopedRef left, ref ScopedRef right);
 }
 
-public interface IStringTransformer
-{
-	string Transform(string input);
-}
-
 public interface IExtendedTerminal : ITerminalSession, IDisposable
 {
 	void Reconnect();

@@ -459,7 +459,7 @@ namespace VisualGDB.Wizard.Toolchains
 			bool found = false;
 
 			List<string> includeDirs = new List<string>();
-			PathMappingCache cache = new PathMappingCache();
+			BuildVariableResolver cache = new BuildVariableResolver();
 
 			if (rawGCCSpecs != null && rawGCCSpecs.RawIncludeDirs != null)
 				foreach (string dir in rawGCCSpecs.RawIncludeDirs)

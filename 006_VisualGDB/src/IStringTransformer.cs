@@ -1,0 +1,4 @@
+public interface IStringTransformer
+{
+	string Transform(string input);
+}
