@@ -268,6 +268,8 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 		return path;
 	}
 
+	void IPostInitializable.ExportBuildVariables(VariableManager variables) => SetArduinoPlatform(variables);
+
 	public void SetArduinoPlatform(VariableManager settings)
 	{
 		var customization = _bhal.ProjectPropertyCache.ExtensionSettings.Build as ArduinoBuildSubsystemSettingsExtension;

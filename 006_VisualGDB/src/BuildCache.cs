@@ -38,7 +38,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 	public BuildCache(DiagnosticSink sink)
 	{
 		this.sink = sink;
-		StatusReporter.DebugLineHandler += sink.n;
+		StatusReporter.DebugLineHandler += sink.ReportMessage;
 	}
 
 
@@ -340,7 +340,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 				{
 					// A missing or unreadable cache is logged and the symbols are rebuilt from the
 					// DWARF data.
-					cache?.sink.u(ex, "failed to load " + cachePath);
+					cache?.sink.ReportException(ex, "failed to load " + cachePath);
 				}
 			}
 			using (var reader = new DwarfReader(source.OpenStream(progress), null, true, knownAddresses))
@@ -361,7 +361,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 						}
 						catch (Exception ex)
 						{
-							cache?.sink.u(ex, "failed to build " + cachePath);
+							cache?.sink.ReportException(ex, "failed to build " + cachePath);
 						}
 					}
 				}
@@ -482,7 +482,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 
 		public bool OnParseError(DebugEntry entry, Exception ex)
 		{
-			sink.u(ex, "failed to parse DWARF TU symbols in " + unitName);
+			sink.ReportException(ex, "failed to parse DWARF TU symbols in " + unitName);
 			// Returning true lets parsing continue with the other units after a broken one is
 			// logged.
 			return true;

@@ -351,6 +351,8 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         }
     }
 
+    void IPostInitializable.ExportBuildVariables(VariableManager variables) => SetConfigurationDirectory(variables);
+
     public void SetConfigurationDirectory(VariableManager context)
     {
         context.d_2("CMakeConfigurationDir", "$(BuildDir)/"+BuildSettings.BinaryDirectory);

@@ -45,9 +45,9 @@ class ESPIDFProjectSubsystem2 : IBackendFactory, IValueConverter2, IProjectSetti
 	}
 
 	/// <summary>
-	/// Never offered for existing projects.
+	/// Remote builds are never supported for this subsystem.
 	/// </summary>
-	public bool SupportsExisting(object obj)
+	public bool CanHandleRemoteBuilds(object obj)
 	{
 		return false;
 	}

@@ -393,7 +393,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
             }
 
             var dirs = circleMappings.OfType<DirectoryLocation.FixedLocation>().Select(a => a.Value).Distinct().ToArray();
-            var knownFiles = circleMappings.OfType<DirectoryLocation.MappedPathInfo>().Distinct().Select(a => a.c).ToArray();
+            var knownFiles = circleMappings.OfType<DirectoryLocation.MappedPathInfo>().Distinct().Select(a => a.RemoteRoot).ToArray();
             // Sorting by Leaf lets FindMissingItems drop leaves already covered by a parent.
             var circular = circleMappings.OfType<DirectoryLocation.ComposedLocation>().Distinct().OrderBy(s => s.Leaf).ToArray();
             if (dirs.Length > 0)

@@ -16,19 +16,19 @@ internal partial class ProjectContext4 : ProjectInfo2
 	{
 		var context = new VariableContext();
 		context.Owner = this;
-		var vars = new BuildVariableResolver(ProjectOrNull.UserDefinedVariables, ProjectOrNull.ImportedPropertySheets);
+		var vars = new BuildVariableResolver(ProjectSettings2.UserDefinedVariables, ProjectSettings2.ImportedPropertySheets);
 		liveVariables = vars;
-		if (ProjectOrNull.SavedFileName != null)
+		if (ProjectSettings2.SavedFileName != null)
 		{
-			var projectDir = Path.GetDirectoryName(ProjectOrNull.SavedFileName);
+			var projectDir = Path.GetDirectoryName(ProjectSettings2.SavedFileName);
 			vars.SetVariable("ProjectDir", projectDir);
 			vars.SetTransformedVariable("ProjectDirUnixStyle", BuildVariableResolver.NormalizePath, "ProjectDir");
 			vars.SetTransformedVariable("ProjectDirUnixStyleLower", BuildVariableResolver.NormalizeLowerPath, "ProjectDir");
 		}
-		var cn = ActiveConfigurationContext?.ConfigurationNameOverride ?? ProjectOrNull.ConfigurationName;
+		var cn = BuildInfo?.ConfigurationNameOverride ?? ProjectSettings2.ConfigurationName;
 		if (cn != null)
 			vars.SetVariable("ConfigurationName", cn);
-		var pn = ActiveConfigurationContext?.ExplicitPlatformName;
+		var pn = BuildInfo?.ExplicitPlatformName;
 		if (pn != null)
 			vars.SetVariable("PlatformName", pn);
 		var lsd = HostShortcuts.p_2;
@@ -76,7 +76,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		if (RemoteHostSettings.IsValid(HostShortcuts.v_4))
 		{
 			vars.SetVariable("DeployHost", HostShortcuts.v_4.HostName);
-			if (ActiveConfigurationContext is IDELevelProjectInfoForDebugging ips)
+			if (BuildInfo is IDELevelProjectInfoForDebugging ips)
 			{
 				// The artifact list is checked for entries before First() is called, which would
 				// throw on an empty list.
@@ -112,7 +112,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		// unresolved.
 		vars.SetVariable("ToolchainMakeArgs", "");
 		
-		var solution = ActiveConfigurationContext?.SolutionFile;
+		var solution = BuildInfo?.SolutionFile;
 		if (solution != null)
 			try
 			{

@@ -63,7 +63,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		{
 			try
 			{
-				return PathResolver.ComputeCommand(HostShortcuts, context.Owner, DirectoryMapping, BuildProjectInfo);
+				return PathResolver.ComputeCommand(HostShortcuts, context.Owner, DirectoryMapping, BuildInfo);
 			}
 			catch
 			{
@@ -72,14 +72,14 @@ internal partial class ProjectContext4 : ProjectInfo2
 		}
 
 		// A null context reaches this line and throws on context.Owner.
-		return PathResolver.ComputeCommand(HostShortcuts, context.Owner, DirectoryMapping, BuildProjectInfo);
+		return PathResolver.ComputeCommand(HostShortcuts, context.Owner, DirectoryMapping, BuildInfo);
 	}
 
 	public TargetController DefaultHostContext
 	{
 		get
 		{
-			return GetEmbeddedHost(DefaultRemoteHost, true);
+			return GetRemoteHost(DefaultRemoteHost, true);
 		}
 	}
 
@@ -87,7 +87,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 	{
 		get
 		{
-			return GetEmbeddedHost(AlternateRemoteHost, false);
+			return GetRemoteHost(AlternateRemoteHost, false);
 		}
 	}
 
@@ -133,7 +133,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		catch (Exception ex)
 		{
 			MessageDialogs.GetErrorMessage(ex);
-			OutputLine(ex.Message, VisualGDB.Backend.OutputLineType.Error);
+			WriteLine(ex.Message, VisualGDB.Backend.OutputLineType.Error);
 			return false;
 		}
 	}
@@ -159,18 +159,18 @@ internal partial class ProjectContext4 : ProjectInfo2
 		// the same pair onto one host run one after another.
 		using (HostHelpers.AppServices.Synchronizer.Acquire(action.RemoteHost?.HostName, CancellationSignal, action.LocalDirectory + "=>" + action.RemoteDirectory))
 		{
-			var host = GetEmbeddedHost(action.RemoteHost, false);
+			var host = GetRemoteHost(action.RemoteHost, false);
 			try
 			{
 				var syncMode = ITransferOptionsSource.QuickSyncMode.None;
 				if (andSyncTheRest)
 					syncMode |= ITransferOptionsSource.QuickSyncMode.SendRemainingLocalFiles;
 
-				var report = host.SyncWithReport(new DeploymentPlan[] { action.ToQuickSyncRequest(ProjectName) }, CreateBuildOutputSink(), TransferOptions, syncMode, null);
+				var report = host.SyncWithReport(new DeploymentPlan[] { action.ToQuickSyncRequest(ProjectName) }, GetOutputWriter(), SyncCache, syncMode, null);
 				var msg = action.LocalDirectory + " => " + action.RemoteDirectory + ": " + report.Item.ToString();
 				if (report.Index > 0)
 					msg += string.Format(" ({0} warnings)", report.Index);
-				OutputLine(msg, VisualGDB.Backend.OutputLineType.Info);
+				WriteLine(msg, VisualGDB.Backend.OutputLineType.Info);
 
 				// Warnings alone trigger a write-permission probe on the remote directory, so a
 				// read-only target gets a specific error line instead of only a warning count.
@@ -181,7 +181,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 					// remote shell's test command.
 					string escapedDirectory = (action.RemoteDirectory ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("`", "\\`");
 					if (!host.Succeeds("test", "-w \"" + escapedDirectory + "\"", null, null, null, -1, VisualGDBExtensibility.CommandFlags.None))
-						OutputLine(action.RemoteDirectory + " is not writable. Please check the permissions on " + host.RemoteSettings?.UserFriendlyHostName + ".", VisualGDB.Backend.OutputLineType.Error);
+						WriteLine(action.RemoteDirectory + " is not writable. Please check the permissions on " + host.RemoteSettings?.UserFriendlyHostName + ".", VisualGDB.Backend.OutputLineType.Error);
 				}
 
 				var result = default(ParsedOption);
@@ -193,7 +193,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 			}
 			catch (Exception ex)
 			{
-				OutputLine("Failed to upload source files: " + ex.Message, VisualGDB.Backend.OutputLineType.Error);
+				WriteLine("Failed to upload source files: " + ex.Message, VisualGDB.Backend.OutputLineType.Error);
 				return new ParsedOption { IsEnabled = false };
 			}
 		}

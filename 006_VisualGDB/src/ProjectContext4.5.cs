@@ -90,7 +90,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		{
 		if (IsEmbeddedTarget)
 			{
-			var project = HostHelpers.AppServices.ProjectRegistry?.FindProject(base.Settings.SavedFileName);
+			var project = HostHelpers.AppServices.ProjectRegistry?.FindProject(base.ProjectSettings2.SavedFileName);
 			if (project != null)
 				{
 				var name = project.FullPath;
@@ -146,7 +146,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 	/// <summary>
 	/// Matches either file suffix ignoring case; a null settings object or file name gives false.
 	/// </summary>
-	public bool IsVisualGdbProject => base.Settings?.SavedFileName?.EndsWith("vgdbproj", StringComparison.InvariantCultureIgnoreCase) == true || base.Settings?.SavedFileName?.EndsWith("vgdbcmake", StringComparison.InvariantCultureIgnoreCase) == true;
+	public bool IsVisualGdbProject => base.ProjectSettings2?.SavedFileName?.EndsWith("vgdbproj", StringComparison.InvariantCultureIgnoreCase) == true || base.ProjectSettings2?.SavedFileName?.EndsWith("vgdbcmake", StringComparison.InvariantCultureIgnoreCase) == true;
 
 	public bool UsesSpecialToolchain => HostShortcuts is ArduinoProjectSubsystem;
 
@@ -188,12 +188,12 @@ internal partial class ProjectContext4 : ProjectInfo2
 
 	protected IVisualGDBExtensionFactory LoadExtensionFactory()
 		{
-		if (string.IsNullOrEmpty(base.Settings.ProjectExtension))
+		if (string.IsNullOrEmpty(base.ProjectSettings2.ProjectExtension))
 			return null;
 		try
 			{
 			EnsureAssembliesLoaded();
-			var assembly = ShadowLoader.Load(base.Settings.ProjectExtension);
+			var assembly = ShadowLoader.Load(base.ProjectSettings2.ProjectExtension);
 			var types = assembly.GetTypes();
 			for (int i = 0; i < types.Length; i++)
 				{
@@ -210,7 +210,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 			}
 		catch (Exception ex)
 			{
-			base.ReportOutput("Failed to load project extension from " + base.Settings.ProjectExtension + ": " + ex.Message, OutputLineType.Error);
+			base.WriteLine("Failed to load project extension from " + base.ProjectSettings2.ProjectExtension + ": " + ex.Message, OutputLineType.Error);
 			return null;
 			}
 		}

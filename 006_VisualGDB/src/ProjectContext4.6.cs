@@ -3,8 +3,8 @@ partial class ProjectContext4 : ProjectInfo2 {
     /// Falls back to the property page provider when the resolver is not itself the settings
     /// object.
     /// </summary>
-    public AndroidExtension BuildSettings { get { if(PathResolver is AndroidExtension settings) return settings; if(PathResolver is IPropertyPageProvider provider) return provider.a_6(); return null; } }
-    public string ProjectName { get { try { string fileName=this.f1.SavedFileName; return System.IO.Path.GetFileNameWithoutExtension(fileName); } catch {return null; } } }
+    public AndroidExtension BuildSettings { get { if(PathResolver is AndroidExtension settings) return settings; if(PathResolver is IPropertyPageProvider provider) return provider.GetAndroidExtension(); return null; } }
+    public string ProjectName { get { try { string fileName=this.ProjectSettings2.SavedFileName; return System.IO.Path.GetFileNameWithoutExtension(fileName); } catch {return null; } } }
     public bool HasOverride { get { return this.HostShortcuts.IsBusy; } }
     /// <summary>
     /// Resolved once on first read and cached in Context; later reads reuse it even if it came back
@@ -20,7 +20,7 @@ partial class ProjectContext4 : ProjectInfo2 {
     /// </summary>
     public bool HasLastBuildSucceeded { get { try { return System.IO.File.Exists(LastBuildStatusPath); } catch { return false; } } }
     public string GdbPath { get { return this.CommandTransformer.h_2(this.Toolchain2?.ComputedToolchain?.GDB); } }
-    public bool IsEmbeddedProject2 { get { return this.IsVisualGdbProject && this.f1.Project is VisualGDB.Backend.Subsystems.Project.EmbeddedProjectSubsystemSettings; } }
+    public bool IsEmbeddedProject2 { get { return this.IsVisualGdbProject && this.ProjectSettings2.Project is VisualGDB.Backend.Subsystems.Project.EmbeddedProjectSubsystemSettings; } }
     public bool? EvaluateOptionalFlag() { string path=this.HostShortcuts.ProjectPath; if(path==null) return null; path=this.CommandTransformer.h_2(path); return this.DefaultHostContext.g1(path); }
 
     public string GetExpandedPath() { return this.CommandTransformer.h_2(this.extras.ExtraInfo); }
@@ -45,7 +45,7 @@ partial class ProjectContext4 : ProjectInfo2 {
                 }
             }
         }
-        catch(System.Exception ex) {Logger.BuildMessageLog.LogException(ex, "failed to determine toolchain sysroot path for "+this.f1?.SavedFileName); }
+        catch(System.Exception ex) {Logger.BuildMessageLog.LogException(ex, "failed to determine toolchain sysroot path for "+this.ProjectSettings2?.SavedFileName); }
         return false;
     }
 }

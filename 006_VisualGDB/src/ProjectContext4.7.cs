@@ -49,13 +49,13 @@ internal partial class ProjectContext4 : ProjectInfo2
                     // absolute-path rules below.
                     if (isSystemInclude)
                     {
-                        var fullPath = state.Holder.Target.ResolvePathSmart(d, out state.BaseFolder, out state.SubFolder);
+                        var fullPath = state.Holder.Target.ResolveRemotePath(d, out state.BaseFolder, out state.SubFolder);
                         if (fullPath != null)
                             fullPaths.Add(new IncludePathEntry2(fullPathCache.GetOrInsert(state.BaseFolder, new Func<string, DirectoryLocation.MappedPathInfo>(state.CreateLocation)), fullPath, d));
                         continue;
                     }
 
-                    if (state.Holder.Target.TryMapPath(d, out string remotePath, out state.BaseFolder, out state.SubFolder))
+                    if (state.Holder.Target.TryFindMapping(d, out string remotePath, out state.BaseFolder, out state.SubFolder))
                     {
                         fullPaths.Add(new IncludePathEntry2(fullPathCache.GetOrInsert(state.BaseFolder, new Func<string, DirectoryLocation.MappedPathInfo>(state.CreateLocation)), d, remotePath));
                         continue;
@@ -123,7 +123,7 @@ internal partial class ProjectContext4 : ProjectInfo2
                 return sysrootPaths.ToArray();
             }
 
-            Logger.BuildMessageLog.LogMessage(base.Project?.SavedFileName + " is not a remotely built project and does not reference a toolchain with sysroot. Remote header search won't be performed.");
+            Logger.BuildMessageLog.LogMessage(base.ProjectSettings2?.SavedFileName + " is not a remotely built project and does not reference a toolchain with sysroot. Remote header search won't be performed.");
             relevantSettings = null;
             return null;
         }
@@ -141,7 +141,7 @@ internal partial class ProjectContext4 : ProjectInfo2
         // Relative paths are resolved against the project base directory, not the process working
         // directory.
         if (!Path.IsPathRooted(@string))
-            @string = Path.Combine(this.BaseDirectory, @string);
+            @string = Path.Combine(this.ProjectFolder, @string);
         return Path.GetFullPath(@string);
     }
 

@@ -162,12 +162,12 @@ partial class ProjectContext4 : ProjectInfo2
 
 		internal string GetMountedPath(BuildVariableResolver.ResolveContext context)
 		{
-			return PathUtils.ToMountedPath(this.Source.Caption) ?? "";
+			return PathUtils.GetDirectoryName(this.Source.Caption) ?? "";
 		}
 
 		internal string GetNormalizedPath(BuildVariableResolver.ResolveContext context)
 		{
-			return PathUtils.NormalizePath(this.Source.Caption) ?? "";
+			return PathUtils.GetFileName(this.Source.Caption) ?? "";
 		}
 
 		internal string GetLocation(BuildVariableResolver.ResolveContext context)
@@ -264,18 +264,18 @@ partial class ProjectContext4 : ProjectInfo2
 		{
 			get
 			{
-				return ((ProjectInfo2)this.owner).ProjectSettings.SavedFileName;
+				return ((ProjectInfo2)this.owner).ProjectSettings2.SavedFileName;
 			}
 		}
 
 		public void OutputLine(string message)
 		{
-			((ProjectInfo2)this.owner).LogOutput(message, OutputLineType.Raw);
+			((ProjectInfo2)this.owner).WriteLine(message, OutputLineType.Raw);
 		}
 
 		public void OutputLine(string format, params object[] args)
 		{
-			((ProjectInfo2)this.owner).LogOutput(string.Format(format, args), OutputLineType.Raw);
+			((ProjectInfo2)this.owner).WriteLine(string.Format(format, args), OutputLineType.Raw);
 		}
 
 		public bool VerboseMode
@@ -319,7 +319,7 @@ partial class ProjectContext4 : ProjectInfo2
 		{
 			// Plugin-initiated connections always use SSH, and false is always passed for the last
 			// argument.
-			return this.owner.ConnectToHost(new RemoteHostSettings
+			return this.owner.GetRemoteHost(new RemoteHostSettings
 			{
 				HostName = Hostname,
 				UserName = Username,
@@ -350,7 +350,7 @@ partial class ProjectContext4 : ProjectInfo2
 		{
 			get
 			{
-				return ((ProjectInfo2)this.owner).ProjectSettings;
+				return ((ProjectInfo2)this.owner).ProjectSettings2;
 			}
 		}
 

@@ -3,9 +3,7 @@ using ZalmeZa.Commands;
 using System;
 using System.Threading;
 using VisualGDBProjectHelpers;
-using WpfHelpers;
 using VisualGDB;
-using VisualGDB.Backend.BuildActions;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Settings;
@@ -99,17 +97,17 @@ internal partial class ProjectContext4 : ProjectInfo2
         }
 
         ToolchainDescriptorHolder holder = (this as ProjectContext3)?.z1?.a as ToolchainDescriptorHolder;
-        if (d1?.TestFrameworkID != null || holder?.Descriptor != null)
+        if (CommonSettings?.TestFrameworkID != null || holder?.Descriptor != null)
         {
-            TestFrameworkInfo info = new TestFrameworkInfo() { e = d1?.TestFrameworkSubdirectory };
+            TestFrameworkInfo info = new TestFrameworkInfo() { e = CommonSettings?.TestFrameworkSubdirectory };
             // A passed-in framework wins over loading by ID. The descriptor name is used when a
             // descriptor exists; otherwise d1's TestFrameworkID is used. Any load error is kept in
             // j.
-            info.h = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? d1.TestFrameworkID : holder.Descriptor.Name, out info.j);
+            info.h = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? CommonSettings.TestFrameworkID : holder.Descriptor.Name, out info.j);
             if (info.h == null)
                 return null;
             if (holder?.Descriptor == null)
-                info.c = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(d1.TestFrameworkSettings);
+                info.c = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(CommonSettings.TestFrameworkSettings);
             else
                 info.c = holder.Descriptor.Properties;
             info.d = TestFrameworkInfo.f(info.h, this.ToolchainKind);
@@ -145,10 +143,10 @@ internal partial class ProjectContext4 : ProjectInfo2
         if (outputSink != null)
             CancellationSignal = outputSink.GetCompletionHandle();
 
-        backendFactory = SettingsSerializers.GetSubsystem<IBackendFactory>(base.x.f, false);
-        subsystemFactory = SettingsSerializers.GetSubsystem<IRequestHandler>(base.x.e, false);
-        ProjectContext = SettingsSerializers.GetSubsystem<IAddressResolver2>(base.x.c, false);
-        HostShortcuts = this.backendFactory.c(this, stage);
+        backendFactory = SettingsSerializers.GetSubsystem<IBackendFactory>(base.ProjectConfiguration.Project, false);
+        subsystemFactory = SettingsSerializers.GetSubsystem<IRequestHandler>(base.ProjectConfiguration.Build, false);
+        ProjectContext = SettingsSerializers.GetSubsystem<IAddressResolver2>(base.ProjectConfiguration.Debug, false);
+        HostShortcuts = this.backendFactory.CreateSession(this, stage);
         PathResolver = this.subsystemFactory.Resolve(this, HostShortcuts);
         extras = ProjectContext.CreateDebugSession(this, HostShortcuts, PathResolver);
 
@@ -179,7 +177,7 @@ internal partial class ProjectContext4 : ProjectInfo2
             // A read-only editable setting passes its Label in as "" rather than null, so Prepare
             // can tell "read-only with no label" apart from "not read-only". Only a non-null label
             // coming back is written to the setting.
-            this.PathResolver.Prepare(this.CommandTransformer, this.DirectoryMapping, this.p, ref label, out changed);
+            this.PathResolver.Prepare(this.CommandTransformer, this.DirectoryMapping, this.BuildInfo, ref label, out changed);
             if (changed)
             {
                 if (editable != null)
@@ -189,12 +187,12 @@ internal partial class ProjectContext4 : ProjectInfo2
                 // Prepare changed project state, so the variables are rebuilt and the settings
                 // file saved before the post-initialization pass below uses them.
                 variables = BuildVariables(out CommandTransformer, alternateDebugger);
-                f1.TrySave();
+                ProjectSettings2.TrySave();
             }
         }
-        (HostShortcuts as IPostInitializable)?.a_4(variables);
-        (this.PathResolver as IPostInitializable)?.a_4(variables);
-        (extras as IPostInitializable)?.a_4(variables);
+        (HostShortcuts as IPostInitializable)?.ExportBuildVariables(variables);
+        (this.PathResolver as IPostInitializable)?.ExportBuildVariables(variables);
+        (extras as IPostInitializable)?.ExportBuildVariables(variables);
 
         this.DefaultRemoteHost = HostShortcuts.HostSettings;
         if (this.DefaultRemoteHost != null)
@@ -218,7 +216,7 @@ internal partial class ProjectContext4 : ProjectInfo2
         Toolchain2 = HostHelpers.BspLocator.ToolchainProviders.f1(DefaultRemoteHost, BuildKey, ToolchainKind, stage);
         if (Toolchain2 == null)
         {
-            if (p?.ProjectSpecificInfo is VisualGDB.Backend.Subsystems.ExternalEmbeddedSpecificIDEInfo externalInfo && externalInfo.ToolchainBinaryDir != null &&
+            if (BuildInfo?.ProjectSpecificInfo is VisualGDB.Backend.Subsystems.ExternalEmbeddedSpecificIDEInfo externalInfo && externalInfo.ToolchainBinaryDir != null &&
                  externalInfo.ToolchainPrefix != null)
             {
                 LoadedToolchain toolchain = HostHelpers.BspLocator.ToolchainProviders.m(externalInfo);
@@ -232,7 +230,7 @@ internal partial class ProjectContext4 : ProjectInfo2
         this.CommandTransformer.z(this.DefaultRemoteHost, this.AlternateRemoteHost);
 
         //Allows us to support specific cases when the Linux software is executing under Cygwin/MSys and we are compiling it for a completely different platform that needs the MinGW paths
-        if (base.x.f.CustomSourceDirectories?.PathStyle == VisualGDBProjectHelpers.GDBPathStyle.CygwinCygdrive)
+        if (base.ProjectConfiguration.Project.CustomSourceDirectories?.PathStyle == VisualGDBProjectHelpers.GDBPathStyle.CygwinCygdrive)
         {
             // The MinGW path style is taken over only for this exact toolchain ID, and only when
             // the toolchain itself uses MinGW paths. It also requires that the project was set to
@@ -240,12 +238,12 @@ internal partial class ProjectContext4 : ProjectInfo2
             if (Toolchain2?.ComputedToolchain?.UniqueID == "com.visualgdb.xtensa-esp32-elf")
             {
                 if (Toolchain2?.ComputedToolchain?.SourceDirMapping?.PathStyle == VisualGDBProjectHelpers.GDBPathStyle.MinGWSingleLetterFolder)
-                    base.x.f.CustomSourceDirectories.PathStyle = VisualGDBProjectHelpers.GDBPathStyle.MinGWSingleLetterFolder;
+                    base.ProjectConfiguration.Project.CustomSourceDirectories.PathStyle = VisualGDBProjectHelpers.GDBPathStyle.MinGWSingleLetterFolder;
             }
         }
         // Project source mappings are combined with the toolchain's own mappings. An empty mapping
         // stands in when the project defines none, so the toolchain mappings still apply.
-        DirectoryMapping = (base.x.f.CustomSourceDirectories ?? new VisualGDBProjectHelpers.SourceDirMapping()).CombineWithBase(Toolchain2?.ComputedToolchain?.SourceDirMapping);
+        DirectoryMapping = (base.ProjectConfiguration.Project.CustomSourceDirectories ?? new VisualGDBProjectHelpers.SourceDirMapping()).CombineWithBase(Toolchain2?.ComputedToolchain?.SourceDirMapping);
 
         // A host property sheet is loaded only when the host has a non-empty name. Otherwise
         // propertySheets stays null, and Deploy receives null.
@@ -254,13 +252,13 @@ internal partial class ProjectContext4 : ProjectInfo2
             propertySheets = new VisualGDB.Backend.Subsystems.Settings.VisualGDBPropertySheet[1] { hostSheet };
         HostShortcuts.Deploy(DefaultRemoteHost, CommandTransformer, DirectoryMapping, propertySheets);
         extras.MapSourceDirectory(DirectoryMapping);
-        if (this.f1.CustomBuild != null)
+        if (this.ProjectSettings2.CustomBuild != null)
         {
             // Transfer mappings are collected from all three custom-build hook lists: pre-sync,
             // pre-build and post-build.
-            AddTransferMappings(this.f1.CustomBuild.PreSyncActions);
-            AddTransferMappings(this.f1.CustomBuild.PreBuildActions);
-            AddTransferMappings(this.f1.CustomBuild.PostBuildActions);
+            AddTransferMappings(this.ProjectSettings2.CustomBuild.PreSyncActions);
+            AddTransferMappings(this.ProjectSettings2.CustomBuild.PreBuildActions);
+            AddTransferMappings(this.ProjectSettings2.CustomBuild.PostBuildActions);
         }
         // Cached mappings are skipped for the Linux-subsystem transport and for host settings that
         // are not valid.

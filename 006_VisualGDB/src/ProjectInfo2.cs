@@ -6,7 +6,6 @@ using VisualGDB;
 using BSPEngine.Eclipse;
 using BSPEngine;
 using System.Reflection;
-using VisualGDB.Backend.Settings;
 using ZalmeZa.Commands;
 using VisualGDB.Common_GUI.WPF;
 using MeldeTia.Tools;
@@ -14,7 +13,6 @@ using VisualGDB.Backend;
 using System.Xml.Serialization;
 using VisualGDB.Common_GUI;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.Console;
 
 /// <summary>
 /// Provides the basic info for executing the build or debug jobs.

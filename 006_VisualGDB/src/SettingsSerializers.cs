@@ -189,7 +189,7 @@ internal class SettingsSerializers
         if (factory == null)
             return true;
 
-        return factory.h(settings.Project);
+        return factory.CanHandleRemoteBuilds(settings.Project);
     }
 
     private static object _Lock = new object();

@@ -323,7 +323,7 @@ class LinuxProjectSubsystemFactory : IBackendFactory, IValueConverter2, IProject
 {
 	public const string TypeId = "com.visualgdb.project.linux";
 
-	public IRemoteSession CreateSubsystem(ProjectInfo2 project, DeploymentStage stage)
+	public IRemoteSession CreateSession(ProjectInfo2 project, DeploymentStage stage)
 	{
 		// Fails when the configured subsystem settings are of another type.
 		var settings = project.Configuration.ProjectSubsystem as LinuxProjectSubsystemSettings;
@@ -343,7 +343,7 @@ class LinuxProjectSubsystemFactory : IBackendFactory, IValueConverter2, IProject
 		return new LinuxProjectSubsystemSettings();
 	}
 
-	public bool IsValidSettings(object obj)
+	public bool CanHandleRemoteBuilds(object obj)
 	{
 		return true;
 	}
