@@ -35,7 +35,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		if (pattern.Length >= 2 && pattern.StartsWith("\"") && pattern.EndsWith("\""))
 			pattern = pattern.Substring(1, pattern.Length - 2);
 
-		return new KeyValuePair<Regex, bool>(WildcardHelper.WildcardToRegex(pattern, matchDirs), include);
+		return new KeyValuePair<Regex, bool>(GlobPattern.ToGlobRegex(pattern, matchDirs), include);
 		}
 
 	public string StackUsageDatabasePath
