@@ -6,7 +6,7 @@ using VisualGDB.Backend.Subsystems;
 using GalleRio.CppEngine;
 using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using VisualGDB.Backend.UserProjectTemplate;
+using static VisualGDB.Backend.UserProjectTemplate;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Core.CMakeClient.CMakeFileAPIModel.TargetBase;
 using MeldeTia.Tools;
@@ -179,7 +179,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         string log = host == null ? "/tmp" : host.TempDirectory;
 
         var e = new ToolchainContext(projectInfo.DefaultHostContext, host, projectInfo.CommandTransformer, toolchain, flags, log, projectInfo.ExecutablePath, null, null, projectInfo.HasOverride);
-        RawGCCSpecs specs = specsProvider.a_2(e);
+        RawGCCSpecs specs = specsProvider.GetRawGccSpecs(e);
 
         // The include directories are added in normalized "=" form to match what NormalizeSysroot
         // produces elsewhere.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using BSPEngine;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.Backend.UserProjectTemplate;
+using static VisualGDB.Backend.UserProjectTemplate;
 
 /// <summary>
 /// Toolchain configurator. state is passed by ref so MergeIncludeDirs and ApplyCompilerFlags can

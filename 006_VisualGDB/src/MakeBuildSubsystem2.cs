@@ -8,7 +8,7 @@ using GalleRio;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.Make;
-using VisualGDB.Backend.UserProjectTemplate;
+using static VisualGDB.Backend.UserProjectTemplate;
 
 /// <summary>
 /// Build subsystem backed by generated makefiles: reads and writes compiler, linker and target-type
@@ -67,7 +67,7 @@ internal class MakeBuildSubsystem2 : IPathResolver2, IToolchainConfigurator, ISt
 		catch
 		{
 		}
-		RawGCCSpecs rs = context.ComputeGccSpecs(toolchainContext);
+		RawGCCSpecs rs = context.GetRawGccSpecs(toolchainContext);
 
 		// Include directories from the makefile flags are appended after the computed specs, so a
 		// null result skips them.

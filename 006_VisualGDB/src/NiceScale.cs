@@ -1,7 +1,7 @@
 using BSPEngine;
 using LanlaLix.Logic;
 using System;
-using VisualGDB.Backend.UserProjectTemplate;
+using static VisualGDB.Backend.UserProjectTemplate;
 using MeldeTia.Tools;
 
 

@@ -6,7 +6,7 @@ using ZalmeZa;
 using ZalmeZa.Commands;
 
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.Backend.UserProjectTemplate;
+using static VisualGDB.Backend.UserProjectTemplate;
 using VisualGDB.Backend.Subsystems.Core;
 using VisualGDB.Backend.Subsystems.Usability;
 using VisualGDB.Backend.Subsystems.Build.QMake;
@@ -361,7 +361,7 @@ class QMakeBuildContext : IToolchainConfigurator, IStateHolder, IDisposable
         TargetController host = ProjectContext.HasOverride ? null : ProjectContext.AlternateHostContext;
         string lin = host == null ? "/tmp" : host.TempDirectory;
         var expCtxt = new ToolchainContext(ProjectContext.DefaultHostContext, host, ProjectContext.CommandTransformer, toolchain, null, lin, ProjectContext.ExecutablePath, null, new FlagsProvider(this), ProjectContext.HasOverride);
-        BSPEngine.RawGCCSpecs ret = ToolchainHost.LoadRawCompilerSpecs(expCtxt);
+        BSPEngine.RawGCCSpecs ret = ToolchainHost.GetRawGccSpecs(expCtxt);
 
         // Without a valid primary host, the DESTDIR from the flags file is added as an include
         // directory under the executable path; failures reading it are ignored.

@@ -16,7 +16,7 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Build.MSBuild;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend.Subsystems.Project;
-using VisualGDB.Backend.UserProjectTemplate;
+using static VisualGDB.Backend.UserProjectTemplate;
 using VisualGDB.Linux_Packages;
 using VisualGDB.TestEngine;
 using VisualGDB.Wizard.Common;

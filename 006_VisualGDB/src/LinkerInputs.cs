@@ -1,0 +1,17 @@
+using BSPEngine;
+
+/// <summary>
+/// Where the linker of a configuration looks for libraries: the library directories of its flags,
+/// and the sysroot that paths starting with "=" are relative to (null when unknown).
+/// </summary>
+internal class LinkerInputs
+{
+    public string[] LibraryDirectories;
+    public string StableSourceLocation;
+
+    public LinkerInputs(ToolFlags flags, string stableSourceLocation)
+    {
+        LibraryDirectories = flags?.AdditionalLibraryDirectories;
+        StableSourceLocation = stableSourceLocation;
+    }
+}
