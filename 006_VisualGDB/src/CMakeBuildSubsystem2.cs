@@ -219,7 +219,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         CMakeToolchainSettings storage = TypedCast.Cast<CMakeToolchainSettings>(state);
         // The descriptor is applied first; the CMake-side updates below happen only when the
         // context supplies a directory.
-        context.b(storage.Descriptor);
+        context.UpdateToolchainDescriptor(storage.Descriptor);
         if (context.d.c != null)
         {
             using (var executor = CreateExecutor())
@@ -247,7 +247,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                 {
                     string cacheFileName = CMakeBuildSystemDefinition.d(((ProjectInfo2)projectInfo).f1.ConfigurationName, ((ProjectInfo2)projectInfo).p?.CMakeInfo != null);
                     string configCacheFilePath = Path.Combine(context.d.c, cacheFileName);
-                    IProjectEditContext editContext = context.e;
+                    IProjectEditContext editContext = context.EditContext;
 
                     // Any previous cache-file entry is removed before the decision, so the project
                     // ends up with either exactly one fresh entry or none.
