@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using VelmeNex.WPF.Basics;
-using VisualGDB.Common_GUI.WPF.OKCancelBar;
+using static VisualGDB.Common_GUI.WPF.OKCancelBar;
 using VisualGDB.GUI.WPF;
 using MeldeTia.Tools;
 using Dravidor;

@@ -4,7 +4,7 @@ using System.Windows;
 using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.Common_GUI;
-using VisualGDB.Common_GUI.WPF.OKCancelBar;
+using static VisualGDB.Common_GUI.WPF.OKCancelBar;
 using VisualGDB.GUI.WPF;
 using MeldeTia.Tools;
 using System.Windows.Controls;
