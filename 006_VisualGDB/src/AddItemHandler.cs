@@ -5,7 +5,7 @@ using System.IO;
 using MeldeTia.Tools;
 using VisualGDB.Common_GUI.WPF;
 
-class AddItemHandler : ProjectItemCallbacks<ProjectBase>, CommandHandler, Decoration
+class AddItemHandler : ProjectItemCallbacks<ProjectBase>, CommandHandlerBase, Decoration
 {
 	readonly FilePath _Location;
 	/// <summary>
@@ -109,6 +109,10 @@ class AddItemHandler : ProjectItemCallbacks<ProjectBase>, CommandHandler, Decora
 
 		throw new Exception("Failed to compute a unique target name");
 	}
+
+	void CommandHandlerBase.HandleCommand(CommandContext context, object command) => AddNewItem(context, command);
+
+	bool? CommandHandlerBase.QueryCommandState(object command) => QueryCanAdd(command);
 
 	public virtual bool? QueryCanAdd(object command)
 	{

@@ -89,7 +89,7 @@ internal struct ProjectPath
 	}
 }
 
-class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<ProjectType>, CommandHandler, Decoration
+class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<ProjectType>, CommandHandlerBase, Decoration
 	where TargetType : INamedResource
 	where ProjectType : ProjectBase, ITargetAdapter<TargetType>
 {
@@ -222,6 +222,8 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 			}
 		}
 	}
+
+	bool? CommandHandlerBase.QueryCommandState(object command) => CanHandleCommand(command);
 
 	public virtual bool? CanHandleCommand(object command)
 	{

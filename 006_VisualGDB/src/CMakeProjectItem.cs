@@ -193,7 +193,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 		}
 	}
 
-	protected class CMakeProjectCommands : AddItemHandler, ICommandQueryHandler, CommandHandler
+	protected class CMakeProjectCommands : AddItemHandler, ICommandQueryHandler, CommandHandlerBase
 	{
 		public CMakeProjectCommands(ProjectBase root)
 			: base(root, default(FilePath))

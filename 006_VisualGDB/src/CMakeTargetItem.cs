@@ -732,7 +732,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		}
 	}
 
-	protected partial class TargetCommands : ItemCommandHandler<ProjectBase, ProjectModel.BuildTarget>, ICommandQueryHandler, CommandHandler
+	protected partial class TargetCommands : ItemCommandHandler<ProjectBase, ProjectModel.BuildTarget>, ICommandQueryHandler, CommandHandlerBase
 	{
 		public TargetCommands(CMakeTargetItem item)
 			: base(item.Project, item.Target2, null)

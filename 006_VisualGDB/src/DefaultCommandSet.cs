@@ -14,7 +14,7 @@ class DefaultCommandSet : SearchFolderNode
 		Toolchain = null;
 	}
 
-	private class DefaultCommandHandler : CommandHandler
+	private class DefaultCommandHandler : CommandHandlerBase
 	{
 		private readonly DefaultCommandSet owner;
 
@@ -25,7 +25,7 @@ class DefaultCommandSet : SearchFolderNode
 
 		public object CommandId { get { return global::CommandId.s1; } }
 
-		public void Execute(CommandContext context, object command)
+		public void HandleCommand(CommandContext context, object command)
 		{
 			if (command is global::CommandId)
 			{
@@ -41,7 +41,7 @@ class DefaultCommandSet : SearchFolderNode
 		/// <summary>
 		/// Only o2 is claimed. Everything else returns null and is left to other handlers.
 		/// </summary>
-		public bool? QueryStatus(object command)
+		public bool? QueryCommandState(object command)
 		{
 			if (command is global::CommandId)
 			{

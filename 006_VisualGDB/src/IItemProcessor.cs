@@ -1,7 +1,7 @@
 /// <summary>
 /// Returns the processed handler list through result instead of changing the array it was given.
 /// </summary>
-public interface IItemProcessor : CommandHandler
+public interface IItemProcessor : CommandHandlerBase
 {
-    void Process(CommandContext context, object parameter, CommandHandler[] handlers, out CommandHandler[] result);
+    void Process(CommandContext context, object parameter, CommandHandlerBase[] handlers, out CommandHandlerBase[] result);
 }

@@ -24,7 +24,7 @@ public interface IProjectNode2
         get;
     }
 
-    CommandHandler Context
+    CommandHandlerBase Context
     {
         get;
     }

@@ -15,7 +15,7 @@ class LinkedFileCommands : SearchFolderNode
 		Toolchain = null;
 	}
 
-	private class LinkedFileCommandHandler : CommandHandler
+	private class LinkedFileCommandHandler : CommandHandlerBase
 	{
 		private readonly LinkedFileCommands owner;
 
@@ -29,7 +29,7 @@ class LinkedFileCommands : SearchFolderNode
 		/// <summary>
 		/// Anything that is not m2 or h2, including any ResultCode, does nothing here.
 		/// </summary>
-		public void Execute(CommandContext context, object command)
+		public void HandleCommand(CommandContext context, object command)
 		{
 			if (command is global::CommandId)
 			{
@@ -50,7 +50,7 @@ class LinkedFileCommands : SearchFolderNode
 			}
 		}
 
-		public bool? QueryStatus(object command)
+		public bool? QueryCommandState(object command)
 		{
 			if (command is global::CommandId)
 			{

@@ -25,7 +25,7 @@ where _TargetType : INamedResource
     private LogSeverity _Source;
     private _IconIndexType _IconIndex;
     protected _IconIndexType? ExpandedIconIndex;
-    private CommandHandler _Context;
+    private CommandHandlerBase _Context;
     private bool _IsBold;
     private Decoration _Toolchain;
     protected readonly _ProjectType Project;
@@ -112,7 +112,7 @@ where _TargetType : INamedResource
 
     public event LogMessageHandler StateChanged;
 
-    public CommandHandler Context
+    public CommandHandlerBase Context
     {
         get { return _Context; }
         protected set { _Context = value; }

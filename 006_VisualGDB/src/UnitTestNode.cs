@@ -49,7 +49,7 @@ internal class UnitTestNode : ProjectItemNode
 		return true;
 	}
 
-	private class UnitTestCommandHandler : CommandHandler, IItemProcessor
+	private class UnitTestCommandHandler : CommandHandlerBase, IItemProcessor
 	{
 		readonly EspIdfCMakeSubsystem _Subsystem;
 		readonly TestsEntry _Tests;
@@ -62,7 +62,7 @@ internal class UnitTestNode : ProjectItemNode
 			_Tests = tests;
 		}
 
-		public bool? GetCommandState(object command)
+		public bool? QueryCommandState(object command)
 		{
 			if (command is global::CommandId)
 			{
@@ -81,7 +81,7 @@ internal class UnitTestNode : ProjectItemNode
 			return null;
 		}
 
-		public void ExecuteCommand(CommandContext invoker, object command)
+		public void HandleCommand(CommandContext invoker, object command)
 		{
 			if (!(command is global::CommandId))
 				return;
@@ -109,10 +109,10 @@ internal class UnitTestNode : ProjectItemNode
 					}
 				case global::CommandId.EnableUnitTests:
 					{
-						CommandHandler[] handled;
+						CommandHandlerBase[] handled;
 						// Goes through Process so that, when several test nodes are selected, one
 						// call enables all of them.
-						Process(invoker, command, new CommandHandler[] { this }, out handled);
+						Process(invoker, command, new CommandHandlerBase[] { this }, out handled);
 						return;
 					}
 				case global::CommandId.CreateUnitTest:
@@ -121,7 +121,7 @@ internal class UnitTestNode : ProjectItemNode
 			}
 		}
 
-		public void Process(CommandContext invoker, object command, CommandHandler[] handlers, out CommandHandler[] handled)
+		public void Process(CommandContext invoker, object command, CommandHandlerBase[] handlers, out CommandHandlerBase[] handled)
 		{
 			handled = null;
 			if (command is global::CommandId && (global::CommandId)command == global::CommandId.EnableUnitTests)

@@ -9,14 +9,14 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
     /// <summary>
     /// Root tree node for a project. Its label is the project file name without extension.
     /// </summary>
-    internal class ProjectTreeNode : ISessionState, IProjectNode2, CommandHandler
+    internal class ProjectTreeNode : ISessionState, IProjectNode2, CommandHandlerBase
     {
         public event LogMessageHandler StateChanged;
         protected readonly ProjectBase project;
-        protected readonly CommandHandler handler;
+        protected readonly CommandHandlerBase handler;
         readonly ObservableCollection<IProjectNode2> items = new ObservableCollection<IProjectNode2>();
 
-        public ProjectTreeNode(ProjectBase project, CommandHandler handler)
+        public ProjectTreeNode(ProjectBase project, CommandHandlerBase handler)
         {
             this.project = project;
             this.handler = handler;
@@ -61,7 +61,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             get { return true; }
         }
 
-        public CommandHandler Context
+        public CommandHandlerBase Context
         {
             get { return this; }
         }
@@ -92,7 +92,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
         /// ActionValue.c is always allowed on the project node; other commands go to the wrapped
         /// handler.
         /// </summary>
-        public bool? CanSelect(object command)
+        public bool? QueryCommandState(object command)
         {
             if (command is ActionValue)
             {
@@ -101,10 +101,10 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
                         return true;
             }
 
-            return this.handler.CanSelect(command);
+            return this.handler.QueryCommandState(command);
         }
 
-        public void Execute(CommandContext context, object command)
+        public void HandleCommand(CommandContext context, object command)
         {
             if (command is ActionValue)
             {
@@ -118,8 +118,8 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 
             // Forwards only when the handler answers true; a null or false answer means the
             // command is dropped.
-            if (this.handler.CanSelect(command) == true)
-                this.handler.Execute(context, command);
+            if (this.handler.QueryCommandState(command) == true)
+                this.handler.HandleCommand(context, command);
         }
 
         public bool Validate2()
@@ -135,7 +135,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
         {
             public abstract OptionalInt Metadata { get; }
 
-            public LoadingNodeBase(CommandHandler handler)
+            public LoadingNodeBase(CommandHandlerBase handler)
             {
                 this.Context = handler;
             }
@@ -176,7 +176,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
                 get { return false; }
             }
 
-            public CommandHandler Context { get; private set; }
+            public CommandHandlerBase Context { get; private set; }
 
             public bool IsRunning
             {
@@ -197,7 +197,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
         {
             private readonly string message;
 
-            public ErrorNodeBase(CommandHandler handler, string message = null)
+            public ErrorNodeBase(CommandHandlerBase handler, string message = null)
             {
                 this.Context = handler;
                 this.message = message ?? "Load failed. Double-click for details.";
@@ -246,7 +246,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
                 get { return false; }
             }
 
-            public CommandHandler Context { get; private set; }
+            public CommandHandlerBase Context { get; private set; }
 
             public bool IsRunning
             {
