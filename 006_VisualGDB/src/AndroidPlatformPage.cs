@@ -337,7 +337,7 @@ internal class AndroidPlatformPage : PageBase
     public override void OnApply(PageBase.CommitMode mode)
     {
         base.OnApply(mode);
-        if (mode == PageBase.CommitMode.NextPressed) 
+        if (mode == PageBase.CommitMode.Advance) 
         {
             // Called only when Next is pressed, which GetError allows only once a platform is
             // selected, so SelectedPlatform is non-null here.

@@ -614,7 +614,7 @@ internal class AndroidProjectSourcePage : PageBase
 
     public override void OnLeaving(PageBase.CommitMode value)
     {
-        if (value == PageBase.CommitMode.Next)
+        if (value == PageBase.CommitMode.Advance)
         {
             // Both values are reset on each Next so a result from an earlier pass cannot carry
             // over.

@@ -9,8 +9,7 @@ public class PageBase : DpiAwareUserControl
 {
 	/// <summary>
 	/// Why a page is being prepared. The hosts pass Initialize once per page, Activate when the
-	/// page is reached going forward and Revisit when it is shown again going back; the other
-	/// names are the ones some pages compare against for the same moments.
+	/// page is reached going forward and Revisit when it is shown again going back.
 	/// </summary>
 	public enum ActivationMode
 	{
@@ -18,32 +17,16 @@ public class PageBase : DpiAwareUserControl
 		Activate,
 		Revisit,
 		Deactivate,
-		New = Initialize,
-		Backward = Revisit,
 	}
 
 	/// <summary>
 	/// Why a page is committed. The hosts pass Advance when the user moves past the page and
-	/// Finish when the wizard completes; the other names are the ones some pages compare against
-	/// for the same two moments.
+	/// Finish when the wizard completes.
 	/// </summary>
 	public enum CommitMode
 	{
 		Advance,
 		Finish,
-		Next = Advance,
-		NextPressed = Advance,
-		Forward = Advance,
-		Normal = Advance,
-		ApplyData = Advance,
-		Commit = Advance,
-		Save = Advance,
-		SettingsChanged = Advance,
-		ValidateAndCommitToWizard = Advance,
-		FinishWizard = Finish,
-		CommitOnFinish = Finish,
-		CreatingNewProject = Finish,
-		PrepareForFinish = Finish,
 	}
 
 	public delegate void PageEventHandler(PageBase page);

@@ -40,7 +40,7 @@ internal class WizardPage : PageBase
 	public override void OnDataChanged(CommitMode mode)
 	{
 		base.OnDataChanged(mode);
-		if (Updating != null && mode == CommitMode.Save)
+		if (Updating != null && mode == CommitMode.Advance)
 			Updating(this);
 	}
 }

@@ -54,7 +54,7 @@ namespace VisualGDB.VM.ManualVMWizard
 			{
 				// The file is edited only when the wizard finishes, not when merely moving between
 				// pages.
-				if (commitMode == PageBase.CommitMode.CommitOnFinish)
+				if (commitMode == PageBase.CommitMode.Finish)
 					VMWareHelpers.Install(_Request);
 
 				base.CommitPage(commitMode);

@@ -37,7 +37,7 @@ namespace VisualGDB.WPF.Wizards
         {
             if (activationMode == PageBase.ActivationMode.Activate)
                 ConfigurePage?.Invoke(this);
-            else if (activationMode == PageBase.ActivationMode.Backward)
+            else if (activationMode == PageBase.ActivationMode.Revisit)
                 ImportData?.Invoke(this);
         }
 
@@ -45,7 +45,7 @@ namespace VisualGDB.WPF.Wizards
         {
             // Data is exported only on a normal commit, so other commit modes leave the model
             // untouched.
-            if (ExportData != null && commitMode == PageBase.CommitMode.Normal)
+            if (ExportData != null && commitMode == PageBase.CommitMode.Advance)
                 ExportData.Invoke(this);
         }
 

@@ -61,7 +61,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			{
 				// Existence is checked only when the data is applied, so typing a partial path
 				// does not raise errors.
-				if (commitMode == PageBase.CommitMode.ApplyData && !Directory.Exists(SourceRootDirectory))
+				if (commitMode == PageBase.CommitMode.Advance && !Directory.Exists(SourceRootDirectory))
 					throw new Exception(SourceRootDirectory + " does not exist!");
 				base.CommitPage(commitMode);
 			}

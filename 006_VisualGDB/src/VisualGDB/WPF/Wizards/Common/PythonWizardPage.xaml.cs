@@ -222,7 +222,7 @@ namespace VisualGDB.WPF.Wizards.Common
 				// Detection runs only on Next, and only when no result is cached.
 				// OnPropertyChanged clears the cache when the executable or include directory
 				// changes.
-				if (commitMode == PageBase.CommitMode.NextPressed && _WizardSettings == null)
+				if (commitMode == PageBase.CommitMode.Advance && _WizardSettings == null)
 				{
 					string directory;
 					// A manually entered include directory skips detection entirely, including the

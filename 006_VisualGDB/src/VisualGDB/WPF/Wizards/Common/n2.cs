@@ -127,7 +127,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			{
 				// File checks run only for a normal commit with local CMake, because the remote
 				// paths cannot be checked with System.IO.
-				if (commitMode == PageBase.CommitMode.Normal && _UseLocalCMake)
+				if (commitMode == PageBase.CommitMode.Advance && _UseLocalCMake)
 				{
 					if (string.IsNullOrEmpty(SourceDirectory))
 						throw new System.Exception("Please specify the soruce directory");

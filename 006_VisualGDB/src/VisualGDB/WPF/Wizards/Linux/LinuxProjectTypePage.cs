@@ -195,7 +195,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 			/// </summary>
 			public override void CommitPage(PageBase.CommitMode commitMode)
 			{
-				if (commitMode == PageBase.CommitMode.NextPressed)
+				if (commitMode == PageBase.CommitMode.Advance)
 				{
 					if (this.UseMSBuild && HostHelpers.AppServices.Major2 < 10)
 						throw new Exception("Visual Studio 2008 does not support C/C++ MSBuild projects. Please upgrade to VS2010 or later.");

@@ -18,7 +18,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 			{
 				switch (commitMode)
 				{
-					case PageBase.CommitMode.SettingsChanged:
+					case PageBase.CommitMode.Advance:
 						Logger.Logger2.WriteLine("Committing LinuxTargetPage...");
 						// The toolchain is tested only once per result; a cached result skips both
 						// the test and the language-standard prompt.

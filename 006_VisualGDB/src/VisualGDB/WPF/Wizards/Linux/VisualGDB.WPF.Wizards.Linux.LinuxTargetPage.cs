@@ -21,7 +21,7 @@ namespace VisualGDB.WPF.Wizards.Linux
             {
                 // Only new pages restore the saved choice, so returning to the page keeps what the
                 // user picked.
-                if (activationMode == PageBase.ActivationMode.New)
+                if (activationMode == PageBase.ActivationMode.Initialize)
                 {
                     // The stored value maps 1 to building on Windows, 2 to the Linux subsystem,
                     // and anything else, including a missing value read as 0, to building on

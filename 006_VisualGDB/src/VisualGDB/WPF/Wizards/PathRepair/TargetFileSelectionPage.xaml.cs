@@ -216,7 +216,7 @@ namespace VisualGDB.WPF.Wizards.PathRepair
             /// </summary>
             public override void CommitPage(PageBase.CommitMode commitMode)
             {
-                if (commitMode == PageBase.CommitMode.Next && !SolvedByReloadingSymbols)
+                if (commitMode == PageBase.CommitMode.Advance && !SolvedByReloadingSymbols)
                 {
                     // The lease is held across the checks and FixBreakpoints so breakpoints are
                     // changed under a stop lease.

@@ -197,7 +197,7 @@ namespace VisualGDB.WPF.Wizards.Windows
 			{
 				// The toolchain test runs only on finish and only if no result is cached. The
 				// selection is saved to the registry first, even if the test later throws.
-				if (commitMode == CommitMode.PrepareForFinish)
+				if (commitMode == CommitMode.Finish)
 				{
 					ToolchainController.SaveToRegistry();
 					if (ToolchainTestResult == null)

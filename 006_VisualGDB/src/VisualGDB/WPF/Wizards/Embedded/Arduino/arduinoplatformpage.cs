@@ -64,7 +64,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Arduino
 			public ArduinoCodeModel TestedBoardModel { get; private set; }
 			public override void CommitPage(CommitMode commitMode)
 			{
-				if(commitMode == CommitMode.FinishWizard && SelectedBoardWrapper != null)
+				if(commitMode == CommitMode.Finish && SelectedBoardWrapper != null)
 				{
 					var board = SelectedBoardWrapper.FQN;
 					// Loads the code model only when none is cached or the board changed since the

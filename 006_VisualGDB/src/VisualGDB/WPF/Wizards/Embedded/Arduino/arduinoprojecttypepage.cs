@@ -32,7 +32,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Arduino
 			private bool _ExistingProject;
 			public override void CommitPage(CommitMode commitMode)
 			{
-				if (commitMode == CommitMode.FinishWizard && ExistingProject)
+				if (commitMode == CommitMode.Finish && ExistingProject)
 				{
 					if(!System.IO.Directory.Exists(ImportedProjectDirectory))
 						throw new Exception("Imported project directory does not exist.");

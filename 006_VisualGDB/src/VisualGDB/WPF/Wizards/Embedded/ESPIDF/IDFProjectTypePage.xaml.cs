@@ -111,7 +111,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 				base.CommitPage(commitMode);
 				// The CMake choice is persisted only on a full commit, so backing out of the
 				// wizard keeps the previous session's value.
-				if (commitMode == PageBase.CommitMode.ValidateAndCommitToWizard)
+				if (commitMode == PageBase.CommitMode.Advance)
 					_Preferences.Save();
 			}
 		}

@@ -167,7 +167,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 
 				base.CommitPage(commitMode);
 
-				if (commitMode == PageBase.CommitMode.CreatingNewProject)
+				if (commitMode == PageBase.CommitMode.Finish)
 				{
 					var chosenController = ToolchainController;
 					if (chosenController != null)

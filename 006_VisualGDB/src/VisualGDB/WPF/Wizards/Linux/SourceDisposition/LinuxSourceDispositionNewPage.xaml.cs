@@ -302,7 +302,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 
       public override void CommitPage(PageBase.CommitMode commitMode)
       {
-        if (commitMode == PageBase.CommitMode.Commit && !UseLinuxSubsystem)
+        if (commitMode == PageBase.CommitMode.Advance && !UseLinuxSubsystem)
         {
           if (!StoreOnWindows || !StoreOnLinux)
             UpdateSharedFolderStatus(FolderValidationMode.ValidateAndThrow);
@@ -310,7 +310,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 
         base.CommitPage(commitMode);
 
-        if (commitMode == PageBase.CommitMode.Commit && _FixedImportedSourceDir != null && !UseLinuxSubsystem)
+        if (commitMode == PageBase.CommitMode.Advance && _FixedImportedSourceDir != null && !UseLinuxSubsystem)
         {
           string destinationDir = null;
           if (StoreOnWindows && UploadSources)
@@ -350,7 +350,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
           }
         }
 
-        if (commitMode == PageBase.CommitMode.Commit && StoreOnWindows && UploadSources)
+        if (commitMode == PageBase.CommitMode.Advance && StoreOnWindows && UploadSources)
         {
           var remoteDirToVerify = ExpandUnixStyleProjectDir(RemoteUploadDirectory, _VSProjectDirectory);
 

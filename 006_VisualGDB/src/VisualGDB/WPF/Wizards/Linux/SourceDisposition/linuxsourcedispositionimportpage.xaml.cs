@@ -368,12 +368,12 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 				// The download mode is not checked here: its mapping is produced by the sync
 				// below. Every other mode must point at an existing mapping, and ValidateAndThrow
 				// stops the commit with an exception if it does not.
-				if (commitMode == PageBase.CommitMode.Next && !UploadSources)
+				if (commitMode == PageBase.CommitMode.Advance && !UploadSources)
 					UpdateSharedFolderStatus(FolderValidationMode.ValidateAndThrow);
 
 				base.CommitPage(commitMode);
 
-				if (commitMode == PageBase.CommitMode.Next && UploadSources)
+				if (commitMode == PageBase.CommitMode.Advance && UploadSources)
 				{
 					// Skips the download only when the previous successful copy used the same
 					// Linux and Windows directories and the local directory still exists, so
