@@ -736,10 +736,10 @@ public class SettingsDialog : BaseForm2
 	        this.fsAPKFile.Location = new System.Drawing.Point(268, 73);
 	        this.fsAPKFile.MinimumSize = new System.Drawing.Size(175, 20);
 	        this.fsAPKFile.ControlName = "fsAPKFile";
-	        this.fsAPKFile.Placeholder = null;
+	        this.fsAPKFile.InitialPath = null;
 	        this.fsAPKFile.Size = new System.Drawing.Size(254, 24);
 	        this.fsAPKFile.TabIndex = 2;
-	        this.fsAPKFile.ContentsSelected += new System.EventHandler(this.fsAPKFile_OnContentsSelected);
+	        this.fsAPKFile.PathChanged += new System.EventHandler(this.fsAPKFile_OnContentsSelected);
 	        //
 	        // cbRunAsWorkaround
 	        //

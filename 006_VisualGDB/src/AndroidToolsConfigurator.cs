@@ -271,12 +271,12 @@ class AndroidToolsConfigurator : FormBase
         // 
         this.ANTPath.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right)));
         this.ANTPath.UseFolderDialog = false;
-        this.ANTPath.FileFilter = "ant.cmd|ant.cmd";
+        this.ANTPath.Filter = "ant.cmd|ant.cmd";
         this.ANTPath.Location = new System.Drawing.Point(168, 100);
         this.ANTPath.MinimumSize = new System.Drawing.Size(300, 20);
         this.ANTPath.Name = "ANTPath";
-        this.ANTPath.RegistryInfo = null;
-        this.ANTPath.SettingName = "fsANT";
+        this.ANTPath.InitialPath = null;
+        this.ANTPath.ControlName = "fsANT";
         this.ANTPath.Size = new System.Drawing.Size(311, 24);
         this.ANTPath.TabIndex = 10;
         this.ANTPath.Tag = "ANT";
@@ -286,12 +286,12 @@ class AndroidToolsConfigurator : FormBase
         // 
         this.NDKPath.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right)));
         this.NDKPath.UseFolderDialog = false;
-        this.NDKPath.FileFilter = "ndk-build.cmd|ndk-build.cmd";
+        this.NDKPath.Filter = "ndk-build.cmd|ndk-build.cmd";
         this.NDKPath.Location = new System.Drawing.Point(168, 71);
         this.NDKPath.MinimumSize = new System.Drawing.Size(300, 20);
         this.NDKPath.Name = "NDKPath";
-        this.NDKPath.RegistryInfo = null;
-        this.NDKPath.SettingName = "fsNDK";
+        this.NDKPath.InitialPath = null;
+        this.NDKPath.ControlName = "fsNDK";
         this.NDKPath.Size = new System.Drawing.Size(311, 24);
         this.NDKPath.TabIndex = 7;
         this.NDKPath.Tag = "NDK";
@@ -301,12 +301,12 @@ class AndroidToolsConfigurator : FormBase
         // 
         this.SDKPath.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right)));
         this.SDKPath.UseFolderDialog = false;
-        this.SDKPath.FileFilter = "SDK Manager.exe|SDK Manager.exe";
+        this.SDKPath.Filter = "SDK Manager.exe|SDK Manager.exe";
         this.SDKPath.Location = new System.Drawing.Point(168, 41);
         this.SDKPath.MinimumSize = new System.Drawing.Size(300, 20);
         this.SDKPath.Name = "SDKPath";
-        this.SDKPath.RegistryInfo = null;
-        this.SDKPath.SettingName = "fsSDK";
+        this.SDKPath.InitialPath = null;
+        this.SDKPath.ControlName = "fsSDK";
         this.SDKPath.Size = new System.Drawing.Size(311, 24);
         this.SDKPath.TabIndex = 4;
         this.SDKPath.Tag = "SDK";
@@ -316,12 +316,12 @@ class AndroidToolsConfigurator : FormBase
         // 
         this.JDKPath.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right)));
         this.JDKPath.UseFolderDialog = false;
-        this.JDKPath.FileFilter = "javac.exe|javac.exe";
+        this.JDKPath.Filter = "javac.exe|javac.exe";
         this.JDKPath.Location = new System.Drawing.Point(168, 12);
         this.JDKPath.MinimumSize = new System.Drawing.Size(300, 20);
         this.JDKPath.Name = "JDKPath";
-        this.JDKPath.RegistryInfo = null;
-        this.JDKPath.SettingName = "fsJDK";
+        this.JDKPath.InitialPath = null;
+        this.JDKPath.ControlName = "fsJDK";
         this.JDKPath.Size = new System.Drawing.Size(311, 24);
         this.JDKPath.TabIndex = 1;
         this.JDKPath.Tag = "JDK";
@@ -449,12 +449,12 @@ class AndroidToolsConfigurator : FormBase
         // 
         this.AndroidStudioPath.Anchor = ((AnchorStyles)(((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right)));
         this.AndroidStudioPath.UseFolderDialog = false;
-        this.AndroidStudioPath.FileFilter = "Android Studio Executable|studio.exe";
+        this.AndroidStudioPath.Filter = "Android Studio Executable|studio.exe";
         this.AndroidStudioPath.Location = new System.Drawing.Point(168, 130);
         this.AndroidStudioPath.MinimumSize = new System.Drawing.Size(300, 20);
         this.AndroidStudioPath.Name = "AndroidStudioPath";
-        this.AndroidStudioPath.RegistryInfo = null;
-        this.AndroidStudioPath.SettingName = "fsAndroidStudio";
+        this.AndroidStudioPath.InitialPath = null;
+        this.AndroidStudioPath.ControlName = "fsAndroidStudio";
         this.AndroidStudioPath.Size = new System.Drawing.Size(311, 24);
         this.AndroidStudioPath.TabIndex = 10;
         this.AndroidStudioPath.Tag = "ANT";

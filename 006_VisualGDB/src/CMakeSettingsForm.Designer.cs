@@ -40,11 +40,11 @@ public class CMakeSettingsForm : BaseForm
         this.label1.TabIndex = 101;
         this.label1.Text = "Please specify the location of the CMake binary below. {ProductName} will use it to build your projects.";
         this.fsCmake.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) | System.Windows.Forms.AnchorStyles.Right;
-        this.fsCmake.FileFilter = "CMake executable|cmake.exe";
+        this.fsCmake.Filter = "CMake executable|cmake.exe";
         this.fsCmake.Location = new System.Drawing.Point(93, 25);
         this.fsCmake.MinimumSize = new System.Drawing.Size(100, 20);
         this.fsCmake.Name = "fsCmake";
-        this.fsCmake.HostSettings = null;
+        this.fsCmake.RemoteHost = null;
         this.fsCmake.Size = new System.Drawing.Size(435, 23);
         this.fsCmake.TabIndex = 1;
         this.label2.AutoSize = true;

@@ -267,11 +267,11 @@ internal class CrossQMakeSettingsForm : BaseForm
         // 
         this.fsManualQmake.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
                             | System.Windows.Forms.AnchorStyles.Right));
-        this.fsManualQmake.BrowserFilter = "QMake executable|qmake.exe|All executables|*.exe|All files|*.*";
+        this.fsManualQmake.Filter = "QMake executable|qmake.exe|All executables|*.exe|All files|*.*";
         this.fsManualQmake.Location = new System.Drawing.Point(134, 0);
         this.fsManualQmake.MinimumSize = new System.Drawing.Size(100, 20);
         this.fsManualQmake.ControlName = "fsManualQmake";
-        this.fsManualQmake.Project = null;
+        this.fsManualQmake.RemoteHost = null;
         this.fsManualQmake.Size = new System.Drawing.Size(358, 23);
         this.fsManualQmake.TabIndex = 1;
         // 
@@ -432,15 +432,15 @@ internal class CrossQMakeSettingsForm : BaseForm
         this.fsQtBinaryDir.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
                             | System.Windows.Forms.AnchorStyles.Right));
         this.fsQtBinaryDir.Enabled = false;
-        this.fsQtBinaryDir.BrowserFilter = "QMake executable|qmake.exe|All executables|*.exe|All files|*.*";
+        this.fsQtBinaryDir.Filter = "QMake executable|qmake.exe|All executables|*.exe|All files|*.*";
         this.fsQtBinaryDir.Location = new System.Drawing.Point(132, 99);
         this.fsQtBinaryDir.MinimumSize = new System.Drawing.Size(50, 20);
         this.fsQtBinaryDir.ControlName = "fsQtBinaryDir";
-        this.fsQtBinaryDir.Project = null;
+        this.fsQtBinaryDir.RemoteHost = null;
         this.fsQtBinaryDir.Size = new System.Drawing.Size(358, 23);
         this.fsQtBinaryDir.TabIndex = 2;
-        this.fsQtBinaryDir.FilterValue += new PathTextBox.PathChangedHandler(this.manualQmake_FilterQtExecutable);
-        this.fsQtBinaryDir.SelectedFolder += new PathTextBox.PathChangedHandler(this.fsSelectFolder);
+        this.fsQtBinaryDir.PathExpanding += new PathTextBox.PathChangedHandler(this.manualQmake_FilterQtExecutable);
+        this.fsQtBinaryDir.FixSelectedPath += new PathTextBox.PathChangedHandler(this.fsSelectFolder);
         // 
         // fsMkspecsDir
         // 

@@ -47,7 +47,7 @@ public class ProjectPathDialog : BaseForm
 		// An empty preselection keeps the default initial path.
 		if(!string.IsNullOrEmpty(alreadySelectedItem))
 			miGDB.InitialPath = alreadySelectedItem;
-		miGDB.ShowRemote = project;
+		miGDB.RemoteHost = project;
 		this.site = site;
 		// The argument label and box are editable only when enableRemoteSetting is true.
 		gdbArgsEdit.Enabled = gdbArgsList.Enabled = enableRemoteSetting;
@@ -125,7 +125,7 @@ public class ProjectPathDialog : BaseForm
 		this.miGDB.ControlName = "fsEXE";
 		this.miGDB.Size = new System.Drawing.Size(391, 24);
 		this.miGDB.TabIndex = 1;
-		this.miGDB.PathSelected += new PathTextBox.PathChangedHandler(this.ExpandExecutable);
+		this.miGDB.FixSelectedPath += new PathTextBox.PathChangedHandler(this.ExpandExecutable);
 		this.miGDB.PathExpanding += new PathTextBox.PathChangedHandler(this.ExpandArgument);
 		// 
 		// gdbArgsEdit

@@ -26,7 +26,7 @@ public class KdpSettingsForm : BaseForm2
 	public KdpSettingsForm(VisualGDBProjectHelpers.KDPSettings settings,ZalmeZa.Commands.RemoteHostSettings hostSettings,ZalmeZa.Commands.RemoteHostSettings localSettings)
 	{
 		InitializeComponent();
-		txtVolumeFolder.RemoteHost = txtKernelPath.k1 = txtGDBPath.k1 = localSettings;
+		txtVolumeFolder.RemoteHost = txtKernelPath.RemoteHost = txtGDBPath.RemoteHost = localSettings;
 		txtVolumeFolder.Text = settings.KernelDebugVolumeLocation;
 		cbArch.Text = settings.Architecture;
 		txtGDBPath.Text = settings.GDBPath;
@@ -74,7 +74,7 @@ public class KdpSettingsForm : BaseForm2
 
 	private void rbCustomKernel_CheckedChanged(object sender, System.EventArgs e)
 	{
-		txtKernelPath.d1 = rbCustomKernel.Checked;
+		txtKernelPath.BrowseEnabled = rbCustomKernel.Checked;
 	}
 	protected override void Dispose(bool disposing)
 	{
@@ -163,13 +163,13 @@ public class KdpSettingsForm : BaseForm2
 		// txtGDBPath
 		// 
 		this.txtGDBPath.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
-		this.txtGDBPath.d1 = true;
-		this.txtGDBPath.a = "";
-		this.txtGDBPath.s1 = "";
+		this.txtGDBPath.BrowseEnabled = true;
+		this.txtGDBPath.Filter = "";
+		this.txtGDBPath.InitialPath = "";
 		this.txtGDBPath.Location = new System.Drawing.Point(164, 69);
 		this.txtGDBPath.MinimumSize = new System.Drawing.Size(300, 20);
-		this.txtGDBPath.z1 = "fsGDB";
-		this.txtGDBPath.k1 = null;
+		this.txtGDBPath.ControlName = "fsGDB";
+		this.txtGDBPath.RemoteHost = null;
 		this.txtGDBPath.Size = new System.Drawing.Size(365, 24);
 		this.txtGDBPath.TabIndex = 3;
 		// 
@@ -203,14 +203,14 @@ public class KdpSettingsForm : BaseForm2
 		// txtKernelPath
 		// 
 		this.txtKernelPath.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
-		this.txtKernelPath.d1 = true;
+		this.txtKernelPath.BrowseEnabled = true;
 		this.txtKernelPath.Enabled = false;
-		this.txtKernelPath.a = "";
-		this.txtKernelPath.s1 = "";
+		this.txtKernelPath.Filter = "";
+		this.txtKernelPath.InitialPath = "";
 		this.txtKernelPath.Location = new System.Drawing.Point(149, 60);
 		this.txtKernelPath.MinimumSize = new System.Drawing.Size(300, 20);
-		this.txtKernelPath.z1 = "fsKernel";
-		this.txtKernelPath.k1 = null;
+		this.txtKernelPath.ControlName = "fsKernel";
+		this.txtKernelPath.RemoteHost = null;
 		this.txtKernelPath.Size = new System.Drawing.Size(365, 24);
 		this.txtKernelPath.TabIndex = 3;
 		// 

@@ -157,7 +157,7 @@ internal class QMakeSettingsForm : BaseForm
         this.fsCommand.Location = new System.Drawing.Point(135, 69);
         this.fsCommand.MinimumSize = new System.Drawing.Size(100, 20);
         this.fsCommand.ControlName = "fsCommand";
-        this.fsCommand.Project = null;
+        this.fsCommand.RemoteHost = null;
         this.fsCommand.Size = new System.Drawing.Size(387, 23);
         this.fsCommand.TabIndex = 2;
         // 

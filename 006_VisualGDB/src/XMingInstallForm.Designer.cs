@@ -231,10 +231,10 @@ public class XMingInstallForm : BaseForm {
 
         fsExistingEXE.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
         fsExistingEXE.Enabled = false;
-        fsExistingEXE.a = "XMing Executable|xming.exe|All executables|*.exe";
+        fsExistingEXE.Filter = "XMing Executable|xming.exe|All executables|*.exe";
         fsExistingEXE.Location = new System.Drawing.Point(118, 184);
         fsExistingEXE.MinimumSize = new System.Drawing.Size(100, 20);
-        fsExistingEXE.z1 = "fsExistingEXE";
+        fsExistingEXE.ControlName = "fsExistingEXE";
         fsExistingEXE.Size = new System.Drawing.Size(393, 23);
         fsExistingEXE.TabIndex = 12;
 

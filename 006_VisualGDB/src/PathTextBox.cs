@@ -1,0 +1,170 @@
+using System;
+using System.ComponentModel;
+using System.IO;
+using System.Windows.Forms;
+using MeldeTia.Tools;
+
+/// <summary>
+/// A text box holding a file (or folder) path, with a "..." button that browses for it locally,
+/// or on the remote host when one is set.
+/// </summary>
+[DefaultEvent("PathChanged")]
+public class PathTextBox : UserControl
+{
+	/// <summary>
+	/// Lets a handler rewrite a path by reference.
+	/// </summary>
+	public delegate void PathChangedHandler(object sender, ref string path);
+
+	private TextBox _TxtPath;
+	private Button _BtnBrowse;
+
+	/// <summary>
+	/// Called with the current text before the dialog is shown; may change where it starts.
+	/// </summary>
+	public event PathChangedHandler PathExpanding;
+	/// <summary>
+	/// Called with the path the user picked; may rewrite it before it goes into the text box.
+	/// Not called when the dialog is cancelled.
+	/// </summary>
+	public event PathChangedHandler FixSelectedPath;
+	/// <summary>
+	/// Raised whenever the path text changes, typed or picked.
+	/// </summary>
+	public event EventHandler PathChanged;
+
+	[DefaultValue(null)]
+	public string Filter { get; set; }
+
+	[DefaultValue(null)]
+	public string OpenDialogTitle { get; set; }
+
+	[DefaultValue(RemoteFileDialog.DialogMode.Open)]
+	public RemoteFileDialog.DialogMode OpenFileMode { get; set; } = RemoteFileDialog.DialogMode.Open;
+
+	/// <summary>
+	/// Browse for a folder instead of a file (local browsing only).
+	/// </summary>
+	[DefaultValue(false)]
+	public bool UseFolderDialog { get; set; }
+
+	/// <summary>
+	/// The path the dialog starts from while the text box is empty.
+	/// </summary>
+	[DefaultValue(null)]
+	public string InitialPath { get; set; }
+
+	/// <summary>
+	/// Host to browse on. Null or an empty host name means the local file system.
+	/// </summary>
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	[Browsable(false)]
+	[DefaultValue(null)]
+	public ZalmeZa.Commands.RemoteHostSettings RemoteHost { get; set; }
+
+	[DefaultValue(true)]
+	public bool BrowseEnabled
+	{
+		get { return _BtnBrowse.Enabled; }
+		set { _BtnBrowse.Enabled = value; }
+	}
+
+	public override string Text
+	{
+		get { return _TxtPath.Text; }
+		set { _TxtPath.Text = value ?? ""; }
+	}
+
+	public string ControlName
+	{
+		get { return Name; }
+		set
+		{
+			_TxtPath.Name = value + "_txtPath";
+			_BtnBrowse.Name = value + "_btnBrowse";
+			Name = value;
+		}
+	}
+
+	public PathTextBox()
+	{
+		_TxtPath = new TextBox();
+		_BtnBrowse = new Button();
+		SuspendLayout();
+		_BtnBrowse.Text = "...";
+		_BtnBrowse.Dock = DockStyle.Right;
+		_BtnBrowse.Width = 26;
+		_BtnBrowse.Click += btnBrowse_Click;
+		_TxtPath.Dock = DockStyle.Fill;
+		_TxtPath.TextChanged += (s, e) => PathChanged?.Invoke(this, e);
+		Controls.Add(_TxtPath);
+		Controls.Add(_BtnBrowse);
+		Height = _TxtPath.PreferredHeight;
+		ResumeLayout(false);
+	}
+
+	void btnBrowse_Click(object sender, EventArgs e)
+	{
+		string text = string.IsNullOrEmpty(Text) ? InitialPath ?? "" : Text;
+		PathExpanding?.Invoke(this, ref text);
+		string selected;
+		try
+		{
+			selected = Browse(text);
+		}
+		catch (Exception ex)
+		{
+			MessageBox.Show(ex.Message, "Browse", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			return;
+		}
+		if (selected == null)
+			return;
+		FixSelectedPath?.Invoke(this, ref selected);
+		Text = selected;
+	}
+
+	string Browse(string current)
+	{
+		if (!string.IsNullOrEmpty(RemoteHost?.HostName))
+			return BrowseForFile(current, RemoteHost, null, OpenFileMode);
+
+		string dir = null;
+		try
+		{
+			if (current != "")
+				dir = Directory.Exists(current) ? current : Path.GetDirectoryName(Path.GetFullPath(current));
+		}
+		catch (ArgumentException)
+		{
+		}
+
+		if (UseFolderDialog)
+		{
+			using (FolderBrowserDialog dlg = new FolderBrowserDialog())
+			{
+				dlg.Description = OpenDialogTitle;
+				dlg.SelectedPath = dir ?? "";
+				return dlg.ShowDialog(this) == DialogResult.OK ? dlg.SelectedPath : null;
+			}
+		}
+
+		using (FileDialog dlg = OpenFileMode == RemoteFileDialog.DialogMode.Save ? (FileDialog)new SaveFileDialog() : new OpenFileDialog())
+		{
+			dlg.Filter = Filter ?? "";
+			if (OpenDialogTitle != null)
+				dlg.Title = OpenDialogTitle;
+			dlg.InitialDirectory = dir ?? "";
+			dlg.FileName = current == "" || Directory.Exists(current) ? "" : Path.GetFileName(current);
+			return dlg.ShowDialog(this) == DialogResult.OK ? dlg.FileName : null;
+		}
+	}
+
+	/// <summary>
+	/// Browses the file system of the given host. Returns the picked path, or null when cancelled.
+	/// </summary>
+	public static string BrowseForFile(string initialPath, ZalmeZa.Commands.RemoteHostSettings host, string initialDir, RemoteFileDialog.DialogMode mode)
+	{
+		using (TargetController session = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(host, AccessFlags8.None, null))
+			return RemoteFileDialog.BrowseForFile(new MessageHandler(session.OpenSession), string.IsNullOrEmpty(initialPath) ? null : initialPath, initialDir, host.HostName, mode);
+	}
+}
