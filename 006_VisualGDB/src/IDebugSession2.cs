@@ -1,0 +1,36 @@
+using System;
+using VisualGDBExtensibility;
+
+/// <summary>
+/// The session is IDisposable. Owners dispose it to release the subscriptions held by its events.
+/// </summary>
+public interface IDebugSession2 : IDisposable
+{
+    c22 Modules { get; }
+    event EventHandler<tn> Stopped;
+    event EventHandler<l71> ModuleLoaded;
+    event EventHandler<g71> ThreadChanged;
+    event EventHandler<cq2> OutputReceived;
+    void Start();
+    void Pause();
+    void Resume();
+    void SetBreakpoint(TaskState2 state, int id);
+    void SetSuspended(bool suspended);
+    void Stop();
+    cr GetCurrentFrame();
+    IDebugModule[] GetModules();
+    o8[] GetThreads();
+    string GetFilePath(RawSourceFilePath path);
+    RawSourceFilePath ToRawPath(string path);
+    void LoadSymbols(string path);
+    IDebugger GetThread(int id);
+    ExpressionEvaluatorBase GetFrameLocals(IStackFrame frame);
+    IDebugLocation Evaluate(re expression);
+    IAbstractCodeLocation ResolveLocation(RawSourceLocation location);
+    /// <summary>
+    /// The path is passed by ref, so the expanded value replaces the caller's string in place.
+    /// </summary>
+    void ExpandPath(ref string path);
+    IBreakpointHost Breakpoints { get; }
+    IAddressMapper State { get; }
+}
