@@ -8,12 +8,6 @@ public struct SymbolEntry2
     public int SymbolSize;
 }
 
-public struct LocalizedText
-{
-    public string Title;
-    public string Description;
-}
-
 internal struct ValueEntry
 {
     public string Name;

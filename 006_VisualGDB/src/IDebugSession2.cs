@@ -6,26 +6,26 @@ using VisualGDBExtensibility;
 /// </summary>
 public interface IDebugSession2 : IDisposable
 {
-    c22 Modules { get; }
-    event EventHandler<tn> Stopped;
-    event EventHandler<l71> ModuleLoaded;
-    event EventHandler<g71> ThreadChanged;
-    event EventHandler<cq2> OutputReceived;
+    DebugState Modules { get; }
+    event EventHandler<StopEventArgs> Stopped;
+    event EventHandler<TargetStateEventArgs> ModuleLoaded;
+    event EventHandler<BreakpointsChangedEventArgs> ThreadChanged;
+    event EventHandler<ThreadEventArgs> OutputReceived;
     void Start();
     void Pause();
     void Resume();
     void SetBreakpoint(TaskState2 state, int id);
     void SetSuspended(bool suspended);
     void Stop();
-    cr GetCurrentFrame();
+    CodeLocation GetCurrentFrame();
     IDebugModule[] GetModules();
-    o8[] GetThreads();
+    DebugThreadInfo[] GetThreads();
     string GetFilePath(RawSourceFilePath path);
     RawSourceFilePath ToRawPath(string path);
     void LoadSymbols(string path);
     IDebugger GetThread(int id);
     ExpressionEvaluatorBase GetFrameLocals(IStackFrame frame);
-    IDebugLocation Evaluate(re expression);
+    IDebugLocation Evaluate(BreakpointRequest expression);
     IAbstractCodeLocation ResolveLocation(RawSourceLocation location);
     /// <summary>
     /// The path is passed by ref, so the expanded value replaces the caller's string in place.

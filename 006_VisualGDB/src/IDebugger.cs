@@ -6,8 +6,8 @@ using VisualGDBExtensibility;
 public interface IDebugger
 {
     int ThreadId { get; }
-    IStackFrame[] GetStackFrames(StackFrameRequest request);
+    IStackFrame[] GetStackFrames(FrameQueryFlags request);
     void ReadRegister(int index, ref uint value);
     void SetBreakpoint(ulong address, IAbstractCodeLocation location);
-    LocalizedText Evaluate(EvaluationRequest request);
+    LocalizedText Evaluate(FramePropertyFlags request);
 }

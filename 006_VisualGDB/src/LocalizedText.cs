@@ -1,0 +1,5 @@
+public struct LocalizedText
+{
+    public string Title;
+    public string Description;
+}
