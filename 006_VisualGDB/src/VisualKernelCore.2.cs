@@ -293,11 +293,6 @@ public enum FileAccessMode
     /// </summary>
     ReadWrite = 3,
 }
-public interface IProjectSettingsHolder : IDisposable
-{
-    VisualGDBProjectSettings2 ProjectSettings { get; }
-    void Save();
-}
 /// <summary>
 /// The TypeMap attribute links this contract to Symbol32 and Symbol64.
 /// </summary>

@@ -1,0 +1,6 @@
+/// <summary>
+/// The progress indicator that the session host offers (IGdbSessionHost.Progress).
+/// </summary>
+public interface IProgressIndicator
+{
+}

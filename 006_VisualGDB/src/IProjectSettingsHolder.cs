@@ -1,0 +1,8 @@
+using System;
+using VisualGDB;
+
+public interface IProjectSettingsHolder : IDisposable
+{
+    VisualGDBProjectSettings2 ProjectSettings { get; }
+    void Save();
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The results view that the session host offers (IGdbSessionHost.Results).
+/// </summary>
+public interface IResultsView
+{
+}
