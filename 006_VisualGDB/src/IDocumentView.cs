@@ -2,12 +2,12 @@ using System;
 using System.Windows;
 
 /// <summary>
-/// Gets line adjusters together with line changes when the layout changes, and raises Disposed on
+/// Gets the line changes and the line layout when the layout changes, and raises Disposed on
 /// teardown.
 /// </summary>
 public interface IDocumentView : IDisposable {
     FrameworkElement Element { get; }
-    void OnDocumentLayoutChanged(LineAdjuster[] adjusters, LineChange[] changes);
+    void OnDocumentLayoutChanged(LineChange[] changes, LineLayout[] layout);
     void OnDocumentSaved();
     event EventHandler Disposed;
 }

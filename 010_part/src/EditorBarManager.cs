@@ -97,9 +97,9 @@ internal class EditorBarManager : IEditorBarManager {
 			// ignored. Only the first change entry is reported.
 			if (changes[0].iOldEndLine == changes[0].iNewEndLine) return;
 
-			// RelativeEndLine is the line delta. For example, replacing lines 10..12 with 10..15
+			// Delta is the line delta. For example, replacing lines 10..12 with 10..15
 			// gives +3.
-			this.NotifyLayoutChanged(new LineChange[] { new LineChange() {StartLine = changes[0].iStartLine, RelativeEndLine = changes[0].iNewEndLine - changes[0].iOldEndLine} });
+			this.NotifyLayoutChanged(new LineChange[] { new LineChange() {LineNumStart = changes[0].iStartLine, Delta = changes[0].iNewEndLine - changes[0].iOldEndLine} });
 		}
 
 		public void OnChangeLineAttributes(int changeStartLine, int changeEndLine) { }

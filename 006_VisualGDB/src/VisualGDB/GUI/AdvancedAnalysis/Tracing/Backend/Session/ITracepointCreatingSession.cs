@@ -20,8 +20,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		ISettingsReader FileManager { get; }
 		ITracepointSideBarManager SideBars { get; }
 		/// <summary>
-		/// Location updates are per file, so one call covers the LineAdjuster records of one file.
+		/// Location updates are per file, so one call covers the LineChange records of one file.
 		/// </summary>
-		void UpdateTracepointLocations(string file, LineAdjuster[] records);
+		void UpdateTracepointLocations(string file, LineChange[] records);
 	}
 }

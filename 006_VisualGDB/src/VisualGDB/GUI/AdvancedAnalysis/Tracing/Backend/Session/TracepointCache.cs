@@ -306,7 +306,7 @@ public class TracepointCache
 	{
 		return HostHelpers.NormalizePath(first, true) == HostHelpers.NormalizePath(second, true);
 	}
-	public bool ShiftLines(string fileName, LineAdjuster[] adjusters)
+	public bool ShiftLines(string fileName, LineChange[] adjusters)
 	{
 		// No file name or no adjusters means nothing can move, and false is returned.
 		if (fileName == null || adjusters.IsNullOrEmpty())
@@ -327,7 +327,7 @@ public class TracepointCache
 						// so the adjusters update the stored record in place while the dictionary
 						// is being enumerated; only values change, not keys, so the enumeration
 						// stays valid.
-						adjuster.c(ref pair.Value.Cache.Line);
+						adjuster.AdjustLine(ref pair.Value.Cache.Line);
 					}
 				}
 				string line;
@@ -343,7 +343,7 @@ public class TracepointCache
 						var newLine = location.c - 1;
 						foreach (var adjuster in adjusters)
 						{
-							adjuster.c(ref newLine);
+							adjuster.AdjustLine(ref newLine);
 						}
 						// A negative line means the lines holding the tracepoint were removed; a
 						// null entry marks the record for removal with no re-insert.
