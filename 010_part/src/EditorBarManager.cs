@@ -99,7 +99,7 @@ internal class EditorBarManager : IEditorBarManager {
 
 			// Delta is the line delta. For example, replacing lines 10..12 with 10..15
 			// gives +3.
-			this.NotifyLayoutChanged(new LineChange[] { new LineChange() {LineNumStart = changes[0].iStartLine, Delta = changes[0].iNewEndLine - changes[0].iOldEndLine} });
+			this.NotifyLayoutChanged(new LineChange[] { new LineChange() {LineNumStart = changes[0].iStartLine, Delta = changes[0].iNewEndLine - changes[0].iOldEndLine, LinesChangedAtLineStart = changes[0].iStartIndex == 0} });
 		}
 
 		public void OnChangeLineAttributes(int changeStartLine, int changeEndLine) { }
