@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using VisualGDBProjectHelpers;
-using VisualGDB.VSIntegration.Shared;
 using VisualGDB.Add_In;
 using static BSPEngine.XmlTools;
 

@@ -140,30 +140,30 @@ namespace VisualGDB.Add_In
                                 object obj = settings;
                                 // Unlisted names are matched by reflection, first against the
                                 // settings fields, then against the command line object.
-                                var field = typeof(ProgramQuickDebugSettings).GetField(node.Name);
-                                if (field == null)
+                                var fieldInfo = typeof(ProgramQuickDebugSettings).GetField(node.Name);
+                                if (fieldInfo == null)
                                 {
-                                    field = typeof(ZalmeZa.Commands.CommandLineAction).GetField(node.Name);
-                                    if (field != null)
+                                    fieldInfo = typeof(ZalmeZa.Commands.CommandLineAction).GetField(node.Name);
+                                    if (fieldInfo != null)
                                         obj = ProvideCommandLineObject(settings);
                                 }
                                 // Elements with no matching field are skipped silently.
-                                if (field == null)
+                                if (fieldInfo == null)
                                     continue;
-                                if (field.FieldType == typeof(bool))
-                                    field.SetValue(obj, bool.Parse(node.InnerText));
-                                else if (field.FieldType == typeof(string))
-                                    field.SetValue(obj, node.InnerText);
+                                if (fieldInfo.FieldType == typeof(bool))
+                                    fieldInfo.SetValue(obj, bool.Parse(node.InnerText));
+                                else if (fieldInfo.FieldType == typeof(string))
+                                    fieldInfo.SetValue(obj, node.InnerText);
                                 else
                                 {
                                     // Other field types are deserialized from the element's
                                     // children, re-wrapped under an element named after the field
                                     // type so the serializer finds its expected root.
-                                    var xmlSerializer = new XmlSerializer(field.FieldType);
-                                    var doc = node.OwnerDocument.CreateElement(field.FieldType.Name);
+                                    var xmlSerializer = new XmlSerializer(fieldInfo.FieldType);
+                                    var doc = node.OwnerDocument.CreateElement(fieldInfo.FieldType.Name);
                                     foreach (XmlNode child in node.ChildNodes)
                                         doc.AppendChild(child.CloneNode(true));
-                                    field.SetValue(obj, xmlSerializer.Deserialize(new XmlNodeReader(doc)));
+                                    fieldInfo.SetValue(obj, xmlSerializer.Deserialize(new XmlNodeReader(doc)));
                                 }
                             }
                             catch { }
