@@ -91,18 +91,11 @@ namespace VisualGDB.Backend.Subsystems
 	/// <summary>
 	/// Reference to a CMake target extracted from a VisualGDB project.
 	/// </summary>
-	public struct CMakeTargetReference
+	public partial struct CMakeTargetReference
 	{
 		public string Name;
 		public Dravidor.PropertyEngine.TargetBacktraceEntry Location;
 
-		internal CMakeTargetReference(ProjectModel.BuildTarget relatedTarget)
-		{
-			Name = relatedTarget.Info?.name;
-			// Location comes from the session backtrace, not from relatedTarget.Info, so it can be
-			// set even when Name is null.
-			Location = relatedTarget.Session.BacktraceData.Entry;
-		}
 		/// <summary>
 		/// True if the name and path of this target have been initialized.
 		/// </summary>
