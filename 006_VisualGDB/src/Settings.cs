@@ -33,13 +33,13 @@ class SharedIntSettingBinding : IFieldValueAccessor
 	{
 		// Saving captures the live session value, so the stored setting follows changes made at
 		// runtime.
-		val = GdbSession.SharedIntValue;
+		val = GdbSession.BreakInDelay;
 	}
 
 	public void ReadField(FieldInfo fi, ref object val)
 	{
 		if (val is int)
-			GdbSession.SharedIntValue = (int)val;
+			GdbSession.BreakInDelay = (int)val;
 	}
 }
 

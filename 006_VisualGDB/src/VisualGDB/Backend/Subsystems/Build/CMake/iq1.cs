@@ -12,14 +12,6 @@ using VisualGDBProjectHelpers;
 
 namespace VisualGDB.Backend.Subsystems.Build.CMake
 {
-    public class SccInformation
-    {
-        public string ProjectName;
-        public string AuxPath;
-        public string LocalPath;
-        public string Provider;
-    }
-
     /// <summary>
     /// XML-serialized CMake build settings. Type and field names are the stored format, so renaming
     /// them breaks existing files.
