@@ -4,7 +4,7 @@ using System.Xml.Serialization;
 using VisualGDB;
 
 [Marker]
-internal class SettingsSerializers
+internal partial class SettingsSerializers
 {
     /// <summary>
     /// Both serializers are locked around loads because XmlSerializer instances are shared by all
@@ -24,12 +24,11 @@ internal class SettingsSerializers
     {
         LicenseManager2.Instance.Refresh();
         LicenseClient.Instance.InstallExternalCommandProvider(null);
-        jg checker = new jg();
         if (!LicenseClient.Instance.IsDebuggerStub && TrialClock.IsConsoleProcess && !LicenseManager2.Instance.IsLicensed)
         {
-            string status = checker.a();
-            if (status?.StartsWith("e") == true)
-                MessageDialogs.ShowError(status.Substring(1), new object[0]);
+            string status = LicenseManager2.Instance.LastError;
+            if (status != null)
+                MessageDialogs.ShowError(status, new object[0]);
         }
 
         List<Type> knownTypes = new List<Type>();
@@ -78,7 +77,7 @@ internal class SettingsSerializers
                 if (_Instance != null)
                     return _Instance;
 
-                IValueConverter2[] subsystems = HostHelpers.DefaultContext?.z?.o();
+                IValueConverter2[] subsystems = HostHelpers.DefaultContext?.Session?.GetProviders();
                 // Throws until the host supplies subsystems; no instance is cached then, so a
                 // later call can succeed.
                 if (subsystems == null)
@@ -175,21 +174,6 @@ internal class SettingsSerializers
         }
 
         throw new Exception("Cannot find a subsystem provider of type " + typeof(TType).Name);
-    }
-
-    /// <summary>
-    /// Null settings or a null Project count as handled.
-    /// </summary>
-    public static bool IsProjectHandled(VisualGDBProjectSettings2 settings)
-    {
-        if (settings == null || settings.Project == null)
-            return true;
-
-        IBackendFactory factory = GetSubsystem<IBackendFactory>(settings.Project, false);
-        if (factory == null)
-            return true;
-
-        return factory.CanHandleRemoteBuilds(settings.Project);
     }
 
     private static object _Lock = new object();

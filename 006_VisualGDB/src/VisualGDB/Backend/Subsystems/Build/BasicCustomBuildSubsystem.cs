@@ -9,21 +9,6 @@ using VisualGDB.Common_GUI.WPF.Property_pages;
 using VisualGDB.Common_GUI.WPF.Property_pages.Build;
 using BSPEngine;
 
-namespace VisualGDB.Backend.Subsystems.Build
-{
-    [System.Xml.Serialization.XmlType("com.visualgdb.build.custom")]
-    public class BasicCustomBuildSubsystemSettings : BuildSubsystemSettingsWithToolchain
-    {
-        public CommandLineAction BuildCommand;
-        public CommandLineAction CleanCommand;
-
-        public string AbsoluteTargetPath;
-        public string MainBuildDirectory = "$(SourceDir)";
-
-        public bool AutoUpdateMakefiles = true;
-    }
-}
-
 /// <summary>
 /// Factory for the custom build mode: it creates the settings and the subsystem that runs the
 /// user's build and clean commands.

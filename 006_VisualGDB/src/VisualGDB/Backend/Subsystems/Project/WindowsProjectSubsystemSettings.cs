@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using VisualGDB.Common_GUI.WPF.Property_pages.Project;
 using VisualGDB.Backend;
 using VisualGDBExtensibility;
-using VisualGDB.Backend.Subsystems.Languages;
 
 namespace VisualGDB.Backend.Subsystems.Project
 {
