@@ -236,7 +236,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
             if (to.Toolchain.GXX == null)
                 to.Toolchain.GXX = to.Toolchain.GCC;
             to.Toolchain.Location = Path.GetDirectoryName(Path.GetDirectoryName(to.Toolchain.GCC));
-            return new ManagedToolchain(to, new BSPEngine.ToolchainSource.Other(b), y02.z(null));
+            return new ManagedToolchain(to, new BSPEngine.ToolchainSource.Other(b), HostFormatter.GetIdentity(null));
         }
         return null;
     }

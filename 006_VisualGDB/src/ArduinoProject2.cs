@@ -963,7 +963,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			// The toolchain location is two levels above the compiler, i.e. the parent of its bin
 			// directory.
 			toolchain.Toolchain.Location = Path.GetDirectoryName(Path.GetDirectoryName(toolchain.Toolchain.GCC));
-			return new ManagedToolchain(toolchain, new ToolchainSource.Other(directory), HostFormatter.a(null));
+			return new ManagedToolchain(toolchain, new ToolchainSource.Other(directory), HostFormatter.GetIdentity(null));
 		}
 		return null;
 	}

@@ -124,7 +124,7 @@ internal class BspPriorityComparer : IDisposable
 		if(toolchain.Toolchain.Subtype == ToolchainSubtype.ARMCC || toolchain.Toolchain.Subtype == ToolchainSubtype.ARMClang)
 			{
 			var synthesizer = new wk3();
-			using(Logger.Default.Log("Synthesizing BSPs from Keil packs", -1))
+			using(Logger.Default.BeginOperation("Synthesizing BSPs from Keil packs", -1))
 				return synthesizer.q(toolchain);
 			}
 
@@ -138,7 +138,7 @@ internal class BspPriorityComparer : IDisposable
 				if(bsp != null)
 					return new List<LoadedBSP> { bsp };
 				}
-			using(Logger.Default.Log("Synthesizing BSPs from IAR device lists", -1))
+			using(Logger.Default.BeginOperation("Synthesizing BSPs from IAR device lists", -1))
 				return s.LoadAll(toolchain);
 			}
 
@@ -589,46 +589,46 @@ internal class BspPriorityComparer : IDisposable
 	private void WriteBspPropsFile(PackageRootLists roots)
 		{
 		IndentedXmlWriter b = new IndentedXmlWriter();
-		b.e("<Project ToolsVersion=\"4.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">");
+		b.Write("<Project ToolsVersion=\"4.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">");
 
-		b.c();
+		b.IncreaseIndent();
 		// Every entry also matches an empty BSP_VERSION, and in MSBuild a later assignment to a
 		// property replaces an earlier one. So when no version is given, the last listed version
 		// of an ID decides BSP_ROOT, which is the last in each group's sort order.
-		b.e("<PropertyGroup Condition=\"('$(BSP_ID)' != '') and ('$(RelativeBSPPath)' == '')\">");
-		b.c();
-		b.e("<BSP_ROOT Condition=\"('$(BSP_ID)' == 'com.visualgdb.bsp.in-place')\">$(ProjectDir)$(InPlaceBSPSubdir)</BSP_ROOT>");
+		b.Write("<PropertyGroup Condition=\"('$(BSP_ID)' != '') and ('$(RelativeBSPPath)' == '')\">");
+		b.IncreaseIndent();
+		b.Write("<BSP_ROOT Condition=\"('$(BSP_ID)' == 'com.visualgdb.bsp.in-place')\">$(ProjectDir)$(InPlaceBSPSubdir)</BSP_ROOT>");
 		foreach(var c in roots.BspRoots)
 			{
-			b.e("<BSP_ROOT Condition=\"('$(BSP_ID)' == '" + c.Id + "') and (('$(BSP_VERSION)' == '" + c.Version + "') or ('$(BSP_VERSION)' == ''))\">" +
+			b.Write("<BSP_ROOT Condition=\"('$(BSP_ID)' == '" + c.Id + "') and (('$(BSP_VERSION)' == '" + c.Version + "') or ('$(BSP_VERSION)' == ''))\">" +
 						c.Root + "</BSP_ROOT>");
 			}
-		b.f();
-		b.e("</PropertyGroup>");
-		b.e("");
+		b.DecreaseIndent();
+		b.Write("</PropertyGroup>");
+		b.Write("");
 
 		// This group is written after the BSP group, so a FrameworkRoots entry with the same ID
 		// and version replaces the BSP_ROOT set above.
-		b.e("<PropertyGroup Condition=\"'$(RelativeBSPPath)' == ''\">");
-		b.c();
+		b.Write("<PropertyGroup Condition=\"'$(RelativeBSPPath)' == ''\">");
+		b.IncreaseIndent();
 		foreach(var c in roots.FrameworkRoots)
 			{
-			b.e("<BSP_ROOT Condition=\"('$(BSP_ID)' == '" + c.Id + "') and (('$(BSP_VERSION)' == '" + c.Version + "') or ('$(BSP_VERSION)' == ''))\">" + c.Root + "</BSP_ROOT>");
+			b.Write("<BSP_ROOT Condition=\"('$(BSP_ID)' == '" + c.Id + "') and (('$(BSP_VERSION)' == '" + c.Version + "') or ('$(BSP_VERSION)' == ''))\">" + c.Root + "</BSP_ROOT>");
 			}
-		b.f();
-		b.e("</PropertyGroup>");
-		b.e("");
+		b.DecreaseIndent();
+		b.Write("</PropertyGroup>");
+		b.Write("");
 
 		// Written last, so a non-empty RelativeBSPPath overrides every BSP_ROOT assigned above.
-		b.e("<PropertyGroup Condition=\"'$(RelativeBSPPath)' != ''\">");
-		b.c();
-		b.e("<BSP_ROOT>$(ProjectDir)$(RelativeBSPPath)</BSP_ROOT>");
-		b.f();
-		b.e("</PropertyGroup>");
-		b.e("");
-		b.f();
-		b.e("</Project>");
-		LocalAppDataExtensions.a(b, BspPropsFileName);
+		b.Write("<PropertyGroup Condition=\"'$(RelativeBSPPath)' != ''\">");
+		b.IncreaseIndent();
+		b.Write("<BSP_ROOT>$(ProjectDir)$(RelativeBSPPath)</BSP_ROOT>");
+		b.DecreaseIndent();
+		b.Write("</PropertyGroup>");
+		b.Write("");
+		b.DecreaseIndent();
+		b.Write("</Project>");
+		LocalAppDataExtensions.SaveToLocalAppData(b, BspPropsFileName);
 		}
 
 	private void WriteBspCmakeFile(PackageRootLists roots)
@@ -638,13 +638,13 @@ internal class BspPriorityComparer : IDisposable
 			{
 			// The same ordering rule holds here: a later set() replaces an earlier one, so with an
 			// empty BSP_VERSION the last matching entry decides BSP_ROOT.
-			b.e("if((\"${BSP_ID}\" STREQUAL \"" + c.Id + "\") AND ((\"${BSP_VERSION}\" STREQUAL \"" + c.Version + "\") OR (\"${BSP_VERSION}\" STREQUAL \"\")))");
-			b.c();
-			b.e("set(BSP_ROOT \"" + c.Root.Replace('\\', '/') + "\")");
-			b.f();
-			b.e("endif()");
+			b.Write("if((\"${BSP_ID}\" STREQUAL \"" + c.Id + "\") AND ((\"${BSP_VERSION}\" STREQUAL \"" + c.Version + "\") OR (\"${BSP_VERSION}\" STREQUAL \"\")))");
+			b.IncreaseIndent();
+			b.Write("set(BSP_ROOT \"" + c.Root.Replace('\\', '/') + "\")");
+			b.DecreaseIndent();
+			b.Write("endif()");
 			}
-		LocalAppDataExtensions.a(b, BspCmakeFileName);
+		LocalAppDataExtensions.SaveToLocalAppData(b, BspCmakeFileName);
 		}
 
 	private void WriteFrameworksCmakeFile()
@@ -652,30 +652,30 @@ internal class BspPriorityComparer : IDisposable
 		try
 			{
 			IndentedXmlWriter b = new IndentedXmlWriter();
-			b.e("set (EFP_BASE \"" + Directories.EFPBase.Replace('\\', '/') + "\")");
-			b.e("set (TESTFW_BASE \"" + HostHelpers.TestFrameworksRoot.Replace('\\', '/') + "\")");
-			b.e("");
-			b.e("function(visualgdb_instantiate_external_frameworks)");
-			b.c();
+			b.Write("set (EFP_BASE \"" + Directories.EFPBase.Replace('\\', '/') + "\")");
+			b.Write("set (TESTFW_BASE \"" + HostHelpers.TestFrameworksRoot.Replace('\\', '/') + "\")");
+			b.Write("");
+			b.Write("function(visualgdb_instantiate_external_frameworks)");
+			b.IncreaseIndent();
 			foreach(var a in frameworkPackages)
 				{
 				string list = string.Join(" OR ", a.Package.Frameworks.EnsureNotNull().Select(c => c.ID).WhereNotNull().Select(c => "(" + ConditionTranslator.ToDefinedTest(c) + ")").ToArray());
 				foreach(var efp in a.Package.Frameworks.EnsureNotNull())
 					{
-					b.e("if(" + list + ")");
-					b.c();
-					b.e("include(\"" + a.Directory.Replace('\\', '/') + "/framework.cmake\")");
-					b.f();
-					b.e("endif()");
+					b.Write("if(" + list + ")");
+					b.IncreaseIndent();
+					b.Write("include(\"" + a.Directory.Replace('\\', '/') + "/framework.cmake\")");
+					b.DecreaseIndent();
+					b.Write("endif()");
 					}
 				}
 
-			b.f();
-			b.e("endfunction()");
-			b.e("");
+			b.DecreaseIndent();
+			b.Write("endfunction()");
+			b.Write("");
 
-			b.e("function(visualgdb_instantiate_test_framework framework)");
-			b.c();
+			b.Write("function(visualgdb_instantiate_test_framework framework)");
+			b.IncreaseIndent();
 			bool first = true;
 			foreach(var cc in HostHelpers.EnumerateTestFrameworks())
 				{
@@ -685,20 +685,20 @@ internal class BspPriorityComparer : IDisposable
 				var token = first ? "if" : "elseif";
 				if(first)
 					first = false;
-				b.e(token + "(\"${framework}\" STREQUAL \"" + fw.ID + "\")");
-				b.c();
-				b.e("include(\"" + cc.Value.Replace('\\', '/') + "/framework.cmake\")");
-				b.f();
+				b.Write(token + "(\"${framework}\" STREQUAL \"" + fw.ID + "\")");
+				b.IncreaseIndent();
+				b.Write("include(\"" + cc.Value.Replace('\\', '/') + "/framework.cmake\")");
+				b.DecreaseIndent();
 				}
 			if(!first)
 				{
-				b.e("endif()");
+				b.Write("endif()");
 				}
 
-			b.f();
-			b.e("endfunction()");
+			b.DecreaseIndent();
+			b.Write("endfunction()");
 
-			LocalAppDataExtensions.a(b, FrameworksCmakeFileName);
+			LocalAppDataExtensions.SaveToLocalAppData(b, FrameworksCmakeFileName);
 			}
 		catch(Exception ex)
 			{
@@ -709,42 +709,42 @@ internal class BspPriorityComparer : IDisposable
 	private void WriteComponentsPropsFile()
 		{
 		IndentedXmlWriter b = new IndentedXmlWriter();
-		b.e("<Project ToolsVersion=\"4.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">");
-		b.c();
-		b.e("<PropertyGroup>");
-		b.c();
-		b.e("<EFP_BASE>" + Directories.EFPBase + "</EFP_BASE>");
-		b.e("<TESTFW_BASE_LOCAL>" + HostHelpers.TestFrameworksRoot + "</TESTFW_BASE_LOCAL>");
-		b.e("<TESTFW_BASE>$(TESTFW_BASE_LOCAL)</TESTFW_BASE>");
-		b.e("<VisualGDBProfileVersion>4.1</VisualGDBProfileVersion>");
-		b.f();
-		b.e("</PropertyGroup>");
+		b.Write("<Project ToolsVersion=\"4.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">");
+		b.IncreaseIndent();
+		b.Write("<PropertyGroup>");
+		b.IncreaseIndent();
+		b.Write("<EFP_BASE>" + Directories.EFPBase + "</EFP_BASE>");
+		b.Write("<TESTFW_BASE_LOCAL>" + HostHelpers.TestFrameworksRoot + "</TESTFW_BASE_LOCAL>");
+		b.Write("<TESTFW_BASE>$(TESTFW_BASE_LOCAL)</TESTFW_BASE>");
+		b.Write("<VisualGDBProfileVersion>4.1</VisualGDBProfileVersion>");
+		b.DecreaseIndent();
+		b.Write("</PropertyGroup>");
 
-		b.e("<PropertyGroup>");
-		b.c();
+		b.Write("<PropertyGroup>");
+		b.IncreaseIndent();
 		foreach(ISourceMapper bx in HostHelpers.GlobalServices.i(true))
 			{
-			string ck = bx.p(HostHelpers.TestFrameworksRoot);
+			string ck = bx.WindowsPathToWSL(HostHelpers.TestFrameworksRoot);
 			// No override is written where the call returns null, so TESTFW_BASE keeps the local
 			// value.
 			if(ck != null)
-				b.e(string.Format("<TESTFW_BASE Condition=\"'$(RemoteBuildHost)' == '{0}'\">{1}</TESTFW_BASE>", HostFormatter.a(bx.f()), ck));
+				b.Write(string.Format("<TESTFW_BASE Condition=\"'$(RemoteBuildHost)' == '{0}'\">{1}</TESTFW_BASE>", HostFormatter.GetIdentity(bx.ToHostSettings()), ck));
 			}
-		b.f();
-		b.e("</PropertyGroup>");
+		b.DecreaseIndent();
+		b.Write("</PropertyGroup>");
 
 		// Each import is conditional on the file existing, so a missing file does not fail
 		// evaluation.
 		foreach(string a in new string[] { "FindRemoteHost.props", "FindToolchain.props", BspPropsFileName })
-			b.e("<Import Condition=\"Exists('$(MSBuildThisFileDirectory)" + a + "')\" Project=\"$(MSBuildThisFileDirectory)" + a + "\"/>");
-		b.e("<PropertyGroup>");
-		b.c();
-		b.e("<TOOLCHAIN_ROOT>$(ToolchainDir)</TOOLCHAIN_ROOT>");
-		b.f();
-		b.e("</PropertyGroup>");
-		b.f();
-		b.e("</Project>");
-		LocalAppDataExtensions.a(b, ComponentsPropsFileName);
+			b.Write("<Import Condition=\"Exists('$(MSBuildThisFileDirectory)" + a + "')\" Project=\"$(MSBuildThisFileDirectory)" + a + "\"/>");
+		b.Write("<PropertyGroup>");
+		b.IncreaseIndent();
+		b.Write("<TOOLCHAIN_ROOT>$(ToolchainDir)</TOOLCHAIN_ROOT>");
+		b.DecreaseIndent();
+		b.Write("</PropertyGroup>");
+		b.DecreaseIndent();
+		b.Write("</Project>");
+		LocalAppDataExtensions.SaveToLocalAppData(b, ComponentsPropsFileName);
 		}
 
 	/// <summary>

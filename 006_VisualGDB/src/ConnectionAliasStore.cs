@@ -105,7 +105,7 @@ public class ConnectionAliasStore : FileBackedCache<ConnectionAliasStore.AliasRe
 		{
 			// Aliases with no target host are left out, so their alias text is never replaced.
 			if (itm.Target?.HostName != null)
-				xml.Write(string.Format("<RemoteBuildHost Condition=\"'$(RemoteBuildHost)' == 'alias:{0}'\">{1}</RemoteBuildHost>", itm.AliasName, HostFormatter.Format(itm.Target)));
+				xml.Write(string.Format("<RemoteBuildHost Condition=\"'$(RemoteBuildHost)' == 'alias:{0}'\">{1}</RemoteBuildHost>", itm.AliasName, HostFormatter.GetIdentity(itm.Target)));
 		}
 		xml.DecreaseIndent();
 		xml.Write("</PropertyGroup>");

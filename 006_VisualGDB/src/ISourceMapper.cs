@@ -60,5 +60,10 @@ public class ISourceMapper
         return WindowsPathToLinuxPath(windowsPath);
     }
 
+    /// <summary>
+    /// The host settings that name this distribution as a Linux subsystem target.
+    /// </summary>
+    public ZalmeZa.Commands.RemoteHostSettings ToHostSettings() => new ZalmeZa.Commands.RemoteHostSettings { Transport = ZalmeZa.Commands.TransportType.LinuxSubsystem, HostName = Name };
+
     public override string ToString() => Name;
 }

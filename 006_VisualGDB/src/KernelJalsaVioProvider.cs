@@ -252,7 +252,7 @@ internal class KernelJalsaVioProvider
 	/// </summary>
 	private void QueryGCCSpecs(IBuildTask reader, HashSet<string> systemHeaderDirectories, Dictionary<GCCArgumentsKey, SyncProgress.GccSpecsEntry> gccArgsToSpecs)
 	{
-		ManagedToolchain toolchain = new ManagedToolchain(new CustomToolchain { Toolchain = new ToolchainDefinition(true) { GCC = Project.GCCBinary } }, new ToolchainSource.Other(null), HostFormatter.FromSettings(Services?.RemoteSettings));
+		ManagedToolchain toolchain = new ManagedToolchain(new CustomToolchain { Toolchain = new ToolchainDefinition(true) { GCC = Project.GCCBinary } }, new ToolchainSource.Other(null), HostFormatter.GetIdentity(Services?.RemoteSettings));
 		// ToArray takes a snapshot because the loop writes back into the same dictionary.
 		foreach (KeyValuePair<GCCArgumentsKey, SyncProgress.GccSpecsEntry> entry in gccArgsToSpecs.ToArray())
 		{

@@ -560,7 +560,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
     public override RawGCCSpecs GetToolchainSpecs(BuildSettings settings, SpecsRequest request, bool refresh)
     {
         string prefix = (settings.Compiler as RemoteToolchainSettings)?.Toolchain?.Prefix;
-        request.Toolchain = new ManagedToolchain(new CustomToolchain { Toolchain = new ToolchainDefinition(true) { GCC = prefix + "gcc" } }, new ToolchainSource.Other(null), ToolchainPathMapper.Create(request.Host?.Settings));
+        request.Toolchain = new ManagedToolchain(new CustomToolchain { Toolchain = new ToolchainDefinition(true) { GCC = prefix + "gcc" } }, new ToolchainSource.Other(null), HostFormatter.GetIdentity(request.Host?.Settings));
         return GCCSpecsQuery.Run(request).Specs;
     }
 

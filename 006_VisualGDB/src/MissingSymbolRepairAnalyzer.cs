@@ -68,7 +68,7 @@ internal class MissingSymbolRepairAnalyzer
 		string[] libraryDirs = toolchainContext.LibraryDirectories.EnsureNotNull().Concat(inputs.LibraryDirectories.EnsureNotNull()).WhereNotNullArray();
 		// There is one index per host name, and the empty name is used for the local machine. All
 		// requests for that host share its directory objects.
-		var index = m_LibrariesByHostAndToolchain.GetOrInsert(hostName, h => new HostLibraryIndex(host, helpers.GetEntryPath(HostFormatter.ToHostKey(host), true)));
+		var index = m_LibrariesByHostAndToolchain.GetOrInsert(hostName, h => new HostLibraryIndex(host, helpers.GetEntryPath(HostFormatter.GetIdentity(host), true)));
 		var request = new SymbolSearchRequest(errors, index, inputs, libraryDirs);
 
 		foreach (var dir in libraryDirs)

@@ -60,7 +60,7 @@ internal class MsBuildToolchainCheck : IPathMapper2
 			// A WSL host set as "localhost" is replaced by the formatted host name before the
 			// profile is saved.
 			if (project.DefaultRemoteHost?.Transport == TransportType.LinuxSubsystem && cfg.ExpandMacros("$(RemoteBuildHost)") == "localhost")
-				cfg.SetCustomPropertyValue("ConfigurationGeneral", "RemoteBuildHost", HostFormatter.Format(project.DefaultRemoteHost).HostName);
+				cfg.SetCustomPropertyValue("ConfigurationGeneral", "RemoteBuildHost", HostFormatter.GetIdentity(project.DefaultRemoteHost).Id);
 
 			MSBuildPropsWriter.SaveToolchainProfile(project.Toolchain2, project.DefaultHostContext, project.CommandTransformer, true);
 			context.Stop(RepairOutcome.EnvironmentSetup);

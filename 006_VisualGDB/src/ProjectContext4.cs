@@ -247,7 +247,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 
         // A host property sheet is loaded only when the host has a non-empty name. Otherwise
         // propertySheets stays null, and Deploy receives null.
-        VisualGDB.Backend.Subsystems.Settings.VisualGDBPropertySheet hostSheet = string.IsNullOrEmpty(DefaultRemoteHost?.HostName) ? null : PropertySheetStorage.LoadPropertySheet(HostFormatter.a(DefaultRemoteHost));
+        VisualGDB.Backend.Subsystems.Settings.VisualGDBPropertySheet hostSheet = string.IsNullOrEmpty(DefaultRemoteHost?.HostName) ? null : PropertySheetStorage.LoadPropertySheet(HostFormatter.GetIdentity(DefaultRemoteHost));
         if (hostSheet != null)
             propertySheets = new VisualGDB.Backend.Subsystems.Settings.VisualGDBPropertySheet[1] { hostSheet };
         HostShortcuts.Deploy(DefaultRemoteHost, CommandTransformer, DirectoryMapping, propertySheets);

@@ -14,9 +14,9 @@ static class PropertySheetStorage
     static string SyncDirectory => Path.Combine(HostHelpers.UnnormalizedDataDirectory, "AutoPropertySheets\\SyncTimestamps");
     /// <summary>
     /// The file name is the host identifier plus the extension, so two keys with the same
-    /// Identifier share one file.
+    /// Id share one file.
     /// </summary>
-    static string GetPropertySheetPath(HostFormatter.HostIdentity key, string extension) => Path.Combine(SubDirectory, key.Identifier) + extension;
+    static string GetPropertySheetPath(HostFormatter.HostIdentity key, string extension) => Path.Combine(SubDirectory, key.Id) + extension;
 
     /// <summary>
     /// Returns null for an invalid key, a missing file or any load error. Callers must treat null
@@ -42,7 +42,7 @@ static class PropertySheetStorage
         }
         catch (Exception ex)
         {
-            Logger.Errors.ReportException(ex, "Failed to load property sheet for " + key.Identifier);
+            Logger.Errors.ReportException(ex, "Failed to load property sheet for " + key.Id);
             return null;
         }
     }
@@ -63,7 +63,7 @@ static class PropertySheetStorage
         }
         catch (Exception ex)
         {
-            Logger.Errors.ReportException(ex, "Failed to save property sheet for " + key.Identifier);
+            Logger.Errors.ReportException(ex, "Failed to save property sheet for " + key.Id);
         }
     }
 

@@ -92,7 +92,7 @@ namespace VisualGDB.Backend.NewToolchainEngine
 				RelatedAppDataDirectory = appdataSource.AppdataDir;
 			else
 				RelatedAppDataDirectory = PathUtils.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
-										  @"VisualGDB\VisualKernel", "ToolchainProfiles", host.Key ?? HostFormatter.GetIdentity(null).Key, PathUtils.MakeSafeName(id + "-" + version.ToString(), PathUtils.NameKind.FileName));
+										  @"VisualGDB\VisualKernel", "ToolchainProfiles", host.Id ?? HostFormatter.GetIdentity(null).Id, PathUtils.MakeSafeName(id + "-" + version.ToString(), PathUtils.NameKind.FileName));
 		}
 
 		public ManagedToolchain(BSPEngine.LoadedToolchain toolchain)

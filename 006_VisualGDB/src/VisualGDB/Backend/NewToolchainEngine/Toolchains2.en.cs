@@ -384,7 +384,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
         }
       }
     }
-    ManagedToolchain managedToolchain1 = new ManagedToolchain(source, (ToolchainSource) new ToolchainSource.Imported(selectedPath), HostFormatter.GetHostKey(remoteHostSettings));
+    ManagedToolchain managedToolchain1 = new ManagedToolchain(source, (ToolchainSource) new ToolchainSource.Imported(selectedPath), HostFormatter.GetIdentity(remoteHostSettings));
     managedToolchain1.CreateLinkUnderLocalAppData(flag3);
     // Runs after the link is created, presumably so static toolchain lists pick up the new entry.
     HostHelpers.InitializeStatics();
@@ -404,7 +404,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
     {
       using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(rss, AccessFlags8.None, null))
       {
-        ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetHostKey(rss)), new ToolFlags(), true);
+        ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetIdentity(rss)), new ToolFlags(), true);
         ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.ExecuteSafe<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
         c.Version.GCC = gccAndGdbVersions.Gcc?.Version;
         c.Version.GDB = gccAndGdbVersions.Gdb?.Version;
@@ -511,7 +511,7 @@ public class MultiStepToolchainImporter :
     {
       using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(rss, AccessFlags8.None, null))
       {
-        ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetHostKey(rss)), new ToolFlags(), true);
+        ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetIdentity(rss)), new ToolFlags(), true);
         ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.ExecuteSafe<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
         c.Version.GCC = gccAndGdbVersions.Gcc?.Version;
         c.Version.GDB = gccAndGdbVersions.Gdb?.Version;

@@ -87,7 +87,7 @@ namespace VisualGDB.WPF.Wizards.Toolchains
 				}
 			}
 
-			var toolchain = new Backend.NewToolchainEngine.ManagedToolchain(MutableToolchain, new ToolchainSource.Imported(_Location.BuildDirectory), HostFormatter.Format(_ResolvedHost));
+			var toolchain = new Backend.NewToolchainEngine.ManagedToolchain(MutableToolchain, new ToolchainSource.Imported(_Location.BuildDirectory), HostFormatter.GetIdentity(_ResolvedHost));
 			toolchain.CreateLinkUnderLocalAppData(savedToMainDirectory);
 			// Runs after the link is created, so static lists built from registered toolchains can
 			// pick up the new one.
