@@ -71,11 +71,11 @@ class ProjectSettingsConverter
 					// The debugger properties are serialized into an XML node named Configuration
 					// to fit the DebugMethodReference format.
 					if (basic.DebugExtension != null)
-						((vgdb.Debug as VisualGDB.Backend.Subsystems.Debugging.EmbeddedDebugSubsystemSettings).DebugMethod = new BSPEngine.DebugMethodReference()
+						(vgdb.Debug as VisualGDB.Backend.Subsystems.Debugging.EmbeddedDebugSubsystemSettings).DebugMethod = new BSPEngine.DebugMethodReference()
 						{
 							ID = basic.DebugExtension.DebugMethodID,
 							Configuration = XmlTools.SaveObjectToNode(basic.DebugExtension.DebuggerProperties, "Configuration")
-						});
+						};
 				}
 				break;
 			case BuildType.RemoteUnix:

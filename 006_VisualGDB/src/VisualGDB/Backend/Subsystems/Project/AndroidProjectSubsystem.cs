@@ -16,77 +16,6 @@ using VisualGDBProjectHelpers;
 
 namespace VisualGDB.Backend.Subsystems.Project
 {
-	public struct ExtraMemoryDefinition
-	{
-		public string Name;
-		public ulong Address;
-		public ulong Size;
-		public ExtraMemoryType Type;
-		public bool ContainsText;
-		public bool ContainsData;
-		public bool ContainsBSS;
-		public bool GenerateBinFile;
-		public bool PreserveUnusedSymbols;
-		public bool NoAutoLoad;
-
-		public string MakeSectionName(string baseName)
-		{
-			// For example, Name "CCM" and baseName ".text" give ".ccm_text".
-			return "." + Name?.ToLower() + "_" + baseName?.TrimStart('.');
-		}
-
-		public bool ContainsAddress(ulong addr)
-		{
-			// The range is half-open, so the end address is outside it. Address + Size can wrap
-			// around for ranges near the top of ulong.
-			return addr >= Address && addr < Address + Size;
-		}
-
-		public BSPEngine.MCUMemory ToMCUMemory()
-		{
-			return new BSPEngine.MCUMemory() { Address = Address, Size = Size, Name = Name };
-		}
-	}
-
-	public class ImportedProjectProfile
-	{
-		public string ImporterID;
-		public string RelativeProjectPath;
-		public ProjectDependency[] AllDependencies;
-		public BSPEngine.VirtualDirectorySnapshot RootDirectory;
-		public BSPEngine.ImportedExternalProject.ImportedConfiguration[] Configurations;
-	}
-
-	public class EmbeddedProfile
-	{
-		public string ToolchainID;
-		public BSPEngine.ToolchainVersion ToolchainVersion;
-		public string BspID;
-		public string BspVersion;
-		public string McuID;
-		public string BSPSubdirectory;
-		public string MCUDefinitionFile;
-		public VisualGDBProjectHelpers.PropertyDictionary MCUProperties;
-		public string BSPSourceFolderName;
-		public BSPEngine.MCU InPlaceMCU;
-		public string MCUMakFile;
-		public string[] ReferencedFrameworks;
-		public VisualGDBProjectHelpers.PropertyDictionary FrameworkProperties;
-		public ExtraMemoryDefinition[] ExtraMemories;
-		public string EditableLinkerScriptFile;
-		public string TestFrameworkID;
-		public VisualGDBProjectHelpers.PropertyDictionary TestFrameworkProperties;
-		public ImportedProjectProfile ImportedProject;
-		public string[] SyntheticFrameworkFolderNames;
-		public string RelativeBSPPath;
-		public string ARMClangProcessor;
-	}
-
-	[XmlType("com.visualgdb.project.android")]
-	public class AndroidProjectSubsystemSettings : ProjectSubsystemSettingsBase
-	{
-		public string AndroidProjectPath = "$(ProjectDir)";
-	}
 }
 
 class AndroidProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable, ISubsystemFeatures
@@ -200,39 +129,6 @@ public class ProjectOperationException : Exception
 
 namespace VisualGDB.Backend.Subsystems.Project
 {
-	[XmlType("com.visualgdb.project.linux")]
-	public class LinuxProjectSubsystemSettings : ProjectSubsystemSettingsBase, ILinuxSettingsSource
-	{
-		public RemoteHostSettings BuildHost;
-		public RemoteHostSettings DeploymentHost;
-		public SourceTransferAction MainSourceTransferCommand;
-		public MountedDirectoryEntry MountInfo;
-
-		public string DirectAccessDirectory;
-		public bool AllowChangingHostForMainCommands;
-
-		/// <summary>
-		/// The local cache is used only when neither direct access nor a mount is configured and
-		/// the transfer command asks for it.
-		/// </summary>
-		public bool UsesLocalCache => DirectAccessDirectory == null && MountInfo == null && (MainSourceTransferCommand?.UsesLocalCache ?? false);
-
-		public bool SkipBuildIfNoSourceFilesChanged;
-		public string MainSourceDirectoryForLocalBuilds = "$(ProjectDir)";
-
-		public bool IgnoreFileTransferErrors;
-		public bool RemoveRemoteDirectoryOnClean;
-
-		public bool SkipDeploymentTests;
-		public SynchronizedDirectory[] SynchronizedDirectories;
-        public SysrootSource AlternateSysrootSource;
-    }
-
-    public class SysrootSource
-    {
-        public RemoteHostSettings Host;
-        public string Path;
-    }
 }
 
 class SynchronizedDirectoryState
@@ -241,82 +137,8 @@ class SynchronizedDirectoryState
 	public HostFormatter.HostIdentity HostKey;
 }
 
-public abstract class SynchronizedDirectorySource
-{
-	public bool IsActive;
-
-	public class HostKeySource : SheetSource
-	{
-		public readonly HostFormatter.HostIdentity HostKey;
-
-		public HostKeySource(VisualGDBPropertySheet sheet, HostFormatter.HostIdentity hostKey) : base(sheet)
-		{
-			HostKey = hostKey;
-		}
-	}
-
-	public class SheetSource : SynchronizedDirectorySource
-	{
-		public readonly string SheetId;
-
-		public SheetSource(VisualGDBPropertySheet sheet)
-		{
-			SheetId = sheet?.UniqueID;
-		}
-	}
-
-	public class ManualSource : SynchronizedDirectorySource
-	{
-	}
-
-	public class ImplicitSource : SynchronizedDirectorySource
-	{
-	}
-}
-
 namespace VisualGDB.Backend.Subsystems.Project
 {
-	public class SynchronizedDirectory
-	{
-		public SourceTransferAction TransferAction;
-		public DirectorySyncTriggers Triggers;
-		public string UniqueID;
-
-		[XmlIgnore]
-		public SynchronizedDirectorySource Source;
-
-		public bool HasTrigger(DirectorySyncTriggers trigger)
-		{
-			return (Triggers & trigger) != 0;
-		}
-
-		public SynchronizedDirectory Expand(VariableManager mgr)
-		{
-			// Source is not copied, so the expanded copy loses its origin.
-			return new SynchronizedDirectory() { TransferAction = mgr.ExpandTransferAction(TransferAction), Triggers = Triggers, UniqueID = UniqueID };
-		}
-
-		public class Comparer : IEqualityComparer<SynchronizedDirectory>
-		{
-			/// <summary>
-			/// Two directories with a null UniqueID never compare equal, so entries without an ID
-			/// are never merged as duplicates.
-			/// </summary>
-			public bool Equals(SynchronizedDirectory x, SynchronizedDirectory y)
-			{
-				if (x.UniqueID != y.UniqueID)
-					return false;
-				if (x.UniqueID == null)
-					return false;
-				return true;
-			}
-
-			public int GetHashCode(SynchronizedDirectory obj)
-			{
-				return obj?.UniqueID?.GetHashCode() ?? 0;
-			}
-		}
-	}
 }
 
 class LinuxProjectSubsystemFactory : IBackendFactory, IValueConverter2, IProjectSettingsProvider

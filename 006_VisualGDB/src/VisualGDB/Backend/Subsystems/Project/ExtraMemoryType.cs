@@ -1,5 +1,3 @@
-using VisualGDBXmlEditor.Settings;
-
 namespace VisualGDB.Backend.Subsystems.Project
 {
 	/// <summary>

@@ -1,0 +1,10 @@
+using ZalmeZa.Commands;
+
+namespace VisualGDB.Backend.Subsystems.Project
+{
+    public class SysrootSource
+    {
+        public RemoteHostSettings Host;
+        public string Path;
+    }
+}
