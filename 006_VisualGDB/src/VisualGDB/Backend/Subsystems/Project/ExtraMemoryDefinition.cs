@@ -21,9 +21,9 @@ namespace VisualGDB.Backend.Subsystems.Project
 
 		public bool ContainsAddress(ulong addr)
 		{
-			// The range is half-open, so the end address is outside it. Address + Size can wrap
-			// around for ranges near the top of ulong.
-			return addr >= Address && addr < Address + Size;
+			// The range is half-open, so the end address is outside it. The offset is compared
+			// with Size, so a range reaching the top of ulong does not wrap around.
+			return addr >= Address && addr - Address < Size;
 		}
 
 		public BSPEngine.MCUMemory ToMCUMemory()

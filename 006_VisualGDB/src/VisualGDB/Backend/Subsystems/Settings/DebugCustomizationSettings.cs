@@ -11,13 +11,13 @@ namespace VisualGDB.Backend.Subsystems.Settings
 
         /// <summary>
         /// Layers the given settings over this object. Action lists are merged, and a non-null
-        /// command or a non-Default break mode in the argument wins. When the argument is null, the
-        /// result is null rather than this object.
+        /// command or a non-Default break mode in the argument wins. A null argument overrides
+        /// nothing, so the result is this object.
         /// </summary>
         public DebugCustomizationSettings OverrideWith(DebugCustomizationSettings settings)
         {
             if (settings == null)
-                return settings;
+                return this;
             // Builds a new object, so neither input is modified by the override.
             return new DebugCustomizationSettings()
             {
