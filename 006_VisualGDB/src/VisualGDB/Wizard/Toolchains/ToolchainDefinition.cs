@@ -174,7 +174,7 @@ namespace VisualGDB.Wizard.Toolchains
 			}
 			else
 			{
-				env.Records.Add(new ModifiedEnvirionment.Record("EFP_BASE", HostHelpers.BspManager.Current.EFPBase.Replace('\\', '/')));
+				env.Records.Add(new ModifiedEnvirionment.Record("EFP_BASE", HostHelpers.BspManager.Directories.EFPBase.Replace('\\', '/')));
 				env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE", HostHelpers.TestFrameworksRoot.Replace('\\', '/')));
 				env.Records.Add(new ModifiedEnvirionment.Record("TESTFW_BASE_LOCAL", HostHelpers.TestFrameworksRoot.Replace('\\', '/')));
 			}
