@@ -141,7 +141,7 @@ internal class AndroidProject : CMakeProject
 		return true;
 	}
 
-	public override RawGCCSpecs DetectCompilerSpecs(IProjectContext context, ToolchainInfo toolchain, bool forCxx)
+	public override RawGCCSpecs DetectCompilerSpecs(ProjectContext3 context, ToolchainInfo toolchain, bool forCxx)
 	{
 		// The locator scans build files, so it is rebuilt only when the project context changes.
 		if (_CompilerLocator?.Context != context)
@@ -211,9 +211,9 @@ internal class AndroidProject : CMakeProject
 		public string CCompiler;
 		public string CxxCompiler;
 		public string TargetTriplet;
-		public IProjectContext Context;
+		public ProjectContext3 Context;
 
-		public CompilerLocator(IProjectContext context)
+		public CompilerLocator(ProjectContext3 context)
 		{
 			Diagnostics2.Instance.Log("Locating Android GCC/clang from CMake...");
 			string configurationDir = context.Variables.Expand("$(CMakeConfigurationDir)");

@@ -731,7 +731,7 @@ internal partial class ArduinoProject : ProjectBase,
 
 	public static partial class ArduinoUpToDateCheck
 	{
-		public static void SaveDependencyRecords(string target, ProjectContext context)
+		public static void SaveDependencyRecords(string target, ProjectContext4 context)
 		{
 			try
 			{

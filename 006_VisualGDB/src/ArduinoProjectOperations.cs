@@ -289,7 +289,7 @@ class ArduinoProjectOperations : ProjectOperationsBase
             // Candidate library roots are the global directories followed by the per-configuration
             // ones, each with macros expanded and local separators. The first one is the default
             // location.
-            var lLibraryDirectories = settings.LibraryDirectories.Select(d => ((ProjectContext)host).MacroResolver.ResolveMacros(d)).Concat(((ArduinoBuildSubsystemSettings)mProject.Configuration.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(d => Macros.ExpandMacros(host, d))).Select(l => l.TransformFsSeparatorsToLocal()).ToArray();
+            var lLibraryDirectories = settings.LibraryDirectories.Select(d => ((ProjectContext4)host).MacroResolver.ResolveMacros(d)).Concat(((ArduinoBuildSubsystemSettings)mProject.Configuration.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(d => Macros.ExpandMacros(host, d))).Select(l => l.TransformFsSeparatorsToLocal()).ToArray();
 
             var controller = new ArduinoLibraryPropertiesWindow.ControllerImpl(lLibraryDirectories.FirstOrDefault(), true, null, lLibraryDirectories.ToHashSet(StringComparer.InvariantCultureIgnoreCase))
             {

@@ -9,7 +9,7 @@ using VisualGDBProjectHelpers;
 
 class LaunchSession : DebugSessionBase
 {
-    ProjectContext _context;
+    ProjectContext4 _context;
     readonly GDBSessionLaunchOptions.CMakeDebugParameters _parameters;
     IDebugLocation _initialBreakpoint;
 
@@ -21,7 +21,7 @@ class LaunchSession : DebugSessionBase
     /// </summary>
     protected override bool ShouldBreakInitially() => HostHelpers.AppServices.AppSettings.CMake.InitialBreakForCMakeSessions && string.IsNullOrEmpty(_parameters.InitialTargetBreakpoint);
     
-    public LaunchSession(ProjectContext context, GDBSessionLaunchOptions.CMakeDebugParameters parameters)
+    public LaunchSession(ProjectContext4 context, GDBSessionLaunchOptions.CMakeDebugParameters parameters)
     {
         _context = context;
         _parameters = parameters;

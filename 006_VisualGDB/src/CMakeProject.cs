@@ -167,7 +167,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public string MapLocalPathToTarget(string localHostPath)
 	{
-		ProjectContext context = bmj;
+		ProjectContext4 context = bmj;
 		if (context == null)
 			throw new Exception("Failed to map path. Missing project context.");
 		string mappedDir = context.i1.LocalSourcePathToGDBSourcePath(localHostPath, context.b2, true);
@@ -611,7 +611,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		if (!link.f)
 			return false;
 
-		ProjectContext context = bmj;
+		ProjectContext4 context = bmj;
 		if (context?.y1 == true)
 		{
 			if (((ProjectContext2)context).s?.f() != true)
@@ -823,7 +823,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			var projectInfo = new IDELevelProjectInfoForBuilding();
 			PopulateProjectInfo(projectInfo, configuration);
 			bmj?.Dispose();
-			bmj = new ProjectContext(bmh, Services.ConnectionFactory.i, null, ProjectContext.g2.b, ProjectContextOptions.e, projectInfo);
+			bmj = new ProjectContext4(bmh, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.e, projectInfo);
 			var bs = bmh.Build as BuildSubsystemSettingsWithToolchain;
 			// If the toolchain has no ID yet, one is resolved and saved, and the context is
 			// rebuilt so that it sees the new ID.
@@ -831,12 +831,12 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			{
 				bs.ToolchainID = Services.h.x.n1(bmj.e3, bs.Toolchain, bmj.w2);
 				base.f();
-				bmj = new ProjectContext(bmh, Services.ConnectionFactory.i, null, ProjectContext.g2.b, ProjectContextOptions.c, projectInfo);
+				bmj = new ProjectContext4(bmh, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
 			}
 
 			if (bmj.p2 == null && bmj.l4.ID != null)
 			{
-				ProjectContext context = bmj;
+				ProjectContext4 context = bmj;
 				ToolchainKey toolchainKey = Services.h.x.l(context.l4, context.e3, context.w2, null, null);
 				// The resolved key can differ from the stored one, for example when the toolchain
 				// has moved. In that case the settings are updated and saved before the context is
@@ -847,7 +847,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 					base.f();
 					context.g1<ec2>()?.o(toolchainKey);
 				}
-				bmj = new ProjectContext(bmh, Services.ConnectionFactory.i, null, ProjectContext.g2.b, ProjectContextOptions.c, projectInfo);
+				bmj = new ProjectContext4(bmh, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
 			}
 
 			j();
@@ -992,7 +992,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		}
 	}
 
-	protected virtual void CacheProjectInfo(ProjectContext context, rf.a1 directories, BuildMode mode)
+	protected virtual void CacheProjectInfo(ProjectContext4 context, rf.a1 directories, BuildMode mode)
 	{
 	}
 
@@ -1002,7 +1002,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	private bool UploadSourcesToBuildHost()
 	{
-		ProjectContext context = bmj;
+		ProjectContext4 context = bmj;
 		if (context?.y1 != true)
 			return false;
 
@@ -1465,9 +1465,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public q2 DisplayOptions => new q2 { c = ProjectItemSettings.SortSourcesByName, b = ProjectItemSettings.FoldSingleItemPathLevels };
 
-	public override IProjectContext CreateProjectInfo()
+	public override ProjectContext3 CreateProjectInfo()
 	{
-		return new IProjectContext(base.i2, null, GetPropertyEditingInfo(), false, null, ProjectContextOptions.e);
+		return new ProjectContext3(base.i2, null, GetPropertyEditingInfo(), false, null, DeploymentStage.e);
 	}
 
 	public virtual string GetTargetName(CMakeCodeModel.Target target, string relativeFile, bool nullIsDefaultFile)
@@ -1545,7 +1545,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		}
 	}
 
-	private bool ContinueWithConfiguration(ProjectContext context)
+	private bool ContinueWithConfiguration(ProjectContext4 context)
 	{
 		if (m1_2.c == BuildMode.b)
 			return false;
@@ -1826,7 +1826,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	private partial class CodeModelSourceProvider : SourceFileProviderBase
 	{
-		public CodeModelSourceProvider(CMakeProject project, CMakeCodeModel codeModel, ProjectContext context)
+		public CodeModelSourceProvider(CMakeProject project, CMakeCodeModel codeModel, ProjectContext4 context)
 		{
 			_Project = project;
 			_CodeModel = codeModel;

@@ -38,7 +38,7 @@ internal class RemoteDebugSession : DebuggingSubsystemInstance, IProjectDeployer
 		return null;
 	}
 
-	public ISessionController CreateDebugSession(ProjectContext context, GDBSessionLaunchOptions options)
+	public ISessionController CreateDebugSession(ProjectContext4 context, GDBSessionLaunchOptions options)
 	{
 		// Without the Writer feature the user sees an error, and the cancellation exception stops
 		// the launch without a second error.

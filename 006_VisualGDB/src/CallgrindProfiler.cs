@@ -110,7 +110,7 @@ partial class CallgrindProfiler : ProfilerBase
             }
         }
     }
-    public override void OnStarting(b8 debugger, ProjectContext context)
+    public override void OnStarting(b8 debugger, ProjectContext4 context)
     {
         base.OnStarting(debugger, context);
         // In this mode the program starts with instrumentation off, so nothing is collected until

@@ -4,13 +4,13 @@ internal class ControlParentLookup
 {
     /// <summary>
     /// The walk begins at the parent, so the control itself is never returned. Returns null when no
-    /// ancestor is a ProjectContextProvider.
+    /// ancestor is an IProjectContextSource.
     /// </summary>
-    public static ProjectContextProvider FindAncestor(Control control)
+    public static IProjectContextSource FindAncestor(Control control)
     {
         for (Control parent = control.Parent; parent != null; parent = parent.Parent)
         {
-            ProjectContextProvider provider = parent as ProjectContextProvider;
+            IProjectContextSource provider = parent as IProjectContextSource;
             if (provider != null)
                 return provider;
         }

@@ -178,7 +178,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		}
 	}
 
-	protected override void CacheProjectInfo(ProjectContext context, CMakeBuildSubsystem.BuildPreset preset, BuildMode mode)
+	protected override void CacheProjectInfo(ProjectContext4 context, CMakeBuildSubsystem.BuildPreset preset, BuildMode mode)
 	{
 		base.CacheProjectInfo(context, preset, mode);
 		try

@@ -61,7 +61,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 
     public NonInstrumentableFunctionCollection NonInstrumentableFunctions => null;
 
-	public string GetMcuDefinitionFile(ProjectContext env)
+	public string GetMcuDefinitionFile(ProjectContext4 env)
 	{
 		string mcuDefinitionFile = Profile?.MCUDefinitionFile;
 		if (mcuDefinitionFile?.StartsWith("$$") == true)
@@ -824,7 +824,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 		}
 	}
 
-	public bool TrySetMcuDefinitionFile(ProjectContext wizardContext, string mcuDefinitionFile, bool definition_only)
+	public bool TrySetMcuDefinitionFile(ProjectContext4 wizardContext, string mcuDefinitionFile, bool definition_only)
 	{
 		if (Profile != null)
 		{

@@ -33,14 +33,14 @@ abstract class EmbeddedSubsystemBase : IBspBuildContext, IRemoteSession, IResour
     /// Returns null when no settings object or no definition file is set; otherwise the stored path
     /// with build variables expanded.
     /// </summary>
-    public virtual string GetMcuDefinitionFile(ProjectContext resolver)
+    public virtual string GetMcuDefinitionFile(ProjectContext4 resolver)
     {
         if (!string.IsNullOrEmpty(Settings?.MCUDefinitionFile))
             return resolver.CommandTransformer.Transform(Settings.MCUDefinitionFile);
         return null;
     }
 
-    public bool TrySetMcuDefinitionFile(ProjectContext resolver, string mcuDefinitionFile,bool tryExtract)
+    public bool TrySetMcuDefinitionFile(ProjectContext4 resolver, string mcuDefinitionFile,bool tryExtract)
     {
         try
         {

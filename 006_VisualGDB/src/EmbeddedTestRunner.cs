@@ -38,7 +38,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 	public event Action TestChanged;
 	public event Action<VisualGDBTestSet.Test, Exception> TestFailed;
 
-	public EmbeddedTestRunner(ProjectContext session, IEnumerable<TestCaseInfo> testsToRun, bool failProcessIfTestFails) 
+	public EmbeddedTestRunner(ProjectContext4 session, IEnumerable<TestCaseInfo> testsToRun, bool failProcessIfTestFails) 
 		: base(session, Watchdog, testsToRun)
 	{
 		fibex = HostHelpers.DefaultContext?.BusyIndicator?.Begin();
@@ -261,7 +261,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 	/// </summary>
 	class TestStepExecutor : IDisposable
 	{
-		readonly ProjectContext Session;
+		readonly ProjectContext4 Session;
 		StopWaiter Proxy;
 		readonly EmbeddedIntegrationTest Test;
 		public readonly CommandLog2.TagDatabase tags;
@@ -283,7 +283,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 		/// The fourth argument is used only to get a directory. Tag paths in steps are resolved
 		/// relative to that directory.
 		/// </summary>
-		public TestStepExecutor(ProjectContext session, StopWaiter proxy, EmbeddedIntegrationTest test, string solutionFilePath, CommandLog2.TagDatabase tagManager)
+		public TestStepExecutor(ProjectContext4 session, StopWaiter proxy, EmbeddedIntegrationTest test, string solutionFilePath, CommandLog2.TagDatabase tagManager)
 		{
 			this.Session = session;
 			this.Proxy = proxy;

@@ -101,7 +101,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         }
     }
 
-    public override string GetMcuDefinitionFile(ProjectContext context)
+    public override string GetMcuDefinitionFile(ProjectContext4 context)
     {
         if (context.DebugSettings is EspIdfDebugSettings debugSettings)
         {
@@ -321,7 +321,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         return null;
     }
 
-    public void Attach(ProjectContext context, DebuggerSession session)
+    public void Attach(ProjectContext4 context, DebuggerSession session)
     {
     }
 

@@ -1,9 +1,9 @@
 using System;
 using System.Windows.Forms;
 
-internal class RemoteHostExecutableForm : BaseForm, ProjectContextProvider, IProjectContextSource
+internal class RemoteHostExecutableForm : BaseForm, IProjectContextSource
 {
-	private ProjectContextProvider browser;
+	private IProjectContextSource browser;
 	private System.ComponentModel.IContainer components;
 	private System.Windows.Forms.Label label1;
 	private PathTextBox gdbPathEdit;
@@ -14,7 +14,7 @@ internal class RemoteHostExecutableForm : BaseForm, ProjectContextProvider, IPro
 
 	public ZalmeZa.Commands.RemoteHostSettings RemoteHost { get { return remote.Settings; } }
 
-	public RemoteHostExecutableForm(ZalmeZa.Commands.RemoteHostSettings project, bool enableRemoteSetting, ProjectContextProvider browser)
+	public RemoteHostExecutableForm(ZalmeZa.Commands.RemoteHostSettings project, bool enableRemoteSetting, IProjectContextSource browser)
 	{
 		InitializeComponent();
 		this.browser = browser;

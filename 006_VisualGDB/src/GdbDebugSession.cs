@@ -17,7 +17,7 @@ using VisualGDBProjectHelpers;
 internal class GdbDebugSession : IDisposable
 {
     ISettingsObjectWithDriverCheckSetting driverSettings;
-    public ProjectContext project;
+    public ProjectContext4 project;
     public readonly LoadedBSP.ConfiguredMCU mcu;
     public readonly Dictionary<string, string> variables;
     public readonly RemoteContext remoteContext;
@@ -29,7 +29,7 @@ internal class GdbDebugSession : IDisposable
     private string myAddress;
     private string mainStopFuncName;
 
-    public GdbDebugSession(ProjectContext project, ISettingsObjectWithDriverCheckSetting driverSettings, LoadedBSP.ConfiguredMCU mcu, Dictionary<string, string> variables, ConfiguredDebugMethod method, string customAddr = null)
+    public GdbDebugSession(ProjectContext4 project, ISettingsObjectWithDriverCheckSetting driverSettings, LoadedBSP.ConfiguredMCU mcu, Dictionary<string, string> variables, ConfiguredDebugMethod method, string customAddr = null)
     {
         this.project = project;
         this.driverSettings = driverSettings;

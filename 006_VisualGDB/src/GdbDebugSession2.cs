@@ -50,7 +50,7 @@ internal partial class GdbDebugSession2 : global::o
     private Analyzer m_RemoteConnectionStack;
     private bool m_GDBHostPrepared;
 
-    protected GdbDebugSession2(ProjectContext controller, DirectDebugSubsystemSettingsBase settings,
+    protected GdbDebugSession2(ProjectContext4 controller, DirectDebugSubsystemSettingsBase settings,
         GDBSessionLaunchOptions launchOptions)
         : base(controller)
     {

@@ -70,7 +70,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 		}
 	}
 
-	ProjectContext IProjectSource.BackendSettings
+	ProjectContext4 IProjectSource.BackendSettings
 	{
 		get { return Session?.Project; }
 	}

@@ -68,7 +68,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
         return null;
     }
 
-    public GdbTestSession(ProjectContext context, TestFrameworkInfo framework, IEnumerable<TestCaseInfo> tests, bool stopOnFailure)
+    public GdbTestSession(ProjectContext4 context, TestFrameworkInfo framework, IEnumerable<TestCaseInfo> tests, bool stopOnFailure)
     : base(context, GetConfiguredTimeout(framework).GetValueOrDefault(), tests)
     {
         m_test = framework.Platform;

@@ -13,5 +13,5 @@ internal interface IAdvancedDebugHost : IBspBuildContext, IRemoteSession, IResou
     /// Turns a debug method reference into the loaded BSP debug method.
     /// </summary>
     BSPEngine.LoadedBSP.LoadedDebugMethod ResolveMethod(DebugMethodReference reference);
-    void Attach(ProjectContext context, DebuggerSession session);
+    void Attach(ProjectContext4 context, DebuggerSession session);
 }

@@ -16,12 +16,12 @@ internal interface IBspBuildContext : IRemoteSession, IResourceHolder, IDisposab
 	/// state is optional and defaults to null.
 	/// </summary>
 	LoadedBSP.ConfiguredMCU GetConfiguredMcu(ProjectContext4 project, object state = null);
-	string GetMcuDefinitionFile(ProjectContext context);
+	string GetMcuDefinitionFile(ProjectContext4 context);
 	/// <summary>
 	/// overwrite decides whether an existing definition may be replaced. The result reports whether
 	/// the path was set.
 	/// </summary>
-	bool TrySetMcuDefinitionFile(ProjectContext context, string path, bool overwrite);
+	bool TrySetMcuDefinitionFile(ProjectContext4 context, string path, bool overwrite);
 	TestFrameworkInfo CreateTestHost(ProjectContext4 project, object state, TestFrameworkDefinition framework);
 	ExportOptions Capabilities { get; }
 	NonInstrumentableFunctionCollection NonInstrumentableFunctions { get; }

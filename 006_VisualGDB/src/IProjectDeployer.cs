@@ -7,7 +7,7 @@ internal interface IProjectDeployer : IResourceHolder, IDisposable
 {
 	string InfoText { get; }
 	SourcePathMapper CreateSourceMapper(VariableManager variables);
-	ISessionController CreateDebugSession(ProjectContext context, VisualGDB.GDBSessionLaunchOptions options);
+	ISessionController CreateDebugSession(ProjectContext4 context, VisualGDB.GDBSessionLaunchOptions options);
 	void MapSourceDirectory(VisualGDBProjectHelpers.SourceDirMapping mapping);
 	ProjectSettingsContext CreateSettingsPage(ProjectContext3 project, IBuildContext2 buildContext, IToolchainConfigurator configurator, object state);
 	string ExtraInfo { get; }

@@ -5,5 +5,5 @@ using System;
 /// </summary>
 internal interface IProjectSource : IDebugSession2, IDisposable
 {
-	ProjectContext Project { get; }
+	ProjectContext4 Project { get; }
 }

@@ -41,5 +41,5 @@ public interface ITextLookup : IAddressResolver
 /// </summary>
 internal interface ITestRunner : IRemoteSession, IResourceHolder, IDisposable
 {
-	IProgressReporter Execute(ProjectContext context, VisualGDB.TestEngine.TestFrameworkDefinition.TestPlatform platform, IEnumerable<TestCaseInfo> tests);
+	IProgressReporter Execute(ProjectContext4 context, VisualGDB.TestEngine.TestFrameworkDefinition.TestPlatform platform, IEnumerable<TestCaseInfo> tests);
 }

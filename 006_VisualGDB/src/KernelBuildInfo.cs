@@ -82,7 +82,7 @@ internal class KernelBuildInfo : IProjectDeployer, IResourceHolder, IDisposable
         return new KernelSourcePathMapper(a.ExpandVariables(build.Host), a.ExpandVariables(build.UserName), url, build.Port, build.UseTls);
     }
 
-    public ISessionController CreateDebugSession(ProjectContext sessionOptions, VisualGDB.GDBSessionLaunchOptions launcher)
+    public ISessionController CreateDebugSession(ProjectContext4 sessionOptions, VisualGDB.GDBSessionLaunchOptions launcher)
     {
         if (!FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Auditor, false))
         {

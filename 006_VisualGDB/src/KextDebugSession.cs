@@ -16,14 +16,14 @@ using MeldeTia.Tools;
 class KextDebugSession : ISessionController, IDisposable
 {
     KEXTDebugSubsystemSettings _Settings;
-    ProjectContext _Host;
+    ProjectContext4 _Host;
     IRemoteSession _Session;
     TargetController _Target;
     TargetController _GDBHost;
     KdpDebugSession _GDBStub;
     string _KEXTPath;
 
-    public KextDebugSession(ProjectContext host, KEXTDebugSubsystemSettings settings, GDBSessionLaunchOptions options, IRemoteSession session)
+    public KextDebugSession(ProjectContext4 host, KEXTDebugSubsystemSettings settings, GDBSessionLaunchOptions options, IRemoteSession session)
     {
         _Settings = settings;
         _Host = host;

@@ -26,7 +26,7 @@ internal class KextDebugSubsystem : IProjectDeployer, IResourceHolder, System.ID
         _Toolchain = toolchain;
     }
 
-    public ISessionController CreateDebugSession(ProjectContext chain, VisualGDB.GDBSessionLaunchOptions launchOptions)
+    public ISessionController CreateDebugSession(ProjectContext4 chain, VisualGDB.GDBSessionLaunchOptions launchOptions)
     {
         // Editions without this feature cancel the debug session before the usage counter is
         // incremented.

@@ -33,7 +33,7 @@ class LocalDebugSubsystem : DebugSubsystem, IProjectDeployer, IResourceHolder, I
         return null;
     }
 
-    public ISessionController CreateDebugSession(ProjectContext session, GDBSessionLaunchOptions launchOptions)
+    public ISessionController CreateDebugSession(ProjectContext4 session, GDBSessionLaunchOptions launchOptions)
     {
         // Shows an error and cancels when the feature is not enabled, before the usage counter is
         // incremented.

@@ -23,7 +23,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
     RemoteDebugSubsystemSettings _Settings;
     TipSource.SharedLibraryWatcher _JsonSession;
 
-    public RemoteGdbDebugSubsystem(ProjectContext session, RemoteDebugSubsystemSettings settings, GDBSessionLaunchOptions launchParameters) : base(session, settings, launchParameters)
+    public RemoteGdbDebugSubsystem(ProjectContext4 session, RemoteDebugSubsystemSettings settings, GDBSessionLaunchOptions launchParameters) : base(session, settings, launchParameters)
     {
         _LaunchParameters = launchParameters;
         _Settings = settings;
@@ -411,7 +411,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         return result.ToArray();
     }
 
-    void _ConvertCoveragePaths(ProjectContext session, CodeCoverageInfo info)
+    void _ConvertCoveragePaths(ProjectContext4 session, CodeCoverageInfo info)
     {
         if (info == null)
             return;

@@ -60,7 +60,7 @@ public class TestRunSession : IDisposable
         _Engine?.Dispose();
     }
 
-    internal TestRunnerBase CreateRunner(ProjectContext context)
+    internal TestRunnerBase CreateRunner(ProjectContext4 context)
     {
         // FirstOrDefault returns a default TestCaseInfo when no test has a definition, so the
         // check reads UniqueName instead of comparing the result to null.
@@ -180,7 +180,7 @@ public class TestRunSession : IDisposable
     /// Leading frames up to skipFrames are dropped; each kept frame's path is mapped to a local
     /// source path, downloading it if allowed.
     /// </summary>
-    internal static TestFailedPacket.TestObject.CallStack BuildCallStack(MiSession.StackFrame2[] addresses, int skipFrames, ProjectContext session)
+    internal static TestFailedPacket.TestObject.CallStack BuildCallStack(MiSession.StackFrame2[] addresses, int skipFrames, ProjectContext4 session)
     {
         return new TestFailedPacket.TestObject.CallStack(addresses.Skip(skipFrames).ArraySelect(a => new TestFailedPacket.TestObject.CodeLocation(a.Function, session.Symbols.MapRemotePath(a.FullName, null, session.BreakpointManager, SourcePathMapper.SourceLookupMode.AllowDownload), a.Line)));
     }

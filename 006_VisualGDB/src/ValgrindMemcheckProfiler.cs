@@ -17,7 +17,7 @@ class ValgrindMemcheckProfiler : ValgrindProfilerBase
     Queue<string> Errors = new Queue<string>();
     Semaphore ReportErrors = new Semaphore(0, int.MaxValue);
 
-    public ValgrindMemcheckProfiler(ProjectContext settingsCallback, RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings settings) : base(settingsCallback)
+    public ValgrindMemcheckProfiler(ProjectContext4 settingsCallback, RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings settings) : base(settingsCallback)
     {
         Settings = settings;
         // Custom settings pass ExtraArguments alone, so they must name the tool themselves; any

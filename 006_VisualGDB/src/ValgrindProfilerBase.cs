@@ -16,7 +16,7 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
     protected readonly string LogDirectory;
     protected readonly string ValgrindPath;
     protected readonly TargetController RemoteShell;
-    protected readonly ProjectContext DebugSubsystem;
+    protected readonly ProjectContext4 DebugSubsystem;
     DebuggerSession _Controller;
     bool _IsTerminated;
     protected ProcessOutputStream RemoteConsole;
@@ -34,7 +34,7 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
 
     bool _HasOwnValgrindThread = true;
 
-    protected ValgrindProfilerBase(ProjectContext settingsCallback)
+    protected ValgrindProfilerBase(ProjectContext4 settingsCallback)
     {
         var engine = settingsCallback.Backend as RemoteGdbDebugSubsystem;
         if(engine == null)
@@ -167,7 +167,7 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
         };
         HostHelpers.WaitForCondition(ctx);
 
-        if ((object)settingsObject is ProjectContext context)
+        if ((object)settingsObject is ProjectContext4 context)
         {
             context.Consoles.RegisterDataSource(ConsoleManager.ConsoleType.DebugOutput, ConsoleManager.MessageSource.RelativeToStandardGDBDataSource, RemoteConsole, null);
             context.Consoles.RegisterDataSource(ConsoleManager.ConsoleType.Output, ConsoleManager.MessageSource.RelativeToStandardGDBDataSource, ValgrindConsole, null);

@@ -13,7 +13,7 @@ namespace VisualGDB.WPF
 	/// </summary>
 	partial class PathMappingEditWindow : System.Windows.Window
 	{
-		public PathMappingEditWindow(ManagedToolchain toolchain, ProjectContextProvider ctxProvider, RemoteHostSettings host = null)
+		public PathMappingEditWindow(ManagedToolchain toolchain, IProjectContextSource ctxProvider, RemoteHostSettings host = null)
 		{
 			InitializeComponent();
 			AdvancedMessageBox.FixWindowParent(this);

@@ -103,7 +103,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
         public class ProjectContextHost : System.Windows.Forms.Integration.ElementHost
         {
-            private ProjectContextProvider projectContextSource;
+            private IProjectContextSource projectContextSource;
             private bool canCreateProjectContext;
 
             protected virtual void OnVisibleChangedCore(EventArgs e)

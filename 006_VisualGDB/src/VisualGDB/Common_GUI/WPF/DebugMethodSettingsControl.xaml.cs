@@ -865,7 +865,7 @@ namespace VisualGDB.Common_GUI.WPF
 				// testing.
 				if (ctx == null || ctx.Controller?.SupportsConnectionTesting != true)
 					throw new Exception("Cannot test the current debug method");
-				var cfgArgsProviderx = _Control.TryFindResource("DravidorProjectContextProvider") as ProjectContextProvider;
+				var cfgArgsProviderx = _Control.TryFindResource("DravidorProjectContextProvider") as IProjectContextSource;
 				using (var dme = new RemoteContext(_MCU.BuildSystemDictionary(HostHelpers.BspLocator.BuildContext), _MCU, ctx, null, cfgArgsProviderx?.GetMostRecentProjectContext()))
 				{
 					var context = new DebugStartContext() { ResolvedDevices = DebugStateHelper.ResolveDevices(ctx, null, true), Method = ctx, Configuration = ctx.LoadConfigurationObject(ctx.Context.Configuration), RemoteContext = dme.RemoteContext };

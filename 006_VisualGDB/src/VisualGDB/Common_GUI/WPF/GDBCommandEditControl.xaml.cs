@@ -45,7 +45,7 @@ namespace VisualGDB.Common_GUI.WPF
                 if (e.Property == ProjectContextProviderProperty)
                 {
                     ProjectContext4 context = null;
-                    if (e.NewValue is ProjectContextProvider provider)
+                    if (e.NewValue is IProjectContextSource provider)
                         if (provider.CanCreateProjectContext)
                             context = provider.GetMostRecentProjectContext();
 
@@ -80,7 +80,7 @@ namespace VisualGDB.Common_GUI.WPF
             DependencyProperty.Register("Parameters", typeof(GDBLaunchParameters), typeof(GDBCommandEditControl));
 
         public static readonly DependencyProperty ProjectContextProviderProperty =
-            DependencyProperty.Register("ProjectContextProvider", typeof(ProjectContextProvider), typeof(GDBCommandEditControl));
+            DependencyProperty.Register("ProjectContextProvider", typeof(IProjectContextSource), typeof(GDBCommandEditControl));
 
         public ControllerImpl Controller { get; }
 

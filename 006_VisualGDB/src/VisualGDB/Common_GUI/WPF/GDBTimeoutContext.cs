@@ -24,7 +24,7 @@ namespace VisualGDB.Common_GUI.WPF
         public Func<GDBController.GDBTimeoutDecision> ShouldTerminateNow;
         public EventWaitHandle CompletedEvent;
         public GDBController.GDBTimeoutDecision Decision;
-        internal ProjectContext.BreakInWarning BreakInWarningContext;
+        internal ProjectContext4.BreakInWarning BreakInWarningContext;
 
         private string _ExtraWarning;
         public string ExtraWarning

@@ -19,7 +19,7 @@ namespace VisualGDB.Common_GUI.WPF
 	{
 		#region Dependency properties
 		public static readonly DependencyProperty SettingsProperty = DependencyProperty.Register("Settings", typeof(LinuxKernelSessionSettings), typeof(KernelSessionSettingsControl), new PropertyMetadata(null));
-		public static readonly DependencyProperty ProjectContextProviderProperty = DependencyProperty.Register("ProjectContextProvider", typeof(ProjectContextSource), typeof(KernelSessionSettingsControl));
+		public static readonly DependencyProperty ProjectContextProviderProperty = DependencyProperty.Register("ProjectContextProvider", typeof(IProjectContextSource), typeof(KernelSessionSettingsControl));
 
 		public LinuxKernelSessionSettings Settings
 		{
@@ -27,9 +27,9 @@ namespace VisualGDB.Common_GUI.WPF
 			set { SetValue(SettingsProperty, value); }
 		}
 
-		internal ProjectContextSource ProjectContextProvider
+		internal IProjectContextSource ProjectContextProvider
 		{
-			get { return (ProjectContextSource)GetValue(ProjectContextProviderProperty); }
+			get { return (IProjectContextSource)GetValue(ProjectContextProviderProperty); }
 			set { SetValue(ProjectContextProviderProperty, value); }
 		}
 

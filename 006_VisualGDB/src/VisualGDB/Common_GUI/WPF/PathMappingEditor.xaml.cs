@@ -200,7 +200,7 @@ namespace VisualGDB.Common_GUI.WPF
 		public static readonly DependencyProperty MappingProperty = DependencyProperty.Register("Mapping", typeof(VisualGDBProjectHelpers.SourceDirMapping), typeof(PathMappingEditor), new PropertyMetadata(null));
 		public static readonly DependencyProperty MappingFromToolchainProperty = DependencyProperty.Register("MappingFromToolchain", typeof(VisualGDBProjectHelpers.SourceDirMapping), typeof(PathMappingEditor), new PropertyMetadata(null));
 		public static readonly DependencyProperty FSAccessorKeyProperty = DependencyProperty.Register("FSAccessorKey", typeof(string), typeof(PathMappingEditor), new PropertyMetadata(ModelTransformerKeys.DefaultFSAccessor));
-		public static readonly DependencyProperty ProjectContextProviderProperty = DependencyProperty.Register("ProjectContextProvider", typeof(ProjectContextProvider), typeof(PathMappingEditor), new PropertyMetadata(null));
+		public static readonly DependencyProperty ProjectContextProviderProperty = DependencyProperty.Register("ProjectContextProvider", typeof(IProjectContextSource), typeof(PathMappingEditor), new PropertyMetadata(null));
 		public static readonly DependencyProperty FSAccessorProperty = DependencyProperty.Register("FSAccessor", typeof(IFSAccessor), typeof(PathMappingEditor), new PropertyMetadata(null));
 
 		public class ControllerImpl : NotifyPropertyChangedImpl

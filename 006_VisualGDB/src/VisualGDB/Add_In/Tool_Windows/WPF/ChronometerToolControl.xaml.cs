@@ -140,7 +140,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
         {
             IStopObserver _TimestampManager;
             ScrollViewer _ScrollViewer;
-            readonly ProjectContext _ProjectContext;
+            readonly ProjectContext4 _ProjectContext;
 
             public event PropertyChangedEventHandler PropertyChanged;
             public event Action OverLineAnnotationsChanged;

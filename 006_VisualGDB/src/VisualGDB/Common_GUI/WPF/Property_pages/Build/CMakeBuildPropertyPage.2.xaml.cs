@@ -16,7 +16,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
             /// Rebinds this page to a new project context; false when there is no context or the
             /// build tool is not a CMakeBuildSubsystem2, true once fields are loaded.
             /// </summary>
-            public bool TryUpdateProjectContext(ProjectContext ctx, ComponentPair ctx2)
+            public bool TryUpdateProjectContext(ProjectContext3 ctx, ComponentPair ctx2)
             {
                 _Context = ctx;
                 // Raised before the null check so bound UI refreshes even when the context is

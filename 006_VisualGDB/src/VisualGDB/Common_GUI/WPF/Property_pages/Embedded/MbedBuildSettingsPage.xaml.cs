@@ -187,7 +187,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 					
 					ConfigurationLoader.TargetName = extension.MCUName;
 
-					var mbedAppJson = new ConfigurationFile(Path.Combine(((ProjectContext)_ProjectContext).BaseProjectDirectory, "mbed_app.json"));
+					var mbedAppJson = new ConfigurationFile(Path.Combine(((ProjectContext4)_ProjectContext).BaseProjectDirectory, "mbed_app.json"));
 					var pc = pendingChanges as PendingMbedChanges;
 					// Entries still pending from an earlier edit are reused instead of querying
 					// the target again.
@@ -196,7 +196,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 					else
 					{
 						var sharedCheckoutDir = SharedCheckoutResolver.GetOutputDirectory(settings.SharedCheckout, ((ProjectContext2)_ProjectContext).ProjectDirectory, false);
-						ConfigurationLoader.BeginLoadingConfigurationEntries(new MbedConfiguration.MbedConfigurationRequest(((ProjectContext)_ProjectContext).BaseProjectDirectory, extension.MCUName, ToolchainConverter.AsBundlePath(_ProjectContext.ProjectSettings?.BSPToolchain),
+						ConfigurationLoader.BeginLoadingConfigurationEntries(new MbedConfiguration.MbedConfigurationRequest(((ProjectContext4)_ProjectContext).BaseProjectDirectory, extension.MCUName, ToolchainConverter.AsBundlePath(_ProjectContext.ProjectSettings?.BSPToolchain),
 							mbedAppJson, sharedCheckoutDir));
 					}
 
@@ -233,7 +233,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 				SettingsChanged?.Invoke(this, SettingsEventArgs.Empty);
 			}
 
-			public bool TryUpdateProjectContext(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
 			{
 				try
 				{
@@ -296,7 +296,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 
 
 
-			private IProjectContext _ProjectContext;
+			private ProjectContext3 _ProjectContext;
 
 
 			private string _SharedCheckoutID;
@@ -370,7 +370,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 			{
 				get { return "Mbed Project"; }
 			}
-			public new IPropertyPage CreatePropertyPage(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+			public new IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
 			{
 				var page = new MbedBuildSettingsPage();
 				page.Controller.TryUpdateProjectContext(newProjectContext, ctx2);

@@ -62,10 +62,10 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			/// </summary>
 			private class InTreeModuleListRetreiver
 			{
-				IProjectContext _NewProjectContext;
+				ProjectContext3 _NewProjectContext;
 				ProjectConfiguration _Project;
 				ControllerImpl _Page;
-                public InTreeModuleListRetreiver(IProjectContext newProjectContext, ProjectConfiguration project, ControllerImpl page)
+                public InTreeModuleListRetreiver(ProjectContext3 newProjectContext, ProjectConfiguration project, ControllerImpl page)
                 {
 					_NewProjectContext = newProjectContext;
 					_Project = project;
@@ -200,7 +200,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			/// This must run before ImportSettings, because import reads _Context to build the
 			/// debug context for the editors.
 			/// </summary>
-			public bool TryUpdateProjectContext(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
 			{
 				var project = newProjectContext.FindExtension<ProjectConfiguration>();
 				IsRemoteBuild = project.UseRemoteBuild;
@@ -266,7 +266,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			public event PropertyChangedEventHandler PropertyChanged;
 			public event SettingsChangedHandler SettingsChanged;
 
-			IProjectContext _Context;
+			ProjectContext3 _Context;
 		}
 
 		internal class Stub : SettingsAccessors.PropertyPageFactory, IPropertyPageFactory
@@ -283,7 +283,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			/// The project context is applied before the controller is returned, so a later
 			/// ImportSettings call can see it.
 			/// </summary>
-			public IPropertyPage CreatePropertyPage(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+			public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
 			{
 				var page = new LinuxKernelDebugSettingsPage();
 				page.Controller.TryUpdateProjectContext(newProjectContext, ctx2);
@@ -308,7 +308,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 		{
 			//This is purely for testing purposes
 			var sf = ProjectSettingsLoader.Load(new ProjectSettingsFileInfo(settingsFile), false);
-			var ctx = new IProjectContext(sf, null, null, false, null, ProjectContextOptions.SwitchActiveBuildConfiguration);
+			var ctx = new ProjectContext3(sf, null, null, false, null, DeploymentStage.SwitchActiveBuildConfiguration);
 
 			Controller.TryUpdateProjectContext(ctx, null);
 			Controller.ImportSettings(sf.Debug, null);

@@ -25,7 +25,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 		internal class ControllerImpl : ISettingsPageController, IPropertyPage, INotifyPropertyChanged
 		{
 			LinuxKernelModuleBuildSettingsPage _Page;
-			IProjectContext _Context;
+			ProjectContext3 _Context;
 
 			public ControllerImpl(LinuxKernelModuleBuildSettingsPage linuxKernelModuleBuildSettingsPage)
 			{
@@ -134,7 +134,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 				IntelliSenseMode = build.IntelliSenseMode;
 			}
 
-			public bool TryUpdateProjectContext(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
 			{
 				_Context = newProjectContext;
 				var build = newProjectContext.FindExtension<ProjectConfiguration>();
@@ -214,7 +214,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			public int SortOrder => 0x200000;
 			public string Title => "Module build settings";
 			public System.Drawing.Image Icon => VisualGDB.Properties.Resources.basic_build_32;
-			public IPropertyPage CreatePropertyPage(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+			public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
 			{
 				var page = new LinuxKernelModuleBuildSettingsPage();
 				page.Controller.TryUpdateProjectContext(newProjectContext, ctx2);

@@ -98,7 +98,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			/// A context that is not a ProjectContext2 is ignored and the previous directory is
 			/// kept. The page still reports success.
 			/// </summary>
-			public bool TryUpdateProjectContext(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
 			{
 				try
 				{
@@ -181,7 +181,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			public System.Drawing.Image Icon {get { return VisualGDB.Properties.Resources.linuxIcon32; } }
 			public string Title {get { return "Project settings"; } }
 
-			public IPropertyPage CreatePropertyPage(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+			public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
 			{
 				var page = new LinuxKernelProjectPropertyPage();
 				page.Controller.TryUpdateProjectContext(newProjectContext, ctx2);

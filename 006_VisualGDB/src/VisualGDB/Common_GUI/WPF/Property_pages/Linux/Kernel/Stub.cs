@@ -19,7 +19,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 		public Image Icon => Properties.Resources.basic_build_32;
 		public string Title => "Kernel build settings";
 
-		public IPropertyPage CreatePropertyPage(IProjectContext newProjectContext, IPropertyPageContext ctx2)
+		public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
 		{
 			var probe = new CustomLinuxKernelBuildSettingsPage();
 			// The controller gets both contexts before it is returned, so callers receive a page
