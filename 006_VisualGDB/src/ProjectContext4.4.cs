@@ -162,9 +162,9 @@ internal partial class ProjectContext4 : ProjectInfo2
 			var host = GetRemoteHost(action.RemoteHost, false);
 			try
 			{
-				var syncMode = ITransferOptionsSource.QuickSyncMode.None;
+				var syncMode = ITransferOptionsSource.TransferAction.None;
 				if (andSyncTheRest)
-					syncMode |= ITransferOptionsSource.QuickSyncMode.SendRemainingLocalFiles;
+					syncMode |= ITransferOptionsSource.TransferAction.SendRemainingLocalFiles;
 
 				var report = host.SyncWithReport(new DeploymentPlan[] { action.ToQuickSyncRequest(ProjectName) }, GetOutputWriter(), SyncCache, syncMode, null);
 				var msg = action.LocalDirectory + " => " + action.RemoteDirectory + ": " + report.Item.ToString();
