@@ -3,13 +3,13 @@ using System;
 internal class NoOpResource : ComponentBase, IDisposable
 {
     /// <summary>
-    /// Ignores defaultValue; always succeeds and yields false.
+    /// Ignores isFinalAttempt; always succeeds and notes no extra sync steps.
     /// </summary>
-    public bool TryReadFlag(bool defaultValue, out bool value) { value = false; return true; }
+    public bool TransferSources(bool isFinalAttempt, out bool hasNotedAdditionalSyncSteps) { hasNotedAdditionalSyncSteps = false; return true; }
     public void Dispose() { }
-    public void Flush() { }
+    public void CleanUp() { }
     /// <summary>
-    /// Output keeps whatever value the caller passed.
+    /// Path keeps whatever value the caller passed.
     /// </summary>
-    public void Transform(string input, ref string output) { }
+    public void RemapRemotePath(string sourceDir, ref string path) { }
 }

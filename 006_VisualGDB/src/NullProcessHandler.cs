@@ -1,8 +1,8 @@
 using System;
 
 /// <summary>
-/// Process handler that never runs anything: starting always succeeds without cancellation, and
-/// stop and variable expansion do nothing.
+/// Source transfer that never moves anything: transferring always succeeds with no extra sync
+/// steps, and clean-up and path remapping do nothing.
 /// </summary>
 class NullProcessHandler : ComponentBase, IDisposable
 {
@@ -10,17 +10,17 @@ class NullProcessHandler : ComponentBase, IDisposable
 	{
 	}
 
-	public bool TryStart(bool wait, out bool cancelled)
+	public bool TransferSources(bool isFinalAttempt, out bool hasNotedAdditionalSyncSteps)
 	{
-		cancelled = false;
+		hasNotedAdditionalSyncSteps = false;
 		return true;
 	}
 
-	public void Stop()
+	public void CleanUp()
 	{
 	}
 
-	public void ExpandVariable(string name, ref string value)
+	public void RemapRemotePath(string sourceDir, ref string path)
 	{
 	}
 }
