@@ -14,17 +14,6 @@ public interface IDebugValueInfo
     VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.ITracedDataValueView ValueView { get; }
 }
 
-internal interface IAddressResolver2 : IValueConverter2
-{
-    IProjectDeployer CreateDebugSession(ProjectInfo2 projectInfo, IRemoteSession session, IBuildStepHost host);
-}
-
-internal interface IDataSink
-{
-    ProjectContext3 Context { get; }
-    void Add(IPropertyPageProvider2 provider);
-}
-
 public interface IConfiguratorResources
 {
     System.Windows.ResourceDictionary LoadConfiguratorResources();

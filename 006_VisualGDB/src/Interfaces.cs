@@ -272,11 +272,6 @@ internal interface IMatchable : IEquatable<IMatchable>
 	bool Matches(KernelPackage package);
 }
 
-internal interface IResourceHolder : IDisposable
-{
-	void Apply(IDataSink sink);
-}
-
 internal interface IScanPlanner : IDisposable
 {
 	IPageReader BuildPlan(IEnumerable<SyncActionList.SyncAction> entries);

@@ -1,0 +1,5 @@
+internal interface IDataSink
+{
+    ProjectContext3 Context { get; }
+    void Add(IPropertyPageProvider2 provider);
+}

@@ -1,0 +1,6 @@
+using System;
+
+internal interface IResourceHolder : IDisposable
+{
+	void Apply(IDataSink sink);
+}
