@@ -70,7 +70,7 @@ internal class KeilMessageParser : BuildMessageParserBase, IOutputProvider
 				_Message.MessageType = match.Groups[3].Value == "Warning" ? ParsedBuildMessageType.Warning : ParsedBuildMessageType.Error;
 				// The tool prints 1-based line numbers; SourceLocation4 takes 0-based values, so
 				// line 12 is stored as 11.
-				_Message.Location = new SourceLocation4(resolver.Resolve(match.Groups[1].Value), int.Parse(match.Groups[2].Value) - 1, 0);
+				_Message.Location = new SourceLocation4(resolver.ResolveFilePath(match.Groups[1].Value), int.Parse(match.Groups[2].Value) - 1, 0);
 				_Message.FileName = match.Groups[4].Value.TrimEnd(':');
 				_Message.Body = match.Groups[5].Value;
 				text = FormatParsedMessage(_Message);
@@ -85,7 +85,7 @@ internal class KeilMessageParser : BuildMessageParserBase, IOutputProvider
 			{
 				_Message.MessageType = match.Groups[4].Value == "Warning" ? ParsedBuildMessageType.Warning : ParsedBuildMessageType.Error;
 				// Both line and column are converted to 0-based; line 5, column 3 becomes (4, 2).
-				_Message.Location = new SourceLocation4(resolver.Resolve(match.Groups[1].Value), int.Parse(match.Groups[2].Value) - 1, int.Parse(match.Groups[3].Value) - 1);
+				_Message.Location = new SourceLocation4(resolver.ResolveFilePath(match.Groups[1].Value), int.Parse(match.Groups[2].Value) - 1, int.Parse(match.Groups[3].Value) - 1);
 				_Message.FileName = match.Groups[5].Value.TrimEnd(':');
 				_Message.Body = match.Groups[6].Value;
 				text = FormatParsedMessage(_Message);

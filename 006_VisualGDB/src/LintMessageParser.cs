@@ -43,7 +43,7 @@ internal class LintMessageParser : BuildMessageParserBase, IOutputProvider
 				RegexMatch match = _Owner.BuildPatterns.Lint.Location.Match(line);
 				if (match.Success)
 				{
-					_Message.Location = new SourceLocation4(resolver.Resolve(match.Groups[1].Value), int.Parse(match.Groups[2].Value) - 1, 0);
+					_Message.Location = new SourceLocation4(resolver.ResolveFilePath(match.Groups[1].Value), int.Parse(match.Groups[2].Value) - 1, 0);
 					command = new BuildCommand(line, UpdateMode.Auto, _Message.Location, match.Groups, 1, 1);
 					return FileAccessFlags.Read;
 				}
