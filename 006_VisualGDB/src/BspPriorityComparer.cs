@@ -15,7 +15,7 @@ using VisualGDB.Backend.NewToolchainEngine;
 internal class BspPriorityComparer : IDisposable
 	{
 	public readonly SystemDirectories Directories;
-	public HostFormatter Toolchains;
+	public InstalledToolchains Toolchains;
 
 	public const string BspPropsFileName = "FindBSP.props";
 	public const string BspCmakeFileName = "FindBSP.cmake";
@@ -475,7 +475,7 @@ internal class BspPriorityComparer : IDisposable
 		// the base directory is used.
 		Directories.EFPBase = Directories.EFPBase ?? Path.Combine(BaseDirectory, "EmbeddedEFPs");
 		Directories.TestFWBase = HostHelpers.TestFrameworksRoot;
-		Toolchains = new HostFormatter();
+		Toolchains = new InstalledToolchains();
 
 		// All three loads share one try block, so an exception escaping LoadBsps leaves the debug
 		// and framework lists empty.
@@ -560,7 +560,7 @@ internal class BspPriorityComparer : IDisposable
 		// The set drops ARMCC or ARMClang entries already reported by another toolchain. IAR
 		// entries are not deduplicated.
 		HashSet<wk3.g> hs = new HashSet<wk3.g>();
-		foreach(var t in Toolchains.f)
+		foreach(var t in Toolchains.All)
 			{
 			switch(GetToolchainSubtype(t?.BSPToolchain))
 				{

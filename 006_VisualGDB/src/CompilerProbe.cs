@@ -26,7 +26,7 @@ class CompilerProbe : ProbeBase
         ToolchainFlags2 extraFlags = _mt?.ExtraToolchainFlags ?? default(ToolchainFlags2);
         // The leading space lets the extra flags be appended directly to the compile and link
         // arguments.
-        m_AdditionalLdFlags = " " + extraFlags.BuildFlags(ToolchainVariables.Local, _mt.Location);
+        m_AdditionalLdFlags = " " + extraFlags.BuildFlags(ToolchainVariables.All, _mt.Location);
         if (extraFlags.ExtraFlags != null)
             CompilerFlags = CompilerFlags.Merge(new BSPEngine.ToolFlags() { COMMONFLAGS = extraFlags.ExtraFlags });
     }

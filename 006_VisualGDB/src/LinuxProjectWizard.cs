@@ -436,7 +436,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
             else
                 flags = state.TargetSettings.ToolFlags.Merge(ProjectWizardBase.MakeToolFlags);
             flags = flags.Merge(state.ExtraFlags);
-            string toolchainFlags = state.TargetSettings.ManagedToolchain?.ExtraToolchainFlags.BuildFlags(ToolchainVariables.b, "$(TOOLCHAIN_ROOT)");
+            string toolchainFlags = state.TargetSettings.ManagedToolchain?.ExtraToolchainFlags.BuildFlags(ToolchainVariables.All, "$(TOOLCHAIN_ROOT)");
             if (toolchainFlags != null)
                 flags = flags.Merge(new BSPEngine.ToolFlags() { COMMONFLAGS = toolchainFlags });
             settings.Build = buildSystem.CreateSubsystemSettings(editContext, configuration as GalleRio.IMakeConfiguration, useMSBuildFlags, state.TargetSettings.ManagedToolchain, flags, state.TargetSettings.ToolchainTestResult, BSPEngine.ToolchainType.Linux, state.TargetSettings.ExternalBuildSettings, buildContext, state.Completion?.TestFramework, state.TargetSettings.BuildHost);
