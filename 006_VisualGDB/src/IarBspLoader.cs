@@ -61,7 +61,7 @@ internal class IarBspLoader
 				bsp = XmlTools.LoadObject<BoardSupportPackage>(cachedBSPPath);
 				// A cached package is reused only when both the engine version and the toolchain
 				// version match; otherwise it is rebuilt.
-				if (bsp.MinimumEngineVersion != AppVersionInfo.EngineVersion || bsp.PackageVersion != version)
+				if (bsp.MinimumEngineVersion != VisualGDBVersion.Constants.EngineVersion || bsp.PackageVersion != version)
 					bsp = null;
 			}
 		}
@@ -126,7 +126,7 @@ internal class IarBspLoader
 			PackageVersion = version,
 			MCUFamilies = new MCUFamily[0],
 			SupportedMCUs = mcus.ToArray(),
-			MinimumEngineVersion = AppVersionInfo.EngineVersion,
+			MinimumEngineVersion = VisualGDBVersion.Constants.EngineVersion,
 		};
 	}
 
@@ -262,13 +262,13 @@ internal class IarBspLoader
 				// up.
 				if (mcu.RAMBase == uint.MaxValue)
 					mcu.RAMBase = (uint)memory.Address;
-				mcu.RAMSize += (int)memory.Size;
+				mcu.RAMSize += memory.Size;
 			}
 			if (memory.Name.Contains("ROM") || memory.Name.Contains("FLASH"))
 			{
 				if (mcu.FLASHBase == uint.MaxValue)
 					mcu.FLASHBase = (uint)memory.Address;
-				mcu.FLASHSize += (int)memory.Size;
+				mcu.FLASHSize += memory.Size;
 			}
 		}
 	}

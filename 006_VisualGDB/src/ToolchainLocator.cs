@@ -95,7 +95,7 @@ class ToolchainLocator
                     AddAutoDetectedEntry(key, t, key.GetValue((component == "@") ? null : component) as string, list, key.ToString().Split('\\'));
                 else
                 {
-                    var regex = WildcardHelper.WildcardToRegex(component, true);
+                    var regex = GlobPattern.ToGlobRegex(component, true);
                     foreach (var v in key.GetValueNames())
                         if (regex.IsMatch(v))
                             AddAutoDetectedEntry(key, t, key.GetValue(v) as string, list, key.ToString().Split('\\'));
@@ -107,7 +107,7 @@ class ToolchainLocator
                     CheckRegistryKey(key.OpenSubKey(component), t, path, index + 1, list);
                 else
                 {
-                    var regex = WildcardHelper.WildcardToRegex(component, true);
+                    var regex = GlobPattern.ToGlobRegex(component, true);
                     foreach (var subKey in key.GetSubKeyNames())
                         if (regex.IsMatch(subKey))
                             CheckRegistryKey(key.OpenSubKey(subKey), t, path, index + 1, list);
@@ -326,7 +326,7 @@ class ToolchainLocator
                                 var l = LoadedToolchain.Load(current, effectiveLoader);
                                 if (l != null)
                                 {
-                                    Logger.Instance.WriteLine("Found a " + t.ToolchainName + " toolchain in " + current.Directory);
+                                    Logger.Instance.WriteLine("Found a " + (l.Toolchain?.ToolchainName ?? t.ToolchainID) + " toolchain in " + current.Directory);
                                     ToolchainsByDirectory[current.Directory] = l;
                                 }
                             }

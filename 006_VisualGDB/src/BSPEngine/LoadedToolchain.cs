@@ -47,6 +47,59 @@ namespace BSPEngine
 				yield return LoadedBSP.Load(new BSPSummary(Path.Combine(Directory, dir)), this, LoadedBSP.BSPSource.BuiltIn);
 		}
 
+		/// <summary>
+		/// Tool paths are written against this marker, which stands for the toolchain's folder
+		/// wherever the toolchain is used from.
+		/// </summary>
+		public const string DirectoryMarker = "$(ToolchainDir)";
+
+		string BinaryDirectoryPath => Path.Combine(Directory, Toolchain.BinaryDirectory ?? "bin");
+
+		string MarkedPath(string fullPath) => DirectoryMarker + fullPath.Substring(Directory.Length);
+
+		/// <summary>
+		/// The path of a tool in BinaryDirectory: executableName when given, else Prefix + tool.
+		/// The ".exe" extension is added when such a file is there, or always when forceExtensions
+		/// is set; e.g. "$(ToolchainDir)\bin\arm-none-eabi-gcc.exe".
+		/// </summary>
+		public string MakeToolName(string tool, bool forceExtensions, string executableName)
+		{
+			string path = Path.Combine(BinaryDirectoryPath, executableName ?? (Toolchain.Prefix + tool));
+			if (!path.EndsWith(".exe", System.StringComparison.InvariantCultureIgnoreCase) && (forceExtensions || File.Exists(path + ".exe")))
+				path += ".exe";
+			return MarkedPath(path);
+		}
+
+		/// <summary>
+		/// The toolchain's own make, or null when BinaryDirectory has none (callers then use the
+		/// one they ship).
+		/// </summary>
+		public string GetGNUMakePath(bool forceExtensions) => FindBundledTool("make");
+
+		public string GetNinjaPath(bool forceExtensions) => FindBundledTool("ninja");
+
+		string FindBundledTool(string tool)
+		{
+			string path = Path.Combine(BinaryDirectoryPath, tool);
+			if (File.Exists(path + ".exe"))
+				return MarkedPath(path + ".exe");
+			if (File.Exists(path))
+				return MarkedPath(path);
+			return null;
+		}
+
+		/// <summary>
+		/// PATH entries for running the tools: BinaryDirectory first, then AdditionalPathDirectories
+		/// (relative to the toolchain's folder).
+		/// </summary>
+		public string[] GetAdditionalPath(bool forceExtensions)
+		{
+			var result = new List<string> { MarkedPath(BinaryDirectoryPath) };
+			foreach (var dir in Toolchain.AdditionalPathDirectories ?? new string[0])
+				result.Add(MarkedPath(Path.Combine(Directory, dir)));
+			return result.ToArray();
+		}
+
 		public override string ToString() => Toolchain?.ToolchainName ?? Directory;
 	}
 }

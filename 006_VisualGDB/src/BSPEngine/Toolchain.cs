@@ -19,6 +19,17 @@ namespace BSPEngine
 		public string BinaryDirectory;
 		public string GCCVersion;
 		public string GDBVersion;
+		/// <summary>
+		/// File names of the tools inside BinaryDirectory when they differ from Prefix + "gcc" etc.
+		/// </summary>
+		public string GCCExecutable;
+		public string GXXExecutable;
+		public string GDBExecutable;
+		/// <summary>
+		/// "NAME=value" entries added to the build environment.
+		/// </summary>
+		public string[] ExtraEnvironment;
+		public ArgumentEscapingMode ArgumentEscapingMode;
 		public int Revision;
 		public string RelativeSysrootPath;
 		public string RelativeCygwinRoot;

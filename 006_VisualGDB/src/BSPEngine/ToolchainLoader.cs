@@ -17,5 +17,9 @@ namespace BSPEngine
 		public int PathDetectionKeyStrip;
 		public string PathDetectionSuffix;
 		public string ValidityTestFile;
+		/// <summary>
+		/// Further rules that find folders by a path mask rather than through the registry.
+		/// </summary>
+		public ToolchainDetectionRule[] AutoDetectionRules;
 	}
 }

@@ -14,6 +14,17 @@ namespace BSPEngine
 		public override string ToString() => Directory;
 
 		/// <summary>
+		/// True for sources that a registration put on the list (a registry value or a per-user
+		/// folder), which Unregister can take off again.
+		/// </summary>
+		public virtual bool CanUnregister => false;
+
+		public virtual void Unregister()
+		{
+			throw new System.InvalidOperationException("The toolchain in " + Directory + " was found automatically and cannot be removed from the list");
+		}
+
+		/// <summary>
 		/// A folder given directly (by the user or by a caller that knows it).
 		/// </summary>
 		public class Other : ToolchainSource
@@ -38,6 +49,17 @@ namespace BSPEngine
 		{
 			public readonly string AppdataDir;
 			public AppdataDirectory(string appdataDir, string directory) : base(directory) { AppdataDir = appdataDir; }
+
+			public override bool CanUnregister => AppdataDir != null;
+
+			/// <summary>
+			/// Deletes the per-user folder that lists the toolchain; the toolchain's own files stay.
+			/// </summary>
+			public override void Unregister()
+			{
+				if (System.IO.Directory.Exists(AppdataDir))
+					System.IO.Directory.Delete(AppdataDir, true);
+			}
 		}
 
 		/// <summary>
@@ -62,14 +84,44 @@ namespace BSPEngine
 		public class RegistryKey : ToolchainSource
 		{
 			readonly string _Directory;
+			readonly string _KeyName, _ValueName;
 
 			public RegistryKey(Microsoft.Win32.RegistryKey key, string valueName)
 			{
 				var value = key?.GetValue(valueName) as string;
 				_Directory = string.IsNullOrEmpty(value) ? null : Path.GetFullPath(value.TrimEnd('\\', '/'));
+				_KeyName = key?.Name;
+				_ValueName = valueName;
 			}
 
 			public override string Directory => _Directory;
+
+			public override bool CanUnregister => _KeyName != null && _ValueName != null;
+
+			/// <summary>
+			/// Deletes the registry value that lists the toolchain. The key is opened again for
+			/// writing, since the one it was read from may be read-only.
+			/// </summary>
+			public override void Unregister()
+			{
+				int split = _KeyName.IndexOf('\\');
+				var root = _KeyName.StartsWith("HKEY_LOCAL_MACHINE") ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+				using (var key = root.OpenSubKey(_KeyName.Substring(split + 1), true))
+					key?.DeleteValue(_ValueName, false);
+			}
+		}
+
+		/// <summary>
+		/// A folder found by one of a loader's AutoDetectionRules.
+		/// </summary>
+		public class AutoDetectedAdvanced : Other
+		{
+			public readonly ToolchainDetectionRule Rule;
+
+			public AutoDetectedAdvanced(string directory, ToolchainDetectionRule rule) : base(directory)
+			{
+				Rule = rule;
+			}
 		}
 
 		/// <summary>

@@ -42,6 +42,7 @@ namespace MeldeTia.Tools
 
 		/// <summary>The normalized path; nothing is looked up on disk.</summary>
 		public static string GetFullPath(string path) => PathUtils.NormalizePath(path);
+		public static string GetShortestFormForDisplay(string path) => PathUtils.NormalizePath(path);
 
 		/// <summary>The part before the last separator; "" when there is none or only the root is left, so that parent + "/" + name rebuilds a path.</summary>
 		public static string GetParentPath(string path)
