@@ -123,9 +123,9 @@ internal class BspPriorityComparer : IDisposable
 
 		if(toolchain.Toolchain.Subtype == ToolchainSubtype.ARMCC || toolchain.Toolchain.Subtype == ToolchainSubtype.ARMClang)
 			{
-			var synthesizer = new wk3();
+			var synthesizer = new KeilPackBspLoader();
 			using(Logger.Default.BeginOperation("Synthesizing BSPs from Keil packs", -1))
-				return synthesizer.q(toolchain);
+				return synthesizer.LoadAll(toolchain);
 			}
 
 		if(toolchain.Toolchain.Subtype == ToolchainSubtype.IAR)
@@ -347,7 +347,7 @@ internal class BspPriorityComparer : IDisposable
 			if(!synthesizedBspCache.TryGetValue(key, out LoadedBSP synthesized))
 				{
 				if(subtype == ToolchainSubtype.ARMCC || subtype == ToolchainSubtype.ARMClang)
-					synthesized = new wk3().s(toolchain, packageId, version);
+					synthesized = new KeilPackBspLoader().Load(toolchain, packageId, version);
 				else if(subtype == ToolchainSubtype.IAR)
 					synthesized = new IarBspLoader().LoadById(toolchain, packageId);
 
@@ -426,7 +426,7 @@ internal class BspPriorityComparer : IDisposable
 		toolchainPropsTimestamp = GetFileTimestamp("FindToolchain.props");
 
 		if(notifyProject)
-			HostHelpers.DefaultContext.y?.a1(true, ActiveProjectContext.o1.d);
+			HostHelpers.DefaultContext.Platform?.OnPackagesReloaded(true, ActiveProjectContext.PackageKind.BSPs);
 
 		try
 			{
@@ -559,19 +559,19 @@ internal class BspPriorityComparer : IDisposable
 
 		// The set drops ARMCC or ARMClang entries already reported by another toolchain. IAR
 		// entries are not deduplicated.
-		HashSet<wk3.g> hs = new HashSet<wk3.g>();
+		HashSet<KeilPackBspLoader.KeilPackageEntry> hs = new HashSet<KeilPackBspLoader.KeilPackageEntry>();
 		foreach(var t in Toolchains.All)
 			{
 			switch(GetToolchainSubtype(t?.BSPToolchain))
 				{
 				case ToolchainSubtype.ARMCC:
 				case ToolchainSubtype.ARMClang:
-					foreach(var b in wk3.h(t.Location))
+					foreach(var b in KeilPackBspLoader.FindPackages(t.Location))
 						if(!hs.Contains(b))
 							{
 							hs.Add(b);
-							string dir = b.c.Replace('\\', '/');
-							fg.FrameworkRoots.Add(new PackageRootEntry { Id = b.b.ToString(), Version = b.a, Root = dir });
+							string dir = b.Directory.Replace('\\', '/');
+							fg.FrameworkRoots.Add(new PackageRootEntry { Id = b.PackageId.ToString(), Version = b.Version, Root = dir });
 							}
 					break;
 				case ToolchainSubtype.IAR:
