@@ -170,7 +170,7 @@ internal class BuildVariableResolver : VariableManager, IStringTransformer
 			else if (e != null && indexer?.ToLower() == "nospaces")
 				value = value?.Replace(' ', '_');
 			else if (e != null && indexer?.ToLower() == "defuse")
-				value = PathUtils.MakeValidName(value, PathUtils.NameKind.Defused);
+				value = PathUtils.MakeValidName(value, PathUtils.NameKind.CppIdentifier);
 
 			int pos = m.Groups[0].Index;
 			rs.Append(str.Substring(currentIndex, pos - currentIndex));
