@@ -321,7 +321,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			{
 				GCC=ae+"gcc"
 			}
-		},new BSPEngine.ToolchainSource.Other(null),HostFormatter.Create(b.LeftPackages?.HostType));
+		},new BSPEngine.ToolchainSource.Other(null),HostFormatter.GetIdentity(b.LeftPackages?.RemoteSettings));
 		return LinuxProjectSubsystem.ValidateCompilerFlags(b).Specs;
 	}
 	void OnCodeModelLoaded(object a,KernelBuildCodeModel.CodeModelLoadedEventArgs b)
