@@ -306,6 +306,8 @@ namespace MeldeTia.Tools
 			return "\"" + path + "\"";
 		}
 
+		public static string EscapeFilePathForDisplay(string path) => Quote(path);
+
 		[System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
 		static extern int GetShortPathName(string longPath, StringBuilder shortPath, int bufferSize);
 

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB_Coop_GUI;
+using VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch;
 using System.Xml.Serialization;
 using MeldeTia.Tools;
 
@@ -372,7 +372,7 @@ namespace VisualGDB.Backend.Embedded.IntegrationTests
 					/// TimeUnit is assigned.
 					/// </summary>
 					[XmlIgnore]
-					public TicksTimeUnit TimeUnit;
+					public NormalizedTimeUnit TimeUnit;
 
 					/// <summary>
 					/// This is serialized, unlike TimeUnit, so percent display can still be
@@ -482,7 +482,7 @@ namespace VisualGDB.Backend.Embedded.IntegrationTests
 						{
 							case TimeDisplayMode.Seconds:
 								if (TimeUnit != null)
-									return (ulong)TimeUnit.SecondsToTicks(value);
+									return (ulong)TimeUnit.Parse(value);
 								break;
 
 							case TimeDisplayMode.Percent:

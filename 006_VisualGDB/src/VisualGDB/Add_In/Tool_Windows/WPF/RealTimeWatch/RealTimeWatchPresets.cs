@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Xml.Serialization;
+using VisualGDB.Backend.AdvancedAnalysis;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
 {
