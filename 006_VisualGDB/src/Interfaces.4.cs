@@ -67,12 +67,6 @@ public interface ICommitScopeProvider
     IDisposable CreateCommitScope();
 }
 
-public interface IDebugLogSink : IProgressReporter2, IDisposable
-{
-    void ReportDebugLine(string line);
-    void AttachException(Exception exception);
-}
-
 internal interface IDebugEventSource : IDisposable
 {
     IReplyHandler Session { get; }

@@ -1,0 +1,7 @@
+using System;
+
+public interface IDebugLogSink : IProgressReporter2, IDisposable
+{
+    void ReportDebugLine(string line);
+    void AttachException(Exception exception);
+}
