@@ -642,7 +642,7 @@ internal class AndroidProjectSourcePage : PageBase
                 }
                 if (this.WindowsPortEnabled)
                 {
-                    AppDirectories.ReportFeature(AppDirectories.BuildTypeFlag.Gradle, AppDirectories.ArduinoToolIds.CMake);
+                    AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Default, AppDirectories.ArduinoToolIds.MaySeekConfirmationFromUser);
                 }
                 else
                 {

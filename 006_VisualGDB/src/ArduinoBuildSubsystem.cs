@@ -87,7 +87,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
     }
 
 	/// <summary>
-	/// DoNotLookup never installs; MaySeekConfirmationFromUser returns null if the user declines;
+	/// LocateOnly never installs; MaySeekConfirmationFromUser returns null if the user declines;
 	/// otherwise installs without asking.
 	/// </summary>
 	public static string EnsureArduinoTools(AppDirectories.ArduinoToolIds policy)
@@ -96,7 +96,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 		if (tool.TryGetPath(out var path))
 			return path;
 
-		if (policy == AppDirectories.ArduinoToolIds.DoNotLookup)
+		if (policy == AppDirectories.ArduinoToolIds.LocateOnly)
 			return null;
 		else if (policy == AppDirectories.ArduinoToolIds.MaySeekConfirmationFromUser &&
 		         !MessageDialogs.AskYesNo("Building Arduino projects requires Arduino tools. Proceed with downloading and installing them?"))
@@ -114,7 +114,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 			codeModelPath
 		};
 
-		var pathToExe = EnsureArduinoTools(AppDirectories.ArduinoToolIds.InstallAutomatically);
+		var pathToExe = EnsureArduinoTools(AppDirectories.ArduinoToolIds.InstallIfMissing);
 		// The exception message is the path itself, which may be null.
 		if (!File.Exists(pathToExe))
 			throw new Exception(pathToExe);
@@ -150,7 +150,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 	{
 		var customization = ((ProjectInfo2)bhal).ProjectPropertyCache.ExtensionSettings.Build as ArduinoBuildSubsystemSettingsExtension ?? throw new Exception("The project configuration is missing the Arduino build settings extension");
 
-		var pathToExe = EnsureArduinoTools(AppDirectories.ArduinoToolIds.DoNotLookup) ?? throw new Exception("Missing Arduino tools. Please try creating a new Arduino project via the project wizard to install them.");
+		var pathToExe = EnsureArduinoTools(AppDirectories.ArduinoToolIds.LocateOnly) ?? throw new Exception("Missing Arduino tools. Please try creating a new Arduino project via the project wizard to install them.");
 		if (!File.Exists(pathToExe))
 			throw new Exception(pathToExe);
 		var sketchways = new ArduinoSettingsProvider();

@@ -1070,7 +1070,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 
 	public string[] GetLibraryDirectories()
 	{
-		var settings = ArduinoSettingsProvider.s();
+		var settings = ArduinoSettingsProvider.GetGlobalSettings();
 		using (var context = CreateDescriptor())
 		{
 			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.h_2);

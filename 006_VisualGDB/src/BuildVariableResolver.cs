@@ -93,9 +93,9 @@ internal class BuildVariableResolver : VariableManager, IStringTransformer
 		// For example, with 8 hardware threads the value is "-j8".
 		SetVariable("LocalMultiThreadedBuildFlags", "-j" + s_ProcessorCount.ToString());
 		SetVariable(VariableManager.m, "$(VISUALKERNEL_DIR)\\lldb-mi.exe");
-		SetProviderVariable(VariableManager.f1, context => AppDirectories.c(AppDirectories.BuildTypeFlag.a, context.IsEnvironmentScoped ? AppDirectories.ArduinoToolIds.EnvironmentScoped : AppDirectories.ArduinoToolIds.None), false);
+		SetProviderVariable(VariableManager.f1, context => AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Default, context.IsEnvironmentScoped ? AppDirectories.ArduinoToolIds.LocateOnly : AppDirectories.ArduinoToolIds.InstallIfMissing), false);
 
-		string arduinoDir = ArduinoSettingsProvider.s()?.IDEDirectory;
+		string arduinoDir = ArduinoSettingsProvider.GetGlobalSettings()?.IDEDirectory;
 		// Falls back to the bundled Arduino folder when no IDE directory is configured or the
 		// setting is empty.
 		if (arduinoDir != null && arduinoDir != "")
@@ -170,7 +170,7 @@ internal class BuildVariableResolver : VariableManager, IStringTransformer
 			else if (e != null && indexer?.ToLower() == "nospaces")
 				value = value?.Replace(' ', '_');
 			else if (e != null && indexer?.ToLower() == "defuse")
-				value = PathUtils.MakeValidName(value, PathUtils.NameKind.Defused);
+				value = PathUtils.MakeValidName(value, PathUtils.NameKind.CppIdentifier);
 
 			int pos = m.Groups[0].Index;
 			rs.Append(str.Substring(currentIndex, pos - currentIndex));

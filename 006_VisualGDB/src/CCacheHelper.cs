@@ -26,7 +26,7 @@ class CCacheHelper
         MbedCache = 4,
     }
 
-    public static string BuildCCacheEnvironment(List<ZalmeZa.Commands.ModifiedEnvirionment.Record> outputModifiedEnvironment, string baseFolder, CCacheOptions options = CCacheOptions.None, AppDirectories.ArduinoToolIds scope = AppDirectories.ArduinoToolIds.Default)
+    public static string BuildCCacheEnvironment(List<ZalmeZa.Commands.ModifiedEnvirionment.Record> outputModifiedEnvironment, string baseFolder, CCacheOptions options = CCacheOptions.None, AppDirectories.ArduinoToolIds scope = AppDirectories.ArduinoToolIds.InstallIfMissing)
     {
         // Debug logging is on when either the caller asks for it or the global setting enables it.
         if ((options & CCacheOptions.Debug) != 0 || HostHelpers.AppServices.AppSettings.CCache.EnableDebugMode)

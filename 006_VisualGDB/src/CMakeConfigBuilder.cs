@@ -246,7 +246,7 @@ internal class CMakeConfigBuilder
         if (m_Settings.UseCCache)
         {
             var keys = new List<ModifiedEnvirionment.Record>();
-            var toolPath = CCacheHelper.BuildCCacheEnvironment(keys, sourceDir.Replace('/', '\\'), CCacheHelper.CCacheOptions.None, AppDirectories.ArduinoToolIds.c);
+            var toolPath = CCacheHelper.BuildCCacheEnvironment(keys, sourceDir.Replace('/', '\\'), CCacheHelper.CCacheOptions.None, AppDirectories.ArduinoToolIds.InstallIfMissing);
             foreach (var k in keys)
                 environmentVars.Add(new BuildPaths.CMakeVariable(k.VariableName, k.Value));
 

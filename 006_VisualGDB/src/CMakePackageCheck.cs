@@ -14,7 +14,7 @@ internal partial class CMakePackageCheck : IPathMapper2
 
         // LocateOnly only looks for CMake; an empty path means it is absent and the install prompt
         // is registered.
-        if (string.IsNullOrEmpty(AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.CMake, AppDirectories.ArduinoToolIds.LocateOnly)))
+        if (string.IsNullOrEmpty(AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Default, AppDirectories.ArduinoToolIds.LocateOnly)))
             context.Initialize(default(MissingCMakeKey), ErrorCode2.Value4, new MissingCMakeRepair(), ToggleState3.On);
 
         return JobState.None;
@@ -36,7 +36,7 @@ internal partial class CMakePackageCheck : IPathMapper2
                 if (!choice.IsChosen)
                     return;
 
-            AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.CMake, AppDirectories.ArduinoToolIds.InstallIfMissing);
+            AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Default, AppDirectories.ArduinoToolIds.InstallIfMissing);
             context.Stop(RepairOutcome.EnvironmentSetup);
         }
     }

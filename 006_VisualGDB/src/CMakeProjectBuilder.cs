@@ -335,7 +335,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 
 		private string LocateCMake()
 		{
-			return AppDirectories.c((AppDirectories.BuildTypeFlag)(m_AlternateBuildType ? 1 : 0), AppDirectories.ArduinoToolIds.b);
+			return AppDirectories.GetToolPath((AppDirectories.BuildTypeFlag)(m_AlternateBuildType ? 1 : 0), AppDirectories.ArduinoToolIds.MaySeekConfirmationFromUser);
 		}
 	}
 

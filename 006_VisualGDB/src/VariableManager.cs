@@ -17,9 +17,9 @@ public abstract class VariableManager
     public const string m = "LLDB_MI";
 
     /// <summary>
-    /// Name of the variable that holds the directory of the Arduino build tools.
+    /// Name of the variable that holds the path of cmake.exe; wizards store it as the CMake command.
     /// </summary>
-    public const string f1 = "ARDUINO_TOOLS_DIR";
+    public const string f1 = "DRAVIDOR_CMAKE_PATH";
 
     /// <summary>
     /// Variables that are also exported to the environment of the build tools.

@@ -106,7 +106,7 @@ namespace VisualGDB.Common_GUI.WPF
 
 					using (var context = _Project.y3_2())
 					{
-						var collection = new ArduinoBoardIndex(context.CommandTransformer, ArduinoSettingsProvider.s());
+						var collection = new ArduinoBoardIndex(context.CommandTransformer, ArduinoSettingsProvider.GetGlobalSettings());
 						foreach (var kv in collection.Platforms)
 						{
 							var boards = kv.Value.Boards.Select(b => new BoardWrapper(kv.Value, b, supportedPlatforms)).ToArray();

@@ -64,7 +64,7 @@ namespace VisualGDB.WPF.Wizards.Common
 					CMakeLocation = CMakeLocationDefault = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(toolchain.GCC), "cmake.exe");
 				else
 				{
-					CMakeLocation = AppDirectories.GetToolPath(useCmakeProjectSubsystem ? AppDirectories.BuildTypeFlag.ProjectSubsystem : AppDirectories.BuildTypeFlag.Default, AppDirectories.ArduinoToolIds.CMake);
+					CMakeLocation = AppDirectories.GetToolPath(useCmakeProjectSubsystem ? AppDirectories.BuildTypeFlag.ProjectSubsystem : AppDirectories.BuildTypeFlag.Default, AppDirectories.ArduinoToolIds.MaySeekConfirmationFromUser);
 					// The stored default is a build variable rather than the resolved path. This
 					// way the saved project does not hard-code the tool location.
 					CMakeLocationDefault = "$(DRAVIDOR_CMAKE_PATH)";

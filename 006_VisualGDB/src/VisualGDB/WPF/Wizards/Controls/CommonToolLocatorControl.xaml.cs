@@ -185,12 +185,12 @@ namespace VisualGDB.WPF.Wizards.Controls
 
                 public bool IsToolMissing()
                 {
-                    return string.IsNullOrEmpty(AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.LookupOnly, AppDirectories.ArduinoToolIds.CMake));
+                    return string.IsNullOrEmpty(AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Default, AppDirectories.ArduinoToolIds.LocateOnly));
                 }
 
                 public CommonToolAction[] Actions { get; } = new CommonToolAction[]
                 {
-                    new CommonToolAction("Install CMake...", ()=> AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Install, AppDirectories.ArduinoToolIds.CMakeInstaller)),
+                    new CommonToolAction("Install CMake...", ()=> AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Default, AppDirectories.ArduinoToolIds.InstallIfMissing)),
                     new CommonToolAction("Locate...", ()=>PackageDownloader.QemuInstaller.Instance.LocateManually())
                 };
             }

@@ -47,7 +47,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Arduino
 
 			public ControllerImpl(UIElement control) :  base(control, "Arduino Device")
 			{
-				Settings = ArduinoSettingsProvider.TryLoadArduinoSettings();
+				Settings = ArduinoSettingsProvider.GetGlobalSettings();
 				// Restores the previous selection; the stored value is only the family part before
 				// the first comma, so the full FQN may not match exactly.
 				SelectedBoardFQN = _Registry.GetValue("LastUsedBoard") as string;
@@ -137,7 +137,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Arduino
 				ArduinoSettingsProvider.ConfigureTools();
 				// Reloads the settings after the tools dialog so bindings see any change made
 				// there.
-				Settings = ArduinoSettingsProvider.TryLoadArduinoSettings();
+				Settings = ArduinoSettingsProvider.GetGlobalSettings();
 			}
 		}
 	}

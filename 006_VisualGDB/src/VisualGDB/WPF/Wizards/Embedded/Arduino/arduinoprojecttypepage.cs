@@ -71,7 +71,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Arduino
 			{
 				// Downloads the tools if absent, which may throw; the click handler reports such
 				// failures in a dialog.
-				ArduinoBuildSubsystem.EnsureArduinoTools(AppDirectories.ArduinoToolIds.DownloadIfMissing);
+				ArduinoBuildSubsystem.EnsureArduinoTools(AppDirectories.ArduinoToolIds.InstallIfMissing);
 				OnPropertyChanged("HasArduinoTools");
 				RaiseInputsValidChangedEvent();
 			}
@@ -80,7 +80,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Arduino
 			/// Re-probes the disk on every read without downloading, so raising its change
 			/// notification after installing refreshes the view.
 			/// </summary>
-			public bool HasArduinoTools { get { return ArduinoBuildSubsystem.EnsureArduinoTools(AppDirectories.ArduinoToolIds.ExistingOnly) != null; } }
+			public bool HasArduinoTools { get { return ArduinoBuildSubsystem.EnsureArduinoTools(AppDirectories.ArduinoToolIds.LocateOnly) != null; } }
 
 			public bool NewProject { get { return _NewProject; } set { _NewProject = value; OnPropertyChanged("NewProject"); } }
 
