@@ -26,7 +26,7 @@ public interface IDebugHost {
     VisualGDB.Backend.IProjectReportLocator[] ReportLocators {
         get;
     }
-    ExpressionResult ReadMemory(BuildCache cache, ExpressionContext context);
+    ExpressionResult ReadMemory(BuildCache cache, ExpressionEvaluatorBase context);
     /// <summary>
     /// The owner argument is passed in as a plain object.
     /// </summary>

@@ -35,7 +35,7 @@ internal class DebugStackFrame : VisualGDB.ComHelperBase, IDebugStackFrame2, IDe
 	private DebugThread _thread;
 	private readonly IStackFrame _frame;
 	private int _frameID;
-	private readonly ExpressionContext _variableFormatter;
+	private readonly GdbExpressionEvaluator _variableFormatter;
 	private readonly ThreadState _formatter;
 	List<DebugExpression> _cachedLocals;
 	private string _fileNameForPreprocessing;
@@ -224,7 +224,7 @@ internal class DebugStackFrame : VisualGDB.ComHelperBase, IDebugStackFrame2, IDe
 				return VSConstants.E_FAIL;
 			}
 
-			var registersV = _variableFormatter.EnumerateRegisters((int)addrFilter);
+			var registersV = _variableFormatter.GetChildren((int)addrFilter);
 
 			// Marks a register read as pending. Each register added below passes ClearPending as
 			// its callback.
@@ -650,7 +650,7 @@ internal class DebugStackFrame : VisualGDB.ComHelperBase, IDebugStackFrame2, IDe
 
 		try
 		{
-			var expr = (_variableFormatter.TryParseExpression(pszCode, (int)dwRadix, formatHint, PreprocessExpression)) ?? throw new Exception("Failed to evaluate " + pszCode);
+			var expr = (_variableFormatter.CreateExpressionWithFallback(pszCode, (int)dwRadix, formatHint, PreprocessExpression)) ?? throw new Exception("Failed to evaluate " + pszCode);
 			pbstrError = null;
 			pichError = 0;
 
@@ -747,7 +747,7 @@ internal class DebugStackFrame : VisualGDB.ComHelperBase, IDebugStackFrame2, IDe
 
 	public void SetExpressionValue(string expr, string format)
 	{
-		_variableFormatter.SetVariableHint(expr, format);
+		_variableFormatter.AssignValue(expr, format);
 	}
 
 	public int ThreadId { get { return _thread.FrameLevel; } }
