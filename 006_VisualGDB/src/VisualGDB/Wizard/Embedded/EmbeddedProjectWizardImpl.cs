@@ -777,7 +777,7 @@ namespace VisualGDB.Wizard.Embedded
                     // triggers pass 1, and one still missing after pass 1 throws.
                     for (int pass = 0; pass < 2; pass++)
                     {
-                        DownloadablePackageCatalog catalog = PackageCatalogLoader.LoadCatalog(needNewerVersions || pass == 1, false);
+                        DownloadablePackageCatalog catalog = PackageCatalogManager.GetPackageCatalog(needNewerVersions || pass == 1, PackageCatalogManager.CatalogFlags.None);
                         Dictionary<DownloadablePackageCatalog.EFPSummary, bool> packagesToInstall = new Dictionary<DownloadablePackageCatalog.EFPSummary, bool>();
                         if (catalog?.Packages != null)
                         {
