@@ -216,7 +216,7 @@ public partial class ConnectionFactory : IDisposable, IPathMapper
     public readonly HostWideSettingsStore ProjectSettings = new HostWideSettingsStore();
     readonly ConnectionPool Connections = new ConnectionPool();
     public readonly ConnectionAliasStore Aliases = new ConnectionAliasStore();
-    public RemoteFileSystem.ExpectedEnvironmentStyle LinuxExpectedEnvironmentStyle = RemoteFileSystem.ExpectedEnvironmentStyle.AgentSetsEnvironmentVariables;
+    public ExpectedEnvironmentStyle LinuxExpectedEnvironmentStyle = ExpectedEnvironmentStyle.AgentSetsEnvironmentVariables;
     readonly Dictionary<string, ICustomTargetFactory> customTargetFactories = new Dictionary<string, ICustomTargetFactory>();
     readonly Dictionary<string, DateTime> recentConnectionFailures = new Dictionary<string, DateTime>();
     readonly Dictionary<string, VisualGDBProjectHelpers.GDBServerArgumentEscapingMode> gdbServerEscapingModes = new Dictionary<string, VisualGDBProjectHelpers.GDBServerArgumentEscapingMode>();

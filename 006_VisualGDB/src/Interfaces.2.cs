@@ -278,12 +278,6 @@ public interface IProjectOptions : IAsyncRunner
 	bool IsSupported(string name);
 }
 
-public interface IStatusReporter
-{
-	void Subscribe(Action<string> handler);
-	string Text { get; }
-}
-
 internal interface ICommandHandler
 {
 	void Process(SettingsHolderBase settings);

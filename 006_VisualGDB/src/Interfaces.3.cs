@@ -18,12 +18,6 @@ internal interface IViewModelHost
 	bool CanZoomOut { set; }
 }
 
-public interface IDescribable
-{
-	string Description { get; }
-	void Configure(ISshChannel channel, string argument);
-}
-
 public interface IResolver2
 {
 	bool Check(IProjectSettingsProvider2 settings, string name, bool flag);

@@ -1,0 +1,5 @@
+public interface IDescribable
+{
+	string Description { get; }
+	void Configure(ISshChannel channel, string argument);
+}

@@ -1,0 +1,22 @@
+using System;
+using System.IO;
+
+/// <summary>
+/// A command or shell channel opened over an SSH session. DataReceived carries its standard
+/// output; with RedirectStderr set, standard error comes through ErrorDataReceived instead of
+/// being mixed in. Closed fires once when the remote side ends the channel.
+/// </summary>
+public interface ISshChannel : IDisposable
+{
+	event DataReceivedHandler DataReceived;
+	event DataReceivedHandler ErrorDataReceived;
+	event EventCallback Closed;
+	bool RedirectStderr { get; set; }
+	Stream InputStream { get; }
+	/// <summary>
+	/// Ends the remote command's standard input, so that it sees end of file.
+	/// </summary>
+	void CloseInput();
+	void WaitForExit();
+	int ExitCode { get; }
+}

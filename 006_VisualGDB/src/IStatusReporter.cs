@@ -1,0 +1,7 @@
+using System;
+
+public interface IStatusReporter
+{
+	void Subscribe(Action<string> handler);
+	string Text { get; }
+}
