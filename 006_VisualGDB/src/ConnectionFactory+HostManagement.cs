@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Collections.Generic;
 using VisualTTY;
+using VisualTTY.Backend;
 using ZalmeZa.Commands;
 using VisualGDBExtensibility;
 using MeldeTia.Tools;
@@ -308,7 +309,7 @@ public partial class ConnectionFactory
                 connectionController.GetProxyCredentialsFromUser += ErrorReporter.ProxyAuthRequest;
             }
 
-            var target = connectionController.Connect(settings, null, false, HostHelpers.AppServices.DefaultConnectionOptions);
+            var target = connectionController.Connect(settings, null, false);
             connectionHandler?.OnConnectionCompleted(target, null);
             return target;
         }

@@ -8,6 +8,7 @@ using MeldeTia.Tools;
 using MeldeTia;
 using GalleRio;
 using VisualGDB.GUI.WPF;
+using VisualTTY.Backend;
 
 namespace VisualGDB.WPF
 {

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 
 using Microsoft.Win32;
 using VisualGDB.GUI.WPF;
+using VisualTTY.Backend;
 
 namespace VisualGDB.WPF
 {
@@ -40,10 +41,10 @@ namespace VisualGDB.WPF
             backgroundSessionInitiator1 = new BackgroundSessionInitiator() { UiDispatcher = Dispatcher };
             backgroundSessionInitiator1.ConnectionProgress += backgroundSessionInitiator1_ConnectionProgress;
             backgroundSessionInitiator1.SessionCreated += backgroundSessionInitiator1_SessionCreated;
-            backgroundSessionInitiator1.PasswordRequested += PasswordRequestWindow.AskForPassword;
+            backgroundSessionInitiator1.AskForPassword += PasswordRequestWindow.AskForPassword;
             backgroundSessionInitiator1.ExceptionReported += ErrorReporter.HandleException;
-            backgroundSessionInitiator1.WarningHandler += WarningHandler;
-            backgroundSessionInitiator1.Connect(_Settings, null, false);
+            backgroundSessionInitiator1.RequestMessageBox += WarningHandler;
+            backgroundSessionInitiator1.StartConnect(_Settings, null, false);
             IsVisibleChanged += SSHConnectionProgressWindow_IsVisibleChanged;
         }
 

@@ -35,7 +35,7 @@ namespace VisualTTY.Backend
 
 			_BackgroundSessionInitiator.ConnectionProgress += new ConnectionProgressHandler(backgroundSessionInitiator1_ConnectionProgress);
 			_BackgroundSessionInitiator.SessionCreated += new SessionCreatedHandler(backgroundSessionInitiator1_SessionCreated);
-			_BackgroundSessionInitiator.ProxyAuthRequest += new ExceptionHandler(backgroundSessionInitiator1_ProxyAuthRequest);
+			_BackgroundSessionInitiator.GetProxyCredentialsFromUser += new ExceptionHandler(backgroundSessionInitiator1_ProxyAuthRequest);
 
 			Customization = customization;
 			if (customization?.VMNameText != null)
@@ -217,7 +217,7 @@ namespace VisualTTY.Backend
 			// it; otherwise it closes with false.
 			if (ProgressText != null)
 			{
-				_BackgroundSessionInitiator.AbortOperation();
+				_BackgroundSessionInitiator.Cancel();
 				ProgressText = null;
 			}
 			else

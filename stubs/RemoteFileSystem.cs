@@ -1,0 +1,177 @@
+// Stand-in for the SSH session wrapper (a managed layer over a native SSH library) that the
+// project's session classes derive from; that library is not in this tree. This one runs over
+// SSH.NET. SSH.NET opens its own socket, so the socket handed to the constructor is only used to
+// learn the remote end and is then closed; it has no native session handle (h2 stays zero).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+using Renci.SshNet;
+using VisualGDBExtensibility;
+
+public class RemoteFileSystem : IDisposable
+{
+	public delegate T LIBSSH2Action<T>();
+
+	/// <summary>
+	/// What is known of the remote end of a session.
+	/// </summary>
+	public class HostInfo
+	{
+		public string HostName;
+		public int Port;
+		public string ServerVersion;
+	}
+
+	/// <summary>
+	/// Counts session activity; a pass of the work queues that leaves it unchanged did nothing.
+	/// </summary>
+	protected class ActivityCounter
+	{
+		public long a;
+	}
+
+	protected IntPtr h2;
+	/// <summary>X11 forwarding is allowed while this is set.</summary>
+	protected bool o2;
+	/// <summary>Work queues served by the owner's worker thread; guarded by locking the list.</summary>
+	protected readonly List<IThreadWorkQueue> l3 = new List<IThreadWorkQueue>();
+	protected readonly ActivityCounter d2 = new ActivityCounter();
+	/// <summary>Set when the queue list changed during a pass, so the pass is started again.</summary>
+	protected bool f3;
+	/// <summary>Signalled to wake the worker thread early.</summary>
+	protected readonly AutoResetEvent o4 = new AutoResetEvent(false);
+
+	readonly object sessionLock = new object();
+	readonly string host;
+	readonly int port;
+	SshClient client;
+	string proxyHost, proxyUser, proxyPassword;
+	int proxyPort;
+	int connectionAttempts;
+	volatile bool disposed;
+
+	public ExpectedEnvironmentStyle EnvironmentStyle;
+	/// <summary>Zero sends no keep-alive messages.</summary>
+	public TimeSpan KeepaliveInterval;
+
+	public RemoteFileSystem(Socket socket, string host, int port, bool option)
+	{
+		this.host = host;
+		this.port = port;
+		o2 = option;
+		socket?.Close();
+	}
+
+	/// <summary>
+	/// Makes later sign-ins go through an HTTP CONNECT proxy; a null user means no proxy sign-in.
+	/// </summary>
+	public void UseHttpProxy(string host, int port, string user, string password)
+	{
+		proxyHost = host;
+		proxyPort = port;
+		proxyUser = user;
+		proxyPassword = password;
+	}
+
+	public int ConnectionAttempts => connectionAttempts;
+
+	public HostInfo RemoteInfo => new HostInfo { HostName = host, Port = port, ServerVersion = client?.ConnectionInfo?.ServerVersion };
+
+	public bool IsAuthenticated => client?.IsConnected == true;
+
+	public bool NeedsKeepalive => KeepaliveInterval > TimeSpan.Zero && IsAuthenticated;
+
+	/// <summary>
+	/// Signs in as userName. A key file is tried before the password; acceptHostKey gets the
+	/// host key's SHA-256 fingerprint and refuses the connection by returning false. Throws when
+	/// no method is given or the server refuses them all.
+	/// </summary>
+	public void Authenticate(string userName, string password, string keyFile, string passphrase, Func<string, bool> acceptHostKey)
+	{
+		var methods = new List<AuthenticationMethod>();
+		if (!string.IsNullOrEmpty(keyFile))
+			methods.Add(new PrivateKeyAuthenticationMethod(userName, passphrase == null ? new PrivateKeyFile(keyFile) : new PrivateKeyFile(keyFile, passphrase)));
+		if (password != null)
+			methods.Add(new PasswordAuthenticationMethod(userName, password));
+		if (methods.Count == 0)
+			throw new Exception("No password or key file was given for " + userName + "@" + host);
+
+		lock (sessionLock)
+		{
+			if (disposed)
+				throw new ObjectDisposedException("RemoteFileSystem");
+			connectionAttempts++;
+			var info = proxyHost == null ? new ConnectionInfo(host, port, userName, methods.ToArray())
+				: new ConnectionInfo(host, port, userName, ProxyTypes.Http, proxyHost, proxyPort, proxyUser, proxyPassword, methods.ToArray());
+			var c = new SshClient(info);
+			Interlocked.Exchange(ref client, c)?.Dispose();
+			if (acceptHostKey != null)
+				c.HostKeyReceived += (s, e) => e.CanTrust = acceptHostKey(e.FingerPrintSHA256);
+			c.Connect();
+			if (disposed)
+			{
+				c.Dispose();
+				throw new OperationCanceledException();
+			}
+			d2.a++;
+		}
+	}
+
+	/// <summary>
+	/// Runs a command to completion and returns its exit code, or -1 when the server reports none.
+	/// </summary>
+	public int RunCommand(string commandText, out string stdout, out string stderr)
+	{
+		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
+		using (var cmd = c.CreateCommand(commandText))
+		{
+			stdout = cmd.Execute();
+			stderr = cmd.Error;
+			Interlocked.Increment(ref d2.a);
+			return cmd.ExitStatus ?? -1;
+		}
+	}
+
+	/// <summary>
+	/// Starts a command whose standard input, output and error stay open to the caller.
+	/// </summary>
+	public SshCommand StartCommand(string commandText)
+	{
+		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
+		var cmd = c.CreateCommand(commandText);
+		cmd.BeginExecute();
+		Interlocked.Increment(ref d2.a);
+		return cmd;
+	}
+
+	public void SendKeepalive()
+	{
+		client?.SendKeepAlive();
+	}
+
+	/// <summary>
+	/// Runs the action while no other thread uses the session.
+	/// </summary>
+	protected T m1<T>(LIBSSH2Action<T> action)
+	{
+		lock (sessionLock)
+		{
+			if (disposed)
+				throw new OperationCanceledException();
+			return action();
+		}
+	}
+
+	/// <summary>
+	/// Does not wait for the session lock, so a sign-in in progress on another thread fails at
+	/// once.
+	/// </summary>
+	public virtual void Dispose()
+	{
+		disposed = true;
+		Interlocked.Exchange(ref client, null)?.Dispose();
+		o4.Set();
+	}
+}
