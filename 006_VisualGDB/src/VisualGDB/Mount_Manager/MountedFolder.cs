@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Management;
-using VisualGDB.Supporting_Classes;
 
 namespace VisualGDB.Mount_Manager
 {
