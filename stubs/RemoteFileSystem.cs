@@ -137,13 +137,11 @@ public class RemoteFileSystem : IDisposable
 	/// <summary>
 	/// Starts a command whose standard input, output and error stay open to the caller.
 	/// </summary>
-	public SshCommand StartCommand(string commandText)
+	public SshCommandChannel StartCommand(string commandText)
 	{
 		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
-		var cmd = c.CreateCommand(commandText);
-		cmd.BeginExecute();
 		Interlocked.Increment(ref d2.a);
-		return cmd;
+		return new SshCommandChannel(c.CreateCommand(commandText));
 	}
 
 	public void SendKeepalive()

@@ -1,0 +1,103 @@
+// Part of the stand-in SSH session wrapper (see RemoteFileSystem.cs): a remote command's
+// channel over SSH.NET. Output is read on a thread of its own from the moment the command
+// starts, so handlers should be added before the first data can arrive.
+using System;
+using System.IO;
+using System.Threading;
+using Renci.SshNet;
+
+public class SshCommandChannel : ISshChannel
+{
+	readonly SshCommand command;
+	readonly IAsyncResult running;
+	readonly Stream input;
+	readonly ManualResetEvent exited = new ManualResetEvent(false);
+	int exitCode = -1;
+
+	public event DataReceivedHandler DataReceived;
+	public event DataReceivedHandler ErrorDataReceived;
+	public event EventCallback Closed;
+	public bool RedirectStderr { get; set; }
+
+	public SshCommandChannel(SshCommand command)
+	{
+		this.command = command;
+		running = command.BeginExecute();
+		input = command.CreateInputStream();
+		var stderr = new Thread(() => Pump(command.ExtendedOutputStream, true)) { IsBackground = true };
+		stderr.Start();
+		new Thread(() =>
+		{
+			Pump(command.OutputStream, false);
+			stderr.Join();
+			try
+			{
+				command.EndExecute(running);
+				exitCode = command.ExitStatus ?? -1;
+			}
+			catch
+			{
+				exitCode = -1;
+			}
+			exited.Set();
+			Closed?.Invoke(this);
+		}) { IsBackground = true }.Start();
+	}
+
+	/// <summary>
+	/// Standard error goes to ErrorDataReceived with RedirectStderr set, otherwise to
+	/// DataReceived with stream index 1.
+	/// </summary>
+	void Pump(Stream stream, bool isStderr)
+	{
+		var buffer = new byte[65536];
+		try
+		{
+			for (int done; (done = stream.Read(buffer, 0, buffer.Length)) > 0;)
+			{
+				if (isStderr && RedirectStderr)
+					ErrorDataReceived?.Invoke(this, buffer, 0, done, 1);
+				else
+					DataReceived?.Invoke(this, buffer, 0, done, isStderr ? 1 : 0);
+			}
+		}
+		catch (ObjectDisposedException)
+		{
+		}
+	}
+
+	public Stream InputStream => input;
+
+	public void CloseInput() => input.Dispose();
+
+	public void WaitForExit() => exited.WaitOne();
+
+	/// <summary>-1 until the command has exited, or when it reported no exit status.</summary>
+	public int ExitCode => exitCode;
+
+	/// <summary>
+	/// Asks the remote side to end the command (SSH.NET can send it SIGTERM, not SIGINT). False
+	/// when it has already exited.
+	/// </summary>
+	public bool Interrupt()
+	{
+		if (exited.WaitOne(0))
+			return false;
+		try
+		{
+			command.CancelAsync(false, 500);
+		}
+		catch (Exception) when (exited.WaitOne(0))
+		{
+		}
+		return true;
+	}
+
+	public bool HasExited => exited.WaitOne(0);
+
+	public void Dispose()
+	{
+		Interrupt();
+		command.Dispose();
+	}
+}
