@@ -435,7 +435,7 @@ class LinuxKernelManager : IDisposable
         if (authenticatedSession == null)
             throw new Exception("Failed to locate the SSH session object");
         const string target = "/tmp/DravidorSync-v1.2";
-        HostHelpers.AppServices.HostConnectionFactory.SyncToolInstaller.Install(authenticatedSession, target, Log);
+        HostHelpers.AppServices.HostConnectionFactory.DravidorSync.Install(authenticatedSession, target, Log);
 
         if (!s.CreateTask("cp", target + " /usr/bin/DravidorSync-v1.2").Success)
             throw new Exception("Failed to install DravidorSync executable");
