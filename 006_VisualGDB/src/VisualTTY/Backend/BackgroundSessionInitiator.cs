@@ -264,7 +264,7 @@ namespace VisualTTY.Backend
 		void Raise(Action action)
 		{
 			if (UiDispatcher != null && !UiDispatcher.CheckAccess())
-				UiDispatcher.Invoke(action);
+				UiDispatcher.Invoke(DispatcherPriority.Normal, action);
 			else
 				action();
 		}
