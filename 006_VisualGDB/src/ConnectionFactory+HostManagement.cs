@@ -68,7 +68,7 @@ public partial class ConnectionFactory
     /// </summary>
     public TargetController OpenTarget(ZalmeZa.Commands.RemoteHostSettings hostId, AccessFlags8 behavior = AccessFlags8.None, ISSHTargetConnectionManagerDelegate connectionHandler = null)
     {
-        if (hostId == null || string.IsNullOrEmpty(hostId.HostName) || hostId.Transport == TransportType.Unknown)
+        if (hostId == null || string.IsNullOrEmpty(hostId.HostName) || hostId.Transport == TransportType.None)
             return new TargetController(new LocalTarget());
 
         else if (hostId.Transport == TransportType.SSH || hostId.Transport == TransportType.Vagrant || hostId.Transport == TransportType.ManagedVM)

@@ -1,0 +1,11 @@
+using System.Diagnostics;
+
+/// <summary>
+/// The moment of some activity, taken when the object is created; tells how long ago it was.
+/// </summary>
+public class ActivityTimestamp
+{
+	readonly Stopwatch sinceCreated = Stopwatch.StartNew();
+
+	public double SecondsElapsed => sinceCreated.Elapsed.TotalSeconds;
+}
