@@ -30,7 +30,7 @@ public partial class ConnectionFactory
             if (settings == null)
                 throw new Exception("Unknown SSH host: " + hostSettings);
             var start = settings;
-            SmarTTYHelper.LaunchSmarTTY(start.FileName, null);
+            StartSshTerminal(start.FileName);
         }
         else
             throw new Exception("Cannot launch an SSH client for " + hostSettings);
