@@ -355,7 +355,7 @@ public class SharedFolderManager
 
 				if (logMessage != null)
 					logMessage(string.Format("Testing shared folder-based mapping {0} <=> {2}:{1}...", localPath, windowsPath, hostSettings.HostName), OutputLineType.Info);
-				using (var connection = _services.GetConnectionForHost(hostSettings, AccessFlags8.None, null))
+				using (var connection = _services.OpenTarget(hostSettings, AccessFlags8.None, null))
 				{
 					if (!VerifyMapping(connection, localPath, windowsPath, logMessage, null))
 					{
@@ -457,7 +457,7 @@ public class SharedFolderManager
 		{
 			if (logMessage != null)
 				logMessage(string.Format("Testing mounted share-based mapping {0} <=> {2}:{1}...", resultPath, hostPath, hostSettings.HostName), OutputLineType.Info);
-			using (var connection = _services.GetConnectionForHost(hostSettings, AccessFlags8.None, null))
+			using (var connection = _services.OpenTarget(hostSettings, AccessFlags8.None, null))
 			{
 				if (!VerifyMapping(connection, resultPath, hostPath, logMessage, null))
 				{
@@ -505,7 +505,7 @@ public class SharedFolderManager
 
 	public bool TestMapping(RemoteHostSettings settings, string localPath, string hostPath, OutputLineHandler2 logMessage = null)
 	{
-		using (var connection = _services.GetConnectionForHost(settings, AccessFlags8.None, null))
+		using (var connection = _services.OpenTarget(settings, AccessFlags8.None, null))
 			return VerifyMapping(connection, localPath, hostPath, logMessage, null);
 	}
 
@@ -642,7 +642,7 @@ public class SharedFolderManager
 
 	public bool CheckDirectoryMapping(RemoteHostSettings settings, string localPath, string hostPath)
 	{
-		using (var connection = _services.GetConnectionForHost(settings, AccessFlags8.None, null))
+		using (var connection = _services.OpenTarget(settings, AccessFlags8.None, null))
 			return HostHelpers.AppServices.ExecuteSafe<bool>(
 				new IOperationCallback<bool>(progress => VerifyMapping(connection, localPath, hostPath, new OutputLineHandler2(new OutputCapture(progress).SimpleReceive), progress)),
 				"Checking directory mapping", 0, TestingStages);
@@ -859,7 +859,7 @@ public class SharedFolderManager
 			SharedWindowsFolder existing = null;
 			if (localPath != null)
 			{
-				foreach (var win in _services.FolderManager.SharedWindowsFolders)
+				foreach (var win in _services.ConnectionCallbacks.SharedWindowsFolders)
 				{
 					// This is a plain prefix test, so "C:\src2" also matches a share at "C:\src".
 					// Each match is offered to the user until one is accepted.

@@ -7,9 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using MeldeTia.Tools;
-using UsbDriverTool;
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.IncludeWikiLinks;
 using VisualGDB.Wizard.Toolchains;
 
 
