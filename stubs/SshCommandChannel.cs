@@ -1,6 +1,7 @@
 // Part of the stand-in SSH session wrapper (see RemoteFileSystem.cs): a remote command's
-// channel over SSH.NET. Output is read on a thread of its own from the moment the command
-// starts, so handlers should be added before the first data can arrive.
+// channel over SSH.NET. Output is read on threads of their own from the moment the first
+// DataReceived handler is added (or WaitForExit is called); until then SSH.NET keeps it, so
+// ErrorDataReceived and Closed handlers added before that see all of it.
 using System;
 using System.IO;
 using System.Threading;
@@ -14,7 +15,19 @@ public class SshCommandChannel : ISshChannel
 	readonly ManualResetEvent exited = new ManualResetEvent(false);
 	int exitCode = -1;
 
-	public event DataReceivedHandler DataReceived;
+	DataReceivedHandler dataReceived;
+	int pumping;
+
+	public event DataReceivedHandler DataReceived
+	{
+		add
+		{
+			dataReceived += value;
+			StartPumping();
+		}
+		remove { dataReceived -= value; }
+	}
+
 	public event DataReceivedHandler ErrorDataReceived;
 	public event EventCallback Closed;
 	public bool RedirectStderr { get; set; }
@@ -24,6 +37,12 @@ public class SshCommandChannel : ISshChannel
 		this.command = command;
 		running = command.BeginExecute();
 		input = command.CreateInputStream();
+	}
+
+	void StartPumping()
+	{
+		if (Interlocked.Exchange(ref pumping, 1) != 0)
+			return;
 		var stderr = new Thread(() => Pump(command.ExtendedOutputStream, true)) { IsBackground = true };
 		stderr.Start();
 		new Thread(() =>
@@ -58,7 +77,7 @@ public class SshCommandChannel : ISshChannel
 				if (isStderr && RedirectStderr)
 					ErrorDataReceived?.Invoke(this, buffer, 0, done, 1);
 				else
-					DataReceived?.Invoke(this, buffer, 0, done, isStderr ? 1 : 0);
+					dataReceived?.Invoke(this, buffer, 0, done, isStderr ? 1 : 0);
 			}
 		}
 		catch (ObjectDisposedException)
@@ -70,7 +89,11 @@ public class SshCommandChannel : ISshChannel
 
 	public void CloseInput() => input.Dispose();
 
-	public void WaitForExit() => exited.WaitOne();
+	public void WaitForExit()
+	{
+		StartPumping();
+		exited.WaitOne();
+	}
 
 	/// <summary>-1 until the command has exited, or when it reported no exit status.</summary>
 	public int ExitCode => exitCode;
@@ -86,11 +109,13 @@ public class SshCommandChannel : ISshChannel
 		try
 		{
 			command.CancelAsync(false, 500);
+			return true;
 		}
-		catch (Exception) when (exited.WaitOne(0))
+		catch (InvalidOperationException)
 		{
+			// The command has already completed.
+			return false;
 		}
-		return true;
 	}
 
 	public bool HasExited => exited.WaitOne(0);

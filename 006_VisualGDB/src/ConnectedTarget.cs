@@ -260,12 +260,10 @@ class ConnectedTarget : ICommandContext, IDisposable
 			this.channel = channel;
 			listener?.PipeCreated(this);
 			channel.RedirectStderr = true;
-			channel.DataReceived += (s, data, offset, count, index) => OnData(ReceiveSource.Stdout, Encoding.UTF8.GetString(data, offset, count));
 			channel.ErrorDataReceived += (s, data, offset, count, index) => OnData(ReceiveSource.Stderr2, Encoding.UTF8.GetString(data, offset, count));
 			channel.Closed += s => OnClosed();
-			// A command that ended before the handlers were added is reported here.
-			if (channel.HasExited)
-				OnClosed();
+			// Output is read from here on, so the handlers above see all of it.
+			channel.DataReceived += (s, data, offset, count, index) => OnData(ReceiveSource.Stdout, Encoding.UTF8.GetString(data, offset, count));
 		}
 
 		void OnData(ReceiveSource source, string text)
