@@ -11,7 +11,7 @@ public class SshCommandChannel : ISshChannel
 {
 	readonly SshCommand command;
 	readonly IAsyncResult running;
-	readonly Stream input;
+	Stream input;
 	readonly ManualResetEvent exited = new ManualResetEvent(false);
 	int exitCode = -1;
 
@@ -36,7 +36,6 @@ public class SshCommandChannel : ISshChannel
 	{
 		this.command = command;
 		running = command.BeginExecute();
-		input = command.CreateInputStream();
 	}
 
 	void StartPumping()
@@ -85,9 +84,32 @@ public class SshCommandChannel : ISshChannel
 		}
 	}
 
-	public Stream InputStream => input;
+	/// <summary>
+	/// Opened on first use; a command that has already completed gets an empty stream.
+	/// </summary>
+	public Stream InputStream
+	{
+		get
+		{
+			lock (command)
+			{
+				if (input == null)
+				{
+					try
+					{
+						input = command.CreateInputStream();
+					}
+					catch (InvalidOperationException)
+					{
+						input = Stream.Null;
+					}
+				}
+				return input;
+			}
+		}
+	}
 
-	public void CloseInput() => input.Dispose();
+	public void CloseInput() => InputStream.Dispose();
 
 	public void WaitForExit()
 	{
