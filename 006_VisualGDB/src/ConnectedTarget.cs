@@ -68,13 +68,13 @@ class ConnectedTarget : ICommandContext, IDisposable
 	/// </summary>
 	public IDescribable GetHost(string name) => null;
 
-	static string Quote(string text) => "'" + text.Replace("'", "'\\''") + "'";
+	internal static string Quote(string text) => "'" + text.Replace("'", "'\\''") + "'";
 
 	/// <summary>
 	/// Builds the shell line: changes to the directory, sets the variables, then runs the
 	/// command, through sudo when the flags ask for it.
 	/// </summary>
-	static string BuildCommandLine(string command, string arguments, string directory, ExpandedEnvironment environment, CommandFlags flags)
+	internal static string BuildCommandLine(string command, string arguments, string directory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		var sb = new StringBuilder();
 		if (!string.IsNullOrEmpty(directory))
@@ -95,14 +95,16 @@ class ConnectedTarget : ICommandContext, IDisposable
 	public IConnection StartProcess(ControllerBase controller, string command, string arguments, string directory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		var pipe = new CommandPipe(controller, null);
-		pipe.Start(Connection.StartCommand(BuildCommandLine(command, arguments, directory, environment, flags)));
+		var channel = Connection.StartCommand(BuildCommandLine(command, arguments, directory, environment, flags));
+		pipe.Start(channel, channel.Interrupt);
 		return pipe;
 	}
 
 	public ISession LaunchCommand(IPipeEventListener listener, string command, string arguments, string directory, ExpandedEnvironment environment, CommandFlags flags)
 	{
 		var pipe = new CommandPipe(null, listener);
-		pipe.Start(Connection.StartCommand(BuildCommandLine(command, arguments, directory, environment, flags)));
+		var channel = Connection.StartCommand(BuildCommandLine(command, arguments, directory, environment, flags));
+		pipe.Start(channel, channel.Interrupt);
 		return pipe;
 	}
 
@@ -239,15 +241,16 @@ class ConnectedTarget : ICommandContext, IDisposable
 	}
 
 	/// <summary>
-	/// A running remote command that reports whole lines (without line ends) to a controller
-	/// or a listener, then its exit code. Text sent to it goes to its standard input.
+	/// A running command that reports whole lines (without line ends) to a controller or a
+	/// listener, then its exit code. Text sent to it goes to its standard input.
 	/// </summary>
-	class CommandPipe : IConnection, ISession
+	internal class CommandPipe : IConnection, ISession
 	{
 		readonly ControllerBase controller;
 		readonly IPipeEventListener listener;
 		readonly string[] partial = { "", "" };
-		SshCommandChannel channel;
+		ISshChannel channel;
+		Func<bool> interrupt;
 
 		public CommandPipe(ControllerBase controller, IPipeEventListener listener)
 		{
@@ -255,9 +258,13 @@ class ConnectedTarget : ICommandContext, IDisposable
 			this.listener = listener;
 		}
 
-		public void Start(SshCommandChannel channel)
+		/// <summary>
+		/// interrupt asks the command to stop and tells whether it was still running.
+		/// </summary>
+		public void Start(ISshChannel channel, Func<bool> interrupt)
 		{
 			this.channel = channel;
+			this.interrupt = interrupt;
 			listener?.PipeCreated(this);
 			channel.RedirectStderr = true;
 			channel.ErrorDataReceived += (s, data, offset, count, index) => OnData(ReceiveSource.Stderr2, Encoding.UTF8.GetString(data, offset, count));
@@ -312,9 +319,9 @@ class ConnectedTarget : ICommandContext, IDisposable
 			listener?.PipeClosed(exitCode);
 		}
 
-		public bool IsOpen => !channel.HasExited;
-		public bool IsConnected => !channel.HasExited;
-		public bool IsReady => !channel.HasExited;
+		public bool IsOpen => closed == 0;
+		public bool IsConnected => closed == 0;
+		public bool IsReady => closed == 0;
 
 		public void Send(string text)
 		{
@@ -328,9 +335,9 @@ class ConnectedTarget : ICommandContext, IDisposable
 		/// <summary>
 		/// Interrupts the command; false when it has already ended.
 		/// </summary>
-		public bool TryOpen() => channel.Interrupt();
+		public bool TryOpen() => interrupt();
 
-		public bool TryConnect() => channel.Interrupt();
+		public bool TryConnect() => interrupt();
 
 		/// <summary>
 		/// Ends the command's standard input.

@@ -707,11 +707,11 @@ public class TargetController : IDisposable, IVisualGDBTarget
         {
             // For an upload the local folder is the source and the mapped Linux path the
             // destination; a download swaps them. Destination always holds the Linux-side path.
-            string srcBase = request.Source == SyncDirection.Upload ? request.Target : lxss.PathMapper.ToWindowsPath(request.Destination);
+            string srcBase = request.Source == SyncDirection.Upload ? request.Target : lxss.Instance.WSLPathToWindows(request.Destination);
             // The mapper returns null for a Linux path it cannot express as a Windows path, so the
             // error names request.Destination.
             if (srcBase == null) throw new Exception("Invalid LXSS path: " + request.Destination);
-            string dstBase = request.Source == SyncDirection.Download ? request.Target : lxss.PathMapper.ToWindowsPath(request.Destination);
+            string dstBase = request.Source == SyncDirection.Download ? request.Target : lxss.Instance.WSLPathToWindows(request.Destination);
             if (dstBase == null) throw new Exception("Invalid LXSS path: " + request.Destination);
             Directory.CreateDirectory(dstBase);
             FileHelper.CopyDirectory(srcBase, dstBase, null);
@@ -747,7 +747,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
         var winTarget = Backend as LxssTargetBackend;
         if (winTarget != null)
         {
-            string winPath = winTarget.PathMapper.ToWindowsPath(targetPath) ?? throw new Exception("Invalid LXSS path: " + targetPath);
+            string winPath = winTarget.Instance.WSLPathToWindows(targetPath) ?? throw new Exception("Invalid LXSS path: " + targetPath);
             return qt.ListRemoteFolders(null, winPath, callback, options, masks);
         }
 
