@@ -84,16 +84,8 @@ namespace VisualTTY.Backend
 
 				bool useProxy = !string.IsNullOrEmpty(settings.ProxyServer);
 				Report("Connecting to " + (useProxy ? settings.ProxyServer + ":" + settings.ProxyPort : host + ":" + port) + "...", null);
-				var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-				try
-				{
-					socket.Connect(useProxy ? settings.ProxyServer : host, useProxy ? settings.ProxyPort : port);
-				}
-				catch
-				{
-					socket.Close();
-					throw;
-				}
+				// Tries every address of the name, IPv6 and IPv4 alike.
+				var socket = new TcpClient(useProxy ? settings.ProxyServer : host, useProxy ? settings.ProxyPort : port).Client;
 				ThrowIfCanceled();
 
 				pending = session = new SshConnectionWorker(socket, host, port, false, false);
