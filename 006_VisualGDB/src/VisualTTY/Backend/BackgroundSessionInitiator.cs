@@ -27,7 +27,6 @@ namespace VisualTTY.Backend
 		public delegate void PasswordRequestHandler(BackgroundSessionInitiator sender, SSHConnectionSettings settings, ref string password, ref bool handled, bool isPassphrase);
 		public delegate bool MessageBoxHandler(BackgroundSessionInitiator sender, RequestType requestType, string text);
 
-		const string PasswordEntropy = "com.dravidor.smartty.passwords";
 		static readonly HashSet<string> trustedHostKeys = new HashSet<string>();
 
 		public Dispatcher UiDispatcher;
@@ -95,18 +94,8 @@ namespace VisualTTY.Backend
 					UseProxy(session, settings, proxyAuth);
 
 				Report("Authenticating as " + settings.UserName + "...", null);
+				// A password not given by the caller is asked for through AskForPassword.
 				bool usesKey = settings.AuthenticationType != AuthType.Password;
-				if (!usesKey && password == null && settings.EncryptedSavedPassword != null)
-				{
-					try
-					{
-						password = PasswordProtector.DecryptPassword(settings.EncryptedSavedPassword, PasswordEntropy);
-					}
-					catch
-					{
-						password = null;
-					}
-				}
 
 				string keyFile = usesKey ? GetKeyFile(settings) : null;
 				for (bool askedProxy = false; ; )
