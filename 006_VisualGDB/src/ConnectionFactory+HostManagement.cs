@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Collections.Generic;
 using VisualTTY;
+using VisualTTY.Backend;
 using ZalmeZa.Commands;
 using VisualGDBExtensibility;
 using MeldeTia.Tools;
@@ -29,7 +30,7 @@ public partial class ConnectionFactory
             if (settings == null)
                 throw new Exception("Unknown SSH host: " + hostSettings);
             var start = settings;
-            SmarTTYHelper.LaunchSmarTTY(start.FileName, null);
+            StartSshTerminal(start.FileName);
         }
         else
             throw new Exception("Cannot launch an SSH client for " + hostSettings);
@@ -67,7 +68,7 @@ public partial class ConnectionFactory
     /// </summary>
     public TargetController OpenTarget(ZalmeZa.Commands.RemoteHostSettings hostId, AccessFlags8 behavior = AccessFlags8.None, ISSHTargetConnectionManagerDelegate connectionHandler = null)
     {
-        if (hostId == null || string.IsNullOrEmpty(hostId.HostName) || hostId.Transport == TransportType.Unknown)
+        if (hostId == null || string.IsNullOrEmpty(hostId.HostName) || hostId.Transport == TransportType.None)
             return new TargetController(new LocalTarget());
 
         else if (hostId.Transport == TransportType.SSH || hostId.Transport == TransportType.Vagrant || hostId.Transport == TransportType.ManagedVM)
@@ -308,7 +309,7 @@ public partial class ConnectionFactory
                 connectionController.GetProxyCredentialsFromUser += ErrorReporter.ProxyAuthRequest;
             }
 
-            var target = connectionController.Connect(settings, null, false, HostHelpers.AppServices.DefaultConnectionOptions);
+            var target = connectionController.Connect(settings, null, false);
             connectionHandler?.OnConnectionCompleted(target, null);
             return target;
         }
