@@ -22,6 +22,7 @@ internal partial class ProjectContext4 : ProjectInfo2
     private OwnerScope activeScope;
     private bool isInitialized;
     protected readonly IProjectDeployer extras;
+    public IProjectDeployer DebugDeployer { get { return extras; } }
     protected readonly IRemoteSession HostShortcuts;
     public readonly VisualGDBProjectHelpers.SourceDirMapping DirectoryMapping;
     public readonly VisualGDB.Backend.Subsystems.Settings.VisualGDBPropertySheet[] propertySheets;
