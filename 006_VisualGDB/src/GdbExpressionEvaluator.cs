@@ -24,13 +24,13 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
 
     public ExpressionValue EvaluateExpression(string expression, string enclosingType)
     {
-        var value = m_owner.m_gdb.EvaluateExpression(expression, m_ThreadID, m_FrameIndex, true);
+        var value = m_owner.Debugger.EvaluateExpression(expression, m_ThreadID, m_FrameIndex, true);
         if (value == null)
             return null;
         // Runs only after a non-null value, so a failed evaluation skips it.
-        NoOpHandler.Handle(m_owner.m_gdb);
-        var moduleInfo = m_owner.m_Locator.GetOrCreateModule(enclosingType, m_owner.m_gdb.PrimitiveTypes);
-        return ExpressionEvaluator.ParseFromGDBValue(value, moduleInfo, m_owner.m_gdb.PrimitiveTypes.Settings);
+        NoOpHandler.Handle(m_owner.Debugger);
+        var moduleInfo = m_owner.m_Locator.GetOrCreateModule(enclosingType, m_owner.Debugger.PrimitiveTypes);
+        return ExpressionEvaluator.ParseFromGDBValue(value, moduleInfo, m_owner.Debugger.PrimitiveTypes.Settings);
     }
 
     public ExpressionValue EvaluateSubExpression(IExpression expression, string subexpression, string enclosingType)
@@ -38,12 +38,12 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         ExpressionEvaluator obj = expression as ExpressionEvaluator;
         if (obj == null)
             return null;
-        var path = m_owner.m_gdb.GetExpressionValue(obj.m_ExpressionPath, subexpression);
+        var path = m_owner.Debugger.GetExpressionValue(obj.m_ExpressionPath, subexpression);
         if (path == null)
             return null;
 
-        var moduleInfo = m_owner.m_Locator.GetOrCreateModule(enclosingType, m_owner.m_gdb.PrimitiveTypes);
-        return ExpressionEvaluator.ParseFromGDBValue(path, moduleInfo, m_owner.m_gdb.PrimitiveTypes.Settings);
+        var moduleInfo = m_owner.m_Locator.GetOrCreateModule(enclosingType, m_owner.Debugger.PrimitiveTypes);
+        return ExpressionEvaluator.ParseFromGDBValue(path, moduleInfo, m_owner.Debugger.PrimitiveTypes.Settings);
     }
 
     public string ExamineMemoryAsString(ulong address, BasicStringFormat format)
@@ -61,7 +61,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
 
         DebuggerSession.VariableObject path;
         string error;
-        path = m_owner.m_gdb.RunCommandWithCode(expression, m_ThreadID, m_FrameIndex, out error, null);
+        path = m_owner.Debugger.RunCommandWithCode(expression, m_ThreadID, m_FrameIndex, out error, null);
         if (path == null)
             return null;
 
@@ -76,7 +76,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
     public byte[] ReadMemory(ulong address, int length)
     {
         uint error;
-        var contents = m_owner.m_gdb.ReadTrimmedMemory(address, length, out error);
+        var contents = m_owner.Debugger.ReadTrimmedMemory(address, length, out error);
         // Any nonzero error code discards the data, even if part of the range was read.
         if (error != 0)
             return null;
@@ -87,17 +87,17 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
     public void WriteMemory(ulong address, byte[] buffer)
     {
         // The whole buffer is written; a null buffer throws here.
-        m_owner.m_gdb.WriteMemory(address, buffer, buffer.Length);
+        m_owner.Debugger.WriteMemory(address, buffer, buffer.Length);
     }
 
     public string TryResolveTypedef(string typeName)
     {
-        return m_owner.m_gdb.ResolveTypedef(typeName);
+        return m_owner.Debugger.ResolveTypedef(typeName);
     }
 
     public ChildrenResult GetChildren(int index)
     {
-        var values = m_owner.m_gdb.GetRegisterValues(m_ThreadID, m_FrameIndex, index);
+        var values = m_owner.Debugger.GetRegisterValues(m_ThreadID, m_FrameIndex, index);
         // A null register list yields the default result rather than an empty array.
         if (values == null)
             return default(ChildrenResult);
@@ -105,7 +105,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         var stream = ConsoleStream.Standard;
         // The ARM register layout is reported through the alternate stream; every other layout
         // uses the standard one.
-        if (m_owner.m_gdb.ActiveLayout == MiSession.RegisterLayout.Arm)
+        if (m_owner.Debugger.ActiveLayout == MiSession.RegisterLayout.Arm)
             stream = ConsoleStream.Alternate;
 
         return new ChildrenResult(stream, values.Select(x => new ChildrenResult.ChildEntry(x.Key, x.Value)).ToArray());
@@ -126,7 +126,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         string errorCached;
         // A failure cached for this name, frame and thread is rethrown without retrying, so a bad
         // expression is not re-sent to GDB on every refresh.
-        if (m_owner.m_gdb.notifier.TryResolveFailure(name, m_FrameIndex, m_ThreadID, out errorCached))
+        if (m_owner.Debugger.notifier.TryResolveFailure(name, m_FrameIndex, m_ThreadID, out errorCached))
         {
             if (errorCached == null)
                 errorCached = $"Evaluation of '{name}' has previously failed";
@@ -136,7 +136,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
 
         // Register names get the "$" prefix GDB uses for registers, so a bare register name
         // evaluates as that register.
-        if (m_owner.m_gdb.HasRegister(name))
+        if (m_owner.Debugger.HasRegister(name))
             name = "$" + name;
 
         IExpression result = m_owner.CreateExpression(name);
@@ -167,7 +167,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
                 // Only failures with an error text are cached; a null error leaves the name
                 // retryable and throws the generic message.
                 if (!string.IsNullOrEmpty(error))
-                    m_owner.m_gdb.notifier.RegisterFailure(name, m_Frame.Level, m_ThreadID, error);
+                    m_owner.Debugger.notifier.RegisterFailure(name, m_Frame.Level, m_ThreadID, error);
 
                 throw new Exception(error ?? "Failed to evaluate expression");
             }
@@ -178,7 +178,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
 
     public void AssignValue(string expression, string newValue)
     {
-        var context = m_owner?.m_gdb;
+        var context = m_owner?.Debugger;
         if (context == null)
             throw new Exception("GDB Session not created");
 

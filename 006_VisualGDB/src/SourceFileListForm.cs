@@ -212,13 +212,13 @@ class SourceFileListForm : BaseForm2
             return knownTranslations[gdbPath];
 
         string localPath = null;
-        if (session != null && session.PathMapper != null && session.PathMapper.directoryMapping != null)
-            localPath = session.PathMapper.directoryMapping.GDBSourcePathToLocalSourcePath(gdbPath, 
-                session.LocalDirectory, session.RemoteHost != null, false);
+        if (session != null && session.SourceMapper != null && session.SourceMapper.directoryMapping != null)
+            localPath = session.SourceMapper.directoryMapping.GDBSourcePathToLocalSourcePath(gdbPath, 
+                session.PathSettings, session.HostConnection != null, false);
 
         // With no mapping, remote sessions show a placeholder and local ones an empty string.
         if (localPath == null)
-            if (session.RemoteHost != null)
+            if (session.HostConnection != null)
                 localPath = "(local source cache)";
             else
                 localPath = string.Empty;
@@ -317,7 +317,7 @@ class SourceFileListForm : BaseForm2
 
 	private void btnOpen_Click(object sender, EventArgs e)
 	{
-        if (session == null || session.PathMapper == null)
+        if (session == null || session.SourceMapper == null)
             return;
 
 		// check all selected files
@@ -333,7 +333,7 @@ class SourceFileListForm : BaseForm2
 
 		foreach(var f in fileList)
 		{
-            string fLocal = session.PathMapper.MapRemotePath(f, session.RemoteHost, session.LocalDirectory, SourcePathMapper.SourceLookupMode.AllowDownload);
+            string fLocal = session.SourceMapper.MapRemotePath(f, session.HostConnection, session.PathSettings, SourcePathMapper.SourceLookupMode.AllowDownload);
 
 			if(File.Exists(fLocal))
 				try
