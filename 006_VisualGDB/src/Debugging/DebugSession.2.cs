@@ -154,6 +154,17 @@ public partial class DebugSession
 	}
 
 	/// <summary>
+	/// The local file for a path gdb reports, downloaded from the gdb host when only it has the
+	/// file; without a source mapper both are the same.
+	/// </summary>
+	public string GetClientPath(RawSourceFilePath path)
+	{
+		if (SourceMapper == null)
+			return path.Path;
+		return SourceMapper.MapRemotePath(path.Path, HostConnection, PathSettings, SourcePathMapper.SourceLookupMode.AllowDownload);
+	}
+
+	/// <summary>
 	/// Adds a source directory mapping entry; a null mapping means the session's own one. The
 	/// backend is told about the changed mapping.
 	/// </summary>
