@@ -86,6 +86,25 @@ public partial class DebugSession : IDisposable
 	}
 
 	/// <summary>
+	/// Has gdb write a core dump of the target to the given file.
+	/// </summary>
+	public void WriteDump(string fileName)
+	{
+		var gdb = Debugger;
+		if (gdb == null)
+			throw new Exception("GDB Session is not started");
+		using (gdb.RequestStopLease(false))
+		{
+			var response = gdb.ExecuteCliCommand("generate-core-file {0}", PathHelper.EscapeSpaces(fileName.Replace('\\', '/')));
+			if (response == null || !response.Succeeded)
+			{
+				var error = response?.ErrorLines?.Count > 0 ? string.Join("\n", response.ErrorLines) : null;
+				throw new Exception(error ?? ("Failed to write " + fileName));
+			}
+		}
+	}
+
+	/// <summary>
 	/// The target stopped at its entry point, so the inferior runs from now on.
 	/// </summary>
 	public void OnStoppedAtEntryPoint()
