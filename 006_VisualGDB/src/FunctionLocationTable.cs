@@ -82,7 +82,7 @@ public class FunctionLocationTable
 
 	internal bool TryGetFromLocation(SourceLocation2 location, out int stackSize)
 	{
-		var res = GetFromLocation(location.e, location.c);
+		var res = GetFromLocation(location.FilePath, location.Line);
 		if(res.HasValue)
 		{
 			stackSize = res.Value;

@@ -18,12 +18,12 @@ internal static class ScopedExtensions
 
         public static void PutIndex(this ref ByteSink w, ScopedIndex val)
         {
-            w.d(val.Raw);
+            w.WriteUInt32(val.Raw);
         }
 
         public static void PutRef(this ref ByteSink w, ScopedRef val)
         {
-            w.d(val.Raw);
+            w.WriteUInt32(val.Raw);
         }
 
         public static ScopedIndex ReadIndex(this BinaryReader b)
@@ -38,11 +38,11 @@ internal static class ScopedExtensions
 
         public static ScopedIndex ReadIndexFrom(this ref ByteCursor r)
         {
-            return ScopedIndex.FromRaw(r.g());
+            return ScopedIndex.FromRaw(r.ReadUInt32());
         }
 
         public static ScopedRef ReadRefFrom(this ref ByteCursor r)
         {
-            return ScopedRef.FromRaw(r.g());
+            return ScopedRef.FromRaw(r.ReadUInt32());
         }
     }

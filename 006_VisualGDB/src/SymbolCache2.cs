@@ -311,7 +311,7 @@ public class SymbolCache2
         ByteSink entryBuffer = new ByteSink(12 * this.Entries.Length);
         for (int index = 0; index < this.Entries.Length; ++index)
             this.Entries[index].WriteRecord(ref entryBuffer);
-        binaryWriter.Write(entryBuffer.j());
+        binaryWriter.Write(entryBuffer.ToArray());
         LookupTable stringTable = new LookupTable();
         binaryWriter.Write(this.RawSymbols.Length);
         // Raw symbols are written as 30 bytes each, with their names moved into the shared string
@@ -319,8 +319,8 @@ public class SymbolCache2
         ByteSink symbolBuffer = new ByteSink(30 * this.RawSymbols.Length);
         for (int index = 0; index < this.RawSymbols.Length; ++index)
             this.RawSymbols[index].Write(ref symbolBuffer, stringTable);
-        binaryWriter.Write(symbolBuffer.j());
-        byte[] stringData = stringTable.d();
+        binaryWriter.Write(symbolBuffer.ToArray());
+        byte[] stringData = stringTable.ToArray();
         binaryWriter.Write(stringData.Length);
         binaryWriter.Write(stringData);
         this.DebugInfo.l(binaryWriter);
@@ -622,14 +622,14 @@ public class SymbolCache2
 
         public void Write(ref ByteSink sink)
         {
-            sink.c(this._unitIndex);
-            sink.c(this._entryIndex);
+            sink.WriteInt32(this._unitIndex);
+            sink.WriteInt32(this._entryIndex);
         }
 
         public static DieReference Read(ref ByteCursor cursor)
         {
-            int unitIndex = cursor.f();
-            int entryIndex = cursor.f();
+            int unitIndex = cursor.ReadInt32();
+            int entryIndex = cursor.ReadInt32();
             return new DieReference(unitIndex, entryIndex);
         }
 
@@ -675,13 +675,13 @@ public class SymbolCache2
 
         internal void WriteRecord(ref ByteSink sink)
         {
-            sink.c(this._recordIndex);
+            sink.WriteInt32(this._recordIndex);
             this._location.Write(ref sink);
         }
 
         internal void ReadRecord(ref ByteCursor cursor)
         {
-            this._recordIndex = cursor.f();
+            this._recordIndex = cursor.ReadInt32();
             this._location = DieReference.Read(ref cursor);
         }
 

@@ -70,8 +70,8 @@ namespace VisualGDB.TestEngine
 
                     if (ctx.TryGetFileAndLine(rng, out var fl))
                     {
-                        symbol.SourceFile = PathUtils.NormalizePath(ctx.GetFullPath(fl.File));
-                        symbol.SourceLine = fl.LineNumber;
+                        symbol.SourceFile = PathUtils.NormalizePath(ctx.GetFullPath(fl.FilePath));
+                        symbol.SourceLine = fl.Line;
                     }
 
                     if (symbol.SourceFile != null && !testableComponents.IsNullOrEmpty())
