@@ -77,7 +77,7 @@ public class FunctionLocationTable
 		int idx = sourceFile.LastIndexOfAny(new char[] { '\\', '/' });
 		if (idx != -1)
 			sourceFile = sourceFile.Substring(idx + 1);
-		return LocalFunctions.GetOrDefault(new TextCount() { Text = sourceFile.ToLower(), Count = sourceLine });
+		return LocalFunctions.TryGetValue(new TextCount() { Text = sourceFile.ToLower(), Count = sourceLine }, out int size) ? size : (int?)null;
 	}
 
 	internal bool TryGetFromLocation(SourceLocation2 location, out int stackSize)
