@@ -148,10 +148,10 @@ public class MemoryReportGenerator
 			}
 		}
 
-		public void SetLength(int size)
+		public void SetLength(ulong size)
 		{
 			// Keeps the guessed Start and replaces the guessed end with the declared size.
-			End = Start + (uint)size;
+			End = Start + size;
 		}
 	}
 

@@ -47,18 +47,6 @@ public struct SymbolRecord {
         return string.Format("{0} @0x{1:x8}", this.Name, this.Address);
     }
 }
-public struct NamedAddress {
-    public readonly string Name;
-    public readonly ulong Address;
-    public NamedAddress(string name, ulong address) {
-        this.Name = name;
-        this.Address = address;
-    }
-
-    public override string ToString() {
-        return string.Format("{0} @0x{1:x8}", this.Name, this.Address);
-    }
-}
 
 /// <summary>
 /// Sequential layout keeps these fields in declaration order for marshalling, so reordering, adding

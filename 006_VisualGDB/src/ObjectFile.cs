@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ELFSharp.ELF;
+using ELFSharp.ELF.Sections;
+using ELFSharp.ELF.Segments;
+
+/// <summary>
+/// The section table of an ELF file, read through the ELFSharp package; the file stays open until
+/// Dispose so that section contents can be read on demand.
+/// </summary>
+public class ObjectFile : IDisposable
+{
+	private readonly IELF _elf;
+	public readonly ElfEncoding[] Sections;
+
+	/// <summary>
+	/// Load settings of the reader. No caller of this reader passes any yet.
+	/// </summary>
+	public class LoadOptions
+	{
+	}
+
+	public ObjectFile(string path, LoadOptions options, NamedAddress[] relocationFilter)
+	{
+		if (options != null || relocationFilter != null)
+			throw new NotSupportedException("Load options and relocation filters are not supported by this ELF reader");
+		_elf = ELFReader.Load(path);
+		Sections = _elf.Class == Class.Bit32 ? ReadSections((ELF<uint>)_elf) : ReadSections((ELF<ulong>)_elf);
+	}
+
+	private static ElfEncoding[] ReadSections<T>(ELF<T> elf) where T : struct
+	{
+		// The load address of a section is found through the loadable segment that holds its run
+		// address; zero-data sections (nothing is loaded for them) and sections outside every
+		// segment have none.
+		var segments = elf.Segments.Where(s => s.Type == SegmentType.Load).Select(s => new
+		{
+			Address = Convert.ToUInt64(s.Address),
+			PhysicalAddress = Convert.ToUInt64(s.PhysicalAddress),
+			Size = (ulong)Convert.ToUInt64(s.Size),
+		}).ToArray();
+
+		var result = new ElfEncoding[elf.Sections.Count];
+		for (int i = 0; i < result.Length; i++)
+		{
+			Section<T> s = elf.Sections[i];
+			ulong address = Convert.ToUInt64(s.LoadAddress), size = Convert.ToUInt64(s.Size);
+			bool allocated = (s.Flags & SectionFlags.Allocatable) != 0;
+			var segment = allocated && s.Type != SectionType.NoBits ? segments.FirstOrDefault(g => address >= g.Address && address + size <= g.Address + g.Size) : null;
+			result[i] = new ElfEncoding(s, i, address, size, segment == null ? (ulong?)null : segment.PhysicalAddress + (address - segment.Address));
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Picks the sections that make up the loaded image, for boards whose memory layout is not
+	/// known: the named code section goes to FLASH and the named data and zero-data sections to RAM;
+	/// any other section goes to RAM when it is writable and to FLASH otherwise. Sections that are
+	/// not loaded or are empty are left out.
+	/// </summary>
+	public List<LoadedSection> LoadEmbeddedSectionsWithCleanup(string codeSectionName, string dataSectionName, string zeroDataSectionName)
+	{
+		var result = new List<LoadedSection>();
+		foreach (var s in Sections)
+		{
+			if (!s.HasFileLocation)
+				continue;
+			LoadedSection.SectionKind kind;
+			if (s.Name == codeSectionName)
+				kind = LoadedSection.SectionKind.FLASH;
+			else if (s.Name == dataSectionName || s.Name == zeroDataSectionName || s.IsWritable)
+				kind = LoadedSection.SectionKind.RAM;
+			else
+				kind = LoadedSection.SectionKind.FLASH;
+			result.Add(new LoadedSection(s, kind));
+		}
+		return result;
+	}
+
+	public virtual void Dispose()
+	{
+		_elf.Dispose();
+	}
+
+	/// <summary>
+	/// One entry of the section table.
+	/// </summary>
+	public class ElfEncoding
+	{
+		private readonly ISection _section;
+		public readonly string Name;
+		public readonly int Index;
+		/// <summary>
+		/// Run address (sh_addr) and size in memory.
+		/// </summary>
+		public readonly ulong Address, Size;
+		/// <summary>
+		/// Where the loader takes the section from, which differs from the run address for an
+		/// initialized data section copied from FLASH; null for zero-data sections and for
+		/// sections that no loadable segment holds.
+		/// </summary>
+		public readonly ulong? LoadAddress;
+
+		internal ElfEncoding(ISection section, int index, ulong address, ulong size, ulong? loadAddress)
+		{
+			_section = section;
+			Name = section.Name;
+			Index = index;
+			Address = address;
+			Size = size;
+			LoadAddress = loadAddress;
+		}
+
+		protected ElfEncoding(ElfEncoding other)
+			: this(other._section, other.Index, other.Address, other.Size, other.LoadAddress)
+		{
+		}
+
+		/// <summary>
+		/// True for non-empty sections that occupy memory in the running program.
+		/// </summary>
+		public bool HasFileLocation => (_section.Flags & SectionFlags.Allocatable) != 0 && Size > 0;
+
+		public bool IsWritable => (_section.Flags & SectionFlags.Writable) != 0;
+
+		/// <summary>
+		/// The bytes of the section as loaded: a zero-data section gives zeros.
+		/// </summary>
+		public byte[] ReadContents() => _section.Type == SectionType.NoBits ? new byte[Size] : _section.GetContents();
+
+		public override string ToString() => $"{Name} @0x{Address:x8}";
+	}
+
+	/// <summary>
+	/// A section of the loaded image together with the memory it was assigned to.
+	/// </summary>
+	public class LoadedSection : ElfEncoding
+	{
+		public enum SectionKind
+		{
+			Unknown,
+			FLASH,
+			RAM,
+		}
+
+		public readonly SectionKind Location;
+		public readonly byte[] Contents;
+
+		public LoadedSection(ElfEncoding section, SectionKind location)
+			: base(section)
+		{
+			Location = location;
+			Contents = section.ReadContents();
+		}
+
+		public ulong Length => Size;
+	}
+}
