@@ -19,7 +19,7 @@ public class DebugRangesReader : IPagedRecordReader
     {
         List<DebugRange> result = new List<DebugRange>();
 
-        var entrySize = DebugRange.SizeInBytes(header.AddressSize > 4);
+        var entrySize = DebugRange.GetEntrySize(header.AddressSize > 4);
 
         var data = new byte[entrySize];
 
@@ -37,7 +37,7 @@ public class DebugRangesReader : IPagedRecordReader
                 throw new Exception("Failed to read ranges stream at offset " + Stream.Position);
 
             DebugRange entry = new DebugRange(data, 0, entrySize);
-            if (entry.IsPrefixEntry)
+            if (entry.BaseAddressSelect)
                 prefix = entry.End;
             else if (entry.IsTerminatedEntry)
                 break;

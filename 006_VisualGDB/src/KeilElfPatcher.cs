@@ -41,7 +41,7 @@ internal class KeilElfPatcher
   {
     for (int i = end2 - 1; i >= 0; i--)
     {
-      if (ranges[i].IsZero)
+      if (ranges[i].IsTerminatedEntry)
         break;
       if (ranges[i].BaseAddressSelect)
         return true;
@@ -57,7 +57,7 @@ internal class KeilElfPatcher
 
     var rangeData = new List<DebugRange>();
     var isDwarf64 = elfFile.ElfMetadata.Is64Bit;
-    var itemSize = DebugRange.GetSize(isDwarf64);
+    var itemSize = DebugRange.GetEntrySize(isDwarf64);
     // The whole range section is rebuilt: each patched attribute is pointed at a freshly appended
     // list ending in a zero terminator.
     foreach (var p in patches)

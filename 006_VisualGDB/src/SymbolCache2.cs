@@ -248,7 +248,7 @@ public class SymbolCache2
                 else if (entry.f(4) && enumerator != null)
                 {
                     foreach (DebugRange range in enumerator.Enumerate(entries[index].Symbol.i, entry.h))
-                        ds.Add(new AddressRange(range.j, (uint)range.i, index));
+                        ds.Add(new AddressRange(range.Start, (uint)range.Length, index));
                 }
             }
             catch
