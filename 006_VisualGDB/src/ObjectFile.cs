@@ -79,6 +79,70 @@ public class ObjectFile : IDisposable
 		return result;
 	}
 
+	/// <summary>
+	/// Size of an address in this file: 4 for 32-bit and 8 for 64-bit ELF files.
+	/// </summary>
+	public int BytesInPointer => _elf.Class == Class.Bit32 ? 4 : 8;
+
+	public bool IsBigEndian => _elf.Endianess == ELFSharp.Endianess.BigEndian;
+
+	/// <summary>
+	/// Thumb code addresses have bit 0 set; this gives the address of the instruction.
+	/// </summary>
+	public static ulong ClearThumbBit(ulong address) => address & ~1UL;
+
+	/// <summary>
+	/// The first section with the given name, or null.
+	/// </summary>
+	public ElfEncoding FindSection(string name) => Sections.FirstOrDefault(s => s.Name == name);
+
+	/// <summary>
+	/// The bytes of a section, or null when section is null.
+	/// </summary>
+	public byte[] LoadSection(ElfEncoding section) => section?.ReadContents();
+
+	/// <summary>
+	/// Reads the symbol table (.symtab), keeping each symbol's position in it as Index and its
+	/// section number as Visibility. Symbols with no name, with a '$' name (ARM mapping symbols)
+	/// or at address 0 are dropped unless options keep them; in ARM files the Thumb bit is cleared
+	/// when options ask for it. Derived X_start/X_end symbols are built by
+	/// DwarfReader.ReadSymbolEntries, not here.
+	/// </summary>
+	public List<SymbolEntry> ReadSymbols(ReadOptions options)
+	{
+		if (options.BuildDerivedSymbols)
+			throw new NotSupportedException("Derived symbols are not built by the plain symbol table reader");
+		var result = new List<SymbolEntry>();
+		bool isArm = _elf.Machine == Machine.ARM;
+		foreach (var table in _elf.GetSections<ISymbolTable>().Where(t => t.Type == SectionType.SymbolTable))
+		{
+			int index = 0;
+			foreach (ISymbolEntry e in table.Entries)
+			{
+				var symbol = new SymbolEntry
+				{
+					Name = e.Name,
+					Index = index++,
+					Address = e is SymbolEntry<uint> a32 ? a32.Value : ((SymbolEntry<ulong>)e).Value,
+					Size = e is SymbolEntry<uint> s32 ? s32.Size : ((SymbolEntry<ulong>)e).Size,
+					Kind = (HttpStatusCode)(int)e.Type,
+					Binding = (SeverityLevel)(int)e.Binding,
+					Visibility = e is SymbolEntry<uint> p32 ? p32.PointedSectionIndex : ((SymbolEntry<ulong>)e).PointedSectionIndex,
+				};
+				if (symbol.Address == 0 && options.SkipZeroAddress)
+					continue;
+				if (string.IsNullOrEmpty(symbol.Name) && !options.IncludeEmptyNames)
+					continue;
+				if (!string.IsNullOrEmpty(symbol.Name) && symbol.Name[0] == '$' && !options.IncludeCompilerNames)
+					continue;
+				if (isArm && options.ClearArmBit)
+					symbol.Address = ClearThumbBit(symbol.Address);
+				result.Add(symbol);
+			}
+		}
+		return result;
+	}
+
 	public virtual void Dispose()
 	{
 		_elf.Dispose();

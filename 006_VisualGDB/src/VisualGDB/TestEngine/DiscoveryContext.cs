@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using ELFSharp.ELF;
-using ELFSharp.ELF.Sections;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems;
 
@@ -56,59 +54,34 @@ namespace VisualGDB.TestEngine
 			Solution = solution;
 			MangleTestNames = mangleTestNames;
 
-			using (IELF elf = ELFReader.Load(appBinary))
+			using (var elf = new ObjectFile(appBinary, null, null))
 			{
-				// Thumb function symbols have bit 0 set; the line table has the real addresses.
-				bool isArm = elf.Machine == Machine.ARM;
-				int index = 0;
-				foreach (var table in elf.GetSections<ISymbolTable>().Where(t => t.Type == SectionType.SymbolTable))
+				foreach (var symbol in elf.ReadSymbols(ReadOptions.Default))
 				{
-					foreach (ISymbolEntry e in table.Entries)
+					Symbols.Add(symbol);
+					// Binding 0 is local (file scope); the others are global and weak.
+					if (symbol.Binding == SeverityLevel.None)
 					{
-						var symbol = new SymbolEntry
-						{
-							Name = e.Name,
-							Index = index++,
-							Address = e is SymbolEntry<uint> e32 ? e32.Value : ((SymbolEntry<ulong>)e).Value,
-							Size = e is SymbolEntry<uint> s32 ? s32.Size : ((SymbolEntry<ulong>)e).Size,
-							Kind = (HttpStatusCode)(int)e.Type,
-							Binding = (SeverityLevel)(int)e.Binding,
-							Visibility = e is SymbolEntry<uint> p32 ? p32.PointedSectionIndex : ((SymbolEntry<ulong>)e).PointedSectionIndex,
-						};
-						if (string.IsNullOrEmpty(symbol.Name))
-							continue;
-						bool isFunction = e.Type == ELFSharp.ELF.Sections.SymbolType.Function;
-						if (isArm && isFunction)
-							symbol.Address &= ~1UL;
-						Symbols.Add(symbol);
-						if (e.Binding == SymbolBinding.Local)
-						{
-							if (!ImplicitScopeLineSymbols.ContainsKey(symbol.Name))
-								ImplicitScopeLineSymbols[symbol.Name] = symbol.Address;
-						}
-						else
-						{
-							GlobalSymbols.Add(symbol);
-							if (!SymbolsByName.ContainsKey(symbol.Name))
-								SymbolsByName[symbol.Name] = symbol.Address;
-						}
-						if (isFunction && !FunctionRanges.ContainsKey(symbol.Address))
-							FunctionRanges[symbol.Address] = symbol;
+						if (!ImplicitScopeLineSymbols.ContainsKey(symbol.Name))
+							ImplicitScopeLineSymbols[symbol.Name] = symbol.Address;
 					}
+					else
+					{
+						GlobalSymbols.Add(symbol);
+						if (!SymbolsByName.ContainsKey(symbol.Name))
+							SymbolsByName[symbol.Name] = symbol.Address;
+					}
+					if (symbol.Kind == HttpStatusCode.Function && !FunctionRanges.ContainsKey(symbol.Address))
+						FunctionRanges[symbol.Address] = symbol;
 				}
 
-				DwarfLineTableReader.ReadRows(SectionContents(elf, ".debug_line"), SectionContents(elf, ".debug_line_str"), SectionContents(elf, ".debug_str"),
-					elf.Endianess == ELFSharp.Endianess.BigEndian, (address, file, line) =>
+				DwarfLineTableReader.ReadRows(elf.LoadSection(elf.FindSection(".debug_line")), elf.LoadSection(elf.FindSection(".debug_line_str")),
+					elf.LoadSection(elf.FindSection(".debug_str")), elf.IsBigEndian, (address, file, line) =>
 					{
 						if (!AddressesInSpace.ContainsKey(address))
 							AddressesInSpace[address] = file + ":" + line;
 					});
 			}
-		}
-
-		private static byte[] SectionContents(IELF elf, string name)
-		{
-			return elf.TryGetSection(name, out ISection section) && section.Type != SectionType.NoBits ? section.GetContents() : null;
 		}
 
 		public void AddTest(TestCaseInfo test) => Tests.Add(test);
