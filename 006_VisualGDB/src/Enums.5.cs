@@ -149,10 +149,11 @@ public enum HttpStatusCode
     Code0 = 0,
     Code1 = 1,
     Code2 = 2,
-    // ELF symbol kinds (STT_NOTYPE, STT_OBJECT, STT_FUNC) as symbol readers name them.
+    // ELF symbol kinds (STT_NOTYPE, STT_OBJECT, STT_FUNC, STT_SECTION) as symbol readers name them.
     None = 0,
     DataObject = 1,
     Function = 2,
+    Section = 3,
     Code3 = 3,
     Code4 = 4,
     Code5 = 5,

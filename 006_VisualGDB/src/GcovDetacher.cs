@@ -16,7 +16,7 @@ public partial class GcovDetacher
     {
         string msg = string.Format("Unexpected {0}::{1}: 0x{2:x8} ", ownerName, fieldName, entry_va);
         if (entry_target.HasTarget)
-            msg += string.Format(" [-> #{0}]", entry_target.target_struc_index);
+            msg += string.Format(" [-> #{0}]", entry_target.SymbolIndex);
         Error(msg);
     }
 

@@ -15,17 +15,17 @@ public class ImageMap
     private Dictionary<SymbolKey, SymbolEntry[]> _referenceMap;
 
     /// <summary>
-    /// Only entries of kind j are followed to another symbol at the same section and address plus
+    /// Only section symbols are followed to another symbol at the same section and address plus
     /// offset. Names starting with "$" are skipped, and sizedOnly also skips zero-size entries.
     /// </summary>
     public SymbolEntry ResolveSymbol(SymbolEntry item, uint offset, bool sizedOnly = true)
     {
-        if (item.Kind != HttpStatusCode.j)
+        if (item.Kind != HttpStatusCode.Section)
             return item;
         // The lookup table is built on first use and then kept. It goes stale if Symbols changes
         // afterwards.
         if (this._referenceMap == null)
-            this._referenceMap = this.Symbols.Symbols.Where(id => id.Kind != HttpStatusCode.j && id.Name != null).GroupBy(id => new SymbolKey(id.Visibility, id.Address)).ToDictionary(id => id.Key, id => id.ToArray());
+            this._referenceMap = this.Symbols.Symbols.Where(id => id.Kind != HttpStatusCode.Section && id.Name != null).GroupBy(id => new SymbolKey(id.Visibility, id.Address)).ToDictionary(id => id.Key, id => id.ToArray());
 
         var key = new SymbolKey(item.Visibility, item.Address + offset);
         var matching = this._referenceMap.GetOrDefault(key);
@@ -38,21 +38,21 @@ public class ImageMap
     public ImageMap(DwarfReader elf, ReadOptions header)
     {
         this.Image = elf;
-        var programHeaders = elf.z1;
+        var programHeaders = elf.Sections;
         Dictionary<int, ObjectFile.ElfEncoding> segments = new Dictionary<int, ObjectFile.ElfEncoding>();
-        var items = elf.b(header);
+        var items = elf.ReadSymbols(header);
         var itemsBySection = items.GroupBy(id => id.Visibility).ToDictionary(g => g.Key);
-        // A header of type 9 or 4 points through x to the section it relocates. Out-of-range
+        // A header of type 9 or 4 points through Info to the section it relocates. Out-of-range
         // targets are ignored, and a later header for the same target replaces an earlier one.
         foreach (var ph in programHeaders)
         {
-            if (ph.d_2.l == 9 || ph.d_2.l == 4)
-                if ((uint) ph.d_2.x < programHeaders.Count)
-                    segments[(int) ph.d_2.x] = ph;
+            if (ph.Type == 9 || ph.Type == 4)
+                if ((uint) ph.Info < programHeaders.Length)
+                    segments[(int) ph.Info] = ph;
         }
 
         this.Symbols = new SymbolIndex(items);
-        this.Sections = programHeaders.ArraySelect(ph => new ImageSection(this, ph, segments.GetOrDefault(ph.z), itemsBySection.GetOrDefault(ph.z)));
+        this.Sections = programHeaders.ArraySelect(ph => new ImageSection(this, ph, segments.GetOrDefault(ph.Index), itemsBySection.GetOrDefault(ph.Index)));
     }
 
     /// <summary>
@@ -68,11 +68,11 @@ public class ImageMap
     /// </summary>
     public SectionLocation GetRelocationTarget(ElfRelocation r, ulong targetValue, bool resolveItem = false)
     {
-        ElfTools.ElfRelocations.ARMRelocationType type = (ElfTools.ElfRelocations.ARMRelocationType) r.c;
+        ElfTools.ElfRelocations.ARMRelocationType type = (ElfTools.ElfRelocations.ARMRelocationType) r.Type;
         ulong abs = 0;
         if (type == ElfTools.ElfRelocations.ARMRelocationType.R_ARM_ABS32 || type == ElfTools.ElfRelocations.ARMRelocationType.R_ARM_ABS32_NOI)
             abs = targetValue;
-        return this.ResolveEntry(this.Symbols.FindById(r.f), abs, resolveItem);
+        return this.ResolveEntry(this.Symbols.FindById(r.SymbolIndex), abs, resolveItem);
     }
 
     public SectionLocation ResolveEntry(SymbolEntry item, ulong dirOfs, bool resolveItem = false)
@@ -89,7 +89,7 @@ public class ImageMap
     public SectionLocation FindContaining(ulong v)
     {
         foreach (var sec in Sections)
-            if (sec.Header.a(v))
+            if (sec.Header.Contains(v))
                 return new SectionLocation(sec, v - sec.Address, ulong.MaxValue);
         return default(SectionLocation);
     }
@@ -248,13 +248,13 @@ public class ImageMap
         }
 
         public ulong Address {
-            get { return Header.d_2.j; }
+            get { return Header.Address; }
         }
-        public string Name => Header.u;
+        public string Name => Header.Name;
 
         public override string ToString()
         {
-            return $"{Name} [#{Header.z}]";
+            return $"{Name} [#{Header.Index}]";
         }
 
         /// <summary>
@@ -267,7 +267,7 @@ public class ImageMap
                 if (!this._relocationsLoaded && this.RelocationHeader != null)
                 {
                     this._relocationsLoaded = true;
-                    _relocations = this.Owner.Image.l2(this.RelocationHeader).p();
+                    _relocations = this.Owner.Image.ReadRelocations(this.RelocationHeader);
                 }
                 return _relocations;
             }
@@ -278,14 +278,14 @@ public class ImageMap
             get
             {
                 if (_data == null)
-                    _data = this.Owner.Image.z(this.Header);
+                    _data = this.Owner.Image.LoadSection(this.Header);
                 return _data;
             }
         }
 
         public IEnumerable<ElfRelocation> GetRelocationsFor(SymbolEntry item)
         {
-            return Relocations?.Where(r => item.Contains(r.e + this.Address)) ?? new ElfRelocation[0];
+            return Relocations?.Where(r => item.Contains(r.Offset + this.Address)) ?? new ElfRelocation[0];
         }
 
         /// <summary>
@@ -295,7 +295,7 @@ public class ImageMap
         public bool TryGetRelocation(ulong addr, out ElfRelocation r)
         {
             if (_relocationsByAddess == null && Relocations != null)
-                _relocationsByAddess = Relocations.ToOverridingDictionary(x => x.e);
+                _relocationsByAddess = Relocations.ToOverridingDictionary(x => x.Offset);
             if (_relocationsByAddess == null)
             {
                 r = default(ElfRelocation);
@@ -322,14 +322,14 @@ public class ImageMap
         public readonly ulong Length;
 
         /// <summary>
-        /// Offset and Length are clamped to the section size q. For example, a size of 0x100 with
+        /// Offset and Length are clamped to the section size. For example, a size of 0x100 with
         /// offset 0x120 gives Offset 0x100 and Length 0.
         /// </summary>
         public SectionLocation(ImageSection section, ulong sectionOffset, ulong symbolLength)
         {
             this.Section = section;
-            this.Offset = Math.Min(sectionOffset, section.Header.d_2.q);
-            this.Length = Math.Min(symbolLength, this.Section.Header.d_2.q - this.Offset);
+            this.Offset = Math.Min(sectionOffset, section.Header.Size);
+            this.Length = Math.Min(symbolLength, this.Section.Header.Size - this.Offset);
         }
 
         public bool IsValid => Section != null;

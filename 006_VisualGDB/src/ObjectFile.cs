@@ -28,6 +28,34 @@ public class ObjectFile : IDisposable
 			throw new NotSupportedException("Load options and relocation filters are not supported by this ELF reader");
 		_elf = ELFReader.Load(path);
 		Sections = _elf.Class == Class.Bit32 ? ReadSections((ELF<uint>)_elf) : ReadSections((ELF<ulong>)_elf);
+
+		// ELFSharp does not expose sh_info (the section a relocation section applies to), so it
+		// is read from the section header table here.
+		using (var file = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+		{
+			bool is64 = _elf.Class == Class.Bit64;
+			ulong tableOffset = ReadUInt(file, is64 ? 0x28 : 0x20, is64 ? 8 : 4);
+			int entrySize = (int)ReadUInt(file, is64 ? 0x3A : 0x2E, 2);
+			for (int i = 0; i < Sections.Length; i++)
+				Sections[i].Info = (uint)ReadUInt(file, (long)tableOffset + i * entrySize + (is64 ? 0x2C : 0x1C), 4);
+		}
+	}
+
+	private ulong ReadUInt(Stream file, long offset, int size)
+	{
+		var buffer = new byte[size];
+		file.Position = offset;
+		if (file.Read(buffer, 0, size) != size)
+			throw new EndOfStreamException("Truncated ELF section header table");
+		return DecodeUInt(buffer, 0, size);
+	}
+
+	private ulong DecodeUInt(byte[] data, int offset, int size)
+	{
+		ulong value = 0;
+		for (int i = 0; i < size; i++)
+			value |= (ulong)data[offset + i] << (8 * (IsBigEndian ? size - 1 - i : i));
+		return value;
 	}
 
 	private static ElfEncoding[] ReadSections<T>(ELF<T> elf) where T : struct
@@ -143,6 +171,33 @@ public class ObjectFile : IDisposable
 		return result;
 	}
 
+	/// <summary>
+	/// Decodes a relocation section (SHT_REL or SHT_RELA); its Info names the section whose
+	/// offsets the entries refer to. Other sections give an empty array.
+	/// </summary>
+	public ElfRelocation[] ReadRelocations(ElfEncoding relocationSection)
+	{
+		bool withAddend = relocationSection.Type == (uint)SectionType.RelocationAddends;
+		if (!withAddend && relocationSection.Type != (uint)SectionType.Relocation)
+			return new ElfRelocation[0];
+		int word = BytesInPointer;
+		int entrySize = word * (withAddend ? 3 : 2);
+		byte[] data = relocationSection.ReadContents();
+		var result = new ElfRelocation[data.Length / entrySize];
+		for (int i = 0; i < result.Length; i++)
+		{
+			ulong info = DecodeUInt(data, i * entrySize + word, word);
+			result[i] = new ElfRelocation
+			{
+				Offset = DecodeUInt(data, i * entrySize, word),
+				// r_info holds the symbol above the type: 8/24 bits in 32-bit files, 32/32 in 64-bit.
+				SymbolIndex = (int)(word == 4 ? info >> 8 : info >> 32),
+				Type = (uint)(word == 4 ? info & 0xff : info & 0xffffffff),
+			};
+		}
+		return result;
+	}
+
 	public virtual void Dispose()
 	{
 		_elf.Dispose();
@@ -166,6 +221,12 @@ public class ObjectFile : IDisposable
 		/// sections that no loadable segment holds.
 		/// </summary>
 		public readonly ulong? LoadAddress;
+		/// <summary>
+		/// sh_type and sh_info; for a relocation section Info is the index of the section it
+		/// relocates.
+		/// </summary>
+		public readonly uint Type;
+		public uint Info { get; internal set; }
 
 		internal ElfEncoding(ISection section, int index, ulong address, ulong size, ulong? loadAddress)
 		{
@@ -175,17 +236,24 @@ public class ObjectFile : IDisposable
 			Address = address;
 			Size = size;
 			LoadAddress = loadAddress;
+			Type = (uint)section.Type;
 		}
 
 		protected ElfEncoding(ElfEncoding other)
 			: this(other._section, other.Index, other.Address, other.Size, other.LoadAddress)
 		{
+			Info = other.Info;
 		}
 
 		/// <summary>
 		/// True for non-empty sections that occupy memory in the running program.
 		/// </summary>
 		public bool HasFileLocation => (_section.Flags & SectionFlags.Allocatable) != 0 && Size > 0;
+
+		/// <summary>
+		/// Only sections that occupy memory contain addresses.
+		/// </summary>
+		public bool Contains(ulong address) => HasFileLocation && address >= Address && address - Address < Size;
 
 		public bool IsWritable => (_section.Flags & SectionFlags.Writable) != 0;
 

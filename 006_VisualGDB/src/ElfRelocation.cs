@@ -1,0 +1,16 @@
+/// <summary>
+/// One entry of an ELF relocation section: the place at Offset in the relocated section is fixed
+/// up by relocation Type using symbol number SymbolIndex. The default value stands for no
+/// relocation.
+/// </summary>
+public struct ElfRelocation
+{
+	public ulong Offset;
+	public uint Type;
+	public int SymbolIndex;
+
+	/// <summary>
+	/// False when no symbol is referenced, which includes the default value.
+	/// </summary>
+	public bool HasTarget => SymbolIndex != 0;
+}
