@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using MeldeTia.Tools;
 using ZalmeZa.ELFParser;
+using DwarfConstants = ZalmeZa.ELFParser.DwarfConstants;
 
 public class LineFileTable
 {
