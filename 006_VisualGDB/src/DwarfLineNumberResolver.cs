@@ -11,7 +11,7 @@ using ZalmeZa.ELFParser.DwarfConstants;
 /// </summary>
 public class DebugRangesReader : IPagedRecordReader
 {
-    public DebugRangesReader(BinaryReadHelper stream)
+    public DebugRangesReader(ObjectFile.BinaryReadHelper stream)
     {
         Stream = stream;
     }
@@ -75,7 +75,7 @@ public class RangeListReader : IPagedRecordReader
 
     private IHashMixer _unitLoader;
 
-    public RangeListReader(BinaryReadHelper stream, IHashMixer unitLoader)
+    public RangeListReader(ObjectFile.BinaryReadHelper stream, IHashMixer unitLoader)
     {
         Stream = stream;
         _unitLoader = unitLoader;
@@ -148,7 +148,7 @@ public class LocationListReader : ISampleReader
     int _addrSize;
     ulong _startPC;
 
-    internal LocationListReader(BinaryReadHelper stream, int addrSize)
+    internal LocationListReader(ObjectFile.BinaryReadHelper stream, int addrSize)
     {
         // The base-address-selection marker is the all-ones address for the target size, so for a
         // 4-byte size it is 0xFFFFFFFF.

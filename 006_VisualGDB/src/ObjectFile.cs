@@ -172,6 +172,18 @@ public class ObjectFile : IDisposable
 	}
 
 	/// <summary>
+	/// A reader over the named section, or null when the file has no such section and required is
+	/// false.
+	/// </summary>
+	public BinaryReadHelper OpenSection(string name, bool required)
+	{
+		var section = FindSection(name);
+		if (section == null && required)
+			throw new InvalidDataException("Missing " + name + " section");
+		return section == null ? null : new BinaryReadHelper(section.ReadContents(), IsBigEndian);
+	}
+
+	/// <summary>
 	/// Decodes a relocation section (SHT_REL or SHT_RELA); its Info names the section whose
 	/// offsets the entries refer to. Other sections give an empty array.
 	/// </summary>
@@ -288,5 +300,133 @@ public class ObjectFile : IDisposable
 		}
 
 		public ulong Length => Size;
+	}
+
+	/// <summary>
+	/// Reads the values DWARF sections are made of from one section's bytes, in the byte order of
+	/// the file.
+	/// </summary>
+	public class BinaryReadHelper
+	{
+		private readonly byte[] _data;
+		private readonly bool _bigEndian;
+
+		public BinaryReadHelper(byte[] data, bool bigEndian)
+		{
+			_data = data;
+			_bigEndian = bigEndian;
+		}
+
+		public long Position { get; set; }
+
+		public bool EndOfStream => Position >= _data.Length;
+
+		public byte[] GetData() => _data;
+
+		/// <summary>
+		/// Copies up to count bytes and returns how many were left before the end.
+		/// </summary>
+		public int Read(byte[] buffer, int offset, int count)
+		{
+			int n = (int)Math.Max(0, Math.Min(count, _data.Length - Position));
+			Array.Copy(_data, Position, buffer, offset, n);
+			Position += n;
+			return n;
+		}
+
+		public byte ReadByte()
+		{
+			if (EndOfStream)
+				throw new EndOfStreamException();
+			return _data[Position++];
+		}
+
+		/// <summary>
+		/// Reads a size-byte unsigned value (an address for size 4 or 8).
+		/// </summary>
+		public ulong ReadAddress(int size)
+		{
+			ulong value = 0;
+			for (int i = 0; i < size; i++)
+			{
+				ulong b = ReadByte();
+				value |= b << (8 * (_bigEndian ? size - 1 - i : i));
+			}
+			return value;
+		}
+
+		public ushort ReadUInt16() => (ushort)ReadAddress(2);
+
+		/// <summary>
+		/// Reads an unsigned LEB128 value; values that do not fit 32 bits throw.
+		/// </summary>
+		public uint ReadULEB128()
+		{
+			ulong value = 0;
+			int shift = 0;
+			byte b;
+			do
+			{
+				b = ReadByte();
+				if (shift < 64)
+					value |= (ulong)(b & 0x7f) << shift;
+				shift += 7;
+			} while ((b & 0x80) != 0);
+			return checked((uint)value);
+		}
+
+		/// <summary>
+		/// Reads a zero-terminated UTF-8 string; a missing terminator ends it at the end of data.
+		/// </summary>
+		public string ReadString()
+		{
+			long start = Position;
+			while (!EndOfStream && _data[Position] != 0)
+				Position++;
+			string result = System.Text.Encoding.UTF8.GetString(_data, (int)start, (int)(Position - start));
+			if (!EndOfStream)
+				Position++;
+			return result;
+		}
+
+		/// <summary>
+		/// Reads an unsigned LEB128 value from a stream.
+		/// </summary>
+		public static ulong ReadULEB128(Stream stream)
+		{
+			ulong value = 0;
+			int shift = 0, b;
+			do
+			{
+				b = stream.ReadByte();
+				if (b < 0)
+					throw new EndOfStreamException();
+				if (shift < 64)
+					value |= (ulong)(b & 0x7f) << shift;
+				shift += 7;
+			} while ((b & 0x80) != 0);
+			return value;
+		}
+
+		/// <summary>
+		/// Reads a signed LEB128 value from a stream, as StreamExtensions.WriteVarint writes it.
+		/// </summary>
+		public static long ReadSignedLeb128(Stream stream)
+		{
+			long value = 0;
+			int shift = 0, b;
+			do
+			{
+				b = stream.ReadByte();
+				if (b < 0)
+					throw new EndOfStreamException();
+				if (shift < 64)
+					value |= (long)(b & 0x7f) << shift;
+				shift += 7;
+			} while ((b & 0x80) != 0);
+			if (shift < 64 && (b & 0x40) != 0)
+				value |= -1L << shift;
+			return value;
+		}
 	}
 }

@@ -1088,9 +1088,9 @@ public class SymbolCache2
 
         public static AddressRange Read(Stream stream, ref ulong previousStart)
         {
-            long delta = ObjectFile.BinaryReadHelper.d1(stream);
-            uint length = (uint)ObjectFile.BinaryReadHelper.a(stream);
-            int entryIndex = (int)ObjectFile.BinaryReadHelper.d1(stream);
+            long delta = ObjectFile.BinaryReadHelper.ReadSignedLeb128(stream);
+            uint length = (uint)ObjectFile.BinaryReadHelper.ReadULEB128(stream);
+            int entryIndex = (int)ObjectFile.BinaryReadHelper.ReadSignedLeb128(stream);
             previousStart += (ulong)delta;
             return new AddressRange(previousStart, length, entryIndex);
         }
