@@ -16,7 +16,8 @@ public class ObjectFile : IDisposable
 	public readonly ElfEncoding[] Sections;
 
 	/// <summary>
-	/// Load settings of the reader. No caller of this reader passes any yet.
+	/// Load settings of the reader. The callers in the build pass none; the presets other callers
+	/// name (SymbolsOnly, LoadSymbols) are not written yet, so the constructor refuses settings.
 	/// </summary>
 	public class LoadOptions
 	{
