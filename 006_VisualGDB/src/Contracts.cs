@@ -213,12 +213,6 @@ internal interface IWpfHost : IPropertyPage
     }
 }
 
-public interface IPathMapper
-{
-    string MapPath(string path);
-    void Initialize(IStatusReporter reporter);
-}
-
 /// <summary>
 /// The type parameter keeps its leading-underscore name, so implementers refer to it as written.
 /// </summary>

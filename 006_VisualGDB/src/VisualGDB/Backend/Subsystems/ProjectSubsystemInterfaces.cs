@@ -125,12 +125,6 @@ namespace VisualGDB.Backend.Subsystems
 		public string MKSPIFFSDirectory;
 	}
 
-	public class TestFrameworkReference
-	{
-		public string ID;
-		public PropertyDictionary Configuration;
-	}
-
 	public class IDELevelProjectInfoForBuilding
 	{
 		public string TargetPath;
@@ -163,24 +157,6 @@ namespace VisualGDB.Backend.Subsystems
 				return suffix;
 			}
 		}
-	}
-
-	/// <summary>
-	/// Location of a linker script and its search path.
-	/// </summary>
-	public struct LinkerScriptInfo
-	{
-		public string Path;
-		public string[] SearchPath;
-		public LinkerScriptInfo(string linkerScript, string[] searchPath = null)
-		{
-			Path = linkerScript;
-			SearchPath = searchPath;
-		}
-		/// <summary>
-		/// Only the path is checked; SearchPath may be null on a valid script.
-		/// </summary>
-		public bool IsValid => !string.IsNullOrEmpty(Path);
 	}
 
 	/// <summary>
@@ -263,19 +239,6 @@ namespace VisualGDB.Backend.Subsystems
 
 		public List<DependentArtifact> DependentArtifacts = new List<DependentArtifact>();
 		public List<VisualGDB.Backend.Subsystems.Project.SynchronizedDirectory> SynchronizedDirectoriesFromReferences = new List<Project.SynchronizedDirectory>();
-	}
-
-	public class UnitTestTargetInfo
-	{
-		public string RawPath;
-		public string ShortName;
-		public string DeployedPath;
-		public TestFrameworkReference TestFramework;
-		/// <summary>
-		/// E.g. ShortName "math" gives "-math".
-		/// </summary>
-		public string Suffix => "-" + ShortName;
-		public override string ToString() => ShortName;
 	}
 
 	/// <summary>

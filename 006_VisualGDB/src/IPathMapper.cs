@@ -1,0 +1,5 @@
+public interface IPathMapper
+{
+    string MapPath(string path);
+    void Initialize(IStatusReporter reporter);
+}

@@ -1,0 +1,10 @@
+using VisualGDBProjectHelpers;
+
+namespace VisualGDB.Backend.Subsystems
+{
+	public class TestFrameworkReference
+	{
+		public string ID;
+		public PropertyDictionary Configuration;
+	}
+}
