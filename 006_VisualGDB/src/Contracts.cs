@@ -4,12 +4,6 @@ using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-internal interface ISettingsResolver
-{
-    string ToString();
-    IProjectConfigurationView ResolveSettings(ProjectContext3 context, GalleRio.IProjectEditContext editContext, IProjectConfiguration configuration, string name);
-}
-
 public interface IFileCopier
 {
     void CopyFile(p7 operation);
@@ -141,16 +135,6 @@ public interface ITracepointSource
         get;
     }
     TracepointSourceInfo[] GetArguments(string name);
-}
-
-internal interface IBuildMessageSource
-{
-    VisualGDB.Backend.RegularExpressionCollection.BuildMessageRegexes Regexes
-    {
-        get;
-    }
-    void Handle(IOutputProvider provider);
-    void Register(ISymbolResolver resolver);
 }
 
 internal interface IProjectSettingsProvider : IValueConverter2

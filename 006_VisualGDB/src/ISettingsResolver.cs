@@ -1,0 +1,5 @@
+internal interface ISettingsResolver
+{
+    string ToString();
+    IProjectConfigurationView ResolveSettings(ProjectContext3 context, GalleRio.IProjectEditContext editContext, IProjectConfiguration configuration, string name);
+}
