@@ -111,6 +111,10 @@ public interface IGdbSessionHost {
     /// By default the file opens writable, since readOnly is false.
     /// </summary>
     IMetricSink OpenFile(string path, string name, bool readOnly = false);
+    /// <summary>
+    /// Called before a file is written: a file under source control is checked out first.
+    /// </summary>
+    void MakeFileWritable(string path);
     void ClearResults();
     void Save(ISelectionHost2 host, bool force = false);
     void Stop();

@@ -806,7 +806,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  /// Checks out the file only when it exists and is under source control; a failed check-out is
  /// logged rather than thrown.
  /// </summary>
- public void CheckOutFile(string path)
+ public void MakeFileWritable(string path)
  {
   try
   {
