@@ -437,7 +437,7 @@ internal partial class GdbDebugSession2 : global::o
 
         if (gdbHost == null || gdbHost.IsLocal)
         {
-            AsyncCommandRunner proc = new AsyncCommandRunner(gdbFixed, (ControllerBase)ccl, ProjectInfo2.e1(false), m_ProjectDebugSettings.GenerateCtrlBreakInsteadOfCtrlC, (ConsoleInterrupts.IInterruptTarget)ccm.DefaultHostContext, HostHelpers.AppServices.AppSettings.Common.Debug.RunGDBInJobObjects);
+            AsyncCommandRunner proc = new AsyncCommandRunner(gdbFixed, (ControllerBase)ccl, ProjectInfo2.e1(false), m_ProjectDebugSettings.GenerateCtrlBreakInsteadOfCtrlC, (ConsoleInterrupts.IInterruptTarget)ccm, HostHelpers.AppServices.AppSettings.Common.Debug.RunGDBInJobObjects);
             proc.m();
             ccl.AttachTransport(proc, false);
         }

@@ -24,7 +24,7 @@ namespace VisualGDB.Common_GUI.WPF
         public Func<GDBController.GDBTimeoutDecision> ShouldTerminateNow;
         public EventWaitHandle CompletedEvent;
         public GDBController.GDBTimeoutDecision Decision;
-        internal ProjectContext4.BreakInWarning BreakInWarningContext;
+        internal ProjectContext4.InterruptWarning BreakInWarningContext;
 
         private string _ExtraWarning;
         public string ExtraWarning
@@ -44,7 +44,7 @@ namespace VisualGDB.Common_GUI.WPF
         public void UpdateWarning()
         {
             // A missing warning context clears the warning to null.
-            ExtraWarning = BreakInWarningContext?.b;
+            ExtraWarning = BreakInWarningContext?.Message;
         }
     }
 }
