@@ -218,7 +218,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 			else {
 				// If the user declines, the method returns before the component is marked removed
 				// and before reconfiguring.
-				if (!ErrorReporter.s($"Removing this component from the project will remove {componentCount} other components in {containingFolder} as well.\nProceed with the removal?", new object[0])) {
+				if (!ErrorReporter.AskYesNo($"Removing this component from the project will remove {componentCount} other components in {containingFolder} as well.\nProceed with the removal?", new object[0])) {
 					return;
 				}
 				okay = true;
@@ -254,7 +254,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 				msg = "The current component is missing the explicit source list (COMPONENT_SRCS). Do you want to add it?";
 			}
 
-			if (!ErrorReporter.s(msg, new object[0])) {
+			if (!ErrorReporter.AskYesNo(msg, new object[0])) {
 				throw new OperationCanceledException();
 			}
 

@@ -523,7 +523,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public static void ReportMissingCMakeSourceLocations()
 	{
-		if (ErrorReporter.m("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
+		if (ErrorReporter.AskWarning("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
 			HelpLinks.a(HelpLinks.HelpTopic.f);
 		throw new OperationCanceledException();
 	}
@@ -950,7 +950,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 									_OldCMakeWarningShown = true;
 									Services.w(() =>
 									{
-										if (ErrorReporter.m("Looks like you are using an old CMake build (" + version + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
+										if (ErrorReporter.AskWarning("Looks like you are using an old CMake build (" + version + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
 											HelpLinks.a(HelpLinks.HelpTopic.f);
 									}, false);
 								}
@@ -1290,7 +1290,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			var launchSettings = debugSettings.LaunchGDBSettings as GDBLaunchParametersWithMainEXE;
 			// Only a fixed DebuggedProgram is reported. The macros $(TargetPath) and
 			// $(SelectedCMakeTarget) and Python launch settings are left unchanged.
-			if (launchSettings != null && launchSettings.DebuggedProgram != null && launchSettings.DebuggedProgram != "$(TargetPath)" && launchSettings.DebuggedProgram != "$(SelectedCMakeTarget)" && !(launchSettings is GDBLaunchParametersPython) && ErrorReporter.s("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
+			if (launchSettings != null && launchSettings.DebuggedProgram != null && launchSettings.DebuggedProgram != "$(TargetPath)" && launchSettings.DebuggedProgram != "$(SelectedCMakeTarget)" && !(launchSettings is GDBLaunchParametersPython) && ErrorReporter.AskYesNo("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
 			{
 				launchSettings.DebuggedProgram = "$(TargetPath)";
 				base.f();
@@ -1300,7 +1300,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			{
 				if (newInstance.WorkingDirectory != "$(SelectedCMakeTargetLaunchDir)" || newInstance.ProgramArguments != "$(SelectedCMakeTargetArgs)")
 				{
-					if (ErrorReporter.s("The project debug settings are not configured to inherit the per-target working directory/program arguments specified via VS Properties. Do you want to fix the debug settings?"))
+					if (ErrorReporter.AskYesNo("The project debug settings are not configured to inherit the per-target working directory/program arguments specified via VS Properties. Do you want to fix the debug settings?"))
 					{
 						newInstance.WorkingDirectory = "$(SelectedCMakeTargetLaunchDir)";
 						newInstance.ProgramArguments = "$(SelectedCMakeTargetArgs)";
@@ -1332,7 +1332,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 					var failedSessionState = session?.q;
 					Services.w(() =>
 					{
-						ErrorReporter.f(ex);
+						Logger.LogException(ex);
 						if (!(ex is OperationCanceledException))
 							Services.ShowModal(new DebuggingFailedWindow(ex, failedSessionState));
 					}, false);
