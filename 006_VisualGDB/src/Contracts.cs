@@ -71,19 +71,6 @@ public interface IStreamWriter : IDisposable
     void WriteRange(byte[] data, int offset, int count = -1);
 }
 
-internal interface IRepairable
-{
-    string Title
-    {
-        get;
-    }
-    VisualGDB.Backend.ProjectLoadChecks.ProjectRepairPrompt Prompt
-    {
-        get;
-    }
-    void Repair(IDebugSessionCommands commands, object context);
-}
-
 public interface IToggleNotifier
 {
     bool IsActive
@@ -137,11 +124,6 @@ public interface ITracepointSource
     TracepointSourceInfo[] GetArguments(string name);
 }
 
-internal interface IProjectSettingsProvider : IValueConverter2
-{
-    IPathMapper2[] GetSettings(VisualGDB.VisualGDBProjectSettings2 settings);
-}
-
 public interface IReadyState
 {
     bool IsReady
@@ -189,14 +171,6 @@ public interface IBspSettings : IAsyncRunner
     bool Contains(string name);
 }
 
-internal interface IWpfHost : IPropertyPage
-{
-    System.Windows.UIElement WPFControl
-    {
-        get;
-    }
-}
-
 /// <summary>
 /// The type parameter keeps its leading-underscore name, so implementers refer to it as written.
 /// </summary>
@@ -240,22 +214,4 @@ public interface IShortcutLink : IShellLink
     [MethodImpl(MethodImplOptions.InternalCall)]
     [DispId(1610743823)]
     void Save([In] [Optional] [MarshalAs(UnmanagedType.Struct)] object fileName);
-}
-
-public interface IToolchainProvider2
-{
-    string Name
-    {
-        get;
-    }
-    string Id
-    {
-        get;
-    }
-    string Version
-    {
-        get;
-    }
-    ToolchainImportSource FindToolchain(string name);
-    VisualGDB.Wizard.Toolchains.ToolchainDefinition GetDefinition(ToolchainImportSource source);
 }

@@ -1,0 +1,7 @@
+internal interface IWpfHost : IPropertyPage
+{
+    System.Windows.UIElement WPFControl
+    {
+        get;
+    }
+}
