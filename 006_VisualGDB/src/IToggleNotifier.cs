@@ -1,0 +1,10 @@
+public interface IToggleNotifier
+{
+    bool IsActive
+    {
+        get;
+        set;
+    }
+    event DataReceivedHandler StateChanged;
+    event EventCallback ModeChanged;
+}
