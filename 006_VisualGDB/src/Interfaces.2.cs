@@ -74,12 +74,6 @@ public interface ISessionContext : IDisposable
 	DateTime StartTime { get; }
 }
 
-internal interface IEditableSetting
-{
-	bool IsReadOnly { get; }
-	string Label { get; set; }
-}
-
 internal interface IBuildTargetHost
 {
 	DebuggerSession Host { get; }

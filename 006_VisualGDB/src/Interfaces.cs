@@ -100,11 +100,6 @@ internal interface ISymbolResolver
 	BuildContext Resolve(string name, ref WrappedString text);
 }
 
-public interface IDeviceSession2 : IDebugSession2, IDisposable
-{
-	ITracingSession ActiveDevice { get; }
-}
-
 internal interface IToolchainProvider3
 {
 	VisualGDB.Wizard.Toolchains.ToolchainDefinition GetToolchain();

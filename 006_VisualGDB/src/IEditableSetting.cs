@@ -1,0 +1,5 @@
+internal interface IEditableSetting
+{
+	bool IsReadOnly { get; }
+	string Label { get; set; }
+}
