@@ -66,14 +66,6 @@ public interface ITraceEventSink : BSPEngine.Tracing.ILowLevelTraceTarget, IDisp
 	event EventHandler<TraceEventArgs> Traced;
 }
 
-public interface ISessionContext : IDisposable
-{
-	IUnitSnapshot Config { get; }
-	SymbolCache2 Output { get; }
-	DwarfReader Context { get; }
-	DateTime StartTime { get; }
-}
-
 internal interface IBuildTargetHost
 {
 	DebuggerSession Host { get; }
@@ -86,12 +78,6 @@ public interface IMemoryRegion
 	ulong Address { get; }
 	string Name { get; }
 	uint Size { get; }
-}
-
-public interface ICommandSink
-{
-	void Handle(CommandRequest command);
-	void Reset();
 }
 
 public interface IProjectSettingsProvider2

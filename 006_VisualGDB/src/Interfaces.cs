@@ -72,12 +72,6 @@ public interface ITerminalSession : IDisposable
 	void RemoveListener(IConsoleListener listener);
 }
 
-public interface IMessageChannel
-{
-	ConnectionFlags2 Send(IUnitSnapshot snapshot, ChannelContext context);
-	void Receive(ISessionContext session, ChannelContext context);
-}
-
 public interface IContentExporter
 {
 	List<VisualGDB.Add_In.GDBConsoleTextBox.GDBLine> ExportContents();

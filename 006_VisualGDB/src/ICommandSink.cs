@@ -1,0 +1,5 @@
+public interface ICommandSink
+{
+	void Handle(CommandRequest command);
+	void Reset();
+}
