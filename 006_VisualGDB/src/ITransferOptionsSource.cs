@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 
 /// <summary>
 /// Cache of the files synchronized with remote hosts. It is kept under the project's build
@@ -27,5 +30,39 @@ public class ITransferOptionsSource
     public ITransferOptionsSource(string cachePath)
     {
         CachePath = cachePath;
+    }
+
+    /// <summary>
+    /// Opens the cache of one local/remote folder pair. The cache file is held open without
+    /// sharing until the session is disposed, so two synchronizations of the same pair cannot
+    /// use it at the same time.
+    /// </summary>
+    public IFileSink CreateSink(string localDirectory, string remoteDirectory, TransferAction action)
+    {
+        Directory.CreateDirectory(CachePath);
+        // Local paths are compared without regard to case, remote ones exactly.
+        string key = Path.GetFullPath(localDirectory).TrimEnd('\\', '/').ToLowerInvariant() + "|" + remoteDirectory.TrimEnd('/');
+        string name;
+        using (var sha = SHA1.Create())
+            name = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(key))).Replace("-", "") + ".dat";
+        return new CacheSession(new FileStream(Path.Combine(CachePath, name), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None), action);
+    }
+
+    class CacheSession : IFileSink
+    {
+        readonly FileStream file;
+
+        public CacheSession(FileStream file, TransferAction action)
+        {
+            this.file = file;
+            Action = action;
+        }
+
+        public TransferAction Action { get; }
+
+        public void Dispose()
+        {
+            file.Dispose();
+        }
     }
 }

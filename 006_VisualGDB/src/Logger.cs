@@ -32,6 +32,9 @@ public static class Logger
 
 	public static void LogException(Exception exception) => Default.LogException(exception);
 
+	/// <summary>Logs a step of the sync engine on the diagnostics channel.</summary>
+	public static void LogInternalEvent(InternalEvent evt) => Diagnostics.WriteLine(evt.ToString());
+
 	/// <summary>Logs a formatted error message on the error channel.</summary>
 	public static void ReportError(string format, params object[] args)
 		=> ErrorLog.Error(args == null || args.Length == 0 ? format : string.Format(format, args));

@@ -1,0 +1,43 @@
+using System.IO;
+
+/// <summary>
+/// A full local path as the sync engine keeps it. DirectoryPath is the same path seen as a
+/// folder (no trailing separator), so two spellings of one folder compare equal; an unset
+/// InstallPath has both null.
+/// </summary>
+public struct InstallPath
+{
+    public readonly string FullPath;
+
+    public InstallPath(string fullPath)
+    {
+        FullPath = fullPath;
+    }
+
+    /// <summary>
+    /// Resolves a relative path against the current directory.
+    /// </summary>
+    public static InstallPath FromPath(string path)
+    {
+        return new InstallPath(Path.GetFullPath(path));
+    }
+
+    public string DirectoryPath
+    {
+        get
+        {
+            if (FullPath == null)
+                return null;
+            string trimmed = FullPath.TrimEnd('\\', '/');
+            // A root such as "C:\" or "/" keeps its separator.
+            if (trimmed.Length == 0 || trimmed.EndsWith(":"))
+                return FullPath;
+            return trimmed;
+        }
+    }
+
+    public override string ToString()
+    {
+        return FullPath;
+    }
+}
