@@ -203,24 +203,6 @@ internal interface IProjectValidator
 	bool IsApplicableTo(VisualGDBProjectSettings2 settings);
 }
 
-public interface IBuildGraphService
-{
-	void Attach(DeploymentPlan plan);
-	void Detach(InstallPath path);
-	IEnumerable<FileOperationRunner.FileSystemEntry> GetDependencies(InstallPath path, bool recursive);
-	InstallPath Clone(InstallPath path);
-	FileOperationRunner.RemoteOperation Load(InstallPath path);
-	void Initialize(InstallPath path, bool create, bool force = false);
-	void Close(InstallPath path);
-	FileOperationRunner.DirectoryHandle Open(InstallPath path);
-	/// <summary>
-	/// Calls callback for changes under path that match filter, descending into subfolders when
-	/// recursive is set.
-	/// </summary>
-	void Subscribe(InstallPath path, string filter, bool recursive, FileOperationRunner.WatchOptions options, Action<FileSystemItem> callback);
-	FileOperationRunner.CompositeOperation Compose(InstallPath path);
-}
-
 internal interface IEncodingConverter
 {
 	string Decode(EncodedBuffer buffer, uint offset, char[] chars);
@@ -229,14 +211,6 @@ internal interface IEncodingConverter
 	/// last call stopped.
 	/// </summary>
 	uint[] Transform(uint[] input, uint start, uint count, ref uint state);
-}
-
-public interface IBuildLogHost
-{
-	IFileModeManager FileModeManager { get; }
-	void LogInternalEvent(InternalEvent evt);
-	void OnProgressUpdated(ProgressInfo progress);
-	void OnWarning(SyncError error);
 }
 
 public interface IProjectOptions : IAsyncRunner

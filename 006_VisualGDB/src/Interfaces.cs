@@ -39,39 +39,6 @@ public interface RefactorContext
 	IErrorInfo SelectedScript { get; }
 }
 
-public interface IExpressionResolver
-{
-	/// <summary>
-	/// CanResolve only tests; TryResolve performs the attempt. Both report their outcome as a bool.
-	/// </summary>
-	bool CanResolve(InstallPath path, string expression);
-	bool TryResolve(InstallPath path, string expression);
-	IDescribable ResolveExpression(string expression);
-	IBuildGraphService Resolver { get; }
-}
-
-public interface ITerminalSession : IDisposable
-{
-	string OutputText { get; }
-	bool HasInput { get; }
-	void SendText(string text);
-	void TerminateProgram();
-	/// <summary>
-	/// Returns false when the break could not be delivered.
-	/// </summary>
-	bool SendBreak();
-	bool IsRunning { get; }
-	string AllText { get; }
-	int ExitCode { get; }
-	/// <summary>
-	/// Settable cap on buffered output; OutputText and AllText may therefore differ once the limit
-	/// is reached.
-	/// </summary>
-	int OutputLimit { get; set; }
-	void AddListener(IConsoleListener listener);
-	void RemoveListener(IConsoleListener listener);
-}
-
 public interface IMessageChannel
 {
 	ConnectionFlags2 Send(IUnitSnapshot snapshot, ChannelContext context);

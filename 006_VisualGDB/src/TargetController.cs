@@ -454,7 +454,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
         {
             var operation = Provider.CreateDirectory(path);
             if (outputHandler != null)
-                operation.Notified += (source, text) => outputHandler(text, source == ReceiveSource.Stderr ? VisualGDB.Backend.OutputLineType.Error : VisualGDB.Backend.OutputLineType.Normal);
+                operation.Notified += (source, text) => outputHandler(text, source == ReceiveSource.Stderr2 ? VisualGDB.Backend.OutputLineType.Error : VisualGDB.Backend.OutputLineType.Normal);
             operation.Compute();
             return true;
         }
@@ -969,7 +969,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
 
             if (collectOutput)
             {
-                if (source == ReceiveSource.Stderr)
+                if (source == ReceiveSource.Stderr2)
                 {
                     stderr.Add(line);
                     return;
@@ -1033,7 +1033,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
         Regex[] filters;
         public ExcludePatternFilter(string[] sources)
         {
-            filters = sources.Select(s => WildcardHelper.WildcardToRegex(s, true)).ToArray();
+            filters = sources.Select(s => GlobPattern.ToGlobRegex(s, true)).ToArray();
         }
 
         public bool IsIncluded(string fileName)
@@ -1071,7 +1071,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
 
         public void OnTextReceived(IConnection pipe, ReceiveSource stream, string line)
         {
-            LineOutput?.Invoke(this, (stream != ReceiveSource.Stderr ? StandardStreamType.StdOut : StandardStreamType.StdError), line);
+            LineOutput?.Invoke(this, (stream != ReceiveSource.Stderr2 ? StandardStreamType.StdOut : StandardStreamType.StdError), line);
         }
 
         /// <summary>
@@ -1300,7 +1300,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
             // A clock-skew warning is recognized by text alone: a stderr line holding both "stamp"
             // and "in the future". Such warnings set ClockSkewDetected and are left out of
             // WarningCount, but still printed.
-            if (warning.Warning.Type == QuickSyncWarningType.StderrLine && warning.Warning.Text != null && warning.Warning.Text.Contains("stamp") && warning.Warning.Text.Contains("in the future"))
+            if (warning.Warning.WarningType == QuickSyncWarningType.StderrLine && warning.Warning.Path != null && warning.Warning.Path.Contains("stamp") && warning.Warning.Path.Contains("in the future"))
             {
                 ClockSkewDetected = true;
                 isClockWarning = true;
