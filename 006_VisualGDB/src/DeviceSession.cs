@@ -1,0 +1,153 @@
+using System;
+using System.Diagnostics;
+using ZalmeZa.Commands;
+
+/// <summary>
+/// A process started on this computer. Its output lines and its exit go to the controller. When
+/// a launcher is given, the process runs through it, so that a break (Ctrl-C, or Ctrl-Break with
+/// useCtrlBreak) can be sent to it with TryOpen.
+/// </summary>
+public class DeviceSession : IConnection
+{
+    protected readonly Process s = new Process();
+    readonly ControllerBase controller;
+    readonly bool redirectOutput;
+    readonly bool viaLauncher;
+    readonly ConsoleInterrupts.IInterruptHandler interruptHandler;
+    bool started, disposed;
+
+    public DeviceSession(CommandLineAction action, ControllerBase controller, string launcher = null, bool useCtrlBreak = false, ConsoleInterrupts.IInterruptTarget interruptTarget = null, bool autoStart = true)
+        : this(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, controller, launcher, useCtrlBreak, interruptTarget, true)
+    {
+        if (autoStart)
+            Start();
+    }
+
+    /// <summary>
+    /// With redirectOutput, stdin, stdout and stderr are redirected and the output is passed to
+    /// the controller line by line; otherwise the process uses its own console.
+    /// </summary>
+    public DeviceSession(string command, string arguments, string workingDirectory, ModifiedEnvirionment environment, ControllerBase controller, string launcher, bool useCtrlBreak, ConsoleInterrupts.IInterruptTarget interruptTarget, bool redirectOutput)
+    {
+        this.controller = controller;
+        this.redirectOutput = redirectOutput;
+        var info = s.StartInfo;
+        info.FileName = command;
+        info.Arguments = arguments ?? "";
+        if (!string.IsNullOrEmpty(workingDirectory))
+            info.WorkingDirectory = workingDirectory;
+        info.UseShellExecute = false;
+        info.CreateNoWindow = redirectOutput;
+        info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = redirectOutput;
+
+        if (environment?.Records != null)
+            foreach (var record in environment.Records)
+            {
+                // A null value removes the variable; %NAME% references are expanded from this
+                // process's environment.
+                if (record.Value == null)
+                    info.EnvironmentVariables.Remove(record.VariableName);
+                else
+                    info.EnvironmentVariables[record.VariableName] = Environment.ExpandEnvironmentVariables(record.Value);
+            }
+
+        viaLauncher = ConsoleInterrupts.PrependLauncher(launcher, false, info);
+        if (interruptTarget != null)
+            interruptHandler = ConsoleInterrupts.CreateInterruptHandler(useCtrlBreak, interruptTarget);
+        s.EnableRaisingEvents = true;
+        s.Exited += (sender, e) => OnExited();
+    }
+
+    /// <summary>
+    /// Throws if the process cannot be started or has been started already.
+    /// </summary>
+    public void Start()
+    {
+        if (started)
+            throw new InvalidOperationException("The process has already been started");
+        started = true;
+        s.Start();
+        if (redirectOutput)
+            StartReaders();
+    }
+
+    protected virtual void StartReaders()
+    {
+        s.OutputDataReceived += (sender, e) => { if (e.Data != null) l(ReceiveSource.Stdout, e.Data); };
+        s.ErrorDataReceived += (sender, e) => { if (e.Data != null) l(ReceiveSource.Stderr2, e.Data); };
+        s.BeginOutputReadLine();
+        s.BeginErrorReadLine();
+    }
+
+    /// <summary>
+    /// Returns once the process has exited and all its output has been passed on.
+    /// </summary>
+    public virtual void WaitForStreams()
+    {
+        s.WaitForExit();
+    }
+
+    protected void l(ReceiveSource source, string line)
+    {
+        controller?.OnTextReceived(this, source, line);
+    }
+
+    void OnExited()
+    {
+        if (redirectOutput)
+            WaitForStreams();
+        interruptHandler?.OnProcessExited();
+        int? exitCode = null;
+        try { exitCode = s.ExitCode; } catch (InvalidOperationException) { }
+        controller?.OnPipeClosed(this, exitCode);
+    }
+
+    /// <summary>
+    /// Sends a break to the process; false when it was not started through a launcher or has
+    /// exited.
+    /// </summary>
+    public bool TryOpen()
+    {
+        if (!IsOpen || !viaLauncher)
+            return false;
+        if (!ConsoleInterrupts.SendBreakSignal(s.Id))
+            return false;
+        interruptHandler?.OnSignalSent();
+        return true;
+    }
+
+    public void Send(string text)
+    {
+        s.StandardInput.WriteLine(text);
+        s.StandardInput.Flush();
+    }
+
+    /// <summary>
+    /// Closes the process's input, so that a program reading it sees its end.
+    /// </summary>
+    public void Close()
+    {
+        if (started && redirectOutput && !s.HasExited)
+            s.StandardInput.Close();
+    }
+
+    public bool IsOpen { get { return started && !disposed && !s.HasExited; } }
+
+    /// <summary>
+    /// Kills the process if it still runs.
+    /// </summary>
+    public void Dispose()
+    {
+        if (disposed)
+            return;
+        disposed = true;
+        try
+        {
+            if (started && !s.HasExited)
+                s.Kill();
+        }
+        catch (InvalidOperationException) { }
+        interruptHandler?.Dispose();
+        s.Dispose();
+    }
+}

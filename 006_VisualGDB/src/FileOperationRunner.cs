@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+/// <summary>
+/// Local file-system operations of the sync engine: listing folders, reading source files and the
+/// size/time stamps that decide whether a file must be sent again.
+/// </summary>
+public static class FileOperationRunner
+{
+    /// <summary>
+    /// Start of the Unix time scale, in which targets report their file times.
+    /// </summary>
+    public static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+    /// <summary>
+    /// Lists the entries of a folder; with recursive set, the entries of its subfolders follow
+    /// their folder, with names relative to the listed folder. Symbolic links to folders are not
+    /// followed.
+    /// </summary>
+    public static IEnumerable<FileSystemEntry> Enumerate(InstallPath directory, bool recursive)
+    {
+        var pending = new Queue<string>();
+        pending.Enqueue("");
+        while (pending.Count > 0)
+        {
+            string relative = pending.Dequeue();
+            var info = new DirectoryInfo(relative.Length == 0 ? directory.FullPath : Path.Combine(directory.FullPath, relative));
+            foreach (var item in info.EnumerateFileSystemInfos())
+            {
+                string name = relative.Length == 0 ? item.Name : Path.Combine(relative, item.Name);
+                var entry = new FileSystemEntry
+                {
+                    Name = name,
+                    Attributes = item.Attributes,
+                    Size = (item as FileInfo)?.Length ?? 0,
+                    LastWriteTime = item.LastWriteTimeUtc.ToFileTimeUtc(),
+                };
+                yield return entry;
+                if (recursive && entry.HasAttribute(FileAttributes.Directory) && !entry.HasAttribute(FileAttributes.ReparsePoint))
+                    pending.Enqueue(name);
+            }
+        }
+    }
+
+    /// <summary>
+    /// One entry of a local folder. LastWriteTime is a UTC file time.
+    /// </summary>
+    public struct FileSystemEntry
+    {
+        public string Name;
+        public FileAttributes Attributes;
+        public long Size;
+        public long LastWriteTime;
+
+        /// <summary>
+        /// True only when every flag in attributes is set.
+        /// </summary>
+        public bool HasAttribute(FileAttributes attributes)
+        {
+            return (Attributes & attributes) == attributes;
+        }
+    }
+
+    /// <summary>
+    /// The stamp of a transferred file: its size and its UTC file time.
+    /// </summary>
+    public struct RemoteOperation
+    {
+        public readonly long Size;
+        public readonly long FileTime;
+
+        public RemoteOperation(long size, long fileTime)
+        {
+            Size = size;
+            FileTime = fileTime;
+        }
+    }
+
+    /// <summary>
+    /// An open local folder.
+    /// </summary>
+    public class DirectoryHandle
+    {
+        public readonly InstallPath Path;
+
+        public DirectoryHandle(InstallPath path)
+        {
+            Path = path;
+        }
+    }
+
+    /// <summary>
+    /// Which changes a folder watch reports; the values are those of NotifyFilters.
+    /// </summary>
+    [Flags]
+    public enum WatchOptions
+    {
+        FileName = 1,
+        DirectoryName = 2,
+        Size = 8,
+        LastWrite = 16,
+    }
+
+    /// <summary>
+    /// A local source file open for reading while it is sent. Others may keep writing it.
+    /// </summary>
+    public class CompositeOperation : IDisposable
+    {
+        readonly FileStream stream;
+
+        public CompositeOperation(InstallPath path)
+        {
+            stream = new FileStream(path.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        }
+
+        public long GetLength()
+        {
+            return stream.Length;
+        }
+
+        public long GetLastWriteTime()
+        {
+            return File.GetLastWriteTimeUtc(stream.Name).ToFileTimeUtc();
+        }
+
+        /// <summary>
+        /// Reads up to count bytes into the start of buffer; returns 0 at the end of the file.
+        /// </summary>
+        public int Read(byte[] buffer, int count)
+        {
+            return stream.Read(buffer, 0, count);
+        }
+
+        public void Dispose()
+        {
+            stream.Dispose();
+        }
+    }
+}
