@@ -25,9 +25,10 @@ public class DeviceSession : IConnection
 
     /// <summary>
     /// With redirectOutput, stdin, stdout and stderr are redirected and the output is passed to
-    /// the controller line by line; otherwise the process uses its own console.
+    /// the controller line by line; otherwise the process uses its own console. background
+    /// starts it through the launcher without a console of its own.
     /// </summary>
-    public DeviceSession(string command, string arguments, string workingDirectory, ModifiedEnvirionment environment, ControllerBase controller, string launcher, bool useCtrlBreak, ConsoleInterrupts.IInterruptTarget interruptTarget, bool redirectOutput)
+    public DeviceSession(string command, string arguments, string workingDirectory, ModifiedEnvirionment environment, ControllerBase controller, string launcher, bool useCtrlBreak, ConsoleInterrupts.IInterruptTarget interruptTarget, bool redirectOutput, bool background = false)
     {
         this.controller = controller;
         this.redirectOutput = redirectOutput;
@@ -51,7 +52,7 @@ public class DeviceSession : IConnection
                     info.EnvironmentVariables[record.VariableName] = Environment.ExpandEnvironmentVariables(record.Value);
             }
 
-        viaLauncher = ConsoleInterrupts.PrependLauncher(launcher, false, info);
+        viaLauncher = ConsoleInterrupts.PrependLauncher(launcher, background, info);
         if (interruptTarget != null)
             interruptHandler = ConsoleInterrupts.CreateInterruptHandler(useCtrlBreak, interruptTarget);
         s.EnableRaisingEvents = true;

@@ -117,7 +117,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
         if (IsLocal)
             return new ProcessExitTracker(req, provisionalProgramName, (string)null, false, out badServices, true, false);
 
-        var res = new ProcessOutputStream() { OutputText = provisionalProgramName, Action = req };
+        var res = new ProcessOutputStream() { Caption = provisionalProgramName, Action = req };
         var session = StartCapturedAction(res, req, flags);
         if (session != null)
         {

@@ -1,0 +1,114 @@
+using System.Collections.Generic;
+using System.Text;
+using ZalmeZa.Commands;
+
+/// <summary>
+/// The console of a program run on a target through a captured session: it keeps the program's
+/// output, passes it to the listeners and sends typed text to the program.
+/// </summary>
+public class ProcessOutputStream : IPipeEventListener, ITerminalSession
+{
+    /// <summary>
+    /// Shown as the console's title.
+    /// </summary>
+    public string Caption;
+    public CommandLineAction Action;
+    public ISession Session;
+
+    readonly StringBuilder allText = new StringBuilder();
+    readonly List<IConsoleListener> listeners = new List<IConsoleListener>();
+    bool exited;
+    int exitCode = -1;
+
+    /// <summary>
+    /// OutputText keeps at most this many of the last characters; AllText keeps everything.
+    /// </summary>
+    public int OutputLimit { get; set; } = 1024 * 1024;
+
+    public void PipeCreated(ISession session)
+    {
+        Session = session;
+    }
+
+    public void TextReceived(string text, ReceiveSource source)
+    {
+        IConsoleListener[] targets;
+        lock (allText)
+        {
+            allText.Append(text);
+            targets = listeners.ToArray();
+        }
+        foreach (var listener in targets)
+            listener.ConsoleTextUpdated(this, text);
+    }
+
+    public void PipeClosed(int? exitCode)
+    {
+        IConsoleListener[] targets;
+        lock (allText)
+        {
+            exited = true;
+            this.exitCode = exitCode ?? -1;
+            targets = listeners.ToArray();
+        }
+        foreach (var listener in targets)
+            listener.ConsoleProgramExited(this, exitCode);
+    }
+
+    public string AllText { get { lock (allText) return allText.ToString(); } }
+
+    public string OutputText
+    {
+        get
+        {
+            lock (allText)
+            {
+                if (allText.Length <= OutputLimit)
+                    return allText.ToString();
+                return allText.ToString(allText.Length - OutputLimit, OutputLimit);
+            }
+        }
+    }
+
+    public bool IsRunning { get { return Session != null && !exited; } }
+
+    /// <summary>
+    /// A -1 until the program has exited with a known code.
+    /// </summary>
+    public int ExitCode { get { return exitCode; } }
+
+    public bool HasInput { get { return IsRunning && Session.IsConnected; } }
+
+    public void SendText(string text)
+    {
+        if (IsRunning)
+            Session.Configure(text);
+    }
+
+    public bool SendBreak()
+    {
+        return IsRunning && Session.TryConnect();
+    }
+
+    public void TerminateProgram()
+    {
+        Session?.Dispose();
+    }
+
+    public void AddListener(IConsoleListener listener)
+    {
+        lock (allText)
+            listeners.Add(listener);
+    }
+
+    public void RemoveListener(IConsoleListener listener)
+    {
+        lock (allText)
+            listeners.Remove(listener);
+    }
+
+    public void Dispose()
+    {
+        Session?.Dispose();
+    }
+}
