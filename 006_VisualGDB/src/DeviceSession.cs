@@ -67,9 +67,13 @@ public class DeviceSession : IConnection
         if (started)
             throw new InvalidOperationException("The process has already been started");
         started = true;
-        s.Start();
-        if (redirectOutput)
-            StartReaders();
+        // The exit handler waits on this lock, so it never runs before the readers exist.
+        lock (s)
+        {
+            s.Start();
+            if (redirectOutput)
+                StartReaders();
+        }
     }
 
     protected virtual void StartReaders()
@@ -95,6 +99,7 @@ public class DeviceSession : IConnection
 
     void OnExited()
     {
+        lock (s) { }
         if (redirectOutput)
             WaitForStreams();
         interruptHandler?.OnProcessExited();
