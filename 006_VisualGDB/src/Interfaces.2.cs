@@ -113,15 +113,6 @@ public interface IToolchainDescriptor
 	PathMapping Settings { get; }
 }
 
-public interface IAsyncRunner
-{
-	/// <summary>
-	/// Runs the callback, allowing up to retryCount retries; description names the operation for
-	/// reporting.
-	/// </summary>
-	_ResultType InvokeWithRetry<_ResultType>(IOperationCallback<_ResultType> callback, string description, int retryCount, params string[] args);
-}
-
 internal interface IReadinessCheck
 {
 	bool IsReady();

@@ -31,20 +31,6 @@ public interface ITraceProgramFactory
     BSPEngine.Tracing.ICompiledTraceProgram CreateTraceProgram(LayoutItem[] items, ulong baseAddress);
 }
 
-internal interface IDebugSessionCommands : IDetailsHost
-{
-    IProjectConfiguration CurrentSession { get; }
-    /// <summary>
-    /// Start can be called without an argument, in which case it uses RepairOutcome.Default.
-    /// </summary>
-    void Start(RepairOutcome outcome = RepairOutcome.Default);
-    void Stop(RepairOutcome outcome);
-    void Attach(Action<IDebugSessionCommands> action, ErrorCode2 errorCode);
-    IProjectSettingsSource[] GetBreakpoints();
-    void Refresh(VisualGDB.Backend.DownloadablePackageCatalog.PackageSummary summary);
-    void Execute(PackageListViewModel.IPackageViewItem item);
-}
-
 public interface IDisposableSession : IVirtualMachineFileOpener, IDisposable
 {
     void Begin();

@@ -136,11 +136,6 @@ public interface IExtendedTerminal : ITerminalSession, IDisposable
 	void Reconnect();
 }
 
-internal interface IPathMapper2
-{
-	JobState MapPath(IComponentHost host);
-}
-
 internal interface IToolchainSession : IDisposable
 {
 	void ApplyFlags(ToolFlags flags);

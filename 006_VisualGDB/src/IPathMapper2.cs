@@ -1,0 +1,4 @@
+internal interface IPathMapper2
+{
+	JobState MapPath(IComponentHost host);
+}
