@@ -66,20 +66,6 @@ public interface ITraceEventSink : BSPEngine.Tracing.ILowLevelTraceTarget, IDisp
 	event EventHandler<TraceEventArgs> Traced;
 }
 
-public interface ISessionContext : IDisposable
-{
-	IUnitSnapshot Config { get; }
-	SymbolCache2 Output { get; }
-	DwarfReader Context { get; }
-	DateTime StartTime { get; }
-}
-
-internal interface IEditableSetting
-{
-	bool IsReadOnly { get; }
-	string Label { get; set; }
-}
-
 internal interface IBuildTargetHost
 {
 	DebuggerSession Host { get; }
@@ -92,12 +78,6 @@ public interface IMemoryRegion
 	ulong Address { get; }
 	string Name { get; }
 	uint Size { get; }
-}
-
-public interface ICommandSink
-{
-	void Handle(CommandRequest command);
-	void Reset();
 }
 
 public interface IProjectSettingsProvider2
@@ -131,15 +111,6 @@ public interface IToolchainDescriptor
 	string Transform(string input);
 	NamePair[] Files { get; }
 	PathMapping Settings { get; }
-}
-
-public interface IAsyncRunner
-{
-	/// <summary>
-	/// Runs the callback, allowing up to retryCount retries; description names the operation for
-	/// reporting.
-	/// </summary>
-	_ResultType InvokeWithRetry<_ResultType>(IOperationCallback<_ResultType> callback, string description, int retryCount, params string[] args);
 }
 
 internal interface IReadinessCheck
@@ -188,37 +159,9 @@ public interface IProviderCatalog
 	ArduinoPackageDownload[] GetProviders();
 }
 
-public interface IRecordEnumerator
-{
-	IEnumerable<DebugRange> Enumerate(CompilationUnit unit, ulong address);
-}
-
-public interface IPagedRecordReader
-{
-	IEnumerable<DebugRange> Enumerate(CompilationUnit.RangeListHeader header, long offset);
-}
-
 internal interface IProjectValidator
 {
 	bool IsApplicableTo(VisualGDBProjectSettings2 settings);
-}
-
-public interface IBuildGraphService
-{
-	void Attach(DeploymentPlan plan);
-	void Detach(InstallPath path);
-	IEnumerable<FileOperationRunner.FileSystemEntry> GetDependencies(InstallPath path, bool recursive);
-	InstallPath Clone(InstallPath path);
-	FileOperationRunner.RemoteOperation Load(InstallPath path);
-	void Initialize(InstallPath path, bool create, bool force = false);
-	void Close(InstallPath path);
-	FileOperationRunner.DirectoryHandle Open(InstallPath path);
-	/// <summary>
-	/// Calls callback for changes under path that match filter, descending into subfolders when
-	/// recursive is set.
-	/// </summary>
-	void Subscribe(InstallPath path, string filter, bool recursive, FileOperationRunner.WatchOptions options, Action<FileSystemItem> callback);
-	FileOperationRunner.CompositeOperation Compose(InstallPath path);
 }
 
 internal interface IEncodingConverter
@@ -229,14 +172,6 @@ internal interface IEncodingConverter
 	/// last call stopped.
 	/// </summary>
 	uint[] Transform(uint[] input, uint start, uint count, ref uint state);
-}
-
-public interface IBuildLogHost
-{
-	IFileModeManager FileModeManager { get; }
-	void LogInternalEvent(InternalEvent evt);
-	void OnProgressUpdated(ProgressInfo progress);
-	void OnWarning(SyncError error);
 }
 
 public interface IProjectOptions : IAsyncRunner
