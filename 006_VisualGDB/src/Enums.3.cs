@@ -82,7 +82,7 @@ public enum ExportFlags
 public enum AccessFlags6
 {
 	None = 0,
-	Flag1 = 1,
+	Recursive = 1,
 }
 
 public enum ErrorKind

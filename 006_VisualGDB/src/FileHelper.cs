@@ -10,12 +10,12 @@ public static class FileHelper
 
     public static void DeleteFiles(string source, string backupFolderPath, bool includeFolders = false)
     {
-        var listSoFar = new List<FileSystemItem>();
-        Action<FileSystemItem> backupItem = delegate(FileSystemItem item)
+        var listSoFar = new List<FileOperationRunner.FileSystemEntry>();
+        Action<FileOperationRunner.FileSystemEntry> backupItem = delegate(FileOperationRunner.FileSystemEntry item)
                              {
-                                 // Only items of kind a are backed up, and only when a backup
-                                 // folder was given; everything else is recorded as not deleted.
-                                 if (item.a == ItemKind.a && backupFolderPath != null)
+                                 // Only files are backed up, and only when a backup folder was
+                                 // given; everything else is recorded as not deleted.
+                                 if (!item.HasAttribute(FileAttributes.Directory) && backupFolderPath != null)
                                  {
                                      if (!Directory.Exists(backupFolderPath))
                                      {
@@ -26,7 +26,7 @@ public static class FileHelper
                                      {
                                          // The GUID prefix keeps backups of files with the same
                                          // name from colliding in one backup folder.
-                                         FileOperationRunner.t(InstallPath.g(item.c), InstallPath.e(string.Format("{0}\\{1}-{2}", backupFolderPath, Guid.NewGuid(), PathHelper.GetFileName(item.c))), FileOperationRunner.j.g);
+                                         File.Move(item.Name, Path.Combine(backupFolderPath, string.Format("{0}-{1}", Guid.NewGuid(), PathHelper.GetFileName(item.Name))));
                                          // A backed-up item was moved away, so it is not added to
                                          // the leftover list.
                                          return;
@@ -40,10 +40,10 @@ public static class FileHelper
                                  listSoFar.Add(item);
                              };
 
-        FileOperationRunner.e(InstallPath.e(source), backupItem);
-        // Items of kind g are tolerated as leftovers only when includeFolders is set; any other
-        // leftover makes the whole call fail.
-        var itemsNotDeleted = listSoFar.Count(item => !(item.a == ItemKind.g && includeFolders));
+        FileOperationRunner.DeleteTree(InstallPath.FromPath(source), backupItem);
+        // Folders are tolerated as leftovers only when includeFolders is set; any other leftover
+        // makes the whole call fail.
+        var itemsNotDeleted = listSoFar.Count(item => !(item.HasAttribute(FileAttributes.Directory) && includeFolders));
         if (itemsNotDeleted > 0)
         {
             throw new Exception(string.Format("Failed to delete {0} items.", itemsNotDeleted));

@@ -44,6 +44,49 @@ public static class FileOperationRunner
     }
 
     /// <summary>
+    /// Deletes a folder with everything in it. Each file or folder that cannot be deleted is
+    /// passed to notDeleted (its Name holds the full path) and the rest goes on; a folder that
+    /// still holds such an entry stays as well.
+    /// </summary>
+    public static void DeleteTree(InstallPath directory, Action<FileSystemEntry> notDeleted)
+    {
+        var info = new DirectoryInfo(directory.FullPath);
+        foreach (var item in info.EnumerateFileSystemInfos())
+        {
+            var entry = new FileSystemEntry { Name = item.FullName, Attributes = item.Attributes, Size = (item as FileInfo)?.Length ?? 0, LastWriteTime = item.LastWriteTimeUtc.ToFileTimeUtc() };
+            try
+            {
+                // A link to a folder is removed itself; its target is left alone.
+                if (entry.HasAttribute(FileAttributes.Directory) && !entry.HasAttribute(FileAttributes.ReparsePoint))
+                {
+                    DeleteTree(new InstallPath(item.FullName), notDeleted);
+                }
+                else
+                {
+                    if (entry.HasAttribute(FileAttributes.ReadOnly))
+                        File.SetAttributes(item.FullName, entry.Attributes & ~FileAttributes.ReadOnly);
+                    if (entry.HasAttribute(FileAttributes.Directory))
+                        Directory.Delete(item.FullName);
+                    else
+                        File.Delete(item.FullName);
+                }
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                notDeleted(entry);
+            }
+        }
+        try
+        {
+            Directory.Delete(directory.FullPath);
+        }
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+        {
+            notDeleted(new FileSystemEntry { Name = directory.FullPath, Attributes = FileAttributes.Directory });
+        }
+    }
+
+    /// <summary>
     /// One entry of a local folder. LastWriteTime is a UTC file time.
     /// </summary>
     public struct FileSystemEntry

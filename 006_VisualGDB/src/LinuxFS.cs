@@ -206,7 +206,7 @@ class LocalFileSystem : IRemoteFileOps
 	{
 		return Wrap(() =>
 		{
-			var dir = InstallPath.FromString(path);
+			var dir = InstallPath.FromPath(path);
 			var entries = new List<RemoteDirectoryReader.StatEntry>();
 			foreach (FileOperationRunner.FileSystemEntry entry in FileOperationRunner.Enumerate(dir, false))
 			{

@@ -454,7 +454,7 @@ public class TargetController : IDisposable, IVisualGDBTarget
         {
             var operation = Provider.CreateDirectory(path);
             if (outputHandler != null)
-                operation.Notified += (source, text) => outputHandler(text, source == ReceiveSource.Stderr2 ? VisualGDB.Backend.OutputLineType.Error : VisualGDB.Backend.OutputLineType.Normal);
+                operation.Notified += (source, text) => outputHandler(text, source == ReceiveSource.Stderr2 ? VisualGDB.Backend.OutputLineType.Error : VisualGDB.Backend.OutputLineType.Info);
             operation.Compute();
             return true;
         }
