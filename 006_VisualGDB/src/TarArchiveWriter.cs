@@ -136,7 +136,7 @@ class TarArchiveWriter
 					continue;
 				}
 
-				var header = tarSerializer.Serialize(uploadedFilePath, false, size, DateTime.Now, out recordSize, false, null);
+				var header = tarSerializer.CreateHeader(uploadedFilePath, false, size, DateTime.Now, out recordSize, false, null);
 
 				output.Write(header, 0, header.Length);
 				item.CopyTo(output, copyBuffer, size, retryContext, null);
@@ -171,7 +171,7 @@ class TarArchiveWriter
 				logger(string.Format("Creating subdirectory TAR entry for {0}...", subfolderPath), OutputLineType.Info);
 
 			int recordSize;
-			var header = tarSerializer.Serialize(subfolderPath, true, 0, DateTime.Now, out recordSize, false, null);
+			var header = tarSerializer.CreateHeader(subfolderPath, true, 0, DateTime.Now, out recordSize, false, null);
 			// A directory entry has no data, so only its 512-byte header is written.
 			output.Write(header, 0, 512);
 
