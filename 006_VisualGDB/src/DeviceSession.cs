@@ -14,6 +14,7 @@ public class DeviceSession : IConnection
     readonly bool redirectOutput;
     readonly bool viaLauncher;
     readonly ConsoleInterrupts.IInterruptHandler interruptHandler;
+    readonly object startLock = new object();
     bool started, disposed;
 
     public DeviceSession(CommandLineAction action, ControllerBase controller, string launcher = null, bool useCtrlBreak = false, ConsoleInterrupts.IInterruptTarget interruptTarget = null, bool autoStart = true)
@@ -68,7 +69,7 @@ public class DeviceSession : IConnection
             throw new InvalidOperationException("The process has already been started");
         started = true;
         // The exit handler waits on this lock, so it never runs before the readers exist.
-        lock (s)
+        lock (startLock)
         {
             s.Start();
             if (redirectOutput)
@@ -99,7 +100,7 @@ public class DeviceSession : IConnection
 
     void OnExited()
     {
-        lock (s) { }
+        lock (startLock) { }
         if (redirectOutput)
             WaitForStreams();
         interruptHandler?.OnProcessExited();
