@@ -42,7 +42,6 @@ public class ProcessExitTracker : ITerminalSession, ControllerBase
         ProgramTerminated.Set();
     }
 
-    public string Caption { get { return console.Caption; } }
     public string OutputText { get { return console.OutputText; } }
     public string AllText { get { return console.AllText; } }
     public int ExitCode { get { return console.ExitCode; } }
