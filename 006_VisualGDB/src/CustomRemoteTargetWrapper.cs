@@ -142,7 +142,7 @@ class CustomRemoteTargetWrapper : ICommandContext, IDisposable
 			// startup is missed.
 			cmd.CommandExited += delegate(IRemoteCommand _cmd, int? _exitCode)
 			{
-			    console.ReportExitCode(this, _exitCode);
+			    console.OnPipeClosed(this, _exitCode);
 			};
 		
 			cmd.TextReceived += delegate(IRemoteCommand _cmd, string text, CommandStreamType _type)
