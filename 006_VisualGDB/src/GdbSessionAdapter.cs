@@ -20,7 +20,7 @@ using static VisualGDB.VisualGDBSettings;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
 
-public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IProjectSource, IBreakpointHost, IAddressMapper, IDeviceSession2
+public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IBreakpointHost, IAddressMapper, IDeviceSession2
 {
 	public class StartupLine
 	{
@@ -70,7 +70,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 		}
 	}
 
-	ProjectContext4 IProjectSource.BackendSettings
+	ProjectContext4 IProjectSource.Project
 	{
 		get { return Session?.Project; }
 	}
@@ -518,7 +518,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 		if (Debugger != null)
 			throw new Exception("GDB session is already started");
 		Session.StartGdb();
-		ActiveDevice = (Session.Project?.Backend as ISessionFactory)?.Session;
+		ActiveDevice = (Session.Backend as ISessionFactory)?.Session;
 		var service = ActiveDevice as IRunnableService;
 		if (service != null)
 		{
@@ -863,7 +863,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 			// created.
 			foreach (var t in Session.Tweakers.EnsureNotNull())
 			{
-				hl = t.Extension.TryCreateBreakpoint(Session.Project.Settings, r2.Location);
+				hl = t.Extension.TryCreateBreakpoint(Session.Project.ProjectSettings2, r2.Location);
 				break;
 			}
 			if (hl != null)
@@ -942,7 +942,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 				}
 			}
 
-			var r = MissingSourceFileWindow.Run(new MissingSourceFileWindow.Parameters(Session.Project.ProjectFileName, path));
+			var r = MissingSourceFileWindow.Run(new MissingSourceFileWindow.Parameters(Session.Project.ExecutablePath, path));
 
 			if (r.ResolvedPath != null)
 			{
@@ -952,7 +952,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 				{
 					var npe = r.SuggestedMapping.ToSourceDirMappingEntry();
 					Session.AddSourceMapping(null, npe);
-					Session.Project.Configuration.SourceDirMapping?.Directories?.Add(npe);
+					Session.Project.DirectoryMapping?.Directories?.Add(npe);
 				}
 			}
 			else if (r.IgnoredPath != null)
@@ -1095,7 +1095,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 
 		public void ReadRegister(int register, ref uint value)
 		{
-			session?.Project?.Backend?.GetRegisterValue(ThreadId, register, out value);
+			session?.Backend?.TryGetRange(ThreadId, register, out value);
 		}
 
 		public void SetBreakpoint(ulong address, IAbstractCodeLocation location)

@@ -25,6 +25,11 @@ public class StopRecord
     public GDBController.KnownStopReason Category => this.c;
     public int ThreadId => this.h;
     public DebuggerSession.BreakpointManager.Breakpoint2 Breakpoint => this.b;
+    /// <summary>
+    /// The address the program stopped at as the *stopped record prints it (the frame's address);
+    /// null when the record names none.
+    /// </summary>
+    public string FaultAddress => this.g?.Results?.GetValueText("frame.addr");
 
     /// <summary>A stop with no record behind it, for the given thread and reason.</summary>
     public static StopRecord a(int threadId, GDBController.KnownStopReason reason)

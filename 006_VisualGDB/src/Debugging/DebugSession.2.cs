@@ -30,6 +30,20 @@ public partial class DebugSession
 	StepIntoSpecificRules stepIntoRules;
 
 	public List<Tweaker> Tweakers { get; private set; }
+
+	/// <summary>
+	/// Decides how signal stops are reported.
+	/// </summary>
+	public readonly SignalFilter SignalFilter = new SignalFilter();
+
+	/// <summary>
+	/// The backend's session controller that runs gdb; null before gdb is started and after the
+	/// resources are released.
+	/// </summary>
+	internal ISessionController Backend
+	{
+		get { return controller; }
+	}
 	internal SourcePathMapper SourceMapper { get; private set; }
 
 	/// <summary>
