@@ -265,12 +265,12 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 
 	void OnThreadExited(GdbSession gdb, int threadId, string name)
 	{
-		OutputReceived?.Invoke(this, new ThreadEventArgs(ErrorSeverity.ThreadExited, threadId, name));
+		OutputReceived?.Invoke(this, new ThreadEventArgs(ThreadEventKind.ThreadExited, threadId, name));
 	}
 
 	void OnThreadCreated(GdbSession gdb, int threadId, string name)
 	{
-		OutputReceived?.Invoke(this, new ThreadEventArgs(ErrorSeverity.ThreadCreated, threadId, name));
+		OutputReceived?.Invoke(this, new ThreadEventArgs(ThreadEventKind.ThreadCreated, threadId, name));
 	}
 
 	void OnBreakpointsChanged(List<DebuggerSession.BreakpointManager.Breakpoint2> breakpoints, CommandScope scope, bool deferred)
@@ -280,7 +280,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 		// has run.
 		if (!deferred && HostHelpers.DefaultContext?.MainDispatcher != null)
 		{
-			var deferredScope = scope?.Acquire();
+			var deferredScope = scope?.Copy();
 			HostHelpers.TryPostToDispatcher(() =>
 			{
 				using (deferredScope)
@@ -294,7 +294,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 		var entries = breakpoints.Select(b => new BreakpointsChangedEventArgs.Entry(b.Number, b.Owner as IDebugLocation)).Where(e => e.Breakpoint != null).ToArray();
 		// The scope is acquired once more for the event's consumers. If no handler marks the event
 		// handled, it is released here; otherwise the handler owns the release.
-		var releaseScope = scope?.Acquire();
+		var releaseScope = scope?.Copy();
 		Action release = null;
 		if (releaseScope != null)
 			release = () => releaseScope.Dispose();
@@ -550,7 +550,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 
 	public void ResetCache()
 	{
-		RequiredDebugger.Signals?.Reset();
+		RequiredDebugger.Signals?.ResetToDefaults();
 	}
 
 	public void SetSignalHandling(string signal, bool? pass)
@@ -573,7 +573,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 			}
 		}
 
-		RequiredDebugger.Signals?.SetHandling(signal, pass);
+		RequiredDebugger.Signals?.SetStop(signal, pass);
 	}
 
 	public void SetSuspended(bool terminatedByUser)
@@ -675,7 +675,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 	public RawSourceLocation ResolveLocation(ulong address)
 	{
 		var line = RequiredDebugger.GetLineForAddress(address);
-		return new RawSourceLocation(line.File, line.Line);
+		return new RawSourceLocation(new RawSourceFilePath(line.File), line.Line);
 	}
 
 	public RegisterSet ReadRegister(ulong address, int size)
@@ -1223,8 +1223,8 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 			breakpoint.Owner = this;
 			// Only breakpoints whose location type is 0 get a source location; all others leave
 			// Location at its default.
-			if (breakpoint.Location.Type == 0)
-				location = new RawSourceLocation(breakpoint.Location.File, (int)breakpoint.Location.Line);
+			if (breakpoint.Location.Kind == 0)
+				location = new RawSourceLocation(new RawSourceFilePath(breakpoint.Location.FileName), (int)breakpoint.Location.Position);
 		}
 
 		public override string ToString()

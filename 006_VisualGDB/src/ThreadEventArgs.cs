@@ -5,11 +5,11 @@ using System;
 /// </summary>
 public class ThreadEventArgs : EventArgs
 {
-    public readonly ErrorSeverity Kind;
+    public readonly ThreadEventKind Kind;
     public readonly int ThreadId;
     public readonly string Name;
 
-    public ThreadEventArgs(ErrorSeverity kind, int threadId, string name)
+    public ThreadEventArgs(ThreadEventKind kind, int threadId, string name)
     {
         Kind = kind;
         ThreadId = threadId;

@@ -1,0 +1,8 @@
+/// <summary>
+/// Whether a thread of the debugged program was created or has exited.
+/// </summary>
+public enum ThreadEventKind
+{
+    ThreadCreated,
+    ThreadExited,
+}
