@@ -2093,6 +2093,15 @@ public partial class GdbSession : ControllerBase, IDisposable {
         this.sessionEnded = true;
     }
     /// <summary>
+    /// Gives up on a gdb that no longer answers: the session ends, the waiting command gets no
+    /// response and gdb's process is let go.
+    /// </summary>
+    public void Terminate() {
+        this.EndSession();
+        this.CancelPendingCommands();
+        this.DisposeProcess();
+    }
+    /// <summary>
     /// Stops waiting for the command in progress, so its caller gets no response and the session
     /// can go on shutting down.
     /// </summary>

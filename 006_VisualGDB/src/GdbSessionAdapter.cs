@@ -634,7 +634,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 	public IDebugModule[] GetModules()
 	{
 		var gdb = RequiredDebugger;
-		return gdb.Options.Provider.GetLoadedModules().Select(m => new DebugModule(gdb, m)).ToArray();
+		return gdb.Options.Provider.Snapshot()?.Select(m => new DebugModule(gdb, m)).ToArray();
 	}
 
 	public string GetFilePath(RawSourceFilePath path)
@@ -1136,7 +1136,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 				{
 					try
 					{
-						var pc = threads.GetProgramCounter(ThreadId);
+						var pc = threads.GetThreadProgramCounter(ThreadId);
 						if (pc.HasValue)
 						{
 							ulong offset;

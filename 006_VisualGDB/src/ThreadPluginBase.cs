@@ -7,6 +7,9 @@ public interface ThreadPluginBase
 
 	string GetThreadName(int thread);
 
+	/// <summary>The thread's program counter; null when the thread is not known.</summary>
+	ulong? GetThreadProgramCounter(int threadId);
+
 	int GetCurrentThreadId();
 
 	void SelectThread(int threadId);
