@@ -104,6 +104,14 @@ public partial class DebuggerSession : GdbSessionBase
 	{
 		return this.ResolvePc(GdbSession.ThreadContext.FromExplicitId(threadId));
 	}
+	/// <summary>
+	/// Sets the current thread's next statement by writing the address to $pc; false when gdb
+	/// refused the assignment.
+	/// </summary>
+	public bool WriteValueAt(ulong address)
+	{
+		return this.EvaluateExpression(string.Format("$pc=0x{0:x}", address), -1, -1) != null;
+	}
 	public void DeletePendingVariables()
 	{
 		List<string> list = new List<string>();
