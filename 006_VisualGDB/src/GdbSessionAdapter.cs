@@ -139,7 +139,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 
 		// The platform's debug settings take precedence over the project settings passed in
 		// earlier.
-		var debugSettings = (session == null ? null : ((ProjectInfo2)session.Project)?.Platform.DebugSettings) ?? projectSettings?.Debug;
+		var debugSettings = (session == null ? null : ((ProjectInfo2)session.Project)?.ProjectConfiguration.Debug) ?? projectSettings?.Debug;
 		if (alwaysCreateLogs || debugSettings?.AdditionalGDBSettings?.MakeLogFile == true)
 		{
 			try
