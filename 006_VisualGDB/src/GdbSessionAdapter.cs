@@ -20,7 +20,7 @@ using static VisualGDB.VisualGDBSettings;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
 
-public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IProjectSource, IBreakpointHost, IAddressMapper, IDeviceSession2
+public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IBreakpointHost, IAddressMapper, IDeviceSession2
 {
 	public class StartupLine
 	{
@@ -70,7 +70,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 		}
 	}
 
-	ProjectContext4 IProjectSource.BackendSettings
+	ProjectContext4 IProjectSource.Project
 	{
 		get { return Session?.Project; }
 	}
@@ -139,7 +139,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 
 		// The platform's debug settings take precedence over the project settings passed in
 		// earlier.
-		var debugSettings = (session == null ? null : ((ProjectInfo2)session.Project)?.Platform.DebugSettings) ?? projectSettings?.Debug;
+		var debugSettings = (session == null ? null : ((ProjectInfo2)session.Project)?.ProjectConfiguration.Debug) ?? projectSettings?.Debug;
 		if (alwaysCreateLogs || debugSettings?.AdditionalGDBSettings?.MakeLogFile == true)
 		{
 			try
@@ -265,12 +265,12 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 
 	void OnThreadExited(GdbSession gdb, int threadId, string name)
 	{
-		OutputReceived?.Invoke(this, new ThreadEventArgs(ErrorSeverity.ThreadExited, threadId, name));
+		OutputReceived?.Invoke(this, new ThreadEventArgs(ThreadEventKind.ThreadExited, threadId, name));
 	}
 
 	void OnThreadCreated(GdbSession gdb, int threadId, string name)
 	{
-		OutputReceived?.Invoke(this, new ThreadEventArgs(ErrorSeverity.ThreadCreated, threadId, name));
+		OutputReceived?.Invoke(this, new ThreadEventArgs(ThreadEventKind.ThreadCreated, threadId, name));
 	}
 
 	void OnBreakpointsChanged(List<DebuggerSession.BreakpointManager.Breakpoint2> breakpoints, CommandScope scope, bool deferred)
@@ -280,7 +280,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 		// has run.
 		if (!deferred && HostHelpers.DefaultContext?.MainDispatcher != null)
 		{
-			var deferredScope = scope?.Acquire();
+			var deferredScope = scope?.Copy();
 			HostHelpers.TryPostToDispatcher(() =>
 			{
 				using (deferredScope)
@@ -294,7 +294,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 		var entries = breakpoints.Select(b => new BreakpointsChangedEventArgs.Entry(b.Number, b.Owner as IDebugLocation)).Where(e => e.Breakpoint != null).ToArray();
 		// The scope is acquired once more for the event's consumers. If no handler marks the event
 		// handled, it is released here; otherwise the handler owns the release.
-		var releaseScope = scope?.Acquire();
+		var releaseScope = scope?.Copy();
 		Action release = null;
 		if (releaseScope != null)
 			release = () => releaseScope.Dispose();
@@ -518,7 +518,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 		if (Debugger != null)
 			throw new Exception("GDB session is already started");
 		Session.StartGdb();
-		ActiveDevice = (Session.Project?.Backend as ISessionFactory)?.Session;
+		ActiveDevice = (Session.Backend as ISessionFactory)?.Session;
 		var service = ActiveDevice as IRunnableService;
 		if (service != null)
 		{
@@ -550,7 +550,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 
 	public void ResetCache()
 	{
-		RequiredDebugger.Signals?.Reset();
+		RequiredDebugger.Signals?.ResetToDefaults();
 	}
 
 	public void SetSignalHandling(string signal, bool? pass)
@@ -573,7 +573,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 			}
 		}
 
-		RequiredDebugger.Signals?.SetHandling(signal, pass);
+		RequiredDebugger.Signals?.SetStop(signal, pass);
 	}
 
 	public void SetSuspended(bool terminatedByUser)
@@ -634,7 +634,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 	public IDebugModule[] GetModules()
 	{
 		var gdb = RequiredDebugger;
-		return gdb.Options.Provider.GetLoadedModules().Select(m => new DebugModule(gdb, m)).ToArray();
+		return gdb.Options.Provider.Snapshot()?.Select(m => new DebugModule(gdb, m)).ToArray();
 	}
 
 	public string GetFilePath(RawSourceFilePath path)
@@ -675,7 +675,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 	public RawSourceLocation ResolveLocation(ulong address)
 	{
 		var line = RequiredDebugger.GetLineForAddress(address);
-		return new RawSourceLocation(line.File, line.Line);
+		return new RawSourceLocation(new RawSourceFilePath(line.File), line.Line);
 	}
 
 	public RegisterSet ReadRegister(ulong address, int size)
@@ -863,7 +863,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 			// created.
 			foreach (var t in Session.Tweakers.EnsureNotNull())
 			{
-				hl = t.Extension.TryCreateBreakpoint(Session.Project.Settings, r2.Location);
+				hl = t.Extension.TryCreateBreakpoint(Session.Project.ProjectSettings2, r2.Location);
 				break;
 			}
 			if (hl != null)
@@ -942,7 +942,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 				}
 			}
 
-			var r = MissingSourceFileWindow.Run(new MissingSourceFileWindow.Parameters(Session.Project.ProjectFileName, path));
+			var r = MissingSourceFileWindow.Run(new MissingSourceFileWindow.Parameters(Session.Project.ExecutablePath, path));
 
 			if (r.ResolvedPath != null)
 			{
@@ -952,7 +952,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 				{
 					var npe = r.SuggestedMapping.ToSourceDirMappingEntry();
 					Session.AddSourceMapping(null, npe);
-					Session.Project.Configuration.SourceDirMapping?.Directories?.Add(npe);
+					Session.Project.DirectoryMapping?.Directories?.Add(npe);
 				}
 			}
 			else if (r.IgnoredPath != null)
@@ -1095,7 +1095,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 
 		public void ReadRegister(int register, ref uint value)
 		{
-			session?.Project?.Backend?.GetRegisterValue(ThreadId, register, out value);
+			session?.Backend?.TryGetRange(ThreadId, register, out value);
 		}
 
 		public void SetBreakpoint(ulong address, IAbstractCodeLocation location)
@@ -1136,7 +1136,7 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 				{
 					try
 					{
-						var pc = threads.GetProgramCounter(ThreadId);
+						var pc = threads.GetThreadProgramCounter(ThreadId);
 						if (pc.HasValue)
 						{
 							ulong offset;
@@ -1223,8 +1223,8 @@ public class GdbSessionAdapter : ComponentBase2, IDebugSession2, IDisposable, IP
 			breakpoint.Owner = this;
 			// Only breakpoints whose location type is 0 get a source location; all others leave
 			// Location at its default.
-			if (breakpoint.Location.Type == 0)
-				location = new RawSourceLocation(breakpoint.Location.File, (int)breakpoint.Location.Line);
+			if (breakpoint.Location.Kind == 0)
+				location = new RawSourceLocation(new RawSourceFilePath(breakpoint.Location.FileName), (int)breakpoint.Location.Position);
 		}
 
 		public override string ToString()
