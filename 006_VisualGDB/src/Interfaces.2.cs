@@ -188,16 +188,6 @@ public interface IProviderCatalog
 	ArduinoPackageDownload[] GetProviders();
 }
 
-public interface IRecordEnumerator
-{
-	IEnumerable<DebugRange> Enumerate(CompilationUnit unit, ulong address);
-}
-
-public interface IPagedRecordReader
-{
-	IEnumerable<DebugRange> Enumerate(CompilationUnit.RangeListHeader header, long offset);
-}
-
 internal interface IProjectValidator
 {
 	bool IsApplicableTo(VisualGDBProjectSettings2 settings);
