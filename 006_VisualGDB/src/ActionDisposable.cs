@@ -17,4 +17,13 @@ public class ActionDisposable : IDisposable
 	{
 		System.Threading.Interlocked.Exchange(ref _Action, null)?.Invoke();
 	}
+
+	/// <summary>
+	/// Disposes each object that is not null.
+	/// </summary>
+	public static void DisposeAll(System.Collections.Generic.IEnumerable<IDisposable> items)
+	{
+		foreach (var item in items)
+			item?.Dispose();
+	}
 }

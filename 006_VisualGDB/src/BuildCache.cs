@@ -488,7 +488,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 			return true;
 		}
 
-		public void OnDebugLine(string line)
+		public void Report(string line)
 		{
 			(reporter as IDebugLogSink)?.ReportDebugLine(line);
 		}

@@ -98,7 +98,7 @@ internal class KeilElfPatcher
       _DebugRanges = reader.ReadRanges(out _Encoding, out _ItemSize);
     }
 
-    public IProjectNotifier CreateCollector(DebugEntry entry, int index, int depth, ref bool skipChildren)
+    public IProjectNotifier OnUnitProgress(DebugEntry entry, int index, int count, ref bool abort)
     {
       return new RangeCollector(this, entry);
     }
@@ -151,12 +151,12 @@ internal class KeilElfPatcher
       SkippedCount++;
     }
 
-    public bool OnError(DebugEntry entry, Exception e)
+    public bool OnParseError(DebugEntry entry, Exception e)
     {
       return false;
     }
 
-    public void OnWarning(string message)
+    public void Report(string message)
     {
     }
   }

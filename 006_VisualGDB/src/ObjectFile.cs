@@ -279,6 +279,75 @@ public class ObjectFile : IDisposable
 	}
 
 	/// <summary>
+	/// A section found by name whose bytes are read on first use. They stay loaded while any
+	/// Acquire scope is open; when the last one ends they are dropped, unless keepLoaded was
+	/// given, and Dispose always drops them.
+	/// </summary>
+	public class ElfSection : IDisposable
+	{
+		private readonly ObjectFile _file;
+		private readonly string _name;
+		private readonly bool _keepLoaded;
+		private byte[] _data;
+		private int _users;
+
+		public ElfSection(ObjectFile file, string name, bool keepLoaded)
+		{
+			_file = file;
+			_name = name;
+			_keepLoaded = keepLoaded;
+		}
+
+		private byte[] Load()
+		{
+			lock (this)
+				return _data ?? (_data = _file.LoadSection(_file.FindSection(_name)));
+		}
+
+		public IDisposable Acquire()
+		{
+			lock (this)
+			{
+				_users++;
+				Load();
+			}
+			return new ActionDisposable(() =>
+			{
+				lock (this)
+				{
+					if (--_users == 0 && !_keepLoaded)
+						_data = null;
+				}
+			});
+		}
+
+		/// <summary>
+		/// A reader at the start of the section; a missing section gives null, or throws when
+		/// required.
+		/// </summary>
+		public BinaryReadHelper Read(bool required)
+		{
+			byte[] data = Load();
+			if (data == null)
+			{
+				if (required)
+					throw new InvalidDataException("Missing " + _name + " section");
+				return null;
+			}
+			return new BinaryReadHelper(data, _file.IsBigEndian);
+		}
+
+		public void Dispose()
+		{
+			lock (this)
+			{
+				_data = null;
+				_users = 0;
+			}
+		}
+	}
+
+	/// <summary>
 	/// A section of the loaded image together with the memory it was assigned to.
 	/// </summary>
 	public class LoadedSection : ElfEncoding

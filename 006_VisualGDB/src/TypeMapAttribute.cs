@@ -1,5 +1,4 @@
 using System;
-using System.DirectoryServices;
 using System.Windows;
 
 /// <summary>

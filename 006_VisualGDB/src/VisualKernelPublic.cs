@@ -12,11 +12,11 @@ public struct SymbolRecord {
     public ulong Size, Base, Address;
 
     internal SymbolRecord(ObjectFile.ElfEncoding source) {
-        this.Name = source.u;
-        this.Size = source.x;
+        this.Name = source.Name;
+        this.Size = source.Size;
         // Base and Address both start from the same source value and can only differ once changed
         // later.
-        this.Base = this.Address = source.j;
+        this.Base = this.Address = source.Address;
 
     }
 
