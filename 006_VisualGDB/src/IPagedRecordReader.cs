@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 
-public interface IPagedRecordReader
+public abstract class IPagedRecordReader
 {
-	IEnumerable<DebugRange> Enumerate(CompilationUnit.RangeListHeader header, long offset);
+	protected ObjectFile.BinaryReadHelper Stream;
+
+	public abstract IEnumerable<DebugRange> Enumerate(CompilationUnit.RangeListHeader header, long offset);
 }

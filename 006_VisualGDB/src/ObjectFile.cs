@@ -24,22 +24,96 @@ public class ObjectFile : IDisposable
 	}
 
 	public ObjectFile(string path, LoadOptions options, NamedAddress[] relocationFilter)
+		: this(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), options, true, relocationFilter)
+	{
+	}
+
+	/// <summary>
+	/// Reads the file from a stream, which the reader then owns. With detectRelocations the
+	/// section each relocation section applies to (Info) is read as well.
+	/// </summary>
+	public ObjectFile(Stream file, LoadOptions options, bool detectRelocations, NamedAddress[] relocationFilter)
 	{
 		if (options != null || relocationFilter != null)
+		{
+			file.Dispose();
 			throw new NotSupportedException("Load options and relocation filters are not supported by this ELF reader");
-		_elf = ELFReader.Load(path);
+		}
+		_elf = ELFReader.Load(file, true);
 		Sections = _elf.Class == Class.Bit32 ? ReadSections((ELF<uint>)_elf) : ReadSections((ELF<ulong>)_elf);
+		bool is64 = _elf.Class == Class.Bit64;
+		Header = ReadHeader(file, is64);
 
 		// ELFSharp does not expose sh_info (the section a relocation section applies to), so it
 		// is read from the section header table here.
-		using (var file = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+		if (detectRelocations)
 		{
-			bool is64 = _elf.Class == Class.Bit64;
 			ulong tableOffset = ReadUInt(file, is64 ? 0x28 : 0x20, is64 ? 8 : 4);
 			int entrySize = (int)ReadUInt(file, is64 ? 0x3A : 0x2E, 2);
 			for (int i = 0; i < Sections.Length; i++)
 				Sections[i].Info = (uint)ReadUInt(file, (long)tableOffset + i * entrySize + (is64 ? 0x2C : 0x1C), 4);
 		}
+	}
+
+	/// <summary>
+	/// The ELF file header as stored at the start of the file.
+	/// </summary>
+	public readonly IHeaderFields Header;
+
+	private IHeaderFields ReadHeader(Stream file, bool is64)
+	{
+		var ident = new byte[16];
+		file.Position = 0;
+		if (file.Read(ident, 0, 16) != 16)
+			throw new EndOfStreamException("Truncated ELF header");
+		IHeaderFields header = is64 ? (IHeaderFields)new ElfHeader64 { Ident = ident } : new ElfHeader32 { Ident = ident };
+		int word = is64 ? 8 : 4;
+		long pos = 16;
+		Func<int, ulong> next = size => { ulong v = ReadUInt(file, pos, size); pos += size; return v; };
+		header.Flags = (ushort)next(2);
+		header.SectionCount = (ushort)next(2);
+		header.Offset = (uint)next(4);
+		header.Size = next(word);
+		header.Address = next(word);
+		header.Length = next(word);
+		header.Checksum = (uint)next(4);
+		header.Major = (ushort)next(2);
+		header.Minor = (ushort)next(2);
+		header.Build = (ushort)next(2);
+		header.Revision = (ushort)next(2);
+		header.Type = (ushort)next(2);
+		header.Machine = (ushort)next(2);
+		return header;
+	}
+
+	/// <summary>
+	/// A decoder of records of the given layout type; records are taken in the host's (little-
+	/// endian) byte order, so big-endian files are refused.
+	/// </summary>
+	internal static IBinaryDecoder CreateDecoder(Type recordType, bool bigEndian)
+	{
+		if (bigEndian)
+			throw new NotSupportedException("Decoding records of big-endian files is not supported");
+		return new StructMarshaler(recordType);
+	}
+
+	/// <summary>
+	/// The address of each section, in the order of Sections, as the section symbols (STT_SECTION)
+	/// give it; sections without one keep their own address. Null when there are no section
+	/// symbols.
+	/// </summary>
+	public ulong[] ComputeSectionAddresses(SymbolEntry[] symbols)
+	{
+		ulong[] result = null;
+		foreach (var symbol in symbols)
+		{
+			if (symbol.Kind != HttpStatusCode.Section || symbol.Visibility <= 0 || symbol.Visibility >= Sections.Length)
+				continue;
+			if (result == null)
+				result = Sections.Select(s => s.Address).ToArray();
+			result[symbol.Visibility] = symbol.Address;
+		}
+		return result;
 	}
 
 	private ulong ReadUInt(Stream file, long offset, int size)

@@ -1,0 +1,70 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Core.Tests.Debugging
+{
+    public class DwarfDebugInfoTests
+    {
+        // Builds a small program with debug information; the top-level directive puts the call
+        // frame entries into .debug_frame.
+        private static string BuildProgram()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "dwarf-test-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            string source = Path.Combine(dir, "p.c"), binary = Path.Combine(dir, "p");
+            File.WriteAllText(source, "__asm__(\".cfi_sections .debug_frame\");\nint add(int a, int b) { return a + b; }\nint main(void) { return add(1, 2); }\n");
+            using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o \"" + binary + "\" \"" + source + "\"") { UseShellExecute = false }))
+            {
+                gcc.WaitForExit();
+                Assert.Equal(0, gcc.ExitCode);
+            }
+            return binary;
+        }
+
+        [Fact]
+        public void UnitHeadersAndAbbreviationsAreReadFromTheNamedSections()
+        {
+            using (var file = new ObjectFile(File.OpenRead(BuildProgram()), null, true, null))
+            using (var info = new ObjectFile.ElfSection(file, ".debug_info", false))
+            using (var abbrev = new ObjectFile.ElfSection(file, ".debug_abbrev", false))
+            using (var missing = new ObjectFile.ElfSection(file, ".no_such_section", false))
+            {
+                Assert.True(file.Header.IsValid == (file.BytesInPointer == 8));
+                Assert.Null(missing.Read(false));
+                Assert.Throws<InvalidDataException>(() => missing.Read(true));
+
+                DebugEntry[] units = DebugEntry.GetAllCompilationUnitInfos(info.Read(true), file.BytesInPointer);
+                DebugEntry unit = Assert.Single(units);
+                Assert.Equal(0UL, unit.Offset);
+                Assert.Equal((ulong)info.Read(true).GetData().Length, unit.EndOffset);
+                Assert.Equal(file.BytesInPointer, unit.AddressSize);
+                Assert.False(unit.Is64BitFormat);
+
+                // The unit's first entry is DW_TAG_compile_unit, which has children.
+                ObjectFile.BinaryReadHelper r = info.Read(true);
+                r.Position = (long)unit.FirstEntryOffset;
+                ArrangedDIEs table = ArrangedDIEs.EnumeratePossiblyRecursiveDIEs(abbrev.Read(true), unit.AbbrevOffset);
+                ArrangedDIEs.Abbreviation first = table.Find(r.ReadULEB128());
+                Assert.Equal(0x11u, first.Tag);
+                Assert.True(first.HasChildren);
+                Assert.Contains(first.Attributes, a => a.Attribute == ZalmeZa.ELFParser.DwarfConstants.dwarf_attribute.DW_AT_low_pc);
+            }
+        }
+
+        [Fact]
+        public void FrameDescriptionsCoverTheFunctionsOfTheSymbolTable()
+        {
+            using (var file = new ObjectFile(BuildProgram(), null, null))
+            {
+                var add = file.ReadSymbols(new ReadOptions()).First(s => s.Name == "add");
+                var reader = new CallFrameReader(new DiagnosticSink(), file.OpenSection(".debug_frame", true), 0, file.BytesInPointer);
+                var fdes = Enumerable.Range(0, 100).Select(_ => reader.ReadNext(true)).TakeWhile(e => e != null).Cast<CallFrameReader.FrameDescriptionEntry>().ToList();
+                Assert.True(reader.EndOfData);
+                var fde = Assert.Single(fdes, f => f.InitialLocation == add.Address);
+                Assert.Equal(add.Size, fde.RangeLength);
+            }
+        }
+    }
+}
