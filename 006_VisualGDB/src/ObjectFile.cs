@@ -189,6 +189,8 @@ public class ObjectFile : IDisposable
 
 	public bool IsBigEndian => _elf.Endianess == ELFSharp.Endianess.BigEndian;
 
+	public bool Is64Bit => _elf.Class == Class.Bit64;
+
 	/// <summary>
 	/// Thumb code addresses have bit 0 set; this gives the address of the instruction.
 	/// </summary>

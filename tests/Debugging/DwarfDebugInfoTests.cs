@@ -66,5 +66,22 @@ namespace Core.Tests.Debugging
                 Assert.Equal(add.Size, fde.RangeLength);
             }
         }
+
+        [Fact]
+        public void Dwarf64UnitsUseEightByteOffsetsAndATruncatedUnitThrows()
+        {
+            // DWARF 4, 64-bit format: escape, 8-byte length, version, 8-byte abbreviation offset,
+            // address size, then one byte of entries.
+            byte[] unit = { 0xff, 0xff, 0xff, 0xff, 12, 0, 0, 0, 0, 0, 0, 0, 4, 0, 0x10, 0, 0, 0, 0, 0, 0, 0, 4, 0 };
+            DebugEntry entry = Assert.Single(DebugEntry.GetAllCompilationUnitInfos(new ObjectFile.BinaryReadHelper(unit, false), 4));
+            Assert.True(entry.Is64BitFormat);
+            Assert.Equal(0x10UL, entry.AbbrevOffset);
+            Assert.Equal(4, entry.AddressSize);
+            Assert.Equal(8, entry.RefAddrSize);
+            Assert.Equal(23UL, entry.FirstEntryOffset);
+
+            byte[] truncated = { 0x40, 0, 0, 0, 4, 0 };
+            Assert.Throws<InvalidDataException>(() => DebugEntry.GetAllCompilationUnitInfos(new ObjectFile.BinaryReadHelper(truncated, false), 4));
+        }
     }
 }
