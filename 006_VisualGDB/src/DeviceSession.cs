@@ -100,7 +100,10 @@ public class DeviceSession : IConnection
 
     void OnExited()
     {
-        lock (startLock) { }
+        // A session disposed before its exit was seen reports nothing: its process object is gone.
+        lock (startLock)
+            if (disposed)
+                return;
         if (redirectOutput)
             WaitForStreams();
         interruptHandler?.OnProcessExited();
@@ -145,9 +148,12 @@ public class DeviceSession : IConnection
     /// </summary>
     public void Dispose()
     {
-        if (disposed)
-            return;
-        disposed = true;
+        lock (startLock)
+        {
+            if (disposed)
+                return;
+            disposed = true;
+        }
         try
         {
             if (started && !s.HasExited)
