@@ -26,4 +26,13 @@ public class ActionDisposable : IDisposable
 		foreach (var item in items)
 			item?.Dispose();
 	}
+
+	/// <summary>
+	/// Disposes the object a field holds and clears the field; a second call finds it cleared and
+	/// does nothing.
+	/// </summary>
+	public static void DisposeAndClear<T>(ref T item) where T : class, IDisposable
+	{
+		System.Threading.Interlocked.Exchange(ref item, null)?.Dispose();
+	}
 }

@@ -48,7 +48,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 			handlers.Add(handler);
 	}
 
-	public ICommandSink BeginUnit(IDownloadSource source, xa config, gv1 options, object tag = null)
+	public ICommandSink BeginUnit(IDownloadSource source, CommandRequest config, UnitOptions options, object tag = null)
 	{
 		var coreHandler = new TrackedUnit(this, source, options, tag);
 		coreHandler.Transition(config, TrackedUnit.UnitTransition.Attach);
@@ -91,7 +91,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 		private class LoadState
 		{
 			private readonly TrackedUnit unit;
-			private readonly xa config;
+			private readonly CommandRequest config;
 
 			private bool requested;
 			private DwarfReader reader;
@@ -102,7 +102,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 
 			int refCnt = 1;
 
-			public LoadState(TrackedUnit unit, xa config)
+			public LoadState(TrackedUnit unit, CommandRequest config)
 			{
 				this.unit = unit;
 				this.config = config;
@@ -112,7 +112,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 			public void Release()
 			{
 				if (Interlocked.Decrement(ref refCnt) == 0)
-					ActionDisposable.a(ref reader);
+					ActionDisposable.DisposeAndClear(ref reader);
 			}
 
 			public void EnsureLoaded(ConnectionFlags2 flags)
@@ -133,14 +133,14 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 					}
 					using (var progress = unit.cache.StatusReporter.BeginTrackingProgress($"Loading {unit.source.Url}...", null, 0))
 					{
-						symbols = unit.LoadSymbols(progress, fullRequested, config?.a);
-						NamedAddress[] addresses = config?.a;
+						symbols = unit.LoadSymbols(progress, fullRequested, config?.SectionAddresses);
+						NamedAddress[] addresses = config?.SectionAddresses;
 						if (symbols.TryGetSymbols(out SymbolRecord[] records))
 						{
 							addresses = records.ArraySelect(r => new NamedAddress(r.Name, r.Address));
 						}
 						ObjectFile.LoadOptions loadOptions = ObjectFile.LoadOptions.f;
-						if ((unit.Options & gv1.a) != 0)
+						if ((unit.Options & UnitOptions.TrackChanges) != 0)
 						{
 							loadOptions = ObjectFile.LoadOptions.e;
 						}
@@ -165,9 +165,9 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 				{
 					return false;
 				}
-				// Sources without gv1.a are never rechecked. Otherwise the timestamp is looked at
+				// Sources without TrackChanges are never rechecked. Otherwise the timestamp is looked at
 				// no more often than every MaxDefferedDALinks interval since the last check.
-				if ((unit.Options & gv1.a) == 0 || !DateTimeExtensions.HasElapsed(lastCheck, MaxDefferedDALinks))
+				if ((unit.Options & UnitOptions.TrackChanges) == 0 || !DateTimeExtensions.HasElapsed(lastCheck, MaxDefferedDALinks))
 				{
 					return true;
 				}
@@ -178,7 +178,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 				}
 				// The source changed, so the reader is dropped and the caller reloads both symbols
 				// and reader.
-				ActionDisposable.a(ref reader);
+				ActionDisposable.DisposeAndClear(ref reader);
 				return false;
 			}
 
@@ -236,19 +236,19 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 		}
 
 		public readonly IDownloadSource source;
-		private readonly gv1 options;
+		private readonly UnitOptions options;
 		private readonly object tag;
 		private LoadState state;
 		private readonly BuildCache cache;
 
-		public gv1 Options => options;
+		public UnitOptions Options => options;
 		public object Tag5 => tag;
 		public string Name => source.Url;
 		public string Path => source.FileName;
 
 		object dbgInvokeSync = new object();
 
-		public TrackedUnit(BuildCache cache, IDownloadSource source, gv1 options, object tag = null)
+		public TrackedUnit(BuildCache cache, IDownloadSource source, UnitOptions options, object tag = null)
 		{
 			this.cache = cache;
 			state = new LoadState(this, null);
@@ -312,12 +312,12 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 		private SymbolCache2 LoadSymbols(IProgressReporter2 progress, bool full, NamedAddress[] knownAddresses)
 		{
 			Options2 readOptions = Options2.Flag2;
-			CacheFlags cacheFlags = CacheFlags.f | CacheFlags.a;
+			CacheFlags cacheFlags = CacheFlags.Basic;
 			if (full)
 			{
 				readOptions |= Options2.Flag1 | Options2.Flag4;
-				cacheFlags |= CacheFlags.i | CacheFlags.g | CacheFlags.l;
-				cacheFlags |= CacheFlags.h | CacheFlags.b;
+				cacheFlags |= CacheFlags.DebugInfo;
+				cacheFlags |= CacheFlags.FrameIndex;
 			}
 			var age = source.GetTimestamp();
 			var cacheTimestamp = age.ToFileTimeUtc();
@@ -370,7 +370,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 			}
 		}
 
-		public void Handle(xa config)
+		public void Handle(CommandRequest config)
 		{
 			Transition(config, UnitTransition.Reopen);
 		}
@@ -381,7 +381,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 			Attach,
 			Detach,
 		}
-		public void Transition(xa config, UnitTransition transition)
+		public void Transition(CommandRequest config, UnitTransition transition)
 		{
 			LoadState previous = null;
 			lock (dbgInvokeSync)
@@ -398,22 +398,22 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 			}
 			previous?.Release();
 			ConnectionFlags2 pl = ConnectionFlags2.Read;
-			yp3 ff;
+			ChannelContext ff;
 			if (config != null)
-				ff = yp3.b;
+				ff = ChannelContext.Loaded;
 			else if (transition == UnitTransition.Attach)
-				ff = yp3.c;
+				ff = ChannelContext.Added;
 			else if (transition == UnitTransition.Detach)
-				ff = yp3.e;
+				ff = ChannelContext.Removed;
 			else
-				ff = yp3.d;
+				ff = ChannelContext.Unloaded;
 			IMessageChannel[] array;
 			lock (cache.handlers)
 				array = cache.handlers.ToArray();
 			// Only a reopen with a config asks the channels for flags. Each answer without full
 			// Write adds Write, and any answer lacking Read clears Read so the session loads
 			// symbols.
-			if (ff == yp3.b || ff == yp3.a)
+			if (ff == ChannelContext.Loaded || ff == ChannelContext.Reloaded)
 				foreach (var item in array)
 				{
 					ConnectionFlags2 onCreating = item.Send(this, ff);
@@ -475,8 +475,8 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 			// Asks the parser to stop when the user cancels the progress operation.
 			abort = reporter?.AbortRequested ?? false;
 			if (reporter != null)
-				vk1.a(reporter, $"Analyzing {shortName}...", index, count);
-			(reporter as IDebugLogSink)?.ReportDebugLine($"Processing compilation unit #{index}/{count} @0x{entry.n:x8}...");
+				reporter.ReportProgress($"Analyzing {shortName}...", count == 0 ? (double?)null : (double)index / count);
+			(reporter as IDebugLogSink)?.ReportDebugLine($"Processing compilation unit #{index}/{count} @0x{entry.Offset:x8}...");
 			return null;
 		}
 

@@ -1,6 +1,12 @@
 /// <summary>
-/// The state a message channel carries between sending a unit and receiving into a session.
+/// What happened to a unit when the build cache tells its message channels: Loaded and Reloaded
+/// ask the channels which symbols they need before the session is opened.
 /// </summary>
-public class ChannelContext
+public enum ChannelContext
 {
+	Reloaded,
+	Loaded,
+	Added,
+	Unloaded,
+	Removed,
 }
