@@ -139,10 +139,10 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 						{
 							addresses = records.ArraySelect(r => new NamedAddress(r.Name, r.Address));
 						}
-						ObjectFile.LoadOptions loadOptions = ObjectFile.LoadOptions.f;
+						ObjectFile.LoadOptions loadOptions = ObjectFile.LoadOptions.Streamed;
 						if ((unit.Options & UnitOptions.TrackChanges) != 0)
 						{
-							loadOptions = ObjectFile.LoadOptions.e;
+							loadOptions = ObjectFile.LoadOptions.InMemory;
 						}
 						timestamp = unit.source.GetTimestamp();
 						lastCheck = DateTime.Now;

@@ -16,11 +16,22 @@ public class ObjectFile : IDisposable
 	public readonly ElfEncoding[] Sections;
 
 	/// <summary>
-	/// Load settings of the reader. The callers in the build pass none; the presets other callers
-	/// name (SymbolsOnly, LoadSymbols) are not written yet, so the constructor refuses settings.
+	/// Load settings of the reader. With CopyToMemory the file is read into memory and its stream
+	/// closed at once, so a long-lived reader does not hold a file that is rebuilt on disk.
+	/// Streamed keeps reading from the stream. The presets other callers name (SymbolsOnly,
+	/// LoadSymbols) are not written yet.
 	/// </summary>
 	public class LoadOptions
 	{
+		public readonly bool CopyToMemory;
+
+		private LoadOptions(bool copyToMemory)
+		{
+			CopyToMemory = copyToMemory;
+		}
+
+		public static readonly LoadOptions Streamed = new LoadOptions(false);
+		public static readonly LoadOptions InMemory = new LoadOptions(true);
 	}
 
 	public ObjectFile(string path, LoadOptions options, NamedAddress[] relocationFilter)
@@ -34,10 +45,18 @@ public class ObjectFile : IDisposable
 	/// </summary>
 	public ObjectFile(Stream file, LoadOptions options, bool detectRelocations, NamedAddress[] relocationFilter)
 	{
-		if (options != null || relocationFilter != null)
+		if (relocationFilter != null)
 		{
 			file.Dispose();
-			throw new NotSupportedException("Load options and relocation filters are not supported by this ELF reader");
+			throw new NotSupportedException("Relocation filters are not supported by this ELF reader");
+		}
+		if (options != null && options.CopyToMemory)
+		{
+			var copy = new MemoryStream();
+			using (file)
+				file.CopyTo(copy);
+			copy.Position = 0;
+			file = copy;
 		}
 		_elf = ELFReader.Load(file, true);
 		Sections = _elf.Class == Class.Bit32 ? ReadSections((ELF<uint>)_elf) : ReadSections((ELF<ulong>)_elf);
