@@ -323,10 +323,10 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
 
     public void Dispose()
     {
-        ActionDisposable.a(ref traceData);
-        ActionDisposable.a(ref keyFrames);
-        ActionDisposable.a(ref tailData);
-        ActionDisposable.a(ref container);
+        ActionDisposable.DisposeAndClear(ref traceData);
+        ActionDisposable.DisposeAndClear(ref keyFrames);
+        ActionDisposable.DisposeAndClear(ref tailData);
+        ActionDisposable.DisposeAndClear(ref container);
     }
 
     /// <summary>
