@@ -11,4 +11,23 @@ public struct AddressRange
 		Start = start;
 		Length = length;
 	}
+
+	/// <summary>
+	/// Start is stored as a delta from the previous range's start and Length as a delta from the
+	/// previous length, so a sorted list takes few bytes.
+	/// </summary>
+	public void Write(System.IO.Stream stream, ref ulong previousStart, ref long previousLength)
+	{
+		StreamExtensions.WriteVarint(stream, (long)(Start - previousStart));
+		StreamExtensions.WriteVarint(stream, (long)Length - previousLength);
+		previousStart = Start;
+		previousLength = (long)Length;
+	}
+
+	public static AddressRange Read(System.IO.Stream stream, ref ulong previousStart, ref long previousLength)
+	{
+		previousStart += (ulong)ObjectFile.BinaryReadHelper.ReadSignedLeb128(stream);
+		previousLength += ObjectFile.BinaryReadHelper.ReadSignedLeb128(stream);
+		return new AddressRange(previousStart, (ulong)previousLength);
+	}
 }

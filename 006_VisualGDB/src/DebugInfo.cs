@@ -9,10 +9,131 @@ using ZalmeZa.ELFParser.DwarfConstants;
 public class DebugInfo
 {
 	public readonly CompilationUnit[] CompilationUnits;
+	/// <summary>
+	/// The types of all units; a global ScopedIndex is a position in this list.
+	/// </summary>
+	public readonly DataType[] Types;
 
-	private DebugInfo(CompilationUnit[] units)
+	private DebugInfo(CompilationUnit[] units, DataType[] types = null)
 	{
 		CompilationUnits = units;
+		Types = types ?? new DataType[0];
+		foreach (CompilationUnit unit in units)
+			unit.Owner = this;
+		foreach (DataType type in Types)
+			type.Owner = this;
+	}
+
+	/// <summary>
+	/// Null for a local or invalid index and for one outside the list.
+	/// </summary>
+	public DataType FindType(ScopedIndex index)
+	{
+		int i = index.ToIndex();
+		return i >= 0 && i < Types.Length ? Types[i] : null;
+	}
+
+	public string GetTypeName(ScopedIndex index) => FindType(index)?.Name;
+
+	/// <summary>
+	/// Position of the first type of that name; a definition is preferred over a declaration. -1
+	/// when no type has the name.
+	/// </summary>
+	public int IndexOfType(string name)
+	{
+		int found = -1;
+		for (int i = 0; i < Types.Length; i++)
+		{
+			if (Types[i].Name != name)
+				continue;
+			if (!Types[i].IsDeclaration)
+				return i;
+			if (found < 0)
+				found = i;
+		}
+		return found;
+	}
+
+	/// <summary>
+	/// Types by name; where a name repeats, a definition wins over a declaration, else the first.
+	/// </summary>
+	public Dictionary<string, DataType> GetTypesByName()
+	{
+		var result = new Dictionary<string, DataType>();
+		foreach (DataType type in Types)
+		{
+			if (string.IsNullOrEmpty(type.Name))
+				continue;
+			DataType existing;
+			if (!result.TryGetValue(type.Name, out existing) || (existing.IsDeclaration && !type.IsDeclaration))
+				result[type.Name] = type;
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Writes the units (headers and entries) and the types; Load reads them back in this order.
+	/// </summary>
+	public void Save(BinaryWriter writer)
+	{
+		writer.Write(CompilationUnits.Length);
+		foreach (CompilationUnit unit in CompilationUnits)
+		{
+			DebugEntry e = unit.Entry;
+			writer.Write(unit.Index);
+			writer.Write(e.Offset);
+			writer.Write(e.FirstEntryOffset);
+			writer.Write(e.EndOffset);
+			writer.Write(e.Version);
+			writer.Write(e.Is64BitFormat);
+			writer.Write(e.AbbrevOffset);
+			writer.Write(e.AddressSize);
+			writer.Write(e.RefAddrSize);
+			writer.Write(unit.Header.Version);
+			writer.Write(unit.Header.AddressSize);
+			writer.Write(unit.Header.TargetAddress);
+			writer.Write(unit.Header.DataOffset);
+			writer.Write(unit.Entries.Length);
+			foreach (CompilationUnit.DebugEntry entry in unit.Entries)
+				entry.Write(writer);
+		}
+		writer.Write(Types.Length);
+		foreach (DataType type in Types)
+			type.Write(writer);
+	}
+
+	public static DebugInfo Load(BinaryReader reader)
+	{
+		var units = new CompilationUnit[reader.ReadInt32()];
+		for (int i = 0; i < units.Length; i++)
+		{
+			int index = reader.ReadInt32();
+			var e = new DebugEntry
+			{
+				Offset = reader.ReadUInt64(),
+				FirstEntryOffset = reader.ReadUInt64(),
+				EndOffset = reader.ReadUInt64(),
+				Version = reader.ReadUInt16(),
+				Is64BitFormat = reader.ReadBoolean(),
+				AbbrevOffset = reader.ReadUInt64(),
+				AddressSize = reader.ReadByte(),
+				RefAddrSize = reader.ReadInt32(),
+			};
+			var header = new CompilationUnit.RangeListHeader
+			{
+				Version = reader.ReadUInt16(),
+				AddressSize = reader.ReadByte(),
+				TargetAddress = reader.ReadUInt64(),
+				DataOffset = reader.ReadUInt64(),
+			};
+			units[i] = new CompilationUnit(index, e, header) { Entries = new CompilationUnit.DebugEntry[reader.ReadInt32()] };
+			for (int j = 0; j < units[i].Entries.Length; j++)
+				units[i].Entries[j] = CompilationUnit.DebugEntry.Read(reader);
+		}
+		var types = new DataType[reader.ReadInt32()];
+		for (int i = 0; i < types.Length; i++)
+			types[i] = DataType.Read(reader);
+		return new DebugInfo(units, types);
 	}
 
 	/// <summary>

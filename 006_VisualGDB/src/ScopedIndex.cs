@@ -28,7 +28,7 @@ public struct ScopedIndex
 
     public static ScopedIndex FromSource(DebugEntry.AttributeList.AttributeValues.AttributeValue value)
     {
-        uint trimmed = (uint)value.c();
+        uint trimmed = (uint)value.GetValue();
         if ((trimmed & GlobalFlag) != 0)
             return Invalid;
 

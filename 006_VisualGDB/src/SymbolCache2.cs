@@ -29,7 +29,7 @@ public class SymbolCache2
     /// </summary>
     public string GetTypeName(ScopedIndex typeIndex)
     {
-        return this.DebugInfo.j.q(typeIndex);
+        return this.DebugInfo.GetTypeName(typeIndex);
     }
 
     public DataType FindType(string name)
@@ -39,7 +39,7 @@ public class SymbolCache2
         // The name-to-type map is built on first use and then reused. Later changes to DebugInfo
         // are not seen.
         if (this._typeCache == null)
-            this._typeCache = this.DebugInfo.b();
+            this._typeCache = this.DebugInfo.GetTypesByName();
         return this._typeCache.GetOrDefault<string, DataType>(name);
     }
 
@@ -50,12 +50,12 @@ public class SymbolCache2
     public DataType ResolveTypeDefinition(DataType type, bool strip)
     {
         if (strip)
-            type = type?.s();
-        if (type == null || !type.d)
+            type = type?.StripTypedefs();
+        if (type == null || !type.IsDeclaration)
             return type;
-        type = this.FindType(type.e) ?? type;
+        type = this.FindType(type.Name) ?? type;
         if (strip)
-            type = type.s();
+            type = type.StripTypedefs();
         return type;
     }
 
@@ -72,8 +72,8 @@ public class SymbolCache2
             return existingIsWarning;
         if (candidate.Size != existing.Size)
             return candidate.Size > existing.Size;
-        bool existingIsKindE = existing.Kind == HttpStatusCode.e;
-        bool candidateIsKindE = candidate.Kind == HttpStatusCode.e;
+        bool existingIsKindE = existing.Kind == HttpStatusCode.Section;
+        bool candidateIsKindE = candidate.Kind == HttpStatusCode.Section;
         return existingIsKindE != candidateIsKindE && existingIsKindE;
     }
 
@@ -168,28 +168,28 @@ public class SymbolCache2
             }
             source.Add(node);
         }
-        for (int unitIndex = 0; unitIndex < this.DebugInfo.i.Length; ++unitIndex)
+        for (int unitIndex = 0; unitIndex < this.DebugInfo.CompilationUnits.Length; ++unitIndex)
         {
-            CompilationUnit unit = this.DebugInfo.i[unitIndex];
-            for (int entryIndex = 0; entryIndex < unit.g; ++entryIndex)
+            CompilationUnit unit = this.DebugInfo.CompilationUnits[unitIndex];
+            for (int entryIndex = 0; entryIndex < unit.Entries.Length; ++entryIndex)
             {
                 CacheEntry.EntryNode node = (CacheEntry.EntryNode)null;
-                CompilationUnit.DebugEntry debugEntry = unit.y(entryIndex);
-                if ((options & Options2.Flag1) != 0 || !debugEntry.k)
+                CompilationUnit.DebugEntry debugEntry = unit.Entries[entryIndex];
+                if ((options & Options2.Flag1) != 0 || !debugEntry.IsExternal)
                 {
-                    if ((options & Options2.Flag2) != 0 || debugEntry.k)
+                    if ((options & Options2.Flag2) != 0 || debugEntry.IsExternal)
                     {
-                        if (!debugEntry.y && !debugEntry.gzx)
+                        if (!debugEntry.IsArtificial && !debugEntry.IsAbstract)
                         {
-                            string entryName = debugEntry.b2;
+                            string entryName = debugEntry.Name;
                             // Name matching is skipped for trivial names and for entries flagged a
                             // or h1. Those fall through to the address lookup below.
-                            if (entryName != null && entryName.IsNonTrivial() && !debugEntry.a && !debugEntry.h1)
+                            if (entryName != null && entryName.IsNonTrivial() && !debugEntry.IsLocal && !debugEntry.IsType)
                                 nameLookup.TryGetValue(entryName, out node);
                             if (node == null)
                             {
-                                if (debugEntry.j1)
-                                    dictionary.TryGetValue(debugEntry.g, out node);
+                                if (debugEntry.HasAddress)
+                                    dictionary.TryGetValue(debugEntry.Address, out node);
                                 // When several symbols share the address, the entry is bound only
                                 // if its name prefixes exactly one of them. Otherwise node is
                                 // cleared and the next step may create a fresh node.
@@ -197,16 +197,16 @@ public class SymbolCache2
                                 {
                                     CacheEntry.EntryNode match = null;
                                     if (allowPrefixMatch)
-                                        match = node.FindUniqueMatch(debugEntry.b2);
+                                        match = node.FindUniqueMatch(debugEntry.Name);
                                     node = match;
                                 }
                             }
-                            if (node == null && debugEntry.j1 && !string.IsNullOrEmpty(debugEntry.t))
+                            if (node == null && debugEntry.HasAddress && !string.IsNullOrEmpty(debugEntry.LinkageName))
                             {
                                 // This overwrites the address map slot, so a later debug entry at
                                 // the same address binds to this new node instead of the raw
                                 // symbol node.
-                                dictionary[debugEntry.g] = node = new CacheEntry.EntryNode(this, -1);
+                                dictionary[debugEntry.Address] = node = new CacheEntry.EntryNode(this, -1);
                                 source.Add(node);
                             }
                             DieReference location = new DieReference(unitIndex, entryIndex);
@@ -242,12 +242,12 @@ public class SymbolCache2
             try
             {
                 ResolvedSymbol symbol = entries[index].Symbol;
-                CompilationUnit.DebugEntry entry = symbol.c;
-                if (entry.j1)
-                    ds.Add(new AddressRange(entry.g, entry.v, index));
-                else if (entry.f(4) && enumerator != null)
+                CompilationUnit.DebugEntry entry = symbol.Entry;
+                if (entry.HasAddress)
+                    ds.Add(new AddressRange(entry.Address, entry.Size, index));
+                else if (entry.HasRanges && enumerator != null)
                 {
-                    foreach (DebugRange range in enumerator.Enumerate(entries[index].Symbol.i, entry.h))
+                    foreach (DebugRange range in enumerator.Enumerate(entries[index].Symbol.Unit, entry.RangesOffset))
                         ds.Add(new AddressRange(range.Start, (uint)range.Length, index));
                 }
             }
@@ -323,7 +323,7 @@ public class SymbolCache2
         byte[] stringData = stringTable.ToArray();
         binaryWriter.Write(stringData.Length);
         binaryWriter.Write(stringData);
-        this.DebugInfo.l(binaryWriter);
+        this.DebugInfo.Save(binaryWriter);
         // Each range list is written only when nonempty. Load knows whether it is present from the
         // header counts.
         if (!this.ExtraRanges.IsNullOrEmpty<global::AddressRange>())
@@ -331,7 +331,7 @@ public class SymbolCache2
             ulong previousAddress = 0;
             long previousOffset = 0;
             foreach (global::AddressRange extraRange in this.ExtraRanges)
-                extraRange.c(stream, ref previousAddress, ref previousOffset);
+                extraRange.Write(stream, ref previousAddress, ref previousOffset);
         }
         if (!this.Ranges.IsNullOrEmpty<AddressRange>())
         {
@@ -380,7 +380,7 @@ public class SymbolCache2
         StringTable2 strings = new StringTable2(binaryReader.ReadBytes(binaryReader.ReadInt32()));
         for (int index = 0; index < symbols.Length; ++index)
             symbols[index].Read(ref cursor, strings);
-        DebugInfo debugInfo = global::DebugInfo.m(binaryReader);
+        DebugInfo debugInfo = global::DebugInfo.Load(binaryReader);
         global::AddressRange[] extraRanges = (global::AddressRange[])null;
         if (extraRangeCount != 0)
         {
@@ -388,7 +388,7 @@ public class SymbolCache2
             ulong previousAddress = 0;
             long previousOffset = 0;
             for (int index = 0; index < extraRangeCount; ++index)
-                extraRanges[index] = global::AddressRange.d(stream, ref previousAddress, ref previousOffset);
+                extraRanges[index] = global::AddressRange.Read(stream, ref previousAddress, ref previousOffset);
         }
         AddressRange[] ranges = (AddressRange[])null;
         if (rangeCount != 0)
@@ -423,7 +423,7 @@ public class SymbolCache2
             }
             // This rewrites symbols, unit entries, extraRanges and ranges in place, before the
             // cache is constructed from them.
-            new AddressFixer(records, relocated).Apply(symbols, debugInfo.i, extraRanges, ranges);
+            new AddressFixer(records, relocated).Apply(symbols, debugInfo.CompilationUnits, extraRanges, ranges);
         }
         else
             metadataStrippedDynamically = true;
@@ -479,7 +479,7 @@ public class SymbolCache2
     {
         // Only debug entries flagged h1 are indexed, grouped by name with null grouped under "".
         // Built once and cached.
-        return this._symbolsByName ?? (this._symbolsByName = this.DebugInfo.i.SelectMany<CompilationUnit, ResolvedSymbol>((Func<CompilationUnit, IEnumerable<ResolvedSymbol>>)(d => (IEnumerable<ResolvedSymbol>)d.m)).Where<ResolvedSymbol>((Func<ResolvedSymbol, bool>)(x => x.c.h1)).GroupBy<ResolvedSymbol, string>((Func<ResolvedSymbol, string>)(p => p.c.b2 ?? "")).ToOverridingDictionary<string, ResolvedSymbol[], IGrouping<string, ResolvedSymbol>>((Func<IGrouping<string, ResolvedSymbol>, string>)(k => k.Key), (Func<IGrouping<string, ResolvedSymbol>, ResolvedSymbol[]>)(t => ((IEnumerable<ResolvedSymbol>)t).ToArray<ResolvedSymbol>()), (IEqualityComparer<string>)null));
+        return this._symbolsByName ?? (this._symbolsByName = this.DebugInfo.CompilationUnits.SelectMany<CompilationUnit, ResolvedSymbol>((Func<CompilationUnit, IEnumerable<ResolvedSymbol>>)(d => (IEnumerable<ResolvedSymbol>)d.Symbols)).Where<ResolvedSymbol>((Func<ResolvedSymbol, bool>)(x => x.Entry.IsType)).GroupBy<ResolvedSymbol, string>((Func<ResolvedSymbol, string>)(p => p.Entry.Name ?? "")).ToOverridingDictionary<string, ResolvedSymbol[], IGrouping<string, ResolvedSymbol>>((Func<IGrouping<string, ResolvedSymbol>, string>)(k => k.Key), (Func<IGrouping<string, ResolvedSymbol>, ResolvedSymbol[]>)(t => ((IEnumerable<ResolvedSymbol>)t).ToArray<ResolvedSymbol>()), (IEqualityComparer<string>)null));
     }
 
     /// <summary>
@@ -518,7 +518,7 @@ public class SymbolCache2
 
     public CacheEntry[] GetEntriesByName(string typeName)
     {
-        int num1 = this.DebugInfo.p(typeName);
+        int num1 = this.DebugInfo.IndexOfType(typeName);
         if (num1 < 0)
             return (CacheEntry[])null;
         if (this._entriesByType == null)
@@ -529,7 +529,7 @@ public class SymbolCache2
 
     public ResolvedSymbol[] GetReferencingSymbols(string typeName)
     {
-        int num = this.DebugInfo.p(typeName);
+        int num = this.DebugInfo.IndexOfType(typeName);
         if (num < 0)
             return (ResolvedSymbol[])null;
         if (this._symbolRefsByType == null)
@@ -541,10 +541,10 @@ public class SymbolCache2
     private int[][] BuildEntryIndexByType()
     {
         // Indexed by type index. Entries whose type index falls outside the table are left out.
-        List<int>[] array = new List<int>[this.DebugInfo.j.e];
+        List<int>[] array = new List<int>[this.DebugInfo.Types.Length];
         for (int index = 0; index < this.Entries.Length; ++index)
         {
-            ScopedIndex typeIndex = this.Entries[index].Symbol.l;
+            ScopedIndex typeIndex = this.Entries[index].Symbol.TypeIndex;
             int num = typeIndex.ToIndex();
             if (num >= 0 && num < array.Length)
                 (array[num] ?? (array[num] = new List<int>())).Add(index);
@@ -554,15 +554,15 @@ public class SymbolCache2
 
     private ulong[][] BuildSymbolIndexByType()
     {
-        List<ulong>[] array = new List<ulong>[this.DebugInfo.j.e];
-        for (int index1 = 0; index1 < this.DebugInfo.i.Length; ++index1)
+        List<ulong>[] array = new List<ulong>[this.DebugInfo.Types.Length];
+        for (int index1 = 0; index1 < this.DebugInfo.CompilationUnits.Length; ++index1)
         {
-            for (int index2 = 0; index2 < this.DebugInfo.i[index1].g; ++index2)
+            for (int index2 = 0; index2 < this.DebugInfo.CompilationUnits[index1].Entries.Length; ++index2)
             {
-                CompilationUnit.DebugEntry entry = this.DebugInfo.i[index1].y(index2);
-                if (entry.h1 && !entry.b2.IsNullOrEmpty())
+                CompilationUnit.DebugEntry entry = this.DebugInfo.CompilationUnits[index1].Entries[index2];
+                if (entry.IsType && !entry.Name.IsNullOrEmpty())
                 {
-                    int num = entry.e1.ToIndex();
+                    int num = entry.DefinedType.ToIndex();
                     if (num >= 0 && num < array.Length)
                         (array[num] ?? (array[num] = new List<ulong>())).Add((ulong)index1 << 32 /*0x20*/ | (uint)index2);
                 }
@@ -578,7 +578,7 @@ public class SymbolCache2
 
     private ResolvedSymbol MakeSymbol(ulong reference)
     {
-        return new ResolvedSymbol(this.DebugInfo.i[(int)(reference >> 32)], (int)reference);
+        return new ResolvedSymbol(this.DebugInfo.CompilationUnits[(int)(reference >> 32)], (int)reference);
     }
 
     public struct DieReference
@@ -607,17 +607,17 @@ public class SymbolCache2
         {
             // A negative unit index with a valid entry index still reaches TryGet, which is
             // expected to yield null for it.
-            return this._entryIndex < 0 ? new ResolvedSymbol() : new ResolvedSymbol(debugInfo.i.TryGet<CompilationUnit>(this._unitIndex), this._entryIndex);
+            return this._entryIndex < 0 ? new ResolvedSymbol() : new ResolvedSymbol(debugInfo.CompilationUnits.TryGet<CompilationUnit>(this._unitIndex), this._entryIndex);
         }
 
         internal ulong GetAddress(DebugInfo debugInfo)
         {
-            return this._entryIndex < 0 ? 0UL : debugInfo.i.TryGet<CompilationUnit>(this._unitIndex)?.g1(this._entryIndex) ?? 0UL;
+            return this._entryIndex < 0 ? 0UL : debugInfo.CompilationUnits.TryGet<CompilationUnit>(this._unitIndex)?.Entries[this._entryIndex].Address ?? 0UL;
         }
 
         internal CompilationUnit.DebugEntry GetDebugEntry(DebugInfo debugInfo)
         {
-            return this._entryIndex < 0 ? new CompilationUnit.DebugEntry() : debugInfo.i.TryGet<CompilationUnit>(this._unitIndex)?.y(this._entryIndex) ?? new CompilationUnit.DebugEntry();
+            return this._entryIndex < 0 ? new CompilationUnit.DebugEntry() : debugInfo.CompilationUnits.TryGet<CompilationUnit>(this._unitIndex)?.Entries[this._entryIndex] ?? new CompilationUnit.DebugEntry();
         }
 
         public void Write(ref ByteSink sink)
@@ -635,11 +635,11 @@ public class SymbolCache2
 
         internal bool HasFlag(DebugInfo debugInfo)
         {
-            CompilationUnit unit = debugInfo.i.TryGet<CompilationUnit>(this._unitIndex);
+            CompilationUnit unit = debugInfo.CompilationUnits.TryGet<CompilationUnit>(this._unitIndex);
             if (unit != null)
             {
                 byte flags;
-                ulong num1 = unit.t(this._entryIndex, out flags);
+                ulong num1 = unit.GetLocation(this._entryIndex, out flags);
                 int num2 = 1;
                 // ulong.MaxValue from t marks an entry with no value. Only bit 0 of flags is
                 // tested.
@@ -693,11 +693,11 @@ public class SymbolCache2
             }
         }
 
-        public SourceLocation2 SourceInfo => this.Symbol.s;
+        public SourceLocation2 SourceInfo => this.Symbol.Source;
 
         public bool HasOwner => this._owner != null;
 
-        public string Name => this.Record.Name ?? this.Symbol.c.b2;
+        public string Name => this.Record.Name ?? this.Symbol.Entry.Name;
 
         /// <summary>
         /// Prefers the raw symbol's address. Zero, or having no record, falls back to the debug
@@ -730,11 +730,11 @@ public class SymbolCache2
                 if (size == 0UL)
                 {
                     ResolvedSymbol symbol = this._location.GetSymbol(this._owner.DebugInfo);
-                    CompilationUnit.DebugEntry entry = symbol.c;
-                    size = entry.v;
+                    CompilationUnit.DebugEntry entry = symbol.Entry;
+                    size = entry.Size;
                     if (size == 0UL)
                     {
-                        int? typeSize = symbol.i?.c1?.f_2(entry.i1)?.b_2();
+                        int? typeSize = symbol.Unit?.Owner?.FindType(entry.TypeIndex)?.GetSize();
                         size = (uint)typeSize.GetValueOrDefault();
                     }
                 }
@@ -747,8 +747,8 @@ public class SymbolCache2
             get
             {
                 if (this._recordIndex >= 0)
-                    return this.Record.Kind == HttpStatusCode.b;
-                return this._location.IsValid && this._location.GetDebugEntry(this._owner.DebugInfo).k;
+                    return this.Record.Kind == HttpStatusCode.None;
+                return this._location.IsValid && this._location.GetDebugEntry(this._owner.DebugInfo).IsExternal;
             }
         }
 
@@ -803,15 +803,15 @@ public class SymbolCache2
                 if (this._expectedSize >= 0)
                 {
                     ResolvedSymbol symbol = this._entry.Symbol;
-                    DataType currentType = symbol.h;
+                    DataType currentType = symbol.Type;
                     symbol = location.GetSymbol(this._entry._owner.DebugInfo);
-                    DataType newType = symbol.h;
-                    int? newSize = newType?.b_2();
-                    int? currentSize = currentType?.b_2();
+                    DataType newType = symbol.Type;
+                    int? newSize = newType?.GetSize();
+                    int? currentSize = currentType?.GetSize();
                     bool isLarger = newSize.GetValueOrDefault() > currentSize.GetValueOrDefault();
                     if (this._expectedSize > 0)
                     {
-                        int? sizeToMatch = newType?.b_2();
+                        int? sizeToMatch = newType?.GetSize();
                         // Once a type's size equals the raw symbol's size, _expectedSize becomes
                         // -1. That turns the size rule off for good, so only the p1 and address
                         // rules can move the location afterwards.
@@ -822,19 +822,19 @@ public class SymbolCache2
                     {
                         DieReference previous = this._entry._location;
                         this._entry._location = location;
-                        this._replaceable = debugEntry.p1;
-                        this._addressMatched = debugEntry.j1 && debugEntry.g == this._entry.Record.Address;
+                        this._replaceable = debugEntry.IsDeclaration;
+                        this._addressMatched = debugEntry.HasAddress && debugEntry.Address == this._entry.Record.Address;
                         return previous;
                     }
                 }
-                if (this._replaceable && !debugEntry.p1)
+                if (this._replaceable && !debugEntry.IsDeclaration)
                 {
                     DieReference previous = this._entry._location;
                     this._entry._location = location;
                     this._replaceable = false;
                     return previous;
                 }
-                if (!this._addressMatched && debugEntry.j1 && debugEntry.g == this._entry.Record.Address)
+                if (!this._addressMatched && debugEntry.HasAddress && debugEntry.Address == this._entry.Record.Address)
                 {
                     DieReference previous = this._entry._location;
                     this._entry._location = location;
@@ -953,7 +953,7 @@ public class SymbolCache2
                 targets.Add(new PatchTarget(-1, index));
             for (int index1 = 0; index1 < modules.Length; ++index1)
             {
-                for (int index2 = 0; index2 < modules[index1].g; ++index2)
+                for (int index2 = 0; index2 < modules[index1].Entries.Length; ++index2)
                     targets.Add(new PatchTarget(index1, index2));
                 // Kind -4 is the unit's own base value, patched along with its entries.
                 targets.Add(new PatchTarget(-4, index1));
@@ -1028,12 +1028,12 @@ public class SymbolCache2
                 if (this._kind == -1)
                     return records[this._index].Address;
                 if (this._kind == -2)
-                    return extras[this._index].a;
+                    return extras[this._index].Start;
                 if (this._kind == -3)
                     return ranges[this._index].Start;
                 // Kinds 0 and above are unit indices, and _index is then an entry within that
                 // unit.
-                return this._kind == -4 ? modules[this._index].n.f : modules[this._kind].g1(this._index);
+                return this._kind == -4 ? modules[this._index].Header.TargetAddress : modules[this._kind].Entries[this._index].Address;
             }
 
             public void SetValue(SymbolEntry[] records, CompilationUnit[] modules, global::AddressRange[] extras, AddressRange[] ranges, ulong value)
@@ -1041,13 +1041,13 @@ public class SymbolCache2
                 if (this._kind == -1)
                     records[this._index].Address = value;
                 else if (this._kind == -2)
-                    extras[this._index].a = value;
+                    extras[this._index].Start = value;
                 else if (this._kind == -3)
                     ranges[this._index].Start = value;
                 else if (this._kind == -4)
-                    modules[this._index].n.f = value;
+                    modules[this._index].Header.TargetAddress = value;
                 else
-                    modules[this._kind].b2(this._index, value);
+                    modules[this._kind].Entries[this._index].Address = value;
             }
         }
     }

@@ -66,6 +66,14 @@ namespace MeldeTia.Tools
 			return sequence.ElementAtOrDefault(index);
 		}
 
+		/// <summary>Gives the element at <paramref name="index"/> and true, or the default value and false when the index is out of range or the list is null.</summary>
+		public static bool TryGet<T>(this IList<T> list, int index, out T value)
+		{
+			bool found = list != null && index >= 0 && index < list.Count;
+			value = found ? list[index] : default(T);
+			return found;
+		}
+
 		public static TValue GetOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dict, TKey key, TValue defaultValue = default(TValue))
 		{
 			TValue value;
