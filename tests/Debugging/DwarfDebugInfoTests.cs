@@ -9,7 +9,7 @@ namespace Core.Tests.Debugging
     {
         // Builds a small program with debug information; the top-level directive puts the call
         // frame entries into .debug_frame.
-        private static string BuildProgram()
+        internal static string BuildProgram()
         {
             string dir = Path.Combine(Path.GetTempPath(), "dwarf-test-" + Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
