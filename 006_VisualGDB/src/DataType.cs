@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 
 /// <summary>
@@ -52,19 +53,66 @@ public class DataType
 		return type;
 	}
 
+	/// <summary>
+	/// A struct type writes its members after the common fields; Read tells the two apart by the
+	/// first byte.
+	/// </summary>
 	internal void Write(BinaryWriter writer)
 	{
+		var structType = this as DebugStructType;
+		writer.Write((byte)(structType != null ? 1 : 0));
 		writer.Write(Name ?? "");
 		writer.Write(_size ?? -1);
 		writer.Write(IsDeclaration);
 		writer.WriteIndex(Underlying);
+		if (structType == null)
+			return;
+		writer.Write(structType.Members.Count);
+		foreach (DebugStructType.DebugStructMember member in structType.Members)
+		{
+			writer.Write(member.Name ?? "");
+			writer.Write(member.Offset);
+			writer.WriteIndex(member.TypeIndex);
+		}
 	}
 
 	internal static DataType Read(BinaryReader reader)
 	{
+		bool isStruct = reader.ReadByte() == 1;
 		string name = reader.ReadString();
 		int size = reader.ReadInt32();
 		bool isDeclaration = reader.ReadBoolean();
-		return new DataType(name, size < 0 ? (int?)null : size, isDeclaration, reader.ReadIndex());
+		ScopedIndex underlying = reader.ReadIndex();
+		int? knownSize = size < 0 ? (int?)null : size;
+		if (!isStruct)
+			return new DataType(name, knownSize, isDeclaration, underlying);
+		var result = new DebugStructType(name, knownSize, isDeclaration);
+		int count = reader.ReadInt32();
+		for (int i = 0; i < count; i++)
+			result.Members.Add(new DebugStructType.DebugStructMember { Name = reader.ReadString(), Offset = reader.ReadInt32(), TypeIndex = reader.ReadIndex() });
+		return result;
+	}
+
+	/// <summary>
+	/// A struct, class or union with its members; a declaration has none.
+	/// </summary>
+	public class DebugStructType : DataType
+	{
+		public readonly List<DebugStructMember> Members = new List<DebugStructMember>();
+
+		public DebugStructType(string name, int? size, bool isDeclaration)
+			: base(name, size, isDeclaration, ScopedIndex.Invalid)
+		{
+		}
+
+		public struct DebugStructMember
+		{
+			public string Name;
+			/// <summary>
+			/// Byte offset of the member from the start of the struct.
+			/// </summary>
+			public int Offset;
+			public ScopedIndex TypeIndex;
+		}
 	}
 }
