@@ -44,8 +44,8 @@ public class SymbolCache2
     }
 
     /// <summary>
-    /// When strip is set, s() is applied before and after the lookup. A type marked d is replaced
-    /// by the type of the same name e found by FindType, and is kept as is when no match exists.
+    /// When strip is set, StripTypedefs is applied before and after the lookup. A declaration is
+    /// replaced by the type of the same Name found by FindType, and is kept as is when no match exists.
     /// </summary>
     public DataType ResolveTypeDefinition(DataType type, bool strip)
     {
@@ -62,7 +62,7 @@ public class SymbolCache2
     /// <summary>
     /// Returns true when candidate should replace existing as the head node for a shared address. A
     /// non-Warning binding beats a Warning one. Then the larger Size wins. Then a candidate wins
-    /// only when existing has Kind e and candidate does not. A full tie keeps existing.
+    /// only when existing has Kind Section and candidate does not. A full tie keeps existing.
     /// </summary>
     private static bool IsPreferred(SymbolEntry existing, SymbolEntry candidate)
     {
@@ -182,8 +182,8 @@ public class SymbolCache2
                         if (!debugEntry.IsArtificial && !debugEntry.IsAbstract)
                         {
                             string entryName = debugEntry.Name;
-                            // Name matching is skipped for trivial names and for entries flagged a
-                            // or h1. Those fall through to the address lookup below.
+                            // Name matching is skipped for trivial names and for local entries
+                            // and type entries. Those fall through to the address lookup below.
                             if (entryName != null && entryName.IsNonTrivial() && !debugEntry.IsLocal && !debugEntry.IsType)
                                 nameLookup.TryGetValue(entryName, out node);
                             if (node == null)
@@ -477,7 +477,7 @@ public class SymbolCache2
 
     private Dictionary<string, ResolvedSymbol[]> GetSymbolDictionary()
     {
-        // Only debug entries flagged h1 are indexed, grouped by name with null grouped under "".
+        // Only type entries are indexed, grouped by name with null grouped under "".
         // Built once and cached.
         return this._symbolsByName ?? (this._symbolsByName = this.DebugInfo.CompilationUnits.SelectMany<CompilationUnit, ResolvedSymbol>((Func<CompilationUnit, IEnumerable<ResolvedSymbol>>)(d => (IEnumerable<ResolvedSymbol>)d.Symbols)).Where<ResolvedSymbol>((Func<ResolvedSymbol, bool>)(x => x.Entry.IsType)).GroupBy<ResolvedSymbol, string>((Func<ResolvedSymbol, string>)(p => p.Entry.Name ?? "")).ToOverridingDictionary<string, ResolvedSymbol[], IGrouping<string, ResolvedSymbol>>((Func<IGrouping<string, ResolvedSymbol>, string>)(k => k.Key), (Func<IGrouping<string, ResolvedSymbol>, ResolvedSymbol[]>)(t => ((IEnumerable<ResolvedSymbol>)t).ToArray<ResolvedSymbol>()), (IEqualityComparer<string>)null));
     }
@@ -641,7 +641,7 @@ public class SymbolCache2
                 byte flags;
                 ulong num1 = unit.GetLocation(this._entryIndex, out flags);
                 int num2 = 1;
-                // ulong.MaxValue from t marks an entry with no value. Only bit 0 of flags is
+                // ulong.MaxValue from GetLocation marks an entry with no value. Only bit 0 of flags is
                 // tested.
                 return num1 != ulong.MaxValue && ((int)flags & num2) == num2;
             }
@@ -795,8 +795,8 @@ public class SymbolCache2
             /// <summary>
             /// Returns the location the node did not keep, or the incoming one when nothing
             /// changes. Three rules can replace the stored location. A larger or first-seen type
-            /// wins while a size check is still active. A replaceable location yields to a non-p1
-            /// one. The first location whose address equals the record's wins once.
+            /// wins while a size check is still active. A replaceable location yields to a
+            /// non-declaration one. The first location whose address equals the record's wins once.
             /// </summary>
             public DieReference MergeLocation(DieReference location, ref CompilationUnit.DebugEntry debugEntry)
             {
@@ -813,7 +813,7 @@ public class SymbolCache2
                     {
                         int? sizeToMatch = newType?.GetSize();
                         // Once a type's size equals the raw symbol's size, _expectedSize becomes
-                        // -1. That turns the size rule off for good, so only the p1 and address
+                        // -1. That turns the size rule off for good, so only the declaration and address
                         // rules can move the location afterwards.
                         if (sizeToMatch.GetValueOrDefault() == this._expectedSize & sizeToMatch.HasValue)
                             this._expectedSize = -1;
