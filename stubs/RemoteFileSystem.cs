@@ -50,6 +50,7 @@ public class RemoteFileSystem : IDisposable
 	string proxyHost, proxyUser, proxyPassword;
 	int proxyPort;
 	int connectionAttempts;
+	string userName;
 	volatile bool disposed;
 
 	public ExpectedEnvironmentStyle EnvironmentStyle;
@@ -79,6 +80,23 @@ public class RemoteFileSystem : IDisposable
 
 	public HostInfo RemoteInfo => new HostInfo { HostName = host, Port = port, ServerVersion = client?.ConnectionInfo?.ServerVersion };
 
+	/// <summary>
+	/// The account the session signed in as, for the command lines built for it.
+	/// </summary>
+	public RemoteSession Provider => new RemoteSession { UserName = IsAuthenticated ? userName : null };
+
+	/// <summary>
+	/// Text put before a file command so that it runs as root: empty unless the session asks for
+	/// sudo and is not root already. The command that follows, up to the end of the command line,
+	/// is handed to a root shell on its standard input, so a compound command runs whole.
+	/// </summary>
+	public static string GetSudoPrefix(RemoteSession session)
+	{
+		if (!session.UseSudo || session.UserName == "root")
+			return "";
+		return "sudo -n sh -s <<'END_OF_SUDO_COMMAND'\n";
+	}
+
 	public bool IsAuthenticated => client?.IsConnected == true;
 
 	public bool NeedsKeepalive => KeepaliveInterval > TimeSpan.Zero && IsAuthenticated;
@@ -103,6 +121,7 @@ public class RemoteFileSystem : IDisposable
 			if (disposed)
 				throw new ObjectDisposedException("RemoteFileSystem");
 			connectionAttempts++;
+			this.userName = userName;
 			var info = proxyHost == null ? new ConnectionInfo(host, port, userName, methods.ToArray())
 				: new ConnectionInfo(host, port, userName, ProxyTypes.Http, proxyHost, proxyPort, proxyUser, proxyPassword, methods.ToArray());
 			var c = new SshClient(info);
