@@ -97,6 +97,17 @@ public class RemoteFileSystem : IDisposable
 		return "sudo -n sh -s <<'END_OF_SUDO_COMMAND'\n";
 	}
 
+	/// <summary>
+	/// Text put before a command so that it runs with the variable set to value (unset when value
+	/// is null). Dollar signs are kept, so a value may name other variables, as in $PATH:/opt/bin.
+	/// </summary>
+	public static string GetModifiedEnvironmentExecCommand(RemoteSession session, string name, string value)
+	{
+		if (value == null)
+			return "unset " + name + " && ";
+		return "export " + name + "=\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("`", "\\`") + "\" && ";
+	}
+
 	public bool IsAuthenticated => client?.IsConnected == true;
 
 	public bool NeedsKeepalive => KeepaliveInterval > TimeSpan.Zero && IsAuthenticated;
