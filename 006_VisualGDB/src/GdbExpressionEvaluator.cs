@@ -102,11 +102,10 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         if (values == null)
             return default(ChildrenResult);
 
-        var stream = ConsoleStream.Standard;
-        // The ARM register layout is reported through the alternate stream; every other layout
-        // uses the standard one.
+        var stream = MiSession.RegisterLayout.Generic;
+        // The ARM register layout is reported as such; every other layout counts as generic.
         if (m_owner.Debugger.ActiveLayout == MiSession.RegisterLayout.Arm)
-            stream = ConsoleStream.Alternate;
+            stream = MiSession.RegisterLayout.Arm;
 
         return new ChildrenResult(stream, values.Select(x => new ChildrenResult.ChildEntry(x.Key, x.Value)).ToArray());
     }

@@ -265,7 +265,7 @@ internal class DebugStackFrame : VisualGDB.ComHelperBase, IDebugStackFrame2, IDe
 				var name = reg.Name;
 				if (!string.IsNullOrEmpty(name))
 				{
-					if (registersV.arch == TargetArchitecture.ARM)
+					if (registersV.arch == MiSession.RegisterLayout.Arm)
 					{
 						if (name[0] == 'r' || (name[0] == 's' && name[1] == 'p') || (name[0] == 'l' && name[1] == 'r') ||
 							(name[0] == 'p' && name[1] == 'c') || name == "cpsr" || name == "apsr" || name == "fpscr" || name == "fps")
