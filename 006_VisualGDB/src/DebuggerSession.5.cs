@@ -25,4 +25,26 @@ public partial class DebuggerSession : GdbSessionBase
         }
         return record.Results.GetValueText("value");
     }
+
+    /// <summary>
+    /// Gives the variable object a new value; on failure returns false with the debugger's
+    /// message in error (null when it gave none).
+    /// </summary>
+    public bool TryAssign(VariableObject variable, string value, out string error)
+    {
+        string text = value;
+        if (!this.Version.IsTagged)
+        {
+            text = text.Replace("\"", "\\\"");
+        }
+        if (this.ExecuteDoneCommandWithError("-var-assign {0} \"{1}\"", out error, new object[] { variable.Expression, text }) != null)
+        {
+            return true;
+        }
+        if (error == "")
+        {
+            error = null;
+        }
+        return false;
+    }
 }

@@ -68,7 +68,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         IExpression result = new ExpressionEvaluator(this, m_owner, path, false, expression, null);
         // Visualizers are applied only when virtual quotes are requested.
         if (useVirtualQuotes)
-            result = m_owner.NatvisProcessor.Process(result, this);
+            result = m_owner.NatvisProcessor?.ApplyExpressionFilters(result, this) ?? result;
 
         return result;
     }
@@ -116,7 +116,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         // of evaluating anything. With no session or processor the count is reported as 0.
         if (name == ".natvisreload")
         {
-            int count = m_owner?.NatvisProcessor?.Reload() ?? 0;
+            int count = m_owner?.NatvisProcessor?.ReloadStaticTypeResolver() ?? 0;
             string s = $"Reloaded {count} .natvis files";
 
             return new VirtualExpressionNode(name, s, null);
@@ -125,7 +125,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         string errorCached;
         // A failure cached for this name, frame and thread is rethrown without retrying, so a bad
         // expression is not re-sent to GDB on every refresh.
-        if (m_owner.Debugger.notifier.TryResolveFailure(name, m_FrameIndex, m_ThreadID, out errorCached))
+        if (m_owner.Debugger.notifier.TryGet(name, m_FrameIndex, m_ThreadID, out errorCached))
         {
             if (errorCached == null)
                 errorCached = $"Evaluation of '{name}' has previously failed";
@@ -166,13 +166,13 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
                 // Only failures with an error text are cached; a null error leaves the name
                 // retryable and throws the generic message.
                 if (!string.IsNullOrEmpty(error))
-                    m_owner.Debugger.notifier.RegisterFailure(name, m_Frame.Level, m_ThreadID, error);
+                    m_owner.Debugger.notifier.Store(name, m_Frame.Level, m_ThreadID, error);
 
                 throw new Exception(error ?? "Failed to evaluate expression");
             }
         }
 
-        return m_owner.NatvisProcessor.Process(result, this); 
+        return m_owner.NatvisProcessor?.ApplyExpressionFilters(result, this) ?? result;
     }
 
     public void AssignValue(string expression, string newValue)
