@@ -899,6 +899,16 @@ public partial class GdbSession : ControllerBase, IDisposable {
         }
     }
 
+    /// <summary>
+    /// Whether a break-in (interrupt) of the target has been asked for and its stop has not been
+    /// reported yet.
+    /// </summary>
+    public bool IsInInterruptContext {
+        get {
+            return this.breakInRequested;
+        }
+    }
+
     protected bool HiddenStepPending {
         get {
             return this.hiddenStepEvent != null;

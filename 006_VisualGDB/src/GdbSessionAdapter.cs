@@ -250,17 +250,17 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 			return;
 		var c = (DebuggerSession)gdb;
 		// If $pc can be evaluated, the target already has a frame, so it is neither run nor
-		// continued. Only the preconfigured commands are queued.
+		// continued; its stop is reported as it is.
 		if (c.EvaluateExpression("$pc", -1, -1, true) != null)
 		{
-			c.EnqueuePreconfiguredStartupCommands(null);
+			c.ReportForcedStop(null);
 			return;
 		}
 
 		string error;
-		// Run is tried first and continue second. Queued commands go out only after both fail.
+		// Run is tried first and continue second. When both fail, the target is reported stopped.
 		if (!c.Run(out error) && !c.ResumeContinue(out error))
-			c.EnqueuePreconfiguredStartupCommands(null);
+			c.ReportForcedStop(null);
 	}
 
 	void OnThreadExited(GdbSession gdb, int threadId, string name)
