@@ -76,19 +76,19 @@ public class TypeNameParser {
 	/// Both bracket strings list their pairs at matching positions.
 	/// </summary>
 	class TokenSets : iq.k {
-		public string IdentifierChars {
+		public string AllowedNameChars {
 			get {
 				return "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789_";
 			}
 		}
 
-		public string OpenBrackets {
+		public string OpenDelimiters {
 			get {
 				return "<[{(";
 			}
 		}
 
-		public string CloseBrackets {
+		public string CloseDelimiters {
 			get {
 				return ">]})";
 			}
@@ -136,7 +136,7 @@ public class TypeNameParser {
 		index = iq.m(tokens, start, end, t => t.h.Contains("&"));
 
 		if (index != -1)
-			return new ValueFormat.SimpleReferenceType { Size = state.Index };
+			return new ValueFormat.SimpleReferenceType { Size = state.PointerSize };
 
 		index = iq.m(tokens, start, end, t => t.h.Contains("*"));
 
@@ -154,7 +154,7 @@ public class TypeNameParser {
 				}
 			}
 
-			return new ValueFormat.ExpressionParseOptions { Size = state.Index, Kind = kind };
+			return new ValueFormat.ExpressionParseOptions { Size = state.PointerSize, Kind = kind };
 		}
 
 
