@@ -29,7 +29,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
             return null;
         // Runs only after a non-null value, so a failed evaluation skips it.
         NoOpHandler.Handle(m_owner.Debugger);
-        var moduleInfo = m_owner.m_Locator.GetOrCreateModule(enclosingType, m_owner.Debugger.PrimitiveTypes);
+        var moduleInfo = m_owner.m_Locator.Parse(enclosingType, m_owner.Debugger.PrimitiveTypes);
         return ExpressionEvaluator.ParseFromGDBValue(value, moduleInfo, m_owner.Debugger.PrimitiveTypes.Settings);
     }
 
@@ -42,7 +42,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         if (path == null)
             return null;
 
-        var moduleInfo = m_owner.m_Locator.GetOrCreateModule(enclosingType, m_owner.Debugger.PrimitiveTypes);
+        var moduleInfo = m_owner.m_Locator.Parse(enclosingType, m_owner.Debugger.PrimitiveTypes);
         return ExpressionEvaluator.ParseFromGDBValue(path, moduleInfo, m_owner.Debugger.PrimitiveTypes.Settings);
     }
 

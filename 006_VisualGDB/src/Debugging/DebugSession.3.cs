@@ -3,10 +3,15 @@ using System.Text;
 
 /// <summary>
 /// The parts of the session that the expression evaluators of its stack frames go through: the
-/// visualizer files and strings read out of target memory.
+/// parser of type names and strings read out of target memory.
 /// </summary>
 public partial class DebugSession
 {
+	/// <summary>
+	/// Tells from a type name how gdb's text of a value of that type is to be read.
+	/// </summary>
+	internal readonly TypeNameParser m_Locator = new TypeNameParser();
+
 	/// <summary>
 	/// Longest string, in bytes, that ExamineMemory reads before it stops looking for the end.
 	/// </summary>
