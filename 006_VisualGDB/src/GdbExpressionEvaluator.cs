@@ -29,7 +29,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
             return null;
         // Runs only after a non-null value, so a failed evaluation skips it.
         NoOpHandler.Handle(m_owner.Debugger);
-        var moduleInfo = m_owner.m_Locator.GetOrCreateModule(enclosingType, m_owner.Debugger.PrimitiveTypes);
+        var moduleInfo = m_owner.m_Locator.Parse(enclosingType, m_owner.Debugger.PrimitiveTypes);
         return ExpressionEvaluator.ParseFromGDBValue(value, moduleInfo, m_owner.Debugger.PrimitiveTypes.Settings);
     }
 
@@ -42,7 +42,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         if (path == null)
             return null;
 
-        var moduleInfo = m_owner.m_Locator.GetOrCreateModule(enclosingType, m_owner.Debugger.PrimitiveTypes);
+        var moduleInfo = m_owner.m_Locator.Parse(enclosingType, m_owner.Debugger.PrimitiveTypes);
         return ExpressionEvaluator.ParseFromGDBValue(path, moduleInfo, m_owner.Debugger.PrimitiveTypes.Settings);
     }
 
@@ -68,7 +68,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         IExpression result = new ExpressionEvaluator(this, m_owner, path, false, expression, null);
         // Visualizers are applied only when virtual quotes are requested.
         if (useVirtualQuotes)
-            result = m_owner.NatvisProcessor.Process(result, this);
+            result = m_owner.NatvisProcessor?.ApplyExpressionFilters(result, this) ?? result;
 
         return result;
     }
@@ -102,11 +102,10 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         if (values == null)
             return default(ChildrenResult);
 
-        var stream = ConsoleStream.Standard;
-        // The ARM register layout is reported through the alternate stream; every other layout
-        // uses the standard one.
+        var stream = MiSession.RegisterLayout.Generic;
+        // The ARM register layout is reported as such; every other layout counts as generic.
         if (m_owner.Debugger.ActiveLayout == MiSession.RegisterLayout.Arm)
-            stream = ConsoleStream.Alternate;
+            stream = MiSession.RegisterLayout.Arm;
 
         return new ChildrenResult(stream, values.Select(x => new ChildrenResult.ChildEntry(x.Key, x.Value)).ToArray());
     }
@@ -117,7 +116,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         // of evaluating anything. With no session or processor the count is reported as 0.
         if (name == ".natvisreload")
         {
-            int count = m_owner?.NatvisProcessor?.Reload() ?? 0;
+            int count = m_owner?.NatvisProcessor?.ReloadStaticTypeResolver() ?? 0;
             string s = $"Reloaded {count} .natvis files";
 
             return new VirtualExpressionNode(name, s, null);
@@ -126,7 +125,7 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
         string errorCached;
         // A failure cached for this name, frame and thread is rethrown without retrying, so a bad
         // expression is not re-sent to GDB on every refresh.
-        if (m_owner.Debugger.notifier.TryResolveFailure(name, m_FrameIndex, m_ThreadID, out errorCached))
+        if (m_owner.Debugger.notifier.TryGet(name, m_FrameIndex, m_ThreadID, out errorCached))
         {
             if (errorCached == null)
                 errorCached = $"Evaluation of '{name}' has previously failed";
@@ -167,13 +166,13 @@ public class GdbExpressionEvaluator : ExpressionEvaluatorBase, IExpressionEvalua
                 // Only failures with an error text are cached; a null error leaves the name
                 // retryable and throws the generic message.
                 if (!string.IsNullOrEmpty(error))
-                    m_owner.Debugger.notifier.RegisterFailure(name, m_Frame.Level, m_ThreadID, error);
+                    m_owner.Debugger.notifier.Store(name, m_Frame.Level, m_ThreadID, error);
 
                 throw new Exception(error ?? "Failed to evaluate expression");
             }
         }
 
-        return m_owner.NatvisProcessor.Process(result, this); 
+        return m_owner.NatvisProcessor?.ApplyExpressionFilters(result, this) ?? result;
     }
 
     public void AssignValue(string expression, string newValue)
