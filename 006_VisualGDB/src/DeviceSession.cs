@@ -160,6 +160,8 @@ public class DeviceSession : IConnection
                 s.Kill();
         }
         catch (InvalidOperationException) { }
+        // The process may exit between the check and the kill.
+        catch (System.ComponentModel.Win32Exception) { }
         interruptHandler?.Dispose();
         s.Dispose();
     }
