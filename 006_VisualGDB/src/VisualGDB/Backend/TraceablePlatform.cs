@@ -4,7 +4,6 @@ using System.Linq;
 using BSPEngine;
 using MeldeTia.Tools;
 using VisualGDB.Wizard.Toolchains;
-using VisualGDB.Wizard.Arduino;
 using VisualGDB.Wizard;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VisualGDB.Wizard.Windows;

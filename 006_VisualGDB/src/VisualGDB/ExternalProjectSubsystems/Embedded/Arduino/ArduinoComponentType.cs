@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using ZalmeZa;
 using VisualGDB.ExternalProjectSubsystems.Embedded;
-using EmbeddedCommon;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Common_GUI.WPF;
 

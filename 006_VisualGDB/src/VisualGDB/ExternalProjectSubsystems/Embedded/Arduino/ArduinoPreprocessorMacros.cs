@@ -1,11 +1,9 @@
 using System.Xml.Serialization;
 using ZalmeZa;
 using VisualGDB.ExternalProjectSubsystems.Embedded;
-using EmbeddedCommon;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Common_GUI.WPF;
 using System.Security.Cryptography;
-using VisualGDBXmlEditor.DataModel;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.Arduino
 {

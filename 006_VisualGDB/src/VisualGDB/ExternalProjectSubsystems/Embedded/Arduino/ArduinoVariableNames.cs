@@ -1,7 +1,6 @@
 using System.Xml.Serialization;
 using ZalmeZa;
 using VisualGDB.ExternalProjectSubsystems.Embedded;
-using EmbeddedCommon;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Common_GUI.WPF;
 

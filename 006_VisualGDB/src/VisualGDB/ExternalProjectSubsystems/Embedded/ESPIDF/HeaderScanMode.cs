@@ -1,4 +1,3 @@
-using EmbeddedCommon;
 using ZalmeZa;
 using System.Security.Cryptography;
 using System.Xml.Serialization;
