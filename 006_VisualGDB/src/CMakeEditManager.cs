@@ -1309,7 +1309,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		var properties = PrepareEditableTarget(ref target, TargetAccessKind.Properties).Properties;
 		using (properties.StartBlockEdit())
 		{
-			AppendListProperty(properties, "ld.inputs", settings.CompilerOptions.Inputs, true);
+			AppendListProperty(properties, "ld.inputs", settings.CompilerOptions.LinkerInputs, true);
 			AppendListProperty(properties, "ld.dirs", settings.CompilerOptions.LibraryDirectories, true);
 			AppendListProperty(properties, "ld.libs", settings.CompilerOptions.Libraries, false);
 

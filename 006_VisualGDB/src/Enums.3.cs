@@ -133,6 +133,7 @@ public enum VerificationMode
 {
 	Mode0 = 0,
 	Mode1 = 1,
+	Mode2 = 2,
 }
 
 /// <summary>

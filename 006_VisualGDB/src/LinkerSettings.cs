@@ -12,18 +12,18 @@ internal struct LinkerSettings
     {
         LinkerSettings result = new LinkerSettings
         {
-            CompilerOptions = new TargetCompilerOptions { d = linkerInputs, f = librarySearchDirectories, h = libraryNames }
+            CompilerOptions = new TargetCompilerOptions { LinkerInputs = linkerInputs, LibraryDirectories = librarySearchDirectories, Libraries = libraryNames }
         };
 
         List<ProjectRecord> records = new List<ProjectRecord>();
         // One "Ld" record per non-empty list, values joined with ';', e.g. {"a","b"} becomes
         // "a;b".
         if (!DataExtensions.IsNullOrEmpty<string>(linkerInputs))
-            records.Add(new ProjectRecord { Name = "Ld", Path = "AdditionalLinkerInputs", Version = string.Join(";", linkerInputs), Settings = VerificationMode.a });
+            records.Add(new ProjectRecord { Name = "Ld", Path = "AdditionalLinkerInputs", Version = string.Join(";", linkerInputs), Settings = VerificationMode.Mode0 });
         if (!DataExtensions.IsNullOrEmpty<string>(librarySearchDirectories))
-            records.Add(new ProjectRecord { Name = "Ld", Path = "LibrarySearchDirectories", Version = string.Join(";", librarySearchDirectories), Settings = VerificationMode.a });
+            records.Add(new ProjectRecord { Name = "Ld", Path = "LibrarySearchDirectories", Version = string.Join(";", librarySearchDirectories), Settings = VerificationMode.Mode0 });
         if (!DataExtensions.IsNullOrEmpty<string>(libraryNames))
-            records.Add(new ProjectRecord { Name = "Ld", Path = "AdditionalLibraryNames", Version = string.Join(";", libraryNames), Settings = VerificationMode.a });
+            records.Add(new ProjectRecord { Name = "Ld", Path = "AdditionalLibraryNames", Version = string.Join(";", libraryNames), Settings = VerificationMode.Mode0 });
 
         result.Items = records.ToArray();
         return result;
@@ -34,8 +34,8 @@ internal struct LinkerSettings
     /// </summary>
     public static readonly LinkerSettings StackUsageSettings = new LinkerSettings
     {
-        CompilerOptions = new TargetCompilerOptions { g = "-fstack-usage" },
-        Items = new ProjectRecord[] { new ProjectRecord { Name = "Gcc", Path = "DumpStackUsage", Version = "true", Settings = VerificationMode.c } },
+        CompilerOptions = new TargetCompilerOptions { CommonFlags = "-fstack-usage" },
+        Items = new ProjectRecord[] { new ProjectRecord { Name = "Gcc", Path = "DumpStackUsage", Version = "true", Settings = VerificationMode.Mode2 } },
         Flag = new pa("cc.dumpstack", true) { b = true }
     };
 
@@ -44,8 +44,8 @@ internal struct LinkerSettings
     /// </summary>
     public static readonly LinkerSettings RelocationSettings = new LinkerSettings
     {
-        CompilerOptions = new TargetCompilerOptions { a = "-Wl,-q" },
-        Items = new ProjectRecord[] { new ProjectRecord { Name = "Ld", Path = "ProduceRelocationRecords", Version = "true", Settings = VerificationMode.c } },
+        CompilerOptions = new TargetCompilerOptions { LdFlags = "-Wl,-q" },
+        Items = new ProjectRecord[] { new ProjectRecord { Name = "Ld", Path = "ProduceRelocationRecords", Version = "true", Settings = VerificationMode.Mode2 } },
         Flag = new pa("ld.relocs", true)
     };
 }

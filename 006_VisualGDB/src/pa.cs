@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// Target properties that a linker settings preset sets by name (e.g. "ld.relocs" = true), with
+/// whether they go to the owning BSP target instead of the target itself (b).
+/// </summary>
+internal class pa
+{
+    public class Setting
+    {
+        public string Name;
+        public object Value;
+    }
+
+    public readonly List<Setting> Items = new List<Setting>();
+    public bool b;
+
+    public pa(string name, bool value)
+    {
+        Items.Add(new Setting { Name = name, Value = value });
+    }
+}
