@@ -24,7 +24,7 @@ namespace VisualGDB.Backend
 	/// </summary>
 	[XmlInclude(typeof(EmbeddedUserProjectTemplate))]
 	[XmlInclude(typeof(LinuxUserProjectTemplate))]
-	public abstract class UserProjectTemplate
+	public abstract partial class UserProjectTemplate
 	{
 		public struct FileReference
 		{
@@ -69,23 +69,6 @@ namespace VisualGDB.Backend
 
 		public class MakeBuildSettingsTemplate : BuildSettingsTemplate
 		{
-		}
-
-		public class ExportableMSBuildSettingCollection
-		{
-			public List<MSBuildRule> Rules = new List<MSBuildRule>();
-
-		}
-
-		public struct MSBuildProperty
-		{
-			public string Name;
-			public string Value;
-		}
-		public class MSBuildRule
-		{
-			public string Name;
-			public MSBuildProperty[] Properties;
 		}
 
 		public class MSBuildSettingsTemplate: BuildSettingsTemplate
