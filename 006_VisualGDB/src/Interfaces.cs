@@ -39,11 +39,6 @@ public interface RefactorContext
 	IErrorInfo SelectedScript { get; }
 }
 
-public interface IContentExporter
-{
-	List<VisualGDB.Add_In.GDBConsoleTextBox.GDBLine> ExportContents();
-}
-
 public interface ITracepointEditor : ITraceReader, IDisposable
 {
 	ITraceSource CreateTracepoint(PersistentTracepointLocation location, string name, TracepointTypeIcon icon);
