@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VisualGDBScripting.Messaging;
-using static VisualGDBScripting.Messaging.VSMessages;
 using System.IO;
 using System.Xml.Serialization;
 using ZalmeZa.Commands;
 using SD = ZalmeZa;
 using System.Runtime.CompilerServices;
 using ZalmeZa;
-using VisualGDB.Tools;
 using System.Xml.Schema;
 using VisualGDB.Backend;
 
