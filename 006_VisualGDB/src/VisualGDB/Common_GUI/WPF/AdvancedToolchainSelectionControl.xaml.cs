@@ -15,7 +15,6 @@ using ZalmeZa.Commands;
 using AlviVia;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.GUI.WPF;
-using VisualGDB.Wizard.Toolchains.CommonGUI;
 
 namespace VisualGDB.Common_GUI.WPF
 {
