@@ -193,6 +193,96 @@ public class RemoteFileSystem : IDisposable
 	}
 
 	/// <summary>
+	/// Runs the action while no other thread uses the session.
+	/// </summary>
+	public T Execute<T>(LIBSSH2Action<T> action) => m1(action);
+
+	/// <summary>
+	/// Opens a channel that reads the remote file and gives its size. Throws when the file
+	/// cannot be read.
+	/// </summary>
+	public IntPtr ScpReceive(string remotePath, out long size)
+	{
+		string quoted = "'" + remotePath.Replace("'", "'\\''") + "'";
+		if (RunCommand("test -f " + quoted + " && test -r " + quoted + " && stat -L -c %s " + quoted, out string stdout, out string stderr) != 0
+			|| !long.TryParse(stdout.Trim(), out size))
+			throw new IOException("Cannot read " + remotePath + (string.IsNullOrWhiteSpace(stderr) ? "" : ": " + stderr.Trim()));
+		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
+		Interlocked.Increment(ref d2.a);
+		return LibSsh2.Add(new LibSsh2.Channel(c.CreateCommand("cat " + quoted)));
+	}
+
+	/// <summary>
+	/// Waits for data of the channel and takes up to count bytes; 0 at its end, a negative
+	/// native error code on failure. Only stream 0 (standard output) is kept.
+	/// </summary>
+	public int ChannelRead(IntPtr channel, int streamId, byte[] buffer, int offset, int count)
+	{
+		LibSsh2.Channel c = LibSsh2.Find(channel);
+		if (c == null || streamId != 0)
+			return LibSsh2.ErrorBadUse;
+		int done = c.Read(buffer, offset, count, true);
+		if (done > 0)
+			Interlocked.Increment(ref d2.a);
+		return done;
+	}
+
+	/// <summary>
+	/// Like ChannelRead into the whole buffer, but answers -37 at once while no data is there.
+	/// </summary>
+	public int ChannelReadNonBlocking(IntPtr channel, int streamId, byte[] buffer)
+	{
+		LibSsh2.Channel c = LibSsh2.Find(channel);
+		if (c == null || streamId != 0)
+			return LibSsh2.ErrorBadUse;
+		return c.Read(buffer, 0, buffer.Length, false);
+	}
+
+	public int ChannelWrite(IntPtr channel, int streamId, byte[] buffer, int offset, int count)
+	{
+		LibSsh2.Channel c = LibSsh2.Find(channel);
+		if (c == null || streamId != 0)
+			return LibSsh2.ErrorBadUse;
+		int done = c.Write(buffer, offset, count);
+		if (done > 0)
+			Interlocked.Increment(ref d2.a);
+		return done;
+	}
+
+	/// <summary>
+	/// Frees the channel and sets the handle to zero.
+	/// </summary>
+	public void FreeChannel(ref IntPtr channel)
+	{
+		LibSsh2.Remove(channel)?.Free();
+		channel = IntPtr.Zero;
+	}
+
+	/// <summary>
+	/// Puts the queue among those the worker thread serves and wakes it; the result is what
+	/// UnregisterListener takes.
+	/// </summary>
+	public object RegisterListener(IThreadWorkQueue queue)
+	{
+		lock (l3)
+		{
+			l3.Add(queue);
+			f3 = true;
+		}
+		o4.Set();
+		return queue;
+	}
+
+	public void UnregisterListener(object registration)
+	{
+		lock (l3)
+		{
+			l3.Remove((IThreadWorkQueue)registration);
+			f3 = true;
+		}
+	}
+
+	/// <summary>
 	/// Does not wait for the session lock, so a sign-in in progress on another thread fails at
 	/// once.
 	/// </summary>

@@ -8,6 +8,11 @@ public partial class SshChannelEvents : SshChannelStream, IThreadWorkQueue, ITog
 	object _Registration;
 	bool _EofReported;
 
+	public SshChannelEvents(RemoteFileSystem session, IntPtr channel, bool isReadStream, long length)
+		: base(session, channel, isReadStream, length)
+	{
+	}
+
 	public event DataReceivedHandler StateChanged;
 	public event EventCallback ModeChanged;
 

@@ -112,5 +112,13 @@ public class SshConnectionWorker : RemoteFileSystem {
         }
         new SessionConnection(this, channel, client);
     }
+    /// <summary>
+    /// Opens the remote file for reading; the stream's Length is the file's size.
+    /// </summary>
+    public SshChannelEvents OpenRead(string remotePath) {
+        long size;
+        System.IntPtr channel = this.ScpReceive(remotePath, out size);
+        return new SshChannelEvents(this, channel, true, size);
+    }
     public delegate System.Net.Sockets.TcpClient TcpClientFactory();
 }
