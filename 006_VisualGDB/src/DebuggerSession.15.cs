@@ -256,6 +256,11 @@ public partial class DebuggerSession : GdbSessionBase
         public int Extent;
         public int Depth;
         public int Count;
+
+        /// <summary>
+        /// The width in bytes that values of a type without a known size are read with: that of int.
+        /// </summary>
+        public int Settings { get { return Offset; } }
     }
 
     public abstract class BreakpointProvider
