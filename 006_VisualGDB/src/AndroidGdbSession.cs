@@ -395,7 +395,7 @@ class AndroidGdbSession : DebuggerSession
 			// other than 18288 drops the breakpoint and clears the address; a value that cannot be
 			// parsed keeps it.
 			var last = EvaluateExpression(string.Format("*((unsigned short *)0x{0:x})", linkerBreakpointAddress & 0xfffffffeU), -1, -1, true);
-			var val = ExpressionEvaluator.ParseValue(last, null, 32);
+			var val = ExpressionEvaluator.ParseFromGDBValue(last, null, sizeof(ushort));
 			var intVal = val as ExpressionValue.Integral;
 			if (intVal != null)
 			{

@@ -380,8 +380,8 @@ internal class EmbeddedTestRunner : TestRunnerBase
 							throw new TestStepException(step, "'" + condition.Condition + "' evaluated to 'false'");
 						if (value.ToLower() != "true")
 						{
-							// Parsing uses a 4-byte pointer and integer width.
-							var integral = ExpressionEvaluator.ParseValue(value, new ValueFormat.EvaluationOptions { AllowHex = true, PointerSize = 4 }, 4) as ExpressionValue.Integral;
+							// Parsing uses a 4-byte integer width.
+							var integral = ExpressionEvaluator.ParseFromGDBValue(value, null, 4) as ExpressionValue.Integral;
 							if (integral == null)
 								throw new TestStepException(step, "'" + condition.Condition + "' evaluated to '" + value + "' that cannot be converted to an integer");
 							if (integral.Value == 0)

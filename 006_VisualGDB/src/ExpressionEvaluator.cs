@@ -243,7 +243,7 @@ public class ExpressionEvaluator : IExpression, IExpressionChildProvider
         ulong parsed;
         if (!TryParseInteger(number, size, out parsed))
             return new ExpressionValue.Custom(value);
-        return new ExpressionValue.Integral(parsed);
+        return new ExpressionValue.Integral(parsed) { Suffix = end < 0 ? null : text.Substring(end) };
     }
 
     static bool TryParseInteger(string text, int size, out ulong value)

@@ -267,7 +267,7 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 		Logger.Log3.Log("Result: " + result);
 		if (result == null)
 			return null;
-		var value = ExpressionEvaluator.r(result, new ValueFormat.ExpressionParseOptions(), session.PrimitiveTypes.i) as VisualGDBExpressions.ExpressionValue.Integral;
+		var value = ExpressionEvaluator.ParseFromGDBValue(result, new TypeNameParser.ValueFormat.ExpressionParseOptions(), session.PrimitiveTypes.Settings) as VisualGDBExpressions.ExpressionValue.Integral;
 		if (value == null)
 		{
 			Logger.Log3.Log("Failed to parse result");
@@ -287,7 +287,7 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 		if (result.StartsWith("\"") && result.EndsWith("\""))
 			return SizeFormatter.Unquote(result);
 
-		var value = ExpressionEvaluator.r(result, new ValueFormat.ExpressionParseOptions(), session.PrimitiveTypes.i) as VisualGDBExpressions.ExpressionValue.Integral;
+		var value = ExpressionEvaluator.ParseFromGDBValue(result, new TypeNameParser.ValueFormat.ExpressionParseOptions(), session.PrimitiveTypes.Settings) as VisualGDBExpressions.ExpressionValue.Integral;
 		if (value?.Suffix == null)
 			return null;
 		if (value.Suffix.TrimStart().StartsWith("<"))

@@ -22,7 +22,9 @@ namespace Core.Tests.Expressions
         public void PointersAndReferencesGiveTheirAddress()
         {
             var pointer = new ValueFormat.ExpressionParseOptions { Size = 4 };
-            Assert.Equal(0x8000120UL, Integral("0x8000120 <main+4>", pointer));
+            var withSymbol = (ExpressionValue.Integral)ExpressionEvaluator.ParseFromGDBValue("0x8000120 <main+4>", pointer, 4);
+            Assert.Equal(0x8000120UL, withSymbol.Value);
+            Assert.Equal(" <main+4>", withSymbol.Suffix);
             Assert.Equal(0x20000000UL, Integral("(int *) 0x20000000", pointer));
             Assert.Equal(0x1000UL, Integral("@0x1000: 5", new ValueFormat.SimpleReferenceType { Size = 4 }));
         }

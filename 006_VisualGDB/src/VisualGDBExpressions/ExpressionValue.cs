@@ -14,6 +14,12 @@ namespace VisualGDBExpressions
 		{
 			public readonly ulong Value;
 
+			/// <summary>
+			/// What the debugger printed after the number, as in " &lt;main+4&gt;" or " \"text\""; null
+			/// when nothing followed it.
+			/// </summary>
+			public string Suffix;
+
 			public Integral(ulong value)
 			{
 				Value = value;
