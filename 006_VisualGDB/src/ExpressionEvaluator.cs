@@ -19,6 +19,7 @@ public class ExpressionEvaluator : IExpression, IExpressionChildProvider
     private string m_FullName;
     private ValueFormat m_Format;
     private ExpressionValue m_Value;
+    private int? m_Size;
 
     /// <summary>
     /// fullName is the text the variable was created from; a child (isChild) gets its full name
@@ -98,8 +99,12 @@ public class ExpressionEvaluator : IExpression, IExpressionChildProvider
     {
         get
         {
-            string type = Type;
-            return type == null ? 0 : Math.Max(0, Debugger.GetTypeSize(type, false));
+            if (m_Size == null)
+            {
+                string type = Type;
+                m_Size = type == null ? 0 : Math.Max(0, Debugger.GetTypeSize(type, false));
+            }
+            return m_Size.Value;
         }
     }
 
