@@ -531,7 +531,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 			if (parameters.Cache != default(UpdateChannel))
                 return new ToolchainProbe.ProbeResult() { CompilerOutput = executor.ProcessAsString(parameters.Cache == UpdateChannel.PreprocessCpp ? "c++" : "c") };
 			else
-                return ProbeBase.MainAsync<ToolchainProbe.ProbeResult>(executor.ProbeToolchain, ToolchainProbe.ProbeSourceLines);
+                return ProbeBase.RunProbe<ToolchainProbe.ProbeResult>(executor.ProbeToolchain, ToolchainProbe.ProbeSourceLines);
 		}
 	}
 

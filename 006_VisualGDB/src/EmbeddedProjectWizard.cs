@@ -792,14 +792,14 @@ public class EmbeddedProjectWizard : ProjectWizardBase
         {
             buildContext.EmbeddedProfile.PreprocessorMacros.AddRange(m.Completion.Macros);
             buildContext.EmbeddedProfile.RawIncludeDirs.AddRange(m.Completion.AdditionalIncludeDirs.Select(d => d.RelativePath));
-            buildContext.IncludeDirs.AddRange(m.Completion.AdditionalIncludeDirs.Select(d => d.FullPath));
+            buildContext.IncludeDirectories.AddRange(m.Completion.AdditionalIncludeDirs.Select(d => d.FullPath));
 
             var firstConfig = m.Imported3rdPartyProject?.Configurations?.FirstOrDefault();
             if (firstConfig?.Settings?.IncludeDirectories != null)
             {
                 var includes = firstConfig.Settings.IncludeDirectories.Select(d => PathUtils.GetRelativePath(projectDir, VariableHelper.ExpandVariables(d, dictionaryForComputingDefaultValues, null), false)).ToArray();
                 buildContext.EmbeddedProfile.AppendRelativeIncludeDirsFromList(includes);
-                buildContext.IncludeDirs.AddRange(includes);
+                buildContext.IncludeDirectories.AddRange(includes);
             }
 
             if (firstConfig?.Settings?.PreprocessorMacros != null)

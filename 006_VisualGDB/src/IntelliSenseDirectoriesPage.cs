@@ -481,10 +481,10 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
     public void LoadSettings(BuildProjectContext context, IProjectConfiguration configuration)
     {
         m_Configuration = configuration;
-        if (context.IntelliSenseIncludeDirectories == null)
+        if (context.IncludeDirectories == null)
             m_Dirs = new List<string>();
         else
-            m_Dirs = new List<string>(context.IntelliSenseIncludeDirectories);
+            m_Dirs = new List<string>(context.IncludeDirectories);
 
         // The remote-only controls are shown only for a valid remote host. The cache is not loaded
         // for the Linux subsystem, which maps paths through host settings instead.
@@ -502,9 +502,9 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
     public void SaveSettings(BuildProjectContext context)
     {
         // Replaces the stored list entirely with the current order.
-        context.IntelliSenseIncludeDirectories.Clear();
+        context.IncludeDirectories.Clear();
         if (m_Dirs != null)
-            context.IntelliSenseIncludeDirectories.AddRange(m_Dirs);
+            context.IncludeDirectories.AddRange(m_Dirs);
     }
 
     public bool TryUpdateProjectContext(ProjectContext3 manager, ComponentPair globalSettings)

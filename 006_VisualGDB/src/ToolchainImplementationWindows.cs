@@ -80,7 +80,7 @@ class WindowsProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
             // A fixed language channel only detects specs for C or C++; Auto runs the full
             // toolchain test.
             if (context.Cache != UpdateChannel.Auto)
-                return new ToolchainTester2.ToolchainTestOutcome { Specs = tester.DetectSpecs(context.Cache == UpdateChannel.CPlusPlus ? "c++" : "c") };
+                return new ToolchainTester2.ToolchainTestOutcome { Specs = tester.ParseSpecs(context.Cache == UpdateChannel.CPlusPlus ? "c++" : "c") };
 
             return ProbeBase.RunProbe<ToolchainTester2.ToolchainTestOutcome>(tester.TestToolchain, ToolchainTester2.StepNames);
         }

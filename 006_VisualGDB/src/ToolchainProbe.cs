@@ -42,9 +42,9 @@ public class ToolchainProbe : ProbeBase, IDisposable
     {
         get
         {
-            string[] ret = new string[ProbeBase.BaseTasks.Length + ProgressMessages.Length];
-            Array.Copy(ProbeBase.BaseTasks, ret, ProbeBase.BaseTasks.Length);
-            Array.Copy(ProgressMessages, 0, ret, ProbeBase.BaseTasks.Length, ProgressMessages.Length);
+            string[] ret = new string[ProbeBase.StepNames.Length + ProgressMessages.Length];
+            Array.Copy(ProbeBase.StepNames, ret, ProbeBase.StepNames.Length);
+            Array.Copy(ProgressMessages, 0, ret, ProbeBase.StepNames.Length, ProgressMessages.Length);
             return ret;
         }
     }
@@ -62,14 +62,14 @@ public class ToolchainProbe : ProbeBase, IDisposable
             // Tries up to 3 times while the specs stay null; an exception leaves the loop at once,
             // because the catch is outside it.
             for (int retries = 0; retries < 3 && bundle.Specs == null; retries++)
-                bundle.Specs = QueryToolchainSpecsNoProgress("c++");
+                bundle.Specs = ParseSpecs("c++");
         }
         catch (Exception ex)
         {
             // Only a ToolProbeException is kept for rethrowing; any other error is replaced below
             // by a generic "Failed to parse GCC specs".
             specParsingError = ex as ToolProbeException;
-            HandleError(bundle, ex);
+            RecordException(bundle, ex);
         }
 
         // The specs task is marked done even on failure, so the progress list stays in step before
@@ -115,7 +115,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
 
             // Compilation is given 10 seconds; a nonzero exit code fails the compile task and
             // skips linking entirely.
-            handoverError = RunProcess(wd, compileCommand, WorkingDirectory, out output, out ret, ca, 10000, null);
+            handoverError = RunGCC(wd, compileCommand, WorkingDirectory, out output, out ret, ca, 10000, null);
 
             if (ret != 0)
             {
@@ -148,7 +148,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
                 if (linkerName != null && linkerName != "")
                     linkerPath = Path.Combine(Path.GetDirectoryName(BuildEnvironment.GCC), linkerName);
 
-                handoverError = RunProcess(wd, linkLine, WorkingDirectory, out output, out ret, ca, 10000, linkerPath);
+                handoverError = RunGCC(wd, linkLine, WorkingDirectory, out output, out ret, ca, 10000, linkerPath);
 
                 // A failed first link is retried only when additional files exist. The retry
                 // appends those files plus the compile flags, and it gets 60 seconds instead of
@@ -160,7 +160,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
 
                     linkLine = linkLine + " " + compileLine;
                     progress.AppendLogLine(BuildEnvironment.GCC + " " + linkLine);
-                    handoverError = RunProcess(wd, linkLine, WorkingDirectory, out output, out ret, ca, 60000, linkerPath);
+                    handoverError = RunGCC(wd, linkLine, WorkingDirectory, out output, out ret, ca, 60000, linkerPath);
                 }
 
                 // ret is the result of the last attempt, so a successful retry clears the earlier
@@ -220,7 +220,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
         var e = BuildEnvironment.Environment;
         OutputCapture recv = new OutputCapture(progress);
 
-        VersionQueryResult compilerInfo = CommandVersionProbe.RunAndMatchVersion(Target, TranslatePath(BuildEnvironment.GCC), e, null,
+        VersionQueryResult compilerInfo = CommandVersionProbe.RunAndMatchVersion(ToolchainClient, TranslatePath(BuildEnvironment.GCC), e, null,
             RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion.PrimaryIndex, recv.ProcessLine, true, "", false);
 
         if (compilerInfo == null)
@@ -233,7 +233,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
 
         // The linker version is read from match group 2 rather than the regex's PrimaryIndex,
         // unlike the compiler query above.
-        var linkerInfo = CommandVersionProbe.RunAndMatchVersion(Target, TranslatePath(BuildEnvironment.Location + "\\" + mcuToolchain.BinaryDirectory + "\\" + mcuToolchain.LDExecutable), e, null,
+        var linkerInfo = CommandVersionProbe.RunAndMatchVersion(ToolchainClient, TranslatePath(BuildEnvironment.Location + "\\" + mcuToolchain.BinaryDirectory + "\\" + mcuToolchain.LDExecutable), e, null,
             RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion, 2, recv.ProcessLine, true, "", false);
 
         if (linkerInfo == null)
@@ -250,7 +250,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
         var e = BuildEnvironment.Environment;
         OutputCapture recv = new OutputCapture(progress);
 
-        VersionQueryResult compilerInfo = CommandVersionProbe.RunAndMatchVersion(Target, TranslatePath(BuildEnvironment.GCC), e, null,
+        VersionQueryResult compilerInfo = CommandVersionProbe.RunAndMatchVersion(ToolchainClient, TranslatePath(BuildEnvironment.GCC), e, null,
             RegularExpressionCollection.Instance.BuildMessages.IAR.IARToolProductVersion, RegularExpressionCollection.Instance.BuildMessages.IAR.IARToolProductVersion.PrimaryIndex, recv.ProcessLine, true, "", false);
 
         if (compilerInfo == null)
@@ -259,7 +259,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
         progress.ReportTaskCompletion(true);
         compilerInfo.GnuEquivalentTarget = mcuToolchain.GNUTargetID;
 
-        var linkerInfo = CommandVersionProbe.RunAndMatchVersion(Target, TranslatePath(BuildEnvironment.Location + "\\" + mcuToolchain.BinaryDirectory + "\\" + mcuToolchain.LDExecutable), e, null,
+        var linkerInfo = CommandVersionProbe.RunAndMatchVersion(ToolchainClient, TranslatePath(BuildEnvironment.Location + "\\" + mcuToolchain.BinaryDirectory + "\\" + mcuToolchain.LDExecutable), e, null,
             RegularExpressionCollection.Instance.BuildMessages.IAR.IARToolProductVersion, RegularExpressionCollection.Instance.BuildMessages.IAR.IARToolProductVersion.PrimaryIndex, recv.ProcessLine, true, "", false);
 
         if (linkerInfo == null)
@@ -281,7 +281,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
 
         // Cosmic tools are queried with "-vers" and the final flag set to true, unlike the Keil
         // and IAR probes.
-        VersionQueryResult compilerInfo = CommandVersionProbe.RunAndMatchVersion(Target, TranslatePath(BuildEnvironment.GCC), e, null,
+        VersionQueryResult compilerInfo = CommandVersionProbe.RunAndMatchVersion(ToolchainClient, TranslatePath(BuildEnvironment.GCC), e, null,
             RegularExpressionCollection.Instance.BuildMessages.CXSTM8.CosmicToolVersion, RegularExpressionCollection.Instance.BuildMessages.CXSTM8.CosmicToolVersion.PrimaryIndex, recv.ProcessLine, true, "-vers", true);
 
         if (compilerInfo == null)
@@ -290,7 +290,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
         progress.ReportTaskCompletion(true);
         compilerInfo.GnuEquivalentTarget = mcuToolchain.GNUTargetID;
 
-        var linkerInfo = CommandVersionProbe.RunAndMatchVersion(Target, TranslatePath(BuildEnvironment.Location + "\\" + mcuToolchain.BinaryDirectory + "\\" + mcuToolchain.LDExecutable), e, null,
+        var linkerInfo = CommandVersionProbe.RunAndMatchVersion(ToolchainClient, TranslatePath(BuildEnvironment.Location + "\\" + mcuToolchain.BinaryDirectory + "\\" + mcuToolchain.LDExecutable), e, null,
             RegularExpressionCollection.Instance.BuildMessages.CXSTM8.CosmicToolVersion, RegularExpressionCollection.Instance.BuildMessages.CXSTM8.CosmicToolVersion.PrimaryIndex, recv.ProcessLine, true, "-vers", true);
 
         if (linkerInfo == null)
@@ -310,7 +310,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
 
         // ARMClang is asked for its version with an explicit arm-none-eabi target, and group 2 of
         // the ARMClang regex holds the version.
-        VersionQueryResult compilerInfo = CommandVersionProbe.RunAndMatchVersion(Target, TranslatePath(BuildEnvironment.GCC), e, null,
+        VersionQueryResult compilerInfo = CommandVersionProbe.RunAndMatchVersion(ToolchainClient, TranslatePath(BuildEnvironment.GCC), e, null,
             RegularExpressionCollection.Instance.BuildMessages.Keil.ARMClangProductVersion, 2, recv.ProcessLine, true, "--version --target=arm-none-eabi", false);
 
         if (compilerInfo == null)
@@ -321,7 +321,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
 
         // The ARMClang linker answers in the MDK-ARM product version format, so that regex is used
         // here.
-        var linkerInfo = CommandVersionProbe.RunAndMatchVersion(Target, TranslatePath(BuildEnvironment.Location + "\\" + mcuToolchain.BinaryDirectory + "\\" + mcuToolchain.LDExecutable), e, null,
+        var linkerInfo = CommandVersionProbe.RunAndMatchVersion(ToolchainClient, TranslatePath(BuildEnvironment.Location + "\\" + mcuToolchain.BinaryDirectory + "\\" + mcuToolchain.LDExecutable), e, null,
             RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion, RegularExpressionCollection.Instance.BuildMessages.Keil.MDKARMProductVersion.PrimaryIndex, recv.ProcessLine, true, "", false);
 
         if (linkerInfo == null)
@@ -338,7 +338,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
             CompilerFlags = CompilerFlags.Merge(BuildEnvironment.BSPToolchainObject?.Toolchain?.CompilationFlags);
 
             for (int i = 0; i < 3 && ret.Specs == null; i++)
-                ret.Specs = QueryToolchainSpecsNoProgress("c++");
+                ret.Specs = ParseSpecs("c++");
         }
         catch (Exception ex)
         {
@@ -376,7 +376,7 @@ public class ToolchainProbe : ProbeBase, IDisposable
 
 
 
-        var bundle = QueryToolchainVersions(progress);
+        var bundle = ProbeVersions(progress);
         ProbeResult ret = new ProbeResult() { CompilerVersion = bundle.CompilerVersion, Linker = bundle.Linker, Debugger = bundle.Debugger };
         // The GCC path adds the spec query and a trial build; a compile or link error lands in
         // SpecsError, and a spec failure throws.

@@ -97,17 +97,17 @@ class ToolchainTester2 : ProbeBase, IDisposable
 
 	public ToolchainTestOutcome TestToolchain(IBuildTask task)
 	{
-		// Flags must be resolved before probing, since both ProbeToolchain and the test build read
+		// Flags must be resolved before probing, since both ProbeVersions and the test build read
 		// CompilerFlags.
 		if (flagsResolver != null)
-			CompilerFlags = flagsResolver.ResolveFlags(Target, Target, Toolchain, CompilerFlags, task);
+			CompilerFlags = flagsResolver.ResolveFlags(ToolchainClient, ToolchainClient, mt, CompilerFlags, task);
 		if (CompilerFlags == null)
 			throw new Exception("Cannot determine effective GCC flags");
 
-		ProbeBase.CompilerFlagsInfo info = ProbeToolchain(task);
-		ToolchainTestOutcome outcome = new ToolchainTestOutcome() { Version = info.Version, Machine = info.Machine, Warnings = info.Warnings };
+		ProbeBase.CompilerFlagsInfo info = ProbeVersions(task);
+		ToolchainTestOutcome outcome = new ToolchainTestOutcome() { CompilerVersion = info.CompilerVersion, Linker = info.Linker, Debugger = info.Debugger };
 		// Errors from the test build are stored in the outcome; only a specs failure throws.
-		outcome.Specs = RunToolchainTests(task, out outcome.Error);
+		outcome.Specs = RunToolchainTests(task, out outcome.SpecsError);
 		return outcome;
 	}
 

@@ -406,9 +406,9 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
       {
         ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetIdentity(rss)), new ToolFlags(), true);
         ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.ExecuteSafe<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
-        c.Version.GCC = gccAndGdbVersions.Gcc?.Version;
-        c.Version.GDB = gccAndGdbVersions.Gdb?.Version;
-        c.Target = gccAndGdbVersions.Gcc?.Target;
+        c.Version.GCC = gccAndGdbVersions.CompilerVersion?.Version;
+        c.Version.GDB = gccAndGdbVersions.Debugger?.Version;
+        c.Target = gccAndGdbVersions.CompilerVersion?.Target;
       }
     }
     catch (Exception ex)
@@ -513,9 +513,9 @@ public class MultiStepToolchainImporter :
       {
         ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetIdentity(rss)), new ToolFlags(), true);
         ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.ExecuteSafe<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
-        c.Version.GCC = gccAndGdbVersions.Gcc?.Version;
-        c.Version.GDB = gccAndGdbVersions.Gdb?.Version;
-        c.Target = gccAndGdbVersions.Gcc?.Target;
+        c.Version.GCC = gccAndGdbVersions.CompilerVersion?.Version;
+        c.Version.GDB = gccAndGdbVersions.Debugger?.Version;
+        c.Target = gccAndGdbVersions.CompilerVersion?.Target;
       }
     }
     catch (Exception ex)

@@ -1,0 +1,21 @@
+using VisualGDB.Backend;
+
+/// <summary>
+/// Passes the output lines of the commands a probe runs on to the log of its progress task.
+/// </summary>
+public class OutputCapture
+{
+	readonly IBuildTask m_Task;
+
+	public OutputCapture(IBuildTask task)
+	{
+		m_Task = task;
+	}
+
+	public void AppendLine(string text, OutputLineType type)
+	{
+		m_Task?.AppendLogLine(text);
+	}
+
+	public void ProcessLine(string text, OutputLineType type) => AppendLine(text, type);
+}
