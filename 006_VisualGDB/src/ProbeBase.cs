@@ -4,6 +4,7 @@ using System.Linq;
 using BSPEngine;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Wizard.Toolchains;
+using ZalmeZa.Commands;
 
 /// <summary>
 /// Common part of the toolchain probes: queries the versions of the toolchain's tools (the four
@@ -139,7 +140,7 @@ public class ProbeBase
 	/// </summary>
 	protected Exception RunGCC(TargetController target, string arguments, string workingDirectory, out string[] output, out int exitCode, OutputCapture capture, int timeout, string exe)
 	{
-		var action = new ZalmeZa.Commands.CommandLineAction { Command = exe ?? BuildEnvironment.GCC, Arguments = arguments, WorkingDirectory = workingDirectory, Environment = BuildEnvironment.Environment };
+		var action = new CommandLineAction { Command = exe ?? BuildEnvironment.GCC, Arguments = arguments, WorkingDirectory = workingDirectory, Environment = BuildEnvironment.Environment };
 		output = target.ExecuteArray(out exitCode, action.Command, action.Arguments, action.WorkingDirectory, action.Environment, timeout, false, capture.AppendLine);
 		if (exitCode == 0)
 			return null;
