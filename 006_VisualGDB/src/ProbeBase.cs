@@ -69,7 +69,7 @@ public class ProbeBase
 		T result = null;
 		for (int i = 0; i < 3; i++)
 		{
-			result = probe(null);
+			result = HostHelpers.AppServices.ExecuteSafe(probe, "Testing toolchain", 500);
 			if (!shouldRepeat(result))
 				break;
 		}
@@ -101,7 +101,7 @@ public class ProbeBase
 	/// </summary>
 	protected virtual string[] GetDumpedGdbSettings(string arguments)
 	{
-		var result = ToolchainClient.ExecuteArray(out int code, BuildEnvironment.GCC, "-x " + arguments + " " + CompilerFlags.GetEffectiveCFLAGS(true) + " -E -dM -v -", null, BuildEnvironment.Environment, 10000, false, null);
+		var result = ToolchainClient.ExecuteArray(out int code, BuildEnvironment.GCC, arguments + " " + CompilerFlags.GetEffectiveCFLAGS(true), null, BuildEnvironment.Environment, 10000, false, null);
 		return code == 0 ? result : null;
 	}
 
@@ -111,7 +111,7 @@ public class ProbeBase
 	/// </summary>
 	public RawGCCSpecs ParseSpecs(string language)
 	{
-		var lines = GetDumpedGdbSettings(language);
+		var lines = GetDumpedGdbSettings("-x " + language + " -E -dM -v -");
 		if (lines == null)
 			return null;
 		var specs = new RawGCCSpecs();
@@ -159,7 +159,7 @@ public class ProbeBase
 		VersionQueryResult version = null;
 		try
 		{
-			version = probe(task == null ? null : new OutputCapture(task).ProcessLine);
+			version = probe(task == null ? null : (OutputLineHandler2)new OutputCapture(task).ProcessLine);
 		}
 		catch (Exception ex)
 		{
