@@ -53,7 +53,24 @@ public class ProbeBase
 		public bool HaveSpecs;
 		public bool HasGDB;
 		public Dictionary<string, string> InstalledLinuxPackages;
+		/// <summary>
+		/// Target triplet the C compiler reports (what "gcc -dumpmachine" prints).
+		/// </summary>
 		public string GCCDumpMachineOutput;
+		/// <summary>
+		/// Specs that replace the detected ones when the project is created.
+		/// </summary>
+		public RawGCCSpecs CustomGCCSpecs;
+		/// <summary>
+		/// Specs including the compiler's built-in include directories.
+		/// </summary>
+		public RawGCCSpecs SpecsWithBuiltins;
+		/// <summary>
+		/// Set when the toolchain lacks the chosen language standard, so the project needs CMake.
+		/// </summary>
+		public bool ImpliesCMake;
+
+		public bool IsAppleToolchain => (CompilerVersion?.Target ?? GCCDumpMachineOutput)?.Contains("apple") == true;
 	}
 
 	/// <summary>
@@ -182,6 +199,7 @@ public class ProbeBase
 		result.Debugger = ProbeStep(task, result, h => CommandVersionProbe.ProbeGdb(ToolchainClient, TranslatePath(env.GDB), env.Environment, h, m_ThrowOnFailure));
 		result.Make = ProbeStep(task, result, h => CommandVersionProbe.ProbeGnuMake(ToolchainClient, TranslatePath(env.Make), env.Environment, h, m_ThrowOnFailure));
 		result.HasGDB = result.Debugger != null;
+		result.GCCDumpMachineOutput = result.CompilerVersion?.Target;
 		return result;
 	}
 
