@@ -450,12 +450,12 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 // Test framework include directories and macros are added only when a build
                 // context exists, which is the Makefile path.
                 if (buildContext != null)
-                    buildContext.c?.AddRange(state.Completion.TestFramework.i(paramDict));
+                    buildContext.IncludeDirectories.AddRange(state.Completion.TestFramework.GetExpandedIncludeDirs(paramDict));
             }
             if (state.Completion.TestFramework.d.AdditionalPreprocessorMacros != null)
             {
                 if (buildContext != null)
-                    buildContext.m?.PreprocessorMacros?.AddRange(state.Completion.TestFramework.g(paramDict));
+                    buildContext.PreprocessorMacros.AddRange(state.Completion.TestFramework.GetExpandedPreprocessorMacros(paramDict));
             }
             if (state.UseMSBuild)
                 MSBuildProjectConfigurator.a(state.Completion.TestFramework, editContext.FullProjectPath, configuration, state.TargetSettings.BuildHost, "TestFramework");
