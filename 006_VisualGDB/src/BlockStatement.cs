@@ -13,7 +13,7 @@ public class BlockStatement : Statement2
         statements = new List<Statement2>();
     }
 
-    public override bool IsUnterminated { get { return unterminated; } }
+    public bool IsUnterminated { get { return unterminated; } }
 
     /// <summary>
     /// Reads from "{" through the matching "}". If a nested statement fails while the reader is
@@ -47,8 +47,8 @@ public class BlockStatement : Statement2
         return block;
     }
 
-    public override Token OpenBrace { get { return openBrace; } }
-    public override Token CloseBrace { get { return closeBrace; } }
+    public Token OpenBrace { get { return openBrace; } }
+    public Token CloseBrace { get { return closeBrace; } }
 
     public override IEnumerable<Statement2> GetChildren()
     {

@@ -129,7 +129,7 @@ public class FlowKeyword : Statement2
     yield break;
   }
 
-  public override void FormatJump(
+  public override void Format(
     StatementFormattingSettings settings,
     int indentLevel,
     IWatchEditor writer
@@ -152,6 +152,6 @@ public class FlowKeyword : Statement2
       m_expression.Format(this, null, settings, indentLevel, writer);
     }
 
-    base.FormatJump(settings, indentLevel, writer);
+    base.Format(settings, indentLevel, writer);
   }
 }

@@ -64,7 +64,7 @@ public class IfBranch : ControlStatement
     /// <summary>
     /// Leading token of this statement
     /// </summary>
-    public override TokenTypes.Token LeadingToken
+    public override TokenTypes.Token FirstToken
     {
         get
         {
@@ -95,7 +95,7 @@ public class IfBranch : ControlStatement
     /// <summary>
     /// True if this branch follows an 'else' keyword
     /// </summary>
-    protected override bool IsSubStatementRequired
+    protected bool IsSubStatementRequired
     {
         get
         {

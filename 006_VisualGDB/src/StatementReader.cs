@@ -368,7 +368,7 @@ public class StatementReader : IDisposable
             return null;
         }
 
-        if (CurrentToken.g.f == Lexer.TokenKind.k && CurrentToken.e[0] == '<' && context == DeclarationContext.c)
+        if (CurrentToken.g.f == Lexer.TokenKind.k && CurrentToken.e[0] == '<' && context == DeclarationContext.Template)
         {
             BracketNode bracket = BracketNode.h(this, context);
             if (IsExhausted || CurrentToken.g.f != Lexer.TokenKind.k || Lexer.i(CurrentToken.e[0]) || bracket == null)

@@ -59,13 +59,13 @@ public class TryParser : Statement2
     return new TryParser(tryToken, tryBlock, catches.ToArray());
   }
 
-  public override void FormatTry(
+  public override void Format(
     StatementFormattingSettings settings,
     int indentLevel,
     IWatchEditor writer
     )
   {
-    base.FormatTry(settings, indentLevel, writer);
+    base.Format(settings, indentLevel, writer);
 
     // Nested layout picks the NewControlBlocks new-line setting, and other layouts use
     // ControlBlocks.
