@@ -3,15 +3,9 @@ using BSPEngine.Eclipse;
 using ZalmeZa.Commands;
 using VisualGDB;
 using VisualGDB.Backend;
-using VisualGDB.Backend.Settings;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.Common_DataModel;
 using VisualGDB.Common_GUI;
-using VisualGDB.Common_GUI.CommandProviders;
-using VisualGDB.Common_GUI.Controls;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.Console;
-using VisualGDB.LaunchWizard;
 using VisualGDB.WPF;
 
 class BuildInstanceBase
