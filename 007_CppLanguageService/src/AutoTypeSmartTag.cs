@@ -16,11 +16,11 @@ internal class AutoTypeSmartTag : ActiveSmartTag, ISmartTagHost, IUniversalSmart
 
 	private SourceCoordinates mStart;
 	private IVsTextView mTextView;
-	private TextBuffer mContents;
+	private Microsoft.VisualStudio.Package.Source mContents;
 	private int mLength;
 	private SourceFileSession mSourceFile;
 
-	public AutoTypeSmartTag(SourceFileSession sourceFile, SourceCoordinates start, IVsTextView textView, TextBuffer contents, int length)
+	public AutoTypeSmartTag(SourceFileSession sourceFile, SourceCoordinates start, IVsTextView textView, Microsoft.VisualStudio.Package.Source contents, int length)
 	{
 		mStart = start;
 		mSourceFile = sourceFile;
@@ -40,7 +40,7 @@ internal class AutoTypeSmartTag : ActiveSmartTag, ISmartTagHost, IUniversalSmart
 		return true;
 	}
 
-	public ChangeStatus ComputeEdit(TextBuffer contents, ISourceText change, out SpanUpdate changedSpan)
+	public ChangeStatus ComputeEdit(Microsoft.VisualStudio.Package.Source contents, ISourceText change, out SpanUpdate changedSpan)
 	{
 		// Only the four characters of the keyword are compared with the edit, not the whole tag
 		// length.
@@ -93,7 +93,7 @@ internal class AutoTypeSmartTag : ActiveSmartTag, ISmartTagHost, IUniversalSmart
 		}
 	}
 
-	public static ActiveSmartTag CreateAutoTypeTag(SourceFileSession sourceFile, IVsTextView textView, TextBuffer contents, SourceCoordinates start, out FlatSpan span, string currentLine)
+	public static ActiveSmartTag CreateAutoTypeTag(SourceFileSession sourceFile, IVsTextView textView, Microsoft.VisualStudio.Package.Source contents, SourceCoordinates start, out FlatSpan span, string currentLine)
 	{
 		span = default(FlatSpan);
 		var st = SyntaxTokenSource.GetTokenKind(contents.GetLineState(start.Line));

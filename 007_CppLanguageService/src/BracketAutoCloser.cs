@@ -9,7 +9,7 @@ class BracketAutoCloser
 	/// Keeps auto-inserted closers in step with an edit from changeStart..oldEnd now ending at
 	/// newEnd.
 	/// </summary>
-	internal void UpdateTrackedPairs(TextBuffer buffer, ZalmeZa.SourceCoordinates changeStart, ZalmeZa.SourceCoordinates oldEnd, ZalmeZa.SourceCoordinates newEnd)
+	internal void UpdateTrackedPairs(Microsoft.VisualStudio.Package.Source buffer, ZalmeZa.SourceCoordinates changeStart, ZalmeZa.SourceCoordinates oldEnd, ZalmeZa.SourceCoordinates newEnd)
 	{
 		for(int i = 0; i < generatedBracketList.Count; i++)
 		{
@@ -47,7 +47,7 @@ class BracketAutoCloser
 	/// Confirmed pairs are consumed first; if the key was backspace and the caret sits just before
 	/// the closer, the closer is deleted too.
 	/// </summary>
-	public void HandleTypedChar(IVsTextView view, char typedChar, TextBuffer buffer)
+	public void HandleTypedChar(IVsTextView view, char typedChar, Microsoft.VisualStudio.Package.Source buffer)
 	{
 		if (m_OpenBrackets == null || m_CloseBrackets == null)
 			return;
@@ -135,7 +135,7 @@ class BracketAutoCloser
 
 			if(!hasTextAfterCaret || Enabled)
 			{
-				TokenInfo tokenInfo = buffer.a(outLine, outIndex);
+				TokenInfo tokenInfo = buffer.GetTokenInfo(outLine, outIndex);
 				Tokenizer.TokenKind kind = SyntaxTokenSource.GetTokenKind(tokenInfo.a);
 
 				// '<' is paired only directly after an include path opener; in plain text every

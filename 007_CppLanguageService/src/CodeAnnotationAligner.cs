@@ -314,7 +314,7 @@ class CodeAnnotationAligner : AnnotationSourceBase
         AnnotationsChanged?.Invoke();
     }
 
-    public void Paint(TextBuffer g, ISourceText a)
+    public void Paint(Microsoft.VisualStudio.Package.Source g, ISourceText a)
     {
         CheckCurrentIntegrationResult();
 

@@ -3,7 +3,7 @@ using LinkedSymbol = CallGraph.BlockData.BlockInfo.LinkedSymbol;
 
 internal class ClassHierarchyTree : SymbolTreeBase
 {
-	public ClassHierarchyTree(SourceFileSession session, TextBuffer buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session, buffer, textView) {}
+	public ClassHierarchyTree(SourceFileSession session, Microsoft.VisualStudio.Package.Source buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session, buffer, textView) {}
 
 	public override TreeViewOptionBase[] RootItems {get {return new TreeViewOptionBase[] {new TreeViewOption(CppLanguageService.Properties.Resources.down16, "Show derived classes", "[derived classes]"), new TreeViewOption(CppLanguageService.Properties.Resources.up16, "Show base classes", "[base classes]")};}}
 
@@ -43,7 +43,7 @@ internal class ClassHierarchyTree : SymbolTreeBase
 
 internal class CallHierarchyTree : SymbolTreeBase
 {
-	public CallHierarchyTree(SourceFileSession session, TextBuffer buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session, buffer, textView) {}
+	public CallHierarchyTree(SourceFileSession session, Microsoft.VisualStudio.Package.Source buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session, buffer, textView) {}
 
 	public override TreeViewOptionBase[] RootItems {get {return new TreeViewOptionBase[] {new TreeViewOption(CppLanguageService.Properties.Resources.call_in, "Show callers", "[calls to {0}]"), new TreeViewOption(CppLanguageService.Properties.Resources.call_out, "Show callees", "[calls from {0}]")};}}
 
@@ -100,7 +100,7 @@ internal class CallHierarchyTree : SymbolTreeBase
 
 internal class UsageTree : SymbolTreeBase
 {
-	public UsageTree(SourceFileSession session, TextBuffer buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session, buffer, textView) {}
+	public UsageTree(SourceFileSession session, Microsoft.VisualStudio.Package.Source buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session, buffer, textView) {}
 
 	public override TreeViewOptionBase[] RootItems {get {return null;}}
 
@@ -167,7 +167,7 @@ internal class UsageTree : SymbolTreeBase
 
 internal class OverrideTree : SymbolTreeBase
 {
-	public OverrideTree(SourceFileSession session, TextBuffer buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session, buffer, textView) {}
+	public OverrideTree(SourceFileSession session, Microsoft.VisualStudio.Package.Source buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session, buffer, textView) {}
 
 	public override TreeViewOptionBase[] RootItems {get {return new TreeViewOptionBase[] {new TreeViewOption(CppLanguageService.Properties.Resources.down16, "Show overriding methods", "[overriding methods in derived classes]"), new TreeViewOption(CppLanguageService.Properties.Resources.up16, "Show overridden methods", "[overridden methods in base classes]")};}}
 

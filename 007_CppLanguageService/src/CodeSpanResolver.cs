@@ -158,7 +158,7 @@ internal class CodeSpanResolver
     }
   }
 
-  internal SpanEntry GetSpanAt(TextBuffer buffer, SourceFileSession session, ZalmeZa.SourceCoordinates cursor)
+  internal SpanEntry GetSpanAt(Microsoft.VisualStudio.Package.Source buffer, SourceFileSession session, ZalmeZa.SourceCoordinates cursor)
   {
     if (spans.Count == 0)
     {
@@ -188,7 +188,7 @@ internal class CodeSpanResolver
     return spans[currentIndex];
   }
 
-  internal ChangeDrivenSmartTag TryResolveFlatSpan(TextBuffer buffer, SourceFileSession session, ISourceText text, out GalleRio.FlatSpan span)
+  internal ChangeDrivenSmartTag TryResolveFlatSpan(Microsoft.VisualStudio.Package.Source buffer, SourceFileSession session, ISourceText text, out GalleRio.FlatSpan span)
   {
     span = default(GalleRio.FlatSpan);
     if (this.spans.Count == 0)
@@ -299,7 +299,7 @@ internal class CodeSpanResolver
     return ar;
   }
 
-  public ActiveSmartTag TryCreateImplementation(TextBuffer buffer, IVsTextView e, SourceFileSession session, ZalmeZa.SourceCoordinates position, out GalleRio.FlatSpan span)
+  public ActiveSmartTag TryCreateImplementation(Microsoft.VisualStudio.Package.Source buffer, IVsTextView e, SourceFileSession session, ZalmeZa.SourceCoordinates position, out GalleRio.FlatSpan span)
   {
     int offset = analysis.b1(position, SourceChangeTracker.MappingMode.Default);
     span = default(GalleRio.FlatSpan);

@@ -34,7 +34,7 @@ internal partial class CppCompletionSource
 		/// Builds the list when it is shown, merging code snippets into the symbol table if the
 		/// context allows it.
 		/// </summary>
-		public CompletionResult3 a_2(IVsTextView view, int caretLine, int caretColumn, TextBuffer buffer)
+		public CompletionResult3 a_2(IVsTextView view, int caretLine, int caretColumn, Microsoft.VisualStudio.Package.Source buffer)
 		{
 			if (this.symbols == null)
 			{
@@ -111,7 +111,7 @@ internal partial class CppCompletionSource
 			this.quoted = quoted;
 		}
 
-		public CompletionResult3 a_2(IVsTextView view, int caretLine, int caretColumn, TextBuffer buffer)
+		public CompletionResult3 a_2(IVsTextView view, int caretLine, int caretColumn, Microsoft.VisualStudio.Package.Source buffer)
 		{
 			return new IncludeFileSource(this.session, this.entries, this.quoted, this.line, this.column, this.hasSuggestions);
 		}
@@ -127,7 +127,7 @@ internal partial class CppCompletionSource
 			this.methods = methods;
 		}
 
-		public CompletionResult3 a_2(IVsTextView view, int caretLine, int caretColumn, TextBuffer buffer)
+		public CompletionResult3 a_2(IVsTextView view, int caretLine, int caretColumn, Microsoft.VisualStudio.Package.Source buffer)
 		{
 			return new MethodOverloadSource(this.session, this.line, this.column, this.methods);
 		}
@@ -160,7 +160,7 @@ internal partial class CppCompletionSource
 
 		private IEnumerable<string> directives;
 
-		private TextBuffer buffer;
+		private Microsoft.VisualStudio.Package.Source buffer;
 
 		public SuggestionSource(SourceFileSession session, int line, int column, IEnumerable<string> directives)
 			: base(session, line, column)
@@ -271,7 +271,7 @@ internal partial class CppCompletionSource
 			this.labels = labels;
 		}
 
-		public CompletionResult3 a_2(IVsTextView view, int caretLine, int caretColumn, TextBuffer buffer)
+		public CompletionResult3 a_2(IVsTextView view, int caretLine, int caretColumn, Microsoft.VisualStudio.Package.Source buffer)
 		{
 			return new zv2(this.session, this.line, this.column, this.labels.Cast<object>().ToList(), GlyphKind.w);
 		}
@@ -621,7 +621,7 @@ internal partial class CppCompletionSource
 			this.session = session;
 		}
 
-		public bool a(TextBuffer buffer, IVsTextView view)
+		public bool a(Microsoft.VisualStudio.Package.Source buffer, IVsTextView view)
 		{
 			this.session.ReportParseResults(view, buffer);
 			return true;

@@ -415,13 +415,13 @@ internal partial class CppCompletionSource : su2, IParser
 	/// Builds the hover tip for the token at position. Returns null when no token is found there or
 	/// on any exception.
 	/// </summary>
-	private DataTip BuildDataTip(SourceCoordinates position, TextBuffer buffer, TokenInfo token, SourceFileSession session, bool withContext = false)
+	private DataTip BuildDataTip(SourceCoordinates position, Microsoft.VisualStudio.Package.Source buffer, TokenInfo token, SourceFileSession session, bool withContext = false)
 	{
 		try
 		{
 			if (token.a == 0)
 			{
-				token = buffer.a(position.Line, position.CharOffset);
+				token = buffer.GetTokenInfo(position.Line, position.CharOffset);
 			}
 			if (token.a == 0)
 			{

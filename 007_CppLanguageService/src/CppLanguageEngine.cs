@@ -394,7 +394,7 @@ public class CppLanguageEngine : ILanguageService, IDisposable, CodeDbBackEndFac
         return false;
     }
 
-    public List<KeyValuePair<TextSpan, string>> GetReferenceSpans(TextBuffer buffer, string fileName, string style)
+    public List<KeyValuePair<TextSpan, string>> GetReferenceSpans(Microsoft.VisualStudio.Package.Source buffer, string fileName, string style)
     {
         return SourceFileSession.ComputeFormatEdits(new JalsaVioBackend.ClangFormatter(executionManager, null, () =>
         {

@@ -48,7 +48,7 @@ internal abstract class CreateFromUsageAction
     public struct ActionInput
     {
         public SourceFileSession project;
-        public TextBuffer document;
+        public Microsoft.VisualStudio.Package.Source document;
     }
 
     protected readonly ActionContext context;
@@ -72,7 +72,7 @@ internal abstract class CreateFromUsageAction
     /// when neither an argument list nor a full initializer was found. Exceptions are logged
     /// instead of propagated, so a failed analysis just offers no action.
     /// </summary>
-    public static CreateFromUsageAction Create(ErrorInfo error, SourceFileSession session, TextBuffer buffer, string text)
+    public static CreateFromUsageAction Create(ErrorInfo error, SourceFileSession session, Microsoft.VisualStudio.Package.Source buffer, string text)
     {
         try
         {
@@ -118,7 +118,7 @@ internal abstract class CreateFromUsageAction
     /// Scans tokens starting at the error position. The first token must be the identifier itself.
     /// The next token must be "(" or "=", and anything else ends the scan with only the name known.
     /// </summary>
-    internal static ActionContext AnalyzeContext(int line, int index, SourceFileSession session, TextBuffer buffer, string text)
+    internal static ActionContext AnalyzeContext(int line, int index, SourceFileSession session, Microsoft.VisualStudio.Package.Source buffer, string text)
     {
         ActionContext data = new ActionContext()
         {

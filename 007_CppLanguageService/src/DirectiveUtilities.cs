@@ -54,7 +54,7 @@ static class DirectiveUtilities
 		readonly int m_LineCount;
 		readonly SyntaxTokenSource m_TokenSource;
 		readonly bool m_IsBuiltDirectly;
-		readonly TextBuffer m_Buffer;
+		readonly Microsoft.VisualStudio.Package.Source m_Buffer;
 		string m_CachedLine;
 		int m_CachedLineIndex;
 
@@ -63,7 +63,7 @@ static class DirectiveUtilities
 		{
 		}
 
-		public LineTokenizer(SourceFileSession session, string text, int line, int column, TextBuffer buffer)
+		public LineTokenizer(SourceFileSession session, string text, int line, int column, Microsoft.VisualStudio.Package.Source buffer)
 		{
 			string lineText;
 			if (text != null)

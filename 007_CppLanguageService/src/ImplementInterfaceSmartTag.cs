@@ -21,7 +21,7 @@ class ImplementInterfaceSmartTag : ActiveSmartTag, ISmartTagHost, IUniversalSmar
 {
 	#region "+ Constructor"
 
-	public ImplementInterfaceSmartTag(TextBuffer buffer, IVsTextView view, SourceCoordinates position, CallGraph.OverrideBlock.OverrideEntry entry, CallGraph.IdentifierName interfaceName, string name, CallGraph.IdentifierName[] additionalNames, SourceFileSession session)
+	public ImplementInterfaceSmartTag(Microsoft.VisualStudio.Package.Source buffer, IVsTextView view, SourceCoordinates position, CallGraph.OverrideBlock.OverrideEntry entry, CallGraph.IdentifierName interfaceName, string name, CallGraph.IdentifierName[] additionalNames, SourceFileSession session)
 	{
 		myBuffer = buffer;
 		myView = view;
@@ -37,7 +37,7 @@ class ImplementInterfaceSmartTag : ActiveSmartTag, ISmartTagHost, IUniversalSmar
 
 	#region "+ Locate tag"
 
-	public ChangeStatus TryLocateTag(TextBuffer buffer, ISourceText change, out SpanUpdate update)
+	public ChangeStatus TryLocateTag(Microsoft.VisualStudio.Package.Source buffer, ISourceText change, out SpanUpdate update)
 	{
 		TextBufferHelpers.SpanRelation relation = TextBufferHelpers.CompareSpan(new SourceSpan(myPosition, myPosition.AddChars(myName.Length)), change);
 		// An edit overlapping the tagged name shifts the tag; an edit enclosing it removes the
@@ -99,7 +99,7 @@ class ImplementInterfaceSmartTag : ActiveSmartTag, ISmartTagHost, IUniversalSmar
 
 	#region "Private data"
 
-	TextBuffer myBuffer;
+	Microsoft.VisualStudio.Package.Source myBuffer;
 	IVsTextView myView;
 	SourceCoordinates myPosition;
 	CallGraph.OverrideBlock.OverrideEntry myEntry;

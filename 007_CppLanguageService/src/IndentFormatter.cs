@@ -247,7 +247,7 @@ class IndentFormatter
         a.h_2(m_FmtSettings, k, m_DynamicIndentationManager);
     }
 
-    public List<KeyValuePair<TextSpan, string>> ComputeEdits(TextBuffer a, int c, bool b)
+    public List<KeyValuePair<TextSpan, string>> ComputeEdits(Microsoft.VisualStudio.Package.Source a, int c, bool b)
     {
 	return m_DynamicIndentationManager.ComputeEdits(a, m_CalcIndentationResults.m_IndentationForFirstLine, c, b, m_FmtSettings.Indentation.UseNewIndentationEngine);
     }
@@ -355,7 +355,7 @@ class IndentFormatter
             SetIndentAt(a.a.c, b);
         }
 
-        public List<KeyValuePair<TextSpan, string>> ComputeEdits(TextBuffer buffer, string baseIndent, int tabSize, bool useSpaces, bool useNewEngine)
+        public List<KeyValuePair<TextSpan, string>> ComputeEdits(Microsoft.VisualStudio.Package.Source buffer, string baseIndent, int tabSize, bool useSpaces, bool useNewEngine)
         {
             List<KeyValuePair<TextSpan, string>> res = new List<KeyValuePair<TextSpan, string>>();
             // Both lists must be sorted by position. The loop below consumes m_PendingIndents with
@@ -472,7 +472,7 @@ class IndentFormatter
         /// their relative offset from the previous line, converted with ConvertIndent. Note that
         /// the blank-line branch still updates base1/remInd after yielding.
         /// </summary>
-        private IEnumerable<LineIndent> EnumerateLineIndents(TextBuffer buffer, string baseIndent, int tabSize, bool useSpaces)
+        private IEnumerable<LineIndent> EnumerateLineIndents(Microsoft.VisualStudio.Package.Source buffer, string baseIndent, int tabSize, bool useSpaces)
         {
             string remInd = null, n = null, base1 = null, o = null;
             int jg = this.m_LastLine - this.m_FirstLine + 1;
@@ -524,7 +524,7 @@ class IndentFormatter
         /// Eager counterpart of EnumerateLineIndents. Blank lines skip the base1/remInd update
         /// through continue, so relative conversion is always based on the last non-blank line.
         /// </summary>
-        private IEnumerable<LineIndent> CollectLineIndents(TextBuffer buffer, string baseIndent, int tabSize, bool useSpaces)
+        private IEnumerable<LineIndent> CollectLineIndents(Microsoft.VisualStudio.Package.Source buffer, string baseIndent, int tabSize, bool useSpaces)
         {
             string remInd = null, n = null, base1 = null;
             int jg = this.m_LastLine - this.m_FirstLine + 1;

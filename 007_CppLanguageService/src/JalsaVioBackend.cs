@@ -1082,7 +1082,7 @@ internal class JalsaVioBackend : CodeDatabaseBackEnd, IDisposable
         }, CallOptions.Default2);
     }
 
-    public k71.ObjectHandle GetMacroTip(FileIdentity file, string filePath, IndexSession parser, SourceCoordinates position, Tokenizer.TokenKind kind, string name, SourceFileSession session, TextBuffer buffer, out CompletionCandidate[] candidates)
+    public k71.ObjectHandle GetMacroTip(FileIdentity file, string filePath, IndexSession parser, SourceCoordinates position, Tokenizer.TokenKind kind, string name, SourceFileSession session, Microsoft.VisualStudio.Package.Source buffer, out CompletionCandidate[] candidates)
     {
         candidates = GetCompletions(file, filePath, parser, position, kind, name, true, ResolveMode.None, SearchOptions.None);
         NoOpUtilities.DoNothing();
@@ -1224,7 +1224,7 @@ internal class JalsaVioBackend : CodeDatabaseBackEnd, IDisposable
         return result;
     }
 
-    private string ExtractMacroInvocation(string name, SourceCoordinates position, SourceFileSession session, TextBuffer buffer, SourceText source)
+    private string ExtractMacroInvocation(string name, SourceCoordinates position, SourceFileSession session, Microsoft.VisualStudio.Package.Source buffer, SourceText source)
     {
         SourceCoordinates end = position.AddChars(name.Length);
         using (DirectiveUtilities.LineTokenizer tokenizer = new DirectiveUtilities.LineTokenizer(session, source.Text, position.Line, position.CharOffset, buffer))

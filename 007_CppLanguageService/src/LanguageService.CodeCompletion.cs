@@ -15,7 +15,7 @@ internal class SymbolCompletionItem : CompletionSourceBase
 	private string[] prefixes;
 	public readonly DateTime timestamp;
 	private Dictionary<string, VsExpansion> expansions;
-	private TextBuffer buffer;
+	private Microsoft.VisualStudio.Package.Source buffer;
 	private readonly bool replaceExisting;
 
 	/// <summary>
@@ -93,7 +93,7 @@ internal class SymbolCompletionItem : CompletionSourceBase
 	/// an entry.
 	/// </summary>
 	public SymbolCompletionItem(SourceFileSession session, SymbolTable symbols, int line, int column, SuggestionKind kind, DateTime timestamp,
-		Dictionary<string, VsExpansion> expansions, TextBuffer buffer, bool replaceExisting)
+		Dictionary<string, VsExpansion> expansions, Microsoft.VisualStudio.Package.Source buffer, bool replaceExisting)
 		: base(session, line, column)
 	{
 		this.symbols = symbols;

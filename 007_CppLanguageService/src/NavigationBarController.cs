@@ -90,7 +90,7 @@ internal class NavigationBarController : IDisposable
 
 	public NavigationTarget Target => currentScope;
 
-	internal void UpdateContext(IVsTextView currentView, TextBuffer currentDcu, FixItAnalysis currentConfig, string makeData, DeclarationTree.NavigationResult fileList)
+	internal void UpdateContext(IVsTextView currentView, Microsoft.VisualStudio.Package.Source currentDcu, FixItAnalysis currentConfig, string makeData, DeclarationTree.NavigationResult fileList)
 	{
 		IBaseNavigationBar localS1 = Smart1;
 		// The navigation bar is rebuilt only when the configuration carries all the data it needs;
@@ -244,7 +244,7 @@ internal class NavigationBarController : IDisposable
 		public FixItAnalysis Context;
 	}
 
-	internal void UpdateLeafTargets(IVsTextView view, TextBuffer dcu, SourceCoordinates scc)
+	internal void UpdateLeafTargets(IVsTextView view, Microsoft.VisualStudio.Package.Source dcu, SourceCoordinates scc)
 	{
 		// The UI is not refreshed here; only the navigation target is recomputed.
 		currentScope = GetCurrentScopeAndMethod(scc, view, true, false);

@@ -11,9 +11,9 @@ internal class ParsingTreeProvider : TreeSource
 	private DeclarationTree _tree;
 	private FixItAnalysis _analysis;
 	private Microsoft.VisualStudio.TextManager.Interop.IVsTextView _textView;
-	private TextBuffer _buffer;
+	private Microsoft.VisualStudio.Package.Source _buffer;
 
-	public ParsingTreeProvider(SourceFileSession session, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView, TextBuffer buffer)
+	public ParsingTreeProvider(SourceFileSession session, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView, Microsoft.VisualStudio.Package.Source buffer)
 	{
 		_session = session;
 		_textView = textView;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// </summary>
 class ProcessedTypeRegistry
 {
-	public void ApplyChange(TextBuffer buffer, ISourceText change)
+	public void ApplyChange(Microsoft.VisualStudio.Package.Source buffer, ISourceText change)
 	{
 		tracker.RecordEdit(change.Start, change.OldEnd, change.NewEnd);
 	}

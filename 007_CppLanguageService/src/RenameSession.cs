@@ -150,7 +150,7 @@ class RenameSession
 			if (view == null || text == null)
 				throw new Exception("Cannot open " + v.Key);
 
-			TextBuffer buffer = backend.HostInstance.EngineInstance.GetTextBuffer(view);
+			Microsoft.VisualStudio.Package.Source buffer = backend.HostInstance.EngineInstance.GetTextBuffer(view);
 			if (buffer == null)
 				throw new Exception("Cannot get source object for " + v.Key);
 

@@ -9,7 +9,7 @@ using GalleRio;
 
 class RenameSmartTag : ChangeDrivenSmartTag, ISmartTagHost, IUniversalSmartTag, IDisposable
 {
-	public RenameSmartTag(CodeSpanResolver.SpanEntry entry, TextBuffer buffer, SourceFileSession site, SourceCoordinates coordinates, int cch)
+	public RenameSmartTag(CodeSpanResolver.SpanEntry entry, Microsoft.VisualStudio.Package.Source buffer, SourceFileSession site, SourceCoordinates coordinates, int cch)
 	{
 		Coordinates = coordinates; Cch = cch;
 		Entry = entry;
@@ -118,7 +118,7 @@ class RenameSmartTag : ChangeDrivenSmartTag, ISmartTagHost, IUniversalSmartTag, 
 
 	SourceCoordinates Coordinates;
 	int Cch;
-	TextBuffer Buffer;
+	Microsoft.VisualStudio.Package.Source Buffer;
 	CodeSpanResolver.SpanEntry Entry;
 	private SourceFileSession Site;
 	string currentEntityName;
@@ -164,7 +164,7 @@ class RenameSmartTag : ChangeDrivenSmartTag, ISmartTagHost, IUniversalSmartTag, 
 		PerformRename(Site, Buffer, Entry, Coordinates, text, preview, this);
 	}
 
-	internal static void PerformRename(SourceFileSession site, TextBuffer buffer, CodeSpanResolver.SpanEntry entry, SourceCoordinates srcpos, string strOld, bool preview, IUniversalSmartTag tagForRemoval)
+	internal static void PerformRename(SourceFileSession site, Microsoft.VisualStudio.Package.Source buffer, CodeSpanResolver.SpanEntry entry, SourceCoordinates srcpos, string strOld, bool preview, IUniversalSmartTag tagForRemoval)
 	{
 		try
 		{

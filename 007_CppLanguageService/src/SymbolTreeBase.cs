@@ -18,7 +18,7 @@ internal abstract class SymbolTreeBase : EntityNavigationProvider
 	protected abstract CodeMapLinkKind GetItemFlags(int direction, TreeItem item);
 	protected abstract bool AcceptsReference(NodeUpdate symbol);
 
-	public SymbolTreeBase(SourceFileSession session, TextBuffer buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session)
+	public SymbolTreeBase(SourceFileSession session, Microsoft.VisualStudio.Package.Source buffer, Microsoft.VisualStudio.TextManager.Interop.IVsTextView textView) : base(session)
 	{
 		int line, column;
 		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(textView.GetCaretPos(out line, out column));

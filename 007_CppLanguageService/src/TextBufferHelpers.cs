@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 public static class TextBufferHelpers
 {
-	public static FlatSpan ToFlatSpan(SourceCoordinates start, int len, TextBuffer contents)
+	public static FlatSpan ToFlatSpan(SourceCoordinates start, int len, Microsoft.VisualStudio.Package.Source contents)
 	{
 		var wrap = contents.GetTextLines();
 		if (wrap == null)
@@ -28,7 +28,7 @@ public static class TextBufferHelpers
 		return ret;
 	}
 
-	public static FlatSpan GetSpanBetween(SourceCoordinates start, SourceCoordinates end, TextBuffer contents)
+	public static FlatSpan GetSpanBetween(SourceCoordinates start, SourceCoordinates end, Microsoft.VisualStudio.Package.Source contents)
 	{
 		var wrap = contents.GetTextLines();
 		if (wrap == null)

@@ -124,7 +124,7 @@ class SmartTagManager : IUniversalSmartTagManager
 			_ChangeDrivenTags.Remove(tag as ChangeDrivenSmartTag);
 	}
 
-	public void UpdateTags(TextBuffer ctx, ISourceText caret)
+	public void UpdateTags(Microsoft.VisualStudio.Package.Source ctx, ISourceText caret)
 	{
 		IUniversalSmartTagBackend callback = _CurrentBackend;
 
@@ -252,7 +252,7 @@ class SmartTagManager : IUniversalSmartTagManager
 		}
 	}
 
-	public void EnsureTagAt(Microsoft.VisualStudio.TextManager.Interop.IVsTextView pView, TextBuffer ctx, ZalmeZa.SourceCoordinates newCaretPos)
+	public void EnsureTagAt(Microsoft.VisualStudio.TextManager.Interop.IVsTextView pView, Microsoft.VisualStudio.Package.Source ctx, ZalmeZa.SourceCoordinates newCaretPos)
 	{
 		IUniversalSmartTagBackend callback = _CurrentBackend;
 
