@@ -1,0 +1,45 @@
+using System.Collections;
+using System.Collections.Generic;
+
+/// <summary>
+/// Lines of text shown by the text controls. It always holds at least one (possibly empty) line;
+/// editable buffers derive from it.
+/// </summary>
+public class TextBuffer : IEnumerable<string>
+{
+    /// <summary>
+    /// A place in the buffer: column within the line and line number, both from 0.
+    /// </summary>
+    public struct TextPosition
+    {
+        public int Column;
+        public int Line;
+
+        public TextPosition(int column, int line)
+        {
+            Column = column;
+            Line = line;
+        }
+
+        public static bool IsLess(TextPosition left, TextPosition right) => left.Line == right.Line ? left.Column < right.Column : left.Line < right.Line;
+
+        public static bool IsBefore(TextPosition left, TextPosition right) => IsLess(left, right);
+
+        public static bool IsLessOrEqual(TextPosition left, TextPosition right) => !IsLess(right, left);
+    }
+
+    public enum EditKind
+    {
+        Normal,
+    }
+
+    protected readonly List<string> Lines = new List<string> { "" };
+
+    public int LineCount => Lines.Count;
+
+    public string GetLine(int line) => Lines[line];
+
+    public IEnumerator<string> GetEnumerator() => Lines.GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
