@@ -7,7 +7,6 @@ namespace VisualGDB.Backend.Subsystems.Debugging
     /// Debug settings of an Android project: how gdbserver is started on the device and reached
     /// through a forwarded port. Defaults match those of the older single-object settings.
     /// </summary>
-    [XmlType("com.visualgdb.debug.android")]
     public class AndroidDebugSubsystemSettings : DirectDebugSubsystemSettingsBase
     {
         public int RemotePort = 5039, LocalPort = 5039;

@@ -7,7 +7,6 @@ namespace VisualGDB.Backend.Subsystems.Debugging
     /// Debug settings of an embedded project: the debug method (its ID and its own configuration
     /// node) that connects gdb to the device.
     /// </summary>
-    [XmlType("com.visualgdb.debug.embedded")]
     public class EmbeddedDebugSubsystemSettings : DebugSubsystemSettingsBase
     {
         public DebugMethodReference DebugMethod;
