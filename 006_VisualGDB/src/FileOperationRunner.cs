@@ -103,6 +103,58 @@ public static class FileOperationRunner
         {
             return (Attributes & attributes) == attributes;
         }
+
+        public string FileName => System.IO.Path.GetFileName(Name);
+        public uint FileSizeHigh => (uint)(Size >> 32);
+        public uint FileSizeLow => (uint)Size;
+
+        /// <summary>
+        /// The "." and ".." entries a folder search may return.
+        /// </summary>
+        public bool IsSpecialEntry => FileName == "." || FileName == "..";
+    }
+
+    static readonly Dictionary<IntPtr, IEnumerator<FileSystemEntry>> s_Searches = new Dictionary<IntPtr, IEnumerator<FileSystemEntry>>();
+    static int s_LastSearch;
+
+    /// <summary>
+    /// Starts listing the folder part of pattern ("dir\\*.*" lists all of dir; other masks take * and ?).
+    /// Returns the handle for FindNextFile/FindClose, or -1 when the folder is missing or nothing matches.
+    /// </summary>
+    public static IntPtr FindFirstFile(string pattern, out FileSystemEntry entry)
+    {
+        entry = default(FileSystemEntry);
+        int split = pattern.LastIndexOfAny(new[] { '\\', '/' });
+        string dir = pattern.Substring(0, split), mask = pattern.Substring(split + 1);
+        if (!Directory.Exists(dir))
+            return new IntPtr(-1);
+        var regex = new System.Text.RegularExpressions.Regex("^" + System.Text.RegularExpressions.Regex.Escape(mask).Replace("\\*", ".*").Replace("\\?", ".") + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        IEnumerator<FileSystemEntry> search = System.Linq.Enumerable.Where(Enumerate(new InstallPath(dir), false), e => mask == "*.*" || regex.IsMatch(e.Name)).GetEnumerator();
+        if (!search.MoveNext())
+            return new IntPtr(-1);
+        entry = search.Current;
+        lock (s_Searches)
+        {
+            IntPtr handle = new IntPtr(++s_LastSearch);
+            s_Searches[handle] = search;
+            return handle;
+        }
+    }
+
+    public static bool FindNextFile(IntPtr handle, out FileSystemEntry entry)
+    {
+        IEnumerator<FileSystemEntry> search;
+        lock (s_Searches)
+            search = s_Searches[handle];
+        bool found = search.MoveNext();
+        entry = found ? search.Current : default(FileSystemEntry);
+        return found;
+    }
+
+    public static bool FindClose(IntPtr handle)
+    {
+        lock (s_Searches)
+            return s_Searches.Remove(handle);
     }
 
     /// <summary>

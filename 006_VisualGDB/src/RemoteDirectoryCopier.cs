@@ -654,7 +654,7 @@ public class RemoteDirectoryCopier
         {
           // Directory times use local time (FromFileTime), whereas file headers use UTC.
           if ((entry.Attributes & FileAttributes.Directory) != 0)
-            directories.Add(new DirectoryEntry { Name = entry.FileName, Timestamp = DateTime.FromFileTime(FileOperationRunner.CombineFileTime(entry.LastWriteTime.dwHighDateTime, entry.LastWriteTime.dwLowDateTime)) });
+            directories.Add(new DirectoryEntry { Name = entry.FileName, Timestamp = DateTime.FromFileTime(entry.LastWriteTime) });
           else
           {
             string fullPath = Path.Combine(localDir, entry.FileName);
@@ -668,7 +668,7 @@ public class RemoteDirectoryCopier
                   if (relativePath != "")
                     relativePath += "/";
                   relativePath += entry.FileName;
-                  DateTime timestamp = DateTime.FromFileTimeUtc(FileOperationRunner.CombineFileTime(entry.LastWriteTime.dwHighDateTime, entry.LastWriteTime.dwLowDateTime));
+                  DateTime timestamp = DateTime.FromFileTimeUtc(entry.LastWriteTime);
                   // The header size is fixed before copying, so a file that grows during the copy
                   // is truncated to this size in the archive.
                   long size = fs.Length;
