@@ -98,8 +98,8 @@ public class XMingInstallForm : BaseForm {
             using (System.IO.FileStream fs = System.IO.File.OpenRead(downloadPath)) {
                 using (System.IO.Compression.GZipStream gz = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionMode.Decompress, true)) {
                     TarTransfer deComp = new TarTransfer(gz, targetDir, null);
-                    deComp.o1 += helper.c;
-                    deComp.p(false, false);
+                    deComp.MessageLogged += (sender, text) => helper.AppendLine(text, VisualGDB.Backend.OutputLineType.Error);
+                    deComp.Extract(false, false);
                 }
             }
 
