@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
-using VisualGDB.Backend.Arduino.ArduinoPackageTypes;
+using static VisualGDB.Backend.Arduino.ArduinoPackageTypes;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VisualGDBProjectHelpers;
 

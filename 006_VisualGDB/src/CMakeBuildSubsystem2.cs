@@ -8,7 +8,7 @@ using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using static VisualGDB.Backend.UserProjectTemplate;
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.Core.CMakeClient.CMakeFileAPIModel.TargetBase;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel.TargetBase;
 using MeldeTia.Tools;
 using ZalmeZa.Commands;
 using System.IO;

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using MeldeTia.Tools;
-using VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
 using VisualGDB.Core.CodeModel.Model;
 using Reply = CMakeServerClient.Message.Reply;
 

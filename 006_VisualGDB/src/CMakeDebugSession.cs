@@ -3,7 +3,7 @@ using System.Linq;
 using System.Net.Sockets;
 using ZalmeZa.Commands;
 using VisualGDB;
-using VisualGDB.VisualGDBUserPreferences;
+using static VisualGDB.VisualGDBUserPreferences;
 using VisualGDBExtensibility;
 using VisualGDBProjectHelpers;
 

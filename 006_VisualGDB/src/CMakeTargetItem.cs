@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
 using VisualGDB.Backend.AdvancedProjectHelpers;
-using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Debugging;
-using VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
 using VisualGDBProjectHelpers;
 
 internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, ITargetHolder<ProjectModel.BuildTarget>

@@ -5,8 +5,8 @@ using System.Linq;
 using System.Text;
 using MeldeTia.Tools;
 using GalleRio.CppEngine;
-using GalleRio.CppEngine.JalsaVioProfile;
-using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using static GalleRio.CppEngine.JalsaVioProfile;
+using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 
 // ReSharper disable InconsistentNaming
 

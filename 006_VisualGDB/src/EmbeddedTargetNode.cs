@@ -11,7 +11,7 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.Backend.Embedded.CMake;
 using VisualGDB.Backend.Embedded.CMake.Modifiers;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+using static VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
 using VisualGDB.Backend.Subsystems.Embedded.Files;
 using VisualGDB.Backend.Subsystems.Embedded.Outline;
 using VisualGDB.Backend.Subsystems.Project;

@@ -1,5 +1,5 @@
 using VisualGDB.Backend.AdvancedProjectHelpers;
-using VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
+using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
 
 /// <summary>
 /// Maps each project-tree model object to the tree node that displays it; objects of no listed type

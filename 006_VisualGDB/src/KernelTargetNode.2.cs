@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 using MeldeTia.Tools;
 
 class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension

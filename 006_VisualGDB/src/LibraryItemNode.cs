@@ -1,5 +1,5 @@
 using System;
-using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoCodeModel;
+using static VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoCodeModel;
 
 /// <summary>
 /// Tree node for a single library. It can strip that library's header includes and open its

@@ -12,7 +12,7 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.AdvancedProjectSubsystem.KernelReleases;
 using VisualGDB.LinuxKernel.GUI.KernelReleaseWizard;
-using VisualGDB.LinuxKernel.LinuxKernelRules;
+using static VisualGDB.LinuxKernel.LinuxKernelRules;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.WPF.LinuxKernel;
 using VisualGDBExtensibility;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchNodes;
+using static VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchNodes;
 using VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch;
 
 /// <summary>

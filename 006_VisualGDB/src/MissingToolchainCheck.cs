@@ -1,7 +1,7 @@
 using System;
 using MeldeTia.Tools;
 using ZalmeZa.Commands;
-using VisualGDB.Backend.DownloadablePackageCatalog;
+using static VisualGDB.Backend.DownloadablePackageCatalog;
 using VisualGDB.Backend.ProjectLoadChecks;
 
 internal class MissingToolchainCheck : IPathMapper2

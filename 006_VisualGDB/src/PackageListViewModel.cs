@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MeldeTia.Tools;
-using VisualGDB.Backend.Arduino.ArduinoPackageTypes;
+using static VisualGDB.Backend.Arduino.ArduinoPackageTypes;
 
 class PackageListViewModel
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.Core.CMakeClient;
-using VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using MeldeTia.Tools;

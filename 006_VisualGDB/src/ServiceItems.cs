@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
+using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
 using static CMakeFileApi;
 
 internal class TargetFolderNode : hq<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using System.IO;
 using System.Xml.Serialization;
 using MeldeTia.Tools;
-using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
+using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 
 /// <summary>
 /// Tree node for one source filter; it keeps the latest FilterCategoryNode it was matched against

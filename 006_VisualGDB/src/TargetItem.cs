@@ -6,7 +6,7 @@ using System.Linq;
 using lj.Message.Reply.CodeModel;
 using MeldeTia.Tools;
 using VisualGDB.Backend.AdvancedProjectHelpers;
-using VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
+using static VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;

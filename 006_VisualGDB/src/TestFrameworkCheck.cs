@@ -1,6 +1,6 @@
 using System;
 using MeldeTia.Tools;
-using VisualGDB.Backend.DownloadablePackageCatalog;
+using static VisualGDB.Backend.DownloadablePackageCatalog;
 using VisualGDB.Backend.ProjectLoadChecks;
 
 internal class TestFrameworkCheck : IPathMapper2

@@ -6,7 +6,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using VisualGDB.Backend.DownloadablePackageCatalog;
+using static VisualGDB.Backend.DownloadablePackageCatalog;
 using File = System.IO.File;
 
 /// <summary>

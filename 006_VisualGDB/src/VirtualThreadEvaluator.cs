@@ -2,7 +2,7 @@ using MeldeTia.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using VisualGDB.VisualGDBUserPreferences;
+using static VisualGDB.VisualGDBUserPreferences;
 using System.Windows;
 using System.Collections;
 using VisualGDBExtensibility;

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Windows.Forms;
 using GalleRio;
-using CppLanguageService.CppLanguageServiceSettings;
+using static CppLanguageService.CppLanguageServiceSettings;
 
 /// <summary>
 /// Base for code map commands that run a symbol search and let Abort cancel the search in progress.

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using CppEngine.Statements;
 using CppLanguageService;
-using CppLanguageService.CppLanguageServiceObject;
+using static CppLanguageService.CppLanguageServiceObject;
 using MeldeTia.Tools;
 
 /// <summary>

@@ -1,5 +1,5 @@
 using Microsoft.VisualStudio.Debugger.Interop;
-using VisualGDB.ComHelperBase;
+using static VisualGDB.ComHelperBase;
 
 /// <summary>
 /// Lists K_DebugProcess objects through IEnumDebugProcesses2.

@@ -6,7 +6,7 @@ using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend;
-using VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
+using static VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
 using ZalmeZa.Commands;
 using VisualGDB.Common_GUI.WPF;
 

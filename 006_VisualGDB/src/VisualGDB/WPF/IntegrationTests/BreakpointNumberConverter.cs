@@ -7,7 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Data;
-using VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet;
+using static VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet;
 
 namespace VisualGDB.WPF.IntegrationTests
 {

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using MeldeTia.Tools;
-using VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet;
+using static VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet;
 using static VisualGDB.Backend.Embedded.IntegrationTests.VisualGDBTestSet.EmbeddedIntegrationTest;
 
 namespace VisualGDB.WPF.IntegrationTests

@@ -10,7 +10,7 @@ using VisualGDB.Common.WPF.ResourcesManaged;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Common_GUI.WPF.CommandHandlers;
 using VisualGDB.Utils;
-using VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
+using static VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
 using VisualGDBExtensibility;
 using VisualKernel;
 

@@ -21,7 +21,7 @@ using VisualGDB.ExternalProjectSubsystems.Base;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VisualGDB.Utils;
 using VisualGDB.WPF.Common;
-using VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
+using static VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
 using VisualGDBExtensibility;
 using VisualKernel;
 using MeldeTia.Tools;

@@ -1,5 +1,5 @@
 using VisualGDB.LinuxKernel.AdvancedProjectSubsystem;
-using VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
+using static VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF
 {

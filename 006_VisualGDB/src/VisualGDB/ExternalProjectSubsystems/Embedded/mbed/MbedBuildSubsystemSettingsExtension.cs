@@ -1,5 +1,5 @@
 using VisualGDB.Backend.AdvancedProjectHelpers;
-using VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
+using static VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
 using VisualGDB.Backend;
 using VisualGDB.Backend.Subsystems;
 using System.Xml.Serialization;

@@ -1,6 +1,6 @@
 using System.Xml.Serialization;
 using VisualGDB.Backend;
-using VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
+using static VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.mbed
 {

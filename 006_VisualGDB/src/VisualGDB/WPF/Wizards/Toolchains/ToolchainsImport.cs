@@ -2,7 +2,7 @@ using BSPEngine;
 using System.IO;
 using ZalmeZa.Commands;
 using System.Windows;
-using VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl;
+using static VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl;
 using VisualGDB.Wizard.Windows;
 using VisualGDB.WPF.Wizards;
 

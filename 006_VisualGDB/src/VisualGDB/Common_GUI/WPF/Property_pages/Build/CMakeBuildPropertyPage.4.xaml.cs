@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Controls;
 using System.ComponentModel;
 using VelmeNex.WPF.FilesAndLists;
-using VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Cache;
+using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Cache;
 using VisualGDB.Core.CMakeClient.CMakeIncludes;
 using MeldeTia.Tools;
 

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Controls;
-using VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
+using static VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using ZalmeZa.Commands;
 using MeldeTia.Tools;

@@ -1,12 +1,12 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl;
+using static VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl;
 using VisualGDB.Backend.NewToolchainEngine;
 using System.IO;
 using VisualGDB.WPF.Embedded;
 using MeldeTia.Tools;
-using VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
+using static VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
 using System.ComponentModel;
 
 namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF

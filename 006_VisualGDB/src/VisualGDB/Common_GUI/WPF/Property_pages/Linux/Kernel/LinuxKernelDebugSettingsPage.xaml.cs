@@ -7,7 +7,7 @@ using System.Windows.Media;
 using ZalmeZa.Commands;
 using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.Subsystems;
-using VisualGDB.LinuxKernel.Subsystems.KernelConnectionSettings;
+using static VisualGDB.LinuxKernel.Subsystems.KernelConnectionSettings;
 using VisualGDB.WPF.Wizards.Linux.Kernel;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
