@@ -20,11 +20,11 @@ sealed class DoubleArrayPool {
 	}
 
 	/// <summary>
-	/// Buckets group lengths by their floor log2, so the rented array can differ from the requested
-	/// length: asking for 200000 can return any length from 131072 to 262143.
+	/// Buckets group lengths by their floor log2; renting looks in the bucket of the rounded-up log2,
+	/// so a pooled array can be longer than asked but never shorter.
 	/// </summary>
 	public double[] Rent(uint length) {
-		int i = BitOperations.Log2Floor(length);
+		int i = BitOperations.CeilingLog2(length);
 	
 		if (i >= minLog && i <= maxLog) {
 			var st = buckets[i - minLog];
