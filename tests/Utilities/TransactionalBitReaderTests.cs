@@ -42,6 +42,16 @@ namespace Core.Tests.Utilities
         }
 
         [Theory]
+        [InlineData("0400", 1u, false)]
+        [InlineData("05000008", 0x1000000u, true)]
+        [InlineData("43FFFFFFFF", 0xFFFFFFFFu, true)]
+        public void UnsignedFlaggedValuesTakeTheirWidthFromTheTagBits(string hex, uint value, bool flag)
+        {
+            Assert.True(Open(hex).TryReadUIntWithFlag(out uint res, out bool cond));
+            Assert.Equal((value, flag), (res, cond));
+        }
+
+        [Theory]
         [InlineData("3A", 3, 10)]
         [InlineData("FE0C22", 12, 34)]
         [InlineData("FF0001FFFF", 256, -1)]
