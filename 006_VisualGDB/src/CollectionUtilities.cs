@@ -623,13 +623,8 @@ public static class CollectionUtilities
         // Fallback move for plain lists: take the item out, then insert it at the new index.
         var tmp = target [e.OldStartingIndex];
         target.RemoveAt (e.OldStartingIndex);
+        // NewStartingIndex is the item's place after the move, as with ObservableCollection.Move.
         index = e.NewStartingIndex;
-        // After the removal every slot past the old position has moved down by one, so a forward
-        // target index is lowered by one. Example: old 1, new 4 inserts at 3.
-        if (index > e.OldStartingIndex)
-        {
-          index--;
-        }
 
         target.Insert (index, tmp);
       }

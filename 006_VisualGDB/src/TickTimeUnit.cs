@@ -51,7 +51,7 @@ public class TickTimeUnit : IRealTimeTimeUnit
 			{
 				scaled /= 1000;
 				if (scaled < 10000)
-					return string.Format("{0}{1} ticks", scaled / Math.Pow(10, thousands * 3), suffix);
+					return string.Format("{0}{1} ticks", scaled, suffix);
 			}
 		}
 
