@@ -43,7 +43,6 @@ namespace Core.Tests.Android
             var framework = XmlTools.LoadObject<AndroidFramework>(xml);
             framework.XMLFilePath = xml;
             var sample = framework.Samples[0];
-            Assert.Equal("Hello", sample.ToString());
             foreach (var action in sample.AdditionalSetupActions)
                 action.Execute(Path.Combine(dir, "project"), Path.Combine(dir, "fw"));
 

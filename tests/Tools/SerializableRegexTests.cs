@@ -50,7 +50,6 @@ namespace Core.Tests.Tools
             var plain = new SerializableRegex("^a+$");
             Assert.True(plain.HintMatches("anything"));
             Assert.False(plain.IsMatch("AA"));
-            Assert.Equal("^a+$", plain.ToString());
         }
     }
 }

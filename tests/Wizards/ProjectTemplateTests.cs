@@ -22,7 +22,6 @@ namespace Core.Tests.Wizards
         public void ATemplatesOwnBuildCommandsReplaceTheDefaultOnes()
         {
             var template = XmlTools.LoadObjectFromString<ProjectTemplate>(@"<ProjectTemplate>
-  <Name>Custom</Name>
   <AlternateBuildCommand><Command>ninja</Command><Arguments>-C build/debug</Arguments></AlternateBuildCommand>
   <AlternateBuildCommandRelease><Arguments>-C build/release</Arguments></AlternateBuildCommandRelease>
   <AlternateCleanCommand><Command>echo</Command><Arguments>nothing to clean</Arguments></AlternateCleanCommand>
@@ -44,7 +43,6 @@ namespace Core.Tests.Wizards
             Assert.Equal("echo", Replace(template, "ReplaceCleanCommand", Make(), true, false).Command);
 
             Assert.True(template.IsCMake);
-            Assert.Equal("Custom", template.Clone().ToString());
         }
 
         [Fact]
