@@ -9,7 +9,7 @@ public static class FileListing
         public System.DateTime ModifiedTime;
         public FileListing.EntryFlagKind EntryFlags;
         public bool IsDirectory{get{return (this.EntryFlags & FileListing.EntryFlagKind.Directory) == FileListing.EntryFlagKind.Directory;}}
-        public bool IsLink{get{return (this.EntryFlags & FileListing.EntryFlagKind.Executable) == FileListing.EntryFlagKind.Executable;}}
+        public bool IsLink{get{return (this.EntryFlags & FileListing.EntryFlagKind.Symlink) == FileListing.EntryFlagKind.Symlink;}}
     }
     public static class ListingParser
     {
