@@ -44,6 +44,8 @@ namespace Core.Tests.Connections
             Assert.Equal(1100, src.Files[0].TimeOffset);
             Assert.Equal(5, set.Root.Files[0].Size);
             Assert.Equal(1000, set.Root.Files[0].TimeOffset);
+            // The stamp compared with local files: the time as a UTC file time.
+            Assert.Equal(new DateTime(1970, 1, 1, 0, 16, 40, DateTimeKind.Utc).ToFileTimeUtc(), set.Root.Files[0].ToFileStamp().FileTime);
             Assert.Equal(new[] { "inc=>/usr/include:True", "cfg=>/etc/app.cfg:False" }, set.Root.Links.Select(l => $"{l.Name}=>{l.Target}:{l.IsDirectory}"));
         }
 
