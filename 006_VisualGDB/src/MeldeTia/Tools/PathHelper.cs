@@ -167,8 +167,10 @@ namespace MeldeTia.Tools
 			return ToUnixPath(PathUtils.NormalizePath(a)) == ToUnixPath(PathUtils.NormalizePath(b));
 		}
 
-		public static string GetRelativePath(string baseDir, string path, bool forwardSlashes) => PathUtils.GetRelativePath(baseDir, path, forwardSlashes);
-		public static string MakeRelative(string baseDir, string path, bool forwardSlashes) => PathUtils.GetRelativePath(baseDir, path, forwardSlashes);
+		/// <summary>The result is joined with '/' whatever the flag: the callers take it as a target-side path
+		/// (symlink targets, CMake and remote list entries).</summary>
+		public static string GetRelativePath(string baseDir, string path, bool flag) => PathUtils.GetRelativePath(baseDir, path, true);
+		public static string MakeRelative(string baseDir, string path, bool flag) => PathUtils.GetRelativePath(baseDir, path, true);
 
 		/// <summary>Letters, digits, '.', '_' and '-' stay; every other character becomes '-'.</summary>
 		public static string MakeSafeName(string name)
