@@ -39,8 +39,7 @@ internal static class IndentationHelper
 
 		if (originalLineTemplate.StartsWith(originalLine)) //Original line is shorter than the template
 		{
-			// Takes the template's last originalLine.Length characters, not the leftover part.
-			var ext = originalLineTemplate.Substring(originalLineTemplate.Length - originalLine.Length);
+			var ext = originalLineTemplate.Substring(originalLine.Length);
 			if (replacedLineTemplate.EndsWith(ext))
 				return replacedLineTemplate.Substring(0, replacedLineTemplate.Length - ext.Length);
 
