@@ -102,8 +102,7 @@ public class ItemFilter : INotifyPropertyChanged
 	string m_LoadingText = "Loading...";
 
 	/// <summary>
-	/// The event is raised under the name "Filter", not "FilterText", and the filtered list is
-	/// rebuilt on every assignment.
+	/// The filtered list is rebuilt on every assignment.
 	/// </summary>
 	public string FilterText
 	{
@@ -111,7 +110,7 @@ public class ItemFilter : INotifyPropertyChanged
 		set
 		{
 			m_Filter = value;
-			RaisePropertyChanged("Filter");
+			RaisePropertyChanged("FilterText");
 			UpdateFilteredList();
 		}
 	}

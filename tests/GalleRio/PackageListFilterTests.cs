@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using GalleRio;
 using Xunit;
 
@@ -51,6 +52,21 @@ namespace Core.Tests.GalleRio
 			Assert.Equal(PackageListState.Empty, filter.State);
 			filter.AddItems(new IPackageItem[] { new UpdateItem { Title = "x" } });
 			Assert.Equal(PackageListState.Normal, filter.State);
+		}
+
+		[Fact]
+		public void ChangesAreAnnouncedUnderThePropertyNamesViewsBindTo()
+		{
+			var filter = new ItemFilter();
+			var raised = new List<string>();
+			filter.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+			filter.FilterText = "gcc";
+			filter.IsLoading = true;
+			filter.LoadingText = "Fetching";
+			filter.AddItems(new IPackageItem[] { new UpdateItem { Title = "gcc" } });
+			filter.SelectedItem = filter.FilteredItems[0];
+			filter.Clear();
+			Assert.Equal(new[] { "FilterText", "FilteredItems", "State", "LoadingText", "FilteredItems", "State", "SelectedItem", "State" }, raised);
 		}
 	}
 }
