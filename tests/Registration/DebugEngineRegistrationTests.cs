@@ -94,5 +94,23 @@ namespace Core.Tests.Registration
 			languages.Unregister(registry);
 			Assert.Equal(new[] { evaluator, language }, registry.Removed);
 		}
+
+		[ProvideDebugExceptionList(EngineId, "Signals", "SIGSEGV")]
+		class EngineBase { }
+
+		[ProvidePortSupplier(typeof(int), null, PortSupplierId)]
+		class Engine : EngineBase { }
+
+		[Fact]
+		public void ForwarderRegistersTheAttributesOfAnotherTypeAndItsBases()
+		{
+			var registry = new Registry();
+			var forwarder = new AttributeRegistrationForwarder(typeof(Engine));
+			forwarder.Register(registry);
+			Assert.Contains("AD7Metrics\\PortSupplier\\{" + PortSupplierId + "}@Name", registry.Values.Keys);
+			Assert.Contains("AD7Metrics\\Exception\\{" + EngineId + "}\\Signals\\SIGSEGV@State", registry.Values.Keys);
+			forwarder.Unregister(registry);
+			Assert.Equal(2, registry.Removed.Count);
+		}
 	}
 }

@@ -1,0 +1,14 @@
+using Xunit;
+
+namespace Core.Tests.Utilities
+{
+	public class ProductInfoTests
+	{
+		[Fact]
+		public void ShortVersionsKeepTheFirstThreeParts()
+		{
+			Assert.Equal("5.6.105", ProductInfo.ThreePartVersion);
+			Assert.Equal("4.1.103", BuildInfo.ShortVersion);
+		}
+	}
+}
