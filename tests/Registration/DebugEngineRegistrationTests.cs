@@ -42,7 +42,7 @@ namespace Core.Tests.Registration
 			public override string EscapePath(string str) => str;
 		}
 
-		const string EngineId = "B3B2F2D0-1D3A-4B59-9E3F-27A4E2F0C001", PortSupplierId = "B3B2F2D0-1D3A-4B59-9E3F-27A4E2F0C002";
+		const string EngineId = ProjectGuids.DebugEngineGuid, PortSupplierId = "B3B2F2D0-1D3A-4B59-9E3F-27A4E2F0C002";
 
 		[Fact]
 		public void EngineIsRegisteredWithItsCapabilitiesAndPortSupplier()
