@@ -69,9 +69,9 @@ internal class LinkerScriptMemoryEditor
 				{
 					Lines.Insert(i, "");
 					Lines.Insert(i, "");
-					// Two blank lines are inserted at i, so i - 1 points just past the preceding
-					// content.
-					SectionsBlock.Start = SectionsBlock.End = i - 1;
+					// Two blank lines are inserted at i; the first becomes the block and the second
+					// keeps a blank line before PROVIDE.
+					SectionsBlock.Start = SectionsBlock.End = i;
 					break;
 				}
 				if (Lines[i].Trim() == "}")
@@ -94,7 +94,7 @@ internal class LinkerScriptMemoryEditor
 		List<string> memoryLines = new List<string>();
 		memoryLines.Add("\t" + BeginMemoriesMarker);
 		foreach (ExtraMemoryDefinition memory in memories)
-			memoryLines.Add(string.Format("\t{0} ({1}) : ORIGIN = 0x{2:x8}, LENGTH = {3}", memory.Name, memory.Type == ExtraMemoryType.FLASH ? "RX" : "RWX", memory.Address, SizeFormatter.FormatSize((long)memory.Size, false)));
+			memoryLines.Add(string.Format("\t{0} ({1}) : ORIGIN = 0x{2:x8}, LENGTH = {3}", memory.Name, memory.Type == ExtraMemoryType.FLASH ? "RX" : "RWX", memory.Address, SizeFormatter.FormatSize((long)memory.Size, false).Replace(" ", "")));
 		memoryLines.Add("\t" + EndMemoriesMarker);
 
 		List<string> sectionLines = new List<string>();
@@ -124,7 +124,7 @@ internal class LinkerScriptMemoryEditor
 		Lines.InsertRange(block.Start, newLines);
 		block.End = block.Start + newLines.Count - 1;
 		// Only a block lying after the edited one moves, by the change in line count.
-		if (otherBlock.Start > block.End)
+		if (otherBlock.Start > block.Start)
 		{
 			otherBlock.Start += newLines.Count - oldCount;
 			otherBlock.End += newLines.Count - oldCount;
