@@ -123,7 +123,7 @@ public class ConditionalFileParser
 
 		/// <summary>
 		/// Call order matters: FoundTrue is latched from the state before this branch, so once any
-		/// branch was active, a later %else stays inactive.
+		/// branch was active, a later %elsif or %else stays inactive.
 		/// </summary>
 		public void Update(bool? newState)
 		{
@@ -133,7 +133,7 @@ public class ConditionalFileParser
 			if (newState == null)
 				IsActive = !FoundTrue;
 			else
-				IsActive = newState.Value;
+				IsActive = !FoundTrue && newState.Value;
 		}
 	}
 
