@@ -70,12 +70,21 @@ namespace Core.Tests.EngineHost
 					if (report == null && !host.HasExited)
 						Thread.Sleep(100);
 				}
+				// The report is found as soon as it is created: wait until its text stops growing.
+				string text = "";
+				for (int i = 0; report != null && i < 100; i++)
+				{
+					Thread.Sleep(200);
+					string now = File.ReadAllText(report);
+					if (now.Length > 0 && now == text)
+						break;
+					text = now;
+				}
 				// The host then asks whether to open the report and waits for an answer.
 				if (!host.HasExited)
 					host.Kill();
 				host.WaitForExit();
 				Assert.NotNull(report);
-				string text = File.ReadAllText(report);
 				Assert.Contains("engine failed", text);
 				Assert.Contains("pipe closed", text);
 				Assert.True(text.IndexOf("engine failed") < text.IndexOf("pipe closed"));
