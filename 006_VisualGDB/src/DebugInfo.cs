@@ -326,17 +326,17 @@ public class DebugInfo
 					r.Position += 16;
 					return null;
 				case dwarf_form.DW_FORM_block1:
-					r.Position += r.ReadByte();
+					r.Position = r.ReadByte() + r.Position; // the length is read before the position it moves
 					return null;
 				case dwarf_form.DW_FORM_block2:
-					r.Position += r.ReadUInt16();
+					r.Position = r.ReadUInt16() + r.Position;
 					return null;
 				case dwarf_form.DW_FORM_block4:
-					r.Position += (long)r.ReadAddress(4);
+					r.Position = (long)r.ReadAddress(4) + r.Position;
 					return null;
 				case dwarf_form.DW_FORM_block:
 				case dwarf_form.DW_FORM_exprloc:
-					r.Position += (long)ReadUnsignedLEB128(r);
+					r.Position = (long)ReadUnsignedLEB128(r) + r.Position;
 					return null;
 				default:
 					throw new InvalidDataException(string.Format("Unsupported DWARF form 0x{0:x} at 0x{1:x}", (int)form, dataOffset));

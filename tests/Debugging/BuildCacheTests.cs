@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace Core.Tests.Debugging
+{
+    public class BuildCacheTests : IDisposable
+    {
+        readonly string _binary = DwarfDebugInfoTests.BuildProgram();
+
+        public void Dispose() => Directory.Delete(Path.GetDirectoryName(_binary), true);
+
+        class FileSource : IDownloadSource
+        {
+            public string Url { get; set; }
+            public string FileName => Url;
+            public string Checksum { get; set; }
+            public Stream OpenStream(IProgressReporter2 progress) => File.OpenRead(Url);
+            public DateTime GetTimestamp() => File.GetLastWriteTime(Url);
+        }
+
+        // Records what each unit event brings; answers the flags it is given when asked.
+        class Channel : IMessageChannel
+        {
+            public ConnectionFlags2 Answer;
+            public readonly List<string> Events = new List<string>();
+
+            public ConnectionFlags2 Send(IUnitSnapshot snapshot, ChannelContext context) => Answer;
+
+            public void Receive(ISessionContext session, ChannelContext context)
+            {
+                Events.Add(context + ":" + (session.Output == null ? "none" : session.Output.FindEntry("add").Name) +
+                    (session.Output?.ExtraRanges == null ? "" : "+frames"));
+            }
+        }
+
+        [Fact]
+        public void AttachedUnitsLoadTheSymbolsTheirChannelsNeedAndDetach()
+        {
+            var sink = new DiagnosticSink();
+            using (var cache = new BuildCache(sink))
+            {
+                var channel = new Channel();
+                cache.AddHandler(channel);
+                var unit = (BuildCache.TrackedUnit)cache.BeginUnit(new FileSource { Url = _binary }, new CommandRequest(), UnitOptions.None, "tag");
+
+                // A channel that keeps neither flag gets the full symbols, with the frame index.
+                Assert.Equal(new[] { "Loaded:add+frames" }, channel.Events);
+                Assert.Same(unit, Assert.Single(cache.UnitsSnapshot));
+                Assert.Same(unit, cache.FindByTag<string>());
+                Assert.Null(cache.FindByTag<Version>());
+
+                // Keeping Write asks only for the basic symbols, keeping Read for none.
+                channel.Answer = ConnectionFlags2.Write;
+                ((ICommandSink)unit).Handle(new CommandRequest());
+                channel.Answer = ConnectionFlags2.Read | ConnectionFlags2.Write;
+                ((ICommandSink)unit).Handle(new CommandRequest());
+                ((ICommandSink)unit).Reset();
+                Assert.Equal(new[] { "Loaded:add+frames", "Loaded:add", "Loaded:none", "Removed:none" }, channel.Events);
+                Assert.Equal(4, cache.EventSequence);
+                Assert.Empty(cache.UnitsSnapshot);
+                Assert.Null(unit.AcquireHandle(ConnectionFlags2.Write));
+            }
+        }
+
+        [Fact]
+        public void HandlesShareOneLoadAndExecuteHoldsTheReader()
+        {
+            var messages = new List<string>();
+            var sink = new DiagnosticSink();
+            sink.LogCritical += (ex, msg) => messages.Add(msg);
+            string cacheFile = _binary + ".cache";
+            File.WriteAllText(cacheFile, "not a cache");
+            using (var cache = new BuildCache(sink))
+            {
+                var unit = (BuildCache.TrackedUnit)cache.BeginUnit(new FileSource { Url = _binary, Checksum = cacheFile }, new CommandRequest(), UnitOptions.None);
+                // With no channel nothing is loaded on attach; a broken cache file is reported and
+                // the symbols are read from the file itself.
+                Assert.Empty(messages);
+                using (var first = unit.AcquireHandle(ConnectionFlags2.Execute))
+                {
+                    Assert.Equal("failed to load " + cacheFile, Assert.Single(messages));
+                    Assert.Null(first.Output.ExtraRanges);
+                    Assert.True(Monitor.IsEntered(first.Context));
+                    bool lockedElsewhere = true;
+                    var t = new Thread(() => lockedElsewhere = !Monitor.TryEnter(first.Context));
+                    t.Start();
+                    t.Join();
+                    Assert.True(lockedElsewhere);
+
+                    using (var second = unit.AcquireHandle())
+                        Assert.Same(first.Output, second.Output);
+                    first.Dispose();
+                    Assert.False(Monitor.IsEntered(first.Context));
+                }
+
+                // Activation loads every unit fully; the cache file of a partial load does not
+                // serve it.
+                cache.ApplyActivation(true);
+                Assert.Equal(2, messages.Count);
+                using (var full = unit.AcquireHandle(ConnectionFlags2.Write))
+                    Assert.NotNull(full.Output.ExtraRanges);
+            }
+            using (var cache = new BuildCache(sink))
+            {
+                var unit = (BuildCache.TrackedUnit)cache.BeginUnit(new FileSource { Url = _binary, Checksum = _binary + ".cache" }, new CommandRequest(), UnitOptions.None);
+                using (var full = unit.AcquireHandle(ConnectionFlags2.Write))
+                    Assert.NotNull(full.Output.ExtraRanges);
+                Assert.Equal(2, messages.Count);
+            }
+        }
+    }
+}
