@@ -158,7 +158,7 @@ public class PieChart :UserControl
                     legendY = (this.Height - legendHeight) / 2;
                     break;
                 case LegendSide.Right:
-                    legendX = this.Width - (int)(maxLabelWidth + this.Font.Height * 1.5 - 5);
+                    legendX = this.Width - (int)(maxLabelWidth + this.Font.Height * 1.5 + 5);
                     legendY = (this.Height - legendHeight) / 2;
                     break;
                 case LegendSide.Bottom:
