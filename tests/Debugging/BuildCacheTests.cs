@@ -111,5 +111,30 @@ namespace Core.Tests.Debugging
                 Assert.Equal(2, messages.Count);
             }
         }
+        [Fact]
+        public void TrackedUnitsReloadOnceTheirFileChanged()
+        {
+            using (var cache = new BuildCache(new DiagnosticSink()))
+            {
+                var unit = (BuildCache.TrackedUnit)cache.BeginUnit(new FileSource { Url = _binary }, new CommandRequest(), UnitOptions.TrackChanges);
+                using (var handle = unit.AcquireHandle())
+                    Assert.Equal("add", handle.Output.FindEntry("add").Name);
+
+                string dir = Path.GetDirectoryName(_binary), other = Path.Combine(dir, "q");
+                File.WriteAllText(other + ".c", "int sub(int a, int b) { return a - b; }\nint main(void) { return sub(3, 2); }\n");
+                using (var gcc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcc", "-g -o \"" + other + "\" \"" + other + ".c\"") { UseShellExecute = false }))
+                    gcc.WaitForExit();
+                File.Copy(other, _binary, true);
+                File.SetLastWriteTime(_binary, DateTime.Now.AddMinutes(1));
+
+                // The timestamp is looked at again only after a second has passed.
+                Thread.Sleep(1100);
+                using (var handle = unit.AcquireHandle())
+                {
+                    Assert.Equal("sub", handle.Output.FindEntry("sub").Name);
+                    Assert.Null(handle.Output.FindEntry("add").Name);
+                }
+            }
+        }
     }
 }
