@@ -18,12 +18,12 @@ public partial class DebuggerSession : GdbSessionBase
             ulong frameAddress = record.Results.GetULong("frame.addr");
             // Bit 0 is masked off both sides so the compare ignores it, e.g. 0x08000101 and
             // 0x08000100 match.
-            ulong[] locationAddresses = current.Locations
+            ulong[] locationAddresses = current?.Locations
                 .Select(location => location.Address & 4294967294UL)
                 .Where(address => address != 0)
                 .ToArray();
 
-            if (frameAddress == 0)
+            if (frameAddress == 0 || locationAddresses == null)
                 matched = false;
             else
                 matched = locationAddresses.Contains(frameAddress & 4294967294UL);

@@ -740,7 +740,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
 
         this.state.BeginStopAnalysis(stop);
         StopEvent stopEvent = new StopEvent(stop.c, stop.g, ThreadId.FromId(stop.h), stopLockProvider, stop.b);
-        stopEvent.Index = stop.g?.Results?.GetIntOrDefault("thread-id", -1) ?? -1;
+        stopEvent.Index = stop.g?.Results?.GetIntOrDefault("bkptno", -1) ?? -1;
         this.PopulateStopInfo(stop, stopEvent);
         ExecutionState.ResumeRequest request = this.state.TakeNextStop();
         if (request == null) {

@@ -493,7 +493,7 @@ public abstract class MiSession : GdbSession
                     break;
             }
         }
-        MiRecord record = this.ExecuteDoneCommand("-data-list-register-values {0}{1}{2}", new object[] {formatLetter, _context.Id, _frame});
+        MiRecord record = this.ExecuteDoneCommand("-data-list-register-values --thread {1} --frame {2} {0}", new object[] {formatLetter, _context.Id, _frame});
         if (record == null)
         {
             return null;

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using MeldeTia;
+using Xunit;
+using ZalmeZa.Commands;
+
+namespace Core.Tests.Debugging
+{
+    // The session is started as the debug launcher starts it for a local gdb: a DebuggerSession is
+    // the controller of an AsyncCommandRunner that runs "gdb --interpreter mi <program>", and is
+    // then attached to that runner. The session patterns are built by hand because the rule
+    // collection that normally supplies them is not in the build yet.
+    public class GdbSessionTests : IDisposable
+    {
+        const string Source = "int twice(int v)\n{\n    int r = v * 2;\n    return r;\n}\n\nint main(void)\n{\n    int value = 21;\n    return twice(value) - 42;\n}\n";
+
+        readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        readonly List<string> output = new List<string>();
+        readonly BlockingCollection<StopRecord> stops = new BlockingCollection<StopRecord>();
+        readonly List<int> stopIndexes = new List<int>();
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        DebuggerSession Start()
+        {
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "demo.c"), Source);
+            using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o demo demo.c") { WorkingDirectory = dir, UseShellExecute = false }))
+            {
+                gcc.WaitForExit();
+                Assert.Equal(0, gcc.ExitCode);
+            }
+            var patterns = new MiPatterns
+            {
+                c = new SerializableRegex(@"^~?""?(GNU gdb|gdb) +([0-9]+(?:\.[0-9]+)*)"),
+                d = new SerializableRegex(@"^~""\[(New|Switching to) ([Tt]hread [^\]]*)\]"),
+                e = new SerializableRegex(@"^~?""?GNU gdb (\([^)]*\) )?([0-9]+(?:\.[0-9]+)*)"),
+                g = new SerializableRegex(@"lldb(?:-mi)? version ([0-9]+)\.([0-9]+)\.([0-9]+)"),
+            };
+            var session = new DebuggerSession(new VisualGDBProjectHelpers.GDBSettings(), patterns);
+            session.RawOutputReceived += (s, state, kind, line, tag, time) => { lock (output) output.Add(line); };
+            session.BeforeStop += (s, e) => { lock (stopIndexes) stopIndexes.Add(e.Index); };
+            session.StopReported += (s, stop) => stops.Add(stop);
+            var gdb = new CommandLineAction { Command = "gdb", Arguments = "--interpreter mi " + Path.Combine(dir, "demo") };
+            session.AttachTransport(new AsyncCommandRunner(gdb, session, null, false, null, true), false);
+            return session;
+        }
+
+        StopRecord NextStop()
+        {
+            StopRecord stop;
+            Assert.True(stops.TryTake(out stop, 20000), "no stop reported");
+            return stop;
+        }
+
+        static ulong Pc(List<KeyValuePair<string, string>> registers)
+        {
+            string value = registers.First(r => r.Key == "pc" || r.Key == "rip").Value;
+            return Convert.ToUInt64(value, 16);
+        }
+
+        [Fact]
+        public void RunsToABreakpointReadsValueStackAndRegistersThenExits()
+        {
+            DebuggerSession session = Start();
+            Assert.True(session.Version.HasVersion);
+            Assert.True(session.ExecuteCommand("-break-insert twice").Succeeded);
+
+            string error;
+            Assert.True(session.Run(out error), error);
+            StopRecord first = NextStop();
+            Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, first.c);
+            Assert.Equal("main", first.d);
+
+            // The first stop is the session's own breakpoint at main; it is deleted on resume and
+            // later stops must still be reported.
+            Assert.True(session.ResumeContinue(out error), error);
+            StopRecord stop = NextStop();
+            Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.c);
+            Assert.Equal("twice", stop.d);
+            // The stop event carries the number of the breakpoint hit (2), not the thread (1).
+            lock (stopIndexes)
+                Assert.Equal(2, stopIndexes.Last());
+
+            Assert.Equal("^done,value=\"21\"", session.ExecuteCommand("-data-evaluate-expression v").RawOutput);
+            MiSession.StackFrame2[] frames = session.GetThreadFrames(stop.h, false, false);
+            Assert.Equal(new[] { "twice:3", "main:10" }, frames.Select(f => f.Function + ":" + f.Line));
+            Assert.Equal(Path.Combine(dir, "demo.c"), frames[1].FullName);
+
+            // Registers are read for the frame asked for: the caller's pc is its return site.
+            Assert.Equal(frames[0].Address, Pc(session.GetRegisterValues(stop.h, 0, 16)));
+            Assert.Equal(frames[1].Address, Pc(session.GetRegisterValues(stop.h, 1, 16)));
+
+            session.Shutdown();
+            lock (output)
+                Assert.Contains("^exit", output);
+        }
+    }
+}
