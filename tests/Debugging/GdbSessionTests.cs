@@ -28,6 +28,17 @@ namespace Core.Tests.Debugging
             Directory.Delete(dir, true);
         }
 
+        internal static MiPatterns Patterns()
+        {
+            return new MiPatterns
+            {
+                c = new SerializableRegex(@"^~?""?(GNU gdb|gdb) +([0-9]+(?:\.[0-9]+)*)"),
+                d = new SerializableRegex(@"^~""\[(New|Switching to) ([Tt]hread [^\]]*)\]"),
+                e = new SerializableRegex(@"^~?""?GNU gdb (\([^)]*\) )?([0-9]+(?:\.[0-9]+)*)"),
+                g = new SerializableRegex(@"lldb(?:-mi)? version ([0-9]+)\.([0-9]+)\.([0-9]+)"),
+            };
+        }
+
         DebuggerSession Start()
         {
             Directory.CreateDirectory(dir);
@@ -37,14 +48,7 @@ namespace Core.Tests.Debugging
                 gcc.WaitForExit();
                 Assert.Equal(0, gcc.ExitCode);
             }
-            var patterns = new MiPatterns
-            {
-                c = new SerializableRegex(@"^~?""?(GNU gdb|gdb) +([0-9]+(?:\.[0-9]+)*)"),
-                d = new SerializableRegex(@"^~""\[(New|Switching to) ([Tt]hread [^\]]*)\]"),
-                e = new SerializableRegex(@"^~?""?GNU gdb (\([^)]*\) )?([0-9]+(?:\.[0-9]+)*)"),
-                g = new SerializableRegex(@"lldb(?:-mi)? version ([0-9]+)\.([0-9]+)\.([0-9]+)"),
-            };
-            var session = new DebuggerSession(new VisualGDBProjectHelpers.GDBSettings(), patterns);
+            var session = new DebuggerSession(new VisualGDBProjectHelpers.GDBSettings(), Patterns());
             session.RawOutputReceived += (s, state, kind, line, tag, time) => { lock (output) output.Add(line); };
             session.BeforeStop += (s, e) => { lock (stopIndexes) stopIndexes.Add(e.Index); };
             session.StopReported += (s, stop) => stops.Add(stop);
