@@ -106,5 +106,42 @@ namespace Core.Tests.Debugging
             lock (output)
                 Assert.Contains("^exit", output);
         }
+
+        // The rules that read gdb's CLI replies are loaded from the WorkaroundDatabase folder
+        // beside the library, by gdb's version, when the session attaches.
+        const string Rules = @"<GDBWorkaroundDatabase>
+  <VersionRegex><RegexString>^[0-9]</RegexString></VersionRegex>
+  <GetSymbolAddr><CommandFormat>info address {0}</CommandFormat><SuccessfulReplies><gsaSuccessfulReplyTemplate>
+    <RegularExpression><RegexString>is a function at address (0x[0-9a-f]+)</RegexString></RegularExpression><idxAddress>1</idxAddress>
+  </gsaSuccessfulReplyTemplate></SuccessfulReplies></GetSymbolAddr>
+  <FindLineByAddr><CommandFormat>info line *{0}</CommandFormat><SuccessfulReplies><flbaSuccessfulReplyTemplate>
+    <RegularExpression><RegexString>Line ([0-9]+) of ""([^""]+)""</RegexString></RegularExpression><idxFile>2</idxFile><idxLine>1</idxLine>
+  </flbaSuccessfulReplyTemplate></SuccessfulReplies></FindLineByAddr>
+</GDBWorkaroundDatabase>";
+
+        [Fact]
+        public void FindsTheProgramsMainAndItsSourceLineThroughTheWorkaroundRules()
+        {
+            string rules = Path.Combine(Path.GetDirectoryName(typeof(GdbSession).Assembly.Location), "WorkaroundDatabase");
+            Directory.CreateDirectory(rules);
+            try
+            {
+                File.WriteAllText(Path.Combine(rules, "test.gdbworkaround"), Rules);
+                DebuggerSession session = Start();
+
+                ulong main;
+                Assert.True(session.TryGetSymbolAddress("main", out main));
+                Assert.False(session.TryGetSymbolAddress("nosuchfunction", out main));
+                Assert.True(session.TryGetSymbolAddress("main", out main));
+                VisualGDBExtensibility.FileAndLine line = session.GetLineForAddress(main);
+                Assert.Equal(Path.Combine(dir, "demo.c"), line.File);
+                Assert.Equal(8, line.Line);
+                session.Shutdown();
+            }
+            finally
+            {
+                Directory.Delete(rules, true);
+            }
+        }
     }
 }
