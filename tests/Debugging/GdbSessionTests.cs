@@ -39,16 +39,16 @@ namespace Core.Tests.Debugging
             };
         }
 
-        DebuggerSession Start()
+        DebuggerSession Start(string source = Source, VisualGDBProjectHelpers.GDBSettings settings = null)
         {
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "demo.c"), Source);
+            File.WriteAllText(Path.Combine(dir, "demo.c"), source);
             using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o demo demo.c") { WorkingDirectory = dir, UseShellExecute = false }))
             {
                 gcc.WaitForExit();
                 Assert.Equal(0, gcc.ExitCode);
             }
-            var session = new DebuggerSession(new VisualGDBProjectHelpers.GDBSettings(), Patterns());
+            var session = new DebuggerSession(settings ?? new VisualGDBProjectHelpers.GDBSettings(), Patterns());
             session.RawOutputReceived += (s, state, kind, line, tag, time) => { lock (output) output.Add(line); };
             session.BeforeStop += (s, e) => { lock (stopIndexes) stopIndexes.Add(e.Index); };
             session.StopReported += (s, stop) => stops.Add(stop);
@@ -117,16 +117,24 @@ namespace Core.Tests.Debugging
   <FindLineByAddr><CommandFormat>info line *{0}</CommandFormat><SuccessfulReplies><flbaSuccessfulReplyTemplate>
     <RegularExpression><RegexString>Line ([0-9]+) of ""([^""]+)""</RegexString></RegularExpression><idxFile>2</idxFile><idxLine>1</idxLine>
   </flbaSuccessfulReplyTemplate></SuccessfulReplies></FindLineByAddr>
+  <GetFrameInfo><CommandTemplate>info frame level {0}</CommandTemplate>
+    <FrameBaseRegex><RegexString>^Stack (?:level [0-9]+, )?frame at (0x[0-9a-f]+):</RegexString></FrameBaseRegex></GetFrameInfo>
 </GDBWorkaroundDatabase>";
+
+        static string WriteRules()
+        {
+            string rules = Path.Combine(Path.GetDirectoryName(typeof(GdbSession).Assembly.Location), "WorkaroundDatabase");
+            Directory.CreateDirectory(rules);
+            File.WriteAllText(Path.Combine(rules, "test.gdbworkaround"), Rules);
+            return rules;
+        }
 
         [Fact]
         public void FindsTheProgramsMainAndItsSourceLineThroughTheWorkaroundRules()
         {
-            string rules = Path.Combine(Path.GetDirectoryName(typeof(GdbSession).Assembly.Location), "WorkaroundDatabase");
-            Directory.CreateDirectory(rules);
+            string rules = WriteRules();
             try
             {
-                File.WriteAllText(Path.Combine(rules, "test.gdbworkaround"), Rules);
                 DebuggerSession session = Start();
 
                 ulong main;
@@ -136,6 +144,35 @@ namespace Core.Tests.Debugging
                 VisualGDBExtensibility.FileAndLine line = session.GetLineForAddress(main);
                 Assert.Equal(Path.Combine(dir, "demo.c"), line.File);
                 Assert.Equal(8, line.Line);
+                session.Shutdown();
+            }
+            finally
+            {
+                Directory.Delete(rules, true);
+            }
+        }
+
+        // With smart stepping, a step over a call that stops for a library load is finished by a
+        // breakpoint at the return point in the caller's own frame, which is removed afterwards.
+        [Fact]
+        public void SmartStepOverALibraryLoadEndsBackInTheCaller()
+        {
+            string rules = WriteRules();
+            try
+            {
+                const string program = "#include <dlfcn.h>\n\nint main(void)\n{\n    void *lib = dlopen(\"libm.so.6\", RTLD_NOW);\n    return lib == 0;\n}\n";
+                var settings = new VisualGDBProjectHelpers.GDBSettings { EnableSmartStepping = true };
+                DebuggerSession session = Start(program, settings);
+                string error;
+                Assert.True(session.Run(out error), error);
+                StopRecord stop = NextStop();
+                Assert.True(session.ExecuteCommand("-gdb-set stop-on-solib-events 1").Succeeded);
+
+                Assert.True(session.ExecuteStep(MiSession.StepKind2.Next, stop.h, false, out error), error);
+                stop = NextStop();
+                Assert.Equal("main", stop.d);
+                Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.c);
+                Assert.DoesNotContain("bkpt=", session.ExecuteCommand("-break-list").RawOutput);
                 session.Shutdown();
             }
             finally
