@@ -180,5 +180,40 @@ namespace Core.Tests.Debugging
                 Directory.Delete(rules, true);
             }
         }
+
+        // Attaching resumes the program; its threads are listed at the next stop, and a session
+        // that ends by detaching leaves the program running to its own end.
+        [Fact]
+        public void AttachesToARunningProgramListsItsThreadAndDetaches()
+        {
+            const string program = "#include <unistd.h>\nvolatile int go;\nvoid tick(void) { usleep(1000); }\nint main(void) { while (!go) tick(); return 7; }\n";
+            var settings = new VisualGDBProjectHelpers.GDBSettings { ExitAction = VisualGDBProjectHelpers.ExitAction.Detach, StepIntoNewInstanceEntry = "" };
+            DebuggerSession session = Start(program, settings);
+            using (Process target = Process.Start(new ProcessStartInfo(Path.Combine(dir, "demo")) { UseShellExecute = false }))
+            {
+                try
+                {
+                    Assert.True(session.ExecuteCommand("-break-insert tick").Succeeded);
+                    string error;
+                    Assert.True(session.Attach(target.Id, out error, true), error);
+                    StopRecord stop = NextStop();
+                    Assert.Equal("tick", stop.d);
+
+                    MiSession.ThreadInfo thread = Assert.Single(((MiSession)session).GetThreads());
+                    Assert.Equal(stop.h, thread.Id);
+                    Assert.Equal("tick", thread.Location);
+
+                    Assert.True(session.ExecuteCommand("-gdb-set var go=1").Succeeded);
+                    session.Shutdown();
+                    Assert.True(target.WaitForExit(10000));
+                    Assert.Equal(7, target.ExitCode);
+                }
+                finally
+                {
+                    if (!target.HasExited)
+                        target.Kill();
+                }
+            }
+        }
     }
 }
