@@ -38,9 +38,9 @@ namespace Core.Tests.Debugging
             public void Dispose() { Disposed = true; }
         }
 
-        internal static ScriptedDebugger Start(Func<string, string[]> script = null, string banner = "~\"GNU gdb (GDB) 12.1\\n\"")
+        internal static ScriptedDebugger Start(Func<string, string[]> script = null, string banner = "~\"GNU gdb (GDB) 12.1\\n\"", GdbSession session = null)
         {
-            var gdb = new ScriptedDebugger { Session = new GdbSession(GdbSessionTests.Patterns()), Banner = banner };
+            var gdb = new ScriptedDebugger { Session = session ?? new GdbSession(GdbSessionTests.Patterns()), Banner = banner };
             if (script != null)
                 gdb.Script = script;
             Assert.True(gdb.Session.AttachTransport(gdb));
