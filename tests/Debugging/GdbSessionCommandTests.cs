@@ -106,5 +106,40 @@ namespace Core.Tests.Debugging
             Assert.Equal(!terminate, gdb.Session.HasGdbExited);
             Assert.Equal(terminate, gdb.Disposed);
         }
+
+        // A console command that waits for more input (">") is handed to the handler, whose
+        // lines go to the debugger; the answer that follows ends the command.
+        [Fact]
+        public void PromptOfAnInteractiveCommandIsAnsweredByTheHandler()
+        {
+            var sent = new List<string>();
+            var gdb = Start(c => { sent.Add(c); return c == "commands 2" ? new[] { ">" } : null; });
+            gdb.Session.PendingCommandHandled += (session, command, channel) =>
+            {
+                channel.WriteCommand("silent");
+                channel.WriteCommand("end");
+            };
+
+            MiResponse answer = gdb.Session.ExecuteConsoleCommand(null, "commands 2");
+            Assert.True(answer.Succeeded);
+            Assert.Equal(new[] { "commands 2", "silent", "end" }, sent.Skip(sent.Count - 3));
+        }
+
+        [Theory]
+        [InlineData("# note", null)]
+        [InlineData("-data-evaluate-expression 1", "-data-evaluate-expression 1")]
+        [InlineData("info registers", "info registers")]
+        [InlineData("-exec-continue", "signal SIGUSR1")]
+        public void UserCommandsGoByTheirFormAndAContinueDeliversThePendingSignal(string typed, string command)
+        {
+            var sent = new List<string>();
+            var gdb = Start(c => { sent.Add(c); return c.StartsWith("signal") ? new[] { "^running", "(gdb)" } : null; });
+            gdb.Session.SetPendingSignal("SIGUSR1");
+            sent.Clear();
+
+            MiResponse answer = gdb.Session.ExecuteUserCommand(typed);
+            Assert.Equal(command != null, answer != null);
+            Assert.Equal(command, sent.SingleOrDefault());
+        }
     }
 }

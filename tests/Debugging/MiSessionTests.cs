@@ -91,5 +91,14 @@ namespace Core.Tests.Debugging
             Assert.Equal(new[] { "monitor reset", command, "-gdb-exit" }.Where(c => c != null), sent);
             Assert.False(session.IsTransportReady);
         }
+
+        [Fact]
+        public void UnknownThreadIsAskedAgainWithoutTheThreadOption()
+        {
+            DebuggerSession session = Start(c =>
+                c == "-stack-list-frames --thread 7" ? new[] { "^error,msg=\"Invalid thread id: 7\"" }
+                : c == "-stack-list-frames" ? new[] { "^done,stack=[frame={level=\"0\",addr=\"0x10\",func=\"idle\"}]" } : null);
+            Assert.Equal("idle", session.GetThreadFrames(7, false, false).Single().Function);
+        }
     }
 }
