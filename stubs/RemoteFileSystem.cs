@@ -180,16 +180,22 @@ public class RemoteFileSystem : IDisposable
 	}
 
 	/// <summary>
-	/// Runs the action while no other thread uses the session.
+	/// Runs the action while no other thread uses the session. An action that answers -37 (it
+	/// would block) returns after a short wait for activity, as the native wrapper waits for its
+	/// socket, so callers that retry at once do not spin.
 	/// </summary>
 	protected T m1<T>(LIBSSH2Action<T> action)
 	{
+		T result;
 		lock (sessionLock)
 		{
 			if (disposed)
 				throw new OperationCanceledException();
-			return action();
+			result = action();
 		}
+		if (result is int code && code == LibSsh2.ErrorEagain)
+			o4.WaitOne(10);
+		return result;
 	}
 
 	/// <summary>

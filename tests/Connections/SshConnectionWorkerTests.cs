@@ -58,5 +58,18 @@ namespace Core.Tests.Connections
             // The worker keeps passing over the idle queue; Dispose must still end its thread.
             Assert.True(Task.Run(() => worker.Dispose()).Wait(10000));
         }
+
+        [Fact]
+        public void AnIdleQueueIsPolledWithoutSpinning()
+        {
+            var queue = new Queue { Busy = false };
+            var worker = new SshConnectionWorker(null, "localhost", 22, false, false);
+            worker.RegisterListener(queue);
+            Thread.Sleep(1000);
+            worker.Dispose();
+            // A pass that does nothing is answered "would block"; the worker must then wait for
+            // activity instead of passing over the queue again at once.
+            Assert.InRange(queue.Calls, 1, 1000);
+        }
     }
 }
