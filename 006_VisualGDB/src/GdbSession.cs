@@ -307,7 +307,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
         int quoteIndex = text.IndexOf('"');
         if (quoteIndex != -1)
         {
-            return SizeFormatter.Unquote(text.Substring(quoteIndex));
+            return SizeFormatter.ParseCString(text.Substring(quoteIndex));
         }
         return null;
     }
@@ -477,7 +477,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             if (line.Contains("You may have requested too many hardware breakpoints"))
             {
                 this.hardwareBreakpointError = true;
-                this.HandleAsyncRecord(SizeFormatter.Unquote(line.Trim(new char[]
+                this.HandleAsyncRecord(SizeFormatter.ParseCString(line.Trim(new char[]
                 {
                     '&',
                     ' '

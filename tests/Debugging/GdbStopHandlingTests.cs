@@ -55,6 +55,17 @@ namespace Core.Tests.Debugging
         }
 
         [Fact]
+        public void HardwareBreakpointWarningIsShownWithItsEscapesDecoded()
+        {
+            var messages = new List<string>();
+            var gdb = StartRunning(new List<StopRecord>());
+            gdb.Session.OutputReceived += (s, state, kind, text, tag, time) => { if (kind == TokenKind.Literal) messages.Add(text); };
+            gdb.Feed("&\"Cannot insert hardware breakpoint 2 in \\\"C:\\\\a.c\\\".\\nYou may have requested too many hardware breakpoints/watchpoints.\\n\"");
+
+            Assert.Equal("Cannot insert hardware breakpoint 2 in \"C:\\a.c\".\nYou may have requested too many hardware breakpoints/watchpoints.\n", Assert.Single(messages));
+        }
+
+        [Fact]
         public void RefusedResumeGivesTheErrorAndAForcedStop()
         {
             var stops = new List<StopRecord>();
