@@ -85,6 +85,18 @@ namespace Core.Tests.Build
         }
 
         [Fact]
+        public void MemoryLengthsAreWrittenExactlyInAFormLdAccepts()
+        {
+            var editor = new LinkerScriptMemoryEditor(script);
+            editor.WriteExtraMemories(new[] { new ExtraMemoryDefinition { Name = "SDRAM", Address = 0x60000000, Size = 0x180000 }, new ExtraMemoryDefinition { Name = "BKP", Address = 0x40000000, Size = 100000 } });
+            editor.Save();
+
+            var lines = File.ReadAllLines(script);
+            Assert.Contains("\tSDRAM (RWX) : ORIGIN = 0x60000000, LENGTH = 1536K", lines);
+            Assert.Contains("\tBKP (RWX) : ORIGIN = 0x40000000, LENGTH = 100000", lines);
+        }
+
+        [Fact]
         public void AScriptWithoutAMemoryBlockIsRefused()
         {
             File.WriteAllLines(script, new[] { "SECTIONS", "{", "  .text : { *(.text*) }", "}" });

@@ -10,7 +10,7 @@ namespace Core.Tests.Tools
         {
             Assert.Equal("1.5 KB", SizeFormatter.FormatSize(1536, true));
             Assert.Equal("512 ", SizeFormatter.FormatSize(512, false));
-            Assert.Equal("12 M", SizeFormatter.FormatSize(12 * 1024 * 1024 + 300000, false));
+            Assert.Equal("12 MB", SizeFormatter.FormatSize(12 * 1024 * 1024 + 300000, true));
             Assert.Equal("-2 KB", SizeFormatter.FormatByteCount(-2048));
         }
 

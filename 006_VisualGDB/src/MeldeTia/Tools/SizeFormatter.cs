@@ -14,15 +14,16 @@ namespace MeldeTia.Tools
 		static readonly string[] Prefixes = { "", "K", "M", "G", "T" };
 
 		/// <summary>
-		/// "512 ", "1.5 K", "12 M"...: 1024-based, one decimal below 10, none above. With
-		/// <paramref name="appendBytes"/> a "B" follows the prefix ("1.5 KB", "512 B").
+		/// "512 ", "1.5 KB", "12 MB"...: 1024-based, one decimal below 10, none above, with
+		/// <paramref name="appendBytes"/> a "B" after the prefix. Without it the text is exact, as a
+		/// linker script's LENGTH needs it: the largest prefix that divides the size ("1536 K", "100000 ").
 		/// </summary>
 		public static string FormatSize(long size, bool appendBytes)
 		{
 			string sign = size < 0 ? "-" : "";
 			double value = Math.Abs((double)size);
 			int prefix = 0;
-			while (value >= 1024 && prefix < Prefixes.Length - 1)
+			while (value >= 1024 && prefix < Prefixes.Length - 1 && (appendBytes || value % 1024 == 0))
 			{
 				value /= 1024;
 				prefix++;
