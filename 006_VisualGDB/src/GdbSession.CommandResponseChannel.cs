@@ -92,7 +92,7 @@ public partial class GdbSession {
         // The text of a stream record (~"..." or &"...") with its escapes decoded.
         private static string StreamText(string line) {
             bool hasErrors = false;
-            iq.d[] tokens = StreamLexer.c(line.Substring(1), ref hasErrors, true, true);
+            iq.d[] tokens = StreamLexer.c(line.Substring(1), ref hasErrors, false, true);
             if (tokens != null && tokens.Length == 1 && tokens[0].f == iq.e.g) {
                 return tokens[0].h;
             }

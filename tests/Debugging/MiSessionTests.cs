@@ -49,6 +49,17 @@ namespace Core.Tests.Debugging
             Assert.Null(frames[1].Arguments);
         }
 
+        [Fact]
+        public void FramePathsAndArgumentValuesComeWithTheirEscapesDecoded()
+        {
+            DebuggerSession session = Start(c =>
+                c == "-stack-list-frames --thread 1" ? new[] { "^done,stack=[frame={level=\"0\",addr=\"0x10\",func=\"greet\",fullname=\"C:\\\\work\\\\main.c\",line=\"3\"}]" }
+                : c.StartsWith("-stack-list-arguments") ? new[] { "^done,stack-args=[frame={level=\"0\",args=[{name=\"s\",value=\"0x4006f4 \\\"hi\\\"\"}]}]" } : null);
+            MiSession.StackFrame2 frame = session.GetThreadFrames(1, false, true).Single();
+            Assert.Equal(@"C:\work\main.c", frame.FullName);
+            Assert.Equal("0x4006f4 \"hi\"", frame.Arguments.Single().Value);
+        }
+
         [Theory]
         [InlineData("\"r0\",\"r1\",\"r2\",\"r3\",\"r4\",\"r5\",\"r6\",\"r7\",\"r8\",\"r9\",\"r10\",\"r11\",\"r12\",\"sp\",\"lr\",\"pc\"", "lr", MiSession.RegisterLayout.Arm)]
         [InlineData("\"rax\",\"rbx\",\"rsp\",\"rip\"", "rip", MiSession.RegisterLayout.None)]

@@ -16,7 +16,7 @@ namespace Core.Tests.GDBController
         public void ResultRecordSplitsAtTopLevelCommasAndPairsGroups()
         {
             bool hasErrors = false;
-            iq.d[] tokens = new iq(new ResultRules()).c("bkpt={number=\"1\",file=\"a \\\"b\\\".c\"},thread-id=\"2\"", ref hasErrors, true, false);
+            iq.d[] tokens = new iq(new ResultRules()).c("bkpt={number=\"1\",file=\"a \\\"b\\\".c\"},thread-id=\"2\"", ref hasErrors, false, false);
 
             Assert.False(hasErrors);
             Assert.Equal("bkpt", tokens[0].h);
@@ -37,11 +37,11 @@ namespace Core.Tests.GDBController
         {
             var lexer = new iq(new ResultRules());
             bool hasErrors = false;
-            Assert.Null(lexer.c("msg=\"no end", ref hasErrors, true, false));
+            Assert.Null(lexer.c("msg=\"no end", ref hasErrors, false, false));
             Assert.True(hasErrors);
 
             hasErrors = false;
-            iq.d[] tokens = lexer.c("a=[\"x\"},msg=\"no \\n end", ref hasErrors, false, true);
+            iq.d[] tokens = lexer.c("a=[\"x\"},msg=\"no \\n end", ref hasErrors, true, true);
             Assert.True(hasErrors);
             Assert.Equal(-1, tokens[2].e);
             Assert.Equal("no \\n end", tokens[tokens.Length - 1].h);

@@ -59,10 +59,10 @@ public class iq {
     /// <summary>
     /// Tokenizes text. An unterminated constant or a close delimiter that does not match the
     /// innermost open one sets hasErrors; unless tolerant, the lexer then gives up and returns null.
-    /// Open delimiters left without a partner keep e = -1. With unescape, C escapes in constants
-    /// (\n, \", \\, \NNN octal...) are decoded; otherwise the constant keeps them as written.
+    /// Open delimiters left without a partner keep e = -1. Unless keepEscapes, C escapes in constants
+    /// (\n, \", \\, \NNN octal...) are decoded; with it the constant keeps them as written.
     /// </summary>
-    public iq.d[] c(string text, ref bool hasErrors, bool unescape, bool tolerant) {
+    public iq.d[] c(string text, ref bool hasErrors, bool keepEscapes, bool tolerant) {
         List<iq.d> tokens = new List<iq.d>();
         Stack<int> open = new Stack<int>();
         int pos = 0;
@@ -77,7 +77,7 @@ public class iq {
                 tokens.Add(new iq.d() { f = iq.e.e, h = text.Substring(start, pos - start) });
             } else if (ch == '"' || ch == '\'') {
                 bool terminated;
-                string value = iq.ReadConstant(text, ref pos, unescape, out terminated);
+                string value = iq.ReadConstant(text, ref pos, !keepEscapes, out terminated);
                 if (!terminated) {
                     hasErrors = true;
                     if (!tolerant)

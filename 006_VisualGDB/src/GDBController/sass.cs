@@ -31,8 +31,8 @@ public class MiResultParser {
         };
         string rest = line.Substring(comma + 1);
         bool hasErrors = false;
-        // Escapes are kept only when keepEscapes is true; a null token array means the lexer gave
-        // up, and the whole record is dropped.
+        // The flag reaches the lexer inverted: with true, as the session passes it, constants come
+        // out decoded. A null token array means the lexer gave up, and the whole record is dropped.
         iq.d[] tokens = this.lexer.c(rest, ref hasErrors, !keepEscapes, tolerant);
         if (tokens == null) {
             return null;
