@@ -186,13 +186,15 @@ namespace Core.Tests.Debugging
         [Fact]
         public void AttachesToARunningProgramListsItsThreadAndDetaches()
         {
-            const string program = "#include <unistd.h>\nvolatile int go;\nvoid tick(void) { usleep(1000); }\nint main(void) { while (!go) tick(); return 7; }\n";
+            const string program = "#include <stdio.h>\n#include <unistd.h>\nvolatile int go;\nvoid tick(void) { usleep(1000); }\nint main(void) { puts(\"ready\"); fflush(stdout); while (!go) tick(); return 7; }\n";
             var settings = new VisualGDBProjectHelpers.GDBSettings { ExitAction = VisualGDBProjectHelpers.ExitAction.Detach, StepIntoNewInstanceEntry = "" };
             DebuggerSession session = Start(program, settings);
-            using (Process target = Process.Start(new ProcessStartInfo(Path.Combine(dir, "demo")) { UseShellExecute = false }))
+            using (Process target = Process.Start(new ProcessStartInfo(Path.Combine(dir, "demo")) { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 try
                 {
+                    // Attach only once the program runs its own code, not while it is still being started.
+                    Assert.Equal("ready", target.StandardOutput.ReadLine());
                     Assert.True(session.ExecuteCommand("-break-insert tick").Succeeded);
                     string error;
                     Assert.True(session.Attach(target.Id, out error, true), error);
