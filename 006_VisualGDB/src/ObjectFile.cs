@@ -45,11 +45,6 @@ public class ObjectFile : IDisposable
 	/// </summary>
 	public ObjectFile(Stream file, LoadOptions options, bool detectRelocations, NamedAddress[] relocationFilter)
 	{
-		if (relocationFilter != null)
-		{
-			file.Dispose();
-			throw new NotSupportedException("Relocation filters are not supported by this ELF reader");
-		}
 		if (options != null && options.CopyToMemory)
 		{
 			var copy = new MemoryStream();
@@ -60,6 +55,12 @@ public class ObjectFile : IDisposable
 		}
 		_elf = ELFReader.Load(file, true);
 		Sections = _elf.Class == Class.Bit32 ? ReadSections((ELF<uint>)_elf) : ReadSections((ELF<ulong>)_elf);
+		// The filter gives the addresses that the sections it names were placed at (a module loaded
+		// at run time); those sections take them in place of their own.
+		foreach (NamedAddress placed in relocationFilter ?? new NamedAddress[0])
+			for (int i = 0; i < Sections.Length; i++)
+				if (Sections[i].Name == placed.Name)
+					Sections[i] = new ElfEncoding(Sections[i]._section, i, placed.Address, Sections[i].Size, Sections[i].LoadAddress);
 		bool is64 = _elf.Class == Class.Bit64;
 		Header = ReadHeader(file, is64);
 
@@ -316,7 +317,7 @@ public class ObjectFile : IDisposable
 	/// </summary>
 	public class ElfEncoding
 	{
-		private readonly ISection _section;
+		internal readonly ISection _section;
 		public readonly string Name;
 		public readonly int Index;
 		/// <summary>

@@ -112,6 +112,29 @@ namespace Core.Tests.Debugging
             }
         }
         [Fact]
+        public void AnObjectFileLoadedAtRunTimeComesBackFromItsCacheWithItsSectionAddresses()
+        {
+            string obj = _binary + ".o";
+            using (var gcc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcc", "-g -c -o \"" + obj + "\" \"" + _binary + ".c\"") { UseShellExecute = false }))
+                gcc.WaitForExit();
+            var source = new FileSource { Url = obj, Checksum = obj + ".cache" };
+            ulong main;
+            using (var cache = new BuildCache(new DiagnosticSink()))
+            using (var handle = ((BuildCache.TrackedUnit)cache.BeginUnit(source, new CommandRequest(), UnitOptions.None)).AcquireHandle(ConnectionFlags2.Write))
+                main = handle.Output.FindEntry("main").Address;
+
+            // A module loaded at run time names where its sections went; the cached symbols and the
+            // reader opened next to them both take those addresses.
+            var loaded = new CommandRequest { SectionAddresses = new[] { new NamedAddress(".text", 0x1000) } };
+            using (var cache = new BuildCache(new DiagnosticSink()))
+            using (var handle = ((BuildCache.TrackedUnit)cache.BeginUnit(source, loaded, UnitOptions.None)).AcquireHandle(ConnectionFlags2.Write | ConnectionFlags2.Execute))
+            {
+                Assert.Equal(main + 0x1000, handle.Output.FindEntry("main").Address);
+                Assert.Equal(0x1000UL, handle.Context.FindSection(".text").Address);
+            }
+        }
+
+        [Fact]
         public void TrackedUnitsReloadOnceTheirFileChanged()
         {
             using (var cache = new BuildCache(new DiagnosticSink()))
