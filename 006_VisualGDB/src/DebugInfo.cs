@@ -138,8 +138,9 @@ public class DebugInfo
 
 	/// <summary>
 	/// Reads the units of a file while its debug sections are held loaded. Every unit gets its
-	/// unit entry read; with CacheFlags.DebugInfo the entries below it are walked as well, and the
-	/// code ranges they give go to the reporter's notifier for that unit.
+	/// unit entry read; with CacheFlags.DebugInfo the entries below it are walked as well: its
+	/// functions, variables and named types become the unit's Entries, and the code ranges they
+	/// give go to the reporter's notifier for that unit.
 	/// </summary>
 	public class Builder : IDisposable
 	{
@@ -196,6 +197,9 @@ public class DebugInfo
 			DebugEntry.AttributeList.AttributeValues.AttributeValue unitRanges = null;
 			bool walkChildren = (_flags & CacheFlags.DebugInfo) != 0;
 			int depth = 0;
+			var entries = new List<CompilationUnit.DebugEntry>();
+			// Tags of the entries that hold the one being read, to tell locals of a function.
+			var parents = new Stack<uint>();
 			info.Position = (long)entry.FirstEntryOffset;
 			while (info.Position < (long)entry.EndOffset)
 			{
@@ -205,6 +209,7 @@ public class DebugInfo
 					// A zero code ends the children of the entry one level up.
 					if (--depth <= 0)
 						break;
+					parents.Pop();
 					continue;
 				}
 				ArrangedDIEs.Abbreviation abbreviation = abbreviations.Find(code);
@@ -213,9 +218,13 @@ public class DebugInfo
 
 				ulong? low = null, high = null;
 				bool highIsLength = false;
+				var die = new CompilationUnit.DebugEntry { TypeIndex = ScopedIndex.Invalid, DefinedType = ScopedIndex.Invalid, IsLocal = parents.Contains(SubprogramTag) || parents.Contains(LexicalBlockTag) };
 				foreach (var spec in abbreviation.Attributes)
 				{
+					long start = info.Position;
 					var value = ReadAttribute(info, entry, spec.Form, spec);
+					if (depth > 0)
+						ReadEntryAttribute(info, entry, spec, start, value, ref die);
 					if (value == null)
 						continue;
 					if (spec.Attribute == dwarf_attribute.DW_AT_low_pc && value.Form == dwarf_form.DW_FORM_addr)
@@ -241,15 +250,102 @@ public class DebugInfo
 				else if (notifier != null && low.HasValue && high.HasValue)
 					notifier.AddRangeEntry(low.Value, highIsLength ? low.Value + high.Value : high.Value);
 
+				if (depth > 0 && (abbreviation.Tag == SubprogramTag || abbreviation.Tag == VariableTag || (Array.IndexOf(NamedTypeTags, abbreviation.Tag) >= 0 && die.Name != null)))
+				{
+					if (low.HasValue)
+					{
+						die.HasAddress = true;
+						die.Address = low.Value;
+						die.Size = high.HasValue ? (uint)(highIsLength ? high.Value : high.Value - low.Value) : 0;
+					}
+					die.IsType = abbreviation.Tag != SubprogramTag && abbreviation.Tag != VariableTag;
+					entries.Add(die);
+				}
+
 				if (abbreviation.HasChildren)
+				{
 					depth++;
+					parents.Push(abbreviation.Tag);
+				}
 				else if (depth == 0)
 					break;
 			}
 
-			var unit = new CompilationUnit(index, entry, header);
+			var unit = new CompilationUnit(index, entry, header) { Entries = entries.ToArray() };
 			notifier?.ProcessRanges(unit, unitRanges);
 			return unit;
+		}
+
+		private const uint SubprogramTag = 0x2e, VariableTag = 0x34, LexicalBlockTag = 0x0b;
+		// Class, enumeration, structure, typedef, union and base types.
+		private static readonly uint[] NamedTypeTags = { 0x02, 0x04, 0x13, 0x16, 0x17, 0x24 };
+
+		/// <summary>
+		/// Takes what a variable, function or type entry tells from one of its attributes; start is
+		/// where the attribute's bytes begin.
+		/// </summary>
+		private void ReadEntryAttribute(ObjectFile.BinaryReadHelper info, DebugEntry entry, ArrangedDIEs.AttributeSpec spec, long start, DebugEntry.AttributeList.AttributeValues.AttributeValue value, ref CompilationUnit.DebugEntry die)
+		{
+			ulong number = value?.GetValue() ?? 0;
+			switch (spec.Attribute)
+			{
+				case dwarf_attribute.DW_AT_name:
+					die.Name = ReadName(info, spec.Form, start, number);
+					break;
+				case dwarf_attribute.DW_AT_linkage_name:
+				case dwarf_attribute.DW_AT_MIPS_linkage_name:
+					die.LinkageName = ReadName(info, spec.Form, start, number);
+					break;
+				case dwarf_attribute.DW_AT_decl_line:
+					die.DeclLine = (int)number;
+					break;
+				case dwarf_attribute.DW_AT_external:
+					die.IsExternal = number != 0;
+					break;
+				case dwarf_attribute.DW_AT_declaration:
+					die.IsDeclaration = number != 0;
+					break;
+				case dwarf_attribute.DW_AT_artificial:
+					die.IsArtificial = number != 0;
+					break;
+				case dwarf_attribute.DW_AT_inline:
+					// Any entry with DW_AT_inline is the abstract root of an inlined function.
+					die.IsAbstract = true;
+					break;
+				case dwarf_attribute.DW_AT_ranges:
+					die.HasRanges = value != null;
+					die.RangesOffset = number;
+					break;
+				case dwarf_attribute.DW_AT_location:
+					// A static variable: an expression that is DW_OP_addr and its address alone.
+					if (spec.Form != dwarf_form.DW_FORM_exprloc && spec.Form != dwarf_form.DW_FORM_block1)
+						break;
+					long end = info.Position;
+					info.Position = start;
+					ulong length = spec.Form == dwarf_form.DW_FORM_block1 ? info.ReadByte() : info.ReadULEB128();
+					if (length == (ulong)entry.AddressSize + 1 && info.ReadByte() == 0x03)
+					{
+						die.HasAddress = true;
+						die.Address = info.ReadAddress(entry.AddressSize);
+					}
+					info.Position = end;
+					break;
+			}
+		}
+
+		/// <summary>
+		/// A string held in the entry itself or in .debug_str/.debug_line_str; null for other forms.
+		/// </summary>
+		private string ReadName(ObjectFile.BinaryReadHelper info, dwarf_form form, long start, ulong offset)
+		{
+			ObjectFile.BinaryReadHelper strings = form == dwarf_form.DW_FORM_string ? info : form == dwarf_form.DW_FORM_strp ? _reader.StringSection.Read(false) : form == dwarf_form.DW_FORM_line_strp ? _reader.LineStringSection.Read(false) : null;
+			if (strings == null)
+				return null;
+			long saved = info.Position;
+			strings.Position = form == dwarf_form.DW_FORM_string ? start : (long)offset;
+			string result = strings.ReadString();
+			info.Position = saved;
+			return result;
 		}
 
 		/// <summary>

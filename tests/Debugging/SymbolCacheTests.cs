@@ -33,5 +33,19 @@ namespace Core.Tests.Debugging
                 Assert.Throws<Exception>(() => SymbolCache2.Load(stream, 43, Options2.Flag3, CacheFlags.Basic, null));
             }
         }
+
+        [Fact]
+        public void AFullLoadFindsTheFunctionAtAnAddressAndItsLine()
+        {
+            using (var reader = new DwarfReader(DwarfDebugInfoTests.BuildProgram()))
+            {
+                SymbolEntry add = reader.ReadSymbols(new ReadOptions()).First(s => s.Name == "add");
+                // The options and flags a full load of the build cache asks for.
+                SymbolCache2 cache = reader.BuildCombinedSymbols(Options2.Flag1 | Options2.Flag2 | Options2.Flag4, CacheFlags.Basic | CacheFlags.DebugInfo, ReadOptions.Default);
+                Assert.Equal("add", cache.FindEntryForAddress(add.Address + add.Size - 1).Name);
+                Assert.Equal(2, cache.FindEntry("add").SourceInfo.Line);
+                Assert.False(cache.FindEntryForAddress(add.Address + add.Size + 0x100000).HasOwner);
+            }
+        }
     }
 }
