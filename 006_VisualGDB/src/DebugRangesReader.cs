@@ -25,9 +25,9 @@ public class DebugRangesReader : IPagedRecordReader
 
         Stream.Position = offset;
 
-        // A base address selection entry replaces this base, and it is added to every later pair.
-        // Example: base 0x8000 and pair 0x10-0x20 give 0x8010-0x8020.
-        ulong prefix = 0;
+        // Pairs are relative to the unit's base address until a base address selection entry
+        // replaces it. Example: base 0x8000 and pair 0x10-0x20 give 0x8010-0x8020.
+        ulong prefix = header.TargetAddress;
 
         // A short read throws rather than returning a partial list, and running out of data
         // without a terminator returns what has been read.
