@@ -277,7 +277,60 @@ public class ObjectFile : IDisposable
 		var section = FindSection(name);
 		if (section == null && required)
 			throw new InvalidDataException("Missing " + name + " section");
-		return section == null ? null : new BinaryReadHelper(section.ReadContents(), IsBigEndian);
+		return section == null ? null : new BinaryReadHelper(ReadRelocated(section), IsBigEndian);
+	}
+
+	/// <summary>
+	/// The bytes of a section that is not loaded (a debug section) with the relocations of a
+	/// relocatable file applied, as a linker would: a symbol stands at its value plus the address
+	/// of its section (the address a relocation filter gave, or 0). Relocation types other than
+	/// the plain 32- and 64-bit ones are left as they are.
+	/// </summary>
+	private byte[] ReadRelocated(ElfEncoding section)
+	{
+		byte[] data = section?.ReadContents();
+		if (data == null || section.HasFileLocation || Header.Flags != 1)
+			return data;
+		data = (byte[])data.Clone();
+		Dictionary<int, SymbolEntry> symbols = null;
+		foreach (ElfEncoding table in Sections.Where(s => s.Info == section.Index && (s.Type == (uint)SectionType.Relocation || s.Type == (uint)SectionType.RelocationAddends)))
+		{
+			bool withAddend = table.Type == (uint)SectionType.RelocationAddends;
+			int word = BytesInPointer;
+			byte[] entries = table.ReadContents();
+			ElfRelocation[] relocations = ReadRelocations(table);
+			symbols = symbols ?? ReadSymbols(ReadOptions.Raw.WithEmptyNames()).GroupBy(x => x.Index).ToDictionary(g => g.Key, g => g.First());
+			for (int i = 0; i < relocations.Length; i++)
+			{
+				ElfRelocation r = relocations[i];
+				int size = RelocationSize((int)_elf.Machine, r.Type);
+				SymbolEntry symbol;
+				if (size == 0 || r.Offset + (ulong)size > (ulong)data.Length || !symbols.TryGetValue(r.SymbolIndex, out symbol))
+					continue;
+				ulong target = symbol.Address + (symbol.Visibility > 0 && symbol.Visibility < Sections.Length ? Sections[symbol.Visibility].Address : 0);
+				ulong value = target + (withAddend ? DecodeUInt(entries, (3 * i + 2) * word, word) : DecodeUInt(data, (int)r.Offset, size));
+				for (int b = 0; b < size; b++)
+					data[(int)r.Offset + (IsBigEndian ? size - 1 - b : b)] = (byte)(value >> (8 * b));
+			}
+		}
+		return data;
+	}
+
+	/// <summary>
+	/// Bytes written by the absolute relocation types of common machines: i386, ARM, x86-64,
+	/// AArch64 (and its 32-bit ABI) and RISC-V; 0 for any other type.
+	/// </summary>
+	private int RelocationSize(int machine, uint type)
+	{
+		switch (machine)
+		{
+			case 3: return type == 1 ? 4 : 0;
+			case 40: return type == 2 ? 4 : 0;
+			case 62: return type == 1 ? 8 : type == 10 || type == 11 ? 4 : 0;
+			case 183: return Is64Bit ? (type == 257 ? 8 : type == 258 ? 4 : 0) : (type == 1 ? 4 : 0);
+			case 243: return type == 1 ? 4 : type == 2 ? 8 : 0;
+			default: return 0;
+		}
 	}
 
 	/// <summary>
@@ -397,7 +450,7 @@ public class ObjectFile : IDisposable
 		private byte[] Load()
 		{
 			lock (this)
-				return _data ?? (_data = _file.LoadSection(_file.FindSection(_name)));
+				return _data ?? (_data = _file.ReadRelocated(_file.FindSection(_name)));
 		}
 
 		public IDisposable Acquire()

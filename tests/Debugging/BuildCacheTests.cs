@@ -135,6 +135,23 @@ namespace Core.Tests.Debugging
         }
 
         [Fact]
+        public void TheDebugInfoOfAnObjectFileIsReadWhereItsSectionsWerePlaced()
+        {
+            string obj = _binary + ".o";
+            using (var gcc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcc", "-g -c -o \"" + obj + "\" \"" + _binary + ".c\"") { UseShellExecute = false }))
+                gcc.WaitForExit();
+            ulong main;
+            using (var reader = new DwarfReader(obj))
+                main = System.Linq.Enumerable.First(reader.ReadSymbols(ReadOptions.Default), s => s.Name == "main").Address;
+
+            // The references of its debug sections are relocations against the sections.
+            var loaded = new CommandRequest { SectionAddresses = new[] { new NamedAddress(".text", 0x1000) } };
+            using (var cache = new BuildCache(new DiagnosticSink()))
+            using (var handle = ((BuildCache.TrackedUnit)cache.BeginUnit(new FileSource { Url = obj }, loaded, UnitOptions.None)).AcquireHandle(ConnectionFlags2.Write))
+                Assert.Equal("main", handle.Output.FindEntryForAddress(0x1000 + main + 1).Name);
+        }
+
+        [Fact]
         public void TrackedUnitsReloadOnceTheirFileChanged()
         {
             using (var cache = new BuildCache(new DiagnosticSink()))
