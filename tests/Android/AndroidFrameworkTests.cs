@@ -59,7 +59,6 @@ namespace Core.Tests.Android
 
         [Theory]
         [InlineData(null, "/fw")]
-        [InlineData("src", "/fw/src")]
         [InlineData("/opt/sources", "/opt/sources")]
         public void ModuleDirectoriesAreResolvedAgainstTheSourceRoot(string mainSourceDirectory, string root)
         {

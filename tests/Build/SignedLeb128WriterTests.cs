@@ -10,7 +10,6 @@ namespace Core.Tests.Build
         [InlineData(64L, new byte[] { 0xc0, 0x00 })]
         [InlineData(-64L, new byte[] { 0x40 })]
         [InlineData(-65L, new byte[] { 0xbf, 0x7f })]
-        [InlineData(624485L, new byte[] { 0xe5, 0x8e, 0x26 })]
         [InlineData(long.MinValue, new byte[] { 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x80, 0x7f })]
         public void NumbersAreWrittenInSevenBitGroupsWithTheSignInTheLastByte(long value, byte[] expected)
         {

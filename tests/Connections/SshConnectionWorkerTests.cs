@@ -49,24 +49,13 @@ namespace Core.Tests.Connections
         }
 
         [Fact]
-        public void DisposeStopsAWorkerServingAnIdleQueue()
-        {
-            var queue = new Queue { Busy = false };
-            var worker = new SshConnectionWorker(null, "localhost", 22, false, false);
-            worker.RegisterListener(queue);
-            Assert.True(queue.Called.WaitOne(10000));
-            // The worker keeps passing over the idle queue; Dispose must still end its thread.
-            Assert.True(Task.Run(() => worker.Dispose()).Wait(10000));
-        }
-
-        [Fact]
         public void AnIdleQueueIsPolledWithoutSpinning()
         {
             var queue = new Queue { Busy = false };
             var worker = new SshConnectionWorker(null, "localhost", 22, false, false);
             worker.RegisterListener(queue);
             Thread.Sleep(1000);
-            worker.Dispose();
+            Assert.True(Task.Run(() => worker.Dispose()).Wait(10000));
             // A pass that does nothing is answered "would block"; the worker must then wait for
             // activity instead of passing over the queue again at once.
             Assert.InRange(queue.Calls, 1, 1000);

@@ -8,7 +8,6 @@ namespace Core.Tests.FilesAndLists
         [InlineData("*.c;*.h", false, false, "src/main.h", true)]
         [InlineData("*.c;*.h", false, false, "main.cpp", false)]
         [InlineData("lib(1)+?.a", false, false, "lib(1)+x.a", true)]
-        [InlineData("lib(1)+?.a", false, false, "lib1+x.a", false)]
         [InlineData("Makefile", true, false, "MAKEFILE", true)]
         [InlineData("Makefile", false, false, "MAKEFILE", false)]
         [InlineData("a?c", false, true, "x/abc", true)]

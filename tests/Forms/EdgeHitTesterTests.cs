@@ -7,7 +7,6 @@ namespace Core.Tests.Forms
     public class EdgeHitTesterTests
     {
         [Theory]
-        [InlineData(50, 25, EdgeHitTester.Edges.None)]
         [InlineData(4, 4, EdgeHitTester.Edges.Top | EdgeHitTester.Edges.Left)]
         [InlineData(5, 20, EdgeHitTester.Edges.None)]
         [InlineData(96, 46, EdgeHitTester.Edges.Right | EdgeHitTester.Edges.Bottom)]

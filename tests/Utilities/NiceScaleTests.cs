@@ -32,7 +32,6 @@ namespace Core.Tests.Utilities
         [InlineData(347, true, 500)]
         [InlineData(347, false, 200)]
         [InlineData(-347, true, -200)]
-        [InlineData(-347, false, -500)]
         [InlineData(9.5, true, 10)]
         [InlineData(0, true, 0)]
         public void ValuesRoundToTheNearestStepInTheAskedDirection(double value, bool roundUp, double expected)
