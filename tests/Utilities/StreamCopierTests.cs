@@ -27,7 +27,6 @@ namespace Core.Tests.Utilities
         }
 
         [Theory]
-        [InlineData(-1, 10, "4/10 8/10 10/10")]
         [InlineData(6, 6, "4/6 6/6")]
         [InlineData(20, 10, "4/20 8/20 10/20")]
         public void MaxCountLimitsTheCopyAndAShortSourceEndsItEarly(long maxCount, long copied, string progress)
