@@ -6,7 +6,7 @@ using System.Linq;
 /// </summary>
 class BoardBspNode : BspNodeBase, IBootItem
 {
-    public BoardBspNode(ProjectBase owner, di.ComponentRef header, bool isLocked = false)
+    public BoardBspNode(ProjectBase owner, ProjectModel.BuildTarget header, bool isLocked = false)
         : base(owner, header, isLocked)
     {
     }
@@ -21,7 +21,7 @@ class BoardBspNode : BspNodeBase, IBootItem
             // With no folder child the entry is inserted at the top.
             int insertPos = 0;
             for (int i = 0; i < items.Count; i++)
-                if (items[i] is di.FolderComponent)
+                if (items[i] is ProjectModel.ProjectNode2)
                 {
                     insertPos = i + 1;
                     break;

@@ -7,16 +7,16 @@ using VisualGDB.Common_GUI.WPF.Embedded.Classic;
 /// Tree node for one board support package entry; it can be dragged and exposes a property page and
 /// BSP-specific context commands.
 /// </summary>
-class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
+class BspItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, DataItem
 {
     private ComponentConfig _Value;
 
-    object DragItem.Source
+    object DataItem.ModelItem
     {
         get { return _Value; }
     }
 
-    public di.ComponentRef Target
+    public ProjectModel.BuildTarget Target
     {
         get { return _Value.b; }
     }
@@ -72,7 +72,7 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
     /// Dropping is allowed only when every dragged item is a BSP node; an empty selection also
     /// yields Move.
     /// </summary>
-    public ChildrenState GetDropEffect(IEnumerable<DragItem> items)
+    public ChildrenState GetDropEffect(IEnumerable<DataItem> items)
     {
         if (items.FirstOrDefault(x => !(x is BspItem)) != null)
             return ChildrenState.None;

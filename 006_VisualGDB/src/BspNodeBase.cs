@@ -5,7 +5,7 @@ using MeldeTia.Tools;
 
 partial class BspNodeBase : ProjectItem
 {
-    public BspNodeBase(ProjectBase owner, di.ComponentRef header, bool isLocked = false)
+    public BspNodeBase(ProjectBase owner, ProjectModel.BuildTarget header, bool isLocked = false)
         : base(owner, header, isLocked)
     {
     }
@@ -19,7 +19,7 @@ partial class BspNodeBase : ProjectItem
     /// Hides files already shown elsewhere: listed resources, the board file and the placeholder
     /// source file.
     /// </summary>
-    protected override void FilterItems(ref HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry[] akx)
+    protected override void FilterItems(ref HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry[] akx)
     {
         base.FilterItems(ref akx);
 
@@ -61,7 +61,7 @@ partial class BspNodeBase : ProjectItem
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget> node = this;
         // The suffix is appended after the base refresh so it is not overwritten.
         if (node.c1 != null && IsInactive)
             node.c1 += BspNodeBase.e;

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using MeldeTia.Tools;
 
-internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>, w21<di.ComponentRef>, IDisposable, u9
+internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.PropertyHandle>, w21<ProjectModel.BuildTarget>, IDisposable, u9
 {
     private static bool IsHeaderFileOnlyStatement(x5 statement)
     {
@@ -28,14 +28,14 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return true;
     }
 
-    protected string GetSourcePath(di.ComponentRef target, wu file, bool relative = false)
+    protected string GetSourcePath(ProjectModel.BuildTarget target, wu file, bool relative = false)
     {
         return a4.k8(target, file, relative);
     }
 
-    public virtual void SetHeaderFileOnly(HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry item, bool headerOnly)
+    public virtual void SetHeaderFileOnly(HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry item, bool headerOnly)
     {
-        di.ComponentRef target = item.g as di.ComponentRef ?? throw new Exception("Could not locate a target that defines " + item.l);
+        ProjectModel.BuildTarget target = item.g as ProjectModel.BuildTarget ?? throw new Exception("Could not locate a target that defines " + item.l);
         EditableTarget editable = GetOrCreateEditableTarget(ref target, x1.d, k.a);
         if (target.v.c.a == null)
             throw new Exception(target.dwf.name + " does not have a known definition location");
@@ -107,7 +107,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return false;
     }
 
-    public void AddProjectReference(di.ComponentRef target)
+    public void AddProjectReference(ProjectModel.BuildTarget target)
     {
         ItemUri dir = ((l03)a4).o(target?.p ?? a4.s1.h);
         string path;
@@ -132,7 +132,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         MessageService.h("Successfully added a reference to " + final + " to " + dir.h + ". Please save your project to update the Solution Explorer contents.");
     }
 
-    protected string AddSubdirectoryStatement(string path, di.ComponentRef target)
+    protected string AddSubdirectoryStatement(string path, ProjectModel.BuildTarget target)
     {
         ItemUri dir = ((l03)a4).o(target?.p ?? a4.s1.h);
         string relative;
@@ -155,7 +155,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return relative;
     }
 
-    public void AddResourceDirectory(di.ComponentRef target)
+    public void AddResourceDirectory(ProjectModel.BuildTarget target)
     {
         string targetID = ProjectItem.i(target);
         VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings settings = a4.j.GetOrDefault(targetID);
@@ -173,7 +173,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         }
     }
 
-    public void AddCompileDefinitions(di.ComponentRef target, params string[] definitions)
+    public void AddCompileDefinitions(ProjectModel.BuildTarget target, params string[] definitions)
     {
         jn2 properties = GetOrCreateEditableTarget(ref target, x1.d, k.a).a;
         z11.o prop = properties.o("cc.defines", false) as z11.o;
@@ -190,7 +190,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
     {
     }
 
-    public void AddIncludeDirectories(di.ComponentRef c, string root, IEnumerable<GalleRio.CppEngine.AutoDiscoveredDirectory> list)
+    public void AddIncludeDirectories(ProjectModel.BuildTarget c, string root, IEnumerable<GalleRio.CppEngine.AutoDiscoveredDirectory> list)
     {
         jn2 editorSettings = GetOrCreateEditableTarget(ref c, x1.d, k.a).a;
         z11.o prop = editorSettings.o("cc.includedirs", false) as z11.o;
@@ -272,7 +272,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         IsRefreshing = true;
     }
 
-    public TargetEditState FindEditState(di.ComponentRef target)
+    public TargetEditState FindEditState(ProjectModel.BuildTarget target)
     {
         // Edit state exists only on the thread stored in b1; callers on other threads get null
         // rather than an exception.
@@ -300,13 +300,13 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             throw new Exception("CMake Edit Manager should only be used from the GUI thread");
     }
 
-    public void ReloadTarget(di.ComponentRef target, ed2 reason)
+    public void ReloadTarget(ProjectModel.BuildTarget target, ed2 reason)
     {
         EditableTarget editable = GetOrCreateEditableTarget(ref target, x1.b, k.a);
         editable.g.b.e();
     }
 
-    public ng2 GetTargetInfo(di.ComponentRef target)
+    public ng2 GetTargetInfo(ProjectModel.BuildTarget target)
     {
         ng2 result;
         try
@@ -325,13 +325,13 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return result;
     }
 
-    protected virtual string GetTargetDirectory(di.ComponentRef target)
+    protected virtual string GetTargetDirectory(ProjectModel.BuildTarget target)
     {
         PrepareTarget(ref target, x1.a);
         return target.p;
     }
 
-    protected EditableTarget GetOrCreateEditableTarget(ref di.ComponentRef target, x1 reason, k mode = k.a)
+    protected EditableTarget GetOrCreateEditableTarget(ref ProjectModel.BuildTarget target, x1 reason, k mode = k.a)
     {
         PrepareTarget(ref target, reason);
         // Edits are rejected between BeginRefresh and EndRefresh, because EndRefresh clears every
@@ -339,7 +339,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         if (IsRefreshing)
             throw new Exception("The CMake project is currently being refreshed and cannot be edited");
 
-        di.ComponentRef resolvedTarget = target;
+        ProjectModel.BuildTarget resolvedTarget = target;
         // A ref parameter cannot be captured by a lambda, so the target is copied into a local
         // first.
         EditableTarget editable = y1.GetOrInsert(target.UniqueID, id => new EditableTarget(resolvedTarget, GetTargetDirectory(resolvedTarget), a4.w7));
@@ -358,12 +358,12 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return editable;
     }
 
-    protected virtual bool SupportsSourceEditing(di.ComponentRef target)
+    protected virtual bool SupportsSourceEditing(ProjectModel.BuildTarget target)
     {
         return false;
     }
 
-    protected EditableTarget GetSourcesProperty(ref di.ComponentRef target, out z11.o sources)
+    protected EditableTarget GetSourcesProperty(ref ProjectModel.BuildTarget target, out z11.o sources)
     {
         EditableTarget editable = GetOrCreateEditableTarget(ref target, x1.i, k.a);
         sources = editable.a?.o("target.sources", true) as z11.o;
@@ -372,11 +372,11 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return editable;
     }
 
-    public virtual void PrepareTarget(ref di.ComponentRef target, x1 reason)
+    public virtual void PrepareTarget(ref ProjectModel.BuildTarget target, x1 reason)
     {
     }
 
-    public virtual void AddSourceFiles(di.ComponentRef c, wu[] f, pk2 context, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder folder, n02 r = n02.b)
+    public virtual void AddSourceFiles(ProjectModel.BuildTarget c, wu[] f, pk2 context, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder folder, n02 r = n02.b)
     {
         z11.o list;
         EditableTarget dd = GetSourcesProperty(ref c, out list);
@@ -443,22 +443,22 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
                 {
                     plan.c(FlatList, true);
                     if (((TargetEditState)dd).d == null)
-                        ((TargetEditState)dd).d = new di.l();
-                    ((TargetEditState)dd).d.a.Add(new di.g(di.v.a, plan.i) { c = f.Select(t => t.s).ToArray() });
+                        ((TargetEditState)dd).d = new ProjectModel.l();
+                    ((TargetEditState)dd).d.a.Add(new ProjectModel.g(ProjectModel.v.a, plan.i) { c = f.Select(t => t.s).ToArray() });
                 }
             }
         }
         a4.j5();
     }
 
-    protected virtual bool ShouldSkipHeader(wm2 a, di.ComponentRef b, EditableTarget d, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode c)
+    protected virtual bool ShouldSkipHeader(wm2 a, ProjectModel.BuildTarget b, EditableTarget d, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode c)
     {
         if (l03.o1(a.c) && c != VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None)
             return true;
         return false;
     }
 
-    public virtual cx1 RenameSourceFile(di.ComponentRef c, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry r, string k)
+    public virtual cx1 RenameSourceFile(ProjectModel.BuildTarget c, HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry r, string k)
     {
         var baseName = r.f;
         var stripped = GetSourcePath(c, r.v1, true) ?? baseName;
@@ -484,18 +484,18 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             EditableTarget groupTarget;
             au2 rs = GetSourceGroupEditor(c, out groupTarget);
             if (((TargetEditState)groupTarget).d == null)
-                ((TargetEditState)groupTarget).d = new di.l();
+                ((TargetEditState)groupTarget).d = new ProjectModel.l();
             foreach (au2.b plan in rs.c)
             {
                 var files = plan.d;
                 if (files != null && files.Contains(prevTokenName))
                 {
                     plan.a(prevTokenName, k, true);
-                    ((TargetEditState)groupTarget).d.a.Add(new di.g(di.v.d, plan.i) { c = new string[] { r.f } });
+                    ((TargetEditState)groupTarget).d.a.Add(new ProjectModel.g(ProjectModel.v.d, plan.i) { c = new string[] { r.f } });
                     // A null new name means a delete, so only the removal from the group is
                     // recorded.
                     if (k != null)
-                        ((TargetEditState)groupTarget).d.a.Add(new di.g(di.v.a, plan.i) { c = new string[] { PathNames.k(r.f, k) } });
+                        ((TargetEditState)groupTarget).d.a.Add(new ProjectModel.g(ProjectModel.v.a, plan.i) { c = new string[] { PathNames.k(r.f, k) } });
                 }
             }
         }
@@ -551,7 +551,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         }
     }
 
-    protected virtual z11.h FindSourceFileToken(di.ComponentRef c, string sourceName, string sourceTokenPath, z11.o source)
+    protected virtual z11.h FindSourceFileToken(ProjectModel.BuildTarget c, string sourceName, string sourceTokenPath, z11.o source)
     {
         // An exact token match is tried first, then a match by file name alone. More than one
         // candidate at either stage aborts, because the wrong entry could be edited.
@@ -588,7 +588,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         else
             comparer = StringComparer.InvariantCulture;
 
-        Dictionary<string, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry> knownFiles = a4.h7.ToOverridingDictionary(t => PathNames.m(t.l), comparer);
+        Dictionary<string, HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry> knownFiles = a4.h7.ToOverridingDictionary(t => PathNames.m(t.l), comparer);
 
         if (!knownFiles.ContainsKey(listsFile.h))
         {
@@ -656,7 +656,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             a4.c_2.a_2(new d53(firstFile), true);
     }
 
-    public void RemoveTarget(di.ComponentRef c, bool b = true)
+    public void RemoveTarget(ProjectModel.BuildTarget c, bool b = true)
     {
         EditableTarget dd = GetOrCreateEditableTarget(ref c, x1.h, k.a);
         jn2 st = dd.a;
@@ -737,7 +737,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         a4.c_2.c_2(null);
     }
 
-    public k3 GetTargetSourceLists(di.ComponentRef target)
+    public k3 GetTargetSourceLists(ProjectModel.BuildTarget target)
     {
         EditableTarget editable = GetOrCreateEditableTarget(ref target, x1.k, k.a);
         string[] propertyNames = editable.b?.g.k;
@@ -754,7 +754,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return new k3() { b = target, a = properties.ToArray() };
     }
 
-    public void RenameTarget(di.ComponentRef c, string a)
+    public void RenameTarget(ProjectModel.BuildTarget c, string a)
     {
         EditableTarget dd = GetOrCreateEditableTarget(ref c, x1.h, k.a);
         jn2 n = dd.a;
@@ -811,27 +811,27 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         prevProjName.n = a;
         // The pending rename is stored with the target's definition location; ApplyTargetChanges
         // uses that location to match the renamed target after reload.
-        f = new PendingRename() { b = new di.h(dd.g.b.a), a = a, c = c };
+        f = new PendingRename() { b = new ProjectModel.SourceLocation(dd.g.b.a), a = a, c = c };
         a4.c_2.c_2(null);
     }
 
-    public string GetTargetName(di.ComponentRef target)
+    public string GetTargetName(ProjectModel.BuildTarget target)
     {
         jn2 properties = GetOrCreateEditableTarget(ref target, x1.e, k.a).a;
         z11.n nameProperty = properties?.o("target.name", true) as z11.n;
         return nameProperty?.n ?? target.dwf.name;
     }
 
-    public void ManageReferences(di.ComponentRef c)
+    public void ManageReferences(ProjectModel.BuildTarget c)
     {
         var currentReferences = new Dictionary<string, EditableTargetReference>();
-        foreach (di.ComponentRef t in a4.x1.Select(p => p.h))
+        foreach (ProjectModel.BuildTarget t in a4.x1.Select(p => p.h))
         {
             if (!ReferenceEquals(t, c))
                 currentReferences[t.dwf.name] = new EditableTargetReference(t, asw.d, false) { IsEditable = true };
         }
 
-        foreach (di.ComponentWrapper t in (c.j1?.b).EnsureNotNull())
+        foreach (ProjectModel.TargetReference t in (c.j1?.b).EnsureNotNull())
         {
             if (t.c != null)
                 currentReferences[t.c.dwf.name] = new EditableTargetReference(t.c, asw.b, true) { IsEditable = false };
@@ -880,17 +880,17 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
     {
     }
 
-    protected virtual void ManageReferencesSupplyArgs(di.ComponentRef c, ref ReferenceManagerModel args)
+    protected virtual void ManageReferencesSupplyArgs(ProjectModel.BuildTarget c, ref ReferenceManagerModel args)
     {
     }
 
-    protected virtual void ManageReferencesSaveChanges(di.ComponentRef project, EditableTarget s, TargetEditState editor, k3 lists, ReferenceManagerModel args, ref bool referencesChanged)
+    protected virtual void ManageReferencesSaveChanges(ProjectModel.BuildTarget project, EditableTarget s, TargetEditState editor, k3 lists, ReferenceManagerModel args, ref bool referencesChanged)
     {
         foreach (var r in args.a)
         {
             if (r.HasChanged && !r.UsesSpecialSyntax)
             {
-                var referencedProject = r.Tag as di.ComponentRef;
+                var referencedProject = r.Tag as ProjectModel.BuildTarget;
                 // Deselecting a token clears its value; selecting a new target appends it to the
                 // first list property only.
                 if (r.Token != null && !r.IsSelected)
@@ -905,7 +905,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
                     if (referencedProject != null)
                     {
                         lists.a[0].f_2(null, h11.c, r.Name);
-                        editor.h[r.Name] = new di.ComponentWrapper()
+                        editor.h[r.Name] = new ProjectModel.TargetReference()
                         {
                             g = referencedProject.dwf.nameOnDisk,
                             c = referencedProject,
@@ -945,21 +945,21 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         }
     }
 
-    public virtual ProjectItemReplacer ApplyTargetChanges(di model, out m23 changes)
+    public virtual ProjectItemReplacer ApplyTargetChanges(ProjectModel model, out m23 changes)
     {
         changes = null;
         ProjectItemReplacer replacer = null;
         UpdateTargetDefinitions(model);
         if (!IsEmpty || f != null)
         {
-            foreach (di.ComponentRef target in model.b)
+            foreach (ProjectModel.BuildTarget target in model.b)
             {
                 if (f != null)
                 {
                     i2.PropertyHandle handle = target.v;
                     if (handle != null)
                     {
-                        di.h location = new di.h(handle.dvw.a);
+                        ProjectModel.SourceLocation location = new ProjectModel.SourceLocation(handle.dvw.a);
                         // The same definition location with a different UniqueID means this is the
                         // renamed target, so the replacer maps the old item to the new one.
                         if (location.Equals(f.b) && f.c.UniqueID != target.UniqueID)
@@ -970,7 +970,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
                 TargetEditState editState = FindEditState(target);
                 if (editState != null)
                 {
-                    foreach (di.a.d source in target.e.h.EnsureNotNull())
+                    foreach (ProjectModel.TargetSources.SourceFile source in target.e.h.EnsureNotNull())
                     {
                         if (source.a != null)
                         {
@@ -1015,7 +1015,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return replacer;
     }
 
-    private void UpdateTargetDefinitions(di model)
+    private void UpdateTargetDefinitions(ProjectModel model)
     {
         // Definitions are rebuilt only on first use or when the custom directory setting changes.
         // Otherwise the cached set is refreshed only when d3.l() reports false.
@@ -1051,7 +1051,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return w3.b(path);
     }
 
-    private ng2 BuildTargetInfo(di.ComponentRef target, out sd.b definition)
+    private ng2 BuildTargetInfo(ProjectModel.BuildTarget target, out sd.b definition)
     {
         i2.PropertyHandle handle = target.v;
         string directory = GetTargetDirectory(target);
@@ -1087,7 +1087,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
 
     private void InitializeEditableTarget(EditableTarget editable)
     {
-        di.ComponentRef target = editable.c;
+        ProjectModel.BuildTarget target = editable.c;
         sd.b definition;
         ng2 info = BuildTargetInfo(target, out definition);
         if (definition == null)
@@ -1107,7 +1107,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             throw new Exception("Failed to instantiate structured properties for " + target.dwf?.name);
 
         eo2.x.d("Created property list for " + target.dwf?.name + " using " + statementDescriptors.g_2.FirstOrDefault().a + " and " + propertyDescriptors.g_2.FirstOrDefault().a);
-        kr<di.ComponentRef, i2.PropertyHandle>.d(Enumerable.Concat<uw1>(properties.m.EnsureNotNull<uw1>(), statementDescriptors.a));
+        kr<ProjectModel.BuildTarget, i2.PropertyHandle>.d(Enumerable.Concat<uw1>(properties.m.EnsureNotNull<uw1>(), statementDescriptors.a));
 
         editable.b = definition;
         editable.a = properties;
@@ -1115,7 +1115,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         editable.d = statementDescriptors;
     }
 
-    protected virtual HashSet<string> GetTargetStatementKeywords(di.ComponentRef a)
+    protected virtual HashSet<string> GetTargetStatementKeywords(ProjectModel.BuildTarget a)
     {
         HashSet<string> rv = new HashSet<string>();
         // Object libraries use the same definition keywords as static libraries. Unknown types get
@@ -1138,7 +1138,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return rv;
     }
 
-    public void OnTargetChanged(di.ComponentRef target)
+    public void OnTargetChanged(ProjectModel.BuildTarget target)
     {
     }
 
@@ -1147,7 +1147,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         w3.Dispose();
     }
 
-    protected override jn2 CreateProperties(IFileSource<di.ComponentRef> c, wu a)
+    protected override jn2 CreateProperties(IFileSource<ProjectModel.BuildTarget> c, wu a)
     {
         var p = c.f_2;
         EditableTarget backend = GetOrCreateEditableTarget(ref p, x1.d, k.a);
@@ -1177,7 +1177,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             return backend.a;
     }
 
-    protected override w83 GetPropertyDescriptors(IFileSource<di.ComponentRef> c, wu a, out i2.PropertyHandle d)
+    protected override w83 GetPropertyDescriptors(IFileSource<ProjectModel.BuildTarget> c, wu a, out i2.PropertyHandle d)
     {
         var p = c.f_2;
         if (p == null)
@@ -1191,7 +1191,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return d?.d?.c(flags, a);
     }
 
-    public virtual void ApplyLinkerSettings(di.ComponentRef p, yy v)
+    public virtual void ApplyLinkerSettings(ProjectModel.BuildTarget p, yy v)
     {
         jn2 ed = GetOrCreateEditableTarget(ref p, x1.d, k.a).a;
 
@@ -1246,7 +1246,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return default(tf1);
     }
 
-    private au2 GetSourceGroupEditor(di.ComponentRef target, out EditableTarget editable)
+    private au2 GetSourceGroupEditor(ProjectModel.BuildTarget target, out EditableTarget editable)
     {
         editable = GetOrCreateEditableTarget(ref target, x1.j, k.a);
         string path = target.v?.c.a;
@@ -1258,7 +1258,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return new au2(file);
     }
 
-    public string AddSourceGroup(di.ComponentRef c, cq1 f, string k)
+    public string AddSourceGroup(ProjectModel.BuildTarget c, cq1 f, string k)
     {
         EditableTarget dd;
         au2 e = GetSourceGroupEditor(c, out dd);
@@ -1269,13 +1269,13 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             a = f.b + "/" + k;
         e.e(a, true);
         if (((TargetEditState)dd).d == null)
-            ((TargetEditState)dd).d = new di.l();
-        ((TargetEditState)dd).d.a.Add(new di.g(di.v.c, f?.b) { a = k });
+            ((TargetEditState)dd).d = new ProjectModel.l();
+        ((TargetEditState)dd).d.a.Add(new ProjectModel.g(ProjectModel.v.c, f?.b) { a = k });
         a4.j5();
         return a;
     }
 
-    public void MoveSourcesToGroup(di.ComponentRef p, cq1 f, string k)
+    public void MoveSourcesToGroup(ProjectModel.BuildTarget p, cq1 f, string k)
     {
         string a = f.b.Replace('\\', '/');
         string b = a + "/";
@@ -1283,7 +1283,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         EditableTarget dd;
         au2 src = GetSourceGroupEditor(p, out dd);
         if (((TargetEditState)dd).d == null)
-            ((TargetEditState)dd).d = new di.l();
+            ((TargetEditState)dd).d = new ProjectModel.l();
 
         foreach (au2.b v in src.c)
         {
@@ -1306,15 +1306,15 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
                 ((e3<al2.i, wd>)v.g).h(this);
             }
         }
-        ((TargetEditState)dd).d.a.Add(new di.g(di.v.b, a) { a = k });
+        ((TargetEditState)dd).d.a.Add(new ProjectModel.g(ProjectModel.v.b, a) { a = k });
     }
 
-    public void AddFilesToSourceGroup(di.ComponentRef c, cq1 p, wu[] f)
+    public void AddFilesToSourceGroup(ProjectModel.BuildTarget c, cq1 p, wu[] f)
     {
         EditableTarget dd;
         au2 e = GetSourceGroupEditor(c, out dd);
         if (((TargetEditState)dd).d == null)
-            ((TargetEditState)dd).d = new di.l();
+            ((TargetEditState)dd).d = new ProjectModel.l();
 
         wm2[] toks = f.ArraySelect(file => new wm2(file.s, GetSourcePath(c, file, true)));
 
@@ -1322,7 +1322,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         if (!item.hbb)
             throw new Exception("Could not find any source_group statements for " + p.Name);
         item.c(toks.Select(tok => tok.b ?? tok.ToString()), true);
-        di.g command = new di.g(di.v.a, item.i);
+        ProjectModel.g command = new ProjectModel.g(ProjectModel.v.a, item.i);
         command.c = toks.ArraySelect(u => u.ToString());
         ((TargetEditState)dd).d.a.Add(command);
 
@@ -1340,7 +1340,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
                     {
                         g.a(name, null, false);
                         removed = true;
-                        command = new di.g(di.v.d, g.i);
+                        command = new ProjectModel.g(ProjectModel.v.d, g.i);
                         command.c = new string[] { d.ToString() };
                         ((TargetEditState)dd).d.a.Add(command);
                     }
@@ -1411,7 +1411,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return "add_library(" + a + " STATIC";
     }
 
-    public jn2 GetTargetProperties(di.ComponentRef target)
+    public jn2 GetTargetProperties(ProjectModel.BuildTarget target)
     {
         return GetOrCreateEditableTarget(ref target, x1.d, k.a).a;
     }
@@ -1490,14 +1490,14 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             b = new Dictionary<string, PendingTargetEdit>();
             f = new HashSet<string>();
             a = new HashSet<string>();
-            h = new Dictionary<string, di.ComponentWrapper>();
-            d = new di.l();
+            h = new Dictionary<string, ProjectModel.TargetReference>();
+            d = new ProjectModel.l();
         }
     }
 
     protected partial class EditableTarget : TargetEditState
     {
-        public EditableTarget(di.ComponentRef target, string directory, ZalmeZa.Commands.RemoteHostSettings host)
+        public EditableTarget(ProjectModel.BuildTarget target, string directory, ZalmeZa.Commands.RemoteHostSettings host)
         {
             f = directory;
             e = host;
@@ -1515,7 +1515,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
 
     private partial class SourceFileMapper
     {
-        public SourceFileMapper(di.ComponentRef target, z11.o sources)
+        public SourceFileMapper(ProjectModel.BuildTarget target, z11.o sources)
         {
             b = new HashSet<string>();
             a = new Dictionary<string, string>();
@@ -1600,7 +1600,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             }
         }
 
-        public EditableTargetReference(di.ComponentRef target, asw source, bool isSelected)
+        public EditableTargetReference(ProjectModel.BuildTarget target, asw source, bool isSelected)
         {
             Source = source;
             Name = target.dwf.name;

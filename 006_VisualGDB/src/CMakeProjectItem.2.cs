@@ -131,13 +131,13 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		return new PropertyBag2(new BrowseObject(this), DisplayName, "CMake Project") { AdditionalProperties = _Engine.GetGUIFolderDescriptors() };
 	}
 
-	public ChildrenState GetSelectionStatus(IEnumerable<DragItem> items)
+	public ChildrenState GetSelectionStatus(IEnumerable<DataItem> items)
 	{
 		if (items.FirstOrDefault() != null)
 		{
 			// Only a move when every dragged item is backed by a SourceFileItem3. Any other item
 			// rejects the whole drop.
-			if (items.Select(i => i.BackingObject).OfType<SourceFileItem3>().Count() == items.Count())
+			if (items.Select(i => i.ModelItem).OfType<SourceFileItem3>().Count() == items.Count())
 				return ChildrenState.Move;
 		}
 		return ChildrenState.None;
@@ -147,9 +147,9 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 	/// Dropping files on the root takes them out of all virtual folders, then refreshes the tree
 	/// and re-selects the first dropped project item.
 	/// </summary>
-	public void ApplySelection(IEnumerable<DragItem> items, ChildrenState state)
+	public void ApplySelection(IEnumerable<DataItem> items, ChildrenState state)
 	{
-		foreach (var item in items.Select(i => i.BackingObject).OfType<SourceFileItem3>())
+		foreach (var item in items.Select(i => i.ModelItem).OfType<SourceFileItem3>())
 			SourceFilterItem.RemoveFileFromFolders(item, _Engine.Settings.VirtualFolders);
 
 		_Engine.QueueProjectRefresh();

@@ -23,7 +23,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
 
   public EmbeddedProjectHost Host { get { return (EmbeddedProjectHost)this.r6; } }
 
-  public BspLocation GetBspLocation(di.ComponentRef a) {
+  public BspLocation GetBspLocation(ProjectModel.BuildTarget a) {
     var name = a?.dwf?.name; if (name == null) return default(BspLocation);
     var b = mv1.d(this.f5, name, "BSP_ALIAS");
     if (b == null)
@@ -91,7 +91,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     } catch (System.Exception ex) { MessageService.d1(ex); }
   }
 
-  public ProjectItem FindTargetObject(di.ComponentRef a) {
+  public ProjectItem FindTargetObject(ProjectModel.BuildTarget a) {
     if (a == null)
       return null;
     // Unlike a null argument, which returns null, a reference with no matching object throws.
@@ -141,7 +141,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
           a.h.j1.b.Select(x => x.c?.c_2).WhereNotNullArray().ToArray();
   }
 
-  protected override bool IsFindBspStep(di.ComponentRef a) { return a?.v?.dvw.a.StatementName == "find_bsp"; }
+  protected override bool IsFindBspStep(ProjectModel.BuildTarget a) { return a?.v?.dvw.a.StatementName == "find_bsp"; }
 
   public void EnsureCoverageEnabled(out bool a) {
     // Coverage is controlled through a property on the BSP target that the startup target
@@ -169,7 +169,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     }
   }
 
-  public override string GetPortablePath(di.ComponentRef b, wu c, bool a = false) {
+  public override string GetPortablePath(ProjectModel.BuildTarget b, wu c, bool a = false) {
     // Files under a visible BSP root become ${BSP_ROOT}-relative with forward slashes, for example
     // root C:\B and file C:\B\src\x.c give "${BSP_ROOT}/src/x.c". The prefix check is
     // case-insensitive and does not check for a path-separator boundary.
@@ -198,10 +198,10 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     }
   }
 
-  protected override ProjectItem BuildTargetModel(di d, bool b, m23 a, bp1 c) {
+  protected override ProjectItem BuildTargetModel(ProjectModel d, bool b, m23 a, bp1 c) {
     try {
       var f = d.b.ToArray();
-      var projects = new System.Collections.Generic.Dictionary<string, di.ComponentRef>();
+      var projects = new System.Collections.Generic.Dictionary<string, ProjectModel.BuildTarget>();
       foreach (var i in f) {
         projects[i.dwf.name] = i;
         switch (i.v.d?.g.f) {
@@ -375,7 +375,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     }
   }
 
-  public void Reconfigure(bool a, di.ComponentRef b = null) {
+  public void Reconfigure(bool a, ProjectModel.BuildTarget b = null) {
     // Without an explicit target, the first externally configured package is used.
     b = b ?? this.k2.FirstOrDefault(x => x.h1 is CMakeTargetModels.CubeMxFile);
     if (!(b?.h1 is CMakeTargetModels.CubeMxFile ext))
@@ -394,10 +394,10 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override bool ShouldShowItem(
-      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry a) {
     if (!base.ShouldShowItem(a))
       return false;
-    if (a.g is di.ComponentRef q) {
+    if (a.g is ProjectModel.BuildTarget q) {
       // BSP packages are shown only when k is set, and other framework components are always
       // hidden here.
       if (q.h1 is CMakeTargetModels.BspPackage bsp)
@@ -411,7 +411,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
 
   public override bool IsItemVisible(se1 a) {
     // Framework references and packages with k set stay visible. Other components are hidden.
-    if (a is di.ComponentRef p && p.h1 is CMakeTargetModels.BspComponent f && !(f is CMakeTargetModels.FrameworkReference) && !(f is CMakeTargetModels.BspPackage { k: true }))
+    if (a is ProjectModel.BuildTarget p && p.h1 is CMakeTargetModels.BspComponent f && !(f is CMakeTargetModels.FrameworkReference) && !(f is CMakeTargetModels.BspPackage { k: true }))
       return false;
     return base.IsItemVisible(a);
   }
@@ -454,7 +454,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     return ret.ToArray();
   }
 
-  public override string GetItemDirectory(di.ComponentRef a, string c, bool b) {
+  public override string GetItemDirectory(ProjectModel.BuildTarget a, string c, bool b) {
     if (a.h1 is CMakeTargetModels.BspPackage bsp && bsp.k)
       return bsp.l;
     if (a.h1 is CMakeTargetModels.FrameworkReference fr) {
@@ -469,8 +469,8 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override bool IsEditableItem(
-      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
-    if (a.g is di.ComponentRef q) {
+      HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry a) {
+    if (a.g is ProjectModel.BuildTarget q) {
       if (q.h1 is CMakeTargetModels.BspPackage || q.h1 is CMakeTargetModels.BspComponent)
         return true;
     }
@@ -479,11 +479,11 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override void CopyItemToProject(
-      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry a) {
     // A file can be copied only when its package is referenced by an executable. The first
     // executable that references that BSP receives the copy.
     var bsp =
-        ((a.g as di.ComponentRef)?.h1 as CMakeTargetModels.BspConfiguration)?.b ?? throw new System.Exception("Failed to locate the BSP corresponding to " + a.l);
+        ((a.g as ProjectModel.BuildTarget)?.h1 as CMakeTargetModels.BspConfiguration)?.b ?? throw new System.Exception("Failed to locate the BSP corresponding to " + a.l);
     var exe = this.k2.FirstOrDefault(x => x.h1 is CMakeTargetModels.BspBoardInfo il && ((CMakeTargetModels.BspConfiguration)il).b == bsp) ?? throw new System.Exception("No executables reference " + bsp.dwf.name);
     var absBSPPath = System.IO.Path.GetFullPath(exe.p);
     var c = System.IO.Path.Combine(absBSPPath, a.v1.e);
@@ -517,15 +517,15 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
       // reference is matched as a component below.
       switch (b) {
       case ComponentConfig r: return new BspItem(a, r);
-      case di.ComponentRef t:
+      case ProjectModel.BuildTarget t:
         switch (t.h1) {
         case CMakeTargetModels.FrameworkReference p: return new PackageItem(c, t);
         case CMakeTargetModels.BspComponent h: return new FrameworkItem(c, t);
         case CMakeTargetModels.BspBoardInfo e: return new h32(c, t, false);
         default: return new BspNodeBase(a, t, false);
         }
-      case di.FolderComponent d: return new ItemGrouper(a, d);
-      case di.ComponentWrapper b1: return new SourceFileItem(a, b1);
+      case ProjectModel.ProjectNode2 d: return new ItemGrouper(a, d);
+      case ProjectModel.TargetReference b1: return new SourceFileItem(a, b1);
       case j63 i32: return new ToolItem(a, i32, this);
       case ResourceEntry fb: return new EmbeddedResourceItem(c, fb);
       case wx1 e: return new ActionItem(a, e, this);

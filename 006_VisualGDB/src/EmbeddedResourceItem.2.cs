@@ -5,7 +5,7 @@ using MeldeTia.Tools;
 /// Tree node for an embedded resource file; a resource with no owning target is shown as declared
 /// but unused.
 /// </summary>
-class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditableItem
+class EmbeddedResourceItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, IEditableItem
 {
     private ResourceEntry _Resource;
 
@@ -23,12 +23,12 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
         d_4 = new ResourceCommands(this);
     }
 
-    public di.ComponentRef Target
+    public ProjectModel.BuildTarget Target
     {
         get { return Resource.e; }
     }
 
-    public di.ComponentRef OwnerItem
+    public ProjectModel.BuildTarget OwnerItem
     {
         get { return (Resource?.e?.h1 as CMakeTargetModels.EmbeddedTargetReference)?.b; }
     }

@@ -37,7 +37,7 @@ class FrameworkItem : BspNodeBase
     /// <summary>
     /// Created locked so the node cannot be edited in place.
     /// </summary>
-    public FrameworkItem(EmbeddedCMakeProject project, di.ComponentRef nodeRef)
+    public FrameworkItem(EmbeddedCMakeProject project, ProjectModel.BuildTarget nodeRef)
         : base(project, nodeRef, true)
     {
         Refresh(nodeRef);
@@ -55,7 +55,7 @@ class FrameworkItem : BspNodeBase
     /// </summary>
     public override bool Refresh(object aValue)
     {
-        var newExtension = (aValue as di.ComponentRef)?.h1 as CMakeTargetModels.BspComponent;
+        var newExtension = (aValue as ProjectModel.BuildTarget)?.h1 as CMakeTargetModels.BspComponent;
         if (_Component != null)
         {
             if (newExtension?.d != _Component?.d)
@@ -68,7 +68,7 @@ class FrameworkItem : BspNodeBase
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget> node = this;
         // CubeMX files get a fixed label and icon and skip the inactive suffix.
         if (h.h1 is CMakeTargetModels.CubeMxFile)
         {
@@ -95,7 +95,7 @@ class FrameworkItem : BspNodeBase
         base.AddChildren(ref akx);
         // Only test framework nodes keep folder children.
         if (!IsTestFramework)
-            akx = akx.Where(x => !(x is di.FolderComponent));
+            akx = akx.Where(x => !(x is ProjectModel.ProjectNode2));
     }
 
     public override NodeKind Kind

@@ -39,11 +39,11 @@ internal class IdfComponentManager : CMakeEditManager
     /// A request for the context's k target is redirected to the main component h, so edits land in
     /// the main component's CMake file.
     /// </summary>
-    public override void PrepareTarget(ref di.ComponentRef target, CMakeEditManager.x1 mode)
+    public override void PrepareTarget(ref ProjectModel.BuildTarget target, CMakeEditManager.x1 mode)
     {
         if ((object)target == (object)_context.c?.k)
         {
-            di.ComponentRef mainComponent = _context.c?.h;
+            ProjectModel.BuildTarget mainComponent = _context.c?.h;
             if (mainComponent == null)
                 throw new Exception("Failed to locate main ESP-IDF component");
             target = mainComponent;
@@ -182,7 +182,7 @@ internal class IdfComponentManager : CMakeEditManager
         ((e3<al2.i, wd>)projectStatement).h(null);
     }
 
-    private static string GetComponentName(di.ComponentRef component)
+    private static string GetComponentName(ProjectModel.BuildTarget component)
     {
         string sourceDir = component.p;
         if (sourceDir == null)
@@ -190,7 +190,7 @@ internal class IdfComponentManager : CMakeEditManager
         return PathUtils.NormalizePath(sourceDir);
     }
 
-    public void EditDependencies(di.ComponentRef component)
+    public void EditDependencies(ProjectModel.BuildTarget component)
     {
         EditableTarget target = GetOrCreateEditableTarget(ref component, CMakeEditManager.x1.k, CMakeEditManager.k.a);
         z11.o requires = (z11.o)(object)target.a.o("component.requires", true);
@@ -226,7 +226,7 @@ internal class IdfComponentManager : CMakeEditManager
         return relativePath.Replace('\\', '/');
     }
 
-    public void RemoveComponent(di.ComponentRef component, bool deleteFiles)
+    public void RemoveComponent(ProjectModel.BuildTarget component, bool deleteFiles)
     {
         string mainSourceDir = _context.c?.n;
         if (mainSourceDir == null)
@@ -284,7 +284,7 @@ internal class IdfComponentManager : CMakeEditManager
         _context.h3();
     }
 
-    public override ProjectItemReplacer ApplyTargetChanges(di project, out m23 changes)
+    public override ProjectItemReplacer ApplyTargetChanges(ProjectModel project, out m23 changes)
     {
         ProjectItemReplacer replacer = base.ApplyTargetChanges(project, out changes);
         // The reported changes replace whatever the base call set, and list the added component
@@ -300,7 +300,7 @@ internal class IdfComponentManager : CMakeEditManager
         _testComponents.Clear();
     }
 
-    protected override bool SupportsSourceEditing(di.ComponentRef target)
+    protected override bool SupportsSourceEditing(ProjectModel.BuildTarget target)
     {
         return target.dwf.type == "UTILITY";
     }
@@ -309,7 +309,7 @@ internal class IdfComponentManager : CMakeEditManager
     /// Creates a unit-test component in the component's "test" subdirectory; it fails if that
     /// directory already exists or a refresh is running.
     /// </summary>
-    public void FindEditState(di.ComponentRef component)
+    public void FindEditState(ProjectModel.BuildTarget component)
     {
         if (IsRefreshing)
             throw new Exception("The ESP-IDF project is currently being refreshed and cannot be edited");
@@ -346,7 +346,7 @@ internal class IdfComponentManager : CMakeEditManager
 
     public void CreateSpiffsPartition(string partitionName, string directory, bool flashInProject)
     {
-        di.ComponentRef mainComponent = _context.c.h ?? throw new Exception("Unknown main component");
+        ProjectModel.BuildTarget mainComponent = _context.c.h ?? throw new Exception("Unknown main component");
         // The partition directory is written relative to the main component's directory, with
         // forward slashes.
         string relativeDir = PathUtils.GetRelativePath(_context.o8(mainComponent, null, false), directory, false).Replace('\\', '/');

@@ -40,7 +40,7 @@ internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
 	/// A target with no edit state is shown; only an edit state whose g is true hides it, which is
 	/// the flag RemoveComponent sets.
 	/// </summary>
-	private bool IsVisibleTarget(di.ComponentRef target)
+	private bool IsVisibleTarget(ProjectModel.BuildTarget target)
 	{
 		var state = ccw.r6.FindEditState(target);
 		if (state?.g == true)

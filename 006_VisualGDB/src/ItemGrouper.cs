@@ -7,7 +7,7 @@ using System.Linq;
 /// </summary>
 class ItemGrouper : ItemGroupingBase
 {
-    public ItemGrouper(ProjectBase owner, di.FolderComponent header)
+    public ItemGrouper(ProjectBase owner, ProjectModel.ProjectNode2 header)
         : base(owner, header)
     {
     }
@@ -22,7 +22,7 @@ class ItemGrouper : ItemGroupingBase
         var restEntries = new List<HierarchyItem>();
         foreach (var item in akx)
         {
-            di.ComponentData data = (item as di.ComponentWrapper)?.c?.h1;
+            TargetHost data = (item as ProjectModel.TargetReference)?.c?.h1;
             if (data is CMakeTargetModels.BspPackage)
                 allItems.Add(item);
             else if (data is CMakeTargetModels.FrameworkReferenceTarget)

@@ -4,7 +4,7 @@ using MeldeTia.Tools;
 /// <summary>
 /// Tree node for a linker script, which is either the default from the BSP or a custom file.
 /// </summary>
-class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditableItem
+class LinkerScriptItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, IEditableItem
 {
     private de _Script;
 
@@ -22,7 +22,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditabl
         d_4 = new ScriptCommands(this);
     }
 
-    public di.ComponentRef Target
+    public ProjectModel.BuildTarget Target
     {
         get { return Script.b; }
     }
@@ -83,12 +83,12 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditabl
     /// True only when the owner is a BSP configuration backed by a package that is not a CubeMX
     /// file.
     /// </summary>
-    private static bool IsBspScript(di.ComponentRef owner)
+    private static bool IsBspScript(ProjectModel.BuildTarget owner)
     {
         CMakeTargetModels.BspConfiguration ext = owner?.h1 as CMakeTargetModels.BspConfiguration;
         if (ext != null)
         {
-            di.ComponentData h1 = ext.b?.h1;
+            TargetHost h1 = ext.b?.h1;
             if (h1 is CMakeTargetModels.CubeMxFile)
                 return false;
             else

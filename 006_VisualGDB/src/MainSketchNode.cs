@@ -1,6 +1,6 @@
 using System.Linq;
 
-class MainSketchNode : SketchNodeBase, DragItem
+class MainSketchNode : SketchNodeBase, DataItem
 {
     private readonly ArduinoProject _Project;
     private readonly bool _IsMainSketch;
@@ -19,7 +19,7 @@ class MainSketchNode : SketchNodeBase, DragItem
         this.d_4 = new MainSketchCommands(this);
     }
 
-    object DragItem.Node
+    object DataItem.ModelItem
     {
         get
         {
@@ -37,7 +37,7 @@ class MainSketchNode : SketchNodeBase, DragItem
         return base.Accepts(point);
     }
 
-    public ChildrenState EvaluateChildren(System.Collections.Generic.IEnumerable<DragItem> objectsToSetValue)
+    public ChildrenState EvaluateChildren(System.Collections.Generic.IEnumerable<DataItem> objectsToSetValue)
     {
         // Only non-MainSketchNode items make children writable; an empty or all-sketch set gives
         // read-only children.

@@ -16,7 +16,7 @@ class PackageItem : BspNodeBase
         get { return (EmbeddedCMakeProject)ccw; }
     }
 
-    public PackageItem(EmbeddedCMakeProject project, di.ComponentRef nodeRef)
+    public PackageItem(EmbeddedCMakeProject project, ProjectModel.BuildTarget nodeRef)
         : base(project, nodeRef, true)
     {
         // The icon is set after Refresh, so a refresh never changes it.
@@ -37,7 +37,7 @@ class PackageItem : BspNodeBase
     /// </summary>
     public override bool Refresh(object aValue)
     {
-        var newExtension = (aValue as di.ComponentRef)?.h1 as CMakeTargetModels.BspComponent;
+        var newExtension = (aValue as ProjectModel.BuildTarget)?.h1 as CMakeTargetModels.BspComponent;
         if (_Component != null)
         {
             if (newExtension?.d != _Component?.d)
@@ -49,10 +49,10 @@ class PackageItem : BspNodeBase
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget> node = this;
         // Example: name "app" with friendly name "HAL" gives "app (HAL)"; a missing name leaves an
         // empty part before the bracket.
-        node.c1 = $"{(aValue as di.ComponentRef)?.dwf?.name} ({_Component.b?.UserFriendlyName ?? _Component.a ?? node.c1})";
+        node.c1 = $"{(aValue as ProjectModel.BuildTarget)?.dwf?.name} ({_Component.b?.UserFriendlyName ?? _Component.a ?? node.c1})";
         return true;
     }
 

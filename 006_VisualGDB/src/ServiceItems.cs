@@ -15,9 +15,9 @@ internal class TargetFolderNode : hq<CMakeProject, CMakeIcons.ImageIndex, Messag
         // Dropping is refused when any selected item belongs to a different target or is not a
         // target item; it is allowed only when all of them come from this target.
         if (selection.FirstOrDefault(i => ((i as TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor)?.c as PipelineTargetItem)?.Target != target) != null)
-            return DropEffect.a;
+            return DropEffect.d;
 
-        return DropEffect.d;
+        return DropEffect.a;
     }
 }
 

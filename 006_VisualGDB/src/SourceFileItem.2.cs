@@ -5,7 +5,7 @@ class SourceFileItem : ReferenceItemBase
 {
     private bool _IsReference;
 
-    public SourceFileItem(ProjectBase owner, di.ComponentWrapper childIncludesData)
+    public SourceFileItem(ProjectBase owner, ProjectModel.TargetReference childIncludesData)
         : base(owner, childIncludesData)
     {
     }
@@ -56,7 +56,7 @@ class SourceFileItem : ReferenceItemBase
     public override PropertyBag GetProperties()
     {
         // Null-conditional on cem only; a null inner reference still throws.
-        di.ComponentData h1 = cem?.c.h1;
+        TargetHost h1 = cem?.c.h1;
         PropertyBag properties;
         if (h1 is CMakeTargetModels.BspPackage)
             properties = new PropertyBag2(new BSPBrowseObject(this), a_4, "BSP Reference");

@@ -105,7 +105,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 		{
 			// Move is offered only when the selection is non-empty and every item carries
 			// ILinkable content; one foreign item disables the drop for all.
-			if (items.Select(item => item.Content).OfType<ILinkable>().Count() == items.Count())
+			if (items.Select(item => item.ModelItem).OfType<ILinkable>().Count() == items.Count())
 				return SetupOptions.Move;
 		}
 		return SetupOptions.None;
@@ -113,7 +113,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 
 	public void AddItems(IEnumerable<DataItem> items, SetupOptions options)
 	{
-		foreach (ILinkable item in items.Select(i => i.Content).OfType<ILinkable>())
+		foreach (ILinkable item in items.Select(i => i.ModelItem).OfType<ILinkable>())
 		{
 			// An item belongs to at most one virtual folder: it is first removed from every folder
 			// in the tree, including this one, then added here.

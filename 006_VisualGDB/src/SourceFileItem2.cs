@@ -7,7 +7,7 @@ using VisualGDB.ProjectEngine;
 /// Tree node for one source file of a CMake target. It is draggable and owns per-file build and
 /// visibility commands.
 /// </summary>
-class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>, DragItem, IFileSource<CMakeUpdatedProjectModel.ComponentRef>
+class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>, DataItem, IFileSource<CMakeUpdatedProjectModel.ComponentRef>
 {
 	public SourceFileItem2(ProjectBase context, HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.ItemEntry entry, ItemOptions options)
 		: base(context, entry, options)
@@ -25,7 +25,7 @@ class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, C
 		get { return Entry?.Component as CMakeUpdatedProjectModel.ComponentRef; }
 	}
 
-	object DragItem.BackingObject
+	object DataItem.ModelItem
 	{
 		get { return Entry; }
 	}
@@ -54,7 +54,7 @@ class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, C
 	/// A drop is accepted only when every dragged item is a SourceFileItem2 of the same component.
 	/// Other item types count as foreign, since their component reads as null.
 	/// </summary>
-	public ChildrenState QuerySelectionStatus(IEnumerable<DragItem> items)
+	public ChildrenState QuerySelectionStatus(IEnumerable<DataItem> items)
 	{
 		if (FileEntry.Component == null)
 			return ChildrenState.None;
@@ -77,7 +77,7 @@ class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, C
 		return base.GetBrowseObject();
 	}
 
-	bool IsFromOtherComponent(DragItem item)
+	bool IsFromOtherComponent(DataItem item)
 	{
 		// Compares by reference, so equal but separate component objects count as different.
 		return !ReferenceEquals((item as SourceFileItem2)?.Entry?.Component, FileEntry.Component);

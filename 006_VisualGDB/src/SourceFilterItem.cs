@@ -75,21 +75,21 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 	{
 	}
 
-	public ChildrenState GetDropEffect(IEnumerable<DragItem> items)
+	public ChildrenState GetDropEffect(IEnumerable<DataItem> items)
 	{
 		// An empty drag is refused; otherwise a move is offered only when every dragged object is
 		// a source file item.
 		if (items.FirstOrDefault() != null)
 		{
-			if (items.Select(item => item.DraggedObject).OfType<SourceFileItem3>().Count() == items.Count())
+			if (items.Select(item => item.ModelItem).OfType<SourceFileItem3>().Count() == items.Count())
 				return ChildrenState.Move;
 		}
 		return ChildrenState.None;
 	}
 
-	public void DropItems(IEnumerable<DragItem> items, ChildrenState state)
+	public void DropItems(IEnumerable<DataItem> items, ChildrenState state)
 	{
-		foreach (SourceFileItem3 file in items.Select(item => item.DraggedObject).OfType<SourceFileItem3>())
+		foreach (SourceFileItem3 file in items.Select(item => item.ModelItem).OfType<SourceFileItem3>())
 		{
 			// A file lives in at most one virtual folder, so it is first stripped from every
 			// folder in the tree, then added here once.

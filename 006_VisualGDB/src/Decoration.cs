@@ -1,0 +1,6 @@
+/// <summary>
+/// A project tree node that accepts new items (its add-item handler).
+/// </summary>
+public interface Decoration
+{
+}
