@@ -3,12 +3,12 @@
 /// </summary>
 class ActionItem : CommandItemBase
 {
-    public ActionItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemContainer description, ItemOptions sortBy)
+    public ActionItem(ProjectBase owner, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description, ItemOptions sortBy)
         : base(owner, description, sortBy)
     {
     }
 
-    protected override void InitializeCommands(HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemContainer description)
+    protected override void InitializeCommands(SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description)
     {
         d_4 = new ActionCommands(this);
         n_2 = null;

@@ -94,10 +94,10 @@ internal class AndroidProject : ProjectBase
 		}
 	}
 
-	private HierarchyNode<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderNode GetAndroidLocalFiles()
+	private SourceNodeBase<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderGroupNode GetAndroidLocalFiles()
 	{
 		string projectPath = VSSolution?.SolutionFilePath;
-		var item = new HierarchyNode<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
+		var item = new SourceNodeBase<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderGroupNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
 		{
 			Filter = new AndroidFileFilter(this),
 			Icon = BuildSolutionBrowserItem.ImageIndex.Android,
@@ -107,7 +107,7 @@ internal class AndroidProject : ProjectBase
 		return item;
 	}
 
-	public override IEnumerable<HierarchyItem> LoadItems()
+	public override IEnumerable<BuildRequest3> LoadItems()
 	{
 		string projectPath = VSSolution?.SolutionFilePath;
 
@@ -115,7 +115,7 @@ internal class AndroidProject : ProjectBase
 		// The Android files node is added only when the solution path is known, since it is rooted
 		// there.
 		if (projectPath != null)
-			result = result.AppendSlow<HierarchyItem>(GetAndroidLocalFiles());
+			result = result.AppendSlow<BuildRequest3>(GetAndroidLocalFiles());
 		return result;
 	}
 

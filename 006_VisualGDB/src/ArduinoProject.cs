@@ -69,7 +69,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
 
     protected override string ProgressMessage => "Querying Arduino code model...";
 
-    public static bool IsSketchEntry(HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemContainer a) => a != null && a.e.Contains(q);
+    public static bool IsSketchEntry(SourceNodeBase<ItemKey, i1.ImageIndex, NodeData>.VirtualNode a) => a != null && a.e.Contains(q);
 
     public override void b_6()
     {
@@ -965,11 +965,11 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         throw new NotSupportedException("Cannot add include directories to Arduino projects");
     }
 
-    public override hs2 CreateTargetNode(HierarchyItem a, NodeServices b)
+    public override hs2 CreateTargetNode(BuildRequest3 a, NodeServices b)
     {
         switch (a)
         {
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemContainer container:
+        case SourceNodeBase<ItemKey, i1.ImageIndex, NodeData>.VirtualNode container:
             return new wv(this, container, b);
         case vu2 n:
             return new sq(this, n);
@@ -977,7 +977,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
             return new y91(this, reference);
         case t5 item:
             return new wk1(this, item);
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry entry when entry.l.EndsWith(q, StringComparison.InvariantCultureIgnoreCase):
+        case SourceNodeBase<ItemKey, i1.ImageIndex, NodeData>.FileNode entry when entry.l.EndsWith(q, StringComparison.InvariantCultureIgnoreCase):
             return new MainSketchNode(this, entry, b);
         case FolderModel folder:
             return new FolderNode(this, b, folder);
@@ -990,7 +990,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
     {
         switch (a)
         {
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry d when d.g is w4:
+        case SourceNodeBase<ItemKey, i1.ImageIndex, NodeData>.FileNode d when d.g is w4:
             {
                 var e = new qd3(s1.n, xj.d);
                 var h = e.g(d.l);
@@ -1012,7 +1012,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         return new CodeModelBuildTask(this, c);
     }
 
-    protected override bool IsSketchTarget(HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry a) => a?.l?.EndsWith(q, StringComparison.InvariantCultureIgnoreCase) == true;
+    protected override bool IsSketchTarget(SourceNodeBase<ItemKey, i1.ImageIndex, NodeData>.FileNode a) => a?.l?.EndsWith(q, StringComparison.InvariantCultureIgnoreCase) == true;
 
     protected override GalleRio.CppEngine.ITopSourceBarModel CreateTopBarModel(n6[] d)
     {

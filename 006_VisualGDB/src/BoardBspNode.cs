@@ -11,7 +11,7 @@ class BoardBspNode : BspNodeBase, IBootItem
     {
     }
 
-    protected override void AddChildren(ref IEnumerable<HierarchyItem> akx)
+    protected override void AddChildren(ref IEnumerable<BuildRequest3> akx)
     {
         base.AddChildren(ref akx);
 
@@ -26,7 +26,7 @@ class BoardBspNode : BspNodeBase, IBootItem
                     insertPos = i + 1;
                     break;
                 }
-            items.Insert(insertPos, (HierarchyItem)((CMakeTargetModels.BspConfiguration)l).b);
+            items.Insert(insertPos, (BuildRequest3)((CMakeTargetModels.BspConfiguration)l).b);
             akx = items;
         }
     }

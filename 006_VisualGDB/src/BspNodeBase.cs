@@ -19,7 +19,7 @@ partial class BspNodeBase : ProjectItem
     /// Hides files already shown elsewhere: listed resources, the board file and the placeholder
     /// source file.
     /// </summary>
-    protected override void FilterItems(ref HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry[] akx)
+    protected override void FilterItems(ref SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.FileNode[] akx)
     {
         base.FilterItems(ref akx);
 
@@ -45,15 +45,15 @@ partial class BspNodeBase : ProjectItem
     /// <summary>
     /// An inactive configuration shows no children at all, not even the resource list.
     /// </summary>
-    protected override void AddChildren(ref IEnumerable<HierarchyItem> akx)
+    protected override void AddChildren(ref IEnumerable<BuildRequest3> akx)
     {
         base.AddChildren(ref akx);
         if (IsInactive)
-            akx = new HierarchyItem[0];
+            akx = new BuildRequest3[0];
         else if (h.h1 is CMakeTargetModels.BspConfiguration c && c.dvc != null)
-            akx = akx.AppendSlow<HierarchyItem>(new j63(h, c.dvc));
+            akx = akx.AppendSlow<BuildRequest3>(new j63(h, c.dvc));
         if (h.h1 is CMakeTargetModels.BspBoardInfo bw)
-            akx = akx.AppendSlow<HierarchyItem>(new wx1(h, h, bw));
+            akx = akx.AppendSlow<BuildRequest3>(new wx1(h, h, bw));
     }
 
     public override bool Refresh(object aValue)
@@ -61,7 +61,7 @@ partial class BspNodeBase : ProjectItem
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget> node = this;
+        SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget> node = this;
         // The suffix is appended after the base refresh so it is not overwritten.
         if (node.c1 != null && IsInactive)
             node.c1 += BspNodeBase.e;

@@ -33,7 +33,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
         return a4.k8(target, file, relative);
     }
 
-    public virtual void SetHeaderFileOnly(HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry item, bool headerOnly)
+    public virtual void SetHeaderFileOnly(SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.FileNode item, bool headerOnly)
     {
         ProjectModel.BuildTarget target = item.g as ProjectModel.BuildTarget ?? throw new Exception("Could not locate a target that defines " + item.l);
         EditableTarget editable = GetOrCreateEditableTarget(ref target, x1.d, k.a);
@@ -458,7 +458,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
         return false;
     }
 
-    public virtual cx1 RenameSourceFile(ProjectModel.BuildTarget c, HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry r, string k)
+    public virtual cx1 RenameSourceFile(ProjectModel.BuildTarget c, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.FileNode r, string k)
     {
         var baseName = r.f;
         var stripped = GetSourcePath(c, r.v1, true) ?? baseName;
@@ -588,7 +588,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
         else
             comparer = StringComparer.InvariantCulture;
 
-        Dictionary<string, HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry> knownFiles = a4.h7.ToOverridingDictionary(t => PathNames.m(t.l), comparer);
+        Dictionary<string, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.FileNode> knownFiles = a4.h7.ToOverridingDictionary(t => PathNames.m(t.l), comparer);
 
         if (!knownFiles.ContainsKey(listsFile.h))
         {

@@ -96,13 +96,13 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		}
 
 		var updatedTargets = updatedModel.Targets;
-		var extraItems = rootFilters.Cast<HierarchyItem>().ToList();
+		var extraItems = rootFilters.Cast<BuildRequest3>().ToList();
 		rootFilters = null;
 		// Subclasses may add root items or replace the target array by ref, so the count check
 		// below sees their result.
 		CollectExtraItems(extraItems, updatedModel, folderContents, ref updatedTargets);
 
-		IEnumerable<HierarchyItem> targetItems;
+		IEnumerable<BuildRequest3> targetItems;
 		// A single target is flattened: its contents appear directly under the root instead of
 		// under a target node.
 		if (updatedTargets.Length == 1)
@@ -113,7 +113,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		else
 			targetItems = updatedTargets;
 
-		UpdateSubItems(extraItems.Cast<HierarchyItem>().Concat(targetItems).Concat(_Engine.CreateGlobalProjectModel()));
+		UpdateSubItems(extraItems.Cast<BuildRequest3>().Concat(targetItems).Concat(_Engine.CreateGlobalProjectModel()));
 		// Rebuilt after every successful load so the handler matches the current engine state.
 		CommandHandler = CreateCommandHandler(_Engine);
 		return true;
@@ -124,7 +124,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		return new ProjectCommandHandler(engine);
 	}
 
-	protected virtual void CollectExtraItems(List<HierarchyItem> items, CMakeUpdatedProjectModel model, Dictionary<string, SourceFilterItem.SourceFilter> folderContents, ref CMakeUpdatedProjectModel.CMakeTargetReference[] updatedTargets) { }
+	protected virtual void CollectExtraItems(List<BuildRequest3> items, CMakeUpdatedProjectModel model, Dictionary<string, SourceFilterItem.SourceFilter> folderContents, ref CMakeUpdatedProjectModel.CMakeTargetReference[] updatedTargets) { }
 
 	public override PropertyBag GetBrowseObject()
 	{

@@ -4,7 +4,7 @@ using VisualGDB.LinuxKernel.Backend;
 
 #nullable enable
 
-internal class ConfigFolderNode : d6<LinuxKernelProject, Icons.ImageIndex, ProjectNode>
+internal class ConfigFolderNode : SourceFilterNode<LinuxKernelProject, Icons.ImageIndex, ProjectNode>
 {
     public ConfigFolderNode(LinuxKernelProject a, ProjectTree<LinuxKernelProject, Icons.ImageIndex, ProjectNode>.SourceGroup b, ConfigNodeFactory c)
         : base(a, b, c, Icons.ImageIndex.Folder_Filter_Closed, Icons.ImageIndex.Folder_Filter_Open)

@@ -394,7 +394,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override bool ShouldShowItem(
-      HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry a) {
+      SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.FileNode a) {
     if (!base.ShouldShowItem(a))
       return false;
     if (a.g is ProjectModel.BuildTarget q) {
@@ -469,7 +469,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override bool IsEditableItem(
-      HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry a) {
+      SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.FileNode a) {
     if (a.g is ProjectModel.BuildTarget q) {
       if (q.h1 is CMakeTargetModels.BspPackage || q.h1 is CMakeTargetModels.BspComponent)
         return true;
@@ -479,7 +479,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override void CopyItemToProject(
-      HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemEntry a) {
+      SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.FileNode a) {
     // A file can be copied only when its package is referenced by an executable. The first
     // executable that references that BSP receives the copy.
     var bsp =
@@ -511,7 +511,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   private class ItemViewFactory : ItemOptions {
-    public override hs2 CreateViewModel(ProjectBase a, HierarchyItem b) {
+    public override hs2 CreateViewModel(ProjectBase a, BuildRequest3 b) {
       var c = (EmbeddedCMakeProject)a;
       // Case order matters: FrameworkReference must be tested before BspComponent, because the
       // reference is matched as a component below.

@@ -90,7 +90,7 @@ class FrameworkItem : BspNodeBase
         return true;
     }
 
-    protected override void AddChildren(ref IEnumerable<HierarchyItem> akx)
+    protected override void AddChildren(ref IEnumerable<BuildRequest3> akx)
     {
         base.AddChildren(ref akx);
         // Only test framework nodes keep folder children.

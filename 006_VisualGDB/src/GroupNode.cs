@@ -1,8 +1,9 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-abstract class GroupNode<UnderlyingType> : GroupNodeBase<UnderlyingType, LinuxKernelProject, Icons.ImageIndex, ProjectItem> where UnderlyingType : class
+abstract class GroupNode<UnderlyingType> : FileItemBase<UnderlyingType, LinuxKernelProject, Icons.ImageIndex, ProjectItem> where UnderlyingType : class
 {
 	protected GroupNode(LinuxKernelProject project, string name, Icons.ImageIndex lightIcon, Icons.ImageIndex darkIcon, UnderlyingType underlyingObject) : base(project, name, lightIcon, darkIcon, new NodeFactory(), underlyingObject, false) { }
 }

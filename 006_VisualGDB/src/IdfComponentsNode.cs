@@ -26,11 +26,11 @@ internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
 	/// Component children come first, followed by targets; targets whose edit state has g set are
 	/// hidden.
 	/// </summary>
-	protected override IEnumerable<HierarchyItem> GetItems(IdfProjectNode owner)
+	protected override IEnumerable<BuildRequest3> GetItems(IdfProjectNode owner)
 	{
 		// A null c yields no component children instead of throwing.
-		return owner.c.EnsureNotNull().Select(p => (HierarchyItem)new gn3(p))
-			.Concat(owner.f.Where(IsVisibleTarget).Cast<HierarchyItem>());
+		return owner.c.EnsureNotNull().Select(p => (BuildRequest3)new gn3(p))
+			.Concat(owner.f.Where(IsVisibleTarget).Cast<BuildRequest3>());
 	}
 	public override bool TryUpdate(object info)
 	{

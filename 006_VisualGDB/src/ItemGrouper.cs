@@ -12,14 +12,14 @@ class ItemGrouper : ItemGroupingBase
     {
     }
 
-    protected override void GroupItems(ref IEnumerable<HierarchyItem> akx)
+    protected override void GroupItems(ref IEnumerable<BuildRequest3> akx)
     {
         base.GroupItems(ref akx);
 
-        var allItems = new List<HierarchyItem>();
-        var nonBSPEntries = new List<HierarchyItem>();
-        var frameworkEntries = new List<HierarchyItem>();
-        var restEntries = new List<HierarchyItem>();
+        var allItems = new List<BuildRequest3>();
+        var nonBSPEntries = new List<BuildRequest3>();
+        var frameworkEntries = new List<BuildRequest3>();
+        var restEntries = new List<BuildRequest3>();
         foreach (var item in akx)
         {
             TargetHost data = (item as ProjectModel.TargetReference)?.c?.h1;

@@ -241,17 +241,17 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         }
     }
 
-    public bool HasSourceItem(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item)
+    public bool HasSourceItem(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
     {
         return item.Source != null;
     }
 
-    public static bool IsMakefile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item)
+    public static bool IsMakefile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
     {
         return PathNames.GetFileName(item?.Path) == "Makefile";
     }
 
-    public void UploadFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item)
+    public void UploadFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
     {
         string remotePath = item.Path;
         try
@@ -503,7 +503,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         return PathNames.Combine(dir, relativePath);
     }
 
-    public FileOperationResult RenameSourceFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item, string newName)
+    public FileOperationResult RenameSourceFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item, string newName)
     {
         CppCodeModel model = item.Source as CppCodeModel;
         if (model != null)
@@ -518,7 +518,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         return RemoteFileSystem.FileExists(uri.Path);
     }
 
-    public FileOperationResult DeleteSourceFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item)
+    public FileOperationResult DeleteSourceFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
     {
         CppCodeModel model = item.Source as CppCodeModel;
         if (model != null)

@@ -887,7 +887,7 @@ internal abstract class ProjectTreeBase : TreeNodeBase<KernelProject, Icons.Imag
     }
 }
 
-internal class FolderTreeNode : FilterNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
+internal class FolderTreeNode : SourceFilterNode<KernelProject, Icons.ImageIndex, ProjectItem>
 {
     public FolderTreeNode(KernelProject project, ItemGroup group, NodeFactory factory)
         : base(project, group, factory, Icons.ImageIndex.Folder_Filter_Closed, Icons.ImageIndex.Folder_Filter_Open)
@@ -910,7 +910,7 @@ internal class FolderTreeNode : FilterNodeBase<KernelProject, Icons.ImageIndex, 
     }
 }
 
-internal class FileTreeNode : DirectoryNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
+internal class FileTreeNode : SourceFolderNode2<KernelProject, Icons.ImageIndex, ProjectItem>
 {
     public FileTreeNode(KernelProject project, ItemEvent itemEvent, NodeFactory factory)
         : base(project, itemEvent, factory, Icons.ImageIndex.Folder_Normal_Closed, Icons.ImageIndex.Folder_Normal_Open)

@@ -7,7 +7,7 @@ using Microsoft.Win32;
 using VisualGDB.Backend;
 using VisualGDB.Core.CMakeClient;
 
-class NormalFolderItem : gm3<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
+class NormalFolderItem : ProjectItemNode4<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
 {
 	public NormalFolderItem(ProjectContext b, ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.v folder)
 		: base(b, b.s4, folder, sa.ImageIndex.Folder_Normal_Open, sa.ImageIndex.Folder_Normal_Closed)

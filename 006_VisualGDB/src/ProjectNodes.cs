@@ -51,7 +51,7 @@ internal abstract class KernelNodeBase : KernelItems
     }
 }
 
-internal class FilterFolderNode : FilterNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>
+internal class FilterFolderNode : SourceFilterNode<LinuxKernelProject, Icons.ImageIndex, ProjectItem>
 {
     public FilterFolderNode(LinuxKernelProject project, KernelItems.FilterEntry filter, NodeFactory factory) : base(project, filter, factory, Icons.ImageIndex.Folder_Filter_Closed, Icons.ImageIndex.Folder_Filter_Open)
     {
@@ -147,7 +147,7 @@ internal class SourceFolderNode : FolderNodeBase<LinuxKernelProject, Icons.Image
     }
 }
 
-internal class SourceFileNode : FileNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>
+internal class SourceFileNode : SourceFileItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>
 {
     public SourceFileNode(LinuxKernelProject project, KernelItems.FileEntry file, NodeFactory factory) : base(project, file, factory)
     {

@@ -247,7 +247,7 @@ internal class CMakeFilesGroup : GroupItemBase<nm.Message.Reply.BuildFiles>
 	}
 }
 
-internal class FilterGroup : d6<CMakeProject, ImageIndex, nm.Message.Reply.CodeModel.Target>
+internal class FilterGroup : SourceFilterNode<CMakeProject, ImageIndex, nm.Message.Reply.CodeModel.Target>
 {
 	public FilterGroup(CMakeProject project, SourceGroup group, ItemFactory factory) : base(project, group, factory, ImageIndex.Folder_Filter_Closed, ImageIndex.Folder_Filter_Open)
 	{

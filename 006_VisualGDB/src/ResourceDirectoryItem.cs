@@ -1,3 +1,4 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using System.Collections.Generic;
 using System.Linq;
 using Dravidor;
@@ -33,7 +34,7 @@ partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 
 	protected override string GetProjectLabel(eg list) => list.Definition.Name;
 
-	protected override GroupNodeBase<eg, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+	protected override FileItemBase<eg, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
 	TreeItemRecord[] PopulateItems(eg ri)
 	{
@@ -58,7 +59,7 @@ partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 		return PopulateItems(_RepresentedItem);
 	}
 
-	public partial class BrowseObject : GroupNodeBase<eg, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject
+	public partial class BrowseObject : FileItemBase<eg, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject
 	{
 		public string Name
 		{

@@ -3,7 +3,7 @@ using System.Linq;
 using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
 using static CMakeFileApi;
 
-internal class TargetFolderNode : hq<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal class TargetFolderNode : VirtualFolderNode2<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
     public TargetFolderNode(CMakeProject support, BackendObject<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target> owner, a51<CMakeProject> project) : base(support, owner, project, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
     {

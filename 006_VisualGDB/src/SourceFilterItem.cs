@@ -132,14 +132,14 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 		private readonly SourceFilterItem _Item;
 	}
 
-	public class SourceFilter : HierarchyItem
+	public class SourceFilter : BuildRequest3
 	{
 		public string FolderName => NestedItem.Name;
 
 		public SourceFilter(CMakeBuildSubsystemSettings.VirtualProjectItemFolder item, SourceFilter parentItem)
 		{
 			Subfolders = new List<SourceFilter>();
-			Subitems = new List<HierarchyItem>();
+			Subitems = new List<BuildRequest3>();
 			// A null folder is rejected because the name and path are derived from it.
 			NestedItem = item ?? throw new ArgumentException("folder");
 			ParentItem = parentItem;
@@ -148,10 +148,10 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 		public virtual string UniqueID => "vfolder:" + NestedItem?.Name;
 		public string VirtualPath => (ParentItem?.VirtualPath ?? "vfolder:/") + "/" + NestedItem?.Name;
 
-		public IEnumerable<HierarchyItem> Children => Subfolders.Cast<HierarchyItem>().Concat(Subitems);
+		public IEnumerable<BuildRequest3> Children => Subfolders.Cast<BuildRequest3>().Concat(Subitems);
 
 		public readonly List<SourceFilter> Subfolders;
-		public readonly List<HierarchyItem> Subitems;
+		public readonly List<BuildRequest3> Subitems;
 		public readonly CMakeBuildSubsystemSettings.VirtualProjectItemFolder NestedItem;
 		public readonly SourceFilter ParentItem;
 	}

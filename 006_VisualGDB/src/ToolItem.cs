@@ -3,12 +3,12 @@
 /// </summary>
 class ToolItem : CommandItemBase
 {
-    public ToolItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemContainer description, ItemOptions sortBy)
+    public ToolItem(ProjectBase owner, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description, ItemOptions sortBy)
         : base(owner, description, sortBy)
     {
     }
 
-    protected override void InitializeCommands(HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.ItemContainer description)
+    protected override void InitializeCommands(SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description)
     {
         d_4 = new ToolCommands(this);
         // Cleared so this node carries no secondary command handler.

@@ -1,3 +1,4 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
@@ -5,7 +6,7 @@ using Dravidor;
 using MeldeTia.Tools;
 using v01 = CMakeServerClient;
 
-abstract class GroupItem<_UnderlyingType> : GroupNodeBase<_UnderlyingType, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target> where _UnderlyingType : class
+abstract class GroupItem<_UnderlyingType> : FileItemBase<_UnderlyingType, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target> where _UnderlyingType : class
 {
 	protected GroupItem(ze1 owner, string text, du2.ImageIndex image, du2.ImageIndex imageIfExpanded, _UnderlyingType item) : base(owner, text, image, imageIfExpanded, owner.ConfigurationRange, item, false) { }
 }

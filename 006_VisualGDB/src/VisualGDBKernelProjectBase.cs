@@ -4,15 +4,15 @@
 /// </summary>
 internal class ProjectNodeFactory
 {
-    public ProjectNode CreateNode(KernelProject project, HierarchyItem item)
+    public ProjectNode CreateNode(KernelProject project, BuildRequest3 item)
     {
         if (item is CppCodeModel model)
             return new ModelRootNode(project, model, false);
-        if (item is HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry entry)
+        if (item is SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry)
             return new ProjectFileNode(project, entry, this);
-        if (item is HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemContainer container)
+        if (item is SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.VirtualNode container)
             return new FolderTreeNode(project, container, this);
-        if (item is HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderEntry folder)
+        if (item is SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderGroupNode folder)
             return new NormalFolderNode(project, folder, this);
         if (item is ScriptItem script)
             return new ScriptNode(project, script);
@@ -24,7 +24,7 @@ internal class ProjectNodeFactory
     }
 }
 
-internal abstract class ProjectTreeBase : HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
+internal abstract class ProjectTreeBase : SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
 {
     /// <summary>
     /// Every tree built from this base gets its own node factory.
@@ -35,9 +35,9 @@ internal abstract class ProjectTreeBase : HierarchyNode<KernelProject, LinuxKern
     }
 }
 
-internal class FolderTreeNode : FilterFolderNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
+internal class FolderTreeNode : SourceFilterNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
 {
-    public FolderTreeNode(KernelProject project, HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemContainer container, ProjectNodeFactory factory)
+    public FolderTreeNode(KernelProject project, SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.VirtualNode container, ProjectNodeFactory factory)
         : base(project, container, factory, LinuxKernelHost.ImageIndex.Folder_Filter_Closed, LinuxKernelHost.ImageIndex.Folder_Filter_Open)
     {
     }
@@ -46,7 +46,7 @@ internal class FolderTreeNode : FilterFolderNodeBase<KernelProject, LinuxKernelH
     /// Only containers tied to a code model get command handlers; the others clear them, so a
     /// reused node keeps no stale handler.
     /// </summary>
-    protected override void LoadFolder(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemContainer container)
+    protected override void LoadFolder(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.VirtualNode container)
     {
         if (container.Model != null)
         {
@@ -62,12 +62,12 @@ internal class FolderTreeNode : FilterFolderNodeBase<KernelProject, LinuxKernelH
 
 internal class NormalFolderNode : FolderNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
 {
-    public NormalFolderNode(KernelProject project, HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderEntry folder, ProjectNodeFactory factory)
+    public NormalFolderNode(KernelProject project, SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderGroupNode folder, ProjectNodeFactory factory)
         : base(project, folder, factory, LinuxKernelHost.ImageIndex.Folder_Normal_Closed, LinuxKernelHost.ImageIndex.Folder_Normal_Open)
     {
     }
 
-    protected override void LoadNormalFolder(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderEntry folder)
+    protected override void LoadNormalFolder(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderGroupNode folder)
     {
         // The label is set before handlers, so a folder without a model still gets a name.
         Label = Project.CreateFolderLabel(folder.Name, folder.Model, folder.Path);
@@ -131,9 +131,9 @@ internal class NormalFolderNode : FolderNodeBase<KernelProject, LinuxKernelHost.
     }
 }
 
-internal class ProjectFileNode : FileNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
+internal class ProjectFileNode : SourceFileItemBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
 {
-    public ProjectFileNode(KernelProject project, HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry entry, ProjectNodeFactory factory)
+    public ProjectFileNode(KernelProject project, SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, ProjectNodeFactory factory)
         : base(project, entry, factory)
     {
         CommandHandler = new FileNodeActions(this);
@@ -154,12 +154,12 @@ internal class ProjectFileNode : FileNodeBase<KernelProject, LinuxKernelHost.Ima
     /// </summary>
     protected override bool CanRenameFile => Project.HasSourceItem(Entry);
 
-    protected override FileOperationResult DeleteFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry entry, bool permanent)
+    protected override FileOperationResult DeleteFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, bool permanent)
     {
         return Project.DeleteSourceFile(entry);
     }
 
-    protected override FileOperationResult RenameFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry entry, string newName)
+    protected override FileOperationResult RenameFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, string newName)
     {
         return Project.RenameSourceFile(entry, newName);
     }

@@ -29,9 +29,9 @@ class SourcesFolderNode : ProjectNodeBase
 		CommandHandler = new SourcesNodeActions(project, target);
 	}
 
-	protected override HierarchyItem[] CreateNodes()
+	protected override BuildRequest3[] CreateNodes()
 	{
-		var nodes = new List<HierarchyItem>();
+		var nodes = new List<BuildRequest3>();
 		var group = Backend.TargetGroup as ArduinoTargetGroup;
 		if (group != null)
 		{
@@ -61,13 +61,13 @@ class SourcesFolderNode : ProjectNodeBase
 		return false;
 	}
 
-	protected override IEnumerable<HierarchyItem> BuildChildren(IEnumerable<BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry> entries)
+	protected override IEnumerable<BuildRequest3> BuildChildren(IEnumerable<BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry> entries)
 	{
 		// Entries are keyed by display name. The recursive builder takes out the entries it places
 		// in the sketch folder tree, and whatever is left over is appended after the tree.
 		var entriesByName = entries.ToOverridingDictionary(e => NameForComparison(e), VirtualSourceFolder.PathComparer.Instance);
 		var root = (OwnerProject as ArduinoProject).SketchSettings.RootSketchFolder.CreateBackendObjectRecursively<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>(OwnerProject, Backend, entriesByName, null);
-		return root.Children.Concat(entriesByName.Values.Cast<HierarchyItem>());
+		return root.Children.Concat(entriesByName.Values.Cast<BuildRequest3>());
 	}
 
 	protected override object CreateBrowseObject()
