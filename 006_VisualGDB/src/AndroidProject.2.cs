@@ -23,7 +23,7 @@ internal class AndroidProject : CMakeProject
 		_IgnoredSubfolders = new IgnoredSubfoldersFilter(HostHelpers.AppServices.AppSettings.CMake.IngoredCMakeSubfolders);
 	}
 
-	protected override IBuildConfiguration[] CreateConfigurations()
+	protected override IFileSource[] CreateConfigurations()
 	{
 		try
 		{
@@ -45,7 +45,7 @@ internal class AndroidProject : CMakeProject
 			if (abiNames.Length == 0)
 				abiNames = new[] { "armeabi", "armeabi-v7a", "arm64-v8a", "x86", "x86_64" };
 
-			List<IBuildConfiguration> builds = new List<IBuildConfiguration>();
+			List<IFileSource> builds = new List<IFileSource>();
 			// Each ABI gets one debug and one release configuration, so five ABIs give ten
 			// configurations.
 			foreach (var name in abiNames)

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using VisualGDB;
-using VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
+using static VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 using VisualGDB.Builder;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;

@@ -15,7 +15,7 @@ using VisualGDB.Backend.Arduino;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
-using VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
+using static VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VisualGDB.ProjectEngine;
 using VisualGDB.Wizard.Toolchains;
@@ -24,7 +24,7 @@ using static VisualGDB.Backend.Arduino.ArduinoDependencyCollection;
 
 internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IHighLevelHeaderDiscoveryTipProvider, GalleRio.CppEngine.IBuildSettingsAccesor, GalleRio.CppEngine.IProjectWithNoHeaderDiscovery, IProjectWithHeaderDiscovery
 {
-    public ArduinoProject(i1 a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b)
+    public ArduinoProject(Images a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b)
     {
         d1 = new Dictionary<string, VisualGDB.Backend.Arduino.ArduinoDependencyCollection.Dependency>();
         j2 = cdb.Project as VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoProjectSubsystemSettings;
@@ -69,7 +69,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
 
     protected override string ProgressMessage => "Querying Arduino code model...";
 
-    public static bool IsSketchEntry(HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemContainer a) => a != null && a.e.Contains(q);
+    public static bool IsSketchEntry(HierarchyNode<ItemKey, Images.ImageIndex, NodeData>.ItemContainer a) => a != null && a.e.Contains(q);
 
     public override void b_6()
     {
@@ -969,7 +969,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
     {
         switch (a)
         {
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemContainer container:
+        case HierarchyNode<ItemKey, Images.ImageIndex, NodeData>.ItemContainer container:
             return new wv(this, container, b);
         case vu2 n:
             return new sq(this, n);
@@ -977,7 +977,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
             return new y91(this, reference);
         case t5 item:
             return new wk1(this, item);
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry entry when entry.l.EndsWith(q, StringComparison.InvariantCultureIgnoreCase):
+        case HierarchyNode<ItemKey, Images.ImageIndex, NodeData>.ItemEntry entry when entry.l.EndsWith(q, StringComparison.InvariantCultureIgnoreCase):
             return new MainSketchNode(this, entry, b);
         case FolderModel folder:
             return new FolderNode(this, b, folder);
@@ -990,7 +990,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
     {
         switch (a)
         {
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry d when d.g is w4:
+        case HierarchyNode<ItemKey, Images.ImageIndex, NodeData>.ItemEntry d when d.g is w4:
             {
                 var e = new qd3(s1.n, xj.d);
                 var h = e.g(d.l);
@@ -1012,7 +1012,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         return new CodeModelBuildTask(this, c);
     }
 
-    protected override bool IsSketchTarget(HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry a) => a?.l?.EndsWith(q, StringComparison.InvariantCultureIgnoreCase) == true;
+    protected override bool IsSketchTarget(HierarchyNode<ItemKey, Images.ImageIndex, NodeData>.ItemEntry a) => a?.l?.EndsWith(q, StringComparison.InvariantCultureIgnoreCase) == true;
 
     protected override GalleRio.CppEngine.ITopSourceBarModel CreateTopBarModel(n6[] d)
     {

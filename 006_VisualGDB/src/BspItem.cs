@@ -63,7 +63,7 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
     public override PropertyBag GetProperties()
     {
         PropertyBag2 properties = new PropertyBag2(new BrowseObject(this), a_4, "BSP Properties");
-        i2.PropertyHandle handle;
+        CMakeStatement.CMakeCommandInfo handle;
         properties.h = ccw.r6.c(this, null, out handle);
         return properties;
     }

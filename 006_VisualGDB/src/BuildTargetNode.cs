@@ -14,7 +14,7 @@ class BuildTargetNode : ProjectNode
 	{
 		m_2 = true;
 
-		((ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>)this).l_2 = IconCatalog.ImageIndex.Chip;
+		((ListItemBase<ProjectSettings, Images.ImageIndex, ProjectConfiguration>)this).l_2 = Images.ImageIndex.Chip;
 
 		y = new BuildTargetCommandHandler(host, configuration);
 	}

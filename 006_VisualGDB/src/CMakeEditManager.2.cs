@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using MeldeTia.Tools;
 
-internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>, w21<di.ComponentRef>, IDisposable, u9
+internal partial class CMakeEditManager : kr<di.ComponentRef, CMakeStatement.CMakeCommandInfo>, w21<di.ComponentRef>, IDisposable, u9
 {
     private static bool IsHeaderFileOnlyStatement(x5 statement)
     {
@@ -578,7 +578,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return y.TryGet(0);
     }
 
-    public void AddTargetDependency(ItemUri dir, string targetName, string statementTemplate, s1[] sources, s1[] extraFiles, i3 flags = i3.b)
+    public void AddTargetDependency(ItemUri dir, string targetName, string statementTemplate, s1[] sources, s1[] extraFiles, TemplateExpansionMode flags = TemplateExpansionMode.Default)
     {
         ItemUri listsFile = dir.o(r1);
         StringComparer comparer;
@@ -615,8 +615,8 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             if (!knownFiles.ContainsKey(parentLists.h))
                 throw new Exception(parentLists.h + " is not read by CMake. Please check your settings.");
 
-            // The i3.a flag skips the confirmation.
-            if ((flags & i3.a) == 0)
+            // The SkipConfirmation flag skips the confirmation.
+            if ((flags & TemplateExpansionMode.SkipConfirmation) == 0)
             {
                 string question;
                 if (exists)
@@ -644,7 +644,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         {
             string path = template.ApplyTemplate(file.a);
             string created = a4.e3(dir, path, template.ApplyTemplate(file.b), false, true);
-            // Only the first created file is opened, and only when the i3.c flag is set.
+            // Only the first created file is opened, and only when the OpenCreatedFile flag is set.
             if (firstFile == null)
                 firstFile = created;
         }
@@ -652,7 +652,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         c8 statements = ((dp1)a4.c_2).a_4(listsFile.p(), false);
         statements.l_2(new string[] { "", template.ApplyTemplate(statementTemplate) });
         a4.c_2.c_2(null);
-        if (firstFile != null && (flags & i3.c) != 0)
+        if (firstFile != null && (flags & TemplateExpansionMode.OpenCreatedFile) != 0)
             a4.c_2.a_2(new d53(firstFile), true);
     }
 
@@ -956,7 +956,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             {
                 if (f != null)
                 {
-                    i2.PropertyHandle handle = target.v;
+                    CMakeStatement.CMakeCommandInfo handle = target.v;
                     if (handle != null)
                     {
                         di.h location = new di.h(handle.dvw.a);
@@ -1053,7 +1053,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
 
     private ng2 BuildTargetInfo(di.ComponentRef target, out sd.b definition)
     {
-        i2.PropertyHandle handle = target.v;
+        CMakeStatement.CMakeCommandInfo handle = target.v;
         string directory = GetTargetDirectory(target);
         definition = handle?.d;
 
@@ -1107,7 +1107,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             throw new Exception("Failed to instantiate structured properties for " + target.dwf?.name);
 
         eo2.x.d("Created property list for " + target.dwf?.name + " using " + statementDescriptors.g_2.FirstOrDefault().a + " and " + propertyDescriptors.g_2.FirstOrDefault().a);
-        kr<di.ComponentRef, i2.PropertyHandle>.d(Enumerable.Concat<uw1>(properties.m.EnsureNotNull<uw1>(), statementDescriptors.a));
+        kr<di.ComponentRef, CMakeStatement.CMakeCommandInfo>.d(Enumerable.Concat<uw1>(properties.m.EnsureNotNull<uw1>(), statementDescriptors.a));
 
         editable.b = definition;
         editable.a = properties;
@@ -1177,7 +1177,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             return backend.a;
     }
 
-    protected override w83 GetPropertyDescriptors(IFileSource<di.ComponentRef> c, wu a, out i2.PropertyHandle d)
+    protected override w83 GetPropertyDescriptors(IFileSource<di.ComponentRef> c, wu a, out CMakeStatement.CMakeCommandInfo d)
     {
         var p = c.f_2;
         if (p == null)

@@ -499,14 +499,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		// An overriding dictionary is used, so when two settings entries share a TargetID the
 		// later one wins. A null TargetID is stored under the empty key.
 		_TargetSettings = k2.ProjectModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
-		base.r2 = ProjectBase.c1<IBuildConfiguration>(CreateConfigurations());
+		base.r2 = ProjectBase.c1<IFileSource>(CreateConfigurations());
 		_StatusReporter?.b_2("Loaded " + bmh.SavedFileName + ". Waiting for VS to set the active configuration...");
 		UpdateState(StatusMessage.a(BuildMode.a));
 	}
 
-	protected virtual IBuildConfiguration[] CreateConfigurations()
+	protected virtual IFileSource[] CreateConfigurations()
 	{
-		IBuildConfiguration[] configs = new c7[] { new c7(this, "Debug", true), new c7(this, "Release", false), new c7(this, "RelWithDebInfo", false), new c7(this, "MinSizeRel", false) };
+		IFileSource[] configs = new c7[] { new c7(this, "Debug", true), new c7(this, "Release", false), new c7(this, "RelWithDebInfo", false), new c7(this, "MinSizeRel", false) };
 		return configs;
 	}
 
@@ -551,7 +551,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return pages;
 	}
 
-	protected override IDELevelProjectInfoForBuilding GetBuildInfo(IBuildConfiguration c, ProjectEventArgs baseArgs)
+	protected override IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource c, ProjectEventArgs baseArgs)
 	{
 		var config = c as c7;
 		if (config == null)
@@ -594,7 +594,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			Services.w(() => Reload(false, false, 0), false);
 	}
 
-	public bool IsUpToDate(bool currentStateBuilding, IBuildConfiguration config)
+	public bool IsUpToDate(bool currentStateBuilding, IFileSource config)
 	{
 		if (!k2.ProjectModeSettings.ProjectItemSettings.UseCMakeUpToDateCheck)
 			return false;
@@ -624,7 +624,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public event EventHandler<ProjectEventArgs> BuildRequested;
 
-	public void SetActiveConfiguration(IBuildConfiguration configuration)
+	public void SetActiveConfiguration(IFileSource configuration)
 	{
 		var config = configuration as c7;
 		if (config == null)
@@ -1256,14 +1256,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		p(path, a);
 	}
 
-	public bool IsCMakeConfiguration(IBuildConfiguration configuration)
+	public bool IsCMakeConfiguration(IFileSource configuration)
 	{
 		return configuration is c7;
 	}
 
 	public c7 CurrentConfiguration => j4;
 
-	public void SetConfiguration(IBuildConfiguration configuration, bool launchInBackground)
+	public void SetConfiguration(IFileSource configuration, bool launchInBackground)
 	{
 		StartDebuggingWithOptions(configuration, launchInBackground, false, null);
 	}
@@ -1275,7 +1275,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return prj;
 	}
 
-	internal void StartDebuggingWithOptions(IBuildConfiguration configuration, bool launchInBackground, bool launchFlag, PipelineTargetItem target)
+	internal void StartDebuggingWithOptions(IFileSource configuration, bool launchInBackground, bool launchFlag, PipelineTargetItem target)
 	{
 		var config = configuration as c7;
 		var info = new IDELevelProjectInfoForDebugging();
@@ -1358,7 +1358,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		ConfigureDebugInfo(info, configuration, startupTarget);
 	}
 
-	public void OnConfigurationAdded(IBuildConfiguration configuration)
+	public void OnConfigurationAdded(IFileSource configuration)
 	{
 	}
 

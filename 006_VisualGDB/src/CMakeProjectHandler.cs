@@ -8,8 +8,8 @@ using GalleRio.CppEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDBProjectHelpers;
-using TargetTreeBase = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>;
-using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
+using TargetTreeBase = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>;
+using TreeFileItem = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
 
 internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDisposable, IProjectSettings, IProjectNode, u6, ITreeSource<nm.Message.Reply.CodeModel.Target> {
     public System.Windows.Forms.ImageList Icons { get { return m2.c; } }
@@ -23,10 +23,10 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             return h1;
         }
     }
-    public in1[] Configurations { get { return this.f4; } private set { this.f4 = value; } }
+    public IFileSource[] Configurations { get { return this.f4; } private set { this.f4 = value; } }
 
     public event System.EventHandler Changed;
-    public event ib TargetsChanged;
+    public event ContextChangedHandler TargetsChanged;
     public event System.EventHandler<jg> SettingsChanged;
     public event System.EventHandler<bk> LaunchRequested;
 
@@ -34,7 +34,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     /// Projects whose CMake settings carry an Android extension get the nj1 handler. All other
     /// projects get a plain CMakeProject.
     /// </summary>
-    internal static IProject Create(ImageListKeys icons, string settingsFile) {
+    internal static IProject Create(ProjectHost icons, string settingsFile) {
         var settings = vg2.b(new VisualGDB.ProjectSettingsFileInfo(settingsFile), false);
         var android = (settings.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.AndroidExtension;
         if (android != null)
@@ -327,7 +327,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     {
         return item.l != null;
     }
-    public CMakeProject(ImageListKeys icons, VisualGDB.VisualGDBProjectSettings2 settings) : base(settings)
+    public CMakeProject(ProjectHost icons, VisualGDB.VisualGDBProjectSettings2 settings) : base(settings)
     {
         h1 = typeof(CommandId);
         this.m2 = icons;
@@ -358,7 +358,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         // supplies a configuration.
         this.UpdateState(LinkMode.d);
     }
-    protected virtual in1[] CreateConfigurations()
+    protected virtual IFileSource[] CreateConfigurations()
     {
         // Debug is the only configuration created with true. Subclasses may override this list.
         return new ua[] { new ua(this, "Debug", true), new ua(this, "Release", false), new ua(this, "RelWithDebInfo", false), new ua(this, "MinSizeRel", false) };
@@ -400,7 +400,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             return pages.AppendSlow(new PropertyItem { a = m2.b.bhj, b = new DeploymentSettingsWrapper(this) }).ToArray();
         return pages;
     }
-    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(in1 configuration, bk args)
+    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource configuration, bk args)
     {
         ua config = configuration as ua;
         if (config == null) {
@@ -424,7 +424,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             ExtensionHost.w1(this.ReloadAfterFailure, false);
         } //if
     }
-    public bool IsUpToDate(bool rebuild, in1 configuration)
+    public bool IsUpToDate(bool rebuild, IFileSource configuration)
     {
         // Every check must pass to skip a build: the option is enabled, a server is linked in
         // state a, server.l(300) succeeds, and server.i is set.
@@ -467,7 +467,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         }
     }
 
-    public void SetActiveConfiguration(in1 configuration)
+    public void SetActiveConfiguration(IFileSource configuration)
     {
         // Non-ua configurations and the already-active one are ignored, so only a real change
         // triggers a reload.
@@ -901,13 +901,13 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         this.b1.ProjectModeSettings.TargetSpecificSettings = this.z3.Values.ToArray();
         this.q1(a, b);
     }
-    public bool IsConfigurationOf(in1 configuration)
+    public bool IsConfigurationOf(IFileSource configuration)
     {
         return configuration is ua;
     }
     public ua ActiveConfiguration { get { return this.d5; } }
 
-    public void SetConfiguration(in1 configuration, bool startDebugging)
+    public void SetConfiguration(IFileSource configuration, bool startDebugging)
     {
         this.StartDebugSession(configuration, startDebugging, false, null);
     }
@@ -917,7 +917,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         this.FillDebugInfo(info, this.ActiveConfiguration, this.a5);
         return info;
     }
-    internal void StartDebugSession(in1 configuration, bool startDebugging, bool flag, CMakeTargetItem target)
+    internal void StartDebugSession(IFileSource configuration, bool startDebugging, bool flag, CMakeTargetItem target)
     {
         ua config = configuration as ua;
         var debugInfo = new IDELevelProjectInfoForDebugging();
@@ -995,7 +995,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         } //if
         this.FillDebugInfo(info, config, targetToUse);
     }
-    public void OnConfigurationSelected(in1 configuration)
+    public void OnConfigurationSelected(IFileSource configuration)
     {
     }
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ItemSettings { get { return this.x4; } private set { this.x4 = value; } }

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using TargetEntry = ListItemBase<ConnectionAugmentedPluginService, ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>.Entry;
+using TargetEntry = ListItemBase<ConnectionAugmentedPluginService, ProjectHost.ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>.Entry;
 
-class CMakeTarget : GenericExpandableNodeItem<ConnectionAugmentedPluginService, ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>, ISketchTab
+class CMakeTarget : GenericExpandableNodeItem<ConnectionAugmentedPluginService, ProjectHost.ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>, ISketchTab
 {
 	public CMakeTarget(ConnectionAugmentedPluginService sps, TargetEntry root, HierarchyOptions options) 
 		: base(sps, root, options)

@@ -6,7 +6,7 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using CodeModel = nm.Message.Reply.CodeModel;
-using TargetTree = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>;
+using TargetTree = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>;
 
 internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseNode
 {
@@ -55,16 +55,16 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         switch (targetType ?? "")
         {
             case "EXECUTABLE":
-                imageIndex = ImageListKeys.ImageIndex.File_Application;
+                imageIndex = ProjectHost.ImageIndex.File_Application;
                 break;
             case "SHARED_LIBRARY":
-                imageIndex = ImageListKeys.ImageIndex.File_SharedLibrary;
+                imageIndex = ProjectHost.ImageIndex.File_SharedLibrary;
                 break;
             case "STATIC_LIBRARY":
-                imageIndex = ImageListKeys.ImageIndex.File_StaticLibrary;
+                imageIndex = ProjectHost.ImageIndex.File_StaticLibrary;
                 break;
             default:
-                imageIndex = ImageListKeys.ImageIndex.File_Gear;
+                imageIndex = ProjectHost.ImageIndex.File_Gear;
                 break;
         }
 

@@ -13,7 +13,7 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 	{
 		FullPathKey = new FilePath(a.ProjectSPath, a.ProjectSPath, false);
 		StockImageIndex = ItemKind.FileGroup;
-		OutlineImage = ImageListKeys.ImageIndex.CMake;
+		OutlineImage = ProjectHost.ImageIndex.CMake;
 
 		IsFailed = false;
 		Commands = new CommandHandler(a);
@@ -29,7 +29,7 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 		{
 			// Setting the flag switches both the icon and the label; a failed project shows its
 			// full path with a "(failed)" suffix, otherwise only the file name without extension.
-			OutlineImage = value ? ImageListKeys.ImageIndex.CMake_AllTargetsFromFileFailed : ImageListKeys.ImageIndex.CMake;
+			OutlineImage = value ? ProjectHost.ImageIndex.CMakeError : ProjectHost.ImageIndex.CMake;
 			AuxiliaryMetadata = value ? $"{FullPathKey.FullPath} (failed)" : Path.GetFileNameWithoutExtension(FullPathKey.FullPath);
 			isFailed = value;
 		}
@@ -222,20 +222,20 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 }
 
 
-internal class TargetNode : ItemNodeBase<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>
+internal class TargetNode : ItemNodeBase<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>
 {
-	public TargetNode(CMakeProject a, ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem c, ItemFactory b) : base(a, c, b)
+	public TargetNode(CMakeProject a, ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem c, ItemFactory b) : base(a, c, b)
 	{
 	}
 
 	protected override bool CanShowTargets => ProjectHost.HasOwner(FolderTree);
 
-	protected override TreeNode CreateNode(ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem item)
+	protected override TreeNode CreateNode(ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem item)
 	{
 		return ProjectHost.DeleteFile(item);
 	}
 
-	protected override TreeNode CreateNamedNode(ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem item, string name)
+	protected override TreeNode CreateNamedNode(ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem item, string name)
 	{
 		return ProjectHost.RenameFile(item, name);
 	}
@@ -262,8 +262,8 @@ internal class ProjectPropertiesNode : FileItemBase
 			FullPathKey = FilePath.Empty;
 		AuxiliaryMetadata = b.name;
 		StockImageIndex = ItemKind.FileGroup;
-		OutlineImage = ImageListKeys.ImageIndex.CMake;
-		BadgeImage = ImageListKeys.ImageIndex.CMake;
+		OutlineImage = ProjectHost.ImageIndex.CMake;
+		BadgeImage = ProjectHost.ImageIndex.CMake;
 		LoadProject(b);
 	}
 

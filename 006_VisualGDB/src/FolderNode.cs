@@ -1,9 +1,9 @@
-class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
+class FolderNode : NodeBase<ItemKey, Images.ImageIndex, NodeData>
 {
     private FolderModel _Folder;
 
     public FolderNode(ArduinoProject project, NodeProvider<ItemKey> provider, FolderModel folder)
-      : base(project, provider, folder, i1.ImageIndex.Tree, i1.ImageIndex.Tree)
+      : base(project, provider, folder, Images.ImageIndex.Tree, Images.ImageIndex.Tree)
     {
         this.d_4 = new FolderCommands(this);
     }
@@ -24,7 +24,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
         return new PropertyBag2(new BrowseObject(this), a_4, "Folder Properties");
     }
 
-    public class BrowseObject : NodeBase<ItemKey, i1.ImageIndex, NodeData>.BrowseObject
+    public class BrowseObject : NodeBase<ItemKey, Images.ImageIndex, NodeData>.BrowseObject
     {
         private readonly FolderNode _Item;
 
@@ -89,7 +89,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
         }
     }
 
-    public class FolderCommands : NodeBase<ItemKey, i1.ImageIndex, NodeData>.k
+    public class FolderCommands : NodeBase<ItemKey, Images.ImageIndex, NodeData>.k
     {
         private readonly FolderNode _Owner;
 

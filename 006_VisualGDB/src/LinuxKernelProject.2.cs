@@ -47,7 +47,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 
 		// Sets the initial tree to the placeholder view before any configuration has run.
 		UpdateState(null, null);
-		Configurations = new in1[] { new DefaultConfiguration() };
+		Configurations = new IFileSource[] { new DefaultConfiguration() };
 		base.d = true;
 	}
 
@@ -291,7 +291,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	public in1[] Configurations
+	public IFileSource[] Configurations
 	{
 		get
 		{
@@ -329,7 +329,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	public event ib StateChanged;
+	public event ContextChangedHandler StateChanged;
 
 	public event EventHandler<bk> ConfigurationChanged;
 
@@ -337,7 +337,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 
 	public event EventHandler<jg> TreeChanged;
 
-	protected override IDELevelProjectInfoForBuilding CreateBuildInfo(in1 b, bk a)
+	protected override IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource b, bk a)
 	{
 		return new BuildProjectInfo
 		{
@@ -350,7 +350,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		b1?.Dispose();
 	}
 
-	public bool ShouldSkipConfig(bool b, in1 a)
+	public bool ShouldSkipConfig(bool b, IFileSource a)
 	{
 		return false;
 	}
@@ -444,7 +444,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	public void SetConfiguration(in1 a)
+	public void SetConfiguration(IFileSource a)
 	{
 		// Selecting the same configuration again does not start a new configuration run.
 		if (z == a)
@@ -632,12 +632,12 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	public bool IsVisible(in1 a)
+	public bool IsVisible(IFileSource a)
 	{
 		return true;
 	}
 
-	internal void LaunchGdbSession(in1 b, bool a, bool c)
+	internal void LaunchGdbSession(IFileSource b, bool a, bool c)
 	{
 		GDBSessionLaunchOptions options = new GDBSessionLaunchOptions
 		{
@@ -646,7 +646,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		ExtensionHost.w.d.o2(options, c);
 	}
 
-	public void LaunchSession(in1 a, bool b)
+	public void LaunchSession(IFileSource a, bool b)
 	{
 		LaunchGdbSession(a, b, false);
 	}
@@ -817,7 +817,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		ExtensionHost.w.d.b1(RemoteHost, new vo.d(text));
 	}
 
-	public partial class DefaultConfiguration : in1
+	public partial class DefaultConfiguration : IFileSource
 	{
 		public string d
 		{

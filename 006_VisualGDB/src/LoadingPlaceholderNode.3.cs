@@ -5,7 +5,7 @@ class LoadingPlaceholderNode : xe1
 		// Uses the library's unique ID as the node path, so the real node can match it later.
 		this.i = new ProjectPath(library.UniqueID);
 		this.p = library.a + " (loading...)";
-		l_2 = IconCatalog.ImageIndex.Package;
+		l_2 = Images.ImageIndex.Package;
 	}
 
 	/// <summary>

@@ -5,7 +5,7 @@ class MainSketchNode : SketchNodeBase, DragItem
     private readonly ArduinoProject _Project;
     private readonly bool _IsMainSketch;
 
-    public MainSketchNode(ArduinoProject project, HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry entry, NodeServices services)
+    public MainSketchNode(ArduinoProject project, HierarchyNode<ItemKey, Images.ImageIndex, NodeData>.ItemEntry entry, NodeServices services)
       : base(project, entry, services)
     {
         this._Project = project;
@@ -14,7 +14,7 @@ class MainSketchNode : SketchNodeBase, DragItem
         this._IsMainSketch = project.IsMainSketchPath(project.ProjectModeSettings.MainSketchFile, entry.l);
         if (this._IsMainSketch)
         {
-            this.c_6 = i1.ImageIndex.File_Arduino_Main;
+            this.c_6 = Images.ImageIndex.File_Arduino_Main;
         }
         this.d_4 = new MainSketchCommands(this);
     }

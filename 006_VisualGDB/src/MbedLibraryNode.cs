@@ -8,7 +8,7 @@ class MbedLibraryNode : ProjectNode, IProjectNodeExtension
 
 	public MbedLibraryNode(ProjectHost host, c81 library) : base(host, library, true, false)
 	{
-		((ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>)this).l_2 = IconCatalog.ImageIndex.Package;
+		((ListItemBase<ProjectSettings, Images.ImageIndex, ProjectConfiguration>)this).l_2 = Images.ImageIndex.Package;
 		this.y = new MbedLibraryCommandHandler(host, library);
 	}
 

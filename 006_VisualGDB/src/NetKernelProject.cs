@@ -259,7 +259,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         handler(this, args);
     }
 
-    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(IBuildConfiguration configuration, ProjectEventArgs args)
+    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource configuration, ProjectEventArgs args)
     {
         ProjectBuildInfo info = new ProjectBuildInfo();
         info.Event = (args as ChangeEventArgs)?.Event;
@@ -272,7 +272,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         _buildProcess?.Dispose();
     }
 
-    public bool CanSkipBuild(bool rebuild, IBuildConfiguration configuration) => false;
+    public bool CanSkipBuild(bool rebuild, IFileSource configuration) => false;
 
     public void OpenMakefile(string directory)
     {
@@ -345,7 +345,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         }
     }
 
-    public void SetCurrentConfig(IBuildConfiguration configuration)
+    public void SetCurrentConfig(IFileSource configuration)
     {
         // Selecting the same configuration again does not restart the build.
         if (CurrentConfiguration == configuration)
@@ -524,9 +524,9 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         }
     }
 
-    public bool CanClose(IBuildConfiguration configuration) => true;
+    public bool CanClose(IFileSource configuration) => true;
 
-    internal void OpenGdbSession(IBuildConfiguration configuration, bool rebuild, bool explicitly)
+    internal void OpenGdbSession(IFileSource configuration, bool rebuild, bool explicitly)
     {
         GDBSessionLaunchOptions options = new GDBSessionLaunchOptions()
         {
@@ -536,7 +536,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         Services.ConnectionFactory.Ide.StartDebugSession(options, explicitly);
     }
 
-    public void LaunchDebugger(IBuildConfiguration configuration, bool rebuild)
+    public void LaunchDebugger(IFileSource configuration, bool rebuild)
     {
         OpenGdbSession(configuration, rebuild, false);
     }
@@ -679,7 +679,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         Services.RunInBackground(CreateProjectContextAndBuildManager, false);
     }
 
-    public class DefaultConfiguration : IBuildConfiguration
+    public class DefaultConfiguration : IFileSource
     {
         readonly string _name;
         readonly string _label;

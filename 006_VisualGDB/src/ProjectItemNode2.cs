@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
+using Dravidor.VisualGDB.CppArchitectLibrary._2013CommandPackage;
 using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 using TargetFileNode = SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode;
 using TargetCategoryNode = SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FilterCategoryNode;

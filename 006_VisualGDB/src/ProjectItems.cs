@@ -2,16 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using ImageIndex = ImageListKeys.ImageIndex;
-using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
-using SourceGroup = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.SourceGroup;
-using TreeNodeInfo = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeNodeInfo;
+using ImageIndex = ProjectHost.ImageIndex;
+using TreeFileItem = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
+using SourceGroup = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.SourceGroup;
+using TreeNodeInfo = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeNodeInfo;
 
 /// <summary>
 /// Base for leaf and folder nodes of the CMake tree; every instance gets its own ItemFactory so
 /// children are created by the same type switch.
 /// </summary>
-internal abstract class FileItemBase : ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>
+internal abstract class FileItemBase : ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>
 {
 	protected FileItemBase(CMakeProject project, bool isContainer = true) : base(project, new ItemFactory(), isContainer)
 	{

@@ -5,12 +5,12 @@ using System.Linq;
 using MeldeTia.Tools;
 using Microsoft.Win32;
 using VisualGDB.Common_GUI.WPF;
-using ImageIndex = ImageListKeys.ImageIndex;
-using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
-using SourceGroup = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.SourceGroup;
-using TreeNodeInfo = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeNodeInfo;
+using ImageIndex = ProjectHost.ImageIndex;
+using TreeFileItem = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
+using SourceGroup = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.SourceGroup;
+using TreeNodeInfo = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeNodeInfo;
 
-internal abstract class GroupItemBase<_UnderlyingType> : TreeNodeBase<_UnderlyingType, CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target> where _UnderlyingType : class
+internal abstract class GroupItemBase<_UnderlyingType> : TreeNodeBase<_UnderlyingType, CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target> where _UnderlyingType : class
 {
 	protected GroupItemBase(CMakeProject project, string title, ImageIndex closedIcon, ImageIndex openIcon, _UnderlyingType item) : base(project, title, closedIcon, openIcon, new ItemFactory(), item)
 	{

@@ -28,8 +28,8 @@ partial class SourceFilterItem : FileItemBase, IPropertySource, IItemCommands, I
         Text = folder.BackingObject.Name;
         Path = new FilePath(folder.FullPath);
         ContextMenu = new FolderActionHandler(project, this);
-        IconIndex = ImageListKeys.ImageIndex.Folder_Filter_Closed;
-        OpenFolderIcon = ImageListKeys.ImageIndex.Folder_Filter_Open;
+        IconIndex = ProjectHost.ImageIndex.Folder_Filter_Closed;
+        OpenFolderIcon = ProjectHost.ImageIndex.Folder_Filter_Open;
         CMakeLists = folder;
         Refresh(folder);
     }

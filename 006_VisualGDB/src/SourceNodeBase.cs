@@ -7,6 +7,7 @@ using System.ComponentModel;
 using System.IO;
 using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 using MeldeTia.Tools;
+using Dravidor.VisualGDB.CppArchitectLibrary._2013CommandPackage;
 
 /// <summary>
 /// Base of filter and folder nodes: owns the observable child list and reconciles it with newly

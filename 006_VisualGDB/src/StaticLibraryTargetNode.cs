@@ -68,7 +68,7 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 		items = items.Where(t => !(t is CodeModel.ReferenceList));
 	}
 
-	void IBuildTarget.ApplyChanges()
+	void IBuildTarget.RefreshBuildProperties()
 	{
 		GetTargetModel().Save();
 	}
@@ -78,13 +78,13 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 		return GetTargetModel().Context;
 	}
 
-	CompilerOption IBuildTarget.GetPrivateIncludeDirectories()
+	CompilerOption IBuildTarget.GetIncludeDirectories()
 	{
 		// The lowercase option name here differs in case from the uppercase names used elsewhere.
 		return GetTargetModel().GetOption("COMPONENT_PRIV_INCLUDEDIRS", null, CMakeSettingKinds.ValueKind.PathList);
 	}
 
-	CompilerOption IBuildTarget.GetCompileDefinitions()
+	CompilerOption IBuildTarget.GetPreprocessorMacros()
 	{
 		return GetTargetModel().GetOption("component_compile_definitions", null, CMakeSettingKinds.ValueKind.StringList);
 	}

@@ -30,7 +30,7 @@ internal class IncludeFileCompletion : CompletionListBase
     CompletionSession session;
     bool useQuotes;
 
-    static public List<IncludeEntry> GetIncludeEntries(yi2 project, string[] searchDirs, string prefix, IconCatalog catalog, string fallbackDir)
+    static public List<IncludeEntry> GetIncludeEntries(yi2 project, string[] searchDirs, string prefix, CppLanguageEngine catalog, string fallbackDir)
     {
         List<IncludeEntry> result = new List<IncludeEntry>();
         Dictionary<string, bool> visitedDirs = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
@@ -202,7 +202,7 @@ internal class IncludeFileCompletion : CompletionListBase
         if (index < 0 || index >= entries.Count)
             return -1;
         bool isDirectory = entries[index].IsDirectory;
-        return bd.a3.n2(isDirectory ? IconCatalog.c1.Folder : IconCatalog.c1.File);
+        return bd.a3.n2(isDirectory ? CppLanguageEngine.ImageIndex.Folder : CppLanguageEngine.ImageIndex.File);
     }
 
     public override bool HasDescriptions { get { return true; } }
@@ -704,7 +704,7 @@ internal partial class CompletionSourceProvider : CompletionSourceProviderBase
                 // Snippets loaded from a file get the snippet icon; the bounds check keeps
                 // out-of-range indexes on the base behaviour.
                 if (index < b.Count && b[index] is aw && (b[index] as aw).a.path != null)
-                    return bd.a3.n2(IconCatalog.c1.a);
+                    return bd.a3.n2(CppLanguageEngine.ImageIndex.Snippet);
                 return base.GetIconIndex(index);
             }
 

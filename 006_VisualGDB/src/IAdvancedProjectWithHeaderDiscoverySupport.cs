@@ -1,0 +1,6 @@
+/// <summary>
+/// A project that finds the header files of its sources itself, so that the IntelliSense engine needs no header scan.
+/// </summary>
+public interface IAdvancedProjectWithHeaderDiscoverySupport
+{
+}

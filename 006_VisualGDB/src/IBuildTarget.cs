@@ -1,0 +1,24 @@
+/// <summary>
+/// A build target whose compiler settings the structured property pages edit. The pages read the
+/// target's options through it and call RefreshBuildProperties once an edit is committed.
+/// </summary>
+internal interface IBuildTarget
+{
+	/// <summary>
+	/// Takes the edited settings into the target's model (saving or re-reading it, as the target
+	/// kind needs), so that views that show them refresh.
+	/// </summary>
+	void RefreshBuildProperties();
+
+	BuildContext GetBuildContext();
+
+	/// <summary>
+	/// The target's own (private) include directories.
+	/// </summary>
+	CompilerOption GetIncludeDirectories();
+
+	/// <summary>
+	/// The target's own (private) preprocessor macros.
+	/// </summary>
+	CompilerOption GetPreprocessorMacros();
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A command handler that gives the command items of a project node.
+/// </summary>
+public interface ICommandItemProvider
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// An embedded target node whose dependencies (components, libraries) the tree lists below it.
+/// </summary>
+public interface IEmbeddedTargetDependenciesNode
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A source of trace events that a navigator walks in order.
+/// </summary>
+public interface IEventSource
+{
+}

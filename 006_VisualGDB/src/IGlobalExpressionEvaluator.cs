@@ -1,0 +1,6 @@
+/// <summary>
+/// An evaluator of expressions in the global scope of the debugged program.
+/// </summary>
+public interface IGlobalExpressionEvaluator
+{
+}

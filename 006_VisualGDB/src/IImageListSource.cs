@@ -1,0 +1,6 @@
+/// <summary>
+/// A project that supplies the image list its tree nodes' icons come from.
+/// </summary>
+public interface IImageListSource
+{
+}

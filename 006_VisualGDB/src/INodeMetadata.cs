@@ -1,0 +1,6 @@
+/// <summary>
+/// A project tree node that carries metadata (icon state, kind) for the tree view.
+/// </summary>
+public interface INodeMetadata
+{
+}

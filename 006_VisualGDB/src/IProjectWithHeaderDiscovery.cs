@@ -1,0 +1,6 @@
+/// <summary>
+/// A project that runs header discovery for its sources.
+/// </summary>
+public interface IProjectWithHeaderDiscovery
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A project item that has a property sheet; the item builds the sheet itself.
+/// </summary>
+public interface IPropertySource
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A project item that provides the commands shown for it in the tree's context menu.
+/// </summary>
+public interface IProvidesCommandsForProjectItem
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The root item of a project tree.
+/// </summary>
+public interface IRootItem
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A search box control of a tool window.
+/// </summary>
+public interface ISearchControl
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// The events of a search box control (search started, cleared).
+/// </summary>
+public interface ISearchControlEvents
+{
+}

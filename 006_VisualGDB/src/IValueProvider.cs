@@ -1,0 +1,6 @@
+/// <summary>
+/// A provider of the values of live variables.
+/// </summary>
+public interface IValueProvider
+{
+}
