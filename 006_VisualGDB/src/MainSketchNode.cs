@@ -5,7 +5,7 @@ class MainSketchNode : SketchNodeBase, DataItem
     private readonly ArduinoProject _Project;
     private readonly bool _IsMainSketch;
 
-    public MainSketchNode(ArduinoProject project, SourceNodeBase<ItemKey, i1.ImageIndex, NodeData>.FileNode entry, NodeServices services)
+    public MainSketchNode(ArduinoProject project, SourceNodeBase<ItemKey, Images.ImageIndex, NodeData>.FileNode entry, NodeServices services)
       : base(project, entry, services)
     {
         this._Project = project;
@@ -14,7 +14,7 @@ class MainSketchNode : SketchNodeBase, DataItem
         this._IsMainSketch = project.IsMainSketchPath(project.ProjectModeSettings.MainSketchFile, entry.l);
         if (this._IsMainSketch)
         {
-            this.c_6 = i1.ImageIndex.File_Arduino_Main;
+            this.c_6 = Images.ImageIndex.File_Arduino_Main;
         }
         this.d_4 = new MainSketchCommands(this);
     }
