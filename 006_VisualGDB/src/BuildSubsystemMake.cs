@@ -94,7 +94,7 @@ class MakeBuildSubsystem : IRequestHandler, IValueConverter2, IBuildSettingsProv
       else
         pbs = LinuxProjectSubsystem.ValidateCompilerFlags(new ToolchainContext(((ProjectContext4)state).DefaultHostContext, state.AlternateHostContext, ((ProjectContext4)state).CommandTransformer, dlg.SelectedToolchain, BSPEngine.ToolFlags.Default, state.TargetOutputPath, state.ExecutablePath, null, null, false));
 
-      return mu.AddToProject(ctx, makeConfig, true, dlg.SelectedToolchain, BSPEngine.ToolFlags.Default, pbs, state.ToolchainKind, null, null, null, state.DefaultRemoteHost);
+      return mu.CreateSubsystemSettings(ctx, makeConfig, true, dlg.SelectedToolchain, BSPEngine.ToolFlags.Default, pbs, state.ToolchainKind, null, null, null, state.DefaultRemoteHost);
     }
   }
 

@@ -27,7 +27,7 @@ internal class EmbeddedMakeFileWriter : MakeProject
 		UseMultiThreadedBuild = useMultiThreadedBuild;
 	}
 
-	public override BuildSubsystemSettingsBase CreateBuildSettings(IProjectEditContext editContext, IMakeConfiguration configuration, bool isNewProject, ManagedToolchain toolchain, ToolFlags flags, ProbeBase.CompilerFlagsInfo flagsInfo, ToolchainType toolchainType, IFileTransferSettings transferSettings, BuildProjectContext buildContext, TestFrameworkInfo testFramework, RemoteHostSettings hostSettings)
+	public override BuildSubsystemSettingsBase CreateSubsystemSettings(IProjectEditContext editContext, IMakeConfiguration configuration, bool isNewProject, ManagedToolchain toolchain, ToolFlags flags, ProbeBase.CompilerFlagsInfo flagsInfo, ToolchainType toolchainType, IFileTransferSettings transferSettings, BuildProjectContext buildContext, TestFrameworkInfo testFramework, RemoteHostSettings hostSettings)
 	{
 		string configurationFile, configurationName;
 		using (StreamWriter writer = CreateConfigurationFile(configuration, out configurationFile, out configurationName))

@@ -177,7 +177,7 @@ public class TracepointOverlayProvider : AdornmentProviderBase
 
 		public OverLineAdornment CreateAdornment()
 		{
-			return new OverLineAdornment { vertical = m_Rectangle, tooltip = m_Label, horizontalOffsetProducer = new ElementClickHandler(OnAdornmentDestroyed) };
+			return new OverLineAdornment { OverLineControl = m_Rectangle, SourceLineControl = m_Label, RemovedCallback = new ElementClickHandler(OnAdornmentDestroyed) };
 		}
 
 		void OnAdornmentDestroyed(UIElement element, bool wasVisuallyRemoved)

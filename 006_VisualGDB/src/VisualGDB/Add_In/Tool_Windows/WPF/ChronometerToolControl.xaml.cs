@@ -251,7 +251,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                     HostHelpers.AppServices.ProjectRegistry.InvokeCommand(AnnotationCommandIds.ToggleChronometer);
                 };
 
-                return new OverLineAdornment { AdornmentElement = label };
+                return new OverLineAdornment { SourceLineControl = label };
             }
 
             public void Dispose()

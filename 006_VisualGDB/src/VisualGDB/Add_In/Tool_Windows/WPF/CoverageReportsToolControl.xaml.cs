@@ -307,7 +307,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 				return new OverLineAdornment
 				{
-					Element = new Rectangle
+					OverLineControl = new Rectangle
 					{
 						Fill = new SolidColorBrush { Color = lines[firstLine].Runs == 0 ? ColorPalette.Uncovered : ColorPalette.Covered },
 					},
@@ -325,8 +325,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 				return new OverLineAdornment
 				{
-					Element = rect,
-					OnShown = (el, type) =>
+					OverLineControl = rect,
+					RemovedCallback = (el, type) =>
 					{
 						dynamicLine.OnLineShownOrHidden(false);
 					}

@@ -94,8 +94,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.Test
                 ILiveTracepoint _Tracepoint;
                 OverLineAdornment _Adornments;
 
-                public FrameworkElement OverLineElement => _Adornments?.HighlightAdornment;
-                public FrameworkElement SideElement => _Adornments?.ArrowAdornment;
+                public FrameworkElement OverLineElement => _Adornments?.OverLineControl;
+                public FrameworkElement SideElement => _Adornments?.SourceLineControl;
 
                 public AdornmentHost(TraceSession session, ITracepointInfo2 t)
                 {
@@ -109,8 +109,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.Test
                 {
                     // Both dismissals tolerate a missing adornment or callback; the second
                     // argument differs for the over-line and side elements.
-                    _Adornments?.DismissAdornment?.Invoke(OverLineElement, true);
-                    _Adornments?.DismissAdornment?.Invoke(SideElement, false);
+                    _Adornments?.RemovedCallback?.Invoke(OverLineElement, true);
+                    _Adornments?.RemovedCallback?.Invoke(SideElement, false);
                 }
 
                 public override string ToString()
