@@ -64,7 +64,7 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
     {
         PropertyBag2 properties = new PropertyBag2(new BrowseObject(this), a_4, "BSP Properties");
         i2.PropertyHandle handle;
-        properties.h = ccw.r6.c(this, null, out handle);
+        properties.AdditionalProperties = ccw.r6.c(this, null, out handle);
         return properties;
     }
 

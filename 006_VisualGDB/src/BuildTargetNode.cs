@@ -14,7 +14,7 @@ class BuildTargetNode : ProjectNode
 	{
 		m_2 = true;
 
-		((ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>)this).l_2 = IconCatalog.ImageIndex.Chip;
+		((ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>)this).l_2 = IconCatalog.ImageIndex.Chip;
 
 		y = new BuildTargetCommandHandler(host, configuration);
 	}
@@ -28,10 +28,10 @@ class BuildTargetNode : ProjectNode
 		return true;
 	}
 
-	protected override ProjectItemProvider[] CreateChildren()
+	protected override BuildRequest3[] CreateChildren()
 	{
 		// Has no children when there are no mbed settings, instead of a null child.
-		return new ProjectItemProvider[] { MbedSettings == null ? null : new gx2(Configuration.d, MbedSettings) }.WhereNotNull().ToArray();
+		return new BuildRequest3[] { MbedSettings == null ? null : new gx2(Configuration.d, MbedSettings) }.WhereNotNull().ToArray();
 	}
 
 	protected override object CreateBrowseObject()
@@ -48,7 +48,7 @@ class BuildTargetNode : ProjectNode
 	{
 		private readonly ProjectHost _Host;
 
-		public BuildTargetCommandHandler(ProjectHost host, ProjectConfiguration configuration) : base(host, configuration, default(ProjectDisplayMode?))
+		public BuildTargetCommandHandler(ProjectHost host, ProjectItem configuration) : base(host, configuration, default(ProjectDisplayMode?))
 		{
 			_Host = host;
 		}

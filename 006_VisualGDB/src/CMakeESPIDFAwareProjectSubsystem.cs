@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 
 class TargetPageProvider : TargetPageProviderBase
 {
-	public override IAction CreatePage(ProjectNodeContext context, ProjectItemProvider item)
+	public override IAction CreatePage(ProjectNodeContext context, BuildRequest3 item)
 	{
 		// The context is always cast to CMakeProjectNode; a different node type throws
 		// InvalidCastException here.
@@ -81,7 +81,7 @@ class LibraryComponentPage : TargetPage, IComponentSettingsSource
 
 	public override bool IsRemovable => false;
 
-	protected override void FilterItems(ref IEnumerable<ProjectItemProvider> items)
+	protected override void FilterItems(ref IEnumerable<BuildRequest3> items)
 	{
 		base.FilterItems(ref items);
 		// Reference lists are hidden under library components.
@@ -227,13 +227,13 @@ class IdfMainComponentPage : LibraryComponentPage, IActivatablePage
 		return MainComponentPage.AcceptSelection(targets.MainComponent) && base.AcceptSelection(targets.MainTarget);
 	}
 
-	protected override void FilterItems(ref IEnumerable<ProjectItemProvider> items)
+	protected override void FilterItems(ref IEnumerable<BuildRequest3> items)
 	{
 		// Child order is fixed: component group, target group, the main component's own items,
 		// config item, then extra items.
-		items = new ProjectItemProvider[] { _Targets.ComponentsGroup, _Targets.TargetsGroup }
+		items = new BuildRequest3[] { _Targets.ComponentsGroup, _Targets.TargetsGroup }
 			.Concat(MainComponentPage.GetItems())
-			.Concat(new ProjectItemProvider[] { _Targets.ConfigItem })
+			.Concat(new BuildRequest3[] { _Targets.ConfigItem })
 			.Concat(Context.GetAdditionalItems());
 	}
 

@@ -26,12 +26,12 @@ class IdfGroupPage : GroupItem<TargetGroup>
 		return "Targets";
 	}
 
-	protected override IEnumerable<ProjectItemProvider> GetChildItems(TargetGroup group)
+	protected override IEnumerable<BuildRequest3> GetChildItems(TargetGroup group)
 	{
 		// Pending placeholders come before loaded targets; a null name list counts as empty.
 		return group.ComponentNames.EnsureNotNull()
-			.Select(name => (ProjectItemProvider)new PendingComponentItem(name))
-			.Concat(group.Targets.Where(IsTargetVisible).Cast<ProjectItemProvider>());
+			.Select(name => (BuildRequest3)new PendingComponentItem(name))
+			.Concat(group.Targets.Where(IsTargetVisible).Cast<BuildRequest3>());
 	}
 
 	public override bool AcceptSelection(object value)

@@ -28,7 +28,7 @@ class CMakeFilesItem : GroupItem<v01.Message.Reply.BuildFiles>
 			g => g.sources.Select(s => new TreeItemRecord(projectDir.GetItemPath(s), this) {Image = du2.ImageIndex.File_Regular})).ToArray();
 	}
 
-	protected override IEnumerable<ProjectItemProvider> GetChildItems(v01.Message.Reply.BuildFiles files)
+	protected override IEnumerable<BuildRequest3> GetChildItems(v01.Message.Reply.BuildFiles files)
 	{
 		var sources = PopulateSourceFiles(files);
 		if (sources == null)

@@ -40,7 +40,7 @@ partial class FolderItem : FileItemBase
 		if ((state as FolderData)?.Path != _Data.Path)
 			return false;
 
-		var children = new List<ProjectItemProvider>();
+		var children = new List<BuildRequest3>();
 		// An unreadable or vanished directory just yields no subfolders; the file listing below
 		// still runs.
 		try
@@ -90,7 +90,7 @@ partial class FolderItem : FileItemBase
 		public string Path => _Item._Data.Path;
 	}
 
-	public partial class FolderData : ProjectItemProvider
+	public partial class FolderData : BuildRequest3
 	{
 		/// <summary>
 		/// The path doubles as identity, so two FolderData with the same path count as the same

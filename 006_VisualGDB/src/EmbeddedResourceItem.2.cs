@@ -109,7 +109,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
     {
         PropertyBag2 properties = new PropertyBag2(new BrowseObject(this), a_4, "Resource Properties");
         i2.PropertyHandle handle;
-        properties.h = ccw.r6.c(this, null, out handle);
+        properties.AdditionalProperties = ccw.r6.c(this, null, out handle);
         return properties;
     }
 

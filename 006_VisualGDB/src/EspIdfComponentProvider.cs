@@ -17,7 +17,7 @@ internal partial class EspIdfComponentProvider : q72
 	private readonly HashSet<string> sourceDirs;
 	private readonly ProjectContext host;
 
-	public cj2 CreateComponentSettings(ProjectConfiguration configuration, VariableSpec spec)
+	public cj2 CreateComponentSettings(ProjectItem configuration, VariableSpec spec)
 	{
 		ComponentInfo info = GetComponentInfo(configuration);
 		MakefileSession session = GetMakefileSession(info.makefile);
@@ -197,7 +197,7 @@ internal partial class EspIdfComponentProvider : q72
 		host = context;
 	}
 
-	protected override string GetItemPath(ProjectConfiguration item)
+	protected override string GetItemPath(ProjectItem item)
 	{
 		// Prefers the path of the component that owns a build configuration, falling back to the
 		// item's own path.
@@ -211,7 +211,7 @@ internal partial class EspIdfComponentProvider : q72
 		return path;
 	}
 
-	private static fz2.e FindComponent(ProjectConfiguration item)
+	private static fz2.e FindComponent(ProjectItem item)
 	{
 		fz2.e component = (item as BuildConfiguration)?.e?.a;
 		if (component == null)
@@ -224,7 +224,7 @@ internal partial class EspIdfComponentProvider : q72
 		return component;
 	}
 
-	public ComponentInfo GetComponentInfo(ProjectConfiguration item)
+	public ComponentInfo GetComponentInfo(ProjectItem item)
 	{
 		fz2.e component = FindComponent(item);
 		if (component == null)
@@ -240,7 +240,7 @@ internal partial class EspIdfComponentProvider : q72
 		return new ComponentInfo { component = component, c = record, name = directory, makefile = makefile };
 	}
 
-	protected override void ConfirmDelete(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, string newName, out bool handled)
+	protected override void ConfirmDelete(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, string newName, out bool handled)
 	{
 		// A non-null newName means a rename, which is passed on directly without confirmation or
 		// makefile edits.
@@ -307,7 +307,7 @@ internal partial class EspIdfComponentProvider : q72
 		return relativePath.Replace('\\', '/');
 	}
 
-	protected override void OnRemoveFiles(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.q1 folder, string oldName, string newName, l11[] files)
+	protected override void OnRemoveFiles(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.q1 folder, string oldName, string newName, l11[] files)
 	{
 		// ".." would point outside the project; removing that would touch directories the project
 		// does not own.
@@ -368,7 +368,7 @@ internal partial class EspIdfComponentProvider : q72
 		sourceDirs.Clear();
 	}
 
-	public override void AddSourceItems(ProjectConfiguration configuration, l11[] files, oa options, VirtualSourceFolder folder)
+	public override void AddSourceItems(ProjectItem configuration, l11[] files, oa options, VirtualSourceFolder folder)
 	{
 		// Edits are refused while the code model refreshes, since the directory lists would be
 		// rebuilt under them.
@@ -426,7 +426,7 @@ internal partial class EspIdfComponentProvider : q72
 		host.l1();
 	}
 
-	public override bool IsEditableItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, out u51 info)
+	public override bool IsEditableItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, out u51 info)
 	{
 		if (!base.IsEditableItem(item, out info))
 			return false;

@@ -19,7 +19,7 @@ class ReferencesGroupNode : GroupNode<ReferenceSource>
 		return "References";
 	}
 
-	protected override IEnumerable<ProjectItemProvider> GetChildren(ReferenceSource source)
+	protected override IEnumerable<BuildRequest3> GetChildren(ReferenceSource source)
 	{
 		// Yields no child at all when the reference or its provider is null, instead of a null
 		// entry.
@@ -40,11 +40,11 @@ class ModulesGroupNode : GroupNode<ModuleSource>
 		return "In-tree Modules";
 	}
 
-	protected override IEnumerable<ProjectItemProvider> GetChildren(ModuleSource source)
+	protected override IEnumerable<BuildRequest3> GetChildren(ModuleSource source)
 	{
 		// Module children are grouped by path only when the project setting asks for it; the empty
 		// string is the base path for that grouping.
-		return this.h(this.u.ModeSettings.GroupModulesByPaths, "", source.a.b.Cast<ProjectItemProvider>(), bmw?.a, null);
+		return this.h(this.u.ModeSettings.GroupModulesByPaths, "", source.a.b.Cast<BuildRequest3>(), bmw?.a, null);
 	}
 }
 

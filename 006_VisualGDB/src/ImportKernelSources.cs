@@ -72,15 +72,15 @@ public class LinuxKernelProjectWizard : ProjectWizardBase
             // The compat header is inserted at index 0 so it is force-included before every other
             // forced include.
             sc.ForcedIncludes.Insert(0, KernelToolsLocator.Instance.KernelCompatHeaderPath);
-            SaveAndSync(ovr, ctxt, new ProjectWizardBase.MakeCallback((config, flag, context) => settings.ExportProjectSettings()), directory, name, sc);
+            CreateMakeProject(ovr, ctxt, new ProjectWizardBase.MakeCallback((config, flag, context) => settings.ExportProjectSettings()), directory, name, sc);
         }
 
         return ovr.NativeProject;
     }
 
-    protected override void ApplyProjectSettings(IProjectConfiguration project, IProjectEditContext ctxt, IVCConfiguration configuration, VisualGDBProjectSettings2 projectSettings)
+    protected override void OnConfigurationCreated(IProjectConfiguration project, IProjectEditContext ctxt, IVCConfiguration configuration, VisualGDBProjectSettings2 projectSettings)
     {
-        base.ApplyProjectSettings(project, ctxt, configuration, projectSettings);
+        base.OnConfigurationCreated(project, ctxt, configuration, projectSettings);
         GenerateSourceCache(projectSettings);
     }
 

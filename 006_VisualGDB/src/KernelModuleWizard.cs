@@ -304,7 +304,7 @@ public class KernelModuleWizard : ProjectWizardBase
                 // Placed first so the compatibility header directory is searched before the mapped
                 // ones.
                 buildProjectContext.IncludeDirectories.Insert(0, KernelToolsLocator.Instance.KernelCompatHeaderPath);
-                GenerateProject(projectConfiguration, editContext, new MakeCallback((makeConfiguration, flag, context) => state.BuildProjectSettings(projectDirectory)), projectDirectory, projectName, buildProjectContext);
+                CreateMakeProject(projectConfiguration, editContext, new MakeCallback((makeConfiguration, flag, context) => state.BuildProjectSettings(projectDirectory)), projectDirectory, projectName, buildProjectContext);
             }
 
             iVCProject = projectConfiguration.NativeProject;

@@ -54,15 +54,15 @@ class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension
 	/// Only a reference item or a module item with at least one module gets an extra child node;
 	/// otherwise there are no extra children.
 	/// </summary>
-	ProjectItemProvider[] CreateReferenceNodes()
+	BuildRequest3[] CreateReferenceNodes()
 	{
 		if (_Item is ProjectItem.j reference)
-			return new ProjectItemProvider[] { new ReferenceSource(reference) };
+			return new BuildRequest3[] { new ReferenceSource(reference) };
 
 		if (_Item is ProjectItem.g modules && modules.b.Count > 0)
-			return new ProjectItemProvider[] { new ModuleSource(modules) };
+			return new BuildRequest3[] { new ModuleSource(modules) };
 
-		return new ProjectItemProvider[0];
+		return new BuildRequest3[0];
 	}
 
 	public override bool Refresh(object obj)
@@ -121,7 +121,7 @@ class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension
 				}
 			}
 
-			l1(CreateReferenceNodes().Concat(groups.Values.OrderBy(g => g.d).Cast<ProjectItemProvider>()));
+			l1(CreateReferenceNodes().Concat(groups.Values.OrderBy(g => g.d).Cast<BuildRequest3>()));
 		}
 		else
 			l1(CreateReferenceNodes().Concat(h(u.ModeSettings.GroupSourcesByPaths, item.a, files, _Item, null)));

@@ -29,10 +29,10 @@ class LibraryNode : ProjectNodeBase, IProjectConfig
 	{
 		get
 		{
-			// A library with no path is shown with status e rather than as available.
+			// A library with no path is shown as Missing rather than as available.
 			if (Library?.b == null)
-				return StatusValue.e;
-			return StatusValue.a;
+				return StatusValue.Missing;
+			return StatusValue.Present;
 		}
 	}
 

@@ -306,26 +306,26 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 using (TargetController handle = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(generator.wizardState.TargetSettings.BuildHost, AccessFlags8.None, null)) {
                     ProjectWizardBase.BuildRequest request = new ProjectWizardBase.BuildRequest();
                     // When there is no toolchain test result, the flag is passed as false.
-                    request.c = new MSBuildProjectConfigurator.r(generator.wizardState.TargetSettings.ManagedToolchain, handle, generator.wizardState.TargetSettings.BuildHost, new BuildVariableResolver(), generator.wizardState.TargetSettings.ToolchainTestResult?.a ?? false, generator.wizardState.UseNinja);
-                    request.d = generator.wizardState.MSBuildTargetType;
-                    request.f = generator.wizardState.CLanguageStandardFlags?.MSBuildOption;
+                    request.Configurator = new MSBuildProjectConfigurator.r(generator.wizardState.TargetSettings.ManagedToolchain, handle, generator.wizardState.TargetSettings.BuildHost, new BuildVariableResolver(), generator.wizardState.TargetSettings.ToolchainTestResult?.a ?? false, generator.wizardState.UseNinja);
+                    request.ConfigurationType = generator.wizardState.MSBuildTargetType;
+                    request.CLanguageStandard = generator.wizardState.CLanguageStandardFlags?.MSBuildOption;
                     // Template MSBuild settings are applied only when a FromTemplate project's
                     // user template carries MSBuild settings.
                     if (generator.wizardState.ProjectType == VisualGDB.Wizard.Linux.LinuxProjectType.FromTemplate) {
                         if (generator.wizardState.UserTemplate?.BuildSettings is VisualGDB.Backend.UserProjectTemplate.MSBuildSettingsTemplate)
-                            request.b = new ProjectWizardBase.MSBuildTemplateSettings(generator.wizardState.UserTemplate?.BuildSettings as VisualGDB.Backend.UserProjectTemplate.MSBuildSettingsTemplate, generator.wizardState.PlaceAllObjectFilesTogether);
+                            request.OutputSettings = new ProjectWizardBase.MSBuildTemplateSettings(generator.wizardState.UserTemplate?.BuildSettings as VisualGDB.Backend.UserProjectTemplate.MSBuildSettingsTemplate, generator.wizardState.PlaceAllObjectFilesTogether);
                     }
 
-                    this.b(project, generator.editContext, new ProjectWizardBase.CompletionCallback(generator.GenerateSettings), projectService, request, true, new ProjectWizardBase.ExtraOption[0]);
+                    this.CreateMSBuildProject(project, generator.editContext, new ProjectWizardBase.CompletionCallback(generator.GenerateSettings), projectService, request, true, new ProjectWizardBase.ExtraOption[0]);
                 }
             } else {
                 // Makefile-style projects receive the include directories and forced includes
                 // mapped at completion through the build context.
-                this.v(project, generator.editContext, new ProjectWizardBase.MakeCallback(generator.GenerateSettingsWithFlags), generator.projectDirectory, generator.projectName, new BuildProjectContext(generator.wizardState.Completion.MappedIncludeDirs, generator.wizardState.Completion.MappedForcedIncludes, generator.wizardState.SpecsWithExtraFlags));
+                this.CreateMakeProject(project, generator.editContext, new ProjectWizardBase.MakeCallback(generator.GenerateSettingsWithFlags), generator.projectDirectory, generator.projectName, new BuildProjectContext(generator.wizardState.Completion.MappedIncludeDirs, generator.wizardState.Completion.MappedForcedIncludes, generator.wizardState.SpecsWithExtraFlags));
             }
 
             if (generator.wizardState.UserTemplate != null)
-                ProjectWizardBase.x(generator.editContext.RootFolder, generator.wizardState.UserTemplate.RootVirtualFolder, generator.projectDirectory, generator.projectName);
+                ProjectWizardBase.ImportVirtualFolder(generator.editContext.RootFolder, generator.wizardState.UserTemplate.RootVirtualFolder, generator.projectDirectory, generator.projectName);
             System.Collections.Generic.Dictionary<string, string> paramDict = generator.wizardState.CopyTestFrameworkSamples(generator.projectName, generator.projectDirectory, generator.editContext);
             string basePath = System.IO.Path.GetDirectoryName(project.OutputPath);
             System.Collections.Generic.Dictionary<string, string> variableValues = HostHelpers.GetTestPathVariables(HostHelpers.TestPathStyle.MsbuildStyle);
@@ -470,8 +470,8 @@ public class LinuxProjectWizard : ProjectWizardBase {
     /// Runs the base step first; the source cache is generated afterwards and its failures are
     /// ignored, so they never stop project creation.
     /// </summary>
-    protected override void r_2(IProjectConfiguration project, GalleRio.IProjectEditContext editContext, GalleRio.IVCConfiguration configuration, VisualGDB.VisualGDBProjectSettings2 settings) {
-        base.r_2(project, editContext, configuration, settings);
+    protected override void OnConfigurationCreated(IProjectConfiguration project, GalleRio.IProjectEditContext editContext, GalleRio.IVCConfiguration configuration, VisualGDB.VisualGDBProjectSettings2 settings) {
+        base.OnConfigurationCreated(project, editContext, configuration, settings);
         if (this.generateSourceCache) {
             try {
                 HostHelpers.AppServices.ProjectRegistry?.g3("Generating source cache for " + settings.SavedFileName + "...");

@@ -6,7 +6,7 @@ internal class MainSketchFilter : ProjectRootNode, IProjectNode
 	private readonly SketchHost host;
 	private readonly bool isMainSketch;
 
-	public MainSketchFilter(SketchHost sketchHost, TreeNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>.ItemDescriptor descriptor, NodeHost nodeHost) : base(sketchHost, descriptor, nodeHost)
+	public MainSketchFilter(SketchHost sketchHost, TreeNodeBase<Workspace, Images.ImageIndex, ProjectSettings>.ItemDescriptor descriptor, NodeHost nodeHost) : base(sketchHost, descriptor, nodeHost)
 	{
 		this.host = sketchHost;
 		// The main-sketch status is captured once here and never refreshed; Accepts compares
@@ -14,7 +14,7 @@ internal class MainSketchFilter : ProjectRootNode, IProjectNode
 		this.isMainSketch = sketchHost.r(sketchHost.m1.MainSketchFile, descriptor.f);
 		if (this.isMainSketch)
 		{
-			this.imageIndex = ProjectIcons.ImageIndex.File_Arduino_Main;
+			this.imageIndex = Images.ImageIndex.File_Arduino_Main;
 		}
 		this.handler = new MainSketchFilter.MainSketchHandler(this);
 	}
@@ -58,7 +58,7 @@ internal class MainSketchFilter : ProjectRootNode, IProjectNode
 				// The main sketch ignores this command, since it is already main.
 				if (hi == ItemCommand.q && !this.owner.isMainSketch)
 				{
-					((object)this.owner.s as SketchHost)?.o(((ProjectNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>)this.owner).b.f);
+					((object)this.owner.s as SketchHost)?.o(((ProjectNodeBase<Workspace, Images.ImageIndex, ProjectSettings>)this.owner).b.f);
 				}
 			}
 		}

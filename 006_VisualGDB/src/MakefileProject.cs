@@ -77,11 +77,11 @@ internal class MakefileProject : ProjectNode, IProjectNodeExtension
 		p = a;
 	}
 
-	protected override ProjectItemProvider[] CreateChildNodes()
+	protected override BuildRequest3[] CreateChildNodes()
 	{
 		// Configuration.f may be null, and WhereNotNull drops it, so the result holds two or three
 		// providers.
-		return new ProjectItemProvider[3]
+		return new BuildRequest3[3]
 		{
 			Configuration.f,
 			new ProjectItemFilter(Configuration),

@@ -20,7 +20,7 @@ partial class MbedLibrariesNode : q72
 		_Host = host;
 	}
 
-	public override void AddFiles(ProjectConfiguration configuration, l11[] files, oa options, VirtualSourceFolder folder)
+	public override void AddFiles(ProjectItem configuration, l11[] files, oa options, VirtualSourceFolder folder)
 	{
 		this.f();
 		// The source root must come from a b61 target; without it there is nothing to measure the
@@ -50,7 +50,7 @@ partial class MbedLibrariesNode : q72
 		_Host.l1();
 	}
 
-	protected override void RenameLibrary(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.q1 item, string oldName, string newName, l11[] files)
+	protected override void RenameLibrary(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.q1 item, string oldName, string newName, l11[] files)
 	{
 		string directory = _Host.n(item.l).h;
 		// A null new name means delete: the library folder is removed instead of moved.
@@ -108,19 +108,19 @@ partial class MbedLibrariesNode : q72
 		}
 	}
 
-	protected override string GetSourcePath(ProjectConfiguration configuration)
+	protected override string GetSourcePath(ProjectItem configuration)
 	{
 		return configuration?.FullPath;
 	}
 
-	protected override void RenameItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, string newName, out bool handled)
+	protected override void RenameItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, string newName, out bool handled)
 	{
 		if (newName != null)
 			item.g(newName);
 		handled = false;
 	}
 
-	public override bool TryGetState(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, out u51 state)
+	public override bool TryGetState(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, out u51 state)
 	{
 		// The base result decides whether the item has a state at all; known items are then always
 		// reported as u51.c.

@@ -12,9 +12,9 @@ class MbedLibraryNode : ProjectNode, IProjectNodeExtension
 		this.y = new MbedLibraryCommandHandler(host, library);
 	}
 
-	protected override ProjectItemProvider[] CreateChildren()
+	protected override BuildRequest3[] CreateChildren()
 	{
-		return new ProjectItemProvider[0];
+		return new BuildRequest3[0];
 	}
 
 	protected override object CreateBrowseObject()

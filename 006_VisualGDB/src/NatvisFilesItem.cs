@@ -22,7 +22,7 @@ class NatvisFilesItem: GroupItem<ze1.p3>, ICommandHandler, nj1, AddNewProjectIte
 	}
 
 	protected override string GetProjectLabel(ze1.p3 list) => _owner.ProjectSubsystem?.ProjectName;
-	protected override IEnumerable<ProjectItemProvider> GetChildItems(ze1.p3 ri) => ri.GenerateChildItems(this).ToArray();
+	protected override IEnumerable<BuildRequest3> GetChildItems(ze1.p3 ri) => ri.GenerateChildItems(this).ToArray();
 
 	public bool? QueryCommandState(object commandKey)
 	{

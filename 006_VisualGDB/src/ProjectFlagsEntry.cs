@@ -21,7 +21,7 @@ internal partial class ProjectFlagsEntry : StatementBase
 
     public virtual Command2 Details => null;
 
-    IScopedSession StatementBase.SourceInfo => Definition;
+    IScopedSession StatementBase.Owner => Definition;
 
     /// <summary>
     /// These entries are read-only; any attempt to persist one throws.

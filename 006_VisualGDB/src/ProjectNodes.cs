@@ -7,7 +7,7 @@ internal class NodeFactory
     /// Maps each tree item type to its node type and returns null for unknown items. ProjectItem is
     /// tested first because it is also a provider.
     /// </summary>
-    public IAction CreateNode(LinuxKernelProject project, ProjectItemProvider item)
+    public IAction CreateNode(LinuxKernelProject project, BuildRequest3 item)
     {
         if (item == null)
             return null;

@@ -1,6 +1,6 @@
-using RootItemDescriptor = TreeNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>.ItemDescriptor;
+using RootItemDescriptor = TreeNodeBase<Workspace, Images.ImageIndex, ProjectSettings>.ItemDescriptor;
 
-internal class ProjectRootNode : ProjectNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>
+internal class ProjectRootNode : ProjectNodeBase<Workspace, Images.ImageIndex, ProjectSettings>
 {
 	public ProjectRootNode(Workspace workspace, RootItemDescriptor descriptor, NodeHost host) : base(workspace, descriptor, host)
 	{

@@ -44,7 +44,7 @@ partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 	/// A null array is passed on as null rather than an empty list, letting the base tell "nothing
 	/// to show" from "no files".
 	/// </summary>
-	protected override IEnumerable<ProjectItemProvider> GetChildItems(eg ri)
+	protected override IEnumerable<BuildRequest3> GetChildItems(eg ri)
 	{
 		var array = PopulateItems(ri);
 		if (array == null)

@@ -19,8 +19,8 @@ class AdditionalOutputsItem : GroupItem<v01.Message.Reply.CodeModel.ArtifactList
 
 	protected override string GetProjectLabel(v01.Message.Reply.CodeModel.ArtifactList list) => list.RelatedTarget?.name;
 
-	protected override IEnumerable<ProjectItemProvider> GetChildItems(v01.Message.Reply.CodeModel.ArtifactList list)
-		=> list.Artifacts.Where(a => !a.IsPrimary).Cast<ProjectItemProvider>();
+	protected override IEnumerable<BuildRequest3> GetChildItems(v01.Message.Reply.CodeModel.ArtifactList list)
+		=> list.Artifacts.Where(a => !a.IsPrimary).Cast<BuildRequest3>();
 }
 
 class ReferencesItem : GroupItem<v01.Message.Reply.CodeModel.ReferenceList>, ICommandHandler
@@ -59,7 +59,7 @@ class ReferencesItem : GroupItem<v01.Message.Reply.CodeModel.ReferenceList>, ICo
 
 	protected override string GetProjectLabel(v01.Message.Reply.CodeModel.ReferenceList list) => list.RelatedTarget?.name;
 
-	protected override IEnumerable<ProjectItemProvider> GetChildItems(v01.Message.Reply.CodeModel.ReferenceList list)
+	protected override IEnumerable<BuildRequest3> GetChildItems(v01.Message.Reply.CodeModel.ReferenceList list)
 	{
 		var added = _owner.TriggerComObject.TryGetGeneratedReferencesForTarget(list.RelatedTarget);
 		// Without generated references the list is shown as is, and may be null.

@@ -54,19 +54,19 @@ class SourcesFolderNode : ProjectNodeBase
 		return nodes.ToArray();
 	}
 
-	protected override bool CanHandle(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendEntry entry)
+	protected override bool CanHandle(BackendObjectBase<ProjectModel, Images.ImageIndex, ProjectItem>.BackendEntry entry)
 	{
 		if (ArduinoProject.IsSketchNode(entry))
 			return true;
 		return false;
 	}
 
-	protected override IEnumerable<HierarchyItem> BuildChildren(IEnumerable<BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry> entries)
+	protected override IEnumerable<HierarchyItem> BuildChildren(IEnumerable<BackendObjectBase<ProjectModel, Images.ImageIndex, ProjectItem>.BackendFileEntry> entries)
 	{
 		// Entries are keyed by display name. The recursive builder takes out the entries it places
 		// in the sketch folder tree, and whatever is left over is appended after the tree.
 		var entriesByName = entries.ToOverridingDictionary(e => NameForComparison(e), VirtualSourceFolder.PathComparer.Instance);
-		var root = (OwnerProject as ArduinoProject).SketchSettings.RootSketchFolder.CreateBackendObjectRecursively<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>(OwnerProject, Backend, entriesByName, null);
+		var root = (OwnerProject as ArduinoProject).SketchSettings.RootSketchFolder.CreateBackendObjectRecursively<ProjectModel, Images.ImageIndex, ProjectItem>(OwnerProject, Backend, entriesByName, null);
 		return root.Children.Concat(entriesByName.Values.Cast<HierarchyItem>());
 	}
 
@@ -75,7 +75,7 @@ class SourcesFolderNode : ProjectNodeBase
 		return new BrowseObjectImpl(project, this);
 	}
 
-	string NameForComparison(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry __item)
+	string NameForComparison(BackendObjectBase<ProjectModel, Images.ImageIndex, ProjectItem>.BackendFileEntry __item)
 	{
 		return OwnerProject.GetDisplayName(__item) ?? "";
 	}

@@ -13,13 +13,13 @@ namespace VisualGDB
 		ArduinoProject project;
 		bool isMainSketch;
 
-		public MainSketchFileNode(ArduinoProject cd, BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 ddd, hb2 b)
+		public MainSketchFileNode(ArduinoProject cd, BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 ddd, hb2 b)
 			: base(cd, ddd, b)
 		{
 			project = cd;
 			isMainSketch = cd.IsSameSketchPath(cd.SketchSettings.MainSketchFile, ddd.b);
 			if (isMainSketch)
-				x_2 = ProjectHost2.ImageIndex.File_Arduino_Main;
+				x_2 = Images.ImageIndex.File_Arduino_Main;
 			z_2 = new MainSketchHandler(this);
 		}
 

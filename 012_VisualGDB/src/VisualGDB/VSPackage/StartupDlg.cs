@@ -23,49 +23,49 @@ namespace VisualGDB.VSPackage
     /// </summary>
     [ComVisible(true)]
     [Guid("792CDDD6-8BBD-46E0-AD6C-298C70841279")]
-    public class CustomProjectWizard : ProjectWizardBase<VisualGDB.Wizard.Custom.CustomProjectWizardImpl>
+    public class CustomProjectWizard : SolutionWizard<VisualGDB.Wizard.Custom.CustomProjectWizardImpl>
     {
         public CustomProjectWizard() { }
     }
 
     [ComVisible(true)]
     [Guid("42FCD847-A4F3-4E6F-AF81-22508CE5A751")]
-    public class EmbeddedProjectWizard : ProjectWizardBase<EmbeddedProjectSettings>
+    public class EmbeddedProjectWizard : SolutionWizard<EmbeddedProjectSettings>
     {
         public EmbeddedProjectWizard() { }
     }
 
     [ComVisible(true)]
     [Guid("0EF8C6E0-06FD-40C3-8602-2F45E398A5D8")]
-    public class LinuxProjectWizard : ProjectWizardBase<LinuxProjectSettings>
+    public class LinuxProjectWizard : SolutionWizard<LinuxProjectSettings>
     {
         public LinuxProjectWizard() { }
     }
 
     [ComVisible(true)]
     [Guid("27D7376D-F486-42C9-97A3-43F8C8C47E72")]
-    public class WindowsProjectWizard : ProjectWizardBase<WindowsProjectSettings>
+    public class WindowsProjectWizard : SolutionWizard<WindowsProjectSettings>
     {
         public WindowsProjectWizard() { }
     }
 
     [ComVisible(true)]
     [Guid("BBEAF9D5-30C5-4BD8-962E-F4C057C57539")]
-    public class ESPIDFProjectWizard : ProjectWizardBase<EspIdfProjectSettings>
+    public class ESPIDFProjectWizard : SolutionWizard<EspIdfProjectSettings>
     {
         public ESPIDFProjectWizard() { }
     }
 
     [ComVisible(true)]
     [Guid("AB7B798F-9649-4809-A63F-079D2EC26617")]
-    public class ArduinoProjectWizard : ProjectWizardBase<ArduinoProjectSettings>
+    public class ArduinoProjectWizard : SolutionWizard<ArduinoProjectSettings>
     {
         public ArduinoProjectWizard() { }
     }
 
     [ComVisible(true)]
     [Guid("10625EE1-FD5D-4740-95B7-192DE036AB59")]
-    public class MbedProjectWizard : ProjectWizardBase<MbedProjectSettings>
+    public class MbedProjectWizard : SolutionWizard<MbedProjectSettings>
     {
         public MbedProjectWizard() { }
     }
