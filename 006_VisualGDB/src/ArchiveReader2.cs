@@ -11,7 +11,7 @@ public partial class ArchiveReader2 : IDisposable
         using (Stream descriptors = this.streams[this.descriptorStreamIndex].OpenDataStream())
         {
             StorageFormat.EntryRecord record = ArchiveReader2.ReadRecord(descriptors, index, new byte[32]);
-            return this.stringTable.d(record.o);
+            return this.stringTable.d(record.StringIndex);
         }
     }
     long startPosition;
@@ -20,18 +20,18 @@ public partial class ArchiveReader2 : IDisposable
         this.startPosition = stream.Position;
         this.resolver = resolver;
         SeekableReader headerReader = new SeekableReader(stream, false);
-        this.header = StorageFormat.ArchiveHeader.den(headerReader);
-        this.streams = new ArchiveReader2.StreamEntry[this.header.c];
-        stream.Position = this.startPosition + this.header.b;
+        this.header = StorageFormat.ArchiveHeader.Read(headerReader);
+        this.streams = new ArchiveReader2.StreamEntry[this.header.StreamCount];
+        stream.Position = this.startPosition + this.header.TableStartOffset;
         for (int i = 0; i < this.streams.Length; i++)
         {
-            this.streams[i] = new ArchiveReader2.StreamEntry(this, i, StorageFormat.StreamDescriptor.f(headerReader));
+            this.streams[i] = new ArchiveReader2.StreamEntry(this, i, StorageFormat.StreamDescriptor.Read(headerReader));
         }
         this.descriptorStreamIndex = this.FindStream(StorageFormat.ObjectStreamType.ObjectDescriptorList);
         this.reader = new ArchiveReader2.PositionedStreamReader(stream);
         using (Stream descriptors = this.streams[this.descriptorStreamIndex].OpenDataStream())
         {
-            this.indexHeader = StorageFormat.IndexHeader.b(new SeekableReader(descriptors, false));
+            this.indexHeader = StorageFormat.IndexHeader.Read(new SeekableReader(descriptors, false));
         }
     }
     public IEnumerable<ArchiveReader2.IStreamEntry> Entries
@@ -45,7 +45,7 @@ public partial class ArchiveReader2 : IDisposable
     {
         for (int i = 0; i < this.streams.Length; i++)
         {
-            if (this.streams[i].Descriptor.d == (ushort)((int)type))
+            if (this.streams[i].Descriptor.Type == (ushort)type)
             {
                 return i;
             }
@@ -83,11 +83,11 @@ public partial class ArchiveReader2 : IDisposable
     }
     private ArchiveReader2.ArchiveEntry CreateEntry(StorageFormat.EntryRecord record)
     {
-        if (record.e)
+        if (record.IsLink)
         {
             return new ArchiveReader2.LinkEntry(this, record);
         }
-        if (record.q)
+        if (record.IsDirectory)
         {
             return new ArchiveReader2.DirectoryEntry(this, record);
         }
@@ -104,24 +104,24 @@ public partial class ArchiveReader2 : IDisposable
             this.EnsureStringTable();
             using (Stream descriptors = this.streams[this.descriptorStreamIndex].OpenDataStream())
             {
-                StorageFormat.IndexHeader listHeader = StorageFormat.IndexHeader.b(new SeekableReader(descriptors, false));
-                int expectedSize = 8 + listHeader.deo * 32;
+                StorageFormat.IndexHeader listHeader = StorageFormat.IndexHeader.Read(new SeekableReader(descriptors, false));
+                int expectedSize = 8 + listHeader.Length * 32;
                 if (expectedSize != descriptors.Length)
                 {
                     throw new Exception(string.Format("Unexpected descriptor list size: {0}, expected {1}", descriptors.Length, expectedSize));
                 }
                 byte[] buffer = new byte[327680];
                 int total = 0;
-                while (total < listHeader.deo)
+                while (total < listHeader.Length)
                 {
                     int count = descriptors.Read(buffer, 0, buffer.Length) / 32;
                     for (int i = 0; i < count; i++, total++)
                     {
-                        yield return this.CreateEntry(StorageFormat.EntryRecord.l(buffer, i * 32));
+                        yield return this.CreateEntry(StorageFormat.EntryRecord.Read(buffer, i * 32));
                     }
                     if (count != 10240)
                     {
-                        if (total == listHeader.deo)
+                        if (total == listHeader.Length)
                         {
                             break;
                         }
@@ -152,7 +152,7 @@ public partial class ArchiveReader2 : IDisposable
         {
             throw new ArgumentNullException("name");
         }
-        name = StorageFormat.i(name);
+        name = StorageFormat.NormalizePath(name);
         using (Stream descriptors = this.streams[this.descriptorStreamIndex].OpenDataStream())
         {
             ArchiveReader2.HashIndex index = this.GetIndex(matchFullPath ? StorageFormat.ObjectStreamType.FullPathIndex : StorageFormat.ObjectStreamType.NameOnlyIndex);
@@ -160,19 +160,19 @@ public partial class ArchiveReader2 : IDisposable
             foreach (int recordIndex in index.LookupRecords(name))
             {
                 StorageFormat.EntryRecord record = ArchiveReader2.ReadRecord(descriptors, recordIndex, buffer);
-                string entryName = this.stringTable.d(record.o);
+                string entryName = this.stringTable.d(record.StringIndex);
                 if (matchFullPath ? entryName != name : PathHelper.GetFileName(entryName) != name)
                 {
                     continue;
                 }
-                if (record.e && followLinks)
+                if (record.IsLink && followLinks)
                 {
-                    if (record.j < 0L)
+                    if (record.Offset < 0L)
                     {
                         yield return null;
                         continue;
                     }
-                    record = ArchiveReader2.ReadRecord(descriptors, (int)record.j, buffer);
+                    record = ArchiveReader2.ReadRecord(descriptors, (int)record.Offset, buffer);
                 }
                 yield return this.CreateEntry(record);
             }
@@ -187,19 +187,19 @@ public partial class ArchiveReader2 : IDisposable
         {
             throw new Exception(string.Format("Invalid index {0} from hash table", index));
         }
-        StorageFormat.EntryRecord record = StorageFormat.EntryRecord.l(buffer, 0);
+        StorageFormat.EntryRecord record = StorageFormat.EntryRecord.Read(buffer, 0);
         return record;
     }
     public ArchiveReader2.ArchiveEntry FindEntry(string fullPath, ArchiveReader2.SearchOptions options = ArchiveReader2.SearchOptions.Default)
     {
-        fullPath = StorageFormat.i(fullPath ?? throw new ArgumentNullException("fullPath"));
+        fullPath = StorageFormat.NormalizePath(fullPath ?? throw new ArgumentNullException("fullPath"));
         bool followLinks = (options & ArchiveReader2.SearchOptions.FollowLinks) != 0;
         ArchiveReader2.ArchiveEntry result = null;
         if ((options & ArchiveReader2.SearchOptions.SkipExactMatch) == 0)
         {
             result = this.EnumerateByName(fullPath, true, followLinks).FirstOrDefault<ArchiveReader2.ArchiveEntry>();
         }
-        if (result == null && (options & ArchiveReader2.SearchOptions.ResolveDirectoryLinks) != 0 && !string.IsNullOrEmpty(fullPath) && (this.indexHeader.a & StorageFormat.ArchiveFlags.c) != 0)
+        if (result == null && (options & ArchiveReader2.SearchOptions.ResolveDirectoryLinks) != 0 && !string.IsNullOrEmpty(fullPath) && (this.indexHeader.Flags & StorageFormat.ArchiveFlags.HasLinks) != 0)
         {
             Stream descriptors = null;
             ArchiveReader2.HashIndex linkIndex = this.GetIndex(StorageFormat.ObjectStreamType.DirectoryLinkTable);
@@ -222,14 +222,14 @@ public partial class ArchiveReader2 : IDisposable
                             descriptors = this.streams[this.descriptorStreamIndex].OpenDataStream();
                         }
                         StorageFormat.EntryRecord link = ArchiveReader2.ReadRecord(descriptors, recordIndex, buffer);
-                        if (this.stringTable.d(link.o) == prefix)
+                        if (this.stringTable.d(link.StringIndex) == prefix)
                         {
-                            if (link.j < 0L)
+                            if (link.Offset < 0L)
                             {
                                 return null;
                             }
-                            StorageFormat.EntryRecord target = ArchiveReader2.ReadRecord(descriptors, (int)link.j, buffer);
-                            string targetPath = this.stringTable.d(target.o);
+                            StorageFormat.EntryRecord target = ArchiveReader2.ReadRecord(descriptors, (int)link.Offset, buffer);
+                            string targetPath = this.stringTable.d(target.StringIndex);
                             fullPath = targetPath + ((position == fullPath.Length) ? "" : fullPath.Substring(position));
                             position = targetPath.Length;
                             break;
@@ -321,21 +321,21 @@ public partial class ArchiveReader2 : IDisposable
         {
             get
             {
-                return (StorageFormat.ObjectStreamType)this.Descriptor.d;
+                return (StorageFormat.ObjectStreamType)this.Descriptor.Type;
             }
         }
         public long CompressedSize
         {
             get
             {
-                return this.Descriptor.h;
+                return this.Descriptor.StoredLength;
             }
         }
         public long Offset
         {
             get
             {
-                return this.Descriptor.a;
+                return this.Descriptor.Offset;
             }
         }
         public void Dispose()
@@ -345,14 +345,14 @@ public partial class ArchiveReader2 : IDisposable
         private Stream cachedStream;
         public Stream OpenDataStream()
         {
-            StorageFormat.CompressionFormat format = (StorageFormat.CompressionFormat)this.Descriptor.e;
+            StorageFormat.CompressionFormat format = (StorageFormat.CompressionFormat)this.Descriptor.Compression;
             ArchiveReader2.StreamEntry.EntryDataStream dataStream = new ArchiveReader2.StreamEntry.EntryDataStream(this);
             if (format == StorageFormat.CompressionFormat.None)
             {
                 return dataStream;
             }
             IPayloadReader decompressor = this.owner.resolver.Resolve(format) ?? throw new Exception("Failed to locate a matching decompressor");
-            return new ArchiveReader2.StreamEntry.DecompressingStream(dataStream, decompressor, this.Descriptor.a);
+            return new ArchiveReader2.StreamEntry.DecompressingStream(dataStream, decompressor, this.Descriptor.UncompressedLength);
         }
         public Stream OpenCachedStream()
         {
@@ -441,21 +441,21 @@ public partial class ArchiveReader2 : IDisposable
         {
             get
             {
-                return this.Record.j;
+                return this.Record.Offset;
             }
         }
         public int StreamIndex
         {
             get
             {
-                return (int)this.Record.m;
+                return this.Record.StreamIndex;
             }
         }
         public string Name
         {
             get
             {
-                return this.Archive.stringTable.d(this.Record.o).NullIfEmpty();
+                return this.Archive.stringTable.d(this.Record.StringIndex).NullIfEmpty();
             }
         }
         public string CanonicalName
@@ -469,14 +469,14 @@ public partial class ArchiveReader2 : IDisposable
         {
             get
             {
-                return DateTime.FromFileTimeUtc(this.Record.b);
+                return DateTime.FromFileTimeUtc(this.Record.FileTime);
             }
         }
         public long Size
         {
             get
             {
-                return this.Record.i;
+                return this.Record.Length;
             }
         }
         public override string ToString()
@@ -497,9 +497,9 @@ public partial class ArchiveReader2 : IDisposable
             }
             long copied = this.ReadContents((stream) =>
             {
-                return options.CopyStream(stream, output, this.Record.i);
+                return options.CopyStream(stream, output, this.Record.Length);
             });
-            if (copied != this.Record.i)
+            if (copied != this.Record.Length)
             {
                 throw new Exception("Failed to read file at offset " + copied.ToString());
             }
@@ -514,13 +514,13 @@ public partial class ArchiveReader2 : IDisposable
         }
         public Ty ReadContents<Ty>(Func<Stream, Ty> reader)
         {
-            ArchiveReader2.StreamEntry entry = this.Archive.streams.TryGet(this.Record.m) ?? throw new Exception("Invalid stream index: " + this.Record.m.ToString());
+            ArchiveReader2.StreamEntry entry = this.Archive.streams.TryGet(this.Record.StreamIndex) ?? throw new Exception("Invalid stream index: " + this.Record.StreamIndex.ToString());
             if (entry.StreamType != StorageFormat.ObjectStreamType.ObjectData)
             {
-                throw new Exception(string.Format("Stream #{0} is not a data stream", this.Record.m));
+                throw new Exception(string.Format("Stream #{0} is not a data stream", this.Record.StreamIndex));
             }
             Stream stream = entry.OpenCachedStream() ?? throw new Exception("Failed to open stream");
-            using (BoundedStream bounded = new BoundedStream(stream, this.Record.j, this.Record.i, "file contents", false))
+            using (BoundedStream bounded = new BoundedStream(stream, this.Record.Offset, this.Record.Length, "file contents", false))
             {
                 return reader(bounded);
             }
@@ -535,14 +535,14 @@ public partial class ArchiveReader2 : IDisposable
         {
             get
             {
-                return (int)this.Record.j;
+                return (int)this.Record.Offset;
             }
         }
         public bool IsLink
         {
             get
             {
-                return this.Record.q;
+                return this.Record.IsDirectory;
             }
         }
     }
@@ -591,7 +591,7 @@ public partial class ArchiveReader2 : IDisposable
         }
         public IEnumerable<int> LookupRecords(string name)
         {
-            uint hash = StorageFormat.o(name);
+            uint hash = StorageFormat.ComputeHash(name);
             int bucket = (int)hash & this.mask;
             int start = this.GetBucketEnd(bucket - 1, 0);
             int end = this.GetBucketEnd(bucket, this.count);
@@ -601,10 +601,10 @@ public partial class ArchiveReader2 : IDisposable
             }
             for (int i = start; i < end; i++)
             {
-                StorageFormat.BucketEntry entry = StorageFormat.BucketEntry.a(this.data, this.headerSize + i * 8);
-                if (entry.c == hash)
+                StorageFormat.BucketEntry entry = StorageFormat.BucketEntry.Read(this.data, this.headerSize + i * 8);
+                if (entry.Hash == hash)
                 {
-                    yield return entry.e;
+                    yield return entry.TargetIndex;
                 }
             }
         }
@@ -625,7 +625,7 @@ public partial class ArchiveReader2 : IDisposable
         {
             get
             {
-                return (int)this.Record.i;
+                return (int)this.Record.Length;
             }
         }
         private ArchiveReader2.ArchiveEntry[] ReadChildren()
@@ -633,20 +633,20 @@ public partial class ArchiveReader2 : IDisposable
             using (Stream descriptors = this.Archive.streams[this.Archive.descriptorStreamIndex].OpenDataStream())
             {
                 long available = (descriptors.Length - 8L) / 32L;
-                if (this.Record.i < 0L || this.Record.j < 0L || this.Record.i > available || this.Record.j > available - this.Record.i)
+                if (this.Record.Length < 0L || this.Record.Offset < 0L || this.Record.Length > available || this.Record.Offset > available - this.Record.Length)
                 {
-                    throw new Exception(string.Format("Invalid child range: {0} entries at index {1}", this.Record.i, this.Record.j));
+                    throw new Exception(string.Format("Invalid child range: {0} entries at index {1}", this.Record.Length, this.Record.Offset));
                 }
-                byte[] buffer = new byte[(int)this.Record.i * 32];
-                descriptors.Position = 8L + this.Record.j * 32L;
+                byte[] buffer = new byte[(int)this.Record.Length * 32];
+                descriptors.Position = 8L + this.Record.Offset * 32L;
                 if (descriptors.Read(buffer, 0, buffer.Length) != buffer.Length)
                 {
                     throw new Exception("Failed to read object descriptors at offset " + descriptors.Position.ToString());
                 }
-                ArchiveReader2.ArchiveEntry[] result = new ArchiveReader2.ArchiveEntry[(int)this.Record.i];
+                ArchiveReader2.ArchiveEntry[] result = new ArchiveReader2.ArchiveEntry[(int)this.Record.Length];
                 for (int i = 0; i < result.Length; i++)
                 {
-                    result[i] = this.Archive.CreateEntry(StorageFormat.EntryRecord.l(buffer, i * 32));
+                    result[i] = this.Archive.CreateEntry(StorageFormat.EntryRecord.Read(buffer, i * 32));
                 }
                 return result;
             }

@@ -7,7 +7,7 @@ internal class ArduinoCFlagsSubsystem : StatementBuilder<ProjectFlagsEntry, Proj
 {
     public ArduinoCFlagsSubsystem() : base(null, null)
     {
-        Register(new ArduinoCFlagsOption());
+        Add(new ArduinoCFlagsOption());
     }
 
     class ArduinoCFlagsOption : IStatementFactory<ProjectFlagsEntry, ProjectFlagsEntry.Settings>

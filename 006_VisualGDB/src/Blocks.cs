@@ -16,7 +16,7 @@ public class TryStatement: Statement
 		this.catchClauses = catchClauses;
 	}
 
-	public static TryStatement Parse(Parser s)
+	public static TryStatement Parse(StatementReader s)
 	{
 		// Throws on any token but "try". Every later failure returns null, so callers must handle
 		// both the exception and null.
@@ -201,7 +201,7 @@ public class HeaderStatement: Statement
 		this.trailer = trailer;
 	}
 
-	internal static HeaderStatement Parse(Parser s)
+	internal static HeaderStatement Parse(StatementReader s)
 	{
 		var declaration = Declarator.c(s, Declarator.g.c | Declarator.g.f | Declarator.g.a);
 
@@ -382,7 +382,7 @@ public class TokenSequence: Statement
 		}
 	}
 
-	public static TokenSequence Parse(Parser s)
+	public static TokenSequence Parse(StatementReader s)
 	{
 		var es = new List<Tokens.Token>(){s.r};
 
@@ -415,7 +415,7 @@ public class BlockStatement: Statement
 	/// Parses children until "}". If s.b1 returns null while s.b is set, the block is kept but
 	/// marked unclosed; otherwise the parse returns null.
 	/// </summary>
-	internal static BlockStatement Parse(Parser s)
+	internal static BlockStatement Parse(StatementReader s)
 	{
 		var block = new BlockStatement();
 

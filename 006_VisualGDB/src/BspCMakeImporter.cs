@@ -121,7 +121,7 @@ internal static class BspCMakeImporter
 			return null;
 		}
 
-		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.f(type) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + type + "'");
+		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.GetFactory(type) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + type + "'");
 		ParseContext2 model = serializer.c(reference.Location.RawFilePath);
 		var fwStatements = model.e_2.Where(s => s.o(type)).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
 		if (fwStatements.Length == 0)
@@ -669,7 +669,7 @@ internal static class BspCMakeImporter
 				{
 					if (kv.Value.IsNullOrEmpty())
 						continue;
-					stmt = CMSM.o(ExecutionMode.Sequential, null, new QueryDefinition { b = "set" }, out int newIndex);
+					stmt = CMSM.o(ExecutionMode.Sequential, null, new QueryDefinition { correspondingCommand = "set" }, out int newIndex);
 				}
 				// The key comes first, then the values. Nulls are dropped, placeholders are
 				// converted and backslashes become forward slashes before each is written as a
@@ -683,7 +683,7 @@ internal static class BspCMakeImporter
 	public static ImportedProjectEntry[] ReadImportedProjects(string cmakeFile)
 	{
 		var serializer = new global::k();
-		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.f(AddBspExecutableCommand) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + AddBspExecutableCommand + "'");
+		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.GetFactory(AddBspExecutableCommand) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + AddBspExecutableCommand + "'");
 		ParseContext2 model = serializer.c(cmakeFile);
 		// The command name is compared case-insensitively here, following CMake command naming.
 		var statements = model.e_2.Where(s => StringComparer.InvariantCultureIgnoreCase.Compare(AddBspExecutableCommand, s.f) == 0).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();

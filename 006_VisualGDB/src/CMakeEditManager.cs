@@ -797,7 +797,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 				{
 					try
 					{
-						if (descriptor.Statements.Evaluate(option, _StatementCache, descriptor.Context, this, null) is PropertyNode node)
+						if (descriptor.Statements.CreateEntrySet(option, _StatementCache, descriptor.Context, this, null) is PropertyNode node)
 						{
 							foreach (var statement in node.Statements)
 								relatedStatements.Add(statement);
@@ -883,7 +883,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			{
 				try
 				{
-					if (descriptor.Statements.Evaluate(option, _StatementCache, descriptor.Context, this, null) is PropertyNode node)
+					if (descriptor.Statements.CreateEntrySet(option, _StatementCache, descriptor.Context, this, null) is PropertyNode node)
 					{
 						foreach (var statement in node.Statements)
 						{

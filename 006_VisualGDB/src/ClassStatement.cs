@@ -13,7 +13,7 @@ public class TypedefStatement: Statement
 		this.inner = inner;
 	}
 
-	internal static TypedefStatement Parse(Parser s)
+	internal static TypedefStatement Parse(StatementReader s)
 	{
 		if(s.r.g != "typedef")
 			throw new ParseException(s.r, "Expected a 'typedef' keyword");
@@ -112,7 +112,7 @@ public class EnumStatement: Statement
 		yield break;
 	}
 
-	internal static EnumStatement Parse(Parser s)
+	internal static EnumStatement Parse(StatementReader s)
 	{
 		var keyword = s.r;
 

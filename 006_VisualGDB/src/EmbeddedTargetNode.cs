@@ -800,7 +800,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 						break;
 					}
 				}
-				var query = new QueryDefinition("add_embedded_resource", new[] { "NAME", name, "SOURCE", file.l.Replace('\\', '/'), "TARGETS", GetTargetDisplayName(target) }) { a = true };
+				var query = new QueryDefinition("add_embedded_resource", new[] { "NAME", name, "SOURCE", file.l.Replace('\\', '/'), "TARGETS", GetTargetDisplayName(target) }) { IsExtensionCommand = true };
 				parser.o(ExecutionMode.Parallel, null, query, out int _);
 				// A refresh is started after each resource is added, not once after the loop.
 				project.t5();
@@ -815,7 +815,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			throw new Exception("The project does not contain other executable targets. Please add it via project context menu first.");
 		EmbedTargetOutputWindow.Result result = EmbedTargetOutputWindow.Run(candidates.ArraySelect(r => r.Info.name), target.Info.name);
 		var parser = LoadCMakeFile(target.Session.c.b) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.c.b}");
-		var query = new QueryDefinition("embed_target_output", new[] { "FROM_TARGET", result.SourceTarget ?? throw new Exception("Missing source target"), "IN_TARGETS", GetTargetDisplayName(target), "SECTION", result.SectionName }) { a = true };
+		var query = new QueryDefinition("embed_target_output", new[] { "FROM_TARGET", result.SourceTarget ?? throw new Exception("Missing source target"), "IN_TARGETS", GetTargetDisplayName(target), "SECTION", result.SectionName }) { IsExtensionCommand = true };
 		parser.o(ExecutionMode.Parallel, null, query, out int _);
 		project.t5();
 	}

@@ -320,7 +320,7 @@ public class IndexedStorageWriter : IDisposable
                 new StorageFormat.BucketEntry { TargetIndex = i, Hash = hash }.Pack(packedRecords[hash & finalIndexMask]);
             }
         }
-        WriteHashTable(pending.Length, hashSizeBits, includePath ? StorageFormat.ObjectStreamType.HashTableByPath : StorageFormat.ObjectStreamType.HashTableByName, packedRecords);
+        WriteHashTable(pending.Length, hashSizeBits, includePath ? StorageFormat.ObjectStreamType.FullPathIndex : StorageFormat.ObjectStreamType.NameOnlyIndex, packedRecords);
     }
 
     private void WriteHashTable(int pendingCount, int hashSizeBits, StorageFormat.ObjectStreamType objectType, CompactArray<byte>[] arrays)
@@ -727,7 +727,7 @@ public class IndexedStorageWriter : IDisposable
             Target = s;
         }
 
-        public StorageFormat.CompressionFormat Format { get { return StorageFormat.CompressionFormat.Raw; } }
+        public StorageFormat.CompressionFormat Format { get { return StorageFormat.CompressionFormat.None; } }
 
         public void Dispose() { }
 

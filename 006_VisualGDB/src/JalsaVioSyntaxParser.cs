@@ -151,7 +151,7 @@ public class ForStatement : ControlStatement {
 		this.isFor = isForStatement;
 	}
 
-	public static ForStatement Parse(Parser parser) {
+	public static ForStatement Parse(StatementReader parser) {
 		Tokens.Token forToken = parser.CurrentToken;
 		if(forToken.Text != "for" && forToken.Text != "while")
 			throw new ParseException(forToken, "Invalid 'for'/'while' statement");
@@ -173,7 +173,7 @@ public class ForStatement : ControlStatement {
 
 		// CollectedNodes is read before the scope is disposed, so it holds the nodes gathered
 		// while the body was parsed.
-		using(Parser.ParserScope scope = parser.PreserveSemicolonsInBody(ParseFlags.ForWhileStatement)) {
+		using(StatementReader.FlowKeywordCollector scope = parser.PreserveSemicolonsInBody(ParseFlags.ForWhileStatement)) {
 			Statement body = parser.ParseBodySubStatement();
 			if(body == null)
 				return null;
@@ -187,7 +187,7 @@ public class SwitchStatement : ControlStatement {
 	private SwitchStatement(ControlStatement.ControlHeader range, Statement body, BodyNode[] innerTokens) : base(range, body, innerTokens) {
 	}
 
-	public static SwitchStatement Parse(Parser parser) {
+	public static SwitchStatement Parse(StatementReader parser) {
 		Tokens.Token switchToken = parser.CurrentToken;
 		if(switchToken.Text != "switch")
 			throw new ParseException(parser.CurrentToken, "Invalid 'switch' statement");
@@ -201,7 +201,7 @@ public class SwitchStatement : ControlStatement {
 		if(range.Expressions.Length != 1)
 			throw new ParseException(parser.CurrentToken, "Expected 1 control expression for the 'switch' statement, found " + range.Expressions.Length);
 
-		using(Parser.ParserScope scope = parser.PreserveSemicolonsInBody(ParseFlags.SwitchStatement)) {
+		using(StatementReader.FlowKeywordCollector scope = parser.PreserveSemicolonsInBody(ParseFlags.SwitchStatement)) {
 			Statement body = parser.ParseBodySubStatement();
 			if(body == null)
 				return null;
@@ -238,7 +238,7 @@ public class DoWhileStatement : ControlStatement {
 		}
 	}
 
-	public static DoWhileStatement Parse(Parser parser) {
+	public static DoWhileStatement Parse(StatementReader parser) {
 		Tokens.Token doToken = parser.CurrentToken;
 		if(doToken.Text != "do")
 			throw new ParseException(parser.CurrentToken, "Invalid 'do' statement");
@@ -246,7 +246,7 @@ public class DoWhileStatement : ControlStatement {
 		if(!parser.StepAssertingPresence())
 			return null;
 
-		using(Parser.ParserScope scope = parser.PreserveSemicolonsInBody(ParseFlags.ForWhileStatement)) {
+		using(StatementReader.FlowKeywordCollector scope = parser.PreserveSemicolonsInBody(ParseFlags.ForWhileStatement)) {
 			Statement body = parser.ParseBodySubStatement();
 			if(body == null)
 				return null;
@@ -322,7 +322,7 @@ public class IfStatement : ControlStatement {
 	/// <summary>
 	/// The default token has null Text, which marks a plain 'if' that does not follow an 'else'.
 	/// </summary>
-	public static IfStatement Parse(Parser parser, Tokens.Token elseHeader = new Tokens.Token()) {
+	public static IfStatement Parse(StatementReader parser, Tokens.Token elseHeader = new Tokens.Token()) {
 		Tokens.Token ifToken = parser.CurrentToken;
 
 		bool isElseOnly = false;
@@ -420,7 +420,7 @@ public class IfChainStatement : Statement {
 		this.branches = statements;
 	}
 
-	public static IfChainStatement Parse(Parser parser) {
+	public static IfChainStatement Parse(StatementReader parser) {
 		List<IfStatement> chain = new List<IfStatement>();
 
 		IfStatement first = IfStatement.Parse(parser);
@@ -492,7 +492,7 @@ public class ExpressionStatement : Statement {
 		this.endToken = endSemicolon;
 	}
 
-	internal static ExpressionStatement Parse(Parser parser) {
+	internal static ExpressionStatement Parse(StatementReader parser) {
 		Tokens.Token firstToken = parser.CurrentToken;
 		// The first token is stored apart from the expression and stepped over before the
 		// expression is parsed.

@@ -10,7 +10,7 @@ public class NamespaceStatement: Statement
 		this.body = body;
 	}
 
-	internal static NamespaceStatement Parse(Parser s)
+	internal static NamespaceStatement Parse(StatementReader s)
 	{
 		if(s.r.g != "namespace")
 			throw new ParseException(s.r, "Expected a 'namespace' keyword");

@@ -62,7 +62,7 @@ class ProjectImageList : FileCategoryIcons
 		{
 			switch (format)
 			{
-				case StorageFormat.CompressionFormat.Gzip:
+				case StorageFormat.CompressionFormat.GZip:
 					return new GzipCodec();
 				case StorageFormat.CompressionFormat.Xz:
 					return new XzCodec(KernelToolsLocator.Instance.XzPath);

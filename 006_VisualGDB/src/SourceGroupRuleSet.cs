@@ -58,8 +58,8 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 		// this target followed by the definition's extra arguments.
 		var properties = new QueryDefinition
 		{
-			b = groupKey,
-			c = conditions
+			correspondingCommand = groupKey,
+			parameters = conditions
 				.Select(i => i.GetValue(target))
 				.Concat(definition.f())
 				.ToArray()

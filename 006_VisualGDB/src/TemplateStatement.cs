@@ -10,7 +10,7 @@ public class TemplateStatement: Statement
 		this.body = body;
 	}
 
-	internal static Statement Parse(Parser s)
+	internal static Statement Parse(StatementReader s)
 	{
 		// When s.z is false, the whole statement is handed to HeaderStatement.Parse with no
 		// template handling.
