@@ -64,7 +64,7 @@ class BspItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, DataItem
     {
         PropertyBag2 properties = new PropertyBag2(new BrowseObject(this), a_4, "BSP Properties");
         CMakeStatement.CMakeCommandInfo handle;
-        properties.h = ccw.r6.c(this, null, out handle);
+        properties.AdditionalProperties = ccw.r6.c(this, null, out handle);
         return properties;
     }
 
