@@ -19,8 +19,8 @@ using VisualGDB.Core.CMakeClient;
 using VisualGDB.GUI.WPF;
 using VisualGDBProjectHelpers;
 using CMakeCodeModel = CMakeFileApi.Message.Reply.CodeModel;
-using ProjectTreeNode = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>;
-using ProjectTreeItem = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor;
+using ProjectTreeNode = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>;
+using ProjectTreeItem = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FileNode;
 
 internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeFileApi.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {

@@ -7,19 +7,19 @@ using System.Linq;
 /// </summary>
 class CMakeTargetItem : ProjectNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>, IProjectNode
 {
-    public CMakeTargetItem(CMakeProject instance, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, HandlerFactory handlerFactory)
+    public CMakeTargetItem(CMakeProject instance, SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FileNode descriptor, HandlerFactory handlerFactory)
         : base(instance, descriptor, handlerFactory)
     {
     }
 
     protected override bool IsAvailable => Instance.HasTarget(Item);
 
-    protected override ChildNodeList CreateChildren(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor)
+    protected override ChildNodeList CreateChildren(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FileNode descriptor)
     {
         return Instance.DeleteSourceFile(descriptor);
     }
 
-    protected override ChildNodeList CreateNamedChild(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, string name)
+    protected override ChildNodeList CreateNamedChild(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FileNode descriptor, string name)
     {
         return Instance.RenameSourceFile(descriptor, name);
     }

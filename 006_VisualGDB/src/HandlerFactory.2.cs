@@ -9,9 +9,9 @@ internal class HandlerFactory {
 		switch (target) {
 			// Node kinds that build child nodes get this factory, so an override of this method
 			// also applies to their children.
-			case TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor:	return new CMakeTargetItem (project, descriptor, this);
-			case TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemGroup group:			return new ProjectGroupNode (project, group, this);
-			case TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemEvent itemEvent:		return new TargetGroupNode (project, itemEvent, this);
+			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FileNode descriptor:	return new CMakeTargetItem (project, descriptor, this);
+			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FilterCategoryNode group:			return new ProjectGroupNode (project, group, this);
+			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent:		return new TargetGroupNode (project, itemEvent, this);
 			case CMakeFileApi.Message.Reply.CodeModel.Project projectModel:							return new CMakeProjectPropertiesItem (project, projectModel);
 			case CMakeFileApi.Message.Reply.CodeModel.Target modelTarget:							return new PipelineTargetItem (project, modelTarget, false);
 			case CMakeFileApi.Message.Reply.CodeModel.ReferenceList referenceList:					return new ReferenceListGroup (project, referenceList);

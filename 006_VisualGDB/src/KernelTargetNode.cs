@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.Backend.AdvancedProjectHelpers;
-using KernelItemDescriptor = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemDescriptor;
-using KernelItemGroup = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemGroup;
+using KernelItemDescriptor = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FileNode;
+using KernelItemGroup = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FilterCategoryNode;
 using MeldeTia.Tools;
 
 internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions

@@ -18,9 +18,9 @@ using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.Linux_Packages;
 using static VisualGDB.VisualGDBSettings;
 using VisualGDB.Wizard.Toolchains;
-using ItemDescriptor = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemDescriptor;
-using ItemEvent = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemEvent;
-using ItemGroup = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemGroup;
+using ItemDescriptor = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FileNode;
+using ItemEvent = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FolderGroupNode;
+using ItemGroup = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FilterCategoryNode;
 using LoadResult = ProjectItem.LoadResult;
 using KernelItem = ProjectItem.KernelItem;
 using TranslatedPath = ProjectItem.TranslatedPath;
@@ -879,7 +879,7 @@ internal class NodeFactory
     }
 }
 
-internal abstract class ProjectTreeBase : TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
+internal abstract class ProjectTreeBase : SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
 {
     protected ProjectTreeBase(KernelProject project, bool autoExpand = true)
         : base(project, new NodeFactory(), autoExpand)

@@ -13,8 +13,8 @@ using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using VisualGDB.Core.CMakeClient;
 using CMakeTarget = CMakeFileApi.Message.Reply.CodeModel.Target;
 using BacktraceEntry = CMakeFileApi.Message.Reply.CodeModel.BacktraceEntry;
-using ItemDescriptor = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor;
-using ItemGroup = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemGroup;
+using ItemDescriptor = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FileNode;
+using ItemGroup = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FilterCategoryNode;
 
 partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode, IBuildTarget
 {

@@ -1,4 +1,4 @@
-using KernelItemDescriptor = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemDescriptor;
+using KernelItemDescriptor = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FileNode;
 using MeldeTia.Tools;
 
 internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>

@@ -1,4 +1,4 @@
-using RootItemDescriptor = TreeNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>.ItemDescriptor;
+using RootItemDescriptor = SourceNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>.FileNode;
 
 internal class ProjectRootNode : ProjectNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>
 {

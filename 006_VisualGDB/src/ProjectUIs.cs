@@ -1,3 +1,4 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,7 +11,7 @@ using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Mess
 using SourceGroup = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.SourceGroup;
 using TreeNodeInfo = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeNodeInfo;
 
-internal abstract class GroupItemBase<_UnderlyingType> : TreeNodeBase<_UnderlyingType, CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target> where _UnderlyingType : class
+internal abstract class GroupItemBase<_UnderlyingType> : FileItemBase<_UnderlyingType, CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target> where _UnderlyingType : class
 {
 	protected GroupItemBase(CMakeProject project, string title, ImageIndex closedIcon, ImageIndex openIcon, _UnderlyingType item) : base(project, title, closedIcon, openIcon, new ItemFactory(), item)
 	{

@@ -14,7 +14,7 @@ internal class TargetFolderNode : hq<CMakeProject, CMakeIcons.ImageIndex, Messag
         var target = b.Target;
         // Dropping is refused when any selected item belongs to a different target or is not a
         // target item; it is allowed only when all of them come from this target.
-        if (selection.FirstOrDefault(i => ((i as TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor)?.c as PipelineTargetItem)?.Target != target) != null)
+        if (selection.FirstOrDefault(i => ((i as SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode)?.c as PipelineTargetItem)?.Target != target) != null)
             return DropEffect.a;
 
         return DropEffect.d;
@@ -23,11 +23,11 @@ internal class TargetFolderNode : hq<CMakeProject, CMakeIcons.ImageIndex, Messag
 
 internal class ProjectGroupNode : wu<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
-    public ProjectGroupNode(CMakeProject support, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemGroup group, HandlerFactory factory) : base(support, group, factory, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
+    public ProjectGroupNode(CMakeProject support, SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FilterCategoryNode group, HandlerFactory factory) : base(support, group, factory, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
     {
     }
 
-    protected override void UpdateChild(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemGroup group)
+    protected override void UpdateChild(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FilterCategoryNode group)
     {
         // When the group has a d value, the same handler serves both roles; otherwise both are
         // cleared so no stale handler remains from an earlier update.
@@ -46,11 +46,11 @@ internal class ProjectGroupNode : wu<CMakeProject, CMakeIcons.ImageIndex, Messag
 
 internal class TargetGroupNode : yk<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
-    public TargetGroupNode(CMakeProject support, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemEvent itemEvent, HandlerFactory factory) : base(support, itemEvent, factory, CMakeIcons.ImageIndex.Folder_Normal_Closed, CMakeIcons.ImageIndex.Folder_Normal_Open)
+    public TargetGroupNode(CMakeProject support, SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent, HandlerFactory factory) : base(support, itemEvent, factory, CMakeIcons.ImageIndex.Folder_Normal_Closed, CMakeIcons.ImageIndex.Folder_Normal_Open)
     {
     }
 
-    protected override void UpdateContent(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemEvent itemEvent)
+    protected override void UpdateContent(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent)
     {
         z = s.b2(itemEvent.l);
         // An explicit j takes priority over the target-based node created below.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using static CMakeFileApi;
 
-internal abstract class SourceItemBase : TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal abstract class SourceItemBase : SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
     protected SourceItemBase(CMakeProject support, bool manual = true) : base(support, support.ProjectFeatures, manual) { }
 }
@@ -93,7 +93,7 @@ internal class FolderItem : SourceItemBase
             {
                 if (entry.Filter == null || entry.Filter(new ChildDescriptor { IsFolder = false, Name = System.IO.Path.GetFileName(path) }))
                 {
-                    item.Add(new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(matcher.b(path), null)
+                    item.Add(new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(matcher.b(path), null)
                     { b = CMakeIcons.ImageIndex.File_Text_Normal });
                 }
             }
@@ -295,7 +295,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
         AddExistingItem(new[] { fullPath });
     }
 
-    public void RemoveItem(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor item)
+    public void RemoveItem(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode item)
     {
         // The comparison is culture-invariant and case-sensitive, so a path that differs only in
         // letter case is not removed. Settings are saved and the tree is refreshed only when
@@ -306,7 +306,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
             Matches(bme);
         }
     }
-    public ChildNodeList RenameItem(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor item, string fileName)
+    public ChildNodeList RenameItem(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode item, string fileName)
     {
         for (int i = 0; i < bme.a.Count; i++)
         {
@@ -359,7 +359,7 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
 
     protected override string GetName(Message.Reply.BuildFiles item) => ((ProjectBase)s).h_2?.c_4;
 
-    TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] CreateItems(Message.Reply.BuildFiles item)
+    SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(Message.Reply.BuildFiles item)
     {
         // A missing reply or source directory yields null, which LoadChildren passes on as "no
         // children".
@@ -369,7 +369,7 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
 
         // CMake's own modules and temporary files are skipped, leaving only the project's scripts.
         // Paths are resolved against the source directory.
-        return item.buildFiles.EnsureNotNull().Where(b => !b.isCMake && !b.isTemporary).SelectMany(b => b.sources.Select(s => new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(path.b(s), this){b = CMakeIcons.ImageIndex.CPP_File})).ToArray();
+        return item.buildFiles.EnsureNotNull().Where(b => !b.isCMake && !b.isTemporary).SelectMany(b => b.sources.Select(s => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(path.b(s), this){b = CMakeIcons.ImageIndex.CPP_File})).ToArray();
     }
 
     protected override IEnumerable<BuildTarget> LoadChildren(Message.Reply.BuildFiles item)
@@ -378,10 +378,10 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
         if (children == null)
             return null;
 
-        return TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.x(children, null, s.DisplayOptions, null);
+        return SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ArrangeItemsWithOptions(children, null, s.DisplayOptions, null);
     }
 
-    public TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] GetBuildFileItems() => CreateItems(bme);
+    public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetBuildFileItems() => CreateItems(bme);
 }
 
 internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderActions
@@ -497,12 +497,12 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
         if (children == null)
             return null;
 
-        return TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.x(children, null, s.DisplayOptions, null);
+        return SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ArrangeItemsWithOptions(children, null, s.DisplayOptions, null);
     }
 
-    public TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] GetItems() => CreateItems(bme);
-    TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] CreateItems(FallbackHandler item)
+    public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetItems() => CreateItems(bme);
+    SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(FallbackHandler item)
     {
-        return item.b.Select(e => new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(e, this) {b = CMakeIcons.ImageIndex.File_Text_Normal}).ToArray();
+        return item.b.Select(e => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(e, this) {b = CMakeIcons.ImageIndex.File_Text_Normal}).ToArray();
     }
 }
