@@ -10,5 +10,5 @@ public interface ITraceReader : IDisposable {
     ITracepointInfo2[] Subscribers { get; }
     int TotalEvents { get; }
     bool HasMore { get; }
-    IIndexedSource ReadEvent(TraceBuffer buffer, ITraceEvent traceEvent = null);
+    IIndexedSource ReadEvent(TraceTargetBase buffer, ITraceEvent traceEvent = null);
 }

@@ -71,12 +71,12 @@ public class TraceDataStore : ITracepointEditor, ITraceReader, IDisposable, Trac
             long dataOffset = m_TraceDataStream.Position;
             TraceEventRecord fragment = new TraceEventRecord
             {
-                Offset = dataOffset,
-                PreviousFragment = previousFragment,
-                NextFragment = -1,
-                TracepointIndex = tracepointIndex,
-                EventNumber = eventNumber,
-                Millisecond = (int)((DateTime.Now - Timestamp).TotalMilliseconds),
+                DataOffset = dataOffset,
+                PreviousSerial = previousFragment,
+                NextSerial = -1,
+                TraceIndex = tracepointIndex,
+                Index = eventNumber,
+                ProcessingTimestamp = (int)((DateTime.Now - Timestamp).TotalMilliseconds),
             };
 
             int result = m_Fragments.Add(fragment);
@@ -91,7 +91,7 @@ public class TraceDataStore : ITracepointEditor, ITraceReader, IDisposable, Trac
             // The previous fragment's forward link is set only after the new record has its index.
             // A value of -1 marks the first fragment of a chain.
             if (previousFragment >= 0)
-                m_Fragments[previousFragment].NextFragment = result;
+                m_Fragments[previousFragment].NextSerial = result;
 
             return result;
         }
@@ -106,7 +106,7 @@ public class TraceDataStore : ITracepointEditor, ITraceReader, IDisposable, Trac
     public bool HasMore { get { return false; } }
     public int EventCount2 { get { return m_EventCount2; } }
 
-    public IIndexedSource ReadEvent(TraceQuery query, ITraceEvent startEvent = null)
+    public IIndexedSource ReadEvent(TraceTargetBase query, ITraceEvent startEvent = null)
     {
         return TraceNavigator.NavigateTo(this, query, startEvent);
     }
@@ -264,9 +264,9 @@ public class TraceDataStore : ITracepointEditor, ITraceReader, IDisposable, Trac
                 // runs to the current write position. For example, offsets 1 and 41 give the first
                 // fragment a size of 40.
                 if (tracepointOrdinal + 1 < m_Fragments.Length)
-                    size = m_Fragments[tracepointOrdinal + 1].Offset - info.Offset;
+                    size = m_Fragments[tracepointOrdinal + 1].DataOffset - info.DataOffset;
                 else
-                    size = m_TraceDataStream.Position - info.Offset;
+                    size = m_TraceDataStream.Position - info.DataOffset;
             }
             return info;
         }

@@ -105,7 +105,7 @@ class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifie
     private NewTracepointPopup CreateTracepointCreationPopup(TracepointSourceInfo from) {
         try
         {
-            return new NewTracepointPopup(tracepointSession, from.b());
+            return new NewTracepointPopup(tracepointSession, from.Tracepoint);
         }
         catch (Exception ex) {
             MessageDialogs.HandleException(ex);
@@ -147,13 +147,13 @@ class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifie
     private bool IsTraceableFunction(TracepointSourceInfo f) {
         // A null set of known locations counts every function as traceable; otherwise only
         // functions whose location holds no tracepoint are offered.
-        return knownTracepointLocations?.Contains(f.f) != true;
+        return knownTracepointLocations?.Contains(f.Location) != true;
     }
 
     private CodeAnnotationRecord ToAnnotationRecord(TracepointSourceInfo fn) {
         return new CodeAnnotationRecord()
         {
-            Location = new SourceCoordinates(fn.i.Line, 0),
+            Location = new SourceCoordinates(fn.SourceLocation.Line, 0),
             Annotation = new NewTracepointAnnotation(this, fn),
         };
     }
@@ -199,7 +199,7 @@ class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifie
         {
 
             return new CodeAnnotationLabel(null, FillPopup, true)
-                { Icon = CodeAnnotationLabel.IconType.Tracepoint, ToolTip = "Create a new tracepoint in " + fn.e };
+                { Icon = CodeAnnotationLabel.IconType.Tracepoint, ToolTip = "Create a new tracepoint in " + fn.Name };
         }
 
         private object FillPopup() {

@@ -24,7 +24,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		/// <summary>
 		/// rq also defaults to null here, so a popup can be made from a tracepoint alone.
 		/// </summary>
-		IPopupTracepointConfigurator CreatePopupConfigurator(ITracepointItem tracepoint, TraceQuery rq = null);
+		IPopupTracepointConfigurator CreatePopupConfigurator(ITracepointItem tracepoint, TraceTargetBase rq = null);
 		void GoToErrorSource();
 		bool ShowFavoriteItemsOnly { get; set; }
 		bool ShowCheckedItemsOnly { get; set; }

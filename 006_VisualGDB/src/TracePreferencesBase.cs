@@ -1,0 +1,6 @@
+/// <summary>
+/// Base of the trace viewing states that are kept in the user's preferences.
+/// </summary>
+public abstract class TracePreferencesBase
+{
+}
