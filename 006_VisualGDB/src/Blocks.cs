@@ -9,7 +9,7 @@ using CppEngine.Statements;
 /// </summary>
 public class TryStatement: Statement
 {
-	public TryStatement(Tokens.Token firstToken, BlockStatement tryBlock, CatchClause[] catchClauses)
+	public TryStatement(TokenTypes.Token firstToken, BlockStatement tryBlock, CatchClause[] catchClauses)
 	{
 		tryToken = firstToken;
 		this.tryBlock = tryBlock;
@@ -69,9 +69,9 @@ public class TryStatement: Statement
 			x.Format(formattingSettings, currentLevel, editor);
 	}
 
-	public override Tokens.Token StartToken { get { return tryToken; } }
+	public override TokenTypes.Token StartToken { get { return tryToken; } }
 
-	public override Tokens.Token EndToken 
+	public override TokenTypes.Token EndToken 
 	{ 
 		get 
 		{
@@ -89,7 +89,7 @@ public class TryStatement: Statement
 			yield return x;
 	}
 
-	Tokens.Token tryToken;
+	TokenTypes.Token tryToken;
 	CatchClause[] catchClauses;
 	BlockStatement tryBlock;
 }
@@ -100,12 +100,12 @@ public class TryStatement: Statement
 /// </summary>
 public class FunctionDefinition: HeaderStatement
 {
-	public FunctionDefinition(Declarator declaration, BlockStatement body): base(declaration, declaration.f, default(Tokens.Token))
+	public FunctionDefinition(Declarator declaration, BlockStatement body): base(declaration, declaration.f, default(TokenTypes.Token))
 	{
 		this.body = body;
 	}
 
-	public override Tokens.Token EndToken
+	public override TokenTypes.Token EndToken
 	{
 		get
 		{
@@ -149,7 +149,7 @@ public class FunctionDefinition: HeaderStatement
 
 public class LabelStatement: HeaderStatement
 {
-	public LabelStatement(LabelNode s): base(s, s.f, default(Tokens.Token))
+	public LabelStatement(LabelNode s): base(s, s.f, default(TokenTypes.Token))
 	{
 	}
 
@@ -176,7 +176,7 @@ public class LabelStatement: HeaderStatement
 
 public class AccessSpecifierStatement: HeaderStatement
 {
-	public AccessSpecifierStatement(AccessNode s): base(s, s.f, default(Tokens.Token))
+	public AccessSpecifierStatement(AccessNode s): base(s, s.f, default(TokenTypes.Token))
 	{
 	}
 
@@ -194,7 +194,7 @@ public class AccessSpecifierStatement: HeaderStatement
 
 public class HeaderStatement: Statement
 {
-	public HeaderStatement(Declarator header, Tokens.Token terminator, Tokens.Token trailer)
+	public HeaderStatement(Declarator header, TokenTypes.Token terminator, TokenTypes.Token trailer)
 	{
 		this.header = header;
 		this.terminator = terminator;
@@ -219,7 +219,7 @@ public class HeaderStatement: Statement
 
 			return new EmptyLoopStatement(declaration as LoopHeader, 
 										statementEndingToken, 
-										(statementEndingToken.g == ";" && !s.l)? s.r: default(Tokens.Token));
+										(statementEndingToken.g == ";" && !s.l)? s.r: default(TokenTypes.Token));
 		}
 
 		if(declaration is LabelNode)
@@ -235,7 +235,7 @@ public class HeaderStatement: Statement
 			var statementEndingToken = s.r.g == ";"? s.r: declaration.f;
 
 			s.n();
-			return new HeaderStatement(declaration, statementEndingToken, s.l? default(Tokens.Token): s.r);
+			return new HeaderStatement(declaration, statementEndingToken, s.l? default(TokenTypes.Token): s.r);
 		}
 
 		if(s.r.g == "{")
@@ -275,7 +275,7 @@ public class HeaderStatement: Statement
 
 		//Assume this is the end of an unterminated continuation line
 		if(s.r.g == "}" || s.l)
-			return new HeaderStatement(declaration, declaration.f, default(Tokens.Token));
+			return new HeaderStatement(declaration, declaration.f, default(TokenTypes.Token));
 
 		// Any other token ends the parse with null after s.c1().
 		s.c1();
@@ -283,18 +283,18 @@ public class HeaderStatement: Statement
 		return null;
 	}
 
-	public override Tokens.Token HeaderToken
+	public override TokenTypes.Token HeaderToken
 	{
 		get 
 		{
 			if(header != null)
 				return header.e;
 
-			return default(Tokens.Token);
+			return default(TokenTypes.Token);
 		}
 	}
 
-	public override Tokens.Token EndToken
+	public override TokenTypes.Token EndToken
 	{
 		get
 		{
@@ -338,8 +338,8 @@ public class HeaderStatement: Statement
 	public bool HasBody { get { return terminator.g != ";"; } }
 
 	protected Declarator header;
-	protected Tokens.Token terminator;
-	protected Tokens.Token trailer;
+	protected TokenTypes.Token terminator;
+	protected TokenTypes.Token trailer;
 }
 
 /// <summary>
@@ -348,12 +348,12 @@ public class HeaderStatement: Statement
 /// </summary>
 public class TokenSequence: Statement
 {
-	public TokenSequence(List<Tokens.Token> tokens)
+	public TokenSequence(List<TokenTypes.Token> tokens)
 	{
 		this.Tokens = tokens;
 	}
 
-	public override Tokens.Token StartToken
+	public override TokenTypes.Token StartToken
 	{
 		get
 		{
@@ -361,7 +361,7 @@ public class TokenSequence: Statement
 		}
 	}
 
-	public override Tokens.Token EndToken
+	public override TokenTypes.Token EndToken
 	{
 		get
 		{
@@ -384,7 +384,7 @@ public class TokenSequence: Statement
 
 	public static TokenSequence Parse(Parser s)
 	{
-		var es = new List<Tokens.Token>(){s.r};
+		var es = new List<TokenTypes.Token>(){s.r};
 
 		while(true)
 		{
@@ -404,7 +404,7 @@ public class TokenSequence: Statement
 		base.Format(formattingSettings, currentLevel, editor);
 	}
 
-	List<Tokens.Token> Tokens;
+	List<TokenTypes.Token> Tokens;
 }
 
 public class BlockStatement: Statement
@@ -452,7 +452,7 @@ public class BlockStatement: Statement
 		return block;
 	}
 
-	public override Tokens.Token StartToken
+	public override TokenTypes.Token StartToken
 	{
 		get 
 		{
@@ -460,7 +460,7 @@ public class BlockStatement: Statement
 		}
 	}
 
-	public override Tokens.Token EndToken
+	public override TokenTypes.Token EndToken
 	{
 		get 
 		{
@@ -477,8 +477,8 @@ public class BlockStatement: Statement
 									int currentLevel, 
 									FormatWriter editor, 
 									bool isEmpty, 
-									Tokens.Token blockStartToken, 
-									Tokens.Token blockEndToken, 
+									TokenTypes.Token blockStartToken, 
+									TokenTypes.Token blockEndToken, 
 									StatementFormattingSettings.NewLineMode newLineConfiguration, 
 									bool isCaseBlock)
 	{
@@ -571,8 +571,8 @@ public class BlockStatement: Statement
 						formattingSettings.Indentation.IndentBlockContents? 1: 0);
 	}
 
-	Tokens.Token openBrace;
-	Tokens.Token closeBrace;
+	TokenTypes.Token openBrace;
+	TokenTypes.Token closeBrace;
 	List<Statement> children;
 	bool reachedEndOfInput;
 	bool isCaseBlock;

@@ -7,7 +7,7 @@ using CppEngine.Statements;
 /// </summary>
 public class TypedefStatement: Statement
 {
-	public TypedefStatement(Tokens.Token keyword, Statement inner)
+	public TypedefStatement(TokenTypes.Token keyword, Statement inner)
 	{
 		this.keyword = keyword;
 		this.inner = inner;
@@ -50,9 +50,9 @@ public class TypedefStatement: Statement
 		return new TypedefStatement(keyword, si);
 	}
 
-	public override Tokens.Token StartToken { get { return keyword; } }
+	public override TokenTypes.Token StartToken { get { return keyword; } }
 
-	public override Tokens.Token EndToken { get { return inner.EndToken; } }
+	public override TokenTypes.Token EndToken { get { return inner.EndToken; } }
 
 	public override IEnumerable<Statement> GetChildren()
 	{
@@ -72,17 +72,17 @@ public class TypedefStatement: Statement
 		}
 	}
 
-	Tokens.Token keyword;
+	TokenTypes.Token keyword;
 	Statement inner;
 }
 
 public class EnumStatement: Statement
 {
-	public EnumStatement(Tokens.Token keyword, 
+	public EnumStatement(TokenTypes.Token keyword, 
 							Declarator name, 
 							InitializerList body,
 							Declarator baseType,
-							Tokens.Token terminator)
+							TokenTypes.Token terminator)
 	{
 		this.keyword = keyword;
 		this.name = name;
@@ -91,7 +91,7 @@ public class EnumStatement: Statement
 		this.terminator = terminator;
 	}
 
-	public override Tokens.Token StartToken
+	public override TokenTypes.Token StartToken
 	{
 		get 
 		{
@@ -99,7 +99,7 @@ public class EnumStatement: Statement
 		}
 	}
 
-	public override Tokens.Token EndToken
+	public override TokenTypes.Token EndToken
 	{
 		get 
 		{
@@ -135,7 +135,7 @@ public class EnumStatement: Statement
 
 		if(s.r.g == "{")
 		{
-			body = InitializerList.f(default(Tokens.Token), s);
+			body = InitializerList.f(default(TokenTypes.Token), s);
 
 			if(body == null)
 				return null;
@@ -176,9 +176,9 @@ public class EnumStatement: Statement
 			baseType.c_2(this, null, formattingSettings, currentLevel, editor);
 	}
 
-	Tokens.Token keyword;
+	TokenTypes.Token keyword;
 	Declarator name;
 	InitializerList body;
 	Declarator baseType;
-	Tokens.Token terminator;
+	TokenTypes.Token terminator;
 }

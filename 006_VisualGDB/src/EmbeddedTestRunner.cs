@@ -45,18 +45,18 @@ internal class EmbeddedTestRunner : TestRunnerBase
 		this.failProcessIfTestFails = failProcessIfTestFails;
 	}
 
-	public override IBasicStream Start()
+	public override IBasicStream CreateReportStream()
 	{
-		var gdbSession = this.session.Application.Debugger;
+		var gdbSession = m_Context.Application.Debugger;
 		if(gdbSession == null)
 			throw new Exception("Missing GDB session object");
-		if ((this.session.Application as EspIdfDebugSettings)?.RequiresThreadListAtStart() ?? false)
+		if ((m_Context.Application as EspIdfDebugSettings)?.RequiresThreadListAtStart() ?? false)
 			gdbSession.GetThreads();
-		var proxy = new StopWaiter(gdbSession, abortEvent, (this.session.Application as EspIdfDebugSettings)?.Witness);
+		var proxy = new StopWaiter(gdbSession, abortEvent, (m_Context.Application as EspIdfDebugSettings)?.Witness);
 		mThread = new Thread(() => Execute(proxy));
 		mThread.Start();
-		// Tests run on their own thread so Start can return the report stream straight away; the
-		// stream is filled as the tests run.
+		// Tests run on their own thread so CreateReportStream can return the report stream straight
+		// away; the stream is filled as the tests run.
 		return reader;
 	}
 
@@ -69,7 +69,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 	{
 		try {
 			using (session) {
-				var tests = testsToRun.Where(IsSelected).Where(t => t.TestDefinition != null).ToArray();
+				var tests = m_tests.Where(IsTestSelected).Where(t => t.TestDefinition != null).ToArray();
 				bool first = true;
 				// The target must already be stopped before the first test issues commands, so
 				// this waits for the initial stop. It throws OperationCanceledException if the
@@ -85,7 +85,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 						first = false;
 					else
 					{
-						if (this.session.Application is EspIdfDebugSettings settings)
+						if (m_Context.Application is EspIdfDebugSettings settings)
 							settings.BringToStartPoint(false);
 						else
 							throw new Exception("Don't know how to reset this application type after running one test");
@@ -97,7 +97,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 					{
 						try
 						{
-							using (var logicSession = new TestStepExecutor(this.session, session, integrationTest, test.Category, tagManager))
+							using (var logicSession = new TestStepExecutor(m_Context, session, integrationTest, test.Category, tagManager))
 								logicSession.Execute(reader);
 						}
 						catch (TestStepException ex)
@@ -111,7 +111,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 								throw;
                     		// Otherwise the failure is reported and the loop goes on with the next
                     		// test.
-                    		ReportFailure(this.session.Application.Debugger, default(GdbSession.ThreadContext), ex.Message, 0, true);
+                    		ReportFailure(m_Context.Application.Debugger, default(GdbSession.ThreadContext), ex.Message, 0, true);
 						}
 					}
                 	else
@@ -119,12 +119,12 @@ internal class EmbeddedTestRunner : TestRunnerBase
 					reader.Post(new TestEndedPacket());
 				}
 			}
-        	this.session.Application.Debugger.Shutdown();
+        	m_Context.Application.Debugger.Shutdown();
 		} 
 		catch (Exception ex)
 		{
 			Logger.Logger7.LogException(ex, "failed to run virtual tests");
-        	ReportFailure(this.session.Application.Debugger, default(GdbSession.ThreadContext), ex.Message, 0, true);
+        	ReportFailure(m_Context.Application.Debugger, default(GdbSession.ThreadContext), ex.Message, 0, true);
 			// This closes the test record that was open when the exception escaped, so
 			// VerifyTestExecutionEnd sees a matching end.
 			reader.Post(new TestEndedPacket());
@@ -155,8 +155,8 @@ internal class EmbeddedTestRunner : TestRunnerBase
 
 	public override void ReportFailure(DebuggerSession gdbSession, GdbSession.ThreadContext result, string reason, int exitCode, bool terminateDebugging)
 	{
-		TestFailedPacket packet = CreateFailurePacket(gdbSession, result, reason, exitCode);
-		// CreateFailurePacket may give no packet. In that case a bare summary with the reason is
+		TestFailedPacket packet = CreateTestFailedPacket(gdbSession, result, reason, exitCode);
+		// CreateTestFailedPacket may give no packet. In that case a bare summary with the reason is
 		// posted so the failure is never lost.
 		if (packet == null)
 		{

@@ -6,12 +6,12 @@ using CppEngine.Statements;
 public class EmptyLoopStatement: HeaderStatement
 {
 	public EmptyLoopStatement(LoopHeader s, 
-							Tokens.Token separatorToken, 
-							Tokens.Token lineEndingToken): base(s, separatorToken, lineEndingToken)
+							TokenTypes.Token separatorToken, 
+							TokenTypes.Token lineEndingToken): base(s, separatorToken, lineEndingToken)
 	{
 	}
 
-	public override Tokens.Token HeaderToken
+	public override TokenTypes.Token HeaderToken
 	{
 		get
 		{

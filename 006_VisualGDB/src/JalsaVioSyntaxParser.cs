@@ -152,7 +152,7 @@ public class ForStatement : ControlStatement {
 	}
 
 	public static ForStatement Parse(Parser parser) {
-		Tokens.Token forToken = parser.CurrentToken;
+		TokenTypes.Token forToken = parser.CurrentToken;
 		if(forToken.Text != "for" && forToken.Text != "while")
 			throw new ParseException(forToken, "Invalid 'for'/'while' statement");
 		bool isForStatement = parser.CurrentToken.Text == "for";
@@ -188,7 +188,7 @@ public class SwitchStatement : ControlStatement {
 	}
 
 	public static SwitchStatement Parse(Parser parser) {
-		Tokens.Token switchToken = parser.CurrentToken;
+		TokenTypes.Token switchToken = parser.CurrentToken;
 		if(switchToken.Text != "switch")
 			throw new ParseException(parser.CurrentToken, "Invalid 'switch' statement");
 
@@ -221,10 +221,10 @@ public class SwitchStatement : ControlStatement {
 }
 
 public class DoWhileStatement : ControlStatement {
-	Tokens.Token whileToken;
-	Tokens.Token semicolonToken;
+	TokenTypes.Token whileToken;
+	TokenTypes.Token semicolonToken;
 
-	DoWhileStatement(ControlStatement.ControlHeader range, Statement body, Tokens.Token whileToken, Tokens.Token semicolonToken, BodyNode[] innerTokens) : base(range, body, innerTokens) {
+	DoWhileStatement(ControlStatement.ControlHeader range, Statement body, TokenTypes.Token whileToken, TokenTypes.Token semicolonToken, BodyNode[] innerTokens) : base(range, body, innerTokens) {
 		this.whileToken = whileToken;
 		this.semicolonToken = semicolonToken;
 	}
@@ -239,7 +239,7 @@ public class DoWhileStatement : ControlStatement {
 	}
 
 	public static DoWhileStatement Parse(Parser parser) {
-		Tokens.Token doToken = parser.CurrentToken;
+		TokenTypes.Token doToken = parser.CurrentToken;
 		if(doToken.Text != "do")
 			throw new ParseException(parser.CurrentToken, "Invalid 'do' statement");
 
@@ -256,13 +256,13 @@ public class DoWhileStatement : ControlStatement {
 			// body.
 			if(parser.AtEof && parser.TreatMissingSemicolonsAsWarning) {
 				ControlStatement.ControlHeader rng = new ControlStatement.ControlHeader { KeywordToken = doToken };
-				return new DoWhileStatement(rng, body, new Tokens.Token(), new Tokens.Token(), scope.CollectedNodes);
+				return new DoWhileStatement(rng, body, new TokenTypes.Token(), new TokenTypes.Token(), scope.CollectedNodes);
 			}
 
 			if(parser.CurrentToken.Text != "while")
 				throw new ParseException(parser.CurrentToken, "Expected 'while' after 'do'");
 
-			Tokens.Token whileToken = parser.CurrentToken;
+			TokenTypes.Token whileToken = parser.CurrentToken;
 			if(!parser.StepAssertingPresence())
 				return null;
 
@@ -275,7 +275,7 @@ public class DoWhileStatement : ControlStatement {
 			if(parser.CurrentToken.Text != ";")
 				throw new ParseException(parser.CurrentToken, "Expected ';' after do-while");
 
-			Tokens.Token semicolon = parser.CurrentToken;
+			TokenTypes.Token semicolon = parser.CurrentToken;
 			// The result is ignored: the statement is complete even if nothing follows the
 			// semicolon.
 			parser.StepAssertingPresence();
@@ -288,7 +288,7 @@ public class DoWhileStatement : ControlStatement {
 	/// Falls back from the semicolon to 'while', then to the body, then to the start token. This
 	/// handles statements cut short at end of input.
 	/// </summary>
-	public override Tokens.Token EndToken {
+	public override TokenTypes.Token EndToken {
 		get {
 			if(this.semicolonToken.IsValid)
 				return this.semicolonToken;
@@ -311,10 +311,10 @@ public class DoWhileStatement : ControlStatement {
 
 
 public class IfStatement : ControlStatement {
-	Tokens.Token ifHeader;
-	protected Tokens.Token elseHeader;
+	TokenTypes.Token ifHeader;
+	protected TokenTypes.Token elseHeader;
 
-	protected IfStatement(ControlStatement.ControlHeader range, Statement body, Tokens.Token ifHeader, Tokens.Token elseHeader) : base(range, body, null) {
+	protected IfStatement(ControlStatement.ControlHeader range, Statement body, TokenTypes.Token ifHeader, TokenTypes.Token elseHeader) : base(range, body, null) {
 		this.ifHeader = ifHeader;
 		this.elseHeader = elseHeader;
 	}
@@ -322,8 +322,8 @@ public class IfStatement : ControlStatement {
 	/// <summary>
 	/// The default token has null Text, which marks a plain 'if' that does not follow an 'else'.
 	/// </summary>
-	public static IfStatement Parse(Parser parser, Tokens.Token elseHeader = new Tokens.Token()) {
-		Tokens.Token ifToken = parser.CurrentToken;
+	public static IfStatement Parse(Parser parser, TokenTypes.Token elseHeader = new TokenTypes.Token()) {
+		TokenTypes.Token ifToken = parser.CurrentToken;
 
 		bool isElseOnly = false;
 		// Any token other than 'if' is accepted only after an 'else'. It is then a plain else with
@@ -334,7 +334,7 @@ public class IfStatement : ControlStatement {
 			isElseOnly = true;
 		}
 
-		Tokens.Token controlHeader = new Tokens.Token();
+		TokenTypes.Token controlHeader = new TokenTypes.Token();
 		ControlStatement.ControlHeader range = new ControlStatement.ControlHeader();
 		if(!isElseOnly) {
 			controlHeader = parser.CurrentToken;
@@ -358,7 +358,7 @@ public class IfStatement : ControlStatement {
 	/// <summary>
 	/// For a plain else, ifHeader stays the default token, so the else token is returned instead.
 	/// </summary>
-	public override Tokens.Token LastToken {
+	public override TokenTypes.Token LastToken {
 		get {
 			if(this.elseHeader.Text != null)
 				return this.elseHeader;
@@ -391,16 +391,16 @@ public class IfStatement : ControlStatement {
 /// token.
 /// </summary>
 public class ImplicitElseStatement : IfStatement {
-	public ImplicitElseStatement(Tokens.Token elseHeader) : base(new ControlStatement.ControlHeader(), null, new Tokens.Token(), elseHeader) {
+	public ImplicitElseStatement(TokenTypes.Token elseHeader) : base(new ControlStatement.ControlHeader(), null, new TokenTypes.Token(), elseHeader) {
 	}
 
-	public override Tokens.Token LastToken {
+	public override TokenTypes.Token LastToken {
 		get {
 			return this.elseHeader;
 		}
 	}
 
-	public override Tokens.Token EndToken {
+	public override TokenTypes.Token EndToken {
 		get {
 			return this.elseHeader;
 		}
@@ -429,7 +429,7 @@ public class IfChainStatement : Statement {
 		chain.Add(first);
 
 		while(!parser.AtEof && parser.CurrentToken.Text == "else") {
-			Tokens.Token elseToken = parser.CurrentToken;
+			TokenTypes.Token elseToken = parser.CurrentToken;
 
 			// An 'else' with nothing after it becomes an ImplicitElseStatement when missing
 			// semicolons are tolerated; otherwise the whole chain fails.
@@ -456,14 +456,14 @@ public class IfChainStatement : Statement {
 		return new IfChainStatement(chain.ToArray());
 	}
 
-	public override Tokens.Token StartToken {
+	public override TokenTypes.Token StartToken {
 		get {
 			// Parse never builds an empty chain, because the first branch must succeed.
 			return this.branches[0].StartToken;
 		}
 	}
 
-	public override Tokens.Token EndToken {
+	public override TokenTypes.Token EndToken {
 		get {
 			return this.branches[this.branches.Length - 1].EndToken;
 		}
@@ -482,18 +482,18 @@ public class IfChainStatement : Statement {
 }
 
 public class ExpressionStatement : Statement {
-	Tokens.Token firstToken;
+	TokenTypes.Token firstToken;
 	Declarator declarator;
-	Tokens.Token endToken;
+	TokenTypes.Token endToken;
 
-	public ExpressionStatement(Tokens.Token firstToken, Declarator declarator, Tokens.Token endSemicolon) {
+	public ExpressionStatement(TokenTypes.Token firstToken, Declarator declarator, TokenTypes.Token endSemicolon) {
 		this.firstToken = firstToken;
 		this.declarator = declarator;
 		this.endToken = endSemicolon;
 	}
 
 	internal static ExpressionStatement Parse(Parser parser) {
-		Tokens.Token firstToken = parser.CurrentToken;
+		TokenTypes.Token firstToken = parser.CurrentToken;
 		// The first token is stored apart from the expression and stepped over before the
 		// expression is parsed.
 		if(!parser.StepAssertingPresence())
@@ -503,7 +503,7 @@ public class ExpressionStatement : Statement {
 		if(declarator == null)
 			return null;
 
-		Tokens.Token semicolon = parser.CurrentToken;
+		TokenTypes.Token semicolon = parser.CurrentToken;
 		// The semicolon is optional. Without it, endToken holds the following token, which is left
 		// unconsumed.
 		if(semicolon.Text == ";")
@@ -520,13 +520,13 @@ public class ExpressionStatement : Statement {
 		this.declarator.Format(this, null, settings, offset, formatter);
 	}
 
-	public override Tokens.Token StartToken {
+	public override TokenTypes.Token StartToken {
 		get {
 			return this.firstToken;
 		}
 	}
 
-	public override Tokens.Token EndToken {
+	public override TokenTypes.Token EndToken {
 		get {
 			return this.endToken;
 		}

@@ -3,7 +3,7 @@ using CppEngine.Statements;
 
 public class NamespaceStatement: Statement
 {
-	public NamespaceStatement(Tokens.Token keyword, Declarator name, BlockStatement body)
+	public NamespaceStatement(TokenTypes.Token keyword, Declarator name, BlockStatement body)
 	{
 		this.keyword = keyword;
 		this.name = name;
@@ -40,9 +40,9 @@ public class NamespaceStatement: Statement
 		return new NamespaceStatement(keyword, name, body);
 	}
 
-	public override Tokens.Token StartToken { get { return keyword; } }
+	public override TokenTypes.Token StartToken { get { return keyword; } }
 
-	public override Tokens.Token EndToken { get { return body.EndToken; } }
+	public override TokenTypes.Token EndToken { get { return body.EndToken; } }
 
 	public override IEnumerable<Statement> GetChildren()
 	{
@@ -69,7 +69,7 @@ public class NamespaceStatement: Statement
 		}
 	}
 
-	Tokens.Token keyword;
+	TokenTypes.Token keyword;
 	Declarator name;
 	BlockStatement body;
 }

@@ -3,7 +3,7 @@ using CppEngine.Statements;
 
 public class TemplateStatement: Statement
 {
-	public TemplateStatement(Tokens.Token keyword, ExpressionNode parameters, Statement body)
+	public TemplateStatement(TokenTypes.Token keyword, ExpressionNode parameters, Statement body)
 	{
 		this.keyword = keyword;
 		this.parameters = parameters;
@@ -44,9 +44,9 @@ public class TemplateStatement: Statement
 		return new TemplateStatement(keyword, parameters, body);
 	}
 
-	public override Tokens.Token StartToken { get { return keyword; } }
+	public override TokenTypes.Token StartToken { get { return keyword; } }
 
-	public override Tokens.Token EndToken { get { return body.EndToken; } }
+	public override TokenTypes.Token EndToken { get { return body.EndToken; } }
 
 	public override IEnumerable<Statement> GetChildren()
 	{
@@ -71,7 +71,7 @@ public class TemplateStatement: Statement
 			parameters.c_2(this, null, formattingSettings, currentLevel, editor);
 	}
 
-	Tokens.Token keyword;
+	TokenTypes.Token keyword;
 	ExpressionNode parameters;
 	Statement body;
 }

@@ -182,10 +182,10 @@ internal interface IDebugSettingsProvider : IAddressResolver2, IValueConverter2
 /// </summary>
 internal interface ITestReportStream : TestReportingProtocolReader.IBasicStream, IDisposable
 {
-    void ReportResult(n9 result, DebuggerSession session);
+    void ReportResult(TestModeTerminationReason result, DebuggerSession session);
     event EventHandler StreamClosed;
     void ReportMessage(TestReportingProtocolReader.TestMessageSeverity severity, string message);
-    void WriteData(byte[] data, n9 result, DebuggerSession session);
+    void WriteData(byte[] data, TestModeTerminationReason result, DebuggerSession session);
 }
 public interface IColorScheme
 {
