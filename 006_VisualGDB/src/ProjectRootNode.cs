@@ -1,4 +1,4 @@
-using RootItemDescriptor = TreeNodeBase<Workspace, Images.ImageIndex, ProjectSettings>.ItemDescriptor;
+using RootItemDescriptor = SourceNodeBase<Workspace, Images.ImageIndex, ProjectSettings>.FileNode;
 
 internal class ProjectRootNode : ProjectNodeBase<Workspace, Images.ImageIndex, ProjectSettings>
 {
