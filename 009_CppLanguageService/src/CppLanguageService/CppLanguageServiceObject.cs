@@ -1332,7 +1332,7 @@ namespace CppLanguageService
 				{
 					if (preprocessor == null)
 						return null;
-					var ex = sourceFile.CodeEngine.Preprocess(preprocessor.Handle, null, expr, SourceRange.IDESupport, new ProjectJalsaVioBackend.SelectionInfo() { Text = fileName, Line = line }, true);
+					var ex = sourceFile.CodeEngine.Preprocess(preprocessor.Handle, null, expr, SourceRange.Invalid, new ProjectJalsaVioBackend.SelectionInfo() { Text = fileName, Line = line }, true);
 					if (ex == null)
 						return null;
 					return PreprocessedTextWriter.WriteExpression(ex, minimizeSpaces);
