@@ -14,7 +14,7 @@ class ActionItem : CommandItemBase
         n_2 = null;
     }
 
-    private class ActionCommands : Command
+    private class ActionCommands : CommandHandlerBase
     {
         private readonly ActionItem _Item;
 
@@ -28,7 +28,7 @@ class ActionItem : CommandItemBase
             get { return ItemCommand.BspFolderMenu; }
         }
 
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
             {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using MeldeTia.Tools;
 using VisualGDB.Common_GUI.WPF;
 
-internal class AddProjectItemBase : PackageItem<ProjectBase>, Command, IProvidesCommandsForProjectItem
+internal class AddProjectItemBase : PackageItem<ProjectBase>, CommandHandlerBase, IProvidesCommandsForProjectItem
 {
 	public AddProjectItemBase(ProjectBase manager, ItemUri targetFolder) : base(manager)
 	{
@@ -12,7 +12,7 @@ internal class AddProjectItemBase : PackageItem<ProjectBase>, Command, IProvides
 
 	public virtual object DefaultTag => null;
 
-	public virtual void ExecuteAction(CommandArgs pipe, object sourceItem)
+	public virtual void ExecuteAction(CommandContext pipe, object sourceItem)
 	{
 		if (sourceItem is ContextCommand)
 		{

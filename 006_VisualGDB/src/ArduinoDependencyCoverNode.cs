@@ -33,7 +33,7 @@ class ArduinoDependencyCoverNode : ProjectSubsystemSettingsBase2<LibraryGroupNod
         return base.MatchesSource(state);
     }
 
-    class LibraryCommandHandler : CommandHandler
+    class LibraryCommandHandler : CommandHandlerBase
     {
         ArduinoDependencyCoverNode _Node;
 

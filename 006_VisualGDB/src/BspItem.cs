@@ -72,14 +72,14 @@ class BspItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, DataItem
     /// Dropping is allowed only when every dragged item is a BSP node; an empty selection also
     /// yields Move.
     /// </summary>
-    public ChildrenState GetDropEffect(IEnumerable<DataItem> items)
+    public DropEffect GetDropEffect(IEnumerable<DataItem> items)
     {
         if (items.FirstOrDefault(x => !(x is BspItem)) != null)
-            return ChildrenState.None;
-        return ChildrenState.Move;
+            return DropEffect.None;
+        return DropEffect.Move;
     }
 
-    private class BspItemCommands : Command
+    private class BspItemCommands : CommandHandlerBase
     {
         private readonly BspItem _Item;
 
@@ -97,7 +97,7 @@ class BspItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, DataItem
         /// Properties opens the settings of the referenced entry; other context commands are
         /// ignored here.
         /// </summary>
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ContextCommand c)
             {

@@ -106,7 +106,7 @@ partial class BspNodeBase : ProjectItem
             return base.CanExecute(command);
         }
 
-        public override void Execute(CommandArgs sender, object command)
+        public override void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
                 switch (c)

@@ -95,7 +95,7 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
         return SetupOptions.c;
     }
 
-    private class BspCommandHandler : CommandHandler
+    private class BspCommandHandler : CommandHandlerBase
     {
         private readonly BspPackageItem item;
 

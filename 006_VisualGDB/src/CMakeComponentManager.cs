@@ -18,7 +18,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		_buildBridge = new CMakeSettingKinds(this);
 	}
 
-	public void ResolveMainComponent(ref CMakeFileApi.Message.Reply.CodeModel.Target lib) {
+	public void ResolveMainComponent(ref CMakeServerClient.Message.Reply.CodeModel.Target lib) {
 		// Reference comparison: this one target is replaced by the main component. If no main
 		// component is known, an exception is thrown.
 		if ((object)lib == Env.CurrentModel?.c) {
@@ -152,7 +152,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		return c.Replace('\\', '/');
 	}
 
-	public void RemoveComponent(CMakeFileApi.Message.Reply.CodeModel.Target target, bool deleteFiles) {
+	public void RemoveComponent(CMakeServerClient.Message.Reply.CodeModel.Target target, bool deleteFiles) {
 		string mainSourceDirectory = Env.Targets?.c;
 		if (mainSourceDirectory == null) {
 			throw new Exception("Unknown main source directory");
@@ -235,7 +235,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		Env.Reconfigure();
 	}
 
-	private CMakeVariable GetOrCreateSourceList(ref CMakeFileApi.Message.Reply.CodeModel.Target target) {
+	private CMakeVariable GetOrCreateSourceList(ref CMakeServerClient.Message.Reply.CodeModel.Target target) {
 		ResolveMainComponent(ref target);
 		CMakeFile topLevelCMakeListsTxt = v1(PathHelper.Combine(target.sourceDirectory, "CMakeLists.txt"));
 
@@ -272,7 +272,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		return srcList;
 	}
 
-	public override void AddSourceFiles(CMakeFileApi.Message.Reply.CodeModel.Target target, ComponentSource[] inputs, lk2 lockBehavior, VirtualSourceFolder parentFolder) {
+	public override void AddSourceFiles(CMakeServerClient.Message.Reply.CodeModel.Target target, ComponentSource[] inputs, lk2 lockBehavior, VirtualSourceFolder parentFolder) {
 		CMakeVariable srcList = GetOrCreateSourceList(ref target);
 		ComponentEntry entry = o1(target, false);
 
@@ -306,11 +306,11 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		Env.OnClosing();
 	}
 
-	protected override SourceProviderBase CreateSourceProvider(ref CMakeFileApi.Message.Reply.CodeModel.Target target) {
+	protected override SourceProviderBase CreateSourceProvider(ref CMakeServerClient.Message.Reply.CodeModel.Target target) {
 		return new SourceFileProvider(this, ref target);
 	}
 
-	public override CMakeSettingsResult GetSavedComponents(CMakeFileApi.Message.Reply.CodeModel b, out ProjectState a) {
+	public override CMakeSettingsResult GetSavedComponents(CMakeServerClient.Message.Reply.CodeModel b, out ProjectState a) {
 		CMakeSettingsResult ac = base.GetSavedComponents(b, out a);
 		a = new ComponentState {
 			a = _virtualComponents.ToArray()
@@ -323,12 +323,12 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		_virtualComponents.Clear();
 	}
 
-	protected override string GetComponentKey(CMakeFileApi.Message.Reply.CodeModel.Target target) {
+	protected override string GetComponentKey(CMakeServerClient.Message.Reply.CodeModel.Target target) {
 		ResolveMainComponent(ref target);
 		return base.GetComponentKey(target);
 	}
 
-	protected override bool IsUtilityTarget(CMakeFileApi.Message.Reply.CodeModel.Target target) {
+	protected override bool IsUtilityTarget(CMakeServerClient.Message.Reply.CodeModel.Target target) {
 		return target.type == "UTILITY";
 	}
 
@@ -336,7 +336,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 	{
 		private readonly CMakeVariable cMakeListsTxt;
 
-		public SourceFileProvider(CMakeComponentManager bs, ref CMakeFileApi.Message.Reply.CodeModel.Target target) {
+		public SourceFileProvider(CMakeComponentManager bs, ref CMakeServerClient.Message.Reply.CodeModel.Target target) {
 			cMakeListsTxt = bs.GetOrCreateSourceList(ref target);
 			ComponentEntry entry = bs.o1(target, false);
 			entry.m();

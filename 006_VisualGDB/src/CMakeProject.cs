@@ -18,11 +18,11 @@ using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Core.CMakeClient;
 using VisualGDB.GUI.WPF;
 using VisualGDBProjectHelpers;
-using CMakeCodeModel = CMakeFileApi.Message.Reply.CodeModel;
-using ProjectTreeNode = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>;
-using ProjectTreeItem = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor;
+using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
+using ProjectTreeNode = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
+using ProjectTreeItem = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor;
 
-internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeFileApi.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
+internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {
 	yh2 _ServerLink;
 	f _StatusReporter;
@@ -921,7 +921,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			};
 			_ServerLink.b += OnFileChanged;
 			_ServerLink.a1 += OnServerStateChanged;
-			((CMakeFileApi)_ServerLink).g += (sender, e) => Services.w(() =>
+			((CMakeServerClient)_ServerLink).g += (sender, e) => Services.w(() =>
 			{
 				if (!e.b && !string.IsNullOrEmpty(e.d))
 				{
@@ -1017,7 +1017,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return true;
 	}
 
-	private void OnFileChanged(object sender, CMakeFileApi.s e)
+	private void OnFileChanged(object sender, CMakeServerClient.s e)
 	{
 		if (e != null)
 		{
@@ -1037,14 +1037,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			string buildFilesPath = Path.Combine(directory, "BuildFiles.json");
 			string cachePath = Path.Combine(directory, "Cache.json");
 			CMakeCodeModel codeModel = null;
-			CMakeFileApi.Message.Reply.BuildFiles buildFiles = null;
-			CMakeFileApi.Message.Reply.Cache cache = null;
+			CMakeServerClient.Message.Reply.BuildFiles buildFiles = null;
+			CMakeServerClient.Message.Reply.Cache cache = null;
 			if (File.Exists(codeModelPath))
 				codeModel = kh.f(typeof(CMakeCodeModel), cl2.c(File.ReadAllText(codeModelPath))) as CMakeCodeModel;
 			if (File.Exists(buildFilesPath))
-				buildFiles = kh.f(typeof(CMakeFileApi.Message.Reply.BuildFiles), cl2.c(File.ReadAllText(buildFilesPath))) as CMakeFileApi.Message.Reply.BuildFiles;
+				buildFiles = kh.f(typeof(CMakeServerClient.Message.Reply.BuildFiles), cl2.c(File.ReadAllText(buildFilesPath))) as CMakeServerClient.Message.Reply.BuildFiles;
 			if (File.Exists(cachePath))
-				cache = kh.f(typeof(CMakeFileApi.Message.Reply.Cache), cl2.c(File.ReadAllText(cachePath))) as CMakeFileApi.Message.Reply.Cache;
+				cache = kh.f(typeof(CMakeServerClient.Message.Reply.Cache), cl2.c(File.ReadAllText(cachePath))) as CMakeServerClient.Message.Reply.Cache;
 			if (codeModel != null)
 				return new yh2.aka(codeModel, buildFiles, cache);
 			return null;
@@ -1437,7 +1437,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 	{
 		get
 		{
-			CMakeFileApi.Message.Reply.Cache cache = w1?.c;
+			CMakeServerClient.Message.Reply.Cache cache = w1?.c;
 			if (cache?.cache == null)
 				return null;
 			return cache.cache.Select(v => new mu1 { a = v.key, b = v.value }).Where(v => v.a != null).ToArray();

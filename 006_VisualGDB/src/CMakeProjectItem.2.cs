@@ -131,23 +131,23 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		return new PropertyBag2(new BrowseObject(this), DisplayName, "CMake Project") { AdditionalProperties = _Engine.GetGUIFolderDescriptors() };
 	}
 
-	public ChildrenState GetSelectionStatus(IEnumerable<DataItem> items)
+	public DropEffect GetSelectionStatus(IEnumerable<DataItem> items)
 	{
 		if (items.FirstOrDefault() != null)
 		{
 			// Only a move when every dragged item is backed by a SourceFileItem3. Any other item
 			// rejects the whole drop.
 			if (items.Select(i => i.ModelItem).OfType<SourceFileItem3>().Count() == items.Count())
-				return ChildrenState.Move;
+				return DropEffect.Move;
 		}
-		return ChildrenState.None;
+		return DropEffect.None;
 	}
 
 	/// <summary>
 	/// Dropping files on the root takes them out of all virtual folders, then refreshes the tree
 	/// and re-selects the first dropped project item.
 	/// </summary>
-	public void ApplySelection(IEnumerable<DataItem> items, ChildrenState state)
+	public void ApplySelection(IEnumerable<DataItem> items, DropEffect state)
 	{
 		foreach (var item in items.Select(i => i.ModelItem).OfType<SourceFileItem3>())
 			SourceFilterItem.RemoveFileFromFolders(item, _Engine.Settings.VirtualFolders);
@@ -185,7 +185,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		}
 	}
 
-	protected class ProjectCommandHandler : AddProjectItemBase, IItemCommandProvider, Command
+	protected class ProjectCommandHandler : AddProjectItemBase, IItemCommandProvider, CommandHandlerBase
 	{
 		public ProjectCommandHandler(ProjectBase engine) : base(engine, default(ItemUri))
 		{
@@ -199,7 +199,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		/// <summary>
 		/// Refresh returns early. Item commands fall through to the base handler after running.
 		/// </summary>
-		public override void ExecuteAction(CommandArgs args, object command)
+		public override void ExecuteAction(CommandContext args, object command)
 		{
 			if (command is ItemCommand itemCommand)
 			{

@@ -27,7 +27,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
         }
     }
 
-    public CMakeProjectItem(CMakeProject parentInstance, CMakeFileApi.Message.Reply.CodeModel model) : base(parentInstance, true)
+    public CMakeProjectItem(CMakeProject parentInstance, CMakeServerClient.Message.Reply.CodeModel model) : base(parentInstance, true)
     {
         Location = new ItemLocation(parentInstance.SolutionRoot, parentInstance.SolutionRoot, false);
 
@@ -56,7 +56,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
 
     public override bool Accepts(object data)
     {
-        var model = data as CMakeFileApi.Message.Reply.CodeModel;
+        var model = data as CMakeServerClient.Message.Reply.CodeModel;
         if (model == null)
             return false;
 

@@ -8,9 +8,9 @@ using MeldeTia.Tools;
 /// </summary>
 class CMakeProjectPropertiesItem : SourceItemBase
 {
-    CMakeFileApi.Message.Reply.CodeModel.Project Project;
+    CMakeServerClient.Message.Reply.CodeModel.Project Project;
 
-    public CMakeProjectPropertiesItem(CMakeProject instance, CMakeFileApi.Message.Reply.CodeModel.Project project) : base(instance, true)
+    public CMakeProjectPropertiesItem(CMakeProject instance, CMakeServerClient.Message.Reply.CodeModel.Project project) : base(instance, true)
     {
         Location = instance.GetRelativePathToFile(project.sourceDirectory);
         // A source directory outside the solution gives a null path, so the empty location is used
@@ -27,7 +27,7 @@ class CMakeProjectPropertiesItem : SourceItemBase
 
     public override bool Accepts(object data)
     {
-        var project = data as CMakeFileApi.Message.Reply.CodeModel.Project;
+        var project = data as CMakeServerClient.Message.Reply.CodeModel.Project;
         if (project == null)
             return false;
 

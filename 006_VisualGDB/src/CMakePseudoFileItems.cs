@@ -287,7 +287,7 @@ class CMakeProject : FileItemBase, IDropTargetItem
 
 		public override object DefaultTag => null;
 
-		public override void ExecuteAction(CommandArgs sender, object command)
+		public override void ExecuteAction(CommandContext sender, object command)
 		{
 			if (command is CommandID cmd)
 			{

@@ -9,9 +9,9 @@ using MeldeTia.Tools;
 /// </summary>
 class CMakeReferenceItem : SourceItemBase, IFolderActions
 {
-    readonly CMakeFileApi.Message.Reply.CodeModel.ReconstructedReference ReconstructedReference;
+    readonly CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference ReconstructedReference;
 
-    public CMakeReferenceItem(CMakeProject parentInstance, CMakeFileApi.Message.Reply.CodeModel.ReconstructedReference reference)
+    public CMakeReferenceItem(CMakeProject parentInstance, CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference reference)
         : base(parentInstance, false)
     {
         IconCategory = ItemCategory.Reference;
@@ -25,7 +25,7 @@ class CMakeReferenceItem : SourceItemBase, IFolderActions
 
     public override bool Accepts(object data)
     {
-        if (!(data is CMakeFileApi.Message.Reply.CodeModel.ReconstructedReference))
+        if (!(data is CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference))
             return false;
         return true;
     }

@@ -70,7 +70,7 @@ internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost
 		return !ReferenceEquals((item as CMakeSourceFileItem)?.Item?.Category, projectItem.Category);
 	}
 
-	private class CMakeSourceFileCommands : CommandHandler
+	private class CMakeSourceFileCommands : CommandHandlerBase
 	{
 		private readonly CMakeSourceFileItem _Item;
 

@@ -5,21 +5,21 @@ using System.Linq;
 /// Tree node for a CMake target; removing or renaming children is passed on to the project
 /// instance.
 /// </summary>
-class CMakeTargetItem : ProjectNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>, IProjectNode
+class CMakeTargetItem : ProjectNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>, IProjectNode
 {
-    public CMakeTargetItem(CMakeProject instance, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, HandlerFactory handlerFactory)
+    public CMakeTargetItem(CMakeProject instance, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, HandlerFactory handlerFactory)
         : base(instance, descriptor, handlerFactory)
     {
     }
 
     protected override bool IsAvailable => Instance.HasTarget(Item);
 
-    protected override ChildNodeList CreateChildren(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor)
+    protected override ChildNodeList CreateChildren(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor)
     {
         return Instance.DeleteSourceFile(descriptor);
     }
 
-    protected override ChildNodeList CreateNamedChild(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, string name)
+    protected override ChildNodeList CreateNamedChild(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, string name)
     {
         return Instance.RenameSourceFile(descriptor, name);
     }

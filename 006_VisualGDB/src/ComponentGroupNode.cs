@@ -46,7 +46,7 @@ internal class ComponentGroupNode : CMakeFolderNode<CMakeComponentDescription>
 		return Project.EditManager.GetEditableTarget(target)?.IsRemoved != true;
 	}
 
-	private class GroupCommandHandler : CommandHandler
+	private class GroupCommandHandler : CommandHandlerBase
 	{
 		readonly ComponentGroupNode _Node;
 

@@ -8,7 +8,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 using static MeldeTia.Tools.DataExtensions;
-using CMakeCodeModel = CMakeFileApi.Message.Reply.CodeModel;
+using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
 using MeldeTia.Tools;
 
 /// <summary>

@@ -143,7 +143,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarg
         }
     }
 
-    private class ResourceCommands : Command
+    private class ResourceCommands : CommandHandlerBase
     {
         private readonly EmbeddedResourceItem _Item;
 
@@ -157,7 +157,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarg
             get { return ItemCommand.ResourceItemMenu; }
         }
 
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
             {

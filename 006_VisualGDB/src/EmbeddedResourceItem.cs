@@ -144,7 +144,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 		public string Section { get { return _Item.Resource?.b; } }
 	}
 
-	private class ResourceCommandHandler : CommandHandler
+	private class ResourceCommandHandler : CommandHandlerBase
 	{
 		private readonly EmbeddedResourceItem item;
 

@@ -162,7 +162,7 @@ class ProjectItemNode4<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBa
 		public string Path { get { return _Item.Node.PathInfo.FullPath; } }
 	}
 
-	public class ContextMenuHandler : CommandHandler
+	public class ContextMenuHandler : CommandHandlerBase
 	{
 		protected enum NewItemKind
 		{

@@ -107,7 +107,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
             return base.QueryFolderEnabled(action);
         }
 
-        public override void ExecuteFolderCommand(CommandArgs args, object action)
+        public override void ExecuteFolderCommand(CommandContext args, object action)
         {
             if (action is CommandId)
             {

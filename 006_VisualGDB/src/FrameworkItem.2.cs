@@ -164,7 +164,7 @@ class FrameworkItem : BspNodeBase
             return null;
         }
 
-        public override void Execute(CommandArgs sender, object command)
+        public override void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
                 switch (c)

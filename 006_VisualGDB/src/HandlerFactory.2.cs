@@ -9,20 +9,20 @@ internal class HandlerFactory {
 		switch (target) {
 			// Node kinds that build child nodes get this factory, so an override of this method
 			// also applies to their children.
-			case TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor:	return new CMakeTargetItem (project, descriptor, this);
-			case TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemGroup group:			return new ProjectGroupNode (project, group, this);
-			case TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemEvent itemEvent:		return new TargetGroupNode (project, itemEvent, this);
-			case CMakeFileApi.Message.Reply.CodeModel.Project projectModel:							return new CMakeProjectPropertiesItem (project, projectModel);
-			case CMakeFileApi.Message.Reply.CodeModel.Target modelTarget:							return new PipelineTargetItem (project, modelTarget, false);
-			case CMakeFileApi.Message.Reply.CodeModel.ReferenceList referenceList:					return new ReferenceListGroup (project, referenceList);
-			case CMakeFileApi.Message.Reply.CodeModel.ReconstructedReference referenceObject:		return new CMakeReferenceItem (project, referenceObject);
-			case CMakeFileApi.Message.Reply.CodeModel.ArtifactList artifactList:					return new ArtifactListGroup (project, artifactList);
-			case CMakeFileApi.Message.Reply.CodeModel.Artifact artifactObject:						return new ArtifactItem (project, artifactObject);
+			case TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor:	return new CMakeTargetItem (project, descriptor, this);
+			case TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemGroup group:			return new ProjectGroupNode (project, group, this);
+			case TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemEvent itemEvent:		return new TargetGroupNode (project, itemEvent, this);
+			case CMakeServerClient.Message.Reply.CodeModel.Project projectModel:							return new CMakeProjectPropertiesItem (project, projectModel);
+			case CMakeServerClient.Message.Reply.CodeModel.Target modelTarget:							return new PipelineTargetItem (project, modelTarget, false);
+			case CMakeServerClient.Message.Reply.CodeModel.ReferenceList referenceList:					return new ReferenceListGroup (project, referenceList);
+			case CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference referenceObject:		return new CMakeReferenceItem (project, referenceObject);
+			case CMakeServerClient.Message.Reply.CodeModel.ArtifactList artifactList:					return new ArtifactListGroup (project, artifactList);
+			case CMakeServerClient.Message.Reply.CodeModel.Artifact artifactObject:						return new ArtifactItem (project, artifactObject);
 			case CMakeProject.ExtraSettingsFileSource settingsSource:								return new NatvisGroup (project, settingsSource);
-			case CMakeFileApi.Message.Reply.BuildFiles buildFiles:									return new CMakeFilesGroup (project, buildFiles);
+			case CMakeServerClient.Message.Reply.BuildFiles buildFiles:									return new CMakeFilesGroup (project, buildFiles);
 			case SourceFilterItem.VirtualFolderNode virtualFolder:									return new SourceFilterItem (project, virtualFolder);
 			case FolderItem.FolderEntry folderEntry:												return new FolderItem (project, folderEntry);
-			case VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target> sourceFolder:	return new TargetFolderNode (project, sourceFolder, this);
+			case VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target> sourceFolder:	return new TargetFolderNode (project, sourceFolder, this);
 			case FallbackHandler fallback:															return new ResourceDirectoryItem (project, fallback);
 			// Type patterns never match null, so a null target always lands here.
 			default:																				return null;

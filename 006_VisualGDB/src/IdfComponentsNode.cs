@@ -48,13 +48,13 @@ internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
 		return true;
 	}
 
-	private class ComponentsNodeCommands : Command
+	private class ComponentsNodeCommands : CommandHandlerBase
 	{
 		readonly IdfComponentsNode owner;
 
 		public ComponentsNodeCommands(IdfComponentsNode owner) => this.owner = owner;
 		public object CommandKey => CommandId.c2;
-		public void Execute(CommandArgs args, object item)
+		public void Execute(CommandContext args, object item)
 		{
 			if (item is ContextCommand command)
 			{

@@ -164,7 +164,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>,
         }
     }
 
-    private class ScriptCommands : Command
+    private class ScriptCommands : CommandHandlerBase
     {
         private readonly LinkerScriptItem _Item;
 
@@ -178,7 +178,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>,
             get { return ItemCommand.LinkerScriptMenu; }
         }
 
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
                 if (c == ItemCommand.Edit)

@@ -37,18 +37,18 @@ class MainSketchNode : SketchNodeBase, DataItem
         return base.Accepts(point);
     }
 
-    public ChildrenState EvaluateChildren(System.Collections.Generic.IEnumerable<DataItem> objectsToSetValue)
+    public DropEffect EvaluateChildren(System.Collections.Generic.IEnumerable<DataItem> objectsToSetValue)
     {
         // Only non-MainSketchNode items make children writable; an empty or all-sketch set gives
         // read-only children.
         int count = objectsToSetValue.Count(s => !(s is MainSketchNode));
         if (count == 0)
-            return ChildrenState.AllowChildrenReadOnly;
+            return DropEffect.AllowChildrenReadOnly;
 
-        return ChildrenState.ReadWrite;
+        return DropEffect.ReadWrite;
     }
 
-    private class MainSketchCommands : Command
+    private class MainSketchCommands : CommandHandlerBase
     {
         private readonly MainSketchNode _Node;
 
@@ -65,7 +65,7 @@ class MainSketchNode : SketchNodeBase, DataItem
             }
         }
 
-        public void ExecuteCommand(CommandArgs args, object action)
+        public void ExecuteCommand(CommandContext args, object action)
         {
             if (action is CommandId)
             {

@@ -195,7 +195,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 
 		public override object DefaultTag { get { return null; } }
 
-		public override void ExecuteAction(CommandArgs ctx, object command)
+		public override void ExecuteAction(CommandContext ctx, object command)
 		{
 			if(command is CommandId)
 			{

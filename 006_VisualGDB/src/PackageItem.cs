@@ -92,7 +92,7 @@ class PackageItem : BspNodeBase
             return null;
         }
 
-        public override void Execute(CommandArgs sender, object command)
+        public override void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
                 switch (c)

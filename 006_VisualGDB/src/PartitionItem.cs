@@ -311,7 +311,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 		}
 	}
 
-	protected class PartitionCommandHandler : CommandHandler
+	protected class PartitionCommandHandler : CommandHandlerBase
 	{
 		readonly PartitionItem owner;
 

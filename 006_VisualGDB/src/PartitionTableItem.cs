@@ -241,7 +241,7 @@ partial class PartitionTableItem : ProjectItemNode
 		}
 	}
 
-	private class PartitionTableCommands : CommandHandler
+	private class PartitionTableCommands : CommandHandlerBase
 	{
 		readonly PartitionTableItem owner;
 

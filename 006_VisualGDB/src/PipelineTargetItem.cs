@@ -11,10 +11,10 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using VisualGDB.Core.CMakeClient;
-using CMakeTarget = CMakeFileApi.Message.Reply.CodeModel.Target;
-using BacktraceEntry = CMakeFileApi.Message.Reply.CodeModel.BacktraceEntry;
-using ItemDescriptor = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor;
-using ItemGroup = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemGroup;
+using CMakeTarget = CMakeServerClient.Message.Reply.CodeModel.Target;
+using BacktraceEntry = CMakeServerClient.Message.Reply.CodeModel.BacktraceEntry;
+using ItemDescriptor = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor;
+using ItemGroup = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemGroup;
 
 partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode, IBuildTarget
 {

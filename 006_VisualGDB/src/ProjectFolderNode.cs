@@ -104,7 +104,7 @@ class AdditionalOutputsNode : CMakeFolderNode<ProjectModel.OutputList>
     }
 }
 
-class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHandler
+class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHandlerBase
 {
     public ReferencesNode(ProjectBase host, ProjectModel.ReferenceList2 group) : base(host, "References", ProjectHost.ImageIndex.Reference, ProjectHost.ImageIndex.Reference, group)
     {
@@ -177,7 +177,7 @@ class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHand
 /// Folder that lists the files of a file set and offers Add New and Add Existing. It keeps a
 /// handler on the set's change event while it is bound.
 /// </summary>
-internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandler, Decoration, VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.INewProjectWindowItemCallbacks
+internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase, Decoration, VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.INewProjectWindowItemCallbacks
 {
     public object ItemTypeTag => null;
 
@@ -646,7 +646,7 @@ class ProjectNodeActions : ProjectTreeNode
 
     class RefreshAction : ProjectTreeNode.LoadingNodeBase
     {
-        public RefreshAction(CommandHandler host): base(host)
+        public RefreshAction(CommandHandlerBase host): base(host)
         {
         }
 
@@ -665,14 +665,14 @@ class ProjectNodeActions : ProjectTreeNode
 
     class SecondaryAction : ProjectTreeNode.ErrorNodeBase
     {
-        public SecondaryAction(CommandHandler host) : base(host, null)
+        public SecondaryAction(CommandHandlerBase host) : base(host, null)
         {
         }
 
         public override OptionalInt Metadata => OptionalInt.FromInt(2);
     }
 
-    class ProjectCommandHandler : CommandHandler
+    class ProjectCommandHandler : CommandHandlerBase
     {
         private readonly ProjectBase Host;
 

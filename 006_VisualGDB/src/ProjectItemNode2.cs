@@ -198,7 +198,7 @@ internal class ProjectItemNode2 : TargetNodeBase, ITargetHolder<BuildTargetNode>
         public string FullPath => _Item.Item?.Title;
     }
 
-    protected class ItemCommandTarget : FileCommandHandler, ICommandQueryHandler, CommandHandler
+    protected class ItemCommandTarget : FileCommandHandler, ICommandQueryHandler, CommandHandlerBase
     {
         public ItemCommandTarget(ConfiguredProject project, BuildTargetNode target, RegisterId? registerId = null)
             : base(project, target, null, registerId)

@@ -96,7 +96,7 @@ abstract class ProjectItemNode3<_ProjectType, _IconIndexType, _TargetType, Facto
 		return result;
 	}
 
-	private class BrowseObjectProvider : CommandHandler
+	private class BrowseObjectProvider : CommandHandlerBase
 	{
 		private ProjectItemNode3<_ProjectType, _IconIndexType, _TargetType, FactoryType, BackendItemType> owner;
 

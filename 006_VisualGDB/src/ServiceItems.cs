@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
-using static CMakeFileApi;
+using static CMakeServerClient;
 
 internal class TargetFolderNode : VirtualFolderNode2<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {

@@ -41,7 +41,7 @@ class SketchFileNode : FileNode, DataItem {
         return SetupOptions.e;
     }
 
-    private class SketchFileCommands : CommandHandler {
+    private class SketchFileCommands : CommandHandlerBase {
         public SketchFileCommands (SketchFileNode node) {
             _Node = node;
         }

@@ -54,13 +54,13 @@ class SourceFileItem2 : SourceFileItemBase<ProjectBase, DravidorVSImages.ImageIn
 	/// A drop is accepted only when every dragged item is a SourceFileItem2 of the same component.
 	/// Other item types count as foreign, since their component reads as null.
 	/// </summary>
-	public ChildrenState QuerySelectionStatus(IEnumerable<DataItem> items)
+	public DropEffect QuerySelectionStatus(IEnumerable<DataItem> items)
 	{
 		if (FileEntry.Component == null)
-			return ChildrenState.None;
+			return DropEffect.None;
 		if (items.FirstOrDefault(IsFromOtherComponent) != null)
-			return ChildrenState.None;
-		return ChildrenState.Move;
+			return DropEffect.None;
+		return DropEffect.Move;
 	}
 
 	public override PropertyBag GetBrowseObject()
@@ -83,7 +83,7 @@ class SourceFileItem2 : SourceFileItemBase<ProjectBase, DravidorVSImages.ImageIn
 		return !ReferenceEquals((item as SourceFileItem2)?.Entry?.Component, FileEntry.Component);
 	}
 
-	class SourceFileCommandHandler : Command
+	class SourceFileCommandHandler : CommandHandlerBase
 	{
 		readonly SourceFileItem2 _Item;
 
@@ -97,7 +97,7 @@ class SourceFileItem2 : SourceFileItemBase<ProjectBase, DravidorVSImages.ImageIn
 			get { return null; }
 		}
 
-		public void ExecuteAction(CommandArgs args, object command)
+		public void ExecuteAction(CommandContext args, object command)
 		{
 			// Compile arrives as a StandardCommand, while the other file actions arrive as
 			// ItemCommand values.

@@ -75,19 +75,19 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 	{
 	}
 
-	public ChildrenState GetDropEffect(IEnumerable<DataItem> items)
+	public DropEffect GetDropEffect(IEnumerable<DataItem> items)
 	{
 		// An empty drag is refused; otherwise a move is offered only when every dragged object is
 		// a source file item.
 		if (items.FirstOrDefault() != null)
 		{
 			if (items.Select(item => item.ModelItem).OfType<SourceFileItem3>().Count() == items.Count())
-				return ChildrenState.Move;
+				return DropEffect.Move;
 		}
-		return ChildrenState.None;
+		return DropEffect.None;
 	}
 
-	public void DropItems(IEnumerable<DataItem> items, ChildrenState state)
+	public void DropItems(IEnumerable<DataItem> items, DropEffect state)
 	{
 		foreach (SourceFileItem3 file in items.Select(item => item.ModelItem).OfType<SourceFileItem3>())
 		{
@@ -184,7 +184,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 			return base.GetCheckedState(sourceItem);
 		}
 
-		public override void ExecuteAction(CommandArgs args, object sourceItem)
+		public override void ExecuteAction(CommandContext args, object sourceItem)
 		{
 			if (sourceItem is ItemCommand)
 			{

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
-using CodeModel = CMakeFileApi.Message.Reply.CodeModel;
+using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
 using MeldeTia.Tools;
 
 internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget

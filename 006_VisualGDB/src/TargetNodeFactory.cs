@@ -1,4 +1,4 @@
-using CodeModel = CMakeFileApi.Message.Reply.CodeModel;
+using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
 
 internal class TargetNodeFactory : HandlerFactory
 {

@@ -57,7 +57,7 @@ internal class TestsNode : ProjectItemBase
     }
 
 
-    private class TestCommandHandler : Command, gr2
+    private class TestCommandHandler : CommandHandlerBase, gr2
     {
         readonly IdfProjectContext context;
         readonly TestConfiguration configuration;
@@ -70,7 +70,7 @@ internal class TestsNode : ProjectItemBase
 
         public object CommandKey => ItemCommand.t1;
 
-        public void Execute(CommandArgs args, object item)
+        public void Execute(CommandContext args, object item)
         {
             if (!(item is ItemCommand))
                 return;
@@ -100,8 +100,8 @@ internal class TestsNode : ProjectItemBase
                 // in a single call to context.r.
                 case ItemCommand.f2:
                     {
-                        Command[] handled;
-                        ExecuteForSelection(args, item, new Command[] { this }, out handled);
+                        CommandHandlerBase[] handled;
+                        ExecuteForSelection(args, item, new CommandHandlerBase[] { this }, out handled);
                         break;
                     }
                 case ItemCommand.v:
@@ -110,7 +110,7 @@ internal class TestsNode : ProjectItemBase
             }
         }
 
-        public void ExecuteForSelection(CommandArgs args, object item, Command[] handlers, out Command[] handled)
+        public void ExecuteForSelection(CommandContext args, object item, CommandHandlerBase[] handlers, out CommandHandlerBase[] handled)
         {
             // Only f2 is batched; handled stays null for every other command.
             handled = null;

@@ -15,7 +15,7 @@ class ToolItem : CommandItemBase
         n_2 = null;
     }
 
-    private class ToolCommands : Command
+    private class ToolCommands : CommandHandlerBase
     {
         private readonly ToolItem _Item;
 
@@ -29,7 +29,7 @@ class ToolItem : CommandItemBase
             get { return ItemCommand.CMakeProjectsMenu; }
         }
 
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
                 switch (c)

@@ -51,7 +51,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 
 	private class ShowIconCommand : ProjectTreeNode.LoadingNodeBase
 	{
-		public ShowIconCommand(CommandHandler editor) : base(editor)
+		public ShowIconCommand(CommandHandlerBase editor) : base(editor)
 		{
 		}
 
@@ -74,7 +74,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 
 	private class HideIconCommand : ProjectTreeNode.ErrorNodeBase
 	{
-		public HideIconCommand(CommandHandler editor) : base(editor, null)
+		public HideIconCommand(CommandHandlerBase editor) : base(editor, null)
 		{
 		}
 
@@ -84,7 +84,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 		}
 	}
 
-	private class TreeRootHandler : CommandHandler
+	private class TreeRootHandler : CommandHandlerBase
 	{
 		private IActionHandler m_Handler;
 

@@ -95,7 +95,7 @@ internal class NormalFolderNode : FolderNodeBase<KernelProject, LinuxKernelHost.
         /// </summary>
         private string FolderPath => PathNames.Combine(Model?.Directory, RelativePath);
 
-        public override void HandleCommand(CommandArgs args, object command)
+        public override void HandleCommand(CommandContext args, object command)
         {
             if (command is KernelCommand kernelCommand)
             {
@@ -164,7 +164,7 @@ internal class ProjectFileNode : SourceFileItemBase<KernelProject, LinuxKernelHo
         return Project.RenameSourceFile(entry, newName);
     }
 
-    private class FileNodeActions : Command
+    private class FileNodeActions : CommandHandlerBase
     {
         ProjectFileNode node;
 
@@ -175,7 +175,7 @@ internal class ProjectFileNode : SourceFileItemBase<KernelProject, LinuxKernelHo
 
         public object Data => null;
 
-        public void HandleFileCommand(CommandArgs args, object command)
+        public void HandleFileCommand(CommandContext args, object command)
         {
             if (command is KernelCommand kernelCommand)
             {
@@ -207,9 +207,9 @@ internal class ProjectFileNode : SourceFileItemBase<KernelProject, LinuxKernelHo
             return null;
         }
 
-        object Command.Tag => Data;
-        void Command.HandleCommand(CommandArgs args, object command) => HandleFileCommand(args, command);
-        bool? Command.GetCommandState(object command) => GetFileCommandState(command);
+        public object Tag => Data;
+        void CommandHandlerBase.HandleCommand(CommandContext args, object command) => HandleFileCommand(args, command);
+        bool? CommandHandlerBase.QueryCommandState(object command) => GetFileCommandState(command);
     }
 }
 
@@ -238,7 +238,7 @@ internal class ProjectRootNode : RootNodeBase
 
     private class RefreshStateItem : RootNodeBase.StatusItem
     {
-        public RefreshStateItem(Command commands)
+        public RefreshStateItem(CommandHandlerBase commands)
             : base(commands)
         {
         }
@@ -258,7 +258,7 @@ internal class ProjectRootNode : RootNodeBase
 
     private class ErrorStateItem : RootNodeBase.ErrorItem
     {
-        public ErrorStateItem(Command commands)
+        public ErrorStateItem(CommandHandlerBase commands)
             : base(commands, null)
         {
         }
@@ -266,7 +266,7 @@ internal class ProjectRootNode : RootNodeBase
         public override StatusKind Kind => StatusKind.FromIndex(2);
     }
 
-    private class RootCommandHandler : Command
+    private class RootCommandHandler : CommandHandlerBase
     {
         KernelProject owner;
 
@@ -277,7 +277,7 @@ internal class ProjectRootNode : RootNodeBase
 
         public object Tag => KernelCommand.ProjectRoot;
 
-        public void HandleRootCommand(CommandArgs args, object command)
+        public void HandleRootCommand(CommandContext args, object command)
         {
             if (command is KernelCommand kernelCommand)
             {
@@ -317,8 +317,8 @@ internal class ProjectRootNode : RootNodeBase
             return null;
         }
 
-        void Command.HandleCommand(CommandArgs args, object command) => HandleRootCommand(args, command);
-        bool? Command.GetCommandState(object command) => GetRootCommandState(command);
+        void CommandHandlerBase.HandleCommand(CommandContext args, object command) => HandleRootCommand(args, command);
+        bool? CommandHandlerBase.QueryCommandState(object command) => GetRootCommandState(command);
     }
 }
 

@@ -2,7 +2,7 @@ using MeldeTia.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static CMakeFileApi;
+using static CMakeServerClient;
 
 internal abstract class SourceItemBase : TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {

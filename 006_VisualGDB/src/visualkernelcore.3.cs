@@ -184,7 +184,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         }
     }
 
-    private partial class LinkerScriptCommands : CommandHandler
+    private partial class LinkerScriptCommands : CommandHandlerBase
     {
         public LinkerScriptCommands(LinkerScriptItem a)
         {
