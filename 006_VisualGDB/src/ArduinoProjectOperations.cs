@@ -139,7 +139,7 @@ class ArduinoProjectOperations : ProjectOperationsBase
             SimpleDialogs.Warning("The following files could not be added to the project:\r\n\t" + string.Join("\r\n\t", failure.ToArray()) + "\r\nThe Arduino build system requires all sketches and sources to be in the same directory (" + mProject.mProjectSettings.SketchFolder + ").");
     }
 
-    protected override void MoveItem(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFolderEntry __target, string __dirname, string __newPath, SourceFile[] __oldPaths)
+    protected override void MoveItem(SourceNodeBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.FolderGroupNode __target, string __dirname, string __newPath, SourceFile[] __oldPaths)
     {
         // A null new path means delete. The directory is force-deleted and nothing is moved.
         var dirname = mProject.MakeAbsolute(__target.Location).SourceDirectory;
@@ -167,7 +167,7 @@ class ArduinoProjectOperations : ProjectOperationsBase
 
     }
 
-    public override bool GetItemCategory(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry __item, out StatusValue __policy)
+    public override bool GetItemCategory(SourceNodeBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.FileNode __item, out StatusValue __policy)
     {
         if (!base.GetItemCategory(__item, out __policy))
             return false;
@@ -187,7 +187,7 @@ class ArduinoProjectOperations : ProjectOperationsBase
         return true;
     }
 
-    protected override void RenameFileReferences(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry __item, string __newVPath, out bool __requestRename)
+    protected override void RenameFileReferences(SourceNodeBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.FileNode __item, string __newVPath, out bool __requestRename)
     {
         var target = (__item.Node as ProjectNodeBase)?.Backend;
         var targetSketch = target as ArduinoSketchTarget;

@@ -158,7 +158,7 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
         // that case.
         var firstItem = sourceItems.OfType<TargetItem>().First();
         if (firstItem != null)
-            Project.RunForSource(((BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>)firstItem).FullPath, false);
+            Project.RunForSource(((SourceNodeBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>)firstItem).FullPath, false);
     }
 
     public class BrowseObject

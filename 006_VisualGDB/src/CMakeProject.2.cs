@@ -429,7 +429,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		return ExtraFiles.Where(p => p.EndsWith(a, StringComparison.InvariantCultureIgnoreCase)).Select(p => Path.Combine(Dir, p)).ToArray();
 	}
 
-	public v32 RenameSourceFile(BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1 a, string b)
+	public v32 RenameSourceFile(SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode a, string b)
 	{
 		if (a.e is mm t)
 		{
@@ -452,7 +452,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		return bmt.l(a.g);
 	}
 
-	public v32 DeleteSourceFile(BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1 a)
+	public v32 DeleteSourceFile(SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode a)
 	{
 		v32 r = default(v32);
 
@@ -484,7 +484,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		Handler.Invoke(this, Args);
 	}
 
-	public bool HasBackingItem(BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1 a)
+	public bool HasBackingItem(SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode a)
 	{
 		return a.e != null;
 	}
@@ -591,7 +591,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 	public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ModeSettings
 	{ get { return v.ProjectModeSettings; } }
 
-	public BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1[] SourceItems { get { return b1_2.w.OfType<jd2>().FirstOrDefault()?.a() ?? new BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1[0]; } }
+	public SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode[] SourceItems { get { return b1_2.w.OfType<jd2>().FirstOrDefault()?.a() ?? new SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode[0]; } }
 
 	protected virtual void ApplyDebugInfo(IDELevelProjectInfoForDebugging c, CMakeConfiguration Config, TargetItem Target)
 	{
@@ -1231,7 +1231,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public override string GetNodeName(object Node)
 	{
-		if (Node is BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1 o6)
+		if (Node is SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode o6)
 			return o6.d;
 		return base.GetNodeName(Node);
 	}
@@ -1876,9 +1876,9 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		public string UniqueID
 		{ get { return "<settings file list>"; } }
 
-		public List<BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1> c(BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target> Owner)
+		public List<SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode> c(SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target> Owner)
 		{
-			return d.EnsureNotNull().Select(f => new BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1(a.b(f), Owner) { g = 15 }).ToList();
+			return d.EnsureNotNull().Select(f => new SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode(a.b(f), Owner) { g = 15 }).ToList();
 		}
 	}
 }

@@ -1569,7 +1569,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			_Project = project;
 		}
 
-		public object[] r_2
+		public object[] Choices
 		{
 			get
 			{
@@ -1578,7 +1578,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			}
 		}
 
-		public object a_2
+		public object Value
 		{
 			get
 			{
@@ -1595,9 +1595,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			}
 		}
 
-		public bool n_2 => false;
+		public bool IsReadOnly => false;
 
-		public bool e_2(object value)
+		public bool IsDefault(object value)
 		{
 			return false;
 		}

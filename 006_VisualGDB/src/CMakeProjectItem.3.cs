@@ -104,7 +104,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
         return true;
     }
 
-    public override BrowseNode GetBrowseObject()
+    public override BrowseObjectBase GetBrowseObject()
     {
         return new ObjectDescriptor(new BrowseObject(this), Caption, "CMake Project"){GroupedItemProvider = Instance.GetPropertyPages()};
     }

@@ -43,7 +43,7 @@ class CMakeProjectPropertiesItem : SourceItemBase
         return true;
     }
 
-    public override BrowseNode GetBrowseObject()
+    public override BrowseObjectBase GetBrowseObject()
     {
         return new ObjectDescriptor(new BrowseObject(this), Caption, "CMake Project Properties");
     }

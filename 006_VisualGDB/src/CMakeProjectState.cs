@@ -42,7 +42,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 		return true;
 	}
 
-	public override BrowseNode CreateProperties()
+	public override BrowseObjectBase CreateProperties()
 	{
 		return new ObjectDescriptor(new BrowseObject(this), DisplayName, "Source Filter Properties");
 	}

@@ -30,7 +30,7 @@ class CMakeReferenceItem : SourceItemBase, IFolderActions
         return true;
     }
 
-    public override BrowseNode GetBrowseObject()
+    public override BrowseObjectBase GetBrowseObject()
     {
         return new ObjectDescriptor(new BrowseObject(this), Caption, "CMake Reference");
     }

@@ -8,7 +8,7 @@ using System.Linq;
 /// </summary>
 class CMakeTargetItem : TargetItemBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>, IBrowseItem
 {
-    public CMakeTargetItem(CMakeProject project, BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.SourceEntry entry, OwnerInfo owner) : base(project, entry, owner)
+    public CMakeTargetItem(CMakeProject project, SourceNodeBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.FileNode entry, OwnerInfo owner) : base(project, entry, owner)
     {
     }
 
@@ -17,12 +17,12 @@ class CMakeTargetItem : TargetItemBase<CMakeProject, HierarchyImages.ImageIndex,
     /// </summary>
     protected override bool IsTargetValid => Project.HasBackingItem(Entry);
 
-    protected override ActionResult CreateTargetInfo(BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.SourceEntry entry)
+    protected override ActionResult CreateTargetInfo(SourceNodeBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.FileNode entry)
     {
         return Project.DeleteSourceFile(entry);
     }
 
-    protected override ActionResult CreateOwner(BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.SourceEntry entry, string newName)
+    protected override ActionResult CreateOwner(SourceNodeBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.FileNode entry, string newName)
     {
         return Project.RenameSourceFile(entry, newName);
     }

@@ -278,7 +278,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return new ComponentInfo { RuleGroup = group, Record = afi, ComponentDirectory = componentPath, ComponentMakefile = makefilePath };
 	}
 
-	protected override void OnDeleteItem(BackendObjectBase<SourceNode, ProjectHost2.ImageIndex, ProjectItem>.FileNode arg, string fullPath, out bool allowUIRefresh)
+	protected override void OnDeleteItem(SourceNodeBase<SourceNode, ProjectHost2.ImageIndex, ProjectItem>.FileNode arg, string fullPath, out bool allowUIRefresh)
 	{
 		if (fullPath != null)
 		{
@@ -341,7 +341,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return relativePath.Replace('\\', '/');
 	}
 
-	protected override void OnRenameItem(BackendObjectBase<SourceNode, ProjectHost2.ImageIndex, ProjectItem>.FolderNode folder, string oldPath, string newPath, SourceFile[] files)
+	protected override void OnRenameItem(SourceNodeBase<SourceNode, ProjectHost2.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldPath, string newPath, SourceFile[] files)
 	{
 		if (folder.Name == "..")
 			throw new Exception("Cannot remove directories outside the project directory. Please remove individual files instead.");
@@ -455,7 +455,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		_Backend.RefreshWithDelayIfPossible();
 	}
 
-	public override bool IsEditableItem(BackendObjectBase<SourceNode, ProjectHost2.ImageIndex, ProjectItem>.FileNode e, out StatusValue reasonForFailure)
+	public override bool IsEditableItem(SourceNodeBase<SourceNode, ProjectHost2.ImageIndex, ProjectItem>.FileNode e, out StatusValue reasonForFailure)
 	{
 		if (!base.IsEditableItem(e, out reasonForFailure))
 			return false;

@@ -47,7 +47,7 @@ class KernelReleaseNode : ProjectTreeBase
 		return true;
 	}
 
-	public override BrowseNode CreateBrowseObject()
+	public override BrowseObjectBase CreateBrowseObject()
 	{
 		return new ObjectDescriptor(new KernelReleaseBrowseObject(this), DisplayText, "Kernel Release");
 	}

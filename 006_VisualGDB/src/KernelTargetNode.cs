@@ -117,7 +117,7 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 		return new BrowseObject(Project, this);
 	}
 
-	public override BrowseNode CreateDescriptor()
+	public override BrowseObjectBase CreateDescriptor()
 	{
 		ObjectDescriptor descriptor = new ObjectDescriptor(GetBrowseObject(), DisplayText, "Kernel Target Properties");
 		List<SettingItem> settings = new List<SettingItem>();

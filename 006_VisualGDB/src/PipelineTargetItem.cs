@@ -227,7 +227,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 	/// Debug-only targets show only the debug settings page. Regular targets get the debug page
 	/// only when executable and the deployment page only in remote projects.
 	/// </summary>
-	public override BrowseNode GetPropertyPagesObject()
+	public override BrowseObjectBase GetPropertyPagesObject()
 	{
 		ObjectDescriptor pages;
 		if (Target?.AssociatedDebugOnlyTarget != null)

@@ -358,7 +358,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 			_Item = item;
 		}
 
-		public string Name => ((BackendObjectBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Item).ShortName;
+		public string Name => ((SourceNodeBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Item).ShortName;
 
 		public string Type => _Item.CodeTarget?.type;
 
@@ -401,7 +401,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		}
 
 		[PropertyEntry("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
-		public string DebuggedApplication => ((BackendObjectBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
+		public string DebuggedApplication => ((SourceNodeBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
 
 		[PropertyEntry("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
 		public string DebugArguments
@@ -528,7 +528,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		}
 
 		[PropertyEntry("Build Path", "Specifies the path to the target on the build machine.")]
-		public string BuildPath => ((BackendObjectBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
+		public string BuildPath => ((SourceNodeBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
 
 		[PropertyEntry("Deployment Path", "Specifies the path where the target will be deployed.")]
 		public string DeploymentPath

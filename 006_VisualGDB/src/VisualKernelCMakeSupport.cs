@@ -106,7 +106,7 @@ internal class FolderItem : SourceItemBase
         return true;
     }
 
-    public override BrowseNode CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Folder Properties");
+    public override BrowseObjectBase CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Folder Properties");
 }
 
 internal class ArtifactItem : SourceItemBase
@@ -147,7 +147,7 @@ internal class ArtifactItem : SourceItemBase
         return true;
     }
 
-    public override BrowseNode CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Additional Output");
+    public override BrowseObjectBase CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Additional Output");
 }
 
 internal abstract class CodeModelGroup<_UnderlyingType> : ItemNodeBase<_UnderlyingType, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>

@@ -54,14 +54,14 @@ class SourcesFolderNode : ProjectNodeBase
 		return nodes.ToArray();
 	}
 
-	protected override bool CanHandle(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendEntry entry)
+	protected override bool CanHandle(SourceNodeBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.VirtualNode entry)
 	{
 		if (ArduinoProject.IsSketchNode(entry))
 			return true;
 		return false;
 	}
 
-	protected override IEnumerable<BuildRequest3> BuildChildren(IEnumerable<BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry> entries)
+	protected override IEnumerable<BuildRequest3> BuildChildren(IEnumerable<SourceNodeBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.FileNode> entries)
 	{
 		// Entries are keyed by display name. The recursive builder takes out the entries it places
 		// in the sketch folder tree, and whatever is left over is appended after the tree.
@@ -75,7 +75,7 @@ class SourcesFolderNode : ProjectNodeBase
 		return new BrowseObjectImpl(project, this);
 	}
 
-	string NameForComparison(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry __item)
+	string NameForComparison(SourceNodeBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.FileNode __item)
 	{
 		return OwnerProject.GetDisplayName(__item) ?? "";
 	}

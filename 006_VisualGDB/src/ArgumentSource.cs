@@ -1,0 +1,108 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+/// <summary>
+/// One CMake command of a CMakeLists.txt file that the structured property editors read and
+/// change, e.g. "add_executable(app main.c)" or "source_group(Sources FILES a.c)". Changes to its
+/// arguments are written back over the command's own lines in its original layout, when
+/// ApplyEdit is called or when the file's edit block closes. The one-letter members are the
+/// names older callers use (f and n_2 for Name, e for the argument list, e1 for ApplyEdit).
+/// </summary>
+internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseContext2>
+{
+	/// <summary>The arguments of the command; changing them marks the command for writing.</summary>
+	public class ArgumentList : IEnumerable<CMakeNode>
+	{
+		readonly ArgumentSource _Owner;
+
+		internal ArgumentList(ArgumentSource owner)
+		{
+			_Owner = owner;
+		}
+
+		List<CMakeNode> Items => _Owner.rawStatement?.Arguments ?? new List<CMakeNode>();
+
+		public int Count => Items.Count;
+		public int d => Count;
+
+		public CMakeNode this[int index]
+		{
+			get { return Items[index]; }
+			set
+			{
+				Items[index] = value ?? throw new ArgumentNullException(nameof(value));
+				_Owner.OnArgumentsChanged();
+			}
+		}
+
+		/// <summary>Appends <paramref name="text"/> as a new argument, quoted where CMake needs it.</summary>
+		public CMakeNode.TokenNode Add(string text)
+		{
+			var token = new CMakeNode.TokenNode(text, true);
+			Items.Add(token);
+			_Owner.OnArgumentsChanged();
+			return token;
+		}
+
+		public CMakeNode.TokenNode e(string text) => Add(text);
+
+		public void RemoveAt(int index)
+		{
+			Items.RemoveAt(index);
+			_Owner.OnArgumentsChanged();
+		}
+
+		public void k(int index) => RemoveAt(index);
+
+		public IEnumerator<CMakeNode> GetEnumerator() => Items.GetEnumerator();
+
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+	}
+
+	readonly ArgumentList _Arguments;
+	CMakeNode.FormatOptions _Style;
+
+	public ArgumentSource(ParseContext2 file, CMakeNode.CommandNode statement, TextRange source, ConfigEditorOptions editRange = null)
+		: base(file, statement, source, editRange)
+	{
+		_Arguments = new ArgumentList(this);
+		_Style = statement?.DetectStyle();
+	}
+
+	/// <summary>The command's name as written (e.g. "add_library").</summary>
+	public string Name => rawStatement?.Name;
+	public string f => Name;
+	public string n_2 => Name;
+
+	public IEnumerable<CMakeNode> Arguments => _Arguments;
+	public ArgumentList e => _Arguments;
+
+	/// <summary>The zero-based line the command starts on; matched against backtrace lines.</summary>
+	public int Revision => Source.Start.Line;
+
+	public override string Text => rawStatement?.ToString();
+
+	public void e1(object data) => ApplyEdit(data);
+
+	void OnArgumentsChanged() => MarkDirty();
+
+	/// <summary>The command in the layout it was read with (indentation, arguments per line).</summary>
+	protected override string[] GetLines()
+	{
+		if (rawStatement == null)
+			return new string[0];
+		var writer = new CMakeNode.FormatWriter(_Style ?? (_Style = rawStatement.DetectStyle()));
+		rawStatement.WriteTo(writer);
+		return writer.GetLines();
+	}
+
+	protected override CMakeNode.CommandNode ParseStatement(string[] lines, int firstLine)
+	{
+		var statement = TokenizerFactory.Tokenize(File?.ToString(), lines, firstLine).ReadFirstToken(firstLine)
+			?? throw new Exception(string.Format("Failed to reparse statement at {0}:{1}", File, firstLine + 1));
+		_Style = statement.DetectStyle();
+		return statement;
+	}
+}

@@ -1,0 +1,24 @@
+/// <summary>
+/// How the arguments of one CMake command split into named groups, as a statement definition
+/// file gives it: the leading components that each take one argument (with the values they
+/// accept), the named keyword sections that follow in order (e.g. "SOURCES", "PRIVATE"), and the
+/// statement that ends the array when its arguments continue in another statement.
+/// </summary>
+public class ArgumentSpec
+{
+	/// <summary>The positional components, each matching one argument ("%name=a|b" in the 'subformat').</summary>
+	public OptionDefinition[] IntraArrayMatchFormat;
+
+	/// <summary>The keyword sections in the order the definition lists them.</summary>
+	public OptionSpec[] Right;
+
+	/// <summary>The statement whose arguments continue the array ("@name" in the 'subformat'); null when none.</summary>
+	public string FormatTerminatorStatementName;
+
+	/// <summary>The name of the group that takes the arguments left after the components and sections; null for an unnamed one.</summary>
+	public string RestName;
+
+	public OptionDefinition[] Options => IntraArrayMatchFormat;
+
+	public OptionSpec[] Patterns => Right;
+}
