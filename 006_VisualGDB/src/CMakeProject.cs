@@ -422,9 +422,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			.Select(f => Path.Combine(projectDirectory, f)).ToArray();
 	}
 
-	public ChildNodeList RenameSourceFile(ProjectTreeItem file, string newFilePath)
+	public FileOperation RenameSourceFile(ProjectTreeItem file, string newFilePath)
 	{
-		ChildNodeList result;
+		FileOperation result;
 		if (file.c is NatvisGroup group)
 			result = group.RenameItem(file, newFilePath);
 		else if (file.c is PipelineTargetItem target)
@@ -441,9 +441,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return bmi.b1(sourceFile.g);
 	}
 
-	public ChildNodeList DeleteSourceFile(ProjectTreeItem item)
+	public FileOperation DeleteSourceFile(ProjectTreeItem item)
 	{
-		ChildNodeList result = default(ChildNodeList);
+		FileOperation result = default(FileOperation);
 		if (item.c is NatvisGroup group)
 			group.RemoveItem(item);
 		else if (item.c is PipelineTargetItem target)

@@ -14,12 +14,12 @@ class CMakeTargetItem : ProjectNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMa
 
     protected override bool IsAvailable => Instance.HasTarget(Item);
 
-    protected override ChildNodeList CreateChildren(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor)
+    protected override FileOperation CreateChildren(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor)
     {
         return Instance.DeleteSourceFile(descriptor);
     }
 
-    protected override ChildNodeList CreateNamedChild(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, string name)
+    protected override FileOperation CreateNamedChild(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.ItemDescriptor descriptor, string name)
     {
         return Instance.RenameSourceFile(descriptor, name);
     }

@@ -570,7 +570,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         return PathHelper.Combine(ret, relativePath);
     }
 
-    public ChildNodeList RenameSourceFile(ItemDescriptor item, string newName)
+    public FileOperation RenameSourceFile(ItemDescriptor item, string newName)
     {
         KernelTargetNode node = item.Owner as KernelTargetNode;
         if (node == null)
@@ -589,7 +589,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         return DirectFileAccess.FileExists(location.Path);
     }
 
-    public ChildNodeList DeleteSourceFile(ItemDescriptor item)
+    public FileOperation DeleteSourceFile(ItemDescriptor item)
     {
         KernelTargetNode node = item.Owner as KernelTargetNode;
         if (node == null)

@@ -27,7 +27,7 @@ internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex
 	/// <summary>
 	/// Despite its name, this override calls DeleteSourceFile on the project.
 	/// </summary>
-	protected override ChildNodeList CreateNode(KernelItemDescriptor descriptor)
+	protected override FileOperation CreateNode(KernelItemDescriptor descriptor)
 	{
 		return Project.DeleteSourceFile(descriptor);
 	}
@@ -35,7 +35,7 @@ internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex
 	/// <summary>
 	/// Despite its name, this override calls RenameSourceFile on the project.
 	/// </summary>
-	protected override ChildNodeList CreateNamedNode(KernelItemDescriptor descriptor, string name)
+	protected override FileOperation CreateNamedNode(KernelItemDescriptor descriptor, string name)
 	{
 		return Project.RenameSourceFile(descriptor, name);
 	}

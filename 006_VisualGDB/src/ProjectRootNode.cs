@@ -35,13 +35,13 @@ internal class ProjectRootNode : ProjectNodeBase<Workspace, ProjectIcons.ImageIn
 		}
 	}
 
-	protected override ChildNodeList CreateNode(RootItemDescriptor descriptor)
+	protected override FileOperation CreateNode(RootItemDescriptor descriptor)
 	{
 		// The plain variant passes null as the name; the named one passes the given name.
 		return Project.ProjectList.CreateNode(descriptor, null);
 	}
 
-	protected override ChildNodeList CreateNamedNode(RootItemDescriptor descriptor, string name)
+	protected override FileOperation CreateNamedNode(RootItemDescriptor descriptor, string name)
 	{
 		return Project.ProjectList.CreateNode(descriptor, name);
 	}

@@ -306,7 +306,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
             Matches(bme);
         }
     }
-    public ChildNodeList RenameItem(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor item, string fileName)
+    public FileOperation RenameItem(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor item, string fileName)
     {
         for (int i = 0; i < bme.a.Count; i++)
         {
@@ -325,7 +325,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
                 // This changes only the stored path. The file on disk is not moved here.
                 item.a(newPath);
                 s.SetExtraFiles(bme);
-                return new ChildNodeList { b = ItemLocation.j((bme.d).d(oldPath)), a = ItemLocation.j((bme.d).d(newPath)) };
+                return new FileOperation { b = ItemLocation.j((bme.d).d(oldPath)), a = ItemLocation.j((bme.d).d(newPath)) };
             }
         }
         // A path that is not in the list returns the default value, meaning nothing was renamed.
