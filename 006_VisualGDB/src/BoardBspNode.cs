@@ -15,7 +15,7 @@ class BoardBspNode : BspNodeBase, IBootItem
     {
         base.AddChildren(ref akx);
 
-        if (h.h1 is CMakeTargetModels.BspBoardInfo l && l.b && ((CMakeTargetModels.BspConfiguration)l).b != null)
+        if (h.h1 is ProjectConfigurations.FileConfiguration2 l && l.b && ((ProjectConfigurations.ConfigurationBase)l).b != null)
         {
             var items = akx.ToList();
             // With no folder child the entry is inserted at the top.
@@ -26,7 +26,7 @@ class BoardBspNode : BspNodeBase, IBootItem
                     insertPos = i + 1;
                     break;
                 }
-            items.Insert(insertPos, (BuildRequest3)((CMakeTargetModels.BspConfiguration)l).b);
+            items.Insert(insertPos, (BuildRequest3)((ProjectConfigurations.ConfigurationBase)l).b);
             akx = items;
         }
     }

@@ -44,9 +44,9 @@ class BspItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, DataItem
         c1 = extension.d;
         // The label suffix shows at most one state, checked in order: inactive, then stand-alone,
         // then the device name.
-        if (extension.b.h1 is CMakeTargetModels.BspPackage hw)
+        if (extension.b.h1 is ProjectConfigurations.LoadedConfiguration hw)
         {
-            if (((CMakeTargetModels.BspConfiguration)hw).a)
+            if (((ProjectConfigurations.ConfigurationBase)hw).a)
                 c1 += " (inactive)";
             else if (hw.k)
                 c1 += " (Stand-alone)";
@@ -149,23 +149,23 @@ class BspItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, DataItem
                 {
                     case ItemCommand.BSPRetarget:
                         // CubeMX-generated entries cannot be retargeted.
-                        return !(_Item._Value.b.h1 is CMakeTargetModels.CubeMxFile);
+                        return !(_Item._Value.b.h1 is ProjectConfigurations.ManagedConfiguration);
                     case ItemCommand.ManageFrameworkReferences:
                         return true;
                     case ItemCommand.UpgradeBSPVersion:
 
                         // Upgrading applies only to non-stand-alone BSP packages that are not
                         // CubeMX files, and only with BSP management enabled.
-                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && (_Item._Value.b.h1 as CMakeTargetModels.BspPackage)?.k == false && !(_Item._Value.b.h1 is CMakeTargetModels.CubeMxFile);
+                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && (_Item._Value.b.h1 as ProjectConfigurations.LoadedConfiguration)?.k == false && !(_Item._Value.b.h1 is ProjectConfigurations.ManagedConfiguration);
 
                     case ItemCommand.SwitchToLatestBSPVersion:
                         // Switching to the latest version is offered only for stand-alone
                         // packages; a non-package gives null and compares unequal to true.
-                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && (_Item._Value.b.h1 as CMakeTargetModels.BspPackage)?.k == true;
+                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && (_Item._Value.b.h1 as ProjectConfigurations.LoadedConfiguration)?.k == true;
                     case ItemCommand.RemoveItemWithUserConfirmation:
                         // Removal needs a non-stand-alone package with an empty dvd value,
                         // excluding CubeMX files.
-                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && _Item._Value.b.h1 is CMakeTargetModels.BspPackage rrr && !rrr.k && string.IsNullOrEmpty(rrr.dvd) && !(rrr is CMakeTargetModels.CubeMxFile);
+                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && _Item._Value.b.h1 is ProjectConfigurations.LoadedConfiguration rrr && !rrr.k && string.IsNullOrEmpty(rrr.dvd) && !(rrr is ProjectConfigurations.ManagedConfiguration);
                 }
 
             return null;
@@ -190,9 +190,9 @@ class BspItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, DataItem
             get { return _Item._Value.d; }
         }
 
-        private CMakeTargetModels.BspPackage Extension
+        private ProjectConfigurations.LoadedConfiguration Extension
         {
-            get { return _Item._Value.b?.h1 as CMakeTargetModels.BspPackage; }
+            get { return _Item._Value.b?.h1 as ProjectConfigurations.LoadedConfiguration; }
         }
 
         public string ID

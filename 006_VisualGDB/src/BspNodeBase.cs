@@ -13,7 +13,7 @@ partial class BspNodeBase : ProjectItem
     /// <summary>
     /// True only for a BSP configuration flagged inactive; a null reference counts as active.
     /// </summary>
-    protected bool IsInactive { get { return h?.h1 is CMakeTargetModels.BspConfiguration c && c.a; } }
+    protected bool IsInactive { get { return h?.h1 is ProjectConfigurations.ConfigurationBase c && c.a; } }
 
     /// <summary>
     /// Hides files already shown elsewhere: listed resources, the board file and the placeholder
@@ -25,7 +25,7 @@ partial class BspNodeBase : ProjectItem
 
         if (akx != null)
         {
-            if (h.h1 is CMakeTargetModels.BspConfiguration c && c.dvc != null)
+            if (h.h1 is ProjectConfigurations.ConfigurationBase c && c.dvc != null)
             {
                 // Paths are normalised and compared case-insensitively, so differently cased paths
                 // of the same resource still match.
@@ -35,7 +35,7 @@ partial class BspNodeBase : ProjectItem
             }
         }
 
-        if (h.h1 is CMakeTargetModels.BspBoardInfo board && board.d != null)
+        if (h.h1 is ProjectConfigurations.FileConfiguration2 board && board.d != null)
             akx = akx.ArrayWhere(x => x.l != null && !PathUtils.ArePathsEqual(x.l, board.d));
         var dummy = ccw.f5?.e("DUMMY_SOURCE_FILE");
         if (dummy != null)
@@ -50,9 +50,9 @@ partial class BspNodeBase : ProjectItem
         base.AddChildren(ref akx);
         if (IsInactive)
             akx = new BuildRequest3[0];
-        else if (h.h1 is CMakeTargetModels.BspConfiguration c && c.dvc != null)
+        else if (h.h1 is ProjectConfigurations.ConfigurationBase c && c.dvc != null)
             akx = akx.AppendSlow<BuildRequest3>(new j63(h, c.dvc));
-        if (h.h1 is CMakeTargetModels.BspBoardInfo bw)
+        if (h.h1 is ProjectConfigurations.FileConfiguration2 bw)
             akx = akx.AppendSlow<BuildRequest3>(new wx1(h, h, bw));
     }
 

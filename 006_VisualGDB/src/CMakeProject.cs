@@ -143,7 +143,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		Reload(force, false, 0);
 	}
 
-	protected static IEnumerable<PipelineTargetItem> EnumerateTargets(ContextAction action)
+	protected static IEnumerable<PipelineTargetItem> EnumerateTargets(IProjectNode2 action)
 	{
 		if (action is PipelineTargetItem target)
 		{

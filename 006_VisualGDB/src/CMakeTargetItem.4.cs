@@ -17,12 +17,12 @@ class CMakeTargetItem : TargetItemBase<CMakeProject, HierarchyImages.ImageIndex,
     /// </summary>
     protected override bool IsTargetValid => Project.HasBackingItem(Entry);
 
-    protected override ActionResult CreateTargetInfo(SourceNodeBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.FileNode entry)
+    protected override FileOperation CreateTargetInfo(SourceNodeBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.FileNode entry)
     {
         return Project.DeleteSourceFile(entry);
     }
 
-    protected override ActionResult CreateOwner(SourceNodeBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.FileNode entry, string newName)
+    protected override FileOperation CreateOwner(SourceNodeBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.FileNode entry, string newName)
     {
         return Project.RenameSourceFile(entry, newName);
     }

@@ -204,7 +204,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
     /// Targets with no canonical file are reported as kind e, and those with a file as kind a;
     /// HasFile tests the same condition.
     /// </summary>
-    public ConfigKind CanonicalLocationKind => Target?.CanonicalLocation.File == null ? ConfigKind.e : ConfigKind.a;
+    public ConfigureResult CanonicalLocationKind => Target?.CanonicalLocation.File == null ? ConfigureResult.e : ConfigureResult.a;
 
     public bool HasFile => Target?.CanonicalLocation.File != null;
 

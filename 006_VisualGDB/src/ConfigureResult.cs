@@ -8,6 +8,7 @@ public enum ConfigureResult
 {
 	/// <summary>The node decides nothing itself; the tree's defaults apply (the project's own default).</summary>
 	a = 0,
+	None = a,
 
 	/// <summary>Shown read-only: the item is not handled by an editable backend, so it can be neither renamed nor removed.</summary>
 	ReadOnly = 1,

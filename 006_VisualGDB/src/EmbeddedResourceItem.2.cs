@@ -30,7 +30,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarg
 
     public ProjectModel.BuildTarget OwnerItem
     {
-        get { return (Resource?.e?.h1 as CMakeTargetModels.EmbeddedTargetReference)?.b; }
+        get { return (Resource?.e?.h1 as ProjectConfigurations.EmbeddedTargetReference)?.b; }
     }
 
     public override bool Refresh(object aValue)

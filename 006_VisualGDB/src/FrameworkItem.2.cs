@@ -7,26 +7,26 @@ class FrameworkItem : BspNodeBase
     /// <summary>
     /// Component behind this node; its alias identifies the node across refreshes.
     /// </summary>
-    private CMakeTargetModels.BspComponent _Component;
+    private ProjectConfigurations.EmbeddedConfiguration _Component;
 
     public BSPEngine.LoadedBSP LoadedBsp
     {
-        get { return (((CMakeTargetModels.BspConfiguration)_Component)?.b?.h1 as CMakeTargetModels.BspPackage)?.b; }
+        get { return (((ProjectConfigurations.ConfigurationBase)_Component)?.b?.h1 as ProjectConfigurations.LoadedConfiguration)?.b; }
     }
 
     public bool IsBspPackage
     {
-        get { return _Component is CMakeTargetModels.BspPackage; }
+        get { return _Component is ProjectConfigurations.LoadedConfiguration; }
     }
 
     public bool IsTestFramework
     {
-        get { return _Component is CMakeTargetModels.FrameworkReferenceTarget; }
+        get { return _Component is ProjectConfigurations.TestConfiguration; }
     }
 
     public bool IsStandalone
     {
-        get { return _Component is CMakeTargetModels.BspPackage package && package.k; }
+        get { return _Component is ProjectConfigurations.LoadedConfiguration package && package.k; }
     }
 
     protected EmbeddedCMakeProject Project
@@ -55,7 +55,7 @@ class FrameworkItem : BspNodeBase
     /// </summary>
     public override bool Refresh(object aValue)
     {
-        var newExtension = (aValue as ProjectModel.BuildTarget)?.h1 as CMakeTargetModels.BspComponent;
+        var newExtension = (aValue as ProjectModel.BuildTarget)?.h1 as ProjectConfigurations.EmbeddedConfiguration;
         if (_Component != null)
         {
             if (newExtension?.d != _Component?.d)
@@ -70,7 +70,7 @@ class FrameworkItem : BspNodeBase
 
         HierarchyNode<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget> node = this;
         // CubeMX files get a fixed label and icon and skip the inactive suffix.
-        if (h.h1 is CMakeTargetModels.CubeMxFile)
+        if (h.h1 is ProjectConfigurations.ManagedConfiguration)
         {
             c_6 = zz.ImageIndex.STM32CubeMX;
             node.c1 = "STM32CubeMX Files";
@@ -79,7 +79,7 @@ class FrameworkItem : BspNodeBase
         {
             if (IsBspPackage)
                 node.c1 = "Core";
-            else if (_Component is CMakeTargetModels.FrameworkReferenceTarget sssss)
+            else if (_Component is ProjectConfigurations.TestConfiguration sssss)
                 node.c1 = sssss.b?.Name ?? "Test Framework";
             else
                 node.c1 = _Component.b?.UserFriendlyName ?? _Component.a ?? node.c1;
@@ -145,11 +145,11 @@ class FrameworkItem : BspNodeBase
                         // management enabled.
                         return parent._Component.c == EmbeddedFrameworkType.BSP && FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false);
                     case ItemCommand.AssignBSP:
-                        return parent._Component is CMakeTargetModels.FrameworkReference && FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false);
+                        return parent._Component is ProjectConfigurations.FrameworkReference && FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false);
                     case ItemCommand.AssignT1App:
-                        return !(parent._Component is CMakeTargetModels.BspPackage);
+                        return !(parent._Component is ProjectConfigurations.LoadedConfiguration);
                     case ItemCommand.RegenerateCubeMXProject:
-                        return parent._Component is CMakeTargetModels.CubeMxFile;
+                        return parent._Component is ProjectConfigurations.ManagedConfiguration;
                     case ItemCommand.ConfigureComponent:
                         // Configuration availability is decided by the project services for this
                         // node.
@@ -158,7 +158,7 @@ class FrameworkItem : BspNodeBase
                         return ccy.r6.p2(ccz, true, null);
                     case ItemCommand.RemoveItemWithUserConfirmation:
                         // Only test framework references can be removed from this node.
-                        return parent._Component is CMakeTargetModels.FrameworkReferenceTarget;
+                        return parent._Component is ProjectConfigurations.TestConfiguration;
                 }
 
             return null;

@@ -344,7 +344,7 @@ partial class GdbDebugSession2
                 ModifiedEnvirionment env = m_Settings.ProgramEnvironment == null ? null : ModifiedEnvirionment.FromSingleString(m_Settings.ProgramEnvironment);
                 string workingDir = string.IsNullOrEmpty(m_Settings.WorkingDirectory) ? sourceExe : m_Settings.WorkingDirectory;
                 if (a.Handler != null)
-                    return a.Handler.b_2(a.Host, remoteExe, m_Settings.ProgramArguments, workingDir, env, Context);
+                    return a.Handler.CreateVgdbCommand(a.Host, remoteExe, m_Settings.ProgramArguments, workingDir, env, Context);
                 else if (!createGDBServer) 
                     return null;
                 string args = Context.CommandTransformer.h_2(m_Settings.ProgramArguments ?? "");
@@ -387,7 +387,7 @@ partial class GdbDebugSession2
             {
                 if (handler != null)
                 {
-                    handler.a_2(gdb, context);
+                    handler.ConfigureGdbTarget(gdb, context);
                 }
                 else if (Context.HasValidSecondaryHost || IsRemoteExecution)
                 {
@@ -414,7 +414,7 @@ partial class GdbDebugSession2
             {
                 if (handler != null)
                 {
-                    handler.c_2(gdb, context);
+                    handler.ReadTargetInfo(gdb, context);
                 }
                 else if (Context.HasValidSecondaryHost || IsRemoteExecution)
                 {

@@ -3,7 +3,7 @@ internal class HandlerFactory {
 	/// Returns the tree handler for one model element, or null when the element is null or of a
 	/// type not listed here; callers must handle null.
 	/// </summary>
-	public virtual ContextAction CreateHandler (CMakeProject project, BuildTarget target) {
+	public virtual IProjectNode2 CreateHandler (CMakeProject project, BuildTarget target) {
 		// Cases are tested top to bottom and the first type match wins, so a type deriving from a
 		// later case must stay above it.
 		switch (target) {

@@ -23,11 +23,11 @@ class ItemGrouper : ItemGroupingBase
         foreach (var item in akx)
         {
             TargetHost data = (item as ProjectModel.TargetReference)?.c?.h1;
-            if (data is CMakeTargetModels.BspPackage)
+            if (data is ProjectConfigurations.LoadedConfiguration)
                 allItems.Add(item);
-            else if (data is CMakeTargetModels.FrameworkReferenceTarget)
+            else if (data is ProjectConfigurations.TestConfiguration)
                 frameworkEntries.Add(item);
-            else if (data is CMakeTargetModels.BspComponent && !(data is CMakeTargetModels.FrameworkReference))
+            else if (data is ProjectConfigurations.EmbeddedConfiguration && !(data is ProjectConfigurations.FrameworkReference))
                 nonBSPEntries.Add(item);
             else
                 restEntries.Add(item);

@@ -1,4 +1,5 @@
-class KernelActionProvider : ActionProviderBase
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
+class KernelActionProvider : ProjectTreeNode
 {
 	public KernelActionProvider(LinuxKernelProject project) : base(project, new KernelActionProvider.CommandHandler(project))
 	{
@@ -23,19 +24,19 @@ class KernelActionProvider : ActionProviderBase
 		}
 	}
 
-	private class EnableAction : ActionProviderBase.f
+	private class EnableAction : ProjectTreeNode.LoadingNodeBase
 	{
 		public EnableAction(ICommandHandler handler) : base(handler)
 		{
 		}
 
-		public override ActionResult ActionState => ActionResult.a(1);
+		public override OptionalInt Metadata => OptionalInt.FromInt(1);
 
 		/// <summary>
 		/// The log scope is opened and disposed at once with nothing inside; the action always
 		/// reports success.
 		/// </summary>
-		public override bool Execute()
+		public override bool Validate2()
 		{
 			using (DebugLog.q.h_2.m1_2(LogChannel.b, true))
 			{
@@ -45,15 +46,15 @@ class KernelActionProvider : ActionProviderBase
 		}
 	}
 
-	private class DisableAction : ActionProviderBase.a
+	private class DisableAction : ProjectTreeNode.ErrorNodeBase
 	{
 		public DisableAction(ICommandHandler handler) : base(handler)
 		{
 		}
 
-		public override ActionResult ActionState => ActionResult.a(2);
+		public override OptionalInt Metadata => OptionalInt.FromInt(2);
 
-		public override bool Execute()
+		public override bool Validate2()
 		{
 			using (DebugLog.q.h_2.m1_2(LogChannel.b, true))
 			{

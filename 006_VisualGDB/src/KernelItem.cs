@@ -128,7 +128,7 @@ partial class KernelItem : ConfigTreeBase, IFolderItem, IPropertySource
 
     public bool CanRemove(object a) { return false; }
 
-    public ConfigKind Kind { get { return ConfigKind.e; } }
+    public ConfigureResult Kind { get { return ConfigureResult.e; } }
     public string FilePath { get { return ayv.o2.o(_Node); } }
     public bool IsReferencesNode { get { return _Node is ProjectNode.KernelReferenceItem; } }
 

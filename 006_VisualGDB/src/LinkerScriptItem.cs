@@ -85,14 +85,14 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>,
     /// </summary>
     private static bool IsBspScript(ProjectModel.BuildTarget owner)
     {
-        CMakeTargetModels.BspConfiguration ext = owner?.h1 as CMakeTargetModels.BspConfiguration;
+        ProjectConfigurations.ConfigurationBase ext = owner?.h1 as ProjectConfigurations.ConfigurationBase;
         if (ext != null)
         {
             TargetHost h1 = ext.b?.h1;
-            if (h1 is CMakeTargetModels.CubeMxFile)
+            if (h1 is ProjectConfigurations.ManagedConfiguration)
                 return false;
             else
-                return (h1 is CMakeTargetModels.BspPackage);
+                return (h1 is ProjectConfigurations.LoadedConfiguration);
         }
         return false;
     }

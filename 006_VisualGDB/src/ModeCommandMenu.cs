@@ -1,6 +1,7 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using Dravidor;
 
-partial class ModeCommandMenu : ActionProviderBase
+partial class ModeCommandMenu : ProjectTreeNode
 {
 	public ModeCommandMenu(ze1 owner) : base(owner, new CommandHandler(owner))
 	{
@@ -22,15 +23,15 @@ partial class ModeCommandMenu : ActionProviderBase
 		}
 	}
 
-	class BuildCommand : ActionProviderBase.f
+	class BuildCommand : ProjectTreeNode.LoadingNodeBase
 	{
 		public BuildCommand(ICommandHandler handler) : base(handler)
 		{
 		}
 
-		public override ActionResult Indicator => ActionResult.Create(1);
+		public override OptionalInt Metadata => OptionalInt.FromInt(1);
 
-		public override bool Invoke()
+		public override bool Validate2()
 		{
 			// The operation is opened and closed with nothing inside, so invoking only logs it.
 			using (DebugLog.Instance.Current.BeginOperation(LogChannel.a, true))
@@ -40,15 +41,15 @@ partial class ModeCommandMenu : ActionProviderBase
 		}
 	}
 
-	class RebuildCommand : ActionProviderBase.a
+	class RebuildCommand : ProjectTreeNode.ErrorNodeBase
 	{
 		public RebuildCommand(ICommandHandler handler) : base(handler)
 		{
 		}
 
-		public override ActionResult Indicator => ActionResult.Create(2);
+		public override OptionalInt Metadata => OptionalInt.FromInt(2);
 
-		public override bool Invoke()
+		public override bool Validate2()
 		{
 			using (DebugLog.Instance.Current.BeginOperation(LogChannel.a, true))
 			{

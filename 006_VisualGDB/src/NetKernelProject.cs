@@ -854,7 +854,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
 
 internal class NodeFactory
 {
-    public ContextAction CreateNode(KernelProject project, BuildTarget target)
+    public IProjectNode2 CreateNode(KernelProject project, BuildTarget target)
     {
         switch (target)
         {

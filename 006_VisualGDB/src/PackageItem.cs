@@ -4,11 +4,11 @@
 /// </summary>
 class PackageItem : BspNodeBase
 {
-    private CMakeTargetModels.BspComponent _Component;
+    private ProjectConfigurations.EmbeddedConfiguration _Component;
 
     public BSPEngine.LoadedBSP LoadedBsp
     {
-        get { return (((CMakeTargetModels.BspConfiguration)_Component)?.b?.h1 as CMakeTargetModels.BspPackage)?.b; }
+        get { return (((ProjectConfigurations.ConfigurationBase)_Component)?.b?.h1 as ProjectConfigurations.LoadedConfiguration)?.b; }
     }
 
     protected EmbeddedCMakeProject Project
@@ -37,7 +37,7 @@ class PackageItem : BspNodeBase
     /// </summary>
     public override bool Refresh(object aValue)
     {
-        var newExtension = (aValue as ProjectModel.BuildTarget)?.h1 as CMakeTargetModels.BspComponent;
+        var newExtension = (aValue as ProjectModel.BuildTarget)?.h1 as ProjectConfigurations.EmbeddedConfiguration;
         if (_Component != null)
         {
             if (newExtension?.d != _Component?.d)

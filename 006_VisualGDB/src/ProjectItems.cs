@@ -182,7 +182,7 @@ internal class ReferenceItem : FileItemBase, IPropertySource
 		return new BrowsePage(new BrowseObject(this), k1, "CMake Reference");
 	}
 
-	public ConfigKind Kind => ConfigKind.a;
+	public ConfigureResult Kind => ConfigureResult.a;
 
 	public string Description => null;
 

@@ -20,7 +20,7 @@ class SourceFileItem : ReferenceItemBase
         _IsReference = false;
 
         var ext = Data;
-        if (ext is CMakeTargetModels.BspPackage ext1)
+        if (ext is ProjectConfigurations.LoadedConfiguration ext1)
         {
             c_6 = zz.ImageIndex.Chip;
             if (ext1.k)
@@ -31,7 +31,7 @@ class SourceFileItem : ReferenceItemBase
             // The URI is keyed by name, so two references with the same name share one URI.
             v = new ItemUri("ref://bsp/" + cem.a);
         }
-        else if (ext is CMakeTargetModels.FrameworkReferenceTarget ext2)
+        else if (ext is ProjectConfigurations.TestConfiguration ext2)
         {
             c_6 = zz.ImageIndex.UnitTest;
             c1 = ext2.b?.Name ?? cem.a;
@@ -58,9 +58,9 @@ class SourceFileItem : ReferenceItemBase
         // Null-conditional on cem only; a null inner reference still throws.
         TargetHost h1 = cem?.c.h1;
         PropertyBag properties;
-        if (h1 is CMakeTargetModels.BspPackage)
+        if (h1 is ProjectConfigurations.LoadedConfiguration)
             properties = new PropertyBag2(new BSPBrowseObject(this), a_4, "BSP Reference");
-        else if (h1 is CMakeTargetModels.FrameworkReferenceTarget)
+        else if (h1 is ProjectConfigurations.TestConfiguration)
             properties = new PropertyBag2(new TestFWBrowseObject(this), a_4, "Test Framework Reference");
         else
             properties = base.GetProperties();
@@ -71,9 +71,9 @@ class SourceFileItem : ReferenceItemBase
     {
         private readonly SourceFileItem _Item;
 
-        private CMakeTargetModels.BspPackage Extension
+        private ProjectConfigurations.LoadedConfiguration Extension
         {
-            get { return _Item.Data as CMakeTargetModels.BspPackage; }
+            get { return _Item.Data as ProjectConfigurations.LoadedConfiguration; }
         }
 
         public BSPBrowseObject(SourceFileItem sourceFileItem)
@@ -111,9 +111,9 @@ class SourceFileItem : ReferenceItemBase
     {
         private readonly SourceFileItem _Item;
 
-        private CMakeTargetModels.FrameworkReferenceTarget Extension
+        private ProjectConfigurations.TestConfiguration Extension
         {
-            get { return _Item.Data as CMakeTargetModels.FrameworkReferenceTarget; }
+            get { return _Item.Data as ProjectConfigurations.TestConfiguration; }
         }
 
         public TestFWBrowseObject(SourceFileItem sourceFileItem)

@@ -7,7 +7,7 @@ partial class SourceFilterItem : FileItemBase, IPropertySource, IItemCommands, I
 {
     private VirtualFolderModel CMakeLists;
 
-    public ConfigKind Icon => ConfigKind.None;
+    public ConfigureResult Icon => ConfigureResult.None;
     public string Description => null;
     public bool IsFolder => true;
 

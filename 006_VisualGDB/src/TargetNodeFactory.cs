@@ -2,7 +2,7 @@ using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
 
 internal class TargetNodeFactory : HandlerFactory
 {
-	public override ContextAction CreateHandler(CMakeProject project, BuildTarget target)
+	public override IProjectNode2 CreateHandler(CMakeProject project, BuildTarget target)
 	{
 		// The cast throws if the project is not an EspIdfProject.
 		EspIdfProject espProject = (EspIdfProject)project;
