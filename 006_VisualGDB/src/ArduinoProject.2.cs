@@ -135,7 +135,7 @@ internal partial class ArduinoProject : ProjectBase,
 		{
 			// The build properties come from the first target group, which exists only after the
 			// code model has loaded.
-			var props = ((s1 ?? new BuildTargetGroup[0]).FirstOrDefault() as ArduinoTargetGroup)?.d;
+			var props = ((s1 ?? new TargetGroup[0]).FirstOrDefault() as SourcesInfo)?.d;
 			if (props == null)
 				throw new Exception("Failed to obtain Arduino build property dictionary for this project");
 
@@ -181,7 +181,7 @@ internal partial class ArduinoProject : ProjectBase,
 		get
 		{
 			// This throws if the code model has not been loaded yet.
-			return (s1 ?? new BuildTargetGroup[0])?.OfType<ArduinoTargetGroup>()?.FirstOrDefault()?.a ?? throw new Exception("Arduino code model not defined");
+			return (s1 ?? new TargetGroup[0])?.OfType<SourcesInfo>()?.FirstOrDefault()?.a ?? throw new Exception("Arduino code model not defined");
 		}
 	}
 
@@ -242,10 +242,10 @@ internal partial class ArduinoProject : ProjectBase,
 	public override string GetTargetDirectory(ProjectItem target, string relativePath, bool flag)
 	{
 		string baseDir;
-		if (target is ArduinoSketchTarget)
+		if (target is ProjectItemInfo)
 			baseDir = y1.m;
-		else if (target is ArduinoLibraryTarget)
-			baseDir = (target as ArduinoLibraryTarget).a?.d?.SourceDirectory ?? y1.m;
+		else if (target is LibraryItem)
+			baseDir = (target as LibraryItem).a?.d?.SourceDirectory ?? y1.m;
 		else
 			throw new NotSupportedException("Unexpected Arduino target type: " + target?.GetType()?.FullName);
 
@@ -258,7 +258,7 @@ internal partial class ArduinoProject : ProjectBase,
 
 	public override void AddNewItemTemplates(object target, List<Item> items)
 	{
-		if (target is ArduinoSketchTarget)
+		if (target is ProjectItemInfo)
 			items.Insert(0, new Item()
 			{
 				Name = "Arduino Sketch File",
@@ -291,12 +291,12 @@ internal partial class ArduinoProject : ProjectBase,
 		return new ArduinoCodeModelLoader(this);
 	}
 
-	protected override ProjectItem CreateTarget(BuildTargetGroup[] groups)
+	protected override ProjectItem CreateTarget(TargetGroup[] groups)
 	{
-		ArduinoTargetGroup m = (groups?.FirstOrDefault() as ArduinoTargetGroup) ?? throw new Exception("Invalid or missing Arduino target group");
+		SourcesInfo m = (groups?.FirstOrDefault() as SourcesInfo) ?? throw new Exception("Invalid or missing Arduino target group");
 		// The sketch target requires both an Arduino target group and its primary rule group, and
 		// throws if either is missing.
-		return new ArduinoSketchTarget(m, ((BuildTargetGroup)m).b ?? throw new Exception("Arduino code model is missing the primary target"), bms.SavedFileName);
+		return new ProjectItemInfo(m, ((TargetGroup)m).b ?? throw new Exception("Arduino code model is missing the primary target"), bms.SavedFileName);
 	}
 
 	protected override bool IsSketchItem(SourceNodeBase<t91, ProjectHost2.ImageIndex, ProjectItem>.FileNode item)
@@ -306,8 +306,8 @@ internal partial class ArduinoProject : ProjectBase,
 
 	protected override ProjectNodeBase CreateFileNode(ProjectItem item)
 	{
-		if (item is ArduinoSketchTarget)
-			return new SourcesFolderNode(this, (ArduinoSketchTarget)item);
+		if (item is ProjectItemInfo)
+			return new SourcesFolderNode(this, (ProjectItemInfo)item);
 
 		return base.CreateFileNode(item);
 	}
@@ -334,7 +334,7 @@ internal partial class ArduinoProject : ProjectBase,
 		switch (obj)
 		{
 			case SourceNodeBase<t91, ProjectHost2.ImageIndex, ProjectItem>.VirtualNode node: return new ln2(this, node, context);
-			case ArduinoLibraryTarget library: return new IncludeStripperNode(this, library);
+			case LibraryItem library: return new IncludeStripperNode(this, library);
 			case vu2 entry: return new u41(this, entry);
 			case c81 element: return new cw(this, element);
 			case SourceNodeBase<t91, ProjectHost2.ImageIndex, ProjectItem>.FileNode item when item.b.EndsWith(g1, StringComparison.InvariantCultureIgnoreCase):
@@ -346,7 +346,7 @@ internal partial class ArduinoProject : ProjectBase,
 	public override string GetDisplayName(object obj)
 	{
 		if (obj is SourceNodeBase<t91, ProjectHost2.ImageIndex, ProjectItem>.FileNode p)
-			if ((p.e as ProjectNodeBase)?.a is ArduinoSketchTarget)
+			if ((p.e as ProjectNodeBase)?.a is ProjectItemInfo)
 			{
 				var h = new PathResolver(y1.g, v52.b).b(p.b);
 				return h.s;
@@ -439,7 +439,7 @@ internal partial class ArduinoProject : ProjectBase,
 
 	public override bool TryGetSketchFolder(jn1 target, out VirtualSourceFolder folder, bool flag = false)
 	{
-		if (target is ArduinoSketchTarget)
+		if (target is ProjectItemInfo)
 		{
 			folder = SketchSettings.RootSketchFolder;
 			return true;
@@ -449,7 +449,7 @@ internal partial class ArduinoProject : ProjectBase,
 		return false;
 	}
 
-	public static VisualGDB.Backend.Subsystems.ArduinoProjectIDEInfo CreateIdeInfo(Dictionary<string, string> variables, ArduinoTargetGroup group = null)
+	public static VisualGDB.Backend.Subsystems.ArduinoProjectIDEInfo CreateIdeInfo(Dictionary<string, string> variables, SourcesInfo group = null)
 	{
 		var result = new VisualGDB.Backend.Subsystems.ArduinoProjectIDEInfo
 		{
@@ -506,7 +506,7 @@ internal partial class ArduinoProject : ProjectBase,
 	{
 		base.FillIdeInfo(configuration, info);
 
-		if ((s1?.FirstOrDefault() as ArduinoTargetGroup) is ArduinoTargetGroup d && d.d != null)
+		if ((s1?.FirstOrDefault() as SourcesInfo) is SourcesInfo d && d.d != null)
 		{
 			var ideInfo = ArduinoProject.CreateIdeInfo(d.d, d);
 			info.ProjectSpecificInfo = ideInfo;
@@ -846,7 +846,7 @@ internal partial class ArduinoProject : ProjectBase,
 			g = ((qf2)bkc).d + "\\CodeModel.json";
 		}
 
-		protected override BuildTargetGroup[] ParseCodeModel(IEnumerable<string> compilerOutput)
+		protected override TargetGroup[] ParseCodeModel(IEnumerable<string> compilerOutput)
 		{
 			try
 			{
@@ -854,7 +854,7 @@ internal partial class ArduinoProject : ProjectBase,
 					throw new Exception("Missing " + g);
 
 				var cml = (ArduinoCodeModel)r41.b(typeof(ArduinoCodeModel), g33.c(File.ReadAllText(g)));
-				var m = new ArduinoTargetGroup(cml)
+				var m = new SourcesInfo(cml)
 				{
 					f = new PathResolver(((qf2)bkc).s, v52.b)
 				};
@@ -922,21 +922,21 @@ internal partial class ArduinoProject : ProjectBase,
 						l62.p1.m(ex, "failed to parse additional Arduino inputs");
 					}
 
-				((BuildTargetGroup)m).c = new BuildRules();
-				((BuildTargetGroup)m).c.f[src.e] = src;
-				((BuildTargetGroup)m).b = src;
+				((TargetGroup)m).c = new BuildRules();
+				((TargetGroup)m).c.f[src.e] = src;
+				((TargetGroup)m).b = src;
 
 				if (cml.Core != null)
 				{
 					var core = CreateLibraryGroup(cml.Core, true);
-					((BuildTargetGroup)m).c.f[core.e] = core;
+					((TargetGroup)m).c.f[core.e] = core;
 					m.b = core;
 				}
 
 				foreach (var l in cml.Libraries.EnsureNotNull())
 				{
 					var lib = CreateLibraryGroup(l, false);
-					((BuildTargetGroup)m).c.f[lib.e] = lib;
+					((TargetGroup)m).c.f[lib.e] = lib;
 				}
 
 				var toolchain = new CustomToolchain
@@ -990,7 +990,7 @@ internal partial class ArduinoProject : ProjectBase,
 			{
 				// If parsing fails, the project still gets a group with the sketch rules and no
 				// arguments. The exception is kept on the group so that it can be reported.
-				var ms = new ArduinoTargetGroup(null)
+				var ms = new SourcesInfo(null)
 				{
 					f = new PathResolver(((qf2)bkc).s, v52.b),
 					c = ex,
@@ -1018,9 +1018,9 @@ internal partial class ArduinoProject : ProjectBase,
 					},
 				};
 
-				((BuildTargetGroup)ms).c = new BuildRules();
-				((BuildTargetGroup)ms).c.f[src.e] = src;
-				((BuildTargetGroup)ms).b = src;
+				((TargetGroup)ms).c = new BuildRules();
+				((TargetGroup)ms).c.f[src.e] = src;
+				((TargetGroup)ms).b = src;
 
 				return new[] { ms };
 			}
@@ -1171,7 +1171,7 @@ internal partial class ArduinoProject : ProjectBase,
 			if (!string.IsNullOrEmpty(justSection))
 				return null;
 
-			if (((this.a.s1 ?? new BuildTargetGroup[0]).FirstOrDefault() is ArduinoTargetGroup d) && (d.a?.KnownHeaders != null))
+			if (((this.a.s1 ?? new TargetGroup[0]).FirstOrDefault() is SourcesInfo d) && (d.a?.KnownHeaders != null))
 				return d.a.KnownHeaders.Where(h => (h.Name != null) && ((h.LibraryDirectories?.Length ?? 0) > 0)).OrderBy(h => h.Name.ToLower()).Select(h => new SuggestedHeaderFile()
 				{
 					Name = h.Name,

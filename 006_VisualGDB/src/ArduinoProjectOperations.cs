@@ -46,8 +46,8 @@ class ArduinoProjectOperations : ProjectOperationsBase
     {
         var failure = new List<string>();
         var added = new List<SourceFile>();
-        var target = __target as ArduinoSketchTarget;
-        var targetLib = __target as ArduinoLibraryTarget;
+        var target = __target as ProjectItemInfo;
+        var targetLib = __target as LibraryItem;
         if (target != null)
         {
             // Sketch settings are refreshed first, so RootSketchFolder and OtherFiles reflect the
@@ -157,10 +157,10 @@ class ArduinoProjectOperations : ProjectOperationsBase
 
     protected override string GetItemFullPath(ProjectItem __target)
     {
-        var dir = __target as ArduinoSketchTarget;
+        var dir = __target as ProjectItemInfo;
         if (dir != null)
             return Path.GetFullPath(dir.FullPath);
-        var lib = __target as ArduinoLibraryTarget;
+        var lib = __target as LibraryItem;
         if (lib != null)
             return lib.FullPath;
         return null;
@@ -174,14 +174,14 @@ class ArduinoProjectOperations : ProjectOperationsBase
 
         // In sketches, only C/C++ files get a full silent update. Other files are updated without
         // a rename. Library files always get the full silent update.
-        if ((__item.Node as ProjectNodeBase)?.Backend is ArduinoSketchTarget)
+        if ((__item.Node as ProjectNodeBase)?.Backend is ProjectItemInfo)
         {
             if (isSketch(__item.Path))
                 __policy = StatusValue.RequestSilentUpdate;
             else
                 __policy = StatusValue.RequestSilentUpdateWithoutRename;
         }
-        else if ((__item.Node as ProjectNodeBase)?.Backend is ArduinoLibraryTarget)
+        else if ((__item.Node as ProjectNodeBase)?.Backend is LibraryItem)
             __policy = StatusValue.RequestSilentUpdate;
 
         return true;
@@ -190,7 +190,7 @@ class ArduinoProjectOperations : ProjectOperationsBase
     protected override void RenameFileReferences(SourceNodeBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.FileNode __item, string __newVPath, out bool __requestRename)
     {
         var target = (__item.Node as ProjectNodeBase)?.Backend;
-        var targetSketch = target as ArduinoSketchTarget;
+        var targetSketch = target as ProjectItemInfo;
 
         if (targetSketch != null)
         {
@@ -226,7 +226,7 @@ class ArduinoProjectOperations : ProjectOperationsBase
             __requestRename = false;
             mProject.UpdateSketchSettings();
         }
-        else if (target is ArduinoLibraryTarget)
+        else if (target is LibraryItem)
         {
             __requestRename = false;
         }

@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 
-internal class EmbeddedCMakeProject : BindingRequest
+internal class EmbeddedCMakeProject : ProjectBase
 {
 	private readonly BspCache bspCache;
 
@@ -51,7 +51,7 @@ internal class EmbeddedCMakeProject : BindingRequest
 	// Nested Types
 	private class NodeFactory : ResolverFactoryBase
 	{
-		public override BindResult CreateNode(BindingRequest b, Target a)
+		public override BindResult CreateNode(ProjectBase b, Target a)
 		{
 			EmbeddedCMakeProject j = (EmbeddedCMakeProject)b;
 
@@ -189,11 +189,11 @@ internal class EmbeddedCMakeProject : BindingRequest
 			// as renamed and the new name as added.
 			if (list.Count == 0)
 			{
-				mainPlatformName = BindingRequest.f4;
-				if (platform.NewMainPlatformName != null && platform.NewMainPlatformName != BindingRequest.f4)
+				mainPlatformName = ProjectBase.f4;
+				if (platform.NewMainPlatformName != null && platform.NewMainPlatformName != ProjectBase.f4)
 				{
 					mainPlatformName = platform.NewMainPlatformName;
-					renamed.Add(BindingRequest.f4);
+					renamed.Add(ProjectBase.f4);
 					added.Add(platform.NewMainPlatformName);
 				}
 				list.Add(new VisualGDB.VisualGDBConfiguration
@@ -767,7 +767,7 @@ internal class EmbeddedCMakeProject : BindingRequest
 	/// <summary>
 	/// BSP nodes are shown only when their e flag is set. BSP framework nodes are always hidden.
 	/// </summary>
-	public override bool IsNodeVisible(kd<BindingRequest, pz.ImageIndex, ProjectNode>.g2 a)
+	public override bool IsNodeVisible(kd<ProjectBase, pz.ImageIndex, ProjectNode>.g2 a)
 	{
 		if (!base.IsNodeVisible(a))
 		{
@@ -881,13 +881,13 @@ internal class EmbeddedCMakeProject : BindingRequest
 		return result;
 	}
 
-	public override bool CanContainFiles(kd<BindingRequest, pz.ImageIndex, ProjectNode>.g2 a)
+	public override bool CanContainFiles(kd<ProjectBase, pz.ImageIndex, ProjectNode>.g2 a)
 	{
 		ProjectNode i = a.f as ProjectNode;
 		return i != null && (i.g1 as rm2.j != null || i.g1 as rm2.m != null);
 	}
 
-	public override void AddFileToExecutable(kd<BindingRequest, pz.ImageIndex, ProjectNode>.g2 a)
+	public override void AddFileToExecutable(kd<ProjectBase, pz.ImageIndex, ProjectNode>.g2 a)
 	{
 		// The file is copied into the directory of the first executable that links the same BSP.
 		// The user is warned when an existing copy will be overwritten.

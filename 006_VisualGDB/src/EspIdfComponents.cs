@@ -375,7 +375,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 			listVariable.Values = values.WhereNotNull().ToArray();
 	}
 
-	public override BuildTargetGroup[] UpdateTargetSources(BuildTargetGroup[] data)
+	public override TargetGroup[] UpdateTargetSources(TargetGroup[] data)
 	{
 		if (data == null)
 			return data;
@@ -384,7 +384,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		// When the base returns the same array instance, it is cloned so the returned array is a
 		// separate object from the caller's input.
 		if (arr == data)
-			arr = (BuildTargetGroup[])data.Clone();
+			arr = (TargetGroup[])data.Clone();
 		// The extra directories are set on the groups in data, which the shallow clone shares with
 		// the returned array.
 		foreach (var project in data.OfType<EspIdfTargetGroup>())

@@ -143,7 +143,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		_ManagedLibraries.Clear();
 	}
 
-	public override BuildTargetGroup[] ApplyLibraryFilter(BuildTargetGroup[] a)
+	public override TargetGroup[] ApplyLibraryFilter(TargetGroup[] a)
 	{
 		foreach (var v in a)
 			foreach (var kv in (v.c?.f).EnsureNotNull())

@@ -3,7 +3,7 @@ internal class ResolverFactory : ResolverFactoryBase {
 	/// Type checks run in a fixed order and the first match wins; a target matching none of them,
 	/// or a project node that is not a static library, goes to the base resolver.
 	/// </summary>
-	public override BindResult Resolve(BindingRequest request, Target target) {
+	public override BindResult Resolve(ProjectBase request, Target target) {
 		BindingContext context = (BindingContext)(object)request;
 		var projectNode = target as ProjectNode;
 		LibraryItem library;

@@ -759,7 +759,7 @@ class SpiffsPartitionItem : PartitionItem, mb3
 	public void RefreshPartitions()
 	{
 		if (mMap.b != null)
-			d1.e3<BindingRequest, pz.ImageIndex, ProjectNode>(mMap.b, true);
+			d1.e3<ProjectBase, pz.ImageIndex, ProjectNode>(mMap.b, true);
 	}
 
 	void UpdateChildren()
@@ -767,7 +767,7 @@ class SpiffsPartitionItem : PartitionItem, mb3
 		a1(mMap?.b?.p ?? new Target[0]);
 	}
 
-	void OnTargetsChanged(kd<BindingRequest, pz.ImageIndex, ProjectNode>.t sender, Target[] updatedResources)
+	void OnTargetsChanged(kd<ProjectBase, pz.ImageIndex, ProjectNode>.t sender, Target[] updatedResources)
 	{
 		if ((object)sender == mMap?.b)
 			UpdateChildren();
@@ -776,13 +776,13 @@ class SpiffsPartitionItem : PartitionItem, mb3
 	private class SpiffsCommands : PartitionItem.ItemCommands
 	{
 		readonly SpiffsPartitionItem mItem;
-		readonly sc<BindingRequest, pz.ImageIndex, ProjectNode>.atd mTargetCommands;
+		readonly sc<ProjectBase, pz.ImageIndex, ProjectNode>.atd mTargetCommands;
 
 		public SpiffsCommands(SpiffsPartitionItem item)
 			: base(item)
 		{
 			mItem = item;
-			mTargetCommands = new sc<BindingRequest, pz.ImageIndex, ProjectNode>.atd(item);
+			mTargetCommands = new sc<ProjectBase, pz.ImageIndex, ProjectNode>.atd(item);
 		}
 
 		public override void Execute(ni1 w, object x)
@@ -1235,10 +1235,10 @@ class EspIdfProjectItem : ProjectItem2, tf
 						cdh.b3();
 						return;
 					case w81.UnhandledInfoMessage:
-						cdh.i4(BindingRequest.o7.Info, 0);
+						cdh.i4(ProjectBase.o7.Info, 0);
 						return;
 					case w81.DownloadESPIDFFirmware:
-						cdh.i4(BindingRequest.o7.Warning, 0);
+						cdh.i4(ProjectBase.o7.Warning, 0);
 						return;
 					case w81.ValidateFlashOffsetCollisions:
 						cdh.w2.z2(((wl3)mEsp.mCSVTarget).f1);

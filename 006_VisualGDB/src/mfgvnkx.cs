@@ -20,7 +20,7 @@ class SourcesFolderNode : ProjectNodeBase
 {
 	readonly ArduinoProject project;
 
-	public SourcesFolderNode(ArduinoProject project, ArduinoSketchTarget target)
+	public SourcesFolderNode(ArduinoProject project, ProjectItemInfo target)
 		: base(project, target, true, true)
 	{
 		this.project = project;
@@ -32,19 +32,19 @@ class SourcesFolderNode : ProjectNodeBase
 	protected override BuildRequest3[] CreateNodes()
 	{
 		var nodes = new List<BuildRequest3>();
-		var group = Backend.TargetGroup as ArduinoTargetGroup;
+		var group = Backend.TargetGroup as SourcesInfo;
 		if (group != null)
 		{
 			if (group.CoreRuleGroup != null)
-				nodes.Add(new ArduinoLibraryTarget(group, group.CoreRuleGroup, true));
+				nodes.Add(new LibraryItem(group, group.CoreRuleGroup, true));
 
 			// Only rule groups that target a library reference which is not excluded become
 			// library nodes. They are sorted by name, with unnamed ones first.
-			ArduinoLibraryTarget[] libraries = Backend.TargetGroup.Rules.Groups.Values
+			LibraryItem[] libraries = Backend.TargetGroup.Rules.Groups.Values
 				.Select(g => new KeyedPair<BuildRuleGroup, LibraryRef>(g, g.Target as LibraryRef))
 				.Where(p => p.Value != null && !p.Value.IsExcluded)
 				.OrderBy(p => p.Value.Library?.Name ?? "")
-				.Select(p => new ArduinoLibraryTarget(group, p.Key, false))
+				.Select(p => new LibraryItem(group, p.Key, false))
 				.ToArray();
 			nodes.Add(new LibrariesNode(libraries));
 
@@ -181,7 +181,7 @@ class IncludeStripperNode : ProjectNodeBase, IProjectConfig
 {
     readonly ArduinoProject project;
 
-    public IncludeStripperNode(ArduinoProject project, ArduinoLibraryTarget target)
+    public IncludeStripperNode(ArduinoProject project, LibraryItem target)
         : base(project, target, false, true)
     {
         this.project = project;
@@ -202,7 +202,7 @@ class IncludeStripperNode : ProjectNodeBase, IProjectConfig
             // deleteFiles is ignored. The only effect is removing includes whose headers exist in
             // this library's source directory.
             if (SimpleDialogs.QuestionYN("This will remove all #include<> statements for headers from '" + VirtualPath + "'. Proceed?"))
-                project.HeaderDiscoverer.UpdateSketchIncludes(null, new string[] { ((ArduinoLibraryTarget)Backend).Reference.Library.SourceDirectory });
+                project.HeaderDiscoverer.UpdateSketchIncludes(null, new string[] { ((LibraryItem)Backend).Reference.Library.SourceDirectory });
         }
         catch (Exception ex)
         {
@@ -218,10 +218,10 @@ class IncludeStripperNode : ProjectNodeBase, IProjectConfig
 
     class IncludeStripperActions : NodeHandlerBase
     {
-        readonly ArduinoLibraryTarget library;
+        readonly LibraryItem library;
         readonly ArduinoProject project;
 
-        public IncludeStripperActions(ArduinoProject project, ArduinoLibraryTarget library)
+        public IncludeStripperActions(ArduinoProject project, LibraryItem library)
             : base(project, library, null)
         {
             this.library = library;
@@ -264,7 +264,7 @@ class IncludeStripperNode : ProjectNodeBase, IProjectConfig
 
         LibraryRef LibraryReference
         {
-            get { return (_Item.Backend as ArduinoLibraryTarget)?.Reference; }
+            get { return (_Item.Backend as LibraryItem)?.Reference; }
         }
 
         public string SourceDirectory
