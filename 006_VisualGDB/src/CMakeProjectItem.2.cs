@@ -11,7 +11,7 @@ using VisualGDB.ProjectEngine;
 /// </summary>
 class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 {
-	public CMakeProjectItem(ProjectBase engine, CMakeUpdatedProjectModel model) : base(engine, true)
+	public CMakeProjectItem(ProjectBase engine, ProjectModel model) : base(engine, true)
 	{
 		Location = new ItemUri(engine.ProjectPath, engine.ProjectPath, false);
 		ItemKind = HierarchyItemKind.Project;
@@ -58,12 +58,12 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 
 	/// <summary>
 	/// Returns false and leaves the children untouched when the data is not a
-	/// CMakeUpdatedProjectModel or has no targets. CMakeApi is still updated in the no-targets
+	/// ProjectModel or has no targets. CMakeApi is still updated in the no-targets
 	/// case.
 	/// </summary>
 	public override bool LoadProjectData(object data)
 	{
-		var updatedModel = data as CMakeUpdatedProjectModel;
+		var updatedModel = data as ProjectModel;
 		if (updatedModel == null)
 			return false;
 
@@ -124,7 +124,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		return new ProjectCommandHandler(engine);
 	}
 
-	protected virtual void CollectExtraItems(List<BuildRequest3> items, CMakeUpdatedProjectModel model, Dictionary<string, SourceFilterItem.SourceFilter> folderContents, ref CMakeUpdatedProjectModel.CMakeTargetReference[] updatedTargets) { }
+	protected virtual void CollectExtraItems(List<BuildRequest3> items, ProjectModel model, Dictionary<string, SourceFilterItem.SourceFilter> folderContents, ref ProjectModel.BuildTarget[] updatedTargets) { }
 
 	public override PropertyBag GetBrowseObject()
 	{
@@ -156,7 +156,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		_Engine.RetriggerConfigurationRefresh(false);
 		var firstItem = items.OfType<ProjectItem>().FirstOrDefault();
 		if (firstItem != null)
-			_Engine.NavigateToItem(((HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>)firstItem).Location, false);
+			_Engine.NavigateToItem(((HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, ProjectModel.BuildTarget>)firstItem).Location, false);
 	}
 
 	public class BrowseObject

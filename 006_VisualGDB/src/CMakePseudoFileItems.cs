@@ -13,7 +13,7 @@ class CMakeReference : FileItemBase, IProjectNodeExtension
 {
 	VisualGDB.Message.Reply.CodeModel.ReconstructedReference _Reference;
 
-	public CMakeReference(ConnectionAugmentedPluginService sps, VisualGDB.Message.Reply.CodeModel.ReconstructedReference reference) : base(sps, false)
+	public CMakeReference(ProjectBase sps, VisualGDB.Message.Reply.CodeModel.ReconstructedReference reference) : base(sps, false)
 	{
 		Context = CMakePropertyPageContexts.CMakeProject;
 		_Name = reference.ShortName;
@@ -165,7 +165,7 @@ class CMakeProject : FileItemBase, IDropTargetItem
 		}
 	}
 
-	public CMakeProject(ConnectionAugmentedPluginService sps, VisualGDB.Message.Reply.CodeModel model) :
+	public CMakeProject(ProjectBase sps, VisualGDB.Message.Reply.CodeModel model) :
 		base(sps, true)
 	{
 		_FilePath = new ProjectPath(sps.CMakeRootPath, sps.CMakeRootPath, false);
@@ -281,7 +281,7 @@ class CMakeProject : FileItemBase, IDropTargetItem
 
 	private class ProjectCommandHandler : AddProjectItemBase
 	{
-		public ProjectCommandHandler(ConnectionAugmentedPluginService sps) : base(sps, default(ItemUri))
+		public ProjectCommandHandler(ProjectBase sps) : base(sps, default(ItemUri))
 		{
 		}
 

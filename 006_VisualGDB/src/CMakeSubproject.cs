@@ -5,7 +5,7 @@ class CMakeSubproject : FileItemBase
 {
 	VisualGDB.Message.Reply.CodeModel.Project _Project;
 
-	public CMakeSubproject(ConnectionAugmentedPluginService sps, VisualGDB.Message.Reply.CodeModel.Project project) :
+	public CMakeSubproject(ProjectBase sps, VisualGDB.Message.Reply.CodeModel.Project project) :
 		base(sps, true)
 	{
 		_FilePath = sps.ToProjectPath(project.sourceDirectory);

@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
-using TargetEntry = ListItemBase<ConnectionAugmentedPluginService, ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>.Entry;
+using TargetEntry = ListItemBase<ProjectBase, ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>.Entry;
 
-class CMakeTarget : GenericExpandableNodeItem<ConnectionAugmentedPluginService, ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>, ISketchTab
+class CMakeTarget : GenericExpandableNodeItem<ProjectBase, ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>, ISketchTab
 {
-	public CMakeTarget(ConnectionAugmentedPluginService sps, TargetEntry root, HierarchyOptions options) 
+	public CMakeTarget(ProjectBase sps, TargetEntry root, HierarchyOptions options) 
 		: base(sps, root, options)
 	{
 	}

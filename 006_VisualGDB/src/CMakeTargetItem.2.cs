@@ -5,9 +5,9 @@ using System;
 /// </summary>
 class CMakeTargetItem : ProjectItemBase
 {
-	CMakeUpdatedProjectModel.CMakeTargetReference _Target;
+	ProjectModel.BuildTarget _Target;
 
-	public CMakeTargetItem(ProjectBase engine, CMakeUpdatedProjectModel.CMakeTargetReference target) : base(engine, true)
+	public CMakeTargetItem(ProjectBase engine, ProjectModel.BuildTarget target) : base(engine, true)
 	{
 		Location = ((CMakeProject)engine).CreateLocation(target.WorkingDirectory);
 		// A location without a local path becomes ItemUri.Null, so later reloads fail the path
@@ -23,7 +23,7 @@ class CMakeTargetItem : ProjectItemBase
 
 	public override bool LoadProjectData(object data)
 	{
-		var target = data as CMakeUpdatedProjectModel.CMakeTargetReference;
+		var target = data as ProjectModel.BuildTarget;
 		if (target == null)
 			return false;
 

@@ -1,7 +1,7 @@
 /// <summary>
 /// Values follow the order of a connection, from Disconnected through Connected.
 /// </summary>
-internal enum ConnectionState : int {
+public enum ConnectionState : int {
     Disconnected = 0,
     Connecting = 1,
     Connected = 2,

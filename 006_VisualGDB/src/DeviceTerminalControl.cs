@@ -157,44 +157,44 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 	/// with the progress panel, and every other state shows the toolstrip. The second switch sets
 	/// the per-state text and colours.
 	/// </summary>
-	private void ConnectionStateChanged(object sender, ConnectionStateEnum state, string description)
+	private void ConnectionStateChanged(object sender, ConnectionState state, string description)
 	{
 		switch (state)
 		{
-			case ConnectionStateEnum.Connecting:
-			case ConnectionStateEnum.Failed:
+			case ConnectionState.Connecting:
+			case ConnectionState.Failed:
 				pnlConnectionInProgress.Visible = true;
 				toolStrip.Visible = false;
 				// During Connecting the marquee shows. On Failed the "Try again" link takes its
 				// place.
-				progressBar1.Visible = state == ConnectionStateEnum.Connecting;
-				linkLabel1.Visible = state != ConnectionStateEnum.Connecting;
+				progressBar1.Visible = state == ConnectionState.Connecting;
+				linkLabel1.Visible = state != ConnectionState.Connecting;
 				break;
 
 			default:
 				pnlConnectionInProgress.Visible = false;
 				toolStrip.Visible = true;
-				btnReconnect.Visible = state != ConnectionStateEnum.Connected;
-				btnDisconnect.Visible = state == ConnectionStateEnum.Connected;
+				btnReconnect.Visible = state != ConnectionState.Connected;
+				btnDisconnect.Visible = state == ConnectionState.Connected;
 				break;
 		}
 		switch (state)
 		{
-			case ConnectionStateEnum.Connecting:
+			case ConnectionState.Connecting:
 				lblConnecting.Text = description;
 				break;
 
-			case ConnectionStateEnum.Disconnected:
+			case ConnectionState.Disconnected:
 				terminalEmulatorControl1.CaretHidden = hexTerminalControl1.g1 = true;
 				terminalEmulatorControl1.BackColor = hexTerminalControl1.BackColor = settings.Colors.Disconnected;
 				lblConnection.Text = lblConnecting.Text = "Connection closed";
 				break;
 
-			case ConnectionStateEnum.Failed:
+			case ConnectionState.Failed:
 				lblConnecting.Text = "Connection failed: " + description;
 				break;
 
-			case ConnectionStateEnum.Connected:
+			case ConnectionState.Connected:
 				terminalEmulatorControl1.BackColor = hexTerminalControl1.BackColor = settings.Colors.Background;
 				terminalEmulatorControl1.CaretHidden = hexTerminalControl1.g1 = false;
 				break;
@@ -522,7 +522,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 		{
 			deviceConnection.Dispose();
 			deviceConnection = null;
-			ConnectionStateChanged(null, ConnectionStateEnum.Disconnected, null);
+			ConnectionStateChanged(null, ConnectionState.Disconnected, null);
 		}
 	}
 

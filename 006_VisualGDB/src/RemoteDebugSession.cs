@@ -8,14 +8,14 @@ internal partial class RemoteDebugSession : o13
 {
 	readonly string host;
 	readonly int port;
-	readonly cg1 context;
+	readonly ProjectContext4 context;
 
 	protected override ch1 CreateTransport()
 	{
 		return new TcpTransport(host, port);
 	}
 
-	public RemoteDebugSession(cg1 context, string host, int port)
+	public RemoteDebugSession(ProjectContext4 context, string host, int port)
 	{
 		this.host = host;
 		this.port = port;

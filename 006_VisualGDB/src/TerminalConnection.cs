@@ -26,7 +26,7 @@ internal class TerminalConnection : IDisposable
 
 	private Thread write_thread;
 
-	private ConnectionStateEnum state;
+	private ConnectionState state;
 
 	private bool write_event_sent;
 
@@ -82,7 +82,7 @@ internal class TerminalConnection : IDisposable
 	{
 		try
 		{
-			this.state = ConnectionStateEnum.Connecting;
+			this.state = ConnectionState.Connecting;
 			this.post_to_ui(new ThreadStart(this.OnConnecting));
 			DateTime now = DateTime.Now;
 			while (true)
@@ -104,7 +104,7 @@ internal class TerminalConnection : IDisposable
 					Thread.Sleep(100);
 				}
 			}
-			this.state = ConnectionStateEnum.Connected;
+			this.state = ConnectionState.Connected;
 			this.post_to_ui(new ThreadStart(this.OnConnected));
 		}
 		catch (Exception ex)
@@ -114,7 +114,7 @@ internal class TerminalConnection : IDisposable
 			TerminalConnection.ConnectionFailure failure = new TerminalConnection.ConnectionFailure();
 			failure.Owner = this;
 			failure.Error = ex;
-			this.state = ConnectionStateEnum.Failed;
+			this.state = ConnectionState.Failed;
 			this.post_to_ui(new ThreadStart(failure.NotifyFailed));
 			return;
 		}
@@ -157,7 +157,7 @@ internal class TerminalConnection : IDisposable
 		catch
 		{
 		}
-		this.state = ConnectionStateEnum.Disconnected;
+		this.state = ConnectionState.Disconnected;
 		this.post_to_ui(new ThreadStart(this.OnDisconnected));
 	}
 
@@ -205,7 +205,7 @@ internal class TerminalConnection : IDisposable
 		{
 			// Raised synchronously on the caller's thread. The worker later posts Connecting again
 			// with the device name.
-			this.StateChanged(this, ConnectionStateEnum.Connecting, null);
+			this.StateChanged(this, ConnectionState.Connecting, null);
 		}
 		this.connecting = true;
 		this.worker2 = new Thread(new ThreadStart(this.worker_connect));
@@ -344,7 +344,7 @@ internal class TerminalConnection : IDisposable
 		}
 	}
 
-	public delegate void ConnectionStateHandler(object sender, ConnectionStateEnum state, string info);
+	public delegate void ConnectionStateHandler(object sender, ConnectionState state, string info);
 
 	public delegate void DataReceivedHandler(object sender, byte[] data, int length);
 }

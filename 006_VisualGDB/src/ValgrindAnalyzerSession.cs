@@ -17,7 +17,7 @@ class ValgrindAnalyzerSession: c41
 	readonly RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings settings;
 	readonly string toolArguments;
 
-	public ValgrindAnalyzerSession(cg1 parent, RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings da): base(parent) 
+	public ValgrindAnalyzerSession(ProjectContext4 parent, RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings da): base(parent) 
 	{
 		stopEvent = new ManualResetEvent(false);
 		outputBuffer = new StringBuilder();

@@ -29,7 +29,7 @@ namespace VisualTTY.DeviceTerminal
 		private int _BaudRate;
 		private string _SendInput;
 		private bool _WasEverConnectedWithCurrentSettings;
-		private ConnectionStateEnum _ConnectionState;
+		private ConnectionState _ConnectionState;
 		private PendingConnectionState _PendingConnectionState;
 		private string _StatusDetail;
 		private bool _Initialized = false;
@@ -86,7 +86,7 @@ namespace VisualTTY.DeviceTerminal
 			{
 				// Reconnects only while a connection object exists; Disconnect clears it, so a
 				// deliberate disconnect is never undone by this timer.
-				if (_ConnectionWrapper != null && (UnbufferedConnectionState == ConnectionStateEnum.Disconnected || UnbufferedConnectionState == ConnectionStateEnum.Failed))
+				if (_ConnectionWrapper != null && (UnbufferedConnectionState == ConnectionState.Disconnected || UnbufferedConnectionState == ConnectionState.Failed))
 				{
 					// Measured from the last applied state change, so a failed attempt waits
 					// ReconnectionTimeout (500 ms by default) before the next one.
@@ -123,7 +123,7 @@ namespace VisualTTY.DeviceTerminal
 
 		public bool WasEverConnectedWithCurrentSettings { get => _WasEverConnectedWithCurrentSettings; set { _WasEverConnectedWithCurrentSettings = value; OnPropertyChanged("WasEverConnectedWithCurrentSettings"); } }
 
-		public ConnectionStateEnum ConnectionState
+		public ConnectionState ConnectionState
 		{
 			get => _ConnectionState;
 			set { _ConnectionState = value; OnPropertyChanged("ConnectionState"); OnPropertyChanged("IsConnected"); OnPropertyChanged("CanReconnect"); }
@@ -132,20 +132,20 @@ namespace VisualTTY.DeviceTerminal
 		/// <summary>
 		/// Return the unbuffered state.  It may be used by the UI to reconnect, and we don't want to wait for the buffered state to apply.
 		/// </summary>
-		private ConnectionStateEnum UnbufferedConnectionState => _PendingConnectionState?.Value ?? _ConnectionState;
+		private ConnectionState UnbufferedConnectionState => _PendingConnectionState?.Value ?? _ConnectionState;
 
 		// Private class for holding state until we gather all information we want to use during our periodic update
 		private class PendingConnectionState
 		{
-			public ConnectionStateEnum Value;
+			public ConnectionState Value;
 			public string Text;
 
 			public DateTime CreationTime = DateTime.Now;
 			public TimeSpan TimeElapsed => DateTime.Now - CreationTime;
 		}
 
-		public bool IsConnected => _ConnectionState == ConnectionStateEnum.Connected;
-		public bool CanReconnect => _ConnectionState != ConnectionStateEnum.Connecting;
+		public bool IsConnected => _ConnectionState == ConnectionState.Connected;
+		public bool CanReconnect => _ConnectionState != ConnectionState.Connecting;
 
 		private void SendPendingInputIfNeeded()
 		{
@@ -211,7 +211,7 @@ namespace VisualTTY.DeviceTerminal
 		{
 			// Reapplying the same settings object while connected does nothing, but the same
 			// object on a dropped or failed link still forces a reconnect.
-			if (settings == Settings && UnbufferedConnectionState == ConnectionStateEnum.Connected)
+			if (settings == Settings && UnbufferedConnectionState == ConnectionState.Connected)
 				return;
 
 			try
@@ -323,22 +323,22 @@ namespace VisualTTY.DeviceTerminal
 		{
 		}
 
-		private void _ConnectionWrapper_ConnectionStateChanged(object sender, ConnectionStateEnum state, string additionalInformation)
+		private void _ConnectionWrapper_ConnectionStateChanged(object sender, ConnectionState state, string additionalInformation)
 		{
-			if (state == ConnectionStateEnum.Connected)
+			if (state == ConnectionState.Connected)
 				WasEverConnectedWithCurrentSettings = true;
 
 			if (additionalInformation == null)
 			{
 				switch (state)
 				{
-					case ConnectionStateEnum.Disconnected:
+					case ConnectionState.Disconnected:
 						additionalInformation = "Disconnected"; break;
-					case ConnectionStateEnum.Connected:
+					case ConnectionState.Connected:
 						additionalInformation = "Connected"; break;
-					case ConnectionStateEnum.Connecting:
+					case ConnectionState.Connecting:
 						additionalInformation = "Connecting..."; break;
-					case ConnectionStateEnum.Failed:
+					case ConnectionState.Failed:
 						additionalInformation = "Connection failed"; break;
 				}
 			}
@@ -350,7 +350,7 @@ namespace VisualTTY.DeviceTerminal
 			
 			// When a failed connection starts connecting again, the change is delayed so that the user can read
 			// the failure message. If several such changes arrive, the earliest creation time is kept.
-			if (ConnectionState == ConnectionStateEnum.Failed && state == ConnectionStateEnum.Connecting)
+			if (ConnectionState == ConnectionState.Failed && state == ConnectionState.Connecting)
 			{
 				var oldPending = _PendingConnectionState;
 				_PendingConnectionState = new PendingConnectionState() { Text = additionalInformation, Value = state };
@@ -362,7 +362,7 @@ namespace VisualTTY.DeviceTerminal
 			DoApplyConnectionState(state, additionalInformation);
 		}
 
-		private void DoApplyConnectionState(ConnectionStateEnum state, string additionalInformation)
+		private void DoApplyConnectionState(ConnectionState state, string additionalInformation)
 		{
 			// Clearing the pending state here means a later direct state change also discards any
 			// delayed Connecting state.
@@ -373,12 +373,12 @@ namespace VisualTTY.DeviceTerminal
 
 			switch (state)
 			{
-				case ConnectionStateEnum.Disconnected:
+				case ConnectionState.Disconnected:
 					_ANSITerminalControl.CaretHidden = _HexTerminalControl.InactiveText = true;
 					_ANSITerminalControl.BackColor = _HexTerminalControl.BackColor = (Color)_Settings.Colors.Disconnected;
 					break;
 
-				case ConnectionStateEnum.Connected:
+				case ConnectionState.Connected:
 					_ANSITerminalControl.CaretHidden = _HexTerminalControl.InactiveText = false;
 					_ANSITerminalControl.BackColor = _HexTerminalControl.BackColor = (Color)_Settings.Colors.Background;
 					break;
@@ -703,7 +703,7 @@ namespace VisualTTY.DeviceTerminal
 						{
 							try
 							{
-								_ConnectionWrapper_ConnectionStateChanged(null, ConnectionStateEnum.Disconnected, null);
+								_ConnectionWrapper_ConnectionStateChanged(null, ConnectionState.Disconnected, null);
 							}
 							catch { }
 						}));
@@ -714,7 +714,7 @@ namespace VisualTTY.DeviceTerminal
 				else
 				{
 					ActionDisposable.Dispose(ref _ConnectionWrapper);
-					_ConnectionWrapper_ConnectionStateChanged(null, ConnectionStateEnum.Disconnected, null);
+					_ConnectionWrapper_ConnectionStateChanged(null, ConnectionState.Disconnected, null);
 					return true;
 				}
 			}

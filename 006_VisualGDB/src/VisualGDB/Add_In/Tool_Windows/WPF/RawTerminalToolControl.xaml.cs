@@ -69,7 +69,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                 winFormsHost.Child = ctl;
                 ctl.MouseClick += Ctl_MouseClick;
             }
-            else if (e.PropertyName == nameof(DeviceTerminalController.ConnectionState) && _Controller.ConnectionState == ConnectionStateEnum.Connected)
+            else if (e.PropertyName == nameof(DeviceTerminalController.ConnectionState) && _Controller.ConnectionState == ConnectionState.Connected)
             {
                 // Focus is deferred to ContextIdle so it happens after the layout changes caused
                 // by the Connected state, such as collapsing the status banner.
