@@ -11,7 +11,7 @@ using VisualGDB.ProjectEngine;
 /// </summary>
 class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 {
-	public CMakeProjectItem(ProjectBase engine, CMakeUpdatedProjectModel model) : base(engine, true)
+	public CMakeProjectItem(ProjectBase engine, ProjectModel model) : base(engine, true)
 	{
 		Location = new ItemUri(engine.ProjectPath, engine.ProjectPath, false);
 		ItemKind = HierarchyItemKind.Project;
@@ -58,12 +58,12 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 
 	/// <summary>
 	/// Returns false and leaves the children untouched when the data is not a
-	/// CMakeUpdatedProjectModel or has no targets. CMakeApi is still updated in the no-targets
+	/// ProjectModel or has no targets. CMakeApi is still updated in the no-targets
 	/// case.
 	/// </summary>
 	public override bool LoadProjectData(object data)
 	{
-		var updatedModel = data as CMakeUpdatedProjectModel;
+		var updatedModel = data as ProjectModel;
 		if (updatedModel == null)
 			return false;
 
@@ -124,30 +124,30 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		return new ProjectCommandHandler(engine);
 	}
 
-	protected virtual void CollectExtraItems(List<BuildRequest3> items, CMakeUpdatedProjectModel model, Dictionary<string, SourceFilterItem.SourceFilter> folderContents, ref CMakeUpdatedProjectModel.CMakeTargetReference[] updatedTargets) { }
+	protected virtual void CollectExtraItems(List<BuildRequest3> items, ProjectModel model, Dictionary<string, SourceFilterItem.SourceFilter> folderContents, ref ProjectModel.BuildTarget[] updatedTargets) { }
 
 	public override PropertyBag GetBrowseObject()
 	{
 		return new PropertyBag2(new BrowseObject(this), DisplayName, "CMake Project") { AdditionalProperties = _Engine.GetGUIFolderDescriptors() };
 	}
 
-	public ChildrenState GetSelectionStatus(IEnumerable<DataItem> items)
+	public DropEffect GetSelectionStatus(IEnumerable<DataItem> items)
 	{
 		if (items.FirstOrDefault() != null)
 		{
 			// Only a move when every dragged item is backed by a SourceFileItem3. Any other item
 			// rejects the whole drop.
 			if (items.Select(i => i.ModelItem).OfType<SourceFileItem3>().Count() == items.Count())
-				return ChildrenState.Move;
+				return DropEffect.Move;
 		}
-		return ChildrenState.None;
+		return DropEffect.None;
 	}
 
 	/// <summary>
 	/// Dropping files on the root takes them out of all virtual folders, then refreshes the tree
 	/// and re-selects the first dropped project item.
 	/// </summary>
-	public void ApplySelection(IEnumerable<DataItem> items, ChildrenState state)
+	public void ApplySelection(IEnumerable<DataItem> items, DropEffect state)
 	{
 		foreach (var item in items.Select(i => i.ModelItem).OfType<SourceFileItem3>())
 			SourceFilterItem.RemoveFileFromFolders(item, _Engine.Settings.VirtualFolders);
@@ -156,7 +156,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		_Engine.RetriggerConfigurationRefresh(false);
 		var firstItem = items.OfType<ProjectItem>().FirstOrDefault();
 		if (firstItem != null)
-			_Engine.NavigateToItem(((HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>)firstItem).Location, false);
+			_Engine.NavigateToItem(((HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, ProjectModel.BuildTarget>)firstItem).Location, false);
 	}
 
 	public class BrowseObject
@@ -185,7 +185,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		}
 	}
 
-	protected class ProjectCommandHandler : AddProjectItemBase, IItemCommandProvider, Command
+	protected class ProjectCommandHandler : AddProjectItemBase, IItemCommandProvider, CommandHandlerBase
 	{
 		public ProjectCommandHandler(ProjectBase engine) : base(engine, default(ItemUri))
 		{
@@ -199,7 +199,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		/// <summary>
 		/// Refresh returns early. Item commands fall through to the base handler after running.
 		/// </summary>
-		public override void ExecuteAction(CommandArgs args, object command)
+		public override void ExecuteAction(CommandContext args, object command)
 		{
 			if (command is ItemCommand itemCommand)
 			{

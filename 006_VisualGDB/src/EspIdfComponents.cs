@@ -278,7 +278,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return new ComponentInfo { RuleGroup = group, Record = afi, ComponentDirectory = componentPath, ComponentMakefile = makefilePath };
 	}
 
-	protected override void OnDeleteItem(BackendObjectBase<SourceNode, Images.ImageIndex, ProjectItem>.FileNode arg, string fullPath, out bool allowUIRefresh)
+	protected override void OnDeleteItem(SourceNodeBase<SourceNode, Images.ImageIndex, ProjectItem>.FileNode arg, string fullPath, out bool allowUIRefresh)
 	{
 		if (fullPath != null)
 		{
@@ -341,7 +341,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return relativePath.Replace('\\', '/');
 	}
 
-	protected override void OnRenameItem(BackendObjectBase<SourceNode, Images.ImageIndex, ProjectItem>.FolderNode folder, string oldPath, string newPath, SourceFile[] files)
+	protected override void OnRenameItem(SourceNodeBase<SourceNode, Images.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldPath, string newPath, SourceFile[] files)
 	{
 		if (folder.Name == "..")
 			throw new Exception("Cannot remove directories outside the project directory. Please remove individual files instead.");
@@ -375,7 +375,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 			listVariable.Values = values.WhereNotNull().ToArray();
 	}
 
-	public override BuildTargetGroup[] UpdateTargetSources(BuildTargetGroup[] data)
+	public override TargetGroup[] UpdateTargetSources(TargetGroup[] data)
 	{
 		if (data == null)
 			return data;
@@ -384,7 +384,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		// When the base returns the same array instance, it is cloned so the returned array is a
 		// separate object from the caller's input.
 		if (arr == data)
-			arr = (BuildTargetGroup[])data.Clone();
+			arr = (TargetGroup[])data.Clone();
 		// The extra directories are set on the groups in data, which the shallow clone shares with
 		// the returned array.
 		foreach (var project in data.OfType<EspIdfTargetGroup>())
@@ -455,7 +455,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		_Backend.RefreshWithDelayIfPossible();
 	}
 
-	public override bool IsEditableItem(BackendObjectBase<SourceNode, Images.ImageIndex, ProjectItem>.FileNode e, out StatusValue reasonForFailure)
+	public override bool IsEditableItem(SourceNodeBase<SourceNode, Images.ImageIndex, ProjectItem>.FileNode e, out StatusValue reasonForFailure)
 	{
 		if (!base.IsEditableItem(e, out reasonForFailure))
 			return false;

@@ -11,10 +11,10 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using VisualGDB.Core.CMakeClient;
-using CMakeTarget = CMakeFileApi.Message.Reply.CodeModel.Target;
-using BacktraceEntry = CMakeFileApi.Message.Reply.CodeModel.BacktraceEntry;
-using ItemDescriptor = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FileNode;
-using ItemGroup = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.FilterCategoryNode;
+using CMakeTarget = CMakeServerClient.Message.Reply.CodeModel.Target;
+using BacktraceEntry = CMakeServerClient.Message.Reply.CodeModel.BacktraceEntry;
+using ItemDescriptor = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode;
+using ItemGroup = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FilterCategoryNode;
 
 partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode, IBuildTarget
 {
@@ -227,7 +227,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 	/// Debug-only targets show only the debug settings page. Regular targets get the debug page
 	/// only when executable and the deployment page only in remote projects.
 	/// </summary>
-	public override BrowseNode GetPropertyPagesObject()
+	public override BrowseObjectBase GetPropertyPagesObject()
 	{
 		ObjectDescriptor pages;
 		if (Target?.AssociatedDebugOnlyTarget != null)

@@ -2,7 +2,7 @@ using MeldeTia.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static CMakeFileApi;
+using static CMakeServerClient;
 
 internal abstract class SourceItemBase : SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
@@ -106,7 +106,7 @@ internal class FolderItem : SourceItemBase
         return true;
     }
 
-    public override BrowseNode CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Folder Properties");
+    public override BrowseObjectBase CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Folder Properties");
 }
 
 internal class ArtifactItem : SourceItemBase
@@ -147,7 +147,7 @@ internal class ArtifactItem : SourceItemBase
         return true;
     }
 
-    public override BrowseNode CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Additional Output");
+    public override BrowseObjectBase CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Additional Output");
 }
 
 internal abstract class CodeModelGroup<_UnderlyingType> : ItemNodeBase<_UnderlyingType, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
@@ -306,7 +306,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
             Matches(bme);
         }
     }
-    public ChildNodeList RenameItem(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode item, string fileName)
+    public FileOperation RenameItem(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode item, string fileName)
     {
         for (int i = 0; i < bme.a.Count; i++)
         {
@@ -325,7 +325,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
                 // This changes only the stored path. The file on disk is not moved here.
                 item.a(newPath);
                 s.SetExtraFiles(bme);
-                return new ChildNodeList { b = ItemLocation.j((bme.d).d(oldPath)), a = ItemLocation.j((bme.d).d(newPath)) };
+                return new FileOperation { b = ItemLocation.j((bme.d).d(oldPath)), a = ItemLocation.j((bme.d).d(newPath)) };
             }
         }
         // A path that is not in the list returns the default value, meaning nothing was renamed.

@@ -13,7 +13,7 @@ namespace VisualGDB
 		ArduinoProject project;
 		bool isMainSketch;
 
-		public MainSketchFileNode(ArduinoProject cd, BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 ddd, hb2 b)
+		public MainSketchFileNode(ArduinoProject cd, SourceNodeBase<t91, Images.ImageIndex, ProjectItem>.FileNode ddd, hb2 b)
 			: base(cd, ddd, b)
 		{
 			project = cd;
