@@ -965,7 +965,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         throw new NotSupportedException("Cannot add include directories to Arduino projects");
     }
 
-    public override hs2 CreateTargetNode(BuildRequest3 a, NodeServices b)
+    public override IProjectNode2 CreateTargetNode(BuildRequest3 a, NodeServices b)
     {
         switch (a)
         {

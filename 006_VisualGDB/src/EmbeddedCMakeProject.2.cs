@@ -511,7 +511,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   private class ItemViewFactory : ItemOptions {
-    public override hs2 CreateViewModel(ProjectBase a, BuildRequest3 b) {
+    public override IProjectNode2 CreateViewModel(ProjectBase a, BuildRequest3 b) {
       var c = (EmbeddedCMakeProject)a;
       // Case order matters: FrameworkReference must be tested before BspComponent, because the
       // reference is matched as a component below.

@@ -103,7 +103,7 @@ class LibraryNode : ProjectNodeBase, IProjectConfig
 			return base.QueryStatus(command);
 		}
 
-		public override void Execute(dd context, object command)
+		public override void Execute(EventSender context, object command)
 		{
 			if (command is CommandId id && id == CommandId.a)
 			{

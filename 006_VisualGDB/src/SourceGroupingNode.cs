@@ -58,7 +58,7 @@ class SourceGroupingNode : ProjectNodeBase
 			return base.QueryStatus(command);
 		}
 
-		public override void Execute(dd context, object command)
+		public override void Execute(EventSender context, object command)
 		{
 			if (command is CommandId id && id == CommandId.d)
 			{

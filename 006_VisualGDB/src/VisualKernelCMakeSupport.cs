@@ -33,7 +33,7 @@ internal class FolderItem : SourceItemBase
 
         public BrowseObject(FolderItem item) { _Item = item; }
 
-        [g3(DescriptionKey = "AbsolutePath", DisplayNameKey = "AbsolutePath", Order = -100, ReadOnly = true, PropertyNameKey = "Path", ValueKey = "Path")]
+        [f8(DescriptionKey = "AbsolutePath", DisplayNameKey = "AbsolutePath", Order = -100, ReadOnly = true, PropertyNameKey = "Path", ValueKey = "Path")]
         public string Path
         {
             get => _Item.entry.Path;

@@ -458,22 +458,22 @@ class PartitionItem : po, mx1, pe1, rd2
 
 	}
 
-	public fa2 GetDragEffectForForeign(IEnumerable<pe1> items)
+	public DropEffect GetDragEffectForForeign(IEnumerable<pe1> items)
 	{
 		// Drops from other nodes are accepted only if every dragged item is a partition.
 		if (items.Count(v => !(v is PartitionItem)) != 0)
-			return fa2.None;
-		return fa2.Move;
+			return DropEffect.None;
+		return DropEffect.Move;
 	}
 
-	public fa2 GetDragEffectForOwn(IEnumerable<pe1> items)
+	public DropEffect GetDragEffectForOwn(IEnumerable<pe1> items)
 	{
 		if (items.Count(v => v is PartitionItem) != 0)
-			return fa2.Move;
-		return fa2.None;
+			return DropEffect.Move;
+		return DropEffect.None;
 	}
 
-	public void MoveItems(IEnumerable<pe1> items, fa2 direction)
+	public void MoveItems(IEnumerable<pe1> items, DropEffect direction)
 	{
 		if (!this.PartitionEntry.s.p)
 		{

@@ -534,14 +534,14 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
             return File.ReadAllText(v.a);
         }
     }
-    public void RefreshMatchingItems(Func<hs2, bool> l)
+    public void RefreshMatchingItems(Func<IProjectNode2, bool> l)
     {
-        var m = base.h2.s.Select(d => new global::m<y9.d, hs2>(d, o1(d.a, false))).Where(h => l == null || (h.e != null && l(h.e))).ToArray();
+        var m = base.h2.s.Select(d => new global::m<y9.d, IProjectNode2>(d, o1(d.a, false))).Where(h => l == null || (h.e != null && l(h.e))).ToArray();
         foreach (var h in m)
             if (h.l.b != 0)
                 base.h2.c(this, h.l);
     }
-    protected override void NotifyItemChanged(uint b, hs2 c, d53 d, string a)
+    protected override void NotifyItemChanged(uint b, IProjectNode2 c, d53 d, string a)
     {
         base.NotifyItemChanged(b, c, d, a);
         r.h(d, a);
@@ -584,7 +584,7 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
             }
         return u;
     }
-    protected override VsStateIcon GetStateIcon(hs2 k)
+    protected override VsStateIcon GetStateIcon(IProjectNode2 k)
     {
         IVsSccManager2 h = GetSccManager(true);
         if (h == null)

@@ -58,7 +58,7 @@ namespace VisualGDB
 				get { return null; }
 			}
 
-			public void HandleRequest(dd context, object request)
+			public void HandleRequest(EventSender context, object request)
 			{
 				// Only command c is handled, and only on a non-main file; the main sketch ignores
 				// it.
