@@ -23,7 +23,7 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
         // (failed)" appended, otherwise only the file name without its extension.
         set
         {
-            _ImageIndex = value ? HierarchyImages.ImageIndex.Failed : HierarchyImages.ImageIndex.Default;
+            _ImageIndex = value ? ProjectHost.ImageIndex.CMakeError : ProjectHost.ImageIndex.CMake;
             _DisplayName = value ? FullPath.Text + " (failed)" : Path.GetFileNameWithoutExtension(FullPath.Text);
             isFailed = value;
         }
@@ -35,7 +35,7 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
         // FullPath.Text.
         FullPath = new NodeIdentifier(project.CMakeProjectRoot, project.CMakeProjectRoot, false);
         Category = ItemCategory.Project;
-        _ImageIndex = HierarchyImages.ImageIndex.CMake;
+        _ImageIndex = ProjectHost.ImageIndex.CMake;
         IsFailed = false;
         CommandHandler = new CodeModelCommands(project);
         LoadModel(codeModel);
@@ -121,7 +121,7 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
         return true;
     }
 
-    public override GenericBrowseObject CreateProperties()
+    public override PropertyBag CreateProperties()
     {
         return new CodeModelItemBrowseObject(new BrowseObject(this), VisibleObjectName, "CMake Project")
         {
@@ -158,7 +158,7 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
         // that case.
         var firstItem = sourceItems.OfType<TargetItem>().First();
         if (firstItem != null)
-            Project.RunForSource(((BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>)firstItem).FullPath, false);
+            Project.RunForSource(((BackendObjectBase<CMakeProject, ProjectHost.ImageIndex, CodeModel.Target>)firstItem).FullPath, false);
     }
 
     public class BrowseObject

@@ -7,7 +7,7 @@ using v01 = CMakeServerClient;
 
 class CMakeFilesItem : GroupItem<v01.Message.Reply.BuildFiles>
 {
-	public CMakeFilesItem(ze1 owner, v01.Message.Reply.BuildFiles list) : base(owner, "CMake Files", du2.ImageIndex.Folder_CMake_Closed, du2.ImageIndex.Folder_CMake_Open, list)
+	public CMakeFilesItem(ze1 owner, v01.Message.Reply.BuildFiles list) : base(owner, "CMake Files", ProjectHost.ImageIndex.Folder_CMake_Closed, ProjectHost.ImageIndex.Folder_CMake_Open, list)
 	{
 		AccessStrategy = new ProjectPath("cmake://cmake_files");
 	}
@@ -25,7 +25,7 @@ class CMakeFilesItem : GroupItem<v01.Message.Reply.BuildFiles>
 		// CMake's own and temporary files are dropped; paths are made relative to the source
 		// directory, falling back to the project directory.
 		return files.buildFiles.EnsureNotNull().Where(g => !g.isCMake && !g.isTemporary).SelectMany(
-			g => g.sources.Select(s => new TreeItemRecord(projectDir.GetItemPath(s), this) {Image = du2.ImageIndex.File_Regular})).ToArray();
+			g => g.sources.Select(s => new TreeItemRecord(projectDir.GetItemPath(s), this) {Image = ProjectHost.ImageIndex.File_Generic})).ToArray();
 	}
 
 	protected override IEnumerable<ProjectItemProvider> GetChildItems(v01.Message.Reply.BuildFiles files)

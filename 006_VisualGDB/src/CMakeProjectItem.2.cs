@@ -15,7 +15,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 	{
 		Location = new ItemUri(engine.ProjectPath, engine.ProjectPath, false);
 		ItemKind = HierarchyItemKind.Project;
-		ImageIndex = DravidorVSImages.ImageIndex.CMake;
+		ImageIndex = ProjectHost.ImageIndex.CMake;
 		IsFailed = false;
 		CommandHandler = CreateCommandHandler(engine);
 
@@ -32,7 +32,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		// (failed)", otherwise only the file name without extension.
 		set
 		{
-			ImageIndex = value ? DravidorVSImages.ImageIndex.CMakeError : DravidorVSImages.ImageIndex.CMake;
+			ImageIndex = value ? ProjectHost.ImageIndex.CMakeError : ProjectHost.ImageIndex.CMake;
 			Display = value ? Location.Path + " (failed)" : System.IO.Path.GetFileNameWithoutExtension(Location.Path);
 			_IsFailed = value;
 		}
@@ -156,7 +156,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		_Engine.RetriggerConfigurationRefresh(false);
 		var firstItem = items.OfType<ProjectItem>().FirstOrDefault();
 		if (firstItem != null)
-			_Engine.NavigateToItem(((HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>)firstItem).Location, false);
+			_Engine.NavigateToItem(((HierarchyNode<ProjectBase, ProjectHost.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>)firstItem).Location, false);
 	}
 
 	public class BrowseObject

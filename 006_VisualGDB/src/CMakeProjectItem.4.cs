@@ -16,8 +16,8 @@ class CMakeProjectItem : BaseProjectItem
             FullPath = NodeIdentifier.Empty;
         _DisplayName = project.name;
         Category = ItemCategory.Project;
-        _ImageIndex = HierarchyImages.ImageIndex.CMake;
-        ProjectImageResourceName = HierarchyImages.ImageIndex.CMake;
+        _ImageIndex = ProjectHost.ImageIndex.CMake;
+        ProjectImageResourceName = ProjectHost.ImageIndex.CMake;
         LoadModel(project);
     }
 
@@ -42,7 +42,7 @@ class CMakeProjectItem : BaseProjectItem
         return true;
     }
 
-    public override GenericBrowseObject CreateProperties()
+    public override PropertyBag CreateProperties()
     {
         return new CodeModelItemBrowseObject(new BrowseObject(this), VisibleObjectName, "CMake Project Properties");
     }

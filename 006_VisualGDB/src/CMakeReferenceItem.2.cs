@@ -14,7 +14,7 @@ class CMakeReferenceItem : BaseProjectItem, IProjectConfig
     {
         Category = ItemCategory.Reference;
         _DisplayName = reference.ShortName;
-        _ImageIndex = HierarchyImages.ImageIndex.Reference;
+        _ImageIndex = ProjectHost.ImageIndex.Reference;
         this.reference = reference;
         LoadModel(reference);
     }
@@ -27,7 +27,7 @@ class CMakeReferenceItem : BaseProjectItem, IProjectConfig
         return true;
     }
 
-    public override GenericBrowseObject CreateProperties()
+    public override PropertyBag CreateProperties()
     {
         return new CodeModelItemBrowseObject(new BrowseObject(this), VisibleObjectName, "CMake Reference");
     }

@@ -16,8 +16,8 @@ class CMakeTargetItem : ProjectItemBase
 			Location = ItemUri.Null;
 		Display = target.Name;
 		ItemKind = HierarchyItemKind.Project;
-		ImageIndex = DravidorVSImages.ImageIndex.CMake;
-		ExpandedImageIndex = DravidorVSImages.ImageIndex.CMake;
+		ImageIndex = ProjectHost.ImageIndex.CMake;
+		ExpandedImageIndex = ProjectHost.ImageIndex.CMake;
 		LoadProjectData(target);
 	}
 

@@ -6,9 +6,9 @@ using System.Linq;
 /// Tree node for a CMake target. Its base-class hooks are forwarded to the project's source-file
 /// operations.
 /// </summary>
-class CMakeTargetItem : TargetItemBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>, IBrowseItem
+class CMakeTargetItem : TargetItemBase<CMakeProject, ProjectHost.ImageIndex, CodeModel.Target>, IBrowseItem
 {
-    public CMakeTargetItem(CMakeProject project, BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.SourceEntry entry, OwnerInfo owner) : base(project, entry, owner)
+    public CMakeTargetItem(CMakeProject project, BackendObjectBase<CMakeProject, ProjectHost.ImageIndex, CodeModel.Target>.SourceEntry entry, OwnerInfo owner) : base(project, entry, owner)
     {
     }
 
@@ -17,12 +17,12 @@ class CMakeTargetItem : TargetItemBase<CMakeProject, HierarchyImages.ImageIndex,
     /// </summary>
     protected override bool IsTargetValid => Project.HasBackingItem(Entry);
 
-    protected override ActionResult CreateTargetInfo(BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.SourceEntry entry)
+    protected override ActionResult CreateTargetInfo(BackendObjectBase<CMakeProject, ProjectHost.ImageIndex, CodeModel.Target>.SourceEntry entry)
     {
         return Project.DeleteSourceFile(entry);
     }
 
-    protected override ActionResult CreateOwner(BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.SourceEntry entry, string newName)
+    protected override ActionResult CreateOwner(BackendObjectBase<CMakeProject, ProjectHost.ImageIndex, CodeModel.Target>.SourceEntry entry, string newName)
     {
         return Project.RenameSourceFile(entry, newName);
     }

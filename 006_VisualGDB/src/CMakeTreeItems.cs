@@ -8,7 +8,7 @@ using v01 = CMakeServerClient;
 /// Base for tree nodes backed by a file or folder; every such node shares the owner's configuration
 /// range.
 /// </summary>
-abstract class FileItemBase : ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>
+abstract class FileItemBase : ListItemBase<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>
 {
 	protected FileItemBase(ze1 owner, bool isContainer = true) : base(owner, owner.ConfigurationRange, isContainer)
 	{
@@ -24,8 +24,8 @@ partial class FolderItem : FileItemBase
 			Image = data.Image.Value;
 		else
 		{
-			Image = du2.ImageIndex.Folder_Normal_Closed;
-			ImageIfExpanded = du2.ImageIndex.Folder_Normal_Open;
+			Image = ProjectHost.ImageIndex.Folder_Normal_Closed;
+			ImageIfExpanded = ProjectHost.ImageIndex.Folder_Normal_Open;
 		}
 		AccessStrategy = owner.GetItemPath(data.Path);
 		Text = data.Text;
@@ -67,7 +67,7 @@ partial class FolderItem : FileItemBase
 			{
 				var filter = _Data.Filter;
 				if (filter == null || filter(new FileSystemEntry { IsDirectory = false, Name = System.IO.Path.GetFileName(file) }))
-					children.Add(new TreeItemRecord(location.GetItemPath(file), null) { Image = du2.ImageIndex.Resource_Regular });
+					children.Add(new TreeItemRecord(location.GetItemPath(file), null) { Image = ProjectHost.ImageIndex.File_Generic });
 			}
 		}
 		catch
@@ -105,7 +105,7 @@ partial class ArtifactItem : FileItemBase
 	public ArtifactItem(ze1 owner, v01.Message.Reply.CodeModel.Artifact artifact) : base(owner, false)
 	{
 		ItemKind = mq2.c;
-		Image = du2.ImageIndex.File_Gear;
+		Image = ProjectHost.ImageIndex.File_Gear;
 		AccessStrategy = owner.GetItemPath(artifact.FullPath);
 		_Artifact = artifact;
 		// Runs the match against its own artifact only to keep the same path rule in one place;

@@ -14,7 +14,7 @@ class NatvisFilesItem: GroupItem<ze1.p3>, ICommandHandler, nj1, AddNewProjectIte
 	/// </summary>
 	public object CommandKey => null;
 
-	public NatvisFilesItem(ze1 owner, ze1.p3 ri) : base(owner, "Natvis Files", du2.ImageIndex.Folder_Filter_Closed, du2.ImageIndex.Folder_Filter_Open, ri)
+	public NatvisFilesItem(ze1 owner, ze1.p3 ri) : base(owner, "Natvis Files", ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open, ri)
 	{
 		_SelectionCallback = this;
 		_DragCallback = this;

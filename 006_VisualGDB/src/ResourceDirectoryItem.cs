@@ -9,7 +9,7 @@ using v01 = CMakeServerClient;
 
 partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 {
-	public ResourceDirectoryItem(ze1 owner, eg vsf) : base(owner, vsf.Definition?.Name, du2.ImageIndex.Folder_Resource_Closed, du2.ImageIndex.Folder_Resource_Open, vsf)
+	public ResourceDirectoryItem(ze1 owner, eg vsf) : base(owner, vsf.Definition?.Name, ProjectHost.ImageIndex.Folder_Resource_Closed, ProjectHost.ImageIndex.Folder_Resource_Open, vsf)
 	{
 		AccessStrategy = new ProjectPath(vsf.UniqueID);
 	}
@@ -34,11 +34,11 @@ partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 
 	protected override string GetProjectLabel(eg list) => list.Definition.Name;
 
-	protected override FileItemBase<eg, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+	protected override FileItemBase<eg, ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
 	TreeItemRecord[] PopulateItems(eg ri)
 	{
-		return ri.VirtualFiles.Select(f => new TreeItemRecord(f, this) {Image = du2.ImageIndex.Resource_Regular}).ToArray();
+		return ri.VirtualFiles.Select(f => new TreeItemRecord(f, this) {Image = ProjectHost.ImageIndex.File_Generic}).ToArray();
 	}
 
 	/// <summary>
@@ -59,7 +59,7 @@ partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 		return PopulateItems(_RepresentedItem);
 	}
 
-	public partial class BrowseObject : FileItemBase<eg, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject
+	public partial class BrowseObject : FileItemBase<eg, ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject
 	{
 		public string Name
 		{

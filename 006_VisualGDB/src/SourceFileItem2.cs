@@ -7,9 +7,9 @@ using VisualGDB.ProjectEngine;
 /// Tree node for one source file of a CMake target. It is draggable and owns per-file build and
 /// visibility commands.
 /// </summary>
-class SourceFileItem2 : SourceFileItemBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>, DataItem, IFileSource<CMakeUpdatedProjectModel.ComponentRef>
+class SourceFileItem2 : SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>, DataItem, IFileSource<CMakeUpdatedProjectModel.ComponentRef>
 {
-	public SourceFileItem2(ProjectBase context, SourceNodeBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.FileNode entry, ItemOptions options)
+	public SourceFileItem2(ProjectBase context, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.FileNode entry, ItemOptions options)
 		: base(context, entry, options)
 	{
 		CommandHandler = new SourceFileCommandHandler(this);
@@ -30,12 +30,12 @@ class SourceFileItem2 : SourceFileItemBase<ProjectBase, DravidorVSImages.ImageIn
 		get { return Entry; }
 	}
 
-	protected override ItemNode CreateItemNode(SourceNodeBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.FileNode entry, bool flag)
+	protected override ItemNode CreateItemNode(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.FileNode entry, bool flag)
 	{
 		return _Engine.CreateFileNode(entry);
 	}
 
-	protected override ItemNode CreateNamedNode(SourceNodeBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.FileNode entry, string name)
+	protected override ItemNode CreateNamedNode(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.FileNode entry, string name)
 	{
 		return _Engine.CreateRenamedFileNode(entry, name);
 	}
@@ -70,7 +70,7 @@ class SourceFileItem2 : SourceFileItemBase<ProjectBase, DravidorVSImages.ImageIn
 		// Falls back to the generic file page when the editor reports no file-specific properties.
 		if (!properties.IsNullOrEmpty())
 		{
-			var browseObject = new PropertyBag2(new SourceFileItemBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.BrowseObject(this), DisplayName, "Source File Properties");
+			var browseObject = new PropertyBag2(new SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.BrowseObject(this), DisplayName, "Source File Properties");
 			browseObject.AdditionalProperties = properties;
 			return browseObject;
 		}

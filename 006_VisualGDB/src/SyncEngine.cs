@@ -191,7 +191,7 @@ internal class SyncEngine : IDisposable, IScanPlanner
 	{
 		public SyncEngine owner;
 
-		public List<ep1.f> actions;
+		public List<SyncActionList.SyncAction> actions;
 
 		public FileOperationRunner.RemoteOperation[] results;
 
@@ -225,13 +225,13 @@ internal class SyncEngine : IDisposable, IScanPlanner
 			{
 				if (results != null)
 				{
-					if (actions[itemIndex].a == ep1.ActionType.TransferFile)
+					if (actions[itemIndex].Type == SyncActionList.ActionType.TransferFile)
 					{
 						// A failed transfer clears its result slot, so that file is not passed to
 						// fileSink later.
-						results[actions[itemIndex].b] = default(FileOperationRunner.RemoteOperation);
+						results[actions[itemIndex].NumericID] = default(FileOperationRunner.RemoteOperation);
 					}
-					else if (actions[itemIndex].a == ep1.ActionType.CreateRemoteSymlink)
+					else if (actions[itemIndex].Type == SyncActionList.ActionType.CreateRemoteSymlink)
 					{
 						// Locked because these events run on the channel's callback while
 						// CollectItems may still be adding symlinks.
@@ -243,7 +243,7 @@ internal class SyncEngine : IDisposable, IScanPlanner
 				}
 				owner.logHost?.OnWarning(new SyncError
 				{
-					Warning = new SyncWarning(MapWarningType(actions[itemIndex].a), actions[itemIndex].c, errorCode)
+					Warning = new SyncWarning(MapWarningType(actions[itemIndex].Type), actions[itemIndex].Content, errorCode)
 				});
 			}
 		}
@@ -582,7 +582,7 @@ internal class SyncEngine : IDisposable, IScanPlanner
 		return result;
 	}
 
-	public void CollectItems(List<ep1.f> actions, List<InstallPath> files, ref SourceLocation progress, IBuildGraphService graph)
+	public void CollectItems(List<SyncActionList.SyncAction> actions, List<InstallPath> files, ref SourceLocation progress, IBuildGraphService graph)
 	{
 		WarningRelay relay = new WarningRelay();
 		relay.owner = this;
@@ -613,27 +613,27 @@ internal class SyncEngine : IDisposable, IScanPlanner
 		using (RemoteCommandWriter writer = new RemoteCommandWriter(channel, options.BufferSize, logHost, plan.Timeout.b))
 		{
 			int index = -1;
-			foreach (ep1.f item in relay.actions)
+			foreach (SyncActionList.SyncAction item in relay.actions)
 			{
 				index++;
-				switch (item.a)
+				switch (item.Type)
 				{
-				case ep1.ActionType.CreateAndEnterDirectory:
-					writer.WriteCommandWithPath(ActionCode.CreateAndEnterDirectory, item.c);
+				case SyncActionList.ActionType.CreateAndEnterDirectory:
+					writer.WriteCommandWithPath(ActionCode.CreateAndEnterDirectory, item.Content);
 					break;
-				case ep1.ActionType.EnterDirectory:
-					writer.WriteCommandWithPath(ActionCode.EnterDirectory, item.c);
+				case SyncActionList.ActionType.EnterDirectory:
+					writer.WriteCommandWithPath(ActionCode.EnterDirectory, item.Content);
 					break;
-				case ep1.ActionType.GoToParentDirectory:
+				case SyncActionList.ActionType.GoToParentDirectory:
 					writer.WriteCommand(ActionCode.GoToParentDirectory);
 					break;
-				case ep1.ActionType.TransferFile:
+				case SyncActionList.ActionType.TransferFile:
 					try
 					{
-						FileOperationRunner.RemoteOperation operation = writer.TransferFile(item.c, files[item.b], ref progress, graph);
+						FileOperationRunner.RemoteOperation operation = writer.TransferFile(item.Content, files[item.NumericID], ref progress, graph);
 						if (relay.results != null)
 						{
-							relay.results[item.b] = operation;
+							relay.results[item.NumericID] = operation;
 						}
 					}
 					catch (Exception ex)
@@ -641,27 +641,27 @@ internal class SyncEngine : IDisposable, IScanPlanner
 						logHost?.OnWarning(new SyncError
 						{
 							Cause = ex,
-							Warning = new SyncWarning(QuickSyncWarningType.CannotReadLocalFile, files[item.b].h, 0)
+							Warning = new SyncWarning(QuickSyncWarningType.CannotReadLocalFile, files[item.NumericID].h, 0)
 						});
 					}
 					break;
-				case ep1.ActionType.DeleteTargetFile:
-					writer.WriteCommandWithPath(ActionCode.DeleteTargetFile, item.c);
+				case SyncActionList.ActionType.DeleteTargetFile:
+					writer.WriteCommandWithPath(ActionCode.DeleteTargetFile, item.Content);
 					break;
-				case ep1.ActionType.DeleteEmptyTargetDirectory:
-					writer.WriteCommandWithPath(ActionCode.DeleteEmptyDirectory, item.c);
+				case SyncActionList.ActionType.DeleteEmptyTargetDirectory:
+					writer.WriteCommandWithPath(ActionCode.DeleteEmptyDirectory, item.Content);
 					break;
-				case ep1.ActionType.DeleteTargetDirectoryRecursively:
-					writer.WriteCommandWithPath(ActionCode.DeleteDirectoryRecursively, item.c);
+				case SyncActionList.ActionType.DeleteTargetDirectoryRecursively:
+					writer.WriteCommandWithPath(ActionCode.DeleteDirectoryRecursively, item.Content);
 					break;
-				case ep1.ActionType.CreateRemoteSymlink:
+				case SyncActionList.ActionType.CreateRemoteSymlink:
 				{
 					// A queued symlink is a key and value joined by a newline; missing either part
 					// stops the whole run.
-					KeyValuePair<string, string> keyValuePair = SizeFormatter.SplitString(item.c, '\n', null, null);
+					KeyValuePair<string, string> keyValuePair = SizeFormatter.SplitString(item.Content, '\n', null, null);
 					if (keyValuePair.Key == null || keyValuePair.Value == null)
 					{
-						throw new Exception("Invalid queued symlink: " + item.c);
+						throw new Exception("Invalid queued symlink: " + item.Content);
 					}
 					string text = PathHelper.GetFileName(keyValuePair.Key);
 					if (relay.symlinks != null)
@@ -677,8 +677,8 @@ internal class SyncEngine : IDisposable, IScanPlanner
 					writer.WriteStringValue(keyValuePair.Value);
 					break;
 				}
-				case ep1.ActionType.PrintStderrMessage:
-					writer.WriteCommandWithPath(ActionCode.PrintStderrMessage, item.c);
+				case SyncActionList.ActionType.PrintStderrMessage:
+					writer.WriteCommandWithPath(ActionCode.PrintStderrMessage, item.Content);
 					break;
 				}
 			}
@@ -707,41 +707,41 @@ internal class SyncEngine : IDisposable, IScanPlanner
 		}
 	}
 
-	public static QuickSyncWarningType MapWarningType(ep1.ActionType actionType)
+	public static QuickSyncWarningType MapWarningType(SyncActionList.ActionType actionType)
 	{
 		switch (actionType)
 		{
-		case ep1.ActionType.CreateAndEnterDirectory:
+		case SyncActionList.ActionType.CreateAndEnterDirectory:
 			return QuickSyncWarningType.CannotCreateTargetDirectory;
-		case ep1.ActionType.EnterDirectory:
-		case ep1.ActionType.GoToParentDirectory:
+		case SyncActionList.ActionType.EnterDirectory:
+		case SyncActionList.ActionType.GoToParentDirectory:
 			return QuickSyncWarningType.UnreadableRemoteDirectory;
-		case ep1.ActionType.TransferFile:
+		case SyncActionList.ActionType.TransferFile:
 			return QuickSyncWarningType.CannotCreateTargetFile;
-		case ep1.ActionType.DeleteTargetFile:
+		case SyncActionList.ActionType.DeleteTargetFile:
 			return QuickSyncWarningType.CannotDeleteTargetFile;
-		case ep1.ActionType.DeleteEmptyTargetDirectory:
-		case ep1.ActionType.DeleteTargetDirectoryRecursively:
+		case SyncActionList.ActionType.DeleteEmptyTargetDirectory:
+		case SyncActionList.ActionType.DeleteTargetDirectoryRecursively:
 			return QuickSyncWarningType.CannotRemoveTargetDirectory;
-		case ep1.ActionType.CreateRemoteSymlink:
+		case SyncActionList.ActionType.CreateRemoteSymlink:
 			return QuickSyncWarningType.CreateSymlinkFailed;
 		default:
 			return QuickSyncWarningType.UnknownRemoteAction;
 		}
 	}
 
-	public IPageReader BuildPlan(IEnumerable<ep1.f> actions)
+	public IPageReader BuildPlan(IEnumerable<SyncActionList.SyncAction> actions)
 	{
 		if (!readyForFileList)
 		{
 			throw new Exception("Remote DravidorSync instance is not ready to receive the file list");
 		}
 		List<byte> list = new List<byte>();
-		foreach (ep1.f item in actions)
+		foreach (SyncActionList.SyncAction item in actions)
 		{
-			if (item.a == ep1.ActionType.TransferFile)
+			if (item.Type == SyncActionList.ActionType.TransferFile)
 			{
-				list.AddRange(BitConverter.GetBytes(item.b));
+				list.AddRange(BitConverter.GetBytes(item.NumericID));
 			}
 		}
 		// File list layout: buffer size, byte count of ids, then one 4-byte file id per transfer

@@ -18,8 +18,8 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 	public readonly SyncOptions transferSettings;
 	List<SyncItem> remoteFiles;
 	protected readonly IExpressionResolver syncHooks;
-	public abstract IPageReader BuildPlan(IEnumerable<ep1.f> files);
-	public abstract void CollectItems(List<ep1.f> actions, List<InstallPath> sources, ref SourceLocation location, IBuildGraphService graph);
+	public abstract IPageReader BuildPlan(IEnumerable<SyncActionList.SyncAction> files);
+	public abstract void CollectItems(List<SyncActionList.SyncAction> actions, List<InstallPath> sources, ref SourceLocation location, IBuildGraphService graph);
 	protected List<SyncItem> RemoteFileTable{get{return remoteFiles;}private set{remoteFiles=value;}}
 	public override string ToString(){return "Command-based file synchronization engine";}
 	bool IsMirrorMode{get{return options.Source==SyncDirection.Upload;}}
@@ -425,14 +425,14 @@ class FileByFileSyncEngine : SyncEngine2
 	public FileByFileSyncEngine(SshConnectionWorker session, DeploymentPlan options, IBuildLogHost reporter, IFileSink sessionSettings, SyncOptions transferSettings, IExpressionResolver syncHooks) : base(session, options, reporter, sessionSettings, transferSettings, syncHooks) {}
 
 	public override string ToString(){return "File-by-file synchronization engine";}
-	public override IPageReader BuildPlan(IEnumerable<ep1.f> files)
+	public override IPageReader BuildPlan(IEnumerable<SyncActionList.SyncAction> files)
 	{
 		if(RemoteFileTable==null)
 			throw new Exception("Remote file table is not defined");
 		return new SourceFileTable(this, RemoteFileTable);
 	}
 	
-	public override void CollectItems(List<ep1.f> actions, List<InstallPath> zIndex, ref SourceLocation param_3, IBuildGraphService uk)
+	public override void CollectItems(List<SyncActionList.SyncAction> actions, List<InstallPath> zIndex, ref SourceLocation param_3, IBuildGraphService uk)
 	{
 		TargetFileInfo[] files = new TargetFileInfo[zIndex.Count];
 		// The directory script runs first and fills in TargetPath for every transferred file.
@@ -479,7 +479,7 @@ class FileByFileSyncEngine : SyncEngine2
 
 		ApplyAttributes(actions, files, zIndex);
 	}
-	void PrepareTargets(List<ep1.f> actions, TargetFileInfo[] ffs)
+	void PrepareTargets(List<SyncActionList.SyncAction> actions, TargetFileInfo[] ffs)
 	{
 		var token = Guid.NewGuid();
 		string markerEchoCommand = token.ToString();
@@ -499,12 +499,12 @@ class FileByFileSyncEngine : SyncEngine2
 				var j = actions[i];
 				switch(j.a)
 				{
-					case ep1.ActionType.CreateAndEnterDirectory:
-					case ep1.ActionType.EnterDirectory:
+					case SyncActionList.ActionType.CreateAndEnterDirectory:
+					case SyncActionList.ActionType.EnterDirectory:
 						// Failing commands echo "cmdfail:i", where i is the index of the action,
 						// so the warning can be reported against that action. The cd to the parent
 						// prints nothing when it fails.
-						if(j.a == ep1.ActionType.CreateAndEnterDirectory)
+						if(j.a == SyncActionList.ActionType.CreateAndEnterDirectory)
 							writer.WriteLine(string.Format ("mkdir \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(j.c), i));
 						// The destination path is tracked locally so that each cd can use an
 						// absolute path. Because of that, a failed cd does not affect the cd
@@ -512,23 +512,23 @@ class FileByFileSyncEngine : SyncEngine2
 						currentDirectory = PathHelper.Combine(currentDirectory,j.c);
 						writer.WriteLine(string.Format ("cd \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(currentDirectory),i));
 						break;
-					case ep1.ActionType.GoToParentDirectory:
+					case SyncActionList.ActionType.GoToParentDirectory:
 						currentDirectory = PathHelper.GetDirectoryName(currentDirectory);
 						writer.WriteLine("cd \"" + EscapeForDoubleQuotes(currentDirectory) + "\"");
 						break;
-					case ep1.ActionType.TransferFile:
+					case SyncActionList.ActionType.TransferFile:
 						ffs[j.b].TargetPath = PathHelper.Combine(currentDirectory,j.c);
 						break;
-					case ep1.ActionType.DeleteTargetFile:
+					case SyncActionList.ActionType.DeleteTargetFile:
 						writer.WriteLine(string.Format ("rm -f \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(j.c), i));
 						break;
-					case ep1.ActionType.DeleteEmptyTargetDirectory:
+					case SyncActionList.ActionType.DeleteEmptyTargetDirectory:
 						writer.WriteLine(string.Format ("rmdir \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(j.c), i));
 						break;
-					case ep1.ActionType.DeleteTargetDirectoryRecursively:
+					case SyncActionList.ActionType.DeleteTargetDirectoryRecursively:
 						writer.WriteLine(string.Format ("rm -rf \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(j.c), i));
 						break;
-					case ep1.ActionType.PrintStderrMessage:
+					case SyncActionList.ActionType.PrintStderrMessage:
 						writer.WriteLine(string.Format ("echo \"cmdfail:{0}\"", i));
 						break;
 					default:
@@ -559,7 +559,7 @@ class FileByFileSyncEngine : SyncEngine2
 				throw new Exception("Failed to create " + options.Destination);
 		}
 	}
-	void ApplyAttributes(List<ep1.f> actions, TargetFileInfo[] files, List<InstallPath> sources)
+	void ApplyAttributes(List<SyncActionList.SyncAction> actions, TargetFileInfo[] files, List<InstallPath> sources)
 	{
 		var token = Guid.NewGuid();
 		string markerEchoCommand = token.ToString();
@@ -575,23 +575,23 @@ class FileByFileSyncEngine : SyncEngine2
 				var j = actions[i];
 				switch(j.a)
 				{
-					case ep1.ActionType.CreateAndEnterDirectory:
-					case ep1.ActionType.EnterDirectory:
+					case SyncActionList.ActionType.CreateAndEnterDirectory:
+					case SyncActionList.ActionType.EnterDirectory:
 						currentDirectory = PathHelper.Combine(currentDirectory,j.c);
 						writer.WriteLine(string.Format ("cd \"{0}\" || echo \"cmdfail:{1}\"", EscapeForDoubleQuotes(currentDirectory),i));
 						break;
-					case ep1.ActionType.GoToParentDirectory:
+					case SyncActionList.ActionType.GoToParentDirectory:
 						currentDirectory = PathHelper.GetDirectoryName(currentDirectory);
 						writer.WriteLine("cd \"" + EscapeForDoubleQuotes(currentDirectory) + "\"");
 						break;
-					case ep1.ActionType.TransferFile:
+					case SyncActionList.ActionType.TransferFile:
 						files[j.b].TargetPath = PathHelper.Combine(currentDirectory,j.c);
 						// Without a FileModeManager, files are set to octal 755.
 						var mode=(fileModeManager!=null?fileModeManager.GetFileMode(sources[j.b]):Convert.ToInt32("755",8));
 						writer.WriteLine("chmod " + Convert.ToString(mode, 8) + " \"" + EscapeForDoubleQuotes(j.c) + "\"");
 						writer.WriteLine(string.Format("touch -d @{0} \"{1}\"", new FileOperationRunner.RemoteOperation(0, files[j.b].Size + options.Timeout.b).g, EscapeForDoubleQuotes(j.c)));
 						break;
-					case ep1.ActionType.CreateRemoteSymlink:
+					case SyncActionList.ActionType.CreateRemoteSymlink:
 						// The action text holds a link path and a link target separated by '\n'.
 						// Only the file name of the path is used, since the script has already
 						// changed into that link's directory.

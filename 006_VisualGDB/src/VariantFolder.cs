@@ -6,14 +6,14 @@ using Dravidor;
 using MeldeTia.Tools;
 using v01 = CMakeServerClient;
 
-abstract class GroupItem<_UnderlyingType> : FileItemBase<_UnderlyingType, ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target> where _UnderlyingType : class
+abstract class GroupItem<_UnderlyingType> : FileItemBase<_UnderlyingType, ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target> where _UnderlyingType : class
 {
-	protected GroupItem(ze1 owner, string text, du2.ImageIndex image, du2.ImageIndex imageIfExpanded, _UnderlyingType item) : base(owner, text, image, imageIfExpanded, owner.ConfigurationRange, item, false) { }
+	protected GroupItem(ze1 owner, string text, ProjectHost.ImageIndex image, ProjectHost.ImageIndex imageIfExpanded, _UnderlyingType item) : base(owner, text, image, imageIfExpanded, owner.ConfigurationRange, item, false) { }
 }
 
 class AdditionalOutputsItem : GroupItem<v01.Message.Reply.CodeModel.ArtifactList>
 {
-	public AdditionalOutputsItem(ze1 owner, v01.Message.Reply.CodeModel.ArtifactList list) : base(owner, "Additional Outputs", du2.ImageIndex.Folder_Output_Closed, du2.ImageIndex.Folder_Output_Open, list)
+	public AdditionalOutputsItem(ze1 owner, v01.Message.Reply.CodeModel.ArtifactList list) : base(owner, "Additional Outputs", ProjectHost.ImageIndex.Folder_Output_Closed, ProjectHost.ImageIndex.Folder_Output_Open, list)
 	{
 		AccessStrategy = new ProjectPath($"cmake://{list.RelatedTarget?.FullPath}/outputs");
 	}
@@ -26,7 +26,7 @@ class AdditionalOutputsItem : GroupItem<v01.Message.Reply.CodeModel.ArtifactList
 
 class ReferencesItem : GroupItem<v01.Message.Reply.CodeModel.ReferenceList>, ICommandHandler
 {
-	public ReferencesItem(ze1 owner, v01.Message.Reply.CodeModel.ReferenceList list) : base(owner, "References", du2.ImageIndex.Reference, du2.ImageIndex.Reference, list)
+	public ReferencesItem(ze1 owner, v01.Message.Reply.CodeModel.ReferenceList list) : base(owner, "References", ProjectHost.ImageIndex.Reference, ProjectHost.ImageIndex.Reference, list)
 	{
 		AccessStrategy = new ProjectPath($"cmake://{list.RelatedTarget?.FullPath}/references");
 		// The node handles its own commands, answering only for f1.v.

@@ -108,7 +108,7 @@ partial class PartitionTableItem : po
 		SetSimpleBoolPropety("PARTITION_TABLE_CUSTOM", layout == pt.Custom);
 	}
 
-	public override fl CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
 		var prop = new kh3(new BrowseObject(this), m2, "Partition Table Properties");
 		return prop;
@@ -407,7 +407,7 @@ class PartitionItem : po, mx1, pe1, rd2
 	BindingContext mModule;
 	int mID;
 
-	public override fl CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
 		var prop = new kh3(CreateBrowseObject(), m2, "Partition Properties");
 		return prop;

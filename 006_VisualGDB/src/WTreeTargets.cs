@@ -4,9 +4,9 @@ using Dravidor;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using v01 = CMakeServerClient;
 
-class VirtualFolderItem : na<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>
+class VirtualFolderItem : na<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>
 {
-	public VirtualFolderItem(ze1 owner, VirtualSourceFolder.BackendObject<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target> backend, bw2<ze1> context) : base(owner, backend, context, du2.ImageIndex.Folder_Filter_Closed, du2.ImageIndex.Folder_Filter_Open)
+	public VirtualFolderItem(ze1 owner, VirtualSourceFolder.BackendObject<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target> backend, bw2<ze1> context) : base(owner, backend, context, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open)
 	{
 	}
 
@@ -15,19 +15,19 @@ class VirtualFolderItem : na<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Ta
 		var target = Backend.Target;
 		// Any existing item not tied to this backend's target (including items that are not
 		// records of qj1) gives kg.b; otherwise kg.d.
-		if(existingItems.FirstOrDefault(i => !ReferenceEquals(((i as ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.TreeItemRecord)?.Item as qj1)?.Target, target))!=null)
+		if(existingItems.FirstOrDefault(i => !ReferenceEquals(((i as ListItemBase<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.TreeItemRecord)?.Item as qj1)?.Target, target))!=null)
 			return kg.b;
 		return kg.d;
 	}
 }
 
-class ProxyFolderItem: p01<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>
+class ProxyFolderItem: p01<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>
 {
-	public ProxyFolderItem(ze1 owner, ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.h1 item, kv2 faultChecker) : base(owner, item, faultChecker, du2.ImageIndex.Folder_Filter_Closed, du2.ImageIndex.Folder_Filter_Open)
+	public ProxyFolderItem(ze1 owner, ListItemBase<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.h1 item, kv2 faultChecker) : base(owner, item, faultChecker, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open)
 	{
 	}
 
-	protected override void RebuildChildren(ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.h1 b)
+	protected override void RebuildChildren(ListItemBase<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.h1 b)
 	{
 		// Without an item the callbacks are cleared so no stale handler from a previous rebuild
 		// stays attached.
@@ -45,13 +45,13 @@ class ProxyFolderItem: p01<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Targ
 	}
 }
 
-class ChildFolderItem : wx1<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>
+class ChildFolderItem : wx1<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>
 {
-	public ChildFolderItem(ze1 owner, ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.q1 target, kv2 faultChecker) : base(owner, target, faultChecker, du2.ImageIndex.Folder_Normal_Closed, du2.ImageIndex.Folder_Normal_Open)
+	public ChildFolderItem(ze1 owner, ListItemBase<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.q1 target, kv2 faultChecker) : base(owner, target, faultChecker, ProjectHost.ImageIndex.Folder_Normal_Closed, ProjectHost.ImageIndex.Folder_Normal_Open)
 	{
 	}
 
-	protected override void RebuildChildren(ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.q1 b)
+	protected override void RebuildChildren(ListItemBase<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.q1 b)
 	{
 		// The path is set first because the redirection below uses it.
 		AccessStrategy = _owner.GetItemPath(b.Path);
