@@ -21,8 +21,8 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 	public void ResolveMainComponent(ref CMakeFileApi.Message.Reply.CodeModel.Target lib) {
 		// Reference comparison: this one target is replaced by the main component. If no main
 		// component is known, an exception is thrown.
-		if ((object)lib == Env.CurrentModel?.c) {
-			lib = Env.CurrentModel?.b ?? throw new Exception("Failed to locate main ESP-IDF component");
+		if ((object)lib == Env.CurrentModel?.MainTarget) {
+			lib = Env.CurrentModel?.MainComponent ?? throw new Exception("Failed to locate main ESP-IDF component");
 		}
 	}
 

@@ -174,7 +174,7 @@ class LibraryComponentPage : TargetPage, IComponentSettingsSource
 class IdfMainComponentPage : LibraryComponentPage, IActivatablePage
 {
 	private readonly LibraryComponentPage MainComponentPage;
-	private EspIdfProjectTargets _Targets;
+	private EspIdfTargetInfo _Targets;
 
 	public override TargetManagerBase.BuildState GetBuildState()
 	{
@@ -185,7 +185,7 @@ class IdfMainComponentPage : LibraryComponentPage, IActivatablePage
 	/// Fails at construction if the main target is missing; the main component is not checked here
 	/// and may be null.
 	/// </summary>
-	public IdfMainComponentPage(CMakeProjectNode project, EspIdfProjectTargets targets) : base(project, targets.MainTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
+	public IdfMainComponentPage(CMakeProjectNode project, EspIdfTargetInfo targets) : base(project, targets.MainTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
 	{
 		MainComponentPage = new LibraryComponentPage(project, targets.MainComponent, false);
 		IsExpandedByDefault = true;
@@ -213,7 +213,7 @@ class IdfMainComponentPage : LibraryComponentPage, IActivatablePage
 
 	public override bool AcceptSelection(object value)
 	{
-		var targets = value as EspIdfProjectTargets;
+		var targets = value as EspIdfTargetInfo;
 		if (targets == null)
 			return false;
 		// Targets are stored before the null checks, so FilterItems sees the latest set even when
@@ -231,7 +231,7 @@ class IdfMainComponentPage : LibraryComponentPage, IActivatablePage
 	{
 		// Child order is fixed: component group, target group, the main component's own items,
 		// config item, then extra items.
-		items = new ProjectItemProvider[] { _Targets.ComponentsGroup, _Targets.TargetsGroup }
+		items = new ProjectItemProvider[] { _Targets.CustomComponents, _Targets.ExtraTargets }
 			.Concat(MainComponentPage.GetItems())
 			.Concat(new ProjectItemProvider[] { _Targets.ConfigItem })
 			.Concat(Context.GetAdditionalItems());

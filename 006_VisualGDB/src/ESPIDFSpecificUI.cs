@@ -213,7 +213,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 			var idfPath = CachedInfo?.IdfPath;
 			// The first EXECUTABLE target is taken as the primary one; without it the ESP-IDF
 			// model cannot be built.
-			info.Primary = (model.AllTargets.FirstOrDefault(f => f.type == "EXECUTABLE") ??
+			info.MainTarget = (model.AllTargets.FirstOrDefault(f => f.type == "EXECUTABLE") ??
 				throw new Exception("Failed to locate the primary target of the ESP-IDF project"));
 			if (state is ComponentState)
 				info.CustomComponents.Model = (state as ComponentState).Model;
@@ -221,7 +221,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 				info.CustomComponents.Model = null;
 			foreach (var target in model.AllTargets)
 			{
-				if (target != info.Primary)
+				if (target != info.MainTarget)
 				{
 					if (target.type == "STATIC_LIBRARY")
 					{

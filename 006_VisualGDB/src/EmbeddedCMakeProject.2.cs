@@ -19,9 +19,9 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     this.itemViewFactory = new ItemViewFactory();
   }
 
-  protected override CMakeEditManager CreateHost() { return new EmbeddedProjectHost(this); }
+  protected override CMakeEditManager CreateHost() { return new EmbeddedTargetNode(this); }
 
-  public EmbeddedProjectHost Host { get { return (EmbeddedProjectHost)this.r6; } }
+  public EmbeddedTargetNode Host { get { return (EmbeddedTargetNode)this.r6; } }
 
   public BspLocation GetBspLocation(ProjectModel.BuildTarget a) {
     var name = a?.dwf?.name; if (name == null) return default(BspLocation);

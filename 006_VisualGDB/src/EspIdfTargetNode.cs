@@ -17,7 +17,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 	public EspIdfTargetNode(EspIdfProject project, EspIdfTargetInfo info) : base(project, info.MainTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
 	{
 		// The component node is created before TrySetTarget, which depends on it.
-		m_MainComponent = new StaticLibraryTargetNode(project, info.ComponentTarget, false);
+		m_MainComponent = new StaticLibraryTargetNode(project, info.MainComponent, false);
 		AutoExpand = true;
 		m_Info = info;
 		ImageIndex = CMakeIcons.ImageIndex.Espressif;
@@ -51,20 +51,20 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 		// The info is stored before the null checks, so PrependPseudoItems can use it even when
 		// setting the target fails.
 		m_Info = info;
-		if (info.MainTarget == null || info.ComponentTarget == null)
+		if (info.MainTarget == null || info.MainComponent == null)
 			return false;
 		HardMinimize = PathHelper.GetFileNameWithoutExtension(info.MainTarget.name);
 		// The component is set first; if that fails, the main target is not set.
-		return m_MainComponent.TrySetTarget(info.ComponentTarget) && base.TrySetTarget(info.MainTarget);
+		return m_MainComponent.TrySetTarget(info.MainComponent) && base.TrySetTarget(info.MainTarget);
 	}
 
 	protected override void PrependPseudoItems(ref IEnumerable<BuildTarget> items)
 	{
 		// Replaces the base items instead of extending them. Order is configuration, components,
 		// main component sources, SDK, then provider nodes.
-		items = new BuildTarget[] { m_Info.ConfigurationNode, m_Info.ComponentsNode }
+		items = new BuildTarget[] { m_Info.ConfigurationNode, m_Info.CustomComponents }
 			.Concat(m_MainComponent.CollectSourceItems())
-			.Concat(new BuildTarget[] { m_Info.SdkNode })
+			.Concat(new BuildTarget[] { m_Info.IdfComponents })
 			.Concat(Project.GetSourceFileProviders());
 	}
 

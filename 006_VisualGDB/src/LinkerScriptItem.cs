@@ -40,7 +40,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>,
         return false;
     }
 
-    public EmbeddedProjectHost Services
+    public EmbeddedTargetNode Services
     {
         get { return ((EmbeddedCMakeProject)ccw).Host; }
     }

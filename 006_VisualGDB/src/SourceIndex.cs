@@ -75,6 +75,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 	{
 		m_CacheEnabled = cacheEnabled;
 		Index.SetOptions(ref options);
+		GlobalOptions.Current = options;
 		IsVerbose = verbose;
 	}
 

@@ -329,9 +329,9 @@ public class AutoCompleteTextBox: TextBox, IWindowHost
         // the popups open, and Focus() then gives focus back to the box.
         suppressLostFocus = true;
         
-        dropDown.c_2 = currentSuggestion.Tooltip;
-        dropDown.l = true;
-        dropDown.g(this, 0, false);
+        dropDown.LongText = currentSuggestion.Tooltip;
+        dropDown.shortenLongText = true;
+        dropDown.Show(this, 0, false);
         
         Focus();
         suppressLostFocus = false;
