@@ -503,7 +503,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         return PathNames.Combine(dir, relativePath);
     }
 
-    public FileOperationResult RenameSourceFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item, string newName)
+    public FileOperation RenameSourceFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item, string newName)
     {
         CppCodeModel model = item.Source as CppCodeModel;
         if (model != null)
@@ -518,7 +518,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         return RemoteFileSystem.FileExists(uri.Path);
     }
 
-    public FileOperationResult DeleteSourceFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
+    public FileOperation DeleteSourceFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
     {
         CppCodeModel model = item.Source as CppCodeModel;
         if (model != null)

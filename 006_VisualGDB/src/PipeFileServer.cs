@@ -67,8 +67,8 @@ public class PipeFileServer : IDisposable
 		}
 
 		Source = source;
-		Source.QueryFileVersionHasCompleted += OnEntryChanged;
-		Source.QueueCallbackOnRfsThread += PostAction;
+		Source.StatReceived += OnEntryChanged;
+		Source.ThreadStartRequested += PostAction;
 		_Thread = new Thread(ThreadEntryPoint);
 		_Thread.Start();
 	}
@@ -204,7 +204,7 @@ public class PipeFileServer : IDisposable
 		}
 		if (queryFilePaths.Length != 0)
 		{
-			ProjectGroup2[] found = Source.QueryFileVersionHashes(queryFilePaths);
+			ProjectGroup2[] found = Source.GetFileStats(queryFilePaths);
 			lock (_FileInfoAndHashMap)
 			{
 				foreach (var group in found)
@@ -352,10 +352,10 @@ public class PipeFileServer : IDisposable
 					byte[] content = null;
 					try
 					{
-						FileContentResult referencedFile = Source.QueryEditorFileContent(filePath);
-						BitConverter.GetBytes((ulong)referencedFile.content.Length).CopyTo(fileData, 9);
-						BitConverter.GetBytes(referencedFile.hash).CopyTo(fileData, 17);
-						content = referencedFile.content;
+						FileContentResult referencedFile = Source.OpenFile(filePath);
+						BitConverter.GetBytes((ulong)referencedFile.Contents.Length).CopyTo(fileData, 9);
+						BitConverter.GetBytes(referencedFile.LastModified).CopyTo(fileData, 17);
+						content = referencedFile.Contents;
 					}
 					catch (Exception ex)
 					{

@@ -56,6 +56,11 @@ class RemoteFileIndex : IDisposable, IFileSystemEditor, FileSystemProvider, IRem
 		_searchConnection = new ConnectionHolder(settings);
 	}
 
+	/// <summary>
+	/// Clients start in the host's root, addressed through the URL prefix.
+	/// </summary>
+	public string DefaultWorkingFolder => UrlPrefix + "/";
+
 	public event EventHandler<EntryChangedEventArgs> StatReceived;
 
 	public event Action<ThreadStart> ThreadStartRequested;

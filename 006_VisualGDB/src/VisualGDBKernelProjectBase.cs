@@ -154,12 +154,12 @@ internal class ProjectFileNode : SourceFileItemBase<KernelProject, LinuxKernelHo
     /// </summary>
     protected override bool CanRenameFile => Project.HasSourceItem(Entry);
 
-    protected override FileOperationResult DeleteFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, bool permanent)
+    protected override FileOperation DeleteFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, bool permanent)
     {
         return Project.DeleteSourceFile(entry);
     }
 
-    protected override FileOperationResult RenameFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, string newName)
+    protected override FileOperation RenameFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, string newName)
     {
         return Project.RenameSourceFile(entry, newName);
     }
