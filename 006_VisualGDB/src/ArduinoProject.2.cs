@@ -329,7 +329,7 @@ internal partial class ArduinoProject : ProjectBase,
 		}
 	}
 
-	public override qx CreateNode(o7 obj, hb2 context)
+	public override qx CreateNode(o7 obj, NodeServices context)
 	{
 		switch (obj)
 		{
@@ -521,7 +521,7 @@ internal partial class ArduinoProject : ProjectBase,
 		return true;
 	}
 
-	public override void WaitForCodeModel(pw2 context, ConfigurationBase configuration, p72 output, h51 extra)
+	public override void WaitForCodeModel(pw2 context, ConfigurationBase configuration, p72 output, BuildEventArgs extra)
 	{
 		if (i1)
 		{
@@ -1139,7 +1139,7 @@ internal partial class ArduinoProject : ProjectBase,
 			};
 		}
 
-		protected override f32 CreateRunner(hr1 parameters)
+		protected override IManagedCommand CreateRunner(ITextOutput parameters)
 		{
 			// The working directory must exist before the runner writes the code model file into
 			// it.

@@ -179,7 +179,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 
 			if (lineFilters != null)
 			{
-				f6 progress = default(f6);
+				TransformState progress = default(TransformState);
 				foreach (ITransformer filter in lineFilters)
 				{
 					filter.Transform(ref line, ref progress);

@@ -141,7 +141,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
         else
             relative = PathUtils.GetRelativePath(dir.n, Path.GetDirectoryName(path), false).Replace('\\', '/');
 
-        gu model = a4.c_2;
+        IDeviceCatalog model = a4.c_2;
         ItemUri listsFile = ((l03)a4).o(dir.h + "/CMakeLists.txt");
         c8 list = ((dp1)model).a_4(listsFile.p(), true);
 
@@ -281,7 +281,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
         return y1.GetOrDefault(target.UniqueID);
     }
 
-    private static wd TryParseFile(gu model, d53 p)
+    private static wd TryParseFile(IDeviceCatalog model, SourcedPath p)
     {
         try
         {
@@ -653,7 +653,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
         statements.l_2(new string[] { "", template.ApplyTemplate(statementTemplate) });
         a4.c_2.c_2(null);
         if (firstFile != null && (flags & i3.c) != 0)
-            a4.c_2.a_2(new d53(firstFile), true);
+            a4.c_2.a_2(new SourcedPath(firstFile), true);
     }
 
     public void RemoveTarget(ProjectModel.BuildTarget c, bool b = true)
@@ -1368,7 +1368,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
         // statements are written.
         File.WriteAllText(cmakeFile, "");
 
-        gu model = a4.c_2;
+        IDeviceCatalog model = a4.c_2;
         ItemUri listsFile = ((l03)a4).o(cmakeFile);
         c8 listOfCMakeStatements = ((dp1)model).a_4(listsFile.p(), true);
         var files = w.Contents.AllFilesRecursively.ArraySelect(t => PathUtils.GetRelativePath(w.FinalPath, t, false).Replace('\\', '/'));

@@ -326,7 +326,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		}
 	}
 
-	private class BuildRequestArgs : h51
+	private class BuildRequestArgs : BuildEventArgs
 	{
 		public lj.Message.Reply.CodeModel.Target c;
 		public new bool a;
@@ -475,10 +475,10 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		if (Handler == null)
 			return;
 
-		// BuildRequestArgs.a hides h51.a, so the cast is needed to set the base field to the
+		// BuildRequestArgs.a hides BuildEventArgs.a, so the cast is needed to set the base field to the
 		// context, while Args.a holds the install flag.
 		var Args = new BuildRequestArgs { c = Target };
-		((h51)Args).a = Context;
+		((BuildEventArgs)Args).a = Context;
 		Args.a = Install;
 		Args.b = DisconnectRawTerminal;
 		Handler.Invoke(this, Args);
@@ -543,7 +543,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		return new o7[] { CurrentModel.c, new SettingsFileList(Path.GetDirectoryName(bms.SavedFileName), v.ProjectModeSettings.ExtraFiles) };
 	}
 
-	public event EventHandler<h51> BuildRequested;
+	public event EventHandler<BuildEventArgs> BuildRequested;
 
 	public void SetActiveConfiguration(ConfigurationBase d)
 	{
@@ -1289,7 +1289,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		return true;
 	}
 
-	protected override IDELevelProjectInfoForBuilding CreateBuildInfo(ConfigurationBase Config0, h51 Request)
+	protected override IDELevelProjectInfoForBuilding CreateBuildInfo(ConfigurationBase Config0, BuildEventArgs Request)
 	{
 		if (!(Config0 is CMakeConfiguration Config))
 			throw new Exception("Invalid CMake configuration object");

@@ -101,7 +101,7 @@ internal class IdfComponentManager : CMakeEditManager
 
                 string sourceFile = Path.Combine(componentDir, result.FinalName + ".cpp");
                 File.WriteAllText(sourceFile, "//TODO: add code for your component here");
-                _context.c_2.a_2(new d53(sourceFile), true);
+                _context.c_2.a_2(new SourcedPath(sourceFile), true);
 
                 string header = "#Created by VisualKernel. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n";
                 // The style of the existing project decides the form: idf_component_register if

@@ -171,7 +171,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		x3.f(_Project.y1.g, "rm " + QuoteArgument(libraryName), new CommandSession(this, libraryName, null), new ModifiedEnvirionment.Record[0]);
 	}
 
-	private class CommandSession : hr1
+	private class CommandSession : ITextOutput
 	{
 		readonly List<string> messageLog = new List<string>();
 		readonly Action<string> _AppendToLog;
@@ -189,7 +189,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 			_AppendToLog = line => log?.a(line);
 		}
 
-		public void LineReceived(f32 source, qp2 stream, string line)
+		public void LineReceived(IManagedCommand source, IO.StdStream stream, string line)
 		{
 			_AppendToLog(line);
 
@@ -200,7 +200,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		/// <summary>
 		/// Results are marshalled through qx1.q2 before touching the project or showing messages.
 		/// </summary>
-		public void SessionTerminated(f32 source, int? exitCode)
+		public void SessionTerminated(IManagedCommand source, int? exitCode)
 		{
 			// A null exit code (no exit status) counts as failure.
 			if (exitCode == 0)

@@ -294,7 +294,7 @@ partial class PythonDebugSession : GdbSessionBase
         }
     }
 
-    public override void StartDebugSession(DebugContext context, GdbClient client, RemoteFileAccess fileAccess, StartupState state)
+    public override void StartDebugSession(DebugContext context, GdbSession client, RemoteFileAccess fileAccess, StartupState state)
     {
         // A core dump must not be started. Under gdbserver the process already exists and is
         // continued. Otherwise gdb runs it.
@@ -324,7 +324,7 @@ partial class PythonDebugSession : GdbSessionBase
             };
     }
 
-    public override void ConfigureGdbClient(DebugContext context, GdbClient client, GdbStartupContext startupContext, GDBStartup startup, StartupState state)
+    public override void ConfigureGdbClient(DebugContext context, GdbSession client, GdbStartupContext startupContext, GDBStartup startup, StartupState state)
     {
         if (!Parameters.ProfilingMode)
             return;
@@ -332,7 +332,7 @@ partial class PythonDebugSession : GdbSessionBase
         // The separate symbol file is loaded before connecting so the interpreter's frames
         // resolve. gdb is given forward slashes.
         if (!String.IsNullOrEmpty(Symbols.PythonExecutableSymbols))
-            client.SyncCommand($"-file-symbol-file {Symbols.PythonExecutableSymbols.Replace('\\', '/')}");
+            client.ExecuteCommand("{0}", $"-file-symbol-file {Symbols.PythonExecutableSymbols.Replace('\\', '/')}");
 
         PrepareDebugSession(client, context, Settings.GDBServerPort, false);
     }

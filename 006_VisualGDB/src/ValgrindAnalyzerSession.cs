@@ -48,7 +48,7 @@ class ValgrindAnalyzerSession: c41
 		get { return toolArguments; }
 	}
 
-	public override void SubscribeEvents(GdbClient controller, DebugContext context)
+	public override void SubscribeEvents(GdbSession controller, DebugContext context)
 	{
 		base.SubscribeEvents(controller, context);
 		((df)controller).g1 += OnGDBForegroundCommand;

@@ -19,7 +19,7 @@ using VisualGDB.ProjectEngine;
 using IOleServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 
 [ComVisible(true)]
-internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCfgProvider, IPersistFileFormat, IPersist, IClangJalsaVioCompatibleProjectHost, gu, dp1, IVsSccProject2, IVsProject3, ih3
+internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCfgProvider, IPersistFileFormat, IPersist, IClangJalsaVioCompatibleProjectHost, IDeviceCatalog, dp1, IVsSccProject2, IVsProject3, ih3
 {
     private const uint FindToolWindowFlags = 0x800000;
     private const int InfoBarHostPropertyId = -5033;
@@ -302,7 +302,7 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
             if (q1.o_2()?.x_2(k) ?? false)
             {
                 l = 1;
-                n = d1(new d53(k, ue3.f));
+                n = d1(new SourcedPath(k, ue3.f));
                 if (m != null && m.Length > 0)
                     m[0] = VSDOCUMENTPRIORITY.DP_External;
                 return 0;
@@ -340,7 +340,7 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
     internal int OpenItemInFrame(uint a, ref Guid b, nint c, y9.m d, out IVsWindowFrame e, y9.b f = null)
     {
         var g = o1(a, false);
-        d53 m;
+        SourcedPath m;
         // Item ids with no hierarchy node are opened from the descriptor n1 returns. If that has
         // no path, the id is rejected.
         if (g == null)
@@ -511,9 +511,9 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
             g = new y9.b { ig = f, c = c };
         return OpenItemInFrame(b, ref e, d, y9.m.c, out a, g);
     }
-    public c8 GetDocumentEntry(d53 h, bool r) => this.r.d(this, h, r);
-    public fu GetDocumentFile(d53 h) => r.b(this, h);
-    public string ReadItemText(d53 g)
+    public c8 GetDocumentEntry(SourcedPath h, bool r) => this.r.d(this, h, r);
+    public fu GetDocumentFile(SourcedPath h) => r.b(this, h);
+    public string ReadItemText(SourcedPath g)
     {
         try
         {
@@ -541,12 +541,12 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
             if (h.l.b != 0)
                 base.h2.c(this, h.l);
     }
-    protected override void NotifyItemChanged(uint b, IProjectNode2 c, d53 d, string a)
+    protected override void NotifyItemChanged(uint b, IProjectNode2 c, SourcedPath d, string a)
     {
         base.NotifyItemChanged(b, c, d, a);
         r.h(d, a);
     }
-    public void NavigateToDocument(d53 b, bool a)
+    public void NavigateToDocument(SourcedPath b, bool a)
     {
         try
         {
@@ -558,7 +558,7 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
         {
             // The navigation target is always cleared in finally, so IsDocumentInProject matches
             // it only while the open call is in progress.
-            f = default(d53);
+            f = default(SourcedPath);
         }
     }
     public int SccGlyphChanged(int d, uint[] c, VsStateIcon[] a, uint[] b)
@@ -651,7 +651,7 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
             // Local paths are always accepted. Paths containing "://" are accepted only if the
             // remote file access manager recognizes them.
             if (!s || (q1.o_2()?.x_2(pszName) ?? false))
-                pgrfItem = d1(new d53(pszName, s ? ue3.f : ue3.c));
+                pgrfItem = d1(new SourcedPath(pszName, s ? ue3.f : ue3.c));
         }
         if (pgrfItem == 0)
             return qy2.u2;
@@ -678,7 +678,7 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
         eo2.x.d("Unsupported TransferItem(" + a + " => " + c + ")");
         throw new oz1();
     }
-    public ObservableCollection<string> GetDocumentLines(d53 h)
+    public ObservableCollection<string> GetDocumentLines(SourcedPath h)
     {
         var l = r.i(this, h, true, out uint n);
         var m = vi2.i(l);
