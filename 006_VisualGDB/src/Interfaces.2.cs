@@ -98,7 +98,7 @@ public interface IRegisterMap
 
 internal interface IDescriptorFactory
 {
-	DescriptorObject Create(string name);
+	ProgressInfo2 Create(string name);
 }
 
 public interface IStreamProvider
@@ -145,7 +145,7 @@ public interface IIndexLookup
 public interface IFrameworkConfiguration
 {
 	ConfiguredFrameworkSet Frameworks { get; set; }
-	Dictionary<string, FrameworkConfigurationEntry> Configurations { get; set; }
+	Dictionary<string, ConfiguredFrameworkSet> Configurations { get; set; }
 }
 
 internal interface IKernelBuildTask

@@ -9,8 +9,8 @@ public interface IDebugValueInfo
     string UniqueID { get; }
     string TypeName { get; }
     ChangeFlags Source { get; }
-    DebugValue Value { get; }
-    DebugValueOwner Owner { get; }
+    ze1 Value { get; }
+    nf2 Owner { get; }
     VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.ITracedDataValueView ValueView { get; }
 }
 

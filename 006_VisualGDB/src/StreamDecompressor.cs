@@ -45,12 +45,12 @@ public partial class StreamDecompressor : IDisposable
 		private class DecompressionStream : StreamViewBase
 		{
 			readonly SegmentStream source;
-			readonly Decompressor decompressor;
+			readonly IPayloadReader decompressor;
 			readonly long length;
 			long position;
-			DecompressionReader reader;
+			IByteReader reader;
 
-			public DecompressionStream(SegmentStream source, Decompressor decompressor, long length)
+			public DecompressionStream(SegmentStream source, IPayloadReader decompressor, long length)
 			{
 				this.source = source;
 				this.decompressor = decompressor;
@@ -74,7 +74,7 @@ public partial class StreamDecompressor : IDisposable
 						DisposeHelper.b(ref reader);
 						source.Position = 0;
 						position = 0;
-						reader = decompressor.a_2(source);
+						reader = decompressor.ReadPayload(source);
 					}
 
 					byte[] buffer = null;
@@ -86,7 +86,7 @@ public partial class StreamDecompressor : IDisposable
 						int chunk = (int)Math.Min(buffer.Length, value - Position);
 						// A short read while skipping means the data ended early or is corrupt, so
 						// it throws instead of looping forever.
-						if (reader.a_2(buffer, 0, chunk) != chunk)
+						if (reader.Read(buffer, 0, chunk) != chunk)
 							throw new Exception("Failed to read compressed data at offset " + position);
 						position += chunk;
 					}
@@ -98,7 +98,7 @@ public partial class StreamDecompressor : IDisposable
 				// Count is clamped against Length so reads never go past the declared decompressed
 				// size.
 				count = StreamClamp.a(count, position, Length);
-				int done = reader.a_2(buffer, offset, count);
+				int done = reader.Read(buffer, offset, count);
 				if (done > 0)
 					position += done;
 				return done;
