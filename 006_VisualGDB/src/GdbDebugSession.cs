@@ -396,7 +396,7 @@ internal class GdbDebugSession : IDisposable
         return new SimpleGdbSession(gdb, launch, this);
     }
 
-    public bool ConnectToStub(DebuggerSession gdb, LaunchResult launch, ProjectContext4 context, EmbeddedTraceSettings traceSettings = null)
+    public bool ConnectToStub(DebuggerSession gdb, LaunchResult launch, ProjectContext4 context, EmbeddedSoftwareTracingSettings traceSettings = null)
     {
         if (StubInstance == null)
             return false;
@@ -408,7 +408,7 @@ internal class GdbDebugSession : IDisposable
 
         var fullElf = context.CommandTransformer.Expand("$(TargetPath)");
 
-        if (traceSettings != null && traceSettings.EnableTracing)
+        if (traceSettings != null && traceSettings.TraceWhileDebugging)
         {
             Logger.Log3.WriteLine("Embedded tracing is enabled. Starting tracing client.");
             IInstructionTracer t = (StubInstance as IGDBStubInstance3)?.TryCreateInstructionTracer();

@@ -275,7 +275,7 @@ public class StringTable
 	}
 }
 
-public class BrowserSession : DisposableObject
+public class BrowserSession : DisposableBase
 {
 	INativeCodeBrowser browser;
 	readonly DatabaseBuilder builder;
