@@ -195,7 +195,7 @@ class IdfMainComponentPage : LibraryComponentPage, IActivatablePage
 		AcceptSelection(targets);
 	}
 
-	public override FileSpec RootFolder => new FileSpec(Context.ProjectDirectory);
+	public override SourcedPath RootFolder => new SourcedPath(Context.ProjectDirectory);
 
 	protected override void ReplaceExportedSettings(List<ProjectItem2> entries)
 	{

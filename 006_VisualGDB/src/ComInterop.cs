@@ -168,7 +168,7 @@ public interface IFileEnumerator
 	/// <summary>
 	/// Count should equal the queries array length, since the native side reads that many elements.
 	/// </summary>
-	IRecordSet EnumerateItems([MarshalAs(UnmanagedType.LPArray)] FileQuery[] queries, int count);
+	IRecordSet EnumerateItems([MarshalAs(UnmanagedType.LPArray)] LookupRequest[] queries, int count);
 	/// <summary>
 	/// Patterns go as an array of UTF-16 string pointers.
 	/// </summary>

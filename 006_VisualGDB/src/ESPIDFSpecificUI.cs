@@ -123,7 +123,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 	/// Flashing arguments are an extra on top of the base debug info; any failure is only logged,
 	/// leaving the base settings in effect.
 	/// </summary>
-	protected override void ConfigureDebugInfo(VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging debuggingInfo, ExtendedThread privateThread, PipelineTargetItem target)
+	protected override void ConfigureDebugInfo(VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging debuggingInfo, CMakeBuildConfiguration privateThread, PipelineTargetItem target)
 	{
 		base.ConfigureDebugInfo(debuggingInfo, privateThread, target);
 
@@ -162,7 +162,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		}
 	}
 
-	protected override void PopulateProjectInfo(VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding buildInfo, ExtendedThread privateThread)
+	protected override void PopulateProjectInfo(VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding buildInfo, CMakeBuildConfiguration privateThread)
 	{
 		base.PopulateProjectInfo(buildInfo, privateThread);
 		if (buildInfo.CMakeInfo != null)

@@ -78,7 +78,7 @@ class EspIdfComponentManager : TargetManagerBase
 
 			var sourceFile = Path.Combine(fullDirName, result.FinalName + ".cpp");
 			File.WriteAllText(sourceFile, "//TODO: add code for your component here");
-			_Project.ItemSupplier.OpenFile(new FileSpec(sourceFile), true);
+			_Project.ItemSupplier.OpenFile(new SourcedPath(sourceFile), true);
 			File.WriteAllText(cmakeFile, "#Created by VisualGDB. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n\nset(COMPONENT_SRCS \"" + result.FinalName + ".cpp\")\nset(COMPONENT_ADD_INCLUDEDIRS \".\")\n\nregister_component()\n");
 			dirName = ESPIDF_ToRelativeOrAbsolutePath(_Project.MakeAbsolute(listsLocation.Root).FullName, fullDirName);
 		}

@@ -1,8 +1,8 @@
 class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
 {
-    private FolderModel _Folder;
+    private SpiffsNode _Folder;
 
-    public FolderNode(ArduinoProject project, NodeProvider<ItemKey> provider, FolderModel folder)
+    public FolderNode(ArduinoProject project, NodeProvider<ItemKey> provider, SpiffsNode folder)
       : base(project, provider, folder, i1.ImageIndex.Tree, i1.ImageIndex.Tree)
     {
         this.d_4 = new FolderCommands(this);
@@ -14,8 +14,8 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
             return false;
 
         // The folder is taken from the accepted point, so the browse properties read whatever
-        // model was last accepted; a non-FolderModel point sets it to null.
-        this._Folder = point as FolderModel;
+        // model was last accepted; a non-SpiffsNode point sets it to null.
+        this._Folder = point as SpiffsNode;
         return true;
     }
 
@@ -35,7 +35,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
 
         private te1.SpiffsSummary Summary
         {
-            get { return _Item._Folder.a; }
+            get { return _Item._Folder.Partition; }
         }
 
         public string ImageFile
@@ -114,7 +114,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
                 CommandId de = (CommandId)action;
                 if (de == CommandId.ProgramSpiffsImage)
                 {
-                    ((ArduinoProject)_Owner.ccw).ProgramSpiffsImage(_Owner._Folder.a);
+                    ((ArduinoProject)_Owner.ccw).ProgramSpiffsImage(_Owner._Folder.Partition);
                     return;
                 }
             }

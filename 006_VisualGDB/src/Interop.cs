@@ -13,7 +13,7 @@ using Microsoft.Win32.SafeHandles;
 [DefaultMember("Name")]
 [Guid("2FE352EA-FD1F-11D2-B1F4-00C04F8EEB3E")]
 [ComVisible(true)]
-public class ContextMenuHandler : FolderItem2, FolderItem
+public class ContextMenuHandler : FolderItem2
 {
 	/// <summary>
 	/// InternalCall with extern means there is no managed body; every call goes through the COM
