@@ -19,9 +19,9 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     this.itemViewFactory = new ItemViewFactory();
   }
 
-  protected override CMakeEditManager CreateHost() { return new EmbeddedProjectHost(this); }
+  protected override CMakeEditManager CreateHost() { return new EmbeddedTargetNode(this); }
 
-  public EmbeddedProjectHost Host { get { return (EmbeddedProjectHost)this.r6; } }
+  public EmbeddedTargetNode Host { get { return (EmbeddedTargetNode)this.r6; } }
 
   public BspLocation GetBspLocation(ProjectModel.BuildTarget a) {
     var name = a?.dwf?.name; if (name == null) return default(BspLocation);
@@ -511,7 +511,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   private class ItemViewFactory : ItemOptions {
-    public override hs2 CreateViewModel(ProjectBase a, BuildRequest3 b) {
+    public override IProjectNode2 CreateViewModel(ProjectBase a, BuildRequest3 b) {
       var c = (EmbeddedCMakeProject)a;
       // Case order matters: FrameworkReference must be tested before BspComponent, because the
       // reference is matched as a component below.

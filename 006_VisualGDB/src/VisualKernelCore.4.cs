@@ -108,7 +108,7 @@ partial class PartitionTableItem : po
 		SetSimpleBoolPropety("PARTITION_TABLE_CUSTOM", layout == pt.Custom);
 	}
 
-	public override fl CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
 		var prop = new kh3(new BrowseObject(this), m2, "Partition Table Properties");
 		return prop;
@@ -407,7 +407,7 @@ class PartitionItem : po, mx1, pe1, rd2
 	BindingContext mModule;
 	int mID;
 
-	public override fl CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
 		var prop = new kh3(CreateBrowseObject(), m2, "Partition Properties");
 		return prop;
@@ -458,22 +458,22 @@ class PartitionItem : po, mx1, pe1, rd2
 
 	}
 
-	public fa2 GetDragEffectForForeign(IEnumerable<pe1> items)
+	public DropEffect GetDragEffectForForeign(IEnumerable<pe1> items)
 	{
 		// Drops from other nodes are accepted only if every dragged item is a partition.
 		if (items.Count(v => !(v is PartitionItem)) != 0)
-			return fa2.None;
-		return fa2.Move;
+			return DropEffect.None;
+		return DropEffect.Move;
 	}
 
-	public fa2 GetDragEffectForOwn(IEnumerable<pe1> items)
+	public DropEffect GetDragEffectForOwn(IEnumerable<pe1> items)
 	{
 		if (items.Count(v => v is PartitionItem) != 0)
-			return fa2.Move;
-		return fa2.None;
+			return DropEffect.Move;
+		return DropEffect.None;
 	}
 
-	public void MoveItems(IEnumerable<pe1> items, fa2 direction)
+	public void MoveItems(IEnumerable<pe1> items, DropEffect direction)
 	{
 		if (!this.PartitionEntry.s.p)
 		{

@@ -13,7 +13,7 @@ namespace VisualGDB
 		ArduinoProject project;
 		bool isMainSketch;
 
-		public MainSketchFileNode(ArduinoProject cd, SourceNodeBase<t91, Images.ImageIndex, ProjectItem>.FileNode ddd, hb2 b)
+		public MainSketchFileNode(ArduinoProject cd, SourceNodeBase<t91, Images.ImageIndex, ProjectItem>.FileNode ddd, NodeServices b)
 			: base(cd, ddd, b)
 		{
 			project = cd;
@@ -58,7 +58,7 @@ namespace VisualGDB
 				get { return null; }
 			}
 
-			public void HandleRequest(dd context, object request)
+			public void HandleRequest(EventSender context, object request)
 			{
 				// Only command c is handled, and only on a non-main file; the main sketch ignores
 				// it.
