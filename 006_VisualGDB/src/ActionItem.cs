@@ -3,7 +3,7 @@
 /// </summary>
 class ActionItem : CommandItemBase
 {
-    public ActionItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description, ItemOptions sortBy)
+    public ActionItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description, ItemViewFactory sortBy)
         : base(owner, description, sortBy)
     {
     }

@@ -5,7 +5,7 @@ using VisualGDB.Common_GUI.WPF;
 
 internal class AddProjectItemBase : PackageItem<ProjectBase>, Command, IProvidesCommandsForProjectItem
 {
-	public AddProjectItemBase(ProjectBase manager, ItemUri targetFolder) : base(manager)
+	public AddProjectItemBase(ProjectBase manager, FilePath targetFolder) : base(manager)
 	{
 		m_Folder = targetFolder;
 	}
@@ -113,6 +113,6 @@ internal class AddProjectItemBase : PackageItem<ProjectBase>, Command, IProvides
 		throw new Exception("Failed to compute a unique target name");
 	}
 
-	private readonly ItemUri m_Folder;
+	private readonly FilePath m_Folder;
 	private HashSet<string> m_KnownTargetNames;
 }

@@ -181,7 +181,7 @@ internal class AndroidProject : ProjectBase
 			m_Parent = _this;
 		}
 
-		public void PrepareItem(ISolutionBrowserItem clientSite, ref ItemUri path, ref string input)
+		public void PrepareItem(ISolutionBrowserItem clientSite, ref FilePath path, ref string input)
 		{
 
 		}

@@ -1386,11 +1386,11 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         }
     }
 
-    public override ItemUri SketchDirectories
+    public override FilePath SketchDirectories
     {
         get
         {
-            return new ItemUri(Path.Combine(Path.GetDirectoryName(d_6), ProjectModeSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(d_6), ProjectModeSettings.SketchSubdirectory), false);
+            return new FilePath(Path.Combine(Path.GetDirectoryName(d_6), ProjectModeSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(d_6), ProjectModeSettings.SketchSubdirectory), false);
         }
     }
 }

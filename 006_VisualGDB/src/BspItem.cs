@@ -40,7 +40,7 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
             return false;
 
         _Value = extension;
-        v = new ItemUri(extension.UniqueID);
+        v = new FilePath(extension.UniqueID);
         c1 = extension.d;
         // The label suffix shows at most one state, checked in order: inactive, then stand-alone,
         // then the device name.

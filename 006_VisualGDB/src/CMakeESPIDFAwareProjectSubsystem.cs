@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 
 class TargetPageProvider : TargetPageProviderBase
 {
-	public override IAction CreatePage(ProjectNodeContext context, ProjectItemProvider item)
+	public override IProjectNode2 CreatePage(ProjectNodeContext context, ProjectItemProvider item)
 	{
 		// The context is always cast to CMakeProjectNode; a different node type throws
 		// InvalidCastException here.

@@ -109,7 +109,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, CMakeStatement.CMa
 
     public void AddProjectReference(di.ComponentRef target)
     {
-        ItemUri dir = ((l03)a4).o(target?.p ?? a4.s1.h);
+        FilePath dir = ((l03)a4).o(target?.p ?? a4.s1.h);
         string path;
         if (a4.a_6 != null)
         {
@@ -134,7 +134,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, CMakeStatement.CMa
 
     protected string AddSubdirectoryStatement(string path, di.ComponentRef target)
     {
-        ItemUri dir = ((l03)a4).o(target?.p ?? a4.s1.h);
+        FilePath dir = ((l03)a4).o(target?.p ?? a4.s1.h);
         string relative;
         if (a4.a_6 != null)
             relative = PathNames.c(dir.h, PathNames.n(path), true);
@@ -142,7 +142,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, CMakeStatement.CMa
             relative = PathUtils.GetRelativePath(dir.n, Path.GetDirectoryName(path), false).Replace('\\', '/');
 
         gu model = a4.c_2;
-        ItemUri listsFile = ((l03)a4).o(dir.h + "/CMakeLists.txt");
+        FilePath listsFile = ((l03)a4).o(dir.h + "/CMakeLists.txt");
         c8 list = ((dp1)model).a_4(listsFile.p(), true);
 
         // CMake needs an explicit binary directory when add_subdirectory points outside the
@@ -531,7 +531,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, CMakeStatement.CMa
         {
             rv = default(cx1);
             rv.c = ((l03)a4).o(c.p + "/" + baseName);
-            rv.b = default(ItemUri);
+            rv.b = default(FilePath);
             if (a4.a_6 == null)
                 rv.d = a4.k1(m91.d, new string[] { rv.c.n });
 
@@ -578,9 +578,9 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, CMakeStatement.CMa
         return y.TryGet(0);
     }
 
-    public void AddTargetDependency(ItemUri dir, string targetName, string statementTemplate, s1[] sources, s1[] extraFiles, TemplateExpansionMode flags = TemplateExpansionMode.Default)
+    public void AddTargetDependency(FilePath dir, string targetName, string statementTemplate, s1[] sources, s1[] extraFiles, TemplateExpansionMode flags = TemplateExpansionMode.Default)
     {
-        ItemUri listsFile = dir.o(r1);
+        FilePath listsFile = dir.o(r1);
         StringComparer comparer;
         // File names are compared case-insensitively only when the lists file's e equals ue3.a.
         if (listsFile.e == ue3.a)
@@ -593,14 +593,14 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, CMakeStatement.CMa
         if (!knownFiles.ContainsKey(listsFile.h))
         {
             bool exists = a4.l1(listsFile);
-            ItemUri parentLists = default(ItemUri);
-            ItemUri root = a4.s1;
+            FilePath parentLists = default(FilePath);
+            FilePath root = a4.s1;
             // This walks up from the directory's parent while still inside the project root,
             // looking for the nearest CMakeLists.txt that CMake already reads. If none is found,
             // the root one is used.
-            for (ItemUri d = dir.b(); d.k(root); d = d.b())
+            for (FilePath d = dir.b(); d.k(root); d = d.b())
             {
-                ItemUri candidate = d.o(r1);
+                FilePath candidate = d.o(r1);
                 if (knownFiles.ContainsKey(candidate.h))
                 {
                     parentLists = candidate;
@@ -1369,7 +1369,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, CMakeStatement.CMa
         File.WriteAllText(cmakeFile, "");
 
         gu model = a4.c_2;
-        ItemUri listsFile = ((l03)a4).o(cmakeFile);
+        FilePath listsFile = ((l03)a4).o(cmakeFile);
         c8 listOfCMakeStatements = ((dp1)model).a_4(listsFile.p(), true);
         var files = w.Contents.AllFilesRecursively.ArraySelect(t => PathUtils.GetRelativePath(w.FinalPath, t, false).Replace('\\', '/'));
         var includeDirs = files.Select(t => PathNames.n(t)).Distinct().ToArray();

@@ -13,7 +13,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 {
 	public CMakeProjectItem(ProjectBase engine, CMakeUpdatedProjectModel model) : base(engine, true)
 	{
-		Location = new ItemUri(engine.ProjectPath, engine.ProjectPath, false);
+		Location = new FilePath(engine.ProjectPath, engine.ProjectPath, false);
 		ItemKind = HierarchyItemKind.Project;
 		ImageIndex = DravidorVSImages.ImageIndex.CMake;
 		IsFailed = false;
@@ -187,7 +187,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 
 	protected class ProjectCommandHandler : AddProjectItemBase, IItemCommandProvider, Command
 	{
-		public ProjectCommandHandler(ProjectBase engine) : base(engine, default(ItemUri))
+		public ProjectCommandHandler(ProjectBase engine) : base(engine, default(FilePath))
 		{
 		}
 
@@ -227,7 +227,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 						Project.Settings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
 						Project.QueueProjectRefresh();
 						Project.RetriggerConfigurationRefresh(false);
-						Project.NavigateToItem(new ItemUri("vfolder://New Virtual Folder"), true);
+						Project.NavigateToItem(new FilePath("vfolder://New Virtual Folder"), true);
 						break;
 					case ItemCommand.AddTarget:
 						Project.ProjectEditor.AddTarget(null);

@@ -281,7 +281,7 @@ class CMakeProject : FileItemBase, IDropTargetItem
 
 	private class ProjectCommandHandler : AddProjectItemBase
 	{
-		public ProjectCommandHandler(ConnectionAugmentedPluginService sps) : base(sps, default(ItemUri))
+		public ProjectCommandHandler(ConnectionAugmentedPluginService sps) : base(sps, default(FilePath))
 		{
 		}
 

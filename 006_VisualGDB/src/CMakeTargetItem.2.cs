@@ -10,10 +10,10 @@ class CMakeTargetItem : ProjectItemBase
 	public CMakeTargetItem(ProjectBase engine, CMakeUpdatedProjectModel.CMakeTargetReference target) : base(engine, true)
 	{
 		Location = ((CMakeProject)engine).CreateLocation(target.WorkingDirectory);
-		// A location without a local path becomes ItemUri.Null, so later reloads fail the path
+		// A location without a local path becomes default(FilePath), so later reloads fail the path
 		// match below.
 		if (Location.LocalPath == null)
-			Location = ItemUri.Null;
+			Location = default(FilePath);
 		Display = target.Name;
 		ItemKind = HierarchyItemKind.Project;
 		ImageIndex = DravidorVSImages.ImageIndex.CMake;

@@ -222,7 +222,7 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 }
 
 
-internal class TargetNode : ItemNodeBase<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>
+internal class TargetNode : FileNodeBase<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>
 {
 	public TargetNode(CMakeProject a, ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem c, ItemFactory b) : base(a, c, b)
 	{

@@ -510,8 +510,8 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     this.Host.x(a.FinalName, a.Location);
   }
 
-  private class ItemViewFactory : ItemOptions {
-    public override hs2 CreateViewModel(ProjectBase a, HierarchyItem b) {
+  private class ItemViewFactory : global::ItemViewFactory {
+    public override IProjectNode2 CreateView(ProjectBase a, BuildRequest3 b) {
       var c = (EmbeddedCMakeProject)a;
       // Case order matters: FrameworkReference must be tested before BspComponent, because the
       // reference is matched as a component below.
@@ -530,7 +530,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
       case ResourceEntry fb: return new EmbeddedResourceItem(c, fb);
       case wx1 e: return new ActionItem(a, e, this);
       case de de: return new LinkerScriptItem(c, de);
-      default: return base.CreateViewModel(a, b);
+      default: return base.CreateView(a, b);
       }
     }
   }

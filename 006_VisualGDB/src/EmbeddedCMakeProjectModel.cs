@@ -407,7 +407,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		vg.o("The project structure has been updated successfully.");
 	}
 
-	public override bool IsVisibleInTree(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder filter)
+	public override bool IsVisibleInTree(SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode filter)
 	{
 		if (!base.IsVisibleInTree(filter))
 			return false;
@@ -495,7 +495,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		return base.GetItemDirectory(m, migratedMkFile, forHeader);
 	}
 
-	public override bool IsDirectoryNode(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder filter)
+	public override bool IsDirectoryNode(SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode filter)
 	{
 		if (filter.j is ProjectModel.SourceEntry entry)
 		{
@@ -505,7 +505,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		return false;
 	}
 
-	public override void CopyFileIntoProject(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder command)
+	public override void CopyFileIntoProject(SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode command)
 	{
 		// A file shown under a BSP-based node is copied next to the first executable that
 		// references that BSP. It is added to that executable's sources, and the original file is
@@ -541,7 +541,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 
 	private class ModelItemViewFactory : NodeFactory
 	{
-		public override ItemView CreateNode(ProjectContext context, ItemBase item)
+		public override IProjectNode2 CreateNode(ProjectContext context, BuildRequest3 item)
 		{
 			var project = (EmbeddedCMakeProjectModel)context;
 			if (item is tj1 groupItem)

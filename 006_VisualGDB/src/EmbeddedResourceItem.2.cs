@@ -40,7 +40,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
         {
             Resource = ext;
             // The URI uses the resource file path, so renaming the file changes the node identity.
-            v = new ItemUri(ext.d.c, PathUtils.NormalizePath(ext.d.c), false);
+            v = new FilePath(ext.d.c, PathUtils.NormalizePath(ext.d.c), false);
             if (OwnerItem != null)
             {
                 c1 = OwnerItem.dwf.name;

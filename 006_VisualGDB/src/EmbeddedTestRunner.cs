@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using MeldeTia.Tools;
 using GDBController;
 using VisualGDBExpressions;
-using VisualGDB.TestEngine.TestReportingProtocolReader;
+using static VisualGDB.TestEngine.TestReportingProtocolReader;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Backend.Embedded.IntegrationTests;
 using VisualGDB;

@@ -21,9 +21,9 @@ internal class IdfComponentManager : CMakeEditManager
     /// </summary>
     private readonly HashSet<string> _addedComponentDirs;
     private readonly HashSet<string> _testComponents;
-    private readonly IdfProjectContext _context;
+    private readonly EspIdfCMakeSubsystem _context;
 
-    public IdfComponentManager(IdfProjectContext context) : base(context)
+    public IdfComponentManager(EspIdfCMakeSubsystem context) : base(context)
     {
         _addedComponentDirs = new HashSet<string>();
         _testComponents = new HashSet<string>();
@@ -90,7 +90,7 @@ internal class IdfComponentManager : CMakeEditManager
                 {
                     new AddNewProjectItemWindow.Item { Name = "ESP-IDF Component", Type = AddNewProjectItemWindow.ItemType.StaticLibrary, FileNameBase = "Component" }
                 };
-                AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(items, baseDir, new jj<IdfProjectContext>(_context));
+                AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(items, baseDir, new jj<EspIdfCMakeSubsystem>(_context));
                 string componentDir = Path.Combine(result.Location, result.FinalName);
                 Directory.CreateDirectory(componentDir);
                 string cmakeFile = Path.Combine(componentDir, "CMakeLists.txt");

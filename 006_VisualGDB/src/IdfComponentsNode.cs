@@ -3,19 +3,19 @@ using System.Linq;
 using MeldeTia.Tools;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 
-internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
+internal class IdfComponentsNode : ProjectNodeBase<CMakeComponentDescription>
 {
 	/// <summary>
 	/// Targets of type OtherTarget use the 15/16 image pair and every other target uses 31/32,
 	/// matching the "Targets" vs "Components" group name.
 	/// </summary>
-	public IdfComponentsNode(IdfProjectContext context, IdfProjectNode node) : base(context, node.a, (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 15 : 31), (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 16 : 32), node)
+	public IdfComponentsNode(EspIdfCMakeSubsystem context, CMakeComponentDescription node) : base(context, node.a, (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 15 : 31), (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 16 : 32), node)
 	{
-		v = new ItemUri(node.UniqueID);
+		v = new FilePath(node.UniqueID);
 		d_4 = new ComponentsNodeCommands(this);
 	}
 
-	protected override string GetGroupName(IdfProjectNode owner)
+	protected override string GetGroupName(CMakeComponentDescription owner)
 	{
 		if (owner.e != TargetType.OtherTarget)
 			return "Components";
@@ -26,7 +26,7 @@ internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
 	/// Component children come first, followed by targets; targets whose edit state has g set are
 	/// hidden.
 	/// </summary>
-	protected override IEnumerable<HierarchyItem> GetItems(IdfProjectNode owner)
+	protected override IEnumerable<HierarchyItem> GetItems(CMakeComponentDescription owner)
 	{
 		// A null c yields no component children instead of throwing.
 		return owner.c.EnsureNotNull().Select(p => (HierarchyItem)new gn3(p))

@@ -11,7 +11,7 @@ using VisualGDB.Common_GUI.WPF;
 using MeldeTia;
 using VisualGDB.Core.CMakeClient;
 
-internal abstract class ProjectItemBase : ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
+internal abstract class ProjectItemBase : SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
 {
 	protected ProjectItemBase(ProjectContext backend, bool expandable = true)
 		: base(backend, backend.s4, expandable)
@@ -77,13 +77,13 @@ internal class ReferencesNode : ContainerNodeBase<ProjectModel.v>, ICommandTarge
 		return _object.b?.i.name;
 	}
 
-	protected override IEnumerable<ItemBase> LoadChildren(ProjectModel.v _object)
+	protected override IEnumerable<BuildRequest3> LoadChildren(ProjectModel.v _object)
 	{
 		// When a pending change set exists for the target, children are rebuilt from it instead of
 		// from the loaded model alone.
 		var st = cdk.o1.c2(_object.b);
 
-		IEnumerable<ItemBase> items;
+		IEnumerable<BuildRequest3> items;
 		// Without pending changes the model's list is shown as is, and a null list stays null.
 		if (st == null)
 			items = _object.a?.ToArray();
@@ -97,7 +97,7 @@ internal class ReferencesNode : ContainerNodeBase<ProjectModel.v>, ICommandTarge
 	/// <summary>
 	/// Hook for subclasses to filter or extend the child list after pending changes are merged.
 	/// </summary>
-	protected virtual void AdjustChildren(ref IEnumerable<ItemBase> ai)
+	protected virtual void AdjustChildren(ref IEnumerable<BuildRequest3> ai)
 	{
 	}
 }
@@ -115,10 +115,10 @@ internal class AdditionalOutputsNode : ContainerNodeBase<ProjectModel.q>
 		return _object.d?.i.name;
 	}
 
-	protected override IEnumerable<ItemBase> LoadChildren(ProjectModel.q _object)
+	protected override IEnumerable<BuildRequest3> LoadChildren(ProjectModel.q _object)
 	{
 		// Only outputs whose a flag is false are listed.
-		return _object.a.Where(x => !x.a).Cast<ItemBase>();
+		return _object.a.Where(x => !x.a).Cast<BuildRequest3>();
 	}
 }
 
@@ -186,10 +186,10 @@ internal class ProjectItemsNode : ContainerNodeBase<ak2>, ICommandTarget, b9, Ad
 		return ((mm3)cdk).g_4?.r_2;
 	}
 
-	protected override IEnumerable<ItemBase> LoadChildren(ak2 _object)
+	protected override IEnumerable<BuildRequest3> LoadChildren(ak2 _object)
 	{
 		// Every folder child carries the group's o value as d, so all children share one setting.
-		return _object.u().Select(i => new ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder(i, _object, oy1.d) { d = _object.o }).ToArray();
+		return _object.u().Select(i => new SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode(i, _object, oy1.d) { d = _object.o }).ToArray();
 	}
 
 	#region ICommandTarget Members
@@ -336,7 +336,7 @@ internal class CMakeFilesNode : ContainerNodeBase<xw1>, no
 		return ((mm3)cdk).g_4?.r_2;
 	}
 
-	private ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder[] BuildFileNodes(xw1 _object)
+	private SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode[] BuildFileNodes(xw1 _object)
 	{
 		// Without a set a, no resolver can be built, so the node shows no children.
 		if (_object == null || _object.a == null)
@@ -348,18 +348,18 @@ internal class CMakeFilesNode : ContainerNodeBase<xw1>, no
 		return _object.b.EnsureNotNull()
 			.Distinct()
 			.Where(f => !f.isCMake)
-			.ArraySelect(f => new ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder(resolver.e(f.path), cdj, oy1.d) { d = 24 });
+			.ArraySelect(f => new SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode(resolver.e(f.path), cdj, oy1.d) { d = 24 });
 	}
 
-	protected override IEnumerable<ItemBase> LoadChildren(xw1 _object)
+	protected override IEnumerable<BuildRequest3> LoadChildren(xw1 _object)
 	{
 		var nodes = BuildFileNodes(_object);
 		if (nodes == null)
 			return null;
-		return ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.i(nodes, null, cdk.s5, null, this);
+		return SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.ArrangeItemsWithOptions(nodes, null, cdk.s5, null, this);
 	}
 
-	public ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder[] GetFileNodes()
+	public SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode[] GetFileNodes()
 	{
 		return BuildFileNodes(cdj);
 	}
@@ -456,20 +456,20 @@ internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResou
 		return new BrowseObject(this);
 	}
 
-	private ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder[] CreateFolders(ProjectModel.a _object)
+	private SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode[] CreateFolders(ProjectModel.a _object)
 	{
 		return _object.dwv.Select(CreateFolder).ToArray();
 	}
 
-	protected override IEnumerable<ItemBase> LoadChildren(ProjectModel.a _object)
+	protected override IEnumerable<BuildRequest3> LoadChildren(ProjectModel.a _object)
 	{
 		var folders = CreateFolders(_object);
 		if (folders == null)
 			return null;
-		return ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.i(folders, null, cdk.s5, null, this);
+		return SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.ArrangeItemsWithOptions(folders, null, cdk.s5, null, this);
 	}
 
-	public ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder[] GetChildNodes()
+	public SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode[] GetChildNodes()
 	{
 		return CreateFolders(cdj);
 	}
@@ -503,9 +503,9 @@ internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResou
 	{
 	}
 
-	private ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder CreateFolder(j83 item)
+	private SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode CreateFolder(j83 item)
 	{
-		return new ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder(item, cdj, oy1.d) { d = 17 };
+		return new SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode(item, cdj, oy1.d) { d = 17 };
 	}
 }
 

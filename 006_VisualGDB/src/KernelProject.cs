@@ -37,13 +37,13 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
     public ImageList IconList => projectHost.Icons;
     public override IDELevelProjectInfoForDebugging CreateDebugInfo() => new IDELevelProjectInfoForDebugging();
 
-    public override ItemUri ConfigurationContext
+    public override FilePath ConfigurationContext
     {
         get
         {
             RemoteProjectContext context = HostContext;
             if (context == null)
-                return default(ItemUri);
+                return default(FilePath);
             return GetItemUri(context.Paths.Translate(context.GetSubsystem<BuildSubsystem>().RemoteDirectory));
         }
     }
@@ -224,7 +224,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         try
         {
             string makefile = PathNames.Combine(directory, "Makefile");
-            ItemUri uri = GetItemUri(makefile);
+            FilePath uri = GetItemUri(makefile);
             FileLocation location = uri.Resolve();
             bool exists;
             if (location.Kind == LocationKind.Local)
@@ -511,7 +511,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         throw new NotSupportedException("Don't know how to rename a source file from " + item.Source?.ToString());
     }
 
-    public bool FileExists(ItemUri uri)
+    public bool FileExists(FilePath uri)
     {
         if (uri.Kind == LocationKind.Local || RemoteFileSystem == null)
             return File.Exists(uri.Path);

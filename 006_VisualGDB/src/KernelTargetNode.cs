@@ -222,7 +222,7 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 		readonly KernelTargetNode _Item;
 	}
 
-	private class KernelTargetCommandHandler : ItemCommandBase<KernelProject, ProjectItem>
+	private class KernelTargetCommandHandler : ItemCommandHandler<KernelProject, ProjectItem>
 	{
 		public KernelTargetCommandHandler(KernelProject project, ProjectItem item) : base(project, item, null)
 		{

@@ -33,7 +33,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditabl
         if (ext != null)
         {
             Script = ext;
-            v = new ItemUri(ext.c, PathUtils.NormalizePath(ext.c), false);
+            v = new FilePath(ext.c, PathUtils.NormalizePath(ext.c), false);
             c1 = PathNames.a(ext.c);
             return true;
         }

@@ -761,7 +761,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return PathUtils.Combine(directory, fileName);
     }
 
-    public ItemChangeResult RenameItem(KernelItems.FileEntry entry, string newName)
+    public FileOperation RenameItem(KernelItems.FileEntry entry, string newName)
     {
         KernelTargetNode node = entry.OwnerNode as KernelTargetNode;
         if (node == null)
@@ -778,7 +778,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return _remoteControl.FileExists(filePath.Path);
     }
 
-    public ItemChangeResult DeleteItem(KernelItems.FileEntry entry)
+    public FileOperation DeleteItem(KernelItems.FileEntry entry)
     {
         KernelTargetNode node = entry.OwnerNode as KernelTargetNode;
         if (node == null)

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 /// Shared base for kernel-project container nodes; every subclass gets a fresh NodeFactory and
 /// passes false as the final base flag.
 /// </summary>
-internal abstract class ContainerNodeBase<TUnderlying> : ItemNodeBase<TUnderlying, KernelProject, Icons.ImageIndex, ProjectItem> where TUnderlying : class
+internal abstract class ContainerNodeBase<TUnderlying> : GroupNodeBase<TUnderlying, KernelProject, Icons.ImageIndex, ProjectItem> where TUnderlying : class
 {
 	protected ContainerNodeBase(KernelProject project, string name, Icons.ImageIndex closedIcon, Icons.ImageIndex openIcon, TUnderlying underlying) : base(project, name, closedIcon, openIcon, new NodeFactory(), underlying, false)
 	{

@@ -1,7 +1,7 @@
 /// <summary>
 /// Temporary tree entry, labelled "(loading...)", that keeps the library's unique ID.
 /// </summary>
-class LoadingPlaceholderNode : ItemNodeBase
+class LoadingPlaceholderNode : SourceItemBase
 {
 	public LoadingPlaceholderNode(ProjectContext2 project, LibraryInfo d) : base(project, false)
 	{

@@ -899,7 +899,7 @@ internal class FolderTreeNode : FilterNodeBase<KernelProject, Icons.ImageIndex, 
         // Groups without an item get no activation or menu handler.
         if (group.Item != null)
         {
-            ItemCommandBase<KernelProject, ProjectItem> command = new ItemCommandBase<KernelProject, ProjectItem>(Project, group.Item, null);
+            ItemCommandHandler<KernelProject, ProjectItem> command = new ItemCommandHandler<KernelProject, ProjectItem>(Project, group.Item, null);
             ActivationHandler = command;
             MenuHandler = command;
             return;
@@ -932,7 +932,7 @@ internal class FileTreeNode : DirectoryNodeBase<KernelProject, Icons.ImageIndex,
         MenuHandler = null;
     }
 
-    class FileNodeEntry : ItemCommandBase<KernelProject, ProjectItem>
+    class FileNodeEntry : ItemCommandHandler<KernelProject, ProjectItem>
     {
         public FileNodeEntry(KernelProject project, ProjectItem item, string relativePath = null)
             : base(project, item, relativePath)

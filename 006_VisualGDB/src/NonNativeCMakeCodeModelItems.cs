@@ -8,7 +8,7 @@ using VisualGDB.ProjectEngine;
 using MeldeTia.Tools;
 
 using OuterItemLocation = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.VirtualProjectItemFolder;
-using SourceFolder = ItemSet<ProjectContext, TreeIcons.ImageIndex, ProjectModel.SourceEntry>.Folder;
+using SourceFolder = SourceNodeBase<ProjectContext, TreeIcons.ImageIndex, ProjectModel.SourceEntry>.FileNode;
 
 
 internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
@@ -102,9 +102,9 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 			}
 		}
 		ProjectModel.TargetEntry[] fileNodes = layoutContext.Targets;
-		List<ItemBase> extraNodes = topLevelNodes.Cast<ItemBase>().ToList();
+		List<BuildRequest3> extraNodes = topLevelNodes.Cast<BuildRequest3>().ToList();
 		AdjustItems(extraNodes, layoutContext, virtualNodeByContents, ref fileNodes);
-		IEnumerable<ItemBase> targetNodes;
+		IEnumerable<BuildRequest3> targetNodes;
 		// With exactly one target, its items are shown directly under the project node instead of
 		// under a target node; folders are compressed first so the flattened tree does not start
 		// with chains of single-child folders.
@@ -130,7 +130,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 	/// Hook for derived items to add top-level nodes or replace the target array before the tree is
 	/// built; fileNodes is passed by reference so the single-target check sees the replacement.
 	/// </summary>
-	protected virtual void AdjustItems(List<ItemBase> topLevelNodes, ProjectModel layoutContext, Dictionary<string, VirtualFolders.VirtualFolderNode> virtualNodeByContents, ref ProjectModel.TargetEntry []  fileNodes)
+	protected virtual void AdjustItems(List<BuildRequest3> topLevelNodes, ProjectModel layoutContext, Dictionary<string, VirtualFolders.VirtualFolderNode> virtualNodeByContents, ref ProjectModel.TargetEntry []  fileNodes)
 	{
 	}
 
@@ -169,7 +169,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 		// any.
 		SubfolderItem folder = nodes.OfType<SubfolderItem>().FirstOrDefault();
 		if(folder != null)
-			OuterProject.SelectProjectItem(((ItemSet<ProjectContext, TreeIcons.ImageIndex, ProjectModel.SourceEntry>)folder).CombinedProjectLocation, false);
+			OuterProject.SelectProjectItem(((SourceNodeBase<ProjectContext, TreeIcons.ImageIndex, ProjectModel.SourceEntry>)folder).CombinedProjectLocation, false);
 	}
 
 	public class BrowseObject
@@ -189,7 +189,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 
 	protected class CMakeProjectCommandHandler : AddProjectItemBase, ICommandItemProvider, ICommandTarget
 	{
-		public CMakeProjectCommandHandler(ProjectContext project) : base(project, default(ItemUri))
+		public CMakeProjectCommandHandler(ProjectContext project) : base(project, default(FilePath))
 		{
 		}
 

@@ -567,7 +567,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		}
 	}
 
-	protected partial class TargetCommandHandler : ItemCommandBase<CMakeProject, CMakeTarget>
+	protected partial class TargetCommandHandler : ItemCommandHandler<CMakeProject, CMakeTarget>
 	{
 		/// <summary>
 		/// Start, debug and startup commands are offered only for executable targets; remote folder

@@ -9,7 +9,7 @@ using VisualGDB.Core.CMakeClient;
 
 class NormalFolderItem : gm3<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
 {
-	public NormalFolderItem(ProjectContext b, ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.v folder)
+	public NormalFolderItem(ProjectContext b, SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.VirtualNode folder)
 		: base(b, b.s4, folder, sa.ImageIndex.Folder_Normal_Open, sa.ImageIndex.Folder_Normal_Closed)
 	{
 	}
@@ -17,17 +17,17 @@ class NormalFolderItem : gm3<ProjectContext, sa.ImageIndex, ProjectModel.SourceE
 
 class NodeFactory
 {
-	public virtual ItemView CreateNode(ProjectContext impl, ItemBase obj)
+	public virtual IProjectNode2 CreateNode(ProjectContext impl, BuildRequest3 obj)
 	{
 		// Type checks run in a fixed order, so a type that matches several checks gets the first
 		// matching node; more specific types must stay above more general ones.
-		ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder folder = obj as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder;
+		SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode folder = obj as SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode;
 		if (folder != null)
 			return new SourceFileItem2(impl, folder, this);
-		ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Leaf leaf = obj as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Leaf;
+		SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FilterCategoryNode leaf = obj as SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FilterCategoryNode;
 		if (leaf != null)
 			return new FilterFolderNode(impl, leaf, this);
-		ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Link link = obj as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Link;
+		SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FolderGroupNode link = obj as SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FolderGroupNode;
 		if (link != null)
 			return new UnitFolderNode(impl, link, this);
 		ProjectModel.TargetEntry target = obj as ProjectModel.TargetEntry;
@@ -57,7 +57,7 @@ class NodeFactory
 		VirtualFolders.VirtualFolderNode otherFiles = obj as VirtualFolders.VirtualFolderNode;
 		if (otherFiles != null)
 			return new VirtualFolders(impl, otherFiles);
-		ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.v normalFolder = obj as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.v;
+		SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.VirtualNode normalFolder = obj as SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.VirtualNode;
 		if (normalFolder != null)
 			return new NormalFolderItem(impl, normalFolder);
 		VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry> virtualFolder = obj as VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>;
@@ -87,7 +87,7 @@ class VirtualFolderNode : sk1<ProjectContext, sa.ImageIndex, ProjectModel.Source
 		ProjectModel.SourceEntry target = d.Target;
 		// Returns a as soon as one selected item does not belong to this folder's target;
 		// non-folder items also count as foreign because their cast gives null.
-		if (items.FirstOrDefault(i => (i as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder)?.j as ProjectModel.SourceEntry != target) != null)
+		if (items.FirstOrDefault(i => (i as SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FileNode)?.j as ProjectModel.SourceEntry != target) != null)
 			return SelectionState.a;
 		return SelectionState.c;
 	}
@@ -125,12 +125,12 @@ class VirtualFolderNode : sk1<ProjectContext, sa.ImageIndex, ProjectModel.Source
 
 class FilterFolderNode : xb2<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
 {
-	public FilterFolderNode(ProjectContext b, ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Leaf leaf, NodeFactory callbacks)
+	public FilterFolderNode(ProjectContext b, SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FilterCategoryNode leaf, NodeFactory callbacks)
 		: base(b, leaf, callbacks, sa.ImageIndex.Folder_Filter_Closed, sa.ImageIndex.Folder_Filter_Open)
 	{
 	}
 
-	protected override void RebuildChildren(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Leaf leaf)
+	protected override void RebuildChildren(SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FilterCategoryNode leaf)
 	{
 		// Without b the folder has no command handler, and any old handler is cleared so it is not
 		// reused.
@@ -148,12 +148,12 @@ class FilterFolderNode : xb2<ProjectContext, sa.ImageIndex, ProjectModel.SourceE
 
 class UnitFolderNode : a5<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
 {
-	public UnitFolderNode(ProjectContext b, ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Link link, NodeFactory callbacks)
+	public UnitFolderNode(ProjectContext b, SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FolderGroupNode link, NodeFactory callbacks)
 		: base(b, link, callbacks, sa.ImageIndex.Folder_Normal_Closed, sa.ImageIndex.Folder_Normal_Open)
 	{
 	}
 
-	protected override void UpdateChildren(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Link link)
+	protected override void UpdateChildren(SourceNodeBase<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.FolderGroupNode link)
 	{
 		// c is set before the handlers are chosen because wc is built from it.
 		c = cdk.k1(link.b, link.e, link.l);

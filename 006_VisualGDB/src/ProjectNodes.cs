@@ -7,7 +7,7 @@ internal class NodeFactory
     /// Maps each tree item type to its node type and returns null for unknown items. ProjectItem is
     /// tested first because it is also a provider.
     /// </summary>
-    public IAction CreateNode(LinuxKernelProject project, ProjectItemProvider item)
+    public IProjectNode2 CreateNode(LinuxKernelProject project, ProjectItemProvider item)
     {
         if (item == null)
             return null;
@@ -169,12 +169,12 @@ internal class SourceFileNode : FileNodeBase<LinuxKernelProject, Icons.ImageInde
         get { return Project.CanUploadNode(NodeEntry); }
     }
 
-    protected override ItemChangeResult DeleteNode(KernelItems.FileEntry entry)
+    protected override FileOperation DeleteNode(KernelItems.FileEntry entry)
     {
         return Project.DeleteItem(entry);
     }
 
-    protected override ItemChangeResult RenameNode(KernelItems.FileEntry entry, string newName)
+    protected override FileOperation RenameNode(KernelItems.FileEntry entry, string newName)
     {
         return Project.RenameItem(entry, newName);
     }

@@ -33,7 +33,7 @@ internal class ProjectGroupNode : wu<CMakeProject, CMakeIcons.ImageIndex, Messag
         // cleared so no stale handler remains from an earlier update.
         if (group.d != null)
         {
-            var handler = new ItemCommandBase<CMakeProject, Message.Reply.CodeModel.Target>(s, group.d, null) { f = c_4 };
+            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(s, group.d, null) { f = c_4 };
             r_2 = handler;
             q_2 = handler;
             return;
@@ -56,7 +56,7 @@ internal class TargetGroupNode : yk<CMakeProject, CMakeIcons.ImageIndex, Message
         // An explicit j takes priority over the target-based node created below.
         if (itemEvent.j != null)
         {
-            var handler = new ItemCommandBase<CMakeProject, Message.Reply.CodeModel.Target>(s, itemEvent.j, itemEvent.d);
+            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(s, itemEvent.j, itemEvent.d);
             r_2 = handler;
             q_2 = handler;
             return;
@@ -104,7 +104,7 @@ internal class ConfigurationSelector : BuildModeNodeBase
         {
         }
 
-        public override IconReference Icon => IconReference.d(1);
+        public override IconReference Icon => IconReference.FromIndex(1);
 
         public override bool Activate()
         {
@@ -123,7 +123,7 @@ internal class ConfigurationSelector : BuildModeNodeBase
         {
         }
 
-        public override IconReference Icon => IconReference.d(2);
+        public override IconReference Icon => IconReference.FromIndex(2);
 
         public override bool Activate()
         {

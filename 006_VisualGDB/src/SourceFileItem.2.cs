@@ -29,13 +29,13 @@ class SourceFileItem : ReferenceItemBase
                 c1 = cem.a + " (" + ext1.j + ")";
             _IsReference = true;
             // The URI is keyed by name, so two references with the same name share one URI.
-            v = new ItemUri("ref://bsp/" + cem.a);
+            v = new FilePath("ref://bsp/" + cem.a);
         }
         else if (ext is CMakeTargetModels.FrameworkReferenceTarget ext2)
         {
             c_6 = zz.ImageIndex.UnitTest;
             c1 = ext2.b?.Name ?? cem.a;
-            v = new ItemUri("ref://testfw/" + cem.a);
+            v = new FilePath("ref://testfw/" + cem.a);
             _IsReference = true;
         }
         return true;

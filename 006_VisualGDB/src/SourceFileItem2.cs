@@ -9,7 +9,7 @@ using VisualGDB.ProjectEngine;
 /// </summary>
 class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>, DragItem, IFileSource<CMakeUpdatedProjectModel.ComponentRef>
 {
-	public SourceFileItem2(ProjectBase context, HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.ItemEntry entry, ItemOptions options)
+	public SourceFileItem2(ProjectBase context, HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.ItemEntry entry, ItemViewFactory options)
 		: base(context, entry, options)
 	{
 		CommandHandler = new SourceFileCommandHandler(this);

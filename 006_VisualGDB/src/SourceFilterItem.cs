@@ -15,7 +15,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 	{
 		ObjectType = EnvDTEProjectItemKinds.Folder;
 		DisplayName = info.NestedItem.Name;
-		Uri = new ItemUri(info.VirtualPath);
+		Uri = new FilePath(info.VirtualPath);
 		CommandHandler = new SourceFilterActions(parent, this);
 		ImageIndex = BuildSolutionBrowserItem.ImageIndex.Folder_Filter_Closed;
 		m_ExpandedImageIndex = BuildSolutionBrowserItem.ImageIndex.Folder_Filter_Open;
@@ -67,7 +67,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 		// The settings name is changed first so that VirtualPath, which is built from it, gives
 		// the new URI.
 		DisplayName = m_CurrentSetup.NestedItem.Name = label;
-		Uri = new ItemUri(m_CurrentSetup.VirtualPath);
+		Uri = new FilePath(m_CurrentSetup.VirtualPath);
 		engine.SaveProjectSettings();
 	}
 
@@ -158,7 +158,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 
 	private class SourceFilterActions : AddProjectItemBase
 	{
-		public SourceFilterActions(ProjectBase manager, SourceFilterItem item) : base(manager, default(ItemUri))
+		public SourceFilterActions(ProjectBase manager, SourceFilterItem item) : base(manager, default(FilePath))
 		{
 			m_Item = item;
 		}
@@ -201,7 +201,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 					engine.SaveProjectSettings();
 
 					engine.ConfigureProjectStructure(interactiveMode: false);
-					engine.SelectInUI(new ItemUri(item.VirtualPath), true);
+					engine.SelectInUI(new FilePath(item.VirtualPath), true);
 					return;
 				}
 			}

@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 using TreeFileItem = ProjectTree<LinuxKernelProject, Icons.ImageIndex, ProjectNode>.TreeFileItem;
 using MeldeTia.Tools;
 
-partial class SourceNode : ItemNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectNode>
+partial class SourceNode : FileNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectNode>
 {
     public SourceNode(LinuxKernelProject a, TreeFileItem b, ConfigNodeFactory c) : base(a, b, c)
     {

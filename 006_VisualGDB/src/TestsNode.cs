@@ -4,7 +4,7 @@ using MeldeTia.Tools;
 
 internal class TestsNode : ProjectItemBase
 {
-     public TestsNode(IdfProjectContext context, TestConfiguration configuration) : base(context, false)
+     public TestsNode(EspIdfCMakeSubsystem context, TestConfiguration configuration) : base(context, false)
      {
         c_6 = zz.ImageIndex.UnitTest;
         c1 = "Unit Tests";
@@ -27,7 +27,7 @@ internal class TestsNode : ProjectItemBase
             c1 += suffix;
         d_4 = new TestCommandHandler(context, configuration);
         Configuration = configuration;
-        v = new ItemUri("esp-idf://tests/" + configuration.a?.c_2);
+        v = new FilePath("esp-idf://tests/" + configuration.a?.c_2);
     }
 
     public TestConfiguration Configuration { get; private set; }
@@ -59,10 +59,10 @@ internal class TestsNode : ProjectItemBase
 
     private class TestCommandHandler : Command, gr2
     {
-        readonly IdfProjectContext context;
+        readonly EspIdfCMakeSubsystem context;
         readonly TestConfiguration configuration;
 
-        public TestCommandHandler(IdfProjectContext context, TestConfiguration configuration)
+        public TestCommandHandler(EspIdfCMakeSubsystem context, TestConfiguration configuration)
         {
             this.context = context;
             this.configuration = configuration;

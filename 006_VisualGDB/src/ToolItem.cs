@@ -3,7 +3,7 @@
 /// </summary>
 class ToolItem : CommandItemBase
 {
-    public ToolItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description, ItemOptions sortBy)
+    public ToolItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description, ItemViewFactory sortBy)
         : base(owner, description, sortBy)
     {
     }

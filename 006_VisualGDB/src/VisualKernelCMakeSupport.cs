@@ -150,7 +150,7 @@ internal class ArtifactItem : SourceItemBase
     public override BrowseNode CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Additional Output");
 }
 
-internal abstract class CodeModelGroup<_UnderlyingType> : ItemNodeBase<_UnderlyingType, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal abstract class CodeModelGroup<_UnderlyingType> : GroupNodeBase<_UnderlyingType, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
     where _UnderlyingType : class
 {
     protected CodeModelGroup(CMakeProject support, string name, CMakeIcons.ImageIndex imageIndex, CMakeIcons.ImageIndex selectedImageIndex, _UnderlyingType parent)
@@ -410,9 +410,9 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
 
     protected override string GetName(FallbackHandler a) => a.a.Name;
 
-    protected override ItemNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+    protected override GroupNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
-    public class BrowseObject : ItemNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
+    public class BrowseObject : GroupNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
     {
         public readonly ResourceDirectoryItem _Item;
 
