@@ -22,7 +22,7 @@ using CMakeCodeModel = CMakeFileApi.Message.Reply.CodeModel;
 using ProjectTreeNode = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>;
 using ProjectTreeItem = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor;
 
-internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeFileApi.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
+internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLifecycle, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeFileApi.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {
 	yh2 _ServerLink;
 	f _StatusReporter;
@@ -41,7 +41,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public Type[] SupportedItemTypes { get; }
 
-	static internal IProjectInstance CreateProject(CMakeIcons cmakeExtension, VisualGDB.VisualGDBProjectSettings2 settings)
+	static internal IAsyncLifecycle CreateProject(CMakeIcons cmakeExtension, VisualGDB.VisualGDBProjectSettings2 settings)
 	{
 		if (settings.Build is CMakeBuildSubsystemSettings build2 && build2.ProjectModeSettings?.AndroidExtension is CMakeBuildSubsystemSettings.AndroidSettings android)
 			return new AndroidProject(cmakeExtension, settings, android);

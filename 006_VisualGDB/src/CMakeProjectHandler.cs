@@ -11,7 +11,7 @@ using VisualGDBProjectHelpers;
 using TargetTreeBase = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>;
 using TreeFileItem = ProjectTree<CMakeProject, ProjectHost.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
 
-internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDisposable, IProjectSettings, IProjectNode, u6, ITreeSource<nm.Message.Reply.CodeModel.Target> {
+internal partial class CMakeProject : IProjectHost, b81, IAsyncLifecycle, System.IDisposable, IProjectFeature, IProjectNode, u6, ITargetAdapter<nm.Message.Reply.CodeModel.Target> {
     public System.Windows.Forms.ImageList Icons { get { return m2.c; } }
     public LinkMode State { get { return this.w1; } }
     public System.Guid ProjectGuid { get { return this.b2; } private set { this.b2 = value; } }
@@ -34,7 +34,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     /// Projects whose CMake settings carry an Android extension get the nj1 handler. All other
     /// projects get a plain CMakeProject.
     /// </summary>
-    internal static IProject Create(ProjectHost icons, string settingsFile) {
+    internal static IAsyncLifecycle Create(ProjectHost icons, string settingsFile) {
         var settings = vg2.b(new VisualGDB.ProjectSettingsFileInfo(settingsFile), false);
         var android = (settings.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.AndroidExtension;
         if (android != null)
@@ -895,7 +895,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     public void OnSaveSettings(string path)
     {
     }
-    void IProjectSettings.i_2(string a, bool b)
+    void IProjectFeature.SaveProjectSettings(string a, bool b)
     {
         this.b1.ProjectModeSettings.ProjectItemSettings = this.ItemSettings;
         this.b1.ProjectModeSettings.TargetSpecificSettings = this.z3.Values.ToArray();
@@ -1072,7 +1072,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             return null;
         }
     }
-    dc2<nm.Message.Reply.CodeModel.Target> ITreeSource<nm.Message.Reply.CodeModel.Target>.a { get { return this.c2; } }
+    ITargetWriter<nm.Message.Reply.CodeModel.Target> ITargetAdapter<nm.Message.Reply.CodeModel.Target>.Handler { get { return this.c2; } }
 
     public override SettingsUpdater CreateProjectHandle()
     {

@@ -18,7 +18,7 @@ using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBExtensibility;
 
-internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, IUnderlyingProject, IDisposable, ICppProjectNavigation, IVirtualProjectCallbacks2, ICommonProjectCallbacks<CppCodeModel>
+internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, IAsyncLifecycle, IDisposable, ICppProjectNavigation, IVirtualProjectCallbacks2, ICommonProjectCallbacks<CppCodeModel>
 {
     LinuxKernelHost projectHost;
     bool isLoaded;
@@ -48,7 +48,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         }
     }
 
-    internal static IUnderlyingProject CreateProject(LinuxKernelHost parent, string fileName)
+    internal static IAsyncLifecycle CreateProject(LinuxKernelHost parent, string fileName)
     {
         // A path ending in ".vkrnlrelease" gets the release-VM host instead of a settings-file
         // project, and no settings file is loaded for it.

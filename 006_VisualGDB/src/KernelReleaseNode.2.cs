@@ -25,7 +25,7 @@ class KernelReleaseNode : ProjectTreeBase
 			// found is not a KernelReleaseProject, nothing happens.
 			if (m_Record.ProjectPath != null)
 			{
-				IProjectInstance project = Services.ConnectionFactory.Instance.FindProject(m_Record.ProjectPath);
+				IAsyncLifecycle project = Services.ConnectionFactory.Instance.FindProject(m_Record.ProjectPath);
 				(project as KernelReleaseProject)?.ShowPropertiesDialog();
 			}
 			else if (m_Record?.Release != null)

@@ -18,7 +18,7 @@ using MeldeTia.Tools;
 
 #nullable enable
 
-internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDisposable, IProjectNode, IProjectSettings, ITreeSource<ProjectNode>
+internal partial class LinuxKernelProject : IProjectHost, b81, IAsyncLifecycle, IDisposable, IProjectNode, IProjectFeature, ITargetAdapter<ProjectNode>
 {
 	/// <summary>
 	/// Wraps a kernel or kernel-module project whose settings must hold
@@ -51,7 +51,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		base.d = true;
 	}
 
-	internal static IProject Open(Icons a, string b)
+	internal static IAsyncLifecycle Open(Icons a, string b)
 	{
 		// Release files take their own project type and never reach the settings loader.
 		if (b.EndsWith(".vkrnlrelease"))
@@ -574,7 +574,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	dc2<ProjectNode> ITreeSource<ProjectNode>.a
+	ITargetWriter<ProjectNode> ITargetAdapter<ProjectNode>.Handler
 	{
 		get
 		{

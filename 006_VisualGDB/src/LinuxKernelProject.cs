@@ -18,7 +18,7 @@ using VisualGDB.Wizard.Toolchains;
 using KernelItems = ListItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
 using MeldeTia.Tools;
 
-internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorkspaceProject, IDisposable, IKernelProject, IImageListSource, ITargetAdapter<ProjectItem>
+internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IAsyncLifecycle, IDisposable, IKernelProject, IImageListSource, ITargetAdapter<ProjectItem>
 {
     public class DefaultConfiguration : BaseProjectConfiguration
     {
@@ -259,7 +259,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
 
     public event ProjectModifiedHandler Modified;
 
-    internal static IWorkspaceProject OpenProject(Icons icons, string fileName)
+    internal static IAsyncLifecycle OpenProject(Icons icons, string fileName)
     {
         // The extension test is case-sensitive; other files are loaded as kernel project settings.
         if (fileName.EndsWith(".vkrnlrelease"))

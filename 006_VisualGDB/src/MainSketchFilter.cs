@@ -56,7 +56,7 @@ internal class MainSketchFilter : ProjectRootNode, IProjectNode
 			{
 				ItemCommand hi = (ItemCommand)b;
 				// The main sketch ignores this command, since it is already main.
-				if (hi == ItemCommand.q && !this.owner.isMainSketch)
+				if (hi == ItemCommand.SetAsMainSketch && !this.owner.isMainSketch)
 				{
 					((object)this.owner.s as SketchHost)?.o(((ProjectNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>)this.owner).b.f);
 				}
@@ -69,7 +69,7 @@ internal class MainSketchFilter : ProjectRootNode, IProjectNode
 			{
 				ItemCommand hi = (ItemCommand)item;
 				// Returns null for every other case, leaving the decision to other handlers.
-				if (hi == ItemCommand.q && !this.owner.isMainSketch)
+				if (hi == ItemCommand.SetAsMainSketch && !this.owner.isMainSketch)
 				{
 					return new bool?(true);
 				}

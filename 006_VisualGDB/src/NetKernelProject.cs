@@ -27,7 +27,7 @@ using TranslatedPath = ProjectItem.TranslatedPath;
 using MeldeTia.Tools;
 
 /// <summary>An instance of a VisualGDB Kernel-mode Project.</summary>
-internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectLifecycle, IProjectFeature, IProjectTree<ProjectItem>
+internal partial class KernelProject : ProjectBase, IProjectDescriptor, IAsyncLifecycle, IDisposable, IProjectLifecycle, IProjectFeature, IProjectTree<ProjectItem>
 {
     readonly Icons _icons;
     readonly NodeManager _nodeManager;
@@ -60,7 +60,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
 
     public event ContextChangedHandler ContextChanged;
 
-    internal static IProjectInstance CreateProject(Icons icons, string path)
+    internal static IAsyncLifecycle CreateProject(Icons icons, string path)
     {
         // Release project files are opened as a separate project type and skip loading the
         // settings file.

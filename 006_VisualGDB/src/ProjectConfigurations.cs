@@ -79,9 +79,10 @@ public class TestConfiguration: ProjectConfigurations.EmbeddedConfiguration, IOr
 public VisualGDB.TestEngine.TestFrameworkDefinition TestFramework;
 public string TestName;
 /// <summary>
-/// Always returns a value of -1, never null, and is not settable.
+/// The place of the test configuration among the others (IOrderedEntity): always -1, so its
+/// targets come before those of configurations without an order (0).
 /// </summary>
-public System.Nullable<int> DefaultTimeout{get{return new System.Nullable<int>(-1);}}
+public System.Nullable<int> Order{get{return new System.Nullable<int>(-1);}}
 }
 public class FileConfiguration2: ProjectConfigurations.ConfigurationBase
 {

@@ -118,8 +118,8 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 			// An item belongs to at most one virtual folder: it is first removed from every folder
 			// in the tree, including this one, then added here.
 			RemoveFromFolders(item, Project.CMakeSettings.VirtualFolders);
-			if (!_Folder.Folder.Contents.Contains(item.ItemKey))
-				_Folder.Folder.Contents.Add(item.ItemKey);
+			if (!_Folder.Folder.Contents.Contains(item.TargetKey))
+				_Folder.Folder.Contents.Add(item.TargetKey);
 		}
 
 		Project.SaveSettings();
@@ -139,7 +139,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 	{
 		foreach (CMakeBuildSubsystemSettings.VirtualProjectItemFolder folder in folders)
 		{
-			folder.Contents.Remove(item.ItemKey);
+			folder.Contents.Remove(item.TargetKey);
 			RemoveFromFolders(item, folder.Subfolders);
 		}
 	}

@@ -68,7 +68,7 @@ internal class TestsNode : ProjectItemBase
             this.configuration = configuration;
         }
 
-        public object CommandKey => ItemCommand.t1;
+        public object CommandKey => ItemCommand.UnitTestsMenu;
 
         public void Execute(CommandArgs args, object item)
         {
@@ -80,7 +80,7 @@ internal class TestsNode : ProjectItemBase
                 // Switches the solution to the test configuration: the name is derived from the
                 // current configuration's d, and the test configuration is looked up only after
                 // lj.i has run.
-                case ItemCommand.d1:
+                case ItemCommand.SwitchToTestConfiguration:
                     {
                         var current = IdeHost.h2.a1.b2_2.c_2(default(mg3)) ?? throw new Exception("Unable to locate active solution configuration");
                         mg3 testConfiguration = current.e;
@@ -98,13 +98,13 @@ internal class TestsNode : ProjectItemBase
                     }
                 // Routed through ExecuteForSelection so that every selected tests node is handled
                 // in a single call to context.r.
-                case ItemCommand.f2:
+                case ItemCommand.EnableUnitTests:
                     {
                         Command[] handled;
                         ExecuteForSelection(args, item, new Command[] { this }, out handled);
                         break;
                     }
-                case ItemCommand.v:
+                case ItemCommand.EditTestSettings:
                     context.l.FindEditState(configuration.a);
                     break;
             }
@@ -112,9 +112,9 @@ internal class TestsNode : ProjectItemBase
 
         public void ExecuteForSelection(CommandArgs args, object item, Command[] handlers, out Command[] handled)
         {
-            // Only f2 is batched; handled stays null for every other command.
+            // Only EnableUnitTests is batched; handled stays null for every other command.
             handled = null;
-            if (item is ItemCommand command && command == ItemCommand.f2)
+            if (item is ItemCommand command && command == ItemCommand.EnableUnitTests)
             {
                 var selected = handlers.OfType<TestCommandHandler>().ToArray();
                 context.r(selected.ArraySelect(h => h.configuration.a), true);
@@ -123,7 +123,8 @@ internal class TestsNode : ProjectItemBase
         }
 
         /// <summary>
-        /// Each command is enabled in exactly one state: d1 in b, f2 in a (disabled) and v in d.
+        /// Each command is enabled in exactly one state: SwitchToTestConfiguration in b,
+        /// EnableUnitTests in a (disabled) and EditTestSettings in d.
         /// Null is returned for commands that are not ItemCommand.
         /// </summary>
         public bool? CanExecute(object item)
@@ -132,11 +133,11 @@ internal class TestsNode : ProjectItemBase
             {
                 switch((ItemCommand)item)
                 {
-                    case ItemCommand.d1:
+                    case ItemCommand.SwitchToTestConfiguration:
                         return configuration.c == TestConfiguration.b.b;
-                    case ItemCommand.f2:
+                    case ItemCommand.EnableUnitTests:
                         return configuration.c == TestConfiguration.b.a;
-                    case ItemCommand.v:
+                    case ItemCommand.EditTestSettings:
                         return configuration.c == TestConfiguration.b.d;
                 }
             }
