@@ -8,6 +8,6 @@ public interface ITraceSource : ITracepointInfo2 {
     /// <summary>
     /// Settings and nodes are passed as arrays that go along with the chosen tracepoint.
     /// </summary>
-    TraceRecording StartTrace(ITracepointInfo tracepoint, TraceSettings[] settings, TraceItemNode[] nodes);
+    IConstructedPhysicalTracepoint StartTrace(ITracepointInfo tracepoint, TraceSettings[] settings, TraceItemNode[] nodes);
     void RegisterTracepoint(ILiveTracepoint tracepoint);
 }

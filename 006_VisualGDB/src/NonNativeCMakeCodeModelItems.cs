@@ -361,7 +361,7 @@ internal class SourceFileItem2 : AggregateProjectItemBase<ProjectContext, TreeIc
 
 		public object CommandTarget { get { return null; } }
 
-		public void ExecuteFileCommand(IKeyBindingContext ctx, object command)
+		public void ExecuteFileCommand(CommandContext ctx, object command)
 		{
 			if(command is BuildCommands)
 			{

@@ -61,17 +61,17 @@ internal partial class SuggestionListForm : Form
 	{
 		imageList1.Images.Clear();
 		
-		foreach (Image img in commandList.imageList)
+		foreach (Image img in commandList.ImageList)
 			imageList1.Images.Add(img);
 		
 		allItems = new List<ListViewItem>();
-		foreach (IProjectInfo curItem in commandList.commandItems)
+		foreach (IProjectInfo curItem in commandList.Items)
 		{
 			ListViewItem item = new ListViewItem(curItem.Name);
 			if (curItem.IsLoaded)
 				item.Font = new Font(item.Font, FontStyle.Bold);
 
-			// Id serves as the index into imageList1, which is filled from commandList.imageList
+			// Id serves as the index into imageList1, which is filled from commandList.ImageList
 			// in the same order just above.
 			item.ImageIndex = curItem.Id;
 			item.StateImageIndex = curItem.Id;

@@ -214,7 +214,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 	{
 	}
 
-	public override IVSBrowseObject CreatePropertyPages()
+	public override IBrowseable CreatePropertyPages()
 	{
 		// A debug-only target shows only the debug page; build, header and deployment pages do not
 		// apply to it.

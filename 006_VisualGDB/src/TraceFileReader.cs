@@ -233,8 +233,8 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
 
     public void FlushViewState()
     {
-        // Nothing is written unless the view state was edited or the index client reports h.
-        if (!ViewStateModified && (indexClient == null || false == indexClient.h))
+        // Nothing is written unless the view state was edited or the index client reports HasState.
+        if (!ViewStateModified && (indexClient == null || false == indexClient.HasState))
         {
             return;
         }
