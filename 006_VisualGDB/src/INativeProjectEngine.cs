@@ -11,7 +11,7 @@ public interface INativeProjectEngine
 	IComEnumerator Handle { get; }
 	IComMemoryReader OpenMemoryReader(string path, int offset, int size);
 	INativeBufferReader OpenBuffer(string path, AccessFlags flags, bool create);
-	ISourceIndex LoadIndex(string path);
+	INativeBuildHost LoadIndex(string path);
 	INativeBufferReader OpenSourceBuffer([In] ref SourceFile file, ConnectionKind kind, [MarshalAs(UnmanagedType.BStr)] string arguments);
 	void Lookup(string path, int line, string expression, [MarshalAs(UnmanagedType.BStr)] out string result, out int resultLine);
 	void GetSourceFile(string path, uint index, out SourceFile file);

@@ -132,7 +132,7 @@ public interface INativeBuildHost
 	/// </summary>
 	SafeWaitHandle GetWaitHandle(bool reset);
 	IItemQuery OpenFile(string path, bool create);
-	ItemCollection Items { get; }
+	IQueryDispatcher Items { get; }
 	IFileEnumerator Controller { get; }
 	void Configure(bool enable, int mode, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments, bool verbose, bool incremental, int count, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] extraArguments);
 	void Load(string path, bool force);

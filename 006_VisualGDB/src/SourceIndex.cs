@@ -1230,7 +1230,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 			Marshal.ReleaseComObject(m_Dispatcher);
 		}
 
-		public IWaitHandleSource2 Query(Priority priority, IQueryTarget target, SymbolReference reference)
+		public IWaitHandleSource2 Query(Priority priority, IWaitHandleSource target, SymbolReference reference)
 		{
 			// Completed is raised before submitting, so subscribers to RequestQueued hear of each
 			// request as it is queued, not when it finishes.
