@@ -80,7 +80,7 @@ public class EnumStatement: Statement
 {
 	public EnumStatement(Tokens.Token keyword, 
 							Declarator name, 
-							InitializerList body,
+							BraceInitializer body,
 							Declarator baseType,
 							Tokens.Token terminator)
 	{
@@ -131,11 +131,11 @@ public class EnumStatement: Statement
 		if(name == null)
 			return null;
 
-		InitializerList body = null;
+		BraceInitializer body = null;
 
 		if(s.r.g == "{")
 		{
-			body = InitializerList.f(default(Tokens.Token), s);
+			body = BraceInitializer.ParseBraceInitializer(default(Tokens.Token), s);
 
 			if(body == null)
 				return null;
@@ -169,7 +169,7 @@ public class EnumStatement: Statement
 			// body.
 			var linebreaks = editor.d_2 == LineMode.g? formattingSettings.NewLines.NewTypes: formattingSettings.NewLines.Types;
 
-			body.d(this, formattingSettings, null, currentLevel, editor, formattingSettings.Spacing.EnumValueAlignment, linebreaks);
+			body.FormatItems(this, formattingSettings, null, currentLevel, editor, formattingSettings.Spacing.EnumValueAlignment, linebreaks);
 		}
 
 		if(baseType != null)
@@ -178,7 +178,7 @@ public class EnumStatement: Statement
 
 	Tokens.Token keyword;
 	Declarator name;
-	InitializerList body;
+	BraceInitializer body;
 	Declarator baseType;
 	Tokens.Token terminator;
 }

@@ -64,11 +64,11 @@ public class IncludeTreeBuilder
 		Stack<IncludeEntry> stack = new Stack<IncludeEntry>();
 		List<IncludeEntry> rv = new List<IncludeEntry>();
 		if (log != null)
-			log.Write(LogLevel2.RawIncludes, string.Format("Raw include log contains {0} entries:", ilr.b.Length));
+			log.Write(LogLevel2.RawIncludes, string.Format("Raw include log contains {0} entries:", ilr.Entries.Length));
 		int uid = 0;
-		for (int i = 0; i < ilr.b.Length; i++)
+		for (int i = 0; i < ilr.Entries.Length; i++)
 		{
-			var ofsPlus1 = ilr.b[i];
+			var ofsPlus1 = ilr.Entries[i];
 			if ((IncludeMarker)ofsPlus1 == IncludeMarker.Pop)
 			//"pop" case
 			{
@@ -81,9 +81,9 @@ public class IncludeTreeBuilder
 			{
 				// Both AutoPCH markers take one operand; if it is cut off, parsing stops instead
 				// of reading past the end.
-				if (i > ilr.b.Length - 2)
+				if (i > ilr.Entries.Length - 2)
 					break;
-				var lineNo = ilr.b[i + 1];
+				var lineNo = ilr.Entries[i + 1];
 				var r = new IncludeEntry(autoPCH, null, (int)lineNo, uid++);
 				if (log != null)
 					log.Write(LogLevel2.RawIncludes,string.Format("[{0,4}] <AutoPCH> @{1}", i, r.Line));
@@ -93,33 +93,33 @@ public class IncludeTreeBuilder
 			}
 			else if ((IncludeMarker)ofsPlus1 == IncludeMarker.EndAutoPch)
 			{
-				if (i > ilr.b.Length - 2)
+				if (i > ilr.Entries.Length - 2)
 					break;
-				var col = ilr.b[i + 1];
-				if (col >= ilr.c.Length)
+				var col = ilr.Entries[i + 1];
+				if (col >= ilr.Strings.Length)
 					throw new Exception("Include tree corrupt at #" + i);
 				// An AutoPCH entry is the only kind pushed with a null DisplayName, so this check
 				// confirms the top of the stack is an open AutoPCH.
 				if (stack.Count == 0 || stack.Peek().DisplayName != null)
 					throw new Exception("Unbalanced end of AutoPCH at " + i);
-				stack.Pop().DisplayName = ilr.c[(int)col];
+				stack.Pop().DisplayName = ilr.Strings[(int)col];
 				if (log != null)
-					log.Write(LogLevel2.RawIncludes,string.Format("[{0,4}] <POP AutoPCH> [{1}]", i, ilr.c[(int)col]));
+					log.Write(LogLevel2.RawIncludes,string.Format("[{0,4}] <POP AutoPCH> [{1}]", i, ilr.Strings[(int)col]));
 				i++;
 			}
 			else
 			//Node case
 			{
 				// An include record is three words: target name index, file index and line.
-				if (i > ilr.b.Length - 3)
+				if (i > ilr.Entries.Length - 3)
 					break;
-				var colFile = ilr.b[i + 1];
-				var colTarget = ilr.b[i + 2];
-				if (ofsPlus1 >= ilr.c.Length)
+				var colFile = ilr.Entries[i + 1];
+				var colTarget = ilr.Entries[i + 2];
+				if (ofsPlus1 >= ilr.Strings.Length)
 					throw new Exception("Include tree corrupt at #" + i);
-				if (colFile >= ilr.c.Length)
+				if (colFile >= ilr.Strings.Length)
 					throw new Exception("Include tree corrupt at #" + (i + 1));
-				var v = new IncludeEntry(ilr.c[(int)colFile], ilr.c[(int)ofsPlus1], (int)colTarget, uid++);
+				var v = new IncludeEntry(ilr.Strings[(int)colFile], ilr.Strings[(int)ofsPlus1], (int)colTarget, uid++);
 				if (log != null)
 					log.Write(LogLevel2.RawIncludes,string.Format("[{0,4}] {1}", i, v.Description));
 				// Entries that report IsRoot, such as line Int32.MaxValue, stay at top level even
@@ -139,7 +139,7 @@ public class IncludeTreeBuilder
 	public static Outliner.IncludeDirective[] ApplyIncludes(string autoPCH, Outliner.IncludeDirective[] includes, IncludeLog includeLog, IProjectWriter log = null)
 	{
 		// Returns the input unchanged when there is no include log.
-		if (includes == null || !includeLog.d)
+		if (includes == null || !includeLog.IsValid)
 			return includes;
 
 		var nodeList = ParseList(autoPCH, includeLog, log);

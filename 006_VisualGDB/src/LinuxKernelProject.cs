@@ -44,7 +44,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IAsyncL
         }
     }
 
-    class IntelliSenseProvider : IntelliSenseProviderBase
+    class IntelliSenseProvider : CodeModelBuilderBase
     {
         bool ProcessIDE_Level_ConfigFile
         {

@@ -183,7 +183,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 		public string FullPath { get { return _Item.OuterProject.ProjectFile; } }
 		public CMakeNode StartupTarget { get { return _Item.OuterProject.FirstExecutable; } }
 
-		[ItemDisplayName("Code Model API", null)]
+		[PropertyDisplay("Code Model API", null)]
 		public CMakeAPIType UsedAPI { get { return _Item.ApiType; } }
 	}
 

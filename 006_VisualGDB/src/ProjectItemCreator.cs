@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using VisualGDB.Common_GUI.WPF;
 using MeldeTia.Tools;
 
-class ProjectItemCreator : ItemHandlerBase<CMakeProject>, CommandHandlerBase, IItemCommands
+class ProjectItemCreator : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, IItemCommands
 {
     private readonly FilePath _Directory;
     private HashSet<string> UsedNames;
@@ -31,11 +31,11 @@ class ProjectItemCreator : ItemHandlerBase<CMakeProject>, CommandHandlerBase, II
         {
             // Uses this creator's directory if it has one, otherwise the project's settings
             // directory.
-            string folder = _Directory.Value ?? ((IProjectHost)Context).Settings.Directory;
+            string folder = _Directory.Value ?? ((IProjectHost)project).Settings.Directory;
             // When the CMake value is null, the folder is made absolute for the dialog, and the
             // chosen location is mapped back before use.
-            if (((IProjectHost)Context).CMake == null)
-                folder = Context.ToAbsolute(folder).Path;
+            if (((IProjectHost)project).CMake == null)
+                folder = project.ToAbsolute(folder).Path;
             var buildSystemTypes = new AddNewProjectItemWindow.Item[]
             {
                 new AddNewProjectItemWindow.Item() { Name = "Executable", FileNameBase = "Executable", Type = AddNewProjectItemWindow.ItemType.Executable,
@@ -53,11 +53,11 @@ class ProjectItemCreator : ItemHandlerBase<CMakeProject>, CommandHandlerBase, II
 
             var result = AddNewProjectItemWindow.Run(buildSystemTypes, folder, this);
             string location = result.Location;
-            if (((IProjectHost)Context).CMake == null)
-                location = Context.MapLocalPath(location);
+            if (((IProjectHost)project).CMake == null)
+                location = project.MapLocalPath(location);
 
             var t = (TemplateInfo)result.Item.Tag;
-            Context.CMakeLists.AddBuildTargetItem(Context.ToAbsolute(location), result.FinalName, t.TargetCommand, t.DefaultSource);
+            project.CMakeLists.AddBuildTargetItem(project.ToAbsolute(location), result.FinalName, t.TargetCommand, t.DefaultSource);
         }
     }
 
@@ -71,7 +71,7 @@ class ProjectItemCreator : ItemHandlerBase<CMakeProject>, CommandHandlerBase, II
         {
             // Comparison ignores case, so "Foo" clashes with "foo".
             UsedNames = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
-            foreach (CMakeTargetItem item in Context.Targets)
+            foreach (CMakeTargetItem item in project.Targets)
             {
                 string name = PathHelper.PlatformNameToTargetName(item.Caption);
                 UsedNames.Add(name);

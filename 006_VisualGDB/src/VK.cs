@@ -54,7 +54,7 @@ public class TranslationUnitSession : SourceIndex
 		}
 	}
 
-	internal TranslationUnitSession(IndexerHost host, string directory, string[] includeDirectories, string[] arguments, string toolchainPath, bool background)
+	internal TranslationUnitSession(INativeIndexFactory host, string directory, string[] includeDirectories, string[] arguments, string toolchainPath, bool background)
 		: base(host, directory, includeDirectories, arguments, toolchainPath, background)
 	{
 	}
