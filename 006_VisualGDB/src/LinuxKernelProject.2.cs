@@ -263,7 +263,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IAsyncLifecycle, 
 	{
 		get
 		{
-			return g.a.a;
+			return g.TreeInfo.NodeType;
 		}
 	}
 
@@ -287,7 +287,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IAsyncLifecycle, 
 	{
 		get
 		{
-			return g.c;
+			return g.IconList;
 		}
 	}
 
@@ -622,7 +622,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IAsyncLifecycle, 
 			g();
 			Directory.CreateDirectory(((dx)ayz).k);
 			UpdateState(null, null);
-			b1 = new sk2(ayz, g2, o1, g.b, Path.GetFileNameWithoutExtension(base.j2));
+			b1 = new sk2(ayz, g2, o1, g.UIContext, Path.GetFileNameWithoutExtension(base.j2));
 			b1.l += new EventHandler<sk2.h>(OnConfigurationProgress);
 			b1.z();
 		}

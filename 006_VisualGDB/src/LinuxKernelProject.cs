@@ -235,7 +235,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IAsyncL
 
     public ImageList IconList
     {
-        get { return ((MyNodeIconsProvider)_nodeIconsProvider).List; }
+        get { return _nodeIconsProvider.IconList; }
     }
 
     public override IDELevelProjectInfoForDebugging CreateDebugProjectInfo()
