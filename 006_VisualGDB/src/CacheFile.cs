@@ -60,7 +60,7 @@ class CacheFile
 
 			var allItems = rootItems.Concat(codeModel.Modules.SelectMany(x => ((ItemNode) x).ChildItems.Concat(x.Command.Inputs.Select(y => y.Rule.Input)))).ToList();
 
-			return new CachedProfile(paths) {PrimaryNodes = BuildNodeSet(rootItems), SecondaryNodes = BuildNodeSet(allItems), ExternalNodes = BuildModuleNodes(codeModel.Modules), SourceDirectory = codeModel.Configuration.LocalSourceDirectory, DataBlock = new JalsaVioDataBlock() {Data = flagsTable.Data.ToArray(), ArgumentTable = flagsTable.Arguments.ToArray(), StringTable = flagsTable.Strings.ToArray()}, CompilerFlags = this.compilerFlags?.AllFlags};
+			return new CachedProfile(paths) {PrimaryNodes = BuildNodeSet(rootItems), SecondaryNodes = BuildNodeSet(allItems), ExternalNodes = BuildModuleNodes(codeModel.Modules), SourceDirectory = codeModel.KernelRelease.LocalSourceDirectory, DataBlock = new JalsaVioDataBlock() {Data = flagsTable.Data.ToArray(), ArgumentTable = flagsTable.Arguments.ToArray(), StringTable = flagsTable.Strings.ToArray()}, CompilerFlags = this.compilerFlags?.AllFlags};
 		}
 
 		CachedProfile.CacheNodeSet BuildModuleNodes(List<ItemNode.ModuleNode> modules)
@@ -122,7 +122,7 @@ class CacheFile
 					// are stored collapsed.
 					return new CachedProfile.CacheGroupNode() {IsExpanded = true, Name = folder.RelativePath, Items = ToCacheNodes(folder.ChildItems)};
 				case ItemNode.ModuleNode module:
-					var modulePath = module.Command.Input.FullPath;
+					var modulePath = module.Command.Output.FullPath;
 					// A module becomes a file node whose children are its command inputs plus its
 					// child items, each grouped by category.
 					return new CachedProfile.CacheFileNode() {Name = modulePath, Children = BuildNodeSet(module.Command.Inputs.Select(x => x.Rule.Input).Concat(((ItemNode) module).ChildItems), PathHelper.GetDirectoryName(modulePath))};

@@ -136,7 +136,7 @@ class KernelModuleFileHandler : ITargetWriter<ItemNode>
 			// The extension is stripped, so a value like "hello.ko" gives the target path "hello".
 			NewModuleName = PathHelper.GetFileNameWithoutExtension(value);
 			ChildItemNode target;
-			module.Model.Target = target = module.Model.Target.WithPath(NewModuleName);
+			module.Model.Output = target = module.Model.Output.WithPath(NewModuleName);
 			if (target == null)
 				return null;
 			return target.RelativePath;
@@ -365,7 +365,7 @@ class KernelModuleFileHandler : ITargetWriter<ItemNode>
 						parsed.Model.Inputs.Add(new BuildGraph.BuildInput(new BuildGraph.BuildCommand(f, f, target)));
 
 				if (NewModuleName != null)
-					parsed.Model.Target = parsed.Model.Target.WithPath(NewModuleName);
+					parsed.Model.Output = parsed.Model.Output.WithPath(NewModuleName);
 			}
 
 			return parsed;

@@ -392,7 +392,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
     {
         private readonly string _DebugName;
         public readonly Dictionary<string, DirectoryNode> Children = new Dictionary<string, DirectoryNode>();
-        public readonly List<ItemNode.ModuleItem> Files = new List<ItemNode.ModuleItem>();
+        public readonly List<ItemNode.ModuleNode> Files = new List<ItemNode.ModuleNode>();
 
         public DirectoryNode(string debugName)
         {
@@ -421,7 +421,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
                 {
                     string prefix = "";
                     var workingRoot = rootDirectory;
-                    var components = module.OutputNode.GetPathComponents();
+                    var components = module.Command.Output.GetPathComponents();
                     for (int i = 0; i < components.Length - 1; i++)
                     {
                         var component = components[i];
@@ -465,9 +465,9 @@ internal class KernelBuildCodeModel : ExclusiveWorker
                     }
                     if (workingRoot.Files.Count > 0)
                         foreach (var match in workingRoot.Files)
-                            match.ExtraFiles.Add(context.GetOrCreate(filePath));
+                            match.ChildItems.Add(context.GetOrCreate(filePath));
                     else
-                        model.ExtraFiles.Add(context.GetOrCreate(filePath));
+                        model.ChildItems.Add(context.GetOrCreate(filePath));
 
                     processed++;
                 }
@@ -496,7 +496,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
         // Modules are sorted by output path so the tree order is stable between loads. A null
         // output sorts first.
         foreach (var m in graph.Nodes.Values.OrderBy(m => m.Output?.ToString() ?? ""))
-            report.Modules.Add(new ItemNode.ModuleItem(m, report));
+            report.Modules.Add(new ItemNode.ModuleNode(m, report));
         return report;
     }
 }
