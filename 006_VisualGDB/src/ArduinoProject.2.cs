@@ -600,7 +600,7 @@ internal partial class ArduinoProject : ProjectBase,
 			}
 		}
 
-		public event EventHandler<iu1> Changed;
+		public event EventHandler<ItemEventArgs> Changed;
 
 		public void AddBoard(string boardId, string boardName, VisualGDBProjectHelpers.PropertyDictionary properties, List<PackageEntry> added)
 		{
@@ -633,10 +633,10 @@ internal partial class ArduinoProject : ProjectBase,
 					this.a.Remove(oc);
 					this.e.bms.Configurations.Remove(oc.f);
 					this.e.z1();
-					this.Changed?.Invoke(this, new iu1
+					this.Changed?.Invoke(this, new ItemEventArgs
 					{
-						a = oc.DisplayName,
-						b = dm2.c,
+						Message = oc.DisplayName,
+						Item = ItemEventArgs.Change.Removed,
 					});
 					removed.Add(oc.ConfigKey);
 				}
@@ -646,10 +646,10 @@ internal partial class ArduinoProject : ProjectBase,
 		void AddConfiguration(ArduinoConfigurationEntry entry, List<PackageEntry> added)
 		{
 			this.a.Add(entry);
-			this.Changed?.Invoke(this, new iu1
+			this.Changed?.Invoke(this, new ItemEventArgs
 			{
-				a = entry.DisplayName,
-				b = dm2.a,
+				Message = entry.DisplayName,
+				Item = ItemEventArgs.Change.Added,
 			});
 			added.Add(entry.ConfigKey);
 		}

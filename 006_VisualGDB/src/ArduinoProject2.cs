@@ -28,7 +28,7 @@ using VisualGDB.ProjectEngine;
 using VisualTTY.DeviceTerminal;
 using FenteRel;
 
-internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IReadyCheck, IProjectWithNoHeaderDiscovery
+internal partial class ArduinoProject2 : ProjectEngineBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IReadyCheck, IProjectWithNoHeaderDiscovery
 {
 	private readonly Dictionary<string, ArduinoDependencyCollection.Dependency> dependencyCache = new Dictionary<string, ArduinoDependencyCollection.Dependency>();
 	private ArduinoProjectSubsystemSettings arduinoSettings;
@@ -87,7 +87,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 		void AddItem(ConfigurationItem cfg, List<ConfigurationId> createdPlatforms)
 		{
 			configurationItems.Add(cfg);
-			Progress?.Invoke(this, new ItemEventArgs() { Message = cfg.Key, Item = ItemSource.d });
+			Progress?.Invoke(this, new ItemEventArgs() { Message = cfg.Key, Item = ItemEventArgs.Change.Added });
 			createdPlatforms.Add(cfg.ConfigurationId);
 		}
 
@@ -119,7 +119,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 					configurationItems.Remove(cfg);
 					project.cdk.Configurations.Remove(cfg.Configuration);
 					project.w3();
-					Progress?.Invoke(this, new ItemEventArgs { Message = cfg.Key, Item = ItemSource.a });
+					Progress?.Invoke(this, new ItemEventArgs { Message = cfg.Key, Item = ItemEventArgs.Change.Removed });
 					removedPlatforms.Add(cfg.ConfigurationId);
 				}
 			}
