@@ -3,7 +3,7 @@
 /// it answers for (null for a node that takes any command it knows); QueryCommandStatus returns
 /// null to leave a command to other handlers.
 /// </summary>
-public interface ICommandTarget
+internal interface ICommandTarget
 {
 	object CommandKey { get; }
 
