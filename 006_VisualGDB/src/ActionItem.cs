@@ -3,7 +3,7 @@
 /// </summary>
 class ActionItem : CommandItemBase
 {
-    public ActionItem(ProjectBase owner, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description, ItemOptions sortBy)
+    public ActionItem(ProjectBase owner, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description, ItemViewFactory sortBy)
         : base(owner, description, sortBy)
     {
     }

@@ -281,7 +281,7 @@ class CMakeProject : FileItemBase, IDropTargetItem
 
 	private class ProjectCommandHandler : AddProjectItemBase
 	{
-		public ProjectCommandHandler(ProjectBase sps) : base(sps, default(ItemUri))
+		public ProjectCommandHandler(ProjectBase sps) : base(sps, default(FilePath))
 		{
 		}
 

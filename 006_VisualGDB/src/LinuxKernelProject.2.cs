@@ -18,7 +18,7 @@ using MeldeTia.Tools;
 
 #nullable enable
 
-internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDisposable, IProjectNode, IProjectSettings, ITreeSource<ProjectNode>
+internal partial class LinuxKernelProject : IProjectHost, b81, IAsyncLifecycle, IDisposable, IProjectNode, IProjectFeature, ITargetAdapter<ProjectNode>
 {
 	/// <summary>
 	/// Wraps a kernel or kernel-module project whose settings must hold
@@ -51,7 +51,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		base.d = true;
 	}
 
-	internal static IProject Open(Icons a, string b)
+	internal static IAsyncLifecycle Open(Icons a, string b)
 	{
 		// Release files take their own project type and never reach the settings loader.
 		if (b.EndsWith(".vkrnlrelease"))
@@ -263,7 +263,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 	{
 		get
 		{
-			return g.a.a;
+			return g.TreeInfo.NodeType;
 		}
 	}
 
@@ -287,7 +287,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 	{
 		get
 		{
-			return g.c;
+			return g.IconList;
 		}
 	}
 
@@ -574,7 +574,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	dc2<ProjectNode> ITreeSource<ProjectNode>.a
+	ITargetWriter<ProjectNode> ITargetAdapter<ProjectNode>.Handler
 	{
 		get
 		{
@@ -622,7 +622,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 			g();
 			Directory.CreateDirectory(((dx)ayz).k);
 			UpdateState(null, null);
-			b1 = new sk2(ayz, g2, o1, g.b, Path.GetFileNameWithoutExtension(base.j2));
+			b1 = new sk2(ayz, g2, o1, g.UIContext, Path.GetFileNameWithoutExtension(base.j2));
 			b1.l += new EventHandler<sk2.h>(OnConfigurationProgress);
 			b1.z();
 		}

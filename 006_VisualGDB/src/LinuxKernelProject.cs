@@ -18,7 +18,7 @@ using VisualGDB.Wizard.Toolchains;
 using KernelItems = ListItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
 using MeldeTia.Tools;
 
-internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorkspaceProject, IDisposable, IKernelProject, IImageListSource, ITargetAdapter<ProjectItem>
+internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IAsyncLifecycle, IDisposable, IKernelProject, IImageListSource, ITargetAdapter<ProjectItem>
 {
     public class DefaultConfiguration : BaseProjectConfiguration
     {
@@ -44,7 +44,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         }
     }
 
-    class IntelliSenseProvider : IntelliSenseProviderBase
+    class IntelliSenseProvider : CodeModelBuilderBase
     {
         bool ProcessIDE_Level_ConfigFile
         {
@@ -235,7 +235,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
 
     public ImageList IconList
     {
-        get { return ((MyNodeIconsProvider)_nodeIconsProvider).List; }
+        get { return _nodeIconsProvider.IconList; }
     }
 
     public override IDELevelProjectInfoForDebugging CreateDebugProjectInfo()
@@ -259,7 +259,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
 
     public event ProjectModifiedHandler Modified;
 
-    internal static IWorkspaceProject OpenProject(Icons icons, string fileName)
+    internal static IAsyncLifecycle OpenProject(Icons icons, string fileName)
     {
         // The extension test is case-sensitive; other files are loaded as kernel project settings.
         if (fileName.EndsWith(".vkrnlrelease"))
@@ -761,7 +761,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return PathUtils.Combine(directory, fileName);
     }
 
-    public ItemChangeResult RenameItem(KernelItems.FileEntry entry, string newName)
+    public FileOperation RenameItem(KernelItems.FileEntry entry, string newName)
     {
         KernelTargetNode node = entry.OwnerNode as KernelTargetNode;
         if (node == null)
@@ -778,7 +778,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return _remoteControl.FileExists(filePath.Path);
     }
 
-    public ItemChangeResult DeleteItem(KernelItems.FileEntry entry)
+    public FileOperation DeleteItem(KernelItems.FileEntry entry)
     {
         KernelTargetNode node = entry.OwnerNode as KernelTargetNode;
         if (node == null)

@@ -27,7 +27,7 @@ using TranslatedPath = ProjectItem.TranslatedPath;
 using MeldeTia.Tools;
 
 /// <summary>An instance of a VisualGDB Kernel-mode Project.</summary>
-internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectLifecycle, IProjectFeature, IProjectTree<ProjectItem>
+internal partial class KernelProject : ProjectBase, IProjectDescriptor, IAsyncLifecycle, IDisposable, IProjectLifecycle, IProjectFeature, IProjectTree<ProjectItem>
 {
     readonly Icons _icons;
     readonly NodeManager _nodeManager;
@@ -60,7 +60,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
 
     public event ContextChangedHandler ContextChanged;
 
-    internal static IProjectInstance CreateProject(Icons icons, string path)
+    internal static IAsyncLifecycle CreateProject(Icons icons, string path)
     {
         // Release project files are opened as a separate project type and skip loading the
         // settings file.
@@ -899,7 +899,7 @@ internal class FolderTreeNode : SourceFilterNode<KernelProject, Icons.ImageIndex
         // Groups without an item get no activation or menu handler.
         if (group.Item != null)
         {
-            ItemCommandBase<KernelProject, ProjectItem> command = new ItemCommandBase<KernelProject, ProjectItem>(Project, group.Item, null);
+            ItemCommandHandler<KernelProject, ProjectItem> command = new ItemCommandHandler<KernelProject, ProjectItem>(Project, group.Item, null);
             ActivationHandler = command;
             MenuHandler = command;
             return;
@@ -932,7 +932,7 @@ internal class FileTreeNode : SourceFolderNode2<KernelProject, Icons.ImageIndex,
         MenuHandler = null;
     }
 
-    class FileNodeEntry : ItemCommandBase<KernelProject, ProjectItem>
+    class FileNodeEntry : ItemCommandHandler<KernelProject, ProjectItem>
     {
         public FileNodeEntry(KernelProject project, ProjectItem item, string relativePath = null)
             : base(project, item, relativePath)

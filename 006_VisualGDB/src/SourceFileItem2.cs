@@ -9,7 +9,7 @@ using VisualGDB.ProjectEngine;
 /// </summary>
 class SourceFileItem2 : SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>, DataItem, IFileSource<ProjectModel.BuildTarget>
 {
-	public SourceFileItem2(ProjectBase context, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode entry, ItemOptions options)
+	public SourceFileItem2(ProjectBase context, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode entry, ItemViewFactory options)
 		: base(context, entry, options)
 	{
 		CommandHandler = new SourceFileCommandHandler(this);

@@ -3,7 +3,7 @@
 /// </summary>
 class ToolItem : CommandItemBase
 {
-    public ToolItem(ProjectBase owner, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description, ItemOptions sortBy)
+    public ToolItem(ProjectBase owner, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description, ItemViewFactory sortBy)
         : base(owner, description, sortBy)
     {
     }
