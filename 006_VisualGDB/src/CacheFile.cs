@@ -37,12 +37,12 @@ class CacheFile
 	public class CacheBuilder
 	{
 		ItemNode.ICodeModelProvider codeModel;
-		readonly JalsaVioFlags.CompilerFlagsTable flagsTable;
+		readonly JalsaVioData.CompilerFlagsTable flagsTable;
 		readonly IFileSystemEditor fileSystem;
 		readonly CompilerFlagsForJalsaVio compilerFlags;
 		readonly SourceFileCategoryMatcher categoryMatcher;
 		readonly KernelSourcePaths paths;
-		public CacheBuilder(ItemNode.ICodeModelProvider codeModel, JalsaVioFlags.CompilerFlagsTable flagsTable, CompilerFlagsForJalsaVio compilerFlags, IFileSystemEditor fileSystem, SourceFileCategoryMatcher categoryMatcher, KernelSourcePaths paths)
+		public CacheBuilder(ItemNode.ICodeModelProvider codeModel, JalsaVioData.CompilerFlagsTable flagsTable, CompilerFlagsForJalsaVio compilerFlags, IFileSystemEditor fileSystem, SourceFileCategoryMatcher categoryMatcher, KernelSourcePaths paths)
 		{
 			this.codeModel = codeModel;
 			this.flagsTable = flagsTable;
@@ -137,12 +137,12 @@ class CacheFile
 			return items.Select(ToCacheNode).ToArray();
 		}
 
-		KeyedItem<SourceFileCategory, BuildRequest3[]> ArrangeGroup(CategoryGroup group)
+		KeyValuePair<SourceFileCategory, BuildRequest3[]> ArrangeGroup(CategoryGroup group)
 		{
-			return new KeyedItem<SourceFileCategory, BuildRequest3[]>(group.Category, Arrange(group.Items.Cast<BuildRequest3>()));
+			return new KeyValuePair<SourceFileCategory, BuildRequest3[]>(group.Category, Arrange(group.Items.Cast<BuildRequest3>()));
 		}
 
-		CachedProfile.CacheGroupNode ToGroupNode(KeyedItem<SourceFileCategory, BuildRequest3[]> group)
+		CachedProfile.CacheGroupNode ToGroupNode(KeyValuePair<SourceFileCategory, BuildRequest3[]> group)
 		{
 			return new CachedProfile.CacheGroupNode()
 			{

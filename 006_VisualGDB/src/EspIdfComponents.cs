@@ -828,7 +828,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 			// Directory lists get path conversion relative to the component makefile; other lists
 			// are edited as plain text.
 			if ((_Descriptor.Name == ComponentVariables.COMPONENT_PRIV_INCLUDEDIRS.Name || _Descriptor.Name == ComponentVariables.COMPONENT_ADD_INCLUDEDIRS.Name) && _MakefileDirectory != null)
-				result = ListEditWindow.Run("Edit Directories", ExpandableListEditor.ListType.Directories, values, ';', new ListEditorCallbacks.ItemConverter(ConvertItem), new ListEditorCallbacks.ItemPreprocessor(PreprocessItem), null, null);
+				result = ListEditWindow.Run("Edit Directories", ExpandableListEditor.ListType.Directories, values, ';', new ListEditorControl.EditingHandler(ConvertItem), new ListEditorControl.TextTransformHandler(PreprocessItem), null, null);
 			else
 				result = ListEditWindow.Run("Edit List", ExpandableListEditor.ListType.Default, values, ';', null, null, null, null);
 
@@ -836,9 +836,9 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 				values = result;
 		}
 
-		private void ConvertItem(object sender, ref string value, ListEditorCallbacks.ConversionContext context)
+		private void ConvertItem(object sender, ref string value, ListEditorControl.EditorState context)
 		{
-			if (context != null && context.MakeRelative && System.IO.Path.IsPathRooted(value))
+			if (context != null && context.Handled && System.IO.Path.IsPathRooted(value))
 				value = PathUtils.GetRelativePath(_MakefileDirectory, value, false);
 
 			value = value.Replace('\\', '/');

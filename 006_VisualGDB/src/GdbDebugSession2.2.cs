@@ -19,7 +19,7 @@ partial class GdbDebugSession2
         public abstract void ConfigureSession(ProjectContext4 context, DebuggerSession gdb, TargetController host, Analyzer handler);
         public abstract VisualGDBProjectHelpers.CommonGDBServerSettings GetServerSettings();
         public abstract CommandLineAction BuildGdbCommand(ProjectContext4 context);
-        public abstract void ApplyStartupCommands(ProjectContext4 context, DebuggerSession gdb, j1 settings, VisualGDBProjectHelpers.GDBStartup startup, Analyzer handler);
+        public abstract void ApplyStartupCommands(ProjectContext4 context, DebuggerSession gdb, LaunchResult settings, VisualGDBProjectHelpers.GDBStartup startup, Analyzer handler);
 
         protected LaunchStrategy(ProjectContext4 context)
         {
@@ -410,7 +410,7 @@ partial class GdbDebugSession2
                 return new VisualGDBProjectHelpers.CommonGDBServerSettings { TerminateGDBServerOnExit = true, SuccessfullyStartedRegex = "Listening on port" };
             }
 
-            public override void ApplyStartupCommands(ProjectContext4 context, DebuggerSession gdb, j1 settings, VisualGDBProjectHelpers.GDBStartup startup, Analyzer handler)
+            public override void ApplyStartupCommands(ProjectContext4 context, DebuggerSession gdb, LaunchResult settings, VisualGDBProjectHelpers.GDBStartup startup, Analyzer handler)
             {
                 if (handler != null)
                 {

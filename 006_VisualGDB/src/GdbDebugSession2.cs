@@ -105,12 +105,12 @@ internal partial class GdbDebugSession2 : global::o
     /// at once. An empty or invalid regex leaves only process exit and the timeout as ways to
     /// finish.
     /// </summary>
-    public static void WaitForServerStart(j1 context)
+    public static void WaitForServerStart(LaunchResult context)
     {
-        if (context == null || context.f == null)
+        if (context == null || context.tool == null)
             return;
 
-        VisualGDBProjectHelpers.CommonGDBServerSettings settings = context.b;
+        VisualGDBProjectHelpers.CommonGDBServerSettings settings = context.settings;
 
         using (LoggingRouter.DebugLog logger = Logger.Log3.CreateDebugLog())
         {
@@ -132,23 +132,23 @@ internal partial class GdbDebugSession2 : global::o
             {
                 Text = "Waiting for gdbserver to initialize...",
                 TimeLimit = settings.StartTimeout,
-                IsCompleted = () => !context.f.IsRunning || (rx?.IsMatch(context.f.AllText) ?? false)
+                IsCompleted = () => !context.tool.IsRunning || (rx?.IsMatch(context.tool.AllText) ?? false)
             })
             {
                 HostHelpers.WaitForCondition(waitContext);
             }
-            logger?.Log($"GDBServer started in {(DateTime.Now - start).TotalMilliseconds:f0} msec. IsRunning = {context.f.IsRunning}, TriggerMatched = {rx?.IsMatch(context.f.AllText)}");
+            logger?.Log($"GDBServer started in {(DateTime.Now - start).TotalMilliseconds:f0} msec. IsRunning = {context.tool.IsRunning}, TriggerMatched = {rx?.IsMatch(context.tool.AllText)}");
 
             // A group index of 0 or less turns off port detection. When it is on, the matched
-            // group is parsed as the port and stored in context.e. For example, with group 1 and
-            // the output "Listening on port 2345", context.e becomes 2345.
+            // group is parsed as the port and stored in context.port. For example, with group 1 and
+            // the output "Listening on port 2345", context.port becomes 2345.
             if (settings.PortGroupIndexInStartedRegex > 0 && rx != null)
             {
-                var m = rx.Match(context.f.AllText);
+                var m = rx.Match(context.tool.AllText);
                 try
                 {
                     if (m.Success)
-                        context.e = Int32.Parse(m.Groups[settings.PortGroupIndexInStartedRegex].ToString());
+                        context.port = Int32.Parse(m.Groups[settings.PortGroupIndexInStartedRegex].ToString());
                 }
                 catch (Exception ex)
                 {
@@ -341,24 +341,24 @@ internal partial class GdbDebugSession2 : global::o
         VisualGDBProjectHelpers.CommonGDBServerSettings settings = m_Helper.GetServerSettings();
         if (settings == null)
             settings = new VisualGDBProjectHelpers.CommonGDBServerSettings();
-        b(new j1(host?.RemoteSettings)
+        b(new LaunchResult(host?.RemoteSettings)
         {
-            f = gdbServerProcess,
-            b = settings
+            tool = gdbServerProcess,
+            settings = settings
         }, ConsoleManager.MessageSource.g);
-        ccm.s.g(ConsoleManager.ConsoleType.a, ConsoleManager.MessageSource.g, cck.f, cck.a);
+        ccm.s.g(ConsoleManager.ConsoleType.a, ConsoleManager.MessageSource.g, cck.tool, cck.classifier);
         WaitForServerStart(cck);
         // A port taken from the server's output overrides the GDBServerPort variable. This lets
         // later commands aimed at $(GDBServerPort) reach the real port.
-        if (cck.e != 0)
-            ccm.CommandTransformer.d_2("GDBServerPort", cck.e.ToString());
+        if (cck.port != 0)
+            ccm.CommandTransformer.d_2("GDBServerPort", cck.port.ToString());
 
-        if (!cck.f.IsRunning)
+        if (!cck.tool.IsRunning)
         {
             // "Can't bind address" means the port is busy. The user either picks a new port, which
             // is saved to the project, or asks for running instances to be killed. Either way this
             // launch is cancelled and debugging must be started again.
-            if (cck.f.AllText.Contains("Can't bind address"))
+            if (cck.tool.AllText.Contains("Can't bind address"))
             {
                 Nullable<int> currentPort = m_ProjectDebugSettings.LaunchGDBSettings is VisualGDBProjectHelpers.GDBLaunchParametersWithMainEXEAndOptionalGDBServer ? (Nullable<int>)(m_ProjectDebugSettings.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersWithMainEXEAndOptionalGDBServer).GDBServerPort : new Nullable<int>();
                 using (GdbListenErrorForm form = new GdbListenErrorForm(currentPort))
@@ -391,8 +391,8 @@ internal partial class GdbDebugSession2 : global::o
             // Closing the dialog without pressing a button continues debugging.
             if (HostHelpers.InvokeWithResult<bool>(() =>
             {
-                AdvancedMessageBox exitBox = new AdvancedMessageBox(string.Format("Warning: The gdbserver has exited with code {0}. Do you want to abort debugging?", cck.f.ExitCode), "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Warning, null, new AdvancedMessageBox.ButtonDescription[] { System.Windows.Forms.DialogResult.Yes, System.Windows.Forms.DialogResult.No });
-                exitBox.SetDetailProvider("View gdbserver output", () => cck.f.AllText);
+                AdvancedMessageBox exitBox = new AdvancedMessageBox(string.Format("Warning: The gdbserver has exited with code {0}. Do you want to abort debugging?", cck.tool.ExitCode), "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Warning, null, new AdvancedMessageBox.ButtonDescription[] { System.Windows.Forms.DialogResult.Yes, System.Windows.Forms.DialogResult.No });
+                exitBox.SetDetailProvider("View gdbserver output", () => cck.tool.AllText);
                 HostHelpers.ShowWindowDialog(exitBox);
                 object pressed = exitBox.PressedButtonResult;
                 if (pressed is DialogResult)

@@ -8,16 +8,16 @@ class KernelActionProvider : ActionProviderBase
 	/// Rebuilds the toolbar list from scratch, so only the action for the current mode is ever
 	/// present; any other mode leaves the list empty.
 	/// </summary>
-	public void UpdateActions(KernelMode mode)
+	public void UpdateActions(LinkMode mode)
 	{
 		d_4.Clear();
 
 		switch (mode)
 		{
-			case KernelMode.d:
+			case LinkMode.d:
 				d_4.Add(new KernelActionProvider.EnableAction(this.e));
 				break;
-			case KernelMode.b:
+			case LinkMode.b:
 				d_4.Add(new KernelActionProvider.DisableAction(this.e));
 				break;
 		}
@@ -94,9 +94,9 @@ class KernelActionProvider : ActionProviderBase
 			{
 				// Stop is offered only in mode d, and reload only outside it, so the two never
 				// show as enabled together.
-				case ToolbarCommand argument when argument == ToolbarCommand.b: return this._Project.r2_2.a == KernelMode.d;
+				case ToolbarCommand argument when argument == ToolbarCommand.b: return this._Project.r2_2.a == LinkMode.d;
 				case ToolbarCommand argument when argument == ToolbarCommand.e: return true;
-				case ToolbarCommand argument when argument == ToolbarCommand.m: return !(this._Project.r2_2.a == KernelMode.d);
+				case ToolbarCommand argument when argument == ToolbarCommand.m: return !(this._Project.r2_2.a == LinkMode.d);
 				default: return null;
 			}
 		}

@@ -6,17 +6,17 @@ partial class ModeCommandMenu : ActionProviderBase
 	{
 	}
 
-	public void UpdateCommands(KernelMode mode)
+	public void UpdateCommands(LinkMode mode)
 	{
 		// Cleared first so a mode change never leaves the previous command beside the new one;
 		// other modes end with no command.
 		Actions.Clear();
 		switch (mode)
 		{
-			case KernelMode.d:
+			case LinkMode.d:
 				Actions.Add(new BuildCommand(Handler));
 				return;
-			case KernelMode.b:
+			case LinkMode.b:
 				Actions.Add(new RebuildCommand(Handler));
 				return;
 		}
@@ -96,15 +96,15 @@ partial class ModeCommandMenu : ActionProviderBase
 				case f1.p:
 					// Cancel is offered only in mode d, while build and clean are offered in every
 					// other mode.
-					return _Owner.CurrentStatus.Mode == KernelMode.d;
+					return _Owner.CurrentStatus.Mode == LinkMode.d;
 				case f1.q:
 					return true;
 				case f1.c:
 				case f1.j:
-					return _Owner.CurrentStatus.Mode != KernelMode.d;
+					return _Owner.CurrentStatus.Mode != LinkMode.d;
 				case f1.o:
 					// Only mode b allows the rebuild form of StartBuild.
-					return _Owner.CurrentStatus.Mode == KernelMode.b;
+					return _Owner.CurrentStatus.Mode == LinkMode.b;
 				default:
 					return null;
 			}

@@ -41,7 +41,7 @@ class SourcesFolderNode : ProjectNodeBase
 			// Only rule groups that target a library reference which is not excluded become
 			// library nodes. They are sorted by name, with unnamed ones first.
 			ArduinoLibraryTarget[] libraries = Backend.TargetGroup.Rules.Groups.Values
-				.Select(g => new KeyedPair<BuildRuleGroup, LibraryRef>(g, g.Target as LibraryRef))
+				.Select(g => new KeyValuePair<BuildRuleGroup, LibraryRef>(g, g.Target as LibraryRef))
 				.Where(p => p.Value != null && !p.Value.IsExcluded)
 				.OrderBy(p => p.Value.Library?.Name ?? "")
 				.Select(p => new ArduinoLibraryTarget(group, p.Key, false))
