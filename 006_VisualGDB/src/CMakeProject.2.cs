@@ -21,7 +21,7 @@ using System.IO;
 using System.ComponentModel;
 using BSPEngine;
 
-internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposable, z5, ih2, hz, q43<lj.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
+internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposable, z5, ih2, hz, q43<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {
 	public ImageList ProjectImages { get { return k4.c; } }
 	public Guid ProjectGuid { get; private set; }
@@ -42,7 +42,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		var Info = new IDELevelProjectInfoForDebugging();
 		// With no main target selected, a placeholder target is used so the debug info can still
 		// be built for a CMake debugger session.
-		ApplyDebugTarget(m2 ?? new TargetItem(this, new lj.Message.Reply.CodeModel.Target { name = "dummy.elf", fullName = "dummy.elf", sourceDirectory = "/" }, false), Config, Info);
+		ApplyDebugTarget(m2 ?? new TargetItem(this, new CMakeServerClient.Message.Reply.CodeModel.Target { name = "dummy.elf", fullName = "dummy.elf", sourceDirectory = "/" }, false), Config, Info);
 		int Port = qx1.t1.w.CMake.CMakeDebuggerPort;
 		// The model is reloaded with the debugger port so CMake starts listening on it before the
 		// session below connects to the same host and port.
@@ -261,7 +261,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 			ProjectChanged?.Invoke(this, null);
 	}
 
-	protected virtual TargetItem FindOrCreateTargetNode(lj.Message.Reply.CodeModel Model, bool Failed, z31 Changes)
+	protected virtual TargetItem FindOrCreateTargetNode(CMakeServerClient.Message.Reply.CodeModel Model, bool Failed, z31 Changes)
 	{
 		// The existing tree is reused when it accepts the new model, which keeps node state;
 		// otherwise a new root replaces it.
@@ -328,7 +328,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	private class BuildRequestArgs : h51
 	{
-		public lj.Message.Reply.CodeModel.Target c;
+		public CMakeServerClient.Message.Reply.CodeModel.Target c;
 		public new bool a;
 		public bool b;
 	}
@@ -429,7 +429,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		return ExtraFiles.Where(p => p.EndsWith(a, StringComparison.InvariantCultureIgnoreCase)).Select(p => Path.Combine(Dir, p)).ToArray();
 	}
 
-	public v32 RenameSourceFile(BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1 a, string b)
+	public v32 RenameSourceFile(BackendObjectBase<CMakeProject, vi2.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.p1 a, string b)
 	{
 		if (a.e is mm t)
 		{
@@ -452,7 +452,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		return bmt.l(a.g);
 	}
 
-	public v32 DeleteSourceFile(BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1 a)
+	public v32 DeleteSourceFile(BackendObjectBase<CMakeProject, vi2.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.p1 a)
 	{
 		v32 r = default(v32);
 
@@ -469,7 +469,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		return r;
 	}
 
-	public void RaiseTargetActivated(lj.Message.Reply.CodeModel.Target Target, pw2 Context, bool Install = false, bool DisconnectRawTerminal = false)
+	public void RaiseTargetActivated(CMakeServerClient.Message.Reply.CodeModel.Target Target, pw2 Context, bool Install = false, bool DisconnectRawTerminal = false)
 	{
 		var Handler = BuildRequested;
 		if (Handler == null)
@@ -484,7 +484,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		Handler.Invoke(this, Args);
 	}
 
-	public bool HasBackingItem(BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1 a)
+	public bool HasBackingItem(BackendObjectBase<CMakeProject, vi2.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.p1 a)
 	{
 		return a.e != null;
 	}
@@ -591,7 +591,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 	public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ModeSettings
 	{ get { return v.ProjectModeSettings; } }
 
-	public BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1[] SourceItems { get { return b1_2.w.OfType<jd2>().FirstOrDefault()?.a() ?? new BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1[0]; } }
+	public BackendObjectBase<CMakeProject, vi2.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.p1[] SourceItems { get { return b1_2.w.OfType<jd2>().FirstOrDefault()?.a() ?? new BackendObjectBase<CMakeProject, vi2.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.p1[0]; } }
 
 	protected virtual void ApplyDebugInfo(IDELevelProjectInfoForDebugging c, CMakeConfiguration Config, TargetItem Target)
 	{
@@ -610,7 +610,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		// A->B->C yields {A,B,C} after two growing passes and one unchanged pass.
 		if (IsRemoteBuild || v.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
 		{
-			HashSet<lj.Message.Reply.CodeModel.Target> tt = new HashSet<lj.Message.Reply.CodeModel.Target> { Target.CodeTarget };
+			HashSet<CMakeServerClient.Message.Reply.CodeModel.Target> tt = new HashSet<CMakeServerClient.Message.Reply.CodeModel.Target> { Target.CodeTarget };
 
 			int SerializedCount;
 			do
@@ -838,14 +838,14 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 			// f1 suppresses automatic reloads when b1 is set or auto-refresh is off.
 			s4 = new CMakeModelSession(IoService, mt, bmu.l1) { f1 = b1 || !ProjectItemSettings.AutoRefreshProject };
 
-			((lj)s4).i1 += Line => f4?.a(Line);
+			((CMakeServerClient)s4).i1 += Line => f4?.a(Line);
 
 			var MessageRegex = RegularExpressionCollection.Instance.BuildMessages.CMakeMessage.Regex;
 			s4.g2 += (sender, args) => { args.b = kb2.i(MessageRegex, bmu, args.c); args.a = true; };
 
-			((lj)s4).u += OnFileChanged;
+			((CMakeServerClient)s4).u += OnFileChanged;
 			s4.y += OnCMakeServerStopped;
-			((lj)s4).b += (sender, args) => qx1.f2(() =>
+			((CMakeServerClient)s4).b += (sender, args) => qx1.f2(() =>
 			{
 				if (!args.d && !string.IsNullOrEmpty(args.a))
 					qx1.t1.v?.n("CMake: " + args.a, args.c, args.b);
@@ -853,7 +853,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 					qx1.t1.v?.n(null, 0, 0);
 			}, false);
 
-			((lj)s4).p += (Server, Error, IsFatal) =>
+			((CMakeServerClient)s4).p += (Server, Error, IsFatal) =>
 			{
 				f4?.a(Error.Message);
 				if (IsFatal)
@@ -945,15 +945,15 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 			var Files = Path.Combine(Dir, "BuildFiles.json");
 			var Cache = Path.Combine(Dir, "Cache.json");
 
-			lj.Message.Reply.CodeModel cm = null;
-			lj.Message.Reply.BuildFiles bf = null;
-			lj.Message.Reply.Cache c = null;
+			CMakeServerClient.Message.Reply.CodeModel cm = null;
+			CMakeServerClient.Message.Reply.BuildFiles bf = null;
+			CMakeServerClient.Message.Reply.Cache c = null;
 			if (File.Exists(Model))
-				cm = r41.b(typeof(lj.Message.Reply.CodeModel), g33.c(File.ReadAllText(Model))) as lj.Message.Reply.CodeModel;
+				cm = r41.b(typeof(CMakeServerClient.Message.Reply.CodeModel), g33.c(File.ReadAllText(Model))) as CMakeServerClient.Message.Reply.CodeModel;
 			if (File.Exists(Files))
-				bf = r41.b(typeof(lj.Message.Reply.BuildFiles), g33.c(File.ReadAllText(Files))) as lj.Message.Reply.BuildFiles;
+				bf = r41.b(typeof(CMakeServerClient.Message.Reply.BuildFiles), g33.c(File.ReadAllText(Files))) as CMakeServerClient.Message.Reply.BuildFiles;
 			if (File.Exists(Cache))
-				c = r41.b(typeof(lj.Message.Reply.Cache), g33.c(File.ReadAllText(Cache))) as lj.Message.Reply.Cache;
+				c = r41.b(typeof(CMakeServerClient.Message.Reply.Cache), g33.c(File.ReadAllText(Cache))) as CMakeServerClient.Message.Reply.Cache;
 
 			if (cm != null)
 				return new CMakeModelSession.r1(cm, bf, c);
@@ -1090,7 +1090,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		}
 	}
 
-	private void SortModel(lj.Message.Reply.CodeModel a)
+	private void SortModel(CMakeServerClient.Message.Reply.CodeModel a)
 	{
 		if (a?.configurations == null)
 			return;
@@ -1105,13 +1105,13 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 			}
 	}
 
-	private lj.Message.Reply.CodeModel.Target CreateDebugOnlyTarget(DebugOnlyTarget target)
+	private CMakeServerClient.Message.Reply.CodeModel.Target CreateDebugOnlyTarget(DebugOnlyTarget target)
 	{
 		if (string.IsNullOrEmpty(target?.Path))
 			return null;
 		string dir = ov.k(target.Path).ReplaceIfNullOrEmpty("/");
 
-		return new lj.Message.Reply.CodeModel.Target
+		return new CMakeServerClient.Message.Reply.CodeModel.Target
 		{
 			buildDirectory = dir,
 			sourceDirectory = dir,
@@ -1161,7 +1161,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public Type EditorType { get { return null; } }
 
-	yk<lj.Message.Reply.CodeModel.Target> q43<lj.Message.Reply.CodeModel.Target>.h1 { get { return t1; } }
+	yk<CMakeServerClient.Message.Reply.CodeModel.Target> q43<CMakeServerClient.Message.Reply.CodeModel.Target>.h1 { get { return t1; } }
 
 	public v52 PathKind
 	{ get { return v52.a; } }
@@ -1171,7 +1171,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 	public override rp2 CreatePropertyContext()
 	{ return new rp2(b1, null, CreatePropertyEditingInfo(), false, null, yt.c); }
 
-	public virtual string GetSourceFolderPath(lj.Message.Reply.CodeModel.Target c, string a, bool bb)
+	public virtual string GetSourceFolderPath(CMakeServerClient.Message.Reply.CodeModel.Target c, string a, bool bb)
 	{
 		if (!a.IsNullOrEmpty())
 			return c.sourceDirectory + "/" + a;
@@ -1200,7 +1200,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public override bool TryGetVirtualFolder(jn1 c, out VirtualSourceFolder a, bool CreateMissingFolders = false)
 	{
-		if (c is lj.Message.Reply.CodeModel.Target t7)
+		if (c is CMakeServerClient.Message.Reply.CodeModel.Target t7)
 		{
 			if (n1.TryGetValue(TargetItem.TargetName(t7), out var csps))
 			{
@@ -1231,7 +1231,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public override string GetNodeName(object Node)
 	{
-		if (Node is BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1 o6)
+		if (Node is BackendObjectBase<CMakeProject, vi2.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.p1 o6)
 			return o6.d;
 		return base.GetNodeName(Node);
 	}
@@ -1240,7 +1240,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 	{
 		try
 		{
-			if (CurrentModel?.a is lj.Message.Reply.CodeModel Model)
+			if (CurrentModel?.a is CMakeServerClient.Message.Reply.CodeModel Model)
 				DiscoverHeaders(Model);
 		}
 		catch (Exception cz)
@@ -1566,7 +1566,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		{ }
 	}
 
-	private void DiscoverHeaders(lj.Message.Reply.CodeModel a)
+	private void DiscoverHeaders(CMakeServerClient.Message.Reply.CodeModel a)
 	{
 		if (a is null)
 			return;
@@ -1739,7 +1739,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	private partial class CodeModelSourceProvider : ff
 	{
-		public CodeModelSourceProvider(CMakeProject Owner, lj.Message.Reply.CodeModel Model, ProjectContext Context)
+		public CodeModelSourceProvider(CMakeProject Owner, CMakeServerClient.Message.Reply.CodeModel Model, ProjectContext Context)
 		{
 			this.d = Owner;
 			this.a = Model;
@@ -1785,7 +1785,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 					e(a, t, m);
 		}
 
-		private void e(SourceFileCollection a, lj.Message.Reply.CodeModel.Target Target, Dictionary<string, bool> bModifi)
+		private void e(SourceFileCollection a, CMakeServerClient.Message.Reply.CodeModel.Target Target, Dictionary<string, bool> bModifi)
 		{
 			var Info = d.t1.x1(Target);
 			if (Info == null)
@@ -1876,9 +1876,9 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		public string UniqueID
 		{ get { return "<settings file list>"; } }
 
-		public List<BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1> c(BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target> Owner)
+		public List<BackendObjectBase<CMakeProject, vi2.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.p1> c(BackendObjectBase<CMakeProject, vi2.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target> Owner)
 		{
-			return d.EnsureNotNull().Select(f => new BackendObjectBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.p1(a.b(f), Owner) { g = 15 }).ToList();
+			return d.EnsureNotNull().Select(f => new BackendObjectBase<CMakeProject, vi2.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.p1(a.b(f), Owner) { g = 15 }).ToList();
 		}
 	}
 }

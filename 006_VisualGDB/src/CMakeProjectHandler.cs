@@ -8,10 +8,10 @@ using GalleRio.CppEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDBProjectHelpers;
-using TargetTreeBase = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>;
-using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
+using TargetTreeBase = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
+using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem;
 
-internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDisposable, IProjectSettings, IProjectNode, u6, ITreeSource<nm.Message.Reply.CodeModel.Target> {
+internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDisposable, IProjectSettings, IProjectNode, u6, ITreeSource<CMakeServerClient.Message.Reply.CodeModel.Target> {
     public System.Windows.Forms.ImageList Icons { get { return m2.c; } }
     public LinkMode State { get { return this.w1; } }
     public System.Guid ProjectGuid { get { return this.b2; } private set { this.b2 = value; } }
@@ -310,7 +310,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         } //if
         return result;
     }
-    public void RaiseDebugLaunch(nm.Message.Reply.CodeModel.Target target, r3 mode, bool install = false)
+    public void RaiseDebugLaunch(CMakeServerClient.Message.Reply.CodeModel.Target target, r3 mode, bool install = false)
     {
         System.EventHandler<bk> handler = this.LaunchRequested;
         if (handler == null) {
@@ -539,7 +539,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         // first pass adds libA, the second adds libB, and the third adds nothing and ends the
         // loop.
         if (this.IsRemote || this.b1.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts) {
-            HashSet<nm.Message.Reply.CodeModel.Target> referenced = new HashSet<nm.Message.Reply.CodeModel.Target> {
+            HashSet<CMakeServerClient.Message.Reply.CodeModel.Target> referenced = new HashSet<CMakeServerClient.Message.Reply.CodeModel.Target> {
                 startupTarget.Target
             };
             int count;
@@ -704,9 +704,9 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             this.u4 = new ek(executor, parameters) {
                 e1 = !this.ItemSettings.AutoRefreshProject
             };
-            ((nm)this.u4).w += this.LogLine;
+            ((CMakeServerClient)this.u4).w += this.LogLine;
             var messageRegex = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMakeMessage.Regex;
-            ((nm)this.u4).e1 += (sender, e) => { e.a = zr.d(messageRegex, this.ayz, e.b); e.c = true; };
+            ((CMakeServerClient)this.u4).e1 += (sender, e) => { e.a = zr.d(messageRegex, this.ayz, e.b); e.c = true; };
             this.u4.n1 += this.OnFileChanged;
             this.u4.j1 += this.OnServerEvent;
             this.u4.b1 += (sender, status) => ExtensionHost.w1(() => {
@@ -716,7 +716,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
                 }
                 ExtensionHost.w.d?.t(null, 0, 0);
             }, false);
-            ((nm)this.u4).f1 += (server, error, recover) => {
+            ((CMakeServerClient)this.u4).f1 += (server, error, recover) => {
                 this.z5?.k(error.Message);
                 if (recover) {
                     if (server.t != null) {
@@ -802,18 +802,18 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             var codeModelFile = Path.Combine(directory, "CodeModel.json");
             var buildFilesFile = Path.Combine(directory, "BuildFiles.json");
             var cacheFile = Path.Combine(directory, "Cache.json");
-            nm.Message.Reply.CodeModel codeModel = null;
-            nm.Message.Reply.BuildFiles buildFiles = null;
-            nm.Message.Reply.Cache cache = null;
+            CMakeServerClient.Message.Reply.CodeModel codeModel = null;
+            CMakeServerClient.Message.Reply.BuildFiles buildFiles = null;
+            CMakeServerClient.Message.Reply.Cache cache = null;
 
             if (File.Exists(codeModelFile)) {
-                codeModel = @if.c(typeof(nm.Message.Reply.CodeModel), r31.c(File.ReadAllText(codeModelFile))) as nm.Message.Reply.CodeModel;
+                codeModel = @if.c(typeof(CMakeServerClient.Message.Reply.CodeModel), r31.c(File.ReadAllText(codeModelFile))) as CMakeServerClient.Message.Reply.CodeModel;
             } //if
             if (File.Exists(buildFilesFile)) {
-                buildFiles = @if.c(typeof(nm.Message.Reply.BuildFiles), r31.c(File.ReadAllText(buildFilesFile))) as nm.Message.Reply.BuildFiles;
+                buildFiles = @if.c(typeof(CMakeServerClient.Message.Reply.BuildFiles), r31.c(File.ReadAllText(buildFilesFile))) as CMakeServerClient.Message.Reply.BuildFiles;
             } //if
             if (File.Exists(cacheFile)) {
-                cache = @if.c(typeof(nm.Message.Reply.Cache), r31.c(File.ReadAllText(cacheFile))) as nm.Message.Reply.Cache;
+                cache = @if.c(typeof(CMakeServerClient.Message.Reply.Cache), r31.c(File.ReadAllText(cacheFile))) as CMakeServerClient.Message.Reply.Cache;
             } //if
             if (codeModel != null) {
                 return new ek.r(codeModel, buildFiles, cache);
@@ -1015,7 +1015,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             aza.q(provider);
         }
     }
-    void SortCodeModel(nm.Message.Reply.CodeModel model)
+    void SortCodeModel(CMakeServerClient.Message.Reply.CodeModel model)
     {
         if (model?.configurations == null) {
             return;
@@ -1044,7 +1044,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     {
         get
         {
-            nm.Message.Reply.Cache cache = this.p3?.a;
+            CMakeServerClient.Message.Reply.Cache cache = this.p3?.a;
             if (cache?.cache == null) {
                 return null;
             } //if
@@ -1072,14 +1072,14 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             return null;
         }
     }
-    dc2<nm.Message.Reply.CodeModel.Target> ITreeSource<nm.Message.Reply.CodeModel.Target>.a { get { return this.c2; } }
+    dc2<CMakeServerClient.Message.Reply.CodeModel.Target> ITreeSource<CMakeServerClient.Message.Reply.CodeModel.Target>.a { get { return this.c2; } }
 
     public override SettingsUpdater CreateProjectHandle()
     {
         return new SettingsUpdater(base.k2, null, this.GetPropertyEditingInfo(), false, null, ur.e);
     }
 
-    public string GetSourceDirectory(nm.Message.Reply.CodeModel.Target target, string subdirectory, bool guessFromSources)
+    public string GetSourceDirectory(CMakeServerClient.Message.Reply.CodeModel.Target target, string subdirectory, bool guessFromSources)
     {
         // An explicit subdirectory always wins. Otherwise the source directory is used, unless
         // guessing is asked for.
@@ -1283,7 +1283,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         }
     } //OutputSink
     private partial class IntelliSenseSourceProvider : ye1 {
-        public IntelliSenseSourceProvider(CMakeProject project, nm.Message.Reply.CodeModel model, ju context)
+        public IntelliSenseSourceProvider(CMakeProject project, CMakeServerClient.Message.Reply.CodeModel model, ju context)
         {
             this.h = project;
             this.d = model;
@@ -1330,11 +1330,11 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             // When c2.p is set, overrides are not applied.
             if (this.h.c2.p)
                 return;
-            foreach (nm.Message.Reply.CodeModel.Target target in this.d?.AllTargets.EnsureNotNull()) {
+            foreach (CMakeServerClient.Message.Reply.CodeModel.Target target in this.d?.AllTargets.EnsureNotNull()) {
                 this.i(files, target);
             } //for
         }
-        void i(SourceFileCollection files, nm.Message.Reply.CodeModel.Target target)
+        void i(SourceFileCollection files, CMakeServerClient.Message.Reply.CodeModel.Target target)
         {
             var overrides = this.h.c2.h1(target);
             if (overrides == null) {
@@ -1360,9 +1360,9 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         {
             List<yw> groups = new List<yw>();
             Dictionary<string, yw> fileFlags = new Dictionary<string, yw>(System.StringComparer.InvariantCultureIgnoreCase);
-            foreach (nm.Message.Reply.CodeModel.Target target in this.d?.AllTargets.EnsureNotNull()) {
+            foreach (CMakeServerClient.Message.Reply.CodeModel.Target target in this.d?.AllTargets.EnsureNotNull()) {
                 if (target.fileGroups != null) {
-                    foreach (nm.Message.Reply.CodeModel.FileGroup group in target.fileGroups) {
+                    foreach (CMakeServerClient.Message.Reply.CodeModel.FileGroup group in target.fileGroups) {
                         if (group.sources != null) {
                             yw flags = new yw(filters) {
                                 a = group.language != "C"
@@ -1371,7 +1371,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
                             foreach (string define in group.defines.EnsureNotNull()) {
                                 ((y4)flags).g.Add(BSPEngine.PreprocessorMacro.FromAEqualsBForm(define, true));
                             } //for
-                            foreach (nm.Message.Reply.CodeModel.IncludePathEntry include in group.includePath.EnsureNotNull()) {
+                            foreach (CMakeServerClient.Message.Reply.CodeModel.IncludePathEntry include in group.includePath.EnsureNotNull()) {
                                 ((y4)flags).d.Add(new y4.f { b = PathHelper.i(include.path), blz = include.isSystem ? y4.c.b : y4.c.a });
                             } //for
                             if (!target.sysroot.IsNullOrEmpty()) {

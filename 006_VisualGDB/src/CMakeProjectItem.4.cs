@@ -1,4 +1,4 @@
-using lj.Message.Reply;
+using static CMakeServerClient.Message.Reply;
 
 /// <summary>
 /// Node for one CMake subproject. It lists the targets that no virtual folder has claimed.

@@ -1,4 +1,4 @@
-using lj.Message.Reply;
+using static CMakeServerClient.Message.Reply;
 using System;
 using System.Linq;
 

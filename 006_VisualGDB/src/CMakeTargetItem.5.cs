@@ -5,8 +5,8 @@ using MeldeTia.Tools;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
-using CodeModel = nm.Message.Reply.CodeModel;
-using TargetTree = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>;
+using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
+using TargetTree = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
 
 internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseNode
 {

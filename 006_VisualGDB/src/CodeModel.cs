@@ -9,7 +9,7 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 {
 	private bool isFailed;
 
-	public CMakeProjectNode(CMakeProject a, nm.Message.Reply.CodeModel b) : base(a, true)
+	public CMakeProjectNode(CMakeProject a, CMakeServerClient.Message.Reply.CodeModel b) : base(a, true)
 	{
 		FullPathKey = new FilePath(a.ProjectSPath, a.ProjectSPath, false);
 		StockImageIndex = ItemKind.FileGroup;
@@ -54,7 +54,7 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 
 	public override bool LoadCodeModel(object oRawCodeModel)
 	{
-		if (!(oRawCodeModel is nm.Message.Reply.CodeModel rawCodeModel))
+		if (!(oRawCodeModel is CMakeServerClient.Message.Reply.CodeModel rawCodeModel))
 			return false;
 
 		var config = rawCodeModel.configurations?.FirstOrDefault();
@@ -222,20 +222,20 @@ internal class CMakeProjectNode : FileItemBase, ICodeModelItem
 }
 
 
-internal class TargetNode : ItemNodeBase<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>
+internal class TargetNode : ItemNodeBase<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>
 {
-	public TargetNode(CMakeProject a, ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem c, ItemFactory b) : base(a, c, b)
+	public TargetNode(CMakeProject a, ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem c, ItemFactory b) : base(a, c, b)
 	{
 	}
 
 	protected override bool CanShowTargets => ProjectHost.HasOwner(FolderTree);
 
-	protected override TreeNode CreateNode(ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem item)
+	protected override TreeNode CreateNode(ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem item)
 	{
 		return ProjectHost.DeleteFile(item);
 	}
 
-	protected override TreeNode CreateNamedNode(ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem item, string name)
+	protected override TreeNode CreateNamedNode(ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem item, string name)
 	{
 		return ProjectHost.RenameFile(item, name);
 	}
@@ -252,9 +252,9 @@ internal class TargetNode : ItemNodeBase<CMakeProject, ImageListKeys.ImageIndex,
 
 internal class ProjectPropertiesNode : FileItemBase
 {
-	private nm.Message.Reply.CodeModel.Project RawModel;
+	private CMakeServerClient.Message.Reply.CodeModel.Project RawModel;
 
-	public ProjectPropertiesNode(CMakeProject a, nm.Message.Reply.CodeModel.Project b) : base(a, true)
+	public ProjectPropertiesNode(CMakeProject a, CMakeServerClient.Message.Reply.CodeModel.Project b) : base(a, true)
 	{
 		FullPathKey = a.GetSourceFileKey(b.sourceDirectory);
 		// A key with no visualizer falls back to the empty path.
@@ -269,7 +269,7 @@ internal class ProjectPropertiesNode : FileItemBase
 
 	public override bool LoadProject(object oChange)
 	{
-		var rawModelSlice = oChange as nm.Message.Reply.CodeModel.Project;
+		var rawModelSlice = oChange as CMakeServerClient.Message.Reply.CodeModel.Project;
 		if (rawModelSlice == null)
 			return false;
 

@@ -119,12 +119,12 @@ internal partial class EspIdfComponentProvider : q72
 		host.z1(true);
 	}
 
-	private MakefileEditResult ClassifyEntryForInsertion(MakefileReader.MakefileVariable entry)
+	private LineClassification ClassifyEntryForInsertion(MakefileReader.MakefileVariable entry)
 	{
 		MakefileReader.i include = entry as MakefileReader.i;
 		if (include == null || include.a() != MakefileReader.s1.h || !include.f().EndsWith("/project.mk"))
-			return MakefileEditResult.d;
-		return MakefileEditResult.c;
+			return LineClassification.Unclassified;
+		return LineClassification.InsertBefore;
 	}
 
 	public void DeleteComponent(un component, bool deletePhysically)
@@ -160,15 +160,15 @@ internal partial class EspIdfComponentProvider : q72
 	/// Same rule as ClassifyEntryForInsertion: includes ending in "/project.mk" return c,
 	/// everything else d.
 	/// </summary>
-	public static MakefileEditResult ClassifyEntry(MakefileReader.MakefileVariable entry)
+	public static LineClassification ClassifyEntry(MakefileReader.MakefileVariable entry)
 	{
 		MakefileReader.i include = entry as MakefileReader.i;
 		if (include == null || include.a() != MakefileReader.s1.h || !include.f().EndsWith("/project.mk"))
-			return MakefileEditResult.d;
-		return MakefileEditResult.c;
+			return LineClassification.Unclassified;
+		return LineClassification.InsertBefore;
 	}
 
-	public ComponentVariable GetVariable(ProjectPath makefile, string name, Func<MakefileReader.MakefileVariable, MakefileEditResult> classifier = null, MakefileReader.MakefileVariableKind kind = MakefileReader.MakefileVariableKind.e)
+	public ComponentVariable GetVariable(ProjectPath makefile, string name, Func<MakefileReader.MakefileVariable, LineClassification> classifier = null, MakefileReader.MakefileVariableKind kind = MakefileReader.MakefileVariableKind.e)
 	{
 		MakefileSession session = GetMakefileSession(makefile);
 		return session.GetOrAddVariable(name, kind, classifier, true, null);
@@ -507,7 +507,7 @@ internal partial class EspIdfComponentProvider : q72
 		/// Variables are cached per session by name only; a second call with a different kind,
 		/// classifier or filter returns the first result unchanged.
 		/// </summary>
-		public ComponentVariable GetOrAddVariable(string name, MakefileReader.MakefileVariableKind kind, Func<MakefileReader.MakefileVariable, MakefileEditResult> classifier = null, bool create = true, Predicate<MakefileReader.e1> filter = null)
+		public ComponentVariable GetOrAddVariable(string name, MakefileReader.MakefileVariableKind kind, Func<MakefileReader.MakefileVariable, LineClassification> classifier = null, bool create = true, Predicate<MakefileReader.e1> filter = null)
 		{
 			ComponentVariable variable;
 			if (variables.TryGetValue(name, out variable))
@@ -531,14 +531,14 @@ internal partial class EspIdfComponentProvider : q72
 				int line = document.e_2.Length - 1;
 				if (classifier != null)
 				{
-					MakefileEditResult result = MakefileEditResult.d;
+					LineClassification result = LineClassification.Unclassified;
 					// The first entry the classifier does not mark as d decides the insertion
 					// line; result keeps that classification for the check below.
 					line = parser.k2.FirstOrDefault(entry => (result = classifier(entry)) != 0)?.n ?? line;
 					// For c (an include ending in "/project.mk") the definition is placed one line
 					// earlier, ahead of that include, so the variable is set before the included
 					// file reads it.
-					if (result == MakefileEditResult.c)
+					if (result == LineClassification.InsertBefore)
 						line--;
 				}
 

@@ -1,5 +1,4 @@
 using BSPEngine;
-using Microsoft.PointerMenu;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Renci.SshNet.Common;

@@ -14,7 +14,7 @@ public class Legend : Panel
 	public delegate void LegendItemHandler(IColorScheme item);
 	public delegate void LegendToggleHandler(IColorScheme item, bool value);
 
-	const int RowPadding = 2, SwatchWidth = 16, Margin = 4;
+	const int RowPadding = 2, SwatchWidth = 16, Pad = 4;
 
 	/// <summary>The graph whose series are listed; null shows an empty legend.</summary>
 	internal GraphViewBase chartHolder;
@@ -57,15 +57,15 @@ public class Legend : Panel
 			using (Graphics g = CreateGraphics())
 				foreach (var item in _Items)
 					width = Math.Max(width, (int)Math.Ceiling(g.MeasureString(item.ThemeName ?? "", Font).Width));
-			ClientSize = new Size(Margin * 3 + SwatchWidth + width, Math.Max(1, _Items.Count) * RowHeight + 2 * Margin - 2 * RowPadding);
+			ClientSize = new Size(Pad * 3 + SwatchWidth + width, Math.Max(1, _Items.Count) * RowHeight + 2 * Pad - 2 * RowPadding);
 		}
 		Invalidate();
 	}
 
 	IColorScheme ItemAt(Point location)
 	{
-		int index = (location.Y - Margin + RowPadding) / RowHeight;
-		if (location.Y < Margin - RowPadding || index < 0 || index >= _Items.Count)
+		int index = (location.Y - Pad + RowPadding) / RowHeight;
+		if (location.Y < Pad - RowPadding || index < 0 || index >= _Items.Count)
 			return null;
 		return _Items[index];
 	}
@@ -73,15 +73,15 @@ public class Legend : Panel
 	protected override void OnPaint(PaintEventArgs e)
 	{
 		base.OnPaint(e);
-		int y = Margin - RowPadding;
+		int y = Pad - RowPadding;
 		foreach (var item in _Items)
 		{
 			Rectangle row = new Rectangle(0, y, ClientSize.Width, RowHeight);
 			if (item == _Selected)
 				e.Graphics.FillRectangle(SystemBrushes.Highlight, row);
 			using (var brush = new SolidBrush(item.AccentColor))
-				e.Graphics.FillRectangle(brush, Margin, y + RowHeight / 2 - 2, SwatchWidth, 4);
-			TextRenderer.DrawText(e.Graphics, item.ThemeName ?? "", Font, new Point(Margin * 2 + SwatchWidth, y + RowPadding), item == _Selected ? SystemColors.HighlightText : ForeColor);
+				e.Graphics.FillRectangle(brush, Pad, y + RowHeight / 2 - 2, SwatchWidth, 4);
+			TextRenderer.DrawText(e.Graphics, item.ThemeName ?? "", Font, new Point(Pad * 2 + SwatchWidth, y + RowPadding), item == _Selected ? SystemColors.HighlightText : ForeColor);
 			y += RowHeight;
 		}
 	}

@@ -6,13 +6,13 @@ abstract class IntegerDivider : IBuildFlagsMerger {
 	protected IntegerDivider() {
 	}
 
-	public abstract uint MergeBuffers(uint[] dividend, uint[] remainder, ref uint dividendLength, uint[] divisor, uint[] buffer, uint divisorLength, uint[] quotient, kc2 flags, int comparison);
+	public abstract uint MergeBuffers(uint[] dividend, uint[] remainder, ref uint dividendLength, uint[] divisor, uint[] buffer, uint divisorLength, uint[] quotient, MergeOptions flags, int comparison);
 
 	/// <summary>
-	/// Flag kc2.b asks for the quotient and kc2.c for the remainder; any result not asked for is
+	/// Flag MergeOptions.b asks for the quotient and MergeOptions.c for the remainder; any result not asked for is
 	/// null.
 	/// </summary>
-	public virtual s73 MergeFlags(s73 dividend, s73 divisor, out s73 remainder, kc2 flags) {
+	public virtual s73 MergeFlags(s73 dividend, s73 divisor, out s73 remainder, MergeOptions flags) {
 		if (dividend == null)
 			throw new ArgumentNullException("int1", "Can't be null");
 
@@ -22,8 +22,8 @@ abstract class IntegerDivider : IBuildFlagsMerger {
 		if (divisor.s1 == 0)
 			throw new DivideByZeroException();
 
-		bool wantQuotient = (flags & kc2.b) != 0;
-		bool wantRemainder = (flags & kc2.c) != 0;
+		bool wantQuotient = (flags & MergeOptions.b) != 0;
+		bool wantRemainder = (flags & MergeOptions.c) != 0;
 
 		if (dividend.s1 == 0) {
 			remainder = wantRemainder ? new s73() : null;
@@ -80,9 +80,9 @@ abstract class IntegerDivider : IBuildFlagsMerger {
 	/// length in dividendLength, or returns uint.MaxValue for wider divisors against a larger
 	/// dividend.
 	/// </summary>
-	public virtual unsafe uint MergeBuffersUnsafe(uint* dividend, uint* remainder, ref uint dividendLength, uint* divisor, uint* buffer, uint divisorLength, uint* quotient, kc2 flags, int comparison) {
-		bool wantQuotient = (flags & kc2.b) != 0;
-		bool wantRemainder = (flags & kc2.c) != 0;
+	public virtual unsafe uint MergeBuffersUnsafe(uint* dividend, uint* remainder, ref uint dividendLength, uint* divisor, uint* buffer, uint divisorLength, uint* quotient, MergeOptions flags, int comparison) {
+		bool wantQuotient = (flags & MergeOptions.b) != 0;
+		bool wantRemainder = (flags & MergeOptions.c) != 0;
 
 		if (dividendLength == 0)
 			return 0;

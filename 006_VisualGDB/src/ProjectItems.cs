@@ -3,15 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ImageIndex = ImageListKeys.ImageIndex;
-using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
-using SourceGroup = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.SourceGroup;
-using TreeNodeInfo = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeNodeInfo;
+using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem;
+using SourceGroup = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.SourceGroup;
+using TreeNodeInfo = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeNodeInfo;
 
 /// <summary>
 /// Base for leaf and folder nodes of the CMake tree; every instance gets its own ItemFactory so
 /// children are created by the same type switch.
 /// </summary>
-internal abstract class FileItemBase : ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>
+internal abstract class FileItemBase : ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>
 {
 	protected FileItemBase(CMakeProject project, bool isContainer = true) : base(project, new ItemFactory(), isContainer)
 	{
@@ -117,9 +117,9 @@ internal class FolderItem : FileItemBase
 
 internal class ArtifactItem : FileItemBase
 {
-	readonly nm.Message.Reply.CodeModel.Artifact _Artifact;
+	readonly CMakeServerClient.Message.Reply.CodeModel.Artifact _Artifact;
 
-	public ArtifactItem(CMakeProject project, nm.Message.Reply.CodeModel.Artifact item) : base(project, false)
+	public ArtifactItem(CMakeProject project, CMakeServerClient.Message.Reply.CodeModel.Artifact item) : base(project, false)
 	{
 		n1 = ItemKind.c;
 		y1 = ImageIndex.File_Gear;
@@ -132,7 +132,7 @@ internal class ArtifactItem : FileItemBase
 	{
 		// Only an artifact with the same full path counts as this node; anything else makes the
 		// caller rebuild it.
-		if (!(_item is nm.Message.Reply.CodeModel.Artifact item) || item.FullPath != _Artifact.FullPath)
+		if (!(_item is CMakeServerClient.Message.Reply.CodeModel.Artifact item) || item.FullPath != _Artifact.FullPath)
 			return false;
 		return true;
 	}
@@ -157,9 +157,9 @@ internal class ArtifactItem : FileItemBase
 
 internal class ReferenceItem : FileItemBase, IPropertySource
 {
-	readonly nm.Message.Reply.CodeModel.ReconstructedReference _Reference;
+	readonly CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference _Reference;
 
-	public ReferenceItem(CMakeProject project, nm.Message.Reply.CodeModel.ReconstructedReference item) : base(project, false)
+	public ReferenceItem(CMakeProject project, CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference item) : base(project, false)
 	{
 		n1 = ItemKind.c;
 		ayw = item.ShortName;
@@ -172,7 +172,7 @@ internal class ReferenceItem : FileItemBase, IPropertySource
 	{
 		// Any reconstructed reference is accepted; the stored reference is not compared, so the
 		// node keeps its original data.
-		if (!(_item is nm.Message.Reply.CodeModel.ReconstructedReference))
+		if (!(_item is CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference))
 			return false;
 		return true;
 	}
@@ -264,21 +264,21 @@ internal class ItemFactory
 				return new FilterGroup(project, group, this);
 			case TreeNodeInfo node:
 				return new TargetGroup(project, node, this);
-			case nm.Message.Reply.CodeModel.Project cmakeProject:
+			case CMakeServerClient.Message.Reply.CodeModel.Project cmakeProject:
 				return new ProjectPropertiesNode(project, cmakeProject);
-			case nm.Message.Reply.CodeModel.Target target:
+			case CMakeServerClient.Message.Reply.CodeModel.Target target:
 				return new CMakeTargetItem(project, target);
-			case nm.Message.Reply.CodeModel.ReferenceList references:
+			case CMakeServerClient.Message.Reply.CodeModel.ReferenceList references:
 				return new ReferenceGroup(project, references);
-			case nm.Message.Reply.CodeModel.ReconstructedReference reference:
+			case CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference reference:
 				return new ReferenceItem(project, reference);
-			case nm.Message.Reply.CodeModel.ArtifactList artifacts:
+			case CMakeServerClient.Message.Reply.CodeModel.ArtifactList artifacts:
 				return new ArtifactListGroup(project, artifacts);
-			case nm.Message.Reply.CodeModel.Artifact artifact:
+			case CMakeServerClient.Message.Reply.CodeModel.Artifact artifact:
 				return new ArtifactItem(project, artifact);
 			case CMakeProject.SettingsFileList files:
 				return new NatvisGroup(project, files);
-			case nm.Message.Reply.BuildFiles buildFiles:
+			case CMakeServerClient.Message.Reply.BuildFiles buildFiles:
 				return new CMakeFilesGroup(project, buildFiles);
 			case SourceFilterItem.VirtualFolderModel virtualFolder:
 				return new SourceFilterItem(project, virtualFolder);

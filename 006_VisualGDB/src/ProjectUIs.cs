@@ -6,39 +6,39 @@ using MeldeTia.Tools;
 using Microsoft.Win32;
 using VisualGDB.Common_GUI.WPF;
 using ImageIndex = ImageListKeys.ImageIndex;
-using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
-using SourceGroup = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.SourceGroup;
-using TreeNodeInfo = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeNodeInfo;
+using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem;
+using SourceGroup = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.SourceGroup;
+using TreeNodeInfo = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeNodeInfo;
 
-internal abstract class GroupItemBase<_UnderlyingType> : TreeNodeBase<_UnderlyingType, CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target> where _UnderlyingType : class
+internal abstract class GroupItemBase<_UnderlyingType> : TreeNodeBase<_UnderlyingType, CMakeProject, ImageListKeys.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target> where _UnderlyingType : class
 {
 	protected GroupItemBase(CMakeProject project, string title, ImageIndex closedIcon, ImageIndex openIcon, _UnderlyingType item) : base(project, title, closedIcon, openIcon, new ItemFactory(), item)
 	{
 	}
 }
 
-internal class ArtifactListGroup : GroupItemBase<nm.Message.Reply.CodeModel.ArtifactList>
+internal class ArtifactListGroup : GroupItemBase<CMakeServerClient.Message.Reply.CodeModel.ArtifactList>
 {
-	public ArtifactListGroup(CMakeProject project, nm.Message.Reply.CodeModel.ArtifactList artifacts) : base(project, "Additional Outputs", ImageIndex.Folder_Output_Closed, ImageIndex.Folder_Output_Open, artifacts)
+	public ArtifactListGroup(CMakeProject project, CMakeServerClient.Message.Reply.CodeModel.ArtifactList artifacts) : base(project, "Additional Outputs", ImageIndex.Folder_Output_Closed, ImageIndex.Folder_Output_Open, artifacts)
 	{
 		k = new FilePath(string.Format("cmake://{0}/outputs", artifacts.RelatedTarget?.FullPath));
 	}
 
-	protected override string GetLabel(nm.Message.Reply.CodeModel.ArtifactList artifacts)
+	protected override string GetLabel(CMakeServerClient.Message.Reply.CodeModel.ArtifactList artifacts)
 	{
 		return artifacts.RelatedTarget?.name;
 	}
 
-	protected override IEnumerable<BuildTarget> GetChildren(nm.Message.Reply.CodeModel.ArtifactList artifacts)
+	protected override IEnumerable<BuildTarget> GetChildren(CMakeServerClient.Message.Reply.CodeModel.ArtifactList artifacts)
 	{
 		// The primary output is left out, so only additional outputs are listed.
 		return artifacts.Artifacts.Where(x => !x.IsPrimary).Cast<BuildTarget>();
 	}
 }
 
-internal class ReferenceGroup : GroupItemBase<nm.Message.Reply.CodeModel.ReferenceList>, CommandHandlerBase
+internal class ReferenceGroup : GroupItemBase<CMakeServerClient.Message.Reply.CodeModel.ReferenceList>, CommandHandlerBase
 {
-	public ReferenceGroup(CMakeProject project, nm.Message.Reply.CodeModel.ReferenceList references) : base(project, "References", ImageIndex.Reference, ImageIndex.Reference, references)
+	public ReferenceGroup(CMakeProject project, CMakeServerClient.Message.Reply.CodeModel.ReferenceList references) : base(project, "References", ImageIndex.Reference, ImageIndex.Reference, references)
 	{
 		k = new FilePath(string.Format("cmake://{0}/references", references.RelatedTarget?.FullPath));
 		b1 = this;
@@ -59,12 +59,12 @@ internal class ReferenceGroup : GroupItemBase<nm.Message.Reply.CodeModel.Referen
 		return null;
 	}
 
-	protected override string GetLabel(nm.Message.Reply.CodeModel.ReferenceList references)
+	protected override string GetLabel(CMakeServerClient.Message.Reply.CodeModel.ReferenceList references)
 	{
 		return references.RelatedTarget?.name;
 	}
 
-	protected override IEnumerable<BuildTarget> GetChildren(nm.Message.Reply.CodeModel.ReferenceList references)
+	protected override IEnumerable<BuildTarget> GetChildren(CMakeServerClient.Message.Reply.CodeModel.ReferenceList references)
 	{
 		// With no pending changes the raw list is returned, which may be null.
 		zx.s1 changes = ayv.c2.h1(references.RelatedTarget);
@@ -213,19 +213,19 @@ internal class NatvisGroup : GroupItemBase<CMakeProject.SettingsFileList>, Comma
 	}
 }
 
-internal class CMakeFilesGroup : GroupItemBase<nm.Message.Reply.BuildFiles>
+internal class CMakeFilesGroup : GroupItemBase<CMakeServerClient.Message.Reply.BuildFiles>
 {
-	public CMakeFilesGroup(CMakeProject project, nm.Message.Reply.BuildFiles files) : base(project, "CMake Files", ImageIndex.Folder_CMake_Closed, ImageIndex.Folder_CMake_Open, files)
+	public CMakeFilesGroup(CMakeProject project, CMakeServerClient.Message.Reply.BuildFiles files) : base(project, "CMake Files", ImageIndex.Folder_CMake_Closed, ImageIndex.Folder_CMake_Open, files)
 	{
 		k = new FilePath("cmake://cmake_files");
 	}
 
-	protected override string GetLabel(nm.Message.Reply.BuildFiles files)
+	protected override string GetLabel(CMakeServerClient.Message.Reply.BuildFiles files)
 	{
 		return ayv.TargetTree?.d;
 	}
 
-	TreeFileItem[] BuildChildren(nm.Message.Reply.BuildFiles cmakeInfo)
+	TreeFileItem[] BuildChildren(CMakeServerClient.Message.Reply.BuildFiles cmakeInfo)
 	{
 		// Only files that are neither CMake's own nor temporary are shown; without a source
 		// directory the result is null, and the group shows nothing.
@@ -234,11 +234,11 @@ internal class CMakeFilesGroup : GroupItemBase<nm.Message.Reply.BuildFiles>
 			: null;
 	}
 
-	protected override IEnumerable<BuildTarget> GetChildren(nm.Message.Reply.BuildFiles files)
+	protected override IEnumerable<BuildTarget> GetChildren(CMakeServerClient.Message.Reply.BuildFiles files)
 	{
 		TreeFileItem[] content = BuildChildren(files);
 		// The flat list is arranged into folders under the CMake root directory.
-		return content == null ? null : ProjectTree<CMakeProject, ImageIndex, nm.Message.Reply.CodeModel.Target>.w1(files.cmakeRootDirectory, content, null, true);
+		return content == null ? null : ProjectTree<CMakeProject, ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.w1(files.cmakeRootDirectory, content, null, true);
 	}
 
 	public TreeFileItem[] GetItems()
@@ -247,7 +247,7 @@ internal class CMakeFilesGroup : GroupItemBase<nm.Message.Reply.BuildFiles>
 	}
 }
 
-internal class FilterGroup : d6<CMakeProject, ImageIndex, nm.Message.Reply.CodeModel.Target>
+internal class FilterGroup : d6<CMakeProject, ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>
 {
 	public FilterGroup(CMakeProject project, SourceGroup group, ItemFactory factory) : base(project, group, factory, ImageIndex.Folder_Filter_Closed, ImageIndex.Folder_Filter_Open)
 	{
@@ -259,7 +259,7 @@ internal class FilterGroup : d6<CMakeProject, ImageIndex, nm.Message.Reply.CodeM
 		// handlers are cleared so stale ones are not kept.
 		if (group.f != null)
 		{
-			ItemCommandHandler<CMakeProject, nm.Message.Reply.CodeModel.Target> handler = new ItemCommandHandler<CMakeProject, nm.Message.Reply.CodeModel.Target>(ayv, group.f, null);
+			ItemCommandHandler<CMakeProject, CMakeServerClient.Message.Reply.CodeModel.Target> handler = new ItemCommandHandler<CMakeProject, CMakeServerClient.Message.Reply.CodeModel.Target>(ayv, group.f, null);
 			b1 = handler;
 			f1 = handler;
 			return;
@@ -269,7 +269,7 @@ internal class FilterGroup : d6<CMakeProject, ImageIndex, nm.Message.Reply.CodeM
 	}
 }
 
-internal class TargetGroup : FolderNodeBase<CMakeProject, ImageIndex, nm.Message.Reply.CodeModel.Target>
+internal class TargetGroup : FolderNodeBase<CMakeProject, ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>
 {
 	public TargetGroup(CMakeProject project, TreeNodeInfo node, ItemFactory factory) : base(project, node, factory, ImageIndex.Folder_Normal_Closed, ImageIndex.Folder_Normal_Open)
 	{
@@ -280,7 +280,7 @@ internal class TargetGroup : FolderNodeBase<CMakeProject, ImageIndex, nm.Message
 		k = ayv.t(node.d);
 		if (node.b != null)
 		{
-			ItemCommandHandler<CMakeProject, nm.Message.Reply.CodeModel.Target> handler = new ItemCommandHandler<CMakeProject, nm.Message.Reply.CodeModel.Target>(ayv, node.b, node.e);
+			ItemCommandHandler<CMakeProject, CMakeServerClient.Message.Reply.CodeModel.Target> handler = new ItemCommandHandler<CMakeProject, CMakeServerClient.Message.Reply.CodeModel.Target>(ayv, node.b, node.e);
 			b1 = handler;
 			f1 = handler;
 			return;
@@ -288,7 +288,7 @@ internal class TargetGroup : FolderNodeBase<CMakeProject, ImageIndex, nm.Message
 
 		// A node directly containing a target gets a creator for adding items; the explicit
 		// handler above takes precedence.
-		if (node.a.FirstOrDefault(x => x is nm.Message.Reply.CodeModel.Target) != null)
+		if (node.a.FirstOrDefault(x => x is CMakeServerClient.Message.Reply.CodeModel.Target) != null)
 		{
 			ProjectItemCreator creator = new ProjectItemCreator(ayv, k);
 			b1 = creator;

@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using lj.Message.Reply.CodeModel;
+using static CMakeServerClient.Message.Reply.CodeModel;
 using MeldeTia.Tools;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using static VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;

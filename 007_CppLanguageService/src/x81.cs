@@ -362,17 +362,17 @@ internal class IncludeFileCompletion : CompletionListBase
 internal class OverrideCompletionSource : CompletionListBase
 {
     string className;
-    lj.a[] items;
+    SnippetData.SnippetItem[] items;
 
-    public OverrideCompletionSource(CompletionSession session, int start, int length, lj overrides)
+    public OverrideCompletionSource(CompletionSession session, int start, int length, SnippetData overrides)
         : base(session, start, length)
     {
         // Overrides are sorted by function name with ordinal-by-default string comparison, so
         // items appear alphabetically with case ordering of CompareTo.
-        List<lj.a> sorted = overrides.b.ToList();
-        sorted.Sort((x, y) => x.c.CompareTo(y.c));
+        List<SnippetData.SnippetItem> sorted = overrides.Methods.ToList();
+        sorted.Sort((x, y) => x.Name.CompareTo(y.Name));
 
-        className = overrides.d;
+        className = overrides.ClassName;
         items = sorted.ToArray();
     }
     public override int ItemCount { get { return items.Length; } }
@@ -387,12 +387,12 @@ internal class OverrideCompletionSource : CompletionListBase
         detail = null;
         actionText = null;
         action = null;
-        return items[index].a;
+        return items[index].Description;
     }
 
     public override string GetSignature(int index)
     {
-        return items[index].c + "(" + string.Join(",", items[index].d.Select(parameter => parameter.a).ToArray()) + ")";
+        return items[index].Name + "(" + string.Join(",", items[index].Parameters.Select(parameter => parameter.Name).ToArray()) + ")";
     }
 
     public override int GetGlyph(int index)
@@ -402,7 +402,7 @@ internal class OverrideCompletionSource : CompletionListBase
 
     public override string GetFunctionName(int index)
     {
-        return items[index].c;
+        return items[index].Name;
     }
 
     public override bool IsPreselected(int index)
@@ -422,8 +422,8 @@ internal class OverrideCompletionSource : CompletionListBase
 
     public override bool InsertOverride(IVsTextView view, string text, int index, int count, char commitChar, out string result)
     {
-        lj.a item = items[index];
-        ft function = ft.f(item.a, new SourceCoordinates(0, 0), item.c, false, false);
+        SnippetData.SnippetItem item = items[index];
+        ft function = ft.f(item.Description, new SourceCoordinates(0, 0), item.Name, false, false);
         string lineText;
         // Reads the whole current line; trailing line breaks and spaces are trimmed and its
         // leading whitespace becomes the indent of the generated code.
@@ -482,8 +482,8 @@ internal class OverrideCompletionSource : CompletionListBase
 
     class OverrideBodyWriter
     {
-        lj.a method;
-        public OverrideBodyWriter(lj.a method)
+        SnippetData.SnippetItem method;
+        public OverrideBodyWriter(SnippetData.SnippetItem method)
         {
             this.method = method;
         }
@@ -491,27 +491,27 @@ internal class OverrideCompletionSource : CompletionListBase
         {
             writer.k(" ", "{");
             // When flag a is set the body is left empty; otherwise it forwards to the base method.
-            if ((method.b & lj.a.f.a) != lj.a.f.a)
+            if ((method.Flags & SnippetData.ReturnStyle.EmptyBody) != SnippetData.ReturnStyle.EmptyBody)
             {
                 writer.i();
                 writer.dt();
                 // A "return" is emitted unless flag b is set, which marks a call whose result is
                 // not returned.
-                if ((method.b & lj.a.f.b) != lj.a.f.b)
+                if ((method.Flags & SnippetData.ReturnStyle.NoReturnValue) != SnippetData.ReturnStyle.NoReturnValue)
                 {
                     writer.k(null, "return");
-                    writer.k(" ", method.e);
+                    writer.k(" ", method.BaseClass);
                 }
                 else
                 {
-                    writer.k(null, method.e);
+                    writer.k(null, method.BaseClass);
                 }
                 writer.k(null, "::");
-                writer.k(null, method.c);
+                writer.k(null, method.Name);
                 writer.k(null, "(");
-                for (int i = 0; i < method.d.Length; i++)
+                for (int i = 0; i < method.Parameters.Length; i++)
                 {
-                    string argName = method.d[i].a;
+                    string argName = method.Parameters[i].Name;
                     // Unnamed parameters become arg1, arg2 and so on, counted from one, so the
                     // forwarding call always compiles with matching names.
                     if (string.IsNullOrEmpty(argName))
