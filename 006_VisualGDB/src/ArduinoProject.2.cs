@@ -228,11 +228,11 @@ internal partial class ArduinoProject : ProjectBase,
 		}
 	}
 
-	public override NodeIdentifier ProjectDirectories
+	public override ChildItemNode ProjectDirectories
 	{
 		get
 		{
-			return new NodeIdentifier(Path.Combine(Path.GetDirectoryName(n_4), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(n_4), SketchSettings.SketchSubdirectory), false);
+			return new ChildItemNode(Path.Combine(Path.GetDirectoryName(n_4), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(n_4), SketchSettings.SketchSubdirectory), false);
 		}
 	}
 
@@ -329,7 +329,7 @@ internal partial class ArduinoProject : ProjectBase,
 		}
 	}
 
-	public override qx CreateNode(o7 obj, hb2 context)
+	public override qx CreateNode(BuildTarget obj, hb2 context)
 	{
 		switch (obj)
 		{

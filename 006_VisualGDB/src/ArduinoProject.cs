@@ -69,7 +69,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
 
     protected override string ProgressMessage => "Querying Arduino code model...";
 
-    public static bool IsSketchEntry(HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemContainer a) => a != null && a.e.Contains(q);
+    public static bool IsSketchEntry(HierarchyNode<ItemKey, i1.ImageIndex, ProjectItem>.ItemContainer a) => a != null && a.e.Contains(q);
 
     public override void b_6()
     {
@@ -965,11 +965,11 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         throw new NotSupportedException("Cannot add include directories to Arduino projects");
     }
 
-    public override hs2 CreateTargetNode(HierarchyItem a, NodeServices b)
+    public override hs2 CreateTargetNode(HierarchyItem a, IProjectBuilder<ArduinoProject> b)
     {
         switch (a)
         {
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemContainer container:
+        case HierarchyNode<ItemKey, i1.ImageIndex, ProjectItem>.ItemContainer container:
             return new wv(this, container, b);
         case vu2 n:
             return new sq(this, n);
@@ -977,7 +977,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
             return new y91(this, reference);
         case t5 item:
             return new wk1(this, item);
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry entry when entry.l.EndsWith(q, StringComparison.InvariantCultureIgnoreCase):
+        case HierarchyNode<ItemKey, i1.ImageIndex, ProjectItem>.ItemEntry entry when entry.l.EndsWith(q, StringComparison.InvariantCultureIgnoreCase):
             return new MainSketchNode(this, entry, b);
         case FolderModel folder:
             return new FolderNode(this, b, folder);
@@ -990,7 +990,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
     {
         switch (a)
         {
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry d when d.g is w4:
+        case HierarchyNode<ItemKey, i1.ImageIndex, ProjectItem>.ItemEntry d when d.g is w4:
             {
                 var e = new qd3(s1.n, xj.d);
                 var h = e.g(d.l);
@@ -1001,7 +1001,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         }
     }
 
-    protected override NodeData CreateTarget(n6[] a)
+    protected override ProjectItem CreateTarget(n6[] a)
     {
         var c = (a?.FirstOrDefault() as p5) ?? throw new Exception("Invalid or missing Arduino target group");
         return new w4(c, ((n6)c).e ?? throw new Exception("Arduino code model is missing the primary target"), cdb.SavedFileName);
@@ -1012,7 +1012,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         return new CodeModelBuildTask(this, c);
     }
 
-    protected override bool IsSketchTarget(HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry a) => a?.l?.EndsWith(q, StringComparison.InvariantCultureIgnoreCase) == true;
+    protected override bool IsSketchTarget(HierarchyNode<ItemKey, i1.ImageIndex, ProjectItem>.ItemEntry a) => a?.l?.EndsWith(q, StringComparison.InvariantCultureIgnoreCase) == true;
 
     protected override GalleRio.CppEngine.ITopSourceBarModel CreateTopBarModel(n6[] d)
     {
@@ -1046,7 +1046,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         return base.CreateTopBarModel(d);
     }
 
-    protected override zl3 CreateTargetView(NodeData a)
+    protected override zl3 CreateTargetView(ProjectItem a)
     {
         if (a is w4 b)
             return new ef1(this, b);
@@ -1200,7 +1200,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
     /// <summary>Same as AdvancedSettings, but is strongly-typed for convenience</summary>
     public VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoProjectModeSettings ProjectModeSettings => this.j2.ProjectModeSettings;
 
-    public override string GetTargetPath(NodeData a, string c, bool b)
+    public override string GetTargetPath(ProjectItem a, string c, bool b)
     {
         string baseDir;
         switch (a)

@@ -945,7 +945,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         }
     }
 
-    public virtual ProjectItemReplacer ApplyTargetChanges(di model, out m23 changes)
+    public virtual ProjectItemReplacer ApplyTargetChanges(di model, out BuildRequest2 changes)
     {
         changes = null;
         ProjectItemReplacer replacer = null;

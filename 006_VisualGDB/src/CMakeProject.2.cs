@@ -279,7 +279,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		return r;
 	}
 
-	public void RunForSource(NodeIdentifier a, bool x = false)
+	public void RunForSource(ChildItemNode a, bool x = false)
 	{
 		z2(a.h(), x);
 	}
@@ -293,7 +293,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public void UploadBinary(CMakeTargetItem a)
 	{
-		NodeIdentifier b = a.q;
+		ChildItemNode b = a.q;
 		try
 		{
 			// The upload runs only for remote builds without bmt. Errors are reported but do not
@@ -444,7 +444,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		throw new NotSupportedException("Don't know how to rename a source file from " + a.e);
 	}
 
-	public bool FileExists(NodeIdentifier a)
+	public bool FileExists(ChildItemNode a)
 	{
 		if (a.d == ak1.c || bmt == null)
 			return File.Exists(a.g);
@@ -538,9 +538,9 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		z1();
 	}
 
-	public virtual IEnumerable<o7> GetSourceItems()
+	public virtual IEnumerable<BuildTarget> GetSourceItems()
 	{
-		return new o7[] { CurrentModel.c, new SettingsFileList(Path.GetDirectoryName(bms.SavedFileName), v.ProjectModeSettings.ExtraFiles) };
+		return new BuildTarget[] { CurrentModel.c, new SettingsFileList(Path.GetDirectoryName(bms.SavedFileName), v.ProjectModeSettings.ExtraFiles) };
 	}
 
 	public event EventHandler<h51> BuildRequested;
@@ -1072,7 +1072,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public pt1 ProjectStorage { get; protected set; }
 
-	public override NodeIdentifier BuildFile
+	public override ChildItemNode BuildFile
 	{ get { return g(e3); } }
 
 	internal CMakeModelSession.r1 CurrentModel
@@ -1865,7 +1865,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		}
 	}
 
-	public partial class SettingsFileList : o7
+	public partial class SettingsFileList : BuildTarget
 	{
 		public SettingsFileList(string BaseDir, IEnumerable<string> Files)
 		{

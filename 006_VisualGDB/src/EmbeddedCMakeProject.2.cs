@@ -198,7 +198,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     }
   }
 
-  protected override ProjectItem BuildTargetModel(di d, bool b, m23 a, bp1 c) {
+  protected override ProjectItem BuildTargetModel(di d, bool b, BuildRequest2 a, bp1 c) {
     try {
       var f = d.b.ToArray();
       var projects = new System.Collections.Generic.Dictionary<string, di.ComponentRef>();

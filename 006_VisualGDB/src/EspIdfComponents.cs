@@ -223,13 +223,13 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return LineClassification.InsertBefore;
 	}
 
-	public MakefileVariable GetVariable(NodeIdentifier file, string name, Func<MakefileParser.Directive, LineClassification> lineClassifier = null, MakefileParser.AssignmentOperator assignmentOperator = MakefileParser.AssignmentOperator.Default)
+	public MakefileVariable GetVariable(ChildItemNode file, string name, Func<MakefileParser.Directive, LineClassification> lineClassifier = null, MakefileParser.AssignmentOperator assignmentOperator = MakefileParser.AssignmentOperator.Default)
 	{
 		var mkFile = OpenMakefile(file);
 		return mkFile.GetOrCreateVariable(name, assignmentOperator, lineClassifier, true, null);
 	}
 
-	public MakefileDocument OpenMakefile(NodeIdentifier name)
+	public MakefileDocument OpenMakefile(ChildItemNode name)
 	{
 		MakefileDocument bmf;
 		// A cached document is reparsed when its contents became invalid, so edits never go
@@ -482,7 +482,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 			}
 		}
 
-		public MakefileDocument(NodeIdentifier file, TextFileContents contents)
+		public MakefileDocument(ChildItemNode file, TextFileContents contents)
 		{
 			_Contents = contents;
 			Parser = new MakefileParser(file.FullPath, contents.Lines);

@@ -1,4 +1,4 @@
-class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
+class FolderNode : NodeBase<ItemKey, i1.ImageIndex, ProjectItem>
 {
     private FolderModel _Folder;
 
@@ -24,7 +24,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
         return new PropertyBag2(new BrowseObject(this), a_4, "Folder Properties");
     }
 
-    public class BrowseObject : NodeBase<ItemKey, i1.ImageIndex, NodeData>.BrowseObject
+    public class BrowseObject : NodeBase<ItemKey, i1.ImageIndex, ProjectItem>.BrowseObject
     {
         private readonly FolderNode _Item;
 
@@ -89,7 +89,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
         }
     }
 
-    public class FolderCommands : NodeBase<ItemKey, i1.ImageIndex, NodeData>.k
+    public class FolderCommands : NodeBase<ItemKey, i1.ImageIndex, ProjectItem>.k
     {
         private readonly FolderNode _Owner;
 

@@ -104,7 +104,7 @@ class KernelReleaseNode : KernelNodeBase
 		return true;
 	}
 
-	public override np2 CreateBrowseObject()
+	public override BrowseNode CreateBrowseObject()
 	{
 		return new s9(new KernelReleaseBrowseObject(this), h_2, "Kernel Release");
 	}

@@ -284,7 +284,7 @@ internal class IdfComponentManager : CMakeEditManager
         _context.h3();
     }
 
-    public override ProjectItemReplacer ApplyTargetChanges(di project, out m23 changes)
+    public override ProjectItemReplacer ApplyTargetChanges(di project, out BuildRequest2 changes)
     {
         ProjectItemReplacer replacer = base.ApplyTargetChanges(project, out changes);
         // The reported changes replace whatever the base call set, and list the added component

@@ -134,7 +134,7 @@ class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension
 		return new BrowseObject(this.u, this);
 	}
 
-	public override np2 GetProperties()
+	public override BrowseNode GetProperties()
 	{
 		var properties = new s9(CreateBrowseObject(), base.h_2, "Kernel Target Properties");
 

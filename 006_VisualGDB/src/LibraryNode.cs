@@ -15,9 +15,9 @@ class LibraryNode : ProjectNodeBase, IProjectConfig
 		z_2 = new LibraryActionHandler(project, folder);
 	}
 
-	protected override o7[] CreateChildItems()
+	protected override BuildTarget[] CreateChildItems()
 	{
-		return new o7[0];
+		return new BuildTarget[0];
 	}
 
 	protected override object CreateBrowseObject()

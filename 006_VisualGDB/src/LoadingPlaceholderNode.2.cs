@@ -5,7 +5,7 @@ class LoadingPlaceholderNode : ItemNodeBase
 {
 	public LoadingPlaceholderNode(ProjectContext2 project, LibraryInfo d) : base(project, false)
 	{
-		q = new NodeIdentifier(d.UniqueID);
+		q = new ChildItemNode(d.UniqueID);
 		bmp = d.a + " (loading...)";
 		x_2 = ProjectHost2.ImageIndex.Package;
 	}

@@ -6,7 +6,7 @@ internal class MainSketchFilter : ProjectRootNode, IProjectNode
 	private readonly SketchHost host;
 	private readonly bool isMainSketch;
 
-	public MainSketchFilter(SketchHost sketchHost, TreeNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>.ItemDescriptor descriptor, NodeHost nodeHost) : base(sketchHost, descriptor, nodeHost)
+	public MainSketchFilter(SketchHost sketchHost, TreeNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>.ItemDescriptor descriptor, IProjectBuilder<Workspace> nodeHost) : base(sketchHost, descriptor, nodeHost)
 	{
 		this.host = sketchHost;
 		// The main-sketch status is captured once here and never refreshed; Accepts compares

@@ -5,7 +5,7 @@ class MainSketchNode : SketchNodeBase, DragItem
     private readonly ArduinoProject _Project;
     private readonly bool _IsMainSketch;
 
-    public MainSketchNode(ArduinoProject project, HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry entry, NodeServices services)
+    public MainSketchNode(ArduinoProject project, HierarchyNode<ItemKey, i1.ImageIndex, ProjectItem>.ItemEntry entry, IProjectBuilder<ArduinoProject> services)
       : base(project, entry, services)
     {
         this._Project = project;

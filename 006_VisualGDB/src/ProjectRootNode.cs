@@ -2,7 +2,7 @@ using RootItemDescriptor = TreeNodeBase<Workspace, ProjectIcons.ImageIndex, Proj
 
 internal class ProjectRootNode : ProjectNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>
 {
-	public ProjectRootNode(Workspace workspace, RootItemDescriptor descriptor, NodeHost host) : base(workspace, descriptor, host)
+	public ProjectRootNode(Workspace workspace, RootItemDescriptor descriptor, IProjectBuilder<Workspace> host) : base(workspace, descriptor, host)
 	{
 	}
 

@@ -26,10 +26,10 @@ class SourceGroupingNode : ProjectNodeBase
 		return true;
 	}
 
-	protected override o7[] CreateChildItems()
+	protected override BuildTarget[] CreateChildItems()
 	{
 		// Has at most one child, and none when the folder carries no j7 settings.
-		return new o7[] { Settings == null ? null : new hg1(Folder.f, Settings) }.WhereNotNull().ToArray();
+		return new BuildTarget[] { Settings == null ? null : new hg1(Folder.f, Settings) }.WhereNotNull().ToArray();
 	}
 
 	protected override object CreateBrowseObject()

@@ -130,15 +130,15 @@ internal partial class TargetProject : ProjectNodeBase, IProjectConfig
 		bmp = a;
 	}
 
-	protected override o7[] GetChildNodes()
+	protected override BuildTarget[] GetChildNodes()
 	{
 		// WhereNotNull drops a missing first child, so the result holds two or three nodes.
-		return new o7[3]
+		return new BuildTarget[3]
 		{
 			this.TargetInfo.a,
 			new ir1(this.TargetInfo, false),
 			new ir1(this.TargetInfo, true)
-		}.WhereNotNull<o7>().ToArray();
+		}.WhereNotNull<BuildTarget>().ToArray();
 	}
 
 	protected override object CreateBrowseObject()

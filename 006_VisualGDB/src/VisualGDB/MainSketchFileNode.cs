@@ -39,9 +39,9 @@ namespace VisualGDB
 			// Gives state a only when every selected item is a MainSketchFileNode, including an
 			// empty selection; any other node type gives d.
 			if (bs.Count(v => !(v is MainSketchFileNode)) == 0)
-				return NodeState.a;
+				return NodeState.Enabled;
 
-			return NodeState.d;
+			return NodeState.Disabled;
 		}
 
 		private class MainSketchHandler : INodeHandler
