@@ -4,10 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using ObraVik.Backend;
-using ObraVik.Backend.Subsystems.Debugging;
-using ObraVik.Common_GUI.WPF;
-using ObraVikExpressions;
+using VisualGDB.Backend;
+using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Common_GUI.WPF;
+using VisualGDBExpressions;
 using GDBController;
 
 /// <summary>

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using TargetEntry = ListItemBase<ConnectionAugmentedPluginService, ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>.Entry;
+using TargetEntry = SourceNodeBase<ConnectionAugmentedPluginService, ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>.Entry;
 
 class CMakeTarget : GenericExpandableNodeItem<ConnectionAugmentedPluginService, ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>, ISketchTab
 {

@@ -8,7 +8,7 @@ using v01 = CMakeServerClient;
 /// Base for tree nodes backed by a file or folder; every such node shares the owner's configuration
 /// range.
 /// </summary>
-abstract class FileItemBase : ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>
+abstract class FileItemBase : SourceNodeBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>
 {
 	protected FileItemBase(ze1 owner, bool isContainer = true) : base(owner, owner.ConfigurationRange, isContainer)
 	{

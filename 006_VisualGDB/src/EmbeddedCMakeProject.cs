@@ -13,6 +13,7 @@ using VisualGDB.Backend.Embedded.CMake;
 using VisualGDB.Common_GUI.WPF.Embedded.Classic;
 using MeldeTia.Tools;
 using BSPEngine;
+using static ProjectConfigurations;
 using AddNewProjectItemWindow = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 
 class EmbeddedCMakeProject : ProjectBase

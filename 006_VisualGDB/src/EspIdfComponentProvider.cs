@@ -240,7 +240,7 @@ internal partial class EspIdfComponentProvider : q72
 		return new ComponentInfo { component = component, c = record, name = directory, makefile = makefile };
 	}
 
-	protected override void ConfirmDelete(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, string newName, out bool handled)
+	protected override void ConfirmDelete(SourceNodeBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.FileNode item, string newName, out bool handled)
 	{
 		// A non-null newName means a rename, which is passed on directly without confirmation or
 		// makefile edits.
@@ -307,7 +307,7 @@ internal partial class EspIdfComponentProvider : q72
 		return relativePath.Replace('\\', '/');
 	}
 
-	protected override void OnRemoveFiles(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.q1 folder, string oldName, string newName, l11[] files)
+	protected override void OnRemoveFiles(SourceNodeBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.FolderGroupNode folder, string oldName, string newName, l11[] files)
 	{
 		// ".." would point outside the project; removing that would touch directories the project
 		// does not own.
@@ -426,7 +426,7 @@ internal partial class EspIdfComponentProvider : q72
 		host.l1();
 	}
 
-	public override bool IsEditableItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, out u51 info)
+	public override bool IsEditableItem(SourceNodeBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.FileNode item, out u51 info)
 	{
 		if (!base.IsEditableItem(item, out info))
 			return false;

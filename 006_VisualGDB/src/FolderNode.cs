@@ -2,7 +2,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, ProjectItem>
 {
     private FolderModel _Folder;
 
-    public FolderNode(ArduinoProject project, NodeProvider<ItemKey> provider, FolderModel folder)
+    public FolderNode(ArduinoProject project, IProjectBuilder<ItemKey> provider, FolderModel folder)
       : base(project, provider, folder, i1.ImageIndex.Tree, i1.ImageIndex.Tree)
     {
         this.d_4 = new FolderCommands(this);

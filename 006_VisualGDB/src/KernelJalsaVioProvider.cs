@@ -3,12 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using GalleRio.CppEngine;
-using ObraVik.LinuxKernel;
+using VisualGDB.LinuxKernel;
 using ObraVik.LinuxKernel.AdvancedProjectSubsystem.KernelReleases;
-using ObraVik.Backend.NewToolchainEngine;
+using VisualGDB.Backend.NewToolchainEngine;
 using BSPEngine;
 using MeldeTia.Tools;
-using ObraVik.Wizard.Toolchains;
+using VisualGDB.Wizard.Toolchains;
 using ManagedLibSSH2.QuickSync;
 using GCCArgumentsKey = ObraVik.Backend.AdvancedProjectHelpers.ImplicitFlagCache.GCCArgumentsKey;
 

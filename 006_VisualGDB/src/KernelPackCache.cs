@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using ObraVik.LinuxKernel;
+using VisualGDB.LinuxKernel;
 
 public partial class KernelPackCache : IDisposable
 {

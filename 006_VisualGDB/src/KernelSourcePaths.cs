@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using MeldeTia.Tools;
-using ObraVik.LinuxKernel;
+using VisualGDB.LinuxKernel;
 
 /// <summary>
 /// Maps kernel and build-machine paths either to qualified URLs or to local files under the source

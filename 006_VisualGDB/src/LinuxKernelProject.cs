@@ -15,7 +15,7 @@ using VisualGDB.Linux_Packages;
 using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.Wizard.Toolchains;
-using KernelItems = ListItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
+using KernelItems = SourceNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
 using MeldeTia.Tools;
 
 internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorkspaceProject, IDisposable, IKernelProject, IImageListSource, ITargetAdapter<ProjectItem>
@@ -498,12 +498,12 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         }
     }
 
-    public bool CanUploadNode(KernelItems.FileEntry arg)
+    public bool CanUploadNode(KernelItems.FileNode arg)
     {
         return arg.OwnerNode != null;
     }
 
-    public static bool IsMakefileNode(KernelItems.FileEntry arg)
+    public static bool IsMakefileNode(KernelItems.FileNode arg)
     {
         return PathUtils.GetFileName(arg?.FullPath) == "Makefile";
     }
@@ -512,7 +512,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
     /// Uploads only when there is no remote control object. Afterwards, unless a refresh is already
     /// running, it refreshes Makefile nodes and restarts configuration.
     /// </summary>
-    public void UploadFile(KernelItems.FileEntry arg)
+    public void UploadFile(KernelItems.FileNode arg)
     {
         string projectFile = arg.FullPath;
         try
@@ -761,7 +761,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return PathUtils.Combine(directory, fileName);
     }
 
-    public ItemChangeResult RenameItem(KernelItems.FileEntry entry, string newName)
+    public ItemChangeResult RenameItem(KernelItems.FileNode entry, string newName)
     {
         KernelTargetNode node = entry.OwnerNode as KernelTargetNode;
         if (node == null)
@@ -778,7 +778,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return _remoteControl.FileExists(filePath.Path);
     }
 
-    public ItemChangeResult DeleteItem(KernelItems.FileEntry entry)
+    public ItemChangeResult DeleteItem(KernelItems.FileNode entry)
     {
         KernelTargetNode node = entry.OwnerNode as KernelTargetNode;
         if (node == null)

@@ -22,14 +22,14 @@ internal class MainSketchNode : SketchTabBase, ISketchTab
   private readonly SketchWorkspace workspace;
   private readonly bool isMainSketch;
 
-  public MainSketchNode(SketchWorkspace workspace, ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, TabDescriptor descriptor) : base(workspace, item, descriptor)
+  public MainSketchNode(SketchWorkspace workspace, SourceNodeBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.FileNode item, TabDescriptor descriptor) : base(workspace, item, descriptor)
   {
     this.workspace = workspace;
     // The flag is fixed at construction, so the icon set below is never cleared later.
     this.isMainSketch = workspace.d1(workspace.c1.MainSketchFile, item.c);
     if (this.isMainSketch)
     {
-      ((ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>) this).l_2 = IconCatalog.ImageIndex.File_Arduino_Main;
+      ((SourceNodeBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>) this).l_2 = IconCatalog.ImageIndex.File_Arduino_Main;
     }
     this.eventHandler = (ICommandHandler) new MainSketchNode.SketchEventHandler(this);
   }
@@ -38,7 +38,7 @@ internal class MainSketchNode : SketchTabBase, ISketchTab
   {
     // Re-checks the main-file status against the live settings; if the main sketch file changed
     // since this node was built, the node refuses the value instead of acting on a stale flag.
-    if (this.workspace != null && this.workspace.d1(this.workspace.c1.MainSketchFile, ((ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>) this).b.c) != this.isMainSketch)
+    if (this.workspace != null && this.workspace.d1(this.workspace.c1.MainSketchFile, ((SourceNodeBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>) this).b.c) != this.isMainSketch)
       return false;
     return base.Accepts(value);
   }

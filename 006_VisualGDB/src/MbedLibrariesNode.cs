@@ -50,7 +50,7 @@ partial class MbedLibrariesNode : q72
 		_Host.l1();
 	}
 
-	protected override void RenameLibrary(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.q1 item, string oldName, string newName, l11[] files)
+	protected override void RenameLibrary(SourceNodeBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.FolderGroupNode item, string oldName, string newName, l11[] files)
 	{
 		string directory = _Host.n(item.l).h;
 		// A null new name means delete: the library folder is removed instead of moved.
@@ -113,14 +113,14 @@ partial class MbedLibrariesNode : q72
 		return configuration?.FullPath;
 	}
 
-	protected override void RenameItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, string newName, out bool handled)
+	protected override void RenameItem(SourceNodeBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.FileNode item, string newName, out bool handled)
 	{
 		if (newName != null)
 			item.g(newName);
 		handled = false;
 	}
 
-	public override bool TryGetState(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, out u51 state)
+	public override bool TryGetState(SourceNodeBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.FileNode item, out u51 state)
 	{
 		// The base result decides whether the item has a state at all; known items are then always
 		// reported as u51.c.

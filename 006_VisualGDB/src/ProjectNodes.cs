@@ -1,4 +1,4 @@
-using KernelItems = ListItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
+using KernelItems = SourceNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
 using MeldeTia.Tools;
 
 internal class NodeFactory
@@ -16,15 +16,15 @@ internal class NodeFactory
         if (projectItem != null)
             return new KernelTargetNode(project, projectItem, false);
 
-        KernelItems.FileEntry file = item as KernelItems.FileEntry;
+        KernelItems.FileNode file = item as KernelItems.FileNode;
         if (file != null)
             return new SourceFileNode(project, file, this);
 
-        KernelItems.FilterEntry filter = item as KernelItems.FilterEntry;
+        KernelItems.FilterCategoryNode filter = item as KernelItems.FilterCategoryNode;
         if (filter != null)
             return new FilterFolderNode(project, filter, this);
 
-        KernelItems.FolderEntry folder = item as KernelItems.FolderEntry;
+        KernelItems.FolderGroupNode folder = item as KernelItems.FolderGroupNode;
         if (folder != null)
             return new SourceFolderNode(project, folder, this);
 
@@ -53,7 +53,7 @@ internal abstract class KernelNodeBase : KernelItems
 
 internal class FilterFolderNode : FilterNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>
 {
-    public FilterFolderNode(LinuxKernelProject project, KernelItems.FilterEntry filter, NodeFactory factory) : base(project, filter, factory, Icons.ImageIndex.Folder_Filter_Closed, Icons.ImageIndex.Folder_Filter_Open)
+    public FilterFolderNode(LinuxKernelProject project, KernelItems.FilterCategoryNode filter, NodeFactory factory) : base(project, filter, factory, Icons.ImageIndex.Folder_Filter_Closed, Icons.ImageIndex.Folder_Filter_Open)
     {
     }
 
@@ -61,7 +61,7 @@ internal class FilterFolderNode : FilterNodeBase<LinuxKernelProject, Icons.Image
     /// Filters with an item share one handler object for commands and toolbar; filters without one
     /// get no handlers.
     /// </summary>
-    protected override void RefreshFolder(KernelItems.FilterEntry filter)
+    protected override void RefreshFolder(KernelItems.FilterCategoryNode filter)
     {
         if (filter.Item != null)
         {
@@ -78,11 +78,11 @@ internal class FilterFolderNode : FilterNodeBase<LinuxKernelProject, Icons.Image
 
 internal class SourceFolderNode : FolderNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>
 {
-    public SourceFolderNode(LinuxKernelProject project, KernelItems.FolderEntry folder, NodeFactory factory) : base(project, folder, factory, Icons.ImageIndex.Folder_Normal_Closed, Icons.ImageIndex.Folder_Normal_Open)
+    public SourceFolderNode(LinuxKernelProject project, KernelItems.FolderGroupNode folder, NodeFactory factory) : base(project, folder, factory, Icons.ImageIndex.Folder_Normal_Closed, Icons.ImageIndex.Folder_Normal_Open)
     {
     }
 
-    protected override void UpdateFolderContents(KernelItems.FolderEntry folder)
+    protected override void UpdateFolderContents(KernelItems.FolderGroupNode folder)
     {
         FolderLocation = Project.GetProjectPath(folder.Path);
         if (folder.Item != null)
@@ -149,7 +149,7 @@ internal class SourceFolderNode : FolderNodeBase<LinuxKernelProject, Icons.Image
 
 internal class SourceFileNode : FileNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>
 {
-    public SourceFileNode(LinuxKernelProject project, KernelItems.FileEntry file, NodeFactory factory) : base(project, file, factory)
+    public SourceFileNode(LinuxKernelProject project, KernelItems.FileNode file, NodeFactory factory) : base(project, file, factory)
     {
         CommandHandler = new SourceFileActions(this);
     }
@@ -169,12 +169,12 @@ internal class SourceFileNode : FileNodeBase<LinuxKernelProject, Icons.ImageInde
         get { return Project.CanUploadNode(NodeEntry); }
     }
 
-    protected override ItemChangeResult DeleteNode(KernelItems.FileEntry entry)
+    protected override ItemChangeResult DeleteNode(KernelItems.FileNode entry)
     {
         return Project.DeleteItem(entry);
     }
 
-    protected override ItemChangeResult RenameNode(KernelItems.FileEntry entry, string newName)
+    protected override ItemChangeResult RenameNode(KernelItems.FileNode entry, string newName)
     {
         return Project.RenameItem(entry, newName);
     }

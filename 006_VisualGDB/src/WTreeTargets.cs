@@ -15,7 +15,7 @@ class VirtualFolderItem : na<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Ta
 		var target = Backend.Target;
 		// Any existing item not tied to this backend's target (including items that are not
 		// records of qj1) gives kg.b; otherwise kg.d.
-		if(existingItems.FirstOrDefault(i => !ReferenceEquals(((i as ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.TreeItemRecord)?.Item as qj1)?.Target, target))!=null)
+		if(existingItems.FirstOrDefault(i => !ReferenceEquals(((i as SourceNodeBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.TreeItemRecord)?.Item as qj1)?.Target, target))!=null)
 			return kg.b;
 		return kg.d;
 	}
@@ -23,11 +23,11 @@ class VirtualFolderItem : na<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Ta
 
 class ProxyFolderItem: p01<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>
 {
-	public ProxyFolderItem(ze1 owner, ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.h1 item, kv2 faultChecker) : base(owner, item, faultChecker, du2.ImageIndex.Folder_Filter_Closed, du2.ImageIndex.Folder_Filter_Open)
+	public ProxyFolderItem(ze1 owner, SourceNodeBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.FilterCategoryNode item, kv2 faultChecker) : base(owner, item, faultChecker, du2.ImageIndex.Folder_Filter_Closed, du2.ImageIndex.Folder_Filter_Open)
 	{
 	}
 
-	protected override void RebuildChildren(ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.h1 b)
+	protected override void RebuildChildren(SourceNodeBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.FilterCategoryNode b)
 	{
 		// Without an item the callbacks are cleared so no stale handler from a previous rebuild
 		// stays attached.
@@ -47,11 +47,11 @@ class ProxyFolderItem: p01<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Targ
 
 class ChildFolderItem : wx1<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>
 {
-	public ChildFolderItem(ze1 owner, ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.q1 target, kv2 faultChecker) : base(owner, target, faultChecker, du2.ImageIndex.Folder_Normal_Closed, du2.ImageIndex.Folder_Normal_Open)
+	public ChildFolderItem(ze1 owner, SourceNodeBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.FolderGroupNode target, kv2 faultChecker) : base(owner, target, faultChecker, du2.ImageIndex.Folder_Normal_Closed, du2.ImageIndex.Folder_Normal_Open)
 	{
 	}
 
-	protected override void RebuildChildren(ListItemBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.q1 b)
+	protected override void RebuildChildren(SourceNodeBase<ze1, du2.ImageIndex, v01.Message.Reply.CodeModel.Target>.FolderGroupNode b)
 	{
 		// The path is set first because the redirection below uses it.
 		AccessStrategy = _owner.GetItemPath(b.Path);

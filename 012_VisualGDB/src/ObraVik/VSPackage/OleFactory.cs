@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
-using ObraVik.Backend.Subsystems.Build.CMake;
+using VisualGDB.Backend.Subsystems.Build.CMake;
 using ObraVik.VSPackage;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;

@@ -1,5 +1,6 @@
 using System;
 using ZalmeZa.Commands;
+using VisualGDB.LinuxKernel;
 
 // ReSharper disable RedundantNameQualifier
 namespace ObraVik.LinuxKernel.AdvancedProjectSubsystem.KernelReleases
