@@ -10,7 +10,7 @@ using BSPEngine;
 using MeldeTia.Tools;
 using VisualGDB.Wizard.Toolchains;
 using ManagedLibSSH2.QuickSync;
-using GCCArgumentsKey = ObraVik.Backend.AdvancedProjectHelpers.ImplicitFlagCache.GCCArgumentsKey;
+using GCCArgumentsKey = VisualGDB.Backend.AdvancedProjectHelpers.ImplicitFlagCache.GCCArgumentsKey;
 
 /// <summary>
 /// Turns a kernel build graph into per-file jalsavio compiler flags, probing the compiler and

@@ -409,7 +409,7 @@ public class SmartTerminal : TerminalEmulatorControl2
     public bool HasExports => exportVars.Count > 0;
     public string HomeDirectory => root;
 
-    protected override void ApplyCaretMove(TextPosition position, MoveOrigin origin, CaretDirection direction = CaretDirection.Unspecified)
+    protected override void ApplyCaretMove(TextPosition position, TextBrowserControl.MoveOrigin origin, CaretDirection direction = CaretDirection.Unspecified)
     {
         base.ApplyCaretMove(position, origin, direction);
         if (currentRecord != null)

@@ -6,7 +6,7 @@ public class SshCallbackStream : SshChannelStream, IDataReceiver, ISshChannel
 {
 	private const int LIBSSH2_ERROR_SOCKET_RECV = -43;
 
-	public SshCallbackStream(LibSsh2Session parent, IntPtr rawStream, bool isFile, long size)
+	public SshCallbackStream(RemoteFileSystem parent, IntPtr rawStream, bool isFile, long size)
 		: base(parent, rawStream, isFile, size)
 	{
 	}

@@ -4,7 +4,7 @@ using System.Threading;
 
 public class SshChannelStream : Stream
 {
-	public SshChannelStream(LibSsh2Session parent, IntPtr rawStream, bool isFile, long size)
+	public SshChannelStream(RemoteFileSystem parent, IntPtr rawStream, bool isFile, long size)
 	{
 		m_Length = size;
 		m_RawStream = rawStream;
@@ -138,7 +138,7 @@ public class SshChannelStream : Stream
 		return LibSsh2Native.CloseHandle(m_RawStream);
 	}
 
-	protected readonly LibSsh2Session parent;
+	protected readonly RemoteFileSystem parent;
 	protected IntPtr m_RawStream;
 	private readonly bool isFile;
 	private readonly long m_Length;

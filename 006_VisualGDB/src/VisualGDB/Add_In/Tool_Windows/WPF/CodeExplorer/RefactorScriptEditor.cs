@@ -341,7 +341,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 			base.OnKeyPress(e);
 		}
 
-		protected override void OnCursorMoved(TextPosition oldLocation, TextPosition newLocation, bool selectionActive, MoveOrigin actionType)
+		protected override void OnCursorMoved(TextPosition oldLocation, TextPosition newLocation, bool selectionActive, TextBrowserControl.MoveOrigin actionType)
 		{
 			base.OnCursorMoved(oldLocation, newLocation, selectionActive, actionType);
 			if(_ActiveSession != null)
