@@ -33,7 +33,7 @@ public struct TextSpan {
 /// Wraps a COM engine object that is released exactly once, by Dispose or the finalizer, whichever
 /// runs first.
 /// </summary>
-public class NativeResultReader : NativeObjectBase, IDisposable {
+public class NativeResultReader : MarhalByRefByRemotingProxy, IDisposable {
     private INativeProjectEngine engine;
 
     private AccessFlags flags;
