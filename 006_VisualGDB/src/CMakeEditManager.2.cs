@@ -945,7 +945,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         }
     }
 
-    public virtual ProjectItemReplacer ApplyTargetChanges(ProjectModel model, out m23 changes)
+    public virtual ProjectItemReplacer ApplyTargetChanges(ProjectModel model, out BuildRequest2 changes)
     {
         changes = null;
         ProjectItemReplacer replacer = null;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using TargetEntry = ListItemBase<ProjectBase, ProjectHost.ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>.Entry;
+using TargetEntry = SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>.Entry;
 
 class CMakeTarget : GenericExpandableNodeItem<ProjectBase, ProjectHost.ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>, ISketchTab
 {

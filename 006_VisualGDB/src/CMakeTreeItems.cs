@@ -8,7 +8,7 @@ using v01 = CMakeServerClient;
 /// Base for tree nodes backed by a file or folder; every such node shares the owner's configuration
 /// range.
 /// </summary>
-abstract class FileItemBase : ListItemBase<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>
+abstract class FileItemBase : SourceNodeBase<ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>
 {
 	protected FileItemBase(ze1 owner, bool isContainer = true) : base(owner, owner.ConfigurationRange, isContainer)
 	{
@@ -78,7 +78,7 @@ partial class FolderItem : FileItemBase
 		return true;
 	}
 
-	public override np2 CreatePropertiesBrowser() => new s9(new BrowseObject(this), ImageList, "Folder Properties");
+	public override BrowseNode CreatePropertiesBrowser() => new s9(new BrowseObject(this), ImageList, "Folder Properties");
 
 	public partial class BrowseObject
 	{
@@ -126,7 +126,7 @@ partial class ArtifactItem : FileItemBase
 		return true;
 	}
 
-	public override np2 CreatePropertiesBrowser() => new s9(new BrowseObject(this), ImageList, "Additional Output");
+	public override BrowseNode CreatePropertiesBrowser() => new s9(new BrowseObject(this), ImageList, "Additional Output");
 
 	public partial class BrowseObject
 	{

@@ -1,8 +1,8 @@
-class FolderNode : NodeBase<ItemKey, Images.ImageIndex, NodeData>
+class FolderNode : NodeBase<ItemKey, Images.ImageIndex, ProjectItem>
 {
     private SpiffsNode _Folder;
 
-    public FolderNode(ArduinoProject project, NodeProvider<ItemKey> provider, SpiffsNode folder)
+    public FolderNode(ArduinoProject project, IProjectBuilder<ItemKey> provider, SpiffsNode folder)
       : base(project, provider, folder, Images.ImageIndex.Tree, Images.ImageIndex.Tree)
     {
         this.d_4 = new FolderCommands(this);
@@ -24,7 +24,7 @@ class FolderNode : NodeBase<ItemKey, Images.ImageIndex, NodeData>
         return new PropertyBag2(new BrowseObject(this), a_4, "Folder Properties");
     }
 
-    public class BrowseObject : NodeBase<ItemKey, Images.ImageIndex, NodeData>.BrowseObject
+    public class BrowseObject : NodeBase<ItemKey, Images.ImageIndex, ProjectItem>.BrowseObject
     {
         private readonly FolderNode _Item;
 
@@ -89,7 +89,7 @@ class FolderNode : NodeBase<ItemKey, Images.ImageIndex, NodeData>
         }
     }
 
-    public class FolderCommands : NodeBase<ItemKey, Images.ImageIndex, NodeData>.k
+    public class FolderCommands : NodeBase<ItemKey, Images.ImageIndex, ProjectItem>.k
     {
         private readonly FolderNode _Owner;
 

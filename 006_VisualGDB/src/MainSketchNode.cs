@@ -5,7 +5,7 @@ class MainSketchNode : SketchNodeBase, DataItem
     private readonly ArduinoProject _Project;
     private readonly bool _IsMainSketch;
 
-    public MainSketchNode(ArduinoProject project, SourceNodeBase<ItemKey, Images.ImageIndex, NodeData>.FileNode entry, NodeServices services)
+    public MainSketchNode(ArduinoProject project, SourceNodeBase<ItemKey, Images.ImageIndex, ProjectItem>.FileNode entry, IProjectBuilder<ArduinoProject> services)
       : base(project, entry, services)
     {
         this._Project = project;

@@ -2,7 +2,7 @@ using RootItemDescriptor = SourceNodeBase<Workspace, Images.ImageIndex, ProjectS
 
 internal class ProjectRootNode : ProjectNodeBase<Workspace, Images.ImageIndex, ProjectSettings>
 {
-	public ProjectRootNode(Workspace workspace, RootItemDescriptor descriptor, NodeHost host) : base(workspace, descriptor, host)
+	public ProjectRootNode(Workspace workspace, RootItemDescriptor descriptor, IProjectBuilder<Workspace> host) : base(workspace, descriptor, host)
 	{
 	}
 
