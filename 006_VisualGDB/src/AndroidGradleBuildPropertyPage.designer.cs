@@ -196,7 +196,7 @@ internal class AndroidGradleBuildPropertyPage : SettingsPage, IPropertyPage
         this.gbsTarget.Controls.Add(this.btnConfigAndroidTools);
         this.gbsTarget.Dock = System.Windows.Forms.DockStyle.Top;
         this.gbsTarget.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(186)));
-        this.gbsTarget.FillColor = System.Drawing.SystemColors.Control;
+        this.gbsTarget.GroupBoxBackColor = System.Drawing.SystemColors.Control;
         this.gbsTarget.Location = new System.Drawing.Point(0, 0);
         this.gbsTarget.Margin = new System.Windows.Forms.Padding(3, 6, 3, 3);
         this.gbsTarget.MinimumSize = new System.Drawing.Size(0, 70);
@@ -254,7 +254,7 @@ internal class AndroidGradleBuildPropertyPage : SettingsPage, IPropertyPage
         this.gbsBuild.Controls.Add(this.txtBuildArgs);
         this.gbsBuild.Dock = System.Windows.Forms.DockStyle.Top;
         this.gbsBuild.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(186)));
-        this.gbsBuild.FillColor = System.Drawing.SystemColors.Control;
+        this.gbsBuild.GroupBoxBackColor = System.Drawing.SystemColors.Control;
         this.gbsBuild.Location = new System.Drawing.Point(0, 81);
         this.gbsBuild.Margin = new System.Windows.Forms.Padding(3, 6, 3, 3);
         this.gbsBuild.Name = "gbsBuild";
@@ -355,7 +355,7 @@ internal class AndroidGradleBuildPropertyPage : SettingsPage, IPropertyPage
         this.settingsGroupBox1.Controls.Add(this.label2);
         this.settingsGroupBox1.Dock = System.Windows.Forms.DockStyle.Top;
         this.settingsGroupBox1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(186)));
-        this.settingsGroupBox1.FillColor = System.Drawing.SystemColors.Control;
+        this.settingsGroupBox1.GroupBoxBackColor = System.Drawing.SystemColors.Control;
         this.settingsGroupBox1.Location = new System.Drawing.Point(0, 264);
         this.settingsGroupBox1.Margin = new System.Windows.Forms.Padding(3, 6, 3, 3);
         this.settingsGroupBox1.Name = "settingsGroupBox1";

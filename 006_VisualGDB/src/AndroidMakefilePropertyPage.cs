@@ -523,7 +523,7 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
         this.settingsGroupBox1.Controls.Add(this.label7);
         this.settingsGroupBox1.Dock = System.Windows.Forms.DockStyle.Top;
         this.settingsGroupBox1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(186)));
-        this.settingsGroupBox1.TitleBackColor = System.Drawing.SystemColors.Control;
+        this.settingsGroupBox1.GroupBoxBackColor = System.Drawing.SystemColors.Control;
         this.settingsGroupBox1.Location = new System.Drawing.Point(0, 324);
         this.settingsGroupBox1.Margin = new System.Windows.Forms.Padding(3, 6, 3, 3);
         this.settingsGroupBox1.MinimumSize = new System.Drawing.Size(0, 204);
@@ -675,7 +675,7 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
         this.gbsAndroidMakefile.Controls.Add(this.cbModules);
         this.gbsAndroidMakefile.Dock = System.Windows.Forms.DockStyle.Top;
         this.gbsAndroidMakefile.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(186)));
-        this.gbsAndroidMakefile.TitleBackColor = System.Drawing.SystemColors.Control;
+        this.gbsAndroidMakefile.GroupBoxBackColor = System.Drawing.SystemColors.Control;
         this.gbsAndroidMakefile.Location = new System.Drawing.Point(0, 0);
         this.gbsAndroidMakefile.Margin = new System.Windows.Forms.Padding(3, 6, 3, 3);
         this.gbsAndroidMakefile.MinimumSize = new System.Drawing.Size(0, 126);

@@ -44,7 +44,7 @@ partial class AndroidProjectPropertyPage
         gbsProjectDir.Controls.Add(fdProjectPath);
         gbsProjectDir.Dock = DockStyle.Fill;
         gbsProjectDir.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 186);
-        gbsProjectDir.HeaderColor = System.Drawing.SystemColors.Control;
+        gbsProjectDir.GroupBoxBackColor = System.Drawing.SystemColors.Control;
         gbsProjectDir.Location = new System.Drawing.Point(0, 0);
         gbsProjectDir.Margin = new Padding(3, 6, 3, 3);
         gbsProjectDir.MinimumSize = new System.Drawing.Size(0, 96);

@@ -622,7 +622,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				try
 				{
 					var index = new PackageIndex(ArduinoSettingsProvider.e, null);
-					var packages = index.m();
+					var packages = index.GetOutdatedPackages();
 					if (packages.Length > 0)
 						failed.OutdatedPackages = packages.ToArray();
 				}

@@ -522,7 +522,7 @@ internal static class BspCMakeImporter
 	public static MCU ReadMcuDefinition(ParseContext2 CMSM)
 	{
 		var dict = new Dictionary<string, string[]>();
-		foreach (ArgumentSource q in CMSM.e_2)
+		foreach (ArgumentSource q in CMSM.Statements)
 			if (q.n_2 == "set" && q.e.d > 0)
 			{
 				var values = new List<string>();
@@ -664,12 +664,12 @@ internal static class BspCMakeImporter
 				// An existing set() statement for the key is rewritten in place. A new one is
 				// appended only when there are values to write, so an empty value never creates a
 				// statement but does clear an existing one.
-				var stmt = CMSM.e_2.FirstOrDefault(s => s.l(kv.Key));
+				var stmt = CMSM.Statements.FirstOrDefault(s => s.l(kv.Key));
 				if (stmt == null)
 				{
 					if (kv.Value.IsNullOrEmpty())
 						continue;
-					stmt = CMSM.o(ExecutionMode.Sequential, null, new QueryDefinition { correspondingCommand = "set" }, out int newIndex);
+					stmt = CMSM.InsertStatement(ExecutionMode.Sequential, null, new QueryDefinition { correspondingCommand = "set" }, out int newIndex);
 				}
 				// The key comes first, then the values. Nulls are dropped, placeholders are
 				// converted and backslashes become forward slashes before each is written as a

@@ -368,7 +368,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		foreach (KeyValuePair<string, string> pair in summary.Configuration.EnsureNotNull<KeyValuePair<string, string>>())
 			args.Add(pair.Key + "=" + pair.Value);
 
-		parser.o(insertionPoint != null ? ExecutionMode.Sequential : ExecutionMode.Parallel, insertionPoint, new QueryDefinition("import_framework", args.ToArray()), out int _);
+		parser.InsertStatement(insertionPoint != null ? ExecutionMode.Sequential : ExecutionMode.Parallel, insertionPoint, new QueryDefinition("import_framework", args.ToArray()), out int _);
 		// The imported framework is dropped from the profile's references so it is not also pulled
 		// in through the BSP.
 		profile.ReferencedFrameworks = profile.ReferencedFrameworks?.Except(new[] { summary.Framework.ID ?? "", summary.Framework.ClassID ?? "" }).ToArray();
@@ -801,7 +801,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 					}
 				}
 				var query = new QueryDefinition("add_embedded_resource", new[] { "NAME", name, "SOURCE", file.l.Replace('\\', '/'), "TARGETS", GetTargetDisplayName(target) }) { IsExtensionCommand = true };
-				parser.o(ExecutionMode.Parallel, null, query, out int _);
+				parser.InsertStatement(ExecutionMode.Parallel, null, query, out int _);
 				// A refresh is started after each resource is added, not once after the loop.
 				project.t5();
 			}
@@ -816,7 +816,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		EmbedTargetOutputWindow.Result result = EmbedTargetOutputWindow.Run(candidates.ArraySelect(r => r.Info.name), target.Info.name);
 		var parser = LoadCMakeFile(target.Session.c.b) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.c.b}");
 		var query = new QueryDefinition("embed_target_output", new[] { "FROM_TARGET", result.SourceTarget ?? throw new Exception("Missing source target"), "IN_TARGETS", GetTargetDisplayName(target), "SECTION", result.SectionName }) { IsExtensionCommand = true };
-		parser.o(ExecutionMode.Parallel, null, query, out int _);
+		parser.InsertStatement(ExecutionMode.Parallel, null, query, out int _);
 		project.t5();
 	}
 

@@ -306,7 +306,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 		};
 
 		int insertedIndex;
-		cmakeFile.AddStatement(ExecutionMode.Parallel, null, statement, out insertedIndex);
+		cmakeFile.InsertStatement(ExecutionMode.Parallel, null, statement, out insertedIndex);
 		_Subsystem.Reload();
 		// The directory is created after the script edit and reload, and it may already exist.
 		Directory.CreateDirectory(directory);

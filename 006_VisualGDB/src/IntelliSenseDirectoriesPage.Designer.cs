@@ -272,7 +272,7 @@ partial class IntelliSenseDirectoriesPage
         this.gbLocal.Controls.Add(this.btnUp);
         this.gbLocal.Dock = System.Windows.Forms.DockStyle.Fill;
         this.gbLocal.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(186)));
-        this.gbLocal.IndentColor = System.Drawing.SystemColors.Control;
+        this.gbLocal.GroupBoxBackColor = System.Drawing.SystemColors.Control;
         this.gbLocal.Location = new System.Drawing.Point(0, 0);
         this.gbLocal.Margin = new System.Windows.Forms.Padding(3, 6, 3, 3);
         this.gbLocal.MinimumSize = new System.Drawing.Size(0, 261);

@@ -33,7 +33,7 @@ class SourceGroupParser
 	{
 		get
 		{
-			return _mfActual.e_2.Where(i => StringComparer.InvariantCultureIgnoreCase.Compare(i.f, SourceGroup) == 0).Select(ToSourceGroup);
+			return _mfActual.Statements.Where(i => StringComparer.InvariantCultureIgnoreCase.Compare(i.f, SourceGroup) == 0).Select(ToSourceGroup);
 		}
 	}
 
@@ -48,7 +48,7 @@ class SourceGroupParser
 		if (createIfMissing)
 		{
 			int index;
-			var statement = _mfActual.o(ExecutionMode.Parallel, null, new QueryDefinition(SourceGroup, new[] { path, "FILES" }), out index);
+			var statement = _mfActual.InsertStatement(ExecutionMode.Parallel, null, new QueryDefinition(SourceGroup, new[] { path, "FILES" }), out index);
 			// A newly created group starts with no files; files are added later with AddFiles.
 			return new SourceGroup2() {  files = new string[0], name = path, entry = statement };
 		}
