@@ -544,10 +544,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 	{
 		SettingItem[] pages = new SettingItem[]
 		{
-			new SettingItem { a = new SolutionExplorerPropertyWrapper(this), b = z4.a.e }
+			new SettingItem { Settings = new SolutionExplorerPropertyWrapper(this), Image = z4.a.e }
 		};
 		if (IsRemoteProject)
-			pages = pages.AppendSlow(new SettingItem { a = new DeploymentSettingsWrapper(this), b = z4.a.k }).ToArray();
+			pages = pages.AppendSlow(new SettingItem { Settings = new DeploymentSettingsWrapper(this), Image = z4.a.k }).ToArray();
 		return pages;
 	}
 

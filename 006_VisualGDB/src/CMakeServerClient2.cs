@@ -21,7 +21,6 @@ internal class CMakeServerClient2 : ServerClientBase, IDisposable
     private JobObject _jobObject;
     private bool _disposed;
 
-    public event CommandCallback LineReceived;
     public event Action<Exception> Failed;
 
     public CMakeServerClient2(string cmakePath, ModifiedEnvirionment env)
@@ -52,8 +51,8 @@ internal class CMakeServerClient2 : ServerClientBase, IDisposable
         }
         // A null line, which arrives when a stream closes, is passed on as an empty string. The
         // bool marks lines read from stderr.
-        _cmake.OutputDataReceived += (_, e) => LineReceived(e.Data ?? "", false, null);
-        _cmake.ErrorDataReceived += (_, e) => LineReceived(e.Data ?? "", true, null);
+        _cmake.OutputDataReceived += (_, e) => ReportOutput(e.Data ?? "", false);
+        _cmake.ErrorDataReceived += (_, e) => ReportOutput(e.Data ?? "", true);
         // An exit after Dispose or Terminate is expected and is not reported. Any other exit
         // reaches Failed with the exit code.
         _cmake.Exited += (_, __) =>
@@ -70,19 +69,19 @@ internal class CMakeServerClient2 : ServerClientBase, IDisposable
         };
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         _disposed = true;
         _pipe.Dispose();
     }
 
-    public void Terminate()
+    public override void AbortWaitForInputData()
     {
         _disposed = true;
         _cmake.Kill();
     }
 
-    public void StartAndConnect()
+    public override void WaitForInputDataInBackground()
     {
         _cmake.Start();
         _cmake.BeginErrorReadLine();
@@ -116,12 +115,12 @@ internal class CMakeServerClient2 : ServerClientBase, IDisposable
     /// Writes raw UTF-8 bytes with nothing appended, so the caller supplies any message framing.
     /// ReadResponse returns one line at a time.
     /// </summary>
-    public void Send(string s)
+    public override void SynchronousWriteLine(string s)
     {
         byte[] b = System.Text.Encoding.UTF8.GetBytes(s);
         _pipe.Write(b, 0, b.Length);
     }
-    public string ReadResponse() => _stream.ReadLine();
+    public override string ReadLine() => _stream.ReadLine();
     public bool FileExists(string path)
     {
         return File.Exists(path);

@@ -51,10 +51,9 @@ class CMakeServerProcess : ServerClientBase, IDisposable
     {
         // A null line marks the end of the stream and is not forwarded.
         if (e.Data != null)
-            OutputReceived?.Invoke(e.Data, true, null);
+            ReportOutput(e.Data, true);
     }
 
-    public event CommandCallback OutputReceived;
     /// <summary>
     /// Lock-free add and remove: retry until the field still holds the delegate read before
     /// combining.
@@ -82,17 +81,17 @@ class CMakeServerProcess : ServerClientBase, IDisposable
         }
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        Kill();
+        AbortWaitForInputData();
     }
 
-    public string ReadLine()
+    public override string ReadLine()
     {
         return m_Process.StandardOutput.ReadLine();
     }
 
-    public void Write(string strData)
+    public override void SynchronousWriteLine(string strData)
     {
         m_Process.StandardInput.Write(strData);
     }
@@ -100,7 +99,7 @@ class CMakeServerProcess : ServerClientBase, IDisposable
     /// <summary>
     /// Stderr reading starts only after Start; before it, BeginErrorReadLine would throw.
     /// </summary>
-    public void Start()
+    public override void WaitForInputDataInBackground()
     {
         m_Process.Start();
         m_Process.BeginErrorReadLine();
@@ -110,7 +109,7 @@ class CMakeServerProcess : ServerClientBase, IDisposable
     /// Sets the disposed flag first so the Exited handler does not report the kill. Errors from a
     /// process that is already exiting are ignored.
     /// </summary>
-    public void Kill()
+    public override void AbortWaitForInputData()
     {
         m_Disposed = true;
         try

@@ -96,7 +96,7 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 		for (int i = 0; i < pages.Count; i++)
 		{
 			if (pages[i].SettingsObject is TargetSettingsObject.ExportedPublic)
-				pages[i] = new SettingItem { Name = pages[i].Name, SettingsObject = new ExportedIncludeSettings(this) };
+				pages[i] = new SettingItem { Name = pages[i].Name, Settings = new ExportedIncludeSettings(this) };
 		}
 	}
 
