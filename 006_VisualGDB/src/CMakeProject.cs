@@ -459,7 +459,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		if (handler == null)
 			return;
 		var args = new BuildRequestEventArgs { Target = target, Install = install, DisconnectRawTerminal = disconnectRawTerminal };
-		args.a = kind;
+		args.Kind = kind;
 		handler.Invoke(this, args);
 	}
 

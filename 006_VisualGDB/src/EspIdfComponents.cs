@@ -243,7 +243,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return bmf;
 	}
 
-	protected override string ResolveItemPath(ProjectItem item)
+	protected override string GetItemFullPath(ProjectItem item)
 	{
 		return (item as TargetContextInfo)?.Target?.RuleGroup?.FullPath ?? item?.FullPath;
 	}
@@ -341,7 +341,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return relativePath.Replace('\\', '/');
 	}
 
-	protected override void OnRenameItem(BackendObjectBase<SourceNode, Images.ImageIndex, ProjectItem>.FolderNode folder, string oldPath, string newPath, SourceFile[] files)
+	protected override void MoveItem(BackendObjectBase<SourceNode, Images.ImageIndex, ProjectItem>.FolderNode folder, string oldPath, string newPath, SourceFile[] files)
 	{
 		if (folder.Name == "..")
 			throw new Exception("Cannot remove directories outside the project directory. Please remove individual files instead.");
@@ -398,7 +398,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		_ExtraFilesForBuildSystem.Clear();
 	}
 
-	public override void AddSourceFolders(ProjectItem folder, SourceFile[] data, ItemInfo e, VirtualSourceFolder vsf)
+	public override void AddItems(ProjectItem folder, SourceFile[] data, ItemInfo e, VirtualSourceFolder vsf)
 	{
 		if (BuildingOrIndexing)
 			throw new Exception("The code model project is currently being refreshed and cannot be edited");
@@ -455,9 +455,9 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		_Backend.RefreshWithDelayIfPossible();
 	}
 
-	public override bool IsEditableItem(BackendObjectBase<SourceNode, Images.ImageIndex, ProjectItem>.FileNode e, out StatusValue reasonForFailure)
+	public override bool GetItemCategory(BackendObjectBase<SourceNode, Images.ImageIndex, ProjectItem>.FileNode e, out StatusValue reasonForFailure)
 	{
-		if (!base.IsEditableItem(e, out reasonForFailure))
+		if (!base.GetItemCategory(e, out reasonForFailure))
 			return false;
 
 		var fileName = PathHelpers.GetFileName(e.Path).ToLower();

@@ -27,7 +27,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		_Project = project;
 	}
 
-	public override void AddFiles(ProjectItem item, SourceFile[] files, ItemInfo info, VirtualSourceFolder folder)
+	public override void AddItems(ProjectItem item, SourceFile[] files, ItemInfo info, VirtualSourceFolder folder)
 	{
 		base.f();
 
@@ -59,7 +59,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		_Project.x();
 	}
 
-	protected override void RenameFolder(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.o folder, string oldName, string newName, SourceFile[] files)
+	protected override void MoveItem(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.o folder, string oldName, string newName, SourceFile[] files)
 	{
 		string fullLibPath = _Project.g(folder.e).g;
 		// A null new name means the folder is removed, so nothing is moved.
@@ -117,39 +117,39 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		}
 	}
 
-	protected override string GetItemPath(ProjectItem a)
+	protected override string GetItemFullPath(ProjectItem a)
 	{
 		return a?.FullPath;
 	}
 
-	protected override void SetDisplayName(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 folder, string name, out bool rebuild)
+	protected override void RenameFileReferences(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 folder, string name, out bool rebuild)
 	{
 		if (name != null)
 			folder.i(name);
 		rebuild = false;
 	}
 
-	public override bool TryGetStatus(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 item, out StatusValue status)
+	public override bool GetItemCategory(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 item, out StatusValue status)
 	{
-		if (!base.TryGetStatus(item, out status))
+		if (!base.GetItemCategory(item, out status))
 			return false;
 		status = StatusValue.Present;
 		return true;
 	}
 
-	protected override void ResetState()
+	protected override void ClearPendingSources()
 	{
-		base.ResetState();
+		base.ClearPendingSources();
 		_ManagedLibraries.Clear();
 	}
 
-	public override BuildTargetGroup[] ApplyLibraryFilter(BuildTargetGroup[] a)
+	public override BuildTargetGroup[] UpdateTargetSources(BuildTargetGroup[] a)
 	{
 		foreach (var v in a)
 			foreach (var kv in (v.c?.f).EnsureNotNull())
 				if (kv.Value.i is j7 s)
 					s.f = _ManagedLibraries.ToArray();
-		return base.ApplyLibraryFilter(a);
+		return base.UpdateTargetSources(a);
 	}
 
 	public void ImportLibrary(MbedLibrary library)
