@@ -19,7 +19,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 {
 	private readonly BspPackageCache m_PackageManager;
 
-	public EmbeddedCMakeProjectModel(sa tracker, VisualGDBProjectSettings2 settings) : base(tracker, settings)
+	public EmbeddedCMakeProjectModel(ProjectHost tracker, VisualGDBProjectSettings2 settings) : base(tracker, settings)
 	{
 		m_PackageManager = new BspPackageCache();
 		s4 = new ModelItemViewFactory();
@@ -407,7 +407,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		vg.o("The project structure has been updated successfully.");
 	}
 
-	public override bool IsVisibleInTree(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder filter)
+	public override bool IsVisibleInTree(ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder filter)
 	{
 		if (!base.IsVisibleInTree(filter))
 			return false;
@@ -495,7 +495,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		return base.GetItemDirectory(m, migratedMkFile, forHeader);
 	}
 
-	public override bool IsDirectoryNode(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder filter)
+	public override bool IsDirectoryNode(ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder filter)
 	{
 		if (filter.j is ProjectModel.SourceEntry entry)
 		{
@@ -505,7 +505,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		return false;
 	}
 
-	public override void CopyFileIntoProject(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder command)
+	public override void CopyFileIntoProject(ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder command)
 	{
 		// A file shown under a BSP-based node is copied next to the first executable that
 		// references that BSP. It is added to that executable's sources, and the original file is

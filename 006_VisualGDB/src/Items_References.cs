@@ -11,7 +11,7 @@ using VisualGDB.Common_GUI.WPF;
 using MeldeTia;
 using VisualGDB.Core.CMakeClient;
 
-internal abstract class ProjectItemBase : ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
+internal abstract class ProjectItemBase : ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>
 {
 	protected ProjectItemBase(ProjectContext backend, bool expandable = true)
 		: base(backend, backend.s4, expandable)
@@ -19,9 +19,9 @@ internal abstract class ProjectItemBase : ItemSet<ProjectContext, sa.ImageIndex,
 	}
 }
 
-internal abstract class ContainerNodeBase<_UnderlyingType> : bf2<_UnderlyingType, ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry> where _UnderlyingType : class
+internal abstract class ContainerNodeBase<_UnderlyingType> : bf2<_UnderlyingType, ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry> where _UnderlyingType : class
 {
-	protected ContainerNodeBase(ProjectContext backend, string name, sa.ImageIndex closedImage, sa.ImageIndex openImage, _UnderlyingType item)
+	protected ContainerNodeBase(ProjectContext backend, string name, ProjectHost.ImageIndex closedImage, ProjectHost.ImageIndex openImage, _UnderlyingType item)
 		: base(backend, name, closedImage, openImage, backend.s4, item, false)
 	{
 	}
@@ -30,7 +30,7 @@ internal abstract class ContainerNodeBase<_UnderlyingType> : bf2<_UnderlyingType
 internal class ReferencesNode : ContainerNodeBase<ProjectModel.v>, ICommandTarget
 {
 	public ReferencesNode(ProjectContext backend, ProjectModel.v item)
-		: base(backend, "References", sa.ImageIndex.Reference, sa.ImageIndex.Reference, item)
+		: base(backend, "References", ProjectHost.ImageIndex.Reference, ProjectHost.ImageIndex.Reference, item)
 	{
 		c = new ItemPath("cmake://" + item.b?.c_4 + "/references");
 		// The node handles its own commands through ICommandTarget.
@@ -105,7 +105,7 @@ internal class ReferencesNode : ContainerNodeBase<ProjectModel.v>, ICommandTarge
 internal class AdditionalOutputsNode : ContainerNodeBase<ProjectModel.q>
 {
 	public AdditionalOutputsNode(ProjectContext backend, ProjectModel.q lib)
-		: base(backend, "Additional Outputs", sa.ImageIndex.Folder_Output_Closed, sa.ImageIndex.Folder_Output_Open, lib)
+		: base(backend, "Additional Outputs", ProjectHost.ImageIndex.Folder_Output_Closed, ProjectHost.ImageIndex.Folder_Output_Open, lib)
 	{
 		c = new ItemPath("cmake://" + lib.d?.c_4 + "/outputs");
 	}
@@ -130,7 +130,7 @@ internal class SourceFileItem : ProjectItemBase
 		: base(backend, false)
 	{
 		x_2 = k9.f;
-		o_4 = sa.ImageIndex.File_Gear;
+		o_4 = ProjectHost.ImageIndex.File_Gear;
 		c = backend.i3(output.b?.t);
 		_Output = output;
 		// Called once for its side effect of binding; the result is always true here because the
@@ -174,7 +174,7 @@ internal class SourceFileItem : ProjectItemBase
 internal class ProjectItemsNode : ContainerNodeBase<ak2>, ICommandTarget, b9, AddNewProjectItemWindow.INewProjectWindowItemCallbacks
 {
 	public ProjectItemsNode(ProjectContext backend, ak2 group)
-		: base(backend, group.c, sa.ImageIndex.Folder_Filter_Closed, sa.ImageIndex.Folder_Filter_Open, group)
+		: base(backend, group.c, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open, group)
 	{
 		d_2 = this;
 		m_2 = this;
@@ -189,7 +189,7 @@ internal class ProjectItemsNode : ContainerNodeBase<ak2>, ICommandTarget, b9, Ad
 	protected override IEnumerable<ItemBase> LoadChildren(ak2 _object)
 	{
 		// Every folder child carries the group's o value as d, so all children share one setting.
-		return _object.u().Select(i => new ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder(i, _object, oy1.d) { d = _object.o }).ToArray();
+		return _object.u().Select(i => new ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder(i, _object, oy1.d) { d = _object.o }).ToArray();
 	}
 
 	#region ICommandTarget Members
@@ -326,7 +326,7 @@ internal class CMakeFilesNode : ContainerNodeBase<xw1>, no
 	}
 
 	public CMakeFilesNode(ProjectContext backend, xw1 files)
-		: base(backend, "CMake Files", sa.ImageIndex.Folder_CMake_Closed, sa.ImageIndex.Folder_CMake_Open, files)
+		: base(backend, "CMake Files", ProjectHost.ImageIndex.Folder_CMake_Closed, ProjectHost.ImageIndex.Folder_CMake_Open, files)
 	{
 		base.c = new ItemPath(CMakeFilesUrl);
 	}
@@ -336,7 +336,7 @@ internal class CMakeFilesNode : ContainerNodeBase<xw1>, no
 		return ((mm3)cdk).g_4?.r_2;
 	}
 
-	private ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder[] BuildFileNodes(xw1 _object)
+	private ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder[] BuildFileNodes(xw1 _object)
 	{
 		// Without a set a, no resolver can be built, so the node shows no children.
 		if (_object == null || _object.a == null)
@@ -348,7 +348,7 @@ internal class CMakeFilesNode : ContainerNodeBase<xw1>, no
 		return _object.b.EnsureNotNull()
 			.Distinct()
 			.Where(f => !f.isCMake)
-			.ArraySelect(f => new ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder(resolver.e(f.path), cdj, oy1.d) { d = 24 });
+			.ArraySelect(f => new ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder(resolver.e(f.path), cdj, oy1.d) { d = 24 });
 	}
 
 	protected override IEnumerable<ItemBase> LoadChildren(xw1 _object)
@@ -356,10 +356,10 @@ internal class CMakeFilesNode : ContainerNodeBase<xw1>, no
 		var nodes = BuildFileNodes(_object);
 		if (nodes == null)
 			return null;
-		return ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.i(nodes, null, cdk.s5, null, this);
+		return ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.i(nodes, null, cdk.s5, null, this);
 	}
 
-	public ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder[] GetFileNodes()
+	public ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder[] GetFileNodes()
 	{
 		return BuildFileNodes(cdj);
 	}
@@ -368,7 +368,7 @@ internal class CMakeFilesNode : ContainerNodeBase<xw1>, no
 internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResourceNode, no
 {
 	public ResourceDirectoryNode(ProjectContext backend, ProjectModel.a a)
-		: base(backend, a.b?.Name, sa.ImageIndex.Folder_Resource_Closed, sa.ImageIndex.Folder_Resource_Open, a)
+		: base(backend, a.b?.Name, ProjectHost.ImageIndex.Folder_Resource_Closed, ProjectHost.ImageIndex.Folder_Resource_Open, a)
 	{
 		c = new ItemPath(a.UniqueID);
 	}
@@ -402,7 +402,7 @@ internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResou
 		return _object.b.Name;
 	}
 
-	public class BrowseObject : bf2<ProjectModel.a, ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.BrowseObject
+	public class BrowseObject : bf2<ProjectModel.a, ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.BrowseObject
 	{
 		ResourceDirectoryNode _Item;
 
@@ -451,12 +451,12 @@ internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResou
 		}
 	}
 
-	protected override bf2<ProjectModel.a, ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.BrowseObject CreateBrowseObject()
+	protected override bf2<ProjectModel.a, ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.BrowseObject CreateBrowseObject()
 	{
 		return new BrowseObject(this);
 	}
 
-	private ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder[] CreateFolders(ProjectModel.a _object)
+	private ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder[] CreateFolders(ProjectModel.a _object)
 	{
 		return _object.dwv.Select(CreateFolder).ToArray();
 	}
@@ -466,10 +466,10 @@ internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResou
 		var folders = CreateFolders(_object);
 		if (folders == null)
 			return null;
-		return ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.i(folders, null, cdk.s5, null, this);
+		return ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.i(folders, null, cdk.s5, null, this);
 	}
 
-	public ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder[] GetChildNodes()
+	public ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder[] GetChildNodes()
 	{
 		return CreateFolders(cdj);
 	}
@@ -503,9 +503,9 @@ internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResou
 	{
 	}
 
-	private ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder CreateFolder(j83 item)
+	private ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder CreateFolder(j83 item)
 	{
-		return new ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder(item, cdj, oy1.d) { d = 17 };
+		return new ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder(item, cdj, oy1.d) { d = 17 };
 	}
 }
 
@@ -517,7 +517,7 @@ internal class LoadingPackageNode : ProjectItemBase
 		// The suffix is shown until the package finishes loading and its real node replaces this
 		// one.
 		g1 = d.a + " (loading...)";
-		o_4 = sa.ImageIndex.Package;
+		o_4 = ProjectHost.ImageIndex.Package;
 	}
 
 	public override bool MatchesItem(object _object)
@@ -536,7 +536,7 @@ internal class ReferenceNode : ProjectItemBase, IResourceNode
 	{
 		x_2 = k9.f;
 		g1 = reference.b;
-		o_4 = sa.ImageIndex.Reference;
+		o_4 = ProjectHost.ImageIndex.Reference;
 		_Reference = reference;
 		MatchesItem(reference);
 	}
@@ -550,14 +550,14 @@ internal class ReferenceNode : ProjectItemBase, IResourceNode
 			// instead of the reference's own name.
 			if (ProjectContext.g2(reference.d))
 			{
-				o_4 = sa.ImageIndex.UnitTest;
+				o_4 = ProjectHost.ImageIndex.UnitTest;
 				mp2 settings = cdk.b_12;
 				// When b_12 is null the label becomes null.
 				g1 = settings == null ? null : j22.a(settings, reference.d.i.name, "TEST_FRAMEWORK_NAME");
 			}
 			else
 			{
-				o_4 = sa.ImageIndex.Reference;
+				o_4 = ProjectHost.ImageIndex.Reference;
 				g1 = reference.b;
 			}
 			_Reference = reference;

@@ -7,10 +7,10 @@ using Microsoft.Win32;
 using VisualGDB.Backend;
 using VisualGDB.Core.CMakeClient;
 
-class NormalFolderItem : gm3<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
+class NormalFolderItem : gm3<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>
 {
-	public NormalFolderItem(ProjectContext b, ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.v folder)
-		: base(b, b.s4, folder, sa.ImageIndex.Folder_Normal_Open, sa.ImageIndex.Folder_Normal_Closed)
+	public NormalFolderItem(ProjectContext b, ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.v folder)
+		: base(b, b.s4, folder, ProjectHost.ImageIndex.Folder_Normal_Open, ProjectHost.ImageIndex.Folder_Normal_Closed)
 	{
 	}
 }
@@ -21,13 +21,13 @@ class NodeFactory
 	{
 		// Type checks run in a fixed order, so a type that matches several checks gets the first
 		// matching node; more specific types must stay above more general ones.
-		ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder folder = obj as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder;
+		ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder folder = obj as ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder;
 		if (folder != null)
 			return new SourceFileItem2(impl, folder, this);
-		ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Leaf leaf = obj as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Leaf;
+		ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Leaf leaf = obj as ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Leaf;
 		if (leaf != null)
 			return new FilterFolderNode(impl, leaf, this);
-		ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Link link = obj as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Link;
+		ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Link link = obj as ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Link;
 		if (link != null)
 			return new UnitFolderNode(impl, link, this);
 		ProjectModel.TargetEntry target = obj as ProjectModel.TargetEntry;
@@ -57,10 +57,10 @@ class NodeFactory
 		VirtualFolders.VirtualFolderNode otherFiles = obj as VirtualFolders.VirtualFolderNode;
 		if (otherFiles != null)
 			return new VirtualFolders(impl, otherFiles);
-		ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.v normalFolder = obj as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.v;
+		ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.v normalFolder = obj as ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.v;
 		if (normalFolder != null)
 			return new NormalFolderItem(impl, normalFolder);
-		VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry> virtualFolder = obj as VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>;
+		VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry> virtualFolder = obj as VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>;
 		if (virtualFolder != null)
 			return new VirtualFolderNode(impl, virtualFolder, this);
 		ProjectModel.a rdir = obj as ProjectModel.a;
@@ -75,9 +75,9 @@ class NodeFactory
 	}
 }
 
-class VirtualFolderNode : sk1<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
+class VirtualFolderNode : sk1<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>
 {
-	public VirtualFolderNode(ProjectContext impl, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry> folder, lx2<ProjectContext> callbacks)
+	public VirtualFolderNode(ProjectContext impl, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry> folder, lx2<ProjectContext> callbacks)
 		: base(impl, folder, callbacks, folder.Folder.ClosedImage, folder.Folder.OpenImage)
 	{
 	}
@@ -87,7 +87,7 @@ class VirtualFolderNode : sk1<ProjectContext, sa.ImageIndex, ProjectModel.Source
 		ProjectModel.SourceEntry target = d.Target;
 		// Returns a as soon as one selected item does not belong to this folder's target;
 		// non-folder items also count as foreign because their cast gives null.
-		if (items.FirstOrDefault(i => (i as ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder)?.j as ProjectModel.SourceEntry != target) != null)
+		if (items.FirstOrDefault(i => (i as ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Folder)?.j as ProjectModel.SourceEntry != target) != null)
 			return SelectionState.a;
 		return SelectionState.c;
 	}
@@ -123,14 +123,14 @@ class VirtualFolderNode : sk1<ProjectContext, sa.ImageIndex, ProjectModel.Source
 	}
 }
 
-class FilterFolderNode : xb2<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
+class FilterFolderNode : xb2<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>
 {
-	public FilterFolderNode(ProjectContext b, ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Leaf leaf, NodeFactory callbacks)
-		: base(b, leaf, callbacks, sa.ImageIndex.Folder_Filter_Closed, sa.ImageIndex.Folder_Filter_Open)
+	public FilterFolderNode(ProjectContext b, ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Leaf leaf, NodeFactory callbacks)
+		: base(b, leaf, callbacks, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open)
 	{
 	}
 
-	protected override void RebuildChildren(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Leaf leaf)
+	protected override void RebuildChildren(ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Leaf leaf)
 	{
 		// Without b the folder has no command handler, and any old handler is cleared so it is not
 		// reused.
@@ -146,14 +146,14 @@ class FilterFolderNode : xb2<ProjectContext, sa.ImageIndex, ProjectModel.SourceE
 	}
 }
 
-class UnitFolderNode : a5<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>
+class UnitFolderNode : a5<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>
 {
-	public UnitFolderNode(ProjectContext b, ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Link link, NodeFactory callbacks)
-		: base(b, link, callbacks, sa.ImageIndex.Folder_Normal_Closed, sa.ImageIndex.Folder_Normal_Open)
+	public UnitFolderNode(ProjectContext b, ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Link link, NodeFactory callbacks)
+		: base(b, link, callbacks, ProjectHost.ImageIndex.Folder_Normal_Closed, ProjectHost.ImageIndex.Folder_Normal_Open)
 	{
 	}
 
-	protected override void UpdateChildren(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Link link)
+	protected override void UpdateChildren(ItemSet<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.Link link)
 	{
 		// c is set before the handlers are chosen because wc is built from it.
 		c = cdk.k1(link.b, link.e, link.l);
