@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using VisualGDB;
+using VisualGDB.Backend.AdvancedProjectHelpers;
 
 /// <summary>
 /// The edit operations of a project tree (add, move, rename, delete files and folders) for a

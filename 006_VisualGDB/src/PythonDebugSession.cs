@@ -255,7 +255,7 @@ partial class PythonDebugSession : GdbSessionBase
             LocalRootPath = scriptDir;
         }
 
-        public override string MapLocalToRemotePath(string path, RemoteFileAccess target, PathResolver varSource, PathMapperBase.PathMappingMode flags = PathMapperBase.PathMappingMode.DefaultFlags)
+        public override string MapLocalToRemotePath(string path, IRemoteFileAccessManager target, PathResolver varSource, PathMapperBase.PathMappingMode flags = PathMapperBase.PathMappingMode.DefaultFlags)
         {
             if (path != null && path.EndsWith(".py"))
             {
@@ -294,7 +294,7 @@ partial class PythonDebugSession : GdbSessionBase
         }
     }
 
-    public override void StartDebugSession(DebugContext context, GdbClient client, RemoteFileAccess fileAccess, StartupState state)
+    public override void StartDebugSession(DebugContext context, GdbClient client, IRemoteFileAccessManager fileAccess, StartupState state)
     {
         // A core dump must not be started. Under gdbserver the process already exists and is
         // continued. Otherwise gdb runs it.

@@ -363,7 +363,7 @@ internal partial class VisualGdbProject : ProjectBase, IVsProject2, IVsProject, 
             return VSConstants.S_OK;
         }
 
-        if (Backend.GetRemoteFileAccess()?.CanAccess(pszMkDocument) ?? false)
+        if (Backend.GetRemoteFileAccess()?.IsKnownRemoteFile(pszMkDocument) ?? false)
         {
             pfFound = 1;
             pitemid = RegisterExternalDocument(new DocumentReference(pszMkDocument, DocumentLocation.Remote));
@@ -516,7 +516,7 @@ internal partial class VisualGdbProject : ProjectBase, IVsProject2, IVsProject, 
 
     public bool HasUnsavedChanges => (Backend as ProjectFileStore)?.IsModified() ?? false;
 
-    public override RemoteFileAccess FileAccessManager => Backend.GetRemoteFileAccess();
+    public override IRemoteFileAccessManager FileAccessManager => Backend.GetRemoteFileAccess();
 
     public string SolutionPath => ContentHelpers.InvokeOnMainThread(new ContentHelpers.ContentProvider<string>(GetSolutionPath));
 
