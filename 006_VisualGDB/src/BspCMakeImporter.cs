@@ -363,7 +363,7 @@ internal static class BspCMakeImporter
 
 		var primaryFiles = new List<string>();
 		var fileLibs = new List<string>();
-		foreach (FlexibleFileReference f in session.f)
+		foreach (FlexibleFileReference f in session.SourceFiles)
 		{
 			var fileRef = remapper != null ? remapper.ResolvePath(f.UnexpandedForm, true) : ConditionTranslator.ConvertPlaceholders(f.UnexpandedForm.Replace('\\', '/'));
 			// Entries ending in ".a" (any case) are treated as static libraries and passed as

@@ -131,7 +131,7 @@ class LibraryComponentPage : TargetPage, IComponentSettingsSource
 		{
 		}
 
-		[PropertyInfo("Additional Include Directories", "Specifies include directories that will apply for all targets referencing this target EXCEPT this target itself.")]
+		[PropertyDescription("Additional Include Directories", "Specifies include directories that will apply for all targets referencing this target EXCEPT this target itself.")]
 		public override ListVariable IncludeDirectories => _Target.GetBuildState().GetListVariable("COMPONENT_ADD_INCLUDEDIRS", null, ComponentVariableProvider.ValueKind.Path);
 	}
 

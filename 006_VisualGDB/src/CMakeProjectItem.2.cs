@@ -173,7 +173,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 			get { return _Item._Engine.StartupTarget; }
 		}
 
-		[PropertyLabel("Code Model API", null)]
+		[PropertyDescription("Code Model API", null)]
 		public VisualGDB.VisualGDBSettings.CMakeAPIType UsedAPI
 		{
 			get { return _Item.CMakeApi; }

@@ -43,7 +43,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
             get { return Summary.c; }
         }
 
-        [PropertyLabel("SPIFFS Partition Offset", null)]
+        [PropertyDescription("SPIFFS Partition Offset", null)]
         public string FLASHOffset
         {
             // When d is set, its text replaces the hex offset; otherwise h is shown as eight hex
@@ -51,7 +51,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
             get { return Summary.d?.ToString() ?? string.Format("0x{0:x8}", Summary.h); }
         }
 
-        [PropertyLabel("SPIFFS Partition Size", null)]
+        [PropertyDescription("SPIFFS Partition Size", null)]
         public string FLASHSize
         {
             // Same rule as the offset: d's text wins, else i is formatted as eight hex digits.

@@ -7,19 +7,19 @@ abstract class GroupNode<UnderlyingType> : GroupNodeBase<UnderlyingType, LinuxKe
 	protected GroupNode(LinuxKernelProject project, string name, Icons.ImageIndex lightIcon, Icons.ImageIndex darkIcon, UnderlyingType underlyingObject) : base(project, name, lightIcon, darkIcon, new NodeFactory(), underlyingObject, false) { }
 }
 
-class ReferencesGroupNode : GroupNode<ReferenceSource>
+class ReferencesGroupNode : GroupNode<KernelSource>
 {
-	public ReferencesGroupNode(LinuxKernelProject project, ReferenceSource source) : base(project, "Referenced Kernel", Icons.ImageIndex.Reference, Icons.ImageIndex.Reference, source)
+	public ReferencesGroupNode(LinuxKernelProject project, KernelSource source) : base(project, "Referenced Kernel", Icons.ImageIndex.Reference, Icons.ImageIndex.Reference, source)
 	{
 		this.i = new ProjectPath("vkrnl://references");
 	}
 
-	protected override string GetDisplayName(ReferenceSource source)
+	protected override string GetDisplayName(KernelSource source)
 	{
 		return "References";
 	}
 
-	protected override IEnumerable<BuildRequest3> GetChildren(ReferenceSource source)
+	protected override IEnumerable<BuildRequest3> GetChildren(KernelSource source)
 	{
 		// Yields no child at all when the reference or its provider is null, instead of a null
 		// entry.

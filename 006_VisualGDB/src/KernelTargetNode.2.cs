@@ -57,7 +57,7 @@ class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension
 	BuildRequest3[] CreateReferenceNodes()
 	{
 		if (_Item is ProjectItem.j reference)
-			return new BuildRequest3[] { new ReferenceSource(reference) };
+			return new BuildRequest3[] { new KernelSource(reference) };
 
 		if (_Item is ProjectItem.g modules && modules.b.Count > 0)
 			return new BuildRequest3[] { new ModuleSource(modules) };

@@ -28,7 +28,7 @@ internal class NodeFactory
         if (folder != null)
             return new SourceFolderNode(project, folder, this);
 
-        ReferenceSource references = item as ReferenceSource;
+        KernelSource references = item as KernelSource;
         if (references != null)
             return new ReferencesGroupNode(project, references);
 

@@ -400,17 +400,17 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		{
 		}
 
-		[PropertyEntry("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
+		[PropertyDescription("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
 		public string DebuggedApplication => ((BackendObjectBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
 
-		[PropertyEntry("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
+		[PropertyDescription("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
 		public string DebugArguments
 		{
 			get => _Settings.Arguments;
 			set => _Settings.Arguments = value;
 		}
 
-		[PropertyEntry("Working Directory", "Specifies the working directory when launching the target. Will be subsitituted to $(SelectedCMakeTargetLaunchDir) when this target is debugged. Empty value defaults to the directory where the target is located.")]
+		[PropertyDescription("Working Directory", "Specifies the working directory when launching the target. Will be subsitituted to $(SelectedCMakeTargetLaunchDir) when this target is debugged. Empty value defaults to the directory where the target is located.")]
 		public string WorkingDirectory
 		{
 			get => _Settings.WorkingDirectory;
@@ -446,14 +446,14 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		{
 		}
 
-		[PropertyEntry("Header File Search Mode", "Allows VisualKernel to automatically discover header files in specified directories.")]
+		[PropertyDescription("Header File Search Mode", "Allows VisualKernel to automatically discover header files in specified directories.")]
 		public CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode HeaderDiscoveryMode
 		{
 			get => _Settings.HeaderDiscoveryMode;
 			set => _Settings.HeaderDiscoveryMode = value;
 		}
 
-		[PropertyEntry("Header Directories", "Specifies header directories separated by ';' (absolute or relative to the target directory) where VisualKernel will search for header files. Leave empty to use the target directory.")]
+		[PropertyDescription("Header Directories", "Specifies header directories separated by ';' (absolute or relative to the target directory) where VisualKernel will search for header files. Leave empty to use the target directory.")]
 		public string HeaderDirectories
 		{
 			// A null list shows as an empty string, and empty entries are removed when splitting,
@@ -493,7 +493,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		{
 		}
 
-		[PropertyEntry("Alternate Name for Building", "Specifies the name that will be passed to Make/Ninja when building this target via context menu in Solution Explorer.")]
+		[PropertyDescription("Alternate Name for Building", "Specifies the name that will be passed to Make/Ninja when building this target via context menu in Solution Explorer.")]
 		public string HeaderDirectories
 		{
 			get => _Settings.AlternateNameForBuilding;
@@ -527,10 +527,10 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		{
 		}
 
-		[PropertyEntry("Build Path", "Specifies the path to the target on the build machine.")]
+		[PropertyDescription("Build Path", "Specifies the path to the target on the build machine.")]
 		public string BuildPath => ((BackendObjectBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
 
-		[PropertyEntry("Deployment Path", "Specifies the path where the target will be deployed.")]
+		[PropertyDescription("Deployment Path", "Specifies the path where the target will be deployed.")]
 		public string DeploymentPath
 		{
 			// An unset path shows the default pattern; reading it does not store it, so the
@@ -539,21 +539,21 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 			set => _Settings.Path = value;
 		}
 
-		[PropertyEntry("Deployment Mode", "Specifies how the target will be deployed.")]
+		[PropertyDescription("Deployment Mode", "Specifies how the target will be deployed.")]
 		public RemoteDebugSubsystemSettings.DeploymentCondition DeploymentMode
 		{
 			get => _Settings.Mode;
 			set => _Settings.Mode = value;
 		}
 
-		[PropertyEntry("Deploy If Not Referenced", "If this setting is enabled, the target will be deployed even if it's not referenced by the target that is being debugged.")]
+		[PropertyDescription("Deploy If Not Referenced", "If this setting is enabled, the target will be deployed even if it's not referenced by the target that is being debugged.")]
 		public bool DeployIfNotSpecificallyReferenced
 		{
 			get => _Settings.DeployIfNotSpecificallyReferenced;
 			set => _Settings.DeployIfNotSpecificallyReferenced = value;
 		}
 
-		[PropertyEntry("Deploy Versioned Binaries", "If this setting is enabled, the versioned copy of the library (libNAME.so.version) will be deployed as well.")]
+		[PropertyDescription("Deploy Versioned Binaries", "If this setting is enabled, the versioned copy of the library (libNAME.so.version) will be deployed as well.")]
 		public bool DeployVersionedBinaries
 		{
 			// The stored flag is negated so the page can show a positive option while the default
