@@ -41,7 +41,7 @@ partial class CallgrindProfiler : ProfilerBase
         {
             throw new ArgumentNullException("Linux profiling settings not specified");
         }
-        using (var context = new SessionContext(projectSettings, Services.ConnectionFactory.i, options, null, true))
+        using (var context = new ProjectContext4(projectSettings, Services.ConnectionFactory.i, options, null, true))
         {
             using (var profiler = new CallgrindProfiler(context, options.ProfilingSettings))
             {
@@ -58,7 +58,7 @@ partial class CallgrindProfiler : ProfilerBase
     /// A remote target gets a FIFO that valgrind writes and "cat" drains; a WSL (LXSS) target gets
     /// a local snapshot file that valgrind writes through its mapped path.
     /// </summary>
-    public CallgrindProfiler(SessionContext context, LanlaLix.LanlaLixSettings settings) : base(context)
+    public CallgrindProfiler(ProjectContext4 context, LanlaLix.LanlaLixSettings settings) : base(context)
     {
         this.instrumentationOn = true;
         this.outputStarted = new ManualResetEvent(false);

@@ -12,7 +12,7 @@ public partial class DebugSession : SessionBase
     }
     string host;
     int port;
-    public DebugSession(SessionContext context, string host, int port)
+    public DebugSession(ProjectContext4 context, string host, int port)
     {
         this.host = host;
         this.port = port;

@@ -51,7 +51,7 @@ internal class EmbeddedCMakeProject : BindingRequest
 	// Nested Types
 	private class NodeFactory : ResolverFactoryBase
 	{
-		public override BindResult CreateNode(BindingRequest b, Target a)
+		public override BindResult Resolve(BindingRequest b, Target a)
 		{
 			EmbeddedCMakeProject j = (EmbeddedCMakeProject)b;
 
@@ -111,7 +111,7 @@ internal class EmbeddedCMakeProject : BindingRequest
 				return new zv2(j, c);
 			}
 
-			return base.CreateNode(b, a);
+			return base.Resolve(b, a);
 		}
 	}
 
