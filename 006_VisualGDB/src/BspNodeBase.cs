@@ -29,7 +29,7 @@ partial class BspNodeBase : ProjectItem
             {
                 // Paths are normalised and compared case-insensitively, so differently cased paths
                 // of the same resource still match.
-                var ignoredProperties = c.dvc.Select((ResourceEntry x) => PathUtils.NormalizePath(x.d.c)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+                var ignoredProperties = c.dvc.Select((SourceFileEntry2 x) => PathUtils.NormalizePath(x.FullPath)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
                 // Entries without a path are dropped as well.
                 akx = akx.ArrayWhere(x => x.l != null && !ignoredProperties.Contains(PathUtils.NormalizePath(x.l)));
             }

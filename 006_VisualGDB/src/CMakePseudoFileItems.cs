@@ -37,9 +37,9 @@ class CMakeReference : FileItemBase, IProjectNodeExtension
 	/// This method is called to get the data for properties in the browse properties window.
 	/// </summary>
 	/// <returns>An object that has properties that are shown in the browse properties window.</returns>
-	public override SimpleBrowseObject CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
-		return new BrowseObjectWrapper(new BrowseObject(this), Name, "CMake Reference");
+		return new PropertyBag2(new BrowseObject(this), Name, "CMake Reference");
 	}
 
 	public class BrowseObject
@@ -251,9 +251,9 @@ class CMakeProject : FileItemBase, IDropTargetItem
     /// This method is called to get the data for properties in the browse properties window.
     /// </summary>
     /// <returns>An object that has properties that are shown in the browse properties window.</returns>
-    public override SimpleBrowseObject CreateProperties()
+    public override PropertyBag CreateProperties()
 	{
-		return new BrowseObjectWrapper(new BrowseObject(this), Name, "CMake Project") { Commands = _Sps.GetCMakeProjectCommands() };
+		return new PropertyBag2(new BrowseObject(this), Name, "CMake Project") { AdditionalProperties = _Sps.GetCMakeProjectCommands() };
 	}
 
 	public ItemState GetDropEffect(IEnumerable<ISketchTab> items)

@@ -43,9 +43,9 @@ class CMakeSubproject : FileItemBase
 	/// This method is called to get the data for properties in the browse properties window.
 	/// </summary>
 	/// <returns>An object that has properties that are shown in the browse properties window.</returns>
-	public override SimpleBrowseObject CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
-		return new BrowseObjectWrapper(new BrowseObject(this), Name, "CMake Project Properties");
+		return new PropertyBag2(new BrowseObject(this), Name, "CMake Project Properties");
 	}
 
 	public class BrowseObject

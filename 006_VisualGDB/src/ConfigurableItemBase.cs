@@ -27,7 +27,7 @@ partial class ConfigurableItemBase : CMakeTargetItem
 		{
 			// Paths are normalised through PathUtils.q and compared without regard to case, so
 			// differences in casing or form still match.
-			var hide = config.ConfigFiles.Select(file => PathUtils.NormalizePath(file.f.m)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
+			var hide = config.ConfigFiles.Select(file => PathUtils.NormalizePath(file.FullPath)).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
 			// Nodes without a FullPath are dropped here as well.
 			files = files.ArrayWhere(node => node.FullPath != null && !hide.Contains(PathUtils.NormalizePath(node.FullPath)));
 		}

@@ -326,24 +326,24 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
           if (resources != null) {
             // Resource paths are resolved relative to the referencing target's directory.
             var rmt = new qd3(i.p, xj.a);
-            var sources = new System.Collections.Generic.List<ResourceEntry>();
+            var sources = new System.Collections.Generic.List<SourceFileEntry2>();
             foreach (var j in resources.Split(new char[] { ';' })) {
-              ResourceEntry v = null;
+              SourceFileEntry2 v = null;
               var k = mv1.b(this.f5, j, "SOURCE_FILE");
               if (!string.IsNullOrEmpty(k)) {
-                v = new ResourceEntry {
-                  c = j,
-                  d = rmt.g(PathUtils.e(k)),
-                  f = i,
-                  e = projects.GetOrDefault(j),
-                  a = mv1.b(this.f5, j, "RESOURCE_HEADER"),
-                  b = mv1.b(this.f5, j, "SECTION"),
+                v = new SourceFileEntry2 {
+                  Name = j,
+                  FullPath = rmt.g(PathUtils.e(k)).c,
+                  Owner = i,
+                  Target = projects.GetOrDefault(j),
+                  HeaderFile = mv1.b(this.f5, j, "RESOURCE_HEADER"),
+                  Section = mv1.b(this.f5, j, "SECTION"),
                 };
               }
 
               // A resource without a SOURCE_FILE property leaves v null and is skipped, so dvc
               // keeps its earlier value when no entry is usable.
-              if (v?.f != null)
+              if (v?.Owner != null)
                 sources.Add(v);
             }
 
@@ -527,7 +527,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
       case di.FolderComponent d: return new ItemGrouper(a, d);
       case di.ComponentWrapper b1: return new SourceFileItem(a, b1);
       case j63 i32: return new ToolItem(a, i32, this);
-      case ResourceEntry fb: return new EmbeddedResourceItem(c, fb);
+      case SourceFileEntry2 fb: return new EmbeddedResourceItem(c, fb);
       case wx1 e: return new ActionItem(a, e, this);
       case de de: return new LinkerScriptItem(c, de);
       default: return base.CreateViewModel(a, b);

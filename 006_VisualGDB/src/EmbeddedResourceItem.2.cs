@@ -7,15 +7,15 @@ using MeldeTia.Tools;
 /// </summary>
 class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditableItem
 {
-    private ResourceEntry _Resource;
+    private SourceFileEntry2 _Resource;
 
-    public ResourceEntry Resource
+    public SourceFileEntry2 Resource
     {
         get { return _Resource; }
         private set { _Resource = value; }
     }
 
-    public EmbeddedResourceItem(EmbeddedCMakeProject project, ResourceEntry extension) : base(project, false)
+    public EmbeddedResourceItem(EmbeddedCMakeProject project, SourceFileEntry2 extension) : base(project, false)
     {
         Resource = extension;
         Refresh(extension);
@@ -25,22 +25,22 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
 
     public di.ComponentRef Target
     {
-        get { return Resource.e; }
+        get { return Resource.Target; }
     }
 
     public di.ComponentRef OwnerItem
     {
-        get { return (Resource?.e?.h1 as CMakeTargetModels.EmbeddedTargetReference)?.b; }
+        get { return (Resource?.Target?.h1 as CMakeTargetModels.EmbeddedTargetReference)?.b; }
     }
 
     public override bool Refresh(object aValue)
     {
-        var ext = aValue as ResourceEntry;
+        var ext = aValue as SourceFileEntry2;
         if (ext != null)
         {
             Resource = ext;
             // The URI uses the resource file path, so renaming the file changes the node identity.
-            v = new ItemUri(ext.d.c, PathUtils.NormalizePath(ext.d.c), false);
+            v = new ItemUri(ext.FullPath, PathUtils.NormalizePath(ext.FullPath), false);
             if (OwnerItem != null)
             {
                 c1 = OwnerItem.dwf.name;
@@ -52,9 +52,9 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
                 // Display mode 0 shows the resource name; any other mode shows the alternative
                 // name.
                 if ((int)IdeHost.h2.l_2.CMake.ResourceDisplayMode == 0)
-                    c1 = ext.c;
+                    c1 = ext.Name;
                 else
-                    c1 = ext.d.e;
+                    c1 = ext.FileName;
             }
             return true;
         }

@@ -32,7 +32,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 	{
 		get
 		{
-			return Resource.c;
+			return Resource.Target;
 		}
 	}
 
@@ -40,7 +40,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 	{
 		get
 		{
-			return (Resource?.c?.Host as ProjectConfigurations.LinkedConfiguration)?.LinkedFile;
+			return (Resource?.Target?.Host as ProjectConfigurations.LinkedConfiguration)?.LinkedFile;
 		}
 	}
 
@@ -50,9 +50,9 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 		{
 			this.Resource = entry;
 
-			// entry.f.m is the full file path. The second argument is derived from it through
-			// PathUtils.j.
-			this.ItemPath = new FilePath(entry.f.m, PathUtils.NormalizePath(entry.f.m), false);
+			// entry.FullPath is the full file path. The second argument is derived from it through
+			// PathUtils.NormalizePath.
+			this.ItemPath = new FilePath(entry.FullPath, PathUtils.NormalizePath(entry.FullPath), false);
 
 			if (LinkedFile != null)
 			{
@@ -63,14 +63,14 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 			{
 				this.Metadata = ProjectHost.ImageIndex.File_Generic;
 
-				// A display mode of 0 shows the resource name. Any other value shows entry.f.q.
+				// A display mode of 0 shows the resource name. Any other value shows the file name.
 				if (HostHelpers.AppServices.AppSettings.CMake.ResourceDisplayMode == 0)
 				{
-					this.ShortName = entry.d;
+					this.ShortName = entry.Name;
 				}
 				else
 				{
-					this.ShortName = entry.f.q;
+					this.ShortName = entry.FileName;
 				}
 			}
 
@@ -95,7 +95,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 		}
 	}
 
-	public string Items { get { return this.Resource.d; } }
+	public string Items { get { return this.Resource.Name; } }
 
 	/// <summary>
 	/// Unregisters the resource's target first, then optionally deletes the file. File.Delete
