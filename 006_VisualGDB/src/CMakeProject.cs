@@ -1380,7 +1380,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			// see the same order.
 			SortCodeModel(value?.a);
 			w1 = value;
-			SourceFileProviderBase provider = null;
+			IIntelliSenseSetup provider = null;
 			if (value?.a != null)
 				provider = new CodeModelSourceProvider(this, value.a, bmj);
 			bmk.b(provider);
@@ -1824,7 +1824,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		}
 	}
 
-	private partial class CodeModelSourceProvider : SourceFileProviderBase
+	private partial class CodeModelSourceProvider : IIntelliSenseSetup
 	{
 		public CodeModelSourceProvider(CMakeProject project, CMakeCodeModel codeModel, ProjectContext4 context)
 		{

@@ -698,7 +698,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         }
     }
 
-    class IntelliSenseSetup : SourceFileProviderBase
+    class IntelliSenseSetup : IIntelliSenseSetup
     {
         readonly List<LoadResult> _results;
         readonly ProjectContext _context;
