@@ -938,7 +938,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         a.u(new ProgressOutputParser());
     }
 
-    public override bool TryGetRootFolder(se1 d, l03.o2 a, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder c, bool b = false)
+    public override bool TryGetRootFolder(INamedResource d, l03.o2 a, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder c, bool b = false)
     {
         if (a != l03.o2.i)
         {

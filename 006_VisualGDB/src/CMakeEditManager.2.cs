@@ -249,9 +249,9 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         a4.c_2.c_2(s => true);
     }
 
-    protected virtual sd GetDefaultTargetDefinitions()
+    protected virtual PropertyRuleSet GetDefaultTargetDefinitions()
     {
-        sd definitions = a4.g2.a;
+        PropertyRuleSet definitions = a4.g2.a;
         return definitions;
     }
 
@@ -319,7 +319,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         }
         catch (TargetDefinitionException)
         {
-            sd.b definition;
+            PropertyRuleSet.RuleEntry definition;
             result = BuildTargetInfo(target, out definition);
         }
         return result;
@@ -1022,7 +1022,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         if (d3 == null || j != a4.r1.CustomTargetDefinitionDirectory)
         {
             j = a4.r1.CustomTargetDefinitionDirectory;
-            sd definitions = GetDefaultTargetDefinitions();
+            PropertyRuleSet definitions = GetDefaultTargetDefinitions();
             try
             {
                 if (!string.IsNullOrEmpty(a4.r1.CustomTargetDefinitionDirectory))
@@ -1031,7 +1031,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
                     // A custom definition directory is layered over the defaults only if it
                     // exists; any error keeps the defaults.
                     if (Directory.Exists(customDir))
-                        definitions = new sd(customDir, definitions);
+                        definitions = new PropertyRuleSet(customDir, definitions);
                 }
             }
             catch (Exception ex)
@@ -1051,7 +1051,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return w3.b(path);
     }
 
-    private ng2 BuildTargetInfo(di.ComponentRef target, out sd.b definition)
+    private ng2 BuildTargetInfo(di.ComponentRef target, out PropertyRuleSet.RuleEntry definition)
     {
         i2.PropertyHandle handle = target.v;
         string directory = GetTargetDirectory(target);
@@ -1088,7 +1088,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
     private void InitializeEditableTarget(EditableTarget editable)
     {
         di.ComponentRef target = editable.c;
-        sd.b definition;
+        PropertyRuleSet.RuleEntry definition;
         ng2 info = BuildTargetInfo(target, out definition);
         if (definition == null)
             throw new TargetDefinitionException("Failed to locate target type definition for " + target.dwf?.name);
@@ -1160,7 +1160,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
             if (backend.b?.g.m == null)
                 return null;
 
-            sd.b definition = backend.b;
+            PropertyRuleSet.RuleEntry definition = backend.b;
             var flags = GetTargetStatementKeywords(p);
             // SINGLE_FILE selects the per-file statement and property descriptors instead of the
             // target-wide ones.

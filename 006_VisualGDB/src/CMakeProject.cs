@@ -1497,7 +1497,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return target.sourceDirectory;
 	}
 
-	public override bool TryGetVirtualFolder(s23 target, out VirtualSourceFolder root, bool autoCreate = false)
+	public override bool TryGetVirtualFolder(INamedResource target, out VirtualSourceFolder root, bool autoCreate = false)
 	{
 		if (target is CMakeCodeModel.Target codeModelTarget)
 		{

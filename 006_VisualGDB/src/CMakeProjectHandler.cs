@@ -1172,7 +1172,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             return false;
         }
     }
-    private partial class SolutionExplorerPropertyWrapper : r5 {
+    private partial class SolutionExplorerPropertyWrapper : SettingsPageBase {
         [System.ComponentModel.Category("Sorting/Grouping")]
         [nq1("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
         public bool GroupSourcesByTypes {
@@ -1245,7 +1245,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             this._Project.f2();
         } //EndCommit
     } //SolutionExplorerPropertyWrapper
-    private partial class DeploymentSettingsWrapper : r5 {
+    private partial class DeploymentSettingsWrapper : SettingsPageBase {
         public DeploymentSettingsWrapper(CMakeProject project)
         {
             this._Project = project;
@@ -1356,7 +1356,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         {
             return this.c?.y3(path, this.g) ?? false;
         }
-        public qf1 j(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> excludedFiles, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
+        public CodeModelSetup j(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> excludedFiles, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
         {
             List<yw> groups = new List<yw>();
             Dictionary<string, yw> fileFlags = new Dictionary<string, yw>(System.StringComparer.InvariantCultureIgnoreCase);
@@ -1401,7 +1401,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
                 // Overrides are applied through ExtensionHost.j after the flags are collected.
                 ExtensionHost.j(() => this.f(files));
             } //if
-            return new qf1 { a = fileFlags, c = groups };
+            return new CodeModelSetup { a = fileFlags, c = groups };
         }
     } //IntelliSenseSourceProvider
 

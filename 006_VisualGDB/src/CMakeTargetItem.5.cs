@@ -261,7 +261,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         public string DefiningListFile => _Item.Target.crossReferences?.backtrace?.FirstOrDefault()?.path ?? "(unknown)";
     }
 
-    public partial class TargetDebugSettingsObject : r5
+    public partial class TargetDebugSettingsObject : SettingsPageBase
     {
         private readonly CMakeTargetItem _Target;
 
@@ -306,7 +306,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         }
     }
 
-    public partial class TargetDeploymentSettingsObject : r5
+    public partial class TargetDeploymentSettingsObject : SettingsPageBase
     {
         private readonly CMakeTargetItem _Target;
 

@@ -409,7 +409,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     return true;
   }
 
-  public override bool IsItemVisible(se1 a) {
+  public override bool IsItemVisible(INamedResource a) {
     // Framework references and packages with k set stay visible. Other components are hidden.
     if (a is di.ComponentRef p && p.h1 is CMakeTargetModels.BspComponent f && !(f is CMakeTargetModels.FrameworkReference) && !(f is CMakeTargetModels.BspPackage { k: true }))
       return false;

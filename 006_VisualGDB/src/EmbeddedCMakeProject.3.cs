@@ -115,7 +115,7 @@ internal class EmbeddedCMakeProject : BindingRequest
 		}
 	}
 
-	public EmbeddedCMakeProject(pz a, VisualGDB.VisualGDBProjectSettings2 b)
+	public EmbeddedCMakeProject(ProjectHost a, VisualGDB.VisualGDBProjectSettings2 b)
 		: base(a, b)
 	{
 		this.bspCache = new BspCache();
@@ -767,7 +767,7 @@ internal class EmbeddedCMakeProject : BindingRequest
 	/// <summary>
 	/// BSP nodes are shown only when their e flag is set. BSP framework nodes are always hidden.
 	/// </summary>
-	public override bool IsNodeVisible(kd<BindingRequest, pz.ImageIndex, ProjectNode>.g2 a)
+	public override bool IsNodeVisible(kd<BindingRequest, ProjectHost.ImageIndex, ProjectNode>.g2 a)
 	{
 		if (!base.IsNodeVisible(a))
 		{
@@ -881,13 +881,13 @@ internal class EmbeddedCMakeProject : BindingRequest
 		return result;
 	}
 
-	public override bool CanContainFiles(kd<BindingRequest, pz.ImageIndex, ProjectNode>.g2 a)
+	public override bool CanContainFiles(kd<BindingRequest, ProjectHost.ImageIndex, ProjectNode>.g2 a)
 	{
 		ProjectNode i = a.f as ProjectNode;
 		return i != null && (i.g1 as rm2.j != null || i.g1 as rm2.m != null);
 	}
 
-	public override void AddFileToExecutable(kd<BindingRequest, pz.ImageIndex, ProjectNode>.g2 a)
+	public override void AddFileToExecutable(kd<BindingRequest, ProjectHost.ImageIndex, ProjectNode>.g2 a)
 	{
 		// The file is copied into the directory of the first executable that links the same BSP.
 		// The user is warned when an existing copy will be overwritten.

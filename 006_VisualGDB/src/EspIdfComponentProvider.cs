@@ -11,7 +11,7 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VisualGDB.GUI.WPF;
 
-internal partial class EspIdfComponentProvider : q72
+internal partial class EspIdfComponentProvider : ProjectOperationsBase
 {
 	private readonly Dictionary<string, MakefileSession> makefileSessions;
 	private readonly HashSet<string> sourceDirs;
@@ -197,7 +197,7 @@ internal partial class EspIdfComponentProvider : q72
 		host = context;
 	}
 
-	protected override string GetItemPath(ProjectItem item)
+	protected override string GetItemFullPath(ProjectItem item)
 	{
 		// Prefers the path of the component that owns a build configuration, falling back to the
 		// item's own path.
@@ -307,7 +307,7 @@ internal partial class EspIdfComponentProvider : q72
 		return relativePath.Replace('\\', '/');
 	}
 
-	protected override void OnRemoveFiles(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.q1 folder, string oldName, string newName, l11[] files)
+	protected override void MoveItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.q1 folder, string oldName, string newName, l11[] files)
 	{
 		// ".." would point outside the project; removing that would touch directories the project
 		// does not own.
@@ -368,7 +368,7 @@ internal partial class EspIdfComponentProvider : q72
 		sourceDirs.Clear();
 	}
 
-	public override void AddSourceItems(ProjectItem configuration, l11[] files, oa options, VirtualSourceFolder folder)
+	public override void AddItems(ProjectItem configuration, l11[] files, oa options, VirtualSourceFolder folder)
 	{
 		// Edits are refused while the code model refreshes, since the directory lists would be
 		// rebuilt under them.
@@ -426,9 +426,9 @@ internal partial class EspIdfComponentProvider : q72
 		host.l1();
 	}
 
-	public override bool IsEditableItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, out u51 info)
+	public override bool GetItemCategory(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, out u51 info)
 	{
-		if (!base.IsEditableItem(item, out info))
+		if (!base.GetItemCategory(item, out info))
 			return false;
 
 		string name = PathUtils.GetFileName(item.c).ToLower();

@@ -30,9 +30,9 @@ internal class IdfComponentManager : CMakeEditManager
         _context = context;
     }
 
-    protected override sd GetDefaultTargetDefinitions()
+    protected override PropertyRuleSet GetDefaultTargetDefinitions()
     {
-        return new sd(Path.Combine(_context.g2.a.c, "espidf"), base.GetDefaultTargetDefinitions());
+        return new PropertyRuleSet(Path.Combine(_context.g2.a.c, "espidf"), base.GetDefaultTargetDefinitions());
     }
 
     /// <summary>

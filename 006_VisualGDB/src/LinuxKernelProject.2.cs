@@ -918,9 +918,9 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 			return bes?.y3(a, e) ?? false;
 		}
 
-		public qf1 j(CFLAGSFilters d, SourceFileCollection e, Dictionary<string, bool> b, IntelliSenseSetupProgressObject a, JalsaVioProfile c)
+		public CodeModelSetup j(CFLAGSFilters d, SourceFileCollection e, Dictionary<string, bool> b, IntelliSenseSetupProgressObject a, JalsaVioProfile c)
 		{
-			qf1 codeModel = new qf1
+			CodeModelSetup codeModel = new CodeModelSetup
 			{
 				c = new List<yw>(),
 				a = new Dictionary<string, yw>(),

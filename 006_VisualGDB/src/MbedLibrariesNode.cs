@@ -9,7 +9,7 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Common_GUI.WPF.Embedded;
 using VisualGDB.ExternalProjectSubsystems.Embedded.mbed;
 
-partial class MbedLibrariesNode : q72
+partial class MbedLibrariesNode : ProjectOperationsBase
 {
 	private readonly HashSet<string> _PendingLibraries;
 	private readonly ProjectHost _Host;
@@ -20,7 +20,7 @@ partial class MbedLibrariesNode : q72
 		_Host = host;
 	}
 
-	public override void AddFiles(ProjectItem configuration, l11[] files, oa options, VirtualSourceFolder folder)
+	public override void AddItems(ProjectItem configuration, l11[] files, oa options, VirtualSourceFolder folder)
 	{
 		this.f();
 		// The source root must come from a b61 target; without it there is nothing to measure the
@@ -29,7 +29,7 @@ partial class MbedLibrariesNode : q72
 		if (rootDirectory == null)
 			throw new Exception("Unknown root source directory for target");
 
-		string sourcePath = GetSourcePath(configuration);
+		string sourcePath = GetItemFullPath(configuration);
 		var insideFiles = new List<l11>();
 		var outsideFiles = new List<l11>();
 
@@ -50,7 +50,7 @@ partial class MbedLibrariesNode : q72
 		_Host.l1();
 	}
 
-	protected override void RenameLibrary(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.q1 item, string oldName, string newName, l11[] files)
+	protected override void MoveItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.q1 item, string oldName, string newName, l11[] files)
 	{
 		string directory = _Host.n(item.l).h;
 		// A null new name means delete: the library folder is removed instead of moved.
@@ -108,23 +108,23 @@ partial class MbedLibrariesNode : q72
 		}
 	}
 
-	protected override string GetSourcePath(ProjectItem configuration)
+	protected override string GetItemFullPath(ProjectItem configuration)
 	{
 		return configuration?.FullPath;
 	}
 
-	protected override void RenameItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, string newName, out bool handled)
+	protected override void RenameFileReferences(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, string newName, out bool handled)
 	{
 		if (newName != null)
 			item.g(newName);
 		handled = false;
 	}
 
-	public override bool TryGetState(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, out u51 state)
+	public override bool GetItemCategory(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, out u51 state)
 	{
 		// The base result decides whether the item has a state at all; known items are then always
 		// reported as u51.c.
-		if (!base.TryGetState(item, out state))
+		if (!base.GetItemCategory(item, out state))
 			return false;
 
 		state = u51.c;

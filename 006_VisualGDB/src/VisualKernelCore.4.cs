@@ -26,7 +26,7 @@ partial class PartitionTableItem : po
 		mModule = m;
 		Assign(definition);
 		m1 = "Partition Table";
-		l2 = pz.ImageIndex.Table;
+		l2 = ProjectHost.ImageIndex.Table;
 		k_2 = new PartitionTableCommands(this);
 	}
 
@@ -363,7 +363,7 @@ class PartitionItem : po, mx1, pe1, rd2
 		: base(m, nofullPath)
 	{
 		this.mModule = m;
-		l2 = pz.ImageIndex.Row;
+		l2 = ProjectHost.ImageIndex.Row;
 		this.d2 = new a71(string.Format("part://[{0}]", newEntry.l));
 		this.mID = newEntry.l;
 		Assign(newEntry);
@@ -759,7 +759,7 @@ class SpiffsPartitionItem : PartitionItem, mb3
 	public void RefreshPartitions()
 	{
 		if (mMap.b != null)
-			d1.e3<BindingRequest, pz.ImageIndex, ProjectNode>(mMap.b, true);
+			d1.e3<BindingRequest, ProjectHost.ImageIndex, ProjectNode>(mMap.b, true);
 	}
 
 	void UpdateChildren()
@@ -767,7 +767,7 @@ class SpiffsPartitionItem : PartitionItem, mb3
 		a1(mMap?.b?.p ?? new Target[0]);
 	}
 
-	void OnTargetsChanged(kd<BindingRequest, pz.ImageIndex, ProjectNode>.t sender, Target[] updatedResources)
+	void OnTargetsChanged(kd<BindingRequest, ProjectHost.ImageIndex, ProjectNode>.t sender, Target[] updatedResources)
 	{
 		if ((object)sender == mMap?.b)
 			UpdateChildren();
@@ -776,13 +776,13 @@ class SpiffsPartitionItem : PartitionItem, mb3
 	private class SpiffsCommands : PartitionItem.ItemCommands
 	{
 		readonly SpiffsPartitionItem mItem;
-		readonly sc<BindingRequest, pz.ImageIndex, ProjectNode>.atd mTargetCommands;
+		readonly sc<BindingRequest, ProjectHost.ImageIndex, ProjectNode>.atd mTargetCommands;
 
 		public SpiffsCommands(SpiffsPartitionItem item)
 			: base(item)
 		{
 			mItem = item;
-			mTargetCommands = new sc<BindingRequest, pz.ImageIndex, ProjectNode>.atd(item);
+			mTargetCommands = new sc<BindingRequest, ProjectHost.ImageIndex, ProjectNode>.atd(item);
 		}
 
 		public override void Execute(ni1 w, object x)
@@ -875,12 +875,12 @@ partial class ProjectItem2 : wl3
 	{
 		if (kz1.a(target))
 		{
-			this.l2 = pz.ImageIndex.UnitTest;
+			this.l2 = ProjectHost.ImageIndex.UnitTest;
 			this.m1 = ProjectItem2.UnitTestLabel;
 		}
 		else if (target.b.type == j)
 		{
-			this.l2 = pz.ImageIndex.Package;
+			this.l2 = ProjectHost.ImageIndex.Package;
 		}
 	}
 
@@ -1068,7 +1068,7 @@ class EspIdfProjectItem : ProjectItem2, tf
 		this.mCSVTarget = new ProjectItem2(m, pkg.c, false);
 		this.b2 = true;
 		Input = pkg;
-		this.l2 = pz.ImageIndex.Espressif;
+		this.l2 = ProjectHost.ImageIndex.Espressif;
 		Assign(pkg);
 	}
 
@@ -1183,7 +1183,7 @@ class EspIdfProjectItem : ProjectItem2, tf
 
 	public void SetEspressifIcon(bool show)
 	{
-		l2 = show ? pz.ImageIndex.EspressifExpanded : pz.ImageIndex.Espressif;
+		l2 = show ? ProjectHost.ImageIndex.EspressifExpanded : ProjectHost.ImageIndex.Espressif;
 	}
 
 	protected override wl3.atv CreateTargetObject()
