@@ -521,7 +521,7 @@ internal partial class ArduinoProject : ProjectBase,
 		return true;
 	}
 
-	public override void WaitForCodeModel(pw2 context, ConfigurationBase configuration, p72 output, h51 extra)
+	public override void WaitForCodeModel(VisualGDB.ProjectEngine.VirtualProjectBuildType context, ConfigurationBase configuration, p72 output, h51 extra)
 	{
 		if (i1)
 		{

@@ -469,7 +469,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		return r;
 	}
 
-	public void RaiseTargetActivated(lj.Message.Reply.CodeModel.Target Target, pw2 Context, bool Install = false, bool DisconnectRawTerminal = false)
+	public void RaiseTargetActivated(lj.Message.Reply.CodeModel.Target Target, VisualGDB.ProjectEngine.VirtualProjectBuildType Context, bool Install = false, bool DisconnectRawTerminal = false)
 	{
 		var Handler = BuildRequested;
 		if (Handler == null)
