@@ -330,7 +330,7 @@ partial class PythonDebugSession : GDBDebugSession
 			m_ScriptDirectory = scriptDirectory;
 		}
 
-		public override string ToHostPath(string path, TargetFileSystem files, PathVariableResolver variables, SourcePathMapper.MappingMode mode = SourcePathMapper.MappingMode.Default)
+		public override string ToHostPath(string path, TargetFileSystem files, VariableManager variables, SourcePathMapper.MappingMode mode = SourcePathMapper.MappingMode.Default)
 		{
 			if (path != null && path.EndsWith(".py"))
 			{
@@ -343,7 +343,7 @@ partial class PythonDebugSession : GDBDebugSession
 			return base.ToHostPath(path, files, variables, mode);
 		}
 
-		public override string ToDeployPath(string path, PathVariableResolver variables)
+		public override string ToDeployPath(string path, VariableManager variables)
 		{
 			if (path != null && path.EndsWith(".py", StringComparison.CurrentCultureIgnoreCase))
 			{
