@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Processes;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;

@@ -32,7 +32,7 @@ public struct SuggestionRecord
     public Int32 Column;
     public StatusCode Kind;
     public ScanMode Category;
-    public Priority2 Level;
+    public Priority Level;
     public CvModifiers Action;
     public Int32 Length;
 
@@ -46,7 +46,7 @@ public struct SuggestionRecord
         Column = BitConverter.ToInt32(pData, Offset + 4);
         Kind = (StatusCode)BitConverter.ToInt32(pData, Offset + 8);
         Category = (ScanMode)BitConverter.ToInt32(pData, Offset + 12);
-        Level = (Priority2)BitConverter.ToInt32(pData, Offset + 16);
+        Level = (Priority)BitConverter.ToInt32(pData, Offset + 16);
         Action = (CvModifiers)BitConverter.ToInt32(pData, Offset + 20);
         Length = BitConverter.ToInt32(pData, Offset + 24);
 

@@ -187,18 +187,18 @@ public partial class OutlineTree
 		Options = options;
 		//Perform a mergesort-like algorithm - scan both lists, inserting nodes from one of them between nodes of another one
 
-		if (ranges == null || 0 == (options & ProcessingFlags.a))
+		if (ranges == null || 0 == (options & ProcessingFlags.MergeStatements))
 			MergeRegularOutlineTree(outline.e, Roots);
 		else
 			new OutlineMerger(log, ranges).MergeRegular(outline.e.ToList(), 0, outline.e.Length, Roots, new TextRange(new SourceCoordinates(0, 0), new SourceCoordinates(Int32.MaxValue, Int32.MaxValue)), 0);
 
-		if (includes != null && (options & ProcessingFlags.b) != 0)
+		if (includes != null && (options & ProcessingFlags.ShowIncludes) != 0)
 			new NodeInserter<Outliner.IncludeDirective>(includes, i => new IncludeNode(i)).InsertInto(Roots);
 
-		if (locals != null && (options & ProcessingFlags.f) != 0)
+		if (locals != null && (options & ProcessingFlags.ShowDefines) != 0)
 			new NodeInserter<Outliner.DefineDirective>(locals.Where(l => l.Block == null).ToArray(), l => new RangeNode(l)).InsertInto(Roots);
 
-		if ((options & ProcessingFlags.d) != 0)
+		if ((options & ProcessingFlags.GroupByScope) != 0)
 			GroupNodesByScope(Roots, null, log);
 	}
 
