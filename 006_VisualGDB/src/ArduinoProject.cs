@@ -22,7 +22,7 @@ using VisualGDB.Wizard.Toolchains;
 using VisualTTY.DeviceTerminal;
 using static VisualGDB.Backend.Arduino.ArduinoDependencyCollection;
 
-internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IHighLevelHeaderDiscoveryTipProvider, GalleRio.CppEngine.IBuildSettingsAccesor, GalleRio.CppEngine.IProjectWithNoHeaderDiscovery, IProjectWithHeaderDiscovery
+internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLevelHeaderDiscoveryTipProvider, GalleRio.CppEngine.IBuildSettingsAccesor, GalleRio.CppEngine.IProjectWithNoHeaderDiscovery, IProjectWithHeaderDiscovery
 {
     public ArduinoProject(i1 a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b)
     {

@@ -6,7 +6,7 @@ using System.Diagnostics;
 using System.Threading;
 using MeldeTia.Tools;
 
-partial class CallgrindProfiler : ProfilerBase
+partial class CallgrindProfiler : ValgrindProfilerBase
 {
     /// <summary>
     /// Shared by all instances: each constructor rebuilds it, so the last profiler created decides

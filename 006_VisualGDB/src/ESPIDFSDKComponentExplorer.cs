@@ -59,7 +59,7 @@ class ComponentNode : BuildTargetNode
 	}
 }
 
-class LoadingComponentNode : ProjectExplorerNode
+class LoadingComponentNode : ProjectItemNode
 {
 	public LoadingComponentNode(ConfiguredProject project, PendingItem item) : base(project, false)
 	{

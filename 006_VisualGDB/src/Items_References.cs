@@ -511,7 +511,7 @@ internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResou
 
 internal class LoadingPackageNode : ProjectItemBase
 {
-	public LoadingPackageNode(ProjectContext backend, sk2 d) : base(backend, false)
+	public LoadingPackageNode(ProjectContext backend, PendingItem d) : base(backend, false)
 	{
 		c = new ItemPath(d.UniqueID);
 		// The suffix is shown until the package finishes loading and its real node replaces this

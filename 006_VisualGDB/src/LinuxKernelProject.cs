@@ -206,7 +206,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         public ChangeKind? Kind;
     }
 
-    class ProjectChangedArgs : ProjectStatusEventArgs
+    class ProjectChangedArgs : ProjectEventArgs
     {
         public ChangeKind Kind;
     }
@@ -269,7 +269,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return new LinuxKernelProject(icons, settings);
     }
 
-    public event EventHandler<ProjectStatusEventArgs> StatusChanged;
+    public event EventHandler<ProjectEventArgs> StatusChanged;
 
     public void Reload()
     {
@@ -448,7 +448,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
 
     public void NotifyChanged(ChangeKind kind)
     {
-        EventHandler<ProjectStatusEventArgs> handler = StatusChanged;
+        EventHandler<ProjectEventArgs> handler = StatusChanged;
         if (handler == null)
             return;
 
@@ -458,7 +458,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         handler(this, args);
     }
 
-    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(BaseProjectConfiguration customConfig, ProjectStatusEventArgs args)
+    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(BaseProjectConfiguration customConfig, ProjectEventArgs args)
     {
         var ev = args as ProjectChangedArgs;
         return new BuildProjectInfo { Kind = ev?.Kind };

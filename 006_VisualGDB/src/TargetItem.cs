@@ -575,7 +575,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		}
 	}
 
-	protected partial class TargetPropertyPage : ProjectItemCommandHandler<CMakeProject, Target>
+	protected partial class TargetPropertyPage : ItemCommandHandler<CMakeProject, Target>
 	{
 		public TargetPropertyPage(TargetItem item) : base(item.Project, item.CodeTarget, null)
 		{
