@@ -202,7 +202,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 	}
 }
 
-internal class ProjectItemNode2 : ProjectContextProvider<CMakeProject>, CommandHandlerBase, ICommandTarget
+internal class ProjectItemNode2 : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, ICommandTarget
 {
 	readonly ItemLocation _Location;
 	HashSet<string> _UsedNames;
