@@ -47,7 +47,7 @@ class AddItemHandler : ProjectItemCallbacks<ProjectBase>, CommandHandlerBase, De
 			if (result.Item.Tag is ProjectTemplateInfo template)
 			{
 				project.EditManager.AddLinkDependencies(project.MakePath(targetLocation), result.FinalName, template.Name,
-					new CMakeEditManager.SourceArgument[] { new CMakeEditManager.SourceArgument { FileName = "$$TARGETNAME$$.cpp", Contents = template.Path } },
+					new CMakeEditManager.SourceArgument[] { new CMakeEditManager.SourceArgument { NameTemplate = "$$TARGETNAME$$.cpp", ContentTemplate = template.Path } },
 					null, CMakeEditManager.RefreshOptions.Default);
 				return;
 			}
@@ -59,8 +59,8 @@ class AddItemHandler : ProjectItemCallbacks<ProjectBase>, CommandHandlerBase, De
 				// created; a missing file throws from File.ReadAllText.
 				Func<string, CMakeEditManager.SourceArgument> loadFile = name => new CMakeEditManager.SourceArgument
 				{
-					FileName = name,
-					Contents = File.ReadAllText(Path.Combine(cmakeTemplate.Directory, name))
+					NameTemplate = name,
+					ContentTemplate = File.ReadAllText(Path.Combine(cmakeTemplate.Directory, name))
 				};
 
 				project.EditManager.AddLinkDependencies(project.MakePath(targetLocation), result.FinalName, cmakeTemplate.CMakeStatementTemplate,

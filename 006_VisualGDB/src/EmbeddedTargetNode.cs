@@ -726,7 +726,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 					throw new Exception("Failed to download TinyEmbeddedTest");
 				}
 			}
-			AddLinkDependencies(project.i4(cmakeFile), "", "find_test_framework(ID " + framework.ID + ")", null, null, CMakeEditManager.RefreshOptions.b);
+			AddLinkDependencies(project.i4(cmakeFile), "", "find_test_framework(ID " + framework.ID + ")", null, null, CMakeEditManager.RefreshOptions.NoConfirmation);
 		}
 
 		StringBuilder stringBuilder = new StringBuilder();
@@ -764,14 +764,14 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				{
 					var sampleFile = new CMakeEditManager.SourceArgument
 					{
-						a = Path.GetFileName(text4).Replace("$$PROJECTNAME$$", CMakeEditManager.r),
-						b = File.ReadAllText(text4)
+						NameTemplate = Path.GetFileName(text4).Replace("$$PROJECTNAME$$", CMakeEditManager.r),
+						ContentTemplate = File.ReadAllText(text4)
 					};
 					item.Add(sampleFile);
 				}
 			}
 		}
-		AddLinkDependencies(project.i4(cmakeFile), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)", item.ToArray(), null, CMakeEditManager.RefreshOptions.b);
+		AddLinkDependencies(project.i4(cmakeFile), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)", item.ToArray(), null, CMakeEditManager.RefreshOptions.NoConfirmation);
 	}
 
 	public void AddResourceDirectory(ProjectModel.BuildTarget target)
