@@ -22,7 +22,7 @@ using VisualGDB.Wizard.Toolchains;
 using VisualTTY.DeviceTerminal;
 using static VisualGDB.Backend.Arduino.ArduinoDependencyCollection;
 
-internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IHighLevelHeaderDiscoveryTipProvider, GalleRio.CppEngine.IBuildSettingsAccesor, GalleRio.CppEngine.IProjectWithNoHeaderDiscovery, IProjectWithHeaderDiscovery
+internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLevelHeaderDiscoveryTipProvider, GalleRio.CppEngine.IBuildSettingsAccesor, GalleRio.CppEngine.IProjectWithNoHeaderDiscovery, IProjectWithHeaderDiscovery
 {
     public ArduinoProject(Images a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b)
     {
@@ -938,7 +938,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
         a.u(new ProgressOutputParser());
     }
 
-    public override bool TryGetRootFolder(se1 d, l03.o2 a, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder c, bool b = false)
+    public override bool TryGetRootFolder(INamedResource d, l03.o2 a, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder c, bool b = false)
     {
         if (a != l03.o2.i)
         {

@@ -459,7 +459,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		if (handler == null)
 			return;
 		var args = new BuildRequestEventArgs { Target = target, Install = install, DisconnectRawTerminal = disconnectRawTerminal };
-		args.a = kind;
+		args.Kind = kind;
 		handler.Invoke(this, args);
 	}
 
@@ -544,10 +544,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		SettingItem[] pages = new SettingItem[]
 		{
-			new SettingItem { a = new SolutionExplorerPropertyWrapper(this), b = z4.a.e }
+			new SettingItem { Settings = new SolutionExplorerPropertyWrapper(this), Image = z4.a.e }
 		};
 		if (IsRemoteProject)
-			pages = pages.AppendSlow(new SettingItem { a = new DeploymentSettingsWrapper(this), b = z4.a.k }).ToArray();
+			pages = pages.AppendSlow(new SettingItem { Settings = new DeploymentSettingsWrapper(this), Image = z4.a.k }).ToArray();
 		return pages;
 	}
 
@@ -1380,7 +1380,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			// see the same order.
 			SortCodeModel(value?.a);
 			w1 = value;
-			SourceFileProviderBase provider = null;
+			IIntelliSenseSetup provider = null;
 			if (value?.a != null)
 				provider = new CodeModelSourceProvider(this, value.a, bmj);
 			bmk.b(provider);
@@ -1497,7 +1497,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		return target.sourceDirectory;
 	}
 
-	public override bool TryGetVirtualFolder(s23 target, out VirtualSourceFolder root, bool autoCreate = false)
+	public override bool TryGetVirtualFolder(INamedResource target, out VirtualSourceFolder root, bool autoCreate = false)
 	{
 		if (target is CMakeCodeModel.Target codeModelTarget)
 		{
@@ -1824,7 +1824,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		}
 	}
 
-	private partial class CodeModelSourceProvider : SourceFileProviderBase
+	private partial class CodeModelSourceProvider : IIntelliSenseSetup
 	{
 		public CodeModelSourceProvider(CMakeProject project, CMakeCodeModel codeModel, ProjectContext4 context)
 		{

@@ -51,7 +51,7 @@ internal class EmbeddedCMakeProject : ProjectBase
 	// Nested Types
 	private class NodeFactory : ResolverFactoryBase
 	{
-		public override BindResult CreateNode(ProjectBase b, Target a)
+		public override BindResult Resolve(ProjectBase b, Target a)
 		{
 			EmbeddedCMakeProject j = (EmbeddedCMakeProject)b;
 
@@ -111,11 +111,11 @@ internal class EmbeddedCMakeProject : ProjectBase
 				return new zv2(j, c);
 			}
 
-			return base.CreateNode(b, a);
+			return base.Resolve(b, a);
 		}
 	}
 
-	public EmbeddedCMakeProject(pz a, VisualGDB.VisualGDBProjectSettings2 b)
+	public EmbeddedCMakeProject(ProjectHost a, VisualGDB.VisualGDBProjectSettings2 b)
 		: base(a, b)
 	{
 		this.bspCache = new BspCache();
@@ -767,7 +767,7 @@ internal class EmbeddedCMakeProject : ProjectBase
 	/// <summary>
 	/// BSP nodes are shown only when their e flag is set. BSP framework nodes are always hidden.
 	/// </summary>
-	public override bool IsNodeVisible(kd<ProjectBase, pz.ImageIndex, ProjectNode>.g2 a)
+	public override bool IsNodeVisible(kd<ProjectBase, ProjectHost.ImageIndex, ProjectNode>.g2 a)
 	{
 		if (!base.IsNodeVisible(a))
 		{
@@ -881,13 +881,13 @@ internal class EmbeddedCMakeProject : ProjectBase
 		return result;
 	}
 
-	public override bool CanContainFiles(kd<ProjectBase, pz.ImageIndex, ProjectNode>.g2 a)
+	public override bool CanContainFiles(kd<ProjectBase, ProjectHost.ImageIndex, ProjectNode>.g2 a)
 	{
 		ProjectNode i = a.f as ProjectNode;
 		return i != null && (i.g1 as rm2.j != null || i.g1 as rm2.m != null);
 	}
 
-	public override void AddFileToExecutable(kd<ProjectBase, pz.ImageIndex, ProjectNode>.g2 a)
+	public override void AddFileToExecutable(kd<ProjectBase, ProjectHost.ImageIndex, ProjectNode>.g2 a)
 	{
 		// The file is copied into the directory of the first executable that links the same BSP.
 		// The user is warned when an existing copy will be overwritten.
