@@ -225,7 +225,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		}
 	}
 
-	protected override b52 BuildTargetModel(ProjectModel model, bool addingToExistingModel, q52 controller, yy buildHistory)
+	protected override b52 BuildTargetModel(ProjectModel model, bool addingToExistingModel, q52 controller, BuildPaths buildHistory)
 	{
 		try
 		{

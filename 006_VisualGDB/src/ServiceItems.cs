@@ -21,7 +21,7 @@ internal class TargetFolderNode : hq<CMakeProject, CMakeIcons.ImageIndex, Messag
     }
 }
 
-internal class ProjectGroupNode : wu<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal class ProjectGroupNode : SourceFilterNode<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
     public ProjectGroupNode(CMakeProject support, SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FilterCategoryNode group, HandlerFactory factory) : base(support, group, factory, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
     {
@@ -44,7 +44,7 @@ internal class ProjectGroupNode : wu<CMakeProject, CMakeIcons.ImageIndex, Messag
     }
 }
 
-internal class TargetGroupNode : yk<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal class TargetGroupNode : SourceFolderNode2<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
     public TargetGroupNode(CMakeProject support, SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent, HandlerFactory factory) : base(support, itemEvent, factory, CMakeIcons.ImageIndex.Folder_Normal_Closed, CMakeIcons.ImageIndex.Folder_Normal_Open)
     {

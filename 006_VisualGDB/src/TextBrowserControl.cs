@@ -271,7 +271,7 @@ public class TextBrowserControl : UserControl
 	/// <summary>
 	/// The indentation (leading blanks) of the line, which a line started after it takes over.
 	/// </summary>
-	protected virtual string GetTabPrefixOfLine(int line)
+	public virtual string GetTabPrefixOfLine(int line)
 	{
 		string text = GetLineText(line) ?? "";
 		int length = 0;

@@ -229,7 +229,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
     }
 }
 
-internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource>, CommandHandlerBase, yy, VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.INewProjectWindowItemCallbacks, INodeMetadata
+internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource>, CommandHandlerBase, IItemCommands, VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.INewProjectWindowItemCallbacks, INodeMetadata
 {
     public object Command => null;
 

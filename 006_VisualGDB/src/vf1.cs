@@ -1,0 +1,7 @@
+/// <summary>
+/// Base of the math helper classes; the helpers take everything from it and declare nothing of
+/// their own.
+/// </summary>
+class vf1
+{
+}
