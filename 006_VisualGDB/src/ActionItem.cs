@@ -3,12 +3,12 @@
 /// </summary>
 class ActionItem : CommandItemBase
 {
-    public ActionItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description, ItemOptions sortBy)
+    public ActionItem(ProjectBase owner, HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemContainer description, ItemOptions sortBy)
         : base(owner, description, sortBy)
     {
     }
 
-    protected override void InitializeCommands(HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description)
+    protected override void InitializeCommands(HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemContainer description)
     {
         d_4 = new ActionCommands(this);
         n_2 = null;

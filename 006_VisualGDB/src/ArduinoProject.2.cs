@@ -75,7 +75,7 @@ internal partial class ArduinoProject : ProjectBase,
 		}
 	}
 
-	public static bool IsSketchNode(BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.apk node)
+	public static bool IsSketchNode(BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>.apk node)
 	{
 		return node != null && node.b.Contains(g1);
 	}
@@ -299,7 +299,7 @@ internal partial class ArduinoProject : ProjectBase,
 		return new ArduinoSketchTarget(m, ((BuildTargetGroup)m).b ?? throw new Exception("Arduino code model is missing the primary target"), bms.SavedFileName);
 	}
 
-	protected override bool IsSketchItem(BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 item)
+	protected override bool IsSketchItem(BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>.p1 item)
 	{
 		return item?.b?.EndsWith(g1, StringComparison.InvariantCultureIgnoreCase) == true;
 	}
@@ -333,11 +333,11 @@ internal partial class ArduinoProject : ProjectBase,
 	{
 		switch (obj)
 		{
-			case BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.apk node: return new ln2(this, node, context);
+			case BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>.apk node: return new ln2(this, node, context);
 			case ArduinoLibraryTarget library: return new IncludeStripperNode(this, library);
 			case vu2 entry: return new u41(this, entry);
 			case c81 element: return new cw(this, element);
-			case BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 item when item.b.EndsWith(g1, StringComparison.InvariantCultureIgnoreCase):
+			case BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>.p1 item when item.b.EndsWith(g1, StringComparison.InvariantCultureIgnoreCase):
 				return new MainSketchFileNode(this, item, context);
 		}
 		return base.CreateNode(obj, context);
@@ -345,7 +345,7 @@ internal partial class ArduinoProject : ProjectBase,
 
 	public override string GetDisplayName(object obj)
 	{
-		if (obj is BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 p)
+		if (obj is BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>.p1 p)
 			if ((p.e as ProjectNodeBase)?.a is ArduinoSketchTarget)
 			{
 				var h = new PathResolver(y1.g, v52.b).b(p.b);
@@ -839,7 +839,7 @@ internal partial class ArduinoProject : ProjectBase,
 	private partial class ArduinoCodeModelLoader : CodeModelLoaderBase
 	{
 		public ArduinoCodeModelLoader(ArduinoProject project)
-			: base(project.bmu, project.bmt, project.k2, ((t91)project).g1.a)
+			: base(project.bmu, project.bmt, project.k2, ((ProjectBase)project).g1.a)
 		{
 			h = project;
 			i = project.bmu.t2<k31>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");

@@ -54,7 +54,7 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
                 c1 += " (" + hw.j + ")";
         }
 
-        c_6 = zz.ImageIndex.Chip;
+        c_6 = ProjectHost.ImageIndex.Chip;
         // Children are rebuilt from the entry's list on every refresh.
         t(_Value.h.ToArray());
         return true;

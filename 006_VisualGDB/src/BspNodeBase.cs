@@ -19,7 +19,7 @@ partial class BspNodeBase : ProjectItem
     /// Hides files already shown elsewhere: listed resources, the board file and the placeholder
     /// source file.
     /// </summary>
-    protected override void FilterItems(ref HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry[] akx)
+    protected override void FilterItems(ref HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemEntry[] akx)
     {
         base.FilterItems(ref akx);
 
@@ -61,7 +61,7 @@ partial class BspNodeBase : ProjectItem
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef> node = this;
         // The suffix is appended after the base refresh so it is not overwritten.
         if (node.c1 != null && IsInactive)
             node.c1 += BspNodeBase.e;

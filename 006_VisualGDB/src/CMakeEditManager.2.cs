@@ -33,7 +33,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return a4.k8(target, file, relative);
     }
 
-    public virtual void SetHeaderFileOnly(HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry item, bool headerOnly)
+    public virtual void SetHeaderFileOnly(HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemEntry item, bool headerOnly)
     {
         di.ComponentRef target = item.g as di.ComponentRef ?? throw new Exception("Could not locate a target that defines " + item.l);
         EditableTarget editable = GetOrCreateEditableTarget(ref target, x1.d, k.a);
@@ -458,7 +458,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return false;
     }
 
-    public virtual cx1 RenameSourceFile(di.ComponentRef c, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry r, string k)
+    public virtual cx1 RenameSourceFile(di.ComponentRef c, HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemEntry r, string k)
     {
         var baseName = r.f;
         var stripped = GetSourcePath(c, r.v1, true) ?? baseName;
@@ -588,7 +588,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         else
             comparer = StringComparer.InvariantCulture;
 
-        Dictionary<string, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry> knownFiles = a4.h7.ToOverridingDictionary(t => PathNames.m(t.l), comparer);
+        Dictionary<string, HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemEntry> knownFiles = a4.h7.ToOverridingDictionary(t => PathNames.m(t.l), comparer);
 
         if (!knownFiles.ContainsKey(listsFile.h))
         {

@@ -14,7 +14,7 @@ using System.Linq;
 using MeldeTia.Tools;
 
 internal partial class EmbeddedCMakeProject : ProjectBase {
-  public EmbeddedCMakeProject(zz a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b) {
+  public EmbeddedCMakeProject(ProjectHost a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b) {
     this.frameworkLoader = new FrameworkLoader();
     this.itemViewFactory = new ItemViewFactory();
   }
@@ -394,7 +394,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override bool ShouldShowItem(
-      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemEntry a) {
     if (!base.ShouldShowItem(a))
       return false;
     if (a.g is di.ComponentRef q) {
@@ -469,7 +469,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override bool IsEditableItem(
-      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemEntry a) {
     if (a.g is di.ComponentRef q) {
       if (q.h1 is CMakeTargetModels.BspPackage || q.h1 is CMakeTargetModels.BspComponent)
         return true;
@@ -479,7 +479,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override void CopyItemToProject(
-      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemEntry a) {
     // A file can be copied only when its package is referenced by an executable. The first
     // executable that references that BSP receives the copy.
     var bsp =

@@ -19,7 +19,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
     {
         Resource = extension;
         Refresh(extension);
-        c_6 = zz.ImageIndex.File_Generic;
+        c_6 = ProjectHost.ImageIndex.File_Generic;
         d_4 = new ResourceCommands(this);
     }
 
@@ -44,11 +44,11 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
             if (OwnerItem != null)
             {
                 c1 = OwnerItem.dwf.name;
-                c_6 = zz.ImageIndex.File_Application;
+                c_6 = ProjectHost.ImageIndex.File_Application;
             }
             else
             {
-                c_6 = zz.ImageIndex.File_Generic;
+                c_6 = ProjectHost.ImageIndex.File_Generic;
                 // Display mode 0 shows the resource name; any other mode shows the alternative
                 // name.
                 if ((int)IdeHost.h2.l_2.CMake.ResourceDisplayMode == 0)

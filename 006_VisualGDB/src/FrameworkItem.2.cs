@@ -68,11 +68,11 @@ class FrameworkItem : BspNodeBase
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef> node = this;
         // CubeMX files get a fixed label and icon and skip the inactive suffix.
         if (h.h1 is CMakeTargetModels.CubeMxFile)
         {
-            c_6 = zz.ImageIndex.STM32CubeMX;
+            c_6 = ProjectHost.ImageIndex.STM32CubeMX;
             node.c1 = "STM32CubeMX Files";
         }
         else
@@ -85,7 +85,7 @@ class FrameworkItem : BspNodeBase
                 node.c1 = _Component.b?.UserFriendlyName ?? _Component.a ?? node.c1;
             if (IsInactive && node.c1 != null)
                 node.c1 += BspNodeBase.e;
-            c_6 = IsTestFramework ? zz.ImageIndex.BSP : zz.ImageIndex.BSPPackage;
+            c_6 = IsTestFramework ? ProjectHost.ImageIndex.BSP : ProjectHost.ImageIndex.BSPPackage;
         }
         return true;
     }

@@ -9,7 +9,7 @@ internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
 	/// Targets of type OtherTarget use the 15/16 image pair and every other target uses 31/32,
 	/// matching the "Targets" vs "Components" group name.
 	/// </summary>
-	public IdfComponentsNode(IdfProjectContext context, IdfProjectNode node) : base(context, node.a, (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 15 : 31), (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 16 : 32), node)
+	public IdfComponentsNode(IdfProjectContext context, IdfProjectNode node) : base(context, node.a, (ProjectHost.ImageIndex)(node.e == TargetType.OtherTarget ? 15 : 31), (ProjectHost.ImageIndex)(node.e == TargetType.OtherTarget ? 16 : 32), node)
 	{
 		v = new ItemUri(node.UniqueID);
 		d_4 = new ComponentsNodeCommands(this);

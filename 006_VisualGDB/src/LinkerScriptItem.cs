@@ -18,7 +18,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditabl
     {
         Script = extension;
         Refresh(extension);
-        c_6 = zz.ImageIndex.Script;
+        c_6 = ProjectHost.ImageIndex.Script;
         d_4 = new ScriptCommands(this);
     }
 

@@ -59,7 +59,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		_Project.x();
 	}
 
-	protected override void RenameFolder(BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.o folder, string oldName, string newName, SourceFile[] files)
+	protected override void RenameFolder(BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>.o folder, string oldName, string newName, SourceFile[] files)
 	{
 		string fullLibPath = _Project.g(folder.e).g;
 		// A null new name means the folder is removed, so nothing is moved.
@@ -122,14 +122,14 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		return a?.FullPath;
 	}
 
-	protected override void SetDisplayName(BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 folder, string name, out bool rebuild)
+	protected override void SetDisplayName(BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>.p1 folder, string name, out bool rebuild)
 	{
 		if (name != null)
 			folder.i(name);
 		rebuild = false;
 	}
 
-	public override bool TryGetStatus(BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 item, out StatusValue status)
+	public override bool TryGetStatus(BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>.p1 item, out StatusValue status)
 	{
 		if (!base.TryGetStatus(item, out status))
 			return false;

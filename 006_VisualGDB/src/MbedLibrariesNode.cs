@@ -245,7 +245,7 @@ partial class MbedLibrariesNode : q72
 		}
 	}
 
-	private partial class CommandOutputListener : wf2
+	private partial class CommandOutputListener : ITextOutput
 	{
 		private readonly List<string> _Output;
 		private readonly MbedLibrariesNode _Owner;
@@ -261,7 +261,7 @@ partial class MbedLibrariesNode : q72
 			_Log = DebugLog.q.h_2?.m1_2(LogChannel.a, true);
 		}
 
-		public void LineReceived(xt1 session, ag1 stream, string line)
+		public void LineReceived(IManagedCommand session, ag1 stream, string line)
 		{
 			_Log?.b_2(line);
 			a12.m1.f(line);
@@ -272,7 +272,7 @@ partial class MbedLibrariesNode : q72
 		/// Both outcomes go through DebugLog.y2, so the owner's state and the UI are touched only
 		/// from that callback.
 		/// </summary>
-		public void SessionTerminated(xt1 session, int? exitCode)
+		public void SessionTerminated(IManagedCommand session, int? exitCode)
 		{
 			if (exitCode == 0)
 			{

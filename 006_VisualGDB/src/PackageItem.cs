@@ -21,7 +21,7 @@ class PackageItem : BspNodeBase
     {
         // The icon is set after Refresh, so a refresh never changes it.
         Refresh(nodeRef);
-        c_6 = zz.ImageIndex.Package;
+        c_6 = ProjectHost.ImageIndex.Package;
     }
 
     protected override ProjectItem.NodeCommandsBase CreateHandler()
@@ -49,7 +49,7 @@ class PackageItem : BspNodeBase
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef> node = this;
         // Example: name "app" with friendly name "HAL" gives "app (HAL)"; a missing name leaves an
         // empty part before the bracket.
         node.c1 = $"{(aValue as di.ComponentRef)?.dwf?.name} ({_Component.b?.UserFriendlyName ?? _Component.a ?? node.c1})";

@@ -22,7 +22,7 @@ class SourceFileItem : ReferenceItemBase
         var ext = Data;
         if (ext is CMakeTargetModels.BspPackage ext1)
         {
-            c_6 = zz.ImageIndex.Chip;
+            c_6 = ProjectHost.ImageIndex.Chip;
             if (ext1.k)
                 c1 = cem.a + " (Stand-alone)";
             else if (!string.IsNullOrEmpty(ext1.j))
@@ -33,7 +33,7 @@ class SourceFileItem : ReferenceItemBase
         }
         else if (ext is CMakeTargetModels.FrameworkReferenceTarget ext2)
         {
-            c_6 = zz.ImageIndex.UnitTest;
+            c_6 = ProjectHost.ImageIndex.UnitTest;
             c1 = ext2.b?.Name ?? cem.a;
             v = new ItemUri("ref://testfw/" + cem.a);
             _IsReference = true;

@@ -67,7 +67,7 @@ internal partial class TargetProject : ProjectNodeBase, IProjectConfig
 		}
 	}
 
-	private TargetContextInfo TargetInfo => (TargetContextInfo)(object)((BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>)this).a;
+	private TargetContextInfo TargetInfo => (TargetContextInfo)(object)((BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>)this).a;
 
 	public bool IsPrimaryTarget => this.isBrowseEnabled;
 
@@ -95,7 +95,7 @@ internal partial class TargetProject : ProjectNodeBase, IProjectConfig
 			catch
 			{
 			}
-			return ((BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>)this).a1_2;
+			return ((BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>)this).a1_2;
 		}
 	}
 

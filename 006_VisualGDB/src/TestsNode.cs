@@ -6,7 +6,7 @@ internal class TestsNode : ProjectItemBase
 {
      public TestsNode(IdfProjectContext context, TestConfiguration configuration) : base(context, false)
      {
-        c_6 = zz.ImageIndex.UnitTest;
+        c_6 = ProjectHost.ImageIndex.UnitTest;
         c1 = "Unit Tests";
         // The state suffix is appended to the caption only for the disabled (a) and loading (f)
         // states; other states keep the plain caption.

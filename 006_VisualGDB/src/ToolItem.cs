@@ -3,12 +3,12 @@
 /// </summary>
 class ToolItem : CommandItemBase
 {
-    public ToolItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description, ItemOptions sortBy)
+    public ToolItem(ProjectBase owner, HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemContainer description, ItemOptions sortBy)
         : base(owner, description, sortBy)
     {
     }
 
-    protected override void InitializeCommands(HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description)
+    protected override void InitializeCommands(HierarchyNode<ProjectBase, ProjectHost.ImageIndex, di.ComponentRef>.ItemContainer description)
     {
         d_4 = new ToolCommands(this);
         // Cleared so this node carries no secondary command handler.

@@ -13,7 +13,7 @@ namespace VisualGDB
 		ArduinoProject project;
 		bool isMainSketch;
 
-		public MainSketchFileNode(ArduinoProject cd, BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 ddd, hb2 b)
+		public MainSketchFileNode(ArduinoProject cd, BackendObjectBase<ProjectBase, ProjectHost2.ImageIndex, ProjectItem>.p1 ddd, hb2 b)
 			: base(cd, ddd, b)
 		{
 			project = cd;
