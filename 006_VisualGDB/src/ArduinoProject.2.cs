@@ -20,7 +20,7 @@ using MeldeTia.Tools;
 internal partial class ArduinoProject : ProjectBase,
 	IHighLevelHeaderDiscoveryTipProvider,
 	IBuildSettingsAccesor,
-	t21,
+	IProjectWithHeaderDiscovery,
 	IProjectWithNoHeaderDiscovery
 {
 	protected override string QueryingMessage => "Querying Arduino code model...";

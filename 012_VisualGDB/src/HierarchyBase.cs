@@ -1756,7 +1756,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					yc2 item = GetDynamicItems(cookie.target)?.TryGet((int)(nCmdID - cookie.baseId));
 					if (item == null)
 						return (int)OleConstants.OLECMDERR_E_NOTSUPPORTED;
-					item.a_2();
+					item.Start();
 				}
 				catch (Exception ex)
 				{
