@@ -481,7 +481,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			// Distinct prevents a file from being listed twice when it is added again.
 			UpdateFrameworkPackage(baseDir, framework.ToolchainName, fw => fw.AdditionalSourceFiles = fw.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
 
-			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.f, CMakeEditManager.TargetEditFlags.a);
+			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.SourceList, CMakeEditManager.TargetEditFlags.AllowIncompleteProperties);
 			((CMakeEditManager.TargetEditSettings)editable).g.AddRange(files.Select(r => r.m));
 			if (folder != null)
 				foreach (ChildItemNode file in files)
@@ -652,7 +652,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				RenameFileEntries(ref fw.AdditionalHeaderFiles, frameworkPath, newName);
 			});
 
-			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.f, CMakeEditManager.TargetEditFlags.a);
+			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.SourceList, CMakeEditManager.TargetEditFlags.AllowIncompleteProperties);
 			FileOperation operation = new FileOperation
 			{
 				Source = FilePath.FromRaw(file.FullPath),

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using MeldeTia.Tools;
+using static ProjectConfigurations;
 
 internal class TestsNode : ProjectItemBase
 {

@@ -180,11 +180,11 @@ internal interface IDebugSettingsProvider : IAddressResolver2, IValueConverter2
 /// A test report stream both feeds the protocol reader and owns resources released on Dispose.
 /// StreamClosed lets listeners drop the stream once it ends.
 /// </summary>
-internal interface ITestReportStream : TestReportingProtocolReader.IBasicStream, IDisposable
+internal interface ITestReportStream : VisualGDB.TestEngine.TestReportingProtocolReader.IBasicStream, IDisposable
 {
     void ReportResult(TestModeTerminationReason result, DebuggerSession session);
     event EventHandler StreamClosed;
-    void ReportMessage(TestReportingProtocolReader.TestMessageSeverity severity, string message);
+    void ReportMessage(VisualGDB.TestEngine.TestReportingProtocolReader.TestMessageSeverity severity, string message);
     void WriteData(byte[] data, TestModeTerminationReason result, DebuggerSession session);
 }
 public interface IColorScheme
