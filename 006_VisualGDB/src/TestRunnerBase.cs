@@ -141,7 +141,8 @@ internal abstract class TestRunnerBase : IDisposable
 
 		try
 		{
-			ReportFailure(m_Context?.DebugSubsystem?.Session, default(GdbSession.ThreadContext), string.Format("The test did not finish within {0} seconds", (int)state / 1000), 0, true);
+			// No session is passed: the program may be running, so no call stack is read.
+			ReportFailure(null, default(GdbSession.ThreadContext), string.Format("The test did not finish within {0} seconds", (int)state / 1000), 0, true);
 		}
 		catch (Exception ex)
 		{
