@@ -1478,14 +1478,14 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			}
 		}
 
-		public void Transform(ref string line, ref f6 info)
+		public void Transform(ref string line, ref TransformState info)
 		{
 			var match = progressRegex.Match(line);
 			if (match.Success && double.TryParse(match.Groups[1].Value, out var progress))
 			{
 				// The progress value arrives as a percentage and is scaled to 0..1, e.g. [42.5]
 				// becomes 0.425.
-				info = new f6 { d = true, c = progress / 100d, a = true };
+				info = new TransformState { HasProgress = true, Progress = progress / 100d, Consumed = true };
 				return;
 			}
 

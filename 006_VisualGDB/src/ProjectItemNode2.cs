@@ -10,7 +10,7 @@ using TargetCategoryNode = SourceNodeBase<ConfiguredProject, Images.ImageIndex, 
 /// Tree node for one build target. Its children are the target's command inputs and dependencies,
 /// grouped by source category and optionally by path.
 /// </summary>
-internal class ProjectItemNode2 : TargetNodeBase, ITargetHolder<BuildTargetNode>
+internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode>
 {
     public BuildTargetNode Item;
     System.Type _LastSourceType;
