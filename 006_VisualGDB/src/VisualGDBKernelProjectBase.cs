@@ -1,3 +1,4 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 /// <summary>
 /// Maps each hierarchy item type to its tree node. Order matters only if a type fits more than one
 /// pattern. An unknown item returns null, so callers must allow for no node.
@@ -322,7 +323,7 @@ internal class ProjectRootNode : RootNodeBase
     }
 }
 
-internal abstract class TypedKernelNode<_UnderlyingType> : TypedNodeBase<_UnderlyingType, KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel> where _UnderlyingType : class
+internal abstract class TypedKernelNode<_UnderlyingType> : FileItemBase<_UnderlyingType, KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel> where _UnderlyingType : class
 {
     /// <summary>
     /// Typed nodes start collapsed, unlike ProjectTreeBase, which starts expanded by default.
