@@ -9,7 +9,7 @@ internal class IdfComponentsNode : ProjectNodeBase<CMakeComponentDescription>
 	/// Targets of type OtherTarget use the 15/16 image pair and every other target uses 31/32,
 	/// matching the "Targets" vs "Components" group name.
 	/// </summary>
-	public IdfComponentsNode(EspIdfCMakeSubsystem context, CMakeComponentDescription node) : base(context, node.a, (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 15 : 31), (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 16 : 32), node)
+	public IdfComponentsNode(EspIdfCMakeSubsystem context, CMakeComponentDescription node) : base(context, node.a, (ProjectHost.ImageIndex)(node.e == TargetType.OtherTarget ? 15 : 31), (ProjectHost.ImageIndex)(node.e == TargetType.OtherTarget ? 16 : 32), node)
 	{
 		v = new FilePath(node.UniqueID);
 		d_4 = new ComponentsNodeCommands(this);

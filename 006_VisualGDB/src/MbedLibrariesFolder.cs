@@ -59,7 +59,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		_Project.x();
 	}
 
-	protected override void MoveItem(SourceNodeBase<t91, Images.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldName, string newName, SourceFile[] files)
+	protected override void MoveItem(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldName, string newName, SourceFile[] files)
 	{
 		string fullLibPath = _Project.g(folder.e).g;
 		// A null new name means the folder is removed, so nothing is moved.
@@ -122,14 +122,14 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		return a?.FullPath;
 	}
 
-	protected override void RenameFileReferences(SourceNodeBase<t91, Images.ImageIndex, ProjectItem>.FileNode folder, string name, out bool rebuild)
+	protected override void RenameFileReferences(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode folder, string name, out bool rebuild)
 	{
 		if (name != null)
 			folder.i(name);
 		rebuild = false;
 	}
 
-	public override bool GetItemCategory(SourceNodeBase<t91, Images.ImageIndex, ProjectItem>.FileNode item, out StatusValue status)
+	public override bool GetItemCategory(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode item, out StatusValue status)
 	{
 		if (!base.GetItemCategory(item, out status))
 			return false;

@@ -13,7 +13,7 @@ namespace VisualGDB
 		ArduinoProject project;
 		bool isMainSketch;
 
-		public MainSketchFileNode(ArduinoProject cd, SourceNodeBase<t91, Images.ImageIndex, ProjectItem>.FileNode ddd, NodeServices b)
+		public MainSketchFileNode(ArduinoProject cd, SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode ddd, NodeServices b)
 			: base(cd, ddd, b)
 		{
 			project = cd;
