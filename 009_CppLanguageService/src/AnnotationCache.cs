@@ -78,7 +78,7 @@ class AnnotationCache : CacheBase
                 // is in Processed mode; a null set later excludes the entry from collection and
                 // line tracking.
                 entry.Adornments = null;
-                var records = (node.Element as AnnotationSource)?.GetAllAnnotationsForSourceFile(_doc.FilePath)??new CodeAnnotationSet();
+                var records = (node.Element as IAnnotationSource)?.GetAllAnnotationsForSourceFile(_doc.FilePath)??new CodeAnnotationSet();
                 var records2 = records.Records?.ToList();
                 if ((records2?.Count ?? 0) > 0)
                 {
@@ -108,7 +108,7 @@ class AnnotationCache : CacheBase
 
                 // A Processed provider still needs an adornment set to translate editor positions
                 // even when it supplied no records.
-                if (entry.Adornments == null && (node.Element as AdornmentProvider)?.GetMode(_doc.FilePath) == AnnotationMode.Processed)
+                if (entry.Adornments == null && (node.Element as IOverLineAnnotationProvider)?.GetMode(_doc.FilePath) == AnnotationMode.Processed)
                     entry.Adornments = new AdornmentSet();
                 entry.Version = node.AnnotationChanges;
             }
@@ -270,7 +270,7 @@ class AnnotationCache : CacheBase
             UpdateAnnotations();
             // Only the key is checked because FirstOrDefault on an empty dictionary yields a
             // default pair whose Key is null.
-            return Entries.FirstOrDefault(a=>a.Key.Element is AdornmentProvider).Key != null;
+            return Entries.FirstOrDefault(a=>a.Key.Element is IOverLineAnnotationProvider).Key != null;
         }
     }
 
@@ -307,7 +307,7 @@ class AnnotationCache : CacheBase
         var result = new List<OverLineAdornment>();
         foreach (var entry in Entries)
         {
-            var ext = entry.Key.Element as AdornmentProvider;
+            var ext = entry.Key.Element as IOverLineAnnotationProvider;
             if (ext == null) continue;
             var mode = ext.GetMode(_doc.FilePath);
             // Direct-mode providers work on editor lines as they are, so they are queried even

@@ -6,15 +6,15 @@ using CppLanguageService;
 /// <summary>
 /// Keeps track of the registered annotation sources and refreshes the views when they change
 /// </summary>
-class AnnotationManager : LanguageServiceBase
+class AnnotationManager : IEditableItem
 {
 	readonly CppLanguageServiceObject _service;
 	/// <summary>
 	/// Static, so one refresh target is shared by every manager instance.
 	/// </summary>
 	static SourceFileSession _refreshTarget;
-	AnnotationInfo _currentInfo;
-	readonly Dictionary<AnnotatedElement, AnnotationEntry> _entries = new Dictionary<AnnotatedElement, AnnotationEntry>();
+	IRegionListProvider _currentInfo;
+	readonly Dictionary<IAnnotationChangeNotifier, AnnotationEntry> _entries = new Dictionary<IAnnotationChangeNotifier, AnnotationEntry>();
 
 	public AnnotationManager(CppLanguageServiceObject service)
 	{
@@ -22,8 +22,9 @@ class AnnotationManager : LanguageServiceBase
 	}
 
 	public bool AnnotatesFunctionSizes => _service.Settings.Annotations.AnnotateFunctionSizes;
+	public bool IsDirty => AnnotatesFunctionSizes;
 
-	public event Action<AnnotationInfo> AnnotationsChanged;
+	public event Action<IRegionListProvider> CurrentChanged;
 
 	public int Revision { get; private set; }
 
@@ -31,13 +32,13 @@ class AnnotationManager : LanguageServiceBase
 	/// Registering an element again replaces its entry, but handlers attached for the earlier entry
 	/// stay attached.
 	/// </summary>
-	public void Register(AnnotatedElement element)
+	public void Attach(IAnnotationChangeNotifier element)
 	{
 		var entry = new AnnotationEntry { Element = element };
 		lock (_entries)
 			_entries[element] = entry;
 
-		if (element is AnnotationSource source)
+		if (element is IAnnotationSource source)
 		{
 			// The handler is kept in the entry so Unregister can detach it.
 			entry.AnnotationsChangedHandler = () =>
@@ -48,7 +49,7 @@ class AnnotationManager : LanguageServiceBase
 			source.AnnotationsChanged += entry.AnnotationsChangedHandler;
 		}
 
-		if (element is AdornmentProvider provider)
+		if (element is IOverLineAnnotationProvider provider)
 		{
 			// This handler is not stored, so Unregister cannot detach it.
 			provider.OverLineAnnotationsChanged += () =>
@@ -74,7 +75,7 @@ class AnnotationManager : LanguageServiceBase
 		ServiceHost.PostToUIThread(() => _refreshTarget?.RefreshOutlines());
 	}
 
-	public void Unregister(AnnotatedElement element)
+	public void Detach(IAnnotationChangeNotifier element)
 	{
 		AnnotationEntry entry;
 		lock (_entries)
@@ -88,7 +89,7 @@ class AnnotationManager : LanguageServiceBase
 			}
 		}
 
-		if (element is AnnotationSource source && entry?.AnnotationsChangedHandler != null)
+		if (element is IAnnotationSource source && entry?.AnnotationsChangedHandler != null)
 			source.AnnotationsChanged -= entry.AnnotationsChangedHandler;
 
 		TriggerRefresh();
@@ -108,7 +109,7 @@ class AnnotationManager : LanguageServiceBase
 		}
 	}
 
-	public AnnotationInfo CurrentInfo
+	public IRegionListProvider Current
 	{
 		get
 		{
@@ -118,13 +119,13 @@ class AnnotationManager : LanguageServiceBase
 		{
 			_currentInfo = value;
 			// The event is raised on every assignment, even when the value has not changed.
-			AnnotationsChanged?.Invoke(value);
+			CurrentChanged?.Invoke(value);
 		}
 	}
 
 	public class AnnotationEntry
 	{
-		public AnnotatedElement Element;
+		public IAnnotationChangeNotifier Element;
 		public bool IsRemoved;
 		public int AnnotationChanges;
 		public int OverLineChanges;

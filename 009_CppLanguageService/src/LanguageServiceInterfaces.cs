@@ -132,7 +132,7 @@ internal interface IJalsaVioHost
 {
     string DisplayName { get; }
     SourceInsights ProjectItem { get; }
-    QuoteResolverType CreateBuilder();
+    EvaluatorContext CreateBuilder();
     event EventHandler<ChangeEventArgs> Refreshed;
     SourceText GetSettings();
     /// <summary>
@@ -145,8 +145,8 @@ internal interface IJalsaVioHost
     /// </summary>
     ProjectJalsaVioBackend.ResolvedSymbol ResolveSession(SymbolLookup lookup, ExpressionMode mode);
     SymbolLookup CreateRequest(uint id, string text, bool exact);
-    ScriptDetails[] Translate(string[] names);
-    IScriptManager Config { get; }
+    Value[] Translate(string[] names);
+    SourceSearch Config { get; }
 }
 
 public interface IProcessable
@@ -258,7 +258,7 @@ public interface ICompletionSource : IDisposable
     /// </summary>
     bool? ShouldCommit(string text, int index, char typedChar);
     bool TryComplete(IVsTextView view, string text, int line, int column, char typedChar, out string completion);
-    CommitResult BuildCompletionSet(IVsTextView view, IVsCompletionSet completionSet, System.Drawing.Point location, int index, System.Windows.Forms.ImageList images, bool filtered);
+    CppLanguageService.CommitResult BuildCompletionSet(IVsTextView view, IVsCompletionSet completionSet, System.Drawing.Point location, int index, System.Windows.Forms.ImageList images, bool filtered);
     bool SupportsFilters { get; }
     /// <summary>
     /// unique tells whether the text matches exactly one entry.

@@ -415,17 +415,17 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         return _Filter.GetEntityMetadata(line, path, flag);
     }
 
-    public ScriptDetails[] Translate(string[] pathList)
+    public Value[] Translate(string[] pathList)
     {
         return _Filter.CodeEngine.QueryHeaderInfos(_Filter.g5, _Filter.FilePath, pathList);
     }
 
-    public QuoteResolverType CreateBuilder()
+    public EvaluatorContext CreateBuilder()
     {
         return _Filter.CodeEngine.CreateSourceTextProvider();
     }
 
-    public IScriptManager Config => _Filter.ServiceObject.RefactorScriptManager;
+    public SourceSearch Config => _Filter.ServiceObject.RefactorScriptManager;
 
     private void ToggleAnnotations()
     {

@@ -229,7 +229,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             formatter.TryRelease();
         }
 
-        public ClangFormatConfig(CppLanguageService.CppLanguageServiceObject service, ExecutionManager manager, string formatFilePath, ExecutionDelegate<CompletionContext> factory)
+        public ClangFormatConfig(CppLanguageService.CppLanguageServiceObject service, ExecutionManager manager, string formatFilePath, ExecutionManager.ExecutionDelegate<CompletionContext> factory)
         {
             languageService = service;
             formatter = new RemoteObjectHolder<CompletionContext>(manager, factory, true);
@@ -525,12 +525,12 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
     }
 
-    public QuoteResolverType CreateSourceTextProvider()
+    public EvaluatorContext CreateSourceTextProvider()
     {
         return new SourceTextProvider(this);
     }
 
-    private class SourceTextProvider : QuoteResolverType
+    private class SourceTextProvider : EvaluatorContext
     {
         private ProjectJalsaVioBackend backend;
         private CharClassifier classifier = new CharClassifier((string)null, false);
@@ -552,7 +552,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
     }
 
-    public ScriptDetails[] QueryHeaderInfos(DocumentHandle document, string path, string[] headers)
+    public Value[] QueryHeaderInfos(DocumentHandle document, string path, string[] headers)
     {
         return bc.f(database.ExecuteWithRetry<byte[]>(k => k.h2(document, path, headers), FeatureState.Default2) ?? throw new Exception("Failed to query data object"), headers);
     }

@@ -45,7 +45,7 @@ class RefactorScriptTagProvider
 				{
 					currentTag = newEntity;
 
-					RefactorScript[] scripts = null;
+					IErrorInfo[] scripts = null;
 					if (newEntity != null)
 					{
 						// NullIfEmpty folds "no scripts" into null, so null alone means no tag
@@ -100,15 +100,15 @@ class RefactorScriptTagProvider
 	/// Context handed to RefactorScriptWindow for one script run on one entity; also serves as its
 	/// own code inserter.
 	/// </summary>
-	private class RefactorScriptRunContext : IRefactorScriptContext, ICodeInserter
+	private class RefactorScriptRunContext : RefactorContext, ICodeInserter
 	{
 		private Navigator.SymbolInfo entity;
-		private RefactorScript script;
+		private IErrorInfo script;
 		private RefactorScriptTagProvider parent;
-		private ScriptDetails data;
-		private readonly QuoteResolverType quoteResolver;
+		private Value data;
+		private readonly EvaluatorContext quoteResolver;
 
-		public RefactorScriptRunContext(Navigator.SymbolInfo entity, RefactorScript script, RefactorScriptTagProvider parent)
+		public RefactorScriptRunContext(Navigator.SymbolInfo entity, IErrorInfo script, RefactorScriptTagProvider parent)
 		{
 			this.entity = entity;
 			this.script = script;
@@ -120,7 +120,7 @@ class RefactorScriptTagProvider
 		/// Resolved lazily and cached; the lookup must return exactly one entry, otherwise it
 		/// throws.
 		/// </summary>
-		public ScriptDetails Data
+		public Value Data
 		{
 			get
 			{
@@ -137,9 +137,9 @@ class RefactorScriptTagProvider
 		}
 
 		public ICodeInserter CodeInserter => this;
-		public QuoteResolverType QuoteResolver => quoteResolver;
-		public IScriptManager ScriptManager => parent.parent.ServiceObject.RefactorScriptManager;
-		public RefactorScript SelectedScript => script;
+		public EvaluatorContext QuoteResolver => quoteResolver;
+		public SourceSearch ScriptManager => parent.parent.ServiceObject.RefactorScriptManager;
+		public IErrorInfo SelectedScript => script;
 
 		public void InsertText(string message)
 		{
@@ -154,10 +154,10 @@ class RefactorScriptTagProvider
 	{
 		RefactorScriptTagProvider parent;
 		Navigator.SymbolInfo entity;
-		RefactorScript[] scripts;
+		IErrorInfo[] scripts;
 		readonly IEnumerable<IUniversalSmartTagAction> actions;
 
-		public RefactorScriptTag(RefactorScriptTagProvider parent, Navigator.SymbolInfo entity, RefactorScript[] scripts)
+		public RefactorScriptTag(RefactorScriptTagProvider parent, Navigator.SymbolInfo entity, IErrorInfo[] scripts)
 		{
 			this.parent = parent;
 			this.entity = entity;
@@ -175,7 +175,7 @@ class RefactorScriptTagProvider
 		/// Null never matches, so a tag is never kept when no scripts apply. The length check is a
 		/// fast path before element-wise comparison.
 		/// </summary>
-		public bool HasSameScripts(RefactorScript[] refactorScripts)
+		public bool HasSameScripts(IErrorInfo[] refactorScripts)
 		{
 			return refactorScripts != null && refactorScripts.Length == scripts.Length && refactorScripts.SequenceEqual(scripts);
 		}
@@ -183,9 +183,9 @@ class RefactorScriptTagProvider
 		private class RunScriptAction : IUniversalSmartTagAction
 		{
 			RefactorScriptTag parent;
-			RefactorScript script;
+			IErrorInfo script;
 
-			public RunScriptAction(RefactorScriptTag parent, RefactorScript script)
+			public RunScriptAction(RefactorScriptTag parent, IErrorInfo script)
 			{
 				this.parent = parent;
 				this.script = script;

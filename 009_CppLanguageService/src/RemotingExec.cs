@@ -136,7 +136,7 @@ internal abstract class ExecutionManager : IDisposable
 		public delegate void ExceptionHandler(Exception e, bool restartNeeded);
 
 		Process m_RemotedProc;
-		ProcessJobHandle m_RemotedProcJunction;
+		JobObject m_RemotedProcJunction;
 
 		public event ExceptionHandler ErrorHandled;
 		public event ThreadFilter ThreadFilterChanged;
@@ -170,7 +170,7 @@ internal abstract class ExecutionManager : IDisposable
 			m_RemotedProc = proc;
 			// Swaps in a job handle for the new process before disposing the old one, so there is
 			// no moment when no handle is installed.
-			ProcessJobHandle old = Interlocked.Exchange(ref m_RemotedProcJunction, new ProcessJobHandle(true, new Process[] { proc }));
+			JobObject old = Interlocked.Exchange(ref m_RemotedProcJunction, new JobObject(true, new Process[] { proc }));
 			if (old != null) old.Dispose();
 			return (_Ty)Activator.GetObject(typeof(_Ty), uri);
 		}
@@ -188,7 +188,7 @@ internal abstract class ExecutionManager : IDisposable
 
 		public override void Dispose()
 		{				
-			ProcessJobHandle j = m_RemotedProcJunction;
+			JobObject j = m_RemotedProcJunction;
 			if (j != null) j.Dispose();
 			if (m_WatchdogProc != null)
 			{

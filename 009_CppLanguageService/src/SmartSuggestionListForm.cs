@@ -272,7 +272,7 @@ class SmartSuggestionListForm : CompletionFormBase
 	/// Before the handle exists, the list is not refreshed here; OnHandleCreated does that when
 	/// Show creates the handle.
 	/// </summary>
-	public CommitResult ShowSession(IVsTextView view, IVsCompletionSet completionSet, Point position, int offsetY, CompletionListBase list, ImageList images, CompletionListBase.SearchResult initialResult, int startLine, int startColumn)
+	public CppLanguageService.CommitResult ShowSession(IVsTextView view, IVsCompletionSet completionSet, Point position, int offsetY, CompletionListBase list, ImageList images, CompletionListBase.SearchResult initialResult, int startLine, int startColumn)
 	{
 		if (list is CppCompletionSet && (list as CppCompletionSet).UseUnderscoreRules)
 			tsbtnNonInheritedFirst.Text = "Show local variables first (F1)";
@@ -857,7 +857,7 @@ class SmartSuggestionListForm : CompletionFormBase
 	/// everything to the next target. It keeps the current search result, which maps display
 	/// indices to original item indices.
 	/// </summary>
-	class CompletionSession : CommitResult, IDisposable, Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget
+	class CompletionSession : CppLanguageService.CommitResult, IDisposable, Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget
 	{
 		public IVsTextView TextView
 		{

@@ -898,7 +898,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 			}
 		}
 		bool result = false;
-		argumentExtractor.OnMultiFileSearchOperationStarting(value.Hierarchy, value.Profile, this, (flags & SearchFlags.a) != 0, ref result);
+		argumentExtractor.OnMultiFileSearchOperationStarting(value.Hierarchy, value.Profile, this, (flags & SearchFlags.IgnoreValidityFlags) != 0, ref result);
 		if (result)
 		{
 			ReattachProject(value.Hierarchy);

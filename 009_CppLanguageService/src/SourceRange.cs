@@ -61,6 +61,9 @@ public struct SourceRange : IEquatable<SourceRange>
 		return End - Start;
 	}
 
+	public SourceCoordinates StartSourceCoordinates { get { return Start; } }
+	public SourceCoordinates EndSourceCoordinates { get { return End; } }
+
 	// Short names under which some callers reach the members above.
 	public SourceCoordinates k { get { return Start; } }
 	public SourceCoordinates n { get { return End; } }

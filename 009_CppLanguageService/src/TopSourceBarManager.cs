@@ -1,3 +1,4 @@
+using CppLanguageService.HeaderDiscovery;
 using CppLanguageService.SourceBars;
 using MeldeTia.Tools;
 using GalleRio.CppEngine;

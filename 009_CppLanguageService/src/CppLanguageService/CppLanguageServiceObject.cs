@@ -68,7 +68,7 @@ namespace CppLanguageService
 		public static bool DisabledGlobally;
 		public bool AutoUpdatePreprocessorLens;
 		private DebuggerEvents _DebuggerEventsInstance;
-		public readonly IScriptManager RefactorScriptManager;
+		public readonly SourceSearch RefactorScriptManager;
 		public readonly ObservableEngineStatus Status;
 
 		internal int SuggestionTypeMask { get; set; }
@@ -167,9 +167,9 @@ namespace CppLanguageService
 			CodeAnnotationManager = new AnnotationManager(this);
 			LastKnownStatusObject = Status = new ObservableEngineStatus(this);
 			CodeJumpsManager = new CodeJumpsManager(this, host.AdvancedControlHost);
-			RefactorScriptManager = new IScriptManager(".refscript");
-			RefactorScriptManager.AddDirectory(ServiceHost.GetSettingsSubfolder("RefactorScripts"), true);
-			RefactorScriptManager.AddDirectory(Path.Combine(ServiceHost.GetBinariesFolder(), "RefactorScripts"), false);
+			RefactorScriptManager = new SourceSearch(".refscript");
+			RefactorScriptManager.AddPath(ServiceHost.GetSettingsSubfolder("RefactorScripts"), false);
+			RefactorScriptManager.AddPath(Path.Combine(ServiceHost.GetBinariesFolder(), "RefactorScripts"), true);
 			if (globalLog != null)
 				lock (globalLog)
 					globalLog.WriteLine("Initializing CppEngine...");	
@@ -1677,12 +1677,12 @@ namespace CppLanguageService
 			_CodeExplorerController?.AddGlobalSymbol(projectBackend.ProjectPath, flags);
 		}
 
-		internal HeaderDiscoveryState GetHeaderDiscoveryStatus()
+		internal HeaderDiscovery.HeaderDiscoveryState GetHeaderDiscoveryStatus()
 		{
 			var sd = CodeDBFactory?.ExecuteWithRetry(c => c.QueryHeaderDiscoveryState(), FeatureState.CachedOnly);
 			
 			if (sd == null)
-				return new HeaderDiscoveryState();
+				return new HeaderDiscovery.HeaderDiscoveryState();
 			return CodeDatabase.ReadHeaderDiscoveryState(sd);
 		}
 
