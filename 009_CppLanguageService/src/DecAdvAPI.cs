@@ -11,7 +11,7 @@ public class SuggestionListControl : UserControl
 {
 	const int selBorderWidth = 2;
 	public delegate void ItemDataRequestHandler(int itemIndex, ref int imageIndex, ref string text, ref bool isBold, ref Image extraImage);
-	ThemedScrollBar scrollBar;
+	NonSelectableScrollBar scrollBar;
 
 
 	int itemCount;
@@ -411,7 +411,7 @@ public class SuggestionListControl : UserControl
 	/// </summary>
 	private void InitializeComponent()
 	{
-		this.scrollBar = new ThemedScrollBar();
+		this.scrollBar = new NonSelectableScrollBar();
 		this.SuspendLayout();
 		// 
 		// vScrollBar1
@@ -459,7 +459,7 @@ public class SuggestionListControl : UserControl
 	}
 }
 
-public class EngineSelectionDialog : DialogFormBase
+public class EngineSelectionDialog : FormBase
 {
 	public EngineSelectionDialog(string productName)
 	{

@@ -8,7 +8,7 @@
 	/// Modal dialog that polls a LookupWorker and closes itself with OK when the lookup reaches the
 	/// Finished stage, or with Cancel when polling fails.
 	/// </summary>
-	public class HeaderLookupProgressForm : DialogFormBase
+	public class HeaderLookupProgressForm : FormBase
 	{
 		#region Private Members
 		private LookupWorker m_Cache;

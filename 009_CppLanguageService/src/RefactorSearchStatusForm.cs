@@ -7,7 +7,7 @@ using System.Windows.Forms;
 /// Progress dialog polling either a ReferenceSearch or a GlobalSymbolSearch; each factory method
 /// sets exactly one of the two.
 /// </summary>
-class RefactorSearchStatusForm : DialogFormBase {
+class RefactorSearchStatusForm : FormBase {
 	ReferenceSearch osync;
 	GlobalSymbolSearch ssync;
 
