@@ -284,7 +284,7 @@ public class CodeJumpsManager
 					ProjectJalsaVioBackend.ResolvedSymbol resolved = _owner.ResolveSymbol(_document, lookup, ExpressionMode.Definition, false);
 					// With no matching overload, GetValueOrDefault yields a default value whose d
 					// is null, and that case is reported as not found.
-					DirectoryMatcher.a match = (resolved?.Overloads?.FirstOrDefault(o => o.c())).GetValueOrDefault();
+					DirectoryMatcher.Occurrence match = (resolved?.Overloads?.FirstOrDefault(o => o.c())).GetValueOrDefault();
 					if (match.d != null)
 					{
 						TextRange range = _owner.GetLineColumn(match.d, match.f);

@@ -230,7 +230,7 @@ internal class GlobalSymbolSearch
 		public CodeMapRelationKind Kind;
 		public DirectoryMatcher.NodeDescriptor[] Filters;
 
-		public SearchRequest CreateRequest(DirectoryMatcher.a[] sources = null)
+		public SearchRequest CreateRequest(DirectoryMatcher.Occurrence[] sources = null)
 		{
 			return new SearchRequest(this, sources);
 		}
@@ -270,13 +270,13 @@ internal class GlobalSymbolSearch
 	public class SearchRequest
 	{
 		public SearchGroupKey Key;
-		public DirectoryMatcher.a[] Sources;
+		public DirectoryMatcher.Occurrence[] Sources;
 		public ProjectSymbol[] Locations;
 		public IEnumerable<SymbolRecord> Records;
 		public bool IsDone;
 		public Action OnChanged;
 
-		public SearchRequest(SearchGroupKey key, DirectoryMatcher.a[] sources = null)
+		public SearchRequest(SearchGroupKey key, DirectoryMatcher.Occurrence[] sources = null)
 		{
 			Key = key;
 			Sources = sources;

@@ -1175,7 +1175,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         public SymbolLookup Symbol;
         public readonly uint Hash;
-        public DirectoryMatcher.a[] Overloads;
+        public DirectoryMatcher.Occurrence[] Overloads;
 
         public ResolvedSymbol(SymbolLookup symbol, uint hash)
         {
@@ -1760,10 +1760,10 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return tooltipFormatter.h(expansion, commentLines, h, languageService.Settings.CodeCompletion.ParseStructuredCommentsInTooltips, languageService.Settings.CodeCompletion.ShowFunctionDeclarationInTooltips);
     }
 
-    public DirectoryMatcher.b3 QueryDeclarationInfo(DocumentHandle document, string path, int line, int column, string b, string c)
+    public DirectoryMatcher.TypeQueryResult QueryDeclarationInfo(DocumentHandle document, string path, int line, int column, string b, string c)
     {
         tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments | tp3.DeclarationInfo;
-        return database.ExecuteWithRetry<DirectoryMatcher.b3>(k => k.v(document, path, line, column, (int)flags, b, c), FeatureState.Default2);
+        return database.ExecuteWithRetry<DirectoryMatcher.TypeQueryResult>(k => k.v(document, path, line, column, (int)flags, b, c), FeatureState.Default2);
     }
 
     internal string[] GetSuggestedNames(DocumentHandle document)

@@ -24,7 +24,7 @@ internal class ReferenceSet
 
 	private Dictionary<KeyValuePair<string, int>, ReferenceLocation> locationsByKey = new Dictionary<KeyValuePair<string, int>, ReferenceLocation>();
 
-	public void AddReferences(string name, string newName, SymbolKind kind, IEnumerable<DirectoryMatcher.a> references, bool skipExcluded)
+	public void AddReferences(string name, string newName, SymbolKind kind, IEnumerable<DirectoryMatcher.Occurrence> references, bool skipExcluded)
 	{
 		if (references == null)
 		{
@@ -32,7 +32,7 @@ internal class ReferenceSet
 		}
 		bool any = false;
 		ReferenceGroup group = new ReferenceGroup { Kind = kind, Name = name, NewName = newName };
-		foreach (DirectoryMatcher.a reference in references)
+		foreach (DirectoryMatcher.Occurrence reference in references)
 		{
 			any = true;
 			List<ReferenceLocation> fileLocations;

@@ -1,0 +1,26 @@
+/// <summary>
+/// The structural view of one parsed file that the code explorer works on: the entity navigator,
+/// the outline and the records the outline was built from, made with the given options.
+/// </summary>
+internal class CodeEngine
+{
+	public readonly Navigator Navigator;
+	public readonly OutlineTree.OutlineNode[] OutlineNodes;
+	public readonly OutlineBuilder.OutlineRecord[] OutlineRecords;
+	public readonly OutlineBuilder.RuleRecord[] RuleRecords;
+	public readonly yv1 Options;
+	public readonly ParserOptions ParserOptions;
+
+	public CodeEngine(Navigator navigator, OutlineTree.OutlineNode[] outlineNodes, OutlineBuilder.OutlineRecord[] outlineRecords, OutlineBuilder.RuleRecord[] ruleRecords, yv1 options, ParserOptions parserOptions)
+	{
+		Navigator = navigator;
+		OutlineNodes = outlineNodes ?? new OutlineTree.OutlineNode[0];
+		OutlineRecords = outlineRecords ?? new OutlineBuilder.OutlineRecord[0];
+		RuleRecords = ruleRecords ?? new OutlineBuilder.RuleRecord[0];
+		Options = options;
+		ParserOptions = parserOptions;
+	}
+
+	// Short names under which some callers reach the members above.
+	public yv1 d => Options;
+}
