@@ -5,7 +5,7 @@ using System;
 /// offset of the place, what kind of entity it is and how it was identified.
 /// </summary>
 [Serializable]
-public struct SymbolLookup
+internal struct SymbolLookup
 {
 	/// <summary>The entity's unique id; null when nothing was found.</summary>
 	public string m_EntityID;
