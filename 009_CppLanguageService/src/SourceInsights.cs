@@ -79,11 +79,11 @@ internal class SourceInsights
         Names = data.d;
         // A failure while parsing the debug block is logged, and the debug-derived fields stay
         // null.
-        if (data.b != null)
+        if (data.DebugBlock != null)
         {
             try
             {
-                rdbInfo = DebugData.r(data.b);
+                rdbInfo = DebugData.r(data.DebugBlock);
                 FoldingRegions = PairUtilities.c(rdbInfo, text, parserOptions);
                 if (rdbInfo.s != null)
                     codeJumpsProvider = new TokenSpanIndex(text, rdbInfo, this);

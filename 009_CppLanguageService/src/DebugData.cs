@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+
+/// <summary>
+/// The semantic data of one parsed file that the engine hands to the language service as a
+/// serialized block: the symbols it refers to, the scopes (line table) of its code, the tokens of
+/// its parse tree, the classes and their members, and the code-jump records. Offsets are UTF-8
+/// byte offsets in the parsed text; ids index Symbols.
+/// </summary>
+[Serializable]
+internal class DebugData
+{
+	/// <summary>
+	/// One symbol (entity) the file refers to.
+	/// </summary>
+	[Serializable]
+	public struct SymbolInfo
+	{
+		/// <summary>The qualified name; null for "no symbol".</summary>
+		public string Name;
+		/// <summary>The name as shown in labels (short form).</summary>
+		public string DisplayName;
+		/// <summary>The unique id the global database knows the entity by.</summary>
+		public string m_NodeID;
+		public SymbolKind Kind;
+		public DirectoryMatcher.LocationKey Location;
+
+		public SymbolInfo(string name)
+		{
+			Name = name;
+			DisplayName = name;
+			m_NodeID = null;
+			Kind = default(SymbolKind);
+			Location = default(DirectoryMatcher.LocationKey);
+		}
+
+		public string GetFullName()
+		{
+			return Name;
+		}
+
+		public DirectoryMatcher.LocationKey GetLocationKey()
+		{
+			return Location;
+		}
+
+		public override string ToString()
+		{
+			return DisplayName ?? Name ?? "";
+		}
+
+		// Short names under which some callers reach the members above.
+		public string i => Name;
+		public string b() { return DisplayName ?? Name; }
+		public string c() { return Name; }
+		public DirectoryMatcher.LocationKey e() { return Location; }
+	}
+
+	/// <summary>
+	/// The scopes of the file's code: each range covers the text of one scope (a class or function
+	/// body) and names the symbol it belongs to.
+	/// </summary>
+	[Serializable]
+	public class LineTable
+	{
+		[Serializable]
+		public struct LineRange
+		{
+			/// <summary>The id (in Symbols) of the entity whose scope this is; uint.MaxValue for none.</summary>
+			public uint ScopeId;
+			public int Start;
+			public int End;
+
+			public LineRange(uint scopeId, int start, int end)
+			{
+				ScopeId = scopeId;
+				Start = start;
+				End = end;
+			}
+
+			public bool IsValid()
+			{
+				return ScopeId != uint.MaxValue && End > Start;
+			}
+
+			// Short names under which some callers reach the members above.
+			public int e { get { return Start; } set { Start = value; } }
+			public int a { get { return End; } set { End = value; } }
+			public uint f => ScopeId;
+			public bool d() { return IsValid(); }
+		}
+
+		public List<LineRange> Ranges = new List<LineRange>();
+	}
+
+	/// <summary>
+	/// The tokens of the parse tree that name symbols, and the places where a class implements an
+	/// interface.
+	/// </summary>
+	[Serializable]
+	public class ParseTreeNodes
+	{
+		[Serializable]
+		public struct ParseNode
+		{
+			public int Offset;
+			public uint SymbolId;
+			public uint Flags;
+
+			public ParseNode(int offset, uint symbolId, uint flags)
+			{
+				Offset = offset;
+				SymbolId = symbolId;
+				Flags = flags;
+			}
+
+			/// <summary>True for a token that cannot be renamed (it comes from a macro or a system header).</summary>
+			public bool IsReadOnly()
+			{
+				return (Flags & 1) != 0;
+			}
+
+			// Short names under which some callers reach the members above.
+			public int j => Offset;
+			public uint c => SymbolId;
+			public bool i() { return IsReadOnly(); }
+		}
+
+		[Serializable]
+		public struct ImplementationSite
+		{
+			/// <summary>The offset of the interface name in the base class list.</summary>
+			public int Offset;
+			/// <summary>The ids of the interface methods the class does not implement yet; null for no site.</summary>
+			public uint[] MissingMethods;
+
+			// Short names under which some callers reach the members above.
+			public int a => Offset;
+			public uint[] b => MissingMethods;
+		}
+
+		public List<ParseNode> Nodes = new List<ParseNode>();
+		public List<ImplementationSite> Sites = new List<ImplementationSite>();
+
+		// Short names under which some callers reach the members above.
+		public List<ParseNode> d => Nodes;
+		public List<ImplementationSite> e => Sites;
+	}
+
+	/// <summary>
+	/// A function or method: the entity that declares it (for an interface method, the interface)
+	/// and its kind.
+	/// </summary>
+	[Serializable]
+	public struct FunctionInfo
+	{
+		/// <summary>The id of the owning class; uint.MaxValue for none.</summary>
+		public uint OwnerId;
+		public SymbolKind Kind;
+
+		// Short names under which some callers reach the members above.
+		public uint b => OwnerId;
+		public SymbolKind f => Kind;
+	}
+
+	/// <summary>
+	/// The classes (and the global scope) of the file with their members.
+	/// </summary>
+	[Serializable]
+	public class ClassInfo
+	{
+		[Serializable]
+		public class ClassMember
+		{
+			[Serializable]
+			public struct MemberEntry
+			{
+				/// <summary>The id (in Symbols) of the member's name.</summary>
+				public uint m_NameID;
+				public SymbolKind m_CursorKind;
+				public uint ScopeId;
+
+				public SymbolKind Kind => m_CursorKind;
+			}
+
+			/// <summary>The id of the class (its scope).</summary>
+			public uint ScopeId;
+			public SymbolKind Kind;
+			public List<MemberEntry> Members = new List<MemberEntry>();
+
+			public List<MemberEntry> Entries => Members;
+		}
+
+		/// <summary>Each class by its id.</summary>
+		public Dictionary<uint, ClassMember> Members = new Dictionary<uint, ClassMember>();
+		/// <summary>Each class by its qualified name.</summary>
+		public Dictionary<string, ClassMember> ByKey = new Dictionary<string, ClassMember>();
+		/// <summary>The members of the global scope.</summary>
+		public ClassMember Global;
+	}
+
+	/// <summary>
+	/// The code-jump records: the places that get a code-jump label, and the scope of each symbol
+	/// that has one.
+	/// </summary>
+	[Serializable]
+	public class JumpTable
+	{
+		[Serializable]
+		public struct JumpRecord
+		{
+			/// <summary>Set for records that get no label.</summary>
+			public bool Suppressed;
+			public int Offset;
+			public uint SymbolId;
+
+			// Short names under which some callers reach the members above.
+			public bool c => Suppressed;
+			public int e => Offset;
+			public uint f => SymbolId;
+		}
+
+		public List<JumpRecord> Records = new List<JumpRecord>();
+		public Dictionary<uint, LineTable.LineRange> Scopes = new Dictionary<uint, LineTable.LineRange>();
+
+		// Short names under which some callers reach the members above.
+		public List<JumpRecord> d => Records;
+		public Dictionary<uint, LineTable.LineRange> c => Scopes;
+	}
+
+	public Dictionary<uint, SymbolInfo> Symbols = new Dictionary<uint, SymbolInfo>();
+	/// <summary>The symbols by the index the global database gives them.</summary>
+	public Dictionary<uint, SymbolInfo> NodesByIndex = new Dictionary<uint, SymbolInfo>();
+	public Dictionary<uint, FunctionInfo> Functions = new Dictionary<uint, FunctionInfo>();
+	public LineTable Lines = new LineTable();
+	public ParseTreeNodes ParseTree;
+	public ClassInfo Classes;
+	public JumpTable Jumps;
+
+	/// <summary>
+	/// Reads a block the engine serialized.
+	/// </summary>
+	public static DebugData Read(byte[] data)
+	{
+		if (data == null || data.Length == 0)
+			return null;
+		using (var stream = new MemoryStream(data))
+			return (DebugData)new BinaryFormatter().Deserialize(stream);
+	}
+
+	/// <summary>
+	/// The symbol with the given id, or default (Name null) when there is none.
+	/// </summary>
+	public SymbolInfo GetSymbol(uint id)
+	{
+		Symbols.TryGetValue(id, out var symbol);
+		return symbol;
+	}
+
+	public FunctionInfo GetFunction(uint id)
+	{
+		if (!Functions.TryGetValue(id, out var function))
+			function.OwnerId = uint.MaxValue;
+		return function;
+	}
+
+	/// <summary>
+	/// The innermost scope that contains the offset, or an invalid range when none does.
+	/// </summary>
+	public LineTable.LineRange FindScope(int offset)
+	{
+		var best = new LineTable.LineRange(uint.MaxValue, 0, 0);
+		foreach (var range in Lines.Ranges)
+		{
+			if (range.Start <= offset && offset < range.End && (!best.IsValid() || range.End - range.Start < best.End - best.Start))
+				best = range;
+		}
+		return best;
+	}
+
+	// Short names under which some callers reach the members above.
+	public static DebugData r(byte[] data) { return Read(data); }
+	public Dictionary<uint, SymbolInfo> g => Symbols;
+	public ParseTreeNodes s => ParseTree;
+	public JumpTable x => Jumps;
+	public ClassInfo u => Classes;
+	public SymbolInfo t(uint id) { return GetSymbol(id); }
+	public FunctionInfo i(uint id) { return GetFunction(id); }
+	public LineTable.LineRange c(int offset) { return FindScope(offset); }
+}

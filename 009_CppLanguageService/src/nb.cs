@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+
+/// <summary>
+/// A parsed translation unit held by the engine: the language service asks it for its parse
+/// results and runs queries on it while the file stays open. This part holds the records it
+/// hands out; the queries, which need the parser, are in the stand-in under stubs/.
+/// </summary>
+internal partial class nb : MarshalByRefObject, IDisposable
+{
+	/// <summary>
+	/// Everything the engine exports about one parse of a file at once.
+	/// </summary>
+	[Serializable]
+	public class b
+	{
+		/// <summary>The semantic data block (read with DebugData.Read), or null.</summary>
+		public byte[] DebugBlock;
+		/// <summary>Extra data kept for the code explorer.</summary>
+		public byte[] Payload;
+		/// <summary>The names the file declares.</summary>
+		public string[] Names;
+		/// <summary>What each identifier token is, for coloring.</summary>
+		public ColorizeResult[] ColorizeResults;
+		/// <summary>The types the parser inferred, serialized.</summary>
+		public byte[] InferenceData;
+		/// <summary>The code quotes block (read with nb.a), or null.</summary>
+		public byte[] Quotes;
+		/// <summary>The diagnostics with their fix-its.</summary>
+		public DirectoryMatcher.s2[] Diagnostics;
+
+		// Short names under which some callers reach the members above (the block is reached
+		// as DebugBlock, since a member cannot share the name of its class).
+		public byte[] c => Payload;
+		public string[] d => Names;
+		public ColorizeResult[] e => ColorizeResults;
+		public byte[] f => InferenceData;
+		public byte[] g => Quotes;
+		public DirectoryMatcher.s2[] h => Diagnostics;
+	}
+
+	/// <summary>
+	/// A place in a source file that a parse result quotes (e.g. where a macro used here is
+	/// defined).
+	/// </summary>
+	[Serializable]
+	public struct QuoteReference
+	{
+		/// <summary>The file.</summary>
+		public string a;
+		/// <summary>The offset in the file.</summary>
+		public int b;
+	}
+
+	[Serializable]
+	public class QuoteBlock
+	{
+		public QuoteReference[] a;
+	}
+
+	/// <summary>
+	/// Reads the code quotes block of a parse result; null for no data.
+	/// </summary>
+	public static QuoteBlock a(byte[] data)
+	{
+		if (data == null || data.Length == 0)
+			return null;
+		using (var stream = new MemoryStream(data))
+			return (QuoteBlock)new BinaryFormatter().Deserialize(stream);
+	}
+}
