@@ -17,8 +17,8 @@ using MeldeTia.Tools;
 public class FileManagerControl : DpiAwareUserControl
 {
     /// <summary>
-    /// Grid node that carries the parsed listing entry. The kind is stored as an int in a1 as well,
-    /// so a later change to Info.Kind must also update a1, as OnProbeCompleted does.
+    /// Grid node that carries the parsed listing entry. The kind is stored as an int in ImageIndex as well,
+    /// so a later change to Info.Kind must also update ImageIndex, as OnProbeCompleted does.
     /// </summary>
     protected class FolderNode : GridNode
     {
@@ -31,17 +31,17 @@ public class FileManagerControl : DpiAwareUserControl
             // The FileKind values are cast straight to an int here. Their order matches the order
             // of the keys in the fileIcons list, so reordering the enum changes which icon each
             // kind shows.
-            this.a1 = ((int)info.Kind);
+            this.ImageIndex = ((int)info.Kind);
         }
 
         /// <summary>
-        /// Follows the c1 links upward from this node. A node is never reported as its own
+        /// Follows the Parent links upward from this node. A node is never reported as its own
         /// descendant, because the loop steps away from this node before the first comparison.
         /// </summary>
         public bool IsDescendantOf(GridNode ancestor)
         {
             GridNode node = this;
-            while ((node = node.c1) != null)
+            while ((node = node.Parent) != null)
             {
                 if (node == ancestor)
                 {
@@ -383,9 +383,9 @@ public class FileManagerControl : DpiAwareUserControl
         this.downloadHandler = downloader;
         this.uploadHandler = uploader;
         this.maxCommandLength = maxLength;
-        this.fileGrid.r.Clear();
+        this.fileGrid.Nodes.Clear();
         FileManagerControl.FolderNode root = null;
-        this.ListDirectory(root, this.fileGrid.r);
+        this.ListDirectory(root, this.fileGrid.Nodes);
     }
 
     /// <summary>
@@ -564,7 +564,7 @@ public class FileManagerControl : DpiAwareUserControl
                                         node.Info.Kind = FileManagerControl.FileEntry2.FileKind.RegularFile;
                                     }
                                     // Keeps a1 in step with the new kind so the icon changes.
-                                    node.a1 = (int)node.Info.Kind;
+                                    node.ImageIndex = (int)node.Info.Kind;
                                 }
                             }
                         }
@@ -682,11 +682,11 @@ public class FileManagerControl : DpiAwareUserControl
             {
                 if (current == null)
                 {
-                    this.ListDirectory(null, this.fileGrid.r);
+                    this.ListDirectory(null, this.fileGrid.Nodes);
                 }
                 else
                 {
-                    this.ListDirectory(current, current.d);
+                    this.ListDirectory(current, current.Nodes);
                 }
             }
         }
@@ -742,7 +742,7 @@ public class FileManagerControl : DpiAwareUserControl
                     };
                     if (node.Info.Kind == FileManagerControl.FileEntry2.FileKind.Directory)
                     {
-                        node.d.Add(new GridNode("(loading...)"));
+                        node.Nodes.Add(new GridNode("(loading...)"));
                     }
                     nodes.Add(node);
                     if (node.Info.Kind == FileManagerControl.FileEntry2.FileKind.SymbolicLink)
@@ -842,14 +842,14 @@ public class FileManagerControl : DpiAwareUserControl
     protected string GetSelectedFolderPath(out FileManagerControl.FolderNode folder)
     {
         folder = null;
-        if (this.fileGrid.c == null)
+        if (this.fileGrid.SelectedNode == null)
         {
             return null;
         }
-        FileManagerControl.FolderNode node = this.fileGrid.c as FileManagerControl.FolderNode;
+        FileManagerControl.FolderNode node = this.fileGrid.SelectedNode as FileManagerControl.FolderNode;
         while (node != null && node.Info.Kind != FileManagerControl.FileEntry2.FileKind.Directory)
         {
-            node = (node.c1 as FileManagerControl.FolderNode);
+            node = (node.Parent as FileManagerControl.FolderNode);
         }
         string result;
         if (node == null)
@@ -904,7 +904,7 @@ public class FileManagerControl : DpiAwareUserControl
             FileManagerControl.FolderNode node = gridNode as FileManagerControl.FolderNode;
             if (node != null)
             {
-                this.ListDirectory(node, gridNode.d);
+                this.ListDirectory(node, gridNode.Nodes);
             }
         }
         catch
@@ -919,9 +919,9 @@ public class FileManagerControl : DpiAwareUserControl
     private void OnCellValueNeeded(object sender, System.Windows.Forms.DataGridViewCellValueEventArgs e)
     {
         FunctionGrid.CellValueArgs args = e as FunctionGrid.CellValueArgs;
-        if (args != null && args.a != null)
+        if (args != null && args.Node != null)
         {
-            FileManagerControl.FolderNode node = args.a as FileManagerControl.FolderNode;
+            FileManagerControl.FolderNode node = args.Node as FileManagerControl.FolderNode;
             if (node != null)
             {
                 if (this.dateColumn.Index == e.ColumnIndex)
@@ -985,18 +985,18 @@ public class FileManagerControl : DpiAwareUserControl
         if (this.downloadHandler != null)
         {
             FileManagerControl.FolderNode current;
-            if (this.fileGrid.c == null)
+            if (this.fileGrid.SelectedNode == null)
             {
                 current = null;
             }
             else
             {
-                current = (this.fileGrid.c as FileManagerControl.FolderNode);
+                current = (this.fileGrid.SelectedNode as FileManagerControl.FolderNode);
             }
             FileManagerControl.FolderNode node = current;
             if (node != null)
             {
-                System.Collections.Generic.List<FileManagerControl.FolderNode> list = this.GetTopLevelSelection(this.fileGrid.z);
+                System.Collections.Generic.List<FileManagerControl.FolderNode> list = this.GetTopLevelSelection(this.fileGrid.SelectedNodes);
                 try
                 {
                     // A single top-level item goes to a file chosen with a save dialog. Several
@@ -1042,7 +1042,7 @@ public class FileManagerControl : DpiAwareUserControl
 
     private void OnDeleteClick(object sender, System.EventArgs e)
     {
-        System.Collections.Generic.List<GridNode> selection = this.fileGrid.z;
+        System.Collections.Generic.List<GridNode> selection = this.fileGrid.SelectedNodes;
         if (selection.Count >= 0)
         {
             System.Collections.Generic.List<string> list = new System.Collections.Generic.List<string>();
@@ -1056,7 +1056,7 @@ public class FileManagerControl : DpiAwareUserControl
                     // is listed again afterwards. A top-level item is paired with null, which
                     // means the root.
                     list.Add(node.Info.FullPath);
-                    list2.Add(node.c1 as FileManagerControl.FolderNode);
+                    list2.Add(node.Parent as FileManagerControl.FolderNode);
                 }
             }
             if (list.Count > 0 && list2.Count > 0)
@@ -1219,18 +1219,18 @@ public class FileManagerControl : DpiAwareUserControl
         this.fileGrid.Size = new System.Drawing.Size(538, 242);
         this.fileGrid.TabIndex = 1;
         this.fileGrid.VirtualMode = true;
-        this.fileGrid.j1 += new FunctionGrid.NodeActivatedHandler(this.OnNodeExpanding);
+        this.fileGrid.NodeExpanding += new FunctionGrid.NodeActivatedHandler(this.OnNodeExpanding);
         this.fileGrid.CellValueNeeded += new System.Windows.Forms.DataGridViewCellValueEventHandler(this.OnCellValueNeeded);
         this.fileGrid.SelectionChanged += new System.EventHandler(this.OnSelectionChanged);
         this.nameColumn.FillWeight = 300f;
         this.nameColumn.HeaderText = "Name";
-        this.nameColumn.o = 0;
-        this.nameColumn.j = this.fileIcons;
+        this.nameColumn.DefaultNodeImageIndex = 0;
+        this.nameColumn.ImageList = this.fileIcons;
         this.nameColumn.Name = "clmnName";
-        this.nameColumn.s = false;
+        this.nameColumn.ShowLines = false;
         this.nameColumn.ReadOnly = true;
-        this.nameColumn.h = true;
-        this.nameColumn.u = true;
+        this.nameColumn.ShowPlusMinus = true;
+        this.nameColumn.ShowRootLines = true;
         this.nameColumn.SortMode = System.Windows.Forms.DataGridViewColumnSortMode.NotSortable;
         this.dateColumn.HeaderText = "Date modified";
         this.dateColumn.Name = "clmnDate";

@@ -77,7 +77,7 @@ public class TreeDataGridViewCell : DataGridViewTextBoxCell
         get
         {
             // Throws InvalidCastException unless the owning column is a TreeColumn.
-            return ((TreeColumn)this.OwningColumn).AutoIdent;
+            return ((TreeColumn)this.OwningColumn).ShowLines;
         }
     }
 
@@ -88,7 +88,7 @@ public class TreeDataGridViewCell : DataGridViewTextBoxCell
     {
         get
         {
-            return ((TreeColumn)this.OwningColumn).RequireButtonContent;
+            return ((TreeColumn)this.OwningColumn).ShowPlusMinus;
         }
     }
 
@@ -184,9 +184,9 @@ public class TreeDataGridViewCell : DataGridViewTextBoxCell
             {
                 TreeColumn treeButtonColumn = this.OwningColumn as TreeColumn;
                 // An out-of-range or missing image index just leaves the row without an image.
-                if (treeButtonColumn != null && treeButtonColumn.NestedImageList != null && indentVal.ImageIndex < treeButtonColumn.NestedImageList.Images.Count)
+                if (treeButtonColumn != null && treeButtonColumn.ImageList != null && indentVal.ImageIndex < treeButtonColumn.ImageList.Images.Count)
                 {
-                    img = treeButtonColumn.NestedImageList.Images[indentVal.ImageIndex];
+                    img = treeButtonColumn.ImageList.Images[indentVal.ImageIndex];
                 }
             }
 

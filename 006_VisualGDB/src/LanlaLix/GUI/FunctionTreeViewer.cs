@@ -465,7 +465,7 @@ namespace LanlaLix.GUI
 					// An entry that is not found directly is also searched for one level down,
 					// among the children of line rows. The line row is then expanded so the match
 					// becomes visible.
-					var linenode = nodes.Where(n => (n.Tag as ICallTreeNode)?.Type == CallTreeNodeType.Line).SelectMany(n => n.GetChildNodes().Select(c => new { n, c })).FirstOrDefault(n => (n.c.Tag as ICallTreeNode)?.UniqueID == entry);
+					var linenode = nodes.Where(n => (n.Tag as ICallTreeNode)?.Type == CallTreeNodeType.Line).SelectMany(n => n.MaterializeChildren().Select(c => new { n, c })).FirstOrDefault(n => (n.c.Tag as ICallTreeNode)?.UniqueID == entry);
 					if (linenode?.c == null)
 						break;
 					linenode.n.IsCollapsed = false;

@@ -416,7 +416,7 @@ namespace VisualGDB.WPF.Profiler
 
 		private void TreeViewer_FilterCellText(object s, FunctionGrid.CellTextEventArgs e)
 		{
-			var line = e.Item.Model as ICallTreeNode;
+			var line = e.Node?.Tag as ICallTreeNode;
 			if (line != null && line.Type == CallTreeNodeType.Line)
 			{
 				try

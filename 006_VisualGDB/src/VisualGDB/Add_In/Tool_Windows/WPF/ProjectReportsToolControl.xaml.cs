@@ -170,11 +170,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			{
 				Tree = new InputNodeTree(this);
 				// Nodes are filtered by a plain match on their display text.
-				FilterController = new FilterController<NodeBase>(Tree, (NodeBase node, FilterControllerBase.NameFilter flt) => flt.MatchesPlain(node.Text) ? GridNode.FilterResult.Shown : GridNode.FilterResult.Hidden, null, true, null);
+				FilterController = new FilterController<NodeBase>(Tree, (NodeBase node, FilterControllerBase.NameFilter flt) => flt.Matches(node.Text) ? GridNode.FilterResult.Shown : GridNode.FilterResult.Hidden, null, true, null);
 			}
 			public void Reset()
 			{
-				Tree.Children.Clear();
+				Tree.Nodes.Clear();
 			}
 
 			public event EventHandler<TitleChangedEventArgs> TitleChanged;
@@ -184,9 +184,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			{
 				// Tree updates are batched inside this scope, and an early return still ends the
 				// batch through using.
-				using (Tree.EnsureDoneLoading())
+				using (Tree.SuspendRowUpdates())
 				{
-					Tree.Children.Clear();
+					Tree.Nodes.Clear();
 					// With no project registry or no locators, the list is left empty.
 					if (HostHelpers.AppServices.ProjectRegistry == null)
 						return;
@@ -251,7 +251,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 								// Oldest first by last write time; a file with no readable time
 								// sorts by the default value.
 								reps.Sort((a, b) => FileHelper.GetLastWriteTimeOrDefault(a.FullPath).CompareTo(FileHelper.GetLastWriteTimeOrDefault(b.FullPath)));
-								Tree.Children.Add(new ProjectNode(p, reps.ToArray(), knownOut));
+								Tree.Nodes.Add(new ProjectNode(p, reps.ToArray(), knownOut));
 							}
 							catch { }
 						}
@@ -269,7 +269,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				try
 				{
 					string dir = System.IO.Path.GetFullPath(System.IO.Path.GetDirectoryName(report.FullPath));
-					foreach (var root in Tree.Children.OfType<ProjectNode>())
+					foreach (var root in Tree.Nodes.OfType<ProjectNode>())
 					{
 						if (root.CoversDirectory(dir))
 						{

@@ -152,7 +152,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                     {
                         int enabled = 0,
                             disabled = 0;
-                        foreach (var child in this.Children.OfType<NodeBase>())
+                        foreach (var child in this.Nodes.OfType<NodeBase>())
                             if (child.CanSuspend)
                             {
                                 if (child.IsSuspended)
@@ -181,7 +181,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                             // would each make this node raise its own. Those are suppressed, and a
                             // single notification is raised after the loop.
                             _SuspendPropagationInProgress++;
-                            foreach (var child in this.Children.OfType<NodeBase>())
+                            foreach (var child in this.Nodes.OfType<NodeBase>())
                                 if (child.CanSuspend)
                                     child.IsSuspended = value;
                         }
@@ -396,18 +396,18 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                 // If the children are unchanged, the adapters are kept and all of them are
                 // reported as reused.
                 if (_LastKnownChildren != null && CollectionUtilities.ArraysEqual(_LastKnownChildren, children, null))
-                    existingNodesWithSameID.AddRange(this.Children.OfType<LiveWatchNodeAdapter>());
+                    existingNodesWithSameID.AddRange(this.Nodes.OfType<LiveWatchNodeAdapter>());
                 else
                 {
                     _LastKnownChildren = children;
                     // Children are now loaded, so the lazy loader attached while collapsed is
                     // dropped.
-                    LoadChildrenByRequest = null;
+                    ChildProvider = null;
                     using (_Host.HoldRowUpdating())
                     {
-                        existingNodesWithSameID.AddRange(SynchronizeNodes(children, Children, MakeChildNode));
+                        existingNodesWithSameID.AddRange(SynchronizeNodes(children, Nodes, MakeChildNode));
                         if (Node is DynamicChildGroup groupedNodes)
-                            _Host.OnDynamicChildGroupLoaded(groupedNodes.Owner, Children.OfType<LiveWatchNodeAdapter>().ToArray());
+                            _Host.OnDynamicChildGroupLoaded(groupedNodes.Owner, Nodes.OfType<LiveWatchNodeAdapter>().ToArray());
                     }
                 }
 
@@ -490,10 +490,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                 // expand.
                 if (IsCollapsed)
                 {
-                    foreach (var v in this.Children.OfType<IDisposable>())
+                    foreach (var v in this.Nodes.OfType<IDisposable>())
                         v.Dispose();
-                    this.Children.Clear();
-                    LoadChildrenByRequest = new ChildProvider(DynamicChildProviderImpl);
+                    this.Nodes.Clear();
+                    ChildProvider = new ChildProvider(DynamicChildProviderImpl);
                 }
                 else
                 {
@@ -536,7 +536,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                     if (searchable.MatchesFilter(rq) == LiveWatchSearchResult.ChildMatch)
                         IsCollapsed = false;
 
-                    foreach (var c in this.Children.OfType<LiveWatchNodeAdapter>())
+                    foreach (var c in this.Nodes.OfType<LiveWatchNodeAdapter>())
                         c.ExpandMatchingNodesRecursively(rq, level + 1);
                 }
             }
@@ -657,7 +657,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                     }
                     else
                     {
-                        LoadChildrenByRequest = new ChildProvider(DynamicChildProviderImpl);
+                        ChildProvider = new ChildProvider(DynamicChildProviderImpl);
                         IsCollapsed = true;
                     }
                 }
@@ -965,7 +965,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                 OnPropertyChanged("IsOutdatedByParent");
                 // Children are re-notified too, because their IsOutdatedByParent depends on this
                 // node.
-                foreach (var child in this.Children.OfType<NodeBase>())
+                foreach (var child in this.Nodes.OfType<NodeBase>())
                     child.PropagateOutdatedFlag();
             }
 
@@ -1035,7 +1035,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                 // are swallowed so disposal of the rest of the tree continues.
                 if (Interlocked.Exchange(ref _Disposed, 1) != 0)
                     return;
-                foreach (var child in this.Children.OfType<NodeBase>())
+                foreach (var child in this.Nodes.OfType<NodeBase>())
                     child.Dispose();
                 try
                 {

@@ -93,7 +93,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 				// Unlike the other handlers, View is not null-checked here, so a null View raises
 				// NullReferenceException, which is caught and reported. Only SemanticTreeNode
 				// items are copied, and they are copied in list order.
-				SemanticTreeNode.Copy(View.DetailNodes.Items.OfType<SemanticTreeNode>().ToArray());
+				SemanticTreeNode.Copy(View.DetailNodes.Nodes.OfType<SemanticTreeNode>().ToArray());
 			}
 			catch (Exception ex)
 			{

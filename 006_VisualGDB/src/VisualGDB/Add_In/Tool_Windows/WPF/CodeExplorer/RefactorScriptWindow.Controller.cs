@@ -403,7 +403,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
                     HasChildren = true;
                     // Children are created lazily on expansion; only composite and array fields
                     // become nodes.
-                    LoadingController = new ChildProvider(ProvideChildren);
+                    ChildProvider = new ChildProvider(ProvideChildren);
                 }
 
                 private void ProvideChildren(GridNode node)

@@ -279,7 +279,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 
         private void ListBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            Controller.InputNodes.PreviewKeyDown(sender, e);
+            Controller.InputNodes.HandlePreviewKeyDown(sender, e);
         }
 
         private void ShowHelp_Click(object sender, RoutedEventArgs e)

@@ -534,9 +534,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                     // the text filter instead of clearing every filter.
                     if (value != TypeFilterEnum.All)
                     {
-                        using (TreeController.SuspendUIUpdates())
+                        using (TreeController.SuspendRowUpdates())
                         {
-                            foreach (var v in TreeController.TreeItems)
+                            foreach (var v in TreeController.Nodes)
                                 GridNode.ApplyAccordingToFilter(v, n => n is NodeWithFavoriteFlag fn && fn.MatchesFlagFilter(value));
 
                         }
@@ -565,9 +565,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                     OnPropertyChanged(nameof(ExpandAll));
                     // UI updates are suspended so collapsing many groups causes one refresh
                     // instead of one per node.
-                    using (TreeController.SuspendUIUpdates())
+                    using (TreeController.SuspendRowUpdates())
                     {
-                        foreach (var node in TreeController.TreeItems.OfType<GridNode>())
+                        foreach (var node in TreeController.Nodes.OfType<GridNode>())
                             node.IsCollapsed = !value;
                     }
                 }
@@ -694,7 +694,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
 
             protected void PopulateTree()
             {
-                TreeController.TreeItems.Clear();
+                TreeController.Nodes.Clear();
                 _RegistersNode = null;
                 // The type filter is reset to All, and its deferred application also runs the text
                 // filter against the rebuilt tree.
@@ -702,7 +702,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                 if (_MCUDefinition?.Definition == null)
                     return;
 
-                using (TreeController.SuspendUIUpdates())
+                using (TreeController.SuspendRowUpdates())
                 {
                     foreach (var set in _MCUDefinition.Definition.RegisterSets)
                     {
@@ -714,11 +714,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                             var groupNode = new NodeWithFavoriteFlag(this, set.UserFriendlyName, set.UserFriendlyName) { IsCollapsed = !ExpandAll };
                             var state = _Preferences?.HardwareRegisterStateDictionary?.GetOrDefault(groupNode.UniqueID);
                             groupNode.IsFavorite = state?.IsFavorite ?? false;
-                            TreeController.TreeItems.Add(groupNode);
+                            TreeController.Nodes.Add(groupNode);
                             collection = groupNode.Children;
                         }
                         else
-                            collection = TreeController.TreeItems;
+                            collection = TreeController.Nodes;
 
                         if (set.Registers != null)
                         {
@@ -796,7 +796,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                 HostHelpers.TryPostToDispatcher(() =>
                 {
                     if (_MCUDefinition?.Definition == null || RegisterAccessor == null)
-                        TreeController.TreeItems.Clear();
+                        TreeController.Nodes.Clear();
                     else
                         PopulateTree();
                 });
@@ -988,9 +988,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
 
                 if (_RegistersNode != null)
                 {
-                    int index = TreeController.TreeItems.IndexOf(_RegistersNode);
+                    int index = TreeController.Nodes.IndexOf(_RegistersNode);
                     if (index != -1)
-                        TreeController.TreeItems.ReplaceRange(index, 1, new GridNode[0]);
+                        TreeController.Nodes.ReplaceRange(index, 1, new GridNode[0]);
                     _RegistersNode = null;
                 }
             }
@@ -1003,7 +1003,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                     // Inserted at index 0 so the CPU group always comes first. Children are
                     // produced by the provider, and only immediately when the node starts
                     // expanded.
-                    TreeController.TreeItems.ReplaceRange(0, 0, new GridNode[] { _RegistersNode });
+                    TreeController.Nodes.ReplaceRange(0, 0, new GridNode[] { _RegistersNode });
                     if (!_RegistersNode.IsCollapsed)
                         ProvideCPURegisterNodes(_RegistersNode);
 
@@ -1012,7 +1012,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                 }
                 else
                 {
-                    using (TreeController.SuspendUIUpdates())
+                    using (TreeController.SuspendRowUpdates())
                     {
                         // Children are cleared and the provider is replaced so a collapsed node
                         // rebuilds its list from the latest snapshot when it is next expanded.
@@ -1834,12 +1834,12 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
 
             void ApplyFilter()
             {
-                using (TreeController.SuspendUIUpdates())
+                using (TreeController.SuspendRowUpdates())
                 {
                     // A null parsed filter clears filtering on every node instead of matching all
                     // names.
                     var filter = FilterController?.GetParsedFilter();
-                    foreach (var v in TreeController.TreeItems)
+                    foreach (var v in TreeController.Nodes)
                         if (filter != null)
                             GridNode.ApplyAccordingToFilter(v, n => filter.Matches(n.Text));
                         else
@@ -2141,7 +2141,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
             // Tree navigation keys are ignored while a text box has focus, so editing a value does
             // not move the selection.
             if (!(Keyboard.FocusedElement is TextBox))
-                Controller.TreeController.PreProcessKey(sender, e);
+                Controller.TreeController.HandlePreviewKeyDown(sender, e);
 
         }
 

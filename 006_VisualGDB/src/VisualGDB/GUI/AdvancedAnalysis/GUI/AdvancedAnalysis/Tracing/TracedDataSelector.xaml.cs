@@ -99,7 +99,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 				}
 			}
 
-			Controller.Tree.HandleKeyDown(sender, e);
+			Controller.Tree.HandlePreviewKeyDown(sender, e);
 		}
 
 		public event EventHandler<GoToDefinitionEventArgs> GoToDefinition;

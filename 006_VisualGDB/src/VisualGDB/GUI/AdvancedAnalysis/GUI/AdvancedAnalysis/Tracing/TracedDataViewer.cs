@@ -55,7 +55,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 					// Changing the flag alone shows nothing; the filter status must be refreshed
 					// so hidden or shown rows update.
 					_ShowFavoritesOnly = value;
-					_FilterController.UpdateFilterStatus();
+					_FilterController.Reapply();
 				}
 			}
 
@@ -81,13 +81,13 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 			{
 				// Auto-filtering is suspended while the whole list is rebuilt, so the filter is
 				// not run once per added node.
-				using(Tree.DisableAutoFilter())
+				using(Tree.SuspendRowUpdates())
 				{
-					Tree.Items.Clear();
+					Tree.Nodes.Clear();
 					// Null data, or data without nodes, leaves the tree empty rather than
 					// throwing.
 					foreach(var node in (data?.Nodes).EnsureNotNull())
-						Tree.Items.Add(node);
+						Tree.Nodes.Add(node);
 				}
 			}
 		}
@@ -99,7 +99,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 		public TracedDataViewer()
 		{
 			// The controller must exist before InitializeComponent, because the XAML binds to
-			// Controller.Tree.Items while it loads.
+			// Controller.Tree.Nodes while it loads.
 			Controller = new ControllerImpl();
 			InitializeComponent();
 		}

@@ -134,7 +134,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 						List<Controllers.TracepointWrapper> tracepointWrappers = new List<Controllers.TracepointWrapper>();
 						// Notifications are suppressed while the tree is rebuilt in place, since
 						// each ReplaceRange would otherwise raise its own change.
-						using (TracepointTree.BeginIgnoringNotifications(0))
+						using (TracepointTree.SuspendRowUpdates(0))
 						{
 							SynchronizeTracepointFolder(_Collection?.RootTracepointFolder, TracepointTree.Nodes, tracepointWrappers);
 						}

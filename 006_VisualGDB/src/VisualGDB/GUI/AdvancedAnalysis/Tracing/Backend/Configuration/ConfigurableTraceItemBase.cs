@@ -65,7 +65,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Configuration
 		public FilterResult ApplyNameFilter(FilterControllerBase.NameFilter filter)
 		{
 			// Children are expanded before filtering, so that descendants can be matched too.
-			if (RegisteredChildren != null && CanAutoExpand)
+			if (ChildProvider != null && CanAutoExpand)
 				MaterializeChildren();
 
 			if (Text != null && filter.Matches(Text))
@@ -78,7 +78,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Configuration
 
 		public FilterResult ApplyFlagFilter(bool showFavoritesOnly, bool showTracedDataOnly)
 		{
-			if (RegisteredChildren != null && CanAutoExpand)
+			if (ChildProvider != null && CanAutoExpand)
 				MaterializeChildren();
 
 			if (showFavoritesOnly && !IsFavorite)

@@ -311,10 +311,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 			/// </summary>
 			bool RowMatchesFilter(IndexedTraceDataRow row, FilterControllerBase.NameFilter filter)
 			{
-				if (filter.SearchMatch(row.Event.UserFriendlyName))
+				if (filter.Matches(row.Event.UserFriendlyName))
 					return true;
 				foreach (var c in row.Cells.EnsureNotNull())
-					if (filter.SearchMatch(c.ToString()))
+					if (filter.Matches(c.ToString()))
 						return true;
 				return false;
 			}
@@ -399,11 +399,11 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 						_Data.Manager.IndexingCompleted += Manager_IndexingCompleted;
 					// The tree is refilled with notifications suspended, so the list updates once
 					// instead of once per index.
-					using (Tree.SuspendChangeNotifications(0))
+					using (Tree.SuspendRowUpdates(0))
 					{
-						Tree.RootChildren.Clear();
+						Tree.Nodes.Clear();
 						foreach (var i in (value?.Indexes).EnsureNotNull())
-							Tree.RootChildren.Add(new IndexNode(this, i));
+							Tree.Nodes.Add(new IndexNode(this, i));
 					}
 
 					UpdateXIndexList();
@@ -521,7 +521,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 
 					// Suspended indexes are left out, so cell positions in each row follow the
 					// enabled indexes in tree order.
-					var indexes = Tree.RootChildren.OfType<IndexNode>().Where(n => !n.IsSuspended).Select(n => n.Index).ToArray();
+					var indexes = Tree.Nodes.OfType<IndexNode>().Where(n => !n.IsSuspended).Select(n => n.Index).ToArray();
 					var table = _Data.Manager.LoadData(indexes) ?? new IndexedTraceDataRow[0];
 					// The rows are cleared before the columns change, so the old rows are never
 					// bound to the new column set.
@@ -709,7 +709,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 
 			public ITraceDataViewManager Manager => _Data?.Manager;
 
-			public bool IsEmpty => Tree.RootChildren.Count == 0;
+			public bool IsEmpty => Tree.Nodes.Count == 0;
 
 			GridNode _SelectedNode;
 
@@ -747,7 +747,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 					// The new index goes next to the index it was dropped on; the collection
 					// chooses the insert position so the tree matches its own order.
 					var idx = _Data.CreateIndex(obj.Reference, null, (node as IndexNode)?.Index, out int insertPosition) ?? throw new Exception("Failed to create an index");
-					Tree.RootChildren.Insert(insertPosition, new IndexNode(this, idx));
+					Tree.Nodes.Insert(insertPosition, new IndexNode(this, idx));
 					UpdateXIndexList();
 					OnPropertyChanged(nameof(IsEmpty));
 				}
@@ -934,7 +934,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 					// The index is reset before removal from the tree, and the X-axis list is
 					// rebuilt so it no longer offers the deleted index.
 					Index.Reset();
-					Controller.Tree.RootChildren.Remove(this);
+					Controller.Tree.Nodes.Remove(this);
 					Controller.OnLayoutChanged();
 					Controller.SelectedNode = null;
 					Controller.UpdateXIndexList();
@@ -942,7 +942,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 
 				public override void OnNodeDragged(NodeBase targetNode)
 				{
-					int srcIndex = Controller.Tree.RootChildren.IndexOf(this);
+					int srcIndex = Controller.Tree.Nodes.IndexOf(this);
 					if (srcIndex < 0)
 						throw new Exception("Unknown index for dragged node");
 
@@ -950,7 +950,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 						targetNode = ((FieldNode)targetNode).IndexNode;
 					// Dropping on empty space moves the node to the end; a drop on a field moves
 					// it to that field's index.
-					int tgtIndex = (targetNode == null) ? Controller.Tree.RootChildren.Count : Math.Max(0, Controller.Tree.RootChildren.IndexOf(targetNode));
+					int tgtIndex = (targetNode == null) ? Controller.Tree.Nodes.Count : Math.Max(0, Controller.Tree.Nodes.IndexOf(targetNode));
 					// The depth is set from the position before the source is removed; the later
 					// decrement adjusts only the list position, since removing the source shifts
 					// later items down by one.
@@ -960,10 +960,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 
 					// Remove and insert happen with notifications suspended, so the list does not
 					// briefly show the node missing.
-					using (Controller.Tree.SuspendChangeNotifications(0))
+					using (Controller.Tree.SuspendRowUpdates(0))
 					{
-						Controller.Tree.RootChildren.RemoveAt(srcIndex);
-						Controller.Tree.RootChildren.Insert(tgtIndex, this);
+						Controller.Tree.Nodes.RemoveAt(srcIndex);
+						Controller.Tree.Nodes.Insert(tgtIndex, this);
 					}
 					Controller.OnLayoutChanged();
 				}
