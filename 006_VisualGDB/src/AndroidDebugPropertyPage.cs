@@ -73,7 +73,7 @@ internal class AndroidDebugPropertyPage : SettingsPage, IPropertyPage
     private System.Windows.Forms.TextBox txtInstallArgs;
     private System.Windows.Forms.Label label18;
 
-    AutoSizeKind IPropertyPage.AutoSizeMode => AutoSizeKind.GrowAndShrink2;
+    AutoSizeKind IPropertyPage.AutoSizeMode => AutoSizeKind.GrowOnly;
 
     public AndroidDebugPropertyPage()
     {

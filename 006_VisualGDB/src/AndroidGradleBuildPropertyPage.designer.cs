@@ -11,7 +11,7 @@ internal class AndroidGradleBuildPropertyPage : SettingsPage, IPropertyPage
 
     AutoSizeKind IPropertyPage.AutoSizeMode
     {
-        get { return AutoSizeKind.GrowAndShrink2; }
+        get { return AutoSizeKind.GrowOnly; }
     }
 
     public AndroidGradleBuildPropertyPage()

@@ -61,7 +61,7 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
     private Label label3;
     private CheckBox cbLaunchGdbserver;
 
-    AutoSizeKind IPropertyPage.AutoSizeMode => AutoSizeKind.GrowAndShrink2;
+    AutoSizeKind IPropertyPage.AutoSizeMode => AutoSizeKind.GrowOnly;
 
     private int lastModule = -1;
 

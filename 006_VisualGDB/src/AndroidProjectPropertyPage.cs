@@ -8,7 +8,7 @@ using VisualGDB.Backend;
 
 internal partial class AndroidProjectPropertyPage : SettingsPage, IPropertyPage
 {
-    AutoSizeKind IPropertyPage.AutoSizeMode => AutoSizeKind.GrowAndShrink2;
+    AutoSizeKind IPropertyPage.AutoSizeMode => AutoSizeKind.GrowOnly;
 
     private AndroidPlatformList platformList = new AndroidPlatformList();
 

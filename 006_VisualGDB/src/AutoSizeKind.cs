@@ -4,5 +4,5 @@
 public enum AutoSizeKind
 {
 	GrowAndShrink,
-	GrowAndShrink2,
+	GrowOnly,
 }

@@ -5,9 +5,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using System.Text;
-using LanlaLix.Interfaces;
-using LanlaLix.Helpers;
-using LanlaLix.Code;
 using MeldeTia.Tools;
 
 namespace LanlaLix.GUI

@@ -48,23 +48,23 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			catch { }
 			if (exported != null && context != null)
 			{
-				if (exported.e != null)
+				if (exported.RequestedBuildSubsystem != null)
 				{
 					if (!supportsSubsystemChange) throw new Exception("This project type does not support changing build subsystem type");
 					// The build settings are replaced wholesale, so the context must be rebuilt
 					// before the toolchain test uses it.
-					settings.Build = exported.e.b_4(context, project.Item, project?.Settings?.ConvertToMakefileConfiguration());
+					settings.Build = exported.RequestedBuildSubsystem.CreateSettings(context, project.Item, project?.Settings?.ConvertToMakefileConfiguration());
 					context=new ProjectContext3(settings, context, CollectIDELevelInfo(), false, null, DeploymentStage.c, debuggerSetup);
 				}
-				if (exported.i)
+				if (exported.ToolchainTestRequired)
 				{
 					if (currentSettings.f.i_2)
 					{
-						result.a=true;
+						result.ToolchainTested=true;
 						List<string> testResults;
 						try
 						{
-							context.i(activePageState.h, out testResults);
+							context.ApplyBuildContext(activePageState.BuildContext, out testResults);
 						}
 						catch (Exception ex)
 						{
@@ -84,7 +84,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 							}
 							else if (!MessageDialogs.AskWarning("Toolchain testing failed.\nDo you want to save the settings anyway?", new object[0])) throw;
 						}
-						activePageState.k(null, ProjectOptionFlags.None);
+						activePageState.OnBuildContextChanged(null, ProjectOptionFlags.None);
 					}
 				}
 			}

@@ -36,13 +36,13 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 }
 
                 currentSettings.l(project.l, project);
-                if (saveResult.HasValue && saveResult.Value.a)
+                if (saveResult.HasValue && saveResult.Value.ToolchainTested)
                 {
                     List<string> list_string;
-                    currentSettings.i(activePageState.h, out list_string);
-                    activePageState.k(null, ProjectOptionFlags.None);
+                    currentSettings.ApplyBuildContext(activePageState.BuildContext, out list_string);
+                    activePageState.OnBuildContextChanged(null, ProjectOptionFlags.None);
                 }
-                activePageState.f(project);
+                activePageState.SaveTo(project);
             }
 
             bool saveDeferred = false;
@@ -82,8 +82,8 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     try
                     {
                         List<string> list_string1;
-                        currentSettings.i(activePageState.h, out list_string1);
-                        activePageState.h.r(project);
+                        currentSettings.ApplyBuildContext(activePageState.BuildContext, out list_string1);
+                        activePageState.SaveTo(project);
                     }
                     catch (Exception ex)
                     {

@@ -206,8 +206,8 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     {
                         // The outgoing page is saved before the new one is created, and only when
                         // edits were recorded since the last load. The guard may replace the
-                        // target page, so newpage is re-read from guard.d afterwards.
-                        using (var guard = new EditScope(this) { d = newpage })
+                        // target page, so newpage is re-read from guard.TargetPage afterwards.
+                        using (var guard = new EditScope(this) { TargetPage = newpage })
                         {
                             try
                             {
@@ -219,7 +219,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                                 // new page.
                                 MessageDialogs.HandleException(ex);
                             }
-                            newpage = guard.d;
+                            newpage = guard.TargetPage;
                         }
                     }
                 }

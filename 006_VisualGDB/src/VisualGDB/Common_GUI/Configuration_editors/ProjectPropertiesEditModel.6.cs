@@ -66,7 +66,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
                     // The swap happens inside the scope returned for the old and new pages, so
                     // whatever that scope tracks covers the replacement.
-                    using (scope.c(oldPage, page))
+                    using (scope.ReplacePage(oldPage, page))
                         pages[i] = page;
                 }
                 else

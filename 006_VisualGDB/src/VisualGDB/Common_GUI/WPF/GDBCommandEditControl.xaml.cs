@@ -173,7 +173,7 @@ namespace VisualGDB.Common_GUI.WPF
                 {
                     // A nested call made from inside another guarded update is dropped whole, so
                     // the parameters it was given are ignored.
-                    if (!gate.IsOutermost)
+                    if (!gate.Entered)
                         return;
 
                     // Null input is shown as a default new-instance launch, so the editor always
@@ -378,7 +378,7 @@ namespace VisualGDB.Common_GUI.WPF
                         // custom action rather than the action being edited in place. Assigning
                         // the clone goes through the CustomGDBAction setter and raises change
                         // notification.
-                        if (gate.IsOutermost && LaunchMode == GDBLaunchMode.Custom)
+                        if (gate.Entered && LaunchMode == GDBLaunchMode.Custom)
                         {
                             var newAction = CustomGDBAction?.Clone();
                             if (newAction != null) { newAction.Command = value; CustomGDBAction = newAction; }
@@ -397,7 +397,7 @@ namespace VisualGDB.Common_GUI.WPF
                     _GDBEnvironment = value;
                     using (var gate = _GDBHostPropagator.Enter())
                     {
-                        if (gate.IsOutermost && LaunchMode == GDBLaunchMode.Custom)
+                        if (gate.Entered && LaunchMode == GDBLaunchMode.Custom)
                         {
                             var newAction = CustomGDBAction?.Clone();
                             if (newAction != null) { newAction.Environment = ModifiedEnvirionment.FromStringArray(value); CustomGDBAction = newAction; }
@@ -429,7 +429,7 @@ namespace VisualGDB.Common_GUI.WPF
                     _Dispatcher.BeginInvoke((Action)UpdateDebuggerSettingsWhenChangingHost);
                 using (var gate = _GDBHostPropagator.Enter())
                 {
-                    if (gate.IsOutermost && CustomGDBAction != null)
+                    if (gate.Entered && CustomGDBAction != null)
                     {
                         // Keeps the custom command line's host in step with the chosen debugger
                         // host. A clone is used so that the setter sees a new object.
@@ -472,7 +472,7 @@ namespace VisualGDB.Common_GUI.WPF
                     }
                     using (var gate = _GDBHostPropagator.Enter())
                     {
-                        if (modified && gate.IsOutermost && CustomGDBAction != null)
+                        if (modified && gate.Entered && CustomGDBAction != null)
                         {
                             var newAction = CustomGDBAction?.Clone();
                             if (newAction != null)
@@ -507,7 +507,7 @@ namespace VisualGDB.Common_GUI.WPF
                     {
                         using (var gate = _GDBHostPropagator.Enter())
                         {
-                            if (gate.IsOutermost)
+                            if (gate.Entered)
                             {
                                 try
                                 {
@@ -656,7 +656,7 @@ namespace VisualGDB.Common_GUI.WPF
                         {
                             using (var gate = _GDBHostPropagator.Enter())
                             {
-                                if (gate.IsOutermost)
+                                if (gate.Entered)
                                 {
                                     // A custom action whose host, command or environment differs
                                     // from what the default debugger choice would give forces the

@@ -33,7 +33,7 @@ namespace VisualGDB.Common_GUI.WPF
 		{
 			using (var scope = _Sync.Enter())
 			{
-				if (!scope.IsOutermost)
+				if (!scope.Entered)
 					return;
 
 				// Entry is rebuilt on every controller property change, and SetIfDifferent keeps
@@ -62,7 +62,7 @@ namespace VisualGDB.Common_GUI.WPF
 
 			using (var scope = _Sync.Enter())
 			{
-				if (scope.IsOutermost)
+				if (scope.Entered)
 				{
 					if (e.Property == EntryProperty)
 					{
@@ -372,7 +372,7 @@ namespace VisualGDB.Common_GUI.WPF
 				{
 					// Setting LocalPath or RemotePath below calls this method again, and this
 					// check stops that recursion.
-					if (!scope.IsOutermost)
+					if (!scope.Entered)
 						return;
 
 					switch (Mode)

@@ -84,9 +84,9 @@ namespace VisualGDB.WPF.LinuxKernel
                     // ApplyRemoteHost is reached from the RemoteHost setter, LoadInitialSettings,
                     // ConfigureCacheDirectory and RepairIncompleteReleases; the guard makes a
                     // nested call return at once instead of reloading twice.
-                    using (var tok = _RefreshGuard.TryEnter())
+                    using (var tok = _RefreshGuard.Enter())
                     {
-                        if (!tok.Success)
+                        if (!tok.Entered)
                             return;
                         // Clear both lists before looking up the new cache directory so entries
                         // from the previous machine are never shown against the new one, even if

@@ -63,9 +63,9 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 			base.OnPropertyChanged(e);
 			if (e.Property == ActionProperty)
 			{
-				using (ReentrancyGuard.ReentrancyScope scope = _Sync.TryEnter())
+				using (ReentrancyGuard.ReentrancyScope scope = _Sync.Enter())
 				{
-					if (!scope.Acquired)
+					if (!scope.Entered)
 						return;
 					Controller.Action = e.NewValue as VisualGDBProjectHelpers.AndroidCommandLineAction;
 				}
@@ -77,9 +77,9 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 			if(e.PropertyName == nameof(Controller.DeviceName))
 				ProjectFSAccessor.RegisterFSAccessor(Resources, Controller.DeviceName, null);
 
-			using (ReentrancyGuard.ReentrancyScope scope = _Sync.TryEnter())
+			using (ReentrancyGuard.ReentrancyScope scope = _Sync.Enter())
 			{
-				if (!scope.Acquired)
+				if (!scope.Entered)
 					return;
 				BindingTarget.SetValueOrBind(this, ActionProperty, Controller.Action, SetValueOptions.Current);
 			}

@@ -61,9 +61,9 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 			base.OnPropertyChanged(e);
 			if (e.Property == ActionProperty)
 			{
-				using (ReentrancyGuard.ReentrancyScope scope = _Sync.TryEnter())
+				using (ReentrancyGuard.ReentrancyScope scope = _Sync.Enter())
 				{
-					if (!scope.Acquired)
+					if (!scope.Entered)
 						return;
 					Controller.Action = e.NewValue as VisualGDBProjectHelpers.AndroidFileTransferAction;
 				}
@@ -75,9 +75,9 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 			if (e.PropertyName == nameof(Controller.DeviceName))
 				ProjectFSAccessor.RegisterFSAccessor(Resources, Controller.DeviceName, null);
 
-			using (ReentrancyGuard.ReentrancyScope scope = _Sync.TryEnter())
+			using (ReentrancyGuard.ReentrancyScope scope = _Sync.Enter())
 			{
-				if (!scope.Acquired)
+				if (!scope.Entered)
 					return;
 				BindingTarget.SetValueOrBind(this, ActionProperty, Controller.Action, SetValueOptions.Current);
 			}

@@ -88,7 +88,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
             // Skipped when the change comes from SetRawActions itself. Otherwise the list would be
             // rebuilt and written back while it is still being loaded.
             using (var scope = _Sync.Enter())
-                if (scope.Acquired)
+                if (scope.Entered)
                     UpdateActionList();
         }
 
@@ -144,7 +144,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
             // expanded and highlight state.
             if (e.Property == ActionListProperty)
                 using (var scope = _Sync.Enter())
-                    if (scope.Acquired)
+                    if (scope.Entered)
                         Controller.SetRawActions(e.NewValue as CustomActionList);
         }
 

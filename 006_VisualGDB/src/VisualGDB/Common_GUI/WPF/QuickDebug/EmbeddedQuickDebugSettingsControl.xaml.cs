@@ -50,8 +50,8 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             // The guard is shared with ExportDebugMethod, so configurator events raised during
             // Initialize are not written back into ConfiguredDebugMethod.
             if (e.PropertyName == "SelectedMCU" || e.PropertyName == "ConfiguredDebugMethod" || e.PropertyName == "NoExplicitMCU")
-                using (var b = _DebugMethodConfigBreaker.Begin())
-                    if (b.First)
+                using (var b = _DebugMethodConfigBreaker.Enter())
+                    if (b.Entered)
                     {
                         BSPEngine.LoadedBSP.LoadedMCU mcu = Controller.SelectedMCU?.MCU;
                         if (Controller.NoExplicitMCU)
@@ -71,8 +71,8 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
                 _MCUSelector?.FocusFilter();
 
             if (e.PropertyName == "InitialBreakpoint")
-                using (var b = _InitialBreakpointBreaker.Begin())
-                    if (b.First)
+                using (var b = _InitialBreakpointBreaker.Enter())
+                    if (b.Entered)
                         BindingTarget.SetValueOrBind(this, InitialBreakpointProperty, Controller.InitialBreakpoint, SetValueOptions.Current);
         }
 
@@ -100,8 +100,8 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
         {
             // The guard stops the pushed value from coming back through OnPropertyChanged into
             // Controller.Settings, which would reload everything from the settings just produced.
-            using (var b = _Breaker.Begin())
-                if (b.First)
+            using (var b = _Breaker.Enter())
+                if (b.Entered)
                     BindingTarget.SetValueOrBind(this, SettingsProperty, Controller.Settings, SetValueOptions.Current);
         }
 
@@ -111,12 +111,12 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             // This is the reverse direction, and while it runs, Controller_SettingsChanged skips
             // its push.
             if (e.Property == SettingsProperty)
-                using (var b = _Breaker.Begin())
-                    if (b.First)
+                using (var b = _Breaker.Enter())
+                    if (b.Entered)
                         Controller.Settings = e.NewValue as EmbeddedQuickDebugSettings;
             if (e.Property == InitialBreakpointProperty)
-                using (var b = _InitialBreakpointBreaker.Begin())
-                    if (b.First)
+                using (var b = _InitialBreakpointBreaker.Enter())
+                    if (b.Entered)
                     {
                         Controller.InitialBreakpoint = e.NewValue as string;
                         // The stop mode is derived again from the new breakpoint. The guard is
@@ -128,8 +128,8 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
 
         private void ExportDebugMethod()
         {
-            using (var b = _DebugMethodConfigBreaker.Begin())
-                if (b.First)
+            using (var b = _DebugMethodConfigBreaker.Enter())
+                if (b.Entered)
                     Controller.ConfiguredDebugMethod = debugConfigurator.TryGetConfiguredMethod()?.Context ?? default(DebugMethodReference);
         }
 
@@ -397,8 +397,8 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             /// </summary>
             public void UpdateInitialStopMode()
             {
-                using (var b = _InitialBreakpointRecursionBreaker.Begin())
-                    if (b.First)
+                using (var b = _InitialBreakpointRecursionBreaker.Enter())
+                    if (b.Entered)
                     {
                         if (_StopAtEntryPoint)
                         {
@@ -423,8 +423,8 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             /// </summary>
             public void ApplyInitialStopMode()
             {
-                using (var b = _InitialBreakpointRecursionBreaker.Begin())
-                    if (b.First)
+                using (var b = _InitialBreakpointRecursionBreaker.Enter())
+                    if (b.Entered)
                     {
                         switch (InitialStopMode)
                         {

@@ -10,7 +10,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 {
     internal partial class CMakeBuildPropertyPage : UserControl
     {
-        public partial class ControllerImpl : INotifyPropertyChanged, IBuildPageController, IBuildSettingsSource, IBuildPropertyController
+        public partial class ControllerImpl : INotifyPropertyChanged, IWpfHost, IPropertyPage, IBuildPropertyPageHost
         {
             /// <summary>
             /// Rebinds this page to a new project context; false when there is no context or the

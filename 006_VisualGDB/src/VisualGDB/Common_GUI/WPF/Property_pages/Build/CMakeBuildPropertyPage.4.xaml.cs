@@ -156,7 +156,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
             public Backend.NewToolchainEngine.ManagedToolchain SelectedToolchain => ToolchainController?.SelectedToolchain as Backend.NewToolchainEngine.ManagedToolchain;
 
-            public AutoSizeKind AutoSizeMode => AutoSizeKind.GrowAndShrink2;
+            public AutoSizeKind AutoSizeMode => AutoSizeKind.GrowOnly;
 
             public System.Windows.UIElement WPFControl { get; }
 

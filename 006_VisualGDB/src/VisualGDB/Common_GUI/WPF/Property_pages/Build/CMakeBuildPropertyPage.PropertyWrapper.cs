@@ -11,7 +11,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 {
     internal partial class CMakeBuildPropertyPage : UserControl
     {
-        public partial class ControllerImpl : INotifyPropertyChanged, IBuildPageController, IBuildSettingsSource, IBuildPropertyController
+        public partial class ControllerImpl : INotifyPropertyChanged, IWpfHost, IPropertyPage, IBuildPropertyPageHost
         {
             /// <summary>
             /// Copies saved CMake settings into the page's properties. Returns early, leaving later

@@ -8,7 +8,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build {
 	/// Interaction logic for CMakeBuildPropertyPage.xaml
 	/// </summary>
 	internal partial class CMakeBuildPropertyPage : UserControl {
-		public partial class ControllerImpl : INotifyPropertyChanged, IBuildPageController, IBuildSettingsSource, IBuildPropertyController {
+		public partial class ControllerImpl : INotifyPropertyChanged, IWpfHost, IPropertyPage, IBuildPropertyPageHost {
 			/// <summary>
 			/// Changing the build system offers to rewrite MakeCommand, but only when no settings
 			/// import is running and a make command already exists. The offer is made only if the

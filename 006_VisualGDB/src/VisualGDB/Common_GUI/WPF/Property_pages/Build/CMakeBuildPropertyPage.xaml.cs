@@ -40,7 +40,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 		/// structure where a nested class implements all of the WPF code and then the code-behind class simply provides a set of
 		/// wrappers to call it, similar to how it is done in C#.
 		/// </remarks>
-		public partial class ControllerImpl : INotifyPropertyChanged, IBuildPageController, IBuildSettingsSource, IBuildPropertyController
+		public partial class ControllerImpl : INotifyPropertyChanged, IWpfHost, IPropertyPage, IBuildPropertyPageHost
 		{
 			/// <summary>
 			/// Exports all page parameters to a CMakeBuildSubsystemSettings.

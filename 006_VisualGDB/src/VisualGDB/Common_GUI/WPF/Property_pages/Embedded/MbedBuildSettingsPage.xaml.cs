@@ -25,7 +25,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 			InitializeComponent();
 			DataContext = Controller = new ControllerImpl(this);
 		}
-		public class ControllerImpl : NotifyPropertyChangedImpl, ISettingsPageController, IPropertyPage
+		public class ControllerImpl : NotifyPropertyChangedImpl, IWpfHost, IPropertyPage
 		{
 			private readonly Dispatcher _Dispatcher;
 			/// <summary>
@@ -125,13 +125,13 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 
 			public UIElement WPFControl { get; private set; }
 			public System.Windows.Forms.Control Control { get { return null; } }
-			public AutoSizeOption AutoSizeMode { get { return AutoSizeOption.GrowOnly; } }
+			public AutoSizeKind AutoSizeMode { get { return AutoSizeKind.GrowOnly; } }
 
 			public event SettingsChangedHandler SettingsChanged;
 
-			public void ExportSettings(object settingsObject, ISettingsExportContext ectx)
+			public void ExportSettings(object settingsObject, IProjectServiceHost ectx)
 			{
-				var settings = SettingsAccessors.As<MbedBuildSubsystemSettings>(settingsObject);
+				var settings = TypedCast.Cast<MbedBuildSubsystemSettings>(settingsObject);
 				// Thrown before any field is written, so a settings object without the extension
 				// is left unchanged.
 				var extension = (settings.Extension as MbedBuildSubsystemSettingsExtension) ?? throw new Exception("Missing Mbed build settings extension");
@@ -172,7 +172,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 
 			public void ImportSettings(object settingsObject, object pendingChanges)
 			{
-				var settings = SettingsAccessors.As<MbedBuildSubsystemSettings>(settingsObject);
+				var settings = TypedCast.Cast<MbedBuildSubsystemSettings>(settingsObject);
 				var extension = (settings.Extension as MbedBuildSubsystemSettingsExtension) ?? throw new Exception("Missing Mbed build settings extension");
 
 				try
@@ -233,7 +233,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 				SettingsChanged?.Invoke(this, SettingsEventArgs.Empty);
 			}
 
-			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
+			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, ComponentPair ctx2)
 			{
 				try
 				{
@@ -352,7 +352,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 			}
 		}
 
-		internal class Stub : SettingsAccessors.PropertyPageFactory, IPropertyPageFactory
+		internal class Stub : TypedCast.PathMappingValidatorBase, IPropertyPageProvider2
 		{
 			public Stub()
 			{
@@ -370,7 +370,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 			{
 				get { return "Mbed Project"; }
 			}
-			public new IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
+			public new IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, ComponentPair ctx2)
 			{
 				var page = new MbedBuildSettingsPage();
 				page.Controller.TryUpdateProjectContext(newProjectContext, ctx2);

@@ -41,7 +41,7 @@ namespace VisualGDB.LinuxKernel.GUI.LinuxKernel.PropertyPages
             /// </summary>
             public Control Control => null;
 
-            public AutoSizeKind AutoSizeMode => AutoSizeKind.GrowAndShrink2;
+            public AutoSizeKind AutoSizeMode => AutoSizeKind.GrowOnly;
 
             public event SettingsChangedHandler SettingsChanged;
 

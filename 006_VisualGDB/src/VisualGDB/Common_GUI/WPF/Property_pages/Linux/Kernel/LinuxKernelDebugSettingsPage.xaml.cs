@@ -31,11 +31,11 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 		/// object, ExportSettings writes them back, and every property setter raises both
 		/// PropertyChanged and SettingsChanged.
 		/// </summary>
-		internal class ControllerImpl : ISettingsPageController, IPropertyPage, INotifyPropertyChanged
+		internal class ControllerImpl : IWpfHost, IPropertyPage, INotifyPropertyChanged
 		{
 			LinuxKernelDebugSettingsPage _Page;
 
-			public AutoSizeOption AutoSizeMode { get { return AutoSizeOption.GrowAndShrink; } }
+			public AutoSizeKind AutoSizeMode { get { return AutoSizeKind.GrowAndShrink; } }
 			public UIElement WPFControl => _Page;
 			public System.Windows.Forms.Control Control { get { return null; } }
 
@@ -112,7 +112,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 
 			public void ImportSettings(object settingsObject, object pendingChanges)
 			{
-				var debug = SettingsAccessors.As<LinuxKernelDebugSubsystemSettings>(settingsObject);
+				var debug = TypedCast.Cast<LinuxKernelDebugSubsystemSettings>(settingsObject);
 
 				UseCtrlBreak = debug.GenerateCtrlBreakInsteadOfCtrlC;
 				UseSudo = debug.RunGDBWithSUDO;
@@ -166,9 +166,9 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 				DeploymentDirectory = debug.DeploymentDirectory;
 			}
 
-			public void ExportSettings(object settingsObject, ISettingsExportContext ectx)
+			public void ExportSettings(object settingsObject, IProjectServiceHost ectx)
 			{
-				var debug = SettingsAccessors.As<LinuxKernelDebugSubsystemSettings>(settingsObject);
+				var debug = TypedCast.Cast<LinuxKernelDebugSubsystemSettings>(settingsObject);
 				debug.GenerateCtrlBreakInsteadOfCtrlC = UseCtrlBreak;
 				// Turning the checkbox off stores null, which ImportSettings reads back as "no
 				// custom GDB".
@@ -200,7 +200,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			/// This must run before ImportSettings, because import reads _Context to build the
 			/// debug context for the editors.
 			/// </summary>
-			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
+			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, ComponentPair ctx2)
 			{
 				var project = newProjectContext.FindExtension<ProjectConfiguration>();
 				IsRemoteBuild = project.UseRemoteBuild;
@@ -269,7 +269,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			ProjectContext3 _Context;
 		}
 
-		internal class Stub : SettingsAccessors.PropertyPageFactory, IPropertyPageFactory
+		internal class Stub : TypedCast.PathMappingValidatorBase, IPropertyPageProvider2
 		{
 			/// <summary>
 			/// Decides where this page is placed among the property pages. It sorts after the build
@@ -283,7 +283,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			/// The project context is applied before the controller is returned, so a later
 			/// ImportSettings call can see it.
 			/// </summary>
-			public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
+			public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, ComponentPair ctx2)
 			{
 				var page = new LinuxKernelDebugSettingsPage();
 				page.Controller.TryUpdateProjectContext(newProjectContext, ctx2);

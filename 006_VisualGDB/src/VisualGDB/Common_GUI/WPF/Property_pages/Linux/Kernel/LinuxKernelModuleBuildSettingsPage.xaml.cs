@@ -22,7 +22,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 		/// Controller for the module build page. ImportSettings does nothing until
 		/// TryUpdateProjectContext has supplied a context.
 		/// </summary>
-		internal class ControllerImpl : ISettingsPageController, IPropertyPage, INotifyPropertyChanged
+		internal class ControllerImpl : IWpfHost, IPropertyPage, INotifyPropertyChanged
 		{
 			LinuxKernelModuleBuildSettingsPage _Page;
 			ProjectContext3 _Context;
@@ -46,9 +46,9 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			string _ReferencedKernelProject;
 			KernelIntelliSenseMode _IntelliSenseMode;
 
-			public void ExportSettings(object settingsObject, ISettingsExportContext ectx)
+			public void ExportSettings(object settingsObject, IProjectServiceHost ectx)
 			{
-				var b = SettingsAccessors.As<LinuxKernelModuleBuildSubsystemSettings>(settingsObject);
+				var b = TypedCast.Cast<LinuxKernelModuleBuildSubsystemSettings>(settingsObject);
 				b.VerboseBuild = VerboseMode;
 				
 				// A directory equal to the auto-detected default is saved as null, so the project
@@ -89,7 +89,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 				if (_Context == null)
 					return;
 
-				var build = SettingsAccessors.As<LinuxKernelModuleBuildSubsystemSettings>(settingsObject);
+				var build = TypedCast.Cast<LinuxKernelModuleBuildSubsystemSettings>(settingsObject);
 				if (build == null)
 					return;
 
@@ -134,7 +134,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 				IntelliSenseMode = build.IntelliSenseMode;
 			}
 
-			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
+			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, ComponentPair ctx2)
 			{
 				_Context = newProjectContext;
 				var build = newProjectContext.FindExtension<ProjectConfiguration>();
@@ -195,7 +195,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			public string ProductName => @"VisualKernel";
 			public string KernelProjectFileFilter => @"VisualKernel Kernel Projects and Settings|*.vkrnlproj;*.vkrnlsettings";
 
-			public AutoSizeOption AutoSizeMode { get { return AutoSizeOption.GrowAndShrink; } }
+			public AutoSizeKind AutoSizeMode { get { return AutoSizeKind.GrowAndShrink; } }
 			public UIElement WPFControl => _Page;
 			public System.Windows.Forms.Control Control { get { return null; } }
 
@@ -209,12 +209,12 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			}
 		}
 
-		internal class Stub : SettingsAccessors.PropertyPageFactory, IPropertyPageFactory
+		internal class Stub : TypedCast.PathMappingValidatorBase, IPropertyPageProvider2
 		{
 			public int SortOrder => 0x200000;
 			public string Title => "Module build settings";
 			public System.Drawing.Image Icon => VisualGDB.Properties.Resources.basic_build_32;
-			public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
+			public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, ComponentPair ctx2)
 			{
 				var page = new LinuxKernelModuleBuildSettingsPage();
 				page.Controller.TryUpdateProjectContext(newProjectContext, ctx2);

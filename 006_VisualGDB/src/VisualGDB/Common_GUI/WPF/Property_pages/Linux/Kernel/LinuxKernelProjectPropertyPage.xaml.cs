@@ -23,11 +23,11 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			DataContext = Controller = new ControllerImpl(this);
 		}		
 
-		public class ControllerImpl : NotifyPropertyChangedImpl, IWpfPageController, ISettingsPageController, IPropertyPage
+		public class ControllerImpl : NotifyPropertyChangedImpl, IProjectContextUpdater, IWpfHost, IPropertyPage
 		{
 			public System.Windows.UIElement WPFControl { get; private set; }
 			public System.Windows.Forms.Control Control { get { return null; } }
-			public AutoSizeOption AutoSizeMode { get { return AutoSizeOption.GrowAndShrink; } }
+			public AutoSizeKind AutoSizeMode { get { return AutoSizeKind.GrowAndShrink; } }
 
 			public ControllerImpl(LinuxKernelProjectPropertyPage control)
 			{
@@ -42,9 +42,9 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			/// to null rather than left unchanged when their option is off, so turning an option
 			/// off clears the stored value.
 			/// </summary>
-			public void ExportSettings(object settingsObject, ISettingsExportContext ectx)
+			public void ExportSettings(object settingsObject, IProjectServiceHost ectx)
 			{
-				var settings = SettingsAccessors.As<LinuxKernelProjectSubsystemSettings>(settingsObject);
+				var settings = TypedCast.Cast<LinuxKernelProjectSubsystemSettings>(settingsObject);
 				settings.MainSourceTransferCommand = MainSourceTransferCommand;
 				if (UseAdditionalBuildMachine)
 					settings.BuildHost = AdditionalBuildMachine;
@@ -61,7 +61,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 
 			public void ImportSettings(object settingsObject, object pendingChanges)
 			{
-				var settings = SettingsAccessors.As<LinuxKernelProjectSubsystemSettings>(settingsObject);
+				var settings = TypedCast.Cast<LinuxKernelProjectSubsystemSettings>(settingsObject);
 				// A build host that fails validation is treated as absent, so the page falls back
 				// to building on the target machine.
 				if (RemoteHostSettings.IsValid(settings.BuildHost))
@@ -98,7 +98,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			/// A context that is not a ProjectContext2 is ignored and the previous directory is
 			/// kept. The page still reports success.
 			/// </summary>
-			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
+			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, ComponentPair ctx2)
 			{
 				try
 				{
@@ -172,7 +172,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			public FileSynchronizationViewMode SyncView => _IsDirectAccessFilesystem ? FileSynchronizationViewMode.DirectSSH : FileSynchronizationViewMode.Regular;
 		}
 
-		internal class Stub : SettingsAccessors.PropertyPageFactory, IPropertyPageFactory
+		internal class Stub : TypedCast.PathMappingValidatorBase, IPropertyPageProvider2
 		{
 			/// <summary>
 			/// 1 &lt;&lt; 20 = 1048576.
@@ -181,7 +181,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			public System.Drawing.Image Icon {get { return VisualGDB.Properties.Resources.linuxIcon32; } }
 			public string Title {get { return "Project settings"; } }
 
-			public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, IPropertyPageContext ctx2)
+			public IPropertyPage CreatePropertyPage(ProjectContext3 newProjectContext, ComponentPair ctx2)
 			{
 				var page = new LinuxKernelProjectPropertyPage();
 				page.Controller.TryUpdateProjectContext(newProjectContext, ctx2);

@@ -49,7 +49,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 					using (var raisedEvent = this._TracepointUpdateBreaker.Enter())
 					{
 						this.OnPropertyChanged("SelectedTracepoint");
-						if (raisedEvent.IsOutermost)
+						if (raisedEvent.Entered)
 						{
 							this.SelectedTracepointChanged?.Invoke();
 						}
@@ -101,7 +101,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 				// or event is raised back to the host; from the outside, the full setter runs.
 				using (var raisedEvent = _TracepointUpdateBreaker.Enter())
 				{
-					if (raisedEvent.IsOutermost)
+					if (raisedEvent.Entered)
 					{
 						SelectedTracepoint = tracepoint;
 					}

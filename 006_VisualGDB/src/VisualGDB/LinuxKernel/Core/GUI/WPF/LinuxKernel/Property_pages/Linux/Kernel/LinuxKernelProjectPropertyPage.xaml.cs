@@ -61,7 +61,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 
 			public System.Windows.Forms.Control Control => null;
 
-			public AutoSizeKind AutoSizeMode => AutoSizeKind.GrowAndShrink2;
+			public AutoSizeKind AutoSizeMode => AutoSizeKind.GrowOnly;
 
 			public event SettingsChangedHandler SettingsChanged;
 

@@ -26,7 +26,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 
 			public AutoSizeKind AutoSizeMode
 			{
-				get { return AutoSizeKind.GrowAndShrink2; }
+				get { return AutoSizeKind.GrowOnly; }
 			}
 
 			public System.Windows.UIElement WPFControl
