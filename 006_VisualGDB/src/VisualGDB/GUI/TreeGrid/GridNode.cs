@@ -25,7 +25,7 @@ public class GridNode : INotifyPropertyChanged
 
 	public event PropertyChangedEventHandler PropertyChanged;
 
-	void RaisePropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+	protected void RaisePropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 
 	public string Text
 	{
@@ -349,14 +349,14 @@ public class GridNode : INotifyPropertyChanged
 		/// Replaces count nodes starting at index with the given ones, raising one reset
 		/// notification.
 		/// </summary>
-		public void ReplaceRange(int index, int count, IEnumerable<GridNode> replacement)
+		public void ReplaceRange(int index, int count, params GridNode[] replacement)
 		{
 			_SuppressNotifications = true;
 			try
 			{
 				for (int i = 0; i < count; i++)
 					RemoveAt(index);
-				foreach (var n in replacement ?? Enumerable.Empty<GridNode>())
+				foreach (var n in replacement ?? new GridNode[0])
 					Insert(index++, n);
 			}
 			finally
@@ -372,7 +372,7 @@ public class GridNode : INotifyPropertyChanged
 		public void Sort(Comparison<GridNode> comparison)
 		{
 			var sorted = this.OrderBy(n => n, Comparer<GridNode>.Create(comparison)).ToList();
-			ReplaceRange(0, Count, sorted);
+			ReplaceRange(0, Count, sorted.ToArray());
 		}
 	}
 }

@@ -88,7 +88,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					_Dirs = dirs;
 					EnsureEnumerationStarted = false;
 					foreach (var r in reports)
-						Children.Add(new ReportNode(r));
+						Nodes.Add(new ReportNode(r));
 				}
 
 				/// <summary>
@@ -273,7 +273,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					{
 						if (root.CoversDirectory(dir))
 						{
-							root.Children.Add(new ReportNode(report));
+							root.Nodes.Add(new ReportNode(report));
 							return;
 						}
 					}
@@ -315,7 +315,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 						File.Delete(srcPath);
 						// The node is removed only after the file delete succeeded, so failed
 						// files stay listed.
-						t.Parent?.Children?.Remove(t);
+						t.Parent?.Nodes?.Remove(t);
 					}
 					catch(Exception ex)
 					{

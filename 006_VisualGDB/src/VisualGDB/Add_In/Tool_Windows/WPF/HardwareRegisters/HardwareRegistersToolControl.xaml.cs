@@ -715,7 +715,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                             var state = _Preferences?.HardwareRegisterStateDictionary?.GetOrDefault(groupNode.UniqueID);
                             groupNode.IsFavorite = state?.IsFavorite ?? false;
                             TreeController.Nodes.Add(groupNode);
-                            collection = groupNode.Children;
+                            collection = groupNode.Nodes;
                         }
                         else
                             collection = TreeController.Nodes;
@@ -785,7 +785,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                         registerNode.IsRecent = state.LastUsed > 0;
                     }
 
-                    registerNode.Children.Add(subregisterNode);
+                    registerNode.Nodes.Add(subregisterNode);
                 }
             }
 
@@ -1016,7 +1016,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                     {
                         // Children are cleared and the provider is replaced so a collapsed node
                         // rebuilds its list from the latest snapshot when it is next expanded.
-                        _RegistersNode.Children.Clear();
+                        _RegistersNode.Nodes.Clear();
                         _RegistersNode.ChildProvider = new ChildProvider(ProvideCPURegisterNodes);
                         if (!_RegistersNode.IsCollapsed)
                             _RegistersNode.ChildProvider.Invoke(_RegistersNode);
@@ -1034,7 +1034,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                     // Each CPU register becomes a Register node driven by GDB commands. Values are
                     // read with "p/x $name" and the hex value is taken from the reply. Writes use
                     // "-gdb-set".
-                    node.Children.Add(new NodeBase.Register(this, null, new HardwareRegister
+                    node.Nodes.Add(new NodeBase.Register(this, null, new HardwareRegister
                     {
                         Name = cpuRegister.SymbolName,
                         SizeInBits = cpuRegister.SymbolSize,

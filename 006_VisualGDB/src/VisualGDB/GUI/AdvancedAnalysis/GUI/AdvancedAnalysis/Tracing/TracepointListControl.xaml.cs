@@ -85,7 +85,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 
 			private GridNode.FilterResult ApplyTracepointFilter(Controllers.TracepointNodeBase node, FilterControllerBase.NameFilter filter)
 			{
-				if (filter.IsMatch(node.Text))
+				if (filter.Matches(node.Text))
 				{
 					return GridNode.FilterResult.Shown;
 				}

@@ -64,7 +64,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch
 			{
 				// The whole child list is rebuilt on each change, so existing child nodes are
 				// replaced rather than matched.
-				node.Children.ReplaceRange(0, node.Children.Count, parent.Children.ArraySelect(child => new ChildWatchNode(watchCollection, child, prefix)));
+				node.Nodes.ReplaceRange(0, node.Nodes.Count, parent.Children.ArraySelect(child => new ChildWatchNode(watchCollection, child, prefix)));
 
 				// The handler is attached only on the first call; rebuilds pass false so each
 				// change adds no further subscription.

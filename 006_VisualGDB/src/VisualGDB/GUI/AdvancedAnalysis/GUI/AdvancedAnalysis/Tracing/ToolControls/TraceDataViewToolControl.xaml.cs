@@ -866,7 +866,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 					Controller = controllerImpl;
 					Index = index;
 					foreach (var f in index.Fields.EnsureNotNull())
-						Children.Add(new FieldNode(this, f));
+						Nodes.Add(new FieldNode(this, f));
 				}
 
 				/// <summary>
@@ -926,7 +926,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 					// The index chooses where the new field goes relative to the field it was
 					// dropped on.
 					var idx = Index.TryResolve(field, afterNode?.Field, out int insertIndex);
-					Children.Insert(insertIndex, new FieldNode(this, idx));
+					Nodes.Insert(insertIndex, new FieldNode(this, idx));
 				}
 
 				public override void Delete()
@@ -1012,7 +1012,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 					if (node != null)
 					{
 						// An index left with no fields is deleted with its last field.
-						if (node.Children.Count == 0)
+						if (node.Nodes.Count == 0)
 							node.Delete();
 						node.Controller.SelectedNode = null;
 					}
@@ -1024,7 +1024,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 				void Detach()
 				{
 					Field.Detach();
-					IndexNode.Children.Remove(this);
+					IndexNode.Nodes.Remove(this);
 					IndexNode.Controller.OnLayoutChanged();
 					IndexNode = null;
 				}
@@ -1049,11 +1049,11 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 					Detach();
 					// The target index decides the insert position for the moved field.
 					int idx = ix.Index.Compare(Field, fx?.Field);
-					ix.Children.Insert(idx, this);
+					ix.Nodes.Insert(idx, this);
 					IndexNode = ix;
 					// The source index is deleted only after the field is reattached, so moving
 					// the last field within the same index does not delete that index.
-					if (oldIx.Children.Count == 0)
+					if (oldIx.Nodes.Count == 0)
 						oldIx.Delete();
 				}
 			}

@@ -85,9 +85,9 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 	{
 		// Info-level selections come from this controller itself, so they are ignored here to
 		// avoid echoing them back.
-		if (e.f != LogLevel3.Info)
+		if (e.Reason != LogLevel3.Info)
 		{
-			_SelectedEvent = e.b;
+			_SelectedEvent = e.SelectedEvent;
 			OnPropertyChanged("SelectedEvent");
 		}
 	}
