@@ -10,7 +10,7 @@ using System.Text;
 using System.Threading;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.LinuxKernel;
-using VisualGDB.LinuxKernel.AdvancedProjectSubsystem.KernelReleases;
+using VisualGDB.LinuxKernel.AdvancedProjectSubsystem;
 using VisualGDB.LinuxKernel.GUI.KernelReleaseWizard;
 using static VisualGDB.LinuxKernel.LinuxKernelRules;
 using VisualGDB.LinuxKernel.Subsystems;

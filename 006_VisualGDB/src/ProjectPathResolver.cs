@@ -2,24 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using BSPEngine;
-using BSPEngine.ELFTools;
-using BSPEngine.SDCC;
-using CppEngine.ReverseEngineering;
 using Dravidor;
 using ZalmeZa.Commands;
 using VisualGDB.Builder;
-using VisualGDB.Frameworks;
-using VisualGDB.Integration;
-using VisualGDB.Integration.Legacy;
-using VisualGDB.Integration.VS;
-using VisualGDB.Integration.VS10;
-using VisualGDB.Integration.VS11;
-using VisualGDB.Integration.VS14;
-using VisualGDB.Integration.VSProject;
 using VisualGDB.ProjectEngine;
-using VisualGDB.SerialPortsServices;
-using VisualGDB.SolutionOps;
-using VisualGDB.UtilitySite;
 
 internal class ProjectPathResolver
 {

@@ -9,7 +9,6 @@ using VisualGDB;
 using VisualGDB.Backend;
 using VisualGDB.Backend.AdvancedBuildLogs.Repair;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.Tools.PlatformFixer;
 using Dravidor;
 using ZalmeZa.Commands;
 using MeldeTia.Tools;

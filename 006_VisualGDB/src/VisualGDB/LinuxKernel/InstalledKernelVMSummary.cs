@@ -1,4 +1,4 @@
-using VisualGDB.LinuxKernel.AdvancedProjectSubsystem.KernelReleases;
+using VisualGDB.LinuxKernel.AdvancedProjectSubsystem;
 using VisualGDB.LinuxKernel.GUI.KernelReleaseWizard;
 
 namespace VisualGDB.LinuxKernel

@@ -1,6 +1,6 @@
 using BSPEngine;
 using MeldeTia.Tools;
-using VisualGDB.LinuxKernel.AdvancedProjectSubsystem.KernelReleases;
+using VisualGDB.LinuxKernel.AdvancedProjectSubsystem;
 using VisualGDBExtensibility;
 
 namespace VisualGDB.LinuxKernel

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using System.Windows.Media;
 using VelmeNex.WPF.Basics;
-using VisualGDB.Add_In.Tool_Windows.WPF.LiveWatch;
+using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
 using MeldeTia.Tools;
 
 namespace VisualGDB.WPF

@@ -1,11 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using AlviVia;
-using VisualGDB.RemoteFS;
-using VisualGDB.Options;
 using Dravidor;
 using System.Windows.Threading;
-using VisualGDB.Backend.ProjectManager;
 using GalleRio.GUI;
 using MeldeTia;
 

@@ -3,7 +3,6 @@ using MeldeTia.Tools;
 using System;
 using System.Linq;
 using VelmeNex.WPF.Basics;
-using VisualGDB.Backend.LinuxDeploy;
 
 namespace VisualGDB.Backend.ProjectLoadChecks
 {

@@ -1,5 +1,4 @@
 using ZalmeZa;
-using VisualGDB.Backend.TraceViewer;
 
 namespace VisualGDB.Backend.Subsystems
 {

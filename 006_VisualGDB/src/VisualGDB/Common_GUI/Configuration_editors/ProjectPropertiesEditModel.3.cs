@@ -1,15 +1,9 @@
 using System;
 using VisualGDBExtensibility;
-using VisualGDB.Navigation;
 using System.Windows;
-using VisualGDB.Wizards;
-using VisualGDB.VisualGDBBuid;
-using VisualGDB.UtilityDialogs;
 using Microsoft.Win32;
-using VisualGDB.RemoteConnectionDialogs;
 using VisualGDB.Connections;
 using System.Collections.Generic;
-using VisualGDB.RemoteConnections;
 using System.Windows.Controls;
 using System.Web;
 using System.Windows.Controls.Primitives;
@@ -17,9 +11,6 @@ using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using VisualGDB.ConcurrencyHelpers;
-using VisualGDB.LinuxConfig;
-using VisualGDB.VSIX_UI;
 namespace VisualGDB.Common_GUI.Configuration_editors
 {
 	partial class ProjectPropertiesEditModel : INotifyPropertyChanged, IDisposable

@@ -7,10 +7,8 @@ using System.Windows;
 using System.Collections.ObjectModel;
 using GalleRio;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.Common_GUI.WPF_Utils;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.Common;
 
 namespace VisualGDB.Common_GUI.Configuration_editors
 {

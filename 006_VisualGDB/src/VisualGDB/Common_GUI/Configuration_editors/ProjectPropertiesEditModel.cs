@@ -2,8 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.ComponentModel;
-using VisualGDB.Common.Projects;
-using VisualGDB.Common_GUI.Configuration_editors.ProjectProperties.AlternateDebuggerPage;
 
 namespace VisualGDB.Common_GUI.Configuration_editors
 {

@@ -4,13 +4,8 @@ using VisualGDB.Add_In;
 using VisualGDB.Backend;
 using BSPEngine;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.Common_GUI.ViewModels;
-using VisualGDB.EmbeddedGNUTargetSubsystem;
-using VisualGDB.EmbeddedGNUTargetSubsystem.WPF;
 using VisualGDB.GUI.WPF;
 using VisualGDB.WPF.Wizards;
-using BSPEngine.WPF;
-using WizardUtils = VisualGDB.WPF.Wizards.WizardUtils;
 
 namespace VisualGDB.Common_GUI.WPF
 {

@@ -1,7 +1,7 @@
 using System;
 using VisualGDBExtensibility.LiveWatch;
-using VisualGDB.Add_In.Tool_Windows.WPF.LiveWatch;
-using VisualGDB.Add_In.Tool_Windows.WPF.LiveWatch.LiveWatchNodes;
+using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
+using static VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchNodes;
 using System.Windows.Controls;
 using System.Windows;
 

@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using VisualGDB.Backend;
 using VisualGDB.WPF.Embedded;
-using VisualGDB.Tools;
+using MeldeTia.Tools;
 using VisualGDBScripting.Messaging;
 
 namespace VisualGDB.WPF.Embedded

@@ -1,5 +1,4 @@
 using System.Windows;
-using VisualGDB.Env_Development;
 using SettingsManagement;
 using System.Xml.Serialization;
 

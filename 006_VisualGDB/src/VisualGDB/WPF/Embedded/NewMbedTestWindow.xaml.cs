@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using VelmeNex.WPF.Basics;
 using VisualGDB.Utils;
 using VisualGDB.GUI.WPF;
-using VisualGDB.MiscTypes;
 using Microsoft.Win32;
 
 namespace VisualGDB.WPF.Embedded

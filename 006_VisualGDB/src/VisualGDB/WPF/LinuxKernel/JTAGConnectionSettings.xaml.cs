@@ -7,7 +7,6 @@ using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.LinuxKernel;
 using VisualGDB.Common_GUI.WPF;
 using BSPEngine;
-using VisualGDB.Common_Core;
 using ZalmeZa.Commands;
 
 namespace VisualGDB.WPF.LinuxKernel

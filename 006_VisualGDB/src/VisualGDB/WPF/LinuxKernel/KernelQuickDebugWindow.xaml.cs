@@ -15,8 +15,6 @@ using VisualGDB.LinuxKernel.Subsystems;
 using GDBController;
 using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel;
 using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Kernel;
-using VisualGDB.Common_Core;
-using VisualGDB.WPF.Core.Linux.Kernel;
 
 namespace VisualGDB.WPF.LinuxKernel
 {

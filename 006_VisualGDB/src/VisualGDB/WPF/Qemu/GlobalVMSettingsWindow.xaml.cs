@@ -14,7 +14,6 @@ using MeldeTia.Tools;
 using VelmeNex.WPF.FilesAndLists;
 using System.IO;
 using VisualGDB.Backend;
-using VisualGDB.Backend.VM;
 
 namespace VisualGDB.WPF.Qemu
 {

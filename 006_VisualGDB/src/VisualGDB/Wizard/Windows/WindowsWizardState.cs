@@ -4,7 +4,6 @@ using GalleRio;
 using VisualGDB.Backend.Subsystems;
 using VisualGDBProjectHelpers;
 using System.Xml.Serialization;
-using VisualGDB.Backend.Win;
 using BSPEngine;
 using System.IO;
 using VisualGDB.Backend.Subsystems.Project;

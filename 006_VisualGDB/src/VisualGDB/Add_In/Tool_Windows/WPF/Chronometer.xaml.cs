@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using GalleRio.GUI;
-using VisualGDB.Backend.ProjectManager;
 using VisualGDB.Backend.Subsystems;
 using Dravidor;
 

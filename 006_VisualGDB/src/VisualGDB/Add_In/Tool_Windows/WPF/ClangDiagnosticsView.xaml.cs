@@ -2,12 +2,9 @@ using System.Windows;
 using System.Windows.Controls;
 using VisualGDBExtensibility;
 using AlviVia;
-using VisualGDB.Options;
 using System.Windows.Threading;
-using VisualGDB.Backend.ProjectManager;
 using VisualGDB.Backend.Subsystems;
 using MeldeTia.ToonStrudel;
-using VisualGDB.RemoteFS;
 using Dravidor;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF

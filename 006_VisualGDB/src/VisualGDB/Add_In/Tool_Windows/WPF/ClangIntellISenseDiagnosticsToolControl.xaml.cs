@@ -9,7 +9,6 @@ using GalleRio;
 using GalleRio.CppEngine;
 using GalleRio.GUI;
 using GalleRio.IntelliSense;
-using GalleRio.ProjectTools;
 using VisualGDB.Common_GUI.WPF;
 using Expression = System.Linq.Expressions.Expression;
 

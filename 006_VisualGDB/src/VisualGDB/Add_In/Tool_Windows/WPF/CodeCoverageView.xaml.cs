@@ -3,9 +3,7 @@ using System.Windows.Controls;
 using System.Windows;
 using System.Xml.Serialization;
 using VelmeNex.WPF.SmartTextEditors;
-using VisualGDB.Backend.ProjectManager;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.CodeCoverage;
 using GalleRio.GUI;
 using AlviVia;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using VisualGDB.Backend.Embedded.MemoryExplorer;
-using VisualGDB.WPF.Controls.UtilizationBarControl;
 using VisualGDBExtensibility;
 using MeldeTia.Tools;
 using System.ComponentModel;

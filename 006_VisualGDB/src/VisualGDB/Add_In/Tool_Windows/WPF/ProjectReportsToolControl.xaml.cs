@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Dynamic;
-using System.Framework.GUI.WPF;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;

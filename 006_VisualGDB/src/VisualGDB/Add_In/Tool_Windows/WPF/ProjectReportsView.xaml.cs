@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using VisualGDB.Backend.ProjectManager;
 using VisualGDBExtensibility;
 using MeldeTia;
 using GalleRio.GUI;

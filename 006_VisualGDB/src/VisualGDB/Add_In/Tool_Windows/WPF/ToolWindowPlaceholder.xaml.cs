@@ -1,5 +1,4 @@
 using System;
-using System.Framework.GUI.WPF;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using MeldeTia.Tools;
 using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.Subsystems.Build;
-using VisualGDB.Backend.Subsystems.Build.DeviceFilesCache;
 using VisualGDB.WPF.Controls;
 using MeldeTia;
 using VisualGDB.AutoTests;

@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using VisualGDB.GDBCommandExecutors;
 using VisualGDBProjectHelpers;
 using VisualGDBExtensibility;
 

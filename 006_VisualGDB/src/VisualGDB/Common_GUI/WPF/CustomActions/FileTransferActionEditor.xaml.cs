@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using VelmeNex.WPF.Basics;
-using VisualGDB.VisualStudio;
 
 namespace VisualGDB.Common_GUI.WPF.CustomActions
 {

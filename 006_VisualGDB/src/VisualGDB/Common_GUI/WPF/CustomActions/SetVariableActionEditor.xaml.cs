@@ -3,7 +3,6 @@ using ZalmeZa.Commands;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using VisualGDB.VisualStudio;
 
 namespace VisualGDB.Common_GUI.WPF.CustomActions
 {

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using VelmeNex.WPF.Basics;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.Backend.Subsystems.Common;
 using MeldeTia.Tools;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages

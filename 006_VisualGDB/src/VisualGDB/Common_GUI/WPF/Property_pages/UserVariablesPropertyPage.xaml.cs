@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using MeldeTia.Tools;
 using VelmeNex.WPF.Basics;
-using VisualGDB.Backend.Subsystems.Common;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Properties;
 using VisualGDBExtensibility;

@@ -6,17 +6,13 @@ using System.Xml.Serialization;
 using ZalmeZa.Commands;
 using BSPEngine;
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.Backend.FeatureDetection;
 using VisualGDB.Add_In;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
-using VisualGDB.Backend.NewToolchainEngine.Detection;
 using VisualGDB.Utils;
 using System.Windows;
 using VisualGDB.Common_GUI.WPF;
-using BSPEngine.WPF;
 using VisualGDB.WPF.Wizards.Embedded.Mbed;
 using VisualGDB.LinuxKernel.AdvancedProjectSubsystem;
-using VisualGDB.EmbeddedGNUTargetSubsystem;
 using VisualGDB.VM;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.mbed

@@ -12,7 +12,7 @@ using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch;
 using VisualGDBExtensibility;
 using VisualGDBExtensibility.LiveWatch;
-using Adornments = VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch.Adornments;
+using Adornments = VisualGDB.WPF.Adornments;
 using MeldeTia.Tools;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using VelmeNex.WPF.Basics;
 using VisualGDB.Backend;
-using VisualGDB.Backend.Packaging;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.WPF;
 using VisualGDB.LinuxKernel.GUI.KernelReleaseWizard;

@@ -1,5 +1,4 @@
 using BSPEngine;
-using Microsoft.VisualStudio.TestTools.UnitTesting;
 using MeldeTia.Tools;
 using System;
 using System.Diagnostics.CodeAnalysis;
@@ -13,7 +12,6 @@ using VisualGDB.Backend;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.GUI.WPF;
 using VisualGDB.TestEngine;
-using VisualGDB.UnitTests;
 using VisualGDB.Wizard;
 using VisualGDB.Wizard.Embedded;
 using VisualGDB.Wizard.Windows;

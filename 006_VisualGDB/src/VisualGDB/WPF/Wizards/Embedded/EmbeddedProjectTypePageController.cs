@@ -13,7 +13,6 @@ using VisualGDB.TestEngine;
 using VisualGDB.Wizard.Windows;
 using VisualGDB.Wizard.Embedded;
 using VisualGDB.Wizard;
-using Microsoft.VisualStudio.TestTools.UnitTesting;
 using System.ComponentModel;
 using BSPEngine;
 using System.Diagnostics.CodeAnalysis;

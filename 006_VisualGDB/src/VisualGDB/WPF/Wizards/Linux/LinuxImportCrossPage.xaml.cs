@@ -4,7 +4,6 @@ using ZalmeZa.Commands;
 using System;
 using System.IO;
 using System.Windows.Controls;
-using VisualGDB.ui.PathMapping;
 
 namespace VisualGDB.WPF.Wizards.Linux
 {

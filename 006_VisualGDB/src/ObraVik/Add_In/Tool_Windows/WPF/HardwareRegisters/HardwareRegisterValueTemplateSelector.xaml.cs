@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using static ObraVik.Add_In.Tool_Windows.WPF.HardwareRegisters.HardwareRegistersToolControl;
+using static VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters.HardwareRegistersToolControl;
 
 namespace ObraVik.Add_In.Tool_Windows.WPF.HardwareRegisters
 {

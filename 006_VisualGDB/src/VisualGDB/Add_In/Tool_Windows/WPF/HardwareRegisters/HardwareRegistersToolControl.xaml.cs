@@ -19,14 +19,11 @@ using MeldeTia.Tools;
 using GalleRio.GUI;
 using VelmeNex.WPF.SmartTextEditors;
 using VisualGDBExpressions;
-using VisualGDB.Subsystems.Debugging.Launch;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Backend;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDBExtensibility;
 using VisualGDBExtensibility.LiveWatch;
-using VisualGDB.Backend.WPF;
-using VisualGDB.Common_GUI.WPF.DependencyEditor;
 using System.CodeDom;
 using System.Management;
 

@@ -9,17 +9,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using VisualGDB.JSON.Protocol.RealTimeWatch;
 using System.ComponentModel;
-using VisualGDB.JSON.Protocol;
 using System.Collections.ObjectModel;
-using VisualGDB.UI.Interfaces;
 using System.Windows.Media;
-using VisualGDB.Add_In.Settings;
-using VisualGDB.Add_In.Localization;
 using GalleRio.GUI;
-using VisualGDB.Add_In.Cores;
-using static VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.WatchColumHeader;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
 {

@@ -5,13 +5,9 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using VisualGDB.Add_ins.CMake;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using VisualGDB.Common.Common_GUI.Exporter;
-using VisualGDB.Common.Common_GUI.WPF;
 using VisualGDB.Backend;
 using VisualGDB.Backend.NewToolchainEngine;
-using VisualGDB.Common.Common_GUI.CMake;
 
 #endregion
 

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using VelmeNex.WPF.FilesAndLists;
 using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Cache;
-using VisualGDB.Core.CMakeClient.CMakeIncludes;
 using MeldeTia.Tools;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Build

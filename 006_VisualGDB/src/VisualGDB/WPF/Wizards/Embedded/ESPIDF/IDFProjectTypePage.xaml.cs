@@ -2,7 +2,6 @@ using System;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using VelmeNex.WPF.FilesAndLists;
-using VisualGDB.WPF.Wizards.Embedded.MCUXpresso;
 using System.IO;
 
 namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF

@@ -15,7 +15,7 @@ using VisualGDBProjectHelpers;
 using static VelmeNex.WPF.FilesAndLists.BasicListEditor;
 using VisualGDB.WPF.Wizards.Linux.SourceDisposition;
 using static VisualGDB.WPF.Wizards.Linux.SourceDisposition.WizardMountSetupControl;
-using static VisualGDB.Common_GUI.WPF.FolderMappingVisualizer;
+using static VisualGDB.WPF.Wizards.FolderMappingVisualizer;
 
 namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 {

@@ -7,6 +7,8 @@ using VisualGDB.LinuxKernel;
 using System.ComponentModel;
 using VisualGDB.LinuxKernel.Subsystems;
 
+using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel;
+
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 {
 	public partial class LinuxKernelModuleBuildSettingsPage : UserControl

@@ -4,9 +4,6 @@ using Dravidor;
 using Microsoft.Win32;
 using VisualGDBExtensibility;
 using VisualGDB;
-using VisualGDB.ToolchainSupport;
-using VisualGDB.ToolchainSupport.LLVM;
-using VisualGDB.Formats;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 {

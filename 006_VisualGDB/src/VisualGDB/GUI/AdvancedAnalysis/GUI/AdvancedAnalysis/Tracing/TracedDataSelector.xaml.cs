@@ -15,7 +15,6 @@ using VisualGDBExtensibility;
 using VisualGDBAdvanced.Extensibility;
 using System.IO;
 using System.Xml.Serialization;
-using VisualGDB.EventLogging;
 using DataExtensions = MeldeTia.Tools.DataExtensions;
 using VisualGDB.Add_In;
 

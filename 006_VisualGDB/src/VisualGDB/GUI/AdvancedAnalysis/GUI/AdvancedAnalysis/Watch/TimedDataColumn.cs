@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using VisualGDB.Backend.AdvancedAnalysis;
-using VisualGDB.Backend.AdvancedAnalysis.CortexExpressions;
 using MeldeTia.Tools;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch

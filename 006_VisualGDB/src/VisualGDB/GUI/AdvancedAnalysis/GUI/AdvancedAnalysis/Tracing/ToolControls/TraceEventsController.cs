@@ -4,7 +4,6 @@ using System.Linq;
 using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Tools;
 using VisualGDBExtensibility;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls;
