@@ -181,7 +181,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandler, De
 {
     public object ItemTypeTag => null;
 
-    public SourceFolderNode(ProjectBase host, IItemBase filesConfig) : base(host, filesConfig.q, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open, filesConfig)
+    public SourceFolderNode(ProjectBase host, IItemBase filesConfig) : base(host, filesConfig.DisplayName, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open, filesConfig)
     {
         Toolchain = this;
         Context = this;
@@ -194,7 +194,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandler, De
     {
         // Every child file takes the ordering key of its parent set, so files from one set sort
         // together.
-        return parentItem.e_2().Select(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(f, parentItem, AccessFlags4.None) { Order = parentItem.j }).ToArray();
+        return parentItem.GetChildren().Select(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(f, parentItem, AccessFlags4.None) { Order = parentItem.SortOrder }).ToArray();
     }
 
     public bool? QueryCommandState(object a)

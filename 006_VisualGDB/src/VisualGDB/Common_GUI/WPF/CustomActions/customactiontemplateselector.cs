@@ -1,6 +1,6 @@
 using System.Windows.Controls;
 using System.Windows;
-using CustomActionListEditor.ControllerImpl;
+using static VisualGDB.Common_GUI.WPF.CustomActions.CustomActionListEditor.ControllerImpl;
 using ZalmeZa.Commands;
 using VisualGDBProjectHelpers;
 

@@ -69,10 +69,10 @@ namespace VisualGDB.WPF.Wizards.Linux
 				return null;
 			}
 
-			public override void PreparePage(ActivationMode activationMode)
+			public override void PreparePage(PageBase.ActivationMode activationMode)
 			{
 				base.PreparePage(activationMode);
-				if (activationMode == ActivationMode.Activate && HostHelpers.AppServices.ShowDiagnostics)
+				if (activationMode == PageBase.ActivationMode.Activate && HostHelpers.AppServices.ShowDiagnostics)
 				{
 					MessageDialogs.ShowTestCompleted();
 				}

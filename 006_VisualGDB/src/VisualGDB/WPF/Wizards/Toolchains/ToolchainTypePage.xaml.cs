@@ -123,7 +123,7 @@ namespace VisualGDB.WPF.Wizards.Toolchains
 				return base.CheckInputsAndReturnErrorIfAny();
 			}
 
-			public override void CommitPage(CommitMode commitMode)
+			public override void CommitPage(PageBase.CommitMode commitMode)
 			{
 				base.CommitPage(commitMode);
 			}

@@ -193,11 +193,11 @@ namespace VisualGDB.WPF.Wizards.Windows
 				}
 			}
 
-			public override void CommitPage(CommitMode commitMode)
+			public override void CommitPage(PageBase.CommitMode commitMode)
 			{
 				// The toolchain test runs only on finish and only if no result is cached. The
 				// selection is saved to the registry first, even if the test later throws.
-				if (commitMode == CommitMode.Finish)
+				if (commitMode == PageBase.CommitMode.Finish)
 				{
 					ToolchainController.SaveToRegistry();
 					if (ToolchainTestResult == null)

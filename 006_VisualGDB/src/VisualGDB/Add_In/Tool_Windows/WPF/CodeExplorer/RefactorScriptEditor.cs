@@ -12,7 +12,7 @@ using System.Windows.Shapes;
 using MeldeTia.Tools;
 using MeldeTia;
 using GalleRio.CppEngine;
-using Controller;
+using static TextBuffer;
 using VelmeNex.WPF.Basics;
 using Brush = System.Drawing.Brush;
 using Keys = System.Windows.Forms.Keys;

@@ -27,6 +27,8 @@ using VisualGDBExtensibility.LiveWatch;
 using System.CodeDom;
 using System.Management;
 
+using ObraVik.Add_In.Tool_Windows.WPF.HardwareRegisters;
+
 namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
 {
     /// <summary>

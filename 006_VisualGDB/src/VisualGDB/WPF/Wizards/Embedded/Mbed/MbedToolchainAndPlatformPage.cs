@@ -83,22 +83,22 @@ namespace VisualGDB.WPF.Wizards.Embedded.Mbed
             {
             }
 
-            public override void PreparePage(PageTypes.PageActivationMode activationMode)
+            public override void PreparePage(PageBase.ActivationMode activationMode)
             {
                 base.PreparePage(activationMode);
                 // The toolchain list is built only on the first activation; later activations keep
                 // the existing controller and its selection.
-                if ((activationMode == PageTypes.PageActivationMode.Activate) && (ToolchainController == null))
+                if ((activationMode == PageBase.ActivationMode.Activate) && (ToolchainController == null))
                     RescanToolchains();
             }
 
-            public override void CommitPage(PageTypes.PageCommitMode commitMode)
+            public override void CommitPage(PageBase.CommitMode commitMode)
             {
                 base.CommitPage(commitMode);
 
                 // The selection is saved only when moving forward, so going back or cancelling
                 // leaves the stored choice unchanged.
-                if(commitMode == PageTypes.PageCommitMode.Forward)
+                if(commitMode == PageBase.CommitMode.Advance)
                     ToolchainController?.SaveToRegistry();
             }
 

@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 
 using VisualGDB.Backend.AdvancedAnalysis;
+using VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 {
