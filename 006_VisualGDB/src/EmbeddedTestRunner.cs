@@ -8,6 +8,7 @@ using MeldeTia.Tools;
 using GDBController;
 using VisualGDBExpressions;
 using VisualGDB.TestEngine.TestReportingProtocolReader;
+using VisualGDB.Add_In.Tool_Windows.WPF;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Backend.Embedded.IntegrationTests;
 using VisualGDB;
