@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using VisualKernel;
 using VisualTTY;
 using VisualTTY.Backend;
 using VisualTTY.DeviceTerminal;

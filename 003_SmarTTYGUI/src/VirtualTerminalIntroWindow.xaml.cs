@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using VisualKernel.Resources;
 using VisualTTY;
 using SmarTTY.Properties;
 

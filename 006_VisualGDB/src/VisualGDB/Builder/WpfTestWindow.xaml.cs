@@ -7,7 +7,6 @@ using Dravidor;
 using VelmeNex.WPF.Basics;
 using VelmeNex.WPF.SmartTextEditors;
 using VisualGDB.Utils;
-using XceedControls;
 
 namespace VisualGDB.Builder
 {

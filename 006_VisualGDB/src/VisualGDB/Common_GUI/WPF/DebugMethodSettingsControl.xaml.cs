@@ -8,7 +8,6 @@ using VelmeNex.WPF.Basics;
 using VisualGDB.Common_GUI.WPF.DebugMethods;
 using BSPEngine;
 using System.Reflection;
-using PackageWindows;
 using GalleRio;
 using MeldeTia.Tools;
 using System.IO;

@@ -14,7 +14,6 @@ using Dravidor;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
 using MeldeTia.Window;
-using VisualKernel;
 using MeldeTia;
 
 namespace VisualGDB.WPF.Embedded

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using VisualGDB.Backend;
 using VisualGDB.WPF.Embedded;
 using MeldeTia.Tools;
-using VisualGDBScripting.Messaging;
 
 namespace VisualGDB.WPF.Embedded
 {

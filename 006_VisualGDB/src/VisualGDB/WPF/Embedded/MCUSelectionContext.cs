@@ -1,5 +1,4 @@
 using System.Windows;
-using SettingsManagement;
 using System.Xml.Serialization;
 
 using BSPEngine;

@@ -8,8 +8,6 @@ using VelmeNex.WPF.Basics;
 using VirtualMachineController;
 using VirtualMachineController.Interfaces;
 using VisualGDB.GUI.WPF;
-using VisualKernel;
-using VisualKernel.Qemu.VM;
 using MeldeTia.Tools;
 using VelmeNex.WPF.FilesAndLists;
 using System.IO;

@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using Dravidor;
 using Process = System.Diagnostics.Process;
 using System.Xml.Serialization;
-using Xceed.Wpf.AvalonDock.Converters;
 using VisualGDB.Backend.Subsystems;
 using MeldeTia.Caching;
 

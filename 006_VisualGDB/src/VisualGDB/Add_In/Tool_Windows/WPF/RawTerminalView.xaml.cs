@@ -6,7 +6,6 @@ using System.Windows.Interop;
 using Dravidor;
 using GalleRio.GUI;
 using AlviVia;
-using DependencyPropertyGenerator;
 using GalleRio;
 using MeldeTia.ANSI;
 

@@ -9,7 +9,6 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Utils;
 using static VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
 using VisualGDBExtensibility;
-using VisualKernel;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF
 {

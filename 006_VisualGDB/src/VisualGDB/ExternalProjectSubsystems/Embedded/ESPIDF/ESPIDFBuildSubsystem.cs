@@ -18,7 +18,6 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VisualGDB.Utils;
 using static VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
 using VisualGDBExtensibility;
-using VisualKernel;
 using MeldeTia.Tools;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF

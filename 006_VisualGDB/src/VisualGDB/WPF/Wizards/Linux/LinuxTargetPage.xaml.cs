@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System;
 using System.Windows.Controls;
 using VisualGDB.Utils;
-using VisualStudioIntegration;
 
 namespace VisualGDB.WPF.Wizards.Linux
 {

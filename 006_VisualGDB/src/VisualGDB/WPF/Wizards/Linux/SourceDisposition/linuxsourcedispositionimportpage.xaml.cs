@@ -5,7 +5,6 @@ using ManagedLibSSH2;
 using ManagedLibSSH2.QuickSync;
 using ZalmeZa.Commands;
 using MeldeTia.Tools;
-using VisualGDBCommon_GUI.WPFMarkup;
 using VisualGDB.Wizard.Linux;
 using VelmeNex.WPF;
 using System.Windows;

@@ -12,7 +12,6 @@ using VelmeNex.WPF;
 using VelmeNex.WPF.SmartTextEditors;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 using VisualGDBExtensibility;
-using VisualGDBAdvanced.Extensibility;
 using System.IO;
 using System.Xml.Serialization;
 using DataExtensions = MeldeTia.Tools.DataExtensions;
