@@ -5,9 +5,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using System.Text;
-using LanlaLix.Interfaces;
-using LanlaLix.Helpers;
-using LanlaLix.Code;
 using MeldeTia.Tools;
 
 namespace LanlaLix.GUI
@@ -465,7 +462,7 @@ namespace LanlaLix.GUI
 					// An entry that is not found directly is also searched for one level down,
 					// among the children of line rows. The line row is then expanded so the match
 					// becomes visible.
-					var linenode = nodes.Where(n => (n.Tag as ICallTreeNode)?.Type == CallTreeNodeType.Line).SelectMany(n => n.GetChildNodes().Select(c => new { n, c })).FirstOrDefault(n => (n.c.Tag as ICallTreeNode)?.UniqueID == entry);
+					var linenode = nodes.Where(n => (n.Tag as ICallTreeNode)?.Type == CallTreeNodeType.Line).SelectMany(n => n.MaterializeChildren().Select(c => new { n, c })).FirstOrDefault(n => (n.c.Tag as ICallTreeNode)?.UniqueID == entry);
 					if (linenode?.c == null)
 						break;
 					linenode.n.IsCollapsed = false;

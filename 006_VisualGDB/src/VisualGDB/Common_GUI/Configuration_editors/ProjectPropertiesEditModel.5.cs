@@ -7,10 +7,8 @@ using System.Windows;
 using System.Collections.ObjectModel;
 using GalleRio;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.Common_GUI.WPF_Utils;
 using VisualGDB.Common_GUI.WPF.Property_pages;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.Common;
 
 namespace VisualGDB.Common_GUI.Configuration_editors
 {
@@ -206,8 +204,8 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     {
                         // The outgoing page is saved before the new one is created, and only when
                         // edits were recorded since the last load. The guard may replace the
-                        // target page, so newpage is re-read from guard.d afterwards.
-                        using (var guard = new EditScope(this) { d = newpage })
+                        // target page, so newpage is re-read from guard.TargetPage afterwards.
+                        using (var guard = new EditScope(this) { TargetPage = newpage })
                         {
                             try
                             {
@@ -219,7 +217,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                                 // new page.
                                 MessageDialogs.HandleException(ex);
                             }
-                            newpage = guard.d;
+                            newpage = guard.TargetPage;
                         }
                     }
                 }

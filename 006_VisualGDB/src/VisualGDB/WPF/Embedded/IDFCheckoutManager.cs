@@ -8,8 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using VisualGDB.Backend;
 using VisualGDB.WPF.Embedded;
-using VisualGDB.Tools;
-using VisualGDBScripting.Messaging;
+using MeldeTia.Tools;
 
 namespace VisualGDB.WPF.Embedded
 {

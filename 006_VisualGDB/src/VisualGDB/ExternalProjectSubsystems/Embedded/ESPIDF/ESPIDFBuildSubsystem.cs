@@ -12,18 +12,12 @@ using VisualGDB.Backend;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.Common_GUI.WPF.AdvancedNewProject;
-using VisualGDB.Common_GUI.WPF.Graphics;
 using VisualGDB.Common_GUI.WPF.Property_pages.Embedded;
 using VisualGDB.Common_GUI.WPF.Toolchains;
-using VisualGDB.CompilablePOCOs;
-using VisualGDB.ExternalProjectSubsystems.Base;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VisualGDB.Utils;
-using VisualGDB.WPF.Common;
 using static VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
 using VisualGDBExtensibility;
-using VisualKernel;
 using MeldeTia.Tools;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF

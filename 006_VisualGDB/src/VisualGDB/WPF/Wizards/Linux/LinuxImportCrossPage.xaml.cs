@@ -4,7 +4,6 @@ using ZalmeZa.Commands;
 using System;
 using System.IO;
 using System.Windows.Controls;
-using VisualGDB.ui.PathMapping;
 
 namespace VisualGDB.WPF.Wizards.Linux
 {
@@ -70,10 +69,10 @@ namespace VisualGDB.WPF.Wizards.Linux
 				return null;
 			}
 
-			public override void PreparePage(ActivationMode activationMode)
+			public override void PreparePage(PageBase.ActivationMode activationMode)
 			{
 				base.PreparePage(activationMode);
-				if (activationMode == ActivationMode.Activate && HostHelpers.AppServices.ShowDiagnostics)
+				if (activationMode == PageBase.ActivationMode.Activate && HostHelpers.AppServices.ShowDiagnostics)
 				{
 					MessageDialogs.ShowTestCompleted();
 				}

@@ -6,18 +6,8 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using MeldeTia.Tools;
-using VisualGDB.Backend.ExternalTools.CMake;
 using VisualGDB.Backend.Subsystems.Build.CMake;
-using VisualGDB.Common;
-using VisualGDB.Common.Platform;
-using VisualGDB.Common_GUI.WPF.Controls;
-using VisualGDB.Common_GUI.WPF.Property_Pages;
 using VisualGDB.Common_GUI.WPF.Property_pages;
-using VisualGDB.Common_GUI.WPF.Property_pages.Helpers;
-using VisualGDB.Common_GUI.WPF.Property_pages.IncludeDirectories;
-using VisualGDB.Common_GUI.WPF.Property_pages.Sources;
-using VisualGDB.VisualStudio.ConnectionUI.EmbeddedSystemsExtension.PropertyPages;
-using VisualGDB.VisualStudio.ToolchainPropertyPages.ToolchainIntegration;
 using VisualKernelCore.UI_Helpers.Helper_Controls.Property_pages.CMake;
 using VisualKernelCore.UI_Helpers.Helper_Controls.Property_pages.SourceList;
 using VisualKernelCore.UI_Helpers.Helper_Controls.Property_Pages.IncludeDirectories;
@@ -40,7 +30,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 		/// structure where a nested class implements all of the WPF code and then the code-behind class simply provides a set of
 		/// wrappers to call it, similar to how it is done in C#.
 		/// </remarks>
-		public partial class ControllerImpl : INotifyPropertyChanged, IBuildPageController, IBuildSettingsSource, IBuildPropertyController
+		public partial class ControllerImpl : INotifyPropertyChanged, IWpfHost, IPropertyPage, IBuildPropertyPageHost
 		{
 			/// <summary>
 			/// Exports all page parameters to a CMakeBuildSubsystemSettings.

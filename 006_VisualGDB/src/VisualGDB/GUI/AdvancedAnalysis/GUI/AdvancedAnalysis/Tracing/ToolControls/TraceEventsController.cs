@@ -4,7 +4,6 @@ using System.Linq;
 using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Tools;
 using VisualGDBExtensibility;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls;
@@ -85,9 +84,9 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 	{
 		// Info-level selections come from this controller itself, so they are ignored here to
 		// avoid echoing them back.
-		if (e.f != LogLevel3.Info)
+		if (e.Reason != LogLevel3.Info)
 		{
-			_SelectedEvent = e.b;
+			_SelectedEvent = e.SelectedEvent;
 			OnPropertyChanged("SelectedEvent");
 		}
 	}
