@@ -11,15 +11,3 @@ public interface IBuildPropertyPageHost
 
 	ManagedToolchain SelectedToolchain { get; }
 }
-using System.Collections.Generic;
-using VisualGDB.Backend.NewToolchainEngine;
-
-/// <summary>
-/// A build settings page as the path mapping of its include directories sees it: the toolchain
-/// chosen on the page and the compiler and linker flags that may name a sysroot.
-/// </summary>
-internal interface IBuildPropertyPageHost
-{
-	IEnumerable<string> AllCompilerAndLinkerFlagsRelatedToSysroot { get; }
-	ManagedToolchain SelectedToolchain { get; }
-}

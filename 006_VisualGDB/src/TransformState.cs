@@ -1,14 +1,4 @@
 /// <summary>
-/// What a transformer of tool output found in a line besides its text: a progress value (0 to 1)
-/// when HasProgress is set, and whether the line was consumed, so that it is not shown.
-/// </summary>
-internal struct TransformState
-{
-	public bool HasProgress;
-	public double Progress;
-	public bool Consumed;
-}
-/// <summary>
 /// What the line filters of a build log (ITransformer) report about the line they looked at:
 /// whether it carried build progress (d), the progress as a fraction from 0 to 1 (c, negative
 /// for none), the text to show with it (b, null for the default) and whether the line itself is
