@@ -1174,52 +1174,52 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     }
     private partial class SolutionExplorerPropertyWrapper : r5 {
         [System.ComponentModel.Category("Sorting/Grouping")]
-        [nq1("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
+        [PropertyDisplay("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
         public bool GroupSourcesByTypes {
             get { return this._Settings.GroupSourcesByTypes; }
             set { this._Settings.GroupSourcesByTypes = value; }
         } //GroupSourcesByTypes
-        [nq1("Group Sources By Paths", "If enabled, sources from multiple directories will be grouped according to their directories.")]
+        [PropertyDisplay("Group Sources By Paths", "If enabled, sources from multiple directories will be grouped according to their directories.")]
         [System.ComponentModel.Category("Sorting/Grouping")]
         public bool GroupSourcesByPaths {
             get { return this._Settings.GroupSourcesByPaths; }
             set { this._Settings.GroupSourcesByPaths = value; }
         } //GroupSourcesByPaths
-        [nq1("Group Targets By Paths", "If enabled, targets from multiple directories will be grouped according to their directories.")]
+        [PropertyDisplay("Group Targets By Paths", "If enabled, targets from multiple directories will be grouped according to their directories.")]
         [System.ComponentModel.Category("Sorting/Grouping")]
         public bool GroupTargetsByPaths {
             get { return this._Settings.GroupTargetsByPaths; }
             set { this._Settings.GroupTargetsByPaths = value; }
         } //GroupTargetsByPaths
 
-        [nq1("Sort Targets By Name", "If enabled, targets will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+        [PropertyDisplay("Sort Targets By Name", "If enabled, targets will be shown in the alphabetic order (regardless of the order reported by CMake)")]
         [System.ComponentModel.Category("Sorting/Grouping")]
         public bool SortTargetsByNames {
             get { return this._Settings.SortTargetsByName; }
             set { this._Settings.SortTargetsByName = value; }
         } //SortTargetsByNames
 
-        [nq1("Sort Sources By Name", "If enabled, sources will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+        [PropertyDisplay("Sort Sources By Name", "If enabled, sources will be shown in the alphabetic order (regardless of the order reported by CMake)")]
         [System.ComponentModel.Category("Sorting/Grouping")]
         public bool SortSourcesByNames {
             get { return this._Settings.SortSourcesByName; }
             set { this._Settings.SortSourcesByName = value; }
         } //SortSourcesByNames
 
-        [nq1("Reload Project Automatically", "Automatically reload the project if CMake reports it as outdated.")]
+        [PropertyDisplay("Reload Project Automatically", "Automatically reload the project if CMake reports it as outdated.")]
         [System.ComponentModel.Category("Up-to-date Checks")]
         public bool AutoRefreshProject {
             get { return this._Settings.AutoRefreshProject; }
             set { this._Settings.AutoRefreshProject = value; }
         } //AutoRefreshProject
-        [nq1("Rely on CMake up-to-date Check", "If this option is enabled, VisualKernel will query CMake whether the project is up-to-date and will skip the build if it is.")]
+        [PropertyDisplay("Rely on CMake up-to-date Check", "If this option is enabled, VisualKernel will query CMake whether the project is up-to-date and will skip the build if it is.")]
         [System.ComponentModel.Category("Up-to-date Checks")]
         public bool UseCMakeUpToDateCheck {
             get { return this._Settings.UseCMakeUpToDateCheck; }
             set { this._Settings.UseCMakeUpToDateCheck = value; }
         } //UseCMakeUpToDateCheck
 
-        [nq1("Hide Redundant Targets", "This option allows hiding CMake targets that are reported multiple types within different projects (this normally happens when one CMake-level project references another one)")]
+        [PropertyDisplay("Hide Redundant Targets", "This option allows hiding CMake targets that are reported multiple types within different projects (this normally happens when one CMake-level project references another one)")]
         [System.ComponentModel.Category("Usability")]
         public CMakeBuildSubsystemSettings.RedundantTargetHideMode RedundantTargetMode {
             get { return this._Settings.RedundantTargetMode; }

@@ -279,13 +279,13 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         {
         }
 
-        [nq1("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
+        [PropertyDisplay("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
         public string DebuggedApplication => _Target.k.i;
 
-        [nq1("Command Line Arguments", "Specifies the arguments to the target. The be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
+        [PropertyDisplay("Command Line Arguments", "Specifies the arguments to the target. The be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
         public string DebugArguments { get => _Settings.Arguments; set => _Settings.Arguments = value; }
 
-        [nq1("Working Directory", "Specifies the working directory when launching the target. Will be subsitituted to $(SelectedCMakeTargetLaunchDir) when this target is debugged. Empty value defaults to the directory where the target is located.")]
+        [PropertyDisplay("Working Directory", "Specifies the working directory when launching the target. Will be subsitituted to $(SelectedCMakeTargetLaunchDir) when this target is debugged. Empty value defaults to the directory where the target is located.")]
         public string WorkingDirectory { get => _Settings.WorkingDirectory; set => _Settings.WorkingDirectory = value; }
 
         public void EndCommit()
@@ -321,19 +321,19 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         {
         }
 
-        [nq1("Build Path", "Specifies the path to the target on the build machine.")]
+        [PropertyDisplay("Build Path", "Specifies the path to the target on the build machine.")]
         public string BuildPath => _Target.k.i;
 
-        [nq1("Deployment Path", "Specifies the path where the target will be deployed.")]
+        [PropertyDisplay("Deployment Path", "Specifies the path where the target will be deployed.")]
         public string DeploymentPath { get => _Settings.Path ?? "$(DeployDir)/%(FileName)"; set => _Settings.Path = value; }
 
-        [nq1("Deployment Mode", "Specifies how the target will be deployed.")]
+        [PropertyDisplay("Deployment Mode", "Specifies how the target will be deployed.")]
         public RemoteDebugSubsystemSettings.DeploymentCondition DeploymentMode { get => _Settings.Mode; set => _Settings.Mode = value; }
 
-        [nq1("Deploy If Not Referenced", "If this setting is enabled, the target will be deployed even if it's not referenced by the target that is being debugged.")]
+        [PropertyDisplay("Deploy If Not Referenced", "If this setting is enabled, the target will be deployed even if it's not referenced by the target that is being debugged.")]
         public bool DeployIfNotSpecificallyReferenced { get => _Settings.DeployIfNotSpecificallyReferenced; set => _Settings.DeployIfNotSpecificallyReferenced = value; }
 
-        [nq1("Deploy Versioned Binaries", "If this setting is enabled, the versioned copy of the library (libNAME.so.version) will be deployed as well.")]
+        [PropertyDisplay("Deploy Versioned Binaries", "If this setting is enabled, the versioned copy of the library (libNAME.so.version) will be deployed as well.")]
         public bool DeployVersionedBinaries { get => !_Settings.DoNotDeployVersionedBinaries; set => _Settings.DoNotDeployVersionedBinaries = !value; }
 
         public void EndCommit()
