@@ -5,7 +5,7 @@ public partial class TempFileWriter : IDisposable
 {
 	public partial class FileWriterSession : FileWriterBase, IDisposable
 	{
-		private class OwnedFileStream : OwningStreamBase
+		private class OwnedFileStream : WrappedStream
 		{
 			readonly string path;
 
