@@ -2,7 +2,7 @@
 /// Shown in place of the project tree when loading fails; the item path is taken from the error
 /// node's UniqueID.
 /// </summary>
-class ArduinoExceptionPlaceholderNode : ModelFailureNode
+class ArduinoExceptionPlaceholderNode : ProjectNodeBase
 {
     private LibraryListNode _ErrorNode;
 
