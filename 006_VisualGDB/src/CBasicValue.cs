@@ -542,7 +542,7 @@ public class SourceSearch
         }
     }
 
-    private class FileContentProvider : VanillaCompilationContext
+    private class FileContentProvider : EvaluatorContext
     {
         public string ReadSegment(string name, int lineIndex, int charIndex)
         {
