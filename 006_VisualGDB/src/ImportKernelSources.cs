@@ -380,7 +380,7 @@ public struct KernelTargetSettings
     public RemoteHostSettings EffectiveHost => HasBuildHost ? BuildHost : TargetHost;
     public bool HasBuildHost => RemoteHostSettings.IsValid(BuildHost);
 
-    public static KernelTargetSettings ResolveKernelTarget(VisualGDB.LinuxKernel.KnownKernelTarget target, KernelResolveMode mode)
+    public static KernelTargetSettings ResolveKernelTarget(KnownKernelTarget target, KernelResolveMode mode)
     {
         KernelTargetSettings rs = new KernelTargetSettings()
         {
