@@ -10,7 +10,6 @@ using VisualGDB.Utils;
 using VisualGDB.Utils.buildLogging.impl;
 using VisualGDB.Utils.ExternalTools;
 using VisualGDB.Utils.Global_settings;
-using WinSCP;
 
 class KernelModuleTools
 {

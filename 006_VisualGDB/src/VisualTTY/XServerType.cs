@@ -1,0 +1,11 @@
+namespace VisualTTY
+{
+	/// <summary>
+	/// Which X server a terminal session forwards X11 programs to: none, or one the user set up.
+	/// </summary>
+	public enum XServerType
+	{
+		None,
+		Custom,
+	}
+}
