@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using MeldeTia.Tools;
 using BSPEngine;
 using System.Linq;
-using BSPGenerationTools;
 using VisualGDB.Backend.BSPAPI.MCUMonitor;
 using VisualGDB.Backend.BSPAPI;
 using VisualGDB.Backend.AdvancedBuildLogs.Repair;

@@ -3,7 +3,6 @@ using VisualGDB.Integration.VS10;
 using VisualGDB.Integration;
 using VisualGDB.Integration.VS11;
 using VisualGDB.Integration.VS14;
-using BSPGenerationTools.Diagnostics;
 using VisualGDB.Integration.Legacy;
 using VisualGDB.Integration.VSProject;
 using ZalmeZa.Commands;

@@ -7,7 +7,7 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 	/// A folder of the project tree that exists only in the project settings: it groups files
 	/// (kept as paths, not moved on disk) and may hold further virtual folders.
 	/// </summary>
-	public class VirtualSourceFolder
+	public partial class VirtualSourceFolder
 	{
 		public string Name;
 		public List<VirtualSourceFolder> Subfolders = new List<VirtualSourceFolder>();
