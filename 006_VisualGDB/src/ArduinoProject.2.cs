@@ -891,12 +891,12 @@ internal partial class ArduinoProject : ProjectBase,
 						cml.Sketch.Invocations = cml.Sketch.Invocations.Except(new[] { found }).PrependSlow(found).ToArray();
 				}
 
-				BuildRules.BuildRuleGroup src = new BuildRules.BuildRuleGroup
+				BuildGraph.BuildNode src = new BuildGraph.BuildNode
 				{
 					b = args.ToArray(),
 					g = false,
 					e = m.f.b(ArduinoProject.StripQuotes(output)),
-					d = CreateSketchRules(m.f, cml.Sketch.Invocations.First(), cml) ?? new List<BuildRules.BuildRule>(),
+					d = CreateSketchRules(m.f, cml.Sketch.Invocations.First(), cml) ?? new List<BuildGraph.BuildCommand>(),
 					i = new w52
 					{
 						c_2 = h.SketchSettings.OtherFiles.Select(s => m.f.b(s)).ToArray(),
@@ -910,7 +910,7 @@ internal partial class ArduinoProject : ProjectBase,
 						if (!File.Exists(ii.q))
 							continue;
 
-						src.d.Add(new BuildRules.BuildRule(new BuildRules.BuildRuleArguments
+						src.d.Add(new BuildGraph.BuildCommand(new BuildGraph.CommandArgumentSet
 						{
 							d = ii,
 							b = m.f.b(inv.InputFile + ".o"),
@@ -922,7 +922,7 @@ internal partial class ArduinoProject : ProjectBase,
 						l62.p1.m(ex, "failed to parse additional Arduino inputs");
 					}
 
-				((TargetGroup)m).c = new BuildRules();
+				((TargetGroup)m).c = new BuildGraph();
 				((TargetGroup)m).c.f[src.e] = src;
 				((TargetGroup)m).b = src;
 
@@ -1006,19 +1006,19 @@ internal partial class ArduinoProject : ProjectBase,
 							bkb.a(s);
 				}
 
-				BuildRules.BuildRuleGroup src = new BuildRules.BuildRuleGroup
+				BuildGraph.BuildNode src = new BuildGraph.BuildNode
 				{
 					b = new string[0],
 					g = false,
 					e = ms.f.b(this.GetDefaultOutputPath()),
-					d = CreateSketchRules(ms.f, null, null) ?? new List<BuildRules.BuildRule>(),
+					d = CreateSketchRules(ms.f, null, null) ?? new List<BuildGraph.BuildCommand>(),
 					i = new w52()
 					{
 						c_2 = h.SketchSettings.OtherFiles.Select(file => ms.f.b(file)).ToArray(),
 					},
 				};
 
-				((TargetGroup)ms).c = new BuildRules();
+				((TargetGroup)ms).c = new BuildGraph();
 				((TargetGroup)ms).c.f[src.e] = src;
 				((TargetGroup)ms).b = src;
 
@@ -1044,9 +1044,9 @@ internal partial class ArduinoProject : ProjectBase,
 				File.WriteAllText(path, text);
 		}
 
-		List<BuildRules.BuildRule> CreateSketchRules(PathResolver resolver, ArduinoCodeModel.GCCInvocation invocation, ArduinoCodeModel model)
+		List<BuildGraph.BuildCommand> CreateSketchRules(PathResolver resolver, ArduinoCodeModel.GCCInvocation invocation, ArduinoCodeModel model)
 		{
-			var result = new List<BuildRules.BuildRule>();
+			var result = new List<BuildGraph.BuildCommand>();
 			var dir = ((qf2)bkc).d;
 			var protoPath = Path.Combine(dir, "GeneratedPrototypes.h");
 
@@ -1078,10 +1078,10 @@ internal partial class ArduinoProject : ProjectBase,
 					// The index is zero-padded to two digits. For example, the third sketch gets
 					// "context_02_...".
 					var outputHeader = Path.Combine(dir, $"context_{index:d2}_{ov.c(s)}.h");
-					result.Add(new BuildRules.BuildRule
+					result.Add(new BuildGraph.BuildCommand
 					{
 						bvr = sketchFile,
-						c = new BuildRules.BuildRuleArguments()
+						c = new BuildGraph.CommandArgumentSet()
 						{
 							a = new[] { "-include", outputHeader }.Concat((invocation?.Arguments).EnsureNotNull()).ToList(),
 							d = sketchFile,
@@ -1101,7 +1101,7 @@ internal partial class ArduinoProject : ProjectBase,
 			return result;
 		}
 
-		BuildRules.BuildRuleGroup CreateLibraryGroup(ArduinoCodeModel.Library library, bool isCore)
+		BuildGraph.BuildNode CreateLibraryGroup(ArduinoCodeModel.Library library, bool isCore)
 		{
 			PathResolver dir = new PathResolver(library.SourceDirectory, v52.b);
 			var headers = new List<SourceFile>();
@@ -1116,19 +1116,19 @@ internal partial class ArduinoProject : ProjectBase,
 				l62.l1.m(ex, "Failed to discover headers for " + library.Name);
 			}
 
-			return new BuildRules.BuildRuleGroup()
+			return new BuildGraph.BuildNode()
 			{
 				g = true,
-				d = library.Invocations?.Select(inv => new BuildRules.BuildRule()
+				d = library.Invocations?.Select(inv => new BuildGraph.BuildCommand()
 				{
 					bvr = dir.b(inv.InputFile),
-					c = new BuildRules.BuildRuleArguments()
+					c = new BuildGraph.CommandArgumentSet()
 					{
 						a = inv.Arguments.EnsureNotNull().ToList(),
 						d = dir.b(ArduinoProject.StripQuotes(inv.InputFile)),
 						b = dir.b(ArduinoProject.StripQuotes(inv.ObjectFile)),
 					},
-				}).ToList() ?? new List<BuildRules.BuildRule>(),
+				}).ToList() ?? new List<BuildGraph.BuildCommand>(),
 				i = new rz2()
 				{
 					a = isCore,

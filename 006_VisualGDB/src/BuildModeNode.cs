@@ -1,4 +1,5 @@
-internal class BuildModeNode : BuildModeNodeBase
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
+internal class BuildModeNode : ProjectTreeNode
 {
 	public BuildModeNode(KernelProject project) : base(project, new BuildModeCommandHandler(project))
 	{
@@ -19,18 +20,18 @@ internal class BuildModeNode : BuildModeNodeBase
 		}
 	}
 
-	private class DebugBuildModeItem : BuildModeNodeBase.BuildModeItemBase
+	private class DebugBuildModeItem : ProjectTreeNode.LoadingNodeBase
 	{
 		public DebugBuildModeItem(CommandHandlerBase handler) : base(handler)
 		{
 		}
 
-		public override IconReference ItemIcon
+		public override OptionalInt Metadata
 		{
-			get { return IconReference.FromIndex(1); }
+			get { return OptionalInt.FromInt(1); }
 		}
 
-		public override bool Activate()
+		public override bool Validate2()
 		{
 			// The action is started and disposed straight away; the using block has no body.
 			using (Services.ConnectionFactory.Instance.StartAction(SessionAction.Debug, true))
@@ -40,18 +41,18 @@ internal class BuildModeNode : BuildModeNodeBase
 		}
 	}
 
-	private class ReleaseBuildModeItem : BuildModeNodeBase.BuildModeActionBase
+	private class ReleaseBuildModeItem : ProjectTreeNode.ErrorNodeBase
 	{
 		public ReleaseBuildModeItem(CommandHandlerBase handler) : base(handler)
 		{
 		}
 
-		public override IconReference ItemIcon
+		public override OptionalInt Metadata
 		{
-			get { return IconReference.FromIndex(2); }
+			get { return OptionalInt.FromInt(2); }
 		}
 
-		public override bool Activate()
+		public override bool Validate2()
 		{
 			// This starts SessionAction.Debug as well, the same action as the debug item.
 			using (Services.ConnectionFactory.Instance.StartAction(SessionAction.Debug, true))

@@ -248,7 +248,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return (item as TargetContextInfo)?.Target?.RuleGroup?.FullPath ?? item?.FullPath;
 	}
 
-	private static BuildRules.BuildRuleGroup GetRuleGroup(ProjectItem item)
+	private static BuildGraph.BuildNode GetRuleGroup(ProjectItem item)
 	{
 		var group = (item as TargetContextInfo)?.Target?.RuleGroup;
 		if (group == null)
@@ -269,7 +269,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return CreateComponentInfo(parent);
 	}
 
-	public ComponentInfo CreateComponentInfo(BuildRules.BuildRuleGroup group)
+	public ComponentInfo CreateComponentInfo(BuildGraph.BuildNode group)
 	{
 		var afi = group.Extension as EspIdfComponentRecord ?? throw new Exception("Could not locate an IDF component record");
 
@@ -290,7 +290,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		allowUIRefresh = false;
 		var componentFile = GetComponentInfo((arg.Node as ProjectNodeBase)?.Item);
 		var fileDirectory = PathHelpers.GetDirectoryName(arg.Path);
-		var remainingFiles = componentFile.RuleGroup.GetRules(BuildRules.RuleKind.All)
+		var remainingFiles = componentFile.RuleGroup.GetRules(BuildGraph.BuildPhase.All)
 			.Select(rule => rule.Source.File)
 			.Where(file => StringComparer.InvariantCultureIgnoreCase.Compare(PathHelpers.GetDirectoryName(file.FullPath), fileDirectory) == 0)
 			.Select(file => file.FullPath)

@@ -1,3 +1,4 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using System.Collections.Generic;
 using System.Linq;
 using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
@@ -77,7 +78,7 @@ internal class TargetGroupNode : yk<CMakeProject, CMakeIcons.ImageIndex, Message
     }
 }
 
-internal class ConfigurationSelector : BuildModeNodeBase
+internal class ConfigurationSelector : ProjectTreeNode
 {
     public ConfigurationSelector(CMakeProject project) : base(project, new CommandHandler(project))
     {
@@ -98,15 +99,15 @@ internal class ConfigurationSelector : BuildModeNodeBase
         }
     }
 
-    private class PrimaryModeAction : BuildModeItemBase
+    private class PrimaryModeAction : ProjectTreeNode.LoadingNodeBase
     {
         public PrimaryModeAction(CommandHandlerBase handler) : base(handler)
         {
         }
 
-        public override IconReference Icon => IconReference.d(1);
+        public override OptionalInt Metadata => OptionalInt.FromInt(1);
 
-        public override bool Activate()
+        public override bool Validate2()
         {
             // The object returned by a2_2 is disposed right away; the call happens only for its
             // side effect.
@@ -117,15 +118,15 @@ internal class ConfigurationSelector : BuildModeNodeBase
         }
     }
 
-    private class SecondaryModeAction : BuildModeActionBase
+    private class SecondaryModeAction : ProjectTreeNode.ErrorNodeBase
     {
         public SecondaryModeAction(CommandHandlerBase handler) : base(handler)
         {
         }
 
-        public override IconReference Icon => IconReference.d(2);
+        public override OptionalInt Metadata => OptionalInt.FromInt(2);
 
-        public override bool Activate()
+        public override bool Validate2()
         {
             using (Services.ConnectionFactory.q.a2_2(SessionAction.c, true))
             {

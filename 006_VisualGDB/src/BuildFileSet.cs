@@ -1,0 +1,24 @@
+using VisualGDB.Core.CMakeClient;
+
+/// <summary>
+/// The files CMake read while configuring a project (its CMakeLists.txt files, included scripts,
+/// toolchain files), with the project's source directory that relative paths start from. The
+/// project tree shows them under "CMake Files". The one-letter members are the names older callers
+/// use.
+/// </summary>
+public class BuildFileSet
+{
+	public readonly string SourceDirectory;
+	public readonly CMakeFileAPIModel.Files.Input[] Inputs;
+
+	public BuildFileSet(string sourceDirectory, CMakeFileAPIModel.Files.Input[] inputs)
+	{
+		SourceDirectory = sourceDirectory;
+		Inputs = inputs ?? new CMakeFileAPIModel.Files.Input[0];
+	}
+
+	public CMakeFileAPIModel.Files.Input[] a => Inputs;
+	public string b => SourceDirectory;
+
+	public override string ToString() => SourceDirectory;
+}
