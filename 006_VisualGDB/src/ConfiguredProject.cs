@@ -883,9 +883,9 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			}
 		}
 
-		public CodeModelResult BuildCodeModel(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> flags, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
+		public CodeModelBuildResult BuildCodeModel(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> flags, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
 		{
-			CodeModelResult result = new CodeModelResult
+			CodeModelBuildResult result = new CodeModelBuildResult
 			{
 				b = new List<ProjectCompilerFlags>(),
 				f = new Dictionary<string, ProjectCompilerFlags>(),

@@ -761,9 +761,9 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
             return _context?.IsIncluded(path, _hostPattern) ?? false;
         }
 
-        public CodeModelSetup BuildCodeModel(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> remoteChecks, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
+        public CodeModelBuildResult BuildCodeModel(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> remoteChecks, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
         {
-            CodeModelSetup setup = new CodeModelSetup()
+            CodeModelBuildResult setup = new CodeModelBuildResult()
             {
                 Files = new List<CompilerFlagSet>(),
                 FilesByPath = new Dictionary<string, CompilerFlagSet>(),

@@ -593,9 +593,9 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		}
 		public bool IsSourceIncluded(string a)
 			=>context?.IsToolchainPath(a,hostCache)??false;
-		public CodeModelResult BuildCodeModel(CFLAGSFilters d,SourceFileCollection a,Dictionary<string,bool>e,IntelliSenseSetupProgressObject b,JalsaVioProfile c)
+		public CodeModelBuildResult BuildCodeModel(CFLAGSFilters d,SourceFileCollection a,Dictionary<string,bool>e,IntelliSenseSetupProgressObject b,JalsaVioProfile c)
 		{
-			var a0=new CodeModelResult();
+			var a0=new CodeModelBuildResult();
 			a0.Flags=new List<ProjectCompilerFlags>();
 			a0.FlagsByFile=new Dictionary<string,ProjectCompilerFlags>();
 			a0.IsComplete=true;
