@@ -93,7 +93,7 @@ internal class AndroidProject : CMakeProject
 
 			using (var logger = new EditLogger())
 			{
-				SourceEditor.AddSourceFiles(target.Target, new ComponentSource[] { new PathMatcher(target.Target.sourceDirectory, Paths.Compilable).ForFile("gdbserver_launcher.c") }, logger, null);
+				SourceEditor.AddSourceFiles(target.Target, new ChildItemNode[] { new PathMatcher(target.Target.sourceDirectory, Paths.Compilable).ForFile("gdbserver_launcher.c") }, logger, null);
 			}
 
 			CMakeSubsystemBase.TargetEditSession settings = target.GetTargetModel();

@@ -98,13 +98,13 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		}
 		else {
 			string[] selectedPaths;
-			ComponentSource[] array = Env.l2(Env.b2(mainDirectory.d("components")), "CMake files|CMakeLists.txt", Env.b2(mainDirectory.f), out selectedPaths);
+			ChildItemNode[] array = Env.l2(Env.b2(mainDirectory.d("components")), "CMake files|CMakeLists.txt", Env.b2(mainDirectory.f), out selectedPaths);
 			string selectedFile;
 			if (array == null) {
 				selectedFile = null;
 			}
 			else {
-				ComponentSource componentSource = array.FirstOrDefault<ComponentSource>();
+				ChildItemNode componentSource = array.FirstOrDefault<ChildItemNode>();
 				selectedFile = componentSource?.j;
 			}
 			if (selectedFile == null) {
@@ -272,15 +272,15 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		return srcList;
 	}
 
-	public override void AddSourceFiles(CMakeServerClient.Message.Reply.CodeModel.Target target, ComponentSource[] inputs, lk2 lockBehavior, VirtualSourceFolder parentFolder) {
+	public override void AddSourceFiles(CMakeServerClient.Message.Reply.CodeModel.Target target, ChildItemNode[] inputs, lk2 lockBehavior, VirtualSourceFolder parentFolder) {
 		CMakeVariable srcList = GetOrCreateSourceList(ref target);
 		ComponentEntry entry = o1(target, false);
 
 		// Null entries become "" so the set holds only strings. Inputs that are already listed are
 		// skipped, which avoids duplicates.
 		HashSet<string> fileNames = srcList.o.Select(v => v.q ?? "").ToHashSet(null);
-		List<ComponentSource> newInputs = new List<ComponentSource>();
-		foreach (ComponentSource input in inputs) {
+		List<ChildItemNode> newInputs = new List<ChildItemNode>();
+		foreach (ChildItemNode input in inputs) {
 			if (!fileNames.Contains(input.j)) {
 				newInputs.Add(input);
 
@@ -298,7 +298,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		if (parentFolder != null) {
 			// Every input is placed in the folder, including inputs that were already in the
 			// source list.
-			foreach (ComponentSource input in inputs) {
+			foreach (ChildItemNode input in inputs) {
 				parentFolder.Files.Add(input.j);
 			}
 		}

@@ -1137,7 +1137,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 							}
 							else
 							{
-								ComponentSource[] found;
+								ChildItemNode[] found;
 								if (source.Recursive)
 									found = bmi.x(dir).Where(source.IsMatch).Select(file => source.Matcher.b(file)).ToArray();
 								else
@@ -1764,14 +1764,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	private abstract class HeaderDiscoveryBase
 	{
-		public readonly List<ComponentSource> Found;
+		public readonly List<ChildItemNode> Found;
 		public readonly PathMatcher Matcher;
 		public readonly string[] Directories;
 		public readonly bool Recursive;
 
 		protected HeaderDiscoveryBase(PathMatcher matcher, string[] directories, bool recursive)
 		{
-			Found = new List<ComponentSource>();
+			Found = new List<ChildItemNode>();
 			Matcher = matcher;
 			Directories = directories;
 			Recursive = recursive;

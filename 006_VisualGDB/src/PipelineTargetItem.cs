@@ -150,7 +150,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		{
 			// Headers already listed as sources or added files are skipped, so a header never
 			// shows up twice.
-			HashSet<ComponentSource> existingPaths = items.Select(a => a.DecomposedRelativePath).ToHashSet(null);
+			HashSet<ChildItemNode> existingPaths = items.Select(a => a.DecomposedRelativePath).ToHashSet(null);
 			items = items.Concat(Target.DiscoveredHeaders.Where(a => !existingPaths.Contains(a)).Select(a => new ItemDescriptor(a.RelativeTo(sourceFolder), this))).ToArray();
 		}
 
