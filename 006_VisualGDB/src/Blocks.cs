@@ -176,7 +176,7 @@ public class LabelStatement: HeaderStatement
 
 public class AccessSpecifierStatement: HeaderStatement
 {
-	public AccessSpecifierStatement(AccessNode s): base(s, s.f, default(Tokens.Token))
+	public AccessSpecifierStatement(PairNode s): base(s, s.f, default(Tokens.Token))
 	{
 	}
 
@@ -225,8 +225,8 @@ public class HeaderStatement: Statement
 		if(declaration is LabelNode)
 			return new LabelStatement(declaration as LabelNode);
 
-		if(declaration is AccessNode)
-			return new AccessSpecifierStatement(declaration as AccessNode);
+		if(declaration is PairNode)
+			return new AccessSpecifierStatement(declaration as PairNode);
 
 		if(s.r.g == ";" || s.r.g == "else")
 		{

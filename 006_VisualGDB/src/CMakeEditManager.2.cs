@@ -458,7 +458,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
         return false;
     }
 
-    public virtual cx1 RenameSourceFile(ProjectModel.BuildTarget c, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.FileNode r, string k)
+    public virtual FileOperation RenameSourceFile(ProjectModel.BuildTarget c, SourceNodeBase<ProjectBase, zz.ImageIndex, ProjectModel.BuildTarget>.FileNode r, string k)
     {
         var baseName = r.f;
         var stripped = GetSourcePath(c, r.v1, true) ?? baseName;
@@ -500,7 +500,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
             }
         }
 
-        cx1 rv;
+        FileOperation rv;
         // A null or empty new name means delete. Any other value means rename within the same
         // directory.
         if (!k.IsNullOrEmpty())
@@ -508,7 +508,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
             var newReference = new wm2(baseName, null);
             newReference.c = k;
 
-            rv = default(cx1);
+            rv = default(FileOperation);
             rv.c = ((l03)a4).o(c.p + "/" + baseName);
             rv.b = ((l03)a4).o(c.p + "/" + newReference.ToString());
             if (a4.a_6 == null)
@@ -529,7 +529,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
         }
         else
         {
-            rv = default(cx1);
+            rv = default(FileOperation);
             rv.c = ((l03)a4).o(c.p + "/" + baseName);
             rv.b = default(ItemUri);
             if (a4.a_6 == null)

@@ -212,7 +212,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 
 	public void RaiseNodeEvent(ExpandTarget a)
 	{
-		EventHandler<bk> handler = ConfigurationChanged;
+		EventHandler<BuildEventArgs> handler = ConfigurationChanged;
 		if (handler == null)
 		{
 			return;
@@ -331,13 +331,13 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 
 	public event ib StateChanged;
 
-	public event EventHandler<bk> ConfigurationChanged;
+	public event EventHandler<BuildEventArgs> ConfigurationChanged;
 
 	public event EventHandler ItemsChanged;
 
 	public event EventHandler<jg> TreeChanged;
 
-	protected override IDELevelProjectInfoForBuilding CreateBuildInfo(in1 b, bk a)
+	protected override IDELevelProjectInfoForBuilding CreateBuildInfo(in1 b, BuildEventArgs a)
 	{
 		return new BuildProjectInfo
 		{
@@ -999,7 +999,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		public ExpandTarget? Target;
 	}
 
-	private class NodeEventArgs : bk
+	private class NodeEventArgs : BuildEventArgs
 	{
 		public ExpandTarget Target;
 	}

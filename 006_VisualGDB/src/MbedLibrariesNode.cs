@@ -261,7 +261,7 @@ partial class MbedLibrariesNode : q72
 			_Log = DebugLog.q.h_2?.m1_2(LogChannel.a, true);
 		}
 
-		public void LineReceived(xt1 session, ag1 stream, string line)
+		public void LineReceived(xt1 session, ReceiveSource stream, string line)
 		{
 			_Log?.b_2(line);
 			a12.m1.f(line);

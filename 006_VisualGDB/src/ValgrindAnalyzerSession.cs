@@ -88,7 +88,7 @@ class ValgrindAnalyzerSession: c41
 		return null;
 	}
 
-	void HandleRawGdbOutput(string data, ag1 s)
+	void HandleRawGdbOutput(string data, ReceiveSource s)
 	{
 		try 
 		{
