@@ -1811,9 +1811,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			return false;
 		}
 
-		public FallbackHandler CreateReference()
+		public ProjectModel.ResourceDirectory CreateReference()
 		{
-			return new FallbackHandler { b = Found.ToArray(), a = Recursive, c = Directories };
+			return new ProjectModel.ResourceDirectory { b = Found.ToArray(), a = Recursive, c = Directories };
 		}
 	}
 

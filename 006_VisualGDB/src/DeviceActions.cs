@@ -18,7 +18,33 @@ internal static class DeviceActions
 	public class LaunchSettings
 	{
 		public AdbCommand.DeviceInfo Device;
+		public string PackageName;
+		/// <summary>The app's process ID on the device; 0 when unknown.</summary>
 		public int AdbProcessID;
+		/// <summary>The local port forwarded to the device's gdbserver platform.</summary>
+		public int Port;
+		/// <summary>The local port forwarded to the app's gdbserver.</summary>
+		public int AdbPort;
+		/// <summary>Where the app's native libraries with symbols are on this machine.</summary>
+		public string ApplicationSymbolsPath;
+		public string ExecutablesDir;
+		/// <summary>The Java side to resume once the native side is attached; null when none waits.</summary>
+		public ec1.LaunchConfiguration JavaDebugTarget;
+		/// <summary>The linker breakpoint of the dynamic library workaround; null when not used.</summary>
+		public LinkerBreakpoint Breakpoint;
+	}
+
+	/// <summary>
+	/// Where the dynamic linker is stopped to load the app's libraries: the file offsets of the
+	/// linker's entry points (original, subProgramStart) and the run-time addresses they map to
+	/// in the app's process (main, subprogram; 0 until mapped).
+	/// </summary>
+	public class LinkerBreakpoint
+	{
+		public uint original;
+		public uint subProgramStart;
+		public uint main;
+		public uint subprogram;
 	}
 
 	/// <summary>

@@ -1,5 +1,4 @@
 using bl3;
-using d7;
 using i2;
 using l1;
 using m2;
@@ -529,7 +528,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
       case j63 i32: return new ToolItem(a, i32, this);
       case ResourceEntry fb: return new EmbeddedResourceItem(c, fb);
       case wx1 e: return new ActionItem(a, e, this);
-      case de de: return new LinkerScriptItem(c, de);
+      case ProjectReference de: return new LinkerScriptItem(c, de);
       default: return base.CreateViewModel(a, b);
       }
     }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BSPEngine;
 using System.IO;
-using ExecTarget;
 using System.Reflection;
 using MeldeTia.Tools;
 using VisualGDBExtensibility;

@@ -7,7 +7,6 @@ using VisualGDB.Backend.AdvancedAnalysis;
 using VisualGDB.Interfaces;
 using VisualGDB.OutputParsing;
 using VisualGDB.Utils;
-using GDBInterfaces;
 using System.Xml.Serialization;
 using ZalmeZa;
 using ZalmeZa.Commands;

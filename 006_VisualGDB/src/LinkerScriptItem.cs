@@ -6,15 +6,15 @@ using MeldeTia.Tools;
 /// </summary>
 class LinkerScriptItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, IEditableItem
 {
-    private de _Script;
+    private ProjectReference _Script;
 
-    public de Script
+    public ProjectReference Script
     {
         get { return _Script; }
         private set { _Script = value; }
     }
 
-    public LinkerScriptItem(EmbeddedCMakeProject project, de extension) : base(project, false)
+    public LinkerScriptItem(EmbeddedCMakeProject project, ProjectReference extension) : base(project, false)
     {
         Script = extension;
         Refresh(extension);
@@ -29,7 +29,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>,
 
     public override bool Refresh(object aValue)
     {
-        de ext = aValue as de;
+        ProjectReference ext = aValue as ProjectReference;
         if (ext != null)
         {
             Script = ext;

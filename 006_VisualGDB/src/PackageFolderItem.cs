@@ -2,7 +2,7 @@ using MeldeTia.Tools;
 using System.Collections.Generic;
 using System.Linq;
 
-class PackageFolderItem : ConfigurableItemBase, dl
+class PackageFolderItem : ConfigurableItemBase, IBootItem
 {
 	public PackageFolderItem(ProjectBase defaults, ProjectModel.BuildTarget target, bool isGroup = false) : base(defaults, target, isGroup) { }
 

@@ -255,7 +255,7 @@ partial class PythonDebugSession : GDBDebugSession
 
 	public override bool IsRemoteDeployment => Coordinator.v3;
 
-	public override void StartDebugSession(VCMIDebugSession coordinator, GDBInstance gdb, TargetFileSystem files, StartupOptions options)
+	public override void StartDebugSession(VCMIDebugSession coordinator, GdbSession gdb, TargetFileSystem files, StartupOptions options)
 	{
 		if(!string.IsNullOrEmpty(L.CoreDumpFile))
 		{
@@ -283,12 +283,12 @@ partial class PythonDebugSession : GDBDebugSession
 		};
 	}
 
-	public override void ConfigureGdbCommands(VCMIDebugSession coordinator, GDBInstance gdb, GDBSessionContext context, GDBStartup startup, StartupOptions options)
+	public override void ConfigureGdbCommands(VCMIDebugSession coordinator, GdbSession gdb, GDBSessionContext context, GDBStartup startup, StartupOptions options)
 	{
 		if(Coordinator.v3)
 		{
 			if(!string.IsNullOrEmpty(v3_symbolFile))
-				gdb.FormattedCommand("-file-symbol-file {0}", v3_symbolFile.Replace('\\', '/'));
+				gdb.ExecuteCommand("-file-symbol-file {0}", v3_symbolFile.Replace('\\', '/'));
 			AttachToGDBServer(gdb, coordinator, L.GDBServerPort, false);
 		}
 	}

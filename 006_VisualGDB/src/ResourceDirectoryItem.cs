@@ -7,9 +7,9 @@ using MeldeTia.Tools;
 using VisualGDB.Core.CMakeClient;
 using v01 = CMakeServerClient;
 
-partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
+partial class ResourceDirectoryItem : GroupItem<ProjectModel.ResourceDirectory>, IProjectNodeExtension
 {
-	public ResourceDirectoryItem(ze1 owner, eg vsf) : base(owner, vsf.Definition?.Name, ProjectHost.ImageIndex.Folder_Resource_Closed, ProjectHost.ImageIndex.Folder_Resource_Open, vsf)
+	public ResourceDirectoryItem(ze1 owner, ProjectModel.ResourceDirectory vsf) : base(owner, vsf.Definition?.Name, ProjectHost.ImageIndex.Folder_Resource_Closed, ProjectHost.ImageIndex.Folder_Resource_Open, vsf)
 	{
 		AccessStrategy = new ProjectPath(vsf.UniqueID);
 	}
@@ -17,7 +17,7 @@ partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 	public override bool MatchesState(object state)
 	{
 		// Besides the type, the name must still match, so a renamed directory gets a new node.
-		if (!(state is eg retained))
+		if (!(state is ProjectModel.ResourceDirectory retained))
 			return false;
 
 		if (Text != retained.Definition.Name)
@@ -32,11 +32,11 @@ partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 	public string Label => null;
 	public bool IsReadOnly => false;
 
-	protected override string GetProjectLabel(eg list) => list.Definition.Name;
+	protected override string GetProjectLabel(ProjectModel.ResourceDirectory list) => list.Definition.Name;
 
-	protected override FileItemBase<eg, ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+	protected override FileItemBase<ProjectModel.ResourceDirectory, ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
-	TreeItemRecord[] PopulateItems(eg ri)
+	TreeItemRecord[] PopulateItems(ProjectModel.ResourceDirectory ri)
 	{
 		return ri.VirtualFiles.Select(f => new TreeItemRecord(f, this) {Image = ProjectHost.ImageIndex.File_Generic}).ToArray();
 	}
@@ -45,7 +45,7 @@ partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 	/// A null array is passed on as null rather than an empty list, letting the base tell "nothing
 	/// to show" from "no files".
 	/// </summary>
-	protected override IEnumerable<ProjectItemProvider> GetChildItems(eg ri)
+	protected override IEnumerable<ProjectItemProvider> GetChildItems(ProjectModel.ResourceDirectory ri)
 	{
 		var array = PopulateItems(ri);
 		if (array == null)
@@ -59,7 +59,7 @@ partial class ResourceDirectoryItem : GroupItem<eg>, IProjectNodeExtension
 		return PopulateItems(_RepresentedItem);
 	}
 
-	public partial class BrowseObject : FileItemBase<eg, ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject
+	public partial class BrowseObject : FileItemBase<ProjectModel.ResourceDirectory, ze1, ProjectHost.ImageIndex, v01.Message.Reply.CodeModel.Target>.BrowseObject
 	{
 		public string Name
 		{

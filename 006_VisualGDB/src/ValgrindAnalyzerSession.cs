@@ -51,12 +51,12 @@ class ValgrindAnalyzerSession: c41
 	public override void SubscribeEvents(GdbSession controller, DebugContext context)
 	{
 		base.SubscribeEvents(controller, context);
-		((df)controller).g1 += OnGDBForegroundCommand;
-		((df)controller).q += OnGDBOutput;
+		((GdbSession)controller).g1 += OnGDBForegroundCommand;
+		((GdbSession)controller).q += OnGDBOutput;
 		bmu.e += HandleRawGdbOutput;
 	}
 
-	void OnGDBOutput(df c, p81 a)
+	void OnGDBOutput(GdbSession c, p81 a)
 	{
 		if(a.f == GDBController.KnownStopReason.SignalReceived)
 			if(a.c?.c("signal-name")?.c() == "SIGTRAP")
@@ -150,7 +150,7 @@ class ValgrindAnalyzerSession: c41
 		stopEvent.WaitOne();
 	}
 	
-	void OnGDBForegroundCommand(df sd)
+	void OnGDBForegroundCommand(GdbSession sd)
 	{
 		stopEvent.Set();
 	}

@@ -384,16 +384,16 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
     public TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] GetBuildFileItems() => CreateItems(bme);
 }
 
-internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderActions
+internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirectory>, IFolderActions
 {
-    public ResourceDirectoryItem(CMakeProject support, FallbackHandler parent) : base(support, parent.a?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
+    public ResourceDirectoryItem(CMakeProject support, ProjectModel.ResourceDirectory parent) : base(support, parent.a?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
     {
         z = new ItemLocation(parent.UniqueID);
     }
 
     public override bool Matches(object a)
     {
-        if (!(a is FallbackHandler ci))
+        if (!(a is ProjectModel.ResourceDirectory ci))
             return false;
 
         // Groups are told apart by name first, so renaming a directory makes the old node stop
@@ -408,11 +408,11 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
     public string Tooltip => null;
     public bool IsReadOnly => false;
 
-    protected override string GetName(FallbackHandler a) => a.a.Name;
+    protected override string GetName(ProjectModel.ResourceDirectory a) => a.a.Name;
 
-    protected override ItemNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+    protected override ItemNodeBase<ProjectModel.ResourceDirectory, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
-    public class BrowseObject : ItemNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
+    public class BrowseObject : ItemNodeBase<ProjectModel.ResourceDirectory, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
     {
         public readonly ResourceDirectoryItem _Item;
 
@@ -491,7 +491,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
     public void Rename(string a) => throw new NotSupportedException();
     public void SetLabel(string a) { }
 
-    protected override IEnumerable<BuildTarget> LoadChildren(FallbackHandler item)
+    protected override IEnumerable<BuildTarget> LoadChildren(ProjectModel.ResourceDirectory item)
     {
         var children = GetItems();
         if (children == null)
@@ -501,7 +501,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
     }
 
     public TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] GetItems() => CreateItems(bme);
-    TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] CreateItems(FallbackHandler item)
+    TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] CreateItems(ProjectModel.ResourceDirectory item)
     {
         return item.b.Select(e => new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(e, this) {b = CMakeIcons.ImageIndex.File_Text_Normal}).ToArray();
     }
