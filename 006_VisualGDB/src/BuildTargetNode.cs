@@ -19,7 +19,7 @@ class BuildTargetNode : ProjectNode
 		y = new BuildTargetCommandHandler(host, configuration);
 	}
 
-	public override fg Identifier { get => new fg(u.h3); }
+	public override ItemLocation Identifier { get => new ItemLocation(u.h3); }
 
 	public override bool CanExecute(object obj)
 	{

@@ -1424,7 +1424,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, i2.Proper
     {
         public al2.i Statement { get; private set; }
 
-        public CMakeStatementEditor(tl source, f41 context)
+        public CMakeStatementEditor(tl source, TextRange context)
         {
             l = context;
             a = source;

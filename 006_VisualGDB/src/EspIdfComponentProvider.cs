@@ -660,7 +660,7 @@ internal partial class EspIdfComponentProvider : q72
 					lines.Add(new ValueLine(this, value));
 			}
 
-			public IEnumerable<gw> Lines
+			public IEnumerable<IListItem> Lines
 			{
 				get { return lines.ToArray(); }
 			}
@@ -680,7 +680,7 @@ internal partial class EspIdfComponentProvider : q72
 				get { return owner.variableName; }
 			}
 
-			public gw AddLine(string text)
+			public IListItem AddLine(string text)
 			{
 				modified = true;
 				ValueLine line = new ValueLine(this, text);
@@ -712,7 +712,7 @@ internal partial class EspIdfComponentProvider : q72
 				lines = values.EnsureNotNull().Select(value => new ValueLine(this, value)).ToList();
 			}
 
-			private class ValueLine : gw
+			private class ValueLine : IListItem
 			{
 				private object tag;
 				private string textValue;

@@ -142,7 +142,7 @@ public interface INativeBuildHost
 	void SetDefines([MarshalAs(UnmanagedType.I1)] bool reset, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] defines, int count, [MarshalAs(UnmanagedType.I1)] bool apply);
 	INativeBufferReader OpenReader(string path);
 	void Stop();
-	void GetStatus(out HostStatus status);
+	void GetStatus(out IndexStatistics status);
 	/// <summary>
 	/// A write-only property, which occupies a single setter slot in the vtable.
 	/// </summary>

@@ -57,7 +57,7 @@ internal class TestsNode : ProjectItemBase
     }
 
 
-    private class TestCommandHandler : Command, gr2
+    private class TestCommandHandler : Command, ICommandTarget
     {
         readonly IdfProjectContext context;
         readonly TestConfiguration configuration;

@@ -993,14 +993,14 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
                     // to the start of the line after the last one with an empty string. For
                     // example, removing 2 lines at index 5 clears from line 5 column 0 to line 7
                     // column 0.
-                    zm1.g(textLines, new f41(new SourceCoordinates(e.OldStartingIndex, 0), new SourceCoordinates(e.OldStartingIndex + e.OldItems.Count, 0)), "");
+                    zm1.g(textLines, new TextRange(new SourceCoordinates(e.OldStartingIndex, 0), new SourceCoordinates(e.OldStartingIndex + e.OldItems.Count, 0)), "");
                     return;
                 case NotifyCollectionChangedAction.Replace:
                     if (e.OldItems.Count != e.NewItems.Count)
                         throw new Exception("Replacing lines with mismatching counts is not supported");
                     for (int j = 0; j < e.OldItems.Count; j++)
                         if (!ErrorHandler.Failed(textLines.GetLengthOfLine(e.OldStartingIndex + j, out int k)))
-                            zm1.g(textLines, new f41(new SourceCoordinates(e.OldStartingIndex + j, 0), new SourceCoordinates(e.OldStartingIndex + j, k)), (string)e.NewItems[j]);
+                            zm1.g(textLines, new TextRange(new SourceCoordinates(e.OldStartingIndex + j, 0), new SourceCoordinates(e.OldStartingIndex + j, k)), (string)e.NewItems[j]);
                     return;
                 case NotifyCollectionChangedAction.Reset:
                     throw new Exception("Removing all lines from the text editor is not supported");
