@@ -23,7 +23,7 @@ public abstract class EditableVariableList
 	public IEnumerable<IListNode> Nodes => _Nodes;
 
 	/// <summary>All values of all variables, each listed once, in order.</summary>
-	public string[] Values => _Nodes.SelectMany(n => n.Values ?? new string[0]).Distinct().ToArray();
+	public string[] Values => _Nodes.SelectMany<IListNode, string>(n => n.Values ?? new string[0]).Distinct().ToArray();
 
 	/// <summary>The variable a new value goes to.</summary>
 	protected abstract IListNode CreateChildItem(string value);

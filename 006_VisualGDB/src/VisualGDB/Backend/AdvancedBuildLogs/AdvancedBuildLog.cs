@@ -598,8 +598,8 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				if (!ReferenceEquals(ctx.ScopeFilter, _SelectedProjectScope))
 					ctx.LastPermanentLineCount = 0;
 
-				if (((TextBuffer)doc).e > ctx.LastPermanentLineCount)
-					doc.f(ctx.LastPermanentLineCount, ((TextBuffer)doc).e - ctx.LastPermanentLineCount);
+				if (doc.LineCount > ctx.LastPermanentLineCount)
+					doc.RemoveLines(ctx.LastPermanentLineCount, doc.LineCount - ctx.LastPermanentLineCount);
 
 				if (_SelectedProjectScope?.IsSpecificProject == true)
 				{
@@ -611,7 +611,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 						if (_SelectedProjectScope?.IsMatch(_PermanentLines[ctx.LastPermanentLineCount].Project) ?? true)
 						{
 							ctx.FilteredLines.Add(_PermanentLines[ctx.LastPermanentLineCount]);
-							doc.j(_PermanentLines[ctx.LastPermanentLineCount].Data.Text);
+							doc.AppendLine(_PermanentLines[ctx.LastPermanentLineCount].Data.Text);
 						}
 
 						ctx.LastPermanentLineCount++;
@@ -622,7 +622,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 					ctx.FilteredLines = null;
 					while (ctx.LastPermanentLineCount < _PermanentLines.Count)
 					{
-						doc.j(_PermanentLines[ctx.LastPermanentLineCount].Data.Text);
+						doc.AppendLine(_PermanentLines[ctx.LastPermanentLineCount].Data.Text);
 						ctx.LastPermanentLineCount++;
 					}
 				}
@@ -635,10 +635,10 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				foreach (var l in _UncommittedLines)
 				{
 					var line = l;
-					doc.j(line.Data.Text);
+					doc.AppendLine(line.Data.Text);
 				}
 
-				doc.j("");
+				doc.AppendLine("");
 			}
 		}
 

@@ -59,8 +59,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
             {
                 // Lines are normalized to CRLF after trimming stray CR, so files with either line
                 // ending load the same.
-                Script.Delete(0, Script.LineCount);
-                Script.Insert(new TextBuffer.TextPosition(0, 0), string.Join("\r\n", lines.ArraySelect(l => l.TrimEnd('\r'))), false);
+                Script.RemoveLines(0, Script.LineCount);
+                Script.InsertText(new TextBuffer.TextPosition(0, 0), string.Join("\r\n", lines.ArraySelect(l => l.TrimEnd('\r'))), false);
                 ScriptLoaded?.Invoke();
                 // Argument values are cleared after loading so the new script's defaults apply,
                 // then it runs once.
@@ -206,7 +206,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
             {
                 var lines = new string[Script.LineCount];
                 for (int i = 0; i < lines.Length; i++)
-                    lines[i] = Script.GetLineText(i);
+                    lines[i] = Script.GetLine(i);
                 return lines;
             }
 
