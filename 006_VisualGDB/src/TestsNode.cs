@@ -58,7 +58,7 @@ internal class TestsNode : ProjectItemBase
     }
 
 
-    private class TestCommandHandler : CommandHandlerBase, gr2
+    private class TestCommandHandler : CommandHandlerBase, ICommandTarget
     {
         readonly EspIdfCMakeSubsystem context;
         readonly TestConfiguration configuration;
