@@ -13,7 +13,7 @@ class ToolchainSubsystemSettings : ToolchainDescriptorHolder
 	public BSPEngine.ToolFlags ToolFlags;
 	public ToolchainSettings ProjectInfo;
 	public ProjectRecord[] BuildVariables;
-	public RemoteBuildOptions Environment;
+	public ModifiedEnvirionment Environment;
 	public BuildVariable[] VariableList;
 	public bool? UseParallelBuild, UseIncrementalBuild;
 }
