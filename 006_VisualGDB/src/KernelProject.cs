@@ -633,7 +633,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
     private class IntelliSenseSetup : IIntelliSenseSetup
     {
         KernelProject owner;
-        RemoteSearchPaths searchPaths;
+        BuildHelpers.CacheEntry searchPaths;
         List<CppCodeModel.ConfigurationResult> pendingStates;
         RemoteProjectContext projectContext;
 
@@ -646,7 +646,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
             // states.
             if (state?.CodeModel != null)
                 pendingStates.Add(state);
-            searchPaths = RemoteSearchPaths.Create(projectContext?.RemoteHost, true);
+            searchPaths = BuildHelpers.Open(projectContext?.RemoteHost, true);
         }
 
         public void CollectSourceFiles(SourceFileCollection files, Dictionary<string, bool> enabledFiles)

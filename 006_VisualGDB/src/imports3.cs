@@ -560,7 +560,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		readonly List<ItemNode.CodeModelHolder> holders;
 		readonly ProjectContext4 context;
 		readonly KernelProject owner;
-		readonly SettingsExportResult hostCache;
+		readonly BuildHelpers.CacheEntry hostCache;
 		public IntelliSenseSourceSet(KernelProject b,ItemNode.CodeModelHolder a)
 		{
 			this.holders=new List<ItemNode.CodeModelHolder>();
