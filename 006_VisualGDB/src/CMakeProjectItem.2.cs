@@ -135,9 +135,9 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 	{
 		if (items.FirstOrDefault() != null)
 		{
-			// Only a move when every dragged item is backed by a SourceFileItem3. Any other item
+			// Only a move when every dragged item is backed by a SourceFileItem2. Any other item
 			// rejects the whole drop.
-			if (items.Select(i => i.BackingObject).OfType<SourceFileItem3>().Count() == items.Count())
+			if (items.Select(i => i.BackingObject).OfType<SourceFileItem2>().Count() == items.Count())
 				return ChildrenState.Move;
 		}
 		return ChildrenState.None;
@@ -149,7 +149,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 	/// </summary>
 	public void ApplySelection(IEnumerable<DragItem> items, ChildrenState state)
 	{
-		foreach (var item in items.Select(i => i.BackingObject).OfType<SourceFileItem3>())
+		foreach (var item in items.Select(i => i.BackingObject).OfType<SourceFileItem2>())
 			SourceFilterItem.RemoveFileFromFolders(item, _Engine.Settings.VirtualFolders);
 
 		_Engine.QueueProjectRefresh();

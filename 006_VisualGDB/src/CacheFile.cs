@@ -40,9 +40,9 @@ class CacheFile
 		readonly JalsaVioFlags.CompilerFlagsTable flagsTable;
 		readonly IFileSystemEditor fileSystem;
 		readonly CompilerFlagsForJalsaVio compilerFlags;
-		readonly SourceFileCategoryMatcher categoryMatcher;
+		readonly SourceFileCategoryConfig categoryMatcher;
 		readonly KernelSourcePaths paths;
-		public CacheBuilder(ItemNode.ICodeModelProvider codeModel, JalsaVioFlags.CompilerFlagsTable flagsTable, CompilerFlagsForJalsaVio compilerFlags, IFileSystemEditor fileSystem, SourceFileCategoryMatcher categoryMatcher, KernelSourcePaths paths)
+		public CacheBuilder(ItemNode.ICodeModelProvider codeModel, JalsaVioFlags.CompilerFlagsTable flagsTable, CompilerFlagsForJalsaVio compilerFlags, IFileSystemEditor fileSystem, SourceFileCategoryConfig categoryMatcher, KernelSourcePaths paths)
 		{
 			this.codeModel = codeModel;
 			this.flagsTable = flagsTable;

@@ -81,7 +81,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 		// a source file item.
 		if (items.FirstOrDefault() != null)
 		{
-			if (items.Select(item => item.DraggedObject).OfType<SourceFileItem3>().Count() == items.Count())
+			if (items.Select(item => item.DraggedObject).OfType<SourceFileItem2>().Count() == items.Count())
 				return ChildrenState.Move;
 		}
 		return ChildrenState.None;
@@ -89,7 +89,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 
 	public void DropItems(IEnumerable<DragItem> items, ChildrenState state)
 	{
-		foreach (SourceFileItem3 file in items.Select(item => item.DraggedObject).OfType<SourceFileItem3>())
+		foreach (SourceFileItem2 file in items.Select(item => item.DraggedObject).OfType<SourceFileItem2>())
 		{
 			// A file lives in at most one virtual folder, so it is first stripped from every
 			// folder in the tree, then added here once.
@@ -111,7 +111,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 	/// Walks the whole folder tree depth first, removing the entry wherever it appears; absent
 	/// entries are ignored.
 	/// </summary>
-	public static void RemoveFileFromFolders(SourceFileItem3 file, IEnumerable<CMakeBuildSubsystemSettings.VirtualProjectItemFolder> folders)
+	public static void RemoveFileFromFolders(SourceFileItem2 file, IEnumerable<CMakeBuildSubsystemSettings.VirtualProjectItemFolder> folders)
 	{
 		foreach (CMakeBuildSubsystemSettings.VirtualProjectItemFolder folder in folders)
 		{
