@@ -172,7 +172,7 @@ class CMakeCodeModelItem : BaseProjectItem, ISystemFolderContainer
             _Item = rootCodeModelItem;
         }
 
-        public StartupTargetSettings StartupTarget => _Item.Project.StartupTarget;
+        public CompilerOption StartupTarget => _Item.Project.StartupTarget;
     }
 
     /// <summary>

@@ -168,7 +168,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 			get { return _Item._Engine.ProjectPath; }
 		}
 
-		public StartupTargetReference StartupTarget
+		public CompilerOption StartupTarget
 		{
 			get { return _Item._Engine.StartupTarget; }
 		}
