@@ -23,7 +23,7 @@ internal class TarSyncEngine : SyncEngine2
 		return "TAR synchronization engine";
 	}
 
-	public override IPageReader BuildPlan(IEnumerable<SyncActions.Item> allActions)
+	public override IPageReader BuildPlan(IEnumerable<ep1.SyncAction> allActions)
 	{
 		throw new NotSupportedException("Incoming sync transfers via tar are not yet supported");
 	}
@@ -87,7 +87,7 @@ internal class TarSyncEngine : SyncEngine2
 	private TarArchive createCommandsAndArchive(
 		TarHeaderWriter tarProvider,
 		Stream archiveStream,
-		List<SyncActions.Item> actions,
+		List<ep1.SyncAction> actions,
 		List<InstallPath> actionsData,
 		ref SourceLocation progress,
 		FileOperationRunner.RemoteOperation[] results,
@@ -116,44 +116,44 @@ internal class TarSyncEngine : SyncEngine2
 
 			for (int action_i = 0; action_i < actions.Count; action_i++)
 			{
-				SyncActions.Item action = actions[action_i];
+				ep1.SyncAction action = actions[action_i];
 
-				switch (action.Action)
+				switch (action.Type)
 				{
-					case SyncActions.ActionType.CreateAndEnterDirectory:
-					case SyncActions.ActionType.EnterDirectory:
+					case ep1.ActionType.CreateAndEnterDirectory:
+					case ep1.ActionType.EnterDirectory:
 						{
-							if (action.Action == SyncActions.ActionType.CreateAndEnterDirectory)
+							if (action.Type == ep1.ActionType.CreateAndEnterDirectory)
 							{
 								DateTime dirTime;
-								if (action.Index == 0)
+								if (action.NumericID == 0)
 									dirTime = DateTime.UtcNow.AddSeconds(-5);
 								else
-									dirTime = RemoteFileSystem.ReferenceTime.AddSeconds(action.Index);
+									dirTime = RemoteFileSystem.ReferenceTime.AddSeconds(action.NumericID);
 
 								int dirPadding;
-								archiveStream.Write(tarProvider.CreateHeader(archiveDir.Append(action.Name1).Value, true, 0L, dirTime.AddSeconds(this.options.Timeout.OffsetSeconds), out dirPadding, false, null), 0, 512);
+								archiveStream.Write(tarProvider.CreateHeader(archiveDir.Append(action.Content).Value, true, 0L, dirTime.AddSeconds(this.options.Timeout.OffsetSeconds), out dirPadding, false, null), 0, 512);
 							}
 
-							dir = PathHelper.Combine(dir, action.Name1);
-							archiveDir = archiveDir.Append(action.Name1);
+							dir = PathHelper.Combine(dir, action.Content);
+							archiveDir = archiveDir.Append(action.Content);
 							w.WriteLine(string.Format("cd \"{0}\" || echo \"cmdfail:{1}\"", EscapeForShell(dir), action_i));
 							break;
 						}
 
-					case SyncActions.ActionType.GoToParentDirectory:
+					case ep1.ActionType.GoToParentDirectory:
 						dir = PathHelper.GetParentPath(dir);
 						archiveDir = new ArchivePath(PathHelper.GetParentPath(archiveDir.Value));
 						w.WriteLine("cd \"" + EscapeForShell(dir) + "\"");
 						break;
 
-					case SyncActions.ActionType.CreateRemoteSymlink:
+					case ep1.ActionType.CreateRemoteSymlink:
 						{
-							KeyValuePair<string, string> nameAndTarget = SizeFormatter.SplitPair(action.Name1, '\n', null, null);
+							KeyValuePair<string, string> nameAndTarget = SizeFormatter.SplitPair(action.Content, '\n', null, null);
 							string remoteName = PathHelper.ToPosixPath(nameAndTarget.Key);
 							if (nameAndTarget.Key == null || nameAndTarget.Value == null)
 							{
-								throw new Exception("Invalid queued symlink: " + action.Name1);
+								throw new Exception("Invalid queued symlink: " + action.Content);
 							}
 							w.WriteLine("rm -f \"" + EscapeForShell(remoteName) + "\"");
 							w.WriteLine(string.Format("ln -s \"{0}\" \"{1}\" || echo \"cmdfail:{2}\"",
@@ -164,13 +164,13 @@ internal class TarSyncEngine : SyncEngine2
 							break;
 						}
 
-					case SyncActions.ActionType.TransferFile:
+					case ep1.ActionType.TransferFile:
 						{
 							QuickSyncWarningType warningIfCannotTransfer = QuickSyncWarningType.CannotReadLocalFile;
 							bool writtenSomeData = false;
 							try
 							{
-								using (FileOperationRunner.SourceFile srcFile = src.Compose(actionsData[action.Index]))
+								using (FileOperationRunner.SourceFile srcFile = src.Compose(actionsData[action.NumericID]))
 								{
 									long mtime = srcFile.GetLastWriteTime();
 									mtime += this.options.Timeout.OffsetSeconds * TimeSpan.TicksPerSecond;
@@ -178,12 +178,12 @@ internal class TarSyncEngine : SyncEngine2
 
 									warningIfCannotTransfer = QuickSyncWarningType.CannotCreateTargetFile;
 
-									int index = action.Index;
+									int index = action.NumericID;
 									int posixPermissions = permManager != null ? permManager.GetFileMode(actionsData[index]) : defaultPermissions;
 									results[index] = new FileOperationRunner.RemoteOperation(fileSize, mtime);
 
 									int paddingLength;
-									byte[] headerBytes = tarProvider.CreateHeader(archiveDir.Append(action.Name1).Value, false, fileSize, DateTime.FromFileTimeUtc(mtime), out paddingLength, false, posixPermissions);
+									byte[] headerBytes = tarProvider.CreateHeader(archiveDir.Append(action.Content).Value, false, fileSize, DateTime.FromFileTimeUtc(mtime), out paddingLength, false, posixPermissions);
 									archiveStream.Write(headerBytes, 0, headerBytes.Length);
 									writtenSomeData = true;
 									bool readError = false;
@@ -213,7 +213,7 @@ internal class TarSyncEngine : SyncEngine2
 										reporter?.OnProgressUpdated(new ProgressInfo()
 										{
 											State = BuildStage.Compiling,
-											Name = actionsData[action.Index].Name,
+											Name = actionsData[action.NumericID].Name,
 											BytesProcessed = progress.Bytes,
 											BytesTotal = progress.BytesTotal
 										});
@@ -228,7 +228,7 @@ internal class TarSyncEngine : SyncEngine2
 									{
 										reporter.OnWarning(new SyncError()
 										{
-											Warning = new SyncWarning(QuickSyncWarningType.CannotReadLocalFile, actionsData[action.Index].Name, 0)
+											Warning = new SyncWarning(QuickSyncWarningType.CannotReadLocalFile, actionsData[action.NumericID].Name, 0)
 										});
 									}
 								}
@@ -246,14 +246,14 @@ internal class TarSyncEngine : SyncEngine2
 								reporter.OnWarning(new SyncError()
 								{
 									Cause = ex,
-									Warning = new SyncWarning(warningIfCannotTransfer, actionsData[action.Index].Name, 0)
+									Warning = new SyncWarning(warningIfCannotTransfer, actionsData[action.NumericID].Name, 0)
 								});
 							}
 							break;
 						}
 
-					case SyncActions.ActionType.DeleteTargetFile:
-						w.WriteLine(string.Format("rm -f \"{0}\" || echo \"cmdfail:{1}\"", EscapeForShell(action.Name1), action_i));
+					case ep1.ActionType.DeleteTargetFile:
+						w.WriteLine(string.Format("rm -f \"{0}\" || echo \"cmdfail:{1}\"", EscapeForShell(action.Content), action_i));
 						commandsCount++;
 						break;
 				}
@@ -267,7 +267,7 @@ internal class TarSyncEngine : SyncEngine2
 	}
 
 	public override void CollectItems(
-		List<SyncActions.Item> actions,
+		List<ep1.SyncAction> actions,
 		List<InstallPath> actionsData,
 		ref SourceLocation progress,
 		IBuildGraphService src
@@ -330,7 +330,7 @@ internal class TarSyncEngine : SyncEngine2
 					{
 						reporter?.OnWarning(new SyncError()
 						{
-							Warning = new SyncWarning(SyncEngine.MapWarningType(actions[index].Action), actions[index].Name1, -1)
+							Warning = new SyncWarning(SyncEngine.MapWarningType(actions[index].Type), actions[index].Content, -1)
 						});
 					}
 				}
