@@ -9,4 +9,6 @@ public enum SemanticFlags : int
 {
 	/// <summary>The low 6 bits are a semantic kind.</summary>
 	Semantic = 0x40,
+	/// <summary>The file is a header rather than a translation unit of its own.</summary>
+	Header = 0x80,
 }

@@ -1283,7 +1283,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 	{
 		public string FileName;
 		public int Line;
-		public SymbolFlags Kind;
+		public SemanticFlags Kind;
 
 		public bool IsIndexed
 		{
@@ -1353,7 +1353,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 					yield break;
 				for (int i = 0; i < count; i++)
 				{
-					yield return new FileEntry2 { FileName = fileName, Line = BitConverter.ToInt32(m_Data, pos), Kind = (SymbolFlags)m_Data[pos + 4] };
+					yield return new FileEntry2 { FileName = fileName, Line = BitConverter.ToInt32(m_Data, pos), Kind = (SemanticFlags)m_Data[pos + 4] };
 					pos += 5;
 				}
 			}
@@ -1522,12 +1522,12 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 		public string Path;
 		public int Offset;
 		public string Alias;
-		public SymbolFlags Kind;
+		public SemanticFlags Kind;
 		public LanguageTokenType Linkage;
 
 		public bool IsHeaderFile
 		{
-			get { return SymbolKindExtensions.HasFlag(Kind, SymbolFlags.Header); }
+			get { return SymbolKindExtensions.HasFlag(Kind, SemanticFlags.Header); }
 		}
 
 		public bool IsSource
@@ -1537,7 +1537,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 				// When reference flags are set, the semantic kind decides whether this is a
 				// source; otherwise the reference kind does.
 				if (SymbolKindExtensions.HasReferenceFlags(Kind))
-					return SymbolKindExtensions.GetSemanticKind(Kind) == SemanticKind.Source;
+					return SymbolKindExtensions.GetSemanticKind(Kind) == SemanticReference.Source;
 				return SymbolKindExtensions.GetReferenceKind(Kind) == ErrorKind.Source;
 			}
 		}
