@@ -578,7 +578,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         return y.TryGet(0);
     }
 
-    public void AddTargetDependency(ItemUri dir, string targetName, string statementTemplate, s1[] sources, s1[] extraFiles, i3 flags = i3.b)
+    public void AddTargetDependency(ItemUri dir, string targetName, string statementTemplate, SourceArgument[] sources, SourceArgument[] extraFiles, i3 flags = i3.b)
     {
         ItemUri listsFile = dir.o(r1);
         StringComparer comparer;
@@ -640,7 +640,7 @@ internal partial class CMakeEditManager : kr<di.ComponentRef, i2.PropertyHandle>
         string sourceList = string.Join(" ", sources.EnsureNotNull().ArraySelect(s => s.a.Replace(c3, targetName)));
         var template = new TargetSourcesTemplate(targetName, sourceList);
         string firstFile = null;
-        foreach (s1 file in sources.EnsureNotNull().Concat(extraFiles.EnsureNotNull()))
+        foreach (SourceArgument file in sources.EnsureNotNull().Concat(extraFiles.EnsureNotNull()))
         {
             string path = template.ApplyTemplate(file.a);
             string created = a4.e3(dir, path, template.ApplyTemplate(file.b), false, true);

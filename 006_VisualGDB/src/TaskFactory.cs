@@ -83,7 +83,7 @@ public static class TaskFactory
 			// Only the first Cancel runs the cancel callbacks; later calls return at once.
 			if (Interlocked.Exchange(ref _AbortFlag, 1) != 0)
 				return;
-			foreach (var callback in _CancelCallbacks.c())
+			foreach (var callback in _CancelCallbacks.Close())
 				callback?.Invoke();
 		}
 
@@ -100,7 +100,7 @@ public static class TaskFactory
 					}));
 				};
 
-			var subscription = _CompletionCallbacks.e(handler);
+			var subscription = _CompletionCallbacks.Add(handler);
 			// A null subscription is treated as registration being closed because the task has
 			// finished, so the handler runs at once with the stored result.
 			if (subscription == null)
@@ -136,7 +136,7 @@ public static class TaskFactory
 			}
 			catch { }
 			// Callbacks run on the worker thread unless Subscribe wrapped them with a dispatcher.
-			foreach (var callback in _CompletionCallbacks.c())
+			foreach (var callback in _CompletionCallbacks.Close())
 				callback?.Invoke(outcome);
 		}
 
@@ -160,7 +160,7 @@ public static class TaskFactory
 		{
 			// A callback registered after cancellation or completion, when registration is
 			// refused, runs immediately on the calling thread.
-			if (this._CancelCallbacks.e(callback) == null)
+			if (this._CancelCallbacks.Add(callback) == null)
 				callback.Invoke();
 		}
 

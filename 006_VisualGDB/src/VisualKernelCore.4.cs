@@ -61,7 +61,7 @@ partial class PartitionTableItem : po
 			// raising change notifications on this node.
 			if (mTable != null)
 				mTable.l -= OnTableChanged;
-			mTable = new ad3(csvPath, bin, PartitionTable.a == pt.Custom, allLines);
+			mTable = new ad3(csvPath, bin, PartitionTable.a == OtaMode.Custom, allLines);
 			mTable.l += OnTableChanged;
 			a1(mTable.c);
 		}
@@ -101,11 +101,11 @@ partial class PartitionTableItem : po
 	/// All three layout flags are written every time, so exactly one is true and switching layouts
 	/// never leaves two of them set.
 	/// </summary>
-	void SetPartitionLayout(pt layout)
+	void SetPartitionLayout(OtaMode layout)
 	{
-		SetSimpleBoolPropety("PARTITION_TABLE_SINGLE_APP", layout == pt.SingleApp);
-		SetSimpleBoolPropety("PARTITION_TABLE_TWO_OTA", layout == pt.TwoOTA);
-		SetSimpleBoolPropety("PARTITION_TABLE_CUSTOM", layout == pt.Custom);
+		SetSimpleBoolPropety("PARTITION_TABLE_SINGLE_APP", layout == OtaMode.SingleFactory);
+		SetSimpleBoolPropety("PARTITION_TABLE_TWO_OTA", layout == OtaMode.TwoOta);
+		SetSimpleBoolPropety("PARTITION_TABLE_CUSTOM", layout == OtaMode.Custom);
 	}
 
 	public override fl CreateProperties()
@@ -153,7 +153,7 @@ partial class PartitionTableItem : po
 
 		PartitionTable.c = csvPath;
 
-		SetPartitionLayout(pt.Custom);
+		SetPartitionLayout(OtaMode.Custom);
 
 		// Both the custom file name and the active file name are set to the same relative name,
 		// which is resolved against the project source directory.
@@ -169,7 +169,7 @@ partial class PartitionTableItem : po
 	{
 		// Custom tables can be edited directly. Other layouts are first copied into the project,
 		// and only after the user agrees.
-		if (PartitionTable.a == pt.Custom)
+		if (PartitionTable.a == OtaMode.Custom)
 			return;
 		// Declining cancels the whole add-partition command.
 		if (!rq3.h("Editing partitions requires switching to a per-project partition table layout. Proceed?", new object[0]))
@@ -209,7 +209,7 @@ partial class PartitionTableItem : po
 			_Item = embeddedResourceItem;
 		}
 
-		public pt Layout
+		public OtaMode Layout
 		{
 			get { return _Item.PartitionTable.a; }
 			set 
@@ -313,9 +313,9 @@ partial class PartitionTableItem : po
 					case w81.AddSubpartition:
 						return true;
 					case w81.CustomizePartitionTable:
-						return mThis.PartitionTable.a != pt.Custom;
+						return mThis.PartitionTable.a != OtaMode.Custom;
 					case w81.OpenPartitionTableCSV:
-						return mThis.PartitionTable.a == pt.Custom;
+						return mThis.PartitionTable.a == OtaMode.Custom;
 				}
 			}
 			return null;
@@ -1145,17 +1145,17 @@ class EspIdfProjectItem : ProjectItem2, tf
 
 			// Any layout that is neither single-app nor two-OTA is treated as custom.
 			if (v.TryGetValue("PARTITION_TABLE_SINGLE_APP")?.b ?? false)
-				def.a = pt.SingleApp;
+				def.a = OtaMode.SingleFactory;
 			else if (v.TryGetValue("PARTITION_TABLE_TWO_OTA")?.b ?? false)
-				def.a = pt.TwoOTA;
+				def.a = OtaMode.TwoOta;
 			else
-				def.a = pt.Custom;
+				def.a = OtaMode.Custom;
 
 			// Relative custom tables resolve against the project source folder. Built-in tables
 			// resolve under the SDK's partition_table component.
 			if (def.c != null && !Path.IsPathRooted(def.c))
 			{
-				if (def.a == pt.Custom)
+				if (def.a == OtaMode.Custom)
 					def.c = Path.Combine(package.h, def.c);
 				else
 					def.c = u62.g(new string[] { package.i, "components", "partition_table", def.c });
