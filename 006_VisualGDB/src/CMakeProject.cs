@@ -1463,7 +1463,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public Paths Platform => Paths.d;
 
-	public q2 DisplayOptions => new q2 { c = ProjectItemSettings.SortSourcesByName, b = ProjectItemSettings.FoldSingleItemPathLevels };
+	public q2 DisplayOptions => new q2 { SortByName = ProjectItemSettings.SortSourcesByName, FoldSingleItemPathLevels = ProjectItemSettings.FoldSingleItemPathLevels };
 
 	public override ProjectContext3 CreateProjectInfo()
 	{
