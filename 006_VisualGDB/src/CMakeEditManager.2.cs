@@ -578,7 +578,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         return y.TryGet(0);
     }
 
-    public void AddTargetDependency(FilePath dir, string targetName, string statementTemplate, s1[] sources, s1[] extraFiles, TemplateExpansionMode flags = TemplateExpansionMode.Default)
+    public void AddTargetDependency(FilePath dir, string targetName, string statementTemplate, SourceArgument[] sources, SourceArgument[] extraFiles, TemplateExpansionMode flags = TemplateExpansionMode.Default)
     {
         FilePath listsFile = dir.o(r1);
         StringComparer comparer;
@@ -640,7 +640,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         string sourceList = string.Join(" ", sources.EnsureNotNull().ArraySelect(s => s.a.Replace(c3, targetName)));
         var template = new TargetSourcesTemplate(targetName, sourceList);
         string firstFile = null;
-        foreach (s1 file in sources.EnsureNotNull().Concat(extraFiles.EnsureNotNull()))
+        foreach (SourceArgument file in sources.EnsureNotNull().Concat(extraFiles.EnsureNotNull()))
         {
             string path = template.ApplyTemplate(file.a);
             string created = a4.e3(dir, path, template.ApplyTemplate(file.b), false, true);

@@ -135,9 +135,9 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 	{
 		if (items.FirstOrDefault() != null)
 		{
-			// Only a move when every dragged item is backed by a SourceFileItem3. Any other item
+			// Only a move when every dragged item is backed by a SourceFileItem2. Any other item
 			// rejects the whole drop.
-			if (items.Select(i => i.ModelItem).OfType<SourceFileItem3>().Count() == items.Count())
+			if (items.Select(i => i.ModelItem).OfType<SourceFileItem2>().Count() == items.Count())
 				return DropEffect.Move;
 		}
 		return DropEffect.None;
@@ -149,7 +149,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 	/// </summary>
 	public void ApplySelection(IEnumerable<DataItem> items, DropEffect state)
 	{
-		foreach (var item in items.Select(i => i.ModelItem).OfType<SourceFileItem3>())
+		foreach (var item in items.Select(i => i.ModelItem).OfType<SourceFileItem2>())
 			SourceFilterItem.RemoveFileFromFolders(item, _Engine.Settings.VirtualFolders);
 
 		_Engine.QueueProjectRefresh();
@@ -168,7 +168,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 			get { return _Item._Engine.ProjectPath; }
 		}
 
-		public StartupTargetReference StartupTarget
+		public CompilerOption StartupTarget
 		{
 			get { return _Item._Engine.StartupTarget; }
 		}
