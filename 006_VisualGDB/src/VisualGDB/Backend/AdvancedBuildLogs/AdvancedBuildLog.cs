@@ -393,7 +393,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 		/// </summary>
 		void RememberProjectScope(ProjectInfo scope)
 		{
-			var s = scope?.a_2;
+			var s = scope?.Name;
 			if (s == null)
 				return;
 			lock (_AllFilters)
@@ -881,7 +881,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 
 			public bool IsSpecificProject => _Name != null;
 
-			public bool IsMatch(ProjectInfo scope) => _Name == null || (_Name == scope?.a_2);
+			public bool IsMatch(ProjectInfo scope) => _Name == null || (_Name == scope?.Name);
 
 			public override string ToString()
 			{

@@ -218,7 +218,7 @@ namespace VisualGDB.LinuxKernel.Subsystems
     }
 
     [XmlType("com.visualgdb.debug.linux.kernel.preferences")]
-    public class LinuxKernelDebugSubsystemPreferences : INonPersistentSettings
+    public class LinuxKernelDebugSubsystemPreferences : SubsystemPreferences
     {
     }
 }

@@ -1,0 +1,9 @@
+namespace VisualGDB.Backend.Embedded.Tracing
+{
+	/// <summary>
+	/// Steps through the recorded execution of a traced program.
+	/// </summary>
+	public class ExecutionStepper
+	{
+	}
+}

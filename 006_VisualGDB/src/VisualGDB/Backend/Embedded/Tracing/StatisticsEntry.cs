@@ -1,0 +1,9 @@
+namespace VisualGDB.Backend.Embedded.Tracing
+{
+	/// <summary>
+	/// One line of the global coverage statistics of a traced session.
+	/// </summary>
+	public class StatisticsEntry
+	{
+	}
+}
