@@ -248,7 +248,7 @@ namespace VisualGDB.Common_GUI.WPF
 				/// e.g. "| K64F | ... | Supported |". Rows before a header is found and rows of
 				/// another width are skipped.
 				/// </summary>
-				public void LineReceived(IManagedCommand sender, IO.StdStream stream, string line)
+				public void LineReceived(IManagedCommand sender, VisualGDBExtensibility.StandardStreamType stream, string line)
 				{
 					if (line == null)
 						return;
