@@ -34,7 +34,7 @@ namespace VisualGDB.WPF
             ErrorReporting.Run(Controller.ZoomOut, false);
         }
         
-        public class ControllerImpl : NotifyPropertyChangedImpl, IGraphViewerController
+        public class ControllerImpl : NotifyPropertyChangedImpl, IViewModelHost
         {
             readonly VisualGDBSettings.ColorProvider _GraphColorProvider = new VisualGDBSettings.ColorProvider();
 

@@ -1,5 +1,7 @@
 #pragma warning disable 1591
 
+using VisualGDB.WPF.Embedded;
+
 namespace VisualGDB.Common_GUI.WPF.DebugMethods
 {
 	/// <summary>
