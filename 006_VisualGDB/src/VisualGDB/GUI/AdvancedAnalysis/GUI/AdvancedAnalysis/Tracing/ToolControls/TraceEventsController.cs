@@ -41,11 +41,11 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 	/// A list attached by the navigator takes priority over the reader's own events. The same
 	/// applies to Filter.
 	/// </summary>
-	public ObservableCollection<ITraceEvent> EventList => _Session?.Navigator?.AttachedEventList?.i ?? TraceEvents?.Events;
+	public ObservableCollection<ITraceEvent> EventList => _Session?.Navigator?.AttachedEventList?.Events ?? TraceEvents?.Events;
 
-	public VelmeNex.WPF.SmartTextEditors.IFilterController Filter => _Session?.Navigator?.AttachedEventList?.o ?? TraceEvents?.FilterController;
+	public VelmeNex.WPF.SmartTextEditors.IFilterController Filter => _Session?.Navigator?.AttachedEventList?.FilterController ?? TraceEvents?.FilterController;
 
-	public string AttachedEventListText => _Session?.Navigator?.AttachedEventList?.b;
+	public string AttachedEventListText => _Session?.Navigator?.AttachedEventList?.Text;
 
 	public bool CanRefreshAttachedEvents => _Session?.ViewManager?.CanRefresh == true;
 
