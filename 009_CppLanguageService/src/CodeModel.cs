@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using ZalmeZa;
+
+/// <summary>
+/// The token stream of C/C++ text as the editing helpers (indenter, signature rewriter,
+/// declaration reader) walk it: each token with the line it is on. Lines are split and
+/// classified with a CharClassifier, whose state carries comments and strings across lines.
+/// </summary>
+public class CodeModel
+{
+	/// <summary>
+	/// One line of the text: its index in the lines handed in, its 0-based line number in the
+	/// file and its text.
+	/// </summary>
+	public class LineRecord
+	{
+		public int Index;
+		public int LineNumber;
+		public string Text;
+
+		/// <summary>The line number (the same as LineNumber).</summary>
+		public int Line => LineNumber;
+
+		// Short names under which some callers reach the members above.
+		public int c => LineNumber;
+	}
+
+	/// <summary>
+	/// A line whose offset in the whole text is known.
+	/// </summary>
+	public class PositionedLine : LineRecord
+	{
+		public int StartOffset;
+	}
+
+	/// <summary>
+	/// One token with its line; default(CodeNode) (no line) stands for "no token".
+	/// </summary>
+	public struct CodeNode
+	{
+		public LineRecord Line;
+		public CharClassifier.KeywordMatch Token;
+		/// <summary>The token's text.</summary>
+		public string Value;
+
+		public bool IsValid() { return Line != null; }
+		public bool Valid => Line != null;
+		public string Text => Value;
+		public string Content => Value;
+		public int CharOffset => Token.Start;
+		/// <summary>Where the token starts (line number and column).</summary>
+		public SourceCoordinates Location => Line == null ? SourceCoordinates.Invalid : new SourceCoordinates(Line.LineNumber, Token.Start);
+		/// <summary>True for a token of code, false for a comment.</summary>
+		public bool IsCode => Token.Category != CharClassifier.KeywordCategory.Comment && Token.Category != CharClassifier.KeywordCategory.DocComment;
+
+		// Short names under which some callers reach the members above.
+		public LineRecord h => Line;
+		public CharClassifier.KeywordMatch g => Token;
+		public string c => Value;
+		public bool d => IsCode;
+		public SourceCoordinates f() { return Location; }
+	}
+
+	readonly CharClassifier _Classifier;
+
+	/// <param name="annotatedKeywords">Extra keywords for the classifier (see CharClassifier).</param>
+	/// <param name="directives">Whether '#' lines are read as preprocessor directives.</param>
+	public CodeModel(string annotatedKeywords, bool directives)
+	{
+		_Classifier = new CharClassifier(annotatedKeywords, directives);
+	}
+
+	public CharClassifier GetClassifier()
+	{
+		return _Classifier;
+	}
+
+	/// <summary>
+	/// Splits text into lines firstLine..lastLine (inclusive, clipped to the text) and classifies
+	/// each. A line that continues a comment or string from a line before firstLine is classified
+	/// as if from a fresh start; state, when given, is the state to start from.
+	/// </summary>
+	public IEnumerable<KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>> SplitLines(string text, CharClassifier.KeywordCategory? state, int firstLine, int lastLine)
+	{
+		var current = state ?? CharClassifier.KeywordCategory.Default;
+		int offset = 0, index = 0;
+		string[] lines = (text ?? "").Split('\n');
+		for (int i = 0; i < lines.Length; i++)
+		{
+			string line = lines[i].TrimEnd('\r');
+			if (i >= firstLine && i <= lastLine)
+			{
+				var tokens = _Classifier.Tokenize(line, ref current, true);
+				yield return new KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>(new PositionedLine { Index = index++, LineNumber = i, Text = line, StartOffset = offset }, tokens);
+			}
+			offset += lines[i].Length + 1;
+		}
+	}
+
+	/// <summary>
+	/// The tokens of the lines in order, each with its line. skipComments leaves comments out;
+	/// skipDirectives leaves out the tokens of preprocessor lines.
+	/// </summary>
+	public IEnumerable<CodeNode> EnumerateTokens(IEnumerable<KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>> lines, bool skipComments, bool skipDirectives)
+	{
+		foreach (var line in lines)
+		{
+			var tokens = line.Value ?? new CharClassifier.KeywordMatch[0];
+			if (skipDirectives && tokens.Length > 0 && tokens[0].Category == CharClassifier.KeywordCategory.PreprocessorDirective)
+				continue;
+			foreach (var token in tokens)
+			{
+				if (skipComments && (token.Category == CharClassifier.KeywordCategory.Comment || token.Category == CharClassifier.KeywordCategory.DocComment))
+					continue;
+				string text = line.Key.Text ?? "";
+				string value = token.Start >= 0 && token.End <= text.Length && token.End >= token.Start ? text.Substring(token.Start, token.End - token.Start) : null;
+				yield return new CodeNode { Line = line.Key, Token = token, Value = value };
+			}
+		}
+	}
+
+	/// <summary>The same as EnumerateTokens.</summary>
+	public IEnumerable<CodeNode> Annotate(IEnumerable<KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>> lines, bool skipComments, bool skipDirectives)
+	{
+		return EnumerateTokens(lines, skipComments, skipDirectives);
+	}
+
+	// Short names under which some callers reach the members above.
+	public IEnumerable<KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>> EnumerateLines(string text, CharClassifier.KeywordCategory? state, int firstLine, int lastLine) { return SplitLines(text, state, firstLine, lastLine); }
+	public IEnumerable<CodeNode> e(IEnumerable<KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>> lines, bool skipComments, bool skipDirectives) { return EnumerateTokens(lines, skipComments, skipDirectives); }
+}

@@ -1,0 +1,57 @@
+using System;
+
+/// <summary>
+/// What the engine reports about a use of a name that is not declared yet (e.g. a call of a
+/// missing function): where the declaration could go (the scopes, innermost last), the arguments
+/// it is used with and whether it would be a member.
+/// </summary>
+[Serializable]
+public class CodeModel2
+{
+	[Flags]
+	public enum TargetKind
+	{
+		/// <summary>A free function or global.</summary>
+		None = 0,
+		Member = 1,
+		StaticMember = Member | 2,
+	}
+
+	/// <summary>
+	/// A scope a declaration could be added to: a class or namespace, and the file and line of
+	/// its declaration.
+	/// </summary>
+	[Serializable]
+	public class SourceFile
+	{
+		/// <summary>The scope's own name.</summary>
+		public string Name;
+		/// <summary>The scope's name with the enclosing scopes, e.g. "ns::Cls".</summary>
+		public string QualifiedName;
+		public string FilePath;
+		/// <summary>The 0-based line of the scope's declaration.</summary>
+		public int Line;
+
+		public override string ToString()
+		{
+			return QualifiedName ?? Name ?? "";
+		}
+	}
+
+	/// <summary>
+	/// One argument of the use: the types its expression could be declared with, best first.
+	/// </summary>
+	[Serializable]
+	public class FunctionArgument
+	{
+		public string[] Types;
+		/// <summary>The argument expression as written.</summary>
+		public string Expression;
+	}
+
+	public TargetKind Kind;
+	public FunctionArgument[] Arguments;
+	public SourceFile[] Files;
+	/// <summary>The types the result of the use could have, best first.</summary>
+	public string[] TypeNames;
+}
