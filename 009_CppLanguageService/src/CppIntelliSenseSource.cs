@@ -289,7 +289,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 			if (c.Line == 0)
 				return null;
 			TextSpan[] tips = new TextSpan[] { new TextSpan { iStartLine = co.Line, iEndLine = co.Line, iStartIndex = c.Start, iEndIndex = c.Length } };
-			QuickInfoData.Content tip = null;
+			QuickInfo.Content tip = null;
 			CodeJumpsManager.SearchRequest tooltipSymbol = default(CodeJumpsManager.SearchRequest);
 			if (!m_Service.IsDebugging) {
 				string snippet = r.GetText(co.Line, c.Start, co.Line, c.Length + 1);
@@ -1458,12 +1458,12 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 	private class CodeJumpTarget : LanguageServiceProviders.IHoverProvider, IPosition
     {
 		readonly ProjectJalsaVioBackend m_Backend;
-		public readonly QuickInfoData.Content Declaration;
+		public readonly QuickInfo.Content Declaration;
 		public readonly TextRange Span;
 		public readonly CodeJumpsManager.SearchRequest JumpTarget;
 		readonly int m_Line;
 		readonly int m_Column;
-		public CodeJumpTarget(ProjectJalsaVioBackend b, QuickInfoData.Content a, TextRange c, CodeJumpsManager.SearchRequest d) {
+		public CodeJumpTarget(ProjectJalsaVioBackend b, QuickInfo.Content a, TextRange c, CodeJumpsManager.SearchRequest d) {
 			m_Backend = b;
 			Declaration = a;
 			Span = c;

@@ -71,4 +71,5 @@ public struct DocumentHandle : IEquatable<DocumentHandle>
 	// Short names under which some callers reach the members above.
 	public string a => SourceFile;
 	public bool f() { return IsValid(); }
+	public string b(bool preferSourceFile) { return GetFileName(preferSourceFile); }
 }

@@ -1309,7 +1309,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         public string FilePath;
     }
 
-    public d31 GetArgumentHints(DocumentHandle document, string path, int line, int column, ImmediateCompletionPoint immediate)
+    public ArgumentHintResult GetArgumentHints(DocumentHandle document, string path, int line, int column, ImmediateCompletionPoint immediate)
     {
         bool resolveTemplateTypes = languageService.Settings.ArgumentHints.ResolveTemplateTypes;
         bool qualifyTypedefs = languageService.Settings.ArgumentHints.QualifyTypedefs;
@@ -1319,7 +1319,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             immediateText = BuildImmediateCompletionText(path, ref line, ref column, immediate, out lineShift, out columnShift);
         }
-        d31 hints = database.ExecuteWithRetry<d31>(k => k.d4(document, path, line, column, resolveTemplateTypes, qualifyTypedefs, immediateText), FeatureState.Default2);
+        ArgumentHintResult hints = database.ExecuteWithRetry<ArgumentHintResult>(k => k.d4(document, path, line, column, resolveTemplateTypes, qualifyTypedefs, immediateText), FeatureState.Default2);
         if (immediateText != null)
         {
             // Hint positions are moved back by the insert line. The column shift applies only to

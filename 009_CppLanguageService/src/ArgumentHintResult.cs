@@ -1,0 +1,24 @@
+using System;
+
+/// <summary>
+/// The functions that can be called at a position where arguments are being typed, as the engine
+/// lists them for the argument hint.
+/// </summary>
+[Serializable]
+public class ArgumentHintResult
+{
+	[Serializable]
+	public class Entry
+	{
+		public string Name;
+		public string ReturnType;
+		public string[] Parameters;
+		public string Comment;
+		/// <summary>Where the function is declared ("file(line)"), or null.</summary>
+		public string Location;
+	}
+
+	public Entry[] Entries;
+	/// <summary>The index of the argument the caret is in.</summary>
+	public int CurrentParameter;
+}

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+/// <summary>
+/// Keeps the folders of a remote project's file system cached and refreshes them periodically,
+/// telling the listener when a refresh is done; the code database reads remote include paths
+/// through it instead of asking the remote machine each time.
+/// </summary>
+internal class bq1 : IDisposable
+{
+	readonly FileSystemAccessor _FileSystem;
+	readonly Timer _Timer;
+	readonly object _Lock = new object();
+	readonly List<ThreadStart> _Listeners = new List<ThreadStart>();
+	readonly Dictionary<string, SourceFolderInfo> _Folders = new Dictionary<string, SourceFolderInfo>(StringComparer.Ordinal);
+	DateTime _LastRefresh = DateTime.MinValue;
+
+	/// <param name="refreshPeriodSeconds">How often the cached folders are read again; 0 or less turns the periodic refresh off.</param>
+	public bq1(FileSystemAccessor fileSystem, int refreshPeriodSeconds)
+	{
+		_FileSystem = fileSystem;
+		if (refreshPeriodSeconds > 0)
+			_Timer = new Timer(_ => Refresh(), null, TimeSpan.FromSeconds(refreshPeriodSeconds), TimeSpan.FromSeconds(refreshPeriodSeconds));
+	}
+
+	/// <summary>The file system the cache reads.</summary>
+	public FileSystemAccessor k => _FileSystem;
+
+	/// <summary>Adds a listener called (on a worker thread) after each refresh.</summary>
+	public void a(ThreadStart onRefreshed)
+	{
+		lock (_Lock)
+			_Listeners.Add(onRefreshed);
+	}
+
+	/// <summary>The cached folders by URL, read now when the cache is empty.</summary>
+	public Dictionary<string, SourceFolderInfo> GetFolders(string[] urls)
+	{
+		lock (_Lock)
+		{
+			if (_Folders.Count == 0)
+				Load(urls);
+			return new Dictionary<string, SourceFolderInfo>(_Folders);
+		}
+	}
+
+	void Load(string[] urls)
+	{
+		foreach (var folder in _FileSystem.GetSourceFolders(urls) ?? new SourceFolderInfo[0])
+			_Folders[folder.SourcePath] = folder;
+		_LastRefresh = DateTime.Now;
+	}
+
+	void Refresh()
+	{
+		ThreadStart[] listeners;
+		lock (_Lock)
+		{
+			var urls = new List<string>(_Folders.Keys).ToArray();
+			if (urls.Length == 0)
+				return;
+			try
+			{
+				_Folders.Clear();
+				Load(urls);
+			}
+			catch (Exception)
+			{
+				// A failed refresh keeps the cache empty so that the next read tries again.
+				return;
+			}
+			listeners = _Listeners.ToArray();
+		}
+		foreach (var listener in listeners)
+			listener();
+	}
+
+	/// <summary>
+	/// The time a remote file is taken to have changed at: the time of the last refresh of the
+	/// cache, so that files are read again once the cache was refreshed.
+	/// </summary>
+	public DateTime u(string url)
+	{
+		lock (_Lock)
+			return _LastRefresh;
+	}
+
+	/// <summary>The object handed to the engine as the remote file cache.</summary>
+	public object g1()
+	{
+		return this;
+	}
+
+	public void Dispose()
+	{
+		_Timer?.Dispose();
+	}
+}

@@ -1,0 +1,20 @@
+/// <summary>
+/// The name an operation of the language service (a search, a navigation) is logged and shown
+/// under, with the log category it belongs to.
+/// </summary>
+public class tb2
+{
+	public readonly y12 Category;
+	public readonly string Name;
+
+	public tb2(y12 category, string name)
+	{
+		Category = category;
+		Name = name;
+	}
+
+	public override string ToString()
+	{
+		return Name;
+	}
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// A query about the state of a translation unit that runs against a project's code database
+/// (e.g. how far its indexing got).
+/// </summary>
+internal interface vf3
+{
+	int q(DirectoryMatcher database, SearchFlags flags);
+}
