@@ -1,3 +1,4 @@
+using ZalmeZa;
 using System.Collections.Generic;
 
 internal class ProcessedTypeRegistry

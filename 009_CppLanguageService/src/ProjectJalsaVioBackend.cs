@@ -180,7 +180,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         public readonly string FormatFilePath;
         private CppLanguageService.CppLanguageServiceObject languageService;
-        private RemoteObjectHolder<CompletionContext> formatter;
+        private RemoteObjectHolder<CppLanguageService.CompletionContext> formatter;
         private DateTime lastWriteTime;
 
         public byte[] FormatBytes(string path, byte[] data, int start, int length, ref int cursor, out byte[] result, int flags = 0)
@@ -229,10 +229,10 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             formatter.TryRelease();
         }
 
-        public ClangFormatConfig(CppLanguageService.CppLanguageServiceObject service, ExecutionManager manager, string formatFilePath, ExecutionManager.ExecutionDelegate<CompletionContext> factory)
+        public ClangFormatConfig(CppLanguageService.CppLanguageServiceObject service, ExecutionManager manager, string formatFilePath, ExecutionManager.ExecutionDelegate<CppLanguageService.CompletionContext> factory)
         {
             languageService = service;
-            formatter = new RemoteObjectHolder<CompletionContext>(manager, factory, true);
+            formatter = new RemoteObjectHolder<CppLanguageService.CompletionContext>(manager, factory, true);
             FormatFilePath = formatFilePath;
             try
             {
@@ -305,7 +305,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 clangFormatFile = languageService.Host.ClangFormatSettingsSynchronizer.SettingsFile;
             return new ClangFormatConfig(languageService, database.executionManager, clangFormatFile, () =>
             {
-                CompletionContext context = languageService.CodeDBFactory.ExecuteWithRetry<CompletionContext>(k => k.f(), FeatureState.Default2);
+                CppLanguageService.CompletionContext context = languageService.CodeDBFactory.ExecuteWithRetry<CppLanguageService.CompletionContext>(k => k.f(), FeatureState.Default2);
                 try
                 {
                     if (clangFormatFile != null && File.Exists(clangFormatFile))
