@@ -13,7 +13,7 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 
-internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposable, y22
+internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposable, IJalsaVioProject
 {
     private readonly string databaseDirectory;
     private string packedDatabaseUrl;

@@ -212,14 +212,14 @@ namespace CppLanguageService.CodeExplorer
 			globalsView?.q2(symbol, flags);
 		}
 
-		public void RunGlobalFavoritesCommand(FavoritesAction action)
+		public void RunGlobalFavoritesCommand(Severity action)
 		{
 			switch (action)
 			{
-				case (FavoritesAction)2:
+				case (Severity)2:
 					favorites.c();
 					return;
-				case (FavoritesAction)1:
+				case (Severity)1:
 					{
 						OpenFileDialog openFileDialog = new OpenFileDialog();
 						openFileDialog.Title = "Load list of favorite symbols";
@@ -233,7 +233,7 @@ namespace CppLanguageService.CodeExplorer
 						}
 						break;
 					}
-				case (FavoritesAction)0:
+				case (Severity)0:
 					{
 						SaveFileDialog saveFileDialog = new SaveFileDialog();
 						saveFileDialog.Title = "Save list of favorite symbols";
