@@ -7,6 +7,6 @@ namespace VisualGDB.Builder
 	/// </summary>
 	public interface IFormattedBuildLogLineSink
 	{
-		void OutputBuildMessage(string originalLine, string vsFriendlyLine, ParsedBuildMessage equivalentStructuredMessage = default(ParsedBuildMessage));
+		void OutputBuildMessage(string originalLine, string vsFriendlyLine, global::ParsedBuildMessage equivalentStructuredMessage = default(global::ParsedBuildMessage));
 	}
 }

@@ -23,7 +23,7 @@ namespace VisualGDB.Builder
 
         public override string ToString() { return RawLine; }
 
-        internal SimpleBuildMessage(string vsFriendlyLine, ParsedBuildMessage equivalentStructuredMessage)
+        internal SimpleBuildMessage(string vsFriendlyLine, global::ParsedBuildMessage equivalentStructuredMessage)
         {
             this.RawLine = vsFriendlyLine;
             EffectiveMessage = equivalentStructuredMessage.Body;
