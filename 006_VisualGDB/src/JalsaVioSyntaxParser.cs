@@ -147,7 +147,7 @@ public class LambdaStatement : ChainElement {
 public class ForStatement : ControlStatement {
 	bool isFor;
 
-	ForStatement(ControlStatement.ControlHeader range, Statement body, bool isForStatement, BodyNode[] innerTokens) : base(range, body, innerTokens) {
+	ForStatement(ControlStatement.ControlHeader range, Statement body, bool isForStatement, FlowKeyword[] innerTokens) : base(range, body, innerTokens) {
 		this.isFor = isForStatement;
 	}
 
@@ -184,7 +184,7 @@ public class ForStatement : ControlStatement {
 }
 
 public class SwitchStatement : ControlStatement {
-	private SwitchStatement(ControlStatement.ControlHeader range, Statement body, BodyNode[] innerTokens) : base(range, body, innerTokens) {
+	private SwitchStatement(ControlStatement.ControlHeader range, Statement body, FlowKeyword[] innerTokens) : base(range, body, innerTokens) {
 	}
 
 	public static SwitchStatement Parse(Parser parser) {
@@ -224,7 +224,7 @@ public class DoWhileStatement : ControlStatement {
 	Tokens.Token whileToken;
 	Tokens.Token semicolonToken;
 
-	DoWhileStatement(ControlStatement.ControlHeader range, Statement body, Tokens.Token whileToken, Tokens.Token semicolonToken, BodyNode[] innerTokens) : base(range, body, innerTokens) {
+	DoWhileStatement(ControlStatement.ControlHeader range, Statement body, Tokens.Token whileToken, Tokens.Token semicolonToken, FlowKeyword[] innerTokens) : base(range, body, innerTokens) {
 		this.whileToken = whileToken;
 		this.semicolonToken = semicolonToken;
 	}

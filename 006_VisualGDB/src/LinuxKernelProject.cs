@@ -20,7 +20,7 @@ using MeldeTia.Tools;
 
 internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorkspaceProject, IDisposable, IKernelProject, IImageListSource, ITargetAdapter<ProjectItem>
 {
-    public class DefaultConfiguration : BaseProjectConfiguration
+    public class DefaultConfiguration : IFileSource
     {
         public string Name
         {
@@ -217,7 +217,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
     IOutputPane _kernelBuildOuputPane;
     GenerationAndLaunchHelper _unused_kernel_mode_rebuilder;
     bool _uploading_working_file;
-    BaseProjectConfiguration _activeConfiguration;
+    IFileSource _activeConfiguration;
     Exception _lastError;
 
     public Guid ProjectGuid
@@ -458,7 +458,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         handler(this, args);
     }
 
-    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(BaseProjectConfiguration customConfig, ProjectStatusEventArgs args)
+    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource customConfig, ProjectStatusEventArgs args)
     {
         var ev = args as ProjectChangedArgs;
         return new BuildProjectInfo { Kind = ev?.Kind };
@@ -469,7 +469,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         _unused_kernel_mode_rebuilder?.Dispose();
     }
 
-    public bool IsBuildAllowed(bool aBool, BaseProjectConfiguration configuration)
+    public bool IsBuildAllowed(bool aBool, IFileSource configuration)
     {
         return false;
     }
@@ -548,7 +548,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         }
     }
 
-    public void SetActiveConfiguration(BaseProjectConfiguration configuration)
+    public void SetActiveConfiguration(IFileSource configuration)
     {
         if (_activeConfiguration == configuration)
             return;
@@ -714,18 +714,18 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         }
     }
 
-    public bool IsConfigurationAllowed(BaseProjectConfiguration configuration)
+    public bool IsConfigurationAllowed(IFileSource configuration)
     {
         return true;
     }
 
-    internal void LaunchGdbSession(BaseProjectConfiguration configuration, bool debug, bool attach)
+    internal void LaunchGdbSession(IFileSource configuration, bool debug, bool attach)
     {
         GDBSessionLaunchOptions options = new GDBSessionLaunchOptions { MainSettingsFile = new ProjectSettingsFileInfo(MainSettingsFile.SavedFileName) };
         DebugLog.Instance.Environment.LaunchDebugger(options, attach);
     }
 
-    public void LaunchDebugSession(BaseProjectConfiguration configuration, bool debug)
+    public void LaunchDebugSession(IFileSource configuration, bool debug)
     {
         LaunchGdbSession(configuration, debug, false);
     }
