@@ -12,7 +12,7 @@ using System.Collections.Generic;
 
 internal class AndroidProject : ProjectBase
 {
-	public AndroidProject(BuildSolutionBrowserItem parent, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.AndroidSettings systemIndependentSettings) : base(parent, settings)
+	public AndroidProject(ProjectHost parent, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.AndroidSettings systemIndependentSettings) : base(parent, settings)
 	{
 		m_CommonSettings = systemIndependentSettings;
 		m_IgnoredFolders = new IgnoredSubfolderList(IdeHost.Instance.Settings.CMake.IngoredCMakeSubfolders);
@@ -94,13 +94,13 @@ internal class AndroidProject : ProjectBase
 		}
 	}
 
-	private SourceNodeBase<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderGroupNode GetAndroidLocalFiles()
+	private SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ComponentRef>.FolderGroupNode GetAndroidLocalFiles()
 	{
 		string projectPath = VSSolution?.SolutionFilePath;
-		var item = new SourceNodeBase<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderGroupNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
+		var item = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ComponentRef>.FolderGroupNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
 		{
 			Filter = new AndroidFileFilter(this),
-			Icon = BuildSolutionBrowserItem.ImageIndex.Android,
+			Icon = ProjectHost.ImageIndex.Android,
 			Label = "Android Files"
 		};
 		AddItem(item, true);

@@ -453,7 +453,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return result;
 	}
 
-	public void RaiseBuildEvent(CMakeCodeModel.Target target, BuildKind kind, bool install = false, bool disconnectRawTerminal = false)
+	public void RaiseBuildEvent(CMakeCodeModel.Target target, VisualGDB.ProjectEngine.VirtualProjectBuildType kind, bool install = false, bool disconnectRawTerminal = false)
 	{
 		EventHandler<ProjectEventArgs> handler = BuildRequested;
 		if (handler == null)

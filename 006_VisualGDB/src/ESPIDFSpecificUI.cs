@@ -369,7 +369,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		CMakeCodeModel.Target flashTarget = model == null ? null : model.AllTargets?.FirstOrDefault(f => f.name == "flash");
 		if (flashTarget == null)
 			throw new Exception("Failed to locate the 'flash' target");
-		RaiseBuildEvent(flashTarget, BuildKind.Build, false, true);
+		RaiseBuildEvent(flashTarget, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, true);
 	}
 
 	public override PipelineTargetItem[] ResolvedTargets

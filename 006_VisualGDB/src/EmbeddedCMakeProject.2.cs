@@ -232,7 +232,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
           ((ProjectConfigurations.ConfigurationBase)h).b = i;
           h.c = this.cdd?.l2;
 
-          var q = new BspIdentity(mv1.a(this.f5, i.dwf.name, "ID"),
+          var q = new BspKey(mv1.a(this.f5, i.dwf.name, "ID"),
                                   mv1.a(this.f5, i.dwf.name, "SOURCE"));
           // The BSP is loaded only when an ID is present. It is cached per identity, so targets
           // sharing a BSP load it once.
@@ -554,11 +554,11 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
 
   private partial class FrameworkLoader {
     public FrameworkLoader() {
-      this.d = new System.Collections.Generic.Dictionary<BspIdentity, BSPEngine.LoadedBSP>();
+      this.d = new System.Collections.Generic.Dictionary<BspKey, BSPEngine.LoadedBSP>();
       this.f = new System.Collections.Generic.Dictionary<string, bpz>();
     }
 
-    public void LoadBspForToolchain(BSPEngine.LoadedToolchain b, BspIdentity c, ProjectConfigurations.LoadedConfiguration a) {
+    public void LoadBspForToolchain(BSPEngine.LoadedToolchain b, BspKey c, ProjectConfigurations.LoadedConfiguration a) {
       if (b == null)
         return;
       // A failed load is also cached under the identity, so a null result is not retried for the

@@ -638,14 +638,14 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 							Services.ConnectionFactory.Instance.OpenRemoteDirectory(Project.RemoteHost, new RemoteBrowsing.DirectoryRequest(Target.sourceDirectory));
 							break;
 						case CommandId.Build:
-							Project.RaiseBuildEvent(Target, BuildKind.Build, false, false);
+							Project.RaiseBuildEvent(Target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false);
 							break;
 						case CommandId.Rebuild:
 							// Rebuild is a Build request with the third argument set to true.
-							Project.RaiseBuildEvent(Target, BuildKind.Build, true, false);
+							Project.RaiseBuildEvent(Target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, true, false);
 							break;
 						case CommandId.Clean:
-							Project.RaiseBuildEvent(Target, BuildKind.Clean, false, false);
+							Project.RaiseBuildEvent(Target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Clean, false, false);
 							break;
 						case CommandId.Reconfigure:
 							Project.CodeModelProxy.ReconfigureTarget(owner.Target);

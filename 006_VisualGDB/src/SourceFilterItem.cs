@@ -17,8 +17,8 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 		DisplayName = info.NestedItem.Name;
 		Uri = new ItemUri(info.VirtualPath);
 		CommandHandler = new SourceFilterActions(parent, this);
-		ImageIndex = BuildSolutionBrowserItem.ImageIndex.Folder_Filter_Closed;
-		m_ExpandedImageIndex = BuildSolutionBrowserItem.ImageIndex.Folder_Filter_Open;
+		ImageIndex = ProjectHost.ImageIndex.Folder_Filter_Closed;
+		m_ExpandedImageIndex = ProjectHost.ImageIndex.Folder_Filter_Open;
 		m_CurrentSetup = info;
 
 		TryBind(info);

@@ -1,4 +1,5 @@
-partial class ViewModeNode : ChildItemsBase
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
+partial class ViewModeNode : ProjectTreeNode
 {
     public ViewModeNode(LinuxKernelProject a) : base(a, new ViewModeHandler(a)) { }
 
@@ -14,12 +15,12 @@ partial class ViewModeNode : ChildItemsBase
         }
     }
 
-    class SourcesModeAction : ChildItemsBase.ActionItemBase
+    class SourcesModeAction : ProjectTreeNode.LoadingNodeBase
     {
         public SourcesModeAction(CommandHandlerBase a) : base(a) { }
-        public override ButtonState State { get { return ButtonState.e(1); } }
+        public override OptionalInt Metadata { get { return OptionalInt.FromInt(1); } }
 
-        public override bool Execute()
+        public override bool Validate2()
         {
             // The activity scope is opened and disposed at once; the actions have no other effect.
             using (ExtensionHost.w.d.i1(Activity.c, true)) { }
@@ -28,12 +29,12 @@ partial class ViewModeNode : ChildItemsBase
         }
     }
 
-    class ModulesModeAction : ChildItemsBase.ToggleItemBase
+    class ModulesModeAction : ProjectTreeNode.ErrorNodeBase
     {
         public ModulesModeAction(CommandHandlerBase a) : base(a) { }
-        public override ButtonState State { get { return ButtonState.e(2); } }
+        public override OptionalInt Metadata { get { return OptionalInt.FromInt(2); } }
 
-        public override bool Execute()
+        public override bool Validate2()
         {
             using (ExtensionHost.w.d.i1(Activity.c, true)) { }
 

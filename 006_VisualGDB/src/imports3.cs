@@ -231,7 +231,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	}
 	public void SendCommand(string a)
 		=>HostHelpers.AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.RawCommand(a),null);
-	public void NotifyBuildRequested(KernelProject.BuildScope a)
+	public void NotifyBuildRequested(KernelProject.KernelInstallMode a)
 		=>Progress?.Invoke(this,new KernelProject.BuildRequestArgs{BuildType=VisualGDB.ProjectEngine.VirtualProjectBuildType.Build,Request=a});
 	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource b,BuildEventArgs a)
 		=>new KernelProject.BuildProjectInfo
@@ -656,11 +656,11 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	}
 	public class BuildProjectInfo:VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding
 	{
-		public BuildScope Request;
+		public KernelInstallMode Request;
 	}
 	class BuildRequestArgs:BuildEventArgs
 	{
-		public BuildScope Request;
+		public KernelInstallMode Request;
 	}
 }
 abstract class ProjectTreeBase:SourceNodeBase<KernelProject,ProjectImageList.ImageIndex,ItemNode>
