@@ -55,7 +55,7 @@ internal class AndroidProject : ProjectBase
 		}
 	}
 
-	protected override void ProcessDebugInfo(ProjectItem targetExecutable, CMakeConfiguration s, IDELevelProjectInfoForDebugging projectInfo)
+	protected override void ProcessDebugInfo(ProjectItem targetExecutable, CMakeBuildConfiguration s, IDELevelProjectInfoForDebugging projectInfo)
 	{
 		ConfigureGDBServerLauncher(projectInfo, s);
 	}
@@ -153,7 +153,7 @@ internal class AndroidProject : ProjectBase
 		return specs;
 	}
 
-	protected override void LoadDebugInfo(IDELevelProjectInfoForDebugging projectInfo, CMakeConfiguration s, ProjectItem targetExecutable)
+	protected override void LoadDebugInfo(IDELevelProjectInfoForDebugging projectInfo, CMakeBuildConfiguration s, ProjectItem targetExecutable)
 	{
 		ConfigureGDBServerLauncher(projectInfo, s);
 	}
@@ -162,7 +162,7 @@ internal class AndroidProject : ProjectBase
 	private readonly IgnoredSubfolderList m_IgnoredFolders;
 	private AndroidCompilerLocator m_GCCInfo;
 
-	private class AndroidConfigurationItem : CMakeConfiguration
+	private class AndroidConfigurationItem : CMakeBuildConfiguration
 	{
 		public AndroidConfigurationItem(ProjectBase parent, string name, string abi) : base(parent, name, null)
 		{

@@ -529,7 +529,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	protected virtual ConfigurationBase[] CreateConfigurations()
 	{
-		return new CMakeConfiguration[] { new CMakeConfiguration(this, "Debug", true), new CMakeConfiguration(this, "Release", false), new CMakeConfiguration(this, "RelWithDebInfo", false), new CMakeConfiguration(this, "MinSizeRel", false) };
+		return new CMakeBuildConfiguration[] { new CMakeBuildConfiguration(this, "Debug", true), new CMakeBuildConfiguration(this, "Release", false), new CMakeBuildConfiguration(this, "RelWithDebInfo", false), new CMakeBuildConfiguration(this, "MinSizeRel", false) };
 	}
 
 	public void ApplyExtraFiles(SettingsFileList a)
@@ -547,7 +547,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public void SetActiveConfiguration(ConfigurationBase d)
 	{
-		if (!(d is CMakeConfiguration f))
+		if (!(d is CMakeBuildConfiguration f))
 			return;
 		if (m4 == d)
 			return;
@@ -559,7 +559,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public event s6 ProjectChanged;
 
-	protected virtual void ApplyConfigurationInfo(IDELevelProjectInfoForBuilding b, CMakeConfiguration Config)
+	protected virtual void ApplyConfigurationInfo(IDELevelProjectInfoForBuilding b, CMakeBuildConfiguration Config)
 	{
 		if (Config == null)
 			return;
@@ -593,7 +593,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode[] SourceItems { get { return b1_2.w.OfType<jd2>().FirstOrDefault()?.a() ?? new SourceNodeBase<CMakeProject, vi2.ImageIndex, lj.Message.Reply.CodeModel.Target>.FileNode[0]; } }
 
-	protected virtual void ApplyDebugInfo(IDELevelProjectInfoForDebugging c, CMakeConfiguration Config, TargetItem Target)
+	protected virtual void ApplyDebugInfo(IDELevelProjectInfoForDebugging c, CMakeBuildConfiguration Config, TargetItem Target)
 	{
 		ApplyConfigurationInfo(c, Config);
 
@@ -997,7 +997,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 			d_8 = false;
 		}
 
-		ApplyDebugTarget(Target, Config as CMakeConfiguration, Info);
+		ApplyDebugTarget(Target, Config as CMakeBuildConfiguration, Info);
 
 		if (bms.Debug is DirectDebugSubsystemSettingsBase DebugSettings)
 		{
@@ -1053,7 +1053,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 		}
 	}
 
-	protected virtual void ApplyDebugTarget(TargetItem Target, CMakeConfiguration Config, IDELevelProjectInfoForDebugging Info)
+	protected virtual void ApplyDebugTarget(TargetItem Target, CMakeBuildConfiguration Config, IDELevelProjectInfoForDebugging Info)
 	{
 		var dd = Target ?? m2;
 		if (dd == null)
@@ -1291,7 +1291,7 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	protected override IDELevelProjectInfoForBuilding CreateBuildInfo(ConfigurationBase Config0, h51 Request)
 	{
-		if (!(Config0 is CMakeConfiguration Config))
+		if (!(Config0 is CMakeBuildConfiguration Config))
 			throw new Exception("Invalid CMake configuration object");
 
 		IDELevelProjectInfoForBuilding Info = new IDELevelProjectInfoForBuilding();
@@ -1727,10 +1727,10 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 	public bool IsCMakeConfiguration(ConfigurationBase C0)
 	{
-		return C0 is CMakeConfiguration;
+		return C0 is CMakeBuildConfiguration;
 	}
 
-	public CMakeConfiguration ActiveConfiguration { get { return m4; } }
+	public CMakeBuildConfiguration ActiveConfiguration { get { return m4; } }
 
 	public void SetConfiguration(ConfigurationBase d, bool StartInVisualGDB)
 	{

@@ -54,7 +54,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	internal void StartDebugging()
 	{
-		c7 configuration = j4;
+		CMakeBuildConfiguration configuration = j4;
 		var info = new IDELevelProjectInfoForDebugging();
 		PipelineTargetItem target = _StartupTarget;
 		if (target == null)
@@ -506,7 +506,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	protected virtual IBuildConfiguration[] CreateConfigurations()
 	{
-		IBuildConfiguration[] configs = new c7[] { new c7(this, "Debug", true), new c7(this, "Release", false), new c7(this, "RelWithDebInfo", false), new c7(this, "MinSizeRel", false) };
+		IBuildConfiguration[] configs = new CMakeBuildConfiguration[] { new CMakeBuildConfiguration(this, "Debug", true), new CMakeBuildConfiguration(this, "Release", false), new CMakeBuildConfiguration(this, "RelWithDebInfo", false), new CMakeBuildConfiguration(this, "MinSizeRel", false) };
 		return configs;
 	}
 
@@ -553,7 +553,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	protected override IDELevelProjectInfoForBuilding GetBuildInfo(IBuildConfiguration c, ProjectEventArgs baseArgs)
 	{
-		var config = c as c7;
+		var config = c as CMakeBuildConfiguration;
 		if (config == null)
 			throw new Exception("Invalid CMake configuration object");
 
@@ -626,7 +626,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public void SetActiveConfiguration(IBuildConfiguration configuration)
 	{
-		var config = configuration as c7;
+		var config = configuration as CMakeBuildConfiguration;
 		if (config == null)
 			return;
 		if (j4 == configuration)
@@ -636,7 +636,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		Reload(false, false, 0);
 	}
 
-	protected virtual void PopulateProjectInfo(IDELevelProjectInfoForBuilding info, c7 configuration)
+	protected virtual void PopulateProjectInfo(IDELevelProjectInfoForBuilding info, CMakeBuildConfiguration configuration)
 	{
 		if (configuration == null)
 			return;
@@ -665,7 +665,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public ProjectTreeItem[] SolutionItems => h_2.v.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetBuildFileItems() ?? new ProjectTreeItem[0];
 
-	protected virtual void ConfigureDebugInfo(IDELevelProjectInfoForDebugging info, c7 configuration, PipelineTargetItem target)
+	protected virtual void ConfigureDebugInfo(IDELevelProjectInfoForDebugging info, CMakeBuildConfiguration configuration, PipelineTargetItem target)
 	{
 		PopulateProjectInfo(info, configuration);
 		string projectDirectory = Path.GetDirectoryName(bmh.SavedFileName);
@@ -806,7 +806,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 	{
 		try
 		{
-			c7 configuration = j4;
+			CMakeBuildConfiguration configuration = j4;
 			if (configuration == null)
 				return;
 
@@ -1258,10 +1258,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public bool IsCMakeConfiguration(IBuildConfiguration configuration)
 	{
-		return configuration is c7;
+		return configuration is CMakeBuildConfiguration;
 	}
 
-	public c7 CurrentConfiguration => j4;
+	public CMakeBuildConfiguration CurrentConfiguration => j4;
 
 	public void SetConfiguration(IBuildConfiguration configuration, bool launchInBackground)
 	{
@@ -1277,7 +1277,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	internal void StartDebuggingWithOptions(IBuildConfiguration configuration, bool launchInBackground, bool launchFlag, PipelineTargetItem target)
 	{
-		var config = configuration as c7;
+		var config = configuration as CMakeBuildConfiguration;
 		var info = new IDELevelProjectInfoForDebugging();
 		if (t_2)
 		{
@@ -1343,7 +1343,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		Services.ConnectionFactory.q.a_2(options, launchFlag);
 	}
 
-	protected virtual void PrepareDebugInfo(PipelineTargetItem target, c7 configuration, IDELevelProjectInfoForDebugging info)
+	protected virtual void PrepareDebugInfo(PipelineTargetItem target, CMakeBuildConfiguration configuration, IDELevelProjectInfoForDebugging info)
 	{
 		PipelineTargetItem startupTarget = target ?? _StartupTarget;
 		if (startupTarget == null)
