@@ -9,7 +9,7 @@ using CppEngine.Statements;
 /// </summary>
 public class TryStatement: Statement
 {
-	public TryStatement(Tokens.Token firstToken, BlockStatement tryBlock, CatchClause[] catchClauses)
+	public TryStatement(Tokens.Token firstToken, BlockStatement tryBlock, CatchStatement[] catchClauses)
 	{
 		tryToken = firstToken;
 		this.tryBlock = tryBlock;
@@ -32,13 +32,13 @@ public class TryStatement: Statement
 		if(tryBlock == null)
 			return null;
 
-		var catchClauses = new List<CatchClause>();
+		var catchClauses = new List<CatchStatement>();
 
 		// Collects catch clauses while s.l is false and the token reads "catch". Zero clauses are
 		// accepted and give an empty array.
 		while(!s.l && s.r.g == "catch")
 		{
-			var catchClause = CatchClause.e(s);
+			var catchClause = CatchStatement.e(s);
 
 			// One failed clause discards the whole try statement, including clauses already
 			// parsed.
@@ -90,7 +90,7 @@ public class TryStatement: Statement
 	}
 
 	Tokens.Token tryToken;
-	CatchClause[] catchClauses;
+	CatchStatement[] catchClauses;
 	BlockStatement tryBlock;
 }
 
@@ -251,7 +251,7 @@ public class HeaderStatement: Statement
 			{
 				bool isEnumDeclaration = false;
 
-				foreach(ChainElement x in (declaration as ListNode).c)
+				foreach(FormattingNode x in (declaration as ListNode).c)
 				{
 					if(x is AccessLabel && x.e.g == ":")
 					{
@@ -263,7 +263,7 @@ public class HeaderStatement: Statement
 				//Modify whole declaration
 				if(isEnumDeclaration)
 				{
-					var newDeclarations = new List<ChainElement>((declaration as ListNode).c);
+					var newDeclarations = new List<FormattingNode>((declaration as ListNode).c);
 
 					if(ChildListHelper.e(newDeclarations))
 						declaration = new ListNode(newDeclarations.ToArray());

@@ -5,17 +5,17 @@ using System.Linq;
 using CppEngine.Statements;
 
 
-public class LambdaStatement : ChainElement {
+public class LambdaStatement : FormattingNode {
 	ExpressionNode captures;
 	ExpressionNode parameters;
-	ChainElement[] chain;
+	FormattingNode[] chain;
 	BlockStatement body;
 
 	/// <summary>
 	/// Both captures and body are dereferenced here, so neither may be null when this constructor
 	/// runs.
 	/// </summary>
-	public LambdaStatement(ExpressionNode captures, ExpressionNode parameters, ChainElement[] chain, BlockStatement body) : base(((Declarator)captures).HeadToken, body.IsUnclosed) {
+	public LambdaStatement(ExpressionNode captures, ExpressionNode parameters, FormattingNode[] chain, BlockStatement body) : base(((Declarator)captures).HeadToken, body.IsUnclosed) {
 		this.captures = captures;
 		this.parameters = parameters;
 		this.chain = chain;
@@ -34,10 +34,10 @@ public class LambdaStatement : ChainElement {
 	}
 
 	public class ChainBuilder {
-		List<ChainElement> elements;
+		List<FormattingNode> elements;
 
-		ChainBuilder(ChainElement first) {
-			elements = new List<ChainElement> {first };
+		ChainBuilder(FormattingNode first) {
+			elements = new List<FormattingNode> {first };
 		}
 
 		/// <summary>
@@ -50,7 +50,7 @@ public class LambdaStatement : ChainElement {
 				return false;
 			ListNode seq = args.Contents as ListNode;
 			if(seq != null) {
-				foreach(ChainElement part in seq.Items) {
+				foreach(FormattingNode part in seq.Items) {
 					StringLiteralNode literal = part as StringLiteralNode;
 					if(literal != null) {
 						string s = literal.HeadToken.Text;
@@ -62,7 +62,7 @@ public class LambdaStatement : ChainElement {
 			return true;
 		}
 
-		public static LambdaStatement.ChainBuilder TryCreate(ChainElement statement) {
+		public static LambdaStatement.ChainBuilder TryCreate(FormattingNode statement) {
 			if(statement is ExpressionNode && IsValidArgList(statement as ExpressionNode))
 				return new ChainBuilder(statement);
 
@@ -72,7 +72,7 @@ public class LambdaStatement : ChainElement {
 			return null;
 		}
 
-		public bool Append(ChainElement statement) {
+		public bool Append(FormattingNode statement) {
 			// Null ends the chain. An access label is accepted only when its text is "->"; any
 			// other label ends the chain.
 			if(statement == null || (statement is AccessLabel && statement.HeadToken.Text != "->"))
@@ -85,7 +85,7 @@ public class LambdaStatement : ChainElement {
 		/// Moves the collected elements out and leaves the builder empty. Calling Build afterwards
 		/// fails on elements[0].
 		/// </summary>
-		public void FlushInto(List<ChainElement> dest) {
+		public void FlushInto(List<FormattingNode> dest) {
 			dest.AddRange(elements);
 			elements.Clear();
 		}
@@ -105,7 +105,7 @@ public class LambdaStatement : ChainElement {
 					callArgs = item.Tail[0];
 					delta = 1;
 				}
-				List<ChainElement> tail = new List<ChainElement>();
+				List<FormattingNode> tail = new List<FormattingNode>();
 				// If exactly one tail item remains, it is added as is. If several remain, they are
 				// wrapped into one LambdaNode that keeps the original Suffix. With Tail = [(x), a,
 				// b], this builds LambdaNode(a, [b]). With Tail = [(x), a], only a is added. With
@@ -132,7 +132,7 @@ public class LambdaStatement : ChainElement {
 			// chain.
 			if(elements[0] is ExpressionNode) {
 				ExpressionNode lambdaHeader = elements[0] as ExpressionNode;
-				List<ChainElement> tail = new List<ChainElement>();
+				List<FormattingNode> tail = new List<FormattingNode>();
 				for(int i = 1; i < elements.Count; i++)
 					tail.Add(elements[i]);
 

@@ -148,7 +148,7 @@ public class SmartTerminal : TerminalEmulatorControl2
         Document.AppendLine(currentRecord.PromptText);
         UpdateCurrentRecordLine();
         ResetLayout();
-        MoveCaret(Document.End, CaretDirection.Unspecified);
+        MoveCaret(Document.End, TextBrowserControl.CaretDirection.Unspecified);
         CaretLocked = false;
     }
 
@@ -184,12 +184,12 @@ public class SmartTerminal : TerminalEmulatorControl2
         return null;
     }
 
-    protected override ClickTarget GetClickTargetAt(int visibleLine, Point p)
+    protected override TextBrowserControl.ClickTarget GetClickTargetAt(int visibleLine, Point p)
     {
         var link = HitTestLink(visibleLine, p);
         if (link != null && link.IsClickable)
         {
-            return new ClickTarget {
+            return new TextBrowserControl.ClickTarget {
                 HoverCursor = Cursors.Hand,
                 OnClick = new Action(link.Open)
             };
@@ -332,7 +332,7 @@ public class SmartTerminal : TerminalEmulatorControl2
             var pos1 = GetPositionAt(pos, true);
             if (pos1.IsValid && IsPromptRecord(pos1))
             {
-                MoveCaret(pos1, CaretDirection.Unspecified);
+                MoveCaret(pos1, TextBrowserControl.CaretDirection.Unspecified);
             }
         }
         base.HandlePlainClick(pos);
@@ -409,7 +409,7 @@ public class SmartTerminal : TerminalEmulatorControl2
     public bool HasExports => exportVars.Count > 0;
     public string HomeDirectory => root;
 
-    protected override void ApplyCaretMove(TextPosition position, MoveOrigin origin, CaretDirection direction = CaretDirection.Unspecified)
+    protected override void ApplyCaretMove(TextPosition position, MoveOrigin origin, TextBrowserControl.CaretDirection direction = TextBrowserControl.CaretDirection.Unspecified)
     {
         base.ApplyCaretMove(position, origin, direction);
         if (currentRecord != null)
@@ -703,7 +703,7 @@ public class SmartTerminal : TerminalEmulatorControl2
         currentRecord = null;
         Document.AppendLine("");
         CaretLocked = true;
-        MoveCaret(new TextPosition(0, Document.LineCount - 1), CaretDirection.Unspecified);
+        MoveCaret(new TextPosition(0, Document.LineCount - 1), TextBrowserControl.CaretDirection.Unspecified);
         Viewport.TopLine = Document.LineCount - 1;
         CaretCell = new Point(0, 0);
         this.UpdateCaret();
@@ -972,7 +972,7 @@ public class SmartTerminal : TerminalEmulatorControl2
         public int CursorOffset
         {
             get { return OffsetOf(owner.CaretPosition); }
-            set { owner.MoveCaret(PositionAt(value), CaretDirection.Unspecified); }
+            set { owner.MoveCaret(PositionAt(value), TextBrowserControl.CaretDirection.Unspecified); }
         }
     }
 
