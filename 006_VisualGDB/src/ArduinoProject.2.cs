@@ -286,7 +286,7 @@ internal partial class ArduinoProject : ProjectBase,
 		return base.IsUpToDate(flag, configuration);
 	}
 
-	protected override CodeModelLoaderBase CreateCodeModelLoader()
+	protected override ConfigurationProcess CreateCodeModelLoader()
 	{
 		return new ArduinoCodeModelLoader(this);
 	}
@@ -836,7 +836,7 @@ internal partial class ArduinoProject : ProjectBase,
 		}
 	}
 
-	private partial class ArduinoCodeModelLoader : CodeModelLoaderBase
+	private partial class ArduinoCodeModelLoader : ConfigurationProcess
 	{
 		public ArduinoCodeModelLoader(ArduinoProject project)
 			: base(project.bmu, project.bmt, project.k2, ((t91)project).g1.a)
