@@ -525,8 +525,8 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
                 fallback.c = new qd3(cee.c, xj.d);
                 try
                 {
-                    var bw = new he3(ue.i, null);
-                    var a5 = bw.i();
+                    var bw = new PackageIndex(ue.i, null);
+                    var a5 = bw.GetOutdatedPackages();
                     if (a5.Length > 0)
                         cq.d = a5.ToArray();
                 }
@@ -782,7 +782,7 @@ internal partial class ArduinoProject : ProjectEngineBase, GalleRio.CppEngine.IH
 
     private partial class OutdatedPackagesFix : GalleRio.CppEngine.ITopSourceBarModel, GalleRio.CppEngine.IBasicTopBarFixModel, System.IDisposable, GalleRio.CppEngine.IHighLevelHeaderDiscoveryTip
     {
-        public OutdatedPackagesFix(ArduinoProject a, he3.OutdatedPackage[] b)
+        public OutdatedPackagesFix(ArduinoProject a, PackageIndex.OutdatedPackage[] b)
         {
             this.a = a;
             this.b = b;

@@ -95,12 +95,12 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		base.QueryEmbeddedDebugInfo(c, b, a);
 		try
 		{
-			string cMakeBuildDir = ProjectModel?.e;
+			string cMakeBuildDir = ProjectModel?.BuildDirectory;
 			if (cMakeBuildDir == null)
 			{
 				throw new Exception("Unable to determine CMake build directory");
 			}
-			ESPIDFFlasherArgs eSPIDFFlasherArgs = ProjectModel?.b ?? throw new Exception("Unknown flasher args");
+			ESPIDFFlasherArgs eSPIDFFlasherArgs = ProjectModel?.FlasherArgs ?? throw new Exception("Unknown flasher args");
 			c.AdditionalEmbeddedVariables = EspIdfProjectSubsystem.BuildFlasherVariables(eSPIDFFlasherArgs, l2, cMakeBuildDir);
 		}
 		catch (Exception ex)
@@ -135,8 +135,8 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			};
 			VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo.ESPIDFExtension Extension = new VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo.ESPIDFExtension
 			{
-				SDKConfigFile = ProjectModel?.k,
-				ProjectDescription = ProjectModel?.h
+				SDKConfigFile = ProjectModel?.SDKConfig,
+				ProjectDescription = ProjectModel?.ProjectDescription
 			};
 			b.CMakeInfo.Extension = Extension;
 			if (IsTestBuild)
@@ -144,7 +144,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 				b.CMakeInfo.HasUnitTests = true;
 				// Only components marked Disabled during parsing (those with a test subfolder) are
 				// reported. Entries without a source directory are dropped.
-				Extension.TestableComponents = ProjectModel?.l?.Where((ProjectModel.BuildTarget cq) => (cq.Host as ProjectState3)?.Mode == ProjectState3.ProjectMode.Disabled)
+				Extension.TestableComponents = ProjectModel?.Components?.Where((ProjectModel.BuildTarget cq) => (cq.Host as ProjectState3)?.Mode == ProjectState3.ProjectMode.Disabled)
 					.Select((ProjectModel.BuildTarget kx) => CreateTestableComponentInfo(kx))
 					.WhereNotNullArray();
 			}
@@ -248,7 +248,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 
 	private void PopulateSpiffsNodes(g81 a)
 	{
-		foreach (ProjectSelection item in a.j.Values)
+		foreach (ProjectSelection item in a.SpiffsImages.Values)
 		{
 			try
 			{
@@ -275,7 +275,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		try
 		{
 			// The file loading runs once for all SPIFFS nodes. Entries without a node are skipped.
-			new SourceFileCollector(f4, l2).LoadItems(a.j.Values.Select((ProjectSelection sbp) => sbp.b).WhereNotNullArray());
+			new SourceFileCollector(f4, l2).LoadItems(a.SpiffsImages.Values.Select((ProjectSelection sbp) => sbp.b).WhereNotNullArray());
 		}
 		catch
 		{
@@ -301,10 +301,10 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		}
 		g81 g = new g81
 		{
-			e = b.d,
-			m = b.l
+			BuildDirectory = b.d,
+			ProjectDirectory = b.l
 		};
-		g.g = a2;
+		g.EspIDFPath = a2;
 		try
 		{
 			ESPIDFProjectDescription eSPIDFProjectDescription = LoadProjectDescription(b.d);
@@ -313,8 +313,8 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			{
 				text = Path.Combine(b.l, text);
 			}
-			g.k = Path.GetFullPath(text);
-			g.h = eSPIDFProjectDescription;
+			g.SDKConfig = Path.GetFullPath(text);
+			g.ProjectDescription = eSPIDFProjectDescription;
 		}
 		catch (Exception ex)
 		{
@@ -322,27 +322,27 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		}
 		try
 		{
-			if (g.k != null && File.Exists(g.k))
+			if (g.SDKConfig != null && File.Exists(g.SDKConfig))
 			{
-				KConfigWithValues kConfig = new KConfigWithValues(new s71.e[0], KConfigSemantics.ESPIDF, g.k, null, null, null);
+				KConfigWithValues kConfig = new KConfigWithValues(new s71.e[0], KConfigSemantics.ESPIDF, g.SDKConfig, null, null, null);
 				kConfig.AddBuiltInValue("IDF_CMAKE", "1");
-				g.f = kConfig;
+				g.Configuration = kConfig;
 			}
 		}
 		catch (Exception ex2)
 		{
-			Logger.Logger4.LogException(ex2, "failed to parse " + g.k);
+			Logger.Logger4.LogException(ex2, "failed to parse " + g.SDKConfig);
 		}
 		// This throw is outside any local try. A project without an EXECUTABLE target therefore
 		// always ends in the base model fallback.
-		g.o = d.AllTargets.FirstOrDefault((ProjectModel.BuildTarget cq) => cq.Info.type == "EXECUTABLE") ?? throw new Exception("Failed to locate the primary target of the ESP-IDF project");
+		g.MainTarget = d.AllTargets.FirstOrDefault((ProjectModel.BuildTarget cq) => cq.Info.type == "EXECUTABLE") ?? throw new Exception("Failed to locate the primary target of the ESP-IDF project");
 		if (a is ComponentFileFilter ji3)
 		{
-			g.i.d = ji3.Patterns;
+			g.CustomComponents.Filter = ji3.Patterns;
 		}
 		else
 		{
-			g.i.d = null;
+			g.CustomComponents.Filter = null;
 		}
 		Dictionary<string, ProjectModel.BuildTarget> dictionary = new Dictionary<string, ProjectModel.BuildTarget>(StringComparer.InvariantCultureIgnoreCase);
 		foreach (ProjectModel.BuildTarget c2 in d.AllTargets)
@@ -382,13 +382,13 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 						// The continue skips the program-target pattern once the build-target
 						// pattern has matched. Both targets of one image share an entry keyed by
 						// the first regex group.
-						g.j.GetOrInsertNew(match.Groups[1].a).Project = c2;
+						g.SpiffsImages.GetOrInsertNew(match.Groups[1].a).Project = c2;
 						continue;
 					}
 					match = RegularExpressionCollection.Instance.ESPIDF.SPIFFSProgramTarget.Match(name);
 					if (match.Success)
 					{
-						g.j.GetOrInsertNew(match.Groups[1].a).Configuration = c2;
+						g.SpiffsImages.GetOrInsertNew(match.Groups[1].a).Configuration = c2;
 					}
 				}
 			}
@@ -398,7 +398,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		}
 		try
 		{
-			g.b = LoadFlasherArgs(b.d);
+			g.FlasherArgs = LoadFlasherArgs(b.d);
 		}
 		catch (Exception ex3)
 		{
@@ -406,7 +406,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		}
 		foreach (ProjectModel.BuildTarget cq in d.AllTargets)
 		{
-			if (cq == g.o)
+			if (cq == g.MainTarget)
 			{
 				continue;
 			}
@@ -447,30 +447,30 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 				}
 				if (flag)
 				{
-					g.d.c(cq);
+					g.IdfComponents.Add(cq);
 					continue;
 				}
 				// Only the first library that matches IsMainComponent becomes the main component.
 				// Later matches are listed as ordinary components.
-				if (g.c == null && IsMainComponent(cq.Info, c))
+				if (g.MainComponent == null && IsMainComponent(cq.Info, c))
 				{
-					g.c = cq;
+					g.MainComponent = cq;
 					continue;
 				}
-				g.i.c(cq);
+				g.CustomComponents.Add(cq);
 				continue;
 			}
 			// Every non-library target other than the primary executable is collected here.
-			g.n.c(cq);
+			g.OtherTargets.Add(cq);
 		}
 		// With no explicit match, the first component outside ESP-IDF becomes main and is removed
 		// from that list, so it appears only once.
-		if (g.c == null)
+		if (g.MainComponent == null)
 		{
-			if (g.i.a.Count > 0)
+			if (g.CustomComponents.Items.Count > 0)
 			{
-				g.c = g.i.a[0];
-				g.i.a.RemoveAt(0);
+				g.MainComponent = g.CustomComponents.Items[0];
+				g.CustomComponents.Items.RemoveAt(0);
 			}
 			else
 			{
@@ -616,7 +616,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			SetFlag(true);
 			break;
 		case RegisterId.d1:
-			i5.Select(i4((b?.Target2 ?? ProjectModel?.c)?.SourceDirectory + "/CMakeLists.txt").g(), false);
+			i5.Select(i4((b?.Target2 ?? ProjectModel?.MainComponent)?.SourceDirectory + "/CMakeLists.txt").g(), false);
 			break;
 		case RegisterId.t:
 			ClearFlags();
@@ -631,9 +631,9 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	{
 		// The primary executable has no source folder of its own to show, so its main component's
 		// folder stands in.
-		if (c == ProjectModel?.o)
+		if (c == ProjectModel?.MainTarget)
 		{
-			c = ProjectModel.c ?? throw new Exception("Could not find main component for ESP-IDF project.");
+			c = ProjectModel.MainComponent ?? throw new Exception("Could not find main component for ESP-IDF project.");
 		}
 		return base.ResolveComponentSource(c, b, a);
 	}

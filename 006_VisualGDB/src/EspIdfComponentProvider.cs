@@ -211,9 +211,9 @@ internal partial class EspIdfComponentProvider : q72
 		return path;
 	}
 
-	private static fz2.e FindComponent(ProjectConfiguration item)
+	private static BuildGraph.BuildNode FindComponent(ProjectConfiguration item)
 	{
-		fz2.e component = (item as BuildConfiguration)?.e?.a;
+		BuildGraph.BuildNode component = (item as BuildConfiguration)?.e?.a;
 		if (component == null)
 		{
 			un node = item as un;
@@ -226,13 +226,13 @@ internal partial class EspIdfComponentProvider : q72
 
 	public ComponentInfo GetComponentInfo(ProjectConfiguration item)
 	{
-		fz2.e component = FindComponent(item);
+		BuildGraph.BuildNode component = FindComponent(item);
 		if (component == null)
 			throw new Exception("Failed to locate the component containing " + item?.FullPath);
 		return CreateComponentInfo(component);
 	}
 
-	public ComponentInfo CreateComponentInfo(fz2.e component)
+	public ComponentInfo CreateComponentInfo(BuildGraph.BuildNode component)
 	{
 		dq record = component.h as dq ?? throw new Exception("Could not locate an IDF component record");
 		string directory = record.d.c;
@@ -256,7 +256,7 @@ internal partial class EspIdfComponentProvider : q72
 		string folderName = PathUtils.GetDirectoryName(item.c);
 		// Collects other files of the component in the same folder as the deleted one; if any
 		// remain, the folder stays in the source list.
-		string[] otherFiles = info.component.f(fz2.c.c)
+		string[] otherFiles = info.component.f(BuildGraph.BuildPhase.All)
 			.Select(entry => entry.b.a)
 			.Where(file => StringComparer.InvariantCultureIgnoreCase.Compare(PathUtils.GetDirectoryName(file.e), folderName) == 0)
 			.Select(file => file.e)

@@ -108,7 +108,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 			if (partitionInfo.File != null && !Path.IsPathRooted(partitionInfo.File))
 			{
 				if (partitionInfo.Type != OtaMode.Custom)
-					partitionInfo.File = PathUtils.CombinePaths(new[] { settings.ESPIDFPath, "components", "partition_table", partitionInfo.File });
+					partitionInfo.File = PathUtils.CombinePaths(new[] { settings.EspIDFPath, "components", "partition_table", partitionInfo.File });
 				else
 					partitionInfo.File = Path.Combine(settings.ProjectDirectory, partitionInfo.File);
 			}

@@ -32,7 +32,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 	{
 		// Edits to the main CMake target are redirected to the main component, because that
 		// component owns the editable sources.
-		if (target == _Subsystem.ProjectModel?.Target)
+		if (target == _Subsystem.ProjectModel?.MainTarget)
 			target = _Subsystem.ProjectModel?.MainComponent ?? throw new Exception("Failed to locate main ESP-IDF component");
 	}
 

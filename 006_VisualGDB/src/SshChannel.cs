@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-public partial class SshChannel : en1, v62, s42
+public partial class SshChannel : SshChannelStream, IChannelReader, ISshChannel
 {
 	public bool IsOpen
 	{

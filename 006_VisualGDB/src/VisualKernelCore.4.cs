@@ -248,7 +248,7 @@ partial class PartitionTableItem : po
 		}
 	}
 
-	private class PartitionTableCommands : hx1
+	private class PartitionTableCommands : CommandHandlerBase
 	{
 		readonly PartitionTableItem mThis;
 
@@ -642,7 +642,7 @@ class PartitionItem : po, mx1, pe1, rd2
 		}
 	}
 
-	protected class ItemCommands : hx1
+	protected class ItemCommands : CommandHandlerBase
 	{
 		readonly PartitionItem mThis;
 
@@ -1060,12 +1060,12 @@ partial class ProjectItem2 : wl3
 class EspIdfProjectItem : ProjectItem2, tf
 {
 	ProjectItem2 mCSVTarget;
-	fa3 Input;
+	EspIdfTargetInfo Input;
 
-	public EspIdfProjectItem(BindingContext m, fa3 pkg)
-	  : base(m, pkg.l ?? throw new System.Exception("Missing main ESP-IDF target"), false)
+	public EspIdfProjectItem(BindingContext m, EspIdfTargetInfo pkg)
+	  : base(m, pkg.MainTarget ?? throw new System.Exception("Missing main ESP-IDF target"), false)
 	{
-		this.mCSVTarget = new ProjectItem2(m, pkg.c, false);
+		this.mCSVTarget = new ProjectItem2(m, pkg.MainComponent, false);
 		this.b2 = true;
 		Input = pkg;
 		this.l2 = pz.ImageIndex.Espressif;
@@ -1113,7 +1113,7 @@ class EspIdfProjectItem : ProjectItem2, tf
 
 	public override bool Assign(object value)
 	{
-		fa3 target = value as fa3;
+		EspIdfTargetInfo target = value as EspIdfTargetInfo;
 		if (target == null)
 			return false;
 
