@@ -27,12 +27,12 @@ internal static class SectionFixer
       {
         // Selects initialized allocated sections whose address falls inside the segment's address
         // range but whose file data lies outside that segment's file range.
-        if (section.Header.IsAlloc && section.Header.HasInitData && AreOverlapping(section.Header.VirtualAddress, section.Header.OnDiskSize, header.Rax, header.Rdx)
-            && !AreOverlapping(section.Header.SectionOffsetInFile, section.Header.OnDiskSize, header.Rbx, header.Rdx))
+        if (section.Header.IsAlloc && section.Header.HasInitData && AreOverlapping(section.Header.VirtualAddress, section.Header.OnDiskSize, header.VirtualAddress, header.FileSize)
+            && !AreOverlapping(section.Header.SectionOffsetInFile, section.Header.OnDiskSize, header.FileOffset, header.FileSize))
         {
           // The load address keeps the section's offset within the segment; for example address
           // 0x20000010 in a segment at 0x20000000 with load base 0x08004000 gives 0x08004010.
-          section.ElfPhysicalAddress = section.Header.VirtualAddress - header.Rax + header.Rcx;
+          section.ElfPhysicalAddress = section.Header.VirtualAddress - header.VirtualAddress + header.PhysicalAddress;
           overlappingFlashRegions++;
         }
       }

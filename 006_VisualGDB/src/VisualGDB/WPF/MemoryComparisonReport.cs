@@ -36,8 +36,8 @@ namespace VisualGDB.WPF
 			foreach (var sec in rawSections)
 			{
 				var exp = sec.Data;
-				var addr = sec.Address ?? sec.BinFile.Address;
-				int size = (int)sec.BinFile.Size;
+				var addr = sec.ElfPhysicalAddress ?? sec.Header.VirtualAddress;
+				int size = (int)sec.Header.OnDiskSize;
 
 				byte[] act;
 				uint skippedOffset;

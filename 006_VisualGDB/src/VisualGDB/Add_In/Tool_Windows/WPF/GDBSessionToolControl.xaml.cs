@@ -911,12 +911,12 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 						throw new Exception("Missing ELF file: " + path);
 
 					var parser = new ElfFile(path, null);
-					var sections = parser.Sections.Where(s => s.SectionHeader.ShouldLoadMemory && s.SectionHeader.IsAllocatable).ToArray();
+					var sections = parser.Sections.Where(s => s.Header.HasInitData && s.Header.IsAlloc).ToArray();
 					var report = HostHelpers.AppServices.ExecuteSafe<VisualGDB.WPF.MemoryComparisonReport>(r => 
 					{
 						using (_SessionWrapper.Session.RequestStopLease(false))
 							return new VisualGDB.WPF.MemoryComparisonReport(parser, sections, _SessionWrapper, r);
-					}, "Reading target memory", 0, sections.Select(s => s.SectionName).ToArray());
+					}, "Reading target memory", 0, sections.Select(s => s.Name).ToArray());
 
 					HostHelpers.TryBeginInvoke(() => DisplayMemoryComparisonReport(report), false);
 				}
