@@ -361,7 +361,7 @@ public class AutoCompleteTextBox: TextBox, IWindowHost
         
         if (currentSuggestion != null)
         {
-            hintPopup.b(this, currentSuggestion.Detail);
+            hintPopup.ShowHint(this, currentSuggestion.Detail);
         }
         suppressLostFocus = false;
     }
