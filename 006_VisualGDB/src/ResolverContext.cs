@@ -1,5 +1,4 @@
 using Dravidor;
-using Dravidor.Logging;
 using win = System.Windows;
 using wc = System.Windows.Controls;
 

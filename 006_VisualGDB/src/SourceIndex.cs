@@ -760,11 +760,11 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 
 	internal event FileTableEventHandler FileTableChanged;
 
-	public FileOperationProgress CurrentOperation { get; private set; }
+	public ProgressItem.FileOperationProgress CurrentOperation { get; private set; }
 
 	public void OnGlobalFileTableChange(CppEngine.GlobalFileTableOperation operation, string fileName, int progress, int total)
 	{
-		FileOperationProgress args = new FileOperationProgress(ProjectPath, operation, fileName, progress, total);
+		ProgressItem.FileOperationProgress args = new ProgressItem.FileOperationProgress(ProjectPath, operation, fileName, progress, total);
 		StatusChanged?.Invoke(this, args);
 		FileTableChanged?.Invoke(this, args);
 		// Done, bypassed and the default operation all clear CurrentOperation. Any other operation
@@ -1400,7 +1400,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 
 		public SearchProgress GetProgress()
 		{
-			FileOperationProgress op = m_Owner.CurrentOperation;
+			ProgressItem.FileOperationProgress op = m_Owner.CurrentOperation;
 			// While a global file-table update is running, its progress replaces the search's own
 			// progress.
 			if (op != null)
@@ -1623,7 +1623,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 		public ParseFlags Kind;
 	}
 
-	internal delegate void FileTableEventHandler(SourceIndex sender, FileOperationProgress e);
+	internal delegate void FileTableEventHandler(SourceIndex sender, ProgressItem.FileOperationProgress e);
 	public delegate void IndexNotifyHandler(object sender, ProgressItem e);
 
 	[Serializable]

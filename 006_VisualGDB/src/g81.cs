@@ -39,7 +39,7 @@ internal class g81
 	/// <summary>The values of sdkconfig; null when it could not be read.</summary>
 	public KConfigWithValues Configuration;
 	public ESPIDFProjectDescription ProjectDescription;
-	public ESPIDFFlasherArgs FlasherArgs;
+	public EspIdfCMakeSubsystem.ESPIDFFlasherArgs FlasherArgs;
 
 	/// <summary>The application (the EXECUTABLE target).</summary>
 	public ProjectModel.BuildTarget MainTarget;
