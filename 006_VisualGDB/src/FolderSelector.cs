@@ -333,7 +333,7 @@ public class FolderSelector: FileSelectorBase
 		{
 			// Host settings from base.d decide the branch below. A null host or an empty host name
 			// means the local folder dialog is used.
-			ZalmeZa.Commands.RemoteHostSettings hostSettings = base.d(_HostSettings);
+			ZalmeZa.Commands.RemoteHostSettings hostSettings = base.ResolveHost(_HostSettings);
 			// Remote mode takes its message sink and host from the command result for sessionKey,
 			// and starts browsing from PathHelper.j of the current name rather than the name
 			// itself.
