@@ -16,7 +16,7 @@ public class DeployedItemsException : Exception
 	}
 }
 
-internal class RemoteDebugSession : DebuggingSubsystemInstance, IProjectDeployer, IResourceHolder, IDisposable
+internal class RemoteDebugSession : DebugSubsystem, IProjectDeployer, IResourceHolder, IDisposable
 {
 	RemoteDebugSubsystemSettings _Settings;
 
