@@ -1,4 +1,5 @@
 using VisualGDB.LinuxKernel;
+using VisualGDB.LinuxKernel.Subsystems;
 using ZalmeZa.Commands;
 
 /// <summary>
