@@ -12,7 +12,7 @@ internal partial class AndroidProjectPropertyPage : SettingsPage, IPropertyPage
 
     private AndroidPlatformList platformList = new AndroidPlatformList();
 
-    internal class AndroidPageProvider : PathMappingValidatorBase, IPropertyPageProvider2
+    internal class AndroidPageProvider : TypedCast.PathMappingValidatorBase, IPropertyPageProvider2
     {
         public int SortOrder => 1048576;
         public Image Icon => VisualGDB.Properties.Resources.android32;

@@ -602,7 +602,7 @@ internal partial class ArduinoProject : ProjectBase,
 
 		public event EventHandler<iu1> Changed;
 
-		public void AddBoard(string boardId, string boardName, VisualGDBProjectHelpers.PropertyDictionary properties, List<PackageEntry> added)
+		public void AddBoard(string boardId, string boardName, VisualGDBProjectHelpers.PropertyDictionary properties, List<ConfigurationId> added)
 		{
 			var s = new VisualGDBConfiguration
 			{
@@ -623,7 +623,7 @@ internal partial class ArduinoProject : ProjectBase,
 			this.e.z1();
 		}
 
-		public void RemoveBoard(string boardId, List<PackageEntry> removed)
+		public void RemoveBoard(string boardId, List<ConfigurationId> removed)
 		{
 			// A copy is iterated because entries are removed from the list inside the loop.
 			foreach (var oc in this.a.ToArray())
@@ -643,7 +643,7 @@ internal partial class ArduinoProject : ProjectBase,
 			}
 		}
 
-		void AddConfiguration(ArduinoConfigurationEntry entry, List<PackageEntry> added)
+		void AddConfiguration(ArduinoConfigurationEntry entry, List<ConfigurationId> added)
 		{
 			this.a.Add(entry);
 			this.Changed?.Invoke(this, new iu1
@@ -712,11 +712,11 @@ internal partial class ArduinoProject : ProjectBase,
 			}
 		}
 
-		public PackageEntry ConfigKey
+		public ConfigurationId ConfigKey
 		{
 			get
 			{
-				return new PackageEntry(this.BuildMode, this.PlatformName);
+				return new ConfigurationId(this.BuildMode, this.PlatformName);
 			}
 		}
 

@@ -476,7 +476,7 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
     /// <summary>
     /// Pages are ordered by SortOrder. 5 * 1024 * 1024 = 5242880.
     /// </summary>
-    internal class PageFactory : PathMappingValidatorBase, IPropertyPageProvider2 { public int SortOrder { get { return 5 * 1024 * 1024; } } public Image Icon { get { return Resources.intellisense_dir; } } public string Title { get { return "IntelliSense Directories"; } } public IPropertyPage CreatePropertyPage(ProjectContext3 manager, ComponentPair globalSettings) { IntelliSenseDirectoriesPage page = new IntelliSenseDirectoriesPage(); page.TryUpdateProjectContext(manager, globalSettings); return page; } }
+    internal class PageFactory : TypedCast.PathMappingValidatorBase, IPropertyPageProvider2 { public int SortOrder { get { return 5 * 1024 * 1024; } } public Image Icon { get { return Resources.intellisense_dir; } } public string Title { get { return "IntelliSense Directories"; } } public IPropertyPage CreatePropertyPage(ProjectContext3 manager, ComponentPair globalSettings) { IntelliSenseDirectoriesPage page = new IntelliSenseDirectoriesPage(); page.TryUpdateProjectContext(manager, globalSettings); return page; } }
 
     public void LoadSettings(BuildProjectContext context, IProjectConfiguration configuration)
     {
