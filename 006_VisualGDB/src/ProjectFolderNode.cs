@@ -1,3 +1,4 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -11,6 +11,7 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using VisualGDB.Core.CMakeClient;
+using VisualGDB.Common_GUI.WPF;
 
 internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem, ICMakeTargetActions
 {

@@ -1,3 +1,4 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 {
 	private BuildState m_Mode;

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using PropertyListEditor.Controller;
+using static VisualGDB.Common_GUI.WPF.PropertyListEditor.Controller;
 
 namespace VisualGDB.Common_GUI.WPF
 {
