@@ -425,7 +425,7 @@ public class FileManagerControl : DpiAwareUserControl
             }
             // The call only queues the work. A failure reported here is about queuing the batch,
             // not about the remote command.
-            this.worker.c(new System.Threading.ThreadStart(batch.Run));
+            this.worker.Append(new System.Threading.ThreadStart(batch.Run));
         }
         catch (System.Exception ex)
         {
@@ -446,7 +446,7 @@ public class FileManagerControl : DpiAwareUserControl
         try
         {
             batch.AddCommand(string.Format(MakeDirCommandFormat, FileManagerControl.EscapeShellArgument(path)));
-            this.worker.c(new System.Threading.ThreadStart(batch.Run));
+            this.worker.Append(new System.Threading.ThreadStart(batch.Run));
         }
         catch (System.Exception ex)
         {
@@ -472,7 +472,7 @@ public class FileManagerControl : DpiAwareUserControl
                 string text = string.Format(DeleteCommandFormat, FileManagerControl.EscapeShellArgument(paths[i]));
                 batch.AddCommand(text);
             }
-            this.worker.c(new System.Threading.ThreadStart(batch.Run));
+            this.worker.Append(new System.Threading.ThreadStart(batch.Run));
         }
         catch (System.Exception ex)
         {
@@ -498,7 +498,7 @@ public class FileManagerControl : DpiAwareUserControl
                 string command = "ls -F \"" + FileManagerControl.EscapeShellArgument(current.Info.FullPath) + "\"";
                 batch.AddCommand(command);
             }
-            this.worker.c(new System.Threading.ThreadStart(batch.Run));
+            this.worker.Append(new System.Threading.ThreadStart(batch.Run));
         }
         catch (System.Exception ex)
         {
