@@ -5,7 +5,7 @@ using System.IO;
 /// a framework): its resource name, the file, the target it belongs to and, for resources, the
 /// header declaring it and the section it is placed in.
 /// </summary>
-public class SourceFileEntry2
+internal class SourceFileEntry2
 {
 	/// <summary>Name of the resource as the CMake file gives it.</summary>
 	public string Name;
