@@ -3,18 +3,18 @@
 /// </summary>
 class ActionItem : CommandItemBase
 {
-    public ActionItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description, ItemOptions sortBy)
+    public ActionItem(ProjectBase owner, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description, ItemViewFactory sortBy)
         : base(owner, description, sortBy)
     {
     }
 
-    protected override void InitializeCommands(HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description)
+    protected override void InitializeCommands(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description)
     {
         d_4 = new ActionCommands(this);
         n_2 = null;
     }
 
-    private class ActionCommands : Command
+    private class ActionCommands : CommandHandlerBase
     {
         private readonly ActionItem _Item;
 
@@ -28,7 +28,7 @@ class ActionItem : CommandItemBase
             get { return ItemCommand.BspFolderMenu; }
         }
 
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
             {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using VisualGDB;
-using VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
+using static VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 using VisualGDB.Builder;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
@@ -20,7 +20,7 @@ using MeldeTia.Tools;
 internal partial class ArduinoProject : ProjectBase,
 	IHighLevelHeaderDiscoveryTipProvider,
 	IBuildSettingsAccesor,
-	t21,
+	IProjectWithHeaderDiscovery,
 	IProjectWithNoHeaderDiscovery
 {
 	protected override string QueryingMessage => "Querying Arduino code model...";
@@ -75,7 +75,7 @@ internal partial class ArduinoProject : ProjectBase,
 		}
 	}
 
-	public static bool IsSketchNode(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.apk node)
+	public static bool IsSketchNode(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.VirtualNode node)
 	{
 		return node != null && node.b.Contains(g1);
 	}
@@ -135,7 +135,7 @@ internal partial class ArduinoProject : ProjectBase,
 		{
 			// The build properties come from the first target group, which exists only after the
 			// code model has loaded.
-			var props = ((s1 ?? new BuildTargetGroup[0]).FirstOrDefault() as ArduinoTargetGroup)?.d;
+			var props = ((s1 ?? new TargetGroup[0]).FirstOrDefault() as SourcesInfo)?.d;
 			if (props == null)
 				throw new Exception("Failed to obtain Arduino build property dictionary for this project");
 
@@ -181,7 +181,7 @@ internal partial class ArduinoProject : ProjectBase,
 		get
 		{
 			// This throws if the code model has not been loaded yet.
-			return (s1 ?? new BuildTargetGroup[0])?.OfType<ArduinoTargetGroup>()?.FirstOrDefault()?.a ?? throw new Exception("Arduino code model not defined");
+			return (s1 ?? new TargetGroup[0])?.OfType<SourcesInfo>()?.FirstOrDefault()?.a ?? throw new Exception("Arduino code model not defined");
 		}
 	}
 
@@ -228,11 +228,11 @@ internal partial class ArduinoProject : ProjectBase,
 		}
 	}
 
-	public override NodeIdentifier ProjectDirectories
+	public override ChildItemNode ProjectDirectories
 	{
 		get
 		{
-			return new NodeIdentifier(Path.Combine(Path.GetDirectoryName(n_4), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(n_4), SketchSettings.SketchSubdirectory), false);
+			return new ChildItemNode(Path.Combine(Path.GetDirectoryName(n_4), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(n_4), SketchSettings.SketchSubdirectory), false);
 		}
 	}
 
@@ -242,10 +242,10 @@ internal partial class ArduinoProject : ProjectBase,
 	public override string GetTargetDirectory(ProjectItem target, string relativePath, bool flag)
 	{
 		string baseDir;
-		if (target is ArduinoSketchTarget)
+		if (target is ProjectItemInfo)
 			baseDir = y1.m;
-		else if (target is ArduinoLibraryTarget)
-			baseDir = (target as ArduinoLibraryTarget).a?.d?.SourceDirectory ?? y1.m;
+		else if (target is LibraryItem)
+			baseDir = (target as LibraryItem).a?.d?.SourceDirectory ?? y1.m;
 		else
 			throw new NotSupportedException("Unexpected Arduino target type: " + target?.GetType()?.FullName);
 
@@ -258,7 +258,7 @@ internal partial class ArduinoProject : ProjectBase,
 
 	public override void AddNewItemTemplates(object target, List<Item> items)
 	{
-		if (target is ArduinoSketchTarget)
+		if (target is ProjectItemInfo)
 			items.Insert(0, new Item()
 			{
 				Name = "Arduino Sketch File",
@@ -291,23 +291,23 @@ internal partial class ArduinoProject : ProjectBase,
 		return new ArduinoCodeModelLoader(this);
 	}
 
-	protected override ProjectItem CreateTarget(BuildTargetGroup[] groups)
+	protected override ProjectItem CreateTarget(TargetGroup[] groups)
 	{
-		ArduinoTargetGroup m = (groups?.FirstOrDefault() as ArduinoTargetGroup) ?? throw new Exception("Invalid or missing Arduino target group");
+		SourcesInfo m = (groups?.FirstOrDefault() as SourcesInfo) ?? throw new Exception("Invalid or missing Arduino target group");
 		// The sketch target requires both an Arduino target group and its primary rule group, and
 		// throws if either is missing.
-		return new ArduinoSketchTarget(m, ((BuildTargetGroup)m).b ?? throw new Exception("Arduino code model is missing the primary target"), bms.SavedFileName);
+		return new ProjectItemInfo(m, ((TargetGroup)m).b ?? throw new Exception("Arduino code model is missing the primary target"), bms.SavedFileName);
 	}
 
-	protected override bool IsSketchItem(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 item)
+	protected override bool IsSketchItem(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode item)
 	{
 		return item?.b?.EndsWith(g1, StringComparison.InvariantCultureIgnoreCase) == true;
 	}
 
 	protected override ProjectNodeBase CreateFileNode(ProjectItem item)
 	{
-		if (item is ArduinoSketchTarget)
-			return new SourcesFolderNode(this, (ArduinoSketchTarget)item);
+		if (item is ProjectItemInfo)
+			return new SourcesFolderNode(this, (ProjectItemInfo)item);
 
 		return base.CreateFileNode(item);
 	}
@@ -329,15 +329,15 @@ internal partial class ArduinoProject : ProjectBase,
 		}
 	}
 
-	public override qx CreateNode(o7 obj, hb2 context)
+	public override qx CreateNode(BuildTarget obj, NodeServices context)
 	{
 		switch (obj)
 		{
-			case BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.apk node: return new ln2(this, node, context);
-			case ArduinoLibraryTarget library: return new IncludeStripperNode(this, library);
+			case SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.VirtualNode node: return new ln2(this, node, context);
+			case LibraryItem library: return new IncludeStripperNode(this, library);
 			case vu2 entry: return new u41(this, entry);
 			case c81 element: return new cw(this, element);
-			case BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 item when item.b.EndsWith(g1, StringComparison.InvariantCultureIgnoreCase):
+			case SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode item when item.b.EndsWith(g1, StringComparison.InvariantCultureIgnoreCase):
 				return new MainSketchFileNode(this, item, context);
 		}
 		return base.CreateNode(obj, context);
@@ -345,8 +345,8 @@ internal partial class ArduinoProject : ProjectBase,
 
 	public override string GetDisplayName(object obj)
 	{
-		if (obj is BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 p)
-			if ((p.e as ProjectNodeBase)?.a is ArduinoSketchTarget)
+		if (obj is SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode p)
+			if ((p.e as ProjectNodeBase)?.a is ProjectItemInfo)
 			{
 				var h = new PathResolver(y1.g, v52.b).b(p.b);
 				return h.s;
@@ -439,7 +439,7 @@ internal partial class ArduinoProject : ProjectBase,
 
 	public override bool TryGetSketchFolder(jn1 target, out VirtualSourceFolder folder, bool flag = false)
 	{
-		if (target is ArduinoSketchTarget)
+		if (target is ProjectItemInfo)
 		{
 			folder = SketchSettings.RootSketchFolder;
 			return true;
@@ -449,7 +449,7 @@ internal partial class ArduinoProject : ProjectBase,
 		return false;
 	}
 
-	public static VisualGDB.Backend.Subsystems.ArduinoProjectIDEInfo CreateIdeInfo(Dictionary<string, string> variables, ArduinoTargetGroup group = null)
+	public static VisualGDB.Backend.Subsystems.ArduinoProjectIDEInfo CreateIdeInfo(Dictionary<string, string> variables, SourcesInfo group = null)
 	{
 		var result = new VisualGDB.Backend.Subsystems.ArduinoProjectIDEInfo
 		{
@@ -506,7 +506,7 @@ internal partial class ArduinoProject : ProjectBase,
 	{
 		base.FillIdeInfo(configuration, info);
 
-		if ((s1?.FirstOrDefault() as ArduinoTargetGroup) is ArduinoTargetGroup d && d.d != null)
+		if ((s1?.FirstOrDefault() as SourcesInfo) is SourcesInfo d && d.d != null)
 		{
 			var ideInfo = ArduinoProject.CreateIdeInfo(d.d, d);
 			info.ProjectSpecificInfo = ideInfo;
@@ -521,7 +521,7 @@ internal partial class ArduinoProject : ProjectBase,
 		return true;
 	}
 
-	public override void WaitForCodeModel(VisualGDB.ProjectEngine.VirtualProjectBuildType context, ConfigurationBase configuration, p72 output, h51 extra)
+	public override void WaitForCodeModel(VisualGDB.ProjectEngine.VirtualProjectBuildType context, ConfigurationBase configuration, p72 output, BuildEventArgs extra)
 	{
 		if (i1)
 		{
@@ -600,7 +600,7 @@ internal partial class ArduinoProject : ProjectBase,
 			}
 		}
 
-		public event EventHandler<iu1> Changed;
+		public event EventHandler<ItemEventArgs> Changed;
 
 		public void AddBoard(string boardId, string boardName, VisualGDBProjectHelpers.PropertyDictionary properties, List<ConfigurationId> added)
 		{
@@ -633,10 +633,10 @@ internal partial class ArduinoProject : ProjectBase,
 					this.a.Remove(oc);
 					this.e.bms.Configurations.Remove(oc.f);
 					this.e.z1();
-					this.Changed?.Invoke(this, new iu1
+					this.Changed?.Invoke(this, new ItemEventArgs
 					{
-						a = oc.DisplayName,
-						b = dm2.c,
+						Message = oc.DisplayName,
+						Item = ItemEventArgs.Change.Removed,
 					});
 					removed.Add(oc.ConfigKey);
 				}
@@ -646,10 +646,10 @@ internal partial class ArduinoProject : ProjectBase,
 		void AddConfiguration(ArduinoConfigurationEntry entry, List<ConfigurationId> added)
 		{
 			this.a.Add(entry);
-			this.Changed?.Invoke(this, new iu1
+			this.Changed?.Invoke(this, new ItemEventArgs
 			{
-				a = entry.DisplayName,
-				b = dm2.a,
+				Message = entry.DisplayName,
+				Item = ItemEventArgs.Change.Added,
 			});
 			added.Add(entry.ConfigKey);
 		}
@@ -839,14 +839,14 @@ internal partial class ArduinoProject : ProjectBase,
 	private partial class ArduinoCodeModelLoader : CodeModelLoaderBase
 	{
 		public ArduinoCodeModelLoader(ArduinoProject project)
-			: base(project.bmu, project.bmt, project.k2, ((t91)project).g1.a)
+			: base(project.bmu, project.bmt, project.k2, ((ProjectBase)project).g1.a)
 		{
 			h = project;
 			i = project.bmu.t2<k31>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");
 			g = ((qf2)bkc).d + "\\CodeModel.json";
 		}
 
-		protected override BuildTargetGroup[] ParseCodeModel(IEnumerable<string> compilerOutput)
+		protected override TargetGroup[] ParseCodeModel(IEnumerable<string> compilerOutput)
 		{
 			try
 			{
@@ -854,7 +854,7 @@ internal partial class ArduinoProject : ProjectBase,
 					throw new Exception("Missing " + g);
 
 				var cml = (ArduinoCodeModel)r41.b(typeof(ArduinoCodeModel), g33.c(File.ReadAllText(g)));
-				var m = new ArduinoTargetGroup(cml)
+				var m = new SourcesInfo(cml)
 				{
 					f = new PathResolver(((qf2)bkc).s, v52.b)
 				};
@@ -891,12 +891,12 @@ internal partial class ArduinoProject : ProjectBase,
 						cml.Sketch.Invocations = cml.Sketch.Invocations.Except(new[] { found }).PrependSlow(found).ToArray();
 				}
 
-				BuildRules.BuildRuleGroup src = new BuildRules.BuildRuleGroup
+				BuildGraph.BuildNode src = new BuildGraph.BuildNode
 				{
 					b = args.ToArray(),
 					g = false,
 					e = m.f.b(ArduinoProject.StripQuotes(output)),
-					d = CreateSketchRules(m.f, cml.Sketch.Invocations.First(), cml) ?? new List<BuildRules.BuildRule>(),
+					d = CreateSketchRules(m.f, cml.Sketch.Invocations.First(), cml) ?? new List<BuildGraph.BuildCommand>(),
 					i = new w52
 					{
 						c_2 = h.SketchSettings.OtherFiles.Select(s => m.f.b(s)).ToArray(),
@@ -910,7 +910,7 @@ internal partial class ArduinoProject : ProjectBase,
 						if (!File.Exists(ii.q))
 							continue;
 
-						src.d.Add(new BuildRules.BuildRule(new BuildRules.BuildRuleArguments
+						src.d.Add(new BuildGraph.BuildCommand(new BuildGraph.CommandArgumentSet
 						{
 							d = ii,
 							b = m.f.b(inv.InputFile + ".o"),
@@ -922,21 +922,21 @@ internal partial class ArduinoProject : ProjectBase,
 						l62.p1.m(ex, "failed to parse additional Arduino inputs");
 					}
 
-				((BuildTargetGroup)m).c = new BuildRules();
-				((BuildTargetGroup)m).c.f[src.e] = src;
-				((BuildTargetGroup)m).b = src;
+				((TargetGroup)m).c = new BuildGraph();
+				((TargetGroup)m).c.f[src.e] = src;
+				((TargetGroup)m).b = src;
 
 				if (cml.Core != null)
 				{
 					var core = CreateLibraryGroup(cml.Core, true);
-					((BuildTargetGroup)m).c.f[core.e] = core;
+					((TargetGroup)m).c.f[core.e] = core;
 					m.b = core;
 				}
 
 				foreach (var l in cml.Libraries.EnsureNotNull())
 				{
 					var lib = CreateLibraryGroup(l, false);
-					((BuildTargetGroup)m).c.f[lib.e] = lib;
+					((TargetGroup)m).c.f[lib.e] = lib;
 				}
 
 				var toolchain = new CustomToolchain
@@ -990,7 +990,7 @@ internal partial class ArduinoProject : ProjectBase,
 			{
 				// If parsing fails, the project still gets a group with the sketch rules and no
 				// arguments. The exception is kept on the group so that it can be reported.
-				var ms = new ArduinoTargetGroup(null)
+				var ms = new SourcesInfo(null)
 				{
 					f = new PathResolver(((qf2)bkc).s, v52.b),
 					c = ex,
@@ -1006,21 +1006,21 @@ internal partial class ArduinoProject : ProjectBase,
 							bkb.a(s);
 				}
 
-				BuildRules.BuildRuleGroup src = new BuildRules.BuildRuleGroup
+				BuildGraph.BuildNode src = new BuildGraph.BuildNode
 				{
 					b = new string[0],
 					g = false,
 					e = ms.f.b(this.GetDefaultOutputPath()),
-					d = CreateSketchRules(ms.f, null, null) ?? new List<BuildRules.BuildRule>(),
+					d = CreateSketchRules(ms.f, null, null) ?? new List<BuildGraph.BuildCommand>(),
 					i = new w52()
 					{
 						c_2 = h.SketchSettings.OtherFiles.Select(file => ms.f.b(file)).ToArray(),
 					},
 				};
 
-				((BuildTargetGroup)ms).c = new BuildRules();
-				((BuildTargetGroup)ms).c.f[src.e] = src;
-				((BuildTargetGroup)ms).b = src;
+				((TargetGroup)ms).c = new BuildGraph();
+				((TargetGroup)ms).c.f[src.e] = src;
+				((TargetGroup)ms).b = src;
 
 				return new[] { ms };
 			}
@@ -1044,9 +1044,9 @@ internal partial class ArduinoProject : ProjectBase,
 				File.WriteAllText(path, text);
 		}
 
-		List<BuildRules.BuildRule> CreateSketchRules(PathResolver resolver, ArduinoCodeModel.GCCInvocation invocation, ArduinoCodeModel model)
+		List<BuildGraph.BuildCommand> CreateSketchRules(PathResolver resolver, ArduinoCodeModel.GCCInvocation invocation, ArduinoCodeModel model)
 		{
-			var result = new List<BuildRules.BuildRule>();
+			var result = new List<BuildGraph.BuildCommand>();
 			var dir = ((qf2)bkc).d;
 			var protoPath = Path.Combine(dir, "GeneratedPrototypes.h");
 
@@ -1078,10 +1078,10 @@ internal partial class ArduinoProject : ProjectBase,
 					// The index is zero-padded to two digits. For example, the third sketch gets
 					// "context_02_...".
 					var outputHeader = Path.Combine(dir, $"context_{index:d2}_{ov.c(s)}.h");
-					result.Add(new BuildRules.BuildRule
+					result.Add(new BuildGraph.BuildCommand
 					{
 						bvr = sketchFile,
-						c = new BuildRules.BuildRuleArguments()
+						c = new BuildGraph.CommandArgumentSet()
 						{
 							a = new[] { "-include", outputHeader }.Concat((invocation?.Arguments).EnsureNotNull()).ToList(),
 							d = sketchFile,
@@ -1101,7 +1101,7 @@ internal partial class ArduinoProject : ProjectBase,
 			return result;
 		}
 
-		BuildRules.BuildRuleGroup CreateLibraryGroup(ArduinoCodeModel.Library library, bool isCore)
+		BuildGraph.BuildNode CreateLibraryGroup(ArduinoCodeModel.Library library, bool isCore)
 		{
 			PathResolver dir = new PathResolver(library.SourceDirectory, v52.b);
 			var headers = new List<SourceFile>();
@@ -1116,19 +1116,19 @@ internal partial class ArduinoProject : ProjectBase,
 				l62.l1.m(ex, "Failed to discover headers for " + library.Name);
 			}
 
-			return new BuildRules.BuildRuleGroup()
+			return new BuildGraph.BuildNode()
 			{
 				g = true,
-				d = library.Invocations?.Select(inv => new BuildRules.BuildRule()
+				d = library.Invocations?.Select(inv => new BuildGraph.BuildCommand()
 				{
 					bvr = dir.b(inv.InputFile),
-					c = new BuildRules.BuildRuleArguments()
+					c = new BuildGraph.CommandArgumentSet()
 					{
 						a = inv.Arguments.EnsureNotNull().ToList(),
 						d = dir.b(ArduinoProject.StripQuotes(inv.InputFile)),
 						b = dir.b(ArduinoProject.StripQuotes(inv.ObjectFile)),
 					},
-				}).ToList() ?? new List<BuildRules.BuildRule>(),
+				}).ToList() ?? new List<BuildGraph.BuildCommand>(),
 				i = new rz2()
 				{
 					a = isCore,
@@ -1139,7 +1139,7 @@ internal partial class ArduinoProject : ProjectBase,
 			};
 		}
 
-		protected override f32 CreateRunner(hr1 parameters)
+		protected override IManagedCommand CreateRunner(ITextOutput parameters)
 		{
 			// The working directory must exist before the runner writes the code model file into
 			// it.
@@ -1171,7 +1171,7 @@ internal partial class ArduinoProject : ProjectBase,
 			if (!string.IsNullOrEmpty(justSection))
 				return null;
 
-			if (((this.a.s1 ?? new BuildTargetGroup[0]).FirstOrDefault() is ArduinoTargetGroup d) && (d.a?.KnownHeaders != null))
+			if (((this.a.s1 ?? new TargetGroup[0]).FirstOrDefault() is SourcesInfo d) && (d.a?.KnownHeaders != null))
 				return d.a.KnownHeaders.Where(h => (h.Name != null) && ((h.LibraryDirectories?.Length ?? 0) > 0)).OrderBy(h => h.Name.ToLower()).Select(h => new SuggestedHeaderFile()
 				{
 					Name = h.Name,

@@ -15,7 +15,7 @@ using VisualGDB.Backend.Arduino;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Debugging;
-using VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
+using static VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 using VisualGDB.ProjectEngine;
 using VisualGDB.Wizard.Toolchains;
@@ -24,7 +24,7 @@ using static VisualGDB.Backend.Arduino.ArduinoDependencyCollection;
 
 internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLevelHeaderDiscoveryTipProvider, GalleRio.CppEngine.IBuildSettingsAccesor, GalleRio.CppEngine.IProjectWithNoHeaderDiscovery, IProjectWithHeaderDiscovery
 {
-    public ArduinoProject(i1 a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b)
+    public ArduinoProject(Images a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b)
     {
         d1 = new Dictionary<string, VisualGDB.Backend.Arduino.ArduinoDependencyCollection.Dependency>();
         j2 = cdb.Project as VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoProjectSubsystemSettings;
@@ -69,7 +69,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
 
     protected override string ProgressMessage => "Querying Arduino code model...";
 
-    public static bool IsSketchEntry(HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemContainer a) => a != null && a.e.Contains(q);
+    public static bool IsSketchEntry(SourceNodeBase<ItemKey, Images.ImageIndex, ProjectItem>.VirtualNode a) => a != null && a.e.Contains(q);
 
     public override void b_6()
     {
@@ -965,11 +965,11 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
         throw new NotSupportedException("Cannot add include directories to Arduino projects");
     }
 
-    public override hs2 CreateTargetNode(HierarchyItem a, NodeServices b)
+    public override IProjectNode2 CreateTargetNode(BuildRequest3 a, IProjectBuilder<ArduinoProject> b)
     {
         switch (a)
         {
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemContainer container:
+        case SourceNodeBase<ItemKey, Images.ImageIndex, ProjectItem>.VirtualNode container:
             return new wv(this, container, b);
         case vu2 n:
             return new sq(this, n);
@@ -977,7 +977,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
             return new y91(this, reference);
         case t5 item:
             return new wk1(this, item);
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry entry when entry.l.EndsWith(q, StringComparison.InvariantCultureIgnoreCase):
+        case SourceNodeBase<ItemKey, Images.ImageIndex, ProjectItem>.FileNode entry when entry.l.EndsWith(q, StringComparison.InvariantCultureIgnoreCase):
             return new MainSketchNode(this, entry, b);
         case FolderModel folder:
             return new FolderNode(this, b, folder);
@@ -990,7 +990,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
     {
         switch (a)
         {
-        case HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry d when d.g is w4:
+        case SourceNodeBase<ItemKey, Images.ImageIndex, ProjectItem>.FileNode d when d.g is w4:
             {
                 var e = new qd3(s1.n, xj.d);
                 var h = e.g(d.l);
@@ -1001,7 +1001,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
         }
     }
 
-    protected override NodeData CreateTarget(n6[] a)
+    protected override ProjectItem CreateTarget(n6[] a)
     {
         var c = (a?.FirstOrDefault() as p5) ?? throw new Exception("Invalid or missing Arduino target group");
         return new w4(c, ((n6)c).e ?? throw new Exception("Arduino code model is missing the primary target"), cdb.SavedFileName);
@@ -1012,7 +1012,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
         return new CodeModelBuildTask(this, c);
     }
 
-    protected override bool IsSketchTarget(HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry a) => a?.l?.EndsWith(q, StringComparison.InvariantCultureIgnoreCase) == true;
+    protected override bool IsSketchTarget(SourceNodeBase<ItemKey, Images.ImageIndex, ProjectItem>.FileNode a) => a?.l?.EndsWith(q, StringComparison.InvariantCultureIgnoreCase) == true;
 
     protected override GalleRio.CppEngine.ITopSourceBarModel CreateTopBarModel(n6[] d)
     {
@@ -1046,7 +1046,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
         return base.CreateTopBarModel(d);
     }
 
-    protected override zl3 CreateTargetView(NodeData a)
+    protected override zl3 CreateTargetView(ProjectItem a)
     {
         if (a is w4 b)
             return new ef1(this, b);
@@ -1200,7 +1200,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
     /// <summary>Same as AdvancedSettings, but is strongly-typed for convenience</summary>
     public VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoProjectModeSettings ProjectModeSettings => this.j2.ProjectModeSettings;
 
-    public override string GetTargetPath(NodeData a, string c, bool b)
+    public override string GetTargetPath(ProjectItem a, string c, bool b)
     {
         string baseDir;
         switch (a)
@@ -1386,11 +1386,11 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
         }
     }
 
-    public override ItemUri SketchDirectories
+    public override FilePath SketchDirectories
     {
         get
         {
-            return new ItemUri(Path.Combine(Path.GetDirectoryName(d_6), ProjectModeSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(d_6), ProjectModeSettings.SketchSubdirectory), false);
+            return new FilePath(Path.Combine(Path.GetDirectoryName(d_6), ProjectModeSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(d_6), ProjectModeSettings.SketchSubdirectory), false);
         }
     }
 }

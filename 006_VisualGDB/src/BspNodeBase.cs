@@ -5,7 +5,7 @@ using MeldeTia.Tools;
 
 partial class BspNodeBase : ProjectItem
 {
-    public BspNodeBase(ProjectBase owner, di.ComponentRef header, bool isLocked = false)
+    public BspNodeBase(ProjectBase owner, ProjectModel.BuildTarget header, bool isLocked = false)
         : base(owner, header, isLocked)
     {
     }
@@ -13,19 +13,19 @@ partial class BspNodeBase : ProjectItem
     /// <summary>
     /// True only for a BSP configuration flagged inactive; a null reference counts as active.
     /// </summary>
-    protected bool IsInactive { get { return h?.h1 is CMakeTargetModels.BspConfiguration c && c.a; } }
+    protected bool IsInactive { get { return h?.h1 is ProjectConfigurations.ConfigurationBase c && c.a; } }
 
     /// <summary>
     /// Hides files already shown elsewhere: listed resources, the board file and the placeholder
     /// source file.
     /// </summary>
-    protected override void FilterItems(ref HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry[] akx)
+    protected override void FilterItems(ref SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] akx)
     {
         base.FilterItems(ref akx);
 
         if (akx != null)
         {
-            if (h.h1 is CMakeTargetModels.BspConfiguration c && c.dvc != null)
+            if (h.h1 is ProjectConfigurations.ConfigurationBase c && c.dvc != null)
             {
                 // Paths are normalised and compared case-insensitively, so differently cased paths
                 // of the same resource still match.
@@ -35,7 +35,7 @@ partial class BspNodeBase : ProjectItem
             }
         }
 
-        if (h.h1 is CMakeTargetModels.BspBoardInfo board && board.d != null)
+        if (h.h1 is ProjectConfigurations.FileConfiguration2 board && board.d != null)
             akx = akx.ArrayWhere(x => x.l != null && !PathUtils.ArePathsEqual(x.l, board.d));
         var dummy = ccw.f5?.e("DUMMY_SOURCE_FILE");
         if (dummy != null)
@@ -45,15 +45,15 @@ partial class BspNodeBase : ProjectItem
     /// <summary>
     /// An inactive configuration shows no children at all, not even the resource list.
     /// </summary>
-    protected override void AddChildren(ref IEnumerable<HierarchyItem> akx)
+    protected override void AddChildren(ref IEnumerable<BuildRequest3> akx)
     {
         base.AddChildren(ref akx);
         if (IsInactive)
-            akx = new HierarchyItem[0];
-        else if (h.h1 is CMakeTargetModels.BspConfiguration c && c.dvc != null)
-            akx = akx.AppendSlow<HierarchyItem>(new j63(h, c.dvc));
-        if (h.h1 is CMakeTargetModels.BspBoardInfo bw)
-            akx = akx.AppendSlow<HierarchyItem>(new wx1(h, h, bw));
+            akx = new BuildRequest3[0];
+        else if (h.h1 is ProjectConfigurations.ConfigurationBase c && c.dvc != null)
+            akx = akx.AppendSlow<BuildRequest3>(new j63(h, c.dvc));
+        if (h.h1 is ProjectConfigurations.FileConfiguration2 bw)
+            akx = akx.AppendSlow<BuildRequest3>(new wx1(h, h, bw));
     }
 
     public override bool Refresh(object aValue)
@@ -61,7 +61,7 @@ partial class BspNodeBase : ProjectItem
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget> node = this;
         // The suffix is appended after the base refresh so it is not overwritten.
         if (node.c1 != null && IsInactive)
             node.c1 += BspNodeBase.e;
@@ -106,7 +106,7 @@ partial class BspNodeBase : ProjectItem
             return base.CanExecute(command);
         }
 
-        public override void Execute(CommandArgs sender, object command)
+        public override void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
                 switch (c)

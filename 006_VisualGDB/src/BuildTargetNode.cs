@@ -14,12 +14,12 @@ class BuildTargetNode : ProjectNode
 	{
 		m_2 = true;
 
-		((ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>)this).l_2 = IconCatalog.ImageIndex.Chip;
+		((ListItemBase<ProjectSettings, Images.ImageIndex, ProjectItem>)this).l_2 = Images.ImageIndex.Chip;
 
 		y = new BuildTargetCommandHandler(host, configuration);
 	}
 
-	public override fg Identifier { get => new fg(u.h3); }
+	public override ItemLocation Identifier { get => new ItemLocation(u.h3); }
 
 	public override bool CanExecute(object obj)
 	{

@@ -18,11 +18,11 @@ using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.Core.CMakeClient;
 using VisualGDB.GUI.WPF;
 using VisualGDBProjectHelpers;
-using CMakeCodeModel = CMakeFileApi.Message.Reply.CodeModel;
-using ProjectTreeNode = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>;
-using ProjectTreeItem = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor;
+using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
+using ProjectTreeNode = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
+using ProjectTreeItem = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode;
 
-internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeFileApi.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
+internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLifecycle, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {
 	yh2 _ServerLink;
 	f _StatusReporter;
@@ -41,7 +41,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public Type[] SupportedItemTypes { get; }
 
-	static internal IProjectInstance CreateProject(CMakeIcons cmakeExtension, VisualGDB.VisualGDBProjectSettings2 settings)
+	static internal IAsyncLifecycle CreateProject(CMakeIcons cmakeExtension, VisualGDB.VisualGDBProjectSettings2 settings)
 	{
 		if (settings.Build is CMakeBuildSubsystemSettings build2 && build2.ProjectModeSettings?.AndroidExtension is CMakeBuildSubsystemSettings.AndroidSettings android)
 			return new AndroidProject(cmakeExtension, settings, android);
@@ -143,7 +143,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		Reload(force, false, 0);
 	}
 
-	protected static IEnumerable<PipelineTargetItem> EnumerateTargets(ContextAction action)
+	protected static IEnumerable<PipelineTargetItem> EnumerateTargets(IProjectNode2 action)
 	{
 		if (action is PipelineTargetItem target)
 		{
@@ -422,9 +422,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			.Select(f => Path.Combine(projectDirectory, f)).ToArray();
 	}
 
-	public ChildNodeList RenameSourceFile(ProjectTreeItem file, string newFilePath)
+	public FileOperation RenameSourceFile(ProjectTreeItem file, string newFilePath)
 	{
-		ChildNodeList result;
+		FileOperation result;
 		if (file.c is NatvisGroup group)
 			result = group.RenameItem(file, newFilePath);
 		else if (file.c is PipelineTargetItem target)
@@ -441,9 +441,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return bmi.b1(sourceFile.g);
 	}
 
-	public ChildNodeList DeleteSourceFile(ProjectTreeItem item)
+	public FileOperation DeleteSourceFile(ProjectTreeItem item)
 	{
-		ChildNodeList result = default(ChildNodeList);
+		FileOperation result = default(FileOperation);
 		if (item.c is NatvisGroup group)
 			group.RemoveItem(item);
 		else if (item.c is PipelineTargetItem target)
@@ -499,14 +499,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		// An overriding dictionary is used, so when two settings entries share a TargetID the
 		// later one wins. A null TargetID is stored under the empty key.
 		_TargetSettings = k2.ProjectModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
-		base.r2 = ProjectBase.c1<IBuildConfiguration>(CreateConfigurations());
+		base.r2 = ProjectBase.c1<IFileSource>(CreateConfigurations());
 		_StatusReporter?.b_2("Loaded " + bmh.SavedFileName + ". Waiting for VS to set the active configuration...");
 		UpdateState(StatusMessage.a(BuildMode.a));
 	}
 
-	protected virtual IBuildConfiguration[] CreateConfigurations()
+	protected virtual IFileSource[] CreateConfigurations()
 	{
-		IBuildConfiguration[] configs = new c7[] { new c7(this, "Debug", true), new c7(this, "Release", false), new c7(this, "RelWithDebInfo", false), new c7(this, "MinSizeRel", false) };
+		IFileSource[] configs = new c7[] { new c7(this, "Debug", true), new c7(this, "Release", false), new c7(this, "RelWithDebInfo", false), new c7(this, "MinSizeRel", false) };
 		return configs;
 	}
 
@@ -551,7 +551,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return pages;
 	}
 
-	protected override IDELevelProjectInfoForBuilding GetBuildInfo(IBuildConfiguration c, ProjectEventArgs baseArgs)
+	protected override IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource c, ProjectEventArgs baseArgs)
 	{
 		var config = c as c7;
 		if (config == null)
@@ -594,7 +594,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			Services.w(() => Reload(false, false, 0), false);
 	}
 
-	public bool IsUpToDate(bool currentStateBuilding, IBuildConfiguration config)
+	public bool IsUpToDate(bool currentStateBuilding, IFileSource config)
 	{
 		if (!k2.ProjectModeSettings.ProjectItemSettings.UseCMakeUpToDateCheck)
 			return false;
@@ -624,7 +624,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	public event EventHandler<ProjectEventArgs> BuildRequested;
 
-	public void SetActiveConfiguration(IBuildConfiguration configuration)
+	public void SetActiveConfiguration(IFileSource configuration)
 	{
 		var config = configuration as c7;
 		if (config == null)
@@ -921,7 +921,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			};
 			_ServerLink.b += OnFileChanged;
 			_ServerLink.a1 += OnServerStateChanged;
-			((CMakeFileApi)_ServerLink).g += (sender, e) => Services.w(() =>
+			((CMakeServerClient)_ServerLink).g += (sender, e) => Services.w(() =>
 			{
 				if (!e.b && !string.IsNullOrEmpty(e.d))
 				{
@@ -1017,7 +1017,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return true;
 	}
 
-	private void OnFileChanged(object sender, CMakeFileApi.s e)
+	private void OnFileChanged(object sender, CMakeServerClient.s e)
 	{
 		if (e != null)
 		{
@@ -1037,14 +1037,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			string buildFilesPath = Path.Combine(directory, "BuildFiles.json");
 			string cachePath = Path.Combine(directory, "Cache.json");
 			CMakeCodeModel codeModel = null;
-			CMakeFileApi.Message.Reply.BuildFiles buildFiles = null;
-			CMakeFileApi.Message.Reply.Cache cache = null;
+			CMakeServerClient.Message.Reply.BuildFiles buildFiles = null;
+			CMakeServerClient.Message.Reply.Cache cache = null;
 			if (File.Exists(codeModelPath))
 				codeModel = kh.f(typeof(CMakeCodeModel), cl2.c(File.ReadAllText(codeModelPath))) as CMakeCodeModel;
 			if (File.Exists(buildFilesPath))
-				buildFiles = kh.f(typeof(CMakeFileApi.Message.Reply.BuildFiles), cl2.c(File.ReadAllText(buildFilesPath))) as CMakeFileApi.Message.Reply.BuildFiles;
+				buildFiles = kh.f(typeof(CMakeServerClient.Message.Reply.BuildFiles), cl2.c(File.ReadAllText(buildFilesPath))) as CMakeServerClient.Message.Reply.BuildFiles;
 			if (File.Exists(cachePath))
-				cache = kh.f(typeof(CMakeFileApi.Message.Reply.Cache), cl2.c(File.ReadAllText(cachePath))) as CMakeFileApi.Message.Reply.Cache;
+				cache = kh.f(typeof(CMakeServerClient.Message.Reply.Cache), cl2.c(File.ReadAllText(cachePath))) as CMakeServerClient.Message.Reply.Cache;
 			if (codeModel != null)
 				return new yh2.aka(codeModel, buildFiles, cache);
 			return null;
@@ -1137,7 +1137,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 							}
 							else
 							{
-								ComponentSource[] found;
+								ChildItemNode[] found;
 								if (source.Recursive)
 									found = bmi.x(dir).Where(source.IsMatch).Select(file => source.Matcher.b(file)).ToArray();
 								else
@@ -1256,14 +1256,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		p(path, a);
 	}
 
-	public bool IsCMakeConfiguration(IBuildConfiguration configuration)
+	public bool IsCMakeConfiguration(IFileSource configuration)
 	{
 		return configuration is c7;
 	}
 
 	public c7 CurrentConfiguration => j4;
 
-	public void SetConfiguration(IBuildConfiguration configuration, bool launchInBackground)
+	public void SetConfiguration(IFileSource configuration, bool launchInBackground)
 	{
 		StartDebuggingWithOptions(configuration, launchInBackground, false, null);
 	}
@@ -1275,7 +1275,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		return prj;
 	}
 
-	internal void StartDebuggingWithOptions(IBuildConfiguration configuration, bool launchInBackground, bool launchFlag, PipelineTargetItem target)
+	internal void StartDebuggingWithOptions(IFileSource configuration, bool launchInBackground, bool launchFlag, PipelineTargetItem target)
 	{
 		var config = configuration as c7;
 		var info = new IDELevelProjectInfoForDebugging();
@@ -1358,7 +1358,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 		ConfigureDebugInfo(info, configuration, startupTarget);
 	}
 
-	public void OnConfigurationAdded(IBuildConfiguration configuration)
+	public void OnConfigurationAdded(IFileSource configuration)
 	{
 	}
 
@@ -1437,7 +1437,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 	{
 		get
 		{
-			CMakeFileApi.Message.Reply.Cache cache = w1?.c;
+			CMakeServerClient.Message.Reply.Cache cache = w1?.c;
 			if (cache?.cache == null)
 				return null;
 			return cache.cache.Select(v => new mu1 { a = v.key, b = v.value }).Where(v => v.a != null).ToArray();
@@ -1569,7 +1569,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			_Project = project;
 		}
 
-		public object[] r_2
+		public object[] Choices
 		{
 			get
 			{
@@ -1578,7 +1578,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			}
 		}
 
-		public object a_2
+		public object Value
 		{
 			get
 			{
@@ -1595,9 +1595,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			}
 		}
 
-		public bool n_2 => false;
+		public bool IsReadOnly => false;
 
-		public bool e_2(object value)
+		public bool IsDefault(object value)
 		{
 			return false;
 		}
@@ -1764,14 +1764,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 
 	private abstract class HeaderDiscoveryBase
 	{
-		public readonly List<ComponentSource> Found;
+		public readonly List<ChildItemNode> Found;
 		public readonly PathMatcher Matcher;
 		public readonly string[] Directories;
 		public readonly bool Recursive;
 
 		protected HeaderDiscoveryBase(PathMatcher matcher, string[] directories, bool recursive)
 		{
-			Found = new List<ComponentSource>();
+			Found = new List<ChildItemNode>();
 			Matcher = matcher;
 			Directories = directories;
 			Recursive = recursive;
@@ -1811,9 +1811,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IProjectI
 			return false;
 		}
 
-		public FallbackHandler CreateReference()
+		public ProjectModel.ResourceDirectory CreateReference()
 		{
-			return new FallbackHandler { b = Found.ToArray(), a = Recursive, c = Directories };
+			return new ProjectModel.ResourceDirectory { b = Found.ToArray(), a = Recursive, c = Directories };
 		}
 	}
 

@@ -8,10 +8,10 @@ using GalleRio.CppEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDBProjectHelpers;
-using TargetTreeBase = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>;
-using TreeFileItem = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>.TreeFileItem;
+using TargetTreeBase = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
+using TreeFileItem = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem;
 
-internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDisposable, IProjectSettings, IProjectNode, u6, ITreeSource<nm.Message.Reply.CodeModel.Target> {
+internal partial class CMakeProject : IProjectHost, b81, IAsyncLifecycle, System.IDisposable, IProjectFeature, IProjectNode, u6, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target> {
     public System.Windows.Forms.ImageList Icons { get { return m2.c; } }
     public LinkMode State { get { return this.w1; } }
     public System.Guid ProjectGuid { get { return this.b2; } private set { this.b2 = value; } }
@@ -23,10 +23,10 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             return h1;
         }
     }
-    public in1[] Configurations { get { return this.f4; } private set { this.f4 = value; } }
+    public IFileSource[] Configurations { get { return this.f4; } private set { this.f4 = value; } }
 
     public event System.EventHandler Changed;
-    public event ib TargetsChanged;
+    public event ContextChangedHandler TargetsChanged;
     public event System.EventHandler<jg> SettingsChanged;
     public event System.EventHandler<bk> LaunchRequested;
 
@@ -34,7 +34,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     /// Projects whose CMake settings carry an Android extension get the nj1 handler. All other
     /// projects get a plain CMakeProject.
     /// </summary>
-    internal static IProject Create(ImageListKeys icons, string settingsFile) {
+    internal static IAsyncLifecycle Create(ProjectHost icons, string settingsFile) {
         var settings = vg2.b(new VisualGDB.ProjectSettingsFileInfo(settingsFile), false);
         var android = (settings.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.AndroidExtension;
         if (android != null)
@@ -310,7 +310,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         } //if
         return result;
     }
-    public void RaiseDebugLaunch(nm.Message.Reply.CodeModel.Target target, r3 mode, bool install = false)
+    public void RaiseDebugLaunch(CMakeServerClient.Message.Reply.CodeModel.Target target, r3 mode, bool install = false)
     {
         System.EventHandler<bk> handler = this.LaunchRequested;
         if (handler == null) {
@@ -327,7 +327,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     {
         return item.l != null;
     }
-    public CMakeProject(ImageListKeys icons, VisualGDB.VisualGDBProjectSettings2 settings) : base(settings)
+    public CMakeProject(ProjectHost icons, VisualGDB.VisualGDBProjectSettings2 settings) : base(settings)
     {
         h1 = typeof(CommandId);
         this.m2 = icons;
@@ -358,7 +358,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         // supplies a configuration.
         this.UpdateState(LinkMode.d);
     }
-    protected virtual in1[] CreateConfigurations()
+    protected virtual IFileSource[] CreateConfigurations()
     {
         // Debug is the only configuration created with true. Subclasses may override this list.
         return new ua[] { new ua(this, "Debug", true), new ua(this, "Release", false), new ua(this, "RelWithDebInfo", false), new ua(this, "MinSizeRel", false) };
@@ -400,7 +400,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             return pages.AppendSlow(new PropertyItem { a = m2.b.bhj, b = new DeploymentSettingsWrapper(this) }).ToArray();
         return pages;
     }
-    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(in1 configuration, bk args)
+    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource configuration, bk args)
     {
         ua config = configuration as ua;
         if (config == null) {
@@ -424,7 +424,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             ExtensionHost.w1(this.ReloadAfterFailure, false);
         } //if
     }
-    public bool IsUpToDate(bool rebuild, in1 configuration)
+    public bool IsUpToDate(bool rebuild, IFileSource configuration)
     {
         // Every check must pass to skip a build: the option is enabled, a server is linked in
         // state a, server.l(300) succeeds, and server.i is set.
@@ -467,7 +467,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         }
     }
 
-    public void SetActiveConfiguration(in1 configuration)
+    public void SetActiveConfiguration(IFileSource configuration)
     {
         // Non-ua configurations and the already-active one are ignored, so only a real change
         // triggers a reload.
@@ -539,7 +539,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         // first pass adds libA, the second adds libB, and the third adds nothing and ends the
         // loop.
         if (this.IsRemote || this.b1.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts) {
-            HashSet<nm.Message.Reply.CodeModel.Target> referenced = new HashSet<nm.Message.Reply.CodeModel.Target> {
+            HashSet<CMakeServerClient.Message.Reply.CodeModel.Target> referenced = new HashSet<CMakeServerClient.Message.Reply.CodeModel.Target> {
                 startupTarget.Target
             };
             int count;
@@ -704,9 +704,9 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             this.u4 = new ek(executor, parameters) {
                 e1 = !this.ItemSettings.AutoRefreshProject
             };
-            ((nm)this.u4).w += this.LogLine;
+            ((CMakeServerClient)this.u4).w += this.LogLine;
             var messageRegex = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMakeMessage.Regex;
-            ((nm)this.u4).e1 += (sender, e) => { e.a = zr.d(messageRegex, this.ayz, e.b); e.c = true; };
+            ((CMakeServerClient)this.u4).e1 += (sender, e) => { e.a = zr.d(messageRegex, this.ayz, e.b); e.c = true; };
             this.u4.n1 += this.OnFileChanged;
             this.u4.j1 += this.OnServerEvent;
             this.u4.b1 += (sender, status) => ExtensionHost.w1(() => {
@@ -716,7 +716,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
                 }
                 ExtensionHost.w.d?.t(null, 0, 0);
             }, false);
-            ((nm)this.u4).f1 += (server, error, recover) => {
+            ((CMakeServerClient)this.u4).f1 += (server, error, recover) => {
                 this.z5?.k(error.Message);
                 if (recover) {
                     if (server.t != null) {
@@ -802,18 +802,18 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             var codeModelFile = Path.Combine(directory, "CodeModel.json");
             var buildFilesFile = Path.Combine(directory, "BuildFiles.json");
             var cacheFile = Path.Combine(directory, "Cache.json");
-            nm.Message.Reply.CodeModel codeModel = null;
-            nm.Message.Reply.BuildFiles buildFiles = null;
-            nm.Message.Reply.Cache cache = null;
+            CMakeServerClient.Message.Reply.CodeModel codeModel = null;
+            CMakeServerClient.Message.Reply.BuildFiles buildFiles = null;
+            CMakeServerClient.Message.Reply.Cache cache = null;
 
             if (File.Exists(codeModelFile)) {
-                codeModel = @if.c(typeof(nm.Message.Reply.CodeModel), r31.c(File.ReadAllText(codeModelFile))) as nm.Message.Reply.CodeModel;
+                codeModel = @if.c(typeof(CMakeServerClient.Message.Reply.CodeModel), r31.c(File.ReadAllText(codeModelFile))) as CMakeServerClient.Message.Reply.CodeModel;
             } //if
             if (File.Exists(buildFilesFile)) {
-                buildFiles = @if.c(typeof(nm.Message.Reply.BuildFiles), r31.c(File.ReadAllText(buildFilesFile))) as nm.Message.Reply.BuildFiles;
+                buildFiles = @if.c(typeof(CMakeServerClient.Message.Reply.BuildFiles), r31.c(File.ReadAllText(buildFilesFile))) as CMakeServerClient.Message.Reply.BuildFiles;
             } //if
             if (File.Exists(cacheFile)) {
-                cache = @if.c(typeof(nm.Message.Reply.Cache), r31.c(File.ReadAllText(cacheFile))) as nm.Message.Reply.Cache;
+                cache = @if.c(typeof(CMakeServerClient.Message.Reply.Cache), r31.c(File.ReadAllText(cacheFile))) as CMakeServerClient.Message.Reply.Cache;
             } //if
             if (codeModel != null) {
                 return new ek.r(codeModel, buildFiles, cache);
@@ -895,19 +895,19 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     public void OnSaveSettings(string path)
     {
     }
-    void IProjectSettings.i_2(string a, bool b)
+    void IProjectFeature.SaveProjectSettings(string a, bool b)
     {
         this.b1.ProjectModeSettings.ProjectItemSettings = this.ItemSettings;
         this.b1.ProjectModeSettings.TargetSpecificSettings = this.z3.Values.ToArray();
         this.q1(a, b);
     }
-    public bool IsConfigurationOf(in1 configuration)
+    public bool IsConfigurationOf(IFileSource configuration)
     {
         return configuration is ua;
     }
     public ua ActiveConfiguration { get { return this.d5; } }
 
-    public void SetConfiguration(in1 configuration, bool startDebugging)
+    public void SetConfiguration(IFileSource configuration, bool startDebugging)
     {
         this.StartDebugSession(configuration, startDebugging, false, null);
     }
@@ -917,7 +917,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         this.FillDebugInfo(info, this.ActiveConfiguration, this.a5);
         return info;
     }
-    internal void StartDebugSession(in1 configuration, bool startDebugging, bool flag, CMakeTargetItem target)
+    internal void StartDebugSession(IFileSource configuration, bool startDebugging, bool flag, CMakeTargetItem target)
     {
         ua config = configuration as ua;
         var debugInfo = new IDELevelProjectInfoForDebugging();
@@ -995,7 +995,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         } //if
         this.FillDebugInfo(info, config, targetToUse);
     }
-    public void OnConfigurationSelected(in1 configuration)
+    public void OnConfigurationSelected(IFileSource configuration)
     {
     }
     public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ItemSettings { get { return this.x4; } private set { this.x4 = value; } }
@@ -1015,7 +1015,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             aza.q(provider);
         }
     }
-    void SortCodeModel(nm.Message.Reply.CodeModel model)
+    void SortCodeModel(CMakeServerClient.Message.Reply.CodeModel model)
     {
         if (model?.configurations == null) {
             return;
@@ -1044,7 +1044,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     {
         get
         {
-            nm.Message.Reply.Cache cache = this.p3?.a;
+            CMakeServerClient.Message.Reply.Cache cache = this.p3?.a;
             if (cache?.cache == null) {
                 return null;
             } //if
@@ -1072,14 +1072,14 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             return null;
         }
     }
-    dc2<nm.Message.Reply.CodeModel.Target> ITreeSource<nm.Message.Reply.CodeModel.Target>.a { get { return this.c2; } }
+    ITargetWriter<CMakeServerClient.Message.Reply.CodeModel.Target> ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>.Handler { get { return this.c2; } }
 
     public override SettingsUpdater CreateProjectHandle()
     {
         return new SettingsUpdater(base.k2, null, this.GetPropertyEditingInfo(), false, null, ur.e);
     }
 
-    public string GetSourceDirectory(nm.Message.Reply.CodeModel.Target target, string subdirectory, bool guessFromSources)
+    public string GetSourceDirectory(CMakeServerClient.Message.Reply.CodeModel.Target target, string subdirectory, bool guessFromSources)
     {
         // An explicit subdirectory always wins. Otherwise the source directory is used, unless
         // guessing is asked for.
@@ -1174,52 +1174,52 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
     }
     private partial class SolutionExplorerPropertyWrapper : SettingsPageBase {
         [System.ComponentModel.Category("Sorting/Grouping")]
-        [nq1("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
+        [PropertyDisplay("Group Sources By Types", "If enabled, sources inside CMake targets will be grouped into virtual filters like 'Source Files' and 'Header Files' according to extensions.")]
         public bool GroupSourcesByTypes {
             get { return this._Settings.GroupSourcesByTypes; }
             set { this._Settings.GroupSourcesByTypes = value; }
         } //GroupSourcesByTypes
-        [nq1("Group Sources By Paths", "If enabled, sources from multiple directories will be grouped according to their directories.")]
+        [PropertyDisplay("Group Sources By Paths", "If enabled, sources from multiple directories will be grouped according to their directories.")]
         [System.ComponentModel.Category("Sorting/Grouping")]
         public bool GroupSourcesByPaths {
             get { return this._Settings.GroupSourcesByPaths; }
             set { this._Settings.GroupSourcesByPaths = value; }
         } //GroupSourcesByPaths
-        [nq1("Group Targets By Paths", "If enabled, targets from multiple directories will be grouped according to their directories.")]
+        [PropertyDisplay("Group Targets By Paths", "If enabled, targets from multiple directories will be grouped according to their directories.")]
         [System.ComponentModel.Category("Sorting/Grouping")]
         public bool GroupTargetsByPaths {
             get { return this._Settings.GroupTargetsByPaths; }
             set { this._Settings.GroupTargetsByPaths = value; }
         } //GroupTargetsByPaths
 
-        [nq1("Sort Targets By Name", "If enabled, targets will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+        [PropertyDisplay("Sort Targets By Name", "If enabled, targets will be shown in the alphabetic order (regardless of the order reported by CMake)")]
         [System.ComponentModel.Category("Sorting/Grouping")]
         public bool SortTargetsByNames {
             get { return this._Settings.SortTargetsByName; }
             set { this._Settings.SortTargetsByName = value; }
         } //SortTargetsByNames
 
-        [nq1("Sort Sources By Name", "If enabled, sources will be shown in the alphabetic order (regardless of the order reported by CMake)")]
+        [PropertyDisplay("Sort Sources By Name", "If enabled, sources will be shown in the alphabetic order (regardless of the order reported by CMake)")]
         [System.ComponentModel.Category("Sorting/Grouping")]
         public bool SortSourcesByNames {
             get { return this._Settings.SortSourcesByName; }
             set { this._Settings.SortSourcesByName = value; }
         } //SortSourcesByNames
 
-        [nq1("Reload Project Automatically", "Automatically reload the project if CMake reports it as outdated.")]
+        [PropertyDisplay("Reload Project Automatically", "Automatically reload the project if CMake reports it as outdated.")]
         [System.ComponentModel.Category("Up-to-date Checks")]
         public bool AutoRefreshProject {
             get { return this._Settings.AutoRefreshProject; }
             set { this._Settings.AutoRefreshProject = value; }
         } //AutoRefreshProject
-        [nq1("Rely on CMake up-to-date Check", "If this option is enabled, VisualKernel will query CMake whether the project is up-to-date and will skip the build if it is.")]
+        [PropertyDisplay("Rely on CMake up-to-date Check", "If this option is enabled, VisualKernel will query CMake whether the project is up-to-date and will skip the build if it is.")]
         [System.ComponentModel.Category("Up-to-date Checks")]
         public bool UseCMakeUpToDateCheck {
             get { return this._Settings.UseCMakeUpToDateCheck; }
             set { this._Settings.UseCMakeUpToDateCheck = value; }
         } //UseCMakeUpToDateCheck
 
-        [nq1("Hide Redundant Targets", "This option allows hiding CMake targets that are reported multiple types within different projects (this normally happens when one CMake-level project references another one)")]
+        [PropertyDisplay("Hide Redundant Targets", "This option allows hiding CMake targets that are reported multiple types within different projects (this normally happens when one CMake-level project references another one)")]
         [System.ComponentModel.Category("Usability")]
         public CMakeBuildSubsystemSettings.RedundantTargetHideMode RedundantTargetMode {
             get { return this._Settings.RedundantTargetMode; }
@@ -1283,7 +1283,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         }
     } //OutputSink
     private partial class IntelliSenseSourceProvider : ye1 {
-        public IntelliSenseSourceProvider(CMakeProject project, nm.Message.Reply.CodeModel model, ju context)
+        public IntelliSenseSourceProvider(CMakeProject project, CMakeServerClient.Message.Reply.CodeModel model, ju context)
         {
             this.h = project;
             this.d = model;
@@ -1330,11 +1330,11 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
             // When c2.p is set, overrides are not applied.
             if (this.h.c2.p)
                 return;
-            foreach (nm.Message.Reply.CodeModel.Target target in this.d?.AllTargets.EnsureNotNull()) {
+            foreach (CMakeServerClient.Message.Reply.CodeModel.Target target in this.d?.AllTargets.EnsureNotNull()) {
                 this.i(files, target);
             } //for
         }
-        void i(SourceFileCollection files, nm.Message.Reply.CodeModel.Target target)
+        void i(SourceFileCollection files, CMakeServerClient.Message.Reply.CodeModel.Target target)
         {
             var overrides = this.h.c2.h1(target);
             if (overrides == null) {
@@ -1360,9 +1360,9 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
         {
             List<yw> groups = new List<yw>();
             Dictionary<string, yw> fileFlags = new Dictionary<string, yw>(System.StringComparer.InvariantCultureIgnoreCase);
-            foreach (nm.Message.Reply.CodeModel.Target target in this.d?.AllTargets.EnsureNotNull()) {
+            foreach (CMakeServerClient.Message.Reply.CodeModel.Target target in this.d?.AllTargets.EnsureNotNull()) {
                 if (target.fileGroups != null) {
-                    foreach (nm.Message.Reply.CodeModel.FileGroup group in target.fileGroups) {
+                    foreach (CMakeServerClient.Message.Reply.CodeModel.FileGroup group in target.fileGroups) {
                         if (group.sources != null) {
                             yw flags = new yw(filters) {
                                 a = group.language != "C"
@@ -1371,7 +1371,7 @@ internal partial class CMakeProject : IProjectHost, b81, IProject, System.IDispo
                             foreach (string define in group.defines.EnsureNotNull()) {
                                 ((y4)flags).g.Add(BSPEngine.PreprocessorMacro.FromAEqualsBForm(define, true));
                             } //for
-                            foreach (nm.Message.Reply.CodeModel.IncludePathEntry include in group.includePath.EnsureNotNull()) {
+                            foreach (CMakeServerClient.Message.Reply.CodeModel.IncludePathEntry include in group.includePath.EnsureNotNull()) {
                                 ((y4)flags).d.Add(new y4.f { b = PathHelper.i(include.path), blz = include.isSystem ? y4.c.b : y4.c.a });
                             } //for
                             if (!target.sysroot.IsNullOrEmpty()) {

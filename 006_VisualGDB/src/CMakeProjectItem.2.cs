@@ -11,11 +11,11 @@ using VisualGDB.ProjectEngine;
 /// </summary>
 class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 {
-	public CMakeProjectItem(ProjectBase engine, CMakeUpdatedProjectModel model) : base(engine, true)
+	public CMakeProjectItem(ProjectBase engine, ProjectModel model) : base(engine, true)
 	{
-		Location = new ItemUri(engine.ProjectPath, engine.ProjectPath, false);
+		Location = new FilePath(engine.ProjectPath, engine.ProjectPath, false);
 		ItemKind = HierarchyItemKind.Project;
-		ImageIndex = DravidorVSImages.ImageIndex.CMake;
+		ImageIndex = ProjectHost.ImageIndex.CMake;
 		IsFailed = false;
 		CommandHandler = CreateCommandHandler(engine);
 
@@ -32,7 +32,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		// (failed)", otherwise only the file name without extension.
 		set
 		{
-			ImageIndex = value ? DravidorVSImages.ImageIndex.CMakeError : DravidorVSImages.ImageIndex.CMake;
+			ImageIndex = value ? ProjectHost.ImageIndex.CMakeError : ProjectHost.ImageIndex.CMake;
 			Display = value ? Location.Path + " (failed)" : System.IO.Path.GetFileNameWithoutExtension(Location.Path);
 			_IsFailed = value;
 		}
@@ -58,12 +58,12 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 
 	/// <summary>
 	/// Returns false and leaves the children untouched when the data is not a
-	/// CMakeUpdatedProjectModel or has no targets. CMakeApi is still updated in the no-targets
+	/// ProjectModel or has no targets. CMakeApi is still updated in the no-targets
 	/// case.
 	/// </summary>
 	public override bool LoadProjectData(object data)
 	{
-		var updatedModel = data as CMakeUpdatedProjectModel;
+		var updatedModel = data as ProjectModel;
 		if (updatedModel == null)
 			return false;
 
@@ -96,13 +96,13 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		}
 
 		var updatedTargets = updatedModel.Targets;
-		var extraItems = rootFilters.Cast<HierarchyItem>().ToList();
+		var extraItems = rootFilters.Cast<BuildRequest3>().ToList();
 		rootFilters = null;
 		// Subclasses may add root items or replace the target array by ref, so the count check
 		// below sees their result.
 		CollectExtraItems(extraItems, updatedModel, folderContents, ref updatedTargets);
 
-		IEnumerable<HierarchyItem> targetItems;
+		IEnumerable<BuildRequest3> targetItems;
 		// A single target is flattened: its contents appear directly under the root instead of
 		// under a target node.
 		if (updatedTargets.Length == 1)
@@ -113,7 +113,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		else
 			targetItems = updatedTargets;
 
-		UpdateSubItems(extraItems.Cast<HierarchyItem>().Concat(targetItems).Concat(_Engine.CreateGlobalProjectModel()));
+		UpdateSubItems(extraItems.Cast<BuildRequest3>().Concat(targetItems).Concat(_Engine.CreateGlobalProjectModel()));
 		// Rebuilt after every successful load so the handler matches the current engine state.
 		CommandHandler = CreateCommandHandler(_Engine);
 		return true;
@@ -124,39 +124,39 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		return new ProjectCommandHandler(engine);
 	}
 
-	protected virtual void CollectExtraItems(List<HierarchyItem> items, CMakeUpdatedProjectModel model, Dictionary<string, SourceFilterItem.SourceFilter> folderContents, ref CMakeUpdatedProjectModel.CMakeTargetReference[] updatedTargets) { }
+	protected virtual void CollectExtraItems(List<BuildRequest3> items, ProjectModel model, Dictionary<string, SourceFilterItem.SourceFilter> folderContents, ref ProjectModel.BuildTarget[] updatedTargets) { }
 
 	public override PropertyBag GetBrowseObject()
 	{
 		return new PropertyBag2(new BrowseObject(this), DisplayName, "CMake Project") { AdditionalProperties = _Engine.GetGUIFolderDescriptors() };
 	}
 
-	public ChildrenState GetSelectionStatus(IEnumerable<DragItem> items)
+	public DropEffect GetSelectionStatus(IEnumerable<DataItem> items)
 	{
 		if (items.FirstOrDefault() != null)
 		{
 			// Only a move when every dragged item is backed by a SourceFileItem2. Any other item
 			// rejects the whole drop.
-			if (items.Select(i => i.BackingObject).OfType<SourceFileItem2>().Count() == items.Count())
-				return ChildrenState.Move;
+			if (items.Select(i => i.ModelItem).OfType<SourceFileItem2>().Count() == items.Count())
+				return DropEffect.Move;
 		}
-		return ChildrenState.None;
+		return DropEffect.None;
 	}
 
 	/// <summary>
 	/// Dropping files on the root takes them out of all virtual folders, then refreshes the tree
 	/// and re-selects the first dropped project item.
 	/// </summary>
-	public void ApplySelection(IEnumerable<DragItem> items, ChildrenState state)
+	public void ApplySelection(IEnumerable<DataItem> items, DropEffect state)
 	{
-		foreach (var item in items.Select(i => i.BackingObject).OfType<SourceFileItem2>())
+		foreach (var item in items.Select(i => i.ModelItem).OfType<SourceFileItem2>())
 			SourceFilterItem.RemoveFileFromFolders(item, _Engine.Settings.VirtualFolders);
 
 		_Engine.QueueProjectRefresh();
 		_Engine.RetriggerConfigurationRefresh(false);
 		var firstItem = items.OfType<ProjectItem>().FirstOrDefault();
 		if (firstItem != null)
-			_Engine.NavigateToItem(((HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>)firstItem).Location, false);
+			_Engine.NavigateToItem(((HierarchyNode<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)firstItem).Location, false);
 	}
 
 	public class BrowseObject
@@ -185,9 +185,9 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		}
 	}
 
-	protected class ProjectCommandHandler : AddProjectItemBase, IItemCommandProvider, Command
+	protected class ProjectCommandHandler : AddProjectItemBase, IItemCommandProvider, CommandHandlerBase
 	{
-		public ProjectCommandHandler(ProjectBase engine) : base(engine, default(ItemUri))
+		public ProjectCommandHandler(ProjectBase engine) : base(engine, default(FilePath))
 		{
 		}
 
@@ -199,7 +199,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 		/// <summary>
 		/// Refresh returns early. Item commands fall through to the base handler after running.
 		/// </summary>
-		public override void ExecuteAction(CommandArgs args, object command)
+		public override void ExecuteAction(CommandContext args, object command)
 		{
 			if (command is ItemCommand itemCommand)
 			{
@@ -227,7 +227,7 @@ class CMakeProjectItem : ProjectItemBase, ICMakeProjectItem
 						Project.Settings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
 						Project.QueueProjectRefresh();
 						Project.RetriggerConfigurationRefresh(false);
-						Project.NavigateToItem(new ItemUri("vfolder://New Virtual Folder"), true);
+						Project.NavigateToItem(new FilePath("vfolder://New Virtual Folder"), true);
 						break;
 					case ItemCommand.AddTarget:
 						Project.ProjectEditor.AddTarget(null);

@@ -37,12 +37,12 @@ class CacheFile
 	public class CacheBuilder
 	{
 		ItemNode.ICodeModelProvider codeModel;
-		readonly JalsaVioFlags.CompilerFlagsTable flagsTable;
+		readonly JalsaVioData.CompilerFlagsTable flagsTable;
 		readonly IFileSystemEditor fileSystem;
 		readonly CompilerFlagsForJalsaVio compilerFlags;
 		readonly SourceFileCategoryConfig categoryMatcher;
 		readonly KernelSourcePaths paths;
-		public CacheBuilder(ItemNode.ICodeModelProvider codeModel, JalsaVioFlags.CompilerFlagsTable flagsTable, CompilerFlagsForJalsaVio compilerFlags, IFileSystemEditor fileSystem, SourceFileCategoryConfig categoryMatcher, KernelSourcePaths paths)
+		public CacheBuilder(ItemNode.ICodeModelProvider codeModel, JalsaVioData.CompilerFlagsTable flagsTable, CompilerFlagsForJalsaVio compilerFlags, IFileSystemEditor fileSystem, SourceFileCategoryConfig categoryMatcher, KernelSourcePaths paths)
 		{
 			this.codeModel = codeModel;
 			this.flagsTable = flagsTable;
@@ -60,7 +60,7 @@ class CacheFile
 
 			var allItems = rootItems.Concat(codeModel.Modules.SelectMany(x => ((ItemNode) x).ChildItems.Concat(x.Command.Inputs.Select(y => y.Rule.Input)))).ToList();
 
-			return new CachedProfile(paths) {PrimaryNodes = BuildNodeSet(rootItems), SecondaryNodes = BuildNodeSet(allItems), ExternalNodes = BuildModuleNodes(codeModel.Modules), SourceDirectory = codeModel.Configuration.LocalSourceDirectory, DataBlock = new JalsaVioDataBlock() {Data = flagsTable.Data.ToArray(), ArgumentTable = flagsTable.Arguments.ToArray(), StringTable = flagsTable.Strings.ToArray()}, CompilerFlags = this.compilerFlags?.AllFlags};
+			return new CachedProfile(paths) {PrimaryNodes = BuildNodeSet(rootItems), SecondaryNodes = BuildNodeSet(allItems), ExternalNodes = BuildModuleNodes(codeModel.Modules), SourceDirectory = codeModel.KernelRelease.LocalSourceDirectory, DataBlock = new JalsaVioDataBlock() {Data = flagsTable.Data.ToArray(), ArgumentTable = flagsTable.Arguments.ToArray(), StringTable = flagsTable.Strings.ToArray()}, CompilerFlags = this.compilerFlags?.AllFlags};
 		}
 
 		CachedProfile.CacheNodeSet BuildModuleNodes(List<ItemNode.ModuleNode> modules)
@@ -122,7 +122,7 @@ class CacheFile
 					// are stored collapsed.
 					return new CachedProfile.CacheGroupNode() {IsExpanded = true, Name = folder.RelativePath, Items = ToCacheNodes(folder.ChildItems)};
 				case ItemNode.ModuleNode module:
-					var modulePath = module.Command.Input.FullPath;
+					var modulePath = module.Command.Output.FullPath;
 					// A module becomes a file node whose children are its command inputs plus its
 					// child items, each grouped by category.
 					return new CachedProfile.CacheFileNode() {Name = modulePath, Children = BuildNodeSet(module.Command.Inputs.Select(x => x.Rule.Input).Concat(((ItemNode) module).ChildItems), PathHelper.GetDirectoryName(modulePath))};
@@ -137,12 +137,12 @@ class CacheFile
 			return items.Select(ToCacheNode).ToArray();
 		}
 
-		KeyedItem<SourceFileCategory, BuildRequest3[]> ArrangeGroup(CategoryGroup group)
+		KeyValuePair<SourceFileCategory, BuildRequest3[]> ArrangeGroup(CategoryGroup group)
 		{
-			return new KeyedItem<SourceFileCategory, BuildRequest3[]>(group.Category, Arrange(group.Items.Cast<BuildRequest3>()));
+			return new KeyValuePair<SourceFileCategory, BuildRequest3[]>(group.Category, Arrange(group.Items.Cast<BuildRequest3>()));
 		}
 
-		CachedProfile.CacheGroupNode ToGroupNode(KeyedItem<SourceFileCategory, BuildRequest3[]> group)
+		CachedProfile.CacheGroupNode ToGroupNode(KeyValuePair<SourceFileCategory, BuildRequest3[]> group)
 		{
 			return new CachedProfile.CacheGroupNode()
 			{

@@ -8,7 +8,7 @@ using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 using static MeldeTia.Tools.DataExtensions;
-using CMakeCodeModel = CMakeFileApi.Message.Reply.CodeModel;
+using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
 using MeldeTia.Tools;
 
 /// <summary>
@@ -123,7 +123,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 	/// Flashing arguments are an extra on top of the base debug info; any failure is only logged,
 	/// leaving the base settings in effect.
 	/// </summary>
-	protected override void ConfigureDebugInfo(VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging debuggingInfo, ExtendedThread privateThread, PipelineTargetItem target)
+	protected override void ConfigureDebugInfo(VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging debuggingInfo, CMakeBuildConfiguration privateThread, PipelineTargetItem target)
 	{
 		base.ConfigureDebugInfo(debuggingInfo, privateThread, target);
 
@@ -162,7 +162,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		}
 	}
 
-	protected override void PopulateProjectInfo(VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding buildInfo, ExtendedThread privateThread)
+	protected override void PopulateProjectInfo(VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding buildInfo, CMakeBuildConfiguration privateThread)
 	{
 		base.PopulateProjectInfo(buildInfo, privateThread);
 		if (buildInfo.CMakeInfo != null)
@@ -213,7 +213,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 			var idfPath = CachedInfo?.IdfPath;
 			// The first EXECUTABLE target is taken as the primary one; without it the ESP-IDF
 			// model cannot be built.
-			info.Primary = (model.AllTargets.FirstOrDefault(f => f.type == "EXECUTABLE") ??
+			info.MainTarget = (model.AllTargets.FirstOrDefault(f => f.type == "EXECUTABLE") ??
 				throw new Exception("Failed to locate the primary target of the ESP-IDF project"));
 			if (state is ComponentState)
 				info.CustomComponents.Model = (state as ComponentState).Model;
@@ -221,7 +221,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 				info.CustomComponents.Model = null;
 			foreach (var target in model.AllTargets)
 			{
-				if (target != info.Primary)
+				if (target != info.MainTarget)
 				{
 					if (target.type == "STATIC_LIBRARY")
 					{

@@ -1,5 +1,4 @@
 using bl3;
-using d7;
 using i2;
 using l1;
 using m2;
@@ -14,16 +13,16 @@ using System.Linq;
 using MeldeTia.Tools;
 
 internal partial class EmbeddedCMakeProject : ProjectBase {
-  public EmbeddedCMakeProject(zz a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b) {
+  public EmbeddedCMakeProject(ProjectHost a, VisualGDB.VisualGDBProjectSettings2 b) : base(a, b) {
     this.frameworkLoader = new FrameworkLoader();
     this.itemViewFactory = new ItemViewFactory();
   }
 
-  protected override CMakeEditManager CreateHost() { return new EmbeddedProjectHost(this); }
+  protected override CMakeEditManager CreateHost() { return new EmbeddedTargetNode(this); }
 
-  public EmbeddedProjectHost Host { get { return (EmbeddedProjectHost)this.r6; } }
+  public EmbeddedTargetNode Host { get { return (EmbeddedTargetNode)this.r6; } }
 
-  public BspLocation GetBspLocation(di.ComponentRef a) {
+  public BspLocation GetBspLocation(ProjectModel.BuildTarget a) {
     var name = a?.dwf?.name; if (name == null) return default(BspLocation);
     var b = mv1.d(this.f5, name, "BSP_ALIAS");
     if (b == null)
@@ -91,7 +90,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     } catch (System.Exception ex) { MessageService.d1(ex); }
   }
 
-  public ProjectItem FindTargetObject(di.ComponentRef a) {
+  public ProjectItem FindTargetObject(ProjectModel.BuildTarget a) {
     if (a == null)
       return null;
     // Unlike a null argument, which returns null, a reference with no matching object throws.
@@ -103,7 +102,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     base.ApplyBuildInfo(b, a);
     var bspSourceFiles = new System.Collections.Generic.List<string>();
     foreach (var so in this.x1) {
-      if (so.h.h1 is CMakeTargetModels.BspConfiguration bsp && bsp.dvc != null)
+      if (so.h.h1 is ProjectConfigurations.ConfigurationBase bsp && bsp.dvc != null)
         foreach (var res in bsp.dvc)
           bspSourceFiles.Add(res.d.c);
     }
@@ -115,16 +114,16 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
       b.CMakeInfo.ExtraDependencies = bspSourceFiles.ToArray();
       if (this.q2?.h?.j1?.b != null) {
         ext.StartupTargetReference = new VisualGDB.Backend.Subsystems.CMakeTargetReference(this.q2.h);
-        if (this.q2.h?.h1 is CMakeTargetModels.BspBoardInfo startup) {
-          if (((CMakeTargetModels.BspConfiguration)startup).b != null)
-            ext.BSPReference = new VisualGDB.Backend.Subsystems.CMakeTargetReference(((CMakeTargetModels.BspConfiguration)startup).b);
+        if (this.q2.h?.h1 is ProjectConfigurations.FileConfiguration2 startup) {
+          if (((ProjectConfigurations.ConfigurationBase)startup).b != null)
+            ext.BSPReference = new VisualGDB.Backend.Subsystems.CMakeTargetReference(((ProjectConfigurations.ConfigurationBase)startup).b);
           if (startup.c != null)
             ext.TestFWReference = new VisualGDB.Backend.Subsystems.CMakeTargetReference(startup.c);
         }
       }
     }
 
-    if (this.q2?.h?.h1 is CMakeTargetModels.BspBoardInfo exe && !string.IsNullOrEmpty(exe.d))
+    if (this.q2?.h?.h1 is ProjectConfigurations.FileConfiguration2 exe && !string.IsNullOrEmpty(exe.d))
       b.KnownLinkerScript = new VisualGDB.Backend.Subsystems.LinkerScriptInfo(exe.d, null);
   }
 
@@ -141,13 +140,13 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
           a.h.j1.b.Select(x => x.c?.c_2).WhereNotNullArray().ToArray();
   }
 
-  protected override bool IsFindBspStep(di.ComponentRef a) { return a?.v?.dvw.a.StatementName == "find_bsp"; }
+  protected override bool IsFindBspStep(ProjectModel.BuildTarget a) { return a?.v?.dvw.a.StatementName == "find_bsp"; }
 
   public void EnsureCoverageEnabled(out bool a) {
     // Coverage is controlled through a property on the BSP target that the startup target
     // references. Either a string "1" or a boolean form is accepted.
     var s = this.i6(true);
-    if (!(s?.h?.h1 is CMakeTargetModels.BspConfiguration bsp) || bsp.b == null)
+    if (!(s?.h?.h1 is ProjectConfigurations.ConfigurationBase bsp) || bsp.b == null)
       throw new System.Exception("Failed to locate the BSP target for the startup target");
     var bb = bsp.b;
     var c = this.Host.GetTargetProperties(bb);
@@ -169,11 +168,11 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     }
   }
 
-  public override string GetPortablePath(di.ComponentRef b, wu c, bool a = false) {
+  public override string GetPortablePath(ProjectModel.BuildTarget b, wu c, bool a = false) {
     // Files under a visible BSP root become ${BSP_ROOT}-relative with forward slashes, for example
     // root C:\B and file C:\B\src\x.c give "${BSP_ROOT}/src/x.c". The prefix check is
     // case-insensitive and does not check for a path-separator boundary.
-    if (b?.h1 is CMakeTargetModels.BspPackage bsp && bsp.k) {
+    if (b?.h1 is ProjectConfigurations.LoadedConfiguration bsp && bsp.k) {
       var e = System.IO.Path.GetFullPath(c.c);
       var f = System.IO.Path.GetFullPath(bsp.l);
       if (e.StartsWith(f, System.StringComparison.InvariantCultureIgnoreCase))
@@ -198,27 +197,27 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     }
   }
 
-  protected override ProjectItem BuildTargetModel(di d, bool b, m23 a, bp1 c) {
+  protected override ProjectItem BuildTargetModel(ProjectModel d, bool b, BuildRequest2 a, bp1 c) {
     try {
       var f = d.b.ToArray();
-      var projects = new System.Collections.Generic.Dictionary<string, di.ComponentRef>();
+      var projects = new System.Collections.Generic.Dictionary<string, ProjectModel.BuildTarget>();
       foreach (var i in f) {
         projects[i.dwf.name] = i;
         switch (i.v.d?.g.f) {
         case "bsp":
         case "standalone_bsp": {
           var activeProjectID = mv1.a(this.f5, i.dwf.name, "CONFIGURABLE_PROJECT");
-          CMakeTargetModels.BspPackage h;
+          ProjectConfigurations.LoadedConfiguration h;
           // A non-empty CONFIGURABLE_PROJECT marks a package generated by an external
           // configurator. Both null and an empty string take the plain package branch.
           if (activeProjectID != null && activeProjectID != "") {
-            h = new CMakeTargetModels.CubeMxFile {
+            h = new ProjectConfigurations.ManagedConfiguration {
               a = activeProjectID,
               c = mv1.a(this.f5, i.dwf.name, "CONFIGURATOR_ID"),
               b = mv1.a(this.f5, i.dwf.name, "GENERATED_PROJECT_PROFILE")
             };
           } else {
-            h = new CMakeTargetModels.BspPackage {
+            h = new ProjectConfigurations.LoadedConfiguration {
               l = mv1.a(this.f5, i.dwf.name, "SOURCE"),
               dvd = mv1.a(this.f5, i.dwf.name, "EXPLICIT_LOCATION")
             };
@@ -229,7 +228,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
           h.e = mv1.a(this.f5, i.dwf.name, "TARGETS_EXCLUDED_FROM_COVERAGE")
                    ?.Split(new char[] { ';' });
           h.m = mv1.a(this.f5, i.dwf.name, "MCU");
-          ((CMakeTargetModels.BspConfiguration)h).b = i;
+          ((ProjectConfigurations.ConfigurationBase)h).b = i;
           h.c = this.cdd?.l2;
 
           var q = new BspIdentity(mv1.a(this.f5, i.dwf.name, "ID"),
@@ -242,78 +241,78 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
           break;
         }
         case "testfw":
-          i.h1 = new CMakeTargetModels.FrameworkReferenceTarget {
+          i.h1 = new ProjectConfigurations.TestConfiguration {
             d = mv1.c(this.f5, i.dwf.name, "FRAMEWORK_ID"),
           };
-          ((CMakeTargetModels.FrameworkReferenceTarget)i.h1).b = IdeHost.w(((CMakeTargetModels.FrameworkReferenceTarget)i.h1).d, out ((CMakeTargetModels.FrameworkReferenceTarget)i.h1).a);
+          ((ProjectConfigurations.TestConfiguration)i.h1).b = IdeHost.w(((ProjectConfigurations.TestConfiguration)i.h1).d, out ((ProjectConfigurations.TestConfiguration)i.h1).a);
           break;
         case "bsp_exe":
-          i.h1 = new CMakeTargetModels.BspBoardInfo {
+          i.h1 = new ProjectConfigurations.FileConfiguration2 {
             d = mv1.d(this.f5, i.dwf.name, "LINKER_SCRIPT").NullIfEmpty(),
             a = mv1.d(this.f5, i.dwf.name, "EXPLICIT_LINKER_SCRIPT").NullIfEmpty(),
           };
           break;
         case "bsp_lib":
-          i.h1 = new CMakeTargetModels.BspLibraryTarget {};
+          i.h1 = new ProjectConfigurations.BasicConfiguration {};
           break;
         case "bsp_framework":
-          i.h1 = new CMakeTargetModels.BspComponent {
+          i.h1 = new ProjectConfigurations.EmbeddedConfiguration {
             d = mv1.c(this.f5, i.dwf.name, "FRAMEWORK_ID"),
             c = sy<VisualGDB.Backend.Embedded.CMake.EmbeddedFrameworkType>.c(mv1.c(this.f5, i.dwf.name, "FRAMEWORK_TYPE")).GetValueOrDefault(),
             a = mv1.c(this.f5, i.dwf.name, "FRAMEWORK_CAPTION"),
           };
           break;
         case "standalone_framework": {
-          var fr = new CMakeTargetModels.FrameworkReference {
+          var fr = new ProjectConfigurations.FrameworkReference {
             d = mv1.c(this.f5, i.dwf.name, "FRAMEWORK_ID"),
           };
-          ((CMakeTargetModels.BspComponent)fr).a = mv1.c(this.f5, i.dwf.name, "FRAMEWORK_CAPTION");
+          ((ProjectConfigurations.EmbeddedConfiguration)fr).a = mv1.c(this.f5, i.dwf.name, "FRAMEWORK_CAPTION");
           fr.a = mv1.c(this.f5, i.dwf.name, "FRAMEWORK_LOCATION");
           i.h1 = fr;
           break;
         }
         case "auxiliary_exe_output":
-          i.h1 = new CMakeTargetModels.AuxiliaryExecutableTarget {};
+          i.h1 = new ProjectConfigurations.AuxiliaryExecutableTarget {};
           break;
         case "resource_header":
-          i.h1 = new CMakeTargetModels.ResourceHeaderTarget {};
+          i.h1 = new ProjectConfigurations.ResourceHeaderTarget {};
           break;
         case "resource_object":
-          i.h1 = new CMakeTargetModels.ResourceObjectTarget {};
+          i.h1 = new ProjectConfigurations.ResourceObjectTarget {};
           break;
         case "embedded_target":
-          i.h1 = new CMakeTargetModels.EmbeddedTargetReference {
+          i.h1 = new ProjectConfigurations.EmbeddedTargetReference {
             a = mv1.b(this.f5, i.dwf.name, "SOURCE_TARGET")
           };
           break;
         }
 
         // Applies to every BspConfiguration kind, whatever case above created it.
-        if (i.h1 is CMakeTargetModels.BspConfiguration bsp)
+        if (i.h1 is ProjectConfigurations.ConfigurationBase bsp)
           bsp.a = mv1.d(this.f5, i.dwf.name, "IS_DUMMY") == "1";
       }
 
       // Second pass: runs only after every target has its h1 set, since the links below read the
       // h1 of other targets. If a target references more than one BSP package, the last one wins.
       foreach (var i in f) {
-        if (i.h1 is CMakeTargetModels.BspConfiguration t) {
+        if (i.h1 is ProjectConfigurations.ConfigurationBase t) {
           if (i?.j1?.b != null)
             foreach (var j in i.j1.b) {
-              if (j.c?.h1 is CMakeTargetModels.BspPackage fw) {
+              if (j.c?.h1 is ProjectConfigurations.LoadedConfiguration fw) {
                 t.b = j.c;
                 // Only framework components are added to the package's component list. Executables
                 // and libraries just point at their BSP package.
-                if (t is CMakeTargetModels.BspComponent)
+                if (t is ProjectConfigurations.EmbeddedConfiguration)
                   fw.i.Add(i);
-              } else if (j.c?.h1 is CMakeTargetModels.FrameworkReferenceTarget) {
-                if (t is CMakeTargetModels.BspBoardInfo)
-                  ((CMakeTargetModels.BspBoardInfo)t).c = j.c;
+              } else if (j.c?.h1 is ProjectConfigurations.TestConfiguration) {
+                if (t is ProjectConfigurations.FileConfiguration2)
+                  ((ProjectConfigurations.FileConfiguration2)t).c = j.c;
               }
             }
 
-          if (t is CMakeTargetModels.FrameworkReference fw2 && !fw2.a.IsNullOrEmpty())
+          if (t is ProjectConfigurations.FrameworkReference fw2 && !fw2.a.IsNullOrEmpty())
             fw2.b = this.frameworkLoader.LoadFramework(fw2.a);
-          else if (t is CMakeTargetModels.BspComponent t3 && t.b?.h1 is CMakeTargetModels.BspPackage fw3 && t3.d != null) {
+          else if (t is ProjectConfigurations.EmbeddedConfiguration t3 && t.b?.h1 is ProjectConfigurations.LoadedConfiguration fw3 && t3.d != null) {
             if (t3.c == VisualGDB.Backend.Embedded.CMake.EmbeddedFrameworkType.BSP) {
               t3.b = fw3.b?.BSP?.Frameworks?.FirstOrDefault(x => x.ClassID == t3.d ||
                                                                  x.ID == t3.d);
@@ -352,7 +351,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
           }
         }
 
-        if (i.h1 is CMakeTargetModels.EmbeddedTargetReference it) {
+        if (i.h1 is ProjectConfigurations.EmbeddedTargetReference it) {
           if (!string.IsNullOrEmpty(it.a))
             it.b = projects.GetOrDefault(it.a);
         }
@@ -375,10 +374,10 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     }
   }
 
-  public void Reconfigure(bool a, di.ComponentRef b = null) {
+  public void Reconfigure(bool a, ProjectModel.BuildTarget b = null) {
     // Without an explicit target, the first externally configured package is used.
-    b = b ?? this.k2.FirstOrDefault(x => x.h1 is CMakeTargetModels.CubeMxFile);
-    if (!(b?.h1 is CMakeTargetModels.CubeMxFile ext))
+    b = b ?? this.k2.FirstOrDefault(x => x.h1 is ProjectConfigurations.ManagedConfiguration);
+    if (!(b?.h1 is ProjectConfigurations.ManagedConfiguration ext))
       throw new System.Exception($"Failed to load the externally configurable project information");
     
     var configurator = IdeHost.h2.h1.e(ext.c);
@@ -394,15 +393,15 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override bool ShouldShowItem(
-      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode a) {
     if (!base.ShouldShowItem(a))
       return false;
-    if (a.g is di.ComponentRef q) {
+    if (a.g is ProjectModel.BuildTarget q) {
       // BSP packages are shown only when k is set, and other framework components are always
       // hidden here.
-      if (q.h1 is CMakeTargetModels.BspPackage bsp)
+      if (q.h1 is ProjectConfigurations.LoadedConfiguration bsp)
         return bsp.k;
-      if (q.h1 is CMakeTargetModels.BspComponent f)
+      if (q.h1 is ProjectConfigurations.EmbeddedConfiguration f)
         return false;
     }
 
@@ -411,7 +410,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
 
   public override bool IsItemVisible(INamedResource a) {
     // Framework references and packages with k set stay visible. Other components are hidden.
-    if (a is di.ComponentRef p && p.h1 is CMakeTargetModels.BspComponent f && !(f is CMakeTargetModels.FrameworkReference) && !(f is CMakeTargetModels.BspPackage { k: true }))
+    if (a is ProjectModel.BuildTarget p && p.h1 is ProjectConfigurations.EmbeddedConfiguration f && !(f is ProjectConfigurations.FrameworkReference) && !(f is ProjectConfigurations.LoadedConfiguration { k: true }))
       return false;
     return base.IsItemVisible(a);
   }
@@ -454,13 +453,13 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     return ret.ToArray();
   }
 
-  public override string GetItemDirectory(di.ComponentRef a, string c, bool b) {
-    if (a.h1 is CMakeTargetModels.BspPackage bsp && bsp.k)
+  public override string GetItemDirectory(ProjectModel.BuildTarget a, string c, bool b) {
+    if (a.h1 is ProjectConfigurations.LoadedConfiguration bsp && bsp.k)
       return bsp.l;
-    if (a.h1 is CMakeTargetModels.FrameworkReference fr) {
+    if (a.h1 is ProjectConfigurations.FrameworkReference fr) {
       return fr.a ?? throw new System.Exception("Could not locate the directory for " + a.dwf.name);
     }
-    if (a.h1 is CMakeTargetModels.BspBoardInfo lib || a.h1 is CMakeTargetModels.BspLibraryTarget) {
+    if (a.h1 is ProjectConfigurations.FileConfiguration2 lib || a.h1 is ProjectConfigurations.BasicConfiguration) {
       if (a.v?.c.a != null)
         return System.IO.Path.GetDirectoryName(a.v.c.a);
     }
@@ -469,9 +468,9 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override bool IsEditableItem(
-      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
-    if (a.g is di.ComponentRef q) {
-      if (q.h1 is CMakeTargetModels.BspPackage || q.h1 is CMakeTargetModels.BspComponent)
+      SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode a) {
+    if (a.g is ProjectModel.BuildTarget q) {
+      if (q.h1 is ProjectConfigurations.LoadedConfiguration || q.h1 is ProjectConfigurations.EmbeddedConfiguration)
         return true;
     }
 
@@ -479,12 +478,12 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
   }
 
   public override void CopyItemToProject(
-      HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemEntry a) {
+      SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode a) {
     // A file can be copied only when its package is referenced by an executable. The first
     // executable that references that BSP receives the copy.
     var bsp =
-        ((a.g as di.ComponentRef)?.h1 as CMakeTargetModels.BspConfiguration)?.b ?? throw new System.Exception("Failed to locate the BSP corresponding to " + a.l);
-    var exe = this.k2.FirstOrDefault(x => x.h1 is CMakeTargetModels.BspBoardInfo il && ((CMakeTargetModels.BspConfiguration)il).b == bsp) ?? throw new System.Exception("No executables reference " + bsp.dwf.name);
+        ((a.g as ProjectModel.BuildTarget)?.h1 as ProjectConfigurations.ConfigurationBase)?.b ?? throw new System.Exception("Failed to locate the BSP corresponding to " + a.l);
+    var exe = this.k2.FirstOrDefault(x => x.h1 is ProjectConfigurations.FileConfiguration2 il && ((ProjectConfigurations.ConfigurationBase)il).b == bsp) ?? throw new System.Exception("No executables reference " + bsp.dwf.name);
     var absBSPPath = System.IO.Path.GetFullPath(exe.p);
     var c = System.IO.Path.Combine(absBSPPath, a.v1.e);
     string overwriteString = null;
@@ -510,27 +509,27 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
     this.Host.x(a.FinalName, a.Location);
   }
 
-  private class ItemViewFactory : ItemOptions {
-    public override hs2 CreateViewModel(ProjectBase a, HierarchyItem b) {
+  private class ItemViewFactory : global::ItemViewFactory {
+    public override IProjectNode2 CreateView(ProjectBase a, BuildRequest3 b) {
       var c = (EmbeddedCMakeProject)a;
       // Case order matters: FrameworkReference must be tested before BspComponent, because the
       // reference is matched as a component below.
       switch (b) {
       case ComponentConfig r: return new BspItem(a, r);
-      case di.ComponentRef t:
+      case ProjectModel.BuildTarget t:
         switch (t.h1) {
-        case CMakeTargetModels.FrameworkReference p: return new PackageItem(c, t);
-        case CMakeTargetModels.BspComponent h: return new FrameworkItem(c, t);
-        case CMakeTargetModels.BspBoardInfo e: return new h32(c, t, false);
+        case ProjectConfigurations.FrameworkReference p: return new PackageItem(c, t);
+        case ProjectConfigurations.EmbeddedConfiguration h: return new FrameworkItem(c, t);
+        case ProjectConfigurations.FileConfiguration2 e: return new h32(c, t, false);
         default: return new BspNodeBase(a, t, false);
         }
-      case di.FolderComponent d: return new ItemGrouper(a, d);
-      case di.ComponentWrapper b1: return new SourceFileItem(a, b1);
+      case ProjectModel.ProjectNode2 d: return new ItemGrouper(a, d);
+      case ProjectModel.TargetReference b1: return new SourceFileItem(a, b1);
       case j63 i32: return new ToolItem(a, i32, this);
       case SourceFileEntry2 fb: return new EmbeddedResourceItem(c, fb);
       case wx1 e: return new ActionItem(a, e, this);
-      case de de: return new LinkerScriptItem(c, de);
-      default: return base.CreateViewModel(a, b);
+      case ProjectReference de: return new LinkerScriptItem(c, de);
+      default: return base.CreateView(a, b);
       }
     }
   }
@@ -558,7 +557,7 @@ internal partial class EmbeddedCMakeProject : ProjectBase {
       this.f = new System.Collections.Generic.Dictionary<string, bpz>();
     }
 
-    public void LoadBspForToolchain(BSPEngine.LoadedToolchain b, BspIdentity c, CMakeTargetModels.BspPackage a) {
+    public void LoadBspForToolchain(BSPEngine.LoadedToolchain b, BspIdentity c, ProjectConfigurations.LoadedConfiguration a) {
       if (b == null)
         return;
       // A failed load is also cached under the identity, so a null result is not retried for the

@@ -119,12 +119,12 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 		host.z1(true);
 	}
 
-	private MakefileEditResult ClassifyEntryForInsertion(MakefileReader.MakefileVariable entry)
+	private LineClassification ClassifyEntryForInsertion(MakefileReader.MakefileVariable entry)
 	{
 		MakefileReader.i include = entry as MakefileReader.i;
 		if (include == null || include.a() != MakefileReader.s1.h || !include.f().EndsWith("/project.mk"))
-			return MakefileEditResult.d;
-		return MakefileEditResult.c;
+			return LineClassification.Unclassified;
+		return LineClassification.InsertBefore;
 	}
 
 	public void DeleteComponent(un component, bool deletePhysically)
@@ -160,15 +160,15 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 	/// Same rule as ClassifyEntryForInsertion: includes ending in "/project.mk" return c,
 	/// everything else d.
 	/// </summary>
-	public static MakefileEditResult ClassifyEntry(MakefileReader.MakefileVariable entry)
+	public static LineClassification ClassifyEntry(MakefileReader.MakefileVariable entry)
 	{
 		MakefileReader.i include = entry as MakefileReader.i;
 		if (include == null || include.a() != MakefileReader.s1.h || !include.f().EndsWith("/project.mk"))
-			return MakefileEditResult.d;
-		return MakefileEditResult.c;
+			return LineClassification.Unclassified;
+		return LineClassification.InsertBefore;
 	}
 
-	public ComponentVariable GetVariable(ProjectPath makefile, string name, Func<MakefileReader.MakefileVariable, MakefileEditResult> classifier = null, MakefileReader.MakefileVariableKind kind = MakefileReader.MakefileVariableKind.e)
+	public ComponentVariable GetVariable(ProjectPath makefile, string name, Func<MakefileReader.MakefileVariable, LineClassification> classifier = null, MakefileReader.MakefileVariableKind kind = MakefileReader.MakefileVariableKind.e)
 	{
 		MakefileSession session = GetMakefileSession(makefile);
 		return session.GetOrAddVariable(name, kind, classifier, true, null);
@@ -240,7 +240,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 		return new ComponentInfo { component = component, c = record, name = directory, makefile = makefile };
 	}
 
-	protected override void ConfirmDelete(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, string newName, out bool handled)
+	protected override void ConfirmDelete(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, string newName, out bool handled)
 	{
 		// A non-null newName means a rename, which is passed on directly without confirmation or
 		// makefile edits.
@@ -307,7 +307,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 		return relativePath.Replace('\\', '/');
 	}
 
-	protected override void MoveItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.q1 folder, string oldName, string newName, l11[] files)
+	protected override void MoveItem(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldName, string newName, l11[] files)
 	{
 		// ".." would point outside the project; removing that would touch directories the project
 		// does not own.
@@ -426,7 +426,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 		host.l1();
 	}
 
-	public override bool GetItemCategory(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, out u51 info)
+	public override bool GetItemCategory(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, out u51 info)
 	{
 		if (!base.GetItemCategory(item, out info))
 			return false;
@@ -507,7 +507,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 		/// Variables are cached per session by name only; a second call with a different kind,
 		/// classifier or filter returns the first result unchanged.
 		/// </summary>
-		public ComponentVariable GetOrAddVariable(string name, MakefileReader.MakefileVariableKind kind, Func<MakefileReader.MakefileVariable, MakefileEditResult> classifier = null, bool create = true, Predicate<MakefileReader.e1> filter = null)
+		public ComponentVariable GetOrAddVariable(string name, MakefileReader.MakefileVariableKind kind, Func<MakefileReader.MakefileVariable, LineClassification> classifier = null, bool create = true, Predicate<MakefileReader.e1> filter = null)
 		{
 			ComponentVariable variable;
 			if (variables.TryGetValue(name, out variable))
@@ -531,14 +531,14 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 				int line = document.e_2.Length - 1;
 				if (classifier != null)
 				{
-					MakefileEditResult result = MakefileEditResult.d;
+					LineClassification result = LineClassification.Unclassified;
 					// The first entry the classifier does not mark as d decides the insertion
 					// line; result keeps that classification for the check below.
 					line = parser.k2.FirstOrDefault(entry => (result = classifier(entry)) != 0)?.n ?? line;
 					// For c (an include ending in "/project.mk") the definition is placed one line
 					// earlier, ahead of that include, so the variable is set before the included
 					// file reads it.
-					if (result == MakefileEditResult.c)
+					if (result == LineClassification.InsertBefore)
 						line--;
 				}
 
@@ -660,7 +660,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 					lines.Add(new ValueLine(this, value));
 			}
 
-			public IEnumerable<gw> Lines
+			public IEnumerable<IListItem> Lines
 			{
 				get { return lines.ToArray(); }
 			}
@@ -680,7 +680,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 				get { return owner.variableName; }
 			}
 
-			public gw AddLine(string text)
+			public IListItem AddLine(string text)
 			{
 				modified = true;
 				ValueLine line = new ValueLine(this, text);
@@ -712,7 +712,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 				lines = values.EnsureNotNull().Select(value => new ValueLine(this, value)).ToList();
 			}
 
-			private class ValueLine : gw
+			private class ValueLine : IListItem
 			{
 				private object tag;
 				private string textValue;

@@ -19,7 +19,7 @@ partial class GdbDebugSession2
         public abstract void ConfigureSession(ProjectContext4 context, DebuggerSession gdb, TargetController host, Analyzer handler);
         public abstract VisualGDBProjectHelpers.CommonGDBServerSettings GetServerSettings();
         public abstract CommandLineAction BuildGdbCommand(ProjectContext4 context);
-        public abstract void ApplyStartupCommands(ProjectContext4 context, DebuggerSession gdb, j1 settings, VisualGDBProjectHelpers.GDBStartup startup, Analyzer handler);
+        public abstract void ApplyStartupCommands(ProjectContext4 context, DebuggerSession gdb, LaunchResult settings, VisualGDBProjectHelpers.GDBStartup startup, Analyzer handler);
 
         protected LaunchStrategy(ProjectContext4 context)
         {
@@ -344,7 +344,7 @@ partial class GdbDebugSession2
                 ModifiedEnvirionment env = m_Settings.ProgramEnvironment == null ? null : ModifiedEnvirionment.FromSingleString(m_Settings.ProgramEnvironment);
                 string workingDir = string.IsNullOrEmpty(m_Settings.WorkingDirectory) ? sourceExe : m_Settings.WorkingDirectory;
                 if (a.Handler != null)
-                    return a.Handler.b_2(a.Host, remoteExe, m_Settings.ProgramArguments, workingDir, env, Context);
+                    return a.Handler.CreateVgdbCommand(a.Host, remoteExe, m_Settings.ProgramArguments, workingDir, env, Context);
                 else if (!createGDBServer) 
                     return null;
                 string args = Context.CommandTransformer.h_2(m_Settings.ProgramArguments ?? "");
@@ -387,7 +387,7 @@ partial class GdbDebugSession2
             {
                 if (handler != null)
                 {
-                    handler.a_2(gdb, context);
+                    handler.ConfigureGdbTarget(gdb, context);
                 }
                 else if (Context.HasValidSecondaryHost || IsRemoteExecution)
                 {
@@ -410,11 +410,11 @@ partial class GdbDebugSession2
                 return new VisualGDBProjectHelpers.CommonGDBServerSettings { TerminateGDBServerOnExit = true, SuccessfullyStartedRegex = "Listening on port" };
             }
 
-            public override void ApplyStartupCommands(ProjectContext4 context, DebuggerSession gdb, j1 settings, VisualGDBProjectHelpers.GDBStartup startup, Analyzer handler)
+            public override void ApplyStartupCommands(ProjectContext4 context, DebuggerSession gdb, LaunchResult settings, VisualGDBProjectHelpers.GDBStartup startup, Analyzer handler)
             {
                 if (handler != null)
                 {
-                    handler.c_2(gdb, context);
+                    handler.ReadTargetInfo(gdb, context);
                 }
                 else if (Context.HasValidSecondaryHost || IsRemoteExecution)
                 {

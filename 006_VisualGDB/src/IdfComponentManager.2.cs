@@ -21,9 +21,9 @@ internal class IdfComponentManager : CMakeEditManager
     /// </summary>
     private readonly HashSet<string> _addedComponentDirs;
     private readonly HashSet<string> _testComponents;
-    private readonly IdfProjectContext _context;
+    private readonly EspIdfCMakeSubsystem _context;
 
-    public IdfComponentManager(IdfProjectContext context) : base(context)
+    public IdfComponentManager(EspIdfCMakeSubsystem context) : base(context)
     {
         _addedComponentDirs = new HashSet<string>();
         _testComponents = new HashSet<string>();
@@ -39,11 +39,11 @@ internal class IdfComponentManager : CMakeEditManager
     /// A request for the context's k target is redirected to the main component h, so edits land in
     /// the main component's CMake file.
     /// </summary>
-    public override void PrepareTarget(ref di.ComponentRef target, CMakeEditManager.x1 mode)
+    public override void PrepareTarget(ref ProjectModel.BuildTarget target, CMakeEditManager.x1 mode)
     {
         if ((object)target == (object)_context.c?.k)
         {
-            di.ComponentRef mainComponent = _context.c?.h;
+            ProjectModel.BuildTarget mainComponent = _context.c?.h;
             if (mainComponent == null)
                 throw new Exception("Failed to locate main ESP-IDF component");
             target = mainComponent;
@@ -90,7 +90,7 @@ internal class IdfComponentManager : CMakeEditManager
                 {
                     new AddNewProjectItemWindow.Item { Name = "ESP-IDF Component", Type = AddNewProjectItemWindow.ItemType.StaticLibrary, FileNameBase = "Component" }
                 };
-                AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(items, baseDir, new jj<IdfProjectContext>(_context));
+                AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(items, baseDir, new jj<EspIdfCMakeSubsystem>(_context));
                 string componentDir = Path.Combine(result.Location, result.FinalName);
                 Directory.CreateDirectory(componentDir);
                 string cmakeFile = Path.Combine(componentDir, "CMakeLists.txt");
@@ -101,7 +101,7 @@ internal class IdfComponentManager : CMakeEditManager
 
                 string sourceFile = Path.Combine(componentDir, result.FinalName + ".cpp");
                 File.WriteAllText(sourceFile, "//TODO: add code for your component here");
-                _context.c_2.a_2(new d53(sourceFile), true);
+                _context.c_2.a_2(new SourcedPath(sourceFile), true);
 
                 string header = "#Created by VisualKernel. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n";
                 // The style of the existing project decides the form: idf_component_register if
@@ -182,7 +182,7 @@ internal class IdfComponentManager : CMakeEditManager
         ((e3<al2.i, wd>)projectStatement).h(null);
     }
 
-    private static string GetComponentName(di.ComponentRef component)
+    private static string GetComponentName(ProjectModel.BuildTarget component)
     {
         string sourceDir = component.p;
         if (sourceDir == null)
@@ -190,7 +190,7 @@ internal class IdfComponentManager : CMakeEditManager
         return PathUtils.NormalizePath(sourceDir);
     }
 
-    public void EditDependencies(di.ComponentRef component)
+    public void EditDependencies(ProjectModel.BuildTarget component)
     {
         EditableTarget target = GetOrCreateEditableTarget(ref component, CMakeEditManager.x1.k, CMakeEditManager.k.a);
         z11.o requires = (z11.o)(object)target.a.o("component.requires", true);
@@ -226,7 +226,7 @@ internal class IdfComponentManager : CMakeEditManager
         return relativePath.Replace('\\', '/');
     }
 
-    public void RemoveComponent(di.ComponentRef component, bool deleteFiles)
+    public void RemoveComponent(ProjectModel.BuildTarget component, bool deleteFiles)
     {
         string mainSourceDir = _context.c?.n;
         if (mainSourceDir == null)
@@ -284,7 +284,7 @@ internal class IdfComponentManager : CMakeEditManager
         _context.h3();
     }
 
-    public override ProjectItemReplacer ApplyTargetChanges(di project, out m23 changes)
+    public override ProjectItemReplacer ApplyTargetChanges(ProjectModel project, out BuildRequest2 changes)
     {
         ProjectItemReplacer replacer = base.ApplyTargetChanges(project, out changes);
         // The reported changes replace whatever the base call set, and list the added component
@@ -300,7 +300,7 @@ internal class IdfComponentManager : CMakeEditManager
         _testComponents.Clear();
     }
 
-    protected override bool SupportsSourceEditing(di.ComponentRef target)
+    protected override bool SupportsSourceEditing(ProjectModel.BuildTarget target)
     {
         return target.dwf.type == "UTILITY";
     }
@@ -309,7 +309,7 @@ internal class IdfComponentManager : CMakeEditManager
     /// Creates a unit-test component in the component's "test" subdirectory; it fails if that
     /// directory already exists or a refresh is running.
     /// </summary>
-    public void FindEditState(di.ComponentRef component)
+    public void FindEditState(ProjectModel.BuildTarget component)
     {
         if (IsRefreshing)
             throw new Exception("The ESP-IDF project is currently being refreshed and cannot be edited");
@@ -346,7 +346,7 @@ internal class IdfComponentManager : CMakeEditManager
 
     public void CreateSpiffsPartition(string partitionName, string directory, bool flashInProject)
     {
-        di.ComponentRef mainComponent = _context.c.h ?? throw new Exception("Unknown main component");
+        ProjectModel.BuildTarget mainComponent = _context.c.h ?? throw new Exception("Unknown main component");
         // The partition directory is written relative to the main component's directory, with
         // forward slashes.
         string relativeDir = PathUtils.GetRelativePath(_context.o8(mainComponent, null, false), directory, false).Replace('\\', '/');

@@ -3,19 +3,19 @@ using System.Linq;
 using MeldeTia.Tools;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 
-internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
+internal class IdfComponentsNode : ProjectNodeBase<CMakeComponentDescription>
 {
 	/// <summary>
 	/// Targets of type OtherTarget use the 15/16 image pair and every other target uses 31/32,
 	/// matching the "Targets" vs "Components" group name.
 	/// </summary>
-	public IdfComponentsNode(IdfProjectContext context, IdfProjectNode node) : base(context, node.a, (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 15 : 31), (zz.ImageIndex)(node.e == TargetType.OtherTarget ? 16 : 32), node)
+	public IdfComponentsNode(EspIdfCMakeSubsystem context, CMakeComponentDescription node) : base(context, node.a, (ProjectHost.ImageIndex)(node.e == TargetType.OtherTarget ? 15 : 31), (ProjectHost.ImageIndex)(node.e == TargetType.OtherTarget ? 16 : 32), node)
 	{
-		v = new ItemUri(node.UniqueID);
+		v = new FilePath(node.UniqueID);
 		d_4 = new ComponentsNodeCommands(this);
 	}
 
-	protected override string GetGroupName(IdfProjectNode owner)
+	protected override string GetGroupName(CMakeComponentDescription owner)
 	{
 		if (owner.e != TargetType.OtherTarget)
 			return "Components";
@@ -26,11 +26,11 @@ internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
 	/// Component children come first, followed by targets; targets whose edit state has g set are
 	/// hidden.
 	/// </summary>
-	protected override IEnumerable<HierarchyItem> GetItems(IdfProjectNode owner)
+	protected override IEnumerable<BuildRequest3> GetItems(CMakeComponentDescription owner)
 	{
 		// A null c yields no component children instead of throwing.
-		return owner.c.EnsureNotNull().Select(p => (HierarchyItem)new gn3(p))
-			.Concat(owner.f.Where(IsVisibleTarget).Cast<HierarchyItem>());
+		return owner.c.EnsureNotNull().Select(p => (BuildRequest3)new gn3(p))
+			.Concat(owner.f.Where(IsVisibleTarget).Cast<BuildRequest3>());
 	}
 	public override bool TryUpdate(object info)
 	{
@@ -40,7 +40,7 @@ internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
 	/// A target with no edit state is shown; only an edit state whose g is true hides it, which is
 	/// the flag RemoveComponent sets.
 	/// </summary>
-	private bool IsVisibleTarget(di.ComponentRef target)
+	private bool IsVisibleTarget(ProjectModel.BuildTarget target)
 	{
 		var state = ccw.r6.FindEditState(target);
 		if (state?.g == true)
@@ -48,13 +48,13 @@ internal class IdfComponentsNode : ProjectNodeBase<IdfProjectNode>
 		return true;
 	}
 
-	private class ComponentsNodeCommands : Command
+	private class ComponentsNodeCommands : CommandHandlerBase
 	{
 		readonly IdfComponentsNode owner;
 
 		public ComponentsNodeCommands(IdfComponentsNode owner) => this.owner = owner;
 		public object CommandKey => CommandId.c2;
-		public void Execute(CommandArgs args, object item)
+		public void Execute(CommandContext args, object item)
 		{
 			if (item is ContextCommand command)
 			{

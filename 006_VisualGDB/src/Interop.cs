@@ -13,7 +13,7 @@ using Microsoft.Win32.SafeHandles;
 [DefaultMember("Name")]
 [Guid("2FE352EA-FD1F-11D2-B1F4-00C04F8EEB3E")]
 [ComVisible(true)]
-public class ContextMenuHandler : FolderItem2, FolderItem
+public class ContextMenuHandler : FolderItem2
 {
 	/// <summary>
 	/// InternalCall with extern means there is no managed body; every call goes through the COM
@@ -132,7 +132,7 @@ public interface INativeBuildHost
 	/// </summary>
 	SafeWaitHandle GetWaitHandle(bool reset);
 	IItemQuery OpenFile(string path, bool create);
-	ItemCollection Items { get; }
+	IQueryDispatcher Items { get; }
 	IFileEnumerator Controller { get; }
 	void Configure(bool enable, int mode, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments, bool verbose, bool incremental, int count, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] extraArguments);
 	void Load(string path, bool force);
@@ -142,7 +142,7 @@ public interface INativeBuildHost
 	void SetDefines([MarshalAs(UnmanagedType.I1)] bool reset, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] defines, int count, [MarshalAs(UnmanagedType.I1)] bool apply);
 	INativeBufferReader OpenReader(string path);
 	void Stop();
-	void GetStatus(out HostStatus status);
+	void GetStatus(out IndexStatistics status);
 	/// <summary>
 	/// A write-only property, which occupies a single setter slot in the vtable.
 	/// </summary>

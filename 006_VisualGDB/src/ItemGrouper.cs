@@ -7,27 +7,27 @@ using System.Linq;
 /// </summary>
 class ItemGrouper : ItemGroupingBase
 {
-    public ItemGrouper(ProjectBase owner, di.FolderComponent header)
+    public ItemGrouper(ProjectBase owner, ProjectModel.ProjectNode2 header)
         : base(owner, header)
     {
     }
 
-    protected override void GroupItems(ref IEnumerable<HierarchyItem> akx)
+    protected override void GroupItems(ref IEnumerable<BuildRequest3> akx)
     {
         base.GroupItems(ref akx);
 
-        var allItems = new List<HierarchyItem>();
-        var nonBSPEntries = new List<HierarchyItem>();
-        var frameworkEntries = new List<HierarchyItem>();
-        var restEntries = new List<HierarchyItem>();
+        var allItems = new List<BuildRequest3>();
+        var nonBSPEntries = new List<BuildRequest3>();
+        var frameworkEntries = new List<BuildRequest3>();
+        var restEntries = new List<BuildRequest3>();
         foreach (var item in akx)
         {
-            di.ComponentData data = (item as di.ComponentWrapper)?.c?.h1;
-            if (data is CMakeTargetModels.BspPackage)
+            TargetHost data = (item as ProjectModel.TargetReference)?.c?.h1;
+            if (data is ProjectConfigurations.LoadedConfiguration)
                 allItems.Add(item);
-            else if (data is CMakeTargetModels.FrameworkReferenceTarget)
+            else if (data is ProjectConfigurations.TestConfiguration)
                 frameworkEntries.Add(item);
-            else if (data is CMakeTargetModels.BspComponent && !(data is CMakeTargetModels.FrameworkReference))
+            else if (data is ProjectConfigurations.EmbeddedConfiguration && !(data is ProjectConfigurations.FrameworkReference))
                 nonBSPEntries.Add(item);
             else
                 restEntries.Add(item);

@@ -1,4 +1,5 @@
-class KernelActionProvider : ActionProviderBase
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
+class KernelActionProvider : ProjectTreeNode
 {
 	public KernelActionProvider(LinuxKernelProject project) : base(project, new KernelActionProvider.CommandHandler(project))
 	{
@@ -8,34 +9,34 @@ class KernelActionProvider : ActionProviderBase
 	/// Rebuilds the toolbar list from scratch, so only the action for the current mode is ever
 	/// present; any other mode leaves the list empty.
 	/// </summary>
-	public void UpdateActions(KernelMode mode)
+	public void UpdateActions(LinkMode mode)
 	{
 		d_4.Clear();
 
 		switch (mode)
 		{
-			case KernelMode.d:
+			case LinkMode.d:
 				d_4.Add(new KernelActionProvider.EnableAction(this.e));
 				break;
-			case KernelMode.b:
+			case LinkMode.b:
 				d_4.Add(new KernelActionProvider.DisableAction(this.e));
 				break;
 		}
 	}
 
-	private class EnableAction : ActionProviderBase.f
+	private class EnableAction : ProjectTreeNode.LoadingNodeBase
 	{
 		public EnableAction(ICommandHandler handler) : base(handler)
 		{
 		}
 
-		public override ActionResult ActionState => ActionResult.a(1);
+		public override OptionalInt Metadata => OptionalInt.FromInt(1);
 
 		/// <summary>
 		/// The log scope is opened and disposed at once with nothing inside; the action always
 		/// reports success.
 		/// </summary>
-		public override bool Execute()
+		public override bool Validate2()
 		{
 			using (DebugLog.q.h_2.m1_2(LogChannel.b, true))
 			{
@@ -45,15 +46,15 @@ class KernelActionProvider : ActionProviderBase
 		}
 	}
 
-	private class DisableAction : ActionProviderBase.a
+	private class DisableAction : ProjectTreeNode.ErrorNodeBase
 	{
 		public DisableAction(ICommandHandler handler) : base(handler)
 		{
 		}
 
-		public override ActionResult ActionState => ActionResult.a(2);
+		public override OptionalInt Metadata => OptionalInt.FromInt(2);
 
-		public override bool Execute()
+		public override bool Validate2()
 		{
 			using (DebugLog.q.h_2.m1_2(LogChannel.b, true))
 			{
@@ -94,9 +95,9 @@ class KernelActionProvider : ActionProviderBase
 			{
 				// Stop is offered only in mode d, and reload only outside it, so the two never
 				// show as enabled together.
-				case ToolbarCommand argument when argument == ToolbarCommand.b: return this._Project.r2_2.a == KernelMode.d;
+				case ToolbarCommand argument when argument == ToolbarCommand.b: return this._Project.r2_2.a == LinkMode.d;
 				case ToolbarCommand argument when argument == ToolbarCommand.e: return true;
-				case ToolbarCommand argument when argument == ToolbarCommand.m: return !(this._Project.r2_2.a == KernelMode.d);
+				case ToolbarCommand argument when argument == ToolbarCommand.m: return !(this._Project.r2_2.a == LinkMode.d);
 				default: return null;
 			}
 		}

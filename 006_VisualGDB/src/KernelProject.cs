@@ -18,7 +18,7 @@ using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBExtensibility;
 
-internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, IUnderlyingProject, IDisposable, ICppProjectNavigation, IVirtualProjectCallbacks2, ICommonProjectCallbacks<CppCodeModel>
+internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, IAsyncLifecycle, IDisposable, ICppProjectNavigation, IVirtualProjectCallbacks2, ICommonProjectCallbacks<CppCodeModel>
 {
     LinuxKernelHost projectHost;
     bool isLoaded;
@@ -37,18 +37,18 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
     public ImageList IconList => projectHost.Icons;
     public override IDELevelProjectInfoForDebugging CreateDebugInfo() => new IDELevelProjectInfoForDebugging();
 
-    public override ItemUri ConfigurationContext
+    public override FilePath ConfigurationContext
     {
         get
         {
             RemoteProjectContext context = HostContext;
             if (context == null)
-                return default(ItemUri);
+                return default(FilePath);
             return GetItemUri(context.Paths.Translate(context.GetSubsystem<BuildSubsystem>().RemoteDirectory));
         }
     }
 
-    internal static IUnderlyingProject CreateProject(LinuxKernelHost parent, string fileName)
+    internal static IAsyncLifecycle CreateProject(LinuxKernelHost parent, string fileName)
     {
         // A path ending in ".vkrnlrelease" gets the release-VM host instead of a settings-file
         // project, and no settings file is loaded for it.
@@ -224,7 +224,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         try
         {
             string makefile = PathNames.Combine(directory, "Makefile");
-            ItemUri uri = GetItemUri(makefile);
+            FilePath uri = GetItemUri(makefile);
             FileLocation location = uri.Resolve();
             bool exists;
             if (location.Kind == LocationKind.Local)
@@ -241,17 +241,17 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         }
     }
 
-    public bool HasSourceItem(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item)
+    public bool HasSourceItem(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
     {
         return item.Source != null;
     }
 
-    public static bool IsMakefile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item)
+    public static bool IsMakefile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
     {
         return PathNames.GetFileName(item?.Path) == "Makefile";
     }
 
-    public void UploadFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item)
+    public void UploadFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
     {
         string remotePath = item.Path;
         try
@@ -503,7 +503,7 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         return PathNames.Combine(dir, relativePath);
     }
 
-    public FileOperationResult RenameSourceFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item, string newName)
+    public FileOperation RenameSourceFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item, string newName)
     {
         CppCodeModel model = item.Source as CppCodeModel;
         if (model != null)
@@ -511,14 +511,14 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
         throw new NotSupportedException("Don't know how to rename a source file from " + item.Source?.ToString());
     }
 
-    public bool FileExists(ItemUri uri)
+    public bool FileExists(FilePath uri)
     {
         if (uri.Kind == LocationKind.Local || RemoteFileSystem == null)
             return File.Exists(uri.Path);
         return RemoteFileSystem.FileExists(uri.Path);
     }
 
-    public FileOperationResult DeleteSourceFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry item)
+    public FileOperation DeleteSourceFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode item)
     {
         CppCodeModel model = item.Source as CppCodeModel;
         if (model != null)

@@ -4,43 +4,43 @@ using MeldeTia.Tools;
 /// <summary>
 /// Tree node for a linker script, which is either the default from the BSP or a custom file.
 /// </summary>
-class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditableItem
+class LinkerScriptItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, IEditableItem
 {
-    private de _Script;
+    private ProjectReference _Script;
 
-    public de Script
+    public ProjectReference Script
     {
         get { return _Script; }
         private set { _Script = value; }
     }
 
-    public LinkerScriptItem(EmbeddedCMakeProject project, de extension) : base(project, false)
+    public LinkerScriptItem(EmbeddedCMakeProject project, ProjectReference extension) : base(project, false)
     {
         Script = extension;
         Refresh(extension);
-        c_6 = zz.ImageIndex.Script;
+        c_6 = ProjectHost.ImageIndex.Script;
         d_4 = new ScriptCommands(this);
     }
 
-    public di.ComponentRef Target
+    public ProjectModel.BuildTarget Target
     {
         get { return Script.b; }
     }
 
     public override bool Refresh(object aValue)
     {
-        de ext = aValue as de;
+        ProjectReference ext = aValue as ProjectReference;
         if (ext != null)
         {
             Script = ext;
-            v = new ItemUri(ext.c, PathUtils.NormalizePath(ext.c), false);
+            v = new FilePath(ext.c, PathUtils.NormalizePath(ext.c), false);
             c1 = PathNames.a(ext.c);
             return true;
         }
         return false;
     }
 
-    public EmbeddedProjectHost Services
+    public EmbeddedTargetNode Services
     {
         get { return ((EmbeddedCMakeProject)ccw).Host; }
     }
@@ -83,16 +83,16 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditabl
     /// True only when the owner is a BSP configuration backed by a package that is not a CubeMX
     /// file.
     /// </summary>
-    private static bool IsBspScript(di.ComponentRef owner)
+    private static bool IsBspScript(ProjectModel.BuildTarget owner)
     {
-        CMakeTargetModels.BspConfiguration ext = owner?.h1 as CMakeTargetModels.BspConfiguration;
+        ProjectConfigurations.ConfigurationBase ext = owner?.h1 as ProjectConfigurations.ConfigurationBase;
         if (ext != null)
         {
-            di.ComponentData h1 = ext.b?.h1;
-            if (h1 is CMakeTargetModels.CubeMxFile)
+            TargetHost h1 = ext.b?.h1;
+            if (h1 is ProjectConfigurations.ManagedConfiguration)
                 return false;
             else
-                return (h1 is CMakeTargetModels.BspPackage);
+                return (h1 is ProjectConfigurations.LoadedConfiguration);
         }
         return false;
     }
@@ -164,7 +164,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditabl
         }
     }
 
-    private class ScriptCommands : Command
+    private class ScriptCommands : CommandHandlerBase
     {
         private readonly LinkerScriptItem _Item;
 
@@ -178,7 +178,7 @@ class LinkerScriptItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditabl
             get { return ItemCommand.LinkerScriptMenu; }
         }
 
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
                 if (c == ItemCommand.Edit)

@@ -18,7 +18,7 @@ using MeldeTia.Tools;
 
 #nullable enable
 
-internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDisposable, IProjectNode, IProjectSettings, ITreeSource<ProjectNode>
+internal partial class LinuxKernelProject : IProjectHost, b81, IAsyncLifecycle, IDisposable, IProjectNode, IProjectFeature, ITargetAdapter<ProjectNode>
 {
 	/// <summary>
 	/// Wraps a kernel or kernel-module project whose settings must hold
@@ -47,11 +47,11 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 
 		// Sets the initial tree to the placeholder view before any configuration has run.
 		UpdateState(null, null);
-		Configurations = new in1[] { new DefaultConfiguration() };
+		Configurations = new IFileSource[] { new DefaultConfiguration() };
 		base.d = true;
 	}
 
-	internal static IProject Open(Icons a, string b)
+	internal static IAsyncLifecycle Open(Icons a, string b)
 	{
 		// Release files take their own project type and never reach the settings loader.
 		if (b.EndsWith(".vkrnlrelease"))
@@ -212,7 +212,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 
 	public void RaiseNodeEvent(ExpandTarget a)
 	{
-		EventHandler<bk> handler = ConfigurationChanged;
+		EventHandler<BuildEventArgs> handler = ConfigurationChanged;
 		if (handler == null)
 		{
 			return;
@@ -263,7 +263,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 	{
 		get
 		{
-			return g.a.a;
+			return g.TreeInfo.NodeType;
 		}
 	}
 
@@ -287,11 +287,11 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 	{
 		get
 		{
-			return g.c;
+			return g.IconList;
 		}
 	}
 
-	public in1[] Configurations
+	public IFileSource[] Configurations
 	{
 		get
 		{
@@ -329,15 +329,15 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	public event ib StateChanged;
+	public event ContextChangedHandler StateChanged;
 
-	public event EventHandler<bk> ConfigurationChanged;
+	public event EventHandler<BuildEventArgs> ConfigurationChanged;
 
 	public event EventHandler ItemsChanged;
 
 	public event EventHandler<jg> TreeChanged;
 
-	protected override IDELevelProjectInfoForBuilding CreateBuildInfo(in1 b, bk a)
+	protected override IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource b, BuildEventArgs a)
 	{
 		return new BuildProjectInfo
 		{
@@ -350,7 +350,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		b1?.Dispose();
 	}
 
-	public bool ShouldSkipConfig(bool b, in1 a)
+	public bool ShouldSkipConfig(bool b, IFileSource a)
 	{
 		return false;
 	}
@@ -444,7 +444,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	public void SetConfiguration(in1 a)
+	public void SetConfiguration(IFileSource a)
 	{
 		// Selecting the same configuration again does not start a new configuration run.
 		if (z == a)
@@ -574,7 +574,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	dc2<ProjectNode> ITreeSource<ProjectNode>.a
+	ITargetWriter<ProjectNode> ITargetAdapter<ProjectNode>.Handler
 	{
 		get
 		{
@@ -622,7 +622,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 			g();
 			Directory.CreateDirectory(((dx)ayz).k);
 			UpdateState(null, null);
-			b1 = new sk2(ayz, g2, o1, g.b, Path.GetFileNameWithoutExtension(base.j2));
+			b1 = new sk2(ayz, g2, o1, g.UIContext, Path.GetFileNameWithoutExtension(base.j2));
 			b1.l += new EventHandler<sk2.h>(OnConfigurationProgress);
 			b1.z();
 		}
@@ -632,12 +632,12 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		}
 	}
 
-	public bool IsVisible(in1 a)
+	public bool IsVisible(IFileSource a)
 	{
 		return true;
 	}
 
-	internal void LaunchGdbSession(in1 b, bool a, bool c)
+	internal void LaunchGdbSession(IFileSource b, bool a, bool c)
 	{
 		GDBSessionLaunchOptions options = new GDBSessionLaunchOptions
 		{
@@ -646,7 +646,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		ExtensionHost.w.d.o2(options, c);
 	}
 
-	public void LaunchSession(in1 a, bool b)
+	public void LaunchSession(IFileSource a, bool b)
 	{
 		LaunchGdbSession(a, b, false);
 	}
@@ -817,7 +817,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		ExtensionHost.w.d.b1(RemoteHost, new vo.d(text));
 	}
 
-	public partial class DefaultConfiguration : in1
+	public partial class DefaultConfiguration : IFileSource
 	{
 		public string d
 		{
@@ -999,7 +999,7 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IProject, IDispos
 		public ExpandTarget? Target;
 	}
 
-	private class NodeEventArgs : bk
+	private class NodeEventArgs : BuildEventArgs
 	{
 		public ExpandTarget Target;
 	}

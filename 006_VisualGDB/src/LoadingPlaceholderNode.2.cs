@@ -1,11 +1,11 @@
 /// <summary>
 /// Temporary tree entry, labelled "(loading...)", that keeps the library's unique ID.
 /// </summary>
-class LoadingPlaceholderNode : ItemNodeBase
+class LoadingPlaceholderNode : SourceItemBase
 {
 	public LoadingPlaceholderNode(ProjectContext2 project, LibraryInfo d) : base(project, false)
 	{
-		q = new NodeIdentifier(d.UniqueID);
+		q = new ChildItemNode(d.UniqueID);
 		bmp = d.a + " (loading...)";
 		x_2 = ProjectHost2.ImageIndex.Package;
 	}

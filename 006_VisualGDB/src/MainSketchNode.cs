@@ -1,11 +1,11 @@
 using System.Linq;
 
-class MainSketchNode : SketchNodeBase, DragItem
+class MainSketchNode : SketchNodeBase, DataItem
 {
     private readonly ArduinoProject _Project;
     private readonly bool _IsMainSketch;
 
-    public MainSketchNode(ArduinoProject project, HierarchyNode<ItemKey, i1.ImageIndex, NodeData>.ItemEntry entry, NodeServices services)
+    public MainSketchNode(ArduinoProject project, SourceNodeBase<ItemKey, Images.ImageIndex, ProjectItem>.FileNode entry, IProjectBuilder<ArduinoProject> services)
       : base(project, entry, services)
     {
         this._Project = project;
@@ -14,12 +14,12 @@ class MainSketchNode : SketchNodeBase, DragItem
         this._IsMainSketch = project.IsMainSketchPath(project.ProjectModeSettings.MainSketchFile, entry.l);
         if (this._IsMainSketch)
         {
-            this.c_6 = i1.ImageIndex.File_Arduino_Main;
+            this.c_6 = Images.ImageIndex.File_Arduino_Main;
         }
         this.d_4 = new MainSketchCommands(this);
     }
 
-    object DragItem.Node
+    object DataItem.ModelItem
     {
         get
         {
@@ -37,18 +37,18 @@ class MainSketchNode : SketchNodeBase, DragItem
         return base.Accepts(point);
     }
 
-    public ChildrenState EvaluateChildren(System.Collections.Generic.IEnumerable<DragItem> objectsToSetValue)
+    public DropEffect EvaluateChildren(System.Collections.Generic.IEnumerable<DataItem> objectsToSetValue)
     {
         // Only non-MainSketchNode items make children writable; an empty or all-sketch set gives
         // read-only children.
         int count = objectsToSetValue.Count(s => !(s is MainSketchNode));
         if (count == 0)
-            return ChildrenState.AllowChildrenReadOnly;
+            return DropEffect.AllowChildrenReadOnly;
 
-        return ChildrenState.ReadWrite;
+        return DropEffect.ReadWrite;
     }
 
-    private class MainSketchCommands : Command
+    private class MainSketchCommands : CommandHandlerBase
     {
         private readonly MainSketchNode _Node;
 
@@ -65,7 +65,7 @@ class MainSketchNode : SketchNodeBase, DragItem
             }
         }
 
-        public void ExecuteCommand(CommandArgs args, object action)
+        public void ExecuteCommand(CommandContext args, object action)
         {
             if (action is CommandId)
             {

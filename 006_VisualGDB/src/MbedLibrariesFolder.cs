@@ -59,7 +59,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		_Project.x();
 	}
 
-	protected override void MoveItem(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.o folder, string oldName, string newName, SourceFile[] files)
+	protected override void MoveItem(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldName, string newName, SourceFile[] files)
 	{
 		string fullLibPath = _Project.g(folder.e).g;
 		// A null new name means the folder is removed, so nothing is moved.
@@ -122,14 +122,14 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		return a?.FullPath;
 	}
 
-	protected override void RenameFileReferences(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 folder, string name, out bool rebuild)
+	protected override void RenameFileReferences(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode folder, string name, out bool rebuild)
 	{
 		if (name != null)
 			folder.i(name);
 		rebuild = false;
 	}
 
-	public override bool GetItemCategory(BackendObjectBase<t91, Images.ImageIndex, ProjectItem>.p1 item, out StatusValue status)
+	public override bool GetItemCategory(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode item, out StatusValue status)
 	{
 		if (!base.GetItemCategory(item, out status))
 			return false;
@@ -143,7 +143,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		_ManagedLibraries.Clear();
 	}
 
-	public override BuildTargetGroup[] UpdateTargetSources(BuildTargetGroup[] a)
+	public override TargetGroup[] UpdateTargetSources(TargetGroup[] a)
 	{
 		foreach (var v in a)
 			foreach (var kv in (v.c?.f).EnsureNotNull())
@@ -171,7 +171,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		x3.f(_Project.y1.g, "rm " + QuoteArgument(libraryName), new CommandSession(this, libraryName, null), new ModifiedEnvirionment.Record[0]);
 	}
 
-	private class CommandSession : hr1
+	private class CommandSession : ITextOutput
 	{
 		readonly List<string> messageLog = new List<string>();
 		readonly Action<string> _AppendToLog;
@@ -189,7 +189,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 			_AppendToLog = line => log?.a(line);
 		}
 
-		public void LineReceived(f32 source, qp2 stream, string line)
+		public void LineReceived(IManagedCommand source, IO.StdStream stream, string line)
 		{
 			_AppendToLog(line);
 
@@ -200,7 +200,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		/// <summary>
 		/// Results are marshalled through qx1.q2 before touching the project or showing messages.
 		/// </summary>
-		public void SessionTerminated(f32 source, int? exitCode)
+		public void SessionTerminated(IManagedCommand source, int? exitCode)
 		{
 			// A null exit code (no exit status) counts as failure.
 			if (exitCode == 0)

@@ -50,7 +50,7 @@ partial class MbedLibrariesNode : ProjectOperationsBase
 		_Host.l1();
 	}
 
-	protected override void MoveItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.q1 item, string oldName, string newName, l11[] files)
+	protected override void MoveItem(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FolderGroupNode item, string oldName, string newName, l11[] files)
 	{
 		string directory = _Host.n(item.l).h;
 		// A null new name means delete: the library folder is removed instead of moved.
@@ -113,14 +113,14 @@ partial class MbedLibrariesNode : ProjectOperationsBase
 		return configuration?.FullPath;
 	}
 
-	protected override void RenameFileReferences(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, string newName, out bool handled)
+	protected override void RenameFileReferences(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, string newName, out bool handled)
 	{
 		if (newName != null)
 			item.g(newName);
 		handled = false;
 	}
 
-	public override bool GetItemCategory(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectItem>.k item, out u51 state)
+	public override bool GetItemCategory(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, out u51 state)
 	{
 		// The base result decides whether the item has a state at all; known items are then always
 		// reported as u51.c.
@@ -245,7 +245,7 @@ partial class MbedLibrariesNode : ProjectOperationsBase
 		}
 	}
 
-	private partial class CommandOutputListener : wf2
+	private partial class CommandOutputListener : ITextOutput
 	{
 		private readonly List<string> _Output;
 		private readonly MbedLibrariesNode _Owner;
@@ -261,7 +261,7 @@ partial class MbedLibrariesNode : ProjectOperationsBase
 			_Log = DebugLog.q.h_2?.m1_2(LogChannel.a, true);
 		}
 
-		public void LineReceived(xt1 session, ag1 stream, string line)
+		public void LineReceived(IManagedCommand session, ReceiveSource stream, string line)
 		{
 			_Log?.b_2(line);
 			a12.m1.f(line);
@@ -272,7 +272,7 @@ partial class MbedLibrariesNode : ProjectOperationsBase
 		/// Both outcomes go through DebugLog.y2, so the owner's state and the UI are touched only
 		/// from that callback.
 		/// </summary>
-		public void SessionTerminated(xt1 session, int? exitCode)
+		public void SessionTerminated(IManagedCommand session, int? exitCode)
 		{
 			if (exitCode == 0)
 			{

@@ -18,16 +18,16 @@ using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.Linux_Packages;
 using static VisualGDB.VisualGDBSettings;
 using VisualGDB.Wizard.Toolchains;
-using ItemDescriptor = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemDescriptor;
-using ItemEvent = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemEvent;
-using ItemGroup = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemGroup;
+using ItemDescriptor = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FileNode;
+using ItemEvent = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FolderGroupNode;
+using ItemGroup = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FilterCategoryNode;
 using LoadResult = ProjectItem.LoadResult;
 using KernelItem = ProjectItem.KernelItem;
 using TranslatedPath = ProjectItem.TranslatedPath;
 using MeldeTia.Tools;
 
 /// <summary>An instance of a VisualGDB Kernel-mode Project.</summary>
-internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProjectInstance, IDisposable, IProjectLifecycle, IProjectFeature, IProjectTree<ProjectItem>
+internal partial class KernelProject : ProjectBase, IProjectDescriptor, IAsyncLifecycle, IDisposable, IProjectLifecycle, IProjectFeature, IProjectTree<ProjectItem>
 {
     readonly Icons _icons;
     readonly NodeManager _nodeManager;
@@ -60,7 +60,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
 
     public event ContextChangedHandler ContextChanged;
 
-    internal static IProjectInstance CreateProject(Icons icons, string path)
+    internal static IAsyncLifecycle CreateProject(Icons icons, string path)
     {
         // Release project files are opened as a separate project type and skip loading the
         // settings file.
@@ -259,7 +259,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         handler(this, args);
     }
 
-    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(IBuildConfiguration configuration, ProjectEventArgs args)
+    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource configuration, ProjectEventArgs args)
     {
         ProjectBuildInfo info = new ProjectBuildInfo();
         info.Event = (args as ChangeEventArgs)?.Event;
@@ -272,7 +272,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         _buildProcess?.Dispose();
     }
 
-    public bool CanSkipBuild(bool rebuild, IBuildConfiguration configuration) => false;
+    public bool CanSkipBuild(bool rebuild, IFileSource configuration) => false;
 
     public void OpenMakefile(string directory)
     {
@@ -345,7 +345,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         }
     }
 
-    public void SetCurrentConfig(IBuildConfiguration configuration)
+    public void SetCurrentConfig(IFileSource configuration)
     {
         // Selecting the same configuration again does not restart the build.
         if (CurrentConfiguration == configuration)
@@ -524,9 +524,9 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         }
     }
 
-    public bool CanClose(IBuildConfiguration configuration) => true;
+    public bool CanClose(IFileSource configuration) => true;
 
-    internal void OpenGdbSession(IBuildConfiguration configuration, bool rebuild, bool explicitly)
+    internal void OpenGdbSession(IFileSource configuration, bool rebuild, bool explicitly)
     {
         GDBSessionLaunchOptions options = new GDBSessionLaunchOptions()
         {
@@ -536,7 +536,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         Services.ConnectionFactory.Ide.StartDebugSession(options, explicitly);
     }
 
-    public void LaunchDebugger(IBuildConfiguration configuration, bool rebuild)
+    public void LaunchDebugger(IFileSource configuration, bool rebuild)
     {
         OpenGdbSession(configuration, rebuild, false);
     }
@@ -570,7 +570,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         return PathHelper.Combine(ret, relativePath);
     }
 
-    public ChildNodeList RenameSourceFile(ItemDescriptor item, string newName)
+    public FileOperation RenameSourceFile(ItemDescriptor item, string newName)
     {
         KernelTargetNode node = item.Owner as KernelTargetNode;
         if (node == null)
@@ -589,7 +589,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         return DirectFileAccess.FileExists(location.Path);
     }
 
-    public ChildNodeList DeleteSourceFile(ItemDescriptor item)
+    public FileOperation DeleteSourceFile(ItemDescriptor item)
     {
         KernelTargetNode node = item.Owner as KernelTargetNode;
         if (node == null)
@@ -679,7 +679,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
         Services.RunInBackground(CreateProjectContextAndBuildManager, false);
     }
 
-    public class DefaultConfiguration : IBuildConfiguration
+    public class DefaultConfiguration : IFileSource
     {
         readonly string _name;
         readonly string _label;
@@ -761,9 +761,9 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
             return _context?.IsIncluded(path, _hostPattern) ?? false;
         }
 
-        public CodeModelSetup BuildCodeModel(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> remoteChecks, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
+        public CodeModelBuildResult BuildCodeModel(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> remoteChecks, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
         {
-            CodeModelSetup setup = new CodeModelSetup()
+            CodeModelBuildResult setup = new CodeModelBuildResult()
             {
                 Files = new List<CompilerFlagSet>(),
                 FilesByPath = new Dictionary<string, CompilerFlagSet>(),
@@ -854,7 +854,7 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IProject
 
 internal class NodeFactory
 {
-    public ContextAction CreateNode(KernelProject project, BuildTarget target)
+    public IProjectNode2 CreateNode(KernelProject project, BuildTarget target)
     {
         switch (target)
         {
@@ -879,7 +879,7 @@ internal class NodeFactory
     }
 }
 
-internal abstract class ProjectTreeBase : TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
+internal abstract class ProjectTreeBase : SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
 {
     protected ProjectTreeBase(KernelProject project, bool autoExpand = true)
         : base(project, new NodeFactory(), autoExpand)
@@ -887,7 +887,7 @@ internal abstract class ProjectTreeBase : TreeNodeBase<KernelProject, Icons.Imag
     }
 }
 
-internal class FolderTreeNode : FilterNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
+internal class FolderTreeNode : SourceFilterNode<KernelProject, Icons.ImageIndex, ProjectItem>
 {
     public FolderTreeNode(KernelProject project, ItemGroup group, NodeFactory factory)
         : base(project, group, factory, Icons.ImageIndex.Folder_Filter_Closed, Icons.ImageIndex.Folder_Filter_Open)
@@ -899,7 +899,7 @@ internal class FolderTreeNode : FilterNodeBase<KernelProject, Icons.ImageIndex, 
         // Groups without an item get no activation or menu handler.
         if (group.Item != null)
         {
-            ItemCommandBase<KernelProject, ProjectItem> command = new ItemCommandBase<KernelProject, ProjectItem>(Project, group.Item, null);
+            ItemCommandHandler<KernelProject, ProjectItem> command = new ItemCommandHandler<KernelProject, ProjectItem>(Project, group.Item, null);
             ActivationHandler = command;
             MenuHandler = command;
             return;
@@ -910,7 +910,7 @@ internal class FolderTreeNode : FilterNodeBase<KernelProject, Icons.ImageIndex, 
     }
 }
 
-internal class FileTreeNode : DirectoryNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
+internal class FileTreeNode : SourceFolderNode2<KernelProject, Icons.ImageIndex, ProjectItem>
 {
     public FileTreeNode(KernelProject project, ItemEvent itemEvent, NodeFactory factory)
         : base(project, itemEvent, factory, Icons.ImageIndex.Folder_Normal_Closed, Icons.ImageIndex.Folder_Normal_Open)
@@ -932,7 +932,7 @@ internal class FileTreeNode : DirectoryNodeBase<KernelProject, Icons.ImageIndex,
         MenuHandler = null;
     }
 
-    class FileNodeEntry : ItemCommandBase<KernelProject, ProjectItem>
+    class FileNodeEntry : ItemCommandHandler<KernelProject, ProjectItem>
     {
         public FileNodeEntry(KernelProject project, ProjectItem item, string relativePath = null)
             : base(project, item, relativePath)

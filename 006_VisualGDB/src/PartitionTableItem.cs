@@ -242,7 +242,7 @@ partial class PartitionTableItem : ProjectItemNode
 		}
 	}
 
-	private class PartitionTableCommands : CommandHandler
+	private class PartitionTableCommands : CommandHandlerBase
 	{
 		readonly PartitionTableItem owner;
 

@@ -11,10 +11,10 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using VisualGDB.Core.CMakeClient;
-using CMakeTarget = CMakeFileApi.Message.Reply.CodeModel.Target;
-using BacktraceEntry = CMakeFileApi.Message.Reply.CodeModel.BacktraceEntry;
-using ItemDescriptor = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemDescriptor;
-using ItemGroup = TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeFileApi.Message.Reply.CodeModel.Target>.ItemGroup;
+using CMakeTarget = CMakeServerClient.Message.Reply.CodeModel.Target;
+using BacktraceEntry = CMakeServerClient.Message.Reply.CodeModel.BacktraceEntry;
+using ItemDescriptor = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode;
+using ItemGroup = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FilterCategoryNode;
 
 partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode, IBuildTarget
 {
@@ -150,7 +150,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		{
 			// Headers already listed as sources or added files are skipped, so a header never
 			// shows up twice.
-			HashSet<ComponentSource> existingPaths = items.Select(a => a.DecomposedRelativePath).ToHashSet(null);
+			HashSet<ChildItemNode> existingPaths = items.Select(a => a.DecomposedRelativePath).ToHashSet(null);
 			items = items.Concat(Target.DiscoveredHeaders.Where(a => !existingPaths.Contains(a)).Select(a => new ItemDescriptor(a.RelativeTo(sourceFolder), this))).ToArray();
 		}
 
@@ -227,7 +227,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 	/// Debug-only targets show only the debug settings page. Regular targets get the debug page
 	/// only when executable and the deployment page only in remote projects.
 	/// </summary>
-	public override BrowseNode GetPropertyPagesObject()
+	public override BrowseObjectBase GetPropertyPagesObject()
 	{
 		ObjectDescriptor pages;
 		if (Target?.AssociatedDebugOnlyTarget != null)
@@ -567,7 +567,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		}
 	}
 
-	protected partial class TargetCommandHandler : ItemCommandBase<CMakeProject, CMakeTarget>
+	protected partial class TargetCommandHandler : ItemCommandHandler<CMakeProject, CMakeTarget>
 	{
 		/// <summary>
 		/// Start, debug and startup commands are offered only for executable targets; remote folder

@@ -105,7 +105,7 @@ class AdditionalOutputsNode : CMakeFolderNode<ProjectModel.OutputList>
     }
 }
 
-class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHandler
+class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHandlerBase
 {
     public ReferencesNode(ProjectBase host, ProjectModel.ReferenceList2 group) : base(host, "References", ProjectHost.ImageIndex.Reference, ProjectHost.ImageIndex.Reference, group)
     {
@@ -178,11 +178,11 @@ class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHand
 /// Folder that lists the files of a file set and offers Add New and Add Existing. It keeps a
 /// handler on the set's change event while it is bound.
 /// </summary>
-internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandler, Decoration, VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.INewProjectWindowItemCallbacks
+internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase, Decoration, VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.INewProjectWindowItemCallbacks
 {
     public object ItemTypeTag => null;
 
-    public SourceFolderNode(ProjectBase host, IItemBase filesConfig) : base(host, filesConfig.q, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open, filesConfig)
+    public SourceFolderNode(ProjectBase host, IItemBase filesConfig) : base(host, filesConfig.DisplayName, ProjectHost.ImageIndex.Folder_Filter_Closed, ProjectHost.ImageIndex.Folder_Filter_Open, filesConfig)
     {
         Toolchain = this;
         Context = this;
@@ -195,7 +195,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandler, De
     {
         // Every child file takes the ordering key of its parent set, so files from one set sort
         // together.
-        return parentItem.e_2().Select(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(f, parentItem, AccessFlags4.None) { Order = parentItem.j }).ToArray();
+        return parentItem.GetChildren().Select(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(f, parentItem, AccessFlags4.None) { Order = parentItem.SortOrder }).ToArray();
     }
 
     public bool? QueryCommandState(object a)
@@ -647,7 +647,7 @@ class ProjectNodeActions : ProjectTreeNode
 
     class RefreshAction : ProjectTreeNode.LoadingNodeBase
     {
-        public RefreshAction(CommandHandler host): base(host)
+        public RefreshAction(CommandHandlerBase host): base(host)
         {
         }
 
@@ -666,14 +666,14 @@ class ProjectNodeActions : ProjectTreeNode
 
     class SecondaryAction : ProjectTreeNode.ErrorNodeBase
     {
-        public SecondaryAction(CommandHandler host) : base(host, null)
+        public SecondaryAction(CommandHandlerBase host) : base(host, null)
         {
         }
 
         public override OptionalInt Metadata => OptionalInt.FromInt(2);
     }
 
-    class ProjectCommandHandler : CommandHandler
+    class ProjectCommandHandler : CommandHandlerBase
     {
         private readonly ProjectBase Host;
 

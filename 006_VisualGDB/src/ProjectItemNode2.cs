@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
+using Dravidor.VisualGDB.CppArchitectLibrary._2013CommandPackage;
 using static VisualGDB.Backend.AdvancedProjectHelpers.SourceFileCategories;
 using TargetFileNode = SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode;
 using TargetCategoryNode = SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FilterCategoryNode;
@@ -10,7 +11,7 @@ using TargetCategoryNode = SourceNodeBase<ConfiguredProject, Images.ImageIndex, 
 /// Tree node for one build target. Its children are the target's command inputs and dependencies,
 /// grouped by source category and optionally by path.
 /// </summary>
-internal class ProjectItemNode2 : TargetNodeBase, ITargetHolder<BuildTargetNode>
+internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode>
 {
     public BuildTargetNode Item;
     System.Type _LastSourceType;
@@ -198,7 +199,7 @@ internal class ProjectItemNode2 : TargetNodeBase, ITargetHolder<BuildTargetNode>
         public string FullPath => _Item.Item?.Title;
     }
 
-    protected class ItemCommandTarget : FileCommandHandler, ICommandQueryHandler, CommandHandler
+    protected class ItemCommandTarget : FileCommandHandler, ICommandQueryHandler, CommandHandlerBase
     {
         public ItemCommandTarget(ConfiguredProject project, BuildTargetNode target, RegisterId? registerId = null)
             : base(project, target, null, registerId)

@@ -7,9 +7,9 @@ using VisualGDB.ProjectEngine;
 /// Tree node for one source file of a CMake target. It is draggable and owns per-file build and
 /// visibility commands.
 /// </summary>
-class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>, DragItem, IFileSource<CMakeUpdatedProjectModel.ComponentRef>
+class SourceFileItem2 : SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>, DataItem, IFileSource<ProjectModel.BuildTarget>
 {
-	public SourceFileItem2(ProjectBase context, HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.ItemEntry entry, ItemOptions options)
+	public SourceFileItem2(ProjectBase context, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode entry, ItemViewFactory options)
 		: base(context, entry, options)
 	{
 		CommandHandler = new SourceFileCommandHandler(this);
@@ -20,22 +20,22 @@ class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, C
 		get { return _Engine.CanBuildFile(FileEntry); }
 	}
 
-	CMakeUpdatedProjectModel.ComponentRef IFileSource<CMakeUpdatedProjectModel.ComponentRef>.Component
+	ProjectModel.BuildTarget IFileSource<ProjectModel.BuildTarget>.Component
 	{
-		get { return Entry?.Component as CMakeUpdatedProjectModel.ComponentRef; }
+		get { return Entry?.Component as ProjectModel.BuildTarget; }
 	}
 
-	object DragItem.BackingObject
+	object DataItem.ModelItem
 	{
 		get { return Entry; }
 	}
 
-	protected override ItemNode CreateItemNode(HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.ItemEntry entry, bool flag)
+	protected override ItemNode CreateItemNode(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode entry, bool flag)
 	{
 		return _Engine.CreateFileNode(entry);
 	}
 
-	protected override ItemNode CreateNamedNode(HierarchyNode<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.ItemEntry entry, string name)
+	protected override ItemNode CreateNamedNode(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode entry, string name)
 	{
 		return _Engine.CreateRenamedFileNode(entry, name);
 	}
@@ -54,13 +54,13 @@ class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, C
 	/// A drop is accepted only when every dragged item is a SourceFileItem2 of the same component.
 	/// Other item types count as foreign, since their component reads as null.
 	/// </summary>
-	public ChildrenState QuerySelectionStatus(IEnumerable<DragItem> items)
+	public DropEffect QuerySelectionStatus(IEnumerable<DataItem> items)
 	{
 		if (FileEntry.Component == null)
-			return ChildrenState.None;
+			return DropEffect.None;
 		if (items.FirstOrDefault(IsFromOtherComponent) != null)
-			return ChildrenState.None;
-		return ChildrenState.Move;
+			return DropEffect.None;
+		return DropEffect.Move;
 	}
 
 	public override PropertyBag GetBrowseObject()
@@ -70,20 +70,20 @@ class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, C
 		// Falls back to the generic file page when the editor reports no file-specific properties.
 		if (!properties.IsNullOrEmpty())
 		{
-			var browseObject = new PropertyBag2(new FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, CMakeUpdatedProjectModel.ComponentRef>.BrowseObject(this), DisplayName, "Source File Properties");
+			var browseObject = new PropertyBag2(new SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.BrowseObject(this), DisplayName, "Source File Properties");
 			browseObject.AdditionalProperties = properties;
 			return browseObject;
 		}
 		return base.GetBrowseObject();
 	}
 
-	bool IsFromOtherComponent(DragItem item)
+	bool IsFromOtherComponent(DataItem item)
 	{
 		// Compares by reference, so equal but separate component objects count as different.
 		return !ReferenceEquals((item as SourceFileItem2)?.Entry?.Component, FileEntry.Component);
 	}
 
-	class SourceFileCommandHandler : Command
+	class SourceFileCommandHandler : CommandHandlerBase
 	{
 		readonly SourceFileItem2 _Item;
 
@@ -97,7 +97,7 @@ class SourceFileItem2 : FileNodeBase<ProjectBase, DravidorVSImages.ImageIndex, C
 			get { return null; }
 		}
 
-		public void ExecuteAction(CommandArgs args, object command)
+		public void ExecuteAction(CommandContext args, object command)
 		{
 			// Compile arrives as a StandardCommand, while the other file actions arrive as
 			// ItemCommand values.

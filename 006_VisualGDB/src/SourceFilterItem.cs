@@ -15,7 +15,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 	{
 		ObjectType = EnvDTEProjectItemKinds.Folder;
 		DisplayName = info.NestedItem.Name;
-		Uri = new ItemUri(info.VirtualPath);
+		Uri = new FilePath(info.VirtualPath);
 		CommandHandler = new SourceFilterActions(parent, this);
 		ImageIndex = BuildSolutionBrowserItem.ImageIndex.Folder_Filter_Closed;
 		m_ExpandedImageIndex = BuildSolutionBrowserItem.ImageIndex.Folder_Filter_Open;
@@ -67,7 +67,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 		// The settings name is changed first so that VirtualPath, which is built from it, gives
 		// the new URI.
 		DisplayName = m_CurrentSetup.NestedItem.Name = label;
-		Uri = new ItemUri(m_CurrentSetup.VirtualPath);
+		Uri = new FilePath(m_CurrentSetup.VirtualPath);
 		engine.SaveProjectSettings();
 	}
 
@@ -75,21 +75,21 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 	{
 	}
 
-	public ChildrenState GetDropEffect(IEnumerable<DragItem> items)
+	public DropEffect GetDropEffect(IEnumerable<DataItem> items)
 	{
 		// An empty drag is refused; otherwise a move is offered only when every dragged object is
 		// a source file item.
 		if (items.FirstOrDefault() != null)
 		{
-			if (items.Select(item => item.DraggedObject).OfType<SourceFileItem2>().Count() == items.Count())
-				return ChildrenState.Move;
+			if (items.Select(item => item.ModelItem).OfType<SourceFileItem2>().Count() == items.Count())
+				return DropEffect.Move;
 		}
-		return ChildrenState.None;
+		return DropEffect.None;
 	}
 
-	public void DropItems(IEnumerable<DragItem> items, ChildrenState state)
+	public void DropItems(IEnumerable<DataItem> items, DropEffect state)
 	{
-		foreach (SourceFileItem2 file in items.Select(item => item.DraggedObject).OfType<SourceFileItem2>())
+		foreach (SourceFileItem2 file in items.Select(item => item.ModelItem).OfType<SourceFileItem2>())
 		{
 			// A file lives in at most one virtual folder, so it is first stripped from every
 			// folder in the tree, then added here once.
@@ -132,14 +132,14 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 		private readonly SourceFilterItem _Item;
 	}
 
-	public class SourceFilter : HierarchyItem
+	public class SourceFilter : BuildRequest3
 	{
 		public string FolderName => NestedItem.Name;
 
 		public SourceFilter(CMakeBuildSubsystemSettings.VirtualProjectItemFolder item, SourceFilter parentItem)
 		{
 			Subfolders = new List<SourceFilter>();
-			Subitems = new List<HierarchyItem>();
+			Subitems = new List<BuildRequest3>();
 			// A null folder is rejected because the name and path are derived from it.
 			NestedItem = item ?? throw new ArgumentException("folder");
 			ParentItem = parentItem;
@@ -148,17 +148,17 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 		public virtual string UniqueID => "vfolder:" + NestedItem?.Name;
 		public string VirtualPath => (ParentItem?.VirtualPath ?? "vfolder:/") + "/" + NestedItem?.Name;
 
-		public IEnumerable<HierarchyItem> Children => Subfolders.Cast<HierarchyItem>().Concat(Subitems);
+		public IEnumerable<BuildRequest3> Children => Subfolders.Cast<BuildRequest3>().Concat(Subitems);
 
 		public readonly List<SourceFilter> Subfolders;
-		public readonly List<HierarchyItem> Subitems;
+		public readonly List<BuildRequest3> Subitems;
 		public readonly CMakeBuildSubsystemSettings.VirtualProjectItemFolder NestedItem;
 		public readonly SourceFilter ParentItem;
 	}
 
 	private class SourceFilterActions : AddProjectItemBase
 	{
-		public SourceFilterActions(ProjectBase manager, SourceFilterItem item) : base(manager, default(ItemUri))
+		public SourceFilterActions(ProjectBase manager, SourceFilterItem item) : base(manager, default(FilePath))
 		{
 			m_Item = item;
 		}
@@ -184,7 +184,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 			return base.GetCheckedState(sourceItem);
 		}
 
-		public override void ExecuteAction(CommandArgs args, object sourceItem)
+		public override void ExecuteAction(CommandContext args, object sourceItem)
 		{
 			if (sourceItem is ItemCommand)
 			{
@@ -201,7 +201,7 @@ internal partial class SourceFilterItem : ProjectItemBase, IEditableItem, IProvi
 					engine.SaveProjectSettings();
 
 					engine.ConfigureProjectStructure(interactiveMode: false);
-					engine.SelectInUI(new ItemUri(item.VirtualPath), true);
+					engine.SelectInUI(new FilePath(item.VirtualPath), true);
 					return;
 				}
 			}

@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using lj.Message.Reply.CodeModel;
+using static CMakeServerClient.Message.Reply.CodeModel;
 using MeldeTia.Tools;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using static VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages;
@@ -215,7 +215,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 	{
 	}
 
-	public override IVSBrowseObject CreatePropertyPages()
+	public override IBrowseable CreatePropertyPages()
 	{
 		// A debug-only target shows only the debug page; build, header and deployment pages do not
 		// apply to it.
@@ -359,7 +359,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 			_Item = item;
 		}
 
-		public string Name => ((BackendObjectBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Item).ShortName;
+		public string Name => ((SourceNodeBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Item).ShortName;
 
 		public string Type => _Item.CodeTarget?.type;
 
@@ -402,7 +402,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		}
 
 		[PropertyDescription("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
-		public string DebuggedApplication => ((BackendObjectBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
+		public string DebuggedApplication => ((SourceNodeBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
 
 		[PropertyDescription("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
 		public string DebugArguments
@@ -529,7 +529,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		}
 
 		[PropertyDescription("Build Path", "Specifies the path to the target on the build machine.")]
-		public string BuildPath => ((BackendObjectBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
+		public string BuildPath => ((SourceNodeBase<CMakeProject, IGCloudElements.ImageIndex, Target>)_Target).Hierarchy.Path;
 
 		[PropertyDescription("Deployment Path", "Specifies the path where the target will be deployed.")]
 		public string DeploymentPath

@@ -1,8 +1,8 @@
-using CodeModel = CMakeFileApi.Message.Reply.CodeModel;
+using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
 
 internal class TargetNodeFactory : HandlerFactory
 {
-	public override ContextAction CreateHandler(CMakeProject project, BuildTarget target)
+	public override IProjectNode2 CreateHandler(CMakeProject project, BuildTarget target)
 	{
 		// The cast throws if the project is not an EspIdfProject.
 		EspIdfProject espProject = (EspIdfProject)project;

@@ -17,7 +17,7 @@ class ValgrindAnalyzerSession: c41
 	readonly RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings settings;
 	readonly string toolArguments;
 
-	public ValgrindAnalyzerSession(cg1 parent, RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings da): base(parent) 
+	public ValgrindAnalyzerSession(ProjectContext4 parent, RemoteDebugSubsystemSettings.ValgrindDynamicAnalysisSettings da): base(parent) 
 	{
 		stopEvent = new ManualResetEvent(false);
 		outputBuffer = new StringBuilder();
@@ -48,15 +48,15 @@ class ValgrindAnalyzerSession: c41
 		get { return toolArguments; }
 	}
 
-	public override void SubscribeEvents(GdbClient controller, DebugContext context)
+	public override void SubscribeEvents(GdbSession controller, DebugContext context)
 	{
 		base.SubscribeEvents(controller, context);
-		((df)controller).g1 += OnGDBForegroundCommand;
-		((df)controller).q += OnGDBOutput;
+		((GdbSession)controller).g1 += OnGDBForegroundCommand;
+		((GdbSession)controller).q += OnGDBOutput;
 		bmu.e += HandleRawGdbOutput;
 	}
 
-	void OnGDBOutput(df c, p81 a)
+	void OnGDBOutput(GdbSession c, p81 a)
 	{
 		if(a.f == GDBController.KnownStopReason.SignalReceived)
 			if(a.c?.c("signal-name")?.c() == "SIGTRAP")
@@ -88,7 +88,7 @@ class ValgrindAnalyzerSession: c41
 		return null;
 	}
 
-	void HandleRawGdbOutput(string data, ag1 s)
+	void HandleRawGdbOutput(string data, ReceiveSource s)
 	{
 		try 
 		{
@@ -150,7 +150,7 @@ class ValgrindAnalyzerSession: c41
 		stopEvent.WaitOne();
 	}
 	
-	void OnGDBForegroundCommand(df sd)
+	void OnGDBForegroundCommand(GdbSession sd)
 	{
 		stopEvent.Set();
 	}

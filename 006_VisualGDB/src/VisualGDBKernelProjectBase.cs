@@ -1,18 +1,19 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 /// <summary>
 /// Maps each hierarchy item type to its tree node. Order matters only if a type fits more than one
 /// pattern. An unknown item returns null, so callers must allow for no node.
 /// </summary>
 internal class ProjectNodeFactory
 {
-    public ProjectNode CreateNode(KernelProject project, HierarchyItem item)
+    public ProjectNode CreateNode(KernelProject project, BuildRequest3 item)
     {
         if (item is CppCodeModel model)
             return new ModelRootNode(project, model, false);
-        if (item is HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry entry)
+        if (item is SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry)
             return new ProjectFileNode(project, entry, this);
-        if (item is HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemContainer container)
+        if (item is SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.VirtualNode container)
             return new FolderTreeNode(project, container, this);
-        if (item is HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderEntry folder)
+        if (item is SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderGroupNode folder)
             return new NormalFolderNode(project, folder, this);
         if (item is ScriptItem script)
             return new ScriptNode(project, script);
@@ -24,7 +25,7 @@ internal class ProjectNodeFactory
     }
 }
 
-internal abstract class ProjectTreeBase : HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
+internal abstract class ProjectTreeBase : SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
 {
     /// <summary>
     /// Every tree built from this base gets its own node factory.
@@ -35,9 +36,9 @@ internal abstract class ProjectTreeBase : HierarchyNode<KernelProject, LinuxKern
     }
 }
 
-internal class FolderTreeNode : FilterFolderNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
+internal class FolderTreeNode : SourceFilterNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
 {
-    public FolderTreeNode(KernelProject project, HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemContainer container, ProjectNodeFactory factory)
+    public FolderTreeNode(KernelProject project, SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.VirtualNode container, ProjectNodeFactory factory)
         : base(project, container, factory, LinuxKernelHost.ImageIndex.Folder_Filter_Closed, LinuxKernelHost.ImageIndex.Folder_Filter_Open)
     {
     }
@@ -46,7 +47,7 @@ internal class FolderTreeNode : FilterFolderNodeBase<KernelProject, LinuxKernelH
     /// Only containers tied to a code model get command handlers; the others clear them, so a
     /// reused node keeps no stale handler.
     /// </summary>
-    protected override void LoadFolder(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemContainer container)
+    protected override void LoadFolder(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.VirtualNode container)
     {
         if (container.Model != null)
         {
@@ -62,12 +63,12 @@ internal class FolderTreeNode : FilterFolderNodeBase<KernelProject, LinuxKernelH
 
 internal class NormalFolderNode : FolderNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
 {
-    public NormalFolderNode(KernelProject project, HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderEntry folder, ProjectNodeFactory factory)
+    public NormalFolderNode(KernelProject project, SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderGroupNode folder, ProjectNodeFactory factory)
         : base(project, folder, factory, LinuxKernelHost.ImageIndex.Folder_Normal_Closed, LinuxKernelHost.ImageIndex.Folder_Normal_Open)
     {
     }
 
-    protected override void LoadNormalFolder(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderEntry folder)
+    protected override void LoadNormalFolder(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FolderGroupNode folder)
     {
         // The label is set before handlers, so a folder without a model still gets a name.
         Label = Project.CreateFolderLabel(folder.Name, folder.Model, folder.Path);
@@ -95,7 +96,7 @@ internal class NormalFolderNode : FolderNodeBase<KernelProject, LinuxKernelHost.
         /// </summary>
         private string FolderPath => PathNames.Combine(Model?.Directory, RelativePath);
 
-        public override void HandleCommand(CommandArgs args, object command)
+        public override void HandleCommand(CommandContext args, object command)
         {
             if (command is KernelCommand kernelCommand)
             {
@@ -131,9 +132,9 @@ internal class NormalFolderNode : FolderNodeBase<KernelProject, LinuxKernelHost.
     }
 }
 
-internal class ProjectFileNode : FileNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
+internal class ProjectFileNode : SourceFileItemBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>
 {
-    public ProjectFileNode(KernelProject project, HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry entry, ProjectNodeFactory factory)
+    public ProjectFileNode(KernelProject project, SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, ProjectNodeFactory factory)
         : base(project, entry, factory)
     {
         CommandHandler = new FileNodeActions(this);
@@ -154,17 +155,17 @@ internal class ProjectFileNode : FileNodeBase<KernelProject, LinuxKernelHost.Ima
     /// </summary>
     protected override bool CanRenameFile => Project.HasSourceItem(Entry);
 
-    protected override FileOperationResult DeleteFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry entry, bool permanent)
+    protected override FileOperation DeleteFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, bool permanent)
     {
         return Project.DeleteSourceFile(entry);
     }
 
-    protected override FileOperationResult RenameFile(HierarchyNode<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.ItemEntry entry, string newName)
+    protected override FileOperation RenameFile(SourceNodeBase<KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel>.FileNode entry, string newName)
     {
         return Project.RenameSourceFile(entry, newName);
     }
 
-    private class FileNodeActions : Command
+    private class FileNodeActions : CommandHandlerBase
     {
         ProjectFileNode node;
 
@@ -175,7 +176,7 @@ internal class ProjectFileNode : FileNodeBase<KernelProject, LinuxKernelHost.Ima
 
         public object Data => null;
 
-        public void HandleFileCommand(CommandArgs args, object command)
+        public void HandleFileCommand(CommandContext args, object command)
         {
             if (command is KernelCommand kernelCommand)
             {
@@ -207,9 +208,9 @@ internal class ProjectFileNode : FileNodeBase<KernelProject, LinuxKernelHost.Ima
             return null;
         }
 
-        object Command.Tag => Data;
-        void Command.HandleCommand(CommandArgs args, object command) => HandleFileCommand(args, command);
-        bool? Command.GetCommandState(object command) => GetFileCommandState(command);
+        public object Tag => Data;
+        void CommandHandlerBase.HandleCommand(CommandContext args, object command) => HandleFileCommand(args, command);
+        bool? CommandHandlerBase.QueryCommandState(object command) => GetFileCommandState(command);
     }
 }
 
@@ -238,7 +239,7 @@ internal class ProjectRootNode : RootNodeBase
 
     private class RefreshStateItem : RootNodeBase.StatusItem
     {
-        public RefreshStateItem(Command commands)
+        public RefreshStateItem(CommandHandlerBase commands)
             : base(commands)
         {
         }
@@ -258,7 +259,7 @@ internal class ProjectRootNode : RootNodeBase
 
     private class ErrorStateItem : RootNodeBase.ErrorItem
     {
-        public ErrorStateItem(Command commands)
+        public ErrorStateItem(CommandHandlerBase commands)
             : base(commands, null)
         {
         }
@@ -266,7 +267,7 @@ internal class ProjectRootNode : RootNodeBase
         public override StatusKind Kind => StatusKind.FromIndex(2);
     }
 
-    private class RootCommandHandler : Command
+    private class RootCommandHandler : CommandHandlerBase
     {
         KernelProject owner;
 
@@ -277,7 +278,7 @@ internal class ProjectRootNode : RootNodeBase
 
         public object Tag => KernelCommand.ProjectRoot;
 
-        public void HandleRootCommand(CommandArgs args, object command)
+        public void HandleRootCommand(CommandContext args, object command)
         {
             if (command is KernelCommand kernelCommand)
             {
@@ -317,12 +318,12 @@ internal class ProjectRootNode : RootNodeBase
             return null;
         }
 
-        void Command.HandleCommand(CommandArgs args, object command) => HandleRootCommand(args, command);
-        bool? Command.GetCommandState(object command) => GetRootCommandState(command);
+        void CommandHandlerBase.HandleCommand(CommandContext args, object command) => HandleRootCommand(args, command);
+        bool? CommandHandlerBase.QueryCommandState(object command) => GetRootCommandState(command);
     }
 }
 
-internal abstract class TypedKernelNode<_UnderlyingType> : TypedNodeBase<_UnderlyingType, KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel> where _UnderlyingType : class
+internal abstract class TypedKernelNode<_UnderlyingType> : FileItemBase<_UnderlyingType, KernelProject, LinuxKernelHost.ImageIndex, CppCodeModel> where _UnderlyingType : class
 {
     /// <summary>
     /// Typed nodes start collapsed, unlike ProjectTreeBase, which starts expanded by default.

@@ -108,7 +108,7 @@ partial class PartitionTableItem : po
 		SetSimpleBoolPropety("PARTITION_TABLE_CUSTOM", layout == OtaMode.Custom);
 	}
 
-	public override fl CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
 		var prop = new kh3(new BrowseObject(this), m2, "Partition Table Properties");
 		return prop;
@@ -407,7 +407,7 @@ class PartitionItem : po, mx1, pe1, rd2
 	BindingContext mModule;
 	int mID;
 
-	public override fl CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
 		var prop = new kh3(CreateBrowseObject(), m2, "Partition Properties");
 		return prop;
@@ -458,22 +458,22 @@ class PartitionItem : po, mx1, pe1, rd2
 
 	}
 
-	public fa2 GetDragEffectForForeign(IEnumerable<pe1> items)
+	public DropEffect GetDragEffectForForeign(IEnumerable<pe1> items)
 	{
 		// Drops from other nodes are accepted only if every dragged item is a partition.
 		if (items.Count(v => !(v is PartitionItem)) != 0)
-			return fa2.None;
-		return fa2.Move;
+			return DropEffect.None;
+		return DropEffect.Move;
 	}
 
-	public fa2 GetDragEffectForOwn(IEnumerable<pe1> items)
+	public DropEffect GetDragEffectForOwn(IEnumerable<pe1> items)
 	{
 		if (items.Count(v => v is PartitionItem) != 0)
-			return fa2.Move;
-		return fa2.None;
+			return DropEffect.Move;
+		return DropEffect.None;
 	}
 
-	public void MoveItems(IEnumerable<pe1> items, fa2 direction)
+	public void MoveItems(IEnumerable<pe1> items, DropEffect direction)
 	{
 		if (!this.PartitionEntry.s.p)
 		{
@@ -759,7 +759,7 @@ class SpiffsPartitionItem : PartitionItem, mb3
 	public void RefreshPartitions()
 	{
 		if (mMap.b != null)
-			d1.e3<BindingRequest, ProjectHost.ImageIndex, ProjectNode>(mMap.b, true);
+			d1.e3<ProjectBase, ProjectHost.ImageIndex, ProjectNode>(mMap.b, true);
 	}
 
 	void UpdateChildren()
@@ -767,7 +767,7 @@ class SpiffsPartitionItem : PartitionItem, mb3
 		a1(mMap?.b?.p ?? new Target[0]);
 	}
 
-	void OnTargetsChanged(kd<BindingRequest, ProjectHost.ImageIndex, ProjectNode>.t sender, Target[] updatedResources)
+	void OnTargetsChanged(kd<ProjectBase, ProjectHost.ImageIndex, ProjectNode>.t sender, Target[] updatedResources)
 	{
 		if ((object)sender == mMap?.b)
 			UpdateChildren();
@@ -776,13 +776,13 @@ class SpiffsPartitionItem : PartitionItem, mb3
 	private class SpiffsCommands : PartitionItem.ItemCommands
 	{
 		readonly SpiffsPartitionItem mItem;
-		readonly sc<BindingRequest, ProjectHost.ImageIndex, ProjectNode>.atd mTargetCommands;
+		readonly sc<ProjectBase, ProjectHost.ImageIndex, ProjectNode>.atd mTargetCommands;
 
 		public SpiffsCommands(SpiffsPartitionItem item)
 			: base(item)
 		{
 			mItem = item;
-			mTargetCommands = new sc<BindingRequest, ProjectHost.ImageIndex, ProjectNode>.atd(item);
+			mTargetCommands = new sc<ProjectBase, ProjectHost.ImageIndex, ProjectNode>.atd(item);
 		}
 
 		public override void Execute(ni1 w, object x)
@@ -1235,10 +1235,10 @@ class EspIdfProjectItem : ProjectItem2, tf
 						cdh.b3();
 						return;
 					case w81.UnhandledInfoMessage:
-						cdh.i4(BindingRequest.o7.Info, 0);
+						cdh.i4(ProjectBase.o7.Info, 0);
 						return;
 					case w81.DownloadESPIDFFirmware:
-						cdh.i4(BindingRequest.o7.Warning, 0);
+						cdh.i4(ProjectBase.o7.Warning, 0);
 						return;
 					case w81.ValidateFlashOffsetCollisions:
 						cdh.w2.z2(((wl3)mEsp.mCSVTarget).f1);

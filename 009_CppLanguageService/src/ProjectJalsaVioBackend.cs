@@ -229,7 +229,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             formatter.TryRelease();
         }
 
-        public ClangFormatConfig(CppLanguageService.CppLanguageServiceObject service, ExecutionManager manager, string formatFilePath, ExecutionDelegate<CompletionContext> factory)
+        public ClangFormatConfig(CppLanguageService.CppLanguageServiceObject service, ExecutionManager manager, string formatFilePath, ExecutionManager.ExecutionDelegate<CompletionContext> factory)
         {
             languageService = service;
             formatter = new RemoteObjectHolder<CompletionContext>(manager, factory, true);
@@ -525,12 +525,12 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
     }
 
-    public QuoteResolverType CreateSourceTextProvider()
+    public EvaluatorContext CreateSourceTextProvider()
     {
         return new SourceTextProvider(this);
     }
 
-    private class SourceTextProvider : QuoteResolverType
+    private class SourceTextProvider : EvaluatorContext
     {
         private ProjectJalsaVioBackend backend;
         private CharClassifier classifier = new CharClassifier((string)null, false);
@@ -552,7 +552,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
     }
 
-    public ScriptDetails[] QueryHeaderInfos(DocumentHandle document, string path, string[] headers)
+    public Value[] QueryHeaderInfos(DocumentHandle document, string path, string[] headers)
     {
         return bc.f(database.ExecuteWithRetry<byte[]>(k => k.h2(document, path, headers), FeatureState.Default2) ?? throw new Exception("Failed to query data object"), headers);
     }
@@ -1175,7 +1175,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         public SymbolLookup Symbol;
         public readonly uint Hash;
-        public DirectoryMatcher.a[] Overloads;
+        public DirectoryMatcher.Occurrence[] Overloads;
 
         public ResolvedSymbol(SymbolLookup symbol, uint hash)
         {
@@ -1309,7 +1309,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         public string FilePath;
     }
 
-    public d31 GetArgumentHints(DocumentHandle document, string path, int line, int column, ImmediateCompletionPoint immediate)
+    public ArgumentHintResult GetArgumentHints(DocumentHandle document, string path, int line, int column, ImmediateCompletionPoint immediate)
     {
         bool resolveTemplateTypes = languageService.Settings.ArgumentHints.ResolveTemplateTypes;
         bool qualifyTypedefs = languageService.Settings.ArgumentHints.QualifyTypedefs;
@@ -1319,7 +1319,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             immediateText = BuildImmediateCompletionText(path, ref line, ref column, immediate, out lineShift, out columnShift);
         }
-        d31 hints = database.ExecuteWithRetry<d31>(k => k.d4(document, path, line, column, resolveTemplateTypes, qualifyTypedefs, immediateText), FeatureState.Default2);
+        ArgumentHintResult hints = database.ExecuteWithRetry<ArgumentHintResult>(k => k.d4(document, path, line, column, resolveTemplateTypes, qualifyTypedefs, immediateText), FeatureState.Default2);
         if (immediateText != null)
         {
             // Hint positions are moved back by the insert line. The column shift applies only to
@@ -1760,10 +1760,10 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return tooltipFormatter.h(expansion, commentLines, h, languageService.Settings.CodeCompletion.ParseStructuredCommentsInTooltips, languageService.Settings.CodeCompletion.ShowFunctionDeclarationInTooltips);
     }
 
-    public DirectoryMatcher.b3 QueryDeclarationInfo(DocumentHandle document, string path, int line, int column, string b, string c)
+    public DirectoryMatcher.TypeQueryResult QueryDeclarationInfo(DocumentHandle document, string path, int line, int column, string b, string c)
     {
         tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments | tp3.DeclarationInfo;
-        return database.ExecuteWithRetry<DirectoryMatcher.b3>(k => k.v(document, path, line, column, (int)flags, b, c), FeatureState.Default2);
+        return database.ExecuteWithRetry<DirectoryMatcher.TypeQueryResult>(k => k.v(document, path, line, column, (int)flags, b, c), FeatureState.Default2);
     }
 
     internal string[] GetSuggestedNames(DocumentHandle document)

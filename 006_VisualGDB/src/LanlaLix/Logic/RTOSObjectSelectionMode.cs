@@ -3,16 +3,14 @@ using System.Xml.Serialization;
 namespace LanlaLix.Logic
 {
 	/// <summary>
-	/// How the target learns which RTOS objects are being watched (stored with the RTOS object
-	/// definitions).
+	/// How the target learns which RTOS objects to report.
 	/// </summary>
 	[XmlInclude(typeof(TableBasedSelection))]
 	public abstract class RTOSObjectSelectionMode
 	{
 		/// <summary>
-		/// Watched objects are listed in a table in the target's memory: their addresses go into
-		/// free slots of SlotVectorExpression and the number of used slots into
-		/// SlotCountExpression.
+		/// The target reports the objects whose addresses are stored in a slot vector;
+		/// SlotCountExpression names the variable holding the number of used slots.
 		/// </summary>
 		public class TableBasedSelection : RTOSObjectSelectionMode
 		{

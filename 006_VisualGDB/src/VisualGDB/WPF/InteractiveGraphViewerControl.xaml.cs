@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using System.Windows.Threading;
 using System.Windows.Media;
 using VelmeNex.WPF.Basics;
-using VisualGDB.Add_In.Tool_Windows.WPF.LiveWatch;
+using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
 using MeldeTia.Tools;
 
 namespace VisualGDB.WPF
@@ -34,7 +34,7 @@ namespace VisualGDB.WPF
             ErrorReporting.Run(Controller.ZoomOut, false);
         }
         
-        public class ControllerImpl : NotifyPropertyChangedImpl, IGraphViewerController
+        public class ControllerImpl : NotifyPropertyChangedImpl, IViewModelHost
         {
             readonly VisualGDBSettings.ColorProvider _GraphColorProvider = new VisualGDBSettings.ColorProvider();
 

@@ -8,13 +8,10 @@ using VelmeNex.WPF.Basics;
 using VirtualMachineController;
 using VirtualMachineController.Interfaces;
 using VisualGDB.GUI.WPF;
-using VisualKernel;
-using VisualKernel.Qemu.VM;
 using MeldeTia.Tools;
 using VelmeNex.WPF.FilesAndLists;
 using System.IO;
 using VisualGDB.Backend;
-using VisualGDB.Backend.VM;
 
 namespace VisualGDB.WPF.Qemu
 {

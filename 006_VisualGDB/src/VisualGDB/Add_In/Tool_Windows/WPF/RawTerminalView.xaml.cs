@@ -3,12 +3,9 @@ using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using VisualGDB.Options;
 using Dravidor;
 using GalleRio.GUI;
 using AlviVia;
-using VisualGDB.Backend.ProjectManager;
-using DependencyPropertyGenerator;
 using GalleRio;
 using MeldeTia.ANSI;
 

@@ -5,14 +5,10 @@ using MeldeTia.Tools.IncludeParser;
 using ZalmeZa.Commands;
 using System;
 using VisualGDB.Backend.Subsystems;
-using VisualGDB.Backend.Subsystems.ThirdPartySDK.Hierarchy;
-using VisualGDB.Common.WPF.ResourcesManaged;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.Common_GUI.WPF.CommandHandlers;
 using VisualGDB.Utils;
 using static VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
 using VisualGDBExtensibility;
-using VisualKernel;
 
 namespace VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF
 {

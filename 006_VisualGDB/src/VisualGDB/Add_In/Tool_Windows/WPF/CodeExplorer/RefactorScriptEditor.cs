@@ -12,7 +12,7 @@ using System.Windows.Shapes;
 using MeldeTia.Tools;
 using MeldeTia;
 using GalleRio.CppEngine;
-using Controller;
+using static TextBuffer;
 using VelmeNex.WPF.Basics;
 using Brush = System.Drawing.Brush;
 using Keys = System.Windows.Forms.Keys;
@@ -341,7 +341,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 			base.OnKeyPress(e);
 		}
 
-		protected override void OnCursorMoved(TextPosition oldLocation, TextPosition newLocation, bool selectionActive, MoveOrigin actionType)
+		protected override void OnCursorMoved(TextPosition oldLocation, TextPosition newLocation, bool selectionActive, TextBrowserControl.MoveOrigin actionType)
 		{
 			base.OnCursorMoved(oldLocation, newLocation, selectionActive, actionType);
 			if(_ActiveSession != null)

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using VelmeNex.WPF.FilesAndLists;
 using static VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Cache;
-using VisualGDB.Core.CMakeClient.CMakeIncludes;
 using MeldeTia.Tools;
 
 namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
@@ -156,7 +155,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
             public Backend.NewToolchainEngine.ManagedToolchain SelectedToolchain => ToolchainController?.SelectedToolchain as Backend.NewToolchainEngine.ManagedToolchain;
 
-            public AutoSizeKind AutoSizeMode => AutoSizeKind.GrowAndShrink2;
+            public AutoSizeKind AutoSizeMode => AutoSizeKind.GrowOnly;
 
             public System.Windows.UIElement WPFControl { get; }
 

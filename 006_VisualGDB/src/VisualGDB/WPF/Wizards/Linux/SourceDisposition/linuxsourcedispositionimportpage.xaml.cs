@@ -5,7 +5,6 @@ using ManagedLibSSH2;
 using ManagedLibSSH2.QuickSync;
 using ZalmeZa.Commands;
 using MeldeTia.Tools;
-using VisualGDBCommon_GUI.WPFMarkup;
 using VisualGDB.Wizard.Linux;
 using VelmeNex.WPF;
 using System.Windows;
@@ -15,7 +14,7 @@ using VisualGDBProjectHelpers;
 using static VelmeNex.WPF.FilesAndLists.BasicListEditor;
 using VisualGDB.WPF.Wizards.Linux.SourceDisposition;
 using static VisualGDB.WPF.Wizards.Linux.SourceDisposition.WizardMountSetupControl;
-using static VisualGDB.Common_GUI.WPF.FolderMappingVisualizer;
+using static VisualGDB.WPF.Wizards.FolderMappingVisualizer;
 
 namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 {

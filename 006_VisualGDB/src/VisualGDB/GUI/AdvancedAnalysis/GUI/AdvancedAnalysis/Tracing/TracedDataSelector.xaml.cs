@@ -12,10 +12,8 @@ using VelmeNex.WPF;
 using VelmeNex.WPF.SmartTextEditors;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 using VisualGDBExtensibility;
-using VisualGDBAdvanced.Extensibility;
 using System.IO;
 using System.Xml.Serialization;
-using VisualGDB.EventLogging;
 using DataExtensions = MeldeTia.Tools.DataExtensions;
 using VisualGDB.Add_In;
 
@@ -99,7 +97,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 				}
 			}
 
-			Controller.Tree.HandleKeyDown(sender, e);
+			Controller.Tree.HandlePreviewKeyDown(sender, e);
 		}
 
 		public event EventHandler<GoToDefinitionEventArgs> GoToDefinition;

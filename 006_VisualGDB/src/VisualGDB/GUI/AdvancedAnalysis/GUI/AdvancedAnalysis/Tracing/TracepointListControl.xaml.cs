@@ -49,7 +49,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 					using (var raisedEvent = this._TracepointUpdateBreaker.Enter())
 					{
 						this.OnPropertyChanged("SelectedTracepoint");
-						if (raisedEvent.IsOutermost)
+						if (raisedEvent.Entered)
 						{
 							this.SelectedTracepointChanged?.Invoke();
 						}
@@ -85,7 +85,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 
 			private GridNode.FilterResult ApplyTracepointFilter(Controllers.TracepointNodeBase node, FilterControllerBase.NameFilter filter)
 			{
-				if (filter.IsMatch(node.Text))
+				if (filter.Matches(node.Text))
 				{
 					return GridNode.FilterResult.Shown;
 				}
@@ -101,7 +101,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 				// or event is raised back to the host; from the outside, the full setter runs.
 				using (var raisedEvent = _TracepointUpdateBreaker.Enter())
 				{
-					if (raisedEvent.IsOutermost)
+					if (raisedEvent.Entered)
 					{
 						SelectedTracepoint = tracepoint;
 					}
@@ -134,7 +134,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 						List<Controllers.TracepointWrapper> tracepointWrappers = new List<Controllers.TracepointWrapper>();
 						// Notifications are suppressed while the tree is rebuilt in place, since
 						// each ReplaceRange would otherwise raise its own change.
-						using (TracepointTree.BeginIgnoringNotifications(0))
+						using (TracepointTree.SuspendRowUpdates(0))
 						{
 							SynchronizeTracepointFolder(_Collection?.RootTracepointFolder, TracepointTree.Nodes, tracepointWrappers);
 						}

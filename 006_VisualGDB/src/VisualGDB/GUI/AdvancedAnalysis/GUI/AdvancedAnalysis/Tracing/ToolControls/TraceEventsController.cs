@@ -4,7 +4,6 @@ using System.Linq;
 using VelmeNex.WPF.Basics;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Tools;
 using VisualGDBExtensibility;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls;
@@ -42,11 +41,11 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 	/// A list attached by the navigator takes priority over the reader's own events. The same
 	/// applies to Filter.
 	/// </summary>
-	public ObservableCollection<ITraceEvent> EventList => _Session?.Navigator?.AttachedEventList?.i ?? TraceEvents?.Events;
+	public ObservableCollection<ITraceEvent> EventList => _Session?.Navigator?.AttachedEventList?.Events ?? TraceEvents?.Events;
 
-	public VelmeNex.WPF.SmartTextEditors.IFilterController Filter => _Session?.Navigator?.AttachedEventList?.o ?? TraceEvents?.FilterController;
+	public VelmeNex.WPF.SmartTextEditors.IFilterController Filter => _Session?.Navigator?.AttachedEventList?.FilterController ?? TraceEvents?.FilterController;
 
-	public string AttachedEventListText => _Session?.Navigator?.AttachedEventList?.b;
+	public string AttachedEventListText => _Session?.Navigator?.AttachedEventList?.Text;
 
 	public bool CanRefreshAttachedEvents => _Session?.ViewManager?.CanRefresh == true;
 
@@ -85,9 +84,9 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 	{
 		// Info-level selections come from this controller itself, so they are ignored here to
 		// avoid echoing them back.
-		if (e.f != LogLevel3.Info)
+		if (e.Reason != LogLevel3.Info)
 		{
-			_SelectedEvent = e.b;
+			_SelectedEvent = e.SelectedEvent;
 			OnPropertyChanged("SelectedEvent");
 		}
 	}
