@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 /// build reports: the kernel itself, the collection of out-of-tree modules, a source group. The
 /// tree nodes take their name, icon, base directory and files from it.
 /// </summary>
-internal abstract class ProjectItem : BuildRequest3
+internal abstract class ProjectItem : INamedResource
 {
 	/// <summary>Name shown for the item's node.</summary>
 	public string Name;
@@ -26,6 +26,9 @@ internal abstract class ProjectItem : BuildRequest3
 	public virtual string FullPath => BaseDirectory;
 
 	public virtual string UniqueID => GetType().Name + ":" + (FullPath ?? Name);
+
+	/// <summary>Title of the item's node: its name.</summary>
+	public virtual string Title => Name;
 
 	public override string ToString() => Name ?? FullPath;
 
@@ -52,8 +55,8 @@ internal abstract class ProjectItem : BuildRequest3
 
 		/// <summary>
 		/// Maps a Unix path through the longest matching remote directory. With
-		/// keepUnmapped the path comes back as it is when nothing matches; otherwise it is
-		/// resolved against BaseDirectory.
+		/// keepUnmapped the path comes back as it is when nothing matches; otherwise a relative
+		/// path is resolved against BaseDirectory.
 		/// </summary>
 		public TranslatedPath TranslatePath(string path, bool keepUnmapped)
 		{
@@ -77,8 +80,8 @@ internal abstract class ProjectItem : BuildRequest3
 				result.Path = rest.Length == 0 ? local : PathUtils.Combine(new[] { local, rest.Replace('/', '\\') });
 				result.Mapping = bestRemote;
 			}
-			else if (!keepUnmapped && BaseDirectory != null && !PathHelper.IsUnixPath(path))
-				result.Path = PathUtils.Combine(new[] { BaseDirectory, path });
+			else if (!keepUnmapped && BaseDirectory != null && !path.StartsWith("/"))
+				result.Path = PathUtils.ResolveAgainstDirectory(BaseDirectory, path, false);
 
 			return result;
 		}
@@ -92,7 +95,8 @@ internal abstract class ProjectItem : BuildRequest3
 		{
 			if (string.IsNullOrEmpty(path))
 				return path;
-			if (PathHelper.IsUnixPath(path))
+			// A path starting with '/' is one of the remote machine's.
+			if (path.StartsWith("/"))
 				return TranslatePath(path, keepUnmapped).Path;
 			if (PathUtils.IsRooted(path))
 				return PathHelper.GetFullPath(path);
@@ -137,6 +141,46 @@ internal abstract class ProjectItem : BuildRequest3
 	public class BuildConfiguration : LoadResult
 	{
 		public string ConfigFile;
+
+		/// <summary>
+		/// The sources and compiler flags the build of this configuration reported; null until
+		/// the build was loaded, and then the IntelliSense setup skips the configuration.
+		/// </summary>
+		public KernelModuleBuildFile DataFile;
+
+		/// <summary>The local full path of a file the build reported (see GetFullPath).</summary>
+		public string ToAbsolutePath(string path, bool keepUnmapped, ProjectBase project) => GetFullPath(path, keepUnmapped, project);
+
+		/// <summary>
+		/// Normalizes a path taken from a compiler command line. Remote paths go through the
+		/// directory mappings and relative ones are resolved against BaseDirectory; a result that
+		/// lies inside BaseDirectory is given relative to it (IsRelative set), any other stays
+		/// full. With forwardSlashes the relative form uses '/'.
+		/// </summary>
+		public NormalizedPath NormalizeAndConvertToRelative(string path, bool forwardSlashes)
+		{
+			if (string.IsNullOrEmpty(path))
+				return new NormalizedPath { Path = path };
+
+			string full;
+			if (path.StartsWith("/"))
+				full = TranslatePath(path, true).Path;
+			else
+				full = PathUtils.ResolveAgainstDirectory(BaseDirectory, path, false);
+
+			if (BaseDirectory != null && PathUtils.IsAbsolutePath(full) && PathUtils.IsPathInside(full, BaseDirectory))
+				return new NormalizedPath { Path = PathUtils.GetRelativePath(BaseDirectory, full, forwardSlashes), BaseDirectory = BaseDirectory, IsRelative = true };
+			return new NormalizedPath { Path = full };
+		}
+	}
+
+	/// <summary>A command-line path after NormalizeAndConvertToRelative.</summary>
+	public struct NormalizedPath
+	{
+		public string Path;
+		/// <summary>Directory that Path is relative to; null when Path is full.</summary>
+		public string BaseDirectory;
+		public bool IsRelative;
 	}
 
 	/// <summary>The configuration of a module built through its own sub-makefile.</summary>
