@@ -271,6 +271,29 @@ public class GridNode : INotifyPropertyChanged
 	}
 
 	/// <summary>
+	/// Applies a filter to the node and its loaded descendants: a node stays visible when the
+	/// filter shows it or a descendant of it. With expandToMatches, nodes that hold visible
+	/// descendants are expanded. Returns whether the node stays visible.
+	/// </summary>
+	public static bool FilterVisibility(GridNode node, Func<GridNode, FilterResult> filter, bool expandToMatches)
+	{
+		var result = filter(node);
+		if (result == FilterResult.Hidden || result == FilterResult.Rejected)
+		{
+			node.IsHiddenByFilter = true;
+			return false;
+		}
+		bool anyChild = false;
+		foreach (var child in node.Nodes.ToArray())
+			anyChild |= FilterVisibility(child, filter, expandToMatches);
+		bool visible = result == FilterResult.Shown || result == FilterResult.AncestorMatch || anyChild;
+		if (visible && anyChild && expandToMatches && result != FilterResult.Hidden2)
+			node.IsCollapsed = false;
+		node.IsHiddenByFilter = !visible;
+		return visible;
+	}
+
+	/// <summary>
 	/// Shows every loaded node of the subtree again.
 	/// </summary>
 	public static void ResetFilter(GridNode root)
