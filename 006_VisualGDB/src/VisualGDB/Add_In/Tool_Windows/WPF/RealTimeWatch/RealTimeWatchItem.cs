@@ -107,7 +107,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
         /// <summary>
         /// Shared by all items; the null-conditional calls below allow Create to return null.
         /// </summary>
-        private static SymbolDemangler Demangler = SymbolDemangler.Create();
+        private static NameDemangler Demangler = NameDemangler.Create();
 
         public bool IsEditing
         {
