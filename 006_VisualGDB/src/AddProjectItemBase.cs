@@ -3,16 +3,16 @@ using System.Collections.Generic;
 using MeldeTia.Tools;
 using VisualGDB.Common_GUI.WPF;
 
-internal class AddProjectItemBase : PackageItem<ProjectBase>, Command, IProvidesCommandsForProjectItem
+internal class AddProjectItemBase : PackageItem<ProjectBase>, CommandHandlerBase, IProvidesCommandsForProjectItem
 {
-	public AddProjectItemBase(ProjectBase manager, ItemUri targetFolder) : base(manager)
+	public AddProjectItemBase(ProjectBase manager, FilePath targetFolder) : base(manager)
 	{
 		m_Folder = targetFolder;
 	}
 
 	public virtual object DefaultTag => null;
 
-	public virtual void ExecuteAction(CommandArgs pipe, object sourceItem)
+	public virtual void ExecuteAction(CommandContext pipe, object sourceItem)
 	{
 		if (sourceItem is ContextCommand)
 		{
@@ -113,6 +113,6 @@ internal class AddProjectItemBase : PackageItem<ProjectBase>, Command, IProvides
 		throw new Exception("Failed to compute a unique target name");
 	}
 
-	private readonly ItemUri m_Folder;
+	private readonly FilePath m_Folder;
 	private HashSet<string> m_KnownTargetNames;
 }

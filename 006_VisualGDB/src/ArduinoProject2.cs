@@ -28,7 +28,7 @@ using VisualGDB.ProjectEngine;
 using VisualTTY.DeviceTerminal;
 using FenteRel;
 
-internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IReadyCheck, IProjectWithNoHeaderDiscovery
+internal partial class ArduinoProject2 : ProjectEngineBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IReadyCheck, IProjectWithNoHeaderDiscovery
 {
 	private readonly Dictionary<string, ArduinoDependencyCollection.Dependency> dependencyCache = new Dictionary<string, ArduinoDependencyCollection.Dependency>();
 	private ArduinoProjectSubsystemSettings arduinoSettings;
@@ -87,7 +87,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 		void AddItem(ConfigurationItem cfg, List<ConfigurationId> createdPlatforms)
 		{
 			configurationItems.Add(cfg);
-			Progress?.Invoke(this, new ItemEventArgs() { Message = cfg.Key, Item = ItemSource.d });
+			Progress?.Invoke(this, new ItemEventArgs() { Message = cfg.Key, Item = ItemEventArgs.Change.Added });
 			createdPlatforms.Add(cfg.ConfigurationId);
 		}
 
@@ -119,7 +119,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 					configurationItems.Remove(cfg);
 					project.cdk.Configurations.Remove(cfg.Configuration);
 					project.w3();
-					Progress?.Invoke(this, new ItemEventArgs { Message = cfg.Key, Item = ItemSource.a });
+					Progress?.Invoke(this, new ItemEventArgs { Message = cfg.Key, Item = ItemEventArgs.Change.Removed });
 					removedPlatforms.Add(cfg.ConfigurationId);
 				}
 			}
@@ -622,7 +622,7 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 				try
 				{
 					var index = new PackageIndex(ArduinoSettingsProvider.e, null);
-					var packages = index.m();
+					var packages = index.GetOutdatedPackages();
 					if (packages.Length > 0)
 						failed.OutdatedPackages = packages.ToArray();
 				}
@@ -1478,14 +1478,14 @@ internal partial class ArduinoProject2 : in1, IHighLevelHeaderDiscoveryTipProvid
 			}
 		}
 
-		public void Transform(ref string line, ref f6 info)
+		public void Transform(ref string line, ref TransformState info)
 		{
 			var match = progressRegex.Match(line);
 			if (match.Success && double.TryParse(match.Groups[1].Value, out var progress))
 			{
 				// The progress value arrives as a percentage and is scaled to 0..1, e.g. [42.5]
 				// becomes 0.425.
-				info = new f6 { d = true, c = progress / 100d, a = true };
+				info = new TransformState { d = true, c = progress / 100d, a = true };
 				return;
 			}
 

@@ -46,8 +46,8 @@ class ArduinoProjectOperations : ProjectOperationsBase
     {
         var failure = new List<string>();
         var added = new List<SourceFile>();
-        var target = __target as ArduinoSketchTarget;
-        var targetLib = __target as ArduinoLibraryTarget;
+        var target = __target as ProjectItemInfo;
+        var targetLib = __target as LibraryItem;
         if (target != null)
         {
             // Sketch settings are refreshed first, so RootSketchFolder and OtherFiles reflect the
@@ -139,7 +139,7 @@ class ArduinoProjectOperations : ProjectOperationsBase
             SimpleDialogs.Warning("The following files could not be added to the project:\r\n\t" + string.Join("\r\n\t", failure.ToArray()) + "\r\nThe Arduino build system requires all sketches and sources to be in the same directory (" + mProject.mProjectSettings.SketchFolder + ").");
     }
 
-    protected override void MoveItem(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFolderEntry __target, string __dirname, string __newPath, SourceFile[] __oldPaths)
+    protected override void MoveItem(SourceNodeBase<ProjectModel, Images.ImageIndex, ProjectItem>.FolderGroupNode __target, string __dirname, string __newPath, SourceFile[] __oldPaths)
     {
         // A null new path means delete. The directory is force-deleted and nothing is moved.
         var dirname = mProject.MakeAbsolute(__target.Location).SourceDirectory;
@@ -157,40 +157,40 @@ class ArduinoProjectOperations : ProjectOperationsBase
 
     protected override string GetItemFullPath(ProjectItem __target)
     {
-        var dir = __target as ArduinoSketchTarget;
+        var dir = __target as ProjectItemInfo;
         if (dir != null)
             return Path.GetFullPath(dir.FullPath);
-        var lib = __target as ArduinoLibraryTarget;
+        var lib = __target as LibraryItem;
         if (lib != null)
             return lib.FullPath;
         return null;
 
     }
 
-    public override bool GetItemCategory(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry __item, out StatusValue __policy)
+    public override bool GetItemCategory(SourceNodeBase<ProjectModel, Images.ImageIndex, ProjectItem>.FileNode __item, out StatusValue __policy)
     {
         if (!base.GetItemCategory(__item, out __policy))
             return false;
 
         // In sketches, only C/C++ files get a full silent update. Other files are updated without
         // a rename. Library files always get the full silent update.
-        if ((__item.Node as ProjectNodeBase)?.Backend is ArduinoSketchTarget)
+        if ((__item.Node as ProjectNodeBase)?.Backend is ProjectItemInfo)
         {
             if (isSketch(__item.Path))
                 __policy = StatusValue.RequestSilentUpdate;
             else
                 __policy = StatusValue.RequestSilentUpdateWithoutRename;
         }
-        else if ((__item.Node as ProjectNodeBase)?.Backend is ArduinoLibraryTarget)
+        else if ((__item.Node as ProjectNodeBase)?.Backend is LibraryItem)
             __policy = StatusValue.RequestSilentUpdate;
 
         return true;
     }
 
-    protected override void RenameFileReferences(BackendObjectBase<ProjectModel, ProjectHost2.ImageIndex, ProjectItem>.BackendFileEntry __item, string __newVPath, out bool __requestRename)
+    protected override void RenameFileReferences(SourceNodeBase<ProjectModel, Images.ImageIndex, ProjectItem>.FileNode __item, string __newVPath, out bool __requestRename)
     {
         var target = (__item.Node as ProjectNodeBase)?.Backend;
-        var targetSketch = target as ArduinoSketchTarget;
+        var targetSketch = target as ProjectItemInfo;
 
         if (targetSketch != null)
         {
@@ -226,7 +226,7 @@ class ArduinoProjectOperations : ProjectOperationsBase
             __requestRename = false;
             mProject.UpdateSketchSettings();
         }
-        else if (target is ArduinoLibraryTarget)
+        else if (target is LibraryItem)
         {
             __requestRename = false;
         }

@@ -121,7 +121,7 @@ internal static class BspCMakeImporter
 			return null;
 		}
 
-		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.f(type) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + type + "'");
+		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.GetFactory(type) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + type + "'");
 		ParseContext2 model = serializer.c(reference.Location.RawFilePath);
 		var fwStatements = model.e_2.Where(s => s.o(type)).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
 		if (fwStatements.Length == 0)
@@ -363,7 +363,7 @@ internal static class BspCMakeImporter
 
 		var primaryFiles = new List<string>();
 		var fileLibs = new List<string>();
-		foreach (FlexibleFileReference f in session.f)
+		foreach (FlexibleFileReference f in session.SourceFiles)
 		{
 			var fileRef = remapper != null ? remapper.ResolvePath(f.UnexpandedForm, true) : ConditionTranslator.ConvertPlaceholders(f.UnexpandedForm.Replace('\\', '/'));
 			// Entries ending in ".a" (any case) are treated as static libraries and passed as
@@ -522,7 +522,7 @@ internal static class BspCMakeImporter
 	public static MCU ReadMcuDefinition(ParseContext2 CMSM)
 	{
 		var dict = new Dictionary<string, string[]>();
-		foreach (ArgumentSource q in CMSM.e_2)
+		foreach (ArgumentSource q in CMSM.Statements)
 			if (q.n_2 == "set" && q.e.d > 0)
 			{
 				var values = new List<string>();
@@ -664,12 +664,12 @@ internal static class BspCMakeImporter
 				// An existing set() statement for the key is rewritten in place. A new one is
 				// appended only when there are values to write, so an empty value never creates a
 				// statement but does clear an existing one.
-				var stmt = CMSM.e_2.FirstOrDefault(s => s.l(kv.Key));
+				var stmt = CMSM.Statements.FirstOrDefault(s => s.l(kv.Key));
 				if (stmt == null)
 				{
 					if (kv.Value.IsNullOrEmpty())
 						continue;
-					stmt = CMSM.o(ExecutionMode.Sequential, null, new QueryDefinition { b = "set" }, out int newIndex);
+					stmt = CMSM.InsertStatement(ExecutionMode.Sequential, null, new QueryDefinition { correspondingCommand = "set" }, out int newIndex);
 				}
 				// The key comes first, then the values. Nulls are dropped, placeholders are
 				// converted and backslashes become forward slashes before each is written as a
@@ -683,7 +683,7 @@ internal static class BspCMakeImporter
 	public static ImportedProjectEntry[] ReadImportedProjects(string cmakeFile)
 	{
 		var serializer = new global::k();
-		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.f(AddBspExecutableCommand) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + AddBspExecutableCommand + "'");
+		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.GetFactory(AddBspExecutableCommand) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + AddBspExecutableCommand + "'");
 		ParseContext2 model = serializer.c(cmakeFile);
 		// The command name is compared case-insensitively here, following CMake command naming.
 		var statements = model.e_2.Where(s => StringComparer.InvariantCultureIgnoreCase.Compare(AddBspExecutableCommand, s.f) == 0).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();

@@ -7,16 +7,16 @@ using VisualGDB.Common_GUI.WPF.Embedded.Classic;
 /// Tree node for one board support package entry; it can be dragged and exposes a property page and
 /// BSP-specific context commands.
 /// </summary>
-class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
+class BspItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, DataItem
 {
     private ComponentConfig _Value;
 
-    object DragItem.Source
+    object DataItem.ModelItem
     {
         get { return _Value; }
     }
 
-    public di.ComponentRef Target
+    public ProjectModel.BuildTarget Target
     {
         get { return _Value.b; }
     }
@@ -40,13 +40,13 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
             return false;
 
         _Value = extension;
-        v = new ItemUri(extension.UniqueID);
+        v = new FilePath(extension.UniqueID);
         c1 = extension.d;
         // The label suffix shows at most one state, checked in order: inactive, then stand-alone,
         // then the device name.
-        if (extension.b.h1 is CMakeTargetModels.BspPackage hw)
+        if (extension.b.h1 is ProjectConfigurations.LoadedConfiguration hw)
         {
-            if (((CMakeTargetModels.BspConfiguration)hw).a)
+            if (((ProjectConfigurations.ConfigurationBase)hw).a)
                 c1 += " (inactive)";
             else if (hw.k)
                 c1 += " (Stand-alone)";
@@ -54,7 +54,7 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
                 c1 += " (" + hw.j + ")";
         }
 
-        c_6 = zz.ImageIndex.Chip;
+        c_6 = ProjectHost.ImageIndex.Chip;
         // Children are rebuilt from the entry's list on every refresh.
         t(_Value.h.ToArray());
         return true;
@@ -63,8 +63,8 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
     public override PropertyBag GetProperties()
     {
         PropertyBag2 properties = new PropertyBag2(new BrowseObject(this), a_4, "BSP Properties");
-        i2.PropertyHandle handle;
-        properties.h = ccw.r6.c(this, null, out handle);
+        CMakeStatement.CMakeCommandInfo handle;
+        properties.AdditionalProperties = ccw.r6.c(this, null, out handle);
         return properties;
     }
 
@@ -72,14 +72,14 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
     /// Dropping is allowed only when every dragged item is a BSP node; an empty selection also
     /// yields Move.
     /// </summary>
-    public ChildrenState GetDropEffect(IEnumerable<DragItem> items)
+    public DropEffect GetDropEffect(IEnumerable<DataItem> items)
     {
         if (items.FirstOrDefault(x => !(x is BspItem)) != null)
-            return ChildrenState.None;
-        return ChildrenState.Move;
+            return DropEffect.None;
+        return DropEffect.Move;
     }
 
-    private class BspItemCommands : Command
+    private class BspItemCommands : CommandHandlerBase
     {
         private readonly BspItem _Item;
 
@@ -97,7 +97,7 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
         /// Properties opens the settings of the referenced entry; other context commands are
         /// ignored here.
         /// </summary>
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ContextCommand c)
             {
@@ -149,23 +149,23 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
                 {
                     case ItemCommand.BSPRetarget:
                         // CubeMX-generated entries cannot be retargeted.
-                        return !(_Item._Value.b.h1 is CMakeTargetModels.CubeMxFile);
+                        return !(_Item._Value.b.h1 is ProjectConfigurations.ManagedConfiguration);
                     case ItemCommand.ManageFrameworkReferences:
                         return true;
                     case ItemCommand.UpgradeBSPVersion:
 
                         // Upgrading applies only to non-stand-alone BSP packages that are not
                         // CubeMX files, and only with BSP management enabled.
-                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && (_Item._Value.b.h1 as CMakeTargetModels.BspPackage)?.k == false && !(_Item._Value.b.h1 is CMakeTargetModels.CubeMxFile);
+                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && (_Item._Value.b.h1 as ProjectConfigurations.LoadedConfiguration)?.k == false && !(_Item._Value.b.h1 is ProjectConfigurations.ManagedConfiguration);
 
                     case ItemCommand.SwitchToLatestBSPVersion:
                         // Switching to the latest version is offered only for stand-alone
                         // packages; a non-package gives null and compares unequal to true.
-                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && (_Item._Value.b.h1 as CMakeTargetModels.BspPackage)?.k == true;
+                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && (_Item._Value.b.h1 as ProjectConfigurations.LoadedConfiguration)?.k == true;
                     case ItemCommand.RemoveItemWithUserConfirmation:
                         // Removal needs a non-stand-alone package with an empty dvd value,
                         // excluding CubeMX files.
-                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && _Item._Value.b.h1 is CMakeTargetModels.BspPackage rrr && !rrr.k && string.IsNullOrEmpty(rrr.dvd) && !(rrr is CMakeTargetModels.CubeMxFile);
+                        return FeatureFlags.a(FeatureFlags.FeatureSwitch.BspManagement, false) && _Item._Value.b.h1 is ProjectConfigurations.LoadedConfiguration rrr && !rrr.k && string.IsNullOrEmpty(rrr.dvd) && !(rrr is ProjectConfigurations.ManagedConfiguration);
                 }
 
             return null;
@@ -190,9 +190,9 @@ class BspItem : ProjectItemBase, IFileSource<di.ComponentRef>, DragItem
             get { return _Item._Value.d; }
         }
 
-        private CMakeTargetModels.BspPackage Extension
+        private ProjectConfigurations.LoadedConfiguration Extension
         {
-            get { return _Item._Value.b?.h1 as CMakeTargetModels.BspPackage; }
+            get { return _Item._Value.b?.h1 as ProjectConfigurations.LoadedConfiguration; }
         }
 
         public string ID

@@ -13,7 +13,7 @@ class CMakeReference : FileItemBase, IProjectNodeExtension
 {
 	VisualGDB.Message.Reply.CodeModel.ReconstructedReference _Reference;
 
-	public CMakeReference(ConnectionAugmentedPluginService sps, VisualGDB.Message.Reply.CodeModel.ReconstructedReference reference) : base(sps, false)
+	public CMakeReference(ProjectBase sps, VisualGDB.Message.Reply.CodeModel.ReconstructedReference reference) : base(sps, false)
 	{
 		Context = CMakePropertyPageContexts.CMakeProject;
 		_Name = reference.ShortName;
@@ -37,9 +37,9 @@ class CMakeReference : FileItemBase, IProjectNodeExtension
 	/// This method is called to get the data for properties in the browse properties window.
 	/// </summary>
 	/// <returns>An object that has properties that are shown in the browse properties window.</returns>
-	public override SimpleBrowseObject CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
-		return new BrowseObjectWrapper(new BrowseObject(this), Name, "CMake Reference");
+		return new PropertyBag2(new BrowseObject(this), Name, "CMake Reference");
 	}
 
 	public class BrowseObject
@@ -165,7 +165,7 @@ class CMakeProject : FileItemBase, IDropTargetItem
 		}
 	}
 
-	public CMakeProject(ConnectionAugmentedPluginService sps, VisualGDB.Message.Reply.CodeModel model) :
+	public CMakeProject(ProjectBase sps, VisualGDB.Message.Reply.CodeModel model) :
 		base(sps, true)
 	{
 		_FilePath = new ProjectPath(sps.CMakeRootPath, sps.CMakeRootPath, false);
@@ -251,9 +251,9 @@ class CMakeProject : FileItemBase, IDropTargetItem
     /// This method is called to get the data for properties in the browse properties window.
     /// </summary>
     /// <returns>An object that has properties that are shown in the browse properties window.</returns>
-    public override SimpleBrowseObject CreateProperties()
+    public override PropertyBag CreateProperties()
 	{
-		return new BrowseObjectWrapper(new BrowseObject(this), Name, "CMake Project") { Commands = _Sps.GetCMakeProjectCommands() };
+		return new PropertyBag2(new BrowseObject(this), Name, "CMake Project") { AdditionalProperties = _Sps.GetCMakeProjectCommands() };
 	}
 
 	public ItemState GetDropEffect(IEnumerable<ISketchTab> items)
@@ -281,13 +281,13 @@ class CMakeProject : FileItemBase, IDropTargetItem
 
 	private class ProjectCommandHandler : AddProjectItemBase
 	{
-		public ProjectCommandHandler(ConnectionAugmentedPluginService sps) : base(sps, default(ItemUri))
+		public ProjectCommandHandler(ProjectBase sps) : base(sps, default(FilePath))
 		{
 		}
 
 		public override object DefaultTag => null;
 
-		public override void ExecuteAction(CommandArgs sender, object command)
+		public override void ExecuteAction(CommandContext sender, object command)
 		{
 			if (command is CommandID cmd)
 			{

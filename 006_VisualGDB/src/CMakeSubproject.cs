@@ -5,7 +5,7 @@ class CMakeSubproject : FileItemBase
 {
 	VisualGDB.Message.Reply.CodeModel.Project _Project;
 
-	public CMakeSubproject(ConnectionAugmentedPluginService sps, VisualGDB.Message.Reply.CodeModel.Project project) :
+	public CMakeSubproject(ProjectBase sps, VisualGDB.Message.Reply.CodeModel.Project project) :
 		base(sps, true)
 	{
 		_FilePath = sps.ToProjectPath(project.sourceDirectory);
@@ -43,9 +43,9 @@ class CMakeSubproject : FileItemBase
 	/// This method is called to get the data for properties in the browse properties window.
 	/// </summary>
 	/// <returns>An object that has properties that are shown in the browse properties window.</returns>
-	public override SimpleBrowseObject CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
-		return new BrowseObjectWrapper(new BrowseObject(this), Name, "CMake Project Properties");
+		return new PropertyBag2(new BrowseObject(this), Name, "CMake Project Properties");
 	}
 
 	public class BrowseObject

@@ -5,25 +5,25 @@ using System;
 /// </summary>
 class CMakeTargetItem : ProjectItemBase
 {
-	CMakeUpdatedProjectModel.CMakeTargetReference _Target;
+	ProjectModel.BuildTarget _Target;
 
-	public CMakeTargetItem(ProjectBase engine, CMakeUpdatedProjectModel.CMakeTargetReference target) : base(engine, true)
+	public CMakeTargetItem(ProjectBase engine, ProjectModel.BuildTarget target) : base(engine, true)
 	{
 		Location = ((CMakeProject)engine).CreateLocation(target.WorkingDirectory);
-		// A location without a local path becomes ItemUri.Null, so later reloads fail the path
+		// A location without a local path becomes default(FilePath), so later reloads fail the path
 		// match below.
 		if (Location.LocalPath == null)
-			Location = ItemUri.Null;
+			Location = default(FilePath);
 		Display = target.Name;
 		ItemKind = HierarchyItemKind.Project;
-		ImageIndex = DravidorVSImages.ImageIndex.CMake;
-		ExpandedImageIndex = DravidorVSImages.ImageIndex.CMake;
+		ImageIndex = ProjectHost.ImageIndex.CMake;
+		ExpandedImageIndex = ProjectHost.ImageIndex.CMake;
 		LoadProjectData(target);
 	}
 
 	public override bool LoadProjectData(object data)
 	{
-		var target = data as CMakeUpdatedProjectModel.CMakeTargetReference;
+		var target = data as ProjectModel.BuildTarget;
 		if (target == null)
 			return false;
 

@@ -1,4 +1,4 @@
-using lj.Message.Reply;
+using static CMakeServerClient.Message.Reply;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -6,9 +6,9 @@ using System.Linq;
 /// Tree node for a CMake target. Its base-class hooks are forwarded to the project's source-file
 /// operations.
 /// </summary>
-class CMakeTargetItem : TargetItemBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>, IBrowseItem
+class CMakeTargetItem : TargetItemBase<CMakeProject, ProjectHost.ImageIndex, CodeModel.Target>, IBrowseItem
 {
-    public CMakeTargetItem(CMakeProject project, BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.SourceEntry entry, OwnerInfo owner) : base(project, entry, owner)
+    public CMakeTargetItem(CMakeProject project, SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CodeModel.Target>.FileNode entry, OwnerInfo owner) : base(project, entry, owner)
     {
     }
 
@@ -17,12 +17,12 @@ class CMakeTargetItem : TargetItemBase<CMakeProject, HierarchyImages.ImageIndex,
     /// </summary>
     protected override bool IsTargetValid => Project.HasBackingItem(Entry);
 
-    protected override ActionResult CreateTargetInfo(BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.SourceEntry entry)
+    protected override FileOperation CreateTargetInfo(SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CodeModel.Target>.FileNode entry)
     {
         return Project.DeleteSourceFile(entry);
     }
 
-    protected override ActionResult CreateOwner(BackendObjectBase<CMakeProject, HierarchyImages.ImageIndex, CodeModel.Target>.SourceEntry entry, string newName)
+    protected override FileOperation CreateOwner(SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CodeModel.Target>.FileNode entry, string newName)
     {
         return Project.RenameSourceFile(entry, newName);
     }

@@ -5,8 +5,8 @@ using MeldeTia.Tools;
 using VisualGDB.Backend.AdvancedProjectHelpers;
 using VisualGDB.Backend.Subsystems.Debugging;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
-using CodeModel = nm.Message.Reply.CodeModel;
-using TargetTree = ProjectTree<CMakeProject, ImageListKeys.ImageIndex, nm.Message.Reply.CodeModel.Target>;
+using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
+using TargetTree = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
 
 internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseNode
 {
@@ -55,16 +55,16 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         switch (targetType ?? "")
         {
             case "EXECUTABLE":
-                imageIndex = ImageListKeys.ImageIndex.File_Application;
+                imageIndex = ProjectHost.ImageIndex.File_Application;
                 break;
             case "SHARED_LIBRARY":
-                imageIndex = ImageListKeys.ImageIndex.File_SharedLibrary;
+                imageIndex = ProjectHost.ImageIndex.File_SharedLibrary;
                 break;
             case "STATIC_LIBRARY":
-                imageIndex = ImageListKeys.ImageIndex.File_StaticLibrary;
+                imageIndex = ProjectHost.ImageIndex.File_StaticLibrary;
                 break;
             default:
-                imageIndex = ImageListKeys.ImageIndex.File_Gear;
+                imageIndex = ProjectHost.ImageIndex.File_Gear;
                 break;
         }
 
@@ -204,7 +204,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
     /// Targets with no canonical file are reported as kind e, and those with a file as kind a;
     /// HasFile tests the same condition.
     /// </summary>
-    public ConfigKind CanonicalLocationKind => Target?.CanonicalLocation.File == null ? ConfigKind.e : ConfigKind.a;
+    public ConfigureResult CanonicalLocationKind => Target?.CanonicalLocation.File == null ? ConfigureResult.e : ConfigureResult.a;
 
     public bool HasFile => Target?.CanonicalLocation.File != null;
 
@@ -261,7 +261,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         public string DefiningListFile => _Item.Target.crossReferences?.backtrace?.FirstOrDefault()?.path ?? "(unknown)";
     }
 
-    public partial class TargetDebugSettingsObject : r5
+    public partial class TargetDebugSettingsObject : SettingsPageBase
     {
         private readonly CMakeTargetItem _Target;
 
@@ -279,13 +279,13 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         {
         }
 
-        [nq1("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
+        [PropertyDisplay("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
         public string DebuggedApplication => _Target.k.i;
 
-        [nq1("Command Line Arguments", "Specifies the arguments to the target. The be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
+        [PropertyDisplay("Command Line Arguments", "Specifies the arguments to the target. The be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
         public string DebugArguments { get => _Settings.Arguments; set => _Settings.Arguments = value; }
 
-        [nq1("Working Directory", "Specifies the working directory when launching the target. Will be subsitituted to $(SelectedCMakeTargetLaunchDir) when this target is debugged. Empty value defaults to the directory where the target is located.")]
+        [PropertyDisplay("Working Directory", "Specifies the working directory when launching the target. Will be subsitituted to $(SelectedCMakeTargetLaunchDir) when this target is debugged. Empty value defaults to the directory where the target is located.")]
         public string WorkingDirectory { get => _Settings.WorkingDirectory; set => _Settings.WorkingDirectory = value; }
 
         public void EndCommit()
@@ -306,7 +306,7 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         }
     }
 
-    public partial class TargetDeploymentSettingsObject : r5
+    public partial class TargetDeploymentSettingsObject : SettingsPageBase
     {
         private readonly CMakeTargetItem _Target;
 
@@ -321,19 +321,19 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
         {
         }
 
-        [nq1("Build Path", "Specifies the path to the target on the build machine.")]
+        [PropertyDisplay("Build Path", "Specifies the path to the target on the build machine.")]
         public string BuildPath => _Target.k.i;
 
-        [nq1("Deployment Path", "Specifies the path where the target will be deployed.")]
+        [PropertyDisplay("Deployment Path", "Specifies the path where the target will be deployed.")]
         public string DeploymentPath { get => _Settings.Path ?? "$(DeployDir)/%(FileName)"; set => _Settings.Path = value; }
 
-        [nq1("Deployment Mode", "Specifies how the target will be deployed.")]
+        [PropertyDisplay("Deployment Mode", "Specifies how the target will be deployed.")]
         public RemoteDebugSubsystemSettings.DeploymentCondition DeploymentMode { get => _Settings.Mode; set => _Settings.Mode = value; }
 
-        [nq1("Deploy If Not Referenced", "If this setting is enabled, the target will be deployed even if it's not referenced by the target that is being debugged.")]
+        [PropertyDisplay("Deploy If Not Referenced", "If this setting is enabled, the target will be deployed even if it's not referenced by the target that is being debugged.")]
         public bool DeployIfNotSpecificallyReferenced { get => _Settings.DeployIfNotSpecificallyReferenced; set => _Settings.DeployIfNotSpecificallyReferenced = value; }
 
-        [nq1("Deploy Versioned Binaries", "If this setting is enabled, the versioned copy of the library (libNAME.so.version) will be deployed as well.")]
+        [PropertyDisplay("Deploy Versioned Binaries", "If this setting is enabled, the versioned copy of the library (libNAME.so.version) will be deployed as well.")]
         public bool DeployVersionedBinaries { get => !_Settings.DoNotDeployVersionedBinaries; set => _Settings.DoNotDeployVersionedBinaries = !value; }
 
         public void EndCommit()

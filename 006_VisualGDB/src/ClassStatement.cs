@@ -7,13 +7,13 @@ using CppEngine.Statements;
 /// </summary>
 public class TypedefStatement: Statement
 {
-	public TypedefStatement(Tokens.Token keyword, Statement inner)
+	public TypedefStatement(TokenTypes.Token keyword, Statement inner)
 	{
 		this.keyword = keyword;
 		this.inner = inner;
 	}
 
-	internal static TypedefStatement Parse(Parser s)
+	internal static TypedefStatement Parse(StatementReader s)
 	{
 		if(s.r.g != "typedef")
 			throw new ParseException(s.r, "Expected a 'typedef' keyword");
@@ -50,9 +50,9 @@ public class TypedefStatement: Statement
 		return new TypedefStatement(keyword, si);
 	}
 
-	public override Tokens.Token StartToken { get { return keyword; } }
+	public override TokenTypes.Token StartToken { get { return keyword; } }
 
-	public override Tokens.Token EndToken { get { return inner.EndToken; } }
+	public override TokenTypes.Token EndToken { get { return inner.EndToken; } }
 
 	public override IEnumerable<Statement> GetChildren()
 	{
@@ -72,17 +72,17 @@ public class TypedefStatement: Statement
 		}
 	}
 
-	Tokens.Token keyword;
+	TokenTypes.Token keyword;
 	Statement inner;
 }
 
 public class EnumStatement: Statement
 {
-	public EnumStatement(Tokens.Token keyword, 
+	public EnumStatement(TokenTypes.Token keyword, 
 							Declarator name, 
-							InitializerList body,
+							BraceInitializer body,
 							Declarator baseType,
-							Tokens.Token terminator)
+							TokenTypes.Token terminator)
 	{
 		this.keyword = keyword;
 		this.name = name;
@@ -91,7 +91,7 @@ public class EnumStatement: Statement
 		this.terminator = terminator;
 	}
 
-	public override Tokens.Token StartToken
+	public override TokenTypes.Token StartToken
 	{
 		get 
 		{
@@ -99,7 +99,7 @@ public class EnumStatement: Statement
 		}
 	}
 
-	public override Tokens.Token EndToken
+	public override TokenTypes.Token EndToken
 	{
 		get 
 		{
@@ -112,7 +112,7 @@ public class EnumStatement: Statement
 		yield break;
 	}
 
-	internal static EnumStatement Parse(Parser s)
+	internal static EnumStatement Parse(StatementReader s)
 	{
 		var keyword = s.r;
 
@@ -131,11 +131,11 @@ public class EnumStatement: Statement
 		if(name == null)
 			return null;
 
-		InitializerList body = null;
+		BraceInitializer body = null;
 
 		if(s.r.g == "{")
 		{
-			body = InitializerList.f(default(Tokens.Token), s);
+			body = BraceInitializer.ParseBraceInitializer(default(TokenTypes.Token), s);
 
 			if(body == null)
 				return null;
@@ -169,16 +169,16 @@ public class EnumStatement: Statement
 			// body.
 			var linebreaks = editor.d_2 == LineMode.g? formattingSettings.NewLines.NewTypes: formattingSettings.NewLines.Types;
 
-			body.d(this, formattingSettings, null, currentLevel, editor, formattingSettings.Spacing.EnumValueAlignment, linebreaks);
+			body.FormatItems(this, formattingSettings, null, currentLevel, editor, formattingSettings.Spacing.EnumValueAlignment, linebreaks);
 		}
 
 		if(baseType != null)
 			baseType.c_2(this, null, formattingSettings, currentLevel, editor);
 	}
 
-	Tokens.Token keyword;
+	TokenTypes.Token keyword;
 	Declarator name;
-	InitializerList body;
+	BraceInitializer body;
 	Declarator baseType;
-	Tokens.Token terminator;
+	TokenTypes.Token terminator;
 }

@@ -19,7 +19,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 {
 	private readonly BspPackageCache m_PackageManager;
 
-	public EmbeddedCMakeProjectModel(sa tracker, VisualGDBProjectSettings2 settings) : base(tracker, settings)
+	public EmbeddedCMakeProjectModel(ProjectHost tracker, VisualGDBProjectSettings2 settings) : base(tracker, settings)
 	{
 		m_PackageManager = new BspPackageCache();
 		s4 = new ModelItemViewFactory();
@@ -225,7 +225,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		}
 	}
 
-	protected override b52 BuildTargetModel(ProjectModel model, bool addingToExistingModel, q52 controller, yy buildHistory)
+	protected override b52 BuildTargetModel(ProjectModel model, bool addingToExistingModel, q52 controller, BuildPaths buildHistory)
 	{
 		try
 		{
@@ -407,7 +407,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		vg.o("The project structure has been updated successfully.");
 	}
 
-	public override bool IsVisibleInTree(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder filter)
+	public override bool IsVisibleInTree(SourceNodeBase<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.FileNode filter)
 	{
 		if (!base.IsVisibleInTree(filter))
 			return false;
@@ -495,7 +495,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		return base.GetItemDirectory(m, migratedMkFile, forHeader);
 	}
 
-	public override bool IsDirectoryNode(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder filter)
+	public override bool IsDirectoryNode(SourceNodeBase<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.FileNode filter)
 	{
 		if (filter.j is ProjectModel.SourceEntry entry)
 		{
@@ -505,7 +505,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		return false;
 	}
 
-	public override void CopyFileIntoProject(ItemSet<ProjectContext, sa.ImageIndex, ProjectModel.SourceEntry>.Folder command)
+	public override void CopyFileIntoProject(SourceNodeBase<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.FileNode command)
 	{
 		// A file shown under a BSP-based node is copied next to the first executable that
 		// references that BSP. It is added to that executable's sources, and the original file is
@@ -541,7 +541,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 
 	private class ModelItemViewFactory : NodeFactory
 	{
-		public override ItemView CreateNode(ProjectContext context, ItemBase item)
+		public override IProjectNode2 CreateNode(ProjectContext context, BuildRequest3 item)
 		{
 			var project = (EmbeddedCMakeProjectModel)context;
 			if (item is tj1 groupItem)

@@ -5,56 +5,56 @@ using MeldeTia.Tools;
 /// Tree node for an embedded resource file; a resource with no owning target is shown as declared
 /// but unused.
 /// </summary>
-class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEditableItem
+class EmbeddedResourceItem : ProjectItemBase, IFileSource<ProjectModel.BuildTarget>, IEditableItem
 {
-    private ResourceEntry _Resource;
+    private SourceFileEntry2 _Resource;
 
-    public ResourceEntry Resource
+    public SourceFileEntry2 Resource
     {
         get { return _Resource; }
         private set { _Resource = value; }
     }
 
-    public EmbeddedResourceItem(EmbeddedCMakeProject project, ResourceEntry extension) : base(project, false)
+    public EmbeddedResourceItem(EmbeddedCMakeProject project, SourceFileEntry2 extension) : base(project, false)
     {
         Resource = extension;
         Refresh(extension);
-        c_6 = zz.ImageIndex.File_Generic;
+        c_6 = ProjectHost.ImageIndex.File_Generic;
         d_4 = new ResourceCommands(this);
     }
 
-    public di.ComponentRef Target
+    public ProjectModel.BuildTarget Target
     {
-        get { return Resource.e; }
+        get { return Resource.Target; }
     }
 
-    public di.ComponentRef OwnerItem
+    public ProjectModel.BuildTarget OwnerItem
     {
-        get { return (Resource?.e?.h1 as CMakeTargetModels.EmbeddedTargetReference)?.b; }
+        get { return (Resource?.Target?.h1 as ProjectConfigurations.EmbeddedTargetReference)?.b; }
     }
 
     public override bool Refresh(object aValue)
     {
-        var ext = aValue as ResourceEntry;
+        var ext = aValue as SourceFileEntry2;
         if (ext != null)
         {
             Resource = ext;
             // The URI uses the resource file path, so renaming the file changes the node identity.
-            v = new ItemUri(ext.d.c, PathUtils.NormalizePath(ext.d.c), false);
+            v = new FilePath(ext.FullPath, PathUtils.NormalizePath(ext.FullPath), false);
             if (OwnerItem != null)
             {
                 c1 = OwnerItem.dwf.name;
-                c_6 = zz.ImageIndex.File_Application;
+                c_6 = ProjectHost.ImageIndex.File_Application;
             }
             else
             {
-                c_6 = zz.ImageIndex.File_Generic;
+                c_6 = ProjectHost.ImageIndex.File_Generic;
                 // Display mode 0 shows the resource name; any other mode shows the alternative
                 // name.
                 if ((int)IdeHost.h2.l_2.CMake.ResourceDisplayMode == 0)
-                    c1 = ext.c;
+                    c1 = ext.Name;
                 else
-                    c1 = ext.d.e;
+                    c1 = ext.FileName;
             }
             return true;
         }
@@ -109,7 +109,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
     {
         PropertyBag2 properties = new PropertyBag2(new BrowseObject(this), a_4, "Resource Properties");
         i2.PropertyHandle handle;
-        properties.h = ccw.r6.c(this, null, out handle);
+        properties.AdditionalProperties = ccw.r6.c(this, null, out handle);
         return properties;
     }
 
@@ -143,7 +143,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
         }
     }
 
-    private class ResourceCommands : Command
+    private class ResourceCommands : CommandHandlerBase
     {
         private readonly EmbeddedResourceItem _Item;
 
@@ -157,7 +157,7 @@ class EmbeddedResourceItem : ProjectItemBase, IFileSource<di.ComponentRef>, IEdi
             get { return ItemCommand.ResourceItemMenu; }
         }
 
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
             {

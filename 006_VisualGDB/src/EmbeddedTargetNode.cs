@@ -368,7 +368,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		foreach (KeyValuePair<string, string> pair in summary.Configuration.EnsureNotNull<KeyValuePair<string, string>>())
 			args.Add(pair.Key + "=" + pair.Value);
 
-		parser.o(insertionPoint != null ? ExecutionMode.Sequential : ExecutionMode.Parallel, insertionPoint, new QueryDefinition("import_framework", args.ToArray()), out int _);
+		parser.InsertStatement(insertionPoint != null ? ExecutionMode.Sequential : ExecutionMode.Parallel, insertionPoint, new QueryDefinition("import_framework", args.ToArray()), out int _);
 		// The imported framework is dropped from the profile's references so it is not also pulled
 		// in through the BSP.
 		profile.ReferencedFrameworks = profile.ReferencedFrameworks?.Except(new[] { summary.Framework.ID ?? "", summary.Framework.ClassID ?? "" }).ToArray();
@@ -481,7 +481,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			// Distinct prevents a file from being listed twice when it is added again.
 			UpdateFrameworkPackage(baseDir, framework.ToolchainName, fw => fw.AdditionalSourceFiles = fw.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
 
-			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.f, CMakeEditManager.TargetEditFlags.a);
+			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.SourceList, CMakeEditManager.TargetEditFlags.AllowIncompleteProperties);
 			((CMakeEditManager.TargetEditSettings)editable).g.AddRange(files.Select(r => r.m));
 			if (folder != null)
 				foreach (ChildItemNode file in files)
@@ -652,7 +652,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				RenameFileEntries(ref fw.AdditionalHeaderFiles, frameworkPath, newName);
 			});
 
-			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.f, CMakeEditManager.TargetEditFlags.a);
+			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.SourceList, CMakeEditManager.TargetEditFlags.AllowIncompleteProperties);
 			FileOperation operation = new FileOperation
 			{
 				Source = FilePath.FromRaw(file.FullPath),
@@ -726,7 +726,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 					throw new Exception("Failed to download TinyEmbeddedTest");
 				}
 			}
-			AddLinkDependencies(project.i4(cmakeFile), "", "find_test_framework(ID " + framework.ID + ")", null, null, CMakeEditManager.RefreshOptions.b);
+			AddLinkDependencies(project.i4(cmakeFile), "", "find_test_framework(ID " + framework.ID + ")", null, null, CMakeEditManager.RefreshOptions.NoConfirmation);
 		}
 
 		StringBuilder stringBuilder = new StringBuilder();
@@ -764,14 +764,14 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				{
 					var sampleFile = new CMakeEditManager.SourceArgument
 					{
-						a = Path.GetFileName(text4).Replace("$$PROJECTNAME$$", CMakeEditManager.r),
-						b = File.ReadAllText(text4)
+						NameTemplate = Path.GetFileName(text4).Replace("$$PROJECTNAME$$", CMakeEditManager.r),
+						ContentTemplate = File.ReadAllText(text4)
 					};
 					item.Add(sampleFile);
 				}
 			}
 		}
-		AddLinkDependencies(project.i4(cmakeFile), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)", item.ToArray(), null, CMakeEditManager.RefreshOptions.b);
+		AddLinkDependencies(project.i4(cmakeFile), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)", item.ToArray(), null, CMakeEditManager.RefreshOptions.NoConfirmation);
 	}
 
 	public void AddResourceDirectory(ProjectModel.BuildTarget target)
@@ -800,8 +800,8 @@ internal class EmbeddedTargetNode : CMakeEditManager
 						break;
 					}
 				}
-				var query = new QueryDefinition("add_embedded_resource", new[] { "NAME", name, "SOURCE", file.l.Replace('\\', '/'), "TARGETS", GetTargetDisplayName(target) }) { a = true };
-				parser.o(ExecutionMode.Parallel, null, query, out int _);
+				var query = new QueryDefinition("add_embedded_resource", new[] { "NAME", name, "SOURCE", file.l.Replace('\\', '/'), "TARGETS", GetTargetDisplayName(target) }) { IsExtensionCommand = true };
+				parser.InsertStatement(ExecutionMode.Parallel, null, query, out int _);
 				// A refresh is started after each resource is added, not once after the loop.
 				project.t5();
 			}
@@ -815,8 +815,8 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			throw new Exception("The project does not contain other executable targets. Please add it via project context menu first.");
 		EmbedTargetOutputWindow.Result result = EmbedTargetOutputWindow.Run(candidates.ArraySelect(r => r.Info.name), target.Info.name);
 		var parser = LoadCMakeFile(target.Session.c.b) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.c.b}");
-		var query = new QueryDefinition("embed_target_output", new[] { "FROM_TARGET", result.SourceTarget ?? throw new Exception("Missing source target"), "IN_TARGETS", GetTargetDisplayName(target), "SECTION", result.SectionName }) { a = true };
-		parser.o(ExecutionMode.Parallel, null, query, out int _);
+		var query = new QueryDefinition("embed_target_output", new[] { "FROM_TARGET", result.SourceTarget ?? throw new Exception("Missing source target"), "IN_TARGETS", GetTargetDisplayName(target), "SECTION", result.SectionName }) { IsExtensionCommand = true };
+		parser.InsertStatement(ExecutionMode.Parallel, null, query, out int _);
 		project.t5();
 	}
 

@@ -11,13 +11,13 @@ using VisualGDB.Common_GUI.WPF;
 using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF;
 using VisualGDB.GUI.WPF;
 
-internal partial class EspIdfComponentProvider : q72
+internal partial class EspIdfComponentProvider : ProjectOperationsBase
 {
 	private readonly Dictionary<string, MakefileSession> makefileSessions;
 	private readonly HashSet<string> sourceDirs;
 	private readonly ProjectContext host;
 
-	public cj2 CreateComponentSettings(ProjectConfiguration configuration, VariableSpec spec)
+	public cj2 CreateComponentSettings(ProjectItem configuration, VariableSpec spec)
 	{
 		ComponentInfo info = GetComponentInfo(configuration);
 		MakefileSession session = GetMakefileSession(info.makefile);
@@ -119,12 +119,12 @@ internal partial class EspIdfComponentProvider : q72
 		host.z1(true);
 	}
 
-	private MakefileEditResult ClassifyEntryForInsertion(MakefileReader.MakefileVariable entry)
+	private LineClassification ClassifyEntryForInsertion(MakefileReader.MakefileVariable entry)
 	{
 		MakefileReader.i include = entry as MakefileReader.i;
 		if (include == null || include.a() != MakefileReader.s1.h || !include.f().EndsWith("/project.mk"))
-			return MakefileEditResult.d;
-		return MakefileEditResult.c;
+			return LineClassification.Unclassified;
+		return LineClassification.InsertBefore;
 	}
 
 	public void DeleteComponent(un component, bool deletePhysically)
@@ -160,15 +160,15 @@ internal partial class EspIdfComponentProvider : q72
 	/// Same rule as ClassifyEntryForInsertion: includes ending in "/project.mk" return c,
 	/// everything else d.
 	/// </summary>
-	public static MakefileEditResult ClassifyEntry(MakefileReader.MakefileVariable entry)
+	public static LineClassification ClassifyEntry(MakefileReader.MakefileVariable entry)
 	{
 		MakefileReader.i include = entry as MakefileReader.i;
 		if (include == null || include.a() != MakefileReader.s1.h || !include.f().EndsWith("/project.mk"))
-			return MakefileEditResult.d;
-		return MakefileEditResult.c;
+			return LineClassification.Unclassified;
+		return LineClassification.InsertBefore;
 	}
 
-	public ComponentVariable GetVariable(ProjectPath makefile, string name, Func<MakefileReader.MakefileVariable, MakefileEditResult> classifier = null, MakefileReader.MakefileVariableKind kind = MakefileReader.MakefileVariableKind.e)
+	public ComponentVariable GetVariable(ProjectPath makefile, string name, Func<MakefileReader.MakefileVariable, LineClassification> classifier = null, MakefileReader.MakefileVariableKind kind = MakefileReader.MakefileVariableKind.e)
 	{
 		MakefileSession session = GetMakefileSession(makefile);
 		return session.GetOrAddVariable(name, kind, classifier, true, null);
@@ -197,7 +197,7 @@ internal partial class EspIdfComponentProvider : q72
 		host = context;
 	}
 
-	protected override string GetItemPath(ProjectConfiguration item)
+	protected override string GetItemFullPath(ProjectItem item)
 	{
 		// Prefers the path of the component that owns a build configuration, falling back to the
 		// item's own path.
@@ -211,7 +211,7 @@ internal partial class EspIdfComponentProvider : q72
 		return path;
 	}
 
-	private static fz2.e FindComponent(ProjectConfiguration item)
+	private static fz2.e FindComponent(ProjectItem item)
 	{
 		fz2.e component = (item as BuildConfiguration)?.e?.a;
 		if (component == null)
@@ -224,7 +224,7 @@ internal partial class EspIdfComponentProvider : q72
 		return component;
 	}
 
-	public ComponentInfo GetComponentInfo(ProjectConfiguration item)
+	public ComponentInfo GetComponentInfo(ProjectItem item)
 	{
 		fz2.e component = FindComponent(item);
 		if (component == null)
@@ -240,7 +240,7 @@ internal partial class EspIdfComponentProvider : q72
 		return new ComponentInfo { component = component, c = record, name = directory, makefile = makefile };
 	}
 
-	protected override void ConfirmDelete(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, string newName, out bool handled)
+	protected override void ConfirmDelete(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, string newName, out bool handled)
 	{
 		// A non-null newName means a rename, which is passed on directly without confirmation or
 		// makefile edits.
@@ -307,7 +307,7 @@ internal partial class EspIdfComponentProvider : q72
 		return relativePath.Replace('\\', '/');
 	}
 
-	protected override void OnRemoveFiles(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.q1 folder, string oldName, string newName, l11[] files)
+	protected override void MoveItem(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldName, string newName, l11[] files)
 	{
 		// ".." would point outside the project; removing that would touch directories the project
 		// does not own.
@@ -368,7 +368,7 @@ internal partial class EspIdfComponentProvider : q72
 		sourceDirs.Clear();
 	}
 
-	public override void AddSourceItems(ProjectConfiguration configuration, l11[] files, oa options, VirtualSourceFolder folder)
+	public override void AddItems(ProjectItem configuration, l11[] files, oa options, VirtualSourceFolder folder)
 	{
 		// Edits are refused while the code model refreshes, since the directory lists would be
 		// rebuilt under them.
@@ -426,9 +426,9 @@ internal partial class EspIdfComponentProvider : q72
 		host.l1();
 	}
 
-	public override bool IsEditableItem(ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>.k item, out u51 info)
+	public override bool GetItemCategory(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, out u51 info)
 	{
-		if (!base.IsEditableItem(item, out info))
+		if (!base.GetItemCategory(item, out info))
 			return false;
 
 		string name = PathUtils.GetFileName(item.c).ToLower();
@@ -507,7 +507,7 @@ internal partial class EspIdfComponentProvider : q72
 		/// Variables are cached per session by name only; a second call with a different kind,
 		/// classifier or filter returns the first result unchanged.
 		/// </summary>
-		public ComponentVariable GetOrAddVariable(string name, MakefileReader.MakefileVariableKind kind, Func<MakefileReader.MakefileVariable, MakefileEditResult> classifier = null, bool create = true, Predicate<MakefileReader.e1> filter = null)
+		public ComponentVariable GetOrAddVariable(string name, MakefileReader.MakefileVariableKind kind, Func<MakefileReader.MakefileVariable, LineClassification> classifier = null, bool create = true, Predicate<MakefileReader.e1> filter = null)
 		{
 			ComponentVariable variable;
 			if (variables.TryGetValue(name, out variable))
@@ -531,14 +531,14 @@ internal partial class EspIdfComponentProvider : q72
 				int line = document.e_2.Length - 1;
 				if (classifier != null)
 				{
-					MakefileEditResult result = MakefileEditResult.d;
+					LineClassification result = LineClassification.Unclassified;
 					// The first entry the classifier does not mark as d decides the insertion
 					// line; result keeps that classification for the check below.
 					line = parser.k2.FirstOrDefault(entry => (result = classifier(entry)) != 0)?.n ?? line;
 					// For c (an include ending in "/project.mk") the definition is placed one line
 					// earlier, ahead of that include, so the variable is set before the included
 					// file reads it.
-					if (result == MakefileEditResult.c)
+					if (result == LineClassification.InsertBefore)
 						line--;
 				}
 
@@ -660,7 +660,7 @@ internal partial class EspIdfComponentProvider : q72
 					lines.Add(new ValueLine(this, value));
 			}
 
-			public IEnumerable<gw> Lines
+			public IEnumerable<IListItem> Lines
 			{
 				get { return lines.ToArray(); }
 			}
@@ -680,7 +680,7 @@ internal partial class EspIdfComponentProvider : q72
 				get { return owner.variableName; }
 			}
 
-			public gw AddLine(string text)
+			public IListItem AddLine(string text)
 			{
 				modified = true;
 				ValueLine line = new ValueLine(this, text);
@@ -712,7 +712,7 @@ internal partial class EspIdfComponentProvider : q72
 				lines = values.EnsureNotNull().Select(value => new ValueLine(this, value)).ToList();
 			}
 
-			private class ValueLine : gw
+			private class ValueLine : IListItem
 			{
 				private object tag;
 				private string textValue;

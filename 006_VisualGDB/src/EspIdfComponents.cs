@@ -223,13 +223,13 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return LineClassification.InsertBefore;
 	}
 
-	public MakefileVariable GetVariable(NodeIdentifier file, string name, Func<MakefileParser.Directive, LineClassification> lineClassifier = null, MakefileParser.AssignmentOperator assignmentOperator = MakefileParser.AssignmentOperator.Default)
+	public MakefileVariable GetVariable(ChildItemNode file, string name, Func<MakefileParser.Directive, LineClassification> lineClassifier = null, MakefileParser.AssignmentOperator assignmentOperator = MakefileParser.AssignmentOperator.Default)
 	{
 		var mkFile = OpenMakefile(file);
 		return mkFile.GetOrCreateVariable(name, assignmentOperator, lineClassifier, true, null);
 	}
 
-	public MakefileDocument OpenMakefile(NodeIdentifier name)
+	public MakefileDocument OpenMakefile(ChildItemNode name)
 	{
 		MakefileDocument bmf;
 		// A cached document is reparsed when its contents became invalid, so edits never go
@@ -243,12 +243,12 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return bmf;
 	}
 
-	protected override string ResolveItemPath(ProjectItem item)
+	protected override string GetItemFullPath(ProjectItem item)
 	{
 		return (item as TargetContextInfo)?.Target?.RuleGroup?.FullPath ?? item?.FullPath;
 	}
 
-	private static BuildRules.BuildRuleGroup GetRuleGroup(ProjectItem item)
+	private static BuildGraph.BuildNode GetRuleGroup(ProjectItem item)
 	{
 		var group = (item as TargetContextInfo)?.Target?.RuleGroup;
 		if (group == null)
@@ -269,7 +269,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return CreateComponentInfo(parent);
 	}
 
-	public ComponentInfo CreateComponentInfo(BuildRules.BuildRuleGroup group)
+	public ComponentInfo CreateComponentInfo(BuildGraph.BuildNode group)
 	{
 		var afi = group.Extension as EspIdfComponentRecord ?? throw new Exception("Could not locate an IDF component record");
 
@@ -278,7 +278,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return new ComponentInfo { RuleGroup = group, Record = afi, ComponentDirectory = componentPath, ComponentMakefile = makefilePath };
 	}
 
-	protected override void OnDeleteItem(BackendObjectBase<SourceNode, ProjectHost2.ImageIndex, ProjectItem>.FileNode arg, string fullPath, out bool allowUIRefresh)
+	protected override void OnDeleteItem(SourceNodeBase<SourceNode, Images.ImageIndex, ProjectItem>.FileNode arg, string fullPath, out bool allowUIRefresh)
 	{
 		if (fullPath != null)
 		{
@@ -290,7 +290,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		allowUIRefresh = false;
 		var componentFile = GetComponentInfo((arg.Node as ProjectNodeBase)?.Item);
 		var fileDirectory = PathHelpers.GetDirectoryName(arg.Path);
-		var remainingFiles = componentFile.RuleGroup.GetRules(BuildRules.RuleKind.All)
+		var remainingFiles = componentFile.RuleGroup.GetRules(BuildGraph.BuildPhase.All)
 			.Select(rule => rule.Source.File)
 			.Where(file => StringComparer.InvariantCultureIgnoreCase.Compare(PathHelpers.GetDirectoryName(file.FullPath), fileDirectory) == 0)
 			.Select(file => file.FullPath)
@@ -341,7 +341,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		return relativePath.Replace('\\', '/');
 	}
 
-	protected override void OnRenameItem(BackendObjectBase<SourceNode, ProjectHost2.ImageIndex, ProjectItem>.FolderNode folder, string oldPath, string newPath, SourceFile[] files)
+	protected override void MoveItem(SourceNodeBase<SourceNode, Images.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldPath, string newPath, SourceFile[] files)
 	{
 		if (folder.Name == "..")
 			throw new Exception("Cannot remove directories outside the project directory. Please remove individual files instead.");
@@ -375,7 +375,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 			listVariable.Values = values.WhereNotNull().ToArray();
 	}
 
-	public override BuildTargetGroup[] UpdateTargetSources(BuildTargetGroup[] data)
+	public override TargetGroup[] UpdateTargetSources(TargetGroup[] data)
 	{
 		if (data == null)
 			return data;
@@ -384,7 +384,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		// When the base returns the same array instance, it is cloned so the returned array is a
 		// separate object from the caller's input.
 		if (arr == data)
-			arr = (BuildTargetGroup[])data.Clone();
+			arr = (TargetGroup[])data.Clone();
 		// The extra directories are set on the groups in data, which the shallow clone shares with
 		// the returned array.
 		foreach (var project in data.OfType<EspIdfTargetGroup>())
@@ -398,7 +398,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		_ExtraFilesForBuildSystem.Clear();
 	}
 
-	public override void AddSourceFolders(ProjectItem folder, SourceFile[] data, ItemInfo e, VirtualSourceFolder vsf)
+	public override void AddItems(ProjectItem folder, SourceFile[] data, ItemInfo e, VirtualSourceFolder vsf)
 	{
 		if (BuildingOrIndexing)
 			throw new Exception("The code model project is currently being refreshed and cannot be edited");
@@ -455,9 +455,9 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 		_Backend.RefreshWithDelayIfPossible();
 	}
 
-	public override bool IsEditableItem(BackendObjectBase<SourceNode, ProjectHost2.ImageIndex, ProjectItem>.FileNode e, out StatusValue reasonForFailure)
+	public override bool GetItemCategory(SourceNodeBase<SourceNode, Images.ImageIndex, ProjectItem>.FileNode e, out StatusValue reasonForFailure)
 	{
-		if (!base.IsEditableItem(e, out reasonForFailure))
+		if (!base.GetItemCategory(e, out reasonForFailure))
 			return false;
 
 		var fileName = PathHelpers.GetFileName(e.Path).ToLower();
@@ -482,7 +482,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 			}
 		}
 
-		public MakefileDocument(NodeIdentifier file, TextFileContents contents)
+		public MakefileDocument(ChildItemNode file, TextFileContents contents)
 		{
 			_Contents = contents;
 			Parser = new MakefileParser(file.FullPath, contents.Lines);
@@ -828,7 +828,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 			// Directory lists get path conversion relative to the component makefile; other lists
 			// are edited as plain text.
 			if ((_Descriptor.Name == ComponentVariables.COMPONENT_PRIV_INCLUDEDIRS.Name || _Descriptor.Name == ComponentVariables.COMPONENT_ADD_INCLUDEDIRS.Name) && _MakefileDirectory != null)
-				result = ListEditWindow.Run("Edit Directories", ExpandableListEditor.ListType.Directories, values, ';', new ListEditorCallbacks.ItemConverter(ConvertItem), new ListEditorCallbacks.ItemPreprocessor(PreprocessItem), null, null);
+				result = ListEditWindow.Run("Edit Directories", ExpandableListEditor.ListType.Directories, values, ';', new ListEditorControl.EditingHandler(ConvertItem), new ListEditorControl.TextTransformHandler(PreprocessItem), null, null);
 			else
 				result = ListEditWindow.Run("Edit List", ExpandableListEditor.ListType.Default, values, ';', null, null, null, null);
 
@@ -836,9 +836,9 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 				values = result;
 		}
 
-		private void ConvertItem(object sender, ref string value, ListEditorCallbacks.ConversionContext context)
+		private void ConvertItem(object sender, ref string value, ListEditorControl.EditorState context)
 		{
-			if (context != null && context.MakeRelative && System.IO.Path.IsPathRooted(value))
+			if (context != null && context.Handled && System.IO.Path.IsPathRooted(value))
 				value = PathUtils.GetRelativePath(_MakefileDirectory, value, false);
 
 			value = value.Replace('\\', '/');

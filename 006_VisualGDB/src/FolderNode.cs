@@ -1,9 +1,9 @@
-class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
+class FolderNode : NodeBase<ItemKey, Images.ImageIndex, ProjectItem>
 {
-    private FolderModel _Folder;
+    private SpiffsNode _Folder;
 
-    public FolderNode(ArduinoProject project, NodeProvider<ItemKey> provider, FolderModel folder)
-      : base(project, provider, folder, i1.ImageIndex.Tree, i1.ImageIndex.Tree)
+    public FolderNode(ArduinoProject project, IProjectBuilder<ItemKey> provider, SpiffsNode folder)
+      : base(project, provider, folder, Images.ImageIndex.Tree, Images.ImageIndex.Tree)
     {
         this.d_4 = new FolderCommands(this);
     }
@@ -14,8 +14,8 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
             return false;
 
         // The folder is taken from the accepted point, so the browse properties read whatever
-        // model was last accepted; a non-FolderModel point sets it to null.
-        this._Folder = point as FolderModel;
+        // model was last accepted; a non-SpiffsNode point sets it to null.
+        this._Folder = point as SpiffsNode;
         return true;
     }
 
@@ -24,7 +24,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
         return new PropertyBag2(new BrowseObject(this), a_4, "Folder Properties");
     }
 
-    public class BrowseObject : NodeBase<ItemKey, i1.ImageIndex, NodeData>.BrowseObject
+    public class BrowseObject : NodeBase<ItemKey, Images.ImageIndex, ProjectItem>.BrowseObject
     {
         private readonly FolderNode _Item;
 
@@ -35,7 +35,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
 
         private te1.SpiffsSummary Summary
         {
-            get { return _Item._Folder.a; }
+            get { return _Item._Folder.Partition; }
         }
 
         public string ImageFile
@@ -43,7 +43,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
             get { return Summary.c; }
         }
 
-        [PropertyLabel("SPIFFS Partition Offset", null)]
+        [PropertyDescription("SPIFFS Partition Offset", null)]
         public string FLASHOffset
         {
             // When d is set, its text replaces the hex offset; otherwise h is shown as eight hex
@@ -51,7 +51,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
             get { return Summary.d?.ToString() ?? string.Format("0x{0:x8}", Summary.h); }
         }
 
-        [PropertyLabel("SPIFFS Partition Size", null)]
+        [PropertyDescription("SPIFFS Partition Size", null)]
         public string FLASHSize
         {
             // Same rule as the offset: d's text wins, else i is formatted as eight hex digits.
@@ -89,7 +89,7 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
         }
     }
 
-    public class FolderCommands : NodeBase<ItemKey, i1.ImageIndex, NodeData>.k
+    public class FolderCommands : NodeBase<ItemKey, Images.ImageIndex, ProjectItem>.k
     {
         private readonly FolderNode _Owner;
 
@@ -107,14 +107,14 @@ class FolderNode : NodeBase<ItemKey, i1.ImageIndex, NodeData>
             return base.QueryFolderEnabled(action);
         }
 
-        public override void ExecuteFolderCommand(CommandArgs args, object action)
+        public override void ExecuteFolderCommand(CommandContext args, object action)
         {
             if (action is CommandId)
             {
                 CommandId de = (CommandId)action;
                 if (de == CommandId.ProgramSpiffsImage)
                 {
-                    ((ArduinoProject)_Owner.ccw).ProgramSpiffsImage(_Owner._Folder.a);
+                    ((ArduinoProject)_Owner.ccw).ProgramSpiffsImage(_Owner._Folder.Partition);
                     return;
                 }
             }

@@ -1,25 +1,26 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-abstract class GroupNode<UnderlyingType> : GroupNodeBase<UnderlyingType, LinuxKernelProject, Icons.ImageIndex, ProjectItem> where UnderlyingType : class
+abstract class GroupNode<UnderlyingType> : FileItemBase<UnderlyingType, LinuxKernelProject, Icons.ImageIndex, ProjectItem> where UnderlyingType : class
 {
 	protected GroupNode(LinuxKernelProject project, string name, Icons.ImageIndex lightIcon, Icons.ImageIndex darkIcon, UnderlyingType underlyingObject) : base(project, name, lightIcon, darkIcon, new NodeFactory(), underlyingObject, false) { }
 }
 
-class ReferencesGroupNode : GroupNode<ReferenceSource>
+class ReferencesGroupNode : GroupNode<KernelSource>
 {
-	public ReferencesGroupNode(LinuxKernelProject project, ReferenceSource source) : base(project, "Referenced Kernel", Icons.ImageIndex.Reference, Icons.ImageIndex.Reference, source)
+	public ReferencesGroupNode(LinuxKernelProject project, KernelSource source) : base(project, "Referenced Kernel", Icons.ImageIndex.Reference, Icons.ImageIndex.Reference, source)
 	{
 		this.i = new ProjectPath("vkrnl://references");
 	}
 
-	protected override string GetDisplayName(ReferenceSource source)
+	protected override string GetDisplayName(KernelSource source)
 	{
 		return "References";
 	}
 
-	protected override IEnumerable<ProjectItemProvider> GetChildren(ReferenceSource source)
+	protected override IEnumerable<BuildRequest3> GetChildren(KernelSource source)
 	{
 		// Yields no child at all when the reference or its provider is null, instead of a null
 		// entry.
@@ -40,11 +41,11 @@ class ModulesGroupNode : GroupNode<ModuleSource>
 		return "In-tree Modules";
 	}
 
-	protected override IEnumerable<ProjectItemProvider> GetChildren(ModuleSource source)
+	protected override IEnumerable<BuildRequest3> GetChildren(ModuleSource source)
 	{
 		// Module children are grouped by path only when the project setting asks for it; the empty
 		// string is the base path for that grouping.
-		return this.h(this.u.ModeSettings.GroupModulesByPaths, "", source.a.b.Cast<ProjectItemProvider>(), bmw?.a, null);
+		return this.h(this.u.ModeSettings.GroupModulesByPaths, "", source.a.b.Cast<BuildRequest3>(), bmw?.a, null);
 	}
 }
 
@@ -104,7 +105,7 @@ class KernelReleaseNode : KernelNodeBase
 		return true;
 	}
 
-	public override np2 CreateBrowseObject()
+	public override BrowseNode CreateBrowseObject()
 	{
 		return new s9(new KernelReleaseBrowseObject(this), h_2, "Kernel Release");
 	}

@@ -4,9 +4,8 @@ using System.Collections.Generic;
 /// A set of files shown as one folder of the project tree (e.g. the sources of a target): its
 /// identity, name and place among its siblings, its icon and templates, and its files.
 /// </summary>
-internal interface IItemBase : IItemExpandable
+internal interface IItemBase : BuildRequest3, IItemExpandable
 {
-	string UniqueID { get; }
 	string DisplayName { get; }
 	/// <summary>
 	/// Folders with a lower value are listed first; the files of a folder share its value.

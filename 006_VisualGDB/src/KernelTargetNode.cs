@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.Backend.AdvancedProjectHelpers;
-using KernelItemDescriptor = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemDescriptor;
-using KernelItemGroup = TreeNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.ItemGroup;
+using KernelItemDescriptor = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FileNode;
+using KernelItemGroup = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FilterCategoryNode;
 using MeldeTia.Tools;
 
 internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
@@ -117,7 +117,7 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 		return new BrowseObject(Project, this);
 	}
 
-	public override BrowseNode CreateDescriptor()
+	public override BrowseObjectBase CreateDescriptor()
 	{
 		ObjectDescriptor descriptor = new ObjectDescriptor(GetBrowseObject(), DisplayText, "Kernel Target Properties");
 		List<SettingItem> settings = new List<SettingItem>();
@@ -222,7 +222,7 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 		readonly KernelTargetNode _Item;
 	}
 
-	private class KernelTargetCommandHandler : ItemCommandBase<KernelProject, ProjectItem>
+	private class KernelTargetCommandHandler : ItemCommandHandler<KernelProject, ProjectItem>
 	{
 		public KernelTargetCommandHandler(KernelProject project, ProjectItem item) : base(project, item, null)
 		{

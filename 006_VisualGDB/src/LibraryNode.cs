@@ -15,9 +15,9 @@ class LibraryNode : ProjectNodeBase, IProjectConfig
 		z_2 = new LibraryActionHandler(project, folder);
 	}
 
-	protected override o7[] CreateChildItems()
+	protected override BuildTarget[] CreateChildItems()
 	{
-		return new o7[0];
+		return new BuildTarget[0];
 	}
 
 	protected override object CreateBrowseObject()
@@ -29,10 +29,10 @@ class LibraryNode : ProjectNodeBase, IProjectConfig
 	{
 		get
 		{
-			// A library with no path is shown with status e rather than as available.
+			// A library with no path is shown as Missing rather than as available.
 			if (Library?.b == null)
-				return StatusValue.e;
-			return StatusValue.a;
+				return StatusValue.Missing;
+			return StatusValue.Present;
 		}
 	}
 
@@ -103,7 +103,7 @@ class LibraryNode : ProjectNodeBase, IProjectConfig
 			return base.QueryStatus(command);
 		}
 
-		public override void Execute(dd context, object command)
+		public override void Execute(EventSender context, object command)
 		{
 			if (command is CommandId id && id == CommandId.a)
 			{

@@ -15,10 +15,10 @@ using VisualGDB.Linux_Packages;
 using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.Subsystems;
 using VisualGDB.Wizard.Toolchains;
-using KernelItems = ListItemBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
+using KernelItems = SourceNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectItem>;
 using MeldeTia.Tools;
 
-internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorkspaceProject, IDisposable, IKernelProject, IImageListSource, ITargetAdapter<ProjectItem>
+internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IAsyncLifecycle, IDisposable, IKernelProject, IImageListSource, ITargetAdapter<ProjectItem>
 {
     public class DefaultConfiguration : BaseProjectConfiguration
     {
@@ -44,7 +44,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         }
     }
 
-    class IntelliSenseProvider : IntelliSenseProviderBase
+    class IntelliSenseProvider : CodeModelBuilderBase
     {
         bool ProcessIDE_Level_ConfigFile
         {
@@ -206,7 +206,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         public ChangeKind? Kind;
     }
 
-    class ProjectChangedArgs : ProjectStatusEventArgs
+    class ProjectChangedArgs : ProjectEventArgs
     {
         public ChangeKind Kind;
     }
@@ -235,7 +235,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
 
     public ImageList IconList
     {
-        get { return ((MyNodeIconsProvider)_nodeIconsProvider).List; }
+        get { return _nodeIconsProvider.IconList; }
     }
 
     public override IDELevelProjectInfoForDebugging CreateDebugProjectInfo()
@@ -259,7 +259,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
 
     public event ProjectModifiedHandler Modified;
 
-    internal static IWorkspaceProject OpenProject(Icons icons, string fileName)
+    internal static IAsyncLifecycle OpenProject(Icons icons, string fileName)
     {
         // The extension test is case-sensitive; other files are loaded as kernel project settings.
         if (fileName.EndsWith(".vkrnlrelease"))
@@ -269,7 +269,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return new LinuxKernelProject(icons, settings);
     }
 
-    public event EventHandler<ProjectStatusEventArgs> StatusChanged;
+    public event EventHandler<ProjectEventArgs> StatusChanged;
 
     public void Reload()
     {
@@ -448,7 +448,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
 
     public void NotifyChanged(ChangeKind kind)
     {
-        EventHandler<ProjectStatusEventArgs> handler = StatusChanged;
+        EventHandler<ProjectEventArgs> handler = StatusChanged;
         if (handler == null)
             return;
 
@@ -458,7 +458,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         handler(this, args);
     }
 
-    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(BaseProjectConfiguration customConfig, ProjectStatusEventArgs args)
+    protected override IDELevelProjectInfoForBuilding CreateBuildInfo(BaseProjectConfiguration customConfig, ProjectEventArgs args)
     {
         var ev = args as ProjectChangedArgs;
         return new BuildProjectInfo { Kind = ev?.Kind };
@@ -498,12 +498,12 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         }
     }
 
-    public bool CanUploadNode(KernelItems.FileEntry arg)
+    public bool CanUploadNode(KernelItems.FileNode arg)
     {
         return arg.OwnerNode != null;
     }
 
-    public static bool IsMakefileNode(KernelItems.FileEntry arg)
+    public static bool IsMakefileNode(KernelItems.FileNode arg)
     {
         return PathUtils.GetFileName(arg?.FullPath) == "Makefile";
     }
@@ -512,7 +512,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
     /// Uploads only when there is no remote control object. Afterwards, unless a refresh is already
     /// running, it refreshes Makefile nodes and restarts configuration.
     /// </summary>
-    public void UploadFile(KernelItems.FileEntry arg)
+    public void UploadFile(KernelItems.FileNode arg)
     {
         string projectFile = arg.FullPath;
         try
@@ -761,7 +761,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return PathUtils.Combine(directory, fileName);
     }
 
-    public ItemChangeResult RenameItem(KernelItems.FileEntry entry, string newName)
+    public FileOperation RenameItem(KernelItems.FileNode entry, string newName)
     {
         KernelTargetNode node = entry.OwnerNode as KernelTargetNode;
         if (node == null)
@@ -778,7 +778,7 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IWorksp
         return _remoteControl.FileExists(filePath.Path);
     }
 
-    public ItemChangeResult DeleteItem(KernelItems.FileEntry entry)
+    public FileOperation DeleteItem(KernelItems.FileNode entry)
     {
         KernelTargetNode node = entry.OwnerNode as KernelTargetNode;
         if (node == null)

@@ -27,7 +27,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		_Project = project;
 	}
 
-	public override void AddFiles(ProjectItem item, SourceFile[] files, ItemInfo info, VirtualSourceFolder folder)
+	public override void AddItems(ProjectItem item, SourceFile[] files, ItemInfo info, VirtualSourceFolder folder)
 	{
 		base.f();
 
@@ -59,7 +59,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		_Project.x();
 	}
 
-	protected override void RenameFolder(BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.o folder, string oldName, string newName, SourceFile[] files)
+	protected override void MoveItem(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldName, string newName, SourceFile[] files)
 	{
 		string fullLibPath = _Project.g(folder.e).g;
 		// A null new name means the folder is removed, so nothing is moved.
@@ -117,39 +117,39 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		}
 	}
 
-	protected override string GetItemPath(ProjectItem a)
+	protected override string GetItemFullPath(ProjectItem a)
 	{
 		return a?.FullPath;
 	}
 
-	protected override void SetDisplayName(BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 folder, string name, out bool rebuild)
+	protected override void RenameFileReferences(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode folder, string name, out bool rebuild)
 	{
 		if (name != null)
 			folder.i(name);
 		rebuild = false;
 	}
 
-	public override bool TryGetStatus(BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 item, out StatusValue status)
+	public override bool GetItemCategory(SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode item, out StatusValue status)
 	{
-		if (!base.TryGetStatus(item, out status))
+		if (!base.GetItemCategory(item, out status))
 			return false;
-		status = StatusValue.a;
+		status = StatusValue.Present;
 		return true;
 	}
 
-	protected override void ResetState()
+	protected override void ClearPendingSources()
 	{
-		base.ResetState();
+		base.ClearPendingSources();
 		_ManagedLibraries.Clear();
 	}
 
-	public override BuildTargetGroup[] ApplyLibraryFilter(BuildTargetGroup[] a)
+	public override TargetGroup[] UpdateTargetSources(TargetGroup[] a)
 	{
 		foreach (var v in a)
 			foreach (var kv in (v.c?.f).EnsureNotNull())
 				if (kv.Value.i is j7 s)
 					s.f = _ManagedLibraries.ToArray();
-		return base.ApplyLibraryFilter(a);
+		return base.UpdateTargetSources(a);
 	}
 
 	public void ImportLibrary(MbedLibrary library)
@@ -171,7 +171,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		x3.f(_Project.y1.g, "rm " + QuoteArgument(libraryName), new CommandSession(this, libraryName, null), new ModifiedEnvirionment.Record[0]);
 	}
 
-	private class CommandSession : hr1
+	private class CommandSession : ITextOutput
 	{
 		readonly List<string> messageLog = new List<string>();
 		readonly Action<string> _AppendToLog;
@@ -189,7 +189,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 			_AppendToLog = line => log?.a(line);
 		}
 
-		public void LineReceived(f32 source, qp2 stream, string line)
+		public void LineReceived(IManagedCommand source, IO.StdStream stream, string line)
 		{
 			_AppendToLog(line);
 
@@ -200,7 +200,7 @@ class MbedLibrariesFolder : ProjectOperationsBase
 		/// <summary>
 		/// Results are marshalled through qx1.q2 before touching the project or showing messages.
 		/// </summary>
-		public void SessionTerminated(f32 source, int? exitCode)
+		public void SessionTerminated(IManagedCommand source, int? exitCode)
 		{
 			// A null exit code (no exit status) counts as failure.
 			if (exitCode == 0)

@@ -8,13 +8,13 @@ class MbedLibraryNode : ProjectNode, IProjectNodeExtension
 
 	public MbedLibraryNode(ProjectHost host, c81 library) : base(host, library, true, false)
 	{
-		((ListItemBase<ProjectSettings, IconCatalog.ImageIndex, ProjectConfiguration>)this).l_2 = IconCatalog.ImageIndex.Package;
+		((ListItemBase<ProjectSettings, Images.ImageIndex, ProjectConfiguration>)this).l_2 = Images.ImageIndex.Package;
 		this.y = new MbedLibraryCommandHandler(host, library);
 	}
 
-	protected override ProjectItemProvider[] CreateChildren()
+	protected override BuildRequest3[] CreateChildren()
 	{
-		return new ProjectItemProvider[0];
+		return new BuildRequest3[0];
 	}
 
 	protected override object CreateBrowseObject()

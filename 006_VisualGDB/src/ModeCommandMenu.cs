@@ -1,36 +1,37 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using Dravidor;
 
-partial class ModeCommandMenu : ActionProviderBase
+partial class ModeCommandMenu : ProjectTreeNode
 {
 	public ModeCommandMenu(ze1 owner) : base(owner, new CommandHandler(owner))
 	{
 	}
 
-	public void UpdateCommands(KernelMode mode)
+	public void UpdateCommands(LinkMode mode)
 	{
 		// Cleared first so a mode change never leaves the previous command beside the new one;
 		// other modes end with no command.
 		Actions.Clear();
 		switch (mode)
 		{
-			case KernelMode.d:
+			case LinkMode.d:
 				Actions.Add(new BuildCommand(Handler));
 				return;
-			case KernelMode.b:
+			case LinkMode.b:
 				Actions.Add(new RebuildCommand(Handler));
 				return;
 		}
 	}
 
-	class BuildCommand : ActionProviderBase.f
+	class BuildCommand : ProjectTreeNode.LoadingNodeBase
 	{
 		public BuildCommand(ICommandHandler handler) : base(handler)
 		{
 		}
 
-		public override ActionResult Indicator => ActionResult.Create(1);
+		public override OptionalInt Metadata => OptionalInt.FromInt(1);
 
-		public override bool Invoke()
+		public override bool Validate2()
 		{
 			// The operation is opened and closed with nothing inside, so invoking only logs it.
 			using (DebugLog.Instance.Current.BeginOperation(LogChannel.a, true))
@@ -40,15 +41,15 @@ partial class ModeCommandMenu : ActionProviderBase
 		}
 	}
 
-	class RebuildCommand : ActionProviderBase.a
+	class RebuildCommand : ProjectTreeNode.ErrorNodeBase
 	{
 		public RebuildCommand(ICommandHandler handler) : base(handler)
 		{
 		}
 
-		public override ActionResult Indicator => ActionResult.Create(2);
+		public override OptionalInt Metadata => OptionalInt.FromInt(2);
 
-		public override bool Invoke()
+		public override bool Validate2()
 		{
 			using (DebugLog.Instance.Current.BeginOperation(LogChannel.a, true))
 			{
@@ -96,15 +97,15 @@ partial class ModeCommandMenu : ActionProviderBase
 				case f1.p:
 					// Cancel is offered only in mode d, while build and clean are offered in every
 					// other mode.
-					return _Owner.CurrentStatus.Mode == KernelMode.d;
+					return _Owner.CurrentStatus.Mode == LinkMode.d;
 				case f1.q:
 					return true;
 				case f1.c:
 				case f1.j:
-					return _Owner.CurrentStatus.Mode != KernelMode.d;
+					return _Owner.CurrentStatus.Mode != LinkMode.d;
 				case f1.o:
 					// Only mode b allows the rebuild form of StartBuild.
-					return _Owner.CurrentStatus.Mode == KernelMode.b;
+					return _Owner.CurrentStatus.Mode == LinkMode.b;
 				default:
 					return null;
 			}

@@ -3,14 +3,14 @@ using CppEngine.Statements;
 
 public class NamespaceStatement: Statement
 {
-	public NamespaceStatement(Tokens.Token keyword, Declarator name, BlockStatement body)
+	public NamespaceStatement(TokenTypes.Token keyword, Declarator name, BlockStatement body)
 	{
 		this.keyword = keyword;
 		this.name = name;
 		this.body = body;
 	}
 
-	internal static NamespaceStatement Parse(Parser s)
+	internal static NamespaceStatement Parse(StatementReader s)
 	{
 		if(s.r.g != "namespace")
 			throw new ParseException(s.r, "Expected a 'namespace' keyword");
@@ -40,9 +40,9 @@ public class NamespaceStatement: Statement
 		return new NamespaceStatement(keyword, name, body);
 	}
 
-	public override Tokens.Token StartToken { get { return keyword; } }
+	public override TokenTypes.Token StartToken { get { return keyword; } }
 
-	public override Tokens.Token EndToken { get { return body.EndToken; } }
+	public override TokenTypes.Token EndToken { get { return body.EndToken; } }
 
 	public override IEnumerable<Statement> GetChildren()
 	{
@@ -69,7 +69,7 @@ public class NamespaceStatement: Statement
 		}
 	}
 
-	Tokens.Token keyword;
+	TokenTypes.Token keyword;
 	Declarator name;
 	BlockStatement body;
 }

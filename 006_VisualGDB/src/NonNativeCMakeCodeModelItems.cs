@@ -8,7 +8,7 @@ using VisualGDB.ProjectEngine;
 using MeldeTia.Tools;
 
 using OuterItemLocation = VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.VirtualProjectItemFolder;
-using SourceFolder = ItemSet<ProjectContext, TreeIcons.ImageIndex, ProjectModel.SourceEntry>.Folder;
+using SourceFolder = SourceNodeBase<ProjectContext, TreeIcons.ImageIndex, ProjectModel.SourceEntry>.FileNode;
 
 
 internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
@@ -102,9 +102,9 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 			}
 		}
 		ProjectModel.TargetEntry[] fileNodes = layoutContext.Targets;
-		List<ItemBase> extraNodes = topLevelNodes.Cast<ItemBase>().ToList();
+		List<BuildRequest3> extraNodes = topLevelNodes.Cast<BuildRequest3>().ToList();
 		AdjustItems(extraNodes, layoutContext, virtualNodeByContents, ref fileNodes);
-		IEnumerable<ItemBase> targetNodes;
+		IEnumerable<BuildRequest3> targetNodes;
 		// With exactly one target, its items are shown directly under the project node instead of
 		// under a target node; folders are compressed first so the flattened tree does not start
 		// with chains of single-child folders.
@@ -130,7 +130,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 	/// Hook for derived items to add top-level nodes or replace the target array before the tree is
 	/// built; fileNodes is passed by reference so the single-target check sees the replacement.
 	/// </summary>
-	protected virtual void AdjustItems(List<ItemBase> topLevelNodes, ProjectModel layoutContext, Dictionary<string, VirtualFolders.VirtualFolderNode> virtualNodeByContents, ref ProjectModel.TargetEntry []  fileNodes)
+	protected virtual void AdjustItems(List<BuildRequest3> topLevelNodes, ProjectModel layoutContext, Dictionary<string, VirtualFolders.VirtualFolderNode> virtualNodeByContents, ref ProjectModel.TargetEntry []  fileNodes)
 	{
 	}
 
@@ -169,7 +169,7 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 		// any.
 		SubfolderItem folder = nodes.OfType<SubfolderItem>().FirstOrDefault();
 		if(folder != null)
-			OuterProject.SelectProjectItem(((ItemSet<ProjectContext, TreeIcons.ImageIndex, ProjectModel.SourceEntry>)folder).CombinedProjectLocation, false);
+			OuterProject.SelectProjectItem(((SourceNodeBase<ProjectContext, TreeIcons.ImageIndex, ProjectModel.SourceEntry>)folder).CombinedProjectLocation, false);
 	}
 
 	public class BrowseObject
@@ -183,19 +183,19 @@ internal class CMakeProjectItem : ProjectItemBase, ISelectionActionHandler
 		public string FullPath { get { return _Item.OuterProject.ProjectFile; } }
 		public CMakeNode StartupTarget { get { return _Item.OuterProject.FirstExecutable; } }
 
-		[ItemDisplayName("Code Model API", null)]
+		[PropertyDisplay("Code Model API", null)]
 		public CMakeAPIType UsedAPI { get { return _Item.ApiType; } }
 	}
 
 	protected class CMakeProjectCommandHandler : AddProjectItemBase, ICommandItemProvider, ICommandTarget
 	{
-		public CMakeProjectCommandHandler(ProjectContext project) : base(project, default(ItemUri))
+		public CMakeProjectCommandHandler(ProjectContext project) : base(project, default(FilePath))
 		{
 		}
 
 		public override object DefaultTag { get { return null; } }
 
-		public override void ExecuteAction(CommandArgs ctx, object command)
+		public override void ExecuteAction(CommandContext ctx, object command)
 		{
 			if(command is CommandId)
 			{
@@ -361,7 +361,7 @@ internal class SourceFileItem2 : AggregateProjectItemBase<ProjectContext, TreeIc
 
 		public object CommandTarget { get { return null; } }
 
-		public void ExecuteFileCommand(IKeyBindingContext ctx, object command)
+		public void ExecuteFileCommand(CommandContext ctx, object command)
 		{
 			if(command is BuildCommands)
 			{

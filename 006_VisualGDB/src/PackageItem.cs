@@ -4,11 +4,11 @@
 /// </summary>
 class PackageItem : BspNodeBase
 {
-    private CMakeTargetModels.BspComponent _Component;
+    private ProjectConfigurations.EmbeddedConfiguration _Component;
 
     public BSPEngine.LoadedBSP LoadedBsp
     {
-        get { return (((CMakeTargetModels.BspConfiguration)_Component)?.b?.h1 as CMakeTargetModels.BspPackage)?.b; }
+        get { return (((ProjectConfigurations.ConfigurationBase)_Component)?.b?.h1 as ProjectConfigurations.LoadedConfiguration)?.b; }
     }
 
     protected EmbeddedCMakeProject Project
@@ -16,12 +16,12 @@ class PackageItem : BspNodeBase
         get { return (EmbeddedCMakeProject)ccw; }
     }
 
-    public PackageItem(EmbeddedCMakeProject project, di.ComponentRef nodeRef)
+    public PackageItem(EmbeddedCMakeProject project, ProjectModel.BuildTarget nodeRef)
         : base(project, nodeRef, true)
     {
         // The icon is set after Refresh, so a refresh never changes it.
         Refresh(nodeRef);
-        c_6 = zz.ImageIndex.Package;
+        c_6 = ProjectHost.ImageIndex.Package;
     }
 
     protected override ProjectItem.NodeCommandsBase CreateHandler()
@@ -37,7 +37,7 @@ class PackageItem : BspNodeBase
     /// </summary>
     public override bool Refresh(object aValue)
     {
-        var newExtension = (aValue as di.ComponentRef)?.h1 as CMakeTargetModels.BspComponent;
+        var newExtension = (aValue as ProjectModel.BuildTarget)?.h1 as ProjectConfigurations.EmbeddedConfiguration;
         if (_Component != null)
         {
             if (newExtension?.d != _Component?.d)
@@ -49,10 +49,10 @@ class PackageItem : BspNodeBase
         if (!base.Refresh(aValue))
             return false;
 
-        HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef> node = this;
+        HierarchyNode<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget> node = this;
         // Example: name "app" with friendly name "HAL" gives "app (HAL)"; a missing name leaves an
         // empty part before the bracket.
-        node.c1 = $"{(aValue as di.ComponentRef)?.dwf?.name} ({_Component.b?.UserFriendlyName ?? _Component.a ?? node.c1})";
+        node.c1 = $"{(aValue as ProjectModel.BuildTarget)?.dwf?.name} ({_Component.b?.UserFriendlyName ?? _Component.a ?? node.c1})";
         return true;
     }
 
@@ -92,7 +92,7 @@ class PackageItem : BspNodeBase
             return null;
         }
 
-        public override void Execute(CommandArgs sender, object command)
+        public override void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
                 switch (c)

@@ -1,8 +1,8 @@
-using RootItemDescriptor = TreeNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>.ItemDescriptor;
+using RootItemDescriptor = SourceNodeBase<Workspace, Images.ImageIndex, ProjectSettings>.FileNode;
 
-internal class ProjectRootNode : ProjectNodeBase<Workspace, ProjectIcons.ImageIndex, ProjectSettings>
+internal class ProjectRootNode : ProjectNodeBase<Workspace, Images.ImageIndex, ProjectSettings>
 {
-	public ProjectRootNode(Workspace workspace, RootItemDescriptor descriptor, NodeHost host) : base(workspace, descriptor, host)
+	public ProjectRootNode(Workspace workspace, RootItemDescriptor descriptor, IProjectBuilder<Workspace> host) : base(workspace, descriptor, host)
 	{
 	}
 
@@ -35,13 +35,13 @@ internal class ProjectRootNode : ProjectNodeBase<Workspace, ProjectIcons.ImageIn
 		}
 	}
 
-	protected override ChildNodeList CreateNode(RootItemDescriptor descriptor)
+	protected override FileOperation CreateNode(RootItemDescriptor descriptor)
 	{
 		// The plain variant passes null as the name; the named one passes the given name.
 		return Project.ProjectList.CreateNode(descriptor, null);
 	}
 
-	protected override ChildNodeList CreateNamedNode(RootItemDescriptor descriptor, string name)
+	protected override FileOperation CreateNamedNode(RootItemDescriptor descriptor, string name)
 	{
 		return Project.ProjectList.CreateNode(descriptor, name);
 	}

@@ -255,7 +255,7 @@ partial class PythonDebugSession : GDBDebugSession
 
 	public override bool IsRemoteDeployment => Coordinator.v3;
 
-	public override void StartDebugSession(VCMIDebugSession coordinator, GDBInstance gdb, TargetFileSystem files, StartupOptions options)
+	public override void StartDebugSession(VCMIDebugSession coordinator, GdbSession gdb, TargetFileSystem files, StartupOptions options)
 	{
 		if(!string.IsNullOrEmpty(L.CoreDumpFile))
 		{
@@ -283,12 +283,12 @@ partial class PythonDebugSession : GDBDebugSession
 		};
 	}
 
-	public override void ConfigureGdbCommands(VCMIDebugSession coordinator, GDBInstance gdb, GDBSessionContext context, GDBStartup startup, StartupOptions options)
+	public override void ConfigureGdbCommands(VCMIDebugSession coordinator, GdbSession gdb, GDBSessionContext context, GDBStartup startup, StartupOptions options)
 	{
 		if(Coordinator.v3)
 		{
 			if(!string.IsNullOrEmpty(v3_symbolFile))
-				gdb.FormattedCommand("-file-symbol-file {0}", v3_symbolFile.Replace('\\', '/'));
+				gdb.ExecuteCommand("-file-symbol-file {0}", v3_symbolFile.Replace('\\', '/'));
 			AttachToGDBServer(gdb, coordinator, L.GDBServerPort, false);
 		}
 	}
@@ -330,7 +330,7 @@ partial class PythonDebugSession : GDBDebugSession
 			m_ScriptDirectory = scriptDirectory;
 		}
 
-		public override string ToHostPath(string path, TargetFileSystem files, PathVariableResolver variables, SourcePathMapper.MappingMode mode = SourcePathMapper.MappingMode.Default)
+		public override string ToHostPath(string path, TargetFileSystem files, VariableManager variables, SourcePathMapper.MappingMode mode = SourcePathMapper.MappingMode.Default)
 		{
 			if (path != null && path.EndsWith(".py"))
 			{
@@ -343,7 +343,7 @@ partial class PythonDebugSession : GDBDebugSession
 			return base.ToHostPath(path, files, variables, mode);
 		}
 
-		public override string ToDeployPath(string path, PathVariableResolver variables)
+		public override string ToDeployPath(string path, VariableManager variables)
 		{
 			if (path != null && path.EndsWith(".py", StringComparison.CurrentCultureIgnoreCase))
 			{

@@ -1,9 +1,10 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
 using System.Collections.Generic;
 using System.Linq;
 using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
-using static CMakeFileApi;
+using static CMakeServerClient;
 
-internal class TargetFolderNode : hq<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal class TargetFolderNode : VirtualFolderNode2<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
     public TargetFolderNode(CMakeProject support, BackendObject<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target> owner, a51<CMakeProject> project) : base(support, owner, project, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
     {
@@ -14,26 +15,26 @@ internal class TargetFolderNode : hq<CMakeProject, CMakeIcons.ImageIndex, Messag
         var target = b.Target;
         // Dropping is refused when any selected item belongs to a different target or is not a
         // target item; it is allowed only when all of them come from this target.
-        if (selection.FirstOrDefault(i => ((i as TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor)?.c as PipelineTargetItem)?.Target != target) != null)
-            return DropEffect.a;
+        if (selection.FirstOrDefault(i => ((i as SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode)?.c as PipelineTargetItem)?.Target != target) != null)
+            return DropEffect.d;
 
-        return DropEffect.d;
+        return DropEffect.a;
     }
 }
 
-internal class ProjectGroupNode : wu<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal class ProjectGroupNode : SourceFilterNode<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
-    public ProjectGroupNode(CMakeProject support, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemGroup group, HandlerFactory factory) : base(support, group, factory, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
+    public ProjectGroupNode(CMakeProject support, SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FilterCategoryNode group, HandlerFactory factory) : base(support, group, factory, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
     {
     }
 
-    protected override void UpdateChild(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemGroup group)
+    protected override void UpdateChild(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FilterCategoryNode group)
     {
         // When the group has a d value, the same handler serves both roles; otherwise both are
         // cleared so no stale handler remains from an earlier update.
         if (group.d != null)
         {
-            var handler = new ItemCommandBase<CMakeProject, Message.Reply.CodeModel.Target>(s, group.d, null) { f = c_4 };
+            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(s, group.d, null) { f = c_4 };
             r_2 = handler;
             q_2 = handler;
             return;
@@ -44,19 +45,19 @@ internal class ProjectGroupNode : wu<CMakeProject, CMakeIcons.ImageIndex, Messag
     }
 }
 
-internal class TargetGroupNode : yk<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal class TargetGroupNode : SourceFolderNode2<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
-    public TargetGroupNode(CMakeProject support, TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemEvent itemEvent, HandlerFactory factory) : base(support, itemEvent, factory, CMakeIcons.ImageIndex.Folder_Normal_Closed, CMakeIcons.ImageIndex.Folder_Normal_Open)
+    public TargetGroupNode(CMakeProject support, SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent, HandlerFactory factory) : base(support, itemEvent, factory, CMakeIcons.ImageIndex.Folder_Normal_Closed, CMakeIcons.ImageIndex.Folder_Normal_Open)
     {
     }
 
-    protected override void UpdateContent(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemEvent itemEvent)
+    protected override void UpdateContent(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent)
     {
         z = s.b2(itemEvent.l);
         // An explicit j takes priority over the target-based node created below.
         if (itemEvent.j != null)
         {
-            var handler = new ItemCommandBase<CMakeProject, Message.Reply.CodeModel.Target>(s, itemEvent.j, itemEvent.d);
+            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(s, itemEvent.j, itemEvent.d);
             r_2 = handler;
             q_2 = handler;
             return;
@@ -77,7 +78,7 @@ internal class TargetGroupNode : yk<CMakeProject, CMakeIcons.ImageIndex, Message
     }
 }
 
-internal class ConfigurationSelector : BuildModeNodeBase
+internal class ConfigurationSelector : ProjectTreeNode
 {
     public ConfigurationSelector(CMakeProject project) : base(project, new CommandHandler(project))
     {
@@ -98,15 +99,15 @@ internal class ConfigurationSelector : BuildModeNodeBase
         }
     }
 
-    private class PrimaryModeAction : BuildModeItemBase
+    private class PrimaryModeAction : ProjectTreeNode.LoadingNodeBase
     {
         public PrimaryModeAction(CommandHandlerBase handler) : base(handler)
         {
         }
 
-        public override IconReference Icon => IconReference.d(1);
+        public override OptionalInt Metadata => OptionalInt.FromInt(1);
 
-        public override bool Activate()
+        public override bool Validate2()
         {
             // The object returned by a2_2 is disposed right away; the call happens only for its
             // side effect.
@@ -117,15 +118,15 @@ internal class ConfigurationSelector : BuildModeNodeBase
         }
     }
 
-    private class SecondaryModeAction : BuildModeActionBase
+    private class SecondaryModeAction : ProjectTreeNode.ErrorNodeBase
     {
         public SecondaryModeAction(CommandHandlerBase handler) : base(handler)
         {
         }
 
-        public override IconReference Icon => IconReference.d(2);
+        public override OptionalInt Metadata => OptionalInt.FromInt(2);
 
-        public override bool Activate()
+        public override bool Validate2()
         {
             using (Services.ConnectionFactory.q.a2_2(SessionAction.c, true))
             {

@@ -5,7 +5,7 @@ class SourceFileItem : ReferenceItemBase
 {
     private bool _IsReference;
 
-    public SourceFileItem(ProjectBase owner, di.ComponentWrapper childIncludesData)
+    public SourceFileItem(ProjectBase owner, ProjectModel.TargetReference childIncludesData)
         : base(owner, childIncludesData)
     {
     }
@@ -20,22 +20,22 @@ class SourceFileItem : ReferenceItemBase
         _IsReference = false;
 
         var ext = Data;
-        if (ext is CMakeTargetModels.BspPackage ext1)
+        if (ext is ProjectConfigurations.LoadedConfiguration ext1)
         {
-            c_6 = zz.ImageIndex.Chip;
+            c_6 = ProjectHost.ImageIndex.Chip;
             if (ext1.k)
                 c1 = cem.a + " (Stand-alone)";
             else if (!string.IsNullOrEmpty(ext1.j))
                 c1 = cem.a + " (" + ext1.j + ")";
             _IsReference = true;
             // The URI is keyed by name, so two references with the same name share one URI.
-            v = new ItemUri("ref://bsp/" + cem.a);
+            v = new FilePath("ref://bsp/" + cem.a);
         }
-        else if (ext is CMakeTargetModels.FrameworkReferenceTarget ext2)
+        else if (ext is ProjectConfigurations.TestConfiguration ext2)
         {
-            c_6 = zz.ImageIndex.UnitTest;
+            c_6 = ProjectHost.ImageIndex.UnitTest;
             c1 = ext2.b?.Name ?? cem.a;
-            v = new ItemUri("ref://testfw/" + cem.a);
+            v = new FilePath("ref://testfw/" + cem.a);
             _IsReference = true;
         }
         return true;
@@ -56,11 +56,11 @@ class SourceFileItem : ReferenceItemBase
     public override PropertyBag GetProperties()
     {
         // Null-conditional on cem only; a null inner reference still throws.
-        di.ComponentData h1 = cem?.c.h1;
+        TargetHost h1 = cem?.c.h1;
         PropertyBag properties;
-        if (h1 is CMakeTargetModels.BspPackage)
+        if (h1 is ProjectConfigurations.LoadedConfiguration)
             properties = new PropertyBag2(new BSPBrowseObject(this), a_4, "BSP Reference");
-        else if (h1 is CMakeTargetModels.FrameworkReferenceTarget)
+        else if (h1 is ProjectConfigurations.TestConfiguration)
             properties = new PropertyBag2(new TestFWBrowseObject(this), a_4, "Test Framework Reference");
         else
             properties = base.GetProperties();
@@ -71,9 +71,9 @@ class SourceFileItem : ReferenceItemBase
     {
         private readonly SourceFileItem _Item;
 
-        private CMakeTargetModels.BspPackage Extension
+        private ProjectConfigurations.LoadedConfiguration Extension
         {
-            get { return _Item.Data as CMakeTargetModels.BspPackage; }
+            get { return _Item.Data as ProjectConfigurations.LoadedConfiguration; }
         }
 
         public BSPBrowseObject(SourceFileItem sourceFileItem)
@@ -111,9 +111,9 @@ class SourceFileItem : ReferenceItemBase
     {
         private readonly SourceFileItem _Item;
 
-        private CMakeTargetModels.FrameworkReferenceTarget Extension
+        private ProjectConfigurations.TestConfiguration Extension
         {
-            get { return _Item.Data as CMakeTargetModels.FrameworkReferenceTarget; }
+            get { return _Item.Data as ProjectConfigurations.TestConfiguration; }
         }
 
         public TestFWBrowseObject(SourceFileItem sourceFileItem)

@@ -75,6 +75,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 	{
 		m_CacheEnabled = cacheEnabled;
 		Index.SetOptions(ref options);
+		GlobalOptions.Current = options;
 		IsVerbose = verbose;
 	}
 
@@ -1230,7 +1231,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 			Marshal.ReleaseComObject(m_Dispatcher);
 		}
 
-		public IWaitHandleSource2 Query(Priority priority, IQueryTarget target, SymbolReference reference)
+		public IWaitHandleSource2 Query(Priority priority, IWaitHandleSource target, SymbolReference reference)
 		{
 			// Completed is raised before submitting, so subscribers to RequestQueued hear of each
 			// request as it is queued, not when it finishes.
@@ -1283,7 +1284,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 	{
 		public string FileName;
 		public int Line;
-		public SymbolFlags Kind;
+		public SemanticFlags Kind;
 
 		public bool IsIndexed
 		{
@@ -1353,7 +1354,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 					yield break;
 				for (int i = 0; i < count; i++)
 				{
-					yield return new FileEntry2 { FileName = fileName, Line = BitConverter.ToInt32(m_Data, pos), Kind = (SymbolFlags)m_Data[pos + 4] };
+					yield return new FileEntry2 { FileName = fileName, Line = BitConverter.ToInt32(m_Data, pos), Kind = (SemanticFlags)m_Data[pos + 4] };
 					pos += 5;
 				}
 			}
@@ -1522,12 +1523,12 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 		public string Path;
 		public int Offset;
 		public string Alias;
-		public SymbolFlags Kind;
+		public SemanticFlags Kind;
 		public LanguageTokenType Linkage;
 
 		public bool IsHeaderFile
 		{
-			get { return SymbolKindExtensions.HasFlag(Kind, SymbolFlags.Header); }
+			get { return SymbolKindExtensions.HasFlag(Kind, SemanticFlags.Header); }
 		}
 
 		public bool IsSource
@@ -1537,7 +1538,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 				// When reference flags are set, the semantic kind decides whether this is a
 				// source; otherwise the reference kind does.
 				if (SymbolKindExtensions.HasReferenceFlags(Kind))
-					return SymbolKindExtensions.GetSemanticKind(Kind) == SemanticKind.Source;
+					return SymbolKindExtensions.GetSemanticKind(Kind) == SemanticReference.Source;
 				return SymbolKindExtensions.GetReferenceKind(Kind) == ErrorKind.Source;
 			}
 		}

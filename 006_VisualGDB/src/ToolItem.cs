@@ -3,19 +3,19 @@
 /// </summary>
 class ToolItem : CommandItemBase
 {
-    public ToolItem(ProjectBase owner, HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description, ItemOptions sortBy)
+    public ToolItem(ProjectBase owner, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description, ItemViewFactory sortBy)
         : base(owner, description, sortBy)
     {
     }
 
-    protected override void InitializeCommands(HierarchyNode<ProjectBase, zz.ImageIndex, di.ComponentRef>.ItemContainer description)
+    protected override void InitializeCommands(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode description)
     {
         d_4 = new ToolCommands(this);
         // Cleared so this node carries no secondary command handler.
         n_2 = null;
     }
 
-    private class ToolCommands : Command
+    private class ToolCommands : CommandHandlerBase
     {
         private readonly ToolItem _Item;
 
@@ -29,7 +29,7 @@ class ToolItem : CommandItemBase
             get { return ItemCommand.CMakeProjectsMenu; }
         }
 
-        public void Execute(CommandArgs sender, object command)
+        public void Execute(CommandContext sender, object command)
         {
             if (command is ItemCommand c)
                 switch (c)

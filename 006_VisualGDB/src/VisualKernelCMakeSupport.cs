@@ -2,9 +2,9 @@ using MeldeTia.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static CMakeFileApi;
+using static CMakeServerClient;
 
-internal abstract class SourceItemBase : TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal abstract class SourceItemBase : SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
     protected SourceItemBase(CMakeProject support, bool manual = true) : base(support, support.ProjectFeatures, manual) { }
 }
@@ -33,7 +33,7 @@ internal class FolderItem : SourceItemBase
 
         public BrowseObject(FolderItem item) { _Item = item; }
 
-        [g3(DescriptionKey = "AbsolutePath", DisplayNameKey = "AbsolutePath", Order = -100, ReadOnly = true, PropertyNameKey = "Path", ValueKey = "Path")]
+        [f8(DescriptionKey = "AbsolutePath", DisplayNameKey = "AbsolutePath", Order = -100, ReadOnly = true, PropertyNameKey = "Path", ValueKey = "Path")]
         public string Path
         {
             get => _Item.entry.Path;
@@ -93,7 +93,7 @@ internal class FolderItem : SourceItemBase
             {
                 if (entry.Filter == null || entry.Filter(new ChildDescriptor { IsFolder = false, Name = System.IO.Path.GetFileName(path) }))
                 {
-                    item.Add(new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(matcher.b(path), null)
+                    item.Add(new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(matcher.b(path), null)
                     { b = CMakeIcons.ImageIndex.File_Text_Normal });
                 }
             }
@@ -106,7 +106,7 @@ internal class FolderItem : SourceItemBase
         return true;
     }
 
-    public override BrowseNode CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Folder Properties");
+    public override BrowseObjectBase CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Folder Properties");
 }
 
 internal class ArtifactItem : SourceItemBase
@@ -147,10 +147,10 @@ internal class ArtifactItem : SourceItemBase
         return true;
     }
 
-    public override BrowseNode CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Additional Output");
+    public override BrowseObjectBase CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Additional Output");
 }
 
-internal abstract class CodeModelGroup<_UnderlyingType> : ItemNodeBase<_UnderlyingType, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal abstract class CodeModelGroup<_UnderlyingType> : GroupNodeBase<_UnderlyingType, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
     where _UnderlyingType : class
 {
     protected CodeModelGroup(CMakeProject support, string name, CMakeIcons.ImageIndex imageIndex, CMakeIcons.ImageIndex selectedImageIndex, _UnderlyingType parent)
@@ -229,7 +229,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
     }
 }
 
-internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource>, CommandHandlerBase, yy, VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.INewProjectWindowItemCallbacks, INodeMetadata
+internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource>, CommandHandlerBase, IItemCommands, VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.INewProjectWindowItemCallbacks, INodeMetadata
 {
     public object Command => null;
 
@@ -295,7 +295,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
         AddExistingItem(new[] { fullPath });
     }
 
-    public void RemoveItem(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor item)
+    public void RemoveItem(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode item)
     {
         // The comparison is culture-invariant and case-sensitive, so a path that differs only in
         // letter case is not removed. Settings are saved and the tree is refreshed only when
@@ -306,7 +306,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
             Matches(bme);
         }
     }
-    public ChildNodeList RenameItem(TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor item, string fileName)
+    public FileOperation RenameItem(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode item, string fileName)
     {
         for (int i = 0; i < bme.a.Count; i++)
         {
@@ -325,7 +325,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
                 // This changes only the stored path. The file on disk is not moved here.
                 item.a(newPath);
                 s.SetExtraFiles(bme);
-                return new ChildNodeList { b = ItemLocation.j((bme.d).d(oldPath)), a = ItemLocation.j((bme.d).d(newPath)) };
+                return new FileOperation { b = ItemLocation.j((bme.d).d(oldPath)), a = ItemLocation.j((bme.d).d(newPath)) };
             }
         }
         // A path that is not in the list returns the default value, meaning nothing was renamed.
@@ -359,7 +359,7 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
 
     protected override string GetName(Message.Reply.BuildFiles item) => ((ProjectBase)s).h_2?.c_4;
 
-    TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] CreateItems(Message.Reply.BuildFiles item)
+    SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(Message.Reply.BuildFiles item)
     {
         // A missing reply or source directory yields null, which LoadChildren passes on as "no
         // children".
@@ -369,7 +369,7 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
 
         // CMake's own modules and temporary files are skipped, leaving only the project's scripts.
         // Paths are resolved against the source directory.
-        return item.buildFiles.EnsureNotNull().Where(b => !b.isCMake && !b.isTemporary).SelectMany(b => b.sources.Select(s => new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(path.b(s), this){b = CMakeIcons.ImageIndex.CPP_File})).ToArray();
+        return item.buildFiles.EnsureNotNull().Where(b => !b.isCMake && !b.isTemporary).SelectMany(b => b.sources.Select(s => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(path.b(s), this){b = CMakeIcons.ImageIndex.CPP_File})).ToArray();
     }
 
     protected override IEnumerable<BuildTarget> LoadChildren(Message.Reply.BuildFiles item)
@@ -378,22 +378,22 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
         if (children == null)
             return null;
 
-        return TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.x(children, null, s.DisplayOptions, null);
+        return SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ArrangeItemsWithOptions(children, null, s.DisplayOptions, null);
     }
 
-    public TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] GetBuildFileItems() => CreateItems(bme);
+    public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetBuildFileItems() => CreateItems(bme);
 }
 
-internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderActions
+internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirectory>, IFolderActions
 {
-    public ResourceDirectoryItem(CMakeProject support, FallbackHandler parent) : base(support, parent.a?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
+    public ResourceDirectoryItem(CMakeProject support, ProjectModel.ResourceDirectory parent) : base(support, parent.a?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
     {
         z = new ItemLocation(parent.UniqueID);
     }
 
     public override bool Matches(object a)
     {
-        if (!(a is FallbackHandler ci))
+        if (!(a is ProjectModel.ResourceDirectory ci))
             return false;
 
         // Groups are told apart by name first, so renaming a directory makes the old node stop
@@ -408,11 +408,11 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
     public string Tooltip => null;
     public bool IsReadOnly => false;
 
-    protected override string GetName(FallbackHandler a) => a.a.Name;
+    protected override string GetName(ProjectModel.ResourceDirectory a) => a.a.Name;
 
-    protected override ItemNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+    protected override GroupNodeBase<ProjectModel.ResourceDirectory, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
-    public class BrowseObject : ItemNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
+    public class BrowseObject : GroupNodeBase<ProjectModel.ResourceDirectory, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
     {
         public readonly ResourceDirectoryItem _Item;
 
@@ -491,18 +491,18 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
     public void Rename(string a) => throw new NotSupportedException();
     public void SetLabel(string a) { }
 
-    protected override IEnumerable<BuildTarget> LoadChildren(FallbackHandler item)
+    protected override IEnumerable<BuildTarget> LoadChildren(ProjectModel.ResourceDirectory item)
     {
         var children = GetItems();
         if (children == null)
             return null;
 
-        return TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.x(children, null, s.DisplayOptions, null);
+        return SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ArrangeItemsWithOptions(children, null, s.DisplayOptions, null);
     }
 
-    public TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] GetItems() => CreateItems(bme);
-    TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor[] CreateItems(FallbackHandler item)
+    public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetItems() => CreateItems(bme);
+    SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(ProjectModel.ResourceDirectory item)
     {
-        return item.b.Select(e => new TreeNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ItemDescriptor(e, this) {b = CMakeIcons.ImageIndex.File_Text_Normal}).ToArray();
+        return item.b.Select(e => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(e, this) {b = CMakeIcons.ImageIndex.File_Text_Normal}).ToArray();
     }
 }

@@ -26,7 +26,7 @@ partial class PartitionTableItem : po
 		mModule = m;
 		Assign(definition);
 		m1 = "Partition Table";
-		l2 = pz.ImageIndex.Table;
+		l2 = ProjectHost.ImageIndex.Table;
 		k_2 = new PartitionTableCommands(this);
 	}
 
@@ -61,7 +61,7 @@ partial class PartitionTableItem : po
 			// raising change notifications on this node.
 			if (mTable != null)
 				mTable.l -= OnTableChanged;
-			mTable = new ad3(csvPath, bin, PartitionTable.a == pt.Custom, allLines);
+			mTable = new ad3(csvPath, bin, PartitionTable.a == OtaMode.Custom, allLines);
 			mTable.l += OnTableChanged;
 			a1(mTable.c);
 		}
@@ -101,14 +101,14 @@ partial class PartitionTableItem : po
 	/// All three layout flags are written every time, so exactly one is true and switching layouts
 	/// never leaves two of them set.
 	/// </summary>
-	void SetPartitionLayout(pt layout)
+	void SetPartitionLayout(OtaMode layout)
 	{
-		SetSimpleBoolPropety("PARTITION_TABLE_SINGLE_APP", layout == pt.SingleApp);
-		SetSimpleBoolPropety("PARTITION_TABLE_TWO_OTA", layout == pt.TwoOTA);
-		SetSimpleBoolPropety("PARTITION_TABLE_CUSTOM", layout == pt.Custom);
+		SetSimpleBoolPropety("PARTITION_TABLE_SINGLE_APP", layout == OtaMode.SingleFactory);
+		SetSimpleBoolPropety("PARTITION_TABLE_TWO_OTA", layout == OtaMode.TwoOta);
+		SetSimpleBoolPropety("PARTITION_TABLE_CUSTOM", layout == OtaMode.Custom);
 	}
 
-	public override fl CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
 		var prop = new kh3(new BrowseObject(this), m2, "Partition Table Properties");
 		return prop;
@@ -153,7 +153,7 @@ partial class PartitionTableItem : po
 
 		PartitionTable.c = csvPath;
 
-		SetPartitionLayout(pt.Custom);
+		SetPartitionLayout(OtaMode.Custom);
 
 		// Both the custom file name and the active file name are set to the same relative name,
 		// which is resolved against the project source directory.
@@ -169,7 +169,7 @@ partial class PartitionTableItem : po
 	{
 		// Custom tables can be edited directly. Other layouts are first copied into the project,
 		// and only after the user agrees.
-		if (PartitionTable.a == pt.Custom)
+		if (PartitionTable.a == OtaMode.Custom)
 			return;
 		// Declining cancels the whole add-partition command.
 		if (!rq3.h("Editing partitions requires switching to a per-project partition table layout. Proceed?", new object[0]))
@@ -209,7 +209,7 @@ partial class PartitionTableItem : po
 			_Item = embeddedResourceItem;
 		}
 
-		public pt Layout
+		public OtaMode Layout
 		{
 			get { return _Item.PartitionTable.a; }
 			set 
@@ -313,9 +313,9 @@ partial class PartitionTableItem : po
 					case w81.AddSubpartition:
 						return true;
 					case w81.CustomizePartitionTable:
-						return mThis.PartitionTable.a != pt.Custom;
+						return mThis.PartitionTable.a != OtaMode.Custom;
 					case w81.OpenPartitionTableCSV:
-						return mThis.PartitionTable.a == pt.Custom;
+						return mThis.PartitionTable.a == OtaMode.Custom;
 				}
 			}
 			return null;
@@ -363,7 +363,7 @@ class PartitionItem : po, mx1, pe1, rd2
 		: base(m, nofullPath)
 	{
 		this.mModule = m;
-		l2 = pz.ImageIndex.Row;
+		l2 = ProjectHost.ImageIndex.Row;
 		this.d2 = new a71(string.Format("part://[{0}]", newEntry.l));
 		this.mID = newEntry.l;
 		Assign(newEntry);
@@ -407,7 +407,7 @@ class PartitionItem : po, mx1, pe1, rd2
 	BindingContext mModule;
 	int mID;
 
-	public override fl CreateProperties()
+	public override PropertyBag CreateProperties()
 	{
 		var prop = new kh3(CreateBrowseObject(), m2, "Partition Properties");
 		return prop;
@@ -458,22 +458,22 @@ class PartitionItem : po, mx1, pe1, rd2
 
 	}
 
-	public fa2 GetDragEffectForForeign(IEnumerable<pe1> items)
+	public DropEffect GetDragEffectForForeign(IEnumerable<pe1> items)
 	{
 		// Drops from other nodes are accepted only if every dragged item is a partition.
 		if (items.Count(v => !(v is PartitionItem)) != 0)
-			return fa2.None;
-		return fa2.Move;
+			return DropEffect.None;
+		return DropEffect.Move;
 	}
 
-	public fa2 GetDragEffectForOwn(IEnumerable<pe1> items)
+	public DropEffect GetDragEffectForOwn(IEnumerable<pe1> items)
 	{
 		if (items.Count(v => v is PartitionItem) != 0)
-			return fa2.Move;
-		return fa2.None;
+			return DropEffect.Move;
+		return DropEffect.None;
 	}
 
-	public void MoveItems(IEnumerable<pe1> items, fa2 direction)
+	public void MoveItems(IEnumerable<pe1> items, DropEffect direction)
 	{
 		if (!this.PartitionEntry.s.p)
 		{
@@ -759,7 +759,7 @@ class SpiffsPartitionItem : PartitionItem, mb3
 	public void RefreshPartitions()
 	{
 		if (mMap.b != null)
-			d1.e3<BindingRequest, pz.ImageIndex, ProjectNode>(mMap.b, true);
+			d1.e3<ProjectBase, ProjectHost.ImageIndex, ProjectNode>(mMap.b, true);
 	}
 
 	void UpdateChildren()
@@ -767,7 +767,7 @@ class SpiffsPartitionItem : PartitionItem, mb3
 		a1(mMap?.b?.p ?? new Target[0]);
 	}
 
-	void OnTargetsChanged(kd<BindingRequest, pz.ImageIndex, ProjectNode>.t sender, Target[] updatedResources)
+	void OnTargetsChanged(kd<ProjectBase, ProjectHost.ImageIndex, ProjectNode>.t sender, Target[] updatedResources)
 	{
 		if ((object)sender == mMap?.b)
 			UpdateChildren();
@@ -776,13 +776,13 @@ class SpiffsPartitionItem : PartitionItem, mb3
 	private class SpiffsCommands : PartitionItem.ItemCommands
 	{
 		readonly SpiffsPartitionItem mItem;
-		readonly sc<BindingRequest, pz.ImageIndex, ProjectNode>.atd mTargetCommands;
+		readonly sc<ProjectBase, ProjectHost.ImageIndex, ProjectNode>.atd mTargetCommands;
 
 		public SpiffsCommands(SpiffsPartitionItem item)
 			: base(item)
 		{
 			mItem = item;
-			mTargetCommands = new sc<BindingRequest, pz.ImageIndex, ProjectNode>.atd(item);
+			mTargetCommands = new sc<ProjectBase, ProjectHost.ImageIndex, ProjectNode>.atd(item);
 		}
 
 		public override void Execute(ni1 w, object x)
@@ -875,12 +875,12 @@ partial class ProjectItem2 : wl3
 	{
 		if (kz1.a(target))
 		{
-			this.l2 = pz.ImageIndex.UnitTest;
+			this.l2 = ProjectHost.ImageIndex.UnitTest;
 			this.m1 = ProjectItem2.UnitTestLabel;
 		}
 		else if (target.b.type == j)
 		{
-			this.l2 = pz.ImageIndex.Package;
+			this.l2 = ProjectHost.ImageIndex.Package;
 		}
 	}
 
@@ -1068,7 +1068,7 @@ class EspIdfProjectItem : ProjectItem2, tf
 		this.mCSVTarget = new ProjectItem2(m, pkg.c, false);
 		this.b2 = true;
 		Input = pkg;
-		this.l2 = pz.ImageIndex.Espressif;
+		this.l2 = ProjectHost.ImageIndex.Espressif;
 		Assign(pkg);
 	}
 
@@ -1145,17 +1145,17 @@ class EspIdfProjectItem : ProjectItem2, tf
 
 			// Any layout that is neither single-app nor two-OTA is treated as custom.
 			if (v.TryGetValue("PARTITION_TABLE_SINGLE_APP")?.b ?? false)
-				def.a = pt.SingleApp;
+				def.a = OtaMode.SingleFactory;
 			else if (v.TryGetValue("PARTITION_TABLE_TWO_OTA")?.b ?? false)
-				def.a = pt.TwoOTA;
+				def.a = OtaMode.TwoOta;
 			else
-				def.a = pt.Custom;
+				def.a = OtaMode.Custom;
 
 			// Relative custom tables resolve against the project source folder. Built-in tables
 			// resolve under the SDK's partition_table component.
 			if (def.c != null && !Path.IsPathRooted(def.c))
 			{
-				if (def.a == pt.Custom)
+				if (def.a == OtaMode.Custom)
 					def.c = Path.Combine(package.h, def.c);
 				else
 					def.c = u62.g(new string[] { package.i, "components", "partition_table", def.c });
@@ -1183,7 +1183,7 @@ class EspIdfProjectItem : ProjectItem2, tf
 
 	public void SetEspressifIcon(bool show)
 	{
-		l2 = show ? pz.ImageIndex.EspressifExpanded : pz.ImageIndex.Espressif;
+		l2 = show ? ProjectHost.ImageIndex.EspressifExpanded : ProjectHost.ImageIndex.Espressif;
 	}
 
 	protected override wl3.atv CreateTargetObject()
@@ -1235,10 +1235,10 @@ class EspIdfProjectItem : ProjectItem2, tf
 						cdh.b3();
 						return;
 					case w81.UnhandledInfoMessage:
-						cdh.i4(BindingRequest.o7.Info, 0);
+						cdh.i4(ProjectBase.o7.Info, 0);
 						return;
 					case w81.DownloadESPIDFFirmware:
-						cdh.i4(BindingRequest.o7.Warning, 0);
+						cdh.i4(ProjectBase.o7.Warning, 0);
 						return;
 					case w81.ValidateFlashOffsetCollisions:
 						cdh.w2.z2(((wl3)mEsp.mCSVTarget).f1);

@@ -26,7 +26,7 @@ internal class SourceInsights
     public readonly OutlineBlock[] Outlines;
     public readonly SourceInsights.DiagnosticEntry[] Diagnostics;
     private readonly LinkedList<LineSpan>? commentBlocks;
-    private readonly OutlineNode[]? outlineNodes;
+    private readonly OutlineTree.OutlineNode[]? outlineNodes;
     private readonly OutlineBuilder.OutlineRecord[]? outlineRecords;
     private readonly OutlineBuilder.RuleRecord[]? ruleRecords;
     private readonly byte[]? inferenceData;
@@ -79,11 +79,11 @@ internal class SourceInsights
         Names = data.d;
         // A failure while parsing the debug block is logged, and the debug-derived fields stay
         // null.
-        if (data.b != null)
+        if (data.DebugBlock != null)
         {
             try
             {
-                rdbInfo = DebugData.r(data.b);
+                rdbInfo = DebugData.r(data.DebugBlock);
                 FoldingRegions = PairUtilities.c(rdbInfo, text, parserOptions);
                 if (rdbInfo.s != null)
                     codeJumpsProvider = new TokenSpanIndex(text, rdbInfo, this);

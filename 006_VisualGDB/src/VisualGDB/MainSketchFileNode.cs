@@ -13,13 +13,13 @@ namespace VisualGDB
 		ArduinoProject project;
 		bool isMainSketch;
 
-		public MainSketchFileNode(ArduinoProject cd, BackendObjectBase<t91, ProjectHost2.ImageIndex, ProjectItem>.p1 ddd, hb2 b)
+		public MainSketchFileNode(ArduinoProject cd, SourceNodeBase<ProjectBase, Images.ImageIndex, ProjectItem>.FileNode ddd, NodeServices b)
 			: base(cd, ddd, b)
 		{
 			project = cd;
 			isMainSketch = cd.IsSameSketchPath(cd.SketchSettings.MainSketchFile, ddd.b);
 			if (isMainSketch)
-				x_2 = ProjectHost2.ImageIndex.File_Arduino_Main;
+				x_2 = Images.ImageIndex.File_Arduino_Main;
 			z_2 = new MainSketchHandler(this);
 		}
 
@@ -39,9 +39,9 @@ namespace VisualGDB
 			// Gives state a only when every selected item is a MainSketchFileNode, including an
 			// empty selection; any other node type gives d.
 			if (bs.Count(v => !(v is MainSketchFileNode)) == 0)
-				return NodeState.a;
+				return NodeState.Enabled;
 
-			return NodeState.d;
+			return NodeState.Disabled;
 		}
 
 		private class MainSketchHandler : INodeHandler
@@ -58,7 +58,7 @@ namespace VisualGDB
 				get { return null; }
 			}
 
-			public void HandleRequest(dd context, object request)
+			public void HandleRequest(EventSender context, object request)
 			{
 				// Only command c is handled, and only on a non-main file; the main sketch ignores
 				// it.

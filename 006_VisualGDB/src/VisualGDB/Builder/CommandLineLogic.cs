@@ -1,5 +1,4 @@
 using System.Windows;
-using BSPGenerationTools.Diagnostics;
 using ZalmeZa.Commands;
 using BSPEngine;
 using System.Security.Policy;

@@ -1,8 +1,8 @@
 namespace VisualGDB.Backend.Annotations.Public
 {
 	/// <summary>
-	/// A code annotation other annotation providers may look at when they create their own for the
-	/// same line (e.g. a tracepoint marker placed next to a code jump label).
+	/// A code annotation that annotation extenders are shown, so that they can add an annotation of
+	/// their own on the same line.
 	/// </summary>
 	public interface IExtendableCodeAnnotation : ICodeAnnotation
 	{
