@@ -1,0 +1,13 @@
+/// <summary>
+/// Kind of an item of the project tree, as the hierarchy reports it to the IDE (physical file or
+/// folder, virtual folder, sub-project, linked file).
+/// </summary>
+public enum hg2
+{
+	File,
+	NonproductFile,
+	RealFolder,
+	VirtualFolder,
+	Subproject,
+	LinkedFile,
+}
