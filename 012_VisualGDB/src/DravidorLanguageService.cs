@@ -20,7 +20,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.VisualStudio;
 
-internal class DravidorLanguageService : LanguageService, LanguageServiceProvider, IVsImmediateStatementCompletion, IVsImmediateStatementCompletion2
+internal partial class DravidorLanguageService : LanguageService, LanguageServiceProvider, IVsImmediateStatementCompletion, IVsImmediateStatementCompletion2
 {
 	readonly LanguageParser m_SourceTreeWrapper;
 	IVsRunningDocumentTable m_runningDocTable;

@@ -6,7 +6,7 @@ using VisualGDB.Backend.Subsystems;
 /// <summary>
 /// Program for a session started by launching the project's executable.
 /// </summary>
-internal class LaunchDebugProgram : GdbDebugProgram, ITestHostSession
+internal partial class LaunchDebugProgram : GdbDebugProgram, ITestHostSession
 {
     private GDBSessionLaunchOptions m_LaunchOptions;
     private string m_DisplayName;
@@ -83,7 +83,7 @@ internal class LaunchDebugProgram : GdbDebugProgram, ITestHostSession
 /// <summary>
 /// Base for attach sessions: the start options come from CreateLaunchOptions and must not be null.
 /// </summary>
-internal abstract class AttachDebugProgramBase : GdbDebugProgram, ITestHostSession
+internal abstract partial class AttachDebugProgramBase : GdbDebugProgram, ITestHostSession
 {
     protected AttachDebugProgramBase(CustomDebugPort port)
         : base(port)

@@ -157,7 +157,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 	}
 }
 
-internal class TestHostSession : GdbDebugProgram, ITestHostSession
+internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 {
 	private readonly string m_Name;
 	private readonly TestHostCallbacks m_Callbacks;

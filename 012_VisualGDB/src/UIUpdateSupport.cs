@@ -7,7 +7,7 @@ using VisualGDB.VSPackage;
 /// <summary>
 /// A menu command is shown only when both the requested visibility and the mode flag are true.
 /// </summary>
-internal class ExecutableMenuCommand : MenuCommand, UiContextListener
+internal partial class ExecutableMenuCommand : MenuCommand, UiContextListener
 {
     VisualGDBPackageCommon pkg;
     public bool IsAlwaysVisible;
@@ -111,7 +111,7 @@ internal class ExecutableMenuCommand : MenuCommand, UiContextListener
 
     internal event EventHandler Executed;
 }
-class PackageMenuCommand : OleMenuCommand, UiContextListener
+partial class PackageMenuCommand : OleMenuCommand, UiContextListener
 {
     public readonly Guid CommandGuid;
     protected VisualGDBPackageCommon Package;

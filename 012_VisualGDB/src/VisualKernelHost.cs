@@ -190,7 +190,7 @@ internal class VisualKernelHost : AddInBase, System.IDisposable {
 	public void ForwardToKernel(CommandDescriptor command, string argument, bool option) {
 		this.addIn?.outputPaneManager.h1(command, argument, option);
 	}
-	public TResult RunWithProgress<TResult>(ItemizedFunc<TResult> operation, string title, ItemizedOptions options, params string[] items) {
+	public TResult RunWithProgress<TResult>(IOperationCallback<TResult> operation, string title, ErrorHandler2 options, params string[] items) {
 		VisualKernelHost.ItemizedRunState<TResult> state = new VisualKernelHost.ItemizedRunState<TResult>() {
 			Operation = operation,
 			Title = title,
@@ -206,7 +206,7 @@ internal class VisualKernelHost : AddInBase, System.IDisposable {
 		}
 		return ServiceLocator.l(new ServiceLocator.DeferredAction<TResult>(state.Run));
 	}
-	public TResult RunWithProgressTimeout<TResult>(ItemizedFunc<TResult> operation, string title, int timeout, params string[] items) {
+	public TResult RunWithProgressTimeout<TResult>(IOperationCallback<TResult> operation, string title, int timeout, params string[] items) {
 		VisualKernelHost.ItemizedWindowState<TResult> state = new VisualKernelHost.ItemizedWindowState<TResult>() {
 			Operation = operation,
 			Title = title,
@@ -266,11 +266,11 @@ internal class VisualKernelHost : AddInBase, System.IDisposable {
 	}
 	private sealed class ItemizedRunState<TResult> {
 		public TResult Result = default(TResult);
-		public ItemizedFunc<TResult> Operation = default(ItemizedFunc<TResult>);
+		public IOperationCallback<TResult> Operation = default(IOperationCallback<TResult>);
 		public string Title = default(string);
-		public ItemizedOptions Options = default(ItemizedOptions);
+		public ErrorHandler2 Options = default(ErrorHandler2);
 		public string[] Items = default(string[]);
-		internal void Execute(ItemizedProgress progress) {
+		internal void Execute(IBuildTask progress) {
 			this.Result = this.Operation(progress);
 		}
 		internal TResult Run() {
@@ -279,11 +279,11 @@ internal class VisualKernelHost : AddInBase, System.IDisposable {
 	}
 	private sealed class ItemizedWindowState<TResult> {
 		public TResult Result = default(TResult);
-		public ItemizedFunc<TResult> Operation = default(ItemizedFunc<TResult>);
+		public IOperationCallback<TResult> Operation = default(IOperationCallback<TResult>);
 		public string Title = default(string);
 		public int Timeout = default(int);
 		public string[] Items = default(string[]);
-		internal void Execute(ItemizedProgress progress) {
+		internal void Execute(IBuildTask progress) {
 			this.Result = this.Operation(progress);
 		}
 		internal TResult Run() {

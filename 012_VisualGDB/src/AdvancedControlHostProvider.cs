@@ -1,0 +1,19 @@
+using GalleRio.IntelliSense;
+using VisualGDB.Add_In.Tool_Windows.WPF;
+
+/// <summary>
+/// The IDE-side host of the add-in's tool windows and panes, as the package and the kernel host
+/// reach it: the control host for embedded controls (ControlHost), the docked progress strip of
+/// the session window (u1), the debug events of the session manager (v) and output to a command's
+/// pane (h1).
+/// </summary>
+public interface AdvancedControlHostProvider
+{
+	IAdvancedControlHost ControlHost { get; }
+
+	DockedProgressPresenter u1();
+
+	DebugEventsBase v { get; }
+
+	void h1(CommandDescriptor target, string text, bool newLine);
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A completion session as the language service's completion machinery sees it.
+/// </summary>
+public interface ICompletionHost
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Opens the IDE's disassembly window for a code location.
+/// </summary>
+public interface IDisassemblyWindow
+{
+}

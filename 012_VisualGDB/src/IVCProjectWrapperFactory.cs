@@ -1,0 +1,6 @@
+/// <summary>
+/// Creates and wraps the IDE's C++ projects for the project wizards.
+/// </summary>
+public interface IVCProjectWrapperFactory
+{
+}

@@ -1,0 +1,102 @@
+// Stand-in for the IDE's code map (Progression / architecture explorer) interfaces, which no
+// package registry serves. Only the members the code map integration calls are here; the IDE
+// supplies the real implementations at run time.
+using System;
+using System.Collections.Generic;
+using Microsoft.VisualStudio.GraphModel;
+
+namespace Microsoft.VisualStudio.Progression
+{
+	/// <summary>Receives the opening and closing of code map documents.</summary>
+	public interface IGraphDocumentNotify
+	{
+		void OnGraphDocumentCreated(IGraphDocumentWindowPane document);
+		void OnGraphDocumentClosed(IGraphDocumentWindowPane document);
+	}
+
+	/// <summary>The IDE service that owns the open code map documents.</summary>
+	public interface IGraphDocumentManager
+	{
+		IGraphDocumentWindowPane MostRecentlyActivated { get; }
+		IEnumerable<IGraphDocumentWindowPane> Windows { get; }
+		IGraphDocumentWindowPane CreateNewDgmlDocument(string fileName);
+		void AdviseGraphDocumentEvents(IGraphDocumentNotify sink);
+	}
+
+	/// <summary>One open code map window.</summary>
+	public interface IGraphDocumentWindowPane
+	{
+		Graph Graph { get; }
+		IEnumerable<GraphObject> Selection { get; }
+		IProgressUIControl EmbeddedProgressIndicator { get; }
+		void ShowInfoBar(StandardInfoBar infoBar);
+		void BeginIgnoreLayoutChanges();
+		void EndIgnoreLayoutChanges();
+		void Show();
+	}
+
+	/// <summary>The progress strip embedded in a code map window.</summary>
+	public interface IProgressUIControl
+	{
+		bool Initialized { get; }
+		bool IsIndeterminate { get; set; }
+		int CurrentStep { get; set; }
+		void Initialize(ProgressControlFormFactor formFactor, bool isDeterminate, ProgressTask task);
+		void Uninitialize();
+		void CompleteTask(string message);
+		void SetPercentageBlocks(double[] blocks);
+		void SetPercentage(int step, double percentage);
+		void SetStepResult(int step, StepResult result);
+		void SetSubStatus(string status);
+	}
+
+	/// <summary>Handed to the abort callback of a progress task.</summary>
+	public interface IProgressUIController
+	{
+	}
+
+	public enum ProgressControlFormFactor
+	{
+		Standard,
+		Compact,
+	}
+
+	public enum StepResult
+	{
+		Incomplete,
+		Success,
+		Failure,
+	}
+
+	/// <summary>A task shown in a progress strip: its title, the names of its steps and what to do on abort.</summary>
+	public class ProgressTask
+	{
+		public readonly string Title;
+		public readonly string[] StepNames;
+		public readonly Action<IProgressUIController> AbortCallback;
+
+		public ProgressTask(string title, string[] stepNames, Action<IProgressUIController> abortCallback)
+		{
+			Title = title;
+			StepNames = stepNames;
+			AbortCallback = abortCallback;
+		}
+	}
+
+	/// <summary>A plain text info bar shown at the top of a code map window.</summary>
+	public class StandardInfoBar
+	{
+		public readonly string Text;
+
+		public StandardInfoBar(string text)
+		{
+			Text = text;
+		}
+	}
+
+	/// <summary>The DGML schema every code map document uses.</summary>
+	public static class DgmlCommonSchema
+	{
+		public static readonly GraphSchema Schema = new GraphSchema("DgmlCommonSchema");
+	}
+}
