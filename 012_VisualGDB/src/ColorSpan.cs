@@ -1,0 +1,37 @@
+/// <summary>
+/// One coloured token of a source line as the tokenizer reports it: its character range, colour
+/// attribute, token number, editor triggers and kind. Start, End and Attribute are the colorizer's
+/// names for StartIndex, EndIndex and Color; EndIndex is inclusive.
+/// </summary>
+public class ColorSpan
+{
+	public int StartIndex;
+	public int EndIndex;
+	public uint Color;
+	public int Token;
+	public FilterState Trigger;
+	public TokenKind Type;
+
+	public int Start
+	{
+		get { return StartIndex; }
+		set { StartIndex = value; }
+	}
+
+	public int End
+	{
+		get { return EndIndex; }
+		set { EndIndex = value; }
+	}
+
+	public uint Attribute
+	{
+		get { return Color; }
+		set { Color = value; }
+	}
+
+	public override string ToString()
+	{
+		return string.Format("[{0}..{1}] {2} ({3})", StartIndex, EndIndex, Type, Color);
+	}
+}
