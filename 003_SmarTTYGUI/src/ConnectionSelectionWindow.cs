@@ -748,7 +748,7 @@ namespace SmarTTY.GUI
 			public ConnectionCountInfo ConnectionCounts { get; private set; }
 
 			MachineConnectionTester _ConnectionTester = new MachineConnectionTester();
-			SSHConnectionInitiator _Initiator = new SSHConnectionInitiator();
+			BackgroundSessionInitiator _Initiator = new BackgroundSessionInitiator();
 
 			public List<IConnectionSettingsWrapper> FilteredSettings { get; private set; } = new List<IConnectionSettingsWrapper>();
 
@@ -819,7 +819,7 @@ namespace SmarTTY.GUI
 					}
 			}
 
-			private void _Initiator_SessionCreated(SSHConnectionInitiator sender, SSHSession connectedSession, SSHConnectionSettings settings)
+			private void _Initiator_SessionCreated(BackgroundSessionInitiator sender, SshConnectionWorker connectedSession, SSHConnectionSettings settings)
 			{
 				try
 				{
@@ -834,12 +834,12 @@ namespace SmarTTY.GUI
 				}
 			}
 
-			private void _Initiator_ProxyAuthRequest(SSHConnectionInitiator sender, string realm, ref string auth, ref bool handled)
+			private void _Initiator_ProxyAuthRequest(BackgroundSessionInitiator sender, string realm, ref string auth, ref bool handled)
 			{
 				handled = QueryHTTPProxyAuthDialog.QueryCredentials(realm, ref auth);
 			}
 
-			private void _Initiator_ConnectionProgress(SSHConnectionInitiator sender, string text, Exception exception)
+			private void _Initiator_ConnectionProgress(BackgroundSessionInitiator sender, string text, Exception exception)
 			{
 				// Every progress report, even one with null text, marks a connection as in
 				// progress; an exception ends it. Cancellation exceptions are not shown to the
@@ -876,7 +876,7 @@ namespace SmarTTY.GUI
 				}
 			}
 
-			public SSHSession CreatedSession { get; private set; }
+			public SshConnectionWorker CreatedSession { get; private set; }
 			public SSHConnectionSettings SelectedSettings { get; private set; }
 			public event Action SessionCreated;
 

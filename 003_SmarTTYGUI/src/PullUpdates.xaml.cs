@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace SmarTTY.GUI
 {
 	/// <summary>
@@ -5,8 +7,8 @@ namespace SmarTTY.GUI
 	/// </summary>
 	public enum PackageTypeFilter
 	{
-		[PaintDescription("All")] All,
-		[PaintDescription("Installed packages")] Installed,
-		[PaintDescription("Updates")] Updates,
+		[Description("All")] All,
+		[Description("Installed packages")] Installed,
+		[Description("Updates")] Updates,
 	}
 }

@@ -18,4 +18,29 @@ public class PopupRequest : EventArgs
 
 	/// <summary>Set by the handler that shows the popup; null when none was shown.</summary>
 	public IItemPicker Picker;
+
+	public Point PointOnScreen
+	{
+		get => ScreenPosition;
+		set => ScreenPosition = value;
+	}
+
+	public PopupItem[] AllEntries
+	{
+		get => Items;
+		set => Items = value;
+	}
+
+	/// <summary>The text shown while the list has no items.</summary>
+	public string NoItemsHint
+	{
+		get => StatusText;
+		set => StatusText = value;
+	}
+
+	public IItemPicker Callback
+	{
+		get => Picker;
+		set => Picker = value;
+	}
 }

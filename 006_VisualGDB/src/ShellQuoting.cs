@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 
 /// <summary>
 /// What a smart terminal knows about the shell commands typed in it: the command history, and
 /// for each command the options it was used with, so completion can offer them. Also quotes
 /// text for the inside of a double-quoted bash argument.
 /// </summary>
-public class ShellQuoting
+public class ShellQuoting : IDisposable
 {
 	readonly List<string> _History = new List<string>();
 	readonly CommandCatalog _Commands = new CommandCatalog();
@@ -76,6 +77,49 @@ public class ShellQuoting
 	{
 		foreach (string command in savedHistory ?? new string[0])
 			AddCommand(command);
+	}
+
+	volatile bool _Disposed;
+
+	/// <summary>
+	/// Knowledge for a terminal session: the remote shell's saved history (~/.bash_history) is
+	/// read through the session's command runner in the background and put before the commands
+	/// typed since.
+	/// </summary>
+	public ShellQuoting(VisualTTY.ISSHCommandRunner runner, SshConnectionWorker session)
+		: this((IEnumerable<string>)null)
+	{
+		if (runner == null || session == null)
+			return;
+		new Thread(() => LoadRemoteHistory(runner)) { IsBackground = true, Name = "Shell history" }.Start();
+	}
+
+	void LoadRemoteHistory(VisualTTY.ISSHCommandRunner runner)
+	{
+		string[] saved;
+		try
+		{
+			saved = runner.RunCommand("tail -n 1000 ~/.bash_history 2>/dev/null")?.Where(l => !string.IsNullOrWhiteSpace(l) && !l.StartsWith("#")).ToArray();
+			if (saved == null || saved.Length == 0)
+				return;
+		}
+		catch
+		{
+			// A session that cannot read the history gives completion only what is typed here.
+			return;
+		}
+		if (_Disposed)
+			return;
+		lock (_Lock)
+			_History.InsertRange(0, saved);
+		foreach (string command in saved)
+			_Commands.Record(command);
+	}
+
+	/// <summary>Stops using the session: a history still being read is dropped.</summary>
+	public void Dispose()
+	{
+		_Disposed = true;
 	}
 
 	public CommandCatalog Commands => _Commands;

@@ -6,8 +6,6 @@ using System.Windows.Forms.Integration;
 
 using VisualTTY;
 
-using NetConf;
-
 
 namespace SmarTTY.GUI.Backend
 {
@@ -19,7 +17,7 @@ namespace SmarTTY.GUI.Backend
 	{
 		SessionWrapper _Session;
 
-		public readonly TextViewer Editor;
+		public readonly VirtualTextBox Editor;
 		string _Title;
 		public readonly string FilePath;
 
@@ -29,7 +27,7 @@ namespace SmarTTY.GUI.Backend
 		public FrameworkElement HorizontalScrollBar { get; } = new WPFScrollBar { Orientation = Orientation.Horizontal };
 
 
-		public EditorTabContext(SessionWrapper sessionWrapper, TextViewer editor, string filePath)
+		public EditorTabContext(SessionWrapper sessionWrapper, VirtualTextBox editor, string filePath)
 		{
 			Editor = editor;
 			_Session = sessionWrapper;
@@ -132,7 +130,7 @@ namespace SmarTTY.GUI.Backend
 		}
 
 
-		public void OnSessionReconnected(NetConf.Netconf.NetconfClient session)
+		public void OnSessionReconnected(SshConnectionWorker session)
 		{
 		}
 	}

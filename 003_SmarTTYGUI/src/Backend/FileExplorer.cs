@@ -16,10 +16,10 @@ namespace SmarTTY.GUI.Backend
     /// </summary>
     public class FileExplorer : INotifyPropertyChanged, ICloseableElement, IDisposable
     {
-        private VTControl _Control;
+        private SmartTerminal _Control;
 
 
-        public FileExplorer(VTControl vtc)
+        public FileExplorer(SmartTerminal vtc)
         {
             _Control = vtc;
             _Control.WorkingDirectoryChanged += _Control_WorkingDirectoryChanged;
@@ -121,14 +121,14 @@ namespace SmarTTY.GUI.Backend
                 return StringComparer.InvariantCulture.Compare(x.Name, y.Name);
             }
 
-            public readonly SSHClient.SSHSession Session;
-            private SSHClient.Channel _Channel;
+            public readonly SshConnectionWorker Session;
+            private SshChannel _Channel;
             private string _Directory;
             private FileExplorer _Explorer;
 
             private System.Collections.Generic.List<byte> _AllData = new System.Collections.Generic.List<byte>();
 
-            public ListOperation(string directory, SSHClient.SSHSession session, FileExplorer explorer)
+            public ListOperation(string directory, SshConnectionWorker session, FileExplorer explorer)
             {
                 Session = session;
                 _Directory = directory;

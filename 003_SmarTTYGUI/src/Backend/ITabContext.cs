@@ -34,7 +34,7 @@ namespace SmarTTY.GUI.Backend
 		/// </summary>
 		void OnSessionInactiveChanged(bool isInactive);
 
-		void OnSessionReconnected(NetConf.Netconf.NetconfClient session);
+		void OnSessionReconnected(SshConnectionWorker session);
 
 
 		TextSearcher Searcher { get; }

@@ -89,7 +89,7 @@ namespace SmarTTY.GUI.Backend
 
 		public ToolStripImpl ToolStrip { get; }
 
-		private TerminalRenderWorker _Worker = new TerminalRenderWorker();
+		private TerminalPortForwarder _Worker = new TerminalPortForwarder();
 
 		public MainWindowController(MainWindow wnd)
 		{
@@ -293,7 +293,7 @@ namespace SmarTTY.GUI.Backend
 				return Enumerable.Range(0, AllSessions.Count).FirstOrDefault(i => AllSessions[i].Session == null);
 			}
 		}
-		internal SessionWrapper AddSession(SSHSession session, SSHConnectionSettings connectionSettings, bool createFirstPage)
+		internal SessionWrapper AddSession(SshConnectionWorker session, SSHConnectionSettings connectionSettings, bool createFirstPage)
 		{
 			// Read before inserting: the new wrapper goes at the pseudo-page's old position,
 			// pushing the pseudo-page one slot right. With [A, +], pseudoPage is 1 and the list
@@ -334,12 +334,12 @@ namespace SmarTTY.GUI.Backend
 			Dispatcher.BeginInvoke(a);
 		}
 
-		public TerminalEmulatorControl CreateNewTerminal(SessionWrapper session, InitialCommand initialCommand, bool virtualMode, string initialDirForVirtualMode = null)
+		public TerminalEmulatorControl2 CreateNewTerminal(SessionWrapper session, InitialCommand initialCommand, bool virtualMode, string initialDirForVirtualMode = null)
 		{
-			TerminalEmulatorControl result;
+			TerminalEmulatorControl2 result;
 			if (virtualMode)
 			{
-				var trm = new VirtualTerminal(ActiveSession, initialDirForVirtualMode);
+				var trm = new SmartTerminal(ActiveSession, initialDirForVirtualMode);
 				trm.Tag = new TerminalTag { Session = session };
 				trm.CtrlDPressed += (s, e) => session.CloseTabPageForControl(trm, false);
 				trm.VirtualTerminalPopupRequested += MainWindowController_VirtualTerminalPopupRequested;
@@ -348,7 +348,7 @@ namespace SmarTTY.GUI.Backend
 			}
 			else
 			{
-				var terminalEmulatorControl1 = new TerminalEmulatorControl();
+				var terminalEmulatorControl1 = new TerminalEmulatorControl2();
 				// The channel is opened with Default color mode, then switched to TrueColor, so
 				// the remote side starts with the default and the control renders 24-bit color.
 				var channel = session.Session.OpenShellChannel(initialCommand.Command, "xterm", TerminalColorMode.Default);
@@ -387,7 +387,7 @@ namespace SmarTTY.GUI.Backend
 			return result;
 		}
 
-		private void Vt_FileOpenRequested(object sender, VirtualTerminal.FileOpenRequest e)
+		private void Vt_FileOpenRequested(object sender, SmartTerminal.FileOpenRequest e)
 		{
 			try
 			{
@@ -399,7 +399,7 @@ namespace SmarTTY.GUI.Backend
 			}
 		}
 
-		private void MainWindowController_VirtualTerminalPopupRequested(object sender, VirtualTerminal.VirtualTerminalPopupRequest e)
+		private void MainWindowController_VirtualTerminalPopupRequested(object sender, PopupRequest e)
 		{
 			_VirtualTerminalPopup.Placement = PlacementMode.Custom;
 			_VirtualTerminalPopup.PlacementTarget = _Window;
@@ -415,7 +415,7 @@ namespace SmarTTY.GUI.Backend
 			e.Callback = pc;
 		}
 
-		private void ApplyTerminalSettings(TerminalEmulatorControl trm)
+		private void ApplyTerminalSettings(TerminalEmulatorControl2 trm)
 		{
 			trm.ShowUnrecognizedCharactersAsHex = Settings.ShowUnrecognizedCharactersAsHex;
 			trm.LargeBlockCutoffPoint = Settings.LargeBlockCutoffPoint;
@@ -477,7 +477,7 @@ namespace SmarTTY.GUI.Backend
 			{
 				if (e.Control && !e.Alt && !e.Shift)
 				{
-					var ctl = sender as TerminalEmulatorControl;
+					var ctl = sender as TerminalEmulatorControl2;
 
 					if (e.KeyCode == Keys.W)
 						ActiveSession?.CloseTabPageForControl(ctl, false);
@@ -518,7 +518,7 @@ namespace SmarTTY.GUI.Backend
 				FullScreenMode = !FullScreenMode;
 		}
 
-		void terminalEmulatorControl1_TerminalSizeChanged (TerminalEmulatorControl sender, int newWidth, int newHeight)
+		void terminalEmulatorControl1_TerminalSizeChanged (TerminalEmulatorControl2 sender, int newWidth, int newHeight)
 		{
 			// Only real shell terminals subscribe, so the Tag always carries a channel. The new
 			// size goes to the remote side as its window size in characters, with 0 for the pixel
@@ -527,11 +527,11 @@ namespace SmarTTY.GUI.Backend
 			tag.Channel.WindowChange(newWidth, newHeight, 0, 0);
 		}
 
-		void terminalEmulatorControl1_HandleTerminalInput (object sender, byte[] input, TerminalEmulatorControl.InputType type)
+		void terminalEmulatorControl1_HandleTerminalInput (object sender, byte[] input, TerminalEmulatorControl2.DataEventArgs type)
 		{
 			// Only attached to real shell terminals, whose Tag is always a TerminalTag with a
 			// Channel set in CreateNewTerminal.
-			var senderEx = sender as TerminalEmulatorControl;
+			var senderEx = sender as TerminalEmulatorControl2;
 			var tag = senderEx.Tag as TerminalTag;
 			tag.Channel.In.Write(input, 0, input.Length);
 		}
@@ -541,7 +541,7 @@ namespace SmarTTY.GUI.Backend
 			var edges = RectangleEdges.None;
 			if (sender is System.Windows.Forms.Control fc)
 				edges = NearRectangleEdges.CalculateForControl(fc, e.Location, 30);
-			if(sender is TerminalEmulatorControl tc)
+			if(sender is TerminalEmulatorControl2 tc)
 			{
 				switch (Settings.VerticalScrollbarMode)
 				{
@@ -837,7 +837,7 @@ namespace SmarTTY.GUI.Backend
 				activeTab?.FocusMainControl();
 				try
 				{
-					((activeTab.EditorControl as VirtualTerminal))?.FocusToHiddenEditControl();
+					((activeTab.EditorControl as SmartTerminal))?.FocusToHiddenEditControl();
 				}
 				catch { }
 			}), DispatcherPriority.ContextIdle);
@@ -1133,7 +1133,7 @@ namespace SmarTTY.GUI.Backend
 					// A virtual terminal's own directory wins. Next, the last folder used is
 					// reused while the shell is still where it was at that open. Otherwise the
 					// shell's current directory is used.
-					if(tabWithCurrentDir is NormalTabContext tc && tc.Terminal is VirtualTerminal vt)
+					if(tabWithCurrentDir is NormalTabContext tc && tc.Terminal is SmartTerminal vt)
 						ofd.CurrentDirectory = vt.GetCurrentVirtualDir();
 					else if(currentDir == session.CurrentDirDuringLastOpen && !string.IsNullOrEmpty(session.LastUsedOpenDir))
 						ofd.CurrentDirectory = session.LastUsedOpenDir;

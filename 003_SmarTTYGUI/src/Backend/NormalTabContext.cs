@@ -6,8 +6,6 @@ using System.Windows.Forms.Integration;
 
 using VisualTTY;
 
-using SSH;
-
 
 namespace SmarTTY.GUI.Backend
 {
@@ -34,7 +32,7 @@ namespace SmarTTY.GUI.Backend
 
 		public NormalTabContext(SessionWrapper sessionWrapper, TextEditor term)
 		{
-			if (term is VirtualTerminal virtualTerminal)
+			if (term is SmartTerminal virtualTerminal)
 				FileExplorer = new FileExplorer(virtualTerminal) { IsVisible = sessionWrapper.VTSettings.ShowFileExplorer };
 
 			_Session = sessionWrapper;
@@ -71,7 +69,7 @@ namespace SmarTTY.GUI.Backend
 
 		public IconType Icon
 		{
-			get { return Terminal is VirtualTerminal ? IconType.VirtualTerminal : IconType.Terminal; }
+			get { return Terminal is SmartTerminal ? IconType.VirtualTerminal : IconType.Terminal; }
 		}
 
 		public TextEditor EditorControl
@@ -104,13 +102,13 @@ namespace SmarTTY.GUI.Backend
 		/// Only terminals tagged with a TerminalTag are reattached: a new xterm pty channel
 		/// replaces the old one and the screen is cleared first.
 		/// </summary>
-		public void OnSessionReconnected(NetConf.Netconf.NetconfClient session)
+		public void OnSessionReconnected(SshConnectionWorker session)
 		{
 			var tag = Terminal.Tag as TerminalTag;
 			if (tag != null)
 			{
-				var channel = session.OpenPtyCommandChannel(null, "xterm", ChannelStream.Default);
-				channel.SetStream(ChannelStream.Transfer);
+				var channel = session.OpenPtyCommandChannel(null, "xterm", TerminalColorMode.Default);
+				channel.SetStream(TerminalColorMode.Transfer);
 				Terminal.ClearContent();
 				tag.Channel = channel;
 				Terminal.IsSessionInactive = false;

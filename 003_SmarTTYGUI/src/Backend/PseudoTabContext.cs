@@ -75,7 +75,7 @@ namespace SmarTTY.GUI.Backend
 		}
 
 
-		public void OnSessionReconnected(NetConf.Netconf.NetconfClient session)
+		public void OnSessionReconnected(SshConnectionWorker session)
 		{
 		}
 	}

@@ -14,7 +14,7 @@ using DependencyProperty = System.Windows.DependencyProperty;
 
 namespace SmarTTY.GUI.Backend;
 
-public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableElement, ISSHThreadService,
+public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableElement, TerminalHost,
 	VisualTTY.ISSHCommandRunner
 {
 	public class SessionFixer : IDisposable, INotifyPropertyChanged
@@ -107,7 +107,7 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 
 	public SCPController SCPController { get; }
 
-	public SshSession Session { get; private set; }
+	public SshConnectionWorker Session { get; private set; }
 
 	public scp.TransferManager TransferManager { get; private set; }
 
@@ -117,7 +117,7 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 
 	private PseudoTabContext[] _NewTabShortcuts;
 
-	public SessionWrapper(MainWindowController controllerImpl, SshSession session,
+	public SessionWrapper(MainWindowController controllerImpl, SshConnectionWorker session,
 		SSHConnectionSettings connectionSettings)
 	{
 		SCPController = new SCPController(this);
@@ -157,7 +157,7 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 			Tabs.Add(i);
 	}
 
-	private void AttachNewSession(SshSession session)
+	private void AttachNewSession(SshConnectionWorker session)
 	{
 		if (Session == session)
 			return;
@@ -185,7 +185,7 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 		if (_Analyzer != null)
 		{
 			lock (_Sync)
-				_Analyzer = new VisualTTYAnalyzer(this, session);
+				_Analyzer = new ShellQuoting(this, session);
 		}
 
 		IsInactive = false;
@@ -269,7 +269,7 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 		}
 	}
 
-	public void AttachChannelToControl(TerminalControl ctl, SshChannel chn, bool isAutoLaunchedCommand)
+	public void AttachChannelToControl(TerminalEmulatorControl2 ctl, SshChannel chn, bool isAutoLaunchedCommand)
 	{
 		var reader = new GetStringFromUtf8Stream();
 		chn.StdoutHandler = (s, d, o, l, i) => AppendText(ctl, reader.Read(d, o, l), d, o, l);
@@ -312,7 +312,7 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 		return null;
 	}
 
-	private void AppendText(TerminalControl ctl, string text, byte[] data, int offset, int length)
+	private void AppendText(TerminalEmulatorControl2 ctl, string text, byte[] data, int offset, int length)
 	{
 		try
 		{
@@ -357,14 +357,14 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 		SCPController.AddTransfer(ctx);
 	}
 
-	public void ExecuteAsyncCommand(string command, string args, ref IAsyncJob job)
+	public void ExecuteAsyncCommand(string command, string args, ref ILogSession job)
 	{
 		var chn = Session.RunCommand(command + ' ' + args);
 		if (chn != null)
 			job = new SSHAsyncJob(chn);
 	}
 
-	public void CloseTabPageForControl(TerminalControl ctl, bool autoInvoked = false)
+	public void CloseTabPageForControl(TerminalEmulatorControl2 ctl, bool autoInvoked = false)
 	{
 		if (autoInvoked && !_Controller.Settings.AutoCloseTabs)
 			return;
@@ -503,7 +503,7 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 		}
 	}
 
-	public EditorTabContext AddNewFileEditorOrThrow(VisualTTY.MdiHelpers.MdiEditor editor, string filePath)
+	public EditorTabContext AddNewFileEditorOrThrow(VirtualTextBox editor, string filePath)
 	{
 		try
 		{
@@ -642,14 +642,14 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 	}
 
 	private readonly object _Sync = new object();
-	private VisualTTYAnalyzer _Analyzer;
+	private ShellQuoting _Analyzer;
 
-	public VisualTTYAnalyzer ProvideAnalyzer()
+	public ShellQuoting ProvideAnalyzer()
 	{
 		lock (_Sync)
 		{
 			if (_Analyzer == null)
-				_Analyzer = new VisualTTYAnalyzer(this, Session);
+				_Analyzer = new ShellQuoting(this, Session);
 		}
 
 		return _Analyzer;

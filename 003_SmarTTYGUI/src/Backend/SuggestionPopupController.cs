@@ -14,12 +14,12 @@ namespace SmarTTY.GUI.Backend
 	/// Controller behind the command suggestion popup: filters the full entry list by typed text,
 	/// tracks the selection and raises ItemSelected on click, Tab or Return.
 	/// </summary>
-	internal class SuggestionPopupController : INotifyPropertyChanged, IVirtualTerminalPopupController
+	internal class SuggestionPopupController : INotifyPropertyChanged, IItemPicker
 	{
 		Item[] AllEntries;
 
 		MainWindowController _Controller;
-		VirtualTerminalPopupArgs _Args;
+		PopupRequest _Args;
 		Popup _VirtualTerminalPopup;
 
 		Item _SelectedItem;
@@ -36,7 +36,7 @@ namespace SmarTTY.GUI.Backend
 		}
 
 
-		public SuggestionPopupController(MainWindowController mainWindowController, VirtualTerminalPopupArgs e, Popup popup)
+		public SuggestionPopupController(MainWindowController mainWindowController, PopupRequest e, Popup popup)
 		{
 			AllEntries = e.AllEntries;
 			_Controller = mainWindowController;
@@ -117,7 +117,7 @@ namespace SmarTTY.GUI.Backend
 
 
 		public event PropertyChangedEventHandler PropertyChanged;
-		public event Action<VirtualTerminalPopupSuggestion, Keys> ItemSelected;
+		public event Action<PopupItem, Keys> ItemSelected;
 
 
 		Point PointToRelative(double x, double y)
@@ -145,7 +145,7 @@ namespace SmarTTY.GUI.Backend
 			var filter = _Filter;
 			// An empty or null filter keeps every entry; otherwise the match is a case-insensitive
 			// substring test.
-			Items = (AllEntries ?? new VirtualTerminalPopupSuggestion[0])
+			Items = (AllEntries ?? new PopupItem[0])
 				.Where(e =>
 				{
 					return string.IsNullOrEmpty(filter) || e.Text.IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1;
@@ -161,7 +161,7 @@ namespace SmarTTY.GUI.Backend
 		}
 
 
-		private Item MakeItem(VirtualTerminalPopupSuggestion e, string filter)
+		private Item MakeItem(PopupItem e, string filter)
 		{
 			return new Item
 			{
@@ -261,24 +261,24 @@ namespace SmarTTY.GUI.Backend
 		}
 
 
-		public void SetItemList(VirtualTerminalPopupSuggestion[] items)
+		public void SetItemList(PopupItem[] items)
 		{
 			AllEntries = items;
 			UpdateFilteredItems();
 		}
 
 
-		public VirtualTerminalPopupSuggestion GetSelectedItem(bool onlyIfPrefixMatch)
+		public PopupItem GetSelectedItem(bool onlyIfPrefixMatch)
 		{
 			var item = SelectedItem;
 			if (item == null)
-				return default(VirtualTerminalPopupSuggestion);
+				return default(PopupItem);
 
 			// With onlyIfPrefixMatch set, an empty filter or an entry that does not start with the
 			// filter (case-sensitive) yields the default value instead of the entry.
 			if (onlyIfPrefixMatch)
 				if (string.IsNullOrEmpty(_Filter) || !item.Entry.Text.StartsWith(_Filter))
-					return default(VirtualTerminalPopupSuggestion);
+					return default(PopupItem);
 
 			return item.Entry;
 		}
@@ -286,7 +286,7 @@ namespace SmarTTY.GUI.Backend
 
 		public class Item
 		{
-			internal VirtualTerminalPopupSuggestion Entry;
+			internal PopupItem Entry;
 
 			public VirtualTerminalPopupItemIcon Icon => Entry.ItemIcon;
 			public string Text => Entry.Text;

@@ -5,7 +5,7 @@ namespace SmarTTY.GUI.Backend
 	/// </summary>
 	class TerminalTag
 	{
-		public SSH.Channel Channel;
+		public SshChannel Channel;
 		public SessionWrapper Session;
 	}
 }

@@ -123,7 +123,7 @@ namespace SmarTTY.GUI.Backend
 		#region IScrollableViewport Members
 
 
-		public void Register(TextBrowser readonlyTextBrowser, System.Windows.Forms.DockStyle right)
+		public void Register(TextBrowserControl readonlyTextBrowser, System.Windows.Forms.DockStyle right)
 		{
 		}
 

@@ -3,7 +3,7 @@ namespace VisualTTY
 	/// <summary>
 	/// Settings of the virtual (line-editing) terminal: which file extensions become links in the
 	/// output, what brings up completion, the shell used for commands and the wrapper that runs
-	/// interactive commands.
+	/// interactive commands, and whether the current folder's file list is shown beside it.
 	/// </summary>
 	public class VirtualTerminalSettings
 	{
@@ -21,6 +21,9 @@ namespace VisualTTY
 		public bool InteractiveModeWrapper;
 
 		public CompletionTriggerSettings CompletionTriggers = new CompletionTriggerSettings();
+
+		/// <summary>Shows the panel listing the terminal's current remote folder.</summary>
+		public bool ShowFileExplorer = true;
 
 		/// <summary>
 		/// Which keys show the completion list while a command is typed.

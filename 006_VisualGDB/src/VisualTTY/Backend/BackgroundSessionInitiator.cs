@@ -38,6 +38,20 @@ namespace VisualTTY.Backend
 		/// <summary>Errors that do not stop the connection, such as a failed public key setup.</summary>
 		public event Action<Exception> ExceptionReported;
 
+		/// <summary>Asks whether to trust a host key not seen before; the same as RequestMessageBox.</summary>
+		public event MessageBoxHandler UnknownHostKeyFound
+		{
+			add => RequestMessageBox += value;
+			remove => RequestMessageBox -= value;
+		}
+
+		/// <summary>Asks for proxy credentials; the same as GetProxyCredentialsFromUser.</summary>
+		public event ExceptionHandler ProxyAuthRequest
+		{
+			add => GetProxyCredentialsFromUser += value;
+			remove => GetProxyCredentialsFromUser -= value;
+		}
+
 		volatile bool canceled;
 		SshConnectionWorker pending;
 
@@ -59,6 +73,9 @@ namespace VisualTTY.Backend
 				}
 			}) { IsBackground = true, Name = "SSH connection" }.Start();
 		}
+
+		/// <summary>Starts connecting in the background, as StartConnect does.</summary>
+		public void BeginConnect(SSHConnectionSettings settings, string password, bool setupPublicKey) => StartConnect(settings, password, setupPublicKey);
 
 		/// <summary>
 		/// Connects on the calling thread and returns the signed-in session. The host name may end
@@ -157,6 +174,9 @@ namespace VisualTTY.Backend
 			canceled = true;
 			pending?.Dispose();
 		}
+
+		/// <summary>Stops a running connection attempt, as Cancel does.</summary>
+		public void CancelConnection() => Cancel();
 
 		void ThrowIfCanceled()
 		{

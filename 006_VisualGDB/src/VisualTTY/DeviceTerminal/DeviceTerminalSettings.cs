@@ -112,5 +112,7 @@ namespace VisualTTY.DeviceTerminal
 		public bool TreatLFAsCRLF;
 		public bool ReconnectAutomatically;
 		public bool ClearContentsWhenReconnecting;
+		/// <summary>A Windows file time of the last connection; 0 when never connected.</summary>
+		public long LastConnectionTime;
 	}
 }
