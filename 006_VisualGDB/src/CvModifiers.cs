@@ -1,0 +1,8 @@
+/// <summary>
+/// The action word of a SuggestionRecord (bytes 20-23 of the native record), kept as the raw
+/// 32-bit value the analyzer writes. No value is named on this side; readers only store and
+/// compare it.
+/// </summary>
+public enum CvModifiers : int
+{
+}
