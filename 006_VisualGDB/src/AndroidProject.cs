@@ -94,10 +94,10 @@ internal class AndroidProject : ProjectBase
 		}
 	}
 
-	private SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ComponentRef>.FolderGroupNode GetAndroidLocalFiles()
+	private SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode GetAndroidLocalFiles()
 	{
 		string projectPath = VSSolution?.SolutionFilePath;
-		var item = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ComponentRef>.FolderGroupNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
+		var item = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
 		{
 			Filter = new AndroidFileFilter(this),
 			Icon = ProjectHost.ImageIndex.Android,
