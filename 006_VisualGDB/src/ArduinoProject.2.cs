@@ -16,6 +16,7 @@ using VisualTTY.DeviceTerminal;
 using GalleRio.CppEngine;
 using FenteRel;
 using MeldeTia.Tools;
+using VisualGDB.Common_GUI.WPF;
 
 internal partial class ArduinoProject : ProjectBase,
 	IHighLevelHeaderDiscoveryTipProvider,

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using VisualGDB.Add_In.Tool_Windows.WPF;
 
 /// <summary>
 /// The chronometer of a debugging session: it is told of every stop of the program (EnterBreakMode)
