@@ -1,4 +1,4 @@
-internal class VisualKernelHost : AddInBase, System.IDisposable {
+internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 	private readonly VisualGDB.VSPackage.VisualGDBPackageCommon package;
 	private System.Windows.Forms.Timer cleanupTimer = null;
 	private readonly HostHelpers.HostContext context = null;

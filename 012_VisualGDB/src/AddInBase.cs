@@ -1,0 +1,61 @@
+using Microsoft.Win32;
+
+/// <summary>
+/// The host of the add-in as the rest of the package reaches it through ServiceLocator.Instance:
+/// the global settings, the add-in controller and its IDE services, the debug events, the IDE
+/// version and the diagnostic and licence-agreement switches kept in the installation settings.
+/// p1 and o_2 are the older names of GetSettings and GetVisualStudioMajorVersion.
+/// </summary>
+internal abstract class AddInBase
+{
+	/// <summary>Registry value that turns on the diagnostic mode (extra logging and checks).</summary>
+	internal const string DiagnosticModeValueName = "DiagnosticMode";
+
+	public abstract VisualGDB.VisualGDBSettings GetSettings();
+
+	/// <summary>The controller of the add-in, created on first use; null while it cannot be created.</summary>
+	public abstract AddInController GetAddIn();
+
+	/// <summary>The IDE-side services of the controller (panes, tool windows), or null.</summary>
+	public abstract AdvancedControlHostProvider GetIdeServices();
+
+	public abstract DebugEventsBase GetDebugEvents();
+
+	public abstract int GetVisualStudioMajorVersion();
+
+	public VisualGDB.VisualGDBSettings GetOptions()
+	{
+		return GetSettings();
+	}
+
+	public VisualGDB.VisualGDBSettings p1()
+	{
+		return GetSettings();
+	}
+
+	public int o_2()
+	{
+		return GetVisualStudioMajorVersion();
+	}
+
+	/// <summary>True when the installation settings turn the diagnostic mode on (a DWORD of 1).</summary>
+	public bool IsDiagnosticModeEnabled()
+	{
+		using (RegistryKey key = ServiceLocator.GetRegistryKeyForInstallationSettings(false))
+			return key?.GetValue(DiagnosticModeValueName) is int value && value == 1;
+	}
+
+	public bool IsDiagnosticsEnabled()
+	{
+		return IsDiagnosticModeEnabled();
+	}
+
+	/// <summary>
+	/// True until the user has accepted the licence agreement (see ErrorReporter2.CheckEulaInteractive).
+	/// </summary>
+	public bool ShouldCheckEula()
+	{
+		using (RegistryKey key = ServiceLocator.GetRegistryKeyForInstallationSettings(false))
+			return !(key?.GetValue(ErrorReporter2.EulaAcceptedValueName) is int value && value == 1);
+	}
+}
