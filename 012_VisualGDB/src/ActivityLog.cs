@@ -123,7 +123,7 @@ public class ToolWindowHost3<_ControlClass> : ToolWindowBase<_ControlClass> wher
 	}
 }
 
-public class ActivatedToolWindow<_ControlClass> : ToolWindowHost3<_ControlClass> where _ControlClass : ToolControlBase, new()
+public class ActivatedToolWindow<_ControlClass> : ToolWindowHost3<_ControlClass> where _ControlClass : CodeToolWindow, new()
 {
 	public ActivatedToolWindow(ToolWindowIcon icon, string caption)
 		: base(() => new _ControlClass(), icon, caption, true)

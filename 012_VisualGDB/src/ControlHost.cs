@@ -3,7 +3,7 @@ using System.Windows.Forms;
 /// <summary>
 /// Hosts one _ControlTy filling the window, with the window title taken from the control's Text.
 /// </summary>
-public class ControlHost<_ControlTy> : ToolControlBase where _ControlTy : UserControl, new()
+public class ControlHost<_ControlTy> : CodeToolWindow where _ControlTy : UserControl, new()
 {
     private _ControlTy control;
 

@@ -140,7 +140,11 @@ static class ErrorReporter2
 		return MessageDialogs.AskYesNo("{0}", message);
 	}
 
-	public static bool Confirm(string message)
+	/// <summary>
+	/// Asks the user to confirm with a warning; the details (caption, buttons, icon) of older
+	/// callers do not change the question.
+	/// </summary>
+	public static bool Confirm(string message, params object[] details)
 	{
 		return MessageDialogs.AskWarning("{0}", message);
 	}

@@ -13,7 +13,7 @@ using IOleServiceProvider = Microsoft.VisualStudio.OLE.Interop.IServiceProvider;
 [Guid("A3061986-218F-483F-A495-4FD7C6A4062B")]
 public class ProjectFactory : IVsProjectFactory
 {
-    private readonly ObraVikPackageCommon _Package;
+    private readonly VisualGDBPackageCommon _Package;
     private KernelProjectService _ProjectService;
     private RunningDocumentCache _EditMgr;
 
@@ -21,7 +21,7 @@ public class ProjectFactory : IVsProjectFactory
     /// Creates an instance of <see cref="ProjectFactory"/>.
     /// </summary>
     /// <param name="package">The package the project is a part of.</param>
-    public ProjectFactory(ObraVikPackageCommon package)
+    public ProjectFactory(VisualGDBPackageCommon package)
     {
         _Package = package;
     }
@@ -85,7 +85,7 @@ namespace ObraVik.VSPackage
     [Guid("803FD0C6-D64E-4E16-9DC3-1DAEC859A3D2")]
     internal class AdvancedProjectFactory : IVsProjectFactory
     {
-        private readonly ObraVikPackageCommon _Package;
+        private readonly VisualGDBPackageCommon _Package;
         private CMakeProjectService _CmakeService;
         private CodeModelProjectService _CodeModelProjectService;
         private RunningDocumentCache _EditMgr;
@@ -94,7 +94,7 @@ namespace ObraVik.VSPackage
         /// Creates an instance of <see cref="AdvancedProjectFactory"/>.
         /// </summary>
         /// <param name="package">The package the project is a part of.</param>
-        public AdvancedProjectFactory(ObraVikPackageCommon package)
+        public AdvancedProjectFactory(VisualGDBPackageCommon package)
         {
             _Package = package;
         }

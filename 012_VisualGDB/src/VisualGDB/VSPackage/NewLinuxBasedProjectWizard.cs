@@ -117,7 +117,7 @@ public class ProjectCreatorBase : IWizardHost
 /// solution it makes.
 /// </summary>
 [System.Runtime.InteropServices.ComVisible(true)]
-public class SolutionWizard<_WizardClass> : ProjectCreatorBase, IDTWizard, IWizardHost where _WizardClass : ProjectWizardTemplate, new()
+public class SolutionWizard<_WizardClass> : ProjectCreatorBase, IDTWizard, IWizardHost where _WizardClass : ProjectWizardBase, new()
 {
 	private string _ProjectPath;
 	private string _FinalSolutionName;
@@ -255,13 +255,13 @@ namespace VisualGDB.VSPackage
 
 	[System.Runtime.InteropServices.ComVisible(true)]
 	[System.Runtime.InteropServices.Guid("16A4A958-7CCE-4FE6-9719-A9E534CC7716")]
-	public class CustomLinuxKernelWizard : SolutionWizard<CustomLinuxKernelTemplate>
+	public class CustomLinuxKernelWizard : SolutionWizard<LinuxKernelProjectWizard>
 	{
 	}
 
 	[System.Runtime.InteropServices.ComVisible(true)]
 	[System.Runtime.InteropServices.Guid("484043B7-A76E-43B4-AC2F-861FAA10AC3D")]
-	public class LinuxDriverProjectWizard : SolutionWizard<LinuxDriverTemplate>
+	public class LinuxDriverProjectWizard : SolutionWizard<KernelModuleWizard>
 	{
 	}
 }

@@ -30,14 +30,14 @@ namespace VisualGDB.VSPackage
 
     [ComVisible(true)]
     [Guid("42FCD847-A4F3-4E6F-AF81-22508CE5A751")]
-    public class EmbeddedProjectWizard : SolutionWizard<EmbeddedProjectSettings>
+    public class EmbeddedProjectWizard : SolutionWizard<global::EmbeddedProjectWizard>
     {
         public EmbeddedProjectWizard() { }
     }
 
     [ComVisible(true)]
     [Guid("0EF8C6E0-06FD-40C3-8602-2F45E398A5D8")]
-    public class LinuxProjectWizard : SolutionWizard<LinuxProjectSettings>
+    public class LinuxProjectWizard : SolutionWizard<global::LinuxProjectWizard>
     {
         public LinuxProjectWizard() { }
     }
