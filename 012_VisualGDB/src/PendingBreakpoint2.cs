@@ -17,7 +17,7 @@ internal class PendingBreakpoint2 :
     IDebugErrorBreakpoint2,
     IDebugErrorBreakpointResolution2
 {
-    private class BoundBreakpointEnum : ConvertingEnumHelperBase<IDebugBoundBreakpoint2, IDebugBoundBreakpoint2, IEnumDebugBoundBreakpoints2>, IEnumDebugBoundBreakpoints2
+    private class BoundBreakpointEnum : ComArrayEnumerator<IDebugBoundBreakpoint2, IDebugBoundBreakpoint2, IEnumDebugBoundBreakpoints2>, IEnumDebugBoundBreakpoints2
     {
         int IEnumDebugBoundBreakpoints2.Next(uint celt, IDebugBoundBreakpoint2[] rgelt, ref uint pceltFetched)
         {
