@@ -186,7 +186,7 @@ public partial class PropertyDescriptorProvider : ICustomTypeDescriptor
             {
                 var convertedValue = value as SuggestedValue ?? overrideConverter.Convert(value.ToString());
                 if (convertedValue != null)
-                    value = convertedValue.Find(GetValue(component)?.ToString());
+                    value = convertedValue.ApplyText(GetValue(component)?.ToString());
             }
 
             base.SetValue(component, value);
