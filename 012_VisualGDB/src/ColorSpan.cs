@@ -1,7 +1,8 @@
 /// <summary>
 /// One coloured token of a source line as the tokenizer reports it: its character range, colour
 /// attribute, token number, editor triggers and kind. Start, End and Attribute are the colorizer's
-/// names for StartIndex, EndIndex and Color; EndIndex is inclusive.
+/// names for StartIndex, EndIndex and Color, d the language extension's name for Trigger;
+/// EndIndex is inclusive.
 /// </summary>
 public class ColorSpan
 {
@@ -22,6 +23,13 @@ public class ColorSpan
 	{
 		get { return EndIndex; }
 		set { EndIndex = value; }
+	}
+
+	/// <summary>The completion trigger, as the language extension names it.</summary>
+	public FilterState d
+	{
+		get { return Trigger; }
+		set { Trigger = value; }
 	}
 
 	public uint Attribute

@@ -10,7 +10,7 @@ using GalleRio;
 class ColorizeContext : IDisposable
 {
     public readonly string filePath; //may be null
-    public ColorizeContext(IVsTextLines t, DravidorLanguageService editor, LanguageParser language, SourceBufferOptions closedCallback)
+    public ColorizeContext(IVsTextLines t, DravidorLanguageService editor, ILanguageService language, SourceBufferOptions closedCallback)
     {
         buffer = t;
         service = editor;
@@ -32,7 +32,7 @@ class ColorizeContext : IDisposable
     public delegate void SourceBufferOptions(ColorizeContext context);
     readonly IVsTextLines buffer;
     readonly DravidorLanguageService service;
-    readonly LanguageParser parser;
+    readonly ILanguageService parser;
     CppColorizer colorizer;
     CodeSource source;
     AdornmentManager extension;

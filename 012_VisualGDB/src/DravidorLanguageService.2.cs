@@ -2,7 +2,7 @@ using GalleRio.CppEngine;
 
 internal partial class DravidorLanguageService
 {
-	LanguageParser LanguageServiceProvider.g1()
+	ILanguageService LanguageServiceProvider.g1()
 	{
 		return Wrapper;
 	}

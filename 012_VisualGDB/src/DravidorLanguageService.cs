@@ -22,7 +22,7 @@ using Microsoft.VisualStudio;
 
 internal partial class DravidorLanguageService : LanguageService, LanguageServiceProvider, IVsImmediateStatementCompletion, IVsImmediateStatementCompletion2
 {
-	readonly LanguageParser m_SourceTreeWrapper;
+	readonly ILanguageService m_SourceTreeWrapper;
 	IVsRunningDocumentTable m_runningDocTable;
 	RunningDocTableWatcher m_rdt;
 	internal ParseErrorListProvider errorListProvider;
@@ -58,7 +58,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		return lines;
 	}
 
-	public LanguageParser Wrapper
+	public ILanguageService Wrapper
 	{
 		get { return m_SourceTreeWrapper; }
 	}
@@ -73,7 +73,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 	Dictionary<IVsTextView, CommandFilter> m_commandFilters = new Dictionary<IVsTextView, CommandFilter>();
 	Dictionary<IVsTextView, CommandFilter.PendingContext> m_pendingContexts = new Dictionary<IVsTextView, CommandFilter.PendingContext>();
 
-	public DravidorLanguageService(LanguageParser w)
+	public DravidorLanguageService(ILanguageService w)
 	{
 		fontsAndColorsReader = new VsFontsAndColorsReader(this);
 		this.m_SourceTreeWrapper = w;
@@ -1363,7 +1363,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 	public class ParseErrorListProvider : ErrorListProvider, IVsTaskProvider3
 	{
 		readonly DravidorLanguageService m_Owner;
-		readonly ImageListProvider m_ImageListProvider;
+		readonly IDiagnosticImageList m_ImageListProvider;
 		ErrorUpdate m_LastUpdate;
 		ErrorListOptions m_Options = new ErrorListOptions() { ShowErrors = true, ShowMessages = true, ShowWarnings = true };
 

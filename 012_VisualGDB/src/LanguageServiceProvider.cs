@@ -18,7 +18,7 @@ public interface LanguageServiceProvider
 
 	void OnIdle(bool periodic);
 
-	LanguageParser g1();
+	ILanguageService g1();
 
 	IFontsAndColorsReader a();
 }

@@ -179,9 +179,9 @@ namespace VisualGDB.VSPackage
         private struct LanguageServiceCreator
         {
             public Type Type;
-            public Func<env::DTE, LanguageParser> Factory;
+            public Func<env::DTE, ILanguageService> Factory;
 
-            public LanguageServiceCreator(Type type, Func<env::DTE, LanguageParser> factory)
+            public LanguageServiceCreator(Type type, Func<env::DTE, ILanguageService> factory)
             {
                 Type = type;
                 Factory = factory;
