@@ -74,7 +74,7 @@ internal class FontColorCacheResetter
     /// Counts items that the storage cannot resolve and appends their names to missingItems, which
     /// must be non-null when items is non-null. Null items count as nothing missing.
     /// </summary>
-    static bool HasMissingItems(DTE dte, VisualGDBPackageCommon package, IEnumerable<ColorableItemDescriptor> items, List<string> log, List<string> missingItems)
+    static bool HasMissingItems(DTE dte, VisualGDBPackageCommon package, IEnumerable<ClassificationStyle> items, List<string> log, List<string> missingItems)
     {
         int missingCount = 0;
         if (items != null)
@@ -89,14 +89,14 @@ internal class FontColorCacheResetter
                 try
                 {
                     ColorableItemInfo[] info = new ColorableItemInfo[1];
-                    foreach (ColorableItemDescriptor item in items)
+                    foreach (ClassificationStyle item in items)
                     {
-                        int hr = storage.GetItem(item.h, info);
-                        log?.Add(string.Format("Checking {0}: code 0x{1:x}", item.h, hr));
+                        int hr = storage.GetItem(item.Key, info);
+                        log?.Add(string.Format("Checking {0}: code 0x{1:x}", item.Key, hr));
                         if (ErrorHandler.Failed(hr))
                         {
                             missingCount++;
-                            missingItems.Add(item.h);
+                            missingItems.Add(item.Key);
                         }
                     }
                 }
@@ -143,7 +143,7 @@ internal class FontColorCacheResetter
         List<string> log = new List<string>();
         try
         {
-            List<ColorableItemDescriptor> colorableItems = new List<ColorableItemDescriptor>();
+            List<ClassificationStyle> colorableItems = new List<ClassificationStyle>();
             LanguageServiceProvider lastProvider = null;
             log.Add("Building a list of language services...");
 

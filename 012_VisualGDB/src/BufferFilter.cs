@@ -1,0 +1,4 @@
+/// <summary>
+/// Selects open document buffers by their moniker (path).
+/// </summary>
+public delegate bool BufferFilter(string moniker);
