@@ -265,7 +265,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
         return VCProjectPath?.Contains("://") ?? false;
     }
 
-    public bool AddErrorTask(BuildMessage msg, VSTASKPRIORITY prio)
+    public bool AddErrorTask(VisualGDB.Builder.ParsedBuildMessage msg, VSTASKPRIORITY prio)
     {
         // Only messages for remote files are added to this provider. Returning false leaves
         // local-file messages to the caller.
@@ -1033,10 +1033,10 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
     private class BuildMessageTask : Task, IVsErrorItem
     {
         public readonly ProjectHierarchy Project;
-        public readonly BuildMessage Message;
+        public readonly VisualGDB.Builder.ParsedBuildMessage Message;
         private __VSERRORCATEGORY m_VSCategory;
 
-        public BuildMessageTask(ProjectHierarchy Project, BuildMessage Message)
+        public BuildMessageTask(ProjectHierarchy Project, VisualGDB.Builder.ParsedBuildMessage Message)
         {
             this.Project = Project;
             this.Message = Message;
@@ -1080,12 +1080,12 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
 
     private class PlainBuildTask : BuildMessageTask
     {
-        public PlainBuildTask(ProjectHierarchy Project, BuildMessage Message) : base(Project, Message) { }
+        public PlainBuildTask(ProjectHierarchy Project, VisualGDB.Builder.ParsedBuildMessage Message) : base(Project, Message) { }
     }
 
     private class CategorizedBuildTask : BuildMessageTask
     {
-        public CategorizedBuildTask(ProjectHierarchy Project, BuildMessage Message) : base(Project, Message)
+        public CategorizedBuildTask(ProjectHierarchy Project, VisualGDB.Builder.ParsedBuildMessage Message) : base(Project, Message)
         {
             // The category differs from the build-compile default, so ClearErrorTasks can remove
             // only these tasks by their type.

@@ -458,7 +458,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 			}
 		}
 
-		public void OutputBuildMessage(string source, string text, BuildMessage message = default(BuildMessage))
+		public void OutputBuildMessage(string source, string text, VisualGDB.Builder.ParsedBuildMessage message = default(VisualGDB.Builder.ParsedBuildMessage))
 		{
 			lock (this.messageQueue)
 			{
@@ -646,7 +646,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		{
 			public string Text;
 
-			public BuildMessage Message;
+			public VisualGDB.Builder.ParsedBuildMessage Message;
 		}
 	}
 

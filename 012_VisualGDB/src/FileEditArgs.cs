@@ -1,0 +1,8 @@
+/// <summary>
+/// A request to show a project file in the project tree, optionally starting to rename it there.
+/// </summary>
+public class FileEditArgs
+{
+	public string Document;
+	public bool StartRename;
+}
