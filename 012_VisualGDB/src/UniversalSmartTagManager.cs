@@ -16,7 +16,7 @@ internal class SpanSmartTag : SmartTag
 {
     public readonly SnapshotSpan Span;
 
-    public SpanSmartTag(SmartTagType type, ReadOnlyCollection<SmartTagActionSet> actionSets,
+    public SpanSmartTag(SmartTagType type, ReadOnlyCollection<Microsoft.VisualStudio.Language.Intellisense.SmartTagActionSet> actionSets,
         SnapshotSpan span) : base(type, actionSets)
     {
         Span = span;
@@ -43,14 +43,14 @@ internal class BackendSmartTag : SpanSmartTag
     /// <summary>
     /// Always yields exactly one action set, which is empty when the backend tag has no actions.
     /// </summary>
-    static ReadOnlyCollection<SmartTagActionSet> GetActionSets(IUniversalSmartTag staticTag)
+    static ReadOnlyCollection<Microsoft.VisualStudio.Language.Intellisense.SmartTagActionSet> GetActionSets(IUniversalSmartTag staticTag)
     {
-        List<SmartTagActionSet> actionSets = new List<SmartTagActionSet>();
+        List<Microsoft.VisualStudio.Language.Intellisense.SmartTagActionSet> actionSets = new List<Microsoft.VisualStudio.Language.Intellisense.SmartTagActionSet>();
         List<ISmartTagAction> Actions = new List<ISmartTagAction>();
         if (staticTag.Actions != null)
             foreach (var a in staticTag.Actions)
                 Actions.Add(new ActionAdapter(a));
-        var actionSet = new SmartTagActionSet(Actions.AsReadOnly());
+        var actionSet = new Microsoft.VisualStudio.Language.Intellisense.SmartTagActionSet(Actions.AsReadOnly());
         actionSets.Add(actionSet);
         return actionSets.AsReadOnly();
     }
@@ -75,7 +75,7 @@ internal class BackendSmartTag : SpanSmartTag
             this._action = action;
         }
 
-        public ReadOnlyCollection<SmartTagActionSet> ActionSets => null;
+        public ReadOnlyCollection<Microsoft.VisualStudio.Language.Intellisense.SmartTagActionSet> ActionSets => null;
 
         /// <summary>
         /// Underscores are doubled so a single underscore shows literally instead of being read as
