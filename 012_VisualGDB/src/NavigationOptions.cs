@@ -10,9 +10,14 @@ public abstract class NavigationOptions
 {
 	public abstract object GetState();
 
-	/// <summary>The project settings the launch options name (see DebugSession.Create).</summary>
+	/// <summary>
+	/// The project settings of a launch: those the engine made itself for attach and test host
+	/// sessions, otherwise the ones the launch options name (see DebugSession.Create).
+	/// </summary>
 	public static VisualGDBProjectSettings2 GetProjectSettings(GDBSessionLaunchOptions options)
 	{
+		if (options is GdbLaunchOptions prepared && prepared.CookedSettings != null)
+			return prepared.CookedSettings;
 		return DebugSession.Create(options);
 	}
 
