@@ -4,7 +4,8 @@ using Microsoft.Win32;
 /// The host of the add-in as the rest of the package reaches it through ServiceLocator.Instance:
 /// the global settings, the add-in controller and its IDE services, the debug events, the IDE
 /// version and the diagnostic and licence-agreement switches kept in the installation settings.
-/// p1 and o_2 are the older names of GetSettings and GetVisualStudioMajorVersion.
+/// p1, o_2 and s_2 are the older names of GetSettings, GetVisualStudioMajorVersion and
+/// GetDebugEvents.
 /// </summary>
 internal abstract class AddInBase
 {
@@ -36,6 +37,12 @@ internal abstract class AddInBase
 	public int o_2()
 	{
 		return GetVisualStudioMajorVersion();
+	}
+
+	/// <summary>The listener of debug session events (the older name of GetDebugEvents).</summary>
+	public DebugEventsBase s_2()
+	{
+		return GetDebugEvents();
 	}
 
 	/// <summary>True when the installation settings turn the diagnostic mode on (a DWORD of 1).</summary>
