@@ -7,7 +7,7 @@ using VisualGDB.Add_In.Tool_Windows.WPF;
 /// the session window (u1), the debug events of the session manager (v) and output to a command's
 /// pane (h1).
 /// </summary>
-public interface AdvancedControlHostProvider
+internal interface AdvancedControlHostProvider
 {
 	IAdvancedControlHost ControlHost { get; }
 
