@@ -36,16 +36,18 @@ public class EditableTextBuffer : TextBuffer
 	/// <summary>
 	/// Replaces <paramref name="length"/> characters of the line from <paramref name="column"/>
 	/// (-1 for the rest of the line) with <paramref name="text"/>, which must not contain line
-	/// breaks.
+	/// breaks, and returns the characters it replaced (for undoing the edit).
 	/// </summary>
-	public void ReplaceInLine(int line, int column, int length, string text, EditKind kind)
+	public string ReplaceInLine(int line, int column, int length, string text, EditKind kind)
 	{
 		string current = Lines[line];
 		column = Math.Max(0, Math.Min(column, current.Length));
 		if (length < 0 || column + length > current.Length)
 			length = current.Length - column;
+		string removed = current.Substring(column, length);
 		Lines[line] = current.Substring(0, column) + (text ?? "") + current.Substring(column + length);
 		OnChanged();
+		return removed;
 	}
 
 	/// <summary>

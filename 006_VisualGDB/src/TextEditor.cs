@@ -17,7 +17,7 @@ public partial class TextEditor : SmartScrollBar
 
     EditableTextBuffer editor2
     {
-        get { return Buffer; }
+        get { return (EditableTextBuffer)Buffer; }
     }
 
     /// <summary>
@@ -25,7 +25,7 @@ public partial class TextEditor : SmartScrollBar
     /// </summary>
     protected EditableTextBuffer Document
     {
-        get { return Buffer; }
+        get { return (EditableTextBuffer)Buffer; }
     }
 
     #region Отмена/повтор действий пользователя

@@ -36,14 +36,14 @@ namespace VisualTTY
 				window.Width = _Bounds.Width;
 				window.Height = _Bounds.Height;
 				if (_Maximized)
-					window.WindowState = WindowState.Maximized;
+					window.WindowState = System.Windows.WindowState.Maximized;
 			}
 
 			/// <summary>Remembers where the window is (its normal bounds when it is maximized).</summary>
 			public void Save(Window window)
 			{
-				_Maximized = window.WindowState == WindowState.Maximized;
-				_Bounds = window.WindowState == WindowState.Normal ? new Rect(window.Left, window.Top, window.Width, window.Height) : window.RestoreBounds;
+				_Maximized = window.WindowState == System.Windows.WindowState.Maximized;
+				_Bounds = window.WindowState == System.Windows.WindowState.Normal ? new Rect(window.Left, window.Top, window.Width, window.Height) : window.RestoreBounds;
 				_Owner.Write(ConnectionWindowValue, ToString());
 			}
 
