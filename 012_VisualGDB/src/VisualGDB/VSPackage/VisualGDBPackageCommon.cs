@@ -289,7 +289,7 @@ namespace VisualGDB.VSPackage
             }
         }
 
-        private class IntelliSenseFeatures : IntelliSenseFeaturesBase
+        private class IntelliSenseFeatures : IRefactorSettings
         {
             /// <summary>
             /// Passes false as the default when the flag has no setting.
@@ -583,7 +583,7 @@ namespace VisualGDB.VSPackage
             return null;
         }
 
-        private void Cppobj_GFTStatusChanged(GftStatusEvents.GftStatusInfo obj)
+        private void Cppobj_GFTStatusChanged(DatabaseLogEntry.DatabaseStatus obj)
         {
             var s = obj?.GetText();
             // A null status, or null text, clears the tooltip with -1 counters.
