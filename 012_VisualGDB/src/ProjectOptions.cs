@@ -1,0 +1,6 @@
+/// <summary>
+/// Options of a project the wizards create; with options the versioned project template is used.
+/// </summary>
+public class ProjectOptions
+{
+}

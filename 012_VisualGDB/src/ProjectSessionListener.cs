@@ -1,0 +1,6 @@
+/// <summary>
+/// Base of the tool window hosts that follow the add-in's debug sessions.
+/// </summary>
+internal abstract class ProjectSessionListener
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Context in which a remote host's terminal window is opened.
+/// </summary>
+public class RemoteHostContext
+{
+}
