@@ -10,6 +10,7 @@ using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Formatting;
 using Microsoft.VisualStudio.Text.Tagging;
 using ZalmeZa;
+using VisualGDB.Backend.Annotations.Public;
 using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Utilities;
 

@@ -160,7 +160,7 @@ public class ProjectConfigPagesProvider : PropertyDescriptorProvider, ISpecifyPr
 
             // Only ProjectConfig instances can be wrapped. Any other non-null configuration type
             // throws instead of passing through.
-            var ormw = cfg as ProjectConfig;
+            var ormw = cfg as ConfigProvider.ProjectConfig;
             if (ormw == null)
             {
                 throw new Exception("Configuration object returned by ProjectConfigurationManager is not " +
@@ -311,11 +311,11 @@ public class ProjectConfigPagesProvider : PropertyDescriptorProvider, ISpecifyPr
         /// </summary>
         private class ConfigurationItem : IVsCfg, ISpecifyPropertyPages, IPropertyPagesProvider
         {
-            private readonly ProjectConfig m_cfgBase;
+            private readonly ConfigProvider.ProjectConfig m_cfgBase;
             private readonly ProjectPageSource _Pages;
             private PageEntry[] _Children;
 
-            public ConfigurationItem(ProjectConfig cfgCByIndex, ProjectPageSource pages)
+            public ConfigurationItem(ConfigProvider.ProjectConfig cfgCByIndex, ProjectPageSource pages)
             {
                 m_cfgBase = cfgCByIndex;
                 _Pages = pages;

@@ -1030,7 +1030,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
         }
     }
 
-    private class BuildMessageTask : Task, IVsErrorItem
+    private class BuildMessageTask : TaskListItem, IVsErrorItem
     {
         public readonly ProjectHierarchy Project;
         public readonly VisualGDB.Builder.ParsedBuildMessage Message;
