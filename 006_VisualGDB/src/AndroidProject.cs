@@ -12,7 +12,7 @@ using System.Collections.Generic;
 
 internal class AndroidProject : ProjectBase
 {
-	public AndroidProject(BuildSolutionBrowserItem parent, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.AndroidSettings systemIndependentSettings) : base(parent, settings)
+	public AndroidProject(ProjectHost parent, VisualGDBProjectSettings2 settings, CMakeBuildSubsystemSettings.AndroidSettings systemIndependentSettings) : base(parent, settings)
 	{
 		m_CommonSettings = systemIndependentSettings;
 		m_IgnoredFolders = new IgnoredSubfolderList(IdeHost.Instance.Settings.CMake.IngoredCMakeSubfolders);
@@ -55,7 +55,7 @@ internal class AndroidProject : ProjectBase
 		}
 	}
 
-	protected override void ProcessDebugInfo(ProjectItem targetExecutable, CMakeConfiguration s, IDELevelProjectInfoForDebugging projectInfo)
+	protected override void ProcessDebugInfo(ProjectItem targetExecutable, CMakeBuildConfiguration s, IDELevelProjectInfoForDebugging projectInfo)
 	{
 		ConfigureGDBServerLauncher(projectInfo, s);
 	}
@@ -94,13 +94,13 @@ internal class AndroidProject : ProjectBase
 		}
 	}
 
-	private SourceNodeBase<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderGroupNode GetAndroidLocalFiles()
+	private SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode GetAndroidLocalFiles()
 	{
 		string projectPath = VSSolution?.SolutionFilePath;
-		var item = new SourceNodeBase<ProjectBase, BuildSolutionBrowserItem.ImageIndex, ComponentRef>.FolderGroupNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
+		var item = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode(new FileCreationInfo(projectPath, PathKind.Absolute).Copy("."), null, null)
 		{
 			Filter = new AndroidFileFilter(this),
-			Icon = BuildSolutionBrowserItem.ImageIndex.Android,
+			Icon = ProjectHost.ImageIndex.Android,
 			Label = "Android Files"
 		};
 		AddItem(item, true);
@@ -153,7 +153,7 @@ internal class AndroidProject : ProjectBase
 		return specs;
 	}
 
-	protected override void LoadDebugInfo(IDELevelProjectInfoForDebugging projectInfo, CMakeConfiguration s, ProjectItem targetExecutable)
+	protected override void LoadDebugInfo(IDELevelProjectInfoForDebugging projectInfo, CMakeBuildConfiguration s, ProjectItem targetExecutable)
 	{
 		ConfigureGDBServerLauncher(projectInfo, s);
 	}
@@ -162,7 +162,7 @@ internal class AndroidProject : ProjectBase
 	private readonly IgnoredSubfolderList m_IgnoredFolders;
 	private AndroidCompilerLocator m_GCCInfo;
 
-	private class AndroidConfigurationItem : CMakeConfiguration
+	private class AndroidConfigurationItem : CMakeBuildConfiguration
 	{
 		public AndroidConfigurationItem(ProjectBase parent, string name, string abi) : base(parent, name, null)
 		{

@@ -16,6 +16,7 @@ using VisualTTY.DeviceTerminal;
 using GalleRio.CppEngine;
 using FenteRel;
 using MeldeTia.Tools;
+using VisualGDB.Common_GUI.WPF;
 
 internal partial class ArduinoProject : ProjectBase,
 	IHighLevelHeaderDiscoveryTipProvider,
@@ -286,7 +287,7 @@ internal partial class ArduinoProject : ProjectBase,
 		return base.IsUpToDate(flag, configuration);
 	}
 
-	protected override CodeModelLoaderBase CreateCodeModelLoader()
+	protected override ConfigurationProcess CreateCodeModelLoader()
 	{
 		return new ArduinoCodeModelLoader(this);
 	}
@@ -602,7 +603,7 @@ internal partial class ArduinoProject : ProjectBase,
 
 		public event EventHandler<ItemEventArgs> Changed;
 
-		public void AddBoard(string boardId, string boardName, VisualGDBProjectHelpers.PropertyDictionary properties, List<PackageEntry> added)
+		public void AddBoard(string boardId, string boardName, VisualGDBProjectHelpers.PropertyDictionary properties, List<ConfigurationId> added)
 		{
 			var s = new VisualGDBConfiguration
 			{
@@ -623,7 +624,7 @@ internal partial class ArduinoProject : ProjectBase,
 			this.e.z1();
 		}
 
-		public void RemoveBoard(string boardId, List<PackageEntry> removed)
+		public void RemoveBoard(string boardId, List<ConfigurationId> removed)
 		{
 			// A copy is iterated because entries are removed from the list inside the loop.
 			foreach (var oc in this.a.ToArray())
@@ -643,7 +644,7 @@ internal partial class ArduinoProject : ProjectBase,
 			}
 		}
 
-		void AddConfiguration(ArduinoConfigurationEntry entry, List<PackageEntry> added)
+		void AddConfiguration(ArduinoConfigurationEntry entry, List<ConfigurationId> added)
 		{
 			this.a.Add(entry);
 			this.Changed?.Invoke(this, new ItemEventArgs
@@ -712,11 +713,11 @@ internal partial class ArduinoProject : ProjectBase,
 			}
 		}
 
-		public PackageEntry ConfigKey
+		public ConfigurationId ConfigKey
 		{
 			get
 			{
-				return new PackageEntry(this.BuildMode, this.PlatformName);
+				return new ConfigurationId(this.BuildMode, this.PlatformName);
 			}
 		}
 
@@ -836,7 +837,7 @@ internal partial class ArduinoProject : ProjectBase,
 		}
 	}
 
-	private partial class ArduinoCodeModelLoader : CodeModelLoaderBase
+	private partial class ArduinoCodeModelLoader : ConfigurationProcess
 	{
 		public ArduinoCodeModelLoader(ArduinoProject project)
 			: base(project.bmu, project.bmt, project.k2, ((ProjectBase)project).g1.a)
