@@ -100,3 +100,47 @@ namespace Microsoft.VisualStudio.Progression
 		public static readonly GraphSchema Schema = new GraphSchema("DgmlCommonSchema");
 	}
 }
+
+namespace Microsoft.VisualStudio.Progression.CodeSchema
+{
+	using Microsoft.VisualStudio.GraphModel;
+
+	/// <summary>The code schema the code map's nodes, links and properties are defined in.</summary>
+	internal static class CodeSchemaDefinition
+	{
+		public static readonly GraphSchema Schema = new GraphSchema("CodeSchema");
+	}
+
+	/// <summary>Categories of code map nodes.</summary>
+	public static class NodeCategories
+	{
+		public static readonly GraphCategory Class = CodeSchemaDefinition.Schema.Categories.AddNewCategory("CodeSchema_Class");
+		public static readonly GraphCategory Method = CodeSchemaDefinition.Schema.Categories.AddNewCategory("CodeSchema_Method");
+		public static readonly GraphCategory Field = CodeSchemaDefinition.Schema.Categories.AddNewCategory("CodeSchema_Field");
+	}
+
+	/// <summary>Categories of code map links.</summary>
+	public static class LinkCategories
+	{
+		public static readonly GraphCategory Calls = CodeSchemaDefinition.Schema.Categories.AddNewCategory("CodeSchema_Calls");
+		public static readonly GraphCategory Contains = CodeSchemaDefinition.Schema.Categories.AddNewCategory("Contains");
+		public static readonly GraphCategory InheritsFrom = CodeSchemaDefinition.Schema.Categories.AddNewCategory("InheritsFrom");
+		public static readonly GraphCategory FieldReference = CodeSchemaDefinition.Schema.Categories.AddNewCategory("CodeSchema_FieldRead");
+		public static readonly GraphCategory Implements = CodeSchemaDefinition.Schema.Categories.AddNewCategory("Implements");
+	}
+
+	/// <summary>Properties of code map nodes.</summary>
+	public static class DgmlProperties
+	{
+		public static readonly GraphProperty Label = CodeSchemaDefinition.Schema.Properties.AddNewProperty("Label", typeof(string));
+		public static readonly GraphProperty Description = CodeSchemaDefinition.Schema.Properties.AddNewProperty("Description", typeof(string));
+		public static readonly GraphProperty Language = CodeSchemaDefinition.Schema.Properties.AddNewProperty("Language", typeof(string));
+		public static readonly GraphProperty QueryPath = CodeSchemaDefinition.Schema.Properties.AddNewProperty("QueryPath", typeof(string));
+	}
+
+	/// <summary>Properties the code map sets on graph objects.</summary>
+	public static class GraphObjectExtensions
+	{
+		public static readonly GraphProperty IsCursorLocation = CodeSchemaDefinition.Schema.Properties.AddNewProperty("IsCursorLocation", typeof(bool));
+	}
+}

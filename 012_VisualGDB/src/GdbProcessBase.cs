@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using ZalmeZa.Commands;
-using SimpleLogging;
 using Microsoft.VisualStudio.Debugger.Interop;
 using VisualGDB;
 

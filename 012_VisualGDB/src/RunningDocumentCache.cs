@@ -8,7 +8,6 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio;
 using Microsoft.Build.Evaluation;
-using VisualGDB.VisualStudioIntegration;
 using MeldeTia.Tools;
 using ZalmeZa;
 using VisualGDB.VSPackage;
