@@ -13,7 +13,7 @@ internal class TokenScanner : IScanner, IDisposable
 
     protected int Position;
 
-    public readonly ScanProvider Parser;
+    public readonly ITokenizer Parser;
 
     private IEnumerable<ColorSpan> tokens;
 
@@ -21,7 +21,7 @@ internal class TokenScanner : IScanner, IDisposable
 
     private TextSource textSource;
 
-    public TokenScanner(IVsTextLines textLines, ScanProvider parser, ColorizeContext context, DravidorLanguageService languageService)
+    public TokenScanner(IVsTextLines textLines, ITokenizer parser, ColorizeContext context, DravidorLanguageService languageService)
     {
         this.colorizeContext = context;
         this.textSource = new TextSource(languageService, textLines);
