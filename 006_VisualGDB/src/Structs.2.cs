@@ -15,7 +15,7 @@ public struct ScreenMetrics
 	public int Right;
 }
 
-public struct ProjectDescriptor
+public partial struct ProjectDescriptor
 {
 	public string[] Tags;
 	public ProjectDescriptor.EntryInfo[] Entries;

@@ -4,7 +4,7 @@ using System.IO;
 /// <summary>
 /// The code database of one project, living in the engine process and reached through
 /// RemoteObjectHolder. This part holds the records the database hands out and the path helpers
-/// used on both sides; the operations that need the engine are in the stand-in under stubs/.
+/// used on both sides; the operations that need the engine are in DirectoryMatcher.Engine.cs.
 /// </summary>
 internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 {

@@ -114,7 +114,7 @@ public enum MarkerKind : int
     Unchanged = 6,
 }
 
-public struct ProjectDescriptor
+public partial struct ProjectDescriptor
 {
     public string Title;
     public string Identifier;
@@ -204,20 +204,8 @@ public struct LanguageInfo
     public bool IsBuiltIn;
 }
 
-public enum TokenKind : int
-{
-    Unknown = 0,
-    Identifier = 1,
-    Keyword = 2,
-    Number = 3,
-    String = 4,
-    Comment = 5,
-    Operator = 6,
-    Punctuation = 7,
-    Whitespace = 8,
-    Directive = 9,
-    Error = 10,
-}
+// TokenKind: the version in 006_VisualGDB/src/TokenKind.cs is built (it has every name used here but
+// Directive, which nothing uses, and the ones its other users need).
 
 public struct Token
 {

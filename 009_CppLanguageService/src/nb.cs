@@ -5,7 +5,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 /// <summary>
 /// A parsed translation unit held by the engine: the language service asks it for its parse
 /// results and runs queries on it while the file stays open. This part holds the records it
-/// hands out; the queries, which need the parser, are in the stand-in under stubs/.
+/// hands out; the queries, which need the parser, are in nb.Engine.cs.
 /// </summary>
 internal partial class nb : MarshalByRefObject, IDisposable
 {

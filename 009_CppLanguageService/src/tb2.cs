@@ -2,6 +2,7 @@
 /// The name an operation of the language service (a search, a navigation) is logged and shown
 /// under, with the log category it belongs to.
 /// </summary>
+[System.Serializable]
 public class tb2
 {
 	public readonly y12 Category;

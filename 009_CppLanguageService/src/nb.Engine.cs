@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+
+/// <summary>
+/// The engine side of a parsed file: it holds the translation unit the file was parsed in (so
+/// that queries on it see the same parse) and exports what the parse found in the file.
+/// </summary>
+internal partial class nb
+{
+	readonly DirectoryMatcher _Owner;
+	DirectoryMatcher.ParsedUnit _Unit;
+	readonly string _FilePath;
+	readonly ParseFlags _Flags;
+
+	internal nb(DirectoryMatcher owner, DirectoryMatcher.ParsedUnit unit, string filePath, ParseFlags flags)
+	{
+		_Owner = owner;
+		_Unit = unit;
+		_FilePath = filePath;
+		_Flags = flags;
+	}
+
+	public override object InitializeLifetimeService()
+	{
+		// Lives until the language service disposes it.
+		return null;
+	}
+
+	internal DirectoryMatcher.ParsedUnit Unit => _Unit;
+	internal string FilePath => _FilePath;
+
+	DirectoryMatcher.ParsedUnit CheckUnit()
+	{
+		return _Unit ?? throw new ObjectDisposedException("nb", "The parse results of " + _FilePath + " have been released");
+	}
+
+	/// <summary>
+	/// Exports the parse results of the file: the names it declares, what each name token is, and
+	/// the semantic data block (its symbols, the tokens naming them, its scopes, functions and
+	/// classes).
+	/// </summary>
+	public b j()
+	{
+		var unit = CheckUnit();
+		var inFile = unit.Entries.Where(e => DirectoryMatcher.PathsEqual(e.File, _FilePath)).OrderBy(e => e.Offset).ToList();
+		var bodies = inFile.Where(e => e.Definition && DirectoryMatcher.IsFunctionKind(e.CursorKind)).ToList();
+		bool IsLocal(DirectoryMatcher.IndexEntry e) => e.CursorKind == LibClang.CursorParmDecl
+			|| (e.CursorKind == LibClang.CursorVarDecl && bodies.Any(f => f.ExtentStart < e.Offset && e.Offset < f.ExtentEnd));
+
+		var data = new DebugData();
+		var ids = new Dictionary<string, uint>();
+		uint IdOf(DirectoryMatcher.IndexEntry e)
+		{
+			if (!ids.TryGetValue(e.Usr, out uint id))
+			{
+				id = (uint)ids.Count + 1;
+				ids[e.Usr] = id;
+				data.Symbols[id] = new DebugData.SymbolInfo(e.QualifiedName)
+				{
+					DisplayName = e.DisplayName,
+					m_NodeID = e.Usr,
+					Kind = e.Kind,
+					Location = new DirectoryMatcher.LocationKey(e.Usr, false, null) { IsDefinition = e.Definition, FilePath = e.File },
+				};
+			}
+			return id;
+		}
+
+		if ((_Flags & (ParseFlags.ParseTree | ParseFlags.Symbols)) != 0)
+		{
+			data.ParseTree = new DebugData.ParseTreeNodes();
+			foreach (var e in inFile)
+				data.ParseTree.Nodes.Add(new DebugData.ParseTreeNodes.ParseNode(e.Offset, IdOf(e), e.FromMacro ? 1u : 0u));
+		}
+		var scopes = new Dictionary<string, uint>();
+		foreach (var e in inFile.Where(e => e.Declaration))
+		{
+			uint id = IdOf(e);
+			if (e.Definition && (DirectoryMatcher.IsScopeKind(e.CursorKind) || DirectoryMatcher.IsFunctionKind(e.CursorKind)))
+				data.Lines.Ranges.Add(new DebugData.LineTable.LineRange(id, e.ExtentStart, e.ExtentEnd));
+			if (DirectoryMatcher.IsScopeKind(e.CursorKind))
+				scopes[e.QualifiedName] = id;
+		}
+		data.Classes = new DebugData.ClassInfo { Global = new DebugData.ClassInfo.ClassMember { ScopeId = uint.MaxValue } };
+		foreach (var e in inFile.Where(e => e.Declaration && !IsLocal(e)))
+		{
+			uint id = IdOf(e);
+			uint owner = e.Owner != null && scopes.TryGetValue(e.Owner, out uint scope) ? scope : uint.MaxValue;
+			if (DirectoryMatcher.IsFunctionKind(e.CursorKind))
+				data.Functions[id] = new DebugData.FunctionInfo { OwnerId = owner, Kind = e.Kind };
+			DebugData.ClassInfo.ClassMember members;
+			if (owner == uint.MaxValue)
+				members = data.Classes.Global;
+			else if (!data.Classes.Members.TryGetValue(owner, out members))
+			{
+				members = new DebugData.ClassInfo.ClassMember { ScopeId = owner, Kind = data.Symbols[owner].Kind };
+				data.Classes.Members[owner] = members;
+				data.Classes.ByKey[e.Owner] = members;
+			}
+			if (!members.Members.Any(m => m.m_NameID == id))
+				members.Members.Add(new DebugData.ClassInfo.ClassMember.MemberEntry { m_NameID = id, m_CursorKind = e.Kind, ScopeId = owner });
+		}
+
+		byte[] block;
+		using (var stream = new MemoryStream())
+		{
+			new BinaryFormatter().Serialize(stream, data);
+			block = stream.ToArray();
+		}
+		return new b
+		{
+			DebugBlock = block,
+			Names = inFile.Where(e => e.Declaration && !IsLocal(e)).Select(e => e.QualifiedName).Distinct().ToArray(),
+			ColorizeResults = inFile.Select(e => new ColorizeResult { Kind = e.Kind, Offset = e.Offset }).ToArray(),
+		};
+	}
+
+	/// <summary>
+	/// The places of an entity that a lookup in this file found (see DirectoryMatcher.j3):
+	/// expressionMode is an ExpressionMode value.
+	/// </summary>
+	public DirectoryMatcher.SymbolDefinitions h(SymbolLookup symbol, string path, bool includeOverloads, int expressionMode)
+	{
+		CheckUnit();
+		return _Owner.CollectOccurrences(symbol, includeOverloads, (ExpressionMode)expressionMode);
+	}
+
+	public void Dispose()
+	{
+		var unit = _Unit;
+		_Unit = null;
+		unit?.Release();
+		System.Runtime.Remoting.RemotingServices.Disconnect(this);
+	}
+}

@@ -1,0 +1,226 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Ipc;
+using Xunit;
+
+namespace Core.Tests.EngineHost
+{
+	/// <summary>
+	/// Starts the built engine host (CppEngineHost.exe, under Mono here) the way the language
+	/// service starts it, has it create the code database of a small C++ project and parse it with
+	/// libclang, and keeps the connection for the tests.
+	/// </summary>
+	public sealed class EngineHostProject : IDisposable
+	{
+		public readonly string Dir = Path.Combine(Path.GetTempPath(), "cppengine-" + Guid.NewGuid().ToString("N"));
+		public readonly string Header, Source;
+		internal readonly ExecutionManager.ProcessExecutionManager Manager;
+		internal readonly RemoteObjectHolder<CodeDatabase> Factory;
+		internal readonly RemoteObjectHolder<DirectoryMatcher> Database;
+		public System.Diagnostics.Process Host;
+
+		// A class in a header and a function in a source file that calls it.
+		public const string HeaderText =
+			"#pragma once\n" +
+			"class Calculator\n" +
+			"{\n" +
+			"public:\n" +
+			"\tint Add(int a, int b) { return a + b; }\n" +
+			"\tint Twice(int x) { return Add(x, x); }\n" +
+			"};\n";
+		public const string SourceText =
+			"#include \"calc.h\"\n" +
+			"\n" +
+			"int Compute()\n" +
+			"{\n" +
+			"\tCalculator c;\n" +
+			"\treturn c.Add(2, 3);\n" +
+			"}\n";
+
+		public EngineHostProject()
+		{
+			Directory.CreateDirectory(Dir);
+			Header = Path.Combine(Dir, "calc.h");
+			Source = Path.Combine(Dir, "main.cpp");
+			File.WriteAllText(Header, HeaderText);
+			File.WriteAllText(Source, SourceText);
+
+			// As CppLanguageServiceObject.CreateRemoteCodeDatabaseFactory does it.
+			if (ChannelServices.GetChannel("ipc") == null)
+				ChannelServices.RegisterChannel(new IpcChannel(), false);
+			Manager = new ExecutionManager.ProcessExecutionManager();
+			Factory = new RemoteObjectHolder<CodeDatabase>(Manager, () =>
+			{
+				Host = CodeDatabase.StartRemotingEngine("CppEngineHost.exe", out string ipcPortName);
+				return Manager.AttachRemote<CodeDatabase>(Host, ipcPortName);
+			}, false);
+
+			// As ProjectJalsaVioBackend.CreateDatabase does it.
+			Database = new RemoteObjectHolder<DirectoryMatcher>(Factory.executionManager, () => Factory.ExecuteWithRetry<DirectoryMatcher>(factory =>
+			{
+				var db = factory.i(Path.Combine(Dir, "db"), new[] { "-std=c11" }, new[] { "-std=c++11", "-I" + Dir }, null, "calc", false, false);
+				Assert.Equal(0, db.q1());
+				var sources = new r1.a();
+				sources.j(Source, null);
+				Assert.Equal(1, db.f4(sources.b()));
+				db.a4();
+				return db;
+			}, FeatureState.Default2), true);
+		}
+
+		/// <summary>The translation unit a file is parsed in, looked up as the language service opens a file.</summary>
+		internal DocumentHandle OpenFile(string path)
+		{
+			var worker = Database.ExecuteWithRetry<LookupWorker>(k => k.z2(path, true, true, false, default(DocumentHandle), true, true), FeatureState.Default2);
+			Assert.True(worker.v(60000, out DocumentHandle handle, out _));
+			Assert.True(handle.IsValid());
+			return handle;
+		}
+
+		/// <summary>The byte offset of the n-th occurrence (0-based) of text in a file's text.</summary>
+		public static int OffsetOf(string fileText, string text, int occurrence = 0)
+		{
+			int offset = -1;
+			for (int i = 0; i <= occurrence; i++)
+				offset = fileText.IndexOf(text, offset + 1, StringComparison.Ordinal);
+			Assert.True(offset >= 0, text + " is not in the file");
+			return offset;
+		}
+
+		public void Dispose()
+		{
+			Database.TryRelease();
+			Factory.TryRelease();
+			Manager.Dispose();
+			try
+			{
+				if (Host != null && !Host.HasExited)
+					Host.Kill();
+			}
+			catch (InvalidOperationException)
+			{
+			}
+			Directory.Delete(Dir, true);
+		}
+	}
+
+	/// <summary>
+	/// Asks the engine host, from the language service's side and over IPC, for what the language
+	/// service shows: the symbols of a file, completions, the definition of a call, its references.
+	/// </summary>
+	public class CodeDatabaseOverIpcTests : IClassFixture<EngineHostProject>
+	{
+		readonly EngineHostProject _Project;
+
+		public CodeDatabaseOverIpcTests(EngineHostProject project)
+		{
+			_Project = project;
+		}
+
+		[Fact]
+		public void HostRunsInItsOwnProcess()
+		{
+			var host = _Project.Factory.ExecuteWithRetry<int>(db => db.GetKeywords().Length, FeatureState.Default2);
+			Assert.True(host > 0);
+			Assert.NotNull(_Project.Host);
+			Assert.NotEqual(System.Diagnostics.Process.GetCurrentProcess().Id, _Project.Host.Id);
+			Assert.False(_Project.Host.HasExited);
+		}
+
+		[Fact]
+		public void SymbolsOfAHeaderComeFromTheSourceThatIncludesIt()
+		{
+			var handle = _Project.OpenFile(_Project.Header);
+			Assert.Equal(_Project.Source, handle.SourceFile);
+			var parsed = _Project.Database.ExecuteWithRetry<nb>(k => k.l1(handle, _Project.Header, true, ParseFlags.All), FeatureState.Default2);
+			var results = _Project.Database.ExecuteWithRetry<nb.b>(k => parsed.j(), FeatureState.Default2);
+			parsed.Dispose();
+
+			Assert.Equal(new[] { "Calculator", "Calculator::Add", "Calculator::Twice" }, results.Names.OrderBy(n => n).ToArray());
+			var data = DebugData.Read(results.DebugBlock);
+			var add = data.Symbols.Values.Single(s => s.Name == "Calculator::Add");
+			Assert.Equal("Calculator::Add(int, int)", add.DisplayName);
+			// The call of Add inside Twice is a token of the header that names the same symbol.
+			uint addId = data.Symbols.Single(s => s.Value.Name == "Calculator::Add").Key;
+			Assert.Contains(data.ParseTree.Nodes, n => n.SymbolId == addId && n.Offset == EngineHostProject.OffsetOf(EngineHostProject.HeaderText, "Add(x, x)"));
+		}
+
+		[Fact]
+		public void CompletionAfterAMemberAccessListsTheMembers()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			// Line 5 (0-based) is "\treturn c.Add(2, 3);": complete right after "c.".
+			tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments | tp3.IncludeGlobals;
+			var list = _Project.Database.ExecuteWithRetry<ne>(k => k.m4(handle, _Project.Source, 5, "\treturn c.".Length, (int)flags, null), FeatureState.Default2);
+
+			Assert.Contains(list.Items, i => i.Name == "Add" && i.Text == "int Add(int a, int b)");
+			Assert.Contains(list.Items, i => i.Name == "Twice" && i.ResultType == "int");
+			Assert.DoesNotContain(list.Items, i => i.Name == "Compute");
+		}
+
+		[Fact]
+		public void DefinitionOfACallIsTheMethodInTheHeader()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			var parsed = _Project.Database.ExecuteWithRetry<nb>(k => k.l1(handle, _Project.Source, true, ParseFlags.All), FeatureState.Default2);
+			try
+			{
+				int call = EngineHostProject.OffsetOf(EngineHostProject.SourceText, "Add(2, 3)");
+				// As ProjectJalsaVioBackend.ResolveSymbols asks for it on go-to-definition.
+				var symbols = _Project.Database.ExecuteWithRetry<SymbolLookup[]>(k => k.q2(handle, _Project.Source, call, null, (int)CodeCompletionMode.Navigation, parsed, call), FeatureState.Default2);
+				var symbol = Assert.Single(symbols);
+				Assert.Equal("Calculator::Add(int, int)", symbol.DescribeSymbol());
+
+				var details = _Project.Database.ExecuteWithRetry<DirectoryMatcher.SymbolDefinitions>(k => parsed.h(symbol, _Project.Source, false, (int)ExpressionMode.Definition), FeatureState.Default2);
+				var definition = Assert.Single(details.d());
+				Assert.True(definition.IsDefinition());
+				Assert.Equal(_Project.Header, definition.FilePath);
+				Assert.Equal(EngineHostProject.OffsetOf(EngineHostProject.HeaderText, "Add(int a"), definition.Offset);
+			}
+			finally
+			{
+				parsed.Dispose();
+			}
+		}
+
+		[Fact]
+		public void ReferencesOfAMethodAreFoundInEveryFile()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			int call = EngineHostProject.OffsetOf(EngineHostProject.SourceText, "Add(2, 3)");
+			var parsed = _Project.Database.ExecuteWithRetry<nb>(k => k.l1(handle, _Project.Source, false, ParseFlags.All), FeatureState.Default2);
+			SymbolLookup symbol;
+			try
+			{
+				symbol = _Project.Database.ExecuteWithRetry<SymbolLookup[]>(k => k.q2(handle, _Project.Source, call, null, (int)CodeCompletionMode.References, parsed, call), FeatureState.Default2)[0];
+			}
+			finally
+			{
+				parsed.Dispose();
+			}
+
+			// As GlobalSymbolSearch runs a references search of the project: start, poll, read.
+			var search = _Project.Database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.x1(SearchFlags.None,
+				new[] { new DirectoryMatcher.k4 { a = CodeMapRelationKind.References, b = symbol.ToLocationKey() } },
+				new tb2(y12.Console, "Find all references")), FeatureState.Default2);
+			for (int i = 0; i < 600 && !search.e(100); i++)
+			{
+			}
+			var found = search.f(0, out bool complete);
+			search.Dispose();
+
+			Assert.True(complete);
+			var places = found.Select(e => Path.GetFileName(e.FilePath) + ":" + e.Offset).OrderBy(p => p, StringComparer.Ordinal).ToArray();
+			Assert.Equal(new[]
+			{
+				"calc.h:" + EngineHostProject.OffsetOf(EngineHostProject.HeaderText, "Add(int a"),
+				"calc.h:" + EngineHostProject.OffsetOf(EngineHostProject.HeaderText, "Add(x, x)"),
+				"main.cpp:" + call,
+			}.OrderBy(p => p, StringComparer.Ordinal), places);
+			Assert.True(found.Single(e => e.FilePath == _Project.Source).InCallable);
+			Assert.True(found.Single(e => e.Offset == EngineHostProject.OffsetOf(EngineHostProject.HeaderText, "Add(int a")).Entity.IsDefinition);
+		}
+	}
+}
