@@ -28,7 +28,7 @@ using VisualGDB.ProjectEngine;
 using VisualTTY.DeviceTerminal;
 using FenteRel;
 
-internal partial class ArduinoProject2 : ProjectEngineBase, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IReadyCheck, IProjectWithNoHeaderDiscovery
+internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDiscoveryTipProvider, IBuildSettingsAccesor, IReadyCheck, IProjectWithNoHeaderDiscovery
 {
 	private readonly Dictionary<string, ArduinoDependencyCollection.Dependency> dependencyCache = new Dictionary<string, ArduinoDependencyCollection.Dependency>();
 	private ArduinoProjectSubsystemSettings arduinoSettings;

@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Shared base for kernel-project container nodes; every subclass gets a fresh NodeFactory and
+/// Shared base for kernel-project container nodes; every subclass gets a fresh HandlerFactory and
 /// passes false as the final base flag.
 /// </summary>
 internal abstract class ContainerNodeBase<TUnderlying> : GroupNodeBase<TUnderlying, KernelProject, Icons.ImageIndex, ProjectItem> where TUnderlying : class
 {
-	protected ContainerNodeBase(KernelProject project, string name, Icons.ImageIndex closedIcon, Icons.ImageIndex openIcon, TUnderlying underlying) : base(project, name, closedIcon, openIcon, new NodeFactory(), underlying, false)
+	protected ContainerNodeBase(KernelProject project, string name, Icons.ImageIndex closedIcon, Icons.ImageIndex openIcon, TUnderlying underlying) : base(project, name, closedIcon, openIcon, new HandlerFactory(), underlying, false)
 	{
 	}
 }

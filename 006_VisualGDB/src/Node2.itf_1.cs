@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 
-public abstract class Node2
+public abstract partial class Node2
 {
-	public class ElementNode : Node2
+	public partial class ElementNode : Node2
 	{
-		public abstract class ElementBase
+		public abstract partial class ElementBase
 		{
 			public class NamedElement : ElementBase
 			{

@@ -1,6 +1,6 @@
-public class Numbers
+public partial class Numbers
 {
-	public abstract class ReportRecord
+	public abstract partial class ReportRecord
 	{
 		public class NumericValue : NumericRecord
 		{
