@@ -102,6 +102,7 @@ public class ChildItemNode : IEquatable<ChildItemNode>
 	public string m => FullPath;
 	public string l => RelativePath;
 	public string q => FileName;
+	public string t => FullPath;
 	public ChildItemNode k(string fileName) => WithFileName(fileName);
 	public ChildItemNode i(DebugContext newRoot) => RelativeTo(newRoot);
 	public bool o(string extension, bool caseSensitive) => HasExtension(extension, caseSensitive);

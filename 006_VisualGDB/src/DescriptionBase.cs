@@ -5,9 +5,9 @@
 public abstract class DescriptionBase
 {
 	/// <summary>Where in the parsed file the block lies.</summary>
-	public readonly NodeContext Context;
+	public readonly SourcePosition2 Context;
 
-	protected DescriptionBase(NodeContext context)
+	protected DescriptionBase(SourcePosition2 context)
 	{
 		Context = context;
 	}

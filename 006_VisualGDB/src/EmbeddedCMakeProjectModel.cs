@@ -196,7 +196,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 		}
 	}
 
-	public override string GetProjectFilePath(ProjectModel.SourceEntry tgt, j83 file, bool forHeader = false)
+	public override string GetProjectFilePath(ProjectModel.SourceEntry tgt, ChildItemNode file, bool forHeader = false)
 	{
 		// Files inside an externally configured BSP are written relative to ${BSP_ROOT} with
 		// forward slashes, so the project file does not embed the absolute BSP location. The
@@ -529,7 +529,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 
 		using (var operationsHistory = new p12())
 		{
-			TypedProject.p_2(referencingTarget, new j83[] { new ur(referencingTarget.o, o52.a).e(command.d_2.o) }, operationsHistory, null, sg2.a);
+			TypedProject.p_2(referencingTarget, new ChildItemNode[] { new ur(referencingTarget.o, o52.a).e(command.d_2.o) }, operationsHistory, null, sg2.a);
 		}
 		th.q1.k1.e1_2(newFilePath, -1, -1, nr2.f);
 	}

@@ -711,7 +711,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 
 	public IdfComponentManager ProjectModelCache => (IdfComponentManager)c5;
 
-	internal IProjectNode2 CreateFileWatcher(kf2 a)
+	internal IProjectNode2 CreateFileWatcher(PartitionTableInfo a)
 	{
 		return g = new PartitionTableItem(this, a);
 	}

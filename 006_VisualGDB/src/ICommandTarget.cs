@@ -7,7 +7,7 @@ internal interface ICommandTarget
 {
 	object CommandKey { get; }
 
-	void ExecuteCommand(ks3 host, object command);
+	void ExecuteCommand(CommandContext host, object command);
 
 	bool? QueryCommandStatus(object command);
 }

@@ -44,7 +44,7 @@ internal class ReferencesNode : ContainerNodeBase<ProjectModel.v>, ICommandTarge
 		get { return CommandId.o; }
 	}
 
-	public void ExecuteCommand(ks3 host, object _command)
+	public void ExecuteCommand(CommandContext host, object _command)
 	{
 		if (_command is CommandId)
 		{
@@ -212,7 +212,7 @@ internal class ProjectItemsNode : ContainerNodeBase<ak2>, ICommandTarget, b9, Ad
 		return null;
 	}
 
-	public void ExecuteCommand(ks3 host, object _command)
+	public void ExecuteCommand(CommandContext host, object _command)
 	{
 		if (_command is mn)
 		{
@@ -503,7 +503,7 @@ internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResou
 	{
 	}
 
-	private SourceNodeBase<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.FileNode CreateFolder(j83 item)
+	private SourceNodeBase<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.FileNode CreateFolder(ChildItemNode item)
 	{
 		return new SourceNodeBase<ProjectContext, ProjectHost.ImageIndex, ProjectModel.SourceEntry>.FileNode(item, cdj, oy1.d) { d = 17 };
 	}

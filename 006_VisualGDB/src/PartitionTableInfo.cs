@@ -13,5 +13,10 @@ internal class PartitionTableInfo : BuildRequest3
 	/// <summary>There is one partition table per project, so the node keeps its identity across reloads.</summary>
 	public string UniqueID => "esp-idf://partitions";
 
+	// Short names under which the partition table node reaches the fields above.
+	public string a { get => File; set => File = value; }
+	public int? b { get => Offset; set => Offset = value; }
+	public OtaMode c { get => Type; set => Type = value; }
+
 	public override string ToString() => File;
 }

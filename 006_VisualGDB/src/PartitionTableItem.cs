@@ -15,8 +15,8 @@ partial class PartitionTableItem : ProjectItemNode
 	readonly EspIdfCMakeSubsystem _PartitionTableProject;
 	PartitionTable Info;
 
-	public kf2 TableSource {	get; private set; }
-	public PartitionTableItem(EspIdfCMakeSubsystem project, kf2 table) : base(project, true)
+	public PartitionTableInfo TableSource {	get; private set; }
+	public PartitionTableItem(EspIdfCMakeSubsystem project, PartitionTableInfo table) : base(project, true)
 	{
 		_PartitionTableProject = project;
 		MatchesSource(table);
@@ -27,7 +27,7 @@ partial class PartitionTableItem : ProjectItemNode
 
 	public override bool MatchesSource(object target)
 	{
-		var ct = target as kf2;
+		var ct = target as PartitionTableInfo;
 		if (ct == null)
 			return false;
 

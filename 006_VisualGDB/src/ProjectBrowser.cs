@@ -255,7 +255,7 @@ class BuildActionsNode : u02
 			get { return CommandId.k1; }
 		}
 
-		public void ExecuteCommand(ks3 host, object _command)
+		public void ExecuteCommand(CommandContext host, object _command)
 		{
 			if (_command is CommandId)
 			{

@@ -19,7 +19,7 @@ class ProjectNodeFactory : ItemViewFactory
 		if (item is TestsEntry tests)
 			return new UnitTestNode(subsystem, tests);
 
-		if (item is kf2 table)
+		if (item is PartitionTableInfo table)
 			return subsystem.CreateFileWatcher(table);
 
 		if (item is PartitionTable.PartitionBase partition)

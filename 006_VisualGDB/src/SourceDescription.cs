@@ -7,7 +7,7 @@ public abstract partial class SourceDescription
 			readonly string name;
 			readonly string[] arguments;
 
-			public CallDescription(NodeContext context, string name, string[] arguments)
+			public CallDescription(SourcePosition2 context, string name, string[] arguments)
 				: base(context)
 			{
 				this.name = name;
@@ -38,7 +38,7 @@ public abstract partial class SourceDescription
 		{
 			readonly string name;
 
-			public ExternDescription(NodeContext context, string name)
+			public ExternDescription(SourcePosition2 context, string name)
 				: base(context)
 			{
 				this.name = name;

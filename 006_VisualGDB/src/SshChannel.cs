@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-public partial class SshChannel : SshChannelStream, IChannelReader, ISshChannel
+public partial class SshChannel : SshChannelStream, v62, ISshChannel
 {
 	public bool IsOpen
 	{

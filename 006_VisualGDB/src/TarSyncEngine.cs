@@ -23,7 +23,7 @@ internal class TarSyncEngine : SyncEngine2
 		return "TAR synchronization engine";
 	}
 
-	public override IPageReader BuildPlan(IEnumerable<ep1.SyncAction> allActions)
+	public override IPageReader BuildPlan(IEnumerable<SyncActionList.SyncAction> allActions)
 	{
 		throw new NotSupportedException("Incoming sync transfers via tar are not yet supported");
 	}
@@ -87,7 +87,7 @@ internal class TarSyncEngine : SyncEngine2
 	private TarArchive createCommandsAndArchive(
 		TarHeaderWriter tarProvider,
 		Stream archiveStream,
-		List<ep1.SyncAction> actions,
+		List<SyncActionList.SyncAction> actions,
 		List<InstallPath> actionsData,
 		ref SourceLocation progress,
 		FileOperationRunner.RemoteOperation[] results,
@@ -116,14 +116,14 @@ internal class TarSyncEngine : SyncEngine2
 
 			for (int action_i = 0; action_i < actions.Count; action_i++)
 			{
-				ep1.SyncAction action = actions[action_i];
+				SyncActionList.SyncAction action = actions[action_i];
 
 				switch (action.Type)
 				{
-					case ep1.ActionType.CreateAndEnterDirectory:
-					case ep1.ActionType.EnterDirectory:
+					case SyncActionList.ActionType.CreateAndEnterDirectory:
+					case SyncActionList.ActionType.EnterDirectory:
 						{
-							if (action.Type == ep1.ActionType.CreateAndEnterDirectory)
+							if (action.Type == SyncActionList.ActionType.CreateAndEnterDirectory)
 							{
 								DateTime dirTime;
 								if (action.NumericID == 0)
@@ -141,13 +141,13 @@ internal class TarSyncEngine : SyncEngine2
 							break;
 						}
 
-					case ep1.ActionType.GoToParentDirectory:
+					case SyncActionList.ActionType.GoToParentDirectory:
 						dir = PathHelper.GetParentPath(dir);
 						archiveDir = new ArchivePath(PathHelper.GetParentPath(archiveDir.Value));
 						w.WriteLine("cd \"" + EscapeForShell(dir) + "\"");
 						break;
 
-					case ep1.ActionType.CreateRemoteSymlink:
+					case SyncActionList.ActionType.CreateRemoteSymlink:
 						{
 							KeyValuePair<string, string> nameAndTarget = SizeFormatter.SplitPair(action.Content, '\n', null, null);
 							string remoteName = PathHelper.ToPosixPath(nameAndTarget.Key);
@@ -164,7 +164,7 @@ internal class TarSyncEngine : SyncEngine2
 							break;
 						}
 
-					case ep1.ActionType.TransferFile:
+					case SyncActionList.ActionType.TransferFile:
 						{
 							QuickSyncWarningType warningIfCannotTransfer = QuickSyncWarningType.CannotReadLocalFile;
 							bool writtenSomeData = false;
@@ -252,7 +252,7 @@ internal class TarSyncEngine : SyncEngine2
 							break;
 						}
 
-					case ep1.ActionType.DeleteTargetFile:
+					case SyncActionList.ActionType.DeleteTargetFile:
 						w.WriteLine(string.Format("rm -f \"{0}\" || echo \"cmdfail:{1}\"", EscapeForShell(action.Content), action_i));
 						commandsCount++;
 						break;
@@ -267,7 +267,7 @@ internal class TarSyncEngine : SyncEngine2
 	}
 
 	public override void CollectItems(
-		List<ep1.SyncAction> actions,
+		List<SyncActionList.SyncAction> actions,
 		List<InstallPath> actionsData,
 		ref SourceLocation progress,
 		IBuildGraphService src

@@ -169,6 +169,8 @@ public static class TaskFactory
 			this._Reporter?.a_2(message, details);
 		}
 
+		void ld.a_2(string message, j71 details) => ReportMessage(message, details);
+
 		public void Execute()
 		{
 			_Thread.Start();

@@ -1,0 +1,19 @@
+using System;
+
+/// <summary>
+/// The details attached to a message that a threaded task's worker reports (zd2.ReportMessage):
+/// a longer text shown with the message and, for a failure, the exception behind it.
+/// </summary>
+public class j71
+{
+	public readonly string Text;
+	public readonly Exception Error;
+
+	public j71(string text, Exception error = null)
+	{
+		Text = text;
+		Error = error;
+	}
+
+	public override string ToString() => Error == null ? Text : Text + Environment.NewLine + Error;
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Where a threaded task (TaskFactory) sends the messages its worker reports while it runs, with
+/// their optional details.
+/// </summary>
+public interface ld
+{
+	void a_2(string message, j71 details);
+}
