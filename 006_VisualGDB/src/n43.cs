@@ -1,0 +1,11 @@
+/// <summary>
+/// How a configuration of a configuration set changed (gy.b): it was removed (a) or added (e).
+/// </summary>
+public enum n43
+{
+	a = 0,
+	Removed = a,
+
+	e = 1,
+	Added = e,
+}

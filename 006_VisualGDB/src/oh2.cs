@@ -1,0 +1,14 @@
+using ZalmeZa.Commands;
+
+/// <summary>
+/// What a CMake project tells about where and how it is configured: whether it is built on
+/// another machine and which one, and the variables of its CMake cache.
+/// </summary>
+internal interface oh2
+{
+	bool IsRemoteProject { get; }
+
+	RemoteHostSettings RemoteHost { get; }
+
+	mu1[] CMakeCacheVariables { get; }
+}
