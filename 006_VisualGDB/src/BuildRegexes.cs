@@ -1178,6 +1178,24 @@ public enum ToolchainFlags : int
     /// </summary>
     ExtendedFirst = 256,
     ExtendedLast = 263,
+
+    // The sections of a kernel pack (KernelPackCache) under the names the pack code uses: the
+    // release metadata, its sources, sysroot, modules and cache object, then the eight chunk
+    // files of the global symbol cache, which must stay contiguous (they are walked from
+    // GlobalFileTable to DerivedRelations).
+    Metadata = Kind0,
+    Sources = Kind1,
+    Sysroot = Kind2,
+    Modules = Kind3,
+    CacheObject = Kind4,
+    GlobalFileTable = Extended0,
+    FileTable = Extended1,
+    NameIndex = Extended2,
+    SymbolDefinitions = Extended3,
+    SymbolReferences = Extended4,
+    MacroReferences = Extended5,
+    GlobalTrees = Extended6,
+    DerivedRelations = Extended7,
 }
 
 public enum Direction : int

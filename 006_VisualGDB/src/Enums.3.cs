@@ -109,6 +109,13 @@ public enum ProcessorMode
 	Mode2 = 2,
 	Mode3 = 3,
 	Mode4 = 4,
+
+	// The metadata keys of a kernel pack (KernelPackCache.EnsureMetadata), in the order it writes them.
+	UrlQualifier = Mode0,
+	KernelVersion = Mode1,
+	KernelRelease = Mode2,
+	DistributionName = Mode3,
+	DistributionVersion = Mode4,
 }
 
 /// <summary>
