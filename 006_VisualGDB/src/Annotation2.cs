@@ -1,3 +1,5 @@
+using ZalmeZa;
+
 /// <summary>
 /// A mark on a source text given by its character offset; SourceText.ApplyAnnotationPositions
 /// turns the offset into line and column. The one-letter members are the names the source text

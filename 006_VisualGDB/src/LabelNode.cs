@@ -4,5 +4,5 @@
 public class LabelNode : Declarator
 {
 	/// <summary>The ':' that ends the label; it terminates the label statement.</summary>
-	public Tokens.Token f;
+	public TokenTypes.Token f;
 }

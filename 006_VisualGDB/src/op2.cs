@@ -1,0 +1,20 @@
+/// <summary>
+/// Copying of word blocks for the multi-word integer routines (s73, xn).
+/// </summary>
+internal static class op2
+{
+	/// <summary>Copies count words from source to destination; the blocks may overlap.</summary>
+	public static unsafe void c(uint* source, uint* destination, uint count)
+	{
+		if (destination < source)
+		{
+			for (uint i = 0; i < count; i++)
+				destination[i] = source[i];
+		}
+		else
+		{
+			for (long i = (long)count - 1; i >= 0; i--)
+				destination[i] = source[i];
+		}
+	}
+}
