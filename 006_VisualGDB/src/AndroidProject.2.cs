@@ -141,7 +141,7 @@ internal class AndroidProject : CMakeProject
 		return true;
 	}
 
-	public override RawGCCSpecs DetectCompilerSpecs(ProjectContext3 context, ToolchainInfo toolchain, bool forCxx)
+	public override RawGCCSpecs DetectCompilerSpecs(ProjectContext3 context, ToolchainContext toolchain, bool forCxx)
 	{
 		// The locator scans build files, so it is rebuilt only when the project context changes.
 		if (_CompilerLocator?.Context != context)
@@ -154,7 +154,7 @@ internal class AndroidProject : CMakeProject
 		if (compiler == null)
 			throw new Exception("Failed to locate the compiler for the current configuration");
 
-		ToolFlags flags = toolchain.Flags;
+		ToolFlags flags = toolchain.ToolFlags;
 		// Clang needs the target triplet to report specs for the Android target; it is added only
 		// when the user's flags do not already give one.
 		if (_CompilerLocator.TargetTriplet != null && !flags.GetEffectiveCFLAGS(false).Contains("--target="))

@@ -1084,7 +1084,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				{
 					var directorySources = new List<HeaderDiscoveryBase>();
 					SubdirectoryHeaderDiscovery sameDirectorySources = null;
-					var matcher = new PathMatcher(t.sourceDirectory, Paths.b);
+					var matcher = new PathMatcher(t.sourceDirectory, ItemSortOrder.b);
 					var mode = ProjectModeSettings.DefaultHeaderDiscoveryMode;
 					string[] headerDirectories = null;
 
@@ -1461,7 +1461,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	ITargetWriter<CMakeCodeModel.Target> ITargetAdapter<CMakeCodeModel.Target>.Handler => d5;
 
-	public Paths Platform => Paths.d;
+	public ItemSortOrder Platform => ItemSortOrder.d;
 
 	public q2 DisplayOptions => new q2 { SortByName = ProjectItemSettings.SortSourcesByName, FoldSingleItemPathLevels = ProjectItemSettings.FoldSingleItemPathLevels };
 
@@ -1966,7 +1966,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		public ExtraSettingsFileSource(string projectDir, IEnumerable<string> entries)
 		{
-			_Matcher = new PathMatcher(projectDir, Paths.c);
+			_Matcher = new PathMatcher(projectDir, ItemSortOrder.c);
 			Entries = entries?.ToList() ?? new List<string>();
 		}
 

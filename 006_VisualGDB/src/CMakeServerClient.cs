@@ -1,6 +1,7 @@
 using MeldeTia.Tools;
 using ZalmeZa.Commands;
 using System;
+using VisualGDB.Interactive_Common;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;

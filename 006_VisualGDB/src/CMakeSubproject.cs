@@ -3,9 +3,9 @@
 /// </summary>
 class CMakeSubproject : FileItemBase
 {
-	VisualGDB.Message.Reply.CodeModel.Project _Project;
+	CMakeServerClient.Message.Reply.CodeModel.Project _Project;
 
-	public CMakeSubproject(ProjectBase sps, VisualGDB.Message.Reply.CodeModel.Project project) :
+	public CMakeSubproject(ProjectBase sps, CMakeServerClient.Message.Reply.CodeModel.Project project) :
 		base(sps, true)
 	{
 		_FilePath = sps.ToProjectPath(project.sourceDirectory);
@@ -22,7 +22,7 @@ class CMakeSubproject : FileItemBase
 
 	public override bool LoadProject(object content)
 	{
-		var project = content as VisualGDB.Message.Reply.CodeModel.Project;
+		var project = content as CMakeServerClient.Message.Reply.CodeModel.Project;
 		if (project == null)
 			return false;
 

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
-using TargetEntry = SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>.Entry;
+using TargetEntry = SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.Entry;
 
-class CMakeTarget : GenericExpandableNodeItem<ProjectBase, ProjectHost.ImageIndex, VisualGDB.Message.Reply.CodeModel.Target>, ISketchTab
+class CMakeTarget : GenericExpandableNodeItem<ProjectBase, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>, ISketchTab
 {
 	public CMakeTarget(ProjectBase sps, TargetEntry root, HierarchyOptions options) 
 		: base(sps, root, options)

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using MeldeTia.Tools;
 using GDBController;
 using VisualGDBExpressions;
-using static VisualGDB.TestEngine.TestReportingProtocolReader;
+using VisualGDB.TestEngine.TestReportingProtocolReader;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Backend.Embedded.IntegrationTests;

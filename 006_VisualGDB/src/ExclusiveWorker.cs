@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 
 abstract class ExclusiveWorker : IDisposable
 {
-	public ExclusiveWorker(ProjectContext4 buildContext, RemoteFileIndex options, ICommandOutput logger, ProgressReporter progress, Mutex buildMutex = null)
+	public ExclusiveWorker(ProjectContext4 buildContext, RemoteFileIndex options, ICommandOutput logger, FileTypeRegistry progress, Mutex buildMutex = null)
 	{
 		Logger = logger;
 		BuildContext = buildContext;
@@ -20,7 +20,7 @@ abstract class ExclusiveWorker : IDisposable
 	protected readonly ICommandOutput Logger;
 	protected readonly ProjectContext4 BuildContext;
 	protected readonly RemoteFileIndex Options;
-	protected readonly ProgressReporter Progress;
+	protected readonly FileTypeRegistry Progress;
 	protected readonly ManualResetEvent cancelEvent = new ManualResetEvent(false);
 	readonly object m_CompletionLock = new object();
 

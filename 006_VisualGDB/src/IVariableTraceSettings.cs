@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 
 /// <summary>
 /// The trace settings saved for traced variables: the trace mode chosen for a variable (by its

@@ -1,4 +1,5 @@
 using System;
+using VisualGDB.Interactive_Common;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;

@@ -19,9 +19,15 @@ public class PackSectionWriter : IBuildGraphService, IDisposable
 	string _LocalRoot;
 	bool _Completed;
 
-	public PackSectionWriter(IndexedStorageWriter section, IndexedStorageWriter.ObjectStorageOptions options, string subdirectory)
+	/// <summary>
+	/// Writes an indexed archive into the section stream; the archive's pieces are staged in
+	/// temporary files that go away when closed.
+	/// </summary>
+	public PackSectionWriter(Stream section, IndexedStorageWriter.ObjectStorageOptions options, string subdirectory)
 	{
-		_Section = section ?? throw new ArgumentNullException(nameof(section));
+		if (section == null)
+			throw new ArgumentNullException(nameof(section));
+		_Section = new IndexedStorageWriter(section, new TemporaryFiles());
 		_Options = options;
 		_Subdirectory = string.IsNullOrEmpty(subdirectory) ? null : subdirectory.Replace('\\', '/').Trim('/');
 	}
@@ -141,6 +147,11 @@ public class PackSectionWriter : IBuildGraphService, IDisposable
 
 		string relative = fullPath.Substring(_LocalRoot.Length + 1).Replace('\\', '/');
 		return _Subdirectory == null ? relative : _Subdirectory + "/" + relative;
+	}
+
+	class TemporaryFiles : IStreamProvider
+	{
+		public Stream OpenStream() => new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, 65536, FileOptions.DeleteOnClose);
 	}
 
 	/// <summary>Completes the section; nothing can be added after this.</summary>

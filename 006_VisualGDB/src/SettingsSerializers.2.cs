@@ -1,3 +1,5 @@
+using VisualGDB;
+
 internal partial class SettingsSerializers
 {
     /// <summary>

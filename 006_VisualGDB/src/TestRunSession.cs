@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems;
-using static VisualGDB.TestEngine.TestReportingProtocolReader;
+using VisualGDB.TestEngine.TestReportingProtocolReader;
 
 public class TestRunSession : IDisposable
 {

@@ -1,6 +1,7 @@
 using MeldeTia.Tools;
 using ZalmeZa.Commands;
 using System;
+using VisualGDB.Interactive_Common;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
