@@ -78,7 +78,7 @@ partial class FolderItem : FileItemBase
 		return true;
 	}
 
-	public override BrowseNode CreatePropertiesBrowser() => new s9(new BrowseObject(this), ImageList, "Folder Properties");
+	public override BrowseObjectBase CreatePropertiesBrowser() => new ItemSet(new BrowseObject(this), ImageList, "Folder Properties");
 
 	public partial class BrowseObject
 	{
@@ -126,7 +126,7 @@ partial class ArtifactItem : FileItemBase
 		return true;
 	}
 
-	public override BrowseNode CreatePropertiesBrowser() => new s9(new BrowseObject(this), ImageList, "Additional Output");
+	public override BrowseObjectBase CreatePropertiesBrowser() => new ItemSet(new BrowseObject(this), ImageList, "Additional Output");
 
 	public partial class BrowseObject
 	{

@@ -110,7 +110,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
             }
         }
     }
-    public override void OnStarting(b8 debugger, ProjectContext4 context)
+    public override void OnStarting(DebuggerSession debugger, ProjectContext4 context)
     {
         base.OnStarting(debugger, context);
         // In this mode the program starts with instrumentation off, so nothing is collected until

@@ -34,6 +34,10 @@ public enum ProgressStage
     NotStarted = 0,
     Running = 1,
     Finished = 2,
+    Failed = 3,
+    // Names the statement sets use for the stages of a file snapshot.
+    InProgress = Running,
+    Completed = Finished,
 }
 
 public enum ReceiveSource

@@ -386,7 +386,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
 
         // Program output is preferred, with the main console as fallback; ChangeConsole later
         // switches to a new program output console.
-        m_console = m_Context.Consoles.GetConsole(ConsoleType.ProgramOutput).Info ?? m_Context.Consoles.GetConsole(ConsoleType.Main).Info;
+        m_console = m_Context.Consoles.GetConsole(ConsoleManager.ConsoleType.ProgramOutput).Info ?? m_Context.Consoles.GetConsole(ConsoleManager.ConsoleType.Main).Info;
         m_console?.AddListener(this);
         m_Context.Consoles.ConsoleChanged += this.ChangeConsole;
         m_Context.DebugSubsystem.Session.StopReported += this.TargetStopped;
@@ -425,10 +425,10 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
         m_exceptionReportedDuringHook = null;
     }
 
-    void ChangeConsole(ConsoleType a, OutputLineRecord b)
+    void ChangeConsole(ConsoleManager.ConsoleType a, OutputLineRecord b)
     {
         // Only a different console of the program output type replaces the current listener.
-        if (m_console == b.Info || a != ConsoleType.ProgramOutput)
+        if (m_console == b.Info || a != ConsoleManager.ConsoleType.ProgramOutput)
             return;
 
         m_console?.RemoveListener(this);

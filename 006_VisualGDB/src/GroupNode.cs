@@ -105,9 +105,9 @@ class KernelReleaseNode : KernelNodeBase
 		return true;
 	}
 
-	public override BrowseNode CreateBrowseObject()
+	public override BrowseObjectBase CreateBrowseObject()
 	{
-		return new s9(new KernelReleaseBrowseObject(this), h_2, "Kernel Release");
+		return new ItemSet(new KernelReleaseBrowseObject(this), h_2, "Kernel Release");
 	}
 
 	public class KernelReleaseBrowseObject

@@ -134,9 +134,9 @@ class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension
 		return new BrowseObject(this.u, this);
 	}
 
-	public override BrowseNode GetProperties()
+	public override BrowseObjectBase GetProperties()
 	{
-		var properties = new s9(CreateBrowseObject(), base.h_2, "Kernel Target Properties");
+		var properties = new ItemSet(CreateBrowseObject(), base.h_2, "Kernel Target Properties");
 
 		var list = new List<ProjectItem2>();
 

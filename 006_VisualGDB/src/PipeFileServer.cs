@@ -29,7 +29,7 @@ public class EntryChangedEventArgs : EventArgs
 	public FileStat Info;
 }
 
-public class PipeFileServer : IDisposable
+public partial class PipeFileServer : IDisposable
 {
 	NamedPipeServer _DataPipe;
 	public readonly FileSystemProvider Source;

@@ -6,7 +6,7 @@ using System;
 /// </summary>
 public class ProjectEventArgs : EventArgs
 {
-	public BuildKind Kind;
+	public VisualGDB.ProjectEngine.VirtualProjectBuildType Kind;
 
 	/// <summary>The item the event is about; null for the whole project.</summary>
 	public object Item;
