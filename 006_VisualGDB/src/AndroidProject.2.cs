@@ -10,6 +10,8 @@ using MeldeTia.Tools;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.CMake;
+using BuildTarget = BuildRequest3;
+using CMakeIcons = ProjectHost;
 
 internal class AndroidProject : CMakeProject
 {

@@ -63,7 +63,7 @@ internal abstract class AutoReloadProjectBase : ConfiguredProject
         return new string[0];
     }
 
-    public static readonly BuildTarget DefaultToolchain = new BuildTarget(ToolchainType.Embedded, "arm-none-eabi", null);
+    public static readonly VisualGDB.Backend.NewToolchainEngine.BuildTarget DefaultToolchain = new VisualGDB.Backend.NewToolchainEngine.BuildTarget(ToolchainType.Embedded, "arm-none-eabi", null);
 
     public class DependencyDatabaseManager
     {

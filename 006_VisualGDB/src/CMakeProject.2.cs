@@ -20,6 +20,7 @@ using System.Threading;
 using System.IO;
 using System.ComponentModel;
 using BSPEngine;
+using BuildTarget = BuildRequest3;
 
 internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposable, z5, ih2, hz, q43<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {

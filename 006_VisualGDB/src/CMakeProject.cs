@@ -21,6 +21,8 @@ using VisualGDBProjectHelpers;
 using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
 using ProjectTreeNode = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
 using ProjectTreeItem = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode;
+using BuildTarget = BuildRequest3;
+using CMakeIcons = ProjectHost;
 
 internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLifecycle, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {

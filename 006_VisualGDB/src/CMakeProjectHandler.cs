@@ -10,6 +10,7 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDBProjectHelpers;
 using TargetTreeBase = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
 using TreeFileItem = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem;
+using BuildTarget = BuildRequest3;
 
 internal partial class CMakeProject : IProjectHost, b81, IAsyncLifecycle, System.IDisposable, IProjectFeature, IProjectNode, u6, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target> {
     public System.Windows.Forms.ImageList Icons { get { return m2.c; } }

@@ -5,6 +5,7 @@ using System.Runtime.Remoting.Messaging;
 using System.IO;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems.Build.CMake;
+using CMakeIcons = ProjectHost;
 
 /// <summary>
 /// Root node of the CMake project tree: virtual folders first, then targets or subprojects, then

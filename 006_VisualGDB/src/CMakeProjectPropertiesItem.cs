@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using MeldeTia.Tools;
+using CMakeIcons = ProjectHost;
 
 /// <summary>
 /// Node for one CMake subproject when the model has several; its children are the targets not

@@ -4,6 +4,8 @@ using System.Linq;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Common_GUI.WPF;
 using MeldeTia.Tools;
+using BuildTarget = BuildRequest3;
+using CMakeIcons = ProjectHost;
 
 internal partial class SourceFilterItem : SourceItemBase, IFolderActions, ICommandTarget, IRootItem
 {

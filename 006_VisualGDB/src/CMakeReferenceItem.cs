@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
+using CMakeIcons = ProjectHost;
 
 /// <summary>
 /// Tree node for one library reference of a target; it only offers removal, since renaming is not

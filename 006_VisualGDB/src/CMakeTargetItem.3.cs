@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using CMakeIcons = ProjectHost;
 
 /// <summary>
 /// Tree node for a CMake target; removing or renaming children is passed on to the project

@@ -1,4 +1,5 @@
 using VisualGDB.Backend.Subsystems.IDELevelProjectBase;
+using BuildTarget = BuildRequest3;
 
 #nullable enable
 

@@ -10,6 +10,8 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 using static MeldeTia.Tools.DataExtensions;
 using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
 using MeldeTia.Tools;
+using BuildTarget = BuildRequest3;
+using CMakeIcons = ProjectHost;
 
 /// <summary>
 /// Groups the components or the extra targets of an ESP-IDF project

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using MeldeTia.Tools;
+using BuildTarget = BuildRequest3;
+using CMakeIcons = ProjectHost;
 
 internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 {

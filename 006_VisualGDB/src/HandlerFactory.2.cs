@@ -1,3 +1,5 @@
+using BuildTarget = BuildRequest3;
+using CMakeIcons = ProjectHost;
 internal class HandlerFactory {
 	/// <summary>
 	/// Returns the tree handler for one model element, or null when the element is null or of a

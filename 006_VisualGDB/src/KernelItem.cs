@@ -5,6 +5,7 @@ using VisualGDB.Backend;
 
 using KernelTree = ProjectTree<LinuxKernelProject, Icons.ImageIndex, ProjectNode>;
 using MeldeTia.Tools;
+using BuildTarget = BuildRequest3;
 
 partial class KernelItem : ConfigTreeBase, IFolderItem, IPropertySource
 {

@@ -5,6 +5,7 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 using KernelItemDescriptor = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FileNode;
 using KernelItemGroup = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FilterCategoryNode;
 using MeldeTia.Tools;
+using BuildTarget = BuildRequest3;
 
 internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BuildTarget = BuildRequest3;
 
 /// <summary>
 /// Node for one mbed library; removal and import are routed to the project's MbedLibrariesFolder.

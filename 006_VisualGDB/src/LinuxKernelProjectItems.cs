@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using BuildTarget = BuildRequest3;
 
 /// <summary>
 /// Shared base for kernel-project container nodes; every subclass gets a fresh NodeFactory and

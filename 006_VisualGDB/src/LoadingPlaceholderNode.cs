@@ -1,3 +1,4 @@
+using CMakeIcons = ProjectHost;
 internal class LoadingPlaceholderNode : SourceItemBase
 {
 	/// <summary>

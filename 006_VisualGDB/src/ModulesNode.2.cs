@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
+using BuildTarget = BuildRequest3;
 
 class ModulesNode : KernelChildNode<ModuleList>
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using BuildTarget = BuildRequest3;
 
 ///<summary>Represents "Modules" folder inside custom kernel projects</summary>
 internal class ModulesNode : ContainerNodeBase<ModuleGroup>

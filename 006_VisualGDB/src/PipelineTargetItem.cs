@@ -15,6 +15,8 @@ using CMakeTarget = CMakeServerClient.Message.Reply.CodeModel.Target;
 using BacktraceEntry = CMakeServerClient.Message.Reply.CodeModel.BacktraceEntry;
 using ItemDescriptor = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode;
 using ItemGroup = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FilterCategoryNode;
+using BuildTarget = BuildRequest3;
+using CMakeIcons = ProjectHost;
 
 partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode, IBuildTarget
 {

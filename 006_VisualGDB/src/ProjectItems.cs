@@ -6,6 +6,7 @@ using ImageIndex = ProjectHost.ImageIndex;
 using TreeFileItem = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem;
 using SourceGroup = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.SourceGroup;
 using TreeNodeInfo = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeNodeInfo;
+using BuildTarget = BuildRequest3;
 
 /// <summary>
 /// Base for leaf and folder nodes of the CMake tree; every instance gets its own ItemFactory so

@@ -10,6 +10,7 @@ using ImageIndex = ProjectHost.ImageIndex;
 using TreeFileItem = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeFileItem;
 using SourceGroup = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.SourceGroup;
 using TreeNodeInfo = ProjectTree<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.TreeNodeInfo;
+using BuildTarget = BuildRequest3;
 
 internal abstract class GroupItemBase<_UnderlyingType> : FileItemBase<_UnderlyingType, CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target> where _UnderlyingType : class
 {

@@ -3,6 +3,7 @@ using System.Xml.Serialization;
 using VisualGDB;
 using VisualGDB.Backend;
 using cat = Icons.ImageIndex;
+using BuildTarget = BuildRequest3;
 
 class ReferencesNode : KernelChildNode<KernelReferences>
 {

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
 using static CMakeServerClient;
+using CMakeIcons = ProjectHost;
+using BuildMode = CMakeProject.BuildMode;
 
 internal class TargetFolderNode : VirtualFolderNode2<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.Backend.Subsystems.Build.CMake;
+using BuildTarget = BuildRequest3;
 
 partial class SourceFilterItem : FileItemBase, IPropertySource, IItemCommands, ICodeModelItem
 {

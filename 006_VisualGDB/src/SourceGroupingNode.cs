@@ -1,6 +1,7 @@
 using MeldeTia.Tools;
 using System.Collections.Generic;
 using System.Linq;
+using BuildTarget = BuildRequest3;
 
 /// <summary>
 /// Tree node for source grouping settings; its handler opens the platform manager.

@@ -5,6 +5,8 @@ using System.Linq;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
 using MeldeTia.Tools;
+using BuildTarget = BuildRequest3;
+using CMakeIcons = ProjectHost;
 
 internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 {

@@ -1,4 +1,5 @@
 using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
+using BuildTarget = BuildRequest3;
 
 internal class TargetNodeFactory : HandlerFactory
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MeldeTia.Tools;
+using BuildTarget = BuildRequest3;
 
 internal partial class TargetProject : ProjectNodeBase, IProjectConfig
 {

@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using static CMakeServerClient;
+using BuildTarget = BuildRequest3;
+using CMakeIcons = ProjectHost;
 
 internal abstract class SourceItemBase : SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {

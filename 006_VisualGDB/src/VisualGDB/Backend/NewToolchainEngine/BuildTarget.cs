@@ -24,5 +24,31 @@ namespace VisualGDB.Backend.NewToolchainEngine
 			Type = type;
 			Host = host;
 		}
+
+		/// <summary>
+		/// A target for one GNU target triplet (e.g. "arm-none-eabi"): only toolchains built for
+		/// it, or compatible with it, can be chosen. A custom toolchain counts when its target
+		/// name matches.
+		/// </summary>
+		public BuildTarget(ToolchainType type, string gnuTarget, RemoteHostSettings host)
+			: this(type, host)
+		{
+			GNUTarget = gnuTarget;
+			if (!string.IsNullOrEmpty(gnuTarget))
+				Filter = toolchain => MatchesGNUTarget(toolchain as ManagedToolchain, gnuTarget);
+		}
+
+		/// <summary>The GNU target triplet the toolchains must build for; null for any.</summary>
+		public readonly string GNUTarget;
+
+		static bool MatchesGNUTarget(ManagedToolchain toolchain, string gnuTarget)
+		{
+			if (toolchain == null)
+				return false;
+			var definition = toolchain.BSPToolchain?.Toolchain;
+			if (definition != null)
+				return definition.GNUTargetID == gnuTarget || definition.CompatibleTargetID == gnuTarget;
+			return toolchain.CustomToolchain?.Target == gnuTarget;
+		}
 	}
 }
