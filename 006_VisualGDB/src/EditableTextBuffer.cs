@@ -154,6 +154,16 @@ public class EditableTextBuffer : TextBuffer
 	}
 
 	/// <summary>
+	/// The same as AppendLine: adds <paramref name="text"/> as a new last line.
+	/// </summary>
+	public void Append(string text) => AppendLine(text);
+
+	/// <summary>
+	/// Removes every line, leaving the empty placeholder line.
+	/// </summary>
+	public void Clear() => RemoveLines(0, Lines.Count);
+
+	/// <summary>
 	/// Adds <paramref name="text"/> at the end of the buffer.
 	/// </summary>
 	public TextPosition AppendText(string text)

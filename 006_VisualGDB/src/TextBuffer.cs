@@ -21,6 +21,14 @@ public class TextBuffer : IEnumerable<string>
             Line = line;
         }
 
+        /// <summary>
+        /// False for the (-1, -1) position that hit tests return off the text.
+        /// </summary>
+        public bool IsValid => Line >= 0 && Column >= 0;
+
+        /// <summary>The same as Column.</summary>
+        public int Character => Column;
+
         public static bool IsLess(TextPosition left, TextPosition right) => left.Line == right.Line ? left.Column < right.Column : left.Line < right.Line;
 
         public static bool IsBefore(TextPosition left, TextPosition right) => IsLess(left, right);
