@@ -10,6 +10,7 @@ using System.Text;
 using System.Windows.Input;
 using GalleRio.GUI;
 using GalleRio.IntelliSense;
+using static VisualGDB.WPF.Controls.UtilizationBarControl;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF
 {
