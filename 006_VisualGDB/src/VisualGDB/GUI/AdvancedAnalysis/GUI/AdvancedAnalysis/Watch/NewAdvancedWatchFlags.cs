@@ -9,6 +9,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch
 		/// <summary>
 		/// Bit value; add further flags as powers of two so they combine.
 		/// </summary>
-		SkipOnError = 1
+		SkipOnError = 1,
+		/// <summary>
+		/// The new watch stays collapsed instead of showing its children at once.
+		/// </summary>
+		DisableAutoExpand = 2,
 	}
 }
