@@ -1,4 +1,4 @@
-internal static class IndentationHelper
+internal static partial class IndentationHelper
 {
 	public static string LeadingWhitespace(string line)
 	{

@@ -426,7 +426,7 @@
 			}
 		}
 
-	static class IndentationHelper
+	static partial class IndentationHelper
 		{
 		/// <summary>
 		/// Returns the run of spaces and tabs at the start; all whitespace or empty input returns
