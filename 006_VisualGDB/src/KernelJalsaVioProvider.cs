@@ -4,7 +4,7 @@ using System.Linq;
 using System.IO;
 using GalleRio.CppEngine;
 using VisualGDB.LinuxKernel;
-using ObraVik.LinuxKernel.AdvancedProjectSubsystem.KernelReleases;
+using VisualGDB.LinuxKernel.AdvancedProjectSubsystem;
 using VisualGDB.Backend.NewToolchainEngine;
 using BSPEngine;
 using MeldeTia.Tools;
