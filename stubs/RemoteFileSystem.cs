@@ -136,6 +136,11 @@ public class RemoteFileSystem : IDisposable
 			var info = proxyHost == null ? new ConnectionInfo(host, port, userName, methods.ToArray())
 				: new ConnectionInfo(host, port, userName, ProxyTypes.Http, proxyHost, proxyPort, proxyUser, proxyPassword, methods.ToArray());
 			var c = new SshClient(info);
+			c.ErrorOccurred += (s, e) =>
+			{
+				if (!disposed && client == c)
+					ConnectionLost?.Invoke(this, EventArgs.Empty);
+			};
 			Interlocked.Exchange(ref client, c)?.Dispose();
 			if (acceptHostKey != null)
 				c.HostKeyReceived += (s, e) => e.CanTrust = acceptHostKey(e.FingerPrintSHA256);
@@ -177,6 +182,29 @@ public class RemoteFileSystem : IDisposable
 	public void SendKeepalive()
 	{
 		client?.SendKeepAlive();
+	}
+
+	/// <summary>Raised (on a thread of SSH.NET's) when the signed-in connection fails.</summary>
+	public event EventHandler ConnectionLost;
+
+	/// <summary>
+	/// Opens an interactive shell on a pseudo-terminal of the given type and size (in characters).
+	/// </summary>
+	public ShellStream StartShell(string terminalName, int columns, int rows)
+	{
+		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
+		Interlocked.Increment(ref d2.a);
+		return c.CreateShellStream(terminalName ?? "xterm", (uint)Math.Max(1, columns), (uint)Math.Max(1, rows), 0, 0, 65536);
+	}
+
+	/// <summary>
+	/// A remote command that has not been started yet (its caller starts it and reads its output).
+	/// </summary>
+	public SshCommand CreateCommand(string commandText)
+	{
+		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
+		Interlocked.Increment(ref d2.a);
+		return c.CreateCommand(commandText);
 	}
 
 	/// <summary>

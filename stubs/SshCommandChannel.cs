@@ -142,6 +142,24 @@ public class SshCommandChannel : ISshChannel
 
 	public bool HasExited => exited.WaitOne(0);
 
+	/// <summary>
+	/// Kept for callers of the native channel, which numbered the blocks it handed over; SSH.NET
+	/// hands them over in order without numbers, so the setting changes nothing here.
+	/// </summary>
+	public bool AutoIncSequence { get; set; }
+
+	/// <summary>The terminal size last given; a command run without a terminal only keeps it.</summary>
+	public System.Drawing.Size TerminalSize { get; private set; }
+
+	/// <summary>
+	/// Gives the size of the terminal that shows the command's output. SSH.NET runs commands
+	/// without a pseudo-terminal, so the size is only kept (the native channel told the server).
+	/// </summary>
+	public void ResizeWindow(int columns, int rows, int width, int height)
+	{
+		TerminalSize = new System.Drawing.Size(columns, rows);
+	}
+
 	public void Dispose()
 	{
 		Interrupt();

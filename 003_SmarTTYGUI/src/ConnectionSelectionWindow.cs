@@ -17,6 +17,7 @@ using VisualTTY;
 using VisualTTY.Backend;
 using VisualTTY.DeviceTerminal;
 using MeldeTia.Tools;
+using VisualGDB.WPF;
 
 namespace SmarTTY.GUI
 {

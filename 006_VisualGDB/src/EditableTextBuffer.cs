@@ -162,6 +162,9 @@ public class EditableTextBuffer : TextBuffer
 		return InsertText(new TextPosition(Lines[last].Length, last), text, false);
 	}
 
+	/// <summary>The position after the last character.</summary>
+	public TextPosition End => new TextPosition(Lines[Lines.Count - 1].Length, Lines.Count - 1);
+
 	/// <summary>The whole text, with the lines joined by CR LF.</summary>
 	public string Text => string.Join(DefaultLineSeparator, Lines);
 

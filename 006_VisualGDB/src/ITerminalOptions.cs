@@ -366,7 +366,6 @@ public class ITerminalOptions : TextEditor
 	List<string> _SavedMainLines;
 	List<LineInfo> _SavedMainInfo;
 	Point _SavedMainCursor;
-	string _Title;
 	bool _AllowEditing = true;
 	bool _AutoWrap = true;
 	bool _DisplayTimingBar;
@@ -526,23 +525,11 @@ public class ITerminalOptions : TextEditor
 		ClearBrushCache();
 	}
 
-	/// <summary>The title the remote side gave the terminal (through an escape sequence).</summary>
+	/// <summary>The title the remote side gave the terminal (through an escape sequence); the same as Title.</summary>
 	public string WindowTitle
 	{
-		get => _Title;
-		set
-		{
-			if (_Title == value)
-				return;
-			_Title = value;
-			OnTitleChanged();
-		}
-	}
-
-	public string Title
-	{
-		get => WindowTitle;
-		set => WindowTitle = value;
+		get => Title;
+		set => Title = value;
 	}
 
 	/// <summary>The same as Title.</summary>
@@ -558,10 +545,6 @@ public class ITerminalOptions : TextEditor
 		get => WindowTitle;
 		set => WindowTitle = value;
 	}
-
-	public event EventHandler TitleChanged;
-
-	protected virtual void OnTitleChanged() => TitleChanged?.Invoke(this, EventArgs.Empty);
 
 	/// <summary>Shows when each line arrived in a margin left of the text.</summary>
 	public bool DisplayTimingBar
@@ -612,6 +595,21 @@ public class ITerminalOptions : TextEditor
 			_ControlSequenceLog = null;
 		}
 	}
+
+	/// <summary>Whether no command is running in the terminal (a derived terminal that runs commands answers).</summary>
+	protected virtual bool IsIdle => true;
+
+	/// <summary>Whether the terminal is showing a prompt of its own (a derived terminal that has one answers).</summary>
+	protected virtual bool IsPrompting => false;
+
+	/// <summary>Whether the text ends in such a prompt.</summary>
+	protected virtual bool HasPrompt => false;
+
+	/// <summary>
+	/// Whether the user is typing into such a prompt; while so, the caret is left where the user
+	/// puts it rather than on the screen's cursor.
+	/// </summary>
+	protected virtual bool HasActivePrompt => false;
 
 	/// <summary>Whether the character belongs to a word (for double-click selection and word moves).</summary>
 	protected virtual bool IsWordChar(char a) => char.IsLetterOrDigit(a) || a == '_';
@@ -878,7 +876,7 @@ public class ITerminalOptions : TextEditor
 		bool atBottom = ScrolledToBottom;
 		_Screen.ChangedOutside = false;
 		RecalculateLayout();
-		if (CaretLocked && !HasSelection)
+		if (CaretLocked && !HasSelection && !HasActivePrompt)
 			UpdateCaret();
 		if (atBottom && !ScrollFromTop && !HasSelection)
 			MoveToLastLine(false);
@@ -1367,20 +1365,34 @@ public class ITerminalOptions : TextEditor
 		RequestLayout();
 	}
 
-	/// <summary>Shows the text as lines of terminal output (an end of line is CR LF).</summary>
-	public void ReceiveText(string text)
+	/// <summary>
+	/// Shows text received as output: a line feed (alone or after a carriage return) starts a new
+	/// line. The base shows the characters as they are; a terminal that understands escape
+	/// sequences handles them too.
+	/// </summary>
+	public virtual void ReceiveText(string text)
 	{
+		if (string.IsNullOrEmpty(text))
+			return;
 		BeginUpdate();
 		try
 		{
-			var lines = (text ?? "").Replace("\r\n", "\n").Split('\n');
+			var lines = text.Replace("\r\n", "\n").Split('\n');
 			for (int i = 0; i < lines.Length; i++)
 			{
-				if (_Cursor.X != 0 || _WrapPending)
+				if (i > 0)
 					MoveCursor(-_Cursor.X, 1, true);
-				WriteText(lines[i], true);
+				string line = lines[i];
+				int carriageReturn = line.LastIndexOf('\r');
+				if (carriageReturn >= 0)
+				{
+					// A carriage return within the line starts it over: what follows overwrites it.
+					_Cursor = new Point(0, _Cursor.Y);
+					_WrapPending = false;
+					line = line.Substring(carriageReturn + 1);
+				}
+				WriteText(line, true);
 			}
-			MoveCursor(-_Cursor.X, 1, true);
 		}
 		finally
 		{
@@ -1439,6 +1451,30 @@ public class ITerminalOptions : TextEditor
 	/// <summary>The same as ClearScreen.</summary>
 	public void Clear() => ClearScreen();
 
+	/// <summary>The brush of text grayed out by GrayOutContent.</summary>
+	public Brush InactiveTextBrush { get; set; }
+
+	/// <summary>
+	/// Shows all the text there is now in InactiveTextBrush (gray when none is set), as text of a
+	/// connection that has ended; text written afterwards looks as usual.
+	/// </summary>
+	public void GrayOutContent()
+	{
+		FlushTextRun();
+		var grayed = new InputState.DrawBrushState { Brush = InactiveTextBrush ?? GetBrush(SystemColors.GrayText) };
+		var lines = _Screen.LineList;
+		for (int line = 0; line < lines.Count && line < _LineInfo.Count; line++)
+		{
+			var attributes = GetAttributes(line, lines[line].Length);
+			for (int i = 0; i < lines[line].Length; i++)
+			{
+				attributes[i].BrushState = grayed;
+				attributes[i].Inverse = false;
+			}
+		}
+		RequestLayout();
+	}
+
 	/// <summary>All the text, lines ending in CR LF; WordWrap joins wrapped lines.</summary>
 	public override string Text
 	{
@@ -1471,16 +1507,14 @@ public class ITerminalOptions : TextEditor
 	}
 
 	/// <summary>Pastes the clipboard's text at the caret when the text may be edited.</summary>
-	public virtual void Paste()
+	public override void Paste()
 	{
-		if (!AllowEditing || IsReadOnly || !Clipboard.ContainsText())
-			return;
-		string text = Clipboard.GetText();
-		if (HasSelection)
-			ReplaceRange(GetSelectionBoundary(false), GetSelectionBoundary(true), false, text);
-		else
-			ReplaceRange(CaretPosition, CaretPosition, true, text);
+		if (AllowEditing)
+			base.Paste();
 	}
+
+	/// <summary>Removes all the text.</summary>
+	public override void ClearContent() => ClearScreen();
 
 	#endregion
 
@@ -1639,6 +1673,166 @@ public class ITerminalOptions : TextEditor
 			return;
 		using (var brush = new SolidBrush(Color.FromArgb(128, CursorColor)))
 			e.Graphics.FillRectangle(brush, location.X, location.Y, Math.Max(2, CharSize.Width), LineHeight);
+	}
+
+	#endregion
+
+	#region Caret and mouse
+
+	/// <summary>The column where output goes on in the cursor's row; setting it moves the cursor there.</summary>
+	protected int ReadOffset
+	{
+		get => _Cursor.X;
+		set => CursorPosition = new Point(value, _Cursor.Y);
+	}
+
+	/// <summary>The end of the selection that moves (the caret).</summary>
+	public TextPosition SelectionEnd => CaretPosition;
+
+	/// <summary>Extends the selection from its anchor to the position.</summary>
+	protected void SetSelectionEnd(TextPosition position)
+	{
+		var anchor = HasSelection ? SelectionAnchor : CaretPosition;
+		SetSelection(true, anchor);
+		MoveCaret(position, CaretDirection.Unspecified);
+		SetSelection(true, anchor);
+	}
+
+	/// <summary>The top-left point of the character cell at the column of the line, in client coordinates.</summary>
+	public PointF GetCharLocation(int column, int line)
+	{
+		string text = GetLineText(line) ?? "";
+		var location = GetCharLocation(new TextPosition(Math.Min(column, text.Length), line));
+		return new PointF(location.X + Math.Max(0, column - text.Length) * CharSize.Width, location.Y);
+	}
+
+	/// <summary>
+	/// Where a caret movement key takes the caret from the current position: Home and End to the
+	/// ends of the line (of the text with Control), Control with Left and Right by words.
+	/// </summary>
+	protected virtual TextPosition GetPositionAfterMove(CaretCommand action, Keys modifier, TextPosition current, bool virtualMode = false)
+	{
+		bool control = (modifier & Keys.Control) != 0;
+		int lastLine = Math.Max(0, Buffer.LineCount - 1);
+		string line = GetLineText(current.Line) ?? "";
+		switch (action)
+		{
+			case CaretCommand.MoveLineStart:
+				return control ? new TextPosition(0, 0) : new TextPosition(0, current.Line);
+			case CaretCommand.MoveLineEnd:
+				return control ? new TextPosition(Buffer.GetLine(lastLine).Length, lastLine) : new TextPosition(line.Length, current.Line);
+			case CaretCommand.MoveWordLeft:
+			{
+				int column = Math.Min(current.Column, line.Length);
+				if (column == 0)
+					return current.Line > 0 ? new TextPosition((GetLineText(current.Line - 1) ?? "").Length, current.Line - 1) : current;
+				while (column > 0 && !IsWordChar(line[column - 1]))
+					column--;
+				while (column > 0 && IsWordChar(line[column - 1]))
+					column--;
+				return new TextPosition(column, current.Line);
+			}
+			case CaretCommand.MoveWordRight:
+			{
+				int column = Math.Min(current.Column, line.Length);
+				if (column >= line.Length)
+					return current.Line < lastLine ? new TextPosition(0, current.Line + 1) : current;
+				while (column < line.Length && IsWordChar(line[column]))
+					column++;
+				while (column < line.Length && !IsWordChar(line[column]))
+					column++;
+				return new TextPosition(column, current.Line);
+			}
+		}
+		return current;
+	}
+
+	/// <summary>Moves the caret where a key or the mouse asked for.</summary>
+	protected virtual void ApplyCaretMove(TextPosition position, MoveOrigin origin, CaretDirection direction = CaretDirection.Unspecified)
+	{
+		MoveCaret(position, direction);
+	}
+
+	/// <summary>Where a selection being dragged with the mouse may end; the base keeps it within the text.</summary>
+	protected virtual void AdjustDragPosition(ref TextPosition position)
+	{
+		int line = Math.Max(0, Math.Min(position.Line, Buffer.LineCount - 1));
+		position = new TextPosition(Math.Max(0, Math.Min(position.Column, Buffer.GetLine(line).Length)), line);
+	}
+
+	/// <summary>
+	/// A click that selected nothing; the base puts the caret back on the cursor while it is
+	/// locked to it.
+	/// </summary>
+	protected virtual void HandlePlainClick(Point position)
+	{
+		if (CaretLocked && !HasActivePrompt && !HasSelection)
+			UpdateCaret();
+	}
+
+	Point _MouseDownLocation;
+	bool _MouseDragged;
+
+	protected override void OnKeyDown(KeyEventArgs e)
+	{
+		CaretCommand? command = null;
+		bool control = e.Control;
+		switch (e.KeyCode)
+		{
+			case Keys.Home:
+				command = CaretCommand.MoveLineStart;
+				break;
+			case Keys.End:
+				command = CaretCommand.MoveLineEnd;
+				break;
+			case Keys.Left:
+				if (control)
+					command = CaretCommand.MoveWordLeft;
+				break;
+			case Keys.Right:
+				if (control)
+					command = CaretCommand.MoveWordRight;
+				break;
+		}
+		if (command.HasValue && (!CaretLocked || HasActivePrompt) && !e.Shift)
+		{
+			var target = GetPositionAfterMove(command.Value, e.Modifiers, CaretPosition);
+			ApplyCaretMove(target, MoveOrigin.Keyboard, command == CaretCommand.MoveLineStart || command == CaretCommand.MoveWordLeft ? CaretDirection.Left : CaretDirection.Right);
+			e.Handled = true;
+			return;
+		}
+		base.OnKeyDown(e);
+	}
+
+	protected override void OnMouseDown(MouseEventArgs e)
+	{
+		_MouseDownLocation = e.Location;
+		_MouseDragged = false;
+		base.OnMouseDown(e);
+	}
+
+	protected override void OnMouseMove(MouseEventArgs e)
+	{
+		base.OnMouseMove(e);
+		if (e.Button != MouseButtons.Left)
+			return;
+		if (Math.Abs(e.X - _MouseDownLocation.X) > SystemInformation.DragSize.Width / 2 || Math.Abs(e.Y - _MouseDownLocation.Y) > SystemInformation.DragSize.Height / 2)
+			_MouseDragged = true;
+		if (_MouseDragged && HasSelection)
+		{
+			var end = CaretPosition;
+			var adjusted = end;
+			AdjustDragPosition(ref adjusted);
+			if (adjusted.Line != end.Line || adjusted.Column != end.Column)
+				SetSelectionEnd(adjusted);
+		}
+	}
+
+	protected override void OnMouseUp(MouseEventArgs e)
+	{
+		base.OnMouseUp(e);
+		if (e.Button == MouseButtons.Left && !_MouseDragged && e.Clicks <= 1 && TextArea.Contains(e.Location))
+			HandlePlainClick(e.Location);
 	}
 
 	#endregion

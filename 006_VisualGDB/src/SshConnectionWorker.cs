@@ -1,4 +1,4 @@
-public class SshConnectionWorker : RemoteFileSystem {
+public partial class SshConnectionWorker : RemoteFileSystem {
     private System.Threading.Thread workerThread;
     private bool disposing;
     private tx1.SessionCallback x11Callback;

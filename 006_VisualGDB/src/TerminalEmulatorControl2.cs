@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
-public class TerminalEmulatorControl2 : ITerminalOptions {
+public partial class TerminalEmulatorControl2 : ITerminalOptions {
     private KeySequenceTable keyMap;
     public const string TermName = "xterm";
     public VisualTTY.GlobalSettings settings;

@@ -21,6 +21,9 @@ public class TextBuffer : IEnumerable<string>
             Line = line;
         }
 
+        /// <summary>Whether the position is a place at all ((-1, -1) stands for none).</summary>
+        public bool IsValid => Line >= 0 && Column >= 0;
+
         public static bool IsLess(TextPosition left, TextPosition right) => left.Line == right.Line ? left.Column < right.Column : left.Line < right.Line;
 
         public static bool IsBefore(TextPosition left, TextPosition right) => IsLess(left, right);

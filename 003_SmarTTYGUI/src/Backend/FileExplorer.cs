@@ -122,7 +122,7 @@ namespace SmarTTY.GUI.Backend
             }
 
             public readonly SshConnectionWorker Session;
-            private SshChannel _Channel;
+            private SSH.Channel _Channel;
             private string _Directory;
             private FileExplorer _Explorer;
 
@@ -215,7 +215,7 @@ namespace SmarTTY.GUI.Backend
 
             public ItemIcon Icon => Entry.IsDirectory ? ItemIcon.Folder : ItemIcon.File;
 
-            public string Size => Entry.IsDirectory ? "<dir>" : Utility.HumanReadableSize(Entry.Length, false);
+            public string Size => Entry.IsDirectory ? "<dir>" : Utils.FormatSize(Entry.Length, false);
 
             public override string ToString()
             {

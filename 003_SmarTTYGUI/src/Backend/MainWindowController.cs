@@ -419,7 +419,7 @@ namespace SmarTTY.GUI.Backend
 		{
 			trm.ShowUnrecognizedCharactersAsHex = Settings.ShowUnrecognizedCharactersAsHex;
 			trm.LargeBlockCutoffPoint = Settings.LargeBlockCutoffPoint;
-			trm.BeepMode = Settings.BeepMode;
+			trm.BellMode = Settings.BeepMode;
 			trm.BeepFileName = Settings.BeepFileName;
 			trm.CopyOnSelection = Settings.CopyOnSelection;
 			// An alpha of 0 means no text color is configured, so the control's own color stays.
@@ -494,20 +494,20 @@ namespace SmarTTY.GUI.Backend
 				// a selection, Ctrl+C/X/V reach the control's own handling. The cast would throw
 				// if the sender were not an EditorControl, but the null-conditional test already
 				// yields false for that case.
-				if((sender as EditorControl)?.HasSelectedText() != true && e.Control && !e.Alt && !e.Shift)
+				if((sender as TextEditor)?.HasSelectedText() != true && e.Control && !e.Alt && !e.Shift)
 				{
 					switch (e.KeyCode)
 					{ 
 						case Keys.C:
-							((EditorControl)sender).Copy ();
+							((TextEditor)sender).Copy ();
 							e.SuppressKeyPress = true;
 							break;
 						case Keys.X:
-							((EditorControl)sender).Cut ();
+							((TextEditor)sender).Cut ();
 							e.SuppressKeyPress = true;
 							break;
 						case Keys.V:
-							((EditorControl)sender).Paste ();
+							((TextEditor)sender).Paste ();
 							e.SuppressKeyPress = true;
 							break;
 					}
@@ -1176,7 +1176,7 @@ namespace SmarTTY.GUI.Backend
 				editor.KeyDown += editor_KeyDown;
 				editor.MouseMove += _Controller.anyctl_MouseMove;
 				editor.UnsavedChanged += editor_UnsavedChanged;
-				editor.SaveRequested += (s, e) => session.CloseFirstMatchingPage(p => p.EditorControl == editor, removeReinitializationLock: false);
+				editor.SaveRequested += (s, e) => session.CloseFirstMatchingPage(p => p.EditorControl == editor, closeSessionIfEmpty: false);
 				_Controller.ApplyEditorSettings(editor);
 				// Tag holds the tab context, which editor_UnsavedChanged and F3 search read back.
 				// If adding the tab throws, the handlers above stay on an editor that is never

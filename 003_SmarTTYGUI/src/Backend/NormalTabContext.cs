@@ -17,7 +17,7 @@ namespace SmarTTY.GUI.Backend
 	{
 		SessionWrapper _Session;
 
-		public readonly TextEditor Terminal;
+		public readonly TerminalEmulatorControl2 Terminal;
 
 		string _Title;
 
@@ -30,7 +30,7 @@ namespace SmarTTY.GUI.Backend
 		public FrameworkElement HorizontalScrollBar { get; } = new WPFScrollBar { Orientation = Orientation.Horizontal };
 
 
-		public NormalTabContext(SessionWrapper sessionWrapper, TextEditor term)
+		public NormalTabContext(SessionWrapper sessionWrapper, TerminalEmulatorControl2 term)
 		{
 			if (term is SmartTerminal virtualTerminal)
 				FileExplorer = new FileExplorer(virtualTerminal) { IsVisible = sessionWrapper.VTSettings.ShowFileExplorer };

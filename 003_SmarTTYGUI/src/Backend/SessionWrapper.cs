@@ -269,10 +269,10 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 		}
 	}
 
-	public void AttachChannelToControl(TerminalEmulatorControl2 ctl, SshChannel chn, bool isAutoLaunchedCommand)
+	public void AttachChannelToControl(TerminalEmulatorControl2 ctl, SSH.Channel chn, bool isAutoLaunchedCommand)
 	{
-		var reader = new GetStringFromUtf8Stream();
-		chn.StdoutHandler = (s, d, o, l, i) => AppendText(ctl, reader.Read(d, o, l), d, o, l);
+		var reader = new Utf8Decoder();
+		chn.StdoutHandler = (s, d, o, l, i) => AppendText(ctl, reader.Decode(d, o, l), d, o, l);
 
 		if (isAutoLaunchedCommand)
 		{

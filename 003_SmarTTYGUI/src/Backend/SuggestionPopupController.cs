@@ -16,7 +16,7 @@ namespace SmarTTY.GUI.Backend
 	/// </summary>
 	internal class SuggestionPopupController : INotifyPropertyChanged, IItemPicker
 	{
-		Item[] AllEntries;
+		PopupItem[] AllEntries;
 
 		MainWindowController _Controller;
 		PopupRequest _Args;

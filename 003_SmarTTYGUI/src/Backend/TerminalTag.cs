@@ -5,7 +5,7 @@ namespace SmarTTY.GUI.Backend
 	/// </summary>
 	class TerminalTag
 	{
-		public SshChannel Channel;
+		public SSH.Channel Channel;
 		public SessionWrapper Session;
 	}
 }

@@ -109,7 +109,7 @@ namespace SmarTTY.GUI.Backend
 				}
 
 				// The ignore-case argument is the inverse of CaseSensitive.
-				var result = editor.FindText(pos, SearchedText, up, !CaseSensitive, true, TextBrowser.SearchOptions.Normal);
+				var result = editor.FindText(pos, SearchedText, up, !CaseSensitive, true, TextBrowserControl.SearchMode.SelectOnly);
 				if (!result.Defined)
 				{
 					MessageBoxes.Info($"Cannot find \"{SearchedText}\"");

@@ -20,7 +20,7 @@ namespace VisualTTY
 		/// <param name="directory">The folder of the saved connections; null for the user's own.</param>
 		public ConnectionManager(string directory)
 		{
-			_Directory = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SmarTTY");
+			_Directory = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RemoteTerminal");
 			_SSHConnections = new ConnectionStore(Path.Combine(_Directory, "Connections"));
 		}
 

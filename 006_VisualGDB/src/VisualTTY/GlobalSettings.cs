@@ -113,7 +113,7 @@ namespace VisualTTY
 		public string FilePath = DefaultFilePath;
 
 		/// <summary>The user's settings file of the terminal program.</summary>
-		public static string DefaultFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SmarTTY", "GlobalSettings.xml");
+		public static string DefaultFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RemoteTerminal", "GlobalSettings.xml");
 
 		/// <summary>The font of the terminals: the chosen one, or Courier New of 10 points.</summary>
 		[XmlIgnore]
