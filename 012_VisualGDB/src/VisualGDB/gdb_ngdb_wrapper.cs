@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using SimpleLogging;
 using Microsoft.VisualStudio.Debugger.Interop;
 using ZalmeZa.Commands;
 using VisualGDBProjectHelpers;
@@ -280,7 +279,7 @@ internal partial class ProcessListEnumFactory : CustomDebugPort
     }
 }
 
-abstract class GdbPortBase : ComObjectBase, IDebugPort2, IDebugDefaultPort2, IDebugPortRequest2
+abstract class GdbPortBase : ComHelperBase, IDebugPort2, IDebugDefaultPort2, IDebugPortRequest2
 {
     public GdbPortBase(GDBPortSupplier parentSupplier, string portName) { this.name = portName; this.portSupplier = parentSupplier; }
     public Guid PortId { get { return id; } }
