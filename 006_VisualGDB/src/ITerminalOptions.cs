@@ -1069,6 +1069,21 @@ public class ITerminalOptions : TextEditor
 		return info.Links;
 	}
 
+	/// <summary>
+	/// The source of the text's links; setting it (null for none) replaces the one CreateHighlighter
+	/// gives, and the lines are searched for links again.
+	/// </summary>
+	internal LinkSource LinkDetector
+	{
+		get => _Highlighter;
+		set
+		{
+			ResetHighlighter();
+			_Highlighter = value;
+			Redraw();
+		}
+	}
+
 	/// <summary>Makes the terminal ask CreateHighlighter for its link source again.</summary>
 	protected void ResetHighlighter()
 	{
