@@ -306,7 +306,7 @@ public interface IBinaryBuffer
     /// Each out BSTR is converted to a managed string by the marshaller, which then frees the
     /// native copy.
     /// </summary>
-    void ReadHeader(int index, [MarshalAs(UnmanagedType.BStr)] out string name, out int offset, [MarshalAs(UnmanagedType.BStr)] out string typeName, out jp2 kind, out uint flags);
+    void ReadHeader(int index, [MarshalAs(UnmanagedType.BStr)] out string name, out int offset, [MarshalAs(UnmanagedType.BStr)] out string typeName, out SemanticFlags kind, out uint flags);
     int Position { get; }
     /// <summary>
     /// The returned int is the number of bytes actually written into the buffer. It may be lower
