@@ -102,7 +102,7 @@ class SourcesFolderNode : ProjectNodeBase
 			return base.QueryStatus(command);
 		}
 
-		public override void ExecuteCommand(UnifiedHierarchy hier, object command)
+		public override void ExecuteCommand(CommandContext hier, object command)
 		{
 			if (command is ArduinoCommand arduinoCommand && arduinoCommand == ArduinoCommand.ManageLibraries)
 			{
@@ -236,7 +236,7 @@ class IncludeStripperNode : ProjectNodeBase, IProjectConfig
             return base.QueryStatus(command);
         }
 
-        public override void ExecuteCommand(UnifiedHierarchy hier, object command)
+        public override void ExecuteCommand(CommandContext hier, object command)
         {
             if (command is LibraryCommand libraryCommand && libraryCommand == LibraryCommand.EditProperties)
             {
