@@ -6,6 +6,7 @@ using MeldeTia.Tools;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.QMake;
+using ZalmeZa.Commands;
 
 /// <summary>
 /// A project built by QMake: its .pro file (ProFileName, relative to ProjectDirectory). Each
