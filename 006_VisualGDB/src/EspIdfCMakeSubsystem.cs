@@ -324,7 +324,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		{
 			if (g.SDKConfig != null && File.Exists(g.SDKConfig))
 			{
-				KConfigWithValues kConfig = new KConfigWithValues(new s71.e[0], KConfigSemantics.ESPIDF, g.SDKConfig, null, null, null);
+				KConfigWithValues kConfig = new KConfigWithValues(new object[0], KConfigSemantics.ESPIDF, g.SDKConfig, null, null, null);
 				kConfig.AddBuiltInValue("IDF_CMAKE", "1");
 				g.Configuration = kConfig;
 			}

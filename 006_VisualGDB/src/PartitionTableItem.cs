@@ -77,7 +77,7 @@ partial class PartitionTableItem : ProjectItemNode
 			UpdateChildren(Info.Partitions);
 	}
 
-	void SetKConfigValue(string option, s71.f value, bool commit = false)
+	void SetKConfigValue(string option, KConfigValue value, bool commit = false)
 	{
 		var vals = _PartitionTableProject.ProjectModel.f;
 		if (vals == null)
@@ -92,7 +92,7 @@ partial class PartitionTableItem : ProjectItemNode
 	}
 	void SetBoolKConfigValue(string option, bool value)
 	{
-		SetKConfigValue(option, s71.f.c(value));
+		SetKConfigValue(option, KConfigValue.Create(value));
 	}
 	/// <summary>
 	/// Exactly one of the three layout options ends up true. Each is written explicitly so that no
@@ -151,8 +151,8 @@ partial class PartitionTableItem : ProjectItemNode
 		// file.
 		TableSource.a = newPath;
 		SetLayoutValue(OtaMode.Custom);
-		SetKConfigValue("PARTITION_TABLE_CUSTOM_FILENAME", s71.f.m(filename));
-		SetKConfigValue("PARTITION_TABLE_FILENAME", s71.f.m(filename));
+		SetKConfigValue("PARTITION_TABLE_CUSTOM_FILENAME", KConfigValue.Create(filename));
+		SetKConfigValue("PARTITION_TABLE_FILENAME", KConfigValue.Create(filename));
 		Commit();
 		_PartitionTableProject.r(false);
 	}
@@ -236,7 +236,7 @@ partial class PartitionTableItem : ProjectItemNode
 				// Parsing failure aborts before any config change.
 				ulong offset = SizeFormatter.ParseNumber(value) ?? throw new Exception("Invalid value");
 				// Stored as hex with at least four digits, e.g. 32768 becomes "0x8000".
-				_Item.SetKConfigValue("PARTITION_TABLE_OFFSET", new s71.f(string.Format("0x{0:x4}", offset), s71.m1.f), true);
+				_Item.SetKConfigValue("PARTITION_TABLE_OFFSET", new KConfigValue(string.Format("0x{0:x4}", offset)), true);
 				_Item.TableSource.b = (int)offset;
 			}
 		}

@@ -68,6 +68,11 @@ internal class g81
 	}
 
 	/// <summary>The main component's directory in this system's path form; null when unknown.</summary>
+	// The names the partition table node reads the model by.
+	public string e => BuildDirectory;
+	public KConfigWithValues f => Configuration;
+	public string m => ProjectDirectory;
+
 	public string SystemSpecificMainDirectory
 	{
 		get
