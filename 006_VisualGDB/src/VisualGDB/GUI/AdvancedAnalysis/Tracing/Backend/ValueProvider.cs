@@ -21,11 +21,11 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 
 		public ValueProvider()
 		{
-			a = new StringView();
+			a = new d();
 		}
 
 		/// <summary>Shows the recorded bytes as text, up to the first zero byte.</summary>
-		public ITracedDataValueView a { get; }
+		public d a { get; }
 
 		/// <summary>
 		/// The views for a scalar of the given size in bytes. The view of the scalar's own type
@@ -219,7 +219,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 			public override string ToString() => UserFriendlyName;
 		}
 
-		class StringView : ITracedDataValueView
+		/// <summary>The string view: the recorded bytes as text (see a).</summary>
+		public class d : ITracedDataValueView
 		{
 			public string ID => "string";
 
