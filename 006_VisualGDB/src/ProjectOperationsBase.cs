@@ -37,7 +37,7 @@ internal abstract class ProjectOperationsBase
 	/// <summary>
 	/// Moves (renames) a folder of the tree; files lists the files that were inside it.
 	/// </summary>
-	protected virtual void MoveItem(BackendObjectBase<ProjectModel, Images.ImageIndex, ProjectItem>.BackendFolderEntry folder, string oldPath, string newPath, SourceFile[] files)
+	protected virtual void MoveItem(SourceNodeBase<ProjectModel, Images.ImageIndex, ProjectItem>.FolderGroupNode folder, string oldPath, string newPath, SourceFile[] files)
 	{
 		throw new NotSupportedException("Folders of this project cannot be moved");
 	}
@@ -46,7 +46,7 @@ internal abstract class ProjectOperationsBase
 	/// Whether a file may be renamed or edited, and how references to it are updated after a
 	/// rename. By default every file may, and the user is asked before references change.
 	/// </summary>
-	public virtual bool GetItemCategory(BackendObjectBase<ProjectModel, Images.ImageIndex, ProjectItem>.BackendFileEntry item, out StatusValue policy)
+	public virtual bool GetItemCategory(SourceNodeBase<ProjectModel, Images.ImageIndex, ProjectItem>.FileNode item, out StatusValue policy)
 	{
 		policy = StatusValue.Present;
 		return item != null;
@@ -56,7 +56,7 @@ internal abstract class ProjectOperationsBase
 	/// Updates the project's references to a renamed (newPath) or removed (null) file. By default
 	/// the project keeps no list of its own, so only the file on disk needs renaming.
 	/// </summary>
-	protected virtual void RenameFileReferences(BackendObjectBase<ProjectModel, Images.ImageIndex, ProjectItem>.BackendFileEntry item, string newPath, out bool requestRename)
+	protected virtual void RenameFileReferences(SourceNodeBase<ProjectModel, Images.ImageIndex, ProjectItem>.FileNode item, string newPath, out bool requestRename)
 	{
 		requestRename = newPath != null;
 	}
@@ -65,7 +65,7 @@ internal abstract class ProjectOperationsBase
 	/// Called before a file is deleted from the tree. A known full path is deleted from disk; the
 	/// tree then refreshes.
 	/// </summary>
-	protected virtual void OnDeleteItem(BackendObjectBase<ProjectModel, Images.ImageIndex, ProjectItem>.BackendFileEntry item, string fullPath, out bool allowUIRefresh)
+	protected virtual void OnDeleteItem(SourceNodeBase<ProjectModel, Images.ImageIndex, ProjectItem>.FileNode item, string fullPath, out bool allowUIRefresh)
 	{
 		if (fullPath != null && File.Exists(fullPath))
 			File.Delete(fullPath);
@@ -76,7 +76,7 @@ internal abstract class ProjectOperationsBase
 	/// Lets the project adjust the source groups of its targets after the code model was read;
 	/// by default they are taken as they are.
 	/// </summary>
-	public virtual BuildTargetGroup[] UpdateTargetSources(BuildTargetGroup[] groups)
+	public virtual TargetGroup[] UpdateTargetSources(TargetGroup[] groups)
 	{
 		return groups;
 	}

@@ -220,7 +220,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
 
     object TraceNavigator.ITraceSession.SyncRoot => null;
 
-    public IIndexedSource ReadEvent(bu2 query, ITraceEvent start = null)
+    public IIndexedSource ReadEvent(TraceTargetBase query, ITraceEvent start = null)
     {
         return TraceNavigator.NavigateTo(this, query, start);
     }

@@ -511,7 +511,7 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
             g = new y9.b { ig = f, c = c };
         return OpenItemInFrame(b, ref e, d, y9.m.c, out a, g);
     }
-    public c8 GetDocumentEntry(SourcedPath h, bool r) => this.r.d(this, h, r);
+    public FileState GetDocumentEntry(SourcedPath h, bool r) => this.r.d(this, h, r);
     public fu GetDocumentFile(SourcedPath h) => r.b(this, h);
     public string ReadItemText(SourcedPath g)
     {
