@@ -8,7 +8,7 @@ using VisualTTY;
 using TextPosition = TextBuffer.TextPosition;
 using MeldeTia.Tools;
 
-public class SmartTerminal : TerminalEmulatorControl2
+public partial class SmartTerminal : TerminalEmulatorControl2
 {
     private TerminalHost manager;
     private readonly string root;
