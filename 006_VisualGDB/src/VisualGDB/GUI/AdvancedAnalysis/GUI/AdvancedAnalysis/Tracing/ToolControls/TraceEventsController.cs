@@ -210,7 +210,7 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 	/// list is rebuilt by a filter. Returns null when nothing is selected, so there is nothing to
 	/// restore.
 	/// </summary>
-	IDisposable IDisposableFactory.a()
+	IDisposable IDisposableFactory.Create()
 	{
 		int serialNumber = SelectedEvent?.SerialNumber ?? (-1);
 		if (serialNumber < 0)
