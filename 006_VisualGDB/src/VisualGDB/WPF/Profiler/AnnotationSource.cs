@@ -18,7 +18,7 @@ namespace VisualGDB.WPF.Profiler
 	/// out again after SetMappingDataDirty, and redrawn after Invalidate (e.g. when the time unit
 	/// changed).
 	/// </summary>
-	public class AnnotationSource : IAnnotationSource, IAnnotationChangeNotifier, IDisposable
+	internal class AnnotationSource : IAnnotationSource, IAnnotationChangeNotifier, IDisposable
 	{
 		struct Entry
 		{
