@@ -138,6 +138,9 @@ public enum ErrorSeverity
 {
     Warning = 0,
     Error = 1,
+    Fatal = 2,
+    Hint = 3,
+    Message = 4,
 }
 
 /// <summary>

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using VisualGDBExtensibility;
 using Microsoft.VisualStudio.Debugger.Interop;
 using VisualGDB;
 
@@ -75,15 +77,47 @@ internal class DebugThread : ComHelperBase, IDebugThread2
 
 	#region IDebugThread2
 	/// <summary>
-	/// The stack frames are not enumerated by the thread object: without a session there is no
-	/// stack (E_FAIL), and with one the IDE gets E_NOTIMPL until the session's stack query for a
-	/// thread is available.
+	/// Lists the thread's stack from the gdb session the engine holds (-stack-list-frames for this
+	/// thread), lets the session's language extensions filter the frames as for any stack query,
+	/// and hands the IDE one FRAMEINFO per frame, innermost first. Without a session, or when gdb
+	/// lists no stack, it fails.
 	/// </summary>
 	public int EnumFrameInfo(enum_FRAMEINFO_FLAGS dwFieldSpec, uint nRadix, out IEnumDebugFrameInfo2 ppEnum)
 	{
 		ppEnum = null;
-		return _Engine?.Session == null ? ResultFail : ResultNotImplemented;
+		DebugSession session = _Engine?.Session;
+		if (session?.Debugger == null)
+			return ResultFail;
+
+		bool wantValues = (dwFieldSpec & (enum_FRAMEINFO_FLAGS.FIF_ARGS_VALUES | enum_FRAMEINFO_FLAGS.FIF_FUNCNAME_ARGS_VALUES)) != 0;
+		MiSession.StackFrame2[] stack = session.Debugger.GetThreadFrames(ourDebuggerID, !wantValues, true, -1, 0);
+		if (stack == null)
+			return ResultFail;
+
+		var frames = new List<IStackFrame>(stack.Length);
+		foreach (var f in stack)
+			frames.Add(new GdbStackFrame(session, ourDebuggerID, f));
+
+		if (session.Tweakers != null)
+		{
+			foreach (var t in session.Tweakers)
+				t.Extension.FilterStackFrames(session, frames, out t.State);
+		}
+
+		var infos = new FRAMEINFO[frames.Count];
+		var one = new FRAMEINFO[1];
+		for (int i = 0; i < frames.Count; i++)
+		{
+			var frame = new DebugStackFrame(session, this, frames[i], i);
+			frame.GetInfo(dwFieldSpec, nRadix, one);
+			infos[i] = one[0];
+		}
+
+		ppEnum = new FrameInfoEnumerator { m_Objects = infos };
+		return ResultOk;
 	}
+
+	private class FrameInfoEnumerator : Enumerator<FRAMEINFO, FRAMEINFO, IEnumDebugFrameInfo2>, IEnumDebugFrameInfo2 { }
 
 	public int GetName(out string pbstrName)
 	{

@@ -2,7 +2,7 @@ using System.Linq;
 using Microsoft.VisualStudio.Debugger.Interop;
 using VisualGDB;
 
-internal class LocalGdbPort : CustomDebugPort
+internal partial class LocalGdbPort : CustomDebugPort
 {
     /// <summary>
     /// Same forwarding enumerator as the on-demand port, but its items come from attach programs

@@ -2,7 +2,7 @@ using System.Linq;
 using Microsoft.VisualStudio.Debugger.Interop;
 using VisualGDB;
 
-internal class ProcessListEnumFactory : CustomDebugPort
+internal partial class ProcessListEnumFactory : CustomDebugPort
 {
     /// <summary>
     /// Exposes the base enumerator through the COM process-enumeration interface; each explicit

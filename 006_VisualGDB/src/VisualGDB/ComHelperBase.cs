@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace VisualGDB
 {
     [ComVisible(true)]
-    public class ComHelperBase
+    public partial class ComHelperBase
     {
         /// <summary>
         /// These match the COM HRESULTs S_OK, S_FALSE, E_NOTIMPL and E_FAIL.

@@ -178,7 +178,7 @@ internal partial class ProcessListEnumFactory : CustomDebugPort
 			// profile matches; otherwise it stays null.
 			if (pos == -1)
 			{
-				List<SSHConnectionSettings> candidates = parentSupplier.DesignerInterface.GetVisualTTYConnectionProvider().GetMatchingSSHProfiles(connectionSpec);
+				List<SSHConnectionSettings> candidates = parentSupplier.DesignerInterface.GetVisualTTYConnectionProvider().GetSettingsForHost(connectionSpec);
 				if (candidates != null && candidates.Count == 1)
 					user = candidates[0].UserName;
 			}
@@ -228,7 +228,7 @@ internal partial class ProcessListEnumFactory : CustomDebugPort
 
                 // The first line of "uname -m" output, read with a 2000 ms limit, is passed to
                 // every listed process as its architecture; it stays null if nothing is read.
-                var uname = remote.StartAndReadAllOutput("uname", "-m", null, null, 2000, true);
+                var uname = remote.ExecuteLines("uname", "-m", null, null, 2000, true);
                 if (uname != null && uname.Count > 0)
                     hlp.architecture = uname[0];
 

@@ -1,0 +1,13 @@
+/// <summary>Options of the package's SSH sessions.</summary>
+public static class SshOptions
+{
+	/// <summary>
+	/// Timing of PTY requests, in milliseconds: an extra delay before each request (a) and the
+	/// minimal delay between two consecutive requests (b).
+	/// </summary>
+	public class SshTimingOptions
+	{
+		public int a;
+		public int b;
+	}
+}
