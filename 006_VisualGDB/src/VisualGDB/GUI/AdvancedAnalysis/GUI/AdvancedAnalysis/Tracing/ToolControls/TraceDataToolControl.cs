@@ -1,142 +1,116 @@
 using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
-using System.Windows.Threading;
+using GalleRio.GUI;
 using VelmeNex.WPF.Basics;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Formatting;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles;
+using VisualGDB.Add_In;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls
 {
 	/// <summary>
-	/// The trace data window of a tracing session: the data recorded by the event selected in the
-	/// session's navigator (in the tracepoints window), as a tree of traced values.
+	/// The Trace Data tool window's control: the data that the tracepoints of the tracing session recorded. It is
+	/// attached to a session by Initialize; the tracing GUI host brings it up through the
+	/// controller's ApplyView.
 	/// </summary>
-	public class TraceDataToolControl : UserControl
+	public class TraceDataToolControl : UserControl, IToolWindowBase
 	{
+		/// <summary>The session the window shows and the last request that brought it up.</summary>
 		public class ControllerImpl : NotifyPropertyChangedImpl
 		{
-			readonly Dispatcher _Dispatcher = Dispatcher.CurrentDispatcher;
-			ITraceViewingSession _Session;
-			StructuredTraceData _Data;
-			ITracepointInfo2 _Tracepoint;
-			ITraceEvent _Event;
-			TracepointDataView _View;
-			string _Error;
+			ITracingSession _Session;
+			ToolWindowActivationArgs _LastRequest;
 
-			/// <summary>The data of the selected event; null when no event is selected.</summary>
-			public StructuredTraceData Data
+			public ITracingSession Session
 			{
-				get => _Data;
-				private set
+				get { return _Session; }
+				internal set
 				{
-					_Data = value;
-					OnPropertyChanged(nameof(Data));
+					_Session = value;
+					OnPropertyChanged(nameof(Session));
 				}
 			}
 
-			/// <summary>The tracepoint that recorded the selected event.</summary>
-			public ITracepointInfo2 Tracepoint
-			{
-				get => _Tracepoint;
-				private set
-				{
-					_Tracepoint = value;
-					OnPropertyChanged(nameof(Tracepoint));
-				}
-			}
+			/// <summary>The request that last brought the window up (which window, how it was activated).</summary>
+			public ToolWindowActivationArgs LastRequest => _LastRequest;
 
-			/// <summary>What the window shows above the data: no event, or why loading failed.</summary>
-			public string StatusText
-			{
-				get => _Error ?? (_Event == null ? "Select an event in the tracepoints window to see its data." : null);
-			}
+			/// <summary>Raised when a request to bring the window up arrives.</summary>
+			public event EventHandler<ToolWindowActivationArgs> ViewRequested;
 
-			/// <summary>What the window shows: the event's data or its tracepoint's properties.</summary>
-			public TracepointDataView View
+			/// <summary>Takes a request of the tracing GUI host to show this window.</summary>
+			public void ApplyView(ToolWindowActivationArgs e)
 			{
-				get => _View;
-				set
-				{
-					_View = value;
-					OnPropertyChanged(nameof(View));
-				}
-			}
-
-			internal void SetSession(ITraceViewingSession session)
-			{
-				if (_Session?.Navigator != null)
-					_Session.Navigator.SelectedEventsChanged -= OnSelectedEventsChanged;
-				_Session = session;
-				if (_Session?.Navigator != null)
-					_Session.Navigator.SelectedEventsChanged += OnSelectedEventsChanged;
-				ShowEvent(_Session?.Navigator?.SelectedEvents?.FirstOrDefault());
-			}
-
-			void OnSelectedEventsChanged(object sender, EventSelectionEventArgs e)
-			{
-				// The navigator may report from another thread.
-				_Dispatcher.BeginInvoke(new Action(() => ShowEvent(e.SelectedEvents?.FirstOrDefault())));
-			}
-
-			void ShowEvent(ITraceEvent evt)
-			{
-				_Event = evt;
-				_Error = null;
-				try
-				{
-					Data = evt == null ? null : _Session?.LoadEventData(evt);
-					Tracepoint = evt?.Tracepoint?.LogicalTracepoint;
-				}
-				catch (Exception ex)
-				{
-					Data = null;
-					Tracepoint = null;
-					_Error = "Failed to load the event data: " + ex.Message;
-				}
-				OnPropertyChanged(nameof(StatusText));
-			}
-
-			/// <summary>
-			/// Shows what a request asks for (the event data or the tracepoint properties).
-			/// </summary>
-			public void ApplyView(global::ToolWindowActivationArgs request)
-			{
-				if (request is ShowTraceDataWindowEventArgs args)
-					View = args.View;
+				_LastRequest = e ?? throw new ArgumentNullException(nameof(e));
+				OnPropertyChanged(nameof(LastRequest));
+				ViewRequested?.Invoke(this, e);
 			}
 		}
 
-		public ControllerImpl Controller { get; }
+		readonly TextBlock _Status = new TextBlock { Margin = new Thickness(4) };
+		bool _Disabled;
+
+		public ControllerImpl Controller { get; } = new ControllerImpl();
 
 		public TraceDataToolControl()
 		{
-			Controller = new ControllerImpl();
-			DataContext = Controller;
-
-			var status = new TextBlock { Margin = new Thickness(4), TextWrapping = TextWrapping.Wrap };
-			status.SetBinding(TextBlock.TextProperty, new Binding(nameof(ControllerImpl.StatusText)));
-			DockPanel.SetDock(status, Dock.Top);
-
-			var viewer = new TracedDataViewer();
-			viewer.SetBinding(TracedDataViewer.DataProperty, new Binding(nameof(ControllerImpl.Data)));
-			viewer.SetBinding(TracedDataViewer.AssociatedTracepointProperty, new Binding(nameof(ControllerImpl.Tracepoint)));
-
-			var panel = new DockPanel();
-			panel.Children.Add(status);
-			panel.Children.Add(viewer);
-			Content = panel;
+			Content = _Status;
+			Controller.ViewRequested += (s, e) => UpdateStatus(false);
+			UpdateStatus(false);
 		}
 
-		/// <summary>
-		/// Shows the data of the events selected in a session.
-		/// </summary>
-		public void Initialize(ITraceViewingSession session)
+		/// <summary>Attaches the window to a tracing session (a live one or the replay of a trace file).</summary>
+		public void Initialize(ITracingSession session)
 		{
-			Controller.SetSession(session);
+			Controller.Session = session;
+			UpdateStatus(false);
+		}
+
+		public event EventHandler<TitleChangedEventArgs> TitleChanged;
+
+		bool IToolWindowBase.IsEnabled => !_Disabled && IsEnabled;
+
+		public bool IsToolWindowVisible { get; private set; }
+
+		void UpdateStatus(bool loadInProgress)
+		{
+			if (_Disabled)
+				_Status.Text = "Trace Data is not available.";
+			else if (loadInProgress)
+				_Status.Text = "Loading...";
+			else if (Controller.Session == null)
+				_Status.Text = "Start a tracing session to see the traced data.";
+			else
+				_Status.Text = "Tracing session: " + Controller.Session;
+		}
+
+		public void OnToolWindowActivating()
+		{
+			Focus();
+		}
+
+		public void OnWindowDisablingFromArbitraryThread()
+		{
+			_Disabled = true;
+			Dispatcher.BeginInvoke(new Action(() => UpdateStatus(false)));
+		}
+
+		public void OnShownViaMenuCommand()
+		{
+			IsToolWindowVisible = true;
+		}
+
+		public void OnToolWindowClosed()
+		{
+			IsToolWindowVisible = false;
+		}
+
+		public void OnToolWindowVisibilityChanged(bool isVisible)
+		{
+			IsToolWindowVisible = isVisible;
+		}
+
+		public void SetLoadInProgressStatus(bool loadInProgress)
+		{
+			UpdateStatus(loadInProgress);
 		}
 	}
 }

@@ -1,122 +1,116 @@
 using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
+using GalleRio.GUI;
 using VelmeNex.WPF.Basics;
-using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
+using VisualGDB.Add_In;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolControls
 {
 	/// <summary>
-	/// The tracepoints window of a tracing session: the session's tracepoints above the list of
-	/// the recorded events. Selecting events selects them in the session's navigator (so the trace
-	/// data window follows); a double click goes to the tracepoint's source line.
+	/// The Tracepoints tool window's control: the tracepoints of the tracing session and the events they recorded. It is
+	/// attached to a session by Initialize; the tracing GUI host brings it up through the
+	/// controller's ApplyView.
 	/// </summary>
-	public class TracePointsToolControl : UserControl
+	public class TracePointsToolControl : UserControl, IToolWindowBase
 	{
+		/// <summary>The session the window shows and the last request that brought it up.</summary>
 		public class ControllerImpl : NotifyPropertyChangedImpl
 		{
-			ITraceViewingSession _Session;
-			TracepointListView _View;
+			ITracingSession _Session;
+			ToolWindowActivationArgs _LastRequest;
 
-			/// <summary>The recorded events and the selected one.</summary>
-			public TraceEventsController Events { get; } = new TraceEventsController();
-
-			public ITracepointCollection Tracepoints => _Session?.Tracepoints;
-
-			/// <summary>What the window lists: the tracepoints, all events or the selected events.</summary>
-			public TracepointListView View
+			public ITracingSession Session
 			{
-				get => _View;
-				set
+				get { return _Session; }
+				internal set
 				{
-					_View = value;
-					OnPropertyChanged(nameof(View));
+					_Session = value;
+					OnPropertyChanged(nameof(Session));
 				}
 			}
 
-			internal void SetSession(ITraceViewingSession session)
-			{
-				if (_Session?.Tracepoints != null)
-					_Session.Tracepoints.TracepointsChanged -= OnTracepointsChanged;
-				_Session = session;
-				Events.SetSession(session);
-				if (_Session?.Tracepoints != null)
-					_Session.Tracepoints.TracepointsChanged += OnTracepointsChanged;
-				OnPropertyChanged(nameof(Tracepoints));
-				ReloadEvents();
-			}
+			/// <summary>The request that last brought the window up (which window, how it was activated).</summary>
+			public ToolWindowActivationArgs LastRequest => _LastRequest;
 
-			void OnTracepointsChanged(object sender, EventArgs e)
-			{
-				// New tracepoints bring new events; the list is brought up to date.
-				Events.Refresh();
-			}
+			/// <summary>Raised when a request to bring the window up arrives.</summary>
+			public event EventHandler<ToolWindowActivationArgs> ViewRequested;
 
-			/// <summary>Reads the session's events again from the start.</summary>
-			void ReloadEvents()
+			/// <summary>Takes a request of the tracing GUI host to show this window.</summary>
+			public void ApplyView(ToolWindowActivationArgs e)
 			{
-				Events.UpdateEventList(_Session?.IterateAllEvents());
-			}
-
-			/// <summary>
-			/// Shows what a request asks for: its list and, if it says so, its first or last event.
-			/// </summary>
-			public void ApplyView(global::ToolWindowActivationArgs request)
-			{
-				if (request is ShowTracepointsWindowEventArgs args)
-				{
-					View = args.View;
-					Events.Refresh();
-					Events.ApplyView(args);
-				}
+				_LastRequest = e ?? throw new ArgumentNullException(nameof(e));
+				OnPropertyChanged(nameof(LastRequest));
+				ViewRequested?.Invoke(this, e);
 			}
 		}
 
-		public ControllerImpl Controller { get; }
+		readonly TextBlock _Status = new TextBlock { Margin = new Thickness(4) };
+		bool _Disabled;
+
+		public ControllerImpl Controller { get; } = new ControllerImpl();
 
 		public TracePointsToolControl()
 		{
-			Controller = new ControllerImpl();
-			DataContext = Controller;
-
-			var tracepoints = new TracepointListControl();
-			tracepoints.SetBinding(TracepointListControl.LogicalTracepointsProperty, new Binding(nameof(ControllerImpl.Tracepoints)));
-
-			var events = new TraceEventListControl();
-			events.SetBinding(TraceEventListControl.EventsProperty, new Binding(nameof(ControllerImpl.Events) + "." + nameof(TraceEventsController.EventList)));
-			events.SetBinding(TraceEventListControl.SelectedEventProperty, new Binding(nameof(ControllerImpl.Events) + "." + nameof(TraceEventsController.SelectedEvent)) { Mode = BindingMode.TwoWay });
-			events.SetBinding(TraceEventListControl.TracepointCollectionProperty, new Binding(nameof(ControllerImpl.Tracepoints)));
-			events.EventsSelected += (s, e) => Controller.Events.EventsSelected(e.Events);
-			events.EventDoubleClicked += (s, e) => Controller.Events.EventsDoubleClicked(e.Events);
-
-			var hint = new TextBlock { Margin = new Thickness(4), TextWrapping = TextWrapping.Wrap };
-			hint.SetBinding(TextBlock.TextProperty, new Binding(nameof(ControllerImpl.Events) + "." + nameof(TraceEventsController.EmptyHint)));
-
-			var grid = new Grid();
-			grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-			grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-			grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(2, GridUnitType.Star) });
-			Grid.SetRow(tracepoints, 0);
-			var splitter = new GridSplitter { Height = 4, HorizontalAlignment = HorizontalAlignment.Stretch, ResizeDirection = GridResizeDirection.Rows };
-			Grid.SetRow(splitter, 1);
-			Grid.SetRow(hint, 2);
-			Grid.SetRow(events, 3);
-			grid.Children.Add(tracepoints);
-			grid.Children.Add(splitter);
-			grid.Children.Add(hint);
-			grid.Children.Add(events);
-			Content = grid;
+			Content = _Status;
+			Controller.ViewRequested += (s, e) => UpdateStatus(false);
+			UpdateStatus(false);
 		}
 
-		/// <summary>
-		/// Shows the tracepoints and events of a session.
-		/// </summary>
-		public void Initialize(ITraceViewingSession session)
+		/// <summary>Attaches the window to a tracing session (a live one or the replay of a trace file).</summary>
+		public void Initialize(ITracingSession session)
 		{
-			Controller.SetSession(session);
+			Controller.Session = session;
+			UpdateStatus(false);
+		}
+
+		public event EventHandler<TitleChangedEventArgs> TitleChanged;
+
+		bool IToolWindowBase.IsEnabled => !_Disabled && IsEnabled;
+
+		public bool IsToolWindowVisible { get; private set; }
+
+		void UpdateStatus(bool loadInProgress)
+		{
+			if (_Disabled)
+				_Status.Text = "Tracepoints is not available.";
+			else if (loadInProgress)
+				_Status.Text = "Loading...";
+			else if (Controller.Session == null)
+				_Status.Text = "Start a tracing session to see its tracepoints.";
+			else
+				_Status.Text = "Tracing session: " + Controller.Session;
+		}
+
+		public void OnToolWindowActivating()
+		{
+			Focus();
+		}
+
+		public void OnWindowDisablingFromArbitraryThread()
+		{
+			_Disabled = true;
+			Dispatcher.BeginInvoke(new Action(() => UpdateStatus(false)));
+		}
+
+		public void OnShownViaMenuCommand()
+		{
+			IsToolWindowVisible = true;
+		}
+
+		public void OnToolWindowClosed()
+		{
+			IsToolWindowVisible = false;
+		}
+
+		public void OnToolWindowVisibilityChanged(bool isVisible)
+		{
+			IsToolWindowVisible = isVisible;
+		}
+
+		public void SetLoadInProgressStatus(bool loadInProgress)
+		{
+			UpdateStatus(loadInProgress);
 		}
 	}
 }
