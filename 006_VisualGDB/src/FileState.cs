@@ -49,5 +49,16 @@ public class FileState
 		Buffer.CreateRange(this, Buffer.Lines.Length, 0).SetLines(lines);
 	}
 
+	/// <summary>
+	/// Inserts the lines before zero-based <paramref name="line"/> (the line count appends them)
+	/// and returns the range they occupy; ranges below move down with the text.
+	/// </summary>
+	public ConfigEditorOptions InsertLines(int line, string[] lines)
+	{
+		ConfigEditorOptions range = Buffer.CreateRange(this, line, 0);
+		range.SetLines(lines);
+		return range;
+	}
+
 	public override string ToString() => Buffer.FileName + " (version " + Version + ")";
 }

@@ -1,10 +1,11 @@
+using System;
 using System.Text;
 
 /// <summary>
 /// Collects the lines of a small XML (MSBuild props/cmake) file, each indented by the current
-/// nesting level. ToString() returns the whole text.
+/// nesting level. ToString() returns the whole text; Dispose releases the collected text.
 /// </summary>
-public class IndentedXmlWriter
+public class IndentedXmlWriter : IDisposable
 {
 	readonly StringBuilder _Text = new StringBuilder();
 	int _Indent;
@@ -25,4 +26,10 @@ public class IndentedXmlWriter
 	}
 
 	public override string ToString() => _Text.ToString();
+
+	public void Dispose()
+	{
+		_Text.Clear();
+		_Indent = 0;
+	}
 }

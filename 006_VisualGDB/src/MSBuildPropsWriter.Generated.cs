@@ -94,7 +94,7 @@ internal class MSBuildPropsWriter
             String[] propertyPages = { "PropertyPages\\gcc\\compiler.xml" };
             // IAR toolchains use a per-target page folder named by the GNU target ID instead of
             // the generic GCC compiler page.
-            if (BspPriorityComparer.GetToolchainSubtype(toolchain) == BSPEngine.ToolchainSubtype.IAR)
+            if (BspPriorityComparer.GetBspToolchainSubtype(toolchain) == BSPEngine.ToolchainSubtype.IAR)
                 propertyPages = new String[] { "PropertyPages\\iar\\" + definition.BSPToolchainObject.Toolchain.GNUTargetID + "\\compiler.xml" };
             for (int i = 0; i < propertyPages.Length; i++)
                 propertyPages[i] = Path.Combine(MSBuildDirectory, propertyPages[i]);
@@ -151,13 +151,13 @@ internal class MSBuildPropsWriter
         List<GeneratedFile> result = new List<GeneratedFile>();
         using (IndentedXmlWriter writer = new IndentedXmlWriter())
         {
-            writer.WriteLine("<Project ToolsVersion=\"4.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">");
-            writer.Indent();
+            writer.Write("<Project ToolsVersion=\"4.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">");
+            writer.IncreaseIndent();
 
-            writer.WriteLine("<PropertyGroup>");
-            writer.Indent();
+            writer.Write("<PropertyGroup>");
+            writer.IncreaseIndent();
 
-            writer.WriteLine(PropsFileVersionElement);
+            writer.Write(PropsFileVersionElement);
 
             if (!isRemote)
             {
@@ -179,15 +179,15 @@ internal class MSBuildPropsWriter
                 {
                     prefix = "";
                     subtype = "cxstm8";
-                    writer.WriteLine("");
+                    writer.Write("");
                     // CXSTM8 names each tool explicitly; when no G++ executable is set, the C
                     // compiler is used for C++ as well.
-                    writer.WriteLine("<GCCBinaryName>" + toolchain.BSPToolchain.Toolchain.GCCExecutable + "</GCCBinaryName>");
-                    writer.WriteLine("<GXXBinaryName>" + (toolchain.BSPToolchain.Toolchain.GXXExecutable ?? toolchain.BSPToolchain.Toolchain.GCCExecutable) + "</GXXBinaryName>");
-                    writer.WriteLine("<AssemblerBinaryName>" + toolchain.BSPToolchain.Toolchain.ASExecutable + "</AssemblerBinaryName>");
-                    writer.WriteLine("<GCCBinaryNameForLinking>" + toolchain.BSPToolchain.Toolchain.LDExecutable + "</GCCBinaryNameForLinking>");
-                    writer.WriteLine("<GXXBinaryNameForLinking>" + toolchain.BSPToolchain.Toolchain.LDExecutable + "</GXXBinaryNameForLinking>");
-                    writer.WriteLine("");
+                    writer.Write("<GCCBinaryName>" + toolchain.BSPToolchain.Toolchain.GCCExecutable + "</GCCBinaryName>");
+                    writer.Write("<GXXBinaryName>" + (toolchain.BSPToolchain.Toolchain.GXXExecutable ?? toolchain.BSPToolchain.Toolchain.GCCExecutable) + "</GXXBinaryName>");
+                    writer.Write("<AssemblerBinaryName>" + toolchain.BSPToolchain.Toolchain.ASExecutable + "</AssemblerBinaryName>");
+                    writer.Write("<GCCBinaryNameForLinking>" + toolchain.BSPToolchain.Toolchain.LDExecutable + "</GCCBinaryNameForLinking>");
+                    writer.Write("<GXXBinaryNameForLinking>" + toolchain.BSPToolchain.Toolchain.LDExecutable + "</GXXBinaryNameForLinking>");
+                    writer.Write("");
                     hasExplicitBinaries = true;
                 }
                 else if (toolchain != null && ((toolchain.BSPToolchain?.Toolchain?.Subtype == BSPEngine.ToolchainSubtype.ARMClang)))
@@ -199,14 +199,14 @@ internal class MSBuildPropsWriter
                 {
                     prefix = "";
                     subtype = "iar";
-                    writer.WriteLine("");
+                    writer.Write("");
                     // IAR gets no G++ names here, only C compiler, assembler and linker plus its
                     // target ID.
-                    writer.WriteLine("<GCCBinaryName>" + toolchain.BSPToolchain.Toolchain.GCCExecutable + "</GCCBinaryName>");
-                    writer.WriteLine("<AssemblerBinaryName>" + toolchain.BSPToolchain.Toolchain.ASExecutable + "</AssemblerBinaryName>");
-                    writer.WriteLine("<GCCBinaryNameForLinking>" + toolchain.BSPToolchain.Toolchain.LDExecutable + "</GCCBinaryNameForLinking>");
-                    writer.WriteLine("<GNUToolchainTarget>" + toolchain.BSPToolchain.Toolchain.GNUTargetID + "</GNUToolchainTarget>");
-                    writer.WriteLine("");
+                    writer.Write("<GCCBinaryName>" + toolchain.BSPToolchain.Toolchain.GCCExecutable + "</GCCBinaryName>");
+                    writer.Write("<AssemblerBinaryName>" + toolchain.BSPToolchain.Toolchain.ASExecutable + "</AssemblerBinaryName>");
+                    writer.Write("<GCCBinaryNameForLinking>" + toolchain.BSPToolchain.Toolchain.LDExecutable + "</GCCBinaryNameForLinking>");
+                    writer.Write("<GNUToolchainTarget>" + toolchain.BSPToolchain.Toolchain.GNUTargetID + "</GNUToolchainTarget>");
+                    writer.Write("");
                     hasExplicitBinaries = true;
                 }
                 else
@@ -220,8 +220,8 @@ internal class MSBuildPropsWriter
                 // stripped so the line below does not emit it twice.
                 if (binaryDirectory.StartsWith("$(ToolchainDir)"))
                     binaryDirectory = binaryDirectory.Substring("$(ToolchainDir)".Length).TrimStart(new[] { '/', '\\' });
-                writer.WriteLine("<GNUToolchainPrefix>" + prefix + "</GNUToolchainPrefix>");
-                writer.WriteLine("<GNUToolchainBinaryDirectory>$(ToolchainDir)/" + binaryDirectory + "</GNUToolchainBinaryDirectory>");
+                writer.Write("<GNUToolchainPrefix>" + prefix + "</GNUToolchainPrefix>");
+                writer.Write("<GNUToolchainBinaryDirectory>$(ToolchainDir)/" + binaryDirectory + "</GNUToolchainBinaryDirectory>");
 
                 BSPEngine.ToolchainType toolchainType = context.Toolchain.BSPToolchainObject?.Toolchain?.ToolchainType ?? BSPEngine.ToolchainType.Embedded;
 
@@ -230,31 +230,31 @@ internal class MSBuildPropsWriter
                 if (toolchainType == BSPEngine.ToolchainType.Embedded && prefix != null && prefix.IndexOf("linux", StringComparison.InvariantCultureIgnoreCase) != -1)
                     toolchainType = BSPEngine.ToolchainType.Linux;
 
-                writer.WriteLine(string.Format("<GNUToolchainType>{0}</GNUToolchainType>", toolchainType));
+                writer.Write(string.Format("<GNUToolchainType>{0}</GNUToolchainType>", toolchainType));
 
                 if (subtype != null)
-                    writer.WriteLine("<GNUToolchainSubtype>" + subtype + "</GNUToolchainSubtype>");
+                    writer.Write("<GNUToolchainSubtype>" + subtype + "</GNUToolchainSubtype>");
                 if ((context.Toolchain.AdditionalPathDirectories?.Length ?? 0) > 0)
                 {
                     string extraPath = string.Join(";", context.Toolchain.AdditionalPathDirectories.Select(context.MapExtraPathDirectory).ToArray());
-                    writer.WriteLine("<GNUToolchainExtraPath>" + extraPath + "</GNUToolchainExtraPath>");
+                    writer.Write("<GNUToolchainExtraPath>" + extraPath + "</GNUToolchainExtraPath>");
                 }
 
                 // isRemote is always false inside this branch, so only sysrootPath decides whether
                 // the sysroot is written.
                 if (!String.IsNullOrEmpty(sysrootPath) && !isRemote)
-                    writer.WriteLine("<GNUToolchainSysroot>$(ToolchainDir)/" + sysrootPath + "</GNUToolchainSysroot>");
+                    writer.Write("<GNUToolchainSysroot>$(ToolchainDir)/" + sysrootPath + "</GNUToolchainSysroot>");
 
                 String workarounds = context.Toolchain.BSPToolchainObject?.Toolchain?.Workarounds;
                 if (workarounds != null)
-                    writer.WriteLine("<GNUToolchainWorkarounds>" + workarounds + "</GNUToolchainWorkarounds>");
+                    writer.Write("<GNUToolchainWorkarounds>" + workarounds + "</GNUToolchainWorkarounds>");
 
                 if (context.Toolchain.BSPToolchainObject?.Toolchain?.RequiresExplicitSysrootSpecification == true && !isRemote)
-                    writer.WriteLine("<GNUToolchainRequiresExplicitSysroot>true</GNUToolchainRequiresExplicitSysroot>");
+                    writer.Write("<GNUToolchainRequiresExplicitSysroot>true</GNUToolchainRequiresExplicitSysroot>");
 
                 String commonFlags = context.Toolchain.BSPToolchainObject?.Toolchain?.CompilationFlags?.COMMONFLAGS;
                 if (commonFlags != null && commonFlags != "")
-                    writer.WriteLine("<GNUToolchainCOMMONFLAGS>" + commonFlags + "</GNUToolchainCOMMONFLAGS>");
+                    writer.Write("<GNUToolchainCOMMONFLAGS>" + commonFlags + "</GNUToolchainCOMMONFLAGS>");
 
                 String linker = context.Toolchain.BSPToolchainObject?.Toolchain?.LDExecutable;
                 // The linker name is written without the BSP prefix, since GNUToolchainPrefix is
@@ -263,19 +263,19 @@ internal class MSBuildPropsWriter
                 if (linker != null && context.Toolchain.BSPToolchainObject.Toolchain.Prefix != null && linker.StartsWith(context.Toolchain.BSPToolchainObject.Toolchain.Prefix))
                 {
                     linker = linker.Substring(context.Toolchain.BSPToolchainObject.Toolchain.Prefix.Length);
-                    writer.WriteLine("<GCCBinaryNameForLinking>" + linker + "</GCCBinaryNameForLinking>");
-                    writer.WriteLine("<GXXBinaryNameForLinking>" + linker + "</GXXBinaryNameForLinking>");
+                    writer.Write("<GCCBinaryNameForLinking>" + linker + "</GCCBinaryNameForLinking>");
+                    writer.Write("<GXXBinaryNameForLinking>" + linker + "</GXXBinaryNameForLinking>");
                 }
                 if (switchList != null)
-                    writer.WriteLine("<GNUToolchainPropertyPage>$(MSBuildThisFileDirectory)" + PropertyPageFileName + "</GNUToolchainPropertyPage>");
+                    writer.Write("<GNUToolchainPropertyPage>$(MSBuildThisFileDirectory)" + PropertyPageFileName + "</GNUToolchainPropertyPage>");
             }
             else
             {
                 if (!string.IsNullOrEmpty(context.Toolchain.EnvironmentSetupFile))
-                    writer.WriteLine("<GNUToolchainEnvironmentFile>" + context.Toolchain.EnvironmentSetupFile + "</GNUToolchainEnvironmentFile>");
+                    writer.Write("<GNUToolchainEnvironmentFile>" + context.Toolchain.EnvironmentSetupFile + "</GNUToolchainEnvironmentFile>");
             }
-            writer.Unindent();
-            writer.WriteLine("</PropertyGroup>");
+            writer.DecreaseIndent();
+            writer.Write("</PropertyGroup>");
             // Include directories and macros from the BSP flags are added only for toolchains that
             // named their binaries explicitly (CXSTM8 and IAR).
             if (hasExplicitBinaries)
@@ -291,17 +291,17 @@ internal class MSBuildPropsWriter
                 }
                 if (itemDefinitions.Count > 0)
                 {
-                    writer.WriteLine("");
-                    writer.WriteLine("<ItemDefinitionGroup>");
-                    writer.Indent();
-                    writer.WriteLine("<ClCompile>");
-                    writer.Indent();
+                    writer.Write("");
+                    writer.Write("<ItemDefinitionGroup>");
+                    writer.IncreaseIndent();
+                    writer.Write("<ClCompile>");
+                    writer.IncreaseIndent();
                     foreach (KeyValuePair<String, String> item in itemDefinitions)
-                        writer.WriteLine("<" + item.Key + ">%(ClCompile." + item.Key + ");" + item.Value + "</" + item.Key + ">");
-                    writer.Unindent();
-                    writer.WriteLine("</ClCompile>");
-                    writer.Unindent();
-                    writer.WriteLine("</ItemDefinitionGroup>");
+                        writer.Write("<" + item.Key + ">%(ClCompile." + item.Key + ");" + item.Value + "</" + item.Key + ">");
+                    writer.DecreaseIndent();
+                    writer.Write("</ClCompile>");
+                    writer.DecreaseIndent();
+                    writer.Write("</ItemDefinitionGroup>");
                 }
             }
             // Each built-in BSP gets a conditional group so BSP_ROOT resolves inside the toolchain
@@ -312,12 +312,12 @@ internal class MSBuildPropsWriter
                 {
                     foreach (BSPEngine.LoadedBSP bsp in toolchain.BSPToolchain.LoadBuiltInBSPs())
                     {
-                        writer.WriteLine("<PropertyGroup Condition=\"'$(BSP_ID)' == '" + bsp.BSP.PackageID + "'\">");
+                        writer.Write("<PropertyGroup Condition=\"'$(BSP_ID)' == '" + bsp.BSP.PackageID + "'\">");
                         string bspRoot = PathUtils.GetRelativePath(toolchain.Location, bsp.Directory, false).Replace('\\', '/');
-                        writer.Indent();
-                        writer.WriteLine("<BSP_ROOT>$(ToolchainDir)/" + bspRoot + "</BSP_ROOT>");
-                        writer.Unindent();
-                        writer.WriteLine("</PropertyGroup>");
+                        writer.IncreaseIndent();
+                        writer.Write("<BSP_ROOT>$(ToolchainDir)/" + bspRoot + "</BSP_ROOT>");
+                        writer.DecreaseIndent();
+                        writer.Write("</PropertyGroup>");
                     }
                 }
                 catch (Exception ex)
@@ -327,9 +327,9 @@ internal class MSBuildPropsWriter
             }
             // IntelliSense settings are imported only during design-time builds and only if that
             // file sits beside this one.
-            writer.WriteLine("<Import Condition=\"('$(DesignTimeBuild)' == 'true') and Exists('$(MSBuildThisFileDirectory)" + IntelliSenseFileName + "')\" Project=\"$(MSBuildThisFileDirectory)" + IntelliSenseFileName + "\"/>");
-            writer.Unindent();
-            writer.WriteLine("</Project>");
+            writer.Write("<Import Condition=\"('$(DesignTimeBuild)' == 'true') and Exists('$(MSBuildThisFileDirectory)" + IntelliSenseFileName + "')\" Project=\"$(MSBuildThisFileDirectory)" + IntelliSenseFileName + "\"/>");
+            writer.DecreaseIndent();
+            writer.Write("</Project>");
             result.Add(new GeneratedFile { Contents = writer.ToString(), FileName = ToolchainPropsFileName });
         }
         if (switchList != null)

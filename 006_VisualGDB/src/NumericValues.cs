@@ -4,6 +4,9 @@ public partial class NumericValues
 	{
 		public partial class DoubleValue : NumericValueBase
 		{
+			// The stored number
+			public double b;
+
 			/// <summary>
 			/// Number and Text both read the same stored field; Text uses the current culture's
 			/// formatting.
@@ -19,6 +22,9 @@ public partial class NumericValues
 
 		public partial class ConstantValue : NumericValueBase
 		{
+			// The constant's value
+			public double gez;
+
 			public override double Number => gez;
 
 			public override string Text => gez.ToString();
@@ -30,6 +36,9 @@ public partial class NumericValues
 
 		public partial class ComputedValue : NumericValueBase
 		{
+			// The last computed result
+			public double a;
+
 			public override double Number => a;
 
 			public override string Text => a.ToString();

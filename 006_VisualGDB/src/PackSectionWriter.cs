@@ -37,8 +37,8 @@ public class PackSectionWriter : IBuildGraphService, IDisposable
 	/// </summary>
 	public void Attach(DeploymentPlan plan)
 	{
-		if (plan == null)
-			throw new ArgumentNullException(nameof(plan));
+		if (plan.Target == null)
+			throw new ArgumentException("The sync plan names no local folder", nameof(plan));
 		_LocalRoot = Path.GetFullPath(plan.Target).TrimEnd('\\', '/');
 	}
 

@@ -55,6 +55,13 @@ public class PathTextBox : UserControl
 	public string InitialPath { get; set; }
 
 	/// <summary>
+	/// Directory that relative paths in the text box are taken from when browsing locally; the
+	/// dialog also starts there while the box and InitialPath are empty.
+	/// </summary>
+	[DefaultValue(null)]
+	public string BaseDirectory { get; set; }
+
+	/// <summary>
 	/// Host to browse on. Null or an empty host name means the local file system.
 	/// </summary>
 	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -105,7 +112,7 @@ public class PathTextBox : UserControl
 
 	void btnBrowse_Click(object sender, EventArgs e)
 	{
-		string text = string.IsNullOrEmpty(Text) ? InitialPath ?? "" : Text;
+		string text = string.IsNullOrEmpty(Text) ? InitialPath ?? BaseDirectory ?? "" : Text;
 		PathExpanding?.Invoke(this, ref text);
 		string selected;
 		try
@@ -131,6 +138,8 @@ public class PathTextBox : UserControl
 		string dir = null;
 		try
 		{
+			if (current != "" && !string.IsNullOrEmpty(BaseDirectory) && !Path.IsPathRooted(current))
+				current = Path.Combine(BaseDirectory, current);
 			if (current != "")
 				dir = Directory.Exists(current) ? current : Path.GetDirectoryName(Path.GetFullPath(current));
 		}

@@ -136,7 +136,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
     {
         // A null expression and a null value both count as "", so an empty condition is true when
         // the expected value is also empty. The comparison is exact and case-sensitive.
-        return (Variables.ReplaceVariables(customActionCondition?.Expression) ?? "") == (customActionCondition?.Value ?? "");
+        return (Variables.ExpandVariables(customActionCondition?.Expression) ?? "") == (customActionCondition?.Value ?? "");
     }
 
 #region Output generation
@@ -249,7 +249,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
                 {
                     if (eap.Condition != null && !EvaluateCondition(eap.Condition))
                         return;
-                    string fullPath = Variables.ReplaceVariables(eap.RelativePath);
+                    string fullPath = Variables.ExpandVariables(eap.RelativePath);
                     // A null path after substitution skips the reference without any message.
                     if (fullPath != null)
                     {

@@ -32,7 +32,7 @@ internal class ProjectInstanceBase : IBspSession
 	/// </summary>
 	public AdvancedMemoryMap GetMemoryMap(LinkerScriptInfo linkerScript)
 	{
-		if (linkerScript == null)
+		if (!linkerScript.IsValid)
 			return Target?.ExpandedMCU?.GetEffectiveMemoryMap();
 		return Subsystem.LoadMemoryMap(Target, linkerScript, Context);
 	}

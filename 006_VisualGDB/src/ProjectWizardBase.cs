@@ -286,6 +286,6 @@ public abstract class ProjectWizardBase
 		if (template.UserDefinedVariables != null)
 			settings.UserDefinedVariables = template.UserDefinedVariables;
 		if (template.JalsaVio != null)
-			settings.JalsaVio = template.JalsaVio;
+			settings.JalsaVio = template.JalsaVio.Value;
 	}
 }

@@ -1,7 +1,10 @@
 class ReferenceListNode : BuildRequest3
 {
-	public ReferenceListNode(ItemNode.KernelModuleItem project) : base(project)
+	public readonly ItemNode.KernelModuleItem Source;
+
+	public ReferenceListNode(ItemNode.KernelModuleItem project)
 	{
+		Source = project;
 	}
 
 	/// <summary>

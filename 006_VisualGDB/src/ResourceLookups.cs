@@ -7,12 +7,12 @@ internal static class ResourceLookups
 		/// </summary>
 		public int IndexOf(string text)
 		{
-			return table.IndexOf(text);
+			return table.GetIndex(text);
 		}
 
 		internal byte[] GetBytes()
 		{
-			return table.GetBytes();
+			return table.ToArray();
 		}
 
 		private LookupTable table = new LookupTable();

@@ -26,6 +26,11 @@ namespace BSPEngine
 		public string GXXExecutable;
 		public string GDBExecutable;
 		/// <summary>
+		/// Assembler and linker names for toolchains that name every tool explicitly (CXSTM8, IAR).
+		/// </summary>
+		public string ASExecutable;
+		public string LDExecutable;
+		/// <summary>
 		/// "NAME=value" entries added to the build environment.
 		/// </summary>
 		public string[] ExtraEnvironment;

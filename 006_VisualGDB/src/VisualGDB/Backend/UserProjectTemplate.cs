@@ -106,7 +106,7 @@ namespace VisualGDB.Backend
 		public DeviceTerminalSettingsEx DeviceTerminalSettings;
 		public CustomShortcutSettings CustomShortcuts;
 		public List<BuildVariable> UserDefinedVariables;
-		public JalsaVioSettings JalsaVio;
+		public JalsaVioSettings? JalsaVio;
 
 		public UserProjectTemplate()
 		{

@@ -32,6 +32,13 @@ namespace VisualGDB.Backend.NewToolchainEngine
 		/// </summary>
 		public static DefaultSettings FromKey(ToolchainKey key) => new DefaultSettings(key, false);
 
+		/// <summary>
+		/// The toolchain key a plain selector preselects: the given key when it names a toolchain;
+		/// an empty key (no ID) gives no preference, so the selector takes the first toolchain.
+		/// A key with an ID but no version matches any version of that toolchain.
+		/// </summary>
+		public static ToolchainKey GetPreferredToolchain(ToolchainKey key) => key.ID == null ? default(ToolchainKey) : key;
+
 		public override string ToString() => BackupFromRegistry ? "last used toolchain" : Key.ToString();
 	}
 }
