@@ -19,8 +19,8 @@ using VisualGDB.Core.CMakeClient;
 using VisualGDB.GUI.WPF;
 using VisualGDBProjectHelpers;
 using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
-using ProjectTreeNode = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
-using ProjectTreeItem = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode;
+using ProjectTreeNode = SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>;
+using ProjectTreeItem = SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode;
 using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
 

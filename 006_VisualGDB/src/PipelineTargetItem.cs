@@ -13,8 +13,8 @@ using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
 using VisualGDB.Core.CMakeClient;
 using CMakeTarget = CMakeServerClient.Message.Reply.CodeModel.Target;
 using BacktraceEntry = CMakeServerClient.Message.Reply.CodeModel.BacktraceEntry;
-using ItemDescriptor = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode;
-using ItemGroup = SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FilterCategoryNode;
+using ItemDescriptor = SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode;
+using ItemGroup = SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FilterCategoryNode;
 using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
 

@@ -8,7 +8,7 @@ using BuildMode = CMakeProject.BuildMode;
 
 internal class TargetFolderNode : VirtualFolderNode2<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
 {
-    public TargetFolderNode(CMakeProject support, BackendObject<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target> owner, a51<CMakeProject> project) : base(support, owner, project, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
+    public TargetFolderNode(CMakeProject support, BackendObject<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target> owner, IProjectBuilder<CMakeProject> project) : base(support, owner, project, CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open)
     {
     }
 

@@ -71,7 +71,7 @@ public partial class SshChannel : SshChannelStream, v62, ISshChannel
 
 	public event g DataReceived;
 
-	public event cx1 ChannelClosed;
+	public event EventCallback ChannelClosed;
 
 	void RaiseChannelClosed()
 	{

@@ -1,3 +1,5 @@
+using BuildMode = CMakeProject.BuildMode;
+
 /// <summary>
 /// The load state of a project's code model as the project shows it: the mode (c) and whether
 /// the model is final (b), i.e. it came from a finished configure run rather than from the cache
