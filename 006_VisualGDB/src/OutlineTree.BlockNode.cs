@@ -3,7 +3,7 @@ public partial class OutlineTree
 	/// <summary>
 	/// An outline node for a block the statement parser found (a function body, a namespace, an
 	/// if/else block, an extern "C" block...): it spans the block from its start to its end and
-	/// is described the way the block renders itself.
+	/// is described by the text the parser gives the block.
 	/// </summary>
 	public class BlockNode : OutlineNode
 	{
@@ -16,12 +16,10 @@ public partial class OutlineTree
 
 		public override TextRange Range => new TextRange(Block.u.Coordinates, Block.p.Coordinates);
 
-		public override string Describe(DescribeOptions options)
-		{
-			return (Block as StatementBase)?.Render(options) ?? Block.ToString();
-		}
+		/// <summary>The block as the parser prints it; the options do not change it.</summary>
+		public override string Describe(DescribeOptions options) => Block.ToString();
 
-		/// <summary>The block's one-line summary, e.g. "if (a b) { ... }".</summary>
-		public override string Label => (Block as StatementBase)?.Summary ?? Block.ToString();
+		/// <summary>The block's one-line summary.</summary>
+		public override string Label => Block.ToString();
 	}
 }
