@@ -6,6 +6,7 @@ using System.IO;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using CMakeIcons = ProjectHost;
+using BuildTarget = BuildRequest3;
 
 /// <summary>
 /// Root node of the CMake project tree: virtual folders first, then targets or subprojects, then

@@ -104,6 +104,8 @@ internal class FolderItem : FileItemBase
 
 		public string FolderPath => Location;
 
+		public string UniqueID => Location;
+
 		public FolderDescriptor()
 		{
 		}

@@ -155,6 +155,8 @@ partial class SourceFilterItem : FileItemBase, IPropertySource, IItemCommands, I
         /// </summary>
         public string ItemId => "vfolder:" + BackingObject?.Name;
 
+        public string UniqueID => ItemId;
+
         public string FullPath => (ParentFolder?.FullPath ?? "vfolder:/") + "/" + BackingObject?.Name;
 
         /// <summary>
