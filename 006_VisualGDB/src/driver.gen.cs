@@ -7,7 +7,7 @@ using static MiResultParser;
 /// Session over the GDB machine interface. Derived classes supply symbol lookup, address formatting
 /// and the fallback that turns a bare PC into a frame.
 /// </summary>
-public abstract class MiSession : GdbSession
+public abstract partial class MiSession : GdbSession
 {
     private RegisterCache _register_cache;
     private RegisterLayout _register_layout;

@@ -470,7 +470,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 					// The project's header list is fetched lazily, only when a configuration entry
 					// provides the symbol, and paths are compared case-insensitively.
 					if (filesInProject == null)
-						filesInProject = ServiceLocator.Instance.GetModel().GetProjectInfo(psfi.ProjectFilePath)?.GetFilesForProject(".h")?.Select(PathTools.UnifyPath)?.ToHashSet2(StringComparer.InvariantCultureIgnoreCase);
+						filesInProject = ServiceLocator.Instance.GetModel().GetProjectInfo(psfi.ProjectFilePath)?.GetFilesForProject(".h")?.Select(PathUtils.NormalizePath)?.ToHashSet2(StringComparer.InvariantCultureIgnoreCase);
 					// If the header list could not be obtained the entry is still offered;
 					// otherwise it is offered only when the configuration file is part of the
 					// project.

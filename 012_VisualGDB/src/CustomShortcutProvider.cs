@@ -26,7 +26,7 @@ internal class CustomShortcutProvider
     /// </summary>
     public IEnumerable<IShortcutCommand> EnumerateCommands(bool projectScopeOnly = false)
     {
-        if (!FeatureFlags.a(FeatureFlag.CustomCommands, false))
+        if (!FeatureFlags.a(FeatureFlags.FeatureFlag.CustomCommands, false))
             yield break;
 
         ProjectScopeFilter scope = ServiceLocator.SettingsAccess.p1().Common.GUI.CustomShortcutScope;
@@ -102,7 +102,7 @@ internal class CustomShortcutProvider
 
     public MenuItemModel[] BuildCommands(ProjectScopeFilter filter)
     {
-        if (!FeatureFlags.a(FeatureFlag.CustomCommands, false))
+        if (!FeatureFlags.a(FeatureFlags.FeatureFlag.CustomCommands, false))
             return new MenuItemModel[0];
 
         // No alternate debugger entries are offered for a selected hierarchy of this kind when

@@ -1,3 +1,5 @@
+using VisualGDB;
+
 /// <summary>
 /// Where a project keeps its add-in settings for a configuration: the project file (Manager), the
 /// settings file (Config, the main settings file), the configuration and platform it was resolved

@@ -267,7 +267,7 @@ class ProjectContextTracker : IDisposable
 					// The cached context is discarded when the configuration or platform has
 					// changed, so it gets rebuilt. If only other IDE-level info changed, the
 					// context is kept and updated in place below.
-					var cachedInfo = ((BuildContextHolder)_CachedProjectContext)?.GetBuildInfo();
+					var cachedInfo = ((ProjectInfo2)_CachedProjectContext)?.BuildInfo;
 
 					if (cachedInfo != null && (realProjectInfo.ConfigurationNameOverride != cachedInfo.ConfigurationNameOverride || realProjectInfo.ExplicitPlatformName != cachedInfo.ExplicitPlatformName))
 						_CachedProjectContext = null;
@@ -292,7 +292,7 @@ class ProjectContextTracker : IDisposable
 			else if (realProjectInfo != null)
 			{
 				Diagnostics2.Verbose.Log("Recomputing IDE-level info for a cached project context...");
-				((BuildContextHolder)_CachedProjectContext).UpdateBuildInfo(realProjectInfo);
+				((ProjectInfo2)_CachedProjectContext).UpdateIDEProjectInfo(realProjectInfo);
 			}
 
 			return _CachedProjectContext;
@@ -376,7 +376,7 @@ class ProjectContextTracker : IDisposable
 			if (info.SettingsFile == _CachedSettings?.SavedFileName && FileStamp.GetLastWriteTime(info.SettingsFile) == _SettingsFileTime)
 				return _CachedSettings;
 
-			((BuildContextHolder)_CachedProjectContext)?.Dispose();
+			((ProjectInfo2)_CachedProjectContext)?.Dispose();
 			_CachedProjectContext = null;
 
 			try
@@ -403,7 +403,7 @@ class ProjectContextTracker : IDisposable
 		protected void MarkDisposed()
 		{
 			IsDisposed = true;
-			((BuildContextHolder)_CachedProjectContext)?.Dispose();
+			((ProjectInfo2)_CachedProjectContext)?.Dispose();
 			_CachedProjectContext = null;
 		}
 

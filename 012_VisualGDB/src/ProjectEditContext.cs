@@ -453,7 +453,7 @@ internal class ProjectEditContext : IProjectEditContext, IDisposable
 				if (Path.IsPathRooted(path))
 				{
 					fullPath = path;
-					relativeName = PathTools.MakeRelativePath(baseDirectory, path, false);
+					relativeName = PathUtils.MakeRelativePath(baseDirectory, path, false);
 					return;
 				}
 				fullPath = Path.Combine(baseDirectory, path);

@@ -72,6 +72,11 @@ namespace Diagnostics2
 		public static IDisposable StartSection(string name) { return new Scope(name, -1); }
 		public static IDisposable k(string name, int thresholdMs) { return new Scope(name, thresholdMs); }
 		public static IDisposable i(string name, int thresholdMs) { return new Scope(name, thresholdMs); }
+		/// <summary>
+		/// A step-by-step trace of a search, written to this channel; null while tracing is off, so
+		/// callers write to it with ?. .
+		/// </summary>
+		public static ProgressNotifications.SearchTrace k() { return TraceEnabled ? new ProgressNotifications.SearchTrace(m => Write("trace", m)) : null; }
 		/// <summary>Logs the time from its creation to its disposal.</summary>
 		public static IDisposable CreatePerformanceMarker() { return new Scope(null, -1); }
 

@@ -680,7 +680,7 @@ namespace VisualGDB
                         sessionNotInitialized = true;
                         var launchConfig = target?.s;
                         var hostSettings = ((w33)target)?.f();
-                        var projectSettings = ((BuildContextHolder)target)?.f1;
+                        var projectSettings = ((ProjectInfo2)target)?.ProjectSettings2;
                         ServiceLocator.u1(new Action(() => ShowWarningWindow(launchConfig, hostSettings, projectSettings, gdbCrashed)), false);
                     }
                 }
