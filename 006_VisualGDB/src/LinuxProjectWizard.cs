@@ -72,10 +72,10 @@ public class LinuxProjectWizard : ProjectWizardBase {
         // The framework definition and its default property values are resolved once here, and
         // later steps read them through Completion.TestFramework.
         if (state.TestFramework != null) {
-            result.TestFramework = new bd();
-            result.TestFramework.h = state.TestFramework;
-            result.TestFramework.d = bd.f(state.TestFramework, BSPEngine.ToolchainType.Linux);
-            result.TestFramework.c = result.TestFramework.d?.ConfigurableProperties?.GetDefaultPropertyValues();
+            result.TestFramework = new TestFrameworkInfo();
+            result.TestFramework.Definition = state.TestFramework;
+            result.TestFramework.Platform = TestFrameworkInfo.CreateTestPlatform(state.TestFramework, BSPEngine.ToolchainType.Linux);
+            result.TestFramework.Variables = result.TestFramework.Platform?.ConfigurableProperties?.GetDefaultPropertyValues();
         }
 
         if (state.IsImportedProject && state.ImportedSettings.SourceMode != VisualGDB.Wizard.Linux.SourceImportMode.DoNotImport)
@@ -331,8 +331,8 @@ public class LinuxProjectWizard : ProjectWizardBase {
             System.Collections.Generic.Dictionary<string, string> variableValues = HostHelpers.GetTestPathVariables(HostHelpers.TestPathStyle.MsbuildStyle);
             // The test framework's extra sources and headers are added to their folders, with
             // their paths resolved through the MSBuild-style test variables.
-            ConfigurationRefresher.d(generator.editContext.CategorizedFolders.Sources, variableValues, generator.wizardState.Completion.TestFramework?.d?.AdditionalSourceFiles, basePath, generator.wizardState.Completion.TestFramework?.h?.FileConditions, generator.wizardState.Completion.TestFramework?.c);
-            ConfigurationRefresher.d(generator.editContext.CategorizedFolders.Headers, variableValues, generator.wizardState.Completion.TestFramework?.d?.AdditionalHeaderFiles, basePath, generator.wizardState.Completion.TestFramework?.h?.FileConditions, generator.wizardState.Completion.TestFramework?.c);
+            ConfigurationRefresher.d(generator.editContext.CategorizedFolders.Sources, variableValues, generator.wizardState.Completion.TestFramework?.Platform?.AdditionalSourceFiles, basePath, generator.wizardState.Completion.TestFramework?.Definition?.FileConditions, generator.wizardState.Completion.TestFramework?.Variables);
+            ConfigurationRefresher.d(generator.editContext.CategorizedFolders.Headers, variableValues, generator.wizardState.Completion.TestFramework?.Platform?.AdditionalHeaderFiles, basePath, generator.wizardState.Completion.TestFramework?.Definition?.FileConditions, generator.wizardState.Completion.TestFramework?.Variables);
             VisualGDB.VisualGDBCommonSettings vgdbProjectSettings = generator.wizardState.GenerateCommonSettings();
             // When there are no common settings, nothing is saved and the method returns early.
             if (vgdbProjectSettings == null)
@@ -384,7 +384,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 {
                     LinuxProjectTemplates manager = new LinuxProjectTemplates(baseName)
                     {
-                        Platform = state.Completion.TestFramework?.d
+                        Platform = state.Completion.TestFramework?.Platform
                     };
                     GalleRio.VirtualDirRecord createdFiles = new GalleRio.VirtualDirRecord();
                     manager.CopyTemplate(sourceDir, state.NewProjectTemplate, createdFiles);
@@ -442,17 +442,17 @@ public class LinuxProjectWizard : ProjectWizardBase {
             settings.Build = buildSystem.CreateSubsystemSettings(editContext, configuration as GalleRio.IMakeConfiguration, useMSBuildFlags, state.TargetSettings.ManagedToolchain, flags, state.TargetSettings.ToolchainTestResult, BSPEngine.ToolchainType.Linux, state.TargetSettings.ExternalBuildSettings, buildContext, state.Completion?.TestFramework, state.TargetSettings.BuildHost);
         }
 
-        if (state.Completion.TestFramework?.d != null)
+        if (state.Completion.TestFramework?.Platform != null)
         {
             System.Collections.Generic.Dictionary<string, string> paramDict = HostHelpers.GetTestPathVariables(HostHelpers.TestPathStyle.MsbuildStyle);
-            if (state.Completion.TestFramework.d.AdditionalIncludeDirs != null)
+            if (state.Completion.TestFramework.Platform.AdditionalIncludeDirs != null)
             {
                 // Test framework include directories and macros are added only when a build
                 // context exists, which is the Makefile path.
                 if (buildContext != null)
                     buildContext.IncludeDirectories.AddRange(state.Completion.TestFramework.GetExpandedIncludeDirs(paramDict));
             }
-            if (state.Completion.TestFramework.d.AdditionalPreprocessorMacros != null)
+            if (state.Completion.TestFramework.Platform.AdditionalPreprocessorMacros != null)
             {
                 if (buildContext != null)
                     buildContext.PreprocessorMacros.AddRange(state.Completion.TestFramework.GetExpandedPreprocessorMacros(paramDict));

@@ -290,16 +290,16 @@ internal class MakeBuildSubsystem2 : IPathResolver2, IToolchainConfigurator, ISt
 		using (StreamWriter writer = new StreamWriter(path))
 		{
 			ConfigurationRefresher.WriteGeneratedHeader(writer);
-			if (framework?.BuildSettings == null)
+			if (framework?.Platform == null)
 			{
 				writer.WriteLine("#Unit tests were disabled for this project via VisualGDB Project Properties");
 				return;
 			}
 
 			Dictionary<string, string> variables = HostHelpers.GetTestPathVariables(HostHelpers.TestPathStyle.MsbuildStyle);
-			if (framework.BuildSettings.AdditionalIncludeDirs != null)
+			if (framework.Platform.AdditionalIncludeDirs != null)
 			{
-				IEnumerable<string> includeDirs = framework.GetIncludeDirectories(variables);
+				IEnumerable<string> includeDirs = framework.GetExpandedIncludeDirs(variables);
 				// Include paths under the shared test framework base are rewritten to the project
 				// subdirectory; a null subdirectory is treated as an internal error.
 				if (relocateIncludeDirs)
@@ -314,15 +314,15 @@ internal class MakeBuildSubsystem2 : IPathResolver2, IToolchainConfigurator, ISt
 				writer.WriteLine("INCLUDE_DIRS += " + string.Join(" ", includeDirs.ToArray()).Replace('\\', '/'));
 			}
 
-			if (framework.BuildSettings.AdditionalPreprocessorMacros != null)
+			if (framework.Platform.AdditionalPreprocessorMacros != null)
 			{
-				string[] macros = framework.BuildSettings.AdditionalPreprocessorMacros.Select(m => VariableHelper.ExpandVariables(m, variables, framework.AdditionalVariables)).ToArray();
+				string[] macros = framework.Platform.AdditionalPreprocessorMacros.Select(m => VariableHelper.ExpandVariables(m, variables, framework.Variables)).ToArray();
 				writer.WriteLine("PREPROCESSOR_MACROS += " + string.Join(" ", macros));
 			}
 
-			if (framework.BuildSettings.AdditionalLibraries != null)
+			if (framework.Platform.AdditionalLibraries != null)
 			{
-				string[] libraries = framework.BuildSettings.AdditionalLibraries.Select(l => VariableHelper.ExpandVariables(l, variables, framework.AdditionalVariables)).ToArray();
+				string[] libraries = framework.Platform.AdditionalLibraries.Select(l => VariableHelper.ExpandVariables(l, variables, framework.Variables)).ToArray();
 				writer.WriteLine("LIBRARY_NAMES += " + string.Join(" ", libraries));
 			}
 		}

@@ -89,29 +89,29 @@ internal partial class ProjectContext4 : ProjectInfo2
         if (reference != null)
         {
             string errorText;
-            var explicitInfo = new TestFrameworkInfo() { h = HostHelpers.LoadTestFramework(reference.ID, out errorText) };
-            if (explicitInfo.h == null)
+            var explicitInfo = new TestFrameworkInfo() { Definition = HostHelpers.LoadTestFramework(reference.ID, out errorText) };
+            if (explicitInfo.Definition == null)
                 return null;
-            explicitInfo.c = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(reference.Configuration);
-            explicitInfo.d = TestFrameworkInfo.f(explicitInfo.h, this.ToolchainKind);
+            explicitInfo.Variables = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(reference.Configuration);
+            explicitInfo.Platform = TestFrameworkInfo.CreateTestPlatform(explicitInfo.Definition, this.ToolchainKind);
             return explicitInfo;
         }
 
         ToolchainDescriptorHolder holder = (this as ProjectContext3)?.z1?.a as ToolchainDescriptorHolder;
         if (CommonSettings?.TestFrameworkID != null || holder?.Descriptor != null)
         {
-            TestFrameworkInfo info = new TestFrameworkInfo() { e = CommonSettings?.TestFrameworkSubdirectory };
+            TestFrameworkInfo info = new TestFrameworkInfo() { ProjectFolder = CommonSettings?.TestFrameworkSubdirectory };
             // A passed-in framework wins over loading by ID. The descriptor name is used when a
             // descriptor exists; otherwise d1's TestFrameworkID is used. Any load error is kept in
-            // j.
-            info.h = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? CommonSettings.TestFrameworkID : holder.Descriptor.Name, out info.j);
-            if (info.h == null)
+            // LoadError.
+            info.Definition = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? CommonSettings.TestFrameworkID : holder.Descriptor.Name, out info.LoadError);
+            if (info.Definition == null)
                 return null;
             if (holder?.Descriptor == null)
-                info.c = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(CommonSettings.TestFrameworkSettings);
+                info.Variables = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(CommonSettings.TestFrameworkSettings);
             else
-                info.c = holder.Descriptor.Properties;
-            info.d = TestFrameworkInfo.f(info.h, this.ToolchainKind);
+                info.Variables = holder.Descriptor.Properties;
+            info.Platform = TestFrameworkInfo.CreateTestPlatform(info.Definition, this.ToolchainKind);
             return info;
         }
 

@@ -39,6 +39,6 @@ class ProjectItemInfo : BuildTargetNode
         Icon = Images.ImageIndex.Arduino;
         // Extension is null when the node's graph is not a SketchBuildGraph.
         Extension = node.Graph as SketchBuildGraph;
-        DisplayName = PathHelper.GetDisplayName(path);
+        DisplayName = PathHelper.GetFileName(path);
     }
 }

@@ -11,6 +11,10 @@ public class TestFrameworkInfo
     public TestFrameworkDefinition.TestPlatform Platform;
     public string ProjectFolder;
     public string TargetName;
+    /// <summary>
+    /// Why the framework definition could not be loaded; null when it loaded.
+    /// </summary>
+    public string LoadError;
 
     public ToolFlags CreateToolFlags()
     {

@@ -46,5 +46,15 @@ namespace BSPEngine
 			}
 			return result;
 		}
+
+		/// <summary>
+		/// Starts a generated makefile fragment with a comment saying that it is regenerated, so
+		/// edits made to it by hand are lost.
+		/// </summary>
+		public static void WriteGeneratedHeader(TextWriter writer)
+		{
+			writer.WriteLine("#This file is generated from the project settings and is overwritten when they change.");
+			writer.WriteLine("#Do not edit it by hand.");
+		}
 	}
 }
