@@ -1,3 +1,4 @@
+using BSPEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -465,7 +465,7 @@ internal class RunningDocumentCache : IVsRunningDocTableEvents
 					{
 						// The offset from the old end of the change to the range end is preserved
 						// and measured from the new end.
-						LineOffset offset = result.End - linkedListNode2.Value.oldEnd;
+						TextDelta offset = result.End - linkedListNode2.Value.oldEnd;
 						result = new SourceRange(result.Start, linkedListNode2.Value.newEnd + offset);
 					}
 					else

@@ -6,7 +6,12 @@ namespace BSPEngine
 	public enum StepKind
 	{
 		StepInstruction,
-		ResumeUnconditionally
+		ResumeUnconditionally,
+		StepInto,
+		StepOver,
+		StepOut,
+		StepIntoInstruction,
+		StepOverInstruction,
 	}
 
 	public interface ISimpleGDBSession

@@ -262,7 +262,7 @@ namespace VisualGDB
             // is not rejected as already debugged.
             process.TryAttachEngine(null);
 
-            if (ex is DetailedException displayedException)
+            if (ex is ToolStartupException displayedException)
                 DetailedErrorWindow.Run(displayedException);
             else if (!(ex is OperationCanceledException))
                 ServiceLocator.s(new DebuggingFailedWindow(ex, (session as DebugSessionHost)?.b()?.s));
