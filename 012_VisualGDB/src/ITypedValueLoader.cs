@@ -1,0 +1,5 @@
+/// <summary>An object shown in a property window that prepares its values before the window reads them.</summary>
+public interface ITypedValueLoader
+{
+	void BeforeLoad();
+}
