@@ -299,3 +299,11 @@ namespace VisualKernelCore.UI_Helpers.UI_helpers.Helper_Controls.Property_Pages.
 namespace VisualKernelDebugGdb.Commands
 {
 }
+
+namespace VisualGDB.Dialogs
+{
+}
+
+namespace VisualGDB.ProjectSystem
+{
+}

@@ -1090,7 +1090,7 @@ namespace VisualGDB
                 session = newSession;
                 newSession.o_2(new EventHandler<StopEventArgs>(OnStop));
                 newSession.h_4(new EventHandler<ExitEventArgs>(OnExit));
-                newSession.e_4(new EventHandler<ThreadListEventArgs>(OnThreadListChanged));
+                newSession.e_4(new EventHandler<BreakpointsChangedEventArgs>(OnThreadListChanged));
                 threadCache = new ThreadListManager(engine, newSession, process);
             }
 
@@ -1246,22 +1246,22 @@ namespace VisualGDB
                 NotifyStop(e.a);
             }
 
-            private void OnThreadListChanged(object sender, ThreadListEventArgs e)
+            private void OnThreadListChanged(object sender, BreakpointsChangedEventArgs e)
             {
                 var events = new List<AsyncDebugEvent>();
-                foreach (var item in DataExtensions.EnsureNotNull(e.e))
+                foreach (var item in DataExtensions.EnsureNotNull(e.Entries))
                 {
-                    if (item.a.f_2() is PendingBreakpoint2 pending)
+                    if (item.Breakpoint?.Tag3 is PendingBreakpoint2 pending)
                         pending.AppendBindingEvents(events);
                 }
 
-                if (e.h != null)
+                if (e.Release != null)
                 {
                     // The event-args follow-up runs only after the binding events have been
                     // acknowledged. e.g() is called only when the first event was actually
                     // delivered.
-                    if (engine.Enqueue(owner => e.h.Invoke(), events.ToArray()))
-                        e.g();
+                    if (engine.Enqueue(owner => e.Release.Invoke(), events.ToArray()))
+                        e.Handled = true;
                 }
                 else
                 {

@@ -1,0 +1,26 @@
+using System.Runtime.InteropServices;
+using IDataObject = Microsoft.VisualStudio.OLE.Interop.IDataObject;
+
+/// <summary>The OLE clipboard functions.</summary>
+internal static class iq3
+{
+	[DllImport("ole32.dll")]
+	public static extern int OleSetClipboard(IDataObject dataObject);
+
+	[DllImport("ole32.dll")]
+	public static extern int OleGetClipboard(out IDataObject dataObject);
+
+	[DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+	public static extern uint RegisterClipboardFormat(string format);
+
+	/// <summary>The clipboard format ID of a format.</summary>
+	public static ushort GetFormatId(gi2 format)
+	{
+		return (ushort)RegisterClipboardFormat(GetFormatName(format));
+	}
+
+	public static string GetFormatName(gi2 format)
+	{
+		return format == gi2.e ? "CF_VSREFPROJECTITEMS" : "CF_VISUALKERNEL_PROJECTNAME";
+	}
+}

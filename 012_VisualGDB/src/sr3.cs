@@ -1,0 +1,9 @@
+/// <summary>The commands a project tree item handles.</summary>
+public interface sr3
+{
+	/// <summary>Whether the item handles the command: true (enabled), false (hidden), null when it does not know it.</summary>
+	bool? c_6(object command);
+
+	/// <summary>Runs the command on the item; target is the command target of the selected items.</summary>
+	void d_4(uj1 target, object command);
+}

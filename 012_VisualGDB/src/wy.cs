@@ -1,0 +1,8 @@
+/// <summary>
+/// A command handler that can run a command for several selected items at once (for instance
+/// removing them together); it reports which of the handlers it took care of.
+/// </summary>
+public interface wy : sr3
+{
+	void a_2(uj1 target, object command, sr3[] handlers, out sr3[] processed);
+}
