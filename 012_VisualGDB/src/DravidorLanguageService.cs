@@ -1738,7 +1738,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		}
 	}
 
-	class CommentTask : Microsoft.VisualStudio.Shell.Task
+	class CommentTask : Microsoft.VisualStudio.Shell.TaskListItem
 	{
 		public readonly string SourceDocument;
 		readonly DravidorLanguageService m_Owner;

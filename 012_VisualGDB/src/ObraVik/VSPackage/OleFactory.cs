@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using ObraVik.VSPackage;
+using VisualGDB;
 using VisualGDB.VSPackage;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -123,7 +124,7 @@ namespace ObraVik.VSPackage
 
             // Embedded external projects that do not use a CMake build are rejected. The
             // code-model service is still created and cached before the exception is thrown.
-            if (emb.Project is ObraVik.ExternalProjectSubsystems.Embedded.ExternalEmbeddedProjectSubsystemSettings &&
+            if (emb.Project is VisualGDB.ExternalProjectSubsystems.Embedded.ExternalEmbeddedProjectSubsystemSettings &&
                 !(emb.Build is CMakeBuildSubsystemSettings))
             {
                 if (_CodeModelProjectService == null)
