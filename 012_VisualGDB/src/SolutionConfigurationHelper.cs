@@ -1,3 +1,4 @@
+using ObraVik.VSPackage;
 using EnvDTE;
 using EnvDTE80;
 using MeldeTia.Tools;
