@@ -242,7 +242,7 @@ internal static class BspCMakeImporter
 			if (!File.Exists(projectFilePath))
 				throw new FileNotFoundException("Missing " + projectFilePath);
 
-			IReconfigurableProjectImporter importer = HostHelpers.DefaultContext.z.a(id)?.b ?? throw new Exception("Missing importer");
+			IReconfigurableProjectImporter importer = HostHelpers.DefaultContext.Session.FindFile(id)?.Importer ?? throw new Exception("Missing importer");
 			var mcuDef = importer.GenerateMCUDefinitionFromProject(new ReconfigurableProjectImportParameters() { ProjectFile = projectFilePath, TargetSubdirectory = subsystemSpec }, new ProjectImportContext(ProjectImporterInvocationContext.AdvancedProjectLoad, null));
 
 			profile = new ya3(ExecutableReference, BSPReference, TestReference)

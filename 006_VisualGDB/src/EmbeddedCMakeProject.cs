@@ -465,7 +465,7 @@ class EmbeddedCMakeProject : ProjectBase
         if (selection == null)
             selection = q6.FirstOrDefault(t => t.Host is ManagedConfiguration);
         var specificProject = selection.Host as ManagedConfiguration ?? throw new Exception("Failed to load the externally configurable project information");
-        var configurator = HostHelpers.AppServices.z.a(specificProject.ManagedName) ?? throw new Exception("Failed to locate the external configurator");
+        var configurator = HostHelpers.AppServices.Session.FindFile(specificProject.ManagedName) ?? throw new Exception("Failed to locate the external configurator");
         configurator.Apply(specificProject, showModal);
         // The project structure is reloaded after the configurator runs so the model reflects the
         // files it generated.

@@ -63,7 +63,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
         {
             // Another wizard was requested from inside this one. Its project is returned instead,
             // and the original exception is rethrown if it produced none.
-            var otherProject = HostHelpers.AppServices.WizardFactory.RunWizard(ex.RequestedWizard, projectService, solutionPath, projectPath);
+            var otherProject = HostHelpers.AppServices.Session.CreateProject(ex.RequestedWizard, projectService, solutionPath, projectPath);
             if (otherProject == null)
                 throw;
             return otherProject;

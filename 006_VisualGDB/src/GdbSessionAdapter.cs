@@ -278,7 +278,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 		// Breakpoint changes arrive on the GDB thread. The first call posts itself to the UI
 		// dispatcher and acquires the scope, so the command scope stays open until the posted call
 		// has run.
-		if (!deferred && HostHelpers.DefaultContext?.MainDispatcher != null)
+		if (!deferred && HostHelpers.DefaultContext?.UiDispatcher != null)
 		{
 			var deferredScope = scope?.Copy();
 			HostHelpers.TryPostToDispatcher(() =>

@@ -901,7 +901,7 @@ public static class HostHelpers
 
         public HostContext(IDebugHost session, ConnectionFactory projectSettings = null)
         {
-            if (projectSettings?.IsStandaloneWPFHost == false)
+            if (projectSettings?.IsConsoleMode == true)
                 _ProjectSettings = projectSettings;
             else
                 _ProjectSettings = new ConnectionFactory(true, false, true);
@@ -1082,6 +1082,24 @@ public static class HostHelpers
         public OutgoingTransferGate Device
         {
             get { return _Device; }
+        }
+
+        /// <summary>
+        /// Nothing follows sessions in a host without an IDE unless a caller sets an observer.
+        /// </summary>
+        public IDebugSessionObserver SessionObserver { get; set; }
+
+        /// <summary>
+        /// A console host shows no busy state unless a caller sets an indicator.
+        /// </summary>
+        public IBusyIndicator BusyIndicator { get; set; }
+
+        /// <summary>
+        /// Searching the solution for release projects needs the project registry of an IDE.
+        /// </summary>
+        public bool IsStepIntoReleaseSupported
+        {
+            get { return ProjectRegistry != null; }
         }
 
     private class ProgressReporter : IBuildTask, IGuiDispatcher

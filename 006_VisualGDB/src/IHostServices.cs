@@ -101,4 +101,31 @@ public interface IHostServices
     {
         get;
     }
+
+    /// <summary>
+    /// Told when a debug session has attached to its GDB, so that the host's tool windows can
+    /// follow it; null when nothing watches sessions.
+    /// </summary>
+    IDebugSessionObserver SessionObserver
+    {
+        get;
+    }
+
+    /// <summary>
+    /// Keeps the host showing that it is busy from Begin until the returned object is disposed;
+    /// null when the host shows no such state.
+    /// </summary>
+    IBusyIndicator BusyIndicator
+    {
+        get;
+    }
+
+    /// <summary>
+    /// True when the host can search the open solution for kernel release projects, so that a
+    /// debug session can step into a release that another project of the solution built.
+    /// </summary>
+    bool IsStepIntoReleaseSupported
+    {
+        get;
+    }
 }

@@ -10,7 +10,7 @@ public class JsonOrXmlFile<_Ty> : RelativeFile
     /// </summary>
     public _Ty LoadWithSettingsType()
     {
-        return XmlTools.LoadObject<_Ty>(FullPath, HostHelpers.AppServices.z?.d);
+        return XmlTools.LoadObject<_Ty>(FullPath, HostHelpers.AppServices.Session?.SupportedTypes);
     }
     /// <summary>
     /// Returns the default value instead of throwing when the file is missing or malformed; the

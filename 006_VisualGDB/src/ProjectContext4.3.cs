@@ -63,7 +63,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		vars.SetTransformedVariable("TargetExtension", Path.GetExtension, "TargetPath");
 		vars.SetTransformedVariable("TargetFileNameWithoutExtension", Path.GetFileNameWithoutExtension, "TargetPath");
 		
-		context.Source = HostHelpers.DefaultContext?.k1?.Diagnostics;
+		context.Source = HostHelpers.DefaultContext?.ProjectRegistry?.Diagnostics;
 		if (context.Source != null)
 		{
 			vars.SetProviderVariable("ActiveSourcePath", context.GetSourceLocation, true);

@@ -47,6 +47,26 @@ public class TextBuffer : IEnumerable<string>
 
     public string GetLine(int line) => Lines[line];
 
+    /// <summary>
+    /// The screen column of a character column of a line: each tab reaches the next multiple of
+    /// tabWidth. Columns past the end of the line count one each.
+    /// </summary>
+    public int GetDisplayColumn(int line, int column, int tabWidth)
+    {
+        string text = line >= 0 && line < Lines.Count ? Lines[line] : "";
+        if (tabWidth < 1)
+            tabWidth = 1;
+        int display = 0;
+        for (int i = 0; i < column; i++)
+        {
+            if (i < text.Length && text[i] == '\t')
+                display = (display / tabWidth + 1) * tabWidth;
+            else
+                display++;
+        }
+        return display;
+    }
+
     public IEnumerator<string> GetEnumerator() => Lines.GetEnumerator();
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

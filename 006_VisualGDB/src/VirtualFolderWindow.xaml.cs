@@ -66,7 +66,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 		/// </summary>
 		public override bool Validate2()
 		{
-			using (HostHelpers.AppServices.k1.a4(ProjectSettingsKeys.CMake, true))
+			using (HostHelpers.AppServices.ProjectRegistry.a4(ProjectSettingsKeys.CMake, true))
 			{
 			}
 			return true;
@@ -114,7 +114,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 						m_Handler.Finish();
 						break;
 					case RegisterId.i:
-						HostHelpers.AppServices.k1?.a4(ProjectSettingsKeys.CMake, true)?.Dispose();
+						HostHelpers.AppServices.ProjectRegistry?.a4(ProjectSettingsKeys.CMake, true)?.Dispose();
 						break;
 				}
 			}

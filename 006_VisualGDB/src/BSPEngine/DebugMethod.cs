@@ -30,6 +30,47 @@ namespace BSPEngine
 		/// </summary>
 		public string ControllerClass;
 
+		/// <summary>
+		/// The GDB stub that the method starts: its program, arguments, working directory and
+		/// environment, each of which may hold $$variables$$ of the method's settings.
+		/// </summary>
+		public string GDBServerApplication;
+		public DynamicToolArguments GDBServerArguments;
+		public string GDBServerWorkingDir;
+		public string GDBServerEnvironment;
+		/// <summary>
+		/// The prefix of the settings that tell on which host the stub runs ("...HostName").
+		/// </summary>
+		public string GDBServerHostPrefix;
+
+		/// <summary>
+		/// How GDB itself is started when the method sets it: arguments, directory, environment.
+		/// </summary>
+		public string GDBArguments;
+		public string GDBDirectory;
+		public string GDBEnvironment;
+
+		/// <summary>
+		/// The command that starts the program instead of the usual one; null keeps the usual one.
+		/// </summary>
+		public string StartCommandOverride;
+
+		/// <summary>
+		/// Further settings of the method that the tools built on it read by key.
+		/// </summary>
+		public SysVarEntry[] ExtraParameters;
+
+		/// <summary>
+		/// The ID of the debug interface that the method is usually used with.
+		/// </summary>
+		public string InterfaceHint;
+
+		/// <summary>
+		/// When set, whether the firmware gets programmed depends on whether the device already
+		/// holds it.
+		/// </summary>
+		public AutoProgramProfile AutoProgramProfile;
+
 		public DebugMethod ShallowClone() => (DebugMethod)MemberwiseClone();
 
 		public override string ToString() => UserFriendlyName ?? ID;

@@ -157,6 +157,50 @@ public partial class FormattingRegistrySettings
 		}
 	}
 
+	/// <summary>
+	/// Stores a registry value into a settings field. The settings are structs held by value, so
+	/// the structs along the path are read from parent one by one, the field is set in the
+	/// innermost one, and the changed copies are written back up the path. A value that does not
+	/// convert to the field's type leaves the field as it was.
+	/// </summary>
+	private static void ApplyRegistryValue(object parent, FieldInfo[] path, FieldInfo field, object value)
+	{
+		object converted;
+		try
+		{
+			converted = ConvertRegistryValue(value, field.FieldType);
+		}
+		catch (Exception)
+		{
+			return;
+		}
+
+		var holders = new object[path.Length + 1];
+		holders[0] = parent;
+		for (int i = 0; i < path.Length; i++)
+			holders[i + 1] = path[i].GetValue(holders[i]);
+		field.SetValue(holders[path.Length], converted);
+		for (int i = path.Length - 1; i >= 0; i--)
+			path[i].SetValue(holders[i], holders[i + 1]);
+	}
+
+	/// <summary>
+	/// Registry values come as DWORDs or strings: enums take either their number or their name,
+	/// booleans a nonzero number or "true", and other types go through their usual conversion.
+	/// </summary>
+	private static object ConvertRegistryValue(object value, Type type)
+	{
+		if (type.IsEnum)
+			return value is string name ? Enum.Parse(type, name, true) : Enum.ToObject(type, Convert.ToInt64(value));
+		if (type == typeof(bool))
+		{
+			if (value is string text)
+				return text == "1" || string.Equals(text, "true", StringComparison.OrdinalIgnoreCase);
+			return Convert.ToInt64(value) != 0;
+		}
+		return Convert.ChangeType(value, type, System.Globalization.CultureInfo.InvariantCulture);
+	}
+
 	public bool IsLoaded(FieldInfo f)
 	{
 		return _TrackedRegistrySettings.ContainsKey(f);

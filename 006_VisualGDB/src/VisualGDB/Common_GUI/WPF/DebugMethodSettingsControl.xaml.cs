@@ -1243,7 +1243,7 @@ namespace VisualGDB.Common_GUI.WPF
 					else
 						return;
 
-					HostHelpers.AppServices.DebugMethodLoader.DebugMethodListLoaded(mcu, ref methods);
+					HostHelpers.AppServices.Session.LoadDebugMethods(mcu, ref methods);
 
 					foreach (var m in methods)
 					{

@@ -190,7 +190,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					if (HostHelpers.AppServices.ProjectRegistry == null)
 						return;
 
-					_Locators = HostHelpers.AppServices.SupportedReportsService.Locators;
+					_Locators = HostHelpers.AppServices.Session.ReportLocators;
 					if (_Locators.IsNullOrEmpty())
 						return;
 
