@@ -37,10 +37,10 @@ class FolderNode : FolderNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectN
             // through to the base handler.
             switch (b as CommandId2?)
             {
-                case CommandId2.c:
+                case CommandId2.OpenMakefile:
                     ayx.RunMakefile(FolderPath);
                     break;
-                case CommandId2.g:
+                case CommandId2.RunCommand:
                     ayx.ExecuteCommand(FolderPath);
                     break;
             }
@@ -59,8 +59,8 @@ class FolderNode : FolderNodeBase<LinuxKernelProject, Icons.ImageIndex, ProjectN
             {
                 // For other node kinds this breaks to the base result instead of returning false,
                 // so the base handler decides.
-                case CommandId2.c: if (v0s) return true; break;
-                case CommandId2.g: return true;
+                case CommandId2.OpenMakefile: if (v0s) return true; break;
+                case CommandId2.RunCommand: return true;
             }
 
             return base.QueryState(a);

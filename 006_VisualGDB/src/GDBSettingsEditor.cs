@@ -65,7 +65,7 @@ public class GdbSettingsEditor : DpiAwareUserControl
 			{
 				// The combo item order must match the ExitAction enum values, because the index is
 				// cast directly.
-				settings.ExitAction = (GDBController.ExitAction)_comboBoxExitAction.SelectedIndex;
+				settings.ExitAction = (VisualGDBProjectHelpers.ExitAction)_comboBoxExitAction.SelectedIndex;
 			}
 			settings.DisableDisassembly = _cbDisableDisassembler.Checked;
 			settings.ExamineMemoryWithXCommand = _chbExamineMemoryWithX.Checked;

@@ -78,7 +78,7 @@ class GccMessageParser : BuildMessageParserBase, IOutputProvider
 
 				AdditionalChainHead.Add(newEntry);
 				plainTextLine = BuildMessageParserBase.CreateLineAnnotation(ParsedBuildMessageType.Note, loc, "In " + newEntry.Detail + " '" + newEntry.Symbol + "'");
-				command = new BuildCommand(line, UpdateMode.Auto, loc, msg.Groups[2]);
+				command = new BuildCommand(line, UpdateMode.Auto, loc, msg.Groups, 2, 1);
 				return _ExpectedCodePrintState = GccContextKind.Disambiguation;
 			}
 			_ExpectedCodePrintState = GccContextKind.None;

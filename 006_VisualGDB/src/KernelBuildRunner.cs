@@ -40,9 +40,9 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
             rootDir = rootDir.TrimEnd('/');
             // The pattern *.ko is not quoted here. The outer `sh -c` call receives it inside
             // double quotes, so find gets it without glob expansion by that shell.
-            string findCmd = string.Format(@"find {0} -name *.ko | xargs stat --format %Z:%s:%n", Project.CommandTransformer.ExpandVariables(rootDir));
+            string findCmd = string.Format(@"find {0} -name *.ko | xargs stat --format %Z:%s:%n", Services.CommandTransformer.ExpandVariables(rootDir));
 
-            var w = Project.DefaultHostContext.ExecuteLines(@"sh", "-c \"" + findCmd + "\"", null, null, -1, true);
+            var w = Services.DefaultHostContext.ExecuteLines(@"sh", "-c \"" + findCmd + "\"", null, null, -1, true);
             if (w == null)
                 return null;
 
@@ -81,15 +81,15 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
 
     public bool RunBuild(bool needRebuild, EventWaitHandle cancellationEvent)
     {
-        var kernelSrc = Project.CommandTransformer.ExpandVariables(m_Subsystem.ProjectPath).TrimEnd('/');
+        var kernelSrc = Services.CommandTransformer.ExpandVariables(m_Subsystem.ProjectPath).TrimEnd('/');
 
         DateTime startBuildTime = DateTime.Now;
-        ((ProjectInfo2)Project).WriteLineToOutputPane(@"Kernel build started. Note that building the entire kernel may take up to several hours.", OutputLineType.Info);
+        ((ProjectInfo2)Services).WriteLineToOutputPane(@"Kernel build started. Note that building the entire kernel may take up to several hours.", OutputLineType.Info);
 
-        var buildCmd = new KernelBuildCommandArguments { Context = Project, Clean = false };
+        var buildCmd = new KernelBuildCommandArguments { Context = Services, Clean = false };
         string installCmd = null;
 
-        switch ((((ProjectInfo2)Project).ProjectSpecificInfo as KernelProject.BuildProjectInfo)?.InstallMode)
+        switch ((((ProjectInfo2)Services).ProjectSpecificInfo as KernelProject.BuildProjectInfo)?.InstallMode)
         {
             case KernelProject.KernelInstallMode.InstallKernelAndModules:
                 installCmd = @"modules_install install";
@@ -113,16 +113,16 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
             useSudo = true;
         }
 
-        bool succeeded = Project.ExecuteCommand(result, BuildCommandKind.Build, useSudo ? CommandFlags.UseSUDO : 0, true);
+        bool succeeded = Services.ExecuteCommand(result, BuildCommandKind.Build, useSudo ? CommandFlags.UseSUDO : 0, true);
 
         TimeSpan fcf = DateTime.Now - startBuildTime;
-        ((ProjectInfo2)Project).WriteLineToOutputPane($"Kernel build {(succeeded ? "completed" : "failed")}. Elapsed time: {(int)fcf.TotalHours}:{fcf.Minutes:d2}:{fcf.Seconds:d2}", OutputLineType.Info);
+        ((ProjectInfo2)Services).WriteLineToOutputPane($"Kernel build {(succeeded ? "completed" : "failed")}. Elapsed time: {(int)fcf.TotalHours}:{fcf.Minutes:d2}:{fcf.Seconds:d2}", OutputLineType.Info);
         if (!succeeded)
             return false;
 
         if (!m_Subsystem.HasBuildHost)
         {
-            var localMachine = Project.GetHostController(Project.DefaultRemoteHost, false);
+            var localMachine = Services.GetHostController(Services.DefaultRemoteHost, false);
             // Modules are listed only when a download or install step may need to compare them,
             // and only in Automatic mode.
             var moduleHandlingSettings = (m_Settings.AutoDownloadKernel || m_Settings.AutoInstallKernel) && m_Settings.ModuleHandlingMode == ModuleHandlingMode.Automatic;
@@ -130,19 +130,19 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
 
             if (m_Settings.AutoDownloadKernel && installCmd == null)
             {
-                ((ProjectInfo2)Project).WriteLineToOutputPane("Downloading built kernel image...", OutputLineType.Info);
+                ((ProjectInfo2)Services).WriteLineToOutputPane("Downloading built kernel image...", OutputLineType.Info);
 
                 if (localMachine == null)
                 {
-                    ((ProjectInfo2)Project).WriteLineToOutputPane("Cannot connect to build machine", OutputLineType.Error);
+                    ((ProjectInfo2)Services).WriteLineToOutputPane("Cannot connect to build machine", OutputLineType.Error);
                     return false;
                 }
 
-                string topLocalDir = Project.CommandTransformer.ExpandVariables(m_Builder.KernelBinaryPath);
+                string topLocalDir = Services.CommandTransformer.ExpandVariables(m_Builder.KernelBinaryPath);
                 string message;
-                if (!localMachine.TryDownload(Project.ExecutablePath + @"/vmlinux", topLocalDir, out message, null))
+                if (!localMachine.TryDownload(Services.ExecutablePath + @"/vmlinux", topLocalDir, out message, null))
                 {
-                    ((ProjectInfo2)Project).WriteLineToOutputPane($@"Cannot download {Project.ExecutablePath}/vmlinux: {message}", OutputLineType.Error);
+                    ((ProjectInfo2)Services).WriteLineToOutputPane($@"Cannot download {Services.ExecutablePath}/vmlinux: {message}", OutputLineType.Error);
                     return false;
                 }
 
@@ -154,13 +154,13 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                     DateTime t = DateTime.Now;
                     int modulesDownloaded = 0;
 
-                    ((ProjectInfo2)Project).WriteLineToOutputPane($@"Downloading {modulesToDownload.Count} modules to local machine", OutputLineType.Info);
+                    ((ProjectInfo2)Services).WriteLineToOutputPane($@"Downloading {modulesToDownload.Count} modules to local machine", OutputLineType.Info);
                     foreach (var m in modulesToDownload)
                     {
                         var localPath = Path.Combine(windowsKernelDir, m);
                         if (!localMachine.TryDownload(kernelSrc + "/" + m, localPath, out message, null))
                         {
-                            ((ProjectInfo2)Project).WriteLineToOutputPane($@"Cannot download {m}", OutputLineType.Error);
+                            ((ProjectInfo2)Services).WriteLineToOutputPane($@"Cannot download {m}", OutputLineType.Error);
                             return false;
                         }
 
@@ -184,7 +184,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                         // output pane.
                         if ((DateTime.Now - t).TotalSeconds > 2)
                         {
-                            ((ProjectInfo2)Project).WriteLineToOutputPane($@"[{modulesDownloaded}/{modulesToDownload.Count} modules downloaded ({modulesDownloaded * 100 / modulesToDownload.Count}%)]", OutputLineType.Info);
+                            ((ProjectInfo2)Services).WriteLineToOutputPane($@"[{modulesDownloaded}/{modulesToDownload.Count} modules downloaded ({modulesDownloaded * 100 / modulesToDownload.Count}%)]", OutputLineType.Info);
                             t = DateTime.Now;
                         }
                     }
@@ -214,38 +214,38 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                     // modules_install runs together with install here, so the separate install
                     // below runs the install target a second time.
                     result = CreateModulesInstallCommand();
-                    if (!Project.ExecuteCommand(result, BuildCommandKind.Build, CommandFlags.UseSUDO, true))
+                    if (!Services.ExecuteCommand(result, BuildCommandKind.Build, CommandFlags.UseSUDO, true))
                     {
-                        ((ProjectInfo2)Project).WriteLineToOutputPane($@"Failed installing your kernel modules. Please ensure you are connecting as root.", OutputLineType.Error);
+                        ((ProjectInfo2)Services).WriteLineToOutputPane($@"Failed installing your kernel modules. Please ensure you are connecting as root.", OutputLineType.Error);
                         return false;
                     }
                 }
 
                 result = CreateInstallCommand();
-                if (!Project.ExecuteCommand(result, BuildCommandKind.Build, CommandFlags.UseSUDO, true))
+                if (!Services.ExecuteCommand(result, BuildCommandKind.Build, CommandFlags.UseSUDO, true))
                 {
-                    ((ProjectInfo2)Project).WriteLineToOutputPane($@"Failed installing your kernel. Please ensure you are connecting as root.", OutputLineType.Error);
+                    ((ProjectInfo2)Services).WriteLineToOutputPane($@"Failed installing your kernel. Please ensure you are connecting as root.", OutputLineType.Error);
                     return false;
                 }
             }
         }
 
-        ((ProjectInfo2)Project).WriteLineToOutputPane(@"----------------------------------------------", OutputLineType.Raw);
+        ((ProjectInfo2)Services).WriteLineToOutputPane(@"----------------------------------------------", OutputLineType.Raw);
 
         if (installCmd == null)
         {
-            ((ProjectInfo2)Project).WriteLineToOutputPane(@"Your kernel has been built. Before you can debug it please don't forget to:", OutputLineType.Info);
+            ((ProjectInfo2)Services).WriteLineToOutputPane(@"Your kernel has been built. Before you can debug it please don't forget to:", OutputLineType.Info);
 
             if (m_Subsystem.HasBuildHost || !m_Settings.AutoInstallKernel)
-                ((ProjectInfo2)Project).WriteLineToOutputPane(@"    * Install the kernel", OutputLineType.Info);
+                ((ProjectInfo2)Services).WriteLineToOutputPane(@"    * Install the kernel", OutputLineType.Info);
 
             if (!m_Subsystem.HasBuildHost && !m_Settings.AutoDownloadKernel)
-                ((ProjectInfo2)Project).WriteLineToOutputPane(@"    * Download the kernel file to the Windows machine", OutputLineType.Info);
+                ((ProjectInfo2)Services).WriteLineToOutputPane(@"    * Download the kernel file to the Windows machine", OutputLineType.Info);
         }
         else
-            ((ProjectInfo2)Project).WriteLineToOutputPane(@"Your kernel has been installed. Before you can debug it please don't forget to:", OutputLineType.Info);
+            ((ProjectInfo2)Services).WriteLineToOutputPane(@"Your kernel has been installed. Before you can debug it please don't forget to:", OutputLineType.Info);
 
-        ((ProjectInfo2)Project).WriteLineToOutputPane(@"    * Reboot your Linux machine", OutputLineType.Info);
+        ((ProjectInfo2)Services).WriteLineToOutputPane(@"    * Reboot your Linux machine", OutputLineType.Info);
         return true;
     }
 
@@ -260,7 +260,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         switch (m_Settings.ModuleHandlingMode)
         {
             case ModuleHandlingMode.AllModules:
-                ((ProjectInfo2)Project).WriteLineToOutputPane(@"Downloading all kernel modules to the Windows machine...", OutputLineType.Info);
+                ((ProjectInfo2)Services).WriteLineToOutputPane(@"Downloading all kernel modules to the Windows machine...", OutputLineType.Info);
                 return ListAllModules(localMachine, remoteKernelDir);
             case ModuleHandlingMode.NoModules:
                 return new List<string>();
@@ -322,14 +322,14 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         {
             string releaseStr = localMachine.DownloadText(kernelSrc + @"/include/config/kernel.release");
             if (builtModules == null)
-                ((ProjectInfo2)Project).WriteLineToOutputPane("Warning: cannot create a list of all built modules. Will reinstall all modules.", OutputLineType.Warning);
+                ((ProjectInfo2)Services).WriteLineToOutputPane("Warning: cannot create a list of all built modules. Will reinstall all modules.", OutputLineType.Warning);
             else if (releaseStr == null)
-                ((ProjectInfo2)Project).WriteLineToOutputPane($"Warning: cannot detect the kernel release version. Will reinstall all modules.", OutputLineType.Warning);
+                ((ProjectInfo2)Services).WriteLineToOutputPane($"Warning: cannot detect the kernel release version. Will reinstall all modules.", OutputLineType.Warning);
             else
             {
                 string releaseDir = @"/lib/modules/" + releaseStr.Trim();
 
-                ((ProjectInfo2)Project).WriteLineToOutputPane($"Checking already installed modules in {releaseDir}...", OutputLineType.Info);
+                ((ProjectInfo2)Services).WriteLineToOutputPane($"Checking already installed modules in {releaseDir}...", OutputLineType.Info);
 
                 // The build and kernel entries under /lib/modules/<release> are required as
                 // evidence of an earlier modules_install. Without them, all modules are
@@ -343,15 +343,15 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                         return false;
 
                     if (changedModules == null)
-                        ((ProjectInfo2)Project).WriteLineToOutputPane(@"Cannot determine which modules were rebuilt. Will reinstall kernel modules.", OutputLineType.Warning);
+                        ((ProjectInfo2)Services).WriteLineToOutputPane(@"Cannot determine which modules were rebuilt. Will reinstall kernel modules.", OutputLineType.Warning);
                     else
                     {
-                        ((ProjectInfo2)Project).WriteLineToOutputPane(@"Found " + changedModules.Count + " modified modules. Will reinstall kernel modules.", OutputLineType.Info);
+                        ((ProjectInfo2)Services).WriteLineToOutputPane(@"Found " + changedModules.Count + " modified modules. Will reinstall kernel modules.", OutputLineType.Info);
                         if (changedModules.Count < 10)
                         {
-                            ((ProjectInfo2)Project).WriteLineToOutputPane(@"Modified modules:", OutputLineType.Info);
+                            ((ProjectInfo2)Services).WriteLineToOutputPane(@"Modified modules:", OutputLineType.Info);
                             foreach (var m in changedModules)
-                                ((ProjectInfo2)Project).WriteLineToOutputPane(@"    " + m, OutputLineType.Info);
+                                ((ProjectInfo2)Services).WriteLineToOutputPane(@"    " + m, OutputLineType.Info);
                         }
                     }
                 }
@@ -391,7 +391,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
 
     public bool CleanBuild(EventWaitHandle cancellationEvent)
     {
-        ((ProjectInfo2)Project).WriteLineToOutputPane("Kernel projects should be cleaned manually. Run 'make clean' in your kernel source directory.", OutputLineType.Warning);
+        ((ProjectInfo2)Services).WriteLineToOutputPane("Kernel projects should be cleaned manually. Run 'make clean' in your kernel source directory.", OutputLineType.Warning);
         return false;
     }
 
@@ -404,7 +404,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
     public CommandLineAction CreateCleanCommand()
     {
         // Clean is not set, so this returns the normal build command, not a clean one.
-        return m_Builder.CreateBuildCommand(new KernelBuildCommandArguments { Context = Project });
+        return m_Builder.CreateBuildCommand(new KernelBuildCommandArguments { Context = Services });
     }
 
     public CommandLineAction CreateInstallCommand()
