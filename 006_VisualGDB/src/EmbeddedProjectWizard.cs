@@ -214,7 +214,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
             $"{declareTestFramework}{targetFunction}()\r\n{testFrameworkParameters}");
         args.LinkerScript = TranslateBspRoot(m.EffectiveLinkerScript);
 
-        if (m.ProjectType == EmbeddedProjectType.NewExecutable || m.ProjectType == EmbeddedProjectType.NewStaticLibrary)
+        if (m.ProjectType == EmbeddedProjectType.NewELF || m.ProjectType == EmbeddedProjectType.NewStaticLibrary)
         {
             if (m.SelectedSample?.Sample?.Sample != null)
             {
@@ -476,7 +476,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
                 }
             }
 
-            if (state.ProjectType == EmbeddedProjectType.NewExecutable || state.ProjectType == EmbeddedProjectType.NewStaticLibrary)
+            if (state.ProjectType == EmbeddedProjectType.NewELF || state.ProjectType == EmbeddedProjectType.NewStaticLibrary)
             {
                 var sample = state.SelectedSample?.Sample?.Sample;
                 if (sample != null)
@@ -614,7 +614,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
         }
 
         var type = state.ProjectType;
-        if (type == EmbeddedProjectType.NewExecutable || type == EmbeddedProjectType.NewStaticLibrary || type == EmbeddedProjectType.Imported3rdParty ||
+        if (type == EmbeddedProjectType.NewELF || type == EmbeddedProjectType.NewStaticLibrary || type == EmbeddedProjectType.Imported3rdParty ||
             type == EmbeddedProjectType.ImportIntoNewMakefile || type == EmbeddedProjectType.FromTemplate)
         {
             // For these project types, only the Make subsystem gets a build settings factory.

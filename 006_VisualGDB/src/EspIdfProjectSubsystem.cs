@@ -271,7 +271,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         {
             InstallPath = context.Toolchain2?.Location ?? throw new Exception("Missing or undefined ESP32 toolchain"),
             SdkType = checkout?.Type ?? IDFCheckoutDatabase.SDKType.ESPIDF,
-            PathEntries = context.Toolchain2?.BSPToolchain?.Toolchain?.AdditionalPathDirs,
+            PathEntries = context.Toolchain2?.BSPToolchain?.Toolchain?.AdditionalPathDirectories,
             SdkPath = EspIdfHelpers(context, checkout, false),
             ProjectDir = context.DirectoryMapping.LocalSourcePathToGDBSourcePath(context.ExecutablePath, context.CommandTransformer, false),
             SdkConfigPath = sdkConfigPath,

@@ -25,6 +25,7 @@ class KernelModuleFileHandler : ITargetWriter<ItemNode>
 	private Dictionary<string, PathOverride> ModifiedPaths = new Dictionary<string, PathOverride>();
 	private string NewModuleName;
 	private bool ProjectIsBeingRefreshed;
+	private readonly KernelProject ParentHandler;
 
 	class PathOverride
 	{

@@ -21,6 +21,11 @@ namespace BSPEngine
 		public string GeneratedMakFileName;
 		public string IntelliSenseSetupFile;
 		public string BSPSourceFolderName;
+		/// <summary>
+		/// The folder of the vendor's own samples, relative to the BSP directory; null when the BSP
+		/// ships none. Sample paths refer to it as $$SYS:VSAMPLE_DIR$$.
+		/// </summary>
+		public string VendorSampleDirectoryPath;
 		public MCUFamily[] MCUFamilies;
 		public MCU[] SupportedMCUs;
 		public EmbeddedFramework[] Frameworks;

@@ -16,6 +16,11 @@ namespace BSPEngine
 		public string UserFriendlyName;
 		public string ProjectFolderName;
 		/// <summary>
+		/// A short name unique among the frameworks of its BSP, for names made from framework IDs
+		/// (CMake variables); null when the framework has none.
+		/// </summary>
+		public string ShortUniqueName;
+		/// <summary>
 		/// Matched against the MCU ID; null means every MCU.
 		/// </summary>
 		public string MCUFilterRegex;
@@ -40,6 +45,12 @@ namespace BSPEngine
 		/// </summary>
 		[XmlIgnore]
 		public LoadedBSP.LoadedEFP RelatedEFP;
+
+		/// <summary>
+		/// The ID that lists of referenced frameworks hold: the class ID when the framework has
+		/// one, since any framework of the class can take its place, else its own ID.
+		/// </summary>
+		public string IDForReferenceList => ClassID ?? ID;
 
 		/// <summary>
 		/// True when the framework has no MCU filter or the filter is found in the MCU ID (the same

@@ -14,6 +14,15 @@ namespace BSPEngine
 		public bool DoNotUpgradeCToCpp;
 		public string[] AdditionalIncludeDirectories;
 		public string[] PreprocessorMacros;
+		/// <summary>
+		/// Library directories the sample's project links against (without -L).
+		/// </summary>
+		public string[] LibrarySearchDirectories;
+		/// <summary>
+		/// The linker script the sample's project uses instead of the MCU's default one; null
+		/// keeps the default.
+		/// </summary>
+		public string LinkerScript;
 		public string CLanguageStandard;
 		public string CPPLanguageStandard;
 		/// <summary>

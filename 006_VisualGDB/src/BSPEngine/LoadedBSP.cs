@@ -108,6 +108,20 @@ namespace BSPEngine
 			/// </summary>
 			public MCU ExpandedMCU;
 
+			/// <summary>
+			/// The file describing the MCU's registers, as the expanded MCU holds it; setting it
+			/// changes the expanded MCU (a relocated BSP points it at the new place).
+			/// </summary>
+			public string MCUDefinitionFile
+			{
+				get => ExpandedMCU?.MCUDefinitionFile;
+				set
+				{
+					if (ExpandedMCU != null)
+						ExpandedMCU.MCUDefinitionFile = value;
+				}
+			}
+
 			public LoadedMCU()
 			{
 			}

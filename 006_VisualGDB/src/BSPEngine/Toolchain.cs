@@ -26,6 +26,22 @@ namespace BSPEngine
 		public string GXXExecutable;
 		public string GDBExecutable;
 		/// <summary>
+		/// The programs that link and assemble, when they are not the C compiler.
+		/// </summary>
+		public string LDExecutable;
+		public string ASExecutable;
+		/// <summary>
+		/// A command run on the target to check that its system image suits the toolchain, and the
+		/// regex its output must match.
+		/// </summary>
+		public string TargetVersionCheckCommand;
+		public string TargetVersionCheckRegex;
+		/// <summary>
+		/// Source packages that hold the sources of the toolchain's prebuilt libraries, so that
+		/// the debugger can show them.
+		/// </summary>
+		public DownloadableSourcePackage[] SourcePackages;
+		/// <summary>
 		/// "NAME=value" entries added to the build environment.
 		/// </summary>
 		public string[] ExtraEnvironment;
