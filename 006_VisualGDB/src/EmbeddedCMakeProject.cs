@@ -397,7 +397,7 @@ class EmbeddedCMakeProject : ProjectBase
                             if (embFr.FrameworkType == EmbeddedFrameworkType.BSP)
                                 embFr.FrameworkDefinition = descr.LoadedBsp?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == embFr.ToolchainName || f.ID == embFr.ToolchainName);
                             else if (embFr.FrameworkType == EmbeddedFrameworkType.EFP)
-                                embFr.FrameworkDefinition = HostHelpers.BspLocator.c1(embFr.ToolchainName);
+                                embFr.FrameworkDefinition = HostHelpers.BspManager.FindFramework(embFr.ToolchainName);
                         }
                     }
 
@@ -674,7 +674,7 @@ class EmbeddedCMakeProject : ProjectBase
                 return;
             // BSPs are cached per key for the life of this loader, so later model rebuilds reuse
             // the loaded package.
-            var bsp = bspCache.GetOrInsert(bspId, id => HostHelpers.BspLocator.q2(toolchain, bspId.a, bspId.b));
+            var bsp = bspCache.GetOrInsert(bspId, id => HostHelpers.BspManager.FindBsp(toolchain, bspId.a, bspId.b));
             if (bsp == null)
                 return;
             configuration.LoadedBsp = bsp;

@@ -93,7 +93,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         // A null result may only mean the installed toolchain list is stale; reinitializing the
         // host statics and retrying once picks up packages installed since the last scan. Without
         // the retry a freshly installed toolchain or BSP would be reported as unknown.
-        if (bsp == null && HostHelpers.BspLocator.ReloadInstalledToolchainsOnNextPCDRequest)
+        if (bsp == null && HostHelpers.BspManager.ToolchainFilesChanged)
         {
             HostHelpers.InitializeStatics();
             bsp = loader();
@@ -172,7 +172,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
     {
         try
         {
-            var bsp = HostHelpers.BspLocator.FindBSP(_Toolchain.BSPToolchain, Profile.BspID, Profile.BspVersion);
+            var bsp = HostHelpers.BspManager.FindBsp(_Toolchain.BSPToolchain, Profile.BspID, Profile.BspVersion);
             return bsp?.Directory;
         }
         catch
@@ -223,9 +223,9 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             // enabled; otherwise the BSP is looked up by ID and version. Load exceptions are only
             // logged, so bsp stays null and the checks below decide between fallback and throwing.
             if (profile.RelativeBSPPath != null && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
-                bsp = HostHelpers.BspLocator.LoadBSPFromDirectory(dan, Path.Combine(profileDir, profile.RelativeBSPPath));
+                bsp = HostHelpers.BspManager.LoadBspFromPath(dan, Path.Combine(profileDir, profile.RelativeBSPPath));
             else
-                bsp = GetLoadedBSPWorkaround(() => HostHelpers.BspLocator.FindBSP(dan, profile.BspID, profile.BspVersion));
+                bsp = GetLoadedBSPWorkaround(() => HostHelpers.BspManager.FindBsp(dan, profile.BspID, profile.BspVersion));
         }
         catch (System.Exception ex)
         {
@@ -580,15 +580,15 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 
         List<PackageSummary> missingPackages = new List<PackageSummary>();
 
-        var bsp = HostHelpers.BspLocator.FindBSP(tc, bspid, bspVersion);
+        var bsp = HostHelpers.BspManager.FindBsp(tc, bspid, bspVersion);
         if (!String.IsNullOrEmpty(bspid) && bsp == null)
         {
-            var bspSummary = catalogManager.FindBSP<BSPSummary>(bspid, bspVersion);
+            var bspSummary = catalogManager.FindBSP<DownloadablePackageCatalog.BSPSummary>(bspid, bspVersion);
             if (bspSummary != null)
                 missingPackages.Add(bspSummary);
         }
 
-        if (!String.IsNullOrEmpty(ddid) && !HostHelpers.BspLocator.IsDebugPackageInstalled(ddid))
+        if (!String.IsNullOrEmpty(ddid) && !HostHelpers.BspManager.HasDebugMethod(ddid))
         {
             if (!String.IsNullOrEmpty(ddpid))
             {
@@ -607,9 +607,9 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         }
 
         foreach (var efpID in additionalDDids.EnsureNotNull())
-            if (HostHelpers.BspLocator.IsFrameworkInstalled(efpID) == false)
+            if (HostHelpers.BspManager.HasFramework(efpID) == false)
             {
-                var efpSummary = catalogManager.FindByID<EFPSummary>(efpID);
+                var efpSummary = catalogManager.FindByID<DownloadablePackageCatalog.EFPSummary>(efpID);
 
                 if (efpSummary != null)
                     missingPackages.Add(efpSummary);
@@ -617,7 +617,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 
         if (!additonalEFPs.IsNullOrEmpty())
         {
-            HashSet<string> allEFPs = HostHelpers.BspLocator.FrameworkPackages.SelectMany(efp => efp.Frameworks.EnsureNotNull().Select(e => e.ID)).WhereNotNull().ToHashSet();
+            HashSet<string> allEFPs = HostHelpers.BspManager.Packages.SelectMany(efp => efp.Frameworks.EnsureNotNull().Select(e => e.ID)).WhereNotNull().ToHashSet();
             HashSet<string> mcuSpecificEFPs = (bsp?.BSP?.Frameworks).EnsureNotNull().Select(fw => fw.ClassID ?? fw.ID).WhereNotNull().ToHashSet();
 
             foreach (var fwID in additonalEFPs.EnsureNotNull())
@@ -626,7 +626,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
                 // is provided by the BSP by class ID or ID.
                 if (!allEFPs.Contains(fwID) && !mcuSpecificEFPs.Contains(fwID))
                 {
-                    var efpSummary = catalogManager.FindMostRecent<EFPSummary>(x => x.Frameworks?.FirstOrDefault(fw => fw.ID == fwID) != null, true);
+                    var efpSummary = catalogManager.FindMostRecent<DownloadablePackageCatalog.EFPSummary>(x => x.Frameworks?.FirstOrDefault(fw => fw.ID == fwID) != null, true);
                     if (efpSummary != null)
                         missingPackages.Add(efpSummary);
                 }
