@@ -15,7 +15,7 @@ public class ElfSymbolPatcher
         using (var elf = new DwarfReader(elfFile, null, null))
         {
             Dictionary<string, SymbolEntry> functions =
-                elf.ReadSymbols().ToOverridingDictionary(f => f.Name, null);
+                elf.ReadSymbols(ReadOptions.Default).ToOverridingDictionary(f => f.Name, null);
 
             foreach (var line in lines)
             {

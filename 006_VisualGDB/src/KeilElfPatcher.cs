@@ -115,7 +115,7 @@ internal class KeilElfPatcher
       var referencedRanges = new List<DebugRange>();
 
       int offset;
-      for (offset = startItem; offset < _DebugRanges.Length && !_DebugRanges[offset].IsZero; offset++)
+      for (offset = startItem; offset < _DebugRanges.Length && !_DebugRanges[offset].IsTerminatedEntry; offset++)
         referencedRanges.Add(_DebugRanges[offset]);
 
       // Stored entries are sorted before comparing because the reconstructed ranges are always
