@@ -161,11 +161,11 @@ internal static class BspCMakeImporter
 	{
 		using (QueryBuilder.q())
 		{
-			ConfigValueParser.d(QueryBuilder.a("bsp.frameworks", true), LoadedProject.ReferencedFrameworks ?? new string[] { });
-			ConfigValueParser.d(QueryBuilder.a("bsp.frameworks.configuration", true), FlattenProperties(LoadedProject.FrameworkProperties));
+			ConfigValueParser.SetList(QueryBuilder.a("bsp.frameworks", true), LoadedProject.ReferencedFrameworks ?? new string[] { });
+			ConfigValueParser.SetList(QueryBuilder.a("bsp.frameworks.configuration", true), FlattenProperties(LoadedProject.FrameworkProperties));
 
-			ConfigValueParser.c(QueryBuilder.a("bsp.hwregister_list_file", true), LoadedProject.MCUDefinitionFile?.Replace('\\', '/') ?? "");
-			ConfigValueParser.c(QueryBuilder.a("bsp.armclang_processor", true), LoadedProject.ARMClangProcessor?.Replace('\\', '/') ?? "");
+			ConfigValueParser.SetString(QueryBuilder.a("bsp.hwregister_list_file", true), LoadedProject.MCUDefinitionFile?.Replace('\\', '/') ?? "");
+			ConfigValueParser.SetString(QueryBuilder.a("bsp.armclang_processor", true), LoadedProject.ARMClangProcessor?.Replace('\\', '/') ?? "");
 
 			var InPlaceRoot = InPlaceBspNameOverride ?? (LoadedProject as ya3)?.b;
 			// In-place mode, set by an inline MCU or a source project, clears the version, MCU and
@@ -178,25 +178,25 @@ internal static class BspCMakeImporter
 				LoadedProject.BSPSubdirectory = LoadedProject.BSPSubdirectory ?? "bsp";
 				ArgumentModel.IListValues stmt;
 				if ((stmt = QueryBuilder.a("bsp.version", false)) != null)
-					ConfigValueParser.c(stmt, "");
+					ConfigValueParser.SetString(stmt, "");
 				if ((stmt = QueryBuilder.a("bsp.mcu", false)) != null)
-					ConfigValueParser.c(stmt, "");
+					ConfigValueParser.SetString(stmt, "");
 				if ((stmt = QueryBuilder.a("bsp.mcu.configuration", false)) != null)
-					ConfigValueParser.d(stmt, new string[0]);
+					ConfigValueParser.SetList(stmt, new string[0]);
 
 				if (InPlaceRoot != null)
 				{
 					if ((stmt = QueryBuilder.a("bsp.id", false)) != null)
-						ConfigValueParser.c(stmt, LoadedProject.BspID);
+						ConfigValueParser.SetString(stmt, LoadedProject.BspID);
 
-					ConfigValueParser.c(QueryBuilder.a("bsp.source_project", true), InPlaceRoot.Replace('\\', '/'));
-					ConfigValueParser.d(QueryBuilder.a("bsp.mcu.configuration", true), FlattenProperties(LoadedProject.MCUProperties));
+					ConfigValueParser.SetString(QueryBuilder.a("bsp.source_project", true), InPlaceRoot.Replace('\\', '/'));
+					ConfigValueParser.SetList(QueryBuilder.a("bsp.mcu.configuration", true), FlattenProperties(LoadedProject.MCUProperties));
 				}
 				else
 				{
 					if ((stmt = QueryBuilder.a("bsp.id", false)) != null)
-						ConfigValueParser.c(stmt, "");
-					ConfigValueParser.c(QueryBuilder.a("bsp.definition", true), LoadedProject.BSPSubdirectory.Replace('\\', '/'));
+						ConfigValueParser.SetString(stmt, "");
+					ConfigValueParser.SetString(QueryBuilder.a("bsp.definition", true), LoadedProject.BSPSubdirectory.Replace('\\', '/'));
 					var bspMake = Path.Combine(ProjectDirectory, LoadedProject.BSPSubdirectory + "\\bsp.cmake");
 					// An empty bsp.cmake is created first so that QueryLoader has a file to parse
 					// before the MCU set() statements are written into it.
@@ -211,12 +211,12 @@ internal static class BspCMakeImporter
 			}
 			else
 			{
-				ConfigValueParser.c(QueryBuilder.a("bsp.id", true), LoadedProject.BspID ?? throw new Exception("Undefined BSP ID"));
-				ConfigValueParser.c(QueryBuilder.a("bsp.version", true), LoadedProject.BspVersion ?? "");
+				ConfigValueParser.SetString(QueryBuilder.a("bsp.id", true), LoadedProject.BspID ?? throw new Exception("Undefined BSP ID"));
+				ConfigValueParser.SetString(QueryBuilder.a("bsp.version", true), LoadedProject.BspVersion ?? "");
 				// A missing MCU ID is written as the literal text "Undefined MCU ID" rather than
 				// left empty. A missing BSP ID throws instead.
-				ConfigValueParser.c(QueryBuilder.a("bsp.mcu", true), LoadedProject.McuID ?? "Undefined MCU ID");
-				ConfigValueParser.d(QueryBuilder.a("bsp.mcu.configuration", true), FlattenProperties(LoadedProject.MCUProperties));
+				ConfigValueParser.SetString(QueryBuilder.a("bsp.mcu", true), LoadedProject.McuID ?? "Undefined MCU ID");
+				ConfigValueParser.SetList(QueryBuilder.a("bsp.mcu.configuration", true), FlattenProperties(LoadedProject.MCUProperties));
 			}
 		}
 	}
@@ -359,7 +359,7 @@ internal static class BspCMakeImporter
 
 		var execInstance = CreateTargetProperties(serializer, ProjectPath, settings.BuildAsLibrary ? AddBspLibraryCommand : AddBspExecutableCommand, settings.BuildAsLibrary ? "bsp_lib" : "bsp_exe", TargetName);
 
-		ConfigValueParser.c(execInstance.a("target.name", true), TargetName);
+		ConfigValueParser.SetString(execInstance.a("target.name", true), TargetName);
 
 		var primaryFiles = new List<string>();
 		var fileLibs = new List<string>();
@@ -374,41 +374,41 @@ internal static class BspCMakeImporter
 				primaryFiles.Add(fileRef);
 		}
 
-		ConfigValueParser.d(execInstance.a("target.sources", true), primaryFiles.ToArray());
+		ConfigValueParser.SetList(execInstance.a("target.sources", true), primaryFiles.ToArray());
 
 		if (fileLibs.Count > 0)
-			ConfigValueParser.d(execInstance.a("self.ldflags", true), fileLibs.ToArray());
+			ConfigValueParser.SetList(execInstance.a("self.ldflags", true), fileLibs.ToArray());
 
 		if (!string.IsNullOrEmpty(settings.LinkerScript))
-			ConfigValueParser.c(execInstance.a("ld.script", true), ConditionTranslator.ConvertPlaceholders(settings.LinkerScript));
+			ConfigValueParser.SetString(execInstance.a("ld.script", true), ConditionTranslator.ConvertPlaceholders(settings.LinkerScript));
 
 		if (model.TestFrameworkID != null)
 		{
-			ConfigValueParser.i(execInstance.a("tests.enable", true), true);
-			ConfigValueParser.c(execInstance.a("tests.fwref.id", true), model.TestFrameworkID);
+			ConfigValueParser.SetBool(execInstance.a("tests.enable", true), true);
+			ConfigValueParser.SetString(execInstance.a("tests.fwref.id", true), model.TestFrameworkID);
 		}
 
 		if (!settings.BuildAsLibrary)
 		{
-			ConfigValueParser.i(execInstance.a("target.output.bin", true), settings.OutputBinary);
-			ConfigValueParser.i(execInstance.a("target.output.hex", true), settings.OutputHex);
-			ConfigValueParser.i(execInstance.a("ld.map", true), settings.GenerateMapFile);
+			ConfigValueParser.SetBool(execInstance.a("target.output.bin", true), settings.OutputBinary);
+			ConfigValueParser.SetBool(execInstance.a("target.output.hex", true), settings.OutputHex);
+			ConfigValueParser.SetBool(execInstance.a("ld.map", true), settings.GenerateMapFile);
 		}
 
 		if (!settings.IncludeDirectories.IsNullOrEmpty())
-			ConfigValueParser.d(qb.a("cc.includedirs", true), settings.IncludeDirectories.ArraySelect(ConditionTranslator.ConvertPlaceholders));
+			ConfigValueParser.SetList(qb.a("cc.includedirs", true), settings.IncludeDirectories.ArraySelect(ConditionTranslator.ConvertPlaceholders));
 		if (!settings.Defines.IsNullOrEmpty())
-			ConfigValueParser.d(qb.a("bsp.defines", true), settings.Defines);
+			ConfigValueParser.SetList(qb.a("bsp.defines", true), settings.Defines);
 		if (!settings.CFlags.IsNullOrEmpty())
-			ConfigValueParser.d(qb.a("self.cflags", true), settings.CFlags.Split(' '));
+			ConfigValueParser.SetList(qb.a("self.cflags", true), settings.CFlags.Split(' '));
 		if (!settings.LinkFlags.IsNullOrEmpty())
-			ConfigValueParser.d(qb.a("self.ldflags", true), settings.LinkFlags.Split(' '));
+			ConfigValueParser.SetList(qb.a("self.ldflags", true), settings.LinkFlags.Split(' '));
 		if (!string.IsNullOrEmpty(settings.CStandard))
-			ConfigValueParser.c(qb.a("cc.std.c", true), settings.CStandard);
+			ConfigValueParser.SetString(qb.a("cc.std.c", true), settings.CStandard);
 		if (!string.IsNullOrEmpty(settings.CxxStandard))
-			ConfigValueParser.c(qb.a("cc.std.cxx", true), settings.CxxStandard);
+			ConfigValueParser.SetString(qb.a("cc.std.cxx", true), settings.CxxStandard);
 		// The no-extensions setting is written on every call, whatever standards were given.
-		ConfigValueParser.i(qb.a("cc.std.noext", true), true);
+		ConfigValueParser.SetBool(qb.a("cc.std.noext", true), true);
 
 		if (model.ImportedProject != null)
 		{
@@ -423,7 +423,7 @@ internal static class BspCMakeImporter
 		// This runs after the imported project settings so that ExtraLinkFlags are applied last to
 		// the executable's self.ldflags.
 		if (!settings.ExtraLinkFlags.IsNullOrEmpty())
-			ConfigValueParser.h(execInstance.a("self.ldflags", true), settings.ExtraLinkFlags.Split(' '));
+			ConfigValueParser.AddValues(execInstance.a("self.ldflags", true), settings.ExtraLinkFlags.Split(' '));
 	}
 
 	public static void UpdateBspVersion(ya3 m)
@@ -757,7 +757,7 @@ internal static class BspCMakeImporter
 				if (!mappedNew.IsNullOrEmpty())
 				{
 					ArgumentModel.IListValues list = properties.a(key, true);
-					ConfigValueParser.d(list, mappedNew);
+					ConfigValueParser.SetList(list, mappedNew);
 				}
 			}
 			else
@@ -770,9 +770,9 @@ internal static class BspCMakeImporter
 				string[] added = mappedNew.Except(mappedOld).ToArray();
 				if (removed.Length != 0 || added.Length != 0)
 				{
-					string[] current = ConfigValueParser.e(list) ?? new string[0];
+					string[] current = ConfigValueParser.GetList(list) ?? new string[0];
 					current = current.Except(removed).Concat(added).ToArray();
-					ConfigValueParser.d(list, current);
+					ConfigValueParser.SetList(list, current);
 				}
 			}
 		}
@@ -790,11 +790,11 @@ internal static class BspCMakeImporter
 			// COMMONFLAGS and effective LDFLAGS replace the whole self.cflags and self.ldflags
 			// values rather than merging them.
 			if (!commonFlags.IsNullOrEmpty())
-				ConfigValueParser.c(properties.a("self.cflags", true), commonFlags);
+				ConfigValueParser.SetString(properties.a("self.cflags", true), commonFlags);
 			if (!ldFlags.IsNullOrEmpty())
-				ConfigValueParser.c(properties.a("self.ldflags", true), ldFlags);
+				ConfigValueParser.SetString(properties.a("self.ldflags", true), ldFlags);
 			if (!string.IsNullOrEmpty(newSettings.LinkerScript))
-				ConfigValueParser.c(properties.a("ld.script", true), mapping != null ? mapping.ResolvePath(newSettings.LinkerScript, false) : ConditionTranslator.ConvertPlaceholders(newSettings.LinkerScript));
+				ConfigValueParser.SetString(properties.a("ld.script", true), mapping != null ? mapping.ResolvePath(newSettings.LinkerScript, false) : ConditionTranslator.ConvertPlaceholders(newSettings.LinkerScript));
 		}
 
 		private class NormalizingTransform

@@ -32,8 +32,8 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         if (_settings.CMakeCommand == null)
             throw new Exception("CMake command not defined");
         
-        var buildFolder = _engine.CreateInvocation(_ops, OptionFlags.Default);
-        var cmakeOpts = _ops.GetBackendAs<BuildEventHandler>();
+        var buildFolder = _engine.CreateInvocation(Services, OptionFlags.Default);
+        var cmakeOpts = Services.GetBackendAs<BuildEventHandler>();
         string makeFilename = "Makefile";
         if (_settings.IsNinja)
             makeFilename = "build.ninja";
@@ -41,11 +41,11 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         // With no primary host and a Cygwin toolchain, a path starting with "/" is a Cygwin-style
         // path. It is mapped to a local path here so the Directory and File calls below can use
         // it.
-        if (!_ops.HasValidPrimaryHost && _ops.Toolchain2 != null && _ops.Toolchain2.ComputedToolchain.IsCygwin && buildFolder.Path.StartsWith("/"))
-            buildFolder.Path = _ops.DirectoryMapping.GDBSourcePathToLocalSourcePath(buildFolder.Path, _ops.CommandTransformer, false, false);
+        if (!Services.HasValidPrimaryHost && Services.Toolchain2 != null && Services.Toolchain2.ComputedToolchain.IsCygwin && buildFolder.Path.StartsWith("/"))
+            buildFolder.Path = Services.DirectoryMapping.GDBSourcePathToLocalSourcePath(buildFolder.Path, Services.CommandTransformer, false, false);
 
         bool reconfigure;         
-        if(_ops.DefaultHostContext == null || _ops.DefaultHostContext.IsLocal)
+        if(Services.DefaultHostContext == null || Services.DefaultHostContext.IsLocal)
         {
             if (!Directory.Exists(buildFolder.Path))
                 Directory.CreateDirectory(buildFolder.Path);
@@ -55,50 +55,50 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         }
         else
         {
-            _ops.DefaultHostContext.SubscribeOutput(buildFolder.Path, new OutputLineHandler2(_ops.NotifyFormatted));
+            Services.DefaultHostContext.SubscribeOutput(buildFolder.Path, new OutputLineHandler2(Services.NotifyFormatted));
             // The path is wrapped in single quotes and each embedded quote becomes '\'' so the
             // remote shell sees the path literally, even with spaces or quotes.
-            reconfigure = !_ops.DefaultHostContext.Succeeds("test", "-f '" + (buildFolder.Path + "/" + makeFilename).Replace("'", "'\\''") + "'", null, null, null, -1, CommandFlags.None);
+            reconfigure = !Services.DefaultHostContext.Succeeds("test", "-f '" + (buildFolder.Path + "/" + makeFilename).Replace("'", "'\\''") + "'", null, null, null, -1, CommandFlags.None);
         }
 
 		if (!reconfigure && _settings.ExportCompileCommands)
 		{
 			// When exporting compile commands outside the IDE integration, a missing database also
 			// forces reconfiguration, since only the configure step writes it.
-			if (_ops.IDEProjectInfo?.CMakeInfo == null && !File.Exists(_engine.GetCompileCommandsPath(_ops)))
+			if (Services.IDEProjectInfo?.CMakeInfo == null && !File.Exists(_engine.GetCompileCommandsPath(Services)))
 				reconfigure = true;
 		}
 
 		// If the IDE callback reports that it reconfigured the project itself, the configure
 		// command here is skipped to avoid running it twice.
-		if (reconfigure && _ops.IDEProjectInfo?.CMakeInfo?.ReconfigureProjectCallback?.Invoke(_ops) == true)
+		if (reconfigure && Services.IDEProjectInfo?.CMakeInfo?.ReconfigureProjectCallback?.Invoke(Services) == true)
             reconfigure = false;
 
 
         if (reconfigure)
         {
-            var reconfigAction = _engine.CreateCommand(_ops, buildFolder, false);
-            if (!_ops.ExecuteCommand(reconfigAction, BuildCommandKind.Build, CommandFlags.None, false))
+            var reconfigAction = _engine.CreateCommand(Services, buildFolder, false);
+            if (!Services.ExecuteCommand(reconfigAction, BuildCommandKind.Build, CommandFlags.None, false))
                 return false;
             
-            cmakeOpts?.RunPreparationAction(SessionState.PerReconfigure, _ops, buildFolder, _settings);
+            cmakeOpts?.RunPreparationAction(SessionState.PerReconfigure, Services, buildFolder, _settings);
         }
 
         var makeAction = _settings.MakeCommandTemplate.Clone();
-        makeAction.WorkingDirectory = _ops.IDEProjectInfo?.CMakeInfo?.BuildDirectoryOverride ?? buildFolder.Path;
-        _engine.ApplyEnvironment(_ops, makeAction, buildFolder);
-        if (_ops.IDEProjectInfo?.CMakeInfo?.Install == true)
+        makeAction.WorkingDirectory = Services.IDEProjectInfo?.CMakeInfo?.BuildDirectoryOverride ?? buildFolder.Path;
+        _engine.ApplyEnvironment(Services, makeAction, buildFolder);
+        if (Services.IDEProjectInfo?.CMakeInfo?.Install == true)
             makeAction.AppendArguments("install");
-        else if (_ops.IDEProjectInfo?.CMakeInfo?.SpecificTargetName != null)
-            makeAction.AppendArguments(_ops.IDEProjectInfo.CMakeInfo.SpecificTargetName);
-        if (_ops.IDEProjectInfo?.CMakeInfo?.ExtraBuildEnvironment != null)
-            makeAction.Environment = ModifiedEnvirionment.Merge(makeAction.Environment, _ops.IDEProjectInfo?.CMakeInfo?.ExtraBuildEnvironment, true);
+        else if (Services.IDEProjectInfo?.CMakeInfo?.SpecificTargetName != null)
+            makeAction.AppendArguments(Services.IDEProjectInfo.CMakeInfo.SpecificTargetName);
+        if (Services.IDEProjectInfo?.CMakeInfo?.ExtraBuildEnvironment != null)
+            makeAction.Environment = ModifiedEnvirionment.Merge(makeAction.Environment, Services.IDEProjectInfo?.CMakeInfo?.ExtraBuildEnvironment, true);
         
-        makeAction = _ops.CommandTransformer.MapToRemoteActionSudoAndUnbuffer(makeAction, true);
+        makeAction = Services.CommandTransformer.MapToRemoteActionSudoAndUnbuffer(makeAction, true);
         // Without a primary host, a command path with spaces that exists as a local file is
         // escaped so it is not split into separate arguments. Any error from the file check is
         // ignored and the command is left as it is.
-        if(!_ops.HasValidPrimaryHost && makeAction.Command.Contains(" "))
+        if(!Services.HasValidPrimaryHost && makeAction.Command.Contains(" "))
         {
             try
             {
@@ -112,37 +112,37 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
         IDisposable singleFileRef = null;
 
-        if (_ops.IDEProjectInfo?.CMakeInfo?.SpecificSourceFile != null)
+        if (Services.IDEProjectInfo?.CMakeInfo?.SpecificSourceFile != null)
         {
             try
             {
-                string source = _ops.IDEProjectInfo.CMakeInfo.SpecificSourceFile;
+                string source = Services.IDEProjectInfo.CMakeInfo.SpecificSourceFile;
                 if (_settings.IsNinja)
                 {
-                    var target = NinjaHelper.ResolveSingleFileBuildTargetName(_ops.DefaultHostContext, makeAction, source, _ops.LocalFilesystemBaseDirectory, new OutputLineHandler2(_ops.NotifyFormatted));
+                    var target = NinjaHelper.ResolveSingleFileBuildTargetName(Services.DefaultHostContext, makeAction, source, Services.LocalFilesystemBaseDirectory, new OutputLineHandler2(Services.NotifyFormatted));
                     // For Ninja, preprocess or assemble runs the rewritten compiler command
                     // directly and returns before the normal build. The memory report, deployment
                     // and up-to-date database steps are skipped for that run.
-                    if (_ops.IDEProjectInfo.CMakeInfo.SingleFileBuildMode != default(SingleFileBuildMode))
+                    if (Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode != default(SingleFileBuildMode))
                     {
-                        var res = RunSingleFileBuild(makeAction, target, _ops.IDEProjectInfo.CMakeInfo.SingleFileBuildMode);
-                        NotifyCreatedSingleFile(_ops, _ops.IDEProjectInfo.CMakeInfo.SingleFileBuildMode, res);
+                        var res = RunSingleFileBuild(makeAction, target, Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode);
+                        NotifyCreatedSingleFile(Services, Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode, res);
                         return true;
                     }
                     makeAction.AppendArguments(target);
                 }
                 else
                 {
-                    makeAction.AppendArguments(GetSingleFileBuildTargetName(source, _ops.IDEProjectInfo.CMakeInfo.SingleFileBuildMode));
+                    makeAction.AppendArguments(GetSingleFileBuildTargetName(source, Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode));
                     // For Makefiles the produced file name is only known from the build output, so
                     // this scope listens to output lines and opens the file when it is disposed
                     // after the build.
-                    singleFileRef = new SingleFileBuildScope(_ops, _ops.IDEProjectInfo.CMakeInfo.SingleFileBuildMode, makeAction.WorkingDirectory);
+                    singleFileRef = new SingleFileBuildScope(Services, Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode, makeAction.WorkingDirectory);
                 }
             }
             catch (Exception ex)
             {
-                _ops.NotifyFormatted(ex.Message, OutputLineType.Error);
+                Services.NotifyFormatted(ex.Message, OutputLineType.Error);
                 return false;
             }
         }
@@ -150,71 +150,71 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         // Disposal order matters: the scope must stay subscribed for the whole make run and is
         // disposed when the method exits, so the created-file notice comes after the build output.
         using var _ = singleFileRef;
-        using var __ = _ops.IDEProjectInfo?.CMakeInfo?.DisconnectRawTerminal == true ? HostHelpers.DefaultContext?.PlatformUI?.WithDetachedTerminal(null) : null;
+        using var __ = Services.IDEProjectInfo?.CMakeInfo?.DisconnectRawTerminal == true ? HostHelpers.DefaultContext?.PlatformUI?.WithDetachedTerminal(null) : null;
         {
             var flags = CommandFlags.None;
-            if (_ops.IDEProjectInfo?.CMakeInfo?.RunInSeparateWindow == true)
+            if (Services.IDEProjectInfo?.CMakeInfo?.RunInSeparateWindow == true)
                 flags |= CommandFlags.RunInSeparateWindow;
 
             var startedAt = DateTime.Now;
 
-            bool succeeded = _ops.ExecuteCommand(makeAction, BuildCommandKind.Build, flags, true);
+            bool succeeded = Services.ExecuteCommand(makeAction, BuildCommandKind.Build, flags, true);
 
             // The ccache statistics are printed even when the build failed, so the cache results
             // for a failed run still show up.
             if(_settings.UseCCache)
-                CCacheHelper.PrintCacheStatistics(_ops, startedAt, buildFolder.Path);
+                CCacheHelper.PrintCacheStatistics(Services, startedAt, buildFolder.Path);
 
             if (!succeeded)
                 return false;
 
-            if (_ops.HasValidPrimaryHost && _settings.ExportCompileCommands)
+            if (Services.HasValidPrimaryHost && _settings.ExportCompileCommands)
             {
-                if (_ops.IDEProjectInfo?.CMakeInfo == null)
+                if (Services.IDEProjectInfo?.CMakeInfo == null)
                     CopyRemoteCompilerArgumentDatabase();
             }
 
-            if (_ops.IDEProjectInfo?.CMakeInfo?.ShowMemoryUsageOutput == true)
+            if (Services.IDEProjectInfo?.CMakeInfo?.ShowMemoryUsageOutput == true)
             {
                 try
                 {
-                    string mapFile = _ops.StackUsageDatabasePath;
+                    string mapFile = Services.StackUsageDatabasePath;
                     if (!string.IsNullOrEmpty(mapFile))
-                        EmbeddedBuildInstance.ReportMemoryUtilization(_ops, mapFile, null);
+                        EmbeddedBuildInstance.ReportMemoryUtilization(Services, mapFile, null);
                 }
                 catch (Exception ex)
                 {
-                    _ops.NotifyFormatted("Could not calculate memory utilization: " + ex.Message, OutputLineType.Warning);
+                    Services.NotifyFormatted("Could not calculate memory utilization: " + ex.Message, OutputLineType.Warning);
                 }
             }
 
             {
-                var flatten = _ops.GetBackendAs<EmbeddedProjectSubsystem>();
+                var flatten = Services.GetBackendAs<EmbeddedProjectSubsystem>();
 
                 if (flatten?.Profile != null && flatten.Profile.ExtraMemories.IsNullOrEmpty() == false)
                 {
                     try
                     {
-                        EmbeddedBuildInstance.ExportExtraMemories(_ops, null, flatten.Profile);
+                        EmbeddedBuildInstance.ExportExtraMemories(Services, null, flatten.Profile);
                     }
                     catch (Exception ex)
                     {
-                        _ops.NotifyFormatted("Could not export external memory contents: " + ex.Message, OutputLineType.Warning);
+                        Services.NotifyFormatted("Could not export external memory contents: " + ex.Message, OutputLineType.Warning);
                     }
                 }
             }
 
-            if (_ops.IDEProjectInfo?.CMakeInfo?.Install == true && !string.IsNullOrEmpty(_settings.OptionalDeploymentPrefix) && _ops.HasValidSecondaryHost)
+            if (Services.IDEProjectInfo?.CMakeInfo?.Install == true && !string.IsNullOrEmpty(_settings.OptionalDeploymentPrefix) && Services.HasValidSecondaryHost)
             {
                 try
                 {
-                    if (_ops.HasValidPrimaryHost)
+                    if (Services.HasValidPrimaryHost)
                         throw new Exception("Deploying CMake outputs between different Linux machines is not supported yet.");
                     // These fallback texts only serve the log message and the sync plan when CMake
                     // did not report the prefixes.
-                    string src = _ops.IDEProjectInfo.CMakeInfo.StagingPrefix ?? "CMake did not report the staging prefix";
-                    string dst = _ops.IDEProjectInfo.CMakeInfo.InstallPrefix ?? "CMake did not report the installation prefix";
-                    _ops.NotifyFormatted("Uploading " + src + " to " + dst + "...", OutputLineType.Raw);
+                    string src = Services.IDEProjectInfo.CMakeInfo.StagingPrefix ?? "CMake did not report the staging prefix";
+                    string dst = Services.IDEProjectInfo.CMakeInfo.InstallPrefix ?? "CMake did not report the installation prefix";
+                    Services.NotifyFormatted("Uploading " + src + " to " + dst + "...", OutputLineType.Raw);
                     var props = new DeploymentPlan
                     {
                         Source = SyncDirection.Upload,
@@ -224,39 +224,39 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                     };
                     if (_settings.DeployAsRoot)
                         props.Options |= OverwriteMode.PreserveOwner;
-                    _ops.AlternateHostContext.SyncDirectory(props, new UploadProgressListener(_ops, dst), null, null);
+                    Services.AlternateHostContext.SyncDirectory(props, new UploadProgressListener(Services, dst), null, null);
                 }
                 catch (Exception ex)
                 {
-                    _ops.NotifyFormatted(ex.Message, OutputLineType.Error);
+                    Services.NotifyFormatted(ex.Message, OutputLineType.Error);
                     return false;
                 }
             }
 
             // The database is built only for complete builds driven by the IDE integration, so a
             // partial or targeted build never marks the project up to date.
-            if (_settings.ProjectModeSettings?.EnableFastUpToDateCheck == true && _ops.IDEProjectInfo?.CMakeInfo != null && _ops.IDEProjectInfo?.CMakeInfo?.IncompleteBuildRequested == false)
+            if (_settings.ProjectModeSettings?.EnableFastUpToDateCheck == true && Services.IDEProjectInfo?.CMakeInfo != null && Services.IDEProjectInfo?.CMakeInfo?.IncompleteBuildRequested == false)
             {
                 try
                 {
-                    string dbFile = Path.Combine(_ops.LocalFilesystemBaseDirectory, "UpToDateChecklist.db");
+                    string dbFile = Path.Combine(Services.LocalFilesystemBaseDirectory, "UpToDateChecklist.db");
                     // The old database is deleted first, so a failed rebuild leaves no database at
                     // all rather than a stale one.
                     if (File.Exists(dbFile))
                         File.Delete(dbFile);
                     var builder = new FileDependencyDatabase(FastDependencyDatabase.DependencyRecordSource.Linker);
                     {
-                        builder.AddFileRecord(_ops.ProjectFile.SavedFileName, false, null);
+                        builder.AddFileRecord(Services.ProjectFile.SavedFileName, false, null);
                         bool mapReadFailed = false;
-                        if (_ops.HasValidPrimaryHost)
+                        if (Services.HasValidPrimaryHost)
                         {
-                            var vfs2 = _ops.TransferOptions;
+                            var vfs2 = Services.TransferOptions;
                             if (vfs2 != null)
                             {
                                 // A remote build can list its inputs only from local-cache
                                 // transfer maps. Any other setup, or a map that cannot be read,
                                 // marks the read as failed.
-                                bool usesLocalCache = (_ops.ProjectFile.Project as LinuxProjectSubsystemSettings)?.UsesLocalCache ?? false;
+                                bool usesLocalCache = (Services.ProjectFile.Project as LinuxProjectSubsystemSettings)?.UsesLocalCache ?? false;
                                 if (usesLocalCache)
                                     foreach (var originalTreeRoot in vfs2.GetOriginalSourceDirectories())
                                     {
@@ -284,13 +284,13 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                                 NinjaHelper.IncorporateBinaryNinjaDependencyFileIntoDb(builder, depFile);
                                 // CMake files are recorded alongside the Ninja dependencies, so
                                 // editing any of them invalidates the up-to-date check.
-                                foreach (string cmakeFile in _ops.IDEProjectInfo.CMakeInfo.AllCMakeFiles.EnsureNotNull().Concat(_ops.IDEProjectInfo.CMakeInfo.ExtraDependencies.EnsureNotNull()))
+                                foreach (string cmakeFile in Services.IDEProjectInfo.CMakeInfo.AllCMakeFiles.EnsureNotNull().Concat(Services.IDEProjectInfo.CMakeInfo.ExtraDependencies.EnsureNotNull()))
                                     builder.AddFileRecord(cmakeFile, true, null);
                             }
                             else
                                 mapReadFailed = true;
 
-                            var precalculatedLinkerScript = _ops.IDEProjectInfo.KnownLinkerScript;
+                            var precalculatedLinkerScript = Services.IDEProjectInfo.KnownLinkerScript;
                             if(precalculatedLinkerScript.Path != null)
                                 builder.AddFileRecord(precalculatedLinkerScript.Path, true, null);
                         }
@@ -303,12 +303,12 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    _ops.NotifyFormatted("Failed to update fast up-to-date check database: " + ex.Message, OutputLineType.Warning);
+                    Services.NotifyFormatted("Failed to update fast up-to-date check database: " + ex.Message, OutputLineType.Warning);
                 }
             }
             // The per-successful-build preparation action is reached only after every earlier step
             // has succeeded or only warned.
-            cmakeOpts?.RunPreparationAction(SessionState.PerSuccessfulBuild, _ops, buildFolder, _settings);
+            cmakeOpts?.RunPreparationAction(SessionState.PerSuccessfulBuild, Services, buildFolder, _settings);
             return true;
         }
     }
@@ -329,7 +329,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
     public string RunSingleFileBuild(CommandLineAction baseCommand, string ninjaTargetName, SingleFileBuildMode mode)
     {
-        string buildCommand = NinjaHelper.GetSingleFileBuildActionCommandLine(_ops.DefaultHostContext, baseCommand, ninjaTargetName, new OutputLineHandler2(_ops.NotifyFormatted));
+        string buildCommand = NinjaHelper.GetSingleFileBuildActionCommandLine(Services.DefaultHostContext, baseCommand, ninjaTargetName, new OutputLineHandler2(Services.NotifyFormatted));
         string outputFile = null;
 
         // In the default mode the Ninja command line runs unchanged and no output file is
@@ -345,7 +345,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
             if (!dashCMatch.Success || !outputMatch.Success)
             {
-                _ops.NotifyFormatted("Failed to parse single file compilation line: " + buildCommand, OutputLineType.Error);
+                Services.NotifyFormatted("Failed to parse single file compilation line: " + buildCommand, OutputLineType.Error);
                 throw new Exception("Single-file build failed");
             }
 
@@ -369,7 +369,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                 properOutputFile +
                 buildCommand.Substring(outputMatch.Groups[1].Index + outputMatch.Groups[1].Length);
 
-            outputFile = _ops.DefaultHostContext.Provider.CombinePath(baseCommand.WorkingDirectory, properOutputFile);
+            outputFile = Services.DefaultHostContext.Provider.CombinePath(baseCommand.WorkingDirectory, properOutputFile);
         }
 
         var opts = SizeFormatter.ParseAndUnescape(buildCommand);
@@ -381,7 +381,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             Environment = baseCommand.Environment
         };
         
-        if (!_ops.ExecuteCommand(fixedCommand, BuildCommandKind.Build, CommandFlags.None, true))
+        if (!Services.ExecuteCommand(fixedCommand, BuildCommandKind.Build, CommandFlags.None, true))
             throw new Exception("Single-file build failed");
 
         return outputFile;
@@ -415,35 +415,35 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
     public bool Clean(EventWaitHandle cancelRequested)
     {
-        FileHelper.DeleteFileIn(_ops.LocalFilesystemBaseDirectory, "toolchain.cmake");
+        FileHelper.DeleteFileIn(Services.LocalFilesystemBaseDirectory, "toolchain.cmake");
         // The MakeClean mode runs the generator's clean target and leaves the build directory in
         // place; the other modes remove the whole directory below.
         if (_settings.CMakeCleanMode == CMakeCleanMode.MakeClean)
         {
-            var buildFolder = _engine.CreateInvocation(_ops, OptionFlags.Default);
+            var buildFolder = _engine.CreateInvocation(Services, OptionFlags.Default);
             var cleanAction = _settings.MakeCommandTemplate.Clone();
-            cleanAction.WorkingDirectory = _ops.IDEProjectInfo?.CMakeInfo?.BuildDirectoryOverride ?? buildFolder.Path;
-            _engine.ApplyEnvironment(_ops, cleanAction, buildFolder);
+            cleanAction.WorkingDirectory = Services.IDEProjectInfo?.CMakeInfo?.BuildDirectoryOverride ?? buildFolder.Path;
+            _engine.ApplyEnvironment(Services, cleanAction, buildFolder);
             cleanAction.AppendArguments("clean");
-            cleanAction = _ops.CommandTransformer.MapToRemoteActionSudoAndUnbuffer(cleanAction, true);
-            if (!_ops.ExecuteCommand(cleanAction, BuildCommandKind.Build, CommandFlags.None, true))
+            cleanAction = Services.CommandTransformer.MapToRemoteActionSudoAndUnbuffer(cleanAction, true);
+            if (!Services.ExecuteCommand(cleanAction, BuildCommandKind.Build, CommandFlags.None, true))
                 return false;
             return true;
         }
 
-        string binaryDir = _ops.ExecutablePath.TrimEnd('/', '\\') + "/" + _ops.CommandTransformer.MapSingleRemotePath(_settings.BinaryDirectory);
-        string sourceDir = _ops.CommandTransformer.MapSingleRemotePath("$(SourceDir)");
+        string binaryDir = Services.ExecutablePath.TrimEnd('/', '\\') + "/" + Services.CommandTransformer.MapSingleRemotePath(_settings.BinaryDirectory);
+        string sourceDir = Services.CommandTransformer.MapSingleRemotePath("$(SourceDir)");
         // Both paths are normalized for slashes, trailing slash and case before comparing. An
         // in-source build is refused here, because deleting the binary directory would delete the
         // sources.
         if (sourceDir != null && NormalizePath(sourceDir) == NormalizePath(binaryDir))
         {
-            _ops.NotifyFormatted("Binary directory (" + binaryDir + ") is the same as source directory and hence cannot be removed. Please consider changing the clean mode via VisualKernel Project Properties.", OutputLineType.Error);
+            Services.NotifyFormatted("Binary directory (" + binaryDir + ") is the same as source directory and hence cannot be removed. Please consider changing the clean mode via VisualKernel Project Properties.", OutputLineType.Error);
             return false;
         }
 
-        _ops.NotifyFormatted("Removing " + binaryDir + "...", OutputLineType.Raw);
-        if (_ops.DefaultHostContext == null || _ops.DefaultHostContext.IsLocal)
+        Services.NotifyFormatted("Removing " + binaryDir + "...", OutputLineType.Raw);
+        if (Services.DefaultHostContext == null || Services.DefaultHostContext.IsLocal)
         {
             try
             {
@@ -452,15 +452,15 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             }
             catch (Exception ex)
             {
-                _ops.NotifyFormatted("Failed to delete the build directory:" + ex.Message, OutputLineType.Warning);
+                Services.NotifyFormatted("Failed to delete the build directory:" + ex.Message, OutputLineType.Warning);
             }
         }
         else
         {
-            _ops.DefaultHostContext.IsFile(binaryDir);
+            Services.DefaultHostContext.IsFile(binaryDir);
             try
             {
-                string db = _engine.GetCompileCommandsPath(_ops);
+                string db = _engine.GetCompileCommandsPath(Services);
                 if (File.Exists(db))
                     File.Delete(db);
             }
@@ -482,28 +482,28 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
 	public IMakeFileUpdater CreateMakeFileUpdater(string makefileName)
 	{
-		return new MakeFileUpdater(_ops.ProjectDirectory + "/CMakeLists.txt", _settings.MainCMakeTarget, _modifyMakefiles, _settings.BinaryDirectory);
+		return new MakeFileUpdater(Services.ProjectDirectory + "/CMakeLists.txt", _settings.MainCMakeTarget, _modifyMakefiles, _settings.BinaryDirectory);
 	}
 
 	class SingleFileBuildScope : IDisposable
 	{
-		ProjectContext4 _ops;
+		ProjectContext4 Services;
 		SingleFileBuildMode _mode;
 		readonly string remoteWorkingDir;
 		string createdFile;
 		readonly SerializableCompiledRegex _pattern;
 		public SingleFileBuildScope(ProjectContext4 ops, SingleFileBuildMode mode, string remoteWorkingDir)
 		{
-			_ops = ops;
+			Services = ops;
 			_mode = mode;
-			_ops.OutputListener += Ops_OutputListener;
+			Services.OutputListener += Ops_OutputListener;
 			this.remoteWorkingDir = remoteWorkingDir;
 			_pattern = RegularExpressionCollection.Instance.BuildMessages.CMake.BuildingSingleFile;
 		}
 
 		public void Dispose()
 		{
-			_ops.OutputListener -= Ops_OutputListener;
+			Services.OutputListener -= Ops_OutputListener;
 
 			// The output file is opened only for preprocess or assemble mode, and only when a
 			// "building single file" line was seen. Errors are ignored, so disposal never hides
@@ -512,9 +512,9 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 			{
 				try
 				{
-					string localFile = _ops.DefaultHostContext.Provider.CombinePath(remoteWorkingDir, createdFile);
+					string localFile = Services.DefaultHostContext.Provider.CombinePath(remoteWorkingDir, createdFile);
 
-					NotifyCreatedSingleFile(_ops, _mode, localFile);
+					NotifyCreatedSingleFile(Services, _mode, localFile);
 				}
 				catch
 				{
@@ -534,12 +534,12 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
 	class UploadProgressListener : IBuildLogHost
 	{
-		ProjectContext4 _ops;
+		ProjectContext4 Services;
 		private readonly string _nameToReport;
 		readonly IFileModeManager _fileModeManager = new TargetController.FileModeResolver();
 		public UploadProgressListener(ProjectContext4 ops, string nameToReport)
 		{
-			_ops = ops;
+			Services = ops;
 			_nameToReport = nameToReport;
 		}
 		
@@ -567,36 +567,36 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
 		public void OnWarning(SyncError qse)
 		{
-			_ops.NotifyFormatted(qse.ToString(), OutputLineType.Warning);
+			Services.NotifyFormatted(qse.ToString(), OutputLineType.Warning);
 		}
 	}
 
 	//We need to export the compiler argument database if the build was running on a remote machines (e.g. a WSL distro on Windows)
 	void CopyRemoteCompilerArgumentDatabase()
     {
-        string ninjaBinary = string.Format("{0}/{1}/{2}", _ops.ExecutablePath, _settings.BinaryDirectory, "compile_commands.json");
-        string visualgdbCopy = _engine.GetCompileCommandsPath(_ops);
+        string ninjaBinary = string.Format("{0}/{1}/{2}", Services.ExecutablePath, _settings.BinaryDirectory, "compile_commands.json");
+        string visualgdbCopy = _engine.GetCompileCommandsPath(Services);
         if (DebugOutputFlags.IsVerbose)
-            _ops.NotifyFormatted("Fetching " + ninjaBinary + " to " + visualgdbCopy + "...", OutputLineType.Raw);
+            Services.NotifyFormatted("Fetching " + ninjaBinary + " to " + visualgdbCopy + "...", OutputLineType.Raw);
 
         using var fetchDb = new TargetController(new LocalTarget());
         // If the remote snapshot cannot be read, timestamps is null. The comparison is then
         // skipped and the file is always downloaded.
-        var timestamps = FileSystemExtensions.RunOrDefault<FileSnapshot>(_ops.DefaultHostContext.Provider.GetFileSnapshot(ninjaBinary));
+        var timestamps = FileSystemExtensions.RunOrDefault<FileSnapshot>(Services.DefaultHostContext.Provider.GetFileSnapshot(ninjaBinary));
         if (timestamps != null)
         {
             var visualgdbCopyTimestamps = FileSystemExtensions.RunOrDefault<FileSnapshot>(fetchDb.Provider.GetFileSnapshot(visualgdbCopy));
             if (visualgdbCopyTimestamps?.ModifiedTime == timestamps.ModifiedTime)
             {
                 if (DebugOutputFlags.IsVerbose)
-                    _ops.NotifyFormatted("\t" + visualgdbCopy + " is already up-to-date. Skipping...", OutputLineType.Raw);
+                    Services.NotifyFormatted("\t" + visualgdbCopy + " is already up-to-date. Skipping...", OutputLineType.Raw);
                 return;
             }
         }
 
-        if (!_ops.DefaultHostContext.TryDownload(ninjaBinary, visualgdbCopy, out var error, null))
+        if (!Services.DefaultHostContext.TryDownload(ninjaBinary, visualgdbCopy, out var error, null))
         {
-            _ops.NotifyFormatted("Failed to fetch compiler argument database file (" + ninjaBinary + "). IntelliSense setup won't be precise.", OutputLineType.Warning);
+            Services.NotifyFormatted("Failed to fetch compiler argument database file (" + ninjaBinary + "). IntelliSense setup won't be precise.", OutputLineType.Warning);
             return;
         }
         // The local copy takes the remote modification time, so the next build can compare

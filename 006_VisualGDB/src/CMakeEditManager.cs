@@ -199,7 +199,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 		var loader = config.FileLoader;
 		var listPath = config.NormalizeCMakePath(expectedCMakeRoot.Path + "/CMakeLists.txt");
-		var root = ((StatementFileCatalog)loader).GetFile(listPath.ToLocation(), true);
+		var root = loader.GetFileState(listPath.ToLocation(), true);
 		// CMake requires an explicit binary directory for a source folder outside the current
 		// tree. The folder's last path component is used for it, so "../lib/foo" becomes
 		// add_subdirectory(../lib/foo foo).
@@ -740,7 +740,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			if (!exists)
 				config.CreateFileFromTemplate(directory, CMakeListsFileName, "", false, true);
 
-			var parentFile = ((StatementFileCatalog)config.FileLoader).GetFile(parentList.ToLocation(), false);
+			var parentFile = config.FileLoader.GetFileState(parentList.ToLocation(), false);
 			var subFolder = PathHelper.MakeRelative(parentList.GetParent().Path, directory.Path, true);
 			parentFile.AppendLines(new[] { "", "add_subdirectory(" + subFolder + ")" });
 		}
@@ -758,7 +758,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 				firstCreatedFile = createdFile;
 		}
 
-		var targetFile = ((StatementFileCatalog)config.FileLoader).GetFile(cmakeFile.ToLocation(), false);
+		var targetFile = config.FileLoader.GetFileState(cmakeFile.ToLocation(), false);
 		targetFile.AppendLines(new[] { "", expander.Expand(template) });
 		config.FileLoader.Filter(null);
 		if (firstCreatedFile != null && (options & RefreshOptions.SelectCreatedFile) != 0)
@@ -1167,7 +1167,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 	public ParseContext2 LoadCMakeFile(string path)
 	{
-		return _StatementCache.Load(path);
+		return _StatementCache.GetFile(path);
 	}
 
 	private BacktraceContext CreateBacktraceContext(ProjectModel.BuildTarget target, out PropertyRuleSet.RuleEntry ruleEntry)
@@ -1486,7 +1486,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		// The file is truncated first so that AppendLines starts from an empty file.
 		File.WriteAllText(cmakeListsPath, "");
 		var listPath = config.NormalizeCMakePath(cmakeListsPath);
-		var file = ((StatementFileCatalog)config.FileLoader).GetFile(listPath.ToLocation(), true);
+		var file = config.FileLoader.GetFileState(listPath.ToLocation(), true);
 		var sources = result.Contents.AllFilesRecursively.ArraySelect(f => PathUtils.GetRelativePath(result.FinalPath, f, false).Replace('\\', '/'));
 		var includeDirectories = sources.Select(s => PathHelper.GetDirectoryName(s)).Distinct().ToArray();
 		if (sources.Length == 0)

@@ -181,9 +181,9 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 			.ArraySelect(f => new FileNode(f.Path.Rebase(context), Target2, flagResolver.GetFlags(f)) { Data = f });
 
 		var editSettings = Project.EditManager.GetEditableTarget(target);
-		if ((editSettings?.ExtraSources?.Count ?? 0) > 0)
+		if ((editSettings?.AddedSources?.Count ?? 0) > 0)
 		{
-			var extraSources = editSettings.ExtraSources
+			var extraSources = editSettings.AddedSources
 				.Select(p => context.GetChild(p))
 				.Select(c => new FileNode(c, Target2, AccessFlags4.None));
 			rootBackendChildren = rootBackendChildren.Concat(extraSources).ToArray();
@@ -753,7 +753,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 					case CommandId.ManageReferences:
 						return true;
 					case CommandId.OpenSourceDirectory:
-						return ((ProjectBase)Project).FolderBrowser != null;
+						return project.FolderBrowser != null;
 					case CommandId.Build:
 					case CommandId.Rebuild:
 					case CommandId.Clean:
@@ -765,9 +765,9 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 						// IncludeInBuild is offered when the target is ignored and
 						// ExcludeFromBuild when it is not; the bool argument selects which state
 						// is tested.
-						return Project.EditManager.IsFileIgnored(target, false, null);
+						return project.EditManager.IsFileIgnored(target, false, null);
 					case CommandId.ExcludeFromBuild:
-						return Project.EditManager.IsFileIgnored(target, true, null);
+						return project.EditManager.IsFileIgnored(target, true, null);
 				}
 			}
 			else if (command is FileCommandIds fileCommand)
@@ -783,7 +783,6 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 
 		public override void HandleCommand(CommandContext context, object command)
 		{
-			ProjectBase project = Project;
 			if (command is CommandId commandId)
 			{
 				switch (commandId)
@@ -792,37 +791,37 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 						project.SelectForDebugging(_Item);
 						break;
 					case CommandId.ManageReferences:
-						Project.EditManager.ManageReferences(target);
+						project.EditManager.ManageReferences(target);
 						break;
 					case CommandId.AddReference:
-						Project.EditManager.AddProjectReference(target);
+						project.EditManager.AddProjectReference(target);
 						break;
 					case CommandId.OpenSourceDirectory:
-						HostHelpers.AppServices.ProjectRegistry.OpenFolder(Project.ShellContext, new ShellRequests.OpenFolderRequest(target.SourceDirectory), null);
+						HostHelpers.AppServices.ProjectRegistry.OpenFolder(project.ShellContext, new ShellRequests.OpenFolderRequest(target.SourceDirectory), null);
 						break;
 					case CommandId.Build:
-						Project.RunBuild(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false, false);
+						project.RunBuild(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false, false);
 						break;
 					case CommandId.Rebuild:
-						Project.RunBuild(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, true, false, false);
+						project.RunBuild(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, true, false, false);
 						break;
 					case CommandId.Clean:
-						Project.RunBuild(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Clean, false, false, false);
+						project.RunBuild(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Clean, false, false, false);
 						break;
 					case CommandId.AddResourceDirectory:
-						Project.EditManager.AddResourceDirectory(_Item.Target2);
+						project.EditManager.AddResourceDirectory(_Item.Target2);
 						break;
 					case CommandId.ReloadTarget:
-						Project.EditManager.OnTargetChanged(_Item.Target2);
+						project.EditManager.OnTargetChanged(_Item.Target2);
 						break;
 					case CommandId.BuildOnly:
-						Project.BuildTargetByName(false, _Item.Target2.Info.name);
+						project.BuildTargetByName(false, _Item.Target2.Info.name);
 						break;
 					case CommandId.ExcludeFromBuild:
-						Project.EditManager.EnsureSupported(target, true, null);
+						project.EditManager.EnsureSupported(target, true, null);
 						break;
 					case CommandId.IncludeInBuild:
-						Project.EditManager.EnsureSupported(target, false, null);
+						project.EditManager.EnsureSupported(target, false, null);
 						break;
 				}
 			}
@@ -834,7 +833,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 					project.LaunchTarget(project.LaunchSettings, false, true, _Item, -1);
 			}
 			else if (command is ResultCode resultCode && resultCode == ResultCode.GoToDeclaration)
-				Project.GoToDeclaration(target);
+				project.GoToDeclaration(target);
 
 			// The base handler always runs too, even after a command was handled above.
 			base.HandleCommand(context, command);
@@ -843,7 +842,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		public CommandDescriptor[] GetMenuItems(object command)
 		{
 			if (command is DropDownCommands dropDown && dropDown == DropDownCommands.Run)
-				return Project.GetRunMenuItems(_Item);
+				return project.GetRunMenuItems(_Item);
 			return null;
 		}
 	}

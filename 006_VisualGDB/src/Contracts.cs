@@ -94,7 +94,7 @@ public interface IReadyState
     }
 }
 
-public interface IDeviceCatalog : l03
+public interface IDeviceCatalog : l03, FileStateProvider
 {
     string GetName(SourcedPath path);
     void Filter(Func<IProjectNode2, bool> predicate);

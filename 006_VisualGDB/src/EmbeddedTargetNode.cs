@@ -92,10 +92,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		// The linker script and memory list are written only when the main target exists; the BSP
 		// properties above are written regardless.
 		if (!string.IsNullOrEmpty(profile.EditableLinkerScriptFile) && config != null)
-			ConfigValueParser.c(config.a("ld.script", true), profile.EditableLinkerScriptFile);
+			ConfigValueParser.SetString(config.a("ld.script", true), profile.EditableLinkerScriptFile);
 
 		if (config != null)
-			ConfigValueParser.c(config.a("target.memlist_file", true), cmakeProfile.a);
+			ConfigValueParser.SetString(config.a("target.memlist_file", true), cmakeProfile.a);
 
 		// Extra memories are saved only when the profile has a memory-list path as well.
 		if (profile.ExtraMemories != null && cmakeProfile.a != null)
@@ -105,12 +105,12 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		// reference settings in place.
 		if (profile.TestFrameworkID == null)
 		{
-			if (config != null) ConfigValueParser.i(config.a("tests.enable", true), false);
+			if (config != null) ConfigValueParser.SetBool(config.a("tests.enable", true), false);
 		}
 		else
 		{
 			if (config != null)
-				ConfigValueParser.i(config.a("tests.enable", true), true);
+				ConfigValueParser.SetBool(config.a("tests.enable", true), true);
 			// The framework reference is written to the dedicated test-framework target when the
 			// profile points at one that can be found; otherwise it goes on the main target.
 			var testConfig = config;
@@ -123,8 +123,8 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			if (testConfig != null)
 				using (testConfig.q())
 				{
-					ConfigValueParser.c(testConfig.a("tests.fwref.id", true), profile.TestFrameworkID);
-					ConfigValueParser.d(testConfig.a("tests.fwref.configuration", true), BspCMakeImporter.FlattenProperties(profile.TestFrameworkProperties));
+					ConfigValueParser.SetString(testConfig.a("tests.fwref.id", true), profile.TestFrameworkID);
+					ConfigValueParser.SetList(testConfig.a("tests.fwref.configuration", true), BspCMakeImporter.FlattenProperties(profile.TestFrameworkProperties));
 				}
 		}
 		return mainTarget;
@@ -166,10 +166,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				if (value is bool)
 				{
 					var flag = (bool)value;
-					ConfigValueParser.i(entry, flag);
+					ConfigValueParser.SetBool(entry, flag);
 				}
 				else
-					ConfigValueParser.c(entry, pair.Value?.ToString());
+					ConfigValueParser.SetString(entry, pair.Value?.ToString());
 			}
 		}
 	}
@@ -228,7 +228,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		// The active platform is used when none is given.
 		var platformName = platform ?? project.g5?.c_2 ?? throw new Exception("Could not determine the active platform name");
 		ArgumentModel.ICommandSet excludedPlatforms = config.a("target.excluded_platforms", false) as ArgumentModel.ICommandSet ?? throw new Exception("This target type does not support per-platform flags.");
-		var isExcluded = ConfigValueParser.e(excludedPlatforms).Contains(platformName);
+		var isExcluded = ConfigValueParser.GetList(excludedPlatforms).Contains(platformName);
 		var shouldBeExcluded = !included;
 		// Does nothing and skips the refresh when the platform is already in the requested state.
 		// Only the first matching entry is dropped.
@@ -303,7 +303,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				var newBsp = ex.BspReferences.SingleOrDefault(r => r.IsSelected)?.Tag as ProjectModel.BuildTarget ?? throw new Exception("Failed to locate new BSP");
 				var bspName = newBsp.Info.name;
 				// The default BSP name is written as an empty alias.
-				ConfigValueParser.c(editable.a.a("bsp.alias", true), bspName == "BSP" ? "" : bspName);
+				ConfigValueParser.SetString(editable.a.a("bsp.alias", true), bspName == "BSP" ? "" : bspName);
 				changed = true;
 			}
 			if (ex.TestFrameworkReferences.FirstOrDefault(r => r.HasChanged) != null)
@@ -312,10 +312,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				// Only for this target kind does selecting or clearing a test framework also
 				// toggle tests.enable.
 				if (target.Host is ProjectConfigurations.FileConfiguration2)
-					ConfigValueParser.i(editable.a.a("tests.enable", true), testFrameworkName != null);
+					ConfigValueParser.SetBool(editable.a.a("tests.enable", true), testFrameworkName != null);
 				// The default test-framework name is written as an empty alias, and clearing the
 				// selection writes null.
-				ConfigValueParser.c(editable.a.a("tests.alias", true), testFrameworkName == "TESTFW" ? "" : testFrameworkName);
+				ConfigValueParser.SetString(editable.a.a("tests.alias", true), testFrameworkName == "TESTFW" ? "" : testFrameworkName);
 				changed = true;
 			}
 		}
@@ -416,7 +416,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				var job = new BspCopyJob(bspConfig.LoadedBsp.Directory, bsp);
 				HostHelpers.RunWithProgress(job.RunCopy, "Copying BSP", "Copying BSP...", true, job.RequestCancel);
 				var config = GetTargetPropertyList(target);
-				ConfigValueParser.c(config.a("bsp.explicit_path", true), PathUtils.GetRelativePath(project.r2.DisplayPath, bsp, false).Replace('\\', '/'));
+				ConfigValueParser.SetString(config.a("bsp.explicit_path", true), PathUtils.GetRelativePath(project.r2.DisplayPath, bsp, false).Replace('\\', '/'));
 			}
 			else
 			{
@@ -430,7 +430,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 					var job = new BspCopyJob(testConfig.TestName, tfw);
 					HostHelpers.RunWithProgress(job.RunCopy, "Copying Test Framework", "Copying Test Framework...", true, job.RequestCancel);
 					var config = GetTargetPropertyList(target);
-					ConfigValueParser.c(config.a("tests.fwref.explicit_path", true), PathUtils.GetRelativePath(project.r2.DisplayPath, tfw, false).Replace('\\', '/'));
+					ConfigValueParser.SetString(config.a("tests.fwref.explicit_path", true), PathUtils.GetRelativePath(project.r2.DisplayPath, tfw, false).Replace('\\', '/'));
 				}
 				else
 					throw new Exception("Don't know how to copy this type of target under source control");
@@ -482,7 +482,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			UpdateFrameworkPackage(baseDir, framework.ToolchainName, fw => fw.AdditionalSourceFiles = fw.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
 
 			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.SourceList, CMakeEditManager.TargetEditFlags.AllowIncompleteProperties);
-			((CMakeEditManager.TargetEditSettings)editable).g.AddRange(files.Select(r => r.m));
+			((CMakeEditManager.TargetEditSettings)editable).AddedSources.AddRange(files.Select(r => r.m));
 			if (folder != null)
 				foreach (ChildItemNode file in files)
 					folder.Files.Add(file.l);
@@ -535,13 +535,13 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			config = GetTargetPropertyList(bspTarget);
 			values = config.a("bsp.frameworks.configuration", true);
 		}
-		var entries = ConfigValueParser.e(values);
+		var entries = ConfigValueParser.GetList(values);
 		// Stored entries use the form key=value; when a key repeats, the later entry overrides the
 		// earlier one.
 		var result = EditFrameworkPropertiesWindow.Run(definition, entries.Select(r => SizeFormatter.SplitString(r, '=', r, "")).ToOverridingDictionary(r => r.Key, r => r.Value, null));
 		// A null result means the dialog was cancelled, and the values are left unchanged.
 		if (result != null)
-			ConfigValueParser.d(values, result.Select(r => r.Key + "=" + r.Value).ToArray());
+			ConfigValueParser.SetList(values, result.Select(r => r.Key + "=" + r.Value).ToArray());
 	}
 
 	public void RemoveFrameworkReferences(ProjectModel.BuildTarget target, ProjectConfigurations.EmbeddedConfiguration framework)
@@ -663,14 +663,14 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			if (!string.IsNullOrEmpty(newName))
 			{
 				string newRelativePath = PathHelper.ReplaceFileName(file.RelativePath, newName);
-				((CMakeEditManager.TargetEditSettings)editable).a.GetOrInsertNew(file.RelativePath).c = newRelativePath;
+				((CMakeEditManager.TargetEditSettings)editable).FileStates.GetOrInsertNew(file.RelativePath).NewName = newRelativePath;
 				file.ExtendPath(newRelativePath, true);
-				((CMakeEditManager.TargetEditSettings)editable).c.Add(newRelativePath);
+				((CMakeEditManager.TargetEditSettings)editable).RemovedSources.Add(newRelativePath);
 				operation.Scope = project.h2(operation.Source.DisplayPath, operation.Target.DisplayPath);
 			}
 			else
 			{
-				((CMakeEditManager.TargetEditSettings)editable).a.GetOrInsertNew(file.RelativePath).b = true;
+				((CMakeEditManager.TargetEditSettings)editable).FileStates.GetOrInsertNew(file.RelativePath).Deleted = true;
 				operation.Scope = project.o4(PathTransform.e, new string[]
 				{
 						operation.Source.DisplayPath
@@ -828,7 +828,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		if (script != null)
 		{
 			ConfigReader config = GetTargetPropertyList(target);
-			ConfigValueParser.c(config.a("ld.script", true), script);
+			ConfigValueParser.SetString(config.a("ld.script", true), script);
 			project.t5();
 		}
 	}
@@ -885,7 +885,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		ConfigReader config = GetTargetPropertyList(target);
 		// Only the file name is stored, so the reference is resolved against the target's
 		// directory.
-		ConfigValueParser.c(config.a("ld.script", true), Path.GetFileName(text2));
+		ConfigValueParser.SetString(config.a("ld.script", true), Path.GetFileName(text2));
 		project.t5();
 	}
 
@@ -948,20 +948,20 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		// an error instead of silently succeeding.
 		if (include)
 		{
-			if (!ConfigValueParser.e(list).Contains(value))
+			if (!ConfigValueParser.GetList(list).Contains(value))
 			{
 				throw new Exception(value + " is not excluded from code coverage");
 			}
-			ConfigValueParser.g(list, value);
+			ConfigValueParser.RemoveValue(list, value);
 			return;
 		}
 		else
 		{
-			if (ConfigValueParser.e(list).Contains(value))
+			if (ConfigValueParser.GetList(list).Contains(value))
 			{
 				throw new Exception(value + " is already excluded from code coverage");
 			}
-			ConfigValueParser.h(list, new string[] { value });
+			ConfigValueParser.AddValues(list, new string[] { value });
 			return;
 		}
 	}

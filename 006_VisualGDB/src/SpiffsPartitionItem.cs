@@ -39,7 +39,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 	public string GetSourceDirectory()
 	{
 		ConfigReader v = Project.c5.GetTargetPropertyList(_Selection.Project);
-		string part_source_dir = ConfigValueParser.b(v.a("spiffs.source", true));
+		string part_source_dir = ConfigValueParser.GetString(v.a("spiffs.source", true));
 		// When no source directory is set, the result is an empty string rather than null.
 		if (part_source_dir == null)
 			return "";
@@ -52,7 +52,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 		base.Rename(name);
 		ConfigReader v = Project.c5.GetTargetPropertyList(_Selection.Project);
 		// The build target is renamed too, so the CSV row and the target name stay in step.
-		ConfigValueParser.c(v.a("target.name", true), name);
+		ConfigValueParser.SetString(v.a("target.name", true), name);
 	}
 
 	protected override PartitionItem.BrowseObject CreateBrowseObject()
@@ -143,7 +143,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 				// Stored relative to the component's source directory with forward slashes, so it
 				// can go into a CMake file.
 				string rel = PathUtils.GetRelativePath(baseDir, value, false).Replace('\\', '/');
-				ConfigValueParser.c(v.a("spiffs.source", true), rel);
+				ConfigValueParser.SetString(v.a("spiffs.source", true), rel);
 			}
 		}
 		[PropertyDisplay("Program Automatically", null)]
@@ -152,7 +152,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 			get
 			{
 				ConfigReader v = _Item.Project.c5.GetTargetPropertyList(_Item._Selection.Project);
-				var opts = ConfigValueParser.e(v.a("spiffs.options", true));
+				var opts = ConfigValueParser.GetList(v.a("spiffs.options", true));
 				return opts.Contains(FLASH_IN_PROJECT);
 			}
 			set
@@ -161,7 +161,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 				ArgumentModel.ICommandSet list = v.a("spiffs.options", true) as ArgumentModel.ICommandSet ?? throw new Exception("Not a list property");
 				if (value)
 				{
-					ConfigValueParser.h(list, new string[] { FLASH_IN_PROJECT });
+					ConfigValueParser.AddValues(list, new string[] { FLASH_IN_PROJECT });
 					return;
 				}
 				ArgumentModel.INamed entry = list.Commands.FirstOrDefault(t => t.Title == FLASH_IN_PROJECT);

@@ -24,7 +24,7 @@ public struct OpenDocument
     public IVsTextLines TextLines;
 }
 
-internal enum CommandId : int
+internal enum CppCommandId : int
 {
     Command01 = 32768,
     Command02 = 32769,

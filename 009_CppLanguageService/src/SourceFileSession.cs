@@ -1652,12 +1652,12 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 
 	public int ComputeIndent(IVsTextView view, ITextBuffer buffer, uint commandId)
 	{
-		switch ((CommandId)commandId)
+		switch ((CppCommandId)commandId)
 		{
-			case CommandId.Command01:
-			case CommandId.Command10:
+			case CppCommandId.Command01:
+			case CppCommandId.Command10:
 				return 3;
-			case CommandId.Command08:
+			case CppCommandId.Command08:
 			{
 				ColorizeResult info = GetColorizeResultAtCaret(view, buffer);
 				JumpNode variable = JumpNode.Variable;
@@ -1665,7 +1665,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 					return 3;
 				return 0;
 			}
-			case CommandId.Command09:
+			case CppCommandId.Command09:
 				return 3;
 			default:
 				return 0;
@@ -1677,21 +1677,21 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		try
 		{
 			ProjectJalsaVioBackend.ResolvedSymbol[] symbols;
-			switch ((CommandId)commandId)
+			switch ((CppCommandId)commandId)
 			{
-				case CommandId.Command01:
+				case CppCommandId.Command01:
 					backend.RefreshOpenBuffers();
 					backend.PreprocessSelection(MasterTU, filePath, this, TextSpanExtensions.GetSelection(view), null);
 					break;
-				case CommandId.Command08:
+				case CppCommandId.Command08:
 					symbols = FindEntitiesAtCaret(view, buffer);
 					ServiceHost.SettingsManager.GetInstance().AddRealtimeWatch(new RealtimeWatchRequest.ByClangID() { ClangGlobalID = symbols[0].Symbol.Id, DemangledName = symbols[0].Symbol.GetQualifiedName() });
 					break;
-				case CommandId.Command10:
+				case CppCommandId.Command10:
 					symbols = FindEntitiesAtCaret(view, buffer);
 					CppLanguageServiceObject.ShowEntityInCodeExplorer(symbols[0].Symbol.Id);
 					break;
-				case CommandId.Command09:
+				case CppCommandId.Command09:
 					ToggleCodeJumpsAnnotations();
 					break;
 			}
