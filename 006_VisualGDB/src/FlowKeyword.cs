@@ -28,6 +28,17 @@ public class FlowKeyword : Statement2
     m_expression = expr;
   }
 
+  /// <summary>
+  /// Which of break, continue, case or default this is.
+  /// </summary>
+  public FlowFlags Kind
+  {
+    get
+    {
+      return m_kind;
+    }
+  }
+
   public ControlStatement ControlOwner
   {
     get

@@ -260,7 +260,7 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
         f.KnownPaths = UsedPaths.ToArray();
         if (f.ShowDialog(true) == DialogResult.OK)
         {
-            addDir(f.ResultPath);
+            addDir(f.CurrentPath);
             updateUi();
         }
     }
@@ -346,12 +346,12 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
         {
             FolderBrowser f = new FolderBrowser();
             f.SelectedPath = Environment.SpecialFolder.MyComputer;
-            f.ResultPath = lvDirectories.SelectedItems[0].Text;
-            string original = f.ResultPath;
+            f.CurrentPath = lvDirectories.SelectedItems[0].Text;
+            string original = f.CurrentPath;
             if (f.ShowDialog(true) == DialogResult.OK)
-                if (original != f.ResultPath)
+                if (original != f.CurrentPath)
                 {
-                    changeDir(original, f.ResultPath);
+                    changeDir(original, f.CurrentPath);
                     updateUi();
                     OnChanged();
                 }

@@ -32,6 +32,15 @@ public class Lexer
         m,
         // Operator or punctuation
         o,
+
+        // The same kinds under the names the outline parser reads them by
+        Identifier = b,
+        Keyword = i,
+        Marker = k,
+        String = l,
+        QuotedString = l,
+        Operator = o,
+        Preprocessor = f,
     }
 
     /// <summary>
@@ -44,6 +53,18 @@ public class Lexer
         public int a;
 
         public int gzv => a - g;
+
+        public TokenKind Type => f;
+        public int BeginPos => g;
+        public int End => a;
+        public int Length => a - g;
+
+        public string Get(string line) => b(line);
+
+        /// <summary>
+        /// A lone backslash at the end of its line: the line goes on in the next one.
+        /// </summary>
+        public bool IsLineContinuation(string line) => a - g == 1 && a == line.TrimEnd().Length && line[g] == '\\';
 
         public string b(string line) => line.Substring(g, a - g);
     }
@@ -64,7 +85,22 @@ public class Lexer
 
     public static bool b(char c) => char.IsLetterOrDigit(c) || c == '_';
 
+    public static bool IsIdentifierChar(char c) => b(c);
+
+    /// <summary>
+    /// Angle brackets: lexed as brackets only when asked for, so parsers may still read them as
+    /// comparison or shift operators.
+    /// </summary>
+    public static bool i(char c) => c == '<' || c == '>';
+
+    /// <summary>
+    /// Opening brackets, angle brackets included.
+    /// </summary>
+    public static bool h(char c) => c == '(' || c == '[' || c == '{' || c == '<';
+
     /// <param name="angleBrackets">Whether '&lt;' and '&gt;' are brackets rather than operators.</param>
+    public JsonToken[] Tokenize(string line, ref TokenKind state, bool angleBrackets) => n(line, ref state, angleBrackets);
+
     public JsonToken[] n(string line, ref TokenKind state, bool angleBrackets)
     {
         var result = new List<JsonToken>();

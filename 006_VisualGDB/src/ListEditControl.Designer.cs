@@ -185,6 +185,18 @@ public class ListEditControl : DpiAwareUserControl {
         }
     }
 
+    /// <summary>
+    /// Brings the buttons and column widths up to date after the derived editors changed the list
+    /// themselves, and tells the listeners of Changed.
+    /// </summary>
+    protected void HandleSelectedItemChanged() {
+        lvItems_SelectedIndexChanged(this, System.EventArgs.Empty);
+        UpdateColumnWidths();
+        if (Changed != null) {
+            Changed.Invoke(this, System.EventArgs.Empty);
+        }
+    }
+
     void lvItems_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e) {
         if (e.KeyCode == System.Windows.Forms.Keys.Delete) {
             bDelete_Click(sender, e);

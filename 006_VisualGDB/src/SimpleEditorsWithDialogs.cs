@@ -34,12 +34,12 @@ public class DirectoryListEditControl : ListEditControl
 
 	protected void OnEditClick(object sender, EventArgs e)
 	{
-		if (FileList.SelectedItems.Count != 1)
+		if (ItemsView.SelectedItems.Count != 1)
 			return;
 		ListEditorControl.EditorState ea = null;
 		DialogResult dr = DialogResult.None;
 		string dir = null;
-		string current = FileList.SelectedItems[0].Text;
+		string current = ItemsView.SelectedItems[0].Text;
 		// Handlers may rewrite the stored text (for example, to resolve it into a full path)
 		// before it seeds the browser; the unresolved list text is what gets replaced.
 		if (PathResolving != null)
@@ -77,7 +77,7 @@ public class DirectoryListEditControl : ListEditControl
 			// the list.
 			if (PathChosen != null)
 				PathChosen(this, ref newDir, ea);
-			FileList.SelectedItems[0].Text = newDir;
+			ItemsView.SelectedItems[0].Text = newDir;
 			HandleSelectedItemChanged();
 		}
 	}
@@ -111,7 +111,7 @@ public class DirectoryListEditControl : ListEditControl
 				{
 					// Handled starts true, and the browser may clear it. Its final value is passed
 					// to PathChosen handlers.
-					BrowseOptions options = new BrowseOptions() { Handled = true };
+					RemotePathResolver.BrowseOptions options = new RemotePathResolver.BrowseOptions() { Handled = true };
 					dir = HostHelpers.ResolveAndCache(new MessageHandler(controller.OpenSession), false, null, threadHost.HostName, options);
 					ea = new ListEditorControl.EditorState() { Handled = options.Handled };
 					if (dir == null)
@@ -130,7 +130,7 @@ public class DirectoryListEditControl : ListEditControl
 			if (PathChosen != null)
 				PathChosen(this, ref dir, ea);
 
-			FileList.Items.Add(dir);
+			ItemsView.Items.Add(dir);
 			HandleSelectedItemChanged();
 		}
 	}
@@ -154,39 +154,39 @@ public class DirectoryListEditControl : ListEditControl
 		//
 		// btAdd
 		//
-		this.bAdd.Location = new System.Drawing.Point(286, 0);
-		this.bAdd.Click += new System.EventHandler(this.OnAddClick);
+		this.AddButton.Location = new System.Drawing.Point(286, 0);
+		this.AddButton.Click += new System.EventHandler(this.OnAddClick);
 		// 
 		// bRemove
 		// 
-		this.bRemove.Location = new System.Drawing.Point(316, 0);
+		this.DeleteButton.Location = new System.Drawing.Point(316, 0);
 		// 
 		// bMoveUp
 		// 
-		this.bMoveUp.Location = new System.Drawing.Point(346, 0);
+		this.UpButton.Location = new System.Drawing.Point(346, 0);
 		// 
 		// bMoveDown
 		// 
-		this.bMoveDown.Location = new System.Drawing.Point(376, 0);
+		this.DownButton.Location = new System.Drawing.Point(376, 0);
 		// 
 		// FileList
 		// 
-		this.FileList.Size = new System.Drawing.Size(400, 70);
-		this.FileList.DoubleClick += new System.EventHandler(this.OnEditClick);
+		this.ItemsView.Size = new System.Drawing.Size(400, 70);
+		this.ItemsView.DoubleClick += new System.EventHandler(this.OnEditClick);
 		// 
 		// bPopup
 		//
-		this.bPopup.Location = new System.Drawing.Point(256, 0);
-		this.bPopup.Visible = true;
-		this.bPopup.Click += new System.EventHandler(this.OnEditClick);
+		this.EditButton.Location = new System.Drawing.Point(256, 0);
+		this.EditButton.Visible = true;
+		this.EditButton.Click += new System.EventHandler(this.OnEditClick);
 		//
 		// CaptionColumn
 		//
-		this.CaptionColumn.Text = "Directory";
+		this.ItemHeader.Text = "Directory";
 		// 
 		// DirectoryListEditControl
 		// 
-		this.Entries = new string[0];
+		this.Items = new string[0];
 		this.Name = "DirectoryListEditControl";
 		this.Size = new System.Drawing.Size(400, 100);
 		this.ResumeLayout(false);
@@ -202,23 +202,23 @@ public class IncludeExcludeStringListEditControl : ListEditControl
 	private IContainer components;
 	ColumnHeader markFlags;
 	ImageList imageList;
-	public override string[] Entries
+	public override string[] Items
 	{
 		get
 		{
-			string[] vals = new string[FileList.Items.Count];
+			string[] vals = new string[ItemsView.Items.Count];
 			for (int i = 0; i < vals.Length; i++)
 			{
 				// Column 0 is the include/exclude mark column, so the text of an entry sits in
 				// sub-item 1, not in the item's own Text.
-				string val = FileList.Items[i].SubItems[1].Text;
+				string val = ItemsView.Items[i].SubItems[1].Text;
 				// An included value that itself starts with "-" is wrapped in double quotes, so
 				// that reading it back does not take its dash for an exclude mark. Example: the
 				// value -O2, included, becomes "-O2" in quotes; excluded, it becomes -"-O2".
 				if (val.StartsWith("-"))
 					val = "" + (char)34 + val + (char)34;
 				// Image index 1 marks an excluded entry; any other index is saved as included.
-				if (FileList.Items[i].ImageIndex == 1)
+				if (ItemsView.Items[i].ImageIndex == 1)
 					val = "-" + val;
 				vals[i] = val;
 			}
@@ -226,7 +226,7 @@ public class IncludeExcludeStringListEditControl : ListEditControl
 		}
 		set
 		{
-			FileList.Items.Clear();
+			ItemsView.Items.Clear();
 			if (value == null)
 				return;
 			foreach (string s in value)
@@ -237,7 +237,7 @@ public class IncludeExcludeStringListEditControl : ListEditControl
 					continue;
 				// The item is added before its sub-item, so its own Text stays empty and the value
 				// lands in sub-item 1, which the Entries getter and the edit handlers read.
-				ListViewItem lvi = new ListViewItem(); FileList.Items.Add(lvi);
+				ListViewItem lvi = new ListViewItem(); ItemsView.Items.Add(lvi);
 				lvi.ImageIndex = 0;
 				string val = s;
 				// One leading dash is an exclude mark and is removed. Any quotes left after it are
@@ -262,11 +262,11 @@ public class IncludeExcludeStringListEditControl : ListEditControl
 		InitializeComponents();
 		// markFlags is inserted at index 0 so that it owns the item's Text/ImageIndex cell, while
 		// the caption column, now second, shows sub-item 1.
-		FileList.Columns.Insert(0, markFlags);
+		ItemsView.Columns.Insert(0, markFlags);
 		// Image 2 is the header icon; images 0 and 1 are the include and exclude row marks.
 		markFlags.ImageIndex = 2;
 		markFlags.DisplayIndex = 0;
-		CaptionColumn.DisplayIndex = 1;
+		ItemHeader.DisplayIndex = 1;
 	}
 
 	void OnItemAdd(object sender, EventArgs e)
@@ -275,31 +275,31 @@ public class IncludeExcludeStringListEditControl : ListEditControl
 		box.Text = "Add Item";
 		if (box.ShowDialog() == DialogResult.OK)
 		{
-			FileList.Items.Add("", box.IsInclude ? 0 : 1).SubItems.Add(box.Value);
+			ItemsView.Items.Add("", box.IsInclude ? 0 : 1).SubItems.Add(box.Value);
 			HandleSelectedItemChanged();
 		}
 	}
 
 	void OnEditItem(object sender, EventArgs e)
 	{
-		if (FileList.SelectedItems.Count != 1)
+		if (ItemsView.SelectedItems.Count != 1)
 			return;
 		StringIncludeExcludeEditForm box = new StringIncludeExcludeEditForm();
 		box.Text = "Edit Item";
-		box.Value = FileList.SelectedItems[0].SubItems[1].Text;
+		box.Value = ItemsView.SelectedItems[0].SubItems[1].Text;
 		// Only image index 1 means exclude, so any other index opens the dialog as include.
-		box.IsInclude = !(FileList.SelectedItems[0].ImageIndex == 1);
+		box.IsInclude = !(ItemsView.SelectedItems[0].ImageIndex == 1);
 		if (box.ShowDialog() == DialogResult.OK)
 		{
-			FileList.SelectedItems[0].SubItems[1].Text = box.Value;
-			FileList.SelectedItems[0].ImageIndex = box.IsInclude ? 0 : 1;
+			ItemsView.SelectedItems[0].SubItems[1].Text = box.Value;
+			ItemsView.SelectedItems[0].ImageIndex = box.IsInclude ? 0 : 1;
 			HandleSelectedItemChanged();
 		}
 	}
 
 	void OnMouseDown(object sender, MouseEventArgs e)
 	{
-		ListViewHitTestInfo info = FileList.HitTest(e.Location);
+		ListViewHitTestInfo info = ItemsView.HitTest(e.Location);
 		if (info == null || info.Item == null)
 			return;
 		// A click on the mark column toggles include/exclude. The first sub-item's bounds span the
@@ -322,8 +322,8 @@ public class IncludeExcludeStringListEditControl : ListEditControl
 	{
 		// A width change that gets past the changing event is set back to 30. This event fires
 		// again on that set, but the width is then 30, so it stops there.
-		if (markFlags.Index == e.ColumnIndex && FileList.Columns[e.ColumnIndex].Width != 30)
-			FileList.Columns[e.ColumnIndex].Width = 30;
+		if (markFlags.Index == e.ColumnIndex && ItemsView.Columns[e.ColumnIndex].Width != 30)
+			ItemsView.Columns[e.ColumnIndex].Width = 30;
 	}
 
 	protected override void Dispose(bool disposing)
@@ -349,21 +349,21 @@ public class IncludeExcludeStringListEditControl : ListEditControl
 		//
 		// bAdd
 		//
-		this.bAdd.Click += new EventHandler(OnItemAdd);
+		this.AddButton.Click += new EventHandler(OnItemAdd);
 		//
 		// FileList
 		//
-		this.FileList.LabelEdit = false;
-		this.FileList.HeaderStyle = ColumnHeaderStyle.Nonclickable;
-		this.FileList.ColumnWidthChanged += new ColumnWidthChangedEventHandler(this.OnColumnResized);
-		this.FileList.ColumnWidthChanging += new ColumnWidthChangingEventHandler(this.OnColumnResizing);
-		this.FileList.SmallImageList = this.imageList;
-		this.FileList.MouseDoubleClick += new MouseEventHandler(this.OnEditItem);
-		this.FileList.MouseDown += new MouseEventHandler(this.OnMouseDown);
+		this.ItemsView.LabelEdit = false;
+		this.ItemsView.HeaderStyle = ColumnHeaderStyle.Nonclickable;
+		this.ItemsView.ColumnWidthChanged += new ColumnWidthChangedEventHandler(this.OnColumnResized);
+		this.ItemsView.ColumnWidthChanging += new ColumnWidthChangingEventHandler(this.OnColumnResizing);
+		this.ItemsView.SmallImageList = this.imageList;
+		this.ItemsView.MouseDoubleClick += new MouseEventHandler(this.OnEditItem);
+		this.ItemsView.MouseDown += new MouseEventHandler(this.OnMouseDown);
 		// 
 		// bPopup
 		//
-		this.bPopup.Click += new System.EventHandler(this.OnEditItem);
+		this.EditButton.Click += new System.EventHandler(this.OnEditItem);
 		//
 		// markFlags
 		//
@@ -380,7 +380,7 @@ public class IncludeExcludeStringListEditControl : ListEditControl
 		//
 		// IncludeExcludeStringListEditControl
 		//
-		this.Entries = new string[0];
+		this.Items = new string[0];
 		this.Name = "IncludeExcludeStringListEditControl";
 		this.ResumeLayout(false);
 	}
@@ -493,11 +493,11 @@ public class StringListEditControl : ListEditControl
 
 	void OnEditItem(object sender, EventArgs e)
 	{
-		if (FileList.SelectedItems.Count != 1)
+		if (ItemsView.SelectedItems.Count != 1)
 			return;
 		StringEditForm box = new StringEditForm();
 		box.Text = "Edit Item";
-		box.Value = FileList.SelectedItems[0].Text;
+		box.Value = ItemsView.SelectedItems[0].Text;
 		if (box.ShowDialog() == DialogResult.OK)
 		{
 			string newVal = box.Value;
@@ -505,7 +505,7 @@ public class StringListEditControl : ListEditControl
 			// feeds it.
 			if (ValueChosen != null)
 				ValueChosen(this, ref newVal, null);
-			FileList.SelectedItems[0].Text = newVal;
+			ItemsView.SelectedItems[0].Text = newVal;
 			HandleSelectedItemChanged();
 		}
 	}
@@ -519,7 +519,7 @@ public class StringListEditControl : ListEditControl
 			string newVal = box.Value;
 			if (ValueChosen != null)
 				ValueChosen(this, ref newVal, null);
-			FileList.Items.Add(newVal);
+			ItemsView.Items.Add(newVal);
 			HandleSelectedItemChanged();
 		}
 	}
@@ -545,19 +545,19 @@ public class StringListEditControl : ListEditControl
 		// 
 		// btAdd
 		// 
-		this.bAdd.Click += new System.EventHandler(this.OnItemAdd);
+		this.AddButton.Click += new System.EventHandler(this.OnItemAdd);
 		//
 		// FileList
 		//
-		this.FileList.DoubleClick += new System.EventHandler(this.OnEditItem);
+		this.ItemsView.DoubleClick += new System.EventHandler(this.OnEditItem);
 		//
 		// bPopup
 		//
-		this.bPopup.Click += new EventHandler(this.OnEditItem);
+		this.EditButton.Click += new EventHandler(this.OnEditItem);
 		// 
 		// StringListEditControl
 		// 
-		this.Entries = new string[0];
+		this.Items = new string[0];
 		this.Name = "StringListEditControl";
 		this.ResumeLayout(false);
 	}

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using CppEngine.Statements;
-using Token = TokenTypes.Token;
 
 /// <summary>
 /// Base of the statements StatementReader parses. Statements give their first and last tokens
@@ -10,20 +9,26 @@ using Token = TokenTypes.Token;
 /// </summary>
 public abstract class Statement2
 {
-    public virtual Token StartToken { get { return GetChildren().First().FirstToken; } }
-    public virtual Token EndToken { get { return GetChildren().Last().LastToken; } }
-    public virtual Token FirstToken { get { return StartToken; } }
-    public virtual Token LastToken { get { return EndToken; } }
+    public virtual TokenTypes.Token StartToken { get { return GetChildren().First().FirstToken; } }
+    public virtual TokenTypes.Token EndToken { get { return GetChildren().Last().LastToken; } }
+    public virtual TokenTypes.Token FirstToken { get { return StartToken; } }
+    public virtual TokenTypes.Token LastToken { get { return EndToken; } }
 
     /// <summary>
     /// The keyword that opens the statement (class, enum, template...); by default its first token.
     /// </summary>
-    public virtual Token KeywordToken { get { return FirstToken; } }
+    public virtual TokenTypes.Token KeywordToken { get { return FirstToken; } }
 
     /// <summary>
     /// The name the statement declares; by default the last token before its terminator.
     /// </summary>
-    public virtual Token DeclaredName { get { return GetChildren().Any() ? GetChildren().Last().DeclaredName : FirstToken; } }
+    public virtual TokenTypes.Token DeclaredName { get { return GetChildren().Any() ? GetChildren().Last().DeclaredName : FirstToken; } }
+
+    /// <summary>
+    /// Whether the statement continues the line of the text before it, so that formatting leaves
+    /// its first token where it is instead of starting it on an indented line.
+    /// </summary>
+    protected virtual bool IsAttached { get { return false; } }
 
     public virtual IEnumerable<Statement2> GetChildren()
     {
@@ -41,6 +46,7 @@ public abstract class Statement2
     /// </summary>
     public virtual void Format(StatementFormattingSettings settings, int indentLevel, IWatchEditor writer)
     {
-        writer.SetIndex(FirstToken, indentLevel);
+        if (!IsAttached)
+            writer.SetIndex(FirstToken, indentLevel);
     }
 }

@@ -160,18 +160,18 @@ public class StatementReader : IDisposable
                 {
                     case "for":
                     case "while":
-                        return LoopParser.b(this);
+                        return LoopParser.Parse(this);
                     case "do":
-                        return DoWhileParser.a(this);
+                        return DoWhileParser.Parse(this);
                     case "switch":
-                        return SwitchParser.a(this);
+                        return SwitchParser.Parse(this);
                     case "if":
                         return IfElseChain.ParseIfElse(this);
                     case "break":
                     case "continue":
                     case "default":
                     case "case":
-                        FlowKeyword keyword = FlowKeyword.h(this);
+                        FlowKeyword keyword = FlowKeyword.ParseJump(this);
                         if (keyword == null)
                             return null;
                         bool collected = false;
@@ -206,7 +206,7 @@ public class StatementReader : IDisposable
                     case "namespace":
                         return NamespaceDeclaration.Parse(this);
                     case "try":
-                        return TryParser.e(this);
+                        return TryParser.Parse(this);
                     case "template":
                         return TemplateDeclaration.Parse(this);
                     case "throw":
@@ -346,7 +346,7 @@ public class StatementReader : IDisposable
                 return new GenericNode(first, following);
             }
 
-            if (BracketNode.f(following.e, context))
+            if (BracketNode.IsOpening(following.e, context))
                 return PostfixChainNode.ParseChain(this, node);
             return node;
         }
@@ -358,7 +358,7 @@ public class StatementReader : IDisposable
 
             if (CurrentToken.e.Length > 0 && Lexer.h(CurrentToken.e[0]))
             {
-                BracketNode bracket = BracketNode.h(this, context);
+                BracketNode bracket = BracketNode.Parse(this, context);
                 if (IsExhausted || CurrentToken.g.f != Lexer.TokenKind.k || Lexer.i(CurrentToken.e[0]) || bracket == null)
                     return bracket;
                 return PostfixChainNode.ParseChain(this, bracket);
@@ -370,7 +370,7 @@ public class StatementReader : IDisposable
 
         if (CurrentToken.g.f == Lexer.TokenKind.k && CurrentToken.e[0] == '<' && context == DeclarationContext.Template)
         {
-            BracketNode bracket = BracketNode.h(this, context);
+            BracketNode bracket = BracketNode.Parse(this, context);
             if (IsExhausted || CurrentToken.g.f != Lexer.TokenKind.k || Lexer.i(CurrentToken.e[0]) || bracket == null)
                 return bracket;
             return PostfixChainNode.ParseChain(this, bracket);
@@ -427,7 +427,7 @@ public class StatementReader : IDisposable
 
         internal bool TryCollect(FlowKeyword keyword)
         {
-            if ((flags & keyword.c) == 0)
+            if ((flags & keyword.Kind) == 0)
                 return false;
             keywords.Add(keyword);
             return true;

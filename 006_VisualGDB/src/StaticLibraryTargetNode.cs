@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using VisualGDB.CMakeClient.ProjectItems.SettingsObjects;
-using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
+using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
 using MeldeTia.Tools;
 using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
 
 internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 {
-	public StaticLibraryTargetNode(EspIdfProject project, CodeModel.Target target, bool isRoot = false) : base(project, target, isRoot)
+	public StaticLibraryTargetNode(EspIdfProject project, CMakeCodeModel.Target target, bool isRoot = false) : base(project, target, isRoot)
 	{
 		// Only component targets get the package icon; other static libraries keep the default.
 		if (target.type == PipelineTargetItem.ComponentTargetType)
@@ -67,7 +67,7 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 	{
 		base.PrependPseudoItems(ref items);
 		// Reference lists added by the base are removed from this node's children.
-		items = items.Where(t => !(t is CodeModel.ReferenceList));
+		items = items.Where(t => !(t is CMakeCodeModel.ReferenceList));
 	}
 
 	void IBuildTarget.RefreshBuildProperties()

@@ -1,4 +1,4 @@
-using CodeModel = CMakeServerClient.Message.Reply.CodeModel;
+using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
 using BuildTarget = BuildRequest3;
 
 internal class TargetNodeFactory : HandlerFactory
@@ -9,7 +9,7 @@ internal class TargetNodeFactory : HandlerFactory
 		EspIdfProject espProject = (EspIdfProject)project;
 		if (target != null)
 		{
-			CodeModel.Target cmakeTarget = target as CodeModel.Target;
+			CMakeCodeModel.Target cmakeTarget = target as CMakeCodeModel.Target;
 			if (cmakeTarget != null)
 			{
 				// CMake targets of any other type fall through to the base factory.

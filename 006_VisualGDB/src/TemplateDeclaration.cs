@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using CppEngine.Statements;
-using Token = TokenTypes.Token;
 
 /// <summary>
 /// "template &lt;args&gt;" wrapper around one inner statement; its end is the inner statement's
@@ -8,21 +7,21 @@ using Token = TokenTypes.Token;
 /// </summary>
 public class TemplateDeclaration : Statement2
 {
-    public TemplateDeclaration(Token startToken, BracketNode arglist, Statement2 statement)
+    public TemplateDeclaration(TokenTypes.Token startToken, BracketNode arglist, Statement2 statement)
     {
         this.templateToken = startToken;
         this.Statement = statement;
         this.TemplateArgs = arglist;
     }
 
-    public override Token KeywordToken
+    public override TokenTypes.Token KeywordToken
     {
         get
         {
             return templateToken;
         }
     }
-    public override Token EndToken
+    public override TokenTypes.Token EndToken
     {
         get
         {
@@ -46,7 +45,7 @@ public class TemplateDeclaration : Statement2
         else if (p.CurrentToken.Text != "template")
             throw new ParseException(p.CurrentToken, "Expected a 'template' keyword");
 
-        Token t = p.CurrentToken;
+        TokenTypes.Token t = p.CurrentToken;
         if (!p.Advance())
         {
             return null;
@@ -82,7 +81,7 @@ public class TemplateDeclaration : Statement2
             TemplateArgs.Format(this, null, s, indentation, w);
     }
 
-    private Token templateToken;
+    private TokenTypes.Token templateToken;
     private BracketNode TemplateArgs;
     private Statement2 Statement;
 }

@@ -2,24 +2,23 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using CppEngine.Statements;
-using Token = TokenTypes.Token;
 
 /// <summary>
 /// Run of raw tokens grouped as one statement and left with only base formatting.
 /// </summary>
 public class TokenSequence : Statement2
 {
-    public TokenSequence(List<Token> tokens)
+    public TokenSequence(List<TokenTypes.Token> tokens)
     {
         this.tokens = tokens;
     }
 
-    public override Token StartToken { 
+    public override TokenTypes.Token StartToken { 
         // First and Last throw on an empty list; Parse always puts the current token in the list,
         // so it is never empty.
         get { return tokens.First(); } 
     }
-    public override Token EndToken { get { return tokens.Last(); } }
+    public override TokenTypes.Token EndToken { get { return tokens.Last(); } }
 
     public override IEnumerable<Statement2> GetChildren()
     {
@@ -28,7 +27,7 @@ public class TokenSequence : Statement2
 
     public static TokenSequence Parse(StatementReader p)
     {
-        List<Token> tokens = new List<Token>() { p.CurrentToken };
+        List<TokenTypes.Token> tokens = new List<TokenTypes.Token>() { p.CurrentToken };
 
         while (true)
         {
@@ -54,5 +53,5 @@ public class TokenSequence : Statement2
         base.Format(s, indentation, w);
     }
 
-    private List<Token> tokens;
+    private List<TokenTypes.Token> tokens;
 }

@@ -15,6 +15,18 @@ public static class TokenTypes
         public Lexer.JsonToken g;
         // Line holding the token; null for tokens without position data
         public Line h;
+        // Whether a line break stands between this token and the one before it
+        public bool NewLineBefore;
+
+        public string Text => e;
+        public Lexer.JsonToken Symbol => g;
+        public Line Line => h;
+        public Line PhysicalLine => h;
+
+        /// <summary>
+        /// False for the default value, which stands for a missing token.
+        /// </summary>
+        public bool IsAssigned => e != null;
     }
 
     public class Line

@@ -1,19 +1,18 @@
 using System.Collections.Generic;
 using CppEngine.Statements;
-using Token = TokenTypes.Token;
 
 public class TypeDeclaration : Statement2
 {
     #region Construction
 
     public TypeDeclaration(
-        Token startToken,
+        TokenTypes.Token startToken,
         ExpressionPart typeSpecifier,
         BlockStatement classBody,
         ExpressionPart declarators,
-        Token endToken,
+        TokenTypes.Token endToken,
         ExpressionPart inheritanceList,
-        Token colon)
+        TokenTypes.Token colon)
     {
         this.classToken = startToken;
         this.typeSpecifier = typeSpecifier;
@@ -34,8 +33,8 @@ public class TypeDeclaration : Statement2
     /// </summary>
     internal static TypeDeclaration Parse(StatementReader p)
     {
-        Token classToken = p.CurrentToken;
-        Token colon = default(Token);
+        TokenTypes.Token classToken = p.CurrentToken;
+        TokenTypes.Token colon = default(TokenTypes.Token);
         ExpressionPart inheritance = null;
         if (!p.Advance())
         {
@@ -58,7 +57,7 @@ public class TypeDeclaration : Statement2
                 return null;
         }
 
-        Token end;
+        TokenTypes.Token end;
         if (p.CurrentToken.Text == ";")
         {
             end = p.CurrentToken;
@@ -96,9 +95,9 @@ public class TypeDeclaration : Statement2
 
     #region Interface
 
-    public override Token KeywordToken { get { return classToken; } }
+    public override TokenTypes.Token KeywordToken { get { return classToken; } }
 
-    public override Token EndToken { get { return endToken; } }
+    public override TokenTypes.Token EndToken { get { return endToken; } }
 
     public override IEnumerable<Statement2> GetChildren()
     {
@@ -156,11 +155,11 @@ public class TypeDeclaration : Statement2
 
     #endregion
 
-    private Token classToken;
+    private TokenTypes.Token classToken;
     private ExpressionPart typeSpecifier;
     private BlockStatement body;
     private ExpressionPart declarators;
-    private Token endToken;
+    private TokenTypes.Token endToken;
     private ExpressionPart inheritance;
-    private Token colon;
+    private TokenTypes.Token colon;
 }

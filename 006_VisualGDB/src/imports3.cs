@@ -11,6 +11,9 @@ using MeldeTia.Tools;
 
 public partial class NamespaceDeclaration:Statement2
 {
+	TokenTypes.Token startToken;
+	ExpressionPart nameExpression;
+	BlockStatement body;
 	public NamespaceDeclaration(TokenTypes.Token b,ExpressionPart c,BlockStatement a)
 	{
 		this.startToken=b;
@@ -60,9 +63,9 @@ public partial class NamespaceDeclaration:Statement2
 	{
 		yield return body;
 	}
-	public override void FormatNamespace(CppEngine.Statements.StatementFormattingSettings b,int a,IWatchEditor c)
+	public override void Format(CppEngine.Statements.StatementFormattingSettings b,int a,IWatchEditor c)
 	{
-		base.FormatNamespace(b,a,c);
+		base.Format(b,a,c);
 		if(body!=null)
 		{
 			// The Out layout chooses the "new namespaces" newline setting; the indent amount is 1
