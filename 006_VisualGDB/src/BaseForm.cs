@@ -40,6 +40,13 @@ public class BaseForm : FormBase
 		set { _OKButton.Enabled = value; }
 	}
 
+	/// <summary>Caption of the OK button, for dialogs whose accepting action has its own name.</summary>
+	public string SaveButtonText
+	{
+		get { return _OKButton.Text; }
+		set { _OKButton.Text = value; }
+	}
+
 	/// <summary>The bottom panel that holds OK and Cancel; derived forms may put a status line in it.</summary>
 	protected Panel GetButtonPanel() => _ButtonPanel;
 

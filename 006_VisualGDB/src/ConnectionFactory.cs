@@ -39,7 +39,7 @@ public partial class ConnectionFactory : IDisposable, IPathMapper
 
     readonly ConnectionStore connectionStore;
     public ConnectionStore ConnectionStore => connectionStore;
-    public readonly SharedFolderManager ConnectionCallbacks;
+    public readonly SharedFolderManager PathMapper;
     public readonly FileAttributeSetter DravidorSync;
 
     System.Threading.Thread CallerThread, ServiceWatchdogThread;
@@ -229,7 +229,7 @@ public partial class ConnectionFactory : IDisposable, IPathMapper
 
         var settingsDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VisualGDB\\SSHConnections");
         connectionStore = new ConnectionStore(settingsDir);
-        ConnectionCallbacks = new SharedFolderManager(this);
+        PathMapper = new SharedFolderManager(this);
 
         // When false, the service starts later through EnsureServiceRunning or
         // ScheduleReconnectCallback.

@@ -8,4 +8,13 @@ using System.Windows.Forms;
 public class DialogException : Exception
 {
     public readonly DialogResult Result;
+
+    /// <summary>
+    /// The message and inner exception come from the failure that made the dialog appear.
+    /// </summary>
+    public DialogException(DialogResult result, Exception inner)
+        : base(inner?.Message ?? result.ToString(), inner)
+    {
+        Result = result;
+    }
 }

@@ -57,9 +57,9 @@ public class PageSearchBox : DpiAwareUserControl
     private CueTextBox ctxtSearch;
 
     /// <summary>Raised when a search is requested</summary>
-    public new event EventHandler ScaleMode
+    public event EventHandler SearchControlsRequested
     {
-        // Handlers added through ScaleMode are stored in SearchInternal, which OnSearchRequested
+        // Handlers added through SearchControlsRequested are stored in SearchInternal, which OnSearchRequested
         // raises.
         add { SearchInternal += value; }
         remove { SearchInternal -= value; }

@@ -369,9 +369,9 @@ public class SamplingProfiler : IProfilerHost, IBufferWriter, IDisposable
 
 	void OnBeforeStop(GdbSession session, StopEvent stopEvent)
 	{
-		if (stopEvent.StopReason != GDBProxy.AllStopReasonCode.FromBreakpoint || stopEvent.Payload != this) return;
+		if (stopEvent.StopReason != GDBController.KnownStopReason.Breakpoint || stopEvent.Payload != this) return;
 
-		var scope = stopEvent.Frame.Fork(true);
+		var scope = stopEvent.Frame.Begin(true);
 
 		// Variables are set on another thread while the forked frame scope keeps the target
 		// stopped. Errors are swallowed, so profiling silently stays unconfigured.

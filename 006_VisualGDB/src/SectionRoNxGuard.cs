@@ -21,7 +21,7 @@ class SectionRoNxGuard : IDisposable
 
 	void OnAfterStop(GdbSession session, StopEvent e)
 	{
-		if (e.Origin?.Thread == null)
+		if (e.Origin?.GetResult("thread-id") == null)
 			return;
 		// The work runs on a separate thread, which keeps the stop handler from blocking while it
 		// issues debugger commands.

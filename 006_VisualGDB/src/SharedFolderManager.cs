@@ -859,7 +859,7 @@ public class SharedFolderManager
 			SharedWindowsFolder existing = null;
 			if (localPath != null)
 			{
-				foreach (var win in _services.ConnectionCallbacks.SharedWindowsFolders)
+				foreach (var win in _services.PathMapper.SharedWindowsFolders)
 				{
 					// This is a plain prefix test, so "C:\src2" also matches a share at "C:\src".
 					// Each match is offered to the user until one is accepted.

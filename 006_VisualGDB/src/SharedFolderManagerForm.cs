@@ -270,9 +270,9 @@ public class SharedFolderManagerForm : BaseForm2
             {
                 // The folder is passed to SaveSharedUnixFolder before the null check. A row is
                 // added only when NewSambaFolder is not null.
-                m_Settings.SaveSharedUnixFolder(dlg.NewSambaFolder);
-                if (dlg.NewSambaFolder != null)
-                    AddSharedLinuxFolder(dlg.NewSambaFolder);
+                m_Settings.SaveSharedUnixFolder(dlg.MountEntry);
+                if (dlg.MountEntry != null)
+                    AddSharedLinuxFolder(dlg.MountEntry);
                 RefreshMountedFolderStatus();
             }
             catch (Exception ex)
