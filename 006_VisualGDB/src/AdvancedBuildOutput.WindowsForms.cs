@@ -272,7 +272,7 @@ internal class BuildLogOutputView : ConsoleTextOperations
 	{
 		try
 		{
-			HostHelpers.AppServices.ProjectRegistry?.OpenFileInVisualStudio(loc.File, loc.Position.Line, loc.Position.CharOffset, ExportFlags.Default);
+			HostHelpers.AppServices.ProjectRegistry?.OpenFile(loc.File, loc.Position.Line, loc.Position.CharOffset, ExportFlags.Default);
 		}
 		catch (Exception exc)
 		{

@@ -394,7 +394,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         conext.NotifyFormatted("Successfully " + action + " the file to " + outputFile, OutputLineType.Raw);
         if (conext.DefaultHostContext.IsLocal)
         {
-            HostHelpers.DefaultContext.ProjectRegistry?.OpenLocalDocument(PathUtils.GetShortWindowsPath(outputFile), -1, -1, ExportFlags.Active);
+            HostHelpers.DefaultContext.ProjectRegistry?.OpenFile(PathUtils.GetShortWindowsPath(outputFile), -1, -1, ExportFlags.Active);
         }
         else
         {
@@ -404,7 +404,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             string localOutput = Path.Combine(conext.LocalFilesystemBaseDirectory, PathHelper.GetFileName(outputFile));
             if(!conext.DefaultHostContext.TryDownload(outputFile, localOutput, out var error, null))
                 throw new Exception(error);
-            HostHelpers.DefaultContext.ProjectRegistry?.OpenLocalDocument(PathUtils.GetShortWindowsPath(localOutput), -1, -1, ExportFlags.Active);
+            HostHelpers.DefaultContext.ProjectRegistry?.OpenFile(PathUtils.GetShortWindowsPath(localOutput), -1, -1, ExportFlags.Active);
         }
     }
 

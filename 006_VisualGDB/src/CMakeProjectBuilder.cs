@@ -295,7 +295,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 			{
 				// Missing packages, including cmake, are installed before probing so that the
 				// "cmake --version" check below can succeed.
-				var packages = new TestableLinuxPackage[] { LinuxPackages.n, new TestableLinuxPackage { UserFriendlyName = "CMake", DefaultPackageName = "cmake", BinaryToCheck = "cmake" } };
+				var packages = new TestableLinuxPackage[] { LinuxPackages.BuildEssential, new TestableLinuxPackage { UserFriendlyName = "CMake", DefaultPackageName = "cmake", BinaryToCheck = "cmake" } };
 				var installer = new PackageInstaller(buildHost.RemoteSettings, HostHelpers.AppServices.HostConnectionFactory);
 				installer.InstallMissingPackages(packages, dispatcher);
 			}

@@ -830,6 +830,43 @@ public class ConnectShareDialog : BaseForm
 		UpdateDescription ();
 	}
 
+	/// <summary>
+	/// Preselects how the share is reached from Windows for a path under it: a path on a drive
+	/// letter selects that network drive, and a UNC path (\\host\share\...) selects the existing
+	/// share of that name.
+	/// </summary>
+	public void SelectByWindowsPath (string windowsPath)
+	{
+		if (string.IsNullOrEmpty (windowsPath))
+			return;
+		if (windowsPath.Length >= 2 && windowsPath[1] == ':' && char.IsLetter (windowsPath[0]))
+		{
+			string drive = char.ToUpper (windowsPath[0]) + ":";
+			rbMountToDrive.Checked = true;
+			// The drive of an existing mount is in use, so the list of free drives lacks it.
+			int index = cbMountDrive.Items.IndexOf (drive);
+			if (index < 0)
+				index = cbMountDrive.Items.Add (drive);
+			cbMountDrive.SelectedIndex = index;
+		}
+		else if (windowsPath.StartsWith (@"\\"))
+		{
+			rbUseUNCPaths.Checked = true;
+			string[] parts = windowsPath.Substring (2).Split ('\\');
+			if (parts.Length < 2)
+				return;
+			for (int i = 0; i < cbSambaFolders.Items.Count; i++)
+			{
+				if ((cbSambaFolders.Items[i] as ShareEntry)?.ShareName?.Equals (parts[1], StringComparison.InvariantCultureIgnoreCase) == true)
+				{
+					rbExistingSambaFolder.Checked = true;
+					cbSambaFolders.SelectedIndex = i;
+					break;
+				}
+			}
+		}
+	}
+
 	protected override void Dispose (bool disposing)
 	{
 		if (disposing && components != null)

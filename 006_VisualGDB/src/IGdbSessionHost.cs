@@ -37,9 +37,10 @@ public interface IGdbSessionHost {
     IProjectConfiguration FindFile(string path);
     IProjectConfiguration FindDirectory(string path);
     /// <summary>
-    /// A line or column of -1 is the default when no position is given.
+    /// Opens a document in the editor at a position; a line or column of -1 is the default when
+    /// no position is given.
     /// </summary>
-    IKeyValueStore Lookup(string name, int line = -1, int column = -1, ExportFlags flags = ExportFlags.Default);
+    IKeyValueStore OpenFile(string path, int line = -1, int column = -1, ExportFlags flags = ExportFlags.Default);
     void SelectFrame(int index);
     /// <summary>
     /// The address and scalar type let the watch read memory directly.

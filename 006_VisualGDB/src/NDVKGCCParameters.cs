@@ -58,7 +58,7 @@ class KernelGccSpecsDetector
 	public DetectionResult DetectCompilerSpecs(IBuildTask task)
 	{
 		PackageInstaller installer = new PackageInstaller(Host.RemoteSettings, HostHelpers.AppServices.HostConnectionFactory);
-		TestableLinuxPackage[] neededPackages = new TestableLinuxPackage[] { LinuxPackages.KernelModulePackage, LinuxPackages.GccPackage };
+		TestableLinuxPackage[] neededPackages = new TestableLinuxPackage[] { LinuxPackages.KernelModulePackage, LinuxPackages.GCC };
 		installer.InstallMissingPackages(neededPackages, task);
 		task.ReportTaskCompletion(true);  //Alert 0
 

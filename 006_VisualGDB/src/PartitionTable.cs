@@ -300,7 +300,7 @@ class PartitionTable
             int index = 0;
             // The file is reread on every edit, so lines changed outside this class are parsed
             // fresh rather than taken from CsvEntry.
-            IKeyValueStore store = HostHelpers.AppServices.ProjectRegistry.OpenTextFile(Table.CsvPath, -1, -1, ExportFlags.Default);
+            IKeyValueStore store = HostHelpers.AppServices.ProjectRegistry.OpenFile(Table.CsvPath, -1, -1, ExportFlags.Default);
             string[] csvLines = store.ListNames();
             for (int i = 0; i < csvLines.Length; i++)
             {

@@ -644,7 +644,7 @@ public class SharedFolderManager
 	{
 		using (var connection = _services.OpenTarget(settings, AccessFlags8.None, null))
 			return HostHelpers.AppServices.ExecuteSafe<bool>(
-				new IOperationCallback<bool>(progress => VerifyMapping(connection, localPath, hostPath, new OutputLineHandler2(new OutputCapture(progress).SimpleReceive), progress)),
+				new IOperationCallback<bool>(progress => VerifyMapping(connection, localPath, hostPath, new OutputLineHandler2(new OutputCapture(progress).AppendLine), progress)),
 				"Checking directory mapping", 0, TestingStages);
 	}
 
@@ -877,7 +877,7 @@ public class SharedFolderManager
 			if (existing == null)
 			{
 				var dlg = new NewSharedFolderForm(localPath);
-				if (dlg.ShowModalDialog() != DialogResult.OK)
+				if (dlg.ShowModal() != DialogResult.OK)
 					return false;
 				existing = dlg.SelectedFolder;
 				AddSharedFolder(existing);
@@ -886,7 +886,7 @@ public class SharedFolderManager
 				var cfg = new NewMountPointForm(existing, this);
 				cfg.RemoteMachineName = hostSettings.HostName;
 				cfg.HostSettings = hostSettings;
-				if (cfg.ShowModalDialog() != DialogResult.OK)
+				if (cfg.ShowModal() != DialogResult.OK)
 					return false;
 
 				AddMountedFolder(cfg.HostName, existing.ShareName, cfg.MountPoint, cfg.HostAddress);
@@ -905,12 +905,12 @@ public class SharedFolderManager
 		try
 		{
 			var dlg = new ConnectShareDialog(this);
-			dlg.hostName = hostSettings.HostName;
-			dlg.hostSettings = hostSettings;
+			dlg.RemoteMachineName = hostSettings.HostName;
+			dlg.RemoteHost = hostSettings;
 			dlg.SelectByWindowsPath(localPath);
-			if (dlg.ShowModalDialog() != DialogResult.OK)
+			if (dlg.ShowModal() != DialogResult.OK)
 				return false;
-			SaveSharedUnixFolder(dlg.Result);
+			SaveSharedUnixFolder(dlg.MountEntry);
 			return true;
 		}
 		catch (Exception ex)

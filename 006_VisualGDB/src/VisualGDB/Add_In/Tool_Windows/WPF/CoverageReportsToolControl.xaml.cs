@@ -582,7 +582,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 									Header = "Failed to create profiling report",
 									Details = "VisualKernel failed to create a coverage report using gcov",
 									LinkText = "View the code coverage log for more details on the problem",
-									LinkAction = () => HostHelpers.AppServices.ProjectRegistry.OpenDocument(Path.ChangeExtension(value.Path, "log"), -1, -1, ExportFlags.ForceTextEditor),
+									LinkAction = () => HostHelpers.AppServices.ProjectRegistry.OpenFile(Path.ChangeExtension(value.Path, "log"), -1, -1, ExportFlags.ForceTextEditor),
 								};
 							else
 								ErrorReport = null;
@@ -697,7 +697,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				try
 				{
 					if (File.Exists(declaringFile))
-						HostHelpers.AppServices.ProjectRegistry.OpenDocument(Path.GetFullPath(declaringFile), declaringLine + 1, -1, ExportFlags.ForceTextEditor);
+						HostHelpers.AppServices.ProjectRegistry.OpenFile(Path.GetFullPath(declaringFile), declaringLine + 1, -1, ExportFlags.ForceTextEditor);
 				}
 				catch (Exception ex)
 				{

@@ -341,7 +341,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				{
 					// Missing files are silently ignored rather than reported.
 					if(path != null && File.Exists(path))
-						HostHelpers.AppServices.ProjectRegistry?.OpenFileInCodeEditor(path, -1, -1, ExportFlags.None);
+						HostHelpers.AppServices.ProjectRegistry?.OpenFile(path, -1, -1, ExportFlags.None);
 				}
 				catch(Exception ex)
 				{

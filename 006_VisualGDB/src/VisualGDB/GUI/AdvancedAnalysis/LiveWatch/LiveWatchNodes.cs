@@ -614,7 +614,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
             public void GoToDefinition()
             {
                 if (_Location.File != null)
-                    HostHelpers.AppServices.ProjectRegistry.Lookup(_Location.File, _Location.ZeroBasedLine, -1, ExportFlags.TextOnly);
+                    HostHelpers.AppServices.ProjectRegistry.OpenFile(_Location.File, _Location.ZeroBasedLine, -1, ExportFlags.TextOnly);
             }
 
             public bool MatchesSourceFile(string fn)
@@ -1087,7 +1087,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
             {
                 var loc = _PinnedVariable.SourceLocation;
                 if (loc.File != null)
-                    HostHelpers.AppServices.ProjectRegistry.Lookup(loc.File, loc.Line, -1, ExportFlags.TextOnly);
+                    HostHelpers.AppServices.ProjectRegistry.OpenFile(loc.File, loc.Line, -1, ExportFlags.TextOnly);
             }
 
             public void GoToMemory()
