@@ -53,7 +53,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                 _Project = ctx2.First?.GetProject() as ProjectBase;
                 try
                 {
-                    PendingChanges config = ctx?.Configuration?.Payload as PendingChanges;
+                    CMakeToolchainSettings config = ctx?.Configuration?.Payload as CMakeToolchainSettings;
                     // Suppresses change tracking while fields are assigned; the finally block
                     // clears it and resets every changed flag, so loading never counts as a user
                     // edit.
@@ -65,9 +65,9 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         string text;
                         // A pending MainTargetOverride takes precedence over the saved main
                         // target.
-                        if (config != null && config.MainTargetOverride.HasValue)
+                        if (config != null && config.OptionalRevision.HasValue)
                         {
-                            text = config.MainCMakeTarget;
+                            text = config.SettingsFile;
                         }
                         else
                         {
@@ -127,7 +127,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         CommonLibraryDirectories = array2;
                         CommonCFLAGS = target.CommonFlags.CCommon_FLAGS;
                         CommonCXXFLAGS = target.CommonFlags.CXX_FLAGS_Raw;
-                        ConfigurationType = (config?.ConfigurationType ?? _Tool.BuildSettings.ConfigurationType);
+                        ConfigurationType = (config?.BuildType ?? _Tool.BuildSettings.ConfigurationType);
                     }
                     // Sysroot synchronization applies only to Linux toolchains without a valid
                     // primary host.

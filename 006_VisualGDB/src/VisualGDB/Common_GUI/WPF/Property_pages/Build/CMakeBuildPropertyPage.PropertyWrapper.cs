@@ -31,7 +31,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                     if (settings == null)
                         return;
 
-                    UpdateToolchainList(pendingChanges as PendingChanges);
+                    UpdateToolchainList(pendingChanges as CMakeToolchainSettings);
                     MakeCommand = settings.MakeCommandTemplate;
                     CMakeCommand = settings.CMakeCommand;
                     CleanMode = settings.CMakeCleanMode;

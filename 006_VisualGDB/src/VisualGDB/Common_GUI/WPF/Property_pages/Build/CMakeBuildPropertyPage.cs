@@ -21,7 +21,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build {
 					if (!_SettingsImportInProgress && MakeCommand != null) {
 						string command = null, arguments = "", buildSystemName = null;
 						switch (value) {
-							case KnownBuildSubsystem.Make:
+							case KnownBuildSubsystem.UnixMake:
 							case KnownBuildSubsystem.MinGWMake:
 								command = "$(ToolchainMake)";
 								arguments = "$(ToolchainMakeArgs)";
@@ -208,7 +208,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build {
 				// target creates its settings entry if none exists, and then loads that entry into
 				// the page.
 				set { _SelectedTarget = value;  string selected = value; if (selected == AutoTargetWrapperText) selected = null;
-					SettingsModels.TargetSettings tgt = _Tool.GetOrAddTarget(selected);
+					BuildFlagTypes.CMakeOptions tgt = _Tool.GetOrAddTarget(selected);
 					LoadTargetSettings(tgt);
 					OnSettingsPropertyChanged(nameof(SelectedTarget));
 					// Target-level fields are marked dirty here and in the setters below, so they
@@ -286,7 +286,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build {
 					// fields reloaded from cfg are also tracked for saving.
 					_CfgFlagsChanged = true;
 
-					SettingsModels.ConfigurationSettings cfg = _Tool.GetOrAddConfiguration(value);
+					BuildFlagTypes.CMakeArgumentList cfg = _Tool.GetOrAddConfiguration(value);
 					LoadConfigSettings(cfg);
 				} 
 			}

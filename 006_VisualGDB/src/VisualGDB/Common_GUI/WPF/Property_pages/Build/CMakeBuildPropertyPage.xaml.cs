@@ -89,7 +89,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 					// invalidate toolchain-dependent settings below.
 					if (!IsESPIDFProject)
 					{
-						var toolchainChanges = ectx.GetPendingChangesObject<PendingChanges>();
+						var toolchainChanges = ectx.GetPendingChangesObject<CMakeToolchainSettings>();
 						toolchainChanges.Toolchain = SelectedToolchain;
 						// Key is read back from the pending object just assigned, so it always
 						// matches the toolchain queued for the change.
@@ -123,7 +123,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 				{
 					if (_TargetFlagsChanged)
 					{
-						var pending = ectx.GetPendingChangesObject<PendingChanges>();
+						var pending = ectx.GetPendingChangesObject<CMakeToolchainSettings>();
 						// The auto-target placeholder text maps to null, meaning no explicit main
 						// target is recorded.
 						var target = SelectedTarget == AutoTargetWrapperText ? null : SelectedTarget;
@@ -144,7 +144,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 						// Linker flags are built in a fixed order: directories as -L, then
 						// libraries as -l, then extra inputs. For example, dirs {"x"} and names
 						// {"m"} give "-L<prefix>x", "-lm", followed by the inputs.
-						pending.OptionalRevision = new SettingsModels.TargetSettings
+						pending.OptionalRevision = new BuildFlagTypes.CMakeOptions
 						{
 							LinkerFlags = CollectionUtilities.ToArray(CollectionUtilities.Concat(
 								CollectionUtilities.SelectToArray(libraryDirs, d => "-L" + d),
@@ -156,10 +156,10 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
 					if (_CfgFlagsChanged)
 					{
-						var pending = ectx.GetPendingChangesObject<PendingChanges>();
+						var pending = ectx.GetPendingChangesObject<CMakeToolchainSettings>();
 						b.ConfigurationType = ConfigurationType;
 						pending.BuildType = ConfigurationType;
-						pending.Configuration = new SettingsModels.ConfigurationSettings
+						pending.Configuration = new BuildFlagTypes.CMakeArgumentList
 						{
 							CFlags = string.Join(" ", (PreprocessorMacros ?? new string[0]).Select(m => "-D" + m).PrependSlow(CFLAGS).Where(s => !string.IsNullOrEmpty(s)).ToArray()),
 							CXXFlags = string.Join(" ", (PreprocessorMacros ?? new string[0]).Select(m => "-D" + m).PrependSlow(CXXFLAGS).Where(s => !string.IsNullOrEmpty(s)).ToArray()),
@@ -169,7 +169,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
 					if (_CommonFlagsChanged)
 					{
-						var pending = ectx.GetPendingChangesObject<PendingChanges>();
+						var pending = ectx.GetPendingChangesObject<CMakeToolchainSettings>();
 						var commonLibraryDirs = CommonLibraryDirectories;
 						// Unlike the per-target list, this list may be null, and it is then saved
 						// as an empty linker flag string.
@@ -182,7 +182,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 							}
 						}
 
-						pending.OptionalPlatform = new SettingsModels.CMakeCommandInfo
+						pending.OptionalPlatform = new BuildFlagTypes.CMakeCommandInfo
 						{
 							CFlags = CommonCFLAGS,
 							CXXFlags = CommonCXXFLAGS,
