@@ -1108,6 +1108,10 @@ public enum Mode : int
 {
     Normal = 0,
     Alternate = 1,
+    // The tracing tool windows that a ToolWindowActivationArgs can ask for.
+    Tracepoints = 2,
+    TraceData = 3,
+    TracedData = 4,
 }
 
 /// <summary>

@@ -567,6 +567,15 @@ class MessageDialogs
 		return msg;
 	}
 
+	/// <summary>
+	/// Records an exception in the error log without showing anything, for failures in background
+	/// work and drawing code where a dialog would interrupt the user.
+	/// </summary>
+	public static void LogError(Exception ex)
+	{
+		Logger.ErrorLog.LogException(ex, GetErrorMessage(ex));
+	}
+
 	public static void ReportError(Exception ex)
 	{
 		HandleFileException(ex, false);

@@ -23,9 +23,17 @@ namespace BSPEngine
 
 		public override string ToString() => Name ?? UniqueID;
 
+		/// <summary>
+		/// The text the setting's variable gets when the user has not chosen a value; null when
+		/// the entry has none.
+		/// </summary>
+		public abstract string GetDefaultValue();
+
 		public class String : PropertyEntry
 		{
 			public string DefaultValue;
+
+			public override string GetDefaultValue() => DefaultValue;
 		}
 
 		public class Integral : PropertyEntry
@@ -33,6 +41,8 @@ namespace BSPEngine
 			public int DefaultValue;
 			public int MinValue;
 			public int MaxValue;
+
+			public override string GetDefaultValue() => DefaultValue.ToString();
 		}
 
 		/// <summary>
@@ -43,6 +53,8 @@ namespace BSPEngine
 			public bool DefaultValue;
 			public string ValueForTrue;
 			public string ValueForFalse;
+
+			public override string GetDefaultValue() => DefaultValue ? ValueForTrue : ValueForFalse;
 		}
 
 		/// <summary>
@@ -61,6 +73,17 @@ namespace BSPEngine
 			public Suggestion[] SuggestionList;
 			public int DefaultEntryIndex;
 			public bool AllowFreeEntry;
+
+			/// <summary>
+			/// The internal value of the suggestion at DefaultEntryIndex; null when the index is
+			/// outside the list.
+			/// </summary>
+			public override string GetDefaultValue()
+			{
+				if (SuggestionList == null || DefaultEntryIndex < 0 || DefaultEntryIndex >= SuggestionList.Length)
+					return null;
+				return SuggestionList[DefaultEntryIndex]?.InternalValue;
+			}
 		}
 	}
 }

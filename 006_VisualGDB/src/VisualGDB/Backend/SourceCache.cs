@@ -114,7 +114,7 @@ namespace VisualGDB.Backend
         if (KnownFiles.TryGetValue(fn, out oldEntry) && newEntry.LastWriteTime == oldEntry.LastWriteTime && newEntry.LastKnownSize == oldEntry.LastKnownSize)
           return true;
 
-        if (outputLineHandler != null && VerboseOutputFlags.DebugFileTransfer)
+        if (outputLineHandler != null && DebugOutputFlags.IsVerbose)
         {
           if (oldEntry == null)
             outputLineHandler(string.Format("\t{0} was previously not transferred and will be transferred now", fn), OutputMessageKind.Debug);

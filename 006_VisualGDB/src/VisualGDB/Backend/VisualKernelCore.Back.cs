@@ -43,7 +43,7 @@ public SettingTextSuggestion(RemoteDirectoryReader.StatEntry info)
 {
 // Sort order 0 places remote entries before variables (1) and environment variables (2).
 SortOrder = 0;
-Icon = info.Kind == RemoteDirectoryReader.EntryKind.Directory ? SettingTextSuggestionType.Directory : SettingTextSuggestionType.Host;
+Icon = info.Kind == RemoteDirectoryReader.EntryKind.Directory ? SettingTextSuggestionType.Folder : SettingTextSuggestionType.File;
 DisplayText = RawValue = info.Name;
 }
 }

@@ -35,7 +35,7 @@ namespace VisualTTY.Backend
 
 			_BackgroundSessionInitiator.ConnectionProgress += new ConnectionProgressHandler(backgroundSessionInitiator1_ConnectionProgress);
 			_BackgroundSessionInitiator.SessionCreated += new SessionCreatedHandler(backgroundSessionInitiator1_SessionCreated);
-			_BackgroundSessionInitiator.GetProxyCredentialsFromUser += new ExceptionHandler(backgroundSessionInitiator1_ProxyAuthRequest);
+			_BackgroundSessionInitiator.GetProxyCredentialsFromUser += new BackgroundSessionInitiator.ExceptionHandler(backgroundSessionInitiator1_ProxyAuthRequest);
 
 			Customization = customization;
 			if (customization?.VMNameText != null)

@@ -229,7 +229,7 @@ namespace VisualGDB.Backend.NewToolchainEngine
 					HostHelpers.RunWithProgress(
 						() =>
 						{
-							FileHelper.DeleteFiles(Location, PackageDownloader.AllFilesMask, false);
+							FileHelper.DeleteFiles(Location, null, false);
 						},
 						"Removing Toolchain Directory", "Removing directory " + Location + ".", true, null);
 				}

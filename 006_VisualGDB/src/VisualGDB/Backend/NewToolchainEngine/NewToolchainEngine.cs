@@ -47,7 +47,7 @@ namespace VisualGDB.Backend.NewToolchainEngine
 
         public bool IsDeletable => false;
 
-        public string Name => Provider.Importer.ProviderName;
+        public string Name => Provider.Importer.Name;
 
         public string LocationHint
         {

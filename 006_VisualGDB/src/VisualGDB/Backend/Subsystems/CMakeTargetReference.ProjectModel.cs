@@ -7,7 +7,7 @@ namespace VisualGDB.Backend.Subsystems
 			Name = relatedTarget.Info?.name;
 			// Location comes from the session backtrace, not from relatedTarget.Info, so it can be
 			// set even when Name is null.
-			Location = relatedTarget.Session.BacktraceData.Entry;
+			Location = relatedTarget.Session.Definition.Target;
 		}
 	}
 }

@@ -826,7 +826,7 @@ namespace VisualGDB.Common_GUI.WPF
                     RemoteHostSettings val = GDBHost;
                     if (_Context?.CommandTransformer != null)
                     {
-                        RemoteHostSettings mappedHost = _Context.CommandTransformer.MapHost(GDBHost);
+                        RemoteHostSettings mappedHost = _Context.CommandTransformer.ExpandVariables(GDBHost);
                         val = mappedHost;
                     }
                     if (RemoteHostSettings.IsValid(val))

@@ -94,7 +94,7 @@ namespace VisualGDB.Common_GUI.WPF
 								var context = TryFindResource("DravidorProjectContextProvider") as IProjectContextSource;
 								var variables = ((ProjectContext4)context?.GetMostRecentProjectContext())?.CommandTransformer;
 
-								rhs = variables?.ExpandRemoteHostSettings(rhs) ?? rhs;
+								rhs = variables?.ExpandVariables(rhs) ?? rhs;
 							}
 							catch (Exception ex)
 							{
@@ -446,13 +446,13 @@ namespace VisualGDB.Common_GUI.WPF
 
 				// Variables are expanded on both paths before checking. If either path is empty
 				// after expansion, the method throws an exception instead of testing.
-				var effectiveLocal = variables?.ExpandString(GetEffectiveLocalPath(false)) ?? GetEffectiveLocalPath(false);
-				var effectiveRemote = variables?.ExpandString(RemotePath) ?? RemotePath;
+				var effectiveLocal = variables?.ExpandVariables(GetEffectiveLocalPath(false)) ?? GetEffectiveLocalPath(false);
+				var effectiveRemote = variables?.ExpandVariables(RemotePath) ?? RemotePath;
 
 				if (string.IsNullOrEmpty(effectiveLocal) || string.IsNullOrEmpty(effectiveRemote))
 					throw new Exception("Incomplete settings. Please fix them first.");
 
-				bool success = HostHelpers.AppServices.HostConnectionFactory.PathMapper.AreLocalAndRemoteFoldersEquivalent(variables?.ExpandRemoteHostSettings(_RemoteHost) ?? _RemoteHost, effectiveLocal, effectiveRemote, (s, t) => details.Add(s));
+				bool success = HostHelpers.AppServices.HostConnectionFactory.PathMapper.AreLocalAndRemoteFoldersEquivalent(variables?.ExpandVariables(_RemoteHost) ?? _RemoteHost, effectiveLocal, effectiveRemote, (s, t) => details.Add(s));
 				if (success)
 					MessageDialogs.ShowInfo("Test succeeded. Both local and remote paths appear to be pointing to the same location!");
 				else

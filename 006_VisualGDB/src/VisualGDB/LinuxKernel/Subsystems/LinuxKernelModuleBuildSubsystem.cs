@@ -406,8 +406,8 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
             var ai = ak.CreateProjectInfo(provider);
             // Macros in the custom project's values are flattened against that project's context,
             // not this one.
-            ai.Host = ((ProjectContext4)m_AdvProject).CommandTransformer.GetFlattenedMacroValue(ai.Host);
-            ai.UserName = ((ProjectContext4)m_AdvProject).CommandTransformer.GetFlattenedMacroValue(ai.UserName);
+            ai.Host = ((ProjectContext4)m_AdvProject).CommandTransformer.ExpandVariables(ai.Host);
+            ai.UserName = ((ProjectContext4)m_AdvProject).CommandTransformer.ExpandVariables(ai.UserName);
             return ai;
         }
         var rel = provider.GetFullSettings(m_Settings.KernelVersion, true);
@@ -482,7 +482,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
         CommandLineAction ret = m_Settings.MakeCommandTemplate.Clone();
         ret.WorkingDirectory = "$(BuildDir)";
         ProjectContext4 buildContext = context.BuildContext;
-        string kernelFilesDir = buildContext.CommandTransformer.GetFlattenedMacroValue(KernelHeaderPath);
+        string kernelFilesDir = buildContext.CommandTransformer.ExpandVariables(KernelHeaderPath);
         // A missing kernel build directory only gives a warning; make still runs and reports its
         // own error.
         if (!buildContext.DefaultHostContext.Succeeds("test", string.Format("-d \"{0}\"", kernelFilesDir), null, null, null, -1, CommandFlags.None))
@@ -625,7 +625,7 @@ internal class LinuxKernelModuleBuildEnvironment : IToolchainConfigurator, IStat
     {
         BuildSettings2 def = GetCompilerFlags();
         KernelGccSpecsDetector detector = new KernelGccSpecsDetector(m_Adv.DefaultHostContext,
-            def, m_Adv.CommandTransformer.GetFlattenedMacroValue(m_LKM.KernelHeaderPath), m_LKM.CrossCompilationSettings);
+            def, m_Adv.CommandTransformer.ExpandVariables(m_LKM.KernelHeaderPath), m_LKM.CrossCompilationSettings);
         var res = HostHelpers.AppServices.Execute<KernelGccSpecsDetector.DetectionResult>(detector.DetectCompilerSpecs,
             "Detecting kernel module settings...", new ErrorHandler2(DetailedErrorDialog.HandleToolchainException), KernelGccSpecsDetector.ProgressSteps);
         return res == null ? null : res.Specs;

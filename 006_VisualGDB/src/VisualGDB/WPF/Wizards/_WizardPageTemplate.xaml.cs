@@ -3,7 +3,7 @@ using System.Windows.Controls;
 
 namespace VisualGDB.WPF.Wizards
 {
-	partial class _WizardPageTemplate : UserControl
+	internal partial class _WizardPageTemplate : UserControl
 	{
 		public _WizardPageTemplate()
 		{

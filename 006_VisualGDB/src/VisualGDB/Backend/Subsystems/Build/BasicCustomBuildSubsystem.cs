@@ -128,9 +128,9 @@ class BasicCustomBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable
             return;
         }
 
-        RemoteHostSettings remoteSettings = world.FindRemoteHostSettingsForToolchain(projectInfo.HostSettings);
+        RemoteHostSettings remoteSettings = world.ExpandVariables(projectInfo.HostSettings);
 
-        string dir = world.ExpandSingleMacro(settings.MainBuildDirectory);
+        string dir = world.ExpandVariables(settings.MainBuildDirectory);
         ProjectPathDialog frm = new ProjectPathDialog(remoteSettings, projectPath != null, world, dir);
         if (projectPath != null)
             frm.ExecutableFileName = projectPath;

@@ -129,7 +129,7 @@ class VSAndroidBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, An
 
 	public string GetManifestPath(VariableManager variables)
 	{
-		return variables.FindLocalFile(Path.Combine(m_ProjectDir, "AndroidManifest.xml"));
+		return variables.ExpandVariables(Path.Combine(m_ProjectDir, "AndroidManifest.xml"));
 	}
 
 	public string GetNdkPath(ProjectContext4 backend)

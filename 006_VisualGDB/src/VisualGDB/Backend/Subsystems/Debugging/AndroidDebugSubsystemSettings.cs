@@ -22,5 +22,17 @@ namespace VisualGDB.Backend.Subsystems.Debugging
 
         [XmlIgnore]
         public object CustomDebugPreset;
+
+        /// <summary>
+        /// How breakpoints set before the dynamic linker has loaded the library are handled; the
+        /// order is that of the choices on the quick debug form (automatic detection first).
+        /// </summary>
+        public enum LinkerWorkaroundMode
+        {
+            Auto,
+            Disabled,
+            Enabled,
+            EnabledWithEvenAddress,
+        }
     }
 }

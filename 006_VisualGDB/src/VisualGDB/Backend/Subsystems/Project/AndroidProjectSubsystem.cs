@@ -205,7 +205,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 		settingsWereUpdated = false;
 		if (mountInfo != null)
 		{
-			string localDir = ResolveLocalDirectoryMismatches(project, mountInfo, variables, ref settingsWereUpdated, variables.ExpandHostSettings(buildHost), makeCaseInsensitiveComparisons);
+			string localDir = ResolveLocalDirectoryMismatches(project, mountInfo, variables, ref settingsWereUpdated, variables.ExpandVariables(buildHost), makeCaseInsensitiveComparisons);
 			if (settingsWereUpdated)
 				mountInfo.LocalDirectory = localDir;
 		}
@@ -327,7 +327,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 				// For a shared Windows directory the remote path is worked out again from the
 				// expanded local path; otherwise the stored remote path is used.
 				if (MountInfo.Mode == MountMode.SharedWindowsDirectory)
-					HostHelpers.AppServices.HostConnectionFactory.PathMapper.TranslateLocalToRemote(hostSettings, variables.ExpandPath(local), ref remote, false, null);
+					HostHelpers.AppServices.HostConnectionFactory.PathMapper.TranslateLocalToRemote(hostSettings, variables.ExpandVariables(local), ref remote, false, null);
 				entry = new SourceDirMappingEntry() { LocalDir = local, RemoteDir = remote, Source = source };
 			}
 		}
@@ -356,7 +356,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 	static string ResolveLocalDirectoryMismatches(ProjectInfo2 project, MountedDirectoryEntry dir, VariableManager variables, ref bool settingsWereUpdated, RemoteHostSettings targetHost, bool makeCaseInsensitiveComparisons)
 	{
 		var localDir = dir.LocalDirectory.TrimEnd('/', '\\'); //Avoid false mismatches
-		localDir = variables.ExpandPath(localDir);
+		localDir = variables.ExpandVariables(localDir);
 
 		// With no explicit host the mount's own RemoteHost is used, and a mount with neither host
 		// throws.

@@ -504,7 +504,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
                 var mgr = TryFindResource("DravidorProjectContextProvider") as IProjectContextSource;
                 var ctx = mgr?.GetMostRecentProjectContext();
 
-                relativePath = ((ProjectContext4)ctx)?.CommandTransformer?.InterpolateValue(relativePath) ?? relativePath;
+                relativePath = ((ProjectContext4)ctx)?.CommandTransformer?.ExpandVariables(relativePath) ?? relativePath;
             }
 
             if (!PathUtils.IsAbsolutePath(relativePath) && !string.IsNullOrEmpty(BaseDirectory))

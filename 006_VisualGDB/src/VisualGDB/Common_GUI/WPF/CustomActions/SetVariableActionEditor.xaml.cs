@@ -174,7 +174,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 						// Without a project context, the command runs as entered, without shared
 						// settings being applied.
 						if (ctx != null)
-							commandAction = ((ProjectContext4)ctx).CommandTransformer.ApplySharedSettingsTo(commandAction, true);
+							commandAction = ((ProjectContext4)ctx).CommandTransformer.ExpandVariables(commandAction, true);
 
 						var form = new CommandRunner(commandAction);
 						form.CommandResultHandler += Form_CommandResultHandler;
@@ -192,7 +192,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 						ConnectionFactory factory = HostHelpers.AppServices.HostConnectionFactory;
 						// Translated host settings win; the action's own host is used when there
 						// is no context or no translation.
-						RemoteHostSettings host = ctx != null ? ((ProjectContext4)ctx).CommandTransformer?.GetSettings(fileAction.RemoteHost) : null;
+						RemoteHostSettings host = ctx != null ? ((ProjectContext4)ctx).CommandTransformer?.ExpandVariables(fileAction.RemoteHost) : null;
 						if (host == null)
 							host = fileAction.RemoteHost;
 

@@ -197,7 +197,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 				{
 					// Syncs the current unsaved editor state after macro expansion, not the action
 					// stored in the bound property.
-					session.SyncDirectories(new[] { mrc.CommandTransformer.ExpandAction(Controller.Action).ToQuickSyncRequest(null) }, null, "Synchronizing directory", mrc.ThreadCancellationController, true);
+					session.SyncDirectories(new[] { mrc.CommandTransformer.ExpandVariables(Controller.Action).ToQuickSyncRequest(null) }, null, "Synchronizing directory", mrc.ThreadCancellationController, true);
 				}
 			}
 			catch (Exception ex)
@@ -488,11 +488,11 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 
 				var ctx = provider?.GetMostRecentProjectContext();
 				if (ctx != null)
-					path = ctx.CommandTransformer.ExpandPath(path);
+					path = ctx.CommandTransformer.ExpandVariables(path);
 
 				var host = _RemoteHost;
 				if (ctx != null)
-					host = ctx.CommandTransformer.ExpandHost(host);
+					host = ctx.CommandTransformer.ExpandVariables(host);
 
 				var dlg = new SubdirectoryPickerWindow(new SubdirectoryPickerWindow.DirectoryPickerWindowSettings
 				{

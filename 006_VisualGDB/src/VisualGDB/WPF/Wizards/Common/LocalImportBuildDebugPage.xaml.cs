@@ -12,7 +12,7 @@ namespace VisualGDB.WPF.Wizards.Common
 	/// <summary>
 	/// Interaction logic for LocalImportBuildDebugPage.xaml
 	/// </summary>
-	partial class LocalImportBuildDebugPage : UserControl
+	internal partial class LocalImportBuildDebugPage : UserControl
 	{
 		public LocalImportBuildDebugPage(bool showDebugArgsAndWorkingDir)
 		{

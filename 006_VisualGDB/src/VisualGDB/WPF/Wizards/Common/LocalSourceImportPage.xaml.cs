@@ -13,7 +13,7 @@ namespace VisualGDB.WPF.Wizards.Common
 	/// <summary>
 	/// Dialog that allows selecting local files and folders for import.
 	/// </summary>
-	partial class LocalSourceImportPage : UserControl
+	internal partial class LocalSourceImportPage : UserControl
 	{
 		public LocalSourceImportPage()
 		{

@@ -7,7 +7,7 @@ using VisualGDB.Wizard.Windows;
 
 namespace VisualGDB.WPF.Wizards.Windows
 {
-	partial class WindowsProjectTypePage : UserControl
+	internal partial class WindowsProjectTypePage : UserControl
 	{
 		public enum NewProjectType
 		{

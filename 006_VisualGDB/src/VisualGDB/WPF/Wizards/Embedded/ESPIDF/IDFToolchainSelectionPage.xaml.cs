@@ -11,7 +11,7 @@ using System.ComponentModel;
 
 namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 {
-	partial class IDFToolchainSelectionPage : UserControl
+	internal partial class IDFToolchainSelectionPage : UserControl
 	{
 		public IDFToolchainSelectionPage()
 		{

@@ -11,7 +11,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 		public readonly TracepointDataView View;
 
 		public ShowTraceDataWindowEventArgs(TracepointDataView view)
-			: base(Mode.TraceData, ToolWindowActivationMode.Explicit)
+			: base(global::Mode.TraceData, ToolWindowActivationMode.Explicit)
 		{
 			View = view;
 		}

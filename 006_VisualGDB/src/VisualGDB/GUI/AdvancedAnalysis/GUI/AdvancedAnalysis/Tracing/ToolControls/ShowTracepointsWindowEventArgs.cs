@@ -13,7 +13,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 		public readonly LogLevel3 EventSelectionReason;
 
 		public ShowTracepointsWindowEventArgs(TracepointListView view, RequestedEventIndex requestedEvent = RequestedEventIndex.None, LogLevel3 eventSelectionReason = LogLevel3.None)
-			: base(Mode.Tracepoints, ToolWindowActivationMode.Explicit)
+			: base(global::Mode.Tracepoints, ToolWindowActivationMode.Explicit)
 		{
 			View = view;
 			RequestedEvent = requestedEvent;

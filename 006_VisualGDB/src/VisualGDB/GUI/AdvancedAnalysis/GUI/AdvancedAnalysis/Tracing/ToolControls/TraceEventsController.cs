@@ -172,7 +172,7 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 		FileAndLine valueOrDefault = events?.FirstOrDefault()?.Tracepoint?.SourceLocation ?? default(FileAndLine);
 		if (valueOrDefault.IsValid)
 		{
-			_Session?.Host?.GoToLocation(valueOrDefault, Alignment.a);
+			_Session?.Host?.GoToLocation(valueOrDefault, Alignment.Near);
 		}
 	}
 
