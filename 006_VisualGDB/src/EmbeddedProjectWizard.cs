@@ -281,7 +281,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
 
     private static string GetMSBuildLanguageStandard(string standard)
     {
-        foreach (CLanguageStandard option in KnownFiles.Standards.All2)
+        foreach (CLanguageStandard option in KnownFiles.LanguageStandards.Value)
         {
             // For example, a standard of "gnu99" matches the option whose compiler switch is
             // "-std=gnu99". An unknown standard returns null, and callers then keep their previous

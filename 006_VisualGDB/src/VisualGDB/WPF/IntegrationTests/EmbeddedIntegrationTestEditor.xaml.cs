@@ -277,7 +277,7 @@ namespace VisualGDB.WPF.IntegrationTests
                 return;
             // Paths are stored relative to BaseDir and expanded back to an absolute, normalized
             // path for the file system side.
-            if(e.Direction == VelmeNex.WPF.FilesAndLists.MapPathEventArgs.PathMappingDirection.FileSystemToControlPath)
+            if(e.Direction == VelmeNex.WPF.FilesAndLists.PathMapDirection.BrowseToTextBox)
                 e.Path = PathUtils.GetRelativePath(BaseDir, e.Path, false);
             else
                 e.Path = System.IO.Path.GetFullPath(System.IO.Path.Combine(BaseDir, e.Path));

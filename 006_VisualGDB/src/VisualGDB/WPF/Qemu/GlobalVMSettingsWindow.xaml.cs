@@ -78,7 +78,7 @@ namespace VisualGDB.WPF.Qemu
 			var eng = (sender as FrameworkElement)?.DataContext as ControllerImpl.VMEngineWrapper;
 			// The UI shows the folder holding the main executable, while the entity path is the
 			// executable itself.
-			if (e.Direction == MapPathDirection.EntityToUI)
+			if (e.Direction == PathMapDirection.BrowseToTextBox)
 				e.Path = System.IO.Path.GetDirectoryName(e.Path);
 			else
 				e.Path = System.IO.Path.Combine(e.Path, eng.Engine.MainExecutableName);

@@ -827,7 +827,7 @@ namespace VisualGDB.WPF.Qemu
 
 			public void MapPath(MapPathEventArgs e)
 			{
-				if (e.Direction == MapPathDirection.FileSystemToGuest)
+				if (e.Direction == PathMapDirection.BrowseToTextBox)
 					e.Path = PathUtils.Combine(VMDirectory, e.Path, false);
 				else
 					e.Path = PathUtils.Combine(VMDirectory, e.Path);

@@ -240,7 +240,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded
 		{
 			// The selector works with folders while the stored value points at BSP.xml. Mapping
 			// strips the file name going into the dialog and appends it coming back.
-			if (e.Direction == MapPathEventArgs.MappingDirection.ToDialog)
+			if (e.Direction == PathMapDirection.TextBoxToBrowse)
 				e.Path = Path.GetDirectoryName(e.Path);
 			else
 				e.Path = Path.Combine(e.Path, "BSP.xml");

@@ -136,7 +136,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			{
 				try
 				{
-					if (e.Direction == VelmeNex.WPF.FilesAndLists.MapPathDirection.ToRelative)
+					if (e.Direction == VelmeNex.WPF.FilesAndLists.PathMapDirection.BrowseToTextBox)
 					{
 						if (!Path.IsPathRooted(e.Path))
 							return;

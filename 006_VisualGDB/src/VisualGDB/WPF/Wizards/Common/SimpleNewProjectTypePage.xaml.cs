@@ -150,7 +150,7 @@ namespace VisualGDB.WPF.Wizards.Common
         /// </summary>
         private void FileSelector_MapPath(object sender, MapPathEventArgs e)
         {
-            if (e.Direction == MapPathDirection.FolderToFile)
+            if (e.Direction == PathMapDirection.BrowseToTextBox)
             {
                 try
                 {

@@ -405,7 +405,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 				string desiredName = (string)_RegKey.GetValue("DefaultLanguageStandard") ?? "C++";
 				LanguageStandards.Clear();
 				int index = 0;
-				foreach (var v in KnownFiles.Standards.All2)
+				foreach (var v in KnownFiles.LanguageStandards.Value)
 				{
 					if ((!v.CPP) && EffectiveCPPOnly)
 						continue;

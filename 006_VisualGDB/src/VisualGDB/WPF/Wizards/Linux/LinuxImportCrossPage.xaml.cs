@@ -201,7 +201,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 
                 try
                 {
-                    if (e.Direction == MapPathEventArgs.MappingDirection.FilesSystemToUser)
+                    if (e.Direction == PathMapDirection.BrowseToTextBox)
                     {
                         //Path is an absolute linux path which we need to map to relative to build dir
                         if (string.IsNullOrEmpty(newPath) || !Path.IsPathRooted(newPath))

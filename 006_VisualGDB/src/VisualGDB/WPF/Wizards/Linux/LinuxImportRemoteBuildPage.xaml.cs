@@ -304,7 +304,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 				var path = e.Path;
 				try
 				{
-					if(e.Direction == MapPathEventArgs.MappingDirection.FromFileSystemToModel)
+					if(e.Direction == PathMapDirection.BrowseToTextBox)
 					{
 						// Empty or relative input is passed through unchanged.
 						if(string.IsNullOrEmpty(path) || !System.IO.Path.IsPathRooted(path))

@@ -295,7 +295,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 				// the default is restored from the saved name, or "C++" when nothing is stored. If
 				// the saved name is not among the offered standards, SelectedStandard becomes
 				// null.
-				foreach (var l in KnownFiles.Standards.All2)
+				foreach (var l in KnownFiles.LanguageStandards.Value)
 					if ((l.CPP ? this._CPPTemplate : this._CTemplate).Length != 0)
 					{
 						ss.Add(l);

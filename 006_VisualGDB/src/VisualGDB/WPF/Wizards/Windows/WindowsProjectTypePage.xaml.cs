@@ -81,7 +81,7 @@ namespace VisualGDB.WPF.Wizards.Windows
 				// the list.
 				SelectedBuildSystem = SupportedBuildSystems.Where(s => s.Type == _Preferences.BuildSystem).FirstOrDefault() ?? SupportedBuildSystems.FirstOrDefault();
 
-				SupportedLanguageStandards = KnownFiles.Standards.All2;
+				SupportedLanguageStandards = KnownFiles.LanguageStandards.Value;
 				// An unknown saved standard falls back to the entry at index 3, so All2 has to
 				// hold at least four entries.
 				SelectedStandard = SupportedLanguageStandards.Where(s => s.Name == _Preferences.DefaultLanguageStandard).FirstOrDefault() ?? SupportedLanguageStandards[3];

@@ -196,7 +196,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
             /// </summary>
             public void MapPath(MapPathEventArgs e)
             {
-                if (e.Direction == MapPathDirection.IDEToRemote)
+                if (e.Direction == PathMapDirection.BrowseToTextBox)
                     e.Path = PathUtils.ProcessRelativePath(_Context.SysrootPath, PathUtils.NormalizePath(e.Path), false);
                 else
                     e.Path = PathUtils.AppendPath(_Context.SysrootPath, e.Path);

@@ -99,7 +99,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Arduino
 
 		private void FileSelector_MapPath(object sender, MapPathEventArgs e)
 		{
-			if(e.Direction == VisualGDB.GUI.WPF.DataMappingDirection.ViewToModel)
+			if(e.Direction == VelmeNex.WPF.FilesAndLists.PathMapDirection.BrowseToTextBox)
 			{
 				try
 				{

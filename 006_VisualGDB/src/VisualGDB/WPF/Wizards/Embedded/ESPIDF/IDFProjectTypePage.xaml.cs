@@ -121,7 +121,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 			// The shell picker deals in a file, so the folder is recovered from the picked file
 			// and "\Makefile" is appended on the way back, keeping the dialog pointed at a file
 			// inside the stored folder.
-			if (e.Direction == MapPathDirection.UnmapFromShell)
+			if (e.Direction == PathMapDirection.BrowseToTextBox)
 			{
 				// An invalid path leaves e.Path unchanged instead of failing the picker.
 				try
