@@ -32,7 +32,7 @@ class RegisterExpression : IExpression
             // left to right.
             subregs.Sort((a, b) => -a.FirstBit.CompareTo(b.FirstBit));
             foreach (var subreg in subregs)
-                children.Add(new SubRegisterExpression(subreg, dataExchange, BitFieldHelper.ExtractSubRegister(((ExpressionValue.Integral)value).Value, subreg.FirstBit, subreg.SizeInBits)));
+                children.Add(new SubRegisterExpression(subreg, dataExchange, BitFieldHelper.ExtractBits(((ExpressionValue.Integral)value).Value, subreg.FirstBit, subreg.SizeInBits)));
             _Children = new StaticChildProvider(children);
         }
     }
@@ -148,7 +148,7 @@ class SubRegisterExpression : IExpression
                 throw new Exception("Cannot read previous value of the register");
 
             // Field input is always parsed in binary, whatever the register number format.
-            var newValue = BitFieldHelper.InsertSubRegister(prevValue.Value, _Register.FirstBit, _Register.SizeInBits, HardwareRegistersToolControl.ParseValueFromUser(value, VisualGDBSettings.EmbeddedSettings.NumberFormat.Binary));
+            var newValue = BitFieldHelper.SetBits(prevValue.Value, _Register.FirstBit, _Register.SizeInBits, HardwareRegistersToolControl.ParseValueFromUser(value, VisualGDBSettings.EmbeddedSettings.NumberFormat.Binary));
 
             if (!_DataExchange.WriteRegister(_Register.ParentRegister, newValue))
                 throw new Exception("Cannot set register value");

@@ -44,31 +44,31 @@ namespace VisualGDB.WPF.Wizards.Linux
 						else if (BuildOnWindows)
 							crossCompile = 1;
 
-						_GeneralRegKey.Set("CrossCompile", crossCompile);
+						_GeneralRegKey.SetValue("CrossCompile", crossCompile);
 
 						if (BuildOnWindows)
-							_RegKey.Set(KeyFromHostAndToolchain(null, CrossToolchain.Key.ID), CrossDeploymentComputer?.ShortName);
+							_RegKey.SetValue(KeyFromHostAndToolchain(null, CrossToolchain.Key.ID), CrossDeploymentComputer?.ShortName);
 						else if (UseLXSS)
-							_RegKey.Set(KeyFromHostAndToolchain(BuildComputer, LXSSToolchain.Key.ID), UseGdbserver ? DeploymentComputer.ShortName : null);
+							_RegKey.SetValue(KeyFromHostAndToolchain(BuildComputer, LXSSToolchain.Key.ID), UseGdbserver ? DeploymentComputer.ShortName : null);
 						else
 						{
-							_RegKey.Set(KeyFromHostAndToolchain(BuildComputer, RemoteToolchain.Key.ID), (UseGdbserver) ? DeploymentComputer.ShortName : null);
+							_RegKey.SetValue(KeyFromHostAndToolchain(BuildComputer, RemoteToolchain.Key.ID), (UseGdbserver) ? DeploymentComputer.ShortName : null);
 							// The build host becomes the default value only in the remote build
 							// mode.
-							_RegKey.SetDefault(BuildComputer.ShortName);
+							_RegKey.SetDefaultValue(BuildComputer.ShortName);
 						}
 
 						if (BuildOnWindows)
 						{
 							CrossToolchainController?.SaveToRegistry();
-							_DirRegKey.Set(CrossDeploymentComputer?.HostName, CrossDeploymentTarget);
-							_AutoTestKey.Set(CrossDeploymentComputer?.HostName, AutoTestSettings ? 1 : 0);
+							_DirRegKey.SetValue(CrossDeploymentComputer?.HostName, CrossDeploymentTarget);
+							_AutoTestKey.SetValue(CrossDeploymentComputer?.HostName, AutoTestSettings ? 1 : 0);
 						}
 						else if (DeploymentComputer != null)
 						{
 							// The deployment path is stored per host name, so each host keeps its
 							// own path.
-							_DirRegKey.Set(DeploymentComputer.HostName, RemoteDeploymentPath);
+							_DirRegKey.SetValue(DeploymentComputer.HostName, RemoteDeploymentPath);
 						}
 
 						if (UseLXSS)

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows;
+using VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters;
 using System.Windows.Controls;
 using System.Windows.Input;
 using VelmeNex.WPF.Basics;
@@ -115,10 +116,10 @@ namespace ObraVik.Add_In.Tool_Windows.WPF.HardwareRegisters
       {
         Rows = new Row[]
         {
-          new Row(this, "Hexadecimal:", v => BitFieldHelper.ToHex(v, 0, BitCount, true), v => BitFieldHelper.ParseHex(v)),
+          new Row(this, "Hexadecimal:", v => BitFieldHelper.FormatAsStandaloneHex(v, 0, BitCount, true), v => BitFieldHelper.ParseHex(v)),
           new Row(this, "Decimal:", v => v.ToString(), v => ulong.Parse(v)),
-          new Row(this, "Octal:", v => BitFieldHelper.ToOctal(v, 0, BitCount), v => BitFieldHelper.ParseOctal(v)),
-          new Row(this, "Binary:", v => BitFieldHelper.ToBits(v, 0, BitCount), v => BitFieldHelper.ParseBits(v))
+          new Row(this, "Octal:", v => BitFieldHelper.FormatOctal(v, 0, BitCount), v => BitFieldHelper.ParseOctal(v)),
+          new Row(this, "Binary:", v => BitFieldHelper.FormatBinary(v, 0, BitCount), v => BitFieldHelper.ParseBinary(v))
         };
       }
 
