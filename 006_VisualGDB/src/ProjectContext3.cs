@@ -13,5 +13,12 @@ internal partial class ProjectContext3 : ProjectContext4
         : base(settings, previousContext?.connectionFactory ?? HostHelpers.AppServices.HostConnectionFactory, outputSink, reuseConnections ? ConstructionFlags.Removed : ConstructionFlags.None, stage, projectInfo, alternateDebugger)
     {
         PreviousContext = previousContext;
+        UnsavedFiles = previousContext?.UnsavedFiles ?? new UnsavedFileManager();
     }
+
+    /// <summary>
+    /// Files edited on the property pages (such as shared action lists) that are written when
+    /// the project settings are saved. A context made to replace another keeps its pending files.
+    /// </summary>
+    public readonly UnsavedFileManager UnsavedFiles;
 }

@@ -28,6 +28,19 @@ namespace MeldeTia.Tools
 
 		public static string NullIfEmpty(this string str) => string.IsNullOrEmpty(str) ? null : str;
 
+		/// <summary>The largest selected value, or null for an empty (or null) sequence.</summary>
+		public static int? MaxOrDefault<T>(this IEnumerable<T> sequence, Func<T, int> selector)
+		{
+			int? result = null;
+			foreach (var item in sequence ?? Enumerable.Empty<T>())
+			{
+				int value = selector(item);
+				if (result == null || value > result.Value)
+					result = value;
+			}
+			return result;
+		}
+
 		public static T[] NullIfEmpty<T>(this T[] array) => array == null || array.Length == 0 ? null : array;
 
 		/// <summary>True for a string that holds anything but white space.</summary>

@@ -80,7 +80,7 @@ namespace VelmeNex.WPF
 		/// The root is left out to save work when only comparing distances, e.g. (0,0) and (3,4)
 		/// give 25, not 5.
 		/// </summary>
-		public static double DistanceSquare(Point left, Point right)
+		public static double DistanceSquare(this Point left, Point right)
 		{
 			return (left.X - right.X) * (left.X - right.X) + (left.Y - right.Y) * (left.Y - right.Y);
 		}

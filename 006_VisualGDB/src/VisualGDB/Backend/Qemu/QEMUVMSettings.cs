@@ -25,7 +25,7 @@ namespace VisualGDB.Backend.Qemu
             {
                 // Splits on the '='; the whole string is passed as the fallback for text without
                 // '='.
-                var o = str.Split2('=', str, null);
+                var o = SizeFormatter.Split2(str, '=', str, null);
                 return new KeyValue { Key = o.Key, Value = o.Value };
             }
         }
@@ -40,7 +40,7 @@ namespace VisualGDB.Backend.Qemu
 
             public string ComputeCommandLineOption()
             {
-                StringBuilder sb = new StringBuilder("-drive file=" + ImageFile.Replace('\\', '/').Quote());
+                StringBuilder sb = new StringBuilder("-drive file=\"" + ImageFile.Replace('\\', '/') + "\"");
                 if(ReadOnly)
                     sb.Append(",readonly=on");
                 if(SupportTrim)
@@ -148,13 +148,13 @@ namespace VisualGDB.Backend.Qemu
                 public override string GetHostIPReference()
                 {
                     string networkAddr = ExtraOptions?.FirstOrDefault(o => o.Key?.ToLower() == "net").Value ?? "10.0.2.0";
-                    if (!IPAddress.TryParse(networkAddr.TakeUntil('/', networkAddr), out var networkAddress))
+                    if (!IPAddress.TryParse(SizeFormatter.TakeBeforeFirst(networkAddr, '/', networkAddr), out var networkAddress))
                         networkAddress = IPAddress.Parse("10.0.2.0");
                     // Converts the address bytes to a host-order integer so the mask arithmetic
                     // works on numeric values.
                     uint baseIp = (uint)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(networkAddress.GetAddressBytes(), 0));
                     uint mask;
-                    var maskStr = networkAddr.TakeFrom('/', null)?.TrimStart('/');
+                    var maskStr = SizeFormatter.GetRemainder(networkAddr, '/', null)?.TrimStart('/');
                     // An explicit prefix length wins; otherwise the mask follows the address class
                     // or known range.
                     if (int.TryParse(maskStr, out int bits))

@@ -27,6 +27,8 @@ namespace VisualGDB.Common_GUI.Configuration_editors
         virtual protected void SaveSettingsFile(string fileName)
         {
             editContext.projectSettings.SaveAsOrThrow(fileName, true);
+            // Files edited on the pages are written together with the settings that refer to them.
+            currentSettings?.UnsavedFiles.SaveAll();
         }
 
         public void RepairConfiguration()

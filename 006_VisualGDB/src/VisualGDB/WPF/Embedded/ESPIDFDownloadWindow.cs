@@ -243,7 +243,7 @@ namespace VisualGDB.WPF.Embedded
 				if (CheckoutMode == IDFCheckoutMode.Master)
 					CheckoutLocation = Path.Combine(_Context.ToolchainDir, suffix + "\\master");
 				else if (!string.IsNullOrEmpty(Tag))
-					CheckoutLocation = Path.Combine(_Context.ToolchainDir, suffix + "\\" + Tag.SanitizeAsPath());
+					CheckoutLocation = Path.Combine(_Context.ToolchainDir, suffix + "\\" + string.Join("_", Tag.Split(Path.GetInvalidFileNameChars())));
 			}
 
 			public void CheckoutIDF(CancellableEventArgs e)

@@ -111,18 +111,18 @@ namespace VisualGDB.WPF.Embedded
 						_MCU.KeilExtension = null;
 
 
-					// Text that does not parse keeps the previous address or size. Parsed values
-					// are cast to uint or int without range checks, so larger values are
-					// truncated.
+					// Text that does not parse keeps the previous address or size. Base addresses
+					// are cast to uint without range checks, so larger values are truncated; sizes
+					// are kept whole.
 					ulong tmp;
 					if (SizeFormatter.TryParse(RAMBase, out tmp))
 						_MCU.RAMBase = (uint)tmp;
 					if (SizeFormatter.TryParse(ROMBase, out tmp))
 						_MCU.FLASHBase = (uint)tmp;
 					if (SizeFormatter.TryParse(RAMSize, out tmp))
-						_MCU.RAMSize = (int)tmp;
+						_MCU.RAMSize = tmp;
 					if (SizeFormatter.TryParse(ROMSize, out tmp))
-						_MCU.FLASHSize = (int)tmp;
+						_MCU.FLASHSize = tmp;
 					// Values that start with "$(" and values with no BSP root are kept as typed;
 					// other paths go through MakeSubdirectoryIntoAbsoluteIfPossible on the BSP
 					// root.
@@ -132,7 +132,7 @@ namespace VisualGDB.WPF.Embedded
 						if (string.IsNullOrEmpty(_BSPRoot) || this.MCUDefinitionFile.StartsWith("$("))
 						_MCU.MCUDefinitionFile = this.MCUDefinitionFile;
 					else
-						_MCU.MCUDefinitionFile = _BSPRoot.MakeSubdirectoryIntoAbsoluteIfPossible(this.MCUDefinitionFile);
+						_MCU.MCUDefinitionFile = System.IO.Path.IsPathRooted(this.MCUDefinitionFile) ? this.MCUDefinitionFile : System.IO.Path.Combine(_BSPRoot, this.MCUDefinitionFile);
 					return _MCU;
 				}
 

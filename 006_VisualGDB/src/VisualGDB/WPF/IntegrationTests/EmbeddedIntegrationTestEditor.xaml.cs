@@ -57,7 +57,7 @@ namespace VisualGDB.WPF.IntegrationTests
         public ObservableCollection<int> AllTimeLabelNumbers { get; } = new ObservableCollection<int>();
 
         public Dictionary<int, TestStep.CreateTimeLabel> AllTimeLabelNames = new Dictionary<int, TestStep.CreateTimeLabel>();
-        public ITestStepFactory[] TestStepFactories { get; } = new[]
+        public ITestStepFactory[] TestStepFactories { get; } = new ITestStepFactory[]
         {
             new TestStepFactory<TestStep.CreateBreakpoint>("Create a new breakpoint"),
             new TestStepFactory<TestStep.ResumeExecution>("Resume/step"),

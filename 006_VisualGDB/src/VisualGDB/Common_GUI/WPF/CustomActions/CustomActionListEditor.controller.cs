@@ -247,7 +247,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
                     {
                         _Controller.OnActionEdited(this);
                         if (_LoadedPath != null)
-                            _Controller.ProvideUnsavedFileManager()?.SaveFile(_LoadedPath, new ReusableCustomActionList { Actions = value });
+                            _Controller.ProvideUnsavedFileManager()?.Set(_LoadedPath, new ReusableCustomActionList { Actions = value });
                     }
                     // IsUnsaved is set even when loading; the loader sets it back to false right
                     // after.
@@ -269,7 +269,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
                             if (MessageDialogs.AskYesNo($"Save {_LoadedPath}?"))
                             {
                                 XmlTools.SaveObject(new ReusableCustomActionList { Actions = ActionList }, _LoadedPath);
-                                _Controller.ProvideUnsavedFileManager()?.ClearSavedFile(_LoadedPath);
+                                _Controller.ProvideUnsavedFileManager()?.Remove(_LoadedPath);
                             }
                         }
 
@@ -328,7 +328,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 
                         // A pending unsaved copy of the file takes priority over the version on
                         // disk, so edits survive collapsing and expanding again.
-                        var list = _Controller.ProvideUnsavedFileManager()?.TryFetchSavedFile<ReusableCustomActionList>(resolvedPath)?.Actions ?? XmlTools.LoadObject<ReusableCustomActionList>(resolvedPath).Actions;
+                        var list = _Controller.ProvideUnsavedFileManager()?.Get<ReusableCustomActionList>(resolvedPath)?.Actions ?? XmlTools.LoadObject<ReusableCustomActionList>(resolvedPath).Actions;
                         SetActionList(list, true);
                         // _LoadedPath is set only after SetActionList, so that loading does not
                         // queue a save back to the same file.

@@ -379,7 +379,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 			/// Reads the semicolon-separated list from settings. An entry that fails to parse
 			/// becomes 0, and an empty setting gives a single 0 entry.
 			/// </summary>
-			public int[] BaudRates => (HostHelpers.AppServices.AppSettings.Common.GUI.SuggestedBaudRates ?? "").Split(';').ArraySelect(i => (int?)i.ParseULongWithOptionalHexPrefix() ?? 0);
+			public int[] BaudRates => (HostHelpers.AppServices.AppSettings.Common.GUI.SuggestedBaudRates ?? "").Split(';').ArraySelect(i => (int?)i.TryParseByteSize() ?? 0);
 
 			public bool EnableRawTerminal
 			{

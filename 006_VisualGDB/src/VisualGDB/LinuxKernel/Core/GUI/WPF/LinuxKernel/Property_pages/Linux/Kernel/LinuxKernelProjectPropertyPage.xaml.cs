@@ -134,7 +134,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 			{
 				// A context that is not a ProjectInfo2 leaves the directory unchanged; the page
 				// still reports success.
-				try { WindowsProjectDirectory = ((ProjectInfo2)newProjectContext).BaseDirectory; } catch { }
+				try { WindowsProjectDirectory = newProjectContext.ProjectDirectory; } catch { }
 				return true;
 			}
 
@@ -143,7 +143,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 				base.OnPropertyChanged(name);
 				// Every property change, including derived ones like BuildMachine, marks the page
 				// as modified.
-				SettingsChanged?.Invoke(this, ProjectOptionFlags.Empty2);
+				SettingsChanged?.Invoke(this, ProjectOptionFlags.None);
 			}
 
 			public RemoteHostSettings TargetMachine
