@@ -57,16 +57,16 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
 
             // Each value from the stored toolchain settings takes priority; CMake is queried only
             // for the ones that were not set.
-            config.a = toolchainSettings != null && toolchainSettings.OptionalPlatform.HasValue ?
+            config.Command = toolchainSettings != null && toolchainSettings.OptionalPlatform.HasValue ?
                 toolchainSettings.OptionalPlatform.Value : executor.q();
 
-            config.d = toolchainSettings != null && toolchainSettings.BuildType.HasValue ?
+            config.Arguments = toolchainSettings != null && toolchainSettings.BuildType.HasValue ?
                 toolchainSettings.Configuration : executor.w(buildSettings.ConfigurationType.ToString());
 
-            config.b = toolchainSettings != null && toolchainSettings.OptionalRevision.HasValue ?
+            config.Options = toolchainSettings != null && toolchainSettings.OptionalRevision.HasValue ?
                 toolchainSettings.OptionalRevision.Value : executor.b(buildSettings.MainCMakeTarget);
 
-            config.c = executor.r();
+            config.Lines = executor.r();
 
             return config;
         }
@@ -130,7 +130,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         else
             buildType = buildSettings.ConfigurationType;
 
-        string cflags = parameters.a.b, cxxflags = parameters.a.a;
+        string cflags = parameters.Command.b, cxxflags = parameters.Command.a;
         // Every build type except Debug defines NDEBUG, matching the usual CMake behaviour for
         // release-style configurations.
         if (buildType != CMakeBuildSubsystemSettings.CMakeBuildType.Debug)
@@ -142,16 +142,16 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         // Removes the "${CMAKE_SOURCE_DIR}/" prefix so that linker arguments and library
         // directories become relative to the project source directory.
         var pathMaps = new Dictionary<string, string> { { "${CMAKE_SOURCE_DIR}/", "" } };
-        string[] linkFlags = CollectionUtilities.SelectToArray<string, string>(parameters.b.a, s => MapPath(s, pathMaps));
+        string[] linkFlags = CollectionUtilities.SelectToArray<string, string>(parameters.Options.a, s => MapPath(s, pathMaps));
 
-        string addlibdirs = MapPath(parameters.a.e, pathMaps);
+        string addlibdirs = MapPath(parameters.Command.e, pathMaps);
 
         var result = new ToolFlags();
 
-        result.CFLAGS = LoadedBSP.Combine(cflags, parameters.d.a, " ");
-        result.CXXFLAGS = LoadedBSP.Combine(cxxflags, parameters.d.b, " ");
-        result.IncludeDirectories = CollectionUtilities.SelectToArray<string, string>(parameters.a.c, s => NormalizeSysroot(s.Trim('"')));
-        result.PreprocessorMacros = parameters.a.d;
+        result.CFLAGS = LoadedBSP.Combine(cflags, parameters.Arguments.a, " ");
+        result.CXXFLAGS = LoadedBSP.Combine(cxxflags, parameters.Arguments.b, " ");
+        result.IncludeDirectories = CollectionUtilities.SelectToArray<string, string>(parameters.Command.c, s => NormalizeSysroot(s.Trim('"')));
+        result.PreprocessorMacros = parameters.Command.d;
 
         // The library directories arrive as one space-separated string; a directory whose path
         // contains a space would be split into pieces here.
@@ -464,11 +464,11 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
             config = new CMakeToolchainSettings();
 
         var parameters = ResolveBuildParameters();
-        Dictionary<string, bool> existing = CollectionUtilities.ToDictionaryByName<bool>(parameters.a.c, false, null);
+        Dictionary<string, bool> existing = CollectionUtilities.ToDictionaryByName<bool>(parameters.Command.c, false, null);
         // Only folders not already listed are appended, so calling this repeatedly does not pile
         // up duplicates.
-        parameters.a.c = LoadedBSP.Combine(parameters.a.c, CollectionUtilities.WhereSelectToArray<string, string>(exportedFolderMappings, s => s, s => !existing.ContainsKey(s)));
-        (config as CMakeToolchainSettings).OptionalPlatform = parameters.a;
+        parameters.Command.c = LoadedBSP.Combine(parameters.Command.c, CollectionUtilities.WhereSelectToArray<string, string>(exportedFolderMappings, s => s, s => !existing.ContainsKey(s)));
+        (config as CMakeToolchainSettings).OptionalPlatform = parameters.Command;
     }
 
     public void ApplyCompilerFlags(LinkerSettings linkerSettings, string targetName, ref object config)
@@ -484,11 +484,11 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         {
             var parameters = ResolveBuildParameters();
             if (!string.IsNullOrEmpty(options.i))
-                parameters.a.b += " " + options.i;
+                parameters.Command.b += " " + options.i;
             if (!string.IsNullOrEmpty(options.e))
-                parameters.a.a += " " + options.e;
+                parameters.Command.a += " " + options.e;
 
-            storage.OptionalPlatform = parameters.a;
+            storage.OptionalPlatform = parameters.Command;
             return;
         }
 

@@ -73,7 +73,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         {
                             text = _Tool.BuildSettings.MainCMakeTarget;
                         }
-                        string[] array = target.AllTargets.EnsureNotNull().ToArray();
+                        string[] array = target.Lines.EnsureNotNull().ToArray();
                         // If the selected name occurs more than once, the last match wins.
                         foreach (string item in array)
                         {
@@ -93,10 +93,10 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         }
                         AllTargets = list.ToArray();
                         SelectedTarget = list[num];
-                        LoadTargetSettings(target.CurrentFlags);
-                        LoadConfigSettings(target.Configuration);
-                        CommonPreprocessorMacros = target.CommonFlags.DefinedMacros;
-                        string[] cxx_FLAGS = target.CommonFlags.CXX_FLAGS;
+                        LoadTargetSettings(target.Options);
+                        LoadConfigSettings(target.Arguments);
+                        CommonPreprocessorMacros = target.Command.PreprocessorMacros;
+                        string[] cxx_FLAGS = target.Command.IncludeDirectories;
                         string[] includeDirectories;
                         if (cxx_FLAGS == null)
                         {
@@ -111,7 +111,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         CommonIncludeDirectories = includeDirectories;
                         // Link flags are split on spaces with empty entries dropped; a null or
                         // empty string gives an empty array.
-                        string[] array2 = (!string.IsNullOrEmpty(target.CommonFlags.CommonLinkFlags)) ? target.CommonFlags.CommonLinkFlags.Split(new char[1]
+                        string[] array2 = (!string.IsNullOrEmpty(target.Command.LinkerFlags)) ? target.Command.LinkerFlags.Split(new char[1]
                         {
                         ' '
                         }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
@@ -125,8 +125,8 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                             }
                         }
                         CommonLibraryDirectories = array2;
-                        CommonCFLAGS = target.CommonFlags.CCommon_FLAGS;
-                        CommonCXXFLAGS = target.CommonFlags.CXX_FLAGS_Raw;
+                        CommonCFLAGS = target.Command.CFlags;
+                        CommonCXXFLAGS = target.Command.CXXFlags;
                         ConfigurationType = (config?.BuildType ?? _Tool.BuildSettings.ConfigurationType);
                     }
                     // Sysroot synchronization applies only to Linux toolchains without a valid

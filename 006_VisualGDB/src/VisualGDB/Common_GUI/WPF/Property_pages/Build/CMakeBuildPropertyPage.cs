@@ -208,7 +208,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build {
 				// target creates its settings entry if none exists, and then loads that entry into
 				// the page.
 				set { _SelectedTarget = value;  string selected = value; if (selected == AutoTargetWrapperText) selected = null;
-					BuildFlagTypes.CMakeOptions tgt = _Tool.GetOrAddTarget(selected);
+					BuildFlagTypes.CMakeOptions tgt = _Tool.GetTargetInfo(selected);
 					LoadTargetSettings(tgt);
 					OnSettingsPropertyChanged(nameof(SelectedTarget));
 					// Target-level fields are marked dirty here and in the setters below, so they
@@ -286,7 +286,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build {
 					// fields reloaded from cfg are also tracked for saving.
 					_CfgFlagsChanged = true;
 
-					BuildFlagTypes.CMakeArgumentList cfg = _Tool.GetOrAddConfiguration(value);
+					BuildFlagTypes.CMakeArgumentList cfg = _Tool.GetConfigurationFlags(value);
 					LoadConfigSettings(cfg);
 				} 
 			}
