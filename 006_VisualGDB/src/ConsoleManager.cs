@@ -31,6 +31,10 @@ public class ConsoleManager
 		Debugger,
 		GdbStub,
 		RelativeToStandardGDBDataSource,
+		/// <summary>
+		/// Messages of the debug session itself (e.g. that the program console was not created).
+		/// </summary>
+		Info,
 	}
 
 	public struct ConsoleEntry

@@ -49,11 +49,11 @@ partial class GdbDebugSession2
 
             if (portBased && attachedPid == 0)
             {
-                string newPortString = context.CommandTransformer.h_2("$(AttachPID)");
+                string newPortString = context.CommandTransformer.ResolveMacros("$(AttachPID)");
                 if(newPortString != null && int.TryParse(newPortString, out int newPort))
                 {
                     attachedPid = newPort;
-                    ((ProjectInfo2)context).t("Full custom configuration: $(AttachPID) provided. Will attach to PID " + newPort, OutputLineType.Info);
+                    ((ProjectInfo2)context).WriteLine("Full custom configuration: $(AttachPID) provided. Will attach to PID " + newPort, OutputLineType.Info);
                 }
             }
         }
@@ -137,7 +137,7 @@ partial class GdbDebugSession2
                 return false;
             try
             {
-                string str = Context.CommandTransformer.h_2(action.Command).Replace('\\', '/');
+                string str = Context.CommandTransformer.ResolveMacros(action.Command).Replace('\\', '/');
                 // The command is expanded and backslashes become slashes before the file name is
                 // checked, so a Windows path to lldb-mi is still recognized.
                 return PathHelper.GetFileNameWithoutExtension(str).StartsWith("lldb-mi", StringComparison.InvariantCultureIgnoreCase);
@@ -161,17 +161,17 @@ partial class GdbDebugSession2
             }
             else
             {
-                bool remoteGDBSession = ZalmeZa.Commands.RemoteHostSettings.IsValid(controller.CommandTransformer.p(action.RemoteHost));
+                bool remoteGDBSession = ZalmeZa.Commands.RemoteHostSettings.IsValid(controller.CommandTransformer.ExpandVariables(action.RemoteHost));
                 if(!remoteGDBSession && controller != null)
                 {
                     if(controller.Toolchain2?.ComputedToolchain?.ArgumentEscapingMode == BSPEngine.ArgumentEscapingMode.Advanced)
                     {
-                        var config = controller.CommandTransformer.h_2(arguments);
+                        var config = controller.CommandTransformer.ResolveMacros(arguments);
                         var args = SizeFormatter.SplitCommandLine(config);
                         // Under advanced escaping, each argument that contains a space is quoted
                         // first. Then its backslashes and quotes are escaped, and the whole thing
                         // is quoted again for gdb's --args. For example, a b becomes "\"a b\"".
-                        for(int i = 0; i < args.Count; i++)
+                        for(int i = 0; i < args.Length; i++)
                         {
                             string s = args[i];
                             if(s.Contains(" ") && !s.StartsWith("\""))
@@ -217,7 +217,7 @@ partial class GdbDebugSession2
             {
                 string str = gdbAttachParameters.AutoAttachExecutable;
                 if (context.CommandTransformer != null)
-                    str = context.CommandTransformer.h_2(gdbAttachParameters.AutoAttachExecutable);
+                    str = context.CommandTransformer.ResolveMacros(gdbAttachParameters.AutoAttachExecutable);
                 List<ProcessInfo> entryList = new List<ProcessInfo>();
                 entryList.AddRange(builtProcessList.a_2());
                 foreach (ProcessInfo entry in entryList)
@@ -263,7 +263,7 @@ partial class GdbDebugSession2
                 // gdb when their call fails.
                 case VisualGDBProjectHelpers.SessionStartMode.NoAutoStart:
                     {
-                        gdb.x8(null);
+                        gdb.ReportForcedStop(null);
                         return;
                     }
                 case VisualGDBProjectHelpers.SessionStartMode.AttachToPID:
@@ -347,7 +347,7 @@ partial class GdbDebugSession2
                     return a.Handler.CreateVgdbCommand(a.Host, remoteExe, m_Settings.ProgramArguments, workingDir, env, Context);
                 else if (!createGDBServer) 
                     return null;
-                string args = Context.CommandTransformer.h_2(m_Settings.ProgramArguments ?? "");
+                string args = Context.CommandTransformer.ResolveMacros(m_Settings.ProgramArguments ?? "");
                 string gdbServerCommandKey = !string.IsNullOrEmpty(m_Settings.GDBServerOverride) ? m_Settings.GDBServerOverride : "gdbserver";
                 // Argument re-escaping is done only when the arguments hold a quote or a
                 // parenthesis. Under Double mode, each quoted part "x" becomes "'x'".
@@ -356,7 +356,7 @@ partial class GdbDebugSession2
                     Logger.DefaultLogHandlers.Log("Determining gdbserver argument escaping syntax...");
                     VisualGDBProjectHelpers.GDBServerArgumentEscapingMode escapingMode = m_Settings.ArgumentEscapingMode;
                     if (escapingMode == VisualGDBProjectHelpers.GDBServerArgumentEscapingMode.Autodetect)
-                        escapingMode = HostHelpers.AppServices.HostConnectionFactory.h2(a.Connection, gdbServerCommandKey, m_Settings.GDBServerPort, a.Host);
+                        escapingMode = HostHelpers.AppServices.HostConnectionFactory.GetEscapingMode(a.Connection, gdbServerCommandKey, m_Settings.GDBServerPort, a.Host);
                     if (escapingMode == VisualGDBProjectHelpers.GDBServerArgumentEscapingMode.Double)
                     {
                         var parts = SizeFormatter.SplitCommandLine(args).ToArray();

@@ -28,20 +28,20 @@ internal partial class GdbDebugSession2 : global::o
     protected TargetController RemoteConnection;
     protected bool OwnsRemoteConnection;
 
-    public TargetController LocalTarget { get { return LocalConnection; } }
+    public TargetController Target { get { return LocalConnection; } }
     public TargetController RemoteTarget { get { return RemoteConnection; } }
 
     public virtual SourcePathMapper CreateLaunchAdapter(VariableManager variables) { return null; }
 
     // Events
 
-    public event ChangeHandler SessionConfigured;
+    public event ChangeHandler SettingsChanged;
 
     protected void NotifySessionConfigured(DebuggerSession session)
     {
         // This raises the event directly with no null check. If no handler is subscribed, this
         // throws NullReferenceException.
-        SessionConfigured(session);
+        SettingsChanged(session);
     }
 
     private DirectDebugSubsystemSettingsBase m_ProjectDebugSettings;
@@ -158,14 +158,14 @@ internal partial class GdbDebugSession2 : global::o
         }
     }
 
-    public virtual void ConfigureLaunchStrategy()
+    public virtual void Reset()
     {
-        m_Helper.ConfigureSession(ccm, ccl, LocalConnection, m_RemoteConnectionStack);
+        m_Helper.ConfigureSession(CurrentSession, CurrentDriver, LocalConnection, m_RemoteConnectionStack);
     }
 
     protected virtual List<DeploymentItem> GetDeploymentItems(bool forConfiguration = false) { return null; }
 
-    protected virtual void OnDebugToolCommand(DebugTool tool, CommandLineAction commandLine) { }
+    protected virtual void ConfigureEnvironment(DebugTool tool, CommandLineAction commandLine) { }
 
     protected virtual AsyncStopHandler CreateBreakCommand() { return null; }
 
@@ -186,11 +186,11 @@ internal partial class GdbDebugSession2 : global::o
     /// attach PID must be resolved before the gdbserver command is built. gdb must be running
     /// before the stop handler is set and startup commands are sent.
     /// </summary>
-    public virtual void StartDebugSession(DebugCustomizationSettings customization, bool forProc7Diag)
+    public virtual void ApplySettings(DebugCustomizationSettings customization, bool forProc7Diag)
     {
         EnsureConnections();
         m_RemoteConnectionStack = CreateCustomDebugHandler();
-        m_Helper = LaunchStrategy.Create(m_ProjectDebugSettings.LaunchGDBSettings, ccm, true, m_DebuggedDumpFile);
+        m_Helper = LaunchStrategy.Create(m_ProjectDebugSettings.LaunchGDBSettings, CurrentSession, true, m_DebuggedDumpFile);
         DeployProjectFiles();
         CoverageDirectories = GetCoverageDirectories();
 
@@ -200,7 +200,7 @@ internal partial class GdbDebugSession2 : global::o
         foreach (var c in CoverageDirectories.EnsureNotNull())
             (RemoteConnection ?? LocalConnection).Succeeds("find", ". | grep \\.gcda$ | xargs rm", c.RunTimeDirectoryOnTarget ?? c.BuildTimeDirectoryOnBuildMachine, null, null, -1, CommandFlags.None);
 
-        m_Helper.ResolveAttachPid(m_ProjectDebugSettings.LaunchGDBSettings, ccm, LocalConnection, RemoteConnection);
+        m_Helper.ResolveAttachPid(m_ProjectDebugSettings.LaunchGDBSettings, CurrentSession, LocalConnection, RemoteConnection);
 
         LaunchGDBServer();
 
@@ -212,7 +212,7 @@ internal partial class GdbDebugSession2 : global::o
         // If a remote console command is set, it replaces OnGdbEnvironmentReady. The two are never
         // both run.
         if (!string.IsNullOrEmpty(customization?.RemoteConsoleCommand?.Command))
-            NotifySessionConfigured(ccm.CommandTransformer.t(customization.RemoteConsoleCommand, true));
+            NotifySessionConfigured(CurrentSession.CommandTransformer.ExpandVariables(customization.RemoteConsoleCommand, true));
         else
             OnGdbEnvironmentReady(execHost, execTargetEnvironment);
         {
@@ -220,30 +220,30 @@ internal partial class GdbDebugSession2 : global::o
             // An explicit break mode from customization takes priority. Next comes async mode,
             // which interrupts through the MI session. Last is the subclass's own break command.
             // If all of these give null, the session keeps its default stop handler.
-            if (customization != null && customization.BreakMode != DebugBreakMode.DoNotChange)
+            if (customization != null && customization.BreakMode != VisualGDBProjectHelpers.InferiorBreakMode.Default)
                 stopHandler = k(customization.BreakMode, customization.CustomBreakCommand);
             else if (m_ProjectDebugSettings.AdditionalGDBSettings.EnableAsyncExecutionMode)
-                stopHandler = new InterruptCommand(ccl);
+                stopHandler = new InterruptCommand(CurrentDriver);
             else
                 stopHandler = CreateBreakCommand();
             if (stopHandler != null)
-                ccl.ReplaceStopHandler(stopHandler);
+                CurrentDriver.ReplaceStopHandler(stopHandler);
 
             // Pre-startup user commands run before the strategy's startup commands, such as target
             // selection, and the regular startup commands run after them. Finalization commands
             // are only stored here for the session to run later.
             if (m_ProjectDebugSettings.AdditionalStartupCommands.GDBPreStartupCommands != null)
                 foreach (string c in m_ProjectDebugSettings.AdditionalStartupCommands.GDBPreStartupCommands)
-                    ccl.ExecuteUserCommand(ccm.CommandTransformer.h_2(c));
-            m_Helper.ApplyStartupCommands(ccm, ccl, cck, m_ProjectDebugSettings.AdditionalStartupCommands, m_RemoteConnectionStack);
+                    CurrentDriver.ExecuteUserCommand(CurrentSession.CommandTransformer.ResolveMacros(c));
+            m_Helper.ApplyStartupCommands(CurrentSession, CurrentDriver, DebuggerProcess, m_ProjectDebugSettings.AdditionalStartupCommands, m_RemoteConnectionStack);
             if (m_ProjectDebugSettings.AdditionalStartupCommands.GDBStartupCommands != null)
                 foreach (string c in m_ProjectDebugSettings.AdditionalStartupCommands.GDBStartupCommands)
-                    ccl.ExecuteUserCommand(ccm.CommandTransformer.h_2(c));
-            ((MiSession)ccl).StartupCommands = m_ProjectDebugSettings.AdditionalStartupCommands.GDBFinalizationCommands;
+                    CurrentDriver.ExecuteUserCommand(CurrentSession.CommandTransformer.ResolveMacros(c));
+            ((MiSession)CurrentDriver).StartupCommands = m_ProjectDebugSettings.AdditionalStartupCommands.GDBFinalizationCommands;
         }
     }
 
-    public string ThreadPluginCommand { get { return ccm.CommandTransformer.h_2(m_ProjectDebugSettings.EmbeddedThreadPlugin); } }
+    public string ThreadPluginCommand { get { return CurrentSession.CommandTransformer.ResolveMacros(m_ProjectDebugSettings.EmbeddedThreadPlugin); } }
 
     protected CoverageDirectorySet[] CoverageDirectories { get; private set; }
 
@@ -254,13 +254,13 @@ internal partial class GdbDebugSession2 : global::o
         // controllers.
         if (m_GDBHostPrepared)
             return;
-        LocalConnection = ((ProjectInfo2)ccm).g1.k(ccm.CommandTransformer.p(((ProjectContext4)ccm).DefaultRemoteHost), AccessFlags8.None, null);
+        LocalConnection = ((ProjectInfo2)CurrentSession).connectionFactory.OpenTarget(CurrentSession.CommandTransformer.ExpandVariables(((ProjectContext4)CurrentSession).DefaultRemoteHost), AccessFlags8.None, null);
         m_GDBHostPrepared = true;
         // If there is no valid alternate host, both fields point to the same controller.
         // OwnsRemoteConnection stays false so that Dispose does not free it twice.
-        if (RemoteHostSettings.IsValid(ccm.AlternateRemoteHost))
+        if (RemoteHostSettings.IsValid(CurrentSession.AlternateRemoteHost))
         {
-            RemoteConnection = ((ProjectInfo2)ccm).g1.k(ccm.CommandTransformer.p(ccm.AlternateRemoteHost), AccessFlags8.None, null);
+            RemoteConnection = ((ProjectInfo2)CurrentSession).connectionFactory.OpenTarget(CurrentSession.CommandTransformer.ExpandVariables(CurrentSession.AlternateRemoteHost), AccessFlags8.None, null);
 
             OwnsRemoteConnection = true;
         }
@@ -282,23 +282,23 @@ internal partial class GdbDebugSession2 : global::o
         TargetController host = RemoteConnection;
         if (host == null)
             host = LocalConnection;
-        CommandLineAction gdbServerCommand = m_Helper.BuildServerCommand(new LaunchStrategy.LaunchContext((ProjectContext4)ccm, m_RemoteConnectionStack)
+        CommandLineAction gdbServerCommand = m_Helper.BuildServerCommand(new LaunchStrategy.LaunchContext((ProjectContext4)CurrentSession, m_RemoteConnectionStack)
         {
             Connection = RemoteConnection
         });
         if (gdbServerCommand == null)
             return;
-        ((ProjectInfo2)ccm).t("Launching gdbserver", OutputLineType.Info);
-        ((ProjectInfo2)ccm).t(gdbServerCommand.ToString(), OutputLineType.Info);
-        CommandLineAction gdbserverFixed = ccm.CommandTransformer.t(gdbServerCommand, true);
-        OnDebugToolCommand(DebugTool.GDBServer, gdbserverFixed);
-        if (ccm != null)
-            ccm.v(DebugTool.GDBServer, gdbserverFixed);
+        ((ProjectInfo2)CurrentSession).WriteLine("Launching gdbserver", OutputLineType.Info);
+        ((ProjectInfo2)CurrentSession).WriteLine(gdbServerCommand.ToString(), OutputLineType.Info);
+        CommandLineAction gdbserverFixed = CurrentSession.CommandTransformer.ExpandVariables(gdbServerCommand, true);
+        ConfigureEnvironment(DebugTool.GDBServer, gdbserverFixed);
+        if (CurrentSession != null)
+            CurrentSession.v(DebugTool.GDBServer, gdbserverFixed);
 
         ITerminalSession gdbServerProcess;
         if (host == null || host.IsLocal)
         {
-            string launcher = ProjectInfo2.e1(true);
+            string launcher = ProjectInfo2.FindAgentExecutable(true);
             string consoleTitle = "GDBServer console";
             try
             {
@@ -315,7 +315,7 @@ internal partial class GdbDebugSession2 : global::o
         }
         else
         {
-            ((ProjectInfo2)ccm).t("Launching custom program console", OutputLineType.Info);
+            ((ProjectInfo2)CurrentSession).WriteLine("Launching custom program console", OutputLineType.Info);
             CommandFlags termEmuFlags = CommandFlags.EnableTerminalEmulation;
             if (RequiresSudo)
                 termEmuFlags |= CommandFlags.UseSUDO;
@@ -345,20 +345,20 @@ internal partial class GdbDebugSession2 : global::o
         {
             tool = gdbServerProcess,
             settings = settings
-        }, ConsoleManager.MessageSource.g);
-        ccm.s.g(ConsoleManager.ConsoleType.a, ConsoleManager.MessageSource.g, cck.tool, cck.classifier);
-        WaitForServerStart(cck);
+        }, ConsoleManager.MessageSource.GdbStub);
+        CurrentSession.Consoles.RegisterConsole(ConsoleManager.ConsoleType.GdbServer, ConsoleManager.MessageSource.GdbStub, DebuggerProcess.tool, DebuggerProcess.classifier);
+        WaitForServerStart(DebuggerProcess);
         // A port taken from the server's output overrides the GDBServerPort variable. This lets
         // later commands aimed at $(GDBServerPort) reach the real port.
-        if (cck.port != 0)
-            ccm.CommandTransformer.d_2("GDBServerPort", cck.port.ToString());
+        if (DebuggerProcess.port != 0)
+            CurrentSession.CommandTransformer.SetValue("GDBServerPort", DebuggerProcess.port.ToString());
 
-        if (!cck.tool.IsRunning)
+        if (!DebuggerProcess.tool.IsRunning)
         {
             // "Can't bind address" means the port is busy. The user either picks a new port, which
             // is saved to the project, or asks for running instances to be killed. Either way this
             // launch is cancelled and debugging must be started again.
-            if (cck.tool.AllText.Contains("Can't bind address"))
+            if (DebuggerProcess.tool.AllText.Contains("Can't bind address"))
             {
                 Nullable<int> currentPort = m_ProjectDebugSettings.LaunchGDBSettings is VisualGDBProjectHelpers.GDBLaunchParametersWithMainEXEAndOptionalGDBServer ? (Nullable<int>)(m_ProjectDebugSettings.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersWithMainEXEAndOptionalGDBServer).GDBServerPort : new Nullable<int>();
                 using (GdbListenErrorForm form = new GdbListenErrorForm(currentPort))
@@ -369,7 +369,7 @@ internal partial class GdbDebugSession2 : global::o
                     if (newPort.HasValue)
                     {
                         (m_ProjectDebugSettings.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersWithMainEXEAndOptionalGDBServer).GDBServerPort = newPort.Value;
-                        ((ProjectInfo2)ccm).f1.SaveOrThrow();
+                        ((ProjectInfo2)CurrentSession).ProjectSettings2.SaveOrThrow();
                         MessageDialogs.ShowInfo("Port changed. Please start debugging again.", new object[0]);
                     }
                     else
@@ -391,8 +391,8 @@ internal partial class GdbDebugSession2 : global::o
             // Closing the dialog without pressing a button continues debugging.
             if (HostHelpers.InvokeWithResult<bool>(() =>
             {
-                AdvancedMessageBox exitBox = new AdvancedMessageBox(string.Format("Warning: The gdbserver has exited with code {0}. Do you want to abort debugging?", cck.tool.ExitCode), "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Warning, null, new AdvancedMessageBox.ButtonDescription[] { System.Windows.Forms.DialogResult.Yes, System.Windows.Forms.DialogResult.No });
-                exitBox.SetDetailProvider("View gdbserver output", () => cck.tool.AllText);
+                AdvancedMessageBox exitBox = new AdvancedMessageBox(string.Format("Warning: The gdbserver has exited with code {0}. Do you want to abort debugging?", DebuggerProcess.tool.ExitCode), "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Warning, null, new AdvancedMessageBox.ButtonDescription[] { System.Windows.Forms.DialogResult.Yes, System.Windows.Forms.DialogResult.No });
+                exitBox.SetDetailProvider("View gdbserver output", () => DebuggerProcess.tool.AllText);
                 HostHelpers.ShowWindowDialog(exitBox);
                 object pressed = exitBox.PressedButtonResult;
                 if (pressed is DialogResult)
@@ -407,43 +407,43 @@ internal partial class GdbDebugSession2 : global::o
 
     private void SetupGDBCommandLine(out ModifiedEnvirionment environment, out TargetController gdbHost)
     {
-        ((ProjectInfo2)ccm).t("Launching gdb", OutputLineType.Info);
+        ((ProjectInfo2)CurrentSession).WriteLine("Launching gdb", OutputLineType.Info);
         // The ae3 session type is used only when Apple extensions are enabled and the local
         // connection is not on this machine. All other cases use the standard DebuggerSession.
         if (LocalConnection != null && !LocalConnection.IsLocal && m_ProjectDebugSettings.AdditionalGDBSettings.UseAppleExtensions)
-            ccl = new ae3(m_ProjectDebugSettings.AdditionalGDBSettings);
+            CurrentDriver = new ae3(m_ProjectDebugSettings.AdditionalGDBSettings);
         else
-            ccl = new DebuggerSession(m_ProjectDebugSettings.AdditionalGDBSettings, RegularExpressionCollection.BuildGDBSessionProfile());
+            CurrentDriver = new DebuggerSession(m_ProjectDebugSettings.AdditionalGDBSettings, RegularExpressionCollection.BuildGDBSessionProfile());
 
-        SessionConfigured?.Invoke(ccl);
-        CommandLineAction gdbCommand = m_Helper.BuildGdbCommand(ccm);
+        SettingsChanged?.Invoke(CurrentDriver);
+        CommandLineAction gdbCommand = m_Helper.BuildGdbCommand(CurrentSession);
 
-        CommandLineAction gdbFixed = ccm.CommandTransformer.t(gdbCommand, true);
+        CommandLineAction gdbFixed = CurrentSession.CommandTransformer.ExpandVariables(gdbCommand, true);
 
-        OnDebugToolCommand(DebugTool.GDB, gdbFixed);
-        ccm.Toolchain2?.AdjustCommandLineAction(gdbFixed, null);
-        if (ccm != null)
-            ccm.v(DebugTool.GDB, gdbFixed);
-        ccl.LogInfo(gdbFixed.CommandLine);
+        ConfigureEnvironment(DebugTool.GDB, gdbFixed);
+        CurrentSession.Toolchain2?.AdjustCommandLineAction(gdbFixed, null);
+        if (CurrentSession != null)
+            CurrentSession.v(DebugTool.GDB, gdbFixed);
+        CurrentDriver.LogInfo(gdbFixed.CommandLine);
         // gdb's host is chosen from the command's RemoteHost. An invalid host means gdb runs
         // locally. The default host reuses LocalConnection, and any other host gets its own
         // controller.
         if (!RemoteHostSettings.IsValid(gdbFixed.RemoteHost))
             gdbHost = null;
-        else if (gdbFixed.RemoteHost.Equals(((ProjectContext4)ccm).DefaultRemoteHost))
+        else if (gdbFixed.RemoteHost.Equals(((ProjectContext4)CurrentSession).DefaultRemoteHost))
             gdbHost = LocalConnection;
         else
-            gdbHost = ccm.b1(gdbFixed.RemoteHost, false);
+            gdbHost = CurrentSession.GetRemoteHost(gdbFixed.RemoteHost, false);
 
         if (gdbHost == null || gdbHost.IsLocal)
         {
-            AsyncCommandRunner proc = new AsyncCommandRunner(gdbFixed, (ControllerBase)ccl, ProjectInfo2.e1(false), m_ProjectDebugSettings.GenerateCtrlBreakInsteadOfCtrlC, (ConsoleInterrupts.IInterruptTarget)ccm, HostHelpers.AppServices.AppSettings.Common.Debug.RunGDBInJobObjects);
-            proc.m();
-            ccl.AttachTransport(proc, false);
+            AsyncCommandRunner proc = new AsyncCommandRunner(gdbFixed, (ControllerBase)CurrentDriver, ProjectInfo2.FindAgentExecutable(false), m_ProjectDebugSettings.GenerateCtrlBreakInsteadOfCtrlC, (ConsoleInterrupts.IInterruptTarget)CurrentSession, false);
+            proc.Start();
+            CurrentDriver.AttachTransport(proc, false);
         }
         else
         {
-            ((ProjectInfo2)ccm).t(gdbCommand.ToString(), OutputLineType.Info);
+            ((ProjectInfo2)CurrentSession).WriteLine(gdbCommand.ToString(), OutputLineType.Info);
 
             // Character echoing is turned off for the remote terminal, so that MI input is not
             // echoed back into gdb's output stream.
@@ -451,8 +451,8 @@ internal partial class GdbDebugSession2 : global::o
             if (RequiresSudo)
                 flags |= CommandFlags.UseSUDO;
 
-            IConnection connection = gdbHost.StartSession(ccl, gdbFixed, flags);
-            ccl.AttachTransport(connection, true);
+            IConnection connection = gdbHost.StartSession(CurrentDriver, gdbFixed, flags);
+            CurrentDriver.AttachTransport(connection, true);
         }
 
         environment = gdbFixed.Environment;
@@ -460,7 +460,7 @@ internal partial class GdbDebugSession2 : global::o
 
     protected VisualGDBProjectHelpers.GDBLaunchParametersNewInstanceBase GdbServerLaunchSettings { get { return m_ProjectDebugSettings?.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersNewInstanceBase; } }
 
-    public IEnumerable<IHighLevelLanguageEngine> GetHighLevelLanguageEngines()
+    public IEnumerable<IHighLevelLanguageEngine> GetLanguageEngines()
     {
         return null;
     }
@@ -489,15 +489,15 @@ internal partial class GdbDebugSession2 : global::o
         // Folders from referenced projects are included only when their transfer targets the
         // default remote host. Duplicates are removed before syncing so that no folder is sent
         // twice.
-        SynchronizedDirectory[] dirSRC = ccm.GetSynchronizedDirectories(DirectorySyncTriggers.Debug) ?? new SynchronizedDirectory[0];
-        IDELevelProjectInfoForDebugging projectInfo = ((ProjectInfo2)ccm).p as IDELevelProjectInfoForDebugging;
-        SynchronizedDirectory[] sat = dirSRC.Concat(projectInfo?.SynchronizedDirectoriesFromReferences?.Where(s => s.TransferAction?.RemoteHost?.Equals(((ProjectContext4)ccm).DefaultRemoteHost) == true)
+        SynchronizedDirectory[] dirSRC = CurrentSession.GetSynchronizedDirectories(DirectorySyncTriggers.Debug) ?? new SynchronizedDirectory[0];
+        IDELevelProjectInfoForDebugging projectInfo = ((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging;
+        SynchronizedDirectory[] sat = dirSRC.Concat(projectInfo?.SynchronizedDirectoriesFromReferences?.Where(s => s.TransferAction?.RemoteHost?.Equals(((ProjectContext4)CurrentSession).DefaultRemoteHost) == true)
             ?? new List<SynchronizedDirectory>()).ToArray();
         if (sat.Length != 0)
         {
             sat = sat.Distinct(new SynchronizedDirectory.Comparer()).ToArray();
-            ((ProjectContext4)ccm).DefaultHostContext.v(sat.ArraySelect(s => s.TransferAction.ToQuickSyncRequest(null)), null, "Synchronizing folders...",
-                ((ProjectInfo2)ccm).m, false);
+            ((ProjectContext4)CurrentSession).DefaultHostContext.SyncDirectories(sat.ArraySelect(s => s.TransferAction.ToQuickSyncRequest(null)), null, "Synchronizing folders...",
+                ((ProjectInfo2)CurrentSession).SyncCache, false);
         }
     }
 
@@ -517,8 +517,8 @@ internal partial class GdbDebugSession2 : global::o
             }
             logger?.Log("Deploying output of " + item.ProjectName + "...");
 
-            TargetController targetHost = ccm.b1(item.Action2.DestinationHost, true);
-            TargetController sourceHost = ccm.b1(item.Action2.SourceHost, true);
+            TargetController targetHost = CurrentSession.GetRemoteHost(item.Action2.DestinationHost, true);
+            TargetController sourceHost = CurrentSession.GetRemoteHost(item.Action2.SourceHost, true);
 
             if (targetHost == null)
                 throw new Exception("Failed to create target for " + item.Action2.DestinationHost);
@@ -529,7 +529,7 @@ internal partial class GdbDebugSession2 : global::o
             string str = string.Format("Checking if {0} needs deployment {1} on {2}...", (object)item.Action2.SourceFilePath, (object)item.Action2.DestinationFilePath, (object)RemoteHostSettings.GetUserFriendlyComputerName(item.Action2.DestinationHost));
 
             logger?.Log(str);
-            ((ProjectInfo2)ccm).t(str, OutputLineType.Info);
+            ((ProjectInfo2)CurrentSession).WriteLine(str, OutputLineType.Info);
 
             // This loop retries the transfer only after ProcessKiller has stopped a running copy
             // of the target. Every other path either breaks out of the loop or throws.
@@ -538,11 +538,11 @@ internal partial class GdbDebugSession2 : global::o
                 try
                 {
                     logger?.Log("Querying stat for " + item.Action2.SourceFilePath);
-                    FileSnapshot stat = FileSystemExtensions.RunOrDefault<FileSnapshot>(sourceHost.Provider.s(item.Action2.SourceFilePath));
+                    FileSnapshot stat = FileSystemExtensions.RunOrDefault<FileSnapshot>(sourceHost.Provider.StatFile(item.Action2.SourceFilePath));
 
-                    if (item.Condition == RemoteDebugSubsystemSettings.DeploymentCondition.IfNotExists)
+                    if (item.Condition == RemoteDebugSubsystemSettings.DeploymentCondition.Auto)
                     {
-                        FileSnapshot targetStat = FileSystemExtensions.RunOrDefault<FileSnapshot>(targetHost.Provider.s(item.Action2.DestinationFilePath));
+                        FileSnapshot targetStat = FileSystemExtensions.RunOrDefault<FileSnapshot>(targetHost.Provider.StatFile(item.Action2.DestinationFilePath));
                         // Under IfNotExists, deployment is skipped only when both files exist,
                         // their sizes are equal, and their modified times differ by less than 1
                         // second. For example, times 0.4 seconds apart count as a match.
@@ -550,26 +550,26 @@ internal partial class GdbDebugSession2 : global::o
                         {
                             if (Math.Abs((stat.ModifiedTime - targetStat.ModifiedTime).TotalSeconds) < 1)
                             {
-                                ((ProjectInfo2)ccm).t(string.Format("Skipping deployment of {1} on {2} as its size/timestamp match the built version.", (object)item.Action2.SourceFilePath, (object)item.Action2.DestinationFilePath, (object)RemoteHostSettings.GetUserFriendlyComputerName(item.Action2.DestinationHost)), OutputLineType.Info);
+                                ((ProjectInfo2)CurrentSession).WriteLine(string.Format("Skipping deployment of {1} on {2} as its size/timestamp match the built version.", (object)item.Action2.SourceFilePath, (object)item.Action2.DestinationFilePath, (object)RemoteHostSettings.GetUserFriendlyComputerName(item.Action2.DestinationHost)), OutputLineType.Info);
                                 break;
                             }
                         }
                     }
                     logger?.Log("Starting deployment of " + item.Action2.SourceFilePath + "...");
                     if (callback != null)
-                        FileTransferHelper.TransferFileWithProgress(item.Action2, ccm.CommandTransformer, sourceHost, targetHost, new OutputLineHandler2(new OutputCapture(callback).g), (done, total) => callback.ReportTaskProgress(done, total, (string)null));
+                        FileTransferHelper.TransferFileWithProgress(item.Action2, CurrentSession.CommandTransformer, sourceHost, targetHost, new OutputLineHandler2(new OutputCapture(callback).AppendLine), (done, total) => callback.ReportTaskProgress(done, total, (string)null));
                     else
-                        FileTransferHelper.TransferFileWithProgress(item.Action2, ccm.CommandTransformer, sourceHost, targetHost, (line, type) => Console.WriteLine(line), null);
+                        FileTransferHelper.TransferFileWithProgress(item.Action2, CurrentSession.CommandTransformer, sourceHost, targetHost, (line, type) => Console.WriteLine(line), null);
                     if (stat != null)
                     {
                         // The target's timestamp is set to the source's time so that the
                         // size/timestamp check can skip this file on the next run.
-                        FileSystemExtensions.TryRun(targetHost.Provider.l_2(item.Action2.DestinationFilePath, stat.ModifiedTime));
+                        FileSystemExtensions.TryRun(targetHost.Provider.SetFileTime(item.Action2.DestinationFilePath, stat.ModifiedTime));
                         if (HostHelpers.AppServices.AppSettings.Common.SSH.ValidateDeployedFiles)
                         {
                             logger?.Log("Verifying deployed item...");
                             Exception error;
-                            FileSnapshot deployedStat = FileSystemExtensions.RunWithError<FileSnapshot>(targetHost.Provider.s(item.Action2.DestinationFilePath), out error);
+                            FileSnapshot deployedStat = FileSystemExtensions.RunWithError<FileSnapshot>(targetHost.Provider.StatFile(item.Action2.DestinationFilePath), out error);
                             long? nullable = deployedStat?.Size;
                             long size = stat.Size;
                             // A missing deployed size (stat failed) is treated as a mismatch, the

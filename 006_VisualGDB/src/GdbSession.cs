@@ -546,6 +546,12 @@ public partial class GdbSession : ControllerBase, IDisposable {
                     return;
                 }
                 return;
+            } else if (record.Payload == "thread-group-started") {
+                // The program gdb launched (or attached to) is running now; its process ID comes
+                // with the record.
+                int pid = record.Results.GetIntOrDefault("pid", 0);
+                this.OnLaunchedTargetProcess?.Invoke(this, pid);
+                return;
             } else if (record.Payload == "breakpoint-created" || record.Payload == "breakpoint-deleted" || record.Payload == "breakpoint-modified") {
                 if (record.Results != null)
                 {
@@ -577,6 +583,11 @@ public partial class GdbSession : ControllerBase, IDisposable {
             return;
         }
     }
+    /// <summary>
+    /// Raised with the process ID when gdb reports that the debugged program started.
+    /// </summary>
+    public event Action<GdbSession, int> OnLaunchedTargetProcess;
+
     public event EventHandler<BreakpointEventArgs> BreakpointChanged {
         add {
             EventHandler<BreakpointEventArgs> current = this.breakpointChanged;

@@ -129,4 +129,12 @@ public interface IGdbSessionHost {
     Dispatcher UiDispatcher { get; }
     bool IsEnabled { get; }
     void Reload();
+    /// <summary>
+    /// Connects debug sessions to the watchers that produce tips for them.
+    /// </summary>
+    JsonServerManager JsonServerManager { get; }
+    /// <summary>
+    /// What the debug sessions share with the debugger windows (the tip source).
+    /// </summary>
+    HostDebugContext DebugContext { get; }
 }

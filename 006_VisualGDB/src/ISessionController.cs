@@ -14,7 +14,7 @@ internal interface ISessionController : IDisposable
     DebuggerSession Current { get; }
     TargetController Target { get; }
     string Title { get; }
-    void Navigate(GdbConsoleLog log);
+    void RunLaunchCommand(GdbConsoleLog log);
     void Refresh();
     IEnumerable<VisualGDBExtensibility.IHighLevelLanguageEngine> GetLanguageEngines();
     void TryGetRange(int start, int end, out uint result);

@@ -17,6 +17,12 @@ public class ProcessExitTracker : ITerminalSession, ControllerBase
     public readonly ManualResetEvent ProgramTerminated = new ManualResetEvent(false);
 
     /// <summary>
+    /// When set, the console gets a last line with the program's exit code once it exits (used for
+    /// server consoles, whose exit would otherwise go unnoticed).
+    /// </summary>
+    public bool l_2;
+
+    /// <summary>
     /// launcherMissing is set when a launcher was given but its file does not exist; the program
     /// then runs directly and cannot get breaks. The program starts at once and throws if it
     /// cannot.
@@ -38,6 +44,8 @@ public class ProcessExitTracker : ITerminalSession, ControllerBase
 
     public void OnPipeClosed(IConnection connection, int? exitCode)
     {
+        if (l_2)
+            console.TextReceived(string.Format("{0} exited with code {1}\n", console.Caption, exitCode?.ToString() ?? "(unknown)"), ReceiveSource.Stderr2);
         console.PipeClosed(exitCode);
         ProgramTerminated.Set();
     }

@@ -14,6 +14,11 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
     public string Caption;
     public CommandLineAction Action;
     public ISession Session;
+    /// <summary>
+    /// The directory the program's relative paths refer to (e.g. file names printed in its
+    /// output); null when unknown.
+    /// </summary>
+    public string WorkingDirectory;
 
     readonly StringBuilder allText = new StringBuilder();
     readonly List<IConsoleListener> listeners = new List<IConsoleListener>();

@@ -55,7 +55,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         List<string> ldLibraryPath = new List<string>();
         if (!string.IsNullOrEmpty(_Settings.LdLibraryPath))
             ldLibraryPath.AddRange(CurrentSession.CommandTransformer.ResolveMacros(_Settings.LdLibraryPath).Split(';'));
-        var prj = (object)((ProjectInfo2)CurrentSession).Project as IDELevelProjectInfoForDebugging;
+        var prj = (object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging;
 
         if (prj != null && prj.ExtraLibrariesForLDLibraryPath != null)
         {
@@ -103,7 +103,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         string binary = CurrentSession.CommandTransformer.ResolveMacros("$(TargetPath)");
         // The binary's directory is placed first; empty entries and duplicates are dropped before
         // joining.
-        string[] additional = (((object)((ProjectInfo2)CurrentSession).Project as IDELevelProjectInfoForDebugging)?.DependentArtifacts).EnsureNotNull().Where(_IsLocalArtifact).Select(_GetArtifactLocation).PrependSlow(_GetDirectoryPath(binary)).Where(d => !string.IsNullOrEmpty(d)).Distinct().ToArray();
+        string[] additional = (((object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging)?.DependentArtifacts).EnsureNotNull().Where(_IsLocalArtifact).Select(_GetArtifactLocation).PrependSlow(_GetDirectoryPath(binary)).Where(d => !string.IsNullOrEmpty(d)).Distinct().ToArray();
         if (additional.Length > 0)
         {
             // With a primary host the list is colon-joined Unix paths; otherwise it is
@@ -119,10 +119,10 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
     /// Picks how a running target is interrupted: Ctrl+C to gdbserver if configured, a target stub
     /// when the transport is ready, otherwise a plain interrupt command.
     /// </summary>
-    protected override AsyncStopHandler CreateInterruptStrategy()
+    protected override AsyncStopHandler CreateBreakCommand()
     {
-        if (DebuggerProcess?.ServerSettings?.SendCtrlCToGDBServer == true)
-            return new SendBreakCommand(DebuggerProcess.ProcessId);
+        if (DebuggerProcess?.settings?.SendCtrlCToGDBServer == true)
+            return new SendBreakCommand(DebuggerProcess.tool);
         else if (CurrentDriver.IsTransportReady)
             return new GdbServerTargetStub();
 
@@ -133,13 +133,13 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
     /// Runs before the target starts: search paths, sysroot and debug-file-directory, then optional
     /// symbol filtering, the JSON session and the index cache.
     /// </summary>
-    protected override void PrepareSession()
+    protected override void OnBeforeGdbStart()
     {
         _EnsureDebugSiblingDirectories();
 
         if (((ProjectContext4)CurrentSession).HasValidSecondaryHost)
         {
-            var sysroot = CurrentDriver.GetConfigurationParameter("sysroot");
+            var sysroot = CurrentDriver.GetGdbSetting("sysroot");
             // "target:" and an empty value both mean gdb has no local sysroot, so the toolchain's
             // sysroot is tried instead.
             if (sysroot == "target:" || sysroot == "")
@@ -151,13 +151,13 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
                 // stop the debug session.
                 try
                 {
-                    string tc = CurrentSession.Toolchain2.ExtraToolchainFlags.Value;
+                    string tc = CurrentSession.Toolchain2.ExtraToolchainFlags.SysrootPath;
                     if (tc != null)
                     {
                         string fullDir = Path.Combine(CurrentSession.Toolchain2.Location, tc).Replace('\\', '/');
                         CurrentDriver.ExecuteCliCommand("-gdb-set sysroot " + fullDir);
                         // Read back from gdb so later steps use the value gdb actually accepted.
-                        sysroot = CurrentDriver.GetConfigurationParameter("sysroot");
+                        sysroot = CurrentDriver.GetGdbSetting("sysroot");
                     }
                 }
                 catch (Exception ex)
@@ -166,7 +166,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
                 }
             }
 
-            string dfd = CurrentDriver.GetConfigurationParameter("debug-file-directory");
+            string dfd = CurrentDriver.GetGdbSetting("debug-file-directory");
             // Keeps separate debug symbols inside the sysroot: if debug-file-directory does not
             // already lie under it, it becomes "<sysroot>/usr/lib/debug"; the prefix check ignores
             // case.
@@ -181,7 +181,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
             if (!loadSymbols)
                 CurrentDriver.SolibFilter = new SharedLibrarySymbolFilter(_Settings.SharedLibrarySymbols);
 
-            _JsonSession = HostHelpers.AppServices.ProjectRegistry?.JsonServerManager?.RemoteJsonServerManager?.Connect(((ProjectInfo2)CurrentSession).ProjectFile.SavedFileName, !loadSymbols);
+            _JsonSession = HostHelpers.AppServices.ProjectRegistry?.JsonServerManager?.RemoteJsonServerManager?.Connect(((ProjectInfo2)CurrentSession).ProjectSettings2.SavedFileName, !loadSymbols);
             // Both events are only hooked when a connection was made; Dispose stops the session
             // again.
             if (_JsonSession != null)
@@ -205,12 +205,12 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
     /// Returns null unless the feature is enabled; profiling settings take precedence over dynamic
     /// analysis.
     /// </summary>
-    protected override Analyzer CreateAnalyzer()
+    protected override Analyzer CreateCustomDebugHandler()
     {
         if (CurrentSession != null && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
         {
             if (_LaunchParameters?.ProfilingSettings?.Linux != null)
-                return new LinuxProfiler2(CurrentSession, _LaunchParameters.ProfilingSettings);
+                return new CallgrindProfiler(CurrentSession, _LaunchParameters.ProfilingSettings);
             else if (_Settings.DynamicAnalysis != null)
                 return new ValgrindMemcheckProfiler(CurrentSession, _Settings.DynamicAnalysis);
             else
@@ -224,7 +224,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
     /// Creates a terminal for program output and tells gdb to use its tty. Skipped when a debugger
     /// process already exists.
     /// </summary>
-    protected override void StartConsole(TargetController controller, ModifiedEnvirionment env)
+    protected override void OnGdbEnvironmentReady(TargetController controller, ModifiedEnvirionment env)
     {
         if (DebuggerProcess != null)
             return;
@@ -244,8 +244,8 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         string tty;
         if (!string.IsNullOrEmpty(_Settings.CustomTerminalProgram))
         {
-            ((ProjectInfo2)CurrentSession).Notify("Launching custom terminal", OutputLineType.Info);
-            ((ProjectInfo2)CurrentSession).Notify(_Settings.CustomTerminalProgram.ToString(), OutputLineType.Info);
+            ((ProjectInfo2)CurrentSession).WriteLine("Launching custom terminal", OutputLineType.Info);
+            ((ProjectInfo2)CurrentSession).WriteLine(_Settings.CustomTerminalProgram.ToString(), OutputLineType.Info);
             string tp = CurrentSession.CommandTransformer.ResolveMacros(_Settings.CustomTerminalProgram);
             tty = StartPseudoTerminal(controller, parms, tp, env);
             if (tty != null)
@@ -258,9 +258,9 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         {
             // A null process on a remote controller means no tty; on a local controller the tty
             // from StartTerminal is kept as returned.
-            var pp = controller.Backend.StartTerminal(parms, out tty);
+            var pp = controller.Backend.CreateCommand(parms, out tty);
             if (pp != null)
-                parms.MainProgramProcess = pp;
+                parms.Session = pp;
             else if (!controller.IsLocal)
             {
                 tty = null;
@@ -312,8 +312,8 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
                 {
                     string strippedFile = action.SourceFilePath + "-stripped";
                     // The stripped copy is rebuilt only when missing or not newer than the source,
-                    // comparing creation times.
-                    if (!manager.PathExists(strippedFile) || manager.Provider.Resolve(strippedFile).GetFileStatistics().CreationTime <= manager.Provider.Resolve(action.SourceFilePath).GetFileStatistics().CreationTime)
+                    // comparing modification times.
+                    if (!manager.PathExists(strippedFile) || (FileSystemExtensions.RunOrDefault(manager.Provider.StatFile(strippedFile))?.ModifiedTime ?? DateTime.MinValue) <= (FileSystemExtensions.RunOrDefault(manager.Provider.StatFile(action.SourceFilePath))?.ModifiedTime ?? DateTime.MaxValue))
                     {
                         try
                         {
@@ -362,11 +362,11 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
             return null;
         }
 
-        action = CurrentSession.CommandTransformer.ResolveTransfer(action);
+        action = CurrentSession.CommandTransformer.ExpandVariables(action);
 
         var f = new GdbDebugSession2.DeploymentItem(dep.ShortProjectName) { Action2 = action, NameProvider = () => Strategy.BuildServerCommand(new GdbDebugSession2.LaunchStrategy.LaunchContext(dep.MachineToRunGDBServer)).Command };
         // Artifacts with no condition of their own are deployed only if different.
-        f.Condition = dep.DeploymentCondition ?? RemoteDebugSubsystemSettings.DeploymentCondition.IfDifferent;
+        f.Condition = dep.DeploymentCondition ?? RemoteDebugSubsystemSettings.DeploymentCondition.Auto;
         return f;
     }
 
@@ -379,7 +379,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
             return null;
 
         var result = new List<CoverageDirectorySet>();
-        var codeCoverageTools = ((object)((ProjectInfo2)CurrentSession).Project as IDELevelProjectInfoForDebugging)?.CodeCoverage;
+        var codeCoverageTools = ((object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging)?.CodeCoverage;
         foreach (var coverageInfo in codeCoverageTools.EnsureNotNull())
         {
             if (coverageInfo != null && coverageInfo.Directories.BuildTimeDirectoryOnBuildMachine != null)
@@ -390,7 +390,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
             }
         }
 
-        if (((object)((ProjectInfo2)CurrentSession).Project as IDELevelProjectInfoForDebugging)?.CodeCoverageForMainProjectQueried != true)
+        if (((object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging)?.CodeCoverageForMainProjectQueried != true)
         {
             var bt = CurrentSession.GetBuildSubsystemAs<ICodeCoverageSource>(false);
             if (bt != null)
@@ -431,20 +431,20 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         }
     }
 
-    public GdbDebugSession2.DeployedItemSummary[] GetDeployedItems() => CollectDeploymentItems(false).Select(i => i.ToSummary()).ToArray();
+    public GdbDebugSession2.DeployedItemSummary[] GetDeployedItems() => GetDeploymentItems(false).Select(i => i.ToSummary()).ToArray();
 
     /// <summary>
     /// Returns null when there is no valid secondary host or deployment is disabled; otherwise the
     /// primary target comes first, followed by dependent artifacts.
     /// </summary>
-    protected override List<GdbDebugSession2.DeploymentItem> CollectDeploymentItems(bool forceNoStrip = false)
+    protected override List<GdbDebugSession2.DeploymentItem> GetDeploymentItems(bool forceNoStrip = false)
     {
         if (!((ProjectContext4)CurrentSession).HasValidSecondaryHost || _Settings.DeploymentMode == RemoteDebugSubsystemSettings.DeploymentCondition.Never)
             return null;
 
         var artifacts = new List<DependentArtifact>();
 
-        var prj = (object)((ProjectInfo2)CurrentSession).Project as IDELevelProjectInfoForDebugging;
+        var prj = (object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging;
         if (prj?.FirstDependentArtifactIsPrimaryTarget != true)
         {
             try
@@ -466,7 +466,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
 
     public override bool KeepConsoleAfterExit => _Settings.KeepConsoleAfterExit;
 
-    protected override bool RunUnderSudo => _Settings.RunGDBUnderSudo;
+    protected override bool RequiresSudo => _Settings.RunGDBUnderSudo;
 
     /// <summary>
     /// Returns null with a warning when the build path or deployment path is empty.
@@ -477,12 +477,12 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         string dp = sessionImpl.TargetOutputPath;
         if (string.IsNullOrEmpty(bp))
         {
-            ((ProjectInfo2)sessionImpl).Notify("Main project output undefined for " + Path.GetFileNameWithoutExtension(((ProjectInfo2)sessionImpl).ProjectFile.SavedFileName) + ". Skipping...", OutputLineType.Warning);
+            ((ProjectInfo2)sessionImpl).WriteLine("Main project output undefined for " + Path.GetFileNameWithoutExtension(((ProjectInfo2)sessionImpl).ProjectSettings2.SavedFileName) + ". Skipping...", OutputLineType.Warning);
             return null;
         }
         if (string.IsNullOrEmpty(dp))
         {
-            ((ProjectInfo2)sessionImpl).Notify("No deployment path specified for " + bp + ". Skipping...", OutputLineType.Warning);
+            ((ProjectInfo2)sessionImpl).WriteLine("No deployment path specified for " + bp + ". Skipping...", OutputLineType.Warning);
             return null;
         }
 
@@ -492,7 +492,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         dep.BuildPath = bp;
         dep.DeploymentHost = sessionImpl.AlternateRemoteHost;
         dep.DeploymentPath = dp;
-        dep.DeploymentCondition = ((object)((ProjectInfo2)sessionImpl).DebugConfiguration.Settings as RemoteDebugSubsystemSettings)?.DeploymentMode;
+        dep.DeploymentCondition = ((object)((ProjectInfo2)sessionImpl).ProjectConfiguration.Debug as RemoteDebugSubsystemSettings)?.DeploymentMode;
         dep.MachineToRunGDBServer = sessionImpl.EffectiveHostSettings;
         dep.ShortProjectName = sessionImpl.ProjectName;
         return dep;
@@ -550,7 +550,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
 
         if (ttyFile != null)
         {
-            parms.MainProgramProcess = handle;
+            parms.Session = handle;
             return ttyFile;
         }
         else
@@ -573,7 +573,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
     public LaunchCommand BuildLaunchCommand()
     {
         EnsureConnections();
-        var client = CurrentSession.RequestController(CurrentSession.EffectiveHostSettings, false);
+        var client = CurrentSession.GetRemoteHost(CurrentSession.EffectiveHostSettings, false);
         if (client == null)
             throw new Exception("Cannot connect to remote host");
 
@@ -600,7 +600,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         if (!string.IsNullOrEmpty(info?.ProgramArguments))
             binary = binary + " " + CurrentSession.CommandTransformer.ResolveMacros(info.ProgramArguments);
 
-        HostWideSettingsStore.HostSettings bs = ((ProjectInfo2)CurrentSession).Configuration.HostSettingsStore.GetSettings(client.RemoteSettings.HostName);
+        HostWideSettingsStore.HostSettings bs = ((ProjectInfo2)CurrentSession).connectionFactory.ProjectSettings.GetSettings(client.RemoteSettings.HostName);
 
         CommandLineAction defaultAction = new CommandLineAction() { Command = "", Environment = ModifiedEnvirionment.FromSingleString(info?.ProgramEnvironment) };
         // Reuses the gdbserver environment rules so DISPLAY and LD_LIBRARY_PATH match a debug
@@ -612,8 +612,8 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         foreach (var rec in CollectionUtilities.Concat(new IEnumerable<ModifiedEnvirionment.Record>[] { bs.Environment?.Records, defaultAction.Environment?.Records }))
         {
             string val = CurrentSession.CommandTransformer.ResolveMacros(rec.Value);
-            RemoteSession? remoteSession = ((object)client.Backend as IHostConnectionInfo)?.HostName?.Session;
-            quotedEnv.Append(RemoteFileSystem.QuoteVariableAssignment(remoteSession.GetValueOrDefault(), rec.VariableName, val));
+            RemoteSession? remoteSession = ((object)client.Backend as IHostConnectionInfo)?.HostName?.Provider;
+            quotedEnv.Append(RemoteFileSystem.GetModifiedEnvironmentExecCommand(remoteSession.GetValueOrDefault(), rec.VariableName, val));
         }
 
         // Final form: assignments, then "cd \"dir\" && ", then the command.
@@ -658,7 +658,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
                 executable = localPath;
             }
 
-            var dh = new CoverageReportBuilder(LocalConnection?.RemoteSettings, RemoteConnection?.RemoteSettings, CoverageDirectories, executable, CurrentSession.CommandTransformer.ResolveMacros(_Settings.CodeCoverage.CoverageReportDirectory), ((ProjectInfo2)CurrentSession).ProjectFile.SavedFileName);
+            var dh = new CoverageReportBuilder(LocalConnection?.RemoteSettings, RemoteConnection?.RemoteSettings, CoverageDirectories, executable, CurrentSession.CommandTransformer.ResolveMacros(_Settings.CodeCoverage.CoverageReportDirectory), ((ProjectInfo2)CurrentSession).ProjectSettings2.SavedFileName);
             if (autoRun)
                 dh.StartBuild();
             else
