@@ -58,12 +58,21 @@ internal class DebugSubsystemBase : GdbDebugSession2, ISessionController
 
     /// <summary>
     /// Reads register number <paramref name="register"/> of the given thread (frame 0) from gdb.
-    /// The result stays unchanged when gdb does not run or cannot read the register.
+    /// The result stays 0 when gdb does not run or cannot read the register.
     /// </summary>
     public void TryGetRange(int threadId, int register, out uint result)
     {
+        ReadRegister(CurrentDriver, threadId, register, out result);
+    }
+
+    /// <summary>
+    /// Reads a register of a thread (frame 0) through a gdb session; 0 when the session is
+    /// missing, the target runs or gdb cannot read it. Registers wider than 32 bits keep their low
+    /// half.
+    /// </summary>
+    internal static void ReadRegister(DebuggerSession gdb, int threadId, int register, out uint result)
+    {
         result = 0;
-        var gdb = CurrentDriver;
         if (gdb == null || gdb.IsTargetRunning)
             return;
         var response = gdb.ExecuteCommand("-data-list-register-values --thread {0} --frame 0 x {1}", threadId, register);
@@ -77,7 +86,6 @@ internal class DebugSubsystemBase : GdbDebugSession2, ISessionController
         bool parsed = text.StartsWith("0x")
             ? ulong.TryParse(text.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value)
             : ulong.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
-        // Registers wider than 32 bits keep their low half.
         if (parsed)
             result = unchecked((uint)value);
     }

@@ -39,7 +39,7 @@ internal class KernelBuildInfo : IProjectDeployer, IResourceHolder, IDisposable
             throw new Exception("Linux kernel debugger can only be used with Linux kernel-based build subsystems");
         this.linuxKernelDebugSubsystemSettings = linuxKernelDebugSubsystemSettings;
         // This store is owned here and released in Dispose.
-        this.AccessorParameter = new KernelReleaseStore(package.GetKernelReleaseDirectory(this.project.BuildHost, false));
+        this.AccessorParameter = new KernelReleaseStore(this.project.BuildHost);
     }
 
     public SourcePathMapper CreateSourceMapper(VariableManager a)
@@ -104,7 +104,7 @@ internal class KernelBuildInfo : IProjectDeployer, IResourceHolder, IDisposable
             string path = (makefile as LinuxKernelModuleBuilder ?? throw new Exception("The current project is not a kernel module and no kernel symbols are available.")).ReadModuleNameFilePath();
             release = new KernelRelease();
             using (var vmlinux = new ObjectFile(path, (ObjectFile.LoadOptions)null, (NamedAddress[])null))
-                release.ELFPlatformID = vmlinux.Header.PlatformID;
+                release.ELFPlatformID = vmlinux.Header.Machine;
         }
 
         return new LoadedMethodsProvider(sessionOptions, linuxKernelDebugSubsystemSettings, launcher, this.project, this.makefile, this.AccessorParameter, release);

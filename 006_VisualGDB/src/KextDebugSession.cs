@@ -38,8 +38,8 @@ class KextDebugSession : ISessionController, IDisposable
     {
         // Two controllers: _Target is the Mac that receives and runs the extension, while _GDBHost
         // packs the build and runs GDB.
-        _Target = _Host.GetTargetController(_Session.ActiveHostSettings, false);
-        _GDBHost = _Host.GetTargetController(_Session.HostSettings, false);
+        _Target = _Host.GetRemoteHost(_Session.ActiveHostSettings, false);
+        _GDBHost = _Host.GetRemoteHost(_Session.HostSettings, false);
 
         IPAddress ip;
         string gdbHost;
@@ -61,9 +61,9 @@ class KextDebugSession : ISessionController, IDisposable
             throw;
         }
 
-        var localKEXT = _Host.HostedProject.EvaluateVariable("$(TargetPath).kext");
+        var localKEXT = _Host.CommandTransformer.ResolveMacros("$(TargetPath).kext");
         // The extension keeps its local file name under the configured target folder.
-        var targetKEXTPath = _Host.HostedProject.EvaluateVariable(_Settings.TargetKEXTLocation) + "/" + PathHelper.GetFileName(localKEXT);
+        var targetKEXTPath = _Host.CommandTransformer.ResolveMacros(_Settings.TargetKEXTLocation) + "/" + PathHelper.GetFileName(localKEXT);
         _KEXTPath = targetKEXTPath;
 
         var tempFile = HostHelpers.CreateTempFilePath();
@@ -73,7 +73,7 @@ class KextDebugSession : ISessionController, IDisposable
 
         // Packs the local extension into a gzipped tarball on the GDB host; on failure the out
         // string holds the error text.
-        if (!_GDBHost.TryExecuteScript(localKEXT, tempFile, "cjhf", out localTarball, new OutputLineHandler2(((ProjectInfo2)_Host).OnOutputLine)))
+        if (!_GDBHost.TryExecuteScript(localKEXT, tempFile, "cjhf", out localTarball, new OutputLineHandler2(((ProjectInfo2)_Host).WriteLine)))
             throw new Exception("Cannot download built KEXT: " + localTarball);
 
         // Once the tarball exists, the local temp file and the remote archive are removed whether
@@ -103,7 +103,7 @@ class KextDebugSession : ISessionController, IDisposable
             _Target.Succeeds("rm", "\"" + remotetarball + "\"", null, null, null, -1, CommandFlags.None);
         }
 
-        var stubHost = new KdpDebugSession(_Settings.KDPSettings, gdbHost, this, _Settings.AdditionalGDBSettings, _Host.ProgressReporter, localKEXT);
+        var stubHost = new KdpDebugSession(_Settings.KDPSettings, gdbHost, this, _Settings.AdditionalGDBSettings, new OutputLineHandler2(((ProjectInfo2)_Host).WriteLine), localKEXT);
         stubHost.TerminalCreated += OnTerminalCreated;
 
         // Subscribers see the new stub before its stop handler and transport are attached.
@@ -166,8 +166,24 @@ class KextDebugSession : ISessionController, IDisposable
         return null;
     }
 
+    /// <summary>
+    /// Without debugging, the extension deployed by ApplySettings is only loaded on the target;
+    /// the kextutil output goes to the log.
+    /// </summary>
+    public void RunLaunchCommand(GdbConsoleLog log)
+    {
+        if (_KEXTPath == null)
+            throw new InvalidOperationException("The kernel extension has not been deployed to the target yet");
+        LoadKext(line => log?.AddLine(_GDBStub, ToggleState.Off, TokenKind.String, line, null, DateTime.Now));
+    }
+
+    public void TryGetRange(int threadId, int register, out uint result)
+    {
+        DebugSubsystemBase.ReadRegister(_GDBStub, threadId, register, out result);
+    }
+
     void OnTerminalCreated(ITerminalSession session)
     {
-        _Host.Consoles.AttachConsole(ConsoleManager.ConsoleType.Terminal, ConsoleManager.MessageSource.Debugger, session, null);
+        _Host.Consoles.RegisterConsole(ConsoleManager.ConsoleType.Terminal, ConsoleManager.MessageSource.Debugger, session, null);
     }
 }

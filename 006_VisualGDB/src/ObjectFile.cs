@@ -10,7 +10,7 @@ using ELFSharp.ELF.Segments;
 /// The section table of an ELF file, read through the ELFSharp package; the file stays open until
 /// Dispose so that section contents can be read on demand.
 /// </summary>
-public class ObjectFile : IDisposable
+public partial class ObjectFile : IDisposable
 {
 	private readonly IELF _elf;
 	public readonly ElfEncoding[] Sections;
