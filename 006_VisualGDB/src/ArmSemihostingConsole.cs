@@ -66,6 +66,26 @@ internal class ArmSemihostingConsole : ConsoleProcess, ITerminalSession, IDispos
 		this.settings = settings;
 	}
 
+	/// <summary>
+	/// When set, a handled call leaves the target stopped, so that its stop reaches the session's
+	/// stop handlers (a test run reads its report data there); CompletePendingCall lets the
+	/// target go on.
+	/// </summary>
+	public bool StopAfterEachCall;
+
+	int pendingCalls;
+
+	/// <summary>
+	/// Resumes a target that StopAfterEachCall left stopped after a call; does nothing when no
+	/// call is pending.
+	/// </summary>
+	public void CompletePendingCall()
+	{
+		if (Interlocked.Exchange(ref pendingCalls, 0) == 0)
+			return;
+		gdb.ResumeContinue(out string error);
+	}
+
 	public void RegisterChannel(int fdToRegister, IBufferWriter writer)
 	{
 		lock (registeredChannels)
@@ -156,7 +176,10 @@ internal class ArmSemihostingConsole : ConsoleProcess, ITerminalSession, IDispos
 				// When exitRequested is set, the target stays stopped.
 				if (!exitRequested)
 				{
-					session.Resume();
+					if (StopAfterEachCall)
+						Interlocked.Increment(ref pendingCalls);
+					else
+						session.Resume();
 				}
 			}
 		}

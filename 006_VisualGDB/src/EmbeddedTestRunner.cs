@@ -48,12 +48,12 @@ internal class EmbeddedTestRunner : TestRunnerBase
 
 	public override IBasicStream CreateReportStream()
 	{
-		var gdbSession = m_Context.Application.Debugger;
+		var gdbSession = m_Context.DebugSubsystem.Current;
 		if(gdbSession == null)
 			throw new Exception("Missing GDB session object");
-		if ((m_Context.Application as EspIdfDebugSettings)?.RequiresThreadListAtStart() ?? false)
+		if ((m_Context.DebugSubsystem as EspIdfDebugSettings)?.RequiresThreadListAtStart() ?? false)
 			gdbSession.GetThreads();
-		var proxy = new StopWaiter(gdbSession, abortEvent, (m_Context.Application as EspIdfDebugSettings)?.Witness);
+		var proxy = new StopWaiter(gdbSession, abortEvent, (m_Context.DebugSubsystem as EspIdfDebugSettings)?.Witness);
 		mThread = new Thread(() => Execute(proxy));
 		mThread.Start();
 		// Tests run on their own thread so CreateReportStream can return the report stream straight
@@ -86,7 +86,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 						first = false;
 					else
 					{
-						if (m_Context.Application is EspIdfDebugSettings settings)
+						if (m_Context.DebugSubsystem is EspIdfDebugSettings settings)
 							settings.BringToStartPoint(false);
 						else
 							throw new Exception("Don't know how to reset this application type after running one test");
@@ -112,7 +112,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 								throw;
                     		// Otherwise the failure is reported and the loop goes on with the next
                     		// test.
-                    		ReportFailure(m_Context.Application.Debugger, default(GdbSession.ThreadContext), ex.Message, 0, true);
+                    		ReportFailure(m_Context.DebugSubsystem.Current, default(GdbSession.ThreadContext), ex.Message, 0, true);
 						}
 					}
                 	else
@@ -120,12 +120,12 @@ internal class EmbeddedTestRunner : TestRunnerBase
 					reader.Post(new TestEndedPacket());
 				}
 			}
-        	m_Context.Application.Debugger.Shutdown();
+        	m_Context.DebugSubsystem.Current.Shutdown();
 		} 
 		catch (Exception ex)
 		{
 			Logger.Logger7.LogException(ex, "failed to run virtual tests");
-        	ReportFailure(m_Context.Application.Debugger, default(GdbSession.ThreadContext), ex.Message, 0, true);
+        	ReportFailure(m_Context.DebugSubsystem.Current, default(GdbSession.ThreadContext), ex.Message, 0, true);
 			// This closes the test record that was open when the exception escaped, so
 			// VerifyTestExecutionEnd sees a matching end.
 			reader.Post(new TestEndedPacket());
@@ -293,7 +293,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 			this.tags = tagManager;
 		}
 
-        private IStopObserver Witness => (Session?.Application as EspIdfDebugSettings)?.Witness;
+        private IStopObserver Witness => (Session?.DebugSubsystem as EspIdfDebugSettings)?.Witness;
 
         public void Execute(ReportWriter reader)
 		{

@@ -219,7 +219,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
     public override void CompleteReporting()
     {
         base.CompleteReporting();
-        m_stream?.ReportResult(TestModeTerminationReason.TargetExited, m_Context?.DebugSubsystem?.Session);
+        m_stream?.ReportResult(TestModeTerminationReason.TargetExited, m_Context?.DebugSubsystem?.Current);
     }
 
     protected override void ReleaseTestFilter()
@@ -234,11 +234,11 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
         {
             var htf = m_test.TestSelection as HookBasedTestSelection;
             string uim;
-            var hookBreakpoint = m_Context.DebugSubsystem.Session.Options.TryCreateBreakpoint(htf.HookedEntry, out uim, false);
+            var hookBreakpoint = m_Context.DebugSubsystem.Current.Options.TryCreateBreakpoint(htf.HookedEntry, out uim, false);
             if (hookBreakpoint == null)
                 throw new Exception("Failed to create a breakpoint at " + htf.HookedEntry + ": " + uim);
             hookBreakpoint.UserData = new object();
-            m_Context.DebugSubsystem.Session.BeforeStop += (sender, e) =>
+            m_Context.DebugSubsystem.Current.BeforeStop += (sender, e) =>
             {
                 // The UserData object is a fresh identity token, so only this breakpoint's hits
                 // are matched.
@@ -271,7 +271,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             // Channel 0 means no channel was configured, so 67 is used as the default.
             if (channel == 0)
                 channel = 67;
-            ik.RegisterChannelHandler(channel, reader);
+            ik.RegisterChannel(channel, reader);
             lb = reader;
         }
         else
@@ -281,18 +281,18 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             {
                 if (m_test.TestReportChannel is LocalSocketTestChannelWithEnv || m_test.TestReportChannel is LocalSocketTestChannelWithHook)
                 {
-                    var dzr = m_Context.DebugSubsystem.Session as AndroidGdbSession;
+                    var dzr = m_Context.DebugSubsystem.Current as AndroidGdbSession;
                     if (dzr == null)
                         throw new Exception("Local socket-based test reporting is only supported for Android projects");
                     string ds;
                     var dzu = m_test.TestReportChannel as LocalSocketTestChannelWithHook;
                     if (dzu != null)
                     {
-                        var pipeBreakpoint = m_Context.DebugSubsystem.Session.Options.TryCreateBreakpoint(dzu.ChannelSelectionHook, out ds, false);
+                        var pipeBreakpoint = m_Context.DebugSubsystem.Current.Options.TryCreateBreakpoint(dzu.ChannelSelectionHook, out ds, false);
                         if (pipeBreakpoint == null)
                             throw new Exception("Failed to create a breakpoint at " + dzu.ChannelSelectionHook + ": " + ds);
                         pipeBreakpoint.UserData = new object();
-                        m_Context.DebugSubsystem.Session.BeforeStop += (sender, e) =>
+                        m_Context.DebugSubsystem.Current.BeforeStop += (sender, e) =>
                         {
                             if (e.StopReason == KnownStopReason.BreakpointReached && e.Payload == pipeBreakpoint.UserData)
                             {
@@ -347,7 +347,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
                 if (xrt != null)
                 {
                     var ele = m_test.TestSelection as ESPIDFTestSelection ?? throw new Exception("Greentea test reporting can only be used with greentea test selector");
-                    var vr = new GreenteaTestIdentifier(m_Context.DebugSubsystem.Session, m_Context, ele, xrt, m_tests, new DiscoveryContext.TestFilter(IsTestSelected));
+                    var vr = new GreenteaTestIdentifier(m_Context.DebugSubsystem.Current, m_Context, ele, xrt, m_tests, new DiscoveryContext.TestFilter(IsTestSelected));
                     if (m_stopOnFailure)
                         vr.FailureReported += OnTestFailureReported;
                     lb = vr;
@@ -365,7 +365,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             foreach (TestHook test in m_test.TestHooks)
             {
                 string ei;
-                var dik = m_Context.DebugSubsystem.Session.Options.TryCreateBreakpoint(test.Expression, out ei, false);
+                var dik = m_Context.DebugSubsystem.Current.Options.TryCreateBreakpoint(test.Expression, out ei, false);
                 if (dik == null)
                 {
                     if (test.Required)
@@ -377,7 +377,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
                 }
             }
 
-            m_Context.DebugSubsystem.Session.BeforeStop += this.TestHookHit;
+            m_Context.DebugSubsystem.Current.BeforeStop += this.TestHookHit;
         }
 
         if (lb != null)
@@ -389,7 +389,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
         m_console = m_Context.Consoles.GetConsole(ConsoleManager.ConsoleType.ProgramOutput).Info ?? m_Context.Consoles.GetConsole(ConsoleManager.ConsoleType.Main).Info;
         m_console?.AddListener(this);
         m_Context.Consoles.ConsoleChanged += this.ChangeConsole;
-        m_Context.DebugSubsystem.Session.StopReported += this.TargetStopped;
+        m_Context.DebugSubsystem.Current.StopReported += this.TargetStopped;
         return lb;
     }
 
@@ -591,7 +591,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
     {
         try
         {
-            var session = m_Context.DebugSubsystem.Session;
+            var session = m_Context.DebugSubsystem.Current;
             string str = session.EvaluateExpressionInThread(tests.TestCountExpression, thread, 0, false);
             ulong address;
             if (!GDBWorkaroundDatabase.ParseAddr(str, out address))
@@ -683,7 +683,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
         if (name == "&")
             return string.Format("0x{0:x}", testAddress);
 
-        string value = m_Context.DebugSubsystem.Session.EvaluateExpressionInThread(name, thread, 0, false);
+        string value = m_Context.DebugSubsystem.Current.EvaluateExpressionInThread(name, thread, 0, false);
         if (value == null)
             throw new Exception("Failed to compute test name - could not evaluate '" + name + "'");
         // The "s" format keeps only the string part of GDB's value output.

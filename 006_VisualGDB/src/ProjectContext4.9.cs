@@ -9,6 +9,12 @@ using ZalmeZa.Commands;
 internal partial class ProjectContext4 : ProjectInfo2
 {
     readonly ConsoleManager _Consoles = new ConsoleManager();
+
+    /// <summary>
+    /// The session controller of the debug session running for this context; null when none
+    /// runs.
+    /// </summary>
+    public ISessionController DebugSubsystem { get; internal set; }
     SourcePathMapper _PathMapper;
 
     /// <summary>

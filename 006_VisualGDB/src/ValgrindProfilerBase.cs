@@ -36,7 +36,7 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
 
     protected ValgrindProfilerBase(ProjectContext4 settingsCallback)
     {
-        var engine = settingsCallback.Backend as RemoteGdbDebugSubsystem;
+        var engine = settingsCallback.DebugSubsystem as RemoteGdbDebugSubsystem;
         if(engine == null)
             throw new Exception("Cannot start Linux profiling on a non-Linux debug subsystem");
         LinuxEngine = engine.BuildLaunchCommand();
@@ -169,8 +169,8 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
 
         if ((object)settingsObject is ProjectContext4 context)
         {
-            context.Consoles.RegisterDataSource(ConsoleManager.ConsoleType.DebugOutput, ConsoleManager.MessageSource.RelativeToStandardGDBDataSource, RemoteConsole, null);
-            context.Consoles.RegisterDataSource(ConsoleManager.ConsoleType.Output, ConsoleManager.MessageSource.RelativeToStandardGDBDataSource, ValgrindConsole, null);
+            context.Consoles.RegisterConsole(ConsoleManager.ConsoleType.DebugOutput, ConsoleManager.MessageSource.RelativeToStandardGDBDataSource, RemoteConsole, null);
+            context.Consoles.RegisterConsole(ConsoleManager.ConsoleType.Output, ConsoleManager.MessageSource.RelativeToStandardGDBDataSource, ValgrindConsole, null);
         }
 
         // Both streams must still be running after the wait; otherwise startup failed and their

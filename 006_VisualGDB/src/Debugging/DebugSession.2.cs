@@ -131,6 +131,7 @@ public partial class DebugSession
 			throw new Exception("The project has no debug backend");
 		SourceMapper = deployer.CreateSourceMapper(PathSettings);
 		controller = deployer.CreateDebugSession(Project, LaunchOptions);
+		Project.DebugSubsystem = controller;
 		controller.SettingsChanged += OnDebuggerCreated;
 		controller.ApplySettings(settings.CustomDebug, false);
 		if (Debugger == null && controller.Current != null)
@@ -203,6 +204,8 @@ public partial class DebugSession
 		controller = null;
 		if (c != null)
 		{
+			if (Project != null && Project.DebugSubsystem == c)
+				Project.DebugSubsystem = null;
 			c.SettingsChanged -= OnDebuggerCreated;
 			c.Dispose();
 		}
