@@ -28,7 +28,7 @@ public enum ResultCode : int
     Command14 = 14,
     Command15 = 15,
     Command16 = 16,
-    Command17 = 17,
+    Delete = 17,
     Command18 = 18,
     Command19 = 19,
     Command20 = 20,
@@ -824,7 +824,7 @@ public enum ResultCode : int
     Command931 = 931,
     Command932 = 932,
     Command935 = 935,
-    Command936 = 936,
+    GoToDeclaration = 936,
     Command937 = 937,
     Command938 = 938,
     Command939 = 939,
@@ -1108,6 +1108,10 @@ public enum Mode : int
 {
     Normal = 0,
     Alternate = 1,
+    // The tracing tool windows that a ToolWindowActivationArgs can ask for.
+    Tracepoints = 2,
+    TraceData = 3,
+    TracedData = 4,
 }
 
 /// <summary>

@@ -88,7 +88,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
 
         // Clearing the "ld.script" property comes before the file delete, so the target stops
         // pointing at the script even if the delete then throws.
-        ConfigValueParser.c(Configuration.GetTargetPropertyList(Info.Project).a("ld.script", true), "");
+        ConfigValueParser.SetString(Configuration.GetTargetPropertyList(Info.Project).a("ld.script", true), "");
 
         // Only when the caller passes true is the script file itself deleted; otherwise it stays
         // on disk and only the project reference is dropped.
@@ -132,14 +132,14 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
             }
         }
 
-        HostHelpers.AppServices.k1.o1(PathUtils.NormalizePath(Info.Name), -1, -1, ExportFlags.b);
+        HostHelpers.AppServices.ProjectRegistry.o1(PathUtils.NormalizePath(Info.Name), -1, -1, ExportFlags.b);
         return true;
     }
     public void Rename(string a)
     {
         // The new name is written to "ld.script" before the file is moved; if the move fails, the
         // property already holds the new name.
-        ConfigValueParser.c(Configuration.GetTargetPropertyList(Info.Project).a("ld.script", true), a);
+        ConfigValueParser.SetString(Configuration.GetTargetPropertyList(Info.Project).a("ld.script", true), a);
         
         string c = PathHelper.ReplaceFileName(Info.Name, a);
         System.IO.File.Move(Info.Name, c);
@@ -482,11 +482,11 @@ partial class ArduinoProject : FolderNodeBase
             // Each affected configuration is handled once, even when several boards share it.
             foreach (var item in c.Select(it => it.Platform).Distinct())
             {
-                HostHelpers.AppServices.k1?.g.i(item, null, false);
+                HostHelpers.AppServices.ProjectRegistry?.g.i(item, null, false);
             }
 
             var e = d.Select(it => it.Platform).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-            HostHelpers.AppServices.k1?.i(f => e.Contains(f));
+            HostHelpers.AppServices.ProjectRegistry?.i(f => e.Contains(f));
         }
     }
     public void CreateLibrary()

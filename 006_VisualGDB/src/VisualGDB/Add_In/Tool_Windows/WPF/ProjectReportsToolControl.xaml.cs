@@ -190,7 +190,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					if (HostHelpers.AppServices.ProjectRegistry == null)
 						return;
 
-					_Locators = HostHelpers.AppServices.SupportedReportsService.Locators;
+					_Locators = HostHelpers.AppServices.Session.ReportLocators;
 					if (_Locators.IsNullOrEmpty())
 						return;
 
@@ -341,7 +341,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				{
 					// Missing files are silently ignored rather than reported.
 					if(path != null && File.Exists(path))
-						HostHelpers.AppServices.ProjectRegistry?.OpenFileInCodeEditor(path, -1, -1, ExportFlags.None);
+						HostHelpers.AppServices.ProjectRegistry?.OpenFile(path, -1, -1, ExportFlags.None);
 				}
 				catch(Exception ex)
 				{

@@ -53,7 +53,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                 _Project = ctx2.First?.GetProject() as ProjectBase;
                 try
                 {
-                    PendingChanges config = ctx?.Configuration?.Payload as PendingChanges;
+                    CMakeToolchainSettings config = ctx?.Configuration?.Payload as CMakeToolchainSettings;
                     // Suppresses change tracking while fields are assigned; the finally block
                     // clears it and resets every changed flag, so loading never counts as a user
                     // edit.
@@ -65,15 +65,15 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         string text;
                         // A pending MainTargetOverride takes precedence over the saved main
                         // target.
-                        if (config != null && config.MainTargetOverride.HasValue)
+                        if (config != null && config.OptionalRevision.HasValue)
                         {
-                            text = config.MainCMakeTarget;
+                            text = config.SettingsFile;
                         }
                         else
                         {
                             text = _Tool.BuildSettings.MainCMakeTarget;
                         }
-                        string[] array = target.AllTargets.EnsureNotNull().ToArray();
+                        string[] array = target.Lines.EnsureNotNull().ToArray();
                         // If the selected name occurs more than once, the last match wins.
                         foreach (string item in array)
                         {
@@ -93,10 +93,10 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         }
                         AllTargets = list.ToArray();
                         SelectedTarget = list[num];
-                        LoadTargetSettings(target.CurrentFlags);
-                        LoadConfigSettings(target.Configuration);
-                        CommonPreprocessorMacros = target.CommonFlags.DefinedMacros;
-                        string[] cxx_FLAGS = target.CommonFlags.CXX_FLAGS;
+                        LoadTargetSettings(target.Options);
+                        LoadConfigSettings(target.Arguments);
+                        CommonPreprocessorMacros = target.Command.PreprocessorMacros;
+                        string[] cxx_FLAGS = target.Command.IncludeDirectories;
                         string[] includeDirectories;
                         if (cxx_FLAGS == null)
                         {
@@ -111,7 +111,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         CommonIncludeDirectories = includeDirectories;
                         // Link flags are split on spaces with empty entries dropped; a null or
                         // empty string gives an empty array.
-                        string[] array2 = (!string.IsNullOrEmpty(target.CommonFlags.CommonLinkFlags)) ? target.CommonFlags.CommonLinkFlags.Split(new char[1]
+                        string[] array2 = (!string.IsNullOrEmpty(target.Command.LinkerFlags)) ? target.Command.LinkerFlags.Split(new char[1]
                         {
                         ' '
                         }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
@@ -125,9 +125,9 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                             }
                         }
                         CommonLibraryDirectories = array2;
-                        CommonCFLAGS = target.CommonFlags.CCommon_FLAGS;
-                        CommonCXXFLAGS = target.CommonFlags.CXX_FLAGS_Raw;
-                        ConfigurationType = (config?.ConfigurationType ?? _Tool.BuildSettings.ConfigurationType);
+                        CommonCFLAGS = target.Command.CFlags;
+                        CommonCXXFLAGS = target.Command.CXXFlags;
+                        ConfigurationType = (config?.BuildType ?? _Tool.BuildSettings.ConfigurationType);
                     }
                     // Sysroot synchronization applies only to Linux toolchains without a valid
                     // primary host.
