@@ -115,7 +115,7 @@ class MinGWLocator : IToolchainProvider2
 
     public ToolchainDefinition GetDefinition(ToolchainImportSource source)
     {
-        return CreateToolchainAt(source.RootDirectory);
+        return CreateToolchainAt(source.Directory);
     }
 
     public string Name

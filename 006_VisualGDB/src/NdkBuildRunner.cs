@@ -66,15 +66,15 @@ class NdkBuildRunner : BuildInstanceBase
 		// build directly with a warning.
 		if (!string.IsNullOrEmpty(m_Settings.CygwinPath))
 		{
-			cygwinDir = backend.CommandTransformer.LocalPath(m_Settings.CygwinPath);
+			cygwinDir = Services.CommandTransformer.ExpandVariables(m_Settings.CygwinPath);
 			if (!Directory.Exists(cygwinDir))
 			{
-				backend.OutputLine(string.Format("Cygwin directory not found at {0}. Reverting to building directly.", m_Settings.CygwinPath), OutputLineType.Warning);
+				Services.WriteLine(string.Format("Cygwin directory not found at {0}. Reverting to building directly.", m_Settings.CygwinPath), OutputLineType.Warning);
 				cygwinDir = null;
 			}
 			else if(!File.Exists(Path.Combine(cygwinDir, "bash.exe")))
 			{
-				backend.OutputLine(string.Format("bash.exe not found at {0}. Reverting to building directly.", m_Settings.CygwinPath), OutputLineType.Warning);
+				Services.WriteLine(string.Format("bash.exe not found at {0}. Reverting to building directly.", m_Settings.CygwinPath), OutputLineType.Warning);
 				cygwinDir = null;
 			}
 		}
@@ -87,22 +87,22 @@ class NdkBuildRunner : BuildInstanceBase
 
 		if (IsStandardNDKBroken(cmd.Command))
 		{
-			backend.OutputLine("Your ndk-build script contains a bug that prevents stopping build on errors.", OutputLineType.Warning);
-			backend.OutputLine("See this page for instructions how to fix: http://support.example/KB/?ProblemID=ndkbuild", OutputLineType.Warning);
-			backend.OutputLine("Ctrl+click on the link above in Visual Studio output window to open it.", OutputLineType.Info);
+			Services.WriteLine("Your ndk-build script contains a bug that prevents stopping build on errors.", OutputLineType.Warning);
+			Services.WriteLine("See this page for instructions how to fix: http://support.example/KB/?ProblemID=ndkbuild", OutputLineType.Warning);
+			Services.WriteLine("Ctrl+click on the link above in Visual Studio output window to open it.", OutputLineType.Info);
 		}
 		
-		string platformName = backend.CommandTransformer.LocalPath(m_Settings.AndroidPlatform);
+		string platformName = Services.CommandTransformer.ExpandVariables(m_Settings.AndroidPlatform);
 		if(string.IsNullOrEmpty(platformName))
 			platformName = "android-3";
 
 		cmd.Arguments = string.Format("NDK_DEBUG={0} APP_PLATFORM={1}", m_Settings.IsDebugConfiguration ? "1" : "0", platformName);
-		string vsConfigName = PathUtils.FormatVCConfigName(backend.ProjectMarshal.ConfigurationName, PathUtils.NameKind.ReturnEmptyOnDefault);
+		string vsConfigName = PathUtils.MakeValidName(Services.ProjectSettings2.ConfigurationName, PathUtils.NameKind.Identifier);
 		if (!string.IsNullOrEmpty(vsConfigName))
 			cmd.Arguments = cmd.Arguments + " VGDB_VSCONFIG=" + vsConfigName;
 
 		if (!string.IsNullOrEmpty(m_Settings.AdditionalBuildArguments))
-			cmd.AppendArguments(backend.CommandTransformer.LocalPath(m_Settings.AdditionalBuildArguments));
+			cmd.AppendArguments(Services.CommandTransformer.ExpandVariables(m_Settings.AdditionalBuildArguments));
 
 		if (!string.IsNullOrEmpty(extraArguments))
 			cmd.AppendArguments(extraArguments);
@@ -115,25 +115,25 @@ class NdkBuildRunner : BuildInstanceBase
 		if (cygwinDir != null)
 		{
 			string bash = Path.Combine(cygwinDir, "bash.exe");
-			cmd.Arguments = string.Format("/c {0} --login -c \"cd {1} && {2} {3}\"", bash, MakeCygwinPath(backend.ProjectPath), cmd.Command, cmd.Arguments);
+			cmd.Arguments = string.Format("/c {0} --login -c \"cd {1} && {2} {3}\"", bash, MakeCygwinPath(Services.ProjectDirectory), cmd.Command, cmd.Arguments);
 			cmd.Command = "cmd.exe";
 		}
 
 		cmd.WorkingDirectory = "$(BuildDir)";
 
-		string projectDir = backend.ExecutablePath;
+		string projectDir = Services.ExecutablePath;
 		// Projects with a CMakeLists.txt and no jni folder skip ndk-build and report success.
 		if (!Directory.Exists(Path.Combine(projectDir, "jni")) && File.Exists(Path.Combine(projectDir, "CMakeLists.txt")))
 		{
-			backend.OutputLine("Found CMakeLists.txt. Skipping the manual NDK build.", OutputLineType.Raw);
+			Services.WriteLine("Found CMakeLists.txt. Skipping the manual NDK build.", OutputLineType.Raw);
 			return true;
 		}
 
-		bool result = backend.ExecuteCommand(cmd, BuildCommandKind.Build, CommandFlags.None, true);
+		bool result = Services.ExecuteCommand(cmd, BuildCommandKind.Build, CommandFlags.None, true);
 		if (!result && Is32BitHostBroken())
 		{
-			backend.OutputLine("Your Android NDK contains a bug that prevents it from running 32-bit executables on 64-bit systems.", OutputLineType.Warning);
-			backend.OutputLine("See this page for instructions how to fix: http://support.example/KB/?ProblemID=host64", OutputLineType.Warning);
+			Services.WriteLine("Your Android NDK contains a bug that prevents it from running 32-bit executables on 64-bit systems.", OutputLineType.Warning);
+			Services.WriteLine("See this page for instructions how to fix: http://support.example/KB/?ProblemID=host64", OutputLineType.Warning);
 		}
 
 		return result;
@@ -183,21 +183,21 @@ class NdkBuildRunner : BuildInstanceBase
 			{
 				if (this.m_Settings.DoNotEditAndroidManifest)
 				{
-					backend.OutputLine(string.Format("Debuggable flag in {0} is set to {1}.", manifestPath, m.IsDebuggable ? "true" : "false"), OutputLineType.Warning);
-					backend.OutputLine("Please edit AndroidManifest.xml manually or enable automatic editing from VisualKernel project properties.", OutputLineType.Warning);
+					Services.WriteLine(string.Format("Debuggable flag in {0} is set to {1}.", manifestPath, m.IsDebuggable ? "true" : "false"), OutputLineType.Warning);
+					Services.WriteLine("Please edit AndroidManifest.xml manually or enable automatic editing from VisualKernel project properties.", OutputLineType.Warning);
 				}
 				else
 				{
 					m.IsDebuggable = isDebug;
 					m.Save();
-					backend.OutputLine(string.Format("Successfully updated debuggable flag in {0} to {1}.", manifestPath, isDebug ? "true" : "false"), OutputLineType.Info);
+					Services.WriteLine(string.Format("Successfully updated debuggable flag in {0} to {1}.", manifestPath, isDebug ? "true" : "false"), OutputLineType.Info);
 				}
 			}
 			return true;
 		}
 		catch (Exception ex)
 		{
-			backend.OutputLine("Cannot update debuggable flag in manifest file: " + ex.Message, OutputLineType.Error);
+			Services.WriteLine("Cannot update debuggable flag in manifest file: " + ex.Message, OutputLineType.Error);
 			return false;
 		}
 	}

@@ -71,8 +71,8 @@ class GdbToolchainProvider : IToolchainProvider2
 		{
 			Toolchain toolchain = XmlTools.LoadObject<Toolchain>(detectedPath);
 			return new ToolchainImportSource {
-				ToolchainRoot = Path.GetDirectoryName(detectedPath),
-				Prefix = toolchain.Prefix
+				Directory = Path.GetDirectoryName(detectedPath),
+				Identifier = toolchain.Prefix
 			};
 		}
 
@@ -89,7 +89,7 @@ class GdbToolchainProvider : IToolchainProvider2
 		if (Path.GetFileName(parentDir).ToLower() == "bin")
 			parentDir = Path.GetDirectoryName(parentDir);
 
-		return new ToolchainImportSource { Prefix = prefix, ToolchainRoot = parentDir };
+		return new ToolchainImportSource { Identifier = prefix, Directory = parentDir };
 	}
 
 	/// <summary>
@@ -107,18 +107,18 @@ class GdbToolchainProvider : IToolchainProvider2
 
 	public ToolchainDefinition GetDefinition(ToolchainImportSource detectionResult)
 	{
-		string prefix = detectionResult.Prefix;
-		string binDir = Path.Combine(detectionResult.ToolchainRoot, "bin");
+		string prefix = detectionResult.Identifier;
+		string binDir = Path.Combine(detectionResult.Directory, "bin");
 		ToolchainDefinition newToolchain = new ToolchainDefinition(false) {
 			Name = prefix.TrimEnd('-'),
 			Location = Path.GetDirectoryName(binDir),
-			GCC = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "gcc"), detectionResult.ToolchainRoot),
-			GXX = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "g++"), detectionResult.ToolchainRoot),
-			GDB = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "gdb"), detectionResult.ToolchainRoot),
-			AR = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "ar"), detectionResult.ToolchainRoot),
-			OBJCOPY = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "objcopy"), detectionResult.ToolchainRoot),
-			Make = MakeOrNotMakeAbsolutePath(FileLocator.FindExistingFile(binDir, "make.exe"), detectionResult.ToolchainRoot),
-			AdditionalPathDirectories = new string[] { MakeOrNotMakeAbsolutePath(binDir, detectionResult.ToolchainRoot) },
+			GCC = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "gcc"), detectionResult.Directory),
+			GXX = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "g++"), detectionResult.Directory),
+			GDB = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "gdb"), detectionResult.Directory),
+			AR = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "ar"), detectionResult.Directory),
+			OBJCOPY = MakeOrNotMakeAbsolutePath(ProbeToolInSDKDir(binDir, prefix, "objcopy"), detectionResult.Directory),
+			Make = MakeOrNotMakeAbsolutePath(FileLocator.FindExistingFile(binDir, "make.exe"), detectionResult.Directory),
+			AdditionalPathDirectories = new string[] { MakeOrNotMakeAbsolutePath(binDir, detectionResult.Directory) },
 			SourceDirMapping = new SourceDirMapping(),
 		};
 
@@ -240,13 +240,13 @@ class PrefixedToolchainProvider : IToolchainProvider2
 			throw new Exception("Cannot detect toolchain prefix: the selected file name does not contain 'gdb'");
 
 		return new ToolchainImportSource { 
-			ToolchainRoot = PathHelper.GetDirectoryName(detectedPath),
-			Prefix = detectedPath.Substring(0, idx)
+			Directory = PathHelper.GetDirectoryName(detectedPath),
+			Identifier = detectedPath.Substring(0, idx)
 		};
 	}
 	public ToolchainDefinition GetDefinition(ToolchainImportSource detectionResult)
 	{
-		string prefix = detectionResult.Prefix;
+		string prefix = detectionResult.Identifier;
 		return new ToolchainDefinition(true)
 		{
 			GCC = prefix + "gcc",
@@ -278,14 +278,14 @@ class YoctoToolchainProvider : IToolchainProvider2
 	public string Version { get { return null; } }
 
 	/// <summary>
-	/// Prefix carries the environment script path. The script is sourced remotely and $CC is echoed
+	/// Identifier carries the environment script path. The script is sourced remotely and $CC is echoed
 	/// under a marker; if the marker line is missing, null is returned so the toolchain is treated
 	/// as invalid. On success, tools stay as shell variables that the setup file defines at build
 	/// time.
 	/// </summary>
 	public ToolchainDefinition GetDefinition(ToolchainImportSource detectionResult)
 	{
-		string yoctoScript = detectionResult.Prefix;
+		string yoctoScript = detectionResult.Identifier;
 		ModifiedEnvirionment envFile = new ModifiedEnvirionment { EnvironmentSetupFiles = new[] { yoctoScript }.ToList() };
 
 		using (TargetController exec = HostHelpers.DefaultContext.HostConnectionFactory.OpenTarget(_remoteHost, AccessFlags8.None, null))
@@ -321,7 +321,7 @@ class YoctoToolchainProvider : IToolchainProvider2
 
 	public ToolchainImportSource FindToolchain(string detectedPath)
 	{
-		return new ToolchainImportSource { Prefix = detectedPath, ToolchainRoot = PathHelper.GetDirectoryName(detectedPath) };
+		return new ToolchainImportSource { Identifier = detectedPath, Directory = PathHelper.GetDirectoryName(detectedPath) };
 	}
 }
 

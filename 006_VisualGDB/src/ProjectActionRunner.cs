@@ -44,7 +44,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
             throw new ArgumentNullException(nameof(ctx));
         if (ctx.IsDisposed)
             throw new InvalidOperationException("Cannot run custom action list on a disposed project context");
-        pathResolver = new ScriptDirectoryStack(ctx.PathResolver);
+        pathResolver = new ScriptDirectoryStack(ctx.ProjectDirectory);
         m_Context = ctx;
         m_RunInBackground = runAsync;
         if (ss.HasValue)
@@ -151,9 +151,9 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
         if (m_AlwaysLog && m_Context != null)
         {
             if (commandLineAction!= null)
-                m_Context.GetOutputSink()?.RunCommand(lines, commandLineAction);
+                m_Context.GetOutputWriter()?.RunCommand(lines, commandLineAction);
             else
-                m_Context.LogOutput(lines, lineType);
+                m_Context.WriteLine(lines, lineType);
         }
 
         m_ExternalLogger?.AppendLogLine(lines);
@@ -280,7 +280,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
     {
         WriteOutput(action.ToString(), OutputLineType.Info);
 
-        TargetController engine = m_Context.GetHostBackendOrThrow(action.RemoteHost, true);
+        TargetController engine = m_Context.GetRemoteHost(action.RemoteHost, true);
         if (engine == null)
             throw new Exception($"Error: no host specified for the following action: {action}");
         // The command times out after 60000 ms, which is 60 s.
@@ -312,11 +312,11 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
     {
         WriteOutput(action.ToString(), OutputLineType.Info);
         WriteOutput("'Create tarball' custom action is deprecated. Please use the advanced folder synchronization action.", OutputLineType.Warning);
-        var engine = m_Context.GetHostBackendOrThrow(action.RemoteHost, false);
+        var engine = m_Context.GetRemoteHost(action.RemoteHost, false);
         if (engine == null)
             throw new Exception($"Error: no host specified for the following action: {action}");
         if (!engine.TryExecuteScript(action.RemoteDirectory, action.LocalFile, "cjhf", out var error,
-            new OutputLineHandler2(m_Context.LogOutput)))
+            new OutputLineHandler2(m_Context.WriteLine)))
         {
             if (error != null)
                 throw new Exception($"Error: {error}");
@@ -357,7 +357,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
     void ExecuteScriptAction(VisualGDBProjectHelpers.ScriptAction action)
     {
         WriteOutput(action.ToString(), OutputLineType.Info);
-        var engine = m_Context.GetHostBackendOrThrow(action.RemoteHost, true);
+        var engine = m_Context.GetRemoteHost(action.RemoteHost, true);
         if (engine == null)
             throw new Exception($"Error: could not create a target for the following action: {action}");
 
@@ -405,20 +405,20 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
     void ExecuteQuickSyncAction(VisualGDBProjectHelpers.SourceTransferAction action)
     {
         WriteOutput(action.ToString(), OutputLineType.Info);
-        var engine = m_Context.GetHostBackendOrThrow(action.RemoteHost, false);
+        var engine = m_Context.GetRemoteHost(action.RemoteHost, false);
         if (engine == null)
             throw new Exception("Error: no host specified for the following action: " + action);
         var req = action.ToQuickSyncRequest(null);
 
         ItemLocation2 result = engine.SyncWithReport(new[] {req}, this,
-            m_Context.ProgressTaskFactory, ITransferOptionsSource.SyncMode.All, null);
+            m_Context.SyncCache, ITransferOptionsSource.TransferAction.SendRemainingLocalFiles, null);
         WriteOutput(result.Item.ToString(), OutputLineType.Info);
     }
 
     void ExecuteDirectoryAction(VisualGDBProjectHelpers.DirectoryTransferAction action)
     {
         WriteOutput(action.ToString(), OutputLineType.Info);
-        var engine = m_Context.GetHostBackendOrThrow(action.SourceHost, false);
+        var engine = m_Context.GetRemoteHost(action.SourceHost, false);
         if (engine == null)
             throw new Exception("Error: no host specified for the following action: " + action);
         // The target and destination fields are filled from the destination and source paths
@@ -431,7 +431,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
             OverwriteTrigger = QuickSyncOverwriteTrigger.Always
         };
         ItemLocation2 result = engine.SyncWithReport(new[] {req}, this,
-            m_Context.ProgressTaskFactory, ITransferOptionsSource.SyncMode.All, SyncDirectoriesProgress);
+            m_Context.SyncCache, ITransferOptionsSource.TransferAction.SendRemainingLocalFiles, SyncDirectoriesProgress);
         WriteOutput(result.Item.ToString(), OutputLineType.Info);
     }
 
@@ -439,7 +439,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
     {
         WriteOutput(action.ToString(), OutputLineType.Info);
 
-        var engine = m_Context.GetHostBackendOrThrow(action.RemoteHost, false);
+        var engine = m_Context.GetRemoteHost(action.RemoteHost, false);
         string value;
 
         // When there is no host, the file path is read on the local machine. The text is trimmed,
@@ -480,7 +480,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
             // Ctrl-C can be delivered. Background commands never get it.
             if (m_AbortedEvent != null && !runBackground)
                 flags |= CommandFlags.EnableTerminalEmulation;
-            aci = m_Context.GetHostBackendOrThrow(action.RemoteHost, false).StartProcess(handler, action, flags);
+            aci = m_Context.GetRemoteHost(action.RemoteHost, false).StartProcess(handler, action, flags);
         }
         else
         {
@@ -557,8 +557,8 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
     void ExecuteFileAction(VisualGDBProjectHelpers.FileTransferAction action)
     {
         WriteOutput(action.ToString(), OutputLineType.Verbose);
-        var srcHost = m_Context.GetHostBackendOrThrow(action.SourceHost, false);
-        var dstHost = m_Context.GetHostBackendOrThrow(action.DestinationHost, false);
+        var srcHost = m_Context.GetRemoteHost(action.SourceHost, false);
+        var dstHost = m_Context.GetRemoteHost(action.DestinationHost, false);
         // Local hosts are normalized to null, so the branches below only have to tell "local" from
         // "remote".
         if (srcHost is { IsLocal: true })
@@ -681,7 +681,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
 
     void SyncDirectoriesProgress(ProgressInfo status)
     {
-        m_ExternalLogger?.ReportTaskProgress(status?.BytesDone ?? 0, status?.BytesTotal ?? 0, status?.CurrentOperation);
+        m_ExternalLogger?.ReportTaskProgress(status.Completed, status.Total, status.Message);
     }
 
     void ExecuteAndroidCommandLineAction(VisualGDBProjectHelpers.AndroidCommandLineAction action)
@@ -812,12 +812,12 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
 
     public void WriteLine(string text, OutputLineType type)
     {
-        m_Context?.GetOutputSink()?.WriteLine(text, type);
+        m_Context?.GetOutputWriter()?.WriteLine(text, type);
     }
 
     public void RunCommand(string lines, CommandLineAction commandLineAction)
     {
-        m_Context?.GetOutputSink()?.RunCommand(lines, commandLineAction);
+        m_Context?.GetOutputWriter()?.RunCommand(lines, commandLineAction);
     }
 
     /// <summary>
@@ -831,7 +831,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
 
     public void SetBuildMode(VirtualProjectBuildType buildType, bool sync)
     {
-        m_Context?.GetOutputSink()?.SetBuildMode(buildType, sync);
+        m_Context?.GetOutputWriter()?.SetBuildMode(buildType, sync);
     }
 
     public class CommandExecutionCallback : ControllerBase
@@ -852,7 +852,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
             if (line == null)
                 return;
             // Standard output and standard error map to the two line types 5 and 4.
-            m_Output?.Invoke(line, source == ReceiveSource.StandardOutput ? (OutputLineType)5 : (OutputLineType)4);
+            m_Output?.Invoke(line, source == ReceiveSource.Stdout ? (OutputLineType)5 : (OutputLineType)4);
         }
 
         public void OnPipeClosed(IConnection connection, int? code)
@@ -947,7 +947,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
             var actionNames = actionList.List.Select(a => a.ToString());
             int failedCount = HostHelpers.AppServices.ExecuteSafe<int>(task => ExecuteActions(task, actionList.List), "Executing actions...", 0, actionNames.ToArray());
 
-            if (m_Context.Settings.CustomShortcuts?.ShowMessageAfterExecuting ?? false)
+            if (m_Context.ProjectSettings2.CustomShortcuts?.ShowMessageAfterExecuting ?? false)
             {
                 AdvancedMessageBox messageBox;
                 if (failedCount != 0)
@@ -958,8 +958,8 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
                 messageBox.ShowDialog();
                 if (messageBox.CheckBoxIsChecked)
                 {
-                    m_Context.Settings.CustomShortcuts.ShowMessageAfterExecuting = false;
-                    m_Context.Settings.SaveOrThrow();
+                    m_Context.ProjectSettings2.CustomShortcuts.ShowMessageAfterExecuting = false;
+                    m_Context.ProjectSettings2.SaveOrThrow();
                 }
             }
         }
