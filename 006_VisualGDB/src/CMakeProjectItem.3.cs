@@ -154,7 +154,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
     /// Handles root commands without a node of its own; it is rebuilt each time a model is accepted
     /// so it always acts on the current instance.
     /// </summary>
-    class CMakeCommandHandler : ProjectItemNode2
+    class CMakeCommandHandler : ProjectItemCreator
     {
         public CMakeCommandHandler(CMakeProject instance) : base(instance, default(ItemLocation))
         {

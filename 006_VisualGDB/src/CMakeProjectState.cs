@@ -161,7 +161,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 		public IEnumerable<BuildTarget> Children => ChildFolders.Cast<BuildTarget>().Concat(ChildTargets);
 	}
 
-	private class NewFolderNode : ProjectItemNode2
+	private class NewFolderNode : ProjectItemCreator
 	{
 		readonly SourceFilterItem _Filter;
 
@@ -204,12 +204,12 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 	}
 }
 
-internal class ProjectItemNode2 : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, ICommandTarget
+internal class ProjectItemCreator : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, ICommandTarget
 {
 	readonly ItemLocation _Location;
 	HashSet<string> _UsedNames;
 
-	public ProjectItemNode2(CMakeProject project, ItemLocation location) : base(project)
+	public ProjectItemCreator(CMakeProject project, ItemLocation location) : base(project)
 	{
 		_Location = location;
 	}

@@ -47,6 +47,13 @@ public enum SplitMode : int
 	None = 0,
 	Horizontal = 1,
 	Vertical = 2,
+	/// <summary>
+	/// How a statement definition's option takes its values (OptionSpec): words separated by
+	/// spaces, KEY=VALUE pairs separated by the option's separator, or a list of arguments.
+	/// </summary>
+	Regular = 3,
+	KeyValue = 4,
+	ArgumentList = 5,
 }
 
 /// <summary>

@@ -8,7 +8,11 @@ public abstract partial class Node2
 		{
 			public class NamedElement : ElementBase
 			{
-				public override NodeKind Category
+				// The prefix the property names start with, and the token that may follow it
+				public readonly string a;
+				public readonly string b;
+
+				public override NodeKind Kind
 				{
 					get
 					{

@@ -4,24 +4,26 @@ public partial class Numbers
 	{
 		public class NumericValue : NumericRecord
 		{
+			public uint Value;
+
 			/// <summary>
 			/// The stored number is returned unchanged as a double.
 			/// </summary>
-			public override double TextValue
+			public override double NumericValue2
 			{
 				get
 				{
-					return c;
+					return Value;
 				}
 			}
 
-			public override string NumericValue2
+			public override string TextValue
 			{
 				get
 				{
 					// Formatting follows the current culture, because no format provider is
 					// passed.
-					return c.ToString();
+					return Value.ToString();
 				}
 			}
 

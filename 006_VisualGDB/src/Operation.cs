@@ -18,6 +18,13 @@ public abstract partial class Operation
     {
         public abstract partial class TransformBase
         {
+            /// <summary>What the transform does.</summary>
+            public abstract OperationKind Kind { get; }
+
+            /// <summary>The name of what is transformed and the value it is given.</summary>
+            public string Name { get; protected set; }
+            public string Value { get; protected set; }
+
             public class ConstantTransform : Operation.Transform.TransformBase
             {
                 /// <summary>

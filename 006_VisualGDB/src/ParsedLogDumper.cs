@@ -24,10 +24,10 @@ static class BuildLogRegexRunner
 				var emulation = new ParseSession();
 				var parser = new BuildLogSink(null, default(BuildLogRequest), null, false, emulation);
 				foreach (var line in File.ReadAllLines(Path.Combine(logDir, "log.txt")))
-					parser.ParseLine(line, OutputLineType.Raw);
+					parser.WriteLine(line, OutputLineType.Raw);
 				// A final empty line is fed after the log so that a message still being collected
 				// at the end of the file gets completed and recorded.
-				parser.ParseLine("", OutputLineType.Raw);
+				parser.WriteLine("", OutputLineType.Raw);
 
 				var dump = new ParsedLogReport()
 				{

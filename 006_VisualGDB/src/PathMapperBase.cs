@@ -18,13 +18,30 @@ internal class PathMapperBase
 		MappedOnly = 1,
 	}
 
-	readonly PathMapping.PathEntry[] _Mappings;
+	/// <summary>
+	/// One mapped directory: Source on the remote machine, Target on this one.
+	/// </summary>
+	public class MappedDirectory
+	{
+		public readonly string Source;
+		public readonly string Target;
+
+		public MappedDirectory(string source, string target)
+		{
+			Source = source;
+			Target = target;
+		}
+
+		public override string ToString() => $"{Source} => {Target}";
+	}
+
+	readonly MappedDirectory[] _Mappings;
 
 	/// <param name="mappings">Mapped directories; null for none.</param>
-	public PathMapperBase(IEnumerable<PathMapping.PathEntry> mappings)
+	public PathMapperBase(IEnumerable<MappedDirectory> mappings)
 	{
 		// The longest directories are tried first, so a nested mapping wins over its parent.
-		_Mappings = (mappings ?? new PathMapping.PathEntry[0]).Where(m => m?.Source != null && m.Target != null)
+		_Mappings = (mappings ?? new MappedDirectory[0]).Where(m => m?.Source != null && m.Target != null)
 			.OrderByDescending(m => m.Target.Length).ToArray();
 	}
 
@@ -53,7 +70,7 @@ internal class PathMapperBase
 			path = varSource.ExpandFileName(path);
 
 		string local = path.Replace('/', '\\');
-		foreach (PathMapping.PathEntry mapping in _Mappings)
+		foreach (MappedDirectory mapping in _Mappings)
 		{
 			string dir = mapping.Target.Replace('/', '\\');
 			if (IsUnder(local, dir, '\\', StringComparison.InvariantCultureIgnoreCase))
@@ -76,7 +93,7 @@ internal class PathMapperBase
 		if (path == null)
 			return null;
 
-		foreach (PathMapping.PathEntry mapping in _Mappings.OrderByDescending(m => m.Source.Length))
+		foreach (MappedDirectory mapping in _Mappings.OrderByDescending(m => m.Source.Length))
 		{
 			if (IsUnder(path, mapping.Source, '/', StringComparison.Ordinal))
 			{

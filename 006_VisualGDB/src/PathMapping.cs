@@ -16,7 +16,7 @@ public class PathMapping
 
 	public PathMapping(string sourceTreeBase, params PathMapping2[] substitutions) : this(substitutions)
 	{
-		_SourceTreeBase = PathUtils.FixSlashes(sourceTreeBase);
+		_SourceTreeBase = PathUtils.NormalizePath(sourceTreeBase);
 	}
 
 	public static PathMapping CreateLocationVariable(string sourceTreeBase, string directory, string variablePrefix)

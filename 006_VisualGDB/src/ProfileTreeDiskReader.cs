@@ -199,7 +199,7 @@ public class CallTreeProfile : CallTreeData
 			this._MergeSingle0xNodes = mergeSingle0xNodes;
 
 			// Header is sized for the largest layout, the streaming one: nine ints and two longs.
-			// Shorter versions use only part of it; header.Offset records how much.
+			// Shorter versions use only part of it; header.Position records how much.
 			byte[] data = new byte[9 * 4 + 2 * 8];
 
 			stream.Seek((long)offset, SeekOrigin.Begin);
@@ -258,7 +258,7 @@ public class CallTreeProfile : CallTreeData
 			else
 				_NodeSize += 8;
 
-			_NodeStreamOffset = offset + (ulong)header.Offset;
+			_NodeStreamOffset = offset + (ulong)header.Position;
 
 			// The relations block follows straight after the last node record.
 			if (version == VersionWithStreaming)
@@ -266,7 +266,7 @@ public class CallTreeProfile : CallTreeData
 
 			// The declared length must cover the header, the records and the relations block
 			// exactly; any other length is rejected.
-			if ((ulong)length != (ulong)_TotalNodeCount * _NodeSize + (uint)header.Offset + _NRBSize)
+			if ((ulong)length != (ulong)_TotalNodeCount * _NodeSize + (uint)header.Position + _NRBSize)
 				throw new Exception("Function tree stream size mismatch");
 		}
 

@@ -24,7 +24,7 @@ static class PropertySheetStorage
     /// </summary>
     public static VisualGDB.Backend.Subsystems.Settings.VisualGDBPropertySheet LoadPropertySheet(HostFormatter.HostIdentity key)
     {
-        if (!key.Valid)
+        if (!key.IsValid)
             return null;
         try
         {
@@ -49,7 +49,7 @@ static class PropertySheetStorage
 
     public static void SavePropertySheet(HostFormatter.HostIdentity key, VisualGDB.Backend.Subsystems.Settings.VisualGDBPropertySheet sheet)
     {
-        if (!key.Valid || sheet == null)
+        if (!key.IsValid || sheet == null)
             return;
         try
         {

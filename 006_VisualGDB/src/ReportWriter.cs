@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using VisualGDB.TestEngine.TestReportingProtocolReader;
 
 /// <summary>
 /// Collects the packets a test run reports (test started, messages, failures, test ended) in

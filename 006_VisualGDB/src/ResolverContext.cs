@@ -8,6 +8,13 @@ public abstract partial class ResolverContext
 	{
 		public abstract partial class LiteralBase
 		{
+			/// <summary>What the literal shows.</summary>
+			public abstract LiteralKind Kind { get; }
+
+			/// <summary>The text shown; Id names what it stands for (an icon, a key).</summary>
+			public string Text { get; protected set; }
+			public string Id { get; protected set; }
+
 			public class BoundLiteral : LiteralBase
 			{
 				public override LiteralKind Kind => LiteralKind.Text;

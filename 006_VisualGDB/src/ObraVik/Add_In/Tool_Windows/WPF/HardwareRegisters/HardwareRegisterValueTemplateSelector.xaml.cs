@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters;
 using static VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters.HardwareRegistersToolControl;
 
 namespace ObraVik.Add_In.Tool_Windows.WPF.HardwareRegisters
