@@ -169,6 +169,37 @@ public static class FileOperationRunner
         {
             Size = size;
             FileTime = fileTime;
+            Mode = 0;
+        }
+
+        /// <summary>
+        /// The stamp of a local entry. Windows keeps no Unix permissions, so the mode is the one a
+        /// new entry of that kind gets on the target: 0755 for folders, 0644 for files, and no
+        /// write bits for read-only files.
+        /// </summary>
+        public RemoteOperation(FileSystemEntry entry)
+        {
+            Size = entry.Size;
+            FileTime = entry.LastWriteTime;
+            if (entry.HasAttribute(FileAttributes.Directory))
+                Mode = 0x1ED;
+            else if (entry.HasAttribute(FileAttributes.ReadOnly))
+                Mode = 0x124;
+            else
+                Mode = 0x1A4;
+        }
+
+        /// <summary>
+        /// Unix permission bits to give the entry on the target; 0 when unknown.
+        /// </summary>
+        public readonly int Mode;
+
+        /// <summary>
+        /// Two stamps tell of the same file contents when size and file time both agree.
+        /// </summary>
+        public static bool SameStamp(RemoteOperation first, RemoteOperation second)
+        {
+            return first.Size == second.Size && first.FileTime == second.FileTime;
         }
     }
 

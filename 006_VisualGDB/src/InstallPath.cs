@@ -36,6 +36,27 @@ public struct InstallPath
         }
     }
 
+    /// <summary>
+    /// The entry of the given name inside this folder.
+    /// </summary>
+    public InstallPath Combine(string name)
+    {
+        return new InstallPath(Path.Combine(FullPath, name));
+    }
+
+    /// <summary>
+    /// The folder holding this entry.
+    /// </summary>
+    public InstallPath GetParent()
+    {
+        return new InstallPath(Path.GetDirectoryName(DirectoryPath));
+    }
+
+    /// <summary>
+    /// The last part of the path: the file or folder name.
+    /// </summary>
+    public string Name => Path.GetFileName(DirectoryPath);
+
     public override string ToString()
     {
         return FullPath;

@@ -96,13 +96,13 @@ public class PackageInstaller
 	/// <summary>
 	/// Installs the packages the user chose to install, whether or not they are found.
 	/// </summary>
-	public void InstallPackagesInteractive(TestableLinuxPackage[] packages, IBuildTask task)
+	public void InstallPackagesInteractive(LinuxPackage[] packages, IBuildTask task)
 	{
 		using (TargetController target = _Connections.OpenTarget(_Host))
-			Install(target, packages ?? new TestableLinuxPackage[0], task);
+			Install(target, packages ?? new LinuxPackage[0], task);
 	}
 
-	void Install(TargetController target, IEnumerable<TestableLinuxPackage> packages, IBuildTask task)
+	void Install(TargetController target, IEnumerable<LinuxPackage> packages, IBuildTask task)
 	{
 		bool debian = Succeeds(target, "command -v apt-get");
 		string[] names = packages.Select(p => p.GetPackageName(debian)).Where(n => n != null).Distinct().ToArray();

@@ -63,7 +63,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
 
         // Local builds only sync the test framework when a quick-sync script is given, and never
         // upload sources.
-        if (Project.IsLocalBuild)
+        if (Services.IsLocalBuild)
         {
             if (_PredefinedQuickSyncScript != null)
             {
@@ -81,13 +81,13 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
         if (_MountedDirectory != null)
         {
             if (DebugOutputFlags.IsVerbose)
-                Project.LogOutput("The project is using a mounted directory. Skipping file transfer...", OutputLineType.Info);
+                Services.LogOutput("The project is using a mounted directory. Skipping file transfer...", OutputLineType.Info);
 
             if (_TestFramework?.Registration != null && _InstanceSourceDir != null)
             {
-                string target = Project.CommandTransformer.NormalizeDir(_MountedDirectory.LocalDirectory);
+                string target = Services.CommandTransformer.NormalizeDir(_MountedDirectory.LocalDirectory);
                 if (DebugOutputFlags.IsVerbose)
-                    Project.LogOutput("Synchronizing " + _InstanceSourceDir + " => " + target + "...", OutputLineType.Info);
+                    Services.LogOutput("Synchronizing " + _InstanceSourceDir + " => " + target + "...", OutputLineType.Info);
 
                 // Copies only the test framework tree; project sources are already visible through
                 // the mount.
@@ -98,7 +98,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
                     // local framework files always win.
                     if (!File.Exists(dst) || File.GetLastWriteTime(dst) != File.GetLastWriteTime(src))  //Copy only if the destination file does not exist or has a different timestamp
                     {
-                        Project.LogOutput("\tCopying " + src + " => " + dst + "...", OutputLineType.Info);
+                        Services.LogOutput("\tCopying " + src + " => " + dst + "...", OutputLineType.Info);
                         Directory.CreateDirectory(Path.GetDirectoryName(dst));
                         File.Copy(src, dst, true);
                     }
@@ -111,17 +111,17 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
             // framework transfer.
             var syncTestFramework = new ProjectContext4.ParsedOption { IsEnabled = true };
 
-            var synced = Project.UploadSources(_TransferAction, isFinalAttempt);
+            var synced = Services.UploadSources(_TransferAction, isFinalAttempt);
             if (synced.IsEnabled)
             {
                 if (_TestFramework?.Registration != null)
                 {
                     if (DebugOutputFlags.IsVerbose)
-                        Project.LogOutput("Transferring test framework sources...", OutputLineType.Info);
+                        Services.LogOutput("Transferring test framework sources...", OutputLineType.Info);
 
                     // Checked before the upload because the subdirectory forms the remote target
                     // path.
-                    if (string.IsNullOrEmpty(Project.Settings?.TestFrameworkSubdirectory))
+                    if (string.IsNullOrEmpty(Services.Settings?.TestFrameworkSubdirectory))
                         throw new Exception("Test framework subdirectory not set. Please recheck your test framework settings");
 
                     syncTestFramework = SynchronizeTestFrameworkDirectory(isFinalAttempt, _TransferAction.RemoteDirectory, _TransferAction.RemoteHost, _TransferAction.TransferNewFilesOnly);
@@ -134,12 +134,12 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
             {
                 if (_IgnoreErrors)
                 {
-                    Project.LogOutput("Source file transfer failed. Your build results may end up unexpected.", OutputLineType.Warning);
+                    Services.LogOutput("Source file transfer failed. Your build results may end up unexpected.", OutputLineType.Warning);
                     return true;
                 }
                 else
                 {
-                    Project.LogOutput("Source file transfer failed. If you want to build your project nonetheless, edit project properties to ignore transfer errors.", OutputLineType.Error);
+                    Services.LogOutput("Source file transfer failed. If you want to build your project nonetheless, edit project properties to ignore transfer errors.", OutputLineType.Error);
                     return false;
                 }
             }
@@ -164,10 +164,10 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
                     // A null lock is treated as not recently synced, so the sync still runs.
                     if(l?.IsRecentlySynced() != true)
                     {
-                        var result = Project.DefaultHostContext.SynchronizeFilesFromRequestSet(reqs, Project.GetProgressReporter(), Project.AccessLock, ITransferOptionsSource.TransferMode.Default, null);
-                        Project.LogOutput($"Synchronized {reqs.Length} additional directories: " + result.Item.ToString(), OutputLineType.Raw);
+                        var result = Services.DefaultHostContext.SynchronizeFilesFromRequestSet(reqs, Services.GetProgressReporter(), Services.AccessLock, ITransferOptionsSource.TransferMode.Default, null);
+                        Services.LogOutput($"Synchronized {reqs.Length} additional directories: " + result.Item.ToString(), OutputLineType.Raw);
                         foreach (var r in reqs)
-                            Project.LogOutput("  " + r.Target + " " + DirectionToString(r.Source) + " " + r.Destination, OutputLineType.Raw);
+                            Services.LogOutput("  " + r.Target + " " + DirectionToString(r.Source) + " " + r.Destination, OutputLineType.Raw);
                     }
                 }
             }
@@ -186,12 +186,12 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
             FileMasks = new List<string> { "*" },
             IncludeSubdirectories = true,
             LocalDirectory = _TestFramework.SourceDirectory,
-            RemoteDirectory = remoteBaseDir + "/" + Project.Settings.TestFrameworkSubdirectory,
+            RemoteDirectory = remoteBaseDir + "/" + Services.Settings.TestFrameworkSubdirectory,
             RemoteHost = host,
             TransferNewFilesOnly = newFilesOnly
         };
 
-        return Project.UploadSources(tfRequest, isFinalAttempt);
+        return Services.UploadSources(tfRequest, isFinalAttempt);
     }
 
     private static string DirectionToString(SyncDirection d)
@@ -208,15 +208,15 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
 
     public void SaveSourceCache()
     {
-        if (Project.ProjectDirectory != null)
+        if (Services.ProjectDirectory != null)
         {
             // The cache is saved only for transfers that use it, under a write lock on the
             // local/remote pair.
-            if (_TransferAction?.LocalDirectory != null && _TransferAction.UsesLocalCache && Project.AccessLock != null)
+            if (_TransferAction?.LocalDirectory != null && _TransferAction.UsesLocalCache && Services.AccessLock != null)
             {
-                var local = PathUtils.CanonizeDir(Project.CommandTransformer.NormalizeDir(_TransferAction.LocalDirectory));
-                var remote = Project.CommandTransformer.NormalizeDir(_TransferAction.RemoteDirectory);
-                using (var l = Project.AccessLock.LockForWriting(local, remote, ITransferOptionsSource.TransferMode.LocalToRemote))
+                var local = PathUtils.CanonizeDir(Services.CommandTransformer.NormalizeDir(_TransferAction.LocalDirectory));
+                var remote = Services.CommandTransformer.NormalizeDir(_TransferAction.RemoteDirectory);
+                using (var l = Services.AccessLock.LockForWriting(local, remote, ITransferOptionsSource.TransferMode.LocalToRemote))
                 {
                     FileAttributeSetter.SaveStampingCache(l, InstallPath.GetStampCacheFile(local), true);
                 }
@@ -229,7 +229,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
     /// </summary>
     public void CleanUp()
     {
-        var cacheFile = Path.Combine(Project.ProjectDirectory, "SourceCache.dat");
+        var cacheFile = Path.Combine(Services.ProjectDirectory, "SourceCache.dat");
         try
         {
             if (File.Exists(cacheFile))
@@ -241,30 +241,30 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
 
         try
         {
-            if (Project.AccessLock != null)
-                Project.AccessLock.ResetCache();
+            if (Services.AccessLock != null)
+                Services.AccessLock.ResetCache();
         }
         catch (Exception ex)
         {
-            Project.LogOutput(ex.Message, OutputLineType.Error);
+            Services.LogOutput(ex.Message, OutputLineType.Error);
         }
 
         if (_AggressiveFileCheck && _MountedDirectory == null && _TransferAction != null)
         {
-            var remotePath = Project.CommandTransformer.NormalizeDir(_TransferAction.RemoteDirectory);
+            var remotePath = Services.CommandTransformer.NormalizeDir(_TransferAction.RemoteDirectory);
             // Needs an absolute path at least two levels deep: "/home/x" passes, "/" and "/home"
             // are refused.
             if (remotePath != null && remotePath.Length > 0 && remotePath.StartsWith("/") && remotePath.IndexOf('/', 1) > 1)
             {
-                Project.LogOutput("Removing " + remotePath + "...", OutputLineType.Raw);
+                Services.LogOutput("Removing " + remotePath + "...", OutputLineType.Raw);
 
-                Project.DefaultHostContext.ExecuteSimpleCommand("rm", "-rf " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None);
+                Services.DefaultHostContext.ExecuteSimpleCommand("rm", "-rf " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None);
                 // If the path still exists after rm, deletion failed, usually from permissions.
-                if(Project.DefaultHostContext.ExecuteSimpleCommand("test", "-e " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None))
-                    Project.LogOutput(remotePath + "Could not be deleted. Please check the access rights.", OutputLineType.Warning);
+                if(Services.DefaultHostContext.ExecuteSimpleCommand("test", "-e " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None))
+                    Services.LogOutput(remotePath + "Could not be deleted. Please check the access rights.", OutputLineType.Warning);
             }
             else
-                Project.LogOutput("Refusing to remove " + remotePath + ". Relative paths, root directory and directories inside root cannot be removed due to safety.", OutputLineType.Warning);
+                Services.LogOutput("Refusing to remove " + remotePath + ". Relative paths, root directory and directories inside root cannot be removed due to safety.", OutputLineType.Warning);
         }
     }
 
@@ -295,26 +295,26 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
 
         if (_InstanceSourceDir != null && path.Replace('\\', '/').StartsWith(_InstanceSourceDir, StringComparison.InvariantCultureIgnoreCase))
         {
-            if (Project.Settings?.TestFrameworkSubdirectory == null)
+            if (Services.Settings?.TestFrameworkSubdirectory == null)
                 throw new Exception("Test framework subdirectory not set. Please recheck your test framework settings");
 
             // Substring skips the prefix plus the separator after it, so the prefix must be
             // followed by a slash.
-            path = Path.Combine(sourceDir, Project.Settings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstanceSourceDir.Length + 1));
+            path = Path.Combine(sourceDir, Services.Settings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstanceSourceDir.Length + 1));
             return;
         }
 
         if (_InstancePlaceholderForLocal != null && path.Replace('\\', '/').StartsWith(_InstancePlaceholderForLocal, StringComparison.InvariantCultureIgnoreCase))
         {
-            if (Project.Settings?.TestFrameworkSubdirectory == null)
+            if (Services.Settings?.TestFrameworkSubdirectory == null)
                 throw new Exception("Test framework subdirectory not set. Please recheck your test framework settings");
 
-            path = Path.Combine(sourceDir, Project.Settings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstancePlaceholderForLocal.Length + 1));
+            path = Path.Combine(sourceDir, Services.Settings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstancePlaceholderForLocal.Length + 1));
         }
     }
 
     DeploymentPlan ToRequest(SynchronizedDirectory dir)
     {
-        return Project.CommandTransformer.CreateTransferAction(dir.TransferAction).ToQuickSyncRequest(null);
+        return Services.CommandTransformer.CreateTransferAction(dir.TransferAction).ToQuickSyncRequest(null);
     }
 }

@@ -85,7 +85,7 @@ internal class SyncActionList
         /// </summary>
         public SymlinkRequest(InstallPath localPath, string target, bool isDir)
         {
-            LocalPath = localPath.h;
+            LocalPath = localPath.FullPath;
             Target = target;
             IsDirectory = isDir;
         }
@@ -148,12 +148,12 @@ internal class SyncActionList
             try
             {
                 foreach (var file in FileSystem.GetDependencies(directory, true))
-                    dictionary[file.j] = file;
+                    dictionary[file.Name] = file;
             }
             catch (Exception ex)
             {
                 warningReported?.Invoke(
-                    new SyncWarning {Path = directory.h, WarningType = QuickSyncWarningType.UnreadableLocalDirectory},
+                    new SyncWarning {Path = directory.FullPath, WarningType = QuickSyncWarningType.UnreadableLocalDirectory},
                     ex);
             }
 
@@ -167,7 +167,7 @@ internal class SyncActionList
 
         protected bool IsIncluded(string path, PathMask[] filters)
         {
-            return FileAttributeSetter.o(path, filters);
+            return QuickSyncEngine.Passes(path, filters);
         }
     }
 
@@ -191,7 +191,7 @@ internal class SyncActionList
         {
             result = new SyncActionList();
 
-            ProcessDirectory(InstallPath.e(plan.Target), oldFileSet.Root);
+            ProcessDirectory(InstallPath.FromPath(plan.Target), oldFileSet.Root);
             return result;
         }
 
@@ -204,14 +204,14 @@ internal class SyncActionList
         {
             var existingFiles = ListEntries(absolutePath);
             var getOrCreator = new UniqueNameSet();
-            ++Statistics.g;
+            ++Statistics.Directories;
             foreach (var file in oldDir.Files)
             {
                 // Names containing a colon cannot be created locally, so they are reported and
                 // skipped instead of planned.
                 if (file.Name.Contains(":"))
                 {
-                    ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, absolutePath.i(file.Name).h, 0), null);
+                    ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, absolutePath.Combine(file.Name).FullPath, 0), null);
                     continue;
                 }
 
@@ -225,7 +225,7 @@ internal class SyncActionList
                     existingFiles.Remove(file.Name);
                     // A local directory or link sitting where a plain file is wanted is removed
                     // first so the file can be written in its place.
-                    if (existingRemoteFile.l(FileAttributes.Directory | FileAttributes.ReparsePoint))
+                    if (existingRemoteFile.HasAttribute(FileAttributes.Directory | FileAttributes.ReparsePoint))
                     {
                         DeleteEntry(absolutePath, existingRemoteFile);
                     }
@@ -238,18 +238,18 @@ internal class SyncActionList
                             case QuickSyncOverwriteTrigger.OnlyIfMissing:
                                 // Skipped files still count toward the skipped count and byte
                                 // total, using the size of the local copy.
-                                ++Statistics.d;
-                                Statistics.e += existingRemoteFile.s;
+                                ++Statistics.FilesSkipped;
+                                Statistics.BytesSkipped += existingRemoteFile.Size;
                                 continue;
                             case QuickSyncOverwriteTrigger.Stat:
                                 var remoteFileAttributes = file.ToFileStamp();
                                 var attributes = new FileOperationRunner.RemoteOperation(existingRemoteFile);
                                 // Equal stamps mean the local copy is current and no transfer is
                                 // planned.
-                                if (FileOperationRunner.RemoteOperation.d(remoteFileAttributes, attributes))
+                                if (FileOperationRunner.RemoteOperation.SameStamp(remoteFileAttributes, attributes))
                                 {
-                                    ++Statistics.d;
-                                    Statistics.e += existingRemoteFile.s;
+                                    ++Statistics.FilesSkipped;
+                                    Statistics.BytesSkipped += existingRemoteFile.Size;
                                     continue;
                                 }
 
@@ -258,16 +258,16 @@ internal class SyncActionList
                     }
                 }
 
-                Statistics.i += file.Size;
+                Statistics.BytesDownloaded += file.Size;
                 result.Add(ActionType.TransferFile, file.Name, file.Id);
-                ++Statistics.c;
+                ++Statistics.FilesDownloaded;
             }
 
             foreach (var dir in oldDir.Subdirectories)
             {
                 if (dir.Name.Contains(":"))
                 {
-                    ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, absolutePath.i(dir.Name).h, 0), null);
+                    ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, absolutePath.Combine(dir.Name).FullPath, 0), null);
                     continue;
                 }
 
@@ -285,8 +285,8 @@ internal class SyncActionList
                     // A link or plain file with the directory's name is removed; a real directory
                     // is reused, so forcedCreation really means the directory already exists and
                     // only needs entering.
-                    if (existingRemoteFile.l(FileAttributes.ReparsePoint) ||
-                        !existingRemoteFile.l(FileAttributes.Directory))
+                    if (existingRemoteFile.HasAttribute(FileAttributes.ReparsePoint) ||
+                        !existingRemoteFile.HasAttribute(FileAttributes.Directory))
                     {
                         DeleteEntry(absolutePath, existingRemoteFile);
                     }
@@ -299,7 +299,7 @@ internal class SyncActionList
                 // If nothing is planned inside, disposing the scope drops the enter action again.
                 using (result.EnterDirectory(dir.Name, forcedCreation, 0))
                 {
-                    ProcessDirectory(absolutePath.i(dir.Name), dir);
+                    ProcessDirectory(absolutePath.Combine(dir.Name), dir);
                 }
             }
 
@@ -307,13 +307,13 @@ internal class SyncActionList
             {
                 if (file.Name.Contains(":"))
                 {
-                    ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, absolutePath.i(file.Name).h, 0), null);
+                    ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, absolutePath.Combine(file.Name).FullPath, 0), null);
                     continue;
                 }
 
                 if (!getOrCreator.TryAdd(file.Name)) continue;
                 // Counted before the filters, so excluded links are included in this statistic.
-                ++Statistics.k;
+                ++Statistics.Symlinks;
                 if (file.IsDirectory)
                 {
                     if (!IsIncluded(oldDir.ResolvePath(file.Name).Replace('\\', '/'), plan.Includes)) continue;
@@ -329,11 +329,11 @@ internal class SyncActionList
                     existingFiles.Remove(file.Name);
                     // An existing link of the same kind pointing at the same target is left alone.
                     // Any failure while reading it is ignored and the link is simply re-requested.
-                    if (existingRemoteFile.l(FileAttributes.ReparsePoint) &&
-                        existingRemoteFile.l(FileAttributes.Directory) == file.IsDirectory)
+                    if (existingRemoteFile.HasAttribute(FileAttributes.ReparsePoint) &&
+                        existingRemoteFile.HasAttribute(FileAttributes.Directory) == file.IsDirectory)
                         try
                         {
-                            var absoluteLocalTarget = m2.i(absolutePath.i(file.Name).h);
+                            var absoluteLocalTarget = m2.i(absolutePath.Combine(file.Name).FullPath);
                             if (absoluteLocalTarget.Key == file.Target && absoluteLocalTarget.Value)
                                 continue;
                         }
@@ -342,7 +342,7 @@ internal class SyncActionList
                         }
                 }
 
-                result.Symlinks.Add(new SymlinkRequest(absolutePath.i(file.Name), file.Target, file.IsDirectory));
+                result.Symlinks.Add(new SymlinkRequest(absolutePath.Combine(file.Name), file.Target, file.IsDirectory));
             }
 
             // Deleting unmatched local entries only happens when this option bit is set. The same
@@ -350,7 +350,7 @@ internal class SyncActionList
             if ((plan.Options & OverwriteMode.DeleteMissingFiles) != 0)
                 foreach (var remainder in existingFiles)
                 {
-                    if (remainder.Value.l(FileAttributes.Directory))
+                    if (remainder.Value.HasAttribute(FileAttributes.Directory))
                     {
                         if (!IsIncluded(oldDir.ResolvePath(remainder.Key).Replace('\\', '/'), plan.Includes)) continue;
                     }
@@ -370,38 +370,38 @@ internal class SyncActionList
         /// </summary>
         public void DeleteEntry(InstallPath directoryPath, FileOperationRunner.FileSystemEntry subEntry)
         {
-            var subPath = directoryPath.i(subEntry.j);
-            if (subEntry.l(FileAttributes.ReparsePoint))
+            var subPath = directoryPath.Combine(subEntry.Name);
+            if (subEntry.HasAttribute(FileAttributes.ReparsePoint))
             {
-                if (subEntry.l(FileAttributes.Directory))
+                if (subEntry.HasAttribute(FileAttributes.Directory))
                 {
-                    result.Add(ActionType.DeleteEmptyTargetDirectory, subPath.h, 0);
+                    result.Add(ActionType.DeleteEmptyTargetDirectory, subPath.FullPath, 0);
                 }
                 else
                 {
-                    ++Statistics.a;
-                    result.Add(ActionType.DeleteTargetFile, subPath.h, 0);
+                    ++Statistics.FilesDeleted;
+                    result.Add(ActionType.DeleteTargetFile, subPath.FullPath, 0);
                 }
             }
             else
             {
-                if (subEntry.l(FileAttributes.Directory))
+                if (subEntry.HasAttribute(FileAttributes.Directory))
                     try
                     {
                         foreach (var file in FileSystem.GetDependencies(subPath, false))
                             DeleteEntry(subPath, file);
-                        result.Add(ActionType.DeleteEmptyTargetDirectory, subPath.h, 0);
+                        result.Add(ActionType.DeleteEmptyTargetDirectory, subPath.FullPath, 0);
                     }
                     catch (Exception ex)
                     {
                         // On a listing failure, the directory's own delete action is not emitted,
                         // though deletions for children already visited stay in the plan.
-                        ReportWarning(new SyncWarning {Path = subPath.h, WarningType = QuickSyncWarningType.UnreadableLocalDirectory}, ex);
+                        ReportWarning(new SyncWarning {Path = subPath.FullPath, WarningType = QuickSyncWarningType.UnreadableLocalDirectory}, ex);
                     }
                 else
                 {
-                    ++Statistics.a;
-                    result.Add(ActionType.DeleteTargetFile, subPath.h, 0);
+                    ++Statistics.FilesDeleted;
+                    result.Add(ActionType.DeleteTargetFile, subPath.FullPath, 0);
                 }
             }
         }
@@ -415,7 +415,7 @@ internal class SyncActionList
             result = new SyncActionList();
             var hashSet = (dirs ?? new string[0]).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
             foreach (var file in FileSystem.GetDependencies(base_, true))
-                if (file.l(FileAttributes.Directory) && hashSet.Contains(file.j ?? ""))
+                if (file.HasAttribute(FileAttributes.Directory) && hashSet.Contains(file.Name ?? ""))
                     DeleteEntry(base_, file);
             return result;
         }
@@ -460,7 +460,7 @@ internal class SyncActionList
             this.resolver = resolver;
             // Slot zero is filled with a placeholder, so real source indices start at one and zero
             // stays free to mean that no file is attached.
-            SourceFiles.Add(InstallPath.g(""));
+            SourceFiles.Add(new InstallPath(""));
         }
 
         /// <summary>
@@ -474,7 +474,7 @@ internal class SyncActionList
             // The "." suffix tests the directory itself against the include masks rather than an
             // entry inside it.
             var isDirectoryFilterPassing = IsIncluded(relativePathSRC.Append(".").Value, plan.Includes);
-            sourceDirectories[remoteFullPath.h] = new SourceDirectoryInfo(relativePathSRC, isDirectoryFilterPassing);
+            sourceDirectories[remoteFullPath.FullPath] = new SourceDirectoryInfo(relativePathSRC, isDirectoryFilterPassing);
             var existingFilesList = new List<ExistingEntry>();
             FileOperationRunner.FileSystemEntry[] remoteFiles;
             try
@@ -483,21 +483,21 @@ internal class SyncActionList
             }
             catch (Exception ex)
             {
-                ReportWarning(new SyncWarning(QuickSyncWarningType.UnreadableLocalDirectory, remoteFullPath.h, 0), ex);
+                ReportWarning(new SyncWarning(QuickSyncWarningType.UnreadableLocalDirectory, remoteFullPath.FullPath, 0), ex);
                 remoteFiles = new FileOperationRunner.FileSystemEntry[0];
             }
 
             foreach (var remoteFile in remoteFiles)
-                if (remoteFile.l(FileAttributes.Directory))
+                if (remoteFile.HasAttribute(FileAttributes.Directory))
                 {
                     // Directories the resolver claims are left out of the scan entirely.
-                    if (resolver != null && resolver.TryResolve(remoteFullPath, remoteFile.j))
+                    if (resolver != null && resolver.TryResolve(remoteFullPath, remoteFile.Name))
                         continue;
-                    if (IsIncluded(relativePathSRC.Append(remoteFile.j).Value, plan.Includes))
+                    if (IsIncluded(relativePathSRC.Append(remoteFile.Name).Value, plan.Includes))
                         existingFilesList.Add(new ExistingEntry
                         {
-                            Name = remoteFile.j,
-                            Attributes = remoteFile.c,
+                            Name = remoteFile.Name,
+                            Attributes = remoteFile.Attributes,
                             Stats = new FileOperationRunner.RemoteOperation(remoteFile)
                         });
                 }
@@ -505,13 +505,13 @@ internal class SyncActionList
                 {
                     if (!isDirectoryFilterPassing)
                         continue;
-                    if (resolver != null && resolver.CanResolve(remoteFullPath, remoteFile.j))
+                    if (resolver != null && resolver.CanResolve(remoteFullPath, remoteFile.Name))
                         continue;
-                    if (IsIncluded(remoteFile.j, plan.Excludes))
+                    if (IsIncluded(remoteFile.Name, plan.Excludes))
                         existingFilesList.Add(new ExistingEntry
                         {
-                            Name = remoteFile.j,
-                            Attributes = remoteFile.c,
+                            Name = remoteFile.Name,
+                            Attributes = remoteFile.Attributes,
                             Stats = new FileOperationRunner.RemoteOperation(remoteFile)
                         });
                 }
@@ -527,8 +527,8 @@ internal class SyncActionList
         public SyncActionList BuildPlan()
         {
             result = new SyncActionList();
-            var scanResult = ScanRecursively(InstallPath.e(plan.Target), new SyncRelativePath(""));
-            ProcessDirectory(InstallPath.e(plan.Target), oldFileSet.Root, new SyncRelativePath(""), scanResult);
+            var scanResult = ScanRecursively(InstallPath.FromPath(plan.Target), new SyncRelativePath(""));
+            ProcessDirectory(InstallPath.FromPath(plan.Target), oldFileSet.Root, new SyncRelativePath(""), scanResult);
 
             return result;
         }
@@ -540,7 +540,7 @@ internal class SyncActionList
                 if (existingFiles.Entries[index].HasAttribute(FileAttributes.Directory) &&
                     !existingFiles.Entries[index].HasAttribute(FileAttributes.ReparsePoint))
                     existingFiles.Entries[index].Children =
-                        ScanRecursively(directoryPath.i(existingFiles.Entries[index].Name), bareSRCPath.Append(existingFiles.Entries[index].Name));
+                        ScanRecursively(directoryPath.Combine(existingFiles.Entries[index].Name), bareSRCPath.Append(existingFiles.Entries[index].Name));
             return existingFiles;
         }
 
@@ -553,8 +553,8 @@ internal class SyncActionList
         {
             var count = SourceFiles.Count;
             SourceFiles.Add(sourcePath);
-            Statistics.i += size;
-            ++Statistics.c;
+            Statistics.BytesDownloaded += size;
+            ++Statistics.FilesDownloaded;
             return count;
         }
 
@@ -569,7 +569,7 @@ internal class SyncActionList
 
             foreach (var existing in getExistingFilesResult.Entries)
             {
-                var fullLocalPath = localPath.i(existing.Name);
+                var fullLocalPath = localPath.Combine(existing.Name);
                 OldEntryRef previousFile;
                 var fileExistsInDestination = files.TryGetValue(existing.Name, out previousFile);
                 if (fileExistsInDestination)
@@ -586,7 +586,7 @@ internal class SyncActionList
                     }
                     catch (Exception ex)
                     {
-                        ReportWarning(new SyncWarning(QuickSyncWarningType.UnreadableSourceSymlink, fullLocalPath.h, 0), ex);
+                        ReportWarning(new SyncWarning(QuickSyncWarningType.UnreadableSourceSymlink, fullLocalPath.FullPath, 0), ex);
                         continue;
                     }
 
@@ -597,14 +597,14 @@ internal class SyncActionList
                         // A directory link is rewritten as a relative link only when its target
                         // lies inside the scanned source tree. Otherwise it falls through and is
                         // treated as a real directory.
-                        if (sourceDirectories.TryGetValue(fullLocalPath.h, out pathMap))
+                        if (sourceDirectories.TryGetValue(fullLocalPath.FullPath, out pathMap))
                             symlinkTarget = PathHelper.GetRelativePath("/" + relativePath.Value, "/" + pathMap.RelativePath, false);
                     }
-                    else if (sourceDirectories.TryGetValue(fullLocalPath.d().h, out pathMap) && pathMap.FilterPassed &&
-                             IsIncluded(fullLocalPath.c, plan.Excludes))
+                    else if (sourceDirectories.TryGetValue(fullLocalPath.GetParent().FullPath, out pathMap) && pathMap.FilterPassed &&
+                             IsIncluded(fullLocalPath.Name, plan.Excludes))
                     {
                         var bareSourceSymlinkPath = PathHelper.GetRelativePath("/" + relativePath.Value, "/" + pathMap.RelativePath, false);
-                        var symlinkName = fullLocalPath.c;
+                        var symlinkName = fullLocalPath.Name;
                         // Example: a link in "a/b" pointing to "a/c/x" gives target "../c/x"; a
                         // target in the same directory gives just "x".
                         symlinkTarget = bareSourceSymlinkPath == "" || bareSourceSymlinkPath == "."
@@ -621,7 +621,7 @@ internal class SyncActionList
                         }
                         catch (Exception ex)
                         {
-                            ReportWarning(new SyncWarning(QuickSyncWarningType.CannotStatLocalSymlink, fullLocalPath.h, 0), ex);
+                            ReportWarning(new SyncWarning(QuickSyncWarningType.CannotStatLocalSymlink, fullLocalPath.FullPath, 0), ex);
                         }
                     }
 
@@ -668,17 +668,17 @@ internal class SyncActionList
                                 case QuickSyncOverwriteTrigger.Stat:
                                     var remoteFileAttributes = oldDir.Files[previousFile.Index].ToFileStamp();
                                     var localFileAttributes = remoteFilenameStats;
-                                    if (FileOperationRunner.RemoteOperation.d(localFileAttributes, remoteFileAttributes))
+                                    if (FileOperationRunner.RemoteOperation.SameStamp(localFileAttributes, remoteFileAttributes))
                                     {
-                                        ++Statistics.d;
-                                        Statistics.e += remoteFilenameStats.a;
+                                        ++Statistics.FilesSkipped;
+                                        Statistics.BytesSkipped += remoteFilenameStats.Size;
                                         continue;
                                     }
 
                                     break;
                                 case QuickSyncOverwriteTrigger.OnlyIfMissing:
-                                    ++Statistics.d;
-                                    Statistics.e += remoteFilenameStats.a;
+                                    ++Statistics.FilesSkipped;
+                                    Statistics.BytesSkipped += remoteFilenameStats.Size;
                                     continue;
                             }
                         }
@@ -691,7 +691,7 @@ internal class SyncActionList
                     // The remote directory is only entered without creating it if the snapshot
                     // already had a directory there.
                     using (result.EnterDirectory(existing.Name, fileExistsInDestination && previousFile.Kind == EntryKind.Directory,
-                               existing.Stats.f))
+                               existing.Stats.Mode))
                     {
                         var oldSubdir = emptyDirectory;
                         if (fileExistsInDestination && previousFile.Kind == EntryKind.Directory)
@@ -708,12 +708,12 @@ internal class SyncActionList
                     if (plan.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache && fileListCache != null &&
                         !ignoreCache && !dontForceUpload)
                     {
-                        ++Statistics.d;
-                        Statistics.e += remoteFilenameStats.a;
+                        ++Statistics.FilesSkipped;
+                        Statistics.BytesSkipped += remoteFilenameStats.Size;
                         continue;
                     }
 
-                    var index = RegisterSourceFile(fullLocalPath, remoteFilenameStats.a);
+                    var index = RegisterSourceFile(fullLocalPath, remoteFilenameStats.Size);
                     fileListCache?.Set(index, existing.Name);
 
                     result.Add(ActionType.TransferFile, existing.Name, index);
@@ -732,7 +732,7 @@ internal class SyncActionList
             {
                 if (!IsIncluded(file1, plan.Excludes)) continue;
                 var remoteFilePath = relativePath.ToAbsolute(plan.Destination) + "/" + file1;
-                ++Statistics.a;
+                ++Statistics.FilesDeleted;
                 result.Add(ActionType.DeleteTargetFile, remoteFilePath);
             }
         }

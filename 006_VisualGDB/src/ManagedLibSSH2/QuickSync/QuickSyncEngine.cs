@@ -28,7 +28,7 @@ namespace ManagedLibSSH2.QuickSync
 		/// <summary>
 		/// Masks are tried in order and the first that matches decides; no masks take everything.
 		/// </summary>
-		static bool Passes(string path, PathMask[] masks)
+		internal static bool Passes(string path, PathMask[] masks)
 		{
 			if (masks == null)
 				return true;
