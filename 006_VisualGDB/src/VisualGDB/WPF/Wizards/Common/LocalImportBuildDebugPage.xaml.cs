@@ -12,7 +12,7 @@ namespace VisualGDB.WPF.Wizards.Common
 	/// <summary>
 	/// Interaction logic for LocalImportBuildDebugPage.xaml
 	/// </summary>
-	partial class LocalImportBuildDebugPage : UserControl
+	internal partial class LocalImportBuildDebugPage : UserControl
 	{
 		public LocalImportBuildDebugPage(bool showDebugArgsAndWorkingDir)
 		{
@@ -136,7 +136,7 @@ namespace VisualGDB.WPF.Wizards.Common
 			{
 				try
 				{
-					if (e.Direction == VelmeNex.WPF.FilesAndLists.MapPathDirection.ToRelative)
+					if (e.Direction == VelmeNex.WPF.FilesAndLists.PathMapDirection.BrowseToTextBox)
 					{
 						if (!Path.IsPathRooted(e.Path))
 							return;
