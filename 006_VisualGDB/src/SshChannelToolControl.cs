@@ -365,7 +365,7 @@ public class SshChannelToolControl : CodeToolWindow
         if (_ssh?.MatchesSettings(rs1) ?? false)
             return;
 
-        ActionDisposable.DisposeAndReset(ref _ssh);
+        ActionDisposable.DisposeAndClear(ref _ssh);
 
         _ssh = new ShellSession(rs1, activeProject, this);
         linkLabel1.Text = "Click here to open a new shell as " + _ssh.DisplayName;

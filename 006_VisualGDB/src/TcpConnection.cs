@@ -22,7 +22,7 @@ class TcpConnection : IContentSource, IDisposable
     {
         // Connects here rather than in the constructor, using the proxy's resolved host name when
         // a proxy is given and the raw host when it is not.
-        Client.Connect(proxy?.ResolveHostname(Settings.Host) ?? Settings.Host, Settings.Port);
+        Client.Connect(proxy?.Format(Settings.Host) ?? Settings.Host, Settings.Port);
     }
 
     public void Close()

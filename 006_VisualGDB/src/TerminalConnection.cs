@@ -245,7 +245,7 @@ internal class TerminalConnection : IDisposable
 	{
 		string text = this.device.ReadText(flag);
 		// When there is no formatter or it returns null, the unformatted text is returned.
-		string result = formatter != null ? formatter.h_2(text) : null;
+		string result = formatter != null ? formatter.Format(text) : null;
 		if (result == null)
 		{
 			result = text;

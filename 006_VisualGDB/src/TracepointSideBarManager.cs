@@ -89,7 +89,7 @@ class TracepointSideBarManager : IDisposable, IServiceFactory, ITracepointSideBa
 
     public void Dispose()
     {
-        ActionDisposable.DisposeAndNull(ref _SideBarProvider);
+        ActionDisposable.DisposeAndClear(ref _SideBarProvider);
     }
 
     public bool ShowSideBars
@@ -131,7 +131,7 @@ class TracepointSideBarManager : IDisposable, IServiceFactory, ITracepointSideBa
             return;
 
         if (!needSideBar)
-            ActionDisposable.DisposeAndNull(ref _SideBarProvider);
+            ActionDisposable.DisposeAndClear(ref _SideBarProvider);
         else
             _SideBarProvider = HostHelpers.AppServices.ProjectRegistry?.RisingEditWindowManager?.SetSideBarManager(this);
     }

@@ -76,7 +76,7 @@ public class WrappedStream : Stream
 		// The inner stream is disposed only when it is owned; SafeDispose also clears the
 		// reference.
 		if (m_OwnsStream)
-			DisposeHelper.SafeDispose(ref client);
+			ActionDisposable.DisposeAndClear(ref client);
 	}
 
 	private Stream client;
