@@ -311,7 +311,7 @@ public class TemplateDefinition
 				// The loop scope is created once for the whole loop, so the loop variable and any
 				// assignments made in the body carry over between iterations.
 				var nc = scope.EnterScope(Scope2.ScopeKind.Loop);
-				Value cont = Source.Execute(evaluator, scope);
+				Value cont = Source.Evaluate(evaluator, scope);
 				if (cont == null)
 					return;
 
@@ -350,7 +350,7 @@ public class TemplateDefinition
 			/// </summary>
 			public override void Execute(Evaluator evaluator, Scope2 scope)
 			{
-				if (evaluator.IsTruthy(Condition.Execute(evaluator, scope), Location))
+				if (evaluator.IsTruthy(Condition.Evaluate(evaluator, scope), Location))
 				{
 					ThenBranch.Execute(evaluator, scope);
 					return;
@@ -369,7 +369,7 @@ public class TemplateDefinition
 				// Return marks every scope up to and including the root as exited, so all
 				// enclosing blocks and loops stop; the return value is null when there is no
 				// expression.
-				scope.Unwind(Scope2.ScopeKind.Root, true, Value?.Execute(evaluator, scope));
+				scope.Unwind(Scope2.ScopeKind.Root, true, Value?.Evaluate(evaluator, scope));
 			}
 		}
 
@@ -395,7 +395,7 @@ public class TemplateDefinition
 
 			public override void Execute(Evaluator evaluator, Scope2 scope)
 			{
-				var value = Value.Execute(evaluator, scope);
+				var value = Value.Evaluate(evaluator, scope);
 				// A null result, which means the expression has already reported an error, leaves
 				// any earlier binding in place. The value is always stored in the innermost scope,
 				// so it hides a variable with the same name in an outer scope instead of updating
@@ -437,7 +437,7 @@ public class TemplateDefinition
 
 			public override void Execute(Evaluator evaluator, Scope2 scope)
 			{
-				Expression.Execute(evaluator, scope);
+				Expression.Evaluate(evaluator, scope);
 			}
 		}
 	}
