@@ -47,10 +47,10 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
         }
 
         //Compute some intermediate variables
-        bool standAloneBuild = projectReferencesSubsystem.FindExecutableModule(project) != null;
+        bool standAloneBuild = projectReferencesSubsystem.FindExecutableModule(Services) != null;
 
         //Run pre-build actions
-        if (settings.CustomActions.PreBuildAction != null && !project.ExecuteCommand(settings.CustomActions.PreBuildAction, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true))
+        if (settings.CustomActions.PreBuildAction != null && !Services.RunCustomActions(settings.CustomActions.PreBuildAction, true))
             return false;
 
         // The debuggable flag is updated before the NDK build, and only when a Java package will
@@ -63,7 +63,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
             return false;
 
         //Run post-JNI actions
-        if (settings.CustomActions.PostNDKAction != null && !project.ExecuteCommand(settings.CustomActions.PostNDKAction, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true))
+        if (settings.CustomActions.PostNDKAction != null && !Services.RunCustomActions(settings.CustomActions.PostNDKAction, false))
             return false;
 
         // A JNI-only build ends after the native code and post-NDK actions, so the post-build
@@ -76,12 +76,12 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
         {
             // Returning here also skips the post-build action, which runs only after the full Java
             // build.
-            project.LogTabMessage("Stand-alone application project detected. Skipping Java build.", VisualGDB.Backend.OutputLineType.Info);
+            Services.WriteLine("Stand-alone application project detected. Skipping Java build.", VisualGDB.Backend.OutputLineType.Info);
             return true;
         }
 
         //Build the project itself
-        if (!RunANTBuild(fileSystemProjectDirectory, project))
+        if (!RunANTBuild(fileSystemProjectDirectory, Services))
             return false;
 
         //Build additional dependencies
@@ -93,7 +93,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
                 if (framework.JavaModuleDirectories == null)
                     continue;
                 foreach (string externalBuildDir in framework.AbsoluteJavaReferenceDirectories)
-                    if (File.Exists(Path.Combine(externalBuildDir, "build.xml")) && !RunANTBuild(externalBuildDir, project))
+                    if (File.Exists(Path.Combine(externalBuildDir, "build.xml")) && !RunANTBuild(externalBuildDir, Services))
                         return false;
             }
 
@@ -116,11 +116,11 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
                     return false;
             }
             else
-                project.LogTabMessage("Skipping signing and aligning the app as a keystore is not specified. This should be done manually before deploying the app.", VisualGDB.Backend.OutputLineType.Warning);
+                Services.WriteLine("Skipping signing and aligning the app as a keystore is not specified. This should be done manually before deploying the app.", VisualGDB.Backend.OutputLineType.Warning);
         }
 
         //Run post-build actions
-        if (settings.CustomActions.PostBuildAction != null && !project.ExecuteCommand(settings.CustomActions.PostBuildAction, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true))
+        if (settings.CustomActions.PostBuildAction != null && !Services.RunCustomActions(settings.CustomActions.PostBuildAction, false))
             return false;
 
         return true;
@@ -135,17 +135,17 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
             throw new NotSupportedException();
         }
 
-        project.TryVerifyToolchain();
+        Services.TryVerifyToolchain();
         // The native clean runs before the stand-alone check, so stand-alone projects still get
         // their NDK output cleaned.
         if (!RunNdkBuild(true, settings.IsDebugConfiguration, projectReferencesSubsystem.NdkModulePathArgument))
             return false;
 
         //If we're building a standalone project, stop here
-        bool standAloneBuild = projectReferencesSubsystem.FindExecutableModule(project) != null;
+        bool standAloneBuild = projectReferencesSubsystem.FindExecutableModule(Services) != null;
         if (standAloneBuild)
         {
-            project.LogTabMessage("Stand-alone application project detected. Skipping Java clean tasks.", VisualGDB.Backend.OutputLineType.Info);
+            Services.WriteLine("Stand-alone application project detected. Skipping Java clean tasks.", VisualGDB.Backend.OutputLineType.Info);
             return true;
         }
 
@@ -164,7 +164,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
             if (!DeleteANTFilesOnClean())
                 return false;
 
-        if (settings.CustomActions.PostCleanAction != null && !project.ExecuteCommand(settings.CustomActions.PostCleanAction, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true))
+        if (settings.CustomActions.PostCleanAction != null && !Services.RunCustomActions(settings.CustomActions.PostCleanAction, false))
             return false;
 
         return true;
@@ -180,14 +180,14 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
         if (File.Exists(buildXml) && File.Exists(localProps))
             return true;
 
-        project.LogTabMessage("build.xml/local.properties not found in " + projectDir + ". Running \"android update project\" to generate it...", VisualGDB.Backend.OutputLineType.Info);
+        project.WriteLine("build.xml/local.properties not found in " + projectDir + ". Running \"android update project\" to generate it...", VisualGDB.Backend.OutputLineType.Info);
         CommandLineAction ca = new CommandLineAction();
         ca.Environment = new ModifiedEnvirionment();
         ca.Environment.Records.Add(new ModifiedEnvirionment.Record("JAVA_HOME", HostHelpers.AppServices.AppSettings.Android.Tools.JDKPath));
         ca.Command = AndroidSdkTools.AndroidBatPath;
         ca.Arguments = string.Format("update project --path \"{0}\"", projectDir);
         if (!File.Exists(ca.Command))
-            project.LogTabMessage("Cannot find " + ca.Command, VisualGDB.Backend.OutputLineType.Info);
+            project.WriteLine("Cannot find " + ca.Command, VisualGDB.Backend.OutputLineType.Info);
         bool ret = project.ExecuteCommand(ca, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true);
         // The command can succeed without creating both files, so they are checked again before
         // counting it a success.
@@ -228,7 +228,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
 
         // The forced retry only regenerates the files; this build still counts as done, so the
         // message asks for a rebuild.
-        project.LogTabMessage("Default build failed. Trying to force target to " + toTry + " . Please rebuild the project.", VisualGDB.Backend.OutputLineType.Error);
+        project.WriteLine("Default build failed. Trying to force target to " + toTry + " . Please rebuild the project.", VisualGDB.Backend.OutputLineType.Error);
         ca.AppendArguments("--target " + toTry);
         return project.ExecuteCommand(ca, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true);
     }
@@ -246,12 +246,12 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
 
         // Extra ANT arguments are expanded for macros and appended after the target name.
         if (!string.IsNullOrEmpty(settings.AdditionalANTArguments))
-            ca.AppendArguments(project.CommandTransformer.ExpandSingleMacro(settings.AdditionalANTArguments));
+            ca.AppendArguments(Services.CommandTransformer.ExpandMacros(settings.AdditionalANTArguments));
 
         if (!File.Exists(ca.Command))
-            project.LogTabMessage("Cannot find " + ca.Command, VisualGDB.Backend.OutputLineType.Error);
+            Services.WriteLine("Cannot find " + ca.Command, VisualGDB.Backend.OutputLineType.Error);
 
-        return project.ExecuteCommand(ca, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true);
+        return Services.ExecuteCommand(ca, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true);
     }
 
     bool DeleteAdditionalDirectoriesOnClean()
@@ -262,14 +262,14 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
         // Entries are separated by ';' and resolved against the project directory. Empty entries
         // and entries containing ".." are skipped, so nothing outside the project is deleted; any
         // deletion error is swallowed and the result is always true.
-        foreach (string dir in project.CommandTransformer.ExpandSingleMacro(settings.AdditionalDirectoriesToDeleteOnClean).Split(';'))
+        foreach (string dir in Services.CommandTransformer.ExpandMacros(settings.AdditionalDirectoriesToDeleteOnClean).Split(';'))
             try
             {
                 if (string.IsNullOrEmpty(dir) || dir.Contains(".."))
                     continue;
 
                 string fullPath = Path.Combine(fileSystemProjectDirectory, dir);
-                project.LogTabMessage("Deleting " + fullPath + " and all its contents.", VisualGDB.Backend.OutputLineType.Info);
+                Services.WriteLine("Deleting " + fullPath + " and all its contents.", VisualGDB.Backend.OutputLineType.Info);
                 Directory.Delete(fullPath, true);
             }
             catch { }
@@ -289,7 +289,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
         foreach (string file in fileNames)
         {
             string filePath = Path.Combine(fileSystemProjectDirectory, file);
-            project.LogTabMessage("Deleting " + filePath, VisualGDB.Backend.OutputLineType.Info);
+            Services.WriteLine("Deleting " + filePath, VisualGDB.Backend.OutputLineType.Info);
             try
             {
                 File.Delete(filePath);
@@ -382,32 +382,32 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
             if (string.IsNullOrEmpty(settings.KeystorePath))
                 return true;
 
-            string fullKeystorePath = project.CommandTransformer.ExpandSingleMacro(settings.KeystorePath);
+            string fullKeystorePath = Services.CommandTransformer.ExpandMacros(settings.KeystorePath);
 
-            project.LogTabMessage("Signing app with keystore at " + fullKeystorePath + ".", VisualGDB.Backend.OutputLineType.Info);
+            Services.WriteLine("Signing app with keystore at " + fullKeystorePath + ".", VisualGDB.Backend.OutputLineType.Info);
             if (!File.Exists(fullKeystorePath))
             {
-                project.LogTabMessage("Keystore not found at " + fullKeystorePath + ".", VisualGDB.Backend.OutputLineType.Error);
+                Services.WriteLine("Keystore not found at " + fullKeystorePath + ".", VisualGDB.Backend.OutputLineType.Error);
                 return false;
             }
 
             if (!HostHelpers.AppServices.AppSettings.AndroidChecks.JDKValid)
             {
-                project.LogTabMessage("JDK location at " + HostHelpers.AppServices.AppSettings.Android.Tools.JDKPath + " is not valid! Cannot sign app!", VisualGDB.Backend.OutputLineType.Error);
+                Services.WriteLine("JDK location at " + HostHelpers.AppServices.AppSettings.Android.Tools.JDKPath + " is not valid! Cannot sign app!", VisualGDB.Backend.OutputLineType.Error);
                 return false;
             }
 
             string jarSigner = SigningTools.JarSignerPath;
             if (!File.Exists(jarSigner))
             {
-                project.LogTabMessage("Jarsigner tool not found at " + jarSigner + "!", VisualGDB.Backend.OutputLineType.Error);
+                Services.WriteLine("Jarsigner tool not found at " + jarSigner + "!", VisualGDB.Backend.OutputLineType.Error);
                 return false;
             }
 
             string keyToolLocation = SigningTools.JarKeyToolPath;
             if (!File.Exists(keyToolLocation))
             {
-                project.LogTabMessage("Keytool not found at " + keyToolLocation + "!", VisualGDB.Backend.OutputLineType.Error);
+                Services.WriteLine("Keytool not found at " + keyToolLocation + "!", VisualGDB.Backend.OutputLineType.Error);
                 return false;
             }
 
@@ -416,7 +416,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
             SigningCredentialsForm form = new SigningCredentialsForm();
             if (form.ShowDialog() != DialogResult.OK)
             {
-                project.LogTabMessage("Cancelled signing the app!", VisualGDB.Backend.OutputLineType.Error);
+                Services.WriteLine("Cancelled signing the app!", VisualGDB.Backend.OutputLineType.Error);
                 return false;
             }
 
@@ -429,7 +429,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
             List<string> lst = cmdKeytool.GetResult(false, false);
             int exitCode = cmdKeytool.ExitCode;
             if (exitCode != 0 || lst == null)
-                project.LogTabMessage("Cannot determine signature algorithm type for the key! Defaulting to " + signatureAlgorithm + ".", OutputLineType.Warning);
+                Services.WriteLine("Cannot determine signature algorithm type for the key! Defaulting to " + signatureAlgorithm + ".", OutputLineType.Warning);
             else
             {
                 //example output: Signature algorithm name: SHA1withRSA
@@ -448,7 +448,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
                             signatureAlgorithm = "SHA1withDSA";
                             break;
                         }
-                        project.LogTabMessage("Cannot determine signature algorithm type for the key! Defaulting to " + signatureAlgorithm + ".", OutputLineType.Warning);
+                        Services.WriteLine("Cannot determine signature algorithm type for the key! Defaulting to " + signatureAlgorithm + ".", OutputLineType.Warning);
                         break;
                     }
             }
@@ -464,25 +464,25 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
 
             // The signing result is not checked; this method returns true whenever jarsigner was
             // started.
-            project.ExecuteCommand(cmdSign, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true);
+            Services.ExecuteCommand(cmdSign, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true);
 
             return true;
     }
 
     bool AlignPackage()
     {
-        project.LogTabMessage("Aligning app with zipalign.", VisualGDB.Backend.OutputLineType.Info);
+        Services.WriteLine("Aligning app with zipalign.", VisualGDB.Backend.OutputLineType.Info);
 
         if (!HostHelpers.AppServices.AppSettings.AndroidChecks.SDKValid)
         {
-            project.LogTabMessage("SDK location at " + HostHelpers.AppServices.AppSettings.Android.Tools.SDKPath + " is not valid! Cannot align app!", VisualGDB.Backend.OutputLineType.Error);
+            Services.WriteLine("SDK location at " + HostHelpers.AppServices.AppSettings.Android.Tools.SDKPath + " is not valid! Cannot align app!", VisualGDB.Backend.OutputLineType.Error);
             return false;
         }
 
         string zipalign = AndroidSdkTools.ZipalignPath;
         if (zipalign == null || !File.Exists(zipalign))
         {
-            project.LogTabMessage("Zipalign tool not found at " + (zipalign == null ? "NULL" : zipalign) + "!", VisualGDB.Backend.OutputLineType.Error);
+            Services.WriteLine("Zipalign tool not found at " + (zipalign == null ? "NULL" : zipalign) + "!", VisualGDB.Backend.OutputLineType.Error);
             return false;
         }
 
@@ -492,7 +492,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
         // -f overwrites an existing release APK, 4 is the alignment in bytes, and the verbose flag
         // is empty unless verbose output is on.
         ca.Arguments = string.Format("-f {2} 4 {0} {1}", GetApkName(ApkKind.ReleaseUnsigned), GetApkName(ApkKind.Release), DebugOutputFlags.IsVerbose ? "-v" : "");
-        return project.ExecuteCommand(ca, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true);
+        return Services.ExecuteCommand(ca, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true);
     }
 
     public void Dispose()
@@ -528,7 +528,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
                 {
                     string relPath = PathUtils.PathToRelative(fileSystemProjectDirectory, frameworkRefs[i], false);
                     if (PathUtils.PathsAreOnDifferentDrives(relPath))
-                        project.LogTabMessage(string.Format("{0} is located on a different drive letter than your project. Android tools will not be able to build it.", frameworkRefs[i]), OutputLineType.Warning);
+                        Services.WriteLine(string.Format("{0} is located on a different drive letter than your project. Android tools will not be able to build it.", frameworkRefs[i]), OutputLineType.Warning);
                     spec.Values[i] = relPath.Replace('\\', '/');
                 }
 

@@ -155,7 +155,7 @@ try
 {
 lock(m_Lock)
 {
-var list = (ArduinoPackageList)JsonDeserializer.Deserialize(typeof(ArduinoPackageList), JsonParser.Parse(jsonText), false);
+var list = (ArduinoPackageList)JsonDeserializer.ReadValue(typeof(ArduinoPackageList), JsonParser.Parse(jsonText), false);
 foreach(var pkg in list.packages.EnsureNotNull())
 {
 foreach(var p in pkg.platforms.EnsureNotNull())

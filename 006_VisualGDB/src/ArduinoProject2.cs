@@ -433,7 +433,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				if (!File.Exists(codeModelFile))
 					throw new Exception($"Missing {codeModelFile}");
 
-				var data = (ArduinoCodeModel)JsonDeserializer.a(typeof(ArduinoCodeModel), JsonParser.Parse(File.ReadAllText(codeModelFile)), false);
+				var data = (ArduinoCodeModel)JsonDeserializer.ReadValue(typeof(ArduinoCodeModel), JsonParser.Parse(File.ReadAllText(codeModelFile)), false);
 				new SketchDependencyInliner().Process(data);
 				var entry = new SourcesInfo(data);
 				entry.Toolchain = new DebugContext(cek.s, ItemSortOrder.c);

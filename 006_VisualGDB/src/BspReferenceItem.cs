@@ -23,20 +23,20 @@ class BspReferenceItem : TargetReferenceNode
 			// When there is no BSP path and the display name is empty, the base label is kept.
 			if (config.HasBspPath)
 			{
-				this.ShortName = cep.TargetName + " (Stand-alone)";
+				this.ShortName = reference.TargetName + " (Stand-alone)";
 			}
 			else if (!string.IsNullOrEmpty(config.DisplayName))
 			{
-				this.ShortName = cep.TargetName + " (" + config.DisplayName + ")";
+				this.ShortName = reference.TargetName + " (" + config.DisplayName + ")";
 			}
 			this.isFrameworkReference = true;
-			this.ItemPath = new FilePath("ref://bsp/" + cep.TargetName);
+			this.ItemPath = new FilePath("ref://bsp/" + reference.TargetName);
 		}
 		else if (this.ReferencedHost is ProjectConfigurations.TestConfiguration test)
 		{
 			this.Metadata = ProjectHost.ImageIndex.UnitTest;
-			this.ShortName = test.TestFramework?.Name ?? cep.TargetName;
-			this.ItemPath = new FilePath("ref://testfw/" + cep.TargetName);
+			this.ShortName = test.TestFramework?.Name ?? reference.TargetName;
+			this.ItemPath = new FilePath("ref://testfw/" + reference.TargetName);
 			this.isFrameworkReference = true;
 		}
 		return true;
@@ -55,18 +55,18 @@ class BspReferenceItem : TargetReferenceNode
 	}
 
 	/// <summary>
-	/// Throws if cep or cep.To is null.
+	/// Throws if reference or reference.To is null.
 	/// </summary>
-	object ReferencedHost { get { return cep.To.Host; } }
+	object ReferencedHost { get { return reference.To.Host; } }
 
 	public override BrowseObjectBase Validate()
 	{
-		// cep?.To still throws when cep is non-null but To is null.
-		if (cep?.To.Host is ProjectConfigurations.LoadedConfiguration)
+		// reference?.To still throws when reference is non-null but To is null.
+		if (reference?.To.Host is ProjectConfigurations.LoadedConfiguration)
 		{
 			return new ItemSet(new BSPBrowseObject(this), Label, "BSP Reference");
 		}
-		else if (cep?.To.Host is ProjectConfigurations.TestConfiguration)
+		else if (reference?.To.Host is ProjectConfigurations.TestConfiguration)
 		{
 			return new ItemSet(new TestFWBrowseObject(this), Label, "Test Framework Reference");
 		}

@@ -76,11 +76,11 @@ class CMakeCodeModelCache : IReplyHandler
                 // Each file is optional; a missing build-file list or cache still yields data, but
                 // a missing code model makes CreateData return null.
                 if (File.Exists(codeModelPath))
-                    codeModel = JsonDeserializer.a(typeof(Reply.CodeModel), JsonParser.Parse(File.ReadAllText(codeModelPath)), false) as Reply.CodeModel;
+                    codeModel = JsonDeserializer.ReadValue(typeof(Reply.CodeModel), JsonParser.Parse(File.ReadAllText(codeModelPath)), false) as Reply.CodeModel;
                 if (File.Exists(buildFilesPath))
-                    buildFiles = JsonDeserializer.a(typeof(Reply.BuildFiles), JsonParser.Parse(File.ReadAllText(buildFilesPath)), false) as Reply.BuildFiles;
+                    buildFiles = JsonDeserializer.ReadValue(typeof(Reply.BuildFiles), JsonParser.Parse(File.ReadAllText(buildFilesPath)), false) as Reply.BuildFiles;
                 if (File.Exists(cachePath))
-                    cache = JsonDeserializer.a(typeof(Reply.Cache), JsonParser.Parse(File.ReadAllText(cachePath)), false) as Reply.Cache;
+                    cache = JsonDeserializer.ReadValue(typeof(Reply.Cache), JsonParser.Parse(File.ReadAllText(cachePath)), false) as Reply.Cache;
                 return CreateData(codeModel, buildFiles, cache, context);
             }
             else if (type.StartsWith(FilePrefix))
@@ -290,14 +290,14 @@ class CMakeCodeModelCache : IReplyHandler
     /// </summary>
     private CMakeFileApiData LoadFromIndex(string indexFile, int? exitCode, object context)
     {
-        var index = JsonDeserializer.b<Index>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, indexFile))), false);
+        var index = JsonDeserializer.Deserialize<Index>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, indexFile))), false);
 
         string cmakeVersion = index.cmake.version.@string;
 
         if (!index.reply.TryGetValue("codemodel-v2", out var codeModelReply) || codeModelReply.jsonFile == null)
             throw new Exception("Could not determine the file name for the code model object");
 
-        var codeModel = JsonDeserializer.b<CodeModel>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, codeModelReply.jsonFile))), false);
+        var codeModel = JsonDeserializer.Deserialize<VisualGDB.Core.CMakeClient.CMakeFileAPIModel.CodeModel>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, codeModelReply.jsonFile))), false);
         if (codeModel.configurations != null)
             for (int g = 0; g < codeModel.configurations.Length; g++)
             {
@@ -310,7 +310,7 @@ class CMakeCodeModelCache : IReplyHandler
                         {
                             // The true argument here differs from the false used for every other
                             // file and is kept as it is.
-                            codeModel.configurations[g].LoadedTargets[h] = JsonDeserializer.b<VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Target>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, codeModel.configurations[g].targets[h].jsonFile))), true);
+                            codeModel.configurations[g].LoadedTargets[h] = JsonDeserializer.Deserialize<VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Target>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, codeModel.configurations[g].targets[h].jsonFile))), true);
                         }
                         catch (Exception e)
                         {
@@ -343,7 +343,7 @@ class CMakeCodeModelCache : IReplyHandler
             if (!index.reply.TryGetValue("cmakeFiles-v1", out var reply) || reply.jsonFile == null)
                 throw new Exception("Could not determine the file name for the code model object");
 
-            var files = JsonDeserializer.b<Files>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, reply.jsonFile))), false);
+            var files = JsonDeserializer.Deserialize<Files>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, reply.jsonFile))), false);
             if (files.inputs == null)
                 return null;
             return new BuildFileSet(files.paths.source, files.inputs.ArraySelect((input) => new Files.Input(input)
@@ -366,7 +366,7 @@ class CMakeCodeModelCache : IReplyHandler
             if (!index.reply.TryGetValue("cache-v2", out var reply) || reply.jsonFile == null)
                 throw new Exception("Could not determine the file name for the code model object");
 
-            return JsonDeserializer.b<VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Cache>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, reply.jsonFile))), false);
+            return JsonDeserializer.Deserialize<VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Cache>(JsonParser.Parse(File.ReadAllText(Path.Combine(cacheDirectory, reply.jsonFile))), false);
         }
         catch (Exception ex)
         {

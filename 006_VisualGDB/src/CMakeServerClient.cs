@@ -246,13 +246,13 @@ internal abstract class CMakeServerClient : IDisposable
         switch (type)
         {
             case "error":
-                return (Message)JsonDeserializer.Deserialize(typeof(Message.Error), obj, false);
+                return (Message)JsonDeserializer.ReadValue(typeof(Message.Error), obj, false);
             case "message":
-                return (Message)JsonDeserializer.Deserialize(typeof(Message.Info), obj, false);
+                return (Message)JsonDeserializer.ReadValue(typeof(Message.Info), obj, false);
             case "progress":
-                return (Message)JsonDeserializer.Deserialize(typeof(Message.Progress), obj, false);
+                return (Message)JsonDeserializer.ReadValue(typeof(Message.Progress), obj, false);
             case "signal":
-                return (Message)JsonDeserializer.Deserialize(typeof(Message.Signal), obj, false);
+                return (Message)JsonDeserializer.ReadValue(typeof(Message.Signal), obj, false);
             default:
                 var message = (Message)JsonDeserializer.Deserialize(expectedMessageType, obj, false);
                 // A missing "type" member gives null here, which never equals a fixed type name,

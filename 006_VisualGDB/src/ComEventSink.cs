@@ -44,8 +44,8 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             // above stays open.
             this.connectionPoint.Advise((object)(object)entry, out cookie);
             // Stores the cookie, because Unadvise needs it to end this entry's connection.
-            entry.b = cookie;
-            entry.d = handler;
+            entry.Flags = cookie;
+            entry.SelectionChangedHandler = handler;
             this.sinks.Add((object)(object)entry);
         } finally {
             if (lockTaken) {
@@ -70,11 +70,11 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
                         // for other events sharing the list are left alone. Delegate.Equals
                         // compares both target and method, and the first match is the only one
                         // removed.
-                        if (entry.d != null && ((System.Delegate)entry.d).Equals((object)handler)) {
+                        if (entry.SelectionChangedHandler != null && ((System.Delegate)entry.SelectionChangedHandler).Equals((object)handler)) {
                             // count was read before this removal, so count > 1 means at least one
                             // other entry is still advised and the connection must stay open.
                             this.sinks.RemoveAt(index);
-                            this.connectionPoint.Unadvise(entry.b);
+                            this.connectionPoint.Unadvise(entry.Flags);
                             if (count > 1) {
                                 break;
                             }
@@ -106,8 +106,8 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             SinkEntry entry = new SinkEntry();
             int cookie = 0;
             this.connectionPoint.Advise((object)(object)entry, out cookie);
-            entry.b = cookie;
-            entry.c = handler;
+            entry.Flags = cookie;
+            entry.EnumDoneHandler = handler;
             this.sinks.Add((object)(object)entry);
         } finally {
             if (lockTaken) {
@@ -126,9 +126,9 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
                 if (0 < count) {
                     do {
                         SinkEntry entry = (SinkEntry)this.sinks[index];
-                        if (entry.c != null && ((System.Delegate)entry.c).Equals((object)handler)) {
+                        if (entry.EnumDoneHandler != null && ((System.Delegate)entry.EnumDoneHandler).Equals((object)handler)) {
                             this.sinks.RemoveAt(index);
-                            this.connectionPoint.Unadvise(entry.b);
+                            this.connectionPoint.Unadvise(entry.Flags);
                             if (count > 1) {
                                 break;
                             }
@@ -158,8 +158,8 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             SinkEntry entry = new SinkEntry();
             int cookie = 0;
             this.connectionPoint.Advise((object)(object)entry, out cookie);
-            entry.b = cookie;
-            entry.f = handler;
+            entry.Flags = cookie;
+            entry.VerbInvokedHandler = handler;
             this.sinks.Add((object)(object)entry);
         } finally {
             if (lockTaken) {
@@ -178,9 +178,9 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
                 if (0 < count) {
                     do {
                         SinkEntry entry = (SinkEntry)this.sinks[index];
-                        if (entry.f != null && ((System.Delegate)entry.f).Equals((object)handler)) {
+                        if (entry.VerbInvokedHandler != null && ((System.Delegate)entry.VerbInvokedHandler).Equals((object)handler)) {
                             this.sinks.RemoveAt(index);
-                            this.connectionPoint.Unadvise(entry.b);
+                            this.connectionPoint.Unadvise(entry.Flags);
                             if (count > 1) {
                                 break;
                             }
@@ -210,8 +210,8 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             SinkEntry entry = new SinkEntry();
             int cookie = 0;
             this.connectionPoint.Advise((object)(object)entry, out cookie);
-            entry.b = cookie;
-            entry.a = handler;
+            entry.Flags = cookie;
+            entry.DefaultVerbHandler = handler;
             this.sinks.Add((object)(object)entry);
         } finally {
             if (lockTaken) {
@@ -230,9 +230,9 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
                 if (0 < count) {
                     do {
                         SinkEntry entry = (SinkEntry)this.sinks[index];
-                        if (entry.a != null && ((System.Delegate)entry.a).Equals((object)handler)) {
+                        if (entry.DefaultVerbHandler != null && ((System.Delegate)entry.DefaultVerbHandler).Equals((object)handler)) {
                             this.sinks.RemoveAt(index);
-                            this.connectionPoint.Unadvise(entry.b);
+                            this.connectionPoint.Unadvise(entry.Flags);
                             if (count > 1) {
                                 break;
                             }
@@ -262,8 +262,8 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             SinkEntry entry = new SinkEntry();
             int cookie = 0;
             this.connectionPoint.Advise((object)(object)entry, out cookie);
-            entry.b = cookie;
-            entry.e = handler;
+            entry.Flags = cookie;
+            entry.BeginDragHandler = handler;
             this.sinks.Add((object)(object)entry);
         } finally {
             if (lockTaken) {
@@ -282,9 +282,9 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
                 if (0 < count) {
                     do {
                         SinkEntry entry = (SinkEntry)this.sinks[index];
-                        if (entry.e != null && ((System.Delegate)entry.e).Equals((object)handler)) {
+                        if (entry.BeginDragHandler != null && ((System.Delegate)entry.BeginDragHandler).Equals((object)handler)) {
                             this.sinks.RemoveAt(index);
-                            this.connectionPoint.Unadvise(entry.b);
+                            this.connectionPoint.Unadvise(entry.Flags);
                             if (count > 1) {
                                 break;
                             }
@@ -325,7 +325,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
                 // guards against the list being absent.
                 if (this.sinks != null) {
                     foreach (SinkEntry entry in this.sinks) {
-                        this.connectionPoint.Unadvise(entry.b);
+                        this.connectionPoint.Unadvise(entry.Flags);
                     }
                     this.sinks = null;
                 }

@@ -128,6 +128,14 @@ public enum BuildCommandKind : int
 	Build = 0,
 	Clean = 1,
 	Rebuild = 2,
+	/// <summary>A custom action run before or after the build step, on the host its action names.</summary>
+	AfterMake = 3,
+	/// <summary>Runs on the project's default (target) host, whatever host the action names.</summary>
+	OnTargetHost = 4,
+	/// <summary>Runs on the project's alternate host.</summary>
+	OnAlternateHost = 5,
+	/// <summary>A helper command whose output is of no interest to the user.</summary>
+	SuppressOutput = 6,
 }
 
 public enum TraceCommand : int

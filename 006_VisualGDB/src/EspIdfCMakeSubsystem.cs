@@ -54,7 +54,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		{
 			throw new Exception(text + " doesn't exist.");
 		}
-		return (ESPIDFProjectDescription)JsonDeserializer.a(typeof(ESPIDFProjectDescription), JsonParser.Parse(File.ReadAllText(text)), false);
+		return (ESPIDFProjectDescription)JsonDeserializer.ReadValue(typeof(ESPIDFProjectDescription), JsonParser.Parse(File.ReadAllText(text)), false);
 	}
 
 	protected override void CheckIdfPathConsistency(BuildPaths b, ICommandOutput a)
@@ -289,7 +289,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		{
 			throw new Exception("Missing " + path);
 		}
-		return (ESPIDFFlasherArgs)JsonDeserializer.a(typeof(ESPIDFFlasherArgs), JsonParser.Parse(File.ReadAllText(path)), false);
+		return (ESPIDFFlasherArgs)JsonDeserializer.ReadValue(typeof(ESPIDFFlasherArgs), JsonParser.Parse(File.ReadAllText(path)), false);
 	}
 
 	private static g81 ParseProjectModel(ProjectModel d, BuildRequest2 a, BuildPaths b, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.ESPIDFSettings c)

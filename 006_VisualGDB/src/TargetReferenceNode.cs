@@ -10,7 +10,7 @@ using VisualGDB.Core.CMakeClient.ResourceBrowserModel;
 /// </summary>
 class TargetReferenceNode : ProjectItemNode, IBrowsable
 {
-    private ProjectModel.TargetReference reference;
+    protected ProjectModel.TargetReference reference;
 
     public TargetReferenceNode(ProjectBase host, ProjectModel.TargetReference cmakeTargetReference) : base(host,false)
     {
