@@ -41,37 +41,37 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         // With no primary host and a Cygwin toolchain, a path starting with "/" is a Cygwin-style
         // path. It is mapped to a local path here so the Directory and File calls below can use
         // it.
-        if (!Services.HasValidPrimaryHost && Services.Toolchain2 != null && Services.Toolchain2.ComputedToolchain.IsCygwin && buildFolder.Path.StartsWith("/"))
-            buildFolder.Path = Services.DirectoryMapping.GDBSourcePathToLocalSourcePath(buildFolder.Path, Services.CommandTransformer, false, false);
+        if (!Services.HasValidPrimaryHost && Services.Toolchain2 != null && Services.Toolchain2.ComputedToolchain.IsCygwin && buildFolder.BuildDirectory.StartsWith("/"))
+            buildFolder.BuildDirectory = Services.DirectoryMapping.GDBSourcePathToLocalSourcePath(buildFolder.BuildDirectory, Services.CommandTransformer, false, false);
 
         bool reconfigure;         
         if(Services.DefaultHostContext == null || Services.DefaultHostContext.IsLocal)
         {
-            if (!Directory.Exists(buildFolder.Path))
-                Directory.CreateDirectory(buildFolder.Path);
+            if (!Directory.Exists(buildFolder.BuildDirectory))
+                Directory.CreateDirectory(buildFolder.BuildDirectory);
             // A missing Makefile or build.ninja means CMake has never generated this folder, so
             // the configure step must run first.
-            reconfigure = !File.Exists(Path.Combine(buildFolder.Path, makeFilename));
+            reconfigure = !File.Exists(Path.Combine(buildFolder.BuildDirectory, makeFilename));
         }
         else
         {
-            Services.DefaultHostContext.SubscribeOutput(buildFolder.Path, new OutputLineHandler2(Services.NotifyFormatted));
+            Services.DefaultHostContext.SubscribeOutput(buildFolder.BuildDirectory, new OutputLineHandler2(Services.WriteLine));
             // The path is wrapped in single quotes and each embedded quote becomes '\'' so the
             // remote shell sees the path literally, even with spaces or quotes.
-            reconfigure = !Services.DefaultHostContext.Succeeds("test", "-f '" + (buildFolder.Path + "/" + makeFilename).Replace("'", "'\\''") + "'", null, null, null, -1, CommandFlags.None);
+            reconfigure = !Services.DefaultHostContext.Succeeds("test", "-f '" + (buildFolder.BuildDirectory + "/" + makeFilename).Replace("'", "'\\''") + "'", null, null, null, -1, CommandFlags.None);
         }
 
 		if (!reconfigure && _settings.ExportCompileCommands)
 		{
 			// When exporting compile commands outside the IDE integration, a missing database also
 			// forces reconfiguration, since only the configure step writes it.
-			if (Services.IDEProjectInfo?.CMakeInfo == null && !File.Exists(_engine.GetCompileCommandsPath(Services)))
+			if (Services.BuildInfo?.CMakeInfo == null && !File.Exists(_engine.GetCompileCommandsPath(Services)))
 				reconfigure = true;
 		}
 
 		// If the IDE callback reports that it reconfigured the project itself, the configure
 		// command here is skipped to avoid running it twice.
-		if (reconfigure && Services.IDEProjectInfo?.CMakeInfo?.ReconfigureProjectCallback?.Invoke(Services) == true)
+		if (reconfigure && Services.BuildInfo?.CMakeInfo?.ReconfigureProjectCallback?.Invoke(Services) == true)
             reconfigure = false;
 
 
@@ -85,14 +85,14 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         }
 
         var makeAction = _settings.MakeCommandTemplate.Clone();
-        makeAction.WorkingDirectory = Services.IDEProjectInfo?.CMakeInfo?.BuildDirectoryOverride ?? buildFolder.Path;
+        makeAction.WorkingDirectory = Services.BuildInfo?.CMakeInfo?.BuildDirectoryOverride ?? buildFolder.BuildDirectory;
         _engine.ApplyEnvironment(Services, makeAction, buildFolder);
-        if (Services.IDEProjectInfo?.CMakeInfo?.Install == true)
+        if (Services.BuildInfo?.CMakeInfo?.Install == true)
             makeAction.AppendArguments("install");
-        else if (Services.IDEProjectInfo?.CMakeInfo?.SpecificTargetName != null)
-            makeAction.AppendArguments(Services.IDEProjectInfo.CMakeInfo.SpecificTargetName);
-        if (Services.IDEProjectInfo?.CMakeInfo?.ExtraBuildEnvironment != null)
-            makeAction.Environment = ModifiedEnvirionment.Merge(makeAction.Environment, Services.IDEProjectInfo?.CMakeInfo?.ExtraBuildEnvironment, true);
+        else if (Services.BuildInfo?.CMakeInfo?.SpecificTargetName != null)
+            makeAction.AppendArguments(Services.BuildInfo.CMakeInfo.SpecificTargetName);
+        if (Services.BuildInfo?.CMakeInfo?.ExtraBuildEnvironment != null)
+            makeAction.Environment = ModifiedEnvirionment.Merge(makeAction.Environment, Services.BuildInfo?.CMakeInfo?.ExtraBuildEnvironment, true);
         
         makeAction = Services.CommandTransformer.MapToRemoteActionSudoAndUnbuffer(makeAction, true);
         // Without a primary host, a command path with spaces that exists as a local file is
@@ -112,37 +112,37 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
         IDisposable singleFileRef = null;
 
-        if (Services.IDEProjectInfo?.CMakeInfo?.SpecificSourceFile != null)
+        if (Services.BuildInfo?.CMakeInfo?.SpecificSourceFile != null)
         {
             try
             {
-                string source = Services.IDEProjectInfo.CMakeInfo.SpecificSourceFile;
+                string source = Services.BuildInfo.CMakeInfo.SpecificSourceFile;
                 if (_settings.IsNinja)
                 {
-                    var target = NinjaHelper.ResolveSingleFileBuildTargetName(Services.DefaultHostContext, makeAction, source, Services.LocalFilesystemBaseDirectory, new OutputLineHandler2(Services.NotifyFormatted));
+                    var target = NinjaHelper.ResolveSingleFileBuildTargetName(Services.DefaultHostContext, makeAction, source, Services.BuildDirectory, new OutputLineHandler2(Services.WriteLine));
                     // For Ninja, preprocess or assemble runs the rewritten compiler command
                     // directly and returns before the normal build. The memory report, deployment
                     // and up-to-date database steps are skipped for that run.
-                    if (Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode != default(SingleFileBuildMode))
+                    if (Services.BuildInfo.CMakeInfo.SingleFileBuildMode != default(SingleFileBuildMode))
                     {
-                        var res = RunSingleFileBuild(makeAction, target, Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode);
-                        NotifyCreatedSingleFile(Services, Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode, res);
+                        var res = RunSingleFileBuild(makeAction, target, Services.BuildInfo.CMakeInfo.SingleFileBuildMode);
+                        NotifyCreatedSingleFile(Services, Services.BuildInfo.CMakeInfo.SingleFileBuildMode, res);
                         return true;
                     }
                     makeAction.AppendArguments(target);
                 }
                 else
                 {
-                    makeAction.AppendArguments(GetSingleFileBuildTargetName(source, Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode));
+                    makeAction.AppendArguments(GetSingleFileBuildTargetName(source, Services.BuildInfo.CMakeInfo.SingleFileBuildMode));
                     // For Makefiles the produced file name is only known from the build output, so
                     // this scope listens to output lines and opens the file when it is disposed
                     // after the build.
-                    singleFileRef = new SingleFileBuildScope(Services, Services.IDEProjectInfo.CMakeInfo.SingleFileBuildMode, makeAction.WorkingDirectory);
+                    singleFileRef = new SingleFileBuildScope(Services, Services.BuildInfo.CMakeInfo.SingleFileBuildMode, makeAction.WorkingDirectory);
                 }
             }
             catch (Exception ex)
             {
-                Services.NotifyFormatted(ex.Message, OutputLineType.Error);
+                Services.WriteLine(ex.Message, OutputLineType.Error);
                 return false;
             }
         }
@@ -150,10 +150,10 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         // Disposal order matters: the scope must stay subscribed for the whole make run and is
         // disposed when the method exits, so the created-file notice comes after the build output.
         using var _ = singleFileRef;
-        using var __ = Services.IDEProjectInfo?.CMakeInfo?.DisconnectRawTerminal == true ? HostHelpers.DefaultContext?.PlatformUI?.WithDetachedTerminal(null) : null;
+        using var __ = Services.BuildInfo?.CMakeInfo?.DisconnectRawTerminal == true ? HostHelpers.DefaultContext?.PlatformUI?.WithDetachedTerminal(null) : null;
         {
             var flags = CommandFlags.None;
-            if (Services.IDEProjectInfo?.CMakeInfo?.RunInSeparateWindow == true)
+            if (Services.BuildInfo?.CMakeInfo?.RunInSeparateWindow == true)
                 flags |= CommandFlags.RunInSeparateWindow;
 
             var startedAt = DateTime.Now;
@@ -163,18 +163,18 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             // The ccache statistics are printed even when the build failed, so the cache results
             // for a failed run still show up.
             if(_settings.UseCCache)
-                CCacheHelper.PrintCacheStatistics(Services, startedAt, buildFolder.Path);
+                CCacheHelper.PrintCacheStatistics(Services, startedAt, buildFolder.BuildDirectory);
 
             if (!succeeded)
                 return false;
 
             if (Services.HasValidPrimaryHost && _settings.ExportCompileCommands)
             {
-                if (Services.IDEProjectInfo?.CMakeInfo == null)
+                if (Services.BuildInfo?.CMakeInfo == null)
                     CopyRemoteCompilerArgumentDatabase();
             }
 
-            if (Services.IDEProjectInfo?.CMakeInfo?.ShowMemoryUsageOutput == true)
+            if (Services.BuildInfo?.CMakeInfo?.ShowMemoryUsageOutput == true)
             {
                 try
                 {
@@ -184,7 +184,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Services.NotifyFormatted("Could not calculate memory utilization: " + ex.Message, OutputLineType.Warning);
+                    Services.WriteLine("Could not calculate memory utilization: " + ex.Message, OutputLineType.Warning);
                 }
             }
 
@@ -199,12 +199,12 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                     }
                     catch (Exception ex)
                     {
-                        Services.NotifyFormatted("Could not export external memory contents: " + ex.Message, OutputLineType.Warning);
+                        Services.WriteLine("Could not export external memory contents: " + ex.Message, OutputLineType.Warning);
                     }
                 }
             }
 
-            if (Services.IDEProjectInfo?.CMakeInfo?.Install == true && !string.IsNullOrEmpty(_settings.OptionalDeploymentPrefix) && Services.HasValidSecondaryHost)
+            if (Services.BuildInfo?.CMakeInfo?.Install == true && !string.IsNullOrEmpty(_settings.OptionalDeploymentPrefix) && Services.HasValidSecondaryHost)
             {
                 try
                 {
@@ -212,9 +212,9 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                         throw new Exception("Deploying CMake outputs between different Linux machines is not supported yet.");
                     // These fallback texts only serve the log message and the sync plan when CMake
                     // did not report the prefixes.
-                    string src = Services.IDEProjectInfo.CMakeInfo.StagingPrefix ?? "CMake did not report the staging prefix";
-                    string dst = Services.IDEProjectInfo.CMakeInfo.InstallPrefix ?? "CMake did not report the installation prefix";
-                    Services.NotifyFormatted("Uploading " + src + " to " + dst + "...", OutputLineType.Raw);
+                    string src = Services.BuildInfo.CMakeInfo.StagingPrefix ?? "CMake did not report the staging prefix";
+                    string dst = Services.BuildInfo.CMakeInfo.InstallPrefix ?? "CMake did not report the installation prefix";
+                    Services.WriteLine("Uploading " + src + " to " + dst + "...", OutputLineType.Raw);
                     var props = new DeploymentPlan
                     {
                         Source = SyncDirection.Upload,
@@ -228,35 +228,35 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Services.NotifyFormatted(ex.Message, OutputLineType.Error);
+                    Services.WriteLine(ex.Message, OutputLineType.Error);
                     return false;
                 }
             }
 
             // The database is built only for complete builds driven by the IDE integration, so a
             // partial or targeted build never marks the project up to date.
-            if (_settings.ProjectModeSettings?.EnableFastUpToDateCheck == true && Services.IDEProjectInfo?.CMakeInfo != null && Services.IDEProjectInfo?.CMakeInfo?.IncompleteBuildRequested == false)
+            if (_settings.ProjectModeSettings?.EnableFastUpToDateCheck == true && Services.BuildInfo?.CMakeInfo != null && Services.BuildInfo?.CMakeInfo?.IncompleteBuildRequested == false)
             {
                 try
                 {
-                    string dbFile = Path.Combine(Services.LocalFilesystemBaseDirectory, "UpToDateChecklist.db");
+                    string dbFile = Path.Combine(Services.BuildDirectory, "UpToDateChecklist.db");
                     // The old database is deleted first, so a failed rebuild leaves no database at
                     // all rather than a stale one.
                     if (File.Exists(dbFile))
                         File.Delete(dbFile);
                     var builder = new FileDependencyDatabase(FastDependencyDatabase.DependencyRecordSource.Linker);
                     {
-                        builder.AddFileRecord(Services.ProjectFile.SavedFileName, false, null);
+                        builder.AddFileRecord(Services.ProjectSettings2.SavedFileName, false, null);
                         bool mapReadFailed = false;
                         if (Services.HasValidPrimaryHost)
                         {
-                            var vfs2 = Services.TransferOptions;
+                            var vfs2 = Services.SyncCache;
                             if (vfs2 != null)
                             {
                                 // A remote build can list its inputs only from local-cache
                                 // transfer maps. Any other setup, or a map that cannot be read,
                                 // marks the read as failed.
-                                bool usesLocalCache = (Services.ProjectFile.Project as LinuxProjectSubsystemSettings)?.UsesLocalCache ?? false;
+                                bool usesLocalCache = (Services.ProjectSettings2.Project as LinuxProjectSubsystemSettings)?.UsesLocalCache ?? false;
                                 if (usesLocalCache)
                                     foreach (var originalTreeRoot in vfs2.GetOriginalSourceDirectories())
                                     {
@@ -278,19 +278,19 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                         }
                         else
                         {
-                            var depFile = Path.Combine(buildFolder.Path, ".ninja_deps");
+                            var depFile = Path.Combine(buildFolder.BuildDirectory, ".ninja_deps");
                             if (File.Exists(depFile))
                             {
                                 NinjaHelper.IncorporateBinaryNinjaDependencyFileIntoDb(builder, depFile);
                                 // CMake files are recorded alongside the Ninja dependencies, so
                                 // editing any of them invalidates the up-to-date check.
-                                foreach (string cmakeFile in Services.IDEProjectInfo.CMakeInfo.AllCMakeFiles.EnsureNotNull().Concat(Services.IDEProjectInfo.CMakeInfo.ExtraDependencies.EnsureNotNull()))
+                                foreach (string cmakeFile in Services.BuildInfo.CMakeInfo.AllCMakeFiles.EnsureNotNull().Concat(Services.BuildInfo.CMakeInfo.ExtraDependencies.EnsureNotNull()))
                                     builder.AddFileRecord(cmakeFile, true, null);
                             }
                             else
                                 mapReadFailed = true;
 
-                            var precalculatedLinkerScript = Services.IDEProjectInfo.KnownLinkerScript;
+                            var precalculatedLinkerScript = Services.BuildInfo.KnownLinkerScript;
                             if(precalculatedLinkerScript.Path != null)
                                 builder.AddFileRecord(precalculatedLinkerScript.Path, true, null);
                         }
@@ -303,7 +303,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Services.NotifyFormatted("Failed to update fast up-to-date check database: " + ex.Message, OutputLineType.Warning);
+                    Services.WriteLine("Failed to update fast up-to-date check database: " + ex.Message, OutputLineType.Warning);
                 }
             }
             // The per-successful-build preparation action is reached only after every earlier step
@@ -329,7 +329,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
     public string RunSingleFileBuild(CommandLineAction baseCommand, string ninjaTargetName, SingleFileBuildMode mode)
     {
-        string buildCommand = NinjaHelper.GetSingleFileBuildActionCommandLine(Services.DefaultHostContext, baseCommand, ninjaTargetName, new OutputLineHandler2(Services.NotifyFormatted));
+        string buildCommand = NinjaHelper.GetSingleFileBuildActionCommandLine(Services.DefaultHostContext, baseCommand, ninjaTargetName, new OutputLineHandler2(Services.WriteLine));
         string outputFile = null;
 
         // In the default mode the Ninja command line runs unchanged and no output file is
@@ -345,7 +345,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
             if (!dashCMatch.Success || !outputMatch.Success)
             {
-                Services.NotifyFormatted("Failed to parse single file compilation line: " + buildCommand, OutputLineType.Error);
+                Services.WriteLine("Failed to parse single file compilation line: " + buildCommand, OutputLineType.Error);
                 throw new Exception("Single-file build failed");
             }
 
@@ -391,7 +391,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
     {
         var action = mode == SingleFileBuildMode.Preprocess ? "preprocessed" : "assembled";
 
-        conext.NotifyFormatted("Successfully " + action + " the file to " + outputFile, OutputLineType.Raw);
+        conext.WriteLine("Successfully " + action + " the file to " + outputFile, OutputLineType.Raw);
         if (conext.DefaultHostContext.IsLocal)
         {
             HostHelpers.DefaultContext.ProjectRegistry?.OpenFile(PathUtils.GetShortWindowsPath(outputFile), -1, -1, ExportFlags.Active);
@@ -401,7 +401,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             // For a remote host the output is downloaded into the project's local folder under its
             // bare file name before it is opened. A failed download throws with the transfer
             // error.
-            string localOutput = Path.Combine(conext.LocalFilesystemBaseDirectory, PathHelper.GetFileName(outputFile));
+            string localOutput = Path.Combine(conext.BuildDirectory, PathHelper.GetFileName(outputFile));
             if(!conext.DefaultHostContext.TryDownload(outputFile, localOutput, out var error, null))
                 throw new Exception(error);
             HostHelpers.DefaultContext.ProjectRegistry?.OpenFile(PathUtils.GetShortWindowsPath(localOutput), -1, -1, ExportFlags.Active);
@@ -415,14 +415,14 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
     public bool Clean(EventWaitHandle cancelRequested)
     {
-        FileHelper.DeleteFileIn(Services.LocalFilesystemBaseDirectory, "toolchain.cmake");
+        FileHelper.DeleteFileIn(Services.BuildDirectory, "toolchain.cmake");
         // The MakeClean mode runs the generator's clean target and leaves the build directory in
         // place; the other modes remove the whole directory below.
         if (_settings.CMakeCleanMode == CMakeCleanMode.MakeClean)
         {
             var buildFolder = _engine.CreateInvocation(Services, OptionFlags.Default);
             var cleanAction = _settings.MakeCommandTemplate.Clone();
-            cleanAction.WorkingDirectory = Services.IDEProjectInfo?.CMakeInfo?.BuildDirectoryOverride ?? buildFolder.Path;
+            cleanAction.WorkingDirectory = Services.BuildInfo?.CMakeInfo?.BuildDirectoryOverride ?? buildFolder.BuildDirectory;
             _engine.ApplyEnvironment(Services, cleanAction, buildFolder);
             cleanAction.AppendArguments("clean");
             cleanAction = Services.CommandTransformer.MapToRemoteActionSudoAndUnbuffer(cleanAction, true);
@@ -438,11 +438,11 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         // sources.
         if (sourceDir != null && NormalizePath(sourceDir) == NormalizePath(binaryDir))
         {
-            Services.NotifyFormatted("Binary directory (" + binaryDir + ") is the same as source directory and hence cannot be removed. Please consider changing the clean mode via VisualKernel Project Properties.", OutputLineType.Error);
+            Services.WriteLine("Binary directory (" + binaryDir + ") is the same as source directory and hence cannot be removed. Please consider changing the clean mode via VisualKernel Project Properties.", OutputLineType.Error);
             return false;
         }
 
-        Services.NotifyFormatted("Removing " + binaryDir + "...", OutputLineType.Raw);
+        Services.WriteLine("Removing " + binaryDir + "...", OutputLineType.Raw);
         if (Services.DefaultHostContext == null || Services.DefaultHostContext.IsLocal)
         {
             try
@@ -452,7 +452,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             }
             catch (Exception ex)
             {
-                Services.NotifyFormatted("Failed to delete the build directory:" + ex.Message, OutputLineType.Warning);
+                Services.WriteLine("Failed to delete the build directory:" + ex.Message, OutputLineType.Warning);
             }
         }
         else
@@ -496,14 +496,14 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 		{
 			Services = ops;
 			_mode = mode;
-			Services.OutputListener += Ops_OutputListener;
+			Services.OutputReceived += Ops_OutputListener;
 			this.remoteWorkingDir = remoteWorkingDir;
 			_pattern = RegularExpressionCollection.Instance.BuildMessages.CMake.BuildingSingleFile;
 		}
 
 		public void Dispose()
 		{
-			Services.OutputListener -= Ops_OutputListener;
+			Services.OutputReceived -= Ops_OutputListener;
 
 			// The output file is opened only for preprocess or assemble mode, and only when a
 			// "building single file" line was seen. Errors are ignored, so disposal never hides
@@ -567,7 +567,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 
 		public void OnWarning(SyncError qse)
 		{
-			Services.NotifyFormatted(qse.ToString(), OutputLineType.Warning);
+			Services.WriteLine(qse.ToString(), OutputLineType.Warning);
 		}
 	}
 
@@ -577,7 +577,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         string ninjaBinary = string.Format("{0}/{1}/{2}", Services.ExecutablePath, _settings.BinaryDirectory, "compile_commands.json");
         string visualgdbCopy = _engine.GetCompileCommandsPath(Services);
         if (DebugOutputFlags.IsVerbose)
-            Services.NotifyFormatted("Fetching " + ninjaBinary + " to " + visualgdbCopy + "...", OutputLineType.Raw);
+            Services.WriteLine("Fetching " + ninjaBinary + " to " + visualgdbCopy + "...", OutputLineType.Raw);
 
         using var fetchDb = new TargetController(new LocalTarget());
         // If the remote snapshot cannot be read, timestamps is null. The comparison is then
@@ -589,14 +589,14 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             if (visualgdbCopyTimestamps?.ModifiedTime == timestamps.ModifiedTime)
             {
                 if (DebugOutputFlags.IsVerbose)
-                    Services.NotifyFormatted("\t" + visualgdbCopy + " is already up-to-date. Skipping...", OutputLineType.Raw);
+                    Services.WriteLine("\t" + visualgdbCopy + " is already up-to-date. Skipping...", OutputLineType.Raw);
                 return;
             }
         }
 
         if (!Services.DefaultHostContext.TryDownload(ninjaBinary, visualgdbCopy, out var error, null))
         {
-            Services.NotifyFormatted("Failed to fetch compiler argument database file (" + ninjaBinary + "). IntelliSense setup won't be precise.", OutputLineType.Warning);
+            Services.WriteLine("Failed to fetch compiler argument database file (" + ninjaBinary + "). IntelliSense setup won't be precise.", OutputLineType.Warning);
             return;
         }
         // The local copy takes the remote modification time, so the next build can compare

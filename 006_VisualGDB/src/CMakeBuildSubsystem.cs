@@ -238,7 +238,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         // The Ninja progress parser needs its own copy of the build command, with the build log
         // enabled.
         if (buildSystem == KnownBuildSubsystem.Ninja)
-            fixture.Register(new NinjaProgressFactory(fixture.Regexes, CreateCommand(config, CreateInvocation(config, OptionFlags.c), true)));
+            fixture.Register(new NinjaProgressFactory(fixture.Regexes, CreateCommand(config, CreateInvocation(config, OptionFlags.Build), true)));
         fixture.Handle(new CMakeMessageParser(fixture.Regexes));
     }
 

@@ -200,7 +200,7 @@ internal class CMakeConfigBuilder
                 if (resolvedToolchainPath.UseSourcePath && CMakeBuildSubsystem.IsFlagSet(m_Project))
                 {
                     resolvedToolchainPath.Path = buildDir + "/" + resolvedToolchainPath.Path;
-                    m_MacroResolver.GenerateToolchainFile(m_Project, resolvedToolchainPath.Path, (m_Mode & OptionFlags.a) != 0);
+                    m_MacroResolver.GenerateToolchainFile(m_Project, resolvedToolchainPath.Path, (m_Mode & OptionFlags.ForceToolchainFileUpdate) != 0);
                 }
                 else
                     resolvedToolchainPath.Path = sourceDir + "/" + resolvedToolchainPath.Path;

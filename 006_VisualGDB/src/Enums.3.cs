@@ -203,10 +203,16 @@ public enum UpdateChannel
 	Channel2 = 2,
 }
 
+/// <summary>
+/// How a CMake configuration (BuildPaths) is worked out: ForceToolchainFileUpdate writes the
+/// generated toolchain file again on a project with a primary host even when its hash is
+/// unchanged; Build marks a configuration made for a build command.
+/// </summary>
 [Flags]
 public enum OptionFlags
 {
 	None = 0,
-	Flag1 = 1,
-	Flag2 = 2,
+	Default = None,
+	ForceToolchainFileUpdate = 1,
+	Build = 2,
 }

@@ -485,7 +485,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	public void ReadWritePartition(CommandId c, uint b, uint a)
 	{
 		CMakeBuildSubsystem fz = l2?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false) ?? throw new Exception("Failed to locate CMake build subsystem");
-		BuildPaths paths = fz.CreateInvocation(l2, OptionFlags.c);
+		BuildPaths paths = fz.CreateInvocation(l2, OptionFlags.Build);
 		string text = paths.h?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.c == "IDF_PATH")?.d ?? throw new Exception("Unknown ESP-IDF location");
 		string text2 = Path.Combine(text, "components\\esptool_py\\esptool\\esptool.py");
 		if (!File.Exists(text2))
