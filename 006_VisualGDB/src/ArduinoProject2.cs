@@ -62,7 +62,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			// Each platform name yields exactly one Debug/Release pair. Later configurations with
 			// the same platform name, or with no name at all, are ignored.
 			var done = new HashSet<string>();
-			foreach (var cfg in this.project.cdk.Configurations)
+			foreach (var cfg in this.project.ProjectSettings2.Configurations)
 			{
 				if (cfg.PlatformName != null)
 				{
@@ -78,7 +78,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		public void AddConfiguration(string boardId, string boardName, PropertyDictionary buildSettings, List<ConfigurationId> createdPlatforms)
 		{
 			var cfg = new VisualGDBConfiguration { PlatformName = ToPlatformDisplayName(boardName), BuildSettingsExtension = new ArduinoBuildSubsystemSettingsExtension { BoardID = boardId, Properties = buildSettings }, DebugSettingsOverride = new EmbeddedDebugSubsystemSettings() };
-			project.cdk.Configurations.Add(cfg);
+			project.ProjectSettings2.Configurations.Add(cfg);
 			AddItem(new ConfigurationItem(cfg, true), createdPlatforms);
 			AddItem(new ConfigurationItem(cfg, false), createdPlatforms);
 			project.w3();
@@ -117,7 +117,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				if (pp?.BoardID == boardId)
 				{
 					configurationItems.Remove(cfg);
-					project.cdk.Configurations.Remove(cfg.Configuration);
+					project.ProjectSettings2.Configurations.Remove(cfg.Configuration);
 					project.w3();
 					Progress?.Invoke(this, new ItemEventArgs { Message = cfg.Key, Item = ItemEventArgs.Change.Removed });
 					removedPlatforms.Add(cfg.ConfigurationId);
@@ -791,9 +791,9 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 
 	public ArduinoProject2(Images project, VisualGDBProjectSettings2 settings) : base(project, settings)
 	{
-		arduinoSettings = cdk.Project as ArduinoProjectSubsystemSettings;
+		arduinoSettings = ProjectSettings2.Project as ArduinoProjectSubsystemSettings;
 		if (arduinoSettings == null)
-			throw new Exception(cdk.SavedFileName + " is not an Arduino-based project");
+			throw new Exception(ProjectSettings2.SavedFileName + " is not an Arduino-based project");
 
 		headerDiscovery = new ProjectTreeRoot(this);
 		// A project without a GUID gets one assigned and saved immediately, so the ID stays stable
@@ -803,14 +803,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			if (arduinoSettings.ProjectModeSettings == null)
 				arduinoSettings.ProjectModeSettings = new ArduinoProjectModeSettings();
 			arduinoSettings.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
-			cdk.SaveOrThrow();
+			ProjectSettings2.SaveOrThrow();
 		}
 		// An empty configuration list is replaced with a single Arduino Uno default and saved
 		// before the store is built from it.
 		if ((settings.Configurations?.Count ?? 0) == 0)
 		{
 			settings.Configurations = ConfigurationStore.CreateDefaultConfigurations();
-			cdk.SaveOrThrow();
+			ProjectSettings2.SaveOrThrow();
 		}
 
 		configurations = new ConfigurationStore(this);
@@ -835,11 +835,11 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		try
 		{
-			DeviceTerminalSettings terminalSettings = cdk.DeviceTerminalSettings ?? new DeviceTerminalSettingsEx();
-			ApplyDeviceTerminalSettings(ref terminalSettings, cdk, true);
+			DeviceTerminalSettings terminalSettings = ProjectSettings2.DeviceTerminalSettings ?? new DeviceTerminalSettingsEx();
+			ApplyDeviceTerminalSettings(ref terminalSettings, ProjectSettings2, true);
 			var buildInfo = new IDELevelProjectInfoForDebugging();
 			FillBuildInfo(null, buildInfo);
-			HostHelpers.AppServices.ProjectRegistry.j3(terminalSettings, cdk, buildInfo?.RawTerminalResetSequence, l2?.CommandTransformer);
+			HostHelpers.AppServices.ProjectRegistry.j3(terminalSettings, ProjectSettings2, buildInfo?.RawTerminalResetSequence, l2?.CommandTransformer);
 		}
 		catch (Exception ex)
 		{
@@ -893,7 +893,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				ProcessTaskRunner.RunCommandWithProgress(theAction, "Uploading sketch file...", "Failed to upload the compiled sketch", null);
 			}
 			MessageDialogs.ShowInfoOnce("Arduino sketch has been successfully uploaded.", ref HostHelpers.AppServices.AppSettings.Embedded.Other.ConfirmMemoryProgramming);
-			if (cdk.DeviceTerminalSettings?.ShowAfterProgramming ?? false)
+			if (ProjectSettings2.DeviceTerminalSettings?.ShowAfterProgramming ?? false)
 				OpenDeviceTerminal();
 		}
 		catch (Exception ex)
@@ -1142,7 +1142,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	protected override BuildTargetNode CreateTargetFromGroup(TargetGroup[] groups)
 	{
 		var group = (groups?.FirstOrDefault()) as SourcesInfo ?? throw new Exception("Invalid or missing Arduino target group");
-		return new ProjectItemInfo(group, group.RootNode ?? throw new Exception("Arduino code model is missing the primary target"), cdk.SavedFileName);
+		return new ProjectItemInfo(group, group.RootNode ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings2.SavedFileName);
 	}
 
 	protected override bool MatchesSketchFile(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file)
@@ -1449,7 +1449,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		{
 			try
 			{
-				var settings = project.cdk.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("Failed to locate settings object");
+				var settings = project.ProjectSettings2.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("Failed to locate settings object");
 				settings.ExtraCompilerFlags = settings.ExtraCompilerFlags.EnsureNotNull().AppendSlow("-ggdb").ToArray();
 				project.w3();
 				project.Reconfigure(false, null);

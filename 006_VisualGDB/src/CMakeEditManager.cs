@@ -321,7 +321,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 	protected virtual PropertyRuleSet GetDefinitionSet()
 	{
-		var ruleSet = config.Backend.RuleSet;
+		var ruleSet = config.Extension.Resolver;
 		return ruleSet;
 	}
 
@@ -435,7 +435,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			throw new UnsavedChangesException("Cannot modify a target that has unsaved name changes.");
 
 		if (target.Backtrace.IsNullOrEmpty())
-			ProjectBase.WarnMissingBacktrace();
+			CMakeProject.ReportMissingCMakeSourceLocations();
 
 		// Properties are loaded again while they are incomplete, unless the caller explicitly
 		// accepts a partial set.

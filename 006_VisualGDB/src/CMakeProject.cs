@@ -67,7 +67,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		string host = bmj?.e3?.HostName ?? "localhost";
 		var options = new GDBSessionLaunchOptions
 		{
-			MainSettingsFile = new ProjectSettingsFileInfo(bmh.SavedFileName),
+			MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings2.SavedFileName),
 			ProjectInfo = info,
 			CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = host, Port = port }
 		};
@@ -482,9 +482,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		z4 = cmakeExtension;
 		_StartupTargetProperties = new StartupTargetProperties(this);
 		d5 = CreateCodeModelAnalyzer();
-		k2 = bmh.Build as CMakeBuildSubsystemSettings;
+		k2 = ProjectSettings2.Build as CMakeBuildSubsystemSettings;
 		if (k2 == null)
-			throw new Exception(bmh.SavedFileName + " is not a CMake-based project");
+			throw new Exception(ProjectSettings2.SavedFileName + " is not a CMake-based project");
 		_StatusReporter = Services.ConnectionFactory.q?.a2_2(SessionAction.c, true);
 		h_2 = new ConfigurationSelector(this);
 		// A project with no GUID gets a new one that is saved right away, so ProjectGuid stays the
@@ -494,7 +494,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			if (k2.ProjectModeSettings == null)
 				k2.ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings();
 			k2.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
-			bmh.SaveOrThrow();
+			ProjectSettings2.SaveOrThrow();
 		}
 		ProjectGuid = k2.ProjectModeSettings.ProjectGUID;
 		ProjectItemSettings = k2.ProjectModeSettings.ProjectItemSettings;
@@ -502,7 +502,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		// later one wins. A null TargetID is stored under the empty key.
 		_TargetSettings = k2.ProjectModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
 		base.r2 = ProjectBase.c1<IFileSource>(CreateConfigurations());
-		_StatusReporter?.b_2("Loaded " + bmh.SavedFileName + ". Waiting for VS to set the active configuration...");
+		_StatusReporter?.b_2("Loaded " + ProjectSettings2.SavedFileName + ". Waiting for VS to set the active configuration...");
 		UpdateState(StatusMessage.a(BuildMode.a));
 	}
 
@@ -520,7 +520,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public virtual IEnumerable<BuildTarget> GetSourceFileProviders()
 	{
-		return new BuildTarget[] { CodeModelCache.b, new ExtraSettingsFileSource(Path.GetDirectoryName(bmh.SavedFileName), k2.ProjectModeSettings.ExtraFiles) };
+		return new BuildTarget[] { CodeModelCache.b, new ExtraSettingsFileSource(Path.GetDirectoryName(ProjectSettings2.SavedFileName), k2.ProjectModeSettings.ExtraFiles) };
 	}
 
 	public static void ReportMissingCMakeSourceLocations()
@@ -633,7 +633,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			return;
 		if (j4 == configuration)
 			return;
-		_StatusReporter?.b_2(bmh?.SavedFileName + ": active configuration changed to " + config.c_2);
+		_StatusReporter?.b_2(ProjectSettings2?.SavedFileName + ": active configuration changed to " + config.c_2);
 		j4 = config;
 		Reload(false, false, 0);
 	}
@@ -670,11 +670,11 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	protected virtual void ConfigureDebugInfo(IDELevelProjectInfoForDebugging info, CMakeBuildConfiguration configuration, PipelineTargetItem target)
 	{
 		PopulateProjectInfo(info, configuration);
-		string projectDirectory = Path.GetDirectoryName(bmh.SavedFileName);
+		string projectDirectory = Path.GetDirectoryName(ProjectSettings2.SavedFileName);
 		info.AllNatvisFiles = k2.ProjectModeSettings.ExtraFiles?.Select(f => Path.Combine(projectDirectory, f))?.ToArray();
 
 		if (target == null)
-			throw new CMakeProjectException("No startup target defined for " + bmh.SavedFileName + ". Please select a startup target via VisualKernel Project Properties");
+			throw new CMakeProjectException("No startup target defined for " + ProjectSettings2.SavedFileName + ". Please select a startup target via VisualKernel Project Properties");
 
 		var targetSettings = _TargetSettings.GetOrDefault(target.Name2);
 		string workingDirectory = PathHelper.GetParentPath(target.z.a);
@@ -825,15 +825,15 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			var projectInfo = new IDELevelProjectInfoForBuilding();
 			PopulateProjectInfo(projectInfo, configuration);
 			bmj?.Dispose();
-			bmj = new ProjectContext4(bmh, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.e, projectInfo);
-			var bs = bmh.Build as BuildSubsystemSettingsWithToolchain;
+			bmj = new ProjectContext4(ProjectSettings2, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.e, projectInfo);
+			var bs = ProjectSettings2.Build as BuildSubsystemSettingsWithToolchain;
 			// If the toolchain has no ID yet, one is resolved and saved, and the context is
 			// rebuilt so that it sees the new ID.
 			if (bs?.Toolchain != null && bs.ToolchainID.ID == null)
 			{
 				bs.ToolchainID = Services.h.x.n1(bmj.e3, bs.Toolchain, bmj.w2);
 				base.f();
-				bmj = new ProjectContext4(bmh, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
+				bmj = new ProjectContext4(ProjectSettings2, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
 			}
 
 			if (bmj.p2 == null && bmj.l4.ID != null)
@@ -849,7 +849,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 					base.f();
 					context.g1<ec2>()?.o(toolchainKey);
 				}
-				bmj = new ProjectContext4(bmh, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
+				bmj = new ProjectContext4(ProjectSettings2, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
 			}
 
 			j();
@@ -1011,7 +1011,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		_StatusReporter?.b_2("Uploading sources to the build machine to initialize CMake Server...");
 		var info = new IDELevelProjectInfoForBuilding();
 		PopulateProjectInfo(info, CurrentConfiguration);
-		using (he2 op = new he2(bmh, Services.ConnectionFactory.i, info, new ProjectContextOutputHandler(this)))
+		using (he2 op = new he2(ProjectSettings2, Services.ConnectionFactory.i, info, new ProjectContextOutputHandler(this)))
 		{
 			bool changed;
 			op.j.n(false, out changed);
@@ -1235,7 +1235,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public void Dispose()
 	{
-		_StatusReporter?.b_2("Shutting down CMake project for " + bmh.SavedFileName + "...");
+		_StatusReporter?.b_2("Shutting down CMake project for " + ProjectSettings2.SavedFileName + "...");
 		_ServerLink?.Dispose();
 		bmi?.Dispose();
 		bmj?.Dispose();
@@ -1287,7 +1287,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			t_2 = false;
 		}
 		PrepareDebugInfo(target, config, info);
-		if (bmh.Debug is DirectDebugSubsystemSettingsBase debugSettings)
+		if (ProjectSettings2.Debug is DirectDebugSubsystemSettingsBase debugSettings)
 		{
 			var launchSettings = debugSettings.LaunchGDBSettings as GDBLaunchParametersWithMainEXE;
 			// Only a fixed DebuggedProgram is reported. The macros $(TargetPath) and
@@ -1313,7 +1313,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			}
 		}
 
-		var options = new GDBSessionLaunchOptions { MainSettingsFile = new ProjectSettingsFileInfo(bmh.SavedFileName), ProjectInfo = info };
+		var options = new GDBSessionLaunchOptions { MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings2.SavedFileName), ProjectInfo = info };
 		if (launchInBackground)
 		{
 			new Thread(() =>
@@ -1321,7 +1321,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				SessionContext session = null;
 				try
 				{
-					using (session = new SessionContext(bmh, Services.ConnectionFactory.i, options, null, true))
+					using (session = new SessionContext(ProjectSettings2, Services.ConnectionFactory.i, options, null, true))
 					{
 						var sessionState = session.q;
 						var handler = new j23();
@@ -1352,7 +1352,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		{
 			// For Python launch settings with no startup target, the first target in the tree is
 			// used, and First throws if the tree is empty.
-			if ((bmh.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings is GDBLaunchParametersPython)
+			if ((ProjectSettings2.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings is GDBLaunchParametersPython)
 				startupTarget = EnumerateTargets(h_2).First();
 		}
 		if (startupTarget == null)

@@ -429,8 +429,8 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 	{
 		if (Target2?.DebugTarget != null)
 		{
-			var curform = Project.ProjectModeSettings;
-			var curArray = Project.ProjectModeSettings.DebugOnlyTargets;
+			var curform = Project.BuildSettings;
+			var curArray = Project.BuildSettings.DebugOnlyTargets;
 			// Removing a debug-only target means dropping its path from the saved list, not
 			// editing CMake files; the early return skips RemoveTarget.
 			curform.DebugOnlyTargets = curArray?.Where(s => s.Path != Target2.DebugTarget.Path).ToArray();

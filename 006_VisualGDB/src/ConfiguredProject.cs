@@ -77,7 +77,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 	public override ProjectContext3 CreateDescriptor()
 	{
-		return new ProjectContext3(cdk, null, GetPropertyEditingInfo(), false, null, DeploymentStage.c, null);
+		return new ProjectContext3(ProjectSettings2, null, GetPropertyEditingInfo(), false, null, DeploymentStage.c, null);
 	}
 
 	protected abstract bool IsRelevantChange(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file);
@@ -98,11 +98,11 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 	{
 		get
 		{
-			return (cdk.Project as ExternalEmbeddedProjectSubsystemSettings)?.SourceControl;
+			return (ProjectSettings2.Project as ExternalEmbeddedProjectSubsystemSettings)?.SourceControl;
 		}
 		set
 		{
-			if (cdk.Project is ExternalEmbeddedProjectSubsystemSettings externalEmbeddedProjectSubsystemSettings)
+			if (ProjectSettings2.Project is ExternalEmbeddedProjectSubsystemSettings externalEmbeddedProjectSubsystemSettings)
 			{
 				externalEmbeddedProjectSubsystemSettings.SourceControl = value;
 			}
@@ -424,10 +424,10 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		try
 		{
 			commandOutput?.Dispose();
-			BuildLogRequest request = new BuildLogRequest(AdvancedBuildLogSinkRequestType.Configure, cdk, p4);
+			BuildLogRequest request = new BuildLogRequest(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings2, p4);
 			request.Flags |= flags;
 			commandOutput = HostHelpers.AppServices.ProjectRegistry.Resolve(request);
-			l2 = new ProjectContext4(cdk, HostHelpers.AppServices.HostConnectionFactory, commandOutput?.Context, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, GetBuildInfo(activeConfiguration, null), null);
+			l2 = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, commandOutput?.Context, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, GetBuildInfo(activeConfiguration, null), null);
 			v3(l2, commandOutput);
 			// The output folder must exist before the configure process starts, because the
 			// process and the stats report write into it.
@@ -583,7 +583,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 	{
 		GDBSessionLaunchOptions gDBSessionLaunchOptions = new GDBSessionLaunchOptions
 		{
-			MainSettingsFile = new ProjectSettingsFileInfo(cdk.SavedFileName),
+			MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings2.SavedFileName),
 			ProjectInfo = GetDebugInfo(sconf),
 			DebuggerSetupIndex = debuggerSetupIndex
 		};
