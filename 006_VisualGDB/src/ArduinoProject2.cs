@@ -360,10 +360,10 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		private readonly ArduinoBuildSubsystem buildSubsystem;
 		private readonly string codeModelFile;
 
-		public CodeModelLoader(ArduinoProject2 project, ICommandOutput output) : base(project.l2, project.f4, output, project.ProjectServices.c, null)
+		public CodeModelLoader(ArduinoProject2 project, ICommandOutput output) : base(project.ActiveContext, project.f4, output, project.ProjectServices.c, null)
 		{
 			this.project = project;
-			buildSubsystem = project.l2.GetBuildSubsystemAs<ArduinoBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");
+			buildSubsystem = project.ActiveContext.GetBuildSubsystemAs<ArduinoBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");
 			codeModelFile = ((ProjectInfo2)cek).c + "\\CodeModel.json";
 		}
 
@@ -839,7 +839,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			ApplyDeviceTerminalSettings(ref terminalSettings, ProjectSettings2, true);
 			var buildInfo = new IDELevelProjectInfoForDebugging();
 			FillBuildInfo(null, buildInfo);
-			HostHelpers.AppServices.ProjectRegistry.j3(terminalSettings, ProjectSettings2, buildInfo?.RawTerminalResetSequence, l2?.CommandTransformer);
+			HostHelpers.AppServices.ProjectRegistry.j3(terminalSettings, ProjectSettings2, buildInfo?.RawTerminalResetSequence, ActiveContext?.CommandTransformer);
 		}
 		catch (Exception ex)
 		{
@@ -884,7 +884,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			var properties = prop?.BuildVariables;
 			if (properties == null)
 				throw new Exception("Failed to obtain Arduino build property dictionary for this project");
-			var cmd = cj.CreateLaunchInfo(l2, properties);
+			var cmd = cj.CreateLaunchInfo(ActiveContext, properties);
 			cmd.EnsureComPort();
 
 			using (HostHelpers.AppServices.ProjectRegistry?.x2(cmd.ResolvedComPort))
@@ -1122,10 +1122,10 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		try
 		{
-			// The quick checklist test is authoritative whenever l2 exists. The base check is used
-			// only without l2 or when the quick check throws.
-			if (l2 != null)
-				return UpToDateChecker.IsUpToDateChecklistValid(((ProjectInfo2)l2).c);
+			// The quick checklist test is authoritative whenever ActiveContext exists. The base check is used
+			// only without ActiveContext or when the quick check throws.
+			if (ActiveContext != null)
+				return UpToDateChecker.IsUpToDateChecklistValid(ActiveContext.BuildDirectory);
 		}
 		catch (Exception ex)
 		{
@@ -1160,7 +1160,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		var properties = prop?.BuildVariables;
 		if (properties == null)
 			throw new Exception("Failed to obtain Arduino build property dictionary for this project");
-		var cmd = cj.CreateLaunchInfo(l2, properties);
+		var cmd = cj.CreateLaunchInfo(ActiveContext, properties);
 		cmd.EnsureComPort();
 
 		using (HostHelpers.AppServices.ProjectRegistry?.x2(cmd.ResolvedComPort))
@@ -1179,12 +1179,12 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 
 	public ArduinoBuildSubsystem.SpiffsImageBuilder GetSpiffsBuilder()
 	{
-		var platform = l2.GetBuildSubsystemAs<ArduinoBuildSubsystem>(true);
+		var platform = ActiveContext.GetBuildSubsystemAs<ArduinoBuildSubsystem>(true);
 		var prop = (sourceItems?.FirstOrDefault()) as SourcesInfo;
 		var properties = prop?.BuildVariables;
 		if (properties == null)
 			throw new Exception("Failed to obtain Arduino build property dictionary for this project");
-		return platform.GetSpiffsInfo(l2, properties);
+		return platform.GetSpiffsInfo(ActiveContext, properties);
 	}
 
 	protected override ITopSourceBarModel CreateTopBarModel(TargetGroup[] a)

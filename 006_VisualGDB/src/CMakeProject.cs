@@ -37,7 +37,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	bool _Refreshing;
 	bool _OldCMakeWarningShown;
 
-	public ImageList ProjectImageList => z4.b;
+	public ImageList ProjectImageList => Extension.IconList;
 
 	public Guid ProjectGuid { get; private set; }
 
@@ -56,15 +56,15 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	internal void StartDebugging()
 	{
-		CMakeBuildConfiguration configuration = j4;
+		CMakeBuildConfiguration configuration = _ActiveConfiguration;
 		var info = new IDELevelProjectInfoForDebugging();
 		PipelineTargetItem target = _StartupTarget;
 		if (target == null)
 			target = new PipelineTargetItem(this, new CMakeCodeModel.Target { name = "dummy.elf", fullName = "dummy.elf", sourceDirectory = "/" }, false);
 		PrepareDebugInfo(target, configuration, info);
-		int port = Services.ConnectionFactory.z.CMake.CMakeDebuggerPort;
+		int port = HostHelpers.AppServices.AppSettings.CMake.CMakeDebuggerPort;
 		Reload(false, false, port);
-		string host = bmj?.e3?.HostName ?? "localhost";
+		string host = ActiveContext?.DefaultRemoteHost?.HostName ?? "localhost";
 		var options = new GDBSessionLaunchOptions
 		{
 			MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings2.SavedFileName),
@@ -77,9 +77,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	public void AddCMakeDirectoryReference(CommandId type)
 	{
 		string path;
-		if (bmj?.y1 ?? false)
+		if (ActiveContext?.HasValidPrimaryHost ?? false)
 		{
-			using (RemoteSession session = Services.ConnectionFactory.i.s1(RemoteHost))
+			using (RemoteSession session = HostHelpers.AppServices.HostConnectionFactory.s1(RemoteHost))
 				path = Services.o(new oz1(session.w2), null, null, null, or2.c1.a, false);
 		}
 		else
@@ -90,9 +90,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			path = Path.GetDirectoryName(dlg.FileName).Replace('\\', '/');
 		}
 		if (type == CommandId.i)
-			k2.ExtraPrefixDirectories = k2.ExtraPrefixDirectories.EnsureNotNull().AppendSlow(path).ToArray();
+			CMakeSettings.ExtraPrefixDirectories = CMakeSettings.ExtraPrefixDirectories.EnsureNotNull().AppendSlow(path).ToArray();
 		else
-			k2.ExtraModuleDirectories = k2.ExtraModuleDirectories.EnsureNotNull().AppendSlow(path).ToArray();
+			CMakeSettings.ExtraModuleDirectories = CMakeSettings.ExtraModuleDirectories.EnsureNotNull().AppendSlow(path).ToArray();
 		r1();
 		Reload(false, false, 0);
 		ErrorReporter.LogInfo("Successfully added a reference to " + path + " to project settings.");
@@ -100,10 +100,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	internal void AddDebugOnlyTarget()
 	{
-		if (bmj == null)
+		if (ActiveContext == null)
 			throw new Exception("No project context");
 
-		RemoteHostSettings host = bmj.m1 ? bmj.h1 : bmj.e3;
+		RemoteHostSettings host = ActiveContext.HasValidSecondaryHost ? ActiveContext.AlternateRemoteHost : ActiveContext.DefaultRemoteHost;
 		string path = null;
 		if (RemoteHostSettings.IsValid(host))
 			path = y52.h2(null, host, "/", or2.c1.a);
@@ -137,7 +137,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		// If the CMake session is already live and the reload is not forced, the link is asked to
 		// refresh in place instead of starting a new session.
-		if (m1_2.c == BuildMode.e && _ServerLink != null && !force)
+		if (_Status.c == BuildMode.e && _ServerLink != null && !force)
 		{
 			_ServerLink.h();
 			return;
@@ -155,7 +155,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			if (!(target is IEspressifTarget))
 				yield break;
 		}
-		foreach (var child in action.v.EnsureNotNull())
+		foreach (var child in action.Items.EnsureNotNull())
 			foreach (var t in EnumerateTargets(child))
 				yield return t;
 	}
@@ -163,21 +163,21 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	public override IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo()
 	{
 		var result = new IDELevelProjectInfoForPropertyEditing();
-		PopulateProjectInfo(result, j4);
+		PopulateProjectInfo(result, _ActiveConfiguration);
 		return result;
 	}
 
 	public string MapLocalPathToTarget(string localHostPath)
 	{
-		ProjectContext4 context = bmj;
+		ProjectContext4 context = ActiveContext;
 		if (context == null)
 			throw new Exception("Failed to map path. Missing project context.");
-		string mappedDir = context.i1.LocalSourcePathToGDBSourcePath(localHostPath, context.b2, true);
+		string mappedDir = context.DirectoryMapping.LocalSourcePathToGDBSourcePath(localHostPath, context.CommandTransformer, true);
 		if (mappedDir != null)
 			return mappedDir;
 
-		if (context.i1.PathStyle != GDBPathStyle.RemoteUnix)
-			mappedDir = context.i1.LocalSourcePathToGDBSourcePath(localHostPath, context.b2, false);
+		if (context.DirectoryMapping.PathStyle != GDBPathStyle.RemoteUnix)
+			mappedDir = context.DirectoryMapping.LocalSourcePathToGDBSourcePath(localHostPath, context.CommandTransformer, false);
 
 		if (mappedDir == null)
 			throw new Exception("Don't know how to map " + localHostPath + " to the path on the target system. Please select another location.");
@@ -193,14 +193,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	private void UpdateState(StatusMessage? newState = null)
 	{
 		if (newState.HasValue)
-			m1_2 = newState.Value;
-		BuildMode mode = m1_2.c;
+			_Status = newState.Value;
+		BuildMode mode = _Status.c;
 		yh2.aka cache = CodeModelCache;
 		CMakeCodeModel codeModel = cache?.a;
 		codeModel?.DiscoverReferencesAndExtraOutputs(ProjectItemSettings.RedundantTargetMode);
 		if (mode == BuildMode.b && _LastError != null)
 			_StatusReporter?.b_2(_LastError.ToString());
-		CacheProjectInfo(bmj, _BuildDirectoryInfo, mode);
+		CacheProjectInfo(ActiveContext, _BuildDirectoryInfo, mode);
 		if (codeModel != null)
 		{
 			bool debugTargetsAdded = false;
@@ -227,12 +227,12 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			ProjectState state;
 			// When the analyzer reports a renamed target, the startup target name, the per-target
 			// settings key and the virtual folders are moved to the new name so they are not lost.
-			var renamedTarget = d5.k2(codeModel, out state);
+			var renamedTarget = _CodeModelAnalyzer.k2(codeModel, out state);
 			if (renamedTarget != null)
 			{
-				if (k2.MainCMakeTarget == PipelineTargetItem.GetTargetNameOrNull(renamedTarget.c))
+				if (CMakeSettings.MainCMakeTarget == PipelineTargetItem.GetTargetNameOrNull(renamedTarget.c))
 				{
-					k2.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(renamedTarget.a);
+					CMakeSettings.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(renamedTarget.a);
 					r1();
 				}
 				if (_TargetSettings.TryGetValue(PipelineTargetItem.GetTargetName(renamedTarget.c), out var targetSettings))
@@ -244,7 +244,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 					_TargetSettings.Remove(PipelineTargetItem.GetTargetName(renamedTarget.c));
 					r1();
 				}
-				if (renamedTarget.b(k2.ProjectModeSettings.VirtualFolders))
+				if (renamedTarget.b(CMakeSettings.ProjectModeSettings.VirtualFolders))
 					r1();
 			}
 
@@ -260,9 +260,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		}
 		else
 		{
-			if (!(h_2 is ConfigurationSelector))
-				h_2 = new ConfigurationSelector(this);
-			(h_2 as ConfigurationSelector)?.SetMode(mode);
+			if (!(_RootNode is ConfigurationSelector))
+				_RootNode = new ConfigurationSelector(this);
+			(_RootNode as ConfigurationSelector)?.SetMode(mode);
 		}
 
 		if (mode == BuildMode.b)
@@ -277,15 +277,15 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		// The tree root is rebuilt only when the current item does not accept this code model.
 		// Otherwise it is reused, which keeps the existing tree state.
-		if ((h_2 as CMakeProjectItem)?.Accepts(codeModel) != true)
-			h_2 = new CMakeProjectItem(this, codeModel);
-		var item = h_2 as CMakeProjectItem;
+		if ((_RootNode as CMakeProjectItem)?.Accepts(codeModel) != true)
+			_RootNode = new CMakeProjectItem(this, codeModel);
+		var item = _RootNode as CMakeProjectItem;
 		if (item.IsFailed != failed)
 			item.IsFailed = failed;
-		PipelineTargetItem[] targets = EnumerateTargets(h_2).ToArray();
+		PipelineTargetItem[] targets = EnumerateTargets(_RootNode).ToArray();
 		// The saved MainCMakeTarget name wins. If it is missing or no longer matches a target, the
 		// first executable becomes the startup target, and with none the result is null.
-		PipelineTargetItem result = targets.FirstOrDefault(t => PipelineTargetItem.GetTargetNameOrNull(t.Target) == k2.MainCMakeTarget);
+		PipelineTargetItem result = targets.FirstOrDefault(t => PipelineTargetItem.GetTargetNameOrNull(t.Target) == CMakeSettings.MainCMakeTarget);
 		if (result == null)
 			result = targets.FirstOrDefault(t => t.IsExecutable);
 		return result;
@@ -308,12 +308,12 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		ItemLocation location = item.z;
 		try
 		{
-			if ((bmj?.y1 ?? false) && bmi == null)
+			if ((ActiveContext?.HasValidPrimaryHost ?? false) && bmi == null)
 			{
-				if (!(bmj.n4?.l is LxssTarget))
+				if (!(ActiveContext.n4?.l is LxssTarget))
 				{
 					_StatusReporter?.b_2("Uploading " + location.g + " to " + location.a + "...");
-					if (!bmj.n4.x2(location.a, location.g, null))
+					if (!ActiveContext.n4.x2(location.a, location.g, null))
 						throw new Exception("Failed to upload " + location.g + " to " + location.a);
 				}
 			}
@@ -334,7 +334,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			{
 				_Refreshing = false;
 			}
-			d5.h2();
+			_CodeModelAnalyzer.h2();
 			Reload(false, false, 0);
 		}
 	}
@@ -380,19 +380,19 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			string path = d.BuildPath;
 			string fullPath;
 			bool isAbsoluteWindowsPath;
-			if (PathCombiner.e(path))
+			if (PathHelper.IsRelative(path))
 			{
-				// A relative path is resolved against the source directory e3. If e3 starts with a
+				// A relative path is resolved against the source directory _SourceDirectory. If _SourceDirectory starts with a
 				// drive letter, such as C:, Windows path rules are used; otherwise the path is
 				// combined in Unix style.
-				if (e3.Length >= 2 && e3[1] == ':')
+				if (_SourceDirectory.Length >= 2 && _SourceDirectory[1] == ':')
 				{
-					fullPath = Path.GetFullPath(Path.Combine(e3, path));
+					fullPath = Path.GetFullPath(Path.Combine(_SourceDirectory, path));
 					isAbsoluteWindowsPath = true;
 				}
 				else
 				{
-					fullPath = PathCombiner.k(PathHelper.Combine(e3, path));
+					fullPath = PathHelper.NormalizePath(PathHelper.Combine(_SourceDirectory, path));
 					isAbsoluteWindowsPath = false;
 				}
 			}
@@ -403,9 +403,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			}
 
 			if (isAbsoluteWindowsPath)
-				path = FileNameSanitizer.j(target.Target.sourceDirectory, fullPath, false).Replace('\\', '/');
+				path = PathUtils.GetRelativePath(target.Target.sourceDirectory, fullPath, false).Replace('\\', '/');
 			else
-				path = PathCombiner.i(target.Target.sourceDirectory, fullPath, true);
+				path = PathHelper.MakeRelative(target.Target.sourceDirectory, fullPath, true);
 			lst.Add(path.Replace('\\', '/'));
 		}
 		// The existing value and each new directory are joined with ';', and empty entries are
@@ -419,8 +419,8 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public override string[] GetMatchingExtraFiles(string projectItemPath)
 	{
-		string projectDirectory = Path.GetDirectoryName(p1_2);
-		return k2.ProjectModeSettings.ExtraFiles.EnsureNotNull().Where(f => f.EndsWith(projectItemPath, StringComparison.InvariantCultureIgnoreCase))
+		string projectDirectory = Path.GetDirectoryName(ProjectFilePath);
+		return CMakeSettings.ProjectModeSettings.ExtraFiles.EnsureNotNull().Where(f => f.EndsWith(projectItemPath, StringComparison.InvariantCultureIgnoreCase))
 			.Select(f => Path.Combine(projectDirectory, f)).ToArray();
 	}
 
@@ -430,7 +430,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		if (file.c is NatvisGroup group)
 			result = group.RenameItem(file, newFilePath);
 		else if (file.c is PipelineTargetItem target)
-			result = d5.t1(target.Target, file, newFilePath);
+			result = _CodeModelAnalyzer.t1(target.Target, file, newFilePath);
 		else
 			throw new NotSupportedException("Don't know how to rename a source file from " + file.c);
 		return result;
@@ -449,7 +449,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		if (item.c is NatvisGroup group)
 			group.RemoveItem(item);
 		else if (item.c is PipelineTargetItem target)
-			result = d5.t1(target.Target, item, null);
+			result = _CodeModelAnalyzer.t1(target.Target, item, null);
 		else
 			throw new NotSupportedException("Don't know how to delete a source file from " + item.c);
 		return result;
@@ -475,32 +475,30 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		return new CMakeSubsystemBase(this);
 	}
 
-	public CMakeProject(CMakeIcons cmakeExtension, VisualGDB.VisualGDBProjectSettings2 settings) : base(settings)
+	public CMakeProject(CMakeIcons cmakeExtension, VisualGDB.VisualGDBProjectSettings2 settings) : base(cmakeExtension, settings)
 	{
 		SupportedItemTypes = new Type[] { typeof(CommandId), typeof(ItemCommand) };
 		ProjectFeatures = new HandlerFactory();
-		z4 = cmakeExtension;
 		_StartupTargetProperties = new StartupTargetProperties(this);
-		d5 = CreateCodeModelAnalyzer();
-		k2 = ProjectSettings2.Build as CMakeBuildSubsystemSettings;
-		if (k2 == null)
+		_CodeModelAnalyzer = CreateCodeModelAnalyzer();
+		if (CMakeSettings == null)
 			throw new Exception(ProjectSettings2.SavedFileName + " is not a CMake-based project");
 		_StatusReporter = Services.ConnectionFactory.q?.a2_2(SessionAction.c, true);
-		h_2 = new ConfigurationSelector(this);
+		_RootNode = new ConfigurationSelector(this);
 		// A project with no GUID gets a new one that is saved right away, so ProjectGuid stays the
 		// same across later loads.
-		if ((k2.ProjectModeSettings?.ProjectGUID ?? default(Guid)) == default(Guid))
+		if ((CMakeSettings.ProjectModeSettings?.ProjectGUID ?? default(Guid)) == default(Guid))
 		{
-			if (k2.ProjectModeSettings == null)
-				k2.ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings();
-			k2.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
+			if (CMakeSettings.ProjectModeSettings == null)
+				CMakeSettings.ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings();
+			CMakeSettings.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
 			ProjectSettings2.SaveOrThrow();
 		}
-		ProjectGuid = k2.ProjectModeSettings.ProjectGUID;
-		ProjectItemSettings = k2.ProjectModeSettings.ProjectItemSettings;
+		ProjectGuid = CMakeSettings.ProjectModeSettings.ProjectGUID;
+		ProjectItemSettings = CMakeSettings.ProjectModeSettings.ProjectItemSettings;
 		// An overriding dictionary is used, so when two settings entries share a TargetID the
 		// later one wins. A null TargetID is stored under the empty key.
-		_TargetSettings = k2.ProjectModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
+		_TargetSettings = CMakeSettings.ProjectModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
 		base.r2 = ProjectBase.c1<IFileSource>(CreateConfigurations());
 		_StatusReporter?.b_2("Loaded " + ProjectSettings2.SavedFileName + ". Waiting for VS to set the active configuration...");
 		UpdateState(StatusMessage.a(BuildMode.a));
@@ -514,13 +512,13 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public void SetExtraFiles(ExtraSettingsFileSource source)
 	{
-		k2.ProjectModeSettings.ExtraFiles = source.Entries.ToArray();
+		CMakeSettings.ProjectModeSettings.ExtraFiles = source.Entries.ToArray();
 		r1();
 	}
 
 	public virtual IEnumerable<BuildTarget> GetSourceFileProviders()
 	{
-		return new BuildTarget[] { CodeModelCache.b, new ExtraSettingsFileSource(Path.GetDirectoryName(ProjectSettings2.SavedFileName), k2.ProjectModeSettings.ExtraFiles) };
+		return new BuildTarget[] { CodeModelCache.b, new ExtraSettingsFileSource(Path.GetDirectoryName(ProjectSettings2.SavedFileName), CMakeSettings.ProjectModeSettings.ExtraFiles) };
 	}
 
 	public static void ReportMissingCMakeSourceLocations()
@@ -535,7 +533,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		if (_StartupTarget != null)
 			_StartupTarget.e_2 = false;
 		_StartupTarget = target;
-		k2.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(target?.Target);
+		CMakeSettings.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(target?.Target);
 		// A null target is dereferenced here, so callers must pass a target even though the line
 		// above accepts null.
 		target.e_2 = true;
@@ -546,10 +544,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		SettingItem[] pages = new SettingItem[]
 		{
-			new SettingItem { Settings = new SolutionExplorerPropertyWrapper(this), Image = z4.a.e }
+			new SettingItem { Settings = new SolutionExplorerPropertyWrapper(this), Image = Extension.a.e }
 		};
 		if (IsRemoteProject)
-			pages = pages.AppendSlow(new SettingItem { Settings = new DeploymentSettingsWrapper(this), Image = z4.a.k }).ToArray();
+			pages = pages.AppendSlow(new SettingItem { Settings = new DeploymentSettingsWrapper(this), Image = Extension.a.k }).ToArray();
 		return pages;
 	}
 
@@ -570,7 +568,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			{
 				// With Ninja the build runs from the top-level directory; other generators build
 				// from the target's own build directory.
-				bool isNinja = k2.CMakeMakefileType == "Ninja";
+				bool isNinja = CMakeSettings.CMakeMakefileType == "Ninja";
 				if (!isNinja)
 					info.CMakeInfo.BuildDirectoryOverride = se.Target.buildDirectory;
 				if (!ProjectItemSettings.BuildAllTargetsInSubdir)
@@ -592,17 +590,17 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	protected override void OnDisposeContext()
 	{
 		_ServerLink?.u1();
-		if (m1_2.c == BuildMode.b)
+		if (_Status.c == BuildMode.b)
 			Services.w(() => Reload(false, false, 0), false);
 	}
 
 	public bool IsUpToDate(bool currentStateBuilding, IFileSource config)
 	{
-		if (!k2.ProjectModeSettings.ProjectItemSettings.UseCMakeUpToDateCheck)
+		if (!CMakeSettings.ProjectModeSettings.ProjectItemSettings.UseCMakeUpToDateCheck)
 			return false;
 
 		yh2 link = _ServerLink;
-		if (link == null || m1_2.c != BuildMode.e)
+		if (link == null || _Status.c != BuildMode.e)
 			return false;
 
 		// Waits at most 300 ms for the link. If it does not respond in that time, the project is
@@ -613,8 +611,8 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		if (!link.f)
 			return false;
 
-		ProjectContext4 context = bmj;
-		if (context?.y1 == true)
+		ProjectContext4 context = ActiveContext;
+		if (context?.HasValidPrimaryHost == true)
 		{
 			if (((ProjectContext2)context).s?.f() != true)
 				return false;
@@ -631,10 +629,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		var config = configuration as CMakeBuildConfiguration;
 		if (config == null)
 			return;
-		if (j4 == configuration)
+		if (_ActiveConfiguration == configuration)
 			return;
 		_StatusReporter?.b_2(ProjectSettings2?.SavedFileName + ": active configuration changed to " + config.c_2);
-		j4 = config;
+		_ActiveConfiguration = config;
 		Reload(false, false, 0);
 	}
 
@@ -644,7 +642,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			return;
 		info.ConfigurationNameOverride = configuration.c_2;
 		info.ExplicitPlatformName = configuration.f_2;
-		var cmakeInfo = new CMakeSpecificIDEInfo { CurrentConfiguration = configuration.k(k2.ProjectModeSettings.ConfigurationNameCase) };
+		var cmakeInfo = new CMakeSpecificIDEInfo { CurrentConfiguration = configuration.k(CMakeSettings.ProjectModeSettings.ConfigurationNameCase) };
 		info.ProjectSpecificInfo = cmakeInfo;
 		foreach (var variable in CMakeCacheVariables.EnsureNotNull())
 		{
@@ -661,17 +659,17 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		}
 	}
 
-	public virtual PipelineTargetItem[] Targets => EnumerateTargets(h_2).ToArray();
+	public virtual PipelineTargetItem[] Targets => EnumerateTargets(_RootNode).ToArray();
 
-	public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => k2.ProjectModeSettings;
+	public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => CMakeSettings.ProjectModeSettings;
 
-	public ProjectTreeItem[] SolutionItems => h_2.v.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetBuildFileItems() ?? new ProjectTreeItem[0];
+	public ProjectTreeItem[] SolutionItems => _RootNode.Items.OfType<CMakeFilesGroup>().FirstOrDefault()?.GetBuildFileItems() ?? new ProjectTreeItem[0];
 
 	protected virtual void ConfigureDebugInfo(IDELevelProjectInfoForDebugging info, CMakeBuildConfiguration configuration, PipelineTargetItem target)
 	{
 		PopulateProjectInfo(info, configuration);
 		string projectDirectory = Path.GetDirectoryName(ProjectSettings2.SavedFileName);
-		info.AllNatvisFiles = k2.ProjectModeSettings.ExtraFiles?.Select(f => Path.Combine(projectDirectory, f))?.ToArray();
+		info.AllNatvisFiles = CMakeSettings.ProjectModeSettings.ExtraFiles?.Select(f => Path.Combine(projectDirectory, f))?.ToArray();
 
 		if (target == null)
 			throw new CMakeProjectException("No startup target defined for " + ProjectSettings2.SavedFileName + ". Please select a startup target via VisualKernel Project Properties");
@@ -679,7 +677,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		var targetSettings = _TargetSettings.GetOrDefault(target.Name2);
 		string workingDirectory = PathHelper.GetParentPath(target.z.a);
 
-		if (IsRemoteProject || k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
+		if (IsRemoteProject || CMakeSettings.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
 		{
 			var referencedTargets = new HashSet<CMakeCodeModel.Target> { target.Target };
 			int count;
@@ -698,7 +696,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			if (IsRemoteProject)
 			{
 				info.FirstDependentArtifactIsPrimaryTarget = true;
-				info.DeploymentDirectory = k2.ProjectModeSettings.DeploymentDirectory ?? bmj?.t?.c ?? "/tmp";
+				info.DeploymentDirectory = CMakeSettings.ProjectModeSettings.DeploymentDirectory ?? ActiveContext?.t?.c ?? "/tmp";
 			}
 
 			var libraryPaths = new List<string>();
@@ -710,8 +708,8 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 					if (IsRemoteProject)
 					{
 						var artifact = new DependentArtifact();
-						artifact.BuildHost = bmj.e3;
-						artifact.DeploymentHost = bmj.h1;
+						artifact.BuildHost = ActiveContext.DefaultRemoteHost;
+						artifact.DeploymentHost = ActiveContext.AlternateRemoteHost;
 						DebugOnlyTarget debugOnlyTarget;
 						if ((debugOnlyTarget = t.Target.AssociatedDebugOnlyTarget) != null)
 						{
@@ -766,7 +764,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 									// so on a remote build host (y1) none are added. Errors from
 									// individual paths are swallowed so one bad path does not stop
 									// the debug setup.
-									if (!bmj.y1 && File.Exists(library))
+									if (!ActiveContext.HasValidPrimaryHost && File.Exists(library))
 									{
 										var libraryArtifact = artifact.Clone();
 										libraryArtifact.DeploymentCondition = RemoteDebugSubsystemSettings.DeploymentCondition.Never;
@@ -786,7 +784,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				}
 			}
 
-			if (k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
+			if (CMakeSettings.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
 				info.ExtraLibrariesForLDLibraryPath = libraryPaths.ToArray();
 		}
 
@@ -808,7 +806,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		try
 		{
-			CMakeBuildConfiguration configuration = j4;
+			CMakeBuildConfiguration configuration = _ActiveConfiguration;
 			if (configuration == null)
 				return;
 
@@ -824,22 +822,22 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			_StatusReporter?.a_2();
 			var projectInfo = new IDELevelProjectInfoForBuilding();
 			PopulateProjectInfo(projectInfo, configuration);
-			bmj?.Dispose();
-			bmj = new ProjectContext4(ProjectSettings2, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.e, projectInfo);
+			ActiveContext?.Dispose();
+			ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.e, projectInfo);
 			var bs = ProjectSettings2.Build as BuildSubsystemSettingsWithToolchain;
 			// If the toolchain has no ID yet, one is resolved and saved, and the context is
 			// rebuilt so that it sees the new ID.
 			if (bs?.Toolchain != null && bs.ToolchainID.ID == null)
 			{
-				bs.ToolchainID = Services.h.x.n1(bmj.e3, bs.Toolchain, bmj.w2);
+				bs.ToolchainID = Services.h.x.n1(ActiveContext.DefaultRemoteHost, bs.Toolchain, ActiveContext.w2);
 				base.f();
-				bmj = new ProjectContext4(ProjectSettings2, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
+				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
 			}
 
-			if (bmj.p2 == null && bmj.l4.ID != null)
+			if (ActiveContext.Toolchain2 == null && ActiveContext.l4.ID != null)
 			{
-				ProjectContext4 context = bmj;
-				ToolchainKey toolchainKey = Services.h.x.l(context.l4, context.e3, context.w2, null, null);
+				ProjectContext4 context = ActiveContext;
+				ToolchainKey toolchainKey = Services.h.x.l(context.l4, context.DefaultRemoteHost, context.w2, null, null);
 				// The resolved key can differ from the stored one, for example when the toolchain
 				// has moved. In that case the settings are updated and saved before the context is
 				// rebuilt.
@@ -849,76 +847,76 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 					base.f();
 					context.g1<ec2>()?.o(toolchainKey);
 				}
-				bmj = new ProjectContext4(ProjectSettings2, Services.ConnectionFactory.i, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
+				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
 			}
 
 			j();
 
-			string buildSubdirectory = bmj.b2.c_2(k2.BinaryDirectory ?? DefaultBuildDirectoryName);
-			_BuildDirectory = Path.Combine(bmj.b1 ?? bmj.h, buildSubdirectory);
+			string buildSubdirectory = ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.BinaryDirectory ?? DefaultBuildDirectoryName);
+			_BuildDirectory = Path.Combine(ActiveContext.b1 ?? ActiveContext.h, buildSubdirectory);
 			Directory.CreateDirectory(_BuildDirectory);
 			// If no cached code model exists on disk, the one already in memory is kept, so the
 			// tree does not go blank while CMake reconfigures.
 			CodeModelCache = LoadCachedCodeModel(_BuildDirectory) ?? CodeModelCache;
 
-			rf.a1 directories = bmj.u1<rf>(false).v(bmj, true);
+			rf.a1 directories = ActiveContext.u1<rf>(false).v(ActiveContext, true);
 			_BuildDirectoryInfo = directories;
 			UpdateState(StatusMessage.a(BuildMode.a));
 			if (deleteBuildDirectory)
 			{
 				_StatusReporter?.b_2("Deleting " + directories.g + "...");
-				bmj.n4.r2(directories.g);
+				ActiveContext.n4.r2(directories.g);
 			}
 
-			bool isCygwin = bmj.e()?.IsCygwin ?? false;
+			bool isCygwin = ActiveContext.e()?.IsCygwin ?? false;
 
 			var args = new yh2.g
 			{
 				e = directories.c,
 				d = directories.g,
-				b = tm2.j(bmj.b2.c_2(k2.CMakeCommand.Arguments))
+				b = tm2.j(ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Arguments))
 					.Where(arg => arg.StartsWith("-D"))
 					.Select(rf.a1.d.c)
 					.Concat(directories.a)
 					.Select(definition => definition.a(false))
 					.ToArray(),
-				a = k2.CMakeMakefileType ?? Services.ConnectionFactory.z.CMake.DefaultCMakeGenerator,
+				a = CMakeSettings.CMakeMakefileType ?? HostHelpers.AppServices.AppSettings.CMake.DefaultCMakeGenerator,
 				c = debuggerPort
 			};
 			// Full paths are only computed for local, non-Cygwin builds. Remote and Cygwin paths
 			// use a different style that Path.GetFullPath would corrupt.
-			if (!bmj.y1 && !isCygwin)
+			if (!ActiveContext.HasValidPrimaryHost && !isCygwin)
 			{
 				args.e = Path.GetFullPath(args.e);
 				args.d = Path.GetFullPath(args.d);
 			}
 
-			e3 = args.e;
+			_SourceDirectory = args.e;
 
-			var environment = k2.CMakeCommand.Environment?.Clone() ?? new ModifiedEnvirionment();
+			var environment = CMakeSettings.CMakeCommand.Environment?.Clone() ?? new ModifiedEnvirionment();
 			// The toolchain environment is merged with the project's own environment, then the
 			// directory variables are added and the whole set is expanded with the project's
 			// variables.
-			environment = ModifiedEnvirionment.Merge(bmj?.p2?.ComputedToolchain?.Environment, environment, true);
+			environment = ModifiedEnvirionment.Merge(ActiveContext?.Toolchain2?.ComputedToolchain?.Environment, environment, true);
 			foreach (var v in directories.f.EnsureNotNull())
 				environment.Records.Add(new ModifiedEnvirionment.Record(v.b, v.dvx));
-			environment = bmj.b2.g(environment, true);
+			environment = ActiveContext.CommandTransformer.g(environment, true);
 
 			kx2 link;
 
-			if (bmj.y1)
-				link = new qq2(bmj.n4, bmj.b2.c_2(k2.CMakeCommand.Command), environment);
+			if (ActiveContext.HasValidPrimaryHost)
+				link = new qq2(ActiveContext.n4, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
 			else if (isCygwin)
-				link = new gq1(bmj.e().Location, bmj.b2.c_2(k2.CMakeCommand.Command), environment);
+				link = new gq1(ActiveContext.e().Location, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
 			else
 				link = new cv(Services.w1(Services.i.d, false), environment);
 
-			_ServerLink = new yh2(link, args, bmj.y1) { t = g || !ProjectItemSettings.AutoRefreshProject };
+			_ServerLink = new yh2(link, args, ActiveContext.HasValidPrimaryHost) { t = g || !ProjectItemSettings.AutoRefreshProject };
 			_ServerLink.b1 += line => _StatusReporter?.b_2(line);
 			var messageRegex = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMakeMessage.Regex;
 			_ServerLink.h2 += (sender, e) =>
 			{
-				e.b = ao.f(messageRegex, bmj, e.a);
+				e.b = ao.f(messageRegex, ActiveContext, e.a);
 				e.c = true;
 			};
 			_ServerLink.b += OnFileChanged;
@@ -946,7 +944,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 						{
 							if (!_OldCMakeWarningShown)
 							{
-								if (bmj?.y1 ?? false)
+								if (ActiveContext?.HasValidPrimaryHost ?? false)
 								{
 									string version = server.i;
 									_OldCMakeWarningShown = true;
@@ -1004,14 +1002,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	private bool UploadSourcesToBuildHost()
 	{
-		ProjectContext4 context = bmj;
-		if (context?.y1 != true)
+		ProjectContext4 context = ActiveContext;
+		if (context?.HasValidPrimaryHost != true)
 			return false;
 
 		_StatusReporter?.b_2("Uploading sources to the build machine to initialize CMake Server...");
 		var info = new IDELevelProjectInfoForBuilding();
 		PopulateProjectInfo(info, CurrentConfiguration);
-		using (he2 op = new he2(ProjectSettings2, Services.ConnectionFactory.i, info, new ProjectContextOutputHandler(this)))
+		using (he2 op = new he2(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, info, new ProjectContextOutputHandler(this)))
 		{
 			bool changed;
 			op.j.n(false, out changed);
@@ -1042,11 +1040,11 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			CMakeServerClient.Message.Reply.BuildFiles buildFiles = null;
 			CMakeServerClient.Message.Reply.Cache cache = null;
 			if (File.Exists(codeModelPath))
-				codeModel = kh.f(typeof(CMakeCodeModel), cl2.c(File.ReadAllText(codeModelPath))) as CMakeCodeModel;
+				codeModel = JsonDeserializer.ReadValue(typeof(CMakeCodeModel), JsonParser.Parse(File.ReadAllText(codeModelPath))) as CMakeCodeModel;
 			if (File.Exists(buildFilesPath))
-				buildFiles = kh.f(typeof(CMakeServerClient.Message.Reply.BuildFiles), cl2.c(File.ReadAllText(buildFilesPath))) as CMakeServerClient.Message.Reply.BuildFiles;
+				buildFiles = JsonDeserializer.ReadValue(typeof(CMakeServerClient.Message.Reply.BuildFiles), JsonParser.Parse(File.ReadAllText(buildFilesPath))) as CMakeServerClient.Message.Reply.BuildFiles;
 			if (File.Exists(cachePath))
-				cache = kh.f(typeof(CMakeServerClient.Message.Reply.Cache), cl2.c(File.ReadAllText(cachePath))) as CMakeServerClient.Message.Reply.Cache;
+				cache = JsonDeserializer.ReadValue(typeof(CMakeServerClient.Message.Reply.Cache), JsonParser.Parse(File.ReadAllText(cachePath))) as CMakeServerClient.Message.Reply.Cache;
 			if (codeModel != null)
 				return new yh2.aka(codeModel, buildFiles, cache);
 			return null;
@@ -1123,7 +1121,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 							// bmi.
 							if (bmi == null)
 							{
-								string localDirPath = bmj.i1.GDBSourcePathToLocalSourcePath(dir, bmj.b2, bmj.y1, false);
+								string localDirPath = ActiveContext.DirectoryMapping.GDBSourcePathToLocalSourcePath(dir, ActiveContext.CommandTransformer, ActiveContext.HasValidPrimaryHost, false);
 								if (localDirPath != null && Directory.Exists(localDirPath))
 								{
 									var files = Directory.GetFiles(localDirPath, "*", source.Recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
@@ -1131,7 +1129,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 									{
 										if (source.IsMatch(file))
 										{
-											var relPath = FileNameSanitizer.j(localDirPath, file, false);
+											var relPath = PathUtils.GetRelativePath(localDirPath, file, false);
 											source.Found.Add(source.Matcher.b(PathHelper.Combine(dir, relPath)));
 										}
 									}
@@ -1200,9 +1198,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				{
 					Diagnostics2.z.m(saveError, "Failed to store CMake code model");
 				}
-				m1_2 = new StatusMessage(BuildMode.e, true);
+				_Status = new StatusMessage(BuildMode.e, true);
 				CodeModelCache = cache;
-				d5.q();
+				_CodeModelAnalyzer.q();
 				UpdateState();
 			}
 			catch (Exception updateError)
@@ -1238,7 +1236,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		_StatusReporter?.b_2("Shutting down CMake project for " + ProjectSettings2.SavedFileName + "...");
 		_ServerLink?.Dispose();
 		bmi?.Dispose();
-		bmj?.Dispose();
+		ActiveContext?.Dispose();
 		_StatusReporter?.Dispose();
 	}
 
@@ -1253,8 +1251,8 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	void IProjectFeature.SaveProjectSettings(string path, bool a)
 	{
-		k2.ProjectModeSettings.ProjectItemSettings = ProjectItemSettings;
-		k2.ProjectModeSettings.TargetSpecificSettings = _TargetSettings.Values.ToArray();
+		CMakeSettings.ProjectModeSettings.ProjectItemSettings = ProjectItemSettings;
+		CMakeSettings.ProjectModeSettings.TargetSpecificSettings = _TargetSettings.Values.ToArray();
 		p(path, a);
 	}
 
@@ -1263,7 +1261,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		return configuration is CMakeBuildConfiguration;
 	}
 
-	public CMakeBuildConfiguration CurrentConfiguration => j4;
+	public CMakeBuildConfiguration CurrentConfiguration => _ActiveConfiguration;
 
 	public void SetConfiguration(IFileSource configuration, bool launchInBackground)
 	{
@@ -1321,7 +1319,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				SessionContext session = null;
 				try
 				{
-					using (session = new SessionContext(ProjectSettings2, Services.ConnectionFactory.i, options, null, true))
+					using (session = new SessionContext(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, options, null, true))
 					{
 						var sessionState = session.q;
 						var handler = new j23();
@@ -1353,7 +1351,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			// For Python launch settings with no startup target, the first target in the tree is
 			// used, and First throws if the tree is empty.
 			if ((ProjectSettings2.Debug as DirectDebugSubsystemSettingsBase)?.LaunchGDBSettings is GDBLaunchParametersPython)
-				startupTarget = EnumerateTargets(h_2).First();
+				startupTarget = EnumerateTargets(_RootNode).First();
 		}
 		if (startupTarget == null)
 			throw new CMakeProjectException("No startup target defined for CMake project. Please define a startup target by right-clicking on it.");
@@ -1368,23 +1366,23 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public HandlerFactory ProjectFeatures { get; protected set; }
 
-	public override ItemLocation MainSourceFile => b2(e3);
+	public override ItemLocation MainSourceFile => b2(_SourceDirectory);
 
 	internal yh2.aka CodeModelCache
 	{
 		get
 		{
-			return w1;
+			return _CodeModelCache;
 		}
 		set
 		{
 			// Targets are sorted before the provider is rebuilt, so the tree and the source list
 			// see the same order.
 			SortCodeModel(value?.a);
-			w1 = value;
+			_CodeModelCache = value;
 			IIntelliSenseSetup provider = null;
 			if (value?.a != null)
-				provider = new CodeModelSourceProvider(this, value.a, bmj);
+				provider = new CodeModelSourceProvider(this, value.a, ActiveContext);
 			bmk.b(provider);
 		}
 	}
@@ -1429,17 +1427,17 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		return Services.ConnectionFactory.q?.a2_2(SessionAction.c, a);
 	}
 
-	public override string ConfigurationName => j4?.c_2;
+	public override string ConfigurationName => _ActiveConfiguration?.c_2;
 
-	public bool IsRemoteProject => bmj?.m1 ?? false;
+	public bool IsRemoteProject => ActiveContext?.HasValidSecondaryHost ?? false;
 
-	public RemoteHostSettings RemoteHost => bmj.e3;
+	public RemoteHostSettings RemoteHost => ActiveContext.DefaultRemoteHost;
 
 	public mu1[] CMakeCacheVariables
 	{
 		get
 		{
-			CMakeServerClient.Message.Reply.Cache cache = w1?.c;
+			CMakeServerClient.Message.Reply.Cache cache = _CodeModelCache?.c;
 			if (cache?.cache == null)
 				return null;
 			return cache.cache.Select(v => new mu1 { a = v.key, b = v.value }).Where(v => v.a != null).ToArray();
@@ -1461,7 +1459,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public Type ProjectType => null;
 
-	ITargetWriter<CMakeCodeModel.Target> ITargetAdapter<CMakeCodeModel.Target>.Handler => d5;
+	ITargetWriter<CMakeCodeModel.Target> ITargetAdapter<CMakeCodeModel.Target>.Handler => _CodeModelAnalyzer;
 
 	public ItemSortOrder Platform => ItemSortOrder.d;
 
@@ -1480,7 +1478,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			return target.sourceDirectory;
 		try
 		{
-			var files = target.AllSources.Select(n => PathHelper.GetParentPath(PathCombiner.i(target.sourceDirectory, n, true))).Distinct().ToArray();
+			var files = target.AllSources.Select(n => PathHelper.GetParentPath(PathHelper.MakeRelative(target.sourceDirectory, n, true))).Distinct().ToArray();
 			if (files.Length == 1)
 				return PathHelper.Combine(target.sourceDirectory, files[0]);
 			else if (files.Length > 1)
@@ -1533,7 +1531,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		try
 		{
-			var codeModel = w1?.a;
+			var codeModel = _CodeModelCache?.a;
 			if (codeModel != null)
 				DiscoverExtraHeaderFiles(codeModel);
 		}
@@ -1549,7 +1547,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	private bool ContinueWithConfiguration(ProjectContext4 context)
 	{
-		if (m1_2.c == BuildMode.b)
+		if (_Status.c == BuildMode.b)
 			return false;
 		_ServerLink?.u(context);
 		return true;
@@ -1724,8 +1722,8 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		public DeploymentSettingsWrapper(CMakeProject project)
 		{
 			_Project = project;
-			DeploymentDirectory = _Project.k2.ProjectModeSettings.DeploymentDirectory;
-			SetLDLibraryPathFromDependentArtifacts = _Project.k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts;
+			DeploymentDirectory = _Project.CMakeSettings.ProjectModeSettings.DeploymentDirectory;
+			SetLDLibraryPathFromDependentArtifacts = _Project.CMakeSettings.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts;
 		}
 
 		public void BeginCommit()
@@ -1734,10 +1732,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		public void EndCommit()
 		{
-			if (_Project.k2.ProjectModeSettings.DeploymentDirectory != DeploymentDirectory || _Project.k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts != SetLDLibraryPathFromDependentArtifacts)
+			if (_Project.CMakeSettings.ProjectModeSettings.DeploymentDirectory != DeploymentDirectory || _Project.CMakeSettings.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts != SetLDLibraryPathFromDependentArtifacts)
 			{
-				_Project.k2.ProjectModeSettings.DeploymentDirectory = DeploymentDirectory;
-				_Project.k2.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
+				_Project.CMakeSettings.ProjectModeSettings.DeploymentDirectory = DeploymentDirectory;
+				_Project.CMakeSettings.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
 				_Project.r1();
 			}
 		}
@@ -1793,7 +1791,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		public override bool IsMatch(string path)
 		{
-			return _Extensions.Contains(PathCombiner.b(path));
+			return _Extensions.Contains(System.IO.Path.GetExtension(path));
 		}
 	}
 
@@ -1833,12 +1831,12 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			_Project = project;
 			_CodeModel = codeModel;
 			_Context = context;
-			if (context?.y1 == true)
+			if (context?.HasValidPrimaryHost == true)
 			{
 				try
 				{
 					string hostName;
-					if (RemoteHostSettings.ExtractHostName(context.e3, out hostName))
+					if (RemoteHostSettings.ExtractHostName(context.DefaultRemoteHost, out hostName))
 						_HostInfo = new kf().d(hostName, true);
 				}
 				catch
@@ -1878,7 +1876,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		public void g(SourceFileCollection files, Dictionary<string, bool> states)
 		{
-			if (!_Project.d5.j)
+			if (!_Project._CodeModelAnalyzer.j)
 			{
 				foreach (var target in (_CodeModel?.AllTargets).EnsureNotNull())
 					AddGeneratedSources(files, target, states);
@@ -1887,7 +1885,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		private void AddGeneratedSources(SourceFileCollection files, CMakeCodeModel.Target target, Dictionary<string, bool> states)
 		{
-			CMakeSubsystemBase.ChangeSet changes = _Project.d5.g2(target);
+			CMakeSubsystemBase.ChangeSet changes = _Project._CodeModelAnalyzer.g2(target);
 			if (changes == null)
 				return;
 			foreach (var source in changes.c)
@@ -1930,7 +1928,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 							foreach (var define in group.defines.EnsureNotNull())
 								flags.h.Add(PreprocessorMacro.FromAEqualsBForm(define, true));
 							foreach (var include in group.includePath.EnsureNotNull())
-								flags.m.Add(new xh.k { e = PathCombiner.k(include.path), b = (xh.e)(include.isSystem ? 1 : 0) });
+								flags.m.Add(new xh.k { e = PathHelper.NormalizePath(include.path), b = (xh.e)(include.isSystem ? 1 : 0) });
 							if (!target.sysroot.IsNullOrEmpty())
 								((xh)flags).b.Add("--sysroot=" + target.sysroot);
 							flags.i(tm2.j(group.compileFlags), false);
@@ -1956,8 +1954,8 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			// other sources.
 			if (files != null)
 				Services.y2(() => g(files, states));
-			// The reattach mode is chosen by the status flag m1_2.b.
-			return new na2 { d = flagsByFile, e = flagSets, b = _Project.m1_2.b ? (ExistingFileReattachingMode)1 : (ExistingFileReattachingMode)0 };
+			// The reattach mode is chosen by the status flag _Status.b.
+			return new na2 { d = flagsByFile, e = flagSets, b = _Project._Status.b ? (ExistingFileReattachingMode)1 : (ExistingFileReattachingMode)0 };
 		}
 	}
 

@@ -124,7 +124,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		typeof(CommandId)
 	};
 
-	public ImageList ProjectIcons => ProjectServices.a;
+	public ImageList ProjectIcons => ProjectServices.IconList;
 
 	public void SetActiveConfiguration(IFileSource configuration)
 	{
@@ -192,13 +192,13 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			isRefreshing = false;
 		}
 		Handler.BeginRefresh();
-		if (deleteStats && this.l2 != null)
+		if (deleteStats && this.ActiveContext != null)
 		{
 			try
 			{
 				// The stats file sits in the build context's output folder. It is deleted so the
 				// next configuration run has to regenerate it.
-				string path = ((ProjectInfo2)this.l2).c + "\\BuildFileStats.txt";
+				string path = this.ActiveContext.BuildDirectory + "\\BuildFileStats.txt";
 				if (File.Exists(path))
 				{
 					File.Delete(path);
@@ -394,12 +394,12 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		{
 			// The previous build context is disposed before a new one is made. A failure while
 			// disposing is ignored, so reconfiguration always goes on.
-			this.l2?.Dispose();
+			this.ActiveContext?.Dispose();
 		}
 		catch
 		{
 		}
-		this.l2 = null;
+		this.ActiveContext = null;
 		// The swap detaches the running process atomically, so two overlapping calls cannot both
 		// cancel the same process. StartConfiguration stores the new process again later.
 		ConfigurationProcess previous = Interlocked.Exchange(ref configurationProcess, null);
@@ -427,11 +427,11 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			BuildLogRequest request = new BuildLogRequest(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings2, p4);
 			request.Flags |= flags;
 			commandOutput = HostHelpers.AppServices.ProjectRegistry.Resolve(request);
-			l2 = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, commandOutput?.Context, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, GetBuildInfo(activeConfiguration, null), null);
-			v3(l2, commandOutput);
+			ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, commandOutput?.Context, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, GetBuildInfo(activeConfiguration, null), null);
+			v3(ActiveContext, commandOutput);
 			// The output folder must exist before the configure process starts, because the
 			// process and the stats report write into it.
-			Directory.CreateDirectory(((ProjectInfo2)l2).c);
+			Directory.CreateDirectory(ActiveContext.BuildDirectory);
 			// The busy state is published before the process starts, so early progress events pass
 			// the state check in UpdateStatus.
 			UpdateState(null, null, true);
@@ -537,7 +537,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		// TargetPath is filled only when a model node with a title exists and a build context is
 		// open, because the path is resolved through that context.
 		string text = (m2 as ProjectItemNode2)?.Item?.Title;
-		if (text != null && l2 != null)
+		if (text != null && ActiveContext != null)
 		{
 			info.TargetPath = i4(text).DisplayPath.Replace('\\', '/');
 		}

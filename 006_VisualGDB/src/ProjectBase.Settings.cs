@@ -33,6 +33,12 @@ internal abstract partial class ProjectBase
 		Extension = extension;
 	}
 
+	/// <summary>
+	/// The context of the active configuration (its hosts, toolchain, build directory and output),
+	/// made again whenever the configuration is loaded; null until then.
+	/// </summary>
+	public ProjectContext4 ActiveContext { get; protected set; }
+
 	/// <summary>The settings file of the project; null for projects that keep none.</summary>
 	public VisualGDBProjectSettings2 ProjectSettings2 { get; }
 

@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using VisualGDB.Core.CMakeClient;
+
+/// <summary>
+/// The state a CMake project keeps between loads of its code model: the root of its tree, the
+/// configuration VS has made active, where the sources are, how far loading got, the analyzer that
+/// edits its CMake files and the cached code model.
+/// </summary>
+internal partial class CMakeProject
+{
+	/// <summary>The header extensions discovery looks for when the project names none (as the build property page shows them).</summary>
+	const string DefaultHeaderExtensions = ".h;.hpp;.hxx;.inc";
+
+	/// <summary>
+	/// The variables the debugged target is passed in: $(SelectedCMakeTarget) is its path,
+	/// $(SelectedCMakeTargetArgs) its arguments and $(SelectedCMakeTargetLaunchDir) its working
+	/// directory.
+	/// </summary>
+	public const string SelectedTargetPathVariable = "SelectedCMakeTarget";
+	public const string SelectedTargetArgsVariable = "SelectedCMakeTargetArgs";
+	public const string SelectedTargetLaunchDirVariable = "SelectedCMakeTargetLaunchDir";
+
+	/// <summary>
+	/// The root of the project tree: the configuration selector until a code model is loaded, then
+	/// the project item that shows it.
+	/// </summary>
+	IProjectNode2 _RootNode;
+
+	/// <summary>The configuration VS has made active; null until it sets one.</summary>
+	CMakeBuildConfiguration _ActiveConfiguration;
+
+	/// <summary>The source directory of the last configure run, as CMake sees it.</summary>
+	string _SourceDirectory;
+
+	/// <summary>How far loading the code model got, and whether the model is final.</summary>
+	StatusMessage _Status;
+
+	/// <summary>Finds and edits the CMake statements behind the targets of the code model.</summary>
+	CMakeSubsystemBase _CodeModelAnalyzer;
+
+	/// <summary>The code model last loaded (from CMake or from the cache); see CodeModelCache.</summary>
+	yh2.aka _CodeModelCache;
+
+	private partial class CodeModelSourceProvider
+	{
+		readonly CMakeProject _Project;
+		readonly CMakeServerClient.Message.Reply.CodeModel _CodeModel;
+		readonly ProjectContext4 _Context;
+	}
+
+	/// <summary>
+	/// Finds the files of one resource directory of a target: the directory is given relative to the
+	/// target's source directory, and its file masks (wildcards separated by ';') pick the files.
+	/// </summary>
+	private partial class ResourceHeaderDiscovery
+	{
+		readonly List<Regex> _Patterns;
+
+		public ResourceHeaderDiscovery(PathMatcher matcher, ResourceDirectoryReference directory, CMakeServerClient.Message.Reply.CodeModel.Target target)
+			: base(matcher, new[] { matcher.d(directory.RelativePath ?? "") }, directory.IncludeSubdirectories)
+		{
+			_Patterns = (directory.FileMasks ?? "").Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries)
+				.Select(m => m.Trim())
+				.Where(m => m != "" && m != "*" && m != "*.*")
+				.Select(WildcardToRegex)
+				.ToList();
+		}
+
+		/// <summary>A file mask ("*.h", "res_??.bin") as a whole-name, case-insensitive pattern.</summary>
+		static Regex WildcardToRegex(string mask)
+		{
+			string pattern = "^" + Regex.Escape(mask).Replace("\\*", ".*").Replace("\\?", ".") + "$";
+			return new Regex(pattern, RegexOptions.IgnoreCase);
+		}
+	}
+}
