@@ -93,7 +93,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			CMakeSettings.ExtraPrefixDirectories = CMakeSettings.ExtraPrefixDirectories.EnsureNotNull().AppendSlow(path).ToArray();
 		else
 			CMakeSettings.ExtraModuleDirectories = CMakeSettings.ExtraModuleDirectories.EnsureNotNull().AppendSlow(path).ToArray();
-		r1();
+		RequestConfigurationFileUpdate();
 		Reload(false, false, 0);
 		ErrorReporter.LogInfo("Successfully added a reference to " + path + " to project settings.");
 	}
@@ -118,7 +118,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		var newTarget = new DebugOnlyTarget { Path = path };
 		ProjectModeSettings.DebugOnlyTargets = ProjectModeSettings.DebugOnlyTargets.EnsureNotNull().AppendSlow(newTarget).ToArray();
 		OnClosing();
-		r1();
+		RequestConfigurationFileUpdate();
 	}
 
 	public void RefreshProject(bool rediscoverHeaders = false)
@@ -233,7 +233,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				if (CMakeSettings.MainCMakeTarget == PipelineTargetItem.GetTargetNameOrNull(renamedTarget.c))
 				{
 					CMakeSettings.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(renamedTarget.a);
-					r1();
+					RequestConfigurationFileUpdate();
 				}
 				if (_TargetSettings.TryGetValue(PipelineTargetItem.GetTargetName(renamedTarget.c), out var targetSettings))
 				{
@@ -242,10 +242,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 					// was just added.
 					_TargetSettings[PipelineTargetItem.GetTargetName(renamedTarget.a)] = targetSettings;
 					_TargetSettings.Remove(PipelineTargetItem.GetTargetName(renamedTarget.c));
-					r1();
+					RequestConfigurationFileUpdate();
 				}
 				if (renamedTarget.b(CMakeSettings.ProjectModeSettings.VirtualFolders))
-					r1();
+					RequestConfigurationFileUpdate();
 			}
 
 			bool failed = mode == BuildMode.b;
@@ -513,7 +513,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	public void SetExtraFiles(ExtraSettingsFileSource source)
 	{
 		CMakeSettings.ProjectModeSettings.ExtraFiles = source.Entries.ToArray();
-		r1();
+		RequestConfigurationFileUpdate();
 	}
 
 	public virtual IEnumerable<BuildTarget> GetSourceFileProviders()
@@ -537,7 +537,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		// A null target is dereferenced here, so callers must pass a target even though the line
 		// above accepts null.
 		target.e_2 = true;
-		r1();
+		RequestConfigurationFileUpdate();
 	}
 
 	public SettingItem[] GetPropertyPages()
@@ -591,7 +591,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		_ServerLink?.u1();
 		if (_Status.c == BuildMode.b)
-			Services.w(() => Reload(false, false, 0), false);
+			HostHelpers.TryBeginInvoke(() => Reload(false, false, 0), false);
 	}
 
 	public bool IsUpToDate(bool currentStateBuilding, IFileSource config)
@@ -921,7 +921,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			};
 			_ServerLink.b += OnFileChanged;
 			_ServerLink.a1 += OnServerStateChanged;
-			((CMakeServerClient)_ServerLink).g += (sender, e) => Services.w(() =>
+			((CMakeServerClient)_ServerLink).g += (sender, e) => HostHelpers.TryBeginInvoke(() =>
 			{
 				if (!e.b && !string.IsNullOrEmpty(e.d))
 				{
@@ -948,7 +948,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 								{
 									string version = server.i;
 									_OldCMakeWarningShown = true;
-									Services.w(() =>
+									HostHelpers.TryBeginInvoke(() =>
 									{
 										if (ErrorReporter.AskWarning("Looks like you are using an old CMake build (" + version + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
 											HelpLinks.a(HelpLinks.HelpTopic.f);
@@ -958,7 +958,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 						}
 					}
 					// This runs on a new thread because uploading sources to the build host can be
-					// slow; the follow-up Reload or error report goes back through Services.w.
+					// slow; the follow-up Reload or error report goes back through HostHelpers.TryBeginInvoke.
 					new Thread(() =>
 					{
 						try
@@ -967,17 +967,17 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 							// isRetry=true, so a second failure goes to ReportError instead of
 							// looping.
 							if (!isRetry && UploadSourcesToBuildHost())
-								Services.w(() => Reload(false, true, 0), false);
+								HostHelpers.TryBeginInvoke(() => Reload(false, true, 0), false);
 							else
 							{
 								_LastError = error;
-								Services.w(ReportError, false);
+								HostHelpers.TryBeginInvoke(ReportError, false);
 							}
 						}
 						catch (Exception retryError)
 						{
 							_LastError = retryError;
-							Services.w(ReportError, false);
+							HostHelpers.TryBeginInvoke(ReportError, false);
 						}
 					}).Start();
 				}
@@ -1179,7 +1179,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			Diagnostics2.z.m(ex, "failed to discover headers for targets");
 		}
 
-		Services.w(() =>
+		HostHelpers.TryBeginInvoke(() =>
 		{
 			try
 			{
@@ -1304,7 +1304,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 					{
 						newInstance.WorkingDirectory = "$(SelectedCMakeTargetLaunchDir)";
 						newInstance.ProgramArguments = "$(SelectedCMakeTargetArgs)";
-						r1();
+						RequestConfigurationFileUpdate();
 						base.f();
 					}
 				}
@@ -1330,7 +1330,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				catch (Exception ex)
 				{
 					var failedSessionState = session?.q;
-					Services.w(() =>
+					HostHelpers.TryBeginInvoke(() =>
 					{
 						Logger.LogException(ex);
 						if (!(ex is OperationCanceledException))
@@ -1453,7 +1453,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		set
 		{
 			ProjectModeSettings.SourceControl = value;
-			r1();
+			RequestConfigurationFileUpdate();
 		}
 	}
 
@@ -1706,7 +1706,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			{
 				_Project.ProjectItemSettings = _Settings;
 				_Project.RefreshProject(false);
-				_Project.r1();
+				_Project.RequestConfigurationFileUpdate();
 			}
 		}
 	}
@@ -1736,7 +1736,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			{
 				_Project.CMakeSettings.ProjectModeSettings.DeploymentDirectory = DeploymentDirectory;
 				_Project.CMakeSettings.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts = SetLDLibraryPathFromDependentArtifacts;
-				_Project.r1();
+				_Project.RequestConfigurationFileUpdate();
 			}
 		}
 	}

@@ -43,6 +43,17 @@ internal partial class CMakeProject
 	/// <summary>The code model last loaded (from CMake or from the cache); see CodeModelCache.</summary>
 	yh2.aka _CodeModelCache;
 
+	/// <summary>
+	/// The tree view options and the per-target settings this project edits are put back into the
+	/// project-mode settings before the settings file is saved.
+	/// </summary>
+	public override void RequestConfigurationFileUpdate()
+	{
+		CMakeSettings.ProjectModeSettings.ProjectItemSettings = ProjectItemSettings;
+		CMakeSettings.ProjectModeSettings.TargetSpecificSettings = _TargetSettings.Values.ToArray();
+		base.RequestConfigurationFileUpdate();
+	}
+
 	private partial class CodeModelSourceProvider
 	{
 		readonly CMakeProject _Project;
