@@ -70,10 +70,10 @@ class CMakeProjectItem : SourceItemBase, IRootItem
 
         var map = new List<SourceFilterItem.VirtualFolderNode>();
 
-        if (Instance.ProjectModeSettings.VirtualFolders?.Count > 0)
+        if (Project.ProjectModeSettings.VirtualFolders?.Count > 0)
         {
             var pathMap = new Dictionary<string, SourceFilterItem.VirtualFolderNode>();
-            ParseVirtualFolderPaths(Instance.ProjectModeSettings.VirtualFolders, map, null, pathMap);
+            ParseVirtualFolderPaths(Project.ProjectModeSettings.VirtualFolders, map, null, pathMap);
             // A target is claimed by at most one virtual folder; targets not listed in any folder
             // are set back to null so earlier claims are cleared.
             foreach (var target in configuration.projects.SelectMany(p => p.targets.EnsureNotNull()))
@@ -95,20 +95,20 @@ class CMakeProjectItem : SourceItemBase, IRootItem
         if (configuration.projects.Length == 1)
         {
             configuration.projects[0].ComputeRelativeTargetPaths();
-            parsed = ConvertTargetsToObjectItems(Instance.ProjectItemSettings.GroupTargetsByPaths, configuration.projects[0].sourceDirectory, configuration.projects[0].UnclaimedTargets, null, null);
+            parsed = ConvertTargetsToObjectItems(Project.ProjectItemSettings.GroupTargetsByPaths, configuration.projects[0].sourceDirectory, configuration.projects[0].UnclaimedTargets, null, null);
         }
         else
             parsed = configuration.projects;
 
-        SetChildren(map.Cast<BuildTarget>().Concat(parsed).Concat(Instance.GetSourceFileProviders())); //those wih VisualFolder set applied go first
+        SetChildren(map.Cast<BuildTarget>().Concat(parsed).Concat(Project.GetSourceFileProviders())); //those wih VisualFolder set applied go first
 
-        VirtualFolderContentsProvider = new CMakeCommandHandler(Instance);
+        VirtualFolderContentsProvider = new CMakeCommandHandler(Project);
         return true;
     }
 
     public override BrowseObjectBase GetBrowseObject()
     {
-        return new ObjectDescriptor(new BrowseObject(this), Caption, "CMake Project"){GroupedItemProvider = Instance.GetPropertyPages()};
+        return new ObjectDescriptor(new BrowseObject(this), Caption, "CMake Project"){GroupedItemProvider = Project.GetPropertyPages()};
     }
 
     public DropEffect GetDropEffect(IEnumerable<IProjectNode> items)
@@ -125,24 +125,24 @@ class CMakeProjectItem : SourceItemBase, IRootItem
         // Dropping on the root takes the targets out of every virtual folder, which returns them
         // to the plain target list.
         foreach (var target in items.OfType<PipelineTargetItem>())
-            SourceFilterItem.RemoveFromFolders(target, Instance.ProjectModeSettings.VirtualFolders);
+            SourceFilterItem.RemoveFromFolders(target, Project.ProjectModeSettings.VirtualFolders);
 
-        Instance.RecomputePublicTargetLists();
-        Instance.RefreshProject(false);
+        Project.RecomputePublicTargetLists();
+        Project.RefreshProject(false);
 
         // First() throws when no pipeline target was dropped, so the null check after it never
         // applies; GetDropEffect only allows drops made entirely of targets.
         var firstTarget = items.OfType<PipelineTargetItem>().First();
         if (firstTarget != null)
-            Instance.ActivateFile(firstTarget.Location, false);
+            Project.ActivateFile(firstTarget.Location, false);
     }
 
     public class BrowseObject
     {
         readonly CMakeProjectItem _Item;
 
-        public string FullPath => _Item.Instance.SolutionRoot;
-        public CompilerOption StartupTarget => _Item.Instance.StartupTarget;
+        public string FullPath => _Item.Project.SolutionRoot;
+        public CompilerOption StartupTarget => _Item.Project.StartupTarget;
 
         public BrowseObject(CMakeProjectItem rootCodeModelItem)
         {
@@ -154,7 +154,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
     /// Handles root commands without a node of its own; it is rebuilt each time a model is accepted
     /// so it always acts on the current instance.
     /// </summary>
-    class CMakeCommandHandler : ProjectItemNode2
+    class CMakeCommandHandler : CMakeItemCommands
     {
         public CMakeCommandHandler(CMakeProject instance) : base(instance, default(ItemLocation))
         {
@@ -169,37 +169,37 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                 switch (command)
                 {
                     case CommandId.Reconfigure:
-                        CurrentInstance.Reconfigure(false);
+                        project.Reconfigure(false);
                         break;
                     case CommandId.ReconfigureClean:
-                        CurrentInstance.Reconfigure(true);
+                        project.Reconfigure(true);
                         break;
                     case CommandId.StartDebugging:
-                        CurrentInstance.StartDebugging();
+                        project.StartDebugging();
                         break;
                     case CommandId.BuildAll:
                         // BuildAll asks for a Rebuild with a null target, which is how the whole
                         // project is selected.
-                        CurrentInstance.RaiseBuildEvent(null, BuildKind.Rebuild, true, false);
+                        project.RaiseBuildEvent(null, BuildKind.Rebuild, true, false);
                         break;
                     case CommandId.CloseProject:
-                        CurrentInstance.Dispose2();
+                        project.Dispose2();
                         break;
                     case CommandId.NewVirtualFolder:
-                        CurrentInstance.ProjectModeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder{Name = "New Virtual Folder"});
-                        CurrentInstance.RecomputePublicTargetLists();
-                        CurrentInstance.RefreshProject(false);
-                        CurrentInstance.ActivateFile(new ItemLocation("vfolder://New Virtual Folder"), true);
+                        project.ProjectModeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder{Name = "New Virtual Folder"});
+                        project.RecomputePublicTargetLists();
+                        project.RefreshProject(false);
+                        project.ActivateFile(new ItemLocation("vfolder://New Virtual Folder"), true);
                         break;
                     case CommandId.Refresh:
-                        CurrentInstance.TargetModel.Reload(null);
+                        project.TargetModel.Reload(null);
                         break;
                     case CommandId.AddReference:
                     case CommandId.AddSubdirectory:
-                        CurrentInstance.AddCMakeDirectoryReference(command);
+                        project.AddCMakeDirectoryReference(command);
                         break;
                     case CommandId.AddDebugOnlyTarget:
-                        CurrentInstance.AddDebugOnlyTarget();
+                        project.AddDebugOnlyTarget();
                         break;
                 }
             }
@@ -208,7 +208,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
             // the base handler.
             if (arg is BuildConfig config && config == BuildConfig.Default)
             {
-                CurrentInstance.RetryPendingSave();
+                project.RetryPendingSave();
                 return;
             }
 
@@ -224,11 +224,11 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                     case CommandId.StartDebugging:
                         // Reconfigure and debugging are allowed in any mode except None, while
                         // Close is allowed only in None; the two sets never overlap.
-                        return CurrentInstance.BuildState.Mode != BuildMode.None;
+                        return project.BuildState.Mode != BuildMode.None;
                     case CommandId.ReconfigureClean:
-                        return CurrentInstance.BuildState.Mode == BuildMode.Rebuilding;
+                        return project.BuildState.Mode == BuildMode.Rebuilding;
                     case CommandId.CloseProject:
-                        return CurrentInstance.BuildState.Mode == BuildMode.None;
+                        return project.BuildState.Mode == BuildMode.None;
                     case CommandId.NewVirtualFolder:
                     case CommandId.Refresh:
                     case CommandId.AddReference:
@@ -236,7 +236,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                     case CommandId.AddDebugOnlyTarget:
                         return true;
                     case CommandId.BuildAll:
-                        return CurrentInstance.BuildState.Mode == BuildMode.Ready;
+                        return project.BuildState.Mode == BuildMode.Ready;
                     default:
                         return base.QueryCommandState(arg);
                 }

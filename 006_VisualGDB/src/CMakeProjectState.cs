@@ -61,7 +61,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 			_Folder.ParentFolder.ChildFolders.Remove(_Folder);
 		}
 
-		Project.SaveSettings();
+		Project.RequestConfigurationFileUpdate();
 		Project.RefreshProject(false);
 	}
 
@@ -70,7 +70,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 		// Only the name is stored in settings, so the location is rebuilt from the new full path.
 		Caption = _Folder.Folder.Name = newName;
 		Location = new ItemLocation(_Folder.FullPath);
-		Project.SaveSettings();
+		Project.RequestConfigurationFileUpdate();
 	}
 
 	public void OnRenamed(string newName)
@@ -100,7 +100,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 				_Folder.Folder.Contents.Add(target.Target.IDForVirtualFolders);
 		}
 
-		Project.SaveSettings();
+		Project.RequestConfigurationFileUpdate();
 		Project.RefreshProject(false);
 
 		// First() throws on an empty sequence rather than returning null, so this relies on the
@@ -161,7 +161,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 		public IEnumerable<BuildTarget> Children => ChildFolders.Cast<BuildTarget>().Concat(ChildTargets);
 	}
 
-	private class NewFolderNode : ProjectItemNode2
+	private class NewFolderNode : CMakeItemCommands
 	{
 		readonly SourceFilterItem _Filter;
 
@@ -193,9 +193,9 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 				// path.
 				_Filter._Folder.Folder.Subfolders.Add(folder);
 				_Filter._Folder.ChildFolders.Add(node);
-				Project.SaveSettings();
-				Project.RefreshProject(false);
-				Project.ActivateFile(new ItemLocation(node.FullPath), true);
+				project.RequestConfigurationFileUpdate();
+				project.RefreshProject(false);
+				project.ActivateFile(new ItemLocation(node.FullPath), true);
 				return;
 			}
 
@@ -204,12 +204,12 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 	}
 }
 
-internal class ProjectItemNode2 : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, ICommandTarget
+internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, ICommandTarget
 {
 	readonly ItemLocation _Location;
 	HashSet<string> _UsedNames;
 
-	public ProjectItemNode2(CMakeProject project, ItemLocation location) : base(project)
+	public CMakeItemCommands(CMakeProject project, ItemLocation location) : base(project)
 	{
 		_Location = location;
 	}
@@ -222,9 +222,9 @@ internal class ProjectItemNode2 : ProjectItemCallbacks<CMakeProject>, CommandHan
 		{
 			// With no source mirror the path is resolved to a local one for the dialog and mapped
 			// back to the target path once the user picks a location.
-			string directory = _Location.Path ?? Project.RootLocation.Path;
-			if (Project.SourceMirror == null)
-				directory = Project.ResolvePath(directory).LocalPath;
+			string directory = _Location.Path ?? project.RootLocation.Path;
+			if (project.SourceMirror == null)
+				directory = project.ResolvePath(directory).LocalPath;
 
 			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(new AddNewProjectItemWindow.Item[]
 			{
@@ -252,11 +252,11 @@ internal class ProjectItemNode2 : ProjectItemCallbacks<CMakeProject>, CommandHan
 			}, directory, this);
 
 			string location = result.Location;
-			if (Project.SourceMirror == null)
-				location = Project.MapLocalPathToTarget(location);
+			if (project.SourceMirror == null)
+				location = project.MapLocalPathToTarget(location);
 
 			ItemTemplate template = (ItemTemplate)result.Item.Tag;
-			Project.SourceEditor.CreateTarget(Project.ResolvePath(location), result.FinalName, template.CMakeCommand, template.SourceText);
+			project.SourceEditor.CreateTarget(project.ResolvePath(location), result.FinalName, template.CMakeCommand, template.SourceText);
 		}
 	}
 
@@ -266,7 +266,7 @@ internal class ProjectItemNode2 : ProjectItemCallbacks<CMakeProject>, CommandHan
 		if (_UsedNames == null)
 		{
 			_UsedNames = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
-			foreach (PipelineTargetItem target in Project.Targets)
+			foreach (PipelineTargetItem target in project.Targets)
 			{
 				string name = PathHelper.NormalizeName(target.DisplayName);
 				_UsedNames.Add(name);

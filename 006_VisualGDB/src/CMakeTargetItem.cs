@@ -74,7 +74,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 				break;
 			case TypeStaticLibrary:
 			case TypeObjectLibrary:
-				if (ProjectBase.IsUnitTestTarget(target))
+				if (ProjectBase.IsTestFramework(target))
 					Metadata = ProjectHost.ImageIndex.UnitTest;
 				else
 					Metadata = ProjectHost.ImageIndex.File_StaticLibrary;
@@ -139,7 +139,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		base.Toolchain = cmds;
 
 		string customTestFrameworkName = null;
-		if (ProjectBase.IsUnitTestTarget(target) && Project.TestFramework != null)
+		if (ProjectBase.IsTestFramework(target) && Project.TestFramework != null)
 			customTestFrameworkName = ExtensionsJoin.JoinPrefixed(Project.TestFramework, target.Info.name, "TEST_FRAMEWORK_NAME");
 
 		if (customTestFrameworkName != null)

@@ -69,7 +69,7 @@ internal class TargetGroupNode : SourceFolderNode2<CMakeProject, CMakeIcons.Imag
         // handlers are cleared.
         if (itemEvent.g.FirstOrDefault(i => i is Message.Reply.CodeModel.Target) != null)
         {
-            var node = new ProjectItemNode2(s, z);
+            var node = new CMakeItemCommands(s, z);
             r_2 = node;
             q_2 = node;
             return;

@@ -32,7 +32,7 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
         if (input.Key != reference?.Key)
             return false;
 
-        if (ProjectBase.z5(input.To))
+        if (ProjectBase.IsTestFramework(input.To))
         {
             Metadata = ProjectHost.ImageIndex.UnitTest;
             var testInfo = Project.t2;
