@@ -74,7 +74,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 				break;
 			case TypeStaticLibrary:
 			case TypeObjectLibrary:
-				if (ProjectBase.IsUnitTestTarget(target))
+				if (ProjectBase.IsTestFramework(target))
 					Metadata = ProjectHost.ImageIndex.UnitTest;
 				else
 					Metadata = ProjectHost.ImageIndex.File_StaticLibrary;
@@ -139,7 +139,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		base.Toolchain = cmds;
 
 		string customTestFrameworkName = null;
-		if (ProjectBase.IsUnitTestTarget(target) && Project.TestFramework != null)
+		if (ProjectBase.IsTestFramework(target) && Project.TestFramework != null)
 			customTestFrameworkName = ExtensionsJoin.JoinPrefixed(Project.TestFramework, target.Info.name, "TEST_FRAMEWORK_NAME");
 
 		if (customTestFrameworkName != null)
@@ -429,8 +429,8 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 	{
 		if (Target2?.DebugTarget != null)
 		{
-			var curform = Project.ProjectModeSettings;
-			var curArray = Project.ProjectModeSettings.DebugOnlyTargets;
+			var curform = Project.BuildSettings;
+			var curArray = Project.BuildSettings.DebugOnlyTargets;
 			// Removing a debug-only target means dropping its path from the saved list, not
 			// editing CMake files; the early return skips RemoveTarget.
 			curform.DebugOnlyTargets = curArray?.Where(s => s.Path != Target2.DebugTarget.Path).ToArray();
