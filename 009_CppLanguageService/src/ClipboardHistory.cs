@@ -192,7 +192,7 @@ class ClipboardHistory
             return;
         // Prefers restoring the full OLE data object and falls back to plain text when none was
         // stored or setting it fails.
-        if (entry.Data == null || ErrorHandler.Failed(OleSetClipboard(entry.Data)))
+        if (entry.Data == null || Microsoft.VisualStudio.ErrorHandler.Failed(OleSetClipboard(entry.Data)))
             ClipboardHelper.SetText(IntPtr.Zero, entry.Text);
         // Moves the pasted entry to the end so it becomes the newest.
         _entries.Remove(entry);

@@ -357,14 +357,14 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 		try
 		{
 			int caretLine, caretColumn;
-			ErrorHandler.ThrowOnFailure(view.GetCaretPos(out caretLine, out caretColumn));
-			TextSpan span = GetWordSpan(view, caretLine, caretColumn);
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetCaretPos(out caretLine, out caretColumn));
+			Microsoft.VisualStudio.TextManager.Interop.TextSpan span = GetWordSpan(view, caretLine, caretColumn);
 
 			string typedText;
 			if (span.iStartLine == span.iEndLine && span.iStartIndex == span.iEndIndex)
 				typedText = "";
 			else
-				ErrorHandler.ThrowOnFailure(view.GetTextStream(span.iStartLine, span.iStartIndex, span.iEndLine, span.iEndIndex, out typedText));
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetTextStream(span.iStartLine, span.iStartIndex, span.iEndLine, span.iEndIndex, out typedText));
 
 			Services.CodeCompletionLog.Info2(string.Format("Initial filter for ({0},{1})-({2},{3}): '{4}' ({5} characters)", span.iStartLine, span.iStartIndex, span.iEndLine, span.iEndIndex, typedText, typedText?.Length));
 			result = Search(new SearchResult.SearchOptions(typedText, preferences.FilterByName, preferences.HideInaccessibleEntries, preferences.PrioritizeNonInherited, preferences.PrioritizeTypeMatch, FilterFlags));
@@ -410,37 +410,37 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 		}
 	}
 
-	public static TextSpan GetWordSpan(IVsTextView view, int utcChangeStartLine = -1, int utcChangeStartIndex = -1)
+	public static Microsoft.VisualStudio.TextManager.Interop.TextSpan GetWordSpan(IVsTextView view, int utcChangeStartLine = -1, int utcChangeStartIndex = -1)
 	{
 		if (utcChangeStartLine == -1 || utcChangeStartIndex == -1)
-			ErrorHandler.ThrowOnFailure(view.GetCaretPos(out utcChangeStartLine, out utcChangeStartIndex));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetCaretPos(out utcChangeStartLine, out utcChangeStartIndex));
 
-		TextSpan[] wordTextSpanContainer = new TextSpan[1];
+		Microsoft.VisualStudio.TextManager.Interop.TextSpan[] wordTextSpanContainer = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
 		// The word extent is accepted only if it reaches the caret and ends on the caret line;
 		// otherwise the span is rebuilt by scanning identifier chars on the line.
-		if (ErrorHandler.Succeeded(view.GetWordExtent(utcChangeStartLine, utcChangeStartIndex, 1, wordTextSpanContainer))
+		if (Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetWordExtent(utcChangeStartLine, utcChangeStartIndex, 1, wordTextSpanContainer))
 				&& wordTextSpanContainer[0].iEndIndex >= utcChangeStartIndex && wordTextSpanContainer[0].iEndLine == utcChangeStartLine)
 			return wordTextSpanContainer[0];
 
 		// At column 0 an empty span is returned, with no buffer read needed.
 		if (utcChangeStartIndex == 0)
-			return new TextSpan { iStartLine = utcChangeStartLine, iEndLine = utcChangeStartLine };
+			return new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = utcChangeStartLine, iEndLine = utcChangeStartLine };
 
 		IVsTextLines buffer;
-		ErrorHandler.ThrowOnFailure(view.GetBuffer(out buffer));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetBuffer(out buffer));
 
 		int lineLength;
-		ErrorHandler.ThrowOnFailure(buffer.GetLengthOfLine(utcChangeStartLine, out lineLength));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(buffer.GetLengthOfLine(utcChangeStartLine, out lineLength));
 
 		string bufferText;
-		ErrorHandler.ThrowOnFailure(view.GetTextStream(utcChangeStartLine, 0, utcChangeStartLine, lineLength, out bufferText));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetTextStream(utcChangeStartLine, 0, utcChangeStartLine, lineLength, out bufferText));
 		if (bufferText == null)
 			throw new Exception("GetTextStream() returned an empty result");
 
 		if (bufferText.Length < utcChangeStartIndex)
 			utcChangeStartIndex = bufferText.Length;	// happens when trailing spaces are stripped (e.g. when running autoformat)
 
-		TextSpan suggestionSpan = new TextSpan { iStartLine = utcChangeStartLine, iEndLine = utcChangeStartLine, iStartIndex = utcChangeStartIndex, iEndIndex = utcChangeStartIndex };
+		Microsoft.VisualStudio.TextManager.Interop.TextSpan suggestionSpan = new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = utcChangeStartLine, iEndLine = utcChangeStartLine, iStartIndex = utcChangeStartIndex, iEndIndex = utcChangeStartIndex };
 		// Expands both ways from the caret, so a caret in the middle of a word covers the whole
 		// word.
 		while (suggestionSpan.iStartIndex > 0 && CharClassifier.IsIdentifierChar(bufferText[suggestionSpan.iStartIndex - 1]))
@@ -454,11 +454,11 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 
 	public SourceCoordinates ReplaceCurrentWord(IVsTextView view, string str, bool onlyBeforeCaret = false, bool moveCaret = false)
 	{
-		TextSpan span = GetWordSpan(view);
+		Microsoft.VisualStudio.TextManager.Interop.TextSpan span = GetWordSpan(view);
 		int caretLine, caretColumn;
 		// With onlyBeforeCaret, the text after the caret survives; the span is cut at the caret
 		// only when the caret is on the word's line and before its end.
-		if (onlyBeforeCaret && ErrorHandler.Succeeded(view.GetCaretPos(out caretLine, out caretColumn))
+		if (onlyBeforeCaret && Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out caretLine, out caretColumn))
 			&& caretLine == span.iStartLine && caretLine == span.iEndLine && caretColumn < span.iEndIndex)
 		{
 			span.iEndIndex = caretColumn;
@@ -470,19 +470,19 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 		if (TreatOnCommitAsEditingHandler)
 		{
 			IVsTextLines buffer;
-			if (ErrorHandler.Succeeded(view.GetBuffer(out buffer)))
+			if (Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetBuffer(out buffer)))
 			{
 				IntPtr bstr = Marshal.StringToBSTR(str);
-				TextSpan[] pNewTextSpan = new TextSpan[1];
+				Microsoft.VisualStudio.TextManager.Interop.TextSpan[] pNewTextSpan = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
 				int hr = buffer.ReplaceLines(span.iStartLine, span.iStartIndex, span.iEndLine, span.iEndIndex, bstr, str.Length, pNewTextSpan);
 				// The BSTR is freed before ThrowOnFailure so a failed HRESULT cannot leak it.
 				Marshal.FreeBSTR(bstr);
 
-				ErrorHandler.ThrowOnFailure(hr);
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(hr);
 			}
 		}
 		else
-			ErrorHandler.ThrowOnFailure(view.ReplaceTextOnLine(span.iStartLine, span.iStartIndex, span.iEndIndex- span.iStartIndex, str, str.Length));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.ReplaceTextOnLine(span.iStartLine, span.iStartIndex, span.iEndIndex- span.iStartIndex, str, str.Length));
 
 		// The caret goes to the end of the inserted text, including any added space.
 		SourceCoordinates pos = new SourceCoordinates(span.iStartLine, span.iStartIndex + str.Length);
@@ -504,14 +504,14 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 		{
 			IVsTextLines buffer;
 			int caretLine, caretIndex;
-			if (ErrorHandler.Succeeded(view.GetBuffer(out buffer)) && ErrorHandler.Succeeded(view.GetCaretPos(out caretLine, out caretIndex)))
+			if (Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetBuffer(out buffer)) && Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out caretLine, out caretIndex)))
 			{
 				IntPtr bstr = Marshal.StringToBSTR( new string(ch, 1));
-				TextSpan[] pNewTextSpan = new TextSpan[1];
+				Microsoft.VisualStudio.TextManager.Interop.TextSpan[] pNewTextSpan = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
 				int hr = buffer.ReplaceLines(caretLine, caretIndex, caretLine, caretIndex, bstr, 1, pNewTextSpan);
 				Marshal.FreeBSTR(bstr);
 
-				ErrorHandler.ThrowOnFailure(hr);
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(hr);
 			}
 		}
 		else
@@ -744,7 +744,7 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 		public CommandFilter(IVsTextView view)
 		{
 			_view = view;
-			ErrorHandler.ThrowOnFailure(view.AddCommandFilter(this, out _next));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.AddCommandFilter(this, out _next));
 		}
 
 		public int Exec(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
@@ -766,7 +766,7 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 			// A second Dispose does nothing, since _next is cleared after removal.
 			if (_next != null)
 			{
-				ErrorHandler.ThrowOnFailure(_view.RemoveCommandFilter(this));
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(_view.RemoveCommandFilter(this));
 				_next = null;
 			}
 		}

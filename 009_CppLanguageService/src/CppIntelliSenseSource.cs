@@ -101,7 +101,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 						});
 					if (line != null) {
 						IVsTextLines blinetext;
-						if (ErrorHandler.Succeeded(state.TextView.GetBuffer(out blinetext)) && blinetext != null) {
+						if (Microsoft.VisualStudio.ErrorHandler.Succeeded(state.TextView.GetBuffer(out blinetext)) && blinetext != null) {
 							blinetext.GetLineText(state.ChangeNumber, 0, state.ChangeNumber, state.LineNumber, out line);
 							if (line != null)
 								line = line.TrimEnd('\0');
@@ -261,7 +261,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 					string method = null;
 					// The token text is read only when a token was found; a failed read leaves
 					// method null.
-					if (suffix.Line != 0 && ErrorHandler.Failed(state.TextView.GetTextStream(state.ChangeNumber, suffix.Start, state.ChangeNumber, suffix.Length + 1, out method)))
+					if (suffix.Line != 0 && Microsoft.VisualStudio.ErrorHandler.Failed(state.TextView.GetTextStream(state.ChangeNumber, suffix.Start, state.ChangeNumber, suffix.Length + 1, out method)))
 						method = null;
 
 					CodeCompletionMode opts = CodeCompletionMode.Navigation;
@@ -288,7 +288,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 				c = r.GetToken(co.Line, co.CharOffset);
 			if (c.Line == 0)
 				return null;
-			TextSpan[] tips = new TextSpan[] { new TextSpan { iStartLine = co.Line, iEndLine = co.Line, iStartIndex = c.Start, iEndIndex = c.Length } };
+			Microsoft.VisualStudio.TextManager.Interop.TextSpan[] tips = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[] { new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = co.Line, iEndLine = co.Line, iStartIndex = c.Start, iEndIndex = c.Length } };
 			QuickInfo.Content tip = null;
 			CodeJumpsManager.SearchRequest tooltipSymbol = default(CodeJumpsManager.SearchRequest);
 			if (!m_Service.IsDebugging) {
@@ -323,9 +323,9 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		e2.GetBuffer(out IVsTextLines);
 		if (IVsTextLines == null)
 			throw new Exception("Cannot get IVsTextLines for current document");
-		ErrorHandler.ThrowOnFailure(IVsTextLines.GetLengthOfLine(nLine, out int iLength));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(IVsTextLines.GetLengthOfLine(nLine, out int iLength));
 		string text;
-		ErrorHandler.ThrowOnFailure(e2.GetTextStream(nLine, 0, nLine, iLength, out text));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(e2.GetTextStream(nLine, 0, nLine, iLength, out text));
 		if (nCol < 0 || nCol >= text.Length)
 			throw new Exception("Invalid coordinates in source file");
 		// The argument is bracketed by the nearest '<' or '"' at or before the column and the
@@ -495,10 +495,10 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		ProjectJalsaVioBackend.ImmediateCompletionPoint context = null;
 		if (a.IsIncremental && a.Document != null) {
 			string methodOpen;
-			ErrorHandler.ThrowOnFailure(a.TextView.GetTextStream(a.ChangeNumber, 0, a.ChangeNumber, a.LineNumber, out methodOpen));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(a.TextView.GetTextStream(a.ChangeNumber, 0, a.ChangeNumber, a.LineNumber, out methodOpen));
 			if (methodOpen == null) {
 				IVsTextLines bb;
-                if (ErrorHandler.Succeeded(a.TextView.GetBuffer(out bb)) && bb != null) {
+                if (Microsoft.VisualStudio.ErrorHandler.Succeeded(a.TextView.GetBuffer(out bb)) && bb != null) {
                     bb.GetLineText(a.ChangeNumber, 0, a.ChangeNumber, a.LineNumber, out methodOpen);
                     if (methodOpen != null) {
                         methodOpen = methodOpen.TrimEnd('\0');
@@ -728,10 +728,10 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 										LineMarker.AdjustOffsets(f1.PendingEdits, offsets);
 									for (int i = 0; i < allMatches.Count; i++) {
 										int l, cc;
-										if (ErrorHandler.Failed(a.TextView.GetLineAndColumn(offsets[i], out l, out cc)))
+										if (Microsoft.VisualStudio.ErrorHandler.Failed(a.TextView.GetLineAndColumn(offsets[i], out l, out cc)))
 											continue;
-										TextSpan[] ws = new TextSpan[1];
-										if (ErrorHandler.Failed(a.TextView.GetWordExtent(l, cc, 0u, ws)))
+										Microsoft.VisualStudio.TextManager.Interop.TextSpan[] ws = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
+										if (Microsoft.VisualStudio.ErrorHandler.Failed(a.TextView.GetWordExtent(l, cc, 0u, ws)))
 											continue;
 										ranges.Add(new TextRange { StartLine = ws[0].iStartLine, EndLine = ws[0].iStartIndex, StartColumn = ws[0].iEndLine, EndColumn = ws[0].iEndIndex });
 									}
@@ -820,7 +820,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		// and everything between them is identifier characters.
 		if (l == a.ChangeNumber && i > a.LineNumber) {
 			string t;
-			ErrorHandler.ThrowOnFailure(a.TextView.GetTextStream(l, a.LineNumber, l, i, out t));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(a.TextView.GetTextStream(l, a.LineNumber, l, i, out t));
 			t = t.TrimStart(' ', '\t');
 			bool hasText = false;
 			foreach (char ch in t)
@@ -842,7 +842,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 
 	static private LanguageServiceProviders.ICompletionSourceProvider BuildIncludeList(IParseContext a, SourceFileSession b) {
 		string fileName;
-		ErrorHandler.ThrowOnFailure(a.TextView.GetTextStream(a.ChangeNumber, 0, a.ChangeNumber, a.LineNumber, out fileName));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(a.TextView.GetTextStream(a.ChangeNumber, 0, a.ChangeNumber, a.LineNumber, out fileName));
 		// Example: for "#include <sys/ty", lastBrace is 9, subdir becomes "sys" and offsetLength
 		// is 10+4 = 14, so completion replaces only "ty".
 		int lastBrace = fileName.LastIndexOfAny(new char[] { '<', '"' });
@@ -1065,26 +1065,26 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 				else
 					name += " ";
 			}
-			TextSpan ts = CompletionListBase.GetWordSpan(a, -1, -1);
+			Microsoft.VisualStudio.TextManager.Interop.TextSpan ts = CompletionListBase.GetWordSpan(a, -1, -1);
 			SourceCoordinates at;
 			// An empty word span means the caret is right after '#', so the replaced range is
 			// widened back to that '#'.
 			if (ts.iStartIndex == ts.iEndIndex) {
 				string line;
-				ErrorHandler.ThrowOnFailure(a.GetTextStream(ts.iStartLine, 0, ts.iStartLine, ts.iStartIndex, out line));
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(a.GetTextStream(ts.iStartLine, 0, ts.iStartLine, ts.iStartIndex, out line));
 				int hash = line.LastIndexOf('#');
 				if (hash != -1)
 					ts.iStartIndex = hash;
 			}
 			else {
 				string l2;
-				ErrorHandler.ThrowOnFailure(a.GetTextStream(ts.iStartLine, ts.iStartIndex, ts.iStartLine, ts.iEndIndex, out l2));
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(a.GetTextStream(ts.iStartLine, ts.iStartIndex, ts.iStartLine, ts.iEndIndex, out l2));
 				// When the typed word lacks the leading '#', it already stands before the word, so
 				// it is removed from the inserted name to avoid doubling it.
 				if (l2 != null && !l2.StartsWith("#"))
 					name = name.TrimStart('#');
 			}
-			ErrorHandler.ThrowOnFailure(a.ReplaceTextOnLine(ts.iStartLine, ts.iStartIndex, ts.iEndIndex - ts.iStartIndex, name, name.Length));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(a.ReplaceTextOnLine(ts.iStartLine, ts.iStartIndex, ts.iEndIndex - ts.iStartIndex, name, name.Length));
 			at = new SourceCoordinates(ts.iStartLine, ts.iStartIndex + name.Length);
 			a.SetCaretPos(at.Line, at.CharOffset);
 			b = true;
@@ -1092,7 +1092,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 				VsExpansion d3 = (f as SnippetItem).Expansion;
 				if (d3.path != null)
 					if (g == '\t' || g == '\r') {
-						m_Buffer.SetSpanTag(d3, new TextSpan { iStartLine = at.Line, iEndLine = at.Line, iStartIndex = 0, iEndIndex = at.CharOffset });
+						m_Buffer.SetSpanTag(d3, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = at.Line, iEndLine = at.Line, iStartIndex = 0, iEndIndex = at.CharOffset });
 						if (!Backend.ServiceObject.Settings.CodeCompletion.RequireExtraTabForSnippets)
 							e.CommitOnTab(a);
 					}
@@ -1186,11 +1186,11 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 				NavigationHandler.PopupLocation move = null;
 				try {
 					POINT[] pt = new POINT[1];
-					ErrorHandler.ThrowOnFailure(e.GetPointOfLineColumn(c, a, pt));
+					Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(e.GetPointOfLineColumn(c, a, pt));
 					Point screenPoint = new Point(pt[0].x, pt[0].y);
                     string logMessage = "GoTo popup location: ";
                     // The popup is placed on the line below the word when that line exists.
-                    if (ErrorHandler.Succeeded(e.GetPointOfLineColumn(c + 1, 0, pt)))
+                    if (Microsoft.VisualStudio.ErrorHandler.Succeeded(e.GetPointOfLineColumn(c + 1, 0, pt)))
                     {
                         logMessage += string.Format("text:({0}, {1})[+1] => wnd:({2}, {3})", c, a, screenPoint.X, screenPoint.Y);
                         screenPoint = new Point(screenPoint.X, pt[0].y);
@@ -1201,8 +1201,8 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
                     SmartSuggestionListForm.ClientToScreen(e.GetWindowHandle(), ref screenPoint);
                     m_Session.ServiceObject.LogEvent(logMessage + string.Format(" => screen:({0}, {1})", screenPoint.X, screenPoint.Y));
                     string id = null;
-					TextSpan[] ts = new TextSpan[1];
-					if (ErrorHandler.Succeeded(e.GetWordExtent(c, a, 0u, ts)))
+					Microsoft.VisualStudio.TextManager.Interop.TextSpan[] ts = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
+					if (Microsoft.VisualStudio.ErrorHandler.Succeeded(e.GetWordExtent(c, a, 0u, ts)))
 						e.GetTextStream(ts[0].iStartLine, ts[0].iStartIndex, ts[0].iEndLine, ts[0].iEndIndex, out id);
 					move = new NavigationHandler.PopupLocation { WordText = id, PopupPosition = screenPoint };
 				}

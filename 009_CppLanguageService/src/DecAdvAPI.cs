@@ -948,7 +948,7 @@ internal abstract class CreateFromUsageAction : IHierarchyNode
 				return 0;
 
 			int result;
-			ErrorHandler.ThrowOnFailure(lines.GetPositionOfLineIndex(loc.Line, loc.CharOffset, out result));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(lines.GetPositionOfLineIndex(loc.Line, loc.CharOffset, out result));
 			return result;
 		}
 

@@ -101,7 +101,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 
 			int offset;
 			int foundOffset;
-			ErrorHandler.ThrowOnFailure(textView.GetNearestPosition(cursorPosition.Line, cursorPosition.CharOffset, out offset, out foundOffset));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(textView.GetNearestPosition(cursorPosition.Line, cursorPosition.CharOffset, out offset, out foundOffset));
 
 			// The view position is converted to a file offset before matching it against
 			// parse-tree implementation sites.
@@ -234,7 +234,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 			}
 
 			int lineToInsertAt, colToInsertAt;
-			ErrorHandler.ThrowOnFailure(textView.GetLineAndColumn(baseIndentationEnd, out lineToInsertAt, out colToInsertAt));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(textView.GetLineAndColumn(baseIndentationEnd, out lineToInsertAt, out colToInsertAt));
 			// Lines are inserted at the first non-blank character of the closing brace's line,
 			// pushing the brace down below them.
 			TextBufferUtilities.InsertLinesIntoView(service.ServiceObject, service.FilePath, lineToInsertAt, code.ToArray(), colToInsertAt);

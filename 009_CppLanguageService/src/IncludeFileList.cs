@@ -334,13 +334,13 @@
 
 				var e = m_Matching[index];
 				IVsTextLines buff;
-				ErrorHandler.ThrowOnFailure(vTextView.GetBuffer(out buff));
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(vTextView.GetBuffer(out buff));
 				int l, c;
-				ErrorHandler.ThrowOnFailure(vTextView.GetCaretPos(out l, out c));
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(vTextView.GetCaretPos(out l, out c));
 				int n;
-				ErrorHandler.ThrowOnFailure(buff.GetLengthOfLine(l, out n));
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(buff.GetLengthOfLine(l, out n));
 				string txt;
-				ErrorHandler.ThrowOnFailure(vTextView.GetTextStream(l, 0, l, n, out txt));
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(vTextView.GetTextStream(l, 0, l, n, out txt));
 
 				// Finds the start of the path segment under the caret. The search starts at c - 1,
 				// so it includes the character just before the caret.
@@ -360,7 +360,7 @@
 				else
 					addSlash = txt[end] == '/' || txt[end] == '\\';
 
-				ErrorHandler.ThrowOnFailure(vTextView.ReplaceTextOnLine(l, start, end - start, e.DisplayName, e.DisplayName.Length));
+				Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(vTextView.ReplaceTextOnLine(l, start, end - start, e.DisplayName, e.DisplayName.Length));
 				if (e.IsFolder)
 					{
 					switch (ch)

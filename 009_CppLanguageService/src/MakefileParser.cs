@@ -240,7 +240,7 @@ public class MakefileParser : IParserProvider
                     {
                         defBlock = new LanguageServiceProviders.MarkerEntry
                         {
-                            Span = new TextSpan
+                            Span = new Microsoft.VisualStudio.TextManager.Interop.TextSpan
                             {
                                 iStartIndex = 0, iStartLine = fromLine,
                                 iEndIndex = lines[i].TrimEnd().Length, iEndLine = i
@@ -289,7 +289,7 @@ public class MakefileParser : IParserProvider
                         MakefileDocument.RuleLine vLine = new MakefileDocument.RuleLine(text, fromLine, i);
                         simpleComment = new LanguageServiceProviders.MarkerEntry
                         {
-                            Span = new TextSpan
+                            Span = new Microsoft.VisualStudio.TextManager.Interop.TextSpan
                             {
                                 iStartIndex = vLine.Indent.Length + vLine.Target.Length + 1,
                                 iStartLine = fromLine,

@@ -222,7 +222,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
             //If we failed to select a specific function, try moving the cursor to the first non-indentation character on the line
             //E.g. if the user just created a new function on a new line at the scope level, the enclosing namespace under which the new function will be (once the user enters it) will be shown.
             int alternativeAbsoluteOffset = -1;
-            if (ErrorHandler.Succeeded(pView.GetTextStream(coords.Line, 0, coords.Line, coords.CharOffset, out var pText)) && pText != null)
+            if (Microsoft.VisualStudio.ErrorHandler.Succeeded(pView.GetTextStream(coords.Line, 0, coords.Line, coords.CharOffset, out var pText)) && pText != null)
             {
                 var semi = pText.IndexOf(';');
                 // Retry only when the text before the caret holds a semicolon followed by nothing

@@ -1698,7 +1698,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             IVsTextLines lines = document.Value.TextLines;
             // The whole buffer is read from line 0 to the end of the last line. If reading the
             // text fails after the counts succeed, the text stays null.
-            if (ErrorHandler.Succeeded(lines.GetLineCount(out int lineCount)) && ErrorHandler.Succeeded(lines.GetLengthOfLine(lineCount - 1, out int lastLineLength)) && !ErrorHandler.Succeeded(lines.GetLineText(0, 0, lineCount - 1, lastLineLength, out text)))
+            if (Microsoft.VisualStudio.ErrorHandler.Succeeded(lines.GetLineCount(out int lineCount)) && Microsoft.VisualStudio.ErrorHandler.Succeeded(lines.GetLengthOfLine(lineCount - 1, out int lastLineLength)) && !Microsoft.VisualStudio.ErrorHandler.Succeeded(lines.GetLineText(0, 0, lineCount - 1, lastLineLength, out text)))
             {
                 text = null;
             }

@@ -127,7 +127,7 @@ internal class ReferenceSet
 			{
 				throw new Exception("Cannot get source object for " + entry.Key);
 			}
-			List<KeyValuePair<TextSpan, string>> edits = new List<KeyValuePair<TextSpan, string>>();
+			List<KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>> edits = new List<KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>>();
 			// The list is sorted by offset, so equal offsets sit next to each other and lastIndex
 			// can skip repeats. All the edits for a file are then applied in a single call.
 			entry.Value.Sort((ReferenceLocation x, ReferenceLocation y) => x.Index.CompareTo(y.Index));
@@ -137,7 +137,7 @@ internal class ReferenceSet
 				if (location.Included && !location.Mismatched && location.Index != lastIndex)
 				{
 					lastIndex = location.Index;
-					edits.Add(new KeyValuePair<TextSpan, string>(new TextSpan { iStartLine = location.Mapping.a, iEndLine = location.Mapping.a, iStartIndex = location.Mapping.f, iEndIndex = location.Mapping.f + location.Mapping.e }, newName));
+					edits.Add(new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = location.Mapping.a, iEndLine = location.Mapping.a, iStartIndex = location.Mapping.f, iEndIndex = location.Mapping.f + location.Mapping.e }, newName));
 				}
 			}
 			buffer.ApplySpanEdits(edits, view, default(SourceRange?));

@@ -172,7 +172,7 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 			throw new Exception("Cannot fetch contents for " + file);
 		}
 		IVsTextLines ppBuffer = default(IVsTextLines);
-		if (ErrorHandler.Failed(view.GetBuffer(out ppBuffer)) || ppBuffer == null)
+		if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetBuffer(out ppBuffer)) || ppBuffer == null)
 		{
 			throw new Exception("Cannot get IVsTextLines for refactoring view");
 		}
@@ -192,7 +192,7 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 				// Markers are created while the text still shows the old names, because each span
 				// is Mapping.e characters long from column Mapping.f. Marker type 34 is the
 				// inactive style, and SetActiveMarker switches one marker to 33.
-				if (ErrorHandler.Succeeded(ppBuffer.CreateLineMarker(34, item.Mapping.a, item.Mapping.f, item.Mapping.a, item.Mapping.f + item.Mapping.e, this, array)) && array[0] != null)
+				if (Microsoft.VisualStudio.ErrorHandler.Succeeded(ppBuffer.CreateLineMarker(34, item.Mapping.a, item.Mapping.f, item.Mapping.a, item.Mapping.f + item.Mapping.e, this, array)) && array[0] != null)
 				{
 					item.Marker = array[0];
 					markedLocations.Add(item);
@@ -263,8 +263,8 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 		{
 			return;
 		}
-		TextSpan[] array = new TextSpan[1];
-		if (ErrorHandler.Succeeded(marker.GetCurrentSpan(array)))
+		Microsoft.VisualStudio.TextManager.Interop.TextSpan[] array = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
+		if (Microsoft.VisualStudio.ErrorHandler.Succeeded(marker.GetCurrentSpan(array)))
 		{
 			if (activeMarker != null)
 			{
@@ -296,9 +296,9 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 		}
 		if (location.Marker != null)
 		{
-			TextSpan[] array = new TextSpan[1];
+			Microsoft.VisualStudio.TextManager.Interop.TextSpan[] array = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
 			IVsTextLines ppBuffer = default(IVsTextLines);
-			if (ErrorHandler.Succeeded(previewView.GetBuffer(out ppBuffer)) && ppBuffer != null && ErrorHandler.Succeeded(location.Marker.GetCurrentSpan(array)))
+			if (Microsoft.VisualStudio.ErrorHandler.Succeeded(previewView.GetBuffer(out ppBuffer)) && ppBuffer != null && Microsoft.VisualStudio.ErrorHandler.Succeeded(location.Marker.GetCurrentSpan(array)))
 			{
 				previewView.GetTextStream(array[0].iStartLine, array[0].iStartIndex, array[0].iEndLine, array[0].iEndIndex, out var ppszText);
 				string expectedText = (location.Included ? oldName : newName);

@@ -105,7 +105,7 @@ internal class RenameSmartTag : ISmartTagSession, ISmartTagProvider, IUniversalS
 	{
 		if (lines == null)
 			return false;
-		if (ErrorHandler.Failed(lines.GetLineText(txtStart.Line, txtStart.CharOffset, txtStart.Line, txtStart.CharOffset + length, out newName)) || newName == null)
+		if (Microsoft.VisualStudio.ErrorHandler.Failed(lines.GetLineText(txtStart.Line, txtStart.CharOffset, txtStart.Line, txtStart.CharOffset + length, out newName)) || newName == null)
 			return false;
 
 		for (int i = insertedLength - 1; i >= 0; i--)
@@ -222,7 +222,7 @@ internal class RenameSmartTag : ISmartTagSession, ISmartTagProvider, IUniversalS
 			throw new Exception("Cannot get IVsTextLines object");
 
 		string text;
-		ErrorHandler.ThrowOnFailure(lines.GetLineText(txtStart.Line, txtStart.CharOffset, txtStart.Line, txtStart.CharOffset + length, out text));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(lines.GetLineText(txtStart.Line, txtStart.CharOffset, txtStart.Line, txtStart.CharOffset + length, out text));
 		// Buffer text must still equal the tracked name, so the rename never uses a stale name.
 		if (text != newName)
 			throw new Exception(string.Format("Entity name mismatch: '{0}' != '{1}'", text, newName));

@@ -189,9 +189,9 @@ class SmartSuggestionListForm : CompletionFormBase
 	/// </summary>
 	public static System.Drawing.Point GetCaretScreenPoint(Microsoft.VisualStudio.TextManager.Interop.IVsTextView vtv)
 	{
-		ErrorHandler.ThrowOnFailure(vtv.GetCaretPos(out var l_Line, out var l_Col));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(vtv.GetCaretPos(out var l_Line, out var l_Col));
 		Microsoft.VisualStudio.OLE.Interop.POINT[] l_Points = new Microsoft.VisualStudio.OLE.Interop.POINT[1];
-		ErrorHandler.ThrowOnFailure(vtv.GetPointOfLineColumn(l_Line, l_Col, l_Points));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(vtv.GetPointOfLineColumn(l_Line, l_Col, l_Points));
 		IntPtr l_hViewWnd = vtv.GetWindowHandle();
 
 		System.Drawing.Point l_Point = new System.Drawing.Point(l_Points[0].x, l_Points[0].y);
@@ -1185,7 +1185,7 @@ class SmartSuggestionListForm : CompletionFormBase
 			case '\x7f': // Delete
 				m_OriginalNextTarget.Exec(ref cmdGroup, (uint)VSConstants.VSStd2KCmdID.BACKSPACE, 0, IntPtr.Zero, IntPtr.Zero);
 				int line, column;
-				if (ErrorHandler.Failed(m_TextView.GetCaretPos(out line, out column)) || line != m_StartLine || column < m_StartColumn) {
+				if (Microsoft.VisualStudio.ErrorHandler.Failed(m_TextView.GetCaretPos(out line, out column)) || line != m_StartLine || column < m_StartColumn) {
 					hide = true;
 				}
 				return;
@@ -1245,7 +1245,7 @@ class SmartSuggestionListForm : CompletionFormBase
 					// the list hides.
 					m_OriginalNextTarget.Exec(ref cmdGroup97, (uint)(shift ? VSConstants.VSStd97CmdID.Redo : VSConstants.VSStd97CmdID.Undo), 0, IntPtr.Zero, IntPtr.Zero);
 					int l1, l2;
-					if (ErrorHandler.Failed(m_TextView.GetCaretPos(out l1, out l2)) || l1 != m_StartLine || l2 < m_StartColumn)
+					if (Microsoft.VisualStudio.ErrorHandler.Failed(m_TextView.GetCaretPos(out l1, out l2)) || l1 != m_StartLine || l2 < m_StartColumn)
 					{
 						hide = true;
 						return;
@@ -1302,11 +1302,11 @@ class SmartSuggestionListForm : CompletionFormBase
 		public string GetFilterText()
 		{
 			int line, column;
-			ErrorHandler.ThrowOnFailure(m_TextView.GetCaretPos(out line, out column));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetCaretPos(out line, out column));
 			if (line == m_StartLine && column == m_StartColumn)
 				return "";
 			string tstr;
-			ErrorHandler.ThrowOnFailure(m_TextView.GetTextStream(m_StartLine, m_StartColumn, line, column, out tstr));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetTextStream(m_StartLine, m_StartColumn, line, column, out tstr));
 			m_CompletionList.Logger.Info2(string.Format("Updated filter for ({0},{1})-({2},{3}): '{4}' ({5} characters)", m_StartLine, m_StartColumn, line, column, tstr, tstr?.Length));
 			return tstr;
 		}

@@ -113,12 +113,12 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 
 		IVsSolution vsSolution = (IVsSolution)new ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)dte).GetService(typeof(SVsSolution));
 		Guid projectKind = vcProjectKind;
-		if (!ErrorHandler.Succeeded(vsSolution.GetProjectEnum(1u, ref projectKind, out IEnumHierarchies enumerator)) || enumerator == null)
+		if (!Microsoft.VisualStudio.ErrorHandler.Succeeded(vsSolution.GetProjectEnum(1u, ref projectKind, out IEnumHierarchies enumerator)) || enumerator == null)
 		{
 			return;
 		}
 		IVsHierarchy[] hierarchies = new IVsHierarchy[1];
-		while (ErrorHandler.Succeeded(enumerator.Next(1u, hierarchies, out uint fetched))
+		while (Microsoft.VisualStudio.ErrorHandler.Succeeded(enumerator.Next(1u, hierarchies, out uint fetched))
 			   && fetched == 1
 			   && hierarchies[0] != null)
 		{
@@ -200,7 +200,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 		IVsProjectCfg[] configs = new IVsProjectCfg[1];
 		// With no active configuration yet, the hierarchy is parked and retried on
 		// OnSolutionOpened. Unloading it while parked is logged in DetachProject.
-		if (ErrorHandler.Failed(buildManager.FindActiveProjectCfg(IntPtr.Zero, IntPtr.Zero, hierarchy, configs)) || configs[0] == null)
+		if (Microsoft.VisualStudio.ErrorHandler.Failed(buildManager.FindActiveProjectCfg(IntPtr.Zero, IntPtr.Zero, hierarchy, configs)) || configs[0] == null)
 		{
 			lock (pendingHierarchies)
 			{
@@ -209,7 +209,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 			}
 		}
 		string activeConfiguration;
-		if (ErrorHandler.Failed(configs[0].get_CanonicalName(out activeConfiguration)) || string.IsNullOrEmpty(activeConfiguration))
+		if (Microsoft.VisualStudio.ErrorHandler.Failed(configs[0].get_CanonicalName(out activeConfiguration)) || string.IsNullOrEmpty(activeConfiguration))
 		{
 			return null;
 		}
@@ -308,7 +308,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 				return false;
 			}
 			ProjectWrapper wrapper = null;
-			ErrorHandler.ThrowOnFailure(((IVsProject)hierarchy).GetMkDocument(4294967294u, out var projectPath));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(((IVsProject)hierarchy).GetMkDocument(4294967294u, out var projectPath));
 			ProjectWrapper oldWrapper;
 			bool hasOtherProjects;
 			lock (projects)
@@ -543,7 +543,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 		else if (hierarchy is IClangJalsaVioCompatibleProjectHost)
 		{
 			IVsProject vsProject = hierarchy as IVsProject;
-			if (vsProject != null && ErrorHandler.Failed(vsProject.GetMkDocument(4294967294u, out projectPath)))
+			if (vsProject != null && Microsoft.VisualStudio.ErrorHandler.Failed(vsProject.GetMkDocument(4294967294u, out projectPath)))
 			{
 				log.LogWarning("Failed to extract project name from custom project object in OnBeforeCloseProject");
 			}
@@ -1281,7 +1281,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 		public override void OnConfigurationChanged()
 		{
 			IVsProjectCfg[] configs = new IVsProjectCfg[1];
-			if (ErrorHandler.Succeeded(owner.buildManager.FindActiveProjectCfg(IntPtr.Zero, IntPtr.Zero, hierarchy, configs)) && configs[0] != null && ErrorHandler.Succeeded(configs[0].get_CanonicalName(out string newConfiguration)) && !string.IsNullOrEmpty(newConfiguration) && newConfiguration != configurationName)
+			if (Microsoft.VisualStudio.ErrorHandler.Succeeded(owner.buildManager.FindActiveProjectCfg(IntPtr.Zero, IntPtr.Zero, hierarchy, configs)) && configs[0] != null && Microsoft.VisualStudio.ErrorHandler.Succeeded(configs[0].get_CanonicalName(out string newConfiguration)) && !string.IsNullOrEmpty(newConfiguration) && newConfiguration != configurationName)
 			{
 				owner.log.Log("{0} configuration changed from {1} to {2}", FullPath, configurationName, newConfiguration);
 				owner.ReattachWrapper(this);
@@ -1299,13 +1299,13 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 			catch (COMException)
 			{
 			}
-			if (ErrorHandler.Failed(hr) || VSConstants.GUID_ItemType_PhysicalFile != typeGuid)
+			if (Microsoft.VisualStudio.ErrorHandler.Failed(hr) || VSConstants.GUID_ItemType_PhysicalFile != typeGuid)
 			{
 				return null;
 			}
 			string canonicalName;
 			hr = hierarchy.GetCanonicalName(itemId, out canonicalName);
-			if (!ErrorHandler.Failed(hr))
+			if (!Microsoft.VisualStudio.ErrorHandler.Failed(hr))
 			{
 				return canonicalName;
 			}

@@ -498,7 +498,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 			try
 			{
 				int line, column;
-				if (ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)))
+				if (Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)))
 				{
 					// If a '}' already sits at this indent below the only-blank lines, a second
 					// '}' is not auto-inserted.
@@ -514,7 +514,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 						suppressed = true;
 						int lastLine = blockStart + blockLength - 1;
 						string lastLineText;
-						if (ErrorHandler.Succeeded(view.GetTextStream(lastLine, 0, lastLine + 1, 0, out lastLineText)))
+						if (Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetTextStream(lastLine, 0, lastLine + 1, 0, out lastLineText)))
 						{
 							// The last line's own line ending is reused, so the inserted '}'
 							// matches the file's line-ending style.
@@ -545,7 +545,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 			try
 			{
 				int line, column;
-				if (ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)))
+				if (Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)))
 				{
 					if (IsInCommentOrString(view, buffer, line, column))
 						return;
@@ -593,7 +593,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		{
 			hostObject.SynchronizeSettingsWithVSSettings();
 			int line, column;
-			if (!ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)))
+			if (!Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)))
 				return;
 
 			if (IsInCommentOrString(view, buffer, line, column))
@@ -694,7 +694,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		if (ch == '*')
 		{
 			int line, column;
-			if (backend.BackendObject.Settings.Comments.AutoCloseBlockComments && ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)) && column >= 2 && CppTokenizer.GetTokenCategory(buffer.GetToken(line, column).Line) == KeywordCategory.Comment)
+			if (backend.BackendObject.Settings.Comments.AutoCloseBlockComments && Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)) && column >= 2 && CppTokenizer.GetTokenCategory(buffer.GetToken(line, column).Line) == KeywordCategory.Comment)
 			{
 				string lineText = buffer.GetLine(line);
 				if (lineText.Length >= column && lineText[column - 2] == '/')
@@ -705,7 +705,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 
 					if (!hasTextAfterCaret)
 					{
-						buffer.ApplySpanEdits(new KeyValuePair<TextSpan, string>[] { new KeyValuePair<TextSpan, string>(TextSpanExtensions.ToTextSpanFromRange(SourceRange.FromPoint(new SourceCoordinates(line, column))), "*/") }, view, default(SourceRange?));
+						buffer.ApplySpanEdits(new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>[] { new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(TextSpanExtensions.ToTextSpanFromRange(SourceRange.FromPoint(new SourceCoordinates(line, column))), "*/") }, view, default(SourceRange?));
 						view.SetCaretPos(line, column);
 					}
 				}
@@ -714,7 +714,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		else
 		{
 			int line, column;
-			if (ch == '!' && backend.BackendObject.Settings.Comments.GenerateDoxygenCommentTemplates && ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)) && column >= 3 && CppTokenizer.GetTokenCategory(buffer.GetToken(line, column).Line) == KeywordCategory.Comment)
+			if (ch == '!' && backend.BackendObject.Settings.Comments.GenerateDoxygenCommentTemplates && Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)) && column >= 3 && CppTokenizer.GetTokenCategory(buffer.GetToken(line, column).Line) == KeywordCategory.Comment)
 			{
 				string lineText = buffer.GetLine(line);
 				if (lineText.Length >= column && lineText[column - 3] == '/' && (lineText[column - 2] == '/' || lineText[column - 2] == '*'))
@@ -976,12 +976,12 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 				if (statement == null)
 					return;
 
-				List<KeyValuePair<TextSpan, string>> edits;
+				List<KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>> edits;
 				SpanEditor selectionTracker = null;
 				if (clangFormat != null)
 				{
 					selectionTracker = new SpanEditor(TextSpanExtensions.GetSelection(view));
-					edits = GetClangFormatEdits(buffer, new TextSpan { iStartLine = statement.GetFirstNode().Location.Line, iStartIndex = statement.GetFirstNode().Token.StartColumn, iEndLine = statement.GetLastNode().Location.Line, iEndIndex = statement.GetLastNode().Token.EndColumn }, false);
+					edits = GetClangFormatEdits(buffer, new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = statement.GetFirstNode().Location.Line, iStartIndex = statement.GetFirstNode().Token.StartColumn, iEndLine = statement.GetLastNode().Location.Line, iEndIndex = statement.GetLastNode().Token.EndColumn }, false);
 				}
 				else
 				{
@@ -1044,22 +1044,22 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 
 								if (comparison == SourceCoordinates.SpanComparisonResult.AtStart || comparison == SourceCoordinates.SpanComparisonResult.AtEnd)
 								{
-									KeyValuePair<TextSpan, string> edit = edits[i];
-									edits[i] = new KeyValuePair<TextSpan, string>(edit.Key, ";" + edit.Value);
+									KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string> edit = edits[i];
+									edits[i] = new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(edit.Key, ";" + edit.Value);
 									insertSemicolon = false;
 									break;
 								}
 							}
 
 							if (insertSemicolon)
-								edits.Insert(0, new KeyValuePair<TextSpan, string>(TextSpanExtensions.ToTextSpan(semicolonPosition), ";"));
+								edits.Insert(0, new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(TextSpanExtensions.ToTextSpan(semicolonPosition), ";"));
 						}
 					}
 				}
 
 				if (selectionTracker != null)
 				{
-					foreach (KeyValuePair<TextSpan, string> edit in DataExtensions.EnsureNotNull(edits))
+					foreach (KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string> edit in DataExtensions.EnsureNotNull(edits))
 						selectionTracker.ShiftForEdit(TextSpanExtensions.ToTagUpdate(edit));
 				}
 
@@ -1069,7 +1069,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 				// If the caret landed right before '}' on a later line, a blank indented line is
 				// opened between the braces. Otherwise the caret is put at the end of the brace
 				// line.
-				if (trigger == EditorOptions.OpeningBrace && ErrorHandler.Succeeded(view.GetCaretPos(out caretLine, out caretColumn)) && caretLine != line)
+				if (trigger == EditorOptions.OpeningBrace && Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out caretLine, out caretColumn)) && caretLine != line)
 				{
 					string caretText = buffer.GetLine(caretLine);
 					if (caretColumn < caretText.Length && caretText[caretColumn] == '}' && caretLine > 0)
@@ -1091,10 +1091,10 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 								indent = "";
 
 							IVsTextLines textLines;
-							if (ErrorHandler.Succeeded(view.GetBuffer(out textLines)))
+							if (Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetBuffer(out textLines)))
 							{
 								string insertion = indent + buffer.GetNewLine(caretLine - 1);
-								TextSpan[] changedSpan = new TextSpan[1];
+								Microsoft.VisualStudio.TextManager.Interop.TextSpan[] changedSpan = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
 								IntPtr text = Marshal.StringToBSTR(insertion);
 								try
 								{
@@ -1586,7 +1586,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 
 		var current = buffer.GetText();
 		int lineOffset;
-		if (ErrorHandler.Failed(buffer.GetTextLines().GetPositionOfLine(nameStart.Line, out lineOffset)))
+		if (Microsoft.VisualStudio.ErrorHandler.Failed(buffer.GetTextLines().GetPositionOfLine(nameStart.Line, out lineOffset)))
 			throw new Exception("Cannot get the absolute offset of the current line");
 
 		// This guards against the tokenizer and the raw buffer offsets disagreeing, for example
@@ -1642,7 +1642,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 	private ColorizeResult GetColorizeResultAtCaret(IVsTextView view, ITextBuffer buffer)
 	{
 		int line, column;
-		if (ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
+		if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
 			return default(ColorizeResult);
 
 		Token token = buffer.GetToken(line, column);
@@ -1706,7 +1706,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 	private ProjectJalsaVioBackend.ResolvedSymbol[] FindEntitiesAtCaret(IVsTextView view, ITextBuffer buffer)
 	{
 		int line, column;
-		if (ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
+		if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
 			throw new Exception("Failed to get the current cursor position");
 
 		Token token = buffer.GetToken(line, column);
@@ -1827,11 +1827,11 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 	static string[] ReadSourceLines(IVsTextLines tl)
 	{
 		int iLine;
-		ErrorHandler.ThrowOnFailure(tl.GetLineCount(out iLine));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(tl.GetLineCount(out iLine));
 		int iLen;
-		ErrorHandler.ThrowOnFailure(tl.GetLengthOfLine(iLine - 1, out iLen));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(tl.GetLengthOfLine(iLine - 1, out iLen));
 		string content;
-		ErrorHandler.ThrowOnFailure(tl.GetLineText(0, 0, iLine - 1, iLen, out content));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(tl.GetLineText(0, 0, iLine - 1, iLen, out content));
 		return content?.Split('\n');
 	}
 
@@ -1840,7 +1840,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		try
 		{
 			IVsTextLines textLines;
-			ErrorHandler.ThrowOnFailure(view.GetBuffer(out textLines));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetBuffer(out textLines));
 			var lines = ReadSourceLines(textLines);
 			using (var tokenizer = new PreprocessorLines.LineTokenizer(this, lines, position.Line, position.CharOffset, buffer))
 			{
@@ -2235,7 +2235,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 	{
 		string text = buffer.GetText();
 		int lineOffset;
-		ErrorHandler.ThrowOnFailure(buffer.GetTextLines().GetPositionOfLine(line, out lineOffset));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(buffer.GetTextLines().GetPositionOfLine(line, out lineOffset));
 		int closingBraceOffset = -1;
 		string modified;
 		if (!string.IsNullOrEmpty(insertion))
@@ -2357,7 +2357,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 			try
 			{
 				int line, column;
-				if (ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)) && column > 0)
+				if (Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out line, out column)) && column > 0)
 				{
 					string indent = IndentationHelper.GetLeadingWhitespace(buffer.GetLine(line));
 					// Only a '#' typed inside leading whitespace moves the directive to its
@@ -2379,7 +2379,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		}
 	}
 
-	private List<KeyValuePair<TextSpan, string>> GetClangFormatEdits(ITextBuffer buffer, TextSpan span, bool stripMissingSemicolon = false)
+	private List<KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>> GetClangFormatEdits(ITextBuffer buffer, Microsoft.VisualStudio.TextManager.Interop.TextSpan span, bool stripMissingSemicolon = false)
 	{
 		return BuildFormatEdits(clangFormat, filePath, buffer.GetTextLines(), buffer.GetText(), span, stripMissingSemicolon);
 	}
@@ -2389,14 +2389,14 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 	/// default, into line/column edits sorted by span. Reversed selections are normalised. Returns
 	/// null when clang-format yields nothing.
 	/// </summary>
-	public static List<KeyValuePair<TextSpan, string>> BuildFormatEdits(ProjectJalsaVioBackend.ClangFormatConfig clangFormat, string filePath, IVsTextLines textLines, string text, TextSpan sel = default(TextSpan), bool stripMissingSemicolon = false)
+	public static List<KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>> BuildFormatEdits(ProjectJalsaVioBackend.ClangFormatConfig clangFormat, string filePath, IVsTextLines textLines, string text, Microsoft.VisualStudio.TextManager.Interop.TextSpan sel = default(Microsoft.VisualStudio.TextManager.Interop.TextSpan), bool stripMissingSemicolon = false)
 	{
 		int start, end;
-		if (!sel.Equals(default(TextSpan)))
+		if (!sel.Equals(default(Microsoft.VisualStudio.TextManager.Interop.TextSpan)))
 		{
-			ErrorHandler.ThrowOnFailure(textLines.GetPositionOfLine(sel.iStartLine, out start));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(textLines.GetPositionOfLine(sel.iStartLine, out start));
 			start += sel.iStartIndex;
-			ErrorHandler.ThrowOnFailure(textLines.GetPositionOfLine(sel.iEndLine, out end));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(textLines.GetPositionOfLine(sel.iEndLine, out end));
 			end += sel.iEndIndex;
 		}
 		else
@@ -2448,7 +2448,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		return null;
 	}
 
-	public IEnumerable<KeyValuePair<TextSpan, string>> GetHighlights(IVsTextView view, ITextBuffer buffer, TextSpan span, SearchDirection direction, out SourceRange? selectionReformattingResult)
+	public IEnumerable<KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>> GetHighlights(IVsTextView view, ITextBuffer buffer, Microsoft.VisualStudio.TextManager.Interop.TextSpan span, SearchDirection direction, out SourceRange? selectionReformattingResult)
 	{
 		selectionReformattingResult = null;
 
@@ -2464,14 +2464,14 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 				if (clangFormat != null)
 				{
 					SpanEditor selectionTracker = new SpanEditor(TextSpanExtensions.GetSelection(view));
-					List<KeyValuePair<TextSpan, string>> edits = GetClangFormatEdits(buffer, span, span.iEndLine >= buffer.GetLineCount() - 1);
+					List<KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>> edits = GetClangFormatEdits(buffer, span, span.iEndLine >= buffer.GetLineCount() - 1);
 					SourceRange range = TextSpanExtensions.ToRange(span);
 					if (direction == SearchDirection.Paste)
 						edits = edits != null ? edits.Where(p => TextSpanExtensions.ToRange(p.Key).Start < range.End).ToList() : null;
 
 					if (edits != null)
 					{
-						foreach (KeyValuePair<TextSpan, string> edit in edits)
+						foreach (KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string> edit in edits)
 							selectionTracker.ShiftForEdit(TextSpanExtensions.ToTagUpdate(edit));
 					}
 
@@ -2748,7 +2748,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 			case NavigationAction.None:
 			{
 				int line, column;
-				if (ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
+				if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
 					return false;
 				return CppTokenizer.GetTokenCategory(buffer.GetToken(line, column).Line) == KeywordCategory.IncludePath;
 			}
@@ -2762,7 +2762,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 						if (result?.Handle?.Context?.codeJumpsProvider != null)
 						{
 							int line, column;
-							if (ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
+							if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
 								return false;
 
 							TokenSpanIndex.ResolvedSpan? span = result.Handle.Context?.codeJumpsProvider.FindSpanAt(buffer, this, new SourceCoordinates(line, column));
@@ -2860,7 +2860,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 				try
 				{
 					int line, column;
-					ErrorHandler.ThrowOnFailure(view.GetCaretPos(out line, out column));
+					Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetCaretPos(out line, out column));
 					string includePath = CppIntelliSenseSource.ResolveIncludePath(this, view, line, column);
 					if (!string.IsNullOrEmpty(includePath) && (ProjectJalsaVioBackend.IsUrl(includePath) || File.Exists(includePath)))
 						hostObject.ServiceWrapper.OpenFile(includePath, null, true);
@@ -2884,7 +2884,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 						if (result?.Handle?.Context?.codeJumpsProvider != null)
 						{
 							int line, column;
-							if (ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
+							if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
 								break;
 
 							TokenSpanIndex.ResolvedSpan span = result.Handle.Context?.codeJumpsProvider.FindSpanAt(buffer, this, new SourceCoordinates(line, column)) ?? default(TokenSpanIndex.ResolvedSpan);
@@ -2928,7 +2928,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		try
 		{
 			int line, column;
-			if (ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
+			if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetCaretPos(out line, out column)))
 				return;
 
 			Token token = buffer.GetToken(line, column);
@@ -3001,7 +3001,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 	{
 		System.Drawing.Point caretPoint = SmartSuggestionListForm.GetCaretScreenPoint(view);
 		int lineHeight;
-		if (ErrorHandler.Failed(view.GetLineHeight(out lineHeight)))
+		if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetLineHeight(out lineHeight)))
 			return false;
 
 		return backend.BackendObject.ClipboardRing.Show(caretPoint.X, caretPoint.Y + lineHeight, view, callback);
@@ -3027,10 +3027,10 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 	/// Comments or uncomments lines from last to first, so edits on earlier lines do not shift
 	/// later ones. A selection ending at column 0 leaves out that last line.
 	/// </summary>
-	public bool TryAdjustSpan(ITextBuffer buffer, ref TextSpan selection, bool comment)
+	public bool TryAdjustSpan(ITextBuffer buffer, ref Microsoft.VisualStudio.TextManager.Interop.TextSpan selection, bool comment)
 	{
 		var lineCount = buffer.GetLineCount();
-		var transformations = new List<KeyValuePair<TextSpan, string>>();
+		var transformations = new List<KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>>();
 
 		int iEnd = selection.iEndLine;
 		if (selection.iEndIndex == 0)
@@ -3047,14 +3047,14 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 					if (backend.BackendObject.Settings.TypingAssist.CommentingStyle == CppLanguageServiceSettings.CommentingStyle.AfterIndentation)
 						indent = IndentationHelper.GetLeadingWhitespace(str).Length;
 
-					transformations.Add(new KeyValuePair<TextSpan, string>(new TextSpan() { iStartLine = i, iEndLine = i, iStartIndex = indent, iEndIndex = indent }, "//"));
+					transformations.Add(new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(new Microsoft.VisualStudio.TextManager.Interop.TextSpan() { iStartLine = i, iEndLine = i, iStartIndex = indent, iEndIndex = indent }, "//"));
 				}
 				else
 				{
 					var indent = (IndentationHelper.GetLeadingWhitespace(str) ?? "").Length;
 
 					if (str.Length >= indent + 2 && str[indent] == '/' && str[indent + 1] == '/')
-						transformations.Add(new KeyValuePair<TextSpan, string>(new TextSpan() { iStartLine = i, iEndLine = i, iStartIndex = indent, iEndIndex = indent + 2 }, ""));
+						transformations.Add(new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(new Microsoft.VisualStudio.TextManager.Interop.TextSpan() { iStartLine = i, iEndLine = i, iStartIndex = indent, iEndIndex = indent + 2 }, ""));
 				}
 			}
 		}
@@ -3274,9 +3274,9 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 		public SourceCoordinates startCoordinates;
 		public SourceCoordinates endCoordinates;
 
-		public KeyValuePair<TextSpan, string> ToTextSpanPair()
+		public KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string> ToTextSpanPair()
 		{
-			return new KeyValuePair<TextSpan, string>(TextSpanExtensions.ToTextSpanFromRange(new SourceRange(startCoordinates, endCoordinates)), tokenInfo.Text);
+			return new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(TextSpanExtensions.ToTextSpanFromRange(new SourceRange(startCoordinates, endCoordinates)), tokenInfo.Text);
 		}
 	}
 

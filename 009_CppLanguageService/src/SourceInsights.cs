@@ -392,7 +392,7 @@ internal class SourceInsights
                 // 0-based.
                 var wc = new SourceCoordinates(lc.i - 1, lc.h - 1);
 
-                var bc = new TextSpan();
+                var bc = new Microsoft.VisualStudio.TextManager.Interop.TextSpan();
                 // With no path, the span stays empty (all zero).
                 if (!string.IsNullOrEmpty(path))
                     bc = TextSpanExtensions.ToTextSpanFromRange(new SourceRange(wc, wc));

@@ -485,7 +485,7 @@ internal class CppCompletionSet : CompletionListBase
             VsExpansion expansion;
             if (snippets.TryGetValue(completion, out expansion))
             {
-                buffer.SetSpanTag(expansion, new TextSpan
+                buffer.SetSpanTag(expansion, new Microsoft.VisualStudio.TextManager.Interop.TextSpan
                 {
                     iStartLine = position.Line,
                     iEndLine = position.Line,
@@ -503,11 +503,11 @@ internal class CppCompletionSet : CompletionListBase
             if (bracket != '\0')
             {
                 IVsTextLines lines;
-                ErrorHandler.ThrowOnFailure(view.GetBuffer(out lines));
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetBuffer(out lines));
                 int lineLength;
                 lines.GetLengthOfLine(position.Line, out lineLength);
                 string rest;
-                ErrorHandler.ThrowOnFailure(lines.GetLineText(position.Line, position.CharOffset, position.Line, lineLength, out rest));
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(lines.GetLineText(position.Line, position.CharOffset, position.Line, lineLength, out rest));
 
                 // An existing bracket right after the caret, or after one space, is stepped over
                 // instead of being typed again.
@@ -527,7 +527,7 @@ internal class CppCompletionSet : CompletionListBase
                         HandleTypedChar(view, bracket);
                         Services.SetTypedChar(bracket);
                         int caretLine, caretColumn;
-                        if (bracket == '<' && ErrorHandler.Succeeded(view.GetCaretPos(out caretLine, out caretColumn)))
+                        if (bracket == '<' && Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetCaretPos(out caretLine, out caretColumn)))
                         {
                             // For '<' the closing '>' is typed too, then the caret is put back
                             // between the two.
@@ -553,7 +553,7 @@ internal class CppCompletionSet : CompletionListBase
 
     private void CommitMatchedFunction(IVsTextView view, int line, int start, int length, string functionName, ItemFlags flags)
     {
-        TextSpan span = CompletionListBase.GetWordSpan(view, -1, -1);
+        Microsoft.VisualStudio.TextManager.Interop.TextSpan span = CompletionListBase.GetWordSpan(view, -1, -1);
         // The word span must be on the given line and must reach past the matched argument, or the
         // substring below would be out of range.
         if (span.iEndLine != span.iStartLine || span.iEndLine != line)
@@ -562,7 +562,7 @@ internal class CppCompletionSet : CompletionListBase
             throw new Exception(string.Format("Unexpected word span ({0}..{1}/{2} +{3})", span.iStartIndex, span.iEndIndex, start, length));
 
         string wordText;
-        ErrorHandler.ThrowOnFailure(view.GetTextStream(line, start, line, span.iEndIndex, out wordText));
+        Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetTextStream(line, start, line, span.iEndIndex, out wordText));
         string argument = wordText.Substring(0, length);
         if ((flags & ItemFlags.PassByAddress) != 0)
             argument = "&" + argument;
@@ -580,7 +580,7 @@ internal class CppCompletionSet : CompletionListBase
             replacement += ")";
         replacement += suffix;
 
-        ErrorHandler.ThrowOnFailure(view.ReplaceTextOnLine(line, start, span.iEndIndex - start, replacement, replacement.Length));
+        Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.ReplaceTextOnLine(line, start, span.iEndIndex - start, replacement, replacement.Length));
         view.SetCaretPos(line, start + replacement.Length - suffix.Length);
     }
 
@@ -589,7 +589,7 @@ internal class CppCompletionSet : CompletionListBase
         try
         {
             string lineText;
-            if (ErrorHandler.Succeeded(view.GetTextStream(FormHeight, 0, FormHeight, FormWidth, out lineText)) && lineText.Trim() == "")
+            if (Microsoft.VisualStudio.ErrorHandler.Succeeded(view.GetTextStream(FormHeight, 0, FormHeight, FormWidth, out lineText)) && lineText.Trim() == "")
                 return true;
         }
         catch

@@ -7,9 +7,9 @@ using ZalmeZa;
 
 public static class TextSpanExtensions
 {
-	public static TextSpan ToTextSpan(this SourceCoordinates coords)
+	public static Microsoft.VisualStudio.TextManager.Interop.TextSpan ToTextSpan(this SourceCoordinates coords)
 	{
-		return new TextSpan { iStartLine = coords.Line, iEndLine = coords.Line, iStartIndex = coords.CharOffset, iEndIndex = coords.CharOffset };
+		return new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = coords.Line, iEndLine = coords.Line, iStartIndex = coords.CharOffset, iEndIndex = coords.CharOffset };
 	}
 
 	/// <summary>
@@ -37,14 +37,14 @@ public static class TextSpanExtensions
 
 	public static SourceRange GetSelection(this IVsTextView view)
 	{
-		TextSpan[] spans = new TextSpan[1];
+		Microsoft.VisualStudio.TextManager.Interop.TextSpan[] spans = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
 		// GetSelectionSpan fills a one-element array; a failing HRESULT is turned into an
 		// exception.
-		ErrorHandler.ThrowOnFailure(view.GetSelectionSpan(spans));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetSelectionSpan(spans));
 		return new SourceRange(new SourceCoordinates(spans[0].iStartLine, spans[0].iStartIndex), new SourceCoordinates(spans[0].iEndLine, spans[0].iEndIndex));
 	}
 
-	public static TextChange ToTagUpdate(this KeyValuePair<TextSpan, string> edit)
+	public static TextChange ToTagUpdate(this KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string> edit)
 	{
 		SourceRange range = ToRange(edit.Key);
 		// The new end is the start moved forward over the inserted text, for example start (3,4)
@@ -53,7 +53,7 @@ public static class TextSpanExtensions
 		return new TextChange(range.Start, range.End, newEnd);
 	}
 
-	public static SourceCoordinates.SpanComparisonResult CompareToSpan(this SourceCoordinates position, TextSpan span)
+	public static SourceCoordinates.SpanComparisonResult CompareToSpan(this SourceCoordinates position, Microsoft.VisualStudio.TextManager.Interop.TextSpan span)
 	{
 		SourceCoordinates start = new SourceCoordinates(span.iStartLine, span.iStartIndex);
 		SourceCoordinates end = new SourceCoordinates(span.iEndLine, span.iEndIndex);
@@ -66,8 +66,8 @@ public static class TextSpanExtensions
 		IntPtr bstr = Marshal.StringToBSTR(text);
 		try
 		{
-			TextSpan[] changedSpan = new TextSpan[1];
-			ErrorHandler.ThrowOnFailure(lines.ReplaceLines(range.Start.Line, range.Start.CharOffset, range.End.Line, range.End.CharOffset, bstr, text.Length, changedSpan));
+			Microsoft.VisualStudio.TextManager.Interop.TextSpan[] changedSpan = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(lines.ReplaceLines(range.Start.Line, range.Start.CharOffset, range.End.Line, range.End.CharOffset, bstr, text.Length, changedSpan));
 		}
 		finally
 		{
@@ -75,12 +75,12 @@ public static class TextSpanExtensions
 		}
 	}
 
-	public static TextSpan ToTextSpanFromRange(this SourceRange range)
+	public static Microsoft.VisualStudio.TextManager.Interop.TextSpan ToTextSpanFromRange(this SourceRange range)
 	{
-		return new TextSpan { iStartLine = range.Start.Line, iStartIndex = range.Start.CharOffset, iEndLine = range.End.Line, iEndIndex = range.End.CharOffset };
+		return new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = range.Start.Line, iStartIndex = range.Start.CharOffset, iEndLine = range.End.Line, iEndIndex = range.End.CharOffset };
 	}
 
-	public static SourceRange ToRange(this TextSpan span)
+	public static SourceRange ToRange(this Microsoft.VisualStudio.TextManager.Interop.TextSpan span)
 	{
 		SourceCoordinates start = new SourceCoordinates(span.iStartLine, span.iStartIndex);
 		SourceCoordinates end = new SourceCoordinates(span.iEndLine, span.iEndIndex);

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 
 using ZalmeZa;
 using GalleRio;
-using ErrorHandler = Microsoft.VisualStudio.ErrorHandler;
 using ITextStream = Microsoft.VisualStudio.TextManager.Interop.IVsTextStream;
 using ITextLines = Microsoft.VisualStudio.TextManager.Interop.IVsTextLines;
 using ITextView = Microsoft.VisualStudio.TextManager.Interop.IVsTextView;
@@ -56,7 +55,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 				return null;
 
 			string spanStr;
-			if (!ErrorHandler.Succeeded(textView.GetTextStream(spanStart.k.Line, spanStart.k.CharOffset, spanStart.n.Line, spanStart.n.CharOffset, out spanStr)))
+			if (!Microsoft.VisualStudio.ErrorHandler.Succeeded(textView.GetTextStream(spanStart.k.Line, spanStart.k.CharOffset, spanStart.n.Line, spanStart.n.CharOffset, out spanStr)))
 				return null;
 
 			SourceCoordinates nextSemicolon = SourceCoordinates.Invalid;
@@ -167,7 +166,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 				{
 					ShiftBy(change);
 					string text;
-					if (ErrorHandler.Succeeded(m_TextView.GetTextStream(m_RpSpan.k.Line, m_RpSpan.k.CharOffset, m_CallOperator.Line, m_CallOperator.CharOffset, out text)))
+					if (Microsoft.VisualStudio.ErrorHandler.Succeeded(m_TextView.GetTextStream(m_RpSpan.k.Line, m_RpSpan.k.CharOffset, m_CallOperator.Line, m_CallOperator.CharOffset, out text)))
 					{
 						DeclarationParts parsed = DeclarationParts.Parse(text, m_RpSpan.k, m_MethodName, true, true);
 						if (parsed != null && parsed.Parts != null)
@@ -279,7 +278,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 
 			int line;
 			int index;
-			ErrorHandler.ThrowOnFailure(m_TextView.GetNearestPosition(m_RpSpan.k.Line, m_RpSpan.k.CharOffset, out line, out index));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetNearestPosition(m_RpSpan.k.Line, m_RpSpan.k.CharOffset, out line, out index));
 
 			int pos = file.s(line);
 
@@ -302,8 +301,8 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			int startOffset = file.j(entity.e);
 			int endOffset = file.j(entity.a);
 
-			ErrorHandler.ThrowOnFailure(m_TextView.GetLineAndColumn(startOffset, out startLine, out startIdx));
-			ErrorHandler.ThrowOnFailure(m_TextView.GetLineAndColumn(endOffset, out endLine, out endIdx));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetLineAndColumn(startOffset, out startLine, out startIdx));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetLineAndColumn(endOffset, out endLine, out endIdx));
 
 			// This does the same token-end extension as TryCreate, so the text read reaches the
 			// end of the last token instead of its first character.
@@ -314,7 +313,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			endIdx = exprEnd.Length + 1;
 
 			string str;
-			ErrorHandler.ThrowOnFailure(m_TextView.GetTextStream(startLine, startIdx, endLine, endIdx, out str));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetTextStream(startLine, startIdx, endLine, endIdx, out str));
 			string methodName = entityName.c();
 			if (methodName.StartsWith("~"))
 				methodName = methodName.Substring(1);
@@ -464,14 +463,14 @@ class IgnoreWarningSmartTag : IStaticSmartTag
 		// The diagnostic span is turned into a flat offset and an inclusive length. For example, a
 		// span from line 4, column 2 to column 7 gives a length of 6. A span over several lines
 		// uses the start positions of both lines in the same way.
-		ErrorHandler.ThrowOnFailure(buffer.GetPositionOfLine(diag.Span.iStartLine, out m_InitialOffset));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(buffer.GetPositionOfLine(diag.Span.iStartLine, out m_InitialOffset));
 		m_InitialOffset += diag.Span.iStartIndex;
 		if (diag.Span.iEndLine == diag.Span.iStartLine)
 			m_InitialLength = diag.Span.iEndIndex - diag.Span.iStartIndex + 1;
 		else
 		{
 			int end;
-			ErrorHandler.ThrowOnFailure(buffer.GetPositionOfLine(diag.Span.iEndLine, out end));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(buffer.GetPositionOfLine(diag.Span.iEndLine, out end));
 			end += diag.Span.iEndIndex;
 			m_InitialLength = end - m_InitialOffset + 1;
 		}
@@ -576,10 +575,10 @@ class IgnoreWarningSmartTag : IStaticSmartTag
 			throw new Exception("Changes to source file prevent the automatic editing. Please save your code.");
 
 		int spanLen;
-		ErrorHandler.ThrowOnFailure(m_Buffer.GetLengthOfLine(spanStart.Line, out spanLen));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_Buffer.GetLengthOfLine(spanStart.Line, out spanLen));
 
 		string lineText;
-		ErrorHandler.ThrowOnFailure(m_Buffer.GetLineText(spanStart.Line, 0, spanStart.Line, spanLen, out lineText));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_Buffer.GetLineText(spanStart.Line, 0, spanStart.Line, spanLen, out lineText));
 		string indent = IndentationHelper.GetLeadingWhitespace(lineText);
 
 		string newLine = TextBufferUtilities.GetLineEnding(m_Buffer, spanStart.Line);
@@ -661,14 +660,14 @@ class FixItSmartTag : IStaticSmartTag
 		m_CppLanguageService = cppLanguageService;
 
 		m_FixIts = fixIt != null ? fixIt.ToArray() : null;
-		ErrorHandler.ThrowOnFailure(buffer.GetPositionOfLine(diag.Span.iStartLine, out m_InitialOffset));
+		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(buffer.GetPositionOfLine(diag.Span.iStartLine, out m_InitialOffset));
 		m_InitialOffset += diag.Span.iStartIndex;
 		if (diag.Span.iEndLine == diag.Span.iStartLine)
 			m_InitialLength = diag.Span.iEndIndex - diag.Span.iStartIndex + 1;
 		else
 		{
 			int end;
-			ErrorHandler.ThrowOnFailure(buffer.GetPositionOfLine(diag.Span.iEndLine, out end));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(buffer.GetPositionOfLine(diag.Span.iEndLine, out end));
 			end += diag.Span.iEndIndex;
 			m_InitialLength = end - m_InitialOffset + 1;
 		}
@@ -746,7 +745,7 @@ class FixItSmartTag : IStaticSmartTag
 			string txt;
 			// The moved text has to be read before either edit runs, because both edits change the
 			// buffer the text comes from.
-			ErrorHandler.ThrowOnFailure(m_Buffer.GetLineText(c1b.Line, c1b.CharOffset, c2b.Line, c2b.CharOffset, out txt));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_Buffer.GetLineText(c1b.Line, c1b.CharOffset, c2b.Line, c2b.CharOffset, out txt));
 			// When the source text lies after the destination, it is removed first so that
 			// replacing the destination, which comes earlier in the buffer, cannot shift the
 			// source coordinates. Otherwise the destination is written first for the same reason.

@@ -820,7 +820,7 @@ namespace CppLanguageService
 			{
 				var shell = new ServiceProvider((Microsoft.VisualStudio.OLE.Interop.IServiceProvider)DTE);
                 IVsHierarchy hier;
-                if (ErrorHandler.Succeeded(((IVsSolution)shell.GetService(typeof(SVsSolution))).GetProjectOfUniqueName(projectPath, out hier)))
+                if (Microsoft.VisualStudio.ErrorHandler.Succeeded(((IVsSolution)shell.GetService(typeof(SVsSolution))).GetProjectOfUniqueName(projectPath, out hier)))
                     ProjectManager.ReattachProject(hier);
 			}
 			catch (Exception ex)
