@@ -397,7 +397,7 @@ class EmbeddedCMakeProject : ProjectBase
                             if (embFr.FrameworkType == EmbeddedFrameworkType.BSP)
                                 embFr.FrameworkDefinition = descr.LoadedBsp?.BSP?.Frameworks?.FirstOrDefault(f => f.ClassID == embFr.ToolchainName || f.ID == embFr.ToolchainName);
                             else if (embFr.FrameworkType == EmbeddedFrameworkType.EFP)
-                                embFr.FrameworkDefinition = HostHelpers.BspLocator.c1(embFr.ToolchainName);
+                                embFr.FrameworkDefinition = HostHelpers.BspManager.FindFramework(embFr.ToolchainName);
                         }
                     }
 
@@ -465,7 +465,7 @@ class EmbeddedCMakeProject : ProjectBase
         if (selection == null)
             selection = q6.FirstOrDefault(t => t.Host is ManagedConfiguration);
         var specificProject = selection.Host as ManagedConfiguration ?? throw new Exception("Failed to load the externally configurable project information");
-        var configurator = HostHelpers.AppServices.z.a(specificProject.ManagedName) ?? throw new Exception("Failed to locate the external configurator");
+        var configurator = HostHelpers.AppServices.Session.FindFile(specificProject.ManagedName) ?? throw new Exception("Failed to locate the external configurator");
         configurator.Apply(specificProject, showModal);
         // The project structure is reloaded after the configurator runs so the model reflects the
         // files it generated.
@@ -674,7 +674,7 @@ class EmbeddedCMakeProject : ProjectBase
                 return;
             // BSPs are cached per key for the life of this loader, so later model rebuilds reuse
             // the loaded package.
-            var bsp = bspCache.GetOrInsert(bspId, id => HostHelpers.BspLocator.q2(toolchain, bspId.a, bspId.b));
+            var bsp = bspCache.GetOrInsert(bspId, id => HostHelpers.BspManager.FindBsp(toolchain, bspId.a, bspId.b));
             if (bsp == null)
                 return;
             configuration.LoadedBsp = bsp;
