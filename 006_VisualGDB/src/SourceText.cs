@@ -7,7 +7,7 @@ using MeldeTia.Tools;
 using ZalmeZa;
 
 //In-memory representation of a source file
-public class SourceText
+public partial class SourceText
 {
     //The loaded/decoded source file. May be the same as the RAW source file
     public readonly string Text;
@@ -16,7 +16,7 @@ public class SourceText
     public readonly byte[] Bytes;
     //Raw byte offsets differ from the offsets within the decoded text
     public readonly bool IsMultiByte;
-    public struct LineInfo
+    public partial struct LineInfo
     {
         public readonly string Text;
         public readonly int LineNumber, Offset;

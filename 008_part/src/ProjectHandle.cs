@@ -40,6 +40,19 @@ class ProjectHandle
             throw new Exception("Failed to get DTE.Project for " + _projectUniqueName);
         return project;
     }
+    /// <summary>
+    /// The project's VisualGDB settings (the settings file of its active configuration); a writable
+    /// handle saves them when disposed.
+    /// </summary>
+    public ProjectSettingsHandle s(bool writable)
+    {
+        LaunchSettings launch = ProjectSettingsLocator.GetLaunchSettings(GetDteProject(), true);
+        return new ProjectSettingsHandle(LaunchSettings.GetSettingsFileInfo(launch), writable);
+    }
+    public ProjectSettingsHandle GetAccessor(bool writable)
+    {
+        return s(writable);
+    }
     EnvDTE.DTE _DTE;
     string _projectUniqueName;
 }

@@ -8,7 +8,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 public struct AnnotatedSpan
 {
     public string FilePath;
-    public TextSpan Span;
+    public Microsoft.VisualStudio.TextManager.Interop.TextSpan Span;
     public uint Options;
     public int ErrorCode;
     public string Message;
@@ -79,7 +79,7 @@ public struct LanguageServiceProviders
 
     public class MarkerEntry
     {
-        public TextSpan Span;
+        public Microsoft.VisualStudio.TextManager.Interop.TextSpan Span;
         public string Text;
         public bool IsHidden;
         public bool IsDefault;

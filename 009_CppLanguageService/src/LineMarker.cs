@@ -154,6 +154,7 @@ public static class LineMarker
 
 	// Short names under which some callers reach the members above.
 	public static void h(byte[] utf8, int[] offsets) { ByteToCharOffsets(utf8, offsets); }
+	public static void AdjustOffsets(byte[] utf8, int[] offsets) { ByteToCharOffsets(utf8, offsets); }
 	public static int[] m(byte[] utf8) { return GetLineStarts(utf8); }
 	public static int k(byte leadByte) { return GetSequenceLength(leadByte); }
 }

@@ -41,7 +41,58 @@ internal struct SymbolLookup
 		return DescribeSymbol();
 	}
 
+	/// <summary>The entity's unique id.</summary>
+	public string Id => m_EntityID;
+	public string UniqueName => m_EntityID;
+
+	/// <summary>The offset of the place in File.</summary>
+	public int Index => Offset;
+
+	/// <summary>The name to show.</summary>
+	public string GetDisplayName()
+	{
+		return DescribeSymbol();
+	}
+
+	/// <summary>The qualified name of the entity (its id when no name is known).</summary>
+	public string GetQualifiedName()
+	{
+		return m_symbol ?? m_EntityID;
+	}
+
+	public string GetFQN()
+	{
+		return GetQualifiedName();
+	}
+
+	/// <summary>The key global searches for this entity use.</summary>
+	public DirectoryMatcher.LocationKey GetProjectId()
+	{
+		return ToLocationKey();
+	}
+
+	public bool IsDeclaration()
+	{
+		return m_DefinitionKind == SymbolSourceKind.Declaration;
+	}
+
+	/// <summary>
+	/// True when the entity has a solution-wide id (the odd lookup kinds), so a global search can
+	/// find it in other files; the engine handle the caller holds does not change that.
+	/// </summary>
+	public bool IsIndexedGlobally(object engineHandle)
+	{
+		return m_EntityID != null && ((int)m_DefinitionKind & 1) != 0;
+	}
+
+	/// <summary>The filter that narrows a code map search to this entity.</summary>
+	public DirectoryMatcher.NodeDescriptor CreateNodeDescriptor()
+	{
+		return new DirectoryMatcher.NodeDescriptor { EntityID = m_EntityID, UseAdvancedSearch = m_DefinitionKind == SymbolSourceKind.ByLookupKey };
+	}
+
 	// Short names under which some callers reach the members above.
+	public int k => Offset;
 	public string i { get { return m_EntityID; } set { m_EntityID = value; } }
 	public SymbolSourceKind e { get { return m_DefinitionKind; } set { m_DefinitionKind = value; } }
 	public string c { get { return File; } set { File = value; } }

@@ -308,7 +308,7 @@ namespace CppLanguageService
 
 		public static void ShowEntityInCodeExplorer(string uniqueName)
 		{
-			var toolWindow = ServiceHost.SettingsManager.GetInstance().GetToolWindow(ToolWindowKind.CodeExplorer) as ICodeExplorerToolControl;
+			var toolWindow = ServiceHost.SettingsManager.GetInstance().GetToolWindow(AuxiliaryWindowType.CodeExplorer) as ICodeExplorerToolControl;
 			if (toolWindow is null)
 				return;
 			var controller = toolWindow.Controller;

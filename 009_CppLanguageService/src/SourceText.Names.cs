@@ -1,0 +1,87 @@
+using System;
+using ZalmeZa;
+
+/// <summary>
+/// The language service reaches the members of SourceText (the text of a source file with its raw
+/// bytes) under these names; each one is the member named in its comment.
+/// </summary>
+public partial class SourceText
+{
+	/// <summary>Text.</summary>
+	public string r => Text;
+
+	/// <summary>Bytes.</summary>
+	public byte[] n => Bytes;
+
+	public byte[] Content => Bytes;
+
+	/// <summary>
+	/// Bytes, for converting offsets that count the raw bytes (as the engine does) into offsets in
+	/// Text when HasPendingEdits (IsMultiByte) is set.
+	/// </summary>
+	public byte[] PendingEdits => Bytes;
+
+	/// <summary>IsMultiByte: byte and character offsets differ.</summary>
+	public bool p => IsMultiByte;
+
+	public bool HasPendingEdits => IsMultiByte;
+
+	/// <summary>GetLineStart: the character offset where the line starts.</summary>
+	public int b(int line) { return GetLineStart(line); }
+
+	/// <summary>CoordinatesToByteOffset.</summary>
+	public int f(SourceCoordinates coordinates) { return CoordinatesToByteOffset(coordinates); }
+
+	/// <summary>ByteToCharIndex: a byte offset as a character offset.</summary>
+	public int j(int byteOffset) { return ByteToCharIndex(byteOffset); }
+
+	public int ToCharOffset(int byteOffset) { return ByteToCharIndex(byteOffset); }
+
+	/// <summary>CharToByteIndex: a character offset as a byte offset.</summary>
+	public int s(int charOffset) { return CharToByteIndex(charOffset); }
+
+	public int ToByteOffset(int charOffset) { return CharToByteIndex(charOffset); }
+
+	public int GetByteOffset(int charOffset) { return CharToByteIndex(charOffset); }
+
+	/// <summary>The character offset of line and column coordinates.</summary>
+	public int GetFlatIndex(SourceCoordinates coordinates)
+	{
+		return GetLineStart(coordinates.Line) + coordinates.CharOffset;
+	}
+
+	/// <summary>GetTextRange: the text of a range of raw bytes.</summary>
+	public string h(int byteOffset, int length) { return GetTextRange(byteOffset, length); }
+
+	/// <summary>EnumerateLines.</summary>
+	public System.Collections.Generic.IEnumerable<LineInfo> m() { return EnumerateLines(); }
+
+	/// <summary>
+	/// The trimmed text of the line from a byte offset up to and including the token under the
+	/// cursor (a byte offset too; negative for none), cut with the classifier as GetTrimmedLineSegment
+	/// cuts it with a lexer.
+	/// </summary>
+	public string d(int startOffset, int cursorOffset, CharClassifier classifier)
+	{
+		if (startOffset < 0)
+			return "";
+		int end = (cursorOffset < 0) ? startOffset : cursorOffset;
+		while (end < Bytes.Length && Bytes[end] != 10)
+			end++;
+		string str = System.Text.Encoding.UTF8.GetString(Bytes, startOffset, end - startOffset);
+		int charCount = 0;
+		if (cursorOffset > startOffset && cursorOffset < Bytes.Length)
+			charCount = System.Text.Encoding.UTF8.GetCharCount(Bytes, startOffset, cursorOffset - startOffset);
+		CharClassifier.KeywordCategory state = CharClassifier.KeywordCategory.Default;
+		foreach (CharClassifier.KeywordMatch token in classifier.n(str, ref state, true))
+			if (token.Start > charCount)
+				return str.Substring(0, token.Start).Trim();
+		return str.Trim();
+	}
+
+	public partial struct LineInfo
+	{
+		/// <summary>Text.</summary>
+		public string b => Text;
+	}
+}
