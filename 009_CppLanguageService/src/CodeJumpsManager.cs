@@ -143,13 +143,13 @@ public class CodeJumpsManager
 
 	public bool SearchEntireSolution2
 	{
-		get => m_LanguageService.Settings.Indexing.Search.CodeJumpScope == CppLanguageServiceSettings.ProjectSearchMode.AllProjects;
+		get => m_LanguageService.Settings.Indexing.Search.CodeJumpScope == CppLanguageServiceSettings.ProjectSearchMode.EntireSolution;
 		set
 		{
 			if (value)
-				m_LanguageService.Settings.Indexing.Search.CodeJumpScope = CppLanguageServiceSettings.ProjectSearchMode.AllProjects;
+				m_LanguageService.Settings.Indexing.Search.CodeJumpScope = CppLanguageServiceSettings.ProjectSearchMode.EntireSolution;
 			else
-				m_LanguageService.Settings.Indexing.Search.CodeJumpScope = CppLanguageServiceSettings.ProjectSearchMode.DefaultProject;
+				m_LanguageService.Settings.Indexing.Search.CodeJumpScope = CppLanguageServiceSettings.ProjectSearchMode.CurrentProject;
 			// The scope setting is saved right away.
 			m_LanguageService.Settings.Save();
 		}
@@ -608,7 +608,7 @@ public class CodeJumpsManager
 		{
 			owner.VerifyDispatcherThread();
 			m_Brushes = new HighlightBrushes[0];
-			foreach (var brushType in new[] { HighlightBrushType.Read, HighlightBrushType.Write, HighlightBrushType.Declaration, HighlightBrushType.Definition })
+			foreach (var brushType in new[] { HighlightBrushType.Normal, HighlightBrushType.Write, HighlightBrushType.Macro, HighlightBrushType.MacroWrite })
 			{
 				// The array is indexed by enum value. Slots for unlisted values keep all-zero
 				// colors.

@@ -22,14 +22,14 @@ internal class CodeMapProvider : ICodeMapBackend
 		// reversed direction.
 		commands = new ICodeMapCommand[]
 		{
-			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, CodeMapRelationKind.Calls, CodeMapLinkType.Caller, false, "Show Called Functions", "Locating called functions"),
-			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, CodeMapRelationKind.Calls | CodeMapRelationKind.Reverse, CodeMapLinkType.Caller, true, "Show Functions Calling This", "Locating calling functions"),
-			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, CodeMapRelationKind.Overrides, CodeMapLinkType.Implementation, false, "Show Overridden Methods", "Locating overridden methods"),
-			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, CodeMapRelationKind.Overrides | CodeMapRelationKind.Reverse, CodeMapLinkType.Implementation, true, "Show Methods Overriding This", "Locating overriding functions"),
-			new LinkReferencesCommand(this, CodeMapNodeType.Type, CodeMapNodeType.Type, CodeMapRelationKind.BaseTypes, CodeMapLinkType.Type, false, "Show Base Types", "Locating base types"),
-			new LinkReferencesCommand(this, CodeMapNodeType.Type, CodeMapNodeType.Type, CodeMapRelationKind.BaseTypes | CodeMapRelationKind.Reverse, CodeMapLinkType.Type, true, "Show Derived Types", "Locating derived types"),
-			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Data, CodeMapRelationKind.References, CodeMapLinkType.Data, false, "Show Referenced Data", "Locating referenced data"),
-			new LinkReferencesCommand(this, CodeMapNodeType.Data, CodeMapNodeType.Method, CodeMapRelationKind.References | CodeMapRelationKind.Reverse, CodeMapLinkType.Data, true, "Show Functions Referencing This", "Locating referencing functions"),
+			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, CodeMapRelationKind.Calls, CodeMapLinkType.Calls, false, "Show Called Functions", "Locating called functions"),
+			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, CodeMapRelationKind.Calls | CodeMapRelationKind.Reverse, CodeMapLinkType.Calls, true, "Show Functions Calling This", "Locating calling functions"),
+			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, CodeMapRelationKind.Overrides, CodeMapLinkType.Overrides, false, "Show Overridden Methods", "Locating overridden methods"),
+			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Method, CodeMapRelationKind.Overrides | CodeMapRelationKind.Reverse, CodeMapLinkType.Overrides, true, "Show Methods Overriding This", "Locating overriding functions"),
+			new LinkReferencesCommand(this, CodeMapNodeType.Type, CodeMapNodeType.Type, CodeMapRelationKind.BaseTypes, CodeMapLinkType.InheritsFrom, false, "Show Base Types", "Locating base types"),
+			new LinkReferencesCommand(this, CodeMapNodeType.Type, CodeMapNodeType.Type, CodeMapRelationKind.BaseTypes | CodeMapRelationKind.Reverse, CodeMapLinkType.InheritsFrom, true, "Show Derived Types", "Locating derived types"),
+			new LinkReferencesCommand(this, CodeMapNodeType.Method, CodeMapNodeType.Data, CodeMapRelationKind.References, CodeMapLinkType.ReferencesData, false, "Show Referenced Data", "Locating referenced data"),
+			new LinkReferencesCommand(this, CodeMapNodeType.Data, CodeMapNodeType.Method, CodeMapRelationKind.References | CodeMapRelationKind.Reverse, CodeMapLinkType.ReferencesData, true, "Show Functions Referencing This", "Locating referencing functions"),
 			new ContainingTypeCommand(this),
 			new TypeContentsCommand(this),
 			new RealtimeWatchCommand(this)
@@ -196,7 +196,7 @@ internal class CodeMapProvider : ICodeMapBackend
 
 			CodeMapLinkType type = ToLinkType(op.Kind);
 			// Relation kinds with no code-map link type are ignored.
-			if (type != CodeMapLinkType.None)
+			if (type != CodeMapLinkType.Unknown)
 				transaction.CreateLinkIfMissing(nodesByIndex[op.Length], nodesByIndex[op.Start], type);
 		}
 	}
@@ -205,11 +205,11 @@ internal class CodeMapProvider : ICodeMapBackend
 	{
 		switch (type)
 		{
-			case RelationKind.Calls: return CodeMapLinkType.Caller;
-			case RelationKind.Overrides: return CodeMapLinkType.Implementation;
-			case RelationKind.Derives: return CodeMapLinkType.Type;
-			case RelationKind.RefersTo: return CodeMapLinkType.Data;
-			default: return CodeMapLinkType.None;
+			case RelationKind.Calls: return CodeMapLinkType.Calls;
+			case RelationKind.Overrides: return CodeMapLinkType.Overrides;
+			case RelationKind.Derives: return CodeMapLinkType.InheritsFrom;
+			case RelationKind.RefersTo: return CodeMapLinkType.ReferencesData;
+			default: return CodeMapLinkType.Unknown;
 		}
 	}
 

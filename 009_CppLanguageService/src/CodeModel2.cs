@@ -31,6 +31,11 @@ public class CodeModel2
 		public string FilePath;
 		/// <summary>The 0-based line of the scope's declaration.</summary>
 		public int Line;
+		/// <summary>What kind of entity the scope is (a class, a namespace...).</summary>
+		public SymbolKind Kind;
+
+		public string FileName => FilePath;
+		public string FullName => QualifiedName;
 
 		public override string ToString()
 		{

@@ -51,7 +51,28 @@ internal class DebugData
 			return DisplayName ?? Name ?? "";
 		}
 
+		/// <summary>The unique id of the entity.</summary>
+		public string Id => m_NodeID;
+		public string UniqueName => m_NodeID;
+
+		public string GetName()
+		{
+			return DisplayName ?? Name;
+		}
+
+		public string GetQualifiedName()
+		{
+			return Name;
+		}
+
+		/// <summary>The name formatted as the flags ask (see NameFormatter).</summary>
+		public string g(MemberFlags flags)
+		{
+			return NameFormatter.Format(Name, flags);
+		}
+
 		// Short names under which some callers reach the members above.
+		public string f() { return Name; }
 		public string i => Name;
 		public string b() { return DisplayName ?? Name; }
 		public string c() { return Name; }
@@ -108,12 +129,26 @@ internal class DebugData
 			public int Offset;
 			public uint SymbolId;
 			public uint Flags;
+			/// <summary>The kind of the entity the token names.</summary>
+			public SymbolKind Kind;
 
 			public ParseNode(int offset, uint symbolId, uint flags)
 			{
 				Offset = offset;
 				SymbolId = symbolId;
 				Flags = flags;
+				Kind = default(SymbolKind);
+			}
+
+			public SymbolKind GetKind()
+			{
+				return Kind;
+			}
+
+			/// <summary>True when the token names a known entity.</summary>
+			public bool IsResolved()
+			{
+				return SymbolId != uint.MaxValue;
 			}
 
 			/// <summary>True for a token that cannot be renamed (it comes from a macro or a system header).</summary>
@@ -126,6 +161,7 @@ internal class DebugData
 			public int j => Offset;
 			public uint c => SymbolId;
 			public bool i() { return IsReadOnly(); }
+			public SymbolKind h() { return Kind; }
 		}
 
 		[Serializable]

@@ -1020,6 +1020,10 @@ internal partial class DirectoryMatcher
 			public int d;
 			/// <summary>What is being done, in words; null for the phase's own text.</summary>
 			public string e;
+
+			public SymbolSearchPhase Phase => b;
+			public int total => a;
+			public int current => d;
 		}
 
 		readonly ManualResetEvent _Done = new ManualResetEvent(false);

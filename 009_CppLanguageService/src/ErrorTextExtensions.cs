@@ -16,15 +16,15 @@ public static class ErrorTextExtensions
 		{
 			if (!flag)
 			{
-				return GalleRio.IntelliSense.HighlightBrushType.ScopeField;
+				return GalleRio.IntelliSense.HighlightBrushType.Normal;
 			}
-			return GalleRio.IntelliSense.HighlightBrushType.ScopeProperty;
+			return GalleRio.IntelliSense.HighlightBrushType.Write;
 		}
 		if (!flag)
 		{
-			return GalleRio.IntelliSense.HighlightBrushType.ScopeFieldStatic;
+			return GalleRio.IntelliSense.HighlightBrushType.Macro;
 		}
-		return GalleRio.IntelliSense.HighlightBrushType.ScopePropertyStatic;
+		return GalleRio.IntelliSense.HighlightBrushType.MacroWrite;
 	}
 
 	public static GalleRio.IntelliSense.ColoredTextBlockCollection BuildErrorBlocks(this ParseResult span, ListMode target_lang, string dont_parse_just_to_hint = null)

@@ -119,7 +119,7 @@ internal class FunctionSignatureBuilder
 				// For the first initializer the separator is ":", and for later ones it is ",".
 				// With SeparatorOnNewLine it opens the next initializer line; otherwise it closes
 				// the previous line.
-				bool separatorFirst = LanguageService.Settings.Formatting.NewLines.MemberInitializers == StatementFormattingSettings.MemberInitializerLayout.SeparatorOnNewLine;
+				bool separatorFirst = LanguageService.Settings.Formatting.NewLines.MemberInitializers == StatementFormattingSettings.MemberInitializerLayout.StartLinesWithCommas;
 				bool first = true;
 
 				if (template.MemberInitializers != null)
@@ -175,7 +175,7 @@ internal class FunctionSignatureBuilder
 			// The opening brace either stays on the signature line as " {" or becomes its own
 			// line. The closing brace line is built here and appended by the final lines.Add
 			// below.
-			if (LanguageService.Settings.Formatting.NewLines.Functions == StatementFormattingSettings.NewLineMode.SameLine)
+			if (LanguageService.Settings.Formatting.NewLines.Functions == StatementFormattingSettings.NewLineMode.Remove)
 				line.Segments.Add(new TextSegment(" {"));
 			else
 			{

@@ -60,10 +60,10 @@ internal class GlobalSymbolSearch
 		// project is searched.
 		switch (_SearchMode)
 		{
-			case CppLanguageServiceSettings.ProjectSearchMode.AllProjects:
+			case CppLanguageServiceSettings.ProjectSearchMode.EntireSolution:
 				projects = _DefaultProject.BackendObject.ProjectManager.GetProjectPaths();
 				break;
-			case CppLanguageServiceSettings.ProjectSearchMode.MainProject:
+			case CppLanguageServiceSettings.ProjectSearchMode.ReferencedProjects:
 				projects = _DefaultProject.GetDependencies();
 				break;
 		}
@@ -356,28 +356,28 @@ internal class GlobalSymbolSearch
 			Message = null;
 			switch (progress.b)
 			{
-				case SymbolSearchPhase.ReadingCache:
+				case SymbolSearchPhase.sspAccessingCache:
 					Message = "Reading cache...";
 					break;
-				case SymbolSearchPhase.BuildingFiles:
+				case SymbolSearchPhase.sspBuildingFiles:
 					if (string.IsNullOrEmpty(progress.e))
 						Message = "Building files...";
 					else
 						Message = "Building " + Path.GetFileName(progress.e) + " ...";
 					break;
-				case SymbolSearchPhase.UpdatingCache:
+				case SymbolSearchPhase.sspUpdatingCache:
 					if (string.IsNullOrEmpty(progress.e))
 						Message = "Updating cache...";
 					else
 						Message = "Caching " + Path.GetFileName(progress.e) + " ...";
 					break;
-				case SymbolSearchPhase.Finalizing:
+				case SymbolSearchPhase.sspCheckingNonCachedFiles:
 					if (string.IsNullOrEmpty(progress.e))
 						Message = "Finalizing...";
 					else
 						Message = "Checking " + Path.GetFileName(progress.e) + " ...";
 					break;
-				case SymbolSearchPhase.UpdatingFileTable:
+				case SymbolSearchPhase.sspUpdatingGFT:
 					Message = progress.e ?? "Updating global file table";
 					break;
 				default:

@@ -260,7 +260,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 	private void AddDoubleNewline(DeclarationParts.StubWriter output)
 	{
 		// Unless the setting suppresses it, the opening brace goes on its own line.
-		if (service.ServiceObject.Settings.Formatting.NewLines.Functions != StatementFormattingSettings.NewLineMode.Suppress)
+		if (service.ServiceObject.Settings.Formatting.NewLines.Functions != StatementFormattingSettings.NewLineMode.Remove)
 			output.NewLine();
 
 		output.Append(" ", "{");

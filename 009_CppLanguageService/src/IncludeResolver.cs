@@ -401,7 +401,7 @@ class IncludeResolver : IHierarchyNode
             try
             {
                 List<PossibleIncludedFile> candidates = new List<PossibleIncludedFile>();
-                State = DeclarationSearchState.Indeterminate;
+                State = DeclarationSearchState.Searching;
                 var extsSrc = (ServiceHost.SettingsManager.p1().Common.IntelliSense.HeaderExtensionsForSymbolSearch ?? "").Split(';');
                 var exts = extsSrc.ToHashSet2(StringComparer.InvariantCultureIgnoreCase);
                 // An empty entry in the list stands for files without an extension. Such files get
@@ -534,17 +534,17 @@ class IncludeResolver : IHierarchyNode
                 // or several.
                 if (Suggestions.Length == 0)
                 {
-                    State = DeclarationSearchState.SymbolNotFound;
+                    State = DeclarationSearchState.FoundNothing;
                     StatusText = "Could not find any header files declaring '" + missingSymbol + "'.";
                 }
                 else if (Suggestions.Length == 1)
                 {
-                    State = DeclarationSearchState.ExactMatchesFound;
+                    State = DeclarationSearchState.FoundSingleSuggestion;
                     StatusText = "Found a declaration of '" + missingSymbol + "' in " + Suggestions[0].IncludeArgument + ".";
                 }
                 else
                 {
-                    State = DeclarationSearchState.MultipleMatchesFound;
+                    State = DeclarationSearchState.FoundMultipleSuggestions;
                     StatusText = "Found multiple files providing a definition of '" + missingSymbol + "'.";
                 }
             }
@@ -552,7 +552,7 @@ class IncludeResolver : IHierarchyNode
             {
                 session.ServiceObject.LogException(ex, "while trying to search for " + missingSymbol);
                 StatusText = ex.Message;
-                State = DeclarationSearchState.SymbolNotFound;
+                State = DeclarationSearchState.FoundNothing;
             }
         }
 

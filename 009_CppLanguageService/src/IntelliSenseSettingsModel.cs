@@ -8,9 +8,9 @@ internal class IntelliSenseSettingsModel : NotifyPropertyChangedImpl, IGlobalInt
 {
 	CppLanguageServiceObject _Service;
 	object[] CompletionGUIModes_ { get; } = {
-		CppLanguageServiceSettings.SuggestionListGUIType.GenericMinimal,
-		CppLanguageServiceSettings.SuggestionListGUIType.CompleteControlledStyle,
-		CppLanguageServiceSettings.SuggestionListGUIType.Vs2019Style,
+		CppLanguageServiceSettings.SuggestionListGUIType.Regular,
+		CppLanguageServiceSettings.SuggestionListGUIType.Advanced,
+		CppLanguageServiceSettings.SuggestionListGUIType.VS2019Async,
 	};
 
 	
@@ -52,7 +52,7 @@ internal class IntelliSenseSettingsModel : NotifyPropertyChangedImpl, IGlobalInt
 	/// <summary>
 	/// Turning this off sets the formatting engine to Disabled, not to whatever was chosen before.
 	/// </summary>
-	public bool EnableClangFormat { get { return Settings.FormattingEngine.DefaultFormattingEngine == GalleRio.CppEngine.CppCodeFormattingEngine.Clang; } set { Settings.FormattingEngine.DefaultFormattingEngine = value ? GalleRio.CppEngine.CppCodeFormattingEngine.Clang : GalleRio.CppEngine.CppCodeFormattingEngine.Disabled; OnPropertyChanged(nameof(EnableClangFormat));} }
+	public bool EnableClangFormat { get { return Settings.FormattingEngine.DefaultFormattingEngine == GalleRio.CppEngine.CppCodeFormattingEngine.ClangFormat; } set { Settings.FormattingEngine.DefaultFormattingEngine = value ? GalleRio.CppEngine.CppCodeFormattingEngine.ClangFormat : GalleRio.CppEngine.CppCodeFormattingEngine.DravidorFormat; OnPropertyChanged(nameof(EnableClangFormat));} }
 
 	/// <summary>
 	/// The setters change settings in memory only; nothing is stored until Save is called.

@@ -211,7 +211,7 @@ public struct ClassificationStyle
         BackgroundStyle = backgroundStyle;
         ForegroundColor = Color.Empty;
         BackgroundColor = Color.Empty;
-        Decoration = ParseOptions.Default;
+        Decoration = ParseOptions.None;
         Group = group;
         Origin = null;
     }

@@ -55,11 +55,14 @@ public enum ParseOptions : int
     Forced = 2,
 }
 
+/// <summary>
+/// How an error text names its file: not at all, by the file name or by the full path.
+/// </summary>
 public enum ListMode : int
 {
-    Flat = 0,
-    Tree = 1,
-    Grouped = 2,
+    None = 0,
+    FileNameOnly = 1,
+    FullPath = 2,
 }
 
 public struct ReparseSettings
@@ -74,6 +77,8 @@ public enum SearchDirection : int
 {
     Forward = 0,
     Backward = 1,
+    /// <summary>The text came from the clipboard (formatting of pasted text).</summary>
+    Paste = 2,
 }
 
 public struct DisplayOptions

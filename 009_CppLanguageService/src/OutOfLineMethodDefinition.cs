@@ -155,7 +155,7 @@ class OutOfLineMethodDefinition : CompletionListBase {
 		var builder = new BodyWriter(method);
 		string[] forStubImpl = null;
 		if (overrideImplTarget == null) {
-			if (Services.ServiceObject.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Never) writer.NewLine();
+			if (Services.ServiceObject.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove) writer.NewLine();
 			builder.WriteBody(writer);
 		} else {
 			writer.Append("", ";");
@@ -163,7 +163,7 @@ class OutOfLineMethodDefinition : CompletionListBase {
 			// The out-of-line definition needs class-qualified names, e.g. Base::Name.
 			decl.PrefixNames(_base + "::");
 			var target = decl.Format(Services.ServiceObject, decl.IsMultiline, Services.IndentSize, Services.UseTabs, DeclarationParts.RenderMode.Implementation, "");
-			if (Services.ServiceObject.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Never)
+			if (Services.ServiceObject.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
 				target.NewLine(); //add newline after signature of method because default printing didn't have it
 			builder.WriteBody(target);
 			forStubImpl = target.ToLines();

@@ -662,7 +662,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         ApplyEngineSettings(db);
         var discovery = settings.DiscoverySettings ?? new HeaderDiscoverySettings();
         // Discovery runs only when both the project mode and the global setting allow it.
-        if (DiscoveryMode != HeaderDiscoveryMode.NoDiscovery && languageService.Settings.Other.EnableHeaderDiscovery)
+        if (DiscoveryMode != HeaderDiscoveryMode.Disabled && languageService.Settings.Other.EnableHeaderDiscovery)
         {
             List<string> searchDirs = new List<string>();
             if (discovery.SearchInProjectDir)
@@ -1399,7 +1399,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         symbols = ResolveSymbols(document, path, engine, position, category, name, true, default(CodeCompletionMode), default(ExpressionMode));
         NoOpUtilities.DoNothing();
-        if (languageService.Settings.CodeCompletion.PreprocessorMacroTipMode != CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.Disabled && !string.IsNullOrEmpty(name))
+        if (languageService.Settings.CodeCompletion.PreprocessorMacroTipMode != CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.TargetEntityDescription && !string.IsNullOrEmpty(name))
         {
             var candidates = symbols;
             ResolvedSymbol macro = candidates != null ? candidates.FirstOrDefault(k => k.IsDefinition && k.Symbol.i == name) : null;
@@ -1418,7 +1418,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         }
                     }
                     break;
-                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.DebuggerExpression:
+                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.PreprocessedValue:
                     {
                         var expression = ServiceHost.u2<string>(() =>
                         {
@@ -1469,7 +1469,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         }
                     }
                     break;
-                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.Definition:
+                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.MacroDefinition:
                     {
                         var definitionText = b1(macro.Symbol.c);
                         var definitionOffset = definitionText.j(macro.Symbol.k);

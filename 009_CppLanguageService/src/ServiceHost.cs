@@ -150,10 +150,20 @@ internal static class ServiceHost
 		RunOnUIThread(action);
 	}
 
-	/// <summary>Runs the function on the main thread and returns its result.</summary>
-	public static T u2<T>(Func<T> function)
+	/// <summary>
+	/// Runs the function on the main thread and returns its result; without throwOnError an
+	/// exception the function throws gives the default value instead.
+	/// </summary>
+	public static T u2<T>(Func<T> function, bool throwOnError)
 	{
-		return ServiceLocator.EnsureCOMThread(function);
+		try
+		{
+			return ServiceLocator.EnsureCOMThread(function);
+		}
+		catch (Exception) when (!throwOnError)
+		{
+			return default(T);
+		}
 	}
 
 	/// <summary>Queues the action on the main thread and returns at once.</summary>

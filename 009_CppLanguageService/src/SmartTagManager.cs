@@ -106,22 +106,22 @@ class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 				updatingResult = m_CurrentTag.Resolve(buffer, lastChange, out mappingResult);
 			}
 			catch (Exception e){m_Log.LogException(e, "while updating current smart tag");
-				updatingResult = SmartTagAction.Discard;
+				updatingResult = SmartTagAction.Navigate;
 				mappingResult = default(SpanResult);
 			}
 			try
 			{
-				if (updatingResult == SmartTagAction.Discard)
+				if (updatingResult == SmartTagAction.Navigate)
 				{
 					if (myBackend != null)
 						myBackend.RemoveDynamicTag((IUniversalSmartTag)m_CurrentTag);
 					((IDisposable)m_CurrentTag).Dispose();
 					m_CurrentTag = null;
 				}
-				else if (updatingResult == SmartTagAction.ForceUpdate || updatingResult == SmartTagAction.Ephemeral)
+				else if (updatingResult == SmartTagAction.Insert || updatingResult == SmartTagAction.Rename)
 				{
 					if (myBackend != null)
-						myBackend.UpdateDynamicTag((IUniversalSmartTag)m_CurrentTag, mappingResult.Span, updatingResult == SmartTagAction.Ephemeral);
+						myBackend.UpdateDynamicTag((IUniversalSmartTag)m_CurrentTag, mappingResult.Span, updatingResult == SmartTagAction.Rename);
 				}
 			}
 			catch (Exception e) { m_Log.LogException(e, "while committing smart tag update"); }
@@ -147,20 +147,20 @@ class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 					catch (Exception e)
 					{
 						toWorkMore = false;
-						r = SmartTagAction.Discard;
+						r = SmartTagAction.Navigate;
 						m_Log.LogException(e, "while updating a change-driven smart tag");
 					}
 					if (toWorkMore) workMore = true;
-					if (r == SmartTagAction.Discard)
+					if (r == SmartTagAction.Navigate)
 					{
 						if (myBackend != null)
 							myBackend.RemoveDynamicTag((IUniversalSmartTag)cur.Value);
 						toRemove.Add(cur);
 					}
-					else if (r == SmartTagAction.ForceUpdate || r == SmartTagAction.Ephemeral)
+					else if (r == SmartTagAction.Insert || r == SmartTagAction.Rename)
 					{
 						if (myBackend != null)
-							myBackend.UpdateDynamicTag((IUniversalSmartTag)cur.Value, mappingResult.Span, r == SmartTagAction.Ephemeral);
+							myBackend.UpdateDynamicTag((IUniversalSmartTag)cur.Value, mappingResult.Span, r == SmartTagAction.Rename);
 					}
 				}
 				// Removal is deferred until after the walk, so the linked list is not changed

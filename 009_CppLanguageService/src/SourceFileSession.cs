@@ -1036,13 +1036,13 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 							for (int i = 0; i < edits.Count; i++)
 							{
 								SourceCoordinates.SpanComparisonResult comparison = TextSpanExtensions.CompareToSpan(semicolonPosition, edits[i].Key);
-								if (comparison == SourceCoordinates.SpanComparisonResult.Inside || comparison == SourceCoordinates.SpanComparisonResult.After)
+								if (comparison == SourceCoordinates.SpanComparisonResult.SpanContains || comparison == SourceCoordinates.SpanComparisonResult.SpanPreceeds)
 								{
 									insertSemicolon = false;
 									break;
 								}
 
-								if (comparison == SourceCoordinates.SpanComparisonResult.AtStart || comparison == SourceCoordinates.SpanComparisonResult.AtEnd)
+								if (comparison == SourceCoordinates.SpanComparisonResult.SpanStartsAt || comparison == SourceCoordinates.SpanComparisonResult.SpanEndsAt)
 								{
 									KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string> edit = edits[i];
 									edits[i] = new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(edit.Key, ";" + edit.Value);
@@ -2154,10 +2154,10 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 									result = "";
 									indentOneMore = false;
 									break;
-								case CppEngine.Statements.StatementFormattingSettings.LabelIndentation.OneLevelLess:
+								case CppEngine.Statements.StatementFormattingSettings.LabelIndentation.LessOneIndent:
 									indentOneMore = false;
 									break;
-								case CppEngine.Statements.StatementFormattingSettings.LabelIndentation.Normal:
+								case CppEngine.Statements.StatementFormattingSettings.LabelIndentation.None:
 									indentOneMore = true;
 									break;
 							}

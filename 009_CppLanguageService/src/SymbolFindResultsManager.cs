@@ -45,15 +45,15 @@ public class SymbolFindResultsManager : IFileEventSink
         m_timer = new System.Windows.Forms.Timer();
         m_timer.Tick += OnTimerTick;
         m_Filters = new GalleRio.IntelliSense.SymbolFindFilters();
-        m_Filters.Declaration = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.Declaration);
-        m_Filters.Write = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.Write);
-        m_Filters.Call = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.Call);
-        m_Filters.AddressOf = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.AddressOf);
-        m_Filters.TypeConversion = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.TypeConversion);
-        m_Filters.Instantiation = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.Instantiation);
-        m_Filters.Sizeof = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.Sizeof);
-        m_Filters.Macro = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.Macro);
-        m_Filters.Other = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.Other);
+        m_Filters.Declaration = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsDeclaration);
+        m_Filters.Write = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsWrite);
+        m_Filters.Call = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsCall);
+        m_Filters.AddressOf = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsAddressOf);
+        m_Filters.TypeConversion = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsTypeConversion);
+        m_Filters.Instantiation = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsVariableDeclaration);
+        m_Filters.Sizeof = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsSizeof);
+        m_Filters.Macro = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsMacro);
+        m_Filters.Other = m_filt.CreateFilter(GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsOtherReference);
         m_filt.Changed += ApplyFilters;
     }
 
@@ -156,7 +156,7 @@ public class SymbolFindResultsManager : IFileEventSink
     {
         // Every phase except cursor and sentinel is treated as a cache update and gets an
         // explanatory label; for the others the label stays null.
-        bool slow = ev.Progress.Phase != CppEngine.SymbolSearchPhase.cursor && ev.Progress.Phase != CppEngine.SymbolSearchPhase.sentinel;
+        bool slow = ev.Progress.Phase != CppEngine.SymbolSearchPhase.sspAccessingCache && ev.Progress.Phase != CppEngine.SymbolSearchPhase.sspDone;
         string label = null;
         var w = m_w;
         if (slow) {
@@ -164,7 +164,7 @@ public class SymbolFindResultsManager : IFileEventSink
             // A total of zero reports 0% instead of dividing by zero.
             int perc = ev.Progress.total == 0 ? 0 : ev.Progress.current * 100 / ev.Progress.total;
             var span = System.DateTime.Now - m_searchStartTime;
-            if (ev.Progress.Phase == CppEngine.SymbolSearchPhase.globalCacheAnalysis) {
+            if (ev.Progress.Phase == CppEngine.SymbolSearchPhase.sspBuildingFiles) {
                 string eta = "computing...";
                 {
                     double elapsed = span.TotalSeconds;
@@ -187,7 +187,7 @@ public class SymbolFindResultsManager : IFileEventSink
                 text += "You can improve performance by enabling multi-core cache updating.";
             // The persisting phase replaces the whole text, including the core usage hint added
             // above.
-            if (ev.Progress.Phase == CppEngine.SymbolSearchPhase.persisting)
+            if (ev.Progress.Phase == CppEngine.SymbolSearchPhase.sspUpdatingGFT)
                 text = "Updating global file table...\nThis may take a few minutes for large projects.\nOnce the file table is built, the project performance will greatly improve.";
             label = text;
         }
@@ -489,7 +489,7 @@ public class SymbolFindResultsManager : IFileEventSink
         }
 
         public GalleRio.IntelliSense.SymbolFindResultIcon Icon { get { return GalleRio.IntelliSense.SymbolFindResultIcon.None; } }
-        public GalleRio.IntelliSense.SymbolFindResultNodeFlags Flags { get { return GalleRio.IntelliSense.SymbolFindResultNodeFlags.Category; } }
+        public GalleRio.IntelliSense.SymbolFindResultNodeFlags Flags { get { return GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsSynthetic; } }
 
         public GalleRio.IntelliSense.ISymbolFindResultsNode[] ChildNodes
         {
@@ -524,24 +524,24 @@ public class SymbolFindResultsManager : IFileEventSink
             {
                 var flag = GalleRio.IntelliSense.SymbolFindResultNodeFlags.None;
                 if ((options & TokenFlags.MacroReference) != 0)
-                    flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.Macro;
+                    flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsMacro;
                 // Definitions get a Write flag only for the Temporary kind, and otherwise only the
                 // Macro flag if set, so they can end up with no kind flag.
                 if (CodeQueries.IsDefinition(options))
                 {
                     if (CodeQueries.GetDefinitionKind(options) == ReferenceKind.Temporary)
-                        flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.Write;
+                        flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsWrite;
                 }
                 else switch (CodeQueries.GetUsageKind(options))
                         {
-                            case ModifierKind.Declaration: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.Declaration; break;
-                            case ModifierKind.Write: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.Write; break;
-                            case ModifierKind.FunctionCall: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.Call; break;
-                            case ModifierKind.AddressOf: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.AddressOf; break;
-                            case ModifierKind.Cast: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.TypeConversion; break;
-                            case ModifierKind.Instantiation: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.Instantiation; break;
-                            case ModifierKind.Sizeof: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.Sizeof; break;
-                            default: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.Other; break;
+                            case ModifierKind.Declaration: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsDeclaration; break;
+                            case ModifierKind.Write: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsWrite; break;
+                            case ModifierKind.FunctionCall: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsCall; break;
+                            case ModifierKind.AddressOf: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsAddressOf; break;
+                            case ModifierKind.Cast: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsTypeConversion; break;
+                            case ModifierKind.Instantiation: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsVariableDeclaration; break;
+                            case ModifierKind.Sizeof: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsSizeof; break;
+                            default: flag |= GalleRio.IntelliSense.SymbolFindResultNodeFlags.IsOtherReference; break;
                         }
                 return flag;
             }
@@ -558,9 +558,9 @@ public class SymbolFindResultsManager : IFileEventSink
                     case ModifierKind.Declaration: return GalleRio.IntelliSense.SymbolFindResultIcon.Declaration;
                     case ModifierKind.Write: return GalleRio.IntelliSense.SymbolFindResultIcon.Write;
                     case ModifierKind.FunctionCall: return GalleRio.IntelliSense.SymbolFindResultIcon.Call;
-                    case ModifierKind.AddressOf: return GalleRio.IntelliSense.SymbolFindResultIcon.Address;
+                    case ModifierKind.AddressOf: return GalleRio.IntelliSense.SymbolFindResultIcon.AddressOf;
                     case ModifierKind.Cast: return GalleRio.IntelliSense.SymbolFindResultIcon.TypeConversion;
-                    case ModifierKind.Instantiation: return GalleRio.IntelliSense.SymbolFindResultIcon.Instantiation;
+                    case ModifierKind.Instantiation: return GalleRio.IntelliSense.SymbolFindResultIcon.VariableDeclaration;
                     case ModifierKind.Sizeof: return GalleRio.IntelliSense.SymbolFindResultIcon.Sizeof;
                     default: return GalleRio.IntelliSense.SymbolFindResultIcon.None;
                 }

@@ -21,18 +21,18 @@ public static class TextSpanExtensions
 		// Spans are treated as inclusive of both ends: a position exactly at end is AtSpanEnd, not
 		// AfterSpan.
 		if (end < position)
-			return SourceCoordinates.SpanComparisonResult.AfterSpan;
+			return SourceCoordinates.SpanComparisonResult.SpanPreceeds;
 		if (end == position)
 		{
 			if (start == end)
-				return SourceCoordinates.SpanComparisonResult.AtEmptySpan;
-			return SourceCoordinates.SpanComparisonResult.AtSpanEnd;
+				return SourceCoordinates.SpanComparisonResult.SpanPointsAt;
+			return SourceCoordinates.SpanComparisonResult.SpanEndsAt;
 		}
 		if (start > position)
-			return SourceCoordinates.SpanComparisonResult.BeforeSpan;
+			return SourceCoordinates.SpanComparisonResult.SpanFollows;
 		if (start == position)
-			return SourceCoordinates.SpanComparisonResult.AtSpanStart;
-		return SourceCoordinates.SpanComparisonResult.InsideSpan;
+			return SourceCoordinates.SpanComparisonResult.SpanStartsAt;
+		return SourceCoordinates.SpanComparisonResult.SpanContains;
 	}
 
 	public static SourceRange GetSelection(this IVsTextView view)

@@ -73,7 +73,7 @@ internal partial class nb
 		{
 			data.ParseTree = new DebugData.ParseTreeNodes();
 			foreach (var e in inFile)
-				data.ParseTree.Nodes.Add(new DebugData.ParseTreeNodes.ParseNode(e.Offset, IdOf(e), e.FromMacro ? 1u : 0u));
+				data.ParseTree.Nodes.Add(new DebugData.ParseTreeNodes.ParseNode(e.Offset, IdOf(e), e.FromMacro ? 1u : 0u) { Kind = e.Kind });
 		}
 		var scopes = new Dictionary<string, uint>();
 		foreach (var e in inFile.Where(e => e.Declaration))

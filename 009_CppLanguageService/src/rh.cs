@@ -365,7 +365,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			{
 				bool initListDelim = true;
 
-				bool newLines = (m_CppLanguageService.ServiceObject.Settings.Formatting.NewLines.MemberInitializers == CppEngine.Statements.StatementFormattingSettings.MemberInitializerLayout.Multiline);
+				bool newLines = (m_CppLanguageService.ServiceObject.Settings.Formatting.NewLines.MemberInitializers == CppEngine.Statements.StatementFormattingSettings.MemberInitializerLayout.StartLinesWithCommas || m_CppLanguageService.ServiceObject.Settings.Formatting.NewLines.MemberInitializers == CppEngine.Statements.StatementFormattingSettings.MemberInitializerLayout.EndLinesWithCommas);
 
 				newDef.Indent();
 
@@ -402,7 +402,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 				newDef.Outdent();
 			}
 
-			if (m_CppLanguageService.ServiceObject.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Same)
+			if (m_CppLanguageService.ServiceObject.Settings.Formatting.NewLines.Functions != CppEngine.Statements.StatementFormattingSettings.NewLineMode.Remove)
 				newDef.NewLine();
 
 			newDef.Append(" ", "{");

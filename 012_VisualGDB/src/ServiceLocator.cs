@@ -36,6 +36,9 @@ internal static class ServiceLocator
 	}
 
 	public static AddInBase Current => _Instance;
+
+	/// <summary>The source file the C/C++ language service last worked on (the active editor's), or null.</summary>
+	public static SourceFileSession Session => CppLanguageService.CppLanguageServiceObject.ActiveService?.ServiceWrapper?.GetDefaultFileHandler() as SourceFileSession;
 	public static AddInBase d => _Instance;
 	public static AddInBase SettingsAccess => _Instance;
 	public static AddInBase SettingsStore => _Instance;

@@ -135,17 +135,17 @@ namespace CppLanguageService
 		{
 			// CppTokenColor values start at 1, so slot (int)color - 1 keeps the array dense; Text
 			// = 1 lands in index 0 and SpecialComment = 31 in index 30.
-			_ColorableItems[(int)color - 1] = new ClassificationStyle(name, name, foreground, background, System.Drawing.Color.Empty, System.Drawing.Color.Empty, ParseOptions.Default, null, null, null);
+			_ColorableItems[(int)color - 1] = new ClassificationStyle(name, name, foreground, background, System.Drawing.Color.Empty, System.Drawing.Color.Empty, ParseOptions.None, null, null, null);
 		}
 
 		void RegisterMergingCppColor(CppTokenColor color, string name, string displayName, ColorSlot foreground = ColorSlot.Slot00, ColorSlot background = ColorSlot.Slot01, string backupColor = null)
 		{
-			_ColorableItems[(int)color - 1] = new ClassificationStyle(name, displayName, foreground, background, System.Drawing.Color.Empty, System.Drawing.Color.Empty, ParseOptions.Default, name, backupColor, name);
+			_ColorableItems[(int)color - 1] = new ClassificationStyle(name, displayName, foreground, background, System.Drawing.Color.Empty, System.Drawing.Color.Empty, ParseOptions.None, name, backupColor, name);
 		}
 
 		void RegisterColor(CppTokenColor color, string name, string displayName, ColorSlot foreground = ColorSlot.Slot00, ColorSlot background = ColorSlot.Slot01, string sourceVsColor = null, System.Drawing.Color fullForeColor = default(System.Drawing.Color), System.Drawing.Color fullBackColor = default(System.Drawing.Color))
 		{
-			_ColorableItems[(int)color - 1] = new ClassificationStyle(name, displayName, foreground, background, fullForeColor, fullBackColor, ParseOptions.Default, sourceVsColor, null, null);
+			_ColorableItems[(int)color - 1] = new ClassificationStyle(name, displayName, foreground, background, fullForeColor, fullBackColor, ParseOptions.None, sourceVsColor, null, null);
 		}
 
 		private Microsoft.Win32.RegistryKey GetUserSettingsKey()
@@ -616,9 +616,9 @@ namespace CppLanguageService
 			string suffix = "";
 			// Default bitness picks the 64-bit host on a 64-bit OS; an explicit 64-bit setting
 			// forces it; anything else uses the host without a suffix.
-			if (Settings.Other.EngineBitness == CppLanguageServiceSettings.EngineBitness.Default && EngineHostDetector.Is64BitOS())
+			if (Settings.Other.EngineBitness == CppLanguageServiceSettings.EngineBitness.Auto && EngineHostDetector.Is64BitOS())
 				suffix = "64";
-			else if (Settings.Other.EngineBitness == CppLanguageServiceSettings.EngineBitness._64)
+			else if (Settings.Other.EngineBitness == CppLanguageServiceSettings.EngineBitness.Use64Bit)
 				suffix = "64";
 			System.Diagnostics.Process remoteEngine = CodeDatabase.StartRemotingEngine("CppEngineHost" + suffix + ".exe", out ipcPortName);
 			var remoteObject = execMgr.AttachRemote<CodeDatabase>(remoteEngine, ipcPortName);
@@ -963,8 +963,8 @@ namespace CppLanguageService
 			{
 				var v = Settings.CodeCompletion.SuggestionListGUI;
 				// Performance mode needs VS 16 or later; older versions fall back to normal mode.
-				if (v == CppLanguageServiceSettings.SuggestionListGUIType.PerformanceMode && VSVersion < 16)
-					v = CppLanguageServiceSettings.SuggestionListGUIType.NormalMode;
+				if (v == CppLanguageServiceSettings.SuggestionListGUIType.VS2019Async && VSVersion < 16)
+					v = CppLanguageServiceSettings.SuggestionListGUIType.Advanced;
 				return v;
 			}
 		}

@@ -113,11 +113,11 @@ namespace CppLanguageService
 				// An error keeps the state on "error" for 500 ms after it is logged, even while
 				// parsing.
 				if((DateTime.Now - _LastErrorTime).TotalMilliseconds < 500)
-					res = EngineState.ErrorState;
+					res = EngineState.Error;
 				else if (_ActiveParseOps == 0)
-					res =  EngineState.Idle;
+					res =  EngineState.Inactive;
 				else
-					res = EngineState.ParsingFile;
+					res = EngineState.Active;
 
 				_LastReportedState = res;
 

@@ -17,7 +17,7 @@ namespace CppLanguageService.SourceBars
 	class HeaderDiscoveryBarModel : NotifyPropertyChangedImpl, IHeaderDiscoveryBarModel, ITopSourceBarModel, IDisposable
 	{
 		public readonly SourceFileSession SourceFile;
-		private HeaderDiscoveryViewMode _ViewMode = HeaderDiscoveryViewMode.RemoteSearchOnly;
+		private HeaderDiscoveryViewMode _ViewMode = HeaderDiscoveryViewMode.RemoteItems;
 		private bool _AutoSwitchToDirectoryViewPending = true;
 
 		public MissingHeaderFileList MissingHeaders { get; } = new MissingHeaderFileList();
@@ -305,7 +305,7 @@ namespace CppLanguageService.SourceBars
 					// default mode, which becomes available only once DiscoveredRemoteItems is
 					// set.
 					if (!hadFiles && DiscoveredDirectories != null)
-						ViewMode = HeaderDiscoveryViewMode.Default;
+						ViewMode = HeaderDiscoveryViewMode.Files;
 					break;
 				case nameof(_RemoteFileLocator.RepairStatus):
 					RepairStatus = _RemoteFileLocator?.RepairStatus;
@@ -368,19 +368,19 @@ namespace CppLanguageService.SourceBars
 			{
 				// Switches discovery to IgnoreAll both in the project settings and in the running
 				// engine.
-				if (mode == HeaderDiscoveryCancelMode.DisableInSession)
+				if (mode == HeaderDiscoveryCancelMode.DisableForProject)
 				{
 					var handler = SourceFile.CodeEngine;
 					var hProject = ServiceHost.SettingsManager.GetInstance().GetHierarchyForFile(handler?.ProjectPath);
 					if (hProject == null)
 						return;
 					using (var accessor = hProject.GetAccessor(true))
-						accessor.GetSettings().JalsaVio.ExtraSettings.DiscoverySettings.Mode = HeaderDiscoveryMode.IgnoreAll;
-					handler.DiscoveryMode = HeaderDiscoveryMode.IgnoreAll;
+						accessor.GetSettings().JalsaVio.ExtraSettings.DiscoverySettings.Mode = HeaderDiscoveryMode.Disabled;
+					handler.DiscoveryMode = HeaderDiscoveryMode.Disabled;
 				}
 				else
 				{
-					var persistent = mode == HeaderDiscoveryCancelMode.DisablePermanently;
+					var persistent = mode == HeaderDiscoveryCancelMode.RunInBackground;
 					SourceFile.CodeEngine?.CancelHeaderSearch(persistent);
 					if (persistent)
 					{
@@ -393,7 +393,7 @@ namespace CppLanguageService.SourceBars
 								if (accessor.GetSettings().JalsaVio.ExtraSettings.DiscoverySettings == null)
 									accessor.GetSettings().JalsaVio.ExtraSettings.DiscoverySettings = new HeaderDiscoverySettings();
 
-								accessor.GetSettings().JalsaVio.ExtraSettings.DiscoverySettings.Mode = HeaderDiscoveryMode.Default;
+								accessor.GetSettings().JalsaVio.ExtraSettings.DiscoverySettings.Mode = HeaderDiscoveryMode.Silent;
 							}
 					}
 				}
@@ -606,7 +606,7 @@ namespace CppLanguageService.SourceBars
 		/// <summary>
 		/// The default mode is offered only after the remote locator has reported discovered files.
 		/// </summary>
-		public HeaderDiscoveryViewMode[] AvailableViewModes => _DiscoveredRemoteItems != null ? new[] {HeaderDiscoveryViewMode.Default, HeaderDiscoveryViewMode.RemoteSearchOnly, HeaderDiscoveryViewMode.Directories} : new[] {HeaderDiscoveryViewMode.RemoteSearchOnly, HeaderDiscoveryViewMode.Directories};
+		public HeaderDiscoveryViewMode[] AvailableViewModes => _DiscoveredRemoteItems != null ? new[] {HeaderDiscoveryViewMode.Files, HeaderDiscoveryViewMode.RemoteItems, HeaderDiscoveryViewMode.Directories} : new[] {HeaderDiscoveryViewMode.RemoteItems, HeaderDiscoveryViewMode.Directories};
 
 		public bool IsActiveSearchInProgress
 		{
