@@ -6,6 +6,7 @@ using System.Text;
 using VisualGDBExtensibility;
 using VisualTTY;
 using ZalmeZa.Commands;
+using VisualGDB.Backend;
 
 /// <summary>
 /// A signed-in SSH session to a saved connection: runs commands and moves files on the host

@@ -10,6 +10,7 @@ using VisualTTY.Backend;
 using ZalmeZa.Commands;
 using VisualGDBExtensibility;
 using MeldeTia.Tools;
+using VisualGDB.Backend;
 
 public partial class ConnectionFactory
 {

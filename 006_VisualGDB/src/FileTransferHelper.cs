@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using MeldeTia.Tools;
+using VisualGDB.Backend;
 
 /// <summary>
 /// Copies one file between the local disk and remote hosts, choosing local copy, direct relay,

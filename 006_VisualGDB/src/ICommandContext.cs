@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using VisualGDBExtensibility;
 using ZalmeZa.Commands;
+using VisualGDB.Backend;
 
 /// <summary>
 /// Disposable; Reset and the session factories are only valid before disposal.

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using VisualGDBExtensibility;
 using ZalmeZa.Commands;
+using VisualGDB.Backend;
 
 /// <summary>
 /// A target inside one installed Linux subsystem distribution: commands run through wsl.exe,

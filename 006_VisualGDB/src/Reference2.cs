@@ -1,4 +1,5 @@
 using ZalmeZa;
+using VisualGDB.Backend;
 
 /// <summary>
 /// A reference to a symbol in a source text, given by the line and column where it starts;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using MeldeTia.Tools;
 using ZalmeZa;
+using VisualGDB.Backend;
 
 //In-memory representation of a source file
 public class SourceText

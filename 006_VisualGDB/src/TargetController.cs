@@ -12,6 +12,7 @@ using MeldeTia.Tools;
 using ZalmeZa.Commands;
 using VisualGDB.GUI.WPF;
 using VisualGDBExtensibility;
+using VisualGDB.Backend;
 
 public class TargetController : IDisposable, IVisualGDBTarget
 {

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 
+namespace VisualGDB.Backend {
 public struct TextSpan {
     public int Index;
 
@@ -27,6 +28,7 @@ public struct TextSpan {
             return this.Source.Substring(this.Start, this.Length);
         }
     }
+}
 }
 
 /// <summary>
