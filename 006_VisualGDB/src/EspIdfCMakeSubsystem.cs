@@ -54,7 +54,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		{
 			throw new Exception(text + " doesn't exist.");
 		}
-		return (ESPIDFProjectDescription)JsonDeserializer.a(typeof(ESPIDFProjectDescription), JsonParser.Parse(File.ReadAllText(text)), false);
+		return (ESPIDFProjectDescription)JsonDeserializer.ReadValue(typeof(ESPIDFProjectDescription), JsonParser.Parse(File.ReadAllText(text)), false);
 	}
 
 	protected override void CheckIdfPathConsistency(BuildPaths b, ICommandOutput a)
@@ -255,7 +255,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 				if (item.Project != null)
 				{
 					ConfigReader ns = ProjectModelCache.GetTargetPropertyList(item.Project);
-					string text = ConfigValueParser.b(ns.a("spiffs.source", true));
+					string text = ConfigValueParser.GetString(ns.a("spiffs.source", true));
 					if (text != null)
 					{
 						string text2 = ResolveComponentSource(item.Project, null, false);
@@ -289,7 +289,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		{
 			throw new Exception("Missing " + path);
 		}
-		return (ESPIDFFlasherArgs)JsonDeserializer.a(typeof(ESPIDFFlasherArgs), JsonParser.Parse(File.ReadAllText(path)), false);
+		return (ESPIDFFlasherArgs)JsonDeserializer.ReadValue(typeof(ESPIDFFlasherArgs), JsonParser.Parse(File.ReadAllText(path)), false);
 	}
 
 	private static g81 ParseProjectModel(ProjectModel d, BuildRequest2 a, BuildPaths b, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.ESPIDFSettings c)
@@ -485,7 +485,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	public void ReadWritePartition(CommandId c, uint b, uint a)
 	{
 		CMakeBuildSubsystem fz = l2?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false) ?? throw new Exception("Failed to locate CMake build subsystem");
-		BuildPaths paths = fz.CreateInvocation(l2, OptionFlags.c);
+		BuildPaths paths = fz.CreateInvocation(l2, OptionFlags.Build);
 		string text = paths.h?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.c == "IDF_PATH")?.d ?? throw new Exception("Unknown ESP-IDF location");
 		string text2 = Path.Combine(text, "components\\esptool_py\\esptool\\esptool.py");
 		if (!File.Exists(text2))
