@@ -213,7 +213,7 @@ class VcConfigurationWrapper: IVCConfiguration
         dlg.ShowDialog();
         // Cancelling in the dialog is reported as OperationCanceledException, not as a partial
         // result.
-        if (dlg.cancelled)
+        if (dlg.IsClosing)
             throw new OperationCanceledException();
         // If the dialog closes before the build finishes, reading task.Result would block the UI
         // thread. The same exception is thrown instead.

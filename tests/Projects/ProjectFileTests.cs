@@ -8,7 +8,7 @@ using Xunit;
 namespace Core.Tests.Projects
 {
 	/// <summary>
-	/// The two wrappers of project-engine files and folders (parts 011 and 013) over a fake engine.
+	/// The wrappers of project-engine files and folders (012's VcProjectFolder and VcProjectFile) over a fake engine.
 	/// </summary>
 	public class ProjectFileTests
 	{
@@ -36,19 +36,17 @@ namespace Core.Tests.Projects
 		static VCFilter Filter(string name, VCFilter[] subfolders, params VCFile[] files) => FakeObject<VCFilter>.Create((m, a) =>
 			m == "get_Name" ? name : m == "get_Filters" ? (subfolders == null ? null : Collection(subfolders)) : m == "get_Files" ? (object)Collection(files) : throw new NotSupportedException(m));
 
-		static IProjectFolder Wrap(string part, VCFilter folder) => part == "011" ? (IProjectFolder)new ProjectFolder(folder) : new ProjectFolderWrapper(folder);
+		static IProjectFolder Wrap(VCFilter folder) => new VcProjectFolder(folder);
 
 		static IEnumerable<IProjectFile> AllFiles(IProjectFolder folder) => folder.Files.Concat(folder.Subfolders.SelectMany(AllFiles));
 
-		[Theory]
-		[InlineData("011")]
-		[InlineData("013")]
-		public void FilesOfAFolderTreeAreExcludedPerConfiguration(string part)
+		[Fact]
+		public void FilesOfAFolderTreeAreExcludedPerConfiguration()
 		{
 			var mainDebug = new Config { Name = "Debug|ARM" };
 			var mainRelease = new Config { Name = "Release|ARM", Excluded = true };
 			var sub = Filter("Drivers", null, File("/p/drivers/uart.c", new Config { Name = "Debug|ARM", Excluded = true }));
-			var root = Wrap(part, Filter("Sources", new[] { sub }, File("/p/main.c", mainDebug, mainRelease)));
+			var root = Wrap(Filter("Sources", new[] { sub }, File("/p/main.c", mainDebug, mainRelease)));
 
 			Assert.Equal("Drivers", root.Subfolders.Single().Name);
 			Assert.Empty(root.Subfolders.Single().Subfolders);
@@ -63,20 +61,18 @@ namespace Core.Tests.Projects
 			Assert.False(main.IsExcludedFromBuild("Debug"));
 		}
 
-		[Theory]
-		[InlineData("011")]
-		[InlineData("013")]
-		public void MacrosAndCustomPropertiesComeFromTheNamedConfiguration(string part)
+		[Fact]
+		public void MacrosAndCustomPropertiesComeFromTheNamedConfiguration()
 		{
 			var rules = FakeObject<IVCRulePropertyStorage>.Create((m, a) => m == "GetEvaluatedPropertyValue" ? "value of " + a[0] : throw new NotSupportedException(m));
-			var file = Wrap(part, Filter("Sources", null, File("/p/a.c", new Config { Name = "Debug", Tool = rules }, new Config { Name = "Release" }))).Files.Single();
+			var file = Wrap(Filter("Sources", null, File("/p/a.c", new Config { Name = "Debug", Tool = rules }, new Config { Name = "Release" }))).Files.Single();
 
 			Assert.Equal("obj/Debug/a.o", file.ExpandMacros("Debug", "obj/$(Configuration)/a.o"));
 			Assert.Null(file.ExpandMacros("Other", "$(Configuration)"));
 			Assert.Equal("value of LinkerScript", file.GetCustomPropertyValue("Debug", "LinkerScript"));
 			Assert.Throws<InvalidOperationException>(() => file.GetCustomPropertyValue("Release", "LinkerScript"));
 			Assert.Null(file.GetCustomPropertyValue("Other", "LinkerScript"));
-			Assert.Throws<ArgumentException>(() => Wrap(part, null));
+			Assert.Throws<ArgumentException>(() => Wrap(null));
 		}
 	}
 }
