@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using VisualGDB.Backend.Subsystems.Build.CMake;
+using ZalmeZa.Commands;
 
 /// <summary>
 /// The state the CMake edit manager and its nested helpers keep: the project it edits, the edit

@@ -254,7 +254,7 @@ internal abstract class CMakeServerClient : IDisposable
             case "signal":
                 return (Message)JsonDeserializer.ReadValue(typeof(Message.Signal), obj, false);
             default:
-                var message = (Message)JsonDeserializer.Deserialize(expectedMessageType, obj, false);
+                var message = (Message)JsonDeserializer.ReadValue(expectedMessageType, obj, false);
                 // A missing "type" member gives null here, which never equals a fixed type name,
                 // so such a message also comes back as Unknown with a null ExplicitType.
                 if (message.type != type)

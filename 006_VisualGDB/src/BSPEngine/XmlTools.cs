@@ -26,6 +26,13 @@ namespace BSPEngine
 				return LoadObjectFromStream<T>(fs, extraTypes);
 		}
 
+		/// <summary>Reads an object from XML already in memory (e.g. a downloaded reply).</summary>
+		public static T LoadObject<T>(byte[] data, params Type[] extraTypes)
+		{
+			using (var stream = new MemoryStream(data))
+				return LoadObjectFromStream<T>(stream, extraTypes);
+		}
+
 		public static T LoadObjectFromStream<T>(Stream stream, params Type[] extraTypes)
 		{
 			return (T)CreateSerializer(typeof(T), extraTypes).Deserialize(stream);
