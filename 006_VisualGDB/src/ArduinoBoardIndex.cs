@@ -23,7 +23,7 @@ class ArduinoBoardIndex
         {
             try
             {
-                string hw = settings.h_2(root);
+                string hw = settings.ExpandMacros(root);
                 if (Directory.Exists(hw))
                 {
                     foreach (string vendor in Directory.GetDirectories(hw))
@@ -53,7 +53,7 @@ class ArduinoBoardIndex
         {
             try
             {
-                string hw = settings.h_2(root + "\\packages");
+                string hw = settings.ExpandMacros(root + "\\packages");
                 if (Directory.Exists(hw))
                 {
                     foreach (string vendor in Directory.GetDirectories(hw))

@@ -189,7 +189,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			try
 			{
 				var database = new FileDependencyDatabase(FastDependencyDatabase.DependencyRecordSource.Linker);
-				database.AddFileRecord(((ProjectInfo2)context).f1.SavedFileName, false, null);
+				database.AddFileRecord(((ProjectInfo2)context).ProjectSettings2.SavedFileName, false, null);
 				HashSet<string> sourceDirectories, otherFiles;
 				DependencyFileLoader.LoadDependencyFiles(database, directory, context, out sourceDirectories, out otherFiles, true);
 				foreach (var dir in sourceDirectories)
@@ -686,7 +686,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		string GetDefaultTargetFile()
 		{
 			var budSettings = (((ProjectInfo2)cek).x.e as ArduinoBuildSubsystemSettings) ?? throw new Exception("The project configuration is missing the Arduino build settings");
-			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.h_2(budSettings.OutputSubdirectory));
+			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.ExpandMacros(budSettings.OutputSubdirectory));
 			var mainSketch = project.SketchSettings.MainSketchFile;
 			// Falls back to "output.elf" when no main sketch file is set.
 			var targetFile = Path.Combine(actionRoot, (PathHelper.GetFileName(mainSketch) ?? "output") + ".elf");
@@ -1073,7 +1073,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		var settings = ArduinoSettingsProvider.GetGlobalSettings();
 		using (var context = CreateDescriptor())
 		{
-			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.h_2);
+			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.ExpandMacros);
 			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)b5.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
 		}
 	}

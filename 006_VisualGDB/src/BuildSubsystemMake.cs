@@ -329,24 +329,24 @@ class MakeCommandRunner : BuildInstanceBase, BuildRunner, IDisposable
       cla.AppendArguments(m_Settings.AdditionalMakeArguments);
     // Subclasses may change the command after all standard arguments are added.
     ApplyCommandOptions(cla, isClean);
-    string workDirLinuxForm = Context.CommandTransformer.TranslatePath(cla.WorkingDirectory);
+    string workDirLinuxForm = Services.CommandTransformer.TranslatePath(cla.WorkingDirectory);
     RemoteHostSettings rh = cla.RemoteHost;
     // Non-embedded projects always use the default remote host; embedded ones translate the
     // template's own host profile.
-    if(!Context.IsEmbeddedProject)
-        rh = Context.DefaultRemoteHost;
+    if(!Services.IsEmbeddedProject)
+        rh = Services.DefaultRemoteHost;
     else
-      rh = Context.CommandTransformer.TranslateProfile(rh);
-    TargetController lcr = Context.CreateController(rh, false);
+      rh = Services.CommandTransformer.TranslateProfile(rh);
+    TargetController lcr = Services.CreateController(rh, false);
     // Only a clean is skipped when the directory is missing, and it counts as success; a build
     // still runs, and a null controller skips the check.
     if (lcr != null && !lcr.FileExists(workDirLinuxForm) && isClean)
      {
-       ((ProjectInfo2)Context).LogMessage("Directory " + workDirLinuxForm + " does not exist. Skipping clean actions.", OutputLineType.Info);
+       Services.WriteLine("Directory " + workDirLinuxForm + " does not exist. Skipping clean actions.", OutputLineType.Info);
        return true;
      }
 
-    return Context.ExecuteCommand(cla, BuildCommandKind.Build, CommandFlags.None, true);
+    return Services.ExecuteCommand(cla, BuildCommandKind.Build, CommandFlags.None, true);
   }
   public virtual bool Build(bool afterSettingsUpdated, EventWaitHandle exitRequested)
   {
@@ -364,7 +364,7 @@ class MakeCommandRunner : BuildInstanceBase, BuildRunner, IDisposable
 
   public virtual IMakeFileUpdater CreateMakefileUpdater(string reason)
   {
-    string replaced = MakeBuildInstance.CombineMakefilePath(Context.ProjectDirectory, m_Settings.MakeFilePathRelativeToSourceDir, Context.CommandTransformer);
+    string replaced = MakeBuildInstance.CombineMakefilePath(Services.ProjectDirectory, m_Settings.MakeFilePathRelativeToSourceDir, Services.CommandTransformer);
     return new PathSubstituterBase(replaced);
   }
 }

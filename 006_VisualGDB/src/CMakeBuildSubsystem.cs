@@ -140,13 +140,13 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         if (info?.CMakeInfo!=null)
             return "$(SelectedCMakeTarget)";
 
-        if (Project.f1.Debug is AndroidDebugSubsystemSettings)
+        if (Project.ProjectSettings2.Debug is AndroidDebugSubsystemSettings)
             return "main.apk";
 
         if (BuildSettings.ExplicitDebugTarget != null)
             return BuildSettings.ExplicitDebugTarget;
 
-        var CMakeListsTxt = Path.Combine(Path.Combine(variables.h_2("$(LocalSourceDir)"), BuildSettings.RelativeSourceDirectory), "CMakeLists.txt");
+        var CMakeListsTxt = Path.Combine(Path.Combine(variables.ExpandMacros("$(LocalSourceDir)"), BuildSettings.RelativeSourceDirectory), "CMakeLists.txt");
         string targetFileName = ResolveTargetFileName(CMakeListsTxt, BuildSettings.MainCMakeTarget, Subsystem is LinuxProjectSubsystem);
         if (string.IsNullOrEmpty(targetFileName))
             return "";
@@ -178,7 +178,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         // without asking again.
         if (String.IsNullOrEmpty(target))
         {
-            var buildDir = variables.h_2("$(BuildDir)");
+            var buildDir = variables.ExpandMacros("$(BuildDir)");
             var host = variables.p(Subsystem.HostSettings);
             var params_ = new ProjectPathDialog(host, notFirstRunConfigurationValue != null, null, buildDir);
             if (notFirstRunConfigurationValue != null)
@@ -189,7 +189,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
             if (params_.d() != DialogResult.OK)
                 throw new OperationCanceledException();
             
-            var id = Project.f1.ConfigurationName;
+            var id = Project.ProjectSettings2.ConfigurationName;
             notFirstRunConfigurationValue = params_.p;
             var adjusted = "$(BuildDir)\\" + PathUtils.GetRelativePath(buildDir, params_.h, false);
             // Backslashes are normalized first, so the segment search below works on "/" only.
@@ -276,12 +276,12 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         if (config.HasValidPrimaryHost)
             return Path.Combine(((ProjectInfo2)config).c, CompileCommandsFileName);
         else
-            return config.CommandTransformer.h_2("$(BuildDir)/" + BuildSettings.BinaryDirectory + "/" + CompileCommandsFileName);
+            return config.CommandTransformer.ExpandMacros("$(BuildDir)/" + BuildSettings.BinaryDirectory + "/" + CompileCommandsFileName);
     }
 
     internal string GetBuildDirectory(ProjectContext4 config)
     {
-        return config.CommandTransformer.h_2(config.ExecutablePath.TrimEnd('/','\\') +"/"+ BuildSettings.BinaryDirectory);
+        return config.CommandTransformer.ExpandMacros(config.ExecutablePath.TrimEnd('/','\\') +"/"+ BuildSettings.BinaryDirectory);
     }
 
     public BuildPaths CreateInvocation(ProjectContext4 config, OptionFlags toolset)

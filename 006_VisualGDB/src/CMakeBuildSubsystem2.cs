@@ -206,7 +206,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
             }
         }
 
-        return new CMakeBuildTarget(builder, buildSettings, kind, ((ProjectInfo2)projectInfo).f1.ConfigurationName, projectInfo.ProjectDirectory);
+        return new CMakeBuildTarget(builder, buildSettings, kind, projectInfo.ProjectSettings2.ConfigurationName, projectInfo.ProjectDirectory);
     }
 
     public object GetState()
@@ -245,7 +245,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
             {
                 if (!CMakeBuildSubsystem.IsFlagSet(projectInfo))
                 {
-                    string cacheFileName = CMakeBuildSystemDefinition.d(((ProjectInfo2)projectInfo).f1.ConfigurationName, ((ProjectInfo2)projectInfo).p?.CMakeInfo != null);
+                    string cacheFileName = CMakeBuildSystemDefinition.d(projectInfo.ProjectSettings2.ConfigurationName, projectInfo.BuildInfo?.CMakeInfo != null);
                     string configCacheFilePath = Path.Combine(context.d.c, cacheFileName);
                     IProjectEditContext editContext = context.EditContext;
 

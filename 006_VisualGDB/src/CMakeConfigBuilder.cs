@@ -101,8 +101,8 @@ internal class CMakeConfigBuilder
         string buildType;
         // An explicit configuration name override is used only when project-mode settings exist.
         // Otherwise the stored build type enum is used as it stands.
-        if (projectMode != null && ((ProjectInfo2)m_Project).p?.ConfigurationNameOverride != null)
-            buildType = NormalizeCMakeConfiguration(((ProjectInfo2)m_Project).p.ConfigurationNameOverride, projectMode.ConfigurationNameCase);
+        if (projectMode != null && m_Project.BuildInfo?.ConfigurationNameOverride != null)
+            buildType = NormalizeCMakeConfiguration(m_Project.BuildInfo.ConfigurationNameOverride, projectMode.ConfigurationNameCase);
         else
             buildType = m_Settings.ConfigurationType.ToString();
 
@@ -212,10 +212,10 @@ internal class CMakeConfigBuilder
         // Paths are joined with ':' for a primary host and ';' otherwise, then passed through the
         // command transformer.
         if (m_Settings.ExtraModuleDirectories != null && m_Settings.ExtraModuleDirectories.Length != 0)
-            outputVariables.Add(new BuildPaths.CMakeVariable("CMAKE_MODULE_PATH", m_Project.CommandTransformer.h_2(string.Join(m_Project.HasValidPrimaryHost ? ":" : ";", m_Settings.ExtraModuleDirectories)).Replace('\\', '/')));
+            outputVariables.Add(new BuildPaths.CMakeVariable("CMAKE_MODULE_PATH", m_Project.CommandTransformer.ExpandMacros(string.Join(m_Project.HasValidPrimaryHost ? ":" : ";", m_Settings.ExtraModuleDirectories)).Replace('\\', '/')));
 
         if (m_Settings.ExtraPrefixDirectories != null && m_Settings.ExtraPrefixDirectories.Length != 0)
-            outputVariables.Add(new BuildPaths.CMakeVariable("CMAKE_PREFIX_PATH", m_Project.CommandTransformer.h_2(string.Join(m_Project.HasValidPrimaryHost ? ":" : ";", m_Settings.ExtraPrefixDirectories)).Replace('\\', '/')));
+            outputVariables.Add(new BuildPaths.CMakeVariable("CMAKE_PREFIX_PATH", m_Project.CommandTransformer.ExpandMacros(string.Join(m_Project.HasValidPrimaryHost ? ":" : ";", m_Settings.ExtraPrefixDirectories)).Replace('\\', '/')));
 
         string makefileType = m_Settings.CMakeMakefileType ?? HostHelpers.AppServices.AppSettings.CMake.DefaultCMakeGenerator;
 
@@ -227,8 +227,8 @@ internal class CMakeConfigBuilder
             if (!string.IsNullOrEmpty(kv))
                 outputVariables.Add(BuildPaths.CMakeVariable.a(kv));
 
-        if (m_Project.IsEmbeddedProject2 && ((ProjectInfo2)m_Project).p != null)
-            outputVariables.Add(new BuildPaths.CMakeVariable("PLATFORM", ((ProjectInfo2)m_Project).p.ExplicitPlatformName));
+        if (m_Project.IsEmbeddedProject2 && m_Project.BuildInfo != null)
+            outputVariables.Add(new BuildPaths.CMakeVariable("PLATFORM", m_Project.BuildInfo.ExplicitPlatformName));
 
         var creg = m_Project.GetBackendAs<EmbeddedProjectSubsystem>();
         if (creg != null)
@@ -361,11 +361,11 @@ internal class CMakeConfigBuilder
             environmentVars.Add(new BuildPaths.CMakeVariable("JAVA_HOME", HostHelpers.AppServices.AppSettings.Android.Tools.JDKPath));
             environmentVars.Add(new BuildPaths.CMakeVariable("ANDROID_SDK", HostHelpers.AppServices.AppSettings.Android.Tools.SDKPath));
             environmentVars.Add(new BuildPaths.CMakeVariable("ANDROID_NDK", HostHelpers.AppServices.AppSettings.Android.Tools.NDKPath));
-            if (((ProjectInfo2)m_Project).p?.ExplicitPlatformName != null)
-                outputVariables.Add(new BuildPaths.CMakeVariable("ANDROID_ABI", ((ProjectInfo2)m_Project).p.ExplicitPlatformName));
+            if (m_Project.BuildInfo?.ExplicitPlatformName != null)
+                outputVariables.Add(new BuildPaths.CMakeVariable("ANDROID_ABI", m_Project.BuildInfo.ExplicitPlatformName));
 
             var ndkPathSlashes = HostHelpers.AppServices.AppSettings.Android.Tools.NDKPath.Replace('\\', '/');
-            if (((ProjectInfo2)m_Project).p?.ExplicitPlatformName != null)
+            if (m_Project.BuildInfo?.ExplicitPlatformName != null)
                 outputVariables.Add(new BuildPaths.CMakeVariable("ANDROID_NDK", ndkPathSlashes));
 
             outputVariables.Add(new BuildPaths.CMakeVariable("ANDROID_NDK", HostHelpers.AppServices.AppSettings.Android.Tools.NDKPath.Replace('\\', '/')));
@@ -378,9 +378,9 @@ internal class CMakeConfigBuilder
             // An existing toolchain file is used as given. Otherwise a generated one is requested
             // when a test framework is set, or when the toolchain needs one and it isn't disabled.
             if (!string.IsNullOrEmpty(m_Settings.ExistingToolchainFile))
-                toolchainPath = new ToolchainFileInfo(m_Project.CommandTransformer.h_2(m_Settings.ExistingToolchainFile), false);
-            else if (((ProjectInfo2)m_Project).f1.CommonSettings?.TestFrameworkID != null || (!CMakeBuildSystemDefinition.c(m_Project.Toolchain2?.ComputedToolchain) && !m_Settings.DisableToolchainFile))
-                toolchainPath = new ToolchainFileInfo(CMakeBuildSystemDefinition.d(((ProjectInfo2)m_Project).p?.ConfigurationNameOverride ?? ((ProjectInfo2)m_Project).f1.ConfigurationName, m_Project.IsVisualGdbProject), true);
+                toolchainPath = new ToolchainFileInfo(m_Project.CommandTransformer.ExpandMacros(m_Settings.ExistingToolchainFile), false);
+            else if (m_Project.ProjectSettings2.CommonSettings?.TestFrameworkID != null || (!CMakeBuildSystemDefinition.c(m_Project.Toolchain2?.ComputedToolchain) && !m_Settings.DisableToolchainFile))
+                toolchainPath = new ToolchainFileInfo(CMakeBuildSystemDefinition.d(m_Project.BuildInfo?.ConfigurationNameOverride ?? m_Project.ProjectSettings2.ConfigurationName, m_Project.IsVisualGdbProject), true);
         }
 
         var extension = new CMakeSettingsHolder()
