@@ -81,7 +81,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			project.ProjectSettings2.Configurations.Add(cfg);
 			AddItem(new ConfigurationItem(cfg, true), createdPlatforms);
 			AddItem(new ConfigurationItem(cfg, false), createdPlatforms);
-			project.w3();
+			project.RequestConfigurationFileUpdate();
 		}
 
 		void AddItem(ConfigurationItem cfg, List<ConfigurationId> createdPlatforms)
@@ -118,7 +118,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				{
 					configurationItems.Remove(cfg);
 					project.ProjectSettings2.Configurations.Remove(cfg.Configuration);
-					project.w3();
+					project.RequestConfigurationFileUpdate();
 					Progress?.Invoke(this, new ItemEventArgs { Message = cfg.Key, Item = ItemEventArgs.Change.Removed });
 					removedPlatforms.Add(cfg.ConfigurationId);
 				}
@@ -209,11 +209,11 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				// The checklist records the project file, the dependency files, every file in the
 				// source directories, and the sketch and other files. A later check compares their
 				// timestamps against these records.
-				database.Save(Path.Combine(((ProjectInfo2)context).c, "UpToDateChecklist.db"), false, true);
+				database.Save(Path.Combine(context.BuildDirectory, "UpToDateChecklist.db"), false, true);
 			}
 			catch
 			{
-				DeleteUpToDateChecklist(((ProjectInfo2)context).c);
+				DeleteUpToDateChecklist(context.BuildDirectory);
 			}
 		}
 
@@ -322,7 +322,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				return new DomainSpecificLanguageExtension.Arduino
 				{
-					MainSketchPath = SketchSettings.MainSketchFile == null ? null : Path.Combine(Path.Combine(Path.GetDirectoryName(p4), SketchSettings.SketchSubdirectory), SketchSettings.MainSketchFile),
+					MainSketchPath = SketchSettings.MainSketchFile == null ? null : Path.Combine(Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), SketchSettings.MainSketchFile),
 					PrototypeMacroName = z,
 					HeaderProvider = new SuggestedHeaderProvider(this),
 				};
@@ -337,7 +337,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		get
 		{
-			return new FilePath(Path.Combine(Path.GetDirectoryName(p4), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(p4), SketchSettings.SketchSubdirectory), false);
+			return new FilePath(Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), false);
 		}
 	}
 	public override AdvancedProjectModeSettingsBase ModeSettings
@@ -364,7 +364,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		{
 			this.project = project;
 			buildSubsystem = project.ActiveContext.GetBuildSubsystemAs<ArduinoBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");
-			codeModelFile = ((ProjectInfo2)cek).c + "\\CodeModel.json";
+			codeModelFile = cek.BuildDirectory + "\\CodeModel.json";
 		}
 
 		private class SketchDependencyInliner
@@ -666,7 +666,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 		protected override ConfigurationProcess.apf CreateBuildCommand(ControllerBase controller)
 		{
-			Directory.CreateDirectory(((ProjectInfo2)cek).c);
+			Directory.CreateDirectory(cek.BuildDirectory);
 			var runner = buildSubsystem.CreateBuildCommand(cek, codeModelFile, true);
 			runner = cek.CommandTransformer.t(runner, true);
 			var runnerObj = new AsyncCommandRunner(runner, controller, null, false, null, true);
@@ -706,7 +706,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		List<BuildGraph.BuildInput> CreateSketchInputs(DebugContext context, ArduinoCodeModel.GCCInvocation firstInvocation, ArduinoCodeModel data)
 		{
 			var result = new List<BuildGraph.BuildInput>();
-			var actionDir = ((ProjectInfo2)cek).c;
+			var actionDir = cek.BuildDirectory;
 			var headerFile = Path.Combine(actionDir, "GeneratedPrototypes.h");
 			using (var file = new StringWriter())
 			{
@@ -862,7 +862,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			if (wasRebuilt.HasValue)
 				r = wasRebuilt.Value ? DialogResult.Yes : DialogResult.No;
 			else
-				r = MessageDialogs.AskYesNoCancel(Path.GetFileNameWithoutExtension(p4) + " has changed since last build. Do you want to build it before programming?");
+				r = MessageDialogs.AskYesNoCancel(Path.GetFileNameWithoutExtension(ProjectFilePath) + " has changed since last build. Do you want to build it before programming?");
 			switch (r)
 			{
 				case DialogResult.No:
@@ -1074,16 +1074,16 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		using (var context = CreateDescriptor())
 		{
 			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.ExpandMacros);
-			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)b5.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
+			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)ProjectSettings2.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
 		}
 	}
 
 	public void AddLibraryDirectory(string dir)
 	{
-		var rp = PathUtils.GetRelativePath(PathUtils.GetDirectoryName(p4), dir, false);
-		var bld = (ArduinoBuildSubsystemSettings)b5.Build;
+		var rp = PathUtils.GetRelativePath(PathUtils.GetDirectoryName(ProjectFilePath), dir, false);
+		var bld = (ArduinoBuildSubsystemSettings)ProjectSettings2.Build;
 		bld.AdditionalLibraryDirectories = bld.AdditionalLibraryDirectories.EnsureNotNull().AppendSlow(rp).ToArray();
-		w3();
+		RequestConfigurationFileUpdate();
 	}
 
 	public void SetMainSketch(string path)
@@ -1196,7 +1196,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				try
 				{
-					var savedFile = Path.ChangeExtension(p4, b);
+					var savedFile = Path.ChangeExtension(ProjectFilePath, b);
 					var lines = XmlTools.SaveObjectToString(prop.Dependencies, new Type[0]).Split('\n').ToList();
 					// The XML declaration is removed so that the explanatory comment becomes the
 					// first line of the file.
@@ -1451,7 +1451,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				var settings = project.ProjectSettings2.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("Failed to locate settings object");
 				settings.ExtraCompilerFlags = settings.ExtraCompilerFlags.EnsureNotNull().AppendSlow("-ggdb").ToArray();
-				project.w3();
+				project.RequestConfigurationFileUpdate();
 				project.Reconfigure(false, null);
 			}
 			catch (Exception ex)

@@ -328,7 +328,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			try
 			{
 				_Refreshing = true;
-				p2.c_2(a => (a as CMakeTargetItem)?.IsAvailable?.c is CMakeFilesGroup);
+				FileLoader.Filter(a => (a as CMakeTargetItem)?.IsAvailable?.c is CMakeFilesGroup);
 			}
 			finally
 			{
@@ -414,7 +414,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		vprops.IncludeDirectories.a_2 = original;
 		vprops.BeginCommit();
 		vprops.EndCommit();
-		p2.c_2(a => true);
+		FileLoader.Filter(a => true);
 	}
 
 	public override string[] GetMatchingExtraFiles(string projectItemPath)

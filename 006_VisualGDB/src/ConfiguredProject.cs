@@ -106,7 +106,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			{
 				externalEmbeddedProjectSubsystemSettings.SourceControl = value;
 			}
-			w3();
+			RequestConfigurationFileUpdate();
 		}
 	}
 
@@ -185,7 +185,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			// The guard stops re-entrant refreshes while the tree scan runs, since that scan can
 			// raise change callbacks that call back into RefreshProject.
 			isRefreshing = true;
-			i5.t((IProjectNode2 x) => IsRelevantChange((x as FileNode)?.Item));
+			FileLoader.Filter((IProjectNode2 x) => IsRelevantChange((x as FileNode)?.Item));
 		}
 		finally
 		{
@@ -314,11 +314,11 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 				// The existing model node is reused when it accepts the new target, which keeps
 				// the tree's expansion state. A new node is created only when it rejects the
 				// target.
-				if (!((m2 as ProjectItemNode2)?.LoadFromItem(target) ?? false))
+				if (!((_RootNode as ProjectItemNode2)?.LoadFromItem(target) ?? false))
 				{
-					m2 = CreateModelNode(target);
+					_RootNode = CreateModelNode(target);
 				}
-				ProjectItemNode2 node = m2 as ProjectItemNode2;
+				ProjectItemNode2 node = _RootNode as ProjectItemNode2;
 				bool flag = e != null;
 				if (node.HasError != flag)
 				{
@@ -341,11 +341,11 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		}
 		// Reached when there is no data or the tree could not be built. The root node then shows
 		// the current status instead of file nodes.
-		if (!(m2 is ProjectTreeRoot))
+		if (!(_RootNode is ProjectTreeRoot))
 		{
-			m2 = new ProjectTreeRoot(this);
+			_RootNode = new ProjectTreeRoot(this);
 		}
-		(m2 as ProjectTreeRoot)?.SetMode(Provider.State);
+		(_RootNode as ProjectTreeRoot)?.SetMode(Provider.State);
 	}
 
 	protected virtual ProjectItemNode2 CreateModelNode(BuildTargetNode target)
@@ -536,7 +536,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		}
 		// TargetPath is filled only when a model node with a title exists and a build context is
 		// open, because the path is resolved through that context.
-		string text = (m2 as ProjectItemNode2)?.Item?.Title;
+		string text = (_RootNode as ProjectItemNode2)?.Item?.Title;
 		if (text != null && ActiveContext != null)
 		{
 			info.TargetPath = i4(text).DisplayPath.Replace('\\', '/');
@@ -606,14 +606,14 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 	public yc2[] GetDebuggerSetupItems()
 	{
-		if (b5.DebuggerSetups.IsNullOrEmpty())
+		if (ProjectSettings2.DebuggerSetups.IsNullOrEmpty())
 		{
 			return null;
 		}
 		List<yc2> list = new List<yc2>();
-		for (int i = 0; i < b5.DebuggerSetups.Length; i++)
+		for (int i = 0; i < ProjectSettings2.DebuggerSetups.Length; i++)
 		{
-			list.Add(new DebuggerSetupCommand(this, b5.DebuggerSetups[i], i));
+			list.Add(new DebuggerSetupCommand(this, ProjectSettings2.DebuggerSetups[i], i));
 		}
 		return list.ToArray();
 	}

@@ -44,7 +44,7 @@ internal class EditableFileCache<_FileType, _Statement, _NewStatementArgs> : IDi
 		}
 
 		_FileType newFile;
-		_Files[key] = newFile = _CreateFile(_Project.DeviceCatalog, key);
+		_Files[key] = newFile = _CreateFile(_Project.FileLoader, key);
 		return newFile;
 	}
 

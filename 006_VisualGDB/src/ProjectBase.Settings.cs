@@ -39,6 +39,13 @@ internal abstract partial class ProjectBase
 	/// </summary>
 	public ProjectContext4 ActiveContext { get; protected set; }
 
+	/// <summary>
+	/// The IDE hierarchy that shows the project: it refreshes the tree nodes a predicate picks
+	/// (Filter), selects items and hands out the current text of the files the project edits. The
+	/// hierarchy sets it when it takes the project; null before that.
+	/// </summary>
+	public IDeviceCatalog FileLoader { get; set; }
+
 	/// <summary>The settings file of the project; null for projects that keep none.</summary>
 	public VisualGDBProjectSettings2 ProjectSettings2 { get; }
 
