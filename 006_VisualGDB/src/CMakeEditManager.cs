@@ -25,7 +25,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 	/// </summary>
 	private static bool IsHeaderOnlyStatement(ArgumentSource statement)
 	{
-		if (statement.Command.ToLower() != SourcePropertiesCommand)
+		if (statement.Name.ToLower() != SourcePropertiesCommand)
 			return false;
 
 		// Reading the arguments in reverse means tokens[0] is the last argument. Fewer than three
@@ -77,16 +77,16 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			var unconditionalSetProperties = setProperties.FirstOrDefault();
 			if (unconditionalSetProperties == null)
 			{
-				var definition = default(QueryDefinition);
-				definition.Command = SourcePropertiesCommand;
-				definition.Arguments = new[] { "PROPERTIES", "HEADER_FILE_ONLY", "TRUE" };
+				var definition = new QueryDefinition();
+				definition.correspondingCommand = SourcePropertiesCommand;
+				definition.parameters = new[] { "PROPERTIES", "HEADER_FILE_ONLY", "TRUE" };
 				unconditionalSetProperties = list.InsertStatement(ExecutionMode.Parallel, null, definition, out _);
 			}
 			// Removing and then inserting at index 0 keeps the file listed exactly once, ahead of
 			// the trailing PROPERTIES keywords.
 			unconditionalSetProperties.Arguments.RemoveValue(file);
 			unconditionalSetProperties.Arguments.InsertValue(0, file);
-			unconditionalSetProperties.MarkModified(this);
+			unconditionalSetProperties.ApplyEdit(this);
 		}
 		else
 		{
@@ -97,7 +97,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 				if (s.Arguments.RemoveValue(file) >= 0)
 				{
 					replacedAtLeastOneInstance = true;
-					s.MarkModified(this);
+					s.ApplyEdit(this);
 				}
 
 			// If no statement listed the file, the exclusion came from somewhere this code cannot
@@ -124,15 +124,15 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 		foreach (var s in root.Statements)
 		{
-			if (s.Command.ToLower() == "find_test_framework")
+			if (s.Name.ToLower() == "find_test_framework")
 				return;	//Don't need to do anything
 
-			if (s.Command.ToLower() == "project")
+			if (s.Name.ToLower() == "project")
 				proj = s;
 		}
 
 		if (proj != null)
-			root.InsertStatement(ExecutionMode.Parallel, proj, new QueryDefinition { Command = "find_test_framework" }, out _);
+			root.InsertStatement(ExecutionMode.Parallel, proj, new QueryDefinition { correspondingCommand = "find_test_framework" }, out _);
 	}
 
 	public virtual bool IsFileIgnored(IItemExpandable target, bool isEnabled, string sourceFileName) => false;
@@ -380,7 +380,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 	public void WriteTarget(ProjectModel.BuildTarget target, ChangeInfo change)
 	{
 		var settings = PrepareEditableTarget(ref target, TargetAccessKind.Write);
-		settings.Context.Definition.EnsureEditable();
+		settings.Context.PrimaryTarget.EnsureEditable();
 	}
 
 	/// <summary>
@@ -793,7 +793,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			var otherReferences = new List<KeyValuePair<ArgumentModel.ICommandSet, ArgumentModel.INamed>>();
 			if (targetName != null)
 			{
-				foreach (var option in descriptor.RuleEntry?.definition.ReferenceStatements ?? new Node2.ValuesOption[0])
+				foreach (var option in descriptor.RuleEntry?.definition.Updates ?? new Node2.ValuesOption[0])
 				{
 					try
 					{
@@ -851,12 +851,12 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 	public TargetReferenceSet GetTargetReferences(ProjectModel.BuildTarget target)
 	{
 		var settings = PrepareEditableTarget(ref target, TargetAccessKind.References);
-		var propertyNames = settings.RuleEntry?.definition.ReferenceProperties;
+		var propertyNames = settings.RuleEntry?.definition.References;
 		if (propertyNames == null || settings.Properties == null)
 			return default(TargetReferenceSet);
 
 		var lists = new List<ArgumentModel.ICommandSet>();
-		foreach (var name in settings.RuleEntry.definition.ReferenceProperties)
+		foreach (var name in settings.RuleEntry.definition.References)
 		{
 			if (settings.Properties.GetProperty(name, false) is ArgumentModel.ICommandSet list)
 				lists.Add(list);
@@ -879,7 +879,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 		using (properties.StartBlockEdit())
 		{
-			foreach (var option in descriptor.RuleEntry?.definition.ReferenceStatements ?? new Node2.ValuesOption[0])
+			foreach (var option in descriptor.RuleEntry?.definition.Updates ?? new Node2.ValuesOption[0])
 			{
 				try
 				{
@@ -924,7 +924,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		// The name is written after the block edit, so the references above are matched against
 		// the old name.
 		nameProperty.FirstValue = newName;
-		_PendingRename = new PendingRename { Location = new ProjectModel.SourceLocation(descriptor.Context.Definition.Target), NewName = newName, Target = target };
+		_PendingRename = new PendingRename { Location = new ProjectModel.SourceLocation(descriptor.Context.PrimaryTarget.Target), NewName = newName, Target = target };
 		config.FileLoader.Filter(null);
 	}
 
@@ -1186,15 +1186,15 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		if (commandInfo != null && commandInfo.Definition.IsLocated)
 			definition = commandInfo.Definition;
 
-		var name = ruleEntry?.definition.TargetName ?? target.Info.name;
+		var name = ruleEntry?.definition.Spelling ?? target.Info.name;
 		// The first capture group of the rule's name pattern gives the name used in statements.
-		var match = ruleEntry?.definition.NamePattern?.Match(target.Info.name ?? "");
+		var match = ruleEntry?.definition.SpellingRegex?.Match(target.Info.name ?? "");
 		if (match != null && match.Success)
 			name = match.Groups[1].Value;
 
 		var resolver = config.VariableResolver;
 		var references = commandInfo?.References?.ArraySelect(r => r.Definition);
-		var variables = ruleEntry?.definition.Variables?.ToOverridingDictionary(v => v.Key, v => resolver?.Expand(v.Value.Replace("{target}", target.Info.name)), (IEqualityComparer<string>)null);
+		var variables = ruleEntry?.definition.Vars?.ToOverridingDictionary(v => v.Key, v => resolver?.Expand(v.Value.Replace("{target}", target.Info.name)), (IEqualityComparer<string>)null);
 
 		return new BacktraceContext(name, target.Backtrace, definition, references, config.SettingsObject, identifier, variables);
 	}
@@ -1216,7 +1216,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		var properties = propertyGroup.Build<ArgumentSource, QueryDefinition>(context, _StatementCache, null, statements, this, ListEditorFactory.Instance)
 			?? throw new Exception("Failed to instantiate structured properties for " + target.Info?.name);
 
-		Logger.Logger4.Info("Created property list for " + target.Info?.name + " using " + statements.Conditions.FirstOrDefault().Name + " and " + propertyGroup.Conditions.FirstOrDefault().Name);
+		Logger.Logger4.Info("Created property list for " + target.Info?.name + " using " + statements.Conditions.FirstOrDefault()?.FilePath + " and " + propertyGroup.Conditions.FirstOrDefault()?.FilePath);
 		ReportParseErrors(properties.Errors.EnsureNotNull().Concat(statements.Errors));
 
 		descriptor.RuleEntry = ruleEntry;
@@ -1272,7 +1272,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 		if (file != null)
 		{
-			if (descriptor.RuleEntry?.definition.SingleFileSupport == null)
+			if (descriptor.RuleEntry?.definition.FilePropsFile == null)
 				return null;
 
 			var ruleEntry = descriptor.RuleEntry;
@@ -1416,7 +1416,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 				else
 					group.entry.Delete();
 
-				group.entry.MarkModified(this);
+				group.entry.ApplyEdit(this);
 			}
 		}
 
@@ -1434,7 +1434,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			settings.FolderChanges = new ProjectModel.BacktraceGroup();
 
 		var paths = files.ArraySelect(f => new ProjectPath(f.RelativePath, DescribeFileReference(target, f, true)));
-		var targetGroup = groups.SourceGroups.FirstOrDefault(g => PathComparers.Default.Equals(g.name, folder.FullPath));
+		var targetGroup = groups.SourceGroups.FirstOrDefault(g => VirtualSourceFolder.PathComparer.Instance.Equals(g.name, folder.FullPath));
 		if (!targetGroup.IsValid)
 			throw new Exception("Could not find any source_group statements for " + folder.Name);
 
@@ -1445,7 +1445,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 		foreach (var otherGroup in groups.SourceGroups)
 		{
-			if (!PathComparers.Default.Equals(otherGroup.name, folder.FullPath))
+			if (!VirtualSourceFolder.PathComparer.Instance.Equals(otherGroup.name, folder.FullPath))
 			{
 				bool modified = false;
 				foreach (var path in paths)
@@ -1462,7 +1462,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 				}
 
 				if (modified)
-					otherGroup.entry.MarkModified(this);
+					otherGroup.entry.ApplyEdit(this);
 			}
 		}
 

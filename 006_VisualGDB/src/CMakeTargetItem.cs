@@ -293,14 +293,14 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 	private IEnumerable<BuildRequest3> BuildSourceTreeFromCMakeSourceGroups(FileNode[] rootBackendChildren)
 	{
 		CMakeSourceFolder folder = new CMakeSourceFolder(null);
-		Dictionary<string, FileNode> backendChildrenByPath = new Dictionary<string, FileNode>(PathComparers.Default);
+		Dictionary<string, FileNode> backendChildrenByPath = new Dictionary<string, FileNode>(VirtualSourceFolder.PathComparer.Instance);
 
 		// Files tagged under Executable backtrace entries are left out of the folder tree, but
 		// still go into backendChildrenByPath, so they appear among the loose files at the end.
 		HashSet<string> inactive = Target2.BacktraceData?.Entries?
 			.Where(e => e.Kind == ProjectModel.SourceKind.Executable)
 			.SelectMany(e => e.Tags.EnsureNotNull())
-			.ToHashSet(PathComparers.Default);
+			.ToHashSet(VirtualSourceFolder.PathComparer.Instance);
 
 		foreach (var child in rootBackendChildren)
 		{
