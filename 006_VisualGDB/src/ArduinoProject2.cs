@@ -62,7 +62,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			// Each platform name yields exactly one Debug/Release pair. Later configurations with
 			// the same platform name, or with no name at all, are ignored.
 			var done = new HashSet<string>();
-			foreach (var cfg in this.project.cdk.Configurations)
+			foreach (var cfg in this.project.ProjectSettings2.Configurations)
 			{
 				if (cfg.PlatformName != null)
 				{
@@ -78,10 +78,10 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		public void AddConfiguration(string boardId, string boardName, PropertyDictionary buildSettings, List<ConfigurationId> createdPlatforms)
 		{
 			var cfg = new VisualGDBConfiguration { PlatformName = ToPlatformDisplayName(boardName), BuildSettingsExtension = new ArduinoBuildSubsystemSettingsExtension { BoardID = boardId, Properties = buildSettings }, DebugSettingsOverride = new EmbeddedDebugSubsystemSettings() };
-			project.cdk.Configurations.Add(cfg);
+			project.ProjectSettings2.Configurations.Add(cfg);
 			AddItem(new ConfigurationItem(cfg, true), createdPlatforms);
 			AddItem(new ConfigurationItem(cfg, false), createdPlatforms);
-			project.w3();
+			project.RequestConfigurationFileUpdate();
 		}
 
 		void AddItem(ConfigurationItem cfg, List<ConfigurationId> createdPlatforms)
@@ -117,8 +117,8 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				if (pp?.BoardID == boardId)
 				{
 					configurationItems.Remove(cfg);
-					project.cdk.Configurations.Remove(cfg.Configuration);
-					project.w3();
+					project.ProjectSettings2.Configurations.Remove(cfg.Configuration);
+					project.RequestConfigurationFileUpdate();
 					Progress?.Invoke(this, new ItemEventArgs { Message = cfg.Key, Item = ItemEventArgs.Change.Removed });
 					removedPlatforms.Add(cfg.ConfigurationId);
 				}
@@ -189,7 +189,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			try
 			{
 				var database = new FileDependencyDatabase(FastDependencyDatabase.DependencyRecordSource.Linker);
-				database.AddFileRecord(((ProjectInfo2)context).f1.SavedFileName, false, null);
+				database.AddFileRecord(((ProjectInfo2)context).ProjectSettings2.SavedFileName, false, null);
 				HashSet<string> sourceDirectories, otherFiles;
 				DependencyFileLoader.LoadDependencyFiles(database, directory, context, out sourceDirectories, out otherFiles, true);
 				foreach (var dir in sourceDirectories)
@@ -209,11 +209,11 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				// The checklist records the project file, the dependency files, every file in the
 				// source directories, and the sketch and other files. A later check compares their
 				// timestamps against these records.
-				database.Save(Path.Combine(((ProjectInfo2)context).c, "UpToDateChecklist.db"), false, true);
+				database.Save(Path.Combine(context.BuildDirectory, "UpToDateChecklist.db"), false, true);
 			}
 			catch
 			{
-				DeleteUpToDateChecklist(((ProjectInfo2)context).c);
+				DeleteUpToDateChecklist(context.BuildDirectory);
 			}
 		}
 
@@ -322,7 +322,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				return new DomainSpecificLanguageExtension.Arduino
 				{
-					MainSketchPath = SketchSettings.MainSketchFile == null ? null : Path.Combine(Path.Combine(Path.GetDirectoryName(p4), SketchSettings.SketchSubdirectory), SketchSettings.MainSketchFile),
+					MainSketchPath = SketchSettings.MainSketchFile == null ? null : Path.Combine(Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), SketchSettings.MainSketchFile),
 					PrototypeMacroName = z,
 					HeaderProvider = new SuggestedHeaderProvider(this),
 				};
@@ -337,7 +337,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		get
 		{
-			return new FilePath(Path.Combine(Path.GetDirectoryName(p4), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(p4), SketchSettings.SketchSubdirectory), false);
+			return new FilePath(Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), false);
 		}
 	}
 	public override AdvancedProjectModeSettingsBase ModeSettings
@@ -360,11 +360,11 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		private readonly ArduinoBuildSubsystem buildSubsystem;
 		private readonly string codeModelFile;
 
-		public CodeModelLoader(ArduinoProject2 project, ICommandOutput output) : base(project.l2, project.f4, output, project.ProjectServices.c, null)
+		public CodeModelLoader(ArduinoProject2 project, ICommandOutput output) : base(project.ActiveContext, project.f4, output, project.ProjectServices.c, null)
 		{
 			this.project = project;
-			buildSubsystem = project.l2.GetBuildSubsystemAs<ArduinoBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");
-			codeModelFile = ((ProjectInfo2)cek).c + "\\CodeModel.json";
+			buildSubsystem = project.ActiveContext.GetBuildSubsystemAs<ArduinoBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");
+			codeModelFile = cek.BuildDirectory + "\\CodeModel.json";
 		}
 
 		private class SketchDependencyInliner
@@ -433,7 +433,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				if (!File.Exists(codeModelFile))
 					throw new Exception($"Missing {codeModelFile}");
 
-				var data = (ArduinoCodeModel)JsonDeserializer.a(typeof(ArduinoCodeModel), JsonParser.Parse(File.ReadAllText(codeModelFile)), false);
+				var data = (ArduinoCodeModel)JsonDeserializer.ReadValue(typeof(ArduinoCodeModel), JsonParser.Parse(File.ReadAllText(codeModelFile)), false);
 				new SketchDependencyInliner().Process(data);
 				var entry = new SourcesInfo(data);
 				entry.Toolchain = new DebugContext(cek.s, ItemSortOrder.c);
@@ -666,7 +666,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 		protected override ConfigurationProcess.apf CreateBuildCommand(ControllerBase controller)
 		{
-			Directory.CreateDirectory(((ProjectInfo2)cek).c);
+			Directory.CreateDirectory(cek.BuildDirectory);
 			var runner = buildSubsystem.CreateBuildCommand(cek, codeModelFile, true);
 			runner = cek.CommandTransformer.t(runner, true);
 			var runnerObj = new AsyncCommandRunner(runner, controller, null, false, null, true);
@@ -686,7 +686,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		string GetDefaultTargetFile()
 		{
 			var budSettings = (((ProjectInfo2)cek).x.e as ArduinoBuildSubsystemSettings) ?? throw new Exception("The project configuration is missing the Arduino build settings");
-			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.h_2(budSettings.OutputSubdirectory));
+			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.ExpandMacros(budSettings.OutputSubdirectory));
 			var mainSketch = project.SketchSettings.MainSketchFile;
 			// Falls back to "output.elf" when no main sketch file is set.
 			var targetFile = Path.Combine(actionRoot, (PathHelper.GetFileName(mainSketch) ?? "output") + ".elf");
@@ -706,7 +706,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		List<BuildGraph.BuildInput> CreateSketchInputs(DebugContext context, ArduinoCodeModel.GCCInvocation firstInvocation, ArduinoCodeModel data)
 		{
 			var result = new List<BuildGraph.BuildInput>();
-			var actionDir = ((ProjectInfo2)cek).c;
+			var actionDir = cek.BuildDirectory;
 			var headerFile = Path.Combine(actionDir, "GeneratedPrototypes.h");
 			using (var file = new StringWriter())
 			{
@@ -791,9 +791,9 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 
 	public ArduinoProject2(Images project, VisualGDBProjectSettings2 settings) : base(project, settings)
 	{
-		arduinoSettings = cdk.Project as ArduinoProjectSubsystemSettings;
+		arduinoSettings = ProjectSettings2.Project as ArduinoProjectSubsystemSettings;
 		if (arduinoSettings == null)
-			throw new Exception(cdk.SavedFileName + " is not an Arduino-based project");
+			throw new Exception(ProjectSettings2.SavedFileName + " is not an Arduino-based project");
 
 		headerDiscovery = new ProjectTreeRoot(this);
 		// A project without a GUID gets one assigned and saved immediately, so the ID stays stable
@@ -803,14 +803,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			if (arduinoSettings.ProjectModeSettings == null)
 				arduinoSettings.ProjectModeSettings = new ArduinoProjectModeSettings();
 			arduinoSettings.ProjectModeSettings.ProjectGUID = Guid.NewGuid();
-			cdk.SaveOrThrow();
+			ProjectSettings2.SaveOrThrow();
 		}
 		// An empty configuration list is replaced with a single Arduino Uno default and saved
 		// before the store is built from it.
 		if ((settings.Configurations?.Count ?? 0) == 0)
 		{
 			settings.Configurations = ConfigurationStore.CreateDefaultConfigurations();
-			cdk.SaveOrThrow();
+			ProjectSettings2.SaveOrThrow();
 		}
 
 		configurations = new ConfigurationStore(this);
@@ -835,11 +835,11 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		try
 		{
-			DeviceTerminalSettings terminalSettings = cdk.DeviceTerminalSettings ?? new DeviceTerminalSettingsEx();
-			ApplyDeviceTerminalSettings(ref terminalSettings, cdk, true);
+			DeviceTerminalSettings terminalSettings = ProjectSettings2.DeviceTerminalSettings ?? new DeviceTerminalSettingsEx();
+			ApplyDeviceTerminalSettings(ref terminalSettings, ProjectSettings2, true);
 			var buildInfo = new IDELevelProjectInfoForDebugging();
 			FillBuildInfo(null, buildInfo);
-			HostHelpers.AppServices.ProjectRegistry.j3(terminalSettings, cdk, buildInfo?.RawTerminalResetSequence, l2?.CommandTransformer);
+			HostHelpers.AppServices.ProjectRegistry.j3(terminalSettings, ProjectSettings2, buildInfo?.RawTerminalResetSequence, ActiveContext?.CommandTransformer);
 		}
 		catch (Exception ex)
 		{
@@ -862,7 +862,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			if (wasRebuilt.HasValue)
 				r = wasRebuilt.Value ? DialogResult.Yes : DialogResult.No;
 			else
-				r = MessageDialogs.AskYesNoCancel(Path.GetFileNameWithoutExtension(p4) + " has changed since last build. Do you want to build it before programming?");
+				r = MessageDialogs.AskYesNoCancel(Path.GetFileNameWithoutExtension(ProjectFilePath) + " has changed since last build. Do you want to build it before programming?");
 			switch (r)
 			{
 				case DialogResult.No:
@@ -884,7 +884,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			var properties = prop?.BuildVariables;
 			if (properties == null)
 				throw new Exception("Failed to obtain Arduino build property dictionary for this project");
-			var cmd = cj.CreateLaunchInfo(l2, properties);
+			var cmd = cj.CreateLaunchInfo(ActiveContext, properties);
 			cmd.EnsureComPort();
 
 			using (HostHelpers.AppServices.ProjectRegistry?.x2(cmd.ResolvedComPort))
@@ -893,7 +893,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				ProcessTaskRunner.RunCommandWithProgress(theAction, "Uploading sketch file...", "Failed to upload the compiled sketch", null);
 			}
 			MessageDialogs.ShowInfoOnce("Arduino sketch has been successfully uploaded.", ref HostHelpers.AppServices.AppSettings.Embedded.Other.ConfirmMemoryProgramming);
-			if (cdk.DeviceTerminalSettings?.ShowAfterProgramming ?? false)
+			if (ProjectSettings2.DeviceTerminalSettings?.ShowAfterProgramming ?? false)
 				OpenDeviceTerminal();
 		}
 		catch (Exception ex)
@@ -1073,17 +1073,17 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		var settings = ArduinoSettingsProvider.GetGlobalSettings();
 		using (var context = CreateDescriptor())
 		{
-			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.h_2);
-			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)b5.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
+			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.ExpandMacros);
+			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)ProjectSettings2.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
 		}
 	}
 
 	public void AddLibraryDirectory(string dir)
 	{
-		var rp = PathUtils.GetRelativePath(PathUtils.GetDirectoryName(p4), dir, false);
-		var bld = (ArduinoBuildSubsystemSettings)b5.Build;
+		var rp = PathUtils.GetRelativePath(PathUtils.GetDirectoryName(ProjectFilePath), dir, false);
+		var bld = (ArduinoBuildSubsystemSettings)ProjectSettings2.Build;
 		bld.AdditionalLibraryDirectories = bld.AdditionalLibraryDirectories.EnsureNotNull().AppendSlow(rp).ToArray();
-		w3();
+		RequestConfigurationFileUpdate();
 	}
 
 	public void SetMainSketch(string path)
@@ -1122,10 +1122,10 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		try
 		{
-			// The quick checklist test is authoritative whenever l2 exists. The base check is used
-			// only without l2 or when the quick check throws.
-			if (l2 != null)
-				return UpToDateChecker.IsUpToDateChecklistValid(((ProjectInfo2)l2).c);
+			// The quick checklist test is authoritative whenever ActiveContext exists. The base check is used
+			// only without ActiveContext or when the quick check throws.
+			if (ActiveContext != null)
+				return UpToDateChecker.IsUpToDateChecklistValid(ActiveContext.BuildDirectory);
 		}
 		catch (Exception ex)
 		{
@@ -1142,7 +1142,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	protected override BuildTargetNode CreateTargetFromGroup(TargetGroup[] groups)
 	{
 		var group = (groups?.FirstOrDefault()) as SourcesInfo ?? throw new Exception("Invalid or missing Arduino target group");
-		return new ProjectItemInfo(group, group.RootNode ?? throw new Exception("Arduino code model is missing the primary target"), cdk.SavedFileName);
+		return new ProjectItemInfo(group, group.RootNode ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings2.SavedFileName);
 	}
 
 	protected override bool MatchesSketchFile(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file)
@@ -1160,7 +1160,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		var properties = prop?.BuildVariables;
 		if (properties == null)
 			throw new Exception("Failed to obtain Arduino build property dictionary for this project");
-		var cmd = cj.CreateLaunchInfo(l2, properties);
+		var cmd = cj.CreateLaunchInfo(ActiveContext, properties);
 		cmd.EnsureComPort();
 
 		using (HostHelpers.AppServices.ProjectRegistry?.x2(cmd.ResolvedComPort))
@@ -1179,12 +1179,12 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 
 	public ArduinoBuildSubsystem.SpiffsImageBuilder GetSpiffsBuilder()
 	{
-		var platform = l2.GetBuildSubsystemAs<ArduinoBuildSubsystem>(true);
+		var platform = ActiveContext.GetBuildSubsystemAs<ArduinoBuildSubsystem>(true);
 		var prop = (sourceItems?.FirstOrDefault()) as SourcesInfo;
 		var properties = prop?.BuildVariables;
 		if (properties == null)
 			throw new Exception("Failed to obtain Arduino build property dictionary for this project");
-		return platform.GetSpiffsInfo(l2, properties);
+		return platform.GetSpiffsInfo(ActiveContext, properties);
 	}
 
 	protected override ITopSourceBarModel CreateTopBarModel(TargetGroup[] a)
@@ -1196,7 +1196,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				try
 				{
-					var savedFile = Path.ChangeExtension(p4, b);
+					var savedFile = Path.ChangeExtension(ProjectFilePath, b);
 					var lines = XmlTools.SaveObjectToString(prop.Dependencies, new Type[0]).Split('\n').ToList();
 					// The XML declaration is removed so that the explanatory comment becomes the
 					// first line of the file.
@@ -1449,9 +1449,9 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		{
 			try
 			{
-				var settings = project.cdk.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("Failed to locate settings object");
+				var settings = project.ProjectSettings2.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("Failed to locate settings object");
 				settings.ExtraCompilerFlags = settings.ExtraCompilerFlags.EnsureNotNull().AppendSlow("-ggdb").ToArray();
-				project.w3();
+				project.RequestConfigurationFileUpdate();
 				project.Reconfigure(false, null);
 			}
 			catch (Exception ex)

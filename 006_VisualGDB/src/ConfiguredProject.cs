@@ -77,7 +77,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 	public override ProjectContext3 CreateDescriptor()
 	{
-		return new ProjectContext3(cdk, null, GetPropertyEditingInfo(), false, null, DeploymentStage.c, null);
+		return new ProjectContext3(ProjectSettings2, null, GetPropertyEditingInfo(), false, null, DeploymentStage.c, null);
 	}
 
 	protected abstract bool IsRelevantChange(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file);
@@ -98,15 +98,15 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 	{
 		get
 		{
-			return (cdk.Project as ExternalEmbeddedProjectSubsystemSettings)?.SourceControl;
+			return (ProjectSettings2.Project as ExternalEmbeddedProjectSubsystemSettings)?.SourceControl;
 		}
 		set
 		{
-			if (cdk.Project is ExternalEmbeddedProjectSubsystemSettings externalEmbeddedProjectSubsystemSettings)
+			if (ProjectSettings2.Project is ExternalEmbeddedProjectSubsystemSettings externalEmbeddedProjectSubsystemSettings)
 			{
 				externalEmbeddedProjectSubsystemSettings.SourceControl = value;
 			}
-			w3();
+			RequestConfigurationFileUpdate();
 		}
 	}
 
@@ -124,7 +124,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		typeof(CommandId)
 	};
 
-	public ImageList ProjectIcons => ProjectServices.a;
+	public ImageList ProjectIcons => ProjectServices.IconList;
 
 	public void SetActiveConfiguration(IFileSource configuration)
 	{
@@ -185,20 +185,20 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			// The guard stops re-entrant refreshes while the tree scan runs, since that scan can
 			// raise change callbacks that call back into RefreshProject.
 			isRefreshing = true;
-			i5.t((IProjectNode2 x) => IsRelevantChange((x as FileNode)?.Item));
+			FileLoader.Filter((IProjectNode2 x) => IsRelevantChange((x as FileNode)?.Item));
 		}
 		finally
 		{
 			isRefreshing = false;
 		}
 		Handler.BeginRefresh();
-		if (deleteStats && this.l2 != null)
+		if (deleteStats && this.ActiveContext != null)
 		{
 			try
 			{
 				// The stats file sits in the build context's output folder. It is deleted so the
 				// next configuration run has to regenerate it.
-				string path = ((ProjectInfo2)this.l2).c + "\\BuildFileStats.txt";
+				string path = this.ActiveContext.BuildDirectory + "\\BuildFileStats.txt";
 				if (File.Exists(path))
 				{
 					File.Delete(path);
@@ -314,11 +314,11 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 				// The existing model node is reused when it accepts the new target, which keeps
 				// the tree's expansion state. A new node is created only when it rejects the
 				// target.
-				if (!((m2 as ProjectItemNode2)?.LoadFromItem(target) ?? false))
+				if (!((_RootNode as ProjectItemNode2)?.LoadFromItem(target) ?? false))
 				{
-					m2 = CreateModelNode(target);
+					_RootNode = CreateModelNode(target);
 				}
-				ProjectItemNode2 node = m2 as ProjectItemNode2;
+				ProjectItemNode2 node = _RootNode as ProjectItemNode2;
 				bool flag = e != null;
 				if (node.HasError != flag)
 				{
@@ -341,11 +341,11 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		}
 		// Reached when there is no data or the tree could not be built. The root node then shows
 		// the current status instead of file nodes.
-		if (!(m2 is ProjectTreeRoot))
+		if (!(_RootNode is ProjectTreeRoot))
 		{
-			m2 = new ProjectTreeRoot(this);
+			_RootNode = new ProjectTreeRoot(this);
 		}
-		(m2 as ProjectTreeRoot)?.SetMode(Provider.State);
+		(_RootNode as ProjectTreeRoot)?.SetMode(Provider.State);
 	}
 
 	protected virtual ProjectItemNode2 CreateModelNode(BuildTargetNode target)
@@ -394,12 +394,12 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		{
 			// The previous build context is disposed before a new one is made. A failure while
 			// disposing is ignored, so reconfiguration always goes on.
-			this.l2?.Dispose();
+			this.ActiveContext?.Dispose();
 		}
 		catch
 		{
 		}
-		this.l2 = null;
+		this.ActiveContext = null;
 		// The swap detaches the running process atomically, so two overlapping calls cannot both
 		// cancel the same process. StartConfiguration stores the new process again later.
 		ConfigurationProcess previous = Interlocked.Exchange(ref configurationProcess, null);
@@ -424,14 +424,14 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		try
 		{
 			commandOutput?.Dispose();
-			BuildLogRequest request = new BuildLogRequest(AdvancedBuildLogSinkRequestType.Configure, cdk, p4);
+			BuildLogRequest request = new BuildLogRequest(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings2, p4);
 			request.Flags |= flags;
 			commandOutput = HostHelpers.AppServices.ProjectRegistry.Resolve(request);
-			l2 = new ProjectContext4(cdk, HostHelpers.AppServices.HostConnectionFactory, commandOutput?.Context, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, GetBuildInfo(activeConfiguration, null), null);
-			v3(l2, commandOutput);
+			ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, commandOutput?.Context, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, GetBuildInfo(activeConfiguration, null), null);
+			v3(ActiveContext, commandOutput);
 			// The output folder must exist before the configure process starts, because the
 			// process and the stats report write into it.
-			Directory.CreateDirectory(((ProjectInfo2)l2).c);
+			Directory.CreateDirectory(ActiveContext.BuildDirectory);
 			// The busy state is published before the process starts, so early progress events pass
 			// the state check in UpdateStatus.
 			UpdateState(null, null, true);
@@ -536,8 +536,8 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		}
 		// TargetPath is filled only when a model node with a title exists and a build context is
 		// open, because the path is resolved through that context.
-		string text = (m2 as ProjectItemNode2)?.Item?.Title;
-		if (text != null && l2 != null)
+		string text = (_RootNode as ProjectItemNode2)?.Item?.Title;
+		if (text != null && ActiveContext != null)
 		{
 			info.TargetPath = i4(text).DisplayPath.Replace('\\', '/');
 		}
@@ -583,7 +583,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 	{
 		GDBSessionLaunchOptions gDBSessionLaunchOptions = new GDBSessionLaunchOptions
 		{
-			MainSettingsFile = new ProjectSettingsFileInfo(cdk.SavedFileName),
+			MainSettingsFile = new ProjectSettingsFileInfo(ProjectSettings2.SavedFileName),
 			ProjectInfo = GetDebugInfo(sconf),
 			DebuggerSetupIndex = debuggerSetupIndex
 		};
@@ -606,14 +606,14 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 	public yc2[] GetDebuggerSetupItems()
 	{
-		if (b5.DebuggerSetups.IsNullOrEmpty())
+		if (ProjectSettings2.DebuggerSetups.IsNullOrEmpty())
 		{
 			return null;
 		}
 		List<yc2> list = new List<yc2>();
-		for (int i = 0; i < b5.DebuggerSetups.Length; i++)
+		for (int i = 0; i < ProjectSettings2.DebuggerSetups.Length; i++)
 		{
-			list.Add(new DebuggerSetupCommand(this, b5.DebuggerSetups[i], i));
+			list.Add(new DebuggerSetupCommand(this, ProjectSettings2.DebuggerSetups[i], i));
 		}
 		return list.ToArray();
 	}

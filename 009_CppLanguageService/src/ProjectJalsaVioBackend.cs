@@ -662,7 +662,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         ApplyEngineSettings(db);
         var discovery = settings.DiscoverySettings ?? new HeaderDiscoverySettings();
         // Discovery runs only when both the project mode and the global setting allow it.
-        if (DiscoveryMode != HeaderDiscoveryMode.NoDiscovery && languageService.Settings.Other.EnableHeaderDiscovery)
+        if (DiscoveryMode != HeaderDiscoveryMode.Disabled && languageService.Settings.Other.EnableHeaderDiscovery)
         {
             List<string> searchDirs = new List<string>();
             if (discovery.SearchInProjectDir)
@@ -1399,7 +1399,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         symbols = ResolveSymbols(document, path, engine, position, category, name, true, default(CodeCompletionMode), default(ExpressionMode));
         NoOpUtilities.DoNothing();
-        if (languageService.Settings.CodeCompletion.PreprocessorMacroTipMode != CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.Disabled && !string.IsNullOrEmpty(name))
+        if (languageService.Settings.CodeCompletion.PreprocessorMacroTipMode != CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.TargetEntityDescription && !string.IsNullOrEmpty(name))
         {
             var candidates = symbols;
             ResolvedSymbol macro = candidates != null ? candidates.FirstOrDefault(k => k.IsDefinition && k.Symbol.i == name) : null;
@@ -1418,7 +1418,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         }
                     }
                     break;
-                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.DebuggerExpression:
+                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.PreprocessedValue:
                     {
                         var expression = ServiceHost.u2<string>(() =>
                         {
@@ -1469,7 +1469,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         }
                     }
                     break;
-                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.Definition:
+                    case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.MacroDefinition:
                     {
                         var definitionText = b1(macro.Symbol.c);
                         var definitionOffset = definitionText.j(macro.Symbol.k);
@@ -1698,7 +1698,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             IVsTextLines lines = document.Value.TextLines;
             // The whole buffer is read from line 0 to the end of the last line. If reading the
             // text fails after the counts succeed, the text stays null.
-            if (ErrorHandler.Succeeded(lines.GetLineCount(out int lineCount)) && ErrorHandler.Succeeded(lines.GetLengthOfLine(lineCount - 1, out int lastLineLength)) && !ErrorHandler.Succeeded(lines.GetLineText(0, 0, lineCount - 1, lastLineLength, out text)))
+            if (Microsoft.VisualStudio.ErrorHandler.Succeeded(lines.GetLineCount(out int lineCount)) && Microsoft.VisualStudio.ErrorHandler.Succeeded(lines.GetLengthOfLine(lineCount - 1, out int lastLineLength)) && !Microsoft.VisualStudio.ErrorHandler.Succeeded(lines.GetLineText(0, 0, lineCount - 1, lastLineLength, out text)))
             {
                 text = null;
             }
