@@ -284,7 +284,7 @@ class QMakeBuildSubsystem2 : IBuildStepHost, IResourceHolder, IDisposable
 
     public BuildRunner GetEnvironment(ProjectContext4 context)
     {
-        return new QMakeBuildRunner(context, Settings, this);
+        return new QMakeBuildTasks(context, Settings, this);
     }
 
     public string ComputeCommand(IRemoteSession session, VariableManager variables, SourceDirMapping mapping, IDELevelProjectInfoForBuilding info)
