@@ -113,7 +113,7 @@ internal class LdMessageParser : BuildMessageParserBase, IOutputProvider
 			string body;
 			// A line without a location is kept as a plain note containing the text after the
 			// prefix.
-			if (!TryParseLocation(line.Substring(offset), resolver, offset, out command.Location, out command.HighlightStart, out command.HighlightLength, out body))
+			if (!TryParseLocation(line.Substring(offset), resolver, offset, out command.UrlApproxPoint, out command.Location, out command.HyperlinkLength, out body))
 			{
 				_Message.MessageType = ParsedBuildMessageType.Note;
 				_Message.Body = line.Substring(offset);
@@ -122,7 +122,7 @@ internal class LdMessageParser : BuildMessageParserBase, IOutputProvider
 
 			// A context line such as "In function ..." becomes a note and does not overwrite the
 			// main message.
-			if (TryHandleDisambiguation(body, ref text, command.Location))
+			if (TryHandleDisambiguation(body, ref text, command.UrlApproxPoint))
 				return FileAccessFlags.Read;
 
 			if ((match = _Owner.BuildPatterns.LD.FirstDefinedHereMessage.Match(body)).Success)
@@ -138,7 +138,7 @@ internal class LdMessageParser : BuildMessageParserBase, IOutputProvider
 					// When the list is first created, the primary location is seeded as its first
 					// note, ahead of the definition note.
 					if (_Notes == null)
-						_Notes = new List<MessageNote> { new MessageNote { Location = command.Location } };
+						_Notes = new List<MessageNote> { new MessageNote { Location = command.UrlApproxPoint } };
 
 					_Notes.Add(new MessageNote { Location = definitionLocation, Kind = NoteKind.Definition, Symbol = "here" });
 				}
@@ -151,8 +151,8 @@ internal class LdMessageParser : BuildMessageParserBase, IOutputProvider
 			else
 				_Message.MessageType = ParsedBuildMessageType.Note;
 
-			command.Severity = _Message.Severity;
-			_Message.Location = command.Location;
+			command.Defaults = _Message.Severity;
+			_Message.Location = command.UrlApproxPoint;
 			_Message.Body = body;
 			text = FormatParsedMessage(_Message);
 			return FileAccessFlags.Read | FileAccessFlags.Write | FileAccessFlags.Execute;

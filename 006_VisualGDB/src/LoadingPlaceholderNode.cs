@@ -7,10 +7,10 @@ internal class LoadingPlaceholderNode : SourceItemBase
 	public LoadingPlaceholderNode(EspIdfProject project, UtilityTarget target) : base(project, false)
 	{
 		// Reuses the target's ID so the real node can take its place in the tree.
-		UniqueID = new ItemLocation(target.UniqueID);
-		Name = target.Name + " (loading...)";
-		ImageIndex = CMakeIcons.ImageIndex.Package;
+		ItemPath = new FilePath(target.UniqueID);
+		ShortName = target.Name + " (loading...)";
+		Metadata = CMakeIcons.ImageIndex.Package;
 	}
 
-	public override bool CanExpand(object context) => false;
+	public override bool MatchesSource(object context) => false;
 }
