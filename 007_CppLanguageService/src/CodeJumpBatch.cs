@@ -5,12 +5,12 @@ using System.Collections.Generic;
 /// Collects symbol groups for one CodeJumps lookup and relays progress to an optional sink. Without
 /// a sink, the lookup runs in regular search mode.
 /// </summary>
-internal class CodeJumpBatch
+internal class ActiveSearch
 {
-    public readonly CodeJumpsManager.CodeJumpSearch ProgressSink;
-    private JalsaVioBackend backend;
+    public readonly CodeJumpsManager.SearchOperation ProgressSink;
+    private ProjectJalsaVioBackend backend;
 
-    private List<GlobalSymbolSearch.SymbolGroup> groups = new List<GlobalSymbolSearch.SymbolGroup>();
+    private List<GlobalSymbolSearch.SearchRequest> groups = new List<GlobalSymbolSearch.SearchRequest>();
     private List<object> otherItems = new List<object>();
     private List<Action> completionHandlers = new List<Action>();
 
@@ -24,12 +24,12 @@ internal class CodeJumpBatch
         get { return groups.Count == 0 && otherItems.Count == 0; }
     }
 
-    public CodeJumpBatch(CodeJumpsManager.CodeJumpSearch sink)
+    public ActiveSearch(CodeJumpsManager.SearchOperation sink)
     {
         ProgressSink = sink;
         // The sink gets a reference to this batch as soon as the batch is constructed.
         if (sink != null)
-            sink.ApplyPlaneSearch(this);
+            sink.CollectResults(this);
     }
 
     public void Cancel2()
@@ -51,14 +51,16 @@ internal class CodeJumpBatch
             return;
 
         // Only the backend passed to the last Register call is used for all groups.
-        JalsaVioBackend lookupBackend = backend;
+        ProjectJalsaVioBackend lookupBackend = backend;
         if (lookupBackend == null)
             throw new Exception("No project backend registered for CodeJumps lookup.");
 
         log.LogInfo(string.Format("Running CodeJumps lookup for {0} global objects.", groups.Count));
 
-        SearchMode mode = HasSink ? SearchMode.CodeJumps : SearchMode.Regular;
-        GlobalSymbolSearch search = new GlobalSymbolSearch(lookupBackend, lookupBackend.HostInstance.Settings.Indexing.Search.CodeJumpScope, mode, groups.ToArray());
+        // A popup search keeps its results with the engine, so the find-references window can
+        // take the search over when the popup closes.
+        SearchFlags flags = HasSink ? SearchFlags.Persistent : SearchFlags.None;
+        GlobalSymbolSearch search = new GlobalSymbolSearch(lookupBackend, lookupBackend.BackendObject.Settings.Indexing.Search.CodeJumpScope, flags, new tb2(y12.Console, "CodeJumps"), groups.ToArray());
 
         for (;;)
         {
@@ -76,15 +78,14 @@ internal class CodeJumpBatch
             if (ProgressSink != null && ProgressSink.IsBackground)
             {
                 log.LogInfo("CodeJumps popup closed. Lookup status will be shown in the 'Find references' window...");
-                BackgroundDispatcher.Invoke(() =>
+                ServiceHost.BackgroundInvoke(() =>
                 {
-                    bool activate = ProgressSink.Source.HostInstance.Settings.CodeJumps.ActivateSymbolFindWindow;
-                    ProgressSink.Source.HostInstance.pendingQueue.ShowSearchResults(ProgressSink.Source, search, default(NodeUpdate), null, true, activate);
+                    ProgressSink.context.BackendObject.SymbolFindController.StartMultiProjectSearch(ProgressSink.context, search, ProgressSink.TargetLookup, groups[0], SymbolFindResultsManager.ActivationReason.CodeJumpSearchStarting, true);
                 }, false);
                 return;
             }
 
-            GlobalSymbolSearch.SearchProgress status = search.GetNextResult(500);
+            GlobalSymbolSearch.SearchProgress status = search.Poll(500);
             if (status.IsComplete)
             {
                 log.LogInfo("CodeJumps lookup has completed.");
@@ -92,7 +93,7 @@ internal class CodeJumpBatch
             }
 
             if (ProgressSink != null)
-                ProgressSink.ReportCacheProgress(status);
+                ProgressSink.ShowCacheProgress(status);
         }
     }
 
@@ -103,13 +104,13 @@ internal class CodeJumpBatch
     public void Complete()
     {
         if (ProgressSink != null)
-            ProgressSink.CompleteSearch();
+            ProgressSink.Complete();
 
         foreach (Action handler in completionHandlers)
             handler();
     }
 
-    public void Register(JalsaVioBackend backend, GlobalSymbolSearch.SymbolGroup group)
+    public void Register(ProjectJalsaVioBackend backend, GlobalSymbolSearch.SearchRequest group)
     {
         this.backend = backend;
         groups.Add(group);

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows.Controls;
 using System.Windows;
 using VisualGDB.Backend.JalsaVio;
-using VisualGDB.SolutionExplorer;
 using VisualGDB.WPF;
 using ZalmeZa;
 using MeldeTia.Tools;

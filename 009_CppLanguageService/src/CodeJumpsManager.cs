@@ -167,12 +167,12 @@ public class CodeJumpsManager
 		using (var log = m_LanguageService.LogManager.CreateContext(EngineLogger.Component.CodeJumps, null, false))
 			try
 			{
-				req.a(this, log);
+				req.RunLookup(this, log);
 			}
 			catch (Exception ex)
 			{
 				log.LogException(ex, "when querying CodeJumps data");
-				req.l(ex);
+				req.ReportError(ex);
 			}
 			finally
 			{
@@ -186,7 +186,7 @@ public class CodeJumpsManager
 						// call sees a search in progress and returns without picking up labels
 						// added in the meantime.
 						m_Worker = null;
-						req.j();
+						req.Complete();
 						// Labels that were added or outdated while this search ran get scheduled
 						// here.
 						QueueBackgroundWork(null);
@@ -210,7 +210,7 @@ public class CodeJumpsManager
 		var snapshot = ActiveSearchesArray;
 		m_LanguageService.LogManager.Write(EngineLogger.EntryType.Info, EngineLogger.Component.CodeJumps, $"Checking if CodeJumps labels for {snapshot.Length} objects need updating...", null, null);
 		foreach (var s in snapshot)
-			s.Render(m_ConfiguredPlane, m_GlobalCookie, aggregate != null || (m_Worker?.h ?? false));
+			s.Render(m_ConfiguredPlane, m_GlobalCookie, aggregate != null || (m_Worker?.HasSink ?? false));
 
 		// Only one background label search runs at a time. An explicit popup search skips this
 		// check, and the running worker is handed to e() before it is replaced.
@@ -225,7 +225,7 @@ public class CodeJumpsManager
 			s.ScheduleRefresh(req, m_ConfiguredPlane, m_GlobalCookie);
 
 		// No thread is started when none of the labels added work to the request.
-		if (req.c)
+		if (req.IsEmpty)
 		{
 			m_LanguageService.LogManager.Write(EngineLogger.EntryType.Info, EngineLogger.Component.CodeJumps, "No CodeJumps labels need updating. Cancelling aggregate search.", null, null);
 			return;
@@ -233,7 +233,7 @@ public class CodeJumpsManager
 
 		m_LanguageService.LogManager.Write(EngineLogger.EntryType.Info, EngineLogger.Component.CodeJumps, "Starting a new CodeJumps search...", null, null);
 
-		m_Worker?.e();
+		m_Worker?.Cancel2();
 		m_Worker = req;
 		// Each search gets its own thread; DelegateToDispatcher posts the results back to
 		// m_Dispatcher.
@@ -245,7 +245,7 @@ public class CodeJumpsManager
 		return DirectoryMatcher.j1(a.request.Text, m_QuickFilter);
 	}
 
-	public class ClickableJumpEntity : FoundRelations.Entity, IClickableEntity
+	internal class ClickableJumpEntity : FoundRelations.Entity, IClickableEntity
 	{
 		public readonly DirectoryMatcher.LocationKey Data;
 		ProjectJalsaVioBackend _owner;
@@ -445,7 +445,7 @@ public class CodeJumpsManager
 		}
 	}
 
-	public struct SearchRequest
+	internal struct SearchRequest
 	{
 		public readonly DocumentHandle EntityRef;
 		public readonly string Text;
@@ -561,7 +561,7 @@ public class CodeJumpsManager
 			// When h is set, labels are skipped only if they are current: same cookie, text
 			// present and not marked done. Otherwise every label that already got results is
 			// skipped.
-			if (op.h)
+			if (op.HasSink)
 			{
 				if (revision == cookie && m_CurrentMarkdownPath != null && !m_Canceled)
 					return;
@@ -574,17 +574,17 @@ public class CodeJumpsManager
 			{
 				CodeMapRelationKind kind = plane.Targets;
 				var primary = new PlaneResult(context, request, kind, cookie, plane);
-				op.i(context, primary);
+				op.Register(context, primary);
 				PlaneResult opposite = null;
 				// For these kinds the reverse relation is queried as well, and its count goes into
 				// the label text.
 				if (CodeQueries.l(kind))
 				{
 					opposite = new PlaneResult(context, request, kind | CodeMapRelationKind.Reverse, cookie, plane);
-					op.i(context, opposite);
+					op.Register(context, opposite);
 				}
 				// The results are applied through b(), after both queries are registered.
-				op.b(() => ApplyResults(primary, opposite));
+				op.OnComplete(() => ApplyResults(primary, opposite));
 				return;
 			}
 			// A label without a global id throws here, out of QueueBackgroundWork into its caller.
@@ -598,6 +598,9 @@ public class CodeJumpsManager
 		private readonly SearchRequest Target;
 		private readonly CodeJumpsManager m_Owner;
 		PlaneResult m_PrimaryResult;
+
+		/// <summary>The searched entity as the find-references window takes it over.</summary>
+		internal SymbolLookup TargetLookup => new SymbolLookup { i = Target.Symbol.b, e = Target.Symbol.d ? SymbolSourceKind.Definition : SymbolSourceKind.Declaration, g = Target.Scope, m_symbol = Target.Label };
 		PlaneResult m_OppositeResult;
 		HighlightBrushes[] m_Brushes;
 		private readonly Typeface m_SourceCodeFont;
@@ -737,11 +740,11 @@ public class CodeJumpsManager
 			{
 				CodeMapRelationKind kind = self.Targets;
 				m_PrimaryResult = new PlaneResult(context, Target, kind, m_Owner.m_GlobalCookie, m_Owner.m_ConfiguredPlane);
-				op.i(context, m_PrimaryResult);
+				op.Register(context, m_PrimaryResult);
 				if (CodeQueries.l(kind))
 				{
 					m_OppositeResult = new PlaneResult(context, Target, kind | CodeMapRelationKind.Reverse, m_Owner.m_GlobalCookie, m_Owner.m_ConfiguredPlane);
-					op.i(context, m_OppositeResult);
+					op.Register(context, m_OppositeResult);
 				}
 			}
 			else

@@ -93,7 +93,7 @@ internal class CreateMethodStubForm : DialogBase
         cbCommitMode.SelectedIndex = p.ServiceObject.Settings.Refactoring.CommitWithEnter ? 0 : 1;
         this.scope = b;
         codeEditor.SetHighlighter(new CharClassifier(p.ServiceObject.GetAnnotatedKeywords(), false));
-        CodePreviewEditor.ApplyTheme(codeEditor, p.ServiceObject.ServiceWrapper.Owner.GetCodeVisualSettings(), Array.Empty<Control>());
+        CodePreviewEditor.ApplyTheme(codeEditor, p.ServiceObject.ServiceWrapper.FontsAndColors.GetCodeVisualSettings(), Array.Empty<Control>());
         // Setting SymbolEntry here also computes the insertion stops and fills the preview. That
         // requires currentPoint and scope to be assigned first.
         this.SymbolEntry = declPoint = ScopeNode.BuildChain(a.Nodes, a.IsLoaded, p.FilePath);

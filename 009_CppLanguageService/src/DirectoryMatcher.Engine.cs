@@ -593,7 +593,7 @@ internal partial class DirectoryMatcher
 				Offset = e.Offset,
 				Entity = new LocationKey(e.Usr, false, null) { IsDefinition = e.Definition, FilePath = e.File },
 				Kind = e.Kind,
-				ReferenceType = e.FromMacro ? TokenFlags.MacroReference : TokenFlags.None,
+				ReferenceType = (e.FromMacro ? TokenFlags.MacroReference : TokenFlags.None) | (e.Definition ? TokenFlags.Definition : e.Declaration ? (TokenFlags)ModifierKind.Declaration : TokenFlags.None),
 				InCallable = !e.Declaration && definitions.Any(d => PathsEqual(d.File, e.File) && d.ExtentStart <= e.Offset && e.Offset < d.ExtentEnd),
 			});
 			if ((flags & SearchFlags.StopAtFirstMatch) != 0)

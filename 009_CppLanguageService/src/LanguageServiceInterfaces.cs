@@ -27,8 +27,8 @@ public interface ILanguageWrapper
     /// </summary>
     IVsTextView CreateTextView(string filePath, TextRange range, bool activate = true);
     System.Windows.Forms.ImageList GetImageList();
-    void RegisterCommandHandler(Guid commandSet, Guid languageService, FileFilter filter, MessageHandler handler);
-    void SetFilterHandler(FileFilter filter, MessageHandler handler);
+    void RegisterCommandHandler(Guid commandSet, Guid languageService, FileFilter filter, FileEventHandler handler);
+    void SetFilterHandler(FileFilter filter, FileEventHandler handler);
     ISourceFileHandler GetDefaultFileHandler();
     bool IsDebugging { get; }
     ISourceFileHandler CreateFileHandler(string filePath);
@@ -51,6 +51,12 @@ public interface ILanguageWrapper
     /// Both values are out parameters; the caller gets position and visibility in one call.
     /// </summary>
     void GetCursorState(out int position, out bool visible);
+    /// <summary>The indentation of the editor's C/C++ settings: the indent size and whether tabs are used.</summary>
+    void GetIndentationSettings(out int indentSize, out bool useTabs);
+    /// <summary>True while a completion list is shown in the active editor.</summary>
+    bool IsCompleting { get; }
+    /// <summary>Drops the file filters and command handlers the owner registered.</summary>
+    void RemoveHandlers(object owner);
     void RefreshState();
     object GetPropertyValue(string name);
     void ReportTasks(string filePath, CommentBasedTaskCollection[] tasks);
@@ -122,6 +128,9 @@ public interface IRefactorSettings
 }
 
 public delegate bool FileFilter(string filePath);
+
+/// <summary>Called for each file a FileFilter accepted (for example to log why it is reparsed).</summary>
+public delegate void FileEventHandler(string filePath);
 
 public interface ITextViewFilter
 {
@@ -439,7 +448,6 @@ public interface IProjectEvents
     event Action Shutdown;
 }
 
-// MessageHandler stands in 006_*/src/MessageHandler.cs with the signature its callers use.
 
 internal interface ICodeExplorerWindow : VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ICodeExplorerView, System.ComponentModel.INotifyPropertyChanged, IDisposable
 {

@@ -289,7 +289,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
             return;
         try
         {
-            var nav = _Filter.ServiceObject.ServiceWrapper.s2(pView, _CurrentCodeWindow, out _SmartNavigationCookie);
+            var nav = _Filter.ServiceObject.ServiceWrapper.CreateNavigationBar(pView, _CurrentCodeWindow, out _SmartNavigationCookie);
             if (nav != null)
             {
                 nav.ToggleCodeJumpsAnnotations += ToggleAnnotations;

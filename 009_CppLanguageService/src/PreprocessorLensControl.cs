@@ -57,7 +57,7 @@ public class PreprocessorLensControl : UserControl
 		try {
 			var s = CppLanguageServiceObject.ActiveService;
 			if (s != null) {
-				CodePreviewEditor.ApplyTheme(this.codeEditorPP1, s.ServiceWrapper.SelectedIDE.GetCodeVisualSettings(), this.toolStrip1);
+				CodePreviewEditor.ApplyTheme(this.codeEditorPP1, s.ServiceWrapper.FontsAndColors.GetCodeVisualSettings(), this.toolStrip1);
 				this.svc = s;
 			}
 		} catch { }

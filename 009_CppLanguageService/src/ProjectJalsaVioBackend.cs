@@ -501,7 +501,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 try
                 {
-                    languageService.ServiceWrapper.v(ProjectPath, collections.Values.ToArray<CommentBasedTaskCollection>());
+                    languageService.ServiceWrapper.ReportTasks(ProjectPath, collections.Values.ToArray<CommentBasedTaskCollection>());
                 }
                 catch
                 {
@@ -927,7 +927,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         try
         {
-            languageService.ServiceWrapper.c1(new FileFilter(BelongsToProject), new MessageHandler(LogFlagReparse));
+            languageService.ServiceWrapper.SetFilterHandler(new FileFilter(BelongsToProject), new FileEventHandler(LogFlagReparse));
         }
         catch (Exception ex)
         {
@@ -978,10 +978,10 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     }
                 }
             }, FeatureState.Default2);
-            languageService.ServiceWrapper.c1(new FileFilter(c =>
+            languageService.ServiceWrapper.SetFilterHandler(new FileFilter(c =>
             {
                 return updatedFiles.Contains(c);
-            }), new MessageHandler(c =>
+            }), new FileEventHandler(c =>
             {
                 ProjectBackendLog.Log("Reparsing {0} due to updated flags", new object[]
                 {
@@ -1041,8 +1041,8 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             }
             // Both language service registrations are swapped for this project's files, including
             // previously opened extra files.
-            languageService.ServiceWrapper.j2(CppLanguageService.CppLanguageServiceObject.guidVcLanguageService, typeof(CppLanguageService.CppLanguageServiceObject).GUID, new FileFilter(BelongsToProject), new MessageHandler(LogVcServiceReplaced));
-            languageService.ServiceWrapper.j2(new Guid("F92A9961-F535-4F5C-A350-3C929D33C8F8"), typeof(CppLanguageService.CppLanguageServiceObject).GUID, new FileFilter(BelongsToProject), new MessageHandler(LogServiceReplaced));
+            languageService.ServiceWrapper.RegisterCommandHandler(CppLanguageService.CppLanguageServiceObject.guidVcLanguageService, typeof(CppLanguageService.CppLanguageServiceObject).GUID, new FileFilter(BelongsToProject), new FileEventHandler(LogVcServiceReplaced));
+            languageService.ServiceWrapper.RegisterCommandHandler(new Guid("F92A9961-F535-4F5C-A350-3C929D33C8F8"), typeof(CppLanguageService.CppLanguageServiceObject).GUID, new FileFilter(BelongsToProject), new FileEventHandler(LogServiceReplaced));
         }
         catch (Exception ex)
         {
@@ -1070,11 +1070,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             // database are released. Clearing the task list happens last.
             if (isVcppBased)
             {
-                languageService.ServiceWrapper.j2(typeof(CppLanguageService.CppLanguageServiceObject).GUID, CppLanguageService.CppLanguageServiceObject.guidVcLanguageService, new FileFilter(BelongsToProject), new MessageHandler(LogVcServiceRestored));
+                languageService.ServiceWrapper.RegisterCommandHandler(typeof(CppLanguageService.CppLanguageServiceObject).GUID, CppLanguageService.CppLanguageServiceObject.guidVcLanguageService, new FileFilter(BelongsToProject), new FileEventHandler(LogVcServiceRestored));
             }
             else
             {
-                languageService.ServiceWrapper.a2(this);
+                languageService.ServiceWrapper.RemoveHandlers(this);
             }
         }
         catch (Exception ex)
@@ -1087,7 +1087,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         remoteFileCache = null;
         database?.TryRelease();
         database = null;
-        languageService.ServiceWrapper.v(ProjectPath, null);
+        languageService.ServiceWrapper.ReportTasks(ProjectPath, null);
     }
 
     public void SetIncludeEnabled(string path, bool enabled)
@@ -1119,7 +1119,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         LookupWorker worker = null;
         try
         {
-            var session = BackendObject.ServiceWrapper.r() as SourceFileSession;
+            var session = BackendObject.ServiceWrapper.GetDefaultFileHandler() as SourceFileSession;
             // The active session's document is used only if the session belongs to this backend.
             // Otherwise a default handle is passed.
             if ((object)session?.CodeEngine != this)
@@ -2081,7 +2081,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public bool IsWindowOpen(IntPtr window)
     {
-        return languageService.ServiceWrapper.j1(window);
+        return languageService.ServiceWrapper.IsOwnedWindow(window);
     }
 
     public CodeCompletionVisualSettings GetCompletionVisualSettings()
@@ -2096,7 +2096,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             languageService.DTE.ActiveDocument?.Activate();
             return null;
         }
-        return languageService.ServiceWrapper.k1(path, range, true);
+        return languageService.ServiceWrapper.CreateTextView(path, range, true);
     }
 
     public System.Windows.Forms.ImageList ImageList => languageService.ServiceWrapper.GetImageList();
@@ -2218,7 +2218,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         try
         {
-            return languageService.ServiceWrapper.b.GetCodeVisualSettings();
+            return languageService.ServiceWrapper.FontsAndColors.GetCodeVisualSettings();
         }
         catch (Exception ex)
         {
@@ -2344,7 +2344,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         try
         {
-            if (!languageService.ServiceWrapper.z(oldPath, newPath))
+            if (!languageService.ServiceWrapper.ArePathsEqual(oldPath, newPath))
             {
                 ProjectBackendLog.LogWarning("Cannot replace backend for renamed {0}. Please reopen the file.", new object[]
                 {

@@ -122,7 +122,7 @@ internal class ReferenceSet
 			{
 				throw new Exception("Cannot open " + entry.Key);
 			}
-			ITextBuffer buffer = backend.BackendObject.ServiceWrapper.q1(view);
+			ITextBuffer buffer = backend.BackendObject.ServiceWrapper.GetTextAccessor(view);
 			if (buffer == null)
 			{
 				throw new Exception("Cannot get source object for " + entry.Key);

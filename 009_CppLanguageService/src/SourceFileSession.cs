@@ -2811,7 +2811,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 							if (StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetDirectoryName(file), directory) == 0)
 							{
 								EngineLog.Info2("\tFound full match: " + file + ".");
-								hostObject.ServiceWrapper.OpenFile(file, null, true);
+								hostObject.ServiceWrapper.CreateTextView(file, null, true);
 								return;
 							}
 							EngineLog.Info2("\tFound a partial match: " + file + ".");
@@ -2821,7 +2821,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 					if (partialMatch != null)
 					{
 						EngineLog.Info2("No full match found. Opening a partial match: " + partialMatch + ".");
-						hostObject.ServiceWrapper.OpenFile(partialMatch, null, true);
+						hostObject.ServiceWrapper.CreateTextView(partialMatch, null, true);
 						break;
 					}
 
@@ -2831,18 +2831,18 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 						EngineLog.Info2("Found " + file + ".");
 						if (hostObject.IsSupportedFileExtension(Path.GetExtension(file)) && IsCounterpartFile(file, nameWithoutExtension, lookingForSource))
 						{
-							hostObject.ServiceWrapper.OpenFile(file, null, true);
+							hostObject.ServiceWrapper.CreateTextView(file, null, true);
 							return;
 						}
 					}
 
 					EngineLog.Info2("No match found. Looking for open documents with similar names...");
-					foreach (OpenDocument document in hostObject.ServiceWrapper.EnumerateOpenDocuments())
+					foreach (OpenDocument document in hostObject.ServiceWrapper.GetOpenDocuments())
 					{
 						if (IsCounterpartFile(document.FilePath, nameWithoutExtension, lookingForSource))
 						{
 							EngineLog.Info2("Found " + document.FilePath);
-							hostObject.ServiceWrapper.OpenFile(document.FilePath, null, true);
+							hostObject.ServiceWrapper.CreateTextView(document.FilePath, null, true);
 							return;
 						}
 					}
@@ -2863,7 +2863,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 					Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetCaretPos(out line, out column));
 					string includePath = CppIntelliSenseSource.ResolveIncludePath(this, view, line, column);
 					if (!string.IsNullOrEmpty(includePath) && (ProjectJalsaVioBackend.IsUrl(includePath) || File.Exists(includePath)))
-						hostObject.ServiceWrapper.OpenFile(includePath, null, true);
+						hostObject.ServiceWrapper.CreateTextView(includePath, null, true);
 					else
 					{
 						IVsStatusbar statusBar = backend.GetService<SVsStatusbar, IVsStatusbar>();
@@ -3125,7 +3125,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 	{
 		try
 		{
-			hostObject.ServiceWrapper.ScheduleReparse(new FileFilter(IsMasterChangeTarget), new MessageHandler(OnMasterChangeReparse));
+			hostObject.ServiceWrapper.SetFilterHandler(new FileFilter(IsMasterChangeTarget), new FileEventHandler(OnMasterChangeReparse));
 			hostObject.Status.UpdateLastKnownTU(MasterTU);
 		}
 		catch (Exception ex)
@@ -3148,7 +3148,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISymbolResolver
 	{
 		try
 		{
-			hostObject.ServiceWrapper.ScheduleReparse(new FileFilter(IsReparseTarget), new MessageHandler(OnHeaderDiscoveryReparse));
+			hostObject.ServiceWrapper.SetFilterHandler(new FileFilter(IsReparseTarget), new FileEventHandler(OnHeaderDiscoveryReparse));
 		}
 		catch (Exception ex)
 		{

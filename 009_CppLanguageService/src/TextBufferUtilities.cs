@@ -172,7 +172,7 @@ public static class TextBufferUtilities
 
 	public static void InsertLinesIntoView(CppLanguageService.CppLanguageServiceObject service, string filePath, int line, string[] lines, int column = 0)
 	{
-		IVsTextView view = service.ServiceWrapper.k1(filePath, new TextRange((line < 0) ? 0 : line, 0), true);
+		IVsTextView view = service.ServiceWrapper.CreateTextView(filePath, new TextRange((line < 0) ? 0 : line, 0), true);
 		if (view == null)
 		{
 			throw new Exception("Cannot get a text view for " + filePath);
@@ -183,7 +183,7 @@ public static class TextBufferUtilities
 
 	public static void InsertLinesAtCaret(CppLanguageService.CppLanguageServiceObject service, string filePath, string[] lines, bool indent = true)
 	{
-		IVsTextView iVsTextView = service.ServiceWrapper.k1(filePath, null, true);
+		IVsTextView iVsTextView = service.ServiceWrapper.CreateTextView(filePath, null, true);
 		if (iVsTextView == null)
 		{
 			throw new Exception("Cannot get a text view for " + filePath);
