@@ -883,7 +883,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		return new IncludeCompletionSource(b, files, quot, a.ChangeNumber, offsetLength, b.CodeEngine.languageExtension?.HeaderProvider?.GetSuggestedHeaderFiles(b.FilePath, tmp ?? subdir));
 	}
 
-	public ISession CreateLexer(ParseRequest t) {
+	public IQuickInfoSession CreateLexer(ParseRequest t) {
 		return new QuickInfoRequest(this, t);
 	}
 
@@ -1582,7 +1582,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		}
 	}
 
-	private class QuickInfoRequest : ISession
+	private class QuickInfoRequest : IQuickInfoSession
     {
 		CppIntelliSenseSource m_Owner;
 		ParseRequest m_Request;

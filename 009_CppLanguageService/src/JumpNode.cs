@@ -31,6 +31,14 @@ internal class JumpNode
 		new JumpNode("Allocations", JumpKind.Allocators, CodeMapRelationKind.References, CodeQueries.IsClassKind),
 	};
 
+	/// <summary>The kind that follows data (variables and fields): the data uses.</summary>
+	public static JumpNode Variable => y[3];
+
+	public bool Matches(SymbolKind kind)
+	{
+		return CheckApplicabilityToSymbol(kind);
+	}
+
 	static bool IsOverridable(SymbolKind kind)
 	{
 		switch (kind)

@@ -89,7 +89,7 @@ public interface IEntryCatalog
     SearchResult FindEntry(string text);
 }
 
-internal interface ISessionFactory
+internal interface ICompilerFlagsSessionFactory
 {
     /// <summary>
     /// Opens a compiler-flags session for one project configuration; the session is disposable and
@@ -163,13 +163,13 @@ public interface IProcessable
     void Process();
 }
 
-public interface ISession
+public interface IQuickInfoSession
 {
     IPosition OpenSession();
     void CloseSession();
 }
 
-internal interface ISymbolResolver
+internal interface ISmartTagSymbolResolver
 {
     ISmartTagResolver ResolveSymbol(IVsTextView view, ITextBuffer buffer, SourceCoordinates coordinates, out FlatSpan span);
     ISmartTagSession ResolveTarget(ITextBuffer buffer, TextChange change, out FlatSpan span);
@@ -280,7 +280,7 @@ public interface ICompletionSource : IDisposable
 public interface ILexerProvider : IParserProvider
 {
     bool IsCaseSensitive { get; }
-    ISession CreateLexer(ParseRequest request);
+    IQuickInfoSession CreateLexer(ParseRequest request);
 }
 
 public interface ISmartTagProvider2

@@ -145,9 +145,10 @@ internal static class ServiceHost
 		ServiceLocator.Invoke(action, true);
 	}
 
-	public static void u1(Action action)
+	/// <summary>Runs the action on the main thread; waits for it when wait is set.</summary>
+	public static void u1(Action action, bool wait)
 	{
-		RunOnUIThread(action);
+		ServiceLocator.Invoke(action, wait);
 	}
 
 	/// <summary>

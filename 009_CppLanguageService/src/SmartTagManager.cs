@@ -7,7 +7,7 @@ using ZalmeZa;
 class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 {
 	IUniversalSmartTagBackend m_Backend;
-	readonly ISymbolResolver m_SymbolResolver;
+	readonly ISmartTagSymbolResolver m_SymbolResolver;
 	readonly EngineLogger.ILogScope m_Log;
 	readonly CppLanguageService.CppLanguageServiceObject m_HostService;
 	/// <summary>
@@ -16,7 +16,7 @@ class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 	/// </summary>
 	static bool m_IsWarned = false;
 
-	public SmartTagManager(CppLanguageService.CppLanguageServiceObject hostService, ISymbolResolver symbolResolver, 
+	public SmartTagManager(CppLanguageService.CppLanguageServiceObject hostService, ISmartTagSymbolResolver symbolResolver, 
 		EngineLogger.ILogScope log)
 	{
 		m_SymbolResolver = symbolResolver;

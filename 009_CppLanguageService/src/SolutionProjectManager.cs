@@ -39,7 +39,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 
 	private readonly ManualResetEvent shutdownEvent = new ManualResetEvent(false);
 
-	private readonly ISessionFactory sessionFactory;
+	private readonly ICompilerFlagsSessionFactory sessionFactory;
 
 	private Dictionary<IVsHierarchy, bool> pendingHierarchies = new Dictionary<IVsHierarchy, bool>();
 
@@ -75,7 +75,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 
 	public event EventHandler ProjectsChanged;
 
-	public SolutionProjectManager(CppLanguageService.CppLanguageServiceObject languageService, EnvDTE.DTE dte, IProjectArgumentExtractor argumentExtractor, ISessionFactory sessionFactory)
+	public SolutionProjectManager(CppLanguageService.CppLanguageServiceObject languageService, EnvDTE.DTE dte, IProjectArgumentExtractor argumentExtractor, ICompilerFlagsSessionFactory sessionFactory)
 	{
 		this.argumentExtractor = argumentExtractor;
 		this.dte = dte;

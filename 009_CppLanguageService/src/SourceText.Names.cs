@@ -83,5 +83,9 @@ public partial class SourceText
 	{
 		/// <summary>Text.</summary>
 		public string b => Text;
+		/// <summary>LineNumber.</summary>
+		public int c => LineNumber;
+		/// <summary>Offset (of the line's start in the text).</summary>
+		public int a => Offset;
 	}
 }

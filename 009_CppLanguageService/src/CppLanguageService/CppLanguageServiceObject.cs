@@ -34,7 +34,7 @@ using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 namespace CppLanguageService
 {
     [GuidAttribute("63A3135F-717F-465B-B256-6ACE424DA1B5")]
-	public class CppLanguageServiceObject : ILanguageService, IDisposable, ISessionFactory, IVsExpansionEvents, ICppLanguageService, ICFLAGSDisplayer
+	public class CppLanguageServiceObject : ILanguageService, IDisposable, ICompilerFlagsSessionFactory, IVsExpansionEvents, ICppLanguageService, ICFLAGSDisplayer
 	{
 		public const string NormalReferenceColorableItem = "DravidorCppNormalRef";
 		public const string WriteReferenceColorableItem = "DravidorCppWriteRef";
@@ -1686,7 +1686,7 @@ namespace CppLanguageService
 			return CodeDatabase.ReadHeaderDiscoveryState(sd);
 		}
 
-		ICompilerFlagsSession ISessionFactory.CreateSession(string codeDatabaseDirectory, string projectFullPath, SourceFileCollection allSourceFiles, JalsaVioProfile profile, FileSystemAccessor fsAccessor, IClangJalsaVioCompatibleProject advancedProject)
+		ICompilerFlagsSession ICompilerFlagsSessionFactory.CreateSession(string codeDatabaseDirectory, string projectFullPath, SourceFileCollection allSourceFiles, JalsaVioProfile profile, FileSystemAccessor fsAccessor, IClangJalsaVioCompatibleProject advancedProject)
 		{
 			return new ProjectJalsaVioBackend(this, projectFullPath, codeDatabaseDirectory, allSourceFiles, profile, fsAccessor, advancedProject);
 		}
