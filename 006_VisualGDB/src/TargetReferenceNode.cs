@@ -10,7 +10,7 @@ using VisualGDB.Core.CMakeClient.ResourceBrowserModel;
 /// </summary>
 class TargetReferenceNode : ProjectItemNode, IBrowsable
 {
-    private ProjectModel.TargetReference reference;
+    protected ProjectModel.TargetReference reference;
 
     public TargetReferenceNode(ProjectBase host, ProjectModel.TargetReference cmakeTargetReference) : base(host,false)
     {
@@ -32,7 +32,7 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
         if (input.Key != reference?.Key)
             return false;
 
-        if (ProjectBase.z5(input.To))
+        if (ProjectBase.IsTestFramework(input.To))
         {
             Metadata = ProjectHost.ImageIndex.UnitTest;
             var testInfo = Project.t2;
