@@ -256,9 +256,9 @@ internal class FunctionSignatureBuilder
 		if (isArgument && !isBuiltIn && !type.EndsWith("&") && !type.EndsWith("*") && !type.EndsWith("]"))
 		{
 			CppLanguageServiceSettings.ArgumentMode mode = LanguageService.Settings.Refactoring.ArgMode;
-			if (mode == CppLanguageServiceSettings.ArgumentMode.References)
+			if (mode == CppLanguageServiceSettings.ArgumentMode.ByReference)
 				type += "&";
-			else if (mode == CppLanguageServiceSettings.ArgumentMode.ConstRefs)
+			else if (mode == CppLanguageServiceSettings.ArgumentMode.ByConstReference)
 			{
 				// An existing "const " prefix is not doubled, so "const Foo" becomes "const Foo&"
 				// rather than "const const Foo&".
@@ -311,7 +311,7 @@ internal class FunctionSignatureBuilder
 			return candidates[0].Substring(1).TrimEnd('&', ' ');
 
 		CppLanguageServiceSettings.TypeSelectionPolicy policy = LanguageService.Settings.Refactoring.TypePolicy;
-		if (policy == CppLanguageServiceSettings.TypeSelectionPolicy.PreferResolved)
+		if (policy == CppLanguageServiceSettings.TypeSelectionPolicy.Resolved)
 		{
 			foreach (string candidate in candidates)
 			{
@@ -319,7 +319,7 @@ internal class FunctionSignatureBuilder
 					return candidate.Substring(1).TrimEnd('&', ' ');
 			}
 		}
-		else if (policy == CppLanguageServiceSettings.TypeSelectionPolicy.PreferAsWritten)
+		else if (policy == CppLanguageServiceSettings.TypeSelectionPolicy.AsWritten)
 		{
 			foreach (string candidate in candidates)
 			{

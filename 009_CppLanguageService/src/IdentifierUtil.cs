@@ -41,10 +41,10 @@ static class IdentifierUtil
 		if (s.Length > 0)
 			switch (how)
 			{
-				case CppLanguageService.CppLanguageServiceSettings.IdentifierCase.ConvertToUpper:
+				case CppLanguageService.CppLanguageServiceSettings.IdentifierCase.Uppercase:
 					s = char.ToUpper(s[0]) + s.Substring(1);
 					break;
-				case CppLanguageService.CppLanguageServiceSettings.IdentifierCase.ConvertToLower:
+				case CppLanguageService.CppLanguageServiceSettings.IdentifierCase.Lowercase:
 					s = char.ToLower(s[0]) + s.Substring(1);
 					break;
 			}

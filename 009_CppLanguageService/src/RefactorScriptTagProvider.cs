@@ -192,7 +192,7 @@ class RefactorScriptTagProvider
 			}
 
 			public bool Enabled => true;
-			public string Text => script.GetDescription() ?? PathUtilities2.GetFileNameWithoutExtension(script.GetPath());
+			public string Text => script.GetDescription() ?? PathUtilities.GetFileNameWithoutExtension(script.GetPath());
 			public Image Image => null;
 			public IUniversalSmartTagAction[] NestedActions => null;
 

@@ -186,7 +186,7 @@ namespace CppLanguageService
 			try
 			{
 				var userSettings = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\VisualGDB\Settings\CppEngine");
-				MarshalSetting.LoadFromRegistry(Settings, userSettings, typeof(StatementFormattingSettings).Assembly);
+				RegistrySettingsBinder.LoadFromReg(Settings, userSettings, typeof(StatementFormattingSettings).Assembly);
 				// VS 14 and later keep C/C++ language settings under ApplicationPrivateSettings;
 				// older versions use the Language Services key.
 				if (VSVersion >= 14)
@@ -319,7 +319,7 @@ namespace CppLanguageService
 				controller.SelectedViewMode = controller.ViewModes.Last(m => m.View is ICodeExplorerGlobalView);
 				if (controller.ActiveView is ICodeExplorerGlobalView glv)
 				{
-					(glv as ICodeExplorerWindow)?.OnStateChanged(CodeExplorerState.Unknown);
+					(glv as ICodeExplorerWindow)?.OnStateChanged(CodeExplorerState.Visible);
 					glv.SelectionFQN = uniqueName;
 				}
 			}
@@ -433,7 +433,7 @@ namespace CppLanguageService
 				var formatter = CodeDBFactory.ExecuteWithRetry(f => f.CreateClangFormatter(), FeatureState.Default2);
 				formatter.SetStyle(PreprocessClangFormatFile(styleContents));
 				return formatter;
-			}), filePath, source.GetTextLines(), source.GetText(), default(TextSpan), false);
+			}), filePath, source.GetTextLines(), source.GetText(), default(Microsoft.VisualStudio.TextManager.Interop.TextSpan), false);
 		}
 
 		private void RefreshTimer_Tick(object sender, EventArgs e)
@@ -1366,7 +1366,7 @@ namespace CppLanguageService
 					while (col < lineContents.Length && col > 0 && CharClassifier.IsIdentifierChar(lineContents[col]))
 						col--;
 				}
-				var res = sourceFile.FindEntityReferences(new SourceCoordinates(line, col), KeywordCategory.Tooltip, null, true, CodeCompletionMode.Default, ExpressionMode.Default, true, SourceFileSession.ParseTrigger.Forced);
+				var res = sourceFile.FindEntityReferences(new SourceCoordinates(line, col), CharClassifier.KeywordCategory.Identifier, null, true, CodeCompletionMode.Default, ExpressionMode.Default, true, SourceFileSession.ParseTrigger.Forced);
 				// Only the first reference found is used to build the fully qualified name.
 				if (res != null && res.Length > 0)
 					return res[0].Symbol.GetFQN();
