@@ -81,7 +81,7 @@ internal class AttachDebugProgram : AttachDebugProgramBase
 
             Debug = new LocalDebugSubsystemSettings()
             {
-                LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(m_Port.CommandAction, SessionStartMode.AttachToProcess),
+                LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(m_Port.CommandAction, SessionStartMode.NoAutoStart),
                 GenerateCtrlBreakInsteadOfCtrlC = m_GenerateCtrlBreak
             }
         };

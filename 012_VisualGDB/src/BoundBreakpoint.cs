@@ -74,7 +74,7 @@ internal class BoundBreakpoint :
 		{
 			if (location.IsData())
 			{
-                pBPResolutionInfo[0].bpResLocation.bpType = (uint)enum_BP_LOCATION_TYPE.BPLT_DATA;
+                pBPResolutionInfo[0].bpResLocation.bpType = (uint)enum_BP_TYPE.BPT_DATA;
 
                 string formattedMessage = session.GetDataFormatter()?.FormatAddress(breakpointInfo.GetAddress(), 0);
                     
@@ -84,7 +84,7 @@ internal class BoundBreakpoint :
 			}
 			else
 			{
-				pBPResolutionInfo[0].bpResLocation.bpType = (uint)enum_BP_LOCATION_TYPE.BPLT_CODE;
+				pBPResolutionInfo[0].bpResLocation.bpType = (uint)enum_BP_TYPE.BPT_CODE;
 
 				DebugCodeContext existing = bindAddress;
 				IDebugCodeContext2 context;

@@ -139,11 +139,11 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
         {
             switch (mode)
             {
-                case StatementFormattingSettings.NewLineMode.DontCare:
+                case StatementFormattingSettings.NewLineMode.Keep:
                     return null;
-                case StatementFormattingSettings.NewLineMode.NewLine:
+                case StatementFormattingSettings.NewLineMode.Add:
                     return true;
-                case StatementFormattingSettings.NewLineMode.SameLine:
+                case StatementFormattingSettings.NewLineMode.Remove:
                     return false;
             }
             return null;

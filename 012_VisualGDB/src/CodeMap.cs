@@ -181,7 +181,7 @@ class CodeMapTransaction : IOwnedCodeMapTransaction
 			case CodeMapLinkType.InheritsFrom:
 				category = LinkCategories.InheritsFrom;
 				break;
-			case CodeMapLinkType.References:
+			case CodeMapLinkType.ReferencesData:
 				category = LinkCategories.FieldReference;
 				break;
 			case CodeMapLinkType.Implements:

@@ -69,7 +69,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 							using (var macroProvider = new ProjectContextInfo(projectSettings, null, null, false, null, ContextFlags.None, null))
 								macroProvider.UpdateJalsaVioProfileMacros(result);
 							TriState platformDefinesMode = projectSettings.JalsaVio.Enabled;
-							if (platformDefinesMode == TriState.Never || (platformDefinesMode == TriState.Default && !ServiceLocator.Instance.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault))
+							if (platformDefinesMode == TriState.False || (platformDefinesMode == TriState.Unknown && !ServiceLocator.Instance.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault))
 								return null;
 
 							if (result.DependenciesRelativeToProject != null)
@@ -131,10 +131,10 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 		// Clang IntelliSense default.
 		switch (vgdbProps.JalsaVio.Enabled)
 		{
-			case TriState.Never:
+			case TriState.False:
 				isEnabled = false;
 				break;
-			case TriState.Always:
+			case TriState.True:
 				isEnabled = true;
 				break;
 			default:
@@ -231,22 +231,22 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 
 		// The user is asked only once while the mode is Default; either answer stores a
 		// non-Default mode so the question is not repeated.
-		if (bs.IntelliSenseMode == KernelIntelliSenseMode.Default && !userApproval)
+		if (bs.IntelliSenseMode == KernelIntelliSenseMode.Ask && !userApproval)
 		{
 			if (ErrorReporter2.AskYesNo("Do you want to search for definitions/references in Linux Kernel sources?"))
 			{
-				(projectSettings.Build as LinuxKernelModuleBuildSubsystemSettings).IntelliSenseMode = KernelIntelliSenseMode.SmartCombining;
+				(projectSettings.Build as LinuxKernelModuleBuildSubsystemSettings).IntelliSenseMode = KernelIntelliSenseMode.Enabled;
 				isHandled = true;
 				projInfo?.RefreshKernelReleaseProjects(bs.KernelVersion);
 			}
 			else
-				(projectSettings.Build as LinuxKernelModuleBuildSubsystemSettings).IntelliSenseMode = KernelIntelliSenseMode.KernelOnly;
+				(projectSettings.Build as LinuxKernelModuleBuildSubsystemSettings).IntelliSenseMode = KernelIntelliSenseMode.Disabled;
 			// Settings loaded straight from the file are saved here; settings obtained from a live
 			// project object are not saved by this method.
 			if (projInfo == null)
 				projectSettings.TrySave();
 		}
-		else if (bs.IntelliSenseMode == KernelIntelliSenseMode.SmartCombining && projInfo != null)
+		else if (bs.IntelliSenseMode == KernelIntelliSenseMode.Enabled && projInfo != null)
 		{
 			projInfo.RefreshKernelReleaseProjects(bs.KernelVersion);
 			isHandled = true;

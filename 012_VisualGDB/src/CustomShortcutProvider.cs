@@ -32,7 +32,7 @@ internal class CustomShortcutProvider
         ProjectScopeFilter scope = ServiceLocator.SettingsAccess.p1().Common.GUI.CustomShortcutScope;
         // The caller's request overrides the user's configured scope.
         if (projectScopeOnly)
-            scope = ProjectScopeFilter.SelectedProject;
+            scope = ProjectScopeFilter.ActiveProject;
 
         ProjectContext[] contexts = contextTracker.GetContexts(scope);
         // The project name is appended to each command only when several projects contribute, so
@@ -107,7 +107,7 @@ internal class CustomShortcutProvider
 
         // No alternate debugger entries are offered for a selected hierarchy of this kind when
         // only the selected project is wanted.
-        if (controller.Package.CommandManager.SelectedHierarchy is IClangJalsaVioCompatibleProjectHost && filter == ProjectScopeFilter.SelectedProject)
+        if (controller.Package.CommandManager.SelectedHierarchy is IClangJalsaVioCompatibleProjectHost && filter == ProjectScopeFilter.ActiveProject)
             return new MenuItemModel[0];
 
         List<MenuItemModel> commands = new List<MenuItemModel>();

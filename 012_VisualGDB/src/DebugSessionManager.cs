@@ -24,7 +24,7 @@ class DebugSessionManager : DebugEventsBase
 		if (!File.Exists(report.FullPath))
 			return;
 
-		_PkgInstance.projectReportsWindow?.Activate(ProjectReportsActivationReason.SolutionLoaded, c => c.Controller.OnProfilingReportCreated(report));
+		_PkgInstance.projectReportsWindow?.Activate(ProjectReportsActivationReason.ReportCreated, c => c.Controller.OnProfilingReportCreated(report));
 
 		if (autoOpenSource)
 			ServiceLocator.Instance.GetIdeServices().OpenFile(report.FullPath, -1, -1, ReportKind.Default);
@@ -60,7 +60,7 @@ class DebugSessionManager : DebugEventsBase
 	{
 		ServiceLocator.InvokeOnMainThread(() =>
 		{
-			_PkgInstance.gdbSessionWindow.Activate(GDBSessionActivationReason.ForceActivation, c => c.OnSessionStarting(resultingSession, sessionSettings));
+			_PkgInstance.gdbSessionWindow.Activate(GDBSessionActivationReason.SessionStarting, c => c.OnSessionStarting(resultingSession, sessionSettings));
 			ServiceLocator.Instance.GetIdeServices()?.GetDebugWindows()?.Model?.DebugStack?.AttachGDBSession(resultingSession);
 		});
 	}
@@ -166,7 +166,7 @@ class DebugSessionManager : DebugEventsBase
 	{
 		if (obj is GdbDebugSession)
 		{
-			_PkgInstance.gdbSessionWindow.Activate(GDBSessionActivationReason.ForceActivation, c => c.OnSessionStarting());
+			_PkgInstance.gdbSessionWindow.Activate(GDBSessionActivationReason.SessionStarting, c => c.OnSessionStarting());
 
 			foreach (var p in _PkgInstance.ToolWindows)
 				p.OnSessionActivated();

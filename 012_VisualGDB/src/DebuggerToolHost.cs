@@ -404,7 +404,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void AddLiveWatch(string name, string expression, ulong address, ScalarVariableType type)
  {
-  DTEHost.liveWatchWindow?.EnqueueAction(LiveWatchActivationReason.From_VisualStudio,
+  DTEHost.liveWatchWindow?.EnqueueAction(LiveWatchActivationReason.LiveWatchAdded,
    (LiveWatchToolControl lwtc) => lwtc.Controller.AddLiveVariable(name, expression, address, type));
  }
 
@@ -482,7 +482,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void AddVisualWatch(string expression, int position = -1, ScalarVariableType type = default(ScalarVariableType))
  {
-  DTEHost.visualWatchWindow.EnqueueAction(VisualWatchActivationReason.From_VisualStudio,
+  DTEHost.visualWatchWindow.EnqueueAction(VisualWatchActivationReason.WatchAdded,
    (VisualWatchToolControl control) => control.Controller.AddVisualWatch(expression, position, type));
  }
 

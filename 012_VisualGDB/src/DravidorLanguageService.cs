@@ -1393,11 +1393,11 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 					break;
 				case ErrorSeverity.Warning:
 					category = TaskErrorCategory.Warning;
-					markerType = MARKERTYPE.MARKER_WARNING;
+					markerType = (MARKERTYPE)MARKERTYPE2.MARKER_WARNING;
 					break;
 				default:
 					category = TaskErrorCategory.Error;
-					markerType = MARKERTYPE.MARKER_JALSAVIO_ERROR;
+					markerType = MARKERTYPE.MARKER_CODESENSE_ERROR;
 					break;
 			}
 
@@ -1425,7 +1425,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 
 			task.Priority = TaskPriority.Normal;
 			task.ErrorCategory = category;
-			task.Category = TaskCategory.JalsaVio;
+			task.Category = TaskCategory.CodeSense;
 			task.Text = error.Text;
 			task.IsTextEditable = false;
 			task.IsCheckedEditable = false;

@@ -418,9 +418,9 @@ internal class PendingBreakpoint2 :
         // Only the flags copy is changed here. GetState later overwrites the state field but keeps
         // these flags.
         if (fVirtualize != 0)
-            breakpointState.Flags |= enum_PENDING_BP_STATE_FLAGS.PBPF_VIRTUALIZED;
+            breakpointState.Flags |= enum_PENDING_BP_STATE_FLAGS.PBPSF_VIRTUALIZED;
         else
-            breakpointState.Flags &= ~enum_PENDING_BP_STATE_FLAGS.PBPF_VIRTUALIZED;
+            breakpointState.Flags &= ~enum_PENDING_BP_STATE_FLAGS.PBPSF_VIRTUALIZED;
 
         return VSConstants.S_OK;
     }

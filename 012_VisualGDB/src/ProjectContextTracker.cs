@@ -164,7 +164,7 @@ class ProjectContextTracker : IDisposable
 
 		switch (scope)
 		{
-			case ProjectScopeFilter.SolutionStartupProject:
+			case ProjectScopeFilter.StartupProject:
 				result = new[] { GetStartupContext() };
 				break;
 			case ProjectScopeFilter.ActiveProject:
@@ -342,7 +342,7 @@ class ProjectContextTracker : IDisposable
 		{
 			switch (scope)
 			{
-				case ProjectScopeFilter.SolutionStartupProject:
+				case ProjectScopeFilter.StartupProject:
 					return _Owner._Controller.Package.CommandManager.StartupProjectTracker.Hierarchy == Hierarchy;
 				case ProjectScopeFilter.ActiveProject:
 					return _Owner._Controller.Package.CommandManager.ActiveVsProject == Hierarchy;

@@ -221,13 +221,13 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
         VSSOLNBUILDUPDATEFLAGS flags;
         switch (Op.BuildType)
         {
-            case VirtualProjectBuildType.BUILD:
+            case VirtualProjectBuildType.Build:
                 flags = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_BUILD;
                 break;
-            case VirtualProjectBuildType.CLEAN:
+            case VirtualProjectBuildType.Clean:
                 flags = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_CLEAN;
                 break;
-            case VirtualProjectBuildType.REBUILD:
+            case VirtualProjectBuildType.Rebuild:
                 // A rebuild is requested as clean and build flags combined in one update call.
                 flags = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_BUILD | VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_CLEAN;
                 break;
@@ -1049,11 +1049,11 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
             Category = TaskCategory.BuildCompile;
             switch (Message.Type)
             {
-                case ParsedBuildMessageType.ERROR:
+                case ParsedBuildMessageType.Error:
                     Priority = TaskPriority.High;
                     m_VSCategory = __VSERRORCATEGORY.EC_ERROR;
                     break;
-                case ParsedBuildMessageType.WARNING:
+                case ParsedBuildMessageType.Warning:
                     Priority = TaskPriority.Normal;
                     m_VSCategory = __VSERRORCATEGORY.EC_WARNING;
                     break;
@@ -1089,7 +1089,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
         {
             // The category differs from the build-compile default, so ClearErrorTasks can remove
             // only these tasks by their type.
-            Category = TaskCategory.JalsaVio;
+            Category = TaskCategory.CodeSense;
         }
     }
 

@@ -101,7 +101,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 						// have none.
 						debug.LaunchGDBSettings = new VisualGDBProjectHelpers.GDBLaunchParametersAttach
 						{
-							AttachMode = VisualGDBProjectHelpers.AutoAttachMode.ByPID,
+							AttachMode = VisualGDBProjectHelpers.AutoAttachMode.AttachByPID,
 							AutoAttachPID = m_Pid,
 							DebuggedProgram = (gdbSettings as VisualGDBProjectHelpers.GDBLaunchParametersWithMainEXE)?.DebuggedProgram,
 							GDBEnvironment = gdbSettings.GDBEnvironment,
@@ -132,7 +132,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 			Build = new DummyBuildSubsystemSettings { AbsoluteTargetPath = m_TargetExe, ToolchainID = new BSPEngine.ToolchainKey() { ID = "com.dravidor.toolchain.default-gcc" } },
 			Debug = new RemoteDebugSubsystemSettings { RunGDBUnderSudo = m_Factory.StopOnLaunch }
 		};
-		(settings.Debug as DirectDebugSubsystemSettingsBase).LaunchGDBSettings = VisualGDBProjectHelpers.GDBLaunchParametersCustom.FromCommandLineAction(m_Factory.CommandAction, VisualGDBProjectHelpers.SessionStartMode.AttachToProcessByPID);
+		(settings.Debug as DirectDebugSubsystemSettingsBase).LaunchGDBSettings = VisualGDBProjectHelpers.GDBLaunchParametersCustom.FromCommandLineAction(m_Factory.CommandAction, VisualGDBProjectHelpers.SessionStartMode.AttachToPID);
 		// Clearing the new-instance entry keeps this session from stepping into a fresh program
 		// entry, since it attaches to a process that is already running.
 		settings.Debug.AdditionalGDBSettings.StepIntoNewInstanceEntry = null;

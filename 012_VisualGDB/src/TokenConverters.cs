@@ -36,17 +36,17 @@ public class TokenConverters
 		return tokenTriggers_;
 	}
 
-	public static Severity ToSeverity(ErrorSeverity value)
+	public static Microsoft.VisualStudio.Package.Severity ToSeverity(ErrorSeverity value)
 	{
 		switch (value)
 		{
-			case ErrorSeverity.Error: return Severity.Error;
-			case ErrorSeverity.Fatal: return Severity.Fatal;
-			case ErrorSeverity.Hint: return Severity.Hint;
-			case ErrorSeverity.Warning: return Severity.Warning;
+			case ErrorSeverity.Error: return Microsoft.VisualStudio.Package.Severity.Error;
+			case ErrorSeverity.Fatal: return Microsoft.VisualStudio.Package.Severity.Fatal;
+			case ErrorSeverity.Hint: return Microsoft.VisualStudio.Package.Severity.Hint;
+			case ErrorSeverity.Warning: return Microsoft.VisualStudio.Package.Severity.Warning;
 			// Any value without a named case is cast straight across, so the numeric values of the
 			// two severity enums must stay aligned for this to mean anything.
-			default: return (Severity)value;
+			default: return (Microsoft.VisualStudio.Package.Severity)value;
 		}
 	}
 

@@ -303,11 +303,11 @@ public class CodeMapProvider : ICodeMapProvider, IGraphDocumentNotify
 		foreach (var c in n.Categories)
 		{
 			if (c.Id == NodeCategories.Method.Id)
-				return CodeMapNodeType.Function;
+				return CodeMapNodeType.Method;
 			if (c.Id == NodeCategories.Field.Id)
-				return CodeMapNodeType.Variable;
+				return CodeMapNodeType.Data;
 			if (c.Id == NodeCategories.Class.Id)
-				return CodeMapNodeType.Class;
+				return CodeMapNodeType.Type;
 		}
 		return CodeMapNodeType.Unknown;
 	}
@@ -446,9 +446,9 @@ class CodeMapNode : ICodeMapNode
 			GraphCategory category;
 			switch (value)
 			{
-				case CodeMapNodeType.Function: category = NodeCategories.Method; break;
-				case CodeMapNodeType.Variable: category = NodeCategories.Field; break;
-				case CodeMapNodeType.Class: category = NodeCategories.Class; break;
+				case CodeMapNodeType.Method: category = NodeCategories.Method; break;
+				case CodeMapNodeType.Data: category = NodeCategories.Field; break;
+				case CodeMapNodeType.Type: category = NodeCategories.Class; break;
 				default: throw new ArgumentException("Invalid node category");
 			}
 			// Replaces all categories so the node maps back to exactly one type in GetNodeType.

@@ -445,14 +445,14 @@ internal class VsFontsAndColorsReader : IFontsAndColorsReader
 		string id;
 		switch (type)
 		{
-			case GalleRio.IntelliSense.HighlightBrushType.Reference:
+			case GalleRio.IntelliSense.HighlightBrushType.Normal:
 				id = "DravidorCppNormalRef";
 				break;
 			case GalleRio.IntelliSense.HighlightBrushType.Write:
 				id = "DravidorCppWriteRef";
 				break;
-			case GalleRio.IntelliSense.HighlightBrushType.MacroUse:
-			case GalleRio.IntelliSense.HighlightBrushType.MacroDefinition:
+			case GalleRio.IntelliSense.HighlightBrushType.Macro:
+			case GalleRio.IntelliSense.HighlightBrushType.MacroWrite:
 				id = "DravidorCppMacroRef";
 				break;
 			default:

@@ -189,7 +189,7 @@ internal partial class ProcessListEnumFactory : CustomDebugPort
 			}
 
 			rhs = new RemoteHostSettings() { HostName = connectionSpec, UserName = user, 
-				Transport = portName.StartsWith("lxss://") ? TransportType.WSL : TransportType.SSH };
+				Transport = portName.StartsWith("lxss://") ? TransportType.LinuxSubsystem : TransportType.SSH };
 		}
 		else
 			return null;

@@ -9,5 +9,10 @@ namespace VisualGDB.Add_In
 		Explicit,
 		Delayed,
 		EnsureVisible,
+		Default,
+		ForceShow,
+		ForceActivation,
+		ActivateWithCustomInitializer,
+		DoNotActivateIfAlreadyVisible,
 	}
 }

@@ -229,12 +229,12 @@ namespace VisualGDB.VSPackage
                 {
                     // EnsureKernel(false) does not throw, so with no kernel loaded the getter
                     // returns false and the setter does nothing.
-                    var mode = _Package.Host.EnsureKernel(false)?.toolWindowHost.GetActivationModeForReason(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason.Gesture);
-                    return mode == Add_In.ToolWindowActivationMode.ShowWithWindowGroup || mode == Add_In.ToolWindowActivationMode.Show;
+                    var mode = _Package.Host.EnsureKernel(false)?.toolWindowHost.GetActivationModeForReason(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason.ProjectLoaded);
+                    return mode == Add_In.ToolWindowActivationMode.Implicit || mode == Add_In.ToolWindowActivationMode.EnsureVisible;
                 }
                 // Turning this off sets Activate rather than a hidden mode, so the window still
                 // activates but no longer opens with its group.
-                set => _Package.Host.EnsureKernel(false)?.toolWindowHost?.ChangeActivationModeForReason(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason.Gesture, value ? Add_In.ToolWindowActivationMode.ShowWithWindowGroup : Add_In.ToolWindowActivationMode.Activate);
+                set => _Package.Host.EnsureKernel(false)?.toolWindowHost?.ChangeActivationModeForReason(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason.ProjectLoaded, value ? Add_In.ToolWindowActivationMode.Implicit : Add_In.ToolWindowActivationMode.Explicit);
             }
 
             public void ShowMEFWarning()
