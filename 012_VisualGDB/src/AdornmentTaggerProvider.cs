@@ -35,7 +35,7 @@ public class AdornmentTaggerProvider : IViewTaggerProvider, IVsTrackProjectDocum
             tracker.AdviseTrackProjectDocumentsEvents(this, out var tmp);
     }
 
-    public ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) where T : ITag
+    public ITagger<T> CreateTagger<T>(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer) where T : ITag
     {
         try
         {

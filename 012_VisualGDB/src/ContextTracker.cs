@@ -100,7 +100,7 @@ public class ContextTracker
     return tracker;
   }
 
-  public static ContextTracker FromTextBuffer(ITextView textView, ITextBuffer textBuffer)
+  public static ContextTracker FromTextBuffer(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
   {
     ContextTracker tracker;
     // A stored entry that is not a ContextTracker is replaced by a new tracker.

@@ -22,7 +22,7 @@ using MeldeTia.Tools;
 class OverLineAdornmentTagger : ITagger<InterLineAdornmentTag>
 {
 	public const string DisassemblyContentType="Disassembly";
-	ITextBuffer _Buffer;
+	Microsoft.VisualStudio.Text.ITextBuffer _Buffer;
 	ITextView _View;
 	ContextTracker _ViewService;
 	IAnnotationSource _CodeView;
@@ -67,7 +67,7 @@ class OverLineAdornmentTagger : ITagger<InterLineAdornmentTag>
 
 	Dictionary<IOverLineProvider,OverLineState> _SupportedModes=new Dictionary<IOverLineProvider, OverLineState>();
 
-	public OverLineAdornmentTagger (ITextView textView, ITextBuffer buffer)
+	public OverLineAdornmentTagger (ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer)
 	{
 		_View = textView;
 		_Buffer = buffer;

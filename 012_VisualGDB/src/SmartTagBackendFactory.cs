@@ -11,7 +11,7 @@ static class SmartTagBackendFactory
     /// The backend is stored in the buffer properties so other components can find it. If a backend
     /// from a different assembly is already there, this one is left in place and null is returned.
     /// </summary>
-    public static object CreateBackend(ITextView view, ITextBuffer sourceBuffer)
+    public static object CreateBackend(ITextView view, Microsoft.VisualStudio.Text.ITextBuffer sourceBuffer)
     {
         var mgr = new UniversalSmartTagBackend(view, sourceBuffer);
         if (sourceBuffer.Properties.ContainsProperty(typeof(IUniversalSmartTagBackend)))

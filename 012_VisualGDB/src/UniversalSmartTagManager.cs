@@ -127,7 +127,7 @@ internal class BackendSmartTag : SpanSmartTag
 internal class UniversalSmartTagBackend : ITagger<SpanSmartTag>, IUniversalSmartTagBackend, IDisposable
 {
     ITextView _view;
-    ITextBuffer _buffer;
+    Microsoft.VisualStudio.Text.ITextBuffer _buffer;
     EventHandler<SnapshotSpanEventArgs> _tagsChanged;
     IUniversalSmartTagManager _tagProvider;
 
@@ -138,7 +138,7 @@ internal class UniversalSmartTagBackend : ITagger<SpanSmartTag>, IUniversalSmart
 
     readonly SynchronizationContext _syncContext;
 
-    public UniversalSmartTagBackend(ITextView view, ITextBuffer buffer)
+    public UniversalSmartTagBackend(ITextView view, Microsoft.VisualStudio.Text.ITextBuffer buffer)
     {
         _view = view;
         _buffer = buffer;

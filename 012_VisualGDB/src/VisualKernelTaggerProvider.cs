@@ -15,7 +15,7 @@ public class VisualKernelTaggerProvider : IViewTaggerProvider
     /// Only buffers of the VisualKernel C/C++ content type get a smart-tag tagger; any failure
     /// yields no tagger instead of an exception in the editor.
     /// </summary>
-    public Microsoft.VisualStudio.Text.Tagging.ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) 
+    public Microsoft.VisualStudio.Text.Tagging.ITagger<T> CreateTagger<T>(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer) 
         where T : ITag
     {
         try

@@ -24,7 +24,7 @@ class CppQuickInfoSourceProvider : IQuickInfoSourceProvider {
 
     #region IQuickInfoSourceProvider Members
 
-    public IQuickInfoSource TryCreateQuickInfoSource(ITextBuffer buffer) {
+    public IQuickInfoSource TryCreateQuickInfoSource(Microsoft.VisualStudio.Text.ITextBuffer buffer) {
         try {
             string contentType = buffer.ContentType.TypeName;
 
@@ -59,7 +59,7 @@ class CppQuickInfoSourceProvider : IQuickInfoSourceProvider {
 
 class CppQuickInfoSource : IQuickInfoSource {
     #region Constructors
-    public CppQuickInfoSource(CppBackendClient source, ITextBuffer buffer, IQuickInfoBroker quickInfoBroker) {
+    public CppQuickInfoSource(CppBackendClient source, Microsoft.VisualStudio.Text.ITextBuffer buffer, IQuickInfoBroker quickInfoBroker) {
         m_provider = source;
         m_quickInfoBroker = quickInfoBroker;
         m_textBuffer = buffer;
@@ -68,7 +68,7 @@ class CppQuickInfoSource : IQuickInfoSource {
 
     private CppBackendClient m_provider;
     IQuickInfoBroker m_quickInfoBroker;
-    private ITextBuffer m_textBuffer;
+    private Microsoft.VisualStudio.Text.ITextBuffer m_textBuffer;
     private QuickInfoRequest m_currentJob;
 
     /// <summary>

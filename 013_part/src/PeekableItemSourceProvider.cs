@@ -16,7 +16,7 @@ using VisualGDB.Editors;
 [SupportsStandaloneFiles(true)]
 public partial class CppPeekableItemSourceProvider : IPeekableItemSourceProvider {
     #region Constructor
-    public IPeekableItemSource TryCreatePeekableItemSource(ITextBuffer buffer) {
+    public IPeekableItemSource TryCreatePeekableItemSource(Microsoft.VisualStudio.Text.ITextBuffer buffer) {
         try {
             string contentType = buffer.ContentType.TypeName;
 
@@ -48,9 +48,9 @@ public partial class CppPeekableItemSourceProvider : IPeekableItemSourceProvider
 
 internal partial class CppPeekableItemSource : IPeekableItemSource {
     private CppBackendClient m_provider;
-    private readonly ITextBuffer m_buffer;
+    private readonly Microsoft.VisualStudio.Text.ITextBuffer m_buffer;
 
-    public CppPeekableItemSource(CppBackendClient provider, ITextBuffer buffer, IPeekResultFactory peekResultFactory) {
+    public CppPeekableItemSource(CppBackendClient provider, Microsoft.VisualStudio.Text.ITextBuffer buffer, IPeekResultFactory peekResultFactory) {
         m_provider = provider;
         m_buffer = buffer;
         PeekResultFactory = peekResultFactory;

@@ -15,7 +15,7 @@ using Microsoft.VisualStudio.Text.Tagging;
 [Name("VisualKernel rename smart tag provider")]
 public class RenameHighlightTaggerProvider : IViewTaggerProvider
 {
-	public ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) where T : ITag
+	public ITagger<T> CreateTagger<T>(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer) where T : ITag
 	{
 		try
 		{
@@ -41,7 +41,7 @@ public class RenameHighlightTaggerProvider : IViewTaggerProvider
 
 class RefactorTaggerFactory
 {
-	public static object CreateTagger(ITextView textView, ITextBuffer buffer)
+	public static object CreateTagger(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer)
 	{
 		// GetOrCreate is used so the tagger and the suggested actions source share one backend per
 		// view and buffer.

@@ -185,7 +185,7 @@ class SmartTagBackend : IUniversalSmartTagBackend {
 
   #region Global client data and helpers
 
-  public static SmartTagBackend GetOrCreate(ITextView view, ITextBuffer buffer) {
+  public static SmartTagBackend GetOrCreate(ITextView view, Microsoft.VisualStudio.Text.ITextBuffer buffer) {
     // One backend is shared per buffer. A property of the wrong type stored under this key is
     // dropped and replaced with a new backend.
     if (buffer.Properties.ContainsProperty(typeof(IUniversalSmartTagBackend))) {

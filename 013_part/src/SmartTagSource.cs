@@ -15,7 +15,7 @@ using System.Threading.Tasks;
 [Name("VisualKernel suggested action provider")]
 public class SuggestedActionsProvider : ISuggestedActionsSourceProvider
 {
-	public ISuggestedActionsSource CreateSuggestedActionsSource(ITextView textView, ITextBuffer textBuffer)
+	public ISuggestedActionsSource CreateSuggestedActionsSource(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
 	{
 		try
 		{
@@ -44,7 +44,7 @@ public class SuggestedActionsProvider : ISuggestedActionsSourceProvider
 
 internal class SuggestedActionsFactory
 {
-	public static string GetDocumentPath(ITextBuffer textBuffer)
+	public static string GetDocumentPath(Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
 	{
 		try
 		{
@@ -60,7 +60,7 @@ internal class SuggestedActionsFactory
 		return "(unknown file)";
 	}
 
-	public static object CreateSuggestedActionsSource(ITextView textView, ITextBuffer textBuffer)
+	public static object CreateSuggestedActionsSource(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer textBuffer)
 	{
 		var ctx = SmartTagBackend.GetOrCreate(textView, textBuffer);
 
