@@ -210,7 +210,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 
 		KernelDTEProjectInfo projInfo = null;
 		VisualGDBProjectSettings2 projectSettings;
-		if (((requestProcessor as ProjectHierarchy)?.ProjectInfo) is KernelDTEProjectInfo pi)
+		if (((requestProcessor as ProjectHierarchy)?.ItemInfo) is KernelDTEProjectInfo pi)
 		{
 			// When kernel release projects are already loaded the search already covers kernel
 			// sources, so nothing is asked.

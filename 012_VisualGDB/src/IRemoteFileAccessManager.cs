@@ -12,4 +12,6 @@ public interface IRemoteFileAccessManager
 
 	/// <summary>Copies the local file to the remote path, replacing what is there.</summary>
 	void UploadFile(string localPath, string remotePath);
+	/// <summary>True when the path (a URL) names a file of this project on the remote machine.</summary>
+	bool IsKnownRemoteFile(string path);
 }

@@ -58,10 +58,10 @@ internal class ProjectDesignerFactoryBase : EditorFactoryBase
         }
 
         // Only the root node of a project backed by ProjectDocumentHost can be edited.
-        if (editor == null || !(editor.Implementation is ProjectDocumentHost) || itemid != VSConstants.VSITEMID_ROOT)
+        if (editor == null || !(editor.ItemInfo is ProjectDocumentHost) || itemid != VSConstants.VSITEMID_ROOT)
             throw new Exception("LinuxKernelProjectDesignerFactory can only edit settings for Linux Kernel projects");
 
-        ProjectPropertiesDesigner w = new ProjectPropertiesDesigner(this.ServiceProvider, (ProjectDocumentHost)editor.Implementation, this.GetType(), ".vkrnlproj");
+        ProjectPropertiesDesigner w = new ProjectPropertiesDesigner(this.ServiceProvider, (ProjectDocumentHost)editor.ItemInfo, this.GetType(), ".vkrnlproj");
         ppunkDocView = Marshal.GetIUnknownForObject(w);
         if (punkDocDataExisting != System.IntPtr.Zero)
         {

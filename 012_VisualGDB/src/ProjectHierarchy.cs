@@ -539,7 +539,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
         get { return (m_Manager as IPersistableProject)?.HasUnsavedChanges() ?? false; }
     }
 
-    public override IRemoteFileAccessManager ConfigurationStore
+    public override IRemoteFileAccessManager HierarchyRoot
     {
         get { return m_Manager.GetRemoteFileAccessManager(); }
     }
@@ -648,12 +648,12 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
 
     public IEditableBuffer GetTextBufferForFile(DocumentLocator file, bool create)
     {
-        return m_TextBuffers.GetBuffer(this, file, create);
+        return m_TextBuffers.GetEditableBuffer(this, file, create);
     }
 
     public DocumentEntry GetDocumentData(DocumentLocator file)
     {
-        return m_TextBuffers.GetDocumentData(this, file);
+        return m_TextBuffers.CreateDocumentEntry(this, file);
     }
 
     public string ReadFileText(DocumentLocator file)
@@ -705,7 +705,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
     protected override void OnItemSaved(uint itemId, ProjectItem2 item, DocumentLocator file, string newPath)
     {
         base.OnItemSaved(itemId, item, file, newPath);
-        m_TextBuffers.OnDocumentSaved(file, newPath);
+        m_TextBuffers.CloseBuffer(file, newPath);
     }
 
     public void ShowFileInEditor(DocumentLocator file, bool treatAsProjectItem)
@@ -871,7 +871,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
     {
         IVsTextLines lines;
         uint id;
-        lines = m_TextBuffers.GetTextLines(this, file, true, out id);
+        lines = m_TextBuffers.OpenTextLines(this, file, true, out id);
         string[] text = LineEndings.SplitLines(lines);
         return new TextLinesCollection(lines, text);
     }
