@@ -3,6 +3,6 @@
 /// </summary>
 public class FileEditArgs
 {
-	public string Document;
+	public DocumentLocator Document;
 	public bool StartRename;
 }

@@ -29,6 +29,12 @@ internal interface HierarchyItemInfo
 
 	ProjectLoadStatus GetLoadStatus();
 
+	/// <summary>The project's build configurations.</summary>
+	ConfigurationManager2 k2_2();
+
+	/// <summary>Opens the project's settings for the given configuration.</summary>
+	void o_6(BuildConfiguration configuration);
+
 	/// <summary>Raised, on any thread, whenever GetLoadStatus would return something new.</summary>
 	event EventHandler LoadStatusChanged;
 }

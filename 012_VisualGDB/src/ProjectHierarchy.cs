@@ -265,11 +265,11 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
         return VCProjectPath?.Contains("://") ?? false;
     }
 
-    public bool AddErrorTask(VisualGDB.Builder.ParsedBuildMessage msg, VSTASKPRIORITY prio)
+    public bool AddErrorTask(global::ParsedBuildMessage msg, VSTASKPRIORITY prio)
     {
         // Only messages for remote files are added to this provider. Returning false leaves
         // local-file messages to the caller.
-        if (!IsUrl(msg.Source.FileName))
+        if (!IsUrl(msg.Location.File))
             return false;
 
         if (m_SourceTaskProvider == null)
@@ -677,10 +677,10 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
             throw new Exception("No remote file access manager to read " + file.Path);
 
         // Remote files are downloaded to a temporary file, which is disposed when the read ends.
-        using (var tempFile = ServiceLocator.CreateTempFile())
+        using (var tempFile = HostHelpers.CreateTempFile())
         {
-            HierarchyRoot.DownloadFile(file.Path, tempFile.Path);
-            return File.ReadAllText(tempFile.Path);
+            HierarchyRoot.DownloadFile(file.Path, tempFile.FilePath);
+            return File.ReadAllText(tempFile.FilePath);
         }
     }
 
@@ -931,7 +931,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
 
         public ProjectPageSource Pages
         {
-            get { return project.RootItemObject?.PageSource; }
+            get { return project.RootItemObject?.pageProvider; }
         }
     }
 
@@ -1033,21 +1033,21 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
     private class BuildMessageTask : TaskListItem, IVsErrorItem
     {
         public readonly ProjectHierarchy Project;
-        public readonly VisualGDB.Builder.ParsedBuildMessage Message;
+        public readonly global::ParsedBuildMessage Message;
         private __VSERRORCATEGORY m_VSCategory;
 
-        public BuildMessageTask(ProjectHierarchy Project, VisualGDB.Builder.ParsedBuildMessage Message)
+        public BuildMessageTask(ProjectHierarchy Project, global::ParsedBuildMessage Message)
         {
             this.Project = Project;
             this.Message = Message;
-            Text = Message.Message;
-            Line = Message.Source.Location.Line;
-            Document = Message.Source.FileName;
+            Text = Message.Body;
+            Line = Message.Location.Position.Line;
+            Document = Message.Location.File;
             // An error or warning type sets the matching priority and list category. Any other
             // type leaves the defaults in place.
             IsTextEditable = IsCheckedEditable = CanDelete = false;
             Category = TaskCategory.BuildCompile;
-            switch (Message.Type)
+            switch (Message.MessageType)
             {
                 case ParsedBuildMessageType.Error:
                     Priority = TaskPriority.High;
@@ -1062,7 +1062,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
 
         protected override void OnNavigate(EventArgs e)
         {
-            DocumentOpener.OpenTextView(Project.siteServiceProvider, Message.Source.FileName, new TextSpan { iStartLine = Message.Source.Location.Line, iEndLine = Message.Source.Location.Line });
+            DocumentOpener.OpenTextView(Project.siteServiceProvider, Message.Location.File, new TextSpan { iStartLine = Message.Location.Position.Line, iEndLine = Message.Location.Position.Line });
         }
 
         public int GetHierarchy(out IVsHierarchy ppHier)
@@ -1080,12 +1080,12 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
 
     private class PlainBuildTask : BuildMessageTask
     {
-        public PlainBuildTask(ProjectHierarchy Project, VisualGDB.Builder.ParsedBuildMessage Message) : base(Project, Message) { }
+        public PlainBuildTask(ProjectHierarchy Project, global::ParsedBuildMessage Message) : base(Project, Message) { }
     }
 
     private class CategorizedBuildTask : BuildMessageTask
     {
-        public CategorizedBuildTask(ProjectHierarchy Project, VisualGDB.Builder.ParsedBuildMessage Message) : base(Project, Message)
+        public CategorizedBuildTask(ProjectHierarchy Project, global::ParsedBuildMessage Message) : base(Project, Message)
         {
             // The category differs from the build-compile default, so ClearErrorTasks can remove
             // only these tasks by their type.
@@ -1230,7 +1230,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
                         // Deleting removed lines as one range from column 0 of the first removed
                         // line to column 0 of the line after the last. For example, removing 2
                         // lines at index 3 clears (3,0)-(5,0), which also takes their line breaks.
-                        SignatureFormatter.ReplaceText(lines, new SourceRange(new SourceCoordinates(e.OldStartingIndex, 0), new SourceCoordinates(e.OldStartingIndex + e.OldItems.Count, 0)), "");
+                        TextSpanExtensions.ReplaceText(lines, new SourceRange(new SourceCoordinates(e.OldStartingIndex, 0), new SourceCoordinates(e.OldStartingIndex + e.OldItems.Count, 0)), "");
                     }
                     break;
                 case NotifyCollectionChangedAction.Replace:
@@ -1250,7 +1250,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
                             // Each replaced line is overwritten from column 0 to its current
                             // length, so its line break stays. Lines whose length cannot be read
                             // are skipped and keep their old text.
-                            SignatureFormatter.ReplaceText(lines, new SourceRange(new SourceCoordinates(e.OldStartingIndex + i, 0), new SourceCoordinates(e.OldStartingIndex + i, len)), (string)e.NewItems[i]);
+                            TextSpanExtensions.ReplaceText(lines, new SourceRange(new SourceCoordinates(e.OldStartingIndex + i, 0), new SourceCoordinates(e.OldStartingIndex + i, len)), (string)e.NewItems[i]);
                         }
                         break;
                     }

@@ -22,6 +22,8 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 	private ConfigProvider.IConfigSource configSource;
 
+	private ProjectHierarchy a;
+
 	private CallbackRegistry<Microsoft.VisualStudio.Shell.Interop.IVsCfgProviderEvents> providerEvents;
 
 	private ConfigProvider.ProjectConfig[] GetConfigs()
@@ -30,7 +32,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		// so the next call rebuilds it from the configuration manager.
 		if (configs == null)
 		{
-			System.Collections.Generic.IEnumerable<BuildConfiguration> allConfigs = this.a.i.k2_2().c_4();
+			System.Collections.Generic.IEnumerable<BuildConfiguration> allConfigs = this.a.ItemInfo.k2_2().c_4();
 			System.Func<BuildConfiguration, ConfigProvider.ProjectConfig> factory = new System.Func<BuildConfiguration, ConfigProvider.ProjectConfig>(CreateConfig);
 			configs = System.Linq.Enumerable.ToArray<ConfigProvider.ProjectConfig>(System.Linq.Enumerable.Select<BuildConfiguration, ConfigProvider.ProjectConfig>(allConfigs, factory));
 		}
@@ -43,7 +45,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		this.providerEvents = new CallbackRegistry<Microsoft.VisualStudio.Shell.Interop.IVsCfgProviderEvents>();
 		this.a = project;
 		this.configSource = source;
-		ConfigurationManager2 manager = this.a.i.k2_2();
+		ConfigurationManager2 manager = this.a.ItemInfo.k2_2();
 		if (manager != null)
 		{
 			ObservableConfigurationManager observableManager = manager as ObservableConfigurationManager;
@@ -150,7 +152,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 	public int AddCfgsOfCfgName(string cfgName, string cloneCfgName, int isPrivate)
 	{
-		object manager = this.a.i.k2_2();
+		object manager = this.a.ItemInfo.k2_2();
 		IConfigNameEditor editor = manager as IConfigNameEditor;
 		if (editor != null)
 		{
@@ -164,7 +166,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 	public int DeleteCfgsOfCfgName(string cfgName)
 	{
-		object manager = this.a.i.k2_2();
+		object manager = this.a.ItemInfo.k2_2();
 		IConfigNameEditor editor = manager as IConfigNameEditor;
 		if (editor != null)
 		{
@@ -203,10 +205,10 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		switch (num)
 		{
 			case -16002:
-				value = (this.a.i.k2_2() is IConfigNameEditor);
+				value = (this.a.ItemInfo.k2_2() is IConfigNameEditor);
 				break;
 			case -16003:
-				value = (this.a.i.k2_2() is IConfigNameEditor);
+				value = (this.a.ItemInfo.k2_2() is IConfigNameEditor);
 				break;
 			case -16004:
 				value = false;
@@ -296,7 +298,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 		internal bool Matches(ConfigProvider.ProjectConfig config)
 		{
-			return config.Config.a_4() == this.Platform && config.Config.a_2() == this.Name;
+			return config.Config.Description == this.Platform && config.Config.Title == this.Name;
 		}
 	}
 
@@ -311,12 +313,12 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 		internal string SelectName(ConfigProvider.ProjectConfig config)
 		{
-			return config.Config.a_2();
+			return config.Config.Title;
 		}
 
 		internal string SelectPlatform(ConfigProvider.ProjectConfig config)
 		{
-			return config.Config.a_4();
+			return config.Config.Description;
 		}
 	}
 
@@ -345,6 +347,8 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		private readonly string projectName;
 
 		private readonly BuildSession session;
+
+		private readonly ProjectHierarchy p;
 
 		private int completionPending;
 
@@ -458,7 +462,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 			}
 		}
 
-		public void OutputBuildMessage(string source, string text, VisualGDB.Builder.ParsedBuildMessage message = default(VisualGDB.Builder.ParsedBuildMessage))
+		public void OutputBuildMessage(string source, string text, global::ParsedBuildMessage message = default(global::ParsedBuildMessage))
 		{
 			lock (this.messageQueue)
 			{
@@ -511,16 +515,16 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 					Diagnostics2.s1.b(string.Format("ReportQueuedMessages() - {0} queued messages", count));
 					try
 					{
-						VisualGDB.Backend.AdvancedBuildLogs.ParsedBuildMessageType messageType = queued.Message.g;
+						VisualGDB.Backend.AdvancedBuildLogs.ParsedBuildMessageType messageType = queued.Message.MessageType;
 						Microsoft.VisualStudio.Shell.Interop.VSTASKPRIORITY priority;
 						// Only errors and warnings that have a usable source location become task
 						// items. Everything else is written to the pane as plain text, and the
 						// continue skips the reported count for it.
-						if (messageType == VisualGDB.Backend.AdvancedBuildLogs.ParsedBuildMessageType.Error && queued.Message.j.e())
+						if (messageType == VisualGDB.Backend.AdvancedBuildLogs.ParsedBuildMessageType.Error && !string.IsNullOrEmpty(queued.Message.Location.File))
 						{
 							priority = Microsoft.VisualStudio.Shell.Interop.VSTASKPRIORITY.TP_HIGH;
 						}
-						else if (messageType == VisualGDB.Backend.AdvancedBuildLogs.ParsedBuildMessageType.Warning && queued.Message.j.e())
+						else if (messageType == VisualGDB.Backend.AdvancedBuildLogs.ParsedBuildMessageType.Warning && !string.IsNullOrEmpty(queued.Message.Location.File))
 						{
 							priority = Microsoft.VisualStudio.Shell.Interop.VSTASKPRIORITY.TP_NORMAL;
 						}
@@ -532,9 +536,9 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 						Diagnostics2.s1.b(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", new object[]
 						{
-							queued.Message.j.b,
-							queued.Message.j.d,
-							queued.Message.a,
+							queued.Message.Location.File,
+							queued.Message.Location.Position,
+							queued.Message.Body,
 							this.projectName
 						}));
 						// When AddErrorTask accepts the message, the task is already in the error
@@ -546,8 +550,8 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 						}
 						else
 						{
-							SourceLocation location = queued.Message.j;
-							this.outputPane2.OutputTaskItemStringEx2(queued.Text + "\r\n", priority, Microsoft.VisualStudio.Shell.Interop.VSTASKCATEGORY.CAT_BUILDCOMPILE, null, -1, location.b, (uint)location.d.Line, (uint)location.d.CharOffset, this.projectName, queued.Message.a, "");
+							SourceLocation4 location = queued.Message.Location;
+							this.outputPane2.OutputTaskItemStringEx2(queued.Text + "\r\n", priority, Microsoft.VisualStudio.Shell.Interop.VSTASKCATEGORY.CAT_BUILDCOMPILE, null, -1, location.File, (uint)location.Position.Line, (uint)location.Position.CharOffset, this.projectName, queued.Message.Body, "");
 						}
 
 						reported++;
@@ -646,7 +650,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		{
 			public string Text;
 
-			public VisualGDB.Builder.ParsedBuildMessage Message;
+			public global::ParsedBuildMessage Message;
 		}
 	}
 
@@ -661,13 +665,13 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 		public int get_DisplayName(out string name)
 		{
-			name = this.Config.a_2() + "|" + this.Config.a_4();
+			name = this.Config.Title + "|" + this.Config.Description;
 			return 0;
 		}
 
 		public int get_IsDebugOnly(out int isDebugOnly)
 		{
-			bool? flag = this.Config.d_2();
+			bool? flag = this.Config.IsEnabled;
 			// An unknown value (null) reports as neither debug-only nor release-only.
 			isDebugOnly = ((flag == true) ? 1 : 0);
 			return 0;
@@ -675,14 +679,14 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 		public int get_IsReleaseOnly(out int isReleaseOnly)
 		{
-			bool? flag = this.Config.d_2();
+			bool? flag = this.Config.IsEnabled;
 			isReleaseOnly = ((flag == false) ? 1 : 0);
 			return 0;
 		}
 
 		public override string ToString()
 		{
-			return this.Config.a_2();
+			return this.Config.Title;
 		}
 	}
 
@@ -855,7 +859,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		public int DebugLaunch(uint launchFlags)
 		{
 			Microsoft.VisualStudio.Shell.Interop.__VSDBGLAUNCHFLAGS dBGLAUNCHFLAGS = (Microsoft.VisualStudio.Shell.Interop.__VSDBGLAUNCHFLAGS)launchFlags;
-			IDebugLauncher launcher = this.Provider.a.i as IDebugLauncher;
+			IDebugLauncher launcher = this.Provider.a.ItemInfo as IDebugLauncher;
 			if (launcher == null)
 			{
 				return -2147467259;
@@ -876,14 +880,14 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 		public int QueryDebugLaunch(uint launchFlags, out int canLaunch)
 		{
-			IDebugLauncher launcher = this.Provider.a.i as IDebugLauncher;
+			IDebugLauncher launcher = this.Provider.a.ItemInfo as IDebugLauncher;
 			canLaunch = ((launcher != null) ? (launcher.j1_2(this.Config) ? 1 : 0) : 0);
 			return 0;
 		}
 
 		public void ShowProjectSettings()
 		{
-			this.Provider.a.i.o_6(this.Config);
+			this.Provider.a.ItemInfo.o_6(this.Config);
 		}
 	}
 
@@ -993,7 +997,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		{
 			get
 			{
-				return this.config.Provider.a.i as BuildService;
+				return this.config.Provider.a.ItemInfo as BuildService;
 			}
 		}
 
