@@ -296,7 +296,7 @@ class ConfigurationSet : GalleRio.IVCProject
   /// <summary>
   /// Returns null when item is null or is not a filter.
   /// </summary>
-  public IProjectFolder GetFilterFolder(ProjectItem item)
+  public IProjectFolder GetFilterFolder(EnvDTE.ProjectItem item)
   {
     if (item == null)
       return null;

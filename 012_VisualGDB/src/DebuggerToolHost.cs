@@ -1382,7 +1382,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
     yield break;
    }
 
-   foreach (ProjectItem item in project.ProjectItems)
+   foreach (EnvDTE.ProjectItem item in project.ProjectItems)
    {
     if (!(item.Object is Project))
      continue;

@@ -41,7 +41,7 @@ public abstract partial class OptionsPage : DialogPage
             if (field.FieldType.IsEnum)
             {
                 EnumTypeConverter converter = new EnumTypeConverter(field.FieldType);
-                if (converter.IsInitializedOK)
+                if (converter.HasDescriptions)
                     overrideConverter = converter;
             }
         }
@@ -66,7 +66,7 @@ public abstract partial class OptionsPage : DialogPage
 
         public override Type PropertyType
         {
-            get { return field.FieldType; }
+            get { return this.field.FieldType; }
         }
 
         public override void ResetValue(object component)

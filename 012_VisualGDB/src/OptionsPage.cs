@@ -20,7 +20,7 @@ public abstract partial class OptionsPage : DialogPage
     /// The property list is built lazily on first access. A null ReflectableSettings returns null
     /// and leaves propertiesBuilt false, so a later call will retry.
     /// </summary>
-    protected override object AutomationObject
+    public override object AutomationObject
     {
         get
         {
@@ -34,24 +34,24 @@ public abstract partial class OptionsPage : DialogPage
                 FieldInfo settingsField = SettingsFieldInfo;
                 List<PropertyDescriptor> properties = new List<PropertyDescriptor>();
 
-                foreach (FieldInfo field in settingsField.FieldType.GetFields())
+                foreach (FieldInfo @field in settingsField.FieldType.GetFields())
                 {
                     // Only instance fields are reflected, and the settings object can veto
                     // individual fields.
-                    if (field.IsStatic || settings.ShouldSkipReflectingField(field))
+                    if (@field.IsStatic || settings.ShouldSkipReflectingField(@field))
                         continue;
 
                     // Non-enum value-type fields from the settings assembly or the statement
                     // formatting assembly are flattened into their own fields; other fields are
                     // shown as one property.
                     bool expandNested = ReflectNestedFields &&
-                                        field.FieldType.IsValueType &&
-                                        (field.FieldType.Assembly == settingsField.FieldType.Assembly || field.FieldType.Assembly == typeof(StatementFormattingSettings).Assembly) &&
-                                        !field.FieldType.IsEnum;
+                                        @field.FieldType.IsValueType &&
+                                        (@field.FieldType.Assembly == settingsField.FieldType.Assembly || @field.FieldType.Assembly == typeof(StatementFormattingSettings).Assembly) &&
+                                        !@field.FieldType.IsEnum;
 
                     if (expandNested)
                     {
-                        foreach (FieldInfo nestedField in field.FieldType.GetFields())
+                        foreach (FieldInfo nestedField in @field.FieldType.GetFields())
                         {
                             if (nestedField.IsStatic || settings.ShouldSkipReflectingField(nestedField))
                                 continue;
@@ -60,7 +60,7 @@ public abstract partial class OptionsPage : DialogPage
                             // rest of the page still builds.
                             try
                             {
-                                var descriptor = FieldPropertyDescriptor.Create2(this, nestedField, settings, new FieldInfo[] { settingsField, field }, field, defaultSettings);
+                                var descriptor = FieldPropertyDescriptor.Create2(this, nestedField, settings, new FieldInfo[] { settingsField, @field }, @field, defaultSettings);
                                 if (descriptor != null)
                                     properties.Add(descriptor);
                             }
@@ -72,7 +72,7 @@ public abstract partial class OptionsPage : DialogPage
                     }
                     else
                     {
-                        var descriptor = FieldPropertyDescriptor.Create2(this, field, settings, new FieldInfo[] { settingsField }, null, defaultSettings);
+                        var descriptor = FieldPropertyDescriptor.Create2(this, @field, settings, new FieldInfo[] { settingsField }, null, defaultSettings);
                         if (descriptor != null)
                             properties.Add(descriptor);
                     }

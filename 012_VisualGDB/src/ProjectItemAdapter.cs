@@ -7,7 +7,7 @@ using EnvDTE;
 /// EnvDTE ProjectItem for a single ProjectItem2 that maps to exactly one file. Editing, saving and
 /// state members throw NotImplementedException.
 /// </summary>
-internal class ProjectItemAdapter : ProjectItem
+internal class ProjectItemAdapter : EnvDTE.ProjectItem
 {
     readonly ProjectItem2 _Item;
     [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope", Justification = "Jus!")]

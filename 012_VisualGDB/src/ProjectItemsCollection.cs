@@ -27,7 +27,7 @@ internal class ProjectItemsCollection : ProjectItems, IEnumerable
         _Me = me;
     }
 
-    private ProjectItem[] _ProjectItems
+    private EnvDTE.ProjectItem[] _ProjectItems
     {
         get
         {
@@ -43,12 +43,12 @@ internal class ProjectItemsCollection : ProjectItems, IEnumerable
         }
     }
 
-    private ProjectItem Conv(ProjectItem2 a)
+    private EnvDTE.ProjectItem Conv(ProjectItem2 a)
     {
         return new ProjectItemAdapter(_Owner, a, this);
     }
 
-    public ProjectItem Item(object indexOrName)
+    public EnvDTE.ProjectItem Item(object indexOrName)
     {
         // EnvDTE indexes are 1-based, so Item(1) is the first child. Only numeric indexes work: a
         // name that cannot be converted to an integer throws.
@@ -61,27 +61,27 @@ internal class ProjectItemsCollection : ProjectItems, IEnumerable
         return x.GetEnumerator();
     }
 
-    public ProjectItem AddFromFile(string FileName)
+    public EnvDTE.ProjectItem AddFromFile(string FileName)
     {
         throw new NotImplementedException();
     }
 
-    public ProjectItem AddFromTemplate(string FileName, string Name)
+    public EnvDTE.ProjectItem AddFromTemplate(string FileName, string Name)
     {
         throw new NotImplementedException();
     }
 
-    public ProjectItem AddFromDirectory(string Directory)
+    public EnvDTE.ProjectItem AddFromDirectory(string Directory)
     {
         throw new NotImplementedException();
     }
 
-    public ProjectItem AddFolder(string Name, string Kind = EnvDTE.Constants.vsProjectItemKindPhysicalFolder)
+    public EnvDTE.ProjectItem AddFolder(string Name, string Kind = EnvDTE.Constants.vsProjectItemKindPhysicalFolder)
     {
         throw new NotImplementedException();
     }
 
-    public ProjectItem AddFromFileCopy(string FilePath)
+    public EnvDTE.ProjectItem AddFromFileCopy(string FilePath)
     {
         throw new NotImplementedException();
     }

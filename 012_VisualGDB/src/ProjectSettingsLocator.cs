@@ -36,7 +36,7 @@ internal class ProjectSettingsLocator
 
 	static Project FindProjectByUniqueName(Project parent, string n)
 	{
-		foreach (ProjectItem pi in parent.ProjectItems)
+		foreach (EnvDTE.ProjectItem pi in parent.ProjectItems)
 			if (pi.Object is Project)
 			{
 				Project p = (Project)pi.Object;
@@ -355,7 +355,7 @@ internal class ProjectSettingsLocator
 		{ }
 
 		if (cur.Kind.Equals("{66A26720-8FB5-11D2-AA7E-00C04F688DDE}", StringComparison.OrdinalIgnoreCase))
-			foreach (ProjectItem pi in cur.ProjectItems)
+			foreach (EnvDTE.ProjectItem pi in cur.ProjectItems)
 				if (pi.Object is Project)
 				{
 					Project p = (Project)pi.Object;
