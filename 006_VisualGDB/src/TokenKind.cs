@@ -17,4 +17,8 @@ public enum TokenKind
     Error = 11,
     EndOfInput = 12,
     Invalid = 13,
+    /// <summary>Plain text outside any token of the language (the editor's text token).</summary>
+    Text = 14,
+    /// <summary>A comment that runs to the end of its line.</summary>
+    LineComment = 15,
 }

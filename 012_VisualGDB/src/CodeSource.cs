@@ -46,7 +46,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 	public ParseRequestWrapper StartCompletionParse(int line, int col, IVsTextView textView, bool completeWord)
 	{
 		AuthoringSink sink = CreateAuthoringSink(ParseReason.CompleteWord, line, col);
-		ParseRequest request = new ParseRequest(line, col, GetTokenInfo(line, col), FilePath, FilePath, completeWord ? ParseReason.CompleteWord : ParseReason.MemberSelectAndHighlightBraces, textView, sink, true);
+		Microsoft.VisualStudio.Package.ParseRequest request = new Microsoft.VisualStudio.Package.ParseRequest(line, col, GetTokenInfo(line, col), FilePath, FilePath, completeWord ? ParseReason.CompleteWord : ParseReason.MemberSelectAndHighlightBraces, textView, sink, true);
 		return new ParseRequestWrapper(LanguageService as DravidorLanguageService, request);
 	}
 
@@ -113,11 +113,11 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 	{
 		this.CommentFormat = commentInfo;
 		this.Host = host;
-		host.k += OnHostReset;
+		host.PathChanged += OnHostReset;
 		FilePath = this.GetFilePath();
 		ConnectToSmartTagManager();
 		m_ContextTracker = ContextTracker.e(textLines);
-		m_ContextTracker?.h<IAnnotationSource>(host?.g?.d1_2());
+		m_ContextTracker?.h<IAnnotationSource>(host?.SourceFileExtension?.d1_2());
 
 		try
 		{
@@ -187,12 +187,12 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 	/// </summary>
 	void ConnectToSmartTagManager()
 	{
-		m_ContextTracker?.h<IAnnotationSource>(Host?.g?.d1_2());
+		m_ContextTracker?.h<IAnnotationSource>(Host?.SourceFileExtension?.d1_2());
 
 		if (m_SmartTagBackend != null)
 			return;
 
-		IUniversalSmartTagManager mgr = Host?.g?.b1_2();
+		IUniversalSmartTagManager mgr = Host?.SourceFileExtension?.b1_2();
 		if (mgr != null)
 		{
 			var locator = new ServiceLocator(GetTextLines());
@@ -243,7 +243,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 	/// <returns>The text span after adding the comment</returns>
 	public override TextSpan CommentSpan(TextSpan span)
 	{
-		if (Host?.g?.e1_2(this, ref span, true) == true)
+		if (Host?.SourceFileExtension?.e1_2(this, ref span, true) == true)
 			return span;
 
 		AdjustSpanToFullLines(ref span);
@@ -262,7 +262,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		// through ref, while callers expect the span they passed in back.
 		CommentSpanState origSpan = TokenConverters.ToTextSpanData(span);
 
-		if (Host?.g?.e1_2(this, ref span, false) == true)
+		if (Host?.SourceFileExtension?.e1_2(this, ref span, false) == true)
 			return TokenConverters.ToTextSpan(origSpan);
 
 		AdjustSpanToFullLines(ref span);
@@ -276,7 +276,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 
 	public override AuthoringSink CreateAuthoringSink(ParseReason reason, int line, int col)
 	{
-		var adornments = Host.g;
+		var adornments = Host.SourceFileExtension;
 		DravidorLanguageService svc = LanguageService as DravidorLanguageService;
 		if (reason == ParseReason.Goto && svc != null)
 			svc.Wrapper?.LogEvent("Preparing for GoTo parsing");
@@ -371,7 +371,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		{
 			// Only the first change record is forwarded to the host; old and new end positions let
 			// it shift its own state.
-			Host.g?.y_2(this, new SourceCoordinates(pTextLineChange[0].iStartLine, pTextLineChange[0].iStartIndex), new SourceCoordinates(pTextLineChange[0].iOldEndLine, pTextLineChange[0].iOldEndIndex), new SourceCoordinates(pTextLineChange[0].iNewEndLine, pTextLineChange[0].iNewEndIndex), fLast != 0);
+			Host.SourceFileExtension?.y_2(this, new SourceCoordinates(pTextLineChange[0].iStartLine, pTextLineChange[0].iStartIndex), new SourceCoordinates(pTextLineChange[0].iOldEndLine, pTextLineChange[0].iOldEndIndex), new SourceCoordinates(pTextLineChange[0].iNewEndLine, pTextLineChange[0].iNewEndIndex), fLast != 0);
 		}
 		LastChangeTime = DateTime.Now;
 	}
@@ -387,7 +387,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 
 	internal void OnCmdFilter(IVsTextView textView)
 	{
-		if (Host.g == null)
+		if (Host.SourceFileExtension == null)
 			return;
 
 		SourceCoordinates newPosition = default(SourceCoordinates);
@@ -398,14 +398,14 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		if (newPosition != lastCommandCaretPosition)
 		{
 			lastCommandCaretPosition = newPosition;
-			Host.g?.f_2(textView, this, newPosition);
+			Host.SourceFileExtension?.f_2(textView, this, newPosition);
 			CurrentExpansion = default(VsExpansion);
 		}
 	}
 
 	public override void OnCommand(IVsTextView textView, VSConstants.VSStd2KCmdID command, char ch)
 	{
-		var adornments = Host.g;
+		var adornments = Host.SourceFileExtension;
 
 		if (command == VSConstants.VSStd2KCmdID.TYPECHAR || command == VSConstants.VSStd2KCmdID.BACKSPACE)
 		{
@@ -477,7 +477,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		return m_method = base.CreateMethodData();
 	}
 
-	private void HandleMethodTipCallback(ParseRequest req)
+	private void HandleMethodTipCallback(Microsoft.VisualStudio.Package.ParseRequest req)
 	{
 		try
 		{
@@ -512,7 +512,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 
 	public override void MatchBraces(IVsTextView textView, int line, int col, TokenInfo brace)
 	{
-		if (Host.g != null && Host.g.q_2())
+		if (Host.SourceFileExtension != null && Host.SourceFileExtension.q_2())
 		{
 			BraceHighlight matched = m_MatchedBraces;
 			// The last cached highlight is shown right away if it is for the same brace and line,
@@ -532,7 +532,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		base.MatchBraces(textView, line, col, brace);
 	}
 
-	private void HandleMatchBracesCallback(ParseRequest req)
+	private void HandleMatchBracesCallback(Microsoft.VisualStudio.Package.ParseRequest req)
 	{
 		try
 		{
@@ -557,7 +557,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		return string.Format("{0}:{1}:{2}:{3}", file, line, col, text);
 	}
 
-	private void HandleParseResult(ParseRequest req)
+	private void HandleParseResult(Microsoft.VisualStudio.Package.ParseRequest req)
 	{
 		try
 		{
@@ -614,7 +614,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		DravidorLanguageService svc = LanguageService as DravidorLanguageService;
 		if (svc?.Wrapper?.SupportsSecondaryParsingThread == true)
 		{
-			ParseRequest req = LanguageService.CreateParseRequest(this, 0, 0, new TokenInfo(), GetText(), GetFilePath(), ParseReason.Check, textView);
+			Microsoft.VisualStudio.Package.ParseRequest req = LanguageService.CreateParseRequest(this, 0, 0, new TokenInfo(), GetText(), GetFilePath(), ParseReason.Check, textView);
 			// The timestamp is set so that HandleParseResult can drop results once the buffer has
 			// changed.
 			req.Timestamp = ChangeCount;
@@ -627,7 +627,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 
 	public override void ReformatSpan(EditArray mgr, TextSpan span)
 	{
-		var adornments = Host.g;
+		var adornments = Host.SourceFileExtension;
 		if (adornments != null)
 		{
 			IVsTextLines buffer;
@@ -725,7 +725,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		ErrorHandler.ThrowOnFailure(textView.GetCaretPos(out line, out col));
 
 		string lineToInsert;
-		var adornments = Host.g;
+		var adornments = Host.SourceFileExtension;
 		if (adornments == null)
 			return false;
 
@@ -781,7 +781,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		if (items == null)
 			items = new ErrorItem[0];
 
-		Host.z = items;
+		Host.auxiliaryHelpers = items;
 		(LanguageService as DravidorLanguageService)?.errorListProvider?.k(items, GetTextLines());
 	}
 
@@ -827,7 +827,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		MatchBraces(view, line, col, GetTokenInfo(line, col));
 	}
 
-	public ParseRequest CreateParseRequestAt(int pos, out CharRange range)
+	public Microsoft.VisualStudio.Package.ParseRequest CreateParseRequestAt(int pos, out CharRange range)
 	{
 		int line, col;
 		GetLineIndexOfPosition(pos, out line, out col);
@@ -844,7 +844,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 	public CodeMapAuthoringScope ParseSourceAt(int pos)
 	{
 		CharRange range;
-		ParseRequest req = CreateParseRequestAt(pos, out range);
+		Microsoft.VisualStudio.Package.ParseRequest req = CreateParseRequestAt(pos, out range);
 		CodeMapAuthoringScope result = LanguageService.ParseSource(req) as CodeMapAuthoringScope;
 		if (result == null)
 			throw new Exception("Source parse failed");

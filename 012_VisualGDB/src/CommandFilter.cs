@@ -40,12 +40,12 @@ internal class CommandFilter : IOleCommandTarget, IVsTextViewFilter, IDisposable
             switch((VSConstants.VSStd2KCmdID)commandID)
             {
                 case (VSConstants.VSStd2KCmdID)104 :
-                    d.Trigger.OnUpdate ( d, FilterState.Enter );
+                    d.Trigger.ShowCompletionOrTip ( d, FilterState.Enter );
                     // These commands are handled here and never reach the next target.
                     return VSConstants.S_OK;
                 case (VSConstants.VSStd2KCmdID)107 :
                 case (VSConstants.VSStd2KCmdID)108 :
-                    d.Trigger.OnUpdate ( d, FilterState.ShowSession );
+                    d.Trigger.ShowCompletionOrTip ( d, FilterState.ShowSession );
                     return VSConstants.S_OK;
                 default:
                     break;
@@ -58,7 +58,7 @@ internal class CommandFilter : IOleCommandTarget, IVsTextViewFilter, IDisposable
         // the updated buffer.
         if ( null != d && null != d.Trigger && pguidCmdGroup == VsMenus.guidStandardCommandSet2K && commandID == (uint)VSConstants.VSStd2KCmdID.TYPECHAR )
         {
-            d.Trigger.OnUpdate ( d, FilterState.NoOp );
+            d.Trigger.ShowCompletionOrTip ( d, FilterState.NoOp );
         }
 
         return status;

@@ -119,7 +119,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		try
 		{
 			var code = GetCodeFile(buffer, true);
-			return code.GetSource();
+			return code.CreateCommentHandler();
 		}
 		catch
 		{
@@ -127,12 +127,12 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		}
 	}
 
-	public override AuthoringScope ParseSource(ParseRequest request)
+	public override AuthoringScope ParseSource(Microsoft.VisualStudio.Package.ParseRequest request)
 	{
 		return ParseInternal(request, false);
 	}
 
-	public AuthoringScope ParseInternal(ParseRequest req, bool forceTypeMembers)
+	public AuthoringScope ParseInternal(Microsoft.VisualStudio.Package.ParseRequest req, bool forceTypeMembers)
 	{
 		DateTime started = DateTime.Now;
 		var cont = new ParseRequestWrapper(this, req);
@@ -360,11 +360,11 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 	void RemoveCodeFile(ColorizeContext a)
 	{
 		ColorizeContext ret;
-		if (m_openFiles.TryGetValue(a.Buffer, out ret))
+		if (m_openFiles.TryGetValue(a.TextLines, out ret))
 		{
 			if (ret != null)
 				ret.Dispose();
-			m_openFiles.Remove(a.Buffer);
+			m_openFiles.Remove(a.TextLines);
 		}
 	}
 
@@ -400,7 +400,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			return base.GetColorizer(a);
 
 		var codeFile = GetCodeFile(a, true);
-		return codeFile.GetColorizer();
+		return codeFile.GetParseSource();
 	}
 
 	public override string GetFormatFilterList()
@@ -420,13 +420,13 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		ColorizeContext cf;
 		if (m_openFiles.TryGetValue(a, out cf) && cf != null)
 		{
-			var source = cf.NavigationBar;
+			var source = cf.SourceFileExtension;
 			bool rescheduled = false;
 			if (source != null)
 				source.CheckExternalModifications(out rescheduled);
 
 			if (rescheduled)
-				cf.SafeReparse();
+				cf.RequestParse();
 		}
 	}
 
@@ -436,7 +436,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		return shell != null && shell.ThemeWindow(hWnd);
 	}
 
-	public void QueueParse(ParseRequest parseRequest, Action<ParseRequest> onComplete)
+	public void QueueParse(Microsoft.VisualStudio.Package.ParseRequest parseRequest, Action<Microsoft.VisualStudio.Package.ParseRequest> onComplete)
 	{
 		if (m_ReparseWorker == null)
 			m_ReparseWorker = new BackgroundParser(this);
@@ -503,14 +503,14 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 				{
 					// Errors come from the cached context only. Buffers that have no context yet
 					// leave the error list unchanged.
-					errorListProvider?.SetErrors(file.Errors, buffer);
+					errorListProvider?.SetErrors(file.auxiliaryHelpers, buffer);
 
-					if (file.NavigationBar != null)
+					if (file.SourceFileExtension != null)
 					{
-						file.NavigationBar.OnActivate(a, out bool changed);
+						file.SourceFileExtension.OnActivate(a, out bool changed);
 						if (changed)
 						{
-							file.SafeReparse();
+							file.RequestParse();
 							// This returns early when a reparse was scheduled or the file has no
 							// backend, so nothing else in this method runs after those cases.
 							return;
@@ -535,7 +535,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		if (a != null && ErrorHandler.Succeeded(a.GetBuffer(out buffer)) && buffer != null)
 		{
 			var file = GetCodeFile(buffer, false);
-			file?.SafeReparse();
+			file?.RequestParse();
 		}
 	}
 
@@ -571,7 +571,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		return true;
 	}
 
-	public override ParseRequest CreateParseRequest(Source src, int line, int col, TokenInfo info, string text, string reason, ParseReason r, IVsTextView view)
+	public override Microsoft.VisualStudio.Package.ParseRequest CreateParseRequest(Source src, int line, int col, TokenInfo info, string text, string reason, ParseReason r, IVsTextView view)
 	{
 		if (m_SourceTreeWrapper.ShouldCancelParse(r))
 			throw new OperationCanceledException();
@@ -737,11 +737,11 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 					if (onMatched != null)
 						onMatched(path);
 
-					pair.Value.SafeReparse();
+					pair.Value.RequestParse();
 					if (pair.Value == activeFile && activeView != null)
 					{
 						bool changed;
-						pair.Value.NavigationBar?.OnActivate(activeView, out changed);
+						pair.Value.SourceFileExtension?.OnActivate(activeView, out changed);
 					}
 				}
 			}
@@ -756,7 +756,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		{
 			var file = GetCodeFile(buffer, false);
 			if (file != null)
-				return file.NavigationBar;
+				return file.SourceFileExtension;
 		}
 		return null;
 	}
@@ -894,7 +894,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			var file = GetCodeFile(lines, true);
 			if (file != null)
 			{
-				string[] expressions = file.GetProximityExpressions(lines, line, col, cLines);
+				string[] expressions = file.GetSuggestions(lines, line, col, cLines);
 				// An empty result falls back to the base implementation.
 				if (expressions != null && expressions.Length != 0)
 				{
@@ -930,7 +930,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		var file = FindOpenFile(filePath);
 		if (file == null)
 			return null;
-		return file.NavigationBar;
+		return file.SourceFileExtension;
 	}
 
 	public bool SetOpenDocumentFlag(string filePath, string flag)
@@ -1083,7 +1083,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		{
 			// The NavigationBar call is evaluated first, so it runs for every file that has a bar.
 			// A file with no bar is warmed up only when forceRescan is set.
-			if ((file.Value.NavigationBar?.AllowShutdownOnTimeout() ?? false) || (forceRescan && file.Value.NavigationBar == null))
+			if ((file.Value.SourceFileExtension?.AllowShutdownOnTimeout() ?? false) || (forceRescan && file.Value.SourceFileExtension == null))
 				GetCodeFile(file.Key, true)?.WarmupParser(null);
 		}
 
@@ -1101,8 +1101,8 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 	{
 		foreach (var file in m_openFiles.ToArray())
 		{
-			if (file.Value.NavigationBar?.WarmupParser(change) ?? false)
-				GetCodeFile(file.Key, true)?.Reparse();
+			if (file.Value.SourceFileExtension?.WarmupParser(change) ?? false)
+				GetCodeFile(file.Key, true)?.RequestParse();
 		}
 
 		if (m_LastPreferredView != null)
@@ -1284,8 +1284,8 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 	{
 		Thread m_Thread;
 		bool m_Finished;
-		ParseRequest m_PendingRequest;
-		Action<ParseRequest> m_PendingCallback;
+		Microsoft.VisualStudio.Package.ParseRequest m_PendingRequest;
+		Action<Microsoft.VisualStudio.Package.ParseRequest> m_PendingCallback;
 		readonly DravidorLanguageService m_Owner;
 		/// <summary>
 		/// Only the newest request is kept: Enqueue overwrites the pending request and callback, so
@@ -1309,8 +1309,8 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			{
 				try
 				{
-					ParseRequest request;
-					Action<ParseRequest> callback;
+					Microsoft.VisualStudio.Package.ParseRequest request;
+					Action<Microsoft.VisualStudio.Package.ParseRequest> callback;
 					lock (m_Lock)
 					{
 						request = m_PendingRequest;
@@ -1340,7 +1340,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			}
 		}
 
-		public void Enqueue(ParseRequest request, Action<ParseRequest> callback)
+		public void Enqueue(Microsoft.VisualStudio.Package.ParseRequest request, Action<Microsoft.VisualStudio.Package.ParseRequest> callback)
 		{
 			lock (m_Lock)
 			{
@@ -1629,7 +1629,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			CodeSource source = Source as CodeSource;
 			if (source != null)
 			{
-				AdornmentManager manager = source.Host.NavigationBar;
+				AdornmentManager manager = source.Host.SourceFileExtension;
 				if (manager != null)
 					manager.AttachToCodeWindow(CodeWindow, true);
 			}
@@ -1641,7 +1641,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			CodeSource source = Source as CodeSource;
 			if (source != null)
 			{
-				AdornmentManager manager = source.Host.NavigationBar;
+				AdornmentManager manager = source.Host.SourceFileExtension;
 				if (manager != null)
 					manager.AttachToCodeWindow(CodeWindow, false);
 			}

@@ -13,14 +13,14 @@ public class ParseRequestWrapper : IParseInput
 	public int Line { get { return request.Line; } }
 	public int Column { get { return request.Col; } }
 
-	readonly ParseRequest request;
+	readonly Microsoft.VisualStudio.Package.ParseRequest request;
 	string docData;
 	CommentSpanState _documentSpan;
 	/// <summary>
 	/// Completion context is only looked up when the request has a view; otherwise ViewName and
 	/// Span stay null.
 	/// </summary>
-	internal ParseRequestWrapper(DravidorLanguageService package, ParseRequest request)
+	internal ParseRequestWrapper(DravidorLanguageService package, Microsoft.VisualStudio.Package.ParseRequest request)
 	{
 		this.request = request;
 		if (request.View != null)
@@ -52,7 +52,7 @@ public class ParseRequestWrapper : IParseInput
 				return null;
 			// Null when the sink is not a highlight sink, so callers must check before using the
 			// manager.
-			return sink.Owner.Host.AdornmentManager;
+			return sink.Owner.Host.SourceFileExtension;
 		}
 	}
 	public IVsTextView View { get { return request.View; } }

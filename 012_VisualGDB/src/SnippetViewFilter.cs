@@ -49,7 +49,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
     public override void OnSetFocus(IVsTextView view)
     {
         base.OnSetFocus(view);
-        AdornmentManager adornments = source.Host.Adornments;
+        AdornmentManager adornments = source.Host.SourceFileExtension;
         if (adornments != null)
         {
             adornments.OnViewFocused(view);
@@ -59,7 +59,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
     void ApplyPendingReformat(CodeSource.ReformatEdit edit)
     {
         IVsTextLines buffer;
-        AdornmentManager adornments = source.Host.Adornments;
+        AdornmentManager adornments = source.Host.SourceFileExtension;
         TextView.GetBuffer(out buffer);
         if (adornments != null && edit != null && buffer is IVsExpansion)
         {
@@ -71,7 +71,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
     public override bool HandlePreExec(ref Guid guidCmdGroup, uint nCmdId, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
     {
         bool handled = false;
-        AdornmentManager adornments = source.Host.Adornments;
+        AdornmentManager adornments = source.Host.SourceFileExtension;
         if (guidCmdGroup == VSConstants.VSStd2K)
         {
             if (nCmdId == (uint)VSConstants.VSStd2KCmdID.RETURN)
@@ -217,7 +217,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
 
     protected override int QueryCommandStatus(ref Guid guidCmdGroup, uint nCmdId)
     {
-        AdornmentManager adornments = source.Host.Adornments;
+        AdornmentManager adornments = source.Host.SourceFileExtension;
         if (guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && nCmdId == 35113u && adornments != null && adornments.IsActionAvailable(EditorAction.SwitchHeader, TextView, (EditableBuffer)source))
         {
             return CommandSupportedAndEnabled;
@@ -356,7 +356,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                     (Source.LanguageService as DravidorLanguageService).Depth++;
                 }
             }
-            AdornmentManager adornments = source.Host.Adornments;
+            AdornmentManager adornments = source.Host.SourceFileExtension;
             if (adornments != null && guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && nCmdId == 35113u)
             {
                 adornments.ExecuteAction(EditorAction.SwitchHeader, TextView, (EditableBuffer)source, (ICodeMapProvider)null);
@@ -482,7 +482,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
         // group matches, and the lookup is retried on the next call.
         if (ownCommandSet == Guid.Empty)
         {
-            AdornmentManager adornments = source?.Host?.Adornments;
+            AdornmentManager adornments = source?.Host?.SourceFileExtension;
             if (adornments == null)
             {
                 return false;
@@ -524,7 +524,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
         base.HandlePostExec(ref guidCmdGroup, nCmdId, nCmdexecopt, pvaIn, pvaOut, bufferWasChanged);
         if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.RETURN)
         {
-            AdornmentManager adornments = source.Host.Adornments;
+            AdornmentManager adornments = source.Host.SourceFileExtension;
             if (adornments != null)
             {
                 adornments.AfterTypeChar(TextView, '\n', (EditableBuffer)source);
@@ -537,7 +537,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             TextLineChange[] changes = source.LineChanges;
             if (changes != null && changes.Length != 0)
             {
-                AdornmentManager adornments = source.Host.Adornments;
+                AdornmentManager adornments = source.Host.SourceFileExtension;
                 if (adornments != null)
                 {
                     IEnumerable<KeyValuePair<TextSpan, string>> edits;
@@ -686,7 +686,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
     public override void OnChangeCaretLine(IVsTextView view, int line, int column)
     {
         base.OnChangeCaretLine(view, line, column);
-        AdornmentManager adornments = source.Host.Adornments;
+        AdornmentManager adornments = source.Host.SourceFileExtension;
         if (adornments != null)
         {
             adornments.OnCaretLineChanged(view, (EditableBuffer)source, line);
@@ -700,7 +700,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
         // word extent.
         if ((flags & 8u) != 0u)
         {
-            AdornmentManager adornments = source.Host.Adornments;
+            AdornmentManager adornments = source.Host.SourceFileExtension;
             if (adornments != null)
             {
                 ZalmeZa.SourceCoordinates position = new ZalmeZa.SourceCoordinates(line, index);
@@ -729,7 +729,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
 
     public override bool HandleSmartIndent()
     {
-        AdornmentManager adornments = source.Host.Adornments;
+        AdornmentManager adornments = source.Host.SourceFileExtension;
         if (adornments == null)
         {
             return base.HandleSmartIndent();
@@ -808,7 +808,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
 
         public int FormatSpan(IVsTextLines buffer, TextSpan[] spans)
         {
-            AdornmentManager adornments = source.Host.Adornments;
+            AdornmentManager adornments = source.Host.SourceFileExtension;
             if (adornments != null)
             {
                 IEnumerable<KeyValuePair<TextSpan, string>> edits;

@@ -86,9 +86,9 @@ public class TokenConverters
 			case TokenKind.Comment: return TokenType.Comment;
 			case TokenKind.Operator: return TokenType.Operator;
 			case TokenKind.Unknown: return TokenType.Unknown;
-			case TokenKind.Delimiter: return TokenType.Delimiter;
+			case TokenKind.Punctuation: return TokenType.Delimiter;
 			case TokenKind.LineComment: return TokenType.LineComment;
-			case TokenKind.WhiteSpace: return TokenType.WhiteSpace;
+			case TokenKind.Whitespace: return TokenType.WhiteSpace;
 			// Kinds with no matching type fall back to Unknown instead of being cast, so a new
 			// kind never produces an undefined type value.
 			default: return TokenType.Unknown;
@@ -101,7 +101,7 @@ public class TokenConverters
 		{
 			case TokenType.Text: return TokenKind.Text;
 			case TokenType.Keyword: return TokenKind.Keyword;
-			case TokenType.WhiteSpace: return TokenKind.WhiteSpace;
+			case TokenType.WhiteSpace: return TokenKind.Whitespace;
 			case TokenType.LineComment: return TokenKind.LineComment;
 			case TokenType.Comment: return TokenKind.Comment;
 			case TokenType.String: return TokenKind.String;
@@ -109,7 +109,7 @@ public class TokenConverters
 			case TokenType.Operator: return TokenKind.Operator;
 			case TokenType.Unknown: return TokenKind.Unknown;
 			case TokenType.Identifier: return TokenKind.Identifier;
-			case TokenType.Delimiter: return TokenKind.Delimiter;
+			case TokenType.Delimiter: return TokenKind.Punctuation;
 			default: return TokenKind.Unknown;
 		}
 	}

@@ -46,7 +46,7 @@ internal class TokenScanner : IScanner, IDisposable
             }
             // The parser may update the line state here; that state is carried into the next
             // line's scan.
-            this.tokens = this.Parser.f_2(this.textSource, this.Source, ref state, this.colorizeContext.g);
+            this.tokens = this.Parser.f_2(this.textSource, this.Source, ref state, this.colorizeContext.SourceFileExtension);
             if (this.tokens == null)
             {
                 return false;
