@@ -4,7 +4,6 @@ using EnvDTE;
 using EnvDTE80;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
-using ProjectItem = EnvDTE.ProjectItem;
 using System.IO;
 using System.Runtime.InteropServices;
 
@@ -13,6 +12,7 @@ public partial class ProjectAdapter : Project, EnvDTE.ISupportVSProperties
 {
     private ProjectItemsCollection _ProjectItems;
     private ConfigurationManager _ConfigurationManager;
+    private readonly ProjectHierarchy _Hierarchy;
 
     /// <summary>
     /// Automation (EnvDTE) view of a ProjectHierarchy. Members not backed by the hierarchy return
@@ -64,7 +64,7 @@ public partial class ProjectAdapter : Project, EnvDTE.ISupportVSProperties
         get
         {
             // For example, a project file at C:\src\mod.vkproj gives the name "mod".
-            return Path.GetFileNameWithoutExtension(_Hierarchy.ProjectFile.GetFullPath());
+            return Path.GetFileNameWithoutExtension(_Hierarchy.ItemInfo.GetProjectFile());
         }
         set
         {
@@ -79,7 +79,7 @@ public partial class ProjectAdapter : Project, EnvDTE.ISupportVSProperties
     {
         get
         {
-            return Path.GetFileName(_Hierarchy.ProjectFile.GetFullPath());
+            return Path.GetFileName(_Hierarchy.ItemInfo.GetProjectFile());
         }
     }
 
@@ -183,7 +183,7 @@ public partial class ProjectAdapter : Project, EnvDTE.ISupportVSProperties
     /// </summary>
     public string FullName
     {
-        get { return _Hierarchy.ProjectFile.GetFullPath(); }
+        get { return _Hierarchy.ItemInfo.GetProjectFile(); }
     }
 
     /// <summary>
@@ -238,12 +238,12 @@ public partial class ProjectAdapter : Project, EnvDTE.ISupportVSProperties
         get { return null;  }
     }
 
-    public ProjectItem ParentProjectItem
+    public EnvDTE.ProjectItem ParentProjectItem
     {
         get { return null; }
     }
 
-    public CodeModel CodeModel
+    public EnvDTE.CodeModel CodeModel
     {
         get { return null;  }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.VisualStudio.Shell;
@@ -55,6 +56,18 @@ internal partial class ProjectHierarchy
 
     /// <summary>The project this hierarchy shows.</summary>
     public HierarchyItemInfo ItemInfo => m_Manager;
+
+    /// <summary>
+    /// The name the solution knows the project by (the build output and automation use it); the
+    /// project file's name while the solution cannot tell.
+    /// </summary>
+    public string GetUniqueProjectName()
+    {
+        var solution = GetService4<SVsSolution, IVsSolution>();
+        if (solution != null && Microsoft.VisualStudio.ErrorHandler.Succeeded(solution.GetUniqueNameOfProject(this, out string name)) && !string.IsNullOrEmpty(name))
+            return name;
+        return Path.GetFileNameWithoutExtension(m_Manager.GetProjectFile());
+    }
 
     /// <summary>The configuration provider the IDE gets through GetCfgProvider.</summary>
     public ConfigProvider ConfigProvider => m_CfgProvider;

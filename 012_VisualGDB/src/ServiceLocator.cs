@@ -158,11 +158,6 @@ internal static class ServiceLocator
 		MainDispatcher.BeginInvoke(action);
 	}
 
-	public static void j2(Action action)
-	{
-		MainDispatcher.BeginInvoke(action);
-	}
-
 	public static void j2(ThreadStart action)
 	{
 		MainDispatcher.BeginInvoke(action);
@@ -198,6 +193,23 @@ internal static class ServiceLocator
 	public static T l<T>(DeferredAction<T> action)
 	{
 		return RunOnMainThread(action);
+	}
+
+	/// <summary>Runs the function on the main thread, waiting for its result (the UI automation wrappers read the WPF tree through it).</summary>
+	public static T Run<T>(Func<T> func)
+	{
+		if (IsMainThread)
+			return func();
+		return (T)MainDispatcher.Invoke(func);
+	}
+
+	/// <summary>Runs the action on the main thread and waits for it.</summary>
+	public static void Run(ThreadStart action)
+	{
+		if (IsMainThread)
+			action();
+		else
+			MainDispatcher.Invoke(action);
 	}
 
 	/// <summary>The IDE's COM objects live on the main thread, so the call is made there.</summary>

@@ -364,7 +364,7 @@ namespace VisualGDB
 		/// <summary>
 		/// This member alone uses Run1 instead of Run.
 		/// </summary>
-		public IWPFControlWrapper Parent => Run1(() => Wrap(VisualTreeHelper.GetParent(_Control)));
+		public IWPFControlWrapper Parent => Run(() => Wrap(VisualTreeHelper.GetParent(_Control)));
 
 		public static WPFControlWrapper Wrap(DependencyObject obj)
 		{
