@@ -30,6 +30,8 @@ public static class HelpLauncher
 		UsingVisualGDB,
 		VGDB_REFSCRIPT_README,
 		VMDebugging,
+		MEFCacheResetHelp,
+		MissingVCPPTools,
 	}
 
 	const string HelpRoot = "http://help.example/support/";

@@ -177,7 +177,7 @@ internal class DebugProperty
 	int Evaluate()
 	{
 		// The event carries the thread explicitly, because the constructor only takes the program.
-		Source.Engine.SendEvent(new ExpressionEvaluationCompleteEvent(Source.Program, this) { thread = Source }, false);
+		Source.Engine.Send(new ExpressionEvaluationCompleteEvent(Source.Program, this) { thread = Source }, false);
 		return VSConstants.S_OK;
 	}
 

@@ -256,7 +256,7 @@ internal class PendingBreakpoint2 :
         ComGuard.Verify(null);
 
         if (!breakpointLocation.IsBound())
-            engine.SendEvent(new BreakpointErrorEvent(this), false);
+            engine.Send(new BreakpointErrorEvent(this), false);
         else
         {
             // Bind rebuilds the whole list from the current bindings instead of merging them the
@@ -265,7 +265,7 @@ internal class PendingBreakpoint2 :
             foreach (BreakpointBinding binding in breakpointLocation.GetBindings())
                 boundBreakpoints.Add(new BoundBreakpoint(this, binding, session));
 
-            engine.SendEvent(new BreakpointBoundEvent2(program, this), false);
+            engine.Send(new BreakpointBoundEvent2(program, this), false);
         }
         
         return VSConstants.S_OK;

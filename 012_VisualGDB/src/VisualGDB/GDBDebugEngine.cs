@@ -545,7 +545,7 @@ namespace VisualGDB
                 // A step or resume failure is shown as an exception event on thread 1, which is
                 // created if needed, so the IDE leaves the running state.
                 var thread = sessionHandler?.ThreadCache?.GetOrCreateThread(1, true);
-                Send(new ExceptionEvent(thread) { a = ex.Message }, false);
+                Send(new ExceptionEvent(thread) { Message = ex.Message }, false);
             }
         }
 
@@ -559,7 +559,7 @@ namespace VisualGDB
             {
                 Diagnostics2.Logger.h(ex, "failed to resume debug session");
                 var thread = sessionHandler?.ThreadCache?.GetOrCreateThread(1, true);
-                Send(new ExceptionEvent(thread) { a = ex.Message }, false);
+                Send(new ExceptionEvent(thread) { Message = ex.Message }, false);
             }
         }
 
@@ -1145,7 +1145,7 @@ namespace VisualGDB
 
                 if (reason is StopReason.d exception && exception.b != null)
                 {
-                    Send(new ExceptionEvent(thread) { a = exception.b }, false);
+                    Send(new ExceptionEvent(thread) { Message = exception.b }, false);
                     return;
                 }
 
@@ -1178,7 +1178,7 @@ namespace VisualGDB
                         }
                         catch (Exception ex)
                         {
-                            Send(new ExceptionEvent(thread) { a = ex.ToString() }, false);
+                            Send(new ExceptionEvent(thread) { Message = ex.ToString() }, false);
                         }
                     }).Start();
                     return;

@@ -245,7 +245,7 @@ namespace VisualGDB.VSPackage
 
                 AdvancedMessageBox box = new AdvancedMessageBox("Cannot connect to the smart tag backend. Do you want to attempt fixing this by resetting the MEF cache?", "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Question,
                     "Do not show this warning again", (AdvancedMessageBox.ButtonDescription)DialogResult.Yes, (AdvancedMessageBox.ButtonDescription)DialogResult.No);
-                box.SetDetailProvider("Read more about MEF cache issues", () => { HelpNavigator.ShowHelpLink(HelpNavigator.HelpTopic.MEFCacheResetHelp); return null; });
+                box.SetDetailProvider("Read more about MEF cache issues", () => { HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.MEFCacheResetHelp); return null; });
 
                 box.ShowDialog();
                 
@@ -282,7 +282,7 @@ namespace VisualGDB.VSPackage
 
                 box = new AdvancedMessageBox("MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Information,
                     null, (AdvancedMessageBox.ButtonDescription)DialogResult.OK);
-                box.SetDetailProvider("Read more about MEF cache issues", () => { HelpNavigator.ShowHelpLink(HelpNavigator.HelpTopic.MEFCacheResetHelp); return null; });
+                box.SetDetailProvider("Read more about MEF cache issues", () => { HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.MEFCacheResetHelp); return null; });
 
                 box.ShowDialog();
 
@@ -707,7 +707,7 @@ namespace VisualGDB.VSPackage
                 Diagnostics2.VsLog.WriteException(innerException, message ?? "VC++ package missing");
 
             if (ErrorReporter2.YesNoQuestion("Your Visual Studio installation appears to be missing Visual C++. Do you want to display instructions on resolving it?"))
-                HelpNavigator.ShowHelpLink(HelpNavigator.HelpTopic.MissingVCPPTools);
+                HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.MissingVCPPTools);
         }
 
 
