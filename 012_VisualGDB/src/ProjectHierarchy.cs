@@ -221,13 +221,13 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
         VSSOLNBUILDUPDATEFLAGS flags;
         switch (Op.BuildType)
         {
-            case VirtualProjectBuildType.BUILD:
+            case VirtualProjectBuildType.Build:
                 flags = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_BUILD;
                 break;
-            case VirtualProjectBuildType.CLEAN:
+            case VirtualProjectBuildType.Clean:
                 flags = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_CLEAN;
                 break;
-            case VirtualProjectBuildType.REBUILD:
+            case VirtualProjectBuildType.Rebuild:
                 // A rebuild is requested as clean and build flags combined in one update call.
                 flags = VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_BUILD | VSSOLNBUILDUPDATEFLAGS.SBF_OPERATION_CLEAN;
                 break;
@@ -265,11 +265,11 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
         return VCProjectPath?.Contains("://") ?? false;
     }
 
-    public bool AddErrorTask(VisualGDB.Builder.ParsedBuildMessage msg, VSTASKPRIORITY prio)
+    public bool AddErrorTask(global::ParsedBuildMessage msg, VSTASKPRIORITY prio)
     {
         // Only messages for remote files are added to this provider. Returning false leaves
         // local-file messages to the caller.
-        if (!IsUrl(msg.Source.FileName))
+        if (!IsUrl(msg.Location.File))
             return false;
 
         if (m_SourceTaskProvider == null)
@@ -539,7 +539,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
         get { return (m_Manager as IPersistableProject)?.HasUnsavedChanges() ?? false; }
     }
 
-    public override IRemoteFileAccessManager ConfigurationStore
+    public override IRemoteFileAccessManager HierarchyRoot
     {
         get { return m_Manager.GetRemoteFileAccessManager(); }
     }
@@ -648,12 +648,12 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
 
     public IEditableBuffer GetTextBufferForFile(DocumentLocator file, bool create)
     {
-        return m_TextBuffers.GetBuffer(this, file, create);
+        return m_TextBuffers.GetEditableBuffer(this, file, create);
     }
 
     public DocumentEntry GetDocumentData(DocumentLocator file)
     {
-        return m_TextBuffers.GetDocumentData(this, file);
+        return m_TextBuffers.CreateDocumentEntry(this, file);
     }
 
     public string ReadFileText(DocumentLocator file)
@@ -677,10 +677,10 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
             throw new Exception("No remote file access manager to read " + file.Path);
 
         // Remote files are downloaded to a temporary file, which is disposed when the read ends.
-        using (var tempFile = ServiceLocator.CreateTempFile())
+        using (var tempFile = HostHelpers.CreateTempFile())
         {
-            HierarchyRoot.DownloadFile(file.Path, tempFile.Path);
-            return File.ReadAllText(tempFile.Path);
+            HierarchyRoot.DownloadFile(file.Path, tempFile.FilePath);
+            return File.ReadAllText(tempFile.FilePath);
         }
     }
 
@@ -705,7 +705,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
     protected override void OnItemSaved(uint itemId, ProjectItem2 item, DocumentLocator file, string newPath)
     {
         base.OnItemSaved(itemId, item, file, newPath);
-        m_TextBuffers.OnDocumentSaved(file, newPath);
+        m_TextBuffers.CloseBuffer(file, newPath);
     }
 
     public void ShowFileInEditor(DocumentLocator file, bool treatAsProjectItem)
@@ -871,7 +871,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
     {
         IVsTextLines lines;
         uint id;
-        lines = m_TextBuffers.GetTextLines(this, file, true, out id);
+        lines = m_TextBuffers.OpenTextLines(this, file, true, out id);
         string[] text = LineEndings.SplitLines(lines);
         return new TextLinesCollection(lines, text);
     }
@@ -931,7 +931,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
 
         public ProjectPageSource Pages
         {
-            get { return project.RootItemObject?.PageSource; }
+            get { return project.RootItemObject?.pageProvider; }
         }
     }
 
@@ -1033,27 +1033,27 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
     private class BuildMessageTask : TaskListItem, IVsErrorItem
     {
         public readonly ProjectHierarchy Project;
-        public readonly VisualGDB.Builder.ParsedBuildMessage Message;
+        public readonly global::ParsedBuildMessage Message;
         private __VSERRORCATEGORY m_VSCategory;
 
-        public BuildMessageTask(ProjectHierarchy Project, VisualGDB.Builder.ParsedBuildMessage Message)
+        public BuildMessageTask(ProjectHierarchy Project, global::ParsedBuildMessage Message)
         {
             this.Project = Project;
             this.Message = Message;
-            Text = Message.Message;
-            Line = Message.Source.Location.Line;
-            Document = Message.Source.FileName;
+            Text = Message.Body;
+            Line = Message.Location.Position.Line;
+            Document = Message.Location.File;
             // An error or warning type sets the matching priority and list category. Any other
             // type leaves the defaults in place.
             IsTextEditable = IsCheckedEditable = CanDelete = false;
             Category = TaskCategory.BuildCompile;
-            switch (Message.Type)
+            switch (Message.MessageType)
             {
-                case ParsedBuildMessageType.ERROR:
+                case ParsedBuildMessageType.Error:
                     Priority = TaskPriority.High;
                     m_VSCategory = __VSERRORCATEGORY.EC_ERROR;
                     break;
-                case ParsedBuildMessageType.WARNING:
+                case ParsedBuildMessageType.Warning:
                     Priority = TaskPriority.Normal;
                     m_VSCategory = __VSERRORCATEGORY.EC_WARNING;
                     break;
@@ -1062,7 +1062,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
 
         protected override void OnNavigate(EventArgs e)
         {
-            DocumentOpener.OpenTextView(Project.siteServiceProvider, Message.Source.FileName, new TextSpan { iStartLine = Message.Source.Location.Line, iEndLine = Message.Source.Location.Line });
+            DocumentOpener.OpenTextView(Project.siteServiceProvider, Message.Location.File, new TextSpan { iStartLine = Message.Location.Position.Line, iEndLine = Message.Location.Position.Line });
         }
 
         public int GetHierarchy(out IVsHierarchy ppHier)
@@ -1080,16 +1080,16 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
 
     private class PlainBuildTask : BuildMessageTask
     {
-        public PlainBuildTask(ProjectHierarchy Project, VisualGDB.Builder.ParsedBuildMessage Message) : base(Project, Message) { }
+        public PlainBuildTask(ProjectHierarchy Project, global::ParsedBuildMessage Message) : base(Project, Message) { }
     }
 
     private class CategorizedBuildTask : BuildMessageTask
     {
-        public CategorizedBuildTask(ProjectHierarchy Project, VisualGDB.Builder.ParsedBuildMessage Message) : base(Project, Message)
+        public CategorizedBuildTask(ProjectHierarchy Project, global::ParsedBuildMessage Message) : base(Project, Message)
         {
             // The category differs from the build-compile default, so ClearErrorTasks can remove
             // only these tasks by their type.
-            Category = TaskCategory.JalsaVio;
+            Category = TaskCategory.CodeSense;
         }
     }
 
@@ -1230,7 +1230,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
                         // Deleting removed lines as one range from column 0 of the first removed
                         // line to column 0 of the line after the last. For example, removing 2
                         // lines at index 3 clears (3,0)-(5,0), which also takes their line breaks.
-                        SignatureFormatter.ReplaceText(lines, new SourceRange(new SourceCoordinates(e.OldStartingIndex, 0), new SourceCoordinates(e.OldStartingIndex + e.OldItems.Count, 0)), "");
+                        TextSpanExtensions.ReplaceText(lines, new SourceRange(new SourceCoordinates(e.OldStartingIndex, 0), new SourceCoordinates(e.OldStartingIndex + e.OldItems.Count, 0)), "");
                     }
                     break;
                 case NotifyCollectionChangedAction.Replace:
@@ -1250,7 +1250,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
                             // Each replaced line is overwritten from column 0 to its current
                             // length, so its line break stays. Lines whose length cannot be read
                             // are skipped and keep their old text.
-                            SignatureFormatter.ReplaceText(lines, new SourceRange(new SourceCoordinates(e.OldStartingIndex + i, 0), new SourceCoordinates(e.OldStartingIndex + i, len)), (string)e.NewItems[i]);
+                            TextSpanExtensions.ReplaceText(lines, new SourceRange(new SourceCoordinates(e.OldStartingIndex + i, 0), new SourceCoordinates(e.OldStartingIndex + i, len)), (string)e.NewItems[i]);
                         }
                         break;
                     }
