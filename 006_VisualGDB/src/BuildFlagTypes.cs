@@ -110,6 +110,21 @@ internal class BuildFlagTypes : IDisposable
 		Parse();
 	}
 
+	/// <summary>
+	/// The standard that a "-std=..." flag requires, without the switch: "-std=gnu++17" gives
+	/// "gnu++17", "-std=c11" gives "c11". A flag naming a standard of the other language (a C++
+	/// standard where a C one is asked for, or the reverse) gives null.
+	/// </summary>
+	public static string RemoveStandardRequirement(string flag, bool cplusplus)
+	{
+		if (string.IsNullOrEmpty(flag) || !flag.StartsWith("-std"))
+			return null;
+		string standard = flag.Substring(4).TrimStart('=', ' ');
+		if (standard.Contains("++") != cplusplus)
+			return null;
+		return standard;
+	}
+
 	/// <summary>The file's lines as they are now, with the changes made so far.</summary>
 	public string[] r() => _Lines.ToArray();
 

@@ -62,6 +62,20 @@ internal class CMakeFileGenerator
 		});
 	}
 
+	/// <summary>
+	/// Opens "if(condition)" and indents its body; disposing the returned object writes "endif()".
+	/// </summary>
+	protected IDisposable AddConditionalBlock(string condition)
+	{
+		AddLine("if", condition);
+		_IndentLevel++;
+		return new BlockEnd(() =>
+		{
+			_IndentLevel--;
+			AddLine("endif", "");
+		});
+	}
+
 	/// <summary>Writes the script to <paramref name="path"/>, starting with the generated-file header.</summary>
 	protected void WriteToFile(string path)
 	{

@@ -277,7 +277,7 @@ class CMakeWriterBase : CMakeFileGenerator
 	}
 	static string MakeIDCMakeSafe(string id)
 	{
-		return PathUtils.EnsureVariableSafe(id.Replace(':', '.').Replace(' ', '_'), NameKind.CMakeIdentifier);
+		return PathUtils.EnsureVariableSafe(id.Replace(':', '.').Replace(' ', '_'), PathUtils.NameKind.CMakeIdentifier);
 	}
 
 	/// <summary>
@@ -295,7 +295,7 @@ class CMakeWriterBase : CMakeFileGenerator
 		{
 			string[] result = new string[rawNames.Length];
 			for (int f = 0; f < frameworks.Length; f++)
-				result[f] = rawNames[f] ?? MakeIDCMakeSafe(string.Join(".", frameworks[f].ID.Split('.').Reverse().Take(i).Reverse().ToArray()));
+				result[f] = rawNames[f] ?? MakeIDCMakeSafe(string.Join(".", frameworks[f].ID.Split('.').AsEnumerable().Reverse().Take(i).Reverse().ToArray()));
 			if (result.Distinct().Count() == result.Length)
 				return result;
 		}

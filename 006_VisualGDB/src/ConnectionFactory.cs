@@ -213,6 +213,10 @@ public partial class ConnectionFactory : IDisposable, IPathMapper
         }
     }
 
+    /// <summary>
+    /// PTY request timing from the SSH settings (extra delay, minimal delay between requests).
+    /// </summary>
+    public SshOptions.SshTimingOptions Options = new SshOptions.SshTimingOptions();
     public readonly HostWideSettingsStore ProjectSettings = new HostWideSettingsStore();
     readonly ConnectionPool Connections = new ConnectionPool();
     public readonly ConnectionAliasStore Aliases = new ConnectionAliasStore();

@@ -87,6 +87,13 @@ public class ConsoleManager
 		ConsoleChanged?.Invoke(type, record);
 	}
 
+	/// <summary>Forgets every console (the session that showed them has ended).</summary>
+	public void Clear()
+	{
+		lock (_Consoles)
+			_Consoles.Clear();
+	}
+
 	/// <summary>
 	/// The console of the given kind; an empty record when there is none.
 	/// </summary>

@@ -224,7 +224,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 					// object.
 					if (args.QuickDebugPreset.SavedStartupCommands != cc)
 					{
-						args.QuickDebugPreset.SavedFileName = args.PresetFileName;
+						args.QuickDebugPreset.FileName = args.PresetFileName;
 						args.QuickDebugPreset.Save();
 					}
 

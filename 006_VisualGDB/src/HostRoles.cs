@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Win32;
+using ZalmeZa.Commands;
 
 /// <summary>
 /// The Linux subsystem distributions installed for the current user, as Windows registers them
@@ -49,5 +50,43 @@ public class HostRoles
             if (d.Name == defaultName)
                 return d;
         return all.Length > 0 ? all[0] : null;
+    }
+
+    /// <summary>What GetHostSettings does when the host is no known distribution.</summary>
+    public enum SourceSettings
+    {
+        /// <summary>Null for a host of another transport; an unknown distribution throws.</summary>
+        Default,
+        DefaultSettings = Default,
+        /// <summary>Null for a host of another transport or an unknown distribution.</summary>
+        Allow,
+        /// <summary>Anything but a known distribution throws.</summary>
+        Block,
+    }
+
+    /// <summary>
+    /// The distribution that a Linux subsystem host names (HostName; an empty name means the
+    /// default distribution).
+    /// </summary>
+    public ISourceMapper GetHostSettings(RemoteHostSettings host, SourceSettings mode)
+    {
+        if (host == null || host.Transport != TransportType.LinuxSubsystem)
+        {
+            if (mode == SourceSettings.Block)
+                throw new Exception("Not a Linux subsystem host: " + host);
+            return null;
+        }
+
+        ISourceMapper result = null;
+        if (string.IsNullOrEmpty(host.HostName))
+            result = GetDefaultSourceMapper();
+        else
+            foreach (var d in i(false))
+                if (StringComparer.InvariantCultureIgnoreCase.Equals(d.Name, host.HostName))
+                    result = d;
+
+        if (result == null && mode != SourceSettings.Allow)
+            throw new Exception("Unknown Linux subsystem distribution: " + host.HostName);
+        return result;
     }
 }

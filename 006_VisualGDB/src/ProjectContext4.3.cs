@@ -49,7 +49,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 			var rsd = HostShortcuts.i_2;
 			vars.SetVariable("RemoteSourceDir", rsd);
 			vars.SetVariable("SourceDir", rsd);
-			var mapper = HostHelpers.ConnectionFactory.GetHostSettings(HostShortcuts.c_2, HostRoles.SourceSettings.DefaultSettings);
+			var mapper = HostHelpers.GlobalServices.GetHostSettings(HostShortcuts.c_2, HostRoles.SourceSettings.DefaultSettings);
 			if (mapper != null)
 				vars.SetTransformedVariable("LocalSourceDirLxssStyle", mapper.p, "LocalSourceDir");
 		}

@@ -38,6 +38,20 @@ internal partial class ProjectContext4 : ProjectInfo2
     }
 
     /// <summary>
+    /// The debug session run for this context has ended: its session controller is let go (and
+    /// disposed if the session did not do so) and, with releaseConsoles set, its consoles are
+    /// forgotten so that the next session starts with none.
+    /// </summary>
+    public void EndSession(bool releaseConsoles)
+    {
+        var controller = DebugSubsystem;
+        DebugSubsystem = null;
+        controller?.Dispose();
+        if (releaseConsoles)
+            _Consoles.Clear();
+    }
+
+    /// <summary>
     /// Raised with the final command line of gdb or the gdb server just before it is launched.
     /// </summary>
     public event Action<DebugTool, CommandLineAction> DebugToolLaunching;

@@ -13,7 +13,7 @@ using ZalmeZa.Commands;
 public class SessionNotifier : ConnectionFactory
 {
 	/// <summary>The PTY request timing (minimal spacing b, extra delay a), in milliseconds.</summary>
-	public SshOptions.SshTimingOptions f = new SshOptions.SshTimingOptions();
+	public SshOptions.SshTimingOptions f { get => Options; set => Options = value; }
 
 	readonly object m_RequestLock = new object();
 	DateTime m_LastRequest = DateTime.MinValue;

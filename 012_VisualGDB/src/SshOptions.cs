@@ -9,5 +9,10 @@ public static class SshOptions
 	{
 		public int a;
 		public int b;
+
+		/// <summary>The extra delay before each request (a), as the settings name it.</summary>
+		public int FirstValue { get => a; set => a = value; }
+		/// <summary>The minimal delay between two requests (b), as the settings name it.</summary>
+		public int SecondValue { get => b; set => b = value; }
 	}
 }

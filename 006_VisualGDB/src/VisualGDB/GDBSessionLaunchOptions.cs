@@ -56,6 +56,11 @@ namespace VisualGDB
 		public CMakeDebuggerEndpoint CMakeEndpoint;
 		public HighLevelSessionParameters HighLevelParameters;
 		public QuickDebugPreset QuickDebugPreset;
+		/// <summary>
+		/// The file the quick-debug preset was loaded from (the preset's own FileName is not part of
+		/// the XML), so that changes made at startup are saved back to it.
+		/// </summary>
+		public string PresetFileName;
 		public LanlaLix.LanlaLixSettings ProfilingSettings;
 		public string ExternalAndroidProjectFile;
 		/// <summary>
