@@ -515,7 +515,7 @@ public class ConnectShareDialog : BaseForm
 		{
 			RemoteHostSettings hostSettings = txtRemoteMachine.Settings;
 
-			using (TargetController ln = HostHelpers.AppServices.HostConnectionFactory.OpenSession (hostSettings, AccessFlags8.None, null))
+			using (TargetController ln = HostHelpers.AppServices.HostConnectionFactory.OpenTarget (hostSettings, AccessFlags8.None, null))
 			{
 				FixupSambaFolderList (ln);
 				FixupUsernameList (ln);
@@ -721,7 +721,7 @@ public class ConnectShareDialog : BaseForm
 				
 				HostHelpers.AppServices.HostConnectionFactory.PathMapper.EnsureSharingTools (settings, false);
 
-				using (TargetController ln = HostHelpers.AppServices.HostConnectionFactory.OpenSession (settings, AccessFlags8.None, null))
+				using (TargetController ln = HostHelpers.AppServices.HostConnectionFactory.OpenTarget (settings, AccessFlags8.None, null))
 				{
 					string shareUserName = cbUserName.Text;
 					string sharePassword = txtPassword.Text;
@@ -776,7 +776,7 @@ public class ConnectShareDialog : BaseForm
 				sharename = sf.ShareName;
 				pathname = sf.SharePath;
 
-				using (TargetController conn = HostHelpers.AppServices.HostConnectionFactory.OpenSession (settings, AccessFlags8.None, null))
+				using (TargetController conn = HostHelpers.AppServices.HostConnectionFactory.OpenTarget (settings, AccessFlags8.None, null))
 				{
 					InteractiveLinuxActionWindow.RunActionInteractively<int>(conn,
 						delegate (IBuildSettingsAccess cs)

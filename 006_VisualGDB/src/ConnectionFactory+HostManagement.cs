@@ -261,7 +261,7 @@ public partial class ConnectionFactory
             lock (recentConnectionFailures)
                 recentConnectionFailures.Remove(settings?.HostName ?? "");
 
-            return new ConnectedTarget(target, settings, IsBatchMode, ProjectSettings);
+            return new ConnectedTarget(target, settings, IsBatchMode, HostDirectoryResolver);
         }
         catch (Exception baseException)
         {
@@ -437,7 +437,7 @@ public partial class ConnectionFactory
         {
             t.EnvironmentStyle = LinuxExpectedEnvironmentStyle;
             var key = new ConnectionKey(TransportType.SSH, settings.UserName, settings.HostName);
-            Connections.RegisterRecord(key, new ConnectedTarget(t, settings, IsBatchMode, ProjectSettings));
+            Connections.RegisterRecord(key, new ConnectedTarget(t, settings, IsBatchMode, HostDirectoryResolver));
         }
     }
 

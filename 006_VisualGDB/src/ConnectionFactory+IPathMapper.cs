@@ -2,7 +2,7 @@ using System;
 
 partial class ConnectionFactory
 {
-    string IPathMapper.MapPath(string arch) => ProjectSettings.GetSettings(arch).DravidorSyncExecutable;
+    string IPathMapper.MapPath(string arch) => HostDirectoryResolver.GetSettings(arch).DravidorSyncExecutable;
 
     /// <summary>
     /// Console mode only subscribes the error printer. GUI mode shows the installation window on

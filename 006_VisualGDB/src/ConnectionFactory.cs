@@ -217,7 +217,7 @@ public partial class ConnectionFactory : IDisposable, IPathMapper
     /// PTY request timing from the SSH settings (extra delay, minimal delay between requests).
     /// </summary>
     public SshOptions.SshTimingOptions Options = new SshOptions.SshTimingOptions();
-    public readonly HostWideSettingsStore ProjectSettings = new HostWideSettingsStore();
+    public readonly HostWideSettingsStore HostDirectoryResolver = new HostWideSettingsStore();
     readonly ConnectionPool Connections = new ConnectionPool();
     public readonly ConnectionAliasStore Aliases = new ConnectionAliasStore();
     public ExpectedEnvironmentStyle LinuxExpectedEnvironmentStyle = ExpectedEnvironmentStyle.AgentSetsEnvironmentVariables;

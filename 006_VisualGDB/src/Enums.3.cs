@@ -65,6 +65,16 @@ public enum DeploymentStage
 	Stage1 = 1,
 	Stage2 = 2,
 	Stage3 = 3,
+
+	// The names callers use for the stages. None (the default value) resolves leniently: a
+	// missing toolchain or BSP gives a placeholder instead of an error.
+	None = Stage0,
+	Default = Stage1,
+	c = Stage1,
+	Configuration = Stage2,
+	e = Stage2,
+	Build = Stage3,
+	SwitchActiveBuildConfiguration = Stage3,
 }
 
 [Flags]

@@ -1102,6 +1102,52 @@ public static class HostHelpers
             get { return ProjectRegistry != null; }
         }
 
+        /// <summary>
+        /// Tool windows with docked progress exist only in the IDE; an unattended run shows none.
+        /// </summary>
+        public bool DisableDockedProgress
+        {
+            get { return IsUnattended; }
+        }
+
+        readonly HostTransferSynchronizer _Synchronizer = new HostTransferSynchronizer();
+        public HostTransferSynchronizer Synchronizer
+        {
+            get { return _Synchronizer; }
+        }
+
+        /// <summary>
+        /// Set by an IDE that hosts this context; null in a command-line host.
+        /// </summary>
+        public IPlatformUI PlatformUI { get; set; }
+
+        /// <summary>
+        /// The team settings of the command-line host that this context was given, if any.
+        /// </summary>
+        public VisualGDB.Backend.TeamSettings.TeamSettingsEngine TeamSettings
+        {
+            get { return (_Session as VisualGDBHost.CommandLineHost)?.TeamSettingsEngine; }
+        }
+
+        /// <summary>
+        /// A host without an IDE has no window of its own.
+        /// </summary>
+        public IHostWindow GetActiveWindow()
+        {
+            return null;
+        }
+
+        /// <summary>
+        /// Unattended runs print the error; otherwise it is shown in a message box.
+        /// </summary>
+        public void ShowError(string message)
+        {
+            if (IsUnattended)
+                InternalWriteLog("error: " + message, true);
+            else
+                MessageDialogs.ShowError(message);
+        }
+
     private class ProgressReporter : IBuildTask, IGuiDispatcher
     {
         /// <summary>

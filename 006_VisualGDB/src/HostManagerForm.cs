@@ -69,7 +69,7 @@ public class HostManagerForm : BaseForm2
     public HostManagerForm()
     {
         InitializeComponent();
-        ConnectionStore = HostHelpers.AppServices.HostConnectionFactory.Store;
+        ConnectionStore = HostHelpers.AppServices.HostConnectionFactory.ConnectionStore;
         RefreshConnections();
 
         // A missing key or value, or a value that is not a DWORD, is read as 0, which keeps the
@@ -277,7 +277,7 @@ public class HostManagerForm : BaseForm2
             // from the store, false for targets known only from an alias.
             var present = new Dictionary<RemoteHostSettings, bool>();
 
-            foreach (SSHConnectionSettings h in HostHelpers.AppServices.HostConnectionFactory.Store.Hosts)
+            foreach (SSHConnectionSettings h in HostHelpers.AppServices.HostConnectionFactory.ConnectionStore.Hosts)
             {
                 var rh = new RemoteHostSettings() { Transport = TransportType.SSH, UserName = h.UserName, HostName = h.HostName };
                 // Dictionary lookups depend on RemoteHostSettings equality, so an alias target

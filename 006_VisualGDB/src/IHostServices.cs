@@ -128,4 +128,47 @@ public interface IHostServices
     {
         get;
     }
+
+    /// <summary>
+    /// True when progress is not to be shown in the docked progress areas of tool windows (the
+    /// callers then use their own dialogs or waits).
+    /// </summary>
+    bool DisableDockedProgress
+    {
+        get;
+    }
+
+    /// <summary>
+    /// Serializes the source transfers made to each remote host.
+    /// </summary>
+    HostTransferSynchronizer Synchronizer
+    {
+        get;
+    }
+
+    /// <summary>
+    /// The IDE's user-interface services; null when no IDE hosts the program.
+    /// </summary>
+    IPlatformUI PlatformUI
+    {
+        get;
+    }
+
+    /// <summary>
+    /// The team settings that this host follows; null when it follows none.
+    /// </summary>
+    VisualGDB.Backend.TeamSettings.TeamSettingsEngine TeamSettings
+    {
+        get;
+    }
+
+    /// <summary>
+    /// The window the user works in; null when the host has none.
+    /// </summary>
+    IHostWindow GetActiveWindow();
+
+    /// <summary>
+    /// Tells the user about an error that does not stop the current operation.
+    /// </summary>
+    void ShowError(string message);
 }

@@ -77,7 +77,7 @@ public class NewMountPointForm : BaseForm
             // reachable from there, not just locally.
             if (cbMyName.Text == "") throw new Exception("Please specify the name or address of the current Windows machine as seen by the remote Linux machine.");
             if (!m_MountPointControl.Text.StartsWith("/")) throw new Exception("Please specify the absolute mount point");
-            HostHelpers.AppServices.HostConnectionFactory.PathMapper.SetupSSHAlias(rhs, true);
+            HostHelpers.AppServices.HostConnectionFactory.PathMapper.EnsureSharingTools(rhs, true);
 
             using (var remote = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(rhs, AccessFlags8.None, null))
             {

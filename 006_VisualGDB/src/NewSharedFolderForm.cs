@@ -173,7 +173,7 @@ public class NewSharedFolderForm : BaseForm
             search.Filter = ("(&(objectCategory=user)(objectClass=user))");
             List<string> list = new List<string>();
             
-            foreach (SearchResult result in search.FindAll())
+            foreach (System.DirectoryServices.SearchResult result in search.FindAll())
             {
                 // Entries without a "name" property are skipped without stopping the search.
                 try
@@ -201,7 +201,7 @@ public class NewSharedFolderForm : BaseForm
             // Only disk shares are offered; printer and special shares cannot be mounted as
             // folders.
             foreach (var v in NetShareManager.ListShares(false))
-                if (v.ShareType == NetShareManager.ShareType.DISK_DRIVE)
+                if (v.ShareType == NetShareManager.ShareType.DiskTree)
                     cbSharedFolder.Items.Add(v);
         }
         catch

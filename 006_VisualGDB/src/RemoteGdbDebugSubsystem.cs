@@ -600,7 +600,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         if (!string.IsNullOrEmpty(info?.ProgramArguments))
             binary = binary + " " + CurrentSession.CommandTransformer.ResolveMacros(info.ProgramArguments);
 
-        HostWideSettingsStore.HostSettings bs = ((ProjectInfo2)CurrentSession).connectionFactory.ProjectSettings.GetSettings(client.RemoteSettings.HostName);
+        HostWideSettingsStore.HostSettings bs = ((ProjectInfo2)CurrentSession).connectionFactory.HostDirectoryResolver.GetSettings(client.RemoteSettings.HostName);
 
         CommandLineAction defaultAction = new CommandLineAction() { Command = "", Environment = ModifiedEnvirionment.FromSingleString(info?.ProgramEnvironment) };
         // Reuses the gdbserver environment rules so DISPLAY and LD_LIBRARY_PATH match a debug

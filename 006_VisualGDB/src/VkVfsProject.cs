@@ -35,7 +35,7 @@ internal static class VkVfsProject
 			}
 			catch (Exception ex)
 			{
-				Logger.Default.ReportException(ex, "VFS monitor failed");
+				Logger.Default.LogException(ex, "VFS monitor failed");
 			}
 		}
 	}

@@ -523,7 +523,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 	{
 		if (adjust != 0)
 		{
-			var existing = HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.ResolveHostDirectories(linuxEngine.RemoteSettings.HostName);
+			var existing = HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.GetSettings(linuxEngine.RemoteSettings.HostName);
 			var newDelta = adjust + existing.TimestampDelta;
 			// Only the sign of the sum picks "ahead" or "behind"; FormatSecondCount prints its
 			// absolute value.
@@ -581,7 +581,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 				HostHelpers.AppServices.AppSettings.Save();
 			}
 
-			var settings = HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.ResolveHostDirectories(linuxEngine.RemoteSettings.HostName);
+			var settings = HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.GetSettings(linuxEngine.RemoteSettings.HostName);
 			// The approved changes are merged into the host's stored environment, and the merged
 			// result is saved for that host name.
 			settings.Environment = ModifiedEnvirionment.Merge(settings.Environment, dlg.ApprovedChanges, false);

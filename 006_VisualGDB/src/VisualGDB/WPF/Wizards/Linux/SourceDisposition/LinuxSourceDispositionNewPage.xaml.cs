@@ -107,7 +107,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
             if (template != null && template.ProjectSettings?.MainSourceTransferCommand?.RemoteDirectory != null)
               RemoteUploadDirectory = template.ProjectSettings.MainSourceTransferCommand.RemoteDirectory;
             else
-              RemoteUploadDirectory = HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.ResolveHostDirectories(host?.HostName).DefaultSourceDirectory ?? ControlLayout.DefaultRemoteDirectory;
+              RemoteUploadDirectory = HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.GetSettings(host?.HostName).DefaultSourceDirectory ?? ControlLayout.DefaultRemoteDirectory;
 
             RemoteUploadDirectoryExpanded = ExpandUnixStyleProjectDir(RemoteUploadDirectory, vsProjectFileDir);
           }
