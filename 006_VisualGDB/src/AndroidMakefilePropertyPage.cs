@@ -413,7 +413,7 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
     public bool TryUpdateProjectContext(ProjectContext3 context, ComponentPair components)
     {
         activeProject = context;
-        txtIncludeDirectories.DefaultValue = ((ProjectInfo2)activeProject).BaseDirectory;
+        txtIncludeDirectories.DefaultValue = ((ProjectInfo2)activeProject).ProjectFolder;
         makefileManager = new PathMapper(activeProject.EmbeddedBackend, false, this);
 
         cbNDKToolchainVersion.Items.Clear();

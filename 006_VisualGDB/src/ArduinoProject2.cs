@@ -198,13 +198,13 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 						database.AddFileRecord(file, false, null);
 				}
 
-				var modeSettings = (((ProjectInfo2)context).x.f as ArduinoProjectSubsystemSettings)?.ProjectModeSettings;
+				var modeSettings = (((ProjectInfo2)context).ProjectConfiguration.Project as ArduinoProjectSubsystemSettings)?.ProjectModeSettings;
 				if (modeSettings != null)
 				{
 					foreach (var sketch in modeSettings.GetAllSketchFiles())
-						database.AddFileRecord(Path.Combine(context.s, modeSettings.SketchSubdirectory + "\\" + sketch), false, null);
+						database.AddFileRecord(Path.Combine(context.ProjectFolder, modeSettings.SketchSubdirectory + "\\" + sketch), false, null);
 					foreach (var file in modeSettings.OtherFiles)
-						database.AddFileRecord(Path.Combine(context.s, file), false, null);
+						database.AddFileRecord(Path.Combine(context.ProjectFolder, file), false, null);
 				}
 				// The checklist records the project file, the dependency files, every file in the
 				// source directories, and the sketch and other files. A later check compares their
@@ -436,7 +436,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				var data = (ArduinoCodeModel)JsonDeserializer.ReadValue(typeof(ArduinoCodeModel), JsonParser.Parse(File.ReadAllText(codeModelFile)), false);
 				new SketchDependencyInliner().Process(data);
 				var entry = new SourcesInfo(data);
-				entry.Toolchain = new DebugContext(cek.s, ItemSortOrder.c);
+				entry.Toolchain = new DebugContext(cek.ProjectFolder, ItemSortOrder.c);
 				var targetFile = (string)null;
 
 				var linkerCommandLine = SizeFormatter.SplitCommandLine(data.LinkerCommandLine);
@@ -550,7 +550,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					entry.BuildGraph.Nodes[core.Output] = core;
 				}
 
-				entry.ManagedTool = ArduinoProject2.CreateToolchain(data, cek.s);
+				entry.ManagedTool = ArduinoProject2.CreateToolchain(data, cek.ProjectFolder);
 				// The sketch counts as debuggable if any of its compile invocations carries an
 				// argument starting with "-g". Otherwise entry.h is set, and that flag makes the
 				// top bar offer to add -ggdb.
@@ -617,7 +617,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 							cej.Write(l, false, null);
 				}
 				var failed = new SourcesInfo(null);
-				failed.Toolchain = new DebugContext(cek.s, ItemSortOrder.c);
+				failed.Toolchain = new DebugContext(cek.ProjectFolder, ItemSortOrder.c);
 				failed.LoadException = ex;
 				try
 				{
@@ -685,8 +685,8 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 		string GetDefaultTargetFile()
 		{
-			var budSettings = (((ProjectInfo2)cek).x.e as ArduinoBuildSubsystemSettings) ?? throw new Exception("The project configuration is missing the Arduino build settings");
-			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.ExpandMacros(budSettings.OutputSubdirectory));
+			var budSettings = (((ProjectInfo2)cek).ProjectConfiguration.Build as ArduinoBuildSubsystemSettings) ?? throw new Exception("The project configuration is missing the Arduino build settings");
+			var actionRoot = Path.Combine(cek.ProjectFolder, cek.CommandTransformer.ExpandMacros(budSettings.OutputSubdirectory));
 			var mainSketch = project.SketchSettings.MainSketchFile;
 			// Falls back to "output.elf" when no main sketch file is set.
 			var targetFile = Path.Combine(actionRoot, (PathHelper.GetFileName(mainSketch) ?? "output") + ".elf");

@@ -24,7 +24,7 @@ internal class ArduinoProjectSubsystem : IRemoteSession, IResourceHolder, IDispo
 	{
 		_Project = project;
 		_Stage = stage;
-		_Settings = project?.ProjectPropertyCache?.Project as ArduinoProjectSubsystemSettings
+		_Settings = project?.ProjectConfiguration.Project as ArduinoProjectSubsystemSettings
 			?? throw new Exception("Invalid VisualGDB settings - expected " + typeof(ArduinoProjectSubsystemSettings).Name);
 	}
 

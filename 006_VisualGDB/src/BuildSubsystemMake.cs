@@ -283,7 +283,7 @@ class MakeBuildInstance : IBuildStepHost, IResourceHolder, IDisposable, ICodeCov
           BuildTimeDirectoryIsLocal = false,
           Directories = new CoverageDirectorySet()
           {
-              BaseDirectoryOnWindowsMachine = host.SourceDirectory,
+              BaseDirectoryOnWindowsMachine = host.ProjectFolder,
               BuildTimeDirectoryOnBuildMachine = host.ExecutablePath + "/" + target,
               RunTimeDirectoryOnTarget = runtimeDir
           },
@@ -337,7 +337,7 @@ class MakeCommandRunner : BuildInstanceBase, BuildRunner, IDisposable
         rh = Services.DefaultRemoteHost;
     else
       rh = Services.CommandTransformer.TranslateProfile(rh);
-    TargetController lcr = Services.CreateController(rh, false);
+    TargetController lcr = Services.GetRemoteHost(rh, false);
     // Only a clean is skipped when the directory is missing, and it counts as success; a build
     // still runs, and a null controller skips the check.
     if (lcr != null && !lcr.FileExists(workDirLinuxForm) && isClean)

@@ -274,7 +274,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         // Returns null when compile-command export is off. A primary host reads the local copy,
         // and otherwise the remote build-directory path is used.
         if (config.HasValidPrimaryHost)
-            return Path.Combine(((ProjectInfo2)config).c, CompileCommandsFileName);
+            return Path.Combine(((ProjectInfo2)config).BuildDirectory, CompileCommandsFileName);
         else
             return config.CommandTransformer.ExpandMacros("$(BuildDir)/" + BuildSettings.BinaryDirectory + "/" + CompileCommandsFileName);
     }
@@ -296,7 +296,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         // With a primary host the file is generated locally next to the project and uploaded to
         // remotePath. Otherwise remotePath is written directly.
         if (config.HasValidPrimaryHost)
-            tempLocal = Path.Combine(((ProjectInfo2)config).c, ToolchainFileName);
+            tempLocal = Path.Combine(((ProjectInfo2)config).BuildDirectory, ToolchainFileName);
 
         // The hash is the build key, plus "|testfw=<ID>" when a test framework applies. Changing
         // the framework forces a rewrite even if the build key is the same.

@@ -342,7 +342,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                         {
                             string target = resolver.ResolveLocalPath(unit.gzh);
 
-                            string rel = PathUtils.GetRelativePath(projectInfo.s, target, false);
+                            string rel = PathUtils.GetRelativePath(projectInfo.ProjectFolder, target, false);
                             // Files ending in ".c" (any case) get the default C flags appended;
                             // every other extension, including headers, gets the C++ defaults.
                             bool isCSource = rel.EndsWith(".c", StringComparison.CurrentCultureIgnoreCase);
@@ -392,7 +392,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                     profile.PerFileConfigurations = LoadedBSP.Combine(profile.PerFileConfigurations, configs.ToArray());
                     // Recording the compile-commands file as a dependency ties the profile to that
                     // file, whether it was imported here or is still missing.
-                    profile.DependenciesRelativeToProject = LoadedBSP.Combine(profile.DependenciesRelativeToProject, new[] { PathUtils.GetRelativePath(projectInfo.s, cflags, false) });
+                    profile.DependenciesRelativeToProject = LoadedBSP.Combine(profile.DependenciesRelativeToProject, new[] { PathUtils.GetRelativePath(projectInfo.ProjectFolder, cflags, false) });
                 }
             }
             else if (!string.IsNullOrEmpty(cflags))
@@ -400,7 +400,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                 try
                 {
                     languageService.ReportLogLine(false, cflags + " not found. CMake build flags will be imported when you build the project...");
-                    profile.DependenciesRelativeToProject = LoadedBSP.Combine(profile.DependenciesRelativeToProject, new[] { PathUtils.GetRelativePath(projectInfo.s, cflags, false) });
+                    profile.DependenciesRelativeToProject = LoadedBSP.Combine(profile.DependenciesRelativeToProject, new[] { PathUtils.GetRelativePath(projectInfo.ProjectFolder, cflags, false) });
                 }
                 catch { }
             }
@@ -548,13 +548,13 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
     {
         if (projectInfo.HasValidPrimaryHost)
         {
-            if (((ProjectInfo2)projectInfo).d1.TestFrameworkSubdirectory == null)
+            if (((ProjectInfo2)projectInfo).CommonSettings.TestFrameworkSubdirectory == null)
                 throw new Exception("Internal error: test framework subdir undefined");
 
             // Paths under the host test-framework base directory for this framework are redirected
             // to the project's test-framework subdirectory.
             string token = variables["SYS:TESTFW_BASE"] + "/" + framework.h.ID;
-            paths = paths.Select(p => p.Replace(token, ((ProjectInfo2)projectInfo).d1.TestFrameworkSubdirectory));
+            paths = paths.Select(p => p.Replace(token, ((ProjectInfo2)projectInfo).CommonSettings.TestFrameworkSubdirectory));
         }
         return paths;
     }

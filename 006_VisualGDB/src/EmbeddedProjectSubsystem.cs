@@ -68,7 +68,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 			mcuDefinitionFile = mcuDefinitionFile.Replace("$$SYS:TOOLCHAIN_ROOT$$", env.Toolchain2.Location);
 		if (mcuDefinitionFile != null && !Path.IsPathRooted(mcuDefinitionFile) && !mcuDefinitionFile.StartsWith("$("))
 		{
-			if (env.Compiler is EspIdfDebugSettings new_compiler)
+			if (env.ProjectConfiguration.Debug is EspIdfDebugSettings new_compiler)
 				mcuDefinitionFile = Path.Combine(new_compiler.Toolchain.Directory, mcuDefinitionFile);
 		}
 		return mcuDefinitionFile;
@@ -104,7 +104,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
     public EmbeddedProjectSubsystem(ProjectInfo2 env, EmbeddedProjectSubsystemSettings settings, DeploymentStage tcRedirectionRules)
     {
         ProjectSettings = settings;
-        _SolutionDirPath = env.DirectoryPath;
+        _SolutionDirPath = env.ProjectFolder;
         _TCRedirectionRulesProxy = tcRedirectionRules;
 
         // Profile source order: a quick-debug profile wins, then a profile built from CMake data
@@ -147,7 +147,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             // Both CMake-derived paths take the toolchain from the CMake subsystem settings rather
             // than the profile; with no such settings an empty key is stored.
             CreatedFromFallback = true;
-            var toolchain = env.Settings.ToolchainSubsystem as CMakeBuildSubsystemSettings;
+            var toolchain = env.ProjectConfiguration.Build as CMakeBuildSubsystemSettings;
             ToolchainKey key = toolchain?.ToolchainID ?? new ToolchainKey();
             Profile.ToolchainID = key.ID;
             Profile.ToolchainVersion = key.Version;
@@ -835,7 +835,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 				SaveProfile();
 			else if(Profile is ImportedEmbeddedProfile lp)
             {
-                IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindProject(((ProjectInfo2)wizardContext).ProjectFile.SavedFileName);
+                IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindProject(((ProjectInfo2)wizardContext).ProjectSettings2.SavedFileName);
 				if(cq?.GetReport() is EmbeddedCMakeProject cs)
 				{
                     // CMake projects store the definition path relative to the project, so the

@@ -26,7 +26,7 @@ abstract class EmbeddedSubsystemBase : IBspBuildContext, IRemoteSession, IResour
 
     protected EmbeddedSubsystemBase(ProjectInfo2 bhal)
     {
-        Settings = bhal.ProjectPropertyCache.Project as ExternalEmbeddedProjectSubsystemSettings;
+        Settings = bhal.ProjectConfiguration.Project as ExternalEmbeddedProjectSubsystemSettings;
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ abstract class EmbeddedSubsystemBase : IBspBuildContext, IRemoteSession, IResour
         {
             // Writes the path into the registered project storage, not into this instance's
             // Settings; returns true even when no CMake storage is found.
-            var storage = HostHelpers.AppServices.ProjectRegistry?.TryGetProjectStorage(((ProjectInfo2)resolver).Entry.SavedFileName);
+            var storage = HostHelpers.AppServices.ProjectRegistry?.TryGetProjectStorage(((ProjectInfo2)resolver).ProjectSettings2.SavedFileName);
             var mc = (storage as CMakeProject)?.Model;
             if (mc != null)
             {
@@ -148,7 +148,7 @@ abstract class EmbeddedSubsystemBase : IBspBuildContext, IRemoteSession, IResour
                 throw new FileNotFoundException("Missing " + selectedLinkerScript);
 
 			return LinkerScriptParser.PopulateEmbeddedMemoryMap(
-				selectedLinkerScript.Path, selectedLinkerScript.SearchPath, new OutputLineHandler2(((ProjectInfo2)projectPropertyCache).ReportMessage));
+				selectedLinkerScript.Path, selectedLinkerScript.SearchPath, new OutputLineHandler2(((ProjectInfo2)projectPropertyCache).WriteLine));
 		}
 		catch (Exception ex)
 		{

@@ -48,7 +48,7 @@ class FrameworkFixer
     }
     private static void ApplyConfiguration(IProjectConfiguration configuration, ProjectContext4 context, HashSet<string> frameworkIDs, Dictionary<string, string> requestedProperties, Dictionary<string, string> minimalProperties)
     {
-        using (var editContext = new ProjectContext3(((ProjectInfo2)context).f1, null, ((ProjectInfo2)context).p as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
+        using (var editContext = new ProjectContext3(((ProjectInfo2)context).ProjectSettings2, null, ((ProjectInfo2)context).BuildInfo as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
         {
             var session = editContext.d1 as IBspSession;
             var frameworkConfiguration = session.GetState() as IFrameworkConfiguration;
@@ -67,7 +67,7 @@ class FrameworkFixer
                 Config = VisualGDBProjectHelpers.PropertyDictionary.MakePropertyDictionary(properties)
             };
             editContext.z1.c = frameworkConfiguration;
-            using (var finalContext = new ProjectContext3(((ProjectInfo2)editContext).f1, editContext, ((ProjectInfo2)editContext).p as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
+            using (var finalContext = new ProjectContext3(((ProjectInfo2)editContext).ProjectSettings2, editContext, ((ProjectInfo2)editContext).BuildInfo as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
                 finalContext.l(configuration, null);
         }
     }

@@ -107,11 +107,11 @@ internal class GdbDebugSession : IDisposable
             // The .progstat file next to the target holds two lines, the last write time and the
             // length, both as ToString text; the target counts as up to date only if both match
             // exactly.
-            string info = Path.ChangeExtension(project.TargetPath, ".progstat");
+            string info = Path.ChangeExtension(project.BuildInfo.TargetPath, ".progstat");
             if (File.Exists(info))
             {
                 string[] timeSizePair = File.ReadAllLines(info);
-                FileInfo fi = new FileInfo(project.TargetPath);
+                FileInfo fi = new FileInfo(project.BuildInfo.TargetPath);
 
                 if (timeSizePair.Length >= 2 && timeSizePair[0] == fi.LastWriteTime.ToString() && timeSizePair[1] == fi.Length.ToString())
                     return true;
@@ -126,9 +126,9 @@ internal class GdbDebugSession : IDisposable
     {
         try
         {
-            FileInfo fi = new FileInfo(project.TargetPath);
+            FileInfo fi = new FileInfo(project.BuildInfo.TargetPath);
             var lines = new string[] { fi.LastWriteTime.ToString(), fi.Length.ToString() };
-            File.WriteAllLines(Path.ChangeExtension(project.TargetPath, ".progstat"), lines);
+            File.WriteAllLines(Path.ChangeExtension(project.BuildInfo.TargetPath, ".progstat"), lines);
         }
         catch { }
     }

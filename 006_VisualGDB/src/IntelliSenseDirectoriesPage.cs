@@ -514,7 +514,7 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
             m_Hst = manager.DefaultRemoteHost;
             m_Map = ((ProjectContext4)manager).DirectoryMapping;
             m_Macros = ((ProjectContext4)manager).CommandTransformer;
-            m_HostProjectDirPath = ((ProjectInfo2)manager).HostProjectDirPath;
+            m_HostProjectDirPath = ((ProjectInfo2)manager).ProjectFolder;
         }
         return true;
     }

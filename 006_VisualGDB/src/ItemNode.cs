@@ -93,7 +93,7 @@ internal abstract class ItemNode : INamedResource
 			: base(module, graph)
 		{
 			BaseDirectory = SourceDirectory = context.ProjectDirectory;
-			ProjectFilePath = ((ProjectInfo2)context).SettingsFile.SavedFileName;
+			ProjectFilePath = ((ProjectInfo2)context).ProjectSettings2.SavedFileName;
 		}
 	}
 

@@ -89,7 +89,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         var buildCmd = new KernelBuildCommandArguments { Context = Services, Clean = false };
         string installCmd = null;
 
-        switch ((((ProjectInfo2)Services).ProjectSpecificInfo as KernelProject.BuildProjectInfo)?.InstallMode)
+        switch ((((ProjectInfo2)Services).BuildInfo?.ProjectSpecificInfo as KernelProject.BuildProjectInfo)?.InstallMode)
         {
             case KernelProject.KernelInstallMode.InstallKernelAndModules:
                 installCmd = @"modules_install install";
@@ -122,7 +122,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
 
         if (!m_Subsystem.HasBuildHost)
         {
-            var localMachine = Services.GetHostController(Services.DefaultRemoteHost, false);
+            var localMachine = Services.GetRemoteHost(Services.DefaultRemoteHost, false);
             // Modules are listed only when a download or install step may need to compare them,
             // and only in Automatic mode.
             var moduleHandlingSettings = (m_Settings.AutoDownloadKernel || m_Settings.AutoInstallKernel) && m_Settings.ModuleHandlingMode == ModuleHandlingMode.Automatic;

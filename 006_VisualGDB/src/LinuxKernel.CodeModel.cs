@@ -39,7 +39,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
 
         // This frees any previous model before a large new one is built.
         GC.Collect();
-        var cachedModelFile = System.IO.Path.Combine(((ProjectInfo2)BuildContext).BaseDirectory, "KernelBuildCommandLines.txt");
+        var cachedModelFile = System.IO.Path.Combine(((ProjectInfo2)BuildContext).ProjectFolder, "KernelBuildCommandLines.txt");
         bool loadedCache = false;
 
         if (File.Exists(cachedModelFile))
@@ -76,7 +76,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
 
         bool isVLK = kbuildSourceFile is CustomKernelBuilder;
         bool skipQuery = false;
-        var kernelFilesStatsFile = System.IO.Path.Combine(((ProjectInfo2)BuildContext).BaseDirectory, "KernelFileStats.txt");
+        var kernelFilesStatsFile = System.IO.Path.Combine(((ProjectInfo2)BuildContext).ProjectFolder, "KernelFileStats.txt");
         // The stats comparison only runs when the cache loaded. Otherwise matching stats would
         // skip the query and leave no model to show.
         if (isVLK && File.Exists(kernelFilesStatsFile) && loadedCache)
@@ -250,7 +250,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
             try
             {
                 if (moduleBuilder.CustomKernelProjectPath != null)
-                    customKernelPath = Path.Combine(Path.GetDirectoryName(((ProjectInfo2)BuildContext).SettingsFile.SavedFileName), moduleBuilder.CustomKernelProjectPath);
+                    customKernelPath = Path.Combine(Path.GetDirectoryName(((ProjectInfo2)BuildContext).ProjectSettings2.SavedFileName), moduleBuilder.CustomKernelProjectPath);
             }
             catch
             {

@@ -277,7 +277,7 @@ internal class MakeBuildSubsystem2 : IPathResolver2, IToolchainConfigurator, ISt
 
 			TestFrameworkInfo framework = Project.Toolchain;
 			string testMakefile = Path.Combine(Path.GetDirectoryName(makefile.FilePath), MakefileName);
-			WriteTestFrameworkMakefile(framework, testMakefile, Project.HasValidPrimaryHost, ((ProjectInfo2)Project).ProjectSettings?.TestFrameworkSubdirectory);
+			WriteTestFrameworkMakefile(framework, testMakefile, Project.HasValidPrimaryHost, ((ProjectInfo2)Project).CommonSettings?.TestFrameworkSubdirectory);
 		}
 	}
 

@@ -249,7 +249,7 @@ internal class MissingSymbolRepairAnalyzer
 
 			Request.Errors.Context.ApplyChanges(addedLibs, Request.Errors.SpecificTargetName);
 
-			using (var dlg = new ProjectContext3(((ProjectInfo2)Request.Errors.Context).Owner, Request.Errors.Context, ((ProjectInfo2)Request.Errors.Context).PropertyEditingInfo as IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.Build, null))
+			using (var dlg = new ProjectContext3(((ProjectInfo2)Request.Errors.Context).ProjectSettings2, Request.Errors.Context, ((ProjectInfo2)Request.Errors.Context).BuildInfo as IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.Build, null))
 				dlg.CommitLibraryListChanges(configuration, null);
 		}
 	}

@@ -553,7 +553,7 @@ class QMakeBuildContext : IToolchainConfigurator, IStateHolder, IDisposable
             c.Entries.Add(toolflags.LinkerScript);
 
         c.ExcludedFiles["QMake Project files"] = true;
-        c.IncludedFiles[Path.Combine(ProjectContext.SourceDirectory, QMakeBuildSubsystem2.AppendProExtension(c.Owner.ConfigurationName))] = true;
+        c.IncludedFiles[Path.Combine(ProjectContext.ProjectFolder, QMakeBuildSubsystem2.AppendProExtension(c.Owner.ConfigurationName))] = true;
 
         return new QMakeBuildSettingsTemplate() { Flags = toolflags, BuildSettings = Settings };
     }

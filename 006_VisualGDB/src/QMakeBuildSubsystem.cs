@@ -18,7 +18,7 @@ internal class QMakeBuildSubsystem : IRequestHandler, IValueConverter2
 
     public IBuildStepHost Resolve(ProjectInfo2 project, IRemoteSession session)
     {
-        QMakeBuildSubsystemSettings settings = project.Settings.BuildSettings as QMakeBuildSubsystemSettings;
+        QMakeBuildSubsystemSettings settings = project.ProjectConfiguration.Build as QMakeBuildSubsystemSettings;
         // A project whose build settings are of another type cannot be handled and stops here.
         if (settings == null)
             throw new Exception("Invalid VisualKernel settings - expected " + typeof(QMakeBuildSubsystemSettings).Name);

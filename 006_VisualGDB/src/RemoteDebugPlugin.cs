@@ -33,7 +33,7 @@ internal class RemoteDebugPlugin : IAddressResolver2, IValueConverter2, IDebugPr
 			DeploymentHost = a.AlternateRemoteHost,
 			BuildPath = a.StackUsageDatabasePath,
 			DeploymentPath = a.TargetOutputPath,
-			DeploymentCondition = (a.Settings.SubsystemSettings as RemoteDebugSubsystemSettings)?.DeploymentMode,
+			DeploymentCondition = (a.ProjectConfiguration.Debug as RemoteDebugSubsystemSettings)?.DeploymentMode,
 			MachineToRunGDBServer = a.EffectiveHostSettings,
 			ShortProjectName = a.ProjectName,
 			ContainsDebugSymbols = true
@@ -42,7 +42,7 @@ internal class RemoteDebugPlugin : IAddressResolver2, IValueConverter2, IDebugPr
 		// Each check returns null so the caller skips that dependency and goes on with the rest.
 		if (result.BuildPath.IsNullOrEmpty())
 		{
-			Logger.Instance.WriteLine($"Main project output undefined for {Path.GetFileNameWithoutExtension(a.ProjectFile.SavedFileName)}. Skipping...");
+			Logger.Instance.WriteLine($"Main project output undefined for {Path.GetFileNameWithoutExtension(a.ProjectSettings2.SavedFileName)}. Skipping...");
 			return null;
 		}
 

@@ -81,13 +81,13 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
         if (_MountedDirectory != null)
         {
             if (DebugOutputFlags.IsVerbose)
-                Services.LogOutput("The project is using a mounted directory. Skipping file transfer...", OutputLineType.Info);
+                Services.WriteLine("The project is using a mounted directory. Skipping file transfer...", OutputLineType.Info);
 
             if (_TestFramework?.Registration != null && _InstanceSourceDir != null)
             {
                 string target = Services.CommandTransformer.NormalizeDir(_MountedDirectory.LocalDirectory);
                 if (DebugOutputFlags.IsVerbose)
-                    Services.LogOutput("Synchronizing " + _InstanceSourceDir + " => " + target + "...", OutputLineType.Info);
+                    Services.WriteLine("Synchronizing " + _InstanceSourceDir + " => " + target + "...", OutputLineType.Info);
 
                 // Copies only the test framework tree; project sources are already visible through
                 // the mount.
@@ -98,7 +98,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
                     // local framework files always win.
                     if (!File.Exists(dst) || File.GetLastWriteTime(dst) != File.GetLastWriteTime(src))  //Copy only if the destination file does not exist or has a different timestamp
                     {
-                        Services.LogOutput("\tCopying " + src + " => " + dst + "...", OutputLineType.Info);
+                        Services.WriteLine("\tCopying " + src + " => " + dst + "...", OutputLineType.Info);
                         Directory.CreateDirectory(Path.GetDirectoryName(dst));
                         File.Copy(src, dst, true);
                     }
@@ -117,11 +117,11 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
                 if (_TestFramework?.Registration != null)
                 {
                     if (DebugOutputFlags.IsVerbose)
-                        Services.LogOutput("Transferring test framework sources...", OutputLineType.Info);
+                        Services.WriteLine("Transferring test framework sources...", OutputLineType.Info);
 
                     // Checked before the upload because the subdirectory forms the remote target
                     // path.
-                    if (string.IsNullOrEmpty(Services.Settings?.TestFrameworkSubdirectory))
+                    if (string.IsNullOrEmpty(Services.CommonSettings?.TestFrameworkSubdirectory))
                         throw new Exception("Test framework subdirectory not set. Please recheck your test framework settings");
 
                     syncTestFramework = SynchronizeTestFrameworkDirectory(isFinalAttempt, _TransferAction.RemoteDirectory, _TransferAction.RemoteHost, _TransferAction.TransferNewFilesOnly);
@@ -134,12 +134,12 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
             {
                 if (_IgnoreErrors)
                 {
-                    Services.LogOutput("Source file transfer failed. Your build results may end up unexpected.", OutputLineType.Warning);
+                    Services.WriteLine("Source file transfer failed. Your build results may end up unexpected.", OutputLineType.Warning);
                     return true;
                 }
                 else
                 {
-                    Services.LogOutput("Source file transfer failed. If you want to build your project nonetheless, edit project properties to ignore transfer errors.", OutputLineType.Error);
+                    Services.WriteLine("Source file transfer failed. If you want to build your project nonetheless, edit project properties to ignore transfer errors.", OutputLineType.Error);
                     return false;
                 }
             }
@@ -165,9 +165,9 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
                     if(l?.IsRecentlySynced() != true)
                     {
                         var result = Services.DefaultHostContext.SynchronizeFilesFromRequestSet(reqs, Services.GetProgressReporter(), Services.AccessLock, ITransferOptionsSource.TransferMode.Default, null);
-                        Services.LogOutput($"Synchronized {reqs.Length} additional directories: " + result.Item.ToString(), OutputLineType.Raw);
+                        Services.WriteLine($"Synchronized {reqs.Length} additional directories: " + result.Item.ToString(), OutputLineType.Raw);
                         foreach (var r in reqs)
-                            Services.LogOutput("  " + r.Target + " " + DirectionToString(r.Source) + " " + r.Destination, OutputLineType.Raw);
+                            Services.WriteLine("  " + r.Target + " " + DirectionToString(r.Source) + " " + r.Destination, OutputLineType.Raw);
                     }
                 }
             }
@@ -186,7 +186,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
             FileMasks = new List<string> { "*" },
             IncludeSubdirectories = true,
             LocalDirectory = _TestFramework.SourceDirectory,
-            RemoteDirectory = remoteBaseDir + "/" + Services.Settings.TestFrameworkSubdirectory,
+            RemoteDirectory = remoteBaseDir + "/" + Services.CommonSettings.TestFrameworkSubdirectory,
             RemoteHost = host,
             TransferNewFilesOnly = newFilesOnly
         };
@@ -246,7 +246,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
         }
         catch (Exception ex)
         {
-            Services.LogOutput(ex.Message, OutputLineType.Error);
+            Services.WriteLine(ex.Message, OutputLineType.Error);
         }
 
         if (_AggressiveFileCheck && _MountedDirectory == null && _TransferAction != null)
@@ -256,15 +256,15 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
             // are refused.
             if (remotePath != null && remotePath.Length > 0 && remotePath.StartsWith("/") && remotePath.IndexOf('/', 1) > 1)
             {
-                Services.LogOutput("Removing " + remotePath + "...", OutputLineType.Raw);
+                Services.WriteLine("Removing " + remotePath + "...", OutputLineType.Raw);
 
                 Services.DefaultHostContext.ExecuteSimpleCommand("rm", "-rf " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None);
                 // If the path still exists after rm, deletion failed, usually from permissions.
                 if(Services.DefaultHostContext.ExecuteSimpleCommand("test", "-e " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None))
-                    Services.LogOutput(remotePath + "Could not be deleted. Please check the access rights.", OutputLineType.Warning);
+                    Services.WriteLine(remotePath + "Could not be deleted. Please check the access rights.", OutputLineType.Warning);
             }
             else
-                Services.LogOutput("Refusing to remove " + remotePath + ". Relative paths, root directory and directories inside root cannot be removed due to safety.", OutputLineType.Warning);
+                Services.WriteLine("Refusing to remove " + remotePath + ". Relative paths, root directory and directories inside root cannot be removed due to safety.", OutputLineType.Warning);
         }
     }
 
@@ -295,21 +295,21 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
 
         if (_InstanceSourceDir != null && path.Replace('\\', '/').StartsWith(_InstanceSourceDir, StringComparison.InvariantCultureIgnoreCase))
         {
-            if (Services.Settings?.TestFrameworkSubdirectory == null)
+            if (Services.CommonSettings?.TestFrameworkSubdirectory == null)
                 throw new Exception("Test framework subdirectory not set. Please recheck your test framework settings");
 
             // Substring skips the prefix plus the separator after it, so the prefix must be
             // followed by a slash.
-            path = Path.Combine(sourceDir, Services.Settings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstanceSourceDir.Length + 1));
+            path = Path.Combine(sourceDir, Services.CommonSettings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstanceSourceDir.Length + 1));
             return;
         }
 
         if (_InstancePlaceholderForLocal != null && path.Replace('\\', '/').StartsWith(_InstancePlaceholderForLocal, StringComparison.InvariantCultureIgnoreCase))
         {
-            if (Services.Settings?.TestFrameworkSubdirectory == null)
+            if (Services.CommonSettings?.TestFrameworkSubdirectory == null)
                 throw new Exception("Test framework subdirectory not set. Please recheck your test framework settings");
 
-            path = Path.Combine(sourceDir, Services.Settings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstancePlaceholderForLocal.Length + 1));
+            path = Path.Combine(sourceDir, Services.CommonSettings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstancePlaceholderForLocal.Length + 1));
         }
     }
 

@@ -48,6 +48,42 @@ public abstract class VariableManager
 
     public void SetReplacementVariable(string name, string value) => SetValue(name, value);
 
+    public string Expand(string input) => Transform(input);
+
+    public string h_2(string input) => Transform(input);
+
+    /// <summary>The path with the Visual Studio style macros ($(Name)) it holds expanded.</summary>
+    public string ResolveVCMacros(string path) => Transform(path);
+
+    /// <summary>The text with its variables expanded; excludedVariables are left as they are.</summary>
+    public string ResolveVisualGDBMacros(string text, string[] excludedVariables)
+    {
+        if (text == null || excludedVariables == null || excludedVariables.Length == 0)
+            return Transform(text);
+        // The references to excluded variables are hidden behind placeholders while the rest is
+        // expanded, then put back.
+        var kept = new List<KeyValuePair<string, string>>();
+        for (int i = 0; i < excludedVariables.Length; i++)
+        {
+            string reference = "$(" + excludedVariables[i] + ")", placeholder = "\u0001" + i + "\u0001";
+            text = text.Replace(reference, placeholder);
+            kept.Add(new KeyValuePair<string, string>(placeholder, reference));
+        }
+        text = Transform(text);
+        foreach (var kv in kept)
+            text = text?.Replace(kv.Key, kv.Value);
+        return text;
+    }
+
+    /// <summary>The path written with the variables whose values it starts with.</summary>
+    public string RelativizeToVisualGDBMacros(string path) => ToMacroPath(path);
+
+    /// <summary>A copy of obj with the variables of its string fields expanded (see ExpandVariables).</summary>
+    public T t<T>(T obj, bool recursive) => ExpandVariables(obj, recursive);
+
+    /// <summary>A copy of the host settings with variables in the host and user names expanded.</summary>
+    public ZalmeZa.Commands.RemoteHostSettings p(ZalmeZa.Commands.RemoteHostSettings host) => ExpandVariables(host);
+
     /// <summary>
     /// Returns a copy of obj whose public string fields and properties have their variables
     /// expanded; with recursive set, nested objects (other than strings) are copied and expanded

@@ -19,7 +19,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             // With a debugger setup, the IDE-level info comes from the current settings instead of
             // being read from the project item.
             if (debuggerSetup != null)
-                return ((ProjectInfo2)currentSettings)?.p as IDELevelProjectInfoForPropertyEditing;
+                return ((ProjectInfo2)currentSettings)?.BuildInfo as IDELevelProjectInfoForPropertyEditing;
 
             return ProjectInfoFactory.CreatePropertyEditingInfo(project.Item, false);
         }

@@ -60,7 +60,7 @@ internal class LinuxKernelModuleBuildSubsystem : IRequestHandler, IValueConverte
     {
         // Only settings of this exact type are accepted; any other build settings object fails
         // here instead of later during the build.
-        LinuxKernelModuleBuildSubsystemSettings bs = projectSettings.ProjectSettings.Build as LinuxKernelModuleBuildSubsystemSettings;
+        LinuxKernelModuleBuildSubsystemSettings bs = projectSettings.ProjectConfiguration.Build as LinuxKernelModuleBuildSubsystemSettings;
         if(bs == null)
             throw new Exception("Invalid VisualKernel settings - expected " + typeof(LinuxKernelModuleBuildSubsystemSettings).Name);            
         return new LinuxKernelModuleBuilder(projectSettings, bs, advProjectSubsystem);
@@ -116,7 +116,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
         senseFileContents = null;
         try
         {
-            using (KernelReleaseStore kernelSources = new KernelReleaseStore(context.ResolveHost(m_AdvSubsystem.BuildHost, false)))
+            using (KernelReleaseStore kernelSources = new KernelReleaseStore(context.GetRemoteHost(m_AdvSubsystem.BuildHost, false)))
             {
                 KernelRelease vks = kernelSources.GetFullSettings(m_Settings.KernelVersion, false);
                 // Returns null when the kernel release is unknown or IntelliSense is not set to
@@ -192,7 +192,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
         IRemoteSession advProjectSubsystem)
     {
         m_IDEProject = projectSettings;
-        m_ProjectPathString = Path.GetDirectoryName(projectSettings.ProjectSettings.SavedFileName);
+        m_ProjectPathString = Path.GetDirectoryName(projectSettings.ProjectSettings2.SavedFileName);
         m_Settings = settings;
         // The builder depends on the kernel project subsystem for hosts and paths, so any other
         // session type is rejected at construction.
@@ -457,7 +457,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
         get { return m_AdvSubsystem.ProjectName; }
     }
 
-    public string ModuleNameFilePath { get { return Path.Combine(m_IDEProject.LocalDirectory, ModuleNameFileName); } }
+    public string ModuleNameFilePath { get { return Path.Combine(m_IDEProject.ProjectFolder, ModuleNameFileName); } }
     public bool IsReadOnly { get { return true; } }
 
     public string CustomKernelProjectPath { get { return m_Settings.CustomKernelProjectReference; } }
@@ -467,7 +467,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
         if (!File.Exists(ModuleNameFilePath))
             throw new Exception("Missing " + ModuleNameFilePath + ". Please rebuild your project.");
         // The file holds a name relative to the local directory, as written by DownloadFile.
-        string sourceFile = Path.Combine(m_IDEProject.LocalDirectory, File.ReadAllText(ModuleNameFilePath));
+        string sourceFile = Path.Combine(m_IDEProject.ProjectFolder, File.ReadAllText(ModuleNameFilePath));
         if (!File.Exists(sourceFile))
             throw new Exception("Missing " + sourceFile + ". Please rebuild your project.");
         return sourceFile;
@@ -486,7 +486,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
         // A missing kernel build directory only gives a warning; make still runs and reports its
         // own error.
         if (!buildContext.DefaultHostContext.Succeeds("test", string.Format("-d \"{0}\"", kernelFilesDir), null, null, null, -1, CommandFlags.None))
-            ((ProjectInfo2)buildContext).PrintOutput("Kernel module build directory (" + kernelFilesDir + ") for the selected kernel release does not exist!", OutputLineType.Warning);
+            ((ProjectInfo2)buildContext).WriteLine("Kernel module build directory (" + kernelFilesDir + ") for the selected kernel release does not exist!", OutputLineType.Warning);
         string env = BuildCrossCompileArguments(m_Settings.CrossCompilationSettings, ref ret.Environment);
         ret.AppendArguments(string.Format("-C \"{0}\" M=\"$(BuildDir)\"{1} {2}", kernelFilesDir, env, context.IsCleanOperation ? "clean" : "modules"));
         // An explicit true or false for this build overrides the saved VerboseBuild; a null value

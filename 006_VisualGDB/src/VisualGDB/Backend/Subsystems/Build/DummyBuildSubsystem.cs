@@ -25,7 +25,7 @@ class DummyBuildSubsystemDescriptor : IRequestHandler, IValueConverter2
 
     public IBuildStepHost Resolve(ProjectInfo2 context, IRemoteSession session)
     {
-        DummyBuildSubsystemSettings settings = context.ProjectSettings.Base as DummyBuildSubsystemSettings;
+        DummyBuildSubsystemSettings settings = context.ProjectConfiguration.Build as DummyBuildSubsystemSettings;
         if (settings == null)
             throw new Exception("Invalid VisualKernel settings - expected " + typeof(DummyBuildSubsystemSettings).Name);
 

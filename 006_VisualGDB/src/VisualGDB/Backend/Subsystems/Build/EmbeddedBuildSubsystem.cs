@@ -38,7 +38,7 @@ class EmbeddedBuildSubsystemDescriptor : IRequestHandler, IValueConverter2
 	public IBuildStepHost Resolve(ProjectInfo2 context, IRemoteSession session)
 	{
 		#pragma warning disable 618
-		EmbeddedBuildSubsystemSettings settings = context.ProjectSettings.Base as EmbeddedBuildSubsystemSettings;
+		EmbeddedBuildSubsystemSettings settings = context.ProjectConfiguration.Build as EmbeddedBuildSubsystemSettings;
 		#pragma warning restore 618
 		if (settings == null)
 			throw new Exception("Invalid VisualKernel settings - expected " + typeof (EmbeddedBuildSubsystemSettings).Name);
@@ -159,7 +159,7 @@ class EmbeddedBuildSubsystem : MakeBuildInstance, IToolchainMapper, IBuildStepHo
 	public static string ResolveLinkerScript(EmbeddedProfile profile, ProjectContext4 context, BSPEngine.LoadedBSP.ConfiguredMCU mcu, Dictionary<string, string> exports)
 	{
 		if (!string.IsNullOrEmpty(profile?.EditableLinkerScriptFile))
-			return Path.Combine(context.ProjectPath, profile.EditableLinkerScriptFile);
+			return Path.Combine(context.ProjectFolder, profile.EditableLinkerScriptFile);
 
 		var flags = mcu.ExpandToolFlags(exports, null);
 		if (!string.IsNullOrEmpty(flags.LinkerScript))
@@ -350,7 +350,7 @@ class EmbeddedBuildInstance : MakeCommandRunner
 		// The report from the previous build is read before being overwritten, so the differences
 		// compare against the last build. Load and save errors are ignored; they only cost the
 		// diff.
-		string reportPath = Path.Combine(ccf.ToolDataOutputDirectory, "MemoryUtilizationReport.xml");
+		string reportPath = Path.Combine(ccf.BuildDirectory, "MemoryUtilizationReport.xml");
 		MemoryUtilizationReport previous = null;
 		if (File.Exists(reportPath))
 		{

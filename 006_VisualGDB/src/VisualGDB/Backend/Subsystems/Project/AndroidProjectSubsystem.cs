@@ -148,7 +148,7 @@ class LinuxProjectSubsystemFactory : IBackendFactory, IValueConverter2, IProject
 	public IRemoteSession CreateSession(ProjectInfo2 project, DeploymentStage stage)
 	{
 		// Fails when the configured subsystem settings are of another type.
-		var settings = project.Configuration.ProjectSubsystem as LinuxProjectSubsystemSettings;
+		var settings = project.ProjectConfiguration.Project as LinuxProjectSubsystemSettings;
 		if (settings == null)
 			throw new Exception("Invalid VisualGDB settings - expected " + typeof(LinuxProjectSubsystemSettings).Name);
 		return new LinuxProjectSubsystem(project, settings);
@@ -294,10 +294,10 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 	{
 		// The test framework mapping is added only for transfer-based builds without a mount. It
 		// is inserted first so that it comes before the broader main source mapping.
-		if (testFramework != null && testFramework.Configuration.ID != null && _project.CurrentBSP?.TestFrameworkSubdirectory != null && _settings.MainSourceTransferCommand != null && _settings.MountInfo == null)
+		if (testFramework != null && testFramework.Configuration.ID != null && _project.CommonSettings?.TestFrameworkSubdirectory != null && _settings.MainSourceTransferCommand != null && _settings.MountInfo == null)
 			mapping.Directories.Insert(0, new VisualGDBProjectHelpers.SourceDirMappingEntry()
 			{
-				RemoteDir = _settings.MainSourceTransferCommand.RemoteDirectory + "/" + _project.CurrentBSP.TestFrameworkSubdirectory,
+				RemoteDir = _settings.MainSourceTransferCommand.RemoteDirectory + "/" + _project.CommonSettings.TestFrameworkSubdirectory,
 				LocalDir = HostHelpers.TestFrameworksRoot + "/" + testFramework.Configuration.ID,
 				Source = VisualGDBProjectHelpers.SourceDirMappingEntry.MappingSource.TransferCommand
 			});
@@ -370,7 +370,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 		
 		// A null handler keeps the path mapper from writing to the log when warnings are
 		// suppressed.
-		OutputLineHandler2 logHandler = new OutputLineHandler2(project.Log);
+		OutputLineHandler2 logHandler = new OutputLineHandler2(project.WriteLine);
 		if (dir.SuppressPathChangeWarnings)
 			logHandler = null;
 
@@ -379,16 +379,16 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 			// Starts from the stored value so that a failed translation leaves the saved settings
 			// as they are.
 			var updated = dir.LocalDirectory;
-			if (!project.HostConnectionFactory.PathMapper.TranslateRemoteToLocal(targetHost, dir.RemoteDirectory, ref updated, makeCaseInsensitiveComparisons, logHandler))
+			if (!project.connectionFactory.PathMapper.TranslateRemoteToLocal(targetHost, dir.RemoteDirectory, ref updated, makeCaseInsensitiveComparisons, logHandler))
 			{
 				if (!dir.SuppressPathChangeWarnings)
-					project.Log($"Cannot find a network drive corresponding to {dir.RemoteDirectory} on {targetHost.HostName}. Open VisualKernel Project Properties to fix it.", OutputLineType.Warning);
+					project.WriteLine($"Cannot find a network drive corresponding to {dir.RemoteDirectory} on {targetHost.HostName}. Open VisualKernel Project Properties to fix it.", OutputLineType.Warning);
 				//Don't change the default settings unless we're sure that auto-detection is avaialble.
 			}
 			else if (StringComparer.InvariantCultureIgnoreCase.Compare(updated, dir.LocalDirectory) != 0)
 			{
 				if(!dir.SuppressPathChangeWarnings)
-					project.Log($"The mounted path for {dir.RemoteDirectory} on {targetHost.HostName} has changed from {dir.LocalDirectory} to {updated}. Open VisualKernel Project Properties to verify the settings.", OutputLineType.Warning);
+					project.WriteLine($"The mounted path for {dir.RemoteDirectory} on {targetHost.HostName} has changed from {dir.LocalDirectory} to {updated}. Open VisualKernel Project Properties to verify the settings.", OutputLineType.Warning);
 				dir.LocalDirectory = updated;
 				settingsWereUpdated = true;
 			}
@@ -399,17 +399,17 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 			// An empty local directory falls back to the folder that holds the saved settings
 			// file.
 			if (string.IsNullOrEmpty(localDir))
-				localDir = Path.GetDirectoryName(project.MainSettings.SavedFileName);
-			if (!project.HostConnectionFactory.PathMapper.TranslateLocalToRemote(targetHost, localDir, ref updated, makeCaseInsensitiveComparisons, logHandler))
+				localDir = Path.GetDirectoryName(project.ProjectSettings2.SavedFileName);
+			if (!project.connectionFactory.PathMapper.TranslateLocalToRemote(targetHost, localDir, ref updated, makeCaseInsensitiveComparisons, logHandler))
 			{
 				if (!dir.SuppressPathChangeWarnings)
-					project.Log($"Cannot find mount point on {targetHost.HostName} corresponding to {dir.RemoteDirectory}. Open VisualKernel Project Properties to fix it.", OutputLineType.Warning);
+					project.WriteLine($"Cannot find mount point on {targetHost.HostName} corresponding to {dir.RemoteDirectory}. Open VisualKernel Project Properties to fix it.", OutputLineType.Warning);
 				//Don't change the default settings unless we're sure that auto-detection is avaialble.
 			}
 			else if (string.Compare(updated, dir.RemoteDirectory, true) != 0)
 			{
 				if (!dir.SuppressPathChangeWarnings)
-					project.Log($"The mounted path on {targetHost.HostName} for {localDir} has changed from {dir.RemoteDirectory} to {updated}. Open VisualKernel Project Properties to verify the settings.", OutputLineType.Warning);
+					project.WriteLine($"The mounted path on {targetHost.HostName} for {localDir} has changed from {dir.RemoteDirectory} to {updated}. Open VisualKernel Project Properties to verify the settings.", OutputLineType.Warning);
 				dir.RemoteDirectory = updated;
 				settingsWereUpdated = true;
 			}

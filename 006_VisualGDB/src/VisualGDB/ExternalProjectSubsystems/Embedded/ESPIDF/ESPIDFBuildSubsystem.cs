@@ -156,8 +156,8 @@ class ESPIDFProjectSubsystem : ToolchainProjectBase
 		_SourceDir = project.SolutionSubdirectoryForLegacyCode;
 		_IDFSubsystem = session as EspIdfProjectSubsystem ?? throw new Exception("Not an ESP-IDF project subsystem: " + session?.ToString());
 
-		if (!(project.Configuration.SubsystemSettings is ESPIDFBuildSubsystemSettings legacy))
-			throw new Exception("Unexpected settings object: " + project.Configuration.SubsystemSettings);
+		if (!(project.ProjectConfiguration.Build is ESPIDFBuildSubsystemSettings legacy))
+			throw new Exception("Unexpected settings object: " + project.ProjectConfiguration.Build);
 		SubsystemSettings = legacy;
 	}
 
@@ -202,7 +202,7 @@ class ESPIDFProjectSubsystem : ToolchainProjectBase
 
 	public ESPIDFEnvironment GetEnvironment2(ProjectContext4 context)
 	{
-		var extension = context.Configuration.SubsystemSettings?.Extension as ESPIDFBuildSubsystemSettingsExtension ?? throw new Exception("Missing ESP-IDF build settings extension");
+		var extension = context.ProjectConfiguration.Extensions.BuildExtension as ESPIDFBuildSubsystemSettingsExtension ?? throw new Exception("Missing ESP-IDF build settings extension");
 		return _IDFSubsystem.CreateBuildInfo(context, SubsystemSettings.IDFCheckout, extension.SDKConfigFile, extension.OutputSubdirectory, extension.EnableVerboseBuild, extension.ExtraMakeArguments);
 	}
 
@@ -280,7 +280,7 @@ class ESPIDFBuildOperation : ProjectTaskBase
 		if (!_Operation.ExecuteCommand(cmd, BuildCommandKind.Build, CommandFlags.None, true))
 			return false;
 
-		var output = _Operation.ProjectInfoForBuilding?.TargetPath;
+		var output = _Operation.BuildInfo?.TargetPath;
 		if (!string.IsNullOrEmpty(output))
 			EmbeddedBuildInstance.ReportMemoryUtilization(_Operation, output, null);
 

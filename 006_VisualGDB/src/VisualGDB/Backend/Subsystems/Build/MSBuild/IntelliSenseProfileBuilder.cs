@@ -47,7 +47,7 @@ class IntelliSenseProfileBuilder
 		}
 		BuildHelpers.CacheEntry cacheEntry = BuildHelpers.Open(context.b, true);
 
-		VisualGDBProjectSettings2 projectSettings = ((ProjectInfo2)context).f1;
+		VisualGDBProjectSettings2 projectSettings = ((ProjectInfo2)context).ProjectSettings2;
 		GalleRio.CppEngine.JalsaVioProfile profile = new GalleRio.CppEngine.JalsaVioProfile()
 		{
 			ProjectPath = configuration.Item.b1,

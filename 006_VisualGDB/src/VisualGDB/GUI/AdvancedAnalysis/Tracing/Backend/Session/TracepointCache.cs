@@ -269,14 +269,14 @@ public class TracepointCache
 		HostHelpers.AppServices.ProjectRegistry?.h();
 		// The project's cache folder is preferred, then the fallback; the report folder is
 		// resolved separately and gets a TraceReports subfolder.
-		String cacheDirectory = ((ProjectInfo2) context).c ?? fallbackDirectory ?? throw new Exception("Failed to determine cache directory");
-		return new TracepointCache(Path.Combine(context.s ?? fallbackDirectory ?? throw new Exception("Failed to determine report directory"), "TraceReports"), cacheDirectory);
+		String cacheDirectory = ((ProjectInfo2) context).BuildDirectory ?? fallbackDirectory ?? throw new Exception("Failed to determine cache directory");
+		return new TracepointCache(Path.Combine(context.ProjectFolder ?? fallbackDirectory ?? throw new Exception("Failed to determine report directory"), "TraceReports"), cacheDirectory);
 	}
 	internal static TracepointCache CreateFromSettings(VisualGDB.VisualGDBProjectSettings2 settings, IDELevelProjectInfoForBuilding projectInfo, string fallbackDirectory)
 	{
 
 		HostHelpers.AppServices.ProjectRegistry?.h();
-		String cacheDirectory = ProjectInfo2.i(settings, projectInfo, true) ?? fallbackDirectory ?? throw new Exception("Failed to determine cache directory");
+		String cacheDirectory = ProjectInfo2.GetBuildDirectory(settings, projectInfo, true) ?? fallbackDirectory ?? throw new Exception("Failed to determine cache directory");
 		return new TracepointCache(Path.Combine(PathUtils.GetDirectoryName(settings.SavedFileName) ?? fallbackDirectory ?? throw new Exception("Failed to determine report directory"), "TraceReports"),
 			cacheDirectory);
 	}
