@@ -147,7 +147,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 					itemContext = new DebugContext(baseFolder, ItemSortOrder.NewFile);
 					// Only local projects get a copier here; with a remote file system the file is
 					// created directly on the remote side, so no copy is needed.
-					fileCopier = project.CreateFileCopier(PathTransform.ToRemote, new string[] { newFile.DisplayPath });
+					fileCopier = project.CreatePathScope(PathTransform.ToRemote, new string[] { newFile.DisplayPath });
 				}
 				else
 					itemContext = new DebugContext(baseFolder, ItemSortOrder.NewFile);
@@ -178,7 +178,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 				// Existing files that are already inside the project need no transfer; only the
 				// ones reported in filesToCopy are copied.
 				if (filesToCopy != null && filesToCopy.Length != 0)
-					fileCopier = project.CreateFileCopier(PathTransform.ToRemote, filesToCopy);
+					fileCopier = project.CreatePathScope(PathTransform.ToRemote, filesToCopy);
 
 				using (fileCopier)
 				using (BuildSession session = new BuildSession())
@@ -213,7 +213,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 			// The import dialog may return no files; then no copier is made and AddSourceFiles
 			// receives an empty or null item list.
 			if (files != null && files.Length != 0)
-				fileCopier = project.CreateFileCopier(PathTransform.ToRemote, files);
+				fileCopier = project.CreatePathScope(PathTransform.ToRemote, files);
 
 			using (fileCopier)
 			using (BuildSession session = new BuildSession())
@@ -286,7 +286,7 @@ abstract class SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType> : S
 		else
 			ItemPath = project.GetFullPath(item.FullPath);
 
-		Source = LogSeverity.Normal;
+		Source = ItemCategory.Normal;
 		// Called to fill projectItem and the icon; if the path does not match, projectItem stays
 		// null.
 		MatchesSource(item);
@@ -356,7 +356,7 @@ abstract class SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType> : S
 
 		if (permanent)
 		{
-			FilePath osPath = Project.GetFullPath(projectItem.FullPath);
+			FilePath osPath = Project.GetFilePath(projectItem.FullPath);
 			// Local paths, or projects without a remote file system, are deleted through
 			// System.IO; everything else goes through the remote host.
 			if (osPath.Kind == PathKind.Local || Project.RemoteFileSystem == null)
@@ -385,7 +385,7 @@ abstract class SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType> : S
 		if (renameData.Source.Kind == PathKind.Local || Project.RemoteFileSystem == null)
 			File.Move(renameData.Source.DisplayPath, renameData.Target.DisplayPath);
 		else
-			Project.RemoteFileSystem.MoveFile(renameData.Source.DisplayPath, renameData.Target.DisplayPath);
+			Project.RemoteFileSystem.WriteText(renameData.Source.DisplayPath, renameData.Target.DisplayPath);
 
 		// The scope is disposed only after a successful move; if File.Move throws, the scope is
 		// not disposed.
@@ -393,7 +393,7 @@ abstract class SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType> : S
 
 		// Recomputed from projectItem after the scope is disposed, so the node follows the new
 		// name.
-		ItemPath = Project.GetFullPath(projectItem.FullPath);
+		ItemPath = Project.GetFilePath(projectItem.FullPath);
 	}
 
 	public virtual void OnRenamed(string name)

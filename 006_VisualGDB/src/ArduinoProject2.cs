@@ -35,7 +35,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	private ProjectTreeRoot headerDiscovery;
 	private ConfigurationStore configurations;
 
-	protected override string ProgressText
+	protected override string DefaultStatusText
 	{
 		get
 		{
@@ -81,7 +81,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			project.ProjectSettings2.Configurations.Add(cfg);
 			AddItem(new ConfigurationItem(cfg, true), createdPlatforms);
 			AddItem(new ConfigurationItem(cfg, false), createdPlatforms);
-			project.w3();
+			project.RequestConfigurationFileUpdate();
 		}
 
 		void AddItem(ConfigurationItem cfg, List<ConfigurationId> createdPlatforms)
@@ -118,7 +118,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				{
 					configurationItems.Remove(cfg);
 					project.ProjectSettings2.Configurations.Remove(cfg.Configuration);
-					project.w3();
+					project.RequestConfigurationFileUpdate();
 					Progress?.Invoke(this, new ItemEventArgs { Message = cfg.Key, Item = ItemEventArgs.Change.Removed });
 					removedPlatforms.Add(cfg.ConfigurationId);
 				}
@@ -290,7 +290,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		get
 		{
-			return Path.Combine(SketchDirectory.DisplayPath, SketchSettings.MainSketchFile ?? SketchSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
+			return Path.Combine(ProjectLocation.DisplayPath, SketchSettings.MainSketchFile ?? SketchSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
 		}
 	}
 
@@ -322,7 +322,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				return new DomainSpecificLanguageExtension.Arduino
 				{
-					MainSketchPath = SketchSettings.MainSketchFile == null ? null : Path.Combine(Path.Combine(Path.GetDirectoryName(p4), SketchSettings.SketchSubdirectory), SketchSettings.MainSketchFile),
+					MainSketchPath = SketchSettings.MainSketchFile == null ? null : Path.Combine(Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), SketchSettings.MainSketchFile),
 					PrototypeMacroName = z,
 					HeaderProvider = new SuggestedHeaderProvider(this),
 				};
@@ -333,14 +333,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			}
 		}
 	}
-	public override FilePath SketchDirectory
+	public override FilePath ProjectLocation
 	{
 		get
 		{
-			return new FilePath(Path.Combine(Path.GetDirectoryName(p4), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(p4), SketchSettings.SketchSubdirectory), false);
+			return new FilePath(Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), false);
 		}
 	}
-	public override AdvancedProjectModeSettingsBase ModeSettings
+	public override AdvancedProjectModeSettingsBase ProjectModeSettings
 	{
 		get
 		{
@@ -814,7 +814,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 
 		configurations = new ConfigurationStore(this);
-		t1_2 = configurations;
+		Configurations = configurations;
 		Handler = new ArduinoProject(this);
 		try
 		{
@@ -862,7 +862,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			if (wasRebuilt.HasValue)
 				r = wasRebuilt.Value ? DialogResult.Yes : DialogResult.No;
 			else
-				r = MessageDialogs.AskYesNoCancel(Path.GetFileNameWithoutExtension(p4) + " has changed since last build. Do you want to build it before programming?");
+				r = MessageDialogs.AskYesNoCancel(Path.GetFileNameWithoutExtension(ProjectFilePath) + " has changed since last build. Do you want to build it before programming?");
 			switch (r)
 			{
 				case DialogResult.No:
@@ -1071,19 +1071,19 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	public string[] GetLibraryDirectories()
 	{
 		var settings = ArduinoSettingsProvider.GetGlobalSettings();
-		using (var context = CreateDescriptor())
+		using (var context = CreateProjectInfo())
 		{
 			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.h_2);
-			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)b5.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
+			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)ProjectSettings2.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
 		}
 	}
 
 	public void AddLibraryDirectory(string dir)
 	{
-		var rp = PathUtils.GetRelativePath(PathUtils.GetDirectoryName(p4), dir, false);
-		var bld = (ArduinoBuildSubsystemSettings)b5.Build;
+		var rp = PathUtils.GetRelativePath(PathUtils.GetDirectoryName(ProjectFilePath), dir, false);
+		var bld = (ArduinoBuildSubsystemSettings)ProjectSettings2.Build;
 		bld.AdditionalLibraryDirectories = bld.AdditionalLibraryDirectories.EnsureNotNull().AppendSlow(rp).ToArray();
-		w3();
+		RequestConfigurationFileUpdate();
 	}
 
 	public void SetMainSketch(string path)
@@ -1096,13 +1096,13 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		RefreshProject(false);
 	}
 
-	public override string GetTargetPath(BuildTargetNode target, string relativePath, bool flag)
+	public override string GetTargetName(BuildTargetNode target, string relativePath, bool flag)
 	{
 		string baseDir;
 		if (target is ProjectItemInfo)
-			baseDir = SketchDirectory.Path;
+			baseDir = ProjectLocation.Path;
 		else if (target is LibraryItem library)
-			baseDir = library.a?.a?.SourceDirectory ?? SketchDirectory.Path;
+			baseDir = library.a?.a?.SourceDirectory ?? ProjectLocation.Path;
 		else
 			throw new NotSupportedException("Unexpected Arduino target type: " + target?.GetType()?.FullName);
 
@@ -1134,18 +1134,18 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		return base.IsUpToDate(flag, configuration);
 	}
 
-	protected override ConfigurationProcess CreateBuildTask(IFileSource configuration, ICommandOutput output, ConfiguredProject.ConfigureOptions options)
+	protected override ConfigurationProcess StartConfigureProcess(IFileSource configuration, ICommandOutput output, ConfiguredProject.ConfigureOptions options)
 	{
 		return new CodeModelLoader(this, output);
 	}
 
-	protected override BuildTargetNode CreateTargetFromGroup(TargetGroup[] groups)
+	protected override BuildTargetNode BuildProjectConfig(TargetGroup[] groups)
 	{
 		var group = (groups?.FirstOrDefault()) as SourcesInfo ?? throw new Exception("Invalid or missing Arduino target group");
 		return new ProjectItemInfo(group, group.RootNode ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings2.SavedFileName);
 	}
 
-	protected override bool MatchesSketchFile(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file)
+	protected override bool IsRelevantChange(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file)
 	{
 		if (file == null)
 			return false;
@@ -1187,7 +1187,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		return platform.GetSpiffsInfo(ActiveContext, properties);
 	}
 
-	protected override ITopSourceBarModel CreateTopBarModel(TargetGroup[] a)
+	protected override ITopSourceBarModel CreateSourceBarModel(TargetGroup[] a)
 	{
 		var prop = (a?.FirstOrDefault()) as SourcesInfo;
 		if (prop != null)
@@ -1196,7 +1196,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				try
 				{
-					var savedFile = Path.ChangeExtension(p4, b);
+					var savedFile = Path.ChangeExtension(ProjectFilePath, b);
 					var lines = XmlTools.SaveObjectToString(prop.Dependencies, new Type[0]).Split('\n').ToList();
 					// The XML declaration is removed so that the explanatory comment becomes the
 					// first line of the file.
@@ -1215,14 +1215,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			if (prop.h)
 				return new FixBuildSettingsBarModel(this);
 		}
-		return base.CreateTopBarModel(a);
+		return base.CreateSourceBarModel(a);
 	}
 
-	protected override ProjectItemNode2 CreateProjectItemModel(BuildTargetNode target)
+	protected override ProjectItemNode2 CreateModelNode(BuildTargetNode target)
 	{
 		if (target is ProjectItemInfo info)
 			return new SourcesFolderNode(this, info);
-		return base.CreateProjectItemModel(target);
+		return base.CreateModelNode(target);
 	}
 
 	public override string SourceFileFilter
@@ -1237,7 +1237,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		try
 		{
-			var fullSketchPath = Path.Combine(SketchDirectory.DisplayPath, sketchFile);
+			var fullSketchPath = Path.Combine(ProjectLocation.DisplayPath, sketchFile);
 			// Both paths are made absolute, then compared case-sensitively. Any path error counts
 			// as no match.
 			return StringComparer.InvariantCulture.Compare(Path.GetFullPath(path), Path.GetFullPath(fullSketchPath)) == 0;
@@ -1248,7 +1248,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 	}
 
-	public override IProjectNode2 CreateNodeForTarget(BuildRequest3 item, ExpandOptions options)
+	public override IProjectNode2 CreateTreeNode(BuildRequest3 item, ExpandOptions options)
 	{
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FilterCategoryNode filter)
 			return new c61(this, filter, options);
@@ -1262,18 +1262,18 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		{
 			if (file.FullPath.EndsWith(o, StringComparison.InvariantCultureIgnoreCase))
 				return new SketchFileNode(this, file, options);
-			return base.CreateNodeForTarget(item, options);
+			return base.CreateTreeNode(item, options);
 		}
 		if (item is SpiffsNode spiffs)
 			return new SpiffsFolderNode(this, options, spiffs);
-		return base.CreateNodeForTarget(item, options);
+		return base.CreateTreeNode(item, options);
 	}
 
 	public override string GetTargetOutput(object item)
 	{
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file && file.Category is ProjectItemInfo)
 		{
-			var node = new DebugContext(SketchDirectory.DisplayPath, ItemSortOrder.c).g(file.FullPath);
+			var node = new DebugContext(ProjectLocation.DisplayPath, ItemSortOrder.c).g(file.FullPath);
 			return node.l;
 		}
 		return base.GetTargetOutput(item);
@@ -1451,7 +1451,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				var settings = project.ProjectSettings2.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("Failed to locate settings object");
 				settings.ExtraCompilerFlags = settings.ExtraCompilerFlags.EnsureNotNull().AppendSlow("-ggdb").ToArray();
-				project.w3();
+				project.RequestConfigurationFileUpdate();
 				project.Reconfigure(false, null);
 			}
 			catch (Exception ex)

@@ -35,7 +35,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 		: base(root, true)
 	{
 		ItemPath = new FilePath(((ProjectBase)root).ProjectFilePath, ((ProjectBase)root).ProjectFilePath, false);
-		Source = LogSeverity.Project;
+		Source = ItemCategory.Project;
 		Metadata = ProjectHost.ImageIndex.CMake;
 		HasFailed = false;
 		// The command target is created before MatchesSource runs, and MatchesSource creates it

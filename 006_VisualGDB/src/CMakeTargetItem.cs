@@ -62,7 +62,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 			ItemPath = FilePath.Invalid;
 
 		Type = target.Info.type;
-		Source = LogSeverity.None;
+		Source = ItemCategory.None;
 
 		switch (Type ?? "")
 		{

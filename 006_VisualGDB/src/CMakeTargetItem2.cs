@@ -15,7 +15,7 @@ internal class CMakeTargetItem2 : ProjectItemNode
 		if (ItemPath.Path == null)
 			ItemPath = FilePath.Invalid;
 		ShortName = node.Name;
-		Source = LogSeverity.Project;
+		Source = ItemCategory.Project;
 		Metadata = ProjectHost.ImageIndex.CMake;
 		ExpandedIconIndex = ProjectHost.ImageIndex.CMake;
 		MatchesSource(node);

@@ -52,9 +52,9 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 	public abstract AdvancedProjectModeSettingsBase ProjectModeSettings { get; }
 
-	public override FilePath Paths => paths;
+	public override FilePath ProjectLocation => paths;
 
-	public override IFileSource ActiveConfiguration => activeConfiguration;
+	public override IFileSource SelectedConfiguration => activeConfiguration;
 
 	public virtual IHighLevelHeaderDiscoveryTip TryGetHighLevelHeaderDiscoveryTip(MissingHeaderFile[] missing, bool inBuild)
 	{
@@ -71,13 +71,14 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		: base(settings)
 	{
 		ProjectServices = services;
-		log = HostHelpers.AppServices.ProjectRegistry?.a4(ProjectSettingsKeys.CMake, true);
-		Provider = new StatusUpdate("Loading Project...");
+		paths = base.ProjectLocation;
+		log = HostHelpers.AppServices.ProjectRegistry?.CreateSession(ProjectSettingsKeys.CMake, true);
+		Status = new StatusUpdate("Loading Project...");
 	}
 
-	public override ProjectContext3 CreateDescriptor()
+	public override ProjectContext3 CreateProjectInfo()
 	{
-		return new ProjectContext3(ProjectSettings2, null, GetPropertyEditingInfo(), false, null, DeploymentStage.c, null);
+		return new ProjectContext3(ProjectSettings2, null, GetProjectInfoForPropertyEditing(), false, null, DeploymentStage.c, null);
 	}
 
 	protected abstract bool IsRelevantChange(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file);
@@ -89,12 +90,12 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		return false;
 	}
 
-	public override string[] GetIncludePaths(string sourceFile)
+	public override string[] GetExtraArguments(string sourceFile)
 	{
 		return null;
 	}
 
-	public override SccInformation SourceControl
+	public override SccInformation SourceControlInfo
 	{
 		get
 		{
@@ -106,7 +107,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			{
 				externalEmbeddedProjectSubsystemSettings.SourceControl = value;
 			}
-			w3();
+			RequestConfigurationFileUpdate();
 		}
 	}
 
@@ -185,7 +186,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			// The guard stops re-entrant refreshes while the tree scan runs, since that scan can
 			// raise change callbacks that call back into RefreshProject.
 			isRefreshing = true;
-			i5.t((IProjectNode2 x) => IsRelevantChange((x as FileNode)?.Item));
+			FileLoader?.Filter((IProjectNode2 x) => IsRelevantChange((x as FileNode)?.Item));
 		}
 		finally
 		{
@@ -214,7 +215,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 	public override void RefreshIfNotReady()
 	{
-		if (Provider.State != BuildState.e)
+		if (Status.State != BuildState.Loading)
 		{
 			Reconfigure();
 		}
@@ -238,7 +239,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 	{
 		try
 		{
-			IsConnected = true;
+			HasUnsavedChanges = true;
 			UpdateState(null, null, false);
 		}
 		catch
@@ -257,13 +258,13 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 	{
 		HostHelpers.TryBeginInvoke(delegate
 		{
-			StatusUpdate status = Provider;
+			StatusUpdate status = Status;
 			// Progress messages are applied only while the same process is still current and the
 			// project is still busy, so late messages from a cancelled run are ignored.
-			if (configurationProcess == process && status.State == BuildState.e)
+			if (configurationProcess == process && status.State == BuildState.Loading)
 			{
 				status.Message = msg;
-				Provider = status;
+				Status = status;
 			}
 		}, false);
 	}
@@ -295,16 +296,16 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		{
 			log?.Write(e.ToString());
 		}
-		base.u1 = CreateSourceBarModel(array);
+		TopSourceBarModel = CreateSourceBarModel(array);
 		if (e != null)
 		{
-			Provider = StatusUpdate.FromState(BuildState.d);
+			Status = StatusUpdate.FromState(BuildState.Failed);
 		}
 		else
 		{
 			// inProgress shows the busy state with an indeterminate progress value (-1.0).
 			// Otherwise the project is reported ready.
-			Provider = (inProgress ? new StatusUpdate(BuildState.e, new BasicStatusMessage(DefaultStatusText, -1.0)) : new StatusUpdate(BuildState.c, true));
+			Status = (inProgress ? new StatusUpdate(BuildState.Loading, new BasicStatusMessage(DefaultStatusText, -1.0)) : new StatusUpdate(BuildState.Ready, true));
 		}
 		if (array != null)
 		{
@@ -314,11 +315,11 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 				// The existing model node is reused when it accepts the new target, which keeps
 				// the tree's expansion state. A new node is created only when it rejects the
 				// target.
-				if (!((m2 as ProjectItemNode2)?.LoadFromItem(target) ?? false))
+				if (!((RootNode as ProjectItemNode2)?.LoadFromItem(target) ?? false))
 				{
-					m2 = CreateModelNode(target);
+					RootNode = CreateModelNode(target);
 				}
-				ProjectItemNode2 node = m2 as ProjectItemNode2;
+				ProjectItemNode2 node = RootNode as ProjectItemNode2;
 				bool flag = e != null;
 				if (node.HasError != flag)
 				{
@@ -328,7 +329,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 				{
 					log?.Flush();
 				}
-				cdl.a(new CodeModelBuilder(this, array), inProgress);
+				IntelliSense.Update(new CodeModelBuilder(this, array), inProgress);
 				return;
 			}
 			catch (Exception e3)
@@ -341,11 +342,11 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		}
 		// Reached when there is no data or the tree could not be built. The root node then shows
 		// the current status instead of file nodes.
-		if (!(m2 is ProjectTreeRoot))
+		if (!(RootNode is ProjectTreeRoot))
 		{
-			m2 = new ProjectTreeRoot(this);
+			RootNode = new ProjectTreeRoot(this);
 		}
-		(m2 as ProjectTreeRoot)?.SetMode(Provider.State);
+		(RootNode as ProjectTreeRoot)?.SetMode(Status.State);
 	}
 
 	protected virtual ProjectItemNode2 CreateModelNode(BuildTargetNode target)
@@ -424,11 +425,11 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		try
 		{
 			commandOutput?.Dispose();
-			BuildLogRequest request = new BuildLogRequest(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings2, p4);
+			BuildLogRequest request = new BuildLogRequest(AdvancedBuildLogSinkRequestType.Configure, ProjectSettings2, ProjectFilePath);
 			request.Flags |= flags;
 			commandOutput = HostHelpers.AppServices.ProjectRegistry.Resolve(request);
 			ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, commandOutput?.Context, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, GetBuildInfo(activeConfiguration, null), null);
-			v3(ActiveContext, commandOutput);
+			AttachBuildLog(ActiveContext, commandOutput);
 			// The output folder must exist before the configure process starts, because the
 			// process and the stats report write into it.
 			Directory.CreateDirectory(ActiveContext.BuildDirectory);
@@ -529,17 +530,17 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		info.ExplicitPlatformName = config?.Description;
 		try
 		{
-			info.SolutionFile = i5.k1;
+			info.SolutionFile = SolutionFile;
 		}
 		catch
 		{
 		}
 		// TargetPath is filled only when a model node with a title exists and a build context is
 		// open, because the path is resolved through that context.
-		string text = (m2 as ProjectItemNode2)?.Item?.Title;
+		string text = (RootNode as ProjectItemNode2)?.Item?.Title;
 		if (text != null && ActiveContext != null)
 		{
-			info.TargetPath = i4(text).DisplayPath.Replace('\\', '/');
+			info.TargetPath = GetFilePath(text).DisplayPath.Replace('\\', '/');
 		}
 	}
 
@@ -557,18 +558,18 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		return iDELevelProjectInfoForDebugging;
 	}
 
-	public sealed override IDELevelProjectInfoForDebugging GetDefaultDebugInfo()
+	public sealed override IDELevelProjectInfoForDebugging GetProjectInfoForDebuggingForIDEBackend()
 	{
 		return GetDebugInfo(null);
 	}
 
-	public override IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo(IFileSource sconf = null)
+	public override IDELevelProjectInfoForPropertyEditing GetProjectInfoForPropertyEditing(IFileSource sconf = null)
 	{
 		IDELevelProjectInfoForPropertyEditing iDELevelProjectInfoForPropertyEditing = new IDELevelProjectInfoForPropertyEditing();
 		// The fallback order is the explicit configuration, then the active one, then the first
 		// known configuration. This way property editing gets a configuration even before one is
 		// selected.
-		FillBuildInfo(sconf ?? activeConfiguration ?? this.t1_2?.a_2?.FirstOrDefault(), iDELevelProjectInfoForPropertyEditing);
+		FillBuildInfo(sconf ?? activeConfiguration ?? Configurations?.Items?.FirstOrDefault(), iDELevelProjectInfoForPropertyEditing);
 		return iDELevelProjectInfoForPropertyEditing;
 	}
 
@@ -592,7 +593,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		{
 			gDBSessionLaunchOptions.ProjectInfo.TargetPath = filePath;
 		}
-		HostHelpers.AppServices.ProjectRegistry.t3(gDBSessionLaunchOptions, attach);
+		HostHelpers.AppServices.ProjectRegistry.Launch(gDBSessionLaunchOptions, attach);
 	}
 
 	public void SetOpened(IFileSource conf, bool resume)
@@ -606,21 +607,21 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 	public yc2[] GetDebuggerSetupItems()
 	{
-		if (b5.DebuggerSetups.IsNullOrEmpty())
+		if (ProjectSettings2.DebuggerSetups.IsNullOrEmpty())
 		{
 			return null;
 		}
 		List<yc2> list = new List<yc2>();
-		for (int i = 0; i < b5.DebuggerSetups.Length; i++)
+		for (int i = 0; i < ProjectSettings2.DebuggerSetups.Length; i++)
 		{
-			list.Add(new DebuggerSetupCommand(this, b5.DebuggerSetups[i], i));
+			list.Add(new DebuggerSetupCommand(this, ProjectSettings2.DebuggerSetups[i], i));
 		}
 		return list.ToArray();
 	}
 
 	public void Configure(string filepath, bool lc)
 	{
-		y4_2(filepath, lc);
+		ConfigureInternal(filepath, lc);
 	}
 
 	public FolderNodeBase Handler
@@ -680,10 +681,10 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 				{
 					try
 					{
-						FilePath n = project.i4(eventArgs.c.m);
+						FilePath n = project.GetFilePath(eventArgs.c.m);
 						SourcedPath item = n.ToLocation();
-						project.i5.c2(item, false);
-						project.v4(item, false);
+						project.FileLoader?.Select(item, false);
+						project.OpenFile(item, false);
 					}
 					catch
 					{
@@ -1018,7 +1019,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 		private EventHandler highLevelFixAttempted;
 
-		public string Text => "Updating IntelliSense for " + PathHelper.GetFileNameWithoutExtension(project.p4) + "...";
+		public string Text => "Updating IntelliSense for " + PathHelper.GetFileNameWithoutExtension(project.ProjectFilePath) + "...";
 
 		public string ButtonText => null;
 

@@ -666,12 +666,12 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				((CMakeEditManager.TargetEditSettings)editable).FileStates.GetOrInsertNew(file.RelativePath).NewName = newRelativePath;
 				file.ExtendPath(newRelativePath, true);
 				((CMakeEditManager.TargetEditSettings)editable).RemovedSources.Add(newRelativePath);
-				operation.Scope = project.h2(operation.Source.DisplayPath, operation.Target.DisplayPath);
+				operation.Scope = project.CreateRenameScope(operation.Source.DisplayPath, operation.Target.DisplayPath);
 			}
 			else
 			{
 				((CMakeEditManager.TargetEditSettings)editable).FileStates.GetOrInsertNew(file.RelativePath).Deleted = true;
-				operation.Scope = project.o4(PathTransform.e, new string[]
+				operation.Scope = project.CreatePathScope(PathTransform.Delete, new string[]
 				{
 						operation.Source.DisplayPath
 				});

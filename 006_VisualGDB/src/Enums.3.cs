@@ -65,6 +65,9 @@ public enum DeploymentStage
 	Stage1 = 1,
 	Stage2 = 2,
 	Stage3 = 3,
+
+	/// <summary>No deployment stage: a context made for editing the project's properties.</summary>
+	None = Stage0,
 }
 
 [Flags]

@@ -20,12 +20,26 @@ public enum SortOrder : int
 	Descending = 1,
 }
 
+/// <summary>
+/// The state of a project's load or of an operation on it. The project tree and the commands
+/// name the same states by what they mean there: a project whose code model is loading is
+/// Loading (Busy, Building, Refreshing), one whose model is loaded is Ready (Idle, Configured).
+/// </summary>
 public enum BuildState : int
 {
 	NotStarted = 0,
 	Running = 1,
 	Succeeded = 2,
 	Failed = 3,
+	Debugging = 4,
+
+	Loading = Running,
+	Busy = Running,
+	Building = Running,
+	Refreshing = Running,
+	Ready = Succeeded,
+	Idle = Succeeded,
+	Configured = Succeeded,
 }
 
 public enum PathTransform : int
@@ -34,6 +48,8 @@ public enum PathTransform : int
 	ToLocal = 1,
 	ToRemote = 2,
 	ToRelative = 3,
+	/// <summary>The files are deleted (a file scope of the project tree follows the deletion).</summary>
+	Delete = 4,
 }
 
 public enum NavigationMode : int

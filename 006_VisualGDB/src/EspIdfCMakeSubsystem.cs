@@ -173,7 +173,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			string text = a.h?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.c == "IDF_PATH")?.d;
 			// The IDF_PATH is recorded only in build state c. A missing variable or build
 			// directory leaves the previous marker untouched.
-			if (text != null && a.d != null && b == BuildState.c)
+			if (text != null && a.d != null && b == BuildState.Ready)
 			{
 				File.WriteAllText(Path.Combine(a.d, m), text);
 			}

@@ -162,15 +162,15 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 					case CommandId.StopBuild:
 						// Clean is allowed only when idle, but build and program are allowed in
 						// any state except building.
-						return project.BuildStatus.State == BuildState.Building;
+						return project.Status.State == BuildState.Building;
 					case CommandId.EditConfiguration:
 						return true;
 					case CommandId.Clean:
-						return project.BuildStatus.State == BuildState.Idle;
+						return project.Status.State == BuildState.Idle;
 					case CommandId.Build:
 					case CommandId.Program:
 					case CommandId.ProgramAndMonitor:
-						return project.BuildStatus.State != BuildState.Building;
+						return project.Status.State != BuildState.Building;
 				}
 			}
 			else if (command is RegisterId)

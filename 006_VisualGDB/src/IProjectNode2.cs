@@ -12,7 +12,7 @@ public interface IProjectNode2
         get;
     }
 
-    LogSeverity Source
+    ItemCategory Source
     {
         get;
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 internal interface IActionHandler
 {
-	StatusUpdate Provider { get; }
+	StatusUpdate Status { get; }
 	void Begin();
 	void Finish();
 }

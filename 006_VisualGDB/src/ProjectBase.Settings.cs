@@ -37,7 +37,17 @@ internal abstract partial class ProjectBase
 	/// The context of the active configuration (its hosts, toolchain, build directory and output),
 	/// made again whenever the configuration is loaded; null until then.
 	/// </summary>
-	public ProjectContext4 ActiveContext { get; protected set; }
+	public ProjectContext4 ActiveContext
+	{
+		get { return _ActiveContext; }
+		protected set
+		{
+			_ActiveContext = value;
+			UpdateRemoteFileSystem(value);
+		}
+	}
+
+	ProjectContext4 _ActiveContext;
 
 	/// <summary>The settings file of the project; null for projects that keep none.</summary>
 	public VisualGDBProjectSettings2 ProjectSettings2 { get; }

@@ -30,7 +30,7 @@ class SourceFileNode : ProjectItemNode
 
     public SourceFileNode(ProjectBase host, ProjectModel.OutputArtifact output) : base(host, false)
     {
-        Source = LogSeverity.g;
+        Source = ItemCategory.Reference;
         Metadata = ProjectHost.ImageIndex.File_Gear;
         // A null artifact path reaches i4 as null, so the node may be created with no item path.
         ItemPath = host.i4(output.Path?.m);
@@ -633,10 +633,10 @@ class ProjectNodeActions : ProjectTreeNode
         Items.Clear();
         switch (state)
         {
-            case BuildState.e:
+            case BuildState.Loading:
                 Items.Add(new RefreshAction(handler));
                 break;
-            case BuildState.d:
+            case BuildState.Failed:
                 Items.Add(new SecondaryAction(handler));
                 BuildFileSet files = ((ProjectBase)project).g();
                 if (files != null)
@@ -657,7 +657,7 @@ class ProjectNodeActions : ProjectTreeNode
         {
             // The handle is taken and released immediately; only the call itself matters, not
             // holding the handle.
-            using (HostHelpers.AppServices.ProjectRegistry.a4(ProjectSettingsKeys.CMake, true))
+            using (HostHelpers.AppServices.ProjectRegistry.CreateSession(ProjectSettingsKeys.CMake, true))
             {
             }
             return true;
@@ -702,7 +702,7 @@ class ProjectNodeActions : ProjectTreeNode
                     return;
                 case CommandId.r:
                     // Null-conditional calls keep this command harmless when no registry exists.
-                    HostHelpers.AppServices.ProjectRegistry?.a4(ProjectSettingsKeys.CMake, true)?.Dispose();
+                    HostHelpers.AppServices.ProjectRegistry?.CreateSession(ProjectSettingsKeys.CMake, true)?.Dispose();
                     return;
                 case CommandId.v:
                 case CommandId.w:
@@ -719,17 +719,17 @@ class ProjectNodeActions : ProjectTreeNode
             switch (c)
             {
                 case CommandId.m1:
-                    return Host.e_2.c == BuildState.e;
+                    return Host.Status.State == BuildState.Loading;
                 case CommandId.r:
                     return true;
                 case CommandId.q1:
-                    return Host.e_2.c == BuildState.d;
+                    return Host.Status.State == BuildState.Failed;
                 case CommandId.l1:
                 case CommandId.v:
                 case CommandId.w:
-                    // These commands are enabled in every state except e, the same state that
+                    // These commands are enabled in every state except Loading, the state that
                     // enables m1.
-                    return !(Host.e_2.c == BuildState.e);
+                    return !(Host.Status.State == BuildState.Loading);
                 default:
                     return null;
             }

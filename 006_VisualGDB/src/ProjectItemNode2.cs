@@ -45,7 +45,7 @@ internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode
             ItemPath = new FilePath(project.ProjectDirectory, project.ProjectDirectory, false);
         else
         {
-            ItemPath = project.MakeFilePath(target.Title);
+            ItemPath = project.GetFilePath(target.Title);
             // A title that cannot be turned into a project path yields the Invalid marker rather
             // than a null path.
             if (ItemPath.Path == null)
@@ -55,7 +55,7 @@ internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode
         // Remembered so a later reload with a different target type is rejected and the node can
         // be rebuilt.
         _LastSourceType = target.GetType();
-        Source = LogSeverity.Normal;
+        Source = ItemCategory.Normal;
         Metadata = target.Icon;
         // With deferred loading the node starts without children until LoadFromItem is called.
         if (!deferLoading)
@@ -224,7 +224,7 @@ internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode
 
             if (command is ActionValue action && action == ActionValue.Refresh)
             {
-                project.Refresh();
+                project.RefreshProject(false);
                 return;
             }
 
@@ -261,9 +261,9 @@ internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode
                 // Start is offered only while the provider is idle, and Restart only while it is
                 // not, so exactly one of the two is enabled at any time.
                 if (registerId == RegisterId.Start)
-                    return project.Provider.State == BuildState.Idle;
+                    return project.Status.State == BuildState.Idle;
                 if (registerId == RegisterId.Restart)
-                    return project.Provider.State != BuildState.Idle;
+                    return project.Status.State != BuildState.Idle;
             }
             else if (command is ActionValue action)
             {

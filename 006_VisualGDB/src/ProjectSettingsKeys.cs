@@ -1,6 +1,6 @@
 /// <summary>
 /// The output panes a project writes to: build output, CMake configuration, custom actions run
-/// from shortcuts, and the SDK configuration.
+/// from shortcuts, the SDK configuration and the events of a kernel project's loads.
 /// </summary>
 public enum ProjectSettingsKeys
 {
@@ -8,4 +8,5 @@ public enum ProjectSettingsKeys
 	CMake,
 	CustomShortcuts,
 	SdkConfig,
+	KernelEventsPane,
 }

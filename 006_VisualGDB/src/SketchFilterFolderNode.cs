@@ -56,7 +56,7 @@ class SketchFilterFolderNode : FilterFolderNode, IBrowsableItem
             }
         }
         // Settings are saved and change listeners notified once, after all items are moved.
-        Project.SaveSettings();
+        Project.RequestConfigurationFileUpdate();
         Project.OnSourceChanged();
     }
 

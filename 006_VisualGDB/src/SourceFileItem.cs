@@ -39,7 +39,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 
 	public SourceFileItem(ProjectBase project, VirtualFolder folder) : base(project, true)
 	{
-		Source = LogSeverity.None;
+		Source = ItemCategory.None;
 		ShortName = folder.Folder.Name;
 		ItemPath = new FilePath(folder.FullPath);
 		Context = new FolderCreationHandler(project, this);

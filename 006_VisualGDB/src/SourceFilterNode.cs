@@ -23,7 +23,7 @@ internal abstract class SourceFilterNode<_ProjectType, _IconIndexType, _TargetTy
     public SourceFilterNode(_ProjectType parent, FilterCategoryNode fileObject, IProjectBuilder<_ProjectType> fileChildren, _IconIndexType icon, _IconIndexType highlightedIcon)
         : base(parent, fileChildren, true)
     {
-        Source = LogSeverity.IconsFolder;
+        Source = ItemCategory.IconsFolder;
 
         ShortName = fileObject.FilterName;
         ItemPath = new FilePath("vfilter://" + (fileObject.Target != null ? fileObject.Target.Title : null) + "/" + fileObject.FilterName);

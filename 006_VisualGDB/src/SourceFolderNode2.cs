@@ -15,7 +15,7 @@ internal abstract class SourceFolderNode2<_ProjectType, _IconIndexType, _TargetT
     public SourceFolderNode2(_ProjectType parent, FolderGroupNode folder, IProjectBuilder<_ProjectType> itemFactory, _IconIndexType icon, _IconIndexType highlightedIcon)
         : base(parent, itemFactory, true)
     {
-        Source = LogSeverity.SourceFolder;
+        Source = ItemCategory.SourceFolder;
         ShortName = folder.FolderName;
 
         Metadata = icon;

@@ -23,7 +23,7 @@ where _TargetType : INamedResource
     private object _Tag;
     private FilePath _URIpath;
     private string _shortname;
-    private LogSeverity _Source;
+    private ItemCategory _Source;
     private _IconIndexType _IconIndex;
     protected _IconIndexType? ExpandedIconIndex;
     private CommandHandlerBase _Context;
@@ -80,7 +80,7 @@ where _TargetType : INamedResource
         }
     }
 
-    public LogSeverity Source
+    public ItemCategory Source
     {
         get { return _Source; }
         protected set { _Source = value; }

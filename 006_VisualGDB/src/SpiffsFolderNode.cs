@@ -53,13 +53,13 @@ class SpiffsFolderNode : ProjectItemNode4<ConfiguredProject, Images.ImageIndex, 
 
         public bool BuildAutomatically {
             // Reads false when the build settings are not Arduino build settings.
-            get { return (((ProjectBase)_Item.Project).y.e as ArduinoBuildSubsystemSettings)?.AutoBuildSPIFFSPartition ?? false; }
+            get { return (((ProjectBase)_Item.Project).ProjectSettings2.Build as ArduinoBuildSubsystemSettings)?.AutoBuildSPIFFSPartition ?? false; }
             set {
-                ArduinoBuildSubsystemSettings s = ((ProjectBase)_Item.Project).y.e as ArduinoBuildSubsystemSettings;
+                ArduinoBuildSubsystemSettings s = ((ProjectBase)_Item.Project).ProjectSettings2.Build as ArduinoBuildSubsystemSettings;
                 // When the settings type does not match, the value is dropped without saving.
                 if (null != s) {
                     s.AutoBuildSPIFFSPartition = value;
-                    _Item.Project.w3();
+                    _Item.Project.RequestConfigurationFileUpdate();
                 }
             }
         }
@@ -68,12 +68,12 @@ class SpiffsFolderNode : ProjectItemNode4<ConfiguredProject, Images.ImageIndex, 
         /// BuildAutomatically.
         /// </summary>
         public bool ProgramAutomatically {
-            get { return (((ProjectBase)_Item.Project).y.f as ArduinoProjectSubsystemSettings)?.AutoProgramSPIFFSPartition ?? false; }
+            get { return (((ProjectBase)_Item.Project).ProjectSettings2.Project as ArduinoProjectSubsystemSettings)?.AutoProgramSPIFFSPartition ?? false; }
             set {
-                ArduinoProjectSubsystemSettings s = ((ProjectBase)_Item.Project).y.f as ArduinoProjectSubsystemSettings;
+                ArduinoProjectSubsystemSettings s = ((ProjectBase)_Item.Project).ProjectSettings2.Project as ArduinoProjectSubsystemSettings;
                 if (null != s) {
                     s.AutoProgramSPIFFSPartition = value;
-                    _Item.Project.w3();
+                    _Item.Project.RequestConfigurationFileUpdate();
                 }
             }
         }

@@ -14,7 +14,7 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
 
     public TargetReferenceNode(ProjectBase host, ProjectModel.TargetReference cmakeTargetReference) : base(host,false)
     {
-        Source = LogSeverity.g;
+        Source = ItemCategory.Reference;
         ShortName = cmakeTargetReference.TargetName;
         Metadata = ProjectHost.ImageIndex.Reference;
         reference = cmakeTargetReference;

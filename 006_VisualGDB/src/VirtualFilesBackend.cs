@@ -127,7 +127,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		var root = GetTargetPath(file.Category as BuildTargetNode) ?? throw new Exception("Could not determine target path");
 
 		var res = new FileOperation();
-		res.Source = m_Project.i4(file.FullPath);
+		res.Source = m_Project.GetFilePath(file.FullPath);
 
 		var path = file.FullPath;
 		{
@@ -138,17 +138,17 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 			GetOrCreateFolderData(root).ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(path).a = newName == null ? null : file.Location.k(newName);
 			if (newName != null)
 			{
-				res.Target = m_Project.i4(PathHelper.ReplaceFileName(file.FullPath, newName));
-				res.Scope = m_Project.h2(res.Source.DisplayPath, res.Target.DisplayPath);
+				res.Target = m_Project.GetFilePath(PathHelper.ReplaceFileName(file.FullPath, newName));
+				res.Scope = m_Project.CreateRenameScope(res.Source.DisplayPath, res.Target.DisplayPath);
 			}
 			else
 			{
-				res.Scope = m_Project.o4(PathTransform.e, new[] { res.Source.DisplayPath });
+				res.Scope = m_Project.CreatePathScope(PathTransform.Delete, new[] { res.Source.DisplayPath });
 			}
 			if (refreshRequired)
 				m_Project.RefreshProject(true);
 			else
-				m_Project.j();
+				m_Project.ReloadTree();
 			return res;
 		}
 	}
@@ -181,10 +181,10 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 
 		ProjectGroup returnObj;
 		returnObj = default(ProjectGroup);
-		returnObj.Root.Source = m_Project.i4(folder.FullPath);
+		returnObj.Root.Source = m_Project.GetFilePath(folder.FullPath);
 		if (name != null)
 		{
-			returnObj.Root.Target = m_Project.i4(PathHelper.ReplaceFileName(folder.FullPath, name));
+			returnObj.Root.Target = m_Project.GetFilePath(PathHelper.ReplaceFileName(folder.FullPath, name));
 		}
 
 		// A folder added through CreateFolder is listed in FileSet; it moves with the rename or
@@ -202,20 +202,20 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		{
 			var deleting = new FileOperation()
 			{
-				Source = m_Project.i4(c.m)
+				Source = m_Project.GetFilePath(c.m)
 			};
 			if (name != null)
 			{
 				// The part after the prefix is kept and placed under the new folder:
 				// "C:/src/a/x.c" renamed to b becomes "C:/src/b/x.c".
 				var nf = c.e.g(newFullPath + "/" + c.m.Substring(prefix.Length));
-				deleting.Target = m_Project.i4(nf.m);
-				deleting.Scope = m_Project.h2(deleting.Source.DisplayPath, deleting.Target.DisplayPath);
+				deleting.Target = m_Project.GetFilePath(nf.m);
+				deleting.Scope = m_Project.CreateRenameScope(deleting.Source.DisplayPath, deleting.Target.DisplayPath);
 				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.m).a = nf;
 			}
 			else
 			{
-				deleting.Scope = m_Project.o4(PathTransform.e, new[] { deleting.Source.DisplayPath });
+				deleting.Scope = m_Project.CreatePathScope(PathTransform.Delete, new[] { deleting.Source.DisplayPath });
 
 				// Deletion
 				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.m).a = null;
@@ -232,7 +232,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		if (oldFolders.Length != 0)
 			m_Project.RefreshProject(true);
 		else
-			m_Project.j();
+			m_Project.ReloadTree();
 
 		returnObj.Children = deletedFolders.ToArray();
 		return returnObj;
@@ -262,7 +262,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		// yet.
 		GetOrCreateFolderData(GetTargetPath(target)).FileSet.Add(target.Toolchain.g(subdirectory).g(n));
 
-		m_Project.j();
+		m_Project.ReloadTree();
 	}
 
 	public virtual void OnItemRemoved(BuildTargetNode target)
@@ -297,8 +297,8 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		{
 			FolderState data;
 			var bag = LoadEntries(holder, item, out data);
-			var trace = new TargetBacktraceEntry() { RawFilePath = m_Project.p4, LineNumber = 0 };
-			var res = new BacktraceContext() { d = new[] { trace }, b = new StatementReference2() { Target = trace, IsShared = true }, a = m_Project.Paths.e };
+			var trace = new TargetBacktraceEntry() { RawFilePath = m_Project.ProjectFilePath, LineNumber = 0 };
+			var res = new BacktraceContext() { d = new[] { trace }, b = new StatementReference2() { Target = trace, IsShared = true }, a = m_Project.ProjectLocation.e };
 			model.Tool = bag.Build<_Statement, _NewStatementArgs>(res, factory, null, builder, this, ListEditorFactory.Instance) ?? throw new Exception("Failed to instantiate structured properties for " + folder.Title);
 		}
 
@@ -348,7 +348,7 @@ internal class FileCommandHandler : ItemCommandHandler<ConfiguredProject, BuildT
 		if (param is ResultCode code)
 		{
 			if (code == ResultCode.cn)
-				project.Handler.CreateFolder(target, project.i4(DefaultFolder), initialFolder);
+				project.Handler.CreateFolder(target, project.GetFilePath(DefaultFolder), initialFolder);
 		}
 		else if (param is RegisterId key)
 		{
@@ -437,7 +437,7 @@ internal class NormalFolderNode : SourceFolderNode2<ConfiguredProject, Images.Im
 
 	protected override void ApplyFolder(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FolderGroupNode folder)
 	{
-		ItemPath = Project.u4(folder.FullPath, folder.Target, folder.ParentFolder);
+		ItemPath = Project.GetFolderPath(folder.FullPath, folder.Target, folder.ParentFolder);
 		if (folder.Target != null)
 		{
 			var handler = new FileCommandHandler(Project, folder.Target, folder.RelativePath, default(RegisterId?));

@@ -28,7 +28,7 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
     public VirtualFolderNode2(_ProjectType project, BackendObject<_ProjectType, _IconIndexType, _TargetType> sourceFolder, IProjectBuilder<_ProjectType> componentProvider, _IconIndexType closedIcon,
                _IconIndexType openIcon) : base(project, componentProvider, true)
     {
-        this.Source = LogSeverity.b;
+        this.Source = ItemCategory.Folder;
         this.ShortName = sourceFolder.Folder.Name ?? "(unnamed)";
         base.Metadata = closedIcon;
         this.ExpandedIconIndex = openIcon;

@@ -6,7 +6,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 
 	public ProjectTreeRoot(IActionHandler actionHandler) : base((ProjectBase)actionHandler, new TreeRootHandler(actionHandler))
 	{
-		SetMode(BuildState.e);
+		SetMode(BuildState.Loading);
 	}
 
 	/// <summary>
@@ -19,10 +19,10 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 		Items.Clear();
 		switch (type)
 		{
-			case BuildState.e:
+			case BuildState.Loading:
 				Items.Add(new ShowIconCommand(handler));
 				break;
-			case BuildState.d:
+			case BuildState.Failed:
 				Items.Add(new HideIconCommand(handler));
 				break;
 		}
@@ -32,18 +32,18 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 	{
 		get
 		{
-			if (m_Mode == BuildState.e)
+			if (m_Mode == BuildState.Loading)
 				return OptionalInt.FromInt(0);
 			return OptionalInt.FromInt(1);
 		}
 	}
 
 	/// <summary>
-	/// Only in mode e does the counter change and the icon get re-read by bindings.
+	/// Only while loading does the counter change and the icon get re-read by bindings.
 	/// </summary>
 	public void NotifyIconChanged()
 	{
-		if (m_Mode == BuildState.e)
+		if (m_Mode == BuildState.Loading)
 		{
 			m_IconToggle++;
 			RaiseChanged("IconIndex");
@@ -66,7 +66,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 		/// </summary>
 		public override bool Validate2()
 		{
-			using (HostHelpers.AppServices.ProjectRegistry.a4(ProjectSettingsKeys.CMake, true))
+			using (HostHelpers.AppServices.ProjectRegistry.CreateSession(ProjectSettingsKeys.CMake, true))
 			{
 			}
 			return true;
@@ -105,7 +105,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 			{
 				switch (key)
 				{
-					// Begin is offered only in mode e and Finish only outside it, so they
+					// Begin is offered only while loading and Finish only outside it, so they
 					// alternate.
 					case RegisterId.t1:
 						m_Handler.Begin();
@@ -114,7 +114,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 						m_Handler.Finish();
 						break;
 					case RegisterId.i:
-						HostHelpers.AppServices.ProjectRegistry?.a4(ProjectSettingsKeys.CMake, true)?.Dispose();
+						HostHelpers.AppServices.ProjectRegistry?.CreateSession(ProjectSettingsKeys.CMake, true)?.Dispose();
 						break;
 				}
 			}
@@ -127,11 +127,11 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 				switch (key)
 				{
 					case RegisterId.t1:
-						return m_Handler.Provider.m_Mode == BuildState.e;
+						return m_Handler.Status.State == BuildState.Loading;
 					case RegisterId.i:
 						return true;
 					case RegisterId.b2:
-						return !(m_Handler.Provider.m_Mode == BuildState.e);
+						return !(m_Handler.Status.State == BuildState.Loading);
 					default:
 						return null;
 				}

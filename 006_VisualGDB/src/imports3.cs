@@ -83,7 +83,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		=>new Type[ ]{typeof(KernelBuildModel)};
 	public System.Windows.Forms.ImageList ProjectImageList
 		=>((FileCategoryIcons)imageList).IconList;
-	public override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging CreateDebugInfo()
+	public override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging GetProjectInfoForDebuggingForIDEBackend()
 		=>new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging
 		{
 		};
@@ -91,7 +91,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	{
 		get
 		{
-			var g=projectContext;
+			var g=ActiveContext;
 			if(g==null)
 				return default;
 			return GetFilePath(g.CommandTransformer.Transform(g.GetBackendAs<IRemoteSession>().ProjectPath));
@@ -120,7 +120,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	public LinuxKernelProjectModeSettings ModeSettings
 		=>kernelSettings.ProjectModeSettings;
 	public VisualGDBProjectSettings2 SettingsFile
-		=>projectSettings;
+		=>ProjectSettings2;
 	public override IFileSource SelectedConfiguration
 		=>selectedConfiguration;
 	public Type ContextType
@@ -131,11 +131,11 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		imageList=a;
 		isInitialized=true;
 		fileHandler=new KernelModuleFileHandler(this);
-		kernelSettings=projectSettings.Project as LinuxKernelProjectSubsystemSettings;
+		kernelSettings=ProjectSettings2.Project as LinuxKernelProjectSubsystemSettings;
 		if(kernelSettings==null)
-			throw new Exception(projectSettings.SavedFileName+" is not a Linux Kernel-mode project");
-		eventLog=HostHelpers.AppServices.ProjectRegistry?.CreateOutputPane(ProjectSettingsKeys.KernelEventsPane,true);
-		rootNode=new LoadingNode(this);
+			throw new Exception(ProjectSettings2.SavedFileName+" is not a Linux Kernel-mode project");
+		eventLog=HostHelpers.AppServices.ProjectRegistry?.CreateSession(ProjectSettingsKeys.KernelEventsPane,true);
+		RootNode=new LoadingNode(this);
 		// A missing or all-empty project GUID is replaced by a new one and saved right away, so
 		// the project keeps one identity across loads.
 		if((kernelSettings.ProjectModeSettings?.ProjectGUID??new Guid())==new Guid())
@@ -143,7 +143,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			if(kernelSettings.ProjectModeSettings==null)
 				kernelSettings.ProjectModeSettings=new LinuxKernelProjectModeSettings();
 			kernelSettings.ProjectModeSettings.ProjectGUID=Guid.NewGuid();
-			projectSettings.SaveOrThrow();
+			ProjectSettings2.SaveOrThrow();
 		}
 		// Runs before Configurations and Status are set, so Status is overwritten with the loading
 		// message afterwards.
@@ -202,7 +202,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		// not bring back files the user already changed.
 		projectInfo=fileHandler.ApplyPendingChanges(projectInfo);
 		if(b!=null)
-			eventLog?.WriteLine(b.ToString());
+			eventLog?.Write(b.ToString());
 		if(b!=null)
 			Status=StatusUpdate.FromState(BuildState.Failed);
 		else
@@ -214,29 +214,29 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			Status=new StatusUpdate(BuildState.Ready,c);
 			// The tree is rebuilt only when the final node no longer matches the model, which
 			// keeps expansion state across repeated updates of the same model.
-			if((rootNode as FinalNode)?.MatchesSource(projectInfo)!=true)
-				rootNode=new FinalNode(this,projectInfo,true);
-			FinalNode b0=rootNode as FinalNode;
+			if((RootNode as FinalNode)?.MatchesSource(projectInfo)!=true)
+				RootNode=new FinalNode(this,projectInfo,true);
+			FinalNode b0=RootNode as FinalNode;
 			var a0=b!=null;
 			if(b0.HasError!=a0)
 				b0.HasError=a0;
 			if(a0)
-				eventLog?.Activate();
-			intelliSense.Update(new IntelliSenseSourceSet(this,projectInfo),Status.State==BuildState.Refreshing);
+				eventLog?.Flush();
+			IntelliSense.Update(new IntelliSenseSourceSet(this,projectInfo),Status.State==BuildState.Refreshing);
 		}else
 		{
 			// With no model yet, the loading placeholder is reused and only its displayed state
 			// changes.
-			if(!(rootNode is LoadingNode))
-				rootNode=new LoadingNode(this);
-			(rootNode as LoadingNode)?.SetState(Status.State);
+			if(!(RootNode is LoadingNode))
+				RootNode=new LoadingNode(this);
+			(RootNode as LoadingNode)?.SetState(Status.State);
 		}
 	}
 	public void SendCommand(string a)
 		=>HostHelpers.AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.RawCommand(a),null);
 	public void NotifyBuildRequested(KernelProject.KernelInstallMode a)
 		=>Progress?.Invoke(this,new KernelProject.BuildRequestArgs{BuildType=VisualGDB.ProjectEngine.VirtualProjectBuildType.Build,Request=a});
-	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding CreateBuildInfo(IFileSource b,BuildEventArgs a)
+	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource b,BuildEventArgs a)
 		=>new KernelProject.BuildProjectInfo
 		{
 			Request=(a as KernelProject.BuildRequestArgs)?.Request
@@ -259,9 +259,9 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			SourcedPath c=f.ToLocation();
 			// Local paths are checked on disk; remote paths go through the remote file system, and
 			// a missing remote file system counts as "does not exist".
-			if(c.Origin==PathKind.Local?!File.Exists(c.Path):!remoteFileSystem?.FileExists(c.Path)??true)
+			if(c.Origin==PathKind.Local?!File.Exists(c.Path):!RemoteFileSystem?.FileExists(c.Path)??true)
 				throw new Exception(b+" does not exist or is not available on this machine.");
-			ProjectTree.OpenFile(c,false);
+			OpenFile(c,false);
 		}catch(Exception t)
 		{
 			MessageDialogs.HandleException(t);
@@ -276,11 +276,11 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		string b=a.FullPath;
 		try
 		{
-			if(remoteFileSystem==null)
+			if(RemoteFileSystem==null)
 			{
 				var c=GetFilePath(b).DisplayPath;
-				eventLog?.WriteLine("Uploading "+c+" to "+b+"...");
-				if(!projectContext.DefaultHostContext.UploadFile(b,c,null))
+				eventLog?.Write("Uploading "+c+" to "+b+"...");
+				if(!ActiveContext.DefaultHostContext.UploadFile(b,c,null))
 					throw new Exception("Failed to upload "+c+" to "+b);
 			}
 		}catch(Exception t)
@@ -294,7 +294,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			try
 			{
 				refreshingFilters=true;
-				ProjectTree.RefreshNodes(new Func<IProjectNode2,bool>(t=>IsMakefileNode((t as LeafHandler)?.Node)));
+				FileLoader?.Filter(new Func<IProjectNode2,bool>(t=>IsMakefileNode((t as LeafHandler)?.Node)));
 			}finally
 			{
 				refreshingFilters=false;
@@ -352,7 +352,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				if(b.IsFinal)
 				{
 					if(b.Error==null)
-						buildLog?.Complete();
+						buildLog?.Clear();
 					buildLog?.Dispose();
 					buildLog=null;
 				}
@@ -374,11 +374,11 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	public bool IsConfiguring
 		=>codeModelLoader!=null;
 	public bool IsBuildEnabled
-		=>projectContext?.GetBackendAs<LinuxKernelProjectSubsystem>()?.HasBuildHost==true;
+		=>ActiveContext?.GetBackendAs<LinuxKernelProjectSubsystem>()?.HasBuildHost==true;
 	public ZalmeZa.Commands.RemoteHostSettings RemoteHost
-		=>projectContext?.DefaultRemoteHost;
+		=>ActiveContext?.DefaultRemoteHost;
 	public string ModuleBuildDirectory
-		=>projectContext?.GetBuildSubsystemAs<EmbeddedReleaseInfo>(false)?.BuildSourceDirectory??throw new Exception("Could not determine module build directory");
+		=>ActiveContext?.GetBuildSubsystemAs<EmbeddedReleaseInfo>(false)?.BuildSourceDirectory??throw new Exception("Could not determine module build directory");
 	public override VisualGDB.Backend.Subsystems.Build.CMake.SccInformation SourceControlInfo
 	{
 		get
@@ -396,17 +396,17 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	{
 		try
 		{
-			projectContext?.Dispose();
+			ActiveContext?.Dispose();
 		}catch
 		{
 		}
-		projectContext=null;
+		ActiveContext=null;
 		// Takes the loader out atomically so a load event racing with this reset sees a mismatch
 		// and is ignored by OnCodeModelLoaded.
 		var a=Interlocked.Exchange(ref this.codeModelLoader,null);
 		if(a!=null)
 		{
-			eventLog?.WriteLine("Cancelling previous configuration process...");
+			eventLog?.Write("Cancelling previous configuration process...");
 			// The old loader is unhooked before it finishes, so its late results cannot overwrite
 			// state for the new configuration; its completion callback starts the next run instead
 			// of starting one now, so two loaders never work at once.
@@ -420,12 +420,12 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		try
 		{
 			buildLog?.Dispose();
-			buildLog=HostHelpers.AppServices.ProjectRegistry.CreateBuildLog(new BuildLogRequest(VisualGDB.AdvancedBuildLogSinkRequestType.Configure,projectSettings,projectFilePath));
-			projectContext=new ProjectContext4(projectSettings,HostHelpers.AppServices.HostConnectionFactory,buildLog?.Writer,ProjectContext4.ConstructionFlags.None,DeploymentStage.Configuration,null,null);
-			AttachBuildLog(projectContext,buildLog);
-			Directory.CreateDirectory(projectContext.ProjectDirectory);
+			buildLog=HostHelpers.AppServices.ProjectRegistry.Resolve(new BuildLogRequest(VisualGDB.AdvancedBuildLogSinkRequestType.Configure,ProjectSettings2,ProjectFilePath));
+			ActiveContext=new ProjectContext4(ProjectSettings2,HostHelpers.AppServices.HostConnectionFactory,buildLog?.Context,ProjectContext4.ConstructionFlags.None,DeploymentStage.Configuration,null,null);
+			AttachBuildLog(ActiveContext,buildLog);
+			Directory.CreateDirectory(ActiveContext.ProjectDirectory);
 			UpdateState(null,null);
-			codeModelLoader=new KernelBuildCodeModel(projectContext,remoteFileSystem,buildLog,imageList.Cache,Path.GetFileNameWithoutExtension(projectFilePath));
+			codeModelLoader=new KernelBuildCodeModel(ActiveContext,RemoteFileSystem,buildLog,imageList.Cache,Path.GetFileNameWithoutExtension(ProjectFilePath));
 			codeModelLoader.CodeModelLoaded+=OnCodeModelLoaded;
 			codeModelLoader.Start();
 		}catch(Exception a)
@@ -437,13 +437,13 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		=>true;
 	internal void LaunchGdbSession(IFileSource b,bool a,bool c)
 	{
-		var a0=new GDBSessionLaunchOptions{MainSettingsFile=new VisualGDB.ProjectSettingsFileInfo(projectSettings.SavedFileName)};
-		HostHelpers.AppServices.ProjectRegistry.LaunchDebugSession(a0,c);
+		var a0=new GDBSessionLaunchOptions{MainSettingsFile=new VisualGDB.ProjectSettingsFileInfo(ProjectSettings2.SavedFileName)};
+		HostHelpers.AppServices.ProjectRegistry.Launch(a0,c);
 	}
 	public void SetOpened(IFileSource b,bool a)
 		=>LaunchGdbSession(b,a,false);
-	public override ProjectContext3 CreateLocation()
-		=>new ProjectContext3(projectSettings,null,null,false,null,DeploymentStage.Configuration,null);
+	public override ProjectContext3 CreateProjectInfo()
+		=>new ProjectContext3(ProjectSettings2,null,null,false,null,DeploymentStage.Configuration,null);
 	public void Send(string a)
 	{
 	}
@@ -471,9 +471,9 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	}
 	public bool FileExists(FilePath a)
 	{
-		if(a.Kind==PathKind.Local||remoteFileSystem==null)
+		if(a.Kind==PathKind.Local||RemoteFileSystem==null)
 			return File.Exists(a.DisplayPath);
-		return remoteFileSystem.FileExists(a.DisplayPath);
+		return RemoteFileSystem.FileExists(a.DisplayPath);
 	}
 	public FileOperation Delete(SourceNodeBase<KernelProject,ProjectImageList.ImageIndex,ItemNode>.FileNode a)
 	{
@@ -506,7 +506,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			}else
 				throw new OperationCanceledException();
 		}
-		var v=projectContext?.GetBuildSubsystemAs<CustomKernelBuilder>(false)?.Settings?.CrossCompilationSettings?.Architecture;
+		var v=ActiveContext?.GetBuildSubsystemAs<CustomKernelBuilder>(false)?.Settings?.CrossCompilationSettings?.Architecture;
 		// ARCH is added only when an architecture is known, so make otherwise uses the build
 		// machine's own architecture.
 		if(!string.IsNullOrEmpty(v))
@@ -533,9 +533,9 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	static string QuoteShellArgument(string a)
 		=>"'"+(a??"").Replace("'","'\\''")+"'";
 	public void DownloadKernelImage()
-		=>DownloadKernel(projectContext,false);
+		=>DownloadKernel(ActiveContext,false);
 	public void DownloadKernelTree()
-		=>DownloadKernel(projectContext,true);
+		=>DownloadKernel(ActiveContext,true);
 	public override void OnUnloaded()
 	{
 	}
@@ -567,7 +567,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		public IntelliSenseSourceSet(KernelProject b,ItemNode.CodeModelHolder a)
 		{
 			this.holders=new List<ItemNode.CodeModelHolder>();
-			context=b.projectContext;
+			context=b.ActiveContext;
 			owner=b;
 			// A holder with no graph adds no sources, so the set may be empty.
 			if((a?.Graph)!=null)

@@ -15,7 +15,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 
         protected FileItemBase(_ProjectType project, string shortName, _IconIndexType iconIndex, _IconIndexType expandedIconIndex, IProjectBuilder<_ProjectType> builder, _UnderlyingType source, bool deferLoad = false) : base(project, builder, true)
         {
-            Source = LogSeverity.a;
+            Source = ItemCategory.General;
             ShortName = shortName;
             Metadata = iconIndex;
             ExpandedIconIndex = expandedIconIndex;

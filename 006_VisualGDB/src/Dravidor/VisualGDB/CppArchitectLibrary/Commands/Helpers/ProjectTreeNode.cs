@@ -41,9 +41,9 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             get { return new SourcedPath(this.project.p4); }
         }
 
-        public LogSeverity Source
+        public ItemCategory Source
         {
-            get { return LogSeverity.f; }
+            get { return ItemCategory.Project; }
         }
 
         public ObservableCollection<IProjectNode2> Items
@@ -152,9 +152,9 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
                 get { return new SourcedPath("stub://loading", PathKind.Default); }
             }
 
-            public LogSeverity Source
+            public ItemCategory Source
             {
-                get { return LogSeverity.g; }
+                get { return ItemCategory.General; }
             }
 
             public ObservableCollection<IProjectNode2> Items
@@ -215,9 +215,9 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
                 get { return new SourcedPath("stub://error", PathKind.Default); }
             }
 
-            public LogSeverity Source
+            public ItemCategory Source
             {
-                get { return LogSeverity.g; }
+                get { return ItemCategory.General; }
             }
 
             public ObservableCollection<IProjectNode2> Items
