@@ -189,7 +189,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			try
 			{
 				var database = new FileDependencyDatabase(FastDependencyDatabase.DependencyRecordSource.Linker);
-				database.AddFileRecord(((ProjectInfo2)context).f1.SavedFileName, false, null);
+				database.AddFileRecord(((ProjectInfo2)context).ProjectSettings2.SavedFileName, false, null);
 				HashSet<string> sourceDirectories, otherFiles;
 				DependencyFileLoader.LoadDependencyFiles(database, directory, context, out sourceDirectories, out otherFiles, true);
 				foreach (var dir in sourceDirectories)
@@ -209,11 +209,11 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				// The checklist records the project file, the dependency files, every file in the
 				// source directories, and the sketch and other files. A later check compares their
 				// timestamps against these records.
-				database.Save(Path.Combine(((ProjectInfo2)context).c, "UpToDateChecklist.db"), false, true);
+				database.Save(Path.Combine(context.BuildDirectory, "UpToDateChecklist.db"), false, true);
 			}
 			catch
 			{
-				DeleteUpToDateChecklist(((ProjectInfo2)context).c);
+				DeleteUpToDateChecklist(context.BuildDirectory);
 			}
 		}
 
@@ -364,7 +364,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		{
 			this.project = project;
 			buildSubsystem = project.ActiveContext.GetBuildSubsystemAs<ArduinoBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");
-			codeModelFile = ((ProjectInfo2)cek).c + "\\CodeModel.json";
+			codeModelFile = cek.BuildDirectory + "\\CodeModel.json";
 		}
 
 		private class SketchDependencyInliner
@@ -666,7 +666,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 		protected override ConfigurationProcess.apf CreateBuildCommand(ControllerBase controller)
 		{
-			Directory.CreateDirectory(((ProjectInfo2)cek).c);
+			Directory.CreateDirectory(cek.BuildDirectory);
 			var runner = buildSubsystem.CreateBuildCommand(cek, codeModelFile, true);
 			runner = cek.CommandTransformer.t(runner, true);
 			var runnerObj = new AsyncCommandRunner(runner, controller, null, false, null, true);
@@ -686,7 +686,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		string GetDefaultTargetFile()
 		{
 			var budSettings = (((ProjectInfo2)cek).x.e as ArduinoBuildSubsystemSettings) ?? throw new Exception("The project configuration is missing the Arduino build settings");
-			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.h_2(budSettings.OutputSubdirectory));
+			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.ExpandMacros(budSettings.OutputSubdirectory));
 			var mainSketch = project.SketchSettings.MainSketchFile;
 			// Falls back to "output.elf" when no main sketch file is set.
 			var targetFile = Path.Combine(actionRoot, (PathHelper.GetFileName(mainSketch) ?? "output") + ".elf");
@@ -706,7 +706,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		List<BuildGraph.BuildInput> CreateSketchInputs(DebugContext context, ArduinoCodeModel.GCCInvocation firstInvocation, ArduinoCodeModel data)
 		{
 			var result = new List<BuildGraph.BuildInput>();
-			var actionDir = ((ProjectInfo2)cek).c;
+			var actionDir = cek.BuildDirectory;
 			var headerFile = Path.Combine(actionDir, "GeneratedPrototypes.h");
 			using (var file = new StringWriter())
 			{
@@ -1073,7 +1073,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		var settings = ArduinoSettingsProvider.GetGlobalSettings();
 		using (var context = CreateProjectInfo())
 		{
-			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.h_2);
+			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.ExpandMacros);
 			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)ProjectSettings2.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
 		}
 	}

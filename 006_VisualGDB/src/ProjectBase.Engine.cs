@@ -82,12 +82,6 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 		}
 	}
 
-	/// <summary>
-	/// The tree of the IDE the project is shown in (set by the host when it attaches the project):
-	/// refreshes nodes, selects and opens files and gives the editor's view of files.
-	/// </summary>
-	public IDeviceCatalog FileLoader { get; set; }
-
 	/// <summary>The solution the project belongs to, as the host reports it; null when none.</summary>
 	public string SolutionFile { get; set; }
 
