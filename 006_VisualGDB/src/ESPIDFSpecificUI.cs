@@ -29,12 +29,12 @@ internal class ComponentGroupNode : CodeModelGroup<ExecutableTarget>
 		CommandHandler = new ComponentGroupActions(this);
 	}
 
-	protected override string GetLabel(ExecutableTarget target)
+	protected override string GetName(ExecutableTarget target)
 	{
 		return (target.Type == TargetType.OtherTarget) ? "Targets" : "Components";
 	}
 
-	protected override IEnumerable<BuildTarget> GetChildren(ExecutableTarget target)
+	protected override IEnumerable<BuildTarget> LoadChildren(ExecutableTarget target)
 	{
 		// Extra executables are wrapped as utility targets and listed before the extra targets;
 		// targets marked hidden are left out.

@@ -11,13 +11,13 @@ using System.Linq;
 internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependenciesNode
 {
 	readonly StaticLibraryItem Components;
-	VisualGDBProjectSettings ProjectSettings;
+	g81 ProjectSettings;
 
 	/// <summary>
 	/// The base node is bound to the CMake target, while edits are redirected to the main component
 	/// elsewhere, so both must be present or construction fails.
 	/// </summary>
-	public EspIdfMainTarget(EspIdfCMakeSubsystem VSNode, VisualGDBProjectSettings mainTarget) : base(VSNode, mainTarget.Target ?? throw new Exception("Missing main ESP-IDF target"), false)
+	public EspIdfMainTarget(EspIdfCMakeSubsystem VSNode, g81 mainTarget) : base(VSNode, mainTarget.MainTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
 	{
 		Components = new StaticLibraryItem(VSNode, mainTarget.MainComponent, false);
 		IsEnabled = true;
@@ -59,14 +59,14 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 
 	public override bool MatchesSource(object newSettings)
 	{
-		if (!(newSettings is VisualGDBProjectSettings newGDBSettings))
+		if (!(newSettings is g81 newGDBSettings))
 			return false;
 
 		// The settings are stored even when the match fails below, so later child building uses
 		// the newest settings object.
 		ProjectSettings = newGDBSettings;
 
-		if (newGDBSettings.Target == null || newGDBSettings.MainComponent == null)
+		if (newGDBSettings.MainTarget == null || newGDBSettings.MainComponent == null)
 			return false;
 
 		// The main component is checked before the target; either mismatch makes the node get
@@ -74,11 +74,11 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		if (!Components.MatchesSource(newGDBSettings.MainComponent))
 			return false;
 
-		if (!base.MatchesSource(newGDBSettings.Target))
+		if (!base.MatchesSource(newGDBSettings.MainTarget))
 			return false;
 
 		// The display name comes from the target info, turned into a safe variable name.
-		ShortName = PathHelper.MakeSafeVariableName(newGDBSettings.Target.Info.name);
+		ShortName = PathHelper.MakeSafeVariableName(newGDBSettings.MainTarget.Info.name);
 
 		return true;
 	}

@@ -37,13 +37,13 @@ internal class HandlerFactory
     ReferenceListNode referenceListNode = (object) request as ReferenceListNode;
     if (referenceListNode != null)
     {
-      return new ValueHandler(project, referenceListNode);
+      return new ReferencedKernelNode(project, referenceListNode);
     }
 
     ModuleReferenceNode moduleReferenceNode = (object) request as ModuleReferenceNode;
     if (moduleReferenceNode != null)
     {
-      return new ClauseHandler(project, moduleReferenceNode);
+      return new ModulesNode(project, moduleReferenceNode);
     }
 
     KernelReleaseNode releaseNode = (object) request as KernelReleaseNode;

@@ -13,22 +13,22 @@ internal abstract class ContainerNodeBase<TUnderlying> : GroupNodeBase<TUnderlyi
 }
 
 ///<summary>Represents "References" folder inside kernel projects</summary>
-internal class ReferencedKernelNode : ContainerNodeBase<KernelSource>
+internal class ReferencedKernelNode : ContainerNodeBase<ReferenceListNode>
 {
 	/// <summary>
 	/// The node text is "Referenced Kernel" here, but GetDisplayName below shows "References".
 	/// </summary>
-	public ReferencedKernelNode(KernelProject project, KernelSource source) : base(project, "Referenced Kernel", Icons.ImageIndex.Reference, Icons.ImageIndex.Reference, source) {BaseFilePath = new ItemLocation("vkrnl://references");}
+	public ReferencedKernelNode(KernelProject project, ReferenceListNode source) : base(project, "Referenced Kernel", Icons.ImageIndex.Reference, Icons.ImageIndex.Reference, source) {BaseFilePath = new ItemLocation("vkrnl://references");}
 
-	protected override string GetDisplayName(KernelSource source) => "References";
+	protected override string GetName(ReferenceListNode source) => "References";
 
 	/// <summary>
 	/// Yields nothing when the source has no kernel or the kernel has no release, so the folder
 	/// shows up empty instead of throwing.
 	/// </summary>
-	protected override IEnumerable<BuildTarget> GetChildren(KernelSource source)
+	protected override IEnumerable<BuildTarget> LoadChildren(ReferenceListNode source)
 	{
-		if (source.Kernel?.Release != null)
-			yield return source.Kernel.Release;
+		if (source.Source?.ReferencedRelease != null)
+			yield return source.Source.ReferencedRelease;
 	}
 }

@@ -14,6 +14,7 @@ using ZalmeZa.Commands;
 using MeldeTia.Tools;
 using VisualGDB.LinuxKernel.Subsystems;
 using BSPEngine;
+using Microsoft.VisualStudio.ProjectSystem;
 
 public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 {
