@@ -90,7 +90,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 				".cpp"
 			}));
 			File.WriteAllText(sourceFile, "//TODO: add code for your component here");
-			Env.p2.f_2(new ConfigSource(sourceFile), true);
+			Env.p2.f_2(new SourcedPath(sourceFile), true);
 			// The generated file is named explicitly in COMPONENT_SRCS, so later source edits find
 			// an explicit list and don't need conversion.
 			File.WriteAllText(cMakeListsTxt, "#Created by VisualGDB. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n\nset(COMPONENT_SRCS \"" + result.FinalName + ".cpp\")\nset(COMPONENT_ADD_INCLUDEDIRS \".\")\n\nregister_component()\n");

@@ -26,9 +26,9 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 		TrySetTarget(info);
 	}
 
-	public override ConfigSource ConfigurationSource
+	public override SourcedPath Parent
 	{
-		get { return new ConfigSource(Project.ProjectDirectory); }
+		get { return new SourcedPath(Project.ProjectDirectory); }
 	}
 
 	protected override void AddCustomPropertyPages(List<SettingItem> pages)
