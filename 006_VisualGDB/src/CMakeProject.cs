@@ -1911,8 +1911,8 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		public na2 b_2(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> states, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
 		{
-			var flagSets = new List<op>();
-			var flagsByFile = new Dictionary<string, op>(StringComparer.InvariantCultureIgnoreCase);
+			var flagSets = new List<ProjectCompilerFlags>();
+			var flagsByFile = new Dictionary<string, ProjectCompilerFlags>(StringComparer.InvariantCultureIgnoreCase);
 			foreach (var target in (_CodeModel?.AllTargets).EnsureNotNull())
 			{
 				if (target.fileGroups != null)
@@ -1923,7 +1923,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 						{
 							// Every file group gets its own flag set; a language other than "C" is
 							// marked as C++ for IntelliSense.
-							var flags = new op(filters) { f = group.language != "C" };
+							var flags = new ProjectCompilerFlags(filters) { IsCxx = group.language != "C" };
 							flagSets.Add(flags);
 							foreach (var define in group.defines.EnsureNotNull())
 								flags.h.Add(PreprocessorMacro.FromAEqualsBForm(define, true));

@@ -20,7 +20,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
     private bool outputSeen;
     private ManualResetEvent outputStarted;
     private bool isLxss;
-    Services.ProfilingSnapshot logFile;
+    HostHelpers.TempFileHandle logFile;
     protected override string ToolArguments
     {
         get
@@ -41,7 +41,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
         {
             throw new ArgumentNullException("Linux profiling settings not specified");
         }
-        using (var context = new ProjectContext4(projectSettings, Services.ConnectionFactory.i, options, null, true))
+        using (var context = new ProjectContext4(projectSettings, HostHelpers.AppServices.HostConnectionFactory.i, options, null, true))
         {
             using (var profiler = new CallgrindProfiler(context, options.ProfilingSettings))
             {
@@ -75,8 +75,8 @@ partial class CallgrindProfiler : ValgrindProfilerBase
         }
         else
         {
-            this.logFile = Services.y1();
-            this.logPath = PathHelper.NormalizeUnixPath(logFile.a);
+            this.logFile = HostHelpers.CreateTempFile();
+            this.logPath = PathHelper.NormalizeUnixPath(logFile.FilePath);
         }
         toolArguments = (@"--tool=callgrind --callgrind-out-file=""" + this.logPath + @"""");
         // Zero or negative leaves --separate-callers to valgrind's default.
@@ -139,7 +139,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                 int read;
                 if (isLxss)
                 {
-                    var localLog = this.logFile?.a;
+                    var localLog = this.logFile?.FilePath;
                     if (localLog == null)
                         throw new Exception("Log file not created");
 
@@ -166,8 +166,8 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                             {
                                 Directory.CreateDirectory(Path.GetDirectoryName(this.reportPath));
                                 converter = this.StartConverter("-", null);
-                                Services.g(new ThreadStart(() => Services.ConnectionFactory.q.b_2("Analyzing profiler output...")));
-                                if (Services.ConnectionFactory.z.Common.Profiling.KeepRawValgrindReports)
+                                HostHelpers.InvokeBlocking(new ThreadStart(() => HostHelpers.AppServices.HostConnectionFactory.q.b_2("Analyzing profiler output...")));
+                                if (HostHelpers.AppServices.HostConnectionFactory.z.Common.Profiling.KeepRawValgrindReports)
                                     rawCopy = File.Create(Path.ChangeExtension(this.reportPath, ".callgrind"));
                             }
                             if (rawCopy != null)
@@ -203,8 +203,8 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                                 {
                                     Directory.CreateDirectory(Path.GetDirectoryName(this.reportPath));
                                     converter = this.StartConverter("-", null);
-                                    Services.g(new ThreadStart(() => Services.ConnectionFactory.q.b_2("Analyzing profiler output...")));
-                                    if (Services.ConnectionFactory.z.Common.Profiling.KeepRawValgrindReports)
+                                    HostHelpers.InvokeBlocking(new ThreadStart(() => HostHelpers.AppServices.HostConnectionFactory.q.b_2("Analyzing profiler output...")));
+                                    if (HostHelpers.AppServices.HostConnectionFactory.z.Common.Profiling.KeepRawValgrindReports)
                                         rawCopy = File.Create(Path.ChangeExtension(this.reportPath, ".callgrind"));
                                 }
                                 if (rawCopy != null)
@@ -239,12 +239,12 @@ partial class CallgrindProfiler : ValgrindProfilerBase
             // this would hang.
             converter.StandardInput.BaseStream.Close();
             Diagnostics2.r1.h("Finished sending data to profiler report converter");
-            Services.g(new ThreadStart(this.ReportBuilding));
+            HostHelpers.InvokeBlocking(new ThreadStart(this.ReportBuilding));
             converter.WaitForExit();
             Diagnostics2.r1.h("Profiler report converter exited with code " + converter.ExitCode);
             if (converter.ExitCode != 0)
-                Services.ConnectionFactory.f_2(@"Failed to convert profiler report. Use View->Other Windows->VisualKernel Diagnostics Console to view details.");
-            Services.g(new ThreadStart(ReportCreated));
+                HostHelpers.AppServices.HostConnectionFactory.f_2(@"Failed to convert profiler report. Use View->Other Windows->VisualKernel Diagnostics Console to view details.");
+            HostHelpers.InvokeBlocking(new ThreadStart(ReportCreated));
         }
         finally
         {
@@ -260,7 +260,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
         Process process = new Process();
         process.StartInfo = new ProcessStartInfo()
         {
-            FileName = Services.d1(PlatformInfo.b() ? "valgrind2sprof64.exe" : "valgrind2sprof32.exe"),
+            FileName = HostHelpers.GetAssemblyRelativePath(PlatformInfo.b() ? "valgrind2sprof64.exe" : "valgrind2sprof32.exe"),
             Arguments = input + " \"" + (outputPath ?? this.reportPath) + "\" \"" + settings.SessionName + "\"",
             UseShellExecute = false,
             CreateNoWindow = true,
@@ -290,20 +290,20 @@ partial class CallgrindProfiler : ValgrindProfilerBase
     {
         var window = new VisualGDB.WPF.Profiler.LinuxProfilingProgressWindow(this);
         this.p(window.ValgrindInstanceCallabcks, window.ValgrindLogReaderCallbacks, false);
-        Services.ShowModal(window);
+        HostHelpers.ShowWindowDialog(window);
     }
     /// <summary>
     /// Asks valgrind to dump its state, locates the new file by comparing directory listings before
     /// and after, copies it locally and converts it into a new snapshot. The caller owns the
     /// returned snapshot; on failure it is disposed.
     /// </summary>
-    public Services.ProfilingSnapshot CaptureSnapshot()
+    public HostHelpers.TempFileHandle CaptureSnapshot()
     {
         if (this.m1 == null)
             throw new Exception("Cannot build a profiling state snapshot without an active session");
 
-        Services.ProfilingSnapshot result = Services.y1();
-        using (Services.ProfilingSnapshot dump = Services.y1())
+        HostHelpers.TempFileHandle result = HostHelpers.CreateTempFile();
+        using (HostHelpers.TempFileHandle dump = HostHelpers.CreateTempFile())
         {
             try
             {
@@ -329,14 +329,14 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                             throw new Exception("Failed to locate the newly created dump file in " + bly);
                     }
                     string error;
-                    if (!ShellExecutor.s2(PathHelper.Combine(bly, created[0]), dump.a, out error, null))
+                    if (!ShellExecutor.s2(PathHelper.Combine(bly, created[0]), dump.FilePath, out error, null))
                         throw new Exception("Failed to fetch " + bly + "/" + created[0] + ": " + error);
-                    Process converter = this.StartConverter($"\"{dump}\"", result.a);
+                    Process converter = this.StartConverter($"\"{dump}\"", result.FilePath);
                     // Fast conversions finish without a dialog; slower ones show a cancellable
                     // progress window whose cancel kills the converter.
                     if (!converter.WaitForExit(500))
                     {
-                        Services.w2(new ThreadStart(() => converter.WaitForExit()), "Converting Valgrind report", "Converting Valgrind report...", true, new ThreadStart(() => converter.Kill()));
+                        HostHelpers.RunWithProgress(new ThreadStart(() => converter.WaitForExit()), "Converting Valgrind report", "Converting Valgrind report...", true, new ThreadStart(() => converter.Kill()));
                     }
 
                     if (converter.ExitCode != 0)
@@ -366,12 +366,12 @@ partial class CallgrindProfiler : ValgrindProfilerBase
     }
     private void ReportBuilding()
     {
-        Services.ConnectionFactory.q.b_2("Building " + reportPath + "...");
+        HostHelpers.AppServices.HostConnectionFactory.q.b_2("Building " + reportPath + "...");
     }
     private void ReportCreated()
     {
-        Services.ConnectionFactory.q.b_2("Profiling report created.");
-        Services.ConnectionFactory?.p?.a(reportPath, settings.SessionName, true);
+        HostHelpers.AppServices.HostConnectionFactory.q.b_2("Profiling report created.");
+        HostHelpers.AppServices.HostConnectionFactory?.p?.a(reportPath, settings.SessionName, true);
     }
     private void UnblockFifo()
     {

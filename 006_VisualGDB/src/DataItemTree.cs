@@ -665,23 +665,3 @@ public class DataItemTree
         public delegate ze1 SchemaFactory(ITraceItemResolver resolver);
     }
 }
-
-public struct DataSize
-{
-    public readonly int Value;
-
-    public DataSize(int value)
-    {
-        this.Value = value;
-    }
-
-    public override string ToString()
-    {
-        if (Value > 0)
-            return SizeFormatter.FormatSize(Value, false);
-        else
-            return "";
-    }
-
-    public static readonly DataSize Zero = new DataSize(0);
-}

@@ -10,7 +10,7 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 	public readonly StatementSelector[] sources;
 	public readonly string groupKey;
 	public readonly MatchCondition[] conditions;
-	public readonly p21 layout;
+	public readonly PositionHandler layout;
 	public readonly ArgumentSpec definition;
 
 
@@ -19,7 +19,7 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 		get { return _name; }
 	}
 
-	public SourceGroupRuleSet(string name, RuleDefinition[] suppressions, StatementSelector[] identificationRules, string groupName, MatchCondition[] actualPropertyNames, p21 propertyProducer, ArgumentSpec info)
+	public SourceGroupRuleSet(string name, RuleDefinition[] suppressions, StatementSelector[] identificationRules, string groupName, MatchCondition[] actualPropertyNames, PositionHandler propertyProducer, ArgumentSpec info)
 	{
 		definition = info;
 		_name = name;
@@ -265,7 +265,7 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 
 
 		ArgumentBinder[] __projects;
-		p21 _propertyProducer;
+		PositionHandler _propertyProducer;
 		private readonly StatementFactory<ArgumentSource, QueryDefinition> _factory;
 		private readonly BacktraceContext _context;
 		private readonly QueryDefinition _description;
@@ -283,7 +283,7 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 			}
 		}
 
-		public StatementCollection(MatchState[] items, ArgumentSpec configInfo, p21 propertyProducer, StatementFactory<ArgumentSource, QueryDefinition> factory, BacktraceContext context, QueryDefinition description, IPackageResolver resolver)
+		public StatementCollection(MatchState[] items, ArgumentSpec configInfo, PositionHandler propertyProducer, StatementFactory<ArgumentSource, QueryDefinition> factory, BacktraceContext context, QueryDefinition description, IPackageResolver resolver)
 		{
 			_mfActual = configInfo;
 			Statements = items.ArraySelect(CreateBinder);

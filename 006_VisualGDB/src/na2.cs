@@ -8,7 +8,7 @@ using GalleRio.CppEngine;
 /// </summary>
 internal class na2
 {
-	public Dictionary<string, op> d;
-	public List<op> e;
+	public Dictionary<string, ProjectCompilerFlags> d;
+	public List<ProjectCompilerFlags> e;
 	public ExistingFileReattachingMode b;
 }
