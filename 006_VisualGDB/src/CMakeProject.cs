@@ -26,12 +26,12 @@ using CMakeIcons = ProjectHost;
 
 internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLifecycle, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {
-	yh2 _ServerLink;
+	CMakeServerProject _ServerLink;
 	f _StatusReporter;
 	PipelineTargetItem _StartupTarget;
 	Dictionary<string, CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> _TargetSettings;
 	StartupTargetProperties _StartupTargetProperties;
-	rf.a1 _BuildDirectoryInfo;
+	BuildPaths _BuildDirectoryInfo;
 	string _BuildDirectory;
 	Exception _LastError;
 	bool _Refreshing;
@@ -195,7 +195,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		if (newState.HasValue)
 			_Status = newState.Value;
 		BuildMode mode = _Status.c;
-		yh2.aka cache = CodeModelCache;
+		CMakeServerProject.aka cache = CodeModelCache;
 		CMakeCodeModel codeModel = cache?.a;
 		codeModel?.DiscoverReferencesAndExtraOutputs(ProjectItemSettings.RedundantTargetMode);
 		if (mode == BuildMode.b && _LastError != null)
@@ -599,7 +599,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		if (!CMakeSettings.ProjectModeSettings.ProjectItemSettings.UseCMakeUpToDateCheck)
 			return false;
 
-		yh2 link = _ServerLink;
+		CMakeServerProject link = _ServerLink;
 		if (link == null || _Status.c != BuildMode.e)
 			return false;
 
@@ -859,7 +859,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			// tree does not go blank while CMake reconfigures.
 			CodeModelCache = LoadCachedCodeModel(_BuildDirectory) ?? CodeModelCache;
 
-			rf.a1 directories = ActiveContext.u1<rf>(false).v(ActiveContext, true);
+			BuildPaths directories = ActiveContext.u1<CMakeBuildSubsystem>(false).v(ActiveContext, true);
 			_BuildDirectoryInfo = directories;
 			UpdateState(StatusMessage.a(BuildMode.a));
 			if (deleteBuildDirectory)
@@ -870,28 +870,28 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 			bool isCygwin = ActiveContext.e()?.IsCygwin ?? false;
 
-			var args = new yh2.g
+			var args = new CMakeServerProject.ConfigureOptions
 			{
-				e = directories.c,
-				d = directories.g,
-				b = tm2.j(ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Arguments))
+				SourceDirectory = directories.c,
+				BuildDirectory = directories.g,
+				Arguments = tm2.j(ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Arguments))
 					.Where(arg => arg.StartsWith("-D"))
-					.Select(rf.a1.d.c)
+					.Select(BuildPaths.CMakeVariable.Parse)
 					.Concat(directories.a)
 					.Select(definition => definition.a(false))
 					.ToArray(),
-				a = CMakeSettings.CMakeMakefileType ?? HostHelpers.AppServices.AppSettings.CMake.DefaultCMakeGenerator,
-				c = debuggerPort
+				Generator = CMakeSettings.CMakeMakefileType ?? HostHelpers.AppServices.AppSettings.CMake.DefaultCMakeGenerator,
+				DebugServerPort = debuggerPort
 			};
 			// Full paths are only computed for local, non-Cygwin builds. Remote and Cygwin paths
 			// use a different style that Path.GetFullPath would corrupt.
 			if (!ActiveContext.HasValidPrimaryHost && !isCygwin)
 			{
-				args.e = Path.GetFullPath(args.e);
-				args.d = Path.GetFullPath(args.d);
+				args.SourceDirectory = Path.GetFullPath(args.SourceDirectory);
+				args.BuildDirectory = Path.GetFullPath(args.BuildDirectory);
 			}
 
-			_SourceDirectory = args.e;
+			_SourceDirectory = args.SourceDirectory;
 
 			var environment = CMakeSettings.CMakeCommand.Environment?.Clone() ?? new ModifiedEnvirionment();
 			// The toolchain environment is merged with the project's own environment, then the
@@ -911,7 +911,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			else
 				link = new cv(Services.w1(Services.i.d, false), environment);
 
-			_ServerLink = new yh2(link, args, ActiveContext.HasValidPrimaryHost) { t = g || !ProjectItemSettings.AutoRefreshProject };
+			_ServerLink = new CMakeServerProject(link, args, ActiveContext.HasValidPrimaryHost) { t = g || !ProjectItemSettings.AutoRefreshProject };
 			_ServerLink.b1 += line => _StatusReporter?.b_2(line);
 			var messageRegex = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMakeMessage.Regex;
 			_ServerLink.h2 += (sender, e) =>
@@ -992,7 +992,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		}
 	}
 
-	protected virtual void CacheProjectInfo(ProjectContext4 context, rf.a1 directories, BuildMode mode)
+	protected virtual void CacheProjectInfo(ProjectContext4 context, BuildPaths directories, BuildMode mode)
 	{
 	}
 
@@ -1029,7 +1029,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		}
 	}
 
-	private yh2.aka LoadCachedCodeModel(string directory)
+	private CMakeServerProject.aka LoadCachedCodeModel(string directory)
 	{
 		try
 		{
@@ -1046,7 +1046,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			if (File.Exists(cachePath))
 				cache = JsonDeserializer.ReadValue(typeof(CMakeServerClient.Message.Reply.Cache), JsonParser.Parse(File.ReadAllText(cachePath))) as CMakeServerClient.Message.Reply.Cache;
 			if (codeModel != null)
-				return new yh2.aka(codeModel, buildFiles, cache);
+				return new CMakeServerProject.aka(codeModel, buildFiles, cache);
 			return null;
 		}
 		catch (Exception ex)
@@ -1166,7 +1166,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		}
 	}
 
-	private void OnCodeModelDiscovered(object sender, yh2.aka cache)
+	private void OnCodeModelDiscovered(object sender, CMakeServerProject.aka cache)
 	{
 		try
 		{
@@ -1368,7 +1368,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public override ItemLocation MainSourceFile => b2(_SourceDirectory);
 
-	internal yh2.aka CodeModelCache
+	internal CMakeServerProject.aka CodeModelCache
 	{
 		get
 		{

@@ -41,7 +41,7 @@ internal partial class CMakeProject
 	CMakeSubsystemBase _CodeModelAnalyzer;
 
 	/// <summary>The code model last loaded (from CMake or from the cache); see CodeModelCache.</summary>
-	yh2.aka _CodeModelCache;
+	CMakeServerProject.aka _CodeModelCache;
 
 	/// <summary>
 	/// The tree view options and the per-target settings this project edits are put back into the

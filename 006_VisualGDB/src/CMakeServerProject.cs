@@ -298,6 +298,25 @@ internal class CMakeServerProject : CMakeServerClient, IDebugEventSource, IDispo
         }
     }
 
+    /// <summary>
+    /// What one configure run reports about the project: its code model (a), the CMake files it
+    /// read (b) and its cache (c). The project keeps the last one, and also saves and reloads it
+    /// with the build directory so the tree shows before CMake has run again.
+    /// </summary>
+    public class aka
+    {
+        public readonly Message.Reply.CodeModel a;
+        public readonly Message.Reply.BuildFiles b;
+        public readonly Message.Reply.Cache c;
+
+        public aka(Message.Reply.CodeModel codeModel, Message.Reply.BuildFiles buildFiles, Message.Reply.Cache cache)
+        {
+            a = codeModel;
+            b = buildFiles;
+            c = cache;
+        }
+    }
+
     public struct ConfigureOptions
     {
         public string SourceDirectory;
