@@ -13,6 +13,17 @@ namespace AlviVia
 	{
 		public event Action<object> CustomDeleteHandler;
 
+		/// <summary>
+		/// Draws the box in the regular window colors instead of the IDE theme's, for hosts such
+		/// as the project properties window that are not themed.
+		/// </summary>
+		public void ApplyRegularWindowsColors()
+		{
+			Background = SystemColors.WindowBrush;
+			Foreground = SystemColors.WindowTextBrush;
+			BorderBrush = SystemColors.ActiveBorderBrush;
+		}
+
 		protected override void OnPreviewKeyDown(KeyEventArgs e)
 		{
 			if (e.Key == Key.Delete && IsDropDownOpen && CustomDeleteHandler != null && Keyboard.FocusedElement is ComboBoxItem container)

@@ -28,7 +28,7 @@ namespace VisualGDB.Common_GUI.WPF
 		/// Any exception thrown by a ValidateSettings handler is shown to the user and cancels the
 		/// OK, so the window stays open with its edits.
 		/// </summary>
-		private void OKCancelBar_OKClicked(object sender, global::WPF.Framework.OKCancelBar.CancellableEventArgs e)
+		private void OKCancelBar_OKClicked(object sender, OKCancelBar.CancellableEventArgs e)
 		{
 			try
 			{

@@ -180,6 +180,7 @@ namespace VisualGDB.Common_GUI.WPF
 				set { _SelectedPlatform = value; OnPropertyChanged("SelectedPlatform"); }
 			}
 
+			readonly ArduinoProject2 _Project;
 			string _Filter;
 			CategoryWrapper[] _Categories;
 			CategoryWrapper _SelectedCategory;
