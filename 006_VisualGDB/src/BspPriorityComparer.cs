@@ -16,6 +16,11 @@ internal class BspPriorityComparer : IDisposable
 	{
 	public readonly SystemDirectories Directories;
 	public InstalledToolchains Toolchains;
+	/// <summary>
+	/// Finds toolchains by key among the installed ones and the saved per-host profiles, and
+	/// offers the importers of more.
+	/// </summary>
+	public ToolchainProviderRegistry ToolchainProviders;
 
 	public const string BspPropsFileName = "FindBSP.props";
 	public const string BspCmakeFileName = "FindBSP.cmake";
@@ -476,6 +481,7 @@ internal class BspPriorityComparer : IDisposable
 		Directories.EFPBase = Directories.EFPBase ?? Path.Combine(BaseDirectory, "EmbeddedEFPs");
 		Directories.TestFWBase = HostHelpers.TestFrameworksRoot;
 		Toolchains = new InstalledToolchains();
+		ToolchainProviders = new ToolchainProviderRegistry(Toolchains);
 
 		// All three loads share one try block, so an exception escaping LoadBsps leaves the debug
 		// and framework lists empty.

@@ -59,12 +59,20 @@ public enum VisibilityMode
 	Mode1 = 1,
 }
 
+/// <summary>
+/// What a project context is made for, which decides how strictly it resolves the toolchain and
+/// BSP: with None (the default) a missing toolchain or BSP is tolerated and a placeholder MCU is
+/// used; for every other stage a missing toolchain or BSP is an error.
+/// </summary>
 public enum DeploymentStage
 {
-	Stage0 = 0,
-	Stage1 = 1,
-	Stage2 = 2,
-	Stage3 = 3,
+	None = 0,
+	Default = None,
+	c = 1,
+	e = 2,
+	Build = 3,
+	Configuration = 4,
+	SwitchActiveBuildConfiguration = 5,
 }
 
 [Flags]

@@ -112,6 +112,12 @@ public enum AnnotationCommandIds : int
 	Next = 4,
 	Previous = 5,
 	Clear = 6,
+	/// <summary>Shows the memory explorer tool window.</summary>
+	MemoryExplorer = 7,
+	/// <summary>Turns the chronometer annotations in the code on or off.</summary>
+	ToggleChronometer = 8,
+	/// <summary>Tells the user that there is no data to show yet.</summary>
+	NoData = 9,
 }
 
 public enum Alignment : int

@@ -67,7 +67,10 @@ public interface IGdbSessionHost {
     IProjectService GetWatchList();
     string[] GetNames();
     void SetNames(string[] names);
-    void Activate(GDBSessionActivationReason reason);
+    /// <summary>
+    /// Brings up the GDB session window for the given reason.
+    /// </summary>
+    void ShowGDBSession(GDBSessionActivationReason reason);
     /// <summary>
     /// With create set to false, no new session is made when none exists yet.
     /// </summary>
@@ -78,11 +81,36 @@ public interface IGdbSessionHost {
     void Configure(RemoteHostSettings host, DeploymentProfile profile, VisualGDBProjectSettings2 settings = null);
     IDisposable Subscribe();
     IAdvancedControlHost ControlHost { get; }
-    object ResolveObject(AnnotationCommandIds id);
+    /// <summary>
+    /// Runs the add-in command with the given id; the result is what the command hands back (a
+    /// tool window, a navigator...), or null.
+    /// </summary>
+    object InvokeCommand(AnnotationCommandIds id);
     IReportViewer FindSymbol(string name);
     void SetValue(string name, string value);
-    void Execute(DebugSession session);
-    void Import(DebuggerSession.BreakpointManager.BreakpointLocation location);
+    /// <summary>
+    /// Has the IDE read the breakpoints of the session again (after their paths were remapped).
+    /// </summary>
+    void RefreshBreakpoints(DebugSession session);
+    /// <summary>
+    /// Has the IDE reload the symbols of the session's modules (after gdb loaded new ones).
+    /// </summary>
+    void ReloadSymbols(DebugSession session);
+    /// <summary>
+    /// Runs a gdb command in the active session as if typed in the IDE's command window; with
+    /// waitForCompletion the call returns once gdb answered.
+    /// </summary>
+    void ExecuteGDBCommand(string command, bool waitForCompletion);
+    /// <summary>
+    /// Runs an IDE command by its name with the given argument text.
+    /// </summary>
+    void ExecuteCommand(string command, string arguments);
+    /// <summary>
+    /// Shows a text in the IDE's status bar with the progress done of total; a null text clears
+    /// it, a negative total shows no progress bar.
+    /// </summary>
+    void SetStatusText(string text, int done = -1, int total = -1);
+    void AddBreakpoint(DebuggerSession.BreakpointManager.BreakpointLocation location);
     void SetPosition(string file, int line);
     void Connect(DeviceTerminalSettings terminalSettings, VisualGDBProjectSettings2 settings, string name, IStringFormatter formatter);
     IDisposable Open(string name);

@@ -64,7 +64,7 @@ public partial class DebugSession
 
 	internal BSPEngine.StepOverInterruptsContext StepTracker
 	{
-		get { return controller?.StepContext; }
+		get { return stepOverInterrupts ? controller?.StepContext : null; }
 	}
 
 	public StepIntoSpecificRules StepIntoRules
@@ -99,7 +99,7 @@ public partial class DebugSession
 	/// </summary>
 	public static VisualGDBProjectSettings2 Create(GDBSessionLaunchOptions options)
 	{
-		if (options?.MainSettingsFile?.SettingsFile != null)
+		if (options?.MainSettingsFile.SettingsFile != null)
 			return SettingsSerializers.LoadProjectSettings(options.MainSettingsFile);
 		if (options?.ExternalAndroidProjectFile != null)
 			return CreateAndroidSettings(options);
@@ -140,6 +140,7 @@ public partial class DebugSession
 			throw new Exception("The debug backend did not start GDB");
 
 		Tweakers = controller.GetLanguageEngines()?.Select(e => new Tweaker { Extension = e }).ToList();
+		OnEnableMemoryDisassemblyChanged?.Invoke(this, EventArgs.Empty);
 
 		StartupHandler?.Invoke(this);
 		var continuation = StartupContinuation;

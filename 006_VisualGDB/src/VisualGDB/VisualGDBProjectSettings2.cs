@@ -495,6 +495,17 @@ namespace VisualGDB
         }
 
         /// <summary>
+        /// The debug preferences kept in the per-user file; with create set, empty ones are made
+        /// when there are none yet (SavePerUserSettings writes them).
+        /// </summary>
+        public VisualGDBUserPreferences.DebugPreferencesBase GetDebugPreferences(bool create)
+        {
+            if (this.Preferences.Debug == null && create)
+                this.Preferences.Debug = new VisualGDBUserPreferences.DebugPreferencesBase();
+            return this.Preferences.Debug;
+        }
+
+        /// <summary>
         /// Writes the per-user file when any variable is redefined for the current user or debug
         /// preferences exist; otherwise removes an existing file.
         /// </summary>

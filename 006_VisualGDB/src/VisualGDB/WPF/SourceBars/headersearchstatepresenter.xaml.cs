@@ -142,7 +142,7 @@ namespace VisualGDB.WPF.SourceBars
 					return;
 
 			    // InclusionPoint stores zero-based lines, so one is added for ShowDocument.
-			    HostHelpers.AppServices.ProjectRegistry.ShowDocument(missing.InclusionPoint.File, missing.InclusionPoint.ZeroBasedLine + 1, -1, 
+			    HostHelpers.AppServices.ProjectRegistry.OpenFile(missing.InclusionPoint.File, missing.InclusionPoint.ZeroBasedLine + 1, -1, 
 					ExportFlags.MaintainFocusStateAcrossModuleBorders);
 		    }
 		    catch

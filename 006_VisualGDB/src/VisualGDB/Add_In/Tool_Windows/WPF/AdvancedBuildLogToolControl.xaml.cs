@@ -297,7 +297,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		private void ShowMemoryExplorer_Click(object sender, RoutedEventArgs e)
 		{
-			HostHelpers.AppServices.ProjectRegistry?.ShowToolWindow(AnnotationCommandIds.MemoryExplorer);
+			HostHelpers.AppServices.ProjectRegistry?.InvokeCommand(AnnotationCommandIds.MemoryExplorer);
 		}
 
 		private void Review_Click(object sender, RoutedEventArgs e)

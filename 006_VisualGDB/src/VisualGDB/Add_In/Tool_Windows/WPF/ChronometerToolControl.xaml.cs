@@ -84,7 +84,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
             string fileName = _Wrapper?.PathMapper?.MapRemotePath(item.FilePath, _Wrapper?.TargetContext, _Wrapper?.ConnectionContext, SourcePathMapper.SourceLookupMode.AllowDownload);
             try
             {
-                HostHelpers.AppServices.ProjectRegistry.OpenFileInSolution(fileName, item.Line, -1, ExportFlags.Activate);
+                HostHelpers.AppServices.ProjectRegistry.OpenFile(fileName, item.Line, -1, ExportFlags.Activate);
             }
             catch (Exception ex)
             {
@@ -153,7 +153,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                 timestampManager.EventsUpdated += TimestampManager_EventsUpdated;
                 _ProjectContext = wrapper.ProjectContext;
 
-                (HostHelpers.AppServices.ProjectRegistry?.GetHub()?.CodeAnnotationManager as IEditableItem)?.Attach(this);
+                (HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.CodeAnnotationManager as IEditableItem)?.Attach(this);
             }
 
             /// <summary>
@@ -256,7 +256,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
             public void Dispose()
             {
-                (HostHelpers.AppServices.ProjectRegistry?.GetHub()?.CodeAnnotationManager as IEditableItem)?.Detach(this);
+                (HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.CodeAnnotationManager as IEditableItem)?.Detach(this);
             }
         }
     }

@@ -123,7 +123,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		{
 			// Any missing link in the registry chain leaves DataContext null, and every handler
 			// then becomes a no-op.
-			var obj = HostHelpers.AppServices.ProjectRegistry?.GetIntelliSenseManager()?.ObservableStatus;
+			var obj = HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.ObservableStatus;
 			DataContext = obj;
 			// The log is only kept when it is a FastColorizedLog; any other log type leaves clear,
 			// copy and save inert.
@@ -175,7 +175,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		private void Configure_Click(object sender, RoutedEventArgs e)
 		{
-			HostHelpers.AppServices.ProjectRegistry?.GetIntelliSenseManager()?.EditGlobalSettings();
+			HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.EditGlobalSettings();
 		}
 	}
 

@@ -160,7 +160,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			public Highlighter(ICoverageReader reader)
 			{
 				_Reader = reader;
-				(HostHelpers.AppServices.ProjectRegistry?.GetGlobalComponents()?.CodeAnnotationManager as IEditableItem)?.Attach(this);
+				(HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.CodeAnnotationManager as IEditableItem)?.Attach(this);
 			}
 			public DisplayMode GetMode(string sourceFile)
 			{
@@ -171,7 +171,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			public void Dispose()
 			{
-				(HostHelpers.AppServices.ProjectRegistry?.GetGlobalComponents()?.CodeAnnotationManager as IEditableItem)?.Detach(this);
+				(HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.CodeAnnotationManager as IEditableItem)?.Detach(this);
 			}
 
 			class BasicFunctionAnnotation : ICodeAnnotation
@@ -202,7 +202,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 						if (_Function is CoverageReportReader.IClickableFunctionEntry)
 							(_Function as CoverageReportReader.IClickableFunctionEntry).HandleClick();
 						else
-							HostHelpers.AppServices.ProjectRegistry.ShowMessage(AnnotationCommandIds.NoData);
+							HostHelpers.AppServices.ProjectRegistry.InvokeCommand(AnnotationCommandIds.NoData);
 					};
 					return ctl;
 				}

@@ -350,9 +350,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 						if (currentCaption != null)
 						{
 							if (double.IsNaN(progress))
-								HostHelpers.AppServices.ProjectRegistry.StatusNoFlush(currentCaption);
+								HostHelpers.AppServices.ProjectRegistry.SetStatusText(currentCaption);
 							else
-								HostHelpers.AppServices.ProjectRegistry.Status(currentCaption, (int)(progress * 1000), 1000);
+								HostHelpers.AppServices.ProjectRegistry.SetStatusText(currentCaption, (int)(progress * 1000), 1000);
 						}
 					}
 					catch
@@ -469,7 +469,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			public void Dispose()
 			{
 				_Disposed = true;
-				DispatcherExtensions.InvokeSafely(_Dispatcher, () => HostHelpers.AppServices.ProjectRegistry.Status(null, 0, 0), null);
+				DispatcherExtensions.InvokeSafely(_Dispatcher, () => HostHelpers.AppServices.ProjectRegistry.SetStatusText(null, 0, 0), null);
 			}
 		}
 

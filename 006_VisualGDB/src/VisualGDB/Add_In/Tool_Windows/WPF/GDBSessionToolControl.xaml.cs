@@ -51,7 +51,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			this.Resources["GDBSessionCommandCompleter"] = wrapper == null ? null : new GDBCommandCompleter(wrapper);
 
-			var session = wrapper?.Session;
+			var session = wrapper?.Debugger;
 
 			var title = session != null && session.Version.IsLLDB ? "LLDB Session" : "GDB Session";
 			TitleChanged?.Invoke(this, new TitleChangedEventArgs() { NewText = title });
@@ -213,7 +213,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		{
 			try
 			{
-				var eis = wrapper?.Session?.VirtualThreads as VirtualThreadEvaluator;
+				var eis = wrapper?.Debugger?.VirtualThreads as VirtualThreadEvaluator;
 
 				foreach (var i in _DynamicToolbarContents)
 					mainToolBar.Items.Remove(i);
@@ -265,7 +265,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			if (session != null && rmCmd != null && rmCmd.Length >= 3 && rmCmd.Length <= 6 && rmCmd == "signal".Substring(0, rmCmd.Length))
 			{
 				string signal = SizeFormatter.GetRemainder(line, ' ', null);
-				session.Session.SetPendingSignal(signal);
+				session.Debugger.SetPendingSignal(signal);
 
 				HostHelpers.AppServices.ProjectRegistry?.ExecuteGDBCommand("-exec-continue", false);
 			}
@@ -290,12 +290,12 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			{
 				if (command == "\x03")
 				{
-					wrp.Session.RequestBreakIn(true);
+					wrp.Debugger.RequestBreakIn(true);
 					return;
 				}
 				else
 				{
-					if (wrp.Session.TryRunShortcut(command))
+					if (wrp.Debugger.TryRunShortcut(command))
 						return;
 
 					List<GdbSession.BreakpointEventArgs> bkpts = new List<GdbSession.BreakpointEventArgs>();
@@ -306,9 +306,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 					try
 					{
-						wrp.Session.BreakpointChanged += captureNewBreakpoints;
+						wrp.Debugger.BreakpointChanged += captureNewBreakpoints;
 
-						var er = wrp.Session.ExecuteConsoleCommand(_UserCommandCookie, command);
+						var er = wrp.Debugger.ExecuteConsoleCommand(_UserCommandCookie, command);
 						if (er == null)
 						{
 							HandleGDBLineFromWorkerThread(TokenKind.Literal, ToggleState.Off, "Cannot execute command. GDB is not ready.", _UserCommandCookie, DateTime.MinValue);
@@ -328,7 +328,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					}
 					finally
 					{
-						wrp.Session.BreakpointChanged -= captureNewBreakpoints;
+						wrp.Debugger.BreakpointChanged -= captureNewBreakpoints;
 					}
 				}
 			}
@@ -346,14 +346,14 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					{
 						string sourceFile = b.OriginalLocation.Substring(0, nColon);
 						bkptInfo = new DebuggerSession.BreakpointManager.BreakpointLocation(sourceFile, lineNumber);
-						fileFoundOnLocalPC = _SessionWrapper.Settings.PathMapper.MapRemotePath(sourceFile, null, _SessionWrapper.Settings.SourceMapping, SourcePathMapper.SourceLookupMode.LocalOnly);
+						fileFoundOnLocalPC = _SessionWrapper.SourceMapper.MapRemotePath(sourceFile, null, _SessionWrapper.PathSettings, SourcePathMapper.SourceLookupMode.LocalOnly);
 						if (fileFoundOnLocalPC == null)
 							return;
 					}
 					else
 						bkptInfo = new DebuggerSession.BreakpointManager.BreakpointLocation(b.OriginalLocation);
 
-					using (wrp.Session.Options.CreateScope(b))
+					using (wrp.Debugger.Options.CreateScope(b))
 						HostHelpers.AppServices.ProjectRegistry.AddBreakpoint(bkptInfo);
 
 				}
@@ -365,8 +365,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			{
 				RemoteHostSettings remoteHostSetting = null;
 				var session = _SessionWrapper;
-				if (session != null && session.HostSettings != null)
-					remoteHostSetting = session.HostSettings.RemoteHost;
+				if (session != null && session.HostConnection != null)
+					remoteHostSetting = session.HostConnection.RemoteSettings;
 				return remoteHostSetting;
 			}
 		}
@@ -443,18 +443,18 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			var session = _SessionWrapper;
 			if (session == null)
 				return;
-			var pathMapper = session.PathMapper;
+			var pathMapper = session.SourceMapper;
 			if (pathMapper == null)
 				return;
 
 			VisualGDBProjectHelpers.SourceDirMapping mapping = pathMapper.directoryMapping?.Clone();
 
-			if(session.QuickDebug?.Settings is ProgramQuickDebugSettings programSettings && programSettings.ProjectSettings != null)
-				mapping.PathStyle = programSettings.ProjectSettings.PathStyle;
-			else if(((ProjectInfo2)session.Settings)?.ProjectData.ProjectSettings?.CustomSourceDirectories != null)
-				mapping.PathStyle = ((ProjectInfo2)session.Settings).ProjectData.ProjectSettings.CustomSourceDirectories.PathStyle;
+			if(session.LaunchOptions?.QuickDebugPreset?.Settings is ProgramQuickDebugSettings programSettings && programSettings.SourceMapping != null)
+				mapping.PathStyle = programSettings.SourceMapping.PathStyle;
+			else if(((ProjectInfo2)session.Project)?.ProjectConfiguration.Project?.CustomSourceDirectories != null)
+				mapping.PathStyle = ((ProjectInfo2)session.Project).ProjectConfiguration.Project.CustomSourceDirectories.PathStyle;
 
-			var pmew = new VisualGDB.WPF.PathMappingEditWindow(session.Settings.ProjectDir, null, RemoteHost) { Mapping = mapping };
+			var pmew = new VisualGDB.WPF.PathMappingEditWindow(session.Project.ProjectFolder, null, RemoteHost) { Mapping = mapping };
 			if (HostHelpers.ShowWindowDialog(pmew) == true)
 			{
 				var mapping2 = pmew.Mapping.Clone();
@@ -555,8 +555,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			public bool DisableDisassembly
 			{
-				get { return _Wrapper?.Session?.DisassemblyDisabled == true; }
-				set { if (_Wrapper?.Session != null) _Wrapper.Session.DisassemblyDisabled = value; }
+				get { return _Wrapper?.Debugger?.DisassemblyDisabled == true; }
+				set { if (_Wrapper?.Debugger != null) _Wrapper.Debugger.DisassemblyDisabled = value; }
 			}
 
 			public bool StepOverInterrupts
@@ -566,16 +566,16 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			}
 
 			public Visibility KEXTControlsVisibility =>
-				_Wrapper?.Session is KdpDebugSession ? Visibility.Visible : Visibility.Collapsed;
+				_Wrapper?.Debugger is KdpDebugSession ? Visibility.Visible : Visibility.Collapsed;
 
 			public Visibility ResetDeviceVisibility =>
-				_Wrapper?.Settings?.ExtensionInterface is EspIdfDebugSettings ? Visibility.Visible : Visibility.Collapsed;
+				_Wrapper?.Backend is EspIdfDebugSettings ? Visibility.Visible : Visibility.Collapsed;
 
 			public Visibility StepOverInterruptsVisibility =>
-				_Wrapper?.Settings?.ExtensionInterface?.OnThrottleWithInterrupts != null ? Visibility.Visible : Visibility.Collapsed;
+				_Wrapper?.Backend?.StepContext != null ? Visibility.Visible : Visibility.Collapsed;
 
 			public Visibility VerifyMemoryVisibility =>
-				_Wrapper?.Settings?.ExtensionInterface is EspIdfDebugSettings ? Visibility.Visible : Visibility.Collapsed;
+				_Wrapper?.Backend is EspIdfDebugSettings ? Visibility.Visible : Visibility.Collapsed;
 
 			public event PropertyChangedEventHandler PropertyChanged;
 		}
@@ -715,16 +715,16 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			public IBasicCompletionSession TryStartCompletionSession(ICompletionProviderContext context, string text, ref int cursorPosition, char typedChar)
 			{
-				if (_Wrapper?.Session?.CanAcceptCommands == true && cursorPosition == text.Length && HostHelpers.AppServices.AppSettings.Common.GDBSession.EnableCommandCompletion)
+				if (_Wrapper?.Debugger?.CanAcceptCommands == true && cursorPosition == text.Length && HostHelpers.AppServices.AppSettings.Common.GDBSession.EnableCommandCompletion)
 				{
 					try
 					{
 						if (!CanCompleteCommand(text, out string emptyText))
 							return null;
 
-						var completions = _Wrapper.Session.CompleteExpression(text);
+						var completions = _Wrapper.Debugger.CompleteExpression(text);
 						if (!completions.IsNullOrEmpty())
-							return new Session(_Wrapper.Session, completions);
+							return new Session(_Wrapper.Debugger, completions);
 					}
 					catch
 					{
@@ -903,7 +903,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			{
 				try
 				{
-					string path = _SessionWrapper.Settings.StartupFile;
+					string path = _SessionWrapper.Project.ExecutablePath;
 					if (!File.Exists(path))
 						throw new Exception("Missing ELF file: " + path);
 
@@ -911,7 +911,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					var sections = parser.Sections.Where(s => s.Header.HasInitData && s.Header.IsAlloc).ToArray();
 					var report = HostHelpers.AppServices.ExecuteSafe<VisualGDB.WPF.MemoryComparisonReport>(r => 
 					{
-						using (_SessionWrapper.Session.RequestStopLease(false))
+						using (_SessionWrapper.Debugger.RequestStopLease(false))
 							return new VisualGDB.WPF.MemoryComparisonReport(parser, sections, _SessionWrapper, r);
 					}, "Reading target memory", 0, sections.Select(s => s.Name).ToArray());
 
@@ -930,7 +930,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				MessageDialogs.ShowInfo("Device memory contents matches the project output.");
 			else if (MessageDialogs.AskYesNo($"Found {report.Mismatches.Length} differences between the project output and the actual memory contents of the device. This could be normal if the firmware already started running. Do you want to review the differences?"))
 			{
-				var wnd = new VisualGDB.WPF.MemoryComparisonWindow(report, HostHelpers.AppServices.ProjectRegistry.Toolbox.GetMemoryVisualSettings());
+				var wnd = new VisualGDB.WPF.MemoryComparisonWindow(report, HostHelpers.AppServices.ProjectRegistry.ControlHost.GetMemoryVisualSettings());
 				HostHelpers.ShowWindowDialog(wnd);
 			}
 		}
@@ -983,8 +983,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		private void reloadKext_Click(object sender, RoutedEventArgs e)
 		{
-			if (_SessionWrapper != null && _SessionWrapper.Session is KdpDebugSession)
-				(_SessionWrapper.Session as KdpDebugSession).ReloadDriver();
+			if (_SessionWrapper != null && _SessionWrapper.Debugger is KdpDebugSession)
+				(_SessionWrapper.Debugger as KdpDebugSession).ReloadDriver();
 		}
 
 		private void downloadSources_Click(object sender, RoutedEventArgs e)
@@ -992,7 +992,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			var session = _SessionWrapper;
 			if (session == null)
 				return;
-			KdpDebugSession gdb = session.Session as KdpDebugSession;
+			KdpDebugSession gdb = session.Debugger as KdpDebugSession;
 			if (gdb != null)
 				new SourcesDownloader(gdb).Run();
 		}
@@ -1004,9 +1004,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		private void viewFiles_Click(object sender, RoutedEventArgs e)
 		{
-			if (((ProjectInfo2)_SessionWrapper.Settings).ProjectData.DebugSettings.AdditionalGDBSettings.UseRelativePathsOnly)
+			if (((ProjectInfo2)_SessionWrapper.Project).ProjectConfiguration.Debug.AdditionalGDBSettings.UseRelativePathsOnly)
 				MessageDialogs.ShowWarning(string.Format("You have disabled source file querying in {0} Project Settings or via Android debugging options. {0} will not be able to show the source file list.", "VisualKernel"));
-			else if (_SessionWrapper.Session.IsTargetRunning)
+			else if (_SessionWrapper.Debugger.IsTargetRunning)
 				MessageDialogs.ShowWarning("Cannot query source file list while the target is running. Please stop the target via Debug->Break All.");
 			else
 			{
@@ -1022,36 +1022,36 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		internal void configureSignals_Click(object sender, RoutedEventArgs e)
 		{
-			if (_SessionWrapper.Session.SignalManager == null)
+			if (_SessionWrapper.Debugger.SignalManager == null)
 			{
 				MessageDialogs.ShowInfo("Signal functionality disabled by settings");
 				return;
 			}
 
-			var catchpointSummary = _SessionWrapper.Session.Options.Catchpoints;
-			var signals = _SessionWrapper.Session.SignalManager.GetSignalsAndSummaryFromGUIThread();
-			var controller = new VisualGDB.WPF.SignalsAndCatchpointsWindow(signals, catchpointSummary, ((ProjectContext4)_SessionWrapper.Settings).HasValidPrimaryHost || ((ProjectContext4)_SessionWrapper.Settings).HasValidSecondaryHost);
+			var catchpointSummary = _SessionWrapper.Debugger.Options.Catchpoints;
+			var signals = _SessionWrapper.Debugger.SignalManager.GetSignalsAndSummaryFromGUIThread();
+			var controller = new VisualGDB.WPF.SignalsAndCatchpointsWindow(signals, catchpointSummary, ((ProjectContext4)_SessionWrapper.Project).HasValidPrimaryHost || ((ProjectContext4)_SessionWrapper.Project).HasValidSecondaryHost);
 			if (HostHelpers.ShowWindowDialog(controller) == true)
 			{
 				var wrapper = _SessionWrapper;
 				if (wrapper == null)
 					return;
 
-				wrapper.Session.SignalManager.SetSignalsAndSummaryFromGUIThread(controller.Controller.Signals, true);
-				wrapper.Session.Options.SetCatchpoints(controller.Controller.Catchpoints);
+				wrapper.Debugger.SignalManager.SetSignalsAndSummaryFromGUIThread(controller.Controller.Signals, true);
+				wrapper.Debugger.Options.SetCatchpoints(controller.Controller.Catchpoints);
 
-				var newSignals = wrapper.Session.SignalManager.GetSignalsFromGUIThread(true);
-				var prefs = wrapper.Settings.SettingsFileModification.GetUserFile(true) as VisualGDBUserPreferences.DebugPreferencesBase;
+				var newSignals = wrapper.Debugger.SignalManager.GetSignalsFromGUIThread(true);
+				var prefs = wrapper.Project.ProjectSettings2.GetDebugPreferences(true);
 				if (prefs != null)
 				{
 					prefs.ChangedSignals = newSignals;
-					prefs.CatchpointConfiguration = wrapper.Session.Options.Catchpoints;
+					prefs.CatchpointConfiguration = wrapper.Debugger.Options.Catchpoints;
 				}
-				wrapper.Settings.SettingsFileModification.SaveUserSettings();
+				wrapper.Project.ProjectSettings2.SavePerUserSettings();
 
-				if (wrapper.Session.IsTargetRunning)
+				if (wrapper.Debugger.IsTargetRunning)
 				{
-					using (wrapper.Session.RequestStopLease(false))
+					using (wrapper.Debugger.RequestStopLease(false))
 					{
 					}
 				}

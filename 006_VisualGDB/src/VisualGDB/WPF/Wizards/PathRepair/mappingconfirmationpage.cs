@@ -129,7 +129,7 @@ namespace VisualGDB.WPF.Wizards.PathRepair
 							// FixBreakpoints is given the full list and itself skips resolved
 							// breakpoints, so this runs once for each unresolved breakpoint that
 							// has location text.
-							PathRepairWizard.FixBreakpoints(wrapper.DebugSession, breakpoints, f => FinalMapping.LocalSourcePathToGDBSourcePath(f, wrapper.Settings, true));
+							PathRepairWizard.FixBreakpoints(wrapper.Debugger, breakpoints, f => FinalMapping.LocalSourcePathToGDBSourcePath(f, wrapper.PathSettings, true));
 						}
 					}
 				}
@@ -143,10 +143,10 @@ namespace VisualGDB.WPF.Wizards.PathRepair
 			var mappingPage = new MappingConfirmationPage().Controller;
 
 
-			var state = new State(wrapper.ProjectSettings.SourceMapping);
+			var state = new State(wrapper.SourceMapper?.directoryMapping);
 			sourcePage.ConfigurePage += (p) => sourcePage.Initialize(breakpoints);
 			sourcePage.ExportData += (p) => state.SelectedLocalFile = sourcePage.SelectedFile;
-			targetPage.ConfigurePage += (p) => targetPage.Initialize(state.SelectedLocalFile, wrapper.DebugSession, state.FinalMapping, wrapper.Settings, wrapper.Connection?.RemoteHost, breakpoints);
+			targetPage.ConfigurePage += (p) => targetPage.Initialize(state.SelectedLocalFile, wrapper.Debugger, state.FinalMapping, wrapper.PathSettings, wrapper.HostConnection?.RemoteSettings, breakpoints);
 			targetPage.ExportData += (p) =>
 			{
 				state.TargetPath = targetPage.SelectedFile;
@@ -155,7 +155,7 @@ namespace VisualGDB.WPF.Wizards.PathRepair
 			// The local path can be null when no file was selected; the suggestion computation
 			// then yields no entries.
 			mappingPage.ConfigurePage += (p) => mappingPage.Initialize(new SuggestedPathMapping(state.SelectedLocalFile?.Path, state.TargetPath), state.SolvedByReloadingSymbols,
-																		wrapper.Connection?.RemoteHost, state.FinalMapping);
+																		wrapper.HostConnection?.RemoteSettings, state.FinalMapping);
 			mappingPage.ExportData += (p) => { state.FinalRule = mappingPage.SelectedMapping; state.FinalMapping = mappingPage.OriginalMappings; };
 
 			// A known local file skips the source selection page, which is dropped from the page
@@ -194,7 +194,7 @@ namespace VisualGDB.WPF.Wizards.PathRepair
 			var targetPage = new TargetLocalFileSelectionPage().Controller;
 			var mappingPage = new MappingConfirmationPage().Controller;
 
-			var state = new ReverseState(wrapper.ProjectSettings.SourceMapping);
+			var state = new ReverseState(wrapper.SourceMapper?.directoryMapping);
 			targetPage.ConfigurePage += (p) => targetPage.Initialize(filePath, matchingFiles);
 			targetPage.ExportData += (p) => state.LocalPath = targetPage.SelectedFile;
 			mappingPage.ConfigurePage += (p) => mappingPage.Initialize(new SuggestedPathMapping(state.LocalPath, filePath), false, null, state.FinalMapping);
@@ -237,7 +237,7 @@ namespace VisualGDB.WPF.Wizards.PathRepair
 			public FileEntry(DebuggerSession.BreakpointManager.Breakpoint2 breakpoint)
 			{
 				Path = breakpoint.LocationText;
-				TargetPath = breakpoint.Location.GDBPath;
+				TargetPath = breakpoint.Location.FileName;
 			}
 
 			public FileEntry(string specificLocalFile)

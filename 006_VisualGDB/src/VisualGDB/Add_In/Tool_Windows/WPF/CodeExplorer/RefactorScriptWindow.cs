@@ -45,7 +45,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
             // their default look.
             try
             {
-                var settings = HostHelpers.AppServices.ProjectRegistry.GetCodeEngine().FontsAndColors.GetCodeVisualSettings();
+                var settings = HostHelpers.AppServices.ProjectRegistry.GetLanguageService().FontsAndColors.GetCodeVisualSettings();
                 txtScript.ApplyVisualSettings(settings);
                 txtResult.ApplyVisualSettings(settings);
             }
@@ -57,7 +57,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
             {
                 // If this fails the tokenizer stays null and Retokenize gets null for the result
                 // pane.
-                _Tokenizer = new Lexer(HostHelpers.AppServices.ProjectRegistry.GetCodeEngine().GetAnnotatedKeywords(), false);
+                _Tokenizer = new Lexer(HostHelpers.AppServices.ProjectRegistry.GetLanguageService().GetAnnotatedKeywords(), false);
             }
             catch
             {

@@ -1886,7 +1886,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                     case 64: varType = ScalarVariableType.HexInt64; break;
                 }
 
-                HostHelpers.AppServices.ProjectRegistry?.AddLiveVariable(SetOfSelectedRegister?.ExpressionPrefix + sr.Name, sr.GDBExpression, addr, varType);
+                HostHelpers.AppServices.ProjectRegistry?.AddLiveWatch(SetOfSelectedRegister?.ExpressionPrefix + sr.Name, sr.GDBExpression, addr, varType);
             }
 
             public HardwareRegister SelectedRegister => (SelectedNode as NodeBase.Register)?.RelatedRegister;
