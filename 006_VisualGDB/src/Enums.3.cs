@@ -66,16 +66,12 @@ public enum VisibilityMode
 /// </summary>
 public enum DeploymentStage
 {
-	None = 0,
-	Default = None,
-	c = 1,
-	e = 2,
-	Build = 3,
-	Configuration = 4,
-	SwitchActiveBuildConfiguration = 5,
+	Stage0 = 0,
+	Stage1 = 1,
+	Stage2 = 2,
+	Stage3 = 3,
 
-	// The names callers use for the stages. None (the default value) resolves leniently: a
-	// missing toolchain or BSP gives a placeholder instead of an error.
+	// The names callers use for the stages.
 	None = Stage0,
 	Default = Stage1,
 	c = Stage1,
