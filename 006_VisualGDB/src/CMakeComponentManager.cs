@@ -272,7 +272,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		return srcList;
 	}
 
-	public override void AddSourceFiles(CMakeServerClient.Message.Reply.CodeModel.Target target, ChildItemNode[] inputs, lk2 lockBehavior, VirtualSourceFolder parentFolder) {
+	public override void AddSourceFiles(CMakeServerClient.Message.Reply.CodeModel.Target target, ChildItemNode[] inputs, BuildSession lockBehavior, VirtualSourceFolder parentFolder) {
 		CMakeVariable srcList = GetOrCreateSourceList(ref target);
 		ComponentEntry entry = o1(target, false);
 
@@ -342,7 +342,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 			entry.m();
 		}
 
-		public SourceFileItem[] GetSourceFiles(Predicate<string> allow) {
+		public override SourceFileItem[] GetSourceFiles(Predicate<string> allow) {
 			// The first value is the variable name, so it is skipped. Only source entries are
 			// returned, filtered by the caller's predicate.
 			return cMakeListsTxt.q.g.Skip(1).OfType<CMakeCommandSource>().Where(g => allow(g.c)).Select(g => new SourceFileItem {

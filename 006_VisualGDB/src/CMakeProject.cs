@@ -224,10 +224,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				}
 			}
 
-			ProjectState state;
+			CMakeSubsystemBase.ProjectState state;
 			// When the analyzer reports a renamed target, the startup target name, the per-target
 			// settings key and the virtual folders are moved to the new name so they are not lost.
-			var renamedTarget = _CodeModelAnalyzer.k2(codeModel, out state);
+			var renamedTarget = _CodeModelAnalyzer.GetSavedComponents(codeModel, out state);
 			if (renamedTarget != null)
 			{
 				if (CMakeSettings.MainCMakeTarget == PipelineTargetItem.GetTargetNameOrNull(renamedTarget.c))
@@ -273,7 +273,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		ProjectStateChanged?.Invoke(this, null);
 	}
 
-	protected virtual PipelineTargetItem SelectTargetContext(CMakeCodeModel codeModel, bool failed, ProjectState state)
+	protected virtual PipelineTargetItem SelectTargetContext(CMakeCodeModel codeModel, bool failed, CMakeSubsystemBase.ProjectState state)
 	{
 		// The tree root is rebuilt only when the current item does not accept this code model.
 		// Otherwise it is reused, which keeps the existing tree state.

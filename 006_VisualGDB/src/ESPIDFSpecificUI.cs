@@ -207,7 +207,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 
 	public EspIdfTargetInfo CurrentModel { get; private set; }
 
-	protected override PipelineTargetItem SelectTargetContext(CMakeCodeModel model, bool quick, ProjectState state)
+	protected override PipelineTargetItem SelectTargetContext(CMakeCodeModel model, bool quick, CMakeSubsystemBase.ProjectState state)
 	{
 		try
 		{
