@@ -35,7 +35,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	private ProjectTreeRoot headerDiscovery;
 	private ConfigurationStore configurations;
 
-	protected override string ProgressText
+	protected override string DefaultStatusText
 	{
 		get
 		{
@@ -198,13 +198,13 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 						database.AddFileRecord(file, false, null);
 				}
 
-				var modeSettings = (((ProjectInfo2)context).x.f as ArduinoProjectSubsystemSettings)?.ProjectModeSettings;
+				var modeSettings = (((ProjectInfo2)context).ProjectConfiguration.Project as ArduinoProjectSubsystemSettings)?.ProjectModeSettings;
 				if (modeSettings != null)
 				{
 					foreach (var sketch in modeSettings.GetAllSketchFiles())
-						database.AddFileRecord(Path.Combine(context.s, modeSettings.SketchSubdirectory + "\\" + sketch), false, null);
+						database.AddFileRecord(Path.Combine(context.ProjectFolder, modeSettings.SketchSubdirectory + "\\" + sketch), false, null);
 					foreach (var file in modeSettings.OtherFiles)
-						database.AddFileRecord(Path.Combine(context.s, file), false, null);
+						database.AddFileRecord(Path.Combine(context.ProjectFolder, file), false, null);
 				}
 				// The checklist records the project file, the dependency files, every file in the
 				// source directories, and the sketch and other files. A later check compares their
@@ -290,7 +290,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		get
 		{
-			return Path.Combine(SketchDirectory.DisplayPath, SketchSettings.MainSketchFile ?? SketchSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
+			return Path.Combine(ProjectLocation.DisplayPath, SketchSettings.MainSketchFile ?? SketchSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
 		}
 	}
 
@@ -333,14 +333,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			}
 		}
 	}
-	public override FilePath SketchDirectory
+	public override FilePath ProjectLocation
 	{
 		get
 		{
 			return new FilePath(Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), false);
 		}
 	}
-	public override AdvancedProjectModeSettingsBase ModeSettings
+	public override AdvancedProjectModeSettingsBase ProjectModeSettings
 	{
 		get
 		{
@@ -436,7 +436,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				var data = (ArduinoCodeModel)JsonDeserializer.ReadValue(typeof(ArduinoCodeModel), JsonParser.Parse(File.ReadAllText(codeModelFile)), false);
 				new SketchDependencyInliner().Process(data);
 				var entry = new SourcesInfo(data);
-				entry.Toolchain = new DebugContext(cek.s, ItemSortOrder.c);
+				entry.Toolchain = new DebugContext(cek.ProjectFolder, ItemSortOrder.c);
 				var targetFile = (string)null;
 
 				var linkerCommandLine = SizeFormatter.SplitCommandLine(data.LinkerCommandLine);
@@ -550,7 +550,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					entry.BuildGraph.Nodes[core.Output] = core;
 				}
 
-				entry.ManagedTool = ArduinoProject2.CreateToolchain(data, cek.s);
+				entry.ManagedTool = ArduinoProject2.CreateToolchain(data, cek.ProjectFolder);
 				// The sketch counts as debuggable if any of its compile invocations carries an
 				// argument starting with "-g". Otherwise entry.h is set, and that flag makes the
 				// top bar offer to add -ggdb.
@@ -617,7 +617,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 							cej.Write(l, false, null);
 				}
 				var failed = new SourcesInfo(null);
-				failed.Toolchain = new DebugContext(cek.s, ItemSortOrder.c);
+				failed.Toolchain = new DebugContext(cek.ProjectFolder, ItemSortOrder.c);
 				failed.LoadException = ex;
 				try
 				{
@@ -685,8 +685,8 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 		string GetDefaultTargetFile()
 		{
-			var budSettings = (((ProjectInfo2)cek).x.e as ArduinoBuildSubsystemSettings) ?? throw new Exception("The project configuration is missing the Arduino build settings");
-			var actionRoot = Path.Combine(cek.s, cek.CommandTransformer.ExpandMacros(budSettings.OutputSubdirectory));
+			var budSettings = (((ProjectInfo2)cek).ProjectConfiguration.Build as ArduinoBuildSubsystemSettings) ?? throw new Exception("The project configuration is missing the Arduino build settings");
+			var actionRoot = Path.Combine(cek.ProjectFolder, cek.CommandTransformer.ExpandMacros(budSettings.OutputSubdirectory));
 			var mainSketch = project.SketchSettings.MainSketchFile;
 			// Falls back to "output.elf" when no main sketch file is set.
 			var targetFile = Path.Combine(actionRoot, (PathHelper.GetFileName(mainSketch) ?? "output") + ".elf");
@@ -814,7 +814,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 
 		configurations = new ConfigurationStore(this);
-		t1_2 = configurations;
+		Configurations = configurations;
 		Handler = new ArduinoProject(this);
 		try
 		{
@@ -1071,7 +1071,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	public string[] GetLibraryDirectories()
 	{
 		var settings = ArduinoSettingsProvider.GetGlobalSettings();
-		using (var context = CreateDescriptor())
+		using (var context = CreateProjectInfo())
 		{
 			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.ExpandMacros);
 			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)ProjectSettings2.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
@@ -1096,13 +1096,13 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		RefreshProject(false);
 	}
 
-	public override string GetTargetPath(BuildTargetNode target, string relativePath, bool flag)
+	public override string GetTargetName(BuildTargetNode target, string relativePath, bool flag)
 	{
 		string baseDir;
 		if (target is ProjectItemInfo)
-			baseDir = SketchDirectory.Path;
+			baseDir = ProjectLocation.Path;
 		else if (target is LibraryItem library)
-			baseDir = library.a?.a?.SourceDirectory ?? SketchDirectory.Path;
+			baseDir = library.a?.a?.SourceDirectory ?? ProjectLocation.Path;
 		else
 			throw new NotSupportedException("Unexpected Arduino target type: " + target?.GetType()?.FullName);
 
@@ -1134,18 +1134,18 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		return base.IsUpToDate(flag, configuration);
 	}
 
-	protected override ConfigurationProcess CreateBuildTask(IFileSource configuration, ICommandOutput output, ConfiguredProject.ConfigureOptions options)
+	protected override ConfigurationProcess StartConfigureProcess(IFileSource configuration, ICommandOutput output, ConfiguredProject.ConfigureOptions options)
 	{
 		return new CodeModelLoader(this, output);
 	}
 
-	protected override BuildTargetNode CreateTargetFromGroup(TargetGroup[] groups)
+	protected override BuildTargetNode BuildProjectConfig(TargetGroup[] groups)
 	{
 		var group = (groups?.FirstOrDefault()) as SourcesInfo ?? throw new Exception("Invalid or missing Arduino target group");
 		return new ProjectItemInfo(group, group.RootNode ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings2.SavedFileName);
 	}
 
-	protected override bool MatchesSketchFile(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file)
+	protected override bool IsRelevantChange(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file)
 	{
 		if (file == null)
 			return false;
@@ -1187,7 +1187,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		return platform.GetSpiffsInfo(ActiveContext, properties);
 	}
 
-	protected override ITopSourceBarModel CreateTopBarModel(TargetGroup[] a)
+	protected override ITopSourceBarModel CreateSourceBarModel(TargetGroup[] a)
 	{
 		var prop = (a?.FirstOrDefault()) as SourcesInfo;
 		if (prop != null)
@@ -1215,14 +1215,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			if (prop.h)
 				return new FixBuildSettingsBarModel(this);
 		}
-		return base.CreateTopBarModel(a);
+		return base.CreateSourceBarModel(a);
 	}
 
-	protected override ProjectItemNode2 CreateProjectItemModel(BuildTargetNode target)
+	protected override ProjectItemNode2 CreateModelNode(BuildTargetNode target)
 	{
 		if (target is ProjectItemInfo info)
 			return new SourcesFolderNode(this, info);
-		return base.CreateProjectItemModel(target);
+		return base.CreateModelNode(target);
 	}
 
 	public override string SourceFileFilter
@@ -1237,7 +1237,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		try
 		{
-			var fullSketchPath = Path.Combine(SketchDirectory.DisplayPath, sketchFile);
+			var fullSketchPath = Path.Combine(ProjectLocation.DisplayPath, sketchFile);
 			// Both paths are made absolute, then compared case-sensitively. Any path error counts
 			// as no match.
 			return StringComparer.InvariantCulture.Compare(Path.GetFullPath(path), Path.GetFullPath(fullSketchPath)) == 0;
@@ -1248,7 +1248,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 	}
 
-	public override IProjectNode2 CreateNodeForTarget(BuildRequest3 item, ExpandOptions options)
+	public override IProjectNode2 CreateTreeNode(BuildRequest3 item, ExpandOptions options)
 	{
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FilterCategoryNode filter)
 			return new c61(this, filter, options);
@@ -1262,18 +1262,18 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		{
 			if (file.FullPath.EndsWith(o, StringComparison.InvariantCultureIgnoreCase))
 				return new SketchFileNode(this, file, options);
-			return base.CreateNodeForTarget(item, options);
+			return base.CreateTreeNode(item, options);
 		}
 		if (item is SpiffsNode spiffs)
 			return new SpiffsFolderNode(this, options, spiffs);
-		return base.CreateNodeForTarget(item, options);
+		return base.CreateTreeNode(item, options);
 	}
 
 	public override string GetTargetOutput(object item)
 	{
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file && file.Category is ProjectItemInfo)
 		{
-			var node = new DebugContext(SketchDirectory.DisplayPath, ItemSortOrder.c).g(file.FullPath);
+			var node = new DebugContext(ProjectLocation.DisplayPath, ItemSortOrder.c).g(file.FullPath);
 			return node.l;
 		}
 		return base.GetTargetOutput(item);

@@ -68,7 +68,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 			mcuDefinitionFile = mcuDefinitionFile.Replace("$$SYS:TOOLCHAIN_ROOT$$", env.Toolchain2.Location);
 		if (mcuDefinitionFile != null && !Path.IsPathRooted(mcuDefinitionFile) && !mcuDefinitionFile.StartsWith("$("))
 		{
-			if (env.Compiler is EspIdfDebugSettings new_compiler)
+			if (env.ProjectConfiguration.Debug is EspIdfDebugSettings new_compiler)
 				mcuDefinitionFile = Path.Combine(new_compiler.Toolchain.Directory, mcuDefinitionFile);
 		}
 		return mcuDefinitionFile;
@@ -104,7 +104,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
     public EmbeddedProjectSubsystem(ProjectInfo2 env, EmbeddedProjectSubsystemSettings settings, DeploymentStage tcRedirectionRules)
     {
         ProjectSettings = settings;
-        _SolutionDirPath = env.DirectoryPath;
+        _SolutionDirPath = env.ProjectFolder;
         _TCRedirectionRulesProxy = tcRedirectionRules;
 
         // Profile source order: a quick-debug profile wins, then a profile built from CMake data
@@ -147,7 +147,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             // Both CMake-derived paths take the toolchain from the CMake subsystem settings rather
             // than the profile; with no such settings an empty key is stored.
             CreatedFromFallback = true;
-            var toolchain = env.Settings.ToolchainSubsystem as CMakeBuildSubsystemSettings;
+            var toolchain = env.ProjectConfiguration.Build as CMakeBuildSubsystemSettings;
             ToolchainKey key = toolchain?.ToolchainID ?? new ToolchainKey();
             Profile.ToolchainID = key.ID;
             Profile.ToolchainVersion = key.Version;
@@ -158,7 +158,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             Profile = XmlTools.LoadObject<EmbeddedProfile>(ProfileFilePath);
         }
 
-        _Toolchain = GetLoadedBSPWorkaround(() => HostHelpers.BspLocator.ToolchainProviders.FindAndResolve(null, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _TCRedirectionRulesProxy));
+        _Toolchain = GetLoadedBSPWorkaround(() => HostHelpers.BspManager.ToolchainProviders.Find(null, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _TCRedirectionRulesProxy));
         // A missing toolchain is fatal only when redirection rules are set; with the default value
         // the subsystem is built with a null toolchain and later MCU lookups fall back to the
         // placeholder MCU.
@@ -563,7 +563,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         bool reloadToolchains = false;
 
         ExplorerViewModel catalogManager = new ExplorerViewModel();
-        if (!String.IsNullOrEmpty(tcid) && HostHelpers.BspLocator.ToolchainProviders.FindToolchain(tcid) == null)
+        if (!String.IsNullOrEmpty(tcid) && HostHelpers.BspManager.ToolchainProviders.FindToolchain(tcid) == null)
         {
             var missing = catalogManager.FindByID<ToolchainSummary>(tcid);
             if (!MessageDialogs.AskWarning("The {0} toolchain required for this template is missing. Download it?", tcid))
@@ -574,7 +574,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             reloadToolchains = true;
         }
 
-        BSPEngine.LoadedToolchain tc = HostHelpers.BspLocator.ToolchainProviders.FindToolchain(tcid);
+        BSPEngine.LoadedToolchain tc = HostHelpers.BspManager.ToolchainProviders.FindToolchain(tcid);
         if (tcid == null)
             throw new Exception("Missing toolchain: " + tcid);
 
@@ -835,7 +835,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 				SaveProfile();
 			else if(Profile is ImportedEmbeddedProfile lp)
             {
-                IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindProject(((ProjectInfo2)wizardContext).ProjectFile.SavedFileName);
+                IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindProject(((ProjectInfo2)wizardContext).ProjectSettings2.SavedFileName);
 				if(cq?.GetReport() is EmbeddedCMakeProject cs)
 				{
                     // CMake projects store the definition path relative to the project, so the

@@ -284,7 +284,7 @@ class QMakeBuildSubsystem2 : IBuildStepHost, IResourceHolder, IDisposable
 
     public BuildRunner GetEnvironment(ProjectContext4 context)
     {
-        return new QMakeBuildRunner(context, Settings, this);
+        return new QMakeBuildTasks(context, Settings, this);
     }
 
     public string ComputeCommand(IRemoteSession session, VariableManager variables, SourceDirMapping mapping, IDELevelProjectInfoForBuilding info)
@@ -553,7 +553,7 @@ class QMakeBuildContext : IToolchainConfigurator, IStateHolder, IDisposable
             c.Entries.Add(toolflags.LinkerScript);
 
         c.ExcludedFiles["QMake Project files"] = true;
-        c.IncludedFiles[Path.Combine(ProjectContext.SourceDirectory, QMakeBuildSubsystem2.AppendProExtension(c.Owner.ConfigurationName))] = true;
+        c.IncludedFiles[Path.Combine(ProjectContext.ProjectFolder, QMakeBuildSubsystem2.AppendProExtension(c.Owner.ConfigurationName))] = true;
 
         return new QMakeBuildSettingsTemplate() { Flags = toolflags, BuildSettings = Settings };
     }

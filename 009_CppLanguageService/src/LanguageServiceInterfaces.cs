@@ -27,8 +27,8 @@ public interface ILanguageWrapper
     /// </summary>
     IVsTextView CreateTextView(string filePath, TextRange range, bool activate = true);
     System.Windows.Forms.ImageList GetImageList();
-    void RegisterCommandHandler(Guid commandSet, Guid languageService, FileFilter filter, MessageHandler handler);
-    void SetFilterHandler(FileFilter filter, MessageHandler handler);
+    void RegisterCommandHandler(Guid commandSet, Guid languageService, FileFilter filter, FileEventHandler handler);
+    void SetFilterHandler(FileFilter filter, FileEventHandler handler);
     ISourceFileHandler GetDefaultFileHandler();
     bool IsDebugging { get; }
     ISourceFileHandler CreateFileHandler(string filePath);
@@ -51,6 +51,12 @@ public interface ILanguageWrapper
     /// Both values are out parameters; the caller gets position and visibility in one call.
     /// </summary>
     void GetCursorState(out int position, out bool visible);
+    /// <summary>The indentation of the editor's C/C++ settings: the indent size and whether tabs are used.</summary>
+    void GetIndentationSettings(out int indentSize, out bool useTabs);
+    /// <summary>True while a completion list is shown in the active editor.</summary>
+    bool IsCompleting { get; }
+    /// <summary>Drops the file filters and command handlers the owner registered.</summary>
+    void RemoveHandlers(object owner);
     void RefreshState();
     object GetPropertyValue(string name);
     void ReportTasks(string filePath, CommentBasedTaskCollection[] tasks);
@@ -83,7 +89,7 @@ public interface IEntryCatalog
     SearchResult FindEntry(string text);
 }
 
-internal interface ISessionFactory
+internal interface ICompilerFlagsSessionFactory
 {
     /// <summary>
     /// Opens a compiler-flags session for one project configuration; the session is disposable and
@@ -123,6 +129,9 @@ public interface IRefactorSettings
 
 public delegate bool FileFilter(string filePath);
 
+/// <summary>Called for each file a FileFilter accepted (for example to log why it is reparsed).</summary>
+public delegate void FileEventHandler(string filePath);
+
 public interface ITextViewFilter
 {
     bool MatchesView(ITextBuffer buffer, IVsTextView view);
@@ -154,13 +163,13 @@ public interface IProcessable
     void Process();
 }
 
-public interface ISession
+public interface IQuickInfoSession
 {
     IPosition OpenSession();
     void CloseSession();
 }
 
-internal interface ISymbolResolver
+internal interface ISmartTagSymbolResolver
 {
     ISmartTagResolver ResolveSymbol(IVsTextView view, ITextBuffer buffer, SourceCoordinates coordinates, out FlatSpan span);
     ISmartTagSession ResolveTarget(ITextBuffer buffer, TextChange change, out FlatSpan span);
@@ -271,7 +280,7 @@ public interface ICompletionSource : IDisposable
 public interface ILexerProvider : IParserProvider
 {
     bool IsCaseSensitive { get; }
-    ISession CreateLexer(ParseRequest request);
+    IQuickInfoSession CreateLexer(ParseRequest request);
 }
 
 public interface ISmartTagProvider2
@@ -439,7 +448,6 @@ public interface IProjectEvents
     event Action Shutdown;
 }
 
-// MessageHandler stands in 006_*/src/MessageHandler.cs with the signature its callers use.
 
 internal interface ICodeExplorerWindow : VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.ICodeExplorerView, System.ComponentModel.INotifyPropertyChanged, IDisposable
 {

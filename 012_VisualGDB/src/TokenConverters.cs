@@ -36,17 +36,17 @@ public class TokenConverters
 		return tokenTriggers_;
 	}
 
-	public static Severity ToSeverity(ErrorSeverity value)
+	public static Microsoft.VisualStudio.Package.Severity ToSeverity(ErrorSeverity value)
 	{
 		switch (value)
 		{
-			case ErrorSeverity.Error: return Severity.Error;
-			case ErrorSeverity.Fatal: return Severity.Fatal;
-			case ErrorSeverity.Hint: return Severity.Hint;
-			case ErrorSeverity.Warning: return Severity.Warning;
+			case ErrorSeverity.Error: return Microsoft.VisualStudio.Package.Severity.Error;
+			case ErrorSeverity.Fatal: return Microsoft.VisualStudio.Package.Severity.Fatal;
+			case ErrorSeverity.Hint: return Microsoft.VisualStudio.Package.Severity.Hint;
+			case ErrorSeverity.Warning: return Microsoft.VisualStudio.Package.Severity.Warning;
 			// Any value without a named case is cast straight across, so the numeric values of the
 			// two severity enums must stay aligned for this to mean anything.
-			default: return (Severity)value;
+			default: return (Microsoft.VisualStudio.Package.Severity)value;
 		}
 	}
 
@@ -86,9 +86,9 @@ public class TokenConverters
 			case TokenKind.Comment: return TokenType.Comment;
 			case TokenKind.Operator: return TokenType.Operator;
 			case TokenKind.Unknown: return TokenType.Unknown;
-			case TokenKind.Delimiter: return TokenType.Delimiter;
+			case TokenKind.Punctuation: return TokenType.Delimiter;
 			case TokenKind.LineComment: return TokenType.LineComment;
-			case TokenKind.WhiteSpace: return TokenType.WhiteSpace;
+			case TokenKind.Whitespace: return TokenType.WhiteSpace;
 			// Kinds with no matching type fall back to Unknown instead of being cast, so a new
 			// kind never produces an undefined type value.
 			default: return TokenType.Unknown;
@@ -101,7 +101,7 @@ public class TokenConverters
 		{
 			case TokenType.Text: return TokenKind.Text;
 			case TokenType.Keyword: return TokenKind.Keyword;
-			case TokenType.WhiteSpace: return TokenKind.WhiteSpace;
+			case TokenType.WhiteSpace: return TokenKind.Whitespace;
 			case TokenType.LineComment: return TokenKind.LineComment;
 			case TokenType.Comment: return TokenKind.Comment;
 			case TokenType.String: return TokenKind.String;
@@ -109,7 +109,7 @@ public class TokenConverters
 			case TokenType.Operator: return TokenKind.Operator;
 			case TokenType.Unknown: return TokenKind.Unknown;
 			case TokenType.Identifier: return TokenKind.Identifier;
-			case TokenType.Delimiter: return TokenKind.Delimiter;
+			case TokenType.Delimiter: return TokenKind.Punctuation;
 			default: return TokenKind.Unknown;
 		}
 	}
