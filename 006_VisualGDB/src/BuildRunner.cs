@@ -6,4 +6,9 @@ using System;
 /// </summary>
 public interface BuildRunner : IDisposable
 {
+	/// <summary>Builds the project (everything again with <paramref name="rebuildAll"/>); false when the build fails or is cancelled.</summary>
+	bool Build(bool rebuildAll, System.Threading.EventWaitHandle cancelRequested);
+
+	/// <summary>Removes what the build made; false when the clean fails or is cancelled.</summary>
+	bool Clean(System.Threading.EventWaitHandle cancelRequested);
 }

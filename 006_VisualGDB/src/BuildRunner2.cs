@@ -197,7 +197,7 @@ internal class BuildRunner2 : BuildClientBase
             if (!Context.SaveIfNeeded(false))
                 return false;
 
-            if (!Context.ChangeTracker.IsDirty(false, out triggersChanged))
+            if (!Context.ChangeTracker.CheckProjectForModifiedFiles(false, out triggersChanged))
                 return false;
 
             if (!Context.ExecuteOptionalParameterlessPreBuildActions(false))
@@ -207,7 +207,7 @@ internal class BuildRunner2 : BuildClientBase
             // themselves are skipped.
             if (triggersChanged)
             {
-                Context.AppendLogLine(
+                Context.WriteLine(
                     "No relevant source files have been changed. Skipping build commands to save time. You can disable this feature via VisualKernel Project Properties.", OutputLineType.Info);
                 return true;
             }
@@ -272,18 +272,18 @@ internal class BuildRunner2 : BuildClientBase
         {
             if (!string.IsNullOrEmpty(args.ProjectPath))
             {
-                Context.ExpandEnvironmentVariables.AddCustomVariable("ProjectFileName", Path.GetFileName(args.ProjectPath));
-                Context.ExpandEnvironmentVariables.AddCustomVariable("ProjectName", Path.GetFileNameWithoutExtension(args.ProjectPath));
-                Context.ExpandEnvironmentVariables.AddCustomVariable("ProjectPath", args.ProjectPath);
+                Context.ExpandEnvironmentVariables.SetValue("ProjectFileName", Path.GetFileName(args.ProjectPath));
+                Context.ExpandEnvironmentVariables.SetValue("ProjectName", Path.GetFileNameWithoutExtension(args.ProjectPath));
+                Context.ExpandEnvironmentVariables.SetValue("ProjectPath", args.ProjectPath);
             }
             if (!string.IsNullOrEmpty(args.Settings.Configuration))
-                Context.ExpandEnvironmentVariables.AddCustomVariable("Configuration", args.Settings.Configuration);
+                Context.ExpandEnvironmentVariables.SetValue("Configuration", args.Settings.Configuration);
             if (!string.IsNullOrEmpty(args.Settings.Platform))
-                Context.ExpandEnvironmentVariables.AddCustomVariable("Platform", args.Settings.Platform);
+                Context.ExpandEnvironmentVariables.SetValue("Platform", args.Settings.Platform);
         }
         catch (Exception ex)
         {
-            Context.AppendLogLine("Failed to register additional build variables: " + ex.Message, OutputLineType.Warning);
+            Context.WriteLine("Failed to register additional build variables: " + ex.Message, OutputLineType.Warning);
         }
 
 
@@ -294,7 +294,7 @@ internal class BuildRunner2 : BuildClientBase
             Context.PluginListManager.OnProjectBuildStarting(buildMode, ref skipped);
         if (skipped)
         {
-            Context.AppendLogLine("Build extension requested to skip normal build commands.", OutputLineType.Raw);
+            Context.WriteLine("Build extension requested to skip normal build commands.", OutputLineType.Raw);
             return true;
         }
 

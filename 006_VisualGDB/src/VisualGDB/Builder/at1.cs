@@ -158,7 +158,7 @@ abstract class BuildClientBase : IDisposable
 
         if (buildMode == BuildMode.Build && noRelevantChanges)
         {
-            ((ProjectInfo2)Context).ReportMessage(
+            ((ProjectInfo2)Context).WriteLine(
                 "No relevant source files have been changed. Skipping build commands to save time. You can disable this feature via VisualKernel Project Properties.",
                 VisualGDB.Backend.OutputLineType.Info);
             return true;
