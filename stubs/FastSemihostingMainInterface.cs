@@ -12,10 +12,11 @@ internal class FastSemihostingMainInterface : IDisposable
 {
 	readonly EvaluationResult _Device;
 	readonly SemihostingResourceManagerSettings _Settings;
-	readonly DataProducer _InputProvider;
+	/// <summary>The client's console input provider (a DataProducer), kept as a plain delegate so the stand-in builds alone.</summary>
+	readonly Delegate _InputProvider;
 	int _RefusedRequests;
 
-	public FastSemihostingMainInterface(EvaluationResult device, SemihostingResourceManagerSettings settings, DataProducer inputProvider)
+	public FastSemihostingMainInterface(EvaluationResult device, SemihostingResourceManagerSettings settings, Delegate inputProvider)
 	{
 		_Device = device;
 		_Settings = settings;
