@@ -5,9 +5,9 @@ using BuildTarget = BuildRequest3;
 /// Shared base for kernel-project container nodes; every subclass gets a fresh HandlerFactory and
 /// passes false as the final base flag.
 /// </summary>
-internal abstract class ContainerNodeBase<TUnderlying> : GroupNodeBase<TUnderlying, KernelProject, Icons.ImageIndex, ProjectItem> where TUnderlying : class
+internal abstract class ContainerNodeBase<_UnderlyingType> : GroupNodeBase<_UnderlyingType, KernelProject, Icons.ImageIndex, ProjectItem> where _UnderlyingType : class
 {
-	protected ContainerNodeBase(KernelProject project, string name, Icons.ImageIndex closedIcon, Icons.ImageIndex openIcon, TUnderlying underlying) : base(project, name, closedIcon, openIcon, new HandlerFactory(), underlying, false)
+	protected ContainerNodeBase(KernelProject project, string name, Icons.ImageIndex closedIcon, Icons.ImageIndex openIcon, _UnderlyingType underlying) : base(project, name, closedIcon, openIcon, new HandlerFactory(), underlying, false)
 	{
 	}
 }
