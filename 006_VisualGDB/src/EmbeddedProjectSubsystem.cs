@@ -158,7 +158,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             Profile = XmlTools.LoadObject<EmbeddedProfile>(ProfileFilePath);
         }
 
-        _Toolchain = GetLoadedBSPWorkaround(() => HostHelpers.BspLocator.ToolchainProviders.FindAndResolve(null, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _TCRedirectionRulesProxy));
+        _Toolchain = GetLoadedBSPWorkaround(() => HostHelpers.BspManager.ToolchainProviders.FindAndResolve(null, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _TCRedirectionRulesProxy));
         // A missing toolchain is fatal only when redirection rules are set; with the default value
         // the subsystem is built with a null toolchain and later MCU lookups fall back to the
         // placeholder MCU.
@@ -563,7 +563,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         bool reloadToolchains = false;
 
         ExplorerViewModel catalogManager = new ExplorerViewModel();
-        if (!String.IsNullOrEmpty(tcid) && HostHelpers.BspLocator.ToolchainProviders.FindToolchain(tcid) == null)
+        if (!String.IsNullOrEmpty(tcid) && HostHelpers.BspManager.ToolchainProviders.FindToolchain(tcid) == null)
         {
             var missing = catalogManager.FindByID<ToolchainSummary>(tcid);
             if (!MessageDialogs.AskWarning("The {0} toolchain required for this template is missing. Download it?", tcid))
@@ -574,7 +574,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             reloadToolchains = true;
         }
 
-        BSPEngine.LoadedToolchain tc = HostHelpers.BspLocator.ToolchainProviders.FindToolchain(tcid);
+        BSPEngine.LoadedToolchain tc = HostHelpers.BspManager.ToolchainProviders.FindToolchain(tcid);
         if (tcid == null)
             throw new Exception("Missing toolchain: " + tcid);
 

@@ -65,7 +65,7 @@ internal class MissingToolchainCheck : IPathMapper2
 			// host rather than the stored one.
 			ctx.SubstituteHost(ref host);
 
-			var ver = HostHelpers.BspLocator.ToolchainProviders.SelectToolchainVersionForProject(toolchain.Key, host, toolchain.Type, null);
+			var ver = HostHelpers.BspManager.ToolchainProviders.SelectToolchainVersionForProject(toolchain.Key, host, toolchain.Type, null);
 			return ToolchainSubstitution.Create(toolchain.Key, ver);
 		}
 
@@ -98,7 +98,7 @@ internal class MissingToolchainCheck : IPathMapper2
 			}
 			else
 			{
-				newKey = HostHelpers.BspLocator.ToolchainProviders.SelectToolchainVersionForProject(toolchain.Key, toolchain.Host, toolchain.Type, null);
+				newKey = HostHelpers.BspManager.ToolchainProviders.SelectToolchainVersionForProject(toolchain.Key, toolchain.Host, toolchain.Type, null);
 			}
 
 			// The project is rewritten only when the key changed; a same-key download just sets up

@@ -31,13 +31,13 @@ internal partial class ProjectContext4 : ProjectInfo2
 		var pn = BuildInfo?.ExplicitPlatformName;
 		if (pn != null)
 			vars.SetVariable("PlatformName", pn);
-		var lsd = HostShortcuts.p_2;
+		var lsd = HostShortcuts.ProjectName;
 		if (string.IsNullOrEmpty(lsd))
 			lsd = "$(ProjectDir)";
 		vars.SetVariable("LocalSourceDir", lsd);
 		// Without a valid build host, the local folder is the source folder and the remote path is
 		// derived from it.
-		if (!RemoteHostSettings.IsValid(HostShortcuts.c_2))
+		if (!RemoteHostSettings.IsValid(HostShortcuts.HostSettings))
 		{
 			vars.SetVariable("SourceDir", lsd);
 			vars.SetTransformedVariable("RemoteSourceDir", context.ConvertLocalPath, "LocalSourceDir");
@@ -46,15 +46,15 @@ internal partial class ProjectContext4 : ProjectInfo2
 		{
 			// With a valid build host, SourceDir points at the remote folder rather than the local
 			// one.
-			var rsd = HostShortcuts.i_2;
+			var rsd = HostShortcuts.ProjectPath;
 			vars.SetVariable("RemoteSourceDir", rsd);
 			vars.SetVariable("SourceDir", rsd);
-			var mapper = HostHelpers.GlobalServices.GetHostSettings(HostShortcuts.c_2, HostRoles.SourceSettings.DefaultSettings);
+			var mapper = HostHelpers.GlobalServices.GetHostSettings(HostShortcuts.HostSettings, HostRoles.SourceSettings.DefaultSettings);
 			if (mapper != null)
-				vars.SetTransformedVariable("LocalSourceDirLxssStyle", mapper.p, "LocalSourceDir");
+				vars.SetTransformedVariable("LocalSourceDirLxssStyle", mapper.WindowsPathToWSL, "LocalSourceDir");
 		}
 
-		vars.SetVariable("BuildDir", PathResolver.h_2);
+		vars.SetVariable("BuildDir", PathResolver.OutputDirectory);
 		// The target file parts below are all derived from TargetPath, so they follow it when it
 		// changes.
 		vars.SetProviderVariable("TargetPath", GetToolPath, false);
@@ -71,11 +71,11 @@ internal partial class ProjectContext4 : ProjectInfo2
 			vars.SetProviderVariable("ActiveSourceFileName", context.GetNormalizedPath, true);
 		}
 
-		if (RemoteHostSettings.IsValid(HostShortcuts.c_2))
-			vars.SetVariable("BuildHost", HostShortcuts.c_2.HostName);
-		if (RemoteHostSettings.IsValid(HostShortcuts.v_4))
+		if (RemoteHostSettings.IsValid(HostShortcuts.HostSettings))
+			vars.SetVariable("BuildHost", HostShortcuts.HostSettings.HostName);
+		if (RemoteHostSettings.IsValid(HostShortcuts.ActiveHostSettings))
 		{
-			vars.SetVariable("DeployHost", HostShortcuts.v_4.HostName);
+			vars.SetVariable("DeployHost", HostShortcuts.ActiveHostSettings.HostName);
 			if (BuildInfo is IDELevelProjectInfoForDebugging ips)
 			{
 				// The artifact list is checked for entries before First() is called, which would
@@ -87,16 +87,16 @@ internal partial class ProjectContext4 : ProjectInfo2
 				}
 				else 
 				{
-					var dp = extras.j;
+					var dp = extras.InfoText;
 					if(string.IsNullOrEmpty(dp))
 						dp = DefaultRemoteOutputPath;
 					vars.SetVariable("DeployPath", dp);
 					vars.SetTransformedVariable("DeployDir", PathHelper.GetUnixDirectoryName, "DeployPath");
 				}
 			}
-			else if (extras is le1)
+			else if (extras is RemoteDebugSession)
 			{
-				var ExpectedDP = extras.j;
+				var ExpectedDP = extras.InfoText;
 				vars.SetVariable("DeployPath", ExpectedDP);
 				vars.SetTransformedVariable("DeployDir", PathHelper.GetUnixDirectoryName, "DeployPath");
 			}

@@ -214,13 +214,13 @@ internal partial class ProjectContext4 : ProjectInfo2
         // When no toolchain provider matches the host, key and kind, a toolchain can still be
         // loaded from the external embedded info. That path needs both a binary directory and a
         // prefix.
-        Toolchain2 = HostHelpers.BspLocator.ToolchainProviders.f1(DefaultRemoteHost, BuildKey, ToolchainKind, stage);
+        Toolchain2 = HostHelpers.BspManager.ToolchainProviders.f1(DefaultRemoteHost, BuildKey, ToolchainKind, stage);
         if (Toolchain2 == null)
         {
             if (BuildInfo?.ProjectSpecificInfo is VisualGDB.Backend.Subsystems.ExternalEmbeddedSpecificIDEInfo externalInfo && externalInfo.ToolchainBinaryDir != null &&
                  externalInfo.ToolchainPrefix != null)
             {
-                LoadedToolchain toolchain = HostHelpers.BspLocator.ToolchainProviders.m(externalInfo);
+                LoadedToolchain toolchain = HostHelpers.BspManager.ToolchainProviders.m(externalInfo);
                 if (toolchain != null)
                     Toolchain2 = new ManagedToolchain(toolchain);
             }

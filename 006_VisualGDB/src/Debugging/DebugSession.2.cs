@@ -99,7 +99,7 @@ public partial class DebugSession
 	/// </summary>
 	public static VisualGDBProjectSettings2 Create(GDBSessionLaunchOptions options)
 	{
-		if (options?.MainSettingsFile?.SettingsFile != null)
+		if (options?.MainSettingsFile.SettingsFile != null)
 			return SettingsSerializers.LoadProjectSettings(options.MainSettingsFile);
 		if (options?.ExternalAndroidProjectFile != null)
 			return CreateAndroidSettings(options);

@@ -349,7 +349,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
       };
       // Remote toolchains take their key from the importer's identifier with trailing '/' and '-'
       // trimmed; local ones use the display name.
-      source.Toolchain.UniqueID = !flag1 ? HostHelpers.BspLocator.ToolchainProviders.CreateUniqueKey(source.Name, remoteHostSettings) : HostHelpers.BspLocator.ToolchainProviders.CreateUniqueKey(PathHelper.MakeSafeName(progress.Identifier.TrimEnd('/')).TrimEnd('-'), remoteHostSettings);
+      source.Toolchain.UniqueID = !flag1 ? HostHelpers.BspManager.ToolchainProviders.CreateUniqueKey(source.Name, remoteHostSettings) : HostHelpers.BspManager.ToolchainProviders.CreateUniqueKey(PathHelper.MakeSafeName(progress.Identifier.TrimEnd('/')).TrimEnd('-'), remoteHostSettings);
       // The user edits a clone, so cancelling leaves source.Toolchain unchanged.
       ToolchainDefinition toolchainDefinition2 = source.Toolchain.Clone();
       CustomToolchainEditWindow toolchainEditWindow = new CustomToolchainEditWindow(toolchainDefinition2, remoteHostSettings, true);
@@ -619,7 +619,7 @@ public class MultiStepToolchainImporter :
         Type = this.parent.toolchainType
       };
       RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveAlias(this.parent.hostSettings, true);
-      candidate.Toolchain.UniqueID = !RemoteHostSettings.IsValid(remoteHostSettings) ? HostHelpers.BspLocator.ToolchainProviders.CreateUniqueKey(candidate.Name, remoteHostSettings) : HostHelpers.BspLocator.ToolchainProviders.CreateUniqueKey(PathHelper.MakeSafeName(this.Definition.Identifier.TrimEnd('/')).TrimEnd('-'), remoteHostSettings);
+      candidate.Toolchain.UniqueID = !RemoteHostSettings.IsValid(remoteHostSettings) ? HostHelpers.BspManager.ToolchainProviders.CreateUniqueKey(candidate.Name, remoteHostSettings) : HostHelpers.BspManager.ToolchainProviders.CreateUniqueKey(PathHelper.MakeSafeName(this.Definition.Identifier.TrimEnd('/')).TrimEnd('-'), remoteHostSettings);
       this.Toolchain = (IImportedToolchainContainer) new ImportedCustomToolchainContainer(candidate, this.hostSettings, this.Definition, true);
     }
   }

@@ -127,7 +127,7 @@ namespace VisualGDB.Common_GUI.WPF
 				// Rediscovers toolchains for this controller's target type and host, then applies
 				// the filter's own predicate. Callers rerun this after any install, import or
 				// delete.
-				Toolchains = HostHelpers.BspLocator.ToolchainProviders.DiscoverToolchains(_Filter.Type, _Filter.Host).Where(_Filter.Filter).ToList();
+				Toolchains = HostHelpers.BspManager.ToolchainProviders.DiscoverToolchains(_Filter.Type, _Filter.Host).Where(_Filter.Filter).ToList();
 				if (PropertyChanged != null)
 					PropertyChanged(this, new PropertyChangedEventArgs(nameof(Toolchains)));
 			}
@@ -182,11 +182,11 @@ namespace VisualGDB.Common_GUI.WPF
 						ToolchainProviders.Add(new IarKeilToolchainProvider());
 						break;
 					case ToolchainType.Windows:
-						ToolchainProviders.Add(HostHelpers.BspLocator.ToolchainProviders.PrimaryWindowsProvider);
-						ToolchainProviders.Add(HostHelpers.BspLocator.ToolchainProviders.SecondaryWindowsProvider);
+						ToolchainProviders.Add(HostHelpers.BspManager.ToolchainProviders.PrimaryWindowsProvider);
+						ToolchainProviders.Add(HostHelpers.BspManager.ToolchainProviders.SecondaryWindowsProvider);
 						break;
 					case ToolchainType.Linux:
-						ToolchainProviders.Add(HostHelpers.BspLocator.ToolchainProviders.LinuxProvider);
+						ToolchainProviders.Add(HostHelpers.BspManager.ToolchainProviders.LinuxProvider);
 						break;
 				}
 				ToolchainProviders.Add(new PackageManagerToolchainProvider(filter.Type));

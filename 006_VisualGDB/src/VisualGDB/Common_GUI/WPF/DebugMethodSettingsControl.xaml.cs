@@ -865,7 +865,7 @@ namespace VisualGDB.Common_GUI.WPF
 				if (ctx == null || ctx.Controller?.SupportsConnectionTesting != true)
 					throw new Exception("Cannot test the current debug method");
 				var cfgArgsProviderx = _Control.TryFindResource("DravidorProjectContextProvider") as IProjectContextSource;
-				using (var dme = new RemoteContext(_MCU.BuildSystemDictionary(HostHelpers.BspLocator.BuildContext), _MCU, ctx, null, cfgArgsProviderx?.GetMostRecentProjectContext()))
+				using (var dme = new RemoteContext(_MCU.BuildSystemDictionary(HostHelpers.BspManager.BuildContext), _MCU, ctx, null, cfgArgsProviderx?.GetMostRecentProjectContext()))
 				{
 					var context = new DebugStartContext() { ResolvedDevices = DebugStateHelper.ResolveDevices(ctx, null, true), Method = ctx, Configuration = ctx.LoadConfigurationObject(ctx.Context.Configuration), RemoteContext = dme.RemoteContext };
 					Logger.Logger6.WriteLine($"Testing debug method with {context.RemoteContext}, remote={ShowRemoteHostSelector}");
@@ -1239,7 +1239,7 @@ namespace VisualGDB.Common_GUI.WPF
 					if (ctx != null)
 						methods = ctx.AllMethods;
 					else if (mcu?.BSP != null)
-						methods = (mcu.BSP.KnownDebugMethods.EnsureNotNull()).Concat(HostHelpers.BspLocator.TryLoadFallbackDebugMethods(mcu.BSP));
+						methods = (mcu.BSP.KnownDebugMethods.EnsureNotNull()).Concat(HostHelpers.BspManager.TryLoadFallbackDebugMethods(mcu.BSP));
 					else
 						return;
 

@@ -367,7 +367,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
                     MCUDefinitionFile = settings.MCUDefinitionFile;
 
                     // If the toolchain is not found, the current toolchain selection is kept.
-                    var tc = HostHelpers.BspLocator.ToolchainProviders.TryGetToolchain(null, new ToolchainKey { ID = settings.ToolchainID, Version = settings.ToolchainVersion }, ToolchainType.Embedded, DeploymentStage.Default);
+                    var tc = HostHelpers.BspManager.ToolchainProviders.TryGetToolchain(null, new ToolchainKey { ID = settings.ToolchainID, Version = settings.ToolchainVersion }, ToolchainType.Embedded, DeploymentStage.Default);
                     if (tc != null)
                         ToolchainController.SelectSpecificToolchain(tc);
 

@@ -606,7 +606,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 			public void Load3rdPartyImporters()
 			{
 				if (ProjectImporters == null)
-					ProjectImporters = HostHelpers.BspLocator.GetProjectImporters();
+					ProjectImporters = HostHelpers.BspManager.GetProjectImporters();
 
 				OnPropertyChanged(nameof(ProjectImporters));
 			}
