@@ -35,7 +35,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	private ProjectTreeRoot headerDiscovery;
 	private ConfigurationStore configurations;
 
-	protected override string ProgressText
+	protected override string DefaultStatusText
 	{
 		get
 		{
@@ -290,7 +290,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		get
 		{
-			return Path.Combine(SketchDirectory.DisplayPath, SketchSettings.MainSketchFile ?? SketchSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
+			return Path.Combine(ProjectLocation.DisplayPath, SketchSettings.MainSketchFile ?? SketchSettings.GetAllSketchFiles().FirstOrDefault() ?? throw new Exception("The Arduino project contains no sketch files"));
 		}
 	}
 
@@ -333,14 +333,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			}
 		}
 	}
-	public override FilePath SketchDirectory
+	public override FilePath ProjectLocation
 	{
 		get
 		{
 			return new FilePath(Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), Path.Combine(Path.GetDirectoryName(ProjectFilePath), SketchSettings.SketchSubdirectory), false);
 		}
 	}
-	public override AdvancedProjectModeSettingsBase ModeSettings
+	public override AdvancedProjectModeSettingsBase ProjectModeSettings
 	{
 		get
 		{
@@ -814,7 +814,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 
 		configurations = new ConfigurationStore(this);
-		t1_2 = configurations;
+		Configurations = configurations;
 		Handler = new ArduinoProject(this);
 		try
 		{
@@ -1071,7 +1071,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	public string[] GetLibraryDirectories()
 	{
 		var settings = ArduinoSettingsProvider.GetGlobalSettings();
-		using (var context = CreateDescriptor())
+		using (var context = CreateProjectInfo())
 		{
 			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.ExpandMacros);
 			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)ProjectSettings2.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
@@ -1096,13 +1096,13 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		RefreshProject(false);
 	}
 
-	public override string GetTargetPath(BuildTargetNode target, string relativePath, bool flag)
+	public override string GetTargetName(BuildTargetNode target, string relativePath, bool flag)
 	{
 		string baseDir;
 		if (target is ProjectItemInfo)
-			baseDir = SketchDirectory.Path;
+			baseDir = ProjectLocation.Path;
 		else if (target is LibraryItem library)
-			baseDir = library.a?.a?.SourceDirectory ?? SketchDirectory.Path;
+			baseDir = library.a?.a?.SourceDirectory ?? ProjectLocation.Path;
 		else
 			throw new NotSupportedException("Unexpected Arduino target type: " + target?.GetType()?.FullName);
 
@@ -1134,18 +1134,18 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		return base.IsUpToDate(flag, configuration);
 	}
 
-	protected override ConfigurationProcess CreateBuildTask(IFileSource configuration, ICommandOutput output, ConfiguredProject.ConfigureOptions options)
+	protected override ConfigurationProcess StartConfigureProcess(IFileSource configuration, ICommandOutput output, ConfiguredProject.ConfigureOptions options)
 	{
 		return new CodeModelLoader(this, output);
 	}
 
-	protected override BuildTargetNode CreateTargetFromGroup(TargetGroup[] groups)
+	protected override BuildTargetNode BuildProjectConfig(TargetGroup[] groups)
 	{
 		var group = (groups?.FirstOrDefault()) as SourcesInfo ?? throw new Exception("Invalid or missing Arduino target group");
 		return new ProjectItemInfo(group, group.RootNode ?? throw new Exception("Arduino code model is missing the primary target"), ProjectSettings2.SavedFileName);
 	}
 
-	protected override bool MatchesSketchFile(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file)
+	protected override bool IsRelevantChange(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file)
 	{
 		if (file == null)
 			return false;
@@ -1187,7 +1187,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		return platform.GetSpiffsInfo(ActiveContext, properties);
 	}
 
-	protected override ITopSourceBarModel CreateTopBarModel(TargetGroup[] a)
+	protected override ITopSourceBarModel CreateSourceBarModel(TargetGroup[] a)
 	{
 		var prop = (a?.FirstOrDefault()) as SourcesInfo;
 		if (prop != null)
@@ -1215,14 +1215,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			if (prop.h)
 				return new FixBuildSettingsBarModel(this);
 		}
-		return base.CreateTopBarModel(a);
+		return base.CreateSourceBarModel(a);
 	}
 
-	protected override ProjectItemNode2 CreateProjectItemModel(BuildTargetNode target)
+	protected override ProjectItemNode2 CreateModelNode(BuildTargetNode target)
 	{
 		if (target is ProjectItemInfo info)
 			return new SourcesFolderNode(this, info);
-		return base.CreateProjectItemModel(target);
+		return base.CreateModelNode(target);
 	}
 
 	public override string SourceFileFilter
@@ -1237,7 +1237,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		try
 		{
-			var fullSketchPath = Path.Combine(SketchDirectory.DisplayPath, sketchFile);
+			var fullSketchPath = Path.Combine(ProjectLocation.DisplayPath, sketchFile);
 			// Both paths are made absolute, then compared case-sensitively. Any path error counts
 			// as no match.
 			return StringComparer.InvariantCulture.Compare(Path.GetFullPath(path), Path.GetFullPath(fullSketchPath)) == 0;
@@ -1248,7 +1248,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		}
 	}
 
-	public override IProjectNode2 CreateNodeForTarget(BuildRequest3 item, ExpandOptions options)
+	public override IProjectNode2 CreateTreeNode(BuildRequest3 item, ExpandOptions options)
 	{
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FilterCategoryNode filter)
 			return new c61(this, filter, options);
@@ -1262,18 +1262,18 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		{
 			if (file.FullPath.EndsWith(o, StringComparison.InvariantCultureIgnoreCase))
 				return new SketchFileNode(this, file, options);
-			return base.CreateNodeForTarget(item, options);
+			return base.CreateTreeNode(item, options);
 		}
 		if (item is SpiffsNode spiffs)
 			return new SpiffsFolderNode(this, options, spiffs);
-		return base.CreateNodeForTarget(item, options);
+		return base.CreateTreeNode(item, options);
 	}
 
 	public override string GetTargetOutput(object item)
 	{
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file && file.Category is ProjectItemInfo)
 		{
-			var node = new DebugContext(SketchDirectory.DisplayPath, ItemSortOrder.c).g(file.FullPath);
+			var node = new DebugContext(ProjectLocation.DisplayPath, ItemSortOrder.c).g(file.FullPath);
 			return node.l;
 		}
 		return base.GetTargetOutput(item);

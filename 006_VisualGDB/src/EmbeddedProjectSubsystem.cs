@@ -158,7 +158,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             Profile = XmlTools.LoadObject<EmbeddedProfile>(ProfileFilePath);
         }
 
-        _Toolchain = GetLoadedBSPWorkaround(() => HostHelpers.BspManager.ToolchainProviders.FindAndResolve(null, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _TCRedirectionRulesProxy));
+        _Toolchain = GetLoadedBSPWorkaround(() => HostHelpers.BspManager.ToolchainProviders.Find(null, new ToolchainKey(Profile.ToolchainID, Profile.ToolchainVersion), ToolchainType.Embedded, _TCRedirectionRulesProxy));
         // A missing toolchain is fatal only when redirection rules are set; with the default value
         // the subsystem is built with a null toolchain and later MCU lookups fall back to the
         // placeholder MCU.
