@@ -330,15 +330,15 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         
         if (config.HasValidPrimaryHost)
         {
-            var contents = config.DefaultHostContext.s2(remotePath);
+            var contents = config.DefaultHostContext.ReadTextIfExists(remotePath);
             if (contents != File.ReadAllText(tempLocal))
             {
                 // Upload only when the remote copy differs and the optional flag is not false. A
                 // first upload failure gets one retry after the parent directory is created.
-                if (config.EvaluateOptionalFlag() != false && !config.DefaultHostContext.t1(remotePath, tempLocal, null))
+                if (config.EvaluateOptionalFlag() != false && !config.DefaultHostContext.UploadPair(remotePath, tempLocal, null))
                 {
-                    config.DefaultHostContext.v2(PathHelper.GetDirectoryName(remotePath), null);
-                    if (!config.DefaultHostContext.t1(remotePath, tempLocal, null))
+                    config.DefaultHostContext.SubscribeOutput(PathHelper.GetDirectoryName(remotePath), null);
+                    if (!config.DefaultHostContext.UploadPair(remotePath, tempLocal, null))
                     {
                         // The local file is deleted before throwing, so the ".id" file no longer
                         // matches an existing file and the next call regenerates instead of

@@ -120,7 +120,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
             int lineCount;
             using (var logReader = new FileLogger(tempCodeModelFile))
             {
-                using (BuildContext.DefaultHostContext.BeginExecution(logReader, codeModelAction, CommandFlags.None))
+                using (BuildContext.DefaultHostContext.StartProcess(logReader, codeModelAction, CommandFlags.None))
                 {
                     while (true)
                     {
@@ -188,7 +188,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
     {
         using (var fileReader = new FileLogger(tempFile))
         {
-            using (var fileFinder = BuildContext.DefaultHostContext.BeginExecution(fileReader, new CommandLineAction {Command = "find", Arguments = ". -type f -printf '% p |% s |% C@\\n'", WorkingDirectory = codeModelAction.WorkingDirectory}, CommandFlags.None))
+            using (var fileFinder = BuildContext.DefaultHostContext.StartProcess(fileReader, new CommandLineAction {Command = "find", Arguments = ". -type f -printf '% p |% s |% C@\\n'", WorkingDirectory = codeModelAction.WorkingDirectory}, CommandFlags.None))
             {
                 int idx;
                 do
@@ -356,7 +356,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
             {
                 try
                 {
-                    BuildContext.DefaultHostContext.DownloadFile(PathHelper.Combine(BuildContext.ExecutablePath, name), localPath, null);
+                    BuildContext.DefaultHostContext.DownloadOrThrow(PathHelper.Combine(BuildContext.ExecutablePath, name), localPath, null);
                 }
                 catch
                 {

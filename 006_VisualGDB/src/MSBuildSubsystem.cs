@@ -71,8 +71,8 @@ class MSBuildSubsystem : BuildInstanceBase, BuildRunner, IDisposable
 		if (remoteMakeFile == null)
 			throw new Exception("No remote path corresponds to " + makefile + ". Please check your source file transfer settings and path mapping settings.");
 
-		Services.DefaultHostContext.RunCommand("mkdir", "-p \"" + PathHelper.ToOctalEscapedString(remoteMakeFile) + "\"", null, null, null, -1, CommandFlags.None);		//Ensure that the uploaded directory exists
-		List<string> md5sum = Services.DefaultHostContext.RunProcess1LineOutput("md5sum", "\"" + remoteMakeFile + "\"", null, null, -1, true);
+		Services.DefaultHostContext.ExecuteCommand("mkdir", "-p \"" + PathHelper.ToOctalEscapedString(remoteMakeFile) + "\"", null, null, null, -1, CommandFlags.None);		//Ensure that the uploaded directory exists
+		List<string> md5sum = Services.DefaultHostContext.ExecuteLines("md5sum", "\"" + remoteMakeFile + "\"", null, null, -1, true);
 		bool uploaded = false;
 
 		// A null result from md5sum counts as no match, so the makefile is uploaded.
@@ -93,9 +93,9 @@ class MSBuildSubsystem : BuildInstanceBase, BuildRunner, IDisposable
 
 		if (!uploaded)
 		{
-			Services.DefaultHostContext.RunCommandWithOutput("mkdir", "-p \"" + PathHelper.ToOctalEscapedString(remoteMakeFile) + "\"", null, null, null, -1, CommandFlags.None);		//Ensure that the uploaded directory exists
+			Services.DefaultHostContext.ExecuteCommand("mkdir", "-p \"" + PathHelper.ToOctalEscapedString(remoteMakeFile) + "\"", null, null, null, -1, CommandFlags.None);		//Ensure that the uploaded directory exists
 			Logger.Instance.LogMessage("Uploading generated " + makefile + " to " + remoteMakeFile + "...");
-			if (!Services.DefaultHostContext.CopyLocalFileToRemoteFile(remoteMakeFile, makefile, new OutputLineHandler2(Services.WriteLine)))
+			if (!Services.DefaultHostContext.UploadPair(remoteMakeFile, makefile, new OutputLineHandler2(Services.WriteLine)))
 				throw new Exception("Failed to upload " + makefile + " to " + remoteMakeFile);
 		}
 

@@ -21,7 +21,7 @@ partial class ProjectContext4 : ProjectInfo2 {
     public bool HasLastBuildSucceeded { get { try { return System.IO.File.Exists(LastBuildStatusPath); } catch { return false; } } }
     public string GdbPath { get { return this.CommandTransformer.h_2(this.Toolchain2?.ComputedToolchain?.GDB); } }
     public bool IsEmbeddedProject2 { get { return this.IsVisualGdbProject && this.ProjectSettings2.Project is VisualGDB.Backend.Subsystems.Project.EmbeddedProjectSubsystemSettings; } }
-    public bool? EvaluateOptionalFlag() { string path=this.HostShortcuts.ProjectPath; if(path==null) return null; path=this.CommandTransformer.h_2(path); return this.DefaultHostContext.g1(path); }
+    public bool? EvaluateOptionalFlag() { string path=this.HostShortcuts.ProjectPath; if(path==null) return null; path=this.CommandTransformer.h_2(path); return this.DefaultHostContext.PathExists(path); }
 
     public string GetExpandedPath() { return this.CommandTransformer.h_2(this.extras.ExtraInfo); }
     

@@ -258,9 +258,9 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
             {
                 Services.WriteLine("Removing " + remotePath + "...", OutputLineType.Raw);
 
-                Services.DefaultHostContext.ExecuteSimpleCommand("rm", "-rf " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None);
+                Services.DefaultHostContext.ExecuteCommand("rm", "-rf " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None);
                 // If the path still exists after rm, deletion failed, usually from permissions.
-                if(Services.DefaultHostContext.ExecuteSimpleCommand("test", "-e " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None))
+                if(Services.DefaultHostContext.Succeeds("test", "-e " + QuoteShellArgument(remotePath), null, null, null, -1, VisualGDBExtensibility.CommandFlags.None))
                     Services.WriteLine(remotePath + "Could not be deleted. Please check the access rights.", OutputLineType.Warning);
             }
             else

@@ -160,7 +160,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			var c=b.GetBackendAs<LinuxKernelProjectSubsystem>();
 			if(a)
 			{
-				b.DefaultHostContext.SynchronizeDirectories(new DeploymentPlan[ ]{new DeploymentPlan
+				b.DefaultHostContext.SyncDirectories(new DeploymentPlan[ ]{new DeploymentPlan
 				{
 					// Only object files and their .cmd files are skipped; every other file is
 					// always overwritten with the remote copy.
@@ -179,7 +179,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				HostHelpers.AppServices.ExecuteSafe<int>(new IOperationCallback<int>(a2=>
 				{
 					string a3;
-					if(!b.DefaultHostContext.DownloadFile(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))
+					if(!b.DefaultHostContext.TryDownload(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))
 						throw new Exception(a3);
 					return 0;
 				}),"Downloading Linux kernel",0,new[ ]{"Downloading Linux kernel..."});
@@ -280,7 +280,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			{
 				var c=GetFilePath(b).DisplayPath;
 				eventLog?.Write("Uploading "+c+" to "+b+"...");
-				if(!ActiveContext.DefaultHostContext.UploadFile(b,c,null))
+				if(!ActiveContext.DefaultHostContext.UploadPair(b,c,null))
 					throw new Exception("Failed to upload "+c+" to "+b);
 			}
 		}catch(Exception t)
