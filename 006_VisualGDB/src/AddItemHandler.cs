@@ -33,11 +33,11 @@ class AddItemHandler : ProjectItemCallbacks<ProjectBase>, CommandHandlerBase, De
 		{
 			// Without an explicit location the dialog starts at the project root; local paths are
 			// converted to display form and parsed back after the dialog.
-			string location = _Location.Path ?? project.RootDirectory.Path;
+			string location = _Location.Path ?? project.CMakeProjectRoot.Path;
 			if (project.RemoteHost == null)
-				location = project.MakePath(location).DisplayPath;
+				location = project.GetFilePath(location).DisplayPath;
 
-			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(project.GetDialogOwner(), location, this);
+			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(project.GetNewItemTemplates(), location, this);
 			string targetLocation = result.Location;
 			if (project.RemoteHost == null)
 				targetLocation = project.ParseDisplayPath(targetLocation);
@@ -46,7 +46,7 @@ class AddItemHandler : ProjectItemCallbacks<ProjectBase>, CommandHandlerBase, De
 			// custom callback; any other tag is an error.
 			if (result.Item.Tag is ProjectTemplateInfo template)
 			{
-				project.EditManager.AddLinkDependencies(project.MakePath(targetLocation), result.FinalName, template.Name,
+				project.EditManager.AddLinkDependencies(project.GetFilePath(targetLocation), result.FinalName, template.Name,
 					new CMakeEditManager.SourceArgument[] { new CMakeEditManager.SourceArgument { NameTemplate = "$$TARGETNAME$$.cpp", ContentTemplate = template.Path } },
 					null, CMakeEditManager.RefreshOptions.Default);
 				return;
@@ -63,7 +63,7 @@ class AddItemHandler : ProjectItemCallbacks<ProjectBase>, CommandHandlerBase, De
 					ContentTemplate = File.ReadAllText(Path.Combine(cmakeTemplate.Directory, name))
 				};
 
-				project.EditManager.AddLinkDependencies(project.MakePath(targetLocation), result.FinalName, cmakeTemplate.CMakeStatementTemplate,
+				project.EditManager.AddLinkDependencies(project.GetFilePath(targetLocation), result.FinalName, cmakeTemplate.CMakeStatementTemplate,
 					cmakeTemplate.SourceFileTemplates?.ArraySelect(loadFile),
 					cmakeTemplate.ExtraFileTemplates?.ArraySelect(loadFile),
 					CMakeEditManager.RefreshOptions.Default);

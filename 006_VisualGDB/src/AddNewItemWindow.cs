@@ -204,7 +204,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 			((ITargetAdapter<TargetType>)project).Handler.CreateRootElementIfNeeded(target, ChangeInfo.Added);
 
 			FolderImportWindow.CMakeContext cmakeContext = new FolderImportWindow.CMakeContext { CreateNewTarget = false, HideIncludeSetting = true };
-			FolderImportWindow.Parameters parameters = FolderImportWindow.Run(((object)project as ProjectBase)?.DialogOwner, DefaultFolder, null, cmakeContext);
+			FolderImportWindow.Parameters parameters = FolderImportWindow.Run(((object)project as ProjectBase)?.RemoteHost, DefaultFolder, null, cmakeContext);
 
 			string[] files = parameters.Contents.AllFilesRecursively;
 			DebugContext itemContext = new DebugContext(DefaultFolder, ItemSortOrder.ImportedFolder);

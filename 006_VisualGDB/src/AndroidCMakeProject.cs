@@ -22,7 +22,7 @@ partial class AndroidCMakeProject : ProjectBase
 		_IgnoredFolders = new IgnoredSubfolderSet(HostHelpers.AppServices.AppSettings.CMake.IngoredCMakeSubfolders);
 	}
 
-	protected override IFileSource[] GetAndroidPlatforms()
+	protected override IFileSource[] GetBuildConfigurations()
 	{
 		try
 		{
@@ -55,7 +55,7 @@ partial class AndroidCMakeProject : ProjectBase
 			// Any failure, such as an unset NDK path, falls back to the base platform list instead
 			// of failing.
 			Logger.Logger4.LogException(ex, "Failed to load NDK platform list");
-			return base.GetAndroidPlatforms();
+			return base.GetBuildConfigurations();
 		}
 	}
 
@@ -68,7 +68,7 @@ partial class AndroidCMakeProject : ProjectBase
 	{
 		try
 		{
-			CMakeTargetItem[] libraries = Targets.Where(t => t.TargetType == "SHARED_LIBRARY").ToArray();
+			CMakeTargetItem[] libraries = Targets.Where(t => t.Type == "SHARED_LIBRARY").ToArray();
 			if (libraries.Length == 0)
 				throw new Exception("The project does not contain any shared libraries. gdbserver launcher cannot be added.");
 

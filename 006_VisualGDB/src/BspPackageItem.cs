@@ -75,7 +75,7 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
     {
         return new ItemSet(new BrowseObject(this), Label, "BSP Properties")
         {
-            Entries = Project.c5.d(this, null, out _)
+            Entries = Project.EditManager.d(this, null, out _)
         };
     }
 
@@ -143,7 +143,7 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
                 ResultCode code = (ResultCode)command;
                 if (code == ResultCode.ve)
                 {
-                    this.item.Project.b1(this.item.data.f);
+                    this.item.Project.OpenFile(new SourcedPath(this.item.data.f), true);
                 }
             }
         }

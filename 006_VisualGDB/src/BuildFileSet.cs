@@ -4,9 +4,9 @@ using VisualGDB.Core.CMakeClient;
 /// The files CMake read while configuring a project (its CMakeLists.txt files, included scripts,
 /// toolchain files), with the project's source directory that relative paths start from. The
 /// project tree shows them under "CMake Files". The one-letter members are the names older callers
-/// use.
+/// use. The tree shows the set as a node of its own (BuildRequest3).
 /// </summary>
-public class BuildFileSet
+public class BuildFileSet : BuildRequest3
 {
 	public readonly string SourceDirectory;
 	public readonly CMakeFileAPIModel.Files.Input[] Inputs;
@@ -19,6 +19,8 @@ public class BuildFileSet
 
 	public CMakeFileAPIModel.Files.Input[] a => Inputs;
 	public string b => SourceDirectory;
+
+	public string UniqueID => "cmake-files:" + SourceDirectory;
 
 	public override string ToString() => SourceDirectory;
 }

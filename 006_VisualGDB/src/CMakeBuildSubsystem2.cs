@@ -288,16 +288,16 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                     // An empty key stands for the default target; any other key has to match a
                     // target label exactly.
                     if (string.IsNullOrEmpty(entry.Key))
-                        target = defaults.u2(true);
+                        target = defaults.GetStartupTarget(true);
                     else
-                        target = defaults.h4.FirstOrDefault(t => t.Label == entry.Key);
+                        target = defaults.Targets.FirstOrDefault(t => t.Label == entry.Key);
 
                     // An override for a label that no longer exists stops the whole state update
                     // with an exception.
                     if (target == null)
                         throw new Exception("Could not find a target object for " + entry.Key);
 
-                    defaults.c5.c1_2(target.Target2, entry.Value);
+                    defaults.EditManager.c1_2(target.Target2, entry.Value);
                 }
             }
         }
@@ -510,7 +510,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         if (defaults == null)
             return new LinkerInputs(GetCMakeCompilerFlags(), null);
 
-        CMakeTargetItem target = defaults.h4.FirstOrDefault(t => t.Label == name);
+        CMakeTargetItem target = defaults.Targets.FirstOrDefault(t => t.Label == name);
         // Targets without link information produce an empty default value rather than an
         // exception.
         if (target?.Target2?.k == null)

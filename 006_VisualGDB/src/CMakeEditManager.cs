@@ -45,7 +45,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 	protected string DescribeFileReference(ProjectModel.BuildTarget targetSpec, ChildItemNode file, bool forPropertyFile = false)
 	{
-		return config.GetPathDescription(targetSpec, file, forPropertyFile);
+		return config.GetSourceLocation(targetSpec, file, forPropertyFile);
 	}
 
 	/// <summary>
@@ -109,7 +109,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		// The pending state lets ApplyTargetEdits show the change before the project is re-read.
 		targetLists.FileStates.GetOrInsertNew(sourceFile.RelativePath).ExcludedFromBuild = enabled;
 
-		config.RefreshSolutionExplorer();
+		config.RefreshTree(false);
 	}
 
 	/// <summary>
@@ -152,11 +152,11 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		var cmakeFolder = config.NormalizeCMakePath(target?.SourceDirectory ?? config.CMakeProjectRoot.Path);
 		string tp;
 
-		if (config.HostServices != null)
+		if (config.RemoteHost != null)
 		{
-			using (var connection = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(config.SettingsObject, AccessFlags8.None, null))
+			using (var connection = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(config.RemoteHost, AccessFlags8.None, null))
 			{ 
-				tp = HostHelpers.ExecuteAndCache(new MessageHandler(connection.OpenSession), null, cmakeFolder.Path, config.SettingsObject.HostName, RemoteFileDialog.DialogMode.Open, false);
+				tp = HostHelpers.ExecuteAndCache(new MessageHandler(connection.OpenSession), null, cmakeFolder.Path, config.RemoteHost.HostName, RemoteFileDialog.DialogMode.Open, false);
 
 				if (tp == null)
 					throw new OperationCanceledException();
@@ -188,7 +188,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		var expectedCMakeRoot = config.NormalizeCMakePath(parentTarget?.SourceDirectory ?? config.CMakeProjectRoot.Path);
 		string subFolder;
 
-		if (config.HostServices != null)
+		if (config.RemoteHost != null)
 		{
 			subFolder = PathHelper.MakeRelative(expectedCMakeRoot.Path, PathHelper.GetDirectoryName(fileName), true);
 		}
@@ -224,14 +224,14 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		if (settings.ResourceDirectories == null)
 			settings.ResourceDirectories = new List<ResourceDirectoryReference>();
 
-		var item = NewResourceFolderWindow.Run(config.SettingsObject, target.SourceDirectory);
+		var item = NewResourceFolderWindow.Run(config.RemoteHost, target.SourceDirectory);
 		if (item != null)
 		{
 			settings.ResourceDirectories.Add(item);
 			settings.TargetID = targetID;
 			config.TargetSpecificSettings[targetID] = settings;
 
-			config.InvalidateSolutionExplorerContents();
+			config.RefreshTree(false);
 			config.NotifyConfigurationOrPersistentSettingsChanged(true);
 		}
 	}
@@ -425,7 +425,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		var resolvedTarget = target;
 		// The lambda captures a copy, because a ref parameter cannot be used inside a lambda.
 		var t = _TargetsWithEditLock.GetOrInsert(target.UniqueID, tid =>
-				new EditableTarget(resolvedTarget, GetTargetIdentifier(resolvedTarget), config.SettingsObject));
+				new EditableTarget(resolvedTarget, GetTargetIdentifier(resolvedTarget), config.RemoteHost));
 
 		// A target queued for deletion, or renamed but not yet saved, no longer matches the CMake
 		// files on disk. Further edits are refused until the project is saved.
@@ -545,7 +545,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			}
 		}
 
-		config.RefreshSolutionExplorer();
+		config.RefreshTree(false);
 	} 
 
 	/// <summary>
@@ -578,10 +578,10 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		// up through header discovery rather than listed explicitly.
 		var removed = FindSourceFileReference(targetSpec, file, properNewPath, sourceFiles);
 
-		if (config.TryFindSourceFile(targetSpec, ProjectBase.FolderType.All, out var sourceFolder, false) && sourceFolder != null)
+		if (config.TryGetVirtualFolder(targetSpec, ProjectBase.FolderType.All, out var sourceFolder, false) && sourceFolder != null)
 			sourceFolder.RemoveOrRenameAllReferencesToFileRecursively(sourceFile.RelativePath, newPath);
 
-		if (config.TryFindSourceFile(targetSpec, ProjectBase.FolderType.Explicit, out sourceFolder, false) && removed != null)
+		if (config.TryGetVirtualFolder(targetSpec, ProjectBase.FolderType.Explicit, out sourceFolder, false) && removed != null)
 		{
 			// Source groups list files the way the CMake file wrote them, so the reference text is
 			// used for matching instead of the display path.
@@ -614,7 +614,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			var operation = default(FileOperation);
 			operation.Source = config.NormalizeCMakePath(targetSpec.SourceDirectory + "/" + file);
 			operation.Target = config.NormalizeCMakePath(targetSpec.SourceDirectory + "/" + renamedFile.ToString());
-			if (config.HostServices == null)
+			if (config.RemoteHost == null)
 				operation.Scope = config.CreateRenameScope(operation.Source.DisplayPath, operation.Target.DisplayPath);
 
 			// The CMake reference is renamed in place, keeping whatever directory prefix it was
@@ -639,7 +639,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			var operation = default(FileOperation);
 			operation.Source = config.NormalizeCMakePath(targetSpec.SourceDirectory + "/" + file);
 			operation.Target = default(FilePath);
-			if (config.HostServices == null)
+			if (config.RemoteHost == null)
 				operation.Scope = config.CreatePathScope(PathTransform.Delete, new[] { operation.Source.DisplayPath });
 
 			if (removed != null)
@@ -650,7 +650,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 					throw new Exception("Failed to delete the matching source file reference");
 			}
 			settings.FileStates.GetOrInsertNew(file).Deleted = true;
-			config.RefreshSolutionExplorer();
+			config.RefreshTree(false);
 			return operation;
 		}
 	}
@@ -810,7 +810,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 				}
 
 				var removedTarget = target;
-				foreach (var otherTarget in config.TargetItems.Select(i => i.Target2).Where(t => !ReferenceEquals(t, removedTarget)))
+				foreach (var otherTarget in config.Targets.Select(i => i.Target2).Where(t => !ReferenceEquals(t, removedTarget)))
 				{
 					try
 					{
@@ -943,7 +943,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 	public void ManageReferences(ProjectModel.BuildTarget target)
 	{
 		var references = new Dictionary<string, EditableTargetReference>();
-		foreach (var otherTarget in config.TargetItems.Select(i => i.Target2))
+		foreach (var otherTarget in config.Targets.Select(i => i.Target2))
 		{
 			if (!ReferenceEquals(otherTarget, target))
 				references[otherTarget.Info.name] = new EditableTargetReference(otherTarget, ReferenceSource.AvailableTarget, false) { IsEditable = true };
@@ -985,7 +985,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			// for it.
 			if (reloadRequired)
 			{
-				config.ForceFullConfigurationRescan();
+				config.ReloadCodeModel(true);
 				return;
 			}
 
@@ -1192,11 +1192,11 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 		if (match != null && match.Success)
 			name = match.Groups[1].Value;
 
-		var resolver = config.VariableResolver;
+		var resolver = config.ActiveContext?.CommandTransformer;
 		var references = commandInfo?.References?.ArraySelect(r => r.Definition);
-		var variables = ruleEntry?.definition.Vars?.ToOverridingDictionary(v => v.Key, v => resolver?.Expand(v.Value.Replace("{target}", target.Info.name)), (IEqualityComparer<string>)null);
+		var variables = ruleEntry?.definition.Vars?.ToOverridingDictionary(v => v.Key, v => resolver?.ExpandMacros(v.Value.Replace("{target}", target.Info.name)), (IEqualityComparer<string>)null);
 
-		return new BacktraceContext(name, target.Backtrace, definition, references, config.SettingsObject, identifier, variables);
+		return new BacktraceContext(name, target.Backtrace, definition, references, config.RemoteHost, identifier, variables);
 	}
 
 	/// <summary>
@@ -1383,7 +1383,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			settings.FolderChanges = new ProjectModel.BacktraceGroup();
 
 		settings.FolderChanges.Entries.Add(new ProjectModel.BacktraceEntry2(ProjectModel.SourceKind.Unspecified, parent?.FullPath) { Label = name });
-		config.RefreshSolutionExplorer();
+		config.RefreshTree(false);
 		return fullName;
 	}
 
@@ -1466,7 +1466,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 			}
 		}
 
-		config.RefreshSolutionExplorer();
+		config.RefreshTree(false);
 	}
 
 	/// <summary>
@@ -1475,10 +1475,10 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 	/// </summary>
 	public void ImportFolder(string targetName, string initialDirectory)
 	{
-		if (config.HostServices != null)
+		if (config.RemoteHost != null)
 			throw new NotImplementedException("Recursive folder importing is not implemented for projects accessed via SSH. Please contact support.");
 
-		var result = FolderImportWindow.Run(config.SettingsObject, initialDirectory, targetName, new FolderImportWindow.CMakeContext { TargetName = targetName, CreateNewTarget = true });
+		var result = FolderImportWindow.Run(config.RemoteHost, initialDirectory, targetName, new FolderImportWindow.CMakeContext { TargetName = targetName, CreateNewTarget = true });
 		var cmakeListsPath = PathUtils.NormalizePath(result.FinalPath + "/CMakeLists.txt");
 		if (File.Exists(cmakeListsPath) && !MessageDialogs.AskYesNo(cmakeListsPath + " already exists. Replace?", new object[0]))
 			throw new OperationCanceledException();
@@ -1494,7 +1494,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 
 		WriteTargetDefinition(file, result.CMakeTargetName, sources, result.AutoAddIncludes ? includeDirectories : null);
 		AddSubdirectoryReference(cmakeListsPath, null);
-		config.ForceFullConfigurationRescan();
+		config.ReloadCodeModel(true);
 	}
 
 	/// <summary>

@@ -117,7 +117,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			throw new OperationCanceledException();
 		var newTarget = new DebugOnlyTarget { Path = path };
 		ProjectModeSettings.DebugOnlyTargets = ProjectModeSettings.DebugOnlyTargets.EnsureNotNull().AppendSlow(newTarget).ToArray();
-		OnClosing();
+		OnSourceChanged();
 		RequestConfigurationFileUpdate();
 	}
 
@@ -160,10 +160,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				yield return t;
 	}
 
-	public override IDELevelProjectInfoForPropertyEditing GetPropertyEditingInfo()
+	public override IDELevelProjectInfoForPropertyEditing GetProjectInfoForPropertyEditing(IFileSource configuration = null)
 	{
 		var result = new IDELevelProjectInfoForPropertyEditing();
-		PopulateProjectInfo(result, _ActiveConfiguration);
+		PopulateProjectInfo(result, configuration as CMakeBuildConfiguration ?? _ActiveConfiguration);
 		return result;
 	}
 
@@ -184,9 +184,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		return mappedDir;
 	}
 
-	public override void OnProjectReopened()
+	public override void OnLoaded()
 	{
-		base.OnProjectReopened();
+		base.OnLoaded();
 		Reload(false, false, 0);
 	}
 
@@ -296,9 +296,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		y1(location.p(), activate);
 	}
 
-	public override void OnClosing()
+	public override void OnSourceChanged()
 	{
-		base.OnClosing();
+		base.OnSourceChanged();
 		RefreshProject(false);
 		bmk.e();
 	}
@@ -499,7 +499,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		// An overriding dictionary is used, so when two settings entries share a TargetID the
 		// later one wins. A null TargetID is stored under the empty key.
 		_TargetSettings = CMakeSettings.ProjectModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
-		base.r2 = ProjectBase.c1<IFileSource>(CreateConfigurations());
+		base.Configurations = ProjectBase.CreateConfigurationList<IFileSource>(CreateConfigurations());
 		_StatusReporter?.b_2("Loaded " + ProjectSettings2.SavedFileName + ". Waiting for VS to set the active configuration...");
 		UpdateState(StatusMessage.a(BuildMode.a));
 	}
@@ -551,7 +551,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		return pages;
 	}
 
-	protected override IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource c, ProjectEventArgs baseArgs)
+	protected override IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource c, BuildEventArgs baseArgs)
 	{
 		var config = c as CMakeBuildConfiguration;
 		if (config == null)
@@ -624,7 +624,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public event EventHandler<ProjectEventArgs> BuildRequested;
 
-	public void SetActiveConfiguration(IFileSource configuration)
+	public override void SetActiveConfiguration(IFileSource configuration)
 	{
 		var config = configuration as CMakeBuildConfiguration;
 		if (config == null)
@@ -830,7 +830,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			if (bs?.Toolchain != null && bs.ToolchainID.ID == null)
 			{
 				bs.ToolchainID = Services.h.x.n1(ActiveContext.DefaultRemoteHost, bs.Toolchain, ActiveContext.w2);
-				base.f();
+				NotifyConfigurationOrPersistentSettingsChanged(false);
 				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
 			}
 
@@ -844,7 +844,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				if (!toolchainKey.Equals(context.l4))
 				{
 					bs.ToolchainID = toolchainKey;
-					base.f();
+					NotifyConfigurationOrPersistentSettingsChanged(false);
 					context.g1<ec2>()?.o(toolchainKey);
 				}
 				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
@@ -1268,7 +1268,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		StartDebuggingWithOptions(configuration, launchInBackground, false, null);
 	}
 
-	public sealed override IDELevelProjectInfoForDebugging GetDebuggingInfo()
+	public sealed override IDELevelProjectInfoForDebugging GetProjectInfoForDebuggingForIDEBackend()
 	{
 		var prj = new IDELevelProjectInfoForDebugging();
 		ConfigureDebugInfo(prj, CurrentConfiguration, _StartupTarget);
@@ -1281,7 +1281,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		var info = new IDELevelProjectInfoForDebugging();
 		if (t_2)
 		{
-			base.f();
+			NotifyConfigurationOrPersistentSettingsChanged(false);
 			t_2 = false;
 		}
 		PrepareDebugInfo(target, config, info);
@@ -1293,7 +1293,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			if (launchSettings != null && launchSettings.DebuggedProgram != null && launchSettings.DebuggedProgram != "$(TargetPath)" && launchSettings.DebuggedProgram != "$(SelectedCMakeTarget)" && !(launchSettings is GDBLaunchParametersPython) && ErrorReporter.AskYesNo("The project debug settings are not configured to debug the startup or selected target. Do you want to fix the debug settings?"))
 			{
 				launchSettings.DebuggedProgram = "$(TargetPath)";
-				base.f();
+				NotifyConfigurationOrPersistentSettingsChanged(false);
 			}
 
 			if (debugSettings.LaunchGDBSettings is GDBLaunchParametersNewInstance newInstance)
@@ -1305,7 +1305,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 						newInstance.WorkingDirectory = "$(SelectedCMakeTargetLaunchDir)";
 						newInstance.ProgramArguments = "$(SelectedCMakeTargetArgs)";
 						RequestConfigurationFileUpdate();
-						base.f();
+						NotifyConfigurationOrPersistentSettingsChanged(false);
 					}
 				}
 			}
@@ -1431,7 +1431,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public bool IsRemoteProject => ActiveContext?.HasValidSecondaryHost ?? false;
 
-	public RemoteHostSettings RemoteHost => ActiveContext.DefaultRemoteHost;
+	public override RemoteHostSettings RemoteHost => ActiveContext.DefaultRemoteHost;
 
 	public mu1[] CMakeCacheVariables
 	{
@@ -1467,7 +1467,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public override ProjectContext3 CreateProjectInfo()
 	{
-		return new ProjectContext3(base.i2, null, GetPropertyEditingInfo(), false, null, DeploymentStage.e);
+		return new ProjectContext3(base.ProjectSettings2, null, GetProjectInfoForPropertyEditing(), false, null, DeploymentStage.e);
 	}
 
 	public virtual string GetTargetName(CMakeCodeModel.Target target, string relativeFile, bool nullIsDefaultFile)
@@ -1497,7 +1497,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		return target.sourceDirectory;
 	}
 
-	public override bool TryGetVirtualFolder(INamedResource target, out VirtualSourceFolder root, bool autoCreate = false)
+	public override bool TryGetVirtualFolder(INamedResource target, ProjectBase.FolderType type, out VirtualSourceFolder root, bool autoCreate = false)
 	{
 		if (target is CMakeCodeModel.Target codeModelTarget)
 		{
@@ -1517,7 +1517,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			return true;
 		}
 
-		return base.TryGetVirtualFolder(target, out root, autoCreate);
+		return base.TryGetVirtualFolder(target, type, out root, autoCreate);
 	}
 
 	public override string GetDisplayName(object item)

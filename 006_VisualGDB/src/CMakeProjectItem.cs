@@ -10,7 +10,7 @@ using VisualGDB.ProjectEngine;
 /// Root tree node for a CMake project; it also accepts dropped items, which takes them out of their
 /// virtual folders.
 /// </summary>
-internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
+internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 {
 	private bool _HasFailed;
 
@@ -31,7 +31,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 
 	public VisualGDBSettings.CMakeAPIType CodeModelApi { get; private set; }
 
-	public CMakeProjectItem(ProjectBase root, ProjectModel model)
+	public ModelSnapshot(ProjectBase root, ProjectModel model)
 		: base(root, true)
 	{
 		ItemPath = new FilePath(((ProjectBase)root).ProjectFilePath, ((ProjectBase)root).ProjectFilePath, false);
@@ -162,17 +162,17 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 		{
 			SourceFileItem.RemoveFromFolders(item, Project.CMakeSettings.VirtualFolders);
 		}
-		Project.MarkVirtualFoldersChanged();
-		Project.SaveSettings(false);
+		Project.RequestConfigurationFileUpdate();
+		Project.RefreshTree(false);
 
 		CMakeTargetItem target = items.OfType<CMakeTargetItem>().FirstOrDefault();
 		if (target != null)
-			Project.SelectItem(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath, false);
+			Project.FileLoader?.Select(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath.ToLocation(), false);
 	}
 
 	public class BrowseObject
 	{
-		private CMakeProjectItem _Item;
+		private ModelSnapshot _Item;
 
 		public string FullPath
 		{
@@ -187,7 +187,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 		[PropertyDisplay("Code Model API", null)]
 		public VisualGDB.VisualGDBSettings.CMakeAPIType UsedAPI => _Item.CodeModelApi;
 
-		public BrowseObject(CMakeProjectItem rootCodeModelItem)
+		public BrowseObject(ModelSnapshot rootCodeModelItem)
 		{
 			_Item = rootCodeModelItem;
 		}
@@ -227,8 +227,8 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 						break;
 					case CommandId.AddVirtualFolder:
 						Project.CMakeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
-						Project.MarkVirtualFoldersChanged();
-						Project.SaveSettings(false);
+						Project.RequestConfigurationFileUpdate();
+						Project.RefreshTree(false);
 						Project.SelectItem(new FilePath("vfolder://New Virtual Folder"), true);
 						break;
 					case CommandId.EditSettings:

@@ -21,10 +21,10 @@ internal class CMakeProjectPropertiesEditModel : VisualGDB.Common_GUI.Configurat
 	/// Throws for any configuration whose item is not a CMakeProject or whose c1 is null.
 	/// </summary>
 	ProjectBase TargetProject => ((Configuration.Item as CMakeProject)?.c1 ?? throw new Exception("Cannot create CMake property edit model for a non-CMake project"));
-	protected override EditContext LookupSettingsFile(IProjectConfigurationView configuration) { var project = TargetProject; return new EditContext { savedNameFallback = project.p4, projectSettings = project.b5 }; }
+	protected override EditContext LookupSettingsFile(IProjectConfigurationView configuration) { var project = TargetProject; return new EditContext { savedNameFallback = project.ProjectFilePath, projectSettings = project.ProjectSettings2 }; }
 	/// <summary>
 	/// fileName is ignored; saving always goes through the target project.
 	/// </summary>
-	protected override void SaveSettingsFile(string fileName) => TargetProject.a4();
-	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing CollectIDELevelInfo() => TargetProject.x2_2(Configuration?.Toolchain);
+	protected override void SaveSettingsFile(string fileName) => TargetProject.RequestConfigurationFileUpdate();
+	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing CollectIDELevelInfo() => TargetProject.GetProjectInfoForPropertyEditing(Configuration?.Toolchain as IFileSource);
 }

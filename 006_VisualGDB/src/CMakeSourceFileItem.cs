@@ -14,7 +14,7 @@ internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost
 		Context = new CMakeSourceFileCommands(this);
 	}
 
-	protected override bool CanEdit => Project.IsEditable(projectItem);
+	protected override bool CanEdit => Project.IsSelectableItem(projectItem);
 
 	ProjectModel.BuildTarget ITargetHolder<ProjectModel.BuildTarget>.Target => Item?.Category as ProjectModel.BuildTarget;
 
@@ -53,7 +53,7 @@ internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost
 	public override BrowseObjectBase Validate()
 	{
 		CMakeStatement.CMakeCommandInfo commandInfo;
-		TypeBinding[] properties = Project.Backend.GetFileProperties(this, Item.Location, out commandInfo);
+		TypeBinding[] properties = Project.EditManager.Resolve(this, Item.Location, out commandInfo);
 		if (!properties.IsNullOrEmpty())
 		{
 			ItemSet result = new ItemSet(new SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.BrowseObject(this), Label, "Source File Properties");
@@ -99,22 +99,22 @@ internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost
 						_Item.Project.BuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Preprocess);
 						return;
 					case CommandId.ExcludeFromBuild:
-						_Item.Project.Backend.SetExcludedFromBuild(_Item.Item, true);
+						_Item.Project.EditManager.ApplySourceProperty(_Item.Item, true);
 						return;
 					case CommandId.IncludeInBuild:
-						_Item.Project.Backend.SetExcludedFromBuild(_Item.Item, false);
+						_Item.Project.EditManager.ApplySourceProperty(_Item.Item, false);
 						return;
 					case CommandId.ExcludeAndDetach:
 						// Detaching happens before excluding, so the exclusion is applied to the
 						// file once it is already detached.
 						_Item.Project.DetachFile(_Item.Item);
-						_Item.Project.Backend.SetExcludedFromBuild(_Item.Item, true);
+						_Item.Project.EditManager.ApplySourceProperty(_Item.Item, true);
 						return;
 					case CommandId.RemoveOverride:
-						_Item.Project.Backend.SetFileOverride(_Item.Item.Category, false, _Item.Item.FullPath);
+						_Item.Project.EditManager.EnsureSupported(_Item.Item.Category, false, _Item.Item.FullPath);
 						return;
 					case CommandId.AddOverride:
-						_Item.Project.Backend.SetFileOverride(_Item.Item.Category, true, _Item.Item.FullPath);
+						_Item.Project.EditManager.EnsureSupported(_Item.Item.Category, true, _Item.Item.FullPath);
 						return;
 				}
 			}
@@ -147,9 +147,9 @@ internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost
 					case CommandId.RemoveOverride:
 						// The Write flag marks an existing override. Both branches check the
 						// override change with false.
-						return IsBuildable && (_Item.Item?.HasFlag(AccessFlags4.Write) ?? false) && _Item.Project.Backend.CanSetFileOverride(_Item.Item.Category, false, _Item.Item.FullPath);
+						return IsBuildable && (_Item.Item?.HasFlag(AccessFlags4.Write) ?? false) && _Item.Project.EditManager.IsFileIgnored(_Item.Item.Category, false, _Item.Item.FullPath);
 					case CommandId.AddOverride:
-						return IsBuildable && _Item.Item?.HasFlag(AccessFlags4.Write) == false && _Item.Project.Backend.CanSetFileOverride(_Item.Item.Category, false, _Item.Item.FullPath);
+						return IsBuildable && _Item.Item?.HasFlag(AccessFlags4.Write) == false && _Item.Project.EditManager.IsFileIgnored(_Item.Item.Category, false, _Item.Item.FullPath);
 					default:
 						return null;
 				}

@@ -57,7 +57,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 	public CMakeTargetItem(ProjectBase project, ProjectModel.BuildTarget target, bool recursive = false)
 		: base(project, true)
 	{
-		ItemPath = project.ParseTargetPath(target.Title);
+		ItemPath = project.GetFilePath(target.Title);
 		if (ItemPath.Path == null)
 			ItemPath = FilePath.Invalid;
 
@@ -208,7 +208,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		var fallbackCategory = SourceFileCategory.MakeFallbackCategory(17);
 
 		VirtualSourceFolder unitTestFolder;
-		if (!Project.TryGetFolder(target, ProjectBase.FolderType.UnitTests, out unitTestFolder, false))
+		if (!Project.TryGetVirtualFolder(target, ProjectBase.FolderType.UnitTests, out unitTestFolder, false))
 			unitTestFolder = null;
 
 		foreach (var bc in rootBackendChildren)
@@ -435,7 +435,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 			// editing CMake files; the early return skips RemoveTarget.
 			curform.DebugOnlyTargets = curArray?.Where(s => s.Path != Target2.DebugTarget.Path).ToArray();
 			Project.RequestConfigurationFileUpdate();
-			Project.RequestFullRebuild();
+			Project.ReloadCodeModel(true);
 			return;
 		}
 		Project.EditManager.RemoveTarget(Target2, true);
@@ -610,7 +610,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 				_Target.Project.RequestConfigurationFileUpdate();
 				// Header or variable changes need a full rebuild; debug and deployment changes
 				// only update the configuration file.
-				_Target.Project.RequestFullRebuild();
+				_Target.Project.ReloadCodeModel(true);
 			}
 		}
 	}
@@ -682,7 +682,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 				settings.AdditionalInternalVariables = _Settings.AdditionalInternalVariables;
 				_Target.Project.TargetSpecificSettings[_Target.Name2] = settings;
 				_Target.Project.RequestConfigurationFileUpdate();
-				_Target.Project.RequestFullRebuild();
+				_Target.Project.ReloadCodeModel(true);
 			}
 		}
 	}
@@ -828,9 +828,9 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 			else if (command is FileCommandIds fileCommand)
 			{
 				if (fileCommand == FileCommandIds.Debug)
-					project.LaunchTarget(project.LaunchSettings, false, false, _Item, -1);
+					project.LaunchTarget(project.SelectedConfiguration, false, false, _Item, -1);
 				else if (fileCommand == FileCommandIds.StartWithoutDebugging)
-					project.LaunchTarget(project.LaunchSettings, false, true, _Item, -1);
+					project.LaunchTarget(project.SelectedConfiguration, false, true, _Item, -1);
 			}
 			else if (command is ResultCode resultCode && resultCode == ResultCode.GoToDeclaration)
 				project.GoToDeclaration(target);

@@ -10,7 +10,7 @@ internal class CMakeTargetItem2 : ProjectItemNode
 	public CMakeTargetItem2(ProjectBase root, ProjectModel.ProjectNode2 node)
 		: base(root, true)
 	{
-		ItemPath = root.MakeItemPath(node.SourceDirectory);
+		ItemPath = root.GetFilePath(node.SourceDirectory);
 		// A source directory that gives no item path falls back to FilePath.Invalid.
 		if (ItemPath.Path == null)
 			ItemPath = FilePath.Invalid;

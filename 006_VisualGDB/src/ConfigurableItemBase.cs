@@ -39,7 +39,7 @@ partial class ConfigurableItemBase : CMakeTargetItem
 			files = files.ArrayWhere(node => node.FullPath != null && !PathUtils.ArePathsEqual(node.FullPath, fileConfig.FileName));
 		}
 
-		var print = Project.t2?.a_2("DUMMY_SOURCE_FILE");
+		var print = Project.TestFramework?.Transform("DUMMY_SOURCE_FILE");
 		if (print != null)
 		{
 			files = files.ArrayWhere(node => !PathUtils.ArePathsEqual(node.FullPath, print));

@@ -127,7 +127,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 
 	public ImageList ProjectIcons => ProjectServices.IconList;
 
-	public void SetActiveConfiguration(IFileSource configuration)
+	public override void SetActiveConfiguration(IFileSource configuration)
 	{
 		if (activeConfiguration == configuration)
 		{

@@ -23,7 +23,7 @@ internal class EditableFileCache<_FileType, _Statement, _NewStatementArgs> : IDi
 
 	public _FileType GetFile(string path)
 	{
-		return LoadFile(_Project.ResolvePath(path));
+		return LoadFile(_Project.GetFilePath(path));
 	}
 
 	/// <summary>

@@ -184,7 +184,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 			{
 				if (code == ResultCode.ve)
 				{
-					this.item.Project.b1(this.item.Resource?.c);
+					this.item.Project.OpenFile(new SourcedPath(this.item.Resource?.c), true);
 				}
 			}
 		}

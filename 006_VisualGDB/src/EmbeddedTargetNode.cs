@@ -387,10 +387,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			if (!FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
 				return;
 			var parameters = StandaloneProjectConversionWindow.Run(target.Info.name);
-			var projectInfo = project.x2_2(null);
+			var projectInfo = project.GetProjectInfoForPropertyEditing(null);
 
 			(projectInfo.CMakeInfo?.Extension as EmbeddedCMakeExtension ?? throw new Exception("Failed to locate target extension")).BSPReference = new CMakeTargetReference(target ?? throw new Exception("Missing BSP target"));
-			using (ProjectContext3 context = new ProjectContext3(((ProjectBase)project).b5, null, projectInfo, false, null, DeploymentStage.c, null))
+			using (ProjectContext3 context = new ProjectContext3(((ProjectBase)project).ProjectSettings2, null, projectInfo, false, null, DeploymentStage.c, null))
 				(context.d1 as ConfigurationRefresher).v2(null, parameters.CopyFiles, parameters.BSPSubdirectory, project);
 			project.t5();
 		}

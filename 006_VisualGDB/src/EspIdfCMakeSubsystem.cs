@@ -15,7 +15,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 {
 	private class NamedBuildConfiguration : BuildConfiguration
 	{
-		public NamedBuildConfiguration(ProjectBase b, string a) : base(b, ProjectBase.c4(a), null)
+		public NamedBuildConfiguration(ProjectBase b, string a) : base(b, ProjectBase.GetTestConfigurationName(a), null)
 		{
 		}
 	}
@@ -23,11 +23,11 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	public EspIdfCMakeSubsystem(ProjectHost a, VisualGDB.VisualGDBProjectSettings2 c, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.ESPIDFSettings b) : base(a, c)
 	{
 		b1 = b;
-		d2 = new ProjectNodeFactory();
+		NodeFactory = new ProjectNodeFactory();
 		v1 = true;
 	}
 
-	protected override CMakeEditManager CreateSubsystemModel()
+	protected override CMakeEditManager CreateModel()
 	{
 		return new IdfComponentManager(this);
 	}
@@ -101,7 +101,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 				throw new Exception("Unable to determine CMake build directory");
 			}
 			ESPIDFFlasherArgs eSPIDFFlasherArgs = ProjectModel?.FlasherArgs ?? throw new Exception("Unknown flasher args");
-			c.AdditionalEmbeddedVariables = EspIdfProjectSubsystem.BuildFlasherVariables(eSPIDFFlasherArgs, l2, cMakeBuildDir);
+			c.AdditionalEmbeddedVariables = EspIdfProjectSubsystem.BuildFlasherVariables(eSPIDFFlasherArgs, ActiveContext, cMakeBuildDir);
 		}
 		catch (Exception ex)
 		{
@@ -113,13 +113,13 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	{
 		get
 		{
-			return l2?.Toolchain2;
+			return ActiveContext?.Toolchain2;
 		}
 	}
 
-	protected override void ApplyCMakeBuildInfo(IDELevelProjectInfoForBuilding b, BuildConfiguration a)
+	protected override void ApplyProjectInfoForBuilding(IDELevelProjectInfoForBuilding b, BuildConfiguration a)
 	{
-		base.ApplyCMakeBuildInfo(b, a);
+		base.ApplyProjectInfoForBuilding(b, a);
 		if (b.CMakeInfo != null)
 		{
 			b.CMakeInfo.ShowMemoryUsageOutput = true;
@@ -216,16 +216,16 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			PopulateSpiffsNodes(g);
 			// The existing main target is reused while it still matches the parsed model, so it is
 			// rebuilt only when the model changes.
-			if ((m2 as EspIdfMainTarget)?.MatchesSource(g) != true)
+			if ((RootNode as EspIdfMainTarget)?.MatchesSource(g) != true)
 			{
-				m2 = new EspIdfMainTarget(this, g);
+				RootNode = new EspIdfMainTarget(this, g);
 			}
 			try
 			{
 				// The prerequisite check runs at most until the patcher sets
 				// SuppressTestPrerequisiteChecks. Its failures are shown to the user but do not
 				// abort the model build.
-				if (IsTestBuild && ProjectModel != null && e_2.b && !b1.SuppressTestPrerequisiteChecks)
+				if (IsTestBuild && ProjectModel != null && Status.IsFinal && !b1.SuppressTestPrerequisiteChecks)
 				{
 					UnitTestProjectPatcher.CheckAndPatchProject(this, out b1.SuppressTestPrerequisiteChecks);
 				}
@@ -234,8 +234,8 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			{
 				MessageDialogs.HandleException(ex);
 			}
-			(m2 as EspIdfMainTarget)?.SetStatusImage(b);
-			return (EspIdfMainTarget)m2;
+			(RootNode as EspIdfMainTarget)?.SetStatusImage(b);
+			return (EspIdfMainTarget)RootNode;
 		}
 		catch (Exception ex2)
 		{
@@ -275,7 +275,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		try
 		{
 			// The file loading runs once for all SPIFFS nodes. Entries without a node are skipped.
-			new SourceFileCollector(f4, l2).LoadItems(a.SpiffsImages.Values.Select((ProjectSelection sbp) => sbp.b).WhereNotNullArray());
+			new SourceFileCollector(f4, ActiveContext).LoadItems(a.SpiffsImages.Values.Select((ProjectSelection sbp) => sbp.b).WhereNotNullArray());
 		}
 		catch
 		{
@@ -484,8 +484,8 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 
 	public void ReadWritePartition(CommandId c, uint b, uint a)
 	{
-		CMakeBuildSubsystem fz = l2?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false) ?? throw new Exception("Failed to locate CMake build subsystem");
-		BuildPaths paths = fz.CreateInvocation(l2, OptionFlags.Build);
+		CMakeBuildSubsystem fz = ActiveContext?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false) ?? throw new Exception("Failed to locate CMake build subsystem");
+		BuildPaths paths = fz.CreateInvocation(ActiveContext, OptionFlags.Build);
 		string text = paths.h?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.c == "IDF_PATH")?.d ?? throw new Exception("Unknown ESP-IDF location");
 		string text2 = Path.Combine(text, "components\\esptool_py\\esptool\\esptool.py");
 		if (!File.Exists(text2))
@@ -562,13 +562,13 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	public void SetMainComponentName(string a)
 	{
 		b1.MainComponentName = a;
-		w3();
-		q(ProjectBase.ProjectEvent.a, 0);
+		RequestConfigurationFileUpdate();
+		RaiseEvent(ProjectBase.ProjectEvent.Reload, 0);
 	}
 
 	public string ToGdbSourcePath(string n)
 	{
-		return l2.DirectoryMapping.LocalSourcePathToGDBSourcePath(n, l2.CommandTransformer, false);
+		return ActiveContext.DirectoryMapping.LocalSourcePathToGDBSourcePath(n, ActiveContext.CommandTransformer, false);
 	}
 
 	public bool? GetCommandState(RegisterId a, CMakeTargetItem b)
@@ -578,7 +578,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		case RegisterId.d:
 			return b == null;
 		case RegisterId.q1:
-			if (new VisualGDB.WPF.Embedded.EspressifToolchainInfo(l2?.Toolchain2).UsesStandAloneTools)
+			if (new VisualGDB.WPF.Embedded.EspressifToolchainInfo(ActiveContext?.Toolchain2).UsesStandAloneTools)
 			{
 				return false;
 			}
@@ -589,7 +589,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		case RegisterId.x:
 			return true;
 		case RegisterId.t:
-			return cdk.DeviceTerminalSettings != null && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false);
+			return ProjectSettings2.DeviceTerminalSettings != null && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false);
 		default:
 			return false;
 		}
@@ -601,22 +601,22 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		{
 		case RegisterId.q1:
 		{
-			EspIdfProjectSubsystem u = l2?.GetBackendAs<EspIdfProjectSubsystem>() ?? throw new Exception("Failed to locate ESP-IDF project subsystem");
-			CMakeBuildSubsystem fz = l2?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false) ?? throw new Exception("Failed to locate CMake build subsystem");
-			u.CreateBuildInfo(l2, b1.IDFCheckout, "sdkconfig", l2.CommandTransformer.h_2(fz.Settings.BinaryDirectory), false, "").LaunchShell(null);
+			EspIdfProjectSubsystem u = ActiveContext?.GetBackendAs<EspIdfProjectSubsystem>() ?? throw new Exception("Failed to locate ESP-IDF project subsystem");
+			CMakeBuildSubsystem fz = ActiveContext?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false) ?? throw new Exception("Failed to locate CMake build subsystem");
+			u.CreateBuildInfo(ActiveContext, b1.IDFCheckout, "sdkconfig", ActiveContext.CommandTransformer.h_2(fz.Settings.BinaryDirectory), false, "").LaunchShell(null);
 			break;
 		}
 		case RegisterId.f:
-			k6(u5.a?.AllTargets?.FirstOrDefault((ProjectModel.BuildTarget q) => q.Info.name == "menuconfig") ?? throw new Exception("Failed to locate the 'menuconfig' target"), VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false, true);
+			RunBuild(CodeModel?.AllTargets?.FirstOrDefault((ProjectModel.BuildTarget q) => q.Info.name == "menuconfig") ?? throw new Exception("Failed to locate the 'menuconfig' target"), VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false, true);
 			break;
 		case RegisterId.x:
-			k6(u5.a?.AllTargets?.FirstOrDefault((ProjectModel.BuildTarget q) => q.Info.name == "monitor") ?? throw new Exception("Failed to locate the 'monitor' target"), VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false, true);
+			RunBuild(CodeModel?.AllTargets?.FirstOrDefault((ProjectModel.BuildTarget q) => q.Info.name == "monitor") ?? throw new Exception("Failed to locate the 'monitor' target"), VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false, true);
 			break;
 		case RegisterId.d:
 			SetFlag(true);
 			break;
 		case RegisterId.d1:
-			i5.Select(i4((b?.Target2 ?? ProjectModel?.MainComponent)?.SourceDirectory + "/CMakeLists.txt").g(), false);
+			FileLoader?.Select(GetFilePath((b?.Target2 ?? ProjectModel?.MainComponent)?.SourceDirectory + "/CMakeLists.txt").ToLocation(), false);
 			break;
 		case RegisterId.t:
 			ClearFlags();
@@ -627,7 +627,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		}
 	}
 
-	public override string ResolveComponentSource(ProjectModel.BuildTarget c, string b = null, bool a = false)
+	public override string GetTargetName(ProjectModel.BuildTarget c, string b = null, bool a = false)
 	{
 		// The primary executable has no source folder of its own to show, so its main component's
 		// folder stands in.
@@ -635,12 +635,12 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		{
 			c = ProjectModel.MainComponent ?? throw new Exception("Could not find main component for ESP-IDF project.");
 		}
-		return base.ResolveComponentSource(c, b, a);
+		return base.GetTargetName(c, b, a);
 	}
 
 	public void SetFlag(bool? a)
 	{
-		k6(u5.a?.AllTargets?.FirstOrDefault((ProjectModel.BuildTarget q) => q.Info.name == "flash") ?? throw new Exception("Failed to locate the 'flash' target"), VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, true, false);
+		RunBuild(CodeModel?.AllTargets?.FirstOrDefault((ProjectModel.BuildTarget q) => q.Info.name == "flash") ?? throw new Exception("Failed to locate the 'flash' target"), VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, true, false);
 	}
 
 	public override CMakeTargetItem[] Targets
@@ -674,7 +674,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	/// <summary>
 	/// Test builds are recognised only by the extra Release/Debug variants created above.
 	/// </summary>
-	public bool IsTestBuild => g5 is NamedBuildConfiguration;
+	public override bool IsTestBuild => SelectedConfiguration is NamedBuildConfiguration;
 
 	public void SetEnabledUnitTests(ProjectModel.BuildTarget[] b, bool a)
 	{
@@ -685,8 +685,8 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			MessageDialogs.ShowWarning("Could not find any test components to update");
 			return;
 		}
-		a4();
-		q(ProjectBase.ProjectEvent.a, 0);
+		RequestConfigurationFileUpdate();
+		RaiseEvent(ProjectBase.ProjectEvent.Reload, 0);
 	}
 
 	public bool UpdateEnabledUnitTests(string[] a, bool b)
@@ -709,7 +709,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		return num != eSPIDFSettings.EnabledUnitTests.Length;
 	}
 
-	public IdfComponentManager ProjectModelCache => (IdfComponentManager)c5;
+	public IdfComponentManager ProjectModelCache => (IdfComponentManager)EditManager;
 
 	internal IProjectNode2 CreateFileWatcher(PartitionTableInfo a)
 	{

@@ -41,7 +41,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		ShortName = name;
 	}
 
-	public override SourcedPath Parent => new SourcedPath(((ProjectBase)Project).BaseDirectory);
+	public override SourcedPath Parent => new SourcedPath(((ProjectBase)Project).ProjectDirectory);
 
 	protected override void AddCustomPropertyPages(List<TypeBinding> childrenList)
 	{
@@ -130,7 +130,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		embeddedNodes = new BuildRequest3[] { ProjectSettings.SDKConfigLocation, ProjectSettings.SDKConfigDefaults }
 				.Concat(Components.BuildChildren(false))
 				.Concat(new BuildRequest3[] { GeneratePartitionTableInfo(), ProjectSettings.FragmentFile })
-				.Concat(Project.GetExtraProjectItems())
+				.Concat(Project.GetVirtualFolders())
 				.WhereNotNull();
 	}
 

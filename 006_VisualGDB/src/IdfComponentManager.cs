@@ -83,7 +83,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 
 				string sourceFile = Path.Combine(componentDir, result.FinalName + ".cpp");
 				File.WriteAllText(sourceFile, "//TODO: add code for your component here");
-				((ProjectBase)_Subsystem).Documents.Open(new SourcedPath(sourceFile), true);
+				((ProjectBase)_Subsystem).OpenFile(new SourcedPath(sourceFile), true);
 
 				string header = "#Created by VisualKernel. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n";
 				// The new script uses idf_component_register only when some existing target was

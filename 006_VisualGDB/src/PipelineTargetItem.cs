@@ -160,7 +160,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		// Files with an unknown extension go into one shared fallback category, so every file
 		// lands in some group.
 		var fallbackCategory = SourceFileCategory.MakeFallbackCategory(15);
-		if (!_Browser.TryGetVirtualFolder(Target, out var targetRoot, false))
+		if (!_Browser.TryGetVirtualFolder(Target, ProjectBase.FolderType.Project, out var targetRoot, false))
 			targetRoot = null;
 
 		foreach (var file in items)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using GalleRio.CppEngine;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems;
@@ -63,11 +64,23 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 		public IFileSource[] Items { get; }
 	}
 
+	IFileSource _SelectedConfiguration;
+
 	/// <summary>
-	/// The configuration the project is loaded for. Projects that let the IDE switch
-	/// configurations keep the selected one; the others use their first configuration.
+	/// The configuration the project is loaded for: the one the IDE made active
+	/// (SetActiveConfiguration), else the first one the project offers.
 	/// </summary>
-	public virtual IFileSource SelectedConfiguration => Configurations?.Items?.FirstOrDefault();
+	public virtual IFileSource SelectedConfiguration => _SelectedConfiguration ?? Configurations?.Items?.FirstOrDefault();
+
+	/// <summary>The IDE made another configuration active: the project loads its code model for it.</summary>
+	public virtual void SetActiveConfiguration(IFileSource configuration)
+	{
+		if (ReferenceEquals(_SelectedConfiguration, configuration))
+			return;
+		_SelectedConfiguration = configuration;
+		if (IsLoaded)
+			ReloadCodeModel(false);
+	}
 
 	/// <summary>The root of the tree the project shows: a loading or error placeholder until a code model is loaded.</summary>
 	public IProjectNode2 RootNode
@@ -216,7 +229,13 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 	protected virtual IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource configuration, BuildEventArgs args)
 	{
 		var info = new IDELevelProjectInfoForBuilding();
-		FillProjectInfo(info, configuration ?? SelectedConfiguration);
+		if (UsesCMakeEngine)
+		{
+			ApplyProjectInfoForBuilding(info, (configuration ?? SelectedConfiguration) as BuildConfiguration);
+			ApplyBuildRequest(info, args);
+		}
+		else
+			FillProjectInfo(info, configuration ?? SelectedConfiguration);
 		return info;
 	}
 
@@ -224,7 +243,14 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 	public virtual IDELevelProjectInfoForDebugging GetProjectInfoForDebuggingForIDEBackend()
 	{
 		var info = new IDELevelProjectInfoForDebugging();
-		FillProjectInfo(info, SelectedConfiguration);
+		if (UsesCMakeEngine)
+		{
+			var configuration = SelectedConfiguration as BuildConfiguration;
+			ApplyProjectInfoForBuilding(info, configuration);
+			ApplyProjectInfoForDebugging(info, configuration, GetStartupTarget(true));
+		}
+		else
+			FillProjectInfo(info, SelectedConfiguration);
 		return info;
 	}
 
@@ -232,7 +258,10 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 	public virtual IDELevelProjectInfoForPropertyEditing GetProjectInfoForPropertyEditing(IFileSource configuration = null)
 	{
 		var info = new IDELevelProjectInfoForPropertyEditing();
-		FillProjectInfo(info, configuration ?? SelectedConfiguration);
+		if (UsesCMakeEngine)
+			ApplyProjectInfoForBuilding(info, (configuration ?? SelectedConfiguration) as BuildConfiguration);
+		else
+			FillProjectInfo(info, configuration ?? SelectedConfiguration);
 		return info;
 	}
 
@@ -253,6 +282,41 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 		return new ProjectContext3(ProjectSettings2, null, GetProjectInfoForPropertyEditing(), false, null, DeploymentStage.None, null);
 	}
 
+	/// <summary>The name of the configuration the project is loaded for, as the IDE shows it.</summary>
+	public virtual string ConfigurationName => SelectedConfiguration?.Title;
+
+	/// <summary>The text the tree shows for a model object of the project.</summary>
+	public virtual string GetDisplayName(object item)
+	{
+		switch (item)
+		{
+			case null:
+				return null;
+			case INamedResource named:
+				return named.ToString();
+			default:
+				return item.ToString();
+		}
+	}
+
+	/// <summary>
+	/// The extra files of the project (listed in its settings beside the sources) whose path
+	/// ends with the given project item path, with full paths.
+	/// </summary>
+	public virtual string[] GetMatchingExtraFiles(string projectItemPath)
+	{
+		var extraFiles = CMakeSettings?.ProjectModeSettings?.ExtraFiles;
+		if (extraFiles == null || projectItemPath == null || ProjectDirectory == null)
+			return new string[0];
+		return extraFiles.Where(f => f != null && f.EndsWith(projectItemPath, StringComparison.InvariantCultureIgnoreCase)).Select(f => Path.Combine(ProjectDirectory, f)).ToArray();
+	}
+
+	/// <summary>Called when the context of a load is replaced by the context of a new one, before it is disposed.</summary>
+	protected virtual void OnDisposeContext()
+	{
+		DisposeFileWatcher();
+	}
+
 	/// <summary>True between OnLoaded and OnUnloaded: the IDE shows the project.</summary>
 	public bool IsLoaded { get; private set; }
 
@@ -265,7 +329,13 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 		if (_Disposed)
 			throw new ObjectDisposedException(GetType().Name);
 		IsLoaded = true;
-		if (Status.State == BuildState.NotStarted)
+		if (UsesCMakeEngine)
+		{
+			if (Configurations == null)
+				Configurations = CreateConfigurationList(GetBuildConfigurations());
+			ReloadCodeModel(false);
+		}
+		else if (Status.State == BuildState.NotStarted)
 			Status = new StatusUpdate(BuildState.Loading, new VisualGDB.Common_GUI.WPF.BasicStatusMessage("Loading " + Path.GetFileNameWithoutExtension(ProjectFilePath ?? "project") + "...", -1.0));
 	}
 
@@ -273,6 +343,11 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 	public virtual void OnUnloaded()
 	{
 		IsLoaded = false;
+		if (UsesCMakeEngine)
+		{
+			Interlocked.Increment(ref _LoadGeneration);
+			DisposeFileWatcher();
+		}
 	}
 
 	/// <summary>
@@ -286,19 +361,41 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 	}
 
 	/// <summary>
+	/// Settings the tree of a CMake project depends on changed (virtual folders, view options):
+	/// the tree is built again from the loaded code model.
+	/// </summary>
+	public void RefreshTree(bool reloadCodeModel)
+	{
+		if (reloadCodeModel || CodeModel == null)
+		{
+			ReloadCodeModel(false);
+			return;
+		}
+		BuildTargetModel(CodeModel, Status.State == BuildState.Failed, null, LastBuildPaths);
+		FileLoader?.Filter(null);
+	}
+
+	/// <summary>
 	/// The view options of the tree changed: they are kept as unsaved settings and the tree is
 	/// built again from the loaded code model.
 	/// </summary>
 	public virtual void ForceReload()
 	{
 		HasUnsavedChanges = true;
-		OnSourceChanged();
+		if (UsesCMakeEngine)
+			RefreshTree(false);
+		else
+			OnSourceChanged();
 	}
 
 	/// <summary>Loads the code model again unless a load is running already.</summary>
 	public virtual void RefreshIfNotReady()
 	{
-		if (Status.State != BuildState.Loading)
+		if (Status.State == BuildState.Loading)
+			return;
+		if (UsesCMakeEngine)
+			ReloadCodeModel(false);
+		else
 			OnSourceChanged();
 	}
 

@@ -46,14 +46,16 @@ internal abstract partial class ProjectBase
 	}
 
 	/// <summary>
-	/// Opens the project settings (or, with a file name, those of another settings file of the
-	/// project) for editing; showAllPages opens them without preselecting the last page.
+	/// Lets the host configure the project for its build machine: with a settings file of the
+	/// project other than the loaded one, that file is configured. withDefaultHost passes the
+	/// project's build machine (else the host picks one).
 	/// </summary>
-	public void ConfigureInternal(string settingsFile, bool showAllPages)
+	public void ConfigureInternal(string settingsFile, bool withDefaultHost)
 	{
-		if (showAllPages)
-			VisualGDB.Common_GUI.CommonGUIPreferences.Instance.LastSelectedPageName = null;
-		HostHelpers.AppServices.ProjectRegistry.OpenProjectSettings(settingsFile ?? ProjectFilePath);
+		var settings = ProjectSettings2;
+		if (settingsFile != null && !StringComparer.InvariantCultureIgnoreCase.Equals(Path.GetFullPath(settingsFile), Path.GetFullPath(ProjectFilePath ?? settingsFile)))
+			settings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(settingsFile));
+		HostHelpers.AppServices.ProjectRegistry.Configure(withDefaultHost ? RemoteHost : null, null, settings);
 	}
 
 	/// <summary>Opens the terminal of the device the project runs on, as its settings describe it.</summary>

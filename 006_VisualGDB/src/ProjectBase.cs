@@ -33,10 +33,16 @@ internal abstract partial class ProjectBase
         UnitTests,
     }
 
+    /// <summary>A project-level command of the tree (ProjectBase.RaiseEvent).</summary>
     public enum ProjectEvent
     {
         Build,
+        Rebuild,
         Clean,
+        /// <summary>The code model is read again.</summary>
+        Reload,
+        /// <summary>CMake configures the project from scratch (after a failed configure).</summary>
+        Reconfigure,
     }
 
     /// <summary>

@@ -46,15 +46,15 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 		public readonly ProjectBase Item;
 		public ProjectItemContext(ProjectBase item, re1 manager) : base(manager) { Item = item; }
 
-		protected override IDELevelProjectInfoForBuilding GetBuildProjectInfo() => Item.x2_2(null);
+		protected override IDELevelProjectInfoForBuilding GetBuildProjectInfo() => Item.GetProjectInfoForPropertyEditing(null);
 
-		protected override VisualGDBProjectSettings2 LoadSettings() => Item.b5;
+		protected override VisualGDBProjectSettings2 LoadSettings() => Item.ProjectSettings2;
 
 		public override ProjectBase Settings => Item;
 
 		public override IProjectConfiguration Owner => null;
 
-		public override string ProjectName => Item.p4;
+		public override string ProjectName => Item.ProjectFilePath;
 	}
 
 	private readonly re1 _Manager;

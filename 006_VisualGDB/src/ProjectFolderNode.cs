@@ -15,7 +15,7 @@ using static MeldeTia.Tools.DataExtensions;
 /// </summary>
 internal class ProjectFolderNode : ProjectItemNode4<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
 {
-    public ProjectFolderNode(ProjectBase directory, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode parent) : base(directory, directory.d2, parent, ProjectHost.ImageIndex.Folder_Normal_Open, ProjectHost.ImageIndex.Folder_Normal_Closed)
+    public ProjectFolderNode(ProjectBase directory, SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode parent) : base(directory, directory.NodeFactory, parent, ProjectHost.ImageIndex.Folder_Normal_Open, ProjectHost.ImageIndex.Folder_Normal_Closed)
     {
     }
 }
@@ -33,7 +33,7 @@ class SourceFileNode : ProjectItemNode
         Source = ItemCategory.Reference;
         Metadata = ProjectHost.ImageIndex.File_Gear;
         // A null artifact path reaches i4 as null, so the node may be created with no item path.
-        ItemPath = host.i4(output.Path?.m);
+        ItemPath = host.GetFilePath(output.Path?.m);
         Output = output;
         // Runs the same identity check used on refresh once against its own artifact, so
         // construction and refresh follow one path.
@@ -83,7 +83,7 @@ class SourceFileNode : ProjectItemNode
 /// </summary>
 abstract class CMakeFolderNode<_UnderlyingType> : FileItemBase<_UnderlyingType, ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget> where _UnderlyingType : class
 {
-    protected CMakeFolderNode(ProjectBase host, string defaultName, ProjectHost.ImageIndex closedIcon, ProjectHost.ImageIndex openIcon, _UnderlyingType item) : base(host, defaultName, closedIcon, openIcon, host.d2, item, false)
+    protected CMakeFolderNode(ProjectBase host, string defaultName, ProjectHost.ImageIndex closedIcon, ProjectHost.ImageIndex openIcon, _UnderlyingType item) : base(host, defaultName, closedIcon, openIcon, host.NodeFactory, item, false)
     {
     }
 }
@@ -189,7 +189,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
         ItemPath = new FilePath(filesConfig.UniqueID);
     }
 
-    protected override string GetName(IItemBase item) => Project.m2?.m_2;
+    protected override string GetName(IItemBase item) => Project.RootNode?.Label;
 
     protected override IEnumerable<BuildRequest3> GetChildItems(IItemBase parentItem)
     {
@@ -215,14 +215,14 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
             return;
         var cmd = (ResultCode)b;
         if (cmd == ResultCode.AddNewItem)
-            OncreateNewOtherFile(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(source.f, Path.GetDirectoryName(((ProjectBase)Project).p4), this));
+            OncreateNewOtherFile(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(source.f, Path.GetDirectoryName(((ProjectBase)Project).ProjectFilePath), this));
         else if (cmd == ResultCode.AddExistingItem)
         {
             ItemIcon icon = source.i;
             // Multiselect lets one dialog add several files through a single call to
             // OnNewFilesCreated.
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = icon.a, 
-                InitialDirectory = Path.GetDirectoryName(((ProjectBase)Project).p4),
+                InitialDirectory = Path.GetDirectoryName(((ProjectBase)Project).ProjectFilePath),
                 Title = icon.b,
                 Multiselect = true };
             if (dlg.ShowDialog() == true )
@@ -289,12 +289,12 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
 
     public string GetUniqueItemName(string b, string a)
     {
-        return Project.m3(b, a, true);
+        return Project.MakeUniqueFileName(b, a, true);
     }
 
     public string BrowseForFolder(string a)
     {
-        return ((ProjectBase)Project).r3(new FilePath(a, a, false)).Path;
+        return ((ProjectBase)Project).BrowseForFolder(new FilePath(a, a, false)).Path;
     }
 }
 
@@ -307,7 +307,7 @@ class CMakeFilesNode : CMakeFolderNode<BuildFileSet>, INamed
         ItemPath = new FilePath(Label2);
     }
 
-    protected override string GetName(BuildFileSet item) => Project.m2?.m_2;
+    protected override string GetName(BuildFileSet item) => Project.RootNode?.Label;
 
     SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] CreateFileItems(BuildFileSet files)
     {
@@ -316,7 +316,7 @@ class CMakeFilesNode : CMakeFolderNode<BuildFileSet>, INamed
         if (files == null || files.b == null)
             return null;
 
-        DebugContext conv = new DebugContext(files.b, Project.c);
+        DebugContext conv = new DebugContext(files.SourceDirectory, Project.SortOrder);
         // Duplicates are removed before building nodes, and entries flagged isCMake are skipped.
         // Each remaining path is converted through DebugContext and given order 24.
         return (from f in files.a.EnsureNotNull().Distinct() where !f.isCMake select f).ArraySelect(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(conv.g(f.path), source, AccessFlags4.None) { Order = 24 });
@@ -328,7 +328,7 @@ class CMakeFilesNode : CMakeFolderNode<BuildFileSet>, INamed
         if (filtered == null)
             return null;
 
-        return SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ArrangeItemsWithOptions(filtered, null, Project.j2, null, this);
+        return SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ArrangeItemsWithOptions(filtered, null, Project.ItemFlags, null, this);
     }
 
     public SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] GetFileItems()
@@ -440,7 +440,7 @@ class ResourceDirectoryNode : CMakeFolderNode<ProjectModel.ResourceDirectory>, I
         if (filtered == null)
             return null;
 
-        return SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ArrangeItemsWithOptions(filtered, null, Project.j2, null, this);
+        return SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.ArrangeItemsWithOptions(filtered, null, Project.ItemFlags, null, this);
     }
 
     public SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode[] GetChildItems()
@@ -450,7 +450,7 @@ class ResourceDirectoryNode : CMakeFolderNode<ProjectModel.ResourceDirectory>, I
 
     public void RemoveDirectory(bool dummy)
     {
-        CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings settings = Project.n3.GetOrDefault(CMakeTargetItem.TargetNameOrEmpty(source.Owner));
+        CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings settings = Project.TargetSpecificSettings.GetOrDefault(CMakeTargetItem.TargetNameOrEmpty(source.Owner));
         // Settings with no resource list make removal a no-op, and no save is triggered.
         if (settings.ResourceDirectories != null)
         {
@@ -462,8 +462,8 @@ class ResourceDirectoryNode : CMakeFolderNode<ProjectModel.ResourceDirectory>, I
     void UpdateResourcesConfig()
     {
         // Settings are saved before the reload so the reload sees the change.
-        Project.w3();
-        Project.r(true);
+        Project.RequestConfigurationFileUpdate();
+        Project.RefreshTree(true);
     }
 
     public void RenameItem(string path)
@@ -504,7 +504,7 @@ class LoadingPackageNode : ProjectItemNode
 
 abstract class ProjectItemNode : SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>
 {
-    protected ProjectItemNode(ProjectBase host, bool allowEditing = true) : base(host, host.d2, allowEditing)
+    protected ProjectItemNode(ProjectBase host, bool allowEditing = true) : base(host, host.NodeFactory, allowEditing)
     {
     }
 }
@@ -598,7 +598,7 @@ class DependencyGroupNode : SourceFolderNode2<ProjectBase, ProjectHost.ImageInde
 
     protected override void ApplyFolder(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FolderGroupNode menuItem)
     {
-        ItemPath = Project.u4(menuItem.FullPath, menuItem.Target, menuItem.ParentFolder);
+        ItemPath = Project.GetFolderPath(menuItem.FullPath, menuItem.Target, menuItem.ParentFolder);
 
         if (menuItem.Target != null)
         {
@@ -638,7 +638,7 @@ class ProjectNodeActions : ProjectTreeNode
                 break;
             case BuildState.Failed:
                 Items.Add(new SecondaryAction(handler));
-                BuildFileSet files = ((ProjectBase)project).g();
+                BuildFileSet files = ((ProjectBase)project).CMakeFiles;
                 if (files != null)
                     Items.Add(new CMakeFilesNode((ProjectBase)project, files));
                 break;
@@ -692,13 +692,13 @@ class ProjectNodeActions : ProjectTreeNode
             switch (cmd)
             {
                 case CommandId.m1:
-                    Host.w2();
+                    Host.CancelBuild();
                     return;
                 case CommandId.l1:
-                    Host.q(ProjectBase.ProjectEvent.a, 0);
+                    Host.RaiseEvent(ProjectBase.ProjectEvent.Reload, 0);
                     return;
                 case CommandId.q1:
-                    Host.q(ProjectBase.ProjectEvent.d, 0);
+                    Host.RaiseEvent(ProjectBase.ProjectEvent.Reconfigure, 0);
                     return;
                 case CommandId.r:
                     // Null-conditional calls keep this command harmless when no registry exists.
@@ -707,7 +707,7 @@ class ProjectNodeActions : ProjectTreeNode
                 case CommandId.v:
                 case CommandId.w:
                     // One entry point serves both commands; the flag is true only for w.
-                    Host.x4(cmd == CommandId.w, null);
+                    Host.Program(cmd == CommandId.w, null);
                     return;
             }
         }

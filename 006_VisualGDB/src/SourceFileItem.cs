@@ -82,7 +82,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 			_Folder.Parent.Subfolders.Remove(_Folder);
 		}
 
-		Project.SaveSettings();
+		Project.RequestConfigurationFileUpdate();
 		Project.RefreshTree(false);
 	}
 
@@ -92,7 +92,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 		// FullPath embeds the name.
 		ShortName = _Folder.Folder.Name = text;
 		ItemPath = new FilePath(_Folder.FullPath);
-		Project.SaveSettings();
+		Project.RequestConfigurationFileUpdate();
 	}
 
 	public void OnRenamed(string text)
@@ -122,13 +122,13 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 				_Folder.Folder.Contents.Add(item.TargetKey);
 		}
 
-		Project.SaveSettings();
+		Project.RequestConfigurationFileUpdate();
 		Project.RefreshTree(false);
 
 		// Only the first dragged target is reselected, after RefreshTree has rebuilt the nodes.
 		CMakeTargetItem target = items.OfType<CMakeTargetItem>().FirstOrDefault();
 		if (target != null)
-			Project.SelectItem(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath, false);
+			Project.FileLoader?.Select(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath.ToLocation(), false);
 	}
 
 	/// <summary>
@@ -234,10 +234,10 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 				// settings agree before refresh.
 				_Owner._Folder.Folder.Subfolders.Add(folder);
 				_Owner._Folder.Subfolders.Add(node);
-				project.SaveSettings();
+				project.RequestConfigurationFileUpdate();
 				project.RefreshTree(false);
 				// Selecting by FullPath after the refresh finds the freshly created node.
-				project.SelectItem(new FilePath(node.FullPath), true);
+				project.FileLoader?.Select(new FilePath(node.FullPath).ToLocation(), true);
 				return;
 			}
 			base.AddNewItem(context, command);

@@ -34,23 +34,23 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 	{
 		base.MarkPartitionIndex(undo);
 		if (_Selection.Project != null)
-			Project.c5.RemoveTarget(_Selection.Project, false);
+			Project.EditManager.RemoveTarget(_Selection.Project, false);
 	}
 	public string GetSourceDirectory()
 	{
-		ConfigReader v = Project.c5.GetTargetPropertyList(_Selection.Project);
+		ConfigReader v = Project.EditManager.GetTargetPropertyList(_Selection.Project);
 		string part_source_dir = ConfigValueParser.GetString(v.a("spiffs.source", true));
 		// When no source directory is set, the result is an empty string rather than null.
 		if (part_source_dir == null)
 			return "";
-		string build_dir = Project.ResolveComponentSource(_Selection.Project, null, false);
+		string build_dir = Project.GetTargetName(_Selection.Project, null, false);
 		return System.IO.Path.GetFullPath(System.IO.Path.Combine(build_dir, part_source_dir));
 	}
 
 	public override void Rename(string name)
 	{
 		base.Rename(name);
-		ConfigReader v = Project.c5.GetTargetPropertyList(_Selection.Project);
+		ConfigReader v = Project.EditManager.GetTargetPropertyList(_Selection.Project);
 		// The build target is renamed too, so the CSV row and the target name stay in step.
 		ConfigValueParser.SetString(v.a("target.name", true), name);
 	}
@@ -138,8 +138,8 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 			}
 			set
 			{
-				ConfigReader v = _Item.Project.c5.GetTargetPropertyList(_Item._Selection.Project);
-				string baseDir = _Item.Project.ResolveComponentSource(_Item._Selection.Project, null, false);
+				ConfigReader v = _Item.Project.EditManager.GetTargetPropertyList(_Item._Selection.Project);
+				string baseDir = _Item.Project.GetTargetName(_Item._Selection.Project, null, false);
 				// Stored relative to the component's source directory with forward slashes, so it
 				// can go into a CMake file.
 				string rel = PathUtils.GetRelativePath(baseDir, value, false).Replace('\\', '/');
@@ -151,13 +151,13 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 		{
 			get
 			{
-				ConfigReader v = _Item.Project.c5.GetTargetPropertyList(_Item._Selection.Project);
+				ConfigReader v = _Item.Project.EditManager.GetTargetPropertyList(_Item._Selection.Project);
 				var opts = ConfigValueParser.GetList(v.a("spiffs.options", true));
 				return opts.Contains(FLASH_IN_PROJECT);
 			}
 			set
 			{
-				ConfigReader v = _Item.Project.c5.GetTargetPropertyList(_Item._Selection.Project);
+				ConfigReader v = _Item.Project.EditManager.GetTargetPropertyList(_Item._Selection.Project);
 				ArgumentModel.ICommandSet list = v.a("spiffs.options", true) as ArgumentModel.ICommandSet ?? throw new Exception("Not a list property");
 				if (value)
 				{

@@ -76,7 +76,7 @@ class StaticLibraryItem : CMakeTargetItem
 
 	public override void ApplyDebugTargetChange(bool undo)
 	{
-		(Project.c5 as IdfComponentManager)?.RemoveComponent(Target2, undo);
+		(Project.EditManager as IdfComponentManager)?.RemoveComponent(Target2, undo);
 	}
 
 	public override bool Toolchain

@@ -146,7 +146,7 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 		// file gets a group and an icon.
 		var fallbackCategory = SourceFileCategories.SourceFileCategory.MakeFallbackCategory(15);
 
-		if (!Project.TryGetVirtualFolder(target, out var vFolders, false))
+		if (!Project.TryGetVirtualFolder(target, ProjectBase.FolderType.Project, out var vFolders, false))
 			vFolders = null;
 
 		foreach (var f in allFiles)

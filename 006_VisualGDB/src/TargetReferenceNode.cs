@@ -35,7 +35,7 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
         if (ProjectBase.IsTestFramework(input.To))
         {
             Metadata = ProjectHost.ImageIndex.UnitTest;
-            var testInfo = Project.t2;
+            var testInfo = Project.TestFramework;
             // Without test info the label is null rather than falling back to the target name.
             ShortName = testInfo == null ? null : ExtensionsJoin.JoinPrefixed(testInfo, input.To.Info.name, "TEST_FRAMEWORK_NAME");
         }
@@ -62,14 +62,14 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
         if (reference.To == null)
             throw new Exception($"Could not locate a target corresponding to {reference.Key}");
 
-        var allConfigs = Project.c5.GetTargetReferences(reference.From);
+        var allConfigs = Project.EditManager.GetTargetReferences(reference.From);
         string targetName = reference.To.Info.name;
         // The exact target name is tried first, then the display name, because the link statement
         // may use either form.
         var config = allConfigs.a?.SelectMany(l => l.Commands).FirstOrDefault(c => c.Title == targetName);
         if (config == null)
         {
-            string displayName = Project.c5.GetTargetDisplayName(reference.To);
+            string displayName = Project.EditManager.GetTargetDisplayName(reference.To);
             config = allConfigs.a?.SelectMany(l => l.Commands).FirstOrDefault(c => c.Title == displayName);
         }
 
@@ -83,10 +83,10 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
             // The statement is cleared, the pending addition is dropped and the removal is
             // recorded, so the references list hides the target until settings are reloaded.
             config.Title = null;
-            var outrefs = Project.c5.GetEditableTarget(reference.From) ?? throw new Exception("Could not locate changes collection for target");
+            var outrefs = Project.EditManager.GetEditableTarget(reference.From) ?? throw new Exception("Could not locate changes collection for target");
             outrefs.h.Remove(reference.TargetName);
             outrefs.f.Add(reference.To.Title);
-            Project.r(false);
+            Project.RefreshTree(false);
         }
     }
 

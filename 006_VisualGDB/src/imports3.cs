@@ -305,7 +305,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			ResetConfiguration();
 		}
 	}
-	public void SelectConfiguration(IFileSource a)
+	public override void SetActiveConfiguration(IFileSource a)
 	{
 		// Selecting the current configuration again does nothing, so no needless reload starts.
 		if(selectedConfiguration==a)
@@ -375,7 +375,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		=>codeModelLoader!=null;
 	public bool IsBuildEnabled
 		=>ActiveContext?.GetBackendAs<LinuxKernelProjectSubsystem>()?.HasBuildHost==true;
-	public ZalmeZa.Commands.RemoteHostSettings RemoteHost
+	public override ZalmeZa.Commands.RemoteHostSettings RemoteHost
 		=>ActiveContext?.DefaultRemoteHost;
 	public string ModuleBuildDirectory
 		=>ActiveContext?.GetBuildSubsystemAs<EmbeddedReleaseInfo>(false)?.BuildSourceDirectory??throw new Exception("Could not determine module build directory");
@@ -469,7 +469,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			return fileHandler.ChangeObjectFile(a0,b,a);
 		throw new NotSupportedException("Don't know how to rename a source file from "+b.Category);
 	}
-	public bool FileExists(FilePath a)
+	public override bool FileExists(FilePath a)
 	{
 		if(a.Kind==PathKind.Local||RemoteFileSystem==null)
 			return File.Exists(a.DisplayPath);

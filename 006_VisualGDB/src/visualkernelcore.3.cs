@@ -95,7 +95,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         if (a)
             System.IO.File.Delete(Info.Name);
 
-        Project.t5();
+        Project.RefreshTree(false);
     }
 
     private static bool IsLoadedConfiguration(ProjectModel.BuildTarget a)
@@ -143,13 +143,13 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         
         string c = PathHelper.ReplaceFileName(Info.Name, a);
         System.IO.File.Move(Info.Name, c);
-        Project.h2(Info.Name, c);
+        Project.CreateRenameScope(Info.Name, c).Dispose();
         // Info.Name is updated only after the project has been told about the old and new paths,
         // so h2 still sees the old name.
         Info.Name = c;
         // Re-running MatchesSource refreshes ItemPath and ShortName from the new name.
         MatchesSource(Info);
-        Project.t5();
+        Project.RefreshTree(false);
     }
     public void OnChanged(string a)
     {

@@ -38,7 +38,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 
         public SourcedPath Parent
         {
-            get { return new SourcedPath(this.project.p4); }
+            get { return new SourcedPath(this.project.ProjectFilePath); }
         }
 
         public ItemCategory Source
