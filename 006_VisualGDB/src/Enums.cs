@@ -63,6 +63,13 @@ public enum SplitMode : int
 	None = 0,
 	Horizontal = 1,
 	Vertical = 2,
+	/// <summary>
+	/// How a statement definition's option takes its values (OptionSpec): words separated by
+	/// spaces, KEY=VALUE pairs separated by the option's separator, or a list of arguments.
+	/// </summary>
+	Regular = 3,
+	KeyValue = 4,
+	ArgumentList = 5,
 }
 
 /// <summary>
@@ -128,6 +135,12 @@ public enum AnnotationCommandIds : int
 	Next = 4,
 	Previous = 5,
 	Clear = 6,
+	/// <summary>Shows the memory explorer tool window.</summary>
+	MemoryExplorer = 7,
+	/// <summary>Turns the chronometer annotations in the code on or off.</summary>
+	ToggleChronometer = 8,
+	/// <summary>Tells the user that there is no data to show yet.</summary>
+	NoData = 9,
 }
 
 public enum Alignment : int
