@@ -22,7 +22,7 @@ class ProjectItemCallbacks<ProjectType> : AddNewProjectItemWindow.INewProjectWin
 
 	public string BrowseForFolder(string initialPath)
 	{
-		return project.BrowseForFolder(project.GetFullPath(initialPath)).FinalPath;
+		return project.BrowseForFolder(project.GetFilePath(initialPath)).Path;
 	}
 }
 
@@ -105,7 +105,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 
 	public object State { get; protected set; }
 
-	public string FileFilter => project.SourceFilesFilter + "|All Files|*.*";
+	public string FileFilter => project.SourceFileFilter + "|All Files|*.*";
 
 	protected string DefaultFolder => project.GetTargetName(target, initialFolder, true);
 

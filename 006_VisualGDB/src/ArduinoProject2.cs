@@ -1088,7 +1088,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 
 	public void SetMainSketch(string path)
 	{
-		c3 = true;
+		HasUnsavedChanges = true;
 		var existing = SketchSettings.GetAllSketchFiles().FirstOrDefault(a => IsSameSketchFile(a, path));
 		if (existing == null)
 			return;

@@ -22,12 +22,21 @@ internal abstract class AutoReloadProjectBase : ConfiguredProject
         autoRefreshTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.ApplicationIdle, AutoReloadTimer_Tick,
             Dispatcher.CurrentDispatcher);
     }
+    /// <summary>Stops a pending automatic reload (the timer is disabled and dropped).</summary>
+    public void StopAutoReload()
+    {
+        var timer = autoRefreshTimer;
+        autoRefreshTimer = null;
+        if (timer != null)
+            timer.IsEnabled = false;
+    }
+
     protected virtual void OnAutoReload()
     {
     }
     private void AutoReloadTimer_Tick(object sender, EventArgs e)
     {
-        if (ExecutionMode2.CurrentState != BuildState.Idle) return;
+        if (Status.State != BuildState.Idle) return;
 
         // The timer is disabled after the first idle tick, so each StartAutoReload yields at most
         // one reload; non-idle ticks return early and retry every 500 ms.
@@ -97,7 +106,7 @@ internal abstract class AutoReloadProjectBase : ConfiguredProject
 
                 foreach (var s in buildlessDirectories)
                     foreach (var f in Directory.GetFiles(s))
-                        if (!buildlessSourceFolders.Contains(f) && classifier.Classify(f) != SourceFileType.None)
+                        if (!buildlessSourceFolders.Contains(f) && classifier.Classify(f) != FileKind.Skipped)
                             fddb.AddFileRecord(f, false, null);
 
                 foreach (var s in sourceFiles) fddb.AddFileRecord(s, false, null);

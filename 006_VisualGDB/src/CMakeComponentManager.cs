@@ -285,7 +285,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 				newInputs.Add(input);
 
 				//When auto-detection is enabled, header files won't be added to the project file
-				if (!ProjectBase.w1(input.i) || Env.ProjectModeSettings.DefaultHeaderDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None) {
+				if (!ProjectBase.IsHeaderFile(input.i) || Env.ProjectModeSettings.DefaultHeaderDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None) {
 					srcList.j(input.j);
 				}
 			}

@@ -160,7 +160,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 					{
 						// Only files accepted by ProjectBase.z2 and Qt ".ui" files are synced into
 						// the main target. The extension comparison ignores case.
-						var filesToConvert = solutionProject.f.Select(file => file.ExpandedFullPath).Where(z => ProjectBase.z2(z) || Path.GetExtension(z).ToLower() == ".ui").ToList();
+						var filesToConvert = solutionProject.f.Select(file => file.ExpandedFullPath).Where(z => ProjectBase.IsSourceFile(z) || Path.GetExtension(z).ToLower() == ".ui").ToList();
 						doc.k(buildTarget, filesToConvert);
 						doc.e1(buildTarget, cflags, cxxflags);
 					}

@@ -210,36 +210,36 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 				switch (id)
 				{
 					case CommandId.Configure:
-						Project.RunConfigure(false);
+						project.ReloadCodeModel(false);
 						break;
 					case CommandId.CleanConfigure:
-						Project.RunConfigure(true);
+						project.ReloadCodeModel(true);
 						break;
 					case CommandId.Build:
 					case CommandId.Rebuild:
-						Project.StartBuild(id == CommandId.Rebuild, null);
+						project.RaiseEvent(id == CommandId.Rebuild ? ProjectBase.ProjectEvent.Rebuild : ProjectBase.ProjectEvent.Build, 0);
 						break;
 					case CommandId.DebugProject:
-						Project.PerformVSBuild(null, VirtualProjectBuildType.Build, true, false, false);
+						project.LaunchTarget(project.SelectedConfiguration, false, false, null, -1);
 						break;
 					case CommandId.StopBuild:
-						Project.CancelBuild();
+						project.CancelBuild();
 						break;
 					case CommandId.AddVirtualFolder:
-						Project.CMakeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
-						Project.RequestConfigurationFileUpdate();
-						Project.RefreshTree(false);
-						Project.SelectItem(new FilePath("vfolder://New Virtual Folder"), true);
+						project.CMakeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
+						project.RequestConfigurationFileUpdate();
+						project.RefreshTree(false);
+						project.FileLoader?.Select(new SourcedPath("vfolder://New Virtual Folder"), true);
 						break;
 					case CommandId.EditSettings:
-						Project.Backend.EditSettings(null);
+						project.ConfigureInternal(null, true);
 						break;
 					case CommandId.OpenSourceFolder:
 					case CommandId.OpenBuildFolder:
-						Project.OpenFolder(id);
+						project.OpenFolder(id == CommandId.OpenBuildFolder);
 						break;
 					case CommandId.ReloadCodeModel:
-						Project.ReloadCodeModel();
+						project.ReloadCodeModel(false);
 						break;
 				}
 			}
@@ -248,7 +248,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 			// also goes to the base handler.
 			if (command is ActionValue && (ActionValue)command == ActionValue.Properties)
 			{
-				((ProjectBase)Project).ShowProperties();
+				project.ConfigureInternal(null, false);
 				return;
 			}
 
@@ -258,7 +258,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 		public CommandDescriptor[] GetDropDownItems(object command)
 		{
 			if (command is DropDownCommands && (DropDownCommands)command == DropDownCommands.StartupTarget)
-				return Project.GetStartupTargetCommands(null);
+				return project.GetStartupTargetCommands(null);
 			return null;
 		}
 
@@ -271,12 +271,12 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 					case CommandId.Configure:
 					case CommandId.Build:
 					case CommandId.Rebuild:
-						return Project.Builder.State != BuildState.Busy;
+						return project.Status.State != BuildState.Busy;
 					case CommandId.CleanConfigure:
 						// Clean configure is offered only after a failed build.
-						return Project.Builder.State == BuildState.Failed;
+						return project.Status.State == BuildState.Failed;
 					case CommandId.StopBuild:
-						return Project.Builder.State == BuildState.Busy;
+						return project.Status.State == BuildState.Busy;
 					case CommandId.AddVirtualFolder:
 					case CommandId.EditSettings:
 					case CommandId.OpenSourceFolder:
@@ -286,7 +286,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 					case CommandId.DebugProject:
 						// Debugging needs Idle, which is stricter than the not-Busy rule used for
 						// build.
-						return Project.Builder.State == BuildState.Idle;
+						return project.Status.State == BuildState.Idle;
 				}
 			}
 			else if (command is ActionValue && (ActionValue)command == ActionValue.Properties)

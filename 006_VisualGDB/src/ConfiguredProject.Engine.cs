@@ -5,7 +5,7 @@ using MeldeTia.Tools;
 /// <summary>
 /// What the trees and commands of the configured projects ask of them beyond the configure
 /// cycle: the item commands a project adds to its targets, the key a source file is kept under
-/// in the virtual folders, and the filter of the file dialogs that add sources.
+/// in the virtual folders, and resetting the headers the IntelliSense engine found.
 /// </summary>
 internal abstract partial class ConfiguredProject
 {
@@ -38,6 +38,13 @@ internal abstract partial class ConfiguredProject
 		return relative.Replace('\\', '/');
 	}
 
-	/// <summary>The filter of the dialogs that add existing sources to the project.</summary>
-	public virtual string SourceFileFilter => "Source Files|*.c;*.cpp;*.cc;*.cxx;*.s|Header Files|*.h;*.hpp;*.hxx|All Files|*.*";
+	/// <summary>
+	/// The headers the IntelliSense engine found for the project are forgotten: it reads the
+	/// code model (and discovers the headers) again.
+	/// </summary>
+	public void ResetHeaderCache()
+	{
+		headerDiscoveryTip = null;
+		IntelliSense.Invalidate();
+	}
 }

@@ -39,7 +39,7 @@ partial class EspIdfProjectNode : ProjectItemNode2, IBrowsable
 				if (primaryMakefile == null)
 					throw new Exception("Failed to locate the primary makefile for the current target");
 
-				var mkPath = Project.FindRelative(primaryMakefile.FolderPath).DisplayPath + "\\Makefile";
+				var mkPath = Project.GetFilePath(primaryMakefile.FolderPath).DisplayPath + "\\Makefile";
 				var mk = new Makefile(mkPath, (string[])null);
 				var name = mk.GetVariableValue("PROJECT_NAME", 0, -1);
 				if (!string.IsNullOrEmpty(name))
@@ -60,7 +60,7 @@ partial class EspIdfProjectNode : ProjectItemNode2, IBrowsable
 		if (primaryMakefile == null)
 			throw new Exception("Failed to locate the primary makefile for the current target");
 
-		var mk = Project.FindRelative(primaryMakefile.FolderPath + "/Makefile");
+		var mk = Project.GetFilePath(primaryMakefile.FolderPath + "/Makefile");
 		// PROJECT_NAME is written as a simple assignment in the project Makefile, so a rename
 		// replaces the value instead of appending to it.
 		var package = ((EspIdfComponentManager)Project.Handler).GetMakefileVariable(mk, "PROJECT_NAME", null, Makefile.AssignmentKind.Simple, ExecutionMode.Sequential);

@@ -852,6 +852,28 @@ internal abstract partial class ProjectBase
 		public override string ToString() => _Text;
 	}
 
+	/// <summary>The Startup Target drop-down of the project node: one entry per executable of the tree, selecting it for debugging.</summary>
+	public CommandDescriptor[] GetStartupTargetCommands(object context)
+	{
+		return Targets.Where(t => t.IsExecutable).Select(t => (CommandDescriptor)new StartupTargetCommand(this, t)).ToArray();
+	}
+
+	sealed class StartupTargetCommand : CommandDescriptor
+	{
+		readonly ProjectBase _Project;
+		readonly CMakeTargetItem _Target;
+
+		public StartupTargetCommand(ProjectBase project, CMakeTargetItem target)
+		{
+			_Project = project;
+			_Target = target;
+		}
+
+		public void Start() => _Project.SelectForDebugging(_Target);
+
+		public override string ToString() => _Target.Label + (ReferenceEquals(_Project.StartupTarget, _Target) ? " (startup)" : "");
+	}
+
 	#region Builds the tree asks for
 
 	/// <summary>

@@ -427,6 +427,7 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 		_IntelliSense = null;
 		RemoteFileSystem?.Dispose();
 		RemoteFileSystem = null;
+		DisposeLocationWatchers();
 		StatusChanged = null;
 		RootNodeChanged = null;
 	}

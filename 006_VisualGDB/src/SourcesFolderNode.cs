@@ -51,7 +51,7 @@ class SourcesFolderNode : ProjectItemNode2 {
                 // The SPIFFS node is only added when the builder reports a mkspiffs directory.
                 if (builder.MkspiffsDirectory != null) {
                     SpiffsNode spiffsNode = new SpiffsNode(builder);
-                    Project.c<ConfiguredProject, Images.ImageIndex, BuildTargetNode>(spiffsNode, true);
+                    Project.AddLocalLocation<ConfiguredProject, Images.ImageIndex, BuildTargetNode>(spiffsNode, true);
                     items.Add(spiffsNode);
                 }
             }

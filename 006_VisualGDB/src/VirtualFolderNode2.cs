@@ -170,11 +170,11 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
             if (commandId is RegisterId command)
             {
                 if (command == RegisterId.Folder)
-                    return NodeCommands.q_2(this.target, ProjectBase.FolderType.a, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld,
-                                               false) && this.folderNode.Backend.Folder.Type == ProjectBase.FolderType.a;
+                    return NodeCommands.q_2(this.target, ProjectBase.FolderType.Folder, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld,
+                                               false) && this.folderNode.Backend.Folder.Type == ProjectBase.FolderType.Folder;
                 if (command == RegisterId.Project2)
-                    return NodeCommands.q_2(this.target, ProjectBase.FolderType.c, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld2,
-                                              false) && this.folderNode.Backend.Folder.Type == ProjectBase.FolderType.c;
+                    return NodeCommands.q_2(this.target, ProjectBase.FolderType.Explicit, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld2,
+                                              false) && this.folderNode.Backend.Folder.Type == ProjectBase.FolderType.Explicit;
             }
             return base.CanHandleCommand(commandId);
         }
@@ -186,9 +186,9 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
             if (commandId is RegisterId command)
             {
                 if (command == RegisterId.Folder)
-                    NodeCommands.h4_2(this.target, ProjectBase.FolderType.a, this.folderNode.Folder);
+                    NodeCommands.h4_2(this.target, ProjectBase.FolderType.Folder, this.folderNode.Folder);
                 else if (command == RegisterId.Project2)
-                    NodeCommands.h4_2(this.target, ProjectBase.FolderType.c, this.folderNode.Folder);
+                    NodeCommands.h4_2(this.target, ProjectBase.FolderType.Explicit, this.folderNode.Folder);
                 else
                     base.HandleCommand(context, commandId);
             }

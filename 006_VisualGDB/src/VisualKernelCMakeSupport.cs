@@ -129,7 +129,7 @@ internal class ArtifactItem : SourceItemBase
 
     public ArtifactItem(CMakeProject support, Message.Reply.CodeModel.Artifact output) : base(support, false)
     {
-        f_6 = ItemCategory.f;
+        f_6 = ItemCategory.Reference;
         p_2 = CMakeIcons.ImageIndex.File_Gear;
         z = support.b2(output.FullPath);
         this.output = output;
