@@ -22,7 +22,7 @@ class ProjectItemCallbacks<ProjectType> : AddNewProjectItemWindow.INewProjectWin
 
 	public string BrowseForFolder(string initialPath)
 	{
-		return project.BrowseForFolder(project.GetFullPath(initialPath)).FinalPath;
+		return project.BrowseForFolder(project.GetFilePath(initialPath)).Path;
 	}
 }
 
@@ -105,7 +105,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 
 	public object State { get; protected set; }
 
-	public string FileFilter => project.SourceFilesFilter + "|All Files|*.*";
+	public string FileFilter => project.SourceFileFilter + "|All Files|*.*";
 
 	protected string DefaultFolder => project.GetTargetName(target, initialFolder, true);
 
@@ -204,7 +204,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 			((ITargetAdapter<TargetType>)project).Handler.CreateRootElementIfNeeded(target, ChangeInfo.Added);
 
 			FolderImportWindow.CMakeContext cmakeContext = new FolderImportWindow.CMakeContext { CreateNewTarget = false, HideIncludeSetting = true };
-			FolderImportWindow.Parameters parameters = FolderImportWindow.Run(((object)project as ProjectBase)?.DialogOwner, DefaultFolder, null, cmakeContext);
+			FolderImportWindow.Parameters parameters = FolderImportWindow.Run(((object)project as ProjectBase)?.RemoteHost, DefaultFolder, null, cmakeContext);
 
 			string[] files = parameters.Contents.AllFilesRecursively;
 			DebugContext itemContext = new DebugContext(DefaultFolder, ItemSortOrder.ImportedFolder);
