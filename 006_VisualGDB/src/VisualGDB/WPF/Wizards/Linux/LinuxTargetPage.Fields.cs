@@ -19,6 +19,10 @@ namespace VisualGDB.WPF.Wizards.Linux
 
 		public ControllerImpl Controller { get; }
 
+		void EditSettings_Click(object sender, System.Windows.RoutedEventArgs e) => Controller.EditSettings();
+
+		void SyncSysroot_Click(object sender, System.Windows.RoutedEventArgs e) => Controller.SyncSysroot();
+
 		/// <summary>
 		/// The state behind the page: the choices on it and what is remembered between wizards.
 		/// </summary>

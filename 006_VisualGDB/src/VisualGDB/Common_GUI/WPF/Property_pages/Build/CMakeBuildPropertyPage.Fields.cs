@@ -24,6 +24,22 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 
 		public ControllerImpl Controller { get; }
 
+		void SynchronizeSysroot_Click(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				Controller.SynchronizeSysroot();
+			}
+			catch (System.Exception ex)
+			{
+				MessageDialogs.HandleException(ex);
+			}
+		}
+
+		void CopyLinkerScript_Click(object sender, RoutedEventArgs e) => Controller.CopyLinkerScript();
+
+		void CFLAGS_EditValue(object sender, VelmeNex.WPF.FilesAndLists.BasicListEditor.EditListEventArgs e) => Controller.EditCFLAGSValue(e);
+
 		/// <summary>
 		/// The state behind the page's properties, and its change notifications.
 		/// </summary>
