@@ -59,12 +59,26 @@ public enum VisibilityMode
 	Mode1 = 1,
 }
 
+/// <summary>
+/// What a project context is made for, which decides how strictly it resolves the toolchain and
+/// BSP: with None (the default) a missing toolchain or BSP is tolerated and a placeholder MCU is
+/// used; for every other stage a missing toolchain or BSP is an error.
+/// </summary>
 public enum DeploymentStage
 {
 	Stage0 = 0,
 	Stage1 = 1,
 	Stage2 = 2,
 	Stage3 = 3,
+
+	// The names callers use for the stages.
+	None = Stage0,
+	Default = Stage1,
+	c = Stage1,
+	Configuration = Stage2,
+	e = Stage2,
+	Build = Stage3,
+	SwitchActiveBuildConfiguration = Stage3,
 }
 
 [Flags]

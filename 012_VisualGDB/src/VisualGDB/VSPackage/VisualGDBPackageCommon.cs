@@ -229,12 +229,12 @@ namespace VisualGDB.VSPackage
                 {
                     // EnsureKernel(false) does not throw, so with no kernel loaded the getter
                     // returns false and the setter does nothing.
-                    var mode = _Package.Host.EnsureKernel(false)?.toolWindowHost.GetActivationModeForReason(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason.Gesture);
-                    return mode == Add_In.ToolWindowActivationMode.ShowWithWindowGroup || mode == Add_In.ToolWindowActivationMode.Show;
+                    var mode = _Package.Host.EnsureKernel(false)?.toolWindowHost.GetActivationModeForReason(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason.ProjectLoaded);
+                    return mode == Add_In.ToolWindowActivationMode.Implicit || mode == Add_In.ToolWindowActivationMode.EnsureVisible;
                 }
                 // Turning this off sets Activate rather than a hidden mode, so the window still
                 // activates but no longer opens with its group.
-                set => _Package.Host.EnsureKernel(false)?.toolWindowHost?.ChangeActivationModeForReason(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason.Gesture, value ? Add_In.ToolWindowActivationMode.ShowWithWindowGroup : Add_In.ToolWindowActivationMode.Activate);
+                set => _Package.Host.EnsureKernel(false)?.toolWindowHost?.ChangeActivationModeForReason(VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer.CodeExplorerActivationReason.ProjectLoaded, value ? Add_In.ToolWindowActivationMode.Implicit : Add_In.ToolWindowActivationMode.Explicit);
             }
 
             public void ShowMEFWarning()
@@ -245,7 +245,7 @@ namespace VisualGDB.VSPackage
 
                 AdvancedMessageBox box = new AdvancedMessageBox("Cannot connect to the smart tag backend. Do you want to attempt fixing this by resetting the MEF cache?", "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Question,
                     "Do not show this warning again", (AdvancedMessageBox.ButtonDescription)DialogResult.Yes, (AdvancedMessageBox.ButtonDescription)DialogResult.No);
-                box.SetDetailProvider("Read more about MEF cache issues", () => { HelpNavigator.ShowHelpLink(HelpNavigator.HelpTopic.MEFCacheResetHelp); return null; });
+                box.SetDetailProvider("Read more about MEF cache issues", () => { HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.MEFCacheResetHelp); return null; });
 
                 box.ShowDialog();
                 
@@ -282,7 +282,7 @@ namespace VisualGDB.VSPackage
 
                 box = new AdvancedMessageBox("MEF cache has been reset. Please restart Visual Studio. If it doesn't help, please try resetting it manually.", "VisualKernel", AdvancedMessageBox.MessageBoxImageType.Information,
                     null, (AdvancedMessageBox.ButtonDescription)DialogResult.OK);
-                box.SetDetailProvider("Read more about MEF cache issues", () => { HelpNavigator.ShowHelpLink(HelpNavigator.HelpTopic.MEFCacheResetHelp); return null; });
+                box.SetDetailProvider("Read more about MEF cache issues", () => { HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.MEFCacheResetHelp); return null; });
 
                 box.ShowDialog();
 
@@ -707,7 +707,7 @@ namespace VisualGDB.VSPackage
                 Diagnostics2.VsLog.WriteException(innerException, message ?? "VC++ package missing");
 
             if (ErrorReporter2.YesNoQuestion("Your Visual Studio installation appears to be missing Visual C++. Do you want to display instructions on resolving it?"))
-                HelpNavigator.ShowHelpLink(HelpNavigator.HelpTopic.MissingVCPPTools);
+                HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.MissingVCPPTools);
         }
 
 
