@@ -84,9 +84,9 @@ namespace VisualGDB.Common_GUI.WPF
 			// The user picks the executable but only its folder is stored; reading back appends
 			// "arduino.exe".
 			if (e.Direction == PathMapDirection.BrowseToTextBox)
-				e.Path = Path.GetDirectoryName(e.Path).Replace('\\', '/');
+				e.Path = System.IO.Path.GetDirectoryName(e.Path).Replace('\\', '/');
 			else
-				e.Path = Path.Combine(e.Path, "arduino.exe");
+				e.Path = System.IO.Path.Combine(e.Path, "arduino.exe");
 		}
 
 		private void ResetArduinoSettings_Click(object sender, RoutedEventArgs e)
