@@ -53,7 +53,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			var session = wrapper?.Debugger;
 
-			var title = session != null && session.Version.IsLLDB ? "LLDB Session" : "GDB Session";
+			var title = session != null && session.Version.IsTagged ? "LLDB Session" : "GDB Session";
 			TitleChanged?.Invoke(this, new TitleChangedEventArgs() { NewText = title });
 
 			bool hasSession = session != null;
@@ -173,7 +173,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 						string content = SizeFormatter.ParseCString(line.Substring(prefix.Length - 1)).Trim('\n');
 						for (int i = 0; i < content.Split('\n').Length; i++)
 							details.Add(content.Split('\n')[i].Trim('\r'));
-						if (tag == GdbSession.InternalCommandCookie)
+						if (tag == GdbSession.TokenContext)
 							type = TokenKind.Error;
 						else
 							type = TokenKind.Literal;
@@ -276,10 +276,10 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				if (HostHelpers.ConfirmWithRemember(ref HostHelpers.AppServices.AppSettings.Embedded.Other.HookCompareSections, "Use the advanced interactive memory comparison instead of the 'compare-sections' command?"))
 					VerifyMemory_Click(null, null);
 				else
-					_EventSendingThread.Append(() => DoExecuteCLICommand(line));
+					_EventSendingThread.Enqueue(() => DoExecuteCLICommand(line));
 			}
 			else
-				_EventSendingThread?.Append(() => DoExecuteCLICommand(line));
+				_EventSendingThread?.Enqueue(() => DoExecuteCLICommand(line));
 		}
 
 		private void DoExecuteCLICommand(string command)
@@ -337,7 +337,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		private void MapManualBreakpointIfNeeded(DebugSession wrp, List<GdbSession.BreakpointEventArgs> bkpts)
 		{
 			foreach (var b in bkpts)
-				if (b.Type == "breakpoint" && b.Kind == BreakpointDisposition.Keep)
+				if (b.Type == "breakpoint" && b.Kind == GdbSession.BreakpointChange.Created)
 				{
 					int nColon = b.OriginalLocation.IndexOf(':');
 					var bkptInfo = default(DebuggerSession.BreakpointManager.BreakpointLocation);
@@ -454,17 +454,17 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			else if(((ProjectInfo2)session.Project)?.ProjectConfiguration.Project?.CustomSourceDirectories != null)
 				mapping.PathStyle = ((ProjectInfo2)session.Project).ProjectConfiguration.Project.CustomSourceDirectories.PathStyle;
 
-			var pmew = new VisualGDB.WPF.PathMappingEditWindow(session.Project.ProjectFolder, null, RemoteHost) { Mapping = mapping };
+			var pmew = new VisualGDB.WPF.PathMappingEditWindow(session.Project.Toolchain2, null, RemoteHost) { Mapping = mapping };
 			if (HostHelpers.ShowWindowDialog(pmew) == true)
 			{
 				var mapping2 = pmew.Mapping.Clone();
-				if(mapping2.PathStyle == PathStyle.Auto && pathMapper.directoryMapping != null)
+				if(mapping2.PathStyle == VisualGDBProjectHelpers.GDBPathStyle.Default && pathMapper.directoryMapping != null)
 					mapping2.PathStyle = pathMapper.directoryMapping.PathStyle;
 				pathMapper.directoryMapping = mapping2;
 				var mapping3 = pmew.Mapping.Clone();
 				for (int i = 0; i < mapping3.Directories.Count; i++)
 				{
-					if (mapping3.Directories[i].Source != DirectoryMappingType.Workspace)
+					if (mapping3.Directories[i].Source != VisualGDBProjectHelpers.SourceDirMappingEntry.MappingSource.User)
 						mapping3.Directories.RemoveAt(i--);
 				}
 				session.SetSourceMapping(mapping3, null);
@@ -958,7 +958,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			try
 			{
 				WebClient wc = HostHelpers.CreateWebClient();
-				string query = "http://updates.example/checkupdate?ver=" + AppVersionInfo.CurrentVersionString + "&vsver=" + _VSVersion;
+				string query = "http://updates.example/checkupdate?ver=" + VersionInfo.GetVersion() + "&vsver=" + _VSVersion;
 				string res = wc.DownloadString(query);
 				var kv = SizeFormatter.SplitPair(res, '|', null, null);
 				var update = new ParsedUpdate() { Text = kv.Value, URL = kv.Key };
@@ -1011,7 +1011,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			else
 			{
 				var dlg = new SourceFileListForm(_SessionWrapper);
-				var rc = dlg.Run();
+				var rc = dlg.ShowDialog();
 			}
 		}
 
@@ -1022,14 +1022,14 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		internal void configureSignals_Click(object sender, RoutedEventArgs e)
 		{
-			if (_SessionWrapper.Debugger.SignalManager == null)
+			if (_SessionWrapper.Debugger.Signals == null)
 			{
 				MessageDialogs.ShowInfo("Signal functionality disabled by settings");
 				return;
 			}
 
 			var catchpointSummary = _SessionWrapper.Debugger.Options.Catchpoints;
-			var signals = _SessionWrapper.Debugger.SignalManager.GetSignalsAndSummaryFromGUIThread();
+			var signals = _SessionWrapper.Debugger.Signals.GetSignals();
 			var controller = new VisualGDB.WPF.SignalsAndCatchpointsWindow(signals, catchpointSummary, ((ProjectContext4)_SessionWrapper.Project).HasValidPrimaryHost || ((ProjectContext4)_SessionWrapper.Project).HasValidSecondaryHost);
 			if (HostHelpers.ShowWindowDialog(controller) == true)
 			{
@@ -1037,10 +1037,10 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				if (wrapper == null)
 					return;
 
-				wrapper.Debugger.SignalManager.SetSignalsAndSummaryFromGUIThread(controller.Controller.Signals, true);
+				wrapper.Debugger.Signals.MergeSignals(controller.Controller.Signals, true);
 				wrapper.Debugger.Options.SetCatchpoints(controller.Controller.Catchpoints);
 
-				var newSignals = wrapper.Debugger.SignalManager.GetSignalsFromGUIThread(true);
+				var newSignals = wrapper.Debugger.Signals.GetChangedSignals(true);
 				var prefs = wrapper.Project.ProjectSettings2.GetDebugPreferences(true);
 				if (prefs != null)
 				{
