@@ -66,13 +66,19 @@ public enum VisibilityMode
 /// </summary>
 public enum DeploymentStage
 {
-	None = 0,
-	Default = None,
-	c = 1,
-	e = 2,
-	Build = 3,
-	Configuration = 4,
-	SwitchActiveBuildConfiguration = 5,
+	Stage0 = 0,
+	Stage1 = 1,
+	Stage2 = 2,
+	Stage3 = 3,
+
+	// The names callers use for the stages.
+	None = Stage0,
+	Default = Stage1,
+	c = Stage1,
+	Configuration = Stage2,
+	e = Stage2,
+	Build = Stage3,
+	SwitchActiveBuildConfiguration = Stage3,
 }
 
 [Flags]
