@@ -31,6 +31,11 @@ namespace BSPEngine
 		public string ControllerClass;
 
 		/// <summary>
+		/// The debug interfaces the method can use; null when it does not name any.
+		/// </summary>
+		public DebugInterfaceDescriptor[] SupportedInterfaces;
+
+		/// <summary>
 		/// The GDB stub that the method starts: its program, arguments, working directory and
 		/// environment, each of which may hold $$variables$$ of the method's settings.
 		/// </summary>

@@ -14,5 +14,10 @@ namespace BSPEngine
 		public string BSPFilter;
 		public string NegativeBSPFilter;
 		public DebugMethod[] SupportedDebugMethods;
+		/// <summary>
+		/// The assembly in the package folder that holds the controller classes its methods name;
+		/// null when the methods need no code of their own.
+		/// </summary>
+		public string ExtensionDLL;
 	}
 }

@@ -6,6 +6,10 @@ namespace BSPEngine
 	/// </summary>
 	public struct KnownInterfaceInstance
 	{
+		/// <summary>
+		/// The kind of interface the device is; null when it is not known.
+		/// </summary>
+		public DebugInterfaceDescriptor Interface;
 		public USBDeviceReference Device;
 		public string COMPortNumber;
 		public object Context;

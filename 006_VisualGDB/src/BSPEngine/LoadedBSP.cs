@@ -239,7 +239,11 @@ namespace BSPEngine
 			{
 				var package = XmlTools.LoadObject<EmbeddedDebugPackage>(packageFile, PropertyEntry.EntryTypes);
 				foreach (var method in package.SupportedDebugMethods ?? new DebugMethod[0])
-					result.Add(new LoadedDebugMethod { Directory = directory, Method = method });
+				{
+					var loaded = new LoadedDebugMethod { Directory = directory, Method = method, Package = package };
+					loaded.LoadExtension();
+					result.Add(loaded);
+				}
 			}
 
 			public override string ToString() => Method?.ToString();

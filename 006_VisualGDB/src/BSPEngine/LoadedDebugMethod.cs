@@ -18,6 +18,54 @@ namespace BSPEngine
 			public ILiveMemoryEngine LiveMemoryEngine;
 
 			/// <summary>
+			/// The package the method came from; null for methods a BSP lists itself.
+			/// </summary>
+			public EmbeddedDebugPackage Package;
+
+			/// <summary>
+			/// Why the method's controller class could not be loaded; null when it loaded or the
+			/// method names none.
+			/// </summary>
+			public Exception LoadException;
+
+			/// <summary>
+			/// Loads the controller class the method names ("Type" or "Type, Assembly") from the
+			/// package's extension assembly and keeps what it implements as Controller, Extension
+			/// and LiveMemoryEngine. A failure is kept in LoadException rather than thrown, so the
+			/// method still shows and says why it cannot be used.
+			/// </summary>
+			public void LoadExtension()
+			{
+				string className = Method?.ControllerClass;
+				if (string.IsNullOrEmpty(className))
+					return;
+				try
+				{
+					string typeName = className.Split(',')[0].Trim();
+					Type type = null;
+					if (Package?.ExtensionDLL != null && Directory != null)
+					{
+						var assembly = System.Reflection.Assembly.LoadFrom(System.IO.Path.Combine(Directory, Package.ExtensionDLL));
+						type = assembly.GetType(typeName, false);
+					}
+					if (type == null)
+						type = Type.GetType(className, false);
+					if (type == null)
+						throw new TypeLoadException("Cannot find " + className + (Package?.ExtensionDLL != null ? " in " + Package.ExtensionDLL : ""));
+					object instance = Activator.CreateInstance(type);
+					Controller = instance as IDebugMethodController;
+					Extension = instance as IDebugMethodExtension;
+					LiveMemoryEngine = instance as ILiveMemoryEngine;
+					if (Controller == null && Extension == null && LiveMemoryEngine == null)
+						throw new InvalidCastException(className + " is not a debug method controller");
+				}
+				catch (Exception ex)
+				{
+					LoadException = ex;
+				}
+			}
+
+			/// <summary>
 			/// Reads a saved method configuration. An element with xsi:type holds a settings object of
 			/// one of the controller's settings types; one without it holds a key/value list, returned
 			/// as a Dictionary&lt;string, string&gt;. Null gives null; an unknown type throws.

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Shapes;
+using MeldeTia.Tools;
 using VelmeNex.WPF.Basics;
 
 namespace VisualGDB.Common_GUI.WPF
@@ -133,7 +134,7 @@ namespace VisualGDB.Common_GUI.WPF
 				{
 					try
 					{
-						return _LibraryDirs?.Contains(ParentDirectory?.q() ?? "") != true;
+						return _LibraryDirs?.Contains(ParentDirectory == null ? "" : PathHelper.NormalizeForDictionaryKey(ParentDirectory)) != true;
 					}
 					catch
 					{

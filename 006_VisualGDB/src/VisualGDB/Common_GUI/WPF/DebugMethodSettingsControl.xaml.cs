@@ -624,7 +624,7 @@ namespace VisualGDB.Common_GUI.WPF
 					// opens. On failure, the error stays in LoadProgressMessage.
 					if (!object.Equals(_TargetController?.RemoteSettings, effectiveHostSettings))
 					{
-						ActionDisposable.SafeDispose(ref _TargetController);
+						ActionDisposable.DisposeAndClear(ref _TargetController);
 						if (effectiveHostSettings != null)
 						{
 							LoadProgressMessage = new BasicStatusMessage("Connecting to " + effectiveHostSettings.HostName + "...", -1);
@@ -632,7 +632,7 @@ namespace VisualGDB.Common_GUI.WPF
 								effectiveHostSettings, AccessFlags8.None, null), x =>
 							{
 								LoadProgressMessage = null;
-								ActionDisposable.SafeDispose(ref _TargetController);
+								ActionDisposable.DisposeAndClear(ref _TargetController);
 								_TargetController = x;
 								PropagateRemoteHostingContext();
 							}
@@ -743,7 +743,7 @@ namespace VisualGDB.Common_GUI.WPF
 			public void Dispose()
 			{
 				_RefreshTimer.IsEnabled = false;
-				ActionDisposable.SafeDispose(ref _TargetController);
+				ActionDisposable.DisposeAndClear(ref _TargetController);
 			}
 
 			public void SaveDefaults()
@@ -1239,7 +1239,7 @@ namespace VisualGDB.Common_GUI.WPF
 					if (ctx != null)
 						methods = ctx.AllMethods;
 					else if (mcu?.BSP != null)
-						methods = (mcu.BSP.KnownDebugMethods.EnsureNotNull()).Concat(HostHelpers.BspManager.TryLoadFallbackDebugMethods(mcu.BSP));
+						methods = (mcu.BSP.KnownDebugMethods.EnsureNotNull()).Concat(HostHelpers.BspManager.GetDebugMethods(mcu.BSP));
 					else
 						return;
 

@@ -13,7 +13,7 @@ namespace VisualGDB.WPF.LinuxKernel
 			{
 				// The method list is fetched once and cached; a null result is not cached, so it
 				// is fetched again on the next read.
-				return _AllMethods = _AllMethods ?? LoadedMethodsProvider.GetAllMethods()?.ToArray();
+				return _AllMethods = _AllMethods ?? DebugMethodSource.GetAllManuallySelectableMethods()?.ToArray();
 			}
 		}
 
