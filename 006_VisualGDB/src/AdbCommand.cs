@@ -29,6 +29,9 @@ public class AdbCommand
 
 		public string Name => string.IsNullOrEmpty(m_name_sub) ? m_name : m_name_sub + " (" + m_name + ")";
 
+		/// <summary>The serial number that adb's -s option takes.</summary>
+		public string SerialNumber => m_name;
+
 		public override string ToString() => Name;
 	}
 

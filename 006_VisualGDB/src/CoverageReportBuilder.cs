@@ -77,7 +77,7 @@ class CoverageReportBuilder : GcovConverterBase
 					var jobStrings = WriteCoverageFiles(items, fs, set.BaseDirectoryOnWindowsMachine);
 					LogLine(string.Format("Built {0} .gcov files", jobStrings.Length));
 
-					HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.UpdateProgress(null, -1, -1));
+					HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText(null, -1, -1));
 				}
 			}
 
@@ -120,7 +120,7 @@ class CoverageReportBuilder : GcovConverterBase
 			{
 				HostHelpers.AppServices.ProjectRegistry.WriteLine("Failed to build a coverage report");
 				if (File.Exists(responseFile))
-					HostHelpers.AppServices.ProjectRegistry.OpenLogFile(responseFile, -1, -1, ExportFlags.Default);
+					HostHelpers.AppServices.ProjectRegistry.OpenFile(responseFile, -1, -1, ExportFlags.Default);
 			}
 		});
 	}
@@ -357,7 +357,7 @@ class CoverageReportBuilder : GcovConverterBase
 		{
 			// The lambda captures the loop variable i, so the posted progress may show a later
 			// index than the file being processed.
-			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.UpdateProgress("Running gcov...", i, files.Length));
+			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText("Running gcov...", i, files.Length));
 			if (!connection.Succeeds(gcovPath, "-i \"" + files[i] + "\"", directory, null, null, -1, CommandFlags.None))
 				LogLine($"GCov failed: cd {directory} && {gcovPath} -i \"{files[i]}\" exited with an error");
 		}

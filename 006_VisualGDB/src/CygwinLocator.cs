@@ -165,7 +165,7 @@ class CygwinLocator : IToolchainProvider2
 
     public ToolchainDefinition GetDefinition(ToolchainImportSource source)
     {
-        return CreateToolchainAt(source.RootDirectory);
+        return CreateToolchainAt(source.Directory);
     }
 
     #region NativeRegistry

@@ -578,7 +578,7 @@ class EmbeddedCMakeProject : ProjectBase
         File.Copy(w.FullPath, destFile, overwrite: true);
         using (BuildSession session = new BuildSession())
             Model.WriteFolders(exe, new ChildItemNode[] { new DebugContext(exe.SourceDirectory, ItemSortOrder.c).g(w.Location.q) }, session, null, AddOptions.c);
-        HostHelpers.AppServices.ProjectRegistry.o1(destFile, -1, -1, ExportFlags.b);
+        HostHelpers.AppServices.ProjectRegistry.OpenFile(destFile, -1, -1, ExportFlags.b);
     }
 
     private void AddUnitTestTarget(AddNewProjectItemWindow.RunResult result)

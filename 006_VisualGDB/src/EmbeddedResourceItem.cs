@@ -165,7 +165,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 					case global::CommandId.o:
 						{
 							// Opens the resource header, with -1 for both position arguments.
-							HostHelpers.AppServices.ProjectRegistry.o1(PathUtils.NormalizePath(this.item.Resource.e), -1, -1, ExportFlags.b);
+							HostHelpers.AppServices.ProjectRegistry.OpenFile(PathUtils.NormalizePath(this.item.Resource.e), -1, -1, ExportFlags.b);
 							break;
 						}
 					case global::CommandId.k:

@@ -90,7 +90,7 @@ public class LinuxKernelProjectWizard : ProjectWizardBase
         // succeeds without a cache.
         try
         {
-            HostHelpers.AppServices.ProjectRegistry?.ReportStatus("Generating source cache for " + projectSettings.SavedFileName + "...");
+            HostHelpers.AppServices.ProjectRegistry?.SetStatusText("Generating source cache for " + projectSettings.SavedFileName + "...");
             using (var buildContext = new ProjectBuildContext(projectSettings, HostHelpers.AppServices.HostConnectionFactory, null, null))
             {
                 (buildContext.SourceHandler as SourceTransferHandler)?.SaveSourceCache();

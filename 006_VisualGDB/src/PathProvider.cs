@@ -6,5 +6,5 @@ internal interface PathProvider : IBuildStepHost, IResourceHolder, IDisposable
 	/// Callers get a path string for the given context; implementers also release resources on
 	/// Dispose.
 	/// </summary>
-	string ResolvePath(ProjectContext4 context);
+	string GetLinkerScriptPath(ProjectContext4 context);
 }

@@ -279,7 +279,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
         File.WriteAllText(path, template.Name ?? "");
         OnNewFilesCreated(new[] {path});
         // Opens the new file after it has been registered with the set.
-        HostHelpers.AppServices.ProjectRegistry?.o1(path, -1, -1, ExportFlags.b);
+        HostHelpers.AppServices.ProjectRegistry?.OpenFile(path, -1, -1, ExportFlags.b);
     }
 
     public bool FileExists(string a)

@@ -13,7 +13,7 @@ internal class RemoteDebugPlugin : IAddressResolver2, IValueConverter2, IDebugPr
 	public IProjectDeployer CreateDebugSession(ProjectInfo2 parameters, IRemoteSession session, IBuildStepHost buildHost)
 	{
 		// Any other settings type stops session creation with an exception, not a null return.
-		var settings = parameters.Settings.SubsystemSettings as RemoteDebugSubsystemSettings;
+		var settings = parameters.ProjectConfiguration.Debug as RemoteDebugSubsystemSettings;
 		if (settings == null)
 			throw new Exception($"Invalid VisualGDB settings - expected {typeof(RemoteDebugSubsystemSettings).Name}");
 

@@ -132,7 +132,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
             }
         }
 
-        HostHelpers.AppServices.ProjectRegistry.o1(PathUtils.NormalizePath(Info.Name), -1, -1, ExportFlags.b);
+        HostHelpers.AppServices.ProjectRegistry.OpenFile(PathUtils.NormalizePath(Info.Name), -1, -1, ExportFlags.b);
         return true;
     }
     public void Rename(string a)

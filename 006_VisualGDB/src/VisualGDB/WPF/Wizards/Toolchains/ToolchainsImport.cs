@@ -68,14 +68,14 @@ namespace VisualGDB.WPF.Wizards.Toolchains
 
 			if (_IsUntested || toolchainEdited)
 			{
-				CustomToolchainImporter.TestToolchain(_ResolvedHost, MutableToolchain, _Location.BuildDirectory);
+				CustomToolchainImporter.TestToolchain(_ResolvedHost, MutableToolchain, _Location.Directory);
 				var savedLocation = MutableToolchain.Toolchain.Location;
 				// Location is set to "." for the saved file so that it points to the build
 				// directory it sits in. If writing fails, the old location is put back.
 				MutableToolchain.Toolchain.Location = ".";
 				try
 				{
-					var path = System.IO.Path.Combine(_Location.BuildDirectory, "CustomToolchain.xml");
+					var path = System.IO.Path.Combine(_Location.Directory, "CustomToolchain.xml");
 					XmlTools.SaveObject(MutableToolchain, path);
 				}
 				catch (IOException)
@@ -87,7 +87,7 @@ namespace VisualGDB.WPF.Wizards.Toolchains
 				}
 			}
 
-			var toolchain = new Backend.NewToolchainEngine.ManagedToolchain(MutableToolchain, new ToolchainSource.Imported(_Location.BuildDirectory), HostFormatter.GetIdentity(_ResolvedHost));
+			var toolchain = new Backend.NewToolchainEngine.ManagedToolchain(MutableToolchain, new ToolchainSource.Imported(_Location.Directory), HostFormatter.GetIdentity(_ResolvedHost));
 			toolchain.CreateLinkUnderLocalAppData(savedToMainDirectory);
 			// Runs after the link is created, so static lists built from registered toolchains can
 			// pick up the new one.
