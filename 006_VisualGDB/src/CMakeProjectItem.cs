@@ -10,7 +10,7 @@ using VisualGDB.ProjectEngine;
 /// Root tree node for a CMake project; it also accepts dropped items, which takes them out of their
 /// virtual folders.
 /// </summary>
-internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
+internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 {
 	private bool _HasFailed;
 
@@ -31,7 +31,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 
 	public VisualGDBSettings.CMakeAPIType CodeModelApi { get; private set; }
 
-	public CMakeProjectItem(ProjectBase root, ProjectModel model)
+	public ModelSnapshot(ProjectBase root, ProjectModel model)
 		: base(root, true)
 	{
 		ItemPath = new FilePath(((ProjectBase)root).ProjectFilePath, ((ProjectBase)root).ProjectFilePath, false);
@@ -162,17 +162,17 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 		{
 			SourceFileItem.RemoveFromFolders(item, Project.CMakeSettings.VirtualFolders);
 		}
-		Project.MarkVirtualFoldersChanged();
-		Project.SaveSettings(false);
+		Project.RequestConfigurationFileUpdate();
+		Project.RefreshTree(false);
 
 		CMakeTargetItem target = items.OfType<CMakeTargetItem>().FirstOrDefault();
 		if (target != null)
-			Project.SelectItem(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath, false);
+			Project.FileLoader?.Select(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath.ToLocation(), false);
 	}
 
 	public class BrowseObject
 	{
-		private CMakeProjectItem _Item;
+		private ModelSnapshot _Item;
 
 		public string FullPath
 		{
@@ -187,7 +187,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 		[PropertyDisplay("Code Model API", null)]
 		public VisualGDB.VisualGDBSettings.CMakeAPIType UsedAPI => _Item.CodeModelApi;
 
-		public BrowseObject(CMakeProjectItem rootCodeModelItem)
+		public BrowseObject(ModelSnapshot rootCodeModelItem)
 		{
 			_Item = rootCodeModelItem;
 		}
@@ -210,36 +210,36 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 				switch (id)
 				{
 					case CommandId.Configure:
-						Project.RunConfigure(false);
+						project.ReloadCodeModel(false);
 						break;
 					case CommandId.CleanConfigure:
-						Project.RunConfigure(true);
+						project.ReloadCodeModel(true);
 						break;
 					case CommandId.Build:
 					case CommandId.Rebuild:
-						Project.StartBuild(id == CommandId.Rebuild, null);
+						project.RaiseEvent(id == CommandId.Rebuild ? ProjectBase.ProjectEvent.Rebuild : ProjectBase.ProjectEvent.Build, 0);
 						break;
 					case CommandId.DebugProject:
-						Project.PerformVSBuild(null, VirtualProjectBuildType.Build, true, false, false);
+						project.LaunchTarget(project.SelectedConfiguration, false, false, null, -1);
 						break;
 					case CommandId.StopBuild:
-						Project.CancelBuild();
+						project.CancelBuild();
 						break;
 					case CommandId.AddVirtualFolder:
-						Project.CMakeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
-						Project.MarkVirtualFoldersChanged();
-						Project.SaveSettings(false);
-						Project.SelectItem(new FilePath("vfolder://New Virtual Folder"), true);
+						project.CMakeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
+						project.RequestConfigurationFileUpdate();
+						project.RefreshTree(false);
+						project.FileLoader?.Select(new SourcedPath("vfolder://New Virtual Folder"), true);
 						break;
 					case CommandId.EditSettings:
-						Project.Backend.EditSettings(null);
+						project.ConfigureInternal(null, true);
 						break;
 					case CommandId.OpenSourceFolder:
 					case CommandId.OpenBuildFolder:
-						Project.OpenFolder(id);
+						project.OpenFolder(id == CommandId.OpenBuildFolder);
 						break;
 					case CommandId.ReloadCodeModel:
-						Project.ReloadCodeModel();
+						project.ReloadCodeModel(false);
 						break;
 				}
 			}
@@ -248,7 +248,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 			// also goes to the base handler.
 			if (command is ActionValue && (ActionValue)command == ActionValue.Properties)
 			{
-				((ProjectBase)Project).ShowProperties();
+				project.ConfigureInternal(null, false);
 				return;
 			}
 
@@ -258,7 +258,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 		public CommandDescriptor[] GetDropDownItems(object command)
 		{
 			if (command is DropDownCommands && (DropDownCommands)command == DropDownCommands.StartupTarget)
-				return Project.GetStartupTargetCommands(null);
+				return project.GetStartupTargetCommands(null);
 			return null;
 		}
 
@@ -271,12 +271,12 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 					case CommandId.Configure:
 					case CommandId.Build:
 					case CommandId.Rebuild:
-						return Project.Builder.State != BuildState.Busy;
+						return project.Status.State != BuildState.Busy;
 					case CommandId.CleanConfigure:
 						// Clean configure is offered only after a failed build.
-						return Project.Builder.State == BuildState.Failed;
+						return project.Status.State == BuildState.Failed;
 					case CommandId.StopBuild:
-						return Project.Builder.State == BuildState.Busy;
+						return project.Status.State == BuildState.Busy;
 					case CommandId.AddVirtualFolder:
 					case CommandId.EditSettings:
 					case CommandId.OpenSourceFolder:
@@ -286,7 +286,7 @@ internal class CMakeProjectItem : ProjectItemNode, IBrowsableItem
 					case CommandId.DebugProject:
 						// Debugging needs Idle, which is stricter than the not-Busy rule used for
 						// build.
-						return Project.Builder.State == BuildState.Idle;
+						return project.Status.State == BuildState.Idle;
 				}
 			}
 			else if (command is ActionValue && (ActionValue)command == ActionValue.Properties)
