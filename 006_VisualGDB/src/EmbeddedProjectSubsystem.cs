@@ -835,7 +835,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 				SaveProfile();
 			else if(Profile is ImportedEmbeddedProfile lp)
             {
-                IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindProject(((ProjectInfo2)wizardContext).ProjectSettings2.SavedFileName);
+                IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindFile(((ProjectInfo2)wizardContext).ProjectSettings2.SavedFileName);
 				if(cq?.GetReport() is EmbeddedCMakeProject cs)
 				{
                     // CMake projects store the definition path relative to the project, so the

@@ -9,7 +9,7 @@ using VisualGDBProjectHelpers;
 /// SetVariable, ToVariableReference or ToMacroPath, GetResolvedValues or GetAllVariables) and the
 /// other member of the pair forwards to it.
 /// </summary>
-public abstract class VariableManager
+public abstract class VariableManager : IStringFormatter
 {
     /// <summary>
     /// Name of the variable that holds the path of the LLDB machine interface tool.
@@ -49,6 +49,11 @@ public abstract class VariableManager
     public void SetReplacementVariable(string name, string value) => SetValue(name, value);
 
     public string Expand(string input) => Transform(input);
+
+    /// <summary>Formatting a text expands the variables it names.</summary>
+    string IStringFormatter.Format(string text) => Transform(text);
+
+    public ZalmeZa.Commands.CommandLineAction ConfigureCommandLineAction(ZalmeZa.Commands.CommandLineAction action, bool recursive) => ExpandVariables(action, recursive);
 
     public string h_2(string input) => Transform(input);
 

@@ -233,7 +233,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		}
 	}
 	public void SendCommand(string a)
-		=>HostHelpers.AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.RawCommand(a),null);
+		=>HostHelpers.AppServices.ProjectRegistry.Configure(RemoteHost,new RemoteCommands.RawCommand(a),null);
 	public void NotifyBuildRequested(KernelProject.KernelInstallMode a)
 		=>Progress?.Invoke(this,new KernelProject.BuildRequestArgs{BuildType=VisualGDB.ProjectEngine.VirtualProjectBuildType.Build,Request=a});
 	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource b,BuildEventArgs a)
@@ -523,7 +523,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			b1="cd "+QuoteShellArgument(ProjectLocation.Path)+" && make xconfig"+v;
 			PackageInstaller.InstallPackages(RemoteHost,new[ ]{LinuxPackages.BuildEssential,LinuxPackages.QtDevelopment});
 		}
-		HostHelpers.AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.ShellCommand(b1),null);
+		HostHelpers.AppServices.ProjectRegistry.Configure(RemoteHost,new RemoteCommands.ShellCommand(b1),null);
 	}
 	/// <summary>
 	/// Wraps the value in single quotes for a POSIX shell; each embedded quote becomes '\'' (close,

@@ -486,7 +486,7 @@ partial class ArduinoProject : FolderNodeBase
             }
 
             var e = d.Select(it => it.Platform).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-            HostHelpers.AppServices.ProjectRegistry?.i(f => e.Contains(f));
+            HostHelpers.AppServices.ProjectRegistry?.SetFilter(f => e.Contains(f));
         }
     }
     public void CreateLibrary()
