@@ -132,7 +132,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
             }
         }
 
-        HostHelpers.AppServices.ProjectRegistry.o1(PathUtils.NormalizePath(Info.Name), -1, -1, ExportFlags.b);
+        HostHelpers.AppServices.ProjectRegistry.OpenFile(PathUtils.NormalizePath(Info.Name), -1, -1, ExportFlags.b);
         return true;
     }
     public void Rename(string a)
@@ -486,7 +486,7 @@ partial class ArduinoProject : FolderNodeBase
             }
 
             var e = d.Select(it => it.Platform).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-            HostHelpers.AppServices.ProjectRegistry?.i(f => e.Contains(f));
+            HostHelpers.AppServices.ProjectRegistry?.SetFilter(f => e.Contains(f));
         }
     }
     public void CreateLibrary()
