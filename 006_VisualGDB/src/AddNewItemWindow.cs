@@ -17,7 +17,7 @@ class ProjectItemCallbacks<ProjectType> : AddNewProjectItemWindow.INewProjectWin
 
 	public virtual string GetUniqueItemName(string baseName, string extension)
 	{
-		return project.GetUniqueItemName(baseName, extension, false);
+		return project.MakeUniqueFileName(project.ProjectDirectory, baseName + extension, false);
 	}
 
 	public string BrowseForFolder(string initialPath)
@@ -124,12 +124,12 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 				if (project.RemoteFileSystem != null)
 					startFolder = DefaultFolder;
 				else
-					startFolder = project.GetFullPath(DefaultFolder).DisplayPath;
+					startFolder = project.GetFilePath(DefaultFolder).DisplayPath;
 
 				((ITargetAdapter<TargetType>)project).Handler.CreateRootElementIfNeeded(target, ChangeInfo.Added);
 
 				List<AddNewProjectItemWindow.Item> items = new List<AddNewProjectItemWindow.Item>();
-				project.FillNewSourceFilesList(target, items);
+				project.AddNewItemTemplates(target, items);
 				AddNewProjectItemWindow.RunResult addItemsResult = AddNewProjectItemWindow.Run(items.ToArray(), startFolder, this);
 				// Project-relative path with forward slashes, e.g. Location "src" and FinalName
 				// "main.c" give "src/main.c"; this is what gets registered in the project, while
@@ -138,12 +138,12 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 
 				string baseFolder = project.GetTargetName(target, null, false);
 				IDisposable fileCopier = null;
-				FilePath folder = project.MakeFilePath(addItemsResult.Location);
+				FilePath folder = project.GetFilePath(addItemsResult.Location);
 				FilePath newFile = folder.Combine(addItemsResult.FinalName);
 				DebugContext itemContext;
 				if (project.RemoteFileSystem == null)
 				{
-					baseFolder = project.GetFullPath(baseFolder).DisplayPath;
+					baseFolder = project.GetFilePath(baseFolder).DisplayPath;
 					itemContext = new DebugContext(baseFolder, ItemSortOrder.NewFile);
 					// Only local projects get a copier here; with a remote file system the file is
 					// created directly on the remote side, so no copy is needed.
@@ -165,7 +165,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 
 					project.CreateFileFromTemplate(folder, addItemsResult.FinalName, template, true, false);
 					((ITargetAdapter<TargetType>)project).Handler.AddSourceFiles(target, new ChildItemNode[] { itemContext.CreateItem(resultPath) }, session, VirtualFolder, AddOptions.Target);
-					project.DocumentOpener.OpenDocument(newFile.ToLocation(), false);
+					project.OpenFile(newFile.ToLocation(), false);
 				}
 			}
 			else if (code == ResultCode.AddExistingItem)
@@ -173,7 +173,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 				((ITargetAdapter<TargetType>)project).Handler.CreateRootElementIfNeeded(target, ChangeInfo.Added);
 
 				string[] filesToCopy;
-				ChildItemNode[] items = project.BrowseForExistingFiles(project.GetFullPath(DefaultFolder), FileFilter, project.GetFullPath(project.GetTargetName(target, null, false)), out filesToCopy);
+				ChildItemNode[] items = project.BrowseForExistingFiles(project.GetFilePath(DefaultFolder), FileFilter, project.GetFilePath(project.GetTargetName(target, null, false)), out filesToCopy);
 				IDisposable fileCopier = null;
 				// Existing files that are already inside the project need no transfer; only the
 				// ones reported in filesToCopy are copied.
@@ -284,7 +284,7 @@ abstract class SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType> : S
 			ItemPath = new FilePath(item.FullPath, nativePath, false);
 		}
 		else
-			ItemPath = project.GetFullPath(item.FullPath);
+			ItemPath = project.GetFilePath(item.FullPath);
 
 		Source = ItemCategory.Normal;
 		// Called to fill projectItem and the icon; if the path does not match, projectItem stays

@@ -69,5 +69,5 @@ public class CMakeSourceFolder : VirtualSourceFolder
         }
     }
 
-    internal override ProjectBase.FolderType Type => ProjectBase.FolderType.Explicit;
+    internal override ProjectBase.FolderType Type => ProjectBase.FolderType.Project;
 }

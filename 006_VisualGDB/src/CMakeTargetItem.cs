@@ -99,7 +99,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 
 		// Keyed by the project filter path, with null mapped to the empty string; a later file
 		// with the same key replaces an earlier one, so duplicates collapse to one node.
-		var allBackendSources = allTargetSources.ToOverridingDictionary(f => Project.FormatFilter(f) ?? "", VirtualSourceFolder.PathComparer.Instance);
+		var allBackendSources = allTargetSources.ToOverridingDictionary(f => Project.GetTargetOutput(f) ?? "", VirtualSourceFolder.PathComparer.Instance);
 		int backendObjectBegin = allBackendSources.Count;
 		var utTree = unitTestRoot.CreateBackendObjectRecursively(Project, Target2, allBackendSources, folderPrefix);
 

@@ -23,11 +23,11 @@ internal abstract partial class ConfiguredProject
 	/// relative to the target's directory, with forward slashes; files outside the directory keep
 	/// their full path. Null for items that are no source file of a target.
 	/// </summary>
-	public virtual string GetTargetOutput(object item)
+	public override string GetTargetOutput(object item)
 	{
 		var file = item as SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode;
 		if (file?.FullPath == null)
-			return null;
+			return base.GetTargetOutput(item);
 		var target = file.Category as BuildTargetNode;
 		string baseDir = target == null ? ProjectLocation.DisplayPath : GetTargetName(target, null, false);
 		if (string.IsNullOrEmpty(baseDir))
@@ -46,5 +46,25 @@ internal abstract partial class ConfiguredProject
 	{
 		headerDiscoveryTip = null;
 		IntelliSense.Invalidate();
+	}
+
+	/// <summary>
+	/// The tree is built again from the last configure result (the virtual folders or view
+	/// options changed); with reloadCodeModel the project is configured again first.
+	/// </summary>
+	public override void RefreshTree(bool reloadCodeModel)
+	{
+		if (reloadCodeModel)
+			RefreshProject(false);
+		else
+			ReloadTree();
+	}
+
+	/// <summary>Files can be added to a target of the code model when its files have a directory to go in.</summary>
+	public override bool IsTargetEditable(INamedResource target)
+	{
+		if (target is BuildTargetNode node)
+			return GetTargetName(node, null, false) != null;
+		return base.IsTargetEditable(target);
 	}
 }

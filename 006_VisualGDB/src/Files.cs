@@ -86,7 +86,7 @@ class ProjectItemNode4<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBa
 		if (Node != null)
 			Node.Changed += OnDataUpdated;
 
-		FilePath rn = Project.GetItemPath(nd.PathInfo.FullPath);
+		FilePath rn = Project.GetFilePath(nd.PathInfo.FullPath);
 		string rn2 = nd.Label;
 		// The provider may replace both the item path and the display name; without a provider the
 		// project path and label stay as they are.
@@ -126,7 +126,7 @@ class ProjectItemNode4<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBa
 			return;
 		PackageDownloader.DeleteDirectory(Node.PathInfo.FullPath);
 		if(Node.Parent != null)
-			Project.RefreshNode<_ProjectType, _IconIndexType, _TargetType>(Node.Parent, true);
+			Project.AddLocalLocation<_ProjectType, _IconIndexType, _TargetType>(Node.Parent, false);
 	}
 
 	/// <summary>
@@ -143,7 +143,7 @@ class ProjectItemNode4<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBa
 	}
 	public void Refresh()
 	{
-		Project.RefreshNode<_ProjectType, _IconIndexType, _TargetType>(Node, true);
+		Project.AddLocalLocation<_ProjectType, _IconIndexType, _TargetType>(Node, false);
 
 	}
 

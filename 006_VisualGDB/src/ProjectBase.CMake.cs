@@ -525,7 +525,8 @@ internal abstract partial class ProjectBase
 		var target = startupTarget?.Target2;
 		if (target != null)
 		{
-			info.TargetPath = target.DebugTarget?.Path ?? GetFilePath(target.Title).DisplayPath?.Replace('\\', '/');
+			// The debugger is given the output as the build machine sees it.
+			info.TargetPath = target.DebugTarget?.Path ?? target.Title?.Replace('\\', '/');
 			info.DeploymentDirectory = CMakeSettings?.ProjectModeSettings?.DeploymentDirectory;
 			if (info.CMakeInfo != null)
 				info.CMakeInfo.SpecificTargetName = target.Info?.name;
@@ -714,9 +715,15 @@ internal abstract partial class ProjectBase
 		return context.DirectoryMapping?.LocalSourcePathToGDBSourcePath(displayPath, context.CommandTransformer, false) ?? displayPath;
 	}
 
-	/// <summary>The key a source file of a target is kept under in the target's virtual folders: its path relative to the target's source directory.</summary>
-	public string FormatFilter(ProjectFileNode file)
+	/// <summary>
+	/// The key a source file of a target is kept under in the target's virtual folders: its path
+	/// relative to the target's source directory (the full path for files outside it). Null for
+	/// items that are no source file of the code model; projects with their own kind of file
+	/// nodes override this.
+	/// </summary>
+	public virtual string GetTargetOutput(object item)
 	{
+		var file = item as ProjectFileNode;
 		if (file?.FullPath == null)
 			return null;
 		var target = file.Category as ProjectModel.BuildTarget;
@@ -761,7 +768,7 @@ internal abstract partial class ProjectBase
 			return false;
 		var files = new List<string>();
 		folder.EnumerateFilesRecursively(files);
-		string key = FormatFilter(file);
+		string key = GetTargetOutput(file);
 		return files.Any(f => VirtualSourceFolder.PathComparer.Instance.Equals(f, key) || VirtualSourceFolder.PathComparer.Instance.Equals(f, file.FullPath));
 	}
 
@@ -771,7 +778,7 @@ internal abstract partial class ProjectBase
 		if (!CanDetachFile(file))
 			return;
 		TryGetVirtualFolder(file.Category as INamedResource, FolderType.Project, out var folder, false);
-		folder.RemoveOrRenameAllReferencesToFileRecursively(FormatFilter(file), null);
+		folder.RemoveOrRenameAllReferencesToFileRecursively(GetTargetOutput(file), null);
 		folder.RemoveOrRenameAllReferencesToFileRecursively(file.FullPath, null);
 		RequestConfigurationFileUpdate();
 		RefreshTree(false);

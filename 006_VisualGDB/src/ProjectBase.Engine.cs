@@ -364,7 +364,7 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 	/// Settings the tree of a CMake project depends on changed (virtual folders, view options):
 	/// the tree is built again from the loaded code model.
 	/// </summary>
-	public void RefreshTree(bool reloadCodeModel)
+	public virtual void RefreshTree(bool reloadCodeModel)
 	{
 		if (reloadCodeModel || CodeModel == null)
 		{

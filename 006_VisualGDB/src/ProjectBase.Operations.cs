@@ -252,6 +252,61 @@ internal abstract partial class ProjectBase
 	}
 
 	/// <summary>
+	/// Whether files can be added to a target: targets defined in the project's own CMake files
+	/// are; projects with other kinds of targets override this.
+	/// </summary>
+	public virtual bool IsTargetEditable(INamedResource target)
+	{
+		if (target is ProjectModel.BuildTarget buildTarget)
+			return buildTarget.Backtrace?.FirstOrDefault().RawFilePath != null;
+		return false;
+	}
+
+	/// <summary>Whether a virtual folder of the kind can be added to a target (folder: the folder it would go in, made with autoCreate).</summary>
+	public virtual bool CanAddVirtualFolder(INamedResource target, FolderType type, out VirtualSourceFolder folder, bool autoCreate)
+	{
+		if (TryGetVirtualFolder(target, type, out folder, autoCreate))
+			return true;
+		return target != null && IsTargetEditable(target);
+	}
+
+	/// <summary>
+	/// Adds a virtual folder (named name, or "New Virtual Folder") to a target, in parent or in
+	/// the target's root folder, saves the settings and shows it in the tree.
+	/// </summary>
+	public void AddVirtualFolder(INamedResource target, FolderType type, VirtualSourceFolder parent, string name)
+	{
+		if (parent == null && !TryGetVirtualFolder(target, type, out parent, true))
+			throw new Exception("Virtual folders cannot be added to " + target);
+		string baseName = string.IsNullOrEmpty(name) ? "New Virtual Folder" : name;
+		string folderName = baseName;
+		for (int i = 2; parent.Subfolders.Any(f => StringComparer.InvariantCultureIgnoreCase.Equals(f.Name, folderName)); i++)
+			folderName = baseName + " " + i;
+		parent.Subfolders.Add(new VirtualSourceFolder { Name = folderName });
+		RequestConfigurationFileUpdate();
+		RefreshTree(false);
+	}
+
+	/// <summary>
+	/// Asks the user for existing files to add, starting in initialDirectory. The files are
+	/// returned as items relative to baseDirectory; filesToCopy lists the chosen files that have
+	/// to be copied to the build machine (for projects built on another machine).
+	/// </summary>
+	public ChildItemNode[] BrowseForExistingFiles(FilePath initialDirectory, string filter, FilePath baseDirectory, out string[] filesToCopy)
+	{
+		filesToCopy = null;
+		using (var dlg = new System.Windows.Forms.OpenFileDialog { Multiselect = true, Filter = filter, InitialDirectory = initialDirectory.DisplayPath, Title = "Add existing files" })
+		{
+			if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+				throw new OperationCanceledException();
+			var context = new DebugContext(baseDirectory.DisplayPath ?? ProjectDirectory, ItemSortOrder.NewFile);
+			if (RemoteHost != null)
+				filesToCopy = dlg.FileNames;
+			return dlg.FileNames.Select(f => context.GetChild(f)).ToArray();
+		}
+	}
+
+	/// <summary>
 	/// The path of a folder node: where the folder is on disk as the project sees it. Projects
 	/// that place folders of a target elsewhere override this.
 	/// </summary>

@@ -95,8 +95,8 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
         if (Backend.Parent == null)
             throw new Exception("Cannot delete the virtual folder - unknown parent object");
         Backend.Parent.Folder.Subfolders.Remove(Backend.Folder);
-        Project.w3();
-        Project.k3_2();
+        Project.RequestConfigurationFileUpdate();
+        Project.RefreshTree(false);
     }
 
 
@@ -105,7 +105,7 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
         // Renaming changes UniqueID, so ItemPath is rebuilt to follow it.
         ShortName = Backend.Folder.Name = newName;
         ItemPath = new FilePath(Backend.UniqueID);
-        Project.w3();
+        Project.RequestConfigurationFileUpdate();
     }
 
 
@@ -127,7 +127,7 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
         // folder only.
         foreach (var project in items.OfType<SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType>>())
         {
-            string path = Project.s_2(project.Item);
+            string path = Project.GetTargetOutput(project.Item);
 
             if (path != null)
             {
@@ -138,8 +138,8 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
                     Backend.Folder.Files.Add(path);
             }
         }
-        Project.w3();
-        Project.h5_2();
+        Project.RequestConfigurationFileUpdate();
+        Project.RefreshTree(false);
     }
 
     public void OnRenamed(string newName)
@@ -170,11 +170,11 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
             if (commandId is RegisterId command)
             {
                 if (command == RegisterId.Folder)
-                    return NodeCommands.q_2(this.target, ProjectBase.FolderType.Folder, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld,
+                    return project.CanAddVirtualFolder(this.target, ProjectBase.FolderType.Folder, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld,
                                                false) && this.folderNode.Backend.Folder.Type == ProjectBase.FolderType.Folder;
                 if (command == RegisterId.Project2)
-                    return NodeCommands.q_2(this.target, ProjectBase.FolderType.Explicit, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld2,
-                                              false) && this.folderNode.Backend.Folder.Type == ProjectBase.FolderType.Explicit;
+                    return project.CanAddVirtualFolder(this.target, ProjectBase.FolderType.Project, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld2,
+                                              false) && this.folderNode.Backend.Folder.Type == ProjectBase.FolderType.Project;
             }
             return base.CanHandleCommand(commandId);
         }
@@ -186,9 +186,9 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
             if (commandId is RegisterId command)
             {
                 if (command == RegisterId.Folder)
-                    NodeCommands.h4_2(this.target, ProjectBase.FolderType.Folder, this.folderNode.Folder);
+                    project.AddVirtualFolder(this.target, ProjectBase.FolderType.Folder, this.folderNode.Folder, null);
                 else if (command == RegisterId.Project2)
-                    NodeCommands.h4_2(this.target, ProjectBase.FolderType.Explicit, this.folderNode.Folder);
+                    project.AddVirtualFolder(this.target, ProjectBase.FolderType.Project, this.folderNode.Folder, null);
                 else
                     base.HandleCommand(context, commandId);
             }

@@ -10,14 +10,14 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
     internal abstract class ProjectScopedItem<_ProjectType> : ProjectItemBase where _ProjectType : ProjectBase
     {
         protected readonly _ProjectType project;
-        public ProjectScopedItem(_ProjectType project) : base(new DebugContext(Path.GetDirectoryName(project.b5.SavedFileName), ItemSortOrder.c))
+        public ProjectScopedItem(_ProjectType project) : base(new DebugContext(Path.GetDirectoryName(project.ProjectSettings2.SavedFileName), ItemSortOrder.c))
         {
             this.project = project;
         }
 
         protected override void SaveChanges()
         {
-            project.w3();
+            project.RequestConfigurationFileUpdate();
         }
 
         protected override System.Collections.Generic.IEnumerable<string> ItemPaths
