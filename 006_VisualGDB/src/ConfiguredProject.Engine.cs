@@ -67,4 +67,7 @@ internal abstract partial class ConfiguredProject
 			return GetTargetName(node, null, false) != null;
 		return base.IsTargetEditable(target);
 	}
+
+	/// <summary>The pane configure runs of the project write their progress and errors to.</summary>
+	internal IScopedLog ConfigurationLog => log;
 }

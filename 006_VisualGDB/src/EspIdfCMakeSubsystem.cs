@@ -258,7 +258,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 					string text = ConfigValueParser.GetString(ns.a("spiffs.source", true));
 					if (text != null)
 					{
-						string text2 = ResolveComponentSource(item.Project, null, false);
+						string text2 = GetTargetName(item.Project, null, false);
 						// The SPIFFS source path is resolved relative to the component's source
 						// folder. The node shows it under that image entry.
 						item.b = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode(new DebugContext(text2, ItemSortOrder.c).g(text), null, item)
@@ -275,7 +275,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		try
 		{
 			// The file loading runs once for all SPIFFS nodes. Entries without a node are skipped.
-			new SourceFileCollector(f4, ActiveContext).LoadItems(a.SpiffsImages.Values.Select((ProjectSelection sbp) => sbp.b).WhereNotNullArray());
+			new SourceFileCollector(RemoteFileSystem, ActiveContext).LoadItems(a.SpiffsImages.Values.Select((ProjectSelection sbp) => sbp.b).WhereNotNullArray());
 		}
 		catch
 		{
