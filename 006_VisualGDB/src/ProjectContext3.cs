@@ -14,7 +14,22 @@ internal partial class ProjectContext3 : ProjectContext4
     {
         PreviousContext = previousContext;
         UnsavedFiles = previousContext?.UnsavedFiles ?? new UnsavedFileManager();
+        PendingSettings = previousContext?.PendingSettings ?? new PendingChangeSet();
     }
+
+    /// <summary>
+    /// What the property pages have chosen that is not in the project settings themselves: the
+    /// per-configuration model the project subsystem reads (e.g. a ConfigurationModel with a
+    /// toolchain chosen for this configuration only) and the pending settings of the build tool
+    /// (e.g. CMakeToolchainSettings). A context made to replace another keeps them.
+    /// </summary>
+    public class PendingChangeSet
+    {
+        public object Model;
+        public object Payload;
+    }
+
+    public readonly PendingChangeSet PendingSettings;
 
     /// <summary>
     /// Files edited on the property pages (such as shared action lists) that are written when

@@ -27,7 +27,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                 {
                     return false;
                 }
-                _Tool = ctx.Tool as CMakeBuildSubsystem2;
+                _Tool = ctx.Subsystem as CMakeBuildSubsystem2;
                 if (_Tool == null)
                 {
                     return false;
@@ -38,22 +38,22 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                 // used.
                 ModulePathSeparator = ((!ctx.HasValidPrimaryHost) ? ';' : ':');
                 CMakeBuildSubsystem.CMakeFileInfo target = null;
-                IsAdvancedCMakeProject = ctx.ConfigData?.CMakeInfo != null;
+                IsAdvancedCMakeProject = ctx.BuildInfo?.CMakeInfo != null;
                 if (!IsAdvancedCMakeProject)
                 {
                     // Build parameters are only resolved for non-advanced projects; target stays
                     // null otherwise and is only dereferenced inside the matching branch below.
                     target = _Tool.ResolveBuildParameters();
                 }
-                IsAdvancedEmbeddedProject = IsAdvancedCMakeProject && ctx.Common<EmbeddedProjectSubsystem>()?.Profile != null;
-                PersistenceKeyBase = ctx?.SettingsFileInfo?.SavedFileName;
-                IsAndroidProject = ctx?.Common<AndroidProjectSubsystem>() != null;
-                IsESPIDFProject = ctx?.Common<EspIdfProjectSubsystem>() != null;
+                IsAdvancedEmbeddedProject = IsAdvancedCMakeProject && ctx.TryGetGlobalData<EmbeddedProjectSubsystem>(false)?.Profile != null;
+                PersistenceKeyBase = ctx?.ProjectSettings2?.SavedFileName;
+                IsAndroidProject = ctx?.TryGetGlobalData<AndroidProjectSubsystem>(false) != null;
+                IsESPIDFProject = ctx?.TryGetGlobalData<EspIdfProjectSubsystem>(false) != null;
                 IsCrossCompiled = ctx?.HasValidSecondaryHost ?? false;
                 _Project = ctx2.First?.GetProject() as ProjectBase;
                 try
                 {
-                    CMakeToolchainSettings config = ctx?.Configuration?.Payload as CMakeToolchainSettings;
+                    CMakeToolchainSettings config = ctx?.PendingSettings?.Payload as CMakeToolchainSettings;
                     // Suppresses change tracking while fields are assigned; the finally block
                     // clears it and resets every changed flag, so loading never counts as a user
                     // edit.
@@ -142,7 +142,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                     {
                         _PathSimplifier = new PathMapper(_Context.ExecutablePath, _Context.ToolchainKind == BSPEngine.ToolchainType.Linux, this);
                     }
-                    ctx?.SetupUI(_Resources, _PathSimplifier, false);
+                    ctx?.UpdateResources(_Resources, _PathSimplifier, false);
                     return true;
                 }
                 finally

@@ -46,7 +46,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         }
                         else if (ToolchainController?.SelectedToolchain != null)
                         {
-                            if (_Context.ConfiguredToolchain == null)
+                            if (_Context.Toolchain2 == null)
                                 ToolchainController.SelectedToolchain = null;
                         }
                     }

@@ -101,7 +101,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                     if (xpr == null)
                         return;
 
-                    var cmakeExtension = _Context?.Configuration?.CMakeInfo?.Extension;
+                    var cmakeExtension = _Context?.BuildInfo?.CMakeInfo?.Extension;
                     // ccache is only offered for projects with an embedded CMake extension;
                     // without it the embedded fields below are not loaded.
                     if(!(cmakeExtension  is EmbeddedCMakeExtension embeddedExtension))

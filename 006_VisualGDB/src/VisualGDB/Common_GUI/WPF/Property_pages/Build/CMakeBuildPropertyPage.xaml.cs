@@ -98,11 +98,11 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 						// The model is created lazily; the cast below may still yield null, in
 						// which case only the pending change carries the toolchain.
 						if (_Context.PendingSettings.Model == null)
-							_Context.PendingSettings.Model = _Context.Host.CreateModel();
+							_Context.PendingSettings.Model = new ConfigurationModel();
 
 						var model = _Context.PendingSettings.Model as ConfigurationModel;
 						if (model != null)
-							model.Toolchain = SelectedToolchain;
+							model.QuickToolchainOverride = SelectedToolchain;
 					}
 
 					ectx.InvalidateToolchainDependentSettings();
@@ -200,7 +200,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
 				if (IsAdvancedEmbeddedProject && _EmbeddedSettingsChanged)
 				{
 					if (_Context.PendingSettings.Model == null)
-						_Context.PendingSettings.Model = _Context.Host.CreateModel();
+						_Context.PendingSettings.Model = new ConfigurationModel();
 
 					var model = _Context.PendingSettings.Model as ConfigurationModel;
 					if (model != null)
