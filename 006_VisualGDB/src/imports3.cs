@@ -160,7 +160,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			var c=b.GetBackendAs<LinuxKernelProjectSubsystem>();
 			if(a)
 			{
-				b.DefaultHostContext.SynchronizeDirectories(new DeploymentPlan[ ]{new DeploymentPlan
+				b.DefaultHostContext.SyncDirectories(new DeploymentPlan[ ]{new DeploymentPlan
 				{
 					// Only object files and their .cmd files are skipped; every other file is
 					// always overwritten with the remote copy.
@@ -179,7 +179,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				HostHelpers.AppServices.ExecuteSafe<int>(new IOperationCallback<int>(a2=>
 				{
 					string a3;
-					if(!b.DefaultHostContext.DownloadFile(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))
+					if(!b.DefaultHostContext.TryDownload(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))
 						throw new Exception(a3);
 					return 0;
 				}),"Downloading Linux kernel",0,new[ ]{"Downloading Linux kernel..."});
@@ -280,7 +280,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			{
 				var c=GetFilePath(b).DisplayPath;
 				eventLog?.Write("Uploading "+c+" to "+b+"...");
-				if(!ActiveContext.DefaultHostContext.UploadFile(b,c,null))
+				if(!ActiveContext.DefaultHostContext.UploadPair(b,c,null))
 					throw new Exception("Failed to upload "+c+" to "+b);
 			}
 		}catch(Exception t)
@@ -305,7 +305,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			ResetConfiguration();
 		}
 	}
-	public void SelectConfiguration(IFileSource a)
+	public override void SetActiveConfiguration(IFileSource a)
 	{
 		// Selecting the current configuration again does nothing, so no needless reload starts.
 		if(selectedConfiguration==a)
@@ -375,7 +375,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		=>codeModelLoader!=null;
 	public bool IsBuildEnabled
 		=>ActiveContext?.GetBackendAs<LinuxKernelProjectSubsystem>()?.HasBuildHost==true;
-	public ZalmeZa.Commands.RemoteHostSettings RemoteHost
+	public override ZalmeZa.Commands.RemoteHostSettings RemoteHost
 		=>ActiveContext?.DefaultRemoteHost;
 	public string ModuleBuildDirectory
 		=>ActiveContext?.GetBuildSubsystemAs<EmbeddedReleaseInfo>(false)?.BuildSourceDirectory??throw new Exception("Could not determine module build directory");
@@ -469,7 +469,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			return fileHandler.ChangeObjectFile(a0,b,a);
 		throw new NotSupportedException("Don't know how to rename a source file from "+b.Category);
 	}
-	public bool FileExists(FilePath a)
+	public override bool FileExists(FilePath a)
 	{
 		if(a.Kind==PathKind.Local||RemoteFileSystem==null)
 			return File.Exists(a.DisplayPath);
