@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using VisualGDB.Backend.NewToolchainEngine;
 
 namespace VisualGDB.WPF.Wizards.Linux
 
@@ -27,7 +28,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 							// The toolchain selector is rebuilt only for a valid host; with an
 							// invalid one the previous controller stays but is disabled.
 							if (buildComputerValid)
-								RemoteToolchainController = new VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl.Controller(new BuildTarget(BSPEngine.ToolchainType.Linux, BuildComputer), DefaultSettings.e, null);
+								RemoteToolchainController = new VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl.Controller(new BuildTarget(BSPEngine.ToolchainType.Linux, BuildComputer), DefaultSettings.Instance, null);
 							break;
 						}
 					case "BuildOnWindows":
@@ -44,7 +45,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 						UpdateDebuggingScheme();
 						// A distro must be selected before its toolchain list can be built.
 						if (UseLXSS && SelectedWSLDistro != null)
-							LXSSToolchainController = new VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl.Controller(new BuildTarget(BSPEngine.ToolchainType.Linux, SelectedWSLDistro.f()), DefaultSettings.e, null);
+							LXSSToolchainController = new VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl.Controller(new BuildTarget(BSPEngine.ToolchainType.Linux, SelectedWSLDistro.ToHostSettings()), DefaultSettings.Instance, null);
 						RaiseUpdatePageVisibilityEvent();
 						RaiseInputsValidChangedEvent();
 						break;
