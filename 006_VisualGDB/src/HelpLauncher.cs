@@ -32,6 +32,9 @@ public static class HelpLauncher
 		VMDebugging,
 		MEFCacheResetHelp,
 		MissingVCPPTools,
+		QuickDebug,
+		VMWareHelp,
+		MbedToolchainHelp,
 	}
 
 	const string HelpRoot = "http://help.example/support/";

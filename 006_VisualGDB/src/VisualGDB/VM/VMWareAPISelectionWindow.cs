@@ -49,7 +49,7 @@ namespace VisualGDB.VM
 
         private void ShowHelp_Click(object sender, RoutedEventArgs e)
         {
-            HelpLinks.ShowHelp(HelpLinks.HelpTopic.VMWareHelp);
+            HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.VMWareHelp);
         }
     }
 }

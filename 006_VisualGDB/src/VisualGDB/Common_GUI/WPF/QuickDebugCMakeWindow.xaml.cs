@@ -130,7 +130,7 @@ namespace VisualGDB.Common_GUI.WPF
 
 		private void OpenDoc_Click(object sender, RoutedEventArgs e)
 		{
-			HelpLinks.Show(HelpLinks.HelpTopic.QuickDebug);
+			HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.QuickDebug);
 		}
 	}
 

@@ -141,7 +141,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Mbed
 
         private void MbedToolchain_Click(object sender, RoutedEventArgs e)
         {
-            HelpLinks.ShowHelp(HelpLinks.HelpTopic.MbedToolchainHelp);
+            HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.MbedToolchainHelp);
         }
 
         private void MbedTargetSelector_ItemDoubleClick(object sender, EventArgs e)
