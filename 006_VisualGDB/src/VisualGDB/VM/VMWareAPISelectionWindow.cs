@@ -28,7 +28,7 @@ namespace VisualGDB.VM
         public static VMWareSetupMode Run()
         {
             var w = new VMWareAPISelectionWindow();
-            Services.ShowModal(w);
+            HostHelpers.ShowWindowDialog(w);
             if (w._Mode.HasValue)
                 return w._Mode.Value;
             throw new OperationCanceledException();

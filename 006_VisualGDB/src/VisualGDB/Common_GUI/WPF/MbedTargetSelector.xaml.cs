@@ -196,7 +196,7 @@ namespace VisualGDB.Common_GUI.WPF
 				FilteredTargets = AllTargets?.Where(t => t.MatchesFilter(filter)).ToArray();
 			}
 
-			readonly string	_CachedTargetsFile = Path.Combine(Services.LocalSettingsDirectory, "CachedMbedTargets.txt");
+			readonly string	_CachedTargetsFile = Path.Combine(HostHelpers.LocalDataDirectory, "CachedMbedTargets.txt");
 
 			/// <summary>
 			/// Captured on the thread that builds the controller, so results from the command's

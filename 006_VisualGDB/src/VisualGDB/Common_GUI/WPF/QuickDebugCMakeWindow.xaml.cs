@@ -39,7 +39,7 @@ namespace VisualGDB.Common_GUI.WPF
 			/// </summary>
 			public bool ShowLocalWarning => !IsRemote && (Action?.Command != "$(DRAVIDOR_CMAKE_PATH)");
 
-			readonly string _PresetFile = Path.Combine(Services.LocalSettingsDirectory, "CMakeQuickDebugPreset.xml");
+			readonly string _PresetFile = Path.Combine(HostHelpers.LocalDataDirectory, "CMakeQuickDebugPreset.xml");
 
 			public ControllerImpl(ResourceDictionary resources)
 			{
