@@ -104,4 +104,64 @@ public sealed class ScopeName : IEquatable<ScopeName>
 	public static bool operator !=(ScopeName left, ScopeName right) => !(left == right);
 
 	public override string ToString() => string.Join("::", _Components);
+
+	/// <summary>
+	/// The name in the form asked for: Unique gives every component with its template and
+	/// function arguments (what tells overloads apart); Short the innermost name without
+	/// arguments; Last the innermost component as it is; otherwise the qualified name, whose
+	/// innermost part loses its parameter list.
+	/// </summary>
+	public string Format(ContextInfo form)
+	{
+		if ((form & ContextInfo.Unique) != 0)
+			return ToString();
+		if ((form & ContextInfo.Short) != 0)
+			return StripArguments(Name, true);
+		if ((form & ContextInfo.Last) != 0)
+			return Name;
+		var parts = _Components.ToArray();
+		parts[parts.Length - 1] = StripArguments(parts[parts.Length - 1], false);
+		return string.Join("::", parts);
+	}
+
+	/// <summary>The component up to its parameter list (and, with templates set, its template arguments).</summary>
+	static string StripArguments(string component, bool templates)
+	{
+		int end = component.IndexOf('(');
+		if (templates)
+		{
+			int angle = component.IndexOf('<');
+			// "operator<" and "operator<<" keep their angle brackets.
+			if (angle > 0 && !component.StartsWith("operator", StringComparison.Ordinal) && (end < 0 || angle < end))
+				end = angle;
+		}
+		return (end > 0 ? component.Substring(0, end) : component).Trim();
+	}
+
+	/// <summary>
+	/// Text made fit to stand between double quotes: backslashes and quotes are escaped; with
+	/// SingleLine, line breaks, tabs and other control characters too.
+	/// </summary>
+	public static string Escape(string text, ContextInfo form)
+	{
+		if (string.IsNullOrEmpty(text))
+			return text ?? "";
+		var result = new StringBuilder(text.Length);
+		foreach (char c in text)
+		{
+			if (c == '\\' || c == '"')
+				result.Append('\\').Append(c);
+			else if ((form & ContextInfo.SingleLine) != 0 && c == '\n')
+				result.Append("\\n");
+			else if ((form & ContextInfo.SingleLine) != 0 && c == '\r')
+				result.Append("\\r");
+			else if ((form & ContextInfo.SingleLine) != 0 && c == '\t')
+				result.Append("\\t");
+			else if ((form & ContextInfo.SingleLine) != 0 && char.IsControl(c))
+				result.Append("\\x").Append(((int)c).ToString("x2"));
+			else
+				result.Append(c);
+		}
+		return result.ToString();
+	}
 }

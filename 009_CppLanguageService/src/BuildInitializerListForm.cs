@@ -32,7 +32,7 @@ internal class BuildInitializerListForm : DialogBase
 	{
 		InitializeComponent();
 
-		ImageList il = aParent.CodeEngine.GlyphList;
+		ImageList il = aParent.CodeEngine.ImageList;
 		parent = aParent;
 		CurrentSettings = aSettings;
 		txtPrefix.Text = aParent.ServiceObject.Settings.Refactoring.FieldPrefix;

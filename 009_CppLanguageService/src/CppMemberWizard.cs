@@ -41,7 +41,7 @@ internal class ConstructorStub : CreateFromUsageAction
 
 	protected override bool ApplyEdit(SourceInsights insights, SourceCoordinates tokenBeginning, UsageLocation context)
 	{
-		ClassSymbol node = ServiceLocator.Session.CodeEngine.FindClassAt(ServiceLocator.Session.Project, ServiceLocator.Session.FilePath, context.ArgumentsEndOffset);
+		ClassSymbol node = ServiceLocator.Session.CodeEngine.GetFunctionStubSource(ServiceLocator.Session.MasterTU, ServiceLocator.Session.FilePath, context.ArgumentsEndOffset);
 		// A class without a qualified name cannot be the target, so the edit stops before any
 		// dialog opens.
 		if (string.IsNullOrEmpty(node.Scope.QualifiedName))
@@ -82,7 +82,7 @@ internal class ConstructorStub : CreateFromUsageAction
 		public ConstructorDialogModel(ClassSymbol cls, UsageLocation context, SourceFileSession pkg)
 		{
 			this.cls = cls;
-			CodeBuilder = new FunctionSignatureBuilder(cls.Scope.Name, pkg.CodeEngine.Settings);
+			CodeBuilder = new FunctionSignatureBuilder(cls.Scope.Name, pkg.CodeEngine.BackendObject);
 			package = pkg;
 		}
 
@@ -128,7 +128,7 @@ internal class VariableStub : CreateFromUsageAction
 	{
 		// The length arguments are end minus start offsets; the expression and assignment spans
 		// come from the usage site.
-		using (var dlg = new CreateMethodStubForm(new VariableDeclarationModel(ServiceLocator.Session.CodeEngine.GetVariableInfo(ServiceLocator.Session.Project, ServiceLocator.Session.FilePath, context.ExpressionSpanStartOffset, context.ExpressionSpanEndOffset - context.ExpressionSpanStartOffset, context.StartOffset, context.AssignmentStartOffset, context.AssignmentEndOffset - context.AssignmentStartOffset), context, ServiceLocator.Session), ServiceLocator.Session, context.StartOffset))
+		using (var dlg = new CreateMethodStubForm(new VariableDeclarationModel(ServiceLocator.Session.CodeEngine.GetMethodStubInfo(ServiceLocator.Session.MasterTU, ServiceLocator.Session.FilePath, context.ExpressionSpanStartOffset, context.ExpressionSpanEndOffset - context.ExpressionSpanStartOffset, context.StartOffset, context.AssignmentStartOffset, context.AssignmentEndOffset - context.AssignmentStartOffset), context, ServiceLocator.Session), ServiceLocator.Session, context.StartOffset))
 			if (dlg.ShowModal() != DialogResult.OK)
 				return false;
 		return true;
@@ -146,7 +146,7 @@ internal class VariableStub : CreateFromUsageAction
 			this.fields = node;
 			this.ctx = context;
 			this.package = package;
-			fieldList = new FunctionSignatureBuilder(context.Info.Name, package.CodeEngine.Settings);
+			fieldList = new FunctionSignatureBuilder(context.Info.Name, package.CodeEngine.BackendObject);
 		}
 
 		public CodeModel2.SourceFile[] Nodes { get { return fields.Scopes; } }

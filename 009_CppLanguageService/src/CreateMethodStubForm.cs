@@ -89,7 +89,7 @@ internal class CreateMethodStubForm : DialogBase
         currentPoint = p;
         this.genctx = a;
         
-        imageList = p.CodeEngine.IconList;
+        imageList = p.CodeEngine.ImageList;
         cbCommitMode.SelectedIndex = p.ServiceObject.Settings.Refactoring.CommitWithEnter ? 0 : 1;
         this.scope = b;
         codeEditor.SetHighlighter(new CharClassifier(p.ServiceObject.GetAnnotatedKeywords(), false));
@@ -268,7 +268,7 @@ internal class CreateMethodStubForm : DialogBase
         }
         catch (Exception e)
         {
-            currentPoint.CodeEngine.exceptionHandler.ReportException(e, "while trying to generate declaration/definition");
+            currentPoint.CodeEngine.CodeGenerationLog.LogException(e, "while trying to generate declaration/definition");
             CppLanguageServiceObject.ReportException(e, false);
             // Resetting DialogResult keeps the dialog open after a failure so the user can adjust
             // the choices and retry.
@@ -329,7 +329,7 @@ internal class CreateMethodStubForm : DialogBase
 			currentAlt = value;
 			try
 			{
-				var doc = currentPoint.CodeEngine.GetDocument(SymbolEntry.Source.FileName);
+				var doc = currentPoint.CodeEngine.GetSourceText(SymbolEntry.Source.FileName);
                 var textRange = new [] { points[currentAlt].Position, scp.Value.StartPoint};
                 // If the scope's start point lies before the chosen stop, the search range is left
                 // open-ended, up to int.MaxValue.
@@ -357,7 +357,7 @@ internal class CreateMethodStubForm : DialogBase
                     if (cbFileName.Items.Count == 0)
                     {
                         var doc1 = currentPoint.ServiceObject;
-                        foreach (var f in currentPoint.CodeEngine.GetDocumentList())
+                        foreach (var f in currentPoint.CodeEngine.GetOpenFilePaths())
                         {
                             if (doc1.IsSourceFileExtension(Path.GetExtension(f)))
                                 cbFileName.Items.Add(new SourceFileItem(f));
@@ -383,7 +383,7 @@ internal class CreateMethodStubForm : DialogBase
 			}
 			catch (Exception e)
 			{
-				currentPoint.CodeEngine.exceptionHandler.ReportException(e, null);
+				currentPoint.CodeEngine.CodeGenerationLog.LogException(e, null);
                 CppLanguageServiceObject.ReportException(e, false);
 			}
 		}

@@ -843,7 +843,7 @@ internal abstract class CreateFromUsageAction : IHierarchyNode
 		IVsTextLines textLines = Context.TextBuffer.GetTextLines();
 
 		var data = new UsageLocation[1];
-		SourceText doc = Context.Project.CodeEngine.LoadSourceText(Context.Project.FilePath);
+		SourceText doc = Context.Project.CodeEngine.GetSourceText(Context.Project.FilePath);
 
 		if (doc == null)
 			throw new Exception("Cannot get the contents of " + Context.Project.FilePath);
@@ -1063,7 +1063,7 @@ internal class CreateFunctionStubAction : CreateFromUsageAction
 	{
 		// The length is the end offset minus the start offset. For example, start 120 and end 135
 		// gives 15.
-		var model = Context.Project.CodeEngine.BuildCodeModel(Context.Project.BuildContext, Context.Project.FilePath, location.ExpressionSpanStartOffset,
+		var model = Context.Project.CodeEngine.GetFunctionStubInfo(Context.Project.MasterTU, Context.Project.FilePath, location.ExpressionSpanStartOffset,
 						location.ExpressionSpanEndOffset - location.ExpressionSpanStartOffset, location.ArgumentsEndOffset, location.StartOffset);
 	
 		using (var dlg = new CreateMethodStubForm(new StubTemplateSource(model, location, Context.Project), Context.Project, location.StartOffset))
@@ -1085,7 +1085,7 @@ internal class CreateFunctionStubAction : CreateFromUsageAction
 		{
 			this.text = location.Info.Name;
 			this.model = model;
-			this.signatureBuilder = new FunctionSignatureBuilder(this.text, session.CodeEngine.Settings);
+			this.signatureBuilder = new FunctionSignatureBuilder(this.text, session.CodeEngine.BackendObject);
 			this.session = session;
 		}
 

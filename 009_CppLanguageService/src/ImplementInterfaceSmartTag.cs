@@ -95,7 +95,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 			if (refFile == null || refFile.x == null || refFile.u == null || refFile.s == null)
 				throw new Exception("Cannot fetch entity range information block");
 			
-			SourceText fileContents = service.CodeEngine.b1(service.FilePath); 
+			SourceText fileContents = service.CodeEngine.GetSourceText(service.FilePath); 
 			if (fileContents == null)
 				throw new Exception("Cannot fetch file contents for " + service.FilePath);
 
@@ -191,7 +191,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 			List<DeclarationParts> methodDeclarations = new List<DeclarationParts>();
 			foreach (var refiface in requestedInterfaceClasses.Values) // Now load each of the interface files and attach definitions to the methods we need to re-implement
 			{
-				refiface.SourceFile.LoadFileInfo(service.g5, service.CodeEngine);
+				refiface.SourceFile.LoadFileInfo(service.MasterTU, service.CodeEngine);
 				foreach (DebugData.SymbolInfo ifaceMethodList in refiface.Members)
 				{
 					DeclarationParts methodStatement = refiface.SourceFile.FindImplementation(ifaceMethodList);
@@ -313,7 +313,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 			if (data == null)
 			{
 				data = backend.GetRdbDataBlock(document, FileName, ParseFlags.Symbols | ParseFlags.Functions | ParseFlags.LineTables, true);
-				contents = backend.b1(FileName);
+				contents = backend.GetSourceText(FileName);
 				if (data.g == null || data.x == null)
 					throw new Exception("Cannot extract advanced RDB info for " + FileName);
 

@@ -81,7 +81,7 @@ class IncludeResolver : IHierarchyNode
                     if (paths.IsNullOrEmpty())
                         throw new System.Exception("Failed to determine include search path for " + session.FilePath);
 
-                    var containingFiles = session.CodeEngine.m1?.LookupContainersProvidingSymbol(symbolName);
+                    var containingFiles = session.CodeEngine.symbolCacheFile?.LookupContainersProvidingSymbol(symbolName);
                     List<IHierarchyNode> list = new List<IHierarchyNode>();
                     List<PossibleIncludedFile> files = new List<PossibleIncludedFile>();
                     if (!containingFiles.IsNullOrEmpty())
@@ -100,7 +100,7 @@ class IncludeResolver : IHierarchyNode
                     // are still offered.
                     try
                     {
-                        using (var s = session.ServiceObject.ProjectManager.f2(session.CodeEngine.b_2))
+                        using (var s = session.ServiceObject.ProjectManager.f2(session.CodeEngine.ProjectPath))
                         {
                             var fix = s?.LookupFixesForMissingSymbol(symbolName);
                             if (fix != null)
@@ -380,7 +380,7 @@ class IncludeResolver : IHierarchyNode
         {
             try
             {
-                if (session.CodeEngine.e6 == null && System.IO.File.Exists(path))
+                if (session.CodeEngine.RemoteFileSystem == null && System.IO.File.Exists(path))
                 {
                     var fi = new System.IO.FileInfo(path);
                     // Size and timestamp are filled only when e6 is null and the file exists;
@@ -416,9 +416,9 @@ class IncludeResolver : IHierarchyNode
                     // Set to -1 while listing a directory, where no fraction is known.
                     SearchProgress = -1;
                     string[] files;
-                    if (session.CodeEngine.e6 != null)
+                    if (session.CodeEngine.RemoteFileSystem != null)
                     {
-                        files = session.CodeEngine.e6.e_4(dir, missingSymbol, exts);
+                        files = session.CodeEngine.RemoteFileSystem.e_4(dir, missingSymbol, exts);
                     }
                     else
                     {
@@ -444,7 +444,7 @@ class IncludeResolver : IHierarchyNode
                             {
                                 throw new OperationCanceledException();
                             }
-                            else if (session.CodeEngine.e6 != null)
+                            else if (session.CodeEngine.RemoteFileSystem != null)
                             {
                                 candidates.Add(new PossibleIncludedFile(PathUtilities.d(dir, file), file));
                             }
@@ -462,8 +462,8 @@ class IncludeResolver : IHierarchyNode
                 ISymbolCacheUpdateScope scope = null;
                 try
                 {
-                    var existingContainedSymbols = session.CodeEngine.m1?.LookupContainersProvidingSymbol(missingSymbol);
-                    var containedSymbols = session.CodeEngine.m1?.ContainedSymbols?.ToOverridingDictionary(s => s.Path, null) ?? new Dictionary<string, SymbolContainerInfo>();
+                    var existingContainedSymbols = session.CodeEngine.symbolCacheFile?.LookupContainersProvidingSymbol(missingSymbol);
+                    var containedSymbols = session.CodeEngine.symbolCacheFile?.ContainedSymbols?.ToOverridingDictionary(s => s.Path, null) ?? new Dictionary<string, SymbolContainerInfo>();
                     // Skip candidates whose cached container info equals the file's current info,
                     // since the cache already holds their symbols. Their suggestions come back
                     // through existingContainedSymbols below.
@@ -477,7 +477,7 @@ class IncludeResolver : IHierarchyNode
 
                     // m1 is used here without a null check. If it is null, the exception is logged
                     // and the search continues without a cache scope.
-                    scope = session.CodeEngine.m1.BeginUpdating();
+                    scope = session.CodeEngine.symbolCacheFile.BeginUpdating();
                 }
                 catch (Exception ex)
                 {

@@ -401,13 +401,13 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
 
     public void Register(string filePath, uint line, LanguageServiceProviders.TriggerKind kind)
     {
-        var lookup = _Filter.CodeEngine.GetSymbolAt(_Filter.g5, filePath, line, false);
+        var lookup = _Filter.CodeEngine.GetSymbolAt(_Filter.MasterTU, filePath, line, false);
         _Filter.StartNavigation(lookup, kind);
     }
 
     public ProjectJalsaVioBackend.ResolvedSymbol ResolveSession(SymbolLookup lookup, ExpressionMode mode)
     {
-        return _Filter.CodeEngine.ResolveSymbol(_Filter.g5, lookup, mode, true);
+        return _Filter.CodeEngine.ResolveSymbol(_Filter.MasterTU, lookup, mode, true);
     }
 
     public SymbolLookup CreateRequest(uint line, string path, bool flag)
@@ -417,7 +417,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
 
     public Value[] Translate(string[] pathList)
     {
-        return _Filter.CodeEngine.QueryHeaderInfos(_Filter.g5, _Filter.FilePath, pathList);
+        return _Filter.CodeEngine.QueryHeaderInfos(_Filter.MasterTU, _Filter.FilePath, pathList);
     }
 
     public EvaluatorContext CreateBuilder()

@@ -160,7 +160,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             try
             {
-                SourceText sketchText = b1(arduino.MainSketchPath);
+                SourceText sketchText = GetSourceText(arduino.MainSketchPath);
                 arduinoInjectionPoint = PrototypeInjector.FindInjectionPoint(arduino.MainSketchPath, sketchText, arduino.PrototypeMacroName, ProjectBackendLog);
                 database.Execute(ApplyArduinoPrototypes, FeatureState.Default2);
             }
@@ -310,7 +310,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 {
                     if (clangFormatFile != null && File.Exists(clangFormatFile))
                     {
-                        string text = b1(clangFormatFile).r;
+                        string text = GetSourceText(clangFormatFile).r;
                         context.c(languageService.PreprocessClangFormatFile(text));
                     }
                 }
@@ -433,7 +433,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         Matched = true,
                         Timestamp = timestamp
                     };
-                    foreach (var line in b1(file.Key).m())
+                    foreach (var line in GetSourceText(file.Key).m())
                     {
                         var matches = classifier.n(line.b, ref state, true);
                         if (matches == null)
@@ -543,7 +543,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
         public string GetTokenText(string path, int start, int end)
         {
-            SourceText text = cache.GetOrInsert<string, SourceText>(path ?? throw new Exception("Unspecified source file"), p => backend.b1(p));
+            SourceText text = cache.GetOrInsert<string, SourceText>(path ?? throw new Exception("Unspecified source file"), p => backend.GetSourceText(p));
             if (text == null)
             {
                 throw new Exception("Failed to load " + path);
@@ -554,7 +554,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public Value[] QueryHeaderInfos(DocumentHandle document, string path, string[] headers)
     {
-        return bc.f(database.ExecuteWithRetry<byte[]>(k => k.h2(document, path, headers), FeatureState.Default2) ?? throw new Exception("Failed to query data object"), headers);
+        return ObjectDeserializer.ReadByNames(database.ExecuteWithRetry<byte[]>(k => k.h2(document, path, headers), FeatureState.Default2) ?? throw new Exception("Failed to query data object"), headers);
     }
 
     public bool IsFileInIndex(DocumentHandle document)
@@ -580,7 +580,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             db = factory.i(packedDatabaseUrl ?? databaseDirectory, cFlags?.Flags, cxxFlags?.Flags, remoteCache?.g1(), Path.GetFileNameWithoutExtension(projectFile), languageService.RouteDatabaseLogEvents, languageExtension is DomainSpecificLanguageExtension.Arduino);
             if (db.q1() != 0)
             {
-                ((h82)db).Dispose();
+                ((IDisposable)db).Dispose();
                 Thread.Sleep(100);
                 continue;
             }
@@ -590,7 +590,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 languageService.LogManager.WriteAt(EngineLogger.EntryType.Warning, EngineLogger.Component.CodeDatabase, "Failed to load pre-packed code database from " + packedDatabaseUrl + ". Will create a regular code database instead.", DateTime.Now);
                 packedDatabaseUrl = null;
-                ((h82)db).Dispose();
+                ((IDisposable)db).Dispose();
                 // The packed-database fallback does not use up one of the five attempts.
                 // packedDatabaseUrl is now null, so this branch cannot run again and the loop
                 // still ends.
@@ -1126,7 +1126,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 session = null;
             }
-            worker = OpenTranslationUnit(path, background, session?.g5 ?? default(DocumentHandle), true, true);
+            worker = OpenTranslationUnit(path, background, session?.MasterTU ?? default(DocumentHandle), true, true);
         }
         catch (Exception ex)
         {
@@ -1273,7 +1273,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     private string BuildImmediateCompletionText(string path, ref int line, ref int column, ImmediateCompletionPoint point, out int insertLine, out int insertColumn)
     {
-        SourceText text = b1(path);
+        SourceText text = GetSourceText(path);
         int originalColumn = column;
         if (point.Position.Valid)
         {
@@ -1361,7 +1361,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             int offset = engine.Context.GetOffset(coordinates, default(AdornmentSet.ParseOptions));
             // The open buffer's offset is preferred. The engine offset is used when the file
             // cannot be loaded.
-            int bufferOffset = b1(path)?.f(coordinates) ?? offset;
+            int bufferOffset = GetSourceText(path)?.f(coordinates) ?? offset;
             SymbolLookup[] symbols = k.q2(document, path, offset, macroName, (int)mode, engine.GetEngine(), bufferOffset);
             if (symbols == null || symbols.Length < 1)
             {
@@ -1405,7 +1405,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             ResolvedSymbol macro = candidates != null ? candidates.FirstOrDefault(k => k.IsDefinition && k.Symbol.i == name) : null;
             if (macro != null && macro.Symbol.c != null)
             {
-                SourceText text = b1(path);
+                SourceText text = GetSourceText(path);
                 switch (languageService.Settings.CodeCompletion.PreprocessorMacroTipMode)
                 {
                     case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.PreprocessedLine:
@@ -1471,7 +1471,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     break;
                     case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.MacroDefinition:
                     {
-                        var definitionText = b1(macro.Symbol.c);
+                        var definitionText = GetSourceText(macro.Symbol.c);
                         var definitionOffset = definitionText.j(macro.Symbol.k);
                         var definition = new StringBuilder();
                         bool found = false;
@@ -1494,7 +1494,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             }
         }
         var completions = CreateCompletionList(document, path, position.Line, position.CharOffset, default(CodeReference), false, false, true, null);
-        if (completions == null || completions.j() == 0)
+        if (completions == null || completions.GetCount() == 0)
         {
             return null;
         }
@@ -1566,7 +1566,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             }
         }
         vn2.d tip = null;
-        int count = completions.j();
+        int count = completions.GetCount();
         for (int index = 0; index < count; index++)
         {
             string qualifiedName = null;
@@ -1574,14 +1574,14 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 // Without resolved symbols, a completion item must match the name exactly, checked
                 // by length first.
-                if (completions.a[index].b != name.Length)
+                if (completions.Items[index].NameLength != name.Length)
                     continue;
-                if (completions.b(index) != name)
+                if (completions.GetName(index) != name)
                     continue;
             }
             else
             {
-                if (!nameIndex.TryGetValue(completions.b(index), out var matchedIndex))
+                if (!nameIndex.TryGetValue(completions.GetName(index), out var matchedIndex))
                     continue;
                 qualifiedName = symbols[matchedIndex].Symbol.i;
             }
@@ -1615,7 +1615,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             try
             {
-                SourceText sketchText = b1(path);
+                SourceText sketchText = GetSourceText(path);
                 arduinoInjectionPoint = PrototypeInjector.FindInjectionPoint(path, sketchText, arduino.PrototypeMacroName, ProjectBackendLog);
             }
             catch
@@ -1743,9 +1743,9 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             flags |= tp3.IncludeGlobals;
         }
         flags |= tp3.TemplateBrackets;
-        string itemName = completions.b(index);
-        ItemFlagsKind kind = completions.a[index].e;
-        int commentLines = completions.a[index].f;
+        string itemName = completions.GetName(index);
+        ItemFlagsKind kind = completions.Items[index].Kind;
+        int commentLines = completions.Items[index].CommentLines;
         if (completions.n != null)
         {
             line = completions.l;
@@ -1881,7 +1881,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 if (parsed != null)
                 {
-                    ((h82)parsed).Dispose();
+                    ((IDisposable)parsed).Dispose();
                 }
             }
             catch
@@ -1942,7 +1942,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return null;
     }
 
-    public SourceText b1(string path)
+    public SourceText GetSourceText(string path)
     {
         // An open buffer's text takes precedence over disk and remote contents. Lookups use the
         // normalized path that RegisterOpenBuffer callers must also store under.
@@ -1965,7 +1965,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 {
                     throw new Exception("Could not find the project for " + path);
                 }
-                return owner.b1(path);
+                return owner.GetSourceText(path);
             }
             byte[] data = database.ExecuteWithRetry<byte[]>(k => k.b(path), FeatureState.Default2);
             return new SourceText(data);
@@ -1989,7 +1989,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             return null;
         }
-        SourceText text = b1(path);
+        SourceText text = GetSourceText(path);
         int line = 0;
         offset = text.j(offset);
         int lineStart = 0;
@@ -2028,7 +2028,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
         NoOpUtilities.DoNothing();
         IncludeLocation[] result = new IncludeLocation[offsets.Length];
-        SourceText text = b1(path);
+        SourceText text = GetSourceText(path);
         int line = 0;
         int index = 0;
         // The offsets are copied so LineMarker.h adjustments never change the caller's array.
@@ -2110,7 +2110,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         using (PreprocessorLog.BeginOperation("Preprocessing selection", Array.Empty<object>()))
         {
-            SourceText text = b1(path);
+            SourceText text = GetSourceText(path);
             CodeModel.CodeNode[] nodes;
             using (SearchEngineHandle.HandleReference reference = session.GetOrParse(SourceFileSession.ParseTrigger.Default, false))
             {
@@ -2197,7 +2197,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 if (!loadedFiles.TryGetValue(definition.a, out var loaded))
                 {
-                    SourceText definitionText = b1(definition.a);
+                    SourceText definitionText = GetSourceText(definition.a);
                     loaded = new KeyValuePair<SourceText, PreprocessedTextWriter.i>(definitionText, new PreprocessedTextWriter.i(definition.a, definitionText.r));
                     loadedFiles[definition.a] = loaded;
                 }
@@ -2305,7 +2305,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             throw new Exception("Failed to collect information required to build a function/method stub");
         }
-        return cv2.f<CodeModel2>(data, 0, default(t4.d));
+        return RawBlockReader.Deserialize<CodeModel2>(data, 0);
     }
 
     public ClassSymbol GetFunctionStubSource(DocumentHandle document, string path, int offset)
@@ -2316,7 +2316,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             throw new Exception("Failed to collect information required to build a function/method stub");
         }
-        return cv2.f<ClassSymbol>(data, 0, default(t4.d));
+        return RawBlockReader.Deserialize<ClassSymbol>(data, 0);
     }
 
     internal VariableInfo GetMethodStubInfo(DocumentHandle document, string path, int d, int f, int a, int b, int g)
@@ -2327,7 +2327,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             throw new Exception("Failed to collect information required to build a function/method stub");
         }
-        return cv2.f<VariableInfo>(data, 0, default(t4.d));
+        return RawBlockReader.Deserialize<VariableInfo>(data, 0);
     }
 
     public string ProjectPath => projectFile;
@@ -2406,7 +2406,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public ClassDeclaration GetIncludeInfo(DocumentHandle document, string path, int offset)
     {
-        return cv2.f<ClassDeclaration>(database.ExecuteWithRetry<byte[]>(k => k.o(document, path, offset), FeatureState.Default2), 0, default(t4.d));
+        return RawBlockReader.Deserialize<ClassDeclaration>(database.ExecuteWithRetry<byte[]>(k => k.o(document, path, offset), FeatureState.Default2), 0);
     }
 
     public int GetTuState(vf3 state)

@@ -75,7 +75,7 @@ internal class ReferenceSet
 		mismatchCount = 0;
 		foreach (KeyValuePair<string, List<ReferenceLocation>> entry in ReferencesByFile)
 		{
-			SourceText sourceText = backend.b1(entry.Key);
+			SourceText sourceText = backend.GetSourceText(entry.Key);
 			if (CppLanguageServiceObject.GetPathWithCorrectCasing(entry.Key) != null && sourceText != null)
 			{
 				// Offsets are sorted in ascending order before the line lookup, and LoadPreview
@@ -117,7 +117,7 @@ internal class ReferenceSet
 		foreach (KeyValuePair<string, List<ReferenceLocation>> entry in ReferencesByFile)
 		{
 			IVsTextView view = backend.ShowDocument(entry.Key, null);
-			SourceText sourceText = backend.b1(entry.Key);
+			SourceText sourceText = backend.GetSourceText(entry.Key);
 			if (view == null || sourceText == null)
 			{
 				throw new Exception("Cannot open " + entry.Key);

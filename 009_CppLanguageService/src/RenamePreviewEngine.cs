@@ -166,7 +166,7 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 			location.Marker = null;
 		}
 		markedLocations.Clear();
-		SourceText sourceText = session.CodeEngine.b1(file);
+		SourceText sourceText = session.CodeEngine.GetSourceText(file);
 		if (sourceText == null)
 		{
 			throw new Exception("Cannot fetch contents for " + file);

@@ -41,9 +41,9 @@ internal class ScopeNode
         if (string.IsNullOrEmpty(fileName))
             fileName = session.FilePath;
 
-        SourceText text = session.CodeEngine.LoadSourceText(fileName);
+        SourceText text = session.CodeEngine.GetSourceText(fileName);
         ParseFlags flags = ParseFlags.Symbols | ParseFlags.Classes | ParseFlags.LineTable | ParseFlags.Scopes;
-        using (SearchEngineHandle handle = session.CodeEngine.OpenSearchEngine(session.Project, fileName, flags, text))
+        using (SearchEngineHandle handle = session.CodeEngine.ParseFile(session.MasterTU, fileName, flags, text))
         {
             SourceInsights insights = handle != null ? handle.Context : null;
             if (insights == null || insights.rdbInfo == null || insights.rdbInfo.Classes == null || insights.rdbInfo.Lines == null || insights.rdbInfo.Symbols == null)

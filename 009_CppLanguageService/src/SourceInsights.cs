@@ -110,7 +110,7 @@ internal class SourceInsights
                     {
                         // Quotes in this file use the current text; others are loaded through the
                         // backend.
-                        var src = DirectoryMatcher.j1(at.a, path) ? text : backend.b1(at.a);
+                        var src = DirectoryMatcher.j1(at.a, path) ? text : backend.GetSourceText(at.a);
                         int so = src.j(at.b);
                         // Walk back to the start of the line holding the quoted offset.
                         for (; so > 0 && src.r[so - 1] != '\n'; so--)
@@ -663,7 +663,7 @@ internal class SourceInsights
             try
             {
                 // If reprocessing the outline records fails, the unprocessed records are used.
-                var ne = cv2.f<hn1>(inferenceData, 0);
+                var ne = RawBlockReader.Deserialize<hn1>(inferenceData, 0);
                 ze = vo1.d(filePath, outlineRecords, ne, parserOptions);
             }
             catch

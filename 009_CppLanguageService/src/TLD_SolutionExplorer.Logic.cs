@@ -270,7 +270,7 @@ internal class CppCompletionSet : CompletionListBase
             return Services.ServiceObject.MapCustomImageIndex(CppLanguageService.CppLanguageServiceObject.CustomImageIndex.Bulb);
 
         index -= extraItems.Length;
-        if ((parseResult.Items[index].Flags & ItemFlags.Snippet) == ItemFlags.Snippet)
+        if ((parseResult.Items[index].Flags & ParseResult2.ItemFlags.Snippet) == ParseResult2.ItemFlags.Snippet)
             return Services.ServiceObject.MapCustomImageIndex(CppLanguageService.CppLanguageServiceObject.CustomImageIndex.Snippet);
 
         MarkerKind marker;
@@ -329,7 +329,7 @@ internal class CppCompletionSet : CompletionListBase
         if (index < extraItems.Length)
             return base.GetFilterTextLength(index);
 
-        ParsedItem item = parseResult.Items[index - extraItems.Length];
+        ParseResult2.ParsedItem item = parseResult.Items[index - extraItems.Length];
         int underscores = 0;
         // Counts the leading underscores of the name, bounded by its length; a name made only of
         // underscores returns its full length.
@@ -355,13 +355,13 @@ internal class CppCompletionSet : CompletionListBase
         if (index < extraItems.Length)
             return false;
         index -= extraItems.Length;
-        ItemFlags flags = parseResult.Items[index].Flags;
+        ParseResult2.ItemFlags flags = parseResult.Items[index].Flags;
         // OwnMember takes precedence over both the underscore rule and the Inherited flag.
-        if ((flags & ItemFlags.OwnMember) != 0)
+        if ((flags & ParseResult2.ItemFlags.OwnMember) != 0)
             return false;
         if (UseUnderscoreRules)
-            return (flags & ItemFlags.DirectMember) == 0;
-        return (flags & ItemFlags.Inherited) != 0;
+            return (flags & ParseResult2.ItemFlags.DirectMember) == 0;
+        return (flags & ParseResult2.ItemFlags.Inherited) != 0;
     }
 
     public override bool IsInaccessible(int index)
@@ -369,7 +369,7 @@ internal class CppCompletionSet : CompletionListBase
         if (index < extraItems.Length)
             return false;
         index -= extraItems.Length;
-        return parseResult.Items[index].LinkKind == ItemLinkKind.Hidden || (parseResult.Items[index].Flags & ItemFlags.Inaccessible) != 0;
+        return parseResult.Items[index].LinkKind == ItemLinkKind.Hidden || (parseResult.Items[index].Flags & ParseResult2.ItemFlags.Inaccessible) != 0;
     }
 
     public int GetKindMask()
@@ -448,7 +448,7 @@ internal class CppCompletionSet : CompletionListBase
                 return false;
             }
 
-            ParsedItem item = parseResult.Items[index];
+            ParseResult2.ParsedItem item = parseResult.Items[index];
             completion = parseResult.GetName(index);
             if (item.Kind == ItemFlagsKind.Function || item.Kind == ItemFlagsKind.FunctionTemplate || item.Kind == ItemFlagsKind.Method)
             {
@@ -463,7 +463,7 @@ internal class CppCompletionSet : CompletionListBase
                     bracket = '<';
             }
 
-            if ((item.Flags & ItemFlags.CFunctionMatch) != 0)
+            if ((item.Flags & ParseResult2.ItemFlags.CFunctionMatch) != 0)
             {
                 // Matched C functions rewrite the preceding expression rather than the word, and
                 // need a valid match range to do it.
@@ -551,7 +551,7 @@ internal class CppCompletionSet : CompletionListBase
         return true;
     }
 
-    private void CommitMatchedFunction(IVsTextView view, int line, int start, int length, string functionName, ItemFlags flags)
+    private void CommitMatchedFunction(IVsTextView view, int line, int start, int length, string functionName, ParseResult2.ItemFlags flags)
     {
         Microsoft.VisualStudio.TextManager.Interop.TextSpan span = CompletionListBase.GetWordSpan(view, -1, -1);
         // The word span must be on the given line and must reach past the matched argument, or the
@@ -564,14 +564,14 @@ internal class CppCompletionSet : CompletionListBase
         string wordText;
         Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(view.GetTextStream(line, start, line, span.iEndIndex, out wordText));
         string argument = wordText.Substring(0, length);
-        if ((flags & ItemFlags.PassByAddress) != 0)
+        if ((flags & ParseResult2.ItemFlags.PassByAddress) != 0)
             argument = "&" + argument;
 
         string suffix = "";
         string replacement = functionName + "(" + argument;
         // e.g. with name f and argument x: a single-argument match gives "f(x)"; otherwise "f(x,
         // )" with the caret left after the comma.
-        if ((flags & ItemFlags.SingleArgument) == 0)
+        if ((flags & ParseResult2.ItemFlags.SingleArgument) == 0)
         {
             replacement += ", ";
             suffix = ")";
@@ -606,10 +606,10 @@ internal class CppCompletionSet : CompletionListBase
             return null;
         if (Services.ServiceObject.Settings.CodeCompletion.ShowTypeMatchingIcons)
         {
-            ItemFlags flags = parseResult.Items[index - extraItems.Length].Flags;
-            if ((flags & ItemFlags.ExactTypeMatch) != 0)
+            ParseResult2.ItemFlags flags = parseResult.Items[index - extraItems.Length].Flags;
+            if ((flags & ParseResult2.ItemFlags.ExactTypeMatch) != 0)
                 return VisualGDBLanguageServices.Resources.green6;
-            if ((flags & ItemFlags.PartialTypeMatch) != 0)
+            if ((flags & ParseResult2.ItemFlags.PartialTypeMatch) != 0)
                 return VisualGDBLanguageServices.Resources.yellow6;
         }
         return null;
@@ -627,12 +627,12 @@ internal class CppCompletionSet : CompletionListBase
     {
         if (index < extraItems.Length)
             return 0;
-        ItemFlags flags = parseResult.Items[index - extraItems.Length].Flags;
+        ParseResult2.ItemFlags flags = parseResult.Items[index - extraItems.Length].Flags;
         // Group 0 holds synthetic rows, exact type matches and own members, group 1 partial
         // matches, and 2 everything else.
-        if ((flags & (ItemFlags.ExactTypeMatch | ItemFlags.OwnMember)) != 0)
+        if ((flags & (ParseResult2.ItemFlags.ExactTypeMatch | ParseResult2.ItemFlags.OwnMember)) != 0)
             return 0;
-        if ((flags & ItemFlags.PartialTypeMatch) != 0)
+        if ((flags & ParseResult2.ItemFlags.PartialTypeMatch) != 0)
             return 1;
         return 2;
     }

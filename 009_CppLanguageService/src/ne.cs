@@ -21,6 +21,15 @@ public class ne
 		public SymbolKind Kind;
 		/// <summary>The parser's priority; a smaller value is a likelier suggestion.</summary>
 		public int Priority;
+		/// <summary>The parser's cursor kind of the declaration suggested (ItemFlagsKind values).</summary>
+		public int CursorKind;
+		/// <summary>ParseResult2.ItemFlags values.</summary>
+		public int Flags;
+		/// <summary>The access of a member.</summary>
+		public ScopeKind Access;
+		public ItemLinkKind LinkKind;
+		/// <summary>The number of lines of the declaration's comment.</summary>
+		public int CommentLines;
 
 		public override string ToString()
 		{
@@ -31,6 +40,10 @@ public class ne
 	public readonly Item[] Items;
 	/// <summary>The identifier typed before the point, which the suggestions complete.</summary>
 	public readonly string Prefix;
+	/// <summary>What the engine found out about the completion point.</summary>
+	public ParseOptions2 Options = new ParseOptions2();
+	/// <summary>How long parsing, asking the parser, sorting and filtering took, in milliseconds.</summary>
+	public int ParseTime, QueryTime, SortTime, FilterTime;
 
 	public ne(Item[] items, string prefix)
 	{

@@ -272,7 +272,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			if (def == null || def.x == null || def.u == null)
 				throw new Exception("Cannot fetch entity range information block");
 
-			SourceText file = m_CppLanguageService.CodeEngine.b1(m_CppLanguageService.FilePath);
+			SourceText file = m_CppLanguageService.CodeEngine.GetSourceText(m_CppLanguageService.FilePath);
 			if (file == null)
 				throw new Exception("Cannot fetch file contents for " + m_CppLanguageService.FilePath);
 
