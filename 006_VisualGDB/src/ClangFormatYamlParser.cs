@@ -394,6 +394,13 @@ internal class ClangFormatYamlParser
         /// </summary>
         public int ExitCode => (Kind == MessageKind.Added || Kind == MessageKind.Changed) ? 1 : (Kind == MessageKind.Removed ? 2 : 100);
 
+        /// <summary>
+        /// Order of the edits that fall on one line when they are applied to the file: an added
+        /// line goes in after the line before that line is changed or removed, so the line numbers
+        /// of the other edits stay valid.
+        /// </summary>
+        public int GetSortPriority() => Kind == MessageKind.Added ? 0 : (Kind == MessageKind.Changed ? 1 : 2);
+
 
         public override string ToString()
         {

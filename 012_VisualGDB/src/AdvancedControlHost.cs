@@ -11,7 +11,7 @@ internal class AdvancedControlHost : IAdvancedControlHost
 {
 	public void GetSymbolResultHighlightColors(HighlightBrushType type, out Color foreground, out Color background)
 	{
-		IFontsAndColorsReader reader = CppLanguageServiceObject.ActiveService?.ServiceWrapper?.GetFontsAndColors();
+		IFontsAndColorsReader reader = CppLanguageServiceObject.ActiveService?.ServiceWrapper?.FontsAndColors;
 		if (reader != null)
 		{
 			reader.GetSymbolResultHighlightColors(type, out foreground, out background);
@@ -22,12 +22,12 @@ internal class AdvancedControlHost : IAdvancedControlHost
 
 	public IImageListHolder GetThemedImageList()
 	{
-		return CppLanguageServiceObject.ActiveService?.ServiceWrapper?.GetThemedImageList();
+		return CppLanguageServiceObject.ActiveService?.ServiceWrapper?.GetImageListHolder();
 	}
 
 	public MemoryVisualSettings GetMemoryVisualSettings()
 	{
-		MemoryVisualSettings? settings = CppLanguageServiceObject.ActiveService?.ServiceWrapper?.GetFontsAndColors()?.GetMemoryVisualSettings();
+		MemoryVisualSettings? settings = CppLanguageServiceObject.ActiveService?.ServiceWrapper?.FontsAndColors?.GetMemoryVisualSettings();
 		return settings.GetValueOrDefault();
 	}
 

@@ -60,7 +60,7 @@ internal class ClangFormatFrame : DocumentPane, IVsTextLinesEvents, ClangFormatE
             var re = _EditorControl.Controller.GetConfigurationObjectForSaving();
             var oldLines = LineEndings.EnumerateLines(_TextLines);
             _EditorControl.Controller.ReparsePending = false;
-            var edits = new ClangFormatEngine(oldLines).ComputeEdits(re);
+            var edits = new ClangFormatYamlParser(oldLines).Validate(re);
             // Edits run from the last line to the first so that changing one line leaves the
             // positions of lines above it unchanged, since oldLines indexes the original text.
             var ops1 = edits.Reverse().OrderByDescending(x => x.Line).ThenBy(x => x.GetSortPriority()).ToArray();
@@ -71,7 +71,7 @@ internal class ClangFormatFrame : DocumentPane, IVsTextLinesEvents, ClangFormatE
             {
                 switch (x.Kind)
                 {
-                    case ClangFormatEngine.FormatEditKind.DeleteLine:
+                    case ClangFormatYamlParser.MessageKind.Removed:
                         {
                             // A line deleted once is skipped if it is deleted again; deleting
                             // twice would remove the following line.
@@ -82,16 +82,16 @@ internal class ClangFormatFrame : DocumentPane, IVsTextLinesEvents, ClangFormatE
                             lastDeletedLine = x.Line;
                             break;
                         }
-                    case ClangFormatEngine.FormatEditKind.ReplaceLine:
+                    case ClangFormatYamlParser.MessageKind.Changed:
                         {
-                            LineEndings.ReplaceLines(_TextLines, new SourceCoordinates(x.Line, 0), new SourceCoordinates(x.Line, oldLines[x.Line].Length), x.NewValue);
+                            LineEndings.ReplaceLines(_TextLines, new SourceCoordinates(x.Line, 0), new SourceCoordinates(x.Line, oldLines[x.Line].Length), x.Text);
                             break;
                         }
-                    case ClangFormatEngine.FormatEditKind.InsertLine:
+                    case ClangFormatYamlParser.MessageKind.Added:
                         {
                             // Inserting at the end of line x.Line places the new text after the
                             // original content of that line.
-                            LineEndings.ReplaceLines(_TextLines, new SourceCoordinates(x.Line, oldLines[x.Line].Length), new SourceCoordinates(x.Line, oldLines[x.Line].Length), leadingSpace + x.NewValue);
+                            LineEndings.ReplaceLines(_TextLines, new SourceCoordinates(x.Line, oldLines[x.Line].Length), new SourceCoordinates(x.Line, oldLines[x.Line].Length), LineEndings.f(_TextLines, x.Line) + leadingSpace + x.Text);
                             break;
                         }
                 }
@@ -132,8 +132,8 @@ internal class ClangFormatFrame : DocumentPane, IVsTextLinesEvents, ClangFormatE
             // flag.
             var oldLines = LineEndings.EnumerateLines(_TextLines);
             _EditorControl.Controller.ReparsePending = false;
-            ClangFormatEngine engine = new ClangFormatEngine(oldLines);
-            var go = engine.LoadConfiguration();
+            ClangFormatYamlParser engine = new ClangFormatYamlParser(oldLines);
+            var go = engine.ToDocument();
             _EditorControl.Controller.AttachConfigurationObject(go);
         }
         catch (Exception ex)

@@ -45,11 +45,11 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
                 ? File.ReadAllLines(this.SettingsFile).ToList()
                 : (new[] {"#Generated from Visual Studio settings", "---", "..." }).ToList();
 
-            var f = new ClangFormatEngine(lines.ToArray());
-            var sections = f.GetSections();
+            var f = new ClangFormatYamlParser(lines.ToArray());
+            var sections = f.ToDocument();
             // Option names are matched without regard to case, and a later duplicate overrides an
             // earlier one.
-            var options = sections.Options.ToOverridingDictionary(x => x.Name, StringComparer.InvariantCultureIgnoreCase);
+            var options = sections.Entries.ToOverridingDictionary(x => x.Key, StringComparer.InvariantCultureIgnoreCase);
 
             newSettings.ApplyTo(options);
 
@@ -57,37 +57,37 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
             // with its own style keeps its column limit.
             if (!options.ContainsKey("BasedOnStyle"))
             {
-                options["BasedOnStyle"] = new ClangFormatConfiguration.Option.ValueOption() { Name = "BasedOnStyle", Value = "llvm" };
-                options["ColumnLimit"] = new ClangFormatConfiguration.Option.ValueOption() { Name = "ColumnLimit", Value = "0" };
+                options["BasedOnStyle"] = new ClangFormatConfiguration.ConfigEntry.ScalarEntry() { Key = "BasedOnStyle", Value = "llvm" };
+                options["ColumnLimit"] = new ClangFormatConfiguration.ConfigEntry.ScalarEntry() { Key = "ColumnLimit", Value = "0" };
             }
 
             // Options are sorted by name, case-insensitively, so the generated order is stable
             // from run to run.
-            sections.Options = options.Values.OrderBy(x => x.Name.ToLower()).ToList();
+            sections.Entries = options.Values.OrderBy(x => x.Key.ToLower()).ToList();
 
-            var diff = f.GetDifferences(sections);
+            var diff = f.Validate(sections);
             if (diff.Length != 0)
             {
                 // Edits are applied from the bottom of the file upwards, so an insert or removal
                 // does not shift the positions of the edits still to come.
-                var ops = diff.Reverse().OrderByDescending(x => x.PositionHint).ThenBy(x => x.GetSortKey()).ToArray();
+                var ops = diff.Reverse().OrderByDescending(x => x.Line).ThenBy(x => x.GetSortPriority()).ToArray();
                 int idxLastRemove = -1;
                 foreach (var op in ops)
-                    switch (op.Operation)
+                    switch (op.Kind)
                     {
-                        case ClangFormatEngine.FormatEditKind.Insert:
+                        case ClangFormatYamlParser.MessageKind.Added:
                             // An insert goes after the hinted line, which is why it uses
-                            // PositionHint + 1.
-                            lines.Insert(op.PositionHint + 1, op.Line);
+                            // Line + 1.
+                            lines.Insert(op.Line + 1, op.Text);
                             break;
-                        case ClangFormatEngine.FormatEditKind.Modify:
-                            lines[op.PositionHint] = op.Line;
+                        case ClangFormatYamlParser.MessageKind.Changed:
+                            lines[op.Line] = op.Text;
                             break;
-                        case ClangFormatEngine.FormatEditKind.Remove:
-                            if (idxLastRemove == op.PositionHint) //We can have multiple differences referring to the same position
+                        case ClangFormatYamlParser.MessageKind.Removed:
+                            if (idxLastRemove == op.Line) //We can have multiple differences referring to the same position
                                 continue;
-                            lines.RemoveAt(op.PositionHint);
-                            idxLastRemove = op.PositionHint;
+                            lines.RemoveAt(op.Line);
+                            idxLastRemove = op.Line;
                             break;
                     }
 
@@ -150,7 +150,7 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
         }
 
 
-        public void ApplyTo(Dictionary<string, ClangFormatConfiguration.Option> sections)
+        public void ApplyTo(Dictionary<string, ClangFormatConfiguration.ConfigEntry> sections)
         {
             Insert(sections, "TabWidth", Source.TabWidth.ToString());
             Insert(sections, "ConstructorInitializerIndentWidth", Source.IndentSize.ToString());
@@ -164,8 +164,8 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
             Insert(sections, "BreakBeforeBraces", "Custom", true);
             // Reuses the existing BraceWrapping group. If the entry is missing or is not a group,
             // a new group replaces it.
-            var braces = (sections.TryGetValue("BraceWrapping", out var f) ? f as ClangFormatConfiguration.Option.GroupOption :  null) ?? (ClangFormatConfiguration.Option.GroupOption)(sections["BraceWrapping"] = new ClangFormatConfiguration.Option.GroupOption() { Name = "BraceWrapping" });
-            var innerLines = braces.Values.ToOverridingDictionary(x => x.Name, StringComparer.InvariantCultureIgnoreCase);
+            var braces = (sections.TryGetValue("BraceWrapping", out var f) ? f as ClangFormatConfiguration.ConfigEntry.SectionEntry :  null) ?? (ClangFormatConfiguration.ConfigEntry.SectionEntry)(sections["BraceWrapping"] = new ClangFormatConfiguration.ConfigEntry.SectionEntry() { Key = "BraceWrapping" });
+            var innerLines = braces.Children.ToOverridingDictionary(x => x.Key, StringComparer.InvariantCultureIgnoreCase);
 
             Insert(innerLines, "AfterControlStatement", NewLines.ControlBlocks);
             Insert(innerLines, "AfterClass", NewLines.Types); 
@@ -178,10 +178,10 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
             Insert(innerLines, "BeforeCatch", NewLines.Catch);
             Insert(innerLines, "IndentBraces", IndentBraces);
 
-            braces.Values = innerLines.Values.OrderBy(x => x.Name.ToLower()).ToArray();
+            braces.Children = innerLines.Values.OrderBy(x => x.Key.ToLower()).ToArray();
         }
 
-        void Insert(Dictionary<string, ClangFormatConfiguration.Option> options, string name, bool? value)
+        void Insert(Dictionary<string, ClangFormatConfiguration.ConfigEntry> options, string name, bool? value)
         {
             // null means the editor has no preference, so the value is written as inconclusive.
             if (value == null)
@@ -190,12 +190,12 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
                 Insert(options, name, value.Value ? "true" : "false");
         }
 
-        void Insert(Dictionary<string, ClangFormatConfiguration.Option> options, string name, string value, bool inconclusive = false)
+        void Insert(Dictionary<string, ClangFormatConfiguration.ConfigEntry> options, string name, string value, bool inconclusive = false)
         {
-            ClangFormatConfiguration.Option option;
+            ClangFormatConfiguration.ConfigEntry option;
             if (options.TryGetValue(name, out option))
             {
-                if (option is ClangFormatConfiguration.Option.ValueOption o)
+                if (option is ClangFormatConfiguration.ConfigEntry.ScalarEntry o)
                 {
                     // A value already present in the file is kept when the new value is
                     // inconclusive.
@@ -210,7 +210,7 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
 
             // A missing option, or one that is a group rather than a value, is replaced by a plain
             // value option.
-            options[name] = new ClangFormatConfiguration.Option.ValueOption() { Name = name, Value = value };
+            options[name] = new ClangFormatConfiguration.ConfigEntry.ScalarEntry() { Key = name, Value = value };
         }
 
         public struct NewLineSettings

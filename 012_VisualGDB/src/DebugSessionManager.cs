@@ -24,7 +24,7 @@ class DebugSessionManager : DebugEventsBase
 		if (!File.Exists(report.FullPath))
 			return;
 
-		_PkgInstance.projectReportsWindow?.Activate(ProjectReportsActivationReason.ReportCreated, c => c.Controller.OnProfilingReportCreated(report));
+		_PkgInstance.projectReportsWindow?.ShowFor(ProjectReportsActivationReason.ReportCreated, c => c.Controller.OnProfilingReportCreated(report));
 
 		if (autoOpenSource)
 			ServiceLocator.Instance.GetIdeServices().OpenFile(report.FullPath, -1, -1, ReportKind.Default);
@@ -45,7 +45,7 @@ class DebugSessionManager : DebugEventsBase
 		ServiceLocator.InvokeOnMainThread(_OnSessionReset);
 
 		foreach (var p in _PkgInstance.ToolWindows)
-			p.Reset();
+			p.DisableAsync();
 
 		_PkgInstance.addVisualWatchCommand.Available = false;
 		_PkgInstance.addLiveVariable.Available = false;
@@ -60,7 +60,7 @@ class DebugSessionManager : DebugEventsBase
 	{
 		ServiceLocator.InvokeOnMainThread(() =>
 		{
-			_PkgInstance.gdbSessionWindow.Activate(GDBSessionActivationReason.SessionStarting, c => c.OnSessionStarting(resultingSession, sessionSettings));
+			_PkgInstance.gdbSessionWindow.ShowFor(GDBSessionActivationReason.SessionStarting, c => c.OnSessionStarting(resultingSession, sessionSettings));
 			ServiceLocator.Instance.GetIdeServices()?.GetDebugWindows()?.Model?.DebugStack?.AttachGDBSession(resultingSession);
 		});
 	}
@@ -100,7 +100,7 @@ class DebugSessionManager : DebugEventsBase
 			bool attached = false;
 			try
 			{
-				attached = p.TryAttach(sessionSettings, target, sessionInfo);
+				attached = p.RaiseNavigation(sessionSettings, target, sessionInfo);
 			}
 			catch
 			{
@@ -109,7 +109,7 @@ class DebugSessionManager : DebugEventsBase
 			// A tool window that refuses the session, or throws, is detached so it does not keep
 			// showing the old session.
 			if (!attached)
-				p.Detach();
+				p.ForceDisable();
 		}
 
 		_PkgInstance.addVisualWatchCommand.Available = sessionSettings != null;
@@ -141,7 +141,7 @@ class DebugSessionManager : DebugEventsBase
 
 	private void _OnDebuggerTerminated(EnvDTE.dbgEventReason reason)
 	{
-		var ctl = _PkgInstance.gdbSessionWindow.CreateWpfElement();
+		var ctl = _PkgInstance.gdbSessionWindow.GetControl();
 
 		if (ctl != null)
 			ctl.ProgressPresenter.Deactivate();
@@ -158,7 +158,7 @@ class DebugSessionManager : DebugEventsBase
 		if (!IsSessionActive)
 			foreach (var p in _PkgInstance.ToolWindows)
 			{
-				try { p.Detach(); } catch { }
+				try { p.ForceDisable(); } catch { }
 			}
 	}
 
@@ -166,10 +166,10 @@ class DebugSessionManager : DebugEventsBase
 	{
 		if (obj is GdbDebugSession)
 		{
-			_PkgInstance.gdbSessionWindow.Activate(GDBSessionActivationReason.SessionStarting, c => c.OnSessionStarting());
+			_PkgInstance.gdbSessionWindow.ShowFor(GDBSessionActivationReason.SessionStarting, c => c.OnSessionStarting());
 
 			foreach (var p in _PkgInstance.ToolWindows)
-				p.OnSessionActivated();
+				p.EnableAsync();
 		}
 	}
 

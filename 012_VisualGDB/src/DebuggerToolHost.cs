@@ -386,7 +386,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void ShowSymbolResults(ISymbolFindResultsNode[] results)
  {
-  DTEHost.symbolFindResultsWindow.EnqueueAction(SymbolFindResultsToolWindow.ActivationReason.Default, (SymbolFindResultsWPFControl symbolFindResults) =>
+  DTEHost.symbolFindResultsWindow.ShowFor(SymbolFindResultsToolWindow.ActivationReason.Default, (SymbolFindResultsWPFControl symbolFindResults) =>
   {
    symbolFindResults.Nodes.Clear();
    foreach (var symbolFindResultsNode in DataExtensions.EnsureNotNull(results))
@@ -404,7 +404,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void AddLiveWatch(string name, string expression, ulong address, ScalarVariableType type)
  {
-  DTEHost.liveWatchWindow?.EnqueueAction(LiveWatchActivationReason.LiveWatchAdded,
+  DTEHost.liveWatchWindow?.ShowFor(LiveWatchActivationReason.LiveWatchAdded,
    (LiveWatchToolControl lwtc) => lwtc.Controller.AddLiveVariable(name, expression, address, type));
  }
 
@@ -478,11 +478,11 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public string ActiveProjectPath => DTEHost.StartupProject?.FullName;
 
- public IProgressPresenter ProgressPresenter => DTEHost.gdbSessionWindow?.CreateWpfElement()?.ProgressPresenter;
+ public IProgressPresenter ProgressPresenter => DTEHost.gdbSessionWindow?.GetControl()?.ProgressPresenter;
 
  public void AddVisualWatch(string expression, int position = -1, ScalarVariableType type = default(ScalarVariableType))
  {
-  DTEHost.visualWatchWindow.EnqueueAction(VisualWatchActivationReason.WatchAdded,
+  DTEHost.visualWatchWindow.ShowFor(VisualWatchActivationReason.WatchAdded,
    (VisualWatchToolControl control) => control.Controller.AddVisualWatch(expression, position, type));
  }
 
@@ -549,7 +549,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void ActivateGdbSession(GDBSessionActivationReason reason)
  {
-  DTEHost.gdbSessionWindow.EnqueueAction(reason, null);
+  DTEHost.gdbSessionWindow.ShowFor(reason, null);
  }
 
  /// <summary>
@@ -569,7 +569,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  public void ShowRemoteHostTool(RemoteHostSettings settings, RemoteHostContext context, VisualGDBProjectSettings2 associatedProjectSettings = null)
  {
   if (settings?.Transport == TransportType.SSH || settings?.Transport == TransportType.SSHTunnel)
-   DTEHost.sshConsoleWindow.ShowAndRun((SshChannelToolControl control) => control.Configure(settings, associatedProjectSettings, context), ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
+   DTEHost.sshConsoleWindow.ActivateWindow((SshChannelToolControl control) => control.Configure(settings, associatedProjectSettings, context), ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
  }
 
  public IDisposable SuspendBreakpoints()
@@ -590,7 +590,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   switch (type)
   {
    case AuxiliaryWindowType.LiveWatch:
-    DTEHost.liveWatchWindow.ShowAndRun((LiveWatchToolControl w) => result = w, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
+    DTEHost.liveWatchWindow.ActivateWindow((LiveWatchToolControl w) => result = w, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
     break;
    case AuxiliaryWindowType.Disassembly:
     {
@@ -606,7 +606,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
      return disasmWindow;
     }
    case AuxiliaryWindowType.CodeExplorer:
-    DTEHost.codeExplorerWindow.ShowAndRun((CodeExplorerToolControl w) => result = w, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
+    DTEHost.codeExplorerWindow.ActivateWindow((CodeExplorerToolControl w) => result = w, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
     break;
   }
   return result;
@@ -981,7 +981,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void ShowProjectBrowser()
  {
-  DTEHost.advancedBuildLogWindow.ShowAndRun(null, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
+  DTEHost.advancedBuildLogWindow.ActivateWindow(null, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
  }
 
  public bool HasActiveGdbSession => Session.Session?.Debugger?.GetState()?.GetSessionInfo().ActiveSession != null;

@@ -227,7 +227,7 @@ internal class ToolWindowHost2<_ControlClass, _WindowClass, _ActivationReasonEnu
 		}
 	}
 
-	public bool RaiseNavigation(ComScope scope, DebugTarget target, NavigationOptions options)
+	public override bool RaiseNavigation(ComScope scope, DebugTarget target, NavigationOptions options)
 	{
 		var window = _window;
 		// Navigation never creates the window. It only clears a loading flag on a window that
@@ -266,17 +266,17 @@ internal class ToolWindowHost2<_ControlClass, _WindowClass, _ActivationReasonEnu
 			window.SetLoadInProgress(true);
 	}
 
-	public virtual void DisableAsync()
+	public override void DisableAsync()
 	{
 		_activationMapper.Post(SetCommandVisibility, false);
 	}
 
-    public void EnableAsync()
+    public override void EnableAsync()
     {
         _activationMapper.Post(SetCommandVisibility, true);
     }
 
-	public void ForceDisable()
+	public override void ForceDisable()
 	{
 		var window = _window;
 		if (window != null)

@@ -363,10 +363,10 @@ internal class VsFontsAndColorsReader : IFontsAndColorsReader
 
 		// These system colors are the baseline; the themed values below replace them when the
 		// shell supports IVsUIShell5.
-		result.ToolTipColor = GetVSSysColorEx(ui, __VSSYSCOLOREX.VSCOLOR_TOOLTIP_BK);
-		result.ToolTipText = GetVSSysColorEx(ui, __VSSYSCOLOREX.VSCOLOR_TOOLTIP_TEXT);
-		result.ToolTipFrame = GetVSSysColorEx(ui, __VSSYSCOLOREX.VSCOLOR_TOOLTIP_BORDER);
-		result.HyperlinkColor = GetVSSysColorEx(ui, __VSSYSCOLOREX.VSCOLOR_HOTLIGHT);
+		result.ToolTipColor = GetVSSysColorEx(ui, __VSSYSCOLOREX.VSCOLOR_SCREENTIP_BACKGROUND);
+		result.ToolTipText = GetVSSysColorEx(ui, __VSSYSCOLOREX.VSCOLOR_SCREENTIP_TEXT);
+		result.ToolTipFrame = GetVSSysColorEx(ui, __VSSYSCOLOREX.VSCOLOR_SCREENTIP_BORDER);
+		result.HyperlinkColor = GetVSSysColorEx(ui, __VSSYSCOLOREX.VSCOLOR_PANEL_HYPERLINK);
 		result.ListColor = Color.Empty;
 		result.ListTextColor = Color.Empty;
 		result.SelectedTextBackground = Color.Empty;
@@ -472,7 +472,7 @@ internal class VsFontsAndColorsReader : IFontsAndColorsReader
 		}
 		var data = FontColorCacheResetter.GetColorableItemInfo(dte, actualPackage, id);
 
-		var me = (CppLanguageService.CppLanguageServiceObject.ActiveService?.ServiceWrapper?.GetLanguageServicePackage()) as VsFontsAndColorsReader;
+		var me = (CppLanguageService.CppLanguageServiceObject.ActiveService?.ServiceWrapper?.FontsAndColors) as VsFontsAndColorsReader;
 		if (me == null)
 		{
 			fg = bg = default(Color);
