@@ -48,7 +48,7 @@ public class SettingsDialog : BaseForm2
 	        {
 	            InitializeComponent();
 
-	            HostHelpers.AppServices.ProjectRegistry?.RemovePrevSessionBackup();
+	            HostHelpers.AppServices.ProjectRegistry?.OnSessionEnded();
 
 	            string aaptPath = AndroidSdkTools.AaptPath;
 	            if(!File.Exists(aaptPath))

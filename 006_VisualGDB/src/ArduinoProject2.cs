@@ -839,7 +839,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			ApplyDeviceTerminalSettings(ref terminalSettings, ProjectSettings2, true);
 			var buildInfo = new IDELevelProjectInfoForDebugging();
 			FillBuildInfo(null, buildInfo);
-			HostHelpers.AppServices.ProjectRegistry.j3(terminalSettings, ProjectSettings2, buildInfo?.RawTerminalResetSequence, ActiveContext?.CommandTransformer);
+			HostHelpers.AppServices.ProjectRegistry.ConfigureTerminal(terminalSettings, ProjectSettings2, buildInfo?.RawTerminalResetSequence, ActiveContext?.CommandTransformer);
 		}
 		catch (Exception ex)
 		{
@@ -868,7 +868,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				case DialogResult.No:
 					break;  //Continue to programming
 				case DialogResult.Yes:
-					HostHelpers.AppServices.ProjectRegistry.ProjectCollection.q(Program);
+					HostHelpers.AppServices.ProjectRegistry.ProjectCollection.BuildSolution(Program);
 					return;
 				case DialogResult.Cancel:
 					return;
@@ -887,7 +887,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			var cmd = cj.CreateLaunchInfo(ActiveContext, properties);
 			cmd.EnsureComPort();
 
-			using (HostHelpers.AppServices.ProjectRegistry?.x2(cmd.ResolvedComPort))
+			using (HostHelpers.AppServices.ProjectRegistry?.GetNullDisposable(cmd.ResolvedComPort))
 			{
 				var theAction = cmd.ToCommandLineAction(true);
 				ProcessTaskRunner.RunCommandWithProgress(theAction, "Uploading sketch file...", "Failed to upload the compiled sketch", null);
@@ -1163,7 +1163,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		var cmd = cj.CreateLaunchInfo(ActiveContext, properties);
 		cmd.EnsureComPort();
 
-		using (HostHelpers.AppServices.ProjectRegistry?.x2(cmd.ResolvedComPort))
+		using (HostHelpers.AppServices.ProjectRegistry?.GetNullDisposable(cmd.ResolvedComPort))
 		{
 			var onlyBuildAction = cmd.ToCommandLineAction(true);
 			// The partition start address is appended in hex with the image path, e.g. start

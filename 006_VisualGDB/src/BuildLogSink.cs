@@ -194,7 +194,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 						{
 							// The value is scaled by 1000 against a maximum of 1000, so 0.25 shows
 							// as 250 of 1000. Negative values post nothing.
-							HostHelpers.AppServices.ProjectRegistry.w1(progress.b ?? "Building...", (int)(progress.c * 1000), 1000);
+							HostHelpers.AppServices.ProjectRegistry.SetStatusText(progress.b ?? "Building...", (int)(progress.c * 1000), 1000);
 							// Set on the dispatcher. Dispose clears the progress display only when
 							// this ran.
 							progressShown = true;
@@ -520,7 +520,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 		defaultChannels?.Dispose();
 		activeScope?.Dispose();
 		if (progressShown)
-			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.w1(null, -1, 0));
+			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText(null, -1, 0));
 	}
 
 	public void SetBuildMode(VirtualProjectBuildType buildType, bool succeeded)

@@ -57,7 +57,7 @@ public class CodeToolWindow : DpiAwareUserControl, IToolWindowBase
         {
             // Any failure while fetching settings leaves the current colours untouched;
             // languageService is stored only after a successful apply.
-            ICppLanguageService lang = HostHelpers.DefaultContext.ProjectRegistry?.g2();
+            ICppLanguageService lang = HostHelpers.DefaultContext.ProjectRegistry?.GetLanguageService();
             if (lang != null)
             {
                 ApplyVisualSettings(lang.FontsAndColors.GetCodeVisualSettings());

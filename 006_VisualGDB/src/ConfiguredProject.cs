@@ -72,7 +72,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 	{
 		ProjectServices = services;
 		paths = base.ProjectLocation;
-		log = HostHelpers.AppServices.ProjectRegistry?.CreateSession(ProjectSettingsKeys.CMake, true);
+		log = HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, true);
 		Status = new StatusUpdate("Loading Project...");
 	}
 
@@ -593,7 +593,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		{
 			gDBSessionLaunchOptions.ProjectInfo.TargetPath = filePath;
 		}
-		HostHelpers.AppServices.ProjectRegistry.Launch(gDBSessionLaunchOptions, attach);
+		HostHelpers.AppServices.ProjectRegistry.StartGdbSession(gDBSessionLaunchOptions, attach);
 	}
 
 	public void SetOpened(IFileSource conf, bool resume)

@@ -48,7 +48,7 @@ class CoverageReportBuilder : GcovConverterBase
 
 		try
 		{
-			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry?.WriteLine("Downloading coverage files..."));
+			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry?.SetStatusText("Downloading coverage files..."));
 
 			Directory.CreateDirectory(jobDir);
 
@@ -77,11 +77,11 @@ class CoverageReportBuilder : GcovConverterBase
 					var jobStrings = WriteCoverageFiles(items, fs, set.BaseDirectoryOnWindowsMachine);
 					LogLine(string.Format("Built {0} .gcov files", jobStrings.Length));
 
-					HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.UpdateProgress(null, -1, -1));
+					HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText(null, -1, -1));
 				}
 			}
 
-			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.WriteLine("Building coverage report..."));
+			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText("Building coverage report..."));
 
 			string resultFile = Path.ChangeExtension(jobDir, ReportExtension);
 			ConvertGcovFile(jobFile, resultFile);
@@ -113,14 +113,14 @@ class CoverageReportBuilder : GcovConverterBase
 		{
 			if (jobLog != null)
 			{
-				HostHelpers.AppServices.ProjectRegistry.WriteLine("Coverage report created: " + jobLog);
+				HostHelpers.AppServices.ProjectRegistry.SetStatusText("Coverage report created: " + jobLog);
 				HostHelpers.AppServices.ProjectRegistry.OpenCoverageReport(jobLog, baseDirectory);
 			}
 			else
 			{
-				HostHelpers.AppServices.ProjectRegistry.WriteLine("Failed to build a coverage report");
+				HostHelpers.AppServices.ProjectRegistry.SetStatusText("Failed to build a coverage report");
 				if (File.Exists(responseFile))
-					HostHelpers.AppServices.ProjectRegistry.OpenLogFile(responseFile, -1, -1, ExportFlags.Default);
+					HostHelpers.AppServices.ProjectRegistry.OpenFile(responseFile, -1, -1, ExportFlags.Default);
 			}
 		});
 	}
@@ -357,7 +357,7 @@ class CoverageReportBuilder : GcovConverterBase
 		{
 			// The lambda captures the loop variable i, so the posted progress may show a later
 			// index than the file being processed.
-			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.UpdateProgress("Running gcov...", i, files.Length));
+			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText("Running gcov...", i, files.Length));
 			if (!connection.Succeeds(gcovPath, "-i \"" + files[i] + "\"", directory, null, null, -1, CommandFlags.None))
 				LogLine($"GCov failed: cd {directory} && {gcovPath} -i \"{files[i]}\" exited with an error");
 		}

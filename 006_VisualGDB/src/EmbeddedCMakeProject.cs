@@ -101,7 +101,7 @@ class EmbeddedCMakeProject : ProjectBase
             // The configurations are saved before the project collection is told about added and
             // renamed platforms.
             j1(configs);
-            HostHelpers.AppServices.ProjectRegistry.ProjectCollection.l(updatedPlatforms.ToArray(), null, renamedPlatforms.ToArray(), null);
+            HostHelpers.AppServices.ProjectRegistry.ProjectCollection.RebuildSettings(updatedPlatforms.ToArray(), null, renamedPlatforms.ToArray(), null);
             MessageDialogs.ShowInfo("Added the '" + parameters.PlatformName + "' platform. Use Visual Studio Configuration Manager to select it.");
         }
         catch (Exception ex)
@@ -578,7 +578,7 @@ class EmbeddedCMakeProject : ProjectBase
         File.Copy(w.FullPath, destFile, overwrite: true);
         using (BuildSession session = new BuildSession())
             Model.WriteFolders(exe, new ChildItemNode[] { new DebugContext(exe.SourceDirectory, ItemSortOrder.c).g(w.Location.q) }, session, null, AddOptions.c);
-        HostHelpers.AppServices.ProjectRegistry.o1(destFile, -1, -1, ExportFlags.b);
+        HostHelpers.AppServices.ProjectRegistry.OpenFile(destFile, -1, -1, ExportFlags.b);
     }
 
     private void AddUnitTestTarget(AddNewProjectItemWindow.RunResult result)

@@ -701,7 +701,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             return; //In-memory profiles are not persisted to the disk
         
         // The project registry is told about the pending write before the XML file is saved.
-        HostHelpers.AppServices.ProjectRegistry?.BeginFileUpdate(ProfileFilePath);
+        HostHelpers.AppServices.ProjectRegistry?.MakeFileWritable(ProfileFilePath);
         XmlTools.SaveObject(Profile, ProfileFilePath);
     }
 
@@ -835,7 +835,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 				SaveProfile();
 			else if(Profile is ImportedEmbeddedProfile lp)
             {
-                IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindProject(((ProjectInfo2)wizardContext).ProjectSettings2.SavedFileName);
+                IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindProjectBySettingsFile(((ProjectInfo2)wizardContext).ProjectSettings2.SavedFileName);
 				if(cq?.GetReport() is EmbeddedCMakeProject cs)
 				{
                     // CMake projects store the definition path relative to the project, so the

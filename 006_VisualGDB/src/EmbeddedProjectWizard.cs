@@ -113,7 +113,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
 
                 projectService.Open(null);
                 projectService.Find(settings.SavedFileName);
-                HostHelpers.AppServices.ProjectRegistry.OnProjectUpdated(settings.SavedFileName);
+                HostHelpers.AppServices.ProjectRegistry.InvalidateProjectConfiguration(settings.SavedFileName);
             }
 
             return null;

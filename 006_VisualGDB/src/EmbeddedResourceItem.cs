@@ -165,14 +165,14 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 					case global::CommandId.o:
 						{
 							// Opens the resource header, with -1 for both position arguments.
-							HostHelpers.AppServices.ProjectRegistry.o1(PathUtils.NormalizePath(this.item.Resource.e), -1, -1, ExportFlags.b);
+							HostHelpers.AppServices.ProjectRegistry.OpenFile(PathUtils.NormalizePath(this.item.Resource.e), -1, -1, ExportFlags.b);
 							break;
 						}
 					case global::CommandId.k:
 						{
 							// If no symbol navigator is registered, nothing happens and no message
 							// is shown.
-							if (HostHelpers.AppServices.ProjectRegistry.z4(AnnotationCommandIds.b) is ISymbolNavigator navigator && !navigator.NavigateToSymbol(this.item.Resource.d))
+							if (HostHelpers.AppServices.ProjectRegistry.InvokeCommand(AnnotationCommandIds.b) is ISymbolNavigator navigator && !navigator.NavigateToSymbol(this.item.Resource.d))
 							{
 								MessageDialogs.ShowInfo("Could not find the '" + this.item.Resource.d + "' symbol in the project output. Make sure the code explicitly uses the resource, or enable the 'Link When not Used' option.", new object[0]);
 							}

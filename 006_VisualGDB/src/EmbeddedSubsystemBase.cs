@@ -46,7 +46,7 @@ abstract class EmbeddedSubsystemBase : IBspBuildContext, IRemoteSession, IResour
         {
             // Writes the path into the registered project storage, not into this instance's
             // Settings; returns true even when no CMake storage is found.
-            var storage = HostHelpers.AppServices.ProjectRegistry?.TryGetProjectStorage(((ProjectInfo2)resolver).ProjectSettings2.SavedFileName);
+            var storage = HostHelpers.AppServices.ProjectRegistry?.FindProjectBySettingsFile(((ProjectInfo2)resolver).ProjectSettings2.SavedFileName)?.GetReport();
             var mc = (storage as CMakeProject)?.Model;
             if (mc != null)
             {

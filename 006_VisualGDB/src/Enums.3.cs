@@ -81,6 +81,12 @@ public enum DeploymentStage
 	SwitchActiveBuildConfiguration = Stage3,
 }
 
+/// <summary>
+/// How the session host opens a document (IGdbSessionHost.OpenFile). The values are those of the
+/// host's own open options: Flag1 opens the designer view, Flag2 opens only a document that is
+/// open already, Flag4 reuses the open view (no new window, no activation) and Flag8 keeps the
+/// IDE's new-document state (the preview tab) out of the open.
+/// </summary>
 [Flags]
 public enum ExportFlags
 {
@@ -90,6 +96,25 @@ public enum ExportFlags
 	Flag2 = 2,
 	Flag4 = 4,
 	Flag8 = 8,
+
+	Designer = Flag1,
+	OnlyIfOpen = Flag2,
+	UseExistingView = Flag4,
+	SuppressNewDocumentState = Flag8,
+
+	// The names callers use. Opening to show a document (in its text editor) is the plain open;
+	// reading or editing the lines of a document goes through the view that is open already.
+	Normal = None,
+	Activate = None,
+	Active = None,
+	TextOnly = None,
+	ForceTextEditor = None,
+	LikelyText = None,
+	b = None,
+	Source = UseExistingView,
+	c = UseExistingView,
+	d = UseExistingView,
+	MaintainFocusStateAcrossModuleBorders = SuppressNewDocumentState,
 }
 
 [Flags]

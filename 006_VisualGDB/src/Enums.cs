@@ -141,6 +141,13 @@ public enum AnnotationCommandIds : int
 	ToggleChronometer = 8,
 	/// <summary>Tells the user that there is no data to show yet.</summary>
 	NoData = 9,
+	/// <summary>Shows the live watch tool window.</summary>
+	LiveWatch = 10,
+	/// <summary>Shows the disassembly window, which navigates to addresses.</summary>
+	Disassembly = 11,
+	/// <summary>Shows the code explorer, which navigates to symbols.</summary>
+	CodeExplorer = 12,
+	b = CodeExplorer,
 }
 
 public enum Alignment : int

@@ -198,7 +198,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 					case CommandId.EditConfiguration:
 						// The settings window handle is disposed at once; opening the page is the
 						// only effect needed.
-						HostHelpers.DefaultContext.ProjectRegistry?.OpenSettings(ProjectSettingsKeys.SdkConfig, true)?.Dispose();
+						HostHelpers.DefaultContext.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.SdkConfig, true)?.Dispose();
 						return;
 					case CommandId.Program:
 					case CommandId.ProgramAndMonitor:

@@ -809,7 +809,7 @@ public static class HostHelpers
     internal static void RunWithProgress(ThreadStart action, string operationName, string initialText, bool enableAbortButton = true, ThreadStart abortAction = null)
     {
         IGdbSessionHost host = DefaultContext?.CreateContext();
-        if (host != null && host.TryFind(action, operationName, initialText, enableAbortButton, abortAction))
+        if (host != null && host.RunWithWaitDialog(action, operationName, initialText, enableAbortButton, abortAction))
             return;
 
         ProgressTrackingHelper.RunSynchronouslyOrAsynchronouslyOnMainThread(action, operationName, initialText, enableAbortButton, abortAction);

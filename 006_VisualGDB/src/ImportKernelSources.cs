@@ -57,7 +57,7 @@ public class LinuxKernelProjectWizard : ProjectWizardBase
                 // loads.
                 projectService.Open(null);
                 projectService.Find(projInfo.SavedFileName);
-                HostHelpers.AppServices.ProjectRegistry.OpenProject(projInfo.SavedFileName);
+                HostHelpers.AppServices.ProjectRegistry.InvalidateProjectConfiguration(projInfo.SavedFileName);
                 // The advanced path opens the project itself and returns null. Callers get a
                 // native project only from the standard path below.
                 return null;
@@ -90,7 +90,7 @@ public class LinuxKernelProjectWizard : ProjectWizardBase
         // succeeds without a cache.
         try
         {
-            HostHelpers.AppServices.ProjectRegistry?.ReportStatus("Generating source cache for " + projectSettings.SavedFileName + "...");
+            HostHelpers.AppServices.ProjectRegistry?.SetStatusText("Generating source cache for " + projectSettings.SavedFileName + "...");
             using (var buildContext = new ProjectBuildContext(projectSettings, HostHelpers.AppServices.HostConnectionFactory, null, null))
             {
                 (buildContext.SourceHandler as SourceTransferHandler)?.SaveSourceCache();

@@ -54,7 +54,7 @@ internal class KernelBuildInfo : IProjectDeployer, IResourceHolder, IDisposable
 
             if (url == null && !AccessorParameter.UsesPackedReleases && HostHelpers.AppServices.IsStepIntoReleaseSupported && HostHelpers.AppServices.ProjectRegistry != null)
             {
-                foreach (var subproject in HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetSubprojects(false))
+                foreach (var subproject in HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetProjects(false))
                 {
                     // Only release projects built on the same machine as this project supply the
                     // qualifier.

@@ -39,7 +39,7 @@ internal class KernelJalsaVioProvider
 
 	private readonly TargetController Services;
 
-	private readonly CFLAGSFilters CFLAGSFilters = HostHelpers.AppServices.ProjectRegistry?.GetLinuxBackend()?.GetCFLAGSFilters();
+	private readonly CFLAGSFilters CFLAGSFilters = HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.GetCFLAGSFilters();
 
 	private readonly bool AppendSourcesFromSourceMachine;
 

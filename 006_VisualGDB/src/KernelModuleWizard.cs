@@ -292,7 +292,7 @@ public class KernelModuleWizard : ProjectWizardBase
             VisualGDBProjectSettings2 settings = CreateAdvancedProject(projectDirectory, projectName, state);
             projectService.Open(null);
             projectService.Find(settings.SavedFileName);
-            HostHelpers.AppServices.ProjectRegistry.AddProject(settings.SavedFileName);
+            HostHelpers.AppServices.ProjectRegistry.InvalidateProjectConfiguration(settings.SavedFileName);
         }
         else
         {

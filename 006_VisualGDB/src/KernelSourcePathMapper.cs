@@ -151,7 +151,7 @@ internal class KernelSourcePathMapper : SourcePathMapper
         try
         {
             bool added = false;
-            foreach (var project in HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetSubprojects(false))
+            foreach (var project in HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetProjects(false))
             {
                 KernelProjectFactory factory = (project?.GetReport() as KernelProjectFactory);
                 if (factory?.OwnsRelease(url) == true)
@@ -171,7 +171,7 @@ internal class KernelSourcePathMapper : SourcePathMapper
             string path = Path.Combine(Path.GetDirectoryName(PackedRelease.FilePath), "KernelRelease.vkrnlrelease");
             if (!File.Exists(path))
                 throw new FileNotFoundException("Missing " + path);
-            HostHelpers.AppServices.ProjectRegistry.ProjectCollection.AddProjectByFileName(path);
+            HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetOrAddProject(path);
             this.addedReleaseToSolution = true;
         }
     }

@@ -268,7 +268,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 settings.SaveAsOrThrow(projectFile, true);
                 projectService.Open(null);
                 projectService.Find(settings.SavedFileName);
-                HostHelpers.AppServices.ProjectRegistry.x5(settings.SavedFileName);
+                HostHelpers.AppServices.ProjectRegistry.InvalidateProjectConfiguration(settings.SavedFileName);
             }
             return null;
         }
@@ -474,7 +474,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
         base.OnConfigurationCreated(project, editContext, configuration, settings);
         if (this.generateSourceCache) {
             try {
-                HostHelpers.AppServices.ProjectRegistry?.g3("Generating source cache for " + settings.SavedFileName + "...");
+                HostHelpers.AppServices.ProjectRegistry?.SetStatusText("Generating source cache for " + settings.SavedFileName + "...");
                 using (ProjectBuildContext buildContext = new ProjectBuildContext(settings, HostHelpers.AppServices.HostConnectionFactory, null, null)) {
                     (buildContext.c as SourceTransferHandler)?.SaveSourceCache();
                 }

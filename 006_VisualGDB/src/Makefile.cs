@@ -141,7 +141,7 @@ class Makefile
     /// </summary>
     public void SaveAs(string fn)
     {
-        HostHelpers.AppServices.ProjectRegistry?.BacktraceMessage(fn);
+        HostHelpers.AppServices.ProjectRegistry?.MakeFileWritable(fn);
         if (DebugOutputFlags.IsBackupMakefiles && !String.IsNullOrEmpty(fn) && System.IO.File.Exists(fn))
         {
             string old = fn + ".old";

@@ -98,7 +98,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 	{
 		if (!Partition.Table.IsWritable)
 			throw new PartitionTable.NotEditableException();
-		IKeyValueStore text = HostHelpers.AppServices.ProjectRegistry.o1(Partition.Table.CsvPath, -1, -1, ExportFlags.d);
+		IKeyValueStore text = HostHelpers.AppServices.ProjectRegistry.OpenFile(Partition.Table.CsvPath, -1, -1, ExportFlags.d);
 		string[] newLines = text.ListNames();
 		int indexInCSV = 0;
 		for (int i = 0; i < newLines.Length; i++)
@@ -150,7 +150,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 
 		if (!Partition.Table.IsWritable)
 			throw new PartitionTable.NotEditableException();
-		IKeyValueStore text = HostHelpers.AppServices.ProjectRegistry.o1(Partition.Table.CsvPath, -1, -1, ExportFlags.d);
+		IKeyValueStore text = HostHelpers.AppServices.ProjectRegistry.OpenFile(Partition.Table.CsvPath, -1, -1, ExportFlags.d);
 		lines = text.ListNames();
 		var newIndices = new List<int>();
 

@@ -53,7 +53,7 @@ partial class PartitionTableItem : ProjectItemNode
 			// If the build directory is unknown, the path still gets built under a placeholder
 			// name, so loading the table does not fail for that reason alone.
 			string bin_file = Path.Combine(_PartitionTableProject.ProjectModel?.e ?? "Unknown build directory", "partition_table\\partition-table.bin");
-			string[] lines = HostHelpers.AppServices.ProjectRegistry.o1(part_table_csv, -1, -1, ExportFlags.c)?.ListNames();
+			string[] lines = HostHelpers.AppServices.ProjectRegistry.OpenFile(part_table_csv, -1, -1, ExportFlags.c)?.ListNames();
 			// Unhook the previous table before replacing it, so a stale table cannot raise change
 			// events against this node.
 			if (Info != null)
@@ -118,7 +118,7 @@ partial class PartitionTableItem : ProjectItemNode
 		if (!Info.IsWritable)
 			throw new PartitionTable.NotEditableException();
 
-		IKeyValueStore text = HostHelpers.AppServices.ProjectRegistry.o1(this.TableSource.a, -1, -1, ExportFlags.d);
+		IKeyValueStore text = HostHelpers.AppServices.ProjectRegistry.OpenFile(this.TableSource.a, -1, -1, ExportFlags.d);
 		// Index -1 appends the new CSV row at the end of the file.
 		text.SetValueAt(-1, info.ToCsv());
 
@@ -127,7 +127,7 @@ partial class PartitionTableItem : ProjectItemNode
 		if (dataFile != null)
 		{
 			_PartitionTableProject.ProjectModelCache.CreateSpiffsImage(info.Name, dataFile, autoProgram);
-			HostHelpers.AppServices.ProjectRegistry.i5();
+			HostHelpers.AppServices.ProjectRegistry.SaveAllDocuments();
 		}
 
 		Refresh();
@@ -279,7 +279,7 @@ partial class PartitionTableItem : ProjectItemNode
 					MessageDialogs.ShowInfo("The project has been switched to a custom partition table layout. You can now add entries via the context menu in Solution Explorer.", new object[0]);
 					return;
 				case global::CommandId.u1:
-					HostHelpers.AppServices.ProjectRegistry.o1(owner.TableSource.a, -1, -1, ExportFlags.b);
+					HostHelpers.AppServices.ProjectRegistry.OpenFile(owner.TableSource.a, -1, -1, ExportFlags.b);
 					return;
 				case global::CommandId.s:
 					owner.RequestCustomLayout();

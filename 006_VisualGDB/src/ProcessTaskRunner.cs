@@ -67,7 +67,7 @@ class ProcessTaskRunner {
 	public static void RunTasks(IEnumerable<TaskItem> tasks, string title, string errorMessage, bool activateOutputPane = true, Action<string, IBuildTask> onProgress = null, HelpLauncher.HelpTopic? helpTopic = null) {
 		IScopedLog log = null;
 		if (activateOutputPane)
-			log = HostHelpers.DefaultContext.ProjectRegistry?.ActivateOutputPane(ProjectSettingsKeys.Build, HostHelpers.DefaultContext.AppSettings.Embedded.Other.ActivateOutputPaneWhenProgramming);
+			log = HostHelpers.DefaultContext.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.Build, HostHelpers.DefaultContext.AppSettings.Embedded.Other.ActivateOutputPaneWhenProgramming);
 
 		HostHelpers.DefaultContext.Execute<int>(context => {
 			foreach (var task in tasks) {

@@ -48,7 +48,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
         m_Context = ctx;
         m_RunInBackground = runAsync;
         if (ss.HasValue)
-            m_ProgressLogger = HostHelpers.InvokeWithResult<IScopedLog>(() => HostHelpers.AppServices.ProjectRegistry?.GetLogWindow(ss.Value, true));
+            m_ProgressLogger = HostHelpers.InvokeWithResult<IScopedLog>(() => HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ss.Value, true));
         if (logToStream != null)
         {
             // A private event is needed because Aborted is a callback rather than a wait handle,

@@ -53,7 +53,7 @@ internal abstract partial class ProjectBase
 	{
 		if (showAllPages)
 			VisualGDB.Common_GUI.CommonGUIPreferences.Instance.LastSelectedPageName = null;
-		HostHelpers.AppServices.ProjectRegistry.OpenProjectSettings(settingsFile ?? ProjectFilePath);
+		HostHelpers.AppServices.ProjectRegistry.ExecuteProjectProperties(settingsFile ?? ProjectFilePath);
 	}
 
 	/// <summary>Opens the terminal of the device the project runs on, as its settings describe it.</summary>
@@ -63,7 +63,7 @@ internal abstract partial class ProjectBase
 		{
 			var settings = ProjectSettings2 ?? throw new Exception("The project has no settings file");
 			var terminal = settings.DeviceTerminalSettings ?? throw new Exception("No device terminal is configured for " + Path.GetFileName(ProjectFilePath) + ". Please set it up on the project properties.");
-			HostHelpers.AppServices.ProjectRegistry.Connect(terminal, settings, Path.GetFileNameWithoutExtension(ProjectFilePath), ActiveContext?.CommandTransformer as IStringFormatter);
+			HostHelpers.AppServices.ProjectRegistry.ConfigureTerminal(terminal, settings, Path.GetFileNameWithoutExtension(ProjectFilePath), ActiveContext?.CommandTransformer as IStringFormatter);
 		}
 		catch (Exception ex)
 		{

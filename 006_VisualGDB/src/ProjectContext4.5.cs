@@ -90,7 +90,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		{
 		if (IsEmbeddedTarget)
 			{
-			var project = HostHelpers.AppServices.ProjectRegistry?.FindProject(base.ProjectSettings2.SavedFileName);
+			var project = HostHelpers.AppServices.ProjectRegistry?.FindProjectBySettingsFile(base.ProjectSettings2.SavedFileName);
 			if (project != null)
 				{
 				var name = project.FullPath;

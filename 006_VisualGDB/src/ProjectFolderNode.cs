@@ -279,7 +279,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
         File.WriteAllText(path, template.Name ?? "");
         OnNewFilesCreated(new[] {path});
         // Opens the new file after it has been registered with the set.
-        HostHelpers.AppServices.ProjectRegistry?.o1(path, -1, -1, ExportFlags.b);
+        HostHelpers.AppServices.ProjectRegistry?.OpenFile(path, -1, -1, ExportFlags.b);
     }
 
     public bool FileExists(string a)
@@ -657,7 +657,7 @@ class ProjectNodeActions : ProjectTreeNode
         {
             // The handle is taken and released immediately; only the call itself matters, not
             // holding the handle.
-            using (HostHelpers.AppServices.ProjectRegistry.CreateSession(ProjectSettingsKeys.CMake, true))
+            using (HostHelpers.AppServices.ProjectRegistry.GetOutputPane(ProjectSettingsKeys.CMake, true))
             {
             }
             return true;
@@ -702,7 +702,7 @@ class ProjectNodeActions : ProjectTreeNode
                     return;
                 case CommandId.r:
                     // Null-conditional calls keep this command harmless when no registry exists.
-                    HostHelpers.AppServices.ProjectRegistry?.CreateSession(ProjectSettingsKeys.CMake, true)?.Dispose();
+                    HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, true)?.Dispose();
                     return;
                 case CommandId.v:
                 case CommandId.w:

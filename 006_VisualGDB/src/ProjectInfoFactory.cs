@@ -44,7 +44,7 @@ public class ProjectInfoFactory
 		using (var project = new DebugInfoCollector(cfg))
 		{
 			IDELevelProjectInfoForDebugging ret = new IDELevelProjectInfoForDebugging();
-			ret.SolutionFile = HostHelpers.AppServices.ProjectRegistry?.Solutions?.CurrentSolutionFileName;
+			ret.SolutionFile = HostHelpers.AppServices.ProjectRegistry?.ProjectCollection?.SolutionPath;
 
 			if (builder != null)
 				builder.ApplyProjectInfo(project, ret);

@@ -1,12 +1,19 @@
 /// <summary>
-/// The output panes a project writes to: build output, CMake configuration, custom actions run
-/// from shortcuts, the SDK configuration and the events of a kernel project's loads.
+/// The output panes of the session host (IGdbSessionHost.GetOutputPane): the general VisualKernel
+/// pane, the diagnostics pane (the same pane) and the pane of the debug session. The names callers
+/// give the pane they write to (build output, CMake configuration, custom actions run from
+/// shortcuts, the SDK configuration) are the general pane; the events of a kernel project's loads
+/// go with the debug session.
 /// </summary>
 public enum ProjectSettingsKeys
 {
-	Build,
-	CMake,
-	CustomShortcuts,
-	SdkConfig,
-	KernelEventsPane,
+	General,
+	Diagnostics,
+	Session,
+
+	Build = General,
+	CMake = General,
+	CustomShortcuts = General,
+	SdkConfig = General,
+	KernelEventsPane = Session,
 }

@@ -76,7 +76,7 @@ internal class QMakeBuildTasks : BuildInstanceBase, BuildRunner, IDisposable
                 ItemLocation2 transferResult = Services.DefaultHostContext.TransferFiles(new DeploymentPlan[] { copy }, Services.GetOutputWriter(), null, ITransferOptionsSource.Defaults.Standard, null);
                 // Every step is null-conditional, so nothing is refreshed when there is no
                 // registry or no project matches the settings file.
-                HostHelpers.AppServices.ProjectRegistry?.RefreshProject(HostHelpers.AppServices.ProjectRegistry?.FindBySettingsFile(Services.ProjectSettings2.SavedFileName)?.Project);
+                HostHelpers.AppServices.ProjectRegistry?.FindProjectBySettingsFile(Services.ProjectSettings2.SavedFileName)?.Reload();
                 object xp = Services.ProjectConfiguration.SubsystemSettings;
                 // The sync cache is updated only when sources are not mounted and the main
                 // transfer uses a local cache.

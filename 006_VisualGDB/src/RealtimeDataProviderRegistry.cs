@@ -52,14 +52,14 @@ class RealtimeDataProviderRegistry
 		if(mode == null)
 			return;
 
-		var opt = HostHelpers.AppServices.ProjectRegistry.DefaultRecord;
+		var opt = HostHelpers.AppServices.ProjectRegistry.CurrentFrameAndThread;
 
 		ulong size;
-		if(!GDBWorkaroundDatabase.ParseAddr(session.EvaluateExpression("sizeof(" + mode.SlotVectorExpression + ")", opt.FormatExpression, opt.ToolTipExpression, true), out size))
+		if(!GDBWorkaroundDatabase.ParseAddr(session.EvaluateExpression("sizeof(" + mode.SlotVectorExpression + ")", opt.Thread, opt.Frame, true), out size))
 			throw new Exception("Could not determine the size of " + mode.SlotVectorExpression);
 
 		ulong vectorAddr;
-		if(!GDBWorkaroundDatabase.ParseAddr(session.EvaluateExpression("&(" + mode.SlotVectorExpression + ")", opt.FormatExpression, opt.ToolTipExpression, true), out vectorAddr))
+		if(!GDBWorkaroundDatabase.ParseAddr(session.EvaluateExpression("&(" + mode.SlotVectorExpression + ")", opt.Thread, opt.Frame, true), out vectorAddr))
 			throw new Exception("Could not determine the address of " + mode.SlotVectorExpression);
 
 		int oldMaxSlot = -1;

@@ -102,11 +102,11 @@ public class TestRunSession : IDisposable
 
             if (en.HasValue && en.Value.PreviousLine > 0 && en.Value.PreviousFile != null)
             {
-                string projectName = HostHelpers.AppServices.ProjectRegistry.ProjectName;
+                string projectName = HostHelpers.AppServices.ProjectRegistry.CurrentFunctionName;
                 // Parentheses are trimmed from both names before comparing, so "(Name)" matches
                 // "Name".
                 if (projectName?.Trim('(', ')') == en.Value.PreviousFile.Trim('(', ')'))
-                    HostHelpers.AppServices.ProjectRegistry.SelectFrame(en.Value.PreviousLine);
+                    HostHelpers.AppServices.ProjectRegistry.SelectStackFrame(en.Value.PreviousLine);
             }
         }
         catch

@@ -29,7 +29,7 @@ class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifie
         if (sessionSymbol != null)
             sessionSymbol.b_2 -= OnSymbolLoadingComplete;
 
-        (HostHelpers.AppServices.ProjectRegistry?.g2()?.CodeAnnotationManager as IEditableItem)?.Detach(this);
+        (HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.CodeAnnotationManager as IEditableItem)?.Detach(this);
 
         if (tracepointSession is ITraceViewer viewer)
             viewer.Updated -= OnSymbolManagerStateChanged_Once;
@@ -49,7 +49,7 @@ class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifie
             viewer.Updated += OnSymbolManagerStateChanged_Once;
         }
 
-        (HostHelpers.AppServices.ProjectRegistry?.g2()?.CodeAnnotationManager as IEditableItem)?.Attach(this);
+        (HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.CodeAnnotationManager as IEditableItem)?.Attach(this);
     }
 
     private void OnSymbolManagerStateChanged_Once(object sender, SessionEventArgs e) {

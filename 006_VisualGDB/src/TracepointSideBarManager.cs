@@ -133,7 +133,7 @@ class TracepointSideBarManager : IDisposable, IServiceFactory, ITracepointSideBa
         if (!needSideBar)
             ActionDisposable.DisposeAndClear(ref _SideBarProvider);
         else
-            _SideBarProvider = HostHelpers.AppServices.ProjectRegistry?.RisingEditWindowManager?.SetSideBarManager(this);
+            _SideBarProvider = HostHelpers.AppServices.ProjectRegistry?.Diagnostics?.CreateSubscription(this);
     }
 
     public void UpdateTracepoints(ITracepointInfo2[] tracepoints)

@@ -61,7 +61,7 @@ static class UnitTestProjectPatcher
 			foreach (var a in changesToApply)
 				a.Apply(project);
 
-			HostHelpers.AppServices.ProjectRegistry.BaseKeepRunning();
+			HostHelpers.AppServices.ProjectRegistry.SaveAllDocuments();
 			return true;
 		}
 
@@ -80,7 +80,7 @@ static class UnitTestProjectPatcher
 			var target = Path.Combine(espidf, RegularExpressionCollection.Instance.ESPIDF.UnityIOFile);
 			if (!File.Exists(target))
 				throw new FileNotFoundException($"Missing {target}");
-			var source = HostHelpers.AppServices.ProjectRegistry.OpenExtraSourceFile(target, -1, -1, ExportFlags.Source);
+			var source = HostHelpers.AppServices.ProjectRegistry.OpenFile(target, -1, -1, ExportFlags.Source);
 			var lines = source.ListNames() ?? throw new Exception($"Failed to read {target}");
 			for (int i = 0; i < lines.Length; i++)
 			{
@@ -294,7 +294,7 @@ static class UnitTestProjectPatcher
 		public void Apply(EspIdfCMakeSubsystem project)
 		{
 			string file = GetMainSourceFile(project) ?? throw new Exception("Failed to locate main source file. Please try manually calling RunUnitTestsSelectedInIDE() from app_main().");
-			var source = HostHelpers.AppServices.ProjectRegistry.OpenExtraSourceFile(file, -1, -1, ExportFlags.Source);
+			var source = HostHelpers.AppServices.ProjectRegistry.OpenFile(file, -1, -1, ExportFlags.Source);
 
 			var appMain = RegularExpressionCollection.Instance.ESPIDF.APPMainFunction;
 			var lines = source.ListNames().ToList();

@@ -131,7 +131,7 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
         catch (Exception ex)
         {
             Logger.Log2.LogException(ex, "failed to process callgrind output");
-            HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.ReportError("Profiling failed: " + ex.Message));
+            HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText("Profiling failed: " + ex.Message));
         }
         finally
         {

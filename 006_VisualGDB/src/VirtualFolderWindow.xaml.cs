@@ -66,7 +66,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 		/// </summary>
 		public override bool Validate2()
 		{
-			using (HostHelpers.AppServices.ProjectRegistry.CreateSession(ProjectSettingsKeys.CMake, true))
+			using (HostHelpers.AppServices.ProjectRegistry.GetOutputPane(ProjectSettingsKeys.CMake, true))
 			{
 			}
 			return true;
@@ -114,7 +114,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 						m_Handler.Finish();
 						break;
 					case RegisterId.i:
-						HostHelpers.AppServices.ProjectRegistry?.CreateSession(ProjectSettingsKeys.CMake, true)?.Dispose();
+						HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, true)?.Dispose();
 						break;
 				}
 			}

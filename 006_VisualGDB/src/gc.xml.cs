@@ -591,8 +591,8 @@ using MeldeTia.Tools;
             var info = Profiler?.FindSymbol(name) ?? default(global::SymbolEntry);
             if ((info.Name == null || (info.Kind != global::HttpStatusCode.Function && info.Kind != global::HttpStatusCode.None)))
             {
-                global::EvaluationContext scope = global::HostHelpers.AppServices.ProjectRegistry.CurrentContext;
-                var symbol = session.Debugger.RunCommandWithCode(name, scope.Stack, scope.Depth, out _, null);
+                global::FrameAndThread scope = global::HostHelpers.AppServices.ProjectRegistry.CurrentFrameAndThread;
+                var symbol = session.Debugger.RunCommandWithCode(name, scope.Thread, scope.Frame, out _, null);
                 if (symbol != null)
                 {
                     var typeName = session.Debugger.GetVariableType(symbol);
@@ -611,7 +611,7 @@ using MeldeTia.Tools;
                         // If the variable address cannot be parsed, the address of the expression
                         // is evaluated as a second attempt.
                         if (!global::GDBController.GDBWorkaroundDatabase.ParseAddr(session.Debugger.GetVariableAddress(symbol), out address) &&
-                            !global::GDBController.GDBWorkaroundDatabase.ParseAddr(session.Debugger.EvaluateExpression("&(" + name + ")", scope.Stack, scope.Depth, true), out address))
+                            !global::GDBController.GDBWorkaroundDatabase.ParseAddr(session.Debugger.EvaluateExpression("&(" + name + ")", scope.Thread, scope.Frame, true), out address))
                             throw new global::System.Exception("Failed to determine the address of " + name);
 
                         // Transformations adjust the raw address before use, for example following
@@ -639,7 +639,7 @@ using MeldeTia.Tools;
                             if (pp.Expression != null)
                             {
                                 if (!cachedValues.TryGetValue(pp.Expression, out var val))
-                                    cachedValues[pp.Expression] = val = session.Debugger.EvaluateExpression(string.Format(pp.Expression, address), scope.Stack, scope.Depth, true);
+                                    cachedValues[pp.Expression] = val = session.Debugger.EvaluateExpression(string.Format(pp.Expression, address), scope.Thread, scope.Frame, true);
                                 if (val != pp.Value)
                                 {
                                     if (pp.OtherValues == null || !pp.OtherValues.Contains(val))

@@ -134,7 +134,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		kernelSettings=ProjectSettings2.Project as LinuxKernelProjectSubsystemSettings;
 		if(kernelSettings==null)
 			throw new Exception(ProjectSettings2.SavedFileName+" is not a Linux Kernel-mode project");
-		eventLog=HostHelpers.AppServices.ProjectRegistry?.CreateSession(ProjectSettingsKeys.KernelEventsPane,true);
+		eventLog=HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.KernelEventsPane,true);
 		RootNode=new LoadingNode(this);
 		// A missing or all-empty project GUID is replaced by a new one and saved right away, so
 		// the project keeps one identity across loads.
@@ -233,7 +233,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		}
 	}
 	public void SendCommand(string a)
-		=>HostHelpers.AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.RawCommand(a),null);
+		=>HostHelpers.AppServices.ProjectRegistry.ShowRemoteHostTool(RemoteHost,new RemoteCommands.RawCommand(a),null);
 	public void NotifyBuildRequested(KernelProject.KernelInstallMode a)
 		=>Progress?.Invoke(this,new KernelProject.BuildRequestArgs{BuildType=VisualGDB.ProjectEngine.VirtualProjectBuildType.Build,Request=a});
 	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource b,BuildEventArgs a)
@@ -438,7 +438,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	internal void LaunchGdbSession(IFileSource b,bool a,bool c)
 	{
 		var a0=new GDBSessionLaunchOptions{MainSettingsFile=new VisualGDB.ProjectSettingsFileInfo(ProjectSettings2.SavedFileName)};
-		HostHelpers.AppServices.ProjectRegistry.Launch(a0,c);
+		HostHelpers.AppServices.ProjectRegistry.StartGdbSession(a0,c);
 	}
 	public void SetOpened(IFileSource b,bool a)
 		=>LaunchGdbSession(b,a,false);
@@ -523,7 +523,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			b1="cd "+QuoteShellArgument(ProjectLocation.Path)+" && make xconfig"+v;
 			PackageInstaller.InstallPackages(RemoteHost,new[ ]{LinuxPackages.BuildEssential,LinuxPackages.QtDevelopment});
 		}
-		HostHelpers.AppServices.ProjectRegistry.RunCommand(RemoteHost,new RemoteCommands.ShellCommand(b1),null);
+		HostHelpers.AppServices.ProjectRegistry.ShowRemoteHostTool(RemoteHost,new RemoteCommands.ShellCommand(b1),null);
 	}
 	/// <summary>
 	/// Wraps the value in single quotes for a POSIX shell; each embedded quote becomes '\'' (close,

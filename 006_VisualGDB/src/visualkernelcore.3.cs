@@ -132,7 +132,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
             }
         }
 
-        HostHelpers.AppServices.ProjectRegistry.o1(PathUtils.NormalizePath(Info.Name), -1, -1, ExportFlags.b);
+        HostHelpers.AppServices.ProjectRegistry.OpenFile(PathUtils.NormalizePath(Info.Name), -1, -1, ExportFlags.b);
         return true;
     }
     public void Rename(string a)
@@ -482,11 +482,11 @@ partial class ArduinoProject : FolderNodeBase
             // Each affected configuration is handled once, even when several boards share it.
             foreach (var item in c.Select(it => it.Platform).Distinct())
             {
-                HostHelpers.AppServices.ProjectRegistry?.g.i(item, null, false);
+                HostHelpers.AppServices.ProjectRegistry?.ProjectCollection.AddPlatform(item, null, false);
             }
 
             var e = d.Select(it => it.Platform).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-            HostHelpers.AppServices.ProjectRegistry?.i(f => e.Contains(f));
+            HostHelpers.AppServices.ProjectRegistry?.ApplyFilter(f => e.Contains(f));
         }
     }
     public void CreateLibrary()

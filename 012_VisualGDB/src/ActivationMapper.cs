@@ -13,7 +13,7 @@ using VisualGDB.Add_In;
 /// (or the enum's); the user can change it, and changes are kept under the add-in's registry key.
 /// Send runs work synchronously on the main thread, Post queues it there.
 /// </summary>
-internal class ActivationMapper : SynchronizationContext
+internal class ActivationMapper : SynchronizationContext, IToolWindowActivationSettings
 {
 	private const string RegistrySubKey = "ToolWindowActivation";
 

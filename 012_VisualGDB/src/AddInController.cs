@@ -74,6 +74,11 @@ internal partial class AddInController : IDisposable
 		visualWatchWindow = AddWindow(new ToolWindowHost2<VisualWatchToolControl, VisualWatchToolWindow, VisualWatchActivationReason>(toolWindowHost, Package));
 		projectReportsWindow = AddWindow(new ToolWindowHost2<ProjectReportsToolControl, ProfilingReportsToolWindow, ProjectReportsActivationReason>(toolWindowHost, Package));
 		codeExplorerWindow = AddWindow(new ToolWindowHost2<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason>(toolWindowHost, Package));
+
+		// The IDE-side host of panes, documents and the debugger; the add-in's code reaches it as
+		// the session host (HostHelpers.AppServices.ProjectRegistry).
+		if (outputPaneManager == null)
+			outputPaneManager = new DebuggerToolHost(this, Package);
 	}
 
 	private T AddWindow<T>(T window) where T : ProjectSessionListener
@@ -118,9 +123,13 @@ internal partial class AddInController : IDisposable
 		}
 	}
 
-	/// <summary>Starts a debug session for the launch options (without debugging when debug is false).</summary>
-	public void StartDebugSession(GDBSessionLaunchOptions options, bool debug)
+	/// <summary>
+	/// Starts a debug session for the launch options; with noDebug the program runs without the
+	/// debugger (its callers pass false for a normal debug launch).
+	/// </summary>
+	public void StartDebugSession(GDBSessionLaunchOptions options, bool noDebug)
 	{
+		bool debug = !noDebug;
 		string xml = XmlTools.SaveObjectToString(options);
 		var targets = new VsDebugTargetInfo4[1];
 		targets[0].dlo = (uint)(debug ? DEBUG_LAUNCH_OPERATION.DLO_CreateProcess : DEBUG_LAUNCH_OPERATION.DLO_Custom);

@@ -17,6 +17,16 @@ class DebugSessionManager : DebugEventsBase
 
 	public event Action SessionStopped;
 
+	/// <summary>
+	/// Created by the IDE-side host (DebuggerToolHost) with the package and the add-in whose tool
+	/// windows follow the sessions.
+	/// </summary>
+	public DebugSessionManager(VisualGDBPackageCommon package, AddInController pkgInstance)
+	{
+		_Package = package;
+		_PkgInstance = pkgInstance;
+	}
+
 	public GdbDebugSession Session { get => _CurrentSession; private set => _CurrentSession = value; }
 
 	public void OpenProjectReport(ProjectReportFileInfo report, bool autoOpenSource)

@@ -58,7 +58,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  private const int ToolsOptionsCommandId = 264;
 
  public readonly DebugSessionManager Session;
- private readonly SolutionHost solutionHost;
+ private readonly SolutionHostAdapter solutionHost;
  private CodeAnnotationManager2 codeAnnotationManager;
  private bool annotationLookupFailed;
  private DispatcherTimer flushTimer;
@@ -73,7 +73,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public bool IsMainThread { get { return m_Shell.IsThisMainThread; } }
 
- public SolutionHost SolutionHost => solutionHost;
+ public IProjectDescriptor SolutionHost => solutionHost;
 
  /// <summary>
  /// Looks the service up repeatedly, pumping Windows Forms messages between attempts, until it is
@@ -120,18 +120,18 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   }
  }
 
- private OutputPane GetPaneByKind(PaneKind kind)
+ private OutputPane GetPaneByKind(ProjectSettingsKeys kind)
  {
   OutputPane pane;
   switch (kind)
   {
-   case PaneKind.General:
+   case ProjectSettingsKeys.General:
     pane = DiagnosticLogsPane;
     break;
-   case PaneKind.Diagnostics:
+   case ProjectSettingsKeys.Diagnostics:
     pane = DiagnosticLogsPane;
     break;
-   case PaneKind.Session:
+   case ProjectSettingsKeys.Session:
     pane = SessionLogPane;
     break;
    default:
@@ -141,7 +141,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   return pane;
  }
 
- public RunningDocuments RunningDocuments => documentTracker;
+ public IEventSource2 RunningDocuments => documentTracker;
 
  private void FlushPanes(object sender, EventArgs e)
  {
@@ -183,13 +183,13 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  private void OnEnterRunMode(dbgEventReason reason)
  {
   IsInBreakMode = false;
-  BreakModeEntered?.Invoke();
+  RunModeEntered?.Invoke();
  }
 
  private void OnEnterBreakMode(dbgEventReason reason, ref dbgExecutionAction executionAction)
  {
   IsInBreakMode = true;
-  RunModeEntered?.Invoke();
+  BreakModeEntered?.Invoke();
  }
 
  public string CurrentFunctionName
@@ -210,7 +210,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void ToggleHexDisplay()
  {
-  DTEHost.HostDte.Debugger.HexDisplayMode = DTEHost.HostDte.Debugger.HexDisplayMode;
+  DTEHost.HostDte.Debugger.HexDisplayMode = !DTEHost.HostDte.Debugger.HexDisplayMode;
  }
 
  public void ExecuteCommand2(string command, string parameters)
@@ -318,7 +318,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  /// new-document state only for the duration of the open call. Any exception thrown while opening
  /// is wrapped in a DocumentOpenException that carries the path.
  /// </summary>
- public IDocumentTextObject OpenDocumentAt(string path, int scrollTo_LineNumber = -1, int scrollTo_CharacterIndexInLine = -1, ReportKind textViewOptions = ReportKind.None)
+ public IKeyValueStore OpenDocumentAt(string path, int scrollTo_LineNumber = -1, int scrollTo_CharacterIndexInLine = -1, ReportKind textViewOptions = ReportKind.None)
  {
   IVsUIHierarchy hierarchy;
   uint itemID;
@@ -523,7 +523,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   }
  }
 
- public IWizardHost CreateWatchSource()
+ public IProjectService CreateWatchSource()
  {
   return new ProjectCreatorBase(DTEHost, false);
  }
@@ -556,7 +556,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  /// Activating the output window is optional. An unknown pane kind throws. The returned scope keeps
  /// the pane registered until it is disposed.
  /// </summary>
- public ScopeOptions GetOutputPane(PaneKind paneKind, bool forceActivate)
+ public IScopedLog GetOutputPane(ProjectSettingsKeys paneKind, bool forceActivate)
  {
   if (forceActivate)
    DTEHost.HostDte.Windows.Item("{34E76E81-EE4A-11D0-AE2E-00A0C90FFFC3}")?.Activate();
@@ -566,10 +566,10 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   return new OutputPaneScope(forceActivate, outputPane);
  }
 
- public void ShowRemoteHostTool(RemoteHostSettings settings, RemoteHostContext context, VisualGDBProjectSettings2 associatedProjectSettings = null)
+ public void ShowRemoteHostTool(RemoteHostSettings settings, TerminalTextRequest context, VisualGDBProjectSettings2 associatedProjectSettings = null)
  {
   if (settings?.Transport == TransportType.SSH || settings?.Transport == TransportType.SSHTunnel)
-   DTEHost.sshConsoleWindow.ShowAndRun((SshChannelToolControl control) => control.Configure(settings, associatedProjectSettings, context), ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
+   DTEHost.sshConsoleWindow.ShowAndRun((SshChannelToolControl control) => control.ConnectShell(settings, associatedProjectSettings, context), ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
  }
 
  public IDisposable SuspendBreakpoints()
@@ -668,7 +668,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   }
  }
 
- public void ConfigureTerminal(DeviceTerminalSettings d, VisualGDBProjectSettings2 settings, string uniqueProjectName, TerminalSettingsResolver resolver)
+ public void ConfigureTerminal(DeviceTerminalSettings d, VisualGDBProjectSettings2 settings, string uniqueProjectName, IStringFormatter resolver)
  {
  }
 
@@ -833,7 +833,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   return control;
  }
 
- public IWaitDialog StartWaitDialog(string title, string message, bool driveWithOnIdleHandler)
+ public IMetricSink StartWaitDialog(string title, string message, bool driveWithOnIdleHandler)
  {
   IVsThreadedWaitDialogFactory factory = m_Shell.GetService<SVsThreadedWaitDialogFactory, IVsThreadedWaitDialogFactory>();
   if (factory == null)
@@ -962,9 +962,9 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   ComReleaser.Release(ref documentTracker);
  }
 
- public ITrackedWatch CreateTrackedWatch(ServiceKey serviceKey)
+ public ICommandOutput CreateTrackedWatch(BuildLogRequest serviceKey)
  {
-  return DTEHost.solutionEvents.CreateWatch(serviceKey, GetOutputPane(PaneKind.General, false));
+  return DTEHost.solutionEvents.CreateWatch(serviceKey, GetOutputPane(ProjectSettingsKeys.General, false));
  }
 
  public void OnSessionEnded()
@@ -1001,7 +1001,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  /// Text is buffered under a lock so that any thread can append to it. Flush writes the whole batch
  /// to the pane in one call and clears the buffer.
  /// </summary>
- private class OutputPane
+ private partial class OutputPane
  {
   private IVsOutputWindowPane pane;
   private readonly bool hideWhenNotUsed;
@@ -1074,7 +1074,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   }
  }
 
- private class DocumentTracker : ComHelperBase, RunningDocuments, IVsRunningDocTableEvents, IDisposable
+ private partial class DocumentTracker : ComHelperBase, IEventSource2, IVsRunningDocTableEvents, IDisposable
  {
   private VisualGDBPackageCommon package;
   private AddInController host;
@@ -1230,7 +1230,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   /// The initial binding to the active frame is deferred to the dispatcher. The caller therefore
   /// receives the watch before any bar has been created.
   /// </summary>
-  public IDisposable RegisterWatch(IEditorBarSource source)
+  public IDisposable RegisterWatch(IServiceFactory source)
   {
    var watch = new DocumentWatch(this, source);
    watches.Add(watch);
@@ -1269,11 +1269,11 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   private class DocumentWatch : IDisposable
   {
    private DocumentTracker tracker;
-   public readonly IEditorBarSource source;
+   public readonly IServiceFactory source;
    public Dictionary<IVsWindowFrame, DocumentWindowBinding> windowBindings = new Dictionary<IVsWindowFrame, DocumentWindowBinding>();
    public Dictionary<uint, List<DocumentWindowBinding>> bindingsByCookie = new Dictionary<uint, List<DocumentWindowBinding>>();
 
-   public DocumentWatch(DocumentTracker tracker, IEditorBarSource source)
+   public DocumentWatch(DocumentTracker tracker, IServiceFactory source)
    {
     this.tracker = tracker;
     this.source = source;
@@ -1295,7 +1295,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
    public class DocumentWindowBinding
    {
     public readonly Exception attachError;
-    public readonly ILayoutAwareBar bar;
+    public readonly IDocumentView bar;
     public readonly IDisposable attachment;
 
     /// <summary>
@@ -1306,7 +1306,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
     {
      try
      {
-      bar = watch.source.CreateBar(tracker.ActiveDocumentPath);
+      bar = watch.source.Create(tracker.ActiveDocumentPath);
       if (bar != null)
       {
        IVsTextView textView = VsShellUtilities.GetTextView(frame);
@@ -1327,7 +1327,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   }
  }
 
- private class WaitDialogHandle : IWaitDialog, IDisposable
+ private partial class WaitDialogHandle : IMetricSink, IDisposable
  {
   IVsThreadedWaitDialog2 m_waitDialog;
 
@@ -1432,7 +1432,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   }
  }
 
- private class TextViewEditor : IDocumentTextObject
+ private partial class TextViewEditor : IKeyValueStore
  {
   private IVsTextView textView;
   private readonly IVsTextLines textLines;
@@ -1483,7 +1483,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   }
  }
 
- private class SolutionConfigEntry : ISolutionConfiguration
+ private partial class SolutionConfigEntry : IProjectNode
  {
   private SolutionConfiguration configuration;
 
@@ -1505,7 +1505,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   }
  }
 
- private class OutputPaneScope : ScopeOptions, IDisposable
+ private partial class OutputPaneScope : IScopedLog, IDisposable
  {
   private readonly OutputPane pane;
 
@@ -1778,7 +1778,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   }
  }
 
- private class SolutionHostAdapter : SolutionHost
+ private partial class SolutionHostAdapter : IProjectDescriptor
  {
   private DebuggerToolHost owner;
 
@@ -1845,7 +1845,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
   public ConfigurationKey[] Configurations => Host.HostDte.Solution.SolutionBuild.SolutionConfigurations.OfType<SolutionConfiguration2>().Select(c => new ConfigurationKey(c.Name, c.PlatformName)).ToArray();
 
-  public ISolutionConfiguration FindConfiguration(ConfigurationKey key)
+  public IProjectNode FindConfiguration(ConfigurationKey key)
   {
    try
    {

@@ -245,7 +245,7 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 		this.addIn?.Dispose();
 		this.Lifetime?.Dispose();
 	}
-	public ServiceItem ResolveCommand(ServiceKey key) {
+	public ServiceItem ResolveCommand(BuildLogRequest key) {
 		return this.addIn?.solutionEvents.e(key);
 	}
 	public CommandRegistry Registry {

@@ -108,8 +108,8 @@ class WpfBarHost : IEditorBarManager, IBarHostService
 				CombinedHost.Children.Insert(0, Bar);
 			// The tracker is kept alive only by its event subscriptions; no reference is stored
 			// here.
-			ILayoutAwareBar cr;
-			if ((cr = Bar as ILayoutAwareBar) != null)
+			IDocumentView cr;
+			if ((cr = Bar as IDocumentView) != null)
 				new LayoutTracker(TextViewHost.TextView, cr);
 		}
 		return new AttachedBarHandle(this, Bar);
@@ -161,10 +161,10 @@ class WpfBarHost : IEditorBarManager, IBarHostService
 	class LayoutTracker
 	{
 		IWpfTextView view;
-		ILayoutAwareBar bar;
+		IDocumentView bar;
 		bool disposed;
 
-		public LayoutTracker(IWpfTextView view, ILayoutAwareBar bar)
+		public LayoutTracker(IWpfTextView view, IDocumentView bar)
 		{
 			this.view = view;
 			this.bar = bar;

@@ -68,6 +68,40 @@ namespace AlviVia
 		public bool HasAccessor => _Accessor != null;
 
 		/// <summary>
+		/// Takes effect only when the session's accessor supports live reads; the memory is read
+		/// again at once.
+		/// </summary>
+		public bool UseLiveEngine
+		{
+			get { return _UseLiveEngine; }
+			set
+			{
+				if (_UseLiveEngine == value)
+					return;
+				_UseLiveEngine = value;
+				Reload();
+			}
+		}
+
+		bool _UseLiveEngine;
+
+		bool LiveReads => _UseLiveEngine && _Accessor?.SupportsLiveMode == true;
+
+		/// <summary>
+		/// The address is shown as it is (not evaluated as an expression, whose address-of mode
+		/// would not apply to a number); without a session only the expression box is filled.
+		/// </summary>
+		public void GoToAddress(ulong address)
+		{
+			string expression = "0x" + address.ToString("x");
+			_Expression.Text = expression;
+			if (_Accessor == null)
+				return;
+			_Address = address;
+			RememberAndReload(expression);
+		}
+
+		/// <summary>
 		/// Switches the window to another session's accessor (or to none); the window's saved
 		/// expression history comes from the accessor's preferences for this window number.
 		/// </summary>
@@ -132,6 +166,14 @@ namespace AlviVia
 				return;
 			}
 
+			RememberAndReload(expression);
+		}
+
+		/// <summary>
+		/// Puts the expression first in the history and reads the memory at the current address.
+		/// </summary>
+		void RememberAndReload(string expression)
+		{
 			var history = new[] { expression }.Concat((_Preferences.ExpressionHistory ?? new string[0]).Where(h => h != expression)).Take(MaxHistory).ToArray();
 			_Preferences.ExpressionHistory = history;
 			_Accessor.SetPreferences(_Number, _Preferences);
@@ -144,14 +186,14 @@ namespace AlviVia
 		{
 			if (_Accessor == null || _Address == null)
 				return;
-			if (!_Accessor.IsContentsReadable(false))
+			if (!_Accessor.IsContentsReadable(LiveReads))
 			{
 				_Status.Text = "Memory cannot be read now";
 				return;
 			}
 
 			_PendingRead?.Cancel();
-			var op = _Accessor.ReadAsync(_Address.Value, BytesPerRow * RowCount, false, false);
+			var op = _Accessor.ReadAsync(_Address.Value, BytesPerRow * RowCount, LiveReads, false);
 			_PendingRead = op;
 			_Status.Text = "Reading...";
 			op.Done += (s, e) => Dispatcher.BeginInvoke(new Action(() =>

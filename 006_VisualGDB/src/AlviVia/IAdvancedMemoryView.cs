@@ -9,5 +9,15 @@ namespace AlviVia
 	{
 		bool HasAccessor { get; }
 		void AttachMemoryAccessor(int number, IBackgroundMemoryAccessorEx accessor);
+
+		/// <summary>
+		/// Reads through the live engine (while the target runs) when the session supports it.
+		/// </summary>
+		bool UseLiveEngine { get; set; }
+
+		/// <summary>
+		/// Shows the memory at the address (and puts it first in the expression history).
+		/// </summary>
+		void GoToAddress(ulong address);
 	}
 }

@@ -190,7 +190,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
       ActiveConfigurationModel = null;
       ActiveConfiguration = Configurations[0];
 
-      var solutionCfg = HostHelpers.AppServices.ProjectRegistry.ProjectCollection.FindConfigurations(new ConfigurationId(removedConfigName.Name, null));
+      var solutionCfg = HostHelpers.AppServices.ProjectRegistry.ProjectCollection.FindConfiguration(new ConfigurationId(removedConfigName.Name, null));
       if (solutionCfg != null && MessageDialogs.AskYesNo("Do you also want to delete the corresponding solution configuration?"))
         solutionCfg.Refresh();
     }
@@ -263,7 +263,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
       if (localNewModel.Configuration.Settings is IMakeConfiguration makeConfig)
         CopyConfigurationSettings(this.project.NativeProject, makeConfig);
 
-      HostHelpers.AppServices.ProjectRegistry.ProjectCollection.AssociateNewConfigurationWithResolver(localNewModel.Configuration.Project, this.project, true, out _);
+      HostHelpers.AppServices.ProjectRegistry.ProjectCollection.SetProjectBuildFlag(localNewModel.Configuration.Project, this.project, true, out _);
       // The list is refreshed quietly so the save prompt does not fire while the new model is
       // already built.
       RefreshConfigurations(true);

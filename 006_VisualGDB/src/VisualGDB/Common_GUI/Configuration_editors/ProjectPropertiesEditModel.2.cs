@@ -37,7 +37,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 {
                     // The user is asked before an existing file is loaded; Cancel aborts the whole
                     // lookup.
-                    if (HostHelpers.AppServices.ProjectRegistry.Evaluate(settingsInfo.SettingsFile, null) == FileEditQueryResult.Cancel)
+                    if (HostHelpers.AppServices.ProjectRegistry.CloseDocumentFrame(settingsInfo.SettingsFile, null) == CloseDocumentResult.Failed)
                         throw new OperationCanceledException();
                     result.projectSettings = SettingsSerializers.LoadProjectSettings(settingsInfo);
                 }

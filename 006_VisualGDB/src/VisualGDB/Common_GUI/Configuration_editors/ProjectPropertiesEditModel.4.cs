@@ -74,7 +74,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 // Debugger results obtained under the old settings are stale after the transform.
                 IGdbSessionHost sessionHost = HostHelpers.AppServices.ProjectRegistry;
                 if (sessionHost != null)
-                    sessionHost.ClearResults();
+                    sessionHost.ResetBuildPane();
 
                 currentSettings = new ProjectContext3(settingsBeforeEditing, null, CollectIDELevelInfo(), false, null, DeploymentStage.c, debuggerSetup);
                 if (completion.IsCompleted)

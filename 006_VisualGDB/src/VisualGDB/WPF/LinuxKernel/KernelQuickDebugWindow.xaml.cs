@@ -83,7 +83,7 @@ namespace VisualGDB.WPF.LinuxKernel
 				var ctx = HostHelpers.AppServices.ProjectRegistry;
 				// The project registry may be absent; reloading it first lets the presets that
 				// follow see current projects.
-				ctx?.Reload();
+				ctx?.OnSessionEnded();
 
 				AllPresets = new System.Collections.ObjectModel.ObservableCollection<LinuxKernelQuickDebugPreset>();
 				foreach (var p in LinuxKernelQuickDebugPreset.Manager.LoadAll())

@@ -12,7 +12,7 @@ using System.Windows.Controls;
 
 namespace VisualGDB.WPF.Profiler
 {
-	public partial class ProfilingReportViewerControl : UserControl, IDisposable, IReportViewer
+	public partial class ProfilingReportViewerControl : UserControl, IDisposable, IEditorView
 	{
 		public ProfilingReportViewerControl()
 		{
@@ -71,7 +71,7 @@ namespace VisualGDB.WPF.Profiler
 					{
 						try
 						{
-							var prjs = HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetAllProjects(false).Select((p) => new ProjectEntry { ShortName = p.DisplayName, FullPath = p.OutputPath }).ToArray();
+							var prjs = HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetProjects(false).Select((p) => new ProjectEntry { ShortName = p.DisplayName, FullPath = p.OutputPath }).ToArray();
 							_AllProjects = prjs;
 							break;
 						}

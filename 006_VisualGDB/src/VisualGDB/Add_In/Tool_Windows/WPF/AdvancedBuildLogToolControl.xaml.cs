@@ -185,7 +185,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 		{
 			try
 			{
-				HostHelpers.AppServices.ProjectRegistry.OpenSettingsPage(Priority3.Normal);
+				HostHelpers.AppServices.ProjectRegistry.OpenOptionsPage(OptionsPageKind.AdvancedBuildLog);
 			}
 			catch (Exception ex)
 			{

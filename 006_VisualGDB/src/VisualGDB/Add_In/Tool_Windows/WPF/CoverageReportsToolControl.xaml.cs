@@ -532,7 +532,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				try
 				{
 					VisualGDB.Common_GUI.CommonGUIPreferences.Instance.LastSelectedPageName = "Code Coverage";
-					HostHelpers.AppServices.ProjectRegistry.OpenProjectSettings(value.Project.OutputPath);
+					HostHelpers.AppServices.ProjectRegistry.ExecuteProjectProperties(value.Project.OutputPath);
 				}
 				catch (Exception ex)
 				{

@@ -482,7 +482,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		private void ManageToolWindows_Click(object sender, RoutedEventArgs e)
 		{
-			VisualGDB.Common_GUI.WPF.ToolWindowManagerWindow.Run(HostHelpers.AppServices.ProjectRegistry.ToolWindows, typeof(GDBSessionActivationReason));
+			VisualGDB.Common_GUI.WPF.ToolWindowManagerWindow.Run(HostHelpers.AppServices.ProjectRegistry.WindowManager, typeof(GDBSessionActivationReason));
 		}
 
 		internal void OnSessionStarting(DebugSession wrapper, DebuggerSession session)

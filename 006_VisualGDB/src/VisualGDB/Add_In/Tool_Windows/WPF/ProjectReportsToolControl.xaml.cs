@@ -209,7 +209,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 					try
 					{
-						foreach (IProjectConfiguration p in HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetVisualKernelProjects(false))
+						foreach (IProjectConfiguration p in HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetProjects(false))
 						{
 							try
 							{

@@ -239,7 +239,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                     if (_ProjectSettings.SavedFileName.EndsWith(".vkrnlsettings", StringComparison.InvariantCultureIgnoreCase))
                         _ProjectSettings.SaveOrThrow();
                     else
-                        HostHelpers.AppServices.ProjectRegistry.FindProjectByFileName(_ProjectSettings.SavedFileName)?.Close();
+                        HostHelpers.AppServices.ProjectRegistry.FindProjectBySettingsFile(_ProjectSettings.SavedFileName)?.Close();
                 }
             }
             catch (Exception ex)

@@ -629,7 +629,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 
                 // Item 0 of the registry is used as the memory window. If it cannot be obtained,
                 // an exception is thrown to the caller.
-                var mb = HostHelpers.AppServices.ProjectRegistry.GetItem(0);
+                var mb = HostHelpers.AppServices.ProjectRegistry.ShowAdvancedMemoryWindow(0);
                 if (mb == null)
                     throw new Exception("Failed to open memory window");
 
@@ -641,7 +641,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
             {
                 if (!_Location.Address.HasValue)
                     return;
-                HostHelpers.AppServices.ProjectRegistry.Seek(_Location.Address.Value);
+                HostHelpers.AppServices.ProjectRegistry.SetBreakpointAtAddress(_Location.Address.Value);
             }
 
             void ApplyImmediatePreferences()
@@ -1095,7 +1095,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                 if (_PinnedVariable == null)
                     return;
 
-                var mb = HostHelpers.AppServices.ProjectRegistry.GetItem(0);
+                var mb = HostHelpers.AppServices.ProjectRegistry.ShowAdvancedMemoryWindow(0);
                 if (mb == null)
                     throw new Exception("Failed to open memory window");
 

@@ -188,7 +188,7 @@ namespace VisualGDB.WPF.Wizards.PathRepair
 			var extension = PathHelper.GetExtension(filePath);
 			var nameOnly = PathHelper.GetFileName(filePath);
 			var matchingFiles = new List<string>();
-			foreach (var configuration in HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetConfigurations(false))
+			foreach (var configuration in HostHelpers.AppServices.ProjectRegistry.ProjectCollection.GetProjects(false))
 				matchingFiles.AddRange(configuration.GetPropertyValues(extension).Where(f => PathHelper.GetFileName(f) == nameOnly));
 
 			var targetPage = new TargetLocalFileSelectionPage().Controller;

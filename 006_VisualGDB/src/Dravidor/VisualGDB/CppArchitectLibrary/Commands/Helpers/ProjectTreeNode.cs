@@ -230,7 +230,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             /// </summary>
             public virtual bool Validate2()
             {
-                HostHelpers.AppServices.ProjectRegistry.f2();
+                HostHelpers.AppServices.ProjectRegistry.ShowProjectBrowser();
                 return true;
             }
 

@@ -2160,7 +2160,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
 
         private void ManageToolWindows_Click(object sender, RoutedEventArgs e)
         {
-            ToolWindowManagerWindow.Run(HostHelpers.AppServices.ProjectRegistry.PackagePointer, typeof(HardwareRegistersActivationReason));
+            ToolWindowManagerWindow.Run(HostHelpers.AppServices.ProjectRegistry.WindowManager, typeof(HardwareRegistersActivationReason));
         }
     }
 

@@ -266,7 +266,7 @@ public class TracepointCache
 	internal static TracepointCache CreateFromContext(ProjectContext4 context, string fallbackDirectory)
 	{
 
-		HostHelpers.AppServices.ProjectRegistry?.h();
+		HostHelpers.AppServices.ProjectRegistry?.RaiseDebuggerReady();
 		// The project's cache folder is preferred, then the fallback; the report folder is
 		// resolved separately and gets a TraceReports subfolder.
 		String cacheDirectory = ((ProjectInfo2) context).BuildDirectory ?? fallbackDirectory ?? throw new Exception("Failed to determine cache directory");
@@ -275,7 +275,7 @@ public class TracepointCache
 	internal static TracepointCache CreateFromSettings(VisualGDB.VisualGDBProjectSettings2 settings, IDELevelProjectInfoForBuilding projectInfo, string fallbackDirectory)
 	{
 
-		HostHelpers.AppServices.ProjectRegistry?.h();
+		HostHelpers.AppServices.ProjectRegistry?.RaiseDebuggerReady();
 		String cacheDirectory = ProjectInfo2.GetBuildDirectory(settings, projectInfo, true) ?? fallbackDirectory ?? throw new Exception("Failed to determine cache directory");
 		return new TracepointCache(Path.Combine(PathUtils.GetDirectoryName(settings.SavedFileName) ?? fallbackDirectory ?? throw new Exception("Failed to determine report directory"), "TraceReports"),
 			cacheDirectory);

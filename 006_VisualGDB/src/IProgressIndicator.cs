@@ -1,6 +1,0 @@
-/// <summary>
-/// The progress indicator that the session host offers (IGdbSessionHost.Progress).
-/// </summary>
-public interface IProgressIndicator
-{
-}

@@ -1,6 +1,0 @@
-/// <summary>
-/// A control that shows a profiling report.
-/// </summary>
-public interface IReportViewer
-{
-}

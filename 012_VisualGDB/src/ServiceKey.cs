@@ -1,7 +1,0 @@
-/// <summary>
-/// Identifies a service of a debug session (for example a tracked watch); keys compare by
-/// identity.
-/// </summary>
-public class ServiceKey
-{
-}

@@ -1,6 +1,0 @@
-/// <summary>
-/// The solution as the add-in's tool windows see it.
-/// </summary>
-public interface SolutionHost
-{
-}
