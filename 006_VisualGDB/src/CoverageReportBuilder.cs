@@ -48,7 +48,7 @@ class CoverageReportBuilder : GcovConverterBase
 
 		try
 		{
-			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry?.WriteLine("Downloading coverage files..."));
+			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry?.SetStatusText("Downloading coverage files..."));
 
 			Directory.CreateDirectory(jobDir);
 
@@ -81,7 +81,7 @@ class CoverageReportBuilder : GcovConverterBase
 				}
 			}
 
-			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.WriteLine("Building coverage report..."));
+			HostHelpers.TryPostToDispatcher(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText("Building coverage report..."));
 
 			string resultFile = Path.ChangeExtension(jobDir, ReportExtension);
 			ConvertGcovFile(jobFile, resultFile);
@@ -113,12 +113,12 @@ class CoverageReportBuilder : GcovConverterBase
 		{
 			if (jobLog != null)
 			{
-				HostHelpers.AppServices.ProjectRegistry.WriteLine("Coverage report created: " + jobLog);
+				HostHelpers.AppServices.ProjectRegistry.SetStatusText("Coverage report created: " + jobLog);
 				HostHelpers.AppServices.ProjectRegistry.OpenCoverageReport(jobLog, baseDirectory);
 			}
 			else
 			{
-				HostHelpers.AppServices.ProjectRegistry.WriteLine("Failed to build a coverage report");
+				HostHelpers.AppServices.ProjectRegistry.SetStatusText("Failed to build a coverage report");
 				if (File.Exists(responseFile))
 					HostHelpers.AppServices.ProjectRegistry.OpenFile(responseFile, -1, -1, ExportFlags.Default);
 			}

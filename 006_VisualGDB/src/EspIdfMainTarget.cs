@@ -41,7 +41,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		ShortName = name;
 	}
 
-	public override SourcedPath Parent => new SourcedPath(((ProjectBase)Project).ProjectDirectory);
+	public override SourcedPath Parent => new SourcedPath(((ProjectBase)Project).BaseDirectory);
 
 	protected override void AddCustomPropertyPages(List<TypeBinding> childrenList)
 	{
@@ -130,7 +130,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		embeddedNodes = new BuildRequest3[] { ProjectSettings.SDKConfigLocation, ProjectSettings.SDKConfigDefaults }
 				.Concat(Components.BuildChildren(false))
 				.Concat(new BuildRequest3[] { GeneratePartitionTableInfo(), ProjectSettings.FragmentFile })
-				.Concat(Project.GetVirtualFolders())
+				.Concat(Project.GetExtraProjectItems())
 				.WhereNotNull();
 	}
 
@@ -198,7 +198,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 					case CommandId.EditConfiguration:
 						// The settings window handle is disposed at once; opening the page is the
 						// only effect needed.
-						HostHelpers.DefaultContext.ProjectRegistry?.CreateSession(ProjectSettingsKeys.SdkConfig, true)?.Dispose();
+						HostHelpers.DefaultContext.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.SdkConfig, true)?.Dispose();
 						return;
 					case CommandId.Program:
 					case CommandId.ProgramAndMonitor:

@@ -57,7 +57,7 @@ public class LinuxKernelProjectWizard : ProjectWizardBase
                 // loads.
                 projectService.Open(null);
                 projectService.Find(projInfo.SavedFileName);
-                HostHelpers.AppServices.ProjectRegistry.OpenProject(projInfo.SavedFileName);
+                HostHelpers.AppServices.ProjectRegistry.InvalidateProjectConfiguration(projInfo.SavedFileName);
                 // The advanced path opens the project itself and returns null. Callers get a
                 // native project only from the standard path below.
                 return null;

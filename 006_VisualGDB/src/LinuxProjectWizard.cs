@@ -268,7 +268,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 settings.SaveAsOrThrow(projectFile, true);
                 projectService.Open(null);
                 projectService.Find(settings.SavedFileName);
-                HostHelpers.AppServices.ProjectRegistry.x5(settings.SavedFileName);
+                HostHelpers.AppServices.ProjectRegistry.InvalidateProjectConfiguration(settings.SavedFileName);
             }
             return null;
         }

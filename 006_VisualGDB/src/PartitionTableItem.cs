@@ -127,7 +127,7 @@ partial class PartitionTableItem : ProjectItemNode
 		if (dataFile != null)
 		{
 			_PartitionTableProject.ProjectModelCache.CreateSpiffsImage(info.Name, dataFile, autoProgram);
-			HostHelpers.AppServices.ProjectRegistry.i5();
+			HostHelpers.AppServices.ProjectRegistry.SaveAllDocuments();
 		}
 
 		Refresh();

@@ -46,16 +46,14 @@ internal abstract partial class ProjectBase
 	}
 
 	/// <summary>
-	/// Lets the host configure the project for its build machine: with a settings file of the
-	/// project other than the loaded one, that file is configured. withDefaultHost passes the
-	/// project's build machine (else the host picks one).
+	/// Opens the project settings (or, with a file name, those of another settings file of the
+	/// project) for editing; showAllPages opens them without preselecting the last page.
 	/// </summary>
-	public void ConfigureInternal(string settingsFile, bool withDefaultHost)
+	public void ConfigureInternal(string settingsFile, bool showAllPages)
 	{
-		var settings = ProjectSettings2;
-		if (settingsFile != null && !StringComparer.InvariantCultureIgnoreCase.Equals(Path.GetFullPath(settingsFile), Path.GetFullPath(ProjectFilePath ?? settingsFile)))
-			settings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(settingsFile));
-		HostHelpers.AppServices.ProjectRegistry.Configure(withDefaultHost ? RemoteHost : null, null, settings);
+		if (showAllPages)
+			VisualGDB.Common_GUI.CommonGUIPreferences.Instance.LastSelectedPageName = null;
+		HostHelpers.AppServices.ProjectRegistry.ExecuteProjectProperties(settingsFile ?? ProjectFilePath);
 	}
 
 	/// <summary>Opens the terminal of the device the project runs on, as its settings describe it.</summary>
@@ -65,7 +63,7 @@ internal abstract partial class ProjectBase
 		{
 			var settings = ProjectSettings2 ?? throw new Exception("The project has no settings file");
 			var terminal = settings.DeviceTerminalSettings ?? throw new Exception("No device terminal is configured for " + Path.GetFileName(ProjectFilePath) + ". Please set it up on the project properties.");
-			HostHelpers.AppServices.ProjectRegistry.Connect(terminal, settings, Path.GetFileNameWithoutExtension(ProjectFilePath), ActiveContext?.CommandTransformer as IStringFormatter);
+			HostHelpers.AppServices.ProjectRegistry.ConfigureTerminal(terminal, settings, Path.GetFileNameWithoutExtension(ProjectFilePath), ActiveContext?.CommandTransformer as IStringFormatter);
 		}
 		catch (Exception ex)
 		{
@@ -162,148 +160,6 @@ internal abstract partial class ProjectBase
 		if (folder == null && autoCreate)
 			folder = settings.RootVirtualSourceFolder = new VirtualSourceFolder();
 		return folder != null;
-	}
-
-	readonly List<FileSystemWatcher> _LocationWatchers = new List<FileSystemWatcher>();
-
-	/// <summary>
-	/// Makes a virtual node show a local directory: its subdirectories become child nodes (with
-	/// their own contents) and its files file nodes, as far as the node's provider accepts them.
-	/// With watch, the listing follows changes on disk until the project is disposed.
-	/// </summary>
-	public void AddLocalLocation<_ProjectType, _IconIndexType, _TargetType>(SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.VirtualNode node, bool watch)
-		where _IconIndexType : struct
-		where _TargetType : INamedResource
-	{
-		string dir = node?.PathInfo?.FullPath;
-		if (string.IsNullOrEmpty(dir))
-			return;
-		LoadLocalLocation(node, dir);
-		if (!watch || !Directory.Exists(dir))
-			return;
-		var watcher = new FileSystemWatcher(dir) { IncludeSubdirectories = true };
-		FileSystemEventHandler changed = (s, e) => HostHelpers.TryBeginInvoke(() =>
-		{
-			if (!IsDisposed)
-				LoadLocalLocation(node, dir);
-		}, false);
-		watcher.Created += changed;
-		watcher.Deleted += changed;
-		watcher.Renamed += (s, e) => changed(s, e);
-		watcher.EnableRaisingEvents = true;
-		lock (_LocationWatchers)
-			_LocationWatchers.Add(watcher);
-	}
-
-	static void LoadLocalLocation<_ProjectType, _IconIndexType, _TargetType>(SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.VirtualNode node, string dir)
-		where _IconIndexType : struct
-		where _TargetType : INamedResource
-	{
-		try
-		{
-			var children = new List<BuildRequest3>();
-			foreach (var sub in Directory.GetDirectories(dir).OrderBy(d => d, StringComparer.InvariantCultureIgnoreCase))
-			{
-				if (!node.Validate(sub, true))
-					continue;
-				var child = node.CreateChild(Path.GetFileName(sub));
-				LoadLocalLocation(child, sub);
-				children.Add(child);
-			}
-			foreach (var file in Directory.GetFiles(dir).OrderBy(f => f, StringComparer.InvariantCultureIgnoreCase))
-			{
-				if (node.Validate(file, false))
-					children.Add(new SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.FileNode(node.PathInfo.Combine(Path.GetFileName(file)), node.Category));
-			}
-			node.SetChildrenAndNotify(children.ToArray(), null);
-		}
-		catch (Exception ex)
-		{
-			node.SetChildrenAndNotify(new BuildRequest3[0], ex);
-		}
-	}
-
-	/// <summary>Stops following the local directories shown in the tree.</summary>
-	protected void DisposeLocationWatchers()
-	{
-		lock (_LocationWatchers)
-		{
-			foreach (var watcher in _LocationWatchers)
-			{
-				watcher.EnableRaisingEvents = false;
-				watcher.Dispose();
-			}
-			_LocationWatchers.Clear();
-		}
-	}
-
-	/// <summary>The filter of the dialogs that add existing sources to the project.</summary>
-	public virtual string SourceFileFilter => "Source Files|*.c;*.cpp;*.cc;*.cxx;*.s|Header Files|*.h;*.hpp;*.hxx";
-
-	/// <summary>Shows the source directory (or, with buildFolder, the build directory) of the project in the file manager.</summary>
-	public void OpenFolder(bool buildFolder)
-	{
-		string dir = buildFolder ? (LastBuildPaths?.BuildDirectory ?? ActiveContext?.BuildDirectory) : CMakeProjectRoot.DisplayPath ?? ProjectDirectory;
-		if (dir == null)
-			throw new Exception("The " + (buildFolder ? "build" : "source") + " directory of " + Path.GetFileName(ProjectFilePath) + " is not known yet");
-		if (RemoteHost != null && dir.StartsWith("/"))
-			throw new Exception(dir + " is on " + RemoteHost.HostName + " and cannot be shown in the file manager");
-		System.Diagnostics.Process.Start(dir);
-	}
-
-	/// <summary>
-	/// Whether files can be added to a target: targets defined in the project's own CMake files
-	/// are; projects with other kinds of targets override this.
-	/// </summary>
-	public virtual bool IsTargetEditable(INamedResource target)
-	{
-		if (target is ProjectModel.BuildTarget buildTarget)
-			return buildTarget.Backtrace?.FirstOrDefault().RawFilePath != null;
-		return false;
-	}
-
-	/// <summary>Whether a virtual folder of the kind can be added to a target (folder: the folder it would go in, made with autoCreate).</summary>
-	public virtual bool CanAddVirtualFolder(INamedResource target, FolderType type, out VirtualSourceFolder folder, bool autoCreate)
-	{
-		if (TryGetVirtualFolder(target, type, out folder, autoCreate))
-			return true;
-		return target != null && IsTargetEditable(target);
-	}
-
-	/// <summary>
-	/// Adds a virtual folder (named name, or "New Virtual Folder") to a target, in parent or in
-	/// the target's root folder, saves the settings and shows it in the tree.
-	/// </summary>
-	public void AddVirtualFolder(INamedResource target, FolderType type, VirtualSourceFolder parent, string name)
-	{
-		if (parent == null && !TryGetVirtualFolder(target, type, out parent, true))
-			throw new Exception("Virtual folders cannot be added to " + target);
-		string baseName = string.IsNullOrEmpty(name) ? "New Virtual Folder" : name;
-		string folderName = baseName;
-		for (int i = 2; parent.Subfolders.Any(f => StringComparer.InvariantCultureIgnoreCase.Equals(f.Name, folderName)); i++)
-			folderName = baseName + " " + i;
-		parent.Subfolders.Add(new VirtualSourceFolder { Name = folderName });
-		RequestConfigurationFileUpdate();
-		RefreshTree(false);
-	}
-
-	/// <summary>
-	/// Asks the user for existing files to add, starting in initialDirectory. The files are
-	/// returned as items relative to baseDirectory; filesToCopy lists the chosen files that have
-	/// to be copied to the build machine (for projects built on another machine).
-	/// </summary>
-	public ChildItemNode[] BrowseForExistingFiles(FilePath initialDirectory, string filter, FilePath baseDirectory, out string[] filesToCopy)
-	{
-		filesToCopy = null;
-		using (var dlg = new System.Windows.Forms.OpenFileDialog { Multiselect = true, Filter = filter, InitialDirectory = initialDirectory.DisplayPath, Title = "Add existing files" })
-		{
-			if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
-				throw new OperationCanceledException();
-			var context = new DebugContext(baseDirectory.DisplayPath ?? ProjectDirectory, ItemSortOrder.NewFile);
-			if (RemoteHost != null)
-				filesToCopy = dlg.FileNames;
-			return dlg.FileNames.Select(f => context.GetChild(f)).ToArray();
-		}
 	}
 
 	/// <summary>

@@ -1,31 +1,31 @@
 /// <summary>
-/// The commands that the session host runs in a terminal on a remote host (IGdbSessionHost.Configure).
+/// Commands the session host types into the terminal of a remote host
+/// (IGdbSessionHost.ShowRemoteHostTool).
 /// </summary>
 public static class RemoteCommands
 {
-	/// <summary>Text typed into the terminal as it is (a line for a program already running there).</summary>
-	public class RawCommand : DeploymentProfile
+	/// <summary>
+	/// Text typed as it is (for example keys the user sends to the shell); nothing is appended.
+	/// </summary>
+	public class RawCommand : TerminalTextRequest
 	{
-		public readonly string Text;
-
 		public RawCommand(string text)
+			: base(text)
 		{
-			Text = text;
 		}
-
-		public override string ToString() => Text;
 	}
 
-	/// <summary>A command line run by the remote user's shell.</summary>
-	public class ShellCommand : DeploymentProfile
+	/// <summary>
+	/// A shell command line; it is typed with a line end, so the shell runs it.
+	/// </summary>
+	public class ShellCommand : TerminalTextRequest
 	{
 		public readonly string CommandLine;
 
 		public ShellCommand(string commandLine)
+			: base(commandLine == null ? null : commandLine + "\n")
 		{
 			CommandLine = commandLine;
 		}
-
-		public override string ToString() => CommandLine;
 	}
 }

@@ -61,7 +61,7 @@ static class UnitTestProjectPatcher
 			foreach (var a in changesToApply)
 				a.Apply(project);
 
-			HostHelpers.AppServices.ProjectRegistry.BaseKeepRunning();
+			HostHelpers.AppServices.ProjectRegistry.SaveAllDocuments();
 			return true;
 		}
 

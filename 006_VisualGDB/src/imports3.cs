@@ -134,7 +134,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		kernelSettings=ProjectSettings2.Project as LinuxKernelProjectSubsystemSettings;
 		if(kernelSettings==null)
 			throw new Exception(ProjectSettings2.SavedFileName+" is not a Linux Kernel-mode project");
-		eventLog=HostHelpers.AppServices.ProjectRegistry?.CreateSession(ProjectSettingsKeys.KernelEventsPane,true);
+		eventLog=HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.KernelEventsPane,true);
 		RootNode=new LoadingNode(this);
 		// A missing or all-empty project GUID is replaced by a new one and saved right away, so
 		// the project keeps one identity across loads.
@@ -160,7 +160,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			var c=b.GetBackendAs<LinuxKernelProjectSubsystem>();
 			if(a)
 			{
-				b.DefaultHostContext.SyncDirectories(new DeploymentPlan[ ]{new DeploymentPlan
+				b.DefaultHostContext.SynchronizeDirectories(new DeploymentPlan[ ]{new DeploymentPlan
 				{
 					// Only object files and their .cmd files are skipped; every other file is
 					// always overwritten with the remote copy.
@@ -179,7 +179,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				HostHelpers.AppServices.ExecuteSafe<int>(new IOperationCallback<int>(a2=>
 				{
 					string a3;
-					if(!b.DefaultHostContext.TryDownload(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))
+					if(!b.DefaultHostContext.DownloadFile(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))
 						throw new Exception(a3);
 					return 0;
 				}),"Downloading Linux kernel",0,new[ ]{"Downloading Linux kernel..."});
@@ -233,7 +233,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		}
 	}
 	public void SendCommand(string a)
-		=>HostHelpers.AppServices.ProjectRegistry.Configure(RemoteHost,new RemoteCommands.RawCommand(a),null);
+		=>HostHelpers.AppServices.ProjectRegistry.ShowRemoteHostTool(RemoteHost,new RemoteCommands.RawCommand(a),null);
 	public void NotifyBuildRequested(KernelProject.KernelInstallMode a)
 		=>Progress?.Invoke(this,new KernelProject.BuildRequestArgs{BuildType=VisualGDB.ProjectEngine.VirtualProjectBuildType.Build,Request=a});
 	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource b,BuildEventArgs a)
@@ -280,7 +280,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			{
 				var c=GetFilePath(b).DisplayPath;
 				eventLog?.Write("Uploading "+c+" to "+b+"...");
-				if(!ActiveContext.DefaultHostContext.UploadPair(b,c,null))
+				if(!ActiveContext.DefaultHostContext.UploadFile(b,c,null))
 					throw new Exception("Failed to upload "+c+" to "+b);
 			}
 		}catch(Exception t)
@@ -305,7 +305,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			ResetConfiguration();
 		}
 	}
-	public override void SetActiveConfiguration(IFileSource a)
+	public void SelectConfiguration(IFileSource a)
 	{
 		// Selecting the current configuration again does nothing, so no needless reload starts.
 		if(selectedConfiguration==a)
@@ -375,7 +375,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		=>codeModelLoader!=null;
 	public bool IsBuildEnabled
 		=>ActiveContext?.GetBackendAs<LinuxKernelProjectSubsystem>()?.HasBuildHost==true;
-	public override ZalmeZa.Commands.RemoteHostSettings RemoteHost
+	public ZalmeZa.Commands.RemoteHostSettings RemoteHost
 		=>ActiveContext?.DefaultRemoteHost;
 	public string ModuleBuildDirectory
 		=>ActiveContext?.GetBuildSubsystemAs<EmbeddedReleaseInfo>(false)?.BuildSourceDirectory??throw new Exception("Could not determine module build directory");
@@ -438,7 +438,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	internal void LaunchGdbSession(IFileSource b,bool a,bool c)
 	{
 		var a0=new GDBSessionLaunchOptions{MainSettingsFile=new VisualGDB.ProjectSettingsFileInfo(ProjectSettings2.SavedFileName)};
-		HostHelpers.AppServices.ProjectRegistry.Launch(a0,c);
+		HostHelpers.AppServices.ProjectRegistry.StartGdbSession(a0,c);
 	}
 	public void SetOpened(IFileSource b,bool a)
 		=>LaunchGdbSession(b,a,false);
@@ -469,7 +469,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			return fileHandler.ChangeObjectFile(a0,b,a);
 		throw new NotSupportedException("Don't know how to rename a source file from "+b.Category);
 	}
-	public override bool FileExists(FilePath a)
+	public bool FileExists(FilePath a)
 	{
 		if(a.Kind==PathKind.Local||RemoteFileSystem==null)
 			return File.Exists(a.DisplayPath);
@@ -523,7 +523,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			b1="cd "+QuoteShellArgument(ProjectLocation.Path)+" && make xconfig"+v;
 			PackageInstaller.InstallPackages(RemoteHost,new[ ]{LinuxPackages.BuildEssential,LinuxPackages.QtDevelopment});
 		}
-		HostHelpers.AppServices.ProjectRegistry.Configure(RemoteHost,new RemoteCommands.ShellCommand(b1),null);
+		HostHelpers.AppServices.ProjectRegistry.ShowRemoteHostTool(RemoteHost,new RemoteCommands.ShellCommand(b1),null);
 	}
 	/// <summary>
 	/// Wraps the value in single quotes for a POSIX shell; each embedded quote becomes '\'' (close,

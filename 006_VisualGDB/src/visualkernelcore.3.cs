@@ -95,7 +95,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         if (a)
             System.IO.File.Delete(Info.Name);
 
-        Project.RefreshTree(false);
+        Project.t5();
     }
 
     private static bool IsLoadedConfiguration(ProjectModel.BuildTarget a)
@@ -143,13 +143,13 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         
         string c = PathHelper.ReplaceFileName(Info.Name, a);
         System.IO.File.Move(Info.Name, c);
-        Project.CreateRenameScope(Info.Name, c).Dispose();
+        Project.h2(Info.Name, c);
         // Info.Name is updated only after the project has been told about the old and new paths,
         // so h2 still sees the old name.
         Info.Name = c;
         // Re-running MatchesSource refreshes ItemPath and ShortName from the new name.
         MatchesSource(Info);
-        Project.RefreshTree(false);
+        Project.t5();
     }
     public void OnChanged(string a)
     {
@@ -482,11 +482,11 @@ partial class ArduinoProject : FolderNodeBase
             // Each affected configuration is handled once, even when several boards share it.
             foreach (var item in c.Select(it => it.Platform).Distinct())
             {
-                HostHelpers.AppServices.ProjectRegistry?.g.i(item, null, false);
+                HostHelpers.AppServices.ProjectRegistry?.ProjectCollection.AddPlatform(item, null, false);
             }
 
             var e = d.Select(it => it.Platform).ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-            HostHelpers.AppServices.ProjectRegistry?.SetFilter(f => e.Contains(f));
+            HostHelpers.AppServices.ProjectRegistry?.ApplyFilter(f => e.Contains(f));
         }
     }
     public void CreateLibrary()
