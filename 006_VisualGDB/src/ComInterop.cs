@@ -212,7 +212,7 @@ public interface IShellLink
 public interface IVersionControlService
 {
 	void SetOptions(bool enabled, int flags, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] options);
-	INativeProjectEngine Query(QueryKind kind = QueryKind.Default, int flags = 0, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments = null);
+	INativeProjectEngine Query(UnitQueryMode mode = UnitQueryMode.Default, int flags = 0, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments = null);
 	/// <summary>
 	/// Optional parameters are filled in by the C# compiler at the call site; the native side
 	/// always receives every argument.
@@ -255,7 +255,7 @@ public interface IVersionControlService
 	/// <summary>
 	/// Host is an out COM reference; the caller owns it afterwards.
 	/// </summary>
-	int GetStatus(QueryKind kind, bool recursive, out IDebugHost2 host);
+	int GetStatus(TranslationUnitFlags flags, bool recursive, out IDebugHost2 host);
 	IComEnumerator GetLog();
 	void SetRemoteUrl(int index, string url);
 }

@@ -23,14 +23,13 @@ public struct ParameterBlock
 [Serializable]
 public struct SizeInfo
 {
-	public int Value1;
-	public int Value2;
-	public int Value4;
+	public int StartLine;
+	public int StartColumn;
+	public int EndLine;
 	/// <summary>
-	/// Value4 comes before Value3 in the declared order; the struct is serializable, so reordering
-	/// these fields changes its layout.
+	/// The struct is serializable, so reordering these fields changes its layout.
 	/// </summary>
-	public int Value3;
+	public int EndColumn;
 }
 
 internal struct SearchEntry

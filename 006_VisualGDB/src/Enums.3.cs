@@ -127,8 +127,10 @@ public enum AccessFlags6
 public enum ErrorKind
 {
 	Kind0 = 0,
-	Kind1 = 1,
-	Kind2 = 2,
+	/// <summary>The file holds the definition (a registered source of its own).</summary>
+	Definition = 1,
+	/// <summary>The file is compiled as a translation unit.</summary>
+	Source = 2,
 	Kind3 = 3,
 	Kind4 = 4,
 	Kind5 = 5,
@@ -233,6 +235,14 @@ public enum DeviceCapabilities
 	/// Basic is 7, the same as Flag1 | Flag2 | Flag4; a value of 7 reads back as Basic.
 	/// </summary>
 	Basic = 7,
+	/// <summary>The cursor query with no extras, as the basic flags.</summary>
+	Standard = Basic,
+	/// <summary>The cursor's enclosing context is reported too.</summary>
+	WithContext = Flag8,
+	/// <summary>The cursor's documentation comments are reported too.</summary>
+	WithComments = Flag16,
+	/// <summary>Only the declaration (signature and file) is asked for.</summary>
+	DeclarationOnly = Flag32,
 }
 
 public enum UpdateChannel

@@ -9,17 +9,17 @@ using System.Runtime.InteropServices;
 public interface INativeProjectEngine
 {
 	IComEnumerator Handle { get; }
-	IComMemoryReader OpenMemoryReader(string path, int offset, int size);
-	INativeBufferReader OpenBuffer(string path, AccessFlags flags, bool create);
+	IComMemoryReader GetItems(string path, int offset, int size);
+	INativeBufferReader GetRawData(string path, AccessFlags flags, bool resolve);
 	INativeBuildHost LoadIndex(string path);
-	INativeBufferReader OpenSourceBuffer([In] ref SourceFile file, ConnectionKind kind, [MarshalAs(UnmanagedType.BStr)] string arguments);
-	void Lookup(string path, int line, string expression, [MarshalAs(UnmanagedType.BStr)] out string result, out int resultLine);
-	void GetSourceFile(string path, uint index, out SourceFile file);
-	void Search(string path, int flags, [MarshalAs(UnmanagedType.BStr)] string query, ILogSink log, IVersionControlService versionControl, int limit, out IBufferSink results);
-	bool IsIndexed([MarshalAs(UnmanagedType.LPWStr)] string path);
-	INativeBufferReader GetHeaders();
-	INativeBufferReader GetSources();
-	INativeBufferReader GetSymbols();
+	INativeBufferReader GetSnippet([In] ref SourceFile file, ConnectionKind kind, [MarshalAs(UnmanagedType.BStr)] string arguments);
+	void GetRange(string path, int line, string expression, [MarshalAs(UnmanagedType.BStr)] out string result, out int resultLine);
+	void GetDefinition(string path, uint symbolId, out SourceFile file);
+	void FindReferences(string path, int offset, [MarshalAs(UnmanagedType.BStr)] string symbolName, ReferenceSearchMode mode, IVersionControlService unit, int endOffset, out IBufferSink results);
+	bool ContainsFile([MarshalAs(UnmanagedType.LPWStr)] string path);
+	INativeBufferReader GetDependencies();
+	INativeBufferReader GetMetadata();
+	INativeBufferReader GetSummary();
 	/// <summary>
 	/// Flags come back as a 4-byte integer.
 	/// </summary>
@@ -29,13 +29,17 @@ public interface INativeProjectEngine
 	/// Returned as a 1-byte bool rather than the default 4-byte marshalling.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.I1)]
-	bool Attach(INativeBuildHost host);
+	bool IsCompatibleWith(INativeBuildHost host);
 	[return: MarshalAs(UnmanagedType.I1)]
-	bool IsReady();
+	bool HasChanges();
 	/// <summary>
 	/// Returned as a BSTR, which the marshaller frees after copying it.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.BStr)]
-	string GetPrefix(char separator);
+	string GetText(char separator);
 	INativeBufferReader GetDiagnostics();
+	/// <summary>
+	/// The line ranges of the given file in the unit, read out through the returned reader.
+	/// </summary>
+	IComRangeReader GetRanges([MarshalAs(UnmanagedType.LPWStr)] string path);
 }

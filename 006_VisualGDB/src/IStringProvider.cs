@@ -8,5 +8,5 @@ using System.Runtime.InteropServices;
 public interface IStringProvider
 {
 	[return: MarshalAs(UnmanagedType.BStr)]
-	string GetString();
+	string GetVersion();
 }

@@ -51,7 +51,7 @@ public interface IDebugStreamWriter
 	/// data.Length.
 	/// </summary>
 	void Write([MarshalAs(UnmanagedType.LPArray)] byte[] data, int length);
-	void Copy([MarshalAs(UnmanagedType.BStr)] string path, [MarshalAs(UnmanagedType.LPArray)] byte[] buffer, int bufferSize, int offset, int count, CopyMode mode, int flags, out int bytesRead, out int bytesWritten);
+	void Copy([MarshalAs(UnmanagedType.BStr)] string path, [MarshalAs(UnmanagedType.LPArray)] byte[] buffer, int bufferSize, int offset, int count, LexFlags mode, int flags, out int bytesRead, out int bytesWritten);
 	/// <summary>
 	/// Buffers are filled by the callee; dataSize and extraSize must match the arrays passed in.
 	/// </summary>
@@ -72,24 +72,24 @@ public interface IDebugStreamWriter
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 public interface IDataChannel
 {
-	void GetCounts(out int first, out int second, out int third);
+	void GetBufferSizes(out int nodeCount, out int stringDataSize, out int nodeDataSize);
 	/// <summary>
 	/// Both arrays are marked Out, so the caller allocates them and passes their sizes.
 	/// </summary>
-	int Transfer([Out] [MarshalAs(UnmanagedType.LPArray)] byte[] input, int inputSize, [Out] [MarshalAs(UnmanagedType.LPArray)] byte[] output, int outputSize);
-	void GetValidation(out ValidationResult result);
+	int ReadBuffers([Out] [MarshalAs(UnmanagedType.LPArray)] byte[] input, int inputSize, [Out] [MarshalAs(UnmanagedType.LPArray)] byte[] output, int outputSize);
+	void Validate(out ValidationResult result);
 	[return: MarshalAs(UnmanagedType.BStr)]
-	string QueryItem(int index, [MarshalAs(UnmanagedType.IUnknown)] object context, [MarshalAs(UnmanagedType.BStr)] out string name, out int start, out int end, [MarshalAs(UnmanagedType.BStr)] out string text1, [MarshalAs(UnmanagedType.BStr)] out string text2, [MarshalAs(UnmanagedType.BStr)] out string text3);
-	void GetStatistics(out int count1, out int count2, out int count3, out int count4, out int count5, out int count6, out ChannelStatus status);
-	void GetEntry(int index, out string name, out string value, out string description, out int flags);
-	string GetText(int index, int length, out string suffix);
+	string GetSymbolDetails(int index, [MarshalAs(UnmanagedType.IUnknown)] object context, [MarshalAs(UnmanagedType.BStr)] out string name, out int start, out int end, [MarshalAs(UnmanagedType.BStr)] out string text1, [MarshalAs(UnmanagedType.BStr)] out string text2, [MarshalAs(UnmanagedType.BStr)] out string text3);
+	void AnalyzeDataTable(out int count1, out int count2, out int count3, out int count4, out int count5, out int count6, out IndexHeader header);
+	void GetLibraryEntry(int index, out string name, out string value, out string description, out int flags);
+	string GetExportedFunction(int index, int length, out string suffix);
 	void GetRange(out int start, out int end, out int step, out int count);
 	bool IsDirty
 	{
 		[return: MarshalAs(UnmanagedType.I1)]
 		get;
 	}
-	void GetNames(out string first, out string second);
+	void GetDeclaration(out string first, out string second);
 }
 
 /// <summary>
@@ -103,30 +103,30 @@ public interface INativeBuildHost
 	/// <summary>
 	/// Each count is passed on its own beside its array and must match that array's length.
 	/// </summary>
-	void SetSearchPaths(int systemCount, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] systemPaths, int userCount, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] userPaths);
+	void SetDefines(int defineCount, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] defines, int undefineCount, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] undefines);
 	/// <summary>
 	/// Optional parameters only supply defaults in C#; the native side always receives all six
 	/// arguments.
 	/// </summary>
-	uint AddFile([MarshalAs(UnmanagedType.LPWStr)] string path, int flags = 0, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments = null, bool force = false, uint id = 0u, string source = null);
-	void RemoveFile([MarshalAs(UnmanagedType.LPWStr)] string path);
+	uint CacheFile([MarshalAs(UnmanagedType.LPWStr)] string path, int flags = 0, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments = null, bool force = false, uint id = 0u, string source = null);
+	void InvalidateFile([MarshalAs(UnmanagedType.LPWStr)] string path);
 	/// <summary>
 	/// path and value carry no MarshalAs, so they use the interop default for string parameters on
 	/// an IUnknown interface, not the LPWStr used elsewhere.
 	/// </summary>
-	void SetFileProperty(string path, int kind, string value);
-	IVersionControlService CreateService(uint id, [MarshalAs(UnmanagedType.LPWStr)] string path, [MarshalAs(UnmanagedType.LPWStr)] string options = null);
-	uint FindFile([MarshalAs(UnmanagedType.LPWStr)] string path, bool create, out string resolvedPath);
-	void Initialize();
-	void SetCallback(IIndexingCallback callback);
+	void SetMacro(string path, int kind, string value);
+	IVersionControlService GetFileModel(uint id, [MarshalAs(UnmanagedType.LPWStr)] string path, [MarshalAs(UnmanagedType.LPWStr)] string options = null);
+	uint GetFileId([MarshalAs(UnmanagedType.LPWStr)] string path, bool create, out string resolvedPath);
+	void Compact();
+	void Initialize(IIndexingCallback callback);
 	/// <summary>
 	/// Passed by ref, so the native side reads the caller's struct without a copy being returned.
 	/// </summary>
 	void SetOptions([In] ref GlobalOptions options);
-	void Connect([MarshalAs(UnmanagedType.LPWStr)] string address, ConnectionFlags flags = ConnectionFlags.None);
-	void WriteData([MarshalAs(UnmanagedType.LPWStr)] string path, [MarshalAs(UnmanagedType.LPArray)] byte[] data, int length);
-	void SetFileName(uint id, [MarshalAs(UnmanagedType.LPWStr)] string name);
-	void Start();
+	void SetFileMapping([MarshalAs(UnmanagedType.LPWStr)] string path, ConnectionFlags flags = ConnectionFlags.None);
+	void SetFileContents([MarshalAs(UnmanagedType.LPWStr)] string path, [MarshalAs(UnmanagedType.LPArray)] byte[] data, int length);
+	void NotifyUnitChanged(uint id, [MarshalAs(UnmanagedType.LPWStr)] string name);
+	void PrepareForShutdown();
 	/// <summary>
 	/// reset is passed to the native side along with the request for the wait handle.
 	/// </summary>
@@ -134,31 +134,31 @@ public interface INativeBuildHost
 	IItemQuery OpenFile(string path, bool create);
 	IQueryDispatcher Items { get; }
 	IFileEnumerator Controller { get; }
-	void Configure(bool enable, int mode, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments, bool verbose, bool incremental, int count, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] extraArguments);
-	void Load(string path, bool force);
+	void SetCompileFlags(bool enable, int mode, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments, bool verbose, bool incremental, int count, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] extraArguments);
+	void SetLanguageMode(string mode, bool pauseAllParsingOperations);
 	/// <summary>
-	/// The bools are marshalled as single bytes; count must match the length of defines.
+	/// The bools are marshalled as single bytes; count must match the length of paths.
 	/// </summary>
-	void SetDefines([MarshalAs(UnmanagedType.I1)] bool reset, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] defines, int count, [MarshalAs(UnmanagedType.I1)] bool apply);
-	INativeBufferReader OpenReader(string path);
-	void Stop();
-	void GetStatus(out IndexStatistics status);
+	void SetIncludeSearchPaths([MarshalAs(UnmanagedType.I1)] bool local, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] paths, int count, [MarshalAs(UnmanagedType.I1)] bool append);
+	INativeBufferReader ReadFile(string path);
+	void Shutdown();
+	void WaitForPending(out PendingState state);
 	/// <summary>
 	/// A write-only property, which occupies a single setter slot in the vtable.
 	/// </summary>
-	string WorkingDirectory { set; }
-	void Flush();
+	string RootPath { set; }
+	void FlushFileCache();
 	/// <summary>
 	/// Each byte array is passed with its own size, and each size must match its array.
 	/// </summary>
-	void ComputeStatistics([MarshalAs(UnmanagedType.LPArray)] byte[] first, int firstSize, [MarshalAs(UnmanagedType.LPArray)] byte[] second, int secondSize, [MarshalAs(UnmanagedType.LPArray)] byte[] third, int thirdSize, out IndexStatistics statistics);
-	void SetPriority(int priority);
-	int PendingCount { get; }
-	void SetArguments(int kind, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments, int count);
+	void GetStatistics([MarshalAs(UnmanagedType.LPArray)] byte[] first, int firstSize, [MarshalAs(UnmanagedType.LPArray)] byte[] second, int secondSize, [MarshalAs(UnmanagedType.LPArray)] byte[] third, int thirdSize, out IndexStatistics statistics);
+	void SetWorkMode(int mode);
+	int Generation { get; }
+	void SetPreIncludes(int kind, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] arguments, int count);
 	void Reset();
 	/// <summary>
 	/// level is marshalled as a four-byte integer.
 	/// </summary>
-	void SetLogFilter([MarshalAs(UnmanagedType.I4)] LogLevel level, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] categories, int count);
-	int GetVersion();
+	void SetSearchPathList([MarshalAs(UnmanagedType.I4)] LogLevel level, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)] string[] categories, int count);
+	int GetStatusCode();
 }

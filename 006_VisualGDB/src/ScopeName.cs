@@ -139,6 +139,42 @@ public sealed class ScopeName : IEquatable<ScopeName>
 	}
 
 	/// <summary>
+	/// A file path in the one form paths are compared in: forward slashes become backslashes and
+	/// runs of separators collapse (a leading "\\" of a network path stays); a rooted path has its
+	/// "." and ".." parts resolved. URI-style paths ("scheme://...") are returned unchanged. With
+	/// Short or Last, only the last part (the file name) is kept, as Format keeps the innermost name.
+	/// </summary>
+	public static string Normalize(string path, ContextInfo form)
+	{
+		if (string.IsNullOrEmpty(path) || path.Contains("://"))
+			return path;
+		string result = path.Replace('/', '\\');
+		bool unc = result.StartsWith("\\\\", StringComparison.Ordinal);
+		var sb = new StringBuilder(result.Length);
+		for (int i = 0; i < result.Length; i++)
+		{
+			if (result[i] == '\\' && sb.Length > 0 && sb[sb.Length - 1] == '\\' && !(unc && i == 1))
+				continue;
+			sb.Append(result[i]);
+		}
+		result = sb.ToString();
+		if (System.IO.Path.IsPathRooted(result))
+		{
+			try { result = System.IO.Path.GetFullPath(result); }
+			catch (ArgumentException) { }
+			catch (NotSupportedException) { }
+			catch (System.IO.PathTooLongException) { }
+		}
+		if ((form & (ContextInfo.Short | ContextInfo.Last)) != 0)
+		{
+			int slash = result.TrimEnd('\\').LastIndexOf('\\');
+			if (slash >= 0)
+				result = result.Substring(slash + 1);
+		}
+		return result;
+	}
+
+	/// <summary>
 	/// Text made fit to stand between double quotes: backslashes and quotes are escaped; with
 	/// SingleLine, line breaks, tabs and other control characters too.
 	/// </summary>

@@ -398,7 +398,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 			{
 				if (engine == null)
 					return null;
-				INativeBufferReader reader = engine.ReadPayload(name, access, resolve);
+				INativeBufferReader reader = engine.GetRawData(name, access, resolve);
 				if (reader == null)
 					return null;
 				try
@@ -1231,7 +1231,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 			Marshal.ReleaseComObject(m_Dispatcher);
 		}
 
-		public IWaitHandleSource2 Query(Priority priority, IWaitHandleSource target, SymbolReference reference)
+		public IWaitHandleSource2 Query(Priority priority, INativeObject target, SymbolReference reference)
 		{
 			// Completed is raised before submitting, so subscribers to RequestQueued hear of each
 			// request as it is queued, not when it finishes.

@@ -61,7 +61,7 @@ public struct BrowserIndexData
 			try
 			{
 				var details = new SymbolDetails();
-				details.TypeName = refs.GetLibraryBlob(l, host, out details.Name, out details.Line, out details.Column,
+				details.TypeName = refs.GetSymbolDetails(l, host, out details.Name, out details.Line, out details.Column,
 					out details.Signature, out details.Documentation, out details.FilePath);
 				Entries[l].Details = details;
 			}

@@ -26,11 +26,11 @@ public class TranslationUnitSession : SourceIndex
 		ApplyOptions(options, true, false);
 	}
 
-	public KeyValuePair<FileLocation, LoadOptions>[] GetEntries(string fileName) => GetFilesInSameCompilationUnit(fileName, false);
+	public KeyValuePair<FileLocation, LoadOptions>[] GetEntries(string fileName) => GetDependencies(fileName, false);
 
 	public InclusionCheckResult CheckInclusion(FileLocation info, string text, bool skipOtherIncludes)
 	{
-		return CheckFileInclusion(info, text, skipOtherIncludes);
+		return base.CheckInclusion(info, text, skipOtherIncludes);
 	}
 
 	public void Invalidate(FileLocation info, bool force)
@@ -118,7 +118,7 @@ public class TranslationUnitSession : SourceIndex
 				return new Diagnostic[0];
 			// The engine is released in the outer finally, while the project and enumerator
 			// wrappers are released by their using blocks.
-			using (var project = Guard<INativeProjectEngine>(eng.Query(TranslationUnitFlags.IncludeCodeCompletionResults, 0, null)))
+			using (var project = Guard<INativeProjectEngine>(eng.Query((UnitQueryMode)TranslationUnitFlags.IncludeCodeCompletionResults, 0, null)))
 			using (var items = Guard<IComEnumerator>(project.Target.Handle))
 			{
 				if (items == null)
@@ -147,8 +147,8 @@ public class TranslationUnitSession : SourceIndex
 			{
 				if (eng == null)
 					return null;
-				using (var project = Guard<INativeProjectEngine>(eng.Target.Query(TranslationUnitFlags.IncludeCodeCompletionResults, 0, null)))
-				using (var dt = Guard<IComMemoryReader>(project.Target.GetDocumentTokens(text, 0, int.MaxValue)))
+				using (var project = Guard<INativeProjectEngine>(eng.Target.Query((UnitQueryMode)TranslationUnitFlags.IncludeCodeCompletionResults, 0, null)))
+				using (var dt = Guard<IComMemoryReader>(project.Target.GetItems(text, 0, int.MaxValue)))
 				{
 					if (dt == null)
 						return null;
@@ -193,14 +193,14 @@ public class TranslationUnitSession : SourceIndex
 			{
 				if (eng == null)
 					return null;
-				using (var project = Guard<INativeProjectEngine>(eng.Target.Query(TranslationUnitFlags.IncludeCodeCompletionResults, 0, null)))
-				using (var lines = Guard<IComRangeList>(project.Target.GetOffsetLines(text)))
+				using (var project = Guard<INativeProjectEngine>(eng.Target.Query((UnitQueryMode)TranslationUnitFlags.IncludeCodeCompletionResults, 0, null)))
+				using (var lines = Guard<IComRangeReader>(project.Target.GetRanges(text)))
 				{
 					if (lines == null)
 						return null;
 
-					IntRange[] result = new IntRange[lines.Target.Count];
-					lines.Target.GetInfo(result, result.Length);
+					IntRange[] result = new IntRange[lines.Target.Size];
+					lines.Target.ReadRanges(result, result.Length);
 					return result;
 				}
 			}
@@ -241,7 +241,7 @@ public class TranslationUnitSession : SourceIndex
 
 	public void WaitForPending()
 	{
-		GetPendingEvent(true).WaitOne();
+		GetWaitHandle(true).WaitOne();
 	}
 
 	public void SetFlag(FileLocation info, string value, int flag = 0)
