@@ -4,9 +4,10 @@ using VisualGDB.Core.CMakeClient;
 /// The files CMake read while configuring a project (its CMakeLists.txt files, included scripts,
 /// toolchain files), with the project's source directory that relative paths start from. The
 /// project tree shows them under "CMake Files". The one-letter members are the names older callers
-/// use. The tree shows the set as a node of its own (BuildRequest3).
+/// use. The tree shows the set as a node of its own (BuildRequest3), and its file nodes name the
+/// set as their category (IItemExpandable).
 /// </summary>
-public class BuildFileSet : BuildRequest3
+public class BuildFileSet : BuildRequest3, IItemExpandable
 {
 	public readonly string SourceDirectory;
 	public readonly CMakeFileAPIModel.Files.Input[] Inputs;

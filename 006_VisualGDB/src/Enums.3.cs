@@ -190,10 +190,12 @@ public enum VerificationMode
 /// </summary>
 public enum SetupOptions
 {
+	/// <summary>The drop is refused.</summary>
 	None = 0,
-	Option1 = 1,
-	Option2 = 2,
-	Option4 = 4,
+	Copy = 1,
+	/// <summary>The dropped items are moved to the target.</summary>
+	Move = 2,
+	Link = 4,
 }
 
 /// <summary>

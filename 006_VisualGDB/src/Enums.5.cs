@@ -57,6 +57,12 @@ public enum ConnectionMode
     None = 0,
     Direct = 1,
     Remote = 2,
+    /// <summary>The code browser session has no browser behind it.</summary>
+    Disconnected = 3,
+    /// <summary>The session is open, but the index it reads has moved to a newer generation.</summary>
+    Outdated = 4,
+    /// <summary>The session is open and current.</summary>
+    Connected = 5,
 }
 
 /// <summary>

@@ -14,4 +14,10 @@ internal interface IItemBase : BuildRequest3, IItemExpandable
 	Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers.ItemIcon Icon { get; }
 	VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item[] Templates { get; }
 	IEnumerable<ChildItemNode> GetChildren();
+	/// <summary>The folder the set's paths are relative to.</summary>
+	DebugContext Context { get; }
+	/// <summary>Adds the files (full paths) to the set.</summary>
+	void AddFiles(IEnumerable<string> paths);
+	/// <summary>Raised when a file leaves the set.</summary>
+	event System.EventHandler<StatusEventArgs> ItemChanged;
 }

@@ -115,15 +115,15 @@ class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHand
         Context = this;
     }
 
-    public object ItemTypeTag => CommandId.o1;
+    public object ItemTypeTag => CommandId.ReferencesFolderMenu;
 
-    public void ExecuteCommand(CommandContext a, object b)
+    public void HandleCommand(CommandContext a, object b)
     {
         // Only CommandId values are handled; any other command object is ignored silently.
         if (!(b is CommandId))
             return;
         var cmd = (CommandId)b;
-        if (cmd == CommandId.z)
+        if (cmd == CommandId.ManageReferences)
         {
             Project.EditManager.ManageReferences(source.target);
             return;
@@ -137,7 +137,7 @@ class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHand
         var cmd = (CommandId)a;
         // Returning null for unknown commands passes the decision to other handlers, whereas false
         // would disable the command.
-        if (cmd == CommandId.z)
+        if (cmd == CommandId.ManageReferences)
             return true;
         
         return null;
@@ -147,8 +147,8 @@ class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHand
 
     protected override IEnumerable<BuildRequest3> GetChildItems(ProjectModel.ReferenceList2 item)
     {
-        // Edits not yet written are applied over the links reported by CMake: keys listed in f are
-        // removed and the values in h are appended. Example: links {A,B} with f={B} and h={C} show
+        // Edits not yet written are applied over the links reported by CMake: keys listed in RemovedReferences are
+        // removed and the values in AddedReferences are appended. Example: links {A,B} with RemovedReferences={B} and AddedReferences={C} show
         // as A, C.
         var settings = Project.EditManager.GetEditableTarget(item.target);
         IEnumerable<BuildRequest3> children;
@@ -158,7 +158,7 @@ class ReferencesNode : CMakeFolderNode<ProjectModel.ReferenceList2>, CommandHand
             children = item?.links?.ToArray();
         else
         {
-            children = ((item?.links).EnsureNotNull().Where(i => !settings.f.Contains(i.Key)).Concat(settings.h.Values)).ToArray();
+            children = ((item?.links).EnsureNotNull().Where(i => !settings.RemovedReferences.Contains(i.Key)).Concat(settings.AddedReferences.Values)).ToArray();
         }
 
         FilterChildren(ref children);
@@ -209,21 +209,21 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
         return null;
     }
 
-    public void ExecuteCommand(CommandContext a, object b)
+    public void HandleCommand(CommandContext a, object b)
     {
         if (!(b is ResultCode))
             return;
         var cmd = (ResultCode)b;
         if (cmd == ResultCode.AddNewItem)
-            OncreateNewOtherFile(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(source.f, Path.GetDirectoryName(((ProjectBase)Project).ProjectFilePath), this));
+            OncreateNewOtherFile(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(source.Templates, Path.GetDirectoryName(((ProjectBase)Project).ProjectFilePath), this));
         else if (cmd == ResultCode.AddExistingItem)
         {
-            ItemIcon icon = source.i;
+            ItemIcon icon = source.Icon;
             // Multiselect lets one dialog add several files through a single call to
             // OnNewFilesCreated.
-            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = icon.a, 
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = icon.FileFilter, 
                 InitialDirectory = Path.GetDirectoryName(((ProjectBase)Project).ProjectFilePath),
-                Title = icon.b,
+                Title = icon.DialogTitle,
                 Multiselect = true };
             if (dlg.ShowDialog() == true )
             {
@@ -234,7 +234,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
 
     private void OnNewFilesCreated(string[] fileNames)
     {
-       source.n(fileNames);
+       source.AddFiles(fileNames);
        // Rebinding after the add reapplies the name and subscription to the updated set.
        MatchesSource(source);
     }
@@ -244,7 +244,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
         // Unsubscribing before rebinding keeps the handler from being attached twice when
         // MatchesSource runs again for the same source.
         if (source != null)
-            source.c_2 -= OnFilesConfigUpdated;
+            source.ItemChanged -= OnFilesConfigUpdated;
         
         var convertedItem = source?.UniqueID;
         if (!base.MatchesSource(o))
@@ -254,10 +254,10 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
         if (convertedItem != source?.UniqueID && convertedItem != null)
             return false;
         
-        base.ShortName = source?.q;
+        base.ShortName = source?.DisplayName;
         
         if (source != null)
-            source.c_2 += OnFilesConfigUpdated;
+            source.ItemChanged += OnFilesConfigUpdated;
 
         return true;
     }
@@ -284,7 +284,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
 
     public bool FileExists(string a)
     {
-        return File.Exists(source.k.c(a));
+        return File.Exists(source.Context.Combine(a));
     }
 
     public string GetUniqueItemName(string b, string a)
@@ -521,9 +521,9 @@ class VirtualFolderNode : VirtualFolderNode2<ProjectBase, ProjectHost.ImageIndex
         // Drops are refused when any item is not a file node of this folder's target. A non-file
         // item yields a null category and so blocks the drop.
         if (items.FirstOrDefault(i => !ReferenceEquals((i as SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode)?.Category as ProjectModel.BuildTarget, target)) != null)
-            return SetupOptions.c;
+            return SetupOptions.None;
         else
-            return SetupOptions.e;
+            return SetupOptions.Move;
     }
 
 
@@ -682,32 +682,32 @@ class ProjectNodeActions : ProjectTreeNode
             Host = host;
         }
 
-        public object ItemTypeTag => CommandId.u;
+        public object ItemTypeTag => CommandId.ProjectActionsMenu;
 
-        public void ExecuteCommand(CommandContext caller, object command)
+        public void HandleCommand(CommandContext caller, object command)
         {
             if (!(command is CommandId cmd))
                 return;
 
             switch (cmd)
             {
-                case CommandId.m1:
+                case CommandId.StopBuild:
                     Host.CancelBuild();
                     return;
-                case CommandId.l1:
+                case CommandId.Reload:
                     Host.RaiseEvent(ProjectBase.ProjectEvent.Reload, 0);
                     return;
-                case CommandId.q1:
+                case CommandId.Reconfigure:
                     Host.RaiseEvent(ProjectBase.ProjectEvent.Reconfigure, 0);
                     return;
-                case CommandId.r:
+                case CommandId.OpenLog:
                     // Null-conditional calls keep this command harmless when no registry exists.
                     HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, true)?.Dispose();
                     return;
-                case CommandId.v:
-                case CommandId.w:
-                    // One entry point serves both commands; the flag is true only for w.
-                    Host.Program(cmd == CommandId.w, null);
+                case CommandId.Program:
+                case CommandId.ProgramAndMonitor:
+                    // One entry point serves both commands; the flag is true only for ProgramAndMonitor.
+                    Host.Program(cmd == CommandId.ProgramAndMonitor, null);
                     return;
             }
         }
@@ -718,17 +718,17 @@ class ProjectNodeActions : ProjectTreeNode
                 return null;
             switch (c)
             {
-                case CommandId.m1:
+                case CommandId.StopBuild:
                     return Host.Status.State == BuildState.Loading;
-                case CommandId.r:
+                case CommandId.OpenLog:
                     return true;
-                case CommandId.q1:
+                case CommandId.Reconfigure:
                     return Host.Status.State == BuildState.Failed;
-                case CommandId.l1:
-                case CommandId.v:
-                case CommandId.w:
+                case CommandId.Reload:
+                case CommandId.Program:
+                case CommandId.ProgramAndMonitor:
                     // These commands are enabled in every state except Loading, the state that
-                    // enables m1.
+                    // enables StopBuild.
                     return !(Host.Status.State == BuildState.Loading);
                 default:
                     return null;

@@ -31,14 +31,14 @@ class SketchFileNode : FileNode, DataItem {
     }
 
     /// <summary>
-    /// Returns c when every item in the set is a sketch node, including when the set is empty;
-    /// otherwise returns e.
+    /// Returns Move when every item in the set is a sketch node, including when the set is empty;
+    /// otherwise None (the drop is refused).
     /// </summary>
     public SetupOptions ComputeCheckState (IEnumerable<DataItem> items) {
         int otherItems = items.Count(i => !(i is SketchFileNode));
         if (otherItems == 0)
-            return SetupOptions.c;
-        return SetupOptions.e;
+            return SetupOptions.Move;
+        return SetupOptions.None;
     }
 
     private class SketchFileCommands : CommandHandlerBase {

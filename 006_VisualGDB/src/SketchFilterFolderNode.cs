@@ -28,14 +28,14 @@ class SketchFilterFolderNode : FilterFolderNode, IBrowsableItem
     }
 
     /// <summary>
-    /// Checked only when the list is non-empty and every item is a sketch file; an empty list reads
-    /// as unchecked.
+    /// Move (the drop is taken) only when the list is non-empty and every item is a sketch file; an
+    /// empty list is refused (None).
     /// </summary>
     public SetupOptions GetCheckState(IEnumerable<DataItem> items)
     {
         if (items.FirstOrDefault() != null && items.OfType<SketchFileNode>().Count() == items.Count())
-            return SetupOptions.Checked;
-        return SetupOptions.Unchecked;
+            return SetupOptions.Move;
+        return SetupOptions.None;
     }
 
     /// <summary>

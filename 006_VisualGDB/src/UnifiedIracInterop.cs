@@ -219,8 +219,8 @@ public class StringTable
 		return new SuggestionRecord()
 		{
 			Category = ScanMode.None,
-			Level = Priority2.Low,
-			Action = SuggestionAction.None,
+			Level = Priority.Low,
+			Action = CvModifiers.None,
 			Kind = default(StatusCode),
 			Column = bytes.Length,
 			Line = buffer.Count - bytes.Length,

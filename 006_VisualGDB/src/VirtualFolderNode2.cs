@@ -116,8 +116,8 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
     public virtual SetupOptions CanDrop(IEnumerable<DataItem> items)
     {
         if (items.FirstOrDefault() != null && items.OfType<SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType>>().Count() == items.Count())
-            return SetupOptions.c;
-        return SetupOptions.e;
+            return SetupOptions.Move;
+        return SetupOptions.None;
     }
 
 

@@ -1,11 +1,18 @@
 namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 {
 	/// <summary>
-	/// The icon of a project tree folder.
+	/// The kind of files a project tree folder holds, as its Add Existing Item dialog offers them:
+	/// the dialog's file filter (e.g. "Source files|*.c;*.cpp|All files|*.*") and its title.
 	/// </summary>
-	public enum ItemIcon
+	public class ItemIcon
 	{
-		Folder,
-		File,
+		public string FileFilter { get; }
+		public string DialogTitle { get; }
+
+		public ItemIcon(string fileFilter, string dialogTitle)
+		{
+			FileFilter = fileFilter;
+			DialogTitle = dialogTitle;
+		}
 	}
 }
