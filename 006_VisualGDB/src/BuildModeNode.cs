@@ -5,17 +5,21 @@ internal class BuildModeNode : ProjectTreeNode
 	{
 	}
 
-	public void SetMode(BuildMode mode)
+	/// <summary>
+	/// The placeholder the kernel project shows while it has no code model: a loading item while
+	/// the model loads, an error item once the load failed.
+	/// </summary>
+	public void SetMode(BuildState mode)
 	{
-		// Only one action is ever shown; a mode other than Running or Idle leaves the list empty.
-		Actions.Clear();
+		// Only one action is ever shown; a mode other than Running or Failed leaves the list empty.
+		Items.Clear();
 		switch (mode)
 		{
-			case BuildMode.Running:
-				Actions.Add(new DebugBuildModeItem(Handler));
+			case BuildState.Running:
+				Items.Add(new DebugBuildModeItem(handler));
 				return;
-			case BuildMode.Idle:
-				Actions.Add(new ReleaseBuildModeItem(Handler));
+			case BuildState.Failed:
+				Items.Add(new ReleaseBuildModeItem(handler));
 				return;
 		}
 	}
@@ -78,10 +82,10 @@ internal class BuildModeNode : ProjectTreeNode
 				switch ((CommandId2)command)
 				{
 					case CommandId2.Cancel:
-						m_Project.Cancel();
+						m_Project.CancelConfiguration();
 						return;
 					case CommandId2.Reset:
-						m_Project.ResetBuild();
+						m_Project.ResetConfiguration();
 						return;
 					case CommandId2.StartDebugging:
 						// Either the factory instance or the started action may be null; the chain
@@ -101,11 +105,11 @@ internal class BuildModeNode : ProjectTreeNode
 					case CommandId2.Cancel:
 						// Cancel and Reset are mutually exclusive: Cancel only while a build runs,
 						// Reset only while none does.
-						return m_Project.BuildStatus.Mode == BuildMode.Running;
+						return m_Project.Status.State == BuildState.Running;
 					case CommandId2.StartDebugging:
 						return true;
 					case CommandId2.Reset:
-						return m_Project.BuildStatus.Mode != BuildMode.Running;
+						return m_Project.Status.State != BuildState.Running;
 				}
 			}
 			return null;

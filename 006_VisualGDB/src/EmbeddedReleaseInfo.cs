@@ -7,7 +7,7 @@ using ZalmeZa.Commands;
 /// kernel release and the source locations a session debugs against, and makes the make command
 /// line of a build.
 /// </summary>
-internal interface EmbeddedReleaseInfo
+internal interface EmbeddedReleaseInfo : IBuildStepHost
 {
 	/// <summary>
 	/// The source locations of the built kernel (build-machine, local and release directories).

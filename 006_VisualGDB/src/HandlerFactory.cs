@@ -1,5 +1,11 @@
-internal class HandlerFactory
+/// <summary>
+/// Makes the tree node of each item of a kernel project's tree (named apart from the CMake
+/// project's HandlerFactory).
+/// </summary>
+internal class KernelNodeFactory : IProjectBuilder<KernelProject>
 {
+  IProjectNode2 IProjectBuilder<KernelProject>.Build(KernelProject project, BuildRequest3 request) => CreateHandler(project, request);
+
   /// <summary>
   /// Returns null for any request that is none of the listed node kinds, so callers must handle a
   /// null handler.
@@ -13,7 +19,7 @@ internal class HandlerFactory
     {
       // Only item nodes get no factory reference, so their handler cannot create handlers for
       // children.
-      return new FinalNode(project, itemNode, false);
+      return new KernelTargetNode(project, itemNode, false);
     }
 
     SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode fileNode = (object) request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode;

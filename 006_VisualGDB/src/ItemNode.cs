@@ -1,3 +1,4 @@
+using MeldeTia.Tools;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.LinuxKernel;
@@ -71,6 +72,51 @@ internal abstract class ItemNode : INamedResource
 		protected virtual void CloneMembers(CodeModelHolder original)
 		{
 		}
+
+		/// <summary>
+		/// The path of a file the model lists as the IDE opens it: a relative path is taken from
+		/// BaseDirectory, and a path on the build machine goes through the project's directory
+		/// mappings. With keepUnmapped a path that maps only to a remote location comes back in
+		/// the build's form.
+		/// </summary>
+		public string ResolvePath(string path, bool keepUnmapped, ProjectBase project)
+		{
+			if (string.IsNullOrEmpty(path))
+				return path;
+			string full = path.StartsWith("/") || PathUtils.IsRooted(path) || BaseDirectory == null ? path : PathUtils.Combine(BaseDirectory, path);
+			if (project == null)
+				return full;
+			FilePath mapped = project.GetFilePath(full);
+			if (mapped.DisplayPath == null || (keepUnmapped && mapped.Kind == PathKind.Remote))
+				return full;
+			return mapped.DisplayPath;
+		}
+
+		/// <summary>
+		/// An include directory given relative to the folder the build ran in, made full. With
+		/// externalIsSystem a directory outside that folder counts as a system directory, so that
+		/// its diagnostics are not taken for the project's.
+		/// </summary>
+		public ResolvedInclude ResolveInclude(string path, bool externalIsSystem)
+		{
+			string full = BaseDirectory == null || PathUtils.IsRooted(path) ? path : PathUtils.Combine(BaseDirectory, path);
+			return new ResolvedInclude
+			{
+				Path = full,
+				Origin = path,
+				IsSystem = externalIsSystem && BaseDirectory != null && !PathUtils.IsPathInside(full, BaseDirectory),
+			};
+		}
+	}
+
+	/// <summary>
+	/// An include directory of the model made full: Origin is the path as the build gave it.
+	/// </summary>
+	public struct ResolvedInclude
+	{
+		public string Path;
+		public string Origin;
+		public bool IsSystem;
 	}
 
 	/// <summary>

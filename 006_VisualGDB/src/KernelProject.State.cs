@@ -41,4 +41,13 @@ partial class KernelProject
 	bool refreshingFilters;
 
 	SccInformation sourceControlInfo;
+
+	/// <summary>Renames of modules and their files go through the module file handler.</summary>
+	internal KernelModuleFileHandler ItemManager => fileHandler;
+
+	/// <summary>The source file categories (and their icons) the tree's file nodes are sorted into.</summary>
+	internal SourceFileCategoryConfig SourceCategories => imageList.Sources;
+
+	/// <summary>The caption of the project's dialogs and the description of its default configuration.</summary>
+	const string KernelTitle = "Linux Kernel";
 }

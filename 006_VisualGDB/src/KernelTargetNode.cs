@@ -2,20 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VisualGDB.Backend.AdvancedProjectHelpers;
-using KernelItemDescriptor = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FileNode;
-using KernelItemGroup = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FilterCategoryNode;
+using KernelItemDescriptor = SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode;
+using KernelItemGroup = SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FilterCategoryNode;
 using MeldeTia.Tools;
 using BuildTarget = BuildRequest3;
 
 internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 {
-	public bool IsOpen
+	/// <summary>
+	/// The node shows the kernel error icon while its project's last load failed.
+	/// </summary>
+	public bool HasError
 	{
-		get { return m_IsOpen; }
+		get { return m_HasError; }
 		set
 		{
-			ImageIndex = value ? Icons.ImageIndex.Folder_Open : Icons.ImageIndex.Folder_Closed;
-			m_IsOpen = value;
+			Metadata = value ? ProjectImageList.ImageIndex.KernelError : ProjectImageList.ImageIndex.VisualKernel;
+			m_HasError = value;
 		}
 	}
 
@@ -23,62 +26,80 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 	/// A root node is based on the project directory; any other node is based on its item's model
 	/// path, or Empty when that does not resolve.
 	/// </summary>
-	public KernelTargetNode(KernelProject project, ProjectItem item, bool isRoot = false) : base(project, true)
+	public KernelTargetNode(KernelProject project, ItemNode item, bool isRoot = false) : base(project, true)
 	{
 		Item = item;
 		m_IsRoot = isRoot;
 		if (isRoot)
-			BaseFilePath = new ItemLocation(project.ProjectDirectory, project.ProjectDirectory, false);
+			ItemPath = new FilePath(project.ProjectDirectory, project.ProjectDirectory, false);
 		else
 		{
-			BaseFilePath = project.GetLocation(item.Model.FullPath);
-			if (BaseFilePath.Path == null)
-				BaseFilePath = ItemLocation.Empty;
+			ItemPath = project.GetFilePath(GetModel(item)?.Output?.FullPath);
+			if (ItemPath.Path == null)
+				ItemPath = FilePath.Invalid;
 		}
 		// The item type is recorded so that Reload can reject a different kind of item at the same
 		// path.
 		m_ItemType = item.GetType();
-		Category = ItemCategory.Target;
-		ImageIndex = item.IconIndex;
-		Reload(item);
+		Source = ItemCategory.Target;
+		Metadata = ProjectImageList.ImageIndex.VisualKernel;
+		MatchesSource(item);
 		// Only the root node gets a command handler for build and download commands.
 		if (m_IsRoot)
-			CommandHandler = new KernelTargetCommandHandler(Project, item);
+			Context = new KernelTargetCommandHandler(Project, item);
 	}
 
 	private BuildTarget[] CreateChildTargets()
 	{
-		ProjectItem.KernelItem kernel = Item as ProjectItem.KernelItem;
+		ItemNode.KernelModuleItem kernel = Item as ItemNode.KernelModuleItem;
 		if (kernel != null)
-			return new BuildTarget[] { new KernelSource(kernel) };
-		ProjectItem.ModuleCollection modules = Item as ProjectItem.ModuleCollection;
+			return new BuildTarget[] { new ReferenceListNode(kernel) };
+		ItemNode.ReferenceItem2 modules = Item as ItemNode.ReferenceItem2;
 		// An empty module collection gets no Modules folder.
 		if (modules != null && modules.Modules.Count > 0)
-			return new BuildTarget[] { new ModuleGroup(modules) };
+			return new BuildTarget[] { new ModuleReferenceNode(modules) };
 		return new BuildTarget[0];
 	}
 
-	public override bool Reload(object obj)
+	/// <summary>
+	/// The build-graph node an item's sources come from: the model of a kernel or module
+	/// project, or the command of one module of a kernel build.
+	/// </summary>
+	static BuildGraph.BuildNode GetModel(ItemNode item)
 	{
-		ProjectItem item = obj as ProjectItem;
+		return (item as ItemNode.CodeModelHolder)?.Model ?? (item as ItemNode.ModuleNode)?.Command;
+	}
+
+	/// <summary>
+	/// A file of the model seen from the item's base directory; without one it stays as it is.
+	/// </summary>
+	static ChildItemNode Locate(ChildItemNode file, DebugContext baseDirectory)
+	{
+		return baseDirectory.FolderPath == null ? file : file.RelativeTo(baseDirectory);
+	}
+
+	public override bool MatchesSource(object obj)
+	{
+		ItemNode item = obj as ItemNode;
+		BuildGraph.BuildNode model = GetModel(item);
 		// Items without a model are rejected before any state changes.
-		if (item?.Model == null)
+		if (model == null)
 			return false;
 		// Item and the name are assigned before the path and type check, so a rejected reload
 		// still replaces them.
 		Item = item;
-		HardMinimize = item.Name;
+		ShortName = item.Title;
 		if (!m_IsRoot)
 		{
-			if (!BaseFilePath.Matches(item.Model.FullPath) || item.GetType() != m_ItemType)
+			if (!ItemPath.IsSamePath(model.Output?.FullPath) || item.GetType() != m_ItemType)
 				return false;
 		}
 
-		PathMatcher matcher = new PathMatcher(item.BaseDirectory, Paths.Comparison);
+		DebugContext baseDirectory = new DebugContext(item.BaseDirectory, ItemSortOrder.Default);
 		// Model sources come first, then extra sources; both resolve their paths relative to the
 		// item's base directory.
-		KernelItemDescriptor[] descriptors = item.Model.Sources.Select(r => new KernelItemDescriptor(r.File.Source.GetPath(matcher), this))
-			.Concat(item.ExtraSources.Select(s => new KernelItemDescriptor(s.GetPath(matcher), this)))
+		KernelItemDescriptor[] descriptors = model.Inputs.Select(r => r.Rule?.Input ?? r.Input).Where(f => f != null).Select(f => new KernelItemDescriptor(Locate(f, baseDirectory), item))
+			.Concat(item.ChildItems.Select(s => new KernelItemDescriptor(Locate(s, baseDirectory), item)))
 			.ToArray();
 
 		Dictionary<string, KernelItemGroup> groups = new Dictionary<string, KernelItemGroup>();
@@ -87,13 +108,13 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 		SourceFileCategories.SourceFileCategory fallback = SourceFileCategories.SourceFileCategory.MakeFallbackCategory(12);
 		foreach (KernelItemDescriptor descriptor in descriptors)
 		{
-			SourceFileCategories.SourceFileCategory category = Project.Settings.SourceCategories.FindCategory(PathHelper.GetExtension(descriptor.Path)) ?? fallback;
+			SourceFileCategories.SourceFileCategory category = Project.SourceCategories.FindCategory(PathHelper.GetExtension(descriptor.RelativePath)) ?? fallback;
 			KernelItemGroup group;
 			// Groups are keyed by filter name, so categories that share a filter name merge into
 			// one group.
 			if (!groups.TryGetValue(category.FilterName, out group))
 				group = groups[category.FilterName] = new KernelItemGroup(category, item);
-			descriptor.IconIndex = category.AssignedIconIndex;
+			descriptor.Order = category.AssignedIconIndex;
 			group.Items.Add(descriptor);
 		}
 
@@ -104,12 +125,12 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 			if (Project.ModeSettings.GroupSourcesByPaths)
 			{
 				foreach (KernelItemGroup group in groups.Values)
-					group.Items = GroupByPaths(Project.ModeSettings.GroupSourcesByPaths, item.BaseDirectory, group.Items, Item, null).ToList();
+					group.Items = BuildItems(Project.ModeSettings.GroupSourcesByPaths, item.BaseDirectory, group.Items, Item, null).ToList();
 			}
-			SetChildren(CreateChildTargets().Concat(groups.Values.OrderBy(g => g.SortOrder).Cast<BuildTarget>()));
+			UpdateChildren(CreateChildTargets().Concat(groups.Values.OrderBy(g => g.Priority).Cast<BuildTarget>()));
 		}
 		else
-			SetChildren(CreateChildTargets().Concat(GroupByPaths(Project.ModeSettings.GroupSourcesByPaths, item.BaseDirectory, descriptors, Item, null)));
+			UpdateChildren(CreateChildTargets().Concat(BuildItems(Project.ModeSettings.GroupSourcesByPaths, item.BaseDirectory, descriptors, Item, null)));
 		return true;
 	}
 
@@ -118,12 +139,12 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 		return new BrowseObject(Project, this);
 	}
 
-	public override BrowseObjectBase CreateDescriptor()
+	public override BrowseObjectBase Validate()
 	{
-		ObjectDescriptor descriptor = new ObjectDescriptor(GetBrowseObject(), DisplayText, "Kernel Target Properties");
-		List<SettingItem> settings = new List<SettingItem>();
+		ItemSet descriptor = new ItemSet(GetBrowseObject(), Label, "Kernel Target Properties");
+		List<TypeBinding> settings = new List<TypeBinding>();
 		// The settings list is always empty.
-		descriptor.Settings = settings.ToArray();
+		descriptor.Entries = settings.ToArray();
 		return descriptor;
 	}
 
@@ -139,23 +160,23 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 
 	public string SourcePath
 	{
-		get { return Project.ItemManager.GetSourcePath(Item); }
+		get { return Project.ItemManager.GetModuleName(Item); }
 	}
 
 	public bool IsModule
 	{
 		// True for kernel items, not module collections, despite the property name.
-		get { return Item is ProjectItem.KernelItem; }
+		get { return Item is ItemNode.KernelModuleItem; }
 	}
 
 	public void ChangePath(string newName)
 	{
-		string path = Project.ItemManager.Rename(Item, newName);
+		string path = Project.ItemManager.SetModuleName(Item, newName);
 		// A null path means the rename did not happen; location and name are left unchanged.
 		if (path != null)
 		{
-			BaseFilePath = Project.GetLocation(path);
-			HardMinimize = Item?.Name;
+			ItemPath = Project.GetFilePath(path);
+			ShortName = Item?.Title;
 		}
 	}
 
@@ -173,12 +194,12 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 
 		public string Name
 		{
-			get { return _Item.DisplayText; }
+			get { return _Item.Label; }
 		}
 
 		public string FullPath
 		{
-			get { return _Item.Item?.Model?.FullPath; }
+			get { return GetModel(_Item.Item)?.Output?.FullPath; }
 		}
 
 		public bool GroupModulesByPaths
@@ -191,7 +212,7 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 				if (_Project.ModeSettings.GroupModulesByPaths == value)
 					return;
 				_Project.ModeSettings.GroupModulesByPaths = value;
-				_Project.Reload();
+				_Project.ReconfigureSafely();
 			}
 		}
 
@@ -203,7 +224,7 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 				if (_Project.ModeSettings.GroupSourcesByPaths == value)
 					return;
 				_Project.ModeSettings.GroupSourcesByPaths = value;
-				_Project.Reload();
+				_Project.ReconfigureSafely();
 			}
 		}
 
@@ -215,7 +236,7 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 				if (_Project.ModeSettings.GroupSourcesByTypes == value)
 					return;
 				_Project.ModeSettings.GroupSourcesByTypes = value;
-				_Project.Reload();
+				_Project.ReconfigureSafely();
 			}
 		}
 
@@ -223,9 +244,9 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 		readonly KernelTargetNode _Item;
 	}
 
-	private class KernelTargetCommandHandler : ItemCommandHandler<KernelProject, ProjectItem>
+	private class KernelTargetCommandHandler : ItemCommandHandler<KernelProject, ItemNode>
 	{
-		public KernelTargetCommandHandler(KernelProject project, ProjectItem item) : base(project, item, null)
+		public KernelTargetCommandHandler(KernelProject project, ItemNode item) : base(project, item, null)
 		{
 		}
 
@@ -236,71 +257,71 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 				switch ((CommandId2)command)
 				{
 					case CommandId2.Reset:
-						Project.ResetBuild();
+						project.ResetConfiguration();
 						break;
 					case CommandId2.Cancel:
-						Project.Cancel();
+						project.CancelConfiguration();
 						break;
 					case CommandId2.Configure:
-						Project.ConfigureKernel();
+						project.ConfigureKernel();
 						break;
 					case CommandId2.Rebuild:
-						Project.RaiseProjectEvent(KernelProject.ProjectEvent.Rebuild);
+						project.NotifyBuildRequested(KernelProject.KernelInstallMode.InstallKernel);
 						break;
 					case CommandId2.Build:
-						Project.RaiseProjectEvent(KernelProject.ProjectEvent.Build);
+						project.NotifyBuildRequested(KernelProject.KernelInstallMode.InstallKernelAndModules);
 						break;
 					case CommandId2.DownloadImage:
-						Project.DownloadKernelImage();
+						project.DownloadKernelImage();
 						break;
 					case CommandId2.DownloadSources:
-						Project.DownloadKernelSources();
+						project.DownloadKernelTree();
 						break;
 				}
 			}
 
 			// Handled CommandId2 cases still fall through to this check and then to the base
 			// handler.
-			if (command is BuildConfig && (BuildConfig)command == BuildConfig.Edit)
+			if (command is ActionValue && (ActionValue)command == ActionValue.Properties)
 			{
-				Project.EditBuildConfiguration();
+				project.ConfigureInternal(null, false);
 				return;
 			}
 			base.HandleCommand(context, command);
 		}
 
-		public override bool? QueryCommandState(object command)
+		public override bool? CanHandleCommand(object command)
 		{
 			if (command is CommandId2)
 			{
 				switch ((CommandId2)command)
 				{
 					case CommandId2.Reset:
-						return Project.BuildStatus.Mode != BuildMode.Running;
+						return project.Status.State != BuildState.Running;
 					case CommandId2.Cancel:
-						return Project.IsRunning;
+						return project.IsConfiguring;
 					case CommandId2.Configure:
-						return Item is ProjectItem.ModuleCollection;
+						return target is ItemNode.ReferenceItem2;
 					case CommandId2.Rebuild:
 					case CommandId2.Build:
 						// Build and rebuild are offered only for module collections of a project
 						// that is not configured.
-						return Item is ProjectItem.ModuleCollection && !Project.IsConfigured;
+						return target is ItemNode.ReferenceItem2 && !project.IsBuildEnabled;
 					case CommandId2.DownloadImage:
 					case CommandId2.DownloadSources:
 						// Downloads also require that no download is already active.
-						return Item is ProjectItem.ModuleCollection && !Project.IsConfigured && Project.ActiveDownload == null;
+						return target is ItemNode.ReferenceItem2 && !project.IsBuildEnabled && project.RemoteFileSystem == null;
 				}
 			}
-			else if (command is BuildConfig && (BuildConfig)command == BuildConfig.Edit)
+			else if (command is ActionValue && (ActionValue)command == ActionValue.Properties)
 				return true;
 
-			return base.QueryCommandState(command);
+			return base.CanHandleCommand(command);
 		}
 	}
 
-	internal ProjectItem Item;
+	internal ItemNode Item;
 	private readonly bool m_IsRoot;
-	private bool m_IsOpen;
+	private bool m_HasError;
 	private Type m_ItemType;
 }

@@ -2,12 +2,12 @@ using System.Collections.Generic;
 using BuildTarget = BuildRequest3;
 
 /// <summary>
-/// Shared base for kernel-project container nodes; every subclass gets a fresh HandlerFactory and
+/// Shared base for kernel-project container nodes; every subclass gets a fresh KernelNodeFactory and
 /// passes false as the final base flag.
 /// </summary>
 internal abstract class ContainerNodeBase<_UnderlyingType> : GroupNodeBase<_UnderlyingType, KernelProject, Icons.ImageIndex, ProjectItem> where _UnderlyingType : class
 {
-	protected ContainerNodeBase(KernelProject project, string name, Icons.ImageIndex closedIcon, Icons.ImageIndex openIcon, _UnderlyingType underlying) : base(project, name, closedIcon, openIcon, new HandlerFactory(), underlying, false)
+	protected ContainerNodeBase(KernelProject project, string name, Icons.ImageIndex closedIcon, Icons.ImageIndex openIcon, _UnderlyingType underlying) : base(project, name, closedIcon, openIcon, new KernelNodeFactory(), underlying, false)
 	{
 	}
 }

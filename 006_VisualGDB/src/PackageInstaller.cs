@@ -96,6 +96,19 @@ public class PackageInstaller
 	/// <summary>
 	/// Installs the packages the user chose to install, whether or not they are found.
 	/// </summary>
+	/// <summary>
+	/// Checks the packages on the host and installs the missing ones, behind a progress window.
+	/// </summary>
+	public static void InstallPackages(RemoteHostSettings host, TestableLinuxPackage[] packages)
+	{
+		var installer = new PackageInstaller(host, HostHelpers.AppServices.HostConnectionFactory);
+		HostHelpers.AppServices.ExecuteSafe<int>(task =>
+		{
+			installer.InstallMissingPackages(packages, task);
+			return 0;
+		}, "Checking packages", 0, "Checking required packages...");
+	}
+
 	public void InstallPackagesInteractive(LinuxPackage[] packages, IBuildTask task)
 	{
 		using (TargetController target = _Connections.OpenTarget(_Host))

@@ -3,7 +3,7 @@ using MeldeTia.Tools;
 
 internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
 {
-	public ProjectItemNode(KernelProject project, KernelItemDescriptor descriptor, HandlerFactory factory) : base(project, descriptor, factory)
+	public ProjectItemNode(KernelProject project, KernelItemDescriptor descriptor, KernelNodeFactory factory) : base(project, descriptor, factory)
 	{
 		CommandHandler = new ItemCommandHandler(this);
 	}

@@ -18,6 +18,13 @@ abstract class FileCategoryIcons
 
 	public readonly ImageList IconList=new ImageList();
 
+	FileTypeRegistry cache;
+
+	/// <summary>
+	/// The source file categories looked up by file name, as the code model loaders take them.
+	/// </summary>
+	public FileTypeRegistry Cache=>cache??(cache=new FileTypeRegistry(Sources.Categories));
+
 	/// <summary>
 	/// Builds the Image List.
 	/// </summary>

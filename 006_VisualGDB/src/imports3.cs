@@ -8,79 +8,14 @@ using GalleRio.CppEngine;
 using VisualGDB;
 using VisualGDB.LinuxKernel.Subsystems;
 using MeldeTia.Tools;
+using VisualGDB.Linux_Packages;
 
-public partial class NamespaceDeclaration:Statement2
-{
-	TokenTypes.Token startToken;
-	ExpressionPart nameExpression;
-	BlockStatement body;
-	public NamespaceDeclaration(TokenTypes.Token b,ExpressionPart c,BlockStatement a)
-	{
-		this.startToken=b;
-		this.nameExpression=c;
-		body=a;
-	}
-	internal static NamespaceDeclaration Parse(StatementReader a)
-	{
-		if(a.CurrentToken.Text!="namespace")
-			throw new ParseException(a.CurrentToken,"Expected a 'namespace' keyword");
-		TokenTypes.Token t=a.CurrentToken;
-		// A null result means the input ended too early; parse failures return null instead of
-		// throwing, except for a missing keyword.
-		if(!a.Advance())
-			return null;
-		ExpressionPart ae=null;
-		// An anonymous namespace has no name, so the name expression stays null when the brace
-		// comes straight after the keyword.
-		if(a.CurrentToken.Text!="{")
-		{
-			ae=ExpressionPart.ParseUntil(a,ExpressionPart.StopTokens.OpenBrace);
-			if(ae==null)
-				return null;
-		}
-		BlockStatement am=BlockStatement.Parse(a);
-		if(am==null)
-			return null;
-		return new NamespaceDeclaration(t,ae,am);
-	}
-	public override TokenTypes.Token StartToken
-	{
-		get
-		{
-			return startToken;
-		}
-	}
-	public override TokenTypes.Token EndToken
-	{
-		get
-		{
-			// The declaration ends where its body begins, so the body's tokens are not counted in
-			// this statement's span.
-			return body.StartToken;
-		}
-	}
-	public override IEnumerable<Statement2> GetChildren()
-	{
-		yield return body;
-	}
-	public override void Format(CppEngine.Statements.StatementFormattingSettings b,int a,IWatchEditor c)
-	{
-		base.Format(b,a,c);
-		if(body!=null)
-		{
-			// The Out layout chooses the "new namespaces" newline setting; the indent amount is 1
-			// only when namespace contents are set to be indented.
-			var t=c.Layout==StepKind3.Out;
-			body.FormatStatements(b,a,c,t?b.NewLines.NewNamespaces:b.NewLines.Namespaces,b.Indentation.IndentNamespaceContents?1:0);
-		}
-	}
-}
 partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDisposable,IDeviceSession,IBuildSession,ITargetAdapter<ItemNode>
 {
 	public Guid ProjectGuid
 		=>kernelSettings.ProjectModeSettings.ProjectGUID;
 	public Type[ ]SupportedModelTypes
-		=>new Type[ ]{typeof(KernelBuildModel)};
+		=>new Type[ ]{typeof(CommandId2)};
 	public System.Windows.Forms.ImageList ProjectImageList
 		=>((FileCategoryIcons)imageList).IconList;
 	public override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging GetProjectInfoForDebuggingForIDEBackend()
@@ -124,7 +59,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	public override IFileSource SelectedConfiguration
 		=>selectedConfiguration;
 	public Type ContextType
-		=>imageList.ImageTypes.ModelType;
+		=>imageList.ImageTypes.ImageType;
 	public KernelProject(ProjectImageList a,VisualGDBProjectSettings2 b)
 		:base(b)
 	{
@@ -135,7 +70,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		if(kernelSettings==null)
 			throw new Exception(ProjectSettings2.SavedFileName+" is not a Linux Kernel-mode project");
 		eventLog=HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.KernelEventsPane,true);
-		RootNode=new LoadingNode(this);
+		RootNode=new BuildModeNode(this);
 		// A missing or all-empty project GUID is replaced by a new one and saved right away, so
 		// the project keeps one identity across loads.
 		if((kernelSettings.ProjectModeSettings?.ProjectGUID??new Guid())==new Guid())
@@ -160,7 +95,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			var c=b.GetBackendAs<LinuxKernelProjectSubsystem>();
 			if(a)
 			{
-				b.DefaultHostContext.SynchronizeDirectories(new DeploymentPlan[ ]{new DeploymentPlan
+				b.DefaultHostContext.RunSync(new DeploymentPlan[ ]{new DeploymentPlan
 				{
 					// Only object files and their .cmd files are skipped; every other file is
 					// always overwritten with the remote copy.
@@ -179,7 +114,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				HostHelpers.AppServices.ExecuteSafe<int>(new IOperationCallback<int>(a2=>
 				{
 					string a3;
-					if(!b.DefaultHostContext.DownloadFile(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))
+					if(!b.DefaultHostContext.TryDownload(a1,a0,out a3,new VisualGDBExtensibility.SimpleProgressHandler((a5,a6)=>a2.ReportTaskProgress(a5,a6,null))))
 						throw new Exception(a3);
 					return 0;
 				}),"Downloading Linux kernel",0,new[ ]{"Downloading Linux kernel..."});
@@ -214,9 +149,9 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			Status=new StatusUpdate(BuildState.Ready,c);
 			// The tree is rebuilt only when the final node no longer matches the model, which
 			// keeps expansion state across repeated updates of the same model.
-			if((RootNode as FinalNode)?.MatchesSource(projectInfo)!=true)
-				RootNode=new FinalNode(this,projectInfo,true);
-			FinalNode b0=RootNode as FinalNode;
+			if((RootNode as KernelTargetNode)?.MatchesSource(projectInfo)!=true)
+				RootNode=new KernelTargetNode(this,projectInfo,true);
+			KernelTargetNode b0=RootNode as KernelTargetNode;
 			var a0=b!=null;
 			if(b0.HasError!=a0)
 				b0.HasError=a0;
@@ -227,9 +162,9 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		{
 			// With no model yet, the loading placeholder is reused and only its displayed state
 			// changes.
-			if(!(RootNode is LoadingNode))
-				RootNode=new LoadingNode(this);
-			(RootNode as LoadingNode)?.SetState(Status.State);
+			if(!(RootNode is BuildModeNode))
+				RootNode=new BuildModeNode(this);
+			(RootNode as BuildModeNode)?.SetMode(Status.State);
 		}
 	}
 	public void SendCommand(string a)
@@ -239,7 +174,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	protected override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding GetBuildInfo(IFileSource b,BuildEventArgs a)
 		=>new KernelProject.BuildProjectInfo
 		{
-			Request=(a as KernelProject.BuildRequestArgs)?.Request
+			InstallMode=(a as KernelProject.BuildRequestArgs)?.Request
 		};
 	public override void Dispose()
 	{
@@ -280,7 +215,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			{
 				var c=GetFilePath(b).DisplayPath;
 				eventLog?.Write("Uploading "+c+" to "+b+"...");
-				if(!ActiveContext.DefaultHostContext.UploadFile(b,c,null))
+				if(!ActiveContext.DefaultHostContext.UploadPair(b,c,null))
 					throw new Exception("Failed to upload "+c+" to "+b);
 			}
 		}catch(Exception t)
@@ -378,7 +313,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	public ZalmeZa.Commands.RemoteHostSettings RemoteHost
 		=>ActiveContext?.DefaultRemoteHost;
 	public string ModuleBuildDirectory
-		=>ActiveContext?.GetBuildSubsystemAs<EmbeddedReleaseInfo>(false)?.BuildSourceDirectory??throw new Exception("Could not determine module build directory");
+		=>ActiveContext?.GetBuildSubsystemAs<CustomKernelBuilder>(false)?.BuildSourceDirectory??throw new Exception("Could not determine module build directory");
 	public override VisualGDB.Backend.Subsystems.Build.CMake.SccInformation SourceControlInfo
 	{
 		get
@@ -490,7 +425,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		var a=HostHelpers.AppServices.AppSettings.Kernel.DefaultConfigMode;
 		// The configurator choice is asked for only while no default is stored; closing or
 		// cancelling the dialog aborts through OperationCanceledException.
-		if(a==VisualGDB.VisualGDBSettings.ConfigMode.Undefined)
+		if(a==VisualGDB.VisualGDBSettings.ConfigMode.Ask)
 		{
 			var a1=new VisualGDB.GUI.WPF.AdvancedMessageBox("Please select the tool to use for configuring the Linux Kernel.",KernelTitle,VisualGDB.GUI.WPF.AdvancedMessageBox.MessageBoxImageType.Question,"Remember the choice and don't ask again",new VisualGDB.GUI.WPF.AdvancedMessageBox.ButtonDescription{Name="Launch graphical configurator (xconfig)",Result=VisualGDB.VisualGDBSettings.ConfigMode.XConfig},new VisualGDB.GUI.WPF.AdvancedMessageBox.ButtonDescription{Name="Launch console configurator (menuconfig)",Result=VisualGDB.VisualGDBSettings.ConfigMode.Menuconfig},new VisualGDB.GUI.WPF.AdvancedMessageBox.ButtonDescription{Name="Cancel",IsCancel=true});
 			HostHelpers.ShowWindowDialog(a1);
@@ -574,7 +509,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				holders.Add(a);
 			this.hostCache=BuildHelpers.Open(context?.DefaultRemoteHost,true);
 		}
-		public void FillSources(SourceFileCollection b,Dictionary<string,bool>a)
+		public void CollectSourceFiles(SourceFileCollection b,Dictionary<string,bool>a)
 		{
 			bool a6=false;
 			foreach(var a0 in holders)
@@ -584,7 +519,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				where n!=null
 				select n)
 				{
-					var a3=a0.ResolvePath(a2.Input.RawPath,false,owner);
+					var a3=a0.ResolvePath(a2.Input.FullPath,false,owner);
 					// Assembly (.S) files are skipped because they have no C flags to scan.
 					if(a3.EndsWith(".S",StringComparison.InvariantCultureIgnoreCase))
 						continue;
@@ -599,10 +534,10 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 		public CodeModelBuildResult BuildCodeModel(CFLAGSFilters d,SourceFileCollection a,Dictionary<string,bool>e,IntelliSenseSetupProgressObject b,JalsaVioProfile c)
 		{
 			var a0=new CodeModelBuildResult();
-			a0.Flags=new List<ProjectCompilerFlags>();
-			a0.FlagsByFile=new Dictionary<string,ProjectCompilerFlags>();
+			a0.Files=new List<ProjectCompilerFlags>();
+			a0.FilesByPath=new Dictionary<string,ProjectCompilerFlags>();
 			a0.IsComplete=true;
-			a0.ReattachMode=ExistingFileReattachingMode.Always;
+			a0.ReattachingMode=ExistingFileReattachingMode.Always;
 			c.SuppressTaskScanning=true;
 			foreach(var a1 in this.holders)
 				using(var a2=new CflagsParser.CompileContext())
@@ -616,7 +551,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 					where n!=null
 					select n)
 					{
-						var a6=a1.ResolvePath(a5.Input.RawPath,false,owner);
+						var a6=a1.ResolvePath(a5.Input.FullPath,false,owner);
 						if(a!=null)
 						{
 							bool a7=false;
@@ -628,8 +563,8 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 							continue;
 						var a8=new ProjectCompilerFlags(d);
 						a8.Parse(a5.ArgumentSets,a2,true);
-						a0.Flags.Add(a8);
-						a0.FlagsByFile[a6]=a8;
+						a0.Files.Add(a8);
+						a0.FilesByPath[a6]=a8;
 					}
 					foreach(var a10 in a2.Results)
 						for(int a11=0;a11<a10.Entries.Count;a11++)
@@ -659,7 +594,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	}
 	public class BuildProjectInfo:VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding
 	{
-		public KernelInstallMode Request;
+		public KernelInstallMode? InstallMode;
 	}
 	class BuildRequestArgs:BuildEventArgs
 	{
@@ -669,13 +604,13 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 abstract class ProjectTreeBase:SourceNodeBase<KernelProject,ProjectImageList.ImageIndex,ItemNode>
 {
 	protected ProjectTreeBase(KernelProject b,bool a=true)
-		:base(b,new HandlerFactory(),a)
+		:base(b,new KernelNodeFactory(),a)
 	{
 	}
 }
 class ProjectFolderTree:SourceFilterNode<KernelProject,ProjectImageList.ImageIndex,ItemNode>
 {
-	public ProjectFolderTree(KernelProject b,FilterCategoryNode a,HandlerFactory c)
+	public ProjectFolderTree(KernelProject b,FilterCategoryNode a,KernelNodeFactory c)
 		:base(b,a,c,ProjectImageList.ImageIndex.Folder_Filter_Closed,ProjectImageList.ImageIndex.Folder_Filter_Open)
 	{
 	}
