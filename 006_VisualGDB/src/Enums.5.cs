@@ -83,6 +83,18 @@ public enum ComponentFlags
 [Guid("8b725451-bd8e-43fa-857b-34ada4b7d555")]
 public enum RegisterId
 {
+    /// <summary>Makes the chosen sketch file the project's main sketch.</summary>
+    SetAsMainSketch = 4201,
+    /// <summary>Starts the project's provider (e.g. a build or session) while it is idle.</summary>
+    Start = 4202,
+    /// <summary>Reconfigures the running provider from scratch.</summary>
+    Restart = 4203,
+    /// <summary>Builds the sketch and programs it into the board.</summary>
+    BuildAndProgram = 4204,
+    /// <summary>Opens a terminal on the board's serial port.</summary>
+    OpenDeviceTerminal = 4205,
+    /// <summary>Opens the board platform manager.</summary>
+    ManagePlatforms = 4206,
     Id4096 = 4096,
     Id4098 = 4098,
     Id4099 = 4099,

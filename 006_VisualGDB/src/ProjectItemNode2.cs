@@ -75,7 +75,7 @@ internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode
     /// different title, or, for non-subprojects, a different path or target type. On false,
     /// children are left as they were.
     /// </summary>
-    public override bool LoadFromItem(object item)
+    public virtual bool LoadFromItem(object item)
     {
         var target = item as BuildTargetNode;
         if (target?.Title == null)
@@ -96,8 +96,8 @@ internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode
         // Command inputs come first and dependencies after them; either list may be null. Both are
         // resolved against the target's toolchain.
         TargetFileNode[] entries = target.Commands.EnsureNotNull()
-            .Select(cmd => new TargetFileNode(cmd.Input.Resolve(target.Toolchain), Item, AccessFlags4.None))
-            .Concat(target.Dependencies.EnsureNotNull().Select(dep => new TargetFileNode(dep.Resolve(target.Toolchain), Item, AccessFlags4.None)))
+            .Select(cmd => new TargetFileNode(cmd.Input.RelativeTo(target.Toolchain), Item, AccessFlags4.None))
+            .Concat(target.Dependencies.EnsureNotNull().Select(dep => new TargetFileNode(dep.RelativeTo(target.Toolchain), Item, AccessFlags4.None)))
             .ToArray();
 
         Dictionary<string, TargetCategoryNode> categories = new Dictionary<string, TargetCategoryNode>();
@@ -106,7 +106,7 @@ internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode
         SourceFileCategory fallbackCategory = SourceFileCategory.MakeFallbackCategory(12);
         foreach (var entry in entries)
         {
-            SourceFileCategory category = Project.ProjectServices.SourceFileCategories.FindCategory(PathHelper.GetExtension(entry.RelativePath)) ?? fallbackCategory;
+            SourceFileCategory category = Project.ProjectServices.Sources.FindCategory(PathHelper.GetExtension(entry.RelativePath)) ?? fallbackCategory;
             TargetCategoryNode categoryNode;
             // One category node per filter name. Categories sharing a filter name merge into the
             // node created first.
@@ -148,15 +148,21 @@ internal class ProjectItemNode2 : ProjectNodeBase, ITargetHolder<BuildTargetNode
         return true;
     }
 
+    /// <summary>
+    /// The tree refreshes a node by asking whether it matches its (new) model item; for a target
+    /// node that is loading the item's children.
+    /// </summary>
+    public override bool MatchesSource(object source) => LoadFromItem(source);
+
     protected virtual object CreateBrowseObject() => new BrowseObject(Project, this);
 
     protected virtual void AddProperties(List<TypeBinding> properties)
     {
         FolderState state;
-        properties.AddRange(Project.Handler.GetPropertyBindings(this, null, out state));
+        properties.AddRange(Project.Handler.Resolve(this, null, out state));
     }
 
-    public sealed override BrowseObjectBase GetProperties()
+    public sealed override BrowseObjectBase Validate()
     {
         // Properties are collected through the overridable AddProperties hook, so subclasses
         // extend the list without overriding this method.

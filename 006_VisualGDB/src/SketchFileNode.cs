@@ -50,11 +50,11 @@ class SketchFileNode : FileNode, DataItem {
             get { return null; }
         }
 
-        public void ExecuteCommand (CommandContext q, object command) {
+        public void HandleCommand (CommandContext q, object command) {
             if (command is RegisterId) {
                 RegisterId id = (RegisterId)command;
                 // Selecting the file that is already the main sketch does nothing.
-                if (id == RegisterId.f1 && !_Node._IsMainSketchFile)
+                if (id == RegisterId.SetAsMainSketch && !_Node._IsMainSketchFile)
                     (_Node.Project as ArduinoProject2)?.SetMainSketch(_Node.Item.FullPath);
             }
         }
@@ -63,10 +63,10 @@ class SketchFileNode : FileNode, DataItem {
         /// Returns null for anything it does not enable, including the set-main command on the main
         /// sketch, leaving the status to other handlers.
         /// </summary>
-        public bool? QueryStatus (object command) {
+        public bool? QueryCommandState (object command) {
             if (command is RegisterId) {
                 RegisterId id = (RegisterId)command;
-                if (id == RegisterId.f1 && !_Node._IsMainSketchFile)
+                if (id == RegisterId.SetAsMainSketch && !_Node._IsMainSketchFile)
                     return true;
             }
 

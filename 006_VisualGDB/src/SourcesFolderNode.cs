@@ -104,14 +104,14 @@ class SourcesFolderNode : ProjectItemNode2 {
         public override bool? CanHandleCommand (object a) {
             if (a is CommandId) {
                 CommandId av = (CommandId)a;
-                if (av == CommandId.z) {
+                if (av == CommandId.ManageReferences) {
                     return true;
                 }
             }
 
             if (a is RegisterId) {
                 RegisterId id = (RegisterId)a;
-                if (id == RegisterId.d || id == RegisterId.w || id == RegisterId.u) {
+                if (id == RegisterId.BuildAndProgram || id == RegisterId.OpenDeviceTerminal || id == RegisterId.ManagePlatforms) {
                     return true;
                 }
             }
@@ -125,7 +125,7 @@ class SourcesFolderNode : ProjectItemNode2 {
         public override void HandleCommand (CommandContext q, object a) {
             if (a is CommandId) {
                 CommandId av = (CommandId)a;
-                if (av == CommandId.z) {
+                if (av == CommandId.ManageReferences) {
                     _ArduinoProject.BuildContext.ManageLibraries();
                     return;
                 }
@@ -133,15 +133,15 @@ class SourcesFolderNode : ProjectItemNode2 {
 
             if (a is RegisterId) {
                 RegisterId id = (RegisterId)a;
-                if (id == RegisterId.d) {
+                if (id == RegisterId.BuildAndProgram) {
                     _ArduinoProject.BuildAndProgram(true);
                     return;
                 }
-                if (id == RegisterId.w) {
+                if (id == RegisterId.OpenDeviceTerminal) {
                     _ArduinoProject.OpenDeviceTerminal();
                     return;
                 }
-                if (id == RegisterId.u) {
+                if (id == RegisterId.ManagePlatforms) {
                     _ArduinoProject.BuildContext.ManagePlatforms();
                     return;
                 }

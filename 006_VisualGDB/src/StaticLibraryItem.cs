@@ -7,16 +7,21 @@ using MeldeTia.Tools;
 
 class StaticLibraryItem : CMakeTargetItem
 {
+	/// <summary>The CMake target type of a component library.</summary>
+	const string StaticLibraryType = "STATIC_LIBRARY";
+	/// <summary>The label of a component's unit-test project node.</summary>
+	const string UnitTestsLabel = "Unit Tests";
+
 	public StaticLibraryItem(EspIdfCMakeSubsystem project, ProjectModel.BuildTarget target, bool canRename = false) : base(project, target, canRename)
 	{
 		if (ProjectExtensions.IsExternalProject(target))
 		{
 			Metadata = ProjectHost.ImageIndex.UnitTest;
-			ShortName = e;
+			ShortName = UnitTestsLabel;
 			return;
 		}
 
-		if (target.Info.type == CMakeTargetItem.v)
+		if (target.Info.type == StaticLibraryType)
 			Metadata = ProjectHost.ImageIndex.Package;
 	}
 
@@ -40,14 +45,14 @@ class StaticLibraryItem : CMakeTargetItem
 
 
 	/// <summary>
-	/// Only libraries of type v defined inside the project can be removed. Those under the base
+	/// Only static libraries defined inside the project can be removed. Those under the base
 	/// path or the tool's own directory cannot, and neither can any path that fails to resolve.
 	/// </summary>
 	public override ConfigureResult ResolutionState
 	{
 		get
 		{
-			if (Target2.Info.type != CMakeTargetItem.v)
+			if (Target2.Info.type != StaticLibraryType)
 				return ConfigureResult.c;
 
 			if (ProjectExtensions.IsExternalProject(Target2))
@@ -57,7 +62,7 @@ class StaticLibraryItem : CMakeTargetItem
 				if (Target2.SourceDirectory != null)
 				{
 					string path = Path.GetFullPath(Target2.SourceDirectory);
-					string basePath = ((EspIdfCMakeSubsystem)Project).ProjectModel?.g;
+					string basePath = ((EspIdfCMakeSubsystem)Project).ProjectModel?.EspIDFPath;
 					if (basePath != null && PathUtils.IsPathInside(path, basePath))
 						return ConfigureResult.c;
 
@@ -119,7 +124,7 @@ class StaticLibraryItem : CMakeTargetItem
 				return pp.Project;
 			if (pp.IsDirty)
 				return new TestsEntry(Target2, TestsEntry.TestKind.Monitor);
-			return new TestsEntry(Target2, TestsEntry.TestKind.c);
+			return new TestsEntry(Target2, TestsEntry.TestKind.Disabled);
 		}
 		return new TestsEntry(Target2, TestsEntry.TestKind.Flash);
 	}
@@ -152,20 +157,20 @@ class StaticLibraryItem : CMakeTargetItem
 
 				switch (mc)
 				{
-					case global::CommandId.e1:
-					case global::CommandId.v:
-					case global::CommandId.z:
+					case global::CommandId.SetAsStartupTarget:
+					case global::CommandId.Program:
+					case global::CommandId.ManageReferences:
 						// These generic target commands are disabled for libraries.
 						return false;
 
-					case global::CommandId.b:
+					case global::CommandId.SetAsMainComponent:
 						return true;
 
-					case global::CommandId.w1:
+					case global::CommandId.DisableUnitTests:
 						StaticLibraryItem lib = _Library;
 						return lib?.Target2 != null && ProjectExtensions.IsExternalProject(lib.Target2);
 
-					case global::CommandId.a1:
+					case global::CommandId.ManageDependencies:
 						return true;
 				}
 			}
@@ -181,15 +186,15 @@ class StaticLibraryItem : CMakeTargetItem
 			if (uiArguments is global::CommandId)
 			{
 				var mc = (global::CommandId)uiArguments;
-				if (mc == global::CommandId.b)
+				if (mc == global::CommandId.SetAsMainComponent)
 					_Project.SetMainComponentName(_Library.Target2.Info.name);
-				else if (mc == global::CommandId.w1)
+				else if (mc == global::CommandId.DisableUnitTests)
 				{
 					var cand = (_Library?.Target2?.Host as ProjectState3)?.Project;
 					if(cand != null)
 						_Project.SetEnabledUnitTests(new ProjectModel.BuildTarget[] { cand }, false);
 				}
-				else if(mc == global::CommandId.a1)
+				else if(mc == global::CommandId.ManageDependencies)
 				{
 					_Project.ProjectModelCache.ManageDependencies(_Library.Target2);
 				}

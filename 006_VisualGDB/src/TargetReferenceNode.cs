@@ -66,11 +66,11 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
         string targetName = reference.To.Info.name;
         // The exact target name is tried first, then the display name, because the link statement
         // may use either form.
-        var config = allConfigs.a?.SelectMany(l => l.Commands).FirstOrDefault(c => c.Title == targetName);
+        var config = allConfigs.Properties?.SelectMany(l => l.Commands).FirstOrDefault(c => c.Title == targetName);
         if (config == null)
         {
             string displayName = Project.EditManager.GetTargetDisplayName(reference.To);
-            config = allConfigs.a?.SelectMany(l => l.Commands).FirstOrDefault(c => c.Title == displayName);
+            config = allConfigs.Properties?.SelectMany(l => l.Commands).FirstOrDefault(c => c.Title == displayName);
         }
 
         if (config == null)
@@ -84,8 +84,8 @@ class TargetReferenceNode : ProjectItemNode, IBrowsable
             // recorded, so the references list hides the target until settings are reloaded.
             config.Title = null;
             var outrefs = Project.EditManager.GetEditableTarget(reference.From) ?? throw new Exception("Could not locate changes collection for target");
-            outrefs.h.Remove(reference.TargetName);
-            outrefs.f.Add(reference.To.Title);
+            outrefs.AddedReferences.Remove(reference.TargetName);
+            outrefs.RemovedReferences.Add(reference.To.Title);
             Project.RefreshTree(false);
         }
     }

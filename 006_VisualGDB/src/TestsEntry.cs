@@ -21,6 +21,8 @@ class TestsEntry : BuildRequest3
         Build,
         Flash,
         Test,
-        Monitor
+        Monitor,
+        /// <summary>The project's unit tests are turned off; the node offers to enable them.</summary>
+        Disabled
     }
 }
