@@ -146,7 +146,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 			throw new Exception("Cannot produce memory utilization reports for non-embedded projects");
 
 		BSPEngine.LoadedBSP.ConfiguredMCU mcu = context.GetConfiguredMcu(this, null);
-		return MemoryReportGenerator.GenerateMemoryReport(elfPath, mcu, context.LoadMemoryMap(mcu, scriptInfo, this)?.Memories);
+		return MemoryReportGenerator.GenerateMemoryReport(elfPath, mcu?.MCU, context.LoadMemoryMap(mcu, scriptInfo, this)?.Memories);
 	}
 
 	public ParsedOption UploadSources(SourceTransferAction action, bool andSyncTheRest)

@@ -64,7 +64,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		// A linker script known from the build info wins over one found by the path provider.
 		if (base.BuildInfo?.KnownLinkerScript.Path != null)
 			return new LinkerScriptInfo(CommandTransformer.Transform(base.BuildInfo.KnownLinkerScript.Path), base.BuildInfo.KnownLinkerScript.SearchPath);
-		string custom = (PathResolver as PathProvider)?.FindKnownLinkerScript(this);
+		string custom = (PathResolver as PathProvider)?.GetLinkerScriptPath(this);
 		if (custom != null)
 			return new LinkerScriptInfo(CommandTransformer.Transform(custom), null);
 		// Returns the default value when neither source knows a linker script.
@@ -95,7 +95,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 				{
 				var name = project.FullPath;
 				Logger.Log3.LogInfo("Current configuration name: " + name);
-				var configuration = project.NativeProject.Configurations.FirstOrDefault(config => config.ConfigName == name);
+				var configuration = project.NativeProject.Configurations.FirstOrDefault(config => config.NameIncludingPlatform == name);
 				if (configuration != null)
 					{
 					var intDir = configuration.ExpandMacros("$(IntDir)");

@@ -97,7 +97,7 @@ internal partial class ProjectContext4 : ProjectInfo2
             return explicitInfo;
         }
 
-        ToolchainDescriptorHolder holder = (this as ProjectContext3)?.z1?.a as ToolchainDescriptorHolder;
+        ToolchainDescriptorHolder holder = (this as ProjectContext3)?.PendingSettings?.Payload as ToolchainDescriptorHolder;
         if (CommonSettings?.TestFrameworkID != null || holder?.Descriptor != null)
         {
             TestFrameworkInfo info = new TestFrameworkInfo() { ProjectFolder = CommonSettings?.TestFrameworkSubdirectory };
@@ -120,7 +120,7 @@ internal partial class ProjectContext4 : ProjectInfo2
         IBspBuildContext bspContext = HostShortcuts as IBspBuildContext;
         if (bspContext == null)
             return null;
-        return bspContext.CreateTestHost(this, (this as ProjectContext3)?.z1?.c, framework);
+        return bspContext.CreateTestHost(this, (this as ProjectContext3)?.PendingSettings?.Model, framework);
     }
 
     public static ProjectContext4 Create(IProjectConfiguration configuration, VisualGDB.ProjectSettingsFileInfo settingsFile, BuildConfigurations options = BuildConfigurations.None)

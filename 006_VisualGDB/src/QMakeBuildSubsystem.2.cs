@@ -164,8 +164,8 @@ class QMakeBuildSubsystem2 : IBuildStepHost, IResourceHolder, IDisposable
 
         BuildVariableResolver subst = new BuildVariableResolver();
         toolchain.RegisterToolchainRelatedVariables(subst);
-        flagCommand = subst.Transform(flagCommand, true);
-        compilationFlagCommand = subst.Transform(compilationFlagCommand, true);
+        flagCommand = subst.ExpandVariables(flagCommand, true);
+        compilationFlagCommand = subst.ExpandVariables(compilationFlagCommand, true);
 
         toolchain.AdjustCommandLineAction(compilationFlagCommand);
         toolchain.AdjustCommandLineAction(flagCommand);
@@ -250,7 +250,7 @@ class QMakeBuildSubsystem2 : IBuildStepHost, IResourceHolder, IDisposable
             makeCommand.Arguments = string.Format(@"-f {0} {1}", host.Backend.BaseDirectory + "/VisualGDBQtTestMakefile", testMakefile);
         }
         BuildVariableResolver subst = new BuildVariableResolver();
-        makeCommand = subst.Transform(makeCommand, true);
+        makeCommand = subst.ExpandVariables(makeCommand, true);
 
         // The working directory from the template may not exist on the host, so the backend base
         // directory is used in its place.
@@ -439,7 +439,7 @@ class QMakeBuildContext : IToolchainConfigurator, IStateHolder, IDisposable
     {
         string temp = GetMakefilePath(ProjectContext.ProjectDirectory, Settings.MakeFilePathRelativeToSourceDir, ProjectContext.CommandTransformer);
 
-        string configPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\VisualGDB\" + QMakeBuildSubsystem2.ToProFileName(((ProjectInfo2)ProjectContext).ConfigurationInfo.ConfigurationName);
+        string configPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\VisualGDB\" + QMakeBuildSubsystem2.ToProFileName(ProjectContext.BuildInfo?.ConfigurationNameOverride ?? ProjectContext.ProjectSettings2.ConfigurationName);
         // Cached flags are written to a copy under local application data, not to the project's
         // own flags file, before probing.
         if (mToolInfo != null)
@@ -448,12 +448,12 @@ class QMakeBuildContext : IToolchainConfigurator, IStateHolder, IDisposable
         CommandLineAction qmakeFlagsCommand = Settings.QMakeCommand.Clone();
         if (Settings.QMakeAdditionalArguments != null)
             qmakeFlagsCommand.AppendArguments(Settings.QMakeAdditionalArguments);
-        qmakeFlagsCommand = ProjectContext.CommandTransformer.Transform(qmakeFlagsCommand, true);
+        qmakeFlagsCommand = ProjectContext.CommandTransformer.ExpandVariables(qmakeFlagsCommand, true);
         ProjectContext.Toolchain2.AdjustCommandLineAction(qmakeFlagsCommand);
 
         CommandLineAction makeCommand = Settings.MakeCommandTemplate.Clone();
         makeCommand.WorkingDirectory = "$(BuildDir)";
-        makeCommand = ProjectContext.CommandTransformer.Transform(makeCommand, true);
+        makeCommand = ProjectContext.CommandTransformer.ExpandVariables(makeCommand, true);
         ProjectContext.Toolchain2.AdjustCommandLineAction(makeCommand);
 
         return QMakeBuildSubsystem2.ExtractFlagsFromMakefile(ProjectContext.DefaultHostContext, temp, configPath, qmakeFlagsCommand, makeCommand);
