@@ -10,7 +10,7 @@ using System.Text;
 /// libclang-NN.so.1 as Debian's libclang1-NN installs it, libclang.dylib or libclang.dll), so
 /// any libclang from version 3.x on can serve. Strings cross as UTF-8.
 /// </summary>
-internal static partial class LibClang
+internal static class LibClang
 {
 	#region Records of the C interface
 	[StructLayout(LayoutKind.Sequential)]
@@ -335,7 +335,6 @@ internal static partial class LibClang
 		_GetCompletionBriefComment = Bind<CompletionBriefCommentFn>("clang_getCompletionBriefComment");
 		_GetInclusions = Bind<GetInclusionsFn>("clang_getInclusions");
 		_GetClangVersion = Bind<GetVersionFn>("clang_getClangVersion");
-		BindQueryFunctions();
 	}
 
 	/// <summary>The file libclang was loaded from (null before it is).</summary>
