@@ -18,6 +18,9 @@ public class ArgumentSpec
 	/// <summary>The name of the group that takes the arguments left after the components and sections; null for an unnamed one.</summary>
 	public string RestName;
 
+	/// <summary>Set by the "deleteonempty" flag: a statement left with no arguments by an edit is removed rather than kept empty.</summary>
+	public bool DeleteEntryIfEmpty;
+
 	public OptionDefinition[] Options => IntraArrayMatchFormat;
 
 	public OptionSpec[] Patterns => Right;

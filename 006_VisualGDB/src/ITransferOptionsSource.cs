@@ -48,6 +48,26 @@ public class ITransferOptionsSource
         return new CacheSession(new FileStream(Path.Combine(CachePath, name), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None), action);
     }
 
+    /// <summary>
+    /// Forgets every folder pair: the cache files are deleted, so the next synchronization of each
+    /// pair compares all files again. A cache file held open by a running synchronization is left.
+    /// </summary>
+    public void ResetCache()
+    {
+        if (!Directory.Exists(CachePath))
+            return;
+        foreach (var file in Directory.GetFiles(CachePath, "*.dat"))
+        {
+            try
+            {
+                File.Delete(file);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+
     class CacheSession : IFileSink
     {
         readonly FileStream file;

@@ -151,7 +151,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 
 	public ParsedOption UploadSources(SourceTransferAction action, bool andSyncTheRest)
 	{
-		action = CommandTransformer.ConvertSourceTransferOptionsForUpload(action);
+		action = CommandTransformer.CreateTransferAction(action);
 		if (action.RemoteHost == null)
 			action.RemoteHost = DefaultRemoteHost;
 

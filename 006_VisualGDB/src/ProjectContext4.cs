@@ -102,9 +102,9 @@ internal partial class ProjectContext4 : ProjectInfo2
         {
             TestFrameworkInfo info = new TestFrameworkInfo() { ProjectFolder = CommonSettings?.TestFrameworkSubdirectory };
             // A passed-in framework wins over loading by ID. The descriptor name is used when a
-            // descriptor exists; otherwise d1's TestFrameworkID is used. Any load error is kept in
-            // LoadError.
-            info.Definition = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? CommonSettings.TestFrameworkID : holder.Descriptor.Name, out info.LoadError);
+            // descriptor exists; otherwise d1's TestFrameworkID is used. The framework's folder is
+            // kept in SourceDirectory.
+            info.Definition = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? CommonSettings.TestFrameworkID : holder.Descriptor.Name, out info.SourceDirectory);
             if (info.Definition == null)
                 return null;
             if (holder?.Descriptor == null)

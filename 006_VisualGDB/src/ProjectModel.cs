@@ -894,7 +894,7 @@ internal partial class ProjectModel
 
 		public readonly string SourceDirectory;
 
-		public readonly CodeModel.CodeModelPaths Paths;
+		public readonly CMakeFileAPIModel.CodeModel.CodeModelPaths Paths;
 
 		public BuildTarget[] Targets;
 
@@ -941,13 +941,13 @@ internal partial class ProjectModel
 			this.Targets = project.targets.EnsureNotNull().ArraySelect(new Func<CMakeServerClient.Message.Reply.CodeModel.Target, BuildTarget>(CreateTarget));
 		}
 
-		public ProjectNode2(ProjectModel model, VisualGDB.Core.CMakeClient.CMakeFileAPIModel.CodeModel codeModel, CodeModel.Project project, CodeModel.Configuration configuration)
+		public ProjectNode2(ProjectModel model, VisualGDB.Core.CMakeClient.CMakeFileAPIModel.CodeModel codeModel, CMakeFileAPIModel.CodeModel.Project project, CMakeFileAPIModel.CodeModel.Configuration configuration)
 		{
 			this.Model = model;
 			this.Name = project.name;
 			// The project's first directory index gives its source and build roots; with no
 			// indexes, directory 0 is used.
-			CodeModel.Directory directory = configuration.directories.TryGet(project.directoryIndexes?.FirstOrDefault() ?? 0);
+			CMakeFileAPIModel.CodeModel.Directory directory = configuration.directories.TryGet(project.directoryIndexes?.FirstOrDefault() ?? 0);
 			this.SourceDirectory = PathHelper.NormalizeUnixPath(PathHelper.Combine(codeModel.paths.source, directory.source));
 			this.BuildDirectory = PathHelper.NormalizeUnixPath(PathHelper.Combine(codeModel.paths.build, directory.build));
 			this.Paths = codeModel.paths;

@@ -29,7 +29,7 @@ internal class QMakeBuildTasks : BuildInstanceBase, BuildRunner, IDisposable
     /// Returns false only when qmake or make fails; errors while downloading headers are reported
     /// as a warning and the build still counts as succeeded.
     /// </summary>
-    public bool RunQmakeAndDownloadHeaders(bool catchBuildWarnings, System.Threading.EventWaitHandle stopEvent)
+    public bool Build(bool catchBuildWarnings, System.Threading.EventWaitHandle stopEvent)
     {
         if (settings.QMakeAdditionalArguments != null)
             settings.QMakeCommand.AppendArguments(settings.QMakeAdditionalArguments);
@@ -73,18 +73,18 @@ internal class QMakeBuildTasks : BuildInstanceBase, BuildRunner, IDisposable
                 Directory.CreateDirectory(buildDirOnDevelopmentHost);
                 DeploymentPlan copy = new DeploymentPlan { Source = SyncDirection.Download, Destination = buildDirOnGDBServer, Target = buildDirOnDevelopmentHost, Excludes = PathMask.FromRules(new string[] { "*.c", "*.cpp", "*.h" }, false) };
 
-                ItemLocation2 transferResult = Services.DefaultHostContext.TransferFiles(new DeploymentPlan[] { copy }, Services.GetOutputWriter(), null, ITransferOptionsSource.Defaults.Standard, null);
+                ItemLocation2 transferResult = Services.DefaultHostContext.SyncWithReport(new DeploymentPlan[] { copy }, Services.GetOutputWriter(), null, ITransferOptionsSource.TransferAction.None, null);
                 // Every step is null-conditional, so nothing is refreshed when there is no
                 // registry or no project matches the settings file.
                 HostHelpers.AppServices.ProjectRegistry?.FindProjectBySettingsFile(Services.ProjectSettings2.SavedFileName)?.Reload();
-                object xp = Services.ProjectConfiguration.SubsystemSettings;
+                object xp = Services.ProjectConfiguration.Project;
                 // The sync cache is updated only when sources are not mounted and the main
                 // transfer uses a local cache.
                 if (xp is LinuxProjectSubsystemSettings c && c.MountInfo == null && c.MainSourceTransferCommand != null &&
                     c.MainSourceTransferCommand.UsesLocalCache && Services.SyncCache != null)
                 {
-                    SourceTransferAction src = Services.CommandTransformer.ConvertToTransferAction(c.MainSourceTransferCommand);
-                    using (IFileSink sink = Services.SyncCache.OpenSession(src.LocalDirectory, src.RemoteDirectory, ITransferOptionsSource.Defaults.Cached))
+                    SourceTransferAction src = Services.CommandTransformer.CreateTransferAction(c.MainSourceTransferCommand);
+                    using (IFileSink sink = Services.SyncCache.CreateSink(src.LocalDirectory, src.RemoteDirectory, ITransferOptionsSource.TransferAction.None))
                     {
                         FileAttributeSetter.UpdateFrom(sink, InstallPath.FromLocal(buildDirOnDevelopmentHost), false);
                     }
@@ -98,7 +98,7 @@ internal class QMakeBuildTasks : BuildInstanceBase, BuildRunner, IDisposable
         return true;
     }
 
-    public bool CleanBuildDirectory(System.Threading.EventWaitHandle stopEvent)
+    public bool Clean(System.Threading.EventWaitHandle stopEvent)
     {
         CommandLineAction cmd;
         // With a primary host the directory is removed there with rm; otherwise it is removed

@@ -43,10 +43,10 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
         {
             // Forward slashes so the prefix test in RemapRemotePath matches paths in either slash
             // style.
-            _InstanceSourceDir = HostHelpers.TestFrameworksRoot.Replace('\\', '/') + "/" + _TestFramework.Registration.ID;
+            _InstanceSourceDir = HostHelpers.TestFrameworksRoot.Replace('\\', '/') + "/" + _TestFramework.Definition.ID;
             // Build files may refer to the framework through this placeholder instead of the
             // absolute local path; RemapRemotePath rewrites both forms.
-            _InstancePlaceholderForLocal = "$(TESTFW_BASE_LOCAL)/" + _TestFramework.Registration.ID;
+            _InstancePlaceholderForLocal = "$(TESTFW_BASE_LOCAL)/" + _TestFramework.Definition.ID;
         }
 
     }
@@ -67,7 +67,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
         {
             if (_PredefinedQuickSyncScript != null)
             {
-                if (_TestFramework?.Registration != null)
+                if (_TestFramework?.Definition != null)
                     SynchronizeTestFrameworkDirectory(isFinalAttempt, _PredefinedQuickSyncScript, _RemoteHostSettings, true);
             }
             return true;
@@ -83,7 +83,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
             if (DebugOutputFlags.IsVerbose)
                 Services.WriteLine("The project is using a mounted directory. Skipping file transfer...", OutputLineType.Info);
 
-            if (_TestFramework?.Registration != null && _InstanceSourceDir != null)
+            if (_TestFramework?.Definition != null && _InstanceSourceDir != null)
             {
                 string target = Services.CommandTransformer.NormalizeDir(_MountedDirectory.LocalDirectory);
                 if (DebugOutputFlags.IsVerbose)
@@ -114,7 +114,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
             var synced = Services.UploadSources(_TransferAction, isFinalAttempt);
             if (synced.IsEnabled)
             {
-                if (_TestFramework?.Registration != null)
+                if (_TestFramework?.Definition != null)
                 {
                     if (DebugOutputFlags.IsVerbose)
                         Services.WriteLine("Transferring test framework sources...", OutputLineType.Info);
@@ -164,7 +164,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
                     // A null lock is treated as not recently synced, so the sync still runs.
                     if(l?.IsRecentlySynced() != true)
                     {
-                        var result = Services.DefaultHostContext.SynchronizeFilesFromRequestSet(reqs, Services.GetProgressReporter(), Services.AccessLock, ITransferOptionsSource.TransferMode.Default, null);
+                        var result = Services.DefaultHostContext.SyncWithReport(reqs, Services.GetOutputWriter(), Services.SyncCache, ITransferOptionsSource.TransferAction.None, null);
                         Services.WriteLine($"Synchronized {reqs.Length} additional directories: " + result.Item.ToString(), OutputLineType.Raw);
                         foreach (var r in reqs)
                             Services.WriteLine("  " + r.Target + " " + DirectionToString(r.Source) + " " + r.Destination, OutputLineType.Raw);
@@ -241,8 +241,8 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
 
         try
         {
-            if (Services.AccessLock != null)
-                Services.AccessLock.ResetCache();
+            if (Services.SyncCache != null)
+                Services.SyncCache.ResetCache();
         }
         catch (Exception ex)
         {
@@ -282,7 +282,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
     /// </summary>
     public void RemapRemotePath(string sourceDir, ref string path)
     {
-        if (_TestFramework?.Registration == null || _MountedDirectory != null || _TransferAction == null || _InstanceSourceDir == null)
+        if (_TestFramework?.Definition == null || _MountedDirectory != null || _TransferAction == null || _InstanceSourceDir == null)
             return;
 
         // Placeholder paths starting with "$(" are not resolved against sourceDir.

@@ -51,7 +51,7 @@ public abstract class StatementSelector
             var entry = Resolve(b, StatementNames, throwOnError);
             if (entry.RawFilePath == null)
                 return new _Statement[0];
-            var bsp = m.LookupBSP(entry.RawFilePath);
+            var bsp = m.CreateStatement(entry.RawFilePath);
             var s = bsp.GetStatement(entry.ZeroBasedLineNumber);
             // The path came from the backtrace, so a missing statement at that line throws even
             // when throwOnError is false.
@@ -82,7 +82,7 @@ public abstract class StatementSelector
             {
                 // Statements with an OriginalBSP set are left out, so only statements declared in
                 // this file are returned.
-                return m.LookupBSP(path)?.Statements.Where(s => s.OriginalBSP == null) ?? new _Statement[0];
+                return m.CreateStatement(path)?.Statements.Where(s => s.OriginalBSP == null) ?? new _Statement[0];
             }
             catch
             {
@@ -104,7 +104,7 @@ public abstract class StatementSelector
             var entry = Resolve(b, StatementNames, throwOnError);
             if (entry.RawFilePath == null)
                 return new _Statement[0];
-            return m.LookupBSP(entry.RawFilePath).Statements.Where(s => s.OriginalBSP == null);
+            return m.CreateStatement(entry.RawFilePath).Statements.Where(s => s.OriginalBSP == null);
         }
     }
 
@@ -129,7 +129,7 @@ public abstract class StatementSelector
                     continue;
                 if (t.Target.StatementName == null || !StatementNames.Contains(t.Target.StatementName, System.StringComparer.InvariantCultureIgnoreCase))
                     continue;
-                var bsp = m.LookupBSP(t.Target.RawFilePath);
+                var bsp = m.CreateStatement(t.Target.RawFilePath);
                 if (bsp != null)
                 {
                     var s = bsp.GetStatement(t.Target.ZeroBasedLineNumber);

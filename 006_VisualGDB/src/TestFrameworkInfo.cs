@@ -12,9 +12,10 @@ public class TestFrameworkInfo
     public string ProjectFolder;
     public string TargetName;
     /// <summary>
-    /// Why the framework definition could not be loaded; null when it loaded.
+    /// The local folder that holds the framework's definition and sources (under the test
+    /// frameworks root), as loading the definition reports it; the build uploads it to the target.
     /// </summary>
-    public string LoadError;
+    public string SourceDirectory;
 
     public ToolFlags CreateToolFlags()
     {

@@ -99,6 +99,30 @@ public abstract class VariableManager : IStringFormatter
         return (T)ExpandObject(obj, recursive, 0);
     }
 
+    /// <summary>
+    /// A directory path with its variables expanded and its trailing separators removed (e.g.
+    /// "$(BuildDir)/" gives the build directory without the slash); a root ("/", "C:\\") keeps
+    /// its separator. Null stays null.
+    /// </summary>
+    public string NormalizeDir(string directory)
+    {
+        string expanded = Transform(directory);
+        if (string.IsNullOrEmpty(expanded))
+            return expanded;
+        string trimmed = expanded.TrimEnd('/', '\\');
+        if (trimmed.Length == 0)
+            return expanded.Substring(0, 1);
+        if (trimmed.Length == 2 && trimmed[1] == ':')
+            return expanded.Substring(0, 3 <= expanded.Length ? 3 : expanded.Length);
+        return trimmed;
+    }
+
+    /// <summary>
+    /// A copy of the transfer action with the variables of its directories, masks and host
+    /// expanded, as the synchronization engine takes it.
+    /// </summary>
+    public VisualGDBProjectHelpers.SourceTransferAction CreateTransferAction(VisualGDBProjectHelpers.SourceTransferAction action) => ExpandVariables(action, true);
+
     object ExpandObject(object obj, bool recursive, int depth)
     {
         if (obj == null)

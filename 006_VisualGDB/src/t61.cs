@@ -40,45 +40,45 @@ class PropertyNode : ArgumentModel.IEntrySet
 		_name = name;
 		_configInfo = info;
 		bool gotProp = false;
-		foreach (var prop in info.b.EnsureNotNull())
+		foreach (var prop in info.IntraArrayMatchFormat.EnsureNotNull())
 		{
-			if (prop.d != null)
+			if (prop.Variable != null)
 			{
 				ArgumentModel.IListValues value;
 				// Sub-properties that carry a choice list become fixed-choice read-only
 				// properties; the rest become plain single-value text properties.
-				if (!prop.b.IsNullOrEmpty())
-					value = new ItemListProperty(this, prop.d, prop.b, true);
+				if (!prop.Constraint.IsNullOrEmpty())
+					value = new ItemListProperty(this, prop.Variable, prop.Constraint, true);
 				else
-					value = new CharacterProperty(this, prop.d);
+					value = new CharacterProperty(this, prop.Variable);
 
-				if (prop.d == "")
+				if (prop.Variable == "")
 				{
 					_self = value;
 					gotProp = true;
 				}
 				else
-					_dict[prop.d] = value;
+					_dict[prop.Variable] = value;
 			}
 		}
 		// The fallback layout is only built when no unnamed sub-property was declared. It is
 		// either one multi-value list or one property per split spec.
 		if (!gotProp)
 		{
-			if (info.a.IsNullOrEmpty())
+			if (info.Right.IsNullOrEmpty())
 			{
-				_self = DiscardUnusedProperties(new MultiValueProperty(this, info.d));
+				_self = DiscardUnusedProperties(new MultiValueProperty(this, info.RestName));
 				// The same list object is registered both as the unnamed entry and under its own
 				// name, so edits through either path affect the same values.
-				if (!string.IsNullOrEmpty(info.d))
-					_dict[info.d] = _self;
+				if (!string.IsNullOrEmpty(info.RestName))
+					_dict[info.RestName] = _self;
 			}
 			else
-				foreach (var spec in info.a)
+				foreach (var spec in info.Right)
 				{
-					if (spec.mode == SplitMode.Boolean)
+					if (spec.mode == SplitMode.ArgumentList)
 						_dict[spec.name] = new BooleanProperty(this, spec.name);
-					else if (spec.mode == SplitMode.Delimited)
+					else if (spec.mode == SplitMode.KeyValue)
 						_dict[spec.name] = new CharacterProperty(this, spec.name, spec.separator);
 					else
 						_dict[spec.name] = DiscardUnusedProperties(new MultiValueProperty(this, spec.name));
@@ -338,7 +338,7 @@ class PropertyNode : ArgumentModel.IEntrySet
 				var expr = Owner.Statements.FirstOrDefault()?.FindGroup(propertyName);
 				if (expr == null)
 					return null;
-				return expr.Items.EmptyIfNull().FirstOrDefault()?.Title;
+				return expr.Items.EnsureNotNull().FirstOrDefault()?.Title;
 			}
 			set
 			{
@@ -481,6 +481,8 @@ class PropertyNode : ArgumentModel.IEntrySet
 				return null;
 			}
 		}
+
+		string ArgumentModel.IEditableNamed.Tag2 => DefaultString;
 
 		public char Symbol
 		{
