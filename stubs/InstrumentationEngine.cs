@@ -21,6 +21,13 @@ public static class InstrumentationEngine
 	/// </summary>
 	public interface IInstrumentationSink
 	{
+		/// <summary>Reports an error; a fatal one ends the analysis.</summary>
+		void ReportError(string message, bool isFatal);
+
+		void ReportWarning(string message);
+
+		/// <summary>Passes on a line of the engine's or the program's output.</summary>
+		void Write(string text);
 	}
 
 	/// <summary>

@@ -70,6 +70,20 @@ public class Logger2
 	public LoggingRouter.DebugLog StartTask() => CreateDebugLog();
 	public LoggingRouter.DebugLog StartAutonomousSection() => CreateDebugLog();
 
+	/// <summary>
+	/// Records a command line that is about to be run (command, arguments and working directory),
+	/// so the log shows what was started; context, when given, names what runs it.
+	/// </summary>
+	public void FixCommandAction(ZalmeZa.Commands.CommandLineAction action, string context)
+	{
+		if (action == null)
+			return;
+		string line = action.Command + " " + action.Arguments;
+		if (!string.IsNullOrEmpty(action.WorkingDirectory))
+			line += " (in " + action.WorkingDirectory + ")";
+		Log(string.IsNullOrEmpty(context) ? "Running " + line : context + ": running " + line);
+	}
+
 	/// <summary>Times an operation and logs it on dispose when it took at least the threshold; a negative threshold takes the router's default.</summary>
 	public LoggingRouter.PerformanceTimer BeginOperation(string operation, int thresholdMsec)
 		=> LoggingRouter.StartTimer(this, operation, thresholdMsec < 0 ? LoggingRouter.DefaultThreshold : thresholdMsec);

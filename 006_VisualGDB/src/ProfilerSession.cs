@@ -107,7 +107,7 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 		var operation = stopEvent.Frame;
 		var reason = stopEvent.StopReason;
 		var bpt = stopEvent.Payload;
-		if (stopEvent.StopReason == GDBController.KnownStopReason.BreakpointHit && bpt == (object)this)
+		if (stopEvent.StopReason == GDBController.KnownStopReason.Breakpoint && bpt == (object)this)
 		{
 			// After three hits in a row the session stops setting up again and only reports that
 			// it is stuck; MarkFlagsDirty resets the count.
@@ -199,7 +199,7 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 			return;
 		}
 
-		if (reason == GDBController.KnownStopReason.BreakpointHit)
+		if (reason == GDBController.KnownStopReason.Breakpoint)
 		{
 			var marker = bpt as StackOverflowMarker;
 			if (marker != null)

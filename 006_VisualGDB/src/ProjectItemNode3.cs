@@ -113,12 +113,12 @@ abstract class ProjectItemNode3<_ProjectType, _IconIndexType, _TargetType, Facto
 			}
 		}
 
-		public void ApplyProperty(CommandContext context, object value)
+		public void HandleCommand(CommandContext context, object value)
 		{
 			owner.SetItemProperty(context, value);
 		}
 
-		public bool? QueryFlag(object value)
+		public bool? QueryCommandState(object value)
 		{
 			return owner.GetOptionalFlag(value);
 		}

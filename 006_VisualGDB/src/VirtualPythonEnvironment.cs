@@ -180,6 +180,9 @@ abstract class ToolchainProjectBase : IBuildStepHost, IResourceHolder, IDisposab
 abstract class ProjectTaskBase : BuildRunner, IDisposable {
 	public abstract bool RunTask(bool rebuild, EventWaitHandle abortEvent);
 	public abstract bool WaitForTask(EventWaitHandle abortEvent);
+	// The runner's build is the task run; its clean is the second task entry point.
+	bool BuildRunner.Build(bool rebuildAll, EventWaitHandle cancelRequested) => RunTask(rebuildAll, cancelRequested);
+	bool BuildRunner.Clean(EventWaitHandle cancelRequested) => WaitForTask(cancelRequested);
 	public virtual void Dispose() {
 	}
 	public virtual bool CanCancel {

@@ -72,7 +72,7 @@ public class WizardPageList : DpiAwareUserControl
 
 		internal void HandleStatusChanged(PageBase page)
 		{
-			// Unboxes the index stored by SetPages; pageIndex must always hold an int.
+			// Unboxes the index stored by Init; pageIndex must always hold an int.
 			this.owner.SetPageShown((int)this.pageIndex, page.IsListed);
 		}
 	}
@@ -103,7 +103,7 @@ public class WizardPageList : DpiAwareUserControl
 	/// Sets the items in the list
 	/// </summary>
 	/// <param name="arrItems">An array of items that tells the control what nodes to create.</param>
-	public void SetPages(PageBase[] arrItems)
+	public void Init(PageBase[] arrItems)
 	{
 		// Create the child items
 		foreach( PageLinkLabel item in m_vecPages )
@@ -259,26 +259,26 @@ public class WizardPageList : DpiAwareUserControl
 	#region Page selections
 
 
-	#region PageSelected Event
+	#region IndexChanged Event
 	public delegate void PageListHandler(WizardPageList theList, int nIndex);
 	/// <summary>
 	/// Event that triggers when a page in the list is clicked
 	/// </summary>
-	public event PageListHandler PageSelected;
+	public event PageListHandler IndexChanged;
 	#endregion
 
 	private void OnChildClick(object sender, EventArgs e)
 	{
 		int nIndex = (sender as PageLinkLabel).PageIndex;
-		if (PageSelected != null)
-			PageSelected(this, nIndex);
+		if (IndexChanged != null)
+			IndexChanged(this, nIndex);
 	}
 
 	/// <summary>
 	/// Gets or sets the selected page in the list and updates
 	/// the highlighting and the enabled states of the pages
 	/// </summary>
-	public int ScaleMode
+	public int SelectionIndex
 	{
 		get
 		{

@@ -18,8 +18,8 @@ namespace Core.Tests.Wizards
             var pages = new[] { new Page { Text = "A" }, new Page { Text = "B", Error = "missing path" }, new Page { Text = "C" } };
             using (var list = new WizardPageList())
             {
-                list.SetPages(pages);
-                list.ScaleMode = 0;
+                list.Init(pages);
+                list.SelectionIndex = 0;
                 var labels = list.Controls.OfType<LinkLabel>().Where(l => l.Text != "Page 1").ToArray();
                 Assert.Equal(new[] { true, true, false }, labels.Select(l => l.Enabled));
 
