@@ -263,7 +263,8 @@ public enum ResultCode : int
     /// AddExistingItem keeps value 244. Only the name differs from its neighbours.
     /// </summary>
     AddExistingItem = 244,
-    Command245 = 245,
+    /// <summary>Adds a folder under the selected item.</summary>
+    NewFolder = 245,
     Command246 = 246,
     Command247 = 247,
     Command248 = 248,

@@ -247,11 +247,15 @@ public enum DeviceCapabilities
 	DeclarationOnly = Flag32,
 }
 
+/// <summary>
+/// Which language a toolchain probe asks the compiler's built-in settings for: Auto runs the full
+/// toolchain test, C and CPlusPlus only read the specs for that language.
+/// </summary>
 public enum UpdateChannel
 {
-	Channel0 = 0,
-	Channel1 = 1,
-	Channel2 = 2,
+	Auto = 0,
+	C = 1,
+	CPlusPlus = 2,
 }
 
 /// <summary>

@@ -95,6 +95,14 @@ public enum RegisterId
     OpenDeviceTerminal = 4205,
     /// <summary>Opens the board platform manager.</summary>
     ManagePlatforms = 4206,
+    /// <summary>Cancels the configuration in progress.</summary>
+    CancelConfiguration = 4207,
+    /// <summary>Configures the project again.</summary>
+    Reconfigure = 4208,
+    /// <summary>Shows the build tool's output pane.</summary>
+    OpenLog = 4209,
+    /// <summary>The context menu of the project's status node.</summary>
+    ProjectActionsMenu = 4210,
     Id4096 = 4096,
     Id4098 = 4098,
     Id4099 = 4099,

@@ -26,7 +26,7 @@ class WindowsProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
     public WindowsProjectSubsystem(ProjectInfo2 lo, WindowsProjectSubsystemSettings settings)
     {
         _Settings = settings;
-        _AddinSettings = lo.VisualGDBProject;
+        _AddinSettings = lo.ProjectSettings2;
     }
 
     public string ProjectName { get { return _Settings.MainSourceDirectory; } }

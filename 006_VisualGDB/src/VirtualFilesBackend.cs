@@ -37,7 +37,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 	/// </summary>
 	private Dictionary<string, BuildGraph.FileOverrides> m_FolderData = new Dictionary<string, BuildGraph.FileOverrides>();
 
-	protected FolderNodeBase(ConfiguredProject project) : base(project.ProjectServices.b.d)
+	protected FolderNodeBase(ConfiguredProject project) : base(project.ProjectServices.Setup.TypeMap)
 	{
 		m_Project = project;
 	}
@@ -135,7 +135,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 			// PrepareTransfer runs before the override is stored and decides whether a full reload
 			// or a lighter update follows.
 			PrepareTransfer(file, newName, recursive, out refreshRequired);
-			GetOrCreateFolderData(root).ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(path).a = newName == null ? null : file.Location.k(newName);
+			GetOrCreateFolderData(root).ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(path).Target = newName == null ? null : file.Location.k(newName);
 			if (newName != null)
 			{
 				res.Target = m_Project.GetFilePath(PathHelper.ReplaceFileName(file.FullPath, newName));
@@ -175,7 +175,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		string prefix = folder.FullPath.Replace('\\', '/') + "/";
 
 		// The match ignores case, so paths differing only in case count as under the folder.
-		var oldFolders = folder.Target.Commands.Select(i => i.Input).Concat(folder.Target.Dependencies.EnsureNotNull()).Where(i => i.h.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase)).ToArray();
+		var oldFolders = folder.Target.Commands.Select(i => i.Input).Concat(folder.Target.Dependencies.EnsureNotNull()).Where(i => i.FullPath.Replace('\\', '/').StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase)).ToArray();
 
 		var targetModel = GetOrCreateFolderData(root);
 
@@ -260,7 +260,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 
 		// The new folder goes into FileSet so it stays listed although no build input refers to it
 		// yet.
-		GetOrCreateFolderData(GetTargetPath(target)).FileSet.Add(target.Toolchain.g(subdirectory).g(n));
+		GetOrCreateFolderData(GetTargetPath(target)).FileSet.Add(target.Toolchain.g(subdirectory).Combine(n));
 
 		m_Project.ReloadTree();
 	}
@@ -293,12 +293,12 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		var folder = holder.Target;
 		var model = GetOrCreateFolderData(GetTargetPath(folder));
 		// The cached Tool is rebuilt only when it is missing or its check does not return true.
-		if (model.Tool?.c() != true)
+		if (model.Tool?.IsUpToDate() != true)
 		{
 			FolderState data;
 			var bag = LoadEntries(holder, item, out data);
 			var trace = new TargetBacktraceEntry() { RawFilePath = m_Project.ProjectFilePath, LineNumber = 0 };
-			var res = new BacktraceContext() { d = new[] { trace }, b = new StatementReference2() { Target = trace, IsShared = true }, a = m_Project.ProjectLocation.e };
+			var res = new BacktraceContext(null, new[] { trace }, new StatementReference2() { Target = trace, IsShared = true }, null, null, m_Project.ProjectLocation.DisplayPath, null);
 			model.Tool = bag.Build<_Statement, _NewStatementArgs>(res, factory, null, builder, this, ListEditorFactory.Instance) ?? throw new Exception("Failed to instantiate structured properties for " + folder.Title);
 		}
 
@@ -332,7 +332,7 @@ internal class FileCommandHandler : ItemCommandHandler<ConfiguredProject, BuildT
 		// else falls back to the base.
 		if (param is ResultCode code)
 		{
-			if (code == ResultCode.cn)
+			if (code == ResultCode.NewFolder)
 				return true;
 		}
 		else if (param is RegisterId key)
@@ -347,7 +347,7 @@ internal class FileCommandHandler : ItemCommandHandler<ConfiguredProject, BuildT
 	{
 		if (param is ResultCode code)
 		{
-			if (code == ResultCode.cn)
+			if (code == ResultCode.NewFolder)
 				project.Handler.CreateFolder(target, project.GetFilePath(DefaultFolder), initialFolder);
 		}
 		else if (param is RegisterId key)

@@ -96,7 +96,7 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 
 		public object Payload
 		{
-			get { return RegisterId.b1; }
+			get { return RegisterId.ProjectActionsMenu; }
 		}
 
 		public void HandleCommand(CommandContext context, object param)
@@ -107,30 +107,30 @@ internal class ProjectTreeRoot : ProjectTreeNode, ProjectBase.IProjectTreeHost
 				{
 					// Begin is offered only while loading and Finish only outside it, so they
 					// alternate.
-					case RegisterId.t1:
+					case RegisterId.CancelConfiguration:
 						m_Handler.Begin();
 						break;
-					case RegisterId.b2:
+					case RegisterId.Reconfigure:
 						m_Handler.Finish();
 						break;
-					case RegisterId.i:
+					case RegisterId.OpenLog:
 						HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, true)?.Dispose();
 						break;
 				}
 			}
 		}
 
-		public bool? CanExecute(object param)
+		public bool? QueryCommandState(object param)
 		{
 			if (param is RegisterId key)
 			{
 				switch (key)
 				{
-					case RegisterId.t1:
+					case RegisterId.CancelConfiguration:
 						return m_Handler.Status.State == BuildState.Loading;
-					case RegisterId.i:
+					case RegisterId.OpenLog:
 						return true;
-					case RegisterId.b2:
+					case RegisterId.Reconfigure:
 						return !(m_Handler.Status.State == BuildState.Loading);
 					default:
 						return null;
