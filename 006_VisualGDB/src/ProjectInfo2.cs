@@ -48,6 +48,21 @@ class ProjectInfo2 : IDisposable
     public readonly string BuildDirectory;
 
     /// <summary>
+    /// The folder of the solution the project is built in; the project's own folder when no
+    /// solution file is known.
+    /// </summary>
+    public string SolutionDirectory
+    {
+        get
+        {
+            string solution = BuildInfo?.SolutionFile;
+            if (!string.IsNullOrEmpty(solution))
+                return Path.GetDirectoryName(solution);
+            return ProjectSettings2?.SavedFileName == null ? null : Path.GetDirectoryName(ProjectSettings2.SavedFileName);
+        }
+    }
+
+    /// <summary>
     /// Cache of the synchronized files, located inside the build directory.
     /// </summary>
     public readonly ITransferOptionsSource SyncCache;

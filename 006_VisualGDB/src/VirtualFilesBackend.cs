@@ -208,17 +208,17 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 			{
 				// The part after the prefix is kept and placed under the new folder:
 				// "C:/src/a/x.c" renamed to b becomes "C:/src/b/x.c".
-				var nf = c.e.g(newFullPath + "/" + c.m.Substring(prefix.Length));
+				var nf = c.Root.g(newFullPath + "/" + c.m.Substring(prefix.Length));
 				deleting.Target = m_Project.GetFilePath(nf.m);
 				deleting.Scope = m_Project.CreateRenameScope(deleting.Source.DisplayPath, deleting.Target.DisplayPath);
-				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.m).a = nf;
+				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.m).Target = nf;
 			}
 			else
 			{
 				deleting.Scope = m_Project.CreatePathScope(PathTransform.Delete, new[] { deleting.Source.DisplayPath });
 
 				// Deletion
-				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.m).a = null;
+				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.m).Target = null;
 			}
 			deletedFolders.Add(deleting);
 		}
