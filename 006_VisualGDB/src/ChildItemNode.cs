@@ -71,6 +71,19 @@ public class ChildItemNode : IEquatable<ChildItemNode>
 	/// <summary>The node one segment deeper: a folder that is merged with its only subfolder takes the subfolder's path.</summary>
 	public ChildItemNode AppendSegment(string segment) => Combine(segment);
 
+	/// <summary>
+	/// The node with <paramref name="segment"/> put in front of the relative path ("a.c" with "src"
+	/// gives "src/a.c"), as when a folder is merged with its parent; an empty segment changes nothing.
+	/// </summary>
+	public ChildItemNode PrependSegment(string segment)
+	{
+		if (string.IsNullOrEmpty(segment) || segment == ".")
+			return new ChildItemNode(Root, _RelativePath) { Tag = Tag };
+		if (_RelativePath == ".")
+			return new ChildItemNode(Root, PathUtils.NormalizePath(segment)) { Tag = Tag };
+		return new ChildItemNode(Root, PathUtils.NormalizePath(PathUtils.AppendPath(segment, _RelativePath))) { Tag = Tag };
+	}
+
 	/// <summary>The node of the same folder with <paramref name="fileName"/> as its last segment.</summary>
 	public ChildItemNode WithFileName(string fileName)
 	{

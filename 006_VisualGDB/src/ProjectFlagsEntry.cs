@@ -4,6 +4,8 @@ internal partial class ProjectFlagsEntry : StatementBase
 {
     private readonly string _Name;
     public readonly FlagsDefinition Definition;
+    /// <summary>The Arduino project whose build flags the entry shows.</summary>
+    public readonly ArduinoProject2 Project;
 
     /// <summary>
     /// Definition doubles as the statement's source info.

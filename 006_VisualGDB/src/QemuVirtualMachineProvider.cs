@@ -847,7 +847,7 @@ public class QemuVirtualMachineProvider : IProjectOperations
                 RunVmCommand("Creating a snapshot", "snapshot -c " + tag, "Failed to create an offline snapshot");
             }
 
-            SaveSnapshots(Snapshots.AppendSlow(ret));
+            SaveSnapshots(Snapshots.AppendSlow(ret).ToArray());
             return ret;
         }
 

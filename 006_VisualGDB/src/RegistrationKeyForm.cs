@@ -26,7 +26,7 @@ class RegistrationKeyForm : BaseForm2
     public static bool ShowRegistrationDialog()
     {
         RegistrationKeyForm form = new RegistrationKeyForm();
-        return form.ShowModalDialog() == DialogResult.OK;
+        return form.ShowModal() == DialogResult.OK;
     }
 
     /// <summary>
@@ -37,7 +37,7 @@ class RegistrationKeyForm : BaseForm2
     {
         RegistrationKeyForm form = new RegistrationKeyForm();
         form.IsTXFormat = true;
-        bool res = form.ShowModalDialog() == DialogResult.OK;
+        bool res = form.ShowModal() == DialogResult.OK;
         if (form.txtKey.Text.StartsWith("TX"))
             key = form.txtKey.Text;
         else

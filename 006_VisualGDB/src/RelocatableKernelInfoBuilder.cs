@@ -49,10 +49,10 @@ class RelocatableKernelInfoBuilder
 
 	static List<SymbolEntry> ReadSymbolTable(ObjectFile elf, ReadOptions flags)
 	{
-		byte[] symbols = elf.ReadSection(elf.GetSectionByName(".symtab"));
-		byte[] symbolNames = elf.ReadSection(elf.GetSectionByName(".strtab"));
+		byte[] symbols = elf.LoadSection(elf.FindSection(".symtab"));
+		byte[] symbolNames = elf.LoadSection(elf.FindSection(".strtab"));
 
-		return DwarfReader.ReadSymbolEntries(symbols, symbolNames, elf.Is64Bit, flags);
+		return DwarfReader.ReadSymbolEntries(symbols, symbolNames, elf.Header, flags);
 	}
 
 	public class SectionSymbolBinding

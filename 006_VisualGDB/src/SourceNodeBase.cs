@@ -289,7 +289,7 @@ where _TargetType : INamedResource
 
         // Grouping starts from the root of the first located item, so segment indexes count from
         // that root.
-        basePath = basePath.Root.Combine("");
+        basePath = basePath.Root.GetChild("");
         if (emptyFolders != null)
             files = files.Concat(emptyFolders.Select(folder => (BuildRequest3)new EmptyPlaceholderNode(folder)).ToArray());
 

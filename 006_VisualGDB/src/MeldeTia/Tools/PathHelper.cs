@@ -140,6 +140,20 @@ namespace MeldeTia.Tools
 		public static bool IsRelative(string path) => !PathUtils.IsAbsolutePath(path);
 		public static bool IsRelativePath(string path) => IsRelative(path);
 
+		/// <summary>
+		/// True for a full path of this machine's file system ("C:\dir\a.c", "C:/dir/a.c" or a
+		/// "\\server\share" path) that holds no character a path cannot contain; false for
+		/// Unix paths, URIs and relative paths.
+		/// </summary>
+		public static bool IsValidPath(string path)
+		{
+			if (string.IsNullOrEmpty(path) || path.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0)
+				return false;
+			if (path.StartsWith("\\\\"))
+				return path.Length > 2;
+			return path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && (path[2] == '\\' || path[2] == '/');
+		}
+
 		/// <summary>True for a path on the remote (Unix) side: one starting with '/' or a URL such as sftp://host/dir.</summary>
 		/// <summary>True for a path written the Unix way: starting with '/', or holding '/' and no '\' or drive letter.</summary>
 		public static bool IsUnixPath(string path) => path != null && PathUtils.SeparatorOf(path) == '/' && !(path.Length >= 2 && path[1] == ':');
