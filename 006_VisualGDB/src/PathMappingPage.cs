@@ -33,9 +33,9 @@ internal class PathMappingPage : IWpfHost, IPropertyPage
     /// </summary>
     public bool TryUpdateProjectContext(ProjectContext3 context, ComponentPair components)
     {
-        _Toolchain = context?.z2;
-        RemoteFSAccessor.RegisterFSAccessor(_Editor.Resources, context?.b, null);
-        context?.u1(_Editor.Resources, null, false);
+        _Toolchain = context?.Toolchain2;
+        RemoteFSAccessor.RegisterFSAccessor(_Editor.Resources, context?.DefaultRemoteHost, null);
+        context?.UpdateResources(_Editor.Resources, null, false);
         return true;
     }
 

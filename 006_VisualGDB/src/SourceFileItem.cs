@@ -13,6 +13,9 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 	/// </summary>
 	VirtualFolder _Folder;
 
+	/// <summary>The name a virtual folder made with New Folder starts with.</summary>
+	public const string NewFolderName = "New Folder";
+
 	public ConfigureResult Kind
 	{
 		get
@@ -75,7 +78,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 		// Top-level folders live directly in the settings list; nested ones must be removed from
 		// both the parent's settings subfolders and the parent wrapper's list.
 		if (_Folder.Parent == null)
-			Project.CMakeSettings.VirtualFolders.Remove(_Folder.Folder);
+			Project.CMakeSettings.ProjectModeSettings.VirtualFolders.Remove(_Folder.Folder);
 		else
 		{
 			_Folder.Parent.Folder.Subfolders.Remove(_Folder.Folder);
@@ -117,7 +120,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 		{
 			// An item belongs to at most one virtual folder: it is first removed from every folder
 			// in the tree, including this one, then added here.
-			RemoveFromFolders(item, Project.CMakeSettings.VirtualFolders);
+			RemoveFromFolders(item, Project.CMakeSettings.ProjectModeSettings.VirtualFolders);
 			if (!_Folder.Folder.Contents.Contains(item.TargetKey))
 				_Folder.Folder.Contents.Add(item.TargetKey);
 		}
