@@ -11,6 +11,10 @@ internal class TracepointAnnotationLabel : Border
 {
 	readonly TextBlock _Name = new TextBlock { FontWeight = FontWeights.Bold };
 	readonly TextBlock _Statistics = new TextBlock();
+	readonly ITracepointInfo2 _Tracepoint;
+
+	/// <summary>The statistics are read again every this many refresh ticks (one second at the overlay's 50 ms tick).</summary>
+	const int StatisticsRefreshTicks = 20;
 
 	public TracepointAnnotationLabel(ITraceViewingSession viewer, ITracepointInfo2 tracepoint)
 	{
@@ -22,6 +26,7 @@ internal class TracepointAnnotationLabel : Border
 		panel.Children.Add(_Name);
 		panel.Children.Add(_Statistics);
 		Child = panel;
+		_Tracepoint = tracepoint;
 
 		if (tracepoint == null)
 		{
@@ -32,6 +37,23 @@ internal class TracepointAnnotationLabel : Border
 		// Trace stores and trace files keep the user's names for tracepoints in their renamer.
 		string name = (tracepoint.Host as TraceNavigator.ITraceSession)?.Renamer?.GetTracepointNameOverride(tracepoint);
 		_Name.Text = name ?? tracepoint.Label;
-		_Statistics.Text = string.Format("{0} event(s), {1} byte(s) recorded", tracepoint.EventCount, tracepoint.DataCollected);
+		UpdateStatistics();
+	}
+
+	void UpdateStatistics()
+	{
+		_Statistics.Text = string.Format("{0} event(s), {1} byte(s) recorded", _Tracepoint.EventCount, _Tracepoint.DataCollected);
+	}
+
+	/// <summary>
+	/// Called on each refresh tick of the overlay: the event and byte counts are read again every
+	/// StatisticsRefreshTicks ticks, or at once when forced.
+	/// </summary>
+	public void HandlePeriodicUpdates(int updateTick, bool force)
+	{
+		if (_Tracepoint == null)
+			return;
+		if (force || updateTick % StatisticsRefreshTicks == 0)
+			UpdateStatistics();
 	}
 }

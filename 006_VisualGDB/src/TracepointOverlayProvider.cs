@@ -88,6 +88,19 @@ public class TracepointOverlayProvider : AdornmentProviderBase
 		return null;
 	}
 
+	/// <summary>
+	/// Repaints every attached marker at once (after the tracepoints were loaded again), rather than
+	/// waiting for the next timer tick.
+	/// </summary>
+	void UpdateColors()
+	{
+		foreach (var overlay in m_AnnotationByFileAndLine.Values.ToArray())
+		{
+			if (!overlay.IsDetached)
+				overlay.Refresh(m_CurrentUpdateTick, true);
+		}
+	}
+
 	void UpdateAnnotationState(object sender, EventArgs e)
 	{
 		try
