@@ -62,7 +62,7 @@ class MakeBuildSubsystem : IRequestHandler, IValueConverter2, IBuildSettingsProv
     }
     // Template variables are written with ":=", so each value is expanded once when make reads the
     // makefile.
-    ProjectWizardBase.CreateFromResource("Makefile", path, dic, null, ":=");
+    ProjectWizardBase.ExpandTemplate("Makefile", path, dic, null, ":=");
     ctx.AddFile(path);
   }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -264,6 +265,57 @@ public abstract class ProjectWizardBase
 		using (Stream source = assembly.GetManifestResourceStream(resource))
 		using (FileStream target = File.Create(targetPath))
 			source.CopyTo(target);
+	}
+
+	/// <summary>
+	/// Writes a template that ships inside this assembly (a Makefile, a qmake .pro file) to
+	/// targetPath with its variables filled in: each template line that assigns one of the given
+	/// variables ("NAME = ...", with the template's assignment operator) is rewritten as
+	/// "NAME op value"; variables the template does not assign are added at its top, and a variable
+	/// left out of the dictionary keeps the template's value. extraLines, when given, go at the end.
+	/// </summary>
+	public static void ExpandTemplate(string templateName, string targetPath, Dictionary<string, string> variables, string[] extraLines, string assignmentOperator)
+	{
+		Assembly assembly = typeof(ProjectWizardBase).Assembly;
+		string resource = assembly.GetManifestResourceNames().FirstOrDefault(r => r == templateName || r.EndsWith("." + templateName, StringComparison.InvariantCultureIgnoreCase))
+			?? throw new Exception("Missing template " + templateName);
+
+		List<string> lines = new List<string>();
+		using (Stream source = assembly.GetManifestResourceStream(resource))
+		using (StreamReader reader = new StreamReader(source))
+		{
+			string line;
+			while ((line = reader.ReadLine()) != null)
+				lines.Add(line);
+		}
+
+		string op = string.IsNullOrEmpty(assignmentOperator) ? "=" : assignmentOperator;
+		var pending = new Dictionary<string, string>(variables ?? new Dictionary<string, string>());
+		for (int i = 0; i < lines.Count; i++)
+		{
+			string trimmed = lines[i].TrimStart();
+			int end = 0;
+			while (end < trimmed.Length && (char.IsLetterOrDigit(trimmed[end]) || trimmed[end] == '_'))
+				end++;
+			if (end == 0)
+				continue;
+			string name = trimmed.Substring(0, end);
+			string rest = trimmed.Substring(end).TrimStart();
+			if (!pending.TryGetValue(name, out string value))
+				continue;
+			// "+=" and other operators that merely start like the template's one are left alone.
+			if (!rest.StartsWith(op) || (op == "=" && rest.StartsWith("==")))
+				continue;
+			lines[i] = name + " " + op + " " + value;
+			pending.Remove(name);
+		}
+
+		lines.InsertRange(0, pending.Select(kv => kv.Key + " " + op + " " + kv.Value));
+		if (extraLines != null)
+			lines.AddRange(extraLines);
+
+		Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+		File.WriteAllLines(targetPath, lines);
 	}
 
 	/// <summary>

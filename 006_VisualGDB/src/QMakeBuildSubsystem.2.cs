@@ -240,14 +240,14 @@ class QMakeBuildSubsystem2 : IBuildStepHost, IResourceHolder, IDisposable
         string pre;
         if (host.IsLocal)
         {
-            pre = PathUtils.ToLinuxPath(Path.Combine(host.Backend.BaseDirectory, "VisualGDBQtTestMakefile"));
+            pre = PathUtils.ToLinuxPath(Path.Combine(host.TempDirectory, "VisualGDBQtTestMakefile"));
             // Locally the -f arguments are appended to the template's existing arguments; remotely
             // they replace them entirely.
             makeCommand.AppendArguments(string.Format(@"-f {0} {1}", pre, testMakefile));
         }
         else
         {
-            makeCommand.Arguments = string.Format(@"-f {0} {1}", host.Backend.BaseDirectory + "/VisualGDBQtTestMakefile", testMakefile);
+            makeCommand.Arguments = string.Format(@"-f {0} {1}", host.TempDirectory + "/VisualGDBQtTestMakefile", testMakefile);
         }
         BuildVariableResolver subst = new BuildVariableResolver();
         makeCommand = subst.ExpandVariables(makeCommand, true);
@@ -255,7 +255,7 @@ class QMakeBuildSubsystem2 : IBuildStepHost, IResourceHolder, IDisposable
         // The working directory from the template may not exist on the host, so the backend base
         // directory is used in its place.
         if (!host.FileExists(makeCommand.WorkingDirectory))
-            makeCommand.WorkingDirectory = host.Backend.BaseDirectory;
+            makeCommand.WorkingDirectory = host.TempDirectory;
 
         int outCode;
         List<string> checker = host.ExecuteCapture(out outCode, makeCommand.Command, makeCommand.Arguments, makeCommand.WorkingDirectory, makeCommand.Environment, -1, false, CommandFlags.None, null);

@@ -132,7 +132,7 @@ class RealtimeDataProviderRegistry
 		
 		// The count written is one past the highest occupied index, so a table whose slots 0 and 2
 		// hold addresses gives a count of 3.
-		if(session.ExecuteCommand(string.Format("-gdb-set {0} = {1}", mode.SlotCountExpression, oldMaxSlot + 1))?.Valid != true)
+		if(session.ExecuteCommand(string.Format("-gdb-set {0} = {1}", mode.SlotCountExpression, oldMaxSlot + 1))?.Succeeded != true)
 			throw new Exception("Failed to update " + mode.SlotCountExpression);
 	}
 
