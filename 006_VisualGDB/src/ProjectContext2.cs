@@ -93,7 +93,7 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 		return new ProjectFileContext(project, manager);
 	}
 
-	public ProjectContext4 Selection
+	public ProjectContext4 Project
 	{
 		get
 		{
@@ -114,7 +114,7 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 
 	public void RunUpdateActions()
 	{
-		// Always reloads, so checks see the current settings even if Selection loaded them
+		// Always reloads, so checks see the current settings even if Project loaded them
 		// earlier.
 		_ProjectSettings = LoadSettings();
 		if (_ProjectSettings == null)
