@@ -20,15 +20,21 @@ namespace BSPEngine
 		/// </summary>
 		public HardwareRegisterExtension Extension;
 
+		string _GDBExpression;
+
 		/// <summary>
-		/// The expression GDB reads the register with: the address cast to an unsigned type of the
-		/// register's size.
+		/// The expression GDB reads the register with. Unless one was set (a register catalog sets
+		/// its own, with the type names the target's debug info uses), it is the address cast to an
+		/// unsigned type of the register's size.
 		/// </summary>
 		[XmlIgnore]
 		public string GDBExpression
 		{
+			set { _GDBExpression = value; }
 			get
 			{
+				if (_GDBExpression != null)
+					return _GDBExpression;
 				string type;
 				if (SizeInBits <= 8)
 					type = "unsigned char";

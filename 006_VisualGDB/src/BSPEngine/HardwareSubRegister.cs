@@ -12,6 +12,9 @@ namespace BSPEngine
 		/// Names of the field's values, indexed by value.
 		/// </summary>
 		public KnownSubRegisterValue[] KnownValues;
+		/// <summary>The register the field belongs to; set when a register catalog is loaded, not stored.</summary>
+		[System.Xml.Serialization.XmlIgnore]
+		public HardwareRegister ParentRegister;
 
 		public override string ToString() => Name;
 	}
