@@ -59,7 +59,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 	readonly DeploymentStage _TCRedirectionRulesProxy;
     public readonly bool CreatedFromFallback;
 
-    public NonInstrumentableFunctionCollection NonInstrumentableFunctions => null;
+    public NonInstrumentableFunctionCollection NonInstrumentableFunctions => default(NonInstrumentableFunctionCollection);
 
 	public string GetMcuDefinitionFile(ProjectContext4 env)
 	{

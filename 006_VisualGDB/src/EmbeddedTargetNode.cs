@@ -49,7 +49,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 
 	protected override PropertyRuleSet GetDefinitionSet()
 	{
-		return new PropertyRuleSet(Path.Combine(((ProjectBase)project).t.b.a, "embedded"), base.GetDefinitionSet());
+		return new PropertyRuleSet(Path.Combine(PropertyRuleSet.CMakeRulesPath, "embedded"), base.GetDefinitionSet());
 	}
 
 	private CMakeTargetItem FindTarget(CMakeTargetReference reference, string kind, string alternativeKind = null)
@@ -68,7 +68,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				// With a kind given, items whose defining command is neither kind nor
 				// alternativeKind are skipped. A null alternativeKind can still match commands
 				// with no kind.
-				if (kind != null && !((command.e?.definition.k == kind) || (command.e?.definition.k == alternativeKind)))
+				if (kind != null && !((command.e?.definition.Name == kind) || (command.e?.definition.Name == alternativeKind)))
 					continue;
 
 				if (command.d.d.LineNumber == reference.Location.LineNumber && PathUtils.ArePathsEqual(command.d.d.RawFilePath, reference.Location.RawFilePath))

@@ -136,6 +136,17 @@ public enum RegisterId
     Id4170 = 4170,
     Id4171 = 4171,
     Id4172 = 4172,
+    // Device commands of the embedded project nodes (ESP-IDF and Arduino).
+    Program = 4173,
+    ESPIDF_EditConfig = 4174,
+    ESPIDF_OpenCMakeLists = 4175,
+    ESPIDF_Menuconfig = 4176,
+    ESPIDF_Monitor = 4177,
+    EraseFlash = 4178,
+    OpenDeviceTerminal = 4179,
+    // Claimed by the ESP-IDF project without an action of its own.
+    ESPIDF_Reserved = 4180,
+    ProgramSpiffsImage = 4181,
 }
 
 public enum ErrorSeverity

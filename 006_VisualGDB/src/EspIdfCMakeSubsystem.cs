@@ -41,8 +41,8 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			// title. If no such entry exists, GetValueOrDefault yields 0 and the variant goes
 			// first. Debug's index is looked up after Release was inserted, so it is computed on
 			// the updated list.
-			list.Insert(list.IndexOf((IFileSource q) => q.Title == "Release").GetValueOrDefault(), new NamedBuildConfiguration(this, "Release"));
-			list.Insert(list.IndexOf((IFileSource q) => q.Title == "Debug").GetValueOrDefault(), new NamedBuildConfiguration(this, "Debug"));
+			list.Insert(DataExtensions.IndexOf(list, (IFileSource q) => q.Title == "Release").GetValueOrDefault(), new NamedBuildConfiguration(this, "Release"));
+			list.Insert(DataExtensions.IndexOf(list, (IFileSource q) => q.Title == "Debug").GetValueOrDefault(), new NamedBuildConfiguration(this, "Debug"));
 		}
 		return list.ToArray();
 	}
@@ -135,7 +135,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			};
 			VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo.ESPIDFExtension Extension = new VisualGDB.Backend.Subsystems.CMakeSpecificIDEInfo.ESPIDFExtension
 			{
-				SDKConfigFile = ProjectModel?.SDKConfig,
+				SDKConfigFile = ProjectModel?.SDKConfigFile,
 				ProjectDescription = ProjectModel?.ProjectDescription
 			};
 			b.CMakeInfo.Extension = Extension;
@@ -313,7 +313,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			{
 				text = Path.Combine(b.l, text);
 			}
-			g.SDKConfig = Path.GetFullPath(text);
+			g.SDKConfigFile = Path.GetFullPath(text);
 			g.ProjectDescription = eSPIDFProjectDescription;
 		}
 		catch (Exception ex)
@@ -322,16 +322,16 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		}
 		try
 		{
-			if (g.SDKConfig != null && File.Exists(g.SDKConfig))
+			if (g.SDKConfigFile != null && File.Exists(g.SDKConfigFile))
 			{
-				KConfigWithValues kConfig = new KConfigWithValues(new object[0], KConfigSemantics.ESPIDF, g.SDKConfig, null, null, null);
+				KConfigWithValues kConfig = new KConfigWithValues(new object[0], KConfigSemantics.ESPIDF, g.SDKConfigFile, null, null, null);
 				kConfig.AddBuiltInValue("IDF_CMAKE", "1");
-				g.Configuration = kConfig;
+				g.SDKConfig = kConfig;
 			}
 		}
 		catch (Exception ex2)
 		{
-			Logger.Logger4.LogException(ex2, "failed to parse " + g.SDKConfig);
+			Logger.Logger4.LogException(ex2, "failed to parse " + g.SDKConfigFile);
 		}
 		// This throw is outside any local try. A project without an EXECUTABLE target therefore
 		// always ends in the base model fallback.
@@ -373,7 +373,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			}
 			try
 			{
-				if (c2.Info.type == "UTILITY" && c2.Session?.e?.definition.k == "spiffs_target")
+				if (c2.Info.type == "UTILITY" && c2.Session?.e?.definition.Name == "spiffs_target")
 				{
 					string name = c2.Info.name;
 					RegexMatch match = RegularExpressionCollection.Instance.ESPIDF.SPIFFSBuildTarget.Match(name);
@@ -493,7 +493,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			throw new Exception("Missing " + text2);
 		}
 		PythonEnvironment pw = paths.b ?? PythonEnvironments.GetConfiguredPython() ?? throw new Exception("Missing Python");
-		if (c == CommandId.i1)
+		if (c == CommandId.ReadPartition)
 		{
 			SaveFileDialog saveFileDialog = new SaveFileDialog
 			{
@@ -575,20 +575,20 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	{
 		switch (a)
 		{
-		case RegisterId.d:
+		case RegisterId.Program:
 			return b == null;
-		case RegisterId.q1:
+		case RegisterId.ESPIDF_EditConfig:
 			if (new VisualGDB.WPF.Embedded.EspressifToolchainInfo(ActiveContext?.Toolchain2).UsesStandAloneTools)
 			{
 				return false;
 			}
 			return true;
-		case RegisterId.d1:
+		case RegisterId.ESPIDF_OpenCMakeLists:
 			return true;
-		case RegisterId.f:
-		case RegisterId.x:
+		case RegisterId.ESPIDF_Menuconfig:
+		case RegisterId.ESPIDF_Monitor:
 			return true;
-		case RegisterId.t:
+		case RegisterId.EraseFlash:
 			return ProjectSettings2.DeviceTerminalSettings != null && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false);
 		default:
 			return false;
@@ -599,30 +599,30 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	{
 		switch (a)
 		{
-		case RegisterId.q1:
+		case RegisterId.ESPIDF_EditConfig:
 		{
 			EspIdfProjectSubsystem u = ActiveContext?.GetBackendAs<EspIdfProjectSubsystem>() ?? throw new Exception("Failed to locate ESP-IDF project subsystem");
 			CMakeBuildSubsystem fz = ActiveContext?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false) ?? throw new Exception("Failed to locate CMake build subsystem");
 			u.CreateBuildInfo(ActiveContext, b1.IDFCheckout, "sdkconfig", ActiveContext.CommandTransformer.h_2(fz.Settings.BinaryDirectory), false, "").LaunchShell(null);
 			break;
 		}
-		case RegisterId.f:
+		case RegisterId.ESPIDF_Menuconfig:
 			RunBuild(CodeModel?.AllTargets?.FirstOrDefault((ProjectModel.BuildTarget q) => q.Info.name == "menuconfig") ?? throw new Exception("Failed to locate the 'menuconfig' target"), VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false, true);
 			break;
-		case RegisterId.x:
+		case RegisterId.ESPIDF_Monitor:
 			RunBuild(CodeModel?.AllTargets?.FirstOrDefault((ProjectModel.BuildTarget q) => q.Info.name == "monitor") ?? throw new Exception("Failed to locate the 'monitor' target"), VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false, true);
 			break;
-		case RegisterId.d:
+		case RegisterId.Program:
 			SetFlag(true);
 			break;
-		case RegisterId.d1:
+		case RegisterId.ESPIDF_OpenCMakeLists:
 			FileLoader?.Select(GetFilePath((b?.Target2 ?? ProjectModel?.MainComponent)?.SourceDirectory + "/CMakeLists.txt").ToLocation(), false);
 			break;
-		case RegisterId.t:
+		case RegisterId.EraseFlash:
 			ClearFlags();
 			break;
-		case RegisterId.w:
-		case RegisterId.g:
+		case RegisterId.OpenDeviceTerminal:
+		case RegisterId.ESPIDF_Reserved:
 			break;
 		}
 	}
@@ -654,7 +654,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 				{
 					// Main target wrappers are swapped for their inner item before callers see the
 					// array. This writes into the array the base class returned.
-					array[i] = gx.d;
+					array[i] = gx.MainComponentNode;
 				}
 			}
 			return array;
@@ -730,6 +730,11 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 
 	public partial struct ESPIDFFlasherArgs
 	{
+		/// <summary>flasher_args.json: flash offset -> image path relative to the build directory.</summary>
+		public Dictionary<string, string> flash_files;
+		/// <summary>flasher_args.json: the esptool write_flash options that precede the images.</summary>
+		public string[] write_flash_args;
+
 		public string GetCommandLine(string buildDir)
 		{
 			// Each flash_files pair becomes its key followed by the value's path, built by

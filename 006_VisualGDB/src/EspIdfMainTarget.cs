@@ -13,6 +13,9 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 	readonly StaticLibraryItem Components;
 	g81 ProjectSettings;
 
+	/// <summary>The node of the main component that this target node wraps.</summary>
+	public StaticLibraryItem MainComponentNode => Components;
+
 	/// <summary>
 	/// The base node is bound to the CMake target, while edits are redirected to the main component
 	/// elsewhere, so both must be present or construction fails.
@@ -41,7 +44,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		ShortName = name;
 	}
 
-	public override SourcedPath Parent => new SourcedPath(((ProjectBase)Project).BaseDirectory);
+	public override SourcedPath Parent => new SourcedPath(((ProjectBase)Project).ProjectDirectory);
 
 	protected override void AddCustomPropertyPages(List<TypeBinding> childrenList)
 	{
@@ -136,7 +139,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 
 	public void SetStatusImage(bool active)
 	{
-		Metadata = active ? ProjectHost.ImageIndex.FileFilter : ProjectHost.ImageIndex.FileEditable;
+		Metadata = active ? ProjectHost.ImageIndex.Espressif : ProjectHost.ImageIndex.EspressifError;
 	}
 
 	protected override CMakeTargetItem.TargetCommands Validate2()

@@ -25,7 +25,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 
 	protected override PropertyRuleSet GetDefinitionSet()
 	{
-		return new PropertyRuleSet(Path.Combine(((ProjectBase)_Subsystem).Settings.Directories.Rules, "espidf"), base.GetDefinitionSet());
+		return new PropertyRuleSet(Path.Combine(PropertyRuleSet.CMakeRulesPath, "espidf"), base.GetDefinitionSet());
 	}
 
 	public override void ResolveTargetForEdit(ref ProjectModel.BuildTarget target, CMakeEditManager.TargetAccessKind kind)

@@ -323,7 +323,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 		{
 			get
 			{
-				return global::CommandId.p1;
+				return global::CommandId.PartitionMenu;
 			}
 		}
 		public virtual void ExecuteCommand(CommandContext targetWindow, object uiArguments)
@@ -333,7 +333,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 				var mc = (global::CommandId)uiArguments;
 				// Only the two read/write commands are handled; both act on the partition's
 				// address and size from the last build.
-				if (mc == global::CommandId.a || mc == global::CommandId.o1)
+				if (mc == global::CommandId.ReadPartition || mc == global::CommandId.WritePartition)
 					owner._Project.ReadWritePartition(mc, owner.Partition.Binary.i, owner.Partition.Binary.duh);
 			}
 		}
@@ -342,7 +342,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 			if (id is global::CommandId)
 			{
 				var mc = (global::CommandId)id;
-				if (mc == global::CommandId.a || mc == global::CommandId.o1)
+				if (mc == global::CommandId.ReadPartition || mc == global::CommandId.WritePartition)
 					return true;
 			}
 			return null;

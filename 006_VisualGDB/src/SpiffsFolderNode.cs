@@ -90,7 +90,7 @@ class SpiffsFolderNode : ProjectItemNode4<ConfiguredProject, Images.ImageIndex, 
         public override bool? CanExecuteCommand (object command) {
             if (command is RegisterId) {
                 RegisterId id = (RegisterId)command;
-                if (id == RegisterId.o)
+                if (id == RegisterId.ProgramSpiffsImage)
                     return true;
             }
 
@@ -100,7 +100,7 @@ class SpiffsFolderNode : ProjectItemNode4<ConfiguredProject, Images.ImageIndex, 
         public override void ExecuteCommand (CommandContext q, object command) {
             if (command is RegisterId) {
                 RegisterId id = (RegisterId)command;
-                if (id == RegisterId.o) {
+                if (id == RegisterId.ProgramSpiffsImage) {
                     ((ArduinoProject2)_Node.Project).ProgramSpiffsImage(_Node._SpiffsNode.Partition);
                     return;
                 }

@@ -35,9 +35,9 @@ internal class g81
 	/// <summary>The ESP-IDF checkout the project builds with (IDF_PATH).</summary>
 	public string EspIDFPath;
 	/// <summary>The full path of the project's sdkconfig file.</summary>
-	public string SDKConfig;
+	public string SDKConfigFile;
 	/// <summary>The values of sdkconfig; null when it could not be read.</summary>
-	public KConfigWithValues Configuration;
+	public KConfigWithValues SDKConfig;
 	public ESPIDFProjectDescription ProjectDescription;
 	public EspIdfCMakeSubsystem.ESPIDFFlasherArgs FlasherArgs;
 
@@ -70,7 +70,7 @@ internal class g81
 	/// <summary>The main component's directory in this system's path form; null when unknown.</summary>
 	// The names the partition table node reads the model by.
 	public string e => BuildDirectory;
-	public KConfigWithValues f => Configuration;
+	public KConfigWithValues f => SDKConfig;
 	public string m => ProjectDirectory;
 
 	public string SystemSpecificMainDirectory
