@@ -279,7 +279,10 @@ public enum ResultCode : int
     Command258 = 258,
     Command259 = 259,
     Command260 = 260,
-    Command261 = 261,
+    /// <summary>
+    /// The standard Open command (opens the item's file in its editor).
+    /// </summary>
+    Open = 261,
     Command262 = 262,
     Command263 = 263,
     Command264 = 264,

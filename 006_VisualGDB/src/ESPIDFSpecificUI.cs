@@ -14,11 +14,12 @@ using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
 
 /// <summary>
-/// Groups the components or the extra targets of an ESP-IDF project
+/// Groups the components or the extra targets of an ESP-IDF project (the CMake-server version of
+/// the tree; ComponentGroupNode is the same group for the CMake-engine project)
 /// </summary>
-internal class ComponentGroupNode : CodeModelGroup<ExecutableTarget>
+internal class EspIdfComponentGroupNode : CodeModelGroup<ExecutableTarget>
 {
-	public ComponentGroupNode(EspIdfProject project, ExecutableTarget target)
+	public EspIdfComponentGroupNode(EspIdfProject project, ExecutableTarget target)
 		: base(project,
 			target.Name,
 			target.Type == TargetType.OtherTarget ? CMakeIcons.ImageIndex.TargetFolder : CMakeIcons.ImageIndex.ComponentFolder,
@@ -55,7 +56,7 @@ internal class ComponentGroupNode : CodeModelGroup<ExecutableTarget>
 
 	private class ComponentGroupActions : CommandHandlerBase
 	{
-		public ComponentGroupActions(ComponentGroupNode owner)
+		public ComponentGroupActions(EspIdfComponentGroupNode owner)
 		{
 			_owner = owner;
 		}
@@ -92,7 +93,7 @@ internal class ComponentGroupNode : CodeModelGroup<ExecutableTarget>
 			return null;
 		}
 
-		ComponentGroupNode _owner;
+		EspIdfComponentGroupNode _owner;
 	}
 }
 

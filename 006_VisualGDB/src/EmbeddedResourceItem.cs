@@ -103,10 +103,10 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 	/// </summary>
 	public void RemoveResource(bool deleteFile)
 	{
-		Project.EditManager.r2(Resource?.c, false);
+		Project.EditManager.RemoveTarget(Resource?.Target, false);
 		if (deleteFile)
 		{
-			File.Delete(Resource.f.m);
+			File.Delete(Resource.FullPath);
 		}
 	}
 
@@ -119,7 +119,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 
 	public void Rename(string newName)
 	{
-		Project.EditManager.f(Resource?.c, newName);
+		Project.EditManager.RenameTarget(Resource?.Target, newName);
 	}
 	public void NotifyRenamed(string newName) { }
 	public override BrowseObjectBase Validate()
@@ -138,10 +138,10 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 			_Item = embeddedResourceItem;
 		}
 
-		public string Path { get { return _Item.Resource?.f?.m; } }
-		public string Name { get { return _Item.Resource?.d; } }
-		public string ResourceHeader { get { return _Item.Resource?.e; } }
-		public string Section { get { return _Item.Resource?.b; } }
+		public string Path { get { return _Item.Resource?.FullPath; } }
+		public string Name { get { return _Item.Resource?.Name; } }
+		public string ResourceHeader { get { return _Item.Resource?.HeaderFile; } }
+		public string Section { get { return _Item.Resource?.Section; } }
 	}
 
 	private class ResourceCommandHandler : CommandHandlerBase
@@ -153,28 +153,28 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 			this.item = item;
 		}
 
-		public object CommandId { get { return global::CommandId.a; } }
+		public object CommandId { get { return global::CommandId.ResourceItemMenu; } }
 
-		public void Execute(CommandContext context, object command)
+		public void HandleCommand(CommandContext context, object command)
 		{
 			if (command is global::CommandId)
 			{
 				global::CommandId id = (global::CommandId)command;
 				switch (id)
 				{
-					case global::CommandId.o:
+					case global::CommandId.NavigateToResourceHeader:
 						{
 							// Opens the resource header, with -1 for both position arguments.
-							HostHelpers.AppServices.ProjectRegistry.OpenFile(PathUtils.NormalizePath(this.item.Resource.e), -1, -1, ExportFlags.b);
+							HostHelpers.AppServices.ProjectRegistry.OpenFile(PathUtils.NormalizePath(this.item.Resource.HeaderFile), -1, -1, ExportFlags.b);
 							break;
 						}
-					case global::CommandId.k:
+					case global::CommandId.NavigateToResourceSymbol:
 						{
 							// If no symbol navigator is registered, nothing happens and no message
 							// is shown.
-							if (HostHelpers.AppServices.ProjectRegistry.InvokeCommand(AnnotationCommandIds.b) is ISymbolNavigator navigator && !navigator.NavigateToSymbol(this.item.Resource.d))
+							if (HostHelpers.AppServices.ProjectRegistry.InvokeCommand(AnnotationCommandIds.b) is ISymbolNavigator navigator && !navigator.NavigateToSymbol(this.item.Resource.Name))
 							{
-								MessageDialogs.ShowInfo("Could not find the '" + this.item.Resource.d + "' symbol in the project output. Make sure the code explicitly uses the resource, or enable the 'Link When not Used' option.", new object[0]);
+								MessageDialogs.ShowInfo("Could not find the '" + this.item.Resource.Name + "' symbol in the project output. Make sure the code explicitly uses the resource, or enable the 'Link When not Used' option.", new object[0]);
 							}
 							break;
 						}
@@ -182,27 +182,27 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 			}
 			else if (command is ResultCode code)
 			{
-				if (code == ResultCode.ve)
+				if (code == ResultCode.Open)
 				{
-					this.item.Project.OpenFile(new SourcedPath(this.item.Resource?.c), true);
+					this.item.Project.OpenFile(new SourcedPath(this.item.Resource?.FullPath), true);
 				}
 			}
 		}
 
-		public bool? QueryStatus(object command)
+		public bool? QueryCommandState(object command)
 		{
 			if (command is global::CommandId id)
 			{
 				switch (id)
 				{
-					case global::CommandId.o:
-					case global::CommandId.k:
+					case global::CommandId.NavigateToResourceHeader:
+					case global::CommandId.NavigateToResourceSymbol:
 						return true;
 				}
 			}
 			else if (command is ResultCode code)
 			{
-				if (code == ResultCode.ve)
+				if (code == ResultCode.Open)
 				{
 					return true;
 				}

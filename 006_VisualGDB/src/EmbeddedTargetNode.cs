@@ -71,7 +71,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				if (kind != null && !((command.e?.definition.Name == kind) || (command.e?.definition.Name == alternativeKind)))
 					continue;
 
-				if (command.d.d.LineNumber == reference.Location.LineNumber && PathUtils.ArePathsEqual(command.d.d.RawFilePath, reference.Location.RawFilePath))
+				if (command.Definition.Target.LineNumber == reference.Location.LineNumber && PathUtils.ArePathsEqual(command.Definition.Target.RawFilePath, reference.Location.RawFilePath))
 					result = item;
 			}
 		}
@@ -252,7 +252,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		var bspReferences = new List<CMakeEditManager.EditableTargetReference>();
 		var testFrameworkReferences = new List<CMakeEditManager.EditableTargetReference>();
 		var otherReferences = new List<CMakeEditManager.EditableTargetReference>();
-		foreach (var reference in list.a)
+		foreach (var reference in list.References)
 		{
 			var host = (reference.Tag as ProjectModel.BuildTarget)?.Host;
 			if (host is ProjectConfigurations.TestConfiguration testFramework)
@@ -284,7 +284,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		// are not stand-alone EFPs are left out of the list entirely.
 		list = new EditableTargetList
 		{
-			a = bspReferences.Concat(testFrameworkReferences).Concat(otherReferences).ToArray(),
+			References = bspReferences.Concat(testFrameworkReferences).Concat(otherReferences).ToArray(),
 			BspReferences = bspReferences,
 			TestFrameworkReferences = testFrameworkReferences
 		};
@@ -303,7 +303,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				var newBsp = ex.BspReferences.SingleOrDefault(r => r.IsSelected)?.Tag as ProjectModel.BuildTarget ?? throw new Exception("Failed to locate new BSP");
 				var bspName = newBsp.Info.name;
 				// The default BSP name is written as an empty alias.
-				ConfigValueParser.SetString(editable.a.a("bsp.alias", true), bspName == "BSP" ? "" : bspName);
+				ConfigValueParser.SetString(editable.Properties.a("bsp.alias", true), bspName == "BSP" ? "" : bspName);
 				changed = true;
 			}
 			if (ex.TestFrameworkReferences.FirstOrDefault(r => r.HasChanged) != null)
@@ -312,10 +312,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				// Only for this target kind does selecting or clearing a test framework also
 				// toggle tests.enable.
 				if (target.Host is ProjectConfigurations.FileConfiguration2)
-					ConfigValueParser.SetBool(editable.a.a("tests.enable", true), testFrameworkName != null);
+					ConfigValueParser.SetBool(editable.Properties.a("tests.enable", true), testFrameworkName != null);
 				// The default test-framework name is written as an empty alias, and clearing the
 				// selection writes null.
-				ConfigValueParser.SetString(editable.a.a("tests.alias", true), testFrameworkName == "TESTFW" ? "" : testFrameworkName);
+				ConfigValueParser.SetString(editable.Properties.a("tests.alias", true), testFrameworkName == "TESTFW" ? "" : testFrameworkName);
 				changed = true;
 			}
 		}
@@ -750,8 +750,8 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		stringBuilder.AppendLine("}");
 		var mainFile = new CMakeEditManager.SourceArgument
 		{
-			a = "$$TARGETNAME$$.cpp",
-			b = stringBuilder.ToString()
+			NameTemplate = "$$TARGETNAME$$.cpp",
+			ContentTemplate = stringBuilder.ToString()
 		};
 		var item = new List<CMakeEditManager.SourceArgument> { mainFile };
 		TestFrameworkDefinition.TestFrameworkSample testFrameworkSample = testPlatformBuild.Samples?.FirstOrDefault();
@@ -764,7 +764,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				{
 					var sampleFile = new CMakeEditManager.SourceArgument
 					{
-						NameTemplate = Path.GetFileName(text4).Replace("$$PROJECTNAME$$", CMakeEditManager.r),
+						NameTemplate = Path.GetFileName(text4).Replace("$$PROJECTNAME$$", CMakeEditManager.TargetNamePlaceholder),
 						ContentTemplate = File.ReadAllText(text4)
 					};
 					item.Add(sampleFile);
@@ -784,7 +784,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			var usedNames = project.u5?.a?.AllTargets?.Select(r => r.Info.name ?? "").ToHashSet(null) ?? new HashSet<string>();
 			foreach (var file in files)
 			{
-				var name = PathUtils.MakeValidName(file.q, PathUtils.NameKind.b);
+				var name = PathUtils.MakeValidName(file.q, PathUtils.NameKind.CMakeIdentifier);
 
 				// Tries name, then name2 through name98. If all are taken, the base name is used
 				// even though it clashes.

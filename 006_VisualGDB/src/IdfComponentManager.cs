@@ -8,6 +8,14 @@ using VisualGDB.WPF.Embedded;
 
 internal partial class IdfComponentManager : CMakeEditManager
 {
+	/// <summary>How AddComponent brings a component in: a new one from the template, an existing CMakeLists.txt, or a clone of the ESP32 Arduino core.</summary>
+	public enum ComponentAddMode
+	{
+		New,
+		Existing,
+		ArduinoCore,
+	}
+
 	/// <summary>
 	/// Directory names of components added since the last apply; they pass to the reload request
 	/// and are cleared with the target states.
@@ -155,8 +163,8 @@ internal partial class IdfComponentManager : CMakeEditManager
 	public void ManageDependencies(ProjectModel.BuildTarget target)
 	{
 		var editableTarget = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.Dependencies, CMakeEditManager.TargetEditFlags.None);
-		var requires = (ArgumentModel.ICommandSet)editableTarget.Properties.GetValue("component.requires", true);
-		var privateRequires = (ArgumentModel.ICommandSet)editableTarget.Properties.GetValue("component.priv_requires", true);
+		var requires = (ArgumentModel.ICommandSet)editableTarget.Properties.GetProperty("component.requires", true);
+		var privateRequires = (ArgumentModel.ICommandSet)editableTarget.Properties.GetProperty("component.priv_requires", true);
 		string componentName = GetComponentDirectoryName(target) ?? throw new Exception("Failed to determine component name");
 		string[] otherComponents = _Subsystem.ProjectModel.Components
 			.Where(t => !ProjectExtensions.IsExternalProject(t))
@@ -231,7 +239,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 
 		// The target is also marked as removed so the tree hides it before the reload catches up.
 		var editableTarget = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.Removal, CMakeEditManager.TargetEditFlags.None);
-		((CMakeEditManager.TargetEditSettings)editableTarget).IsRemoved = true;
+		((CMakeEditManager.TargetEditSettings)editableTarget).IsDeleted = true;
 		_Subsystem.Reload();
 	}
 
@@ -298,7 +306,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 		// The image directory is stored relative to the main component's source directory with
 		// forward slashes; FLASH_IN_PROJECT is included only when requested.
 		string relativeDir = PathUtils.GetRelativePath(_Subsystem.ResolveComponentSource(mainComponent, null, false), directory, false).Replace('\\', '/');
-		var cmakeFile = LoadCMakeFile(mainComponent.Session.Script.File.RawFilePath);
+		var cmakeFile = LoadCMakeFile(mainComponent.Session.Definition.Target.RawFilePath);
 		var statement = new QueryDefinition
 		{
 			correspondingCommand = "spiffs_create_partition_image",

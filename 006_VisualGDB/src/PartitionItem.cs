@@ -9,6 +9,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 	readonly int _EntryIndexInCSV;
 
 	public PartitionTable.PartitionBase Partition {get; private set;}
+	object DataItem.ModelItem => Partition;
 	public ConfigureResult ItemKind
 	{
 		get
@@ -60,7 +61,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 			return false;
 		ProjectSelection lib = null;
 		if (e.Csv.Name != null && _Project.ProjectModel != null)
-			_Project.ProjectModel.j.TryGetValue(e.Csv.Name, out lib);
+			_Project.ProjectModel.SpiffsImages.TryGetValue(e.Csv.Name, out lib);
 
 		// A base partition node refuses entries that match a file-system target; those belong to
 		// SpiffsPartitionItem.
@@ -128,15 +129,15 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 	public SetupOptions ValidateInsertDrop(IEnumerable<DataItem> entities)
 	{
 		if (entities.Count(e => !(e is PartitionItem)) != 0)
-			return SetupOptions.e;
-		return SetupOptions.c;
+			return SetupOptions.None;
+		return SetupOptions.Option2;
 	}
 
 	public SetupOptions ValidateMoveDrop(IEnumerable<DataItem> entities)
 	{
 		if (entities.Count(e => e is PartitionItem) != 0)
-			return SetupOptions.c;
-		return SetupOptions.e;
+			return SetupOptions.Option2;
+		return SetupOptions.None;
 	}
 
 	/// <summary>
@@ -254,9 +255,9 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 					// project must have been built once.
 					if (value)
 					{
-						if (!Entry.Binary.h)
+						if (!Entry.Binary.IsValid)
 							throw new Exception("Unknown partition offset. Build the project first");
-						Entry.SetOffset((int)Entry.Binary.i);
+						Entry.SetOffset((int)Entry.Binary.Offset);
 					}
 					else
 					{
@@ -326,7 +327,7 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 				return global::CommandId.PartitionMenu;
 			}
 		}
-		public virtual void ExecuteCommand(CommandContext targetWindow, object uiArguments)
+		public virtual void HandleCommand(CommandContext targetWindow, object uiArguments)
 		{
 			if (uiArguments is global::CommandId)
 			{
@@ -334,10 +335,10 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 				// Only the two read/write commands are handled; both act on the partition's
 				// address and size from the last build.
 				if (mc == global::CommandId.ReadPartition || mc == global::CommandId.WritePartition)
-					owner._Project.ReadWritePartition(mc, owner.Partition.Binary.i, owner.Partition.Binary.duh);
+					owner._Project.ReadWritePartition(mc, owner.Partition.Binary.Offset, owner.Partition.Binary.Size);
 			}
 		}
-		public virtual bool? CanExecuteCommand(object id)
+		public virtual bool? QueryCommandState(object id)
 		{
 			if (id is global::CommandId)
 			{

@@ -13,6 +13,8 @@ partial class PartitionTableItem : ProjectItemNode
 	/// reach its model and SDK config values.
 	/// </summary>
 	readonly EspIdfCMakeSubsystem _PartitionTableProject;
+	/// <summary>The CSV file name ESP-IDF uses for a custom partition table when none is configured.</summary>
+	const string DefaultCustomFilename = "partitions.csv";
 	PartitionTable Info;
 
 	public PartitionTableInfo TableSource {	get; private set; }
@@ -154,7 +156,7 @@ partial class PartitionTableItem : ProjectItemNode
 		SetKConfigValue("PARTITION_TABLE_CUSTOM_FILENAME", KConfigValue.Create(filename));
 		SetKConfigValue("PARTITION_TABLE_FILENAME", KConfigValue.Create(filename));
 		Commit();
-		_PartitionTableProject.r(false);
+		_PartitionTableProject.ReloadCodeModel(false);
 	}
 
 	void RequestCustomLayout()
@@ -255,38 +257,38 @@ partial class PartitionTableItem : ProjectItemNode
 		{
 			get
 			{
-				return global::CommandId.j;
+				return global::CommandId.PartitionTableMenu;
 			}
 		}
 
-		public void ExecuteCommand(CommandContext targetWindow, object uiArguments)
+		public void HandleCommand(CommandContext targetWindow, object uiArguments)
 		{
 			if (!(uiArguments is global::CommandId))
 				return;
 
 			switch ((global::CommandId)uiArguments)
 			{
-				case global::CommandId.j2:
+				case global::CommandId.BuildPartitionTable:
 					// Builds only the target named partition_table_bin and fails if the project
 					// has no such target.
-					owner._PartitionTableProject.k6(owner._PartitionTableProject.q6.FirstOrDefault(t => t.Info.name == "partition_table_bin") ?? throw new Exception("No 'partition_table_bin' target."), VirtualProjectBuildType.Build, false, false, false);
+					owner._PartitionTableProject.RunBuild(owner._PartitionTableProject.AllTargets.FirstOrDefault(t => t.Info.name == "partition_table_bin") ?? throw new Exception("No 'partition_table_bin' target."), VirtualProjectBuildType.Build, false, false, false);
 					return;
-				case global::CommandId.l2:
+				case global::CommandId.Refresh:
 					owner.Refresh();
 					return;
-				case global::CommandId.h:
+				case global::CommandId.ConvertToCustomPartitionTable:
 					owner.ConvertToCustomPartitionTable();
 					MessageDialogs.ShowInfo("The project has been switched to a custom partition table layout. You can now add entries via the context menu in Solution Explorer.", new object[0]);
 					return;
-				case global::CommandId.u1:
+				case global::CommandId.OpenPartitionTableFile:
 					HostHelpers.AppServices.ProjectRegistry.OpenFile(owner.TableSource.a, -1, -1, ExportFlags.b);
 					return;
-				case global::CommandId.s:
+				case global::CommandId.AddPartition:
 					owner.RequestCustomLayout();
 					var entry = NewIDFPartitionWindow.Run();
 					owner.AddEntry(entry, null, false);
 					return;
-				case global::CommandId.f1:
+				case global::CommandId.AddSpiffsPartition:
 					owner.RequestCustomLayout();
 					string pth = owner._PartitionTableProject.ProjectModel?.m;
 					if (pth == null)
@@ -297,22 +299,22 @@ partial class PartitionTableItem : ProjectItemNode
 			}
 		}
 
-		public bool? CanExecuteCommand(object id)
+		public bool? QueryCommandState(object id)
 		{
 			if (id is global::CommandId)
 			{
 				switch ((global::CommandId)id)
 				{
-					case global::CommandId.j2:
-					case global::CommandId.l2:
-					case global::CommandId.f1:
-					case global::CommandId.s:
+					case global::CommandId.BuildPartitionTable:
+					case global::CommandId.Refresh:
+					case global::CommandId.AddSpiffsPartition:
+					case global::CommandId.AddPartition:
 						return true;
-					case global::CommandId.h:
+					case global::CommandId.ConvertToCustomPartitionTable:
 						// Converting is offered only while the layout is not custom yet; opening
 						// the CSV is offered only once it is.
 						return owner.TableSource.c != OtaMode.Custom;
-					case global::CommandId.u1:
+					case global::CommandId.OpenPartitionTableFile:
 						return owner.TableSource.c == OtaMode.Custom;
 				}
 			}

@@ -1,3 +1,5 @@
+using Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers;
+
 /// <summary>
 /// Adds no members; it only forwards to the base class with a fresh ExpandOptions.
 /// </summary>

@@ -5,6 +5,8 @@ using MeldeTia.Tools;
 partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 {
 	ProjectSelection _Selection;
+	/// <summary>The spiffs_create_partition_image option that flashes the image with the project.</summary>
+	const string FLASH_IN_PROJECT = "FLASH_IN_PROJECT";
 
 	public new bool IsBusy
 	{
@@ -78,7 +80,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 	public void Refresh()
 	{
 		if (_Selection.b != null)
-			ProjectCommands.c<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>(_Selection.b, true);
+			new SourceFileCollector(Project.RemoteFileSystem, Project.ActiveContext).LoadItems(new[] { _Selection.b });
 	}
 	void UpdateMenu()
 	{
@@ -103,21 +105,21 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 		/// Folder commands take priority; anything they don't claim falls through to read/write
 		/// flash.
 		/// </summary>
-		public override void ExecuteCommand(CommandContext targetWindow, object uiArguments)
+		public override void HandleCommand(CommandContext targetWindow, object uiArguments)
 		{
 			if (_FolderHandler.CanExecuteCommand(uiArguments) == true)
 			{
 				_FolderHandler.ExecuteCommand(targetWindow, uiArguments);
 				return;
 			}
-			base.ExecuteCommand(targetWindow, uiArguments);
+			base.HandleCommand(targetWindow, uiArguments);
 		}
 
-		public override bool? CanExecuteCommand(object id)
+		public override bool? QueryCommandState(object id)
 		{
 			if (_FolderHandler.CanExecuteCommand(id) == true)
 				return true;
-			return base.CanExecuteCommand(id);
+			return base.QueryCommandState(id);
 		}
 	}
 

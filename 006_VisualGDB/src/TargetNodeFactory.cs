@@ -17,7 +17,7 @@ internal class TargetNodeFactory : HandlerFactory
 					return new StaticLibraryTargetNode(espProject, cmakeTarget, false);
 			}
 			else if (target is ExecutableTarget)
-				return new ComponentGroupNode(espProject, (ExecutableTarget)target);
+				return new EspIdfComponentGroupNode(espProject, (ExecutableTarget)target);
 			else if (target is UtilityTarget)
 				return new LoadingPlaceholderNode(espProject, (UtilityTarget)target);
 		}

@@ -30,6 +30,17 @@ public abstract class VariableManager : IStringFormatter
 
     public virtual string ExpandMacros(string input) => Transform(input);
 
+    /// <summary>Each of <paramref name="inputs"/> expanded; an empty array for null.</summary>
+    public string[] ExpandMacros(string[] inputs)
+    {
+        if (inputs == null)
+            return new string[0];
+        var result = new string[inputs.Length];
+        for (int i = 0; i < inputs.Length; i++)
+            result[i] = ExpandMacros(inputs[i]);
+        return result;
+    }
+
     public virtual void SetValue(string name, string value) => SetVariable(name, value);
 
     public virtual void SetVariable(string name, string value) => SetValue(name, value);

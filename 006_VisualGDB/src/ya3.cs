@@ -5,14 +5,14 @@ using VisualGDB.Backend.Subsystems.Project;
 /// An embedded profile read from a CMake project: besides the profile settings it remembers the
 /// statements it was read from, so that committing it can write the values back there.
 /// f is the executable target (whose CMakeLists.txt holds the memory list), c the find_bsp
-/// target, a the MEMORY_LIST_FILE value and b the SOURCE_PROJECT of a BSP made from another
+/// target, e the test framework target, a the MEMORY_LIST_FILE value and b the SOURCE_PROJECT of a BSP made from another
 /// project.
 /// </summary>
 internal class ya3 : EmbeddedProfile
 {
 	public readonly CMakeTargetReference f;
 	public readonly CMakeTargetReference c;
-	public readonly CMakeTargetReference d;
+	public readonly CMakeTargetReference e;
 	public string a;
 	public string b;
 
@@ -20,6 +20,6 @@ internal class ya3 : EmbeddedProfile
 	{
 		f = executable;
 		c = bsp;
-		d = test;
+		e = test;
 	}
 }

@@ -51,6 +51,8 @@ namespace MeldeTia.Tools
 
 		public static bool ContainsInsensitive(this string str, string part) => str != null && str.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
 
+		public static bool EqualsInsensitive(this string str, string other) => string.Equals(str, other, StringComparison.OrdinalIgnoreCase);
+
 		public static TResult[] ArraySelect<T, TResult>(this IEnumerable<T> sequence, Func<T, TResult> selector) => sequence.Select(selector).ToArray();
 
 		public static T[] ArrayWhere<T>(this IEnumerable<T> sequence, Func<T, bool> predicate) => sequence.Where(predicate).ToArray();

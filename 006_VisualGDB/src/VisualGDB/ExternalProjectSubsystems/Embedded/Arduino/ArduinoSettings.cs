@@ -9,5 +9,20 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Arduino
 		/// Folder of the Arduino IDE; null or empty means the bundled Arduino folder.
 		/// </summary>
 		public string IDEDirectory;
+
+		/// <summary>
+		/// Hardware folders: each holds Arduino platforms as &lt;vendor&gt;/&lt;architecture&gt;
+		/// (may contain macros).
+		/// </summary>
+		public string[] HardwareDirectories;
+
+		/// <summary>
+		/// Folders that packages installed from package indexes go to, laid out as
+		/// packages/&lt;vendor&gt;/hardware|tools/... (may contain macros).
+		/// </summary>
+		public string[] DownloadedPackageDirectories;
+
+		/// <summary>Folders searched for Arduino libraries (may contain macros).</summary>
+		public string[] LibraryDirectories;
 	}
 }
