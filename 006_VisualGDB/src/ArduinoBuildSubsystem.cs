@@ -32,7 +32,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
     public ArduinoBuildSubsystem(ProjectInfo2 bhal, IRemoteSession manager)
 	{
 		_bhal = bhal;
-		_solutionDirectory = bhal.SolutionDirectory;
+		_solutionDirectory = bhal.ProjectFolder;
 		_manager = manager as ArduinoProjectSubsystem ?? throw new Exception("Not an Arduino project subsystem: " + manager);
 		Settings = bhal?.ProjectConfiguration.Build as ArduinoBuildSubsystemSettings ?? throw new Exception("Unexpected settings object: " + bhal?.ProjectConfiguration.Build);
 	}
@@ -257,14 +257,14 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 		// Forward slashes, relative to the sketch subdirectory.
 		args.AddRange(explicitSources.Select(x => projectModeSettings?.SketchSubdirectory + "/" + x.Replace('\\', '/')));
 
-		return new CommandLineAction { Command = pathToExe, Arguments = extraFlags + string.Join(" ", args.Select(Quote).ToArray()), WorkingDirectory = bhal.SolutionDirectory };
+		return new CommandLineAction { Command = pathToExe, Arguments = extraFlags + string.Join(" ", args.Select(Quote).ToArray()), WorkingDirectory = bhal.ProjectFolder };
 	}
 
 	public static string ResolveProjectPath(ProjectContext4 bhal, string path)
 	{
 		path = bhal.CommandTransformer.Transform(path);
 		if (!PathUtils.IsAbsolutePath(path))
-			path = Path.Combine(bhal.SolutionDirectory, path);
+			path = Path.Combine(bhal.ProjectFolder, path);
 		return path;
 	}
 
@@ -304,10 +304,10 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 		var answer = new SpiffsImageBuilder
 		{
 			SpiffsSource = spiffsPlatform,
-			ImagePath = Path.Combine(bhal.ExecutablePath, Path.ChangeExtension(spiffsPlatform.ArchiveBaseName, ".bin")),
+			ImagePath = Path.Combine(bhal.ExecutablePath, Path.ChangeExtension(spiffsPlatform.FileName, ".bin")),
 			MkspiffsDirectory = (properties != null ? properties.GetOrDefault("runtime.tools.mkspiffs.path") : null) ?? (((ProjectInfo2)bhal).BuildInfo?.ProjectSpecificInfo as ArduinoProjectIDEInfo)?.MKSPIFFSDirectory,
 		};
-		if (answer.MkspiffsDirectory != null && Directory.Exists(spiffsPlatform.PlatformRootDirectory))
+		if (answer.MkspiffsDirectory != null && Directory.Exists(spiffsPlatform.FullPath))
 		{
 			try
 			{
@@ -317,7 +317,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 				var parsed = new PartitionTable(null, partitionsTable, false, null);
 				// Selects the first data partition with raw subtype 0x82.
 				var spiffsPartition = parsed.Partitions.FirstOrDefault(x =>
-					x.Type == PartitionTable.PartitionType.data && x.Binary.RawType == 0x82) ?? throw new Exception("Could not locate the SPIFFS partition");
+					x.Type == PartitionTable.PartitionType.data && x.Binary.SubType == 0x82) ?? throw new Exception("Could not locate the SPIFFS partition");
 				answer.PartitionStart = spiffsPartition.Binary.Offset;
 				answer.PartitionSize = spiffsPartition.Binary.Size;
 			}
@@ -341,7 +341,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 		/// <summary>
 		/// Does not check LookupError or PartitionSize; CreateMkspiffsCommand throws for those.
 		/// </summary>
-		public bool IsUsable => MkspiffsDirectory != null && SpiffsSource != null && Directory.Exists(SpiffsSource.PlatformRootDirectory);
+		public bool IsUsable => MkspiffsDirectory != null && SpiffsSource != null && Directory.Exists(SpiffsSource.FullPath);
 		
 		public CommandLineAction CreateMkspiffsCommand()
 		{
@@ -351,7 +351,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 				throw LookupError;
 			if (PartitionSize == 0)
 				throw new Exception("Unknown SPIFFS partition size");
-		return new CommandLineAction{Command = Path.Combine(MkspiffsDirectory,"mkspiffs.exe"),Arguments = $"-c \"{SpiffsSource.PlatformRootDirectory}\" -s {PartitionSize} \"{ImagePath}\""};
+		return new CommandLineAction{Command = Path.Combine(MkspiffsDirectory,"mkspiffs.exe"),Arguments = $"-c \"{SpiffsSource.FullPath}\" -s {PartitionSize} \"{ImagePath}\""};
 			}
     }
 

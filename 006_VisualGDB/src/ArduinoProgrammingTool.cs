@@ -38,7 +38,7 @@ class ArduinoProgrammingTool : IExternallyProgrammedProjectDebugService, IAdvanc
                 break;
         }
 
-        var props = (((ProjectInfo2)_Session.project).ActiveProject?.ProjectSpecificInfo as ArduinoProjectIDEInfo)?.ArduinoVariables;
+        var props = (((ProjectInfo2)_Session.project).BuildInfo?.ProjectSpecificInfo as ArduinoProjectIDEInfo)?.ArduinoVariables;
         if (props == null)
             throw new Exception("Failed to determine Arduino-specific build variables");
 
@@ -126,7 +126,7 @@ class ArduinoProgrammingTool : IExternallyProgrammedProjectDebugService, IAdvanc
         var template = props.GetOrDefault("tools." + connection + ".upload.pattern") ?? props.GetOrDefault("tools." + connection + ".program.pattern") ?? throw new Exception("Failed to obtain command line template for " + connection);
 
         // An empty configured port counts as none, so it can be prompted for later.
-        var port = comPort ?? (((ProjectInfo2)project)?.Settings.AdvancedUI.CoverNodeViewOptions as ArduinoBuildSubsystemSettingsExtension)?.COMPort;
+        var port = comPort ?? (((ProjectInfo2)project)?.ProjectConfiguration.Extensions.BuildExtension as ArduinoBuildSubsystemSettingsExtension)?.COMPort;
         if (port == "")
             port = null;
 
@@ -143,7 +143,7 @@ class ArduinoProgrammingTool : IExternallyProgrammedProjectDebugService, IAdvanc
                 details.AppendLine("Tool name: " + connection);
                 details.AppendLine("Command template: " + template);
                 details.AppendLine("Partial result: " + cmdLine);
-                throw new ExceptionWithDetails("Possible circular references in command line template for " + connection, details.ToString());
+                throw new ExtendedException("Possible circular references in command line template for " + connection, details.ToString());
             }
 
             var cmdLine2 = ExpandTemplate(cmdLine, n => GetVariable(n, props, connection));
@@ -177,7 +177,7 @@ class ArduinoProgrammingTool : IExternallyProgrammedProjectDebugService, IAdvanc
         try
         {
             var project = _Session.project;
-            var port = _CachedCOMPort ?? (((ProjectInfo2)project)?.Settings.AdvancedUI.CoverNodeViewOptions as ArduinoBuildSubsystemSettingsExtension)?.COMPort;
+            var port = _CachedCOMPort ?? (((ProjectInfo2)project)?.ProjectConfiguration.Extensions.BuildExtension as ArduinoBuildSubsystemSettingsExtension)?.COMPort;
             if (port != null)
                 return port;
             if (userTriggered)

@@ -970,7 +970,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	public static ArduinoProjectIDEInfo BuildIdeInfo(Dictionary<string, string> props, ManagedToolchain computedToolchain)
 	{
 		var result = new ArduinoProjectIDEInfo { ArduinoVariables = PropertyDictionary.MakePropertyDictionary(props) };
-		var vars = KnownFiles.ArduinoDeviceIds.c.VariableNames;
+		var vars = KnownFiles.ArduinoDeviceIds.Value.VariableNames;
 		int flash, ram;
 		// A missing or non-numeric size leaves 0.
 		int.TryParse(props.GetOrDefault(vars.MaximumUploadSize), out flash);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BSPEngine;
 using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
@@ -40,6 +41,41 @@ public class ArduinoSettingsProvider
 			}
 			return s_Settings;
 		}
+	}
+
+	/// <summary>
+	/// The command-line arguments that pass the global library folders to the Arduino builder
+	/// ("-libraries" and the folder, for each folder that exists); none when
+	/// <paramref name="ignoreNormalLibraryDirectories"/> is set.
+	/// </summary>
+	public IEnumerable<string> ExpandRelevantLibraryDirectories(VariableManager resolver, bool ignoreNormalLibraryDirectories)
+	{
+		if (ignoreNormalLibraryDirectories)
+			return new string[0];
+		return EnumerateDirectoriesForCommandLine(resolver, "-libraries", GetGlobalSettings().LibraryDirectories, null);
+	}
+
+	/// <summary>
+	/// The option followed by the folder, for each of <paramref name="directories"/> after macro
+	/// expansion; empty entries, folders that don't exist and folders the filter rejects are left
+	/// out.
+	/// </summary>
+	public static IEnumerable<string> EnumerateDirectoriesForCommandLine(VariableManager resolver, string option, IEnumerable<string> directories, Func<string, bool> filter)
+	{
+		var result = new List<string>();
+		if (directories == null)
+			return result;
+		foreach (string dir in directories)
+		{
+			string expanded = resolver != null ? resolver.ExpandMacros(dir) : dir;
+			if (string.IsNullOrEmpty(expanded) || !Directory.Exists(expanded))
+				continue;
+			if (filter != null && !filter(expanded))
+				continue;
+			result.Add(option);
+			result.Add(expanded);
+		}
+		return result;
 	}
 
 	/// <summary>

@@ -114,7 +114,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             Profile = settings.QuickDebugProfile;
         else if (settings.EmbeddedProfileFile == null)
         {
-            EmbeddedCMakeExtension ext = env.Project?.CMakeInfo?.Extension as EmbeddedCMakeExtension;
+            EmbeddedCMakeExtension ext = env.BuildInfo?.CMakeInfo?.Extension as EmbeddedCMakeExtension;
             if (ext != null && ext.BSPReference.IsValid)
             {
                 try
@@ -476,7 +476,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 			McuID = result.ExpandedMCU.ID,
 			ToolchainID = result.BSP.Toolchain.Toolchain.ToolchainID,
 			ToolchainVersion = result.BSP.Toolchain.Toolchain.Version,
-			MCUDefinitionFile = GetRelativeMcuDefinitionFile(result),
+			MCUDefinitionFile = GetRelativeMcuDefinitionFile(result.MCU),
 			MCUProperties = PropertyDictionary.MakePropertyDictionary(result.Configuration),
 			BSPSourceFolderName = result.BSP.BSP.BSPSourceFolderName,
 			MCUMakFile = result.GeneratedMakFileName,
@@ -505,7 +505,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 		// Takes the value of the first -mcpu= flag in the Clang flags for this Keil CPU type; for
 		// example "-mcpu=cortex-m4 -mfpu=x" gives cortex-m4.
 		if (cpuType != null)
-			profile.ARMClangProcessor = SizeFormatter.GetRemainder(KnownFiles.KeilCpuTypes.Definitions?.FirstOrDefault(t => t.ID == cpuType)?.ClangFlags?.Split(' ')?.FirstOrDefault(f => f.StartsWith("-mcpu=")), '=', null);
+			profile.ARMClangProcessor = SizeFormatter.GetRemainder(KnownFiles.KeilCpuTypes.Value?.FirstOrDefault(t => t.ID == cpuType)?.ClangFlags?.Split(' ')?.FirstOrDefault(f => f.StartsWith("-mcpu=")), '=', null);
 	}
 
 	public static bool IsEmbeddedSettings(ProjectSubsystemSettingsBase settings)
@@ -768,16 +768,16 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 		if(def == null)
 			return null;
 
-		TestFrameworkInfo properties = new TestFrameworkInfo() { TestInfo = def, Subproject = subprojectID };
+		TestFrameworkInfo properties = new TestFrameworkInfo() { Definition = def, Subproject = subprojectID };
 
 		if(descriptor != null)
 		{
-			properties.Properties = descriptor.Properties;
+			properties.Variables = descriptor.Properties;
 		}
 		else
-			properties.Properties = PropertyDictionary.ReadPropertyDictionary(Profile.TestFrameworkProperties);
+			properties.Variables = PropertyDictionary.ReadPropertyDictionary(Profile.TestFrameworkProperties);
 		
-		properties.CompilerMacrosForPreprocessor = TestFrameworkInfo.CreateCompilerMacros(def, ToolchainType.Embedded);
+		properties.Platform = TestFrameworkInfo.CreateTestPlatform(def, ToolchainType.Embedded);
 		return properties;
 	}
 
@@ -795,7 +795,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 	{
 		if (keil != null)
 		{
-			var def = KnownFiles.KeilCpuTypes.Definitions?.FirstOrDefault(d => d.ID == keil.CPUType);
+			var def = KnownFiles.KeilCpuTypes.Value?.FirstOrDefault(d => d.ID == keil.CPUType);
 			if (def != null)
 			{
 				if (subtype == ToolchainSubtype.ARMCC)
@@ -842,7 +842,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
                     // $(ProjectDir) prefix and leading separators are removed before updating the
                     // model.
                     Profile.MCUDefinitionFile = Profile.MCUDefinitionFile.Replace("$(ProjectDir)", "").TrimStart('\\', '/');
-                    cs.Model.UpdateProfile(Profile);
+                    cs.Model.CommitEmbeddedProfile(Profile);
 				}
             }
 
@@ -884,7 +884,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
                         if (!File.Exists(linkerScript.Path))
                             throw new FileNotFoundException("Missing " + linkerScript.ToString());
 
-                        return VDMLinkerScriptSupport.LoadMemoryInfoFromSTM32LinkerScript(linkerScript.Path, context.MapPaths(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler2(((ProjectInfo2)context).Output));
+                        return VDMLinkerScriptSupport.LoadMemoryInfoFromSTM32LinkerScript(linkerScript.Path, context.MapPaths(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler2(((ProjectInfo2)context).WriteLine));
                     }
                     catch(Exception ex)
                     {

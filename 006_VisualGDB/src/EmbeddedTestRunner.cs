@@ -529,7 +529,7 @@ internal class EmbeddedTestRunner : TestRunnerBase
 			var ranges = tags.FindRanges(fullPath, tagName);
 			if (ranges.FilePath == null)
 				throw new TestStepException(owner, "Could not find test tag " + tagName + " in " + fullPath);
-			ranges.FilePath = Session.PathMapper.MapPath(fullPath, Session.TargetHost);
+			ranges.FilePath = Session.DirectoryMapping.LocalSourcePathToGDBSourcePath(fullPath, Session.CommandTransformer, false);
 			return ranges;
 		}
 

@@ -96,11 +96,11 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		{
 			var settings = ((EspIdfCMakeSubsystem)Project).ProjectModel;
 			var sdkConfig = settings?.SDKConfig ?? throw new Exception("Missing SDKConfig values");
-			var partitionInfo = new PartitionTableInfo() { File = sdkConfig.TryGetValue("PARTITION_TABLE_FILENAME")?.GetString(), Offset = (int?)sdkConfig.TryGetValue("PARTITION_TABLE_OFFSET")?.GetInt64() };
+			var partitionInfo = new PartitionTableInfo() { File = sdkConfig.TryGetValue("PARTITION_TABLE_FILENAME")?.StringValue, Offset = (int?)sdkConfig.TryGetValue("PARTITION_TABLE_OFFSET")?.NumericValue };
 
-			if (sdkConfig.TryGetValue("PARTITION_TABLE_SINGLE_APP")?.BoolValue == true)
+			if (sdkConfig.TryGetValue("PARTITION_TABLE_SINGLE_APP")?.IsEnabled == true)
 				partitionInfo.Type = OtaMode.SingleFactory;
-			else if (sdkConfig.TryGetValue("PARTITION_TABLE_TWO_OTA")?.BoolValue == true)
+			else if (sdkConfig.TryGetValue("PARTITION_TABLE_TWO_OTA")?.IsEnabled == true)
 				partitionInfo.Type = OtaMode.TwoOta;
 			else
 				partitionInfo.Type = OtaMode.Custom;

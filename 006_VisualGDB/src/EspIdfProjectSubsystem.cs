@@ -54,14 +54,14 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         if (((ProjectInfo2)context).BuildInfo?.CMakeInfo?.HasUnitTests != true)
             return null;
 
-        var testDescription = KnownFiles.EspIdfTestFramework.Definition;
+        var testDescription = KnownFiles.EspIdfTestFramework.Value;
         Dictionary<string, string> properties = new Dictionary<string, string>();
         // Projects without stored test settings fall back to a fresh ESPIDFTestSettings, so its
         // default timeout is the one used.
         var settings = (((ProjectInfo2)context).ProjectConfiguration.Project as ESPIDFProjectSubsystemSettings)?.TestSettings ?? new ESPIDFTestSettings();
         properties["com.dravidor.testsettings.timeout"] = settings.DefaultTestTimeout.ToString();
 
-        return new TestFrameworkInfo { Definition = testDescription, Flags = TestFrameworkInfo.GetFlags(testDescription, ToolchainType.Embedded), Properties = properties };
+        return new TestFrameworkInfo { Definition = testDescription, Platform = TestFrameworkInfo.CreateTestPlatform(testDescription, ToolchainType.Embedded), Variables = properties };
     }
 
     static internal SysVarEntry[] BuildFlasherVariables(EspIdfCMakeSubsystem.ESPIDFFlasherArgs parsed, ProjectContext4 ctx, string dir)

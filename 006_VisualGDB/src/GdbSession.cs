@@ -746,7 +746,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
         }
     }
 
-    private void ReportStop(StopRecord stop) {
+    internal void ReportStop(StopRecord stop) {
         this.CurrentFrameFunction = ((stop != null) ? stop.d : null);
 
         this.state.BeginStopAnalysis(stop);

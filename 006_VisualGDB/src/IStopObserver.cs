@@ -36,5 +36,11 @@ public interface IStopObserver
 	/// </summary>
 	string FormatTimestampDelta(ulong delta, bool precise);
 
+	/// <summary>
+	/// The unit that turns a number of cycles into a physical time; null when the clock rate is
+	/// unknown.
+	/// </summary>
+	VisualGDB.Backend.AdvancedAnalysis.IRealTimeTimeUnit Chronometer { get; }
+
 	event EventHandler EventsUpdated;
 }

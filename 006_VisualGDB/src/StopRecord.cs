@@ -22,7 +22,9 @@ public class StopRecord
 
     public GDBController.KnownStopReason Reason => this.c;
     public GDBController.KnownStopReason ReturnReason => this.c;
-    public GDBController.KnownStopReason Category => this.c;
+    public GDBController.KnownStopReason Category { get => this.c; set => this.c = value; }
+    /// <summary>The message shown for the stop (e).</summary>
+    public string Description { get => this.e; set => this.e = value; }
     public int ThreadId => this.h;
     public DebuggerSession.BreakpointManager.Breakpoint2 Breakpoint => this.b;
     /// <summary>

@@ -12,6 +12,10 @@ public class TestFrameworkInfo
     public string ProjectFolder;
     public string TargetName;
     /// <summary>
+    /// The folder the framework definition was loaded from (as HostHelpers.LoadTestFramework reports it).
+    /// </summary>
+    public string Subproject;
+    /// <summary>
     /// Why the framework definition could not be loaded; null when it loaded.
     /// </summary>
     public string LoadError;

@@ -8,6 +8,8 @@ namespace BSPEngine
 		public string ID;
 		public string Name;
 		public string ClangFlags;
+		/// <summary>The same CPU's flags for the classic (armcc) compiler, assembler and linker.</summary>
+		public string ClassicFlags;
 
 		public override string ToString() => Name ?? ID;
 	}

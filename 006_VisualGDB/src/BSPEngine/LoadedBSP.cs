@@ -30,6 +30,17 @@ namespace BSPEngine
 		public LoadedMCU[] MCUs = new LoadedMCU[0];
 		public List<LoadedDebugMethod> KnownDebugMethods = new List<LoadedDebugMethod>();
 
+		/// <summary>
+		/// The MCU of this BSP with the given ID (compared ignoring case); null when the BSP has no
+		/// such MCU.
+		/// </summary>
+		public LoadedMCU FindMCUByID(string id)
+		{
+			if (id == null)
+				return null;
+			return MCUs?.FirstOrDefault(m => StringComparer.InvariantCultureIgnoreCase.Equals(m?.MCU?.ID, id));
+		}
+
 		public static BoardSupportPackage LoadBSPObject(string directory)
 		{
 			return XmlTools.LoadObject<BoardSupportPackage>(Path.Combine(directory, DefinitionFileName));
@@ -70,6 +81,18 @@ namespace BSPEngine
 				return new LoadedMCU(result, m, family);
 			}).ToArray();
 			return result;
+		}
+
+		/// <summary>
+		/// Joins two command-line flag strings with a space; a null or empty side gives the other.
+		/// </summary>
+		public static string Combine(string a, string b)
+		{
+			if (string.IsNullOrEmpty(a))
+				return b;
+			if (string.IsNullOrEmpty(b))
+				return a;
+			return a + " " + b;
 		}
 
 		/// <summary>
@@ -152,6 +175,8 @@ namespace BSPEngine
 		{
 			public readonly LoadedMCU MCU;
 			public readonly Dictionary<string, string> Configuration;
+			/// <summary>The mcu.mak file written for this configuration; null when none was generated.</summary>
+			public string GeneratedMakFileName;
 
 			public ConfiguredMCU(LoadedMCU mcu, Dictionary<string, string> configuration)
 			{

@@ -211,7 +211,6 @@ namespace MeldeTia.Tools
 		}
 
 		public static List<string> SplitArguments(string arguments) => SplitCommandLine(arguments).Select(Unquote).ToList();
-		public static string[] UnquoteAndSplitCommandLine(string commandLine) => SplitCommandLine(commandLine).Select(Unquote).ToArray();
 
 		public class ParsedCommand
 		{
@@ -219,7 +218,13 @@ namespace MeldeTia.Tools
 			public string Command;
 			/// <summary>The rest of the line as written.</summary>
 			public string Arguments;
+
+			/// <summary>The program the line runs (the same as Command).</summary>
+			public string Program => Command;
 		}
+
+		/// <summary>The line split into its program (unquoted) and the rest of the line.</summary>
+		public static ParsedCommand UnquoteAndSplitCommandLine(string commandLine) => ParseCommandLine(commandLine);
 
 		public static ParsedCommand ParseCommandLine(string commandLine)
 		{
