@@ -443,7 +443,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				// The loop stops one short of the end because both "-o" and "-T" read the
 				// following argument. Scanning stops at the first "-o", so a "-T" placed after it
 				// is not seen.
-				for (int i = 0; i < linkerCommandLine.Count - 1; i++)
+				for (int i = 0; i < linkerCommandLine.Length - 1; i++)
 				{
 					var chunk = linkerCommandLine[i].Trim('"');
 					if (chunk == "-o")
@@ -509,7 +509,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					IsVisited = false,
 					Output = entry.Toolchain.g(StripQuotes(targetFile)),
 					Inputs = CreateSketchInputs(entry.Toolchain, data.Sketch.Invocations.First(), data) ?? new List<BuildGraph.BuildInput>(),
-					Graph = new ag3
+					Graph = new SketchBuildGraph
 					{
 						Outputs = project.SketchSettings.OtherFiles.Select(a => entry.Toolchain.g(a)).ToArray(),
 					}
@@ -579,8 +579,8 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					if (runtimePath != null)
 					{
 						runtimePath = Path.GetFullPath(runtimePath);
-						ArduinoSettingsProvider.e.c(false);
-						var pkg = ArduinoSettingsProvider.e.n.FirstOrDefault(a => a.Value != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathUtils.NormalizePath(a.Value), runtimePath) == 0);
+						ArduinoSettingsProvider.PackageManager.RefreshInstalledPackages(false);
+						var pkg = ArduinoSettingsProvider.PackageManager.InstalledPackagePaths.FirstOrDefault(a => a.Value != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathUtils.NormalizePath(a.Value), runtimePath) == 0);
 						var key = pkg.Key;
 						if (key.Name != null)
 							packages.Dependencies.Add(new ArduinoDependencyCollection.Dependency { Key = key, Type = ArduinoDependencyCollection.DependencyType.Platform });
@@ -621,7 +621,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				failed.LoadException = ex;
 				try
 				{
-					var index = new PackageIndex(ArduinoSettingsProvider.e, null);
+					var index = new PackageIndex(ArduinoSettingsProvider.GetGlobalSettings(), null);
 					var packages = index.GetOutdatedPackages();
 					if (packages.Length > 0)
 						failed.OutdatedPackages = packages.ToArray();
@@ -637,7 +637,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					IsVisited = false,
 					Output = failed.Toolchain.g(GetDefaultTargetFile()),
 					Inputs = CreateSketchInputs(failed.Toolchain, null, null) ?? new List<BuildGraph.BuildInput>(),
-					Graph = new ag3
+					Graph = new SketchBuildGraph
 					{
 						Outputs = project.SketchSettings.OtherFiles.Select(a => failed.Toolchain.g(a)).ToArray(),
 					}
@@ -655,7 +655,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				if (File.Exists(library.ExpectedPropertiesFile))
 				{
-					var dict = kb.c(library.ExpectedPropertiesFile);
+					var dict = PackageListViewModel.ReadDictionary(library.ExpectedPropertiesFile);
 					return new ArduinoDependencyCollection.Dependency { Type = ArduinoDependencyCollection.DependencyType.Library, Key = new ArduinoPackageTypes.PackageKey(dict.GetOrDefault("author"), dict.GetOrDefault("name"), dict.GetOrDefault("version")) };
 				}
 			}
@@ -669,18 +669,18 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			Directory.CreateDirectory(cek.BuildDirectory);
 			var runner = buildSubsystem.CreateBuildCommand(cek, codeModelFile, true);
 			runner = cek.CommandTransformer.t(runner, true);
-			var runnerObj = new AsyncCommandRunner(runner, controller, null, false, null, true);
+			var runnerObj = new AsyncCommandRunner(runner, controller, null, false, null, false);
 
 			var b = cej?.Execute(runner, null);
 			if (b != null)
 			{
 				// Build output is forwarded to the output window, with stderr flagged. The sink is
 				// disposed when the runner signals completion.
-				runnerObj.w += (ReceiveSource type, string line) => b.a_2(line, type == ReceiveSource.Stderr2);
-				runnerObj.j += index => b.Dispose();
+				runnerObj.LineReceived += (ReceiveSource type, string line) => b.Remove(line, type == ReceiveSource.Stderr2);
+				runnerObj.ProcessExited += index => b.Dispose();
 			}
 
-			runnerObj.m();
+			runnerObj.Start();
 			return new ConfigurationProcess.apg(runnerObj);
 		}
 		string GetDefaultTargetFile()
@@ -849,7 +849,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 
 	public static string ToPlatformDisplayName(string boardName)
 	{
-		return PathUtils.MakeValidName(boardName, PathUtils.NameKind.f).Replace(".", " ");
+		return PathUtils.MakeValidName(boardName, PathUtils.NameKind.CMakeIdentifier).Replace(".", " ");
 	}
 
 	public void BuildAndProgram(bool? wasRebuilt = null)
@@ -884,7 +884,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			var properties = prop?.BuildVariables;
 			if (properties == null)
 				throw new Exception("Failed to obtain Arduino build property dictionary for this project");
-			var cmd = cj.CreateLaunchInfo(ActiveContext, properties);
+			var cmd = ArduinoProgrammingTool.CreateLaunchInfo(ActiveContext, properties);
 			cmd.EnsureComPort();
 
 			using (HostHelpers.AppServices.ProjectRegistry?.GetNullDisposable(cmd.ResolvedComPort))
@@ -1059,7 +1059,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					if (string.IsNullOrEmpty(ext.COMPort))
 					{
 						if (requireComPortName)
-							ext.COMPort = cj.PromptForComPort();
+							ext.COMPort = ArduinoProgrammingTool.PromptForComPort();
 						else
 							throw new Exception("Please specify the Arduino COM port on the Arduino Project settings page of VisualKernel Project Properties.");
 					}
@@ -1074,7 +1074,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		using (var context = CreateProjectInfo())
 		{
 			var platformIncludes = settings.LibraryDirectories.Select(((ProjectContext4)context).CommandTransformer.ExpandMacros);
-			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)ProjectSettings2.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.q).ToArray();
+			return platformIncludes.Concat(((ArduinoBuildSubsystemSettings)ProjectSettings2.Build).AdditionalLibraryDirectories.EnsureNotNull().Select(a => ArduinoBuildSubsystem.ResolveProjectPath(context, a))).Select(PathUtils.NormalizePath).ToArray();
 		}
 	}
 
@@ -1160,7 +1160,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		var properties = prop?.BuildVariables;
 		if (properties == null)
 			throw new Exception("Failed to obtain Arduino build property dictionary for this project");
-		var cmd = cj.CreateLaunchInfo(ActiveContext, properties);
+		var cmd = ArduinoProgrammingTool.CreateLaunchInfo(ActiveContext, properties);
 		cmd.EnsureComPort();
 
 		using (HostHelpers.AppServices.ProjectRegistry?.GetNullDisposable(cmd.ResolvedComPort))
@@ -1251,13 +1251,13 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	public override IProjectNode2 CreateTreeNode(BuildRequest3 item, ExpandOptions options)
 	{
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FilterCategoryNode filter)
-			return new c61(this, filter, options);
+			return new SketchFilterFolderNode(this, filter, options);
 		if (item is LibraryItem library)
 			return new LibraryItemNode(this, library);
 		if (item is LibraryGroupNode group)
-			return new ab2(this, group);
+			return new ArduinoDependencyCoverNode(this, group);
 		if (item is LibraryListNode list)
-			return new p02(this, list);
+			return new ArduinoExceptionPlaceholderNode(this, list);
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file)
 		{
 			if (file.FullPath.EndsWith(o, StringComparison.InvariantCultureIgnoreCase))
@@ -1308,7 +1308,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	protected override void RegisterOutputParsers(BuildLogSink sink)
 	{
 		base.RegisterOutputParsers(sink);
-		sink.a(new ArduinoOutputParser());
+		sink.AddLineFilter(new ArduinoOutputParser());
 	}
 
 	private class SuggestedHeaderProvider : IExtraSuggestedHeaderProvider
@@ -1343,6 +1343,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	public void AddIncludeDirectories(IEnumerable<AutoDiscoveredDirectory> dirs, DiscoveredHeaderDirectoryAddContext context)
 	{
 		throw new NotSupportedException("Cannot add include directories to Arduino projects");
+	}
+	/// <summary>
+	/// Arduino sketches are built on this computer, so there is no build machine to look for
+	/// missing headers on: no locator.
+	/// </summary>
+	public IRemoteFileLocator TryCreateRemoteFileLocator()
+	{
+		return null;
 	}
 	public override bool TryGetVirtualFolder(INamedResource core, ProjectBase.FolderType type, out VirtualSourceFolder result, bool reuseSourcesOnly = false)
 	{

@@ -11,6 +11,7 @@ public class ArduinoSettingsProvider
 {
 	static readonly object s_Lock = new object();
 	static ArduinoSettings s_Settings;
+	static ArduinoPackageManager s_PackageManager;
 
 	static string SettingsFile => Path.Combine(HostHelpers.LocalDataDirectory, "ArduinoSettings.xml");
 
@@ -79,6 +80,24 @@ public class ArduinoSettingsProvider
 	}
 
 	/// <summary>
+	/// The packages installed in the folders the global settings name; made on first use and made
+	/// again after the settings are saved.
+	/// </summary>
+	internal static ArduinoPackageManager PackageManager
+	{
+		get
+		{
+			var settings = GetGlobalSettings();
+			lock (s_Lock)
+			{
+				if (s_PackageManager == null)
+					s_PackageManager = new ArduinoPackageManager(settings);
+				return s_PackageManager;
+			}
+		}
+	}
+
+	/// <summary>
 	/// Writes settings to the file; later GetGlobalSettings calls return them.
 	/// </summary>
 	public static void Save(ArduinoSettings settings)
@@ -90,6 +109,7 @@ public class ArduinoSettingsProvider
 			Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
 			XmlTools.SaveObject(settings, SettingsFile);
 			s_Settings = settings;
+			s_PackageManager = null;
 		}
 	}
 }

@@ -93,9 +93,16 @@ public class DeviceSession : IConnection
         s.WaitForExit();
     }
 
+    /// <summary>Raised for each output line, after the controller got it.</summary>
+    public event Action<ReceiveSource, string> LineReceived;
+
+    /// <summary>Raised once the process has exited and its output was passed on, with its exit code (null when unknown).</summary>
+    public event Action<int?> ProcessExited;
+
     protected void l(ReceiveSource source, string line)
     {
         controller?.OnTextReceived(this, source, line);
+        LineReceived?.Invoke(source, line);
     }
 
     void OnExited()
@@ -110,6 +117,7 @@ public class DeviceSession : IConnection
         int? exitCode = null;
         try { exitCode = s.ExitCode; } catch (InvalidOperationException) { }
         controller?.OnPipeClosed(this, exitCode);
+        ProcessExited?.Invoke(exitCode);
     }
 
     /// <summary>

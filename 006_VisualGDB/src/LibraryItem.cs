@@ -3,6 +3,7 @@ using System;
 class LibraryItem : BuildTargetNode
 {
     public readonly LibraryInfo Library;
+    public LibraryInfo a => Library;
 
     public LibraryItem(SourcesInfo sources, BuildGraph.BuildNode node, bool isLegacy)
         : base(sources, node)

@@ -39,6 +39,18 @@ yield return setting;
 }
 }
 
+/// <summary>
+/// The settings of a key=value file (such as library.properties) by lowercased key; a key given
+/// twice keeps its last value.
+/// </summary>
+public static Dictionary<string, string> ReadDictionary(string path)
+{
+var result = new Dictionary<string, string>();
+foreach(var entry in ReadEntries(path))
+result[entry.NormalizedKey] = entry.Value;
+return result;
+}
+
 public struct ConfigEntry
 {
 public readonly string NormalizedKey;

@@ -1,0 +1,11 @@
+/// <summary>
+/// The fixed names the Arduino project reads its sketch files and board properties by.
+/// </summary>
+internal partial class ArduinoProject2
+{
+	/// <summary>The extension of sketch files.</summary>
+	const string o = ".ino";
+
+	/// <summary>The board property that holds the folder of the mkspiffs tool (esptool-based boards).</summary>
+	const string m1 = "runtime.tools.mkspiffs.path";
+}
