@@ -56,6 +56,15 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 
 		public void k(int index) => RemoveAt(index);
 
+		/// <summary>Replaces all arguments with <paramref name="arguments"/>.</summary>
+		public void Assign(IEnumerable<CMakeNode> arguments)
+		{
+			var items = Items;
+			items.Clear();
+			items.AddRange(arguments ?? Enumerable.Empty<CMakeNode>());
+			_Owner.OnArgumentsChanged();
+		}
+
 		public IEnumerator<CMakeNode> GetEnumerator() => Items.GetEnumerator();
 
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -76,7 +85,7 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 	public string f => Name;
 	public string n_2 => Name;
 
-	public IEnumerable<CMakeNode> Arguments => _Arguments;
+	public ArgumentList Arguments => _Arguments;
 	public ArgumentList e => _Arguments;
 
 	/// <summary>The zero-based line the command starts on; matched against backtrace lines.</summary>
@@ -85,6 +94,7 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 	public override string Text => rawStatement?.ToString();
 
 	public void e1(object data) => ApplyEdit(data);
+	public void Commit(object data) => ApplyEdit(data);
 
 	void OnArgumentsChanged() => MarkDirty();
 

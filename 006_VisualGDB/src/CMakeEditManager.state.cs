@@ -61,6 +61,14 @@ internal partial class CMakeEditManager
 		public Dictionary<string, ProjectModel.TargetReference> AddedReferences;
 		/// <summary>Folder changes shown until the project is loaded again.</summary>
 		public ProjectModel.BacktraceGroup FolderChanges;
+		/// <summary>Set once the target is queued for deletion; the tree hides it and further edits are refused.</summary>
+		public bool IsDeleted;
+		/// <summary>The same flag as IsDeleted, under the name the tree nodes read.</summary>
+		public bool IsRemoved
+		{
+			get => IsDeleted;
+			set => IsDeleted = value;
+		}
 	}
 
 	protected partial class EditableTarget
@@ -71,7 +79,6 @@ internal partial class CMakeEditManager
 		public readonly RemoteHostSettings HostSettings;
 		/// <summary>The name the target had before an unsaved rename; null when it was not renamed.</summary>
 		public string OriginalName;
-		public bool IsDeleted;
 		public PropertyRuleSet.RuleEntry RuleEntry;
 		public ConfigReader Properties;
 		public BacktraceContext Context;

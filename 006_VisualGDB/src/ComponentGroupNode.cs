@@ -12,8 +12,8 @@ internal class ComponentGroupNode : CMakeFolderNode<CMakeComponentDescription>
 	public ComponentGroupNode(EspIdfCMakeSubsystem VSNode, CMakeComponentDescription component)
 		: base(VSNode,
 			component.Name,
-			component.Type == TargetType.OtherTarget ? ProjectHost.ImageIndex.TargetFolder : ProjectHost.ImageIndex.ComponentFolder,
-			component.Type == TargetType.OtherTarget ? ProjectHost.ImageIndex.TargetFolderOpen : ProjectHost.ImageIndex.ComponentFolderOpen,
+			component.Type == TargetType.OtherTarget ? ProjectHost.ImageIndex.Folder_Gear_Closed : ProjectHost.ImageIndex.Folder_Package_Closed,
+			component.Type == TargetType.OtherTarget ? ProjectHost.ImageIndex.Folder_Gear_Open : ProjectHost.ImageIndex.Folder_Package_Open,
 			component)
 	{
 		ItemPath = new FilePath(component.UniqueID);
@@ -57,7 +57,7 @@ internal class ComponentGroupNode : CMakeFolderNode<CMakeComponentDescription>
 
 		public object CommandId => RegisterId.ComponentGroup;
 
-		public void ExecuteCommand(CommandContext invoker, object command)
+		public void HandleCommand(CommandContext invoker, object command)
 		{
 			if (command is ResultCode)
 			{
@@ -75,7 +75,7 @@ internal class ComponentGroupNode : CMakeFolderNode<CMakeComponentDescription>
 			}
 		}
 
-		public bool? CanExecuteCommand(object command)
+		public bool? QueryCommandState(object command)
 		{
 			if (command is ResultCode)
 			{

@@ -147,6 +147,9 @@ public enum RegisterId
     // Claimed by the ESP-IDF project without an action of its own.
     ESPIDF_Reserved = 4180,
     ProgramSpiffsImage = 4181,
+    // The component group nodes of ESP-IDF projects: their menu and the command that clones the ESP32 Arduino core.
+    ComponentGroup = 4182,
+    AddArduinoCore = 4183,
 }
 
 public enum ErrorSeverity

@@ -81,7 +81,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         // The flash command reuses the build command's environment, so "flash" runs with the same
         // tool paths as the build before it is wrapped for the target host.
         flashCommand.Environment = buildCommand.Environment;
-        flashCommand = ctx.CommandTransformer.WrapCommand(flashCommand, true);
+        flashCommand = ctx.CommandTransformer.ConfigureCommandLineAction(flashCommand, true);
 
         return command.BuildSysVars(ctx ?? throw new Exception("Project context not set for ESP-IDF project"), flashCommand, true);
     }

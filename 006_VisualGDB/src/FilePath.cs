@@ -11,6 +11,9 @@ public struct FilePath
 
     public readonly string Path;
     public readonly string DisplayPath;
+
+    /// <summary>The path the IDE opens the file at (DisplayPath).</summary>
+    public string FullPath => DisplayPath;
     readonly bool caseSensitive;
     public readonly PathKind Kind;
 

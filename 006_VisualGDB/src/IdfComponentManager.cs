@@ -239,7 +239,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 
 		// The target is also marked as removed so the tree hides it before the reload catches up.
 		var editableTarget = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.Removal, CMakeEditManager.TargetEditFlags.None);
-		((CMakeEditManager.TargetEditSettings)editableTarget).IsDeleted = true;
+		((CMakeEditManager.TargetEditSettings)editableTarget).IsRemoved = true;
 		_Subsystem.Reload();
 	}
 
@@ -305,7 +305,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 		var mainComponent = _Subsystem.ProjectModel.MainComponent ?? throw new Exception("Unknown main component");
 		// The image directory is stored relative to the main component's source directory with
 		// forward slashes; FLASH_IN_PROJECT is included only when requested.
-		string relativeDir = PathUtils.GetRelativePath(_Subsystem.ResolveComponentSource(mainComponent, null, false), directory, false).Replace('\\', '/');
+		string relativeDir = PathUtils.GetRelativePath(_Subsystem.GetTargetName(mainComponent, null, false), directory, false).Replace('\\', '/');
 		var cmakeFile = LoadCMakeFile(mainComponent.Session.Definition.Target.RawFilePath);
 		var statement = new QueryDefinition
 		{

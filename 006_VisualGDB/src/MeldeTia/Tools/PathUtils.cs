@@ -10,7 +10,7 @@ namespace MeldeTia.Tools
 	/// (/a/b): nothing touches the disk. A path keeps the separator it was written with: one that
 	/// starts with '/' or holds '/' and no '\' keeps '/', any other gets '\'. Comparisons ignore case.
 	/// </summary>
-	public static class PathUtils
+	public static partial class PathUtils
 	{
 		public enum NameKind
 		{
