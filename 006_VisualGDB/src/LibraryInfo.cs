@@ -4,9 +4,9 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 /// The build graph of one library of a sketch: which library it builds, whether it is the
 /// Arduino core, and the headers it offers (its outputs). Its UniqueID names the library's node
 /// in the project tree, so a placeholder shown while the graph loads is replaced by the real node
-/// later. The graph holds no nodes of its own.
+/// later. The graph holds no nodes of its own (see LibraryInfo.Graph.cs).
 /// </summary>
-internal class LibraryInfo : BuildGraph.IBuildGraph
+public partial class LibraryInfo
 {
 	public ArduinoCodeModel.Library Definition;
 
@@ -31,12 +31,6 @@ internal class LibraryInfo : BuildGraph.IBuildGraph
 
 	/// <summary>The header files of the library.</summary>
 	public ChildItemNode[] Outputs { get; set; }
-
-	public BuildGraph.BuildNode[] Nodes => null;
-
-	public DebugContext Toolchain => null;
-
-	public BuildGraph.BuildNode FindNode(BuildGraph.GraphOptions options) => null;
 
 	/// <summary>The library's source directory, which tells apart libraries with the same name.</summary>
 	public string UniqueID => "arduino:library:" + (Definition?.SourceDirectory ?? Definition?.Name ?? "");
