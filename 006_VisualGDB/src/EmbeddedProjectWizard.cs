@@ -975,7 +975,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
                 var parts = SizeFormatter.SplitInHalfAtChar(x, '@', x, null);
                 if (!availableFrameworks.TryGetValue(parts.Key, out var real))
                     ourRequirements[parts.Key] = false;
-                else if (parts.Value != null && VersionComparer.CompareVersionStrings(real.RelatedEFP?.Package?.PackageVersion, parts.Value, false) < 0)
+                else if (parts.Value != null && VersionComparer.Compare(real.RelatedEFP?.Package?.PackageVersion, parts.Value, false) < 0)
                 {
                     ourRequirements[parts.Key] = false;
                     hasOutdated = true;

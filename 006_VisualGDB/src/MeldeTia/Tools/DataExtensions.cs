@@ -53,6 +53,23 @@ namespace MeldeTia.Tools
 
 		public static bool EqualsInsensitive(this string str, string other) => string.Equals(str, other, StringComparison.OrdinalIgnoreCase);
 
+		/// <summary>
+		/// A copy of <paramref name="dictionary"/> without the entries that <paramref name="entries"/>
+		/// holds with the same value (the same key with another value stays); null stays null.
+		/// </summary>
+		public static Dictionary<string, string> Subtract(this Dictionary<string, string> dictionary, IEnumerable<KeyValuePair<string, string>> entries)
+		{
+			if (dictionary == null)
+				return null;
+			var result = new Dictionary<string, string>(dictionary, dictionary.Comparer);
+			foreach (var kv in entries ?? Enumerable.Empty<KeyValuePair<string, string>>())
+			{
+				if (kv.Key != null && result.TryGetValue(kv.Key, out var value) && value == kv.Value)
+					result.Remove(kv.Key);
+			}
+			return result;
+		}
+
 		public static TResult[] ArraySelect<T, TResult>(this IEnumerable<T> sequence, Func<T, TResult> selector) => sequence.Select(selector).ToArray();
 
 		public static T[] ArrayWhere<T>(this IEnumerable<T> sequence, Func<T, bool> predicate) => sequence.Where(predicate).ToArray();
