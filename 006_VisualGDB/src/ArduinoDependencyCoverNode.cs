@@ -51,7 +51,7 @@ class ArduinoDependencyCoverNode : ProjectSubsystemSettingsBase2<LibraryGroupNod
         /// Only the add-new and add-existing commands are handled; anything else is ignored, and
         /// the project is assumed to be an ArduinoProject2.
         /// </summary>
-        public void ExecuteCommand(CommandContext context, object command)
+        public void HandleCommand(CommandContext context, object command)
         {
             if (command is ResultCode code)
             {
@@ -70,7 +70,7 @@ class ArduinoDependencyCoverNode : ProjectSubsystemSettingsBase2<LibraryGroupNod
         /// <summary>
         /// Returning null rather than false leaves every other command to the default handling.
         /// </summary>
-        public bool? CanExecuteCommand(object command)
+        public bool? QueryCommandState(object command)
         {
             if (command is ResultCode code && (code == ResultCode.AddNewItem || code == ResultCode.AddExistingItem))
                 return true;

@@ -150,6 +150,8 @@ public enum RegisterId
     // The component group nodes of ESP-IDF projects: their menu and the command that clones the ESP32 Arduino core.
     ComponentGroup = 4182,
     AddArduinoCore = 4183,
+    // The menu of the Arduino project's referenced-libraries node.
+    Packages = 4184,
 }
 
 public enum ErrorSeverity
