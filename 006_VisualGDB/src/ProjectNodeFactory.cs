@@ -27,7 +27,7 @@ class ProjectNodeFactory : ItemViewFactory
 			ProjectSelection selection;
 			// This must match the test in PartitionItem.MatchesSource; otherwise each node type
 			// would reject the entries it was created for.
-			if (partition.Csv.Name != null && subsystem.ProjectModel != null && subsystem.ProjectModel.j.TryGetValue(partition.Csv.Name, out selection))
+			if (partition.Csv.Name != null && subsystem.ProjectModel != null && subsystem.ProjectModel.SpiffsImages.TryGetValue(partition.Csv.Name, out selection))
 				return new SpiffsPartitionItem(subsystem, partition);
 			return new PartitionItem(subsystem, partition, false);
 		}

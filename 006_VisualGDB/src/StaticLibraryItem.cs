@@ -57,7 +57,7 @@ class StaticLibraryItem : CMakeTargetItem
 				if (Target2.SourceDirectory != null)
 				{
 					string path = Path.GetFullPath(Target2.SourceDirectory);
-					string basePath = ((EspIdfCMakeSubsystem)Project).ProjectModel?.g;
+					string basePath = ((EspIdfCMakeSubsystem)Project).ProjectModel?.EspIDFPath;
 					if (basePath != null && PathUtils.IsPathInside(path, basePath))
 						return ConfigureResult.c;
 

@@ -220,7 +220,7 @@ static class UnitTestProjectPatcher
 				break;
 			}
 
-			var commands = project.ProjectModelCache.GetComponentDirectories();
+			var commands = project.ProjectModelCache.GetExtraComponentDirs();
 			string variable = Variable;
 			// Adds the component directory only when no command with this exact title exists, so
 			// reapplying does not duplicate it.
@@ -367,7 +367,7 @@ static class UnitTestProjectPatcher
 
 		public void Apply(EspIdfCMakeSubsystem project)
 		{
-			CMakeBuildSubsystemSettings cmake = (project.Project?.Build as CMakeBuildSubsystemSettings) ?? throw new Exception("Failed to locate build settings object");
+			CMakeBuildSubsystemSettings cmake = (project.ProjectSettings2?.Build as CMakeBuildSubsystemSettings) ?? throw new Exception("Failed to locate build settings object");
 			if (cmake.BinaryDirectory == null)
 				throw new Exception("Build subdirectory undefined");
 			// Swaps the configuration name for its defuse form so the build path avoids spaces,
@@ -381,7 +381,7 @@ static class UnitTestProjectPatcher
 		{
 			try
 			{
-				string dir = (project.Project?.Build as CMakeBuildSubsystemSettings)?.BinaryDirectory;
+				string dir = (project.ProjectSettings2?.Build as CMakeBuildSubsystemSettings)?.BinaryDirectory;
 				if (dir == null)
 					return false;
 				if (dir.Contains("$(ConfigurationName)"))
