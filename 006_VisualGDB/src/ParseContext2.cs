@@ -7,7 +7,7 @@ using System.Linq;
 /// statement that can be edited in place, and new commands are inserted as text built from a
 /// QueryDefinition.
 /// </summary>
-internal class ParseContext2 : StatementSet<ArgumentSource, QueryDefinition>, IStatementContainer<ArgumentSource, QueryDefinition>
+internal partial class ParseContext2 : StatementSet<ArgumentSource, QueryDefinition>, IStatementContainer<ArgumentSource, QueryDefinition>
 {
 	public ParseContext2(FileStateProvider owner, SourcedPath path)
 		: base(owner, path)
