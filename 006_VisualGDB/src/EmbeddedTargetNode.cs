@@ -558,7 +558,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		}
 		if (mcu?.BSP?.Toolchain != null)
 		{
-			foreach (var fw in HostHelpers.BspManager.o1(mcu.BSP.Toolchain))
+			foreach (var fw in HostHelpers.BspManager.EnumerateFrameworks(mcu.BSP.Toolchain))
 				frameworks[fw.ID] = frameworks[fw.ClassID ?? ""] = fw;
 		}
 		// The removed framework is looked up by the configuration's ToolchainName, which may match
@@ -942,7 +942,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		{
 			list = bspProperties.a("bsp.coverage.exclude.files", true);
 			ChildItemNode node = new DebugContext(target.SourceDirectory, ItemSortOrder.b).g(file);
-			value = ResolveSourceProperty(target, node, false);
+			value = project.GetSourceLocation(target, node, false);
 		}
 		// The list must already be in the opposite state, so asking for the current state raises
 		// an error instead of silently succeeding.

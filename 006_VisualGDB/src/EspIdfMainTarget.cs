@@ -133,7 +133,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		embeddedNodes = new BuildRequest3[] { ProjectSettings.SDKConfigLocation, ProjectSettings.SDKConfigDefaults }
 				.Concat(Components.BuildChildren(false))
 				.Concat(new BuildRequest3[] { GeneratePartitionTableInfo(), ProjectSettings.FragmentFile })
-				.Concat(Project.GetExtraProjectItems())
+				.Concat(Project.GetVirtualFolders())
 				.WhereNotNull();
 	}
 
