@@ -43,6 +43,8 @@ namespace BSPEngine
 		{
 			public string Name;
 			public InvariantProjectBuildSettings Settings;
+			/// <summary>Set when the configuration builds a static library rather than an executable.</summary>
+			public bool IsStaticLibrary;
 		}
 
 		/// <summary>
