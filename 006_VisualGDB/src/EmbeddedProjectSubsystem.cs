@@ -446,7 +446,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 		properties.Add(new EmbeddedProjectPropertyPage.Stub());
 		properties.Add(new EmbeddedConfigurationFilesPage.Stub());
 		properties.Add(new EmbeddedFrameworksPropertyPage.Stub());
-		if(BspPriorityComparer.SupportsKeilComponents(properties.Context.Toolchain2) && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
+		if(BspPriorityComparer.IsArmToolchain(properties.Context.Toolchain2) && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
 			properties.Add(new KeilComponentsPropertyPage.Stub());
 		if(FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
 			properties.Add(new ExternalMemoryListPage.Stub());
@@ -565,7 +565,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         ExplorerViewModel catalogManager = new ExplorerViewModel();
         if (!String.IsNullOrEmpty(tcid) && HostHelpers.BspManager.ToolchainProviders.FindToolchain(tcid) == null)
         {
-            var missing = catalogManager.FindByID<ToolchainSummary>(tcid);
+            var missing = catalogManager.FindPackageById<ToolchainSummary>(tcid);
             if (!MessageDialogs.AskWarning("The {0} toolchain required for this template is missing. Download it?", tcid))
                 throw new OperationCanceledException();
 
@@ -592,7 +592,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         {
             if (!String.IsNullOrEmpty(ddpid))
             {
-                var edpSummary = catalogManager.FindByID<EDPSummary>(ddpid);
+                var edpSummary = catalogManager.FindPackageById<EDPSummary>(ddpid);
                 if (edpSummary != null)
                     missingPackages.Add(edpSummary);
             }
@@ -600,7 +600,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             {
                 // With no package ID given, the newest current debug package that provides the
                 // requested method is chosen.
-                var edpSummary = catalogManager.FindMostRecent<EDPSummary>(x => !x.IsOldVersion && x.Methods.FirstOrDefault(meth => meth.ID == ddid) != null, true);
+                var edpSummary = catalogManager.FindFirstPackage<EDPSummary>(x => !x.IsOldVersion && x.Methods.FirstOrDefault(meth => meth.ID == ddid) != null, true);
                 if (edpSummary != null)
                     missingPackages.Add(edpSummary);
             }
@@ -609,7 +609,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         foreach (var efpID in additionalDDids.EnsureNotNull())
             if (HostHelpers.BspManager.HasFramework(efpID) == false)
             {
-                var efpSummary = catalogManager.FindByID<DownloadablePackageCatalog.EFPSummary>(efpID);
+                var efpSummary = catalogManager.FindPackageById<DownloadablePackageCatalog.EFPSummary>(efpID);
 
                 if (efpSummary != null)
                     missingPackages.Add(efpSummary);
@@ -626,7 +626,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
                 // is provided by the BSP by class ID or ID.
                 if (!allEFPs.Contains(fwID) && !mcuSpecificEFPs.Contains(fwID))
                 {
-                    var efpSummary = catalogManager.FindMostRecent<DownloadablePackageCatalog.EFPSummary>(x => x.Frameworks?.FirstOrDefault(fw => fw.ID == fwID) != null, true);
+                    var efpSummary = catalogManager.FindFirstPackage<DownloadablePackageCatalog.EFPSummary>(x => x.Frameworks?.FirstOrDefault(fw => fw.ID == fwID) != null, true);
                     if (efpSummary != null)
                         missingPackages.Add(efpSummary);
                 }

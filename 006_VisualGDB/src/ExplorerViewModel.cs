@@ -61,6 +61,17 @@ internal class ExplorerViewModel
         return this.FindFirstPackage<_Ty>(p => p.PackageID == packageId && p.PackageVersion == packageVersion, false);
     }
 
+    /// <summary>
+    /// The package with the ID in the given version; with no version given, the current version
+    /// of the package.
+    /// </summary>
+    public _Ty FindBSP<_Ty>(string packageId, string packageVersion) where _Ty : VisualGDB.Backend.DownloadablePackageCatalog.PackageSummary
+    {
+        if (string.IsNullOrEmpty(packageVersion))
+            return this.FindPackageById<_Ty>(packageId);
+        return this.FindPackageByIdAndVersion<_Ty>(packageId, packageVersion);
+    }
+
     public ExplorerViewModel()
     {
     }
