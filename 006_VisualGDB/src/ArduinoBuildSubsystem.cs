@@ -221,7 +221,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 		{
 			try
 			{
-				toolSelectionArgs = ArduinoSettingsProvider.Instance.GetExplicitlySelectedTools(customization.BoardID);
+				toolSelectionArgs = ArduinoSettingsProvider.PackageManager.GetDependencyPaths(customization.BoardID);
 			}
 			catch (Exception ex)
 			{
