@@ -38,6 +38,15 @@ namespace VisualGDB.Backend.NewToolchainEngine
 				Filter = toolchain => MatchesGNUTarget(toolchain as ManagedToolchain, gnuTarget);
 		}
 
+		/// <summary>
+		/// A target on this machine for the GNU target of a BSP toolchain: the toolchains built for
+		/// it, or compatible with it, can be chosen (any toolchain when it is null).
+		/// </summary>
+		public BuildTarget(ToolchainType type, LoadedToolchain toolchain)
+			: this(type, toolchain?.Toolchain?.GNUTargetID, null)
+		{
+		}
+
 		/// <summary>The GNU target triplet the toolchains must build for; null for any.</summary>
 		public readonly string GNUTarget;
 

@@ -50,7 +50,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 			/// Toolchain selection is limited to Windows-targeted toolchains. A selected toolchain
 			/// that is not a ManagedToolchain counts as none.
 			/// </summary>
-			public AdvancedToolchainSelectionControl.Controller ToolchainController { get; } = new AdvancedToolchainSelectionControl.Controller(new BuildTarget(ToolchainType.Windows, null), DefaultSettings.Instance, null);
+			public AdvancedToolchainSelectionControl.Controller ToolchainController { get; } = new AdvancedToolchainSelectionControl.Controller(new BuildTarget(ToolchainType.Windows, (ZalmeZa.Commands.RemoteHostSettings)null), DefaultSettings.Instance, null);
 
 			public string PlatformName
 			{
