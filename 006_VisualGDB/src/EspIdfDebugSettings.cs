@@ -40,7 +40,16 @@ internal class EspIdfDebugSettings : ISessionController
 		Profiler = profiler;
 		Witness = witness;
 		_Session = new GdbDebugSession(context, driverSettings, mcu, variables, method);
+		ProjectDir = mcu?.BSP;
 	}
+
+	/// <summary>The build context of the session.</summary>
+	public ProjectContext4 Context => _Context;
+
+	/// <summary>
+	/// The BSP of the session's MCU; relative MCU definition files are found in its directory.
+	/// </summary>
+	public LoadedBSP ProjectDir { get; }
 
 	public event ChangeHandler SettingsChanged;
 

@@ -103,13 +103,13 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
 
     public override string GetMcuDefinitionFile(ProjectContext4 context)
     {
-        if (context.ProjectConfiguration.Debug is EspIdfDebugSettings debugSettings)
+        if (context.DebugSubsystem is EspIdfDebugSettings debugSettings)
         {
             var mcu = GetMCUDefinition(debugSettings.Context);
             if (mcu != null && mcu.MCUDefinitionFile != null)
             {
                 var defFile = mcu.MCUDefinitionFile;
-                // A relative MCU definition path is taken relative to the project directory.
+                // A relative MCU definition path is taken relative to the BSP directory.
                 if (defFile != null && !Path.IsPathRooted(defFile))
                     defFile = Path.Combine(debugSettings.ProjectDir.Directory, defFile);
 
