@@ -14,6 +14,12 @@ public struct OptionalInt
 	}
 
 	/// <summary>An icon that stays the same whether the node is expanded or not.</summary>
+	/// <summary>The normal icon (the project hierarchy's name for Value).</summary>
+	public int b => Value;
+
+	/// <summary>The icon shown while the node is expanded: ExpandedValue, or Value for nodes without one.</summary>
+	public int a() => ExpandedValue ?? Value;
+
 	public static OptionalInt FromInt(int value) => new OptionalInt(value, null);
 
 	public override string ToString() => ExpandedValue.HasValue ? $"{Value}/{ExpandedValue.Value}" : Value.ToString();

@@ -49,6 +49,11 @@ class ProjectHandle
         LaunchSettings launch = ProjectSettingsLocator.GetLaunchSettings(GetDteProject(), true);
         return new ProjectSettingsHandle(LaunchSettings.GetSettingsFileInfo(launch), writable);
     }
+    /// <summary>The project's unique name in the solution (what solution configurations key it by).</summary>
+    public string GetUniqueName()
+    {
+        return _projectUniqueName;
+    }
     public ProjectSettingsHandle GetAccessor(bool writable)
     {
         return s(writable);

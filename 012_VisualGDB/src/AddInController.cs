@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using AlviVia;
 using BSPEngine;
 using EnvDTE;
 using Microsoft.VisualStudio.Shell.Interop;
 using VisualGDB;
+using VisualGDB.Add_In;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 using VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch;
@@ -37,6 +39,8 @@ internal partial class AddInController : IDisposable
 	internal ToolWindowHost2<VisualWatchToolControl, VisualWatchToolWindow, VisualWatchActivationReason> visualWatchWindow;
 	internal ToolWindowHost2<ProjectReportsToolControl, ProfilingReportsToolWindow, ProjectReportsActivationReason> projectReportsWindow;
 	internal ToolWindowHost2<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason> codeExplorerWindow;
+	internal ToolWindowHost2<SymbolFindResultsWPFControl, SymbolFindResultsToolWindow, SymbolFindResultsToolWindow.ActivationReason> symbolFindResultsWindow;
+	internal ToolWindowHost2<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason> sshConsoleWindow;
 
 	internal TracingHost tracingHost;
 
@@ -74,6 +78,8 @@ internal partial class AddInController : IDisposable
 		visualWatchWindow = AddWindow(new ToolWindowHost2<VisualWatchToolControl, VisualWatchToolWindow, VisualWatchActivationReason>(toolWindowHost, Package));
 		projectReportsWindow = AddWindow(new ToolWindowHost2<ProjectReportsToolControl, ProfilingReportsToolWindow, ProjectReportsActivationReason>(toolWindowHost, Package));
 		codeExplorerWindow = AddWindow(new ToolWindowHost2<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason>(toolWindowHost, Package));
+		symbolFindResultsWindow = AddWindow(new ToolWindowHost2<SymbolFindResultsWPFControl, SymbolFindResultsToolWindow, SymbolFindResultsToolWindow.ActivationReason>(toolWindowHost, Package));
+		sshConsoleWindow = AddWindow(new ToolWindowHost2<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason>(toolWindowHost, Package));
 
 		// The IDE-side host of panes, documents and the debugger; the add-in's code reaches it as
 		// the session host (HostHelpers.AppServices.ProjectRegistry).

@@ -15,5 +15,5 @@ internal interface AdvancedControlHostProvider
 
 	DebugEventsBase v { get; }
 
-	void h1(CommandDescriptor target, string text, bool newLine);
+	void h1(DebuggerToolHost.CommandDescriptor target, string text, bool newLine);
 }

@@ -29,7 +29,7 @@ public class ConfigurationResolver : IVCProjectWrapperFactory
     return filter;
   }
 
-  public GalleRio.IVCProject CreateProject(Solution solution, string directory, string projectName, string vsDirectory, bool exclusive, ProjectOptions options)
+  public GalleRio.IVCProject CreateProject(Solution solution, string directory, string projectName, string vsDirectory, bool exclusive, MSBuildSystemOptions options)
   {
     // Template order: with options, the versioned ProjectTemplates file; without options, its
     // -NMake variant if present. Otherwise default.vcxproj under vsDirectory\..\..\VC\VCWizards,

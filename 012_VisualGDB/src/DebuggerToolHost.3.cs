@@ -14,6 +14,7 @@ using VisualGDB.Add_In;
 using VisualGDB.Add_In.Tool_Windows.WPF;
 using VisualGDB.Backend;
 using VisualGDB.VSPackage;
+using ErrorHandler = Microsoft.VisualStudio.ErrorHandler;
 
 /// <summary>
 /// The IDE-side host is the session host that the add-in's code reaches through
@@ -384,6 +385,34 @@ internal partial class DebuggerToolHost : IGdbSessionHost
 		}
 
 		IDisposable IEventSource2.CreateSubscription(IServiceFactory factory) => RegisterWatch(factory);
+	}
+
+	private partial class BuildSubscription
+	{
+		/// <summary>
+		/// Hooks the build-done event; the events object is kept in a field, since the IDE drops
+		/// the handlers of an events object that is collected.
+		/// </summary>
+		public void Subscribe()
+		{
+			buildEvents = dte.Events.BuildEvents;
+			buildEvents.OnBuildDone += OnBuildDone;
+		}
+
+		public void Unsubscribe()
+		{
+			if (buildEvents == null)
+				return;
+			buildEvents.OnBuildDone -= OnBuildDone;
+			buildEvents = null;
+		}
+
+		/// <summary>The subscription is for one build: it ends before onDone runs.</summary>
+		private void OnBuildDone(vsBuildScope scope, vsBuildAction action)
+		{
+			Unsubscribe();
+			onDone?.Invoke();
+		}
 	}
 
 	private partial class SolutionHostAdapter

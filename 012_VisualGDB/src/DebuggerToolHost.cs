@@ -162,6 +162,13 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   return outputPane;
  }
 
+ /// <summary>The output panes that text of a remote command or a build can be written to.</summary>
+ internal enum CommandDescriptor
+ {
+  RemoteDebugLog,
+  Build,
+ }
+
  internal void WriteToPane(CommandDescriptor target, string text, bool newLine)
  {
   switch (target)
@@ -386,7 +393,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void ShowSymbolResults(ISymbolFindResultsNode[] results)
  {
-  DTEHost.symbolFindResultsWindow.EnqueueAction(SymbolFindResultsToolWindow.ActivationReason.Default, (SymbolFindResultsWPFControl symbolFindResults) =>
+  DTEHost.symbolFindResultsWindow.ShowFor(SymbolFindResultsToolWindow.ActivationReason.Default, (SymbolFindResultsWPFControl symbolFindResults) =>
   {
    symbolFindResults.Nodes.Clear();
    foreach (var symbolFindResultsNode in DataExtensions.EnsureNotNull(results))
@@ -404,7 +411,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void AddLiveWatch(string name, string expression, ulong address, ScalarVariableType type)
  {
-  DTEHost.liveWatchWindow?.EnqueueAction(LiveWatchActivationReason.LiveWatchAdded,
+  DTEHost.liveWatchWindow?.ShowFor(LiveWatchActivationReason.LiveWatchAdded,
    (LiveWatchToolControl lwtc) => lwtc.Controller.AddLiveVariable(name, expression, address, type));
  }
 
@@ -478,11 +485,11 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public string ActiveProjectPath => DTEHost.StartupProject?.FullName;
 
- public IProgressPresenter ProgressPresenter => DTEHost.gdbSessionWindow?.CreateWpfElement()?.ProgressPresenter;
+ public IProgressPresenter ProgressPresenter => DTEHost.gdbSessionWindow?.GetControl()?.ProgressPresenter;
 
  public void AddVisualWatch(string expression, int position = -1, ScalarVariableType type = default(ScalarVariableType))
  {
-  DTEHost.visualWatchWindow.EnqueueAction(VisualWatchActivationReason.WatchAdded,
+  DTEHost.visualWatchWindow.ShowFor(VisualWatchActivationReason.WatchAdded,
    (VisualWatchToolControl control) => control.Controller.AddVisualWatch(expression, position, type));
  }
 
@@ -549,7 +556,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void ActivateGdbSession(GDBSessionActivationReason reason)
  {
-  DTEHost.gdbSessionWindow.EnqueueAction(reason, null);
+  DTEHost.gdbSessionWindow.ShowFor(reason, null);
  }
 
  /// <summary>
@@ -569,7 +576,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  public void ShowRemoteHostTool(RemoteHostSettings settings, TerminalTextRequest context, VisualGDBProjectSettings2 associatedProjectSettings = null)
  {
   if (settings?.Transport == TransportType.SSH || settings?.Transport == TransportType.SSHTunnel)
-   DTEHost.sshConsoleWindow.ShowAndRun((SshChannelToolControl control) => control.ConnectShell(settings, associatedProjectSettings, context), ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
+   DTEHost.sshConsoleWindow.ActivateWindow((SshChannelToolControl control) => control.ConnectShell(settings, associatedProjectSettings, context), ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
  }
 
  public IDisposable SuspendBreakpoints()
@@ -590,7 +597,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   switch (type)
   {
    case AuxiliaryWindowType.LiveWatch:
-    DTEHost.liveWatchWindow.ShowAndRun((LiveWatchToolControl w) => result = w, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
+    DTEHost.liveWatchWindow.ActivateWindow((LiveWatchToolControl w) => result = w, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
     break;
    case AuxiliaryWindowType.Disassembly:
     {
@@ -606,7 +613,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
      return disasmWindow;
     }
    case AuxiliaryWindowType.CodeExplorer:
-    DTEHost.codeExplorerWindow.ShowAndRun((CodeExplorerToolControl w) => result = w, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
+    DTEHost.codeExplorerWindow.ActivateWindow((CodeExplorerToolControl w) => result = w, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
     break;
   }
   return result;
@@ -981,7 +988,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public void ShowProjectBrowser()
  {
-  DTEHost.advancedBuildLogWindow.ShowAndRun(null, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
+  DTEHost.advancedBuildLogWindow.ActivateWindow(null, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
  }
 
  public bool HasActiveGdbSession => Session.Session?.Debugger?.GetState()?.GetSessionInfo().ActiveSession != null;

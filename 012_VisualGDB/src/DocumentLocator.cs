@@ -17,6 +17,9 @@ public struct DocumentLocator
 
 	public DocumentKind Kind => d;
 
+	/// <summary>The path of the document (its URL for a remote file).</summary>
+	public string FullPath => a;
+
 	/// <summary>The name the IDE shows and keys the document by: the path, or the URL of a remote file.</summary>
 	public string DisplayName => a;
 

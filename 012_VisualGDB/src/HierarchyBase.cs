@@ -450,7 +450,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		}
 	}
 
-	private Guid GetGuidForItemType(hg2 type)
+	internal static Guid GetGuidForItemType(hg2 type)
 	{
 		switch (type)
 		{

@@ -104,7 +104,7 @@ internal class SolutionConfigurationHelper
 			dte.Solution.SaveAs(dte.Solution.FullName);
 
 		// Projects are saved first because Close(false) discards unsaved changes.
-		foreach (Project project in new DebuggerToolHost.ProjectEnumerator(dte).Projects)
+		foreach (Project project in new DebuggerToolHost.ProjectEnumerator(dte).AllProjects)
 			project.Save("");
 
 		string path = dte.Solution.FullName;
@@ -325,6 +325,32 @@ internal class SolutionConfigurationHelper
 			}
 			catch { }
 		}
+	}
+
+	/// <summary>
+	/// Sets whether the solution configuration name|platform builds the project; changed tells
+	/// whether the flag was different before. A configuration or project the solution does not have
+	/// throws.
+	/// </summary>
+	public static void SetProjectBuildFlag(Solution sln, ProjectHandle project, string name, string platform, bool shouldBuild, out bool changed)
+	{
+		SolutionConfiguration2 config = GetOrCreateSolutionConfiguration(sln, name, platform, false);
+		if (config == null || (platform != null && config.PlatformName != platform))
+			throw new Exception("The solution has no configuration " + name + "|" + platform);
+
+		string uniqueName = project.GetUniqueName();
+		var contexts = config.SolutionContexts;
+		for (int c = 1, count = contexts.Count; c <= count; ++c)
+		{
+			var item = contexts.Item(c);
+			if (StringComparer.CurrentCultureIgnoreCase.Compare(item.ProjectName, uniqueName) != 0)
+				continue;
+			changed = item.ShouldBuild != shouldBuild;
+			if (changed)
+				item.ShouldBuild = shouldBuild;
+			return;
+		}
+		throw new Exception("The configuration " + name + "|" + platform + " has no entry for " + uniqueName);
 	}
 
 	/// <summary>

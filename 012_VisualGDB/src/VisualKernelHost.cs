@@ -187,7 +187,7 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 	/// <summary>
 	/// Ignored silently while the controller has not been created.
 	/// </summary>
-	public void ForwardToKernel(CommandDescriptor command, string argument, bool option) {
+	public void ForwardToKernel(DebuggerToolHost.CommandDescriptor command, string argument, bool option) {
 		this.addIn?.outputPaneManager.h1(command, argument, option);
 	}
 	public TResult RunWithProgress<TResult>(IOperationCallback<TResult> operation, string title, ErrorHandler2 options, params string[] items) {

@@ -4,6 +4,12 @@ public interface sr3
 	/// <summary>Whether the item handles the command: true (enabled), false (hidden), null when it does not know it.</summary>
 	bool? c_6(object command);
 
+	/// <summary>
+	/// The context menu the item shows: a menu id (an int, or a value of a command set enum whose
+	/// GUID is the menu group); null or 0 for the hierarchy's default menu of the item's kind.
+	/// </summary>
+	object b_6();
+
 	/// <summary>Runs the command on the item; target is the command target of the selected items.</summary>
 	void d_4(uj1 target, object command);
 }

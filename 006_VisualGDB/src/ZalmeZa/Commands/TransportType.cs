@@ -12,5 +12,7 @@ namespace ZalmeZa.Commands
 		LinuxSubsystem,
 		CustomTarget,
 		ManagedVM,
+		/// <summary>An SSH connection reached through a tunnel; it has an SSH console like SSH.</summary>
+		SSHTunnel,
 	}
 }

@@ -13,7 +13,7 @@ using System.Windows.Forms;
 using GalleRio;
 using CppLanguageService;
 
-public class ProjectCreatorBase : IWizardHost
+public partial class ProjectCreatorBase : IProjectService
 {
 	protected DTE dte; //need to keep it in a field, so that the COM object won't be garbage-collected
 	internal AddInController addIn;
@@ -68,7 +68,7 @@ public class ProjectCreatorBase : IWizardHost
 		return controller.WrapProject(project, true);
 	}
 
-	public ProjectHandle CreateProject(string projectName, string projectPath, ProjectOptions options)
+	public ProjectHandle CreateProject(string projectName, string projectPath, MSBuildSystemOptions options)
 	{
 		GalleRio.IVCProject iVCProject = new ConfigurationResolver().CreateProject(this.dte.Solution, projectName, projectPath, projectLocation, this.createSolution, options);
 		if (iVCProject == null)
@@ -117,7 +117,7 @@ public class ProjectCreatorBase : IWizardHost
 /// solution it makes.
 /// </summary>
 [System.Runtime.InteropServices.ComVisible(true)]
-public class SolutionWizard<_WizardClass> : ProjectCreatorBase, IDTWizard, IWizardHost where _WizardClass : ProjectWizardBase, new()
+public class SolutionWizard<_WizardClass> : ProjectCreatorBase, IDTWizard, IProjectService where _WizardClass : ProjectWizardBase, new()
 {
 	private string _ProjectPath;
 	private string _FinalSolutionName;

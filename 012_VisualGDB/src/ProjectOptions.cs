@@ -1,6 +1,0 @@
-/// <summary>
-/// Options of a project the wizards create; with options the versioned project template is used.
-/// </summary>
-public class ProjectOptions
-{
-}
