@@ -26,25 +26,25 @@ internal class AttachDebugProgram : AttachDebugProgramBase
         processInfo = new ProgramInfo(process.GetExecutablePath(), process.GetPid());
     }
 
-    protected override string StopsOnLaunch
+    protected override string ProcessName
     {
         get { return this.m_ExecutablePath; }
     }
-    public override string Architecture
+    public override string UserName
     {
         get {
             // Reported architecture follows the target process's bitness.
             return m_PID.Is64Bit ? "x64" : "x86";
         }
     }
-    public override int UserName
+    public override int SessionId
     {
         get
         {
             return m_PID.GetUserId();
         }
     }
-    protected override bool SessionId
+    protected override bool UsesSudo
     {
         get { return m_PID.RequiresRoot; }
     }

@@ -2,7 +2,7 @@
 /// A span of text by line and column, as the language service passes it around (the counterpart
 /// of the editor's TextSpan). StartCol and EndCol are the same values as StartIndex and EndIndex.
 /// </summary>
-public struct CommentSpanState
+public class CommentSpanState
 {
 	public int StartLine;
 	public int StartIndex;

@@ -1039,7 +1039,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			{
 				var project = hierarchy as ProjectHierarchy;
 				if (project != null)
-					return project.SuccessCode;
+					return project.ItemInfo;
 			}
 			return null;
 		}

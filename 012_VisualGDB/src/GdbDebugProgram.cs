@@ -343,7 +343,7 @@ internal class GdbDebugProgram : GdbProcessBase
         return VSConstants.S_OK;
     }
 
-    protected override bool UserName
+    protected override bool StopsOnLaunch
     {
         get
         {
@@ -356,7 +356,7 @@ internal class GdbDebugProgram : GdbProcessBase
         }
     }
 
-    protected override bool IsRunning
+    protected override bool UsesSudo
     {
         get
         {
@@ -366,7 +366,7 @@ internal class GdbDebugProgram : GdbProcessBase
         }
     }
 
-    protected override string SessionId
+    protected override string ProcessName
     {
         get { return null; }
     }

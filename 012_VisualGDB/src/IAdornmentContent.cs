@@ -4,7 +4,7 @@ using System.Windows;
 public interface IAdornmentContent
 {
 	/// <summary>Makes the element to show; null when there is nothing to show.</summary>
-	UIElement CreateElement();
+	FrameworkElement CreateElement();
 
 	/// <summary>Called when the editor removed the element, so the annotation can let go of it.</summary>
 	void ReleaseElement(UIElement element);

@@ -42,7 +42,7 @@ internal partial class LaunchDebugProgram : GdbDebugProgram, ITestHostSession
         catch { }
     }
 
-    protected override string SessionId
+    protected override string ProcessName
     {
         get
         {
@@ -89,6 +89,9 @@ internal abstract partial class AttachDebugProgramBase : GdbDebugProgram, ITestH
         : base(port)
     {
     }
+
+    /// <summary>The options of the gdb session that attaches to the process; null when it cannot be attached.</summary>
+    public abstract GdbLaunchOptions CreateLaunchOptions();
 
     public void StartSession(CompletionCallback callback)
     {

@@ -46,7 +46,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 		return base.GetName(type, out name);
 	}
 
-	public override GdbLaunchOptions CreateLaunchSettings()
+	public override GdbLaunchOptions CreateLaunchOptions()
 	{
 		VisualGDBProjectSettings2 settings;
 		try
@@ -204,7 +204,7 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 		return base.Detach();
 	}
 
-	protected override string IsRunning { get { return m_Name; } }
+	protected override string ProcessName { get { return m_Name; } }
 
 	/// <summary>
 	/// Base handlers are deferred until the test run details have arrived or reading them failed;

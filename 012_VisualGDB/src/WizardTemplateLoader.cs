@@ -137,7 +137,7 @@ static class WizardTemplateLoader
             object[] wizNewCustomDialogs = new object[0];
             EnvDTE.wizardResult wizRes = EnvDTE.wizardResult.wizardResultCancel;
 
-            wiz.Execute(visualGdbPackage.DTE, 0, ref args, ref wizNewCustomDialogs, ref wizRes);
+            wiz.Execute(visualGdbPackage.DTE, IntPtr.Zero, ref args, ref wizNewCustomDialogs, ref wizRes);
         }
     }
 

@@ -177,7 +177,7 @@ namespace GalleRio
 		Type,
 		Data
 	}
-	public enum CodeMapLinkType { Unknown, Calls, Contains, InheritsFrom, ReferencesData, Overrides }
+	public enum CodeMapLinkType { Unknown, Calls, Contains, InheritsFrom, ReferencesData, Overrides, Implements }
 	public interface ICodeMapCommand
 	{
 		CodeMapNodeType[] SupportedNodeTypes { get; }

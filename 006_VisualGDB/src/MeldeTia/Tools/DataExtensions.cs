@@ -13,6 +13,9 @@ namespace MeldeTia.Tools
 	{
 		public static T[] EnsureNotNull<T>(this T[] array) => array ?? new T[0];
 
+		/// <summary>The parts of the text between the separators, without the empty ones.</summary>
+		public static string[] SplitRemovingEmpty(this string text, char[] separators) => text.Split(separators, StringSplitOptions.RemoveEmptyEntries);
+
 		public static List<T> EnsureNotNull<T>(this List<T> list) => list ?? new List<T>();
 
 		public static IEnumerable<T> EnsureNotNull<T>(this IEnumerable<T> sequence) => sequence ?? Enumerable.Empty<T>();
