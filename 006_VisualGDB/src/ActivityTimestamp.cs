@@ -8,4 +8,10 @@ public class ActivityTimestamp
 	readonly Stopwatch sinceCreated = Stopwatch.StartNew();
 
 	public double SecondsElapsed => sinceCreated.Elapsed.TotalSeconds;
+
+	/// <summary>The milliseconds that have passed since the activity.</summary>
+	public long e()
+	{
+		return sinceCreated.ElapsedMilliseconds;
+	}
 }

@@ -55,7 +55,7 @@ class CodeContext
 
 	public int EnumCodeContexts(out IEnumDebugCodeContexts2 ppEnumCodeCxts)
 	{
-		ppEnumCodeCxts = new DebugCodeContext.CodeContextEnumerator() { m_cc = this };
+		ppEnumCodeCxts = new DebugCodeContext.CodeContextEnumerator() { Item = this };
 		return VSConstants.S_OK;
 	}
 

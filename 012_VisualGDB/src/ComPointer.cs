@@ -2,12 +2,24 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Holds a COM pointer that an IDE call hands out (a, passed as an out argument) and releases it
-/// when disposed, so the reference is not leaked when the caller does not need the object.
+/// Holds a COM pointer that an IDE call hands out (a, passed as an out argument), or that is made
+/// for an object to pass to one, and releases it when disposed, so the reference is not leaked when the caller does not need the object.
 /// </summary>
 internal sealed class ComPointer : IDisposable
 {
 	public IntPtr a;
+
+	/// <summary>Empty: the pointer is filled in by the call it is passed to.</summary>
+	public ComPointer()
+	{
+	}
+
+	/// <summary>Holds the object's pointer for the given interface (one reference, released on Dispose).</summary>
+	public ComPointer(object obj, Type interfaceType)
+	{
+		if (obj != null)
+			a = Marshal.GetComInterfaceForObject(obj, interfaceType);
+	}
 
 	public void Dispose()
 	{

@@ -34,13 +34,13 @@ internal class CustomShortcutProvider
         if (projectScopeOnly)
             scope = ProjectScopeFilter.ActiveProject;
 
-        ProjectContext[] contexts = contextTracker.GetContexts(scope);
+        ProjectContextTracker.ProjectContext[] contexts = contextTracker.GetContexts(scope);
         // The project name is appended to each command only when several projects contribute, so
         // same-named shortcuts can be told apart.
         bool multipleProjects = contexts != null && contexts.Length > 1;
         int commandCount = 0;
 
-        foreach (ProjectContext context in DataExtensions.EnsureNotNull<ProjectContext>(contexts))
+        foreach (ProjectContextTracker.ProjectContext context in DataExtensions.EnsureNotNull<ProjectContextTracker.ProjectContext>(contexts))
         {
             ProjectContextInfo info = null;
             int shortcutCount = 0;
@@ -86,7 +86,7 @@ internal class CustomShortcutProvider
         // project is offered instead. This runs only if the caller enumerates to the end.
         if (commandCount == 0)
         {
-            foreach (ProjectContext context in DataExtensions.EnsureNotNull<ProjectContext>(contexts))
+            foreach (ProjectContextTracker.ProjectContext context in DataExtensions.EnsureNotNull<ProjectContextTracker.ProjectContext>(contexts))
                 yield return new ConfigureShortcutsCommand(controller, context);
         }
     }
@@ -96,7 +96,7 @@ internal class CustomShortcutProvider
         get
         {
             // True whenever any project is in scope, even if none of them defines a shortcut.
-            return !DataExtensions.IsNullOrEmpty<ProjectContext>(contextTracker.GetContexts(ServiceLocator.SettingsAccess.p1().Common.GUI.CustomShortcutScope));
+            return !DataExtensions.IsNullOrEmpty<ProjectContextTracker.ProjectContext>(contextTracker.GetContexts(ServiceLocator.SettingsAccess.p1().Common.GUI.CustomShortcutScope));
         }
     }
 
@@ -111,8 +111,8 @@ internal class CustomShortcutProvider
             return new MenuItemModel[0];
 
         List<MenuItemModel> commands = new List<MenuItemModel>();
-        ProjectContext[] contexts = contextTracker.GetContexts(filter);
-        foreach (ProjectContext context in DataExtensions.EnsureNotNull<ProjectContext>(contexts))
+        ProjectContextTracker.ProjectContext[] contexts = contextTracker.GetContexts(filter);
+        foreach (ProjectContextTracker.ProjectContext context in DataExtensions.EnsureNotNull<ProjectContextTracker.ProjectContext>(contexts))
         {
             AlternateDebuggerSetup[] setups = context.Settings?.DebuggerSetups;
             if (setups != null)
@@ -132,13 +132,13 @@ internal class CustomShortcutProvider
     /// </summary>
     private class CustomShortcutCommand : IShortcutCommand
     {
-        public readonly ProjectContext project;
+        public readonly ProjectContextTracker.ProjectContext project;
         private readonly string suffix;
         private int index;
         private string name;
         private readonly ProjectContextInfo contextInfo;
 
-        public CustomShortcutCommand(ProjectContext project, int index, ProjectContextInfo contextInfo, string suffix)
+        public CustomShortcutCommand(ProjectContextTracker.ProjectContext project, int index, ProjectContextInfo contextInfo, string suffix)
         {
             this.project = project;
             this.suffix = suffix;
@@ -244,9 +244,9 @@ internal class CustomShortcutProvider
     private class ConfigureShortcutsCommand : IShortcutCommand
     {
         private readonly AddInController controller;
-        private ProjectContext project;
+        private ProjectContextTracker.ProjectContext project;
 
-        public ConfigureShortcutsCommand(AddInController controller, ProjectContext project)
+        public ConfigureShortcutsCommand(AddInController controller, ProjectContextTracker.ProjectContext project)
         {
             this.controller = controller;
             this.project = project;
@@ -279,10 +279,10 @@ internal class CustomShortcutProvider
         private string commandName;
         private AlternateDebuggerSetup setup;
         private int index;
-        private ProjectContext project;
+        private ProjectContextTracker.ProjectContext project;
         private AddInController controller;
 
-        public AlternateDebuggerCommand(AddInController controller, ProjectContext project, AlternateDebuggerSetup setup, int index)
+        public AlternateDebuggerCommand(AddInController controller, ProjectContextTracker.ProjectContext project, AlternateDebuggerSetup setup, int index)
         {
             commandName = setup.CommandName;
             this.setup = setup;

@@ -14,7 +14,7 @@ internal class DeadlockDetector : IDisposable, IDeadlockInfoProvider
     private Thread watchdogThread;
     private readonly Thread mainThread;
 
-    public ActivityClock LastActivityTime
+    public ActivityTimestamp LastActivityTime
     {
         get
         {
@@ -22,7 +22,7 @@ internal class DeadlockDetector : IDisposable, IDeadlockInfoProvider
         }
     }
 
-    private ActivityClock lastActivity = new ActivityClock();
+    private ActivityTimestamp lastActivity = new ActivityTimestamp();
     private ManualResetEvent stopEvent = new ManualResetEvent(false);
 
     public DeadlockDetector()
@@ -157,6 +157,6 @@ internal class DeadlockDetector : IDisposable, IDeadlockInfoProvider
 
     private void OnTimerTick(object sender, EventArgs e)
     {
-        lastActivity = new ActivityClock();
+        lastActivity = new ActivityTimestamp();
     }
 }

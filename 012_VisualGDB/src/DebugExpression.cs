@@ -43,6 +43,20 @@ internal partial class DebugExpression : ComHelperBase, IDebugExpression2, IDebu
 	}
 
 	/// <summary>
+	/// The expression's value, read from the expression once and kept, so every member of the
+	/// property shows the same value.
+	/// </summary>
+	public VisualGDBExpressions.ExpressionValue Value
+	{
+		get
+		{
+			if (rawValue == null)
+				rawValue = expression?.Value;
+			return rawValue;
+		}
+	}
+
+	/// <summary>
 	/// Builds the child list once per expression; later calls reuse it, so children reflect the
 	/// expression as it was on first access.
 	/// </summary>

@@ -56,7 +56,7 @@ internal class ErrorPendingBreakpoint : ComHelperBase, IDebugPendingBreakpoint2,
     {
         // Binding always fails here, so the only outcome is an error event that points back to
         // this object for its resolution info.
-        engine.SendEvent(new BreakpointErrorEvent(this), false);
+        engine.Send(new BreakpointErrorEvent(this), false);
         return VSConstants.S_OK;
     }
 

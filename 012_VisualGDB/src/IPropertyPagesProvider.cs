@@ -4,7 +4,8 @@
 /// </summary>
 public interface IPropertyPagesProvider
 {
-	Microsoft.VisualStudio.OLE.Interop.IServiceProvider Host { get; }
+	Microsoft.VisualStudio.OLE.Interop.IServiceProvider ServiceProvider { get; }
 
-	object GetBrowseObject(System.Type pageType);
+	/// <summary>The browse object of the property page of that type; null when there is no such page.</summary>
+	object GetPageByType(System.Type pageType);
 }

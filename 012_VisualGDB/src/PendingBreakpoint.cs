@@ -44,9 +44,9 @@ class PendingBreakpoint : VisualGDB.ComHelperBase, IDebugPendingBreakpoint2, IDe
 		// An unresolved location is reported as an error event; a resolved one as a bound event
 		// with this object as the bound breakpoint.
 		if (!m_Helper.IsResolved())
-			m_Engine.SendEvent(new BreakpointErrorEvent(this), false);
+			m_Engine.Send(new BreakpointErrorEvent(this), false);
 		else
-			m_Engine.SendEvent(new BreakpointBoundEvent2(m_Program, this), false);
+			m_Engine.Send(new BreakpointBoundEvent2(m_Program, this), false);
 
 		return VSConstants.S_OK;
 	}
@@ -79,13 +79,13 @@ class PendingBreakpoint : VisualGDB.ComHelperBase, IDebugPendingBreakpoint2, IDe
 
 	public int EnumBoundBreakpoints(out IEnumDebugBoundBreakpoints2 ppEnum)
 	{
-		ppEnum = new BoundBreakpointEnumerator { m_Instance = this };
+		ppEnum = new BoundBreakpointEnumerator { singleItem = this };
 		return VSConstants.S_OK;
 	}
 
 	public int EnumErrorBreakpoints(enum_BP_ERROR_TYPE bpErrorType, out IEnumDebugErrorBreakpoints2 ppEnum)
 	{
-		ppEnum = new ErrorBreakpointEnumerator { m_Instance = this };
+		ppEnum = new ErrorBreakpointEnumerator { singleItem = this };
 		return VSConstants.S_OK;
 	}
 
@@ -232,7 +232,7 @@ class PendingBreakpoint : VisualGDB.ComHelperBase, IDebugPendingBreakpoint2, IDe
 		return VSConstants.S_OK;
 	}
 
-	class BoundBreakpointEnumerator : VisualGDB.ComHelperBase.ComEnumerator<IDebugBoundBreakpoint2, IEnumDebugBoundBreakpoints2>, IEnumDebugBoundBreakpoints2
+	class BoundBreakpointEnumerator : VisualGDB.ComHelperBase.ComSingleEnumerator<IDebugBoundBreakpoint2, IEnumDebugBoundBreakpoints2>, IEnumDebugBoundBreakpoints2
 	{
 		int IEnumDebugBoundBreakpoints2.Next(uint celt, IDebugBoundBreakpoint2[] rgelt, ref uint pceltFetched)
 		{
@@ -260,7 +260,7 @@ class PendingBreakpoint : VisualGDB.ComHelperBase, IDebugPendingBreakpoint2, IDe
 		}
 	}
 
-	class ErrorBreakpointEnumerator : VisualGDB.ComHelperBase.ComEnumerator<IDebugErrorBreakpoint2, IEnumDebugErrorBreakpoints2>, IEnumDebugErrorBreakpoints2
+	class ErrorBreakpointEnumerator : VisualGDB.ComHelperBase.ComSingleEnumerator<IDebugErrorBreakpoint2, IEnumDebugErrorBreakpoints2>, IEnumDebugErrorBreakpoints2
 	{
 		int IEnumDebugErrorBreakpoints2.Next(uint celt, IDebugErrorBreakpoint2[] rgelt, ref uint pceltFetched)
 		{

@@ -25,7 +25,7 @@ public class ProjectConfigPagesProvider : PropertyDescriptorProvider, ISpecifyPr
                                             IInternalExtenderProvider, IVsBrowseObject, IPropertyPagesProvider
 {
     private ItemKey _Item;
-    public readonly ProjectPageSource pageProvider;
+    internal readonly ProjectPageSource pageProvider;
 
     /// <summary>
     /// Created on first request for a non-root item and reused afterwards, so repeated calls share

@@ -28,10 +28,10 @@ class ProjectContextTracker : IDisposable
 		_Controller = controller;
 		_Solution = controller.Package.GetService<SVsSolution, IVsSolution>() ?? throw new Exception("Missing SVsSolution");
 
-		controller.Package.ProjectLoadMonitor.OnProjectListChanged += OnProjectItemChanged;
-		controller.Package.ProjectLoadMonitor.OnProjectAdded += OnProjectAdded;
-		controller.Package.ProjectLoadMonitor.OnProjectLoaded += OnProjectLoaded;
-		controller.Package.ProjectLoadMonitor.OnProjectUnloaded += OnProjectUnloaded;
+		controller.Package.ProjectLoadMonitor.ItemOpened += OnProjectItemChanged;
+		controller.Package.ProjectLoadMonitor.DteProjectOpened += OnProjectAdded;
+		controller.Package.ProjectLoadMonitor.ProjectOpenFinished += OnProjectLoaded;
+		controller.Package.ProjectLoadMonitor.ProjectClosing += OnProjectUnloaded;
 
 		controller.HierarchyChanged += OnHierarchyRemoved;
 	}
@@ -123,7 +123,7 @@ class ProjectContextTracker : IDisposable
 
 	public ProjectContext GetStartupContext()
 	{
-		var startupProject = _Controller.Package.CommandManager.StartupProjectTracker.Hierarchy;
+		var startupProject = _Controller.Package.CommandManager.CurrentProject.Hierarchy;
 
 		// Reuses the previous context while the startup hierarchy is unchanged. A null startup
 		// project matches a null cached context, so null is returned without any lookup.
@@ -140,7 +140,7 @@ class ProjectContextTracker : IDisposable
 
 	public ProjectContext GetSelectedContext()
 	{
-		var activeProject = _Controller.Package.CommandManager.ActiveVsProject;
+		var activeProject = _Controller.Package.CommandManager.SelectedHierarchy;
 
 		if (activeProject == _LastActiveConfiguration?.Hierarchy)
 			return _LastActiveConfiguration;
@@ -343,9 +343,9 @@ class ProjectContextTracker : IDisposable
 			switch (scope)
 			{
 				case ProjectScopeFilter.StartupProject:
-					return _Owner._Controller.Package.CommandManager.StartupProjectTracker.Hierarchy == Hierarchy;
+					return _Owner._Controller.Package.CommandManager.CurrentProject.Hierarchy == Hierarchy;
 				case ProjectScopeFilter.ActiveProject:
-					return _Owner._Controller.Package.CommandManager.ActiveVsProject == Hierarchy;
+					return _Owner._Controller.Package.CommandManager.SelectedHierarchy == Hierarchy;
 				default:
 					return !IsDisposed;
 			}

@@ -487,7 +487,7 @@ internal class ProjectSettingsLocator
 	{
 		try
 		{
-			ConfigurationSet configSet = ConfigurationResolver.Resolve(p.DTE.Solution, p);
+			ConfigurationSet configSet = ConfigurationResolver.WrapProject(p.DTE.Solution, p);
 
 			// First throws when no configuration has this exact "Config|Platform" name. The catch
 			// below turns that into null.

@@ -29,7 +29,7 @@ public partial class PropertyDescriptorProvider : ICustomTypeDescriptor
             if (pi.PropertyType.IsEnum)
             {
                 var converter = new EnumTypeConverter(pi.PropertyType);
-                if (converter.IsInitializedOK)
+                if (converter.HasDescriptions)
                     overrideConverter = converter;
             }
         }

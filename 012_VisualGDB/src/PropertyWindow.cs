@@ -19,7 +19,7 @@ using MeldeTia.Tools;
 /// Edits stay cached in the descriptors until Apply.
 /// </summary>
 [ComVisible(true)]
-public class NamedCategoryPageBase : IPropertyPage, IVsPropertyPage
+public class NamedCategoryPageBase : Microsoft.VisualStudio.OLE.Interop.IPropertyPage, IVsPropertyPage
 {
 	IPropertyPageSite _Site;
 	private readonly string _Title;
@@ -86,7 +86,7 @@ public class NamedCategoryPageBase : IPropertyPage, IVsPropertyPage
 		_GridControl.Location = new Point(r.left, r.top);
 		_GridControl.Visible = true;
 		_Grid.SetOption(_PROPERTYGRIDOPTION.PGOPT_TOOLBAR, false);
-		_Grid.SortOrder = _PROPERTYGRIDSORT.PGSORT_ALPHABETICAL | _PROPERTYGRIDSORT.PGSORT_CATEGORIZED;
+		_Grid.GridSort = _PROPERTYGRIDSORT.PGSORT_ALPHABETICAL | _PROPERTYGRIDSORT.PGSORT_CATEGORIZED;
 		// Control.FromHandle returns null for a window not created by Windows Forms, so this
 		// native call does the reparenting in that case.
 		SetParent((IntPtr)_Grid.Handle, parent);
@@ -111,7 +111,7 @@ public class NamedCategoryPageBase : IPropertyPage, IVsPropertyPage
 				obj.NotifyBeforeLoad();
 
 			Marshal.Copy(objects, 0, byteBuffer, objects.Length);
-			_Grid.SetSelectedObjects(objects.Length, byteBuffer.ToInt32());
+			_Grid.SetSelectedObjects(objects.Length, objects);
 			_Grid.Refresh();
 		}
 		finally
@@ -145,7 +145,7 @@ public class NamedCategoryPageBase : IPropertyPage, IVsPropertyPage
 	{
 		// The host is taken from the first object that provides one. Passing objects without any
 		// host is an error. Passing null clears the page.
-		_OleServiceProvider = ppunk?.OfType<IPropertyPagesProvider>().FirstOrDefault()?.Host;
+		_OleServiceProvider = ppunk?.OfType<IPropertyPagesProvider>().FirstOrDefault()?.ServiceProvider;
 		if(_OleServiceProvider == null)
 		{
 			if (ppunk != null)
@@ -160,7 +160,7 @@ public class NamedCategoryPageBase : IPropertyPage, IVsPropertyPage
 			var t = this.GetType();
 			// The page type selects which browse object each provider returns. Providers returning
 			// null are dropped.
-			_ManagedObjects = ppunk.OfType<IPropertyPagesProvider>().Select(o => o.GetBrowseObject(t)).Where(m => m != null).Select(CreateDescriptorProvider).ToArray();
+			_ManagedObjects = ppunk.OfType<IPropertyPagesProvider>().Select(o => o.GetPageByType(t)).Where(m => m != null).Select(CreateDescriptorProvider).ToArray();
 		}
 		// A new object set discards the dirty state of the previous one.
 		IsDirty = false;
@@ -256,7 +256,6 @@ public class NamedCategoryPageBase : IPropertyPage, IVsPropertyPage
 }
 
 
-[ComVisible(true)]
 public partial class PropertyDescriptorProvider : ICustomTypeDescriptor
 {
 	object _MutableObject;

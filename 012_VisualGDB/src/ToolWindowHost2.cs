@@ -30,7 +30,7 @@ internal class ToolWindowHost2<_ControlClass, _WindowClass, _ActivationReasonEnu
 		// The menu command starts hidden and is made visible once the window has been activated.
 		_command = new ToolWindowCommand(ReinitializeToolWindowCommand, package, commandId, visible);
 		_command.IsVisibleRequested = false;
-		package.CommandManager.AddCommand(_command);
+		package.CommandManager.RegisterGuidCommand(_command);
 	}
 
 	public ToolWindowHost2(ActivationMapper activationMapper, VisualGDBPackageCommon package)

@@ -163,7 +163,7 @@ partial class PackageMenuCommand : OleMenuCommand, UiContextListener
     void OnBeforeQueryStatus(object sender, EventArgs e)
     {
         var oldVisibility = this.Enabled;
-        var hierarchy = Package.CommandManager.GetCurrentHierarchy();
+        var hierarchy = Package.CommandManager.SelectedHierarchy;
         this.Visible = IsVisible(hierarchy, ref oldVisibility);
         this.Enabled = oldVisibility;
     }
@@ -173,7 +173,7 @@ partial class PackageMenuCommand : OleMenuCommand, UiContextListener
         try
         {
             PackageMenuCommand cmd = (PackageMenuCommand)sender;
-            cmd.Execute(cmd.Package.CommandManager.GetCurrentHierarchy());
+            cmd.Execute(cmd.Package.CommandManager.SelectedHierarchy);
         }
         catch (Exception ex)
         {

@@ -126,7 +126,7 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 						return null;
 					}
 					Microsoft.Win32.RegistryKey registryKey = ServiceLocator.b1(true);
-					Diagnostics2.VsLog.b((("Initializing VisualKernel " + VersionInfo.b()) + ""));
+					Diagnostics2.VsLog.b((("Initializing VisualKernel " + VersionInfo.GetVersion()) + ""));
 					int trackLevel;
 					object trackValue = registryKey?.GetValue("TrackInitializationStack");
 					// A positive integer value logs the full call stack that triggered
@@ -153,7 +153,7 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 					}
 					this.pendingInitActions.Clear();
 					this.addIn.f3();
-					this.package.CommandManager.u();
+					this.package.CommandManager.RefreshStartupProject();
 					ServiceLocator.y1();
 					this.Lifetime.x();
 				}

@@ -23,6 +23,9 @@ using System.Threading;
 /// </summary>
 public class CodeMapProvider : ICodeMapProvider, IGraphDocumentNotify
 {
+	/// <summary>Told about the errors of code map actions (reports them to the user).</summary>
+	public delegate void ErrorReporter(Exception ex);
+
 	readonly CommandID codeMapCommandId;
 	readonly CodeMapGoToHandler gotoHandler;
 	readonly ICodeMapCommand[] supportedActions;

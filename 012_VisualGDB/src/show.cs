@@ -663,6 +663,9 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 			this.Config = config;
 		}
 
+		/// <summary>The name of the configuration (without its platform).</summary>
+		public string ConfigName => this.Config.Title;
+
 		public int get_DisplayName(out string name)
 		{
 			name = this.Config.Title + "|" + this.Config.Description;
@@ -808,6 +811,10 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 				return result;
 			}
 		}
+
+		Microsoft.VisualStudio.OLE.Interop.IServiceProvider IPropertyPagesProvider.ServiceProvider => SiteProvider;
+
+		object IPropertyPagesProvider.GetPageByType(System.Type pageType) => GetService(pageType);
 
 		public object GetService(System.Type type)
 		{
