@@ -318,8 +318,8 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			if (index > 0 && index <= m_SourceTreeWrapper.ColorableItems.Length)
 			{
 				var info = m_SourceTreeWrapper.ColorableItems[index - 1];
-				item = new ColorableItemAdapter(info.Name, info.DisplayName, info.DefaultForeground, info.DefaultBackground,
-					info.Foreground, info.Background, info.Flags, info.ThemedGroupName, info.ThemedItemName, uiShell);
+				item = new ColorableItemAdapter(info.Key, info.Label, (COLORINDEX)info.ForegroundStyle, (COLORINDEX)info.BackgroundStyle,
+					info.ForegroundColor, info.BackgroundColor, (FONTFLAGS)(int)info.Decoration, info.Group, info.Origin, uiShell);
 				return 0;
 			}
 

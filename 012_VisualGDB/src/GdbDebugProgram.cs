@@ -179,6 +179,15 @@ internal class GdbDebugProgram : GdbProcessBase
 
     private class CodeContextEnumerator : ComHelperBase.Enumerator<IDebugCodeContext2, IDebugCodeContext2, IEnumDebugCodeContexts2>, IEnumDebugCodeContexts2 { }
 
+    /// <summary>
+    /// The IDE's module object of a module the session reports (one per module, kept on the
+    /// module); null while no engine is attached.
+    /// </summary>
+    public ModuleInfo ToAD7Module(VisualGDBExtensibility.IDebugModule module)
+    {
+        return m_EngineToAttachTo?.GetModuleInstanceFromBuddy(module);
+    }
+
     public override int EnumModules(out IEnumDebugModules2 ppEnum)
     {
         GDBDebugEngine engine = m_EngineToAttachTo;
@@ -193,7 +202,7 @@ internal class GdbDebugProgram : GdbProcessBase
         ComGuard.EnsureMainThread(null);
         List<ModuleInfo> res = new List<ModuleInfo>();
         foreach (var module in modules)
-            res.Add(engine.GetDebugModule(module));
+            res.Add(engine.GetModuleInstanceFromBuddy(module));
 
         ppEnum = new ModuleEnumerator() { m_Objects = res.ToArray() };
         return VSConstants.S_OK;

@@ -69,7 +69,7 @@ internal class ThreadListManager
 	void OnCreated(DebugThread thread)
 	{
 		thread.NeedThreadInfoRefresh += OnNeedThreadInfoRefresh;
-		_debugger.OnAD7ThreadCreated(new ThreadCreateEvent(thread), false);
+		_debugger.Send(new ThreadCreateEvent(thread), false);
 	}
 
 	private void OnNeedThreadInfoRefresh(DebugThread obj)

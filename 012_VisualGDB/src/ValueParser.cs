@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Numerics;
 
@@ -63,5 +64,42 @@ internal static class ValueParser
 		if (!string.IsNullOrEmpty(trimmed) && BigInteger.TryParse("0" + trimmed, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out value))
 			return "0x" + ToHex(value);
 		return text;
+	}
+
+	/// <summary>
+	/// One element of a vector register value, split into its bytes ("0x" and two hexadecimal
+	/// digits each), lowest byte first as the register's byte lanes are numbered. Text that is no
+	/// number gives itself.
+	/// </summary>
+	public static IEnumerable<string> FormatSmallUnsignedValueForNeon(string text)
+	{
+		if (!TryParse(text, out var value) && !TryParseBareHex(text, out value))
+			return new[] { text };
+		var bytes = new List<string>();
+		do
+		{
+			bytes.Add("0x" + ((int)(value & 0xFF)).ToString("x2", CultureInfo.InvariantCulture));
+			value >>= 8;
+		} while (value > 0);
+		return bytes;
+	}
+
+	/// <summary>
+	/// One word of a register value in hexadecimal and, in brackets, as a signed 64-bit decimal
+	/// ("0xffffffffffffffff (-1)"); text that is no number is returned as it is.
+	/// </summary>
+	public static string FormatHexAndDecInt64(string text)
+	{
+		if (!TryParse(text, out var value))
+			return text;
+		long signed = (long)(ulong)(value & ulong.MaxValue);
+		return "0x" + ToHex(value) + " (" + signed.ToString(CultureInfo.InvariantCulture) + ")";
+	}
+
+	static bool TryParseBareHex(string text, out BigInteger value)
+	{
+		value = BigInteger.Zero;
+		string trimmed = text?.Trim();
+		return !string.IsNullOrEmpty(trimmed) && BigInteger.TryParse("0" + trimmed, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out value);
 	}
 }

@@ -12,6 +12,9 @@ namespace VisualGDBExtensibility
 			Path = path;
 		}
 
+		/// <summary>True when the debugger gave a path (frames without debug information have none).</summary>
+		public bool IsValid => !string.IsNullOrEmpty(Path);
+
 		public override string ToString() => Path;
 	}
 }

@@ -1097,8 +1097,8 @@ namespace VisualGDB
             private void OnStop(object sender, StopEventArgs e)
             {
                 Diagnostics2.v1.b("GDB stop event received");
-                var reason = e.a;
-                if (reason is StopReason.e)
+                var reason = e.Reason;
+                if (reason is StopReason.ProcessExited)
                 {
                     NotifyStop(false);
                     return;
@@ -1106,7 +1106,7 @@ namespace VisualGDB
 
                 // Any stop other than the entry-point stop counts as proof that the session
                 // worked, so no warning is shown later.
-                if (!(reason is StopReason.a))
+                if (!(reason is StopReason.EntryPointReached))
                     engine.sessionNotInitialized = true;
 
                 var cache = threadCache;
@@ -1116,25 +1116,25 @@ namespace VisualGDB
                     return;
                 }
 
-                var thread = cache.GetOrCreateThread(reason.b, true);
+                var thread = cache.GetOrCreateThread(reason.ThreadId, true);
                 if (thread == null)
                 {
-                    Diagnostics2.v1.b("Failed to lookup thread object for ID = " + reason.b.ToString());
+                    Diagnostics2.v1.b("Failed to lookup thread object for ID = " + reason.ThreadId.ToString());
                     return;
                 }
 
-                if (reason is StopReason.c hit)
+                if (reason is StopReason.BreakpointHit hit)
                 {
-                    if (hit.c is PendingBreakpoint2 pending)
+                    if (hit.UserData is PendingBreakpoint2 pending)
                     {
                         Diagnostics2.v1.b("Sending a breakpoint hit event for " + pending.Target);
                         var hitEvent = new BreakpointHitEvent(thread);
-                        hitEvent.boundBreakpoints = pending.FindBreakpoints(hit.a);
+                        hitEvent.boundBreakpoints = pending.FindBreakpoints(hit.Address);
                         Send(hitEvent, false);
                         return;
                     }
 
-                    if (hit.c is PendingBreakpoint memoryBreakpoint)
+                    if (hit.UserData is PendingBreakpoint memoryBreakpoint)
                     {
                         var hitEvent = new BreakpointHitEvent(thread);
                         hitEvent.boundBreakpoints = new IDebugBoundBreakpoint2[] { memoryBreakpoint };
@@ -1143,19 +1143,19 @@ namespace VisualGDB
                     }
                 }
 
-                if (reason is StopReason.d exception && exception.b != null)
+                if (reason is StopReason.ExceptionRaised exception && exception.FaultAddress != null)
                 {
-                    Send(new ExceptionEvent(thread) { Message = exception.b }, false);
+                    Send(new ExceptionEvent(thread) { Message = exception.FaultAddress }, false);
                     return;
                 }
 
-                if (reason is StopReason.g)
+                if (reason is StopReason.StepComplete)
                 {
                     Send(new StepCompleteEvent(thread), false);
                     return;
                 }
 
-                if (reason is StopReason.a)
+                if (reason is StopReason.EntryPointReached)
                 {
                     Send(new EntryPointEvent(thread), false);
                     return;
