@@ -116,8 +116,8 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		host.PathChanged += OnHostReset;
 		FilePath = this.GetFilePath();
 		ConnectToSmartTagManager();
-		m_ContextTracker = ContextTracker.e(textLines);
-		m_ContextTracker?.h<IAnnotationSource>(host?.SourceFileExtension?.d1_2());
+		m_ContextTracker = ContextTracker.FromTextLines(textLines);
+		m_ContextTracker?.SetValue<IAnnotationSource>(host?.SourceFileExtension?.d1_2());
 
 		try
 		{
@@ -146,7 +146,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		TextSpan[] documentSpan = new[] { GetDocumentSpan() };
 		// Only regions tagged with HiddenCookie are enumerated, so outlining regions owned by
 		// other clients are never touched.
-		ErrorHandler.ThrowOnFailure(session.EnumHiddenRegions(1, HiddenCookie, documentSpan, out regions));
+		ErrorHandler.ThrowOnFailure(session.EnumHiddenRegions(1, (IntPtr)HiddenCookie, documentSpan, out regions));
 
 		var arr = new IVsHiddenRegion[1];
 		using (new CompoundAction(this, "CollapseToDefinitions"))
@@ -187,7 +187,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 	/// </summary>
 	void ConnectToSmartTagManager()
 	{
-		m_ContextTracker?.h<IAnnotationSource>(Host?.SourceFileExtension?.d1_2());
+		m_ContextTracker?.SetValue<IAnnotationSource>(Host?.SourceFileExtension?.d1_2());
 
 		if (m_SmartTagBackend != null)
 			return;
@@ -447,7 +447,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 			}
 		}
 
-		if ((LanguageService as DravidorLanguageService)?.Wrapper?.ShouldCancelParse(reason) == true)
+		if ((LanguageService as DravidorLanguageService)?.Wrapper?.ShouldCancelParse((Dravidor.LanguageServices.Interfaces.ParseReasonWrapper)reason) == true)
 			return;
 
 		base.Completion(textView, info, reason);
@@ -782,7 +782,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 			items = new ErrorItem[0];
 
 		Host.auxiliaryHelpers = items;
-		(LanguageService as DravidorLanguageService)?.errorListProvider?.k(items, GetTextLines());
+		(LanguageService as DravidorLanguageService)?.errorListProvider?.SetErrors(items, GetTextLines());
 	}
 
 	public override void OnHiddenRegionChange(IVsHiddenRegion pHidden, HIDDEN_REGION_EVENT dwEvent, int operation)
@@ -801,7 +801,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 			{
 				// State 0 means collapsed and 1 expanded, based on region.a. Regions flagged d are
 				// also kept for CollapseRegions. Clearing first drops marks from the earlier set.
-				regionSet.AddHiddenRegion(new NewHiddenRegion { dwBehavior = 0, dwState = region.a ? 0u : 1u, iType = 1, pszBanner = region.c, tsHiddenText = region.b, dwClient = HiddenCookie });
+				regionSet.AddHiddenRegion(new NewHiddenRegion { dwBehavior = 0, dwState = region.a ? 0u : 1u, iType = 1, pszBanner = region.c, tsHiddenText = region.b, dwClient = (IntPtr)HiddenCookie });
 				if (region.d)
 					m_HiddenRegionsToCollapse.Add(region.b);
 			}
@@ -870,7 +870,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 
 	public void SetReformatEdit(string text, SourceRange range)
 	{
-		PendingReformat = new ReformatEdit { Text = text, Span = SignatureFormatter.g(range) };
+		PendingReformat = new ReformatEdit { Text = text, Span = range.ToTextSpanFromRange() };
 	}
 
 	public void ReportColors(GalleRio.LineColorizedArgs colors)
@@ -962,7 +962,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 				foreach (CommandSupport.HiddenRegionInfo region in regions)
 				{
 					this.ProcessHiddenRegions = true;
-					this.AddHiddenRegion(new NewHiddenRegion { dwBehavior = 0, dwState = region.a ? 0u : 1u, iType = 1, pszBanner = region.c, tsHiddenText = region.b, dwClient = Owner.HiddenCookie });
+					this.AddHiddenRegion(new NewHiddenRegion { dwBehavior = 0, dwState = region.a ? 0u : 1u, iType = 1, pszBanner = region.c, tsHiddenText = region.b, dwClient = (IntPtr)Owner.HiddenCookie });
 					if (region.d)
 						Owner.m_HiddenRegionsToCollapse?.Add(region.b);
 				}

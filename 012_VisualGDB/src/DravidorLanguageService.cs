@@ -573,7 +573,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 
 	public override Microsoft.VisualStudio.Package.ParseRequest CreateParseRequest(Source src, int line, int col, TokenInfo info, string text, string reason, ParseReason r, IVsTextView view)
 	{
-		if (m_SourceTreeWrapper.ShouldCancelParse(r))
+		if (m_SourceTreeWrapper.ShouldCancelParse((Dravidor.LanguageServices.Interfaces.ParseReasonWrapper)r))
 			throw new OperationCanceledException();
 
 		var req = base.CreateParseRequest(src, line, col, info, text, reason, r, view);

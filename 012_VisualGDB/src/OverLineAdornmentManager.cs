@@ -50,7 +50,7 @@ class OverLineAdornmentManager : ISpaceReservationAgent
 		_Tagger = tagger;
 		IsDisasemblyView = IsDisasembly;
 		view.LayoutChanged += OnLayoutChanged;
-		tracker?.PropertyChanged<IAnnotationSource>(OnCodeViewChanged,true);
+		tracker?.Subscribe<IAnnotationSource>(OnCodeViewChanged,true);
 
 		if (IsDisasemblyView)
 		{

@@ -90,8 +90,8 @@ class OverLineAdornmentTagger : ITagger<InterLineAdornmentTag>
 		// Disassembly views look up annotations by address, not by source range.
 		bool isDisassemblyView =(buffer.ContentType?.TypeName==DisassemblyContentType);
 
-		_ViewService = ContextTracker.FromTextView(textView, buffer);
-		_ViewService?.PropertyChanged<IAnnotationSource>(OnSharedViewChanged, true);
+		_ViewService = ContextTracker.FromTextBuffer(textView, buffer);
+		_ViewService?.Subscribe<IAnnotationSource>(OnSharedViewChanged, true);
 
 		if (textView is IWpfTextView wpfView)
 		{

@@ -6,7 +6,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Dravidor.LanguageServices.Interfaces;
 using System;
 
-public class ParseRequestWrapper : IParseInput
+internal class ParseRequestWrapper : IParseInput
 {
 	public string FileName { get { return request.FileName; } }
 	public string Text { get { return request.Text; } }
@@ -56,7 +56,7 @@ public class ParseRequestWrapper : IParseInput
 		}
 	}
 	public IVsTextView View { get { return request.View; } }
-	public ParseReasonWrapper Reason { get { return request.Reason; } }
+	public ParseReasonWrapper Reason { get { return (ParseReasonWrapper)request.Reason; } }
 	public ColorSpan TokenData { get { return TokenConverters.ToLexToken(request.TokenInfo); } }
 
 	/// <summary>

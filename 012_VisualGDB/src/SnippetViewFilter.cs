@@ -343,7 +343,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
     {
         // The whole command runs inside a parse-queue command scope that is disposed on every
         // return path.
-        using (source.ParseQueue.BeginCommand(guidCmdGroup, nCmdId, nCmdexecopt, pvaIn, pvaOut))
+        using (source.ParseQueue.PushScope(guidCmdGroup, nCmdId, nCmdexecopt, pvaIn, pvaOut))
         {
             bool depthIncreased = false;
             if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
@@ -504,8 +504,8 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             {
                 using (NativeVariantBuffer variant = new NativeVariantBuffer())
                 {
-                    Marshal.GetNativeVariantForObject(actions.PendingChar, variant.Pointer);
-                    SendCommand(VSConstants.VSStd2KCmdID.TYPECHAR, new Nullable<IntPtr>(variant.Pointer));
+                    Marshal.GetNativeVariantForObject(actions.PendingChar, variant.Handle);
+                    SendCommand(VSConstants.VSStd2KCmdID.TYPECHAR, new Nullable<IntPtr>(variant.Handle));
                 }
             }
             if (actions.Flags.InsertNewLine)
@@ -709,7 +709,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                 // base extent is used.
                 if (range.IsValid() && range.Contains(position))
                 {
-                    span[0] = SignatureFormatter.ToTextSpan(range);
+                    span[0] = range.ToTextSpanFromRange();
                     return 0;
                 }
             }
@@ -778,6 +778,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
 
     private partial class ExpansionSession : IVsExpansionClient, IDisposable
     {
+        readonly IVsExpansion expansion;
         readonly Guid languageGuid;
         readonly TextSpan span;
         IVsExpansionSession session;
@@ -885,7 +886,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
         public int OnItemChosen(string title, string path)
         {
             PrepareInsertion();
-            int result = expansion.InsertNamedExpansion(title, path, span, this, languageGuid, 0, ref session);
+            int result = expansion.InsertNamedExpansion(title, path, span, this, languageGuid, 0, out session);
             return result;
         }
 
@@ -901,7 +902,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                 throw new Exception("Failed to load snippet contents");
             }
             insertingSnippet = true;
-            expansion.InsertSpecificExpansion((MSXML.IXMLDOMNode)document.documentElement, span, this, languageGuid, "snippet", ref session);
+            expansion.InsertSpecificExpansion((MSXML.IXMLDOMNode)document.documentElement, span, this, languageGuid, "snippet", out session);
         }
 
         public void ReindentLines(int firstLine, int lastLine)
