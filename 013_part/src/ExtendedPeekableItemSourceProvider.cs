@@ -77,7 +77,7 @@ class CppQuickInfoSource : IQuickInfoSource {
     /// </summary>
     private System.Windows.Threading.Dispatcher m_mainThread = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 
-    public void AugmentQuickInfoSession(IQuickInfoSession session, IList<Object> qiContent, out ITrackingSpan applicableToSpan) {
+    public void AugmentQuickInfoSession(Microsoft.VisualStudio.Language.Intellisense.IQuickInfoSession session, IList<Object> qiContent, out ITrackingSpan applicableToSpan) {
         applicableToSpan = null;
         CppLanguageService.CppLanguageServiceObject langSvc = (m_provider.LanguageService as CppLanguageServiceHost)?.VisualKernelLanguageServicePackage as CppLanguageService.CppLanguageServiceObject;
         if (langSvc?.Settings?.Other.DisableQuickInfo == true)
@@ -114,7 +114,7 @@ class CppQuickInfoSource : IQuickInfoSource {
     }
 
     class QuickInfoRequest {
-        public QuickInfoRequest(CppQuickInfoSource parent, ParseResult parseResult, IQuickInfoSession session, SnapshotPoint triggerPoint) {
+        public QuickInfoRequest(CppQuickInfoSource parent, ParseResult parseResult, Microsoft.VisualStudio.Language.Intellisense.IQuickInfoSession session, SnapshotPoint triggerPoint) {
             this.parent = parent;
             this.parseResult = parseResult;
             this.triggerPoint = session.GetTriggerPoint(parent.m_textBuffer);
@@ -171,7 +171,7 @@ class CppQuickInfoSource : IQuickInfoSource {
                 if (Content != null) {
                     // Opening a new session calls AugmentQuickInfoSession again, and that call now
                     // finds Content set and adds it.
-                    IQuickInfoSession session = parent.m_quickInfoBroker.CreateQuickInfoSession(textView, triggerPoint, true);
+                    Microsoft.VisualStudio.Language.Intellisense.IQuickInfoSession session = parent.m_quickInfoBroker.CreateQuickInfoSession(textView, triggerPoint, true);
                     session.Start();
                 } else {
                     // Null content drops the job, but only if a newer job has not already replaced
@@ -183,7 +183,7 @@ class CppQuickInfoSource : IQuickInfoSource {
                 Diagnostics2.Reporter.LogException(ex, "Failed to report results");
             }
         }
-        public ITrackingSpan AddContentAndTrack(IQuickInfoSession session, IList<object> qiContent) {
+        public ITrackingSpan AddContentAndTrack(Microsoft.VisualStudio.Language.Intellisense.IQuickInfoSession session, IList<object> qiContent) {
             if (contentSource != null && Content != null) {
                 // WPF elements are wrapped in an interactive content control that never keeps the
                 // tooltip open.
