@@ -63,7 +63,7 @@ internal class ClangFormatFrame : DocumentPane, IVsTextLinesEvents, ClangFormatE
             var edits = new ClangFormatYamlParser(oldLines).Validate(re);
             // Edits run from the last line to the first so that changing one line leaves the
             // positions of lines above it unchanged, since oldLines indexes the original text.
-            var ops1 = edits.Reverse().OrderByDescending(x => x.Line).ThenBy(x => x.GetSortPriority()).ToArray();
+            var ops1 = Enumerable.Reverse(edits).OrderByDescending(x => x.Line).ThenBy(x => x.GetSortPriority()).ToArray();
             int lastDeletedLine = -1;
             // Inserted lines reuse the indentation of the first line.
             var leadingSpace = LineEndings.GetLeadingSpace(_TextLines, 0);

@@ -24,6 +24,15 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
         this.SettingsFile = path;
     }
 
+    /// <summary>
+    /// The language service passes the editor's view preferences: whether tabs are inserted, the
+    /// tab size and the indent size, in the order the editor's preferences give them.
+    /// </summary>
+    void IClangFormatSettingsSynchronizer.SynchronizeSettings(ViewPreferences prefs, CppLanguageServiceSettings settings)
+    {
+        SynchronizeSettings(new IndentSettings { InsertTabs = prefs.IsEnabled, TabSize = prefs.Width, IndentSize = prefs.Height }, settings);
+    }
+
     public void SynchronizeSettings(IndentSettings indentSettings, CppLanguageServiceSettings settings)
     {
         try
@@ -70,7 +79,7 @@ class ClangFormatSettingsSynchronizer : IClangFormatSettingsSynchronizer
             {
                 // Edits are applied from the bottom of the file upwards, so an insert or removal
                 // does not shift the positions of the edits still to come.
-                var ops = diff.Reverse().OrderByDescending(x => x.Line).ThenBy(x => x.GetSortPriority()).ToArray();
+                var ops = Enumerable.Reverse(diff).OrderByDescending(x => x.Line).ThenBy(x => x.GetSortPriority()).ToArray();
                 int idxLastRemove = -1;
                 foreach (var op in ops)
                     switch (op.Kind)

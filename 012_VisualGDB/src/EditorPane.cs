@@ -29,6 +29,9 @@ public abstract class DocumentPane : WindowPane, IVsPersistDocData, IPersistFile
 		return null;
 	}
 
+	/// <summary>The window that dialogs opened from the pane are owned by: by default the pane's own window.</summary>
+	public virtual System.Windows.Forms.IWin32Window OwnerWindow => Window;
+
 	public int Close()
 	{
 		// OnClose runs before the file name is cleared, so overrides still see CurrentFile.

@@ -71,5 +71,15 @@ namespace VisualGDB
 		/// A core dump to debug instead of a live process.
 		/// </summary>
 		public string DebuggedDumpFile;
+
+		public GDBSessionLaunchOptions()
+		{
+		}
+
+		/// <summary>Options of a session of the project described by projectInfo.</summary>
+		public GDBSessionLaunchOptions(IDELevelProjectInfoForDebugging projectInfo)
+		{
+			ProjectInfo = projectInfo;
+		}
 	}
 }
