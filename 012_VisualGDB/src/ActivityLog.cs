@@ -51,7 +51,7 @@ public class ToolWindowHost3<_ControlClass> : ToolWindowBase<_ControlClass> wher
 	{
 		// When the host queues creation until loading finishes, a placeholder is shown now and the
 		// real control replaces it once created.
-		if (VisualGDBPackageCommon.ProvideActiveInstance(true, null)?.Host?.QueueIfLoading(_CreateControl) == true)
+		if (VisualGDBPackageCommon.ProvideActiveInstance(true, null)?.Host?.TryQueueOnInitialize(_CreateControl) == true)
 			return _SomeContentControl = new ContentControl() {Content=new ToolWindowPlaceholder(CloseAllWindows) }; 
 
 		return WrappedControl(GetControl(true));

@@ -12,7 +12,7 @@ using VisualGDB.VSPackage;
 /// <summary>
 /// Factory that creates and wraps .vcxproj projects.
 /// </summary>
-public class ConfigurationResolver : IVCProjectWrapperFactory
+public class ConfigurationResolver : IVcProjectResolver
 {
   public string FileExtension
   {
@@ -132,5 +132,10 @@ public class ConfigurationResolver : IVCProjectWrapperFactory
   public GalleRio.IVCProject ToVcProject(Solution solution, Project project)
   {
     return WrapProject(solution, project);
+  }
+
+  GalleRio.IVCProject IVcProjectResolver.GetVCProject(Solution solution, Project project)
+  {
+    return ToVcProject(solution, project);
   }
 }

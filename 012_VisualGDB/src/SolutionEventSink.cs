@@ -7,7 +7,7 @@ using EnvDTE;
 /// Bridges IVsSolution events to plain .NET events; Initialize subscribes, Dispose unsubscribes
 /// using the cookie returned by AdviseSolutionEvents.
 /// </summary>
-class SolutionEventSink : IProjectLoadMonitor, IVsSolutionEvents, IDisposable
+class SolutionEventSink : IProjectEvents, IVsSolutionEvents, IDisposable
 {
     private uint cookie;
     readonly IVsSolution svc;
@@ -41,6 +41,14 @@ class SolutionEventSink : IProjectLoadMonitor, IVsSolutionEvents, IDisposable
     public event Action<Project> DteProjectOpened;
     public event Action<HierarchyItemInfo> ItemOpened;
     public event Action<IVsHierarchy, bool> ProjectOpenFinished, ProjectClosing;
+
+    // The language service watches the solution under its own names: a hierarchy is opened when its
+    // opening has finished, closed when it is about to close, and the solution's opening and
+    // closing start and end its work.
+    event Action<IVsHierarchy, bool> IProjectEvents.HierarchyOpened { add { ProjectOpenFinished += value; } remove { ProjectOpenFinished -= value; } }
+    event Action<IVsHierarchy, bool> IProjectEvents.HierarchyClosed { add { ProjectClosing += value; } remove { ProjectClosing -= value; } }
+    event Action IProjectEvents.Initialized { add { SolutionOpened += value; } remove { SolutionOpened -= value; } }
+    event Action IProjectEvents.Shutdown { add { SolutionClosed += value; } remove { SolutionClosed -= value; } }
     public int OnAfterCloseSolution(object pUnkReserved)
     {
         var h = this.SolutionClosed; if (h != null) h();

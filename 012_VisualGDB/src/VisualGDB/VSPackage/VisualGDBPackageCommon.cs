@@ -203,7 +203,7 @@ namespace VisualGDB.VSPackage
         private class CppEngineHost : CppLanguageService.CppLanguageServiceObject.ICppLanguageServiceHost
         {
             private VisualGDBPackageCommon _Package;
-            public IVCProjectWrapperFactory VCProjectWrapperFactory { get; } = new ConfigurationResolver();
+            public IVcProjectResolver VCProjectWrapperFactory { get; } = new ConfigurationResolver();
             public CppLanguageService.CppLanguageServiceObject.IClangFormatSettingsSynchronizer ClangFormatSettingsSynchronizer { get; } = new ClangFormatSettingsSynchronizer(ServiceLocator.GetAppDataDirectory() + "\\.clang-format");
             public IAdvancedControlHost AdvancedControlHost { get; } = new AdvancedControlHost();
             
@@ -220,7 +220,7 @@ namespace VisualGDB.VSPackage
 
             public CppLanguageService.CppLanguageServiceObject.IProperty<bool> EnabledByDefault => EngineEnabledPropertyInstance;
 
-            public IProjectLoadMonitor ProjectLoadMonitor => _Package.ProjectLoadMonitor;
+            public IProjectEvents ProjectLoadMonitor => _Package.ProjectLoadMonitor;
 
             public ISymbolCacheFile CreateSymbolCacheFile(string fullPath) => new SymbolCacheFiles.SymbolCacheFile(fullPath);
             public bool ShowCodeExplorerAutomatically
@@ -356,7 +356,7 @@ namespace VisualGDB.VSPackage
                 _ActiveInstance = this;
 
                 AssemblyLoader.LoadAssemblyForDelayedEmbedding(typeof(VisualGDBPackageCommon).Assembly);
-                AssemblyLoader.LoadAssemblyForDelayedEmbedding(typeof(IVCProjectWrapperFactory).Assembly);
+                AssemblyLoader.LoadAssemblyForDelayedEmbedding(typeof(IVcProjectResolver).Assembly);
                 // Brush keys are mapped before the WPF GUI assembly is loaded.
                 BrushKeyMapper.MapBrushKeys();
                 AssemblyLoader.LoadAssemblyForDelayedEmbedding("AlviVia.dll");
