@@ -63,7 +63,7 @@ class ColorizeContext : IDisposable
     {
         if (colorizer == null) GetParseSource();
         var cm = parser.Commenter;
-        var sfs = source = new CodeSource(service, buffer, colorizer, new CommentInfo { BlockEnd = cm.b, BlockStart = cm.a, LineStart = cm.d, UseLineComments = cm.c }, this);
+        var sfs = source = new CodeSource(service, buffer, colorizer, new CommentInfo { BlockEnd = cm.Title, BlockStart = cm.Id, LineStart = cm.Description, UseLineComments = cm.IsBuiltIn }, this);
         sfs.Disposed += OnSourceDisposed; return sfs;
     }
     /// <summary>

@@ -17,4 +17,9 @@ internal partial class DebuggerToolHost
 	{
 		WriteToPane(target, text, newLine);
 	}
+
+	IKeyValueStore AdvancedControlHostProvider.OpenFile(string path, int line, int column, ReportKind options)
+	{
+		return OpenDocumentAt(path, line, column, options);
+	}
 }
