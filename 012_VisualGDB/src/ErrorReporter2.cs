@@ -44,6 +44,20 @@ static class ErrorReporter2
 		MessageDialogs.ShowWarning("{0}", message);
 	}
 
+	/// <summary>
+	/// Warns only while showWarning is set (a setting of the user); ticking the box in the message
+	/// turns the setting off, so the warning is not shown again.
+	/// </summary>
+	public static void e1(string message, ref bool showWarning)
+	{
+		if (!showWarning)
+			return;
+		bool dontShowAgain = false;
+		AdvancedMessageBox.Show(message, AdvancedMessageBox.MessageBoxImageType.Warning, "Do not show this warning again", ref dontShowAgain, DialogResult.OK);
+		if (dontShowAgain)
+			showWarning = false;
+	}
+
 	public static void ShowError(string format, params object[] args)
 	{
 		MessageDialogs.ShowError(format, args);

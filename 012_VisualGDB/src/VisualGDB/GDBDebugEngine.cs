@@ -192,7 +192,7 @@ namespace VisualGDB
                 // An optional registry delay shows a waiting dialog before the engine-create event
                 // is sent.
                 if (engineInitializationDelay > 0)
-                    Dispatch(() => ((DialogBase)new EngineInitDialog(engineInitializationDelay)).d());
+                    Dispatch(() => new EngineInitDialog(engineInitializationDelay).ShowModal());
 
                 Dispatch(() => Send(new EngineCreateEvent(this)));
                 // The program-create event goes through the queue. CompleteSessionStart runs only
