@@ -35,7 +35,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 				throw new Exception("Failed to create add-in instance");
 
 			var pi = addIn.WrapProject(p, true);
-			var vcp = pi.GetVCProject();
+			var vcp = pi.GetVcProject();
 			var cfg = pi.GetExistingOrNewVCConfiguration(ConfigurationKey.ParseFromPersistedName(configName), true);
 			var config = cfg.Get();
 
