@@ -22,6 +22,12 @@ internal abstract class AddInBase
 
 	public abstract DebugEventsBase GetDebugEvents();
 
+	/// <summary>The IDE-side services as the debugger's code reaches them (the session host), or null.</summary>
+	public IGdbSessionHost GetDebugInterface()
+	{
+		return GetIdeServices() as IGdbSessionHost;
+	}
+
 	public abstract int GetVisualStudioMajorVersion();
 
 	public VisualGDB.VisualGDBSettings GetOptions()

@@ -53,7 +53,7 @@ class MemoryBytes : VisualGDB.ComHelperBase, IDebugMemoryBytes2
 						int id;
 						int.TryParse(caption, out id);
 						activeMemory.Close(EnvDTE.vsSaveChanges.vsSaveChangesNo);
-						ServiceLocator.Instance.GetDebugInterface()?.ShowMemoryWindow(Math.Max(id, 1) - 1);
+						ServiceLocator.Instance.GetDebugInterface()?.ShowAdvancedMemoryWindow(Math.Max(id, 1) - 1);
 						// Failing the read after replacing the window keeps the regular window
 						// from showing data.
 						return VSConstants.E_FAIL;

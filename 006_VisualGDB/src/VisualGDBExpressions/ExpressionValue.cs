@@ -10,6 +10,13 @@ namespace VisualGDBExpressions
 	{
 		public virtual string ToString(ValueFormattingOptions options) => ToString();
 
+		/// <summary>
+		/// The IDE's own property object (an IDebugProperty3) that a value made by an extension
+		/// carries, so object IDs and custom viewers of the watch go to it; null for values read from
+		/// the debugger.
+		/// </summary>
+		public object VSPropertyObject { get; set; }
+
 		public class Integral : ExpressionValue
 		{
 			public readonly ulong Value;
