@@ -13,6 +13,9 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 	readonly StaticLibraryItem Components;
 	g81 ProjectSettings;
 
+	/// <summary>The node of the main component that this target node wraps.</summary>
+	public StaticLibraryItem MainComponentNode => Components;
+
 	/// <summary>
 	/// The base node is bound to the CMake target, while edits are redirected to the main component
 	/// elsewhere, so both must be present or construction fails.
@@ -41,7 +44,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		ShortName = name;
 	}
 
-	public override SourcedPath Parent => new SourcedPath(((ProjectBase)Project).BaseDirectory);
+	public override SourcedPath Parent => new SourcedPath(((ProjectBase)Project).ProjectDirectory);
 
 	protected override void AddCustomPropertyPages(List<TypeBinding> childrenList)
 	{
@@ -93,11 +96,11 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		{
 			var settings = ((EspIdfCMakeSubsystem)Project).ProjectModel;
 			var sdkConfig = settings?.SDKConfig ?? throw new Exception("Missing SDKConfig values");
-			var partitionInfo = new PartitionTableInfo() { File = sdkConfig.TryGetValue("PARTITION_TABLE_FILENAME")?.GetString(), Offset = (int?)sdkConfig.TryGetValue("PARTITION_TABLE_OFFSET")?.GetInt64() };
+			var partitionInfo = new PartitionTableInfo() { File = sdkConfig.TryGetValue("PARTITION_TABLE_FILENAME")?.StringValue, Offset = (int?)sdkConfig.TryGetValue("PARTITION_TABLE_OFFSET")?.NumericValue };
 
-			if (sdkConfig.TryGetValue("PARTITION_TABLE_SINGLE_APP")?.BoolValue == true)
+			if (sdkConfig.TryGetValue("PARTITION_TABLE_SINGLE_APP")?.IsEnabled == true)
 				partitionInfo.Type = OtaMode.SingleFactory;
-			else if (sdkConfig.TryGetValue("PARTITION_TABLE_TWO_OTA")?.BoolValue == true)
+			else if (sdkConfig.TryGetValue("PARTITION_TABLE_TWO_OTA")?.IsEnabled == true)
 				partitionInfo.Type = OtaMode.TwoOta;
 			else
 				partitionInfo.Type = OtaMode.Custom;
@@ -130,13 +133,13 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 		embeddedNodes = new BuildRequest3[] { ProjectSettings.SDKConfigLocation, ProjectSettings.SDKConfigDefaults }
 				.Concat(Components.BuildChildren(false))
 				.Concat(new BuildRequest3[] { GeneratePartitionTableInfo(), ProjectSettings.FragmentFile })
-				.Concat(Project.GetExtraProjectItems())
+				.Concat(Project.GetVirtualFolders())
 				.WhereNotNull();
 	}
 
 	public void SetStatusImage(bool active)
 	{
-		Metadata = active ? ProjectHost.ImageIndex.FileFilter : ProjectHost.ImageIndex.FileEditable;
+		Metadata = active ? ProjectHost.ImageIndex.Espressif : ProjectHost.ImageIndex.EspressifError;
 	}
 
 	protected override CMakeTargetItem.TargetCommands Validate2()

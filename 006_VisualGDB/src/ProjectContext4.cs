@@ -103,8 +103,8 @@ internal partial class ProjectContext4 : ProjectInfo2
             TestFrameworkInfo info = new TestFrameworkInfo() { ProjectFolder = CommonSettings?.TestFrameworkSubdirectory };
             // A passed-in framework wins over loading by ID. The descriptor name is used when a
             // descriptor exists; otherwise d1's TestFrameworkID is used. The framework's folder is
-            // kept in SourceDirectory.
-            info.Definition = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? CommonSettings.TestFrameworkID : holder.Descriptor.Name, out info.SourceDirectory);
+            // kept in Subproject.
+            info.Definition = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? CommonSettings.TestFrameworkID : holder.Descriptor.Name, out info.Subproject);
             if (info.Definition == null)
                 return null;
             if (holder?.Descriptor == null)

@@ -185,7 +185,7 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
         {
             FileMasks = new List<string> { "*" },
             IncludeSubdirectories = true,
-            LocalDirectory = _TestFramework.SourceDirectory,
+            LocalDirectory = _TestFramework.Subproject,
             RemoteDirectory = remoteBaseDir + "/" + Services.CommonSettings.TestFrameworkSubdirectory,
             RemoteHost = host,
             TransferNewFilesOnly = newFilesOnly

@@ -12,10 +12,10 @@ public class TestFrameworkInfo
     public string ProjectFolder;
     public string TargetName;
     /// <summary>
-    /// The local folder that holds the framework's definition and sources (under the test
-    /// frameworks root), as loading the definition reports it; the build uploads it to the target.
+    /// The folder the framework definition was loaded from (as HostHelpers.LoadTestFramework
+    /// reports it): the framework's sources, which the build uploads to the target.
     /// </summary>
-    public string SourceDirectory;
+    public string Subproject;
 
     public ToolFlags CreateToolFlags()
     {
