@@ -89,10 +89,6 @@ public enum RegisterId
     Start = 4202,
     /// <summary>Reconfigures the running provider from scratch.</summary>
     Restart = 4203,
-    /// <summary>Builds the sketch and programs it into the board.</summary>
-    BuildAndProgram = 4204,
-    /// <summary>Opens a terminal on the board's serial port.</summary>
-    OpenDeviceTerminal = 4205,
     /// <summary>Opens the board platform manager.</summary>
     ManagePlatforms = 4206,
     /// <summary>Cancels the configuration in progress.</summary>

@@ -130,13 +130,13 @@ class PartitionItem : ProjectItemNode, IBrowsable, DataItem, IBrowsableItem
 	{
 		if (entities.Count(e => !(e is PartitionItem)) != 0)
 			return SetupOptions.None;
-		return SetupOptions.Option2;
+		return SetupOptions.Move;
 	}
 
 	public SetupOptions ValidateMoveDrop(IEnumerable<DataItem> entities)
 	{
 		if (entities.Count(e => e is PartitionItem) != 0)
-			return SetupOptions.Option2;
+			return SetupOptions.Move;
 		return SetupOptions.None;
 	}
 

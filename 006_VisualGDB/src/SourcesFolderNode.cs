@@ -111,7 +111,7 @@ class SourcesFolderNode : ProjectItemNode2 {
 
             if (a is RegisterId) {
                 RegisterId id = (RegisterId)a;
-                if (id == RegisterId.BuildAndProgram || id == RegisterId.OpenDeviceTerminal || id == RegisterId.ManagePlatforms) {
+                if (id == RegisterId.Program || id == RegisterId.OpenDeviceTerminal || id == RegisterId.ManagePlatforms) {
                     return true;
                 }
             }
@@ -133,7 +133,7 @@ class SourcesFolderNode : ProjectItemNode2 {
 
             if (a is RegisterId) {
                 RegisterId id = (RegisterId)a;
-                if (id == RegisterId.BuildAndProgram) {
+                if (id == RegisterId.Program) {
                     _ArduinoProject.BuildAndProgram(true);
                     return;
                 }

@@ -119,7 +119,7 @@ static class UnitTestProjectPatcher
 
 		public void Apply(EspIdfCMakeSubsystem project)
 		{
-			var sdk = project.ProjectModel?.Configuration ?? throw new Exception("Missing SDKConfig values");
+			var sdk = project.ProjectModel?.SDKConfig ?? throw new Exception("Missing SDKConfig values");
 
 			foreach (var name in RegularExpressionCollection.Instance.ESPIDF.SettingsRequiredForTests.Split(';'))
 			{
@@ -144,7 +144,7 @@ static class UnitTestProjectPatcher
 		{
 			try
 			{
-				var sdk = project.ProjectModel?.Configuration ?? throw new Exception("Missing SDKConfig values");
+				var sdk = project.ProjectModel?.SDKConfig ?? throw new Exception("Missing SDKConfig values");
 
 				foreach (var name in RegularExpressionCollection.Instance.ESPIDF.SettingsRequiredForTests.Split(';'))
 				{
