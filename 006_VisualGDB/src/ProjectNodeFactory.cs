@@ -13,7 +13,7 @@ class ProjectNodeFactory : ItemViewFactory
 			return base.CreateView(defaults, item);
 		}
 
-		if (item is he1 group)
+		if (item is CMakeComponentDescription group)
 			return new ComponentGroupNode(subsystem, group);
 
 		if (item is TestsEntry tests)

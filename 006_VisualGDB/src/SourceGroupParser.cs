@@ -105,7 +105,7 @@ class SourceGroupParser
 					if (value == null)
 						entry.e.k(i);
 					else
-						entry.e[i] = new CMakeNode.TokenNode(PathHelper.c(name, value), true);
+						entry.e[i] = new CMakeNode.TokenNode(PathHelper.ReplaceFileName(name, value), true);
 				}
 			}
 			if (alwaysUpdateDocument)
