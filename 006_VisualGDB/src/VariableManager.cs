@@ -129,10 +129,10 @@ public abstract class VariableManager : IStringFormatter
     }
 
     /// <summary>
-    /// A copy of the transfer action with the variables of its directories, masks and host
-    /// expanded, as the synchronization engine takes it.
+    /// A copy of the transfer action (a SourceTransferAction) with the variables of its
+    /// directories, masks and host expanded, as the synchronization engine takes it.
     /// </summary>
-    public VisualGDBProjectHelpers.SourceTransferAction CreateTransferAction(VisualGDBProjectHelpers.SourceTransferAction action) => ExpandVariables(action, true);
+    public T CreateTransferAction<T>(T action) where T : class => ExpandVariables(action, true);
 
     object ExpandObject(object obj, bool recursive, int depth)
     {

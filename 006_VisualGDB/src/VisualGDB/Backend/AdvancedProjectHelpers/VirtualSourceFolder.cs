@@ -19,13 +19,6 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		protected virtual VirtualSourceFolder CreateChildWithName(string name) => new VirtualSourceFolder { Name = name };
 
 		/// <summary>
-		/// The icons the project tree shows for the folder, closed and expanded: a plain virtual
-		/// folder is a filter; derived folder types (CMake source groups) show their own.
-		/// </summary>
-		internal virtual global::ProjectHost.ImageIndex ClosedImage => global::ProjectHost.ImageIndex.Folder_Filter_Closed;
-		internal virtual global::ProjectHost.ImageIndex OpenImage => global::ProjectHost.ImageIndex.Folder_Filter_Open;
-
-		/// <summary>
 		/// Adds the files of this folder, then those of every subfolder, depth first.
 		/// </summary>
 		public void EnumerateFilesRecursively(List<string> result)
