@@ -216,7 +216,7 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 			}
 		}
 
-		var function = record?.Results?.e("frame.func");
+		var function = record?.Results?.GetValueText("frame.func");
 		if (reason == GDBController.KnownStopReason.SignalReceived && (function == StackVerifierHookName || function == "DravidorStackVerifierAndTimeRecorderHook"))
 		{
 			var gdbLock = operation.Begin(false);
