@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 
 /// <summary>
@@ -11,6 +12,24 @@ public class StringTable2
 	public StringTable2(byte[] data)
 	{
 		_data = data;
+	}
+
+	/// <summary>
+	/// Reads the block from size bytes of the stream starting at offset (a string table kept
+	/// inside a larger file); the stream's position is left after the block.
+	/// </summary>
+	public StringTable2(Stream stream, int offset, int size)
+	{
+		_data = new byte[size];
+		stream.Position = offset;
+		int done = 0;
+		while (done < size)
+		{
+			int read = stream.Read(_data, done, size - done);
+			if (read <= 0)
+				throw new EndOfStreamException("The string table ends past the end of the file");
+			done += read;
+		}
 	}
 
 	/// <summary>

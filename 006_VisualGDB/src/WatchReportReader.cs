@@ -434,7 +434,7 @@ internal class WatchReportReader : IDisposable
         if(index == 0)
             return null;
 
-        return stringTable.GetStringFromIndex((int)index);
+        return stringTable.GetString((int)index);
     }
 
     public void Dispose()
