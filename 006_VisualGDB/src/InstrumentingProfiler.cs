@@ -174,7 +174,7 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 			catch (Exception x)
 			{
 				_saveError = x;
-				host?.LogError(x.Message, true);
+				host?.ReportError(x.Message, true);
 			}
 		}
 	}
@@ -457,13 +457,17 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 
 	public void LogError(string msg, bool isFatal)
 	{
-		host?.LogError(msg, isFatal);
+		host?.ReportError(msg, isFatal);
 	}
 
 	public void LogInfo(string msg)
 	{
-		host?.LogInfo(msg);
+		host?.Write(msg);
 	}
+
+	// The engine's sink calls under the names the sink interface gives them.
+	void InstrumentationEngine.IInstrumentationSink.ReportError(string message, bool isFatal) => LogError(message, isFatal);
+	void InstrumentationEngine.IInstrumentationSink.ReportWarning(string message) => LogInfo(message);
 
 	public void OnFunctionsChanged(SymbolEntry[] rec)
 	{
