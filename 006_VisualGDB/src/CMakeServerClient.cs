@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Threading;
 
-internal abstract class CMakeServerClient : IDisposable
+internal abstract partial class CMakeServerClient : IDisposable
 {
     protected readonly ServerClientBase connection;
     private Thread mCMakeReadThread;
@@ -394,7 +394,7 @@ internal abstract class CMakeServerClient : IDisposable
     /// <summary>
     /// Base class for serializable messages exchanged with CMake.
     /// </summary>
-    public abstract class Message
+    public abstract partial class Message
     {
         public struct ProtocolVersion
         {
@@ -430,7 +430,7 @@ internal abstract class CMakeServerClient : IDisposable
         /// <summary>
         /// Generic reply message. 
         /// </summary>
-        public class Reply : Message
+        public partial class Reply : Message
         {
             public string inReplyTo;
             public string cookie;
@@ -457,7 +457,7 @@ internal abstract class CMakeServerClient : IDisposable
                 public bool warnUnusedCli;
             }
 
-            public class CodeModel : Message.Reply
+            public partial class CodeModel : Message.Reply
             {
                 public Configuration[] configurations;
 
@@ -518,7 +518,7 @@ internal abstract class CMakeServerClient : IDisposable
                     public StatementReference[] relatedStatements;
                 }
 
-                public class Target
+                public partial class Target
                 {
                     public string[] artifacts;
                     public string buildDirectory;
@@ -538,7 +538,7 @@ internal abstract class CMakeServerClient : IDisposable
                     public TargetCrossReferences crossReferences;
                 }
 
-                public class Project
+                public partial class Project
                 {
                     public string name;
                     /// <summary>

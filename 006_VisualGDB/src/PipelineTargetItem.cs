@@ -30,42 +30,42 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 
 	public static string GetTargetNameOrNull(CMakeTarget t) => t == null ? null : t.name;
 
-	public virtual CMakeSubsystemBase.TargetEditSession GetTargetModel() => _Browser.CodeModelProxy.EditTarget(Target);
+	public virtual CMakeSubsystemBase.TargetEditSession GetTargetModel() => Project.CodeModelProxy.EditTarget(Target);
 
 	public static string GetTargetName(CMakeTarget t) => t.name;
 	public string Name2 => GetTargetName(Target);
 	public PipelineTargetItem(CMakeProject browser, CMakeTarget t, bool deferInit = false) : base(browser, true)
 	{
-		_File = browser.TryParseFileName(t.FullPath);
+		ItemPath = browser.GetFilePath(t.FullPath);
 		// An unparsable output path is stored as the null location rather than as a location with
 		// a null path.
-		if (_File.Path == null)
-			_File = ItemLocation.Null;
+		if (ItemPath.Path == null)
+			ItemPath = default(FilePath);
 
 		targetType = t.type;
-		_ExtendedSortKey = ItemCategory.Target;
+		Source = ItemCategory.Target;
 
 		// A target with no type falls through to the generic gear icon.
 		string iconKey = targetType ?? "";
 		switch (iconKey)
 		{
 			case EXECUTABLE:
-				iconIndex = CMakeIcons.ImageIndex.File_Application;
+				Metadata = CMakeIcons.ImageIndex.File_Application;
 				break;
 			case SHARED_LIBRARY:
-				iconIndex = CMakeIcons.ImageIndex.File_SharedLibrary;
+				Metadata = CMakeIcons.ImageIndex.File_SharedLibrary;
 				break;
 			case STATIC_LIBRARY:
-				iconIndex = CMakeIcons.ImageIndex.File_StaticLibrary;
+				Metadata = CMakeIcons.ImageIndex.File_StaticLibrary;
 				break;
 			default:
-				iconIndex = CMakeIcons.ImageIndex.File_Gear;
+				Metadata = CMakeIcons.ImageIndex.File_Gear;
 				break;
 		}
 
 		// Debug-only targets always get their own icon, whatever their CMake type.
 		if (t.AssociatedDebugOnlyTarget != null)
-			iconIndex = CMakeIcons.ImageIndex.DebugOnlyTarget;
+			Metadata = CMakeIcons.ImageIndex.DebugOnlyTarget;
 
 		// With deferInit set, the caller must call TrySetTarget later; until then no command
 		// handler or children exist.
@@ -85,10 +85,10 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		// Keys are display names compared with the virtual folder path comparer; a later item with
 		// the same name overrides an earlier one, and a null display name is keyed as an empty
 		// string.
-		Dictionary<string, ItemDescriptor> dictionary = objects.ToOverridingDictionary(a => _Browser.GetDisplayName(a) ?? "", VirtualSourceFolder.PathComparer.Instance);
+		Dictionary<string, ItemDescriptor> dictionary = objects.ToOverridingDictionary(a => Project.GetDisplayName(a) ?? "", VirtualSourceFolder.PathComparer.Instance);
 		int originalCount = dictionary.Count;
 
-		var custom = folder.CreateBackendObjectRecursively<CMakeProject, CMakeIcons.ImageIndex, CMakeTarget>(_Browser, Target, dictionary, expectedCategory);
+		var custom = folder.CreateBackendObjectRecursively<CMakeProject, CMakeIcons.ImageIndex, CMakeTarget>(Project, Target, dictionary, expectedCategory);
 		// A null return tells the caller to fall back to the default sorting. The virtual folder
 		// is treated as unused when it has no subfolders and left every item unclaimed.
 		if (folder.Subfolders.Count == 0 && dictionary.Count == originalCount)
@@ -105,7 +105,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 	/// Returns false when the item is not a CMake target or does not match this node's output path
 	/// and type; only a match rebuilds the command handler and the child list.
 	/// </summary>
-	public override bool TrySetTarget(object item)
+	public virtual bool TrySetTarget(object item)
 	{
 		CMakeTarget t = item as CMakeTarget;
 		if (t == null)
@@ -115,14 +115,14 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		// Target is assigned before this check, so even a rejected item replaces the stored
 		// target; a false return only means the path or CMake type differs from what this node was
 		// built for, and the command handler and children are then left as they were.
-		if (!_File.Matches(t.FullPath) || t.type != targetType)
+		if (!ItemPath.IsSamePath(t.FullPath) || t.type != targetType)
 			return false;
 
 		// The same handler object serves both as the command handler and as the source provider,
 		// so both always refer to the same target.
 		var commandHandler = CreateCommandHandler();
-		CommandHandler = commandHandler;
-		SourceProvider = commandHandler;
+		Context = commandHandler;
+		Toolchain = commandHandler;
 		UpdateChildren(CollectSourceItems());
 
 		return true;
@@ -136,23 +136,23 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 	public IEnumerable<BuildTarget> CollectSourceItems()
 	{
 		ItemDescriptor[] items = new ItemDescriptor[0];
-		var sourceFolder = new PathMatcher(Target.sourceDirectory, _Browser.Platform);
+		var sourceFolder = new PathMatcher(Target.sourceDirectory, Project.Platform);
 
 		if (Target.fileGroups != null)
 		{
 			items = Target.fileGroups.Where(a => a.sources != null).
-				SelectMany(g => g.sources.Select(s => new ItemDescriptor(sourceFolder.Decompose(s), this))).ToArray();
+				SelectMany(g => g.sources.Select(s => new ItemDescriptor(sourceFolder.b(s), this))).ToArray();
 		}
 
-		var changes = _Browser.CodeModelProxy.TryGetChangeSet(Target);
+		var changes = Project.CodeModelProxy.TryGetChangeSet(Target);
 		if ((changes?.AddedFiles?.Count ?? 0) > 0)
-			items = items.Concat(changes.AddedFiles.Select(a => new ItemDescriptor(sourceFolder.Decompose(a), this))).ToArray();
+			items = items.Concat(changes.AddedFiles.Select(a => new ItemDescriptor(sourceFolder.b(a), this))).ToArray();
 
 		if (Target.DiscoveredHeaders != null)
 		{
 			// Headers already listed as sources or added files are skipped, so a header never
 			// shows up twice.
-			HashSet<ChildItemNode> existingPaths = items.Select(a => a.DecomposedRelativePath).ToHashSet(null);
+			HashSet<ChildItemNode> existingPaths = items.Select(a => a.Location).ToHashSet(null);
 			items = items.Concat(Target.DiscoveredHeaders.Where(a => !existingPaths.Contains(a)).Select(a => new ItemDescriptor(a.RelativeTo(sourceFolder), this))).ToArray();
 		}
 
@@ -160,44 +160,44 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		// Files with an unknown extension go into one shared fallback category, so every file
 		// lands in some group.
 		var fallbackCategory = SourceFileCategory.MakeFallbackCategory(15);
-		if (!_Browser.TryGetVirtualFolder(Target, ProjectBase.FolderType.Project, out var targetRoot, false))
+		if (!Project.TryGetVirtualFolder(Target, ProjectBase.FolderType.Project, out var targetRoot, false))
 			targetRoot = null;
 
 		foreach (var file in items)
 		{
-			var category = _Browser.Resources.Categories.GetByExtension(PathHelper.GetExtension(file.Path)) ?? fallbackCategory;
+			var category = Project.Resources.Categories.GetByExtension(PathHelper.GetExtension(file.FullPath)) ?? fallbackCategory;
 
 			// Groups are keyed by filter name, so categories that share a filter name are merged
 			// into one group.
 			if (!customFileGroups.TryGetValue(category.FilterName, out var customGroup))
 				customGroup = customFileGroups[category.FilterName] = new ItemGroup(category, Target);
 
-			file.ImageIndex = category.AssignedIconIndex;
-			customGroup.Files.Add(file);
+			file.Order = category.AssignedIconIndex;
+			customGroup.Items.Add(file);
 		}
 
 		IEnumerable<BuildTarget> result;
 
-		var displayOptions = _Browser.DisplayOptions;
+		var displayOptions = Project.DisplayOptions;
 
-		if (_Browser.ProjectItemSettings.GroupSourcesByTypes)
+		if (Project.ProjectItemSettings.GroupSourcesByTypes)
 		{
-			if (_Browser.ProjectItemSettings.GroupSourcesByPaths)
+			if (Project.ProjectItemSettings.GroupSourcesByPaths)
 			{
 				foreach (var group in customFileGroups.Values)
 				{
 					// Only item descriptors can be placed into virtual folders; other entries in
 					// the group are appended unchanged after them.
-					var customized = ApplyVirtualFolder(group.Files.OfType<ItemDescriptor>(), targetRoot, group.Category)?.Concat(group.Files.Where(a => !(a is ItemDescriptor)));
+					var customized = ApplyVirtualFolder(group.Items.OfType<ItemDescriptor>(), targetRoot, group.FilterName)?.Concat(group.Items.Where(a => !(a is ItemDescriptor)));
 					if (customized != null)
-						group.Files = customized.ToList();
+						group.Items = customized.ToList();
 					else
-						group.Files = SortAndGroupItems(_Browser.ProjectItemSettings.GroupSourcesByPaths, new PathMatcher(Target.sourceDirectory, Paths.LocalPlatform), group.Files, Target, displayOptions, null).ToList();
+						group.Items = ResolveItems(Project.ProjectItemSettings.GroupSourcesByPaths, new PathMatcher(Target.sourceDirectory, ItemSortOrder.Default), group.Items, Target, displayOptions, null).ToList();
 				}
 			}
 			// Groups are shown in order of their default priority, not in the order the files were
 			// found.
-			result = customFileGroups.Values.OrderBy(a => a.DefaultPriority).Cast<BuildTarget>();
+			result = customFileGroups.Values.OrderBy(a => a.Priority).Cast<BuildTarget>();
 		}
 		else
 		{
@@ -207,7 +207,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 			if (customized != null)
 				result = customized;
 			else
-				result = SortAndGroupItems(_Browser.ProjectItemSettings.GroupSourcesByPaths, new PathMatcher(Target.sourceDirectory, Paths.LocalPlatform), items, Target, displayOptions, null);
+				result = ResolveItems(Project.ProjectItemSettings.GroupSourcesByPaths, new PathMatcher(Target.sourceDirectory, ItemSortOrder.Default), items, Target, displayOptions, null);
 		}
 
 		// Resource directories are always added after the source items, whatever grouping is used.
@@ -229,30 +229,30 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 	/// Debug-only targets show only the debug settings page. Regular targets get the debug page
 	/// only when executable and the deployment page only in remote projects.
 	/// </summary>
-	public override BrowseObjectBase GetPropertyPagesObject()
+	public virtual BrowseObjectBase GetPropertyPagesObject()
 	{
 		ObjectDescriptor pages;
 		if (Target?.AssociatedDebugOnlyTarget != null)
 		{
-			pages = new ObjectDescriptor(new DebugOnlyBrowseObject(this), DisplayTitle, "Debug-only Target Properties");
-			pages.ChildSettingsObjects = new[] { new SettingItem { Settings = new TargetDebugSettingsObject(this), Image = _Browser.Resources.Images.DebugSettings } };
+			pages = new ObjectDescriptor(new DebugOnlyBrowseObject(this), Label, "Debug-only Target Properties");
+			pages.ChildSettingsObjects = new[] { new SettingItem { Settings = new TargetDebugSettingsObject(this), Image = Project.Resources.Images.DebugSettings } };
 		}
 		else
 		{
-			pages = new ObjectDescriptor(new BrowseObject(this), DisplayTitle, "CMake Target Properties");
+			pages = new ObjectDescriptor(new BrowseObject(this), Label, "CMake Target Properties");
 			var list = new List<SettingItem>();
 			if (IsExecutable)
-				list.Add(new SettingItem { Settings = new TargetDebugSettingsObject(this), Image = _Browser.Resources.Images.DebugSettings });
-			list.Add(new SettingItem { Settings = new TargetHeaderSettingsObject(this), Image = _Browser.Resources.Images.TargetHeaderSettings });
-			if (_Browser.IsRemoteProject)
-				list.Add(new SettingItem { Settings = new TargetDeploymentSettingsObject(this), Image = _Browser.Resources.Images.TargetDeploySettings });
-			list.Add(new SettingItem { Settings = new CppGeneral(this), Image = _Browser.Resources.Images.TargetBasicSettings });
-			list.Add(new SettingItem { Settings = new CppPreprocessor(this), Image = _Browser.Resources.Images.PreprocessorSettings });
-			list.Add(new SettingItem { Settings = new CppAdvanced(this), Image = _Browser.Resources.Images.AdvancedBuildSettings });
-			list.Add(new SettingItem { Settings = new TargetSettingsObject.LinkerGeneral(this), Image = _Browser.Resources.Images.LinkerSettings });
-			list.Add(new SettingItem { Settings = new TargetSettingsObject.ExportedPublic(this), Image = _Browser.Resources.Images.PublicIncludeSettings });
-			list.Add(new SettingItem { Settings = new TargetSettingsObject.ExportedInterface(this), Image = _Browser.Resources.Images.InterfaceIncludeSettings });
-			list.Add(new SettingItem { Settings = new TargetAdvancedSettingsObject(this), Image = _Browser.Resources.Images.AdvancedTargetSettings });
+				list.Add(new SettingItem { Settings = new TargetDebugSettingsObject(this), Image = Project.Resources.Images.DebugSettings });
+			list.Add(new SettingItem { Settings = new TargetHeaderSettingsObject(this), Image = Project.Resources.Images.TargetHeaderSettings });
+			if (Project.IsRemoteProject)
+				list.Add(new SettingItem { Settings = new TargetDeploymentSettingsObject(this), Image = Project.Resources.Images.TargetDeploySettings });
+			list.Add(new SettingItem { Settings = new CppGeneral(this), Image = Project.Resources.Images.TargetBasicSettings });
+			list.Add(new SettingItem { Settings = new CppPreprocessor(this), Image = Project.Resources.Images.PreprocessorSettings });
+			list.Add(new SettingItem { Settings = new CppAdvanced(this), Image = Project.Resources.Images.AdvancedBuildSettings });
+			list.Add(new SettingItem { Settings = new TargetSettingsObject.LinkerGeneral(this), Image = Project.Resources.Images.LinkerSettings });
+			list.Add(new SettingItem { Settings = new TargetSettingsObject.ExportedPublic(this), Image = Project.Resources.Images.PublicIncludeSettings });
+			list.Add(new SettingItem { Settings = new TargetSettingsObject.ExportedInterface(this), Image = Project.Resources.Images.InterfaceIncludeSettings });
+			list.Add(new SettingItem { Settings = new TargetAdvancedSettingsObject(this), Image = Project.Resources.Images.AdvancedTargetSettings });
 
 			// Derived classes add their pages after the built-in ones.
 			AddCustomPropertyPages(list);
@@ -283,7 +283,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		if (top.path.IsNullOrEmpty())
 			throw new Exception("Backtrace contains no path");
 
-		Services.ConnectionFactory.Instance.SelectFileInSourceTree(_Browser.TryParseFileName(top.path).Key, top.lineNumber);
+		Services.ConnectionFactory.Instance.SelectFileInSourceTree(Project.TryParseFileName(top.path).Key, top.lineNumber);
 	}
 
 	public void SetEnabledFlag(bool value)
@@ -307,26 +307,26 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 	}
 
 	public virtual bool HasBacktrace => Target?.crossReferences?.backtrace?.FirstOrDefault()?.path != null;
-	public string Description => _Browser.CodeModelProxy.GetTargetDescription(Target);
+	public string Description => Project.CodeModelProxy.GetTargetDescription(Target);
 	public virtual void SetEnabled(bool value)
 	{
 		// Disabling a debug-only target removes it from the project settings by path, saves the
 		// settings and closes the project view.
 		if (Target?.AssociatedDebugOnlyTarget != null)
 		{
-			var settings = _Browser.ProjectModeSettings;
+			var settings = Project.ProjectModeSettings;
 			settings.DebugOnlyTargets = settings.DebugOnlyTargets?.Where(a => a.Path != Target.AssociatedDebugOnlyTarget.Path).ToArray();
-			_Browser.WriteSettings();
-			_Browser.OnClosing();
+			Project.WriteSettings();
+			Project.OnClosing();
 			return;
 		}
 
-		_Browser.CodeModelProxy.SetTargetEnabled(Target, true);
+		Project.CodeModelProxy.SetTargetEnabled(Target, true);
 	}
 
 	public virtual void RenameTarget(string value)
 	{
-		_Browser.CodeModelProxy.RenameTarget(Target, value);
+		Project.CodeModelProxy.RenameTarget(Target, value);
 	}
 
 	public void OnNameChanged(string ignored)
@@ -358,7 +358,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 			_Item = item;
 		}
 
-		public string Name { get { return _Item.DisplayTitle; } }
+		public string Name { get { return _Item.Label; } }
 		public string Type { get { return _Item.Target?.type; } }
 		public string FullPath { get { return _Item.Target?.FullPath; } }
 		public string SourceDirectory { get { return _Item.Target?.sourceDirectory; } }
@@ -383,7 +383,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 			_Target = targetItem;
 			// The settings are taken by value so EndCommit can compare them with the initial copy
 			// and write back only when something changed.
-			_Settings = _Target._Browser.TargetSettings.GetOrDefault(targetItem.Name2).Debug;
+			_Settings = _Target.Project.TargetSettings.GetOrDefault(targetItem.Name2).Debug;
 			_InitialSettings = _Settings;
 		}
 
@@ -392,7 +392,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		}
 
 		[PropertyDescription("Debugged Application", "Contains the target path reported by CMake. This path will be substituted to $(SelectedCMakeTarget) when this target is debugged.")]
-		public string DebuggedApplication => _Target._File.Path;
+		public string DebuggedApplication => _Target.ItemPath.Path;
 
 		[PropertyDescription("Command Line Arguments", "Specifies the arguments to the target. They will be substituted to $(SelectedCMakeTargetArgs) when this target is debugged.")]
 		public string DebugArguments
@@ -414,12 +414,12 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 			// target name.
 			if(!_Settings.Equals(_InitialSettings))
 			{
-				var targets = _Target._Browser.TargetSettings;
+				var targets = _Target.Project.TargetSettings;
 				var t = targets.GetOrDefault(_Target.Name2);
 				t.Debug = _Settings;
 				t.TargetID = _Target.Name2;
 				targets[_Target.Name2] = t;
-				_Target._Browser.WriteSettings();
+				_Target.Project.WriteSettings();
 			}
 		}
 	}
@@ -429,7 +429,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		public TargetHeaderSettingsObject(PipelineTargetItem targetItem)
 		{
 			_Target = targetItem;
-			_Settings = _Target._Browser.TargetSettings.GetOrDefault(targetItem.Name2);
+			_Settings = _Target.Project.TargetSettings.GetOrDefault(targetItem.Name2);
 		}
 
 		public void BeginCommit()
@@ -454,7 +454,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 
 		public void EndCommit()
 		{
-			var targets = _Target._Browser.TargetSettings;
+			var targets = _Target.Project.TargetSettings;
 			var t = targets.GetOrDefault(_Target.Name2);
 			t.TargetID = _Target.Name2;
 			// A missing list and an empty list compare as equal, so switching between them does
@@ -464,10 +464,10 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 				t.AlternateHeaderDirectories = _Settings.AlternateHeaderDirectories;
 				t.HeaderDiscoveryMode = _Settings.HeaderDiscoveryMode;
 				targets[_Target.Name2] = t;
-				_Target._Browser.WriteSettings();
+				_Target.Project.WriteSettings();
 				// After header settings change, the project view is closed so the file list is
 				// rebuilt with the new discovery options.
-				_Target._Browser.OnClosing();
+				_Target.Project.OnClosing();
 			}
 		}
 	}
@@ -477,7 +477,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		public TargetAdvancedSettingsObject(PipelineTargetItem targetItem)
 		{
 			_Target = targetItem;
-			_Settings = _Target._Browser.TargetSettings.GetOrDefault(targetItem.Name2);
+			_Settings = _Target.Project.TargetSettings.GetOrDefault(targetItem.Name2);
 		}
 
 		public void BeginCommit()
@@ -493,16 +493,16 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 
 		public void EndCommit()
 		{
-			var targets = _Target._Browser.TargetSettings;
+			var targets = _Target.Project.TargetSettings;
 			var t = targets.GetOrDefault(_Target.Name2);
 			t.TargetID = _Target.Name2;
 			if (t.AlternateNameForBuilding != _Settings.AlternateNameForBuilding)
 			{
 				t.AlternateNameForBuilding = _Settings.AlternateNameForBuilding;
 				targets[_Target.Name2] = t;
-				_Target._Browser.WriteSettings();
+				_Target.Project.WriteSettings();
 				// The project view is closed after saving, as with header settings.
-				_Target._Browser.OnClosing();
+				_Target.Project.OnClosing();
 			}
 		}
 	}
@@ -512,7 +512,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		public TargetDeploymentSettingsObject(PipelineTargetItem targetItem)
 		{
 			_Target = targetItem;
-			_Settings = _Target._Browser.TargetSettings.GetOrDefault(targetItem.Name2).Deployment;
+			_Settings = _Target.Project.TargetSettings.GetOrDefault(targetItem.Name2).Deployment;
 			_InitialSettings = _Settings;
 		}
 
@@ -521,7 +521,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		}
 
 		[PropertyDescription("Build Path", "Specifies the path to the target on the build machine.")]
-		public string BuildPath => _Target._File.Path;
+		public string BuildPath => _Target.ItemPath.Path;
 
 		[PropertyDescription("Deployment Path", "Specifies the path where the target will be deployed.")]
 		public string DeploymentPath
@@ -559,12 +559,12 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		{
 			if(!_Settings.Equals(_InitialSettings))
 			{
-				var targets = _Target._Browser.TargetSettings;
+				var targets = _Target.Project.TargetSettings;
 				var t = targets.GetOrDefault(_Target.Name2);
 				t.Deployment = _Settings;
 				t.TargetID = _Target.Name2;
 				targets[_Target.Name2] = t;
-				_Target._Browser.WriteSettings();
+				_Target.Project.WriteSettings();
 			}
 		}
 	}
@@ -575,7 +575,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		/// Start, debug and startup commands are offered only for executable targets; remote folder
 		/// browsing only when a remote connection exists.
 		/// </summary>
-		public override bool? QueryCommandState(object command)
+		public override bool? CanHandleCommand(object command)
 		{
 			switch (command)
 			{
@@ -588,7 +588,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 						case CommandId.AddExistingItem:
 							return true;
 						case CommandId.OpenRemoteFolder:
-							return Project.RemoteConnection != null;
+							return project.RemoteConnection != null;
 						case CommandId.Build:
 						case CommandId.Rebuild:
 						case CommandId.Clean:
@@ -606,14 +606,14 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 					break;
 			}
 
-			return base.QueryCommandState(command);
+			return base.CanHandleCommand(command);
 		}
 
 		/// <summary>
 		/// The handler holds the target that was current when it was created; TrySetTarget creates
 		/// a new handler for each target it accepts.
 		/// </summary>
-		public TargetCommandHandler(PipelineTargetItem targetItem) : base(targetItem._Browser, targetItem.Target, null)
+		public TargetCommandHandler(PipelineTargetItem targetItem) : base(targetItem.Project, targetItem.Target, null)
 		{
 			owner = targetItem;
 			DefaultCommand = CommandId.Properties;
@@ -621,7 +621,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 
 		public override void HandleCommand(CommandContext context, object command)
 		{
-			CMakeProject project = Project;
+			CMakeProject project = this.project;
 			switch (command)
 			{
 				case CommandId id:
@@ -631,26 +631,26 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 							project.SetStartupTarget(owner);
 							break;
 						case CommandId.AddExistingItem:
-							Project.CodeModelProxy.AddExistingFiles(Target);
+							project.CodeModelProxy.AddExistingFiles(target);
 							break;
 						case CommandId.AddNewItem:
-							Project.CodeModelProxy.AddNewFile(Target);
+							project.CodeModelProxy.AddNewFile(target);
 							break;
 						case CommandId.OpenRemoteFolder:
-							Services.ConnectionFactory.Instance.OpenRemoteDirectory(Project.RemoteHost, new RemoteBrowsing.DirectoryRequest(Target.sourceDirectory));
+							Services.ConnectionFactory.Instance.OpenRemoteDirectory(project.RemoteHost, new RemoteBrowsing.DirectoryRequest(target.sourceDirectory));
 							break;
 						case CommandId.Build:
-							Project.RaiseBuildEvent(Target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false);
+							project.RaiseBuildEvent(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false);
 							break;
 						case CommandId.Rebuild:
 							// Rebuild is a Build request with the third argument set to true.
-							Project.RaiseBuildEvent(Target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, true, false);
+							project.RaiseBuildEvent(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, true, false);
 							break;
 						case CommandId.Clean:
-							Project.RaiseBuildEvent(Target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Clean, false, false);
+							project.RaiseBuildEvent(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Clean, false, false);
 							break;
 						case CommandId.Reconfigure:
-							Project.CodeModelProxy.ReconfigureTarget(owner.Target);
+							project.CodeModelProxy.ReconfigureTarget(owner.Target);
 							break;
 					}
 					break;
@@ -665,9 +665,9 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 					{
 						// When cross-references are missing, the missing source locations are
 						// reported before navigation is tried.
-						if (Target.crossReferences == null)
+						if (target.crossReferences == null)
 							CMakeProject.ReportMissingCMakeSourceLocations();
-						owner.NavigateToBacktrace(Target.crossReferences.backtrace);
+						owner.NavigateToBacktrace(target.crossReferences.backtrace);
 					}
 					break;
 			}
