@@ -291,9 +291,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		return result;
 	}
 
-	public void ActivateFile(ItemLocation location, bool activate = false)
+	public void ActivateFile(FilePath location, bool activate = false)
 	{
-		y1(location.p(), activate);
+		OpenFile(location.ToLocation(), activate);
 	}
 
 	public override void OnSourceChanged()
@@ -305,16 +305,16 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public void UploadAndRefresh(CMakeTargetItem item)
 	{
-		ItemLocation location = item.z;
+		FilePath location = item.ItemPath;
 		try
 		{
-			if ((ActiveContext?.HasValidPrimaryHost ?? false) && bmi == null)
+			if ((ActiveContext?.HasValidPrimaryHost ?? false) && RemoteFileSystem == null)
 			{
 				if (!(ActiveContext.n4?.l is LxssTarget))
 				{
-					_StatusReporter?.b_2("Uploading " + location.g + " to " + location.a + "...");
-					if (!ActiveContext.n4.x2(location.a, location.g, null))
-						throw new Exception("Failed to upload " + location.g + " to " + location.a);
+					_StatusReporter?.b_2("Uploading " + location.DisplayPath + " to " + location.Path + "...");
+					if (!ActiveContext.n4.x2(location.Path, location.DisplayPath, null))
+						throw new Exception("Failed to upload " + location.DisplayPath + " to " + location.Path);
 				}
 			}
 		}
@@ -351,9 +351,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				{
 					// Paths are compared ignoring case, and only the first matching source in each
 					// target is used. Every target is still added to allTargets.
-					if (b2(t.Target.sourceDirectory + "/" + s).g.ToLower() == headerPath.ToLower())
+					if (GetFilePath(t.Target.sourceDirectory + "/" + s).DisplayPath.ToLower() == headerPath.ToLower())
 					{
-						Diagnostics2.z.h("Found " + headerPath + " in the source file list for " + t.c_4 + ".");
+						Diagnostics2.z.h("Found " + headerPath + " in the source file list for " + t.Label + ".");
 
 						firstMatchingTarget = t;
 						break;
@@ -427,31 +427,31 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	public FileOperation RenameSourceFile(ProjectTreeItem file, string newFilePath)
 	{
 		FileOperation result;
-		if (file.c is NatvisGroup group)
+		if (file.Category is NatvisGroup group)
 			result = group.RenameItem(file, newFilePath);
-		else if (file.c is PipelineTargetItem target)
+		else if (file.Category is PipelineTargetItem target)
 			result = _CodeModelAnalyzer.t1(target.Target, file, newFilePath);
 		else
-			throw new NotSupportedException("Don't know how to rename a source file from " + file.c);
+			throw new NotSupportedException("Don't know how to rename a source file from " + file.Category);
 		return result;
 	}
 
-	public bool SourceFileExists(ItemLocation sourceFile)
+	public bool SourceFileExists(FilePath sourceFile)
 	{
-		if (sourceFile.l == LocationType.c || bmi == null)
-			return File.Exists(sourceFile.g);
-		return bmi.b1(sourceFile.g);
+		if (sourceFile.Kind == PathKind.Local || RemoteFileSystem == null)
+			return File.Exists(sourceFile.DisplayPath);
+		return RemoteFileSystem.FileExists(sourceFile.DisplayPath);
 	}
 
 	public FileOperation DeleteSourceFile(ProjectTreeItem item)
 	{
 		FileOperation result = default(FileOperation);
-		if (item.c is NatvisGroup group)
+		if (item.Category is NatvisGroup group)
 			group.RemoveItem(item);
-		else if (item.c is PipelineTargetItem target)
+		else if (item.Category is PipelineTargetItem target)
 			result = _CodeModelAnalyzer.t1(target.Target, item, null);
 		else
-			throw new NotSupportedException("Don't know how to delete a source file from " + item.c);
+			throw new NotSupportedException("Don't know how to delete a source file from " + item.Category);
 		return result;
 	}
 
@@ -467,7 +467,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public bool HasTarget(ProjectTreeItem item)
 	{
-		return item.c != null;
+		return item.Category != null;
 	}
 
 	protected virtual CMakeSubsystemBase CreateCodeModelAnalyzer()
@@ -531,12 +531,12 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	public void SetStartupTarget(PipelineTargetItem target)
 	{
 		if (_StartupTarget != null)
-			_StartupTarget.e_2 = false;
+			_StartupTarget.IsRunning = false;
 		_StartupTarget = target;
 		CMakeSettings.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(target?.Target);
 		// A null target is dereferenced here, so callers must pass a target even though the line
 		// above accepts null.
-		target.e_2 = true;
+		target.IsRunning = true;
 		RequestConfigurationFileUpdate();
 	}
 
@@ -654,7 +654,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		if (_StartupTarget != null)
 		{
-			var variables = new Dictionary<string, string> { [SelectedTargetPathVariable] = _StartupTarget?.z.a };
+			var variables = new Dictionary<string, string> { [SelectedTargetPathVariable] = _StartupTarget?.ItemPath.Path };
 			info.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(variables);
 		}
 	}
@@ -675,7 +675,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			throw new CMakeProjectException("No startup target defined for " + ProjectSettings2.SavedFileName + ". Please select a startup target via VisualKernel Project Properties");
 
 		var targetSettings = _TargetSettings.GetOrDefault(target.Name2);
-		string workingDirectory = PathHelper.GetParentPath(target.z.a);
+		string workingDirectory = PathHelper.GetParentPath(target.ItemPath.Path);
 
 		if (IsRemoteProject || CMakeSettings.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
 		{
@@ -721,11 +721,11 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 						else
 						{
 							artifact.DeploymentCondition = settings.Deployment.Mode;
-							artifact.BuildPath = t.z.a;
+							artifact.BuildPath = t.ItemPath.Path;
 							// %(FileName) is replaced with the artifact file name. With the
 							// default path, an artifact named libfoo.so deploys to
 							// $(DeployDir)/libfoo.so.
-							artifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", t.z.c);
+							artifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", t.ItemPath.FileName);
 						}
 
 						if (t == target)
@@ -780,7 +780,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 						}
 					}
 					else if (t != target)
-						libraryPaths.Add(t.z.a);
+						libraryPaths.Add(t.ItemPath.Path);
 				}
 			}
 
@@ -795,7 +795,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		var variables = new Dictionary<string, string>
 		{
-			[SelectedTargetPathVariable] = target.z.a,
+			[SelectedTargetPathVariable] = target.ItemPath.Path,
 			[SelectedTargetArgsVariable] = targetSettings.Debug.Arguments,
 			[SelectedTargetLaunchDirVariable] = targetSettings.Debug.WorkingDirectory
 		};
@@ -1116,10 +1116,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 					{
 						foreach (var dir in source.Directories)
 						{
-							// If bmi is null, directories are listed through the local file system
+							// If RemoteFileSystem is null, directories are listed through the local file system
 							// after mapping them to local paths. Otherwise they are listed through
-							// bmi.
-							if (bmi == null)
+							// RemoteFileSystem.
+							if (RemoteFileSystem == null)
 							{
 								string localDirPath = ActiveContext.DirectoryMapping.GDBSourcePathToLocalSourcePath(dir, ActiveContext.CommandTransformer, ActiveContext.HasValidPrimaryHost, false);
 								if (localDirPath != null && Directory.Exists(localDirPath))
@@ -1139,9 +1139,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 							{
 								ChildItemNode[] found;
 								if (source.Recursive)
-									found = bmi.x(dir).Where(source.IsMatch).Select(file => source.Matcher.b(file)).ToArray();
+									found = RemoteFileSystem.ListFiles(dir).Where(source.IsMatch).Select(file => source.Matcher.b(file)).ToArray();
 								else
-									found = bmi.a_2(new string[] { bmi.z + "/" + dir })[0].b.EnsureNotNull()
+									found = RemoteFileSystem.a_2(new string[] { RemoteFileSystem.UrlPrefix + "/" + dir })[0].b.EnsureNotNull()
 										.Where(entry => source.IsMatch(entry.a))
 										.Select(entry => source.Matcher.b(PathHelper.Combine(dir, entry.a)))
 										.ToArray();
@@ -1235,7 +1235,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		_StatusReporter?.b_2("Shutting down CMake project for " + ProjectSettings2.SavedFileName + "...");
 		_ServerLink?.Dispose();
-		bmi?.Dispose();
+		RemoteFileSystem?.Dispose();
 		ActiveContext?.Dispose();
 		_StatusReporter?.Dispose();
 	}
@@ -1523,7 +1523,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	public override string GetDisplayName(object item)
 	{
 		if (item is ProjectTreeItem descriptor)
-			return descriptor.i;
+			return descriptor.FullPath;
 		return base.GetDisplayName(item);
 	}
 
@@ -1859,7 +1859,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 							{
 								try
 								{
-									string path = _Project.b2(target.sourceDirectory + "/" + source).g;
+									string path = _Project.GetFilePath(target.sourceDirectory + "/" + source).DisplayPath;
 									bool value;
 									((Dictionary<string, bool>)files)[path] = states.TryGetValue(PathCombiner.b(path), out value) && value;
 								}
@@ -1890,15 +1890,15 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				return;
 			foreach (var source in changes.c)
 			{
-				string path = _Project.b2(target.sourceDirectory + "/" + source).g;
+				string path = _Project.GetFilePath(target.sourceDirectory + "/" + source).DisplayPath;
 				((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathCombiner.b(path)) : true;
 			}
 			foreach (var renamed in changes.e)
 			{
-				((Dictionary<string, bool>)files).Remove(_Project.b2(target.sourceDirectory + "/" + renamed.Key).g);
+				((Dictionary<string, bool>)files).Remove(_Project.GetFilePath(target.sourceDirectory + "/" + renamed.Key).DisplayPath);
 				if (renamed.Value.a != null)
 				{
-					string path = _Project.b2(target.sourceDirectory + "/" + renamed.Value.a).g;
+					string path = _Project.GetFilePath(target.sourceDirectory + "/" + renamed.Value.a).DisplayPath;
 					((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathCombiner.b(path)) : true;
 				}
 			}
@@ -1936,7 +1936,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 							{
 								try
 								{
-									string path = _Project.b2(target.sourceDirectory + "/" + source).g;
+									string path = _Project.GetFilePath(target.sourceDirectory + "/" + source).DisplayPath;
 									flagsByFile[path] = flags;
 									bool value = false;
 									if (files != null)
@@ -1974,7 +1974,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		public List<ProjectTreeItem> b(ProjectTreeNode rootNode)
 		{
-			return Entries.EnsureNotNull().Select(e => new ProjectTreeItem(_Matcher.b(e), rootNode) { b = 15 }).ToList();
+			return Entries.EnsureNotNull().Select(e => new ProjectTreeItem(_Matcher.b(e), rootNode) { Order = 15 }).ToList();
 		}
 	}
 }

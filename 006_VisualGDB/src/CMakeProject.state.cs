@@ -43,6 +43,12 @@ internal partial class CMakeProject
 	/// <summary>The code model last loaded (from CMake or from the cache); see CodeModelCache.</summary>
 	CMakeServerProject.aka _CodeModelCache;
 
+	/// <summary>The per-target settings (debug, deployment, headers), keyed by target name; the target nodes' settings pages edit them.</summary>
+	public Dictionary<string, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> TargetSettings => _TargetSettings;
+
+	/// <summary>Finds and edits the CMake statements behind a target (the target nodes' edits go through it).</summary>
+	public CMakeSubsystemBase CodeModelProxy => _CodeModelAnalyzer;
+
 	/// <summary>
 	/// The tree view options and the per-target settings this project edits are put back into the
 	/// project-mode settings before the settings file is saved.

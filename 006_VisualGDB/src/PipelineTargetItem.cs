@@ -316,8 +316,8 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		{
 			var settings = Project.ProjectModeSettings;
 			settings.DebugOnlyTargets = settings.DebugOnlyTargets?.Where(a => a.Path != Target.AssociatedDebugOnlyTarget.Path).ToArray();
-			Project.WriteSettings();
-			Project.OnClosing();
+			Project.RequestConfigurationFileUpdate();
+			Project.OnSourceChanged();
 			return;
 		}
 
@@ -419,7 +419,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 				t.Debug = _Settings;
 				t.TargetID = _Target.Name2;
 				targets[_Target.Name2] = t;
-				_Target.Project.WriteSettings();
+				_Target.Project.RequestConfigurationFileUpdate();
 			}
 		}
 	}
@@ -464,10 +464,10 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 				t.AlternateHeaderDirectories = _Settings.AlternateHeaderDirectories;
 				t.HeaderDiscoveryMode = _Settings.HeaderDiscoveryMode;
 				targets[_Target.Name2] = t;
-				_Target.Project.WriteSettings();
+				_Target.Project.RequestConfigurationFileUpdate();
 				// After header settings change, the project view is closed so the file list is
 				// rebuilt with the new discovery options.
-				_Target.Project.OnClosing();
+				_Target.Project.OnSourceChanged();
 			}
 		}
 	}
@@ -500,9 +500,9 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 			{
 				t.AlternateNameForBuilding = _Settings.AlternateNameForBuilding;
 				targets[_Target.Name2] = t;
-				_Target.Project.WriteSettings();
+				_Target.Project.RequestConfigurationFileUpdate();
 				// The project view is closed after saving, as with header settings.
-				_Target.Project.OnClosing();
+				_Target.Project.OnSourceChanged();
 			}
 		}
 	}
@@ -564,7 +564,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 				t.Deployment = _Settings;
 				t.TargetID = _Target.Name2;
 				targets[_Target.Name2] = t;
-				_Target.Project.WriteSettings();
+				_Target.Project.RequestConfigurationFileUpdate();
 			}
 		}
 	}

@@ -48,22 +48,22 @@ internal class FolderItem : SourceItemBase
     {
         this.entry = entry;
         if (entry.Icon.HasValue)
-            p_2 = entry.Icon.Value;
+            Metadata = entry.Icon.Value;
         else
         {
-            p_2 = CMakeIcons.ImageIndex.Folder_Normal_Closed;
+            Metadata = CMakeIcons.ImageIndex.Folder_Normal_Closed;
             // The open-state icon is set only for the default folder icon; a custom icon from the
             // entry has no separate open variant.
-            bmf = CMakeIcons.ImageIndex.Folder_Normal_Open;
+            ExpandedIconIndex = CMakeIcons.ImageIndex.Folder_Normal_Open;
         }
-        z = support.b2(entry.Path);
-        h1 = entry.Name;
+        ItemPath = support.GetFilePath(entry.Path);
+        ShortName = entry.Name;
         // Running Matches on its own entry fills the children once at construction; it returns
         // true here because the paths are equal.
-        Matches(this.entry);
+        MatchesSource(this.entry);
     }
 
-    public override bool Matches(object subItem)
+    public override bool MatchesSource(object subItem)
     {
         // Any other object, or a folder entry with a different path, is rejected before the
         // directory is scanned, so a rebuild only happens for this folder's own path.
@@ -90,13 +90,13 @@ internal class FolderItem : SourceItemBase
         // collected.
         try
         {
-            var matcher = new PathMatcher(entry.Path, Paths.c);
+            var matcher = new PathMatcher(entry.Path, ItemSortOrder.c);
             foreach (var path in System.IO.Directory.GetFiles(matcher.f))
             {
                 if (entry.Filter == null || entry.Filter(new ChildDescriptor { IsFolder = false, Name = System.IO.Path.GetFileName(path) }))
                 {
                     item.Add(new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(matcher.b(path), null)
-                    { b = CMakeIcons.ImageIndex.File_Text_Normal });
+                    { Order = (int)CMakeIcons.ImageIndex.File_Generic });
                 }
             }
         }
@@ -104,11 +104,11 @@ internal class FolderItem : SourceItemBase
 
         // q runs even when both listings failed, so the node is refreshed with an empty list
         // rather than keeping stale children.
-        q(item);
+        UpdateChildren(item);
         return true;
     }
 
-    public override BrowseObjectBase CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Folder Properties");
+    public override BrowseObjectBase Validate() => new ObjectDescriptor(new BrowseObject(this), Label, "Folder Properties");
 }
 
 internal class ArtifactItem : SourceItemBase
@@ -129,14 +129,14 @@ internal class ArtifactItem : SourceItemBase
 
     public ArtifactItem(CMakeProject support, Message.Reply.CodeModel.Artifact output) : base(support, false)
     {
-        f_6 = ItemCategory.Reference;
-        p_2 = CMakeIcons.ImageIndex.File_Gear;
-        z = support.b2(output.FullPath);
+        Source = ItemCategory.Reference;
+        Metadata = CMakeIcons.ImageIndex.File_Gear;
+        ItemPath = support.GetFilePath(output.FullPath);
         this.output = output;
-        Matches(output);
+        MatchesSource(output);
     }
 
-    public override bool Matches(object subItem)
+    public override bool MatchesSource(object subItem)
     {
         // Two artifacts are treated as the same node only when their full paths are equal; no
         // other field is compared.
@@ -149,10 +149,10 @@ internal class ArtifactItem : SourceItemBase
         return true;
     }
 
-    public override BrowseObjectBase CreateProperties() => new ObjectDescriptor(new BrowseObject(this), c_4, "Additional Output");
+    public override BrowseObjectBase Validate() => new ObjectDescriptor(new BrowseObject(this), Label, "Additional Output");
 }
 
-internal abstract class CodeModelGroup<_UnderlyingType> : GroupNodeBase<_UnderlyingType, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>
+internal abstract class CodeModelGroup<_UnderlyingType> : GroupNodeBase<_UnderlyingType, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>, IItemExpandable
     where _UnderlyingType : class
 {
     protected CodeModelGroup(CMakeProject support, string name, CMakeIcons.ImageIndex imageIndex, CMakeIcons.ImageIndex selectedImageIndex, _UnderlyingType parent)
@@ -167,7 +167,7 @@ internal class ArtifactListGroup : CodeModelGroup<Message.Reply.CodeModel.Artifa
     public ArtifactListGroup(CMakeProject support, Message.Reply.CodeModel.ArtifactList parent)
         : base(support, "Additional Outputs", CMakeIcons.ImageIndex.Folder_Output_Closed, CMakeIcons.ImageIndex.Folder_Output_Open, parent)
     {
-        z = new ItemLocation($"cmake://{parent.RelatedTarget?.FullPath}/outputs");
+        ItemPath = new FilePath($"cmake://{parent.RelatedTarget?.FullPath}/outputs");
     }
 
     protected override string GetName(Message.Reply.CodeModel.ArtifactList target) => target.RelatedTarget?.name;
@@ -185,8 +185,8 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
     public ReferenceListGroup(CMakeProject support, Message.Reply.CodeModel.ReferenceList parent)
         : base(support, "References", CMakeIcons.ImageIndex.Reference, CMakeIcons.ImageIndex.Reference, parent)
     {
-        z = new ItemLocation($"cmake://{parent.RelatedTarget?.FullPath}/references");
-        r_2 = this;
+        ItemPath = new FilePath($"cmake://{parent.RelatedTarget?.FullPath}/references");
+        Context = this;
     }
 
     public object Command => CommandId.t;
@@ -196,7 +196,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
         switch (a)
         {
             case CommandId paction when paction == CommandId.e:
-                s.d5.p1(bme.RelatedTarget);
+                Project.d5.p1(Underlying.RelatedTarget);
                 break;
         }
     }
@@ -221,7 +221,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
     {
         // With no override data from g2, the raw reference list is shown as is, and a null list or
         // parent yields null.
-        var g = s.d5.g2(a.RelatedTarget);
+        var g = Project.d5.g2(a.RelatedTarget);
         if (g == null)
             return a?.References?.ToArray();
 
@@ -238,11 +238,11 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
     public NatvisGroup(CMakeProject support, CMakeProject.ExtraSettingsFileSource parent) : base(support, "Natvis Files", CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open, parent)
     {
         q_2 = this;
-        r_2 = this;
-        z = new ItemLocation($"cmake://natvis_files");
+        Context = this;
+        ItemPath = new FilePath($"cmake://natvis_files");
     }
 
-    protected override string GetName(CMakeProject.ExtraSettingsFileSource target) => ((ProjectBase)s).h_2?.c_4;
+    protected override string GetName(CMakeProject.ExtraSettingsFileSource target) => ((ProjectBase)Project).h_2?.c_4;
 
     protected override IEnumerable<BuildTarget> LoadChildren(CMakeProject.ExtraSettingsFileSource item) => item.b(this).ToArray();
 
@@ -266,10 +266,10 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
                 AddCreatedItem(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(new[] { new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item
             {
                 Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.GenericFile,
-            }}, System.IO.Path.GetDirectoryName(s.p1_2), this));
+            }}, System.IO.Path.GetDirectoryName(Project.p1_2), this));
                 break;
             case k62.v4: //Add existing items
-                var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Natvis files (*.natvis)|*.natvis", InitialDirectory = System.IO.Path.GetDirectoryName(s.p1_2), Title = "Add Natvis files", Multiselect = true };
+                var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Natvis files (*.natvis)|*.natvis", InitialDirectory = System.IO.Path.GetDirectoryName(Project.p1_2), Title = "Add Natvis files", Multiselect = true };
                 if (dlg.ShowDialog() == true)
                     AddExistingItem(dlg.FileNames);
                 break;
@@ -278,14 +278,14 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
 
     void AddExistingItem(string[] paths)
     {
-        var directory = System.IO.Path.GetDirectoryName(s.p1_2);
+        var directory = System.IO.Path.GetDirectoryName(Project.p1_2);
         // Paths are normalized against the project file's directory before the duplicate check, so
         // the same file added twice is stored once. Duplicates within one selection are not
         // filtered against each other.
-        bme.a.AddRange(paths.Select(p => FileNameSanitizer.j(directory, p, false)).Where(p => !bme.a.Contains(p)));
+        Underlying.a.AddRange(paths.Select(p => FileNameSanitizer.j(directory, p, false)).Where(p => !Underlying.a.Contains(p)));
         // The list is saved before Matches re-reads it, so the tree reflects the persisted state.
-        s.SetExtraFiles(bme);
-        Matches(bme);
+        Project.SetExtraFiles(Underlying);
+        MatchesSource(Underlying);
     }
 
     void AddCreatedItem(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.RunResult res)
@@ -302,19 +302,19 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
         // The comparison is culture-invariant and case-sensitive, so a path that differs only in
         // letter case is not removed. Settings are saved and the tree is refreshed only when
         // something was actually removed.
-        if (bme.a.RemoveAll(a => StringComparer.InvariantCulture.Compare(a, item.i) == 0) > 0)
+        if (Underlying.a.RemoveAll(a => StringComparer.InvariantCulture.Compare(a, item.FullPath) == 0) > 0)
         {
-            s.SetExtraFiles(bme);
-            Matches(bme);
+            Project.SetExtraFiles(Underlying);
+            MatchesSource(Underlying);
         }
     }
     public FileOperation RenameItem(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode item, string fileName)
     {
-        for (int i = 0; i < bme.a.Count; i++)
+        for (int i = 0; i < Underlying.a.Count; i++)
         {
-            if (StringComparer.InvariantCulture.Compare(bme.a[i], item.i) == 0)
+            if (StringComparer.InvariantCulture.Compare(Underlying.a[i], item.FullPath) == 0)
             {
-                string oldPath = bme.a[i];
+                string oldPath = Underlying.a[i];
                 string newPath = oldPath;
                 // Only the last path segment is replaced, keeping the directory; for
                 // "dir/a.natvis" renamed to "b.natvis" the result is "dir/b.natvis". A path with
@@ -323,26 +323,26 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
                     newPath = newPath.Substring(0, j + 1) + fileName;
                 else
                     newPath = fileName;
-                bme.a[i] = newPath;
+                Underlying.a[i] = newPath;
                 // This changes only the stored path. The file on disk is not moved here.
                 item.a(newPath);
-                s.SetExtraFiles(bme);
-                return new FileOperation { b = ItemLocation.j((bme.d).d(oldPath)), a = ItemLocation.j((bme.d).d(newPath)) };
+                Project.SetExtraFiles(Underlying);
+                return new FileOperation { Source = FilePath.FromRaw((Underlying.d).d(oldPath)), Target = FilePath.FromRaw((Underlying.d).d(newPath)) };
             }
         }
         // A path that is not in the list returns the default value, meaning nothing was renamed.
         return default;
     }
 
-    public bool FileExists(string newPath) => System.IO.File.Exists((bme.d).d(newPath));
+    public bool FileExists(string newPath) => System.IO.File.Exists((Underlying.d).d(newPath));
     public string GetUniqueItemName(string prefix, string extension)
     {
-        return s.z1(prefix, extension, true);
+        return Project.z1(prefix, extension, true);
     }
 
     public string BrowseForFolder(string initialPath)
     {
-        return s.i1(new ItemLocation(initialPath, initialPath, false)).a;
+        return Project.i1(new FilePath(initialPath, initialPath, false)).a;
     }
 
     public bool AcceptsItem(object parameter)
@@ -356,10 +356,10 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
     public CMakeFilesGroup(CMakeProject support, Message.Reply.BuildFiles parent)
         : base(support, "CMake Files", CMakeIcons.ImageIndex.Folder_CMake_Closed, CMakeIcons.ImageIndex.Folder_CMake_Open, parent)
     {
-        z = new ItemLocation($"cmake://cmake_files");
+        ItemPath = new FilePath($"cmake://cmake_files");
     }
 
-    protected override string GetName(Message.Reply.BuildFiles item) => ((ProjectBase)s).h_2?.c_4;
+    protected override string GetName(Message.Reply.BuildFiles item) => ((ProjectBase)Project).h_2?.c_4;
 
     SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(Message.Reply.BuildFiles item)
     {
@@ -367,11 +367,11 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
         // children".
         if (item == null || item.sourceDirectory == null)
             return null;
-        var path = new PathMatcher(item.sourceDirectory, s.Platform);
+        var path = new PathMatcher(item.sourceDirectory, Project.Platform);
 
         // CMake's own modules and temporary files are skipped, leaving only the project's scripts.
         // Paths are resolved against the source directory.
-        return item.buildFiles.EnsureNotNull().Where(b => !b.isCMake && !b.isTemporary).SelectMany(b => b.sources.Select(s => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(path.b(s), this){b = CMakeIcons.ImageIndex.CPP_File})).ToArray();
+        return item.buildFiles.EnsureNotNull().Where(b => !b.isCMake && !b.isTemporary).SelectMany(b => b.sources.Select(s => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(path.b(s), this){Order = (int)CMakeIcons.ImageIndex.File_CMake})).ToArray();
     }
 
     protected override IEnumerable<BuildTarget> LoadChildren(Message.Reply.BuildFiles item)
@@ -380,32 +380,32 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
         if (children == null)
             return null;
 
-        return SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ArrangeItemsWithOptions(children, null, s.DisplayOptions, null);
+        return SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ArrangeItemsWithOptions(children, null, Project.DisplayOptions, null);
     }
 
-    public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetBuildFileItems() => CreateItems(bme);
+    public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetBuildFileItems() => CreateItems(Underlying);
 }
 
 internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirectory>, IFolderActions
 {
     public ResourceDirectoryItem(CMakeProject support, ProjectModel.ResourceDirectory parent) : base(support, parent.a?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
     {
-        z = new ItemLocation(parent.UniqueID);
+        ItemPath = new FilePath(parent.UniqueID);
     }
 
-    public override bool Matches(object a)
+    public override bool MatchesSource(object a)
     {
         if (!(a is ProjectModel.ResourceDirectory ci))
             return false;
 
         // Groups are told apart by name first, so renaming a directory makes the old node stop
         // matching.
-        if (h1 != ci.a.Name)
+        if (ShortName != ci.a.Name)
             return false;
-        return base.Matches(a);
+        return base.MatchesSource(a);
     }
 
-    public VisualGDB.Core.CMakeClient.ResourceDirectoryReference ResourceDirectory => bme.a;
+    public VisualGDB.Core.CMakeClient.ResourceDirectoryReference ResourceDirectory => Underlying.a;
     public ItemStyle Category => ItemStyle.c;
     public string Tooltip => null;
     public bool IsReadOnly => false;
@@ -469,12 +469,12 @@ internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirec
 
     public void RemoveFromTarget(bool a)
     {
-        var settings = s.s4.GetOrDefault(PipelineTargetItem.GetTargetName(bme.c));
+        var settings = Project.s4.GetOrDefault(PipelineTargetItem.GetTargetName(Underlying.c));
         // GetOrDefault may return settings without a directory list; in that case nothing is
         // removed and no reload happens.
         if (settings.ResourceDirectories != null)
         {
-            settings.ResourceDirectories.Remove(bme.a);
+            settings.ResourceDirectories.Remove(Underlying.a);
             ApplyChanges();
         }
     }
@@ -482,8 +482,8 @@ internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirec
     void ApplyChanges()
     {
         // r1 runs before the project refresh, in this order on every edit.
-        s.r1();
-        s.RefreshProject(true);
+        Project.r1();
+        Project.RefreshProject(true);
     }
 
     /// <summary>
@@ -499,12 +499,12 @@ internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirec
         if (children == null)
             return null;
 
-        return SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ArrangeItemsWithOptions(children, null, s.DisplayOptions, null);
+        return SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.ArrangeItemsWithOptions(children, null, Project.DisplayOptions, null);
     }
 
-    public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetItems() => CreateItems(bme);
+    public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetItems() => CreateItems(Underlying);
     SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(ProjectModel.ResourceDirectory item)
     {
-        return item.b.Select(e => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(e, this) {b = CMakeIcons.ImageIndex.File_Text_Normal}).ToArray();
+        return item.b.Select(e => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(e, this) {Order = (int)CMakeIcons.ImageIndex.File_Generic}).ToArray();
     }
 }
