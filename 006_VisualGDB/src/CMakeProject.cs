@@ -1463,7 +1463,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public ItemSortOrder Platform => ItemSortOrder.d;
 
-	public q2 DisplayOptions => new q2 { SortByName = ProjectItemSettings.SortSourcesByName, FoldSingleItemPathLevels = ProjectItemSettings.FoldSingleItemPathLevels };
+	public Dravidor.VisualGDB.CppArchitectLibrary._2013CommandPackage.ItemFlags3 DisplayOptions => new Dravidor.VisualGDB.CppArchitectLibrary._2013CommandPackage.ItemFlags3 { IsSelected = ProjectItemSettings.SortSourcesByName, IsVisible = ProjectItemSettings.FoldSingleItemPathLevels };
 
 	public override ProjectContext3 CreateProjectInfo()
 	{
@@ -1811,9 +1811,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			return false;
 		}
 
-		public ProjectModel.ResourceDirectory CreateReference()
+		public FallbackHandler CreateReference()
 		{
-			return new ProjectModel.ResourceDirectory { b = Found.ToArray(), a = Recursive, c = Directories };
+			return new FallbackHandler { b = Found.ToArray(), a = _Directory, c = _Target };
 		}
 	}
 

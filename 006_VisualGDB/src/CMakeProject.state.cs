@@ -74,10 +74,15 @@ internal partial class CMakeProject
 	private partial class ResourceHeaderDiscovery
 	{
 		readonly List<Regex> _Patterns;
+		/// <summary>The directory definition and the target it was given for; CreateReference hands both on.</summary>
+		readonly ResourceDirectoryReference _Directory;
+		readonly CMakeServerClient.Message.Reply.CodeModel.Target _Target;
 
 		public ResourceHeaderDiscovery(PathMatcher matcher, ResourceDirectoryReference directory, CMakeServerClient.Message.Reply.CodeModel.Target target)
 			: base(matcher, new[] { matcher.d(directory.RelativePath ?? "") }, directory.IncludeSubdirectories)
 		{
+			_Directory = directory;
+			_Target = target;
 			_Patterns = (directory.FileMasks ?? "").Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries)
 				.Select(m => m.Trim())
 				.Where(m => m != "" && m != "*" && m != "*.*")

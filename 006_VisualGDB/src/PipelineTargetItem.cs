@@ -144,9 +144,9 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 				SelectMany(g => g.sources.Select(s => new ItemDescriptor(sourceFolder.b(s), this))).ToArray();
 		}
 
-		var changes = Project.CodeModelProxy.TryGetChangeSet(Target);
-		if ((changes?.AddedFiles?.Count ?? 0) > 0)
-			items = items.Concat(changes.AddedFiles.Select(a => new ItemDescriptor(sourceFolder.b(a), this))).ToArray();
+		var changes = Project.CodeModelProxy.g2(Target);
+		if ((changes?.c?.Count ?? 0) > 0)
+			items = items.Concat(changes.c.Select(a => new ItemDescriptor(sourceFolder.b(a), this))).ToArray();
 
 		if (Target.DiscoveredHeaders != null)
 		{
@@ -249,9 +249,9 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 			list.Add(new SettingItem { Settings = new CppGeneral(this), Image = Project.Resources.Images.TargetBasicSettings });
 			list.Add(new SettingItem { Settings = new CppPreprocessor(this), Image = Project.Resources.Images.PreprocessorSettings });
 			list.Add(new SettingItem { Settings = new CppAdvanced(this), Image = Project.Resources.Images.AdvancedBuildSettings });
-			list.Add(new SettingItem { Settings = new TargetSettingsObject.LinkerGeneral(this), Image = Project.Resources.Images.LinkerSettings });
-			list.Add(new SettingItem { Settings = new TargetSettingsObject.ExportedPublic(this), Image = Project.Resources.Images.PublicIncludeSettings });
-			list.Add(new SettingItem { Settings = new TargetSettingsObject.ExportedInterface(this), Image = Project.Resources.Images.InterfaceIncludeSettings });
+			list.Add(new SettingItem { Settings = new VisualGDB.CMakeClient.ProjectItems.SettingsObjects.TargetSettingsObject.LinkerGeneral(this), Image = Project.Resources.Images.LinkerSettings });
+			list.Add(new SettingItem { Settings = new VisualGDB.CMakeClient.ProjectItems.SettingsObjects.TargetSettingsObject.ExportedPublic(this), Image = Project.Resources.Images.PublicIncludeSettings });
+			list.Add(new SettingItem { Settings = new VisualGDB.CMakeClient.ProjectItems.SettingsObjects.TargetSettingsObject.ExportedInterface(this), Image = Project.Resources.Images.InterfaceIncludeSettings });
 			list.Add(new SettingItem { Settings = new TargetAdvancedSettingsObject(this), Image = Project.Resources.Images.AdvancedTargetSettings });
 
 			// Derived classes add their pages after the built-in ones.

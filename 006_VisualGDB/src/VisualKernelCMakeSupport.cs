@@ -386,16 +386,16 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
     public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetBuildFileItems() => CreateItems(Underlying);
 }
 
-internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirectory>, IFolderActions
+internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderActions
 {
-    public ResourceDirectoryItem(CMakeProject support, ProjectModel.ResourceDirectory parent) : base(support, parent.a?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
+    public ResourceDirectoryItem(CMakeProject support, FallbackHandler parent) : base(support, parent.a?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
     {
         ItemPath = new FilePath(parent.UniqueID);
     }
 
     public override bool MatchesSource(object a)
     {
-        if (!(a is ProjectModel.ResourceDirectory ci))
+        if (!(a is FallbackHandler ci))
             return false;
 
         // Groups are told apart by name first, so renaming a directory makes the old node stop
@@ -410,11 +410,11 @@ internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirec
     public string Tooltip => null;
     public bool IsReadOnly => false;
 
-    protected override string GetName(ProjectModel.ResourceDirectory a) => a.a.Name;
+    protected override string GetName(FallbackHandler a) => a.a.Name;
 
-    protected override GroupNodeBase<ProjectModel.ResourceDirectory, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+    protected override GroupNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
-    public class BrowseObject : GroupNodeBase<ProjectModel.ResourceDirectory, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
+    public class BrowseObject : GroupNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
     {
         public readonly ResourceDirectoryItem _Item;
 
@@ -469,7 +469,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirec
 
     public void RemoveFromTarget(bool a)
     {
-        var settings = Project.s4.GetOrDefault(PipelineTargetItem.GetTargetName(Underlying.c));
+        var settings = Project.TargetSettings.GetOrDefault(PipelineTargetItem.GetTargetName(Underlying.c));
         // GetOrDefault may return settings without a directory list; in that case nothing is
         // removed and no reload happens.
         if (settings.ResourceDirectories != null)
@@ -482,7 +482,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirec
     void ApplyChanges()
     {
         // r1 runs before the project refresh, in this order on every edit.
-        Project.r1();
+        Project.RequestConfigurationFileUpdate();
         Project.RefreshProject(true);
     }
 
@@ -493,7 +493,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirec
     public void Rename(string a) => throw new NotSupportedException();
     public void SetLabel(string a) { }
 
-    protected override IEnumerable<BuildTarget> LoadChildren(ProjectModel.ResourceDirectory item)
+    protected override IEnumerable<BuildTarget> LoadChildren(FallbackHandler item)
     {
         var children = GetItems();
         if (children == null)
@@ -503,7 +503,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<ProjectModel.ResourceDirec
     }
 
     public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetItems() => CreateItems(Underlying);
-    SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(ProjectModel.ResourceDirectory item)
+    SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(FallbackHandler item)
     {
         return item.b.Select(e => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(e, this) {Order = (int)CMakeIcons.ImageIndex.File_Generic}).ToArray();
     }

@@ -2,6 +2,9 @@ namespace VisualGDB.CMakeClient.ProjectItems.SettingsObjects
 {
 	internal class TargetSettingsObject : SettingsPageBase
 	{
+		/// <summary>The target node whose CMake statements the page reads and edits.</summary>
+		protected PipelineTargetItem _Target;
+
 		/// <summary>
 		/// BeginCommit does nothing; all pending edits are written to the project file once, in
 		/// EndCommit, so callers must pair the two calls.
