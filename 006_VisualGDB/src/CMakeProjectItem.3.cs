@@ -23,21 +23,21 @@ class CMakeProjectItem : SourceItemBase, IRootItem
         {
             // Icon and caption change together so a failed configure shows both the failure icon
             // and the "(failed)" suffix next to the folder name.
-            IconIndex = value ? CMakeIcons.ImageIndex.CMake16Failure : CMakeIcons.ImageIndex.CMake16;
-            MainText = value ? Path.GetFileNameWithoutExtension(Location.RawFullPath) + " (failed)" : Path.GetFileNameWithoutExtension(Location.RawFullPath);
+            Metadata = value ? CMakeIcons.ImageIndex.CMakeError : CMakeIcons.ImageIndex.CMake;
+            ShortName = value ? Path.GetFileNameWithoutExtension(ItemPath.Path) + " (failed)" : Path.GetFileNameWithoutExtension(ItemPath.Path);
             _IsFailed = value;
         }
     }
 
     public CMakeProjectItem(CMakeProject parentInstance, CMakeServerClient.Message.Reply.CodeModel model) : base(parentInstance, true)
     {
-        Location = new ItemLocation(parentInstance.SolutionRoot, parentInstance.SolutionRoot, false);
+        ItemPath = new FilePath(parentInstance.SolutionRoot, parentInstance.SolutionRoot, false);
 
-        IconCategory = ItemCategory.General;
-        IconIndex = CMakeIcons.ImageIndex.CMake;
+        Source = ItemCategory.General;
+        Metadata = CMakeIcons.ImageIndex.CMake;
         IsFailed = false;
-        VirtualFolderContentsProvider = new CMakeCommandHandler(parentInstance);
-        Accepts(model);
+        Context = new CMakeCommandHandler(parentInstance);
+        MatchesSource(model);
     }
 
     /// <summary>
@@ -52,11 +52,11 @@ class CMakeProjectItem : SourceItemBase, IRootItem
             result.Add(newItem);
             foreach (var item in folder.Contents)
                 pathMapping[item] = newItem;
-            ParseVirtualFolderPaths(folder.Subfolders, newItem.Subfolders, newItem, pathMapping);
+            ParseVirtualFolderPaths(folder.Subfolders, newItem.ChildFolders, newItem, pathMapping);
         }
     }
 
-    public override bool Accepts(object data)
+    public override bool MatchesSource(object data)
     {
         var model = data as CMakeServerClient.Message.Reply.CodeModel;
         if (model == null)
@@ -80,7 +80,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
             {
                 if (pathMap.TryGetValue(target.IDForVirtualFolders, out var link))
                 {
-                    link.Targets.Add(target);
+                    link.ChildTargets.Add(target);
                     target.ClaimingVirtualFolder = link;
                 }
                 else
@@ -95,20 +95,20 @@ class CMakeProjectItem : SourceItemBase, IRootItem
         if (configuration.projects.Length == 1)
         {
             configuration.projects[0].ComputeRelativeTargetPaths();
-            parsed = ConvertTargetsToObjectItems(Project.ProjectItemSettings.GroupTargetsByPaths, configuration.projects[0].sourceDirectory, configuration.projects[0].UnclaimedTargets, null, null);
+            parsed = BuildItems(Project.ProjectItemSettings.GroupTargetsByPaths, configuration.projects[0].sourceDirectory, configuration.projects[0].UnclaimedTargets, null, null);
         }
         else
             parsed = configuration.projects;
 
-        SetChildren(map.Cast<BuildTarget>().Concat(parsed).Concat(Project.GetSourceFileProviders())); //those wih VisualFolder set applied go first
+        UpdateChildren(map.Cast<BuildTarget>().Concat(parsed).Concat(Project.GetSourceFileProviders())); //those wih VisualFolder set applied go first
 
-        VirtualFolderContentsProvider = new CMakeCommandHandler(Project);
+        Context = new CMakeCommandHandler(Project);
         return true;
     }
 
-    public override BrowseObjectBase GetBrowseObject()
+    public override BrowseObjectBase Validate()
     {
-        return new ObjectDescriptor(new BrowseObject(this), Caption, "CMake Project"){GroupedItemProvider = Project.GetPropertyPages()};
+        return new ObjectDescriptor(new BrowseObject(this), Label, "CMake Project"){ChildSettingsObjects = Project.GetPropertyPages()};
     }
 
     public DropEffect GetDropEffect(IEnumerable<IProjectNode> items)
@@ -134,7 +134,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
         // applies; GetDropEffect only allows drops made entirely of targets.
         var firstTarget = items.OfType<PipelineTargetItem>().First();
         if (firstTarget != null)
-            Project.ActivateFile(firstTarget.Location, false);
+            Project.ActivateFile(firstTarget.ItemPath, false);
     }
 
     public class BrowseObject
@@ -156,7 +156,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
     /// </summary>
     class CMakeCommandHandler : CMakeItemCommands
     {
-        public CMakeCommandHandler(CMakeProject instance) : base(instance, default(ItemLocation))
+        public CMakeCommandHandler(CMakeProject instance) : base(instance, default(FilePath))
         {
         }
 
@@ -189,7 +189,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                         project.ProjectModeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder{Name = "New Virtual Folder"});
                         project.RecomputePublicTargetLists();
                         project.RefreshProject(false);
-                        project.ActivateFile(new ItemLocation("vfolder://New Virtual Folder"), true);
+                        project.ActivateFile(new FilePath("vfolder://New Virtual Folder"), true);
                         break;
                     case CommandId.Refresh:
                         project.TargetModel.Reload(null);

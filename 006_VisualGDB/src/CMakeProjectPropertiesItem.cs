@@ -13,20 +13,20 @@ class CMakeProjectPropertiesItem : SourceItemBase
 
     public CMakeProjectPropertiesItem(CMakeProject instance, CMakeServerClient.Message.Reply.CodeModel.Project project) : base(instance, true)
     {
-        Location = instance.GetRelativePathToFile(project.sourceDirectory);
+        ItemPath = instance.GetFilePath(project.sourceDirectory);
         // A source directory outside the solution gives a null path, so the empty location is used
         // instead.
-        if (Location.Path == null)
-            Location = ItemLocation.Empty;
+        if (ItemPath.Path == null)
+            ItemPath = default(FilePath);
 
-        MainText = project.name;
-        IconCategory = ItemCategory.General;
-        IconIndex = CMakeIcons.ImageIndex.CMake;
-        PrimaryIconIndex = CMakeIcons.ImageIndex.CMake;
-        Accepts(project);
+        ShortName = project.name;
+        Source = ItemCategory.General;
+        Metadata = CMakeIcons.ImageIndex.CMake;
+        ExpandedIconIndex = CMakeIcons.ImageIndex.CMake;
+        MatchesSource(project);
     }
 
-    public override bool Accepts(object data)
+    public override bool MatchesSource(object data)
     {
         var project = data as CMakeServerClient.Message.Reply.CodeModel.Project;
         if (project == null)
@@ -35,18 +35,18 @@ class CMakeProjectPropertiesItem : SourceItemBase
         Project = project;
         // Project is stored before this check, so a rejected project still replaces the one the
         // property page shows.
-        if (!Location.HasPrefix(project.sourceDirectory))
+        if (!ItemPath.IsParentOf(base.Project.GetFilePath(project.sourceDirectory)))
             return false;
 
         // Relative target paths have to be computed before the targets are grouped by path.
         Project.ComputeRelativeTargetPaths();
-        SetChildren(ConvertTargetsToObjectItems(Instance.ProjectItemSettings.GroupTargetsByPaths, Project.sourceDirectory, project.UnclaimedTargets, null, null));
+        UpdateChildren(BuildItems(base.Project.ProjectItemSettings.GroupTargetsByPaths, Project.sourceDirectory, project.UnclaimedTargets, null, null));
         return true;
     }
 
-    public override BrowseObjectBase GetBrowseObject()
+    public override BrowseObjectBase Validate()
     {
-        return new ObjectDescriptor(new BrowseObject(this), Caption, "CMake Project Properties");
+        return new ObjectDescriptor(new BrowseObject(this), Label, "CMake Project Properties");
     }
 
     public class BrowseObject
@@ -58,7 +58,7 @@ class CMakeProjectPropertiesItem : SourceItemBase
             _Item = sourceFileItem;
         }
 
-        public string Name => _Item.Caption;
+        public string Name => _Item.Label;
         public string Type => "CMake Project";
         public string SourceDirectory => _Item.Project.sourceDirectory;
         public string BuildDirectory => _Item.Project.buildDirectory;

@@ -17,19 +17,24 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 
 	public bool IsAvailable => true;
 
+	// The folder's commands are those of its command handler (a NewFolderNode).
+	object ICommandTarget.CommandKey => (Context as ICommandTarget)?.CommandKey;
+	void ICommandTarget.ExecuteCommand(CommandContext host, object command) => Context?.HandleCommand(host, command);
+	bool? ICommandTarget.QueryCommandStatus(object command) => Context?.QueryCommandState(command);
+
 	public SourceFilterItem(CMakeProject project, VirtualFolderNode folder) : base(project, true)
 	{
-		Category = ItemCategory.Folder;
-		Caption = folder.Folder.Name;
-		Location = new ItemLocation(folder.FullPath);
-		NewItemNode = new NewFolderNode(project, this);
-		IconIndex = CMakeIcons.ImageIndex.Folder_Filter_Closed;
+		Source = ItemCategory.Folder;
+		ShortName = folder.Folder.Name;
+		ItemPath = new FilePath(folder.FullPath);
+		Context = new NewFolderNode(project, this);
+		Metadata = CMakeIcons.ImageIndex.Folder_Filter_Closed;
 		ExpandedIconIndex = CMakeIcons.ImageIndex.Folder_Filter_Open;
 		_Folder = folder;
-		TryUpdateFrom(folder);
+		MatchesSource(folder);
 	}
 
-	public override bool TryUpdateFrom(object obj)
+	public override bool MatchesSource(object obj)
 	{
 		VirtualFolderNode folder = obj as VirtualFolderNode;
 		// Folders match by the settings object they wrap, not by name, so a renamed folder still
@@ -40,13 +45,13 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 		_Folder = folder;
 		// Children come from the node just accepted, so the shown items follow the latest rebuild
 		// of the folder tree.
-		SetChildren(_Folder.Children.ToArray());
+		UpdateChildren(_Folder.Children.ToArray());
 		return true;
 	}
 
-	public override BrowseObjectBase CreateProperties()
+	public override BrowseObjectBase Validate()
 	{
-		return new ObjectDescriptor(new BrowseObject(this), DisplayName, "Source Filter Properties");
+		return new ObjectDescriptor(new BrowseObject(this), Label, "Source Filter Properties");
 	}
 
 	public void RemoveFolder(bool deleteContents)
@@ -68,8 +73,8 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 	public void Rename(string newName)
 	{
 		// Only the name is stored in settings, so the location is rebuilt from the new full path.
-		Caption = _Folder.Folder.Name = newName;
-		Location = new ItemLocation(_Folder.FullPath);
+		ShortName = _Folder.Folder.Name = newName;
+		ItemPath = new FilePath(_Folder.FullPath);
 		Project.RequestConfigurationFileUpdate();
 	}
 
@@ -107,7 +112,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 		// drop holding at least one target.
 		PipelineTargetItem firstTarget = nodes.OfType<PipelineTargetItem>().First();
 		if (firstTarget != null)
-			Project.ActivateFile(firstTarget.Location, false);
+			Project.ActivateFile(firstTarget.ItemPath, false);
 	}
 
 	/// <summary>
@@ -165,7 +170,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 	{
 		readonly SourceFilterItem _Filter;
 
-		public NewFolderNode(CMakeProject project, SourceFilterItem filter) : base(project, default(ItemLocation))
+		public NewFolderNode(CMakeProject project, SourceFilterItem filter) : base(project, default(FilePath))
 		{
 			_Filter = filter;
 		}
@@ -195,7 +200,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 				_Filter._Folder.ChildFolders.Add(node);
 				project.RequestConfigurationFileUpdate();
 				project.RefreshProject(false);
-				project.ActivateFile(new ItemLocation(node.FullPath), true);
+				project.ActivateFile(new FilePath(node.FullPath), true);
 				return;
 			}
 
@@ -206,15 +211,19 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 
 internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, ICommandTarget
 {
-	readonly ItemLocation _Location;
+	readonly FilePath _Location;
 	HashSet<string> _UsedNames;
 
-	public CMakeItemCommands(CMakeProject project, ItemLocation location) : base(project)
+	public CMakeItemCommands(CMakeProject project, FilePath location) : base(project)
 	{
 		_Location = location;
 	}
 
 	public virtual object DefaultTag => null;
+
+	object ICommandTarget.CommandKey => DefaultTag;
+	void ICommandTarget.ExecuteCommand(CommandContext host, object command) => HandleCommand(host, command);
+	bool? ICommandTarget.QueryCommandStatus(object command) => QueryCommandState(command);
 
 	public virtual void HandleCommand(CommandContext context, object command)
 	{
@@ -268,7 +277,7 @@ internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHa
 			_UsedNames = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 			foreach (PipelineTargetItem target in project.Targets)
 			{
-				string name = PathHelper.NormalizeName(target.DisplayName);
+				string name = PathHelper.NormalizeName(target.Label);
 				_UsedNames.Add(name);
 				// A target shown as "libFoo" also reserves "Foo", since a library named Foo yields
 				// a file named libFoo; this keeps a new "Foo" from clashing with it.

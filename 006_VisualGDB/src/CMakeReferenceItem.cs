@@ -15,25 +15,25 @@ class CMakeReferenceItem : SourceItemBase, IFolderActions
     public CMakeReferenceItem(CMakeProject parentInstance, CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference reference)
         : base(parentInstance, false)
     {
-        IconCategory = ItemCategory.Reference;
-        MainText = reference.ShortName;
-        IconIndex = CMakeIcons.ImageIndex.Reference;
+        Source = ItemCategory.Reference;
+        ShortName = reference.ShortName;
+        Metadata = CMakeIcons.ImageIndex.Reference;
         this.ReconstructedReference = reference;
         // Only the type check runs here; a reference node keeps the object it was built with and
         // builds no children.
-        Accepts(reference);
+        MatchesSource(reference);
     }
 
-    public override bool Accepts(object data)
+    public override bool MatchesSource(object data)
     {
         if (!(data is CMakeServerClient.Message.Reply.CodeModel.ReconstructedReference))
             return false;
         return true;
     }
 
-    public override BrowseObjectBase GetBrowseObject()
+    public override BrowseObjectBase Validate()
     {
-        return new ObjectDescriptor(new BrowseObject(this), Caption, "CMake Reference");
+        return new ObjectDescriptor(new BrowseObject(this), Label, "CMake Reference");
     }
 
     public class BrowseObject
@@ -61,7 +61,7 @@ class CMakeReferenceItem : SourceItemBase, IFolderActions
         if (rr.RelatedTarget == null)
             throw new Exception("Could not locate a target corresponding to " + rr.FullPath);
 
-        var changes = Instance.TargetModel.GetSharedCMakeLists(rr.OwningTarget);
+        var changes = Project.TargetModel.GetSharedCMakeLists(rr.OwningTarget);
         var cmp = changes.TryGetExisting("target_link_libraries", "PRIVATE");
         var targetName = rr.RelatedTarget.name;
         // The bare target name is tried first and the full target path second, since a
@@ -69,7 +69,7 @@ class CMakeReferenceItem : SourceItemBase, IFolderActions
         var direct = cmp.Calls.SelectMany(c => c.Arguments).FirstOrDefault(a => a.ReferencedTargetPath == targetName);
         if (direct == null)
         {
-            var path = Instance.TargetModel.GetTargetFullPath(rr.RelatedTarget);
+            var path = Project.TargetModel.GetTargetFullPath(rr.RelatedTarget);
             direct = cmp.Calls.SelectMany(c => c.Arguments).FirstOrDefault(a => a.ReferencedTargetPath == path);
         }
 
@@ -86,12 +86,12 @@ class CMakeReferenceItem : SourceItemBase, IFolderActions
         // written back in a new form.
         direct.SetRawText("");
         direct.DisableCMakeRewrite();
-        var mod = Instance.TargetModel.GetTargetFileModificationSet(rr.OwningTarget) ?? throw new Exception("Could not locate changes collection for target");
+        var mod = Project.TargetModel.GetTargetFileModificationSet(rr.OwningTarget) ?? throw new Exception("Could not locate changes collection for target");
         mod.RemovedSourceFiles.Remove(rr.ShortName);
         // The removal is also recorded in the target's modification set before the refresh, so the
         // reloaded tree reflects it.
         mod.AutoLibraryReferences.Add(rr.RelatedTarget.FullPath);
-        Instance.RefreshProject(false);
+        Project.RefreshProject(false);
     }
 
     public void Rename(string label)

@@ -154,14 +154,14 @@ internal abstract partial class CMakeServerClient
                 /// </summary>
                 public class ReconstructedReference : BuildRequest3
                 {
-                    public readonly Target SourceTarget;
+                    public readonly Target OwningTarget;
                     public readonly Target RelatedTarget;
                     public readonly string RawPath;
                     public readonly string FullPath;
 
                     public ReconstructedReference(Target source, Target related, string rawPath, string fullPath)
                     {
-                        SourceTarget = source;
+                        OwningTarget = source;
                         RelatedTarget = related;
                         RawPath = rawPath;
                         FullPath = fullPath;
@@ -169,7 +169,10 @@ internal abstract partial class CMakeServerClient
 
                     public string UniqueID => "ref:" + FullPath;
 
-                    public override string ToString() => RelatedTarget?.name ?? RawPath;
+                    /// <summary>The name shown for the reference: the referenced target's name, else the library's file name.</summary>
+                    public string ShortName => RelatedTarget?.name ?? PathHelper.GetFileName(RawPath);
+
+                    public override string ToString() => ShortName;
                 }
 
                 /// <summary>
@@ -252,8 +255,10 @@ internal abstract partial class CMakeServerClient
                     public override string ToString() => name;
                 }
 
-                public partial class Project
+                public partial class Project : BuildRequest3
                 {
+                    public string UniqueID => "project:" + sourceDirectory + ":" + name;
+
                     /// <summary>Targets that no virtual folder claims; they are shown under the project itself.</summary>
                     public Target[] UnclaimedTargets => targets.EnsureNotNull().Where(t => t.ClaimingVirtualFolder == null).ToArray();
 
