@@ -23,7 +23,7 @@ class EmbeddedCMakeProject : ProjectBase
 	public EmbeddedCMakeProject(ProjectHost loader, VisualGDBProjectSettings2 settings) : base(loader, settings)
 	{
 		BSPFramework = new BspPackageLoader();
-		d2 = new NodeViewFactory();
+		NodeFactory = new NodeViewFactory();
 	}
 
     protected override CMakeEditManager CreateModel()
@@ -42,7 +42,7 @@ class EmbeddedCMakeProject : ProjectBase
         if (prefix == null)
             return default(BspReference);
 
-        var path = ExtensionsJoin.JoinPrefixed(t2, prefix, "BSP_ALIAS");
+        var path = ExtensionsJoin.JoinPrefixed(TestFramework, prefix, "BSP_ALIAS");
         if (path == null)
             return default(BspReference);
         return new BspReference(this, path);
@@ -51,10 +51,10 @@ class EmbeddedCMakeProject : ProjectBase
     {
         try
         {
-            var parameters = AddSimulationPlatformWindow.Run(cdk.Configurations.IsNullOrEmpty());
+            var parameters = AddSimulationPlatformWindow.Run(ProjectSettings2.Configurations.IsNullOrEmpty());
             if (parameters == null)
                 return;
-            var configs = cdk.Configurations ?? new List<VisualGDBConfiguration>();
+            var configs = ProjectSettings2.Configurations ?? new List<VisualGDBConfiguration>();
             if (configs.FirstOrDefault(c => c.PlatformName == parameters.PlatformName) != null)
                 throw new Exception("'" + parameters.PlatformName + "' already exists.");
             var updatedPlatforms = new List<string>();
@@ -65,11 +65,11 @@ class EmbeddedCMakeProject : ProjectBase
             // rename.
             if (configs.Count == 0)
             {
-                string name = m1;
-                if (parameters.NewMainPlatformName != null && parameters.NewMainPlatformName != m1)
+                string name = MainPlatformName;
+                if (parameters.NewMainPlatformName != null && parameters.NewMainPlatformName != MainPlatformName)
                 {
                     name = parameters.NewMainPlatformName;
-                    renamedPlatforms.Add(m1);
+                    renamedPlatforms.Add(MainPlatformName);
                     updatedPlatforms.Add(parameters.NewMainPlatformName);
                 }
                 configs.Add(new VisualGDBConfiguration { PlatformName = name });
@@ -77,7 +77,7 @@ class EmbeddedCMakeProject : ProjectBase
 
             // The build settings are cloned so that changing the toolchain for the new platform
             // does not alter the main platform's settings.
-            var settings = (((ProjectInfo2)l2).f1.Build as CMakeBuildSubsystemSettings)?.Clone();
+            var settings = (ActiveContext.ProjectSettings2.Build as CMakeBuildSubsystemSettings)?.Clone();
             if (settings == null)
                 throw new Exception("Failed to load CMake build settings");
 
@@ -100,7 +100,7 @@ class EmbeddedCMakeProject : ProjectBase
             updatedPlatforms.Add(parameters.PlatformName);
             // The configurations are saved before the project collection is told about added and
             // renamed platforms.
-            j1(configs);
+            SaveConfigurations(configs);
             HostHelpers.AppServices.ProjectRegistry.ProjectCollection.RebuildSettings(updatedPlatforms.ToArray(), null, renamedPlatforms.ToArray(), null);
             MessageDialogs.ShowInfo("Added the '" + parameters.PlatformName + "' platform. Use Visual Studio Configuration Manager to select it.");
         }
@@ -119,7 +119,7 @@ class EmbeddedCMakeProject : ProjectBase
         if (target == null)
             return null;
 
-        return h4.FirstOrDefault(t => t.Target2.UniqueID == target.UniqueID) 
+        return Targets.FirstOrDefault(t => t.Target2.UniqueID == target.UniqueID) 
             ?? throw new Exception("Could not find a target object for " + target.UniqueID);
     }
 
@@ -130,10 +130,10 @@ class EmbeddedCMakeProject : ProjectBase
 		// Source files of every resource are passed as extra build dependencies, so editing a
 		// resource triggers a rebuild.
 		List<string> deps = new List<string>();
-		foreach (var t in h4)
+		foreach (var t in Targets)
             if (t.Target2.Host is ConfigurationBase cfg && cfg.ConfigFiles != null)
                 foreach (var r in cfg.ConfigFiles)
-                    deps.Add(r.f.m);
+                    deps.Add(r.FullPath);
 
 		if (info.CMakeInfo != null)
 		{
@@ -143,10 +143,10 @@ class EmbeddedCMakeProject : ProjectBase
 			info.CMakeInfo.ExtraDependencies = deps.ToArray();
             // BSP and test framework references are filled only when the startup target has a link
             // list and its Host is an executable.
-            if (a?.Target2?.References?.links != null)
+            if (StartupTarget?.Target2?.References?.links != null)
 			{
-				ide.StartupTargetReference = new CMakeTargetReference(a.Target2);
-				if (a.Target2?.Host is FileConfiguration2 friendlyInfo)
+				ide.StartupTargetReference = new CMakeTargetReference(StartupTarget.Target2);
+				if (StartupTarget.Target2?.Host is FileConfiguration2 friendlyInfo)
 				{
                     if (friendlyInfo.ConfigOwner != null)
 						ide.BSPReference = new CMakeTargetReference(friendlyInfo.ConfigOwner);
@@ -155,7 +155,7 @@ class EmbeddedCMakeProject : ProjectBase
 				}
 			}
 		}
-        var execInfo = a?.Target2?.Host as FileConfiguration2;
+        var execInfo = StartupTarget?.Target2?.Host as FileConfiguration2;
         // The linker script comes from the executable's LINKER_SCRIPT variable. An empty value was
         // already turned into null, so no script is reported.
         if (!string.IsNullOrEmpty(execInfo?.FileName))
@@ -186,7 +186,7 @@ class EmbeddedCMakeProject : ProjectBase
     /// </summary>
     public void CoverageInstrumentationEnabled(out bool wasEnabled)
     {
-        var bsp = (u2(true).Target2?.Host as ConfigurationBase)?.ConfigOwner;
+        var bsp = (GetStartupTarget(true).Target2?.Host as ConfigurationBase)?.ConfigOwner;
         if (bsp == null)
             throw new Exception("Failed to locate the BSP target for the startup target");
 
@@ -223,16 +223,16 @@ class EmbeddedCMakeProject : ProjectBase
             if (full.StartsWith(bsp, StringComparison.InvariantCultureIgnoreCase))
                 return "${BSP_ROOT}" + full.Substring(bsp.Length).Replace('\\', '/');
         }
-        // Files outside the BSP go through the t2 settings first and reach the base path logic
+        // Files outside the BSP go through the TestFramework settings first and reach the base path logic
         // only when that yields null.
-        return t2?.Settings?.e(file.m) ?? base.GetSourceLocation(target, file, allowOutsidePaths);
+        return TestFramework?.Settings?.e(file.m) ?? base.GetSourceLocation(target, file, allowOutsidePaths);
     }
 
     public BSPEngine.ToolchainSubtype ToolchainSubtype
     {
         get
         {
-            return l2?.z2?.BSPToolchain?.Toolchain?.Subtype ?? default(BSPEngine.ToolchainSubtype);
+            return ActiveContext?.Toolchain2?.BSPToolchain?.Toolchain?.Subtype ?? default(BSPEngine.ToolchainSubtype);
         }
     }
 
@@ -240,11 +240,11 @@ class EmbeddedCMakeProject : ProjectBase
     {
         get
         {
-            return l2?.z2?.BSPToolchain?.Toolchain?.GNUTargetID;
+            return ActiveContext?.Toolchain2?.BSPToolchain?.Toolchain?.GNUTargetID;
         }
     }
 
-    public bool HasWindowsProjectConfiguration => ((ProjectBase)this).b5.Configurations?.FirstOrDefault(cfg => cfg.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
+    public bool HasWindowsProjectConfiguration => ((ProjectBase)this).ProjectSettings2.Configurations?.FirstOrDefault(cfg => cfg.ProjectSettingsOverride is WindowsProjectSubsystemSettings) != null;
 
     protected override CMakeTargetItem BuildTargetModel(ProjectModel database, bool liveUpdate, BuildRequest2 request, BuildPaths paths)
     {
@@ -267,7 +267,7 @@ class EmbeddedCMakeProject : ProjectBase
                     case "bsp":
                     case "standalone_bsp":
                         LoadedConfiguration hw;
-                        var configurable = ExtensionsJoin.JoinSurrounded(t2, name, "CONFIGURABLE_PROJECT");
+                        var configurable = ExtensionsJoin.JoinSurrounded(TestFramework, name, "CONFIGURABLE_PROJECT");
                         // A non-empty CONFIGURABLE_PROJECT variable marks a BSP produced by an
                         // external configurator. Otherwise the BSP is read from its SOURCE
                         // directory.
@@ -275,41 +275,41 @@ class EmbeddedCMakeProject : ProjectBase
                             hw = new ManagedConfiguration
                             {
                                 DisplayUnname = configurable,
-                                ManagedName = ExtensionsJoin.JoinSurrounded(t2, name, "CONFIGURATOR_ID"),
-                                ManagedPath = ExtensionsJoin.JoinSurrounded(t2, name, "GENERATED_PROJECT_PROFILE"),
+                                ManagedName = ExtensionsJoin.JoinSurrounded(TestFramework, name, "CONFIGURATOR_ID"),
+                                ManagedPath = ExtensionsJoin.JoinSurrounded(TestFramework, name, "GENERATED_PROJECT_PROFILE"),
                             };
                         else
                             hw = new LoadedConfiguration
                             {
-                                BspPath = ExtensionsJoin.JoinSurrounded(t2, name, "SOURCE"),
-                                OutputPath = ExtensionsJoin.JoinSurrounded(t2, name, "EXPLICIT_LOCATION"),
+                                BspPath = ExtensionsJoin.JoinSurrounded(TestFramework, name, "SOURCE"),
+                                OutputPath = ExtensionsJoin.JoinSurrounded(TestFramework, name, "EXPLICIT_LOCATION"),
                             };
 
-                        hw.IsDummy = ExtensionsJoin.JoinSurrounded(t2, name, "COVERAGE_ENABLED") == "1";
-                        hw.IncludePaths = ExtensionsJoin.JoinSurrounded(t2, name, "TARGETS_EXCLUDED_FROM_COVERAGE")?.Split(';');
-                        hw.DeviceName = ExtensionsJoin.JoinSurrounded(t2, name, "MCU");
+                        hw.IsDummy = ExtensionsJoin.JoinSurrounded(TestFramework, name, "COVERAGE_ENABLED") == "1";
+                        hw.IncludePaths = ExtensionsJoin.JoinSurrounded(TestFramework, name, "TARGETS_EXCLUDED_FROM_COVERAGE")?.Split(';');
+                        hw.DeviceName = ExtensionsJoin.JoinSurrounded(TestFramework, name, "MCU");
                         hw.ConfigOwner = target;
-                        hw.Toolchain = l2?.z2;
+                        hw.Toolchain = ActiveContext?.Toolchain2;
 
-                        var bspAlias = new BspKey(ExtensionsJoin.JoinSurrounded(t2, name, "ID"), ExtensionsJoin.JoinSurrounded(t2, name, "SOURCE"));
+                        var bspAlias = new BspKey(ExtensionsJoin.JoinSurrounded(TestFramework, name, "ID"), ExtensionsJoin.JoinSurrounded(TestFramework, name, "SOURCE"));
                         // The BSP package is loaded only when the key has a value. Otherwise
                         // LoadedBsp and LoadedMcu stay unset.
                         if (!string.IsNullOrEmpty(bspAlias.a))
-                            BSPFramework.ApplyBspToConfiguration(l2?.z2?.BSPToolchain, bspAlias, hw);
+                            BSPFramework.ApplyBspToConfiguration(ActiveContext?.Toolchain2?.BSPToolchain, bspAlias, hw);
 
                         target.Host = hw;
                         break;
                     case "testfw":
                         var test = new TestConfiguration();
-                        test.ToolchainName = ExtensionsJoin.JoinSuffixed(t2, name, "FRAMEWORK_ID");
+                        test.ToolchainName = ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_ID");
                         test.TestFramework = HostHelpers.LoadTestFramework(test.ToolchainName, out test.TestName);
                         target.Host = test;
                         break;
                     case "bsp_exe":
                         target.Host = new FileConfiguration2
                         {
-                            FileName = ExtensionsJoin.JoinPrefixed(t2, name, "LINKER_SCRIPT").NullIfEmpty(),
-                            FileDirectory = ExtensionsJoin.JoinPrefixed(t2, name, "EXPLICIT_LINKER_SCRIPT").NullIfEmpty(),
+                            FileName = ExtensionsJoin.JoinPrefixed(TestFramework, name, "LINKER_SCRIPT").NullIfEmpty(),
+                            FileDirectory = ExtensionsJoin.JoinPrefixed(TestFramework, name, "EXPLICIT_LINKER_SCRIPT").NullIfEmpty(),
                         };
                         break;
                     case "bsp_lib":
@@ -318,17 +318,17 @@ class EmbeddedCMakeProject : ProjectBase
                     case "bsp_framework":
                         target.Host = new EmbeddedConfiguration
                         {
-                            ToolchainName = ExtensionsJoin.JoinSuffixed(t2, name, "FRAMEWORK_ID"),
-                            FrameworkPath = ExtensionsJoin.JoinSuffixed(t2, name, "FRAMEWORK_CAPTION"),
-                            FrameworkType = EnumConverter<EmbeddedFrameworkType>.a(ExtensionsJoin.JoinSuffixed(t2, name, "FRAMEWORK_TYPE")).GetValueOrDefault(),
+                            ToolchainName = ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_ID"),
+                            FrameworkPath = ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_CAPTION"),
+                            FrameworkType = EnumConverter<EmbeddedFrameworkType>.a(ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_TYPE")).GetValueOrDefault(),
                         };
                         break;
                     case "standalone_framework":
                         target.Host = new StandaloneConfiguration
                         {
-                            ToolchainName = ExtensionsJoin.JoinSuffixed(t2, name, "FRAMEWORK_ID"),
-                            FrameworkPath = ExtensionsJoin.JoinSuffixed(t2, name, "FRAMEWORK_CAPTION"),
-                            StandaloneName = ExtensionsJoin.JoinSuffixed(t2, name, "FRAMEWORK_LOCATION"),
+                            ToolchainName = ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_ID"),
+                            FrameworkPath = ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_CAPTION"),
+                            StandaloneName = ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_LOCATION"),
                         };
                         break;
                     case "auxiliary_exe_output":
@@ -343,7 +343,7 @@ class EmbeddedCMakeProject : ProjectBase
                     case "embedded_target":
                         target.Host = new LinkedConfiguration
                         {
-                            LinkedName = ExtensionsJoin.JoinPair(t2, name, "SOURCE_TARGET")
+                            LinkedName = ExtensionsJoin.JoinPair(TestFramework, name, "SOURCE_TARGET")
                         };
                         break;
                     default: 
@@ -353,7 +353,7 @@ class EmbeddedCMakeProject : ProjectBase
                 // Applies to every target whose Host derives from ConfigurationBase, whichever
                 // case above set it.
                 if (target.Host is ConfigurationBase emTarget)
-                    emTarget.IsEnabled = ExtensionsJoin.JoinPrefixed(t2, name, "IS_DUMMY") == "1";
+                    emTarget.IsEnabled = ExtensionsJoin.JoinPrefixed(TestFramework, name, "IS_DUMMY") == "1";
             }
 
             foreach (var target in targetArr)
@@ -403,7 +403,7 @@ class EmbeddedCMakeProject : ProjectBase
 
                     // REFERENCED_RESOURCES is a ';'-separated list of resource target names. A
                     // value that is empty or only blanks means there are no resources.
-                    var rawResources = ExtensionsJoin.JoinPrefixed(t2, target.Info.name, "REFERENCED_RESOURCES")?.Trim().NullIfEmpty();
+                    var rawResources = ExtensionsJoin.JoinPrefixed(TestFramework, target.Info.name, "REFERENCED_RESOURCES")?.Trim().NullIfEmpty();
                     if (rawResources != null)
                     {
                         var loc = new DebugContext(target.SourceDirectory, ItemSortOrder.d);
@@ -411,20 +411,20 @@ class EmbeddedCMakeProject : ProjectBase
                         foreach (var referenced in rawResources.Split(';'))
                         {
                             SourceFileEntry2 res = null;
-                            var rawLocation = ExtensionsJoin.JoinPair(t2, referenced, "SOURCE_FILE");
+                            var rawLocation = ExtensionsJoin.JoinPair(TestFramework, referenced, "SOURCE_FILE");
                             // Entries with no SOURCE_FILE are skipped quietly and do not stop the
                             // rest of the list.
                             if (!string.IsNullOrEmpty(rawLocation))
                                 res = new SourceFileEntry2
                                 {
-                                    d = referenced,
-                                    f = loc.g(PathUtils.NormalizePath(rawLocation)),
-                                    a = target,
-                                    c = allTargets.GetOrDefault(referenced),
-                                    e = ExtensionsJoin.JoinPair(t2, referenced, "RESOURCE_HEADER"),
-                                    b = ExtensionsJoin.JoinPair(t2, referenced, "SECTION"),
+                                    Name = referenced,
+                                    FullPath = loc.g(PathUtils.NormalizePath(rawLocation)).m,
+                                    Target = target,
+                                    Owner = allTargets.GetOrDefault(referenced),
+                                    HeaderFile = ExtensionsJoin.JoinPair(TestFramework, referenced, "RESOURCE_HEADER"),
+                                    Section = ExtensionsJoin.JoinPair(TestFramework, referenced, "SECTION"),
                                 };
-                            if (res?.a != null)
+                            if (res?.Target != null)
                                 resources.Add(res);
                         }
                         // ConfigFiles is assigned only when at least one resource resolved. An
@@ -463,13 +463,13 @@ class EmbeddedCMakeProject : ProjectBase
         // With no selection, the first externally configured BSP is used. When there is none, the
         // exception below is thrown.
         if (selection == null)
-            selection = q6.FirstOrDefault(t => t.Host is ManagedConfiguration);
+            selection = AllTargets.FirstOrDefault(t => t.Host is ManagedConfiguration);
         var specificProject = selection.Host as ManagedConfiguration ?? throw new Exception("Failed to load the externally configurable project information");
         var configurator = HostHelpers.AppServices.Session.FindFile(specificProject.ManagedName) ?? throw new Exception("Failed to locate the external configurator");
         configurator.Apply(specificProject, showModal);
         // The project structure is reloaded after the configurator runs so the model reflects the
         // files it generated.
-        a5(false);
+        ReloadCodeModel(false);
         MessageDialogs.ShowInfo("The project structure has been updated successfully.");
     }
 
@@ -563,7 +563,7 @@ class EmbeddedCMakeProject : ProjectBase
         if (source == null)
             throw new Exception("Failed to locate the BSP corresponding to " + w.FullPath);
 
-		var exe = q6.FirstOrDefault(t => t.Host is FileConfiguration2 f && f.ConfigOwner == source) ?? throw new Exception("No executables reference " + source.Info.name);
+		var exe = AllTargets.FirstOrDefault(t => t.Host is FileConfiguration2 f && f.ConfigOwner == source) ?? throw new Exception("No executables reference " + source.Info.name);
         var location = Path.GetFullPath(exe.SourceDirectory);
         var destFile = Path.Combine(location, w.Location.q);
         string note = null;
@@ -645,7 +645,7 @@ class EmbeddedCMakeProject : ProjectBase
         {
             get
             {
-                var descriptor = Project2?.t2;
+                var descriptor = Project2?.TestFramework;
                 if (descriptor == null)
                     return null;
                 return ExtensionsJoin.JoinSurrounded(descriptor, AliasName, "ROOT");
