@@ -1972,9 +1972,12 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		public string UniqueID => "<settings file list>";
 
+		/// <summary>Resolves the entries (relative to the project directory) to full paths.</summary>
+		public PathMatcher Matcher => _Matcher;
+
 		public List<ProjectTreeItem> b(ProjectTreeNode rootNode)
 		{
-			return Entries.EnsureNotNull().Select(e => new ProjectTreeItem(_Matcher.b(e), rootNode) { Order = 15 }).ToList();
+			return Entries.EnsureNotNull().Select(e => new ProjectTreeItem(_Matcher.b(e), rootNode as IItemExpandable) { Order = 15 }).ToList();
 		}
 	}
 }

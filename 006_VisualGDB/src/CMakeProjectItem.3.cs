@@ -180,7 +180,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                     case CommandId.BuildAll:
                         // BuildAll asks for a Rebuild with a null target, which is how the whole
                         // project is selected.
-                        project.RaiseBuildEvent(null, BuildKind.Rebuild, true, false);
+                        project.RaiseBuildEvent(null, VisualGDB.ProjectEngine.VirtualProjectBuildType.Rebuild, true, false);
                         break;
                     case CommandId.CloseProject:
                         project.Dispose2();

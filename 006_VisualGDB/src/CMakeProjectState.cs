@@ -181,7 +181,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 				return true;
 			// Adding a new target is turned off on folder nodes; only creating a subfolder is
 			// offered here.
-			if (command is ProjectCommand projectCommand && projectCommand == ProjectCommand.AddNewItem)
+			if (command is CommandId projectCommand && projectCommand == CommandId.AddNewItem)
 				return false;
 
 			return base.QueryCommandState(command);
@@ -227,7 +227,7 @@ internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHa
 
 	public virtual void HandleCommand(CommandContext context, object command)
 	{
-		if (command is ProjectCommand projectCommand && projectCommand == ProjectCommand.AddNewItem)
+		if (command is CommandId projectCommand && projectCommand == CommandId.AddNewItem)
 		{
 			// With no source mirror the path is resolved to a local one for the dialog and mapped
 			// back to the target path once the user picks a location.
@@ -303,7 +303,7 @@ internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHa
 
 	public virtual bool? QueryCommandState(object command)
 	{
-		if (command is ProjectCommand projectCommand && projectCommand == ProjectCommand.AddNewItem)
+		if (command is CommandId projectCommand && projectCommand == CommandId.AddNewItem)
 			return true;
 
 		return null;

@@ -616,7 +616,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		public TargetCommandHandler(PipelineTargetItem targetItem) : base(targetItem.Project, targetItem.Target, null)
 		{
 			owner = targetItem;
-			DefaultCommand = CommandId.Properties;
+			State = CommandId.Properties;
 		}
 
 		public override void HandleCommand(CommandContext context, object command)

@@ -266,10 +266,10 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
                 AddCreatedItem(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(new[] { new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item
             {
                 Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.GenericFile,
-            }}, System.IO.Path.GetDirectoryName(Project.p1_2), this));
+            }}, System.IO.Path.GetDirectoryName(Project.ProjectFilePath), this));
                 break;
             case k62.v4: //Add existing items
-                var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Natvis files (*.natvis)|*.natvis", InitialDirectory = System.IO.Path.GetDirectoryName(Project.p1_2), Title = "Add Natvis files", Multiselect = true };
+                var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Natvis files (*.natvis)|*.natvis", InitialDirectory = System.IO.Path.GetDirectoryName(Project.ProjectFilePath), Title = "Add Natvis files", Multiselect = true };
                 if (dlg.ShowDialog() == true)
                     AddExistingItem(dlg.FileNames);
                 break;
@@ -278,11 +278,11 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
 
     void AddExistingItem(string[] paths)
     {
-        var directory = System.IO.Path.GetDirectoryName(Project.p1_2);
+        var directory = System.IO.Path.GetDirectoryName(Project.ProjectFilePath);
         // Paths are normalized against the project file's directory before the duplicate check, so
         // the same file added twice is stored once. Duplicates within one selection are not
         // filtered against each other.
-        Underlying.a.AddRange(paths.Select(p => FileNameSanitizer.j(directory, p, false)).Where(p => !Underlying.a.Contains(p)));
+        Underlying.Entries.AddRange(paths.Select(p => PathUtils.NormalizePath(System.IO.Path.Combine(directory, p))).Where(p => !Underlying.Entries.Contains(p)));
         // The list is saved before Matches re-reads it, so the tree reflects the persisted state.
         Project.SetExtraFiles(Underlying);
         MatchesSource(Underlying);
@@ -302,7 +302,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
         // The comparison is culture-invariant and case-sensitive, so a path that differs only in
         // letter case is not removed. Settings are saved and the tree is refreshed only when
         // something was actually removed.
-        if (Underlying.a.RemoveAll(a => StringComparer.InvariantCulture.Compare(a, item.FullPath) == 0) > 0)
+        if (Underlying.Entries.RemoveAll(a => StringComparer.InvariantCulture.Compare(a, item.FullPath) == 0) > 0)
         {
             Project.SetExtraFiles(Underlying);
             MatchesSource(Underlying);
@@ -310,11 +310,11 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
     }
     public FileOperation RenameItem(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode item, string fileName)
     {
-        for (int i = 0; i < Underlying.a.Count; i++)
+        for (int i = 0; i < Underlying.Entries.Count; i++)
         {
-            if (StringComparer.InvariantCulture.Compare(Underlying.a[i], item.FullPath) == 0)
+            if (StringComparer.InvariantCulture.Compare(Underlying.Entries[i], item.FullPath) == 0)
             {
-                string oldPath = Underlying.a[i];
+                string oldPath = Underlying.Entries[i];
                 string newPath = oldPath;
                 // Only the last path segment is replaced, keeping the directory; for
                 // "dir/a.natvis" renamed to "b.natvis" the result is "dir/b.natvis". A path with
@@ -323,26 +323,26 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
                     newPath = newPath.Substring(0, j + 1) + fileName;
                 else
                     newPath = fileName;
-                Underlying.a[i] = newPath;
+                Underlying.Entries[i] = newPath;
                 // This changes only the stored path. The file on disk is not moved here.
                 item.a(newPath);
                 Project.SetExtraFiles(Underlying);
-                return new FileOperation { Source = FilePath.FromRaw((Underlying.d).d(oldPath)), Target = FilePath.FromRaw((Underlying.d).d(newPath)) };
+                return new FileOperation { Source = FilePath.FromRaw(Underlying.Matcher.d(oldPath)), Target = FilePath.FromRaw(Underlying.Matcher.d(newPath)) };
             }
         }
         // A path that is not in the list returns the default value, meaning nothing was renamed.
         return default;
     }
 
-    public bool FileExists(string newPath) => System.IO.File.Exists((Underlying.d).d(newPath));
+    public bool FileExists(string newPath) => System.IO.File.Exists(Underlying.Matcher.d(newPath));
     public string GetUniqueItemName(string prefix, string extension)
     {
-        return Project.z1(prefix, extension, true);
+        return Project.MakeUniqueFileName(Project.ProjectDirectory, prefix + extension, false);
     }
 
     public string BrowseForFolder(string initialPath)
     {
-        return Project.i1(new FilePath(initialPath, initialPath, false)).a;
+        return Project.BrowseForFolder(new FilePath(initialPath, initialPath, false)).Path;
     }
 
     public bool AcceptsItem(object parameter)
