@@ -303,7 +303,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		bmk.e();
 	}
 
-	public void UploadAndRefresh(CMakeTargetItem item)
+	public void UploadAndRefresh(CMakeServerSourceFileItem item)
 	{
 		FilePath location = item.ItemPath;
 		try
@@ -328,7 +328,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			try
 			{
 				_Refreshing = true;
-				FileLoader.Filter(a => (a as CMakeTargetItem)?.IsAvailable?.c is CMakeFilesGroup);
+				FileLoader.Filter(a => (a as CMakeServerSourceFileItem)?.Item?.Category is CMakeFilesGroup);
 			}
 			finally
 			{

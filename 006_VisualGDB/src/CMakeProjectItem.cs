@@ -21,7 +21,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 		// as the flag changes, even if it was already set.
 		set
 		{
-			Metadata = value ? ProjectHost.ImageIndex.CMakeFailed : ProjectHost.ImageIndex.CMake;
+			Metadata = value ? ProjectHost.ImageIndex.CMakeError : ProjectHost.ImageIndex.CMake;
 			// The failed label keeps the extension ("x.txt (failed)"), while the normal label
 			// drops it ("x.txt" becomes "x").
 			ShortName = value ? ItemPath.FileName + " (failed)" : System.IO.Path.GetFileNameWithoutExtension(ItemPath.FileName);
@@ -83,10 +83,10 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 
 		// affectedItems stays null when there are no virtual folders, so overrides of
 		// ApplyVirtualFolderFilter must accept null.
-		if ((Project.CMakeSettings.VirtualFolders?.Count ?? 0) > 0)
+		if ((Project.CMakeSettings.ProjectModeSettings.VirtualFolders?.Count ?? 0) > 0)
 		{
 			affectedItems = new Dictionary<string, SourceFileItem.VirtualFolder>();
-			PopulateFolders(Project.CMakeSettings.VirtualFolders, mfolders, null, affectedItems);
+			PopulateFolders(Project.CMakeSettings.ProjectModeSettings.VirtualFolders, mfolders, null, affectedItems);
 
 			foreach (var item in ce.AllTargets)
 			{
@@ -160,7 +160,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 	{
 		foreach (var item in items.Select(x => x.ModelItem).OfType<ILinkable>())
 		{
-			SourceFileItem.RemoveFromFolders(item, Project.CMakeSettings.VirtualFolders);
+			SourceFileItem.RemoveFromFolders(item, Project.CMakeSettings.ProjectModeSettings.VirtualFolders);
 		}
 		Project.RequestConfigurationFileUpdate();
 		Project.RefreshTree(false);
@@ -226,7 +226,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 						project.CancelBuild();
 						break;
 					case CommandId.AddVirtualFolder:
-						project.CMakeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
+						project.CMakeSettings.ProjectModeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder { Name = "New Virtual Folder" });
 						project.RequestConfigurationFileUpdate();
 						project.RefreshTree(false);
 						project.FileLoader?.Select(new SourcedPath("vfolder://New Virtual Folder"), true);

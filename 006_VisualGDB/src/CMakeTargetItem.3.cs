@@ -6,38 +6,38 @@ using CMakeIcons = ProjectHost;
 /// Tree node for a CMake target; removing or renaming children is passed on to the project
 /// instance.
 /// </summary>
-class CMakeTargetItem : ProjectNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>, IProjectNode
+class CMakeServerSourceFileItem : SourceFileItemBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>
 {
-    public CMakeTargetItem(CMakeProject instance, SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor, HandlerFactory handlerFactory)
+    public CMakeServerSourceFileItem(CMakeProject instance, SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor, HandlerFactory handlerFactory)
         : base(instance, descriptor, handlerFactory)
     {
     }
 
-    protected override bool IsAvailable => Instance.HasTarget(Item);
+    protected override bool CanEdit => Project.HasTarget(Item);
 
-    protected override FileOperation CreateChildren(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor)
+    protected override FileOperation PrepareDelete(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor, bool permanent)
     {
-        return Instance.DeleteSourceFile(descriptor);
+        return Project.DeleteSourceFile(descriptor);
     }
 
-    protected override FileOperation CreateNamedChild(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor, string name)
+    protected override FileOperation PrepareRename(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor, string name)
     {
-        return Instance.RenameSourceFile(descriptor, name);
+        return Project.RenameSourceFile(descriptor, name);
     }
 
-    public override void OnNameChanged(string name)
+    public override void OnRenamed(string name)
     {
-        base.OnNameChanged(name);
+        base.OnRenamed(name);
         // Only targets in a CMake files group upload and refresh after a rename; other groups
         // change only the tree.
-        if (Item.Group is CMakeFilesGroup)
-            Instance.UploadAndRefresh(this);
+        if (Item.Category is CMakeFilesGroup)
+            Project.UploadAndRefresh(this);
     }
 
     public DropEffect GetDropEffect(IEnumerable<IProjectNode> items)
     {
         // A target that belongs to no group cannot take drops.
-        if (Item.Group == null)
+        if (Item.Category == null)
             return DropEffect.None;
         if (items.FirstOrDefault(IsFromOtherGroup) != null)
             return DropEffect.None;
@@ -48,6 +48,6 @@ class CMakeTargetItem : ProjectNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMa
     {
         // An item that is not a CMake target has a null group, so it counts as another group
         // unless this target's group is also null, which was already turned away above.
-        return !ReferenceEquals((node as CMakeTargetItem)?.Descriptor?.Group, Item.Group);
+        return !ReferenceEquals((node as CMakeServerSourceFileItem)?.Item?.Category, Item.Category);
     }
 }

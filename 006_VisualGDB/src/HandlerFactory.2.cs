@@ -13,7 +13,7 @@ internal partial class HandlerFactory : IProjectBuilder<CMakeProject> {
 		switch (target) {
 			// Node kinds that build child nodes get this factory, so an override of this method
 			// also applies to their children.
-			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor:	return new CMakeTargetItem (project, descriptor, this);
+			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor:	return new CMakeServerSourceFileItem (project, descriptor, this);
 			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FilterCategoryNode group:			return new ProjectGroupNode (project, group, this);
 			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent:		return new TargetGroupNode (project, itemEvent, this);
 			case CMakeServerClient.Message.Reply.CodeModel.Project projectModel:							return new CMakeProjectPropertiesItem (project, projectModel);

@@ -579,6 +579,9 @@ internal partial class ProjectModel
 
 		public BacktraceGroup BacktraceData;
 
+		/// <summary>The virtual folder of the project tree that lists the target; null when none claims it.</summary>
+		internal SourceFileItem.VirtualFolder ParentFolder;
+
 		public string UniqueID
 		{
 			get
