@@ -32,7 +32,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 			throw new Exception("Unknown main source directory");
 		}
 
-		PathMatcher mainDirectory = new PathMatcher(mainSourceDirectory, Paths.d);
+		PathMatcher mainDirectory = new PathMatcher(mainSourceDirectory, ItemSortOrder.d);
 		CMakeFile topLevelCMakeListsTxt = v1(string.Format("{0}/CMakeLists.txt", mainDirectory));
 		CMakeVariable extraComponentDirs = topLevelCMakeListsTxt.g("EXTRA_COMPONENT_DIRS", false, 0);
 		string[] componentDirectories;
@@ -59,13 +59,13 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 			// here, so they are skipped. Directory.Exists is guarded because a malformed entry
 			// could throw. The first existing folder wins; otherwise the dialog opens in
 			// "components".
-			string initialComponentDir = existingComponentDirs?.Where((string v) => !v.Contains("$")).Select((string v) => Env.b2(mainDirectory.d(v)).g).FirstOrDefault((string p) => {
+			string initialComponentDir = existingComponentDirs?.Where((string v) => !v.Contains("$")).Select((string v) => Env.GetFilePath(mainDirectory.d(v)).DisplayPath).FirstOrDefault((string p) => {
 				try {
 					return Directory.Exists(p);
 				} catch {
 					return false;
 				}
-			}) ?? Env.b2(mainDirectory.d("components")).g;
+			}) ?? Env.GetFilePath(mainDirectory.d("components")).DisplayPath;
 			AddNewProjectItemWindow.Item[] newItems = new AddNewProjectItemWindow.Item[]
 			{
 				new AddNewProjectItemWindow.Item {
@@ -90,22 +90,22 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 				".cpp"
 			}));
 			File.WriteAllText(sourceFile, "//TODO: add code for your component here");
-			Env.p2.f_2(new SourcedPath(sourceFile), true);
+			Env.OpenFile(new SourcedPath(sourceFile), true);
 			// The generated file is named explicitly in COMPONENT_SRCS, so later source edits find
 			// an explicit list and don't need conversion.
 			File.WriteAllText(cMakeListsTxt, "#Created by VisualGDB. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n\nset(COMPONENT_SRCS \"" + result.FinalName + ".cpp\")\nset(COMPONENT_ADD_INCLUDEDIRS \".\")\n\nregister_component()\n");
-			componentPath = PathLocal(Env.b2(mainDirectory.f).g, componentDirectory);
+			componentPath = PathLocal(Env.GetFilePath(mainDirectory.f).DisplayPath, componentDirectory);
 		}
 		else {
 			string[] selectedPaths;
-			ChildItemNode[] array = Env.l2(Env.b2(mainDirectory.d("components")), "CMake files|CMakeLists.txt", Env.b2(mainDirectory.f), out selectedPaths);
+			ChildItemNode[] array = Env.BrowseForExistingFiles(Env.GetFilePath(mainDirectory.d("components")), "CMake files|CMakeLists.txt", Env.GetFilePath(mainDirectory.f), out selectedPaths);
 			string selectedFile;
 			if (array == null) {
 				selectedFile = null;
 			}
 			else {
 				ChildItemNode componentSource = array.FirstOrDefault<ChildItemNode>();
-				selectedFile = componentSource?.j;
+				selectedFile = componentSource?.RelativePath;
 			}
 			if (selectedFile == null) {
 				// Closing the dialog or selecting nothing cancels the whole operation.
@@ -142,7 +142,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 	protected override bool HasPendingChanges => base.HasPendingChanges || _virtualComponents.Count > 0;
 
 	private string PathLocal(string b, string a) {
-		string c = FileNameSanitizer.j(b, a, false);
+		string c = PathHelper.MakeRelative(b, a, false);
 		// A rooted result means the folders share no relative path, so the path is converted
 		// instead of being made relative.
 		if (Path.IsPathRooted(c)) {
@@ -158,10 +158,10 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 			throw new Exception("Unknown main source directory");
 		}
 
-		PathMatcher mainDirectory = new PathMatcher(mainSourceDirectory, Paths.d);
+		PathMatcher mainDirectory = new PathMatcher(mainSourceDirectory, ItemSortOrder.d);
 		CMakeFile cMakeListsTxt = v1(string.Format("{0}/CMakeLists.txt", mainDirectory));
-		string componentDirectory = Env.b2(target.sourceDirectory).g;
-		string componentPath = PathHelper.GetParentPath(PathLocal(Env.b2(mainDirectory.f).g, componentDirectory));
+		string componentDirectory = Env.GetFilePath(target.sourceDirectory).DisplayPath;
+		string componentPath = PathHelper.GetParentPath(PathLocal(Env.GetFilePath(mainDirectory.f).DisplayPath, componentDirectory));
 		CMakeVariable extraComponentDirs = cMakeListsTxt.g("EXTRA_COMPONENT_DIRS", false, 0);
 		string[] componentDirectories;
 		if (extraComponentDirs == null) {
@@ -281,29 +281,29 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		HashSet<string> fileNames = srcList.o.Select(v => v.q ?? "").ToHashSet(null);
 		List<ChildItemNode> newInputs = new List<ChildItemNode>();
 		foreach (ChildItemNode input in inputs) {
-			if (!fileNames.Contains(input.j)) {
+			if (!fileNames.Contains(input.RelativePath)) {
 				newInputs.Add(input);
 
 				//When auto-detection is enabled, header files won't be added to the project file
-				if (!ProjectBase.IsHeaderFile(input.i) || Env.ProjectModeSettings.DefaultHeaderDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None) {
-					srcList.j(input.j);
+				if (!ProjectBase.IsHeaderFile(input.FullPath) || Env.ProjectModeSettings.DefaultHeaderDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None) {
+					srcList.j(input.RelativePath);
 				}
 			}
 		}
 
 		srcList.a();
 
-		((ChangeSet)entry).c.AddRange(newInputs.Select(input => input.j));
+		((ChangeSet)entry).c.AddRange(newInputs.Select(input => input.RelativePath));
 
 		if (parentFolder != null) {
 			// Every input is placed in the folder, including inputs that were already in the
 			// source list.
 			foreach (ChildItemNode input in inputs) {
-				parentFolder.Files.Add(input.j);
+				parentFolder.Files.Add(input.RelativePath);
 			}
 		}
 
-		Env.OnClosing();
+		Env.OnSourceChanged();
 	}
 
 	protected override SourceProviderBase CreateSourceProvider(ref CMakeServerClient.Message.Reply.CodeModel.Target target) {

@@ -1366,7 +1366,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public HandlerFactory ProjectFeatures { get; protected set; }
 
-	public override ItemLocation MainSourceFile => b2(_SourceDirectory);
+	public FilePath MainSourceFile => GetFilePath(_SourceDirectory);
 
 	internal CMakeServerProject.aka CodeModelCache
 	{

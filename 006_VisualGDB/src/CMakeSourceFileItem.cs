@@ -81,22 +81,22 @@ internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost
 
 		public object ExtraData => null;
 
-		public void AddNewItem(CommandContext context, object command)
+		public void HandleCommand(CommandContext context, object command)
 		{
 			if (command is FileCommandIds)
 			{
 				if ((FileCommandIds)command == FileCommandIds.Compile)
-					_Item.Project.BuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Compile);
+					_Item.Project.BuildSingleFile(_Item.Item, SingleFileBuildMode.Compile);
 			}
 			else if (command is CommandId)
 			{
 				switch ((CommandId)command)
 				{
 					case CommandId.Assemble:
-						_Item.Project.BuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Assemble);
+						_Item.Project.BuildSingleFile(_Item.Item, SingleFileBuildMode.Assemble);
 						return;
 					case CommandId.Preprocess:
-						_Item.Project.BuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Preprocess);
+						_Item.Project.BuildSingleFile(_Item.Item, SingleFileBuildMode.Preprocess);
 						return;
 					case CommandId.ExcludeFromBuild:
 						_Item.Project.EditManager.ApplySourceProperty(_Item.Item, true);
@@ -126,16 +126,16 @@ internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost
 		/// </summary>
 		private bool IsBuildable => !(_Item.Item.Category is ProjectSelection);
 
-		public bool? QueryCanAdd(object command)
+		public bool? QueryCommandState(object command)
 		{
 			if (command is CommandId)
 			{
 				switch ((CommandId)command)
 				{
 					case CommandId.Assemble:
-						return IsBuildable && _Item.Project.CanBuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Assemble);
+						return IsBuildable && _Item.Project.CanBuildSingleFile(_Item.Item, SingleFileBuildMode.Assemble);
 					case CommandId.Preprocess:
-						return IsBuildable && _Item.Project.CanBuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Preprocess);
+						return IsBuildable && _Item.Project.CanBuildSingleFile(_Item.Item, SingleFileBuildMode.Preprocess);
 					case CommandId.ExcludeFromBuild:
 						// The Read flag marks the file as excluded: exclude needs it false,
 						// include needs it true. A null Item disables both.
@@ -158,7 +158,7 @@ internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost
 			if (command is FileCommandIds)
 			{
 				if ((FileCommandIds)command == FileCommandIds.Compile)
-					return _Item.Project.CanBuildSingleFile(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)_Item).Parent.Owner, SingleFileBuildMode.Compile);
+					return _Item.Project.CanBuildSingleFile(_Item.Item, SingleFileBuildMode.Compile);
 				return null;
 			}
 

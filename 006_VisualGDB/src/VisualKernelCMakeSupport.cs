@@ -282,7 +282,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
         // Paths are normalized against the project file's directory before the duplicate check, so
         // the same file added twice is stored once. Duplicates within one selection are not
         // filtered against each other.
-        Underlying.Entries.AddRange(paths.Select(p => PathUtils.NormalizePath(System.IO.Path.Combine(directory, p))).Where(p => !Underlying.Entries.Contains(p)));
+        Underlying.Entries.AddRange(paths.Select(p => PathHelper.MakeRelative(directory, p, false)).Where(p => !Underlying.Entries.Contains(p)));
         // The list is saved before Matches re-reads it, so the tree reflects the persisted state.
         Project.SetExtraFiles(Underlying);
         MatchesSource(Underlying);
@@ -302,7 +302,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
         // The comparison is culture-invariant and case-sensitive, so a path that differs only in
         // letter case is not removed. Settings are saved and the tree is refreshed only when
         // something was actually removed.
-        if (Underlying.Entries.RemoveAll(a => StringComparer.InvariantCulture.Compare(a, item.FullPath) == 0) > 0)
+        if (Underlying.Entries.RemoveAll(a => StringComparer.InvariantCulture.Compare(a, item.RelativePath) == 0) > 0)
         {
             Project.SetExtraFiles(Underlying);
             MatchesSource(Underlying);
@@ -312,7 +312,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
     {
         for (int i = 0; i < Underlying.Entries.Count; i++)
         {
-            if (StringComparer.InvariantCulture.Compare(Underlying.Entries[i], item.FullPath) == 0)
+            if (StringComparer.InvariantCulture.Compare(Underlying.Entries[i], item.RelativePath) == 0)
             {
                 string oldPath = Underlying.Entries[i];
                 string newPath = oldPath;
