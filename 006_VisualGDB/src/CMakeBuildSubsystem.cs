@@ -309,8 +309,8 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
             if (!config.IsEmbeddedProject2)
                 testFramework = config.Toolchain;
 
-            if (testFramework?.h?.ID!=null)
-                toolchainHash = toolchainHash + "|testfw=" + testFramework.h.ID;
+            if (testFramework?.Definition?.ID!=null)
+                toolchainHash = toolchainHash + "|testfw=" + testFramework.Definition.ID;
         }
         catch
         {

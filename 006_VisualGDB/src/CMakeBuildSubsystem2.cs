@@ -553,7 +553,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
 
             // Paths under the host test-framework base directory for this framework are redirected
             // to the project's test-framework subdirectory.
-            string token = variables["SYS:TESTFW_BASE"] + "/" + framework.h.ID;
+            string token = variables["SYS:TESTFW_BASE"] + "/" + framework.Definition.ID;
             paths = paths.Select(p => p.Replace(token, ((ProjectInfo2)projectInfo).CommonSettings.TestFrameworkSubdirectory));
         }
         return paths;

@@ -829,19 +829,19 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			// rebuilt so that it sees the new ID.
 			if (bs?.Toolchain != null && bs.ToolchainID.ID == null)
 			{
-				bs.ToolchainID = Services.h.x.n1(ActiveContext.DefaultRemoteHost, bs.Toolchain, ActiveContext.w2);
+				bs.ToolchainID = Services.h.x.n1(ActiveContext.DefaultRemoteHost, bs.Toolchain, ActiveContext.ToolchainKind);
 				NotifyConfigurationOrPersistentSettingsChanged(false);
 				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
 			}
 
-			if (ActiveContext.Toolchain2 == null && ActiveContext.l4.ID != null)
+			if (ActiveContext.Toolchain2 == null && ActiveContext.BuildKey.ID != null)
 			{
 				ProjectContext4 context = ActiveContext;
-				ToolchainKey toolchainKey = Services.h.x.l(context.l4, context.DefaultRemoteHost, context.w2, null, null);
+				ToolchainKey toolchainKey = Services.h.x.l(context.BuildKey, context.DefaultRemoteHost, context.ToolchainKind, null, null);
 				// The resolved key can differ from the stored one, for example when the toolchain
 				// has moved. In that case the settings are updated and saved before the context is
 				// rebuilt.
-				if (!toolchainKey.Equals(context.l4))
+				if (!toolchainKey.Equals(context.BuildKey))
 				{
 					bs.ToolchainID = toolchainKey;
 					NotifyConfigurationOrPersistentSettingsChanged(false);
@@ -859,7 +859,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			// tree does not go blank while CMake reconfigures.
 			CodeModelCache = LoadCachedCodeModel(_BuildDirectory) ?? CodeModelCache;
 
-			BuildPaths directories = ActiveContext.u1<CMakeBuildSubsystem>(false).v(ActiveContext, true);
+			BuildPaths directories = ActiveContext.GetBuildSubsystemAs<CMakeBuildSubsystem>(false).v(ActiveContext, true);
 			_BuildDirectoryInfo = directories;
 			UpdateState(StatusMessage.a(BuildMode.a));
 			if (deleteBuildDirectory)
@@ -868,13 +868,13 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				ActiveContext.n4.r2(directories.g);
 			}
 
-			bool isCygwin = ActiveContext.e()?.IsCygwin ?? false;
+			bool isCygwin = ActiveContext.GetToolchainDefinition()?.IsCygwin ?? false;
 
 			var args = new CMakeServerProject.ConfigureOptions
 			{
 				SourceDirectory = directories.c,
 				BuildDirectory = directories.g,
-				Arguments = tm2.j(ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Arguments))
+				Arguments = SizeFormatter.SplitCommandLine(ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Arguments))
 					.Where(arg => arg.StartsWith("-D"))
 					.Select(BuildPaths.CMakeVariable.Parse)
 					.Concat(directories.a)
@@ -907,7 +907,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			if (ActiveContext.HasValidPrimaryHost)
 				link = new qq2(ActiveContext.n4, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
 			else if (isCygwin)
-				link = new gq1(ActiveContext.e().Location, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
+				link = new gq1(ActiveContext.GetToolchainDefinition().Location, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
 			else
 				link = new cv(Services.w1(Services.i.d, false), environment);
 
@@ -1861,7 +1861,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 								{
 									string path = _Project.GetFilePath(target.sourceDirectory + "/" + source).DisplayPath;
 									bool value;
-									((Dictionary<string, bool>)files)[path] = states.TryGetValue(PathCombiner.b(path), out value) && value;
+									((Dictionary<string, bool>)files)[path] = states.TryGetValue(PathHelper.NormalizeForDictionaryKey(path), out value) && value;
 								}
 								catch
 								{
@@ -1891,7 +1891,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			foreach (var source in changes.c)
 			{
 				string path = _Project.GetFilePath(target.sourceDirectory + "/" + source).DisplayPath;
-				((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathCombiner.b(path)) : true;
+				((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathHelper.NormalizeForDictionaryKey(path)) : true;
 			}
 			foreach (var renamed in changes.e)
 			{
@@ -1899,7 +1899,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				if (renamed.Value.a != null)
 				{
 					string path = _Project.GetFilePath(target.sourceDirectory + "/" + renamed.Value.a).DisplayPath;
-					((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathCombiner.b(path)) : true;
+					((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathHelper.NormalizeForDictionaryKey(path)) : true;
 				}
 			}
 		}
@@ -1931,7 +1931,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 								flags.m.Add(new xh.k { e = PathHelper.NormalizePath(include.path), b = (xh.e)(include.isSystem ? 1 : 0) });
 							if (!target.sysroot.IsNullOrEmpty())
 								((xh)flags).b.Add("--sysroot=" + target.sysroot);
-							flags.i(tm2.j(group.compileFlags), false);
+							flags.i(SizeFormatter.SplitCommandLine(group.compileFlags), false);
 							foreach (var source in group.sources)
 							{
 								try
@@ -1940,7 +1940,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 									flagsByFile[path] = flags;
 									bool value = false;
 									if (files != null)
-										((Dictionary<string, bool>)files)[path] = (states?.TryGetValue(PathCombiner.b(path), out value) ?? false) & value;
+										((Dictionary<string, bool>)files)[path] = (states?.TryGetValue(PathHelper.NormalizeForDictionaryKey(path), out value) ?? false) & value;
 								}
 								catch
 								{

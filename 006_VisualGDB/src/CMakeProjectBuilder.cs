@@ -140,7 +140,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 		var solutionProject = effectiveProjectEditContext as ProjectEditSession;
 		// CMakeLists.txt is opened only when there is something to write: a -std flag, a test
 		// framework or a solution project.
-		if (cflags != null || cxxflags != null || (testFramework?.d != null) || solutionProject != null)
+		if (cflags != null || cxxflags != null || (testFramework?.Definition != null) || solutionProject != null)
 		{
 			try
 			{
@@ -166,7 +166,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 					}
 				}
 
-				if (testFramework?.d != null)
+				if (testFramework?.Definition != null)
 				{
 					if (solutionProject != null)
 					{
@@ -181,7 +181,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 								// On a remote host, the absolute test framework path is replaced
 								// by the relative "TestFramework" form in the flags written to the
 								// file.
-								var newPath = map["SYS:TESTFW_BASE"] + "/" + framework.h.ID;
+								var newPath = map["SYS:TESTFW_BASE"] + "/" + framework.Definition.ID;
 								cfls = cfls.Select(z => z.Replace(newPath, "TestFramework"));
 							}
 

@@ -142,6 +142,8 @@ namespace VisualGDB.Backend.Subsystems.Build.CMake
                 public bool SortSourcesByName;
                 public bool BuildAllTargetsInSubdir;
                 public bool FoldSingleItemPathLevels;
+                /// <summary>Ask CMake whether the project is up to date and skip the build when it is.</summary>
+                public bool UseCMakeUpToDateCheck;
             }
 
             public CMakeTargetSpecificSettings[] TargetSpecificSettings;
