@@ -277,7 +277,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		// The tree root is rebuilt only when the current item does not accept this code model.
 		// Otherwise it is reused, which keeps the existing tree state.
-		if ((_RootNode as CMakeProjectItem)?.Accepts(codeModel) != true)
+		if ((_RootNode as CMakeProjectItem)?.MatchesSource(codeModel) != true)
 			_RootNode = new CMakeProjectItem(this, codeModel);
 		var item = _RootNode as CMakeProjectItem;
 		if (item.IsFailed != failed)
@@ -852,7 +852,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 			j();
 
-			string buildSubdirectory = ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.BinaryDirectory ?? DefaultBuildDirectoryName);
+			string buildSubdirectory = ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.BinaryDirectory ?? BuildDirectoryPlaceholderIDE);
 			_BuildDirectory = Path.Combine(ActiveContext.b1 ?? ActiveContext.h, buildSubdirectory);
 			Directory.CreateDirectory(_BuildDirectory);
 			// If no cached code model exists on disk, the one already in memory is kept, so the
@@ -1467,7 +1467,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public override ProjectContext3 CreateProjectInfo()
 	{
-		return new ProjectContext3(base.ProjectSettings2, null, GetProjectInfoForPropertyEditing(), false, null, DeploymentStage.e);
+		return new ProjectContext3(base.ProjectSettings2, null, GetProjectInfoForPropertyEditing(), false, null, DeploymentStage.e, null);
 	}
 
 	public virtual string GetTargetName(CMakeCodeModel.Target target, string relativeFile, bool nullIsDefaultFile)

@@ -16,6 +16,12 @@ internal abstract partial class CMakeServerClient
     {
         public partial class Reply
         {
+            /// <summary>The CMake scripts of the project; the tree shows them as its "CMake Files" node.</summary>
+            public partial class BuildFiles : BuildRequest3
+            {
+                public string UniqueID => "<cmake files>";
+            }
+
             public partial class CodeModel
             {
                 /// <summary>

@@ -559,7 +559,7 @@ internal abstract partial class CMakeServerClient : IDisposable
                 }
             }
 
-            public class BuildFiles : Message.Reply
+            public partial class BuildFiles : Message.Reply
             {
                 public string cmakeRootDirectory;
                 public string sourceDirectory;

@@ -27,6 +27,7 @@ namespace MeldeTia.Tools
 		public static bool IsNullOrEmpty(this string str) => string.IsNullOrEmpty(str);
 
 		public static string NullIfEmpty(this string str) => string.IsNullOrEmpty(str) ? null : str;
+		public static string ReplaceIfNullOrEmpty(this string str, string replacement) => string.IsNullOrEmpty(str) ? replacement : str;
 
 		/// <summary>The largest selected value, or null for an empty (or null) sequence.</summary>
 		public static int? MaxOrDefault<T>(this IEnumerable<T> sequence, Func<T, int> selector)
