@@ -49,6 +49,9 @@ internal partial class CMakeProject
 	/// <summary>Finds and edits the CMake statements behind a target (the target nodes' edits go through it).</summary>
 	public CMakeSubsystemBase CodeModelProxy => _CodeModelAnalyzer;
 
+	/// <summary>The startup target as the project's properties window edits it (a choice among the executable targets).</summary>
+	public CompilerOption StartupTargetSelector => _StartupTargetProperties;
+
 	/// <summary>
 	/// The tree view options and the per-target settings this project edits are put back into the
 	/// project-mode settings before the settings file is saved.

@@ -31,7 +31,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
 
     public CMakeProjectItem(CMakeProject parentInstance, CMakeServerClient.Message.Reply.CodeModel model) : base(parentInstance, true)
     {
-        ItemPath = new FilePath(parentInstance.SolutionRoot, parentInstance.SolutionRoot, false);
+        ItemPath = new FilePath(parentInstance.ProjectFilePath, parentInstance.ProjectFilePath, false);
 
         Source = ItemCategory.General;
         Metadata = CMakeIcons.ImageIndex.CMake;
@@ -127,7 +127,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
         foreach (var target in items.OfType<PipelineTargetItem>())
             SourceFilterItem.RemoveFromFolders(target, Project.ProjectModeSettings.VirtualFolders);
 
-        Project.RecomputePublicTargetLists();
+        Project.RequestConfigurationFileUpdate();
         Project.RefreshProject(false);
 
         // First() throws when no pipeline target was dropped, so the null check after it never
@@ -141,8 +141,8 @@ class CMakeProjectItem : SourceItemBase, IRootItem
     {
         readonly CMakeProjectItem _Item;
 
-        public string FullPath => _Item.Project.SolutionRoot;
-        public CompilerOption StartupTarget => _Item.Project.StartupTarget;
+        public string FullPath => _Item.Project.ProjectFilePath;
+        public CompilerOption StartupTarget => _Item.Project.StartupTargetSelector;
 
         public BrowseObject(CMakeProjectItem rootCodeModelItem)
         {
@@ -187,12 +187,12 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                         break;
                     case CommandId.NewVirtualFolder:
                         project.ProjectModeSettings.VirtualFolders.Add(new CMakeBuildSubsystemSettings.VirtualProjectItemFolder{Name = "New Virtual Folder"});
-                        project.RecomputePublicTargetLists();
+                        project.RequestConfigurationFileUpdate();
                         project.RefreshProject(false);
                         project.ActivateFile(new FilePath("vfolder://New Virtual Folder"), true);
                         break;
                     case CommandId.Refresh:
-                        project.TargetModel.Reload(null);
+                        project.Reload(false);
                         break;
                     case CommandId.AddReference:
                     case CommandId.AddSubdirectory:

@@ -9,6 +9,9 @@ using CMakeIcons = ProjectHost;
 
 internal partial class SourceFilterItem : SourceItemBase, IFolderActions, ICommandTarget, IRootItem
 {
+	/// <summary>The name a new virtual subfolder gets until the user renames it.</summary>
+	public const string DefaultFolderName = "New Folder";
+
 	VirtualFolderNode _Folder;
 
 	public ItemStyle DefaultKind => ItemStyle.Folder;
@@ -231,9 +234,9 @@ internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHa
 		{
 			// With no source mirror the path is resolved to a local one for the dialog and mapped
 			// back to the target path once the user picks a location.
-			string directory = _Location.Path ?? project.RootLocation.Path;
-			if (project.SourceMirror == null)
-				directory = project.ResolvePath(directory).LocalPath;
+			string directory = _Location.Path ?? project.MainSourceFile.Path;
+			if (project.RemoteFileSystem == null)
+				directory = project.GetFilePath(directory).DisplayPath;
 
 			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(new AddNewProjectItemWindow.Item[]
 			{
@@ -261,11 +264,11 @@ internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHa
 			}, directory, this);
 
 			string location = result.Location;
-			if (project.SourceMirror == null)
+			if (project.RemoteFileSystem == null)
 				location = project.MapLocalPathToTarget(location);
 
 			ItemTemplate template = (ItemTemplate)result.Item.Tag;
-			project.SourceEditor.CreateTarget(project.ResolvePath(location), result.FinalName, template.CMakeCommand, template.SourceText);
+			project.SourceEditor.CreateTarget(project.GetFilePath(location), result.FinalName, template.CMakeCommand, template.SourceText);
 		}
 	}
 
