@@ -545,6 +545,35 @@ internal class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		_PendingRename = new PendingRename { Target = target, DefinitionFile = backtrace.path, DefinitionLine = backtrace.lineNumber };
 	}
 
+	/// <summary>
+	/// The line the tree shows for a target: its kind and the file it builds, e.g. "Executable,
+	/// build/app.elf"; targets that build no file (utility targets) give only their kind.
+	/// </summary>
+	public string GetTargetDescription(CMakeCodeModel.Target target)
+	{
+		if (target == null)
+			return null;
+
+		string kind;
+		switch (target.type)
+		{
+			case "EXECUTABLE": kind = "Executable"; break;
+			case "STATIC_LIBRARY": kind = "Static library"; break;
+			case "SHARED_LIBRARY": kind = "Shared library"; break;
+			case "MODULE_LIBRARY": kind = "Module library"; break;
+			case "OBJECT_LIBRARY": kind = "Object library"; break;
+			case "INTERFACE_LIBRARY": kind = "Interface library"; break;
+			case "UTILITY": kind = "Custom target"; break;
+			default: kind = target.type ?? "Target"; break;
+		}
+
+		if (target.AssociatedDebugOnlyTarget != null)
+			return "Debug-only target, " + target.AssociatedDebugOnlyTarget.Path;
+		if (IsUtilityTarget(target) || target.FullPath == null)
+			return kind;
+		return kind + ", " + target.FullPath;
+	}
+
 	/// <summary>Deletes the statement that defines the target and records the target as removed.</summary>
 	public void RemoveTarget(CMakeCodeModel.Target target)
 	{

@@ -321,7 +321,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 			return;
 		}
 
-		Project.CodeModelProxy.SetTargetEnabled(Target, true);
+		Project.CodeModelProxy.RemoveTarget(Target);
 	}
 
 	public virtual void RenameTarget(string value)
@@ -631,10 +631,10 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 							project.SetStartupTarget(owner);
 							break;
 						case CommandId.AddExistingItem:
-							project.CodeModelProxy.AddExistingFiles(target);
+							base.HandleCommand(context, ResultCode.AddExistingItem);
 							break;
 						case CommandId.AddNewItem:
-							project.CodeModelProxy.AddNewFile(target);
+							base.HandleCommand(context, ResultCode.AddNewItem);
 							break;
 						case CommandId.OpenRemoteFolder:
 							Services.ConnectionFactory.Instance.OpenRemoteDirectory(project.RemoteHost, new RemoteBrowsing.DirectoryRequest(target.sourceDirectory));
@@ -650,7 +650,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 							project.RaiseBuildEvent(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Clean, false, false);
 							break;
 						case CommandId.Reconfigure:
-							project.CodeModelProxy.ReconfigureTarget(owner.Target);
+							project.Reconfigure(false);
 							break;
 					}
 					break;
