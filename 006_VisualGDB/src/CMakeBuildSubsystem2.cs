@@ -133,7 +133,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         string cflags = parameters.Command.b, cxxflags = parameters.Command.a;
         // Every build type except Debug defines NDEBUG, matching the usual CMake behaviour for
         // release-style configurations.
-        if (buildType != CMakeBuildSubsystemSettings.CMakeBuildType.Debug)
+        if (buildType != CMakeBuildSubsystemSettings.CMakeBuildType.DEBUG)
         {
             cflags += " -DNDEBUG";
             cxxflags += " -DNDEBUG";
@@ -220,7 +220,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         // The descriptor is applied first; the CMake-side updates below happen only when the
         // context supplies a directory.
         context.UpdateToolchainDescriptor(storage.Descriptor);
-        if (context.d.c != null)
+        if (context.Project.ProjectDirectory != null)
         {
             using (var executor = CreateExecutor())
             {
@@ -246,7 +246,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                 if (!CMakeBuildSubsystem.IsFlagSet(projectInfo))
                 {
                     string cacheFileName = CMakeBuildSystemDefinition.d(projectInfo.ProjectSettings2.ConfigurationName, projectInfo.BuildInfo?.CMakeInfo != null);
-                    string configCacheFilePath = Path.Combine(context.d.c, cacheFileName);
+                    string configCacheFilePath = Path.Combine(context.Project.ProjectDirectory, cacheFileName);
                     IProjectEditContext editContext = context.EditContext;
 
                     // Any previous cache-file entry is removed before the decision, so the project
@@ -261,9 +261,9 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                     }
                     else
                     {
-                        RemoteHostSettings host = context.d.b;
+                        RemoteHostSettings host = context.Project.DefaultRemoteHost;
                         TransportType transport = host == null ? default(TransportType) : host.Transport;
-                        CMakeBuildSystemDefinition.g(configCacheFilePath, storage.Toolchain, context.d.x, transport, buildSettings.CMakeSystemName, projectInfo.IsEmbeddedProject2, null);
+                        CMakeBuildSystemDefinition.g(configCacheFilePath, storage.Toolchain, context.Project.ToolchainKind, transport, buildSettings.CMakeSystemName, projectInfo.IsEmbeddedProject2, null);
                         editContext.CategorizedFolders.Sources.AddFile(cacheFileName, null, false);
                     }
                 }
@@ -483,10 +483,10 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         if (targetName == null && !projectInfo.IsVisualGdbProject)
         {
             var parameters = ResolveBuildParameters();
-            if (!string.IsNullOrEmpty(options.i))
-                parameters.Command.b += " " + options.i;
-            if (!string.IsNullOrEmpty(options.e))
-                parameters.Command.a += " " + options.e;
+            if (!string.IsNullOrEmpty(options.CFlags))
+                parameters.Command.b += " " + options.CFlags;
+            if (!string.IsNullOrEmpty(options.CxxFlags))
+                parameters.Command.a += " " + options.CxxFlags;
 
             storage.OptionalPlatform = parameters.Command;
             return;
@@ -513,13 +513,13 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         CMakeTargetItem target = defaults.Targets.FirstOrDefault(t => t.Label == name);
         // Targets without link information produce an empty default value rather than an
         // exception.
-        if (target?.Target2?.k == null)
+        if (target?.Target2?.Info == null)
             return default(LinkerInputs);
 
         var libraries = new List<string>();
         var libraryDirectories = new List<string>();
         var inputs = new List<string>();
-        foreach (CommandFragment fragment in target.Target2.k.link.commandFragments.EnsureNotNull())
+        foreach (CommandFragment fragment in target.Target2.Info.link.commandFragments.EnsureNotNull())
         {
             // Arguments are split on single spaces: "-l" goes to libraries, "-L" to library
             // directories, and anything else without a leading dash to inputs; other flags are
@@ -537,10 +537,10 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
 
         return new LinkerInputs
         {
-            d = inputs.ToArray(),
-            a = libraries.ToArray(),
-            c = libraryDirectories.ToArray(),
-            b = target.Target2.k.link.sysroot.path
+            Inputs = inputs.ToArray(),
+            Libraries = libraries.ToArray(),
+            LibraryDirectories = libraryDirectories.ToArray(),
+            StableSourceLocation = target.Target2.Info.link.sysroot.path
         };
     }
 

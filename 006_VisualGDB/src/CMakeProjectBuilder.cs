@@ -126,7 +126,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 			UpdateFileAndToolchainPaths(effectiveProjectEditContext, cfg, Toolchain, targetToolchainType, hostSettings?.Transport ?? default(TransportType));
 		var ret2 = new CMakeBuildSubsystemSettings()
 		{
-			ConfigurationType = isDebug ? CMakeBuildSubsystemSettings.CMakeBuildType.Debug : CMakeBuildSubsystemSettings.CMakeBuildType.Release,
+			ConfigurationType = isDebug ? CMakeBuildSubsystemSettings.CMakeBuildType.DEBUG : CMakeBuildSubsystemSettings.CMakeBuildType.RELEASE,
 			BinaryDirectory = (cfg?.Name?.Replace(' ', '_') ?? ProjectBase.l),
 			ToolchainID = Toolchain.Key,
 			MakeCommandTemplate = CreateMakeCommand(Toolchain),

@@ -588,7 +588,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 						case CommandId.AddExistingItem:
 							return true;
 						case CommandId.OpenRemoteFolder:
-							return project.RemoteConnection != null;
+							return project.RemoteHost != null;
 						case CommandId.Build:
 						case CommandId.Rebuild:
 						case CommandId.Clean:
