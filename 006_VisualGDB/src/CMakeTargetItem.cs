@@ -213,7 +213,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 
 		foreach (var bc in rootBackendChildren)
 		{
-			var cat = Project.Settings.CategoryManager.FindCategory(PathHelper.ForwardMap(bc.RelativePath)) ?? fallbackCategory;
+			var cat = Project.Extension.Sources.FindCategory(bc.RelativePath) ?? fallbackCategory;
 
 			FilterCategoryNode rootCat;
 			if (!rootBackendChildrenByCategory.TryGetValue(cat.FilterName, out rootCat))

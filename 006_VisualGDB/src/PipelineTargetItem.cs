@@ -165,7 +165,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 
 		foreach (var file in items)
 		{
-			var category = Project.Resources.Categories.GetByExtension(PathHelper.GetExtension(file.FullPath)) ?? fallbackCategory;
+			var category = Project.Extension.Sources.FindCategory(PathHelper.GetExtension(file.FullPath)) ?? fallbackCategory;
 
 			// Groups are keyed by filter name, so categories that share a filter name are merged
 			// into one group.
