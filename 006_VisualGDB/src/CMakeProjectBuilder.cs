@@ -127,7 +127,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 		var ret2 = new CMakeBuildSubsystemSettings()
 		{
 			ConfigurationType = isDebug ? CMakeBuildSubsystemSettings.CMakeBuildType.DEBUG : CMakeBuildSubsystemSettings.CMakeBuildType.RELEASE,
-			BinaryDirectory = (cfg?.Name?.Replace(' ', '_') ?? ProjectBase.l),
+			BinaryDirectory = (cfg?.Name?.Replace(' ', '_') ?? ProjectBase.DefaultCMakeDebugSubdirectory),
 			ToolchainID = Toolchain.Key,
 			MakeCommandTemplate = CreateMakeCommand(Toolchain),
 			CMakeMakefileType = CMakeMakefileType,
@@ -271,7 +271,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 			{
 				// Cancelling the dialog rejects the toolchain and leaves the stored path
 				// unchanged.
-				if (form.d() != DialogResult.OK)
+				if (form.ShowDialog() != DialogResult.OK)
 					return false;
 				m_Settings.CMakePath = form.CMakePath;
 			}

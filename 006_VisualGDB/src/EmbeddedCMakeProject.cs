@@ -437,17 +437,17 @@ class EmbeddedCMakeProject : ProjectBase
                     importedTarget.LinkedFile = allTargets.GetOrDefault(importedTarget.LinkedName);
             }
 
-            var model = m2 as ModelSnapshot;
+            var model = RootNode as ModelSnapshot;
             // The snapshot is rebuilt only when the existing one does not report a match for this
             // database. A null snapshot also counts as no match.
-            if(model?.h_2(database) != true)
-                ((ProjectBase)this).m2 = new ModelSnapshot(this, database);
+            if(model?.MatchesSource(database) != true)
+                ((ProjectBase)this).RootNode = new ModelSnapshot(this, database);
 
-            var importer = (m2 as ModelSnapshot);
-            if (importer.e != liveUpdate)
-                importer.e = liveUpdate;
+            var importer = (RootNode as ModelSnapshot);
+            if (importer.HasFailed != liveUpdate)
+                importer.HasFailed = liveUpdate;
 
-            return r2();
+            return GetStartupTarget(true);
         }
         catch(Exception ex)
         {
@@ -520,7 +520,7 @@ class EmbeddedCMakeProject : ProjectBase
                 Tag = new ProjectTemplateInfo {Name = "add_bsp_based_library(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$)", Path = "int $$TARGETNAME$$Function()\n{\n\treturn 123;\n}\n",Description = "#pragma once\r\n\r\n#ifdef __cplusplus\r\nextern \"C\"\r\n{\r\n#endif\r\n\r\nint $$TARGETNAME$$Function();\r\n\r\n#ifdef __cplusplus\r\n}\r\n#endif\r\n\r\n"}
             }
         };
-        res.AddRange(e2());
+        res.AddRange(GetFileItemTemplates());
         // The unit test template is offered only when the Admin feature flag is on.
         if (FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
             res.Add(new AddNewProjectItemWindow.Item
