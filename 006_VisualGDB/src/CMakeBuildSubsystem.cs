@@ -182,16 +182,16 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
             var host = variables.p(Subsystem.HostSettings);
             var params_ = new ProjectPathDialog(host, notFirstRunConfigurationValue != null, null, buildDir);
             if (notFirstRunConfigurationValue != null)
-                params_.p = notFirstRunConfigurationValue;
+                params_.Arguments = notFirstRunConfigurationValue;
 
             // Cancelling the dialog aborts preparation. Neither the stored value nor
             // ExplicitDebugTarget is changed.
-            if (params_.d() != DialogResult.OK)
+            if (params_.ShowDialog() != DialogResult.OK)
                 throw new OperationCanceledException();
             
             var id = Project.ProjectSettings2.ConfigurationName;
-            notFirstRunConfigurationValue = params_.p;
-            var adjusted = "$(BuildDir)\\" + PathUtils.GetRelativePath(buildDir, params_.h, false);
+            notFirstRunConfigurationValue = params_.Arguments;
+            var adjusted = "$(BuildDir)\\" + PathUtils.GetRelativePath(buildDir, params_.Executable, false);
             // Backslashes are normalized first, so the segment search below works on "/" only.
             adjusted = adjusted.Replace('\\', '/');
             if (!string.IsNullOrEmpty(id))
@@ -355,7 +355,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
 
     public void SetConfigurationDirectory(VariableManager context)
     {
-        context.d_2("CMakeConfigurationDir", "$(BuildDir)/"+BuildSettings.BinaryDirectory);
+        context.SetVariable("CMakeConfigurationDir", "$(BuildDir)/"+BuildSettings.BinaryDirectory);
         androidCMakeUtils?.SetConfigurationDirectory(context);
     }
 
