@@ -1031,6 +1031,57 @@ internal abstract partial class ProjectBase
 		}
 	}
 
+	/// <summary>
+	/// Asks the user for existing files (of the filter's kinds), starting in initialFolder, and
+	/// gives them relative to baseFolder; null when the user cancels. On a project built on
+	/// another machine, a file that lies in no directory mapped to the build machine cannot be
+	/// reached there: it is returned in filesToCopy (to be copied over) and given at its place in
+	/// baseFolder. Otherwise filesToCopy is null and the files are used where they are.
+	/// </summary>
+	public ChildItemNode[] BrowseForExistingFiles(FilePath initialFolder, string filter, FilePath baseFolder, out string[] filesToCopy)
+	{
+		filesToCopy = null;
+		string[] selected;
+		using (var dlg = new System.Windows.Forms.OpenFileDialog { Filter = filter, Multiselect = true, Title = "Add Existing Files", InitialDirectory = initialFolder.DisplayPath ?? ProjectDirectory })
+		{
+			if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+				return null;
+			selected = dlg.FileNames;
+		}
+
+		var root = new DebugContext(baseFolder.DisplayPath ?? baseFolder.Path ?? ProjectDirectory, SortOrder);
+		var context = ActiveContext;
+		var copies = new List<string>();
+		var result = new List<ChildItemNode>();
+		foreach (string file in selected)
+		{
+			if (context != null && context.HasValidPrimaryHost)
+			{
+				string remote = null;
+				try
+				{
+					remote = context.DirectoryMapping?.LocalSourcePathToGDBSourcePath(file, context.CommandTransformer, true);
+				}
+				catch (Exception ex)
+				{
+					Logger.Logger4.LogException(ex, "Failed to map " + file + " to the build machine");
+				}
+
+				if (remote == null)
+				{
+					copies.Add(file);
+					result.Add(root.GetChild(Path.GetFileName(file)));
+					continue;
+				}
+			}
+			result.Add(root.GetChild(file));
+		}
+
+		if (copies.Count > 0)
+			filesToCopy = copies.ToArray();
+		return result.ToArray();
+	}
+
 	/// <summary>The information of a build the tree asked for: the parts of the project it builds.</summary>
 	protected void ApplyBuildRequest(IDELevelProjectInfoForBuilding info, BuildEventArgs args)
 	{
