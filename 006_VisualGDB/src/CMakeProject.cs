@@ -71,7 +71,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			ProjectInfo = info,
 			CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = host, Port = port }
 		};
-		Services.ConnectionFactory.q.a_2(options, false);
+		HostHelpers.AppServices.ProjectRegistry.StartGdbSession(options, false);
 	}
 
 	public void AddCMakeDirectoryReference(CommandId type)
@@ -1340,7 +1340,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			}).Start();
 			return;
 		}
-		Services.ConnectionFactory.q.a_2(options, launchFlag);
+		HostHelpers.AppServices.ProjectRegistry.StartGdbSession(options, launchFlag);
 	}
 
 	protected virtual void PrepareDebugInfo(PipelineTargetItem target, CMakeBuildConfiguration configuration, IDELevelProjectInfoForDebugging info)

@@ -815,7 +815,7 @@ internal abstract partial class ProjectBase
 			DebuggerSetupIndex = debuggerSetupIndex,
 			EmbeddedAttach = attach,
 		};
-		HostHelpers.AppServices.ProjectRegistry.Launch(options, false);
+		HostHelpers.AppServices.ProjectRegistry.StartGdbSession(options, false);
 	}
 
 	/// <summary>Opens the CMake file that defines the target at its definition.</summary>
