@@ -139,7 +139,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		// refresh in place instead of starting a new session.
 		if (_Status.c == BuildMode.e && _ServerLink != null && !force)
 		{
-			_ServerLink.h();
+			_ServerLink.RequestRefresh();
 			return;
 		}
 		Reload(force, false, 0);
@@ -605,7 +605,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		// Waits at most 300 ms for the link. If it does not respond in that time, the project is
 		// treated as out of date and gets built.
-		if (!link.w(300))
+		if (!link.RequestRefreshAndWait(300))
 			return false;
 
 		if (!link.f)
@@ -925,10 +925,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			{
 				if (!e.b && !string.IsNullOrEmpty(e.d))
 				{
-					Services.ConnectionFactory.q?.b3("CMake: " + e.d, e.a, e.c);
+					HostHelpers.AppServices.ProjectRegistry?.SetStatusText("CMake: " + e.d, e.a, e.c);
 					return;
 				}
-				Services.ConnectionFactory.q?.b3(null, 0, 0);
+				HostHelpers.AppServices.ProjectRegistry?.SetStatusText(null, 0, 0);
 			}, false);
 			_ServerLink.g2 += (server, error, canRetry) =>
 			{
@@ -1541,7 +1541,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		}
 		finally
 		{
-			Services.g(() => RefreshProject(false));
+			HostHelpers.TryBeginInvoke(() => RefreshProject(false), false);
 		}
 	}
 
