@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using VisualGDB.Core.CMakeClient;
+using MeldeTia.Tools;
 
 /// <summary>
 /// The state a CMake project keeps between loads of its code model: the root of its tree, the
@@ -51,6 +52,33 @@ internal partial class CMakeProject
 
 	/// <summary>The startup target as the project's properties window edits it (a choice among the executable targets).</summary>
 	public CompilerOption StartupTargetSelector => _StartupTargetProperties;
+
+	/// <summary>
+	/// Finds the headers the IntelliSense engine misses on the build machine: only projects built
+	/// on another machine have such headers. The include directories the targets of the code
+	/// model use are looked up there; null when there is nothing to look in.
+	/// </summary>
+	public GalleRio.CppEngine.IRemoteFileLocator TryCreateRemoteFileLocator()
+	{
+		var context = ActiveContext;
+		if (context == null || !context.HasValidPrimaryHost)
+			return null;
+
+		string[] includeDirectories = (CodeModelCache?.a?.AllTargets).EnsureNotNull()
+			.SelectMany(t => t.fileGroups.EnsureNotNull())
+			.SelectMany(g => g.includePath.EnsureNotNull())
+			.Select(i => i.path)
+			.Where(p => !string.IsNullOrEmpty(p))
+			.Distinct()
+			.ToArray();
+		if (includeDirectories.Length == 0)
+			return null;
+
+		var entries = context.GetRemoteIncludeDirectories(includeDirectories, out var host);
+		if (entries == null || host == null)
+			return null;
+		return new MissingHeaderLocator(host, entries, context);
+	}
 
 	/// <summary>
 	/// The tree view options and the per-target settings this project edits are put back into the
