@@ -300,7 +300,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		base.OnSourceChanged();
 		RefreshProject(false);
-		bmk.e();
+		IntelliSense.Invalidate();
 	}
 
 	public void UploadAndRefresh(CMakeServerSourceFileItem item)
@@ -373,7 +373,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			throw new Exception("Cannot add CMake include directory without a known target");
 
 		var vprops = new VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages.CppGeneral(target);
-		string original = vprops.IncludeDirectories.a_2?.ToString() ?? "";
+		string original = vprops.IncludeDirectories.Value?.ToString() ?? "";
 		var lst = new List<string> { original };
 		foreach (var d in directories)
 		{
@@ -411,7 +411,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		// The existing value and each new directory are joined with ';', and empty entries are
 		// dropped, so an empty original does not leave a leading separator.
 		original = string.Join(";", lst.ToArray().Where(str => !string.IsNullOrEmpty(str)));
-		vprops.IncludeDirectories.a_2 = original;
+		vprops.IncludeDirectories.Value = original;
 		vprops.BeginCommit();
 		vprops.EndCommit();
 		FileLoader.Filter(a => true);
@@ -1253,7 +1253,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		CMakeSettings.ProjectModeSettings.ProjectItemSettings = ProjectItemSettings;
 		CMakeSettings.ProjectModeSettings.TargetSpecificSettings = _TargetSettings.Values.ToArray();
-		p(path, a);
+		ProjectSettings2.SaveAsOrThrow(path, a);
 	}
 
 	public bool IsCMakeConfiguration(IFileSource configuration)
@@ -1279,10 +1279,10 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		var config = configuration as CMakeBuildConfiguration;
 		var info = new IDELevelProjectInfoForDebugging();
-		if (t_2)
+		if (HasUnsavedChanges)
 		{
 			NotifyConfigurationOrPersistentSettingsChanged(false);
-			t_2 = false;
+			HasUnsavedChanges = false;
 		}
 		PrepareDebugInfo(target, config, info);
 		if (ProjectSettings2.Debug is DirectDebugSubsystemSettingsBase debugSettings)
