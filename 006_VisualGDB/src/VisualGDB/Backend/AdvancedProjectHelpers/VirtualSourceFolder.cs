@@ -31,6 +31,39 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		}
 
 		/// <summary>
+		/// The subfolder at a path of folder names separated by '\' or '/' (as CMake source groups
+		/// name them, e.g. "Source Files\Drivers"), made where missing; this folder itself for an
+		/// empty or null path. Names are matched ignoring case.
+		/// </summary>
+		public VirtualSourceFolder CreateFolderRecursively(string path)
+		{
+			VirtualSourceFolder folder = this;
+			foreach (string name in (path ?? "").Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
+			{
+				if (folder.Subfolders == null)
+					folder.Subfolders = new List<VirtualSourceFolder>();
+
+				VirtualSourceFolder next = null;
+				foreach (var sub in folder.Subfolders)
+				{
+					if (sub != null && string.Equals(sub.Name, name, StringComparison.OrdinalIgnoreCase))
+					{
+						next = sub;
+						break;
+					}
+				}
+
+				if (next == null)
+				{
+					next = folder.CreateChildWithName(name);
+					folder.Subfolders.Add(next);
+				}
+				folder = next;
+			}
+			return folder;
+		}
+
+		/// <summary>
 		/// Compares file paths ignoring case and the kind of slash, so "src/a.c" equals "SRC\a.c".
 		/// </summary>
 		public class PathComparer : IEqualityComparer<string>
