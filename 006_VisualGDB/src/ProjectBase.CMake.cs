@@ -1032,6 +1032,24 @@ internal abstract partial class ProjectBase
 	}
 
 	/// <summary>
+	/// Opens the build directory of the last configure (or, with buildFolder false, its source
+	/// directory) in the file manager. A directory on another machine is opened through its local
+	/// copy; one with no local copy cannot be opened here.
+	/// </summary>
+	public void OpenFolder(bool buildFolder)
+	{
+		var paths = LastBuildPaths ?? throw new Exception("The project has not been configured yet");
+		string directory = buildFolder ? paths.BuildDirectory : paths.SourceDirectory;
+		if (string.IsNullOrEmpty(directory))
+			throw new Exception("The " + (buildFolder ? "build" : "source") + " directory of the project is not known");
+
+		string local = GetFilePath(directory).DisplayPath;
+		if (string.IsNullOrEmpty(local) || local.Contains("://") || !Directory.Exists(local))
+			throw new Exception(directory + " has no local copy that can be opened");
+		System.Diagnostics.Process.Start("explorer.exe", "\"" + local + "\"");
+	}
+
+	/// <summary>
 	/// Asks the user for existing files (of the filter's kinds), starting in initialFolder, and
 	/// gives them relative to baseFolder; null when the user cancels. On a project built on
 	/// another machine, a file that lies in no directory mapped to the build machine cannot be
