@@ -192,6 +192,12 @@ public enum SetupOptions
 	Option1 = 1,
 	Option2 = 2,
 	Option4 = 4,
+
+	// The names the tree's drag-and-drop and removal checks use: a move (Option2) is allowed,
+	// nothing (None) is denied.
+	Move = Option2,
+	Allowed = Option2,
+	Denied = None,
 }
 
 /// <summary>
