@@ -544,10 +544,10 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		SettingItem[] pages = new SettingItem[]
 		{
-			new SettingItem { Settings = new SolutionExplorerPropertyWrapper(this), Image = Extension.a.e }
+			new SettingItem { Settings = new SolutionExplorerPropertyWrapper(this), Image = Extension.Images.SolutionExplorerSettings }
 		};
 		if (IsRemoteProject)
-			pages = pages.AppendSlow(new SettingItem { Settings = new DeploymentSettingsWrapper(this), Image = Extension.a.k }).ToArray();
+			pages = pages.AppendSlow(new SettingItem { Settings = new DeploymentSettingsWrapper(this), Image = Extension.Images.DeploymentSettings }).ToArray();
 		return pages;
 	}
 

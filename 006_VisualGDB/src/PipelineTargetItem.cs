@@ -235,24 +235,24 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		if (Target?.AssociatedDebugOnlyTarget != null)
 		{
 			pages = new ObjectDescriptor(new DebugOnlyBrowseObject(this), Label, "Debug-only Target Properties");
-			pages.ChildSettingsObjects = new[] { new SettingItem { Settings = new TargetDebugSettingsObject(this), Image = Project.Resources.Images.DebugSettings } };
+			pages.ChildSettingsObjects = new[] { new SettingItem { Settings = new TargetDebugSettingsObject(this), Image = Project.Extension.Images.DebugSettings } };
 		}
 		else
 		{
 			pages = new ObjectDescriptor(new BrowseObject(this), Label, "CMake Target Properties");
 			var list = new List<SettingItem>();
 			if (IsExecutable)
-				list.Add(new SettingItem { Settings = new TargetDebugSettingsObject(this), Image = Project.Resources.Images.DebugSettings });
-			list.Add(new SettingItem { Settings = new TargetHeaderSettingsObject(this), Image = Project.Resources.Images.TargetHeaderSettings });
+				list.Add(new SettingItem { Settings = new TargetDebugSettingsObject(this), Image = Project.Extension.Images.DebugSettings });
+			list.Add(new SettingItem { Settings = new TargetHeaderSettingsObject(this), Image = Project.Extension.Images.TargetHeaderSettings });
 			if (Project.IsRemoteProject)
-				list.Add(new SettingItem { Settings = new TargetDeploymentSettingsObject(this), Image = Project.Resources.Images.TargetDeploySettings });
-			list.Add(new SettingItem { Settings = new CppGeneral(this), Image = Project.Resources.Images.TargetBasicSettings });
-			list.Add(new SettingItem { Settings = new CppPreprocessor(this), Image = Project.Resources.Images.PreprocessorSettings });
-			list.Add(new SettingItem { Settings = new CppAdvanced(this), Image = Project.Resources.Images.AdvancedBuildSettings });
-			list.Add(new SettingItem { Settings = new VisualGDB.CMakeClient.ProjectItems.SettingsObjects.TargetSettingsObject.LinkerGeneral(this), Image = Project.Resources.Images.LinkerSettings });
-			list.Add(new SettingItem { Settings = new VisualGDB.CMakeClient.ProjectItems.SettingsObjects.TargetSettingsObject.ExportedPublic(this), Image = Project.Resources.Images.PublicIncludeSettings });
-			list.Add(new SettingItem { Settings = new VisualGDB.CMakeClient.ProjectItems.SettingsObjects.TargetSettingsObject.ExportedInterface(this), Image = Project.Resources.Images.InterfaceIncludeSettings });
-			list.Add(new SettingItem { Settings = new TargetAdvancedSettingsObject(this), Image = Project.Resources.Images.AdvancedTargetSettings });
+				list.Add(new SettingItem { Settings = new TargetDeploymentSettingsObject(this), Image = Project.Extension.Images.TargetDeploySettings });
+			list.Add(new SettingItem { Settings = new CppGeneral(this), Image = Project.Extension.Images.TargetBasicSettings });
+			list.Add(new SettingItem { Settings = new CppPreprocessor(this), Image = Project.Extension.Images.PreprocessorSettings });
+			list.Add(new SettingItem { Settings = new CppAdvanced(this), Image = Project.Extension.Images.AdvancedBuildSettings });
+			list.Add(new SettingItem { Settings = new VisualGDB.CMakeClient.ProjectItems.SettingsObjects.TargetSettingsObject.LinkerGeneral(this), Image = Project.Extension.Images.LinkerSettings });
+			list.Add(new SettingItem { Settings = new VisualGDB.CMakeClient.ProjectItems.SettingsObjects.TargetSettingsObject.ExportedPublic(this), Image = Project.Extension.Images.PublicIncludeSettings });
+			list.Add(new SettingItem { Settings = new VisualGDB.CMakeClient.ProjectItems.SettingsObjects.TargetSettingsObject.ExportedInterface(this), Image = Project.Extension.Images.InterfaceIncludeSettings });
+			list.Add(new SettingItem { Settings = new TargetAdvancedSettingsObject(this), Image = Project.Extension.Images.AdvancedTargetSettings });
 
 			// Derived classes add their pages after the built-in ones.
 			AddCustomPropertyPages(list);

@@ -84,6 +84,31 @@ internal class ProjectHost : FileCategoryIcons
 		public Dictionary<string, System.Type> TypeByName;
 	}
 
+	/// <summary>The icons of the settings pages the properties window shows for CMake projects and targets.</summary>
+	public readonly SettingsPageImages Images = new SettingsPageImages();
+
+	/// <summary>
+	/// One icon per settings page kind. No art for them is bundled, so each is a blank 16x16
+	/// placeholder.
+	/// </summary>
+	public class SettingsPageImages
+	{
+		static System.Drawing.Image Blank() => new System.Drawing.Bitmap(16, 16);
+
+		public readonly System.Drawing.Image SolutionExplorerSettings = Blank();
+		public readonly System.Drawing.Image DeploymentSettings = Blank();
+		public readonly System.Drawing.Image DebugSettings = Blank();
+		public readonly System.Drawing.Image TargetHeaderSettings = Blank();
+		public readonly System.Drawing.Image TargetDeploySettings = Blank();
+		public readonly System.Drawing.Image TargetBasicSettings = Blank();
+		public readonly System.Drawing.Image PreprocessorSettings = Blank();
+		public readonly System.Drawing.Image AdvancedBuildSettings = Blank();
+		public readonly System.Drawing.Image LinkerSettings = Blank();
+		public readonly System.Drawing.Image PublicIncludeSettings = Blank();
+		public readonly System.Drawing.Image InterfaceIncludeSettings = Blank();
+		public readonly System.Drawing.Image AdvancedTargetSettings = Blank();
+	}
+
 	/// <summary>
 	/// The enum type and the number 17 go to FileCategoryIcons unchanged. ImageIndex must stay in
 	/// step with the Add calls below.
