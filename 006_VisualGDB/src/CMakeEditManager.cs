@@ -949,7 +949,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 				references[otherTarget.Info.name] = new EditableTargetReference(otherTarget, ReferenceSource.AvailableTarget, false) { IsEditable = true };
 		}
 
-		foreach (var reference in (target.References?.Items).EnsureNotNull())
+		foreach (var reference in (target.References?.links).EnsureNotNull())
 		{
 			if (reference.To != null)
 				references[reference.To.Info.name] = new EditableTargetReference(reference.To, ReferenceSource.ExistingReference, true) { IsEditable = false };
