@@ -18,7 +18,7 @@ using ItemGroup = SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CMakeServ
 using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
 
-partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode, IBuildTarget
+partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode2, IBuildTarget
 {
 	public bool IsExecutable => targetType == EXECUTABLE;
 
@@ -283,7 +283,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 		if (top.path.IsNullOrEmpty())
 			throw new Exception("Backtrace contains no path");
 
-		Services.ConnectionFactory.Instance.SelectFileInSourceTree(Project.TryParseFileName(top.path).Key, top.lineNumber);
+		HostHelpers.AppServices.ProjectRegistry.OpenFile(Project.GetFilePath(top.path).DisplayPath, top.lineNumber > 0 ? top.lineNumber - 1 : -1);
 	}
 
 	public void SetEnabledFlag(bool value)
@@ -637,7 +637,8 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode,
 							base.HandleCommand(context, ResultCode.AddNewItem);
 							break;
 						case CommandId.OpenRemoteFolder:
-							Services.ConnectionFactory.Instance.OpenRemoteDirectory(project.RemoteHost, new RemoteBrowsing.DirectoryRequest(target.sourceDirectory));
+							// The remote host's terminal is opened in the target's source directory.
+							HostHelpers.AppServices.ProjectRegistry.ShowRemoteHostTool(project.RemoteHost, new RemoteCommands.ShellCommand("cd '" + (target.sourceDirectory ?? "").Replace("'", "'\\''") + "'"), project.ProjectSettings2);
 							break;
 						case CommandId.Build:
 							project.RaiseBuildEvent(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false);
