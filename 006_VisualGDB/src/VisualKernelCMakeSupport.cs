@@ -196,7 +196,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
         switch (a)
         {
             case CommandId paction when paction == CommandId.e:
-                Project.d5.p1(Underlying.RelatedTarget);
+                Project.CodeModelProxy.p1(Underlying.RelatedTarget);
                 break;
         }
     }
@@ -221,7 +221,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
     {
         // With no override data from g2, the raw reference list is shown as is, and a null list or
         // parent yields null.
-        var g = Project.d5.g2(a.RelatedTarget);
+        var g = Project.CodeModelProxy.g2(a.RelatedTarget);
         if (g == null)
             return a?.References?.ToArray();
 
@@ -250,8 +250,8 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
     {
         switch (a)
         {
-            case k62.il:
-            case k62.v4:
+            case CommandId.AddNewItem:
+            case CommandId.AddExistingItem:
                 return true;
             default:
                 return null;
@@ -262,13 +262,13 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
     {
         switch (a)
         {
-            case k62.il: //Add new item
+            case CommandId.AddNewItem: //Add new item
                 AddCreatedItem(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(new[] { new VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Item
             {
                 Name = "Debugger Visualization File", FileNameBase = "natvis.natvis", Type = VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.ItemType.GenericFile,
             }}, System.IO.Path.GetDirectoryName(Project.ProjectFilePath), this));
                 break;
-            case k62.v4: //Add existing items
+            case CommandId.AddExistingItem: //Add existing items
                 var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "Natvis files (*.natvis)|*.natvis", InitialDirectory = System.IO.Path.GetDirectoryName(Project.ProjectFilePath), Title = "Add Natvis files", Multiselect = true };
                 if (dlg.ShowDialog() == true)
                     AddExistingItem(dlg.FileNames);
