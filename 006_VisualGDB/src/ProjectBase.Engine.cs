@@ -427,7 +427,7 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 		_IntelliSense = null;
 		RemoteFileSystem?.Dispose();
 		RemoteFileSystem = null;
-		DisposeLocationWatchers();
+		DisposeFileWatcher();
 		StatusChanged = null;
 		RootNodeChanged = null;
 	}
