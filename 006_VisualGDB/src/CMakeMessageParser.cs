@@ -179,7 +179,7 @@ class CMakeMessageParser : BuildMessageParserBase, IOutputProvider
 				Body = "See CMake Log for more details",
 				MessageType = ParsedBuildMessageType.Note
 			};
-			command = new BuildCommand(line, UpdateMode.Auto, _Result.Location, msg.Groups[1]);
+			command = new BuildCommand(line, UpdateMode.Auto, _Result.Location, msg.Groups, 1, 1);
 
 			return FileAccessFlags.Read | FileAccessFlags.Write | FileAccessFlags.Execute;
 		}

@@ -344,6 +344,28 @@ internal class CMakeServerProject : CMakeServerClient, IDebugEventSource, IDispo
         public object Payload;
     }
 
+    // As a debug event source the CMake session reports through the client's own handler and
+    // events: errors, output lines and progress.
+    IReplyHandler IDebugEventSource.Session => Reporter;
+
+    event EventHandler<CMakeErrorEventArgs> IDebugEventSource.LineReceived
+    {
+        add { ErrorOccurred += value; }
+        remove { ErrorOccurred -= value; }
+    }
+
+    event CommandCallback IDebugEventSource.StatusChanged
+    {
+        add { OutputReceived += value; }
+        remove { OutputReceived -= value; }
+    }
+
+    event EventHandler<VisualGDB.Interactive_Common.ProgressEventArgs> IDebugEventSource.DataReceived
+    {
+        add { ProgressUpdated += value; }
+        remove { ProgressUpdated -= value; }
+    }
+
     readonly ConfigureOptions options;
     Queue<PendingRequest> pendingRequests = new Queue<PendingRequest>();
     bool refreshRequested;
