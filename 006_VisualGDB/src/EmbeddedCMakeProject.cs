@@ -441,7 +441,7 @@ class EmbeddedCMakeProject : ProjectBase
             // The snapshot is rebuilt only when the existing one does not report a match for this
             // database. A null snapshot also counts as no match.
             if(model?.MatchesSource(database) != true)
-                ((ProjectBase)this).RootNode = new ModelSnapshot(this, database);
+                RootNode = new ModelSnapshot(this, database);
 
             var importer = (RootNode as ModelSnapshot);
             if (importer.HasFailed != liveUpdate)
