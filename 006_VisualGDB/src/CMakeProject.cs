@@ -524,7 +524,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	public static void ReportMissingCMakeSourceLocations()
 	{
 		if (ErrorReporter.AskWarning("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
-			HelpLinks.a(HelpLinks.HelpTopic.f);
+			HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.CMake2);
 		throw new OperationCanceledException();
 	}
 
@@ -951,7 +951,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 									HostHelpers.TryBeginInvoke(() =>
 									{
 										if (ErrorReporter.AskWarning("Looks like you are using an old CMake build (" + version + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
-											HelpLinks.a(HelpLinks.HelpTopic.f);
+											HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.CMake2);
 									}, false);
 								}
 							}

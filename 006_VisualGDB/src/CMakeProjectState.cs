@@ -268,7 +268,7 @@ internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHa
 				location = project.MapLocalPathToTarget(location);
 
 			ItemTemplate template = (ItemTemplate)result.Item.Tag;
-			project.SourceEditor.CreateTarget(project.GetFilePath(location), result.FinalName, template.CMakeCommand, template.SourceText);
+			project.CodeModelProxy.CreateTarget(project.GetFilePath(location), result.FinalName, template.CMakeCommand, template.SourceText);
 		}
 	}
 

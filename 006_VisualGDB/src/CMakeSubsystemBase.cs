@@ -574,6 +574,59 @@ internal class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		return kind + ", " + target.FullPath;
 	}
 
+	/// <summary>
+	/// Makes a new target in a directory of the project: writes its first source file (the target
+	/// name with ".cpp", unless one exists) and appends the statement made from commandTemplate
+	/// ({0} is the target name, {1} the source file) to the directory's CMakeLists.txt. A directory
+	/// that had no CMakeLists.txt is added with add_subdirectory() to the closest directory above it
+	/// that has one (within the project's sources). The code model shows the target once CMake has
+	/// configured the project again, so the project is reconfigured.
+	/// </summary>
+	public void CreateTarget(FilePath directory, string targetName, string commandTemplate, string sourceText)
+	{
+		string dir = directory.DisplayPath ?? directory.Path ?? throw new ArgumentException("The directory of the new target is not known");
+		if (string.IsNullOrEmpty(targetName))
+			throw new ArgumentException("The new target has no name");
+
+		Directory.CreateDirectory(dir);
+		string sourceName = targetName + ".cpp";
+		string sourcePath = Path.Combine(dir, sourceName);
+		if (!File.Exists(sourcePath))
+			File.WriteAllText(sourcePath, sourceText ?? "");
+
+		string listsPath = Path.Combine(dir, "CMakeLists.txt");
+		bool newListsFile = !File.Exists(listsPath);
+		AppendLine(listsPath, string.Format(commandTemplate, targetName, sourceName));
+
+		if (newListsFile)
+		{
+			string root = Project.MainSourceFile.DisplayPath;
+			string parent = Path.GetDirectoryName(dir.TrimEnd('\\', '/'));
+			while (!string.IsNullOrEmpty(parent) && !File.Exists(Path.Combine(parent, "CMakeLists.txt")))
+			{
+				if (root != null && !PathHelper.IsWithinDirectory(parent, root, false))
+				{
+					parent = null;
+					break;
+				}
+				parent = Path.GetDirectoryName(parent);
+			}
+			if (!string.IsNullOrEmpty(parent))
+				AppendLine(Path.Combine(parent, "CMakeLists.txt"), "add_subdirectory(" + PathHelper.MakeRelative(parent, dir, true).Replace('\\', '/') + ")");
+		}
+
+		Project.Reconfigure(false);
+	}
+
+	void AppendLine(string listsPath, string line)
+	{
+		string existing = File.Exists(listsPath) ? File.ReadAllText(listsPath) : "";
+		string separator = existing.Length == 0 || existing.EndsWith("\n") ? "" : Environment.NewLine;
+		File.AppendAllText(listsPath, separator + line + Environment.NewLine);
+		// A copy read earlier no longer matches the file.
+		_Files.Remove(PathHelper.NormalizePath(listsPath));
+	}
+
 	/// <summary>Deletes the statement that defines the target and records the target as removed.</summary>
 	public void RemoveTarget(CMakeCodeModel.Target target)
 	{
