@@ -27,7 +27,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 	}
 
 	public void AddComponent(bool isComponent) {
-		string mainSourceDirectory = Env.Targets?.c;
+		string mainSourceDirectory = Env.MainSourceFile.Path;
 		if (mainSourceDirectory == null) {
 			throw new Exception("Unknown main source directory");
 		}
@@ -74,7 +74,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 					FileNameBase = "Component"
 				}
 			};
-			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(newItems, initialComponentDir, new ProjectContextProvider<EspIdfProject>(Env));
+			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(newItems, initialComponentDir, new ProjectItemCallbacks<EspIdfProject>(Env));
 			string componentDirectory = Path.Combine(result.Location, result.FinalName);
 			Directory.CreateDirectory(componentDirectory);
 			string cMakeListsTxt = Path.Combine(componentDirectory, "CMakeLists.txt");
@@ -153,7 +153,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 	}
 
 	public void RemoveComponent(CMakeServerClient.Message.Reply.CodeModel.Target target, bool deleteFiles) {
-		string mainSourceDirectory = Env.Targets?.c;
+		string mainSourceDirectory = Env.MainSourceFile.Path;
 		if (mainSourceDirectory == null) {
 			throw new Exception("Unknown main source directory");
 		}
@@ -188,7 +188,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		}
 
 		if (deleteFiles) {
-			qk2.p1(componentDirectory);
+			Directory.Delete(componentDirectory, true);
 		}
 
 		// The listed entry is the folder that contains the component. Removing it drops every
@@ -313,7 +313,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 	public override CMakeSettingsResult GetSavedComponents(CMakeServerClient.Message.Reply.CodeModel b, out ProjectState a) {
 		CMakeSettingsResult ac = base.GetSavedComponents(b, out a);
 		a = new ComponentState {
-			a = _virtualComponents.ToArray()
+			Model = _virtualComponents.ToArray()
 		};
 		return ac;
 	}
