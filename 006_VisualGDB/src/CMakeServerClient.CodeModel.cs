@@ -36,6 +36,11 @@ internal abstract partial class CMakeServerClient
                 /// </summary>
                 public void DiscoverReferencesAndExtraOutputs(CMakeBuildSubsystemSettings.RedundantTargetHideMode mode)
                 {
+                    // Each target knows its project, so duplicates can be ordered by project depth.
+                    foreach (var project in configurations.EnsureNotNull().SelectMany(c => c.projects.EnsureNotNull()))
+                        foreach (var target in project.targets.EnsureNotNull())
+                            target.OwningProject = project;
+
                     if (mode != CMakeBuildSubsystemSettings.RedundantTargetHideMode.DoNotHide)
                     {
                         var hidden = new HashSet<Target>();
@@ -53,10 +58,6 @@ internal abstract partial class CMakeServerClient
                             foreach (var project in configurations.EnsureNotNull().SelectMany(c => c.projects.EnsureNotNull()))
                                 project.targets = project.targets?.Where(t => !hidden.Contains(t)).ToArray();
                     }
-
-                    foreach (var project in configurations.EnsureNotNull().SelectMany(c => c.projects.EnsureNotNull()))
-                        foreach (var target in project.targets.EnsureNotNull())
-                            target.OwningProject = project;
 
                     var targetsByPath = new Dictionary<string, Target>();
                     foreach (var target in AllTargets)
