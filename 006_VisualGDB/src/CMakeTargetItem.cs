@@ -178,7 +178,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		// Generated .o/.obj files are dropped so compiled outputs do not show up as sources.
 		var rootBackendChildren = target.CompiledSources
 			.Where(f => !IsObjectFile(f))
-			.ArraySelect(f => new FileNode(f.Path.Rebase(context), Target2, flagResolver.GetFlags(f)) { Data = f });
+			.ArraySelect(f => new FileNode(f.Path.RelativeTo(context), Target2, flagResolver.GetFlags(f)) { Data = f });
 
 		var editSettings = Project.EditManager.GetEditableTarget(target);
 		if ((editSettings?.AddedSources?.Count ?? 0) > 0)
@@ -196,7 +196,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 			var existingLocations = rootBackendChildren.Select(c => c.Location).ToHashSet((IEqualityComparer<ChildItemNode>)null);
 			rootBackendChildren = rootBackendChildren.Concat(target.ArtifactPaths
 				.Where(p => !existingLocations.Contains(p))
-				.Select(p => new FileNode(p.Rebase(context), Target2, AccessFlags4.None))).ToArray();
+				.Select(p => new FileNode(p.RelativeTo(context), Target2, AccessFlags4.None))).ToArray();
 		}
 
 		// Subclasses may filter the array here, before files are sorted into categories, so
@@ -355,7 +355,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 		}
 		else
 		{
-			var builtinSettingObjects = Project.EditManager.CollectSettingObjectDescriptors(this, null, out var locInfo);
+			var builtinSettingObjects = Project.EditManager.Resolve(this, null, out var locInfo);
 			node = new ItemSet(new BrowseObject(this, locInfo), Label, "CMake Target Properties");
 			var settingsList = new List<TypeBinding>();
 
