@@ -1,5 +1,7 @@
-internal partial class HandlerFactory
+internal partial class HandlerFactory : IProjectBuilder<KernelProject>
 {
+  IProjectNode2 IProjectBuilder<KernelProject>.Build(KernelProject project, BuildRequest3 request) => CreateHandler(project, request);
+
   /// <summary>
   /// Returns null for any request that is none of the listed node kinds, so callers must handle a
   /// null handler.

@@ -123,7 +123,7 @@ internal class KernelTargetNode : ProjectTreeBase, INodeMetadata, IFolderActions
 		ObjectDescriptor descriptor = new ObjectDescriptor(GetBrowseObject(), DisplayText, "Kernel Target Properties");
 		List<SettingItem> settings = new List<SettingItem>();
 		// The settings list is always empty.
-		descriptor.Settings = settings.ToArray();
+		descriptor.ChildSettingsObjects = settings.ToArray();
 		return descriptor;
 	}
 
