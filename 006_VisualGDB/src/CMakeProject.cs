@@ -24,7 +24,7 @@ using ProjectTreeItem = SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CMa
 using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
 
-internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLifecycle, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
+internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {
 	CMakeServerProject _ServerLink;
 	f _StatusReporter;
@@ -71,7 +71,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			ProjectInfo = info,
 			CMakeEndpoint = new GDBSessionLaunchOptions.CMakeDebuggerEndpoint { Hostname = host, Port = port }
 		};
-		Services.ConnectionFactory.q.a_2(options, false);
+		HostHelpers.AppServices.ProjectRegistry.StartGdbSession(options, false);
 	}
 
 	public void AddCMakeDirectoryReference(CommandId type)
@@ -139,7 +139,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		// refresh in place instead of starting a new session.
 		if (_Status.c == BuildMode.e && _ServerLink != null && !force)
 		{
-			_ServerLink.h();
+			_ServerLink.RequestRefresh();
 			return;
 		}
 		Reload(force, false, 0);
@@ -277,7 +277,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		// The tree root is rebuilt only when the current item does not accept this code model.
 		// Otherwise it is reused, which keeps the existing tree state.
-		if ((_RootNode as CMakeProjectItem)?.Accepts(codeModel) != true)
+		if ((_RootNode as CMakeProjectItem)?.MatchesSource(codeModel) != true)
 			_RootNode = new CMakeProjectItem(this, codeModel);
 		var item = _RootNode as CMakeProjectItem;
 		if (item.IsFailed != failed)
@@ -291,30 +291,30 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		return result;
 	}
 
-	public void ActivateFile(ItemLocation location, bool activate = false)
+	public void ActivateFile(FilePath location, bool activate = false)
 	{
-		y1(location.p(), activate);
+		OpenFile(location.ToLocation(), activate);
 	}
 
 	public override void OnSourceChanged()
 	{
 		base.OnSourceChanged();
 		RefreshProject(false);
-		bmk.e();
+		IntelliSense.Invalidate();
 	}
 
-	public void UploadAndRefresh(CMakeTargetItem item)
+	public void UploadAndRefresh(CMakeServerSourceFileItem item)
 	{
-		ItemLocation location = item.z;
+		FilePath location = item.ItemPath;
 		try
 		{
-			if ((ActiveContext?.HasValidPrimaryHost ?? false) && bmi == null)
+			if ((ActiveContext?.HasValidPrimaryHost ?? false) && RemoteFileSystem == null)
 			{
 				if (!(ActiveContext.n4?.l is LxssTarget))
 				{
-					_StatusReporter?.b_2("Uploading " + location.g + " to " + location.a + "...");
-					if (!ActiveContext.n4.x2(location.a, location.g, null))
-						throw new Exception("Failed to upload " + location.g + " to " + location.a);
+					_StatusReporter?.b_2("Uploading " + location.DisplayPath + " to " + location.Path + "...");
+					if (!ActiveContext.n4.x2(location.Path, location.DisplayPath, null))
+						throw new Exception("Failed to upload " + location.DisplayPath + " to " + location.Path);
 				}
 			}
 		}
@@ -328,7 +328,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			try
 			{
 				_Refreshing = true;
-				FileLoader.Filter(a => (a as CMakeTargetItem)?.IsAvailable?.c is CMakeFilesGroup);
+				FileLoader.Filter(a => (a as CMakeServerSourceFileItem)?.Item?.Category is CMakeFilesGroup);
 			}
 			finally
 			{
@@ -351,9 +351,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				{
 					// Paths are compared ignoring case, and only the first matching source in each
 					// target is used. Every target is still added to allTargets.
-					if (b2(t.Target.sourceDirectory + "/" + s).g.ToLower() == headerPath.ToLower())
+					if (GetFilePath(t.Target.sourceDirectory + "/" + s).DisplayPath.ToLower() == headerPath.ToLower())
 					{
-						Diagnostics2.z.h("Found " + headerPath + " in the source file list for " + t.c_4 + ".");
+						Diagnostics2.z.h("Found " + headerPath + " in the source file list for " + t.Label + ".");
 
 						firstMatchingTarget = t;
 						break;
@@ -373,7 +373,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			throw new Exception("Cannot add CMake include directory without a known target");
 
 		var vprops = new VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages.CppGeneral(target);
-		string original = vprops.IncludeDirectories.a_2?.ToString() ?? "";
+		string original = vprops.IncludeDirectories.Value?.ToString() ?? "";
 		var lst = new List<string> { original };
 		foreach (var d in directories)
 		{
@@ -411,7 +411,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		// The existing value and each new directory are joined with ';', and empty entries are
 		// dropped, so an empty original does not leave a leading separator.
 		original = string.Join(";", lst.ToArray().Where(str => !string.IsNullOrEmpty(str)));
-		vprops.IncludeDirectories.a_2 = original;
+		vprops.IncludeDirectories.Value = original;
 		vprops.BeginCommit();
 		vprops.EndCommit();
 		FileLoader.Filter(a => true);
@@ -427,31 +427,31 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	public FileOperation RenameSourceFile(ProjectTreeItem file, string newFilePath)
 	{
 		FileOperation result;
-		if (file.c is NatvisGroup group)
+		if (file.Category is NatvisGroup group)
 			result = group.RenameItem(file, newFilePath);
-		else if (file.c is PipelineTargetItem target)
+		else if (file.Category is PipelineTargetItem target)
 			result = _CodeModelAnalyzer.t1(target.Target, file, newFilePath);
 		else
-			throw new NotSupportedException("Don't know how to rename a source file from " + file.c);
+			throw new NotSupportedException("Don't know how to rename a source file from " + file.Category);
 		return result;
 	}
 
-	public bool SourceFileExists(ItemLocation sourceFile)
+	public bool SourceFileExists(FilePath sourceFile)
 	{
-		if (sourceFile.l == LocationType.c || bmi == null)
-			return File.Exists(sourceFile.g);
-		return bmi.b1(sourceFile.g);
+		if (sourceFile.Kind == PathKind.Local || RemoteFileSystem == null)
+			return File.Exists(sourceFile.DisplayPath);
+		return RemoteFileSystem.FileExists(sourceFile.DisplayPath);
 	}
 
 	public FileOperation DeleteSourceFile(ProjectTreeItem item)
 	{
 		FileOperation result = default(FileOperation);
-		if (item.c is NatvisGroup group)
+		if (item.Category is NatvisGroup group)
 			group.RemoveItem(item);
-		else if (item.c is PipelineTargetItem target)
+		else if (item.Category is PipelineTargetItem target)
 			result = _CodeModelAnalyzer.t1(target.Target, item, null);
 		else
-			throw new NotSupportedException("Don't know how to delete a source file from " + item.c);
+			throw new NotSupportedException("Don't know how to delete a source file from " + item.Category);
 		return result;
 	}
 
@@ -467,7 +467,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public bool HasTarget(ProjectTreeItem item)
 	{
-		return item.c != null;
+		return item.Category != null;
 	}
 
 	protected virtual CMakeSubsystemBase CreateCodeModelAnalyzer()
@@ -524,19 +524,19 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	public static void ReportMissingCMakeSourceLocations()
 	{
 		if (ErrorReporter.AskWarning("Your CMake version does not report source locations for target-related statements. Many editing and navigation functions will not work. Do you want to see instructions on fixing this?"))
-			HelpLinks.a(HelpLinks.HelpTopic.f);
+			HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.CMake2);
 		throw new OperationCanceledException();
 	}
 
 	public void SetStartupTarget(PipelineTargetItem target)
 	{
 		if (_StartupTarget != null)
-			_StartupTarget.e_2 = false;
+			_StartupTarget.IsRunning = false;
 		_StartupTarget = target;
 		CMakeSettings.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(target?.Target);
 		// A null target is dereferenced here, so callers must pass a target even though the line
 		// above accepts null.
-		target.e_2 = true;
+		target.IsRunning = true;
 		RequestConfigurationFileUpdate();
 	}
 
@@ -544,10 +544,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		SettingItem[] pages = new SettingItem[]
 		{
-			new SettingItem { Settings = new SolutionExplorerPropertyWrapper(this), Image = Extension.a.e }
+			new SettingItem { Settings = new SolutionExplorerPropertyWrapper(this), Image = Extension.Images.SolutionExplorerSettings }
 		};
 		if (IsRemoteProject)
-			pages = pages.AppendSlow(new SettingItem { Settings = new DeploymentSettingsWrapper(this), Image = Extension.a.k }).ToArray();
+			pages = pages.AppendSlow(new SettingItem { Settings = new DeploymentSettingsWrapper(this), Image = Extension.Images.DeploymentSettings }).ToArray();
 		return pages;
 	}
 
@@ -605,7 +605,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		// Waits at most 300 ms for the link. If it does not respond in that time, the project is
 		// treated as out of date and gets built.
-		if (!link.w(300))
+		if (!link.RequestRefreshAndWait(300))
 			return false;
 
 		if (!link.f)
@@ -654,7 +654,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		if (_StartupTarget != null)
 		{
-			var variables = new Dictionary<string, string> { [SelectedTargetPathVariable] = _StartupTarget?.z.a };
+			var variables = new Dictionary<string, string> { [SelectedTargetPathVariable] = _StartupTarget?.ItemPath.Path };
 			info.ExtraProjectVariables = PropertyDictionary.MakePropertyDictionary(variables);
 		}
 	}
@@ -675,7 +675,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			throw new CMakeProjectException("No startup target defined for " + ProjectSettings2.SavedFileName + ". Please select a startup target via VisualKernel Project Properties");
 
 		var targetSettings = _TargetSettings.GetOrDefault(target.Name2);
-		string workingDirectory = PathHelper.GetParentPath(target.z.a);
+		string workingDirectory = PathHelper.GetParentPath(target.ItemPath.Path);
 
 		if (IsRemoteProject || CMakeSettings.ProjectModeSettings.SetLDLibraryPathFromDependentArtifacts)
 		{
@@ -721,11 +721,11 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 						else
 						{
 							artifact.DeploymentCondition = settings.Deployment.Mode;
-							artifact.BuildPath = t.z.a;
+							artifact.BuildPath = t.ItemPath.Path;
 							// %(FileName) is replaced with the artifact file name. With the
 							// default path, an artifact named libfoo.so deploys to
 							// $(DeployDir)/libfoo.so.
-							artifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", t.z.c);
+							artifact.DeploymentPath = (settings.Deployment.Path ?? "$(DeployDir)/%(FileName)").Replace("%(FileName)", t.ItemPath.FileName);
 						}
 
 						if (t == target)
@@ -780,7 +780,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 						}
 					}
 					else if (t != target)
-						libraryPaths.Add(t.z.a);
+						libraryPaths.Add(t.ItemPath.Path);
 				}
 			}
 
@@ -795,7 +795,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		var variables = new Dictionary<string, string>
 		{
-			[SelectedTargetPathVariable] = target.z.a,
+			[SelectedTargetPathVariable] = target.ItemPath.Path,
 			[SelectedTargetArgsVariable] = targetSettings.Debug.Arguments,
 			[SelectedTargetLaunchDirVariable] = targetSettings.Debug.WorkingDirectory
 		};
@@ -829,19 +829,19 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			// rebuilt so that it sees the new ID.
 			if (bs?.Toolchain != null && bs.ToolchainID.ID == null)
 			{
-				bs.ToolchainID = Services.h.x.n1(ActiveContext.DefaultRemoteHost, bs.Toolchain, ActiveContext.w2);
+				bs.ToolchainID = Services.h.x.n1(ActiveContext.DefaultRemoteHost, bs.Toolchain, ActiveContext.ToolchainKind);
 				NotifyConfigurationOrPersistentSettingsChanged(false);
 				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
 			}
 
-			if (ActiveContext.Toolchain2 == null && ActiveContext.l4.ID != null)
+			if (ActiveContext.Toolchain2 == null && ActiveContext.BuildKey.ID != null)
 			{
 				ProjectContext4 context = ActiveContext;
-				ToolchainKey toolchainKey = Services.h.x.l(context.l4, context.DefaultRemoteHost, context.w2, null, null);
+				ToolchainKey toolchainKey = Services.h.x.l(context.BuildKey, context.DefaultRemoteHost, context.ToolchainKind, null, null);
 				// The resolved key can differ from the stored one, for example when the toolchain
 				// has moved. In that case the settings are updated and saved before the context is
 				// rebuilt.
-				if (!toolchainKey.Equals(context.l4))
+				if (!toolchainKey.Equals(context.BuildKey))
 				{
 					bs.ToolchainID = toolchainKey;
 					NotifyConfigurationOrPersistentSettingsChanged(false);
@@ -852,14 +852,14 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 			j();
 
-			string buildSubdirectory = ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.BinaryDirectory ?? DefaultBuildDirectoryName);
+			string buildSubdirectory = ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.BinaryDirectory ?? BuildDirectoryPlaceholderIDE);
 			_BuildDirectory = Path.Combine(ActiveContext.b1 ?? ActiveContext.h, buildSubdirectory);
 			Directory.CreateDirectory(_BuildDirectory);
 			// If no cached code model exists on disk, the one already in memory is kept, so the
 			// tree does not go blank while CMake reconfigures.
 			CodeModelCache = LoadCachedCodeModel(_BuildDirectory) ?? CodeModelCache;
 
-			BuildPaths directories = ActiveContext.u1<CMakeBuildSubsystem>(false).v(ActiveContext, true);
+			BuildPaths directories = ActiveContext.GetBuildSubsystemAs<CMakeBuildSubsystem>(false).v(ActiveContext, true);
 			_BuildDirectoryInfo = directories;
 			UpdateState(StatusMessage.a(BuildMode.a));
 			if (deleteBuildDirectory)
@@ -868,13 +868,13 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				ActiveContext.n4.r2(directories.g);
 			}
 
-			bool isCygwin = ActiveContext.e()?.IsCygwin ?? false;
+			bool isCygwin = ActiveContext.GetToolchainDefinition()?.IsCygwin ?? false;
 
 			var args = new CMakeServerProject.ConfigureOptions
 			{
 				SourceDirectory = directories.c,
 				BuildDirectory = directories.g,
-				Arguments = tm2.j(ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Arguments))
+				Arguments = SizeFormatter.SplitCommandLine(ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Arguments))
 					.Where(arg => arg.StartsWith("-D"))
 					.Select(BuildPaths.CMakeVariable.Parse)
 					.Concat(directories.a)
@@ -907,7 +907,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			if (ActiveContext.HasValidPrimaryHost)
 				link = new qq2(ActiveContext.n4, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
 			else if (isCygwin)
-				link = new gq1(ActiveContext.e().Location, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
+				link = new gq1(ActiveContext.GetToolchainDefinition().Location, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
 			else
 				link = new cv(Services.w1(Services.i.d, false), environment);
 
@@ -925,10 +925,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			{
 				if (!e.b && !string.IsNullOrEmpty(e.d))
 				{
-					Services.ConnectionFactory.q?.b3("CMake: " + e.d, e.a, e.c);
+					HostHelpers.AppServices.ProjectRegistry?.SetStatusText("CMake: " + e.d, e.a, e.c);
 					return;
 				}
-				Services.ConnectionFactory.q?.b3(null, 0, 0);
+				HostHelpers.AppServices.ProjectRegistry?.SetStatusText(null, 0, 0);
 			}, false);
 			_ServerLink.g2 += (server, error, canRetry) =>
 			{
@@ -951,7 +951,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 									HostHelpers.TryBeginInvoke(() =>
 									{
 										if (ErrorReporter.AskWarning("Looks like you are using an old CMake build (" + version + ") that does not support CMake Server Mode. The Advanced CMake Project Subsystem requires requires at least CMake 3.8 (3.10+ is recommended for 2-way synchronization). Show more details?"))
-											HelpLinks.a(HelpLinks.HelpTopic.f);
+											HelpLauncher.OpenHelp(HelpLauncher.HelpTopic.CMake2);
 									}, false);
 								}
 							}
@@ -1116,10 +1116,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 					{
 						foreach (var dir in source.Directories)
 						{
-							// If bmi is null, directories are listed through the local file system
+							// If RemoteFileSystem is null, directories are listed through the local file system
 							// after mapping them to local paths. Otherwise they are listed through
-							// bmi.
-							if (bmi == null)
+							// RemoteFileSystem.
+							if (RemoteFileSystem == null)
 							{
 								string localDirPath = ActiveContext.DirectoryMapping.GDBSourcePathToLocalSourcePath(dir, ActiveContext.CommandTransformer, ActiveContext.HasValidPrimaryHost, false);
 								if (localDirPath != null && Directory.Exists(localDirPath))
@@ -1139,9 +1139,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 							{
 								ChildItemNode[] found;
 								if (source.Recursive)
-									found = bmi.x(dir).Where(source.IsMatch).Select(file => source.Matcher.b(file)).ToArray();
+									found = RemoteFileSystem.ListFiles(dir).Where(source.IsMatch).Select(file => source.Matcher.b(file)).ToArray();
 								else
-									found = bmi.a_2(new string[] { bmi.z + "/" + dir })[0].b.EnsureNotNull()
+									found = RemoteFileSystem.a_2(new string[] { RemoteFileSystem.UrlPrefix + "/" + dir })[0].b.EnsureNotNull()
 										.Where(entry => source.IsMatch(entry.a))
 										.Select(entry => source.Matcher.b(PathHelper.Combine(dir, entry.a)))
 										.ToArray();
@@ -1235,7 +1235,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		_StatusReporter?.b_2("Shutting down CMake project for " + ProjectSettings2.SavedFileName + "...");
 		_ServerLink?.Dispose();
-		bmi?.Dispose();
+		RemoteFileSystem?.Dispose();
 		ActiveContext?.Dispose();
 		_StatusReporter?.Dispose();
 	}
@@ -1253,7 +1253,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		CMakeSettings.ProjectModeSettings.ProjectItemSettings = ProjectItemSettings;
 		CMakeSettings.ProjectModeSettings.TargetSpecificSettings = _TargetSettings.Values.ToArray();
-		p(path, a);
+		ProjectSettings2.SaveAsOrThrow(path, a);
 	}
 
 	public bool IsCMakeConfiguration(IFileSource configuration)
@@ -1279,10 +1279,10 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	{
 		var config = configuration as CMakeBuildConfiguration;
 		var info = new IDELevelProjectInfoForDebugging();
-		if (t_2)
+		if (HasUnsavedChanges)
 		{
 			NotifyConfigurationOrPersistentSettingsChanged(false);
-			t_2 = false;
+			HasUnsavedChanges = false;
 		}
 		PrepareDebugInfo(target, config, info);
 		if (ProjectSettings2.Debug is DirectDebugSubsystemSettingsBase debugSettings)
@@ -1340,7 +1340,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			}).Start();
 			return;
 		}
-		Services.ConnectionFactory.q.a_2(options, launchFlag);
+		HostHelpers.AppServices.ProjectRegistry.StartGdbSession(options, launchFlag);
 	}
 
 	protected virtual void PrepareDebugInfo(PipelineTargetItem target, CMakeBuildConfiguration configuration, IDELevelProjectInfoForDebugging info)
@@ -1366,7 +1366,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public HandlerFactory ProjectFeatures { get; protected set; }
 
-	public override ItemLocation MainSourceFile => b2(_SourceDirectory);
+	public FilePath MainSourceFile => GetFilePath(_SourceDirectory);
 
 	internal CMakeServerProject.aka CodeModelCache
 	{
@@ -1463,11 +1463,11 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 	public ItemSortOrder Platform => ItemSortOrder.d;
 
-	public q2 DisplayOptions => new q2 { SortByName = ProjectItemSettings.SortSourcesByName, FoldSingleItemPathLevels = ProjectItemSettings.FoldSingleItemPathLevels };
+	public Dravidor.VisualGDB.CppArchitectLibrary._2013CommandPackage.ItemFlags3 DisplayOptions => new Dravidor.VisualGDB.CppArchitectLibrary._2013CommandPackage.ItemFlags3 { IsSelected = ProjectItemSettings.SortSourcesByName, IsVisible = ProjectItemSettings.FoldSingleItemPathLevels };
 
 	public override ProjectContext3 CreateProjectInfo()
 	{
-		return new ProjectContext3(base.ProjectSettings2, null, GetProjectInfoForPropertyEditing(), false, null, DeploymentStage.e);
+		return new ProjectContext3(base.ProjectSettings2, null, GetProjectInfoForPropertyEditing(), false, null, DeploymentStage.e, null);
 	}
 
 	public virtual string GetTargetName(CMakeCodeModel.Target target, string relativeFile, bool nullIsDefaultFile)
@@ -1523,7 +1523,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 	public override string GetDisplayName(object item)
 	{
 		if (item is ProjectTreeItem descriptor)
-			return descriptor.i;
+			return descriptor.FullPath;
 		return base.GetDisplayName(item);
 	}
 
@@ -1541,7 +1541,7 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 		}
 		finally
 		{
-			Services.g(() => RefreshProject(false));
+			HostHelpers.TryBeginInvoke(() => RefreshProject(false), false);
 		}
 	}
 
@@ -1811,9 +1811,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 			return false;
 		}
 
-		public ProjectModel.ResourceDirectory CreateReference()
+		public FallbackHandler CreateReference()
 		{
-			return new ProjectModel.ResourceDirectory { b = Found.ToArray(), a = Recursive, c = Directories };
+			return new FallbackHandler { b = Found.ToArray(), a = _Directory, c = _Target };
 		}
 	}
 
@@ -1859,9 +1859,9 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 							{
 								try
 								{
-									string path = _Project.b2(target.sourceDirectory + "/" + source).g;
+									string path = _Project.GetFilePath(target.sourceDirectory + "/" + source).DisplayPath;
 									bool value;
-									((Dictionary<string, bool>)files)[path] = states.TryGetValue(PathCombiner.b(path), out value) && value;
+									((Dictionary<string, bool>)files)[path] = states.TryGetValue(PathHelper.NormalizeForDictionaryKey(path), out value) && value;
 								}
 								catch
 								{
@@ -1890,16 +1890,16 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 				return;
 			foreach (var source in changes.c)
 			{
-				string path = _Project.b2(target.sourceDirectory + "/" + source).g;
-				((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathCombiner.b(path)) : true;
+				string path = _Project.GetFilePath(target.sourceDirectory + "/" + source).DisplayPath;
+				((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathHelper.NormalizeForDictionaryKey(path)) : true;
 			}
 			foreach (var renamed in changes.e)
 			{
-				((Dictionary<string, bool>)files).Remove(_Project.b2(target.sourceDirectory + "/" + renamed.Key).g);
+				((Dictionary<string, bool>)files).Remove(_Project.GetFilePath(target.sourceDirectory + "/" + renamed.Key).DisplayPath);
 				if (renamed.Value.a != null)
 				{
-					string path = _Project.b2(target.sourceDirectory + "/" + renamed.Value.a).g;
-					((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathCombiner.b(path)) : true;
+					string path = _Project.GetFilePath(target.sourceDirectory + "/" + renamed.Value.a).DisplayPath;
+					((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathHelper.NormalizeForDictionaryKey(path)) : true;
 				}
 			}
 		}
@@ -1931,16 +1931,16 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 								flags.m.Add(new xh.k { e = PathHelper.NormalizePath(include.path), b = (xh.e)(include.isSystem ? 1 : 0) });
 							if (!target.sysroot.IsNullOrEmpty())
 								((xh)flags).b.Add("--sysroot=" + target.sysroot);
-							flags.i(tm2.j(group.compileFlags), false);
+							flags.i(SizeFormatter.SplitCommandLine(group.compileFlags), false);
 							foreach (var source in group.sources)
 							{
 								try
 								{
-									string path = _Project.b2(target.sourceDirectory + "/" + source).g;
+									string path = _Project.GetFilePath(target.sourceDirectory + "/" + source).DisplayPath;
 									flagsByFile[path] = flags;
 									bool value = false;
 									if (files != null)
-										((Dictionary<string, bool>)files)[path] = (states?.TryGetValue(PathCombiner.b(path), out value) ?? false) & value;
+										((Dictionary<string, bool>)files)[path] = (states?.TryGetValue(PathHelper.NormalizeForDictionaryKey(path), out value) ?? false) & value;
 								}
 								catch
 								{
@@ -1972,9 +1972,12 @@ internal partial class CMakeProject : ProjectBase, IProjectDescriptor, IAsyncLif
 
 		public string UniqueID => "<settings file list>";
 
+		/// <summary>Resolves the entries (relative to the project directory) to full paths.</summary>
+		public PathMatcher Matcher => _Matcher;
+
 		public List<ProjectTreeItem> b(ProjectTreeNode rootNode)
 		{
-			return Entries.EnsureNotNull().Select(e => new ProjectTreeItem(_Matcher.b(e), rootNode) { b = 15 }).ToList();
+			return Entries.EnsureNotNull().Select(e => new ProjectTreeItem(_Matcher.b(e), rootNode as IItemExpandable) { Order = 15 }).ToList();
 		}
 	}
 }
