@@ -111,6 +111,36 @@ public class SshCommandChannel : ISshChannel
 
 	public void CloseInput() => InputStream.Dispose();
 
+	/// <summary>
+	/// The command's standard output for a caller that reads it itself instead of through
+	/// DataReceived (the two do not mix). The end of the command is then watched on a thread of
+	/// its own, so that HasExited and ExitCode follow it.
+	/// </summary>
+	public Stream OutputStream
+	{
+		get
+		{
+			if (Interlocked.Exchange(ref pumping, 1) == 0)
+			{
+				new Thread(() =>
+				{
+					try
+					{
+						command.EndExecute(running);
+						exitCode = command.ExitStatus ?? -1;
+					}
+					catch
+					{
+						exitCode = -1;
+					}
+					exited.Set();
+					Closed?.Invoke(this);
+				}) { IsBackground = true }.Start();
+			}
+			return command.OutputStream;
+		}
+	}
+
 	public void WaitForExit()
 	{
 		StartPumping();

@@ -41,7 +41,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
         {
             throw new ArgumentNullException("Linux profiling settings not specified");
         }
-        using (var context = new ProjectContext4(projectSettings, HostHelpers.AppServices.HostConnectionFactory.i, options, null, true))
+        using (var context = new ProjectContext4(projectSettings, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, options.ProjectInfo))
         {
             using (var profiler = new CallgrindProfiler(context, options.ProfilingSettings))
             {
@@ -49,9 +49,9 @@ partial class CallgrindProfiler : ValgrindProfilerBase
             }
         }
     }
-    protected override void ReleaseLogReader()
+    protected override void DisposeProcesses()
     {
-        base.ReleaseLogReader();
+        base.DisposeProcesses();
         logFile?.Dispose();
     }
     /// <summary>
@@ -62,15 +62,15 @@ partial class CallgrindProfiler : ValgrindProfilerBase
     {
         this.instrumentationOn = true;
         this.outputStarted = new ManualResetEvent(false);
-        this.isLxss = ShellExecutor.l is LxssTarget;
+        this.isLxss = RemoteShell.Backend is LxssTargetBackend;
         if (!this.isLxss)
         {
-            this.logPath = bly + "/callgrind.out";
+            this.logPath = LogDirectory + "/callgrind.out";
             // mkfifo fails if the path already exists, so a leftover callgrind.out in that
             // directory stops construction.
-            if (!ShellExecutor.i2("mkfifo", "\"" + this.logPath + "\""))
+            if (!RemoteShell.Succeeds("mkfifo", "\"" + this.logPath + "\""))
             {
-                throw new Exception("Failed to a FIFO for callgrind log in " + bly);
+                throw new Exception("Failed to a FIFO for callgrind log in " + LogDirectory);
             }
         }
         else
@@ -84,14 +84,14 @@ partial class CallgrindProfiler : ValgrindProfilerBase
             toolArguments += string.Format(" --separate-callers={0}", settings.Linux.SeparateCallers);
         if (!DataExtensions.IsNullOrEmpty(settings.Linux.ExtraValgrindFlags))
             toolArguments += " " + settings.Linux.ExtraValgrindFlags;
-        this.reportPath = Path.Combine(settings.SessionFileDirectory, FileNameSanitizer.o(settings.SessionName) + ".sprofreport");
+        this.reportPath = Path.Combine(settings.SessionFileDirectory, string.Join("_", settings.SessionName.Split(Path.GetInvalidFileNameChars())) + ".sprofreport");
         // Assigned last; the lines above read the parameter, not this field.
         this.settings = settings;
     }
     public event InstrumentationHandler InstrumentationToggled;
     /// <summary>
     /// Setting the value stores it even with no debugger session, but sends "mon instrumentation"
-    /// and raises InstrumentationToggled only while m1 is set.
+    /// and raises InstrumentationToggled only while Gdb is set.
     /// </summary>
     public bool InstrumentationEnabled
     {
@@ -102,17 +102,17 @@ partial class CallgrindProfiler : ValgrindProfilerBase
         set
         {
             this.instrumentationOn = value;
-            using (m1?.q1(false))
+            using (Gdb?.RequestStopLease(false))
             {
-                this.m1?.t5("mon instrumentation " + (value ? "on" : "off"));
-                if (this.m1 != null)
+                this.Gdb?.ExecuteUserCommand("mon instrumentation " + (value ? "on" : "off"));
+                if (this.Gdb != null)
                     this.InstrumentationToggled?.Invoke(this, value);
             }
         }
     }
-    public override void OnStarting(DebuggerSession debugger, ProjectContext4 context)
+    public override void ConfigureGdbTarget(DebuggerSession debugger, ProjectContext4 context)
     {
-        base.OnStarting(debugger, context);
+        base.ConfigureGdbTarget(debugger, context);
         // In this mode the program starts with instrumentation off, so nothing is collected until
         // it is switched on.
         if (this.settings.Linux.Mode == LanlaLix.LinuxProfilingMode.DebugAndPrepareProfiling)
@@ -125,7 +125,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
     /// first non-empty chunk. Up to 5 reads are tried, so a read that ends before any data arrives
     /// can be retried; once the converter starts, the loop ends after that read.
     /// </summary>
-    protected override void ReadCallgrindOutput()
+    protected override void ProcessOutput()
     {
         Process converter = null;
         FileStream rawCopy = null;
@@ -149,10 +149,11 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                         {
                             read = stream.Read(buffer, 0, buffer.Length);
                             // The file grows while valgrind runs, so end of data means wait,
-                            // unless h1 or f1 is already set. This spins on Read with no delay.
+                            // unless valgrind has exited or the profiler is stopping. This spins
+                            // on Read with no delay.
                             if (read == 0)
                             {
-                                if (h1 || f1)
+                                if (!IsValgrindRunning || IsStopping)
                                     break;
                                 continue;
                             }
@@ -166,8 +167,8 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                             {
                                 Directory.CreateDirectory(Path.GetDirectoryName(this.reportPath));
                                 converter = this.StartConverter("-", null);
-                                HostHelpers.InvokeBlocking(new ThreadStart(() => HostHelpers.AppServices.HostConnectionFactory.q.b_2("Analyzing profiler output...")));
-                                if (HostHelpers.AppServices.HostConnectionFactory.z.Common.Profiling.KeepRawValgrindReports)
+                                HostHelpers.InvokeBlocking(new ThreadStart(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText("Analyzing profiler output...")));
+                                if (HostHelpers.AppServices.AppSettings.Common.Profiling.KeepRawValgrindReports)
                                     rawCopy = File.Create(Path.ChangeExtension(this.reportPath, ".callgrind"));
                             }
                             if (rawCopy != null)
@@ -179,20 +180,20 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                         continue;
                     }
                 }
-                SshTarget target;
-                if ((target = ShellExecutor.l as SshTarget) != null)
+                ConnectedTarget target;
+                if ((target = RemoteShell.Backend as ConnectedTarget) != null)
                 {
-                    using (var command = target.w_2.n1("cat \"" + path + "\"", null, CommandOptions.d))
+                    using (var command = target.Connection.StartCommand("cat \"" + path + "\""))
                     {
                         int received;
-                        while (!((RemoteCommandBase)command).l)
+                        while (!command.HasExited)
                         {
-                            received = command.i.Read(buffer, 0, buffer.Length);
+                            received = command.OutputStream.Read(buffer, 0, buffer.Length);
                             if (received > 0)
                             {
-                                // If f1 is set before any output has arrived, the method returns
-                                // without starting a converter or reporting.
-                                if (f1 && !outputSeen)
+                                // If the profiler is stopping before any output has arrived, the
+                                // method returns without starting a converter or reporting.
+                                if (IsStopping && !outputSeen)
                                     return;
                                 if (!outputSeen)
                                 {
@@ -203,8 +204,8 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                                 {
                                     Directory.CreateDirectory(Path.GetDirectoryName(this.reportPath));
                                     converter = this.StartConverter("-", null);
-                                    HostHelpers.InvokeBlocking(new ThreadStart(() => HostHelpers.AppServices.HostConnectionFactory.q.b_2("Analyzing profiler output...")));
-                                    if (HostHelpers.AppServices.HostConnectionFactory.z.Common.Profiling.KeepRawValgrindReports)
+                                    HostHelpers.InvokeBlocking(new ThreadStart(() => HostHelpers.AppServices.ProjectRegistry.SetStatusText("Analyzing profiler output...")));
+                                    if (HostHelpers.AppServices.AppSettings.Common.Profiling.KeepRawValgrindReports)
                                         rawCopy = File.Create(Path.ChangeExtension(this.reportPath, ".callgrind"));
                                 }
                                 if (rawCopy != null)
@@ -214,8 +215,8 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                         }
                         // Example: "attempt #0 exited with code 0, valgrind process has exited, no
                         // output detected".
-                        var message = string.Format("Valgrind reader process (attempt #{0}) exited with code {1}, valgrind process ", attempt, command.j1);
-                        if (h1)
+                        var message = string.Format("Valgrind reader process (attempt #{0}) exited with code {1}, valgrind process ", attempt, command.ExitCode);
+                        if (!IsValgrindRunning)
                             message += "has exited";
                         else
                             message += "is still running";
@@ -243,7 +244,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
             converter.WaitForExit();
             Diagnostics2.r1.h("Profiler report converter exited with code " + converter.ExitCode);
             if (converter.ExitCode != 0)
-                HostHelpers.AppServices.HostConnectionFactory.f_2(@"Failed to convert profiler report. Use View->Other Windows->VisualKernel Diagnostics Console to view details.");
+                MessageDialogs.ShowError(@"Failed to convert profiler report. Use View->Other Windows->VisualKernel Diagnostics Console to view details.");
             HostHelpers.InvokeBlocking(new ThreadStart(ReportCreated));
         }
         finally
@@ -253,14 +254,14 @@ partial class CallgrindProfiler : ValgrindProfilerBase
     }
     /// <summary>
     /// input "-" makes the converter read stdin; otherwise it is a quoted file path. The 64-bit
-    /// executable is picked when PlatformInfo.b() is true.
+    /// executable is picked on a 64-bit system.
     /// </summary>
     private Process StartConverter(string input = "-", string outputPath = null)
     {
         Process process = new Process();
         process.StartInfo = new ProcessStartInfo()
         {
-            FileName = HostHelpers.GetAssemblyRelativePath(PlatformInfo.b() ? "valgrind2sprof64.exe" : "valgrind2sprof32.exe"),
+            FileName = HostHelpers.GetAssemblyRelativePath(Environment.Is64BitOperatingSystem ? "valgrind2sprof64.exe" : "valgrind2sprof32.exe"),
             Arguments = input + " \"" + (outputPath ?? this.reportPath) + "\" \"" + settings.SessionName + "\"",
             UseShellExecute = false,
             CreateNoWindow = true,
@@ -289,7 +290,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
     public void ShowProgressWindow()
     {
         var window = new VisualGDB.WPF.Profiler.LinuxProfilingProgressWindow(this);
-        this.p(window.ValgrindInstanceCallabcks, window.ValgrindLogReaderCallbacks, false);
+        this.StartValgrind(window.ValgrindInstanceCallabcks, window.ValgrindLogReaderCallbacks, false);
         HostHelpers.ShowWindowDialog(window);
     }
     /// <summary>
@@ -299,7 +300,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
     /// </summary>
     public HostHelpers.TempFileHandle CaptureSnapshot()
     {
-        if (this.m1 == null)
+        if (this.Gdb == null)
             throw new Exception("Cannot build a profiling state snapshot without an active session");
 
         HostHelpers.TempFileHandle result = HostHelpers.CreateTempFile();
@@ -307,30 +308,30 @@ partial class CallgrindProfiler : ValgrindProfilerBase
         {
             try
             {
-                using (this.m1.q1(false))
+                using (this.Gdb.RequestStopLease(false))
                 {
-                    List<string> before = ShellExecutor.y1("ls", @"-1 """ + bly + @"""", null, null, 10000, true);
+                    List<string> before = RemoteShell.ExecuteLines("ls", @"-1 """ + LogDirectory + @"""", null, null, 10000, true);
                     if (before == null)
-                        throw new Exception("Failed to list " + bly);
+                        throw new Exception("Failed to list " + LogDirectory);
                     // A null reply is treated the same as a failed dump.
-                    if (this.m1.t5("monitor dump")?.d != true)
+                    if (this.Gdb.ExecuteUserCommand("monitor dump")?.Succeeded != true)
                         throw new Exception("Failed to dump valgrind state");
-                    List<string> after = ShellExecutor.y1("ls", @"-1 """ + bly + @"""", null, null, 10000, true);
+                    List<string> after = RemoteShell.ExecuteLines("ls", @"-1 """ + LogDirectory + @"""", null, null, 10000, true);
                     if (after == null)
-                        throw new Exception("Failed to list " + bly);
-                    // Exactly one new entry starting with p is expected; zero or several means the
-                    // dump cannot be identified.
-                    string[] created = after.Except(before).Where(s => s.StartsWith(p)).ToArray();
+                        throw new Exception("Failed to list " + LogDirectory);
+                    // Exactly one new entry named after the callgrind output file is expected;
+                    // zero or several means the dump cannot be identified.
+                    string[] created = after.Except(before).Where(s => s.StartsWith(Path.GetFileName(logPath))).ToArray();
                     if (created.Length != 1)
                     {
                         if (this.isLxss)
                             throw new Exception("Live snapshots are not supported on LXSS targets yet");
                         else
-                            throw new Exception("Failed to locate the newly created dump file in " + bly);
+                            throw new Exception("Failed to locate the newly created dump file in " + LogDirectory);
                     }
                     string error;
-                    if (!ShellExecutor.s2(PathHelper.Combine(bly, created[0]), dump.FilePath, out error, null))
-                        throw new Exception("Failed to fetch " + bly + "/" + created[0] + ": " + error);
+                    if (!RemoteShell.TryDownload(PathHelper.Combine(LogDirectory, created[0]), dump.FilePath, out error, null))
+                        throw new Exception("Failed to fetch " + LogDirectory + "/" + created[0] + ": " + error);
                     Process converter = this.StartConverter($"\"{dump}\"", result.FilePath);
                     // Fast conversions finish without a dialog; slower ones show a cancellable
                     // progress window whose cancel kills the converter.
@@ -351,7 +352,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
             }
         }
     }
-    protected override void OnStopping()
+    protected override void BeginDispose()
     {
         // If valgrind never produced output, a reader may still be blocked opening the FIFO;
         // writing to it from a separate thread releases that reader.
@@ -362,23 +363,23 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                 new Thread(new ThreadStart(UnblockFifo)).Start();
             }
         }
-        base.OnStopping();
+        base.BeginDispose();
     }
     private void ReportBuilding()
     {
-        HostHelpers.AppServices.HostConnectionFactory.q.b_2("Building " + reportPath + "...");
+        HostHelpers.AppServices.ProjectRegistry.SetStatusText("Building " + reportPath + "...");
     }
     private void ReportCreated()
     {
-        HostHelpers.AppServices.HostConnectionFactory.q.b_2("Profiling report created.");
-        HostHelpers.AppServices.HostConnectionFactory?.p?.a(reportPath, settings.SessionName, true);
+        HostHelpers.AppServices.ProjectRegistry.SetStatusText("Profiling report created.");
+        HostHelpers.AppServices.ProjectRegistry?.OpenDocuments(new[] { reportPath });
     }
     private void UnblockFifo()
     {
         try
         {
             // Errors are ignored: this only serves to unblock a reader.
-            ShellExecutor.i2("echo", "> " + logPath);
+            RemoteShell.Succeeds("echo", "> " + logPath);
         }
         catch
         {

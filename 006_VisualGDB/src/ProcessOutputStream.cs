@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text;
 using ZalmeZa.Commands;
@@ -35,6 +36,11 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
         Session = session;
     }
 
+    /// <summary>
+    /// Raised with each piece of text the program writes, after the listeners have seen it.
+    /// </summary>
+    public event Action<string, ReceiveSource> OnOutput;
+
     public void TextReceived(string text, ReceiveSource source)
     {
         IConsoleListener[] targets;
@@ -45,6 +51,7 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
         }
         foreach (var listener in targets)
             listener.ConsoleTextUpdated(this, text);
+        OnOutput?.Invoke(text, source);
     }
 
     public void PipeClosed(int? exitCode)

@@ -55,7 +55,7 @@ class ValgrindMemcheckProfiler : ValgrindProfilerBase
     private void OnControlReturnedToGDB(GdbSession controller, StopEvent point)
     {
         if (point.StopReason == GDBController.KnownStopReason.SignalReceived)
-            if (point.Origin?.SubField("signal-name")?.GetValue() == "SIGTRAP")
+            if (point.Origin?.GetResult("signal-name")?.AsString() == "SIGTRAP")
             {
                 string s = WaitForOutput(500);
                 if (s != null)

@@ -111,9 +111,9 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
         _SlaveProcess = RemoteShell.StartCapturedAction(valgrindStdErrCollector, commands.LogCommand, CommandFlags.EnableTerminalEmulation);
 
         if(valgrindStdoutCollector is ProcessOutputStream aco)
-            aco.Options = commands.ValgrindCommand;
+            aco.Action = commands.ValgrindCommand;
         if (valgrindStdErrCollector is ProcessOutputStream bco)
-            bco.Options = commands.LogCommand;
+            bco.Action = commands.LogCommand;
 
         // Once this thread exists it owns cleanup (its finally block terminates the data sources),
         // so BeginDispose must not do it again.
@@ -176,9 +176,9 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
         // Both streams must still be running after the wait; otherwise startup failed and their
         // captured text is reported.
         if (!ValgrindConsole.IsRunning)
-            throw new ToolStartupException(ValgrindConsole.Options, RemoteShell?.RemoteSettings, "Valgrind failed to initialize.", ValgrindConsole.AllText.Split('\n'), ValgrindConsole.ExitCode, null);
+            throw new ToolStartupException(ValgrindConsole.Action, RemoteShell?.RemoteSettings, "Valgrind failed to initialize.", ValgrindConsole.AllText.Split('\n'), ValgrindConsole.ExitCode, null);
         if (!RemoteConsole.IsRunning)
-            throw new ToolStartupException(RemoteConsole.Options, RemoteShell?.RemoteSettings, "Valgrind output stream terminated.", RemoteConsole.AllText.Split('\n'), RemoteConsole.ExitCode, null);
+            throw new ToolStartupException(RemoteConsole.Action, RemoteShell?.RemoteSettings, "Valgrind output stream terminated.", RemoteConsole.AllText.Split('\n'), RemoteConsole.ExitCode, null);
 
         CommandLineAction action = new CommandLineAction { Command = gdbRunCommand, Arguments = $"--vgdb-prefix=\"{LogDirectory}\" --port={GdbPort}", RemoteHost = host, Environment = environment, };
         if(HostHelpers.AppServices.AppSettings.Common.Profiling.DelayBeforeValgrindVgdb  > 0)
