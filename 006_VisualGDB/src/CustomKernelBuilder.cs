@@ -108,7 +108,7 @@ internal class CustomKernelBuilder : EmbeddedReleaseInfo, IStepHost, IBuildStepH
     /// directory and saves the result. If detection fails, it still returns a release with the
     /// paths and any modules already found.
     /// </summary>
-    public KernelRelease DetectKernelRelease(KernelReleaseStore store, ProjectContext4 context, string localSourceDir)
+    public KernelRelease GetKernelRelease(KernelReleaseStore store, ProjectContext4 context, string localSourceDir)
     {
         string kernelBinary = context.CommandTransformer.ExpandVariables(KernelBinaryPath);
 
@@ -212,7 +212,7 @@ internal class CustomKernelBuilder : EmbeddedReleaseInfo, IStepHost, IBuildStepH
 
     public bool IsReadOnly => true;
 
-    public ConnectionInfo CreateProjectInfo(KernelReleaseStore store)
+    public ConnectionInfo GetKernelSourceInfo(KernelReleaseStore store)
     {
         return new ConnectionInfo
         {

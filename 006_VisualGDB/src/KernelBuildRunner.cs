@@ -79,7 +79,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         }
     }
 
-    public bool RunBuild(bool needRebuild, EventWaitHandle cancellationEvent)
+    public bool Build(bool needRebuild, EventWaitHandle cancellationEvent)
     {
         var kernelSrc = Services.CommandTransformer.ExpandVariables(m_Subsystem.ProjectPath).TrimEnd('/');
 
@@ -89,7 +89,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         var buildCmd = new KernelBuildCommandArguments { Context = Services, Clean = false };
         string installCmd = null;
 
-        switch ((((ProjectInfo2)Services).BuildInfo?.ProjectSpecificInfo as KernelProject.BuildProjectInfo)?.InstallMode)
+        switch ((((ProjectInfo2)Services).BuildInfo as KernelProject.BuildProjectInfo)?.InstallMode)
         {
             case KernelProject.KernelInstallMode.InstallKernelAndModules:
                 installCmd = @"modules_install install";
@@ -389,7 +389,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         return null;
     }
 
-    public bool CleanBuild(EventWaitHandle cancellationEvent)
+    public bool Clean(EventWaitHandle cancellationEvent)
     {
         ((ProjectInfo2)Services).WriteLine("Kernel projects should be cleaned manually. Run 'make clean' in your kernel source directory.", OutputLineType.Warning);
         return false;

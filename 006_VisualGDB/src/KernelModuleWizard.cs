@@ -352,7 +352,7 @@ public class KernelModuleWizard : ProjectWizardBase
                     MakefileUpdater makefileUpdater = new MakefileUpdater(text2);
                     // Only .c files from the project are passed to the makefile update.
                     makefileUpdater.UpdateIfNeeded(
-                        editSession.AllFiles.Select((FlexibleFileReference r) => r.ExpandedFullPath).Where((string f) => f.EndsWith(".c", StringComparison.InvariantCultureIgnoreCase))
+                        editSession.SourceFiles.Select((FlexibleFileReference r) => r.ExpandedFullPath).Where((string f) => f.EndsWith(".c", StringComparison.InvariantCultureIgnoreCase))
                             .ToList(), null, null, null);
                 }
             }

@@ -262,7 +262,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
                 {
                     try
                     {
-                        referencedRelease = moduleBuilder.FindKernelRelease(releaseStore, BuildContext, null);
+                        referencedRelease = moduleBuilder.GetKernelRelease(releaseStore, BuildContext, null);
                     }
                     catch (Exception ex)
                     {

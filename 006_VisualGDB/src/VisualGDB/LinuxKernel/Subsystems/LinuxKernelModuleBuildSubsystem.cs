@@ -369,11 +369,11 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
     /// </summary>
     public string KernelHeaderPath { get { return string.IsNullOrEmpty(m_Settings.KernelHeaderDirectory) ? DefaultKernelHeaderPath : m_Settings.KernelHeaderDirectory; } }
 
-    public KernelRelease FindKernelRelease(KernelReleaseStore provider, ProjectContext4 context, string dir)
+    public KernelRelease GetKernelRelease(KernelReleaseStore provider, ProjectContext4 context, string dir)
     {
         CustomKernelBuilder linux = PrjType;
         if (linux != null)
-            return linux.DetectKernelRelease(provider, m_AdvProject, dir);
+            return linux.GetKernelRelease(provider, m_AdvProject, dir);
         return provider.GetFullSettings(m_Settings.KernelVersion, true);
     }
 
@@ -403,7 +403,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
         CustomKernelBuilder ak = PrjType;
         if (ak != null)
         {
-            var ai = ak.CreateProjectInfo(provider);
+            var ai = ak.GetKernelSourceInfo(provider);
             // Macros in the custom project's values are flattened against that project's context,
             // not this one.
             ai.Host = ((ProjectContext4)m_AdvProject).CommandTransformer.ExpandVariables(ai.Host);
@@ -475,6 +475,14 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
 
     internal const string KernelModuleNameKey = "KERNEL_MODULE_NAME";
 
+    /// <summary>
+    /// The module's make command for a kernel build request (the build or clean of the module).
+    /// </summary>
+    public CommandLineAction CreateBuildCommand(KernelBuildCommandArguments arguments)
+    {
+        return CreateMakeCommand(new MakeCommandContext { BuildContext = arguments.Context, IsCleanOperation = arguments.Clean, VerboseBuild = arguments.VerboseMake });
+    }
+
     public CommandLineAction CreateMakeCommand(MakeCommandContext context)
     { 
         // The template is cloned so the per-build arguments below do not build up in the saved
@@ -519,7 +527,7 @@ internal class LinuxKernelModuleBuildAction : BuildInstanceBase, BuildRunner, ID
         m_ProjectSubsystem = projectSubsystem;
     }
 
-    public bool Execute(bool isRebuild, EventWaitHandle ctrlCEvent)
+    public bool Build(bool isRebuild, EventWaitHandle ctrlCEvent)
     {
         // The module is fetched only after make succeeds.
         if (!MakeRawBuild(false)) return false;
@@ -528,24 +536,24 @@ internal class LinuxKernelModuleBuildAction : BuildInstanceBase, BuildRunner, ID
 
     bool MakeRawBuild(bool cleanOperation)
     {
-        CommandLineAction ac = m_BSS.CreateMakeCommand(new MakeCommandContext { BuildContext = m_Context, IsCleanOperation = cleanOperation });
-        return m_Context.ExecuteCommand(ac, BuildCommandKind.Build, CommandFlags.None, true);
+        CommandLineAction ac = m_BSS.CreateMakeCommand(new MakeCommandContext { BuildContext = Services, IsCleanOperation = cleanOperation });
+        return Services.ExecuteCommand(ac, BuildCommandKind.Build, CommandFlags.None, true);
     }
 
     bool ExecuteDownloadOperation()
     {
-        if (string.IsNullOrEmpty(((ProjectInfo2)m_Context).LocalDirectory))
+        if (string.IsNullOrEmpty(((ProjectInfo2)Services).BuildDirectory))
             throw new Exception("Build context directory is unknown!");
 
-        string moduleName = m_BSS.GetModuleName(m_Context.CommandTransformer);
+        string moduleName = m_BSS.GetModuleName(Services.CommandTransformer);
         if (string.IsNullOrEmpty(moduleName))
         {
-            ((ProjectInfo2)m_Context).PrintOutput("Makefile : Error: Cannot read current kernel module name from Makefile. Please add the \"" + LinuxKernelModuleBuilder.KernelModuleNameKey + " := <module name without extension>\" line to Makefile and rebuild your project.", OutputLineType.Raw);
+            ((ProjectInfo2)Services).WriteLine("Makefile : Error: Cannot read current kernel module name from Makefile. Please add the \"" + LinuxKernelModuleBuilder.KernelModuleNameKey + " := <module name without extension>\" line to Makefile and rebuild your project.", OutputLineType.Raw);
             return false;
         }
 
         // With a build host only the .ko is fetched; otherwise the .o is fetched before the .ko.
-        Directory.CreateDirectory(((ProjectInfo2)m_Context).LocalDirectory);
+        Directory.CreateDirectory(((ProjectInfo2)Services).BuildDirectory);
         if (m_ProjectSubsystem.HasBuildHost)
         {
             if (!DownloadFile(moduleName + ".ko")) return false;  
@@ -561,11 +569,11 @@ internal class LinuxKernelModuleBuildAction : BuildInstanceBase, BuildRunner, ID
 
     bool DownloadFile(string fileName)
     {
-        ((ProjectInfo2)m_Context).PrintOutput("Downloading " + fileName + " ...", OutputLineType.Info);
-        string srcPath = m_Context.ExecutablePath + "/" + fileName;
-        if (!m_Context.DefaultHostContext.TryDownload(srcPath, Path.Combine(((ProjectInfo2)m_Context).LocalDirectory, fileName), out var output, null))
+        ((ProjectInfo2)Services).WriteLine("Downloading " + fileName + " ...", OutputLineType.Info);
+        string srcPath = Services.ExecutablePath + "/" + fileName;
+        if (!Services.DefaultHostContext.TryDownload(srcPath, Path.Combine(((ProjectInfo2)Services).BuildDirectory, fileName), out var output, null))
         {
-            ((ProjectInfo2)m_Context).PrintOutput("Cannot download " + srcPath + ": " + output, OutputLineType.Error);
+            ((ProjectInfo2)Services).WriteLine("Cannot download " + srcPath + ": " + output, OutputLineType.Error);
             return false;
         }
         // Records the last downloaded file name; after a full download it names the .ko, which
@@ -576,10 +584,10 @@ internal class LinuxKernelModuleBuildAction : BuildInstanceBase, BuildRunner, ID
 
     public IMakeFileUpdater CreateMakeFileUpdater(string extraCCFlags)
     {
-        return new MakefileUpdater.Updater(MakeBuildInstance.CombineMakefilePath(m_Context.ProjectDirectory, m_Settings.MakeFilePathRelativeToSourceDir, m_Context.CommandTransformer));
+        return new MakefileUpdater.Updater(MakeBuildInstance.CombineMakefilePath(Services.ProjectDirectory, m_Settings.MakeFilePathRelativeToSourceDir, Services.CommandTransformer));
     }
 
-    public bool Build(EventWaitHandle ctrlCEvent)
+    public bool Clean(EventWaitHandle ctrlCEvent)
     {
         // This entry point runs make clean, not a module build.
         return MakeRawBuild(true);
@@ -696,6 +704,31 @@ internal class LinuxKernelModuleBuildEnvironment : IToolchainConfigurator, IStat
 
     public void MergeIncludeDirs(IEnumerable<string> includeDirs, ref object state)
     {
+    }
+
+    /// <summary>
+    /// Kernel modules take their flags from the Makefile's ccflags-y, so linker settings have
+    /// nothing to change here.
+    /// </summary>
+    public void ApplyCompilerFlags(LinkerSettings settings, string configuration, ref object state)
+    {
+    }
+
+    /// <summary>
+    /// The module's compiler flags as the Makefile's ccflags-y gives them.
+    /// </summary>
+    public ToolFlagsResult GetFlagsSnapshot()
+    {
+        return new ToolFlagsResult { ToolFlags = new BSPEngine.ToolFlags { CFLAGS = GetCompilerFlags()?.m_Value } };
+    }
+
+    /// <summary>
+    /// A kernel module is built by the kernel's own build system, which a project template
+    /// cannot carry.
+    /// </summary>
+    public BuildSettingsTemplate CreateBuildSettingsTemplate(FileFilterSet filters, ProjectSettingsContext context)
+    {
+        throw new NotSupportedException("Linux kernel module projects cannot be saved as project templates");
     }
 
     private readonly PendingBuildChanges m_ExtraBuild;

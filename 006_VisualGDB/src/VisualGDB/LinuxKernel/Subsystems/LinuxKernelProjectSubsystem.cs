@@ -181,7 +181,7 @@ internal class CustomIDEIntegrationHandler : SourceTransferHandler
         if (!base.TransferSources(force, out filesChanged))
             return false;
 
-        KernelProject.BuildMode? mode = (((ProjectInfo2)m_Context).BuildInfo as KernelProject.BuildProjectInfo)?.Mode;
+        KernelProject.BuildMode? mode = (((ProjectInfo2)Services).BuildInfo as KernelProject.BuildProjectInfo)?.Mode;
         // The None and Prebuilt kernel build modes report no changed files, so nothing is rebuilt
         // for them.
         if (mode == KernelProject.BuildMode.None || mode == KernelProject.BuildMode.Prebuilt)
@@ -191,7 +191,7 @@ internal class CustomIDEIntegrationHandler : SourceTransferHandler
         }
 
         // After a failed last build, changed files are reported as unchanged.
-        if (filesChanged && !m_Context.HasLastBuildSucceeded)
+        if (filesChanged && !Services.HasLastBuildSucceeded)
             filesChanged = false;
         return true;
     }
