@@ -12,7 +12,7 @@ class CentOSKernelBuildEnvironment : KernelBuildEnvironment, IProjectItemProcess
         this.info = info;
         // Commands that put the first interface starting with "e" into the DEVICE= line of the
         // first network script, so a renamed NIC still matches its config.
-        this.installSettings.preAction = new string[]
+        this.installSettings.Paths = new string[]
         {
             @"iface=`ls -1 /sys/class/net | grep -e ""^e"" | head -n 1`",
             @"ifscript=`ls -1 /etc/sysconfig/network-scripts | head -n 1`",

@@ -107,6 +107,9 @@ public class ChildItemNode : IEquatable<ChildItemNode>
 	public ChildItemNode i(DebugContext newRoot) => RelativeTo(newRoot);
 	public bool o(string extension, bool caseSensitive) => HasExtension(extension, caseSensitive);
 
+	/// <summary>True when the node stands for <paramref name="path"/> (compared as full paths, ignoring case and slash direction).</summary>
+	public bool MatchesPath(string path) => path != null && PathUtils.NormalizeForComparison(FullPath) == PathUtils.NormalizeForComparison(path);
+
 	public bool Equals(ChildItemNode other)
 	{
 		if (ReferenceEquals(other, null))

@@ -253,6 +253,9 @@ class ConnectedTarget : ICommandContext, IDisposable
 		ISshChannel channel;
 		Func<bool> interrupt;
 
+		/// <summary>The channel the command runs in; null until Start.</summary>
+		public ISshChannel Channel => channel;
+
 		public CommandPipe(ControllerBase controller, IPipeEventListener listener)
 		{
 			this.controller = controller;

@@ -20,7 +20,7 @@ internal abstract class KernelBuildEnvironment
 
     protected ItemPathGroup installSettings = new ItemPathGroup()
     {
-        kernel = "legacyio"
+        Name = "legacyio"
     };
     protected abstract void EnableDebugRepositories(IBuildSettingsAccess linux);
 

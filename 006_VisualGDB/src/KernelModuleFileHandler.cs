@@ -88,8 +88,8 @@ class KernelModuleFileHandler : ITargetWriter<ItemNode>
 	/// </summary>
 	MakefileAssignment FindComponent(string makefilePath, string variableName)
 	{
-		var backend = ParentHandler.FileCatalog;
-		var changes = ((CachedFileCatalog)backend).GetFileState(ParentHandler.ResolvePath(makefilePath).ToLocation(), true);
+		var backend = ParentHandler.FileLoader;
+		var changes = backend.GetFileState(ParentHandler.GetFilePath(makefilePath).ToLocation(), true);
 		string[] lines = changes.Lines;
 
 		Makefile makefile = new Makefile(makefilePath, lines);
@@ -98,10 +98,10 @@ class KernelModuleFileHandler : ITargetWriter<ItemNode>
 			throw new Exception("Failed to locate a line assigning " + variableName + " in " + makefilePath + ". Please ensure your Makefile follows the VisualKernel-created structure.");
 		// Takes the whole span of the assignment, since it may run over several continuation
 		// lines. The end column is the length of the last line.
-		var line = changes.GetSourceLines(new TextRange(new SourceCoordinates(item.StartLine, 0), new SourceCoordinates(item.Endline, lines[item.Endline].Length)));
+		var line = changes.GetEditRange(new TextRange(new SourceCoordinates(item.StartLine, 0), new SourceCoordinates(item.Endline, lines[item.Endline].Length)));
 		// The text is parsed again on its own, so -1 line numbers mark it as detached from the
 		// file.
-		var assignment = new Makefile.VariableLine(string.Join("\n", line.ToText()), -1, -1);
+		var assignment = new Makefile.VariableLine(string.Join("\n", line.ReadLines()), -1, -1);
 		return new MakefileAssignment(line, assignment);
 	}
 
@@ -116,7 +116,7 @@ class KernelModuleFileHandler : ITargetWriter<ItemNode>
 			var makefile = PathHelper.CombinePaths(PathHelper.GetDirectoryName(project.ProjectFilePath), "Makefile");
 			if (project is ItemNode.KernelModuleItem)
 			{
-				string text = ParentHandler.FileCatalog.GetName(ParentHandler.ResolvePath(makefile).ToLocation());
+				string text = ParentHandler.FileLoader.GetName(ParentHandler.GetFilePath(makefile).ToLocation());
 				var line = new Makefile(makefile, text.Split('\n')).Lines.FirstOrDefault(l => (l as Makefile.VariableLine)?.Name == "KERNEL_MODULE_NAME") as Makefile.VariableLine;
 				return line?.GetRawValue();
 			}
@@ -187,22 +187,22 @@ class KernelModuleFileHandler : ITargetWriter<ItemNode>
 		{
 			var newPath = new ProjectPath(relativePath, null) { FileName = arg2 };
 			op = default(FileOperation);
-			op.Source = ParentHandler.ResolvePath(project.BaseDirectory + "/" + relativePath);
-			op.Target = ParentHandler.ResolvePath(project.BaseDirectory + "/" + newPath.ToString());
+			op.Source = ParentHandler.GetFilePath(project.BaseDirectory + "/" + relativePath);
+			op.Target = ParentHandler.GetFilePath(project.BaseDirectory + "/" + newPath.ToString());
 			// A rename scope is opened only when no transaction is already pending, so nested
 			// operations share the outer one.
 			if (ParentHandler.PendingTransaction == null)
-				op.Scope = ParentHandler.BeginRename(op.Source.DisplayPath, op.Target.DisplayPath);
+				op.Scope = ParentHandler.CreateRenameScope(op.Source.DisplayPath, op.Target.DisplayPath);
 			ModifiedPaths.GetOrInsertNew(op.Source.Path).NewPath = newPath.ToString();
 			item.ExtendPath(newPath.ToString(), true);
 			return op;
 		}
 
 		op = default(FileOperation);
-		op.Source = ParentHandler.ResolvePath(project.BaseDirectory + "/" + relativePath);
+		op.Source = ParentHandler.GetFilePath(project.BaseDirectory + "/" + relativePath);
 		op.Target = default(FilePath);
 		if (ParentHandler.PendingTransaction == null)
-			op.Scope = ParentHandler.BeginFileAction(PathTransform.Delete, new string[] { op.Source.DisplayPath });
+			op.Scope = ParentHandler.CreatePathScope(PathTransform.Delete, new string[] { op.Source.DisplayPath });
 		// A null NewPath records the deletion, and ApplyPendingChanges then drops this input from
 		// the parsed model.
 		ModifiedPaths.GetOrInsertNew(op.Source.Path).NewPath = null;
@@ -302,7 +302,7 @@ class KernelModuleFileHandler : ITargetWriter<ItemNode>
 			{
 				try
 				{
-					((CachedFileCatalog)ParentHandler.FileCatalog).GetFileState(ParentHandler.ResolvePath(f).ToLocation(), true);
+					ParentHandler.FileLoader.GetFileState(ParentHandler.GetFilePath(f).ToLocation(), true);
 				}
 				catch
 				{

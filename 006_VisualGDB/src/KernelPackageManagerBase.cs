@@ -25,7 +25,7 @@ internal abstract class KernelPackageManagerBase
 			return;
 		// A failed update only logs a warning; the flag is still set so the update is not retried
 		// in this session.
-		if (!host.CreateTask("apt-get", "update", null, true, true, null).Successful)
+		if (!host.CreateTask("apt-get", "update", null, true, true, null).Success)
 			host.Remove("Warning: failed updating packages. Symbol installation may fail.");
 		m_AptUpdated = true;
 	}
@@ -137,7 +137,7 @@ internal abstract class KernelPackageManagerBase
 		{
 			// The default mode installs; any other mode purges.
 			var keyword = mode == default(Mode2) ? "install" : "purge";
-			if (!host.CreateTask("apt-get", keyword + " " + packageRecommendation.PackageID + " -y --force-yes", null, true, true, new PackageInstallOutputHandler()).Successful)
+			if (!host.CreateTask("apt-get", keyword + " " + packageRecommendation.PackageID + " -y --force-yes", null, true, true, new PackageInstallOutputHandler()).Success)
 			{
 				if (mode == default(Mode2))
 					throw new Exception("Failed to install " + packageRecommendation.PackageID);
@@ -151,12 +151,12 @@ internal abstract class KernelPackageManagerBase
 		{
 			if ((supported & ModuleKinds.Library) != 0)
 			{
-				if (!host.CreateTask("systemctl", "enable ssh", null, false, true, null).Successful)
+				if (!host.CreateTask("systemctl", "enable ssh", null, false, true, null).Success)
 					throw new Exception("Failed to enable SSH service");
 			}
 			if ((supported & ModuleKinds.Executable) != 0)
 			{
-				if (!host.CreateTask("apt", "purge --auto-remove unattended-upgrades -y", null, false, true, null).Successful)
+				if (!host.CreateTask("apt", "purge --auto-remove unattended-upgrades -y", null, false, true, null).Success)
 					throw new Exception("Failed purge packages");
 			}
 			if ((supported & ModuleKinds.Driver) != 0)
@@ -164,7 +164,7 @@ internal abstract class KernelPackageManagerBase
 			if ((supported & ModuleKinds.Kernel) != 0)
 			{
 				EnsureAptUpdated(host);
-				if (!host.CreateTask("apt", "install g++ make -y", null, false, true, null).Successful)
+				if (!host.CreateTask("apt", "install g++ make -y", null, false, true, null).Success)
 					throw new Exception("Failed to install build tools");
 			}
 		}
@@ -208,7 +208,7 @@ internal abstract class KernelPackageManagerBase
             // All removals go into one purge command, and none is run when nothing qualifies.
             if (packagesToRemove.Count > 0)
             {
-                if (!host.CreateTask("apt", "purge -y " + string.Join(" ", packagesToRemove.ToArray()), null, false, true, null).Successful)
+                if (!host.CreateTask("apt", "purge -y " + string.Join(" ", packagesToRemove.ToArray()), null, false, true, null).Success)
                     throw new Exception("Failed to remove old kernels");
             }
         }

@@ -50,4 +50,10 @@ partial class KernelProject
 
 	/// <summary>The caption of the project's dialogs and the description of its default configuration.</summary>
 	const string KernelTitle = "Linux Kernel";
+
+	/// <summary>
+	/// The file-change scope of an edit of several files in progress; file operations made while
+	/// it is open share it instead of opening scopes of their own. Null when no such edit runs.
+	/// </summary>
+	internal System.IDisposable PendingTransaction;
 }

@@ -83,8 +83,8 @@ class LinuxKernelManager : IDisposable
     {
         // Non-interactive runs go through the background runner with the configured logging. The
         // stage list is only used by the interactive window.
-        if (_FailureLogging.NonInteractive)
-            return BackgroundRunner.Run(masterGL1, Action, pref, _AdvancedLog, _FailureLogging);
+        if (!_FailureLogging.ShowProgress)
+            return BackgroundRunner.RunScoped(masterGL1, Action, pref, _AdvancedLog, _FailureLogging);
 
         return VisualGDB.WPF.LinuxKernel.InteractiveLinuxActionWindow.RunActionInteractively(masterGL1, Action, pref, stages);
     }
@@ -131,7 +131,7 @@ class LinuxKernelManager : IDisposable
     {
         ItemPathGroup settings = preparer.Settings;
 
-        VmPreparationResult result = new VmPreparationResult() { Label = settings.Label, PostCommands = settings.PostCommands };
+        VmPreparationResult result = new VmPreparationResult() { Label = settings.Name, PostCommands = settings.Paths };
         preparer.ApplySetupOptions(session, kinds);
 
         // The hostname comes from the host name in the build session's remote settings. It is
@@ -258,7 +258,7 @@ class LinuxKernelManager : IDisposable
         // filefrag reports "encoded" extents for compressed files. The file is then rebuilt as a
         // new empty file marked with chattr +m before the data is copied back in. A second check
         // makes sure the data really landed uncompressed.
-        if (a.CreateTask("filefrag", "-v /usr/sbin/InitialVMSetup").Output.Contains("encoded"))
+        if (a.CreateTask("filefrag", "-v /usr/sbin/InitialVMSetup").OutputText.Contains("encoded"))
         {
 
             if (!a.CreateTask("mv", "/usr/sbin/InitialVMSetup /usr/sbin/InitialVMSetup.enc").Success
@@ -270,7 +270,7 @@ class LinuxKernelManager : IDisposable
                 )
                 throw new Exception("Failed to uncompress install script");
 
-            if (a.CreateTask("filefrag", "-v /usr/sbin/InitialVMSetup").Output.Contains("encoded"))
+            if (a.CreateTask("filefrag", "-v /usr/sbin/InitialVMSetup").OutputText.Contains("encoded"))
                 throw new Exception("Failed to uncompress install script");
         }
 

@@ -48,7 +48,7 @@ internal class LinuxTargetAccessor : IBuildSettingsAccess, IGuiDispatcher
     {
         this.controller = controller; this.terminal = terminal; this.completedHandler = completedHandler;
     }
-    public RemoteSession Logger { get { return (controller?.Backend as IHostConnectionInfo)?.HostName?.b1 ?? default(RemoteSession); } }
+    public RemoteSession Logger { get { return (controller?.Backend as IHostConnectionInfo)?.HostName?.Provider ?? default(RemoteSession); } }
 
     public string ReadSetting(string path)
     {
@@ -260,11 +260,11 @@ internal class LinuxTargetAccessor : IBuildSettingsAccess, IGuiDispatcher
 
             try
             {
-                if (session is lk3 && terminalEmulation)
+                if (session is ConnectedTarget.CommandPipe && terminalEmulation)
                 {
-                    var channel = (session as lk3).o_2 as ISshChannel;
+                    var channel = (session as ConnectedTarget.CommandPipe).Channel as SshCommandChannel;
                     var size = ((ITerminalOptions)this.terminal).c2;
-                    channel.i(size.Width, size.Height, 0, 0);
+                    channel.ResizeWindow(size.Width, size.Height, 0, 0);
                 }
             }
             catch { }
@@ -393,7 +393,7 @@ internal class BackgroundRunner : IBuildSettingsAccess, IGuiDispatcher
     private readonly ProgressOptions options;
 
     public ProgressOptions Configuration { get { return this.options; } }
-    public RemoteSession Logger { get { return (controller?.Backend as IHostConnectionInfo)?.HostName?.b1 ?? default(RemoteSession); } }
+    public RemoteSession Logger { get { return (controller?.Backend as IHostConnectionInfo)?.HostName?.Provider ?? default(RemoteSession); } }
 
     public BackgroundRunner(TargetController controller, OutputLineHandler2 outputHandler, ProgressOptions options, bool useGuiThread = false)
     {

@@ -17,6 +17,11 @@ public struct SourceLocation
     public int Directories;
     public int Symlinks;
 
+    /// <summary>
+    /// The size of all files of the synchronized folder: those sent and those already up to date.
+    /// </summary>
+    public long TotalBytes => BytesDownloaded + BytesSkipped;
+
     public static SourceLocation Append(SourceLocation first, SourceLocation second)
     {
         return new SourceLocation
