@@ -63,15 +63,15 @@ internal class KernelBuildCodeModel : ExclusiveWorker
         if (Options == null)
         {
             Logger?.Write("Checking if any source files need uploading...", false, null);
-            using (var syncContext = new ProjectBuildContext(((ProjectInfo2)BuildContext).SettingsFile, HostHelpers.AppServices.HostConnectionFactory, null, Logger?.Context))
-                syncContext.Synchronizer.WaitForReady(false, out var _);
+            using (var syncContext = new ProjectBuildContext(((ProjectInfo2)BuildContext).ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, Logger?.Context))
+                syncContext.PrepareBuild(false);
 
         }
 
         Logger?.Write("Querying precise code model from KBuild... This may take a few minutes.", false, null);
-        var codeModelAction = kbuildSourceFile.CreateBuildCommand(new BuildCommandParameters { Context = BuildContext, IsPreciseModel = true, QueryOnly = true, UseCurrentDirectory = true });
+        var codeModelAction = kbuildSourceFile.CreateBuildCommand(new KernelBuildCommandArguments { Context = BuildContext, VerboseMake = true, SkipCustomOverrides = true });
         codeModelAction.AppendArguments(HostHelpers.AppServices.AppSettings.Kernel.CodeModelQueryArguments);
-        codeModelAction = BuildContext.CommandTransformer.Transform(codeModelAction, true);
+        codeModelAction = BuildContext.CommandTransformer.ExpandVariables(codeModelAction, true);
 
 
         bool isVLK = kbuildSourceFile is CustomKernelBuilder;
@@ -222,9 +222,9 @@ internal class KernelBuildCodeModel : ExclusiveWorker
         if (Options == null)
             return File.ReadLines(path);
         Logger?.Write("Fetching " + path + "...", false, null);
-        var anf = Options.FetchContents(Options.ReadText(path));
-        Logger?.Write(string.Format("Fetched {0} bytes", anf.Bytes?.Length), false, null);
-        return ReadLines(anf.Bytes);
+        var anf = Options.OpenFile(Options.ReadText(path));
+        Logger?.Write(string.Format("Fetched {0} bytes", anf.Contents?.Length), false, null);
+        return ReadLines(anf.Contents);
     }
 
 
@@ -238,7 +238,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
     private void ApplyPreciseCodeModel(EmbeddedReleaseInfo kbuildSourceFile, string committedFile, bool isFinal)
     {
         KernelRelease referencedRelease = null;
-        string projectPath = BuildContext.CommandTransformer.MapPath(BuildContext.GetBackendAs<IRemoteSession>().ProjectPath);
+        string projectPath = BuildContext.CommandTransformer.Transform(BuildContext.GetBackendAs<IRemoteSession>().ProjectPath);
         string root = Options == null ? BuildContext.ProjectDirectory : projectPath;
         string customKernelPath = null;
         var context = new DebugContext(projectPath, ItemSortOrder.Default);
@@ -421,7 +421,7 @@ internal class KernelBuildCodeModel : ExclusiveWorker
                 {
                     string prefix = "";
                     var workingRoot = rootDirectory;
-                    var components = module.Command.Output.GetPathComponents();
+                    var components = module.Command.Output.GetSegments();
                     for (int i = 0; i < components.Length - 1; i++)
                     {
                         var component = components[i];

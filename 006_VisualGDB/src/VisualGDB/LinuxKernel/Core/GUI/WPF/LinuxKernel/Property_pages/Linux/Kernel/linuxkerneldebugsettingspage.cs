@@ -64,12 +64,12 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 
 				// _Context is set only by TryUpdateProjectContext. Before that runs, the context
 				// stays empty: no build host, no target host and no release ID.
-				var ctx = _Context?.GetPendingChangesObject<LinuxKernelProjectSubsystem>();
+				var ctx = _Context?.GetBackendAs<LinuxKernelProjectSubsystem>();
 				var debugContext = new KernelDebugContext();
 				if(ctx != null)
 				{
 					debugContext.GDBHost = ctx.BuildHost;
-					debugContext.TargetHost = _Context.DeploymentMachine;
+					debugContext.TargetHost = _Context.DefaultRemoteHost;
 				}
 
 				var releaseInfo = _Context?.TryGetGlobalData<EmbeddedReleaseInfo>(false);
@@ -130,7 +130,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 
 			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, ComponentPair openFlags)
 			{
-				var opts = newProjectContext.GetPendingChangesObject<LinuxKernelProjectSubsystem>();
+				var opts = newProjectContext.GetBackendAs<LinuxKernelProjectSubsystem>();
 
 				IsRemoteBuild = opts.HasBuildHost;
 
@@ -243,7 +243,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 			/// This dereferences _Context without a null check, so it is valid only after
 			/// TryUpdateProjectContext has run.
 			/// </summary>
-			public ZalmeZa.Commands.RemoteHostSettings DeploymentTarget { get { return _Context.DeploymentMachine; } }
+			public ZalmeZa.Commands.RemoteHostSettings DeploymentTarget { get { return _Context.DefaultRemoteHost; } }
 
 			internal InTreeKernelModule[] ProvideKernelModuleList()
 			{
@@ -280,7 +280,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 						// A remote session is opened only for projects with a build host.
 						// Otherwise null is passed and the release store works locally. Both are
 						// disposed when the lookup ends.
-						using (var target = _Project.HasBuildHost ? HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_NewProjectContext.SourceFSAccessor, AccessFlags8.None, null) : null)
+						using (var target = _Project.HasBuildHost ? HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_NewProjectContext.BackendHostSettings, AccessFlags8.None, null) : null)
 						using (var fs = new KernelReleaseStore(target))
 						{
 							string gdbPath = null;
@@ -292,7 +292,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 									gdbPath = _Page.CustomGDBAction.Command;
 							}
 
-							var release = rid.TryFindMatchingRelease(fs, _NewProjectContext, gdbPath);
+							var release = rid.GetKernelRelease(fs, _NewProjectContext, gdbPath);
 							if (release == null)
 								throw new Exception("No matching kernel release");
 							return release.IndexedModules;

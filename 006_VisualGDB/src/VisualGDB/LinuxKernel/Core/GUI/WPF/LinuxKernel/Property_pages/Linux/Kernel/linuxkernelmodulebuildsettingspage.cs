@@ -63,7 +63,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 				// file, so the pair can be moved together. It is dropped whenever auto kernel is
 				// selected.
 				if (!IsAutoKernel && !string.IsNullOrEmpty(ReferencedKernelProject))
-					config.CustomKernelProjectReference = PathUtils.MakePathRelative(Path.GetDirectoryName(((ProjectInfo2)_Context).ProjectSettings2.SavedFileName), ReferencedKernelProject, false);
+					config.CustomKernelProjectReference = PathUtils.MakeRelativePath(Path.GetDirectoryName(((ProjectInfo2)_Context).ProjectSettings2.SavedFileName), ReferencedKernelProject, false);
 				else
 					config.CustomKernelProjectReference = null;
 
@@ -76,9 +76,9 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 				if(_MakefileUpdatePending)
 				{
 					var u = ectx.GetPendingChangesObject<PendingBuildChanges>();
-					var c = new BuildSettings2 { CFLAGS = CFLAGS };
+					var c = new BuildSettings2 { m_Value = CFLAGS };
 
-					u.NewContents = c;
+					u.CompilationFlags = c;
 					ectx.InvalidateIntelliSenseSetup();
 				}
 			}
@@ -109,15 +109,15 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 					CustomHeaderDirectory = settings.KernelHeaderDirectory;
 				}
 
-				var proj = _Context.GetPendingChangesObject<LinuxKernelProjectSubsystem>();
+				var proj = _Context.GetBackendAs<LinuxKernelProjectSubsystem>();
 				var mk = _Context.GetGlobalData<KernelBuildInfo>();
-				KernelReleaseController = new KernelReleaseSelector.ControllerImpl(_Context.DeploymentMachine, proj.BuildHost, settings.KernelVersion, mk.GdbCommand, KernelReleaseSelector.ControllerImpl.KernelVersionSource.FromSettings);
+				KernelReleaseController = new KernelReleaseSelector.ControllerImpl(_Context.DefaultRemoteHost, proj.BuildHost, settings.KernelVersion, mk.GdbCommand, KernelReleaseSelector.ControllerImpl.KernelVersionSource.FromSettings);
 
 				var u = _Context.Subsystem as LinuxKernelModuleBuildEnvironment;
 				var content = u.GetCompilerFlags();
 				// Setting CFLAGS marks the makefile as pending, so the flag is cleared right
 				// after. A plain import must not count as a change to write back.
-				CFLAGS = content.CFLAGS;
+				CFLAGS = content.m_Value;
 				_MakefileUpdatePending = false;
 
 				if (!string.IsNullOrEmpty(settings.CustomKernelProjectReference))
@@ -146,7 +146,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 			public bool TryUpdateProjectContext(ProjectContext3 newProjectContext, ComponentPair openFlags)
 			{
 				_Context = newProjectContext;
-				var opts = newProjectContext.GetPendingChangesObject<LinuxKernelProjectSubsystem>();
+				var opts = newProjectContext.GetBackendAs<LinuxKernelProjectSubsystem>();
 				_RemoteProject = ZalmeZa.Commands.RemoteHostSettings.IsValid(opts.HostSettings);
 				var msg = newProjectContext.TryGetGlobalData<LinuxKernelModuleBuilder>(false);
 
@@ -163,7 +163,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 
 				// File browsing uses the source file accessor when it is a valid remote host,
 				// otherwise the deployment machine.
-				_Page.Resources[ModelTransformerKeys.DefaultFSAccessor] = new RemoteFSAccessor(ZalmeZa.Commands.RemoteHostSettings.IsValid(newProjectContext.SourceFSAccessor) ? newProjectContext.SourceFSAccessor : newProjectContext.DeploymentMachine);
+				_Page.Resources[ModelTransformerKeys.DefaultFSAccessor] = new RemoteFSAccessor(ZalmeZa.Commands.RemoteHostSettings.IsValid(newProjectContext.BackendHostSettings) ? newProjectContext.BackendHostSettings : newProjectContext.DefaultRemoteHost);
 				return true;
 			}
 
