@@ -293,7 +293,7 @@ internal class KernelJalsaVioProvider
 			foreach (BuildGraph.BuildCommand command in rawCodeModel.Nodes.Values.AppendSlow(Snapshot.ExtraNode).SelectMany((BuildGraph.BuildNode n) => n.Inputs).Select((BuildGraph.BuildInput i) => i.Rule))
 			{
 				// Assembly (.S) inputs are left out whatever the case of the extension.
-				if (command == null || command.Input.Path.EndsWith(".S", StringComparison.InvariantCultureIgnoreCase))
+				if (command == null || command.Input.FullPath.EndsWith(".S", StringComparison.InvariantCultureIgnoreCase))
 				{
 					continue;
 				}
@@ -335,7 +335,7 @@ internal class KernelJalsaVioProvider
 				}
 				// The null value is only a placeholder; QueryGCCSpecs fills it in.
 				gccArgsToSpecs[flags.CacheKey] = null;
-				files.Add(new SourceFileRecord(command.Input.Path, flags));
+				files.Add(new SourceFileRecord(command.Input.FullPath, flags));
 			}
 		}
 	}

@@ -7,6 +7,9 @@ public partial class KernelPackCache : IDisposable
 	{
 		private class TempFileStream : StreamWrapperBase
 		{
+			/// <summary>The temporary file, deleted once the stream is disposed.</summary>
+			readonly string a;
+
 			public TempFileStream(string path)
 				: base(new FileStream(path, FileMode.Create), true)
 			{

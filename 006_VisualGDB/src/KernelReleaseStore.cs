@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using BSPEngine;
 using MeldeTia.Tools;
 using VisualGDB.LinuxKernel;
+using VisualGDB.LinuxKernel.AdvancedProjectSubsystem;
 using ZalmeZa.Commands;
 
 /// <summary>

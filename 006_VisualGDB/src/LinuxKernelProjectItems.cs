@@ -5,9 +5,9 @@ using BuildTarget = BuildRequest3;
 /// Shared base for kernel-project container nodes; every subclass gets a fresh KernelNodeFactory and
 /// passes false as the final base flag.
 /// </summary>
-internal abstract class ContainerNodeBase<_UnderlyingType> : GroupNodeBase<_UnderlyingType, KernelProject, Icons.ImageIndex, ProjectItem> where _UnderlyingType : class
+internal abstract class ContainerNodeBase<_UnderlyingType> : GroupNodeBase<_UnderlyingType, KernelProject, ProjectImageList.ImageIndex, ItemNode> where _UnderlyingType : class
 {
-	protected ContainerNodeBase(KernelProject project, string name, Icons.ImageIndex closedIcon, Icons.ImageIndex openIcon, _UnderlyingType underlying) : base(project, name, closedIcon, openIcon, new KernelNodeFactory(), underlying, false)
+	protected ContainerNodeBase(KernelProject project, string name, ProjectImageList.ImageIndex closedIcon, ProjectImageList.ImageIndex openIcon, _UnderlyingType underlying) : base(project, name, closedIcon, openIcon, new KernelNodeFactory(), underlying, false)
 	{
 	}
 }
@@ -18,7 +18,7 @@ internal class ReferencedKernelNode : ContainerNodeBase<ReferenceListNode>
 	/// <summary>
 	/// The node text is "Referenced Kernel" here, but GetDisplayName below shows "References".
 	/// </summary>
-	public ReferencedKernelNode(KernelProject project, ReferenceListNode source) : base(project, "Referenced Kernel", Icons.ImageIndex.Reference, Icons.ImageIndex.Reference, source) {BaseFilePath = new ItemLocation("vkrnl://references");}
+	public ReferencedKernelNode(KernelProject project, ReferenceListNode source) : base(project, "Referenced Kernel", ProjectImageList.ImageIndex.Reference, ProjectImageList.ImageIndex.Reference, source) {ItemPath = new FilePath("vkrnl://references");}
 
 	protected override string GetName(ReferenceListNode source) => "References";
 

@@ -206,7 +206,7 @@ namespace VisualGDB.LinuxKernel.GUI.LinuxKernel
                 /// The reporter's steps follow the titles passed in Complete; a cached release
                 /// skips the download and unpack steps so later step titles still line up.
                 /// </summary>
-                public Result Install(IBuildTask reporter, string localReleaseDirBase, ZalmeZa.Commands.RemoteHostSettings target, KernelBuilder builder)
+                internal Result Install(IBuildTask reporter, string localReleaseDirBase, ZalmeZa.Commands.RemoteHostSettings target, KernelBuilder builder)
                 {
                     var release = ExistingRelease;
                     if (release != null)
@@ -249,7 +249,7 @@ namespace VisualGDB.LinuxKernel.GUI.LinuxKernel
                     return;
                 }
 
-                var releaseDir = KernelSymbolLocationWindow.ProvideKernelCacheDirectory() ?? throw new Exception("Please select a directory to store kernel releases");
+                var releaseDir = KernelSymbolLocationWindow.ProvideKernelCacheDirectory(_Parameters.Target) ?? throw new Exception("Please select a directory to store kernel releases");
                 var kobj = SelectedKernel ?? throw new Exception("Please select a kernel package");
 
                 // The step titles here must match the order of the reporter steps that Install and
@@ -260,7 +260,7 @@ namespace VisualGDB.LinuxKernel.GUI.LinuxKernel
 
         public struct Parameters
         {
-            public KernelBuilder Builder;
+            internal KernelBuilder Builder;
             public KernelVersion KernelVersion;
             public ZalmeZa.Commands.RemoteHostSettings Target;
             public LinuxDistributionInfo Distro;
