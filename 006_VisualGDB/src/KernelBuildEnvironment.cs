@@ -510,7 +510,7 @@ internal abstract class KernelBuildEnvironment
 
     public KernelPackage[] ListKernelPackages(IBuildSettingsAccess linux, bool doNotCache)
     {
-        var mgr = new PackageQuery();
+        var mgr = new KVLinuxPackageManager();
         var packages = mgr.QueryAllPackages(new PackageQueryRequest(linux), true);
         // Group 1 is the "-debug" variant and group 2 the "-debuginfo" part; version plus variant
         // is the grouping key, so each kernel's main and debuginfo packages end up together.
@@ -705,7 +705,7 @@ internal abstract class KernelBuildEnvironment
 
         string TrimID(string id)
         {
-            return SizeFormatter.c(id, '.', id);
+            return SizeFormatter.TakeBeforeFirst(id, '.', id);
         }
 
     	public KernelPackage ToKernelPackageInfo()

@@ -56,7 +56,7 @@ internal abstract class KernelPackageManagerBase
             if (forInstallation)
                 host.SetEnabled(true);
             // Installation mode enables the host before querying; a null package list is fatal.
-            allPackages = new RemoteLinuxPackageManager().QueryAllPackages(new PackageQueryRequest(host), true) ??
+            allPackages = new RF2LinuxPackageManager().QueryAllPackages(new PackageQueryRequest(host), true) ??
                           throw new Exception("Failed to query available Linux packages");
             // Matches "linux-image-<version>-<flavor>" with an optional "unsigned-" prefix; group
             // 2 holds the version and flavor, e.g. "linux-image-unsigned-5.4.0-42-generic" gives
@@ -227,13 +227,13 @@ internal abstract class KernelPackageManagerBase
         public bool Equals(IMatchable other)
         {
             var key = other as KernelPackageKey;
-            return key != null && StructuredVersion.Equality(key.m_Version, m_Version) && key.m_Flavor == m_Flavor;
+            return key != null && key.m_Version == m_Version && key.m_Flavor == m_Flavor;
         }
 
         public bool Matches(KernelPackage package)
         {
             // Equality needs both version and flavor to agree.
-            return package.Flavor == m_Flavor && StructuredVersion.Equality(package.PackageVersion, m_Version);
+            return package.Flavor == m_Flavor && package.PackageVersion == m_Version;
         }
 
         public override string ToString()

@@ -40,7 +40,15 @@ namespace VisualTTY
 					Version = fields[1],
 					Description = fields.Length > 3 ? fields[3] : null,
 					State = installed ? LinuxPackageInfo.PackageState.Installed : LinuxPackageInfo.PackageState.Available,
+					RawState = installed ? "installed" : null,
 				};
+			}
+
+			// Packages apt installed only as dependencies of others are marked "automatic".
+			foreach (var line in session.RunCommand("apt-mark showauto 2>/dev/null") ?? new string[0])
+			{
+				if (packages.TryGetValue(line.Trim(), out var package) && package.RawState != null)
+					package.RawState += ",automatic";
 			}
 
 			foreach (var line in session.RunCommand("apt list --upgradable 2>/dev/null") ?? new string[0])
@@ -50,6 +58,7 @@ namespace VisualTTY
 				{
 					package.State = LinuxPackageInfo.PackageState.Upgradeable;
 					package.Version = match.Groups[2].Value;
+					package.RawState = (package.RawState ?? "installed") + ",upgradable";
 				}
 			}
 

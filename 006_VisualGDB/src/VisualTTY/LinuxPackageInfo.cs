@@ -33,6 +33,12 @@ namespace VisualTTY
 		public string Description;
 		public PackageState State;
 
+		/// <summary>
+		/// The package manager's own state words for the package, comma-separated as apt lists them
+		/// ("installed", "automatic", "upgradable"); null when the manager reports none.
+		/// </summary>
+		public string RawState;
+
 		bool? _IsChecked;
 
 		/// <summary>Whether the package should be on the machine; null leaves it as it is.</summary>
