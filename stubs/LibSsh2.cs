@@ -20,11 +20,12 @@ public static class LibSsh2
 		int headOffset;
 		bool ended, closed;
 		Stream input;
+		readonly IAsyncResult running;
 
 		public Channel(SshCommand command)
 		{
 			this.command = command;
-			command.BeginExecute();
+			running = command.BeginExecute();
 			new Thread(Collect) { IsBackground = true }.Start();
 		}
 
@@ -130,6 +131,10 @@ public static class LibSsh2
 				Monitor.PulseAll(this);
 			}
 			input?.Dispose();
+			// A command that was written to gets the end of its input and a little time to finish
+			// with it (a "cat > file" still writes its last data) before it is cancelled.
+			if (input != null)
+				running.AsyncWaitHandle.WaitOne(5000);
 			try
 			{
 				command.CancelAsync(false, 500);

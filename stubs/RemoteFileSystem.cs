@@ -179,6 +179,88 @@ public class RemoteFileSystem : IDisposable
 		return new SshCommandChannel(c.CreateCommand(commandText));
 	}
 
+	/// <summary>
+	/// Starts a command with the variables of the environment set for it. With Unsorted output
+	/// its errors come through DataReceived (as stream 1) as they arrive; otherwise through
+	/// ErrorDataReceived.
+	/// </summary>
+	public ISshChannel StartCommand(string commandText, ZalmeZa.Commands.ExpandedEnvironment environment, SortOrder2 outputOrder)
+	{
+		var channel = StartCommand(WithEnvironment(commandText, environment));
+		channel.RedirectStderr = outputOrder != SortOrder2.Unsorted;
+		return channel;
+	}
+
+	static string Quote(string text) => "'" + (text ?? "").Replace("'", "'\\''") + "'";
+
+	static string WithEnvironment(string commandText, ZalmeZa.Commands.ExpandedEnvironment environment)
+	{
+		if (environment?.Records == null || environment.Records.Count == 0)
+			return commandText;
+		var assignments = new List<string>();
+		foreach (var record in environment.Records)
+			assignments.Add(Quote(record.VariableName + "=" + record.Value));
+		return "env " + string.Join(" ", assignments) + " " + commandText;
+	}
+
+	/// <summary>
+	/// Runs a command to completion and returns its output lines; input, when given, is written to
+	/// its standard input. With nullOnFailure a command that exits with an error gives null.
+	/// </summary>
+	public List<string> RunCommand(string commandText, bool nullOnFailure, string input)
+	{
+		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
+		using (var cmd = c.CreateCommand(commandText))
+		{
+			var running = cmd.BeginExecute();
+			if (input != null)
+			{
+				using (var stdin = cmd.CreateInputStream())
+				{
+					byte[] bytes = System.Text.Encoding.UTF8.GetBytes(input);
+					stdin.Write(bytes, 0, bytes.Length);
+				}
+			}
+			string stdout = cmd.EndExecute(running);
+			Interlocked.Increment(ref d2.a);
+			if (nullOnFailure && (cmd.ExitStatus ?? -1) != 0)
+				return null;
+			var lines = new List<string>((stdout ?? "").Split('\n'));
+			for (int i = 0; i < lines.Count; i++)
+				lines[i] = lines[i].TrimEnd('\r');
+			if (lines.Count > 0 && lines[lines.Count - 1].Length == 0)
+				lines.RemoveAt(lines.Count - 1);
+			return lines;
+		}
+	}
+
+	/// <summary>
+	/// Opens the remote file for reading; the stream's Length is the file's size.
+	/// </summary>
+	public SshChannelEvents OpenRead(string remotePath)
+	{
+		IntPtr channel = ScpReceive(remotePath, out long size);
+		return new SshChannelEvents(this, channel, true, size);
+	}
+
+	/// <summary>
+	/// Opens the remote file for writing (it is created, or emptied when it exists); length is
+	/// the size that will be written. A time other than the default becomes the file's
+	/// modification time and a mode (as chmod takes it) its permissions, once it is written.
+	/// </summary>
+	public SshChannelStream CreateFile(string remotePath, long length, DateTime modificationTime, string mode)
+	{
+		string quoted = Quote(remotePath);
+		string commandText = "cat > " + quoted;
+		if (modificationTime != default(DateTime))
+			commandText += " && touch -d @" + new DateTimeOffset(modificationTime.ToUniversalTime()).ToUnixTimeSeconds() + " " + quoted;
+		if (mode != null)
+			commandText += " && chmod " + Quote(mode) + " " + quoted;
+		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
+		Interlocked.Increment(ref d2.a);
+		return new SshChannelStream(this, LibSsh2.Add(new LibSsh2.Channel(c.CreateCommand(commandText))), false, length);
+	}
+
 	public void SendKeepalive()
 	{
 		client?.SendKeepAlive();

@@ -111,6 +111,17 @@ public class SshCommandChannel : ISshChannel
 
 	public void CloseInput() => InputStream.Dispose();
 
+	ChannelDataStream dataStream;
+
+	public ChannelDataStream DataStream
+	{
+		get
+		{
+			lock (command)
+				return dataStream ?? (dataStream = new ChannelDataStream(this));
+		}
+	}
+
 	/// <summary>
 	/// The command's standard output for a caller that reads it itself instead of through
 	/// DataReceived (the two do not mix). The end of the command is then watched on a thread of

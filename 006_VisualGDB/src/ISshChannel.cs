@@ -14,6 +14,11 @@ public interface ISshChannel : IDisposable
 	bool RedirectStderr { get; set; }
 	Stream InputStream { get; }
 	/// <summary>
+	/// Standard output to read and standard input to write as one stream; made on first use, and
+	/// from then on the output goes to it as well as to DataReceived.
+	/// </summary>
+	ChannelDataStream DataStream { get; }
+	/// <summary>
 	/// Ends the remote command's standard input, so that it sees end of file.
 	/// </summary>
 	void CloseInput();

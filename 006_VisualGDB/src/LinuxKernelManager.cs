@@ -972,7 +972,7 @@ class LinuxKernelManager : IDisposable
             // The destination is created with the source length up front, and the copy reports
             // progress through Progress.
             using (var src = _Transfer.OpenRead(P.KernelImage))
-            using (var dst = _TargetST.Create(KernelImage, src.Length, default(DateTime), null))
+            using (var dst = _TargetST.CreateFile(KernelImage, src.Length, default(DateTime), null))
             {
                 StreamCopier.Copy(src, dst, new StreamCopier.ProgressCallback(Progress), -1);
                 sz += src.Length;

@@ -100,6 +100,18 @@ class LxssTargetBackend : ICommandContext, IDisposable
 
 		public void CloseInput() => process.StandardInput.Close();
 
+		ChannelDataStream dataStream;
+
+		/// <summary>Made before Start, it sees all of the output.</summary>
+		public ChannelDataStream DataStream
+		{
+			get
+			{
+				lock (process)
+					return dataStream ?? (dataStream = new ChannelDataStream(this));
+			}
+		}
+
 		public void WaitForExit() => exited.WaitOne();
 
 		public int ExitCode => exitCode;

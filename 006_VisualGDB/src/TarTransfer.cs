@@ -15,9 +15,9 @@ public class TarTransfer
 	public delegate void OutputHandler(bool skipped, string path, long fileSize, long bytesDone, int fileIndex, long offset);
 
 	/// <summary>
-	/// Asked before a file is written; returning true skips the file.
+	/// Asked before a file is written over one that exists; setting skip keeps the existing file.
 	/// </summary>
-	public delegate bool FileSkipHandler(string relativePath, long fileSize);
+	public delegate void FileSkipHandler(string path, ref bool skip);
 
 	readonly Stream m_Stream;
 	readonly string m_TargetDir;
@@ -86,7 +86,7 @@ public class TarTransfer
 						skip = existing.Length == entry.Size && existing.LastWriteTimeUtc == DateTime.SpecifyKind(entry.ModTime, DateTimeKind.Utc);
 					}
 					if (!skip && FileSkipRequested != null)
-						skip = FileSkipRequested(relativeName, entry.Size);
+						FileSkipRequested(relativeName, ref skip);
 					if (skip)
 					{
 						ProgressCallback?.Invoke(true, relativeName, entry.Size, m_Bytes, fileIndex, 0);

@@ -273,6 +273,29 @@ public class ShellFolderView : IFolderViewAutomation, cl3, EventSinkBase
     [MethodImpl(MethodImplOptions.InternalCall)]
     [DispId(0x60020000)]
     public virtual extern void SetFolderView([In][MarshalAs(UnmanagedType.IDispatch)] object Folder);
+
+    // The view's events (DShellFolderViewEvents): the runtime's COM event provider advises a sink
+    // on the view's connection point for each handler added and unadvises it on removal.
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void add_SelectionChanged(SelectionChangedHandler handler);
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void remove_SelectionChanged(SelectionChangedHandler handler);
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void add_EnumDone(EnumDoneHandler handler);
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void remove_EnumDone(EnumDoneHandler handler);
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void add_VerbInvoked(ConfirmHandler handler);
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void remove_VerbInvoked(ConfirmHandler handler);
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void add_DefaultVerbInvoked(ConditionCheck handler);
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void remove_DefaultVerbInvoked(ConditionCheck handler);
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void add_BeginDrag(BeginDragHandler handler);
+    [MethodImpl(MethodImplOptions.InternalCall)]
+    public virtual extern void remove_BeginDrag(BeginDragHandler handler);
 }
 internal interface IReportWriter : IDisposable
 {

@@ -84,7 +84,7 @@ namespace Core.Tests.Connections
             File.WriteAllText(bad, "changed");
             var skipped = new List<string>();
             var tar = new TarTransfer(MakeArchive(), m_Dir, null);
-            tar.FileSkipRequested += (path, size) => path == "sub/bad.txt";
+            tar.FileSkipRequested += (string path, ref bool skip) => { if (path == "sub/bad.txt") skip = true; };
             tar.ProgressCallback = (isSkipped, path, size, done, index, offset) => { if (isSkipped) skipped.Add(path); };
             tar.Extract(true, true);
             Assert.Equal(new[] { "sub/a.txt", "sub/bad.txt" }, skipped);
