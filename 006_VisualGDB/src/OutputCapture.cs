@@ -18,4 +18,10 @@ public class OutputCapture
 	}
 
 	public void ProcessLine(string text, OutputLineType type) => AppendLine(text, type);
+
+	/// <summary>A line reported by a transfer (the sender is the transfer that reports it).</summary>
+	public void AppendLine(object sender, string text)
+	{
+		m_Task?.AppendLogLine(text);
+	}
 }
