@@ -21,6 +21,16 @@ internal abstract class KernelBuilder : IKernelReleaseSource
 	public abstract string InstallBuildDependencies(IBuildTask reporter, KernelRelease release, ZalmeZa.Commands.RemoteHostSettings target);
 
 	public abstract LinuxDistributionInfo Distribution { get; }
+
+	/// <summary>
+	/// Builds the distribution's kernel of <paramref name="version"/> from its sources through the
+	/// build session and installs it on the target (the remote target when there is one), giving
+	/// the kernel's module build directory (Name) and whether the running kernel changed (Flag).
+	/// </summary>
+	public abstract NamedFlag Build(IBuildSettingsAccess session, KernelVersion version, TargetController remoteTarget, TargetController target, EmptyMarker progress);
+
+	/// <summary>The copy of the sources of the kernel that Build made on this computer.</summary>
+	public abstract string LocalSourceDirectory { get; }
 	public abstract void GetPaths(IBuildSettingsAccess settings, out string sourcePath, out string buildPath);
 	public abstract KernelSourceInfo CreateWizardStep(EnableState state, IBuildSettingsAccess settings);
 	public abstract string GetReleaseName(IBuildSettingsAccess settings, KernelVersion version);

@@ -73,6 +73,12 @@ public class KernelReleaseStore : IDisposable
 	public TargetController Target => _Target;
 
 	/// <summary>
+	/// The SSH session of the machine the releases are on, for transferring files to it directly;
+	/// null for this computer or a machine reached without SSH.
+	/// </summary>
+	public RemoteFileSystem OpenSftpSession() => (_Target?.Backend as IHostConnectionInfo)?.HostName;
+
+	/// <summary>
 	/// True when releases are kept packed (one kernel pack per release): only for releases cached
 	/// on this computer, and when the kernel settings ask for it.
 	/// </summary>
