@@ -1,11 +1,15 @@
-using KernelItemDescriptor = SourceNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>.FileNode;
+using KernelItemDescriptor = SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode;
 using MeldeTia.Tools;
 
-internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex, ProjectItem>
+/// <summary>
+/// The node of a source file in a kernel project's tree (named apart from the CMake tree's
+/// ProjectItemNode base and the CMake tree's SourceFileNode).
+/// </summary>
+internal class LeafHandler : SourceFileItemBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>
 {
-	public ProjectItemNode(KernelProject project, KernelItemDescriptor descriptor, KernelNodeFactory factory) : base(project, descriptor, factory)
+	public LeafHandler(KernelProject project, KernelItemDescriptor descriptor, KernelNodeFactory factory) : base(project, descriptor, factory)
 	{
-		CommandHandler = new ItemCommandHandler(this);
+		Context = new ItemCommandHandler(this);
 	}
 
 	/// <summary>
@@ -15,34 +19,34 @@ internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex
 	{
 		base.OnRenamed(newName);
 		// Only makefile descriptors are uploaded after a rename.
-		if (KernelProject.IsMakefile(Descriptor))
-			Project.UploadFile(Descriptor);
+		if (KernelProject.IsMakefileNode(Item))
+			Project.UploadFile(Item);
 	}
 
-	protected override bool CanRemove
+	protected override bool CanEdit
 	{
-		get { return Project.HasItem(Descriptor); }
-	}
-
-	/// <summary>
-	/// Despite its name, this override calls DeleteSourceFile on the project.
-	/// </summary>
-	protected override FileOperation CreateNode(KernelItemDescriptor descriptor)
-	{
-		return Project.DeleteSourceFile(descriptor);
+		get { return Project.HasEntry(Item); }
 	}
 
 	/// <summary>
-	/// Despite its name, this override calls RenameSourceFile on the project.
+	/// The project removes the file from its module's object list.
 	/// </summary>
-	protected override FileOperation CreateNamedNode(KernelItemDescriptor descriptor, string name)
+	protected override FileOperation PrepareDelete(KernelItemDescriptor descriptor, bool permanent)
 	{
-		return Project.RenameSourceFile(descriptor, name);
+		return Project.Delete(descriptor);
+	}
+
+	/// <summary>
+	/// The project renames the file in its module's object list.
+	/// </summary>
+	protected override FileOperation PrepareRename(KernelItemDescriptor descriptor, string name)
+	{
+		return Project.Rename(descriptor, name);
 	}
 
 	private class ItemCommandHandler : CommandHandlerBase
 	{
-		public ItemCommandHandler(ProjectItemNode node)
+		public ItemCommandHandler(LeafHandler node)
 		{
 			m_Node = node;
 		}
@@ -58,10 +62,11 @@ internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex
 					case CommandId2.OpenMakefile:
 						// The command acts on the directory that contains the item, not on the
 						// item itself.
-						m_Node.Project.OpenMakefile(PathHelper.GetDirectory(m_Node.Entry.Path));
+						m_Node.Project.CheckMakefile(PathHelper.GetDirectory(m_Node.Item.FullPath));
 						return;
 					case CommandId2.RunCommand:
-						m_Node.Project.ExecuteCommand(PathHelper.GetDirectory(m_Node.Entry.Path));
+						// The project's terminal is taken to the directory.
+						m_Node.Project.SendCommand("cd '" + PathHelper.GetDirectory(m_Node.Item.FullPath).Replace("'", "'\\''") + "'\n");
 						return;
 				}
 			}
@@ -69,10 +74,10 @@ internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex
 
 		public bool? QueryCommandState(object command)
 		{
-			ProjectItem item = (m_Node.Entry.Parent as KernelTargetNode)?.Item;
-			// OpenMakefile is offered only when the parent target is a source category or module
-			// collection; RunCommand is always offered.
-			bool isGroup = item is ProjectItem.SourceCategory || item is ProjectItem.ModuleCollection;
+			ItemNode item = m_Node.Item.Category as ItemNode;
+			// OpenMakefile is offered only when the owning target is a module project or a kernel
+			// build; RunCommand is always offered.
+			bool isGroup = item is ItemNode.KernelModuleItem || item is ItemNode.ReferenceItem2;
 			if (command is CommandId2)
 			{
 				CommandId2 id = (CommandId2)command;
@@ -84,6 +89,6 @@ internal class ProjectItemNode : ProjectNodeBase<KernelProject, Icons.ImageIndex
 			return null;
 		}
 
-		readonly ProjectItemNode m_Node;
+		readonly LeafHandler m_Node;
 	}
 }

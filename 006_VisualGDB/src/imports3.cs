@@ -229,7 +229,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			try
 			{
 				refreshingFilters=true;
-				FileLoader?.Filter(new Func<IProjectNode2,bool>(t=>IsMakefileNode((t as LeafHandler)?.Node)));
+				FileLoader?.Filter(new Func<IProjectNode2,bool>(t=>IsMakefileNode((t as LeafHandler)?.Item)));
 			}finally
 			{
 				refreshingFilters=false;
