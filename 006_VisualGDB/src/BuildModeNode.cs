@@ -37,8 +37,9 @@ internal class BuildModeNode : ProjectTreeNode
 
 		public override bool Validate2()
 		{
-			// The action is started and disposed straight away; the using block has no body.
-			using (Services.ConnectionFactory.Instance.StartAction(SessionAction.Debug, true))
+			// The kernel events pane (where the load is logged) is brought up and released straight
+			// away; the using block has no body.
+			using (HostHelpers.AppServices.ProjectRegistry.GetOutputPane(ProjectSettingsKeys.KernelEventsPane, true))
 			{
 			}
 			return true;
@@ -58,8 +59,8 @@ internal class BuildModeNode : ProjectTreeNode
 
 		public override bool Validate2()
 		{
-			// This starts SessionAction.Debug as well, the same action as the debug item.
-			using (Services.ConnectionFactory.Instance.StartAction(SessionAction.Debug, true))
+			// This brings up the kernel events pane as well, the same action as the loading item.
+			using (HostHelpers.AppServices.ProjectRegistry.GetOutputPane(ProjectSettingsKeys.KernelEventsPane, true))
 			{
 			}
 			return true;
@@ -88,9 +89,9 @@ internal class BuildModeNode : ProjectTreeNode
 						m_Project.ResetConfiguration();
 						return;
 					case CommandId2.StartDebugging:
-						// Either the factory instance or the started action may be null; the chain
-						// skips disposal in that case.
-						Services.ConnectionFactory.Instance?.StartAction(SessionAction.Debug, true)?.Dispose();
+						// Either the session host or the pane may be null; the chain skips disposal
+						// in that case.
+						HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.KernelEventsPane, true)?.Dispose();
 						return;
 				}
 			}
