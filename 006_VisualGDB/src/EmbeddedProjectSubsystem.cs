@@ -59,7 +59,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 	readonly DeploymentStage _TCRedirectionRulesProxy;
     public readonly bool CreatedFromFallback;
 
-    public NonInstrumentableFunctionCollection NonInstrumentableFunctions => null;
+    public NonInstrumentableFunctionCollection NonInstrumentableFunctions => default(NonInstrumentableFunctionCollection);
 
 	public string GetMcuDefinitionFile(ProjectContext4 env)
 	{
@@ -114,7 +114,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             Profile = settings.QuickDebugProfile;
         else if (settings.EmbeddedProfileFile == null)
         {
-            EmbeddedCMakeExtension ext = env.Project?.CMakeInfo?.Extension as EmbeddedCMakeExtension;
+            EmbeddedCMakeExtension ext = env.BuildInfo?.CMakeInfo?.Extension as EmbeddedCMakeExtension;
             if (ext != null && ext.BSPReference.IsValid)
             {
                 try
@@ -446,7 +446,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 		properties.Add(new EmbeddedProjectPropertyPage.Stub());
 		properties.Add(new EmbeddedConfigurationFilesPage.Stub());
 		properties.Add(new EmbeddedFrameworksPropertyPage.Stub());
-		if(BspPriorityComparer.SupportsKeilComponents(properties.Context.Toolchain2) && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
+		if(BspPriorityComparer.IsArmToolchain(properties.Context.Toolchain2) && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
 			properties.Add(new KeilComponentsPropertyPage.Stub());
 		if(FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
 			properties.Add(new ExternalMemoryListPage.Stub());
@@ -476,7 +476,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 			McuID = result.ExpandedMCU.ID,
 			ToolchainID = result.BSP.Toolchain.Toolchain.ToolchainID,
 			ToolchainVersion = result.BSP.Toolchain.Toolchain.Version,
-			MCUDefinitionFile = GetRelativeMcuDefinitionFile(result),
+			MCUDefinitionFile = GetRelativeMcuDefinitionFile(result.MCU),
 			MCUProperties = PropertyDictionary.MakePropertyDictionary(result.Configuration),
 			BSPSourceFolderName = result.BSP.BSP.BSPSourceFolderName,
 			MCUMakFile = result.GeneratedMakFileName,
@@ -505,7 +505,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 		// Takes the value of the first -mcpu= flag in the Clang flags for this Keil CPU type; for
 		// example "-mcpu=cortex-m4 -mfpu=x" gives cortex-m4.
 		if (cpuType != null)
-			profile.ARMClangProcessor = SizeFormatter.GetRemainder(KnownFiles.KeilCpuTypes.Definitions?.FirstOrDefault(t => t.ID == cpuType)?.ClangFlags?.Split(' ')?.FirstOrDefault(f => f.StartsWith("-mcpu=")), '=', null);
+			profile.ARMClangProcessor = SizeFormatter.GetRemainder(KnownFiles.KeilCpuTypes.Value?.FirstOrDefault(t => t.ID == cpuType)?.ClangFlags?.Split(' ')?.FirstOrDefault(f => f.StartsWith("-mcpu=")), '=', null);
 	}
 
 	public static bool IsEmbeddedSettings(ProjectSubsystemSettingsBase settings)
@@ -565,7 +565,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         ExplorerViewModel catalogManager = new ExplorerViewModel();
         if (!String.IsNullOrEmpty(tcid) && HostHelpers.BspManager.ToolchainProviders.FindToolchain(tcid) == null)
         {
-            var missing = catalogManager.FindByID<ToolchainSummary>(tcid);
+            var missing = catalogManager.FindPackageById<ToolchainSummary>(tcid);
             if (!MessageDialogs.AskWarning("The {0} toolchain required for this template is missing. Download it?", tcid))
                 throw new OperationCanceledException();
 
@@ -592,7 +592,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         {
             if (!String.IsNullOrEmpty(ddpid))
             {
-                var edpSummary = catalogManager.FindByID<EDPSummary>(ddpid);
+                var edpSummary = catalogManager.FindPackageById<EDPSummary>(ddpid);
                 if (edpSummary != null)
                     missingPackages.Add(edpSummary);
             }
@@ -600,7 +600,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
             {
                 // With no package ID given, the newest current debug package that provides the
                 // requested method is chosen.
-                var edpSummary = catalogManager.FindMostRecent<EDPSummary>(x => !x.IsOldVersion && x.Methods.FirstOrDefault(meth => meth.ID == ddid) != null, true);
+                var edpSummary = catalogManager.FindFirstPackage<EDPSummary>(x => !x.IsOldVersion && x.Methods.FirstOrDefault(meth => meth.ID == ddid) != null, true);
                 if (edpSummary != null)
                     missingPackages.Add(edpSummary);
             }
@@ -609,7 +609,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         foreach (var efpID in additionalDDids.EnsureNotNull())
             if (HostHelpers.BspManager.HasFramework(efpID) == false)
             {
-                var efpSummary = catalogManager.FindByID<DownloadablePackageCatalog.EFPSummary>(efpID);
+                var efpSummary = catalogManager.FindPackageById<DownloadablePackageCatalog.EFPSummary>(efpID);
 
                 if (efpSummary != null)
                     missingPackages.Add(efpSummary);
@@ -626,7 +626,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
                 // is provided by the BSP by class ID or ID.
                 if (!allEFPs.Contains(fwID) && !mcuSpecificEFPs.Contains(fwID))
                 {
-                    var efpSummary = catalogManager.FindMostRecent<DownloadablePackageCatalog.EFPSummary>(x => x.Frameworks?.FirstOrDefault(fw => fw.ID == fwID) != null, true);
+                    var efpSummary = catalogManager.FindFirstPackage<DownloadablePackageCatalog.EFPSummary>(x => x.Frameworks?.FirstOrDefault(fw => fw.ID == fwID) != null, true);
                     if (efpSummary != null)
                         missingPackages.Add(efpSummary);
                 }
@@ -768,16 +768,16 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 		if(def == null)
 			return null;
 
-		TestFrameworkInfo properties = new TestFrameworkInfo() { TestInfo = def, Subproject = subprojectID };
+		TestFrameworkInfo properties = new TestFrameworkInfo() { Definition = def, Subproject = subprojectID };
 
 		if(descriptor != null)
 		{
-			properties.Properties = descriptor.Properties;
+			properties.Variables = descriptor.Properties;
 		}
 		else
-			properties.Properties = PropertyDictionary.ReadPropertyDictionary(Profile.TestFrameworkProperties);
+			properties.Variables = PropertyDictionary.ReadPropertyDictionary(Profile.TestFrameworkProperties);
 		
-		properties.CompilerMacrosForPreprocessor = TestFrameworkInfo.CreateCompilerMacros(def, ToolchainType.Embedded);
+		properties.Platform = TestFrameworkInfo.CreateTestPlatform(def, ToolchainType.Embedded);
 		return properties;
 	}
 
@@ -795,7 +795,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 	{
 		if (keil != null)
 		{
-			var def = KnownFiles.KeilCpuTypes.Definitions?.FirstOrDefault(d => d.ID == keil.CPUType);
+			var def = KnownFiles.KeilCpuTypes.Value?.FirstOrDefault(d => d.ID == keil.CPUType);
 			if (def != null)
 			{
 				if (subtype == ToolchainSubtype.ARMCC)
@@ -842,7 +842,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
                     // $(ProjectDir) prefix and leading separators are removed before updating the
                     // model.
                     Profile.MCUDefinitionFile = Profile.MCUDefinitionFile.Replace("$(ProjectDir)", "").TrimStart('\\', '/');
-                    cs.Model.UpdateProfile(Profile);
+                    cs.Model.CommitEmbeddedProfile(Profile);
 				}
             }
 
@@ -884,7 +884,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
                         if (!File.Exists(linkerScript.Path))
                             throw new FileNotFoundException("Missing " + linkerScript.ToString());
 
-                        return VDMLinkerScriptSupport.LoadMemoryInfoFromSTM32LinkerScript(linkerScript.Path, context.MapPaths(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler2(((ProjectInfo2)context).Output));
+                        return VDMLinkerScriptSupport.LoadMemoryInfoFromSTM32LinkerScript(linkerScript.Path, context.MapPaths(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler2(((ProjectInfo2)context).WriteLine));
                     }
                     catch(Exception ex)
                     {

@@ -12,7 +12,7 @@ using VisualGDB.VSPackage;
 /// <summary>
 /// Factory that creates and wraps .vcxproj projects.
 /// </summary>
-public class ConfigurationResolver : IVCProjectWrapperFactory
+public class ConfigurationResolver : IVcProjectResolver
 {
   public string FileExtension
   {
@@ -29,7 +29,7 @@ public class ConfigurationResolver : IVCProjectWrapperFactory
     return filter;
   }
 
-  public GalleRio.IVCProject CreateProject(Solution solution, string directory, string projectName, string vsDirectory, bool exclusive, ProjectOptions options)
+  public GalleRio.IVCProject CreateProject(Solution solution, string directory, string projectName, string vsDirectory, bool exclusive, MSBuildSystemOptions options)
   {
     // Template order: with options, the versioned ProjectTemplates file; without options, its
     // -NMake variant if present. Otherwise default.vcxproj under vsDirectory\..\..\VC\VCWizards,
@@ -132,5 +132,10 @@ public class ConfigurationResolver : IVCProjectWrapperFactory
   public GalleRio.IVCProject ToVcProject(Solution solution, Project project)
   {
     return WrapProject(solution, project);
+  }
+
+  GalleRio.IVCProject IVcProjectResolver.GetVCProject(Solution solution, Project project)
+  {
+    return ToVcProject(solution, project);
   }
 }

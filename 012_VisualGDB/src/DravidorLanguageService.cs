@@ -318,8 +318,8 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			if (index > 0 && index <= m_SourceTreeWrapper.ColorableItems.Length)
 			{
 				var info = m_SourceTreeWrapper.ColorableItems[index - 1];
-				item = new ColorableItemAdapter(info.Name, info.DisplayName, info.DefaultForeground, info.DefaultBackground,
-					info.Foreground, info.Background, info.Flags, info.ThemedGroupName, info.ThemedItemName, uiShell);
+				item = new ColorableItemAdapter(info.Key, info.Label, (COLORINDEX)info.ForegroundStyle, (COLORINDEX)info.BackgroundStyle,
+					info.ForegroundColor, info.BackgroundColor, (FONTFLAGS)(int)info.Decoration, info.Group, info.Origin, uiShell);
 				return 0;
 			}
 
@@ -573,7 +573,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 
 	public override Microsoft.VisualStudio.Package.ParseRequest CreateParseRequest(Source src, int line, int col, TokenInfo info, string text, string reason, ParseReason r, IVsTextView view)
 	{
-		if (m_SourceTreeWrapper.ShouldCancelParse(r))
+		if (m_SourceTreeWrapper.ShouldCancelParse((Dravidor.LanguageServices.Interfaces.ParseReasonWrapper)r))
 			throw new OperationCanceledException();
 
 		var req = base.CreateParseRequest(src, line, col, info, text, reason, r, view);
@@ -1039,7 +1039,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			{
 				var project = hierarchy as ProjectHierarchy;
 				if (project != null)
-					return project.SuccessCode;
+					return project.ItemInfo;
 			}
 			return null;
 		}
