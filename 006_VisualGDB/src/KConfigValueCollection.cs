@@ -1,62 +1,47 @@
+using System.Collections.Generic;
+
 /// <summary>
-/// Reads the lines of a KConfig configuration file (a kernel ".config", an ESP-IDF "sdkconfig")
-/// one at a time: "CONFIG_NAME=value" sets an option, "# CONFIG_NAME is not set" clears it, and
-/// every other line (comments, blank lines) names no option.
+/// Reads single lines of a KConfig configuration file (sdkconfig, .config) without loading the
+/// option definitions.
 /// </summary>
 public static class KConfigValueCollection
 {
-	public const string OptionPrefix = "CONFIG_";
 	const string NotSetSuffix = " is not set";
 
 	/// <summary>
-	/// One line of the file: Key is the option's name without the CONFIG_ prefix (null for a line
-	/// that names no option), Value the text after '=' as written (null for an option that is not
-	/// set).
+	/// "CONFIG_NAME=value" gives (NAME, value) with the value as written (strings keep their
+	/// quotes); "# CONFIG_NAME is not set" gives (NAME, "n"); any other line gives a pair with a
+	/// null key.
 	/// </summary>
-	public struct Line
+	public static KeyValuePair<string, string> ParseLine(string line)
 	{
-		public string Key;
-		public string Value;
-		public string Text;
-
-		/// <summary>
-		/// The line setting the same option to <paramref name="newValue"/>; null gives the
-		/// "is not set" form.
-		/// </summary>
-		public string FormatWithNewValue(string newValue)
+		string text = line?.Trim() ?? "";
+		string prefix = KConfigWithValues.OptionPrefix;
+		if (text.StartsWith("# " + prefix) && text.EndsWith(NotSetSuffix))
 		{
-			if (Key == null)
-				return Text;
-			if (newValue == null)
-				return "# " + OptionPrefix + Key + NotSetSuffix;
-			return OptionPrefix + Key + "=" + newValue;
+			string name = text.Substring(2 + prefix.Length, text.Length - 2 - prefix.Length - NotSetSuffix.Length).Trim();
+			return name == "" ? default(KeyValuePair<string, string>) : new KeyValuePair<string, string>(name, "n");
 		}
-
-		public override string ToString() => Text;
+		if (text.StartsWith(prefix))
+		{
+			int idx = text.IndexOf('=');
+			if (idx == -1)
+				return default(KeyValuePair<string, string>);
+			string name = text.Substring(prefix.Length, idx - prefix.Length).Trim();
+			return name == "" ? default(KeyValuePair<string, string>) : new KeyValuePair<string, string>(name, text.Substring(idx + 1).Trim());
+		}
+		return default(KeyValuePair<string, string>);
 	}
 
-	public static Line ParseLine(string text)
+	/// <summary>
+	/// The line that sets option <paramref name="name"/> (without the CONFIG_ prefix) to
+	/// <paramref name="value"/>; "n" or null gives the "is not set" form.
+	/// </summary>
+	public static string FormatLine(string name, string value)
 	{
-		Line line = new Line { Text = text };
-		string trimmed = text?.Trim();
-		if (string.IsNullOrEmpty(trimmed))
-			return line;
-
-		if (trimmed.StartsWith("# " + OptionPrefix) && trimmed.EndsWith(NotSetSuffix))
-		{
-			string name = trimmed.Substring(2 + OptionPrefix.Length, trimmed.Length - 2 - OptionPrefix.Length - NotSetSuffix.Length).Trim();
-			if (name != "")
-				line.Key = name;
-		}
-		else if (trimmed.StartsWith(OptionPrefix))
-		{
-			int idx = trimmed.IndexOf('=');
-			if (idx > OptionPrefix.Length)
-			{
-				line.Key = trimmed.Substring(OptionPrefix.Length, idx - OptionPrefix.Length).Trim();
-				line.Value = trimmed.Substring(idx + 1).Trim();
-			}
-		}
-		return line;
+		string prefix = KConfigWithValues.OptionPrefix;
+		if (value == null || value == "n")
+			return "# " + prefix + name + NotSetSuffix;
+		return prefix + name + "=" + value;
 	}
 }

@@ -361,7 +361,7 @@ class LinuxKernelManager : IDisposable
 
                     if (patch)
                     {
-                        string newLine = line.FormatWithNewValue(cp.NewValue);
+                        string newLine = KConfigValueCollection.FormatLine(line.Key, cp.NewValue);
                         // Lines whose text would not change are not counted, so an already patched
                         // config is never rewritten.
                         if (newLine != lines[i])

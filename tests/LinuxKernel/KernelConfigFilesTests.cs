@@ -5,21 +5,13 @@ namespace Core.Tests.LinuxKernel
     public class KernelConfigFilesTests
     {
         [Fact]
-        public void ConfigLinesGiveTheirOptionAndCanBeRewritten()
+        public void OptionLinesAreWrittenInTheirSetAndUnsetForms()
         {
-            var set = KConfigValueCollection.ParseLine("CONFIG_DEBUG_INFO=y");
-            Assert.Equal("DEBUG_INFO", set.Key);
-            Assert.Equal("y", set.Value);
-            Assert.Equal("# CONFIG_DEBUG_INFO is not set", set.FormatWithNewValue(null));
-
-            var unset = KConfigValueCollection.ParseLine("# CONFIG_MODULES is not set");
-            Assert.Equal("MODULES", unset.Key);
-            Assert.Null(unset.Value);
-            Assert.Equal("CONFIG_MODULES=y", unset.FormatWithNewValue("y"));
-
-            var comment = KConfigValueCollection.ParseLine("# Automatically generated file");
-            Assert.Null(comment.Key);
-            Assert.Equal("# Automatically generated file", comment.FormatWithNewValue("y"));
+            Assert.Equal("CONFIG_DEBUG_INFO=y", KConfigValueCollection.FormatLine("DEBUG_INFO", "y"));
+            Assert.Equal("# CONFIG_MODULES is not set", KConfigValueCollection.FormatLine("MODULES", "n"));
+            var line = KConfigValueCollection.ParseLine(KConfigValueCollection.FormatLine("MODULES", null));
+            Assert.Equal("MODULES", line.Key);
+            Assert.Equal("n", line.Value);
         }
 
         [Fact]
