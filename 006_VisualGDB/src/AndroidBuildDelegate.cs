@@ -34,6 +34,20 @@ class AndroidBuildDelegate : IBuildStepHost, IResourceHolder, IDisposable, Andro
 	/// <summary>The product flavor; empty for a project without flavors.</summary>
 	public string Flavor => _Settings.GradleFlavorOverride ?? "";
 
+	/// <summary>
+	/// The source manifest of a Gradle module: module/src/main/AndroidManifest.xml in the
+	/// standard layout, or module/AndroidManifest.xml in the older flat one; null when the module
+	/// has neither.
+	/// </summary>
+	public static string FindManifest(string projectDirectory, string module)
+	{
+		string moduleDir = Path.Combine(projectDirectory, module);
+		foreach (var candidate in new[] { Path.Combine(moduleDir, "src", "main", "AndroidManifest.xml"), Path.Combine(moduleDir, "AndroidManifest.xml") })
+			if (File.Exists(candidate))
+				return candidate;
+		return null;
+	}
+
 	static string Capitalize(string text) => string.IsNullOrEmpty(text) ? "" : char.ToUpperInvariant(text[0]) + text.Substring(1);
 
 	static string Decapitalize(string text) => string.IsNullOrEmpty(text) ? "" : char.ToLowerInvariant(text[0]) + text.Substring(1);

@@ -81,7 +81,7 @@ internal class AndroidPlatformPage : PageBase
                 return;
 
             if (parsedInfo.manifestReader != null)
-                minSDKVersion = parsedInfo.manifestReader.MinSDKVersion;
+                minSDKVersion = parsedInfo.manifestReader.MinSdkVersion;
 
             DetectDefaultPlatform();
 
@@ -193,9 +193,9 @@ internal class AndroidPlatformPage : PageBase
         } catch {}
     }
 
-    public override void OnActivate(PageBase.ActivationMode mode)
+    public override void OnStepChanged(PageBase.ActivationMode mode)
     {
-        base.OnActivate(mode);
+        base.OnStepChanged(mode);
         if (mode == PageBase.ActivationMode.Activate)
         {
             Reload();
@@ -205,7 +205,7 @@ internal class AndroidPlatformPage : PageBase
         }
     }
 
-    public override string GetError()
+    public override string CheckInputsAndReturnErrorIfAny()
     {
         if (SelectedPlatform == null)
             return "Please select Android platform. Press \"manage installed platforms\" to add support for new platforms.";
@@ -233,7 +233,7 @@ internal class AndroidPlatformPage : PageBase
 
         if (matchIndex >= 0 && matchIndex < platformList.Items.Count)
             platformList.SelectedIndices.Add(matchIndex);
-        base.OnStateChanged();
+        base.NotifyInputsChanged();
     }
 
     private void LoadInstalledPlatforms()
@@ -268,7 +268,7 @@ internal class AndroidPlatformPage : PageBase
                 return;
 
             var etPath = parsedInfo.projectDir;
-            int minTargetSDK = parsedInfo.manifestReader != null ? parsedInfo.manifestReader.MinSDKVersion : 0;
+            int minTargetSDK = parsedInfo.manifestReader != null ? parsedInfo.manifestReader.MinSdkVersion : 0;
             string defaultPropertiesPath = System.IO.Path.Combine(etPath, "default.properties");
 
             var targetSdkFromDefaultProps = ProjectTargetFile.ReadTargetSdk(defaultPropertiesPath);
@@ -308,7 +308,7 @@ internal class AndroidPlatformPage : PageBase
             else if (matchIndex != -1)
                 platformList.SelectedIndices.Add(matchIndex);
 
-            base.OnStateChanged();
+            base.NotifyInputsChanged();
         } catch (Exception ex) {
             MessageDialogs.HandleException(ex);
         }
@@ -316,7 +316,7 @@ internal class AndroidPlatformPage : PageBase
 
     private void OnPlatformSelectionChanged(object sender, EventArgs e)
     {
-        base.OnStateChanged();
+        base.NotifyInputsChanged();
 
         var sel = SelectedPlatform;
         if (sel == null)
@@ -334,9 +334,9 @@ internal class AndroidPlatformPage : PageBase
     }
     #endregion
 
-    public override void OnApply(PageBase.CommitMode mode)
+    public override void OnDataChanged(PageBase.CommitMode mode)
     {
-        base.OnApply(mode);
+        base.OnDataChanged(mode);
         if (mode == PageBase.CommitMode.Advance) 
         {
             // Called only when Next is pressed, which GetError allows only once a platform is

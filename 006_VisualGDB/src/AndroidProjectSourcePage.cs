@@ -122,9 +122,9 @@ internal class AndroidProjectSourcePage : PageBase
         this.comboBox1.SelectedIndex = 0;
     }
 
-    public override void OnActivated(PageBase.ActivationMode mode)
+    public override void OnStepChanged(PageBase.ActivationMode mode)
     {
-        base.OnActivated(mode);
+        base.OnStepChanged(mode);
         if (mode == PageBase.ActivationMode.Activate)
         {
             try
@@ -223,10 +223,10 @@ internal class AndroidProjectSourcePage : PageBase
         {
             this.ProjectData.Project = this.SelectedManifest;
         }
-        this.UpdateNavigation();
+        this.NotifyInputsChanged();
     }
 
-    public override string GetValidationError()
+    public override string CheckInputsAndReturnErrorIfAny()
     {
         switch (this.sourceMode)
         {
@@ -421,7 +421,7 @@ internal class AndroidProjectSourcePage : PageBase
             }
         }
         catch {}
-        this.UpdateNavigation();
+        this.NotifyInputsChanged();
     }
 
     private void SetSourceFiles(List<string> files)
@@ -448,7 +448,7 @@ internal class AndroidProjectSourcePage : PageBase
             {
                 // Only the last line of ndk-build output is treated as the source list. It is
                 // split with command-line quoting rules, so quoted paths with spaces stay whole.
-                string[] array = CommandLineSplitter.Split(list[list.Count - 1], true);
+                string[] array = SizeFormatter.UnquoteAndSplitCommandLine(list[list.Count - 1]);
                 List<string> value = new List<string>();
                 string projectDir = (string)path;
                 foreach (string text in array)
@@ -577,7 +577,7 @@ internal class AndroidProjectSourcePage : PageBase
             this.fsProjectPath.filter = "AndroidManifest.xml/gradlew.bat|AndroidManifest.xml;gradlew.bat|All files (*.*)|*.*";
             this.label2.Text = "Project path (containing AndroidManifest.xml or gradlew.bat):";
         }
-        this.UpdateNavigation();
+        this.NotifyInputsChanged();
     }
 
     public string BuildArgs
@@ -612,7 +612,7 @@ internal class AndroidProjectSourcePage : PageBase
         }
     }
 
-    public override void OnLeaving(PageBase.CommitMode value)
+    public override void OnDataChanged(PageBase.CommitMode value)
     {
         if (value == PageBase.CommitMode.Advance)
         {
@@ -702,7 +702,7 @@ internal class AndroidProjectSourcePage : PageBase
                 this.ProjectData.NdkOptionsHidden = this.WindowsPortEnabled;
             }
         }
-        base.OnLeaving(value);
+        base.OnDataChanged(value);
     }
 
     private static int GetVisualStudioYear(int vsversion)
@@ -759,7 +759,7 @@ internal class AndroidProjectSourcePage : PageBase
             }
             else
             {
-                this.UpdateNavigation();
+                this.NotifyInputsChanged();
                 this.cbFrameworkTemplate.Items.Clear();
                 AndroidFramework androidFramework = this.cbFramework.SelectedItem as AndroidFramework;
                 if (androidFramework != null && androidFramework.Samples != null)
@@ -785,7 +785,7 @@ internal class AndroidProjectSourcePage : PageBase
 
     private void OnTemplateChanged(object sender, System.EventArgs e)
     {
-        this.UpdateNavigation();
+        this.NotifyInputsChanged();
         if (this.ProjectData != null)
         {
             this.ProjectData.Project = this.SelectedManifest;

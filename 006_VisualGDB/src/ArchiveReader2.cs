@@ -340,7 +340,7 @@ public partial class ArchiveReader2 : IDisposable
         }
         public void Dispose()
         {
-            ActionDisposable.a<Stream>(ref this.cachedStream);
+            ActionDisposable.DisposeAndClear<Stream>(ref this.cachedStream);
         }
         private Stream cachedStream;
         public Stream OpenDataStream()

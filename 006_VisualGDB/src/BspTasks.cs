@@ -550,7 +550,7 @@ internal class EsptoolCommand
 
     public static EsptoolCommand Parse(string commandLine, string scriptPath)
     {
-        var args = new TokenReader(SizeFormatter.SplitCommandLine(commandLine));
+        var args = new TokenReader(SizeFormatter.SplitCommandLine(commandLine).ToList());
         var rv = new EsptoolCommand() { CommandLine = commandLine, ScriptPath = scriptPath };
 
         while (true)

@@ -104,7 +104,7 @@ class CacheFile
 		{
 			// Items are sorted by Name first, so group contents and arrangement do not depend on
 			// input order.
-			SourceItem[] items = nodes.OrderBy(x => x.Name).Select(x => new SourceItem(x)).ToArray();
+			SourceItem[] items = nodes.OrderBy(x => x.FullPath).Select(x => new SourceItem(x)).ToArray();
 			var groups = GroupByCategory(items).Select(ArrangeGroup).ToArray();
 
 			// Secondary holds all items arranged as a single list; Primary holds the same items

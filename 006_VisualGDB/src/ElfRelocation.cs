@@ -13,4 +13,10 @@ public struct ElfRelocation
 	/// False when no symbol is referenced, which includes the default value.
 	/// </summary>
 	public bool HasTarget => SymbolIndex != 0;
+
+	/// <summary>The symbol number (the name the coverage detacher uses for SymbolIndex).</summary>
+	public int target_struc_index => SymbolIndex;
+
+	/// <summary>The relocated place (the name the coverage detacher uses for Offset).</summary>
+	public ulong target_offset => Offset;
 }

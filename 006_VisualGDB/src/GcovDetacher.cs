@@ -62,7 +62,7 @@ public partial class GcovDetacher
             return false;
         }
 
-        var valuesSymbol = dataLayout.Symbols.GetByIndex(link.target_struc_index);
+        var valuesSymbol = dataLayout.Symbols.FindById(link.target_struc_index);
         valuesSymbol = dataLayout.ResolveSymbol(valuesSymbol, value, true);
         if (valuesSymbol.Name == null)
         {
@@ -153,7 +153,7 @@ public partial class GcovDetacher
             }
             // For an empty slot this resolves whatever symbol index 0 maps to; a null Name is
             // skipped when the references are added below.
-            mergeFuncNames[i] = dataLayout.ResolveSymbol(dataLayout.Symbols.GetByIndex(link.target_struc_index), value, true).Name;
+            mergeFuncNames[i] = dataLayout.ResolveSymbol(dataLayout.Symbols.FindById(link.target_struc_index), value, true).Name;
         }
 
         uint nFuncs;
@@ -244,7 +244,7 @@ public partial class GcovDetacher
                 bool isExit = __gcov_exit.Index != 0 && link.target_struc_index == __gcov_exit.Index;
                 if (!isInit && !isExit)
                     continue;
-                var f = dataSection.Symbols.FindByAddress(link.target_offset + dataSection.Address, true);
+                var f = dataSection.Symbols.FindContainingSymbol(link.target_offset + dataSection.Address, true);
                 if (f.Name != null)
                 {
                     // The value marks an exit-side function (true) versus an init-side one

@@ -215,7 +215,7 @@ internal class GdbDebugSession : IDisposable
             {
                 try
                 {
-                    ((GdbSession)gdb).TimeoutCallback = delegate (GdbSession.TimeoutEventArgs ctx) { ctx.Decision = (launch?.tool?.IsRunning == false) ? GDBController.GDBTimeoutDecision.ContinueWaiting : GDBController.GDBTimeoutDecision.CancelCommand; };
+                    ((GdbSession)gdb).TimeoutCallback = delegate (GdbSession.TimeoutEventArgs ctx) { ctx.Decision = (launch?.tool?.IsRunning == false) ? GDBController.GDBTimeoutDecision.None : GDBController.GDBTimeoutDecision.AbortCommand; };
                     return RunDebuggerCommandWithInfo(gdb, launch, command, allowNoResponse);
                 }
                 finally

@@ -55,7 +55,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
         // The timeout setting is in seconds and is returned in milliseconds (e.g. "30" gives
         // 30000). Project settings win over the platform defaults, and null means none was
         // configured.
-        if (a?.Settings?.TryGetValue("com.dravidor.testsettings.timeout", out xs) == true && int.TryParse(xs, out var xi))
+        if (a?.Variables?.TryGetValue("com.dravidor.testsettings.timeout", out xs) == true && int.TryParse(xs, out var xi))
             return xi * 1000;
 
         if (a?.Platform?.ConfigurableProperties != null)
@@ -87,14 +87,14 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             (m_Context.DebugSubsystem as EspIdfDebugSettings)?.SetAngelHandlerToNotify();
         }
 
-        ((ProjectInfo2)m_Context).Settings.DebugSettings.AdditionalGDBSettings.ExamineMemoryWithXCommand = true;
+        ((ProjectInfo2)m_Context).ProjectConfiguration.Debug.AdditionalGDBSettings.ExamineMemoryWithXCommand = true;
 
         TestSelectionModeBase ca = m_test.TestSelection;
 
         var argumentSelection = ca as ArgumentBasedTestSelection;
         if (argumentSelection != null)
         {
-            var dcq = ((ProjectInfo2)m_Context).Settings.DebugSettings as DirectDebugSubsystemSettingsBase;
+            var dcq = ((ProjectInfo2)m_Context).ProjectConfiguration.Debug as DirectDebugSubsystemSettingsBase;
             if (dcq == null)
                 throw new Exception("Argument-based test selection only works with debug subsystems based on DirectDebugSubsystemSettingsBase");
             var argumentBuilder = new BuildVariableResolver();
@@ -162,7 +162,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             var envChannel = m_test.TestReportChannel as PipeBasedTestChannelWithEnv;
             if (envChannel != null)
             {
-                var dcw = ((ProjectInfo2)m_Context).Settings.DebugSettings as DirectDebugSubsystemSettingsBase;
+                var dcw = ((ProjectInfo2)m_Context).ProjectConfiguration.Debug as DirectDebugSubsystemSettingsBase;
                 if (dcw == null)
                     throw new Exception("Pipe-based test reporting only works with debug subsystems based on DirectDebugSubsystemSettingsBase");
                 var dcx = dcw.LaunchGDBSettings as GDBLaunchParametersNewInstance;
@@ -244,7 +244,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
                 // are matched.
                 if (e.StopReason == KnownStopReason.BreakpointReached && e.Payload == hookBreakpoint.UserData)
                 {
-                    var dd = e.Frame.TakeOwnership(true);
+                    var dd = e.Frame.Begin(true);
                     // Selection evaluates expressions and writes target memory, so it runs on its
                     // own thread holding the frame ownership. Disposing that ownership when done
                     // lets the stop proceed.
@@ -296,7 +296,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
                         {
                             if (e.StopReason == KnownStopReason.BreakpointReached && e.Payload == pipeBreakpoint.UserData)
                             {
-                                var ctx = e.Frame.TakeOwnership(true);
+                                var ctx = e.Frame.Begin(true);
                                 new Thread(() => SendSocketName(ctx, e, dzr, dzu)).Start();
                             }
                         };
@@ -399,7 +399,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
     /// </summary>
     void OnTestFailureReported(object a, TestFailureEventArgs b)
     {
-        var context = b.Context.GetExecutionContext();
+        var context = b.Context.GetStopInfo();
         context.ReturnReason = KnownStopReason.SignalReceived;
         context.FormattedDescription = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
 
@@ -449,9 +449,9 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             Exception pendingException = m_exceptionReportedDuringHook;
             if (pendingException != null)
             {
-                using (var gjm = b.Frame.TakeOwnership(false))
+                using (var gjm = b.Frame.Begin(false))
                 {
-                    var domain = gjm.GetExecutionContext();
+                    var domain = gjm.GetStopInfo();
                     domain.ReturnReason = KnownStopReason.SignalReceived;
                     domain.FormattedDescription = pendingException.Message;
                 }
@@ -473,7 +473,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             {
                 // Handling the hook may end the session or resume the target, so it runs on
                 // another thread that owns the frame until it finishes.
-                var us = b.Frame.TakeOwnership(false);
+                var us = b.Frame.Begin(false);
                 new Thread(() => RunHookContinuation(a, b, hook, us)).Start();
             }
         }
@@ -504,7 +504,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
                         us.Release();
                         break;
                     }
-                    var visualScannerPacket = us.GetExecutionContext();
+                    var visualScannerPacket = us.GetStopInfo();
                     visualScannerPacket.ReturnReason = KnownStopReason.SignalReceived;
                     visualScannerPacket.FormattedDescription = "The current test has reported a failure.\r\nPlease examine the call stack to understand what caused it.";
                     if (hook.SkippedFrames > 0)
@@ -1241,7 +1241,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             {
                 // Ownership is released at once so the target keeps running while forwarding is
                 // set up.
-                context.Frame.ReleaseOwnership();
+                context.Frame.Complete();
 
                 var adb = new AdbCommand(AndroidSdkTools.AdbPath, null);
                 // Binding port 0 lets the OS pick a free port, which is then released for ADB to

@@ -38,21 +38,21 @@ internal class Images : FileCategoryIcons
         IconList.Images.Add(VisualGDB.CMakeClient.CMakeIcons.file_generic);
         IconList.Images.Add(VisualGDB.CMakeClient.CMakeIcons.hpp_file);
         IconList.Images.Add(VisualGDB.CMakeClient.CMakeIcons.reference);
-        IconList.Images.Add(EspressifIcons.Espressif);
+        IconList.Images.Add(VisualGDB.Properties.Resources.espressif32);
         IconList.Images.Add(VisualGDB.CMakeClient.CMakeIcons.console);
-        IconList.Images.Add(ArduinoIcons.Arduino);
-        IconList.Images.Add(ArduinoIcons.ArduinoFile);
-        IconList.Images.Add(ArduinoIcons.ArduinoMainFile);
-        IconList.Images.Add(ArduinoIcons.Chip);
+        IconList.Images.Add(ArduinoIcons.arduino16);
+        IconList.Images.Add(ArduinoIcons.arduino_file);
+        IconList.Images.Add(ArduinoIcons.arduino_file_main);
+        IconList.Images.Add(ArduinoIcons.chip);
         IconList.Images.Add(VisualGDB.CMakeClient.CMakeIcons.test);
         IconList.Images.Add(VisualGDB.CMakeClient.CMakeIcons.test_excluded);
-        IconList.Images.Add(ArduinoIcons.Tree);
-        IconList.Images.Add(SeltenexIcons.Seltenex);
-        IconList.Images.Add(SeltenexIcons.GreenChip);
+        IconList.Images.Add(ArduinoIcons.tree16);
+        IconList.Images.Add(SeltenexIcons.seltenex16);
+        IconList.Images.Add(SeltenexIcons.greenchip16);
         IconList.Images.Add(VisualGDB.CMakeClient.CMakeIcons.ark);
-        IconList.Images.Add(SeltenexIcons.Module);
-        IconList.Images.Add(SeltenexIcons.CppFileShortcut);
-        IconList.Images.Add(SeltenexIcons.HeaderFileShortcut);
+        IconList.Images.Add(SeltenexIcons.module16);
+        IconList.Images.Add(SeltenexIcons.cpp_shortcut);
+        IconList.Images.Add(SeltenexIcons.hpp_shortcut);
     }
 
     /// <summary>

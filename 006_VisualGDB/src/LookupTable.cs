@@ -27,7 +27,43 @@ public class LookupTable
 	}
 
 	/// <summary>
+	/// The index of a string, adding it when it is not stored yet.
+	/// </summary>
+	public int Encode(string text) => GetIndex(text);
+
+	/// <summary>
+	/// The index of a string already stored, or -1 when it is not (nothing is added).
+	/// </summary>
+	public int Find(string text)
+	{
+		int offset;
+		if (text != null && _offsets.TryGetValue(text, out offset))
+			return offset;
+		return -1;
+	}
+
+	/// <summary>
+	/// The string stored at an index (a byte offset in the block); null for -1.
+	/// </summary>
+	public string Decode(int index)
+	{
+		if (index < 0)
+			return null;
+		byte[] buffer = _data.GetBuffer();
+		int length = (int)_data.Length;
+		int end = index;
+		while (end < length && buffer[end] != 0)
+			end++;
+		return Encoding.UTF8.GetString(buffer, index, end - index);
+	}
+
+	/// <summary>
 	/// The block holding every string added so far.
 	/// </summary>
 	public byte[] ToArray() => _data.ToArray();
+
+	/// <summary>
+	/// The block as it is written to a string table stream (the same bytes as ToArray).
+	/// </summary>
+	public byte[] ToStringTable() => ToArray();
 }

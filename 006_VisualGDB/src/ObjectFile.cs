@@ -18,8 +18,8 @@ public partial class ObjectFile : IDisposable
 	/// <summary>
 	/// Load settings of the reader. With CopyToMemory the file is read into memory and its stream
 	/// closed at once, so a long-lived reader does not hold a file that is rebuilt on disk.
-	/// Streamed keeps reading from the stream. The presets other callers name (SymbolsOnly,
-	/// LoadSymbols) are not written yet.
+	/// Streamed keeps reading from the stream. LoadSymbols is for readers that take the symbols
+	/// of a file that may be rewritten while they are open, so it reads the file into memory.
 	/// </summary>
 	public class LoadOptions
 	{
@@ -32,7 +32,14 @@ public partial class ObjectFile : IDisposable
 
 		public static readonly LoadOptions Streamed = new LoadOptions(false);
 		public static readonly LoadOptions InMemory = new LoadOptions(true);
+		public static readonly LoadOptions LoadSymbols = new LoadOptions(true);
 	}
+
+	/// <summary>
+	/// True when the file was read as an ELF image with a section table (an object with no
+	/// sections carries nothing a reader could use).
+	/// </summary>
+	public bool LoadSucceeded => Sections != null && Sections.Length > 0;
 
 	public ObjectFile(string path, LoadOptions options, NamedAddress[] relocationFilter)
 		: this(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), options, true, relocationFilter)

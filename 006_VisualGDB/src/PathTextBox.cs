@@ -69,6 +69,52 @@ public class PathTextBox : UserControl
 	[DefaultValue(null)]
 	public ZalmeZa.Commands.RemoteHostSettings RemoteHost { get; set; }
 
+	// The names that the older settings forms use for the same settings.
+
+	/// <summary>The dialog filter (see Filter).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string filter { get { return Filter; } set { Filter = value; } }
+
+	/// <summary>The dialog filter (see Filter).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string FileDialogFilter { get { return Filter; } set { Filter = value; } }
+
+	/// <summary>Browse for a folder (see UseFolderDialog).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public bool directoryMode { get { return UseFolderDialog; } set { UseFolderDialog = value; } }
+
+	/// <summary>The directory relative paths refer to (see BaseDirectory).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string referenceForRelativePaths { get { return BaseDirectory; } set { BaseDirectory = value; } }
+
+	/// <summary>Open or save dialog (see OpenFileMode).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public RemoteFileDialog.DialogMode Mode { get { return OpenFileMode; } set { OpenFileMode = value; } }
+
+	/// <summary>The host to browse on; null browses locally (see RemoteHost).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public ZalmeZa.Commands.RemoteHostSettings ShowRemote { get { return RemoteHost; } set { RemoteHost = value; } }
+
+	/// <summary>Rewrites the picked path (see FixSelectedPath).</summary>
+	public event PathChangedHandler OnAdjustinitial
+	{
+		add { FixSelectedPath += value; }
+		remove { FixSelectedPath -= value; }
+	}
+
+	/// <summary>The path text changed (see PathChanged).</summary>
+	public event EventHandler ValueChanged
+	{
+		add { PathChanged += value; }
+		remove { PathChanged -= value; }
+	}
+
 	[DefaultValue(true)]
 	public bool BrowseEnabled
 	{

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text;
 using ZalmeZa.Commands;
@@ -19,6 +20,16 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
     /// output); null when unknown.
     /// </summary>
     public string WorkingDirectory;
+    /// <summary>
+    /// A helper session that must live as long as this console (e.g. the detached terminal
+    /// launcher); it is disposed together with the console.
+    /// </summary>
+    public ISession HelperCommand;
+
+    /// <summary>
+    /// Raised once the program's session has closed.
+    /// </summary>
+    public event EventHandler SessionEnded;
 
     readonly StringBuilder allText = new StringBuilder();
     readonly List<IConsoleListener> listeners = new List<IConsoleListener>();
@@ -58,6 +69,7 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
         }
         foreach (var listener in targets)
             listener.ConsoleProgramExited(this, exitCode);
+        SessionEnded?.Invoke(this, EventArgs.Empty);
     }
 
     public string AllText { get { lock (allText) return allText.ToString(); } }
@@ -115,5 +127,7 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
     public void Dispose()
     {
         Session?.Dispose();
+        HelperCommand?.Dispose();
+        HelperCommand = null;
     }
 }

@@ -21,7 +21,12 @@ public class StopRecord
     public int h;
 
     public GDBController.KnownStopReason Reason => this.c;
-    public GDBController.KnownStopReason ReturnReason => this.c;
+    /// <summary>The reason reported for the stop; a test runner may restate it (e.g. a failed test shown as a signal).</summary>
+    public GDBController.KnownStopReason ReturnReason { get => this.c; set => this.c = value; }
+    /// <summary>The message shown for the stop (see e).</summary>
+    public string FormattedDescription { get => this.e; set => this.e = value; }
+    /// <summary>The function of the frame the program stopped in (see d).</summary>
+    public string Frame => this.d;
     public GDBController.KnownStopReason Category => this.c;
     public int ThreadId => this.h;
     public DebuggerSession.BreakpointManager.Breakpoint2 Breakpoint => this.b;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 
 /// <summary>
@@ -14,6 +15,24 @@ public class StringTable2
 	}
 
 	/// <summary>
+	/// Reads the block from a stream: <paramref name="length"/> bytes starting at
+	/// <paramref name="offset"/>.
+	/// </summary>
+	public StringTable2(Stream stream, int offset, int length)
+	{
+		_data = new byte[length];
+		stream.Position = offset;
+		int done = 0;
+		while (done < length)
+		{
+			int n = stream.Read(_data, done, length - done);
+			if (n <= 0)
+				throw new EndOfStreamException("Truncated string table");
+			done += n;
+		}
+	}
+
+	/// <summary>
 	/// Offsets outside the block give null; a string without a terminator runs to the end.
 	/// </summary>
 	public string GetString(int index)
@@ -25,4 +44,7 @@ public class StringTable2
 			end++;
 		return Encoding.UTF8.GetString(_data, index, end - index);
 	}
+
+	/// <summary>The string at an index (the name the archive reader uses for GetString).</summary>
+	public string d(int index) => GetString(index);
 }

@@ -26,6 +26,8 @@ internal abstract class TestRunnerBase : IDisposable
 	protected readonly TestCaseInfo[] m_tests;
 	protected readonly ManualResetEvent abortEvent = new ManualResetEvent(false);
 	protected Exception m_exceptionReportedDuringHook;
+	/// <summary>When the pending exception report was made; DateTime.MinValue when none is pending.</summary>
+	protected DateTime m_exceptionReportTimeStamp;
 	protected BreakpointStartContext m_breakpointStartContext;
 
 	readonly int _DefaultTimeoutMS;

@@ -89,6 +89,9 @@ public abstract class VariableManager : IStringFormatter
     /// <summary>A copy of the host settings with variables in the host and user names expanded.</summary>
     public ZalmeZa.Commands.RemoteHostSettings p(ZalmeZa.Commands.RemoteHostSettings host) => ExpandVariables(host);
 
+    /// <summary>The host settings as this manager's context sees them (see p).</summary>
+    public ZalmeZa.Commands.RemoteHostSettings cloneForRemoteHost(ZalmeZa.Commands.RemoteHostSettings host) => p(host);
+
     /// <summary>
     /// Returns a copy of obj whose public string fields and properties have their variables
     /// expanded; with recursive set, nested objects (other than strings) are copied and expanded

@@ -32,6 +32,9 @@ namespace GDBController
 		EntryPoint,
 		BreakInCompleted,
 		Catchpoint,
-		Other
+		Other,
+		// Other names the session code uses for a breakpoint stop.
+		BreakpointHit = Breakpoint,
+		BreakpointReached = Breakpoint,
 	}
 }

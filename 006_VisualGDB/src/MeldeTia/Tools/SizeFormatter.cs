@@ -185,6 +185,47 @@ namespace MeldeTia.Tools
 		public static string Concatenate(string separator, IEnumerable<string> parts) => Join(separator, parts);
 
 		/// <summary>Splits at white space outside double quotes; the quotes stay in the parts.</summary>
+		/// <summary>
+		/// Expands the {name} and {name<paramref name="formatSeparator"/>format} placeholders of a
+		/// template with the values the evaluator gives for them (format is null when the
+		/// placeholder has none); "{{" and "}}" stand for literal braces. An unterminated
+		/// placeholder is kept as it is.
+		/// </summary>
+		public static string Expand(string template, Func<string, string, string> evaluator, char formatSeparator)
+		{
+			if (template == null)
+				return null;
+			var result = new StringBuilder();
+			for (int i = 0; i < template.Length; i++)
+			{
+				char c = template[i];
+				if ((c == '{' || c == '}') && i + 1 < template.Length && template[i + 1] == c)
+				{
+					result.Append(c);
+					i++;
+					continue;
+				}
+				if (c != '{')
+				{
+					result.Append(c);
+					continue;
+				}
+				int end = template.IndexOf('}', i + 1);
+				if (end < 0)
+				{
+					result.Append(template, i, template.Length - i);
+					break;
+				}
+				string body = template.Substring(i + 1, end - i - 1);
+				int sep = body.IndexOf(formatSeparator);
+				string name = sep < 0 ? body : body.Substring(0, sep);
+				string format = sep < 0 ? null : body.Substring(sep + 1);
+				result.Append(evaluator(name, format));
+				i = end;
+			}
+			return result.ToString();
+		}
+
 		public static string[] SplitCommandLine(string commandLine)
 		{
 			var result = new List<string>();
