@@ -11,7 +11,7 @@ internal class AndroidGradleBuildSubsystemFactory : IRequestHandler, IValueConve
 	/// </summary>
 	public IBuildStepHost Resolve(ProjectInfo2 project, IRemoteSession session)
 	{
-		AndroidGradleBuildSubsystemSettings settings = project.x.e as AndroidGradleBuildSubsystemSettings;
+		AndroidGradleBuildSubsystemSettings settings = project.ProjectConfiguration.Build as AndroidGradleBuildSubsystemSettings;
 		if (settings == null)
 			throw new Exception("Invalid VisualGDB settings - expected " + typeof(AndroidGradleBuildSubsystemSettings).Name);
 		return new AndroidBuildDelegate(project, settings, session);

@@ -179,7 +179,7 @@ internal class ArmSemihostingConsole : ConsoleProcess, ITerminalSession, IDispos
 					if (StopAfterEachCall)
 						Interlocked.Increment(ref pendingCalls);
 					else
-						session.Resume();
+						session.Release();
 				}
 			}
 		}

@@ -537,7 +537,7 @@ public static class DwarfLineProgram
 
 			public override string ToString()
 			{
-				string result = string.Format("{0}:{1}  => {2:x8}", PathHelper.FormatForDisplay(Unit.GetFileName(Column)), Line, Address);
+				string result = string.Format("{0}:{1}  => {2:x8}", PathHelper.GetShortestFormForDisplay(Unit.GetFileName(Column)), Line, Address);
 				if (IsStatement)
 					result += " [stmt]";
 				if (BasicBlock)

@@ -12,7 +12,7 @@ internal class GnuMakeKernelSubsystem : IRequestHandler, IValueConverter2, IBuil
 
     public IBuildStepHost Resolve(ProjectInfo2 project, IRemoteSession session)
     {
-        var set = project.Settings.Build as CustomLinuxKernelBuildSubsystemSettings;
+        var set = project.ProjectConfiguration.Build as CustomLinuxKernelBuildSubsystemSettings;
         // Any other settings type means the project file does not match this subsystem, so
         // resolution fails instead of building with defaults.
         if (set == null)

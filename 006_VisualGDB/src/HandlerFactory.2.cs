@@ -1,6 +1,6 @@
 using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
-internal class HandlerFactory {
+internal partial class HandlerFactory {
 	/// <summary>
 	/// Returns the tree handler for one model element, or null when the element is null or of a
 	/// type not listed here; callers must handle null.

@@ -1,4 +1,4 @@
-internal class HandlerFactory
+internal partial class HandlerFactory
 {
   /// <summary>
   /// Returns null for any request that is none of the listed node kinds, so callers must handle a

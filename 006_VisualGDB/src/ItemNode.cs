@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using MeldeTia.Tools;
 using VisualGDB.LinuxKernel;
 
 /// <summary>

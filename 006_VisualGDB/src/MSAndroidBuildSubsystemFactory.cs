@@ -10,7 +10,7 @@ internal class MSAndroidBuildSubsystemFactory : IRequestHandler, IValueConverter
 	/// </summary>
 	public IBuildStepHost Resolve(ProjectInfo2 project, IRemoteSession session)
 	{
-		MSAndroidBuildSubsystemSettings settings = project.x.e as MSAndroidBuildSubsystemSettings;
+		MSAndroidBuildSubsystemSettings settings = project.ProjectConfiguration.Build as MSAndroidBuildSubsystemSettings;
 		if (settings == null)
 			throw new Exception("Invalid VisualGDB settings - expected " + typeof(MSAndroidBuildSubsystemSettings).Name);
 		return new MSAndroidBuildSubsystem(project, settings, session);

@@ -27,12 +27,12 @@ class MSAndroidJalsaVioProvider : BuildInstanceBase, BuildRunner, IDisposable
 		this.m_Settings = settings;
 	}
 
-	public bool CanBuildConcurrently(bool clean, EventWaitHandle cancelEvent)
+	public bool Build(bool clean, EventWaitHandle cancelEvent)
 	{
 		return true;
 	}
 
-	public bool WaitForCancellation(EventWaitHandle cancelEvent)
+	public bool Clean(EventWaitHandle cancelEvent)
 	{
 		return true;
 	}

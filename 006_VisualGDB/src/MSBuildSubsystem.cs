@@ -154,12 +154,12 @@ class MSBuildSubsystem : BuildInstanceBase, BuildRunner, IDisposable
 	/// <summary>
 	/// Builds and cleans through this interface always run MSBuild locally.
 	/// </summary>
-	public virtual bool BuildProject(bool restart, EventWaitHandle suspensionObject)
+	public virtual bool Build(bool restart, EventWaitHandle suspensionObject)
 	{
 		return localBuild(false);
 	}
 
-	public virtual bool CleanProject(EventWaitHandle suspensionObject)
+	public virtual bool Clean(EventWaitHandle suspensionObject)
 	{
 		return localBuild(true);
 	}

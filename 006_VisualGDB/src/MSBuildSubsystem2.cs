@@ -10,7 +10,7 @@ class MSBuildSubsystem2 : IRequestHandler, IValueConverter2, IProjectInfoApplier
 	public IBuildStepHost Resolve(ProjectInfo2 project, IRemoteSession session)
 	{
 		// Only MSBuild subsystem settings are accepted; any other settings type fails immediately.
-		var settings = project.x.e as MSBuildSubsystemSettings;
+		var settings = project.ProjectConfiguration.Build as MSBuildSubsystemSettings;
 		if (settings == null)
 			throw new Exception("Invalid VisualKernel settings - expected " + typeof(MSBuildSubsystemSettings).Name);
 		return new EmbeddedTarget(project, settings, session);

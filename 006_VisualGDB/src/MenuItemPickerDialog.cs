@@ -33,7 +33,7 @@ public class MenuItemPickerDialog : FormBase
         foreach (object item in items)
             dialog.comboBox1.Items.Add(item);
 
-        if (dialog.RunModal() == DialogResult.OK)
+        if (dialog.ShowModal() == DialogResult.OK)
         {
             // The submit choice is remembered only when the dialog is confirmed; cancelling leaves
             // both values as they were and returns null.

@@ -274,7 +274,7 @@ internal class MissingSymbolRepairAnalyzer
 				if (sorted[i].Alias == null)
 					for (int j = i + 1; j < sorted.Length; j++)
 					{
-						if (!PathHelper.IsSubdirOfRel(sorted[j].Path, sorted[i].Path, true))
+						if (!PathHelper.IsSubPathOf(sorted[j].Path, sorted[i].Path, true))
 							break;
 
 						var commonPath = PathHelper.GetRelativePath(sorted[i].Path, sorted[j].Path, true);
@@ -525,7 +525,7 @@ internal class MissingSymbolRepairAnalyzer
 						{
 							if (!objectFile.IsValid)
 								continue;
-							symbols.AddRange(objectFile.GetSymbols(ReadOptions.Raw).EnsureNotNull());
+							symbols.AddRange(objectFile.ReadSymbols(ReadOptions.Raw).EnsureNotNull());
 						}
 				}
 			}

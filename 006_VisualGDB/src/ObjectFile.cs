@@ -33,6 +33,8 @@ public partial class ObjectFile : IDisposable
 		public static readonly LoadOptions Streamed = new LoadOptions(false);
 		public static readonly LoadOptions InMemory = new LoadOptions(true);
 		public static readonly LoadOptions LoadSymbols = new LoadOptions(true);
+		/// <summary>For readers that only list the symbols of a file once: the stream is read as it is.</summary>
+		public static readonly LoadOptions SymbolsOnly = new LoadOptions(false);
 	}
 
 	/// <summary>
@@ -40,6 +42,15 @@ public partial class ObjectFile : IDisposable
 	/// sections carries nothing a reader could use).
 	/// </summary>
 	public bool LoadSucceeded => Sections != null && Sections.Length > 0;
+
+	/// <summary>See LoadSucceeded.</summary>
+	public bool IsValid => LoadSucceeded;
+
+	/// <summary>True when the bytes start with the ELF magic number (0x7F 'E' 'L' 'F').</summary>
+	public static bool IsObjectFileHeader(byte[] header)
+	{
+		return header != null && header.Length >= 4 && header[0] == 0x7F && header[1] == (byte)'E' && header[2] == (byte)'L' && header[3] == (byte)'F';
+	}
 
 	public ObjectFile(string path, LoadOptions options, NamedAddress[] relocationFilter)
 		: this(File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), options, true, relocationFilter)
