@@ -57,7 +57,7 @@ class AndroidGdbSession : DebuggerSession
 		{
 			// A "??" frame is taken as a stop inside unknown code; the workaround runs on a new
 			// thread so the stop handler does not block while it issues commands.
-			if (e.Origin?.Properties?.GetValue("frame.func") == "??")
+			if (e.Origin?.Results?.GetValueText("frame.func") == "??")
 			{
 				var scope = e.Frame.Begin(false);
 				new Thread(() => PerformDynamicLibraryWorkaround(e.Thread, scope)).Start();
@@ -248,13 +248,13 @@ class AndroidGdbSession : DebuggerSession
 
 	private void GDBSession_OnModulesModified(GdbSession sender, StopEvent e)
 	{
-		if (e.Origin?.Properties == null)
+		if (e.Origin?.Results == null)
 			return;
 
 		if (sp == null || sp.Breakpoint == null)
 			return;
 
-		ulong addr = e.Origin.Properties.GetAddress("frame.addr");
+		ulong addr = e.Origin.Results.GetULong("frame.addr");
 		if (addr == 0)
 			return;
 

@@ -23,7 +23,7 @@ class MakeBuildSubsystem : IRequestHandler, IValueConverter2, IBuildSettingsProv
 
   public IBuildStepHost Resolve(ProjectInfo2 projectInfo, IRemoteSession session)
   {
-    MakeBuildSubsystemSettings settings = projectInfo.BuildConfiguration.SubsystemSettings as MakeBuildSubsystemSettings;
+    MakeBuildSubsystemSettings settings = projectInfo.ProjectConfiguration.Build as MakeBuildSubsystemSettings;
     // Resolve only accepts make settings; any other subsystem settings type fails here instead of
     // building with wrong fields.
     if (settings == null)
@@ -169,10 +169,10 @@ class MakeBuildInstance : IBuildStepHost, IResourceHolder, IDisposable, ICodeCov
 
     // The target name is read from the makefile, but the build directory and linker script come
     // from the flags file.
-    string target = makeFile.GetVariableValue(MakefileDeclarations.TargetNameVariable, 0, -1);
-    if (target == null) throw new Exception("Missing " + MakefileDeclarations.TargetNameVariable + " statement in " + makeFile.FilePath);
-    string build = makeFlags.GetVariableValue(MakefileDeclarations.BuildDirVariable, 0, -1);
-    if (build == null) throw new Exception("Missing " + MakefileDeclarations.BuildDirVariable + " statement in " + makeFlags.FilePath);
+    string target = makeFile.GetVariableValue(ProjectVariableNames.TargetName, 0, -1);
+    if (target == null) throw new Exception("Missing " + ProjectVariableNames.TargetName + " statement in " + makeFile.FilePath);
+    string build = makeFlags.GetVariableValue(ProjectVariableNames.BinaryDir, 0, -1);
+    if (build == null) throw new Exception("Missing " + ProjectVariableNames.BinaryDir + " statement in " + makeFlags.FilePath);
     elfPath = makeFlags.GetVariableValue("LINKER_SCRIPT", 0, -1);
     return string.Format("{0}/{1}",build.Trim(),target.Trim());
   }
@@ -275,8 +275,8 @@ class MakeBuildInstance : IBuildStepHost, IResourceHolder, IDisposable, ICodeCov
       }
 
 
-      string target = makeFlags.GetVariableValue(MakefileDeclarations.BuildDirVariable, 0, -1);
-      if (target == null) throw new Exception("Missing " + MakefileDeclarations.BuildDirVariable + " statement in " + makeFlags.FilePath);
+      string target = makeFlags.GetVariableValue(ProjectVariableNames.BinaryDir, 0, -1);
+      if (target == null) throw new Exception("Missing " + ProjectVariableNames.BinaryDir + " statement in " + makeFlags.FilePath);
 
       return new CodeCoverageInfo()
       {

@@ -50,6 +50,30 @@ public abstract class FileSelectorBase : UserControl
 	[DefaultValue(null)]
 	public string Filter { get; set; }
 
+	/// <summary>The file filter of the browse dialog (see Filter).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string OpenFileFilter { get => Filter; set => Filter = value; }
+
+	/// <summary>An empty path is acceptable; the forms that check their inputs read it.</summary>
+	[DefaultValue(false)]
+	public bool IsOptional { get; set; }
+
+	/// <summary>
+	/// A picked path is written with forward slashes (for paths a Unix-style tool reads) instead
+	/// of the backslashes the Windows dialogs give.
+	/// </summary>
+	[DefaultValue(false)]
+	public bool KeepForwardSlashes { get; set; }
+
+	/// <summary>A path picked in a dialog as the box takes it (see KeepForwardSlashes).</summary>
+	protected string NormalizePickedPath(string path)
+	{
+		if (path != null && KeepForwardSlashes)
+			return path.Replace('\\', '/');
+		return path;
+	}
+
 	/// <summary>The path used while the box is empty, and where browsing starts then.</summary>
 	[DefaultValue(null)]
 	public string DefaultPath { get; set; }

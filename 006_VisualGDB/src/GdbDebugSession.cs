@@ -506,7 +506,7 @@ internal class GdbDebugSession : IDisposable
 
     private void IgnoreExceptionWhileWaiting(GdbSession sender, StopEvent stopEvent)
     {
-        var whileWaiting = stopEvent.Origin?.Lookup("frame.func")?.GetStringValue();
+        var whileWaiting = stopEvent.Origin?.GetResult("frame.func")?.AsString();
 
         if (whileWaiting == mainStopFuncName)
         {

@@ -5,6 +5,8 @@ internal interface IComponentHost : IDetailsHost
 {
     IProjectConfiguration Owner { get; }
     ProjectBase Settings { get; }
+    /// <summary>The project context the checks examine.</summary>
+    ProjectContext4 Project { get; }
     void Initialize(object source, ErrorCode2 code, IRepairable repairable, ToggleState3 state = ToggleState3.Off);
     _Ty Create<_Ty>() where _Ty : IProjectSource2, new();
 }

@@ -3,6 +3,8 @@ using System;
 internal interface IDebugSessionCommands : IDetailsHost
 {
     IProjectConfiguration CurrentSession { get; }
+    /// <summary>The project context the repairs change.</summary>
+    ProjectContext4 Project { get; }
     /// <summary>
     /// Start can be called without an argument, in which case it uses RepairOutcome.Default.
     /// </summary>

@@ -212,7 +212,7 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 
 				CallTreeNode child;
 				if (!node.Children.TryGetValue(fn, out child))
-					node.Children[fn] = child = new CallTreeNode { Address = ar[i].Address, NodeType = ar[i].Inlined ? CallTreeNodeType.ISR : CallTreeNodeType.Normal };
+					node.Children[fn] = child = new CallTreeNode { Address = ar[i].Address, NodeType = ar[i].Inlined ? CallTreeNodeType.InterruptHandler : CallTreeNodeType.Function };
 
 				foundNodes.Add(child);
 				// Only the innermost frame carries timing data; outer frames on the path
@@ -351,7 +351,7 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 		{
 			// A signal counts as a profiler error only when it stops inside RaiseError, whose
 			// errorCode and pArg are then read in that thread.
-			var errorMethod = session.Origin?.Context?.Evaluate("frame.func");
+			var errorMethod = session.Origin?.Results?.GetValueText("frame.func");
 			if (errorMethod == "DravidorInstrumentingProfiler::RaiseError")
 			{
 				CommandScope scope = session.Frame.Begin(false);

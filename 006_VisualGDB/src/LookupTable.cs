@@ -31,6 +31,9 @@ public class LookupTable
 	/// </summary>
 	public int Encode(string text) => GetIndex(text);
 
+	/// <summary>The index of a string, adding it when it is not stored yet (see GetIndex).</summary>
+	public int InsertString(string text) => GetIndex(text);
+
 	/// <summary>
 	/// The index of a string already stored, or -1 when it is not (nothing is added).
 	/// </summary>
@@ -66,4 +69,7 @@ public class LookupTable
 	/// The block as it is written to a string table stream (the same bytes as ToArray).
 	/// </summary>
 	public byte[] ToStringTable() => ToArray();
+
+	/// <summary>The block as a report file stores it (the same bytes as ToArray).</summary>
+	public byte[] WriteData() => ToArray();
 }

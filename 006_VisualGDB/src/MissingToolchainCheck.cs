@@ -114,7 +114,7 @@ internal class MissingToolchainCheck : IPathMapper2
 				{
 					mapper.MapToolchains(context.CurrentSession, toolchain.Key, newKey);
 				}
-				else if (((ProjectInfo2)project).Settings.BSP is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain bsWithToolchain)
+				else if (((ProjectInfo2)project).ProjectConfiguration.Build is VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain bsWithToolchain)
 				{
 					bsWithToolchain.ToolchainID = newKey;
 				}

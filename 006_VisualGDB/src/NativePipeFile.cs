@@ -9,11 +9,11 @@ using System.IO.Pipes;
 /// </summary>
 public class NativePipeFile : IDisposable
 {
-	readonly PipeStream _Stream;
+	readonly System.IO.Pipes.PipeStream _Stream;
 	readonly bool _IsClient;
 	bool _Connected;
 
-	NativePipeFile(PipeStream stream, bool isClient)
+	NativePipeFile(System.IO.Pipes.PipeStream stream, bool isClient)
 	{
 		_Stream = stream;
 		_IsClient = isClient;

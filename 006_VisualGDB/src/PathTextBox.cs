@@ -9,7 +9,7 @@ using MeldeTia.Tools;
 /// or on the remote host when one is set.
 /// </summary>
 [DefaultEvent("PathChanged")]
-public class PathTextBox : UserControl
+public class PathTextBox : FileSelectorBase
 {
 	/// <summary>
 	/// Lets a handler rewrite a path by reference.
@@ -34,9 +34,6 @@ public class PathTextBox : UserControl
 	public event EventHandler PathChanged;
 
 	[DefaultValue(null)]
-	public string Filter { get; set; }
-
-	[DefaultValue(null)]
 	public string OpenDialogTitle { get; set; }
 
 	[DefaultValue(RemoteFileDialog.DialogMode.Open)]
@@ -49,10 +46,11 @@ public class PathTextBox : UserControl
 	public bool UseFolderDialog { get; set; }
 
 	/// <summary>
-	/// The path the dialog starts from while the text box is empty.
+	/// The path the dialog starts from while the text box is empty (the selector's DefaultPath).
 	/// </summary>
-	[DefaultValue(null)]
-	public string InitialPath { get; set; }
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string InitialPath { get { return DefaultPath; } set { DefaultPath = value; } }
 
 	/// <summary>
 	/// Directory that relative paths in the text box are taken from when browsing locally; the
@@ -60,14 +58,6 @@ public class PathTextBox : UserControl
 	/// </summary>
 	[DefaultValue(null)]
 	public string BaseDirectory { get; set; }
-
-	/// <summary>
-	/// Host to browse on. Null or an empty host name means the local file system.
-	/// </summary>
-	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-	[Browsable(false)]
-	[DefaultValue(null)]
-	public ZalmeZa.Commands.RemoteHostSettings RemoteHost { get; set; }
 
 	// The names that the older settings forms use for the same settings.
 
@@ -108,6 +98,18 @@ public class PathTextBox : UserControl
 		remove { FixSelectedPath -= value; }
 	}
 
+	/// <summary>The title of the browse dialog (see OpenDialogTitle).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string PromptTemplate { get { return OpenDialogTitle; } set { OpenDialogTitle = value; } }
+
+	/// <summary>The path text changed (see PathChanged).</summary>
+	public event EventHandler SettingsChanged
+	{
+		add { PathChanged += value; }
+		remove { PathChanged -= value; }
+	}
+
 	/// <summary>The path text changed (see PathChanged).</summary>
 	public event EventHandler ValueChanged
 	{
@@ -121,6 +123,8 @@ public class PathTextBox : UserControl
 		get { return _BtnBrowse.Enabled; }
 		set { _BtnBrowse.Enabled = value; }
 	}
+
+	protected override Control InnerControl => _TxtPath;
 
 	public override string Text
 	{
@@ -172,6 +176,7 @@ public class PathTextBox : UserControl
 		}
 		if (selected == null)
 			return;
+		selected = NormalizePickedPath(selected);
 		FixSelectedPath?.Invoke(this, ref selected);
 		Text = selected;
 	}

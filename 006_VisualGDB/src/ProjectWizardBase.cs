@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -264,6 +265,50 @@ public abstract class ProjectWizardBase
 		using (Stream source = assembly.GetManifestResourceStream(resource))
 		using (FileStream target = File.Create(targetPath))
 			source.CopyTo(target);
+	}
+
+	/// <summary>
+	/// Writes one of the template files that ship inside this assembly (e.g. "Makefile") to the
+	/// given path with its variables set: an assignment to a variable the dictionary names
+	/// (NAME = ..., NAME := ..., NAME ?= ...) is replaced by "NAME <paramref name="assignment"/>
+	/// value", and variables the template does not assign are added at its top. Any additional
+	/// lines go at the end.
+	/// </summary>
+	public static void CreateFromResource(string name, string targetPath, IDictionary<string, string> variables, IEnumerable<string> additionalLines, string assignment)
+	{
+		Assembly assembly = typeof(ProjectWizardBase).Assembly;
+		string resource = assembly.GetManifestResourceNames().FirstOrDefault(r => r == name || r.EndsWith("." + name, StringComparison.InvariantCultureIgnoreCase))
+			?? throw new Exception("Missing template file " + name);
+
+		List<string> lines = new List<string>();
+		using (Stream source = assembly.GetManifestResourceStream(resource))
+		using (StreamReader reader = new StreamReader(source))
+		{
+			string line;
+			while ((line = reader.ReadLine()) != null)
+				lines.Add(line);
+		}
+
+		var pending = new Dictionary<string, string>(variables ?? new Dictionary<string, string>());
+		for (int i = 0; i < lines.Count; i++)
+		{
+			var match = System.Text.RegularExpressions.Regex.Match(lines[i], @"^\s*([A-Za-z_][A-Za-z0-9_]*)\s*(:=|\?=|=)");
+			if (!match.Success)
+				continue;
+			string variable = match.Groups[1].Value;
+			if (variables != null && variables.TryGetValue(variable, out string value))
+			{
+				lines[i] = variable + " " + assignment + " " + value;
+				pending.Remove(variable);
+			}
+		}
+
+		lines.InsertRange(0, pending.Select(kv => kv.Key + " " + assignment + " " + kv.Value));
+		if (additionalLines != null)
+			lines.AddRange(additionalLines);
+
+		Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+		File.WriteAllLines(targetPath, lines);
 	}
 
 	/// <summary>

@@ -14,7 +14,7 @@ internal class TestFrameworkCheck : IPathMapper2
 
 		// The project's own test framework setting wins; the embedded profile's ID is used only
 		// when the first is null.
-		string testFrameworkID = ((ProjectInfo2) context.Project)?.TestFramework?.TestFrameworkID ?? context.Project?.GetBackendAs<EmbeddedProjectSubsystem>()?.Profile?.TestFrameworkID;
+		string testFrameworkID = ((ProjectInfo2) context.Project)?.CommonSettings?.TestFrameworkID ?? context.Project?.GetBackendAs<EmbeddedProjectSubsystem>()?.Profile?.TestFrameworkID;
 
 		if (string.IsNullOrEmpty(testFrameworkID))
 		{

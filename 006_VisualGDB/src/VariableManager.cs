@@ -89,6 +89,12 @@ public abstract class VariableManager : IStringFormatter
     /// <summary>A copy of the host settings with variables in the host and user names expanded.</summary>
     public ZalmeZa.Commands.RemoteHostSettings p(ZalmeZa.Commands.RemoteHostSettings host) => ExpandVariables(host);
 
+    /// <summary>The path with its variables expanded (see Transform).</summary>
+    public string TranslatePath(string path) => Transform(path);
+
+    /// <summary>The host settings with their variables expanded (see p).</summary>
+    public ZalmeZa.Commands.RemoteHostSettings TranslateProfile(ZalmeZa.Commands.RemoteHostSettings host) => p(host);
+
     /// <summary>The host settings as this manager's context sees them (see p).</summary>
     public ZalmeZa.Commands.RemoteHostSettings cloneForRemoteHost(ZalmeZa.Commands.RemoteHostSettings host) => p(host);
 

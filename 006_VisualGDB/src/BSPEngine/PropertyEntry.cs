@@ -29,6 +29,19 @@ namespace BSPEngine
 		/// </summary>
 		public abstract string GetDefaultValue();
 
+		/// <summary>
+		/// The texts a search in the property list looks at: the name, the ID and the
+		/// description (missing ones left out).
+		/// </summary>
+		public virtual System.Collections.Generic.List<string> GetSearchableFields()
+		{
+			var fields = new System.Collections.Generic.List<string>();
+			foreach (var field in new[] { Name, UniqueID, Description })
+				if (field != null)
+					fields.Add(field);
+			return fields;
+		}
+
 		public class String : PropertyEntry
 		{
 			public string DefaultValue;
@@ -41,6 +54,8 @@ namespace BSPEngine
 			public int DefaultValue;
 			public int MinValue;
 			public int MaxValue;
+			/// <summary>The step of the editor's up/down buttons; 0 counts as 1.</summary>
+			public int Increment;
 
 			public override string GetDefaultValue() => DefaultValue.ToString();
 		}
@@ -73,6 +88,11 @@ namespace BSPEngine
 			public Suggestion[] SuggestionList;
 			public int DefaultEntryIndex;
 			public bool AllowFreeEntry;
+			/// <summary>
+			/// The option prefix written in front of the chosen value (e.g. "-mcpu="); null when the
+			/// value is written as it is.
+			/// </summary>
+			public string GNUPrefix;
 
 			/// <summary>
 			/// The internal value of the suggestion at DefaultEntryIndex; null when the index is

@@ -13,6 +13,21 @@ namespace BSPEngine
 		public bool CollapsedByDefault;
 		public List<PropertyEntry> Properties = new List<PropertyEntry>();
 
+		public PropertyGroup()
+		{
+		}
+
+		/// <summary>
+		/// A group with the name, ID and collapsed state of <paramref name="template"/> but no
+		/// entries yet; callers add the entries they take over.
+		/// </summary>
+		public PropertyGroup(PropertyGroup template)
+		{
+			Name = template.Name;
+			UniqueID = template.UniqueID;
+			CollapsedByDefault = template.CollapsedByDefault;
+		}
+
 		public override string ToString() => Name ?? UniqueID;
 	}
 }
