@@ -49,7 +49,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 			mode = HostHelpers.AppServices.AppSettings.AdvancedBuild.BuildLogMode;
 		if (advancedSink != null)
 			this.advancedSink = advancedSink;
-		else if (mode.Value != ProjectBuildLogMode.Disabled && request.RequestType != AdvancedBuildLogSinkRequestType.Invalid)
+		else if (mode.Value != ProjectBuildLogMode.Regular && request.RequestType != AdvancedBuildLogSinkRequestType.Invalid)
 		{
 			try
 			{

@@ -9,6 +9,9 @@ public struct CommandResult2
 
 	public bool Success => ReturnCode == 0;
 
+	/// <summary>See Success.</summary>
+	public bool Successful => Success;
+
 	public string OutputText => StandardOutput;
 
 	public int a { get { return ReturnCode; } set { ReturnCode = value; } }

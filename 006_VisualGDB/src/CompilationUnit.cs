@@ -32,6 +32,23 @@ public class CompilationUnit
 	public IEnumerable<ResolvedSymbol> Symbols => Enumerable.Range(0, Entries.Length).Select(i => new ResolvedSymbol(this, i));
 
 	/// <summary>
+	/// A file name of the debug information taken relative to its directory entry: an absolute
+	/// name (/..., \\..., C:...) stays as it is; otherwise the two are joined with the separator
+	/// the directory uses ('/' unless it only has backslashes). Null parts are skipped.
+	/// </summary>
+	public static string CombinePaths(string directory, string path)
+	{
+		if (string.IsNullOrEmpty(directory) || path == null)
+			return path;
+		if (path.StartsWith("/") || path.StartsWith("\\") || (path.Length >= 2 && path[1] == ':'))
+			return path;
+		char separator = directory.IndexOf('/') < 0 && directory.IndexOf('\\') >= 0 ? '\\' : '/';
+		if (directory.EndsWith("/") || directory.EndsWith("\\"))
+			return directory + path;
+		return directory + separator + path;
+	}
+
+	/// <summary>
 	/// Gives the address of an entry, or ulong.MaxValue when it has none; bit 0 of flags tells that
 	/// it has an address and bit 1 that it is external.
 	/// </summary>

@@ -120,7 +120,7 @@ public class LinuxKernelProjectWizard : ProjectWizardBase
         if (progress == null)
             return InteractiveLinuxActionWindow.RunActionInteractively<string>(remoteHost, new Func<IBuildSettingsAccess, string>(DownloadKernelSourcesCore), "Installing kernel sources", stages);
 
-        return BackgroundRunner.Run<string>(remoteHost, new Func<IBuildSettingsAccess, string>(DownloadKernelSourcesCore), "Installing kernel sources", progress, default(ProgressOptions));
+        return BackgroundRunner.RunScoped<string>(remoteHost, new Func<IBuildSettingsAccess, string>(DownloadKernelSourcesCore), "Installing kernel sources", progress, default(ProgressOptions));
     }
 
     /// <summary>

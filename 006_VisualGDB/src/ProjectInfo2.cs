@@ -78,7 +78,7 @@ class ProjectInfo2 : IDisposable
     /// <param name="message">Message to log</param>
     /// <param name="format">Message format</param>
     /// <param name="descriptorAction">Descriptor action</param>
-    public void WriteOutput(string message, OutputLineType format, CommandLineAction descriptorAction)
+    public void WriteOutput(string message, OutputLineType format, CommandLineAction descriptorAction = null)
     {
         // Null messages reach neither subscribers nor output. Subscribers always get the line. The
         // sink, when present, replaces the logger.

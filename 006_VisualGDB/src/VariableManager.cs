@@ -92,6 +92,12 @@ public abstract class VariableManager : IStringFormatter
     /// <summary>The path with its variables expanded (see Transform).</summary>
     public string TranslatePath(string path) => Transform(path);
 
+    /// <summary>A path on this machine with its variables expanded (see Transform).</summary>
+    public string LocalPath(string path) => Transform(path);
+
+    /// <summary>A file on this machine named with variables: the path with them expanded (see Transform).</summary>
+    public string FindLocalFile(string path) => Transform(path);
+
     /// <summary>The host settings with their variables expanded (see p).</summary>
     public ZalmeZa.Commands.RemoteHostSettings TranslateProfile(ZalmeZa.Commands.RemoteHostSettings host) => p(host);
 

@@ -14,7 +14,23 @@ namespace BSPEngine
 		public string Address;
 		public int SizeInBits;
 		public bool ReadOnly;
-		public HardwareSubRegister[] SubRegisters;
+		HardwareSubRegister[] _SubRegisters;
+
+		/// <summary>
+		/// The register's fields; each field given here gets this register as its ParentRegister.
+		/// </summary>
+		public HardwareSubRegister[] SubRegisters
+		{
+			get { return _SubRegisters; }
+			set
+			{
+				_SubRegisters = value;
+				if (value != null)
+					foreach (var field in value)
+						if (field != null)
+							field.ParentRegister = this;
+			}
+		}
 		/// <summary>
 		/// How to read and write a register that is not memory-mapped (a CPU register).
 		/// </summary>

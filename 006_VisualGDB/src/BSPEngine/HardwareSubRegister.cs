@@ -1,3 +1,5 @@
+using System.Xml.Serialization;
+
 namespace BSPEngine
 {
 	/// <summary>
@@ -12,6 +14,12 @@ namespace BSPEngine
 		/// Names of the field's values, indexed by value.
 		/// </summary>
 		public KnownSubRegisterValue[] KnownValues;
+
+		/// <summary>The register the field belongs to; set when the register's field list is assigned.</summary>
+		[XmlIgnore]
+		[Newtonsoft.Json.JsonIgnore]
+		[System.NonSerialized]
+		public HardwareRegister ParentRegister;
 
 		public override string ToString() => Name;
 	}

@@ -105,6 +105,40 @@ namespace BSPEngine
 		[XmlIgnore]
 		public string EffectiveLDFLAGS => GetEffectiveLDFLAGS();
 
+		/// <summary>
+		/// Writes the flags as the variables of a makefile flags file (PREPROCESSOR_MACROS,
+		/// INCLUDE_DIRS, LIBRARY_DIRS, LIBRARY_NAMES, ADDITIONAL_LINKER_INPUTS, CFLAGS, CXXFLAGS,
+		/// ASFLAGS, LDFLAGS, COMMONFLAGS, LINKER_SCRIPT, START_GROUP, END_GROUP). With
+		/// <paramref name="append"/> the values are added to those an earlier file set ("+="),
+		/// otherwise they are set (":="); lists are separated by spaces.
+		/// </summary>
+		public void WriteToMakeFile(System.IO.TextWriter writer, bool append)
+		{
+			string op = append ? " += " : " := ";
+			Action<string, IEnumerable<string>> list = (name, items) => writer.WriteLine(name + op + Join((items ?? new string[0]).ToArray()));
+			// A macro holding '|' is quoted, so the shell does not take it for a pipe.
+			list("PREPROCESSOR_MACROS", PreprocessorMacros?.Select(m => m != null && m.Contains("|") && !m.Contains("'") ? "'" + m + "'" : m));
+			list("INCLUDE_DIRS", IncludeDirectories);
+			list("LIBRARY_DIRS", AdditionalLibraryDirectories);
+			list("LIBRARY_NAMES", AdditionalLibraries);
+			list("ADDITIONAL_LINKER_INPUTS", AdditionalLinkerInputs);
+			WriteExtraMakeFileLists(list);
+			writer.WriteLine("CFLAGS" + op + (CFLAGS ?? ""));
+			writer.WriteLine("CXXFLAGS" + op + (CXXFLAGS ?? ""));
+			writer.WriteLine("ASFLAGS" + op + (ASFLAGS ?? ""));
+			writer.WriteLine("LDFLAGS" + op + (LDFLAGS ?? ""));
+			writer.WriteLine("COMMONFLAGS" + op + (COMMONFLAGS ?? ""));
+			if (!append || LinkerScript != null)
+				writer.WriteLine("LINKER_SCRIPT := " + (LinkerScript ?? ""));
+			writer.WriteLine("START_GROUP := " + StartGroup);
+			writer.WriteLine("END_GROUP := " + EndGroup);
+		}
+
+		/// <summary>Lists that only derived flag sets have, written by WriteToMakeFile after the linker inputs.</summary>
+		protected virtual void WriteExtraMakeFileLists(Action<string, IEnumerable<string>> list)
+		{
+		}
+
 		[XmlIgnore]
 		public virtual string StartGroup => EnableLinkerGroups ? "-Wl,--start-group" : "";
 

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 
@@ -13,6 +15,12 @@ namespace BSPEngine
 		public string END_GROUP;
 		public string[] AdditionalFrameworks;
 		public string[] LinuxPackages;
+
+		protected override void WriteExtraMakeFileLists(Action<string, IEnumerable<string>> list)
+		{
+			list("MACOS_FRAMEWORKS", AdditionalFrameworks);
+			list("LINUX_PACKAGES", LinuxPackages);
+		}
 
 		[XmlIgnore]
 		public override string StartGroup => START_GROUP ?? base.StartGroup;

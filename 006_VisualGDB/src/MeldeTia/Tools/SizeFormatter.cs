@@ -317,6 +317,9 @@ namespace MeldeTia.Tools
 		/// <summary>Drops the double quotes in the text; "a b" and a" "b both give a b.</summary>
 		public static string Unquote(string text) => text?.Replace("\"", "");
 
+		/// <summary>A command-line argument without its quotes and surrounding whitespace.</summary>
+		public static string ToStrippedText(string text) => Unquote(text)?.Trim();
+
 		/// <summary>Puts the text in double quotes when it holds white space or is empty.</summary>
 		public static string QuoteArgument(string text)
 		{
