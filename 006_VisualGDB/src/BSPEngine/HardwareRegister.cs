@@ -26,9 +26,9 @@ namespace BSPEngine
 			{
 				_SubRegisters = value;
 				if (value != null)
-					foreach (var field in value)
-						if (field != null)
-							field.ParentRegister = this;
+					foreach (var subRegister in value)
+						if (subRegister != null)
+							subRegister.ParentRegister = this;
 			}
 		}
 		/// <summary>
