@@ -407,7 +407,7 @@ public class SettingsDialog : BaseForm2
 	        {
 	            // Delete the file first. If that throws, the list and the controls stay as they
 	            // were.
-	            File.Delete(preset.SavedFileName);
+	            File.Delete(preset.FileName);
 
 	            ResetControls();
 

@@ -57,14 +57,14 @@ internal class GdbDebugSession : IDisposable
         if (checkState.Timestamp != driverSettings.CheckInterfaceDrivers)
         {
             driverSettings.CheckInterfaceDrivers = checkState.Timestamp;
-            ((ProjectInfo2)project).Storage.SaveOrThrow();
+            ((ProjectInfo2)project).ProjectSettings2.SaveOrThrow();
         }
 
         var config = method.LoadConfigurationObject(method.Context.Configuration);
         // A configuration loaded as a plain string dictionary is offered for conversion by the
         // controller; when conversion returns null the dictionary is kept.
         if (config is Dictionary<string, string>)
-            config = method.Controller.TryConvertLegacyConfiguration(new ConfigurationSummary(mcu, null, null, null), method.Directory, config as Dictionary<string, string>) ?? config;
+            config = method.Controller.TryConvertLegacyConfiguration(new DebugMethodHost(mcu, null, null, null), method.Directory, config as Dictionary<string, string>) ?? config;
 
         var startContext = new DebugStartContext() { Configuration = config, Method = method, ResolvedDevices = resolvedDevices, RemoteContext = remoteContext?.RemoteContext };
         StartContext = startContext;

@@ -93,7 +93,7 @@ public class LiveMemoryHost : IDisposable, EvaluationResult, IMemoryAccessor, IB
     public byte[] Read(ulong address, int size, bool allowPartial = false)
     {
         byte[] buffer = new byte[size];
-        AlignedIORequest[] requests = CreateRequests(address, allowPartial ? LiveMemoryIODirection.ReadPartial : LiveMemoryIODirection.Read, buffer, 0, size, null);
+        AlignedIORequest[] requests = CreateRequests(address, allowPartial ? LiveMemoryIODirection.PartialRead : LiveMemoryIODirection.Read, buffer, 0, size, null);
         ExecuteRequests(requests);
 
         int bytesDone = 0;
