@@ -154,7 +154,7 @@ class DebugMethodController : IDebugMethodController
                 {
                     object result = null;
 
-                    using (var progress = gdbSession.CreateScopedProgressReporter(builder.Title, builder.FirstStepName, builder.SecondStepName))
+                    using (var progress = gdbSession.CreateScopedProgressReporter(builder.Title, new[] { builder.FirstStepName, builder.SecondStepName }))
                     {
                         try
                         {

@@ -8,4 +8,9 @@ public interface IProgressPresenter
 {
 	bool HandleGDBTimeout(GDBTimeoutContext ctx);
 	bool RunIndefiniteProgressOp(SimpleWaitContext ctx);
+	/// <summary>
+	/// Shows a progress item with the given stages; the caller owns the reporter and disposes it
+	/// to remove the item.
+	/// </summary>
+	BSPEngine.ILoadProgressReporter CreateScopedProgressReporter(string caption, string[] stages);
 }

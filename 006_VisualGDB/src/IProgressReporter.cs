@@ -6,6 +6,6 @@ using System;
 internal interface IProgressReporter {
     ITestReportStream GetResult();
     void Reset();
-    event EventHandler<StatusEventArgs> StatusChanged;
+    event EventHandler<TestFailureEventArgs> StatusChanged;
     event Action<int> ProgressChanged;
 }
