@@ -108,7 +108,7 @@ internal class AndroidGradleBuildPropertyPage : SettingsPage, IPropertyPage
 
     private void btnConfigAndroidTools_Click(object sender, EventArgs e)
     {
-        new AndroidToolsConfigurator().Configure();
+        new AndroidToolsConfigurator().ShowModal();
     }
 
     private void chbCygwin_CheckedChanged(object sender, EventArgs e)

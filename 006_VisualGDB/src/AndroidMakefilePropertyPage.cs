@@ -204,7 +204,7 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
 
     private void btnConfigureTools_Click(object sender, EventArgs e)
     {
-        new AndroidToolsConfigurator().Run();
+        new AndroidToolsConfigurator().ShowModal();
     }
 
     private void MakeRelative(object sender, ref string file, ListEditorControl.EditorState state)

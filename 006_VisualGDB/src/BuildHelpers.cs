@@ -131,7 +131,7 @@ class BuildHelpers
     /// </summary>
     public CacheEntry GetEntryForHost(RemoteHostSettings rhs, bool createIfMissing)
     {
-        HostFormatter.HostIdentity rhe = rhs.GetEntry();
+        HostFormatter.HostIdentity rhe = HostFormatter.GetIdentity(rhs);
         if (!rhe.IsValid)
             return null;
 
@@ -229,7 +229,7 @@ class BuildHelpers
 
         // An alias is resolved first so the cache entry is keyed by the real host.
         if (rhs.Transport == TransportType.Alias)
-            rhs = HostHelpers.AppServices.HostConnectionFactory.AliasResolver.CreateHostAlias(rhs.HostName);
+            rhs = HostHelpers.AppServices.HostConnectionFactory.Aliases.GetTarget(rhs.HostName);
 
         var ced = GetEntryForHost(rhs, true);
         if (ced == null)
@@ -628,7 +628,7 @@ class BuildHelpers
                         stats = SyncWithStatistics(controller, plan, task, statsFile, outcome);
                     else
                         stats = HostHelpers.AppServices.ExecuteSafe<SourceLocation>(t => SyncWithStatistics(controller, plan, t, statsFile, outcome),
-                            "Synchronizing " + remoteDir + "...", null, new string[] { "Synchronizing " + remoteDir + "..." });
+                            "Synchronizing " + remoteDir + "...", 0, new string[] { "Synchronizing " + remoteDir + "..." });
 
                     // Written only after a successful sync. IsSynchronized and GetSyncTime rely on
                     // it.

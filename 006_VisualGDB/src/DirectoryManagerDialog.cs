@@ -40,7 +40,7 @@ public class DirectoryManagerDialog : FormBase
 			return;
 		for (int i = 0; i < ret.Length; i++)
 		{
-			var item = _hosts.Items.Add(ret[i].name);
+			var item = _hosts.Items.Add(ret[i].Id);
 			item.Tag = ret[i];
 			var info = _tracker.CreateEntry(ret[i], false);
 			item.SubItems.Add(info.MappingCount.ToString());
@@ -102,7 +102,7 @@ public class DirectoryManagerDialog : FormBase
 				continue;
 
 			foreach (var item in originalMappings)
-				fullPriority = SourceLocation.Combine(fullPriority, inf.Synchronize(item.Key, _lastHost, null, null).syncResult);
+				fullPriority = SourceLocation.Combine(fullPriority, inf.Synchronize(item.Key, _lastHost, null, null).Statistics);
 		}
 		RefreshList();
 		MessageDialogs.ShowInfo("Synchronization complete. " + fullPriority.ToString());

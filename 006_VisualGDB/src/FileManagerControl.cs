@@ -220,7 +220,7 @@ public class FileManagerControl : DpiAwareUserControl
                     result = null;
                     return result;
                 }
-                string[] entries = current.Entries;
+                string[] entries = current.Entries.ToArray();
                 for (int i = 0; i < entries.Length; i++)
                 {
                     string text = entries[i];

@@ -60,6 +60,15 @@ public class ISourceMapper
         return WindowsPathToLinuxPath(windowsPath);
     }
 
+    /// <summary>The Windows path that shows a file of the distribution (see WSLPathToWindows); such files need no local cache.</summary>
+    public string GetCachedPath(string linuxPath) => WSLPathToWindows(linuxPath);
+
+    /// <summary>The Windows path that shows a file of the distribution (see WSLPathToWindows).</summary>
+    public string GetLocalPath(string linuxPath) => WSLPathToWindows(linuxPath);
+
+    /// <summary>The path the distribution sees for a stored Windows path; null when it sees none (see WindowsPathToWSL).</summary>
+    public string GetLocalIdForPath(string windowsPath) => WindowsPathToWSL(windowsPath);
+
     /// <summary>
     /// The host settings that name this distribution as a Linux subsystem target.
     /// </summary>

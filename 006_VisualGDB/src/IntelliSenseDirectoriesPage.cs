@@ -201,7 +201,7 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
             // A failed sync may leave a partial cache. The user either discards it or keeps it and
             // adds its local directory anyway.
             var r = m_Remote.Synchronize(frm.FilenameMask, m_Hst, null, null);
-            if (!r.Success)
+            if (!r.HasValue)
             {
                 if (MessageDialogs.AskError("There were problems caching the remote directory.\n Do you want to delete the partial cache?"))
                     m_Remote.Remove(frm.FilenameMask);
@@ -375,7 +375,7 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
                 removeDir(m_Remote.GetLocalDirectory(original, false));
                 m_Remote.Remove(original);
                 var r = m_Remote.Synchronize(frm.FilenameMask, m_Hst, null, null);
-                if (!r.Success)
+                if (!r.HasValue)
                 {
                     if (MessageDialogs.AskError("There were problems caching the remote directory.\n Do you want to delete the partial cache?"))
                         m_Remote.Remove(frm.FilenameMask);

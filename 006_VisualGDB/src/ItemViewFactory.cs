@@ -5,8 +5,10 @@ using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
 /// Maps each project-tree model object to the tree node that displays it; objects of no listed type
 /// get no node.
 /// </summary>
-internal class ItemViewFactory
+internal class ItemViewFactory : IProjectBuilder<ProjectBase>
 {
+	IProjectNode2 IProjectBuilder<ProjectBase>.Build(ProjectBase project, BuildRequest3 request) => CreateView(project, request);
+
 	public virtual IProjectNode2 CreateView(ProjectBase defaults, BuildRequest3 item)
 	{
 		// Cases are tested top to bottom and the first type match wins, so a more derived type

@@ -558,6 +558,24 @@ public partial class ObjectFile : IDisposable
 
 		public bool EndOfStream => Position >= _data.Length;
 
+		/// <summary>Moves the read position as Stream.Seek does; returns the new position.</summary>
+		public long Seek(long offset, System.IO.SeekOrigin origin)
+		{
+			switch (origin)
+			{
+				case System.IO.SeekOrigin.Begin:
+					Position = offset;
+					break;
+				case System.IO.SeekOrigin.Current:
+					Position += offset;
+					break;
+				default:
+					Position = _data.Length + offset;
+					break;
+			}
+			return Position;
+		}
+
 		public byte[] GetData() => _data;
 
 		/// <summary>

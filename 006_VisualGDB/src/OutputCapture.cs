@@ -18,4 +18,7 @@ public class OutputCapture
 	}
 
 	public void ProcessLine(string text, OutputLineType type) => AppendLine(text, type);
+
+	/// <summary>See AppendLine (the form an OutputLineHandler2 takes).</summary>
+	public void HandleLine(string text, OutputLineType type) => AppendLine(text, type);
 }

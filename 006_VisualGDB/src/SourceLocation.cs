@@ -31,6 +31,9 @@ public struct SourceLocation
         };
     }
 
+    /// <summary>The counts of both synchronizations added up (see Append).</summary>
+    public static SourceLocation Combine(SourceLocation first, SourceLocation second) => Append(first, second);
+
     /// <summary>
     /// Short text for a message box, e.g. "3 files transferred (1.2 KB), 10 up to date."
     /// </summary>

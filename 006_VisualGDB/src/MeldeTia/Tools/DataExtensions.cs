@@ -87,6 +87,14 @@ namespace MeldeTia.Tools
 			return found;
 		}
 
+		/// <summary>The element at <paramref name="index"/>, or null when the index is out of range or the list is null.</summary>
+		public static T? TryGet2<T>(this IList<T> list, int index) where T : struct
+		{
+			if (list == null || index < 0 || index >= list.Count)
+				return null;
+			return list[index];
+		}
+
 		public static TValue GetOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dict, TKey key, TValue defaultValue = default(TValue))
 		{
 			TValue value;
