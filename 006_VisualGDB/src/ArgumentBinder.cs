@@ -233,6 +233,8 @@ internal class ArgumentBinder : StatementBase
 
 	public IScopedSession Errors => m_Source.File;
 
+	IScopedSession StatementBase.Owner => Errors;
+
 	public void Refresh()
 	{
 		m_Source.Delete();

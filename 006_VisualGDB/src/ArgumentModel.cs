@@ -78,7 +78,7 @@ public static partial class ArgumentModel
 	public interface IEditableNamed : IListValues
 	{
 		string FirstValue { get; set; }
-		string Tag2 { get; }
+		string Label { get; }
 	}
 
 	public interface IPathNamed : IEditableNamed, IListValues

@@ -102,7 +102,7 @@ class CompilerProbe : ProbeBase
         {
             if (ToolchainClient.IsLocal)
                 throw new Exception("Failed to create temporary files to test the toolchain. Ensure that your temporary directory is writable.");
-            throw new ToolchainSourceSendException(TestFile, ToolchainClient.Backend.TemporaryDirectory, ToolchainClient.RemoteSettings.HostName);
+            throw new ToolchainSourceSendException(TestFile, ToolchainClient.TempDirectory, ToolchainClient.RemoteSettings.HostName);
         }
         ToolchainClient.IsDirectory(objFile);
         ToolchainClient.IsDirectory(exeFile);
@@ -374,7 +374,7 @@ class CompilerProbe : ProbeBase
         {
             var windowsFile = Path.Combine(tmpDirPath, "TransferredFile");
 
-            string tmpRemoteDirectory = _client.Backend.TemporaryDirectory + "/" + Guid.NewGuid().ToString();
+            string tmpRemoteDirectory = _client.TempDirectory + "/" + Guid.NewGuid().ToString();
             File.WriteAllText(windowsFile, "This file is used to check clock offset on " + host.SshSettings?.HostName);
 
             // TransferredFile gets its timestamp through the upload, while CreatedFile is written
@@ -476,7 +476,7 @@ class CompilerProbe : ProbeBase
             return base.GetDumpedGdbSettings(_lang);
 
         string guid = "dump-gdb-settings-" + Guid.NewGuid().ToString();
-        string tempdir = ToolchainClient.Backend.TemporaryDirectory + "/VisualGDB/";
+        string tempdir = ToolchainClient.TempDirectory + "/VisualGDB/";
 
         // The empty input from echo gives GCC no source, so only the output produced by the flags
         // in _lang is returned.
@@ -541,7 +541,7 @@ class CompilerProbe : ProbeBase
         if (RequiredLinuxPackages != null && ToolchainClient != null && RemoteHostSettings.IsValid(ToolchainClient.RemoteSettings))
         {
             var installer = new PackageInstaller(ToolchainClient.RemoteSettings, HostHelpers.AppServices.HostConnectionFactory);
-            installedPackages = installer.InstallMissingPackages(RequiredLinuxPackages, _monitor);
+            installedPackages = installer.InstallMissingPackages(RequiredLinuxPackages.ToArray(), _monitor);
         }
 
         BSPEngine.Toolchain toolchain = mt?.BSPToolchain?.Toolchain;

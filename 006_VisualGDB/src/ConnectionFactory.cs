@@ -22,6 +22,12 @@ public partial class ConnectionFactory : IDisposable, IPathMapper
         public VisualTTY.SSHConnectionSettings Settings;
         SshConnectionWorker _CreatedSession;
         public bool HasSettings => Settings != null;
+        /// <summary>The user confirmed the dialog and it produced settings (see HasSettings).</summary>
+        public bool DoneOK => HasSettings;
+        /// <summary>The settings the dialog produced (see Settings).</summary>
+        public VisualTTY.SSHConnectionSettings NewSettings => Settings;
+        /// <summary>Host-wide settings changed in the dialog; null when they were left as they are.</summary>
+        public HostWideSettingsStore.HostSettings? AdjustedPerHostSettings;
         public SshConnectionWorker CreatedSession { get { return _CreatedSession; } set { _CreatedSession = value; } }
     }
 

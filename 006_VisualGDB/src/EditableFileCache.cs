@@ -61,7 +61,7 @@ internal class EditableFileCache<_FileType, _Statement, _NewStatementArgs> : IDi
 		}
 	}
 
-	IStatementContainer<_Statement, _NewStatementArgs> StatementFactory<_Statement, _NewStatementArgs>.GetFile(string path)
+	IStatementContainer<_Statement, _NewStatementArgs> StatementFactory<_Statement, _NewStatementArgs>.CreateStatement(string path)
 	{
 		return GetFile(path);
 	}

@@ -5,6 +5,7 @@ using MeldeTia.Tools;
 using ZalmeZa.Commands;
 using GalleRio;
 using VisualGDB;
+using VisualGDB.LinuxKernel;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Wizard.Common;
 using VisualGDB.Wizard.Linux;

@@ -379,7 +379,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
                 {
                     // Runs on the UI thread because the installer is interactive.
                     int installed = HostHelpers.InvokeOnUiThread<int>(new HostHelpers.ResultFunc<int>(() =>
-                        new PackageInstaller(Settings, HostHelpers.AppServices.HostConnectionFactory).InstallPackagesInteractive(packageContainers.Select(p => p.ToLinuxPackage()), null)), false);
+                        new PackageInstaller(Settings, HostHelpers.AppServices.HostConnectionFactory).InstallPackagesInteractive(packageContainers.Select(p => p.ToLinuxPackage()).ToArray(), null)), false);
 
                     // Any package that fails to install aborts the whole repair, including the
                     // directory synchronization.

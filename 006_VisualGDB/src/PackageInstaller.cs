@@ -73,10 +73,12 @@ public class PackageInstaller
 	}
 
 	/// <summary>
-	/// Installs the packages that are not found; does nothing when all are present.
+	/// Installs the packages that are not found; does nothing when all are present. Returns, for
+	/// each package ID, how it was found or that it was installed.
 	/// </summary>
-	public void InstallMissingPackages(TestableLinuxPackage[] packages, IBuildTask task)
+	public Dictionary<string, string> InstallMissingPackages(TestableLinuxPackage[] packages, IBuildTask task)
 	{
+		var result = new Dictionary<string, string>();
 		using (TargetController target = _Connections.OpenTarget(_Host))
 		{
 			var missing = new List<TestableLinuxPackage>();
@@ -85,29 +87,38 @@ public class PackageInstaller
 				task?.ReportTaskProgress("Checking for " + (package.UserFriendlyName ?? package.ID) + "...");
 				if (!IsPackageInstalled(target, package, out string status))
 					missing.Add(package);
+				else if (package.ID != null)
+					result[package.ID] = status;
 				task?.AppendLogLine(status);
 			}
 
 			if (missing.Count > 0)
+			{
 				Install(target, missing, task);
+				foreach (var package in missing)
+					if (package.ID != null)
+						result[package.ID] = "installed";
+			}
 		}
+		return result;
 	}
 
 	/// <summary>
-	/// Installs the packages the user chose to install, whether or not they are found.
+	/// Installs the packages the user chose to install, whether or not they are found. Returns
+	/// how many distribution packages were installed.
 	/// </summary>
-	public void InstallPackagesInteractive(LinuxPackage[] packages, IBuildTask task)
+	public int InstallPackagesInteractive(LinuxPackage[] packages, IBuildTask task)
 	{
 		using (TargetController target = _Connections.OpenTarget(_Host))
-			Install(target, packages ?? new LinuxPackage[0], task);
+			return Install(target, packages ?? new LinuxPackage[0], task);
 	}
 
-	void Install(TargetController target, IEnumerable<LinuxPackage> packages, IBuildTask task)
+	int Install(TargetController target, IEnumerable<LinuxPackage> packages, IBuildTask task)
 	{
 		bool debian = Succeeds(target, "command -v apt-get");
 		string[] names = packages.Select(p => p.GetPackageName(debian)).Where(n => n != null).Distinct().ToArray();
 		if (names.Length == 0)
-			return;
+			return 0;
 
 		string command = (debian ? "apt-get install -y " : "yum install -y ") + string.Join(" ", names.Select(Quote));
 		task?.ReportTaskProgress("Installing " + string.Join(", ", names) + "...");
@@ -118,5 +129,6 @@ public class PackageInstaller
 			task?.AppendLogLine(line);
 		if (exitCode != 0)
 			throw new Exception(string.Format("Failed to install {0} on {1} (exit code {2})", string.Join(", ", names), RemoteHostSettings.GetUserFriendlyComputerName(_Host), exitCode));
+		return names.Length;
 	}
 }

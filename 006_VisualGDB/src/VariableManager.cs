@@ -92,6 +92,9 @@ public abstract class VariableManager : IStringFormatter
     /// <summary>The path with its variables expanded (see Transform).</summary>
     public string TranslatePath(string path) => Transform(path);
 
+    /// <summary>A path on the remote host with its variables expanded (see Transform).</summary>
+    public string RemotePathToPath(string path) => Transform(path);
+
     /// <summary>A path on this machine with its variables expanded (see Transform).</summary>
     public string LocalPath(string path) => Transform(path);
 
