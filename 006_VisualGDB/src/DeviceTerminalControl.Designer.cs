@@ -326,7 +326,7 @@ partial class DeviceTerminalControl
 		//
 		this.hexTerminalControl1.ContextMenuStrip = this.contextMenuStrip1;
 		this.hexTerminalControl1.Dock = System.Windows.Forms.DockStyle.Fill;
-		this.hexTerminalControl1.g1 = false;
+		this.hexTerminalControl1.IsReadOnly = false;
 		this.hexTerminalControl1.Location = new System.Drawing.Point(0, 0);
 		this.hexTerminalControl1.Name = "hexTerminalControl1";
 		this.hexTerminalControl1.Size = new System.Drawing.Size(634, 236);

@@ -104,13 +104,13 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 		terminalEmulatorControl1.BackColor = hexTerminalControl1.BackColor = settings.Colors.Background;
 		terminalEmulatorControl1.ForeColor = hexTerminalControl1.ForeColor = settings.Colors.Text;
 		terminalEmulatorControl1.r3 = LineEndingString(settings.LineEnding);
-		echoColor = hexTerminalControl1.q = new SolidBrush(this.settings.Colors.Echo);
+		echoColor = hexTerminalControl1.DisplayBrush = new SolidBrush(this.settings.Colors.Echo);
 		// Any display mode other than ASCII counts as hex.
 		DisplayMode = (this.settings.DisplayMode != DeviceTerminalSettings.DisplayModeType.ASCII);
 		echoTypedCharactersToolStripMenuItem.Checked = this.settings.EchoTypedCharacters;
 		if (DisplayMode)
 		{
-			hexTerminalControl1.l = settings.HexSettings;
+			hexTerminalControl1.Settings = settings.HexSettings;
 			sendAsHEXToolStripMenuItem.Checked = settings.HexSettings.SendAsHex;
 			sendImmediatelyToolStripMenuItem.Checked = settings.HexSettings.AutoSend;
 		}
@@ -185,7 +185,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 				break;
 
 			case ConnectionState.Disconnected:
-				terminalEmulatorControl1.CaretHidden = hexTerminalControl1.g1 = true;
+				terminalEmulatorControl1.CaretHidden = hexTerminalControl1.IsReadOnly = true;
 				terminalEmulatorControl1.BackColor = hexTerminalControl1.BackColor = settings.Colors.Disconnected;
 				lblConnection.Text = lblConnecting.Text = "Connection closed";
 				break;
@@ -196,7 +196,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 
 			case ConnectionState.Connected:
 				terminalEmulatorControl1.BackColor = hexTerminalControl1.BackColor = settings.Colors.Background;
-				terminalEmulatorControl1.CaretHidden = hexTerminalControl1.g1 = false;
+				terminalEmulatorControl1.CaretHidden = hexTerminalControl1.IsReadOnly = false;
 				break;
 		}
 	}
@@ -224,7 +224,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 	private void DeviceConnection_DataRead(object sender, byte[] data, int length)
 	{
 		if (DisplayMode)
-			hexTerminalControl1.r1(data, length, false);
+			hexTerminalControl1.AppendData(data, length, false);
 		else
 		{
 			string text = System.Text.Encoding.ASCII.GetString(data, 0, length);
@@ -348,7 +348,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 				data = Encoding.ASCII.GetBytes(txtHexInput.Text);
 			deviceConnection.Write2(data, data.Length);
 			if (settings.EchoTypedCharacters)
-				hexTerminalControl1.r1(data, data.Length, true);
+				hexTerminalControl1.AppendData(data, data.Length, true);
 			// Holding Alt keeps the typed text so it can be sent again.
 			if ((Control.ModifierKeys & Keys.Alt) == 0)
 				txtHexInput.Text = "";
@@ -429,7 +429,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 	public void ClearTerminal()
 	{
 		terminalEmulatorControl1.p2_2();
-		hexTerminalControl1.j1();
+		hexTerminalControl1.ClearData();
 	}
 
 	private void sendBinaryFileToolStripMenuItem_Click(object sender, EventArgs e)
@@ -441,7 +441,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 			{
 				// Write the output to the file
 				if (DisplayMode)
-					System.IO.File.WriteAllBytes(saveFileDialog1.FileName, hexTerminalControl1.m);
+					System.IO.File.WriteAllBytes(saveFileDialog1.FileName, hexTerminalControl1.ReceivedBytes);
 				else
 					System.IO.File.WriteAllText(saveFileDialog1.FileName, terminalEmulatorControl1.Text);
 			}
@@ -463,7 +463,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 				var data = System.IO.File.ReadAllBytes(openFileDialog1.FileName);
 				deviceConnection.Write2(data, data.Length);
 				if (DisplayMode && this.settings.EchoTypedCharacters)
-					hexTerminalControl1.r1(data, data.Length, true);
+					hexTerminalControl1.AppendData(data, data.Length, true);
 			}
 			catch (Exception ex)
 			{
@@ -475,7 +475,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 	private void copyAllToolStripMenuItem_Click(object sender, EventArgs e)
 	{
 		if (DisplayMode)
-			ClipboardHelper.SetText(this.Handle, hexTerminalControl1.b);
+			ClipboardHelper.SetText(this.Handle, hexTerminalControl1.DisplayedText);
 		else
 			ClipboardHelper.SetText(this.Handle, terminalEmulatorControl1.Text);
 	}
@@ -489,7 +489,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 			var data = Encoding.ASCII.GetBytes(str);
 			deviceConnection.Write2(data, data.Length);
 			if (DisplayMode && this.settings.EchoTypedCharacters)
-				hexTerminalControl1.r1(data, data.Length, true);
+				hexTerminalControl1.AppendData(data, data.Length, true);
 		} catch (Exception ex)
 		{
 			MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -281,7 +281,7 @@ public class HexTerminalControl : DpiAwareUserControl {
     /// <summary>
     /// Overriding font
     /// </summary>
-    public override Font ScaleMode {
+    public override Font Font {
         get { return termHex.Font; }
         set { termHex.Font = termText.Font = value; }
     }
