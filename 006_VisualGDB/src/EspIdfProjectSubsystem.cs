@@ -54,14 +54,14 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         if (((ProjectInfo2)context).BuildInfo?.CMakeInfo?.HasUnitTests != true)
             return null;
 
-        var testDescription = KnownFiles.EspIdfTestFramework.Definition;
+        var testDescription = KnownFiles.EspIdfTestFramework.Value;
         Dictionary<string, string> properties = new Dictionary<string, string>();
         // Projects without stored test settings fall back to a fresh ESPIDFTestSettings, so its
         // default timeout is the one used.
         var settings = (((ProjectInfo2)context).ProjectConfiguration.Project as ESPIDFProjectSubsystemSettings)?.TestSettings ?? new ESPIDFTestSettings();
         properties["com.dravidor.testsettings.timeout"] = settings.DefaultTestTimeout.ToString();
 
-        return new TestFrameworkInfo { Definition = testDescription, Flags = TestFrameworkInfo.GetFlags(testDescription, ToolchainType.Embedded), Properties = properties };
+        return new TestFrameworkInfo { Definition = testDescription, Platform = TestFrameworkInfo.CreateTestPlatform(testDescription, ToolchainType.Embedded), Variables = properties };
     }
 
     static internal SysVarEntry[] BuildFlasherVariables(EspIdfCMakeSubsystem.ESPIDFFlasherArgs parsed, ProjectContext4 ctx, string dir)
@@ -81,7 +81,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         // The flash command reuses the build command's environment, so "flash" runs with the same
         // tool paths as the build before it is wrapped for the target host.
         flashCommand.Environment = buildCommand.Environment;
-        flashCommand = ctx.CommandTransformer.WrapCommand(flashCommand, true);
+        flashCommand = ctx.CommandTransformer.ConfigureCommandLineAction(flashCommand, true);
 
         return command.BuildSysVars(ctx ?? throw new Exception("Project context not set for ESP-IDF project"), flashCommand, true);
     }
@@ -103,13 +103,13 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
 
     public override string GetMcuDefinitionFile(ProjectContext4 context)
     {
-        if (context.ProjectConfiguration.Debug is EspIdfDebugSettings debugSettings)
+        if (context.DebugSubsystem is EspIdfDebugSettings debugSettings)
         {
             var mcu = GetMCUDefinition(debugSettings.Context);
             if (mcu != null && mcu.MCUDefinitionFile != null)
             {
                 var defFile = mcu.MCUDefinitionFile;
-                // A relative MCU definition path is taken relative to the project directory.
+                // A relative MCU definition path is taken relative to the BSP directory.
                 if (defFile != null && !Path.IsPathRooted(defFile))
                     defFile = Path.Combine(debugSettings.ProjectDir.Directory, defFile);
 

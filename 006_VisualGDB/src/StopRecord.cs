@@ -27,7 +27,9 @@ public class StopRecord
     public string FormattedDescription { get => this.e; set => this.e = value; }
     /// <summary>The function of the frame the program stopped in (see d).</summary>
     public string Frame => this.d;
-    public GDBController.KnownStopReason Category => this.c;
+    public GDBController.KnownStopReason Category { get => this.c; set => this.c = value; }
+    /// <summary>The message shown for the stop (e).</summary>
+    public string Description { get => this.e; set => this.e = value; }
     public int ThreadId => this.h;
     public DebuggerSession.BreakpointManager.Breakpoint2 Breakpoint => this.b;
     /// <summary>
