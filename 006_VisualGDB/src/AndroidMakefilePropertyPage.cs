@@ -299,7 +299,7 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
         // converted to forward slashes, as makefiles expect.
         if (makefileManager != null)
         {
-            if (makefileManager.MakeRelative(ref file, state != null && state.Handled))
+            if (makefileManager.TryGetSysrootRelativePath(ref file, state != null && state.Handled))
                 return;
         }
 
@@ -313,7 +313,7 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
 
         // This is the reverse of OnMakeRelative for display: a path the mapper does not handle
         // gets backslashes.
-        if (makefileManager != null && makefileManager.MakeNativePath(ref file))
+        if (makefileManager != null && makefileManager.TryResolveSysrootPath(ref file))
             return;
 
         file = file.Replace('/', '\\');

@@ -448,7 +448,7 @@ internal class AndroidProjectSourcePage : PageBase
             {
                 // Only the last line of ndk-build output is treated as the source list. It is
                 // split with command-line quoting rules, so quoted paths with spaces stay whole.
-                string[] array = SizeFormatter.UnquoteAndSplitCommandLine(list[list.Count - 1]);
+                string[] array = SizeFormatter.SplitArguments(list[list.Count - 1]).ToArray();
                 List<string> value = new List<string>();
                 string projectDir = (string)path;
                 foreach (string text in array)

@@ -65,6 +65,9 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 			_Owner.OnArgumentsChanged();
 		}
 
+		/// <summary>See Assign.</summary>
+		public void ReplaceAll(IEnumerable<CMakeNode> arguments) => Assign(arguments?.ToList());
+
 		public IEnumerator<CMakeNode> GetEnumerator() => Items.GetEnumerator();
 
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

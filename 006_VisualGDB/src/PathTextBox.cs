@@ -86,6 +86,14 @@ public class PathTextBox : FileSelectorBase
 	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
 	public RemoteFileDialog.DialogMode Mode { get { return OpenFileMode; } set { OpenFileMode = value; } }
 
+	/// <summary>Browse on RemoteHost when it names a host; false keeps browsing on this machine.</summary>
+	[DefaultValue(true)]
+	public bool UseRemoteHost { get; set; } = true;
+
+	/// <summary>The directory remote browsing starts in while the box is empty; null for the host's default.</summary>
+	[DefaultValue(null)]
+	public string RemoteDirectory { get; set; }
+
 	/// <summary>The host to browse on; null browses locally (see RemoteHost).</summary>
 	[Browsable(false)]
 	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
@@ -183,8 +191,8 @@ public class PathTextBox : FileSelectorBase
 
 	string Browse(string current)
 	{
-		if (!string.IsNullOrEmpty(RemoteHost?.HostName))
-			return BrowseForFile(current, RemoteHost, null, OpenFileMode);
+		if (UseRemoteHost && !string.IsNullOrEmpty(RemoteHost?.HostName))
+			return BrowseForFile(current, RemoteHost, RemoteDirectory, OpenFileMode);
 
 		string dir = null;
 		try

@@ -312,6 +312,30 @@ public abstract class ProjectWizardBase
 	}
 
 	/// <summary>
+	/// Makes a flag set safe to write out and compare: missing lists become empty ones, missing
+	/// flag strings empty strings, and list items are trimmed with empty ones dropped (repeated
+	/// macros and directories too; libraries keep their order and repeats, which linking may need).
+	/// The set is changed in place and returned; null gives an empty set.
+	/// </summary>
+	public static ToolFlags NormalizeFlags(ToolFlags flags)
+	{
+		if (flags == null)
+			return new ToolFlags();
+		Func<string[], string[]> list = items => (items ?? new string[0]).Where(i => i != null).Select(i => i.Trim()).Where(i => i != "").ToArray();
+		flags.PreprocessorMacros = list(flags.PreprocessorMacros).Distinct().ToArray();
+		flags.IncludeDirectories = list(flags.IncludeDirectories).Distinct().ToArray();
+		flags.AdditionalLibraryDirectories = list(flags.AdditionalLibraryDirectories).Distinct().ToArray();
+		flags.AdditionalLibraries = list(flags.AdditionalLibraries);
+		flags.AdditionalLinkerInputs = list(flags.AdditionalLinkerInputs);
+		flags.CFLAGS = flags.CFLAGS ?? "";
+		flags.CXXFLAGS = flags.CXXFLAGS ?? "";
+		flags.ASFLAGS = flags.ASFLAGS ?? "";
+		flags.LDFLAGS = flags.LDFLAGS ?? "";
+		flags.COMMONFLAGS = flags.COMMONFLAGS ?? "";
+		return flags;
+	}
+
+	/// <summary>
 	/// Copies what a user template customised (build and debug steps, variables, shortcuts,
 	/// terminal, IntelliSense) into settings created for it.
 	/// </summary>

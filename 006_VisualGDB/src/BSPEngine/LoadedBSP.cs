@@ -187,9 +187,6 @@ namespace BSPEngine
 			public LoadedBSP BSP => MCU.BSP;
 			public MCU ExpandedMCU => MCU.ExpandedMCU;
 
-			/// <summary>The makefile fragment that the BSP generates for its devices (see BoardSupportPackage).</summary>
-			public string GeneratedMakFileName => BSP?.BSP?.GeneratedMakFileName;
-
 			/// <summary>
 			/// True when the device's memories are known (listed or given by FLASH/RAM sizes).
 			/// </summary>
