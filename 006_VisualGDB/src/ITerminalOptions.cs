@@ -628,6 +628,12 @@ public class ITerminalOptions : TextEditor
 	/// <summary>The size of the screen in characters (Width columns, Height rows).</summary>
 	public Size ScreenSize => new Size(visibleColumns, visibleLines);
 
+	/// <summary>The screen's size in characters (see ScreenSize).</summary>
+	public Size VisibleSize => ScreenSize;
+
+	/// <summary>The width in pixels of the margin left of the text (line numbers and markers).</summary>
+	public int GutterWidth => TextArea.Left;
+
 	public Size TerminalSize => ScreenSize;
 
 	public Size c2 => ScreenSize;
@@ -1705,7 +1711,7 @@ public class ITerminalOptions : TextEditor
 	public TextPosition SelectionEnd => CaretPosition;
 
 	/// <summary>Extends the selection from its anchor to the position.</summary>
-	protected void SetSelectionEnd(TextPosition position)
+	public void SetSelectionEnd(TextPosition position)
 	{
 		var anchor = HasSelection ? SelectionAnchor : CaretPosition;
 		SetSelection(true, anchor);
