@@ -126,7 +126,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 				else
 					startFolder = project.GetFilePath(DefaultFolder).DisplayPath;
 
-				((ITargetAdapter<TargetType>)project).Handler.CreateRootElementIfNeeded(target, ChangeInfo.Added);
+				((ITargetAdapter<TargetType>)project).Handler.WriteTarget(target, ChangeInfo.Added);
 
 				List<AddNewProjectItemWindow.Item> items = new List<AddNewProjectItemWindow.Item>();
 				project.AddNewItemTemplates(target, items);
@@ -164,13 +164,13 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 						template = holder.Name;
 
 					project.CreateFileFromTemplate(folder, addItemsResult.FinalName, template, true, false);
-					((ITargetAdapter<TargetType>)project).Handler.AddSourceFiles(target, new ChildItemNode[] { itemContext.CreateItem(resultPath) }, session, VirtualFolder, AddOptions.Target);
+					((ITargetAdapter<TargetType>)project).Handler.WriteFolders(target, new ChildItemNode[] { itemContext.CreateItem(resultPath) }, session, VirtualFolder, AddOptions.Target);
 					project.OpenFile(newFile.ToLocation(), false);
 				}
 			}
 			else if (code == ResultCode.AddExistingItem)
 			{
-				((ITargetAdapter<TargetType>)project).Handler.CreateRootElementIfNeeded(target, ChangeInfo.Added);
+				((ITargetAdapter<TargetType>)project).Handler.WriteTarget(target, ChangeInfo.Added);
 
 				string[] filesToCopy;
 				ChildItemNode[] items = project.BrowseForExistingFiles(project.GetFilePath(DefaultFolder), FileFilter, project.GetFilePath(project.GetTargetName(target, null, false)), out filesToCopy);
@@ -183,7 +183,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 				using (fileCopier)
 				using (BuildSession session = new BuildSession())
 				{
-					((ITargetAdapter<TargetType>)project).Handler.AddSourceFiles(target, items, session, VirtualFolder, AddOptions.Target);
+					((ITargetAdapter<TargetType>)project).Handler.WriteFolders(target, items, session, VirtualFolder, AddOptions.Target);
 				}
 			}
 		}
@@ -201,7 +201,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 		}
 		else if (command is ActionValue && (ActionValue)command == ActionValue.FolderImport)
 		{
-			((ITargetAdapter<TargetType>)project).Handler.CreateRootElementIfNeeded(target, ChangeInfo.Added);
+			((ITargetAdapter<TargetType>)project).Handler.WriteTarget(target, ChangeInfo.Added);
 
 			FolderImportWindow.CMakeContext cmakeContext = new FolderImportWindow.CMakeContext { CreateNewTarget = false, HideIncludeSetting = true };
 			FolderImportWindow.Parameters parameters = FolderImportWindow.Run(((object)project as ProjectBase)?.RemoteHost, DefaultFolder, null, cmakeContext);
@@ -218,7 +218,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 			using (fileCopier)
 			using (BuildSession session = new BuildSession())
 			{
-				((ITargetAdapter<TargetType>)project).Handler.AddSourceFiles(target, items, session, VirtualFolder, AddOptions.Target);
+				((ITargetAdapter<TargetType>)project).Handler.WriteFolders(target, items, session, VirtualFolder, AddOptions.Target);
 			}
 		}
 	}
@@ -241,9 +241,9 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 		{
 			var id = (RegisterId)command;
 			if (id == RegisterId.Folder)
-				return project.CanAddVirtualFolder(target, ProjectBase.FolderType.Folder, out _, false);
+				return project.TryGetVirtualFolder(target, ProjectBase.FolderType.Folder, out _, false);
 			if (id == RegisterId.Project2)
-				return project.CanAddVirtualFolder(target, ProjectBase.FolderType.Project, out _, false);
+				return project.TryGetVirtualFolder(target, ProjectBase.FolderType.Project, out _, false);
 			return null;
 		}
 

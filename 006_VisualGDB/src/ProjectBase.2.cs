@@ -33,4 +33,16 @@ internal abstract partial class ProjectBase : ITargetAdapter<ProjectModel.BuildT
             return target.SourceDirectory;
         return Path.Combine(target.SourceDirectory, name);
     }
+
+    /// <summary>The file dialog filter for the project's source files ("Name|masks" pairs).</summary>
+    public virtual string SourceFileFilter => "C/C++ Source Files|*.c;*.cpp;*.cc;*.cxx|Header Files|*.h;*.hpp;*.hh|Assembly Files|*.s;*.S";
+
+    /// <summary>
+    /// Whether files can be added to the target: a target of the code model whose sources have a
+    /// directory to go in.
+    /// </summary>
+    public virtual bool IsTargetEditable(INamedResource target)
+    {
+        return target is ProjectModel.BuildTarget buildTarget && GetTargetName(buildTarget, null, false) != null;
+    }
 }
