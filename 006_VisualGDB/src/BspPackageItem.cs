@@ -111,6 +111,10 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
         /// CommandId values run BSP actions against data.f. A ResultCode of ve is forwarded to the
         /// project's b1 for the same target. Anything else is ignored.
         /// </summary>
+        void CommandHandlerBase.HandleCommand(CommandContext context, object command) => Execute(context, command);
+
+        bool? CommandHandlerBase.QueryCommandState(object command) => QueryStatus(command);
+
         public void Execute(CommandContext context, object command)
         {
             if (command is global::CommandId)

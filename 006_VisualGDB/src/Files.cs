@@ -314,5 +314,9 @@ class ProjectItemNode4<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBa
 		}
 
 		protected virtual bool IsUnlinkedItem { get { return _Owner.IsBusy; } }
+
+		void CommandHandlerBase.HandleCommand(CommandContext context, object command) => ExecuteCommand(context, command);
+
+		bool? CommandHandlerBase.QueryCommandState(object command) => CanExecuteCommand(command);
 	}
 }

@@ -882,7 +882,7 @@ public static class HostHelpers
         }
     }
 
-    public class HostContext : IHostServices, IConsoleHost
+    public class HostContext : IHostServices, IConsoleHost, IBulkProgressHost
     {
         private readonly ConnectionFactory _ProjectSettings;
         private readonly IDebugHost _Session;
@@ -1053,6 +1053,8 @@ public static class HostHelpers
         {
             return new ProgressReporter(this, stages);
         }
+
+        public IBuildTask GetBulkOperationProgressAdapter(string[] stages) => BeginTasks(stages);
 
         public _ResultType Execute<_ResultType>(IOperationCallback<_ResultType> operation, string title, ErrorHandler2 errorHandler, params string[] stages)
         {
