@@ -208,6 +208,79 @@ public class RemoteFileSystem : IDisposable
 	}
 
 	/// <summary>
+	/// Opens a file on the remote host for reading (over SFTP, on a connection made with the
+	/// session's credentials); disposing the stream closes that connection.
+	/// </summary>
+	public Stream OpenRemoteFileReadStream(string path)
+	{
+		SftpClient sftp = ConnectSftp();
+		try
+		{
+			return new SftpOwnedStream(sftp.OpenRead(path), sftp, null, default(DateTime));
+		}
+		catch
+		{
+			sftp.Dispose();
+			throw;
+		}
+	}
+
+	/// <summary>
+	/// Creates (or truncates) a file on the remote host for writing over SFTP. The expected length
+	/// is only a hint; a modification time other than the default is set on the file when the
+	/// stream is closed.
+	/// </summary>
+	public Stream CreateRemoteFileWriteStream(string path, long expectedLength, DateTime modificationTime, object options)
+	{
+		SftpClient sftp = ConnectSftp();
+		try
+		{
+			return new SftpOwnedStream(sftp.Create(path), sftp, path, modificationTime);
+		}
+		catch
+		{
+			sftp.Dispose();
+			throw;
+		}
+	}
+
+	SftpClient ConnectSftp()
+	{
+		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
+		Interlocked.Increment(ref d2.a);
+		var sftp = new SftpClient(c.ConnectionInfo);
+		sftp.Connect();
+		return sftp;
+	}
+
+	/// <summary>A remote file's stream that closes its SFTP connection (and sets the file's time) when disposed.</summary>
+	class SftpOwnedStream : StreamWrapperBase
+	{
+		readonly SftpClient _Sftp;
+		readonly string _Path;
+		readonly DateTime _ModificationTime;
+
+		public SftpOwnedStream(Stream stream, SftpClient sftp, string path, DateTime modificationTime)
+			: base(stream, true)
+		{
+			_Sftp = sftp;
+			_Path = path;
+			_ModificationTime = modificationTime;
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			base.Dispose(disposing);
+			if (disposing)
+			{
+				if (_Path != null && _ModificationTime != default(DateTime))
+					_Sftp.SetLastWriteTime(_Path, _ModificationTime);
+				_Sftp.Dispose();
+			}
+		}
+	}
+
+	/// <summary>
 	/// Runs the action while no other thread uses the session. An action that answers -37 (it
 	/// would block) returns after a short wait for activity, as the native wrapper waits for its
 	/// socket, so callers that retry at once do not spin.
