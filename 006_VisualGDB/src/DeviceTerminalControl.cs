@@ -534,9 +534,9 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 
 		using (var dlg = new SerialSettingsDialog(serialSettings.AdvancedSettings, serialSettings.ComPortName))
 		{
-			if (dlg.d() == DialogResult.OK)
+			if (dlg.ShowModal() == DialogResult.OK)
 			{
-				serialSettings.AdvancedSettings = dlg.d;
+				serialSettings.AdvancedSettings = dlg.SelectedSettings;
 				// Reopens at once with the new settings. reopenDelay is passed as the connection's
 				// retry delay.
 				ConnectToDevice(false, reopenDelay);
