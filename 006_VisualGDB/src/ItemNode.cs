@@ -1,6 +1,7 @@
 using MeldeTia.Tools;
 using System.Collections.Generic;
 using System.Linq;
+using MeldeTia.Tools;
 using VisualGDB.LinuxKernel;
 
 /// <summary>

@@ -18,8 +18,8 @@ public partial class ObjectFile : IDisposable
 	/// <summary>
 	/// Load settings of the reader. With CopyToMemory the file is read into memory and its stream
 	/// closed at once, so a long-lived reader does not hold a file that is rebuilt on disk.
-	/// Streamed keeps reading from the stream. The presets other callers name (SymbolsOnly,
-	/// LoadSymbols) are not written yet.
+	/// Streamed keeps reading from the stream. LoadSymbols is for readers that take the symbols
+	/// of a file that may be rewritten while they are open, so it reads the file into memory.
 	/// </summary>
 	public class LoadOptions
 	{
@@ -32,6 +32,24 @@ public partial class ObjectFile : IDisposable
 
 		public static readonly LoadOptions Streamed = new LoadOptions(false);
 		public static readonly LoadOptions InMemory = new LoadOptions(true);
+		public static readonly LoadOptions LoadSymbols = new LoadOptions(true);
+		/// <summary>For readers that only list the symbols of a file once: the stream is read as it is.</summary>
+		public static readonly LoadOptions SymbolsOnly = new LoadOptions(false);
+	}
+
+	/// <summary>
+	/// True when the file was read as an ELF image with a section table (an object with no
+	/// sections carries nothing a reader could use).
+	/// </summary>
+	public bool LoadSucceeded => Sections != null && Sections.Length > 0;
+
+	/// <summary>See LoadSucceeded.</summary>
+	public bool IsValid => LoadSucceeded;
+
+	/// <summary>True when the bytes start with the ELF magic number (0x7F 'E' 'L' 'F').</summary>
+	public static bool IsObjectFileHeader(byte[] header)
+	{
+		return header != null && header.Length >= 4 && header[0] == 0x7F && header[1] == (byte)'E' && header[2] == (byte)'L' && header[3] == (byte)'F';
 	}
 
 	public ObjectFile(string path, LoadOptions options, NamedAddress[] relocationFilter)
@@ -539,6 +557,24 @@ public partial class ObjectFile : IDisposable
 		public long Position { get; set; }
 
 		public bool EndOfStream => Position >= _data.Length;
+
+		/// <summary>Moves the read position as Stream.Seek does; returns the new position.</summary>
+		public long Seek(long offset, System.IO.SeekOrigin origin)
+		{
+			switch (origin)
+			{
+				case System.IO.SeekOrigin.Begin:
+					Position = offset;
+					break;
+				case System.IO.SeekOrigin.Current:
+					Position += offset;
+					break;
+				default:
+					Position = _data.Length + offset;
+					break;
+			}
+			return Position;
+		}
 
 		public byte[] GetData() => _data;
 

@@ -100,6 +100,24 @@ public abstract class VariableManager : IStringFormatter
     /// <summary>A copy of the host settings with variables in the host and user names expanded.</summary>
     public ZalmeZa.Commands.RemoteHostSettings p(ZalmeZa.Commands.RemoteHostSettings host) => ExpandVariables(host);
 
+    /// <summary>The path with its variables expanded (see Transform).</summary>
+    public string TranslatePath(string path) => Transform(path);
+
+    /// <summary>A path on the remote host with its variables expanded (see Transform).</summary>
+    public string RemotePathToPath(string path) => Transform(path);
+
+    /// <summary>A path on this machine with its variables expanded (see Transform).</summary>
+    public string LocalPath(string path) => Transform(path);
+
+    /// <summary>A file on this machine named with variables: the path with them expanded (see Transform).</summary>
+    public string FindLocalFile(string path) => Transform(path);
+
+    /// <summary>The host settings with their variables expanded (see p).</summary>
+    public ZalmeZa.Commands.RemoteHostSettings TranslateProfile(ZalmeZa.Commands.RemoteHostSettings host) => p(host);
+
+    /// <summary>The host settings as this manager's context sees them (see p).</summary>
+    public ZalmeZa.Commands.RemoteHostSettings cloneForRemoteHost(ZalmeZa.Commands.RemoteHostSettings host) => p(host);
+
     /// <summary>
     /// Returns a copy of obj whose public string fields and properties have their variables
     /// expanded; with recursive set, nested objects (other than strings) are copied and expanded
