@@ -326,6 +326,23 @@ public class HexTerminalControl : DpiAwareUserControl {
     public bool TextViewReadOnly { get { return ((TextBrowserControl)termText).VerticalScrollBarVisible; } set { ((TextBrowserControl)termText).VerticalScrollBarVisible = value; } }
 
     /// <summary>
+    /// Brush of the text that Reset grays out (gray when none is set)
+    /// </summary>
+    public Brush InactiveTextBrush {
+        get { return termHex.InactiveTextBrush; }
+        set { termHex.InactiveTextBrush = termText.InactiveTextBrush = value; }
+    }
+
+    /// <summary>
+    /// Grays out what both views show, as data of a connection that has ended; data received
+    /// afterwards looks as usual.
+    /// </summary>
+    public void Reset() {
+        termHex.GrayOutContent();
+        termText.GrayOutContent();
+    }
+
+    /// <summary>
     /// Overrides dispose pattern method
     /// </summary>
     /// <param name="disposing"></param>

@@ -54,7 +54,7 @@ namespace VisualTTY.DeviceTerminal
 			set
 			{
 				((TextBrowserControl)_ANSITerminalControl).VerticalScrollBarVisible = value;
-				_HexTerminalControl.DisplayVerticalScrollBar = value;
+				_HexTerminalControl.TextViewReadOnly = value;
 			}
 		}
 
@@ -242,12 +242,12 @@ namespace VisualTTY.DeviceTerminal
 				if (!string.IsNullOrEmpty(settings.BackspaceSequence))
 					_ANSITerminalControl.BackspaceSequence = settings.BackspaceSequence;
 
-				_EchoBrush = _HexTerminalControl.EchoBrush = new SolidBrush((Color)_Settings.Colors.Echo);
+				_EchoBrush = _HexTerminalControl.DisplayBrush = new SolidBrush((Color)_Settings.Colors.Echo);
 				_HexTerminalControl.InactiveTextBrush = _ANSITerminalControl.InactiveTextBrush = new SolidBrush((Color)_Settings.Colors.Inactive);
 
 				HexMode = _Settings.DisplayMode != DeviceTerminalSettings.DisplayModeType.ASCII;
 
-				_HexTerminalControl.HexDisplay = settings.HexSettings;
+				_HexTerminalControl.Settings = settings.HexSettings;
 				SendHexInputAsHex = settings.HexSettings.SendAsHex;
 				SendHexInputImmediately = settings.HexSettings.AutoSend;
 				OnPropertyChanged("IsCOMPort");
@@ -374,12 +374,12 @@ namespace VisualTTY.DeviceTerminal
 			switch (state)
 			{
 				case ConnectionState.Disconnected:
-					_ANSITerminalControl.CaretHidden = _HexTerminalControl.InactiveText = true;
+					_ANSITerminalControl.CaretHidden = _HexTerminalControl.IsReadOnly = true;
 					_ANSITerminalControl.BackColor = _HexTerminalControl.BackColor = (Color)_Settings.Colors.Disconnected;
 					break;
 
 				case ConnectionState.Connected:
-					_ANSITerminalControl.CaretHidden = _HexTerminalControl.InactiveText = false;
+					_ANSITerminalControl.CaretHidden = _HexTerminalControl.IsReadOnly = false;
 					_ANSITerminalControl.BackColor = _HexTerminalControl.BackColor = (Color)_Settings.Colors.Background;
 					break;
 
@@ -430,7 +430,7 @@ namespace VisualTTY.DeviceTerminal
 			}
 			else if (_HexMode)
 			{
-				_HexTerminalControl.WriteBytes(data, length, false);
+				_HexTerminalControl.AppendData(data, length, false);
 			}
 			else
 			{
@@ -543,7 +543,7 @@ namespace VisualTTY.DeviceTerminal
 				// leaves the text for correction.
 				_ConnectionWrapper.Write2(raw, raw.Length);
 				if (_Settings.EchoTypedCharacters)
-					_HexTerminalControl.WriteBytes(raw, raw.Length, true);
+					_HexTerminalControl.AppendData(raw, raw.Length, true);
 
 				// Holding Alt keeps the input, so that it can be sent again without retyping
 				if ((System.Windows.Forms.Control.ModifierKeys & Keys.Alt) == Keys.None)
@@ -592,7 +592,7 @@ namespace VisualTTY.DeviceTerminal
 		public void ResetContents()
 		{
 			_ANSITerminalControl.Clear();
-			_HexTerminalControl.Clear();
+			_HexTerminalControl.ClearData();
 		}
 		public void GrayOutContents()
 		{
@@ -612,7 +612,7 @@ namespace VisualTTY.DeviceTerminal
 				try
 				{
 					if (HexMode)
-						File.WriteAllBytes(dialog.FileName, _HexTerminalControl.Data);
+						File.WriteAllBytes(dialog.FileName, _HexTerminalControl.ReceivedBytes);
 					else
 						File.WriteAllText(dialog.FileName, _ANSITerminalControl.Text);
 				}
@@ -636,7 +636,7 @@ namespace VisualTTY.DeviceTerminal
 
 					if (HexMode && _Settings.EchoTypedCharacters)
 					{
-						_HexTerminalControl.WriteBytes(data, data.Length, true);
+						_HexTerminalControl.AppendData(data, data.Length, true);
 					}
 				}
 				catch (Exception e)
@@ -649,7 +649,7 @@ namespace VisualTTY.DeviceTerminal
 		public void CopyAll()
 		{
 			if (HexMode)
-				ClipboardHelper.SetText(_HexTerminalControl.Handle, _HexTerminalControl.HexTextVersion);
+				ClipboardHelper.SetText(_HexTerminalControl.Handle, _HexTerminalControl.DisplayedText);
 			else
 				ClipboardHelper.SetText(_ANSITerminalControl.Handle, _ANSITerminalControl.Text);
 		}
@@ -664,7 +664,7 @@ namespace VisualTTY.DeviceTerminal
 
 				if (HexMode && _Settings.EchoTypedCharacters)
 				{
-					_HexTerminalControl.WriteBytes(bytes, bytes.Length, true);
+					_HexTerminalControl.AppendData(bytes, bytes.Length, true);
 				}
 			}
 			catch (Exception e)
@@ -713,7 +713,7 @@ namespace VisualTTY.DeviceTerminal
 				}
 				else
 				{
-					ActionDisposable.Dispose(ref _ConnectionWrapper);
+					ActionDisposable.DisposeAndClear(ref _ConnectionWrapper);
 					_ConnectionWrapper_ConnectionStateChanged(null, ConnectionState.Disconnected, null);
 					return true;
 				}

@@ -55,7 +55,7 @@ class AndroidProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable, IS
 
 	class UnsupportedSession : ComponentBase, IDisposable
 	{
-		public bool TryFinish(bool deepRefresh, out bool pathsWereUpdated)
+		public bool TransferSources(bool deepRefresh, out bool pathsWereUpdated)
 		{
 			//No configuration needed on Android
 			pathsWereUpdated = false;
@@ -66,11 +66,11 @@ class AndroidProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable, IS
 		{
 		}
 
-		public void Refresh()
+		public void CleanUp()
 		{
 		}
 
-		public void Resolve(string contentsDirectory, ref string deployedPath)
+		public void RemapRemotePath(string contentsDirectory, ref string deployedPath)
 		{
 		}
 	}
@@ -294,11 +294,11 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 	{
 		// The test framework mapping is added only for transfer-based builds without a mount. It
 		// is inserted first so that it comes before the broader main source mapping.
-		if (testFramework != null && testFramework.Configuration.ID != null && _project.CommonSettings?.TestFrameworkSubdirectory != null && _settings.MainSourceTransferCommand != null && _settings.MountInfo == null)
+		if (testFramework != null && testFramework.Definition.ID != null && _project.CommonSettings?.TestFrameworkSubdirectory != null && _settings.MainSourceTransferCommand != null && _settings.MountInfo == null)
 			mapping.Directories.Insert(0, new VisualGDBProjectHelpers.SourceDirMappingEntry()
 			{
 				RemoteDir = _settings.MainSourceTransferCommand.RemoteDirectory + "/" + _project.CommonSettings.TestFrameworkSubdirectory,
-				LocalDir = HostHelpers.TestFrameworksRoot + "/" + testFramework.Configuration.ID,
+				LocalDir = HostHelpers.TestFrameworksRoot + "/" + testFramework.Definition.ID,
 				Source = VisualGDBProjectHelpers.SourceDirMappingEntry.MappingSource.TransferCommand
 			});
 	}
@@ -327,7 +327,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 				// For a shared Windows directory the remote path is worked out again from the
 				// expanded local path; otherwise the stored remote path is used.
 				if (MountInfo.Mode == MountMode.SharedWindowsDirectory)
-					HostHelpers.AppServices.HostConnectionFactory.PathMapper.TranslateLocalToRemote(hostSettings, variables.ExpandVariables(local), ref remote, false, null);
+					HostHelpers.AppServices.HostConnectionFactory.PathMapper.EnsureWindowsMapping(hostSettings, variables.ExpandVariables(local), ref remote, false, null);
 				entry = new SourceDirMappingEntry() { LocalDir = local, RemoteDir = remote, Source = source };
 			}
 		}
@@ -379,7 +379,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 			// Starts from the stored value so that a failed translation leaves the saved settings
 			// as they are.
 			var updated = dir.LocalDirectory;
-			if (!project.connectionFactory.PathMapper.TranslateRemoteToLocal(targetHost, dir.RemoteDirectory, ref updated, makeCaseInsensitiveComparisons, logHandler))
+			if (!project.connectionFactory.PathMapper.EnsureUnixMapping(targetHost, dir.RemoteDirectory, ref updated, makeCaseInsensitiveComparisons, logHandler))
 			{
 				if (!dir.SuppressPathChangeWarnings)
 					project.WriteLine($"Cannot find a network drive corresponding to {dir.RemoteDirectory} on {targetHost.HostName}. Open VisualKernel Project Properties to fix it.", OutputLineType.Warning);
@@ -400,7 +400,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 			// file.
 			if (string.IsNullOrEmpty(localDir))
 				localDir = Path.GetDirectoryName(project.ProjectSettings2.SavedFileName);
-			if (!project.connectionFactory.PathMapper.TranslateLocalToRemote(targetHost, localDir, ref updated, makeCaseInsensitiveComparisons, logHandler))
+			if (!project.connectionFactory.PathMapper.EnsureWindowsMapping(targetHost, localDir, ref updated, makeCaseInsensitiveComparisons, logHandler))
 			{
 				if (!dir.SuppressPathChangeWarnings)
 					project.WriteLine($"Cannot find mount point on {targetHost.HostName} corresponding to {dir.RemoteDirectory}. Open VisualKernel Project Properties to fix it.", OutputLineType.Warning);

@@ -32,7 +32,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 		/// <summary>
 		/// Replaces the node by a node for the new expression.
 		/// </summary>
-		public abstract void ReplaceNode(LiveWatchNodes.LiveWatchNodeAdapter node, string expression, string preprocessedExpression);
+		public abstract void ReplaceNode(LiveWatchNodes.NodeBase node, string expression, string preprocessedExpression);
 		public abstract IScalarVariableGraphHandle StartPlottingVariable(IScalarLiveWatchNode node);
 		public abstract void OnDynamicChildGroupLoaded(ILiveWatchNode owner, LiveWatchNodes.LiveWatchNodeAdapter[] children);
 		public abstract void OnAnnotationLabelAttached(LiveWatchNodes.LiveWatchNodeAdapter node, bool hasLabels);

@@ -14,6 +14,7 @@ using VisualGDBExtensibility;
 using VisualGDBExtensibility.LiveWatch;
 using Adornments = VisualGDB.WPF.Adornments;
 using MeldeTia.Tools;
+using GalleRio.GUI;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
 {
