@@ -36,6 +36,44 @@ public struct ConfigurationId
 			&& string.Equals(left.Platform, right.Platform, StringComparison.OrdinalIgnoreCase);
 	}
 
+	/// <summary>
+	/// The platform part (e.g. "ARM"); null when the id names no platform.
+	/// </summary>
+	public string PlatformName => Platform;
+
+	/// <summary>
+	/// The "Name|Platform" form the IDE shows (just the name when there is no platform).
+	/// </summary>
+	public string NameIncludingPlatform => ToString();
+
+	/// <summary>
+	/// The configuration as messages name it: the same as NameIncludingPlatform.
+	/// </summary>
+	public string a => ToString();
+
+	/// <summary>
+	/// The name of the target platform as the IDE shows it (e.g. "Android", "ARM").
+	/// </summary>
+	public string TargetFriendlyName => Platform;
+
+	/// <summary>
+	/// The part of a file name that tells the configuration apart: the name, then a dash and the
+	/// platform when there is one, with characters that cannot stand in file names replaced by
+	/// '_' (e.g. "Debug|ARM" gives "Debug-ARM").
+	/// </summary>
+	public string SimpleTargetFilenameComponent
+	{
+		get
+		{
+			string text = string.IsNullOrEmpty(Platform) ? Name : Name + "-" + Platform;
+			if (text == null)
+				return null;
+			foreach (char c in System.IO.Path.GetInvalidFileNameChars())
+				text = text.Replace(c, '_');
+			return text;
+		}
+	}
+
 	public override string ToString()
 	{
 		return Platform == null ? Name : Name + "|" + Platform;

@@ -41,20 +41,20 @@ public partial class InstrumentedBinary
 		System.IO.File.Copy(path, InstrumentedPath, true);
 		using (var f = new DwarfReader(path, null, null))
 		{
-			machine = f.f1.i1;
+			machine = f.Header.Machine;
 			// A binary that already has a ".profiler_stubs" section was produced by an earlier
 			// run, so instrumenting it again is refused.
-			if (f.v(".profiler_stubs") != null)
+			if (f.FindSection(".profiler_stubs") != null)
 				throw new System.Exception("File already instrumented: please rebuild your project");
 			if (loadSymbolIndex)
 				symbolResolver = f.CreateSymbolIndex();
-			foreach (var k in f.o1())
+			foreach (var k in f.ReadSymbols(ReadOptions.Default))
 				symbolsByName[k.Name] = k;
-			var j = f.v(".reserved_for_stack");
+			var j = f.FindSection(".reserved_for_stack");
 			// A dedicated section size takes priority; the __StackTop/__StackLimit difference is
 			// only a fallback, and with neither the size stays 0.
 			if (j != null)
-				stackReservedSize = j.x;
+				stackReservedSize = j.Size;
 			else
 			{
 				SymbolEntry stackTop, stackLimit;
@@ -63,14 +63,14 @@ public partial class InstrumentedBinary
 			}
 			if (bindings != null)
 			{
-				var debugInfo = f.ReadDebugData((CacheFlags.f | CacheFlags.a), null);
+				var debugInfo = f.ReadDebugData((CacheFlags.Basic | CacheFlags.DebugInfo), null);
 				var types = new Dictionary<string, DataType>();
-				foreach (var t in debugInfo.n.f)
+				foreach (var t in debugInfo.Types)
 				{
 					// Struct declarations with no members are skipped so they cannot replace the
 					// full definition with the same name; unnamed types share the "" key.
-					if (!(t is DataType.DebugStructType) || (t as DataType.DebugStructType).e.Count != 0)
-						types[t.e ?? ""] = t;
+					if (!(t is DataType.DebugStructType) || (t as DataType.DebugStructType).Members.Count != 0)
+						types[t.Name ?? ""] = t;
 				}
 				foreach (var q in bindings)
 				{
@@ -83,12 +83,12 @@ public partial class InstrumentedBinary
 						DataType.DebugStructType s = type as DataType.DebugStructType;
 						if (s == null)
 							throw new System.Exception(h.StructName + " is not a structure type");
-						var n = s.e.FirstOrDefault(l => l.p == h.Field);
+						var n = s.Members.FirstOrDefault(l => l.Name == h.Field);
 						// The member is a value type here, so a missing field shows up as a
 						// default entry whose name is null rather than as null itself.
-						if (n.p == null)
+						if (n.Name == null)
 							throw new System.Exception(h.StructName + " does not contain a member called " + h.Field);
-						h.ResolvedOffset = n.z;
+						h.ResolvedOffset = n.Offset;
 					}
 				}
 			}

@@ -1,12 +1,10 @@
-using LanlaLix.Logic;
-using GalleRio;
-
 namespace LanlaLix.Logic
 {
 	/// <summary>
-	/// Enables or disables one analysis feature, matched by FeatureID against AnalysisFeature.ID.
+	/// Whether one analysis feature of the RTOS found in the program (e.g. thread switch
+	/// tracking) is on; the feature names come from the RTOS profile, only the ID is stored.
 	/// </summary>
-	public struct RTOSFeatureSetting
+	public class RTOSFeatureSetting
 	{
 		public string FeatureID;
 		public bool Enabled;

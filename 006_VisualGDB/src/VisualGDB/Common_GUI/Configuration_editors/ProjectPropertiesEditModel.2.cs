@@ -18,18 +18,18 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             var vcConfiguration = configuration?.Settings;
             // configuration is dereferenced here despite the null-conditional above, so a null
             // configuration throws.
-            var solutionDir = Path.GetDirectoryName(configuration.Item.ProjectFile);
+            var solutionDir = Path.GetDirectoryName(configuration.Item.FullPath);
 
             EditContext result = default(EditContext);
             // Default name is project file name, a dash, then the target component, e.g.
             // "App.vcxproj" with "ARM" gives "App-ARM.vkrnlsettings" beside the project.
-            result.fileName = Path.Combine(Path.GetDirectoryName(configuration.Item.ProjectFile), Path.GetFileNameWithoutExtension(configuration.Item.ProjectFile) + "-" + configuration.Project.SimpleTargetFilenameComponent + ".vkrnlsettings");
+            result.fileName = Path.Combine(Path.GetDirectoryName(configuration.Item.FullPath), Path.GetFileNameWithoutExtension(configuration.Item.FullPath) + "-" + configuration.Project.SimpleTargetFilenameComponent + ".vkrnlsettings");
 
             // Android is detected by either the project extension or the target name, and this
             // branch always returns.
-            if (configuration.Item.ProjectFile.EndsWith(".androidproj", StringComparison.InvariantCultureIgnoreCase) || configuration.Project.TargetFriendlyName == "Android")
+            if (configuration.Item.FullPath.EndsWith(".androidproj", StringComparison.InvariantCultureIgnoreCase) || configuration.Project.TargetFriendlyName == "Android")
             {
-                ProjectSettingsFileInfo settingsInfo = configuration.Item.GetSettingsFileInfo(null);
+                ProjectSettingsFileInfo settingsInfo = configuration.Item.GetSettingsFile(null);
                 if (!string.IsNullOrEmpty(settingsInfo.SettingsFile))
                     result.savedNameFallback = settingsInfo.SettingsFile;
 
@@ -44,7 +44,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 else
                 {
                     var options = new GDBSessionLaunchOptions();
-                    options.ExternalAndroidProjectFile = configuration.Item.ProjectFile;
+                    options.ExternalAndroidProjectFile = configuration.Item.FullPath;
                     result.projectSettings = DebugSession.CreateAndroidSettings(options);
                 }
                 return result;
@@ -83,7 +83,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 {
                     result.savedNameFallback = rawSettingsFile;
                     if (File.Exists(rawSettingsFile))
-                        result.projectSettings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(rawSettingsFile, configuration.Item.ProjectFile));
+                        result.projectSettings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(rawSettingsFile, configuration.Item.FullPath));
                     else
                         result.projectSettings = SettingsSerializers.CreateDefaultSettings();
                     return result;
@@ -94,7 +94,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             // null here, so the default name is used.
             var settingsFile = result.savedNameFallback ?? result.fileName;
             if (File.Exists(settingsFile))
-                result.projectSettings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(settingsFile, configuration.Item.ProjectFile));
+                result.projectSettings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(settingsFile, configuration.Item.FullPath));
             else
                 result.projectSettings = SettingsSerializers.CreateDefaultSettings();
             return result;

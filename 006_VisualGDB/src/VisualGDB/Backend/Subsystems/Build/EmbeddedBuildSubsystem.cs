@@ -225,7 +225,7 @@ class EmbeddedBuildInstance : MakeCommandRunner
 
 	public override IMakeFileUpdater CreateMakefileUpdater(string makeFile)
 	{
-		string makefileDir = MakeBuildInstance.CombineMakefilePath(ccf.ProjectDirectory, Settings.MakeFilePathRelativeToSourceDir, ccf.CommandTransformer);
+		string makefileDir = MakeBuildInstance.CombineMakefilePath(Services.ProjectDirectory, Settings.MakeFilePathRelativeToSourceDir, Services.CommandTransformer);
 		return new BspPathSubstitutor(makefileDir, BSP?.BSP.Directory);
 	}
 
@@ -267,22 +267,22 @@ class EmbeddedBuildInstance : MakeCommandRunner
 					byte[] buffer = new byte[0];
 					foreach (ObjectFile.ElfEncoding s in reader.Sections)
 					{
-						if (s.HasData && def.ContainsAddress(s.Address))
+						if (s.HasFileLocation && def.ContainsAddress(s.Address))
 						{
 							int offset = (int)(s.Address - def.Address);
 							// Data is only copied when a section extends the buffer past its
 							// current end. A section wholly inside the data already placed is
 							// skipped.
-							if (offset + (long)s.Length > buffer.Length)
+							if (offset + (long)s.Size > buffer.Length)
 							{
 								int oldLen = buffer.Length;
-								Array.Resize(ref buffer, offset + (int)s.Length);
+								Array.Resize(ref buffer, offset + (int)s.Size);
 								for (int i = oldLen; i < offset; i++)
 									buffer[i] = 0xFF;
 
 								using (var stream = reader.OpenSection(s.Name, true))
 								{
-									if (stream.Read(buffer, offset, (int)s.Length) != (int)s.Length)
+									if (stream.Read(buffer, offset, (int)s.Size) != (int)s.Size)
 										throw new Exception("Failed to extract the contents of " + s.Name);
 								}
 							}
@@ -306,7 +306,7 @@ class EmbeddedBuildInstance : MakeCommandRunner
 			return false;
 		// A null target path or a static library (.a) skips both the extra-memory export and the
 		// utilization report.
-		bool doNotCompile = ccf.StackUsageDatabasePath?.EndsWith(".a", StringComparison.InvariantCultureIgnoreCase) ?? true;
+		bool doNotCompile = Services.StackUsageDatabasePath?.EndsWith(".a", StringComparison.InvariantCultureIgnoreCase) ?? true;
 
 		if (Builder.Profile?.ExtraMemories != null && !doNotCompile && Builder.Profile.ExtraMemories.Length > 0)
 		{
@@ -314,11 +314,11 @@ class EmbeddedBuildInstance : MakeCommandRunner
 			// into a failure.
 			try
 			{
-				ExportExtraMemories(ccf, null, Builder.Profile);
+				ExportExtraMemories(Services, null, Builder.Profile);
 			}
 			catch (Exception ex)
 			{
-				ccf.WriteLine("Could not export external memory contents: " + ex.Message, OutputLineType.Warning);
+				Services.WriteLine("Could not export external memory contents: " + ex.Message, OutputLineType.Warning);
 			}
 		}
 
@@ -326,11 +326,11 @@ class EmbeddedBuildInstance : MakeCommandRunner
 		{
 			try
 			{
-				ReportMemoryUtilization(ccf, ccf.StackUsageDatabasePath);
+				ReportMemoryUtilization(Services, Services.StackUsageDatabasePath);
 			}
 			catch (Exception ex)
 			{
-				ccf.WriteLine("Could not calculate memory utilization: " + ex.Message, OutputLineType.Warning);
+				Services.WriteLine("Could not calculate memory utilization: " + ex.Message, OutputLineType.Warning);
 			}
 		}
 

@@ -5,10 +5,13 @@ namespace VisualGDB.Backend.Subsystems.Debugging
 {
     /// <summary>
     /// Debug settings of an embedded project: the debug method (its ID and its own configuration
-    /// node) that connects gdb to the device.
+    /// node) that connects gdb to the device, the dynamic analysis settings and the software
+    /// tracing settings (null when tracing was never set up).
     /// </summary>
     public class EmbeddedDebugSubsystemSettings : DebugSubsystemSettingsBase
     {
         public DebugMethodReference DebugMethod;
+        public LanlaLix.Logic.EmbeddedDynamicAnalysisSettings DynamicAnalysisSettings = new LanlaLix.Logic.EmbeddedDynamicAnalysisSettings();
+        public EmbeddedSoftwareTracingSettings SoftwareTracingSettings;
     }
 }

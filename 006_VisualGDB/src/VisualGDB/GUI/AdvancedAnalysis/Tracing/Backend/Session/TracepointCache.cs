@@ -334,13 +334,13 @@ public class TracepointCache
 				SourceLocation2 location;
 				if (TracepointLocationResolver.t(pair.Value.Tracepoint.Location, out location, out line))
 				{
-					if (PathsEqual(location.e, fileName))
+					if (PathsEqual(location.FilePath, fileName))
 					{
 						// Source lines are 1-based but the adjusters work on 0-based numbers, so
 						// one is taken off here and added back when the new location is built; a
 						// tracepoint on line 10 becomes 9, an adjuster for two inserted lines
 						// above makes it 11, and the new location is written for line 12.
-						var newLine = location.c - 1;
+						var newLine = location.Line - 1;
 						foreach (var adjuster in adjusters)
 						{
 							adjuster.AdjustLine(ref newLine);
@@ -351,12 +351,12 @@ public class TracepointCache
 						{
 							moved[pair.Key] = null;
 						}
-						else if (newLine != location.c - 1)
+						else if (newLine != location.Line - 1)
 						{
 							// The location is rebuilt from the new line and the resolved line
 							// text, and assigned to the shared record, so the record found under
 							// the old key already carries its new location.
-							var loc = TracepointLocationResolver.c(location.b(newLine + 1), line);
+							var loc = TracepointLocationResolver.c(new SourceLocation2(location.FilePath, newLine + 1), line);
 							pair.Value.Tracepoint.Location = loc;
 							moved[pair.Key] = pair.Value;
 						}
