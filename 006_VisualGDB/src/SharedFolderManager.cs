@@ -900,6 +900,30 @@ public class SharedFolderManager
 		}
 	}
 
+	/// <summary>
+	/// Lets the user share a directory of the remote machine (or one of its parents) over Samba
+	/// and reach it from Windows; the new mount is saved. False when the user cancels or it fails.
+	/// </summary>
+	public bool ConfigureLinuxShare(string remotePath, RemoteHostSettings hostSettings)
+	{
+		try
+		{
+			var dlg = new ConnectShareDialog(this);
+			dlg.RemoteMachineName = hostSettings.HostName;
+			dlg.RemoteHost = hostSettings;
+			dlg.SetMountedPath(remotePath);
+			if (dlg.ShowModal() != DialogResult.OK)
+				return false;
+			SaveSharedUnixFolder(dlg.MountEntry);
+			return true;
+		}
+		catch (Exception ex)
+		{
+			MessageDialogs.HandleException(ex);
+			return false;
+		}
+	}
+
 	internal bool EditSharedFolder(string localPath, RemoteHostSettings hostSettings)
 	{
 		try

@@ -30,6 +30,18 @@ public abstract class VariableManager : IStringFormatter
 
     public virtual string ExpandMacros(string input) => Transform(input);
 
+    /// <summary>
+    /// Each value with its variables expanded; null gives an empty array.
+    /// </summary>
+    public string[] ExpandAll(IEnumerable<string> values)
+    {
+        var result = new List<string>();
+        if (values != null)
+            foreach (var value in values)
+                result.Add(ExpandMacros(value));
+        return result.ToArray();
+    }
+
     public virtual void SetValue(string name, string value) => SetVariable(name, value);
 
     public virtual void SetVariable(string name, string value) => SetValue(name, value);

@@ -103,6 +103,29 @@ namespace MeldeTia.Tools
 			return idx < 0 ? newName : path.Substring(0, idx + 1) + newName;
 		}
 
+		/// <summary>
+		/// A long path split into lines for a message box: a line ends after a separator once it
+		/// has reached the given length, so no component is cut in two.
+		/// </summary>
+		public static string BreakIntoLines(string path, int maxLineLength = 60)
+		{
+			if (path == null || path.Length <= maxLineLength)
+				return path;
+			var result = new StringBuilder();
+			int lineLength = 0;
+			foreach (char c in path)
+			{
+				result.Append(c);
+				lineLength++;
+				if (lineLength >= maxLineLength && Array.IndexOf(Separators, c) >= 0)
+				{
+					result.Append(Environment.NewLine);
+					lineLength = 0;
+				}
+			}
+			return result.ToString();
+		}
+
 		public static string Combine(string a, string b) => PathUtils.Combine(a, b);
 		public static string CombinePaths(string a, string b) => PathUtils.Combine(a, b);
 

@@ -76,7 +76,7 @@ namespace VisualGDB.Common_GUI.WPF
 					if (shortcut != null)
 					{
 						var form = new ToolchainInstallForm(shortcut.Toolchain);
-						if (form.Display() != System.Windows.Forms.DialogResult.OK)
+						if (form.ShowModal() != System.Windows.Forms.DialogResult.OK)
 							return;
 						var targetDir = form.installDirectory;
 						HostHelpers.InitializeStatics();

@@ -296,7 +296,7 @@ namespace VisualGDB.Common_GUI.WPF
 				try
 				{
 					var settings = _Settings ?? throw new Exception("Invalid Arduino settings");
-					var manager = new PackageIndex(ArduinoSettingsProvider.Current, null);
+					var manager = new PackageIndex(ArduinoSettingsProvider.GetGlobalSettings(), null);
 					manager.LoadCachedIndexes();
 
 					var resolver = new BuildVariableResolver();

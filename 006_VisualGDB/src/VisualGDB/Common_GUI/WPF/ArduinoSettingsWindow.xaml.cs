@@ -94,7 +94,7 @@ namespace VisualGDB.Common_GUI.WPF
 			if (MessageDialogs.AskYesNo("Do you want to reset all global Arduino settings to default values?"))
 			{
 				// Replaces the whole data context, so later edits go to the fresh default object.
-				ApplySettings(ArduinoSettingsProvider.i());
+				ApplySettings(new ArduinoSettings());
 				MessageDialogs.ShowInfo("The settings have been reset. Please reopen the solution to apply the new settings.");
 			}
 		}

@@ -380,14 +380,14 @@ namespace VisualGDB.Common_GUI.WPF
 						case MountMode.SharedUnixDirectory:
 							{
 								var local = LocalPath;
-								var valid = HostHelpers.AppServices.HostConnectionFactory.PathMapper.TryComputeCorrespondingLocalPath(_RemoteHost, RemotePath, ref local, false, null);
+								var valid = HostHelpers.AppServices.HostConnectionFactory.PathMapper.EnsureUnixMapping(_RemoteHost, RemotePath, ref local, false, null);
 								LocalPath = valid ? local : null;
 							}
 							break;
 						case MountMode.SharedWindowsDirectory:
 							{
 								var remote = RemotePath;
-								var valid = HostHelpers.AppServices.HostConnectionFactory.PathMapper.TryComputeCorrespondingRemotePath(_RemoteHost, GetEffectiveLocalPath(false), ref remote, false, null);
+								var valid = HostHelpers.AppServices.HostConnectionFactory.PathMapper.EnsureWindowsMapping(_RemoteHost, GetEffectiveLocalPath(false), ref remote, false, null);
 								RemotePath = valid ? remote : null;
 							}
 							break;
@@ -412,7 +412,7 @@ namespace VisualGDB.Common_GUI.WPF
 			/// </summary>
 			public void EstablishWindowsMount()
 			{
-				if (HostHelpers.AppServices.HostConnectionFactory.PathMapper.ConfigureWindowsShare(GetEffectiveLocalPath(false), _RemoteHost))
+				if (HostHelpers.AppServices.HostConnectionFactory.PathMapper.ShareFolder(GetEffectiveLocalPath(false), _RemoteHost))
 					UpdateDerivedPath();
 			}
 
@@ -428,7 +428,7 @@ namespace VisualGDB.Common_GUI.WPF
 				// The selection is made on Shown, because the form has to exist on screen before a
 				// folder can be selected.
 				frm.Shown += (s, e2) => frm.SelectMountedFolder(_RemoteHost, RemotePath);
-				frm.RunForm();
+				frm.ShowModal();
 				UpdateDerivedPath();
 			}
 
@@ -436,7 +436,7 @@ namespace VisualGDB.Common_GUI.WPF
 			{
 				var frm = new SharedFolderManagerForm();
 				frm.Shown += (s, e2) => frm.SelectFolderAndHost(GetEffectiveLocalPath(false), _RemoteHost);
-				frm.RunForm();
+				frm.ShowModal();
 				UpdateDerivedPath();
 			}
 
@@ -452,7 +452,7 @@ namespace VisualGDB.Common_GUI.WPF
 				if (string.IsNullOrEmpty(effectiveLocal) || string.IsNullOrEmpty(effectiveRemote))
 					throw new Exception("Incomplete settings. Please fix them first.");
 
-				bool success = HostHelpers.AppServices.HostConnectionFactory.PathMapper.AreLocalAndRemoteFoldersEquivalent(variables?.ExpandVariables(_RemoteHost) ?? _RemoteHost, effectiveLocal, effectiveRemote, (s, t) => details.Add(s));
+				bool success = HostHelpers.AppServices.HostConnectionFactory.PathMapper.TestMapping(variables?.ExpandVariables(_RemoteHost) ?? _RemoteHost, effectiveLocal, effectiveRemote, (s, t) => details.Add(s));
 				if (success)
 					MessageDialogs.ShowInfo("Test succeeded. Both local and remote paths appear to be pointing to the same location!");
 				else

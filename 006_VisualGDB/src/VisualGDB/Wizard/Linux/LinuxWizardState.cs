@@ -36,7 +36,7 @@ namespace VisualGDB.Wizard.Linux
         public LinuxTargetSettings TargetSettings;
         public LinuxSourceDispositionSettings SourceDispositionSettings;
         public LinuxImportedProjectSettings ImportedSettings;
-        public PythonWizardSettings PythonSettings;
+        public VisualGDB.WPF.Wizards.Common.PythonWizardSettings PythonSettings;
         public ProjectTemplate NewProjectTemplate;
         public LinuxUserProjectTemplate UserTemplate;
         public TestFrameworkDefinition TestFramework;
@@ -340,7 +340,7 @@ namespace VisualGDB.Wizard.Linux
 
             // A test framework makes the settings reference common settings: inline for the CMake
             // project system, else a separate file named after the project.
-            if (Completion?.TestFramework?.InstallationDirEntry != null)
+            if (Completion?.TestFramework?.Definition != null)
             {
                 if (UseCMakeProjectSystem)
                 {
@@ -357,13 +357,13 @@ namespace VisualGDB.Wizard.Linux
 
         public VisualGDBCommonSettings GenerateCommonSettings()
         {
-            // Only InstallationDirEntry is read, so callers must check it is non-null first, as
+            // Only Definition is read, so callers must check it is non-null first, as
             // GenerateProjectSettings does.
             if (Completion?.TestFramework != null)
                 return new VisualGDBCommonSettings
                 {
-                    TestFrameworkID = Completion.TestFramework.InstallationDirEntry.ID,
-                    TestFrameworkSettings = PropertyDictionary.MakePropertyDictionary(Completion.TestFramework.NewProjectSettings),
+                    TestFrameworkID = Completion.TestFramework.Definition.ID,
+                    TestFrameworkSettings = PropertyDictionary.MakePropertyDictionary(Completion.TestFramework.Variables),
                     TestFrameworkSubdirectory = "TestFramework"
                 };
             return null;
@@ -576,9 +576,9 @@ namespace VisualGDB.Wizard.Linux
         public Dictionary<string, string> CopyTestFrameworkSamples(string projectName, string projectPath, IProjectEditContext ectx)
         {
             var vars = HostHelpers.GetTestPathVariables(HostHelpers.TestPathStyle.AbsolutePath);
-            if (Completion.TestFramework?.Definition?.Samples?.Length > 0)
+            if (Completion.TestFramework?.Platform?.Samples?.Length > 0)
             {
-                var sample = Completion.TestFramework.Definition.Samples[0];
+                var sample = Completion.TestFramework.Platform.Samples[0];
                 foreach (var f in sample.Files.EnsureNotNull())
                 {
                     var src = VariableHelper.ExpandVariables(f, vars);

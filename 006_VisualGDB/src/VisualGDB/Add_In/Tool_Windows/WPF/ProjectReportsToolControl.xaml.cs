@@ -154,6 +154,12 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				}
 			}
 
+			GridNode ISelectionHost.SelectedNode
+			{
+				get { return SelectedNode; }
+				set { SelectedNode = value as NodeBase; }
+			}
+
 			public IFilterController FilterController { get; }
 
 			/// <summary>

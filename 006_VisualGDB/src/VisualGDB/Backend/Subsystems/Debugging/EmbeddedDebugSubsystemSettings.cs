@@ -11,7 +11,7 @@ namespace VisualGDB.Backend.Subsystems.Debugging
     public class EmbeddedDebugSubsystemSettings : DebugSubsystemSettingsBase
     {
         public DebugMethodReference DebugMethod;
-        public LanlaLix.Logic.EmbeddedDynamicAnalysisSettings DynamicAnalysisSettings = new LanlaLix.Logic.EmbeddedDynamicAnalysisSettings();
+        public LanlaLix.Logic.EmbeddedDynamicAnalysisSettings DynamicAnalysisSettings;
         public EmbeddedSoftwareTracingSettings SoftwareTracingSettings;
     }
 }

@@ -490,7 +490,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
         else
         {
           // The status is refreshed only when configuring the share reports success.
-          if (HostHelpers.AppServices.HostConnectionFactory.PathMapper.ConfigureWindowsShare(LocalSourceDirectory, _RemoteHost))
+          if (HostHelpers.AppServices.HostConnectionFactory.PathMapper.ShareFolder(LocalSourceDirectory, _RemoteHost))
           {
             UpdateSharedFolderStatus(FolderValidationMode.ScanDatabaseSilently);
             if (HostHelpers.AppServices.ShowDiagnostics)
