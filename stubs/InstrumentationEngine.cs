@@ -40,10 +40,13 @@ public static class InstrumentationEngine
 	}
 
 	/// <summary>
-	/// One call that the instrumented program makes through an RTOS analysis hook.
+	/// One call that the instrumented program makes through an RTOS analysis hook: calls to
+	/// SourceFunction are sent to TargetFunction (the hook), which calls the original.
 	/// </summary>
 	public class RedirectionRule
 	{
+		public string SourceFunction;
+		public string TargetFunction;
 	}
 
 	/// <summary>

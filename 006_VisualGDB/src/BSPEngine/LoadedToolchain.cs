@@ -15,7 +15,15 @@ namespace BSPEngine
 
 		public string Directory => Source.Directory;
 
-		LoadedToolchain(ToolchainSource source, Toolchain toolchain)
+		/// <summary>
+		/// The ID and version that project settings name the toolchain by.
+		/// </summary>
+		public ToolchainKey Key => new ToolchainKey(Toolchain?.ToolchainID, Toolchain?.Version ?? default(ToolchainVersion));
+
+		/// <summary>
+		/// A toolchain whose definition is already at hand (e.g. one being imported or edited).
+		/// </summary>
+		public LoadedToolchain(ToolchainSource source, Toolchain toolchain)
 		{
 			Source = source;
 			Toolchain = toolchain;

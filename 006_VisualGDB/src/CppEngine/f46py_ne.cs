@@ -235,11 +235,11 @@ namespace CppEngine {
                 return _Instance;
             }
 
-            ClangEngineTuningInfo info = SettingsSerializer.LoadFromFile<ClangEngineTuningInfo>(builtInFile, new Type[0]);
+            ClangEngineTuningInfo info = BSPEngine.XmlTools.LoadObject<ClangEngineTuningInfo>(builtInFile, new Type[0]);
             // The user file is loaded only if it exists, and its entries are appended after the
             // bundled ones.
             if (userTime != DateTime.MinValue) {
-                info = info.MergeWith(SettingsSerializer.LoadFromFile<ClangEngineTuningInfo>(userFile, new Type[0]));
+                info = info.MergeWith(BSPEngine.XmlTools.LoadObject<ClangEngineTuningInfo>(userFile, new Type[0]));
             }
 
             _Instance = info;

@@ -31,7 +31,7 @@ namespace VisualGDB.WPF
 
         private void ZoomOut_Click(object sender, RoutedEventArgs e)
         {
-            ErrorReporting.Run(Controller.ZoomOut, false);
+            MessageDialogs.TryInvoke(Controller.ZoomOut, false);
         }
         
         public class ControllerImpl : NotifyPropertyChangedImpl, IViewModelHost
@@ -205,7 +205,7 @@ namespace VisualGDB.WPF
             private void interactiveGraphViewer1_FormatYValue(object Sender, double Value, ref string FormattedValue)
             {
                 // Y labels follow the shared live-variable precision setting, not TimeDecimals.
-                string format = "{0:f" + Program.Instance.Settings.Embedded.LiveVariables.Precision.ToString() + "}";
+                string format = "{0:f" + HostHelpers.AppServices.AppSettings.Embedded.LiveVariables.Precision.ToString() + "}";
                 FormattedValue = string.Format(format, Value);
             }
             public void LoadCSVFile(string[] lines)
@@ -336,7 +336,7 @@ namespace VisualGDB.WPF
             {
                 // Resetting the color sequence gives each column the same color on every rebuild.
                 _GraphColorProvider.Reset();
-                _GraphColorProvider.Colors = VisualGDBSettings.ParseColorList(Program.Instance.Settings.Embedded.LiveVariables.DefaultColors).ToList();
+                _GraphColorProvider.Colors = VisualGDBSettings.ParseColorList(HostHelpers.AppServices.AppSettings.Embedded.LiveVariables.DefaultColors).ToList();
                 Viewer.ClearGraphs();
                 
                 char csvDelimiter = ',';

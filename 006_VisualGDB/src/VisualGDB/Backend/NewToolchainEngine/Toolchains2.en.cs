@@ -109,7 +109,7 @@ public class GdbLocatorToolchainProvider : BasicToolchainProviderBase
         Toolchain toolchain = XmlTools.LoadObject<Toolchain>(path);
         // A toolchain.xml that the user picked directly is reused without asking.
         if (!forceBackup || MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", (object) path))
-          loadedToolchain1 = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (LoadedToolchainFirmwareDescriptor) null);
+          loadedToolchain1 = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (Toolchain) null);
       }
     }
     catch (Exception ex)
@@ -309,7 +309,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
           Toolchain toolchain = XmlTools.LoadObject<Toolchain>(path1);
           if (isXmlFile || MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", (object) path1))
           {
-            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path1)), (LoadedToolchainFirmwareDescriptor) null);
+            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path1)), (Toolchain) null);
             ManagedToolchain managedToolchain = new ManagedToolchain(loadedToolchain);
             managedToolchain.CreateLinkUnderLocalAppData(false);
             // Reusing toolchain.xml returns straight away, so no definition is generated and
@@ -567,7 +567,7 @@ public class MultiStepToolchainImporter :
           if (File.Exists(path))
           {
             Toolchain toolchain = XmlTools.LoadObject<Toolchain>(path);
-            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (LoadedToolchainFirmwareDescriptor) null);
+            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (Toolchain) null);
             this.Toolchain = (IImportedToolchainContainer) new ImportedBSPToolchainContainer(loadedToolchain, false);
             this.existingDefinitionFile = path;
           }

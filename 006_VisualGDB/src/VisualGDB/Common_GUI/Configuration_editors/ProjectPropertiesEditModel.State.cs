@@ -115,6 +115,16 @@ namespace VisualGDB.Common_GUI.Configuration_editors
         }
 
         /// <summary>
+        /// Finds the page whose title is b (the page selected before the list was rebuilt).
+        /// </summary>
+        private class PageSelector
+        {
+            public string b;
+
+            public bool a(IOnDemandPropertyPage page) => page != null && page.Text == b;
+        }
+
+        /// <summary>
         /// Makes the model that edits a configuration cloned from this one.
         /// </summary>
         protected virtual ProjectPropertiesEditModel CreateModelForClonedConfiguration(IProjectConfigurationView configuration)

@@ -40,10 +40,12 @@ namespace VisualGDB.Common_GUI.WPF
 
 		public void ReportException(Exception ex) => MessageDialogs.HandleException(ex);
 
+		public COMPortInfo[] GetAvailableCOMPorts() => EnumerateCOMPorts();
+
 		/// <summary>
 		/// The serial ports of the machine, in name order.
 		/// </summary>
-		public COMPortInfo[] GetAvailableCOMPorts()
+		public static COMPortInfo[] EnumerateCOMPorts()
 		{
 			try
 			{

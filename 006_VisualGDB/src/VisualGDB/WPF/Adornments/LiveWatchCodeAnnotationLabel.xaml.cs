@@ -60,7 +60,7 @@ namespace VisualGDB.WPF.Adornments
         {
             // Since _LastChangeTime is refreshed on every change, the highlight lasts for the
             // timeout after the most recent change, checked at 100 ms granularity.
-            if((DateTime.Now - _LastChangeTime).TotalMilliseconds > Program.Instance.Settings.Embedded.LiveVariables.RecentlyChangedTimeout)
+            if((DateTime.Now - _LastChangeTime).TotalMilliseconds > HostHelpers.AppServices.AppSettings.Embedded.LiveVariables.RecentlyChangedTimeout)
             {
                 HasRecentlyChanged = false;
                 _RecentHighlightTimer.IsEnabled = false;
@@ -76,7 +76,7 @@ namespace VisualGDB.WPF.Adornments
                 return;
             Label = _LastKnownValue = val;
             // A timeout of zero or less turns the highlight off entirely.
-            if(Program.Instance.Settings.Embedded.LiveVariables.RecentlyChangedTimeout > 0 && !initial)
+            if(HostHelpers.AppServices.AppSettings.Embedded.LiveVariables.RecentlyChangedTimeout > 0 && !initial)
             {
                 HasRecentlyChanged = true;
                 if (!_RecentHighlightTimer.IsEnabled)

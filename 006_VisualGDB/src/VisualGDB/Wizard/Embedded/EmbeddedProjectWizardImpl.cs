@@ -308,7 +308,7 @@ namespace VisualGDB.Wizard.Embedded
                         msBuildInfo.NativeTemplate = new WizardBase.NativeTemplateForApply(msb);
                     }
                 }
-                if (data.ProjectType == EmbeddedProjectType.NewExecutable || data.ProjectType == EmbeddedProjectType.NewStaticLibrary)
+                if (data.ProjectType == EmbeddedProjectType.NewELF || data.ProjectType == EmbeddedProjectType.NewStaticLibrary)
                 {
                     if (data.SelectedSample?.Sample?.Sample != null)
                     {
@@ -422,7 +422,7 @@ namespace VisualGDB.Wizard.Embedded
                 // is generated.
                 switch (data.ProjectType)
                 {
-                    case EmbeddedProjectType.NewExecutable:
+                    case EmbeddedProjectType.NewELF:
                     case EmbeddedProjectType.NewStaticLibrary:
                     case EmbeddedProjectType.Imported3rdParty:
                     case EmbeddedProjectType.ImportIntoNewMakefile:

@@ -224,7 +224,7 @@ namespace VisualGDB.Wizard.Embedded
 			{
 				// Only sample-based and static library projects take the sample's linker script;
 				// every null link in the chain yields null.
-				if (ProjectType == EmbeddedProjectType.StartFromSample || ProjectType == EmbeddedProjectType.NewStaticLibrary)
+				if (ProjectType == EmbeddedProjectType.NewELF || ProjectType == EmbeddedProjectType.NewStaticLibrary)
 					return SelectedSample?.Sample?.Sample?.LinkerScript;
 				else
 					return null;
@@ -280,7 +280,7 @@ namespace VisualGDB.Wizard.Embedded
 				};
 			}
 			else
-			if (EffectiveProjectSubsystem == NewEmbeddedProjectSubsystem.VCCustomBuild)
+			if (EffectiveProjectSubsystem == NewEmbeddedProjectSubsystem.MSBuild)
 			{
 				bld = new MSBuildSubsystemSettings { ProjectFile = projectName + ".vcxproj" };
 			}
