@@ -68,7 +68,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 
           _RemoteHost = host;
           this.OnPropertyChanged("HostName");
-          RemoteFSAccessor.ApplyHostResources2((this.Control as FrameworkElement).Resources, host, null);
+          RemoteFSAccessor.RegisterFSAccessor((this.Control as FrameworkElement).Resources, host, null);
 
           _VSProjectDirectory = vsProjectFileDir;
           LocalSourceDirIsFixed = !allowChangingLocalSourceDir;
@@ -107,7 +107,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
             if (template != null && template.ProjectSettings?.MainSourceTransferCommand?.RemoteDirectory != null)
               RemoteUploadDirectory = template.ProjectSettings.MainSourceTransferCommand.RemoteDirectory;
             else
-              RemoteUploadDirectory = HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.GetSettings(host?.HostName).DefaultSourceDirectory ?? ControlLayout.DefaultRemoteDirectory;
+              RemoteUploadDirectory = HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.GetSettings(host?.HostName).DefaultSourceDirectory ?? VisualGDBProjectHelpers.SourceTransferAction.DefaultRemoteDirectory;
 
             RemoteUploadDirectoryExpanded = ExpandUnixStyleProjectDir(RemoteUploadDirectory, vsProjectFileDir);
           }
@@ -152,7 +152,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
             // Under the Linux subsystem, custom paths are used. The remote path is the WSL form of
             // the local one, or the same string if no conversion is available.
             ManualLocalPath = _FixedImportedSourceDir ?? _VSProjectDirectory;
-            ManualRemotePath = windowsShare?.ConvertLinuxWindowsPathInWslMode(ManualLocalPath) ?? ManualLocalPath;
+            ManualRemotePath = windowsShare?.WindowsPathToWSL(ManualLocalPath) ?? ManualLocalPath;
           }
         }
         finally
@@ -296,7 +296,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
       private string ExpandCommonVariables(string dir)
       {
         // Only $(ProjectDirUnixStyle) is replaced here. Any other variable stays in the string.
-        dir = dir?.Replace("$(ProjectDirUnixStyle)", BuildVariableResolver.ToUnixStyle(_VSProjectDirectory));
+        dir = dir?.Replace("$(ProjectDirUnixStyle)", BuildVariableResolver.NormalizePath(_VSProjectDirectory));
         return dir;
       }
 
@@ -329,7 +329,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
             {
               // Each commit opens its own session, and the using block disposes it before the
               // permission check below opens another one.
-              using (var engine = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.Default2, null))
+              using (var engine = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.None, null))
               {
                 var op = new DeploymentPlan()
                 {
@@ -337,7 +337,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
                   Target = _FixedImportedSourceDir,
                   Destination = destinationDir,
                   OverwriteTrigger = ManagedLibSSH2.QuickSync.QuickSyncOverwriteTrigger.Always,
-                  Excludes = PathMask.SplitFileMasks(UploadedFileMasks, true, ';')
+                  Excludes = PathMask.ParseList(UploadedFileMasks, true, ';')
                 };
 
                 engine.RunSync(new[] { op }, null, "Deploying Linux project...", null, false);
@@ -359,7 +359,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
           // repeated commit.
           if (remoteDirToVerify.IndexOf('$') == -1 && remoteDirToVerify != _LastCheckedDirectory)
           {
-            using (var engine = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.Default2, null))
+            using (var engine = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(_RemoteHost, AccessFlags8.None, null))
             {
               if (!PermissionChecker.IsWritable(engine, remoteDirToVerify))
               {
@@ -367,19 +367,19 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
                 // A plain confirmation is shown when no diagnostic error came back, or when the
                 // diagnostics report a positive result. Only the other case offers to change
                 // ownership.
-                if (string.IsNullOrEmpty(diagnostics.Error) || diagnostics.Result)
+                if (string.IsNullOrEmpty(diagnostics.Text) || diagnostics.SkipReport)
                 {
-                  if (!MessageDialogs.Confirm("The {0} directory is not writable. Ignore and continue?", new object[] { remoteDirToVerify }))
+                  if (!MessageDialogs.AskYesNo("The {0} directory is not writable. Ignore and continue?", new object[] { remoteDirToVerify }))
                     throw new OperationCanceledException();
                 }
                 else
                 {
                   // An empty owner is shown as "(unknown)" instead of a blank name.
-                  using (var dlg = new OwnershipDialog(diagnostics.Error, string.IsNullOrEmpty(diagnostics.DirectoryOwner) ? "(unknown)" : diagnostics.DirectoryOwner))
+                  using (var dlg = new OwnershipDialog(diagnostics.Text, string.IsNullOrEmpty(diagnostics.Package) ? "(unknown)" : diagnostics.Package))
                   {
                     if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                       throw new OperationCanceledException();
-                    PermissionChecker.ApplyOwnership(engine, remoteDirToVerify, diagnostics, dlg.wantRecursive);
+                    PermissionChecker.ApplyOwnership(engine, remoteDirToVerify, diagnostics, dlg.EnteredText);
                     // This is set only after ownership was applied. A directory the user chose to
                     // ignore is checked again on the next commit.
                     _LastCheckedDirectory = remoteDirToVerify;

@@ -54,7 +54,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
                 SharedUnixFolder sf;
                 // verificationDir goes in as the current local mount point and may be rewritten by
                 // the check, so the finally block saves whatever it ends up holding.
-                if (!HostHelpers.AppServices.HostConnectionFactory.PathMapper.IsLinuxFolderShared(_RemoteHost, linuxPath, ref verificationDir, mode == FolderValidationMode.ValidateAndThrow, out sf, evb.OnOutput))
+                if (!HostHelpers.AppServices.HostConnectionFactory.PathMapper.ValidateUnixShare(_RemoteHost, linuxPath, ref verificationDir, mode == FolderValidationMode.ValidateAndThrow, out sf, evb.OnOutput))
                 {
                     // On failure the mount point is cleared, so LocalMountPoint becomes null even
                     // when the check runs silently.
@@ -118,7 +118,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 
             // Only ValidateAndThrow runs the mounting test; ScanDatabaseSilently accepts the
             // manual pair untested.
-            if (mode == FolderValidationMode.ValidateAndThrow && !HostHelpers.AppServices.HostConnectionFactory.PathMapper.TestManualMounting(_RemoteHost, _VerifiedLocalDirectory, _VerifiedRemoteDirectory, evb.OnOutput))
+            if (mode == FolderValidationMode.ValidateAndThrow && !HostHelpers.AppServices.HostConnectionFactory.PathMapper.TestMapping(_RemoteHost, _VerifiedLocalDirectory, _VerifiedRemoteDirectory, evb.OnOutput))
             {
                 evb.AddLine("");
                 evb.AddLine("Note that in the manual mode you need to connect the following paths yourself:");
@@ -153,7 +153,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
             try
             {
                 VisualGDB.Mount_Manager.SharedWindowsFolder linSf;
-                if (!HostHelpers.AppServices.HostConnectionFactory.PathMapper.IsWindowsFolderShared(_RemoteHost, windowsDir, ref verificationDir, mode == FolderValidationMode.ValidateAndThrow, out linSf, evb.OnOutput))
+                if (!HostHelpers.AppServices.HostConnectionFactory.PathMapper.ValidateWindowsShare(_RemoteHost, windowsDir, ref verificationDir, mode == FolderValidationMode.ValidateAndThrow, out linSf, evb.OnOutput))
                 {
                     verificationDir = null;
 

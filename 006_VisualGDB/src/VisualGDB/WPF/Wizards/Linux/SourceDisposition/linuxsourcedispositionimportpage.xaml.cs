@@ -225,7 +225,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 					if (UseLinuxSubsystem)
 					{
 						UseCustomPaths = true;
-						ManualLocalPath = sfs?.GetLocalPathForRemoteWSLFile(remoteSourceDir);
+						ManualLocalPath = sfs?.WSLPathToWindows(remoteSourceDir);
 					}
 				}
 				finally
@@ -276,9 +276,9 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 						{
 							var errorOutput = new DetailedErrorDialog.OutputBuffer();
 							var pathCopy = LinuxSourceDirectory;
-							// LocalDirectoryExists may change pathCopy through ref, so a copy is
+							// EnsureWindowsMapping may change pathCopy through ref, so a copy is
 							// passed to keep LinuxSourceDirectory unchanged.
-							if (!HostHelpers.AppServices.HostConnectionFactory.PathMapper.LocalDirectoryExists(_RemoteHost, devDir, ref pathCopy, true, new OutputLineHandler2(errorOutput.OnOutput)))
+							if (!HostHelpers.AppServices.HostConnectionFactory.PathMapper.EnsureWindowsMapping(_RemoteHost, devDir, ref pathCopy, true, new OutputLineHandler2(errorOutput.OnOutput)))
 							{
 								// The mount was found but the directory could not be reached
 								// through it, so the verified paths are cleared again and the page
@@ -329,7 +329,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 				// needs the form to be loaded.
 				if (!string.IsNullOrEmpty(_VerifiedRemoteDirectory))
 					frm.Shown += (s, e2) => frm.SelectFolderAndHost(_VerifiedRemoteDirectory, _RemoteHost);
-				frm.RunDialog();
+				frm.ShowModal();
 
 				UpdateSharedFolderStatus();
 			}
@@ -343,7 +343,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 				{
 					var frm = new SharedFolderManagerForm();
 					frm.Shown += (s, e2) => frm.SelectMountedFolder(_RemoteHost, LinuxSourceDirectory);
-					frm.RunDialog();
+					frm.ShowModal();
 					UpdateSharedFolderStatus();
 				}
 				else if(HostHelpers.AppServices.HostConnectionFactory.PathMapper.ConfigureLinuxShare(LinuxSourceDirectory, _RemoteHost))

@@ -175,7 +175,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
         internal void OnSessionStarted(IRealTimeWatchBackend backend)
         {
             Controller.AttachBackend(backend);
-            Controller.VisualState = (backend != null && backend.RealTimeWatchEnabled) ? WatchControlVisualState.Sleeping : WatchControlVisualState.Inactive;
+            Controller.VisualState = (backend != null && backend.RealTimeWatchEnabled) ? WatchControlVisualState.NotInitialized : WatchControlVisualState.Inactive;
             // Handlers are removed from the old backend before the new one is stored; otherwise an
             // ended session could still raise events into this window.
             if (_Backend != null)
@@ -933,7 +933,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
             public void ApplyRealTimeDivider(long ticksPerSecond)
             {
                 _TicksPerSecond = ticksPerSecond;
-                _NormalizedTimeUnit = new IRealTimeTimeUnit[] { new TicksTimeUnit { TicksPerSecond = _TicksPerSecond } };
+                _NormalizedTimeUnit = new IRealTimeTimeUnit[] { new VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.NormalizedTimeUnit { TicksPerSecond = _TicksPerSecond } };
                 OnPropertyChanged(nameof(TimeUnits));
                 ScaleController.TimeUnit = TimeUnits.LastOrDefault();
             }
