@@ -82,7 +82,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				var suffix = Scope?.Info.Name;
 				// Shows the scope's file when it differs from the message's file, compared
 				// case-insensitively after PathHelper.e.
-				if (suffix != null && message.Location.b != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathHelper.GetFileName(suffix), PathHelper.GetFileName(message.Location.b)) != 0)
+				if (suffix != null && message.Location.File != null && StringComparer.InvariantCultureIgnoreCase.Compare(PathHelper.GetFileName(suffix), PathHelper.GetFileName(message.Location.File)) != 0)
 					TranslationUnitInfo = "(" + PathHelper.GetFileName(suffix) + ")";
 
 				OriginalOrder = _Log.OnMessageCompleted(this, linesToRollBack);
@@ -91,7 +91,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 
 			public ParsedBuildMessageType Type => (Record.MessageType);
 
-			public string ProjectName => ProjectScope?.a_2;
+			public string ProjectName => ProjectScope?.Name;
 
 			public string Description => (Record.Body);
 

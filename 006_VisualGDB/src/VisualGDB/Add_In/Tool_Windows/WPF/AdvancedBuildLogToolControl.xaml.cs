@@ -213,7 +213,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 				// Lines are stored zero-based and shown one-based, so stored line 41 is copied as
 				// 42. ProjectName and FilePath may be null; padding below treats null as an empty
 				// string.
-				var line = new[] { msg.Type.ToString(), msg.Record.Body, msg.ProjectName ?? "", msg.Record.Location.FilePath, (msg.Record.Location.FileLocation.Line + 1).ToString() };
+				var line = new[] { msg.Type.ToString(), msg.Record.Body, msg.ProjectName ?? "", msg.Record.Location.File, (msg.Record.Location.Position.Line + 1).ToString() };
 				for (int i = 0; i < line.Length; i++)
 					lengths[i] = Math.Max(lengths[i], line[i]?.Length ?? 0);
 				lines.Add(line);

@@ -415,11 +415,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                     // Settings are snapshotted as serialized text, so a change is detected by
                     // comparing values rather than references. A null is serialized as default
                     // settings on both sides, so null and default count as unchanged.
-                    _OriginalCOMPortSettings = SettingsSerializer.SerializeToString(_BaseController.COMPortSettings ?? new AdvancedSerialPortSettings(), new Type[0]);
+                    _OriginalCOMPortSettings = BSPEngine.XmlTools.SaveObjectToString(_BaseController.COMPortSettings ?? new AdvancedSerialPortSettings(), new Type[0]);
                     COMPortSettings = _BaseController.COMPortSettings;
                     return true;
                 }
-                else if (SettingsSerializer.SerializeToString(COMPortSettings ?? new AdvancedSerialPortSettings(), new Type[0]) != _OriginalCOMPortSettings)
+                else if (BSPEngine.XmlTools.SaveObjectToString(COMPortSettings ?? new AdvancedSerialPortSettings(), new Type[0]) != _OriginalCOMPortSettings)
                 {
                     _BaseController.Reconnect(true);
                     return true;

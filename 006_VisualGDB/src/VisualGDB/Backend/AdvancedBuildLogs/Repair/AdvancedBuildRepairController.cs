@@ -217,9 +217,9 @@ namespace VisualGDB.Backend.AdvancedBuildLogs.Repair
 			var filesByName = new Dictionary<ProjectAndTarget, FixableProjectErrorBuilder>();
 			foreach (var m in log.AllMessages)
 			{
-				if (m.Type == AdvancedBuildLog.MessageType.Error && m.Record.Text != null)
+				if (m.IsError && m.Record.Body != null)
 				{
-					var mr = rx.UndefinedReference.Match(m.Record.Text);
+					var mr = rx.UndefinedReference.Match(m.Record.Body);
 					if (mr.Success)
 					{
 						string target = null;

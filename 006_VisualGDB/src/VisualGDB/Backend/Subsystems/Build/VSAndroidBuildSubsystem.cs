@@ -162,12 +162,12 @@ class VSAndroidJalsaVioProvider : BuildInstanceBase, BuildRunner, IDisposable
 		this.m_Settings = settings;
 	}
 
-	public bool CanBuildConcurrently(bool clean, System.Threading.EventWaitHandle cancelEvent)
+	public bool Build(bool clean, System.Threading.EventWaitHandle cancelEvent)
 	{
 		return true;
 	}
 
-	public bool WaitForCancellation(System.Threading.EventWaitHandle cancelEvent)
+	public bool Clean(System.Threading.EventWaitHandle cancelEvent)
 	{
 		return true;
 	}

@@ -196,7 +196,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 						if (host == null)
 							host = fileAction.RemoteHost;
 
-						using (TargetController controller = factory.GetManagerForHost(host, AccessFlags8.None, null))
+						using (TargetController controller = factory.OpenTarget(host, AccessFlags8.None, null))
 						{
 							string value;
 							// Local hosts read from disk directly; remote ones download the file

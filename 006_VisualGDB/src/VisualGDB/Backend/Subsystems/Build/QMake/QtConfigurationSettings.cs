@@ -68,11 +68,11 @@ namespace VisualGDB.Backend.Subsystems.Build.QMake
             get
             {
                 if(QtVersion == QtVersionType.Qt5)
-                    return new Linux_Packages.TestableLinuxPackage[] { LinuxPackages.QMakeQt5 };
+                    return new Linux_Packages.TestableLinuxPackage[] { VisualGDB.Linux_Packages.LinuxPackages.QMakeQt5 };
 
                 // Manual mode requires no packages, as the custom qmake is assumed to be present.
                 if(QtVersion == QtVersionType.Qt4)
-                    return new VisualGDB.Linux_Packages.TestableLinuxPackage[] { LinuxPackages.QMakeQt4 };
+                    return new VisualGDB.Linux_Packages.TestableLinuxPackage[] { VisualGDB.Linux_Packages.LinuxPackages.QMakeQt4 };
 
                 else
                     return new VisualGDB.Linux_Packages.TestableLinuxPackage[0];
