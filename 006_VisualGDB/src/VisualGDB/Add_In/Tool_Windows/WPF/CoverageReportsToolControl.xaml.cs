@@ -353,7 +353,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 					if(roughMatches.Length == 1)
 						_LineAnnotations[path] = lines = roughMatches[0].Lines;
 					else
-						_LineAnnotations[path] = lines = roughMatches.FirstOrDefault((r) => Path.GetFullPath(r.FilePath).ToLower() == fullPath)?.Lines;
+						_LineAnnotations[path] = lines = roughMatches.FirstOrDefault((r) => Path.GetFullPath(r.FilePath).ToLower() == fullPath).Lines;
 
 					if(lines != null)
 					{
