@@ -1049,6 +1049,12 @@ public struct PixelSize
     public ProjectKind Offset;
 }
 
+/// <summary>
+/// The code uses this enum as the kind of a colored span of text (SourceSpan2.Kind): the lexer
+/// token kinds a (plain text), b (other token), c (keyword), d (comment), f (variable reference)
+/// and g (string), and the kinds the script editor colors by name. The span kinds start at 16, so
+/// they never equal a build stage.
+/// </summary>
 public enum BuildStage2 : int
 {
     NotStarted = 0,
@@ -1057,6 +1063,19 @@ public enum BuildStage2 : int
     Linking = 3,
     Done = 4,
     Failed = 5,
+
+    a = 16,
+    b = 17,
+    c = 18,
+    d = 19,
+    f = 20,
+    g = 21,
+    PreprocessorString = 22,
+    MatchingBraces = 23,
+
+    Keyword = c,
+    Comment = d,
+    QuotedString = g,
 }
 
 /// <summary>

@@ -94,20 +94,21 @@ public class PackageInstaller
 	}
 
 	/// <summary>
-	/// Installs the packages the user chose to install, whether or not they are found.
+	/// Installs the packages the user chose to install, whether or not they are found. Returns
+	/// how many distinct system packages were installed.
 	/// </summary>
-	public void InstallPackagesInteractive(LinuxPackage[] packages, IBuildTask task)
+	public int InstallPackagesInteractive(IEnumerable<LinuxPackage> packages, IBuildTask task)
 	{
 		using (TargetController target = _Connections.OpenTarget(_Host))
-			Install(target, packages ?? new LinuxPackage[0], task);
+			return Install(target, packages ?? new LinuxPackage[0], task);
 	}
 
-	void Install(TargetController target, IEnumerable<LinuxPackage> packages, IBuildTask task)
+	int Install(TargetController target, IEnumerable<LinuxPackage> packages, IBuildTask task)
 	{
 		bool debian = Succeeds(target, "command -v apt-get");
 		string[] names = packages.Select(p => p.GetPackageName(debian)).Where(n => n != null).Distinct().ToArray();
 		if (names.Length == 0)
-			return;
+			return 0;
 
 		string command = (debian ? "apt-get install -y " : "yum install -y ") + string.Join(" ", names.Select(Quote));
 		task?.ReportTaskProgress("Installing " + string.Join(", ", names) + "...");
@@ -118,5 +119,6 @@ public class PackageInstaller
 			task?.AppendLogLine(line);
 		if (exitCode != 0)
 			throw new Exception(string.Format("Failed to install {0} on {1} (exit code {2})", string.Join(", ", names), RemoteHostSettings.GetUserFriendlyComputerName(_Host), exitCode));
+		return names.Length;
 	}
 }

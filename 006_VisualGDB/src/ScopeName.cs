@@ -124,6 +124,12 @@ public sealed class ScopeName : IEquatable<ScopeName>
 		return string.Join("::", parts);
 	}
 
+	/// <summary>
+	/// A qualified name (e.g. "ns::Class::Method(int)") in the form asked for, as Format gives it;
+	/// an empty name is returned as it is.
+	/// </summary>
+	public static string Split(string qualifiedName, ContextInfo form) => Parse(qualifiedName)?.Format(form) ?? qualifiedName;
+
 	/// <summary>The component up to its parameter list (and, with templates set, its template arguments).</summary>
 	static string StripArguments(string component, bool templates)
 	{

@@ -67,7 +67,7 @@ namespace VisualGDB.WPF.SourceBars
 			    // Walks up from the chosen file, matching each path component of the missing name
 			    // from the end, case-insensitively. For "sys/types.h" and "C:\inc\sys\types.h" the
 			    // loop ends with expectedDir "C:\inc", the directory to add to the search path.
-			    foreach(var cmp in parts.Reverse())
+			    foreach(var cmp in Enumerable.Reverse(parts))
 			    {
 				    expectedDir = Path.GetDirectoryName(nam);
 				    var actual = Path.GetFileName(nam);

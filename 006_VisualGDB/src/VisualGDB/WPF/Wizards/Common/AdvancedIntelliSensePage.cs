@@ -103,7 +103,7 @@ namespace VisualGDB.WPF.Wizards.Common
 
 		private void ManageDirs(object sender, System.Windows.RoutedEventArgs e)
 		{
-			new DirectoryManagerDialog().Execute();
+			new DirectoryManagerDialog().ShowModal();
 		}
 	}
 }

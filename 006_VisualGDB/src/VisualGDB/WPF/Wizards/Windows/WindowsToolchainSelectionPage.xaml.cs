@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ZalmeZa.Commands;
 using VisualGDB.Wizard.Toolchains;
+using VisualGDB.Backend.NewToolchainEngine;
 using ToolchainSelectionController = VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl.Controller;
 
 namespace VisualGDB.WPF.Wizards.Windows
@@ -62,7 +63,7 @@ namespace VisualGDB.WPF.Wizards.Windows
 			{
 				// The Windows target gets a null host, and the cast picks the RemoteHostSettings
 				// overload. The setter subscribes to change notifications.
-				ToolchainController = new ToolchainSelectionController(new BuildTarget(ToolchainType.Windows, (RemoteHostSettings)null), DefaultSettings.ToolchainSelectionKey, null);
+				ToolchainController = new ToolchainSelectionController(new BuildTarget(ToolchainType.Windows, (RemoteHostSettings)null), DefaultSettings.Instance, null);
 			}
 
 			public ToolchainTester2.ToolchainTestOutcome ToolchainTestResult { get; private set; }

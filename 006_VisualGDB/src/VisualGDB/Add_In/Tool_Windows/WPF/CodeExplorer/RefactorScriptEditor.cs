@@ -140,8 +140,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 					Line = i,
 					Spans = line.ArraySelect(t => new SourceSpan2
 					{
-						Start = t.MatchOffset,
-						End = t.MatchEnd,
+						Start = t.BeginPos,
+						End = t.End,
 						Kind = GeneratorParser.ToSpanKind(t.Type),
 					})
 				};
@@ -237,7 +237,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 			{
 				var line = GetLineText(CaretPosition.Line) ?? "";
 				var pos = CaretPosition.Column;
-				if (pos < line.Length && pos >= 0 && Lexer.IsValidIdentifierChar(line[pos]))
+				if (pos < line.Length && pos >= 0 && Lexer.IsIdentifierChar(line[pos]))
 					otherTerminator = '\0';
 			}
 
@@ -439,7 +439,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 					var line = _Editor.GetLineText(range.Line);
 					range.End = Math.Min(range.Start, line.Length);
 
-					while (range.End < line.Length && Lexer.IsValidIdentifierChar(line[range.End]))
+					while (range.End < line.Length && Lexer.IsIdentifierChar(line[range.End]))
 						range.End++;
 
 					if (range.End >= range.Start && range.Start >= 0)

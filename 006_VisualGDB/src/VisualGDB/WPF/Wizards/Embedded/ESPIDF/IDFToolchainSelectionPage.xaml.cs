@@ -116,7 +116,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 				// The toolchain controller is created once, on the first activation, and reused on
 				// later visits to the page.
 				if (activationMode == PageBase.ActivationMode.Activate && ToolchainController == null)
-					ToolchainController = new Controller(CheckoutPathResolver.Instance, DefaultSettings.Current, "ESPIDF");
+					ToolchainController = new Controller(CheckoutPathResolver.Instance, DefaultSettings.Instance, "ESPIDF");
 			}
 
 			public override void CommitPage(PageBase.CommitMode commitMode)
