@@ -164,7 +164,7 @@ namespace MeldeTia.Tools
 			return -1;
 		}
 
-		public static int? IndexOf<T>(IEnumerable<T> sequence, Func<T, bool> predicate)
+		public static int? IndexOf<T>(this IEnumerable<T> sequence, Func<T, bool> predicate)
 		{
 			int i = 0;
 			foreach (var item in sequence.EnsureNotNull())

@@ -424,7 +424,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 				public readonly ControllerImpl Controller;
 				public ReferenceItem[] References { get; }
 
-				public string ItemName => Item?.DisplayName;
+				public string ItemName => Item?.Text;
 
 				public ReferenceEditContext(ControllerImpl controller, TraceableDataItemReferenceDescriptor[] descriptors, TraceableDataItemReference[] references, ConfigurableTraceItemBase item, ITraceableDataItemViewWithReferences view)
 				{

@@ -284,7 +284,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing
 					// The value goes to the bound source, or to the control when unbound; the
 					// ApplySelectedTracepoint call that follows runs inside the controller's update
 					// guard.
-					BindingTarget.SetValueOrBind(this, SelectedTracepointProperty, Controller.SelectedTracepoint?.Tracepoint, SetValueOptions.Current);
+					BindingTarget.SetValueOrBind(this, SelectedTracepointProperty, (Controller.SelectedTracepoint as Controllers.TracepointWrapper)?.Tracepoint, SetValueOptions.Current);
 				};
 		}
 

@@ -46,6 +46,19 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch
 		public virtual bool IsNameEditable => true;
 
 		/// <summary>
+		/// Makes the row follow the changes of the watch it shows: a property change of the watch
+		/// is raised on the row under the same name (so e.g. AlternateLabelText and RowHeight
+		/// refresh), and a state change of a reparsable watch refreshes all of the row.
+		/// </summary>
+		public void BindToDynamicProperties(object watch)
+		{
+			if (watch is System.ComponentModel.INotifyPropertyChanged notifier)
+				notifier.PropertyChanged += (s, e) => RaisePropertyChanged(e.PropertyName);
+			if (watch is VisualGDB.Backend.AdvancedAnalysis.IAdvancedWatchItem2 reparsable)
+				reparsable.StateChanged += (s, e) => RaisePropertyChanged(string.Empty);
+		}
+
+		/// <summary>
 		/// True for the empty row where a new watch is typed.
 		/// </summary>
 		public virtual bool IsPlaceholder => false;

@@ -650,6 +650,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 
 					public object AsNumber => (_Cell.View as IScalarTracedDataValueView)?.ToNumber(_Cell.Data);
 
+					public string TimeLabel => _Cell.ToString();
+
 					public double MillisecondsElapsedFrom(ITimingInfo val)
 					{ 
 						return double.NaN; 
