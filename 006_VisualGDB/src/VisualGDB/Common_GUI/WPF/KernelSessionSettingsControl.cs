@@ -429,7 +429,7 @@ namespace VisualGDB.Common_GUI.WPF
 					// project directory.
 					try
 					{
-						dir = ((ProjectContext2)_Control.ProjectContextProvider?.GetMostRecentProjectContext())?.ProjectDir;
+						dir = _Control.ProjectContextProvider?.GetMostRecentProjectContext()?.ProjectFolder;
 					}
 					catch
 					{
@@ -457,12 +457,12 @@ namespace VisualGDB.Common_GUI.WPF
 					if (dir != null)
 						fileName = System.IO.Path.Combine(dir, fileName);
 
-					using (RemoteSession exec = Services.ConnectionFactory.Instance.CreateSession(st))
+					using (TargetController exec = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(st))
 					{
 						int exitCode;
 						// Output is written line by line exactly as returned. A null result means
 						// the command could not be run.
-						List<string> details = exec.Execute(out exitCode, "cat", "/proc/kallsyms", null, null, -1, true, CommandFlags.DisableProcessing, null);
+						List<string> details = exec.ExecuteCapture(out exitCode, "cat", "/proc/kallsyms", null, null, -1, true, CommandFlags.DisableProcessing, null);
 						if (details == null)
 							throw new System.Exception("Failed to dump kallsyms");
 

@@ -178,7 +178,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 
 						var form = new CommandRunner(commandAction);
 						form.CommandResultHandler += Form_CommandResultHandler;
-						form.ExecuteCommand();
+						form.Run();
 					}
 					else if (action is VisualGDBProjectHelpers.SetVariableFromFileAction fileAction)
 					{

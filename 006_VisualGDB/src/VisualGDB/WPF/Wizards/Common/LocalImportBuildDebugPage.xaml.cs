@@ -78,8 +78,8 @@ namespace VisualGDB.WPF.Wizards.Common
 					BuildVariableResolver mh = new BuildVariableResolver();
 					_Toolchain.RegisterToolchainRelatedVariables(mh);
 					mh.SetVariable("BuildDir", BuildDirectory);
-					CommandRunner runner = new CommandRunner(mh.Translate(BuildCommand, true));
-					runner.Start();
+					CommandRunner runner = new CommandRunner(mh.ExpandVariables(BuildCommand, true));
+					runner.Run();
 				}
 				catch (Exception ex)
 				{

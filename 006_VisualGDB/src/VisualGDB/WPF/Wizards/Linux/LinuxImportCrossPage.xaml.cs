@@ -137,7 +137,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 					// throws is reported through HandleException.
 					var action = CookBuildCommand(false, false);
 					var handler = new CommandRunner(action);
-					handler.StartBlocking();
+					handler.Run();
 				}
 				catch (Exception ex)
 				{

@@ -279,13 +279,13 @@ namespace VisualGDB.WPF.Wizards.Linux
 			{
 				// Only an SSH session already cached for this host and user can be opened. The
 				// button is shown only for SSH build hosts.
-				SSHConnectionSettings sshSettings = HostHelpers.AppServices.HostConnectionFactory.SSHSessionCache.GetCachedResult(_BuildHost.HostName, _BuildHost.UserName);
+				SSHConnectionSettings sshSettings = HostHelpers.AppServices.HostConnectionFactory.ConnectionStore.FindSettings(_BuildHost.HostName, _BuildHost.UserName);
 				if (sshSettings == null)
 				{
 					MessageDialogs.ShowError("Cannot find SSH settings for " + _BuildHost.HostName, new object[0]);
 					return;
 				}
-				ConnectionFactory.LaunchSSH(sshSettings.FileName);
+				ConnectionFactory.StartSshTerminal(sshSettings.FileName);
 			}
 
 			public enum MappedPath
