@@ -197,7 +197,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 				{
 					// Syncs the current unsaved editor state after macro expansion, not the action
 					// stored in the bound property.
-					session.SyncDirectories(new[] { mrc.CommandTransformer.ExpandVariables(Controller.Action).ToQuickSyncRequest(null) }, null, "Synchronizing directory", mrc.ThreadCancellationController, true);
+					session.SyncDirectories(new[] { mrc.CommandTransformer.ExpandVariables(Controller.Action).ToQuickSyncRequest(null) }, null, "Synchronizing directory", mrc.SyncCache, true);
 				}
 			}
 			catch (Exception ex)
