@@ -481,15 +481,15 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 		if (context.Cache != default(UpdateChannel))
 			return new CompilerProbe.ToolchainTestResult { CompilerOptions = c.GetCompilerOptions(context.Cache == UpdateChannel.CPlusPlus ? "c++" : "c") };
 
-		// Repeats CheckValidCPPOptions while CompilerProbe.IsOkay asks for it, so the steps below
+		// Repeats RunToolchainChecks while CompilerProbe.IsOkay asks for it, so the steps below
 		// act on the final probe result.
-		bspOptions = ProbeBase.RepeatWhile<CompilerProbe.ToolchainTestResult>(new IOperationCallback<CompilerProbe.ToolchainTestResult>(c.CheckValidCPPOptions), CompilerProbe.IsOkay);
-		if (bspOptions.UnverifiedFlags.Count > 0)
+		bspOptions = ProbeBase.RepeatWhile<CompilerProbe.ToolchainTestResult>(new IOperationCallback<CompilerProbe.ToolchainTestResult>(c.RunToolchainChecks), CompilerProbe.IsOkay);
+		if (bspOptions.LogLines.Count > 0)
 		{
-			MessageDialogs.ShowWarning("Your compiler reported incompatibility with the following flags:\r\n{0}\r\nVisualGDB has automatically disabled them for this project.", new object[] { string.Join("\r\n", bspOptions.UnverifiedFlags.ToArray()) });
+			MessageDialogs.ShowWarning("Your compiler reported incompatibility with the following flags:\r\n{0}\r\nVisualGDB has automatically disabled them for this project.", new object[] { string.Join("\r\n", bspOptions.LogLines.ToArray()) });
 			// Only "-gc-sections" and the two linker group flags are removed here; any other
 			// reported flag is named in the warning but left in the tool flags.
-			foreach (var f in bspOptions.UnverifiedFlags)
+			foreach (var f in bspOptions.LogLines)
 				if (f == "-gc-sections")
 					context.ToolFlags.LDFLAGS = context.ToolFlags.LDFLAGS.Replace("-Wl,-gc-sections", "");
 				else if (f == "--start-group" || f == "--end-group")
@@ -497,9 +497,9 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 		}
 
 		// The gdbserver offer needs a deployment host; with RightPackages null it is skipped even
-		// when HasGdbServer is false.
+		// when IsRemoteReady is false.
 		if (context.RightPackages != null)
-			if (!bspOptions.HasGdbServer && HostHelpers.AppServices.AppSettings.Common.Debug.WarnAboutMissingGDBServer)
+			if (!bspOptions.IsRemoteReady && HostHelpers.AppServices.AppSettings.Common.Debug.WarnAboutMissingGDBServer)
 				if (MessageDialogs.AskWarning("The machine selected for deployment does not have gdbserver installed. You will be able to build the project, however debugging won't work. Do you want to try installing it?", new object[0]))
 				{
 					var mgr = new PackageInstaller(context.RightPackages.RemoteSettings, HostHelpers.AppServices.HostConnectionFactory);
@@ -508,9 +508,9 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 
 		// These dialogs run in order, and cancelling the build host review throws before the
 		// deployment host review and the clock check are reached.
-		ReviewEnvironmentMismatches(context.LeftPackages, bspOptions.BuildHostMismatches);
-		ReviewEnvironmentMismatches(context.RightPackages, bspOptions.DeploymentHostMismatches);
-		CheckClockSkew(context.LeftPackages, bspOptions.ClockSkew);
+		ReviewEnvironmentMismatches(context.LeftPackages, bspOptions.LocalMismatches);
+		ReviewEnvironmentMismatches(context.RightPackages, bspOptions.RemoteMismatches);
+		CheckClockSkew(context.LeftPackages, bspOptions.ClockOffset);
 		return bspOptions;
 	}
 

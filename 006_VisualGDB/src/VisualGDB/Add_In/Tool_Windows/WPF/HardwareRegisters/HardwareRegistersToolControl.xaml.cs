@@ -1917,7 +1917,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                             if (dlg.FileName.EndsWith(".xml.gz", StringComparison.InvariantCultureIgnoreCase) || dlg.FileName.EndsWith(".xml", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 def = XmlTools.LoadObject<MCUDefinition>(dlg.FileName);
-                                relativePath = PathUtils.MakeRelativePath(((ProjectInfo2)cache).ProjectDirectory, dlg.FileName, false);
+                                relativePath = PathUtils.MakeRelativePath(((ProjectInfo2)cache).ProjectFolder, dlg.FileName, false);
                             }
                             else
                             {
@@ -1927,11 +1927,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                                 // Without a project directory, the converted file goes next to the
                                 // source file. Otherwise it goes into the project directory and is
                                 // referenced relative to it.
-                                if (((ProjectInfo2)cache).ProjectDirectory == null)
+                                if (((ProjectInfo2)cache).ProjectFolder == null)
                                     actualPath = relativePath = Path.Combine(Path.GetDirectoryName(dlg.FileName), defName);
                                 else
                                 {
-                                    actualPath = Path.Combine(((ProjectInfo2)cache).ProjectDirectory, defName);
+                                    actualPath = Path.Combine(((ProjectInfo2)cache).ProjectFolder, defName);
                                     relativePath = defName;
                                 }
 
