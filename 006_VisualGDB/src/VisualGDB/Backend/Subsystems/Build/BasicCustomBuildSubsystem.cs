@@ -21,7 +21,7 @@ class BasicCustomBuildSubsystemFactory : IRequestHandler, IValueConverter2, IBui
     {
         // A settings object of any other type is a configuration error and is reported by
         // throwing.
-        BasicCustomBuildSubsystemSettings settings = project.ProjectSettings.BuildSubsystemSettings as BasicCustomBuildSubsystemSettings;
+        BasicCustomBuildSubsystemSettings settings = project.ProjectConfiguration.Build as BasicCustomBuildSubsystemSettings;
         if (settings == null)
             throw new Exception("Invalid VisualKernel settings - expected " + typeof(BasicCustomBuildSubsystemSettings).Name);
         return new BasicCustomBuildSubsystem(project, settings, projectReferencesSubsystem);
@@ -60,7 +60,7 @@ class BasicCustomBuildSubsystemFactory : IRequestHandler, IValueConverter2, IBui
     {
         return new BasicCustomBuildSubsystemSettings()
         {
-            ToolchainID = location.SelectedToolchain.Key
+            ToolchainID = location.Toolchain2?.Key ?? default(ToolchainKey)
         };
     }
 
@@ -133,14 +133,14 @@ class BasicCustomBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable
         string dir = world.ExpandVariables(settings.MainBuildDirectory);
         ProjectPathDialog frm = new ProjectPathDialog(remoteSettings, projectPath != null, world, dir);
         if (projectPath != null)
-            frm.ExecutableFileName = projectPath;
+            frm.Arguments = projectPath;
 
         if (frm.ShowDialog() != DialogResult.OK)
             throw new OperationCanceledException();
 
-        string expectedConfigName = project.ActiveConfiguration.ConfigurationName;
-        projectPath = frm.ExecutableFileName;
-        string absolutePath = frm.AbsolutePath;
+        string expectedConfigName = project.ProjectSettings2.ConfigurationName;
+        projectPath = frm.Arguments;
+        string absolutePath = frm.Executable;
 
         if (!string.IsNullOrEmpty(expectedConfigName))
         {
@@ -192,5 +192,46 @@ class BasicCustomBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable
     public IToolchainConfigurator CreateStep(ProjectContext4 context, IBuildContext2 buildContext, object state)
     {
         return new CustomBuildStep(settings);
+    }
+}
+
+/// <summary>
+/// Runs the build and clean commands of a custom build: building runs the build command (after
+/// the clean command when everything is to be built again), cleaning runs the clean command. A
+/// missing clean command means there is nothing to clean.
+/// </summary>
+class BasicCustomBuildProcess : BuildInstanceBase, BuildRunner, IDisposable
+{
+    readonly BasicCustomBuildSubsystemSettings _Settings;
+
+    public BasicCustomBuildProcess(ProjectContext4 context, BasicCustomBuildSubsystemSettings settings)
+        : base(context)
+    {
+        _Settings = settings;
+    }
+
+    public bool Build(bool rebuildAll, System.Threading.EventWaitHandle cancelRequested)
+    {
+        if (_Settings.BuildCommand == null)
+            throw new Exception("No build command is specified for this configuration");
+        if (rebuildAll && !Clean(cancelRequested))
+            return false;
+        if (cancelRequested != null && cancelRequested.WaitOne(0))
+            return false;
+        return Services.ExecuteCommand(_Settings.BuildCommand, BuildCommandKind.Build, VisualGDBExtensibility.CommandFlags.None, true);
+    }
+
+    public bool Clean(System.Threading.EventWaitHandle cancelRequested)
+    {
+        if (_Settings.CleanCommand == null)
+        {
+            Services.WriteLine("No clean command is specified for this configuration.", VisualGDB.Backend.OutputLineType.Info);
+            return true;
+        }
+        return Services.ExecuteCommand(_Settings.CleanCommand, BuildCommandKind.Clean, VisualGDBExtensibility.CommandFlags.None, true);
+    }
+
+    public void Dispose()
+    {
     }
 }
