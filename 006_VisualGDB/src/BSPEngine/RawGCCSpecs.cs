@@ -11,5 +11,50 @@ namespace BSPEngine
 		public List<string> RawIncludeDirs = new List<string>();
 		public List<string> ForcedIncludeFiles = new List<string>();
 		public List<PreprocessorMacro> PreprocessorMacros = new List<PreprocessorMacro>();
+
+		public RawGCCSpecs()
+		{
+		}
+
+		/// <summary>
+		/// A copy of other (empty specs when other is null) that can be changed without changing
+		/// other.
+		/// </summary>
+		public RawGCCSpecs(RawGCCSpecs other)
+		{
+			if (other == null)
+				return;
+			RawIncludeDirs.AddRange(other.RawIncludeDirs ?? new List<string>());
+			ForcedIncludeFiles.AddRange(other.ForcedIncludeFiles ?? new List<string>());
+			foreach (var macro in other.PreprocessorMacros ?? new List<PreprocessorMacro>())
+				PreprocessorMacros.Add(new PreprocessorMacro { Key = macro.Key, Value = macro.Value });
+		}
+
+		/// <summary>
+		/// Adds the include directories and macros that the flags set explicitly, as if the
+		/// compiler reported them: a directory starting with '=' is under the sysroot (when one is
+		/// given), and a macro given again replaces the earlier value.
+		/// </summary>
+		public void ImportExplicitIncludesAndDefines(ToolFlags flags, string sysroot)
+		{
+			if (flags == null)
+				return;
+			foreach (var dir in flags.IncludeDirectories ?? new string[0])
+			{
+				if (string.IsNullOrEmpty(dir))
+					continue;
+				string effective = dir.StartsWith("=") && sysroot != null ? sysroot.TrimEnd('/', '\\') + "/" + dir.Substring(1).TrimStart('/', '\\') : dir;
+				if (!RawIncludeDirs.Contains(effective))
+					RawIncludeDirs.Add(effective);
+			}
+			foreach (var text in flags.PreprocessorMacros ?? new string[0])
+			{
+				if (string.IsNullOrEmpty(text))
+					continue;
+				var macro = PreprocessorMacro.FromAEqualsBForm(text, true);
+				PreprocessorMacros.RemoveAll(m => m.Key == macro.Key);
+				PreprocessorMacros.Add(macro);
+			}
+		}
 	}
 }

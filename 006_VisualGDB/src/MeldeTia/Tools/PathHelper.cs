@@ -126,6 +126,56 @@ namespace MeldeTia.Tools
 			return result.ToString();
 		}
 
+		/// <summary>
+		/// A Unix path with "." and ".." components and doubled slashes taken out, as the path
+		/// resolves when the file system follows it component by component (e.g.
+		/// "/usr//include/../lib/./x" gives "/usr/lib/x"). ".." at the root stays at the root.
+		/// </summary>
+		public static string NormalizeSymbolicLink(string path)
+		{
+			if (string.IsNullOrEmpty(path))
+				return path;
+			bool rooted = path.StartsWith("/");
+			var parts = new System.Collections.Generic.List<string>();
+			foreach (var part in path.Replace('\\', '/').Split('/'))
+			{
+				if (part == "" || part == ".")
+					continue;
+				if (part == ".." && parts.Count > 0 && parts[parts.Count - 1] != "..")
+					parts.RemoveAt(parts.Count - 1);
+				else if (part == ".." && rooted)
+					continue;
+				else
+					parts.Add(part);
+			}
+			string result = string.Join("/", parts);
+			return rooted ? "/" + result : (result == "" ? "." : result);
+		}
+
+		/// <summary>
+		/// The library to link against for the Python whose include directory is given: the
+		/// versioned release library in the "libs" directory beside it (libpythonXY.a for gcc,
+		/// else pythonXY.lib). Throws when there is none.
+		/// </summary>
+		public static string LocatePythonLibrary(string pythonIncludeDir)
+		{
+			string root = System.IO.Path.GetDirectoryName((pythonIncludeDir ?? "").TrimEnd('\\', '/'));
+			string libs = root == null ? null : System.IO.Path.Combine(root, "libs");
+			if (libs != null && System.IO.Directory.Exists(libs))
+			{
+				foreach (var pattern in new[] { "libpython*.a", "python*.lib" })
+				{
+					var found = System.IO.Directory.GetFiles(libs, pattern)
+						.Where(f => System.IO.Path.GetFileNameWithoutExtension(f).Any(char.IsDigit) && !System.IO.Path.GetFileNameWithoutExtension(f).EndsWith("_d"))
+						.OrderByDescending(f => f.Length)
+						.FirstOrDefault();
+					if (found != null)
+						return found;
+				}
+			}
+			throw new Exception("Cannot find the Python library for " + pythonIncludeDir);
+		}
+
 		public static string Combine(string a, string b) => PathUtils.Combine(a, b);
 		public static string CombinePaths(string a, string b) => PathUtils.Combine(a, b);
 
