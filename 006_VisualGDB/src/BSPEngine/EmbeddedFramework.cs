@@ -63,6 +63,23 @@ namespace BSPEngine
 			return mcuID != null && Regex.IsMatch(mcuID, MCUFilterRegex);
 		}
 
+		/// <summary>
+		/// A copy whose file, directory, macro and library lists are arrays of its own, so they can
+		/// be rewritten in place without changing this framework; the other members are shared.
+		/// </summary>
+		public EmbeddedFramework Clone()
+		{
+			var copy = (EmbeddedFramework)MemberwiseClone();
+			copy.RequiredFrameworks = (string[])RequiredFrameworks?.Clone();
+			copy.AdditionalSourceFiles = (string[])AdditionalSourceFiles?.Clone();
+			copy.AdditionalHeaderFiles = (string[])AdditionalHeaderFiles?.Clone();
+			copy.AdditionalIncludeDirs = (string[])AdditionalIncludeDirs?.Clone();
+			copy.AdditionalForcedIncludes = (string[])AdditionalForcedIncludes?.Clone();
+			copy.AdditionalPreprocessorMacros = (string[])AdditionalPreprocessorMacros?.Clone();
+			copy.AdditionalLibraries = (string[])AdditionalLibraries?.Clone();
+			return copy;
+		}
+
 		public override string ToString() => UserFriendlyName ?? ID;
 	}
 }

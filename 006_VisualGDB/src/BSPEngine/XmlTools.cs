@@ -92,6 +92,19 @@ namespace BSPEngine
 		}
 
 		/// <summary>
+		/// Reads an object stored as an XML element (as SaveObjectToNode writes it with
+		/// includeType false): the element's name is taken as the root, whatever it is. Null gives
+		/// the default of T.
+		/// </summary>
+		public static T LoadObject<T>(XmlElement node, params Type[] extraTypes)
+		{
+			if (node == null)
+				return default(T);
+			using (var reader = new XmlNodeReader(node))
+				return (T)CreateSerializer(typeof(T), extraTypes, new XmlRootAttribute(node.LocalName) { Namespace = node.NamespaceURI }).Deserialize(reader);
+		}
+
+		/// <summary>
 		/// Drops a leading byte-order mark and anything before the first markup or data character, so
 		/// text read with File.ReadAllText parses from its first real character.
 		/// </summary>

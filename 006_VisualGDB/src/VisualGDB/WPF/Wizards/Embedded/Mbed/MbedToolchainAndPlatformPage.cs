@@ -136,7 +136,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Mbed
             /// Each rescan builds a new controller, which drops the current selection; the old
             /// controller keeps its handler subscription.
             /// </summary>
-            internal void RescanToolchains() => ToolchainController = new AdvancedToolchainSelectionControl.Controller(ToolchainRegistry.Instance, ToolchainLookup.Default, "mbed");
+            internal void RescanToolchains() => ToolchainController = new AdvancedToolchainSelectionControl.Controller(new BuildTarget(ToolchainType.Embedded, (ZalmeZa.Commands.RemoteHostSettings)null), DefaultSettings.Instance, "mbed");
         }
 
         private void MbedToolchain_Click(object sender, RoutedEventArgs e)
