@@ -54,7 +54,7 @@ public class BuildProjectContext
 		EmbeddedProfile = new EmbeddedProfile();
 	}
 
-	void ImportSpecs(RawGCCSpecs specs)
+	internal void ImportSpecs(RawGCCSpecs specs)
 	{
 		if (specs == null)
 			return;

@@ -24,14 +24,14 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 			SaveResult result = default(SaveResult);
 			VisualGDBProjectSettings2 settings=editContext.projectSettings;
 			// Captured before export so a rename can be detected against the rebuilt context.
-			string oldName=currentSettings.c;
+			string oldName=currentSettings.ProjectDirectory;
 			ExportedConfig exported=exporter.Export(currentSettings, settings);
 			ProjectContext3 context=new ProjectContext3(settings, currentSettings, CollectIDELevelInfo(), false, null, DeploymentStage.c, debuggerSetup);
 			// Rename handling is best-effort: any exception is swallowed and the context built
 			// before the rename is kept.
-			if (context.c != oldName && context.f != null) try
+			if (context.ProjectDirectory != oldName && context.Subsystem != null) try
 			{
-				context.f.b_2(currentSettings.c, context.c, settings.Build);
+				context.Subsystem.UpdateMakefilePath(currentSettings.ProjectDirectory, context.ProjectDirectory, settings.Build);
 				// Rebuilt from the previous context so the renamed state is picked up before the
 				// subsystem switch.
 				context=new ProjectContext3(settings, context, CollectIDELevelInfo(), false, null, DeploymentStage.c, debuggerSetup);
@@ -49,7 +49,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 				}
 				if (exported.ToolchainTestRequired)
 				{
-					if (currentSettings.f.i_2)
+					if (currentSettings.Subsystem?.HasToolchain == true)
 					{
 						result.ToolchainTested=true;
 						List<string> testResults;
