@@ -163,11 +163,11 @@ public class CallTreeProfile : CallTreeData
 		}
 	}
 
-	public class MainFunctionListType
+	public class MainFunctionListType : INodeFilter
 	{
 	}
 
-	public class FilteredListType
+	public class FilteredListType : INodeFilter
 	{
 		public string FunctionFilter;
 	}
