@@ -13,14 +13,19 @@ public class FilterController<T> : FilterControllerBase where T : GridNode
 	readonly Func<T, GridNode.FilterResult> _FlagFilter;
 	readonly bool _ExpandToMatches;
 
+	readonly Action _FilterApplied;
+
 	/// <param name="expandToMatches">Expands the nodes that hold matches, so that the matches
 	/// can be seen.</param>
-	public FilterController(InputNodeTree tree, Func<T, NameFilter, GridNode.FilterResult> nameFilter, Func<T, GridNode.FilterResult> flagFilter = null, bool expandToMatches = false)
+	/// <param name="filterApplied">Runs after each filtering of the tree (e.g. to show how many
+	/// rows match).</param>
+	public FilterController(InputNodeTree tree, Func<T, NameFilter, GridNode.FilterResult> nameFilter, Func<T, GridNode.FilterResult> flagFilter = null, bool expandToMatches = false, Action filterApplied = null)
 	{
 		_Tree = tree;
 		_NameFilter = nameFilter;
 		_FlagFilter = flagFilter;
 		_ExpandToMatches = expandToMatches;
+		_FilterApplied = filterApplied;
 	}
 
 	/// <summary>
@@ -42,6 +47,7 @@ public class FilterController<T> : FilterControllerBase where T : GridNode
 					Apply(root);
 			}
 		}
+		_FilterApplied?.Invoke();
 	}
 
 	static int Rank(GridNode.FilterResult r)

@@ -170,7 +170,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
                         mainArgs.Add(new EditableArgumentValue.Bool(this, arg.Name));
                         // A bool with no default starts as integer 0, since bools are held as
                         // integers (nonzero is checked).
-                        defaultVal = defaultVal ?? new Expression.IntegerDefault { Number = 0 };
+                        defaultVal = defaultVal ?? new Expression.IntegerDefault { Value = 0 };
                     }
                     else if (arg.TypeName == "string")
                     {
@@ -185,7 +185,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
                     {
                         // Values already set by the user win over defaults; a default that
                         // evaluates to null falls back to integer 0.
-                        value = (defaultVal?.EvaluateImpl(evaluator, autocomplete)) ?? new Value.IntegerValue(0);
+                        value = (defaultVal?.Evaluate(evaluator, autocomplete)) ?? new Value.IntegerValue(0);
                         _ArgumentValues[arg.Name] = value;
                     }
 
