@@ -157,11 +157,17 @@ public class GridNode : INotifyPropertyChanged
 	internal InputNodeTree _RootOwner;
 
 	/// <summary>
+	/// Whether the children are listed lazily (through ChildProvider) on the first expansion.
+	/// Nodes whose children are given up front switch it off, so no provider runs for them.
+	/// </summary>
+	public bool EnsureEnumerationStarted { get; set; } = true;
+
+	/// <summary>
 	/// Runs the pending ChildProvider, if any, and returns the children.
 	/// </summary>
 	public GridNodeCollection MaterializeChildren()
 	{
-		var provider = ChildProvider;
+		var provider = EnsureEnumerationStarted ? ChildProvider : null;
 		if (provider != null)
 		{
 			// Cleared before running, so a provider that expands the node again is not re-entered.

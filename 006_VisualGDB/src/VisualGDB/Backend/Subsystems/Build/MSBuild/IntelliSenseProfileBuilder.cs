@@ -45,13 +45,13 @@ class IntelliSenseProfileBuilder
 				cxxFiles.AddFile(relativePath, commandLine);
 			}
 		}
-		BuildHelpers.CacheEntry cacheEntry = BuildHelpers.Open(context.b, true);
+		BuildHelpers.CacheEntry cacheEntry = BuildHelpers.Open(context.DefaultRemoteHost, true);
 
 		VisualGDBProjectSettings2 projectSettings = ((ProjectInfo2)context).ProjectSettings2;
 		GalleRio.CppEngine.JalsaVioProfile profile = new GalleRio.CppEngine.JalsaVioProfile()
 		{
-			ProjectPath = configuration.Item.b1,
-			ConfigurationAndPlatform = configuration.Project.c,
+			ProjectPath = configuration.Item.FullPath,
+			ConfigurationAndPlatform = configuration.Project.NameIncludingPlatform,
 			Timestamp = DateTime.Now,
 			AttachToMSBuildProperties = true,
 			ExternalSourceSetFiles = projectSettings.JalsaVio.ExternalSourceFileList == null ? null : new[] { projectSettings.JalsaVio.ExternalSourceFileList },
@@ -73,7 +73,7 @@ class IntelliSenseProfileBuilder
 		{
 			Array.Resize(ref profile.DependenciesRelativeToProject, profile.DependenciesRelativeToProject.Length + 1);
 			profile.DependenciesRelativeToProject[profile.DependenciesRelativeToProject.Length - 1] =
-				PathUtils.GetRelativePath(Path.GetDirectoryName(configuration.Item.b1), projectSettings.SavedFileName, false);
+				PathUtils.GetRelativePath(Path.GetDirectoryName(configuration.Item.FullPath), projectSettings.SavedFileName, false);
 		}
 		// When one language has no flags it borrows the other's, so a C-only or C++-only project
 		// still gets defaults for both; both empty leaves them as they are.
@@ -170,9 +170,10 @@ class IntelliSenseProfileBuilder
 			var changed = false;
 			foreach (string flag in chunk.Flags.EnsureNotNull())
 			{
-				// A flag "-Ifoo" becomes the two entries "-isystem" and "foo"; the path keeps no
-				// quotes or spacing changes.
-				if (flag.StartsWith("-I") && context.n(flag.Substring(2), cacheEntry))
+				// A flag "-Ifoo" naming a directory of the remote header cache (a copy of the build
+				// machine's system headers) becomes the two entries "-isystem" and "foo"; the path
+				// keeps no quotes or spacing changes.
+				if (flag.StartsWith("-I") && cacheEntry?.ResolvePath(flag.Substring(2)) != null)
 				{
 					result.Add("-isystem");
 					result.Add(flag.Substring(2));
