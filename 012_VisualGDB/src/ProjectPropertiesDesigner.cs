@@ -77,6 +77,6 @@ internal class ProjectPropertiesDesigner : DocumentPane, IProjectSettingsHost
 
 	void IProjectSettingsHost.PassLocationFilter(Action callback)
 	{
-		_Control.Model.HandleSourceFileChange(false, null, null, callback);
+		_Control.Model.CommitChanges(false, null, null, callback);
 	}
 }

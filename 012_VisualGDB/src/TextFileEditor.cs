@@ -45,7 +45,7 @@ class ProjectSettingsPane : DocumentPane
 	public override int IsDocDataDirty(out int pfDirty)
 	{
 		// With no editor or no model loaded, the pane reports itself clean.
-		pfDirty = (_Editor?.Model?.IsDirty() ?? false) ? 1 : 0;
+		pfDirty = (_Editor?.Model?.Unsaved ?? false) ? 1 : 0;
 		return VSConstants.S_OK;
 	}
 
@@ -54,7 +54,7 @@ class ProjectSettingsPane : DocumentPane
 		// Before a successful load there is no project to save, so saving is skipped.
 		if (_PropertiesHolder == null)
 			return;
-		_Editor?.Model?.UndoSettingMultipleValues(false, null, dest, null);
+		_Editor?.Model?.CommitChanges(false, null, dest, null);
 		ServiceLocator.Package.GetSolutionService().SaveProject(_PropertiesHolder.GetProject());
 	}
 

@@ -369,12 +369,12 @@ namespace VisualGDB.Common_GUI.WPF
 
         try
         {
-          foreach (var entry in FileOperationRunner.EnumeratePathsAndChildren(uncPath, false).OrderBy(e => e.IsContainer ? 1 : 0))
+          foreach (var entry in FileOperationRunner.Enumerate(uncPath, false).OrderBy(e => e.HasAttribute(System.IO.FileAttributes.Directory) ? 1 : 0))
           {
-            if (entry.IsContainer)
-              SearchDirectoryRecursively(uncPath.Append(entry.Name), nameToFind, results);
+            if (entry.HasAttribute(System.IO.FileAttributes.Directory))
+              SearchDirectoryRecursively(uncPath.Combine(entry.Name), nameToFind, results);
             else if (StringComparer.InvariantCultureIgnoreCase.Compare(entry.Name, nameToFind) == 0)
-              results.Add(uncPath.Append(entry.Name).LocalPath);
+              results.Add(uncPath.Combine(entry.Name).FullPath);
           }
         }
         catch(Exception e)
@@ -396,7 +396,7 @@ namespace VisualGDB.Common_GUI.WPF
           string fileName = PathHelper.GetLeafFileName(SourceFilePath);
           var results = new List<string>();
           // A null directory is turned into an exception, which SearchStatus then displays.
-          SearchDirectoryRecursively(InstallPath.FromLocalPath(DirectoryToSearch ?? throw new Exception("Please specify the directory to search")), fileName, results);
+          SearchDirectoryRecursively(InstallPath.FromPath(DirectoryToSearch ?? throw new Exception("Please specify the directory to search")), fileName, results);
           FoundFiles = results.ToArray();
         }
         catch(Exception e)

@@ -218,7 +218,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
                 if (!(ToolchainController.SelectedToolchain is ManagedToolchain mt) || mt.BSPToolchain == null)
                     return;
 
-                MCUContext = new MCUSelectionContext(mt.BSPToolchain);
+                MCUContext = new MCUSelectionContext(mt.BSPToolchain, null);
             }
 
             public string DebuggedFile { get => _DebuggedFile; set { _DebuggedFile = value; OnPropertyChanged("DebuggedFile"); } }
@@ -337,7 +337,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
                 get
                 {
                     // In manual mode a new placeholder MCU is built on every read.
-                    LoadedBSP.LoadedMCU mcu = NoExplicitMCU ? BuildFakeMCU() : _SelectedMCU?.MCU;
+                    LoadedBSP.LoadedMCU mcu = NoExplicitMCU ? BuildFakeMCU()?.MCU : _SelectedMCU?.MCU;
                     string mcuDefinitionFile = NoExplicitMCU ? MCUDefinitionFile : EmbeddedProjectSubsystem.GetRelativeMcuDefinitionFile(_SelectedMCU?.MCU);
                     // Falls back to the stored definition file when the selected MCU yields none.
                     if (string.IsNullOrEmpty(mcuDefinitionFile) && !string.IsNullOrEmpty(MCUDefinitionFile))

@@ -30,6 +30,12 @@ namespace VisualGDB.ExternalProjectSubsystems.Embedded.Arduino
 		public string[] HardwareDirectories = new[] { "$(ARDUINO_ROOT)/hardware", "$(DOCUMENTS_ROOT)/Arduino/hardware" };
 
 		/// <summary>
+		/// Folders holding libraries shared by all sketches: the sketchbook's one first (where new
+		/// libraries go), then the IDE's own one.
+		/// </summary>
+		public string[] LibraryDirectories = new[] { "$(DOCUMENTS_ROOT)/Arduino/libraries", "$(ARDUINO_ROOT)/libraries" };
+
+		/// <summary>
 		/// Folders that packages are downloaded to (the first one receives new packages).
 		/// </summary>
 		public string[] DownloadedPackageDirectories = new[] { System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Arduino15") };
