@@ -13,6 +13,9 @@ namespace MeldeTia.Tools
 	{
 		public static T[] EnsureNotNull<T>(this T[] array) => array ?? new T[0];
 
+		/// <summary>The parts of the text between the separators, without the empty ones.</summary>
+		public static string[] SplitRemovingEmpty(this string text, char[] separators) => text.Split(separators, StringSplitOptions.RemoveEmptyEntries);
+
 		public static List<T> EnsureNotNull<T>(this List<T> list) => list ?? new List<T>();
 
 		public static IEnumerable<T> EnsureNotNull<T>(this IEnumerable<T> sequence) => sequence ?? Enumerable.Empty<T>();
@@ -50,6 +53,25 @@ namespace MeldeTia.Tools
 		public static string OverrideIfDefault(this string value, string fallback) => string.IsNullOrEmpty(value) ? fallback : value;
 
 		public static bool ContainsInsensitive(this string str, string part) => str != null && str.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
+
+		public static bool EqualsInsensitive(this string str, string other) => string.Equals(str, other, StringComparison.OrdinalIgnoreCase);
+
+		/// <summary>
+		/// A copy of <paramref name="dictionary"/> without the entries that <paramref name="entries"/>
+		/// holds with the same value (the same key with another value stays); null stays null.
+		/// </summary>
+		public static Dictionary<string, string> Subtract(this Dictionary<string, string> dictionary, IEnumerable<KeyValuePair<string, string>> entries)
+		{
+			if (dictionary == null)
+				return null;
+			var result = new Dictionary<string, string>(dictionary, dictionary.Comparer);
+			foreach (var kv in entries ?? Enumerable.Empty<KeyValuePair<string, string>>())
+			{
+				if (kv.Key != null && result.TryGetValue(kv.Key, out var value) && value == kv.Value)
+					result.Remove(kv.Key);
+			}
+			return result;
+		}
 
 		public static TResult[] ArraySelect<T, TResult>(this IEnumerable<T> sequence, Func<T, TResult> selector) => sequence.Select(selector).ToArray();
 
