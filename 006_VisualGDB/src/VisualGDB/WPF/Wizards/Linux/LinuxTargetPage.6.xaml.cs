@@ -98,7 +98,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 			void FillWindowsToolchainListIfNeeded()
 			{
 				if (CrossToolchainController == null)
-					CrossToolchainController = new VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl.Controller(new BuildTarget(BSPEngine.ToolchainType.Linux, null), DefaultSettings.Instance, "LinuxCross");
+					CrossToolchainController = new VisualGDB.Common_GUI.WPF.AdvancedToolchainSelectionControl.Controller(new BuildTarget(BSPEngine.ToolchainType.Linux, (ZalmeZa.Commands.RemoteHostSettings)null), DefaultSettings.Instance, "LinuxCross");
 			}
 
 			/// <summary>
