@@ -153,7 +153,7 @@ class ESPIDFProjectSubsystem : ToolchainProjectBase
 
 	public ESPIDFProjectSubsystem(ProjectInfo2 project, IRemoteSession session)
 	{
-		_SourceDir = project.SolutionSubdirectoryForLegacyCode;
+		_SourceDir = project.ProjectFolder;
 		_IDFSubsystem = session as EspIdfProjectSubsystem ?? throw new Exception("Not an ESP-IDF project subsystem: " + session?.ToString());
 
 		if (!(project.ProjectConfiguration.Build is ESPIDFBuildSubsystemSettings legacy))
@@ -260,7 +260,7 @@ class ESPIDFBuildOperation : ProjectTaskBase
 				var newHash = env.CreateEnvironmentSettings().EnvironmentPath;
 				if (prevHash != newHash)
 				{
-					_Operation.WriteOutput($"Found SDK version mismatch ({prevHash} => {newHash}). Deleting {outputDir}...", OutputLineType.Warning);
+					_Operation.WriteLine($"Found SDK version mismatch ({prevHash} => {newHash}). Deleting {outputDir}...", OutputLineType.Warning);
 					ConfigurationProcess.ClearFolder(outputDir, 5);
 				}
 			}
