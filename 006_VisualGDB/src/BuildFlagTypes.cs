@@ -279,6 +279,32 @@ internal class BuildFlagTypes : IDisposable
 	#endregion
 
 	#region Reading
+	/// <summary>
+	/// The value a set() command in the file gives the variable (the last one); null when the
+	/// file sets none. With singleValue, only the first value (e.g. a quoted path) is given;
+	/// otherwise every value before CACHE/PARENT_SCOPE, joined with ';' as a CMake list.
+	/// </summary>
+	public string TryGetValue(string variable, bool singleValue)
+	{
+		var cmd = FindSet(variable);
+		if (cmd == null || cmd.Arguments.Count < 2)
+			return null;
+		var values = cmd.Arguments.Skip(1).TakeWhile(a => a != "CACHE" && a != "PARENT_SCOPE").ToList();
+		if (values.Count == 0)
+			return null;
+		return singleValue ? values[0] : string.Join(";", values);
+	}
+
+	/// <summary>The executables this file itself adds (add_executable, without imported and alias targets).</summary>
+	public IEnumerable<string> EnumTopLevelExecutables()
+	{
+		return Find("add_executable")
+			.Where(c => c.Arguments.Count > 0 && !c.Arguments.Skip(1).Any(a => a == "IMPORTED" || a == "ALIAS"))
+			.Select(c => c.Arguments[0])
+			.Distinct()
+			.ToArray();
+	}
+
 	/// <summary>The common flags.</summary>
 	public CMakeCommandInfo q()
 	{

@@ -525,7 +525,7 @@ public partial class ObjectFile : IDisposable
 	/// Reads the values DWARF sections are made of from one section's bytes, in the byte order of
 	/// the file.
 	/// </summary>
-	public class BinaryReadHelper
+	public class BinaryReadHelper : IDisposable
 	{
 		private readonly byte[] _data;
 		private readonly bool _bigEndian;
@@ -541,6 +541,11 @@ public partial class ObjectFile : IDisposable
 		public bool EndOfStream => Position >= _data.Length;
 
 		public byte[] GetData() => _data;
+
+		/// <summary>The section's bytes are held in memory, so closing the reader releases nothing.</summary>
+		public void Dispose()
+		{
+		}
 
 		/// <summary>
 		/// Copies up to count bytes and returns how many were left before the end.

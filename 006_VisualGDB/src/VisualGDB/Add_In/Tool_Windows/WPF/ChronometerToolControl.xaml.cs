@@ -81,7 +81,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
             // Event paths are remote paths; mapping may download the file so it can be opened
             // locally.
-            string fileName = _Wrapper?.PathMapper?.MapRemotePath(item.FilePath, _Wrapper?.TargetContext, _Wrapper?.ConnectionContext, SourcePathMapper.SourceLookupMode.AllowDownload);
+            string fileName = _Wrapper?.SourceMapper?.MapRemotePath(item.FilePath, _Wrapper?.HostConnection, _Wrapper?.PathSettings, SourcePathMapper.SourceLookupMode.AllowDownload);
             try
             {
                 HostHelpers.AppServices.ProjectRegistry.OpenFile(fileName, item.Line, -1, ExportFlags.Activate);
@@ -151,7 +151,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
                 _TimestampManager = timestampManager;
                 _ScrollViewer = scrollViewer;
                 timestampManager.EventsUpdated += TimestampManager_EventsUpdated;
-                _ProjectContext = wrapper.ProjectContext;
+                _ProjectContext = wrapper.Project;
 
                 (HostHelpers.AppServices.ProjectRegistry?.GetLanguageService()?.CodeAnnotationManager as IEditableItem)?.Attach(this);
             }
@@ -237,7 +237,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
                 // The path comparison ignores case, so a source path that differs only by letter
                 // case still receives the label.
-                if (lastEvent.FilePath == null || _ProjectContext.PathMapper.GDBSourcePathToLocalSourcePath(lastEvent.FilePath, _ProjectContext.HostInfo, false, false)?.ToLower() != filePath?.ToLower())
+                if (lastEvent.FilePath == null || _ProjectContext.PathMapper.MapRemotePath(lastEvent.FilePath, _ProjectContext.DefaultHostContext, _ProjectContext.CommandTransformer, SourcePathMapper.SourceLookupMode.LocalOnly)?.ToLower() != filePath?.ToLower())
                     return null;
 
                 var label = new CodeAnnotationLabel("<=" + _TimestampManager.FormatTimestampDelta(_TimestampManager.LastMeasurementDelay, false), null)

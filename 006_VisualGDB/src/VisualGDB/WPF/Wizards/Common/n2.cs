@@ -97,7 +97,7 @@ namespace VisualGDB.WPF.Wizards.Common
 					try
 					{
 						var contents = System.IO.File.ReadAllText(System.IO.Path.Combine(SourceDirectory, "CMakeLists.txt"));
-						var parser = new BuildFlagTypes(null, contents);
+						var parser = new BuildFlagTypes(null, contents.Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.None));
 						AllTargets = parser.EnumTopLevelExecutables().EnsureNotNull().AppendSlow(SpecifyTargetLaterText).ToArray();
 					}
 					catch
@@ -183,7 +183,7 @@ namespace VisualGDB.WPF.Wizards.Common
 				// warning prompt below instead of a hard failure.
 				try
 				{
-					using (var parser = new BuildFlagTypes(path, contents))
+					using (var parser = new BuildFlagTypes(path, contents.Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.None)))
 					{
 						compilerC = parser.TryGetValue("CMAKE_C_COMPILER", true);
 						compilerCxx = parser.TryGetValue("CMAKE_CXX_COMPILER", true);

@@ -494,7 +494,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
           {
             UpdateSharedFolderStatus(FolderValidationMode.ScanDatabaseSilently);
             if (HostHelpers.AppServices.ShowDiagnostics)
-              MessageDialogs.ShowError2();
+              MessageDialogs.ShowTestCompleted();
           }
         }
       }
@@ -517,7 +517,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
           {
             UpdateSharedFolderStatus(FolderValidationMode.ScanDatabaseSilently);
             if (HostHelpers.AppServices.ShowDiagnostics)
-              MessageDialogs.ShowError2();
+              MessageDialogs.ShowTestCompleted();
           }
         }
       }
