@@ -72,11 +72,11 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 
 						// Duplicate references to the same framework collapse into one ID through
 						// the HashSet.
-						foreach (var reference in target.References.Items.EnsureNotNull())
+						foreach (var reference in target.References.links.EnsureNotNull())
 						{
 							var referencedConfig = reference.To.Host as ProjectConfigurations.StandaloneConfiguration;
-							if (referencedConfig != null && referencedConfig.Framework != null)
-								references.Add(referencedConfig.Framework.IDForReferenceList);
+							if (referencedConfig != null && referencedConfig.FrameworkDefinition != null)
+								references.Add(referencedConfig.FrameworkDefinition.IDForReferenceList);
 						}
 
 						samples.Add(new CopiedSample(target.Info.name, sources, outOfDirSources, references));

@@ -50,7 +50,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                 IsAndroidProject = ctx?.TryGetGlobalData<AndroidProjectSubsystem>(false) != null;
                 IsESPIDFProject = ctx?.TryGetGlobalData<EspIdfProjectSubsystem>(false) != null;
                 IsCrossCompiled = ctx?.HasValidSecondaryHost ?? false;
-                _Project = ctx2.First?.GetProject() as ProjectBase;
+                _Project = ctx2.First?.GetReport() as ProjectBase;
                 try
                 {
                     CMakeToolchainSettings config = ctx?.PendingSettings?.Payload as CMakeToolchainSettings;
