@@ -159,12 +159,12 @@ public class IarKeilToolchainProvider : BasicToolchainProviderBase
   {
     // Keys ignore case, so file names match whatever casing is on disk.
     Dictionary<string, Toolchain> dictionary = new Dictionary<string, Toolchain>((IEqualityComparer<string>) StringComparer.InvariantCultureIgnoreCase);
-    using (IEnumerator<object> enumerator = KnownFiles.KnownToolchains.Enumerate().OfType<Toolchain>().GetEnumerator())
+    using (IEnumerator<object> enumerator = KnownFiles.KnownToolchains.TryLoad().EnsureNotNull().OfType<Toolchain>().GetEnumerator())
     {
       while (enumerator.MoveNext())
       {
         Toolchain current = (Toolchain) enumerator.Current;
-        if (current.Subtype != ToolchainSubtype.None && current.ValidityTestFile != null)
+        if (current.Subtype != ToolchainSubtype.GCC && current.ValidityTestFile != null)
           dictionary[Path.GetFileName(current.ValidityTestFile)] = current;
       }
     }
@@ -192,7 +192,7 @@ public class IarKeilToolchainProvider : BasicToolchainProviderBase
     Toolchain shallowClone = toolchain.ShallowClone();
     // A failed test or a missing GCC version is recorded as "unknown" rather than stopping the
     // import.
-    shallowClone.GCCVersion = EmbeddedProjectSubsystem.RunEmbeddedToolchainTest(new ToolchainContext(null, null, new BuildVariableResolver(), new ManagedToolchain(new LoadedToolchain(new ToolchainSource.Imported(directoryName), shallowClone)), null, null, null, null, null, false), null, null)?.Gcc?.Version ?? "unknown";
+    shallowClone.GCCVersion = EmbeddedProjectSubsystem.RunEmbeddedToolchainTest(new ToolchainContext(null, null, new BuildVariableResolver(), new ManagedToolchain(new LoadedToolchain(new ToolchainSource.Imported(directoryName), shallowClone)), null, null, null, null, null, false), null, null)?.CompilerVersion?.Version ?? "unknown";
     bool forceBackup = false;
     try
     {
