@@ -51,7 +51,7 @@ class RegisterCatalog
         if (path.EndsWith(".svd", StringComparison.InvariantCultureIgnoreCase))
         {
             using (Logger.Log3.Indent("Importing " + path, -1))
-                Definition = McuDefinitionLoader.LoadFromFile(path, "Imported definition");
+                Definition = McuDefinitionLoader.ParseSVD(path, "Imported definition");
         }
         else
             Definition = XmlTools.LoadObject<MCUDefinition>(path);
