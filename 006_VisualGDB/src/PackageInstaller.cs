@@ -118,9 +118,9 @@ public class PackageInstaller
 
 	/// <summary>
 	/// Installs the packages the user chose to install, whether or not they are found. Returns
-	/// how many distribution packages were installed.
+	/// how many distinct system packages were installed.
 	/// </summary>
-	public int InstallPackagesInteractive(LinuxPackage[] packages, IBuildTask task)
+	public int InstallPackagesInteractive(IEnumerable<LinuxPackage> packages, IBuildTask task)
 	{
 		using (TargetController target = _Connections.OpenTarget(_Host))
 			return Install(target, packages ?? new LinuxPackage[0], task);

@@ -30,6 +30,18 @@ public abstract class VariableManager : IStringFormatter
 
     public virtual string ExpandMacros(string input) => Transform(input);
 
+    /// <summary>
+    /// Each value with its variables expanded; null gives an empty array.
+    /// </summary>
+    public string[] ExpandAll(IEnumerable<string> values)
+    {
+        var result = new List<string>();
+        if (values != null)
+            foreach (var value in values)
+                result.Add(ExpandMacros(value));
+        return result.ToArray();
+    }
+
     /// <summary>Each of <paramref name="inputs"/> expanded; an empty array for null.</summary>
     public string[] ExpandMacros(string[] inputs)
     {

@@ -55,7 +55,7 @@ class AndroidProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable, IS
 
 	class UnsupportedSession : ComponentBase, IDisposable
 	{
-		public bool TryFinish(bool deepRefresh, out bool pathsWereUpdated)
+		public bool TransferSources(bool deepRefresh, out bool pathsWereUpdated)
 		{
 			//No configuration needed on Android
 			pathsWereUpdated = false;
@@ -66,11 +66,11 @@ class AndroidProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable, IS
 		{
 		}
 
-		public void Refresh()
+		public void CleanUp()
 		{
 		}
 
-		public void Resolve(string contentsDirectory, ref string deployedPath)
+		public void RemapRemotePath(string contentsDirectory, ref string deployedPath)
 		{
 		}
 	}
@@ -294,11 +294,11 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 	{
 		// The test framework mapping is added only for transfer-based builds without a mount. It
 		// is inserted first so that it comes before the broader main source mapping.
-		if (testFramework != null && testFramework.Configuration.ID != null && _project.CommonSettings?.TestFrameworkSubdirectory != null && _settings.MainSourceTransferCommand != null && _settings.MountInfo == null)
+		if (testFramework != null && testFramework.Definition.ID != null && _project.CommonSettings?.TestFrameworkSubdirectory != null && _settings.MainSourceTransferCommand != null && _settings.MountInfo == null)
 			mapping.Directories.Insert(0, new VisualGDBProjectHelpers.SourceDirMappingEntry()
 			{
 				RemoteDir = _settings.MainSourceTransferCommand.RemoteDirectory + "/" + _project.CommonSettings.TestFrameworkSubdirectory,
-				LocalDir = HostHelpers.TestFrameworksRoot + "/" + testFramework.Configuration.ID,
+				LocalDir = HostHelpers.TestFrameworksRoot + "/" + testFramework.Definition.ID,
 				Source = VisualGDBProjectHelpers.SourceDirMappingEntry.MappingSource.TransferCommand
 			});
 	}
@@ -327,7 +327,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 				// For a shared Windows directory the remote path is worked out again from the
 				// expanded local path; otherwise the stored remote path is used.
 				if (MountInfo.Mode == MountMode.SharedWindowsDirectory)
-					HostHelpers.AppServices.HostConnectionFactory.PathMapper.TranslateLocalToRemote(hostSettings, variables.ExpandVariables(local), ref remote, false, null);
+					HostHelpers.AppServices.HostConnectionFactory.PathMapper.EnsureWindowsMapping(hostSettings, variables.ExpandVariables(local), ref remote, false, null);
 				entry = new SourceDirMappingEntry() { LocalDir = local, RemoteDir = remote, Source = source };
 			}
 		}
@@ -379,7 +379,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 			// Starts from the stored value so that a failed translation leaves the saved settings
 			// as they are.
 			var updated = dir.LocalDirectory;
-			if (!project.connectionFactory.PathMapper.TranslateRemoteToLocal(targetHost, dir.RemoteDirectory, ref updated, makeCaseInsensitiveComparisons, logHandler))
+			if (!project.connectionFactory.PathMapper.EnsureUnixMapping(targetHost, dir.RemoteDirectory, ref updated, makeCaseInsensitiveComparisons, logHandler))
 			{
 				if (!dir.SuppressPathChangeWarnings)
 					project.WriteLine($"Cannot find a network drive corresponding to {dir.RemoteDirectory} on {targetHost.HostName}. Open VisualKernel Project Properties to fix it.", OutputLineType.Warning);
@@ -400,7 +400,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 			// file.
 			if (string.IsNullOrEmpty(localDir))
 				localDir = Path.GetDirectoryName(project.ProjectSettings2.SavedFileName);
-			if (!project.connectionFactory.PathMapper.TranslateLocalToRemote(targetHost, localDir, ref updated, makeCaseInsensitiveComparisons, logHandler))
+			if (!project.connectionFactory.PathMapper.EnsureWindowsMapping(targetHost, localDir, ref updated, makeCaseInsensitiveComparisons, logHandler))
 			{
 				if (!dir.SuppressPathChangeWarnings)
 					project.WriteLine($"Cannot find mount point on {targetHost.HostName} corresponding to {dir.RemoteDirectory}. Open VisualKernel Project Properties to fix it.", OutputLineType.Warning);
@@ -481,15 +481,15 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 		if (context.Cache != default(UpdateChannel))
 			return new CompilerProbe.ToolchainTestResult { CompilerOptions = c.GetCompilerOptions(context.Cache == UpdateChannel.CPlusPlus ? "c++" : "c") };
 
-		// Repeats CheckValidCPPOptions while CompilerProbe.IsOkay asks for it, so the steps below
+		// Repeats RunToolchainChecks while CompilerProbe.IsOkay asks for it, so the steps below
 		// act on the final probe result.
-		bspOptions = ProbeBase.RepeatWhile<CompilerProbe.ToolchainTestResult>(new IOperationCallback<CompilerProbe.ToolchainTestResult>(c.CheckValidCPPOptions), CompilerProbe.IsOkay);
-		if (bspOptions.UnverifiedFlags.Count > 0)
+		bspOptions = ProbeBase.RepeatWhile<CompilerProbe.ToolchainTestResult>(new IOperationCallback<CompilerProbe.ToolchainTestResult>(c.RunToolchainChecks), CompilerProbe.IsOkay);
+		if (bspOptions.LogLines.Count > 0)
 		{
-			MessageDialogs.ShowWarning("Your compiler reported incompatibility with the following flags:\r\n{0}\r\nVisualGDB has automatically disabled them for this project.", new object[] { string.Join("\r\n", bspOptions.UnverifiedFlags.ToArray()) });
+			MessageDialogs.ShowWarning("Your compiler reported incompatibility with the following flags:\r\n{0}\r\nVisualGDB has automatically disabled them for this project.", new object[] { string.Join("\r\n", bspOptions.LogLines.ToArray()) });
 			// Only "-gc-sections" and the two linker group flags are removed here; any other
 			// reported flag is named in the warning but left in the tool flags.
-			foreach (var f in bspOptions.UnverifiedFlags)
+			foreach (var f in bspOptions.LogLines)
 				if (f == "-gc-sections")
 					context.ToolFlags.LDFLAGS = context.ToolFlags.LDFLAGS.Replace("-Wl,-gc-sections", "");
 				else if (f == "--start-group" || f == "--end-group")
@@ -497,9 +497,9 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 		}
 
 		// The gdbserver offer needs a deployment host; with RightPackages null it is skipped even
-		// when HasGdbServer is false.
+		// when IsRemoteReady is false.
 		if (context.RightPackages != null)
-			if (!bspOptions.HasGdbServer && HostHelpers.AppServices.AppSettings.Common.Debug.WarnAboutMissingGDBServer)
+			if (!bspOptions.IsRemoteReady && HostHelpers.AppServices.AppSettings.Common.Debug.WarnAboutMissingGDBServer)
 				if (MessageDialogs.AskWarning("The machine selected for deployment does not have gdbserver installed. You will be able to build the project, however debugging won't work. Do you want to try installing it?", new object[0]))
 				{
 					var mgr = new PackageInstaller(context.RightPackages.RemoteSettings, HostHelpers.AppServices.HostConnectionFactory);
@@ -508,9 +508,9 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 
 		// These dialogs run in order, and cancelling the build host review throws before the
 		// deployment host review and the clock check are reached.
-		ReviewEnvironmentMismatches(context.LeftPackages, bspOptions.BuildHostMismatches);
-		ReviewEnvironmentMismatches(context.RightPackages, bspOptions.DeploymentHostMismatches);
-		CheckClockSkew(context.LeftPackages, bspOptions.ClockSkew);
+		ReviewEnvironmentMismatches(context.LeftPackages, bspOptions.LocalMismatches);
+		ReviewEnvironmentMismatches(context.RightPackages, bspOptions.RemoteMismatches);
+		CheckClockSkew(context.LeftPackages, bspOptions.ClockOffset);
 		return bspOptions;
 	}
 
