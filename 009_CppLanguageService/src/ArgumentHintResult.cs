@@ -21,4 +21,8 @@ public class ArgumentHintResult
 	public Entry[] Entries;
 	/// <summary>The index of the argument the caret is in.</summary>
 	public int CurrentParameter;
+	/// <summary>The 1-based line and the column where the call's argument list starts (0 when unknown).</summary>
+	public int i, b;
+	/// <summary>The 1-based line and the column where the argument the caret is in starts (0 when unknown).</summary>
+	public int f, h;
 }

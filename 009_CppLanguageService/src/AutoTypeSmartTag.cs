@@ -51,9 +51,9 @@ class AutoTypeSmartTag : ISmartTagResolver, ISmartTagProvider, IUniversalSmartTa
 	public SmartTagAction Resolve(ITextBuffer textBuffer, TextChange change, out SpanResult result)
 	{
 		// Only the four characters of "auto" decide how an edit relates to the tag.
-		switch (TextBufferUtilities.ClassifySpanPosition(new SourceRange(start, start + new CharOffsetDelta
+		switch (TextBufferUtilities.ClassifySpanPosition(new SourceRange(start, start + new TextDelta
 		{
-			e = 4
+			Chars = 4
 		}), change))
 		{
 		case TextBufferUtilities.SpanPosition.Within:

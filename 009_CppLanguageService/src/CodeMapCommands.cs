@@ -31,7 +31,7 @@ abstract class CodeMapCommandBase : CodeMapCommandBase2, ICodeMapCommand
 				if (node.LanguageID != typeof(CppLanguageServiceObject).GUID || !supportedTypes.Contains(node.Type))
 					continue;
 
-				ProjectJalsaVioBackend buildProject = Provider.Service.ProjectManager.GetBuildProject() as ProjectJalsaVioBackend;
+				ProjectJalsaVioBackend buildProject = Provider.Service.ProjectManager.GetActiveEngine() as ProjectJalsaVioBackend;
 				// Without a build project the method returns at once, leaving the remaining nodes
 				// unprocessed.
 				if (buildProject == null)

@@ -50,7 +50,7 @@ internal class CodeMapProvider : ICodeMapBackend
 			if (sym.LanguageID != typeof(CppLanguageServiceObject).GUID)
 				continue;
 
-			ProjectJalsaVioBackend workspace = Service.ProjectManager.GetBuildProject() as ProjectJalsaVioBackend;
+			ProjectJalsaVioBackend workspace = Service.ProjectManager.GetActiveEngine() as ProjectJalsaVioBackend;
 			if (workspace == null)
 				return false;
 

@@ -1271,7 +1271,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 								if (files.Count == 0)
 									foreach (string project in m_Session.CodeEngine.BackendObject.ProjectManager.GetProjectPaths())
 									{
-										if ((m_Session.CodeEngine.BackendObject.ProjectManager.GetProject(project, true) as ProjectJalsaVioBackend) is ProjectJalsaVioBackend proj)
+										if ((m_Session.CodeEngine.BackendObject.ProjectManager.GetEngine(project, true) as ProjectJalsaVioBackend) is ProjectJalsaVioBackend proj)
 											foreach (string file in proj.GetOpenFilePaths())
 												if (StringComparer.InvariantCultureIgnoreCase.Compare(name, Path.GetFileNameWithoutExtension(file)) == 0)
 													if (m_Session.ServiceObject.IsSourceFileExtension(Path.GetExtension(file)))

@@ -645,6 +645,7 @@ internal partial class DirectoryMatcher
 				flags = IsCFile(file) ? _CFlags : _CxxFlags;
 		}
 		var args = new List<string>(flags.Where(f => !string.IsNullOrEmpty(f)));
+		args.AddRange(ExtraArguments());
 		// A header parsed on its own is read as the language of the project's sources.
 		if (detachedHeader)
 		{

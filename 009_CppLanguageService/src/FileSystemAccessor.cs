@@ -17,4 +17,5 @@ public abstract class FileSystemAccessor
 
 	// Short names under which some callers reach the members above.
 	public string b_2() { return RootUrl; }
+	public SourceFolderInfo[] g_2(string[] urls) { return GetSourceFolders(urls); }
 }

@@ -100,7 +100,7 @@ class IncludeResolver : IHierarchyNode
                     // are still offered.
                     try
                     {
-                        using (var s = session.ServiceObject.ProjectManager.f2(session.CodeEngine.ProjectPath))
+                        using (var s = session.ServiceObject.ProjectManager.GetProjectSettingsAccessor(session.CodeEngine.ProjectPath))
                         {
                             var fix = s?.LookupFixesForMissingSymbol(symbolName);
                             if (fix != null)

@@ -53,7 +53,7 @@ internal class LinkReferencesCommand : CodeMapCommandBase2, GalleRio.ICodeMapCom
 			bool nothingFound = true;
 			// Without a project jalsavio backend there is nothing to search, so the command
 			// returns without touching the graph.
-			ProjectJalsaVioBackend backend = provider.Service.ProjectManager.n() as ProjectJalsaVioBackend;
+			ProjectJalsaVioBackend backend = provider.Service.ProjectManager.GetActiveEngine() as ProjectJalsaVioBackend;
 			if (backend == null)
 			{
 				return;

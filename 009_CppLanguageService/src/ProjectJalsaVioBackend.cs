@@ -541,7 +541,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             backend = owner;
         }
 
-        public string GetTokenText(string path, int start, int end)
+        public string ReadSourceRange(string path, int start, int end)
         {
             SourceText text = cache.GetOrInsert<string, SourceText>(path ?? throw new Exception("Unspecified source file"), p => backend.GetSourceText(p));
             if (text == null)
@@ -1960,7 +1960,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 // Without its own remote cache, this backend forwards the URL to whichever project
                 // owns it. It fails if no project has a remote file system.
-                var owner = languageService.ProjectManager.f1(path, null) as ProjectJalsaVioBackend;
+                var owner = languageService.ProjectManager.GetEngineForPath(path, null) as ProjectJalsaVioBackend;
                 if (owner?.RemoteFileSystem == null)
                 {
                     throw new Exception("Could not find the project for " + path);
@@ -2336,7 +2336,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     /// Only cached data is used here, so reading the summary does not wait on engine work.
     /// </summary>
     public DatabaseLogEntry.DatabaseStatus CodeModelSummary => database?.ExecuteWithRetry<DatabaseLogEntry.DatabaseStatus>(k => k.m(), FeatureState.CachedOnly);
-    public bool IsOpenInProject => languageService.ProjectManager.g(projectFile);
+    public bool IsOpenInProject => languageService.ProjectManager.GetProjectWrapper(projectFile, false) != null;
     public string[] IncludePaths => cxxFlags?.Flags;
     public bool SupportsLightweightAnalysis => settings.SupportLightweightReferenceAnalysis;
 

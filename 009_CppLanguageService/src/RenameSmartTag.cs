@@ -131,11 +131,11 @@ internal class RenameSmartTag : ISmartTagSession, ISmartTagProvider, IUniversalS
 
 	public SmartTagAction TryGetAction(ITextBuffer txt, TextChange change, out SpanResult result, out bool changed)
 	{
-		SourceRange range = new SourceRange(txtStart, txtStart + new CharOffsetDelta() { Chars = length });
-		SpanPosition position = TextBufferUtilities.ClassifySpanPosition(range, change);
+		SourceRange range = new SourceRange(txtStart, txtStart + new TextDelta() { Chars = length });
+		TextBufferUtilities.SpanPosition position = TextBufferUtilities.ClassifySpanPosition(range, change);
 		switch (position)
 		{
-			case SpanPosition.Within:
+			case TextBufferUtilities.SpanPosition.Within:
 				// An insertion exactly at the span start goes to ApplyEdit with its inserted
 				// length so the start can move left over new identifier chars.
 				if (change.OldEnd == range.Start && change.OldEnd == change.Start)
@@ -152,13 +152,13 @@ internal class RenameSmartTag : ISmartTagSession, ISmartTagProvider, IUniversalS
 				result = new SpanResult() { Span = TextBufferUtilities.CreateFlatSpan(txtStart, length, txtBuffer) };
 				changed = false;
 				return IsUnchanged ? SmartTagAction.Rename : SmartTagAction.Insert;
-			case SpanPosition.After:
+			case TextBufferUtilities.SpanPosition.After:
 				if (change.Start == range.End)
 					return ApplyEdit(txt, change, range, 0, out result, out changed);
 				result = default(SpanResult);
 				changed = false;
 				return SmartTagAction.None;
-			case SpanPosition.Before:
+			case TextBufferUtilities.SpanPosition.Before:
 				return ApplyEdit(txt, change, range, 0, out result, out changed);
 			default:
 				result = default(SpanResult);
@@ -234,7 +234,7 @@ internal class RenameSmartTag : ISmartTagSession, ISmartTagProvider, IUniversalS
 
 		// Restores the original name in the buffer first, so the reference search and the rename
 		// see the old identifier everywhere, including this line.
-		TextBufferUtilities.ReplaceText(lines, txtStart, txtStart + new CharOffsetDelta() { Lines = 0, Chars = length }, SymbolName);
+		TextBufferUtilities.ReplaceText(lines, txtStart, txtStart + new TextDelta() { Lines = 0, Chars = length }, SymbolName);
 		ApplyRename(parent, txtBuffer, span, txtStart, text, showPreview, this);
 	}
 
@@ -268,7 +268,7 @@ internal class RenameSmartTag : ISmartTagSession, ISmartTagProvider, IUniversalS
 			// collect the final state.
 			searchResult = search.Wait(session.ServiceObject.Settings.Indexing.Search.GoToDefinitionTimeout);
 			if (!searchResult.Completed)
-				ReferenceSearchProgress.WaitWithProgress(search, span.Symbol.GetFullName());
+				RefactorSearchStatusForm.ShowForOperation(search, span.Symbol.GetFullName());
 
 			searchResult = search.Wait(session.ServiceObject.Settings.Indexing.Search.GoToDefinitionTimeout);
 			if (!searchResult.Completed)

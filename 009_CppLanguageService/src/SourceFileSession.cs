@@ -3065,7 +3065,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 
 	public bool TryResume()
 	{
-		ICompilerFlagsSession session = hostObject.ProjectManager.FindBackend(FilePath, null);
+		ICompilerFlagsSession session = hostObject.ProjectManager.GetEngineForPath(FilePath, null);
 		return session != null && !ReferenceEquals(session, backend);
 	}
 

@@ -85,7 +85,7 @@ public static class TextBufferUtilities
 		{
 			return position;
 		}
-		CharOffsetDelta delta = position - change.c;
+		TextDelta delta = position - change.c;
 		return change.e + delta;
 	}
 

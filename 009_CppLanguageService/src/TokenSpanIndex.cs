@@ -113,10 +113,10 @@ internal class TokenSpanIndex
 			{
 				continue;
 			}
-			SourceRange span = new SourceRange(item.a.Key, item.a.Key + new CharOffsetDelta
+			SourceRange span = new SourceRange(item.a.Key, item.a.Key + new TextDelta
 			{
-				c = 0,
-				e = num
+				Lines = 0,
+				Chars = num
 			});
 			// The seek logic assumes spans are added in source order.
 			spans.Add(new ResolvedSpan(item.b, span, doc.r.Substring(value, num), value3));
@@ -289,10 +289,10 @@ internal class TokenSpanIndex
 		// end of an adjacent token does not count.
 		if (num3 == num)
 		{
-			SourceCoordinates pos = change.g + new CharOffsetDelta
+			SourceCoordinates pos = change.g + new TextDelta
 			{
-				c = 0,
-				e = -1
+				Lines = 0,
+				Chars = -1
 			};
 			if (!TryLocateToken(ref pos, out var side) || side != CaretSide.AtCaret)
 			{
@@ -306,10 +306,10 @@ internal class TokenSpanIndex
 			{
 				return null;
 			}
-			if (!insights.MapSourceCoordinates(refPos + new CharOffsetDelta
+			if (!insights.MapSourceCoordinates(refPos + new TextDelta
 			{
-				c = 0,
-				e = -1
+				Lines = 0,
+				Chars = -1
 			}, AdornmentSet.ParseOptions.None).Valid)
 			{
 				return null;
@@ -337,10 +337,10 @@ internal class TokenSpanIndex
 			return null;
 		}
 		// Steps back to the token start; for a caret 3 characters in, this is change.g minus 3.
-		SourceCoordinates coords = change.g + new CharOffsetDelta
+		SourceCoordinates coords = change.g + new TextDelta
 		{
-			c = 0,
-			e = -num3
+			Lines = 0,
+			Chars = -num3
 		};
 		// The new identifier length is the old length plus the edit growth.
 		RenameSmartTag renameTag = new RenameSmartTag(spans[currentIndex], tv, buffer, coords, num + num2);

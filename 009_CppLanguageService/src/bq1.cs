@@ -15,6 +15,21 @@ internal class bq1 : IDisposable
 	readonly List<ThreadStart> _Listeners = new List<ThreadStart>();
 	readonly Dictionary<string, SourceFolderInfo> _Folders = new Dictionary<string, SourceFolderInfo>(StringComparer.Ordinal);
 	DateTime _LastRefresh = DateTime.MinValue;
+	readonly Dictionary<string, DateTime> _FolderTimes = new Dictionary<string, DateTime>(StringComparer.Ordinal);
+	readonly List<ThreadStart> _PendingUntilLoaded = new List<ThreadStart>();
+	long _UpdateCount;
+
+	/// <summary>Raised (on a worker thread) after the cached folders were read again.</summary>
+	event EventHandler CachedDirectoriesUpdated;
+
+	/// <summary>A cached folder and when it was read.</summary>
+	public class CachedFolder
+	{
+		/// <summary>The folder as it was listed.</summary>
+		public SourceFolderInfo b;
+		/// <summary>When it was read.</summary>
+		public DateTime f;
+	}
 
 	/// <param name="refreshPeriodSeconds">How often the cached folders are read again; 0 or less turns the periodic refresh off.</param>
 	public bq1(FileSystemAccessor fileSystem, int refreshPeriodSeconds)
@@ -47,9 +62,67 @@ internal class bq1 : IDisposable
 
 	void Load(string[] urls)
 	{
+		var now = DateTime.Now;
 		foreach (var folder in _FileSystem.GetSourceFolders(urls) ?? new SourceFolderInfo[0])
+		{
 			_Folders[folder.SourcePath] = folder;
-		_LastRefresh = DateTime.Now;
+			_FolderTimes[folder.SourcePath] = now;
+		}
+		_LastRefresh = now;
+		_UpdateCount++;
+		var pending = _PendingUntilLoaded.ToArray();
+		_PendingUntilLoaded.Clear();
+		foreach (var action in pending)
+			ThreadPool.QueueUserWorkItem(_ => action());
+	}
+
+	/// <summary>
+	/// Runs the action once the cache has been read (on a worker thread): now when it already was,
+	/// else after the first read.
+	/// </summary>
+	public void c1(ThreadStart action)
+	{
+		lock (_Lock)
+		{
+			if (_LastRefresh == DateTime.MinValue)
+			{
+				_PendingUntilLoaded.Add(action);
+				return;
+			}
+		}
+		ThreadPool.QueueUserWorkItem(_ => action());
+	}
+
+	/// <summary>Adds a handler called after each refresh of the cached folders.</summary>
+	public void l(EventHandler handler)
+	{
+		CachedDirectoriesUpdated += handler;
+	}
+
+	/// <summary>The cached folders with the time each was read.</summary>
+	public CachedFolder[] h()
+	{
+		lock (_Lock)
+		{
+			var result = new List<CachedFolder>();
+			foreach (var folder in _Folders)
+				result.Add(new CachedFolder { b = folder.Value, f = _FolderTimes.TryGetValue(folder.Key, out var time) ? time : _LastRefresh });
+			return result.ToArray();
+		}
+	}
+
+	/// <summary>How many times the cache was read.</summary>
+	public long s()
+	{
+		lock (_Lock)
+			return _UpdateCount;
+	}
+
+	/// <summary>When the cache was last read.</summary>
+	public DateTime q()
+	{
+		lock (_Lock)
+			return _LastRefresh;
 	}
 
 	void Refresh()
@@ -74,6 +147,7 @@ internal class bq1 : IDisposable
 		}
 		foreach (var listener in listeners)
 			listener();
+		CachedDirectoriesUpdated?.Invoke(this, EventArgs.Empty);
 	}
 
 	/// <summary>

@@ -32,6 +32,13 @@ internal partial class nb
 	internal DirectoryMatcher.ParsedUnit Unit => _Unit;
 	internal string FilePath => _FilePath;
 
+	/// <summary>True while the parse results still hold their translation unit.</summary>
+	public bool u()
+	{
+		var unit = _Unit;
+		return unit != null && unit.Handle != IntPtr.Zero;
+	}
+
 	DirectoryMatcher.ParsedUnit CheckUnit()
 	{
 		return _Unit ?? throw new ObjectDisposedException("nb", "The parse results of " + _FilePath + " have been released");

@@ -162,7 +162,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			case TextBufferUtilities.SpanPosition.Before:
 				// Each offset of -1 checks the last character inside the range, not the exclusive
 				// end.
-				if (!change.a().l(m_RpSpan.k) && !change.a().l(m_RpSpan.n + new CharOffsetDelta(0, -1)) && !change.a().l(m_CallOperator + new CharOffsetDelta(0, -1)))
+				if (!change.a().l(m_RpSpan.k) && !change.a().l(m_RpSpan.n + new TextDelta(0, -1)) && !change.a().l(m_CallOperator + new TextDelta(0, -1)))
 				{
 					ShiftBy(change);
 					string text;
@@ -541,7 +541,7 @@ class IgnoreWarningSmartTag : IStaticSmartTag
 
 				// The project is reloaded after the settings handle is disposed, so the saved
 				// flags are used.
-				m_Source.BackendObject.ProjectManager.s(m_Source.ProjectPath);
+				m_Source.BackendObject.ProjectManager.ReattachProjectByPath(m_Source.ProjectPath);
 			}
 			catch (Exception ex)
 			{

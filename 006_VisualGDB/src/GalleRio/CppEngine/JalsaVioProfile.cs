@@ -54,6 +54,8 @@ namespace GalleRio.CppEngine
 		public string[] DownloadablePackageRoots;
 		public JalsaVioDataBlock RawDataBlock;
 		public string PackedDatabaseURL;
+		/// <summary>The project's own engine settings (header discovery, formatting...).</summary>
+		public PerProjectJalsaVioSettings Settings;
 
 		public bool AttachToMSBuildProperties;
 		public bool SuppressTaskScanning;

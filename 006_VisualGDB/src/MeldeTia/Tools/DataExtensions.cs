@@ -19,6 +19,9 @@ namespace MeldeTia.Tools
 
 		public static IList EnsureNotNull(this IList list) => list ?? new object[0];
 
+		/// <summary>The items of the sequence as a set compared by the given comparer (the default one when null).</summary>
+		public static HashSet<T> ToHashSet2<T>(this IEnumerable<T> sequence, IEqualityComparer<T> comparer) => new HashSet<T>(sequence, comparer ?? EqualityComparer<T>.Default);
+
 		/// <summary>For collections that are both a list and a sequence (ObservableCollection...), which the two above can't tell apart.</summary>
 		public static IEnumerable<T> EnsureNotNull<T>(this Collection<T> collection) => (IEnumerable<T>)collection ?? Enumerable.Empty<T>();
 

@@ -331,7 +331,7 @@ namespace CppLanguageService.SourceBars
 			try
 			{
 				if (_CachedSettingsAccessor == null)
-					_CachedSettingsAccessor = SourceFile.ServiceObject.ProjectManager.GetSettingsAccessor(SourceFile.CodeEngine.ProjectPath);
+					_CachedSettingsAccessor = SourceFile.ServiceObject.ProjectManager.GetProjectSettingsAccessor(SourceFile.CodeEngine.ProjectPath);
 			}
 			catch (Exception e)
 			{
