@@ -82,7 +82,7 @@ class AnnotationCache : CacheBase
                 var records2 = records.Records?.ToList();
                 if ((records2?.Count ?? 0) > 0)
                 {
-                    if (records.AlignmentMode == AnnotationAlignmentMode.InaccurateLocationRequired)
+                    if (records.AlignmentMode == AnnotationAlignmentMode.ToFunctionStarts)
                     {
                         if (proj?.Handle?.Context != null)
                         {

@@ -624,7 +624,7 @@ public class CodeJumpsManager
 				m_Brushes[index].Foreground = ToMediaColor(foreground);
 			}
 
-			var c = (context.BackendObject.ServiceWrapper?.b?.GetMemoryVisualSettings()).GetValueOrDefault();
+			var c = (context.BackendObject.ServiceWrapper?.FontsAndColors?.GetMemoryVisualSettings()).GetValueOrDefault();
 			m_SourceCodeFont = c.Font;
 			m_SourceCodeFontSize = c.FontSize;
 

@@ -52,6 +52,31 @@ public class CodeModel2
 		public string[] Types;
 		/// <summary>The argument expression as written.</summary>
 		public string Expression;
+
+		/// <summary>
+		/// The name a parameter taking this argument gets: the expression when it is a plain
+		/// identifier (e.g. "count"), the member name of a member access ("obj.count", "p->count"),
+		/// else null.
+		/// </summary>
+		public string Name
+		{
+			get
+			{
+				string text = Expression?.Trim();
+				if (string.IsNullOrEmpty(text))
+					return null;
+				int arrow = text.LastIndexOf("->", StringComparison.Ordinal);
+				int cut = Math.Max(text.LastIndexOf('.'), arrow >= 0 ? arrow + 1 : -1);
+				if (cut >= 0)
+					text = text.Substring(cut + 1);
+				if (text.Length == 0 || !(char.IsLetter(text[0]) || text[0] == '_'))
+					return null;
+				foreach (char c in text)
+					if (!char.IsLetterOrDigit(c) && c != '_')
+						return null;
+				return text;
+			}
+		}
 	}
 
 	public TargetKind Kind;

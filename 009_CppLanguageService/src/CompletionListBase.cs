@@ -534,8 +534,8 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 						using (var vi = new NativeVariantBuffer())
 						{
 							// TYPECHAR takes the character as a VARIANT in native memory.
-							Marshal.GetNativeVariantForObject(ch, vi.NativeVar);
-							iface.Exec(ref guidStandardCommandSet, (uint)VSConstants.VSStd2KCmdID.TYPECHAR, 0, vi.NativeVar, IntPtr.Zero);
+							Marshal.GetNativeVariantForObject(ch, vi.Handle);
+							iface.Exec(ref guidStandardCommandSet, (uint)VSConstants.VSStd2KCmdID.TYPECHAR, 0, vi.Handle, IntPtr.Zero);
 						}
 						break;
 				}

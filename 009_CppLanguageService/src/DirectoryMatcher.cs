@@ -232,6 +232,12 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 		public string FilePath => File;
 		public bool IsDefinition() { return Definition; }
 
+		/// <summary>The occurrence as a reference record (file, offset and flags).</summary>
+		public SymbolReference GetSymbolReference()
+		{
+			return new SymbolReference { m_File = File, m_Position = Offset, m_Flags = Flags };
+		}
+
 		// Short names under which some callers reach the members above.
 		public string d => File;
 		public int f => Offset;

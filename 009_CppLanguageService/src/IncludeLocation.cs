@@ -22,6 +22,8 @@ public struct IncludeLocation
 	}
 
 	public string Text => LineText;
+	/// <summary>The 0-based line, under the name inclusion points use.</summary>
+	public int LineNumber => Line;
 	public int Start => Column;
 	public int End => Column + Length;
 

@@ -335,7 +335,6 @@ internal static partial class LibClang
 		_GetCompletionBriefComment = Bind<CompletionBriefCommentFn>("clang_getCompletionBriefComment");
 		_GetInclusions = Bind<GetInclusionsFn>("clang_getInclusions");
 		_GetClangVersion = Bind<GetVersionFn>("clang_getClangVersion");
-		BindQueryFunctions();
 	}
 
 	/// <summary>The file libclang was loaded from (null before it is).</summary>

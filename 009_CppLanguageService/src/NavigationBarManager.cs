@@ -46,7 +46,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
             int activeScope = 0;
             // Index of the current document in the menu list; it stays 0 when no list is given.
             if (menuList != null)
-                activeScope = menuList.PositionOf(x => x.Key.Equals(src));
+                activeScope = Array.FindIndex(menuList, x => x.Key.Equals(src));
             if (_ImageList == null)
                 _ImageList = _Filter.ServiceObject.ServiceWrapper.GetImageList();
             // A dropdown bar is created only once per manager and never when all navigation bars

@@ -1,4 +1,3 @@
-using VisualGDB.UniqueCodeGeneration;
 
 /// <summary>
 /// Display titles for the navigation views. Each is built once, when the class is first used, and

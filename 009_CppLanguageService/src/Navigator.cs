@@ -44,7 +44,7 @@ internal class Navigator
 	/// <summary>
 	/// The functions of the file grouped by the scope that holds them.
 	/// </summary>
-	public struct FileModel
+	public class FileModel
 	{
 		/// <summary>
 		/// A range of offsets with accessors for its ends.
@@ -76,6 +76,8 @@ internal class Navigator
 			public string Name;
 			public SymbolInfo Scope;
 			public int StartOffset;
+			/// <summary>The offset where the scope ends (0 for the global scope).</summary>
+			public int EndOffset;
 			public List<FunctionSpan> Functions = new List<FunctionSpan>();
 
 			public SymbolKind Kind => Scope?.Kind ?? default(SymbolKind);
@@ -84,6 +86,7 @@ internal class Navigator
 			// Short names under which some callers reach the members above.
 			public string a => Name;
 			public int d => StartOffset;
+			public int b => EndOffset;
 			public List<FunctionSpan> f => Functions;
 			public SymbolKind g => Kind;
 			public bool e => !IsGlobal;
@@ -150,7 +153,7 @@ internal class Navigator
 		foreach (var entity in _Entities)
 		{
 			if (_Entities.Any(e => Encloses(entity, e)))
-				scopes[entity] = new FileModel.FileFunctions { Name = entity.Name, Scope = entity, StartOffset = entity.StartOffset };
+				scopes[entity] = new FileModel.FileFunctions { Name = entity.Name, Scope = entity, StartOffset = entity.StartOffset, EndOffset = entity.EndOffset };
 		}
 		foreach (var entity in _Entities)
 		{

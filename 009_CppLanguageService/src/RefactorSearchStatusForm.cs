@@ -16,7 +16,7 @@ class RefactorSearchStatusForm : FormBase {
 		InitializeComponent();
 		this.lblEntityName.Text = refName;
 	}
-	public static void ShowForOperation(ReferenceSearch sync, string refName) => new RefactorSearchStatusForm(refName)  { osync = sync }.ShowForm();
+	public static void ShowForOperation(ReferenceSearch sync, string refName) => new RefactorSearchStatusForm(refName)  { osync = sync }.ShowModal();
 	/// <summary>
 	/// Polls with a zero timeout so the UI thread never blocks. After Close the rest still runs
 	/// once, showing the final progress.
@@ -51,7 +51,7 @@ class RefactorSearchStatusForm : FormBase {
 		Close();
 	}
 
-	internal static void ShowForProgress(GlobalSymbolSearch status, string refName) => new RefactorSearchStatusForm(refName) { ssync = status }.ShowForm();
+	internal static void ShowForProgress(GlobalSymbolSearch status, string refName) => new RefactorSearchStatusForm(refName) { ssync = status }.ShowModal();
 	protected override void Dispose( bool disposing )
 	{
 		if( disposing && (components != null) ) {

@@ -48,6 +48,12 @@ internal static class ServiceHost
 			_Host = host;
 		}
 
+		/// <summary>The C++ language service now in use (its settings and annotated keywords), or null before one started.</summary>
+		public CppLanguageService.CppLanguageServiceObject GetLanguageSettings()
+		{
+			return CppLanguageService.CppLanguageServiceObject.ActiveService;
+		}
+
 		/// <summary>The VisualGDB project whose project file is given, or null when the solution has none.</summary>
 		public ProjectHandle GetHierarchyForFile(string projectPath)
 		{

@@ -49,7 +49,7 @@ class SmartSuggestionListForm : CompletionFormBase
 								p = -1;
 							else
 								p = session.MapToOriginalIndex(selected);
-							ttq.HideTooltip();
+							ttq.HideTip();
 						}
 						catch
 						{
@@ -130,7 +130,7 @@ class SmartSuggestionListForm : CompletionFormBase
 		{
 			if (mylist.SelectedIndex == -1 || nw != (Help?.MapToOriginalIndex(mylist.SelectedIndex) ?? -1)) return;
 			if (string.IsNullOrEmpty(c.Summary))
-				ttq.HideTooltip();
+				ttq.HideTip();
 			else
 			{
 				// The tooltip sits just to the right of the form, level with the selected row.
@@ -138,9 +138,9 @@ class SmartSuggestionListForm : CompletionFormBase
 				// Title, footer and link are passed only together. If either title or footer is
 				// missing, only the summary is shown.
 				if (c.Title == null || c.Footer == null)
-					ttq.ShowTooltip(n, Left, c.Summary, null, null, null);
+					ttq.ShowTip(n, Left, c.Summary, null, null, null);
 				else
-					ttq.ShowTooltip(n, Left, c.Summary, c.Title, c.Footer, c.LinkClicked);
+					ttq.ShowTip(n, Left, c.Summary, c.Title, c.Footer, c.LinkClicked);
 			}
 		}
 		catch 
@@ -262,9 +262,9 @@ class SmartSuggestionListForm : CompletionFormBase
 		if (settings.ToolTipText != Color.Empty)
 			ttq.ForeColor = settings.ToolTipText;
 		if (settings.ToolTipFrame != Color.Empty)
-			ttq.FrameColor = settings.ToolTipFrame;
+			ttq.borderColor = settings.ToolTipFrame;
 		if (settings.HyperlinkColor != Color.Empty)
-			ttq.HyperlinkColor = settings.HyperlinkColor;
+			ttq.linkColor = settings.HyperlinkColor;
 	}
 
 	/// <summary>
@@ -377,7 +377,7 @@ class SmartSuggestionListForm : CompletionFormBase
 			Width = PrevMask = rc.Width;
 		if (Height != rc.Height)
 			Height = rc.Height;
-		ttq.Reposition(Left, Right, ttq.Top, false);
+		ttq.LayoutAndShow(Left, Right, ttq.Top, false);
 	}
 	/// <summary>
 	/// Builds the search options from the typed text and the toolbar toggles, then refilters. It
@@ -673,7 +673,7 @@ class SmartSuggestionListForm : CompletionFormBase
 			Help = null;
 			session?.SavePreferencesAndClose(ShowNonInheritedFirst, ShowCompatibleFirst, FilterEnabled, ShowInaccessible);
 			caretTooltip.Hide();
-			ttq.HideTooltip();
+			ttq.HideTip();
 			return;
 		}
 		session?.LogLatency();
@@ -1004,7 +1004,7 @@ class SmartSuggestionListForm : CompletionFormBase
 		{
 			if (curr.Items == null || nDisplayIndex == -1) return nDisplayIndex;
 			if (nDisplayIndex >= 0 && nDisplayIndex < curr.Items.Count)
-				return curr.Items[nDisplayIndex].TrueIndex;
+				return curr.Items[nDisplayIndex].Index;
 			throw new ArgumentException("Unexpected index " + nDisplayIndex + " for a sorted index collection of " + curr.Items.Count + " elements.");
 		}
 
@@ -1204,8 +1204,8 @@ class SmartSuggestionListForm : CompletionFormBase
 				m_CompletionList.Logger.Log("Synthesized char event: {0} (0x{1:x})", c, (int)c);
 				// TYPECHAR takes the character as a native VARIANT. The buffer owns that memory
 				// and frees it when disposed.
-				Marshal.GetNativeVariantForObject<char>(c, buffer.Pointer);
-				m_OriginalNextTarget.Exec(ref cmdGroup, (uint)VSConstants.VSStd2KCmdID.TYPECHAR, 0, buffer.Pointer, IntPtr.Zero);
+				Marshal.GetNativeVariantForObject<char>(c, buffer.Handle);
+				m_OriginalNextTarget.Exec(ref cmdGroup, (uint)VSConstants.VSStd2KCmdID.TYPECHAR, 0, buffer.Handle, IntPtr.Zero);
 			}
 		}
 

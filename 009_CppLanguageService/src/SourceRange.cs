@@ -39,6 +39,11 @@ public struct SourceRange : IEquatable<SourceRange>
 		return new SourceRange(new SourceCoordinates(startLine, startChar), new SourceCoordinates(endLine, endChar));
 	}
 
+	/// <summary>The start of the range, under the name that line lookups use.</summary>
+	public SourceCoordinates LineStartOffset => Start;
+	/// <summary>The (exclusive) end of the range, under the name that line lookups use.</summary>
+	public SourceCoordinates LineEndOffset => End;
+
 	public bool IsValid()
 	{
 		return Start.Valid && End.Valid;

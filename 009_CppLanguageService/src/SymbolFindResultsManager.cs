@@ -10,9 +10,9 @@ public class SymbolFindResultsManager : IFileEventSink
     [GalleRio.GUI.ActivationReasonInfo(@"Symbol Find Results", GalleRio.GUI.ActivationReasonFlags.None)]
     public enum ActivationReason
     {
-        [GalleRio.GUI.ActivationReasonInfo(@"Displaying search results", GalleRio.GUI.ActivationReasonFlags.BringWindowToFront)]
+        [GalleRio.GUI.ActivationReasonInfo(@"Displaying search results", GalleRio.GUI.ActivationReasonFlags.DirectUserRequest)]
         DisplaySearchResults,
-        [GalleRio.GUI.ActivationReasonInfo(@"Starting symbol search", GalleRio.GUI.ActivationReasonFlags.BringWindowToFront)]
+        [GalleRio.GUI.ActivationReasonInfo(@"Starting symbol search", GalleRio.GUI.ActivationReasonFlags.DirectUserRequest)]
         StartRegularSearch,
         [GalleRio.GUI.ActivationReasonInfo(@"Starting CodeJumps search", GalleRio.GUI.ActivationReasonFlags.None)]
         CodeJumpSearchStarting,
@@ -204,7 +204,7 @@ public class SymbolFindResultsManager : IFileEventSink
         bool first = refs.Length > 0 && refs[0].Symbol.Kind == SymbolKind.RefactorCursor;
         for (int i = 0; i < refs.Length; i++) {
             var r = refs[i];
-            System.Collections.Generic.IEnumerable<DirectoryMatcher.SymbolReference> files = r.Overloads;
+            System.Collections.Generic.IEnumerable<DirectoryMatcher.SymbolReference> files = r.Overloads?.Select(o => o.GetSymbolReference());
             // A symbol with its own file is listed at that single position instead of at its
             // overloads.
             if (!string.IsNullOrEmpty(r.Symbol.m_file))
@@ -284,7 +284,7 @@ public class SymbolFindResultsManager : IFileEventSink
             return;
         ResetCategories();
         foreach (var r in refs) {
-            GenerateSummaryForOneEntity(r.Symbol, r.Overloads, env);
+            GenerateSummaryForOneEntity(r.Symbol, r.Overloads?.Select(o => o.GetSymbolReference()), env);
         }
     }
 
@@ -313,7 +313,7 @@ public class SymbolFindResultsManager : IFileEventSink
             return;
         m_currentRefactorOperation = op;
         m_cursor = refs.Symbol;
-        m_refactorRefs = refs.Overloads;
+        m_refactorRefs = refs.Overloads?.Select(o => o.GetSymbolReference()).ToArray();
         m_searchStartTime = System.DateTime.Now;
         m_timer.Enabled = true;
         if (m_env != null)

@@ -135,7 +135,7 @@ class TopSourceBarManager
 	{
 		CheckThread();
 		activeSourceFile = session;
-		IClangJalsaVioCompatibleProject project = session.CodeEngine.k;
+		IClangJalsaVioCompatibleProject project = session.CodeEngine.clangProject;
 		TargetProjects = ((project != null) ? new IClangJalsaVioCompatibleProject[1] { project } : null);
 		log.Info2("Active source file for header discovery changed to " + session.FilePath + ".");
 		UpdateActiveModel();

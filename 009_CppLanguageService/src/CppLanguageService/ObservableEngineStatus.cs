@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using VisualGDB.Common_GUI.WPF;
-using VisualGDB.Debugger;
 using GalleRio.CppEngine;
 using CppLanguageService;
 using VisualGDB;

@@ -24,6 +24,9 @@ namespace GalleRio.CppEngine
 		/// <summary>
 		/// A new list with chunk appended; this one is left unchanged.
 		/// </summary>
+		/// <summary>All the flags of the sets, in order, as one set.</summary>
+		public CompilerFlagChunkForJalsaVio MergeToSingleSet() => new CompilerFlagChunkForJalsaVio(AllFlags);
+
 		public CompilerFlagsForJalsaVio Concat(CompilerFlagChunkForJalsaVio chunk) => new CompilerFlagsForJalsaVio(Sets.Concat(new[] { chunk }).ToArray());
 
 		public override bool Equals(object obj) => obj is CompilerFlagsForJalsaVio other && Sets.SequenceEqual(other.Sets);

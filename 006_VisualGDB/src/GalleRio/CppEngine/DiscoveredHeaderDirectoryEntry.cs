@@ -9,6 +9,18 @@ namespace GalleRio.CppEngine
 	public abstract class DiscoveredHeaderDirectoryEntry : NotifyPropertyChangedImpl
 	{
 		string[] _DiscoveredFiles;
+		bool _IsChecked = true;
+
+		/// <summary>Whether the row is taken when the suggestions are committed (rows start checked).</summary>
+		public bool IsChecked
+		{
+			get => _IsChecked;
+			set
+			{
+				_IsChecked = value;
+				OnPropertyChanged(nameof(IsChecked));
+			}
+		}
 
 		public string[] DiscoveredFiles
 		{

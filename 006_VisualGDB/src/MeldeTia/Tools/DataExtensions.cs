@@ -19,6 +19,9 @@ namespace MeldeTia.Tools
 
 		public static IList EnsureNotNull(this IList list) => list ?? new object[0];
 
+		/// <summary>True when the array is there and holds at least one item.</summary>
+		public static bool HasData<T>(this T[] array) => array != null && array.Length > 0;
+
 		/// <summary>The items of the sequence as a set compared by the given comparer (the default one when null).</summary>
 		public static HashSet<T> ToHashSet2<T>(this IEnumerable<T> sequence, IEqualityComparer<T> comparer) => new HashSet<T>(sequence, comparer ?? EqualityComparer<T>.Default);
 

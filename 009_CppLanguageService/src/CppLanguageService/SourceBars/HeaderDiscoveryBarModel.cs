@@ -1,16 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CppLanguageService.Common.Threading;
 using CppLanguageService.HeaderDiscovery;
-using CppLanguageService.ReportIssueAssistant;
 using MeldeTia.Algorithms;
 using MeldeTia.Tools;
 using GalleRio.CppEngine;
 using VelmeNex.WPF.Basics;
 using VisualGDB;
 using VisualGDB.AutoTests;
-using VisualGDBProjectMonitor;
 
 namespace CppLanguageService.SourceBars
 {
@@ -192,7 +189,7 @@ namespace CppLanguageService.SourceBars
 									if (oldDirs.Length > 0 || newDirs.Length > 0)
 									{
 										SourceFile.CodeEngine?.HeaderDiscoveryLog?.Debug($"Reparsing {SourceFile.FilePath} due to changes in discovered include directories: [{string.Join(";", oldDirs)}] => [{string.Join(";", newDirs)}]");
-										SourceFile.Reparse();
+										SourceFile.ForceReparse();
 										SourceFile.PendingLine = fc.Handle.Id;
 									}
 									else
@@ -288,7 +285,7 @@ namespace CppLanguageService.SourceBars
 			if (e.ReattachToProject)
 				ServiceHost.RunOnUIThread(() => SourceFile.CodeEngine.BackendObject.ReattachToProject(SourceFile.CodeEngine.ProjectPath));
 			else
-				SourceFile.Reparse();
+				SourceFile.ForceReparse();
 		}
 
 		private void _RemoteFileLocator_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -574,7 +571,7 @@ namespace CppLanguageService.SourceBars
 
 		private void Value_HighLevelFixAttempted(object sender, EventArgs e)
 		{
-			SourceFile.Reparse();
+			SourceFile.ForceReparse();
 		}
 
 		/// <summary>

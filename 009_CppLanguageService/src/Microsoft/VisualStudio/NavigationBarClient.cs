@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using GalleRio.GUI;
-using GalleRio.DI;
 using GalleRio.Utils;
 using GalleRio;
 using Microsoft.VisualStudio.TextManager.Interop;
