@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using CppLanguageService;
 using GalleRio;
 using GalleRio.CppEngine;
+using static SyntaxTokenizer;
 
 public class PreprocessorLensControl : UserControl
 {
