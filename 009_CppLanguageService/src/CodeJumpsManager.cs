@@ -287,7 +287,7 @@ public class CodeJumpsManager
 					DirectoryMatcher.Occurrence match = (resolved?.Overloads?.FirstOrDefault(o => o.c())).GetValueOrDefault();
 					if (match.d != null)
 					{
-						TextRange range = _owner.GetLineColumn(match.d, match.f);
+						LineColumnRange range = _owner.GetLineColumn(match.d, match.f);
 						_owner.ShowDocument(match.d, range);
 						success = true;
 					}

@@ -43,7 +43,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 				return default(LanguageServiceProviders);
 			}
 			squb.FlushPendingWork();
-			List<TextRange[]> highlight = null;
+			List<LineColumnRange[]> highlight = null;
 			if (expected) {
 				try {
 					highlight = ComputeHighlights(state, squb);
@@ -298,9 +298,9 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 				if (tip != null)
 					tip.TrimToLines(m_Service.Settings.CodeCompletion.TooltipLineLimit);
 				if (makeClickable && allDefs != null && allDefs.Length == 1 && CppLanguageService.CppLanguageServiceObject.IsCompatibleWithCodeJumps(m_Service.Settings, allDefs[0].Symbol.Kind, true))
-					tooltipSymbol = new CodeJumpsManager.SearchRequest(allDefs[0].Symbol, e3.EngineHandle, e3.FilePath);
+					tooltipSymbol = new CodeJumpsManager.SearchRequest(allDefs[0].Symbol, e3.MasterTU, e3.FilePath);
 			}
-			return new CodeJumpTarget(e3.CodeEngine, tip, new TextRange { StartLine = tips[0].iStartLine, StartColumn = tips[0].iEndLine, EndLine = tips[0].iStartIndex, EndColumn = tips[0].iEndIndex }, tooltipSymbol);
+			return new CodeJumpTarget(e3.CodeEngine, tip, new LineColumnRange { StartLine = tips[0].iStartLine, StartColumn = tips[0].iEndLine, EndLine = tips[0].iStartIndex, EndColumn = tips[0].iEndIndex }, tooltipSymbol);
 		}
 		catch (Exception ex) {
 			m_CppLog.LogException(ex, "while trying to build data tip");
@@ -360,7 +360,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		string[] x1 = backend.GetIncludeDirectories();
 		if (x1 == null)
 			throw new Exception(string.Format("Cannot query include path for {0} in {1}", backend.FilePath, backend.CodeEngine.ProjectPath));
-		string resultingFile = backend.CodeEngine.FindIncludeFile(x1, f);
+		string resultingFile = backend.CodeEngine.i2(x1, f);
 		if (resultingFile != null)
 			return resultingFile;
 		// The error lists every location tried, including the local one for quoted includes.
@@ -517,8 +517,8 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		return new SignatureHelp(rj, a.SourceText, a.ChangeNumber, pos, b);
 	}
 
-	private List<TextRange[]> ComputeHighlights(IParseContext a, SourceFileSession b) {
-		List<TextRange[]> highlight = new List<TextRange[]>();
+	private List<LineColumnRange[]> ComputeHighlights(IParseContext a, SourceFileSession b) {
+		List<LineColumnRange[]> highlight = new List<LineColumnRange[]>();
 		bool d = b.ServiceObject.Settings.BracketHighlight.HighlightLoops;
 		bool e = b.ServiceObject.Settings.BracketHighlight.HighlightConditionals;
 		bool f = b.ServiceObject.Settings.BracketHighlight.HighlightSwitches;
@@ -538,9 +538,9 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 					string br = Parser.GetTokenText(bsni);
 					if (br.Length >= 1) {
 						char bv = br[0];
-						TextRange bw = FindMatchingBrace(Parser, bv, bsni.Token.StartIndex);
+						LineColumnRange bw = FindMatchingBrace(Parser, bv, bsni.Token.StartIndex);
 						if (bw != null)
-							highlight.Add(new TextRange[] { bsni.ToTask(), bw });
+							highlight.Add(new LineColumnRange[] { bsni.ToTask(), bw });
 					}
 				}
 				else if (bsni.Token.Category == CharClassifier.KeywordCategory.Keyword) {
@@ -636,7 +636,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 				else if (bsni.Token.Category == CharClassifier.KeywordCategory.PreprocessorDirective && b.ServiceObject.Settings.BracketHighlight.HighlightPreprocessorDirectives) {
 					PreprocessorLines.DirectiveKind blockType = PreprocessorLines.ParseDirective(Parser.GetTokenText(bsni));
 					if (blockType != PreprocessorLines.DirectiveKind.None) {
-						List<TextRange> ranges = new List<TextRange>() { bsni.ToTask() };
+						List<LineColumnRange> ranges = new List<LineColumnRange>() { bsni.ToTask() };
 						if (blockType == PreprocessorLines.DirectiveKind.If || blockType == PreprocessorLines.DirectiveKind.Else) {
 							int if_count = 0;
 							// Forward from #if or #else. Nested #if blocks are counted so their
@@ -713,7 +713,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 								}
 							}
 
-							List<TextRange> ranges = new List<TextRange>();
+							List<LineColumnRange> ranges = new List<LineColumnRange>();
 							foreach (ProjectJalsaVioBackend.ResolvedSymbol d3 in hrk) {
 								if (d3.Overloads != null) {
 									List<DirectoryMatcher.Occurrence> allMatches = new List<DirectoryMatcher.Occurrence>(d3.Overloads);
@@ -733,7 +733,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 										Microsoft.VisualStudio.TextManager.Interop.TextSpan[] ws = new Microsoft.VisualStudio.TextManager.Interop.TextSpan[1];
 										if (Microsoft.VisualStudio.ErrorHandler.Failed(a.TextView.GetWordExtent(l, cc, 0u, ws)))
 											continue;
-										ranges.Add(new TextRange { StartLine = ws[0].iStartLine, EndLine = ws[0].iStartIndex, StartColumn = ws[0].iEndLine, EndColumn = ws[0].iEndIndex });
+										ranges.Add(new LineColumnRange { StartLine = ws[0].iStartLine, EndLine = ws[0].iStartIndex, StartColumn = ws[0].iEndLine, EndColumn = ws[0].iEndIndex });
 									}
 								}
 							}
@@ -749,7 +749,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		return highlight;
 	}
 
-	static private TextRange FindMatchingBrace(PreprocessorLines.LineTokenizer s, char o, int col) {
+	static private LineColumnRange FindMatchingBrace(PreprocessorLines.LineTokenizer s, char o, int col) {
 		bool forward = CharClassifier.IsOpeningBrace(o);
 		Stack<char> closingBraceStack = new Stack<char>();
 
@@ -1360,7 +1360,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 			}
 			else if (c == LanguageServiceProviders.TriggerKind.Explicit) {
 				var d = ChooseDefinition(false, a);
-				if (d.Symbol.IsIndexedGlobally(m_Session.EngineHandle)) {
+				if (d.Symbol.IsIndexedGlobally(m_Session.MasterTU)) {
 					GlobalSymbolSearch s;
 					GlobalSymbolSearch.SearchRequest f;
 					var cb = new GlobalSymbolSearch.SearchGroupKey { ProjectId = d.Symbol.GetProjectId(), Kind = d.IsDefinition ? CodeMapRelationKind.DefinitionReferences : CodeMapRelationKind.References };
@@ -1459,11 +1459,11 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
     {
 		readonly ProjectJalsaVioBackend m_Backend;
 		public readonly QuickInfo.Content Declaration;
-		public readonly TextRange Span;
+		public readonly LineColumnRange Span;
 		public readonly CodeJumpsManager.SearchRequest JumpTarget;
 		readonly int m_Line;
 		readonly int m_Column;
-		public CodeJumpTarget(ProjectJalsaVioBackend b, QuickInfo.Content a, TextRange c, CodeJumpsManager.SearchRequest d) {
+		public CodeJumpTarget(ProjectJalsaVioBackend b, QuickInfo.Content a, LineColumnRange c, CodeJumpsManager.SearchRequest d) {
 			m_Backend = b;
 			Declaration = a;
 			Span = c;
@@ -1491,8 +1491,8 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 			return baseValue;
 		}
 
-		public KeyValuePair<string, TextRange> GetHover(IVsTextView c, int b, int a) {
-			return new KeyValuePair<string, TextRange>(Declaration?.ToString(), Span);
+		public KeyValuePair<string, LineColumnRange> GetHover(IVsTextView c, int b, int a) {
+			return new KeyValuePair<string, LineColumnRange>(Declaration?.ToString(), Span);
 		}
 	}
 

@@ -37,6 +37,12 @@ public struct DocumentHandle : IEquatable<DocumentHandle>
 		return IsValid() && Detached;
 	}
 
+	/// <summary>True when the handle names a translation unit of the project (found, and not a header parsed on its own).</summary>
+	public bool IsTranslationUnit()
+	{
+		return IsValid() && !Detached;
+	}
+
 	/// <summary>
 	/// The file the unit is compiled from: the including source file when there is one and
 	/// preferSourceFile is set, else the file itself.

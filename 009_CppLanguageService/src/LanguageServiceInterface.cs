@@ -53,7 +53,7 @@ public struct AnnotatedSpan
 
 public struct LanguageServiceProviders
 {
-    public List<TextRange[]> SpanGroups;
+    public List<LineColumnRange[]> SpanGroups;
     public List<MarkerEntry> Markers;
     public AnnotatedSpan[] Items;
     public ITextViewFilter Source;
@@ -105,13 +105,13 @@ public struct LanguageServiceProviders
     public struct SourceLocation
     {
         public string FullPath;
-        public TextRange Position;
+        public LineColumnRange Position;
         public string FileName;
 
-        public SourceLocation(string fullPath, TextRange position = null, string fileName = null)
+        public SourceLocation(string fullPath, LineColumnRange position = null, string fileName = null)
         {
             FullPath = fullPath;
-            Position = position ?? new TextRange();
+            Position = position ?? new LineColumnRange();
             try
             {
                 // Path.GetFileName throws on invalid path characters, and in that case the name
@@ -136,6 +136,8 @@ public struct LanguageServiceProviders
         Hover,
         Automatic,
         Explicit,
+        /// <summary>The user asked for the declaration rather than the definition.</summary>
+        Declaration,
     }
 
     public interface IQuickInfoProvider
@@ -151,7 +153,7 @@ public struct LanguageServiceProviders
 
     public interface IHoverProvider
     {
-        KeyValuePair<string, TextRange> GetHover(IVsTextView view, int line, int column);
+        KeyValuePair<string, LineColumnRange> GetHover(IVsTextView view, int line, int column);
     }
 
     public struct DelimiterPair
@@ -242,18 +244,21 @@ public struct CharInfo
     }
 }
 
-public class TextRange
+public class LineColumnRange
 {
     public int EndLine;
     public int EndColumn;
     public int StartLine;
     public int StartColumn;
 
-    public TextRange()
+    /// <summary>The line the range is on (its start line).</summary>
+    public int Line => StartLine;
+
+    public LineColumnRange()
     {
     }
 
-    public TextRange(int start, int end)
+    public LineColumnRange(int start, int end)
     {
         StartLine = StartColumn = start;
         EndLine = EndColumn = end;
@@ -276,7 +281,7 @@ public class TextRange
 
     public override bool Equals(object obj)
     {
-        TextRange other = obj as TextRange;
+        LineColumnRange other = obj as LineColumnRange;
         if (other == null)
             return false;
         return other.StartLine == StartLine && other.EndLine == EndLine && other.StartColumn == StartColumn && other.EndColumn == EndColumn;

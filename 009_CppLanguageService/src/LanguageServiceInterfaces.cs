@@ -25,7 +25,7 @@ public interface ILanguageWrapper
     /// Opens or locates a view for the file at the given range; activate controls whether it takes
     /// focus.
     /// </summary>
-    IVsTextView CreateTextView(string filePath, TextRange range, bool activate = true);
+    IVsTextView CreateTextView(string filePath, LineColumnRange range, bool activate = true);
     System.Windows.Forms.ImageList GetImageList();
     void RegisterCommandHandler(Guid commandSet, Guid languageService, FileFilter filter, FileEventHandler handler);
     void SetFilterHandler(FileFilter filter, FileEventHandler handler);
@@ -204,7 +204,7 @@ public interface IParseContext
     ITextBuffer TextAccessor { get; }
     LanguageServiceProviders.TriggerKind ParseScope { get; }
     bool IsIncremental { get; }
-    TextRange Document { get; }
+    LineColumnRange Document { get; }
     string Directory { get; }
     bool RequiresFullParse { get; }
 }

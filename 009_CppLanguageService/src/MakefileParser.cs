@@ -149,7 +149,7 @@ public class MakefileParser : IParserProvider
         MakefileAuthoringScope variables = new MakefileAuthoringScope(_Service);
         var scope = new LanguageServiceProviders(variables);
         if (needFunctions)
-            scope.SpanGroups = new List<TextRange[]>();
+            scope.SpanGroups = new List<LineColumnRange[]>();
         if (needRegions)
             scope.Markers = new List<LanguageServiceProviders.MarkerEntry>();
         // Splitting on "\n" alone keeps any "\r" at line ends; the later TrimEnd calls remove it
@@ -168,7 +168,7 @@ public class MakefileParser : IParserProvider
 
         if (needFunctions)
         {
-            Stack<TextRange> functions = new Stack<TextRange>();
+            Stack<LineColumnRange> functions = new Stack<LineColumnRange>();
             char[] chars = new char[] { '[', ']', '(', ')', '{', '}' };
             for (int i = 0; i < lines.Length; i++)
             {
@@ -188,7 +188,7 @@ public class MakefileParser : IParserProvider
                         case '{':
                             // These ranges store the column in EndLine and the line number in
                             // StartLine and StartColumn; the pairs are made in this same layout.
-                            functions.Push(new TextRange {EndLine = j, EndColumn = j + 1, StartLine = i, StartColumn = i});
+                            functions.Push(new LineColumnRange {EndLine = j, EndColumn = j + 1, StartLine = i, StartColumn = i});
                             break;
                         case ')':
                         case ']':
@@ -197,7 +197,7 @@ public class MakefileParser : IParserProvider
                             // empty stack.
                             if (functions.Count > 0)
                             {
-                                scope.SpanGroups.Add(new[] { functions.Pop(), new TextRange() { EndLine = j, EndColumn = j + 1, StartLine = i, StartColumn = i } });
+                                scope.SpanGroups.Add(new[] { functions.Pop(), new LineColumnRange() { EndLine = j, EndColumn = j + 1, StartLine = i, StartColumn = i } });
                             }
                             break;
                     }

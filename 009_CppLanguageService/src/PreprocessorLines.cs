@@ -15,14 +15,14 @@ internal static class PreprocessorLines
 		return new SourceCoordinates(node.Line.LineNumber, atEnd ? node.Token.End : node.Token.Start);
 	}
 
-	private static TextRange GetTextRange(CodeModel.CodeNode node)
+	private static LineColumnRange GetTextRange(CodeModel.CodeNode node)
 	{
 		if (node.Line == null)
 			return null;
 		// Fields are filled in an unusual layout: both start fields take the line number and the
 		// end fields take the token columns. GetEntriesForToken reads them back in this same
 		// layout.
-		return new TextRange { StartLine = node.Line.LineNumber, StartColumn = node.Line.LineNumber, EndLine = node.Token.Start, EndColumn = node.Token.End };
+		return new LineColumnRange { StartLine = node.Line.LineNumber, StartColumn = node.Line.LineNumber, EndLine = node.Token.Start, EndColumn = node.Token.End };
 	}
 
 	/// <summary>Determines the kind of a conditional preprocessor directive</summary>
@@ -281,7 +281,7 @@ internal static class PreprocessorLines
 	{
 		public int Line;
 		public CharClassifier.KeywordMatch Token;
-		public TextRange ToTask() { return new TextRange { StartLine = Line, StartColumn = Line, EndLine = Token.Start, EndColumn = Token.End }; }
+		public LineColumnRange ToTask() { return new LineColumnRange { StartLine = Line, StartColumn = Line, EndLine = Token.Start, EndColumn = Token.End }; }
 		public SourceCoordinates StartPosition { get { return new SourceCoordinates(Line, Token.Start); } }
 		public SourceCoordinates EndPosition { get { return new SourceCoordinates(Line, Token.End); } }
 	}
@@ -292,7 +292,7 @@ internal static class PreprocessorLines
 		public struct TrackedEntry
 		{
 			public bool IsFixed;
-			public TextRange Task;
+			public LineColumnRange Task;
 			public TrackedEntry(CodeModel.CodeNode node, bool isFixed)
 			{
 				this.IsFixed = isFixed;
@@ -302,9 +302,9 @@ internal static class PreprocessorLines
 		public List<TrackedEntry> Entries = new List<TrackedEntry>();
 		public SourceCoordinates Start, End;
 
-		internal TextRange[] GetEntriesForToken(TokenSpan token)
+		internal LineColumnRange[] GetEntriesForToken(TokenSpan token)
 		{
-			var ret = new List<TextRange>();
+			var ret = new List<LineColumnRange>();
 			for (int i = 0; i < Entries.Count; i++)
 			{
 				if (!Entries[i].IsFixed)
@@ -327,9 +327,9 @@ internal static class PreprocessorLines
 				return;
 			Entries.Add(new TrackedEntry(node, isFixed));
 		}
-		internal TextRange[] GetAllTasks()
+		internal LineColumnRange[] GetAllTasks()
 		{
-			var ret = new List<TextRange>();
+			var ret = new List<LineColumnRange>();
 			for (int i = 0; i < Entries.Count; i++)
 				if (Entries[i].Task != null)
 					ret.Add(Entries[i].Task);

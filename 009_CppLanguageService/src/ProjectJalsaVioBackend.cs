@@ -1895,6 +1895,41 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         database?.Execute(k => k.l3(), FeatureState.Default2);
     }
 
+    /// <summary>
+    /// The directories a file's #include lines are searched in, in search order: the -iquote,
+    /// -I, -isystem and -idirafter arguments of its own flags, or else of the project's C or C++
+    /// defaults (relative ones taken from the project's directory). Empty when there are none.
+    /// </summary>
+    public string[] GetIncludeDirectories(string path)
+    {
+        CompilerFlagsForJalsaVio fileFlags = null;
+        if (path != null)
+            perFileFlags?.TryGetValue(NormalizePath(path), out fileFlags);
+        bool isC = path != null && path.EndsWith(".c", StringComparison.OrdinalIgnoreCase);
+        string[] flags = fileFlags?.AllFlags ?? (isC ? cFlags : cxxFlags)?.Flags ?? new string[0];
+        string baseDir = Path.GetDirectoryName(projectFile);
+        var dirs = new List<string>();
+        string[] options = { "-iquote", "-I", "-isystem", "-idirafter" };
+        for (int i = 0; i < flags.Length; i++)
+        {
+            foreach (var option in options)
+            {
+                if (flags[i] == null || !flags[i].StartsWith(option, StringComparison.Ordinal))
+                    continue;
+                string dir = flags[i].Length > option.Length ? flags[i].Substring(option.Length) : (i + 1 < flags.Length ? flags[++i] : null);
+                if (string.IsNullOrEmpty(dir))
+                    break;
+                dir = dir.Trim('"');
+                if (!IsUrl(dir) && !Path.IsPathRooted(dir) && baseDir != null)
+                    dir = Path.GetFullPath(Path.Combine(baseDir, dir));
+                if (!dirs.Contains(dir))
+                    dirs.Add(dir);
+                break;
+            }
+        }
+        return dirs.ToArray();
+    }
+
     public static bool IsUrl(string path)
     {
         return path?.Contains("://") ?? false;
@@ -1983,7 +2018,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return Encoding.UTF8.GetCharCount(data, 0, length);
     }
 
-    public TextRange GetLineColumn(string path, int offset)
+    public LineColumnRange GetLineColumn(string path, int offset)
     {
         if (string.IsNullOrEmpty(path))
         {
@@ -2006,7 +2041,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             }
             if (offset < lineEnd)
             {
-                return new TextRange()
+                return new LineColumnRange()
                 {
                     StartLine = line,
                     StartColumn = line,
@@ -2089,7 +2124,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return languageService.FontsAndColors.GetCompletionVisualSettings();
     }
 
-    public IVsTextView ShowDocument(string path, TextRange range)
+    public IVsTextView ShowDocument(string path, LineColumnRange range)
     {
         if (path == null)
         {

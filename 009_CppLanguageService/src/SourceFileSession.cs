@@ -1637,6 +1637,9 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 
 	public ProjectJalsaVioBackend CodeEngine => backend;
 
+	/// <summary>The directories this file's #include lines are searched in (see ProjectJalsaVioBackend.GetIncludeDirectories).</summary>
+	public string[] GetIncludeDirectories() => backend.GetIncludeDirectories(filePath);
+
 	public Guid LanguageId => hostObject.ExtensionCommandGuid;
 
 	private ColorizeResult GetColorizeResultAtCaret(IVsTextView view, ITextBuffer buffer)
@@ -2662,7 +2665,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 	{
 		try
 		{
-			backend.ShowDocument(filePath, new TextRange() { StartLine = coordinates.Line, StartColumn = coordinates.Line, EndLine = coordinates.CharOffset, EndColumn = coordinates.CharOffset });
+			backend.ShowDocument(filePath, new LineColumnRange() { StartLine = coordinates.Line, StartColumn = coordinates.Line, EndLine = coordinates.CharOffset, EndColumn = coordinates.CharOffset });
 		}
 		catch (Exception ex)
 		{

@@ -392,7 +392,7 @@ public class SymbolFindResultsManager : IFileEventSink
             if (line.Text == null)
                 return;
             // Line numbers are used for both line and column of the range.
-            var pos = new TextRange() { StartLine = line.Start, StartColumn = line.Start, EndLine = line.End, EndColumn = line.End };
+            var pos = new LineColumnRange() { StartLine = line.Start, StartColumn = line.Start, EndLine = line.End, EndColumn = line.End };
             m_env?.ShowDocument(file, pos);
         }
         catch (System.Exception x) {

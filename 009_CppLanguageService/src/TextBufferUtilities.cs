@@ -172,7 +172,7 @@ public static class TextBufferUtilities
 
 	public static void InsertLinesIntoView(CppLanguageService.CppLanguageServiceObject service, string filePath, int line, string[] lines, int column = 0)
 	{
-		IVsTextView view = service.ServiceWrapper.CreateTextView(filePath, new TextRange((line < 0) ? 0 : line, 0), true);
+		IVsTextView view = service.ServiceWrapper.CreateTextView(filePath, new LineColumnRange((line < 0) ? 0 : line, 0), true);
 		if (view == null)
 		{
 			throw new Exception("Cannot get a text view for " + filePath);

@@ -330,12 +330,12 @@ namespace CppLanguageService
 
 		public void GoTo(string includedFile, int line = -1, int col = -1)
 		{
-			TextRange span = null;
+			LineColumnRange span = null;
 			if (line >= 0)
 			{
 				// Both start line and start column are set to line; a non-negative col is written
 				// to both EndLine and EndColumn.
-				span = new TextRange() { StartLine = line, StartColumn = line };
+				span = new LineColumnRange() { StartLine = line, StartColumn = line };
 				if (col >= 0)
 					span.EndLine = span.EndColumn = col;
 			}
@@ -859,7 +859,7 @@ namespace CppLanguageService
 
 		public void OpenLocation(string fileName, int line, int col)
 		{
-			_ServiceWrapper.CreateTextView(fileName, line == -1 || col == -1 ? null : new TextRange(line, col), true);
+			_ServiceWrapper.CreateTextView(fileName, line == -1 || col == -1 ? null : new LineColumnRange(line, col), true);
 		}
 
 		public bool ThemeWindow(IntPtr hwnd)
