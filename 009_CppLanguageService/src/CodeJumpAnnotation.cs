@@ -53,7 +53,7 @@ internal class CodeJumpAnnotation : ICodeAnnotation, IExtendableJalsaVioAnnotati
     public CodeMapNodeType Type
     {
         // Node type is derived from the request scope each time it is read, not cached.
-        get { return CodeMapProvider.ToNodeType(request.Scope); }
+        get { return CodeMapBackend.ToNodeType(request.Scope); }
     }
 
     /// <summary>

@@ -28,7 +28,7 @@ internal class CodeMapCommandBase2
 			GlobalSymbolSearch.SearchRequest request = new GlobalSymbolSearch.SearchGroupKey
 			{
 				Kind = (CodeMapRelationKind)12,
-				Filters = CollectionHelpers.q1(allNodes, (GalleRio.ICodeMapNode node) => CodeMapProvider.ToSymbolKey(node))
+				Filters = CollectionHelpers.q1(allNodes, (GalleRio.ICodeMapNode node) => CodeMapBackend.ToSymbolKey(node))
 			}.CreateRequest(null);
 			GlobalSymbolSearch search = (CurrentSearch = new GlobalSymbolSearch(backend, backend.BackendObject.Settings.Indexing.Search.FindReferencesScope, NavigationLabels.TreeExplorerTitle, new GlobalSymbolSearch.SearchRequest[1] { request }));
 			// Polls in 500 ms slices until the search completes, reporting progress between polls
@@ -47,7 +47,7 @@ internal class CodeMapCommandBase2
 			}
 			// Links are created only after the search is complete, because request.Records is read
 			// only then.
-			CodeMapProvider.CreateLinks(transaction, allNodes, request.Records);
+			CodeMapBackend.CreateLinks(transaction, allNodes, request.Records);
 			CurrentSearch = null;
 		}
 	}

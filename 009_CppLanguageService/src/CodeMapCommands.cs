@@ -6,8 +6,8 @@ using CppLanguageService;
 
 abstract class CodeMapCommandBase : CodeMapCommandBase2, ICodeMapCommand
 {
-	protected readonly CodeMapProvider Provider;
-	protected CodeMapCommandBase(CodeMapProvider provider) { Provider = provider; }
+	protected readonly CodeMapBackend Provider;
+	protected CodeMapCommandBase(CodeMapBackend provider) { Provider = provider; }
 
 	public abstract CodeMapNodeType[] SupportedNodeTypes { get; }
 	public abstract string GetName(ICodeMapNode[] selectedNodes);
@@ -37,7 +37,7 @@ abstract class CodeMapCommandBase : CodeMapCommandBase2, ICodeMapCommand
 				if (buildProject == null)
 					return;
 
-				var lookupKey = CodeMapProvider.ToLocationTarget(node);
+				var lookupKey = CodeMapBackend.ToLocationTarget(node);
 
 				GlobalSymbolSearch.SearchRequest operation = new GlobalSymbolSearch.SearchGroupKey()
 				{
@@ -122,7 +122,7 @@ abstract class CodeMapCommandBase : CodeMapCommandBase2, ICodeMapCommand
 
 partial class ContainingTypeCommand : CodeMapCommandBase
 {
-	public ContainingTypeCommand(CodeMapProvider provider) : base(provider) { }
+	public ContainingTypeCommand(CodeMapBackend provider) : base(provider) { }
 	public override string GetName(ICodeMapNode[] selectedNodes)
 	{
 		return "Show Containing Type";
@@ -156,7 +156,7 @@ partial class ContainingTypeCommand : CodeMapCommandBase
 					if (symbol.m_EntityID == null)
 						break;
 
-					ICodeMapNode resultNode = CodeMapProvider.FindOrCreateNode(transaction, symbol.ToLocationKey(), CodeMapProvider.ToNodeType(nameDesc.Value.m_CursorKind), Provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
+					ICodeMapNode resultNode = CodeMapBackend.FindOrCreateNode(transaction, symbol.ToLocationKey(), CodeMapBackend.ToNodeType(nameDesc.Value.m_CursorKind), Provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
 					if (resultNode == null)
 						break;
 
@@ -185,7 +185,7 @@ partial class ContainingTypeCommand : CodeMapCommandBase
 
 class RealtimeWatchCommand : CodeMapCommandBase
 {
-	public RealtimeWatchCommand(CodeMapProvider provider) : base(provider) { }
+	public RealtimeWatchCommand(CodeMapBackend provider) : base(provider) { }
 
 	public override CodeMapNodeType[] SupportedNodeTypes
 	{
@@ -216,7 +216,7 @@ class RealtimeWatchCommand : CodeMapCommandBase
 
 class TypeContentsCommand : CodeMapCommandBase
 {
-	public TypeContentsCommand(CodeMapProvider provider) : base(provider) { }
+	public TypeContentsCommand(CodeMapBackend provider) : base(provider) { }
 	public override CodeMapNodeType[] SupportedNodeTypes
 	{
 		get { return new CodeMapNodeType[1] { CodeMapNodeType.Type }; }
@@ -245,7 +245,7 @@ class TypeContentsCommand : CodeMapCommandBase
 				if (!data.NodesByIndex.TryGetValue(nameInScope.m_NameID, out var nodeInfo))
 					continue;
 
-				ICodeMapNode child = CodeMapProvider.FindOrCreateNode(transaction, nodeInfo.GetLocationKey(), CodeMapProvider.ToNodeType(nameInScope.m_CursorKind), Provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
+				ICodeMapNode child = CodeMapBackend.FindOrCreateNode(transaction, nodeInfo.GetLocationKey(), CodeMapBackend.ToNodeType(nameInScope.m_CursorKind), Provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
 				if (child == null)
 					continue;
 

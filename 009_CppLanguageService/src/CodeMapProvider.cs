@@ -8,13 +8,13 @@ using CppLanguageService;
 /// This exposes a fixed set of C++ code-map expansion commands, plus Go To Definition for nodes
 /// owned by this language service.
 /// </summary>
-internal class CodeMapProvider : ICodeMapBackend
+internal class CodeMapBackend : ICodeMapBackend
 {
 	private readonly Guid guid;
 	internal readonly CppLanguageServiceObject Service;
 	ICodeMapCommand[] commands;
 
-	public CodeMapProvider(CppLanguageServiceObject languageService)
+	public CodeMapBackend(CppLanguageServiceObject languageService)
 	{
 		guid = languageService.ExtensionCommandGuid;
 		Service = languageService;

@@ -18,6 +18,8 @@ public class CodeModel
 		public int Index;
 		public int LineNumber;
 		public string Text;
+		/// <summary>The line goes on in the next one (it ends in a backslash or inside a block comment).</summary>
+		public bool IsContinued;
 
 		/// <summary>The line number (the same as LineNumber).</summary>
 		public int Line => LineNumber;

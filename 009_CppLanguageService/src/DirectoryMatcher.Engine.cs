@@ -680,6 +680,17 @@ internal partial class DirectoryMatcher
 		}
 	}
 
+	/// <summary>True when the unit was parsed with the flags its main file has now and none of its files or buffers changed since.</summary>
+	internal bool IsUnitCurrent(ParsedUnit unit)
+	{
+		lock (_Lock)
+		{
+			if (_Disposed)
+				return false;
+			return IsCurrent(unit, ArgumentsFor(unit.SourceFile, unit.Detached));
+		}
+	}
+
 	bool IsCurrent(ParsedUnit unit, string[] args)
 	{
 		if (!unit.Arguments.SequenceEqual(args))

@@ -296,5 +296,8 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 	{
 		public string Type;
 		public string Description;
+
+		// Short names under which some callers reach the members above.
+		public string b => Type;
 	}
 }

@@ -6,7 +6,7 @@ using CppLanguageService;
 /// </summary>
 internal class LinkReferencesCommand : CodeMapCommandBase2, GalleRio.ICodeMapCommand
 {
-	private CodeMapProvider provider;
+	private CodeMapBackend provider;
 
 	private GalleRio.CodeMapNodeType sourceNodeType;
 
@@ -29,7 +29,7 @@ internal class LinkReferencesCommand : CodeMapCommandBase2, GalleRio.ICodeMapCom
 
 	public string ProgressOpName => progressOpName;
 
-	public LinkReferencesCommand(CodeMapProvider provider, GalleRio.CodeMapNodeType sourceNodeType, GalleRio.CodeMapNodeType targetNodeType, CodeMapRelationKind relationKind, GalleRio.CodeMapLinkType linkType, bool reverseLinks, string name, string progressOpName)
+	public LinkReferencesCommand(CodeMapBackend provider, GalleRio.CodeMapNodeType sourceNodeType, GalleRio.CodeMapNodeType targetNodeType, CodeMapRelationKind relationKind, GalleRio.CodeMapLinkType linkType, bool reverseLinks, string name, string progressOpName)
 	{
 		this.provider = provider;
 		this.sourceNodeType = sourceNodeType;
@@ -67,7 +67,7 @@ internal class LinkReferencesCommand : CodeMapCommandBase2, GalleRio.ICodeMapCom
 				{
 					GlobalSymbolSearch.SearchRequest request = new GlobalSymbolSearch.SearchGroupKey
 					{
-						ProjectId = CodeMapProvider.ToLocationTarget(selectedNode),
+						ProjectId = CodeMapBackend.ToLocationTarget(selectedNode),
 						Kind = relationKind
 					}.CreateRequest(null);
 					GlobalSymbolSearch search = (CurrentSearch = new GlobalSymbolSearch(backend, backend.BackendObject.Settings.Indexing.Search.FindReferencesScope, NavigationLabels.TreeExplorerTitle, new GlobalSymbolSearch.SearchRequest[1] { request }));
@@ -117,7 +117,7 @@ internal class LinkReferencesCommand : CodeMapCommandBase2, GalleRio.ICodeMapCom
 								DirectoryMatcher.LocationKey key = entity.e();
 								// FindOrCreateNode may return null, in which case that result gets
 								// no link.
-								GalleRio.ICodeMapNode relatedNode = CodeMapProvider.FindOrCreateNode(transaction, key, targetNodeType, provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
+								GalleRio.ICodeMapNode relatedNode = CodeMapBackend.FindOrCreateNode(transaction, key, targetNodeType, provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
 								if (relatedNode != null)
 								{
 									if (reverseLinks)

@@ -7,7 +7,7 @@ using System.Threading;
 /// source file that includes it). It reports how far it got, can be cancelled, and hands out the
 /// handle once it is done.
 /// </summary>
-public class LookupWorker : MarshalByRefObject, IDisposable
+public class LookupWorker : MarshalByRefObject, ILookupTask
 {
 	public enum LookupStage
 	{

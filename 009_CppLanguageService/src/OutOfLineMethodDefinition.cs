@@ -171,7 +171,7 @@ class OutOfLineMethodDefinition : CompletionListBase {
 
 		// Trims blank lines from both ends so no stray empty lines are inserted around the
 		// declaration.
-		string[] forTarget = writer.ToLines().Reverse().SkipWhile(x => x.Trim() == "").Reverse().SkipWhile(x => x.Trim() == "").ToArray();
+		string[] forTarget = writer.ToLines().AsEnumerable().Reverse().SkipWhile(x => x.Trim() == "").Reverse().SkipWhile(x => x.Trim() == "").ToArray();
 
 		view.ReplaceTextOnLine(FormHeight, 0, line.Length, "", 0);
 

@@ -71,7 +71,7 @@ internal class ScopeNode
                 if (key == uint.MaxValue)
                     throw new Exception("Failed to locate '" + Source.QualifiedName + "' in " + session.FilePath);
                 // If the key is not in ByKey, scope keeps its default value.
-                insights.rdbInfo.Classes.ByKey.TryGetValue(key, out scope);
+                insights.rdbInfo.Classes.Members.TryGetValue(key, out scope);
             }
 
             if (scope.Members != null)

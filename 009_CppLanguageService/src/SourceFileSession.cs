@@ -2747,7 +2747,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 		switch (action)
 		{
 			case NavigationAction.Previous:
-				return CodeMapProvider.ToNodeType(GetColorizeResultAtCaret(view, buffer).Kind) != 0;
+				return CodeMapBackend.ToNodeType(GetColorizeResultAtCaret(view, buffer).Kind) != 0;
 			case NavigationAction.None:
 			{
 				int line, column;
@@ -2942,7 +2942,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 				throw new Exception("Cannot locate entity at cursor location");
 
 			IOwnedCodeMapTransaction transaction = codeMapProvider.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
-			CodeMapProvider.FindOrCreateNode(transaction, symbols[0].Symbol.CreateNodeDescriptor(), CodeMapProvider.ToNodeType(symbols[0].Symbol.Kind), ServiceObject.Settings.CodeMap.StripScopeFromNodeNames);
+			CodeMapBackend.FindOrCreateNode(transaction, symbols[0].Symbol.CreateNodeDescriptor(), CodeMapBackend.ToNodeType(symbols[0].Symbol.Kind), ServiceObject.Settings.CodeMap.StripScopeFromNodeNames);
 
 			if (ServiceObject.Settings.CodeMap.FetchConnectionsToExistingNodes)
 			{
@@ -2951,14 +2951,14 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 				{
 					GlobalSymbolSearch.SearchGroupKey key = default(GlobalSymbolSearch.SearchGroupKey);
 					key.Kind = CodeMapRelationKind.References;
-					key.Filters = CollectionHelpers.Map<ICodeMapNode, DirectoryMatcher.NodeDescriptor>(nodes, CodeMapProvider.ToSymbolKey);
+					key.Filters = CollectionHelpers.Map<ICodeMapNode, DirectoryMatcher.NodeDescriptor>(nodes, CodeMapBackend.ToSymbolKey);
 					GlobalSymbolSearch.SearchRequest request = key.CreateRequest(null);
 
 					var search = new GlobalSymbolSearch(backend, backend.BackendObject.Settings.Indexing.Search.FindReferencesScope, NavigationLabels.CodeMapTitle, new GlobalSymbolSearch.SearchRequest[] { request });
 					SearchLauncher.Start(search, symbols[0].Symbol.GetQualifiedName());
 
 					if (search.Poll(0).IsDone)
-						CodeMapProvider.CreateLinks(transaction, nodes, request.Records);
+						CodeMapBackend.CreateLinks(transaction, nodes, request.Records);
 				}
 			}
 

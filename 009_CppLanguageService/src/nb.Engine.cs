@@ -135,6 +135,40 @@ internal partial class nb
 		return _Owner.CollectOccurrences(symbol, includeOverloads, (ExpressionMode)expressionMode);
 	}
 
+	/// <summary>
+	/// True while the parse is current: its unit is held, and none of the files it is made of (nor
+	/// their editor buffers, nor the flags) changed since.
+	/// </summary>
+	public bool o()
+	{
+		var unit = _Unit;
+		return unit != null && unit.Handle != IntPtr.Zero && _Owner.IsUnitCurrent(unit);
+	}
+
+	/// <summary>
+	/// Brings the parse up to date: a unit that is no longer current is replaced by a new parse of
+	/// the same main file. False when the results were released or the parse failed.
+	/// </summary>
+	public bool q()
+	{
+		var unit = _Unit;
+		if (unit == null)
+			return false;
+		if (_Owner.IsUnitCurrent(unit))
+			return true;
+		try
+		{
+			var fresh = _Owner.GetUnit(unit.SourceFile, false);
+			_Unit = fresh;
+			unit.Release();
+			return fresh.Handle != IntPtr.Zero;
+		}
+		catch (Exception)
+		{
+			return false;
+		}
+	}
+
 	public void Dispose()
 	{
 		var unit = _Unit;

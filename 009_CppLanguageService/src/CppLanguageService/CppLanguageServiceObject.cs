@@ -1464,7 +1464,7 @@ namespace CppLanguageService
 
 		public ICodeMapBackend CodeMapBackend
 		{
-			get { return new CodeMapProvider(this); }
+			get { return new CodeMapBackend(this); }
 		}
 
 		public bool SupportsSecondaryParsingThread
