@@ -123,6 +123,8 @@ abstract class CodeMapCommandBase : CodeMapCommandBase2, ICodeMapCommand
 partial class ContainingTypeCommand : CodeMapCommandBase
 {
 	public ContainingTypeCommand(CodeMapBackend provider) : base(provider) { }
+	// Members (data and methods) and nested types have a containing type to show.
+	public override CodeMapNodeType[] SupportedNodeTypes => new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Method, CodeMapNodeType.Type };
 	public override string GetName(ICodeMapNode[] selectedNodes)
 	{
 		return "Show Containing Type";

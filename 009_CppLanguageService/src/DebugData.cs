@@ -111,6 +111,7 @@ internal class DebugData
 			public int a { get { return End; } set { End = value; } }
 			public uint f => ScopeId;
 			public bool d() { return IsValid(); }
+			public int StartPoint => Start;
 		}
 
 		public List<LineRange> Ranges = new List<LineRange>();

@@ -142,6 +142,12 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 		public bool UseAdvancedSearch;
 		public RelationKind Relations;
 
+		/// <summary>The entity the descriptor names, as a location key (the same id and search kind).</summary>
+		public static implicit operator LocationKey(NodeDescriptor descriptor)
+		{
+			return new LocationKey(descriptor.EntityID, descriptor.UseAdvancedSearch, null);
+		}
+
 		public bool Equals(NodeDescriptor other)
 		{
 			return EntityID == other.EntityID && UseAdvancedSearch == other.UseAdvancedSearch && Relations == other.Relations;
@@ -182,6 +188,21 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 		public bool IsCallable()
 		{
 			return InCallable;
+		}
+
+		/// <summary>The file of the occurrence (the same as FilePath).</summary>
+		public string FileName => FilePath;
+
+		/// <summary>The occurrence as a found place: its file, offset and flags (a definition when the flags say so).</summary>
+		public Occurrence Resolve()
+		{
+			return new Occurrence { File = FilePath, Offset = Offset, Flags = ReferenceType, Definition = (ReferenceType & TokenFlags.Definition) != 0 };
+		}
+
+		/// <summary>The occurrence as a reference record (file, offset and flags).</summary>
+		public SymbolReference GetSymbolReference()
+		{
+			return new SymbolReference { m_File = FilePath, m_Position = Offset, m_Flags = ReferenceType };
 		}
 
 		public bool Equals(SourceEntity other)

@@ -2955,9 +2955,9 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 					GlobalSymbolSearch.SearchRequest request = key.CreateRequest(null);
 
 					var search = new GlobalSymbolSearch(backend, backend.BackendObject.Settings.Indexing.Search.FindReferencesScope, NavigationLabels.CodeMapTitle, new GlobalSymbolSearch.SearchRequest[] { request });
-					SearchLauncher.Start(search, symbols[0].Symbol.GetQualifiedName());
+					RefactorSearchStatusForm.ShowForProgress(search, symbols[0].Symbol.GetQualifiedName());
 
-					if (search.Poll(0).IsDone)
+					if (search.Poll(0).IsComplete)
 						CodeMapBackend.CreateLinks(transaction, nodes, request.Records);
 				}
 			}
@@ -3047,7 +3047,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 				if (comment)
 				{
 					int indent = 0;
-					if (backend.BackendObject.Settings.TypingAssist.CommentingStyle == CppLanguageServiceSettings.CommentingStyle.AfterIndentation)
+					if (backend.BackendObject.Settings.TypingAssist.CommentingStyle == CppLanguageServiceSettings.CommentingStyle.StartOfText)
 						indent = IndentationHelper.GetLeadingWhitespace(str).Length;
 
 					transformations.Add(new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(new Microsoft.VisualStudio.TextManager.Interop.TextSpan() { iStartLine = i, iEndLine = i, iStartIndex = indent, iEndIndex = indent }, "//"));

@@ -32,6 +32,12 @@ public partial class SourceText
 	/// <summary>CoordinatesToByteOffset.</summary>
 	public int f(SourceCoordinates coordinates) { return CoordinatesToByteOffset(coordinates); }
 
+	/// <summary>The byte offset (as the engine counts) of line and column coordinates.</summary>
+	public int GetOffset(SourceCoordinates coordinates) { return CoordinatesToByteOffset(coordinates); }
+
+	/// <summary>The raw bytes of the text, which offset conversions (LineMarker.AdjustOffsets) read.</summary>
+	public byte[] Lines => Bytes;
+
 	/// <summary>ByteToCharIndex: a byte offset as a character offset.</summary>
 	public int j(int byteOffset) { return ByteToCharIndex(byteOffset); }
 
