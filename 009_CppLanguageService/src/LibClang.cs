@@ -10,7 +10,7 @@ using System.Text;
 /// libclang-NN.so.1 as Debian's libclang1-NN installs it, libclang.dylib or libclang.dll), so
 /// any libclang from version 3.x on can serve. Strings cross as UTF-8.
 /// </summary>
-internal static class LibClang
+internal static partial class LibClang
 {
 	#region Records of the C interface
 	[StructLayout(LayoutKind.Sequential)]

@@ -173,7 +173,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public SymbolMatch[] GetSourceFileInfos(DocumentHandle document, string path, string[] files)
     {
-        return cv2.f<SymbolMatch[]>(database.ExecuteWithRetry<byte[]>(k => k.w(document, path, files), FeatureState.Default2), 0, default(t4.d));
+        return RawBlockReader.Deserialize<SymbolMatch[]>(database.ExecuteWithRetry<byte[]>(k => k.w(document, path, files), FeatureState.Default2), 0, default(ObjectSerializer.SerializerOptions));
     }
 
     public class ClangFormatConfig : IDisposable

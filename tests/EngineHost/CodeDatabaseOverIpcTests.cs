@@ -161,6 +161,30 @@ namespace Core.Tests.EngineHost
 		}
 
 		[Fact]
+		public void ArgumentHintInACallListsTheMethodAndTheCurrentArgument()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			// Line 5 (0-based) is "\treturn c.Add(2, 3);": the caret is on the second argument.
+			var hints = _Project.Database.ExecuteWithRetry<ArgumentHintResult>(k => k.d4(handle, _Project.Source, 5, "\treturn c.Add(2, ".Length, false, false, null), FeatureState.Default2);
+
+			var add = Assert.Single(hints.Entries, e => e.Name == "Add");
+			Assert.Equal(new[] { "int a", "int b" }, add.Parameters);
+			Assert.Equal(1, hints.CurrentParameter);
+			Assert.Equal(6, hints.i);
+			Assert.Equal("\treturn c.Add".Length, hints.b);
+		}
+
+		[Fact]
+		public void AutoVariableTypeIsTheDeducedOne()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			string text = EngineHostProject.SourceText.Replace("\tCalculator c;\n", "\tCalculator c;\n\tauto sum_1 = c.Add(1, 2);\n");
+			// As SourceFileSession.ResolveAutoExpression asks for it, with the variable renamed in a copy of the text.
+			var result = _Project.Database.ExecuteWithRetry<DirectoryMatcher.TypeQueryResult>(k => k.v(handle, _Project.Source, 5, 0, 0, "sum_1", text), FeatureState.Default2);
+			Assert.Equal("int", result.Type);
+		}
+
+		[Fact]
 		public void DefinitionOfACallIsTheMethodInTheHeader()
 		{
 			var handle = _Project.OpenFile(_Project.Source);

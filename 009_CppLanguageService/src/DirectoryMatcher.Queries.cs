@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+/// <summary>
+/// Queries of the project's backend that the code database answers from a parse: which names are
+/// defined macros, the semantic data block of a file, the entity at an offset, the functions an
+/// argument list can call, and the type of a declaration.
+/// </summary>
+internal partial class DirectoryMatcher
+{
+	ParsedUnit UnitOf(DocumentHandle document, string path)
+	{
+		return GetUnit(document.IsValid() ? NormalizePath(document.GetFileName(true)) : NormalizePath(path), false);
+	}
+
+	/// <summary>
+	/// For each name, whether it is a macro defined where the file is parsed: by a #define the
+	/// parse indexed, or by a -D flag of the unit. Returned serialized (ObjectSerializer).
+	/// </summary>
+	public byte[] w(DocumentHandle document, string path, string[] names)
+	{
+		var unit = UnitOf(document, path);
+		try
+		{
+			var defined = new HashSet<string>(unit.Entries.Where(e => e.CursorKind == LibClang.CursorMacroDefinition && e.Declaration).Select(e => e.Name), StringComparer.Ordinal);
+			for (int i = 0; i < unit.Arguments.Length; i++)
+			{
+				string define = null;
+				if (unit.Arguments[i] == "-D" && i + 1 < unit.Arguments.Length)
+					define = unit.Arguments[i + 1];
+				else if (unit.Arguments[i].StartsWith("-D", StringComparison.Ordinal))
+					define = unit.Arguments[i].Substring(2);
+				if (!string.IsNullOrEmpty(define))
+					defined.Add(define.Split('=')[0]);
+			}
+			var result = (names ?? new string[0]).Select(n => new SymbolMatch { Name = n, IsDefined = n != null && defined.Contains(n) }).ToArray();
+			return ObjectSerializer.Serialize(result);
+		}
+		finally
+		{
+			unit.Release();
+		}
+	}
+
+	/// <summary>The semantic data block (a serialized DebugData) of a file as it is parsed now.</summary>
+	public byte[] p2(DocumentHandle document, string path, ParseFlags flags, bool extended)
+	{
+		using (var parse = l1(document, path, false, flags))
+			return parse.j().DebugBlock;
+	}
+
+	/// <summary>The entity at a byte offset of a file (its id, kind and declaration); an empty lookup when the offset names nothing.</summary>
+	public SymbolLookup h4(DocumentHandle document, string path, uint offset, bool flag)
+	{
+		var unit = UnitOf(document, path);
+		try
+		{
+			return LookupAt(unit, NormalizePath(path), (int)offset) ?? default(SymbolLookup);
+		}
+		finally
+		{
+			unit.Release();
+		}
+	}
+
+	/// <summary>
+	/// The functions the argument list around a 0-based line and column can call, as clang's
+	/// overload candidates there (or, failing that, the indexed functions of the called name),
+	/// with the argument the caret is in. i and b give the 1-based line and the column of the
+	/// list's '(', f and h those of the start of the current argument.
+	/// </summary>
+	public ArgumentHintResult d4(DocumentHandle document, string path, int line, int column, bool resolveTemplateTypes, bool qualifyTypedefs, string immediateText)
+	{
+		string file = NormalizePath(path);
+		var unit = UnitOf(document, path);
+		try
+		{
+			lock (_Lock)
+			{
+				CheckNotDisposed();
+				var buffers = new Dictionary<string, string>(_Buffers, StringComparer.OrdinalIgnoreCase);
+				if (immediateText != null)
+					buffers[file] = immediateText;
+				string text = buffers.TryGetValue(file, out var buffered) ? buffered : File.ReadAllText(file);
+				string[] lines = text.Replace("\r\n", "\n").Split('\n');
+				if (line < 0 || line >= lines.Length)
+					return new ArgumentHintResult { Entries = new ArgumentHintResult.Entry[0] };
+
+				// Walks back from the caret to the '(' that opens the argument list, counting the
+				// commas at its depth.
+				int parenLine = -1, parenColumn = -1, commas = 0, depth = 0;
+				int argLine = line, argColumn = Math.Min(column, lines[line].Length);
+				bool argFound = false;
+				for (int l = line; l >= 0 && parenLine < 0; l--)
+				{
+					string lineText = lines[l];
+					for (int c = (l == line ? Math.Min(column, lineText.Length) : lineText.Length) - 1; c >= 0; c--)
+					{
+						char ch = lineText[c];
+						if (ch == ')' || ch == ']' || ch == '}')
+							depth++;
+						else if (ch == '(' || ch == '[' || ch == '{')
+						{
+							if (depth == 0)
+							{
+								if (ch != '(')
+									return new ArgumentHintResult { Entries = new ArgumentHintResult.Entry[0] };
+								parenLine = l;
+								parenColumn = c;
+								if (!argFound)
+								{
+									argLine = l;
+									argColumn = c + 1;
+								}
+								break;
+							}
+							depth--;
+						}
+						else if (ch == ',' && depth == 0)
+						{
+							if (!argFound)
+							{
+								argLine = l;
+								argColumn = c + 1;
+								argFound = true;
+							}
+							commas++;
+						}
+						else if (ch == ';' && depth == 0)
+							return new ArgumentHintResult { Entries = new ArgumentHintResult.Entry[0] };
+					}
+				}
+				if (parenLine < 0)
+					return new ArgumentHintResult { Entries = new ArgumentHintResult.Entry[0] };
+
+				string callee = CalledName(lines[parenLine], parenColumn);
+				int clangColumn = ByteColumn(text, parenLine, parenColumn + 1, out _);
+				var entries = new List<ArgumentHintResult.Entry>();
+				var seen = new HashSet<string>();
+				foreach (var completion in LibClang.CodeComplete(unit.Handle, file, parenLine + 1, clangColumn, buffers, LibClang.CompleteIncludeBriefComments))
+				{
+					if (completion.CursorKind != LibClang.CursorOverloadCandidate || !seen.Add(completion.Text))
+						continue;
+					var entry = EntryFromSignature(completion.Text, completion.ResultType);
+					entry.Comment = completion.BriefComment;
+					entries.Add(entry);
+				}
+				if (entries.Count == 0 && callee != null)
+				{
+					foreach (var e in unit.Entries.Where(e => e.Declaration && IsFunctionKind(e.CursorKind) && e.Name == callee))
+					{
+						if (!seen.Add(e.DisplayName ?? e.Name))
+							continue;
+						var entry = EntryFromSignature(e.DisplayName ?? e.Name, null);
+						entry.Location = string.Format("{0}({1})", e.File, LineOf(e.File, e.Offset) + 1);
+						entries.Add(entry);
+					}
+				}
+				return new ArgumentHintResult
+				{
+					Entries = entries.ToArray(),
+					CurrentParameter = commas,
+					i = parenLine + 1,
+					b = parenColumn,
+					f = argLine + 1,
+					h = argColumn,
+				};
+			}
+		}
+		finally
+		{
+			unit.Release();
+		}
+	}
+
+	/// <summary>The identifier right before a '(' (skipping spaces), or null.</summary>
+	static string CalledName(string lineText, int parenColumn)
+	{
+		int end = parenColumn;
+		while (end > 0 && char.IsWhiteSpace(lineText[end - 1]))
+			end--;
+		int start = end;
+		while (start > 0 && (char.IsLetterOrDigit(lineText[start - 1]) || lineText[start - 1] == '_'))
+			start--;
+		return end > start ? lineText.Substring(start, end - start) : null;
+	}
+
+	/// <summary>A hint entry from a signature such as "int Add(int a, int b)" (the result type given apart or in front).</summary>
+	static ArgumentHintResult.Entry EntryFromSignature(string signature, string resultType)
+	{
+		int open = signature.IndexOf('(');
+		int close = signature.LastIndexOf(')');
+		string head = open >= 0 ? signature.Substring(0, open).Trim() : signature.Trim();
+		if (resultType != null && head.StartsWith(resultType + " ", StringComparison.Ordinal))
+			head = head.Substring(resultType.Length + 1).Trim();
+		var parameters = new List<string>();
+		if (open >= 0 && close > open)
+		{
+			string inner = signature.Substring(open + 1, close - open - 1);
+			int depth = 0, start = 0;
+			for (int i = 0; i <= inner.Length; i++)
+			{
+				char ch = i < inner.Length ? inner[i] : ',';
+				if (ch == '(' || ch == '<' || ch == '[')
+					depth++;
+				else if (ch == ')' || ch == '>' || ch == ']')
+					depth--;
+				else if (ch == ',' && depth == 0)
+				{
+					string parameter = inner.Substring(start, i - start).Trim();
+					if (parameter.Length > 0)
+						parameters.Add(parameter);
+					start = i + 1;
+				}
+			}
+		}
+		return new ArgumentHintResult.Entry { Name = head, ReturnType = resultType, Parameters = parameters.ToArray() };
+	}
+
+	static int LineOf(string file, int offset)
+	{
+		try
+		{
+			byte[] bytes = File.ReadAllBytes(file);
+			int line = 0;
+			for (int i = 0; i < Math.Min(offset, bytes.Length); i++)
+				if (bytes[i] == '\n')
+					line++;
+			return line;
+		}
+		catch (Exception)
+		{
+			return 0;
+		}
+	}
+
+	/// <summary>
+	/// The type of the variable named name when the file reads text (e.g. the type an 'auto'
+	/// declaration was deduced to), found by parsing that text; the description is the
+	/// declaration as clang names it. Empty when no such declaration is found.
+	/// </summary>
+	public TypeQueryResult v(DocumentHandle document, string path, int line, int column, int flags, string name, string text)
+	{
+		string file = NormalizePath(path);
+		string main = document.IsValid() ? NormalizePath(document.GetFileName(true)) : file;
+		lock (_Lock)
+		{
+			CheckNotDisposed();
+			var buffers = new Dictionary<string, string>(_Buffers, StringComparer.OrdinalIgnoreCase);
+			if (text != null)
+				buffers[file] = text;
+			bool detached = !IsSourceFile(main);
+			IntPtr handle = LibClang.Parse(_ClangIndex, main, ArgumentsFor(main, detached), buffers, LibClang.TUKeepGoing);
+			if (handle == IntPtr.Zero)
+				return new TypeQueryResult();
+			try
+			{
+				var result = new TypeQueryResult();
+				LibClang.CursorVisitor visitor = null;
+				visitor = (cursor, parent, data) =>
+				{
+					if ((cursor.Kind == LibClang.CursorVarDecl || cursor.Kind == LibClang.CursorFieldDecl || cursor.Kind == LibClang.CursorParmDecl) && LibClang.GetSpelling(cursor) == name)
+					{
+						result.Type = LibClang.GetCursorTypeSpelling(cursor);
+						result.Description = result.Type + " " + name;
+						return LibClang.ChildVisitResult.Break;
+					}
+					return LibClang.ChildVisitResult.Recurse;
+				};
+				LibClang.VisitChildren(LibClang.GetTranslationUnitCursor(handle), visitor);
+				return result;
+			}
+			finally
+			{
+				LibClang.DisposeTranslationUnit(handle);
+			}
+		}
+	}
+}
