@@ -28,6 +28,21 @@ public class ClassSymbol
 		public class ParameterOption
 		{
 			public ParameterInfo[] Parameters;
+
+			/// <summary>The constructor's parameter list as it reads, e.g. "(int x, const char *name)".</summary>
+			public string Text
+			{
+				get
+				{
+					var parts = new System.Collections.Generic.List<string>();
+					foreach (var parameter in Parameters ?? new ParameterInfo[0])
+					{
+						string type = parameter.Type ?? "";
+						parts.Add(string.IsNullOrEmpty(parameter.Name) ? type : type + (type.EndsWith("*") || type.EndsWith("&") ? "" : " ") + parameter.Name);
+					}
+					return "(" + string.Join(", ", parts) + ")";
+				}
+			}
 		}
 
 		public string Name;

@@ -50,6 +50,21 @@ public class CodeModel
 		public bool Valid => Line != null;
 		public string Text => Value;
 		public string Content => Value;
+
+		/// <summary>The spaces and tabs right before the token on its line ("" when there are none).</summary>
+		public string LeadingSpace
+		{
+			get
+			{
+				string text = Line?.Text;
+				if (text == null)
+					return "";
+				int end = Math.Min(Token.Start, text.Length), start = end;
+				while (start > 0 && (text[start - 1] == ' ' || text[start - 1] == '\t'))
+					start--;
+				return text.Substring(start, end - start);
+			}
+		}
 		public int CharOffset => Token.Start;
 		/// <summary>Where the token starts (line number and column).</summary>
 		public SourceCoordinates Location => Line == null ? SourceCoordinates.Invalid : new SourceCoordinates(Line.LineNumber, Token.Start);

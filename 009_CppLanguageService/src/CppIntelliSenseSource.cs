@@ -1525,11 +1525,11 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 								cmt = CommentParser.Parse(Signatures[j].Comment);
 								if (cmt != null)
 									switch (m_Session.ServiceObject.Settings.ArgumentHints.CommentVerbosityLevel) {
-										case CppLanguageService.CppLanguageServiceSettings.CommentVerbosityLevel.Advanced:
+										case CppLanguageService.CppLanguageServiceSettings.CommentVerbosityLevel.Brief:
 											cmts = cmt.Brief;
 											break;
 
-										case CppLanguageService.CppLanguageServiceSettings.CommentVerbosityLevel.ExtraVerbose:
+										case CppLanguageService.CppLanguageServiceSettings.CommentVerbosityLevel.Extended:
 											cmts = (cmt.Brief + "\n\n" + cmt.Details).Trim();
 											break;
 

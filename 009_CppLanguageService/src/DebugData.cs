@@ -220,6 +220,11 @@ internal class DebugData
 				public uint ScopeId;
 
 				public SymbolKind Kind => m_CursorKind;
+
+				// Short names under which some callers reach the members above.
+				public uint SymbolId => m_NameID;
+				public SymbolKind p => m_CursorKind;
+				public uint e => m_NameID;
 			}
 
 			/// <summary>The id of the class (its scope).</summary>
@@ -228,10 +233,12 @@ internal class DebugData
 			public List<MemberEntry> Members = new List<MemberEntry>();
 
 			public List<MemberEntry> Entries => Members;
+			public List<MemberEntry> b => Members;
 		}
 
 		/// <summary>Each class by its id.</summary>
 		public Dictionary<uint, ClassMember> Members = new Dictionary<uint, ClassMember>();
+		public Dictionary<uint, ClassMember> h => Members;
 		/// <summary>Each class by its qualified name.</summary>
 		public Dictionary<string, ClassMember> ByKey = new Dictionary<string, ClassMember>();
 		/// <summary>The members of the global scope.</summary>

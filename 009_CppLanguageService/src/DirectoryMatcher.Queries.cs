@@ -196,7 +196,7 @@ internal partial class DirectoryMatcher
 		string head = open >= 0 ? signature.Substring(0, open).Trim() : signature.Trim();
 		if (resultType != null && head.StartsWith(resultType + " ", StringComparison.Ordinal))
 			head = head.Substring(resultType.Length + 1).Trim();
-		var parameters = new List<string>();
+		var parameters = new List<ArgumentHintResult.Parameter>();
 		if (open >= 0 && close > open)
 		{
 			string inner = signature.Substring(open + 1, close - open - 1);
@@ -212,7 +212,7 @@ internal partial class DirectoryMatcher
 				{
 					string parameter = inner.Substring(start, i - start).Trim();
 					if (parameter.Length > 0)
-						parameters.Add(parameter);
+						parameters.Add(ArgumentHintResult.Parameter.Parse(parameter));
 					start = i + 1;
 				}
 			}

@@ -7,7 +7,7 @@ using System.Linq;
 /// The symbols the user marked as favorites in the code explorer, kept in a file (one symbol a
 /// line) and saved whenever they change. Lists can also be saved to and loaded from other files.
 /// </summary>
-internal class FavoriteSymbolList
+internal class FavoriteSymbolList : IDisposable
 {
 	readonly string _Path;
 	readonly List<string> _Symbols = new List<string>();
@@ -89,4 +89,10 @@ internal class FavoriteSymbolList
 	public void c() { Clear(); }
 	public void r(string path) { Load(path); }
 	public void d(string path) { SaveAs(path); }
+
+	/// <summary>Stops telling listeners about changes (the list is saved on each change, so nothing is left to write).</summary>
+	public void Dispose()
+	{
+		Changed = null;
+	}
 }

@@ -77,7 +77,7 @@ class IncludeResolver : IHierarchyNode
             {
                 try
                 {
-                    var paths = session.y1();
+                    var paths = session.GetIncludeDirectories();
                     if (paths.IsNullOrEmpty())
                         throw new System.Exception("Failed to determine include search path for " + session.FilePath);
 
@@ -275,7 +275,7 @@ class IncludeResolver : IHierarchyNode
 
     public bool Matches(SourceInsights insights)
     {
-        var paths = session.y1();
+        var paths = session.GetIncludeDirectories();
         if (paths.IsNullOrEmpty())
             throw new System.Exception("Failed to determine include search path for " + session.FilePath);
 

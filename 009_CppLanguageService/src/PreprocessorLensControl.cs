@@ -23,7 +23,7 @@ public class PreprocessorLensControl : UserControl
 		// casts, so each item's position must equal its member's numeric value.
 		foreach (var fld in typeof(CppLanguageServiceSettings.PreprocessorMacroTipMode).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public)) {
 			// Uses the member's localized name when it has one, otherwise the member name itself.
-			string text = (fld.GetCustomAttributes(typeof(LocalizedNameAttribute), false)?.FirstOrDefault() as LocalizedNameAttribute)?.Text ?? fld.Name;
+			string text = (fld.GetCustomAttributes(typeof(PropertyDisplayAttribute), false)?.FirstOrDefault() as PropertyDisplayAttribute)?.Name ?? fld.Name;
 			this.tscbMacroMode.Items.Add(text); //Note: those must go in the same order as CppLanguageServiceSettings.PreprocessorMacroTipMode members.
 		}
 	}

@@ -600,7 +600,7 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 		/// Mismatched references show a different icon, and CheckState shows them without a
 		/// checkbox, so they can never be toggled into the rename.
 		/// </summary>
-		public int ImageIndex => parent.session.ServiceObject.MapCustomImageIndex(location.Mismatched ? CppLanguageServiceObject.CustomImageIndex.MismatchedReference : CppLanguageServiceObject.CustomImageIndex.Reference);
+		public int ImageIndex => parent.session.ServiceObject.MapCustomImageIndex(location.Mismatched ? CppLanguageServiceObject.CustomImageIndex.Warning : CppLanguageServiceObject.CustomImageIndex.Reference);
 
 		public __PREVIEWCHANGESITEMCHECKSTATE CheckState
 		{
@@ -634,7 +634,7 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 		{
 			location.Included = !location.Included;
 			parent.ApplyMarkerEdit(file, location);
-			return _VSTREESTATECHANGEREFRESH.TSCR_PARENTS_CHILDREN;
+			return _VSTREESTATECHANGEREFRESH.TSCR_PARENTSCHILDREN;
 		}
 	}
 

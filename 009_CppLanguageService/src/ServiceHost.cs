@@ -190,6 +190,32 @@ internal static class ServiceHost
 		ThreadPoolQueue.e(action);
 	}
 
+	/// <summary>
+	/// Runs the action in the background: on a worker thread of the pool, or on a thread of its
+	/// own for long-running work; an exception it throws goes to onError (reported when null).
+	/// </summary>
+	public static void m1(Action action, Action<Exception> onError, c4 options)
+	{
+		Action guarded = () =>
+		{
+			try
+			{
+				action();
+			}
+			catch (Exception ex)
+			{
+				if (onError != null)
+					onError(ex);
+				else
+					CppLanguageService.CppLanguageServiceObject.ReportException(ex, true);
+			}
+		};
+		if (options == c4.LongRunning)
+			new Thread(() => guarded()) { IsBackground = true, Name = "Language service background work" }.Start();
+		else
+			ThreadPool.QueueUserWorkItem(_ => guarded());
+	}
+
 	/// <summary>Work for the thread pool; an exception the work throws is reported, not lost.</summary>
 	public static class ThreadPoolQueue
 	{

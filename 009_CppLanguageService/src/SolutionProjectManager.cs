@@ -94,10 +94,10 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 		buildManager.AdviseUpdateSolutionEvents(this, out updateSolutionEventsCookie);
 		projectItemsEvents = ((EnvDTE80.Events2)dte.Events).ProjectItemsEvents;
 		projectItemsEvents.ItemRenamed += OnProjectItemRenamed;
-		languageService.Host.ProjectLoadMonitor.h_2 += OnProjectLoaded;
-		languageService.Host.ProjectLoadMonitor.i_2 += OnProjectUnloading;
-		languageService.Host.ProjectLoadMonitor.l_2 += OnSolutionOpened;
-		languageService.Host.ProjectLoadMonitor.c_2 += OnSolutionClosed;
+		languageService.Host.ProjectLoadMonitor.HierarchyOpened += OnProjectLoaded;
+		languageService.Host.ProjectLoadMonitor.HierarchyClosed += OnProjectUnloading;
+		languageService.Host.ProjectLoadMonitor.Initialized += OnSolutionOpened;
+		languageService.Host.ProjectLoadMonitor.Shutdown += OnSolutionClosed;
 		backgroundThread = new Thread(BackgroundThreadProc);
 		backgroundThread.Start();
 	}
@@ -376,7 +376,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 			wrapper?.Engine?.AddIncludes(previousDefines);
 			if (request != null && request.RequiresFileReopen)
 			{
-				languageService.RecheckProjectsForOpenFiles(recheckOnlyMostRecentOne: true);
+				languageService.RecheckProjectsForOpenFiles(true);
 			}
 			return true;
 		}

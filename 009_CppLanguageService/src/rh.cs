@@ -49,9 +49,9 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			SourceRange spanStart = new SourceRange(sb.Source.GetPositionCoordinates(sb.Symbol.p()), callOp);
 			// The tag is offered only when the declaration range has not been edited since it was
 			// parsed, and when this symbol has no entry already in the change tracker.
-			if (!cppLanguageService.changeTracker.e(spanStart))
+			if (!cppLanguageService.changeTracker.IsValidRange(spanStart))
 				return null;
-			if (cppLanguageService.changeTracker.a(sb.Info.i))
+			if (cppLanguageService.changeTracker.IsProcessed(sb.Info.i))
 				return null;
 
 			string spanStr;
@@ -412,7 +412,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			// The text goes into the counterpart file, whose contents were captured before
 			// editing. The tag is then removed so the same implementation cannot be created twice.
 			TextBufferUtilities.InsertLinesIntoView(m_CppLanguageService.ServiceObject, oldFileContents, -1, newDef.ToLines(), 0);
-			m_CppLanguageService.changeTracker.f(entityName);
+			m_CppLanguageService.changeTracker.MarkProcessed(entityName);
 			m_CppLanguageService.SmartTags.RemoveDynamicTag(this);
 		}
 		catch (Exception ex)

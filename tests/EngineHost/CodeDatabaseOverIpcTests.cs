@@ -168,7 +168,8 @@ namespace Core.Tests.EngineHost
 			var hints = _Project.Database.ExecuteWithRetry<ArgumentHintResult>(k => k.d4(handle, _Project.Source, 5, "\treturn c.Add(2, ".Length, false, false, null), FeatureState.Default2);
 
 			var add = Assert.Single(hints.Entries, e => e.Name == "Add");
-			Assert.Equal(new[] { "int a", "int b" }, add.Parameters);
+			Assert.Equal(new[] { "a", "b" }, add.Parameters.Select(p => p.Name).ToArray());
+			Assert.Equal(new[] { "int", "int" }, add.Parameters.Select(p => p.Type).ToArray());
 			Assert.Equal(1, hints.CurrentParameter);
 			Assert.Equal(6, hints.i);
 			Assert.Equal("\treturn c.Add".Length, hints.b);

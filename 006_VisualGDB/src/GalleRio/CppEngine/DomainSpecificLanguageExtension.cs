@@ -6,11 +6,13 @@ namespace GalleRio.CppEngine
 	/// </summary>
 	public abstract class DomainSpecificLanguageExtension
 	{
+		/// <summary>Headers the extension suggests in #include completion besides the found files (null for none).</summary>
+		public IExtraSuggestedHeaderProvider HeaderProvider;
+
 		public class Arduino : DomainSpecificLanguageExtension
 		{
 			public string MainSketchPath;
 			public string PrototypeMacroName;
-			public IExtraSuggestedHeaderProvider HeaderProvider;
 		}
 	}
 }

@@ -1,0 +1,10 @@
+/// <summary>
+/// How background work of the language service is run (ServiceHost.m1).
+/// </summary>
+public enum c4
+{
+	/// <summary>On a worker thread of the pool.</summary>
+	Pooled,
+	/// <summary>On a thread of its own, for work that may take long.</summary>
+	LongRunning,
+}
