@@ -37,6 +37,14 @@ public class CodeModel
 	}
 
 	/// <summary>
+	/// A line of the text being preprocessed (PreprocessedTextWriter.h), as opposed to a line of a
+	/// macro's definition.
+	/// </summary>
+	public class c : PositionedLine
+	{
+	}
+
+	/// <summary>
 	/// One token with its line; default(CodeNode) (no line) stands for "no token".
 	/// </summary>
 	public struct CodeNode

@@ -136,6 +136,22 @@ internal partial class nb
 	}
 
 	/// <summary>
+	/// Where the macro named macroName that a use at a byte offset of a file sees is defined: the
+	/// last #define of it before the use in that file, else one in the other files of the parse.
+	/// An empty answer (no file) when the parse has no such macro.
+	/// </summary>
+	public DirectoryMatcher.s3 r(string file, int position, string macroName)
+	{
+		var unit = CheckUnit();
+		var definitions = unit.Entries.Where(e => e.CursorKind == LibClang.CursorMacroDefinition && e.Declaration && e.Name == macroName).Select(e => (DirectoryMatcher.IndexEntry?)e).ToList();
+		var before = file == null ? null : definitions.Where(e => DirectoryMatcher.PathsEqual(e.Value.File, file) && e.Value.Offset <= position).OrderBy(e => e.Value.Offset).LastOrDefault();
+		var found = before ?? definitions.FirstOrDefault();
+		if (found == null)
+			return default(DirectoryMatcher.s3);
+		return new DirectoryMatcher.s3 { a = found.Value.File, b = found.Value.Offset };
+	}
+
+	/// <summary>
 	/// True while the parse is current: its unit is held, and none of the files it is made of (nor
 	/// their editor buffers, nor the flags) changed since.
 	/// </summary>
