@@ -203,7 +203,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 					if (state.IsIncremental && state.Document != null)
 						methodContext = GetCompletionPoint(state, squb, line);
 					// sm is -1 unless a keyword above moved the completion point.
-					var fe = squb.GetCompletionList(state.ChangeNumber, sm != -1 ? sm : pos, new CodeReference { Text = line, Location = ct }, ap == CppCompletionSet.CompletionMode.Constructor, isPreProc, isPreProc, methodContext);
+					var fe = squb.GetCodeCompletionWords(state.ChangeNumber, sm != -1 ? sm : pos, new CodeReference { Text = line, Location = ct }, ap == CppCompletionSet.CompletionMode.Constructor, isPreProc, isPreProc, methodContext);
 					try {
 						// Done only for non-incremental requests. Failures are ignored because
 						// extending the word is optional.
@@ -357,7 +357,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 			catch {
 			}
 		}
-		string[] x1 = backend.GetIncludeDirectories();
+		string[] x1 = backend.GetIncludeSearchPath();
 		if (x1 == null)
 			throw new Exception(string.Format("Cannot query include path for {0} in {1}", backend.FilePath, backend.CodeEngine.ProjectPath));
 		string resultingFile = backend.CodeEngine.i2(x1, f);
@@ -867,7 +867,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 			if (fileName.Length >= lastBrace + 3 && fileName[lastBrace + 2] == ':')
 				tmp = fileName.Substring(lastBrace + 1, offsetLength - lastBrace - 1);
 		}
-		string[] includeDirs = b.GetIncludeDirectories();
+		string[] includeDirs = b.GetIncludeSearchPath();
 		if (includeDirs != null)
 			b.CodeCompletionLog.Log("Found {0} include paths for {1}", includeDirs.Length, b.FilePath);
 		List<IncludeFileList.IncludeFileItem> files;

@@ -233,20 +233,33 @@ internal partial class DirectoryMatcher
 		return handle;
 	}
 
-	/// <summary>The distinct names of the entities declared in the document's unit, sorted.</summary>
+	/// <summary>
+	/// The directories the #include lines of the document's unit are searched in, in search
+	/// order: the -iquote, -I, -isystem and -idirafter arguments it is parsed with.
+	/// </summary>
 	public string[] o4(DocumentHandle document)
 	{
-		if (!document.IsValid())
+		string main = NormalizePath(document.GetFileName(true));
+		if (string.IsNullOrEmpty(main))
 			return new string[0];
-		var unit = GetUnit(NormalizePath(document.GetFileName(true)), false);
-		try
+		string[] args;
+		lock (_Lock)
+			args = ArgumentsFor(main, !IsSourceFile(main));
+		var dirs = new List<string>();
+		string[] options = { "-iquote", "-I", "-isystem", "-idirafter" };
+		for (int i = 0; i < args.Length; i++)
 		{
-			return unit.Entries.Where(e => e.Declaration && !string.IsNullOrEmpty(e.Name)).Select(e => e.Name).Distinct().OrderBy(n => n, StringComparer.Ordinal).ToArray();
+			foreach (var option in options)
+			{
+				if (!args[i].StartsWith(option, StringComparison.Ordinal))
+					continue;
+				string dir = args[i].Length > option.Length ? args[i].Substring(option.Length) : (i + 1 < args.Length ? args[++i] : null);
+				if (!string.IsNullOrEmpty(dir) && !dirs.Contains(dir))
+					dirs.Add(dir.Trim('"'));
+				break;
+			}
 		}
-		finally
-		{
-			unit.Release();
-		}
+		return dirs.ToArray();
 	}
 
 	/// <summary>Where the background indexing stands: the sources not parsed yet and the ones parsed.</summary>

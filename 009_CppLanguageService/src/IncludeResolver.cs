@@ -77,7 +77,7 @@ class IncludeResolver : IHierarchyNode
             {
                 try
                 {
-                    var paths = session.GetIncludeDirectories();
+                    var paths = session.GetIncludeSearchPath();
                     if (paths.IsNullOrEmpty())
                         throw new System.Exception("Failed to determine include search path for " + session.FilePath);
 
@@ -275,7 +275,7 @@ class IncludeResolver : IHierarchyNode
 
     public bool Matches(SourceInsights insights)
     {
-        var paths = session.GetIncludeDirectories();
+        var paths = session.GetIncludeSearchPath();
         if (paths.IsNullOrEmpty())
             throw new System.Exception("Failed to determine include search path for " + session.FilePath);
 

@@ -1895,41 +1895,6 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         database?.Execute(k => k.l3(), FeatureState.Default2);
     }
 
-    /// <summary>
-    /// The directories a file's #include lines are searched in, in search order: the -iquote,
-    /// -I, -isystem and -idirafter arguments of its own flags, or else of the project's C or C++
-    /// defaults (relative ones taken from the project's directory). Empty when there are none.
-    /// </summary>
-    public string[] GetIncludeDirectories(string path)
-    {
-        CompilerFlagsForJalsaVio fileFlags = null;
-        if (path != null)
-            perFileFlags?.TryGetValue(NormalizePath(path), out fileFlags);
-        bool isC = path != null && path.EndsWith(".c", StringComparison.OrdinalIgnoreCase);
-        string[] flags = fileFlags?.AllFlags ?? (isC ? cFlags : cxxFlags)?.Flags ?? new string[0];
-        string baseDir = Path.GetDirectoryName(projectFile);
-        var dirs = new List<string>();
-        string[] options = { "-iquote", "-I", "-isystem", "-idirafter" };
-        for (int i = 0; i < flags.Length; i++)
-        {
-            foreach (var option in options)
-            {
-                if (flags[i] == null || !flags[i].StartsWith(option, StringComparison.Ordinal))
-                    continue;
-                string dir = flags[i].Length > option.Length ? flags[i].Substring(option.Length) : (i + 1 < flags.Length ? flags[++i] : null);
-                if (string.IsNullOrEmpty(dir))
-                    break;
-                dir = dir.Trim('"');
-                if (!IsUrl(dir) && !Path.IsPathRooted(dir) && baseDir != null)
-                    dir = Path.GetFullPath(Path.Combine(baseDir, dir));
-                if (!dirs.Contains(dir))
-                    dirs.Add(dir);
-                break;
-            }
-        }
-        return dirs.ToArray();
-    }
-
     public static bool IsUrl(string path)
     {
         return path?.Contains("://") ?? false;

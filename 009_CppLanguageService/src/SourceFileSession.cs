@@ -287,6 +287,22 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 		}
 	}
 
+	/// <summary>
+	/// The parameter help at a 0-based line and column: the functions the argument list there can
+	/// call, the argument the caret is in and where the list's bracket is.
+	/// </summary>
+	public MethodTipInfo GetMethodTip(int line, int column, ProjectJalsaVioBackend.ImmediateCompletionPoint completionPoint)
+	{
+		ArgumentHintResult hints = ListCallableFunctions(line, column, completionPoint);
+		return new MethodTipInfo
+		{
+			Methods = hints.Entries != null && hints.Entries.Length > 0 ? hints.Entries : null,
+			CurrentParameter = hints.CurrentParameter,
+			OpenBracketLine = hints.i,
+			OpenBracketColumn = hints.i != 0 ? hints.b + 1 : 0,
+		};
+	}
+
 	public string[] GetIncludeSearchPath()
 	{
 		try
@@ -1636,9 +1652,6 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 	public IDiagnosticImageList ErrorImages => hostObject.ErrorImageListProvider;
 
 	public ProjectJalsaVioBackend CodeEngine => backend;
-
-	/// <summary>The directories this file's #include lines are searched in (see ProjectJalsaVioBackend.GetIncludeDirectories).</summary>
-	public string[] GetIncludeDirectories() => backend.GetIncludeDirectories(filePath);
 
 	public Guid LanguageId => hostObject.ExtensionCommandGuid;
 
