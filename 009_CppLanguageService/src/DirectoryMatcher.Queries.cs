@@ -279,4 +279,113 @@ internal partial class DirectoryMatcher
 			}
 		}
 	}
+
+	// CXCursor_CXXBaseSpecifier and CXCursor_TranslationUnit.
+	const int CursorBaseSpecifier = 44, CursorTranslationUnitKind = 300;
+
+	/// <summary>
+	/// The class at a byte offset of a file and the virtual methods its base classes (and theirs)
+	/// declare, nearest base first, each with its parameters and its declaration as written; bit 0
+	/// of Flags marks the ones the class already declares. Returned serialized (ObjectSerializer).
+	/// </summary>
+	public byte[] o(DocumentHandle document, string path, int offset)
+	{
+		string file = NormalizePath(path);
+		var unit = UnitOf(document, path);
+		try
+		{
+			lock (_Lock)
+			{
+				CheckNotDisposed();
+				var result = new ClassDeclaration { Name = "", Methods = new ClassDeclaration.MethodInfo[0] };
+				var cursor = LibClang.GetCursorAt(unit.Handle, file, offset);
+				while (!LibClang.IsNull(cursor) && !IsClassKind(cursor.Kind) && cursor.Kind != CursorTranslationUnitKind)
+					cursor = LibClang.GetSemanticParent(cursor);
+				if (LibClang.IsNull(cursor) || !IsClassKind(cursor.Kind))
+					return ObjectSerializer.Serialize(result);
+				result.Name = LibClang.GetSpelling(cursor);
+
+				var own = new HashSet<string>(Children(cursor).Where(c => c.Kind == LibClang.CursorCXXMethod).Select(c => LibClang.GetDisplayName(c)));
+				var methods = new List<ClassDeclaration.MethodInfo>();
+				var seen = new HashSet<string>();
+				var visited = new HashSet<string>();
+				var pending = new Queue<LibClang.CXCursor>(Bases(cursor));
+				while (pending.Count > 0)
+				{
+					var baseClass = pending.Dequeue();
+					if (!visited.Add(LibClang.GetUSR(baseClass)))
+						continue;
+					foreach (var method in Children(baseClass).Where(c => c.Kind == LibClang.CursorCXXMethod && LibClang.IsVirtualMethod(c)))
+					{
+						string signature = LibClang.GetDisplayName(method);
+						if (!seen.Add(signature))
+							continue;
+						methods.Add(new ClassDeclaration.MethodInfo
+						{
+							Name = LibClang.GetSpelling(method),
+							ClassName = LibClang.GetSpelling(baseClass),
+							DeclarationText = DeclarationText(method, unit),
+							Parameters = Children(method).Where(c => c.Kind == LibClang.CursorParmDecl).Select(c => new ClassDeclaration.ParameterInfo { Name = LibClang.GetSpelling(c), Type = LibClang.GetCursorTypeSpelling(c) }).ToArray(),
+							Flags = own.Contains(signature) ? 1 : 0,
+						});
+					}
+					foreach (var next in Bases(baseClass))
+						pending.Enqueue(next);
+				}
+				result.Methods = methods.ToArray();
+				return ObjectSerializer.Serialize(result);
+			}
+		}
+		finally
+		{
+			unit.Release();
+		}
+	}
+
+	static bool IsClassKind(int kind)
+	{
+		return kind == LibClang.CursorClassDecl || kind == LibClang.CursorStructDecl || kind == LibClang.CursorClassTemplate;
+	}
+
+	static List<LibClang.CXCursor> Children(LibClang.CXCursor parent)
+	{
+		var children = new List<LibClang.CXCursor>();
+		LibClang.CursorVisitor visitor = (cursor, p, data) =>
+		{
+			children.Add(cursor);
+			return LibClang.ChildVisitResult.Continue;
+		};
+		LibClang.VisitChildren(parent, visitor);
+		return children;
+	}
+
+	/// <summary>The definitions of the classes a class derives from directly.</summary>
+	static IEnumerable<LibClang.CXCursor> Bases(LibClang.CXCursor classCursor)
+	{
+		foreach (var specifier in Children(classCursor).Where(c => c.Kind == CursorBaseSpecifier))
+		{
+			var referenced = LibClang.GetReferenced(specifier);
+			if (LibClang.IsNull(referenced))
+				continue;
+			var definition = LibClang.GetDefinition(referenced);
+			yield return LibClang.IsNull(definition) ? referenced : definition;
+		}
+	}
+
+	/// <summary>A declaration as written in its file (up to its body or its ';'), with its lines joined.</summary>
+	string DeclarationText(LibClang.CXCursor cursor, ParsedUnit unit)
+	{
+		string declFile = LibClang.GetCursorExtent(cursor, out int start, out int end);
+		if (declFile == null || end <= start)
+			return LibClang.GetDisplayName(cursor);
+		string path = NormalizePath(declFile);
+		byte[] bytes = unit.Buffers.TryGetValue(path, out var buffered) ? Encoding.UTF8.GetBytes(buffered) : File.Exists(path) ? File.ReadAllBytes(path) : null;
+		if (bytes == null || end > bytes.Length)
+			return LibClang.GetDisplayName(cursor);
+		string text = Encoding.UTF8.GetString(bytes, start, end - start);
+		int body = text.IndexOf('{');
+		if (body >= 0)
+			text = text.Substring(0, body);
+		return string.Join(" ", text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim())).Trim();
+	}
 }
