@@ -280,6 +280,40 @@ internal class DebugData
 	public Dictionary<uint, FunctionInfo> Functions = new Dictionary<uint, FunctionInfo>();
 	public LineTable Lines = new LineTable();
 	public ParseTreeNodes ParseTree;
+	/// <summary>The functions declared in the file, each with the names of its parameters.</summary>
+	[Serializable]
+	public class FunctionTableData
+	{
+		[Serializable]
+		public struct Entry
+		{
+			/// <summary>The offset of the function's name.</summary>
+			public int Offset;
+			/// <summary>The parameter names, as indices into Strings, in order.</summary>
+			public int[] ArgumentNameIds;
+			/// <summary>The function returns a value (its result type is not void; constructors and destructors return none).</summary>
+			public bool HasReturnValue;
+		}
+
+		public List<Entry> Entries = new List<Entry>();
+	}
+
+	/// <summary>A text of the string table.</summary>
+	[Serializable]
+	public struct StringEntry
+	{
+		public string Text;
+
+		public string GetText()
+		{
+			return Text;
+		}
+	}
+
+	public FunctionTableData FunctionTable = new FunctionTableData();
+	/// <summary>The texts the other tables refer to by index.</summary>
+	public List<StringEntry> Strings = new List<StringEntry>();
+
 	public ClassInfo Classes;
 	public JumpTable Jumps;
 

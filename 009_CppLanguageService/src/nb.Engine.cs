@@ -111,6 +111,31 @@ internal partial class nb
 				members.Members.Add(new DebugData.ClassInfo.ClassMember.MemberEntry { m_NameID = id, m_CursorKind = e.Kind, ScopeId = owner });
 		}
 
+		// Each function declared in the file with the names of its parameters (the parameter
+		// declarations inside its extent, in order).
+		var stringIds = new Dictionary<string, int>();
+		int StringId(string text)
+		{
+			if (!stringIds.TryGetValue(text, out int index))
+			{
+				index = data.Strings.Count;
+				data.Strings.Add(new DebugData.StringEntry { Text = text });
+				stringIds[text] = index;
+			}
+			return index;
+		}
+		var parameters = inFile.Where(e => e.CursorKind == LibClang.CursorParmDecl && e.Declaration).ToList();
+		foreach (var function in inFile.Where(e => e.Declaration && DirectoryMatcher.IsFunctionKind(e.CursorKind)))
+		{
+			data.FunctionTable.Entries.Add(new DebugData.FunctionTableData.Entry
+			{
+				Offset = function.Offset,
+				ArgumentNameIds = parameters.Where(p => p.Offset > function.Offset && p.Offset < function.ExtentEnd && !string.IsNullOrEmpty(p.Name)
+					&& !bodies.Any(b => b.ExtentStart > function.ExtentStart && b.ExtentStart < p.Offset && p.Offset < b.ExtentEnd)).Select(p => StringId(p.Name)).ToArray(),
+				HasReturnValue = HasReturnValue(function, unit),
+			});
+		}
+
 		byte[] block;
 		using (var stream = new MemoryStream())
 		{
@@ -133,6 +158,41 @@ internal partial class nb
 	{
 		CheckUnit();
 		return _Owner.CollectOccurrences(symbol, includeOverloads, (ExpressionMode)expressionMode);
+	}
+
+	static readonly string[] DeclarationSpecifiers = { "static", "inline", "virtual", "extern", "constexpr", "consteval", "explicit", "friend", "__inline", "__forceinline" };
+
+	/// <summary>
+	/// Whether a function returns a value: constructors and destructors do not; others unless the
+	/// text before their name (the result type, less specifiers such as static or inline) is void.
+	/// </summary>
+	static bool HasReturnValue(DirectoryMatcher.IndexEntry function, DirectoryMatcher.ParsedUnit unit)
+	{
+		if (function.CursorKind == LibClang.CursorConstructor || function.CursorKind == LibClang.CursorDestructor)
+			return false;
+		try
+		{
+			string path = DirectoryMatcher.NormalizePath(function.File);
+			byte[] bytes = unit.Buffers.TryGetValue(path, out var buffered) ? System.Text.Encoding.UTF8.GetBytes(buffered) : File.ReadAllBytes(path);
+			if (function.ExtentStart < 0 || function.Offset > bytes.Length || function.ExtentStart >= function.Offset)
+				return true;
+			string prefix = System.Text.Encoding.UTF8.GetString(bytes, function.ExtentStart, function.Offset - function.ExtentStart);
+			// A qualified name ("Cls::Method") leaves its scope in the prefix.
+			int scope = prefix.LastIndexOf("::", StringComparison.Ordinal);
+			if (scope >= 0)
+			{
+				int start = scope;
+				while (start > 0 && (char.IsLetterOrDigit(prefix[start - 1]) || prefix[start - 1] == '_' || prefix[start - 1] == ':'))
+					start--;
+				prefix = prefix.Substring(0, start);
+			}
+			var words = prefix.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Where(w => Array.IndexOf(DeclarationSpecifiers, w) < 0).ToArray();
+			return !(words.Length == 1 && words[0] == "void");
+		}
+		catch (Exception)
+		{
+			return true;
+		}
 	}
 
 	/// <summary>

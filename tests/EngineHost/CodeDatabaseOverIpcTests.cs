@@ -161,6 +161,21 @@ namespace Core.Tests.EngineHost
 		}
 
 		[Fact]
+		public void FunctionTableGivesTheParameterNamesOfEachFunction()
+		{
+			var handle = _Project.OpenFile(_Project.Header);
+			var parsed = _Project.Database.ExecuteWithRetry<nb>(k => k.l1(handle, _Project.Header, false, ParseFlags.All), FeatureState.Default2);
+			var results = _Project.Database.ExecuteWithRetry<nb.b>(k => parsed.j(), FeatureState.Default2);
+			parsed.Dispose();
+
+			// As the doxygen comment generator reads it.
+			var data = DebugData.Read(results.DebugBlock);
+			var add = data.FunctionTable.Entries.Single(f => f.Offset == EngineHostProject.OffsetOf(EngineHostProject.HeaderText, "Add(int a"));
+			Assert.Equal(new[] { "a", "b" }, add.ArgumentNameIds.Select(id => data.Strings[id].GetText()).ToArray());
+			Assert.True(add.HasReturnValue);
+		}
+
+		[Fact]
 		public void ArgumentHintInACallListsTheMethodAndTheCurrentArgument()
 		{
 			var handle = _Project.OpenFile(_Project.Source);
