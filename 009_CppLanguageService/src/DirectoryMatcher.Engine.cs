@@ -1042,6 +1042,7 @@ internal partial class DirectoryMatcher
 		readonly object _SyncRoot = new object();
 		g _Progress;
 		SourceEntity[][] _Results;
+		byte[] _Records;
 		Exception _Error;
 		volatile bool _Aborted;
 
@@ -1069,6 +1070,37 @@ internal partial class DirectoryMatcher
 				}
 			})
 			{ IsBackground = true, Name = "C++ engine search" };
+			thread.Start();
+		}
+
+		/// <summary>Starts a search of the relations among the given entities (see DirectoryMatcher.k1).</summary>
+		internal d3(DirectoryMatcher database, NodeDescriptor[] nodes, SearchFlags flags)
+		{
+			_Progress.b = SymbolSearchPhase.sspCreatingFileList;
+			var thread = new Thread(() =>
+			{
+				try
+				{
+					var records = database.Relations(nodes, flags, this);
+					lock (_SyncRoot)
+					{
+						_Records = records;
+						_Results = new SourceEntity[0][];
+					}
+				}
+				catch (Exception ex)
+				{
+					lock (_SyncRoot)
+						_Error = ex;
+				}
+				finally
+				{
+					lock (_SyncRoot)
+						_Progress.b = SymbolSearchPhase.sspDone;
+					_Done.Set();
+				}
+			})
+			{ IsBackground = true, Name = "C++ engine relation search" };
 			thread.Start();
 		}
 
@@ -1112,10 +1144,14 @@ internal partial class DirectoryMatcher
 			}
 		}
 
-		/// <summary>The cached records of group i; this engine keeps no record cache, so there are none.</summary>
+		/// <summary>
+		/// The relation records a relation search found (12 bytes each: the RelationKind, the
+		/// index of the target entity, the index of the source entity); null for other searches.
+		/// </summary>
 		public byte[] n(int i)
 		{
-			return null;
+			lock (_SyncRoot)
+				return i == 0 ? _Records : null;
 		}
 
 		/// <summary>Stops the search.</summary>

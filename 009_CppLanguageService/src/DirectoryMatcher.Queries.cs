@@ -280,6 +280,141 @@ internal partial class DirectoryMatcher
 		}
 	}
 
+	/// <summary>
+	/// Starts a search of the relations among the given entities, over the whole project: a
+	/// function that calls another (Calls) or uses a variable or field (RefersTo) in its body.
+	/// An entity's Relations, when set, limits the relations searched from it.
+	/// </summary>
+	public d3 k1(SearchFlags flags, NodeDescriptor[] nodes, tb2 operation)
+	{
+		CheckNotDisposed();
+		return new d3(this, nodes ?? new NodeDescriptor[0], flags);
+	}
+
+	internal byte[] Relations(NodeDescriptor[] nodes, SearchFlags flags, d3 progress)
+	{
+		var entries = new List<IndexEntry>();
+		EnsureIndexed(null, () => progress.IsAborted, unit => entries.AddRange(unit.Entries), progress);
+		var indices = new Dictionary<string, List<int>>();
+		for (int n = 0; n < nodes.Length; n++)
+		{
+			if (string.IsNullOrEmpty(nodes[n].EntityID))
+				continue;
+			if (!indices.TryGetValue(nodes[n].EntityID, out var list))
+				indices[nodes[n].EntityID] = list = new List<int>();
+			list.Add(n);
+		}
+		var kinds = new Dictionary<string, int>();
+		foreach (var e in entries.Where(e => e.Declaration && indices.ContainsKey(e.Usr)))
+			kinds[e.Usr] = e.CursorKind;
+		var bodies = entries.Where(e => e.Definition && IsFunctionKind(e.CursorKind) && indices.ContainsKey(e.Usr) && e.ExtentEnd > e.ExtentStart).ToList();
+		var found = new HashSet<Tuple<RelationKind, int, int>>();
+		foreach (var use in entries.Where(e => !e.Declaration && indices.ContainsKey(e.Usr) && kinds.ContainsKey(e.Usr)))
+		{
+			int targetKind = kinds[use.Usr];
+			RelationKind kind = IsFunctionKind(targetKind) ? RelationKind.Calls
+				: targetKind == LibClang.CursorVarDecl || targetKind == LibClang.CursorFieldDecl ? RelationKind.RefersTo : RelationKind.None;
+			if (kind == RelationKind.None)
+				continue;
+			foreach (var body in bodies)
+			{
+				if (body.Usr == use.Usr || !PathsEqual(body.File, use.File) || use.Offset < body.ExtentStart || use.Offset >= body.ExtentEnd)
+					continue;
+				foreach (int source in indices[body.Usr])
+				{
+					var wanted = nodes[source].Relations & (RelationKind.Calls | RelationKind.Overrides | RelationKind.Derives | RelationKind.RefersTo);
+					if (wanted != RelationKind.None && (wanted & kind) == 0)
+						continue;
+					foreach (int target in indices[use.Usr])
+						found.Add(Tuple.Create(kind, target, source));
+				}
+			}
+			if ((flags & SearchFlags.StopAtFirstMatch) != 0 && found.Count > 0)
+				break;
+		}
+		var records = new byte[found.Count * 12];
+		int offset = 0;
+		foreach (var record in found)
+		{
+			BitConverter.GetBytes((int)record.Item1).CopyTo(records, offset);
+			BitConverter.GetBytes(record.Item2).CopyTo(records, offset + 4);
+			BitConverter.GetBytes(record.Item3).CopyTo(records, offset + 8);
+			offset += 12;
+		}
+		return records;
+	}
+
+	/// <summary>
+	/// What the tooltip of a completion item shows: the declaration of the entity named itemName
+	/// (qualifiedName, when given, picks among entities of that name) where the file's last parse
+	/// declares it, with the comment lines right above it; failing that, the item's own text and
+	/// brief comment.
+	/// </summary>
+	public SnippetExpansionRef q4(ne completions, string path, int line, int column, int flags, string itemName, int kind, string sourceText, string qualifiedName)
+	{
+		var item = completions?.Items?.FirstOrDefault(i => i.Name == itemName) ?? default(ne.Item);
+		var result = new SnippetExpansionRef { Declaration = item.Text ?? itemName, Comments = string.IsNullOrEmpty(item.Comment) ? new string[0] : item.Comment.Replace("\r\n", "\n").Split('\n') };
+		string file = NormalizePath(path);
+		var handle = k3(file);
+		var unit = UnitOf(handle, file);
+		try
+		{
+			var entry = unit.Entries.Where(e => e.Declaration && (qualifiedName != null ? e.QualifiedName == qualifiedName || e.DisplayName == qualifiedName : e.Name == itemName))
+				.Select(e => (IndexEntry?)e).FirstOrDefault();
+			if (entry == null)
+				return result;
+			string declFile = NormalizePath(entry.Value.File);
+			byte[] bytes = unit.Buffers.TryGetValue(declFile, out var buffered) ? Encoding.UTF8.GetBytes(buffered) : File.Exists(declFile) ? File.ReadAllBytes(declFile) : null;
+			if (bytes == null)
+				return result;
+			string text = Encoding.UTF8.GetString(bytes);
+			int start = Math.Min(Encoding.UTF8.GetString(bytes, 0, Math.Min(entry.Value.ExtentStart >= 0 ? entry.Value.ExtentStart : entry.Value.Offset, bytes.Length)).Length, text.Length);
+			string[] lines = text.Replace("\r\n", "\n").Split('\n');
+			int declLine = text.Substring(0, start).Count(ch => ch == '\n');
+			result.File = declFile;
+			result.Line = declLine;
+			result.Column = start - (text.LastIndexOf('\n', Math.Max(0, start - 1)) + 1);
+			int end = Math.Min(Encoding.UTF8.GetString(bytes, 0, Math.Min(Math.Max(entry.Value.ExtentEnd, entry.Value.Offset), bytes.Length)).Length, text.Length);
+			string declaration = text.Substring(start, Math.Max(0, end - start));
+			int body = declaration.IndexOf('{');
+			if (body >= 0)
+				declaration = declaration.Substring(0, body);
+			declaration = declaration.Trim().TrimEnd(';').Trim();
+			if (declaration.Length > 0)
+				result.Declaration = declaration;
+			// The comment lines right above the declaration, top to bottom.
+			var comments = new List<string>();
+			bool inBlock = false;
+			for (int n = declLine - 1; n >= 0; n--)
+			{
+				string trimmed = lines[n].Trim();
+				if (inBlock)
+				{
+					comments.Insert(0, trimmed);
+					if (trimmed.StartsWith("/*"))
+						inBlock = false;
+					continue;
+				}
+				if (trimmed.StartsWith("//"))
+					comments.Insert(0, trimmed);
+				else if (trimmed.EndsWith("*/"))
+				{
+					comments.Insert(0, trimmed);
+					inBlock = !trimmed.StartsWith("/*");
+				}
+				else
+					break;
+			}
+			if (comments.Count > 0)
+				result.Comments = comments.ToArray();
+			return result;
+		}
+		finally
+		{
+			unit.Release();
+		}
+	}
+
 	// CXCursor_CXXBaseSpecifier and CXCursor_TranslationUnit.
 	const int CursorBaseSpecifier = 44, CursorTranslationUnitKind = 300;
 

@@ -495,7 +495,7 @@ internal class SmartIndenter
 		public void AddScope(CodeModel.CodeNode start, CodeModel.CodeNode end, bool isBlockScope)
 		{
 			// Scopes whose end nodes fail f() are not recorded.
-			if (!start.f() || !end.f())
+			if (!start.IsValid() || !end.IsValid())
 				return;
 			scopes.Add(new IndentScope(start, end, isBlockScope));
 		}

@@ -3020,7 +3020,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 		if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetLineHeight(out lineHeight)))
 			return false;
 
-		return backend.BackendObject.ClipboardRing.Show(caretPoint.X, caretPoint.Y + lineHeight, view, callback);
+		return backend.BackendObject.ClipboardRing.ShowHistoryMenu(caretPoint.X, caretPoint.Y + lineHeight, view, callback);
 	}
 
 	public void SetContext(IVsTextView view, ITextBuffer buffer, object context)

@@ -36,6 +36,24 @@ internal class vn2
 		{
 			return string.Join(Environment.NewLine + Environment.NewLine, _Sections);
 		}
+
+		/// <summary>The tooltip as the quick info shows it (its text as the description lines).</summary>
+		public static implicit operator QuickInfo.Content(d tip)
+		{
+			return tip == null ? null : QuickInfo.Content.FromDescription(tip.ToString());
+		}
+
+		/// <summary>A quick info text as a tooltip: its title (when set) and its lines as one section.</summary>
+		public static implicit operator d(QuickInfo.Content content)
+		{
+			if (content == null)
+				return null;
+			var lines = new List<string>();
+			if (!string.IsNullOrEmpty(content.Title))
+				lines.Add(content.Title);
+			lines.AddRange(content.Lines ?? new List<string>());
+			return b(string.Join(Environment.NewLine, lines));
+		}
 	}
 
 	readonly int _MaxLineLength, _MaxPrecedingCommentLines, _MaxFollowingCommentLines, _MaxDeclarationLines;
