@@ -18,6 +18,8 @@ public class CodeModel
 		public int Index;
 		public int LineNumber;
 		public string Text;
+		/// <summary>The line goes on in the next one (it ends in a backslash or inside a block comment).</summary>
+		public bool IsContinued;
 
 		/// <summary>The line number (the same as LineNumber).</summary>
 		public int Line => LineNumber;
@@ -35,6 +37,14 @@ public class CodeModel
 	}
 
 	/// <summary>
+	/// A line of the text being preprocessed (PreprocessedTextWriter.h), as opposed to a line of a
+	/// macro's definition.
+	/// </summary>
+	public class c : PositionedLine
+	{
+	}
+
+	/// <summary>
 	/// One token with its line; default(CodeNode) (no line) stands for "no token".
 	/// </summary>
 	public struct CodeNode
@@ -48,6 +58,21 @@ public class CodeModel
 		public bool Valid => Line != null;
 		public string Text => Value;
 		public string Content => Value;
+
+		/// <summary>The spaces and tabs right before the token on its line ("" when there are none).</summary>
+		public string LeadingSpace
+		{
+			get
+			{
+				string text = Line?.Text;
+				if (text == null)
+					return "";
+				int end = Math.Min(Token.Start, text.Length), start = end;
+				while (start > 0 && (text[start - 1] == ' ' || text[start - 1] == '\t'))
+					start--;
+				return text.Substring(start, end - start);
+			}
+		}
 		public int CharOffset => Token.Start;
 		/// <summary>Where the token starts (line number and column).</summary>
 		public SourceCoordinates Location => Line == null ? SourceCoordinates.Invalid : new SourceCoordinates(Line.LineNumber, Token.Start);

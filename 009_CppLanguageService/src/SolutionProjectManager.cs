@@ -376,7 +376,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 			wrapper?.Engine?.AddIncludes(previousDefines);
 			if (request != null && request.RequiresFileReopen)
 			{
-				languageService.RecheckProjectsForOpenFiles(recheckOnlyMostRecentOne: true);
+				languageService.RecheckProjectsForOpenFiles(true);
 			}
 			return true;
 		}
