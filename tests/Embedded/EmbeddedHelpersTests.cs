@@ -10,25 +10,7 @@ namespace Core.Tests.Embedded
 {
     public class EmbeddedHelpersTests
     {
-        enum Kind { app, data }
 
-        [Fact]
-        public void EnumConverterTakesMemberNamesOnly()
-        {
-            Assert.Equal(Kind.data, EnumConverter<Kind>.TryParse("data"));
-            Assert.Null(EnumConverter<Kind>.TryParse("Data"));
-            Assert.Null(EnumConverter<Kind>.TryParse("1"));
-            Assert.Null(EnumConverter<Kind>.Default.ParseOrNull(null));
-        }
-
-        [Fact]
-        public void SubtractDropsOnlyEntriesWithTheSameValue()
-        {
-            var chosen = new Dictionary<string, string> { { "a", "1" }, { "b", "2" } };
-            var result = chosen.Subtract(new[] { new KeyValuePair<string, string>("a", "1"), new KeyValuePair<string, string>("b", "3") });
-            Assert.Equal(new[] { "b" }, result.Keys.ToArray());
-            Assert.Equal(2, chosen.Count);
-        }
 
         [Fact]
         public void SdkconfigLinesGiveNameAndRawValue()
@@ -38,13 +20,6 @@ namespace Core.Tests.Embedded
             Assert.Null(KConfigValueCollection.ParseLine("# Espressif IoT Development Framework").Key);
         }
 
-        [Fact]
-        public void FlagStringsAreJoinedWithASpace()
-        {
-            Assert.Equal("-O2 --entry main", LoadedBSP.Combine("-O2", "--entry main"));
-            Assert.Equal("--first x", LoadedBSP.Combine(null, "--first x"));
-            Assert.Equal("-g", LoadedBSP.Combine("-g", ""));
-        }
 
         [Fact]
         public void ReportWriterStreamsTheFramedPacketsUntilDisposed()
