@@ -55,7 +55,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 	private CMakeTargetItem FindTarget(CMakeTargetReference reference, string kind, string alternativeKind = null)
 	{
 		CMakeTargetItem result = null;
-		foreach (CMakeTargetItem item in project.h4)
+		foreach (CMakeTargetItem item in project.Targets)
 		{
 			// A match by target name is returned at once. A match by declaring file and line is
 			// only remembered, so a later item matching by name still takes precedence; if several
@@ -85,8 +85,8 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		var cmakeProfile = profile as ya3 ?? throw new Exception("Cannot commit embedded profile that was not derived from CMake");
 		var bspTarget = FindTarget(cmakeProfile.c, "bsp", "standalone_bsp") ?? throw new Exception($"No BSP target matches {cmakeProfile.c.Location.RawFilePath}:{cmakeProfile.c.Location.LineNumber}");
 		var bspScope = CreateScope(bspTarget, null);
-		BspCMakeImporter.WriteBspProperties(bspScope, profile, project.r2.ToLocation().Path, LoadCMakeFile, null);
-		var mainTarget = project.u2(false);
+		BspCMakeImporter.WriteBspProperties(bspScope, profile, project.CMakeProjectRoot.ToLocation().Path, LoadCMakeFile, null);
+		var mainTarget = project.GetStartupTarget(false);
 
 		var config = mainTarget == null ? null : CreateScope(mainTarget, null);
 		// The linker script and memory list are written only when the main target exists; the BSP
@@ -137,7 +137,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		if (!editor(profile, mcu))
 			return;
 		CommitEmbeddedProfile(profile);
-		project.t5();
+		project.ReloadCodeModel(false);
 	}
 
 	private static void LoadProfile(ProjectModel.BuildTarget target, out VisualGDB.Backend.Subsystems.Project.EmbeddedProfile profile, out BSPEngine.LoadedBSP.ConfiguredMCU mcu)
@@ -226,7 +226,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 	{
 		var config = GetTargetPropertyList(target);
 		// The active platform is used when none is given.
-		var platformName = platform ?? project.g5?.c_2 ?? throw new Exception("Could not determine the active platform name");
+		var platformName = platform ?? project.SelectedConfiguration?.Description ?? throw new Exception("Could not determine the active platform name");
 		ArgumentModel.ICommandSet excludedPlatforms = config.a("target.excluded_platforms", false) as ArgumentModel.ICommandSet ?? throw new Exception("This target type does not support per-platform flags.");
 		var isExcluded = ConfigValueParser.GetList(excludedPlatforms).Contains(platformName);
 		var shouldBeExcluded = !included;
@@ -243,7 +243,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 						excludedPlatforms.Contains(entry);
 						break;
 					}
-			project.t5();
+			project.ReloadCodeModel(false);
 		}
 	}
 
@@ -342,10 +342,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 	{
 		if (!FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
 			return;
-		var mainTarget = project.u2(false)?.Target2;
+		var mainTarget = project.GetStartupTarget(false)?.Target2;
 		var cmakeFile = mainTarget?.Session?.c.b;
 		if (cmakeFile == null)
-			cmakeFile = Path.Combine(project.r2.DisplayPath, "CMakeLists.txt");
+			cmakeFile = Path.Combine(project.CMakeProjectRoot.DisplayPath, "CMakeLists.txt");
 		LoadProfile(((ProjectConfigurations.ConfigurationBase)framework).ConfigOwner, out var profile, out var mcu);
 		var summary = StandaloneFrameworkWindow.Run(mcu, framework.ToolchainName, Path.GetDirectoryName(cmakeFile));
 		if (summary.Location == null)
@@ -377,7 +377,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 
 		if (mainTarget != null && summary.Reference)
 			GetTargetReferences(mainTarget).a[0].Find(null, ExecutionMode.Parallel, summary.LibraryName);
-		project.t5();
+		project.ReloadCodeModel(false);
 	}
 
 	public void ConvertToStandaloneProject(ProjectModel.BuildTarget target)
@@ -392,7 +392,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			(projectInfo.CMakeInfo?.Extension as EmbeddedCMakeExtension ?? throw new Exception("Failed to locate target extension")).BSPReference = new CMakeTargetReference(target ?? throw new Exception("Missing BSP target"));
 			using (ProjectContext3 context = new ProjectContext3(((ProjectBase)project).ProjectSettings2, null, projectInfo, false, null, DeploymentStage.c, null))
 				(context.d1 as ConfigurationRefresher).v2(null, parameters.CopyFiles, parameters.BSPSubdirectory, project);
-			project.t5();
+			project.ReloadCodeModel(false);
 		}
 		catch (Exception ex)
 		{
@@ -411,12 +411,12 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			{
 				if (string.IsNullOrEmpty(bspConfig.LoadedBsp.Directory))
 					throw new Exception("Invalid BSP directory");
-				var bsp = BSPCopyWindow.Run(Path.GetFullPath(project.r2.DisplayPath + "\\..\\BSP"));
+				var bsp = BSPCopyWindow.Run(Path.GetFullPath(project.CMakeProjectRoot.DisplayPath + "\\..\\BSP"));
 				Directory.CreateDirectory(bsp);
 				var job = new BspCopyJob(bspConfig.LoadedBsp.Directory, bsp);
 				HostHelpers.RunWithProgress(job.RunCopy, "Copying BSP", "Copying BSP...", true, job.RequestCancel);
 				var config = GetTargetPropertyList(target);
-				ConfigValueParser.SetString(config.a("bsp.explicit_path", true), PathUtils.GetRelativePath(project.r2.DisplayPath, bsp, false).Replace('\\', '/'));
+				ConfigValueParser.SetString(config.a("bsp.explicit_path", true), PathUtils.GetRelativePath(project.CMakeProjectRoot.DisplayPath, bsp, false).Replace('\\', '/'));
 			}
 			else
 			{
@@ -425,17 +425,17 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				{
 					if (string.IsNullOrEmpty(testConfig.TestName))
 						throw new Exception("Invalid test framework directory");
-					var tfw = BSPCopyWindow.Run(Path.GetFullPath(project.r2.DisplayPath + "\\..\\TestFW"));
+					var tfw = BSPCopyWindow.Run(Path.GetFullPath(project.CMakeProjectRoot.DisplayPath + "\\..\\TestFW"));
 					Directory.CreateDirectory(tfw);
 					var job = new BspCopyJob(testConfig.TestName, tfw);
 					HostHelpers.RunWithProgress(job.RunCopy, "Copying Test Framework", "Copying Test Framework...", true, job.RequestCancel);
 					var config = GetTargetPropertyList(target);
-					ConfigValueParser.SetString(config.a("tests.fwref.explicit_path", true), PathUtils.GetRelativePath(project.r2.DisplayPath, tfw, false).Replace('\\', '/'));
+					ConfigValueParser.SetString(config.a("tests.fwref.explicit_path", true), PathUtils.GetRelativePath(project.CMakeProjectRoot.DisplayPath, tfw, false).Replace('\\', '/'));
 				}
 				else
 					throw new Exception("Don't know how to copy this type of target under source control");
 			}
-			project.t5();
+			project.ReloadCodeModel(false);
 		}
 		catch (Exception ex)
 		{
@@ -453,7 +453,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			var bspConfig = target.Host as ProjectConfigurations.LoadedConfiguration;
 			if (string.IsNullOrEmpty(bspConfig?.BspPath))
 				throw new Exception("Unknown stand-alone BSP directory");
-			var parameters = BSPExportWindow.Run(mcu, target, project.h4.ArraySelect(r => r.Target2), lastExportParameters);
+			var parameters = BSPExportWindow.Run(mcu, target, project.Targets.ArraySelect(r => r.Target2), lastExportParameters);
 			lastExportParameters = parameters;
 			BspExporter.ExportBsp(profile, mcu, bspConfig.BspPath, parameters);
 		}
@@ -489,7 +489,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			// The flag makes OnRefreshed start one more refresh after the current one finishes, so
 			// the package edit is picked up.
 			pendingRefresh = true;
-			project.k3_2();
+			project.RefreshIfNotReady();
 		}
 		else
 			base.WriteFolders(target, files, session, folder, options);
@@ -514,7 +514,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				throw new OperationCanceledException();
 		});
 
-		project.a5(false);
+		project.ReloadCodeModel(false);
 	}
 
 	public void EditFrameworkProperties(ProjectModel.BuildTarget target, ProjectConfigurations.EmbeddedConfiguration framework)
@@ -608,7 +608,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		foreach (ArgumentModel.INamed reference in references.Commands.ToArray())
 			if (toRemove.Contains(reference.Title ?? ""))
 				references.Contains(reference);
-		project.t5();
+		project.ReloadCodeModel(false);
 	}
 
 	/// <summary>
@@ -677,7 +677,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				});
 			}
 			pendingRefresh = true;
-			project.k3_2();
+			project.RefreshIfNotReady();
 			return operation;
 		}
 		return base.RenameSourceFile(target, file, newName);
@@ -704,7 +704,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 
 	public void AddTestFrameworkSample(string targetName, string cmakeFile)
 	{
-		var framework = (project.h4.FirstOrDefault(r => r.Target2.Info.name == "TESTFW")?.Target2?.Host as ProjectConfigurations.TestConfiguration)?.TestFramework;
+		var framework = (project.Targets.FirstOrDefault(r => r.Target2.Info.name == "TESTFW")?.Target2?.Host as ProjectConfigurations.TestConfiguration)?.TestFramework;
 		if (framework == null)
 		{
 			// When the project has no TESTFW target, the framework is taken from installed
@@ -726,7 +726,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 					throw new Exception("Failed to download TinyEmbeddedTest");
 				}
 			}
-			AddLinkDependencies(project.i4(cmakeFile), "", "find_test_framework(ID " + framework.ID + ")", null, null, CMakeEditManager.RefreshOptions.NoConfirmation);
+			AddLinkDependencies(project.GetFilePath(cmakeFile), "", "find_test_framework(ID " + framework.ID + ")", null, null, CMakeEditManager.RefreshOptions.NoConfirmation);
 		}
 
 		StringBuilder stringBuilder = new StringBuilder();
@@ -771,17 +771,17 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				}
 			}
 		}
-		AddLinkDependencies(project.i4(cmakeFile), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)", item.ToArray(), null, CMakeEditManager.RefreshOptions.NoConfirmation);
+		AddLinkDependencies(project.GetFilePath(cmakeFile), targetName, "add_bsp_based_executable(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$\r\n\tGENERATE_BIN\r\n\tGENERATE_MAP\r\n\tBUILD_UNIT_TESTS)", item.ToArray(), null, CMakeEditManager.RefreshOptions.NoConfirmation);
 	}
 
 	public void AddResourceDirectory(ProjectModel.BuildTarget target)
 	{
 		string[] selectedPaths;
-		var files = project.s4(project.i4(target.SourceDirectory), "All Files|*.*", project.i4(project.GetTargetName(target, null, false)), out selectedPaths);
+		var files = project.BrowseForFiles(project.GetFilePath(target.SourceDirectory), "All Files|*.*", project.GetFilePath(project.GetTargetName(target, null, false)), out selectedPaths);
 		if (!files.IsNullOrEmpty())
 		{
 			var parser = LoadCMakeFile(target.Session.c.b) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.c.b}");
-			var usedNames = project.u5?.a?.AllTargets?.Select(r => r.Info.name ?? "").ToHashSet(null) ?? new HashSet<string>();
+			var usedNames = project.CodeModel?.AllTargets?.Select(r => r.Info.name ?? "").ToHashSet(null) ?? new HashSet<string>();
 			foreach (var file in files)
 			{
 				var name = PathUtils.MakeValidName(file.q, PathUtils.NameKind.CMakeIdentifier);
@@ -803,33 +803,33 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				var query = new QueryDefinition("add_embedded_resource", new[] { "NAME", name, "SOURCE", file.l.Replace('\\', '/'), "TARGETS", GetTargetDisplayName(target) }) { IsExtensionCommand = true };
 				parser.InsertStatement(ExecutionMode.Parallel, null, query, out int _);
 				// A refresh is started after each resource is added, not once after the loop.
-				project.t5();
+				project.ReloadCodeModel(false);
 			}
 		}
 	}
 
 	public void EmbedTargetOutput(ProjectModel.BuildTarget target)
 	{
-		var candidates = project.q6.Where(r => r.Host is ProjectConfigurations.FileConfiguration2 && !ReferenceEquals(r, target)).ToArray();
+		var candidates = project.AllTargets.Where(r => r.Host is ProjectConfigurations.FileConfiguration2 && !ReferenceEquals(r, target)).ToArray();
 		if (candidates.IsNullOrEmpty())
 			throw new Exception("The project does not contain other executable targets. Please add it via project context menu first.");
 		EmbedTargetOutputWindow.Result result = EmbedTargetOutputWindow.Run(candidates.ArraySelect(r => r.Info.name), target.Info.name);
 		var parser = LoadCMakeFile(target.Session.c.b) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.c.b}");
 		var query = new QueryDefinition("embed_target_output", new[] { "FROM_TARGET", result.SourceTarget ?? throw new Exception("Missing source target"), "IN_TARGETS", GetTargetDisplayName(target), "SECTION", result.SectionName }) { IsExtensionCommand = true };
 		parser.InsertStatement(ExecutionMode.Parallel, null, query, out int _);
-		project.t5();
+		project.ReloadCodeModel(false);
 	}
 
 	public void SetLinkerScript(ProjectModel.BuildTarget target)
 	{
 		string[] selectedPaths;
-		var files = project.s4(project.i4(target.SourceDirectory), "Linker Scripts|*.ld;*.lds", project.i4(project.GetTargetName(target, null, false)), out selectedPaths);
+		var files = project.BrowseForFiles(project.GetFilePath(target.SourceDirectory), "Linker Scripts|*.ld;*.lds", project.GetFilePath(project.GetTargetName(target, null, false)), out selectedPaths);
 		string script = files.FirstOrDefault()?.l;
 		if (script != null)
 		{
 			ConfigReader config = GetTargetPropertyList(target);
 			ConfigValueParser.SetString(config.a("ld.script", true), script);
-			project.t5();
+			project.ReloadCodeModel(false);
 		}
 	}
 
@@ -886,7 +886,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		// Only the file name is stored, so the reference is resolved against the target's
 		// directory.
 		ConfigValueParser.SetString(config.a("ld.script", true), Path.GetFileName(text2));
-		project.t5();
+		project.ReloadCodeModel(false);
 	}
 
 	public override bool IsFileIgnored(IItemExpandable item, bool excluded, string file)

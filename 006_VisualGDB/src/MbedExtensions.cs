@@ -19,7 +19,7 @@ internal static class MbedExtensions
     public static AsyncCommandRunner ExecuteMbedCommand(this PythonEnvironment environment, string arguments, string directory, ControllerBase controller)
     {
         CommandLineAction action = RunMbedCommand(environment, arguments, directory, null);
-        AsyncCommandRunner runner = new AsyncCommandRunner(action, controller, null, false, null, true);
+        AsyncCommandRunner runner = new AsyncCommandRunner(action, controller, null, false, null, false);
         runner.Start();
         return runner;
     }

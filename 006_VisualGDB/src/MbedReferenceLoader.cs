@@ -103,7 +103,7 @@ public partial class MbedReferenceLoader
 
         public void Execute()
         {
-            new AsyncCommandRunner(_Action, this, null, false, null, true).Start();
+            new AsyncCommandRunner(_Action, this, null, false, null, false).Start();
         }
     }
 

@@ -49,7 +49,7 @@ class ProcessTaskRunner {
 
 		// The runner is disposed only after the callback signals completion, so the returned lines
 		// are complete.
-		using (var runner = new AsyncCommandRunner(command, callback, ProjectInfo2.GetDefaultWorkingDirectory(false), true, null, true)) {
+		using (var runner = new AsyncCommandRunner(command, callback, ProjectInfo2.FindAgentExecutable(false), true, null, false)) {
 			context.Aborted += () => runner.TryOpen();
 
 			runner.Start();
@@ -136,7 +136,7 @@ class ProcessTaskRunner {
 		context.ReportTaskProgress(-1, -1, null);
 		Logger.Instance.FixCommandAction(action, null);
 
-		AsyncCommandRunner runner = new AsyncCommandRunner(action, collector, null, false, null, true);
+		AsyncCommandRunner runner = new AsyncCommandRunner(action, collector, null, false, null, false);
 		runner.Start();
 
 		while (!collector.Finished.WaitOne(100)) {

@@ -1031,6 +1031,44 @@ internal abstract partial class ProjectBase
 		}
 	}
 
+	/// <summary>
+	/// Asks the user for files matching <paramref name="filter"/>, starting in
+	/// <paramref name="initialDirectory"/>. Each chosen file is returned by its path relative to
+	/// <paramref name="baseDirectory"/> (forward slashes; a file on another drive keeps its full
+	/// path); <paramref name="fullPaths"/> gets the full paths. Throws OperationCanceledException
+	/// when the user cancels.
+	/// </summary>
+	public ChildItemNode[] BrowseForFiles(FilePath initialDirectory, string filter, FilePath baseDirectory, out string[] fullPaths)
+	{
+		var host = RemoteHost;
+		if (host != null)
+		{
+			using (var connection = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(host, AccessFlags8.None, null))
+			{
+				string selected = HostHelpers.ExecuteAndCache(new MessageHandler(connection.OpenSession), null, initialDirectory.Path, host.HostName, RemoteFileDialog.DialogMode.Open, false);
+				if (selected == null)
+					throw new OperationCanceledException();
+				fullPaths = new[] { GetFilePath(selected).DisplayPath };
+			}
+		}
+		else
+		{
+			using (var dlg = new System.Windows.Forms.OpenFileDialog { Filter = filter, InitialDirectory = initialDirectory.DisplayPath ?? ProjectDirectory, Multiselect = true })
+			{
+				if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+					throw new OperationCanceledException();
+				fullPaths = dlg.FileNames;
+			}
+		}
+		var result = new List<ChildItemNode>();
+		foreach (string full in fullPaths)
+		{
+			string relative = baseDirectory.DisplayPath == null ? full : PathUtils.GetRelativePath(baseDirectory.DisplayPath, full, false);
+			result.Add(new ChildItemNode(null, relative.Replace('\\', '/')));
+		}
+		return result.ToArray();
+	}
+
 	/// <summary>The information of a build the tree asked for: the parts of the project it builds.</summary>
 	protected void ApplyBuildRequest(IDELevelProjectInfoForBuilding info, BuildEventArgs args)
 	{
