@@ -360,7 +360,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		private readonly ArduinoBuildSubsystem buildSubsystem;
 		private readonly string codeModelFile;
 
-		public CodeModelLoader(ArduinoProject2 project, ICommandOutput output) : base(project.ActiveContext, project.ConfigurationLog, output, project.ProjectServices.c, null)
+		public CodeModelLoader(ArduinoProject2 project, ICommandOutput output) : base(project.ActiveContext, project.ConfigurationLog, output, project.ProjectServices, null)
 		{
 			this.project = project;
 			buildSubsystem = project.ActiveContext.GetBuildSubsystemAs<ArduinoBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");

@@ -355,7 +355,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		ArgumentSource insertionPoint = null;
 		if (mainTarget != null)
 			if (mainTarget.Session?.c.b != null)
-				insertionPoint = parser.g_2(mainTarget.Session.c.a - 1);
+				insertionPoint = parser.GetStatement(mainTarget.Session.c.a - 1);
 
 		// The path is stored relative to the CMake file's directory, using forward slashes.
 		var args = new List<string> { "NAME", summary.LibraryName, "PATH", PathUtils.GetRelativePath(Path.GetDirectoryName(cmakeFile), summary.Location, false).Replace('\\', '/') };
@@ -376,7 +376,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		CommitEmbeddedProfile(profile);
 
 		if (mainTarget != null && summary.Reference)
-			GetTargetReferences(mainTarget).a[0].Find(null, ExecutionMode.Parallel, summary.LibraryName);
+			GetTargetReferences(mainTarget).Properties[0].Find(null, ExecutionMode.Parallel, summary.LibraryName);
 		project.ReloadCodeModel(false);
 	}
 

@@ -67,6 +67,34 @@ internal class g81
 		}
 	}
 
+	/// <summary>The tree node of the project's sdkconfig file; null when the model names none.</summary>
+	public SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode SDKConfigLocation => MakeFileNode(SDKConfigFile ?? ProjectDescription?.config_file, false);
+
+	/// <summary>The tree node of the sdkconfig.defaults file CMake read; null when there is none on disk.</summary>
+	public SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode SDKConfigDefaults => MakeFileNode(ProjectDescription?.config_defaults ?? (ProjectDirectory == null ? null : Path.Combine(ProjectDirectory, "sdkconfig.defaults")), true);
+
+	/// <summary>
+	/// The tree node of the main component's linker fragment file (the first *.lf file in its
+	/// directory); null when it has none.
+	/// </summary>
+	public SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode FragmentFile
+	{
+		get
+		{
+			string dir = SystemSpecificMainDirectory;
+			if (dir == null || !Directory.Exists(dir))
+				return null;
+			return MakeFileNode(Directory.GetFiles(dir, "*.lf").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).FirstOrDefault(), true);
+		}
+	}
+
+	static SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode MakeFileNode(string path, bool onlyIfExists)
+	{
+		if (string.IsNullOrEmpty(path) || (onlyIfExists && !File.Exists(path)))
+			return null;
+		return new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(new ChildItemNode(null, path.Replace('\\', '/')), null);
+	}
+
 	/// <summary>The main component's directory in this system's path form; null when unknown.</summary>
 	// The names the partition table node reads the model by.
 	public string e => BuildDirectory;
