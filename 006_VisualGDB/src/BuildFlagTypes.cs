@@ -516,4 +516,21 @@ internal class BuildFlagTypes : IDisposable
 	public void Dispose()
 	{
 	}
+
+	/// <summary>
+	/// The language standard a project file or a compiler switch names ("gnu99", "c++17",
+	/// "-std=gnu++14"), as the standard a CMake target takes: the name without the switch. Null
+	/// when none is named or when it is a standard of the other language (C++ ones contain "++").
+	/// </summary>
+	public static string StandardOptionFromVCXProj(string option, bool cpp)
+	{
+		if (string.IsNullOrWhiteSpace(option))
+			return null;
+		string name = option.Trim();
+		if (name.StartsWith("-std=", StringComparison.Ordinal))
+			name = name.Substring(5);
+		if (name.Length == 0 || name.Contains("++") != cpp)
+			return null;
+		return name;
+	}
 }

@@ -48,6 +48,81 @@ namespace BSPEngine
 		}
 
 		/// <summary>
+		/// The overrides that keep a project portable when a text with $$NAME$$ references is
+		/// written into it: each system variable (SYS:NAME) that holds a value is written as the
+		/// build property $(NAME) instead of its value on this machine.
+		/// </summary>
+		public static Dictionary<string, string> GetEscapedVariables(Dictionary<string, string> variables)
+		{
+			var result = new Dictionary<string, string>();
+			if (variables == null)
+				return result;
+			foreach (var kv in variables)
+			{
+				if (kv.Value == null || !kv.Key.StartsWith("SYS:"))
+					continue;
+				string name = kv.Key.Substring(4).Replace(':', '_');
+				if (name.Length > 0)
+					result[kv.Key] = "$(" + name + ")";
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// The embedded frameworks a device can use: those of its own BSP first, then those of the
+		/// framework packages installed for the BSP's toolchain, looked up by ID or class ID and
+		/// kept once found.
+		/// </summary>
+		public class EFPCache
+		{
+			readonly LoadedBSP.ConfiguredMCU _MCU;
+			readonly Dictionary<string, EmbeddedFramework> _Found = new Dictionary<string, EmbeddedFramework>();
+			EmbeddedFramework[] _Installed;
+
+			public EFPCache(LoadedBSP.ConfiguredMCU mcu)
+			{
+				_MCU = mcu;
+			}
+
+			/// <summary>
+			/// Resolves framework references as projects keep them ("ID" or "ID@version"; the
+			/// version is not used for the lookup). Throws when a reference matches no framework.
+			/// </summary>
+			public EmbeddedFramework[] ResolveFromStringRepresentation(IEnumerable<string> references)
+			{
+				var result = new List<EmbeddedFramework>();
+				foreach (var reference in references ?? Enumerable.Empty<string>())
+				{
+					if (string.IsNullOrEmpty(reference))
+						continue;
+					int at = reference.IndexOf('@');
+					string id = at < 0 ? reference : reference.Substring(0, at);
+					var fw = Find(id) ?? throw new System.Exception("Unknown embedded framework: " + id);
+					if (!result.Contains(fw))
+						result.Add(fw);
+				}
+				return result.ToArray();
+			}
+
+			EmbeddedFramework Find(string id)
+			{
+				if (_Found.TryGetValue(id, out var fw))
+					return fw;
+				var bsp = _MCU?.MCU?.BSP;
+				fw = bsp?.BSP?.Frameworks?.FirstOrDefault(f => f.ID == id || f.ClassID == id);
+				if (fw == null)
+				{
+					if (_Installed == null)
+						_Installed = HostHelpers.BspManager?.EnumerateFrameworks(bsp?.Toolchain)?.ToArray() ?? new EmbeddedFramework[0];
+					fw = _Installed.FirstOrDefault(f => f.ID == id) ?? _Installed.FirstOrDefault(f => f.ClassID == id);
+				}
+				if (fw != null)
+					_Found[id] = fw;
+				return fw;
+			}
+		}
+
+		/// <summary>
 		/// Starts a generated makefile fragment with a comment saying that it is regenerated, so
 		/// edits made to it by hand are lost.
 		/// </summary>
