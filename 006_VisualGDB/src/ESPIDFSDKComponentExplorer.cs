@@ -18,7 +18,7 @@ class ComponentTreeNode : BuildTargetNode
 	{
 		_Group = group;
 		GroupData = Node.Graph as DebugSymbolInfo;
-		Icon = isSecondary ? Images.ImageIndex.SecondaryComponentGroup : Images.ImageIndex.ComponentGroup;
+		Icon = isSecondary ? Images.ImageIndex.Folder_Normal_Closed : Images.ImageIndex.Folder_Packages_Closed;
 		if (GroupData.SecondaryRegion != null)
 			ChildGroup = Create(_Group, GroupData.SecondaryRegion, true);
 	}
@@ -59,16 +59,16 @@ class ComponentNode : BuildTargetNode
 	}
 }
 
-class LoadingComponentNode : ProjectItemNode
+class LoadingComponentNode : ProjectNodeBase
 {
 	public LoadingComponentNode(ConfiguredProject project, PendingItem item) : base(project, false)
 	{
-		Location = new FilePath(item.UniqueID);
-		Text = item.Key + " (loading...)";
-		Icon = Images.ImageIndex.Package;
+		ItemPath = new FilePath(item.UniqueID);
+		ShortName = item.Key + " (loading...)";
+		Metadata = Images.ImageIndex.Package;
 	}
 
-	public override bool IsSelectable(object item)
+	public override bool MatchesSource(object item)
 	{
 		return false;
 	}

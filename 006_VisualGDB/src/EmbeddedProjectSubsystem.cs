@@ -529,7 +529,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 			// A set cache channel means only preprocessing is wanted, in C++ or C mode; otherwise
 			// the full probe runs.
 			if (parameters.Cache != default(UpdateChannel))
-                return new ToolchainProbe.ProbeResult() { CompilerOutput = executor.ProcessAsString(parameters.Cache == UpdateChannel.PreprocessCpp ? "c++" : "c") };
+                return new ToolchainProbe.ProbeResult() { Specs = executor.ParseSpecs(parameters.Cache == UpdateChannel.CPlusPlus ? "c++" : "c") };
 			else
                 return ProbeBase.RunProbe<ToolchainProbe.ProbeResult>(executor.ProbeToolchain, ToolchainProbe.ProbeSourceLines);
 		}

@@ -909,7 +909,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
             result.ImportSourceDir = cmakeSettings.SourceRootDirectory;
             result.CMakeImportSettings = cmakeSettings.Settings;
             if (result.MCUSettings.ToolchainTestResult != null && cmakeSettings.SpecsOverride != null)
-                result.MCUSettings.ToolchainTestResult.SpecsFileContents = cmakeSettings.SpecsOverride;
+                result.MCUSettings.ToolchainTestResult.Specs = cmakeSettings.SpecsOverride;
         };
 
         pathMappingPage.ConfigurePage += c =>

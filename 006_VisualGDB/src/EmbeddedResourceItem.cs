@@ -126,7 +126,7 @@ class EmbeddedResourceItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTa
 	{
 		return new ItemSet(new BrowseObject(this), Label, "Resource Properties")
 		{
-			Entries = Project.EditManager.d(this, null, out _)
+			Entries = Project.EditManager.Resolve(this, null, out _)
 		};
 	}
 	public class BrowseObject

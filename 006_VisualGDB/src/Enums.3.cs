@@ -237,9 +237,12 @@ public enum DeviceCapabilities
 
 public enum UpdateChannel
 {
-	Channel0 = 0,
-	Channel1 = 1,
-	Channel2 = 2,
+	/// <summary>The full toolchain test runs.</summary>
+	Auto = 0,
+	/// <summary>Only the C compiler's built-in settings are read.</summary>
+	C = 1,
+	/// <summary>Only the C++ compiler's built-in settings are read.</summary>
+	CPlusPlus = 2,
 }
 
 /// <summary>

@@ -72,4 +72,10 @@ public class FormBase : Form
 
 	/// <summary>Shows the form as a modal dialog over the active window.</summary>
 	public DialogResult ShowModal() => ShowDialog();
+
+	/// <summary>
+	/// Shows the form as a dialog on the UI thread (waiting for it from another thread) and
+	/// returns how it was closed.
+	/// </summary>
+	public DialogResult EvaluateInUIThread() => HostHelpers.InvokeWithResult(() => ShowDialog());
 }

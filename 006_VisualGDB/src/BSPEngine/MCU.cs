@@ -34,6 +34,10 @@ namespace BSPEngine
 		/// Where the device is shown in the device tree, e.g. "ST/STM32F4".
 		/// </summary>
 		public string HierarchicalPath;
+		/// <summary>
+		/// Known faults of the device that projects must work around; null when the BSP lists none.
+		/// </summary>
+		public MCUBugs Bugs;
 
 		/// <summary>
 		/// MemoryMap when it lists regions; else FLASH and RAM made from their base and size (a size
