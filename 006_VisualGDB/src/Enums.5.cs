@@ -57,6 +57,12 @@ public enum ConnectionMode
     None = 0,
     Direct = 1,
     Remote = 2,
+    /// <summary>The code browser session has no browser behind it.</summary>
+    Disconnected = 3,
+    /// <summary>The session is open, but the index it reads has moved to a newer generation.</summary>
+    Outdated = 4,
+    /// <summary>The session is open and current.</summary>
+    Connected = 5,
 }
 
 /// <summary>
@@ -77,6 +83,22 @@ public enum ComponentFlags
 [Guid("8b725451-bd8e-43fa-857b-34ada4b7d555")]
 public enum RegisterId
 {
+    /// <summary>Makes the chosen sketch file the project's main sketch.</summary>
+    SetAsMainSketch = 4201,
+    /// <summary>Starts the project's provider (e.g. a build or session) while it is idle.</summary>
+    Start = 4202,
+    /// <summary>Reconfigures the running provider from scratch.</summary>
+    Restart = 4203,
+    /// <summary>Opens the board platform manager.</summary>
+    ManagePlatforms = 4206,
+    /// <summary>Cancels the configuration in progress.</summary>
+    CancelConfiguration = 4207,
+    /// <summary>Configures the project again.</summary>
+    Reconfigure = 4208,
+    /// <summary>Shows the build tool's output pane.</summary>
+    OpenLog = 4209,
+    /// <summary>The context menu of the project's status node.</summary>
+    ProjectActionsMenu = 4210,
     Id4096 = 4096,
     Id4098 = 4098,
     Id4099 = 4099,
