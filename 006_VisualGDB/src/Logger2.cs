@@ -90,16 +90,4 @@ public class Logger2
 	public LoggingRouter.PerformanceTimer OpenGlobalOperation(string operation, int thresholdMsec) => BeginOperation(operation, thresholdMsec);
 	public LoggingRouter.PerformanceTimer Indent(string operation, int thresholdMsec) => BeginOperation(operation, thresholdMsec);
 	public LoggingRouter.PerformanceTimer NeedNotVerboseActivity(string operation, int thresholdMsec) => BeginOperation(operation, thresholdMsec);
-
-	/// <summary>
-	/// Logs a command that is about to run (its working directory and command line), under the
-	/// given label or "Running" when none is given.
-	/// </summary>
-	public void FixCommandAction(ZalmeZa.Commands.CommandLineAction action, string label)
-	{
-		if (action == null)
-			return;
-		string dir = string.IsNullOrEmpty(action.WorkingDirectory) ? "" : " (in " + action.WorkingDirectory + ")";
-		Log((label ?? "Running") + dir + ": " + action.CommandLine);
-	}
 }
