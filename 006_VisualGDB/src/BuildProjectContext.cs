@@ -23,7 +23,7 @@ public class BuildProjectContext
 	/// <summary>
 	/// Set only for embedded projects; the wizard adds its relative include directories and macros here.
 	/// </summary>
-	public EmbeddedProfile EmbeddedProfile;
+	public RawGCCSpecs EmbeddedProfile;
 	public string ProjectDirectory;
 
 	public BuildProjectContext()
@@ -46,12 +46,13 @@ public class BuildProjectContext
 	}
 
 	/// <summary>
-	/// Embedded projects get their own profile that the wizard fills with relative paths.
+	/// Embedded projects get their own macros and include directories (relative to the project)
+	/// that the wizard fills.
 	/// </summary>
 	public BuildProjectContext(LoadedToolchain toolchain, string gccDumpMachineOutput, string projectDirectory)
 	{
 		ProjectDirectory = projectDirectory;
-		EmbeddedProfile = new EmbeddedProfile();
+		EmbeddedProfile = new RawGCCSpecs();
 	}
 
 	void ImportSpecs(RawGCCSpecs specs)
