@@ -55,7 +55,7 @@ public class BuildProjectContext
 		EmbeddedProfile = new RawGCCSpecs();
 	}
 
-	void ImportSpecs(RawGCCSpecs specs)
+	internal void ImportSpecs(RawGCCSpecs specs)
 	{
 		if (specs == null)
 			return;

@@ -196,6 +196,12 @@ public enum SetupOptions
 	/// <summary>The dropped items are moved to the target.</summary>
 	Move = 2,
 	Link = 4,
+
+	// The names the tree's drag-and-drop and removal checks use: a move (Option2) is allowed,
+	// nothing (None) is denied.
+	Move = Option2,
+	Allowed = Option2,
+	Denied = None,
 }
 
 /// <summary>

@@ -5,6 +5,7 @@ using MeldeTia.Tools;
 using ZalmeZa.Commands;
 using GalleRio;
 using VisualGDB;
+using VisualGDB.LinuxKernel;
 using VisualGDB.Common_GUI.WPF;
 using VisualGDB.Wizard.Common;
 using VisualGDB.Wizard.Linux;
@@ -120,7 +121,7 @@ public class LinuxKernelProjectWizard : ProjectWizardBase
         if (progress == null)
             return InteractiveLinuxActionWindow.RunActionInteractively<string>(remoteHost, new Func<IBuildSettingsAccess, string>(DownloadKernelSourcesCore), "Installing kernel sources", stages);
 
-        return BackgroundRunner.Run<string>(remoteHost, new Func<IBuildSettingsAccess, string>(DownloadKernelSourcesCore), "Installing kernel sources", progress, default(ProgressOptions));
+        return BackgroundRunner.RunScoped<string>(remoteHost, new Func<IBuildSettingsAccess, string>(DownloadKernelSourcesCore), "Installing kernel sources", progress, default(ProgressOptions));
     }
 
     /// <summary>

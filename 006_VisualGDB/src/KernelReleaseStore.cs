@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using BSPEngine;
 using MeldeTia.Tools;
 using VisualGDB.LinuxKernel;
+using VisualGDB.LinuxKernel.AdvancedProjectSubsystem;
 using ZalmeZa.Commands;
 
 /// <summary>
@@ -70,6 +71,12 @@ public class KernelReleaseStore : IDisposable
 
 	/// <summary>The connection to the machine the releases are on; null for this computer.</summary>
 	public TargetController Target => _Target;
+
+	/// <summary>
+	/// The SSH session of the machine the releases are on, for transferring files to it directly;
+	/// null for this computer or a machine reached without SSH.
+	/// </summary>
+	public RemoteFileSystem OpenSftpSession() => (_Target?.Backend as IHostConnectionInfo)?.HostName;
 
 	/// <summary>
 	/// True when releases are kept packed (one kernel pack per release): only for releases cached

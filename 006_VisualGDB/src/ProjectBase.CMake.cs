@@ -815,7 +815,7 @@ internal abstract partial class ProjectBase
 			DebuggerSetupIndex = debuggerSetupIndex,
 			EmbeddedAttach = attach,
 		};
-		HostHelpers.AppServices.ProjectRegistry.Launch(options, false);
+		HostHelpers.AppServices.ProjectRegistry.StartGdbSession(options, false);
 	}
 
 	/// <summary>Opens the CMake file that defines the target at its definition.</summary>
@@ -1066,6 +1066,75 @@ internal abstract partial class ProjectBase
 			string relative = baseDirectory.DisplayPath == null ? full : PathUtils.GetRelativePath(baseDirectory.DisplayPath, full, false);
 			result.Add(new ChildItemNode(null, relative.Replace('\\', '/')));
 		}
+		return result.ToArray();
+	}
+
+	/// <summary>
+	/// Opens the build directory of the last configure (or, with buildFolder false, its source
+	/// directory) in the file manager. A directory on another machine is opened through its local
+	/// copy; one with no local copy cannot be opened here.
+	/// </summary>
+	public void OpenFolder(bool buildFolder)
+	{
+		var paths = LastBuildPaths ?? throw new Exception("The project has not been configured yet");
+		string directory = buildFolder ? paths.BuildDirectory : paths.SourceDirectory;
+		if (string.IsNullOrEmpty(directory))
+			throw new Exception("The " + (buildFolder ? "build" : "source") + " directory of the project is not known");
+
+		string local = GetFilePath(directory).DisplayPath;
+		if (string.IsNullOrEmpty(local) || local.Contains("://") || !Directory.Exists(local))
+			throw new Exception(directory + " has no local copy that can be opened");
+		System.Diagnostics.Process.Start("explorer.exe", "\"" + local + "\"");
+	}
+
+	/// <summary>
+	/// Asks the user for existing files (of the filter's kinds), starting in initialFolder, and
+	/// gives them relative to baseFolder; null when the user cancels. On a project built on
+	/// another machine, a file that lies in no directory mapped to the build machine cannot be
+	/// reached there: it is returned in filesToCopy (to be copied over) and given at its place in
+	/// baseFolder. Otherwise filesToCopy is null and the files are used where they are.
+	/// </summary>
+	public ChildItemNode[] BrowseForExistingFiles(FilePath initialFolder, string filter, FilePath baseFolder, out string[] filesToCopy)
+	{
+		filesToCopy = null;
+		string[] selected;
+		using (var dlg = new System.Windows.Forms.OpenFileDialog { Filter = filter, Multiselect = true, Title = "Add Existing Files", InitialDirectory = initialFolder.DisplayPath ?? ProjectDirectory })
+		{
+			if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+				return null;
+			selected = dlg.FileNames;
+		}
+
+		var root = new DebugContext(baseFolder.DisplayPath ?? baseFolder.Path ?? ProjectDirectory, SortOrder);
+		var context = ActiveContext;
+		var copies = new List<string>();
+		var result = new List<ChildItemNode>();
+		foreach (string file in selected)
+		{
+			if (context != null && context.HasValidPrimaryHost)
+			{
+				string remote = null;
+				try
+				{
+					remote = context.DirectoryMapping?.LocalSourcePathToGDBSourcePath(file, context.CommandTransformer, true);
+				}
+				catch (Exception ex)
+				{
+					Logger.Logger4.LogException(ex, "Failed to map " + file + " to the build machine");
+				}
+
+				if (remote == null)
+				{
+					copies.Add(file);
+					result.Add(root.GetChild(Path.GetFileName(file)));
+					continue;
+				}
+			}
+			result.Add(root.GetChild(file));
+		}
+
+		if (copies.Count > 0)
+			filesToCopy = copies.ToArray();
 		return result.ToArray();
 	}
 

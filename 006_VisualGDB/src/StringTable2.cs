@@ -44,4 +44,7 @@ public class StringTable2
 			end++;
 		return Encoding.UTF8.GetString(_data, index, end - index);
 	}
+
+	/// <summary>The string at an index (the name the archive reader uses for GetString).</summary>
+	public string d(int index) => GetString(index);
 }

@@ -111,6 +111,7 @@ internal class DebugData
 			public int a { get { return End; } set { End = value; } }
 			public uint f => ScopeId;
 			public bool d() { return IsValid(); }
+			public int StartPoint => Start;
 		}
 
 		public List<LineRange> Ranges = new List<LineRange>();
@@ -219,6 +220,11 @@ internal class DebugData
 				public uint ScopeId;
 
 				public SymbolKind Kind => m_CursorKind;
+
+				// Short names under which some callers reach the members above.
+				public uint SymbolId => m_NameID;
+				public SymbolKind p => m_CursorKind;
+				public uint e => m_NameID;
 			}
 
 			/// <summary>The id of the class (its scope).</summary>
@@ -227,10 +233,12 @@ internal class DebugData
 			public List<MemberEntry> Members = new List<MemberEntry>();
 
 			public List<MemberEntry> Entries => Members;
+			public List<MemberEntry> b => Members;
 		}
 
 		/// <summary>Each class by its id.</summary>
 		public Dictionary<uint, ClassMember> Members = new Dictionary<uint, ClassMember>();
+		public Dictionary<uint, ClassMember> h => Members;
 		/// <summary>Each class by its qualified name.</summary>
 		public Dictionary<string, ClassMember> ByKey = new Dictionary<string, ClassMember>();
 		/// <summary>The members of the global scope.</summary>
@@ -272,6 +280,40 @@ internal class DebugData
 	public Dictionary<uint, FunctionInfo> Functions = new Dictionary<uint, FunctionInfo>();
 	public LineTable Lines = new LineTable();
 	public ParseTreeNodes ParseTree;
+	/// <summary>The functions declared in the file, each with the names of its parameters.</summary>
+	[Serializable]
+	public class FunctionTableData
+	{
+		[Serializable]
+		public struct Entry
+		{
+			/// <summary>The offset of the function's name.</summary>
+			public int Offset;
+			/// <summary>The parameter names, as indices into Strings, in order.</summary>
+			public int[] ArgumentNameIds;
+			/// <summary>The function returns a value (its result type is not void; constructors and destructors return none).</summary>
+			public bool HasReturnValue;
+		}
+
+		public List<Entry> Entries = new List<Entry>();
+	}
+
+	/// <summary>A text of the string table.</summary>
+	[Serializable]
+	public struct StringEntry
+	{
+		public string Text;
+
+		public string GetText()
+		{
+			return Text;
+		}
+	}
+
+	public FunctionTableData FunctionTable = new FunctionTableData();
+	/// <summary>The texts the other tables refer to by index.</summary>
+	public List<StringEntry> Strings = new List<StringEntry>();
+
 	public ClassInfo Classes;
 	public JumpTable Jumps;
 

@@ -142,6 +142,12 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 		public bool UseAdvancedSearch;
 		public RelationKind Relations;
 
+		/// <summary>The entity the descriptor names, as a location key (the same id and search kind).</summary>
+		public static implicit operator LocationKey(NodeDescriptor descriptor)
+		{
+			return new LocationKey(descriptor.EntityID, descriptor.UseAdvancedSearch, null);
+		}
+
 		public bool Equals(NodeDescriptor other)
 		{
 			return EntityID == other.EntityID && UseAdvancedSearch == other.UseAdvancedSearch && Relations == other.Relations;
@@ -182,6 +188,21 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 		public bool IsCallable()
 		{
 			return InCallable;
+		}
+
+		/// <summary>The file of the occurrence (the same as FilePath).</summary>
+		public string FileName => FilePath;
+
+		/// <summary>The occurrence as a found place: its file, offset and flags (a definition when the flags say so).</summary>
+		public Occurrence Resolve()
+		{
+			return new Occurrence { File = FilePath, Offset = Offset, Flags = ReferenceType, Definition = (ReferenceType & TokenFlags.Definition) != 0 };
+		}
+
+		/// <summary>The occurrence as a reference record (file, offset and flags).</summary>
+		public SymbolReference GetSymbolReference()
+		{
+			return new SymbolReference { m_File = FilePath, m_Position = Offset, m_Flags = ReferenceType };
 		}
 
 		public bool Equals(SourceEntity other)
@@ -231,6 +252,12 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 
 		public string FilePath => File;
 		public bool IsDefinition() { return Definition; }
+
+		/// <summary>The occurrence as a reference record (file, offset and flags).</summary>
+		public SymbolReference GetSymbolReference()
+		{
+			return new SymbolReference { m_File = File, m_Position = Offset, m_Flags = Flags };
+		}
 
 		// Short names under which some callers reach the members above.
 		public string d => File;
@@ -290,5 +317,8 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 	{
 		public string Type;
 		public string Description;
+
+		// Short names under which some callers reach the members above.
+		public string b => Type;
 	}
 }

@@ -1,3 +1,5 @@
+using System.Xml.Serialization;
+
 namespace BSPEngine
 {
 	/// <summary>
@@ -14,6 +16,12 @@ namespace BSPEngine
 		public KnownSubRegisterValue[] KnownValues;
 		/// <summary>The register the field belongs to; set when a register catalog is loaded, not stored.</summary>
 		[System.Xml.Serialization.XmlIgnore]
+		public HardwareRegister ParentRegister;
+
+		/// <summary>The register the field belongs to; set when the register's field list is assigned.</summary>
+		[XmlIgnore]
+		[Newtonsoft.Json.JsonIgnore]
+		[System.NonSerialized]
 		public HardwareRegister ParentRegister;
 
 		public override string ToString() => Name;
