@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using MeldeTia.Tools;
 
 /// <summary>
@@ -82,11 +81,4 @@ internal abstract partial class ProjectBase
     public static bool IsHeaderFile(string path) => HasExtension(path, HeaderExtensions);
 
     public static bool IsLinkerScript(string path) => HasExtension(path, LinkerScriptExtensions);
-
-    /// <summary>
-    /// The filter of the dialogs that pick source files to add to the project ("name|patterns"
-    /// pairs): the source and header extensions the project knows. Projects with files of their
-    /// own kinds (sketches...) give their own.
-    /// </summary>
-    public virtual string SourceFileFilter => "Source Files|" + string.Join(";", SourceExtensions.Select(e => "*" + e)) + "|Header Files|" + string.Join(";", HeaderExtensions.Select(e => "*" + e));
 }
