@@ -884,7 +884,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
                         if (!File.Exists(linkerScript.Path))
                             throw new FileNotFoundException("Missing " + linkerScript.ToString());
 
-                        return VDMLinkerScriptSupport.LoadMemoryInfoFromSTM32LinkerScript(linkerScript.Path, context.MapPaths(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler2(((ProjectInfo2)context).WriteLine));
+                        return LinkerScriptParser.PopulateEmbeddedMemoryMap(linkerScript.Path, context.MapPaths(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler2(((ProjectInfo2)context).WriteLine));
                     }
                     catch(Exception ex)
                     {
