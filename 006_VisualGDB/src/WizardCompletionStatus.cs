@@ -22,7 +22,7 @@ public class WizardCompletionStatus
 	}
 
 	public Dictionary<string, string> NamedBuildVariables = new Dictionary<string, string>();
-	public readonly List<string> Macros = new List<string>();
+	public readonly List<BSPEngine.PreprocessorMacro> Macros = new List<BSPEngine.PreprocessorMacro>();
 	public readonly List<IncludeDirectory> AdditionalIncludeDirs = new List<IncludeDirectory>();
 	public TestFrameworkDefinition.TestPlatform TestPlatform;
 
@@ -47,8 +47,8 @@ public class WizardCompletionStatus
 		{
 			if (string.IsNullOrEmpty(macro))
 				continue;
-			var expanded = Expand(macro, variables, properties);
-			if (!Macros.Contains(expanded))
+			var expanded = BSPEngine.PreprocessorMacro.FromAEqualsBForm(Expand(macro, variables, properties), false);
+			if (!Macros.Any(m => m.Key == expanded.Key && m.Value == expanded.Value))
 				Macros.Add(expanded);
 		}
 	}
