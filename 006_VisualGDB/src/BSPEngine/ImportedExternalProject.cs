@@ -11,6 +11,8 @@ namespace BSPEngine
 		public VirtualDirectory RootDirectory;
 		public ImportedConfiguration[] Configurations;
 		public string[] ReferencedFrameworks;
+		/// <summary>The values the imported project gives the properties of its frameworks; null when it sets none.</summary>
+		public VisualGDBProjectHelpers.PropertyDictionary FrameworkConfiguration;
 
 		public class VirtualDirectory
 		{

@@ -88,6 +88,14 @@ namespace VisualGDBProjectHelpers {
             return ReadPropertyDictionary(this);
         }
 
+        /// <summary>
+        /// The entries as a dictionary whose keys compare with the given comparer (the default one
+        /// when null); later duplicates of a key overwrite earlier ones.
+        /// </summary>
+        public Dictionary<string, string> ToDictionary(IEqualityComparer<string> comparer) {
+            return new Dictionary<string, string>(ReadPropertyDictionary(this), comparer);
+        }
+
         public KeyValue[] Entries;
 
         public PropertyDictionary Clone()
