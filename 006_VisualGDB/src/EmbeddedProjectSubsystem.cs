@@ -303,7 +303,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 
         // Imported profiles keep their version through the CMake importer and skip the framework
         // expansion and profile save below.
-        if (Profile is ImportedEmbeddedProfile elem)
+        if (Profile is ya3 elem)
         {
             BspCMakeImporter.UpdateBspVersion(elem);
             return;
@@ -529,7 +529,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 			// A set cache channel means only preprocessing is wanted, in C++ or C mode; otherwise
 			// the full probe runs.
 			if (parameters.Cache != default(UpdateChannel))
-                return new ToolchainProbe.ProbeResult() { CompilerOutput = executor.ProcessAsString(parameters.Cache == UpdateChannel.PreprocessCpp ? "c++" : "c") };
+                return new ToolchainProbe.ProbeResult() { Specs = executor.ParseSpecs(parameters.Cache == UpdateChannel.CPlusPlus ? "c++" : "c") };
 			else
                 return ProbeBase.RunProbe<ToolchainProbe.ProbeResult>(executor.ProbeToolchain, ToolchainProbe.ProbeSourceLines);
 		}
@@ -833,7 +833,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 
             if (ProfileFilePath != null)
 				SaveProfile();
-			else if(Profile is ImportedEmbeddedProfile lp)
+			else if(Profile is ya3 lp)
             {
                 IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindProjectBySettingsFile(((ProjectInfo2)wizardContext).ProjectSettings2.SavedFileName);
 				if(cq?.GetReport() is EmbeddedCMakeProject cs)
@@ -884,7 +884,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
                         if (!File.Exists(linkerScript.Path))
                             throw new FileNotFoundException("Missing " + linkerScript.ToString());
 
-                        return VDMLinkerScriptSupport.LoadMemoryInfoFromSTM32LinkerScript(linkerScript.Path, context.MapPaths(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler2(((ProjectInfo2)context).WriteLine));
+                        return LinkerScriptParser.PopulateEmbeddedMemoryMap(linkerScript.Path, context.MapPaths(ProjectSettings.LinkerScriptIncludeSearchPath), new OutputLineHandler2(((ProjectInfo2)context).WriteLine));
                     }
                     catch(Exception ex)
                     {
