@@ -6,7 +6,7 @@ using GalleRio;
 /// Stores the unique name rather than the project object, so each request looks up the project
 /// currently loaded in the solution.
 /// </summary>
-class ProjectHandle
+partial class ProjectHandle : IProjectConfiguration
 {
     public readonly string ProjectFullName;
     ProjectLocator _MainComponent;

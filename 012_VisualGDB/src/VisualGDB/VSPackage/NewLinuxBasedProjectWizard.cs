@@ -44,7 +44,7 @@ public partial class ProjectCreatorBase : IProjectService
 			SolutionConfigurationHelper.ApplyBuildFlags(dte.Solution, buildFlags, configurationName);
 	}
 
-	public ProjectHandle AddProjectFromFile(string filePath)
+	internal ProjectHandle AddProjectFromFile(string filePath)
 	{
 		DTE obj = dte ?? throw new Exception("Missing DTE object");
 		Solution solution = obj.Solution ?? throw new Exception("Missing solution object");
@@ -68,7 +68,7 @@ public partial class ProjectCreatorBase : IProjectService
 		return controller.WrapProject(project, true);
 	}
 
-	public ProjectHandle CreateProject(string projectName, string projectPath, MSBuildSystemOptions options)
+	internal ProjectHandle CreateProject(string projectName, string projectPath, MSBuildSystemOptions options)
 	{
 		GalleRio.IVCProject iVCProject = new ConfigurationResolver().CreateProject(this.dte.Solution, projectName, projectPath, projectLocation, this.createSolution, options);
 		if (iVCProject == null)

@@ -6,6 +6,18 @@ using System.Collections.Generic;
 /// </summary>
 public partial class ProjectCreatorBase
 {
+	/// <summary>Creates the project in the directory under the name; null options make a makefile project.</summary>
+	IProjectConfiguration IProjectService.Create(string path, string name, MSBuildSystemOptions options)
+	{
+		return CreateProject(path, name, options);
+	}
+
+	/// <summary>Adds the project saved in the file to the solution.</summary>
+	IProjectConfiguration IProjectService.Find(string path)
+	{
+		return AddProjectFromFile(path);
+	}
+
 	/// <summary>Adds the solution configuration; the flags say which projects it builds.</summary>
 	void IProjectService.SetProperties(string path, Dictionary<string, bool> properties)
 	{
