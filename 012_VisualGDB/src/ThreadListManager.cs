@@ -209,9 +209,9 @@ internal class ThreadListManager
 			{
 				// Threads reported by GDB are nulled out in the snapshot. Whatever is left
 				// non-null has vanished, and is removed and scheduled for an update.
-				current[th.GDBID] = null;
+				current[th.Id] = null;
 
-				var thr = GetOrCreateThread(th.GDBID, true);
+				var thr = GetOrCreateThread(th.Id, true);
 				if (thr != null)
 				{
 					thr.ExtractedThreadInfo = th;
