@@ -217,4 +217,85 @@ public partial class DebugSession
 	{
 		return host;
 	}
+
+	SessionSymbols symbols;
+	SignalSettings signals;
+
+	/// <summary>The symbols of the program as gdb reads them; null while gdb is not running.</summary>
+	public SessionSymbols GetSymbols()
+	{
+		if (Debugger == null)
+			return null;
+		return symbols ?? (symbols = new SessionSymbols(host));
+	}
+
+	/// <summary>Which signals (the IDE's exceptions) stop the program; null while gdb is not running.</summary>
+	public SignalSettings d1_2()
+	{
+		if (Debugger == null)
+			return null;
+		return signals ?? (signals = new SignalSettings(host));
+	}
+
+	/// <summary>Looks up functions, source lines and addresses in the program's symbols.</summary>
+	public sealed class SessionSymbols
+	{
+		readonly GdbSessionAdapter host;
+
+		internal SessionSymbols(GdbSessionAdapter host)
+		{
+			this.host = host;
+		}
+
+		/// <summary>The function the address lies in, with its start address; the default value when none is known.</summary>
+		public SymbolInfo GetContainingFunctionAtAddress(ulong address)
+		{
+			SymbolInfo2 symbol = host.GetSymbol(address);
+			if (string.IsNullOrEmpty(symbol.Name))
+				return default(SymbolInfo);
+			return new SymbolInfo(symbol.Name, address - symbol.Offset);
+		}
+
+		/// <summary>The source line the code at the address comes from.</summary>
+		public RawSourceLocation GetSourceLocationAtAddress(ulong address)
+		{
+			return host.ResolveLocation(address);
+		}
+
+		/// <summary>The address as the session shows it, padded to width digits.</summary>
+		public string GetAddressString(ulong address, int width)
+		{
+			return host.FormatAddress(address, width);
+		}
+
+		/// <summary>The code of the source line (where a breakpoint on it would be set); not precise when the line has no code.</summary>
+		public CodeLocation FindBreakpointLocationAtSourceLocation(RawSourceLocation location)
+		{
+			SourceLocation3 range = host.LookupSymbol(location);
+			return new CodeLocation(range.Start, range.End);
+		}
+	}
+
+	/// <summary>The signal handling of the session, as the IDE's exception settings change it.</summary>
+	public sealed class SignalSettings
+	{
+		readonly GdbSessionAdapter host;
+
+		internal SignalSettings(GdbSessionAdapter host)
+		{
+			this.host = host;
+		}
+
+		/// <summary>Puts every signal back to gdb's default handling.</summary>
+		public void b_6()
+		{
+			host.ResetCache();
+		}
+
+		/// <summary>Sets whether the signal stops the program; null gives it gdb's default handling.</summary>
+		public void a_8(string signal, bool? stop)
+		{
+			host.SetSignalHandling(signal, stop);
+		}
+	}
 }
