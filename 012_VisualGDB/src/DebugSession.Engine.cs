@@ -79,6 +79,12 @@ public partial class DebugSession
 		host.SetSuspended(detach);
 	}
 
+	/// <summary>Creates the breakpoint the IDE requested (a source line, function, address, expression or variable).</summary>
+	public IDebugLocation i1_2(BreakpointRequest location)
+	{
+		return host.Evaluate(location);
+	}
+
 	/// <summary>The modules (executable and shared libraries) gdb has loaded.</summary>
 	public IDebugModule[] n1_2()
 	{

@@ -87,7 +87,7 @@ internal class PendingBreakpoint2 :
     /// request are freed in every case, including when this throws, so the request must not be read
     /// again after this call.
     /// </summary>
-    internal static BreakpointLocation2 ResolveLocation(BP_REQUEST_INFO requestInfo, DebugSession session)
+    internal static BreakpointRequest ResolveLocation(BP_REQUEST_INFO requestInfo, DebugSession session)
     {
         try
         {
@@ -108,7 +108,7 @@ internal class PendingBreakpoint2 :
 
                         // TEXT_POSITION lines are zero-based, while the source location takes
                         // one-based lines. For example, dwLine 9 becomes line 10.
-                        return new BreakpointLocation2.DocumentLocation(new RawSourceLocation(path, (int)pos1[0].dwLine + 1), unresolvedPath);                    
+                        return new BreakpointRequest.BySourceLocation(new RawSourceLocation(path, (int)pos1[0].dwLine + 1), unresolvedPath);                    
                     }
 
                     case enum_BP_LOCATION_TYPE.BPLT_CODE_FUNC_OFFSET:
@@ -123,14 +123,14 @@ internal class PendingBreakpoint2 :
                         hr = position.GetOffset(funcOffset);
                         ErrorHandler.ThrowOnFailure(hr);
 
-                        return new BreakpointLocation2.FunctionLocation(funcName, (int)funcOffset[0].dwLine);
+                        return new BreakpointRequest.ByFunction(funcName, (int)funcOffset[0].dwLine);
                     }
 
                     case enum_BP_LOCATION_TYPE.BPLT_CODE_CONTEXT:
                     {
                         DebugMemoryContext context = Marshal.GetObjectForIUnknown(requestInfo.bpLocation.unionmember1) as DebugMemoryContext;
                         if (context != null)
-                            return new BreakpointLocation2.AddressLocation(context.Address, context.IsSelected);
+                            return new BreakpointRequest.ByAddress(context.Address, context.IsSelected);
 
                         // A context that is not this engine's own memory context leaves the switch
                         // and falls through to the unsupported-request exception.
@@ -147,19 +147,19 @@ internal class PendingBreakpoint2 :
 
                         // The "*" prefix makes the name an address expression. For example,
                         // "0x400" becomes "*0x400".
-                        return new BreakpointLocation2.ExpressionLocation("*" + name);
+                        return new BreakpointRequest.ByExpression("*" + name);
                     }
 
                     case enum_BP_LOCATION_TYPE.BPLT_CODE_STRING:
                     {
                         string name = Marshal.PtrToStringUni(requestInfo.bpLocation.unionmember2);
-                        return new BreakpointLocation2.ExpressionLocation(name);
+                        return new BreakpointRequest.ByExpression(name);
                     }
 
                     case enum_BP_LOCATION_TYPE.BPLT_DATA_STRING:
                     {
                         string name = Marshal.PtrToStringUni(requestInfo.bpLocation.unionmember3);
-                        return new BreakpointLocation2.DataLocation(name);
+                        return new BreakpointRequest.ByVariable(name);
                     }
             }
 
