@@ -9,6 +9,9 @@ using CMakeIcons = ProjectHost;
 
 internal partial class SourceFilterItem : SourceItemBase, IFolderActions, ICommandTarget, IRootItem
 {
+	/// <summary>The name a new virtual subfolder gets until the user renames it.</summary>
+	public const string DefaultFolderName = "New Folder";
+
 	VirtualFolderNode _Folder;
 
 	public ItemStyle DefaultKind => ItemStyle.Folder;
@@ -17,19 +20,24 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 
 	public bool IsAvailable => true;
 
+	// The folder's commands are those of its command handler (a NewFolderNode).
+	object ICommandTarget.CommandKey => (Context as ICommandTarget)?.CommandKey;
+	void ICommandTarget.ExecuteCommand(CommandContext host, object command) => Context?.HandleCommand(host, command);
+	bool? ICommandTarget.QueryCommandStatus(object command) => Context?.QueryCommandState(command);
+
 	public SourceFilterItem(CMakeProject project, VirtualFolderNode folder) : base(project, true)
 	{
-		Category = ItemCategory.Folder;
-		Caption = folder.Folder.Name;
-		Location = new ItemLocation(folder.FullPath);
-		NewItemNode = new NewFolderNode(project, this);
-		IconIndex = CMakeIcons.ImageIndex.Folder_Filter_Closed;
+		Source = ItemCategory.Folder;
+		ShortName = folder.Folder.Name;
+		ItemPath = new FilePath(folder.FullPath);
+		Context = new NewFolderNode(project, this);
+		Metadata = CMakeIcons.ImageIndex.Folder_Filter_Closed;
 		ExpandedIconIndex = CMakeIcons.ImageIndex.Folder_Filter_Open;
 		_Folder = folder;
-		TryUpdateFrom(folder);
+		MatchesSource(folder);
 	}
 
-	public override bool TryUpdateFrom(object obj)
+	public override bool MatchesSource(object obj)
 	{
 		VirtualFolderNode folder = obj as VirtualFolderNode;
 		// Folders match by the settings object they wrap, not by name, so a renamed folder still
@@ -40,13 +48,13 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 		_Folder = folder;
 		// Children come from the node just accepted, so the shown items follow the latest rebuild
 		// of the folder tree.
-		SetChildren(_Folder.Children.ToArray());
+		UpdateChildren(_Folder.Children.ToArray());
 		return true;
 	}
 
-	public override BrowseObjectBase CreateProperties()
+	public override BrowseObjectBase Validate()
 	{
-		return new ObjectDescriptor(new BrowseObject(this), DisplayName, "Source Filter Properties");
+		return new ObjectDescriptor(new BrowseObject(this), Label, "Source Filter Properties");
 	}
 
 	public void RemoveFolder(bool deleteContents)
@@ -68,8 +76,8 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 	public void Rename(string newName)
 	{
 		// Only the name is stored in settings, so the location is rebuilt from the new full path.
-		Caption = _Folder.Folder.Name = newName;
-		Location = new ItemLocation(_Folder.FullPath);
+		ShortName = _Folder.Folder.Name = newName;
+		ItemPath = new FilePath(_Folder.FullPath);
 		Project.RequestConfigurationFileUpdate();
 	}
 
@@ -107,7 +115,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 		// drop holding at least one target.
 		PipelineTargetItem firstTarget = nodes.OfType<PipelineTargetItem>().First();
 		if (firstTarget != null)
-			Project.ActivateFile(firstTarget.Location, false);
+			Project.ActivateFile(firstTarget.ItemPath, false);
 	}
 
 	/// <summary>
@@ -165,7 +173,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 	{
 		readonly SourceFilterItem _Filter;
 
-		public NewFolderNode(CMakeProject project, SourceFilterItem filter) : base(project, default(ItemLocation))
+		public NewFolderNode(CMakeProject project, SourceFilterItem filter) : base(project, default(FilePath))
 		{
 			_Filter = filter;
 		}
@@ -176,7 +184,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 				return true;
 			// Adding a new target is turned off on folder nodes; only creating a subfolder is
 			// offered here.
-			if (command is ProjectCommand projectCommand && projectCommand == ProjectCommand.AddNewItem)
+			if (command is CommandId projectCommand && projectCommand == CommandId.AddNewItem)
 				return false;
 
 			return base.QueryCommandState(command);
@@ -195,7 +203,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 				_Filter._Folder.ChildFolders.Add(node);
 				project.RequestConfigurationFileUpdate();
 				project.RefreshProject(false);
-				project.ActivateFile(new ItemLocation(node.FullPath), true);
+				project.ActivateFile(new FilePath(node.FullPath), true);
 				return;
 			}
 
@@ -206,25 +214,29 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 
 internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, ICommandTarget
 {
-	readonly ItemLocation _Location;
+	readonly FilePath _Location;
 	HashSet<string> _UsedNames;
 
-	public CMakeItemCommands(CMakeProject project, ItemLocation location) : base(project)
+	public CMakeItemCommands(CMakeProject project, FilePath location) : base(project)
 	{
 		_Location = location;
 	}
 
 	public virtual object DefaultTag => null;
 
+	object ICommandTarget.CommandKey => DefaultTag;
+	void ICommandTarget.ExecuteCommand(CommandContext host, object command) => HandleCommand(host, command);
+	bool? ICommandTarget.QueryCommandStatus(object command) => QueryCommandState(command);
+
 	public virtual void HandleCommand(CommandContext context, object command)
 	{
-		if (command is ProjectCommand projectCommand && projectCommand == ProjectCommand.AddNewItem)
+		if (command is CommandId projectCommand && projectCommand == CommandId.AddNewItem)
 		{
 			// With no source mirror the path is resolved to a local one for the dialog and mapped
 			// back to the target path once the user picks a location.
-			string directory = _Location.Path ?? project.RootLocation.Path;
-			if (project.SourceMirror == null)
-				directory = project.ResolvePath(directory).LocalPath;
+			string directory = _Location.Path ?? project.MainSourceFile.Path;
+			if (project.RemoteFileSystem == null)
+				directory = project.GetFilePath(directory).DisplayPath;
 
 			AddNewProjectItemWindow.RunResult result = AddNewProjectItemWindow.Run(new AddNewProjectItemWindow.Item[]
 			{
@@ -252,11 +264,11 @@ internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHa
 			}, directory, this);
 
 			string location = result.Location;
-			if (project.SourceMirror == null)
+			if (project.RemoteFileSystem == null)
 				location = project.MapLocalPathToTarget(location);
 
 			ItemTemplate template = (ItemTemplate)result.Item.Tag;
-			project.SourceEditor.CreateTarget(project.ResolvePath(location), result.FinalName, template.CMakeCommand, template.SourceText);
+			project.CodeModelProxy.CreateTarget(project.GetFilePath(location), result.FinalName, template.CMakeCommand, template.SourceText);
 		}
 	}
 
@@ -268,7 +280,7 @@ internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHa
 			_UsedNames = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 			foreach (PipelineTargetItem target in project.Targets)
 			{
-				string name = PathHelper.NormalizeName(target.DisplayName);
+				string name = PathHelper.NormalizeName(target.Label);
 				_UsedNames.Add(name);
 				// A target shown as "libFoo" also reserves "Foo", since a library named Foo yields
 				// a file named libFoo; this keeps a new "Foo" from clashing with it.
@@ -294,7 +306,7 @@ internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHa
 
 	public virtual bool? QueryCommandState(object command)
 	{
-		if (command is ProjectCommand projectCommand && projectCommand == ProjectCommand.AddNewItem)
+		if (command is CommandId projectCommand && projectCommand == CommandId.AddNewItem)
 			return true;
 
 		return null;

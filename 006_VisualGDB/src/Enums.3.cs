@@ -127,8 +127,10 @@ public enum AccessFlags6
 public enum ErrorKind
 {
 	Kind0 = 0,
-	Kind1 = 1,
-	Kind2 = 2,
+	/// <summary>The file holds the definition (a registered source of its own).</summary>
+	Definition = 1,
+	/// <summary>The file is compiled as a translation unit.</summary>
+	Source = 2,
 	Kind3 = 3,
 	Kind4 = 4,
 	Kind5 = 5,
@@ -188,10 +190,18 @@ public enum VerificationMode
 /// </summary>
 public enum SetupOptions
 {
+	/// <summary>The drop is refused.</summary>
 	None = 0,
-	Option1 = 1,
-	Option2 = 2,
-	Option4 = 4,
+	Copy = 1,
+	/// <summary>The dropped items are moved to the target.</summary>
+	Move = 2,
+	Link = 4,
+
+	// The names the tree's drag-and-drop and removal checks use: a move (Option2) is allowed,
+	// nothing (None) is denied.
+	Move = Option2,
+	Allowed = Option2,
+	Denied = None,
 }
 
 /// <summary>
@@ -233,13 +243,25 @@ public enum DeviceCapabilities
 	/// Basic is 7, the same as Flag1 | Flag2 | Flag4; a value of 7 reads back as Basic.
 	/// </summary>
 	Basic = 7,
+	/// <summary>The cursor query with no extras, as the basic flags.</summary>
+	Standard = Basic,
+	/// <summary>The cursor's enclosing context is reported too.</summary>
+	WithContext = Flag8,
+	/// <summary>The cursor's documentation comments are reported too.</summary>
+	WithComments = Flag16,
+	/// <summary>Only the declaration (signature and file) is asked for.</summary>
+	DeclarationOnly = Flag32,
 }
 
+/// <summary>
+/// Which language a toolchain probe asks the compiler's built-in settings for: Auto runs the full
+/// toolchain test, C and CPlusPlus only read the specs for that language.
+/// </summary>
 public enum UpdateChannel
 {
-	Channel0 = 0,
-	Channel1 = 1,
-	Channel2 = 2,
+	Auto = 0,
+	C = 1,
+	CPlusPlus = 2,
 }
 
 /// <summary>

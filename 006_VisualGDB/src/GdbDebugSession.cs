@@ -57,14 +57,14 @@ internal class GdbDebugSession : IDisposable
         if (checkState.Timestamp != driverSettings.CheckInterfaceDrivers)
         {
             driverSettings.CheckInterfaceDrivers = checkState.Timestamp;
-            ((ProjectInfo2)project).Storage.SaveOrThrow();
+            ((ProjectInfo2)project).ProjectSettings2.SaveOrThrow();
         }
 
         var config = method.LoadConfigurationObject(method.Context.Configuration);
         // A configuration loaded as a plain string dictionary is offered for conversion by the
         // controller; when conversion returns null the dictionary is kept.
         if (config is Dictionary<string, string>)
-            config = method.Controller.TryConvertLegacyConfiguration(new ConfigurationSummary(mcu, null, null, null), method.Directory, config as Dictionary<string, string>) ?? config;
+            config = method.Controller.TryConvertLegacyConfiguration(new DebugMethodHost(mcu, null, null, null), method.Directory, config as Dictionary<string, string>) ?? config;
 
         var startContext = new DebugStartContext() { Configuration = config, Method = method, ResolvedDevices = resolvedDevices, RemoteContext = remoteContext?.RemoteContext };
         StartContext = startContext;
@@ -215,7 +215,7 @@ internal class GdbDebugSession : IDisposable
             {
                 try
                 {
-                    ((GdbSession)gdb).TimeoutCallback = delegate (GdbSession.TimeoutEventArgs ctx) { ctx.Decision = (launch?.tool?.IsRunning == false) ? GDBController.GDBTimeoutDecision.ContinueWaiting : GDBController.GDBTimeoutDecision.CancelCommand; };
+                    ((GdbSession)gdb).TimeoutCallback = delegate (GdbSession.TimeoutEventArgs ctx) { ctx.Decision = (launch?.tool?.IsRunning == false) ? GDBController.GDBTimeoutDecision.None : GDBController.GDBTimeoutDecision.AbortCommand; };
                     return RunDebuggerCommandWithInfo(gdb, launch, command, allowNoResponse);
                 }
                 finally
@@ -506,7 +506,7 @@ internal class GdbDebugSession : IDisposable
 
     private void IgnoreExceptionWhileWaiting(GdbSession sender, StopEvent stopEvent)
     {
-        var whileWaiting = stopEvent.Origin?.Lookup("frame.func")?.GetStringValue();
+        var whileWaiting = stopEvent.Origin?.GetResult("frame.func")?.AsString();
 
         if (whileWaiting == mainStopFuncName)
         {

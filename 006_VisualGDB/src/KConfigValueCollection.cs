@@ -32,4 +32,16 @@ public static class KConfigValueCollection
 		}
 		return default(KeyValuePair<string, string>);
 	}
+
+	/// <summary>
+	/// The line that sets option <paramref name="name"/> (without the CONFIG_ prefix) to
+	/// <paramref name="value"/>; "n" or null gives the "is not set" form.
+	/// </summary>
+	public static string FormatLine(string name, string value)
+	{
+		string prefix = KConfigWithValues.OptionPrefix;
+		if (value == null || value == "n")
+			return "# " + prefix + name + NotSetSuffix;
+		return prefix + name + "=" + value;
+	}
 }

@@ -9,7 +9,7 @@ using MeldeTia.Tools;
 /// or on the remote host when one is set.
 /// </summary>
 [DefaultEvent("PathChanged")]
-public class PathTextBox : UserControl
+public class PathTextBox : FileSelectorBase
 {
 	/// <summary>
 	/// Lets a handler rewrite a path by reference.
@@ -34,9 +34,6 @@ public class PathTextBox : UserControl
 	public event EventHandler PathChanged;
 
 	[DefaultValue(null)]
-	public string Filter { get; set; }
-
-	[DefaultValue(null)]
 	public string OpenDialogTitle { get; set; }
 
 	[DefaultValue(RemoteFileDialog.DialogMode.Open)]
@@ -49,10 +46,11 @@ public class PathTextBox : UserControl
 	public bool UseFolderDialog { get; set; }
 
 	/// <summary>
-	/// The path the dialog starts from while the text box is empty.
+	/// The path the dialog starts from while the text box is empty (the selector's DefaultPath).
 	/// </summary>
-	[DefaultValue(null)]
-	public string InitialPath { get; set; }
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string InitialPath { get { return DefaultPath; } set { DefaultPath = value; } }
 
 	/// <summary>
 	/// Directory that relative paths in the text box are taken from when browsing locally; the
@@ -61,13 +59,71 @@ public class PathTextBox : UserControl
 	[DefaultValue(null)]
 	public string BaseDirectory { get; set; }
 
-	/// <summary>
-	/// Host to browse on. Null or an empty host name means the local file system.
-	/// </summary>
-	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	// The names that the older settings forms use for the same settings.
+
+	/// <summary>The dialog filter (see Filter).</summary>
 	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string filter { get { return Filter; } set { Filter = value; } }
+
+	/// <summary>The dialog filter (see Filter).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string FileDialogFilter { get { return Filter; } set { Filter = value; } }
+
+	/// <summary>Browse for a folder (see UseFolderDialog).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public bool directoryMode { get { return UseFolderDialog; } set { UseFolderDialog = value; } }
+
+	/// <summary>The directory relative paths refer to (see BaseDirectory).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string referenceForRelativePaths { get { return BaseDirectory; } set { BaseDirectory = value; } }
+
+	/// <summary>Open or save dialog (see OpenFileMode).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public RemoteFileDialog.DialogMode Mode { get { return OpenFileMode; } set { OpenFileMode = value; } }
+
+	/// <summary>Browse on RemoteHost when it names a host; false keeps browsing on this machine.</summary>
+	[DefaultValue(true)]
+	public bool UseRemoteHost { get; set; } = true;
+
+	/// <summary>The directory remote browsing starts in while the box is empty; null for the host's default.</summary>
 	[DefaultValue(null)]
-	public ZalmeZa.Commands.RemoteHostSettings RemoteHost { get; set; }
+	public string RemoteDirectory { get; set; }
+
+	/// <summary>The host to browse on; null browses locally (see RemoteHost).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public ZalmeZa.Commands.RemoteHostSettings ShowRemote { get { return RemoteHost; } set { RemoteHost = value; } }
+
+	/// <summary>Rewrites the picked path (see FixSelectedPath).</summary>
+	public event PathChangedHandler OnAdjustinitial
+	{
+		add { FixSelectedPath += value; }
+		remove { FixSelectedPath -= value; }
+	}
+
+	/// <summary>The title of the browse dialog (see OpenDialogTitle).</summary>
+	[Browsable(false)]
+	[DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+	public string PromptTemplate { get { return OpenDialogTitle; } set { OpenDialogTitle = value; } }
+
+	/// <summary>The path text changed (see PathChanged).</summary>
+	public event EventHandler SettingsChanged
+	{
+		add { PathChanged += value; }
+		remove { PathChanged -= value; }
+	}
+
+	/// <summary>The path text changed (see PathChanged).</summary>
+	public event EventHandler ValueChanged
+	{
+		add { PathChanged += value; }
+		remove { PathChanged -= value; }
+	}
 
 	[DefaultValue(true)]
 	public bool BrowseEnabled
@@ -75,6 +131,8 @@ public class PathTextBox : UserControl
 		get { return _BtnBrowse.Enabled; }
 		set { _BtnBrowse.Enabled = value; }
 	}
+
+	protected override Control InnerControl => _TxtPath;
 
 	public override string Text
 	{
@@ -126,14 +184,15 @@ public class PathTextBox : UserControl
 		}
 		if (selected == null)
 			return;
+		selected = NormalizePickedPath(selected);
 		FixSelectedPath?.Invoke(this, ref selected);
 		Text = selected;
 	}
 
 	string Browse(string current)
 	{
-		if (!string.IsNullOrEmpty(RemoteHost?.HostName))
-			return BrowseForFile(current, RemoteHost, null, OpenFileMode);
+		if (UseRemoteHost && !string.IsNullOrEmpty(RemoteHost?.HostName))
+			return BrowseForFile(current, RemoteHost, RemoteDirectory, OpenFileMode);
 
 		string dir = null;
 		try

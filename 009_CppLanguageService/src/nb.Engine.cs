@@ -32,6 +32,13 @@ internal partial class nb
 	internal DirectoryMatcher.ParsedUnit Unit => _Unit;
 	internal string FilePath => _FilePath;
 
+	/// <summary>True while the parse results still hold their translation unit.</summary>
+	public bool u()
+	{
+		var unit = _Unit;
+		return unit != null && unit.Handle != IntPtr.Zero;
+	}
+
 	DirectoryMatcher.ParsedUnit CheckUnit()
 	{
 		return _Unit ?? throw new ObjectDisposedException("nb", "The parse results of " + _FilePath + " have been released");
@@ -104,6 +111,31 @@ internal partial class nb
 				members.Members.Add(new DebugData.ClassInfo.ClassMember.MemberEntry { m_NameID = id, m_CursorKind = e.Kind, ScopeId = owner });
 		}
 
+		// Each function declared in the file with the names of its parameters (the parameter
+		// declarations inside its extent, in order).
+		var stringIds = new Dictionary<string, int>();
+		int StringId(string text)
+		{
+			if (!stringIds.TryGetValue(text, out int index))
+			{
+				index = data.Strings.Count;
+				data.Strings.Add(new DebugData.StringEntry { Text = text });
+				stringIds[text] = index;
+			}
+			return index;
+		}
+		var parameters = inFile.Where(e => e.CursorKind == LibClang.CursorParmDecl && e.Declaration).ToList();
+		foreach (var function in inFile.Where(e => e.Declaration && DirectoryMatcher.IsFunctionKind(e.CursorKind)))
+		{
+			data.FunctionTable.Entries.Add(new DebugData.FunctionTableData.Entry
+			{
+				Offset = function.Offset,
+				ArgumentNameIds = parameters.Where(p => p.Offset > function.Offset && p.Offset < function.ExtentEnd && !string.IsNullOrEmpty(p.Name)
+					&& !bodies.Any(b => b.ExtentStart > function.ExtentStart && b.ExtentStart < p.Offset && p.Offset < b.ExtentEnd)).Select(p => StringId(p.Name)).ToArray(),
+				HasReturnValue = HasReturnValue(function, unit),
+			});
+		}
+
 		byte[] block;
 		using (var stream = new MemoryStream())
 		{
@@ -126,6 +158,91 @@ internal partial class nb
 	{
 		CheckUnit();
 		return _Owner.CollectOccurrences(symbol, includeOverloads, (ExpressionMode)expressionMode);
+	}
+
+	static readonly string[] DeclarationSpecifiers = { "static", "inline", "virtual", "extern", "constexpr", "consteval", "explicit", "friend", "__inline", "__forceinline" };
+
+	/// <summary>
+	/// Whether a function returns a value: constructors and destructors do not; others unless the
+	/// text before their name (the result type, less specifiers such as static or inline) is void.
+	/// </summary>
+	static bool HasReturnValue(DirectoryMatcher.IndexEntry function, DirectoryMatcher.ParsedUnit unit)
+	{
+		if (function.CursorKind == LibClang.CursorConstructor || function.CursorKind == LibClang.CursorDestructor)
+			return false;
+		try
+		{
+			string path = DirectoryMatcher.NormalizePath(function.File);
+			byte[] bytes = unit.Buffers.TryGetValue(path, out var buffered) ? System.Text.Encoding.UTF8.GetBytes(buffered) : File.ReadAllBytes(path);
+			if (function.ExtentStart < 0 || function.Offset > bytes.Length || function.ExtentStart >= function.Offset)
+				return true;
+			string prefix = System.Text.Encoding.UTF8.GetString(bytes, function.ExtentStart, function.Offset - function.ExtentStart);
+			// A qualified name ("Cls::Method") leaves its scope in the prefix.
+			int scope = prefix.LastIndexOf("::", StringComparison.Ordinal);
+			if (scope >= 0)
+			{
+				int start = scope;
+				while (start > 0 && (char.IsLetterOrDigit(prefix[start - 1]) || prefix[start - 1] == '_' || prefix[start - 1] == ':'))
+					start--;
+				prefix = prefix.Substring(0, start);
+			}
+			var words = prefix.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Where(w => Array.IndexOf(DeclarationSpecifiers, w) < 0).ToArray();
+			return !(words.Length == 1 && words[0] == "void");
+		}
+		catch (Exception)
+		{
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// Where the macro named macroName that a use at a byte offset of a file sees is defined: the
+	/// last #define of it before the use in that file, else one in the other files of the parse.
+	/// An empty answer (no file) when the parse has no such macro.
+	/// </summary>
+	public DirectoryMatcher.s3 r(string file, int position, string macroName)
+	{
+		var unit = CheckUnit();
+		var definitions = unit.Entries.Where(e => e.CursorKind == LibClang.CursorMacroDefinition && e.Declaration && e.Name == macroName).Select(e => (DirectoryMatcher.IndexEntry?)e).ToList();
+		var before = file == null ? null : definitions.Where(e => DirectoryMatcher.PathsEqual(e.Value.File, file) && e.Value.Offset <= position).OrderBy(e => e.Value.Offset).LastOrDefault();
+		var found = before ?? definitions.FirstOrDefault();
+		if (found == null)
+			return default(DirectoryMatcher.s3);
+		return new DirectoryMatcher.s3 { a = found.Value.File, b = found.Value.Offset };
+	}
+
+	/// <summary>
+	/// True while the parse is current: its unit is held, and none of the files it is made of (nor
+	/// their editor buffers, nor the flags) changed since.
+	/// </summary>
+	public bool o()
+	{
+		var unit = _Unit;
+		return unit != null && unit.Handle != IntPtr.Zero && _Owner.IsUnitCurrent(unit);
+	}
+
+	/// <summary>
+	/// Brings the parse up to date: a unit that is no longer current is replaced by a new parse of
+	/// the same main file. False when the results were released or the parse failed.
+	/// </summary>
+	public bool q()
+	{
+		var unit = _Unit;
+		if (unit == null)
+			return false;
+		if (_Owner.IsUnitCurrent(unit))
+			return true;
+		try
+		{
+			var fresh = _Owner.GetUnit(unit.SourceFile, false);
+			_Unit = fresh;
+			unit.Release();
+			return fresh.Handle != IntPtr.Zero;
+		}
+		catch (Exception)
+		{
+			return false;
+		}
 	}
 
 	public void Dispose()

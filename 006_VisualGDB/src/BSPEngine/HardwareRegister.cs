@@ -14,21 +14,43 @@ namespace BSPEngine
 		public string Address;
 		public int SizeInBits;
 		public bool ReadOnly;
-		public HardwareSubRegister[] SubRegisters;
+		HardwareSubRegister[] _SubRegisters;
+
+		/// <summary>
+		/// The register's fields; each field given here gets this register as its ParentRegister.
+		/// </summary>
+		public HardwareSubRegister[] SubRegisters
+		{
+			get { return _SubRegisters; }
+			set
+			{
+				_SubRegisters = value;
+				if (value != null)
+					foreach (var subRegister in value)
+						if (subRegister != null)
+							subRegister.ParentRegister = this;
+			}
+		}
 		/// <summary>
 		/// How to read and write a register that is not memory-mapped (a CPU register).
 		/// </summary>
 		public HardwareRegisterExtension Extension;
 
+		string _GDBExpression;
+
 		/// <summary>
-		/// The expression GDB reads the register with: the address cast to an unsigned type of the
-		/// register's size.
+		/// The expression GDB reads the register with. Unless one was set (a register catalog sets
+		/// its own, with the type names the target's debug info uses), it is the address cast to an
+		/// unsigned type of the register's size.
 		/// </summary>
 		[XmlIgnore]
 		public string GDBExpression
 		{
+			set { _GDBExpression = value; }
 			get
 			{
+				if (_GDBExpression != null)
+					return _GDBExpression;
 				string type;
 				if (SizeInBits <= 8)
 					type = "unsigned char";
