@@ -80,9 +80,16 @@ public partial class DebugSession
 	}
 
 	/// <summary>Creates the breakpoint the IDE requested (a source line, function, address, expression or variable).</summary>
-	public IDebugLocation i1_2(BreakpointRequest location)
+	public BreakpointHandle i1_2(BreakpointRequest location)
 	{
-		return host.Evaluate(location);
+		IDebugLocation breakpoint = host.Evaluate(location);
+		if (breakpoint == null)
+			return null;
+		// gdb's own breakpoints may bind at several locations; a language extension's breakpoint
+		// is a single one.
+		if (breakpoint is IAdvancedBreakpoint)
+			return new BreakpointLocation(breakpoint, location is BreakpointRequest.ByVariable);
+		return new BreakpointHandle(breakpoint);
 	}
 
 	/// <summary>The modules (executable and shared libraries) gdb has loaded.</summary>

@@ -20,6 +20,8 @@ class PendingBreakpoint : VisualGDB.ComHelperBase, IDebugPendingBreakpoint2, IDe
 	BreakpointHandle m_Helper;
 	readonly GDBDebugEngine m_Engine;
 	readonly IDebugProgram2 m_Program;
+	/// <summary>The program the breakpoint belongs to (its binding reports it).</summary>
+	internal IDebugProgram2 Program => m_Program;
 	readonly IDebugBreakpointRequest2 m_Request;
 	readonly DebugSession m_Session;
 	PENDING_BP_STATE_INFO m_PendingState;

@@ -81,6 +81,8 @@ internal class PendingBreakpoint2 :
     private PENDING_BP_STATE_INFO breakpointState;
     private IDebugBreakpointRequest2 breakpointRequest;
     private IDebugProgram2 program;
+    /// <summary>The program the breakpoint belongs to (its bindings report it).</summary>
+    internal IDebugProgram2 Program => program;
 
     /// <summary>
     /// Turns the IDE's request into a location. The unmanaged strings and interfaces inside the
