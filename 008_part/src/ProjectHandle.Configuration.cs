@@ -187,6 +187,12 @@ partial class ProjectHandle
 		return GetDteProject().Object as IAsyncLifecycle;
 	}
 
+	/// <summary>The configuration named by the key, for the settings editor; with create a missing one is added.</summary>
+	public IProjectConfigurationView GetConfigOptions(ConfigurationKey key, bool create)
+	{
+		return GetConfiguration(new ConfigurationId(key.Name, key.Platform), create);
+	}
+
 	/// <summary>The project's VisualGDB settings; with load they are read in at once.</summary>
 	public IProjectSettingsHolder GetOptions(bool load = true)
 	{
