@@ -24,4 +24,10 @@ public interface CodePathResolver
 	DisassemblyProvider GetDisassembler(ulong address, DisassemblyFlags flags);
 
 	CodeLocation ResolveSourceLocation(RawSourceLocation location);
+
+	/// <summary>
+	/// The function the address lies in, as "name+0xoffset" (or the name alone at its start);
+	/// null when no symbol is known or the offset exceeds maxOffset (0: any offset).
+	/// </summary>
+	string TryResolveAddress(ulong address, int maxOffset);
 }
