@@ -73,29 +73,42 @@ partial class ProjectHandle
 	public IVCProject NativeProject => GetVcProject();
 
 	/// <summary>
-	/// The projects nested under this one (a solution folder's projects); recursive also walks
-	/// their own nested projects.
+	/// The projects this one references (loaded in the solution); recursive also walks their own
+	/// references, each project once.
 	/// </summary>
 	public IEnumerable<IProjectConfiguration> GetChildren(bool recursive)
 	{
 		var result = new List<IProjectConfiguration>();
-		foreach (EnvDTE.ProjectItem item in GetDteProject().ProjectItems)
+		var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { ProjectFullName };
+		CollectReferences(this, recursive, visited, result);
+		return result;
+	}
+
+	void CollectReferences(ProjectHandle project, bool recursive, HashSet<string> visited, List<IProjectConfiguration> result)
+	{
+		string[] references = project.NativeProject?.ReferencedProjectFullPaths ?? new string[0];
+		foreach (string path in references)
 		{
-			EnvDTE.Project sub = item.SubProject;
-			if (sub == null)
+			if (string.IsNullOrEmpty(path) || !visited.Add(path))
 				continue;
-			var child = new ProjectHandle(_MainComponent, _VsSolution, sub);
+			EnvDTE.Project referenced = ProjectSettingsLocator.FindProjectByFullPath(_DTE, path);
+			if (referenced == null)
+				continue;
+			var child = new ProjectHandle(_MainComponent, _VsSolution, referenced);
 			result.Add(child);
 			if (recursive)
-				result.AddRange(child.GetChildren(true));
+				CollectReferences(child, true, visited, result);
 		}
-		return result;
 	}
 
 	/// <summary>The IDE's automation object of the project.</summary>
 	public object Tag => GetDteProject();
 
-	public string OutputPath => GetActiveVCConfiguration()?.ExpandMacros("$(OutDir)");
+	/// <summary>
+	/// The project file: the settings editor names the project by it, and wizards and build
+	/// subsystems take the project's directory and name from it.
+	/// </summary>
+	public string OutputPath => ProjectFullName;
 
 	public string IntermediatePath => GetActiveVCConfiguration()?.ExpandMacros("$(IntDir)");
 
@@ -137,13 +150,15 @@ partial class ProjectHandle
 		return files.Select(f => f.FullPath).Where(p => p != null && p.EndsWith(name, StringComparison.OrdinalIgnoreCase)).ToArray();
 	}
 
-	/// <summary>Closes the project in the solution, saving it first if it has changes.</summary>
+	/// <summary>
+	/// Ends an edit of the project's settings: the project is saved, so what was changed through
+	/// its configurations is written to the project file.
+	/// </summary>
 	public void Close()
 	{
-		IVsHierarchy hierarchy = TryGetHierarchy();
-		if (hierarchy == null)
-			return;
-		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(_VsSolution.CloseSolutionElement((uint)__VSSLNCLOSEOPTIONS.SLNCLOSEOPT_UnloadProject | (uint)__VSSLNSAVEOPTIONS.SLNSAVEOPT_SaveIfDirty, hierarchy, 0));
+		EnvDTE.Project project = GetDteProject();
+		if (!project.Saved)
+			project.Save();
 	}
 
 	public void Unload()
