@@ -54,8 +54,46 @@ public class DebugInfoCollector : IDisposable
 		info.ExtraLibrariesForLDLibraryPath = dirs.Count > 0 ? dirs.ToArray() : info.ExtraLibrariesForLDLibraryPath;
 	}
 
+	List<ProjectContext4> _ReferencedContexts;
+
+	/// <summary>
+	/// The contexts of the referenced projects that have settings files (the projects this tool
+	/// builds), made on first use and disposed with the collector. A project whose settings
+	/// cannot be loaded is logged and left out.
+	/// </summary>
+	internal IEnumerable<ProjectContext4> ReferencedProjectContexts
+	{
+		get
+		{
+			if (_ReferencedContexts == null)
+			{
+				_ReferencedContexts = new List<ProjectContext4>();
+				foreach (var project in AllReferencedProjects)
+				{
+					if (!project.GetSettingsFile(null).SettingsFileExists)
+						continue;
+					try
+					{
+						_ReferencedContexts.Add(ProjectContext4.CreateForProject(project));
+					}
+					catch (Exception ex)
+					{
+						Logger.Instance.WriteException(ex, "failed to load the settings of " + project.OutputPath);
+					}
+				}
+			}
+			return _ReferencedContexts;
+		}
+	}
+
 	public void Dispose()
 	{
 		_ReferencedProjects = null;
+		if (_ReferencedContexts != null)
+		{
+			foreach (var context in _ReferencedContexts)
+				context.Dispose();
+			_ReferencedContexts = null;
+		}
 	}
 }

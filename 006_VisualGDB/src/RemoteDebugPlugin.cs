@@ -67,7 +67,7 @@ internal class RemoteDebugPlugin : IAddressResolver2, IValueConverter2, IDebugPr
 	{
 		Logger.Instance.WriteLine($"Locating deployed dependencies for project...");
 
-		foreach (ProjectContext4 d in ((ProjectCollection)deps).m_Projects)
+		foreach (ProjectContext4 d in deps.ReferencedProjectContexts)
 		{
 			try
 			{
