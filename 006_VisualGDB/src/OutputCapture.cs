@@ -24,4 +24,7 @@ public class OutputCapture
 	{
 		m_Task?.AppendLogLine(text);
 	}
+
+	/// <summary>See AppendLine (the form an OutputLineHandler2 takes).</summary>
+	public void HandleLine(string text, OutputLineType type) => AppendLine(text, type);
 }

@@ -124,6 +124,12 @@ public sealed class ScopeName : IEquatable<ScopeName>
 		return string.Join("::", parts);
 	}
 
+	/// <summary>
+	/// A qualified name (e.g. "ns::Class::Method(int)") in the form asked for, as Format gives it;
+	/// an empty name is returned as it is.
+	/// </summary>
+	public static string Split(string qualifiedName, ContextInfo form) => Parse(qualifiedName)?.Format(form) ?? qualifiedName;
+
 	/// <summary>The component up to its parameter list (and, with templates set, its template arguments).</summary>
 	static string StripArguments(string component, bool templates)
 	{
@@ -136,6 +142,42 @@ public sealed class ScopeName : IEquatable<ScopeName>
 				end = angle;
 		}
 		return (end > 0 ? component.Substring(0, end) : component).Trim();
+	}
+
+	/// <summary>
+	/// A file path in the one form paths are compared in: forward slashes become backslashes and
+	/// runs of separators collapse (a leading "\\" of a network path stays); a rooted path has its
+	/// "." and ".." parts resolved. URI-style paths ("scheme://...") are returned unchanged. With
+	/// Short or Last, only the last part (the file name) is kept, as Format keeps the innermost name.
+	/// </summary>
+	public static string Normalize(string path, ContextInfo form)
+	{
+		if (string.IsNullOrEmpty(path) || path.Contains("://"))
+			return path;
+		string result = path.Replace('/', '\\');
+		bool unc = result.StartsWith("\\\\", StringComparison.Ordinal);
+		var sb = new StringBuilder(result.Length);
+		for (int i = 0; i < result.Length; i++)
+		{
+			if (result[i] == '\\' && sb.Length > 0 && sb[sb.Length - 1] == '\\' && !(unc && i == 1))
+				continue;
+			sb.Append(result[i]);
+		}
+		result = sb.ToString();
+		if (System.IO.Path.IsPathRooted(result))
+		{
+			try { result = System.IO.Path.GetFullPath(result); }
+			catch (ArgumentException) { }
+			catch (NotSupportedException) { }
+			catch (System.IO.PathTooLongException) { }
+		}
+		if ((form & (ContextInfo.Short | ContextInfo.Last)) != 0)
+		{
+			int slash = result.TrimEnd('\\').LastIndexOf('\\');
+			if (slash >= 0)
+				result = result.Substring(slash + 1);
+		}
+		return result;
 	}
 
 	/// <summary>

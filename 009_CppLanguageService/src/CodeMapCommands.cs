@@ -6,8 +6,8 @@ using CppLanguageService;
 
 abstract class CodeMapCommandBase : CodeMapCommandBase2, ICodeMapCommand
 {
-	protected readonly CodeMapProvider Provider;
-	protected CodeMapCommandBase(CodeMapProvider provider) { Provider = provider; }
+	protected readonly CodeMapBackend Provider;
+	protected CodeMapCommandBase(CodeMapBackend provider) { Provider = provider; }
 
 	public abstract CodeMapNodeType[] SupportedNodeTypes { get; }
 	public abstract string GetName(ICodeMapNode[] selectedNodes);
@@ -31,13 +31,13 @@ abstract class CodeMapCommandBase : CodeMapCommandBase2, ICodeMapCommand
 				if (node.LanguageID != typeof(CppLanguageServiceObject).GUID || !supportedTypes.Contains(node.Type))
 					continue;
 
-				ProjectJalsaVioBackend buildProject = Provider.Service.ProjectManager.GetBuildProject() as ProjectJalsaVioBackend;
+				ProjectJalsaVioBackend buildProject = Provider.Service.ProjectManager.GetActiveEngine() as ProjectJalsaVioBackend;
 				// Without a build project the method returns at once, leaving the remaining nodes
 				// unprocessed.
 				if (buildProject == null)
 					return;
 
-				var lookupKey = CodeMapProvider.ToLocationTarget(node);
+				var lookupKey = CodeMapBackend.ToLocationTarget(node);
 
 				GlobalSymbolSearch.SearchRequest operation = new GlobalSymbolSearch.SearchGroupKey()
 				{
@@ -122,7 +122,9 @@ abstract class CodeMapCommandBase : CodeMapCommandBase2, ICodeMapCommand
 
 partial class ContainingTypeCommand : CodeMapCommandBase
 {
-	public ContainingTypeCommand(CodeMapProvider provider) : base(provider) { }
+	public ContainingTypeCommand(CodeMapBackend provider) : base(provider) { }
+	// Members (data and methods) and nested types have a containing type to show.
+	public override CodeMapNodeType[] SupportedNodeTypes => new CodeMapNodeType[] { CodeMapNodeType.Data, CodeMapNodeType.Method, CodeMapNodeType.Type };
 	public override string GetName(ICodeMapNode[] selectedNodes)
 	{
 		return "Show Containing Type";
@@ -156,7 +158,7 @@ partial class ContainingTypeCommand : CodeMapCommandBase
 					if (symbol.m_EntityID == null)
 						break;
 
-					ICodeMapNode resultNode = CodeMapProvider.FindOrCreateNode(transaction, symbol.ToLocationKey(), CodeMapProvider.ToNodeType(nameDesc.Value.m_CursorKind), Provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
+					ICodeMapNode resultNode = CodeMapBackend.FindOrCreateNode(transaction, symbol.ToLocationKey(), CodeMapBackend.ToNodeType(nameDesc.Value.m_CursorKind), Provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
 					if (resultNode == null)
 						break;
 
@@ -185,7 +187,7 @@ partial class ContainingTypeCommand : CodeMapCommandBase
 
 class RealtimeWatchCommand : CodeMapCommandBase
 {
-	public RealtimeWatchCommand(CodeMapProvider provider) : base(provider) { }
+	public RealtimeWatchCommand(CodeMapBackend provider) : base(provider) { }
 
 	public override CodeMapNodeType[] SupportedNodeTypes
 	{
@@ -216,7 +218,7 @@ class RealtimeWatchCommand : CodeMapCommandBase
 
 class TypeContentsCommand : CodeMapCommandBase
 {
-	public TypeContentsCommand(CodeMapProvider provider) : base(provider) { }
+	public TypeContentsCommand(CodeMapBackend provider) : base(provider) { }
 	public override CodeMapNodeType[] SupportedNodeTypes
 	{
 		get { return new CodeMapNodeType[1] { CodeMapNodeType.Type }; }
@@ -245,7 +247,7 @@ class TypeContentsCommand : CodeMapCommandBase
 				if (!data.NodesByIndex.TryGetValue(nameInScope.m_NameID, out var nodeInfo))
 					continue;
 
-				ICodeMapNode child = CodeMapProvider.FindOrCreateNode(transaction, nodeInfo.GetLocationKey(), CodeMapProvider.ToNodeType(nameInScope.m_CursorKind), Provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
+				ICodeMapNode child = CodeMapBackend.FindOrCreateNode(transaction, nodeInfo.GetLocationKey(), CodeMapBackend.ToNodeType(nameInScope.m_CursorKind), Provider.Service.Settings.CodeMap.StripScopeFromNodeNames);
 				if (child == null)
 					continue;
 

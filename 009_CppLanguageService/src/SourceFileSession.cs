@@ -287,6 +287,22 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 		}
 	}
 
+	/// <summary>
+	/// The parameter help at a 0-based line and column: the functions the argument list there can
+	/// call, the argument the caret is in and where the list's bracket is.
+	/// </summary>
+	public MethodTipInfo GetMethodTip(int line, int column, ProjectJalsaVioBackend.ImmediateCompletionPoint completionPoint)
+	{
+		ArgumentHintResult hints = ListCallableFunctions(line, column, completionPoint);
+		return new MethodTipInfo
+		{
+			Methods = hints.Entries != null && hints.Entries.Length > 0 ? hints.Entries : null,
+			CurrentParameter = hints.CurrentParameter,
+			OpenBracketLine = hints.i,
+			OpenBracketColumn = hints.i != 0 ? hints.b + 1 : 0,
+		};
+	}
+
 	public string[] GetIncludeSearchPath()
 	{
 		try
@@ -2662,7 +2678,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 	{
 		try
 		{
-			backend.ShowDocument(filePath, new TextRange() { StartLine = coordinates.Line, StartColumn = coordinates.Line, EndLine = coordinates.CharOffset, EndColumn = coordinates.CharOffset });
+			backend.ShowDocument(filePath, new LineColumnRange() { StartLine = coordinates.Line, StartColumn = coordinates.Line, EndLine = coordinates.CharOffset, EndColumn = coordinates.CharOffset });
 		}
 		catch (Exception ex)
 		{
@@ -2744,7 +2760,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 		switch (action)
 		{
 			case NavigationAction.Previous:
-				return CodeMapProvider.ToNodeType(GetColorizeResultAtCaret(view, buffer).Kind) != 0;
+				return CodeMapBackend.ToNodeType(GetColorizeResultAtCaret(view, buffer).Kind) != 0;
 			case NavigationAction.None:
 			{
 				int line, column;
@@ -2939,7 +2955,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 				throw new Exception("Cannot locate entity at cursor location");
 
 			IOwnedCodeMapTransaction transaction = codeMapProvider.CreateOrGetCodeMapForCurrentProject().BeginTransaction();
-			CodeMapProvider.FindOrCreateNode(transaction, symbols[0].Symbol.CreateNodeDescriptor(), CodeMapProvider.ToNodeType(symbols[0].Symbol.Kind), ServiceObject.Settings.CodeMap.StripScopeFromNodeNames);
+			CodeMapBackend.FindOrCreateNode(transaction, symbols[0].Symbol.CreateNodeDescriptor(), CodeMapBackend.ToNodeType(symbols[0].Symbol.Kind), ServiceObject.Settings.CodeMap.StripScopeFromNodeNames);
 
 			if (ServiceObject.Settings.CodeMap.FetchConnectionsToExistingNodes)
 			{
@@ -2948,14 +2964,14 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 				{
 					GlobalSymbolSearch.SearchGroupKey key = default(GlobalSymbolSearch.SearchGroupKey);
 					key.Kind = CodeMapRelationKind.References;
-					key.Filters = CollectionHelpers.Map<ICodeMapNode, DirectoryMatcher.NodeDescriptor>(nodes, CodeMapProvider.ToSymbolKey);
+					key.Filters = CollectionHelpers.Map<ICodeMapNode, DirectoryMatcher.NodeDescriptor>(nodes, CodeMapBackend.ToSymbolKey);
 					GlobalSymbolSearch.SearchRequest request = key.CreateRequest(null);
 
 					var search = new GlobalSymbolSearch(backend, backend.BackendObject.Settings.Indexing.Search.FindReferencesScope, NavigationLabels.CodeMapTitle, new GlobalSymbolSearch.SearchRequest[] { request });
-					SearchLauncher.Start(search, symbols[0].Symbol.GetQualifiedName());
+					RefactorSearchStatusForm.ShowForProgress(search, symbols[0].Symbol.GetQualifiedName());
 
-					if (search.Poll(0).IsDone)
-						CodeMapProvider.CreateLinks(transaction, nodes, request.Records);
+					if (search.Poll(0).IsComplete)
+						CodeMapBackend.CreateLinks(transaction, nodes, request.Records);
 				}
 			}
 
@@ -3004,7 +3020,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 		if (Microsoft.VisualStudio.ErrorHandler.Failed(view.GetLineHeight(out lineHeight)))
 			return false;
 
-		return backend.BackendObject.ClipboardRing.Show(caretPoint.X, caretPoint.Y + lineHeight, view, callback);
+		return backend.BackendObject.ClipboardRing.ShowHistoryMenu(caretPoint.X, caretPoint.Y + lineHeight, view, callback);
 	}
 
 	public void SetContext(IVsTextView view, ITextBuffer buffer, object context)
@@ -3044,7 +3060,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 				if (comment)
 				{
 					int indent = 0;
-					if (backend.BackendObject.Settings.TypingAssist.CommentingStyle == CppLanguageServiceSettings.CommentingStyle.AfterIndentation)
+					if (backend.BackendObject.Settings.TypingAssist.CommentingStyle == CppLanguageServiceSettings.CommentingStyle.StartOfText)
 						indent = IndentationHelper.GetLeadingWhitespace(str).Length;
 
 					transformations.Add(new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(new Microsoft.VisualStudio.TextManager.Interop.TextSpan() { iStartLine = i, iEndLine = i, iStartIndex = indent, iEndIndex = indent }, "//"));
@@ -3065,7 +3081,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 
 	public bool TryResume()
 	{
-		ICompilerFlagsSession session = hostObject.ProjectManager.FindBackend(FilePath, null);
+		ICompilerFlagsSession session = hostObject.ProjectManager.GetEngineForPath(FilePath, null);
 		return session != null && !ReferenceEquals(session, backend);
 	}
 

@@ -109,7 +109,7 @@ public class GdbLocatorToolchainProvider : BasicToolchainProviderBase
         Toolchain toolchain = XmlTools.LoadObject<Toolchain>(path);
         // A toolchain.xml that the user picked directly is reused without asking.
         if (!forceBackup || MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", (object) path))
-          loadedToolchain1 = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (LoadedToolchainFirmwareDescriptor) null);
+          loadedToolchain1 = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (Toolchain) null);
       }
     }
     catch (Exception ex)
@@ -159,12 +159,12 @@ public class IarKeilToolchainProvider : BasicToolchainProviderBase
   {
     // Keys ignore case, so file names match whatever casing is on disk.
     Dictionary<string, Toolchain> dictionary = new Dictionary<string, Toolchain>((IEqualityComparer<string>) StringComparer.InvariantCultureIgnoreCase);
-    using (IEnumerator<object> enumerator = KnownFiles.KnownToolchains.Enumerate().OfType<Toolchain>().GetEnumerator())
+    using (IEnumerator<object> enumerator = KnownFiles.KnownToolchains.TryLoad().EnsureNotNull().OfType<Toolchain>().GetEnumerator())
     {
       while (enumerator.MoveNext())
       {
         Toolchain current = (Toolchain) enumerator.Current;
-        if (current.Subtype != ToolchainSubtype.None && current.ValidityTestFile != null)
+        if (current.Subtype != ToolchainSubtype.GCC && current.ValidityTestFile != null)
           dictionary[Path.GetFileName(current.ValidityTestFile)] = current;
       }
     }
@@ -192,7 +192,7 @@ public class IarKeilToolchainProvider : BasicToolchainProviderBase
     Toolchain shallowClone = toolchain.ShallowClone();
     // A failed test or a missing GCC version is recorded as "unknown" rather than stopping the
     // import.
-    shallowClone.GCCVersion = EmbeddedProjectSubsystem.RunEmbeddedToolchainTest(new ToolchainContext(null, null, new BuildVariableResolver(), new ManagedToolchain(new LoadedToolchain(new ToolchainSource.Imported(directoryName), shallowClone)), null, null, null, null, null, false), null, null)?.Gcc?.Version ?? "unknown";
+    shallowClone.GCCVersion = EmbeddedProjectSubsystem.RunEmbeddedToolchainTest(new ToolchainContext(null, null, new BuildVariableResolver(), new ManagedToolchain(new LoadedToolchain(new ToolchainSource.Imported(directoryName), shallowClone)), null, null, null, null, null, false), null, null)?.CompilerVersion?.Version ?? "unknown";
     bool forceBackup = false;
     try
     {
@@ -309,7 +309,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
           Toolchain toolchain = XmlTools.LoadObject<Toolchain>(path1);
           if (isXmlFile || MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", (object) path1))
           {
-            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path1)), (LoadedToolchainFirmwareDescriptor) null);
+            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path1)), (Toolchain) null);
             ManagedToolchain managedToolchain = new ManagedToolchain(loadedToolchain);
             managedToolchain.CreateLinkUnderLocalAppData(false);
             // Reusing toolchain.xml returns straight away, so no definition is generated and
@@ -567,7 +567,7 @@ public class MultiStepToolchainImporter :
           if (File.Exists(path))
           {
             Toolchain toolchain = XmlTools.LoadObject<Toolchain>(path);
-            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (LoadedToolchainFirmwareDescriptor) null);
+            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (Toolchain) null);
             this.Toolchain = (IImportedToolchainContainer) new ImportedBSPToolchainContainer(loadedToolchain, false);
             this.existingDefinitionFile = path;
           }
