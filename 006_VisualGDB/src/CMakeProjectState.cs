@@ -212,7 +212,7 @@ internal partial class SourceFilterItem : SourceItemBase, IFolderActions, IComma
 	}
 }
 
-internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, ICommandTarget
+internal class CMakeItemCommands : ProjectItemCallbacks<CMakeProject>, CommandHandlerBase, ICommandTarget, Decoration
 {
 	readonly FilePath _Location;
 	HashSet<string> _UsedNames;

@@ -30,20 +30,20 @@ internal class ProjectGroupNode : SourceFilterNode<CMakeProject, CMakeIcons.Imag
     {
     }
 
-    protected override void UpdateChild(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FilterCategoryNode group)
+    protected override void ApplyFilter(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FilterCategoryNode group)
     {
-        // When the group has a d value, the same handler serves both roles; otherwise both are
+        // When the group has a target, the same handler serves both roles; otherwise both are
         // cleared so no stale handler remains from an earlier update.
-        if (group.d != null)
+        if (group.Target != null)
         {
-            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(s, group.d, null) { f = c_4 };
-            r_2 = handler;
-            q_2 = handler;
+            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(Project, group.Target, null) { f = c_4 };
+            Context = handler;
+            Toolchain = handler;
             return;
         }
 
-        r_2 = null;
-        q_2 = null;
+        Context = null;
+        Toolchain = null;
     }
 }
 
@@ -53,30 +53,30 @@ internal class TargetGroupNode : SourceFolderNode2<CMakeProject, CMakeIcons.Imag
     {
     }
 
-    protected override void UpdateContent(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent)
+    protected override void ApplyFolder(SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent)
     {
-        z = s.b2(itemEvent.l);
-        // An explicit j takes priority over the target-based node created below.
-        if (itemEvent.j != null)
+        ItemPath = Project.GetFilePath(itemEvent.FullPath);
+        // A folder of a target takes priority over the target-based node created below.
+        if (itemEvent.Target != null)
         {
-            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(s, itemEvent.j, itemEvent.d);
-            r_2 = handler;
-            q_2 = handler;
+            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(Project, itemEvent.Target, itemEvent.RelativePath);
+            Context = handler;
+            Toolchain = handler;
             return;
         }
 
         // A node handler is made only when at least one item is a Target; in every other case both
         // handlers are cleared.
-        if (itemEvent.g.FirstOrDefault(i => i is Message.Reply.CodeModel.Target) != null)
+        if (itemEvent.ChildItems.FirstOrDefault(i => i is Message.Reply.CodeModel.Target) != null)
         {
-            var node = new CMakeItemCommands(s, z);
-            r_2 = node;
-            q_2 = node;
+            var node = new CMakeItemCommands(Project, ItemPath);
+            Context = node;
+            Toolchain = node;
             return;
         }
 
-        r_2 = null;
-        q_2 = null;
+        Context = null;
+        Toolchain = null;
     }
 }
 
@@ -89,14 +89,14 @@ internal class ConfigurationSelector : ProjectTreeNode
     public void SetMode(BuildMode mode)
     {
         // At most one action is kept at a time. A mode other than a or b leaves the list empty.
-        v.Clear();
+        Items.Clear();
         switch (mode)
         {
             case BuildMode.a:
-                v.Add(new PrimaryModeAction(bmd));
+                Items.Add(new PrimaryModeAction(handler));
                 return;
             case BuildMode.b:
-                v.Add(new SecondaryModeAction(bmd));
+                Items.Add(new SecondaryModeAction(handler));
                 return;
         }
     }
@@ -111,9 +111,9 @@ internal class ConfigurationSelector : ProjectTreeNode
 
         public override bool Validate2()
         {
-            // The object returned by a2_2 is disposed right away; the call happens only for its
-            // side effect.
-            using (Services.ConnectionFactory.q.a2_2(SessionAction.c, true))
+            // The CMake output pane (where the configuration is logged) is brought up and
+            // released right away; the call happens only for its side effect.
+            using (HostHelpers.AppServices.ProjectRegistry.GetOutputPane(ProjectSettingsKeys.CMake, true))
             {
             }
             return true;
@@ -130,7 +130,7 @@ internal class ConfigurationSelector : ProjectTreeNode
 
         public override bool Validate2()
         {
-            using (Services.ConnectionFactory.q.a2_2(SessionAction.c, true))
+            using (HostHelpers.AppServices.ProjectRegistry.GetOutputPane(ProjectSettingsKeys.CMake, true))
             {
             }
             return true;
@@ -167,8 +167,8 @@ internal class ConfigurationSelector : ProjectTreeNode
                         project.StartDebugging();
                         return;
                     case CommandId.a:
-                        // Unlike in the mode actions, a null q or a null result is tolerated here.
-                        Services.ConnectionFactory.q?.a2_2(SessionAction.c, true)?.Dispose();
+                        // Unlike in the mode actions, a missing session host or pane is tolerated here.
+                        HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, true)?.Dispose();
                         return;
                 }
             }
