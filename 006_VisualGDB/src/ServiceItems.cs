@@ -146,7 +146,7 @@ internal class ConfigurationSelector : ProjectTreeNode
             this.project = project;
         }
 
-        public object Command => CommandId.g;
+        public object Command => CommandId.ProjectActionsMenu;
 
         public void HandleCommand(CommandContext context, object parameter)
         {
@@ -154,19 +154,19 @@ internal class ConfigurationSelector : ProjectTreeNode
             {
                 switch (id)
                 {
-                    case CommandId.q:
+                    case CommandId.StopBuild:
                         project.Dispose2();
                         return;
-                    case CommandId.h:
+                    case CommandId.Reload:
                         project.Reload(false, false, 0);
                         return;
-                    case CommandId.j:
+                    case CommandId.Reconfigure:
                         project.Reload(true, false, 0);
                         return;
-                    case CommandId.o:
+                    case CommandId.StartDebugging:
                         project.StartDebugging();
                         return;
-                    case CommandId.a:
+                    case CommandId.OpenLog:
                         // Unlike in the mode actions, a missing session host or pane is tolerated here.
                         HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, true)?.Dispose();
                         return;
@@ -180,18 +180,18 @@ internal class ConfigurationSelector : ProjectTreeNode
             {
                 switch (id)
                 {
-                    case CommandId.q:
-                        // q is available only in mode a, while h and o are available in every
-                        // other mode. j requires mode b exactly, so a third mode would allow h and
-                        // o but not j.
-                        return project.m1_2.c == BuildMode.a;
-                    case CommandId.a:
+                    case CommandId.StopBuild:
+                        // StopBuild is available only in mode a, while Reload and StartDebugging
+                        // are available in every other mode. Reconfigure requires mode b exactly,
+                        // so a third mode would allow Reload and StartDebugging but not it.
+                        return project.LoadStatus.c == BuildMode.a;
+                    case CommandId.OpenLog:
                         return true;
-                    case CommandId.h:
-                    case CommandId.o:
-                        return project.m1_2.c != BuildMode.a;
-                    case CommandId.j:
-                        return project.m1_2.c == BuildMode.b;
+                    case CommandId.Reload:
+                    case CommandId.StartDebugging:
+                        return project.LoadStatus.c != BuildMode.a;
+                    case CommandId.Reconfigure:
+                        return project.LoadStatus.c == BuildMode.b;
                     default:
                         // Returning null means this handler does not decide the command, as
                         // opposed to returning false.
