@@ -7,6 +7,8 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.Arduino;
 
 partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>, IBrowsable
 {
+    ProjectReference g;
+
     public ProjectReference Info
     {
         get
@@ -95,7 +97,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         if (a)
             System.IO.File.Delete(Info.Name);
 
-        Project.t5();
+        Project.RequestConfigurationFileUpdate();
     }
 
     private static bool IsLoadedConfiguration(ProjectModel.BuildTarget a)
@@ -143,13 +145,13 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         
         string c = PathHelper.ReplaceFileName(Info.Name, a);
         System.IO.File.Move(Info.Name, c);
-        Project.h2(Info.Name, c);
+        Project.CreateRenameScope(Info.Name, c).Dispose();
         // Info.Name is updated only after the project has been told about the old and new paths,
         // so h2 still sees the old name.
         Info.Name = c;
         // Re-running MatchesSource refreshes ItemPath and ShortName from the new name.
         MatchesSource(Info);
-        Project.t5();
+        Project.RequestConfigurationFileUpdate();
     }
     public void OnChanged(string a)
     {
@@ -162,6 +164,8 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
     }
     public partial class BrowseObject
     {
+        readonly LinkerScriptItem _Item;
+
         public BrowseObject(LinkerScriptItem embeddedResourceItem)
         {
             _Item = embeddedResourceItem;
@@ -186,6 +190,8 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
 
     private partial class LinkerScriptCommands : CommandHandlerBase
     {
+        readonly LinkerScriptItem a;
+
         public LinkerScriptCommands(LinkerScriptItem a)
         {
             this.a = a;
@@ -198,7 +204,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
             }
         }
 
-        public void ExecuteCommand(CommandContext b, object a)
+        public void HandleCommand(CommandContext b, object a)
         {
             if (a is CommandId)
             {
@@ -208,7 +214,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
             }
             return;
         }
-        public bool? QueryChecked(object a)
+        public bool? QueryCommandState(object a)
         {
             if (a is CommandId)
             {
