@@ -13,7 +13,4 @@ internal partial class CMakeProject
 		/// <summary>Loaded: the code model is up to date and the CMake session is live.</summary>
 		e,
 	}
-
-	/// <summary>Where loading the code model stands now (its mode is one of BuildMode).</summary>
-	internal StatusMessage LoadStatus => _Status;
 }

@@ -38,6 +38,9 @@ internal partial class CMakeProject
 	/// <summary>How far loading the code model got, and whether the model is final.</summary>
 	StatusMessage _Status;
 
+	/// <summary>Where loading the code model stands now (its mode is one of BuildMode).</summary>
+	internal StatusMessage LoadStatus => _Status;
+
 	/// <summary>Finds and edits the CMake statements behind the targets of the code model.</summary>
 	CMakeSubsystemBase _CodeModelAnalyzer;
 
