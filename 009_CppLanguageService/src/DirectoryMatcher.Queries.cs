@@ -415,6 +415,174 @@ internal partial class DirectoryMatcher
 		}
 	}
 
+	/// <summary>
+	/// What a constructor to create from a use needs, for the call whose argument list ends at a
+	/// byte offset of a file ("Cls var(a, b)", "Cls(a, b)", "new Cls(a, b)"): the class (Scope),
+	/// the arguments with the types they have, the class's fields and its base classes with the
+	/// parameters of their constructors. Scope is empty when the class is not found. Returned
+	/// serialized (ObjectSerializer).
+	/// </summary>
+	public byte[] h3(DocumentHandle document, string path, int offset)
+	{
+		string file = NormalizePath(path);
+		var unit = UnitOf(document, path);
+		try
+		{
+			lock (_Lock)
+			{
+				CheckNotDisposed();
+				var result = new ClassSymbol { Scope = new CodeModel2.SourceFile(), Arguments = new CodeModel2.FunctionArgument[0], Fields = new ClassSymbol.ParameterInfo[0], BaseClasses = new ClassSymbol.ParameterGroup[0] };
+				byte[] bytes = unit.Buffers.TryGetValue(file, out var buffered) ? Encoding.UTF8.GetBytes(buffered) : File.ReadAllBytes(file);
+				string text = Encoding.UTF8.GetString(bytes);
+				int end = Encoding.UTF8.GetString(bytes, 0, Math.Max(0, Math.Min(offset, bytes.Length))).Length;
+
+				// The ')' that ends the arguments, and the '(' that opens them.
+				int close = Math.Min(end, text.Length - 1);
+				while (close >= 0 && text[close] != ')')
+				{
+					if (!char.IsWhiteSpace(text[close]) && close < end - 1)
+						break;
+					close--;
+				}
+				if (close < 0 || text[close] != ')')
+					return ObjectSerializer.Serialize(result);
+				int open = -1, depth = 0;
+				for (int p = close - 1; p >= 0; p--)
+				{
+					if (text[p] == ')')
+						depth++;
+					else if (text[p] == '(')
+					{
+						if (depth == 0)
+						{
+							open = p;
+							break;
+						}
+						depth--;
+					}
+				}
+				if (open < 0)
+					return ObjectSerializer.Serialize(result);
+
+				// "Cls var(" names the class before the variable; "Cls(" names it right before '('.
+				string last = NameBefore(text, open, out int lastStart);
+				string previous = lastStart > 0 ? NameBefore(text, lastStart, out _) : null;
+				string className = previous != null && previous != "new" && previous != "return" ? previous : last;
+				if (string.IsNullOrEmpty(className))
+					return ObjectSerializer.Serialize(result);
+				string shortName = className.Contains("::") ? className.Substring(className.LastIndexOf("::", StringComparison.Ordinal) + 2) : className;
+				var classEntry = unit.Entries.Where(e => e.Declaration && (e.CursorKind == LibClang.CursorClassDecl || e.CursorKind == LibClang.CursorStructDecl) && (e.QualifiedName == className || e.Name == shortName))
+					.OrderByDescending(e => e.Definition).Select(e => (IndexEntry?)e).FirstOrDefault();
+				if (classEntry == null)
+					return ObjectSerializer.Serialize(result);
+				var entry = classEntry.Value;
+				var classCursor = LibClang.GetCursorAt(unit.Handle, entry.File, entry.Offset);
+				while (!LibClang.IsNull(classCursor) && !IsClassKind(classCursor.Kind) && classCursor.Kind != CursorTranslationUnitKind)
+					classCursor = LibClang.GetSemanticParent(classCursor);
+				if (LibClang.IsNull(classCursor) || !IsClassKind(classCursor.Kind))
+					return ObjectSerializer.Serialize(result);
+				var definition = LibClang.GetDefinition(classCursor);
+				if (!LibClang.IsNull(definition))
+					classCursor = definition;
+
+				LibClang.GetCursorLocation(classCursor, out _, out int classLine, out _);
+				result.Scope = new CodeModel2.SourceFile { Name = entry.Name, QualifiedName = entry.QualifiedName, FilePath = entry.File, Line = Math.Max(0, classLine - 1), Kind = entry.Kind };
+				result.Fields = Children(classCursor).Where(c => c.Kind == LibClang.CursorFieldDecl)
+					.Select(c => new ClassSymbol.ParameterInfo { Name = LibClang.GetSpelling(c), Type = LibClang.GetCursorTypeSpelling(c) }).ToArray();
+				result.BaseClasses = Bases(classCursor).Select(b => new ClassSymbol.ParameterGroup
+				{
+					Name = LibClang.GetSpelling(b),
+					Options = Children(b).Where(c => c.Kind == LibClang.CursorConstructor).Select(ctor => new ClassSymbol.ParameterGroup.ParameterOption
+					{
+						Parameters = Children(ctor).Where(c => c.Kind == LibClang.CursorParmDecl).Select(c => new ClassSymbol.ParameterInfo { Name = LibClang.GetSpelling(c), Type = LibClang.GetCursorTypeSpelling(c) }).ToArray(),
+					}).ToArray(),
+				}).ToArray();
+
+				var arguments = new List<CodeModel2.FunctionArgument>();
+				int start = open + 1;
+				depth = 0;
+				for (int p = open + 1; p <= close; p++)
+				{
+					char ch = p < close ? text[p] : ',';
+					if (ch == '(' || ch == '[' || ch == '{')
+						depth++;
+					else if (ch == ')' || ch == ']' || ch == '}')
+						depth--;
+					else if (ch == ',' && depth == 0)
+					{
+						string expression = text.Substring(start, p - start);
+						int lead = expression.Length - expression.TrimStart().Length;
+						if (expression.Trim().Length > 0)
+							arguments.Add(new CodeModel2.FunctionArgument { Expression = expression.Trim(), Types = TypesOf(expression.Trim(), unit, file, Encoding.UTF8.GetByteCount(text.Substring(0, start + lead))) });
+						start = p + 1;
+					}
+				}
+				result.Arguments = arguments.ToArray();
+				return ObjectSerializer.Serialize(result);
+			}
+		}
+		finally
+		{
+			unit.Release();
+		}
+	}
+
+	/// <summary>The (possibly qualified) name that ends right before position, skipping spaces; null when there is none.</summary>
+	static string NameBefore(string text, int position, out int start)
+	{
+		int end = position;
+		while (end > 0 && char.IsWhiteSpace(text[end - 1]))
+			end--;
+		start = end;
+		while (start > 0 && (char.IsLetterOrDigit(text[start - 1]) || text[start - 1] == '_' || text[start - 1] == ':'))
+			start--;
+		string name = text.Substring(start, end - start).Trim(':');
+		return name.Length > 0 && !char.IsDigit(name[0]) ? name : null;
+	}
+
+	/// <summary>
+	/// The types an argument expression has: a literal's own type, else the type clang gives the
+	/// expression (or the declaration a name refers to) at its first byte.
+	/// </summary>
+	static string[] TypesOf(string expression, ParsedUnit unit, string file, int byteOffset)
+	{
+		if (expression.StartsWith("\"") || expression.StartsWith("L\"") || expression.StartsWith("u8\""))
+			return new[] { "const char *" };
+		if (expression.StartsWith("'"))
+			return new[] { "char" };
+		if (expression == "true" || expression == "false")
+			return new[] { "bool" };
+		if (expression.Length > 0 && (char.IsDigit(expression[0]) || (expression[0] == '.' && expression.Length > 1 && char.IsDigit(expression[1]))))
+		{
+			string lower = expression.ToLowerInvariant();
+			bool hex = lower.StartsWith("0x");
+			if (!hex && (lower.Contains(".") || lower.Contains("e")))
+				return new[] { lower.EndsWith("f") ? "float" : "double" };
+			if (lower.EndsWith("ull") || lower.EndsWith("llu"))
+				return new[] { "unsigned long long" };
+			if (lower.EndsWith("ll"))
+				return new[] { "long long" };
+			if (lower.EndsWith("ul") || lower.EndsWith("lu"))
+				return new[] { "unsigned long" };
+			if (lower.EndsWith("u"))
+				return new[] { "unsigned int" };
+			if (lower.EndsWith("l"))
+				return new[] { "long" };
+			return new[] { "int" };
+		}
+		var cursor = LibClang.GetCursorAt(unit.Handle, file, byteOffset);
+		if (LibClang.IsNull(cursor))
+			return new string[0];
+		string type = LibClang.GetCursorTypeSpelling(cursor);
+		if (string.IsNullOrEmpty(type))
+		{
+			var referenced = LibClang.GetReferenced(cursor);
+			if (!LibClang.IsNull(referenced))
+				type = LibClang.GetCursorTypeSpelling(referenced);
+		}
+		return string.IsNullOrEmpty(type) ? new string[0] : new[] { type };
+	}
+
 	// CXCursor_CXXBaseSpecifier and CXCursor_TranslationUnit.
 	const int CursorBaseSpecifier = 44, CursorTranslationUnitKind = 300;
 

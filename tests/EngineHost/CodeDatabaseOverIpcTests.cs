@@ -176,6 +176,29 @@ namespace Core.Tests.EngineHost
 		}
 
 		[Fact]
+		public void ConstructorFromUseKnowsTheClassAndTheArgumentTypes()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			string text = EngineHostProject.SourceText + "Calculator Make()\n{\n\treturn Calculator(2, 3.5);\n}\n";
+			int end = EngineHostProject.OffsetOf(text, "3.5)") + "3.5)".Length;
+			_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, text); return 0; }, FeatureState.Default2);
+			try
+			{
+				// As ProjectJalsaVioBackend.GetFunctionStubSource reads it for the constructor wizard.
+				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.h3(handle, _Project.Source, end), FeatureState.Default2);
+				var symbol = RawBlockReader.Deserialize<ClassSymbol>(data, 0);
+				Assert.Equal("Calculator", symbol.Scope.QualifiedName);
+				Assert.Equal(_Project.Header, symbol.Scope.FilePath);
+				Assert.Equal(new[] { "2", "3.5" }, symbol.Arguments.Select(a => a.Expression).ToArray());
+				Assert.Equal(new[] { "int", "double" }, symbol.Arguments.Select(a => a.Types[0]).ToArray());
+			}
+			finally
+			{
+				_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, null); return 0; }, FeatureState.Default2);
+			}
+		}
+
+		[Fact]
 		public void ArgumentHintInACallListsTheMethodAndTheCurrentArgument()
 		{
 			var handle = _Project.OpenFile(_Project.Source);
