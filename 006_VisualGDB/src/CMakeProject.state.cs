@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using VisualGDB.Core.CMakeClient;
+using MeldeTia.Tools;
 
 /// <summary>
 /// The state a CMake project keeps between loads of its code model: the root of its tree, the
@@ -43,6 +44,42 @@ internal partial class CMakeProject
 	/// <summary>The code model last loaded (from CMake or from the cache); see CodeModelCache.</summary>
 	CMakeServerProject.aka _CodeModelCache;
 
+	/// <summary>The per-target settings (debug, deployment, headers), keyed by target name; the target nodes' settings pages edit them.</summary>
+	public Dictionary<string, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> TargetSettings => _TargetSettings;
+
+	/// <summary>Finds and edits the CMake statements behind a target (the target nodes' edits go through it).</summary>
+	public CMakeSubsystemBase CodeModelProxy => _CodeModelAnalyzer;
+
+	/// <summary>The startup target as the project's properties window edits it (a choice among the executable targets).</summary>
+	public CompilerOption StartupTargetSelector => _StartupTargetProperties;
+
+	/// <summary>
+	/// Finds the headers the IntelliSense engine misses on the build machine: only projects built
+	/// on another machine have such headers. The include directories the targets of the code
+	/// model use are looked up there; null when there is nothing to look in.
+	/// </summary>
+	public GalleRio.CppEngine.IRemoteFileLocator TryCreateRemoteFileLocator()
+	{
+		var context = ActiveContext;
+		if (context == null || !context.HasValidPrimaryHost)
+			return null;
+
+		string[] includeDirectories = (CodeModelCache?.a?.AllTargets).EnsureNotNull()
+			.SelectMany(t => t.fileGroups.EnsureNotNull())
+			.SelectMany(g => g.includePath.EnsureNotNull())
+			.Select(i => i.path)
+			.Where(p => !string.IsNullOrEmpty(p))
+			.Distinct()
+			.ToArray();
+		if (includeDirectories.Length == 0)
+			return null;
+
+		var entries = context.GetRemoteIncludeDirectories(includeDirectories, out var host);
+		if (entries == null || host == null)
+			return null;
+		return new MissingHeaderLocator(host, entries, context);
+	}
+
 	/// <summary>
 	/// The tree view options and the per-target settings this project edits are put back into the
 	/// project-mode settings before the settings file is saved.
@@ -68,10 +105,15 @@ internal partial class CMakeProject
 	private partial class ResourceHeaderDiscovery
 	{
 		readonly List<Regex> _Patterns;
+		/// <summary>The directory definition and the target it was given for; CreateReference hands both on.</summary>
+		readonly ResourceDirectoryReference _Directory;
+		readonly CMakeServerClient.Message.Reply.CodeModel.Target _Target;
 
 		public ResourceHeaderDiscovery(PathMatcher matcher, ResourceDirectoryReference directory, CMakeServerClient.Message.Reply.CodeModel.Target target)
 			: base(matcher, new[] { matcher.d(directory.RelativePath ?? "") }, directory.IncludeSubdirectories)
 		{
+			_Directory = directory;
+			_Target = target;
 			_Patterns = (directory.FileMasks ?? "").Split(new[] { ';' }, System.StringSplitOptions.RemoveEmptyEntries)
 				.Select(m => m.Trim())
 				.Where(m => m != "" && m != "*" && m != "*.*")

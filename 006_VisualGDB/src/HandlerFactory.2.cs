@@ -1,6 +1,8 @@
 using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
-internal class HandlerFactory {
+internal partial class HandlerFactory : IProjectBuilder<CMakeProject> {
+	IProjectNode2 IProjectBuilder<CMakeProject>.Build (CMakeProject project, BuildTarget request) => CreateHandler (project, request);
+
 	/// <summary>
 	/// Returns the tree handler for one model element, or null when the element is null or of a
 	/// type not listed here; callers must handle null.
@@ -11,7 +13,7 @@ internal class HandlerFactory {
 		switch (target) {
 			// Node kinds that build child nodes get this factory, so an override of this method
 			// also applies to their children.
-			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor:	return new CMakeTargetItem (project, descriptor, this);
+			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FileNode descriptor:	return new CMakeServerSourceFileItem (project, descriptor, this);
 			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FilterCategoryNode group:			return new ProjectGroupNode (project, group, this);
 			case SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target>.FolderGroupNode itemEvent:		return new TargetGroupNode (project, itemEvent, this);
 			case CMakeServerClient.Message.Reply.CodeModel.Project projectModel:							return new CMakeProjectPropertiesItem (project, projectModel);

@@ -97,14 +97,14 @@ internal partial class ProjectContext4 : ProjectInfo2
             return explicitInfo;
         }
 
-        ToolchainDescriptorHolder holder = (this as ProjectContext3)?.z1?.a as ToolchainDescriptorHolder;
+        ToolchainDescriptorHolder holder = (this as ProjectContext3)?.PendingSettings?.Payload as ToolchainDescriptorHolder;
         if (CommonSettings?.TestFrameworkID != null || holder?.Descriptor != null)
         {
             TestFrameworkInfo info = new TestFrameworkInfo() { ProjectFolder = CommonSettings?.TestFrameworkSubdirectory };
             // A passed-in framework wins over loading by ID. The descriptor name is used when a
-            // descriptor exists; otherwise d1's TestFrameworkID is used. Any load error is kept in
-            // LoadError.
-            info.Definition = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? CommonSettings.TestFrameworkID : holder.Descriptor.Name, out info.LoadError);
+            // descriptor exists; otherwise d1's TestFrameworkID is used. The framework's folder is
+            // kept in Subproject.
+            info.Definition = framework ?? HostHelpers.LoadTestFramework(holder?.Descriptor == null ? CommonSettings.TestFrameworkID : holder.Descriptor.Name, out info.Subproject);
             if (info.Definition == null)
                 return null;
             if (holder?.Descriptor == null)
@@ -120,7 +120,7 @@ internal partial class ProjectContext4 : ProjectInfo2
         IBspBuildContext bspContext = HostShortcuts as IBspBuildContext;
         if (bspContext == null)
             return null;
-        return bspContext.CreateTestHost(this, (this as ProjectContext3)?.z1?.c, framework);
+        return bspContext.CreateTestHost(this, (this as ProjectContext3)?.PendingSettings?.Model, framework);
     }
 
     public static ProjectContext4 Create(IProjectConfiguration configuration, VisualGDB.ProjectSettingsFileInfo settingsFile, BuildConfigurations options = BuildConfigurations.None)

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 
 /// <summary>
@@ -14,6 +15,24 @@ public class StringTable2
 	}
 
 	/// <summary>
+	/// Reads the block from size bytes of the stream starting at offset (a string table kept
+	/// inside a larger file); the stream's position is left after the block.
+	/// </summary>
+	public StringTable2(Stream stream, int offset, int size)
+	{
+		_data = new byte[size];
+		stream.Position = offset;
+		int done = 0;
+		while (done < size)
+		{
+			int read = stream.Read(_data, done, size - done);
+			if (read <= 0)
+				throw new EndOfStreamException("The string table ends past the end of the file");
+			done += read;
+		}
+	}
+
+	/// <summary>
 	/// Offsets outside the block give null; a string without a terminator runs to the end.
 	/// </summary>
 	public string GetString(int index)
@@ -25,4 +44,7 @@ public class StringTable2
 			end++;
 		return Encoding.UTF8.GetString(_data, index, end - index);
 	}
+
+	/// <summary>The string at an index (the name the archive reader uses for GetString).</summary>
+	public string d(int index) => GetString(index);
 }

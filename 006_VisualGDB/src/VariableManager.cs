@@ -30,6 +30,18 @@ public abstract class VariableManager : IStringFormatter
 
     public virtual string ExpandMacros(string input) => Transform(input);
 
+    /// <summary>
+    /// Each value with its variables expanded; null gives an empty array.
+    /// </summary>
+    public string[] ExpandAll(IEnumerable<string> values)
+    {
+        var result = new List<string>();
+        if (values != null)
+            foreach (var value in values)
+                result.Add(ExpandMacros(value));
+        return result.ToArray();
+    }
+
     /// <summary>Each of <paramref name="inputs"/> expanded; an empty array for null.</summary>
     public string[] ExpandMacros(string[] inputs)
     {
@@ -100,6 +112,24 @@ public abstract class VariableManager : IStringFormatter
     /// <summary>A copy of the host settings with variables in the host and user names expanded.</summary>
     public ZalmeZa.Commands.RemoteHostSettings p(ZalmeZa.Commands.RemoteHostSettings host) => ExpandVariables(host);
 
+    /// <summary>The path with its variables expanded (see Transform).</summary>
+    public string TranslatePath(string path) => Transform(path);
+
+    /// <summary>A path on the remote host with its variables expanded (see Transform).</summary>
+    public string RemotePathToPath(string path) => Transform(path);
+
+    /// <summary>A path on this machine with its variables expanded (see Transform).</summary>
+    public string LocalPath(string path) => Transform(path);
+
+    /// <summary>A file on this machine named with variables: the path with them expanded (see Transform).</summary>
+    public string FindLocalFile(string path) => Transform(path);
+
+    /// <summary>The host settings with their variables expanded (see p).</summary>
+    public ZalmeZa.Commands.RemoteHostSettings TranslateProfile(ZalmeZa.Commands.RemoteHostSettings host) => p(host);
+
+    /// <summary>The host settings as this manager's context sees them (see p).</summary>
+    public ZalmeZa.Commands.RemoteHostSettings cloneForRemoteHost(ZalmeZa.Commands.RemoteHostSettings host) => p(host);
+
     /// <summary>
     /// Returns a copy of obj whose public string fields and properties have their variables
     /// expanded; with recursive set, nested objects (other than strings) are copied and expanded
@@ -109,6 +139,30 @@ public abstract class VariableManager : IStringFormatter
     {
         return (T)ExpandObject(obj, recursive, 0);
     }
+
+    /// <summary>
+    /// A directory path with its variables expanded and its trailing separators removed (e.g.
+    /// "$(BuildDir)/" gives the build directory without the slash); a root ("/", "C:\\") keeps
+    /// its separator. Null stays null.
+    /// </summary>
+    public string NormalizeDir(string directory)
+    {
+        string expanded = Transform(directory);
+        if (string.IsNullOrEmpty(expanded))
+            return expanded;
+        string trimmed = expanded.TrimEnd('/', '\\');
+        if (trimmed.Length == 0)
+            return expanded.Substring(0, 1);
+        if (trimmed.Length == 2 && trimmed[1] == ':')
+            return expanded.Substring(0, 3 <= expanded.Length ? 3 : expanded.Length);
+        return trimmed;
+    }
+
+    /// <summary>
+    /// A copy of the transfer action (a SourceTransferAction) with the variables of its
+    /// directories, masks and host expanded, as the synchronization engine takes it.
+    /// </summary>
+    public T CreateTransferAction<T>(T action) where T : class => ExpandVariables(action, true);
 
     object ExpandObject(object obj, bool recursive, int depth)
     {

@@ -103,6 +103,79 @@ namespace MeldeTia.Tools
 			return idx < 0 ? newName : path.Substring(0, idx + 1) + newName;
 		}
 
+		/// <summary>
+		/// A long path split into lines for a message box: a line ends after a separator once it
+		/// has reached the given length, so no component is cut in two.
+		/// </summary>
+		public static string BreakIntoLines(string path, int maxLineLength = 60)
+		{
+			if (path == null || path.Length <= maxLineLength)
+				return path;
+			var result = new StringBuilder();
+			int lineLength = 0;
+			foreach (char c in path)
+			{
+				result.Append(c);
+				lineLength++;
+				if (lineLength >= maxLineLength && Array.IndexOf(Separators, c) >= 0)
+				{
+					result.Append(Environment.NewLine);
+					lineLength = 0;
+				}
+			}
+			return result.ToString();
+		}
+
+		/// <summary>
+		/// A Unix path with "." and ".." components and doubled slashes taken out, as the path
+		/// resolves when the file system follows it component by component (e.g.
+		/// "/usr//include/../lib/./x" gives "/usr/lib/x"). ".." at the root stays at the root.
+		/// </summary>
+		public static string NormalizeSymbolicLink(string path)
+		{
+			if (string.IsNullOrEmpty(path))
+				return path;
+			bool rooted = path.StartsWith("/");
+			var parts = new System.Collections.Generic.List<string>();
+			foreach (var part in path.Replace('\\', '/').Split('/'))
+			{
+				if (part == "" || part == ".")
+					continue;
+				if (part == ".." && parts.Count > 0 && parts[parts.Count - 1] != "..")
+					parts.RemoveAt(parts.Count - 1);
+				else if (part == ".." && rooted)
+					continue;
+				else
+					parts.Add(part);
+			}
+			string result = string.Join("/", parts);
+			return rooted ? "/" + result : (result == "" ? "." : result);
+		}
+
+		/// <summary>
+		/// The library to link against for the Python whose include directory is given: the
+		/// versioned release library in the "libs" directory beside it (libpythonXY.a for gcc,
+		/// else pythonXY.lib). Throws when there is none.
+		/// </summary>
+		public static string LocatePythonLibrary(string pythonIncludeDir)
+		{
+			string root = System.IO.Path.GetDirectoryName((pythonIncludeDir ?? "").TrimEnd('\\', '/'));
+			string libs = root == null ? null : System.IO.Path.Combine(root, "libs");
+			if (libs != null && System.IO.Directory.Exists(libs))
+			{
+				foreach (var pattern in new[] { "libpython*.a", "python*.lib" })
+				{
+					var found = System.IO.Directory.GetFiles(libs, pattern)
+						.Where(f => System.IO.Path.GetFileNameWithoutExtension(f).Any(char.IsDigit) && !System.IO.Path.GetFileNameWithoutExtension(f).EndsWith("_d"))
+						.OrderByDescending(f => f.Length)
+						.FirstOrDefault();
+					if (found != null)
+						return found;
+				}
+			}
+			throw new Exception("Cannot find the Python library for " + pythonIncludeDir);
+		}
+
 		public static string Combine(string a, string b) => PathUtils.Combine(a, b);
 		public static string CombinePaths(string a, string b) => PathUtils.Combine(a, b);
 
@@ -139,6 +212,20 @@ namespace MeldeTia.Tools
 
 		public static bool IsRelative(string path) => !PathUtils.IsAbsolutePath(path);
 		public static bool IsRelativePath(string path) => IsRelative(path);
+
+		/// <summary>
+		/// True for a full path of this machine's file system ("C:\dir\a.c", "C:/dir/a.c" or a
+		/// "\\server\share" path) that holds no character a path cannot contain; false for
+		/// Unix paths, URIs and relative paths.
+		/// </summary>
+		public static bool IsValidPath(string path)
+		{
+			if (string.IsNullOrEmpty(path) || path.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0)
+				return false;
+			if (path.StartsWith("\\\\"))
+				return path.Length > 2;
+			return path.Length >= 3 && char.IsLetter(path[0]) && path[1] == ':' && (path[2] == '\\' || path[2] == '/');
+		}
 
 		/// <summary>True for a path on the remote (Unix) side: one starting with '/' or a URL such as sftp://host/dir.</summary>
 		/// <summary>True for a path written the Unix way: starting with '/', or holding '/' and no '\' or drive letter.</summary>
