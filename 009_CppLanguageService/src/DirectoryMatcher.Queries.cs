@@ -498,26 +498,240 @@ internal partial class DirectoryMatcher
 					}).ToArray(),
 				}).ToArray();
 
-				var arguments = new List<CodeModel2.FunctionArgument>();
-				int start = open + 1;
-				depth = 0;
-				for (int p = open + 1; p <= close; p++)
+				result.Arguments = ParseArguments(text, open, close, unit, file);
+				return ObjectSerializer.Serialize(result);
+			}
+		}
+		finally
+		{
+			unit.Release();
+		}
+	}
+
+	/// <summary>The arguments between the '(' at open and the ')' at close, each with the types it has.</summary>
+	static CodeModel2.FunctionArgument[] ParseArguments(string text, int open, int close, ParsedUnit unit, string file)
+	{
+		var arguments = new List<CodeModel2.FunctionArgument>();
+		int start = open + 1, depth = 0;
+		for (int p = open + 1; p <= close; p++)
+		{
+			char ch = p < close ? text[p] : ',';
+			if (ch == '(' || ch == '[' || ch == '{')
+				depth++;
+			else if (ch == ')' || ch == ']' || ch == '}')
+				depth--;
+			else if (ch == ',' && depth == 0)
+			{
+				string expression = text.Substring(start, p - start);
+				int lead = expression.Length - expression.TrimStart().Length;
+				if (expression.Trim().Length > 0)
+					arguments.Add(new CodeModel2.FunctionArgument { Expression = expression.Trim(), Types = TypesOf(expression.Trim(), unit, file, Encoding.UTF8.GetByteCount(text.Substring(0, start + lead))) });
+				start = p + 1;
+			}
+		}
+		return arguments.ToArray();
+	}
+
+	/// <summary>A class or namespace as a scope a declaration can go to.</summary>
+	static CodeModel2.SourceFile ScopeOf(LibClang.CXCursor scope)
+	{
+		string file = LibClang.GetCursorLocation(scope, out _, out int line, out _);
+		return new CodeModel2.SourceFile
+		{
+			Name = LibClang.GetSpelling(scope),
+			QualifiedName = QualifiedName(scope, false),
+			FilePath = file,
+			Line = Math.Max(0, line - 1),
+			Kind = KindOf(scope.Kind, false, false),
+		};
+	}
+
+	/// <summary>The scopes enclosing a cursor that a declaration can go to (namespaces and classes), outermost first.</summary>
+	static List<LibClang.CXCursor> EnclosingScopes(LibClang.CXCursor cursor)
+	{
+		var scopes = new List<LibClang.CXCursor>();
+		for (var c = cursor; !LibClang.IsNull(c) && c.Kind != CursorTranslationUnitKind; c = LibClang.GetSemanticParent(c))
+			if (IsClassKind(c.Kind) || c.Kind == LibClang.CursorNamespace)
+				scopes.Insert(0, c);
+		return scopes;
+	}
+
+	/// <summary>The class a type spelling names ("Cls", "const ns::Cls &", "Cls *"), from the parse's index.</summary>
+	LibClang.CXCursor? ClassNamed(string type, ParsedUnit unit)
+	{
+		if (string.IsNullOrEmpty(type))
+			return null;
+		string name = type.Replace("const ", "").Replace("volatile ", "").Replace("struct ", "").Replace("class ", "").TrimEnd('*', '&', ' ').Trim();
+		int template = name.IndexOf('<');
+		if (template >= 0)
+			name = name.Substring(0, template);
+		string shortName = name.Contains("::") ? name.Substring(name.LastIndexOf("::", StringComparison.Ordinal) + 2) : name;
+		var entry = unit.Entries.Where(e => e.Declaration && (e.CursorKind == LibClang.CursorClassDecl || e.CursorKind == LibClang.CursorStructDecl) && (e.QualifiedName == name || e.Name == shortName))
+			.OrderByDescending(e => e.Definition).Select(e => (IndexEntry?)e).FirstOrDefault();
+		if (entry == null)
+			return null;
+		var cursor = LibClang.GetCursorAt(unit.Handle, entry.Value.File, entry.Value.Offset);
+		while (!LibClang.IsNull(cursor) && !IsClassKind(cursor.Kind) && cursor.Kind != CursorTranslationUnitKind)
+			cursor = LibClang.GetSemanticParent(cursor);
+		return LibClang.IsNull(cursor) || !IsClassKind(cursor.Kind) ? (LibClang.CXCursor?)null : cursor;
+	}
+
+	/// <summary>
+	/// What a function to create from its use needs: the use is the expression of exprLength bytes
+	/// at exprStart ("name", "obj.name", "ptr->name" or "Scope::name"), called with the arguments
+	/// ending at argumentsEnd, in the statement starting at statementStart. Gives whether it would
+	/// be a member (or static member), the scopes it can go to (innermost last), the arguments with
+	/// their types and the result type the use expects (the declared type of a variable it
+	/// initializes, else void). Returned serialized (ObjectSerializer).
+	/// </summary>
+	public byte[] u1(DocumentHandle document, string path, int exprStart, int exprLength, int argumentsEnd, int statementStart)
+	{
+		string file = NormalizePath(path);
+		var unit = UnitOf(document, path);
+		try
+		{
+			lock (_Lock)
+			{
+				CheckNotDisposed();
+				var result = new CodeModel2 { Kind = CodeModel2.TargetKind.None, Arguments = new CodeModel2.FunctionArgument[0], Files = new CodeModel2.SourceFile[0], TypeNames = new[] { "void" } };
+				byte[] bytes = unit.Buffers.TryGetValue(file, out var buffered) ? Encoding.UTF8.GetBytes(buffered) : File.ReadAllBytes(file);
+				string text = Encoding.UTF8.GetString(bytes);
+				int CharAt(int byteOffset) => Encoding.UTF8.GetString(bytes, 0, Math.Max(0, Math.Min(byteOffset, bytes.Length))).Length;
+				int start = CharAt(exprStart), end = CharAt(exprStart + exprLength);
+				string expression = text.Substring(start, Math.Max(0, end - start)).Trim();
+
+				// The arguments: from the '(' after the expression to the ')' at argumentsEnd.
+				int open = text.IndexOf('(', end);
+				int close = Math.Min(CharAt(argumentsEnd), text.Length - 1);
+				while (close > open && text[close] != ')')
+					close--;
+				if (open >= 0 && close > open)
+					result.Arguments = ParseArguments(text, open, close, unit, file);
+
+				// Where the function goes: into the class of the object it is called on, into the
+				// named scope, or beside the code that uses it.
+				int arrow = expression.LastIndexOf("->", StringComparison.Ordinal), dot = expression.LastIndexOf('.'), scope = expression.LastIndexOf("::", StringComparison.Ordinal);
+				var useCursor = LibClang.GetCursorAt(unit.Handle, file, exprStart);
+				var scopes = EnclosingScopes(useCursor);
+				if (arrow > 0 || dot > 0)
 				{
-					char ch = p < close ? text[p] : ',';
-					if (ch == '(' || ch == '[' || ch == '{')
-						depth++;
-					else if (ch == ')' || ch == ']' || ch == '}')
-						depth--;
-					else if (ch == ',' && depth == 0)
+					string owner = expression.Substring(0, Math.Max(arrow, dot)).Trim();
+					var ownerTypes = TypesOf(owner, unit, file, exprStart);
+					var cls = ownerTypes.Length > 0 ? ClassNamed(ownerTypes[0], unit) : null;
+					if (cls != null)
 					{
-						string expression = text.Substring(start, p - start);
-						int lead = expression.Length - expression.TrimStart().Length;
-						if (expression.Trim().Length > 0)
-							arguments.Add(new CodeModel2.FunctionArgument { Expression = expression.Trim(), Types = TypesOf(expression.Trim(), unit, file, Encoding.UTF8.GetByteCount(text.Substring(0, start + lead))) });
-						start = p + 1;
+						result.Kind = CodeModel2.TargetKind.Member;
+						scopes = EnclosingScopes(cls.Value);
 					}
 				}
-				result.Arguments = arguments.ToArray();
+				else if (scope > 0)
+				{
+					string owner = expression.Substring(0, scope).Trim();
+					var cls = ClassNamed(owner, unit);
+					if (cls != null)
+					{
+						result.Kind = CodeModel2.TargetKind.StaticMember;
+						scopes = EnclosingScopes(cls.Value);
+					}
+				}
+				else
+				{
+					// A use inside a method of a class makes a member of that class.
+					for (var c = useCursor; !LibClang.IsNull(c) && c.Kind != CursorTranslationUnitKind; c = LibClang.GetSemanticParent(c))
+					{
+						if (c.Kind == LibClang.CursorCXXMethod || c.Kind == LibClang.CursorConstructor || c.Kind == LibClang.CursorDestructor)
+						{
+							result.Kind = LibClang.IsStaticMethod(c) ? CodeModel2.TargetKind.StaticMember : CodeModel2.TargetKind.Member;
+							break;
+						}
+					}
+					if (result.Kind == CodeModel2.TargetKind.None)
+						scopes = scopes.Where(s => s.Kind == LibClang.CursorNamespace).ToList();
+				}
+				result.Files = scopes.Select(ScopeOf).ToArray();
+
+				// The result type: the declared type of the variable the call initializes.
+				int statement = Math.Min(CharAt(statementStart), start);
+				string before = statement >= 0 && statement < start ? text.Substring(statement, start - statement) : "";
+				int assign = before.LastIndexOf('=');
+				if (assign > 0 && before.IndexOf("==", StringComparison.Ordinal) < 0)
+				{
+					string target = NameBefore(before, assign, out int targetStart);
+					if (target != null)
+					{
+						var types = TypesOf(target, unit, file, Encoding.UTF8.GetByteCount(text.Substring(0, statement + targetStart)));
+						if (types.Length > 0)
+							result.TypeNames = types;
+					}
+				}
+				return ObjectSerializer.Serialize(result);
+			}
+		}
+		finally
+		{
+			unit.Release();
+		}
+	}
+
+	/// <summary>
+	/// What a variable to declare from its use needs: the use is the expression of exprLength
+	/// bytes at exprStart ("name", "obj.name", "ptr->name" or "Cls::name") in the statement at
+	/// statementStart, assigned the value of assignLength bytes at assignStart (none when
+	/// assignLength is 0 or less). Gives whether it would be a local variable, a member or a static
+	/// member, the scopes it can go to (innermost last) and the types it could have (the assigned
+	/// value's, best first). Returned serialized (ObjectSerializer).
+	/// </summary>
+	public byte[] f3(DocumentHandle document, string path, int exprStart, int exprLength, int statementStart, int assignStart, int assignLength)
+	{
+		string file = NormalizePath(path);
+		var unit = UnitOf(document, path);
+		try
+		{
+			lock (_Lock)
+			{
+				CheckNotDisposed();
+				var result = new VariableInfo { Scopes = new CodeModel2.SourceFile[0], Kind = VariableKind.Local, Declaration = new string[0] };
+				byte[] bytes = unit.Buffers.TryGetValue(file, out var buffered) ? Encoding.UTF8.GetBytes(buffered) : File.ReadAllBytes(file);
+				string text = Encoding.UTF8.GetString(bytes);
+				int CharAt(int byteOffset) => Encoding.UTF8.GetString(bytes, 0, Math.Max(0, Math.Min(byteOffset, bytes.Length))).Length;
+				int start = CharAt(exprStart), end = CharAt(exprStart + exprLength);
+				string expression = text.Substring(start, Math.Max(0, end - start)).Trim();
+
+				int arrow = expression.LastIndexOf("->", StringComparison.Ordinal), dot = expression.LastIndexOf('.'), scope = expression.LastIndexOf("::", StringComparison.Ordinal);
+				var useCursor = LibClang.GetCursorAt(unit.Handle, file, exprStart);
+				var scopes = EnclosingScopes(useCursor);
+				if (arrow > 0 || dot > 0)
+				{
+					string owner = expression.Substring(0, Math.Max(arrow, dot)).Trim();
+					var ownerTypes = owner == "this" ? new string[0] : TypesOf(owner, unit, file, exprStart);
+					var cls = ownerTypes.Length > 0 ? ClassNamed(ownerTypes[0], unit) : null;
+					if (cls != null)
+						scopes = EnclosingScopes(cls.Value);
+					result.Kind = VariableKind.Member;
+				}
+				else if (scope > 0)
+				{
+					var cls = ClassNamed(expression.Substring(0, scope).Trim(), unit);
+					if (cls != null)
+						scopes = EnclosingScopes(cls.Value);
+					result.Kind = VariableKind.Static;
+				}
+				else
+				{
+					// A name used in a function stays a local variable of it; scopes are where a
+					// member or global could go instead.
+					result.Kind = VariableKind.Local;
+				}
+				result.Scopes = scopes.Select(ScopeOf).ToArray();
+
+				if (assignLength > 0)
+				{
+					int valueStart = CharAt(assignStart), valueEnd = CharAt(assignStart + assignLength);
+					string value = text.Substring(valueStart, Math.Max(0, valueEnd - valueStart)).Trim().TrimStart('=').Trim().TrimEnd(';').Trim();
+					int lead = text.Substring(valueStart).IndexOf(value.Length > 0 ? value.Substring(0, 1) : " ", StringComparison.Ordinal);
+					if (value.Length > 0)
+						result.Declaration = TypesOf(value, unit, file, Encoding.UTF8.GetByteCount(text.Substring(0, valueStart + Math.Max(0, lead))));
+				}
 				return ObjectSerializer.Serialize(result);
 			}
 		}

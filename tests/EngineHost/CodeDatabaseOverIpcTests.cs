@@ -199,6 +199,30 @@ namespace Core.Tests.EngineHost
 		}
 
 		[Fact]
+		public void FunctionFromUseKnowsTheArgumentsAndTheExpectedResult()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			string text = EngineHostProject.SourceText + "int Use()\n{\n\tint r = Missing(2, 3.5);\n\treturn r;\n}\n";
+			int name = EngineHostProject.OffsetOf(text, "Missing(");
+			int end = EngineHostProject.OffsetOf(text, "3.5)") + "3.5".Length;
+			int statement = EngineHostProject.OffsetOf(text, "int r");
+			_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, text); return 0; }, FeatureState.Default2);
+			try
+			{
+				// As ProjectJalsaVioBackend.GetFunctionStubInfo reads it for the create-from-use fix.
+				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.u1(handle, _Project.Source, name, "Missing".Length, end, statement), FeatureState.Default2);
+				var model = RawBlockReader.Deserialize<CodeModel2>(data, 0);
+				Assert.Equal(CodeModel2.TargetKind.None, model.Kind);
+				Assert.Equal(new[] { "int", "double" }, model.Arguments.Select(a => a.Types[0]).ToArray());
+				Assert.Equal("int", model.TypeNames[0]);
+			}
+			finally
+			{
+				_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, null); return 0; }, FeatureState.Default2);
+			}
+		}
+
+		[Fact]
 		public void ArgumentHintInACallListsTheMethodAndTheCurrentArgument()
 		{
 			var handle = _Project.OpenFile(_Project.Source);
