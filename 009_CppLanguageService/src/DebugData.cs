@@ -234,11 +234,17 @@ internal class DebugData
 
 			public List<MemberEntry> Entries => Members;
 			public List<MemberEntry> b => Members;
+			// The names under which the code map commands read a class and its members.
+			public List<MemberEntry> m_NameIDs => Members;
+			public uint m_NodeIndex => ScopeId;
+			public SymbolKind m_CursorKind => Kind;
 		}
 
 		/// <summary>Each class by its id.</summary>
 		public Dictionary<uint, ClassMember> Members = new Dictionary<uint, ClassMember>();
 		public Dictionary<uint, ClassMember> h => Members;
+		/// <summary>The classes by the id of their symbol (the same as Members).</summary>
+		public Dictionary<uint, ClassMember> NameInformationByClmLink => Members;
 		/// <summary>Each class by its qualified name.</summary>
 		public Dictionary<string, ClassMember> ByKey = new Dictionary<string, ClassMember>();
 		/// <summary>The members of the global scope.</summary>
@@ -277,6 +283,8 @@ internal class DebugData
 	public Dictionary<uint, SymbolInfo> Symbols = new Dictionary<uint, SymbolInfo>();
 	/// <summary>The symbols by the index the global database gives them.</summary>
 	public Dictionary<uint, SymbolInfo> NodesByIndex = new Dictionary<uint, SymbolInfo>();
+	/// <summary>The classes and their members, as the code map commands read them (the same as Classes).</summary>
+	public ClassInfo DatabaseData => Classes;
 	public Dictionary<uint, FunctionInfo> Functions = new Dictionary<uint, FunctionInfo>();
 	public LineTable Lines = new LineTable();
 	public ParseTreeNodes ParseTree;

@@ -111,6 +111,10 @@ internal partial class nb
 				members.Members.Add(new DebugData.ClassInfo.ClassMember.MemberEntry { m_NameID = id, m_CursorKind = e.Kind, ScopeId = owner });
 		}
 
+		// The symbols of this parse are indexed by their ids; the code map reads them from there.
+		foreach (var symbol in data.Symbols)
+			data.NodesByIndex[symbol.Key] = symbol.Value;
+
 		// Each function declared in the file with the names of its parameters (the parameter
 		// declarations inside its extent, in order).
 		var stringIds = new Dictionary<string, int>();
