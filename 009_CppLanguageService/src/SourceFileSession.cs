@@ -303,6 +303,39 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 		};
 	}
 
+	/// <summary>
+	/// The names a header declares at global scope or directly in one of the namespaces (given
+	/// with or without "::"), as a missing name could be written where those namespaces are in
+	/// use; names in other scopes are listed as not matching (IsDefined unset). Null when the
+	/// header could not be parsed.
+	/// </summary>
+	public SymbolMatch[] b2(string headerPath, string[] namespaces)
+	{
+		var handle = backend.LookupTranslationUnit(headerPath, false, default(DocumentHandle), out _);
+		SourceText text = backend.GetSourceText(headerPath);
+		using (var parse = backend.ParseFile(handle, headerPath, ParseFlags.Symbols, text))
+		{
+			var names = parse?.Context?.Names;
+			if (names == null)
+				return null;
+			string[] scopes = (namespaces ?? new string[0]).Where(n => !string.IsNullOrWhiteSpace(n)).Select(n => n.Trim().Trim(':') + "::").ToArray();
+			var result = new List<SymbolMatch>();
+			foreach (var name in names.Distinct())
+			{
+				if (string.IsNullOrEmpty(name))
+					continue;
+				if (!name.Contains("::"))
+				{
+					result.Add(new SymbolMatch { Name = name, IsDefined = true });
+					continue;
+				}
+				string prefix = scopes.FirstOrDefault(scope => name.StartsWith(scope, StringComparison.Ordinal) && name.IndexOf("::", scope.Length, StringComparison.Ordinal) < 0);
+				result.Add(prefix != null ? new SymbolMatch { Name = name.Substring(prefix.Length), IsDefined = true } : new SymbolMatch { Name = name, IsDefined = false });
+			}
+			return result.ToArray();
+		}
+	}
+
 	public string[] GetIncludeSearchPath()
 	{
 		try
