@@ -176,6 +176,53 @@ namespace Core.Tests.EngineHost
 		}
 
 		[Fact]
+		public void ConstructorFromUseKnowsTheClassAndTheArgumentTypes()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			string text = EngineHostProject.SourceText + "Calculator Make()\n{\n\treturn Calculator(2, 3.5);\n}\n";
+			int end = EngineHostProject.OffsetOf(text, "3.5)") + "3.5)".Length;
+			_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, text); return 0; }, FeatureState.Default2);
+			try
+			{
+				// As ProjectJalsaVioBackend.GetFunctionStubSource reads it for the constructor wizard.
+				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.h3(handle, _Project.Source, end), FeatureState.Default2);
+				var symbol = RawBlockReader.Deserialize<ClassSymbol>(data, 0);
+				Assert.Equal("Calculator", symbol.Scope.QualifiedName);
+				Assert.Equal(_Project.Header, symbol.Scope.FilePath);
+				Assert.Equal(new[] { "2", "3.5" }, symbol.Arguments.Select(a => a.Expression).ToArray());
+				Assert.Equal(new[] { "int", "double" }, symbol.Arguments.Select(a => a.Types[0]).ToArray());
+			}
+			finally
+			{
+				_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, null); return 0; }, FeatureState.Default2);
+			}
+		}
+
+		[Fact]
+		public void FunctionFromUseKnowsTheArgumentsAndTheExpectedResult()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			string text = EngineHostProject.SourceText + "int Use()\n{\n\tint r = Missing(2, 3.5);\n\treturn r;\n}\n";
+			int name = EngineHostProject.OffsetOf(text, "Missing(");
+			int end = EngineHostProject.OffsetOf(text, "3.5)") + "3.5".Length;
+			int statement = EngineHostProject.OffsetOf(text, "int r");
+			_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, text); return 0; }, FeatureState.Default2);
+			try
+			{
+				// As ProjectJalsaVioBackend.GetFunctionStubInfo reads it for the create-from-use fix.
+				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.u1(handle, _Project.Source, name, "Missing".Length, end, statement), FeatureState.Default2);
+				var model = RawBlockReader.Deserialize<CodeModel2>(data, 0);
+				Assert.Equal(CodeModel2.TargetKind.None, model.Kind);
+				Assert.Equal(new[] { "int", "double" }, model.Arguments.Select(a => a.Types[0]).ToArray());
+				Assert.Equal("int", model.TypeNames[0]);
+			}
+			finally
+			{
+				_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, null); return 0; }, FeatureState.Default2);
+			}
+		}
+
+		[Fact]
 		public void ArgumentHintInACallListsTheMethodAndTheCurrentArgument()
 		{
 			var handle = _Project.OpenFile(_Project.Source);
