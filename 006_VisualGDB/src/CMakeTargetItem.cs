@@ -753,7 +753,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 					case CommandId.ManageReferences:
 						return true;
 					case CommandId.OpenSourceDirectory:
-						return project.FolderBrowser != null;
+						return project.RemoteHost != null;
 					case CommandId.Build:
 					case CommandId.Rebuild:
 					case CommandId.Clean:
@@ -797,7 +797,8 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 						project.EditManager.AddProjectReference(target);
 						break;
 					case CommandId.OpenSourceDirectory:
-						HostHelpers.AppServices.ProjectRegistry.OpenFolder(project.ShellContext, new ShellRequests.OpenFolderRequest(target.SourceDirectory), null);
+						// The build host's terminal is opened in the target's source directory.
+						HostHelpers.AppServices.ProjectRegistry.ShowRemoteHostTool(project.RemoteHost, new RemoteCommands.ShellCommand("cd '" + (target.SourceDirectory ?? "").Replace("'", "'\\''") + "'"), project.ProjectSettings2);
 						break;
 					case CommandId.Build:
 						project.RunBuild(target, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, false, false);
