@@ -1,10 +1,10 @@
 /// <summary>
-/// Project-level actions that tree nodes take from their context menus besides the CommandId
-/// commands: import a folder of existing sources, refresh the node, open the project properties.
+/// The standard commands a project tree node may answer besides its own command set: show the
+/// node's properties, refresh the project, import a folder into a target.
 /// </summary>
-internal enum ActionValue
+public enum ActionValue
 {
-	FolderImport,
-	Refresh,
 	Properties,
+	Refresh,
+	FolderImport,
 }

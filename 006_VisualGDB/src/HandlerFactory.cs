@@ -1,4 +1,8 @@
-internal partial class HandlerFactory : IProjectBuilder<KernelProject>
+/// <summary>
+/// Makes the tree node of each item of a kernel project's tree (named apart from the CMake
+/// project's HandlerFactory).
+/// </summary>
+internal partial class KernelNodeFactory : IProjectBuilder<KernelProject> : IProjectBuilder<KernelProject>
 {
   IProjectNode2 IProjectBuilder<KernelProject>.Build(KernelProject project, BuildRequest3 request) => CreateHandler(project, request);
 
@@ -15,7 +19,7 @@ internal partial class HandlerFactory : IProjectBuilder<KernelProject>
     {
       // Only item nodes get no factory reference, so their handler cannot create handlers for
       // children.
-      return new FinalNode(project, itemNode, false);
+      return new KernelTargetNode(project, itemNode, false);
     }
 
     SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode fileNode = (object) request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode;

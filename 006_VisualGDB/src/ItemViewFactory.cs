@@ -7,6 +7,10 @@ using static VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder;
 /// </summary>
 internal class ItemViewFactory : IProjectBuilder<ProjectBase>
 {
+	/// <summary>
+	/// The tree asks its item factory to build the node of each child; this factory's views are
+	/// those nodes.
+	/// </summary>
 	IProjectNode2 IProjectBuilder<ProjectBase>.Build(ProjectBase project, BuildRequest3 request) => CreateView(project, request);
 
 	public virtual IProjectNode2 CreateView(ProjectBase defaults, BuildRequest3 item)

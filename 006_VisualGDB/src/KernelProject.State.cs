@@ -41,4 +41,19 @@ partial class KernelProject
 	bool refreshingFilters;
 
 	SccInformation sourceControlInfo;
+
+	/// <summary>Renames of modules and their files go through the module file handler.</summary>
+	internal KernelModuleFileHandler ItemManager => fileHandler;
+
+	/// <summary>The source file categories (and their icons) the tree's file nodes are sorted into.</summary>
+	internal SourceFileCategoryConfig SourceCategories => imageList.Sources;
+
+	/// <summary>The caption of the project's dialogs and the description of its default configuration.</summary>
+	const string KernelTitle = "Linux Kernel";
+
+	/// <summary>
+	/// The file-change scope of an edit of several files in progress; file operations made while
+	/// it is open share it instead of opening scopes of their own. Null when no such edit runs.
+	/// </summary>
+	internal System.IDisposable PendingTransaction;
 }

@@ -61,7 +61,7 @@ public struct BrowserIndexData
 			try
 			{
 				var details = new SymbolDetails();
-				details.TypeName = refs.GetLibraryBlob(l, host, out details.Name, out details.Line, out details.Column,
+				details.TypeName = refs.GetSymbolDetails(l, host, out details.Name, out details.Line, out details.Column,
 					out details.Signature, out details.Documentation, out details.FilePath);
 				Entries[l].Details = details;
 			}
@@ -219,8 +219,8 @@ public class StringTable
 		return new SuggestionRecord()
 		{
 			Category = ScanMode.None,
-			Level = Priority2.Low,
-			Action = SuggestionAction.None,
+			Level = Priority.Low,
+			Action = CvModifiers.None,
 			Kind = default(StatusCode),
 			Column = bytes.Length,
 			Line = buffer.Count - bytes.Length,
