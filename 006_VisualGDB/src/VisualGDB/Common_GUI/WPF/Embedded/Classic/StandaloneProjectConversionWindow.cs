@@ -1,5 +1,4 @@
-using VelmeNex.WPF.Basics;
-
+#if ENGINE || REMOTECORE
 namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 
 {
@@ -67,3 +66,4 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 		}
 	}
 }
+#endif
