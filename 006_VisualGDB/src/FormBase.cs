@@ -6,7 +6,7 @@ using System.Windows.Forms;
 /// Base of the Windows Forms dialogs. A form that does no automatic scaling of its own scales
 /// itself once for the screen's DPI when it loads; the static helpers give tool strips one look.
 /// </summary>
-public class FormBase : Form
+public partial class FormBase : Form
 {
 	static SizeF? _DpiScaleFactor;
 
@@ -72,10 +72,4 @@ public class FormBase : Form
 
 	/// <summary>Shows the form as a modal dialog over the active window.</summary>
 	public DialogResult ShowModal() => ShowDialog();
-
-	/// <summary>
-	/// Shows the form as a dialog on the UI thread (waiting for it from another thread) and
-	/// returns how it was closed.
-	/// </summary>
-	public DialogResult EvaluateInUIThread() => HostHelpers.InvokeWithResult(() => ShowDialog());
 }
