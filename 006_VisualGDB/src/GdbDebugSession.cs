@@ -353,8 +353,8 @@ internal class GdbDebugSession : IDisposable
         get { return advancedProjectDebugService; }
     }
 
-    AgeColorCalculator instructionTracer;
-    public AgeColorCalculator InstructionTracer { get { return instructionTracer; } private set { instructionTracer = value; } }
+    InstructionTraceSession instructionTracer;
+    public InstructionTraceSession InstructionTracer { get { return instructionTracer; } private set { instructionTracer = value; } }
 
     void AddAutomaticHardwareBreakpoint(DebuggerSession gdb, string mainBreakpoint)
     {
@@ -418,7 +418,7 @@ internal class GdbDebugSession : IDisposable
                 if (t is IInstructionTracer2 t2)
                     t2.LineTransferred += (line, outgoing) => Logger.Log3.WriteLine((outgoing ? ">>>" : "<<<") + line);
 
-                InstructionTracer = new AgeColorCalculator(fullElf, gdb, t, traceSettings.Expand(context.CommandTransformer), context.GdbPath);
+                InstructionTracer = new InstructionTraceSession(fullElf, gdb, t, traceSettings.Expand(context.CommandTransformer), context.GdbPath);
             }
             else
                 Logger.Log3.WriteLine("Embedded tracing client could not be created.");
