@@ -1,10 +1,10 @@
 /// <summary>
-/// Commands that project tree nodes take from their context menus besides the IDE's command table:
-/// import the files of a folder into a target, show the item's properties, reload the node.
+/// The standard commands a project tree node may answer besides its own command set: show the
+/// node's properties, refresh the project, import a folder into a target.
 /// </summary>
-internal enum ActionValue
+public enum ActionValue
 {
-	FolderImport,
 	Properties,
 	Refresh,
+	FolderImport,
 }

@@ -1,90 +1,78 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using VisualGDB.LinuxKernel;
 using VisualGDB.LinuxKernel.GUI.KernelReleaseWizard;
 
 /// <summary>
-/// Finds out which Linux distribution a machine runs (from /etc/os-release, or
-/// /etc/redhat-release on older systems) and which kernel it boots (uname), and returns the
-/// kernel source that can fetch and build that distribution's kernel: the CentOS/RHEL family
-/// or Fedora. Other distributions are reported as unsupported.
+/// Finds the kernel environment of the distribution a machine runs, from its /etc/os-release (ID
+/// and ID_LIKE) and the version of its running kernel: Fedora and the RHEL family (CentOS, Rocky,
+/// AlmaLinux, Oracle Linux) get their yum/dnf kernel environments. A distribution that has no
+/// kernel environment here gives null.
 /// </summary>
 internal static class DistroDetector
 {
-    public static IKernelReleaseSource Detect(IBuildSettingsAccess machine)
-    {
-        var fields = ParseOsRelease(TryRead(machine, "/etc/os-release"));
-        string id = Get(fields, "ID")?.ToLowerInvariant() ?? "";
-        string idLike = Get(fields, "ID_LIKE")?.ToLowerInvariant() ?? "";
-        var info = new LinuxDistributionInfo(Get(fields, "NAME"), Get(fields, "VERSION") ?? Get(fields, "VERSION_ID"));
+	static readonly string[] RedHatFamily = { "centos", "rhel", "rocky", "almalinux", "ol" };
 
-        if (fields.Count == 0)
-        {
-            // Releases older than os-release (e.g. CentOS 6) only have the release banner, such as
-            // "CentOS release 6.10 (Final)".
-            string banner = TryRead(machine, "/etc/redhat-release")?.Trim();
-            if (string.IsNullOrEmpty(banner))
-                throw new Exception("Cannot detect the Linux distribution: /etc/os-release is missing");
-            int pos = banner.IndexOf(" release ", StringComparison.Ordinal);
-            info = pos < 0 ? new LinuxDistributionInfo(banner, null) : new LinuxDistributionInfo(banner.Substring(0, pos), banner.Substring(pos + 9));
-            id = banner.StartsWith("Fedora", StringComparison.OrdinalIgnoreCase) ? "fedora" : "centos";
-        }
+	public static IKernelReleaseSource Detect(IBuildSettingsAccess session)
+	{
+		Dictionary<string, string> osRelease = ReadOsRelease(session);
+		osRelease.TryGetValue("ID", out string id);
+		osRelease.TryGetValue("ID_LIKE", out string idLike);
+		osRelease.TryGetValue("NAME", out string name);
+		osRelease.TryGetValue("VERSION_ID", out string version);
+		var info = new LinuxDistributionInfo(name ?? id, version);
 
-        var kernel = new KernelVersion
-        {
-            Release = RunAndRead(machine, "uname", "-r"),
-            Version = RunAndRead(machine, "uname", "-v"),
-        };
+		var kernel = new KernelVersion
+		{
+			Version = FirstLine(session, "uname", "-v"),
+			Release = FirstLine(session, "uname", "-r"),
+		};
+		if (!kernel.IsValid)
+			throw new Exception("Cannot detect the version of the running kernel");
 
-        if (id == "fedora")
-            return new FedoraKernelBuildEnvironment(kernel, info);
-        if (id == "centos" || id == "rhel" || idLike.Contains("rhel") || idLike.Contains("centos"))
-            return new CentOSKernelBuildEnvironment(kernel, info);
+		string[] like = (idLike ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+		if (id == "fedora")
+			return new FedoraKernelBuildEnvironment(kernel, info);
+		if (RedHatFamily.Contains(id) || like.Any(l => RedHatFamily.Contains(l)))
+			return new CentOSKernelBuildEnvironment(kernel, info);
+		return null;
+	}
 
-        throw new Exception($"Building the kernel from its distribution sources is not supported on {info}");
-    }
+	/// <summary>
+	/// The KEY=value lines of /etc/os-release, with the quotes around values removed; empty when
+	/// the file cannot be read.
+	/// </summary>
+	static Dictionary<string, string> ReadOsRelease(IBuildSettingsAccess session)
+	{
+		var result = new Dictionary<string, string>();
+		string text;
+		try
+		{
+			text = session.ReadSetting("/etc/os-release");
+		}
+		catch
+		{
+			return result;
+		}
 
-    static string TryRead(IBuildSettingsAccess machine, string path)
-    {
-        try
-        {
-            return machine.ReadSetting(path);
-        }
-        catch
-        {
-            return null;
-        }
-    }
+		foreach (string rawLine in (text ?? "").Split('\n'))
+		{
+			string line = rawLine.Trim();
+			int idx = line.IndexOf('=');
+			if (line.StartsWith("#") || idx <= 0)
+				continue;
+			result[line.Substring(0, idx)] = line.Substring(idx + 1).Trim().Trim('"', '\'');
+		}
+		return result;
+	}
 
-    static string RunAndRead(IBuildSettingsAccess machine, string command, string arguments)
-    {
-        var result = machine.CreateTask(command, arguments);
-        if (!result.Success)
-            throw new Exception($"'{command} {arguments}' failed with {result}");
-        return result.OutputText?.Trim();
-    }
-
-    static string Get(Dictionary<string, string> fields, string key) => fields.TryGetValue(key, out var value) && value != "" ? value : null;
-
-    /// <summary>The KEY=value lines of an os-release file, with the quotes around values removed.</summary>
-    static Dictionary<string, string> ParseOsRelease(string text)
-    {
-        var result = new Dictionary<string, string>();
-        if (text == null)
-            return result;
-        foreach (var rawLine in text.Split('\n'))
-        {
-            string line = rawLine.Trim();
-            if (line.Length == 0 || line.StartsWith("#"))
-                continue;
-            int eq = line.IndexOf('=');
-            if (eq <= 0)
-                continue;
-            string value = line.Substring(eq + 1).Trim();
-            if (value.Length >= 2 && (value[0] == '"' || value[0] == '\'') && value[value.Length - 1] == value[0])
-                value = value.Substring(1, value.Length - 2);
-            result[line.Substring(0, eq).Trim()] = value;
-        }
-        return result;
-    }
+	static string FirstLine(IBuildSettingsAccess session, string command, string arguments)
+	{
+		CommandResult2 result = session.CreateTask(command, arguments);
+		if (!result.Success)
+			return null;
+		string line = (result.StandardOutput ?? "").Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0);
+		return line;
+	}
 }

@@ -104,10 +104,23 @@ public class PackageInstaller
 	}
 
 	/// <summary>
-	/// Installs the packages the user chose to install, whether or not they are found. Returns
-	/// how many distribution packages were installed.
+	/// Checks the packages on the host and installs the missing ones, behind a progress window.
 	/// </summary>
-	public int InstallPackagesInteractive(LinuxPackage[] packages, IBuildTask task)
+	public static void InstallPackages(RemoteHostSettings host, TestableLinuxPackage[] packages)
+	{
+		var installer = new PackageInstaller(host, HostHelpers.AppServices.HostConnectionFactory);
+		HostHelpers.AppServices.ExecuteSafe<int>(task =>
+		{
+			installer.InstallMissingPackages(packages, task);
+			return 0;
+		}, "Checking packages", 0, "Checking required packages...");
+	}
+
+	/// <summary>
+	/// Installs the packages the user chose to install, whether or not they are found. Returns
+	/// how many distinct system packages were installed.
+	/// </summary>
+	public int InstallPackagesInteractive(IEnumerable<LinuxPackage> packages, IBuildTask task)
 	{
 		using (TargetController target = _Connections.OpenTarget(_Host))
 			return Install(target, packages ?? new LinuxPackage[0], task);

@@ -46,6 +46,11 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
         Session = session;
     }
 
+    /// <summary>
+    /// Raised with each piece of text the program writes, after the listeners have seen it.
+    /// </summary>
+    public event Action<string, ReceiveSource> OnOutput;
+
     public void TextReceived(string text, ReceiveSource source)
     {
         IConsoleListener[] targets;
@@ -56,6 +61,7 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
         }
         foreach (var listener in targets)
             listener.ConsoleTextUpdated(this, text);
+        OnOutput?.Invoke(text, source);
     }
 
     public void PipeClosed(int? exitCode)

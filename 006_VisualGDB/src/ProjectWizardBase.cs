@@ -268,17 +268,17 @@ public abstract class ProjectWizardBase
 	}
 
 	/// <summary>
-	/// Writes one of the template files that ship inside this assembly (e.g. "Makefile") to the
-	/// given path with its variables set: an assignment to a variable the dictionary names
-	/// (NAME = ..., NAME := ..., NAME ?= ...) is replaced by "NAME <paramref name="assignment"/>
-	/// value", and variables the template does not assign are added at its top. Any additional
-	/// lines go at the end.
+	/// Writes a template that ships inside this assembly (a Makefile, a qmake .pro file) to
+	/// targetPath with its variables filled in: each template line that assigns one of the given
+	/// variables ("NAME = ...", with the template's assignment operator) is rewritten as
+	/// "NAME op value"; variables the template does not assign are added at its top, and a variable
+	/// left out of the dictionary keeps the template's value. extraLines, when given, go at the end.
 	/// </summary>
-	public static void CreateFromResource(string name, string targetPath, IDictionary<string, string> variables, IEnumerable<string> additionalLines, string assignment)
+	public static void ExpandTemplate(string templateName, string targetPath, Dictionary<string, string> variables, string[] extraLines, string assignmentOperator)
 	{
 		Assembly assembly = typeof(ProjectWizardBase).Assembly;
-		string resource = assembly.GetManifestResourceNames().FirstOrDefault(r => r == name || r.EndsWith("." + name, StringComparison.InvariantCultureIgnoreCase))
-			?? throw new Exception("Missing template file " + name);
+		string resource = assembly.GetManifestResourceNames().FirstOrDefault(r => r == templateName || r.EndsWith("." + templateName, StringComparison.InvariantCultureIgnoreCase))
+			?? throw new Exception("Missing template " + templateName);
 
 		List<string> lines = new List<string>();
 		using (Stream source = assembly.GetManifestResourceStream(resource))
@@ -289,23 +289,30 @@ public abstract class ProjectWizardBase
 				lines.Add(line);
 		}
 
+		string op = string.IsNullOrEmpty(assignmentOperator) ? "=" : assignmentOperator;
 		var pending = new Dictionary<string, string>(variables ?? new Dictionary<string, string>());
 		for (int i = 0; i < lines.Count; i++)
 		{
-			var match = System.Text.RegularExpressions.Regex.Match(lines[i], @"^\s*([A-Za-z_][A-Za-z0-9_]*)\s*(:=|\?=|=)");
-			if (!match.Success)
+			string trimmed = lines[i].TrimStart();
+			int end = 0;
+			while (end < trimmed.Length && (char.IsLetterOrDigit(trimmed[end]) || trimmed[end] == '_'))
+				end++;
+			if (end == 0)
 				continue;
-			string variable = match.Groups[1].Value;
-			if (variables != null && variables.TryGetValue(variable, out string value))
-			{
-				lines[i] = variable + " " + assignment + " " + value;
-				pending.Remove(variable);
-			}
+			string name = trimmed.Substring(0, end);
+			string rest = trimmed.Substring(end).TrimStart();
+			if (!pending.TryGetValue(name, out string value))
+				continue;
+			// "+=" and other operators that merely start like the template's one are left alone.
+			if (!rest.StartsWith(op) || (op == "=" && rest.StartsWith("==")))
+				continue;
+			lines[i] = name + " " + op + " " + value;
+			pending.Remove(name);
 		}
 
-		lines.InsertRange(0, pending.Select(kv => kv.Key + " " + assignment + " " + kv.Value));
-		if (additionalLines != null)
-			lines.AddRange(additionalLines);
+		lines.InsertRange(0, pending.Select(kv => kv.Key + " " + op + " " + kv.Value));
+		if (extraLines != null)
+			lines.AddRange(extraLines);
 
 		Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
 		File.WriteAllLines(targetPath, lines);

@@ -15,20 +15,20 @@ public class StringTable2
 	}
 
 	/// <summary>
-	/// Reads the block from a stream: <paramref name="length"/> bytes starting at
-	/// <paramref name="offset"/>.
+	/// Reads the block from size bytes of the stream starting at offset (a string table kept
+	/// inside a larger file); the stream's position is left after the block.
 	/// </summary>
-	public StringTable2(Stream stream, int offset, int length)
+	public StringTable2(Stream stream, int offset, int size)
 	{
-		_data = new byte[length];
+		_data = new byte[size];
 		stream.Position = offset;
 		int done = 0;
-		while (done < length)
+		while (done < size)
 		{
-			int n = stream.Read(_data, done, length - done);
-			if (n <= 0)
-				throw new EndOfStreamException("Truncated string table");
-			done += n;
+			int read = stream.Read(_data, done, size - done);
+			if (read <= 0)
+				throw new EndOfStreamException("The string table ends past the end of the file");
+			done += read;
 		}
 	}
 
