@@ -14,11 +14,10 @@ namespace BSPEngine
 		/// Names of the field's values, indexed by value.
 		/// </summary>
 		public KnownSubRegisterValue[] KnownValues;
-		/// <summary>The register the field belongs to; set when a register catalog is loaded, not stored.</summary>
-		[System.Xml.Serialization.XmlIgnore]
-		public HardwareRegister ParentRegister;
-
-		/// <summary>The register the field belongs to; set when the register's field list is assigned.</summary>
+		/// <summary>
+		/// The register the field belongs to; set when the register's field list is assigned and when
+		/// a register catalog is loaded, not stored.
+		/// </summary>
 		[XmlIgnore]
 		[Newtonsoft.Json.JsonIgnore]
 		[System.NonSerialized]
