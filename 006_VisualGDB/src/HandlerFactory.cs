@@ -2,7 +2,7 @@
 /// Makes the tree node of each item of a kernel project's tree (named apart from the CMake
 /// project's HandlerFactory).
 /// </summary>
-internal partial class KernelNodeFactory : IProjectBuilder<KernelProject> : IProjectBuilder<KernelProject>
+internal partial class KernelNodeFactory : IProjectBuilder<KernelProject>
 {
   IProjectNode2 IProjectBuilder<KernelProject>.Build(KernelProject project, BuildRequest3 request) => CreateHandler(project, request);
 
