@@ -197,10 +197,9 @@ public enum SetupOptions
 	Move = 2,
 	Link = 4,
 
-	// The names the tree's drag-and-drop and removal checks use: a move (Option2) is allowed,
-	// nothing (None) is denied.
-	Move = Option2,
-	Allowed = Option2,
+	// The names the tree's drag-and-drop and removal checks use: a move is allowed, nothing
+	// (None) is denied.
+	Allowed = Move,
 	Denied = None,
 }
 

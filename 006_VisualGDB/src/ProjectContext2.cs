@@ -110,9 +110,6 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 		}
 	}
 
-	/// <summary>The project context the load checks examine (see Selection).</summary>
-	public ProjectContext4 Project => Selection;
-
 	public ExplorerViewModel ViewModel => _Manager.m;
 
 	public void RunUpdateActions()
