@@ -34,6 +34,25 @@ internal abstract partial class ProjectBase : ITargetAdapter<ProjectModel.BuildT
         return Path.Combine(target.SourceDirectory, name);
     }
 
+    /// <summary>
+    /// Adds a virtual folder to the target's folder tree of the given kind, under
+    /// <paramref name="parent"/> or at the tree's root. Without a name the user is asked for one.
+    /// Returns the folder, or null when the target has no such tree or the user cancelled.
+    /// </summary>
+    public virtual VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder AddVirtualFolder(INamedResource target, FolderType type, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder parent, string name)
+    {
+        if (!TryGetVirtualFolder(target, type, out var root, true) || root == null)
+            return null;
+        if (string.IsNullOrEmpty(name))
+            name = VisualGDB.Common_GUI.WPF.StringInputWindow.Run("Add Virtual Folder", "Please enter the name of the new virtual folder", "Name:", "New Folder");
+        if (string.IsNullOrEmpty(name))
+            return null;
+        var folder = (parent ?? root).CreateFolderRecursively(name);
+        RequestConfigurationFileUpdate();
+        RefreshTree(false);
+        return folder;
+    }
+
     /// <summary>The file dialog filter for the project's source files ("Name|masks" pairs).</summary>
     public virtual string SourceFileFilter => "C/C++ Source Files|*.c;*.cpp;*.cc;*.cxx|Header Files|*.h;*.hpp;*.hh|Assembly Files|*.s;*.S";
 
