@@ -163,7 +163,7 @@ internal class AndroidProject : CMakeProject
 			flags = flags.Merge(new ToolFlags { COMMONFLAGS = "--target=" + _CompilerLocator.TargetTriplet });
 
 		Diagnostics2.Instance.Log("Testing " + compiler + " with " + flags.EffectiveCXXFLAGS + "...");
-		RawGCCSpecs specs = GCCSpecsDetector.DetectSpecs(new RunGCCWithEmptyInput(arguments => GccRunner.Run(flags, compiler, arguments, null)), forCxx ? "c++" : "c");
+		RawGCCSpecs specs = GCCSpecsDetector.DetectSpecs(new RunGCCWithEmptyInput(arguments => ProbeBase.RunTool(flags, compiler, arguments, null)), forCxx ? "c++" : "c");
 		if (specs == null)
 			Diagnostics2.Instance.Log("Failed to extract specs");
 		else

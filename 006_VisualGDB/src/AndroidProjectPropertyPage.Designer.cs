@@ -99,8 +99,8 @@ partial class AndroidProjectPropertyPage
         fdProjectPath.PromptTemplate = null;
         fdProjectPath.Size = new System.Drawing.Size(240, 24);
         fdProjectPath.TabIndex = 3;
-        fdProjectPath.e2 += new PathTextBox.PathChangedHandler(fdProjectPath_PathChosen);
-        fdProjectPath.b += Notify;
+        fdProjectPath.FixSelectedPath += new PathTextBox.PathChangedHandler(fdProjectPath_PathChosen);
+        fdProjectPath.PathChanged += Notify;
         // 
         // AndroidProjectPropertyPage
         // 
