@@ -1,49 +1,46 @@
-using System;
-using System.Drawing;
 using System.Windows.Forms;
 
 /// <summary>
-/// Asks whether to take over a directory of the remote machine that the current user cannot
-/// write: it shows why (the explanation and the package that installed the directory) and asks
-/// for the user who should own it (empty: the current user). OK hands it over, Cancel leaves it.
+/// Reports that files a toolchain test needs belong to another user (the permission report and
+/// the package that owns them) and asks whether to give them to a user: the entered name, or the
+/// current user when the box is left empty.
 /// </summary>
 public class OwnershipDialog : FormBase
 {
-	readonly Label _Explanation = new Label();
-	readonly Label _Package = new Label();
-	readonly Label _OwnerPrompt = new Label();
 	readonly TextBox _Owner = new TextBox();
-	readonly Button _OK = new Button();
-	readonly Button _Cancel = new Button();
 
-	public OwnershipDialog(string explanation, string package)
-	{
-		Text = "Directory is not writable";
-		FormBorderStyle = FormBorderStyle.FixedDialog;
-		StartPosition = FormStartPosition.CenterParent;
-		MinimizeBox = MaximizeBox = ShowInTaskbar = false;
-		ClientSize = new Size(440, 190);
-
-		_Explanation.SetBounds(12, 12, 416, 60);
-		_Explanation.Text = explanation;
-		_Package.SetBounds(12, 76, 416, 18);
-		_Package.Text = "Installed by: " + package;
-		_OwnerPrompt.SetBounds(12, 104, 416, 18);
-		_OwnerPrompt.Text = "Change the owner (recursively, through sudo) to this user (empty: the current user):";
-		_Owner.SetBounds(12, 126, 416, 22);
-		_OK.Text = "Change owner";
-		_OK.DialogResult = DialogResult.OK;
-		_OK.SetBounds(242, 156, 100, 25);
-		_Cancel.Text = "Cancel";
-		_Cancel.DialogResult = DialogResult.Cancel;
-		_Cancel.SetBounds(348, 156, 80, 25);
-		Controls.AddRange(new Control[] { _Explanation, _Package, _OwnerPrompt, _Owner, _OK, _Cancel });
-		AcceptButton = _OK;
-		CancelButton = _Cancel;
-	}
-
-	/// <summary>
-	/// The user who should own the directory; empty for the current user.
-	/// </summary>
+	/// <summary>The user to give the files to; empty for the user the test runs as.</summary>
 	public string EnteredText => _Owner.Text;
+
+	public OwnershipDialog(string report, string packageName)
+	{
+		Text = "File Ownership Problem";
+		FormBorderStyle = FormBorderStyle.FixedDialog;
+		MaximizeBox = MinimizeBox = false;
+		ShowInTaskbar = false;
+		StartPosition = FormStartPosition.CenterParent;
+		ClientSize = new System.Drawing.Size(520, 300);
+
+		var intro = new Label { Text = "Some files used by the toolchain (package " + packageName + ") cannot be accessed by the current user:", AutoSize = false };
+		intro.SetBounds(12, 9, 496, 32);
+		var details = new TextBox { Text = report ?? "", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false };
+		details.SetBounds(12, 44, 496, 170);
+		var ownerLabel = new Label { Text = "Change the owner of the files to (leave empty for the current user):", AutoSize = true };
+		ownerLabel.SetBounds(12, 222, 496, 16);
+		_Owner.SetBounds(12, 240, 496, 20);
+
+		var fix = new Button { Text = "Change Owner", DialogResult = DialogResult.OK };
+		fix.SetBounds(322, 268, 105, 26);
+		var skip = new Button { Text = "Skip", DialogResult = DialogResult.Cancel };
+		skip.SetBounds(433, 268, 75, 26);
+
+		Controls.Add(intro);
+		Controls.Add(details);
+		Controls.Add(ownerLabel);
+		Controls.Add(_Owner);
+		Controls.Add(fix);
+		Controls.Add(skip);
+		AcceptButton = fix;
+		CancelButton = skip;
+	}
 }
