@@ -20,15 +20,20 @@ namespace BSPEngine
 		/// </summary>
 		public HardwareRegisterExtension Extension;
 
+		string _GDBExpression;
+
 		/// <summary>
-		/// The expression GDB reads the register with: the address cast to an unsigned type of the
-		/// register's size.
+		/// The expression gdb reads the register with: the one set (e.g. by the register catalog
+		/// with the target's type names), else a dereference of the address by the register size.
 		/// </summary>
 		[XmlIgnore]
 		public string GDBExpression
 		{
+			set => _GDBExpression = value;
 			get
 			{
+				if (_GDBExpression != null)
+					return _GDBExpression;
 				string type;
 				if (SizeInBits <= 8)
 					type = "unsigned char";

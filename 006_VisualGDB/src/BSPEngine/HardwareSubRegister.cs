@@ -13,6 +13,10 @@ namespace BSPEngine
 		/// </summary>
 		public KnownSubRegisterValue[] KnownValues;
 
+		/// <summary>The register the field is part of (set when a definition is loaded; not stored).</summary>
+		[System.Xml.Serialization.XmlIgnore]
+		public HardwareRegister ParentRegister;
+
 		public override string ToString() => Name;
 	}
 
