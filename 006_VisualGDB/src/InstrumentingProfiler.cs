@@ -174,7 +174,7 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 			catch (Exception x)
 			{
 				_saveError = x;
-				host?.LogError(x.Message, true);
+				host?.ReportError(x.Message, true);
 			}
 		}
 	}
@@ -212,7 +212,7 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 
 				CallTreeNode child;
 				if (!node.Children.TryGetValue(fn, out child))
-					node.Children[fn] = child = new CallTreeNode { Address = ar[i].Address, NodeType = ar[i].Inlined ? CallTreeNodeType.ISR : CallTreeNodeType.Normal };
+					node.Children[fn] = child = new CallTreeNode { Address = ar[i].Address, NodeType = ar[i].Inlined ? CallTreeNodeType.InterruptHandler : CallTreeNodeType.Function };
 
 				foundNodes.Add(child);
 				// Only the innermost frame carries timing data; outer frames on the path
@@ -351,7 +351,7 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 		{
 			// A signal counts as a profiler error only when it stops inside RaiseError, whose
 			// errorCode and pArg are then read in that thread.
-			var errorMethod = session.Origin?.Context?.Evaluate("frame.func");
+			var errorMethod = session.Origin?.Results?.GetValueText("frame.func");
 			if (errorMethod == "DravidorInstrumentingProfiler::RaiseError")
 			{
 				CommandScope scope = session.Frame.Begin(false);
@@ -457,13 +457,17 @@ public class InstrumentingProfiler : InstrumentedBinary, IProfilerHost, IBufferW
 
 	public void LogError(string msg, bool isFatal)
 	{
-		host?.LogError(msg, isFatal);
+		host?.ReportError(msg, isFatal);
 	}
 
 	public void LogInfo(string msg)
 	{
-		host?.LogInfo(msg);
+		host?.Write(msg);
 	}
+
+	// The engine's sink calls under the names the sink interface gives them.
+	void InstrumentationEngine.IInstrumentationSink.ReportError(string message, bool isFatal) => LogError(message, isFatal);
+	void InstrumentationEngine.IInstrumentationSink.ReportWarning(string message) => LogInfo(message);
 
 	public void OnFunctionsChanged(SymbolEntry[] rec)
 	{

@@ -73,10 +73,12 @@ public class PackageInstaller
 	}
 
 	/// <summary>
-	/// Installs the packages that are not found; does nothing when all are present.
+	/// Installs the packages that are not found; does nothing when all are present. Returns, for
+	/// each package ID, how it was found or that it was installed.
 	/// </summary>
-	public void InstallMissingPackages(TestableLinuxPackage[] packages, IBuildTask task)
+	public Dictionary<string, string> InstallMissingPackages(TestableLinuxPackage[] packages, IBuildTask task)
 	{
+		var result = new Dictionary<string, string>();
 		using (TargetController target = _Connections.OpenTarget(_Host))
 		{
 			var missing = new List<TestableLinuxPackage>();
@@ -85,12 +87,33 @@ public class PackageInstaller
 				task?.ReportTaskProgress("Checking for " + (package.UserFriendlyName ?? package.ID) + "...");
 				if (!IsPackageInstalled(target, package, out string status))
 					missing.Add(package);
+				else if (package.ID != null)
+					result[package.ID] = status;
 				task?.AppendLogLine(status);
 			}
 
 			if (missing.Count > 0)
+			{
 				Install(target, missing, task);
+				foreach (var package in missing)
+					if (package.ID != null)
+						result[package.ID] = "installed";
+			}
 		}
+		return result;
+	}
+
+	/// <summary>
+	/// Checks the packages on the host and installs the missing ones, behind a progress window.
+	/// </summary>
+	public static void InstallPackages(RemoteHostSettings host, TestableLinuxPackage[] packages)
+	{
+		var installer = new PackageInstaller(host, HostHelpers.AppServices.HostConnectionFactory);
+		HostHelpers.AppServices.ExecuteSafe<int>(task =>
+		{
+			installer.InstallMissingPackages(packages, task);
+			return 0;
+		}, "Checking packages", 0, "Checking required packages...");
 	}
 
 	/// <summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text;
 using ZalmeZa.Commands;
@@ -19,6 +20,16 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
     /// output); null when unknown.
     /// </summary>
     public string WorkingDirectory;
+    /// <summary>
+    /// A helper session that must live as long as this console (e.g. the detached terminal
+    /// launcher); it is disposed together with the console.
+    /// </summary>
+    public ISession HelperCommand;
+
+    /// <summary>
+    /// Raised once the program's session has closed.
+    /// </summary>
+    public event EventHandler SessionEnded;
 
     readonly StringBuilder allText = new StringBuilder();
     readonly List<IConsoleListener> listeners = new List<IConsoleListener>();
@@ -35,6 +46,11 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
         Session = session;
     }
 
+    /// <summary>
+    /// Raised with each piece of text the program writes, after the listeners have seen it.
+    /// </summary>
+    public event Action<string, ReceiveSource> OnOutput;
+
     public void TextReceived(string text, ReceiveSource source)
     {
         IConsoleListener[] targets;
@@ -45,6 +61,7 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
         }
         foreach (var listener in targets)
             listener.ConsoleTextUpdated(this, text);
+        OnOutput?.Invoke(text, source);
     }
 
     public void PipeClosed(int? exitCode)
@@ -58,6 +75,7 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
         }
         foreach (var listener in targets)
             listener.ConsoleProgramExited(this, exitCode);
+        SessionEnded?.Invoke(this, EventArgs.Empty);
     }
 
     public string AllText { get { lock (allText) return allText.ToString(); } }
@@ -115,5 +133,7 @@ public class ProcessOutputStream : IPipeEventListener, ITerminalSession
     public void Dispose()
     {
         Session?.Dispose();
+        HelperCommand?.Dispose();
+        HelperCommand = null;
     }
 }

@@ -93,7 +93,7 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 		return new ProjectFileContext(project, manager);
 	}
 
-	public ProjectContext4 Selection
+	public ProjectContext4 Project
 	{
 		get
 		{
@@ -110,11 +110,14 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 		}
 	}
 
+	/// <summary>The project context the load checks examine (see Selection).</summary>
+	public ProjectContext4 Project => Selection;
+
 	public ExplorerViewModel ViewModel => _Manager.m;
 
 	public void RunUpdateActions()
 	{
-		// Always reloads, so checks see the current settings even if Selection loaded them
+		// Always reloads, so checks see the current settings even if Project loaded them
 		// earlier.
 		_ProjectSettings = LoadSettings();
 		if (_ProjectSettings == null)

@@ -17,6 +17,11 @@ public struct SourceLocation
     public int Directories;
     public int Symlinks;
 
+    /// <summary>
+    /// The size of all files of the synchronized folder: those sent and those already up to date.
+    /// </summary>
+    public long TotalBytes => BytesDownloaded + BytesSkipped;
+
     public static SourceLocation Append(SourceLocation first, SourceLocation second)
     {
         return new SourceLocation
@@ -30,6 +35,9 @@ public struct SourceLocation
             Symlinks = first.Symlinks + second.Symlinks,
         };
     }
+
+    /// <summary>The counts of both synchronizations added up (see Append).</summary>
+    public static SourceLocation Combine(SourceLocation first, SourceLocation second) => Append(first, second);
 
     /// <summary>
     /// Short text for a message box, e.g. "3 files transferred (1.2 KB), 10 up to date."

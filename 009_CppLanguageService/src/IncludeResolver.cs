@@ -77,7 +77,7 @@ class IncludeResolver : IHierarchyNode
             {
                 try
                 {
-                    var paths = session.y1();
+                    var paths = session.GetIncludeSearchPath();
                     if (paths.IsNullOrEmpty())
                         throw new System.Exception("Failed to determine include search path for " + session.FilePath);
 
@@ -100,7 +100,7 @@ class IncludeResolver : IHierarchyNode
                     // are still offered.
                     try
                     {
-                        using (var s = session.ServiceObject.ProjectManager.f2(session.CodeEngine.ProjectPath))
+                        using (var s = session.ServiceObject.ProjectManager.GetProjectSettingsAccessor(session.CodeEngine.ProjectPath))
                         {
                             var fix = s?.LookupFixesForMissingSymbol(symbolName);
                             if (fix != null)
@@ -275,7 +275,7 @@ class IncludeResolver : IHierarchyNode
 
     public bool Matches(SourceInsights insights)
     {
-        var paths = session.y1();
+        var paths = session.GetIncludeSearchPath();
         if (paths.IsNullOrEmpty())
             throw new System.Exception("Failed to determine include search path for " + session.FilePath);
 

@@ -161,6 +161,93 @@ namespace Core.Tests.EngineHost
 		}
 
 		[Fact]
+		public void FunctionTableGivesTheParameterNamesOfEachFunction()
+		{
+			var handle = _Project.OpenFile(_Project.Header);
+			var parsed = _Project.Database.ExecuteWithRetry<nb>(k => k.l1(handle, _Project.Header, false, ParseFlags.All), FeatureState.Default2);
+			var results = _Project.Database.ExecuteWithRetry<nb.b>(k => parsed.j(), FeatureState.Default2);
+			parsed.Dispose();
+
+			// As the doxygen comment generator reads it.
+			var data = DebugData.Read(results.DebugBlock);
+			var add = data.FunctionTable.Entries.Single(f => f.Offset == EngineHostProject.OffsetOf(EngineHostProject.HeaderText, "Add(int a"));
+			Assert.Equal(new[] { "a", "b" }, add.ArgumentNameIds.Select(id => data.Strings[id].GetText()).ToArray());
+			Assert.True(add.HasReturnValue);
+		}
+
+		[Fact]
+		public void ConstructorFromUseKnowsTheClassAndTheArgumentTypes()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			string text = EngineHostProject.SourceText + "Calculator Make()\n{\n\treturn Calculator(2, 3.5);\n}\n";
+			int end = EngineHostProject.OffsetOf(text, "3.5)") + "3.5)".Length;
+			_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, text); return 0; }, FeatureState.Default2);
+			try
+			{
+				// As ProjectJalsaVioBackend.GetFunctionStubSource reads it for the constructor wizard.
+				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.h3(handle, _Project.Source, end), FeatureState.Default2);
+				var symbol = RawBlockReader.Deserialize<ClassSymbol>(data, 0);
+				Assert.Equal("Calculator", symbol.Scope.QualifiedName);
+				Assert.Equal(_Project.Header, symbol.Scope.FilePath);
+				Assert.Equal(new[] { "2", "3.5" }, symbol.Arguments.Select(a => a.Expression).ToArray());
+				Assert.Equal(new[] { "int", "double" }, symbol.Arguments.Select(a => a.Types[0]).ToArray());
+			}
+			finally
+			{
+				_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, null); return 0; }, FeatureState.Default2);
+			}
+		}
+
+		[Fact]
+		public void FunctionFromUseKnowsTheArgumentsAndTheExpectedResult()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			string text = EngineHostProject.SourceText + "int Use()\n{\n\tint r = Missing(2, 3.5);\n\treturn r;\n}\n";
+			int name = EngineHostProject.OffsetOf(text, "Missing(");
+			int end = EngineHostProject.OffsetOf(text, "3.5)") + "3.5".Length;
+			int statement = EngineHostProject.OffsetOf(text, "int r");
+			_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, text); return 0; }, FeatureState.Default2);
+			try
+			{
+				// As ProjectJalsaVioBackend.GetFunctionStubInfo reads it for the create-from-use fix.
+				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.u1(handle, _Project.Source, name, "Missing".Length, end, statement), FeatureState.Default2);
+				var model = RawBlockReader.Deserialize<CodeModel2>(data, 0);
+				Assert.Equal(CodeModel2.TargetKind.None, model.Kind);
+				Assert.Equal(new[] { "int", "double" }, model.Arguments.Select(a => a.Types[0]).ToArray());
+				Assert.Equal("int", model.TypeNames[0]);
+			}
+			finally
+			{
+				_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, null); return 0; }, FeatureState.Default2);
+			}
+		}
+
+		[Fact]
+		public void ArgumentHintInACallListsTheMethodAndTheCurrentArgument()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			// Line 5 (0-based) is "\treturn c.Add(2, 3);": the caret is on the second argument.
+			var hints = _Project.Database.ExecuteWithRetry<ArgumentHintResult>(k => k.d4(handle, _Project.Source, 5, "\treturn c.Add(2, ".Length, false, false, null), FeatureState.Default2);
+
+			var add = Assert.Single(hints.Entries, e => e.Name == "Add");
+			Assert.Equal(new[] { "a", "b" }, add.Parameters.Select(p => p.Name).ToArray());
+			Assert.Equal(new[] { "int", "int" }, add.Parameters.Select(p => p.Type).ToArray());
+			Assert.Equal(1, hints.CurrentParameter);
+			Assert.Equal(6, hints.i);
+			Assert.Equal("\treturn c.Add".Length, hints.b);
+		}
+
+		[Fact]
+		public void AutoVariableTypeIsTheDeducedOne()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			string text = EngineHostProject.SourceText.Replace("\tCalculator c;\n", "\tCalculator c;\n\tauto sum_1 = c.Add(1, 2);\n");
+			// As SourceFileSession.ResolveAutoExpression asks for it, with the variable renamed in a copy of the text.
+			var result = _Project.Database.ExecuteWithRetry<DirectoryMatcher.TypeQueryResult>(k => k.v(handle, _Project.Source, 5, 0, 0, "sum_1", text), FeatureState.Default2);
+			Assert.Equal("int", result.Type);
+		}
+
+		[Fact]
 		public void DefinitionOfACallIsTheMethodInTheHeader()
 		{
 			var handle = _Project.OpenFile(_Project.Source);

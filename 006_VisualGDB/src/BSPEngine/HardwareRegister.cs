@@ -14,7 +14,23 @@ namespace BSPEngine
 		public string Address;
 		public int SizeInBits;
 		public bool ReadOnly;
-		public HardwareSubRegister[] SubRegisters;
+		HardwareSubRegister[] _SubRegisters;
+
+		/// <summary>
+		/// The register's fields; each field given here gets this register as its ParentRegister.
+		/// </summary>
+		public HardwareSubRegister[] SubRegisters
+		{
+			get { return _SubRegisters; }
+			set
+			{
+				_SubRegisters = value;
+				if (value != null)
+					foreach (var subRegister in value)
+						if (subRegister != null)
+							subRegister.ParentRegister = this;
+			}
+		}
 		/// <summary>
 		/// How to read and write a register that is not memory-mapped (a CPU register).
 		/// </summary>
@@ -23,13 +39,14 @@ namespace BSPEngine
 		string _GDBExpression;
 
 		/// <summary>
-		/// The expression gdb reads the register with: the one set (e.g. by the register catalog
-		/// with the target's type names), else a dereference of the address by the register size.
+		/// The expression GDB reads the register with. Unless one was set (a register catalog sets
+		/// its own, with the type names the target's debug info uses), it is the address cast to an
+		/// unsigned type of the register's size.
 		/// </summary>
 		[XmlIgnore]
 		public string GDBExpression
 		{
-			set => _GDBExpression = value;
+			set { _GDBExpression = value; }
 			get
 			{
 				if (_GDBExpression != null)

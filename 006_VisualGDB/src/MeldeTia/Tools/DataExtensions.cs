@@ -22,6 +22,12 @@ namespace MeldeTia.Tools
 
 		public static IList EnsureNotNull(this IList list) => list ?? new object[0];
 
+		/// <summary>True when the array is there and holds at least one item.</summary>
+		public static bool HasData<T>(this T[] array) => array != null && array.Length > 0;
+
+		/// <summary>The items of the sequence as a set compared by the given comparer (the default one when null).</summary>
+		public static HashSet<T> ToHashSet2<T>(this IEnumerable<T> sequence, IEqualityComparer<T> comparer) => new HashSet<T>(sequence, comparer ?? EqualityComparer<T>.Default);
+
 		/// <summary>For collections that are both a list and a sequence (ObservableCollection...), which the two above can't tell apart.</summary>
 		public static IEnumerable<T> EnsureNotNull<T>(this Collection<T> collection) => (IEnumerable<T>)collection ?? Enumerable.Empty<T>();
 
@@ -30,6 +36,7 @@ namespace MeldeTia.Tools
 		public static bool IsNullOrEmpty(this string str) => string.IsNullOrEmpty(str);
 
 		public static string NullIfEmpty(this string str) => string.IsNullOrEmpty(str) ? null : str;
+		public static string ReplaceIfNullOrEmpty(this string str, string replacement) => string.IsNullOrEmpty(str) ? replacement : str;
 
 		/// <summary>The largest selected value, or null for an empty (or null) sequence.</summary>
 		public static int? MaxOrDefault<T>(this IEnumerable<T> sequence, Func<T, int> selector)
@@ -107,6 +114,14 @@ namespace MeldeTia.Tools
 			bool found = list != null && index >= 0 && index < list.Count;
 			value = found ? list[index] : default(T);
 			return found;
+		}
+
+		/// <summary>The element at <paramref name="index"/>, or null when the index is out of range or the list is null.</summary>
+		public static T? TryGet2<T>(this IList<T> list, int index) where T : struct
+		{
+			if (list == null || index < 0 || index >= list.Count)
+				return null;
+			return list[index];
 		}
 
 		public static TValue GetOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dict, TKey key, TValue defaultValue = default(TValue))
