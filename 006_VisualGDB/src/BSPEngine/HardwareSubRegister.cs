@@ -23,10 +23,6 @@ namespace BSPEngine
 		[System.NonSerialized]
 		public HardwareRegister ParentRegister;
 
-		/// <summary>The register the field is part of (set when a definition is loaded; not stored).</summary>
-		[System.Xml.Serialization.XmlIgnore]
-		public HardwareRegister ParentRegister;
-
 		public override string ToString() => Name;
 	}
 
