@@ -10,6 +10,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 using static MeldeTia.Tools.DataExtensions;
 using CMakeCodeModel = CMakeServerClient.Message.Reply.CodeModel;
 using MeldeTia.Tools;
+using BSPEngine;
 using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
 
@@ -26,8 +27,8 @@ internal class EspIdfComponentGroupNode : CodeModelGroup<ExecutableTarget>
 			target.Type == TargetType.OtherTarget ? CMakeIcons.ImageIndex.TargetFolderOpen : CMakeIcons.ImageIndex.ComponentFolderOpen,
 			target)
 	{
-		UniqueID = new ItemLocation(target.UniqueID);
-		CommandHandler = new ComponentGroupActions(this);
+		ItemPath = new FilePath(target.UniqueID);
+		Context = new ComponentGroupActions(this);
 	}
 
 	protected override string GetName(ExecutableTarget target)
@@ -83,7 +84,7 @@ internal class EspIdfComponentGroupNode : CodeModelGroup<ExecutableTarget>
 				{
 					// Both startup commands read as checked only for the custom-component group,
 					// and as unchecked for any other group.
-					if (_owner.Model.Type == TargetType.CustomComponent)
+					if (_owner.Underlying.Type == TargetType.CustomComponent)
 						return true;
 					else
 						return false;
@@ -348,7 +349,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 	{
 		// The primary executable's sources are resolved through the main component's folder, so
 		// paths for it land under that component.
-		if (target == CurrentModel?.Primary)
+		if (target == CurrentModel?.MainTarget)
 			target = CurrentModel.MainComponent ?? throw new Exception("Could not find main component for ESP-IDF project.");
 		return base.GetSourceFolderPath(target, relativePath, resolve);
 	}

@@ -10,7 +10,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 {
 	public override CMakeSubsystemBase.TargetEditSession GetTargetModel()
 	{
-		return Project.Subsystem.BeginEdit(m_MainComponent.Target);
+		return Project.CodeModelProxy.EditTarget(m_MainComponent.Target);
 	}
 
 	/// <summary>
@@ -22,7 +22,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 		m_MainComponent = new StaticLibraryTargetNode(project, info.MainComponent, false);
 		AutoExpand = true;
 		m_Info = info;
-		ImageIndex = CMakeIcons.ImageIndex.Espressif;
+		Metadata = CMakeIcons.ImageIndex.Espressif;
 		TrySetTarget(info);
 	}
 
@@ -38,7 +38,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 		{
 			// The index is stepped back after each removal so the following element is not
 			// skipped.
-			if (pages[i].SettingsObject is TargetSettingsObject.LinkerGeneral || pages[i].SettingsObject is PipelineTargetItem.TargetDebugSettingsObject)
+			if (pages[i].Settings is TargetSettingsObject.LinkerGeneral || pages[i].Settings is PipelineTargetItem.TargetDebugSettingsObject)
 				pages.RemoveAt(i--);
 		}
 		// Project pages are inserted at the front, ahead of all target pages.
@@ -55,7 +55,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 		m_Info = info;
 		if (info.MainTarget == null || info.MainComponent == null)
 			return false;
-		HardMinimize = PathHelper.GetFileNameWithoutExtension(info.MainTarget.name);
+		ShortName = PathHelper.GetFileNameWithoutExtension(info.MainTarget.name);
 		// The component is set first; if that fails, the main target is not set.
 		return m_MainComponent.TrySetTarget(info.MainComponent) && base.TrySetTarget(info.MainTarget);
 	}
@@ -72,7 +72,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 
 	public void SetHighlighted(bool highlighted)
 	{
-		ImageIndex = highlighted ? CMakeIcons.ImageIndex.EspressifActive : CMakeIcons.ImageIndex.Espressif;
+		Metadata = highlighted ? CMakeIcons.ImageIndex.EspressifActive : CMakeIcons.ImageIndex.Espressif;
 	}
 
 	protected override PipelineTargetItem.TargetCommandHandler CreateCommandHandler()
@@ -94,15 +94,15 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 				switch ((CommandId)command)
 				{
 					case CommandId.Stop:
-						return Project.BuildStatus.Mode == BuildMode.Running;
+						return project.BuildStatus.Mode == BuildMode.Running;
 					case CommandId.Program:
 						return true;
 					case CommandId.Reconfigure:
 					case CommandId.StartDebugging:
-						return Project.BuildStatus.Mode != BuildMode.Running;
+						return project.BuildStatus.Mode != BuildMode.Running;
 					case CommandId.FullReconfigure:
 						// A full reconfigure needs Idle, which is stricter than not Running.
-						return Project.BuildStatus.Mode == BuildMode.Idle;
+						return project.BuildStatus.Mode == BuildMode.Idle;
 				}
 			}
 			else if (command is ItemCommand)
@@ -118,23 +118,23 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 				switch ((CommandId)command)
 				{
 					case CommandId.Stop:
-						Project.Dispose2();
+						project.Dispose2();
 						return;
 					case CommandId.Reconfigure:
-						Project.Reload(false, false, 0);
+						project.Reload(false, false, 0);
 						return;
 					case CommandId.FullReconfigure:
-						Project.Reload(true, false, 0);
+						project.Reload(true, false, 0);
 						return;
 					case CommandId.Program:
 						Services.ConnectionFactory.Instance?.StartAction(SessionAction.Program, true)?.Dispose();
 						return;
 					case CommandId.EditComponent:
 						// Editing acts on the component target, not on the main target.
-						Project.Subsystem.EditTarget(m_Target.m_MainComponent.Target);
+						project.Subsystem.EditTarget(m_Target.m_MainComponent.Target);
 						return;
 					case CommandId.StartDebugging:
-						Project.StartDebugging();
+						project.StartDebugging();
 						return;
 				}
 			}
