@@ -87,7 +87,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 			m_Target = target;
 		}
 
-		public override bool? QueryCommandState(object command)
+		public override bool? CanHandleCommand(object command)
 		{
 			if (command is CommandId)
 			{
@@ -108,7 +108,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 			else if (command is ItemCommand)
 				return ((EspIdfProject)m_Target.Project).ShouldEnable((ItemCommand)command, null);
 
-			return base.QueryCommandState(command);
+			return base.CanHandleCommand(command);
 		}
 
 		public override void HandleCommand(CommandContext context, object command)
