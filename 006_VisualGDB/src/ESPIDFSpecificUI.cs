@@ -182,7 +182,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		}
 	}
 
-	protected override void CacheProjectInfo(ProjectContext4 context, CMakeBuildSubsystem.BuildPreset preset, BuildMode mode)
+	protected override void CacheProjectInfo(ProjectContext4 context, BuildPaths preset, BuildMode mode)
 	{
 		base.CacheProjectInfo(context, preset, mode);
 		try
@@ -367,7 +367,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 
 	public void FlashTarget(bool? updateSettings)
 	{
-		CMakeCodeModel model = CodeModelCache.Model;
+		CMakeCodeModel model = CodeModelCache.a;
 		// Flashing builds the "flash" target of the cached code model; with no model or no such
 		// target it throws.
 		CMakeCodeModel.Target flashTarget = model == null ? null : model.AllTargets?.FirstOrDefault(f => f.name == "flash");
