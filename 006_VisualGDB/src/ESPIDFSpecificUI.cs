@@ -189,12 +189,12 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		{
 			// IDF_PATH is made absolute so that component directories, also made absolute, can be
 			// matched against it by prefix.
-			var PathToIDFFolder = preset.Environment?.FirstOrDefault(f => f.Name == "IDF_PATH").Value;
+			var PathToIDFFolder = preset.EnvironmentVariables?.FirstOrDefault(f => f.Name == "IDF_PATH")?.Value;
 			if (PathToIDFFolder != null)
 				PathToIDFFolder = Path.GetFullPath(PathToIDFFolder);
 			CachedInfo = new CachedProjectInfo
 			{
-				BuildDirectory = preset.binaryDir,
+				BuildDirectory = preset.BuildDirectory,
 				ConfigurePreset = preset.ConfigurePreset,
 				IdfPath = PathToIDFFolder
 			};
