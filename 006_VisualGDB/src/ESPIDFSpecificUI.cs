@@ -23,8 +23,8 @@ internal class EspIdfComponentGroupNode : CodeModelGroup<ExecutableTarget>
 	public EspIdfComponentGroupNode(EspIdfProject project, ExecutableTarget target)
 		: base(project,
 			target.Name,
-			target.Type == TargetType.OtherTarget ? CMakeIcons.ImageIndex.TargetFolder : CMakeIcons.ImageIndex.ComponentFolder,
-			target.Type == TargetType.OtherTarget ? CMakeIcons.ImageIndex.TargetFolderOpen : CMakeIcons.ImageIndex.ComponentFolderOpen,
+			target.Type == TargetType.OtherTarget ? CMakeIcons.ImageIndex.Folder_Gear_Closed : CMakeIcons.ImageIndex.Folder_Package_Closed,
+			target.Type == TargetType.OtherTarget ? CMakeIcons.ImageIndex.Folder_Gear_Open : CMakeIcons.ImageIndex.Folder_Package_Open,
 			target)
 	{
 		ItemPath = new FilePath(target.UniqueID);
