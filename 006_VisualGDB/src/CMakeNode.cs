@@ -322,7 +322,7 @@ abstract class CMakeNode
 				var result = new FormatOptions { FirstLineArgs = Arguments.Count(a => a.Begin.LineNumber == Begin.LineNumber) };
 				// Indentation is taken from the line right after the statement's first line; it is
 				// null when there is no such line.
-				result.Indent = SizeFormatter.ExtractIndentation(Begin.Line.Stream.GetLine(Begin.LineNumber + 1)?.Text);
+				result.Indent = SizeFormatter.ExtractIndentation(Begin.Line.Owner.GetLine(Begin.LineNumber + 1)?.Text);
 
 				var otherLines = lineGroups.Where(g => g.Key != Begin.LineNumber).ToArray();
 				if (otherLines.Length != 0)
