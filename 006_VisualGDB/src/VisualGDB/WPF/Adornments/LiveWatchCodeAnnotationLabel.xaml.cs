@@ -1,6 +1,7 @@
 using System;
 using VisualGDBExtensibility.LiveWatch;
 using VisualGDB.GUI.AdvancedAnalysis.LiveWatch;
+using VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch;
 using static VisualGDB.GUI.AdvancedAnalysis.LiveWatch.LiveWatchNodes;
 using System.Windows.Controls;
 using System.Windows;

@@ -26,9 +26,9 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             VisualGDB.GUI.WPF.AdvancedMessageBox.FixWindowParent(this);
 
             // These subscriptions are removed in Window_Unloaded.
-            wrapper.GdbSessionObject.OutputReceived += _GdbSessionObject_LineTransferred;
-            wrapper.GdbSessionObject.StopReported += _GdbSessionObject_SessionStopped;
-            ((GdbSession)wrapper.GdbSessionObject).CommandIntercepted += Session_SessionResuming;
+            wrapper.Debugger.OutputReceived += _GdbSessionObject_LineTransferred;
+            wrapper.Debugger.StopReported += _GdbSessionObject_SessionStopped;
+            ((GdbSession)wrapper.Debugger).CommandIntercepted += Session_SessionResuming;
 
             VisualGDB.Common_GUI.CommonGUIPreferences.ManageWindowLocation(this, PreferenceKeys.WindowKeys.ConfigurationManagerKey, WindowLocationKeys.ConfigurationWindowKey);
         }
@@ -85,7 +85,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             // Exceptions while detaching are swallowed, so unloading never fails here.
             try
             {
-                var session = _Wrapper.GdbSessionObject;
+                var session = _Wrapper.Debugger;
                 if (session != null)
                 {
                     session.OutputReceived -= _GdbSessionObject_LineTransferred;
@@ -141,8 +141,8 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
 
                 // The line goes to GDB only if the session does not take it as the answer to a
                 // pending command.
-                if (!_Wrapper.GdbSessionObject.PendingCommandHandled(line))
-                    _Wrapper.GdbSessionObject.SendCommandWhenReady(line, true, false);
+                if (!_Wrapper.Debugger.PendingCommandHandled(line))
+                    _Wrapper.Debugger.SendCommandWhenReady(line, true, false);
             }
         }
 
