@@ -60,7 +60,7 @@ internal static class ConfigValueParser
 			case null:
 				throw new ArgumentNullException(nameof(property));
 			case ArgumentModel.IToggleable toggle:
-				toggle.IsEnabled = ParseBool(value);
+				toggle.IsEnabled = ParseBSPBool(value);
 				break;
 			case ArgumentModel.IValueHolder holder:
 				holder.FirstValue = value;
@@ -128,7 +128,7 @@ internal static class ConfigValueParser
 	/// A CMake truth value: 1, ON, YES, TRUE, Y or a non-zero number are true, anything else (0,
 	/// OFF, NO, FALSE, N, IGNORE, NOTFOUND, *-NOTFOUND or empty) is false.
 	/// </summary>
-	public static bool ParseBool(string value)
+	public static bool ParseBSPBool(string value)
 	{
 		value = value?.Trim();
 		if (string.IsNullOrEmpty(value))

@@ -205,7 +205,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 					RemoteFSAccessor.RegisterFSAccessor((Control as FrameworkElement).Resources, host, null);
 					LinuxSourceDirectory = remoteSourceDir;
 
-					var devDir = HostHelpers.AppServices.HostConnectionFactory.PathMapper.TryGetLocalDirectoryForRemoteFileIfMounted(host, remoteSourceDir, out string mount, out string remoteMount, out string cifsFlags);
+					var devDir = HostHelpers.AppServices.HostConnectionFactory.PathMapper.ResolveLocalPath(host, remoteSourceDir, out string mount, out string remoteMount, out string cifsFlags);
 					// If a Windows mount already contains the remote directory, that mode is
 					// preselected. Otherwise the existing Samba mappings are scanned silently, and
 					// MountLinuxFolder is chosen if one is found.
@@ -259,7 +259,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 				}
 				else if (MountWindowsFolder)
 				{
-					var devDir = HostHelpers.AppServices.HostConnectionFactory.PathMapper.TryGetLocalDirectoryForRemoteFileIfMounted(_RemoteHost, LinuxSourceDirectory, out string mount, out string remoteMount, out string cifsFlags);
+					var devDir = HostHelpers.AppServices.HostConnectionFactory.PathMapper.ResolveLocalPath(_RemoteHost, LinuxSourceDirectory, out string mount, out string remoteMount, out string cifsFlags);
 					if (devDir == null)
 					{
 						FolderMapping = new MappingLayout(_RemoteHost, null, LinuxSourceDirectory, MappingMode.None);
