@@ -9,7 +9,7 @@ namespace VisualGDB.GUI.WPF
 		{
 			// Values are expected as [item, filter text]; a non-PackageItem first value disables
 			// filtering.
-			var item = values[0] as PackageItem;
+			var item = values[0] as GalleRio.IPackageItem;
 			// values[1] must not be null, or ToString throws.
 			var filter = values[1].ToString();
 
@@ -18,7 +18,7 @@ namespace VisualGDB.GUI.WPF
 
 			// Items with their own filter logic decide alone; null from MatchesFilter falls back
 			// to the text search below.
-			var result = (item as FilterableItem)?.MatchesFilter(filter);
+			var result = (item as GalleRio.ICustomFilterablePackage)?.MatchesFilter(filter);
 			if (result != null)
 				return result == true ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 

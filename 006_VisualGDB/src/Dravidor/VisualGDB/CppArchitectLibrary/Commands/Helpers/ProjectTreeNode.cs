@@ -89,7 +89,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
         #endregion
 
         /// <summary>
-        /// ActionValue.c is always allowed on the project node; other commands go to the wrapped
+        /// ActionValue.Properties is always allowed on the project node; other commands go to the wrapped
         /// handler.
         /// </summary>
         public bool? QueryCommandState(object command)
@@ -97,7 +97,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             if (command is ActionValue)
             {
                 var ac = (ActionValue)command;
-                    if (ac == ActionValue.c)
+                    if (ac == ActionValue.Properties)
                         return true;
             }
 
@@ -109,9 +109,9 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             if (command is ActionValue)
             {
                 var ac = (ActionValue)command;
-                    if (ac == ActionValue.c)
+                    if (ac == ActionValue.Properties)
                     {
-                        this.project.k4();
+                        this.project.ConfigureInternal(null, false);
                         return;
                 }
             }
