@@ -364,7 +364,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 		// Only a typed line with no multi-line parse in progress becomes a standalone message.
 		if (pending.activeParser == null && line != "" && TryCreateMessage(line, type, ref command, out message))
 		{
-			output = BuildMessageParserBase.d(message.MessageType, default(SourceLocation4), line);
+			output = BuildMessageParserBase.FormatMessage(message.MessageType, default(SourceLocation4), line);
 			lineSink?.OutputBuildMessage(line, output, message);
 			if (advancedSink != null)
 			{
@@ -531,7 +531,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 		if (errorCount == 0 && !succeeded)
 		{
 			string text = "Build has failed. See the Output window for more details.";
-			string formatted = BuildMessageParserBase.d(ParsedBuildMessageType.Error, default(SourceLocation4), text);
+			string formatted = BuildMessageParserBase.FormatMessage(ParsedBuildMessageType.Error, default(SourceLocation4), text);
 			lineSink?.OutputBuildMessage(text, formatted, new ParsedBuildMessage { MessageType = ParsedBuildMessageType.Error, Body = text });
 		}
 		advancedSink?.SetBuildType(buildType, succeeded);
