@@ -25,7 +25,7 @@ public static class BspLocationManager
     public static void ChangeLocation(LoadedBSP bsp, string newDirectory)
     {
         // A null newDirectory falls back to the default location reported by the BSP manager.
-        string targetDirectory = newDirectory ?? HostHelpers.BspManager.GetDefaultDirectory(bsp, true);
+        string targetDirectory = newDirectory ?? HostHelpers.BspManager.GetBspInstallPath(bsp, true);
         // For a multi-version BSP the whole container directory moves, not just the folder of the
         // current version.
         string sourceDirectory = bsp.MultiVersionContext?.Directory ?? bsp.Directory;

@@ -980,6 +980,58 @@ internal class BspPriorityComparer : IDisposable
 		return false;
 		}
 
+	/// <summary>
+	/// Makes a BSP just written to directory known without a rescan. A directory outside the
+	/// EmbeddedBSPs folder is also recorded as an imported BSP, so the next LoadBsps finds it too.
+	/// An entry already listed for the same directory is replaced.
+	/// </summary>
+	public void RegisterBsp(LoadedBSP bsp, string directory)
+		{
+		if(bsp?.BSP == null || string.IsNullOrEmpty(directory))
+			return;
+		string target = bsp.BSP.GNUTargetID;
+		var summary = new ExtendedBSPSummary(bsp, null);
+		string root = Path.GetFullPath(Path.Combine(BaseDirectory, EmbeddedBspsDirectoryName)).TrimEnd('\\') + "\\";
+		string fullDir = Path.GetFullPath(directory);
+		if(!fullDir.StartsWith(root, StringComparison.InvariantCultureIgnoreCase))
+			{
+			RegisterImportedBsp(target, bsp.BSP.PackageID, fullDir);
+			summary.ImportedTag = new ImportedBSPTag { ID = bsp.BSP.PackageID, Target = target };
+			}
+		var group = bspsByTarget.GetOrInsertNew(target);
+		group.RemoveAll(s => StringComparer.InvariantCultureIgnoreCase.Equals(Path.GetFullPath(s.Directory), fullDir));
+		group.Add(summary);
+		}
+
+	/// <summary>
+	/// Records where a BSP lives after it was moved. A null newDirectory means it went back to its
+	/// default place under EmbeddedBSPs, so its imported-BSP registry value is dropped; otherwise
+	/// the value (under the tag it was imported with, if any) points at the new directory.
+	/// </summary>
+	public void UpdateExistingBSPInstance(LoadedBSP bsp, string newDirectory)
+		{
+		if(bsp?.BSP == null)
+			return;
+		string target = bsp.BSP.GNUTargetID, id = bsp.BSP.PackageID;
+		string oldDirectory = bsp.MultiVersionContext?.Directory ?? bsp.Directory;
+		if(bspsByTarget.TryGetValue(target ?? "", out List<ExtendedBSPSummary> group))
+			{
+			var existing = group.FirstOrDefault(s => s.ImportedTag != null && StringComparer.InvariantCultureIgnoreCase.Equals(s.Directory, oldDirectory));
+			if(existing != null)
+				{
+				target = existing.ImportedTag.Target;
+				id = existing.ImportedTag.ID;
+				}
+			}
+		if(newDirectory == null)
+			{
+			using(var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Dravidor\VisualGDB\ImportedBSPs\" + target, true))
+				key?.DeleteValue(id, false);
+			}
+		else
+			RegisterImportedBsp(target, id, newDirectory);
+		}
+
 	public string GetPackageInstallPath(string subdirectory, string packageId, string version, bool ignoreMultiVersion = false)
 		{
 		// Example: with base "C:\B", subdirectory "arm", ID "com.x" and the marker file present,
