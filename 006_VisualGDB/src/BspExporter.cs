@@ -89,7 +89,7 @@ internal class BspExporter
 
 				foreach (var f in s.AllFiles.EnsureNotNull())
 				{
-					var targetPath = Path.Combine(sampleDir, f.VirtualPath);
+					var targetPath = Path.Combine(sampleDir, f.RelativePath);
 					Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
 					// File.Copy throws if two sample files map to the same virtual path.
 					File.Copy(f.FullPath, targetPath);

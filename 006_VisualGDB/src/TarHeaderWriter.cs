@@ -76,6 +76,51 @@ public class TarHeaderWriter
         return header;
     }
 
+    /// <summary>
+    /// Packs every folder and file under sourceDirectory (paths relative to it) into a tar file at
+    /// archivePath. Files for which filter returns false (given the full path) are left out;
+    /// progress, when given, receives each relative path as it is written.
+    /// </summary>
+    public void CreateArchive(string sourceDirectory, string archivePath, Func<string, bool> filter, Action<string> progress)
+    {
+        byte[] zeroes = new byte[BlockSize];
+        using (var output = File.Create(archivePath))
+        {
+            WriteDirectoryEntries(output, sourceDirectory, "", filter, progress, zeroes);
+            // A tar stream ends with two empty blocks.
+            output.Write(zeroes, 0, BlockSize);
+            output.Write(zeroes, 0, BlockSize);
+        }
+    }
+
+    void WriteDirectoryEntries(Stream output, string directory, string relativePrefix, Func<string, bool> filter, Action<string> progress, byte[] zeroes)
+    {
+        int padding;
+        foreach (var file in Directory.GetFiles(directory))
+        {
+            // The archive may sit in the folder being packed; it is never packed into itself.
+            if (filter != null && !filter(file))
+                continue;
+            string relativePath = relativePrefix + Path.GetFileName(file);
+            var info = new FileInfo(file);
+            progress?.Invoke(relativePath);
+            byte[] header = CreateHeader(relativePath, false, info.Length, info.LastWriteTimeUtc, out padding, false, null);
+            output.Write(header, 0, header.Length);
+            using (var input = File.OpenRead(file))
+                input.CopyTo(output);
+            output.Write(zeroes, 0, padding);
+        }
+
+        foreach (var subdirectory in Directory.GetDirectories(directory))
+        {
+            string relativePath = relativePrefix + Path.GetFileName(subdirectory) + "/";
+            progress?.Invoke(relativePath);
+            byte[] header = CreateHeader(relativePath, true, 0, Directory.GetLastWriteTimeUtc(subdirectory), out padding, false, null);
+            output.Write(header, 0, header.Length);
+            WriteDirectoryEntries(output, subdirectory, relativePath, filter, progress, zeroes);
+        }
+    }
+
     static void WriteText(byte[] header, int offset, int length, string text)
     {
         byte[] bytes = Encoding.UTF8.GetBytes(text);
