@@ -14,7 +14,7 @@ public class AndroidPlatformList
     {
         try
         {
-            this.platforms = KnownFiles.AndroidResources.Platforms.a();
+            this.platforms = KnownFiles.AndroidResources.Platforms.TryLoad();
             bool flag = this.platforms == null;
             if (flag)
             {

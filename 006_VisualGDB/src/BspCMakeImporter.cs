@@ -502,7 +502,7 @@ internal static class BspCMakeImporter
 			dict["_keil_cputype"] = FlattenFlags(M.KeilExtension.CPUType);
 			dict["_keil_entry_point"] = FlattenFlags(M.KeilExtension.EntryPoint);
 			dict["_keil_first_symbol"] = FlattenFlags(M.KeilExtension.FirstSymbol);
-			var cpuDef = KnownFiles.KeilCpuTypes.c?.FirstOrDefault(t => t.ID == M.KeilExtension.CPUType);
+			var cpuDef = KnownFiles.KeilCpuTypes.Value?.FirstOrDefault(t => t.ID == M.KeilExtension.CPUType);
 			if (cpuDef != null)
 			{
 				dict["_keil_armcc_flags"] = FlagsToArray(cpuDef.ClassicFlags);

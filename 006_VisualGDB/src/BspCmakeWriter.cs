@@ -87,7 +87,7 @@ class BspCmakeWriter : CMakeWriterBase
 					if (kx != null)
 					{
 						if (cpuCollections == null)
-							cpuCollections = KnownFiles.KeilCpuTypes.Sets?.ToOverridingDictionary(c => c.ID);
+							cpuCollections = KnownFiles.KeilCpuTypes.Value?.ToOverridingDictionary(c => c.ID);
 						EmitScalarSet("_keil_entry_point", kx.EntryPoint ?? "", VariableScope.ParentScope);
 						EmitScalarSet("_keil_first_symbol", kx.FirstSymbol ?? "", VariableScope.ParentScope);
 						string base_flags = ""; 

@@ -18,6 +18,10 @@ namespace BSPEngine
 		/// When set, the BSP works only with the toolchain of this ID.
 		/// </summary>
 		public string ToolchainID;
+		/// <summary>
+		/// The build engine the BSP brings its own scripts for; when set, no CMake script is generated for it.
+		/// </summary>
+		public string BuildEngineID;
 		public string GeneratedMakFileName;
 		public string IntelliSenseSetupFile;
 		public string BSPSourceFolderName;
