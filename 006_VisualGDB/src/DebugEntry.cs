@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -24,6 +25,20 @@ public class DebugEntry
 	public int RefAddrSize;
 
 	public int OffsetSize => Is64BitFormat ? 8 : 4;
+
+	/// <summary>
+	/// Reads a section offset: 8 bytes in the 64-bit DWARF format, 4 otherwise, byte-swapped when
+	/// the file's byte order differs from the host's. what names the field in the error thrown
+	/// when the data ends early.
+	/// </summary>
+	public static ulong ReadOffset(ObjectFile.BinaryReadHelper reader, byte[] buffer, bool longOffsets, bool swap, string what)
+	{
+		int size = longOffsets ? 8 : 4;
+		if (reader.Read(buffer, 0, size) != size)
+			throw new IOException("Cannot read DWARF " + what);
+		ArrayEndianness.ReverseBytes(swap, buffer, 0, size);
+		return longOffsets ? BitConverter.ToUInt64(buffer, 0) : BitConverter.ToUInt32(buffer, 0);
+	}
 
 	/// <summary>
 	/// Reads every unit header from the reader's position to the end of the section. Units of
