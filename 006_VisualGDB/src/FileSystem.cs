@@ -97,6 +97,6 @@ class FileSystem : IFileStore, IDisposable
 	public void Touch(string path)
 	{
 		if (System.IO.Directory.Exists(path))
-			FileHelper.DeleteFiles(path, PackageDownloader.FilePattern, false);
+			FileHelper.DeleteFiles(path, System.IO.Path.GetTempPath(), false);
 	}
 }

@@ -444,7 +444,7 @@ internal class MissingSymbolRepairAnalyzer
 			using (var session = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(host, AccessFlags8.None, null))
 			{
 				var compiler = new CompilerProbe(session, null, variables, toolchain, new BSPEngine.ToolFlags(), null, null, null, null, true);
-				var specs = compiler.GetSpecs("c++");
+				var specs = compiler.ParseSpecs("c++");
 				return new AdvancedBuildRepairController.Cache.CachedToolchainContext
 				{
 					LibraryDirectories = specs?.RawLibraryPaths?.ToArray()

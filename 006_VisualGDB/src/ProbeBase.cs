@@ -141,6 +141,16 @@ public class ProbeBase
 				inIncludes = false;
 			else if (inIncludes && line.StartsWith(" "))
 				specs.RawIncludeDirs.Add(line.Trim());
+			else if (line.StartsWith("LIBRARY_PATH="))
+			{
+				// The driver joins the directories with the host's path separator: ';' on Windows
+				// (where ':' follows drive letters), ':' elsewhere.
+				string list = line.Substring("LIBRARY_PATH=".Length);
+				char separator = list.Contains(";") ? ';' : ':';
+				foreach (var dir in list.Split(new[] { separator }, StringSplitOptions.RemoveEmptyEntries))
+					if (!specs.RawLibraryPaths.Contains(dir.Trim()))
+						specs.RawLibraryPaths.Add(dir.Trim());
+			}
 			else if (line.StartsWith("#define "))
 			{
 				string def = line.Substring(8);

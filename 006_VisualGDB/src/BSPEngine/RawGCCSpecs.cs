@@ -11,6 +11,10 @@ namespace BSPEngine
 		public List<string> RawIncludeDirs = new List<string>();
 		public List<string> ForcedIncludeFiles = new List<string>();
 		public List<PreprocessorMacro> PreprocessorMacros = new List<PreprocessorMacro>();
+		/// <summary>
+		/// The library search directories the compiler driver reports (its LIBRARY_PATH).
+		/// </summary>
+		public List<string> RawLibraryPaths = new List<string>();
 
 		/// <summary>
 		/// Adds include directories given by a project (as its flags list them, possibly relative
@@ -39,6 +43,7 @@ namespace BSPEngine
 				return;
 			RawIncludeDirs.AddRange(other.RawIncludeDirs ?? new List<string>());
 			ForcedIncludeFiles.AddRange(other.ForcedIncludeFiles ?? new List<string>());
+			RawLibraryPaths.AddRange(other.RawLibraryPaths ?? new List<string>());
 			foreach (var macro in other.PreprocessorMacros ?? new List<PreprocessorMacro>())
 				PreprocessorMacros.Add(new PreprocessorMacro { Key = macro.Key, Value = macro.Value });
 		}
