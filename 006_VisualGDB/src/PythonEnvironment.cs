@@ -76,7 +76,7 @@ class PythonEnvironment {
 			long size = MultiThreadedDownloader.GetContentLength("https://bootstrap.pypa.io/get-pip.py", out localScript);
 			if(localScript == null)
 				throw new Exception("Failed to download pip script");
-			PackageDownloader.DownloadAndUnpack(URLWithParameters.FromSingleURL(localScript), size, null, 1, context, scriptPath, null);
+			PackageDownloader.DownloadFile(URLWithParameters.FromSingleURL(localScript), size, null, 1, context, scriptPath, null);
 		} };
 		// The delete is in OnStart, which runs after the install command succeeds; a failure to
 		// delete is ignored.

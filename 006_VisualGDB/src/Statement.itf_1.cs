@@ -1,8 +1,8 @@
-public abstract class Statement
+public abstract partial class Statement
 {
-	public class ControlStatement : Statement
+	public partial class ControlStatement : Statement
 	{
-		public class ConditionalBlock : StatementBase
+		public partial class ConditionalBlock : StatementBase
 		{
 			public string Signature
 			{
@@ -53,7 +53,7 @@ public abstract class Statement
 			}
 		}
 
-		public class ExternBlock : StatementBase
+		public partial class ExternBlock : StatementBase
 		{
 			public override string Summary
 			{

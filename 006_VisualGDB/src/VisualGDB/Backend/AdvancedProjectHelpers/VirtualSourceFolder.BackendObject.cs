@@ -8,10 +8,6 @@ namespace VisualGDB.Backend.AdvancedProjectHelpers
 		/// <summary>What the folder holds (a plain folder, the unit tests...), as the tree's commands check it.</summary>
 		internal virtual ProjectBase.FolderType Type => ProjectBase.FolderType.Folder;
 
-		/// <summary>The icons the tree shows for the folder, collapsed and expanded.</summary>
-		internal virtual ProjectHost.ImageIndex ClosedImage => ProjectHost.ImageIndex.Folder_Normal_Closed;
-		internal virtual ProjectHost.ImageIndex OpenImage => ProjectHost.ImageIndex.Folder_Normal_Open;
-
 		/// <summary>
 		/// A virtual folder as a node source of the project tree: the folder with the tree sources of
 		/// its subfolders and of the files it lists. Its children are the subfolders first, then
