@@ -27,4 +27,19 @@ public class OutputCapture
 
 	/// <summary>See AppendLine (the form an OutputLineHandler2 takes).</summary>
 	public void HandleLine(string text, OutputLineType type) => AppendLine(text, type);
+
+	/// <summary>
+	/// A web download's progress (a WebClient's DownloadProgressChanged): the bytes received so
+	/// far out of the total go to the task's progress bar; a total the server did not give (-1)
+	/// shows the received bytes alone.
+	/// </summary>
+	public void f(object sender, System.Net.DownloadProgressChangedEventArgs e)
+	{
+		if (m_Task == null || e == null)
+			return;
+		if (e.TotalBytesToReceive > 0)
+			m_Task.ReportTaskProgress(e.BytesReceived, e.TotalBytesToReceive);
+		else
+			m_Task.ReportTaskProgress(string.Format("{0} KB received", e.BytesReceived / 1024));
+	}
 }

@@ -412,7 +412,7 @@ public class ToolchainInstallForm : BaseForm2, IBuildTask, IGuiDispatcher
 		this.lblInstallDir.TabIndex = 0;
 		this.lblInstallDir.Text = "Installation directory:";
 		this.txtInstallDir.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
-		this.txtInstallDir.IsRemote = false;
+		this.txtInstallDir.UseRemoteHost = false;
 		this.txtInstallDir.Location = new System.Drawing.Point(121, 12);
 		this.txtInstallDir.MinimumSize = new System.Drawing.Size(300, 20);
 		this.txtInstallDir.ControlName = "fsInstallDir";

@@ -429,7 +429,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
             rawIndex = new BoundedStream(tailData, indexSegment.Position, indexSegment.Length, "raw index stream", false);
         }
 
-        client.d1(this, CreateTraceEvent, ViewState.DataViews, ViewState.SearchIndexes, ViewState.IndexedFieldTable, rawIndex);
+        client.Register(this, CreateTraceEvent, ViewState.DataViews, ViewState.SearchIndexes, ViewState.IndexedFieldTable, rawIndex);
     }
 
     ITraceEvent CreateTraceEvent(int index)
