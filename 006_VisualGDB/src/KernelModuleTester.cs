@@ -159,7 +159,7 @@ class KernelModuleTester
 	public void RunKernelModuleTest(string project, string projPath, bool testKernelSymbols = true, int repeat = 1)
 	{
 		var ssh = 
-		     HostHelpers.AppServices.HostConnectionFactory.FindConnection(project) ?? throw new Exception("Unknown connection: " + project);
+		     HostHelpers.AppServices.HostConnectionFactory.FindRemoteHost(project) ?? throw new Exception("Unknown connection: " + project);
 		var projectDir = Path.Combine(projPath, project);
 		KernelVersion origKernelVer;
 		using (var vmg = new LinuxKernelManager(ssh, null, _ILogger, _ILogger.RootLogger, null, AccessFlags8.None))
