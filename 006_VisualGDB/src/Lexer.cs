@@ -41,6 +41,8 @@ public class Lexer
         QuotedString = l,
         Operator = o,
         Preprocessor = f,
+        // A bracket, as the tooltip builder reads it
+        Code = k,
     }
 
     /// <summary>
@@ -58,6 +60,8 @@ public class Lexer
         public int BeginPos => g;
         public int End => a;
         public int Length => a - g;
+        public TokenKind Kind => f;
+        public int StartIndex => g;
 
         public string Get(string line) => b(line);
 
@@ -98,8 +102,12 @@ public class Lexer
     /// </summary>
     public static bool h(char c) => c == '(' || c == '[' || c == '{' || c == '<';
 
+    public static bool IsOpenBracket(char c) => h(c);
+
     /// <param name="angleBrackets">Whether '&lt;' and '&gt;' are brackets rather than operators.</param>
     public JsonToken[] Tokenize(string line, ref TokenKind state, bool angleBrackets) => n(line, ref state, angleBrackets);
+
+    public JsonToken[] FormatText(string line, ref TokenKind state, bool angleBrackets) => n(line, ref state, angleBrackets);
 
     public JsonToken[] n(string line, ref TokenKind state, bool angleBrackets)
     {

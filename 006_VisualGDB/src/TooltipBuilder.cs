@@ -44,7 +44,7 @@ public class TooltipBuilder {
       return null;
     }
 
-    var contectType = TokenKind.Initial;
+    var contectType = Lexer.TokenKind.Initial;
     var result = new StringBuilder();
     var level = 0;
     var levelOver = false;
@@ -57,7 +57,7 @@ public class TooltipBuilder {
       var segments = this._lexer.FormatText(line, ref contectType, true);
       if (segments != null) {
         foreach (var segment in segments) {
-          if (segment.Kind == TokenKind.Code) {
+          if (segment.Kind == Lexer.TokenKind.Code) {
             char c = line[segment.StartIndex];
             switch (c) {
               // Angle brackets are skipped so generic arguments do not change the nesting level.
