@@ -127,7 +127,7 @@ public static class TextBufferUtilities
 						EOLTYPE.eolCRLF => "\r\n", 
 						EOLTYPE.eolUNI_LINESEP => "\u2028", 
 						EOLTYPE.eolUNI_PARASEP => "\u2029", 
-						EOLTYPE.eolUNI_NEL => "\u0085", 
+						(EOLTYPE)_EOLTYPE2.eolUNI_NEL => "\u0085", 
 						_ => "\r\n", 
 					};
 				}
