@@ -140,7 +140,7 @@ public class SymbolFindResultsManager : IFileEventSink
             // runs; without that, a message tells the user the definition was not found.
             if (m_lastOperation != null) {
                 if (m_lastOperation?.Locations != null && m_lastOperation.Locations.Length > 0)
-                    GenerateSummaryForOneEntity(m_cursor, m_lastOperation.Locations.Select(x => x.Location.GetSymbolReference()), m_env, m_lastOperation.Key.Found);
+                    GenerateSummaryForOneEntity(m_cursor, m_lastOperation.Locations.Select(x => x.Location.GetSymbolReference()), m_env, m_lastOperation.Key.IsPrimary);
                 else if (m_lastOperation.OnChanged != null)
                     m_lastOperation.OnChanged();
                 else if (m_env.BackendObject.Settings.Indexing.Search.FindDefinitionScope == CppLanguageService.CppLanguageServiceSettings.ProjectSearchMode.CurrentProject)
