@@ -27,7 +27,7 @@ public static class ErrorTextExtensions
 		return GalleRio.IntelliSense.HighlightBrushType.MacroWrite;
 	}
 
-	public static GalleRio.IntelliSense.ColoredTextBlockCollection BuildErrorBlocks(this ParseResult span, ListMode target_lang, string dont_parse_just_to_hint = null)
+	public static GalleRio.IntelliSense.ColoredTextBlockCollection BuildErrorBlocks(this CppLanguageService.ParseResult span, ListMode target_lang, string dont_parse_just_to_hint = null)
 	{
 		GalleRio.IntelliSense.ColoredTextBlock prefix = default(GalleRio.IntelliSense.ColoredTextBlock);
 		string text = span.b.d;

@@ -442,9 +442,9 @@ public class SymbolFindResultsManager : IFileEventSink
             m_host = host;
         }
 
-        protected ParseResult ToDisplayInfo()
+        protected CppLanguageService.ParseResult ToDisplayInfo()
         {
-            return new ParseResult(FilePath, order, options, Location);
+            return new CppLanguageService.ParseResult(FilePath, order, options, Location);
         }
 
         public void OnDoubleClick()
