@@ -12,7 +12,7 @@ using VirtualMachineController.Interfaces;
 /// product's settings key; the folder new machines go to is kept there as well. Acceleration is
 /// the Windows Hypervisor Platform when Windows provides it, else the Intel HAXM driver.
 /// </summary>
-public class AccelerationSettings
+public partial class AccelerationSettings : IVirtualMachineEngine
 {
 	const string VmListKeyName = @"QEMU\VirtualMachines";
 	const string BaseDirectoryValueName = "VMDirectory";
@@ -118,7 +118,7 @@ public class AccelerationSettings
 		{
 			try
 			{
-				string tool = PackageDownloader.QemuInstaller.Instance.GetToolPath(AppDirectories.ArduinoToolIds.Qemu);
+				string tool = PackageDownloader.QemuInstaller.Instance.GetToolPath(AppDirectories.ArduinoToolIds.LocateOnly);
 				if (string.IsNullOrEmpty(tool))
 					return null;
 				return File.Exists(tool) ? Path.GetDirectoryName(tool) : (Directory.Exists(tool) ? tool : null);

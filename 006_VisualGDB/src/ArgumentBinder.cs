@@ -235,6 +235,9 @@ internal class ArgumentBinder : StatementBase
 
 	IScopedSession StatementBase.Owner => Errors;
 
+	/// <summary>The arguments are bound for the command itself; nothing is taken over from a BSP.</summary>
+	string StatementBase.OriginalBSP => null;
+
 	public void Refresh()
 	{
 		m_Source.Delete();

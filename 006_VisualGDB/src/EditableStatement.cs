@@ -140,6 +140,9 @@ internal abstract class EditableStatement<_RawStatementType, _FileType> : IDevic
 
 	IScopedSession StatementBase.Owner => (IScopedSession)File;
 
+	/// <summary>A statement parsed from its own file was written there, not taken over from a BSP.</summary>
+	string StatementBase.OriginalBSP => null;
+
 	/// <summary>
 	/// Statements with pending writes in an open batch are not re-read, so the edits queued for
 	/// them are not overwritten by file contents.

@@ -5,6 +5,12 @@ class LibraryItem : BuildTargetNode
     public readonly LibraryInfo Library;
     public LibraryInfo a => Library;
 
+    /// <summary>
+    /// The library's source directory, that the library's files are kept relative to (files
+    /// outside it come out with a leading "..").
+    /// </summary>
+    public DebugContext SourceDirectory => new DebugContext(Library.Definition?.SourceDirectory, ItemSortOrder.c);
+
     public LibraryItem(SourcesInfo sources, BuildGraph.BuildNode node, bool isLegacy)
         : base(sources, node)
     {

@@ -36,6 +36,7 @@ public static partial class PackageDownloader
 		python3,
 		IntelHAXM,
 		cmake,
+		qemu,
 	}
 
 	/// <summary>

@@ -25,6 +25,9 @@ internal partial class ProjectFlagsEntry : StatementBase
 
     IScopedSession StatementBase.Owner => Definition;
 
+    /// <summary>The flags come from the board definition of the project itself, not from a BSP file.</summary>
+    string StatementBase.OriginalBSP => null;
+
     /// <summary>
     /// These entries are read-only; any attempt to persist one throws.
     /// </summary>

@@ -170,7 +170,7 @@ public class QemuVirtualMachineProvider : IProjectOperations
 
     private string GetQemuImgPath()
     {
-        return PackageDownloader.QemuInstaller.Instance.GetToolPath(AppDirectories.ArduinoToolIds.Qemu);
+        return PackageDownloader.QemuInstaller.Instance.GetToolPath(AppDirectories.ArduinoToolIds.MaySeekConfirmationFromUser) ?? throw new Exception(ProductName + " is not installed");
     }
 
     static bool IsBatchFile(string path)

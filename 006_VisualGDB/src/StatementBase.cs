@@ -5,4 +5,10 @@
 public interface StatementBase
 {
 	IScopedSession Owner { get; }
+
+	/// <summary>
+	/// The BSP file that the statement was taken over from, or null for a statement written in
+	/// its own file (the selectors leave taken-over statements out).
+	/// </summary>
+	string OriginalBSP { get; }
 }

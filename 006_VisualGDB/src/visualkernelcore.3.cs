@@ -200,7 +200,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
         {
             get
             {
-                return CommandId.m;
+                return CommandId.LinkerScriptMenu;
             }
         }
 
@@ -209,7 +209,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
             if (a is CommandId)
             {
                 CommandId c = (CommandId)a;
-                if (c == CommandId.f)
+                if (c == CommandId.CopyLinkerScript)
                     this.a.Configuration.CopyLinkerScript(this.a.Info.Project);
             }
             return;
@@ -219,7 +219,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
             if (a is CommandId)
             {
                 CommandId b = (CommandId)a;
-                if (b == CommandId.f)
+                if (b == CommandId.CopyLinkerScript)
                 {
                     // The command shows as checked while the project still uses the default
                     // script.
@@ -233,6 +233,13 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
 
 partial class ArduinoProject : FolderNodeBase
 {
+    /// <summary>The statement builder that exposes the board's arduino_cflags statement.</summary>
+    readonly ArduinoCFlagsSubsystem e;
+    /// <summary>The Arduino project whose sketch and libraries this handler edits.</summary>
+    readonly ArduinoProject2 o;
+    /// <summary>Gives the flags definition of the project's board to the statement builder.</summary>
+    readonly c7 l;
+
     public ArduinoProject(ArduinoProject2 a) : base(a)
     {
         e = new ArduinoCFlagsSubsystem();
@@ -258,9 +265,9 @@ partial class ArduinoProject : FolderNodeBase
         // below.
         if (e is ProjectItemInfo)
         {
-            o.w3();
-            DebugContext g = new DebugContext(System.IO.Path.GetDirectoryName(o.p4), ItemSortOrder.c);
-            DebugContext h = new DebugContext(o.SketchDirectory.e, ItemSortOrder.c);
+            o.RequestConfigurationFileUpdate();
+            DebugContext g = new DebugContext(System.IO.Path.GetDirectoryName(o.ProjectFilePath), ItemSortOrder.c);
+            DebugContext h = new DebugContext(o.ProjectLocation.DisplayPath, ItemSortOrder.c);
 
             foreach (var file in d)
             {
@@ -312,20 +319,20 @@ partial class ArduinoProject : FolderNodeBase
             for (int k = 0; k < d.Length; k++)
             {
                 ChildItemNode l = d[k];
-                ChildItemNode m = l.i(newParam1.b);
+                ChildItemNode m = l.i(newParam1.SourceDirectory);
                 // A relative path starting with ".." lies outside the library folder; if the user
                 // declines, that file is skipped and not added.
                 if (m.l.StartsWith(".."))
                 {
                     if (j == null)
                     {
-                        j = MessageDialogs.AskYesNo($"Arduino libraries cannot contain sources outside their source directory. Would you like to copy the external sources to {newParam1.b}?");
+                        j = MessageDialogs.AskYesNo($"Arduino libraries cannot contain sources outside their source directory. Would you like to copy the external sources to {newParam1.SourceDirectory}?");
                     }
 
                     if (!j.Value)
                         continue;
 
-                    ChildItemNode p = newParam1.b.g(m.q);
+                    ChildItemNode p = newParam1.SourceDirectory.g(m.q);
                     System.IO.File.Copy(m.m, p.m);
                     // The array entry is replaced so the copy inside the library, not the outside
                     // original, is what gets added.
@@ -342,20 +349,20 @@ partial class ArduinoProject : FolderNodeBase
 
         string targetPath = GetTargetPath(e);
         RegisterFiles(targetPath, n);
-        o.j();
+        o.ForceReload();
        
         // The warning is left out when the caller sets AddOptions.b.
         if (f.Count > 0 && (c & AddOptions.b) == 0)
-            MessageDialogs.ShowWarning(($"The following files could not be added to the project:\r\n\t" + String.Join("\r\n\t", f.ToArray()) + $"\r\nThe Arduino build system requires all sketches and sources to be in the same directory ({o.SketchDirectory.e}).").ToString());
+            MessageDialogs.ShowWarning(($"The following files could not be added to the project:\r\n\t" + String.Join("\r\n\t", f.ToArray()) + $"\r\nThe Arduino build system requires all sketches and sources to be in the same directory ({o.ProjectLocation.DisplayPath}).").ToString());
     }
 
     protected override void ApplyFolderRename(SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FolderGroupNode d, string b, string c, ChildItemNode[] a, bool e)
     {
-        string f = o.i4(d.FullPath).DisplayPath;
+        string f = o.GetFilePath(d.FullPath).DisplayPath;
         // A null new name means the folder is being removed instead of renamed.
         if (c == null)
         {
-            PackageDownloader.a1(f);
+            PackageDownloader.DeleteDirectory(f);
         }
         else
         {
@@ -404,8 +411,8 @@ partial class ArduinoProject : FolderNodeBase
         IItemExpandable targetNode = a.Category;
         if (targetNode is ProjectItemInfo)
         {
-            DebugContext h = new DebugContext(System.IO.Path.GetDirectoryName(o.p4), ItemSortOrder.c);
-            DebugContext k = new DebugContext(o.SketchDirectory.e, ItemSortOrder.c);
+            DebugContext h = new DebugContext(System.IO.Path.GetDirectoryName(o.ProjectFilePath), ItemSortOrder.c);
+            DebugContext k = new DebugContext(o.ProjectLocation.DisplayPath, ItemSortOrder.c);
             // .ino references live in the virtual sketch folders relative to the sketch directory;
             // other files live in OtherFiles relative to the project directory. A null c removes
             // the entry and a non-null c renames it.
@@ -433,7 +440,7 @@ partial class ArduinoProject : FolderNodeBase
             }
 
             d = false;
-            o.w3();
+            o.RequestConfigurationFileUpdate();
         }
         else if (targetNode is LibraryItem)
         {
@@ -477,11 +484,11 @@ partial class ArduinoProject : FolderNodeBase
             {
                 if (item.Value.IsChecked)
                 {
-                    o.s.a(item.Value.FQN, item.Value.Name, item.Value.GetDefaultProperties(), c);
+                    ((ArduinoProject2.ConfigurationStore)o.Configurations).AddConfiguration(item.Value.FQN, item.Value.Name, item.Value.GetDefaultProperties(), c);
                 }
                 else
                 {
-                    o.s.d(item.Value.FQN, d);
+                    ((ArduinoProject2.ConfigurationStore)o.Configurations).RemoveBoard(item.Value.FQN, d);
                 }
             }
 
@@ -532,7 +539,7 @@ partial class ArduinoProject : FolderNodeBase
             if (p.IsOutsideStandardLibraryPath)
                 o.AddLibraryDirectory(p.ParentDirectory);
             UpdateIncludes(new VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoCodeModel.BasicKnownLibrary[] { new VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoCodeModel.BasicKnownLibrary { Folder = p.FinalDirectory, SrcFolder = srcFolder } }, null);
-            o.i5.c2(new SourcedPath(headerPath), true);
+            o.FileLoader.Select(new SourcedPath(headerPath), true);
         }
     }
 
@@ -544,7 +551,7 @@ partial class ArduinoProject : FolderNodeBase
             throw new System.Exception(b + " does not exist!");
         }
 
-        Dictionary<string, string> c = kb.c(b);
+        Dictionary<string, string> c = PackageListViewModel.ReadDictionary(b);
         VisualGDB.Common_GUI.WPF.ArduinoLibraryPropertiesWindow.ControllerImpl d = new VisualGDB.Common_GUI.WPF.ArduinoLibraryPropertiesWindow.ControllerImpl(null, false, c, null);
         VisualGDB.Common_GUI.WPF.ArduinoLibraryPropertiesWindow e = new VisualGDB.Common_GUI.WPF.ArduinoLibraryPropertiesWindow(d);
         if (HostHelpers.ShowWindowDialog(e).GetValueOrDefault() == true)
@@ -587,10 +594,10 @@ partial class ArduinoProject : FolderNodeBase
     public void UpdateIncludes(IEnumerable<VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoCodeModel.BasicKnownLibrary> b, IEnumerable<string> a)
     {
         VisualGDB.ExternalProjectSubsystems.Embedded.Arduino.ArduinoCodeModel c = o.CodeModel;
-        FilePath d = o.i4(o.MainSketchPath);
+        FilePath d = o.GetFilePath(o.MainSketchPath);
 
-        string e = d.ToLocation();
-        ObservableCollection<string> f = o.i5.g1(e);
+        SourcedPath e = d.ToLocation();
+        ObservableCollection<string> f = o.FileLoader.GetNames(e);
         Lexer g = new Lexer("", true);
         Lexer.TokenKind h = Lexer.TokenKind.Initial;
         int i = 0;
@@ -690,7 +697,7 @@ partial class ArduinoProject : FolderNodeBase
         }
         // Only the open document whose path matches the main sketch, compared in lower case, is
         // given to t.
-        o.i5.t(it => it.Parent.Path?.ToLower() == e.ToLower());
+        o.FileLoader.Filter(it => it.Parent.Path?.ToLower() == e.Path.ToLower());
     }
     protected override ConditionalPropertyGroup LoadEntries(ITargetHolder<BuildTargetNode> a, ChildItemNode c, out FolderState b)
     {
@@ -698,6 +705,6 @@ partial class ArduinoProject : FolderNodeBase
     }
     protected override ConfigReader CreateScope(ITargetHolder<BuildTargetNode> b, ChildItemNode a)
     {
-        return (GetStructuredProperties<ProjectFlagsEntry, ProjectFlagsEntry.c>(b, a, l, e));
+        return (GetStructuredProperties<ProjectFlagsEntry, ProjectFlagsEntry.Settings>(b, a, l, e));
     }
 }
