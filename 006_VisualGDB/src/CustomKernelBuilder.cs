@@ -71,7 +71,7 @@ internal class CustomKernelBuilder : EmbeddedReleaseInfo, IStepHost, IBuildStepH
 
     public void Apply(IDataSink propertyPages)
     {
-        propertyPages.Add(new Stub());
+        propertyPages.Add(new VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel.Stub());
     }
 
     public string OutputDirectory => "$(SourceDir)";

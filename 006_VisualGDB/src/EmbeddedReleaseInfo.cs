@@ -21,4 +21,10 @@ internal interface EmbeddedReleaseInfo : IBuildStepHost
 	KernelRelease GetKernelRelease(KernelReleaseStore store, ProjectContext4 context, string gdbCommand);
 
 	CommandLineAction CreateBuildCommand(KernelBuildCommandArguments arguments);
+
+	/// <summary>
+	/// The embedded distribution (board vendor release) the kernel comes from, which the debug
+	/// connection editors find the board's debug helpers by; null for a kernel of no such release.
+	/// </summary>
+	string EmbeddedDistroId { get; }
 }

@@ -16,7 +16,7 @@ public interface IBuildTask : IGuiDispatcher
         set;
     }
     void SkipCurrentTask();
-    void ReportTaskCompletion(bool success);
+    void ReportTaskCompletion(bool succeeded);
     void FlagTaskAsSkipped(int index);
     void AppendLogLine(string line);
     bool IsAborted

@@ -268,7 +268,7 @@ internal class KernelJalsaVioProvider
 			{
 				try
 				{
-					specs = probe.QuerySpecs(entry.Key.IsCXX ? "c++" : "c");
+					specs = probe.ParseSpecs(entry.Key.IsCXX ? "c++" : "c");
 				}
 				catch
 				{

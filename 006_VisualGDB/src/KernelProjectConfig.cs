@@ -1,15 +1,14 @@
+using System.Xml.Serialization;
+using VisualGDB.Backend.Subsystems;
 using VisualGDB.LinuxKernel.Subsystems;
 
 /// <summary>
-/// The kernel a quick-debug project is bound to: the module build settings that name its kernel
-/// version and cross-compiler.
+/// The build settings of a quick-debug kernel project: the kernel it is bound to, given by the
+/// module build settings that name its kernel version and cross-compiler. The XML type name is
+/// QuickDebugKernelSubsystem.QuickDebugSubsystemId, so saved settings map back to that subsystem.
 /// </summary>
-internal class KernelProjectConfig
+[XmlType(QuickDebugKernelSubsystem.QuickDebugSubsystemId)]
+public class KernelProjectConfig : BuildSubsystemSettingsBase
 {
-	public readonly LinuxKernelModuleBuildSubsystemSettings Settings;
-
-	public KernelProjectConfig(LinuxKernelModuleBuildSubsystemSettings settings)
-	{
-		Settings = settings;
-	}
+	public LinuxKernelModuleBuildSubsystemSettings Settings = new LinuxKernelModuleBuildSubsystemSettings();
 }

@@ -14,7 +14,7 @@ using ZalmeZa.Commands;
 /// sets the output directory and the configuration's compiler and linker flags; this class
 /// writes those files and the build settings that point at them.
 /// </summary>
-internal class ProjectFileContext : IBuildSubsystemFactory
+internal partial class ProjectFileContext : IBuildSubsystemFactory
 {
 	const string QMakeFilesFolderName = "QMake Project files";
 

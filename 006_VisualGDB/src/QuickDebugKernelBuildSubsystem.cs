@@ -27,6 +27,26 @@ internal class QuickDebugKernelBuildSubsystem : EmbeddedReleaseInfo, IStepHost, 
     }
 
     /// <summary>
+    /// The embedded distribution that the bound kernel release came with, from the local release
+    /// store; null when the release is not there or names none.
+    /// </summary>
+    public string EmbeddedDistroId
+    {
+        get
+        {
+            try
+            {
+                using (var store = new KernelReleaseStore(TargetController.Create()))
+                    return store.FindRelease(this.config.Settings.KernelVersion, false)?.RelatedEmbeddedDistroID;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+    }
+
+    /// <summary>
     /// Looks the release up with the second argument true, unlike GetKernelSourceInfo, which passes
     /// false and throws when nothing is found.
     /// </summary>

@@ -9,11 +9,11 @@ internal class QuickDebugKernelSubsystem : IRequestHandler, IValueConverter2
 
     public IBuildStepHost Resolve(ProjectInfo2 project, IRemoteSession session)
     {
-        var set = project.Settings.Build as KernelProjectConfig;
+        var set = project.ProjectConfiguration.Build as KernelProjectConfig;
         if (set == null)
             throw new Exception("Invalid VisualKernel settings - expected " + typeof(KernelProjectConfig).Name);
 
-        return new ManualLinuxKernelBuildSubsystem(set);
+        return new QuickDebugKernelBuildSubsystem(set);
     }
 
     public string Name => QuickDebugSubsystemId;

@@ -129,6 +129,15 @@ namespace VisualGDB.Backend
 		public class LinuxKernelRegexes
 		{
 			public SerializableRegex QemuSnapshotList, QemuSnapshotLine;
+
+			/// <summary>
+			/// The reader of a VMware machine's GDB stub reports. The report line is VMware's own,
+			/// not a rule of the rules file, so its pattern is fixed here: group 1 is the port.
+			/// </summary>
+			public VisualGDB.VM.VMWareHelpers MakeVMWareHelpers()
+			{
+				return new VisualGDB.VM.VMWareHelpers(new SerializableRegex(@"[Dd]ebug ?[Ss]tub.*[Ll]istening.*?(?:port |:)([0-9]+)"));
+			}
 		}
 
 		public class AuxiliaryToolRegexes

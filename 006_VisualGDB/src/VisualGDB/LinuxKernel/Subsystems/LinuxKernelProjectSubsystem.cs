@@ -181,10 +181,10 @@ internal class CustomIDEIntegrationHandler : SourceTransferHandler
         if (!base.TransferSources(force, out filesChanged))
             return false;
 
-        KernelProject.BuildMode? mode = (((ProjectInfo2)Services).BuildInfo as KernelProject.BuildProjectInfo)?.Mode;
+        KernelProject.KernelInstallMode? mode = (((ProjectInfo2)Services).BuildInfo as KernelProject.BuildProjectInfo)?.InstallMode;
         // The None and Prebuilt kernel build modes report no changed files, so nothing is rebuilt
         // for them.
-        if (mode == KernelProject.BuildMode.None || mode == KernelProject.BuildMode.Prebuilt)
+        if (mode == KernelProject.KernelInstallMode.None || mode == KernelProject.KernelInstallMode.Prebuilt)
         {
             filesChanged = false;
             return true;

@@ -15,6 +15,7 @@ using VisualGDB.LinuxKernel.Subsystems;
 using GDBController;
 using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel;
 using VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Kernel;
+using GDBSettings = VisualGDBProjectHelpers.GDBSettings;
 
 namespace VisualGDB.WPF.LinuxKernel
 {
@@ -127,7 +128,7 @@ namespace VisualGDB.WPF.LinuxKernel
 					TargetMachine = preset.KernelDebugHost;
 					// New editors are made for each preset. When several accept the connection
 					// settings, the last one that matches stays selected.
-					AllDebugConnectionEditors = LinuxKernelDebugSettingsPage.CreateSettingsEditors();
+					AllDebugConnectionEditors = VisualGDB.WPF.Wizards.Linux.Kernel.LinuxKernelDebugSettingsPage.CreateSettingsEditors();
 					foreach (var e in AllDebugConnectionEditors)
 						if (e.IsSupported(preset.KernelConnection))
 						{
@@ -408,7 +409,7 @@ namespace VisualGDB.WPF.LinuxKernel
 				{
 					try
 					{
-						System.IO.File.Delete(preset.SavedFileName);
+						System.IO.File.Delete(preset.FileName);
 						AllPresets.Remove(preset);
 					}
 					catch (Exception ex)

@@ -159,7 +159,7 @@ namespace VisualGDB.WPF.LinuxKernel
                                         // not treated as outdated; only a present file whose
                                         // modification time differs from the recorded one triggers
                                         // the warning.
-                                        var linuxKernelBinary = FileSystemExtensions.RunOrDefault<FileSnapshot>(ctx.Provider.QueryFileInfo(release.KernelBinary));
+                                        var linuxKernelBinary = FileSystemExtensions.RunOrDefault<FileSnapshot>(ctx.Provider.StatFile(release.KernelBinary));
                                         if (linuxKernelBinary != null)
                                             if (linuxKernelBinary.ModifiedTime.ToFileTime() != release.KernelFileTimestamp)
                                                 rel.MarkOutdated();

@@ -74,7 +74,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 
 				var releaseInfo = _Context?.TryGetGlobalData<EmbeddedReleaseInfo>(false);
 				if (releaseInfo != null)
-					debugContext.EmbeddedReleaseID = releaseInfo.EmbeddedReleaseID;
+					debugContext.EmbeddedReleaseID = releaseInfo.EmbeddedDistroId;
 
 				// The debug context must reach every editor before IsSupported and Settings are
 				// used, because the editors get their hosts and release ID from it.
