@@ -306,7 +306,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 using (TargetController handle = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(generator.wizardState.TargetSettings.BuildHost, AccessFlags8.None, null)) {
                     ProjectWizardBase.BuildRequest request = new ProjectWizardBase.BuildRequest();
                     // When there is no toolchain test result, the flag is passed as false.
-                    request.Configurator = new MSBuildProjectConfigurator.r(generator.wizardState.TargetSettings.ManagedToolchain, handle, generator.wizardState.TargetSettings.BuildHost, new BuildVariableResolver(), generator.wizardState.TargetSettings.ToolchainTestResult?.a ?? false, generator.wizardState.UseNinja);
+                    request.Configurator = new MSBuildProjectConfigurator.r(generator.wizardState.TargetSettings.ManagedToolchain, handle, generator.wizardState.TargetSettings.BuildHost, new BuildVariableResolver(), generator.wizardState.TargetSettings.ToolchainTestResult?.HaveSpecs ?? false, generator.wizardState.UseNinja);
                     request.ConfigurationType = generator.wizardState.MSBuildTargetType;
                     request.CLanguageStandard = generator.wizardState.CLanguageStandardFlags?.MSBuildOption;
                     // Template MSBuild settings are applied only when a FromTemplate project's
@@ -331,8 +331,8 @@ public class LinuxProjectWizard : ProjectWizardBase {
             System.Collections.Generic.Dictionary<string, string> variableValues = HostHelpers.GetTestPathVariables(HostHelpers.TestPathStyle.MsbuildStyle);
             // The test framework's extra sources and headers are added to their folders, with
             // their paths resolved through the MSBuild-style test variables.
-            ConfigurationRefresher.d(generator.editContext.CategorizedFolders.Sources, variableValues, generator.wizardState.Completion.TestFramework?.Platform?.AdditionalSourceFiles, basePath, generator.wizardState.Completion.TestFramework?.Definition?.FileConditions, generator.wizardState.Completion.TestFramework?.Variables);
-            ConfigurationRefresher.d(generator.editContext.CategorizedFolders.Headers, variableValues, generator.wizardState.Completion.TestFramework?.Platform?.AdditionalHeaderFiles, basePath, generator.wizardState.Completion.TestFramework?.Definition?.FileConditions, generator.wizardState.Completion.TestFramework?.Variables);
+            BSPEngine.ConfigurationRefresher.AddTestFrameworkFiles(generator.editContext.CategorizedFolders.Sources, variableValues, generator.wizardState.Completion.TestFramework?.Platform?.AdditionalSourceFiles, basePath, generator.wizardState.Completion.TestFramework?.Definition?.FileConditions, generator.wizardState.Completion.TestFramework?.Variables);
+            BSPEngine.ConfigurationRefresher.AddTestFrameworkFiles(generator.editContext.CategorizedFolders.Headers, variableValues, generator.wizardState.Completion.TestFramework?.Platform?.AdditionalHeaderFiles, basePath, generator.wizardState.Completion.TestFramework?.Definition?.FileConditions, generator.wizardState.Completion.TestFramework?.Variables);
             VisualGDB.VisualGDBCommonSettings vgdbProjectSettings = generator.wizardState.GenerateCommonSettings();
             // When there are no common settings, nothing is saved and the method returns early.
             if (vgdbProjectSettings == null)
@@ -458,11 +458,11 @@ public class LinuxProjectWizard : ProjectWizardBase {
                     buildContext.PreprocessorMacros.AddRange(state.Completion.TestFramework.GetExpandedPreprocessorMacros(paramDict));
             }
             if (state.UseMSBuild)
-                MSBuildProjectConfigurator.a(state.Completion.TestFramework, editContext.FullProjectPath, configuration, state.TargetSettings.BuildHost, "TestFramework");
+                MSBuildProjectConfigurator.ApplyTestFramework(state.Completion.TestFramework, editContext.FullProjectPath, configuration, state.TargetSettings.BuildHost, "TestFramework");
         }
 
         if (state.UseMSBuild && state.PythonSettings != null)
-            MSBuildProjectConfigurator.s(configuration, state.ExtraFlags, MSBuildProjectConfigurator.k.c);
+            MSBuildProjectConfigurator.ApplyExtraFlags(configuration, state.ExtraFlags, MSBuildProjectConfigurator.FlagsMode.Append);
         return settings;
     }
 
@@ -476,7 +476,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
             try {
                 HostHelpers.AppServices.ProjectRegistry?.SetStatusText("Generating source cache for " + settings.SavedFileName + "...");
                 using (ProjectBuildContext buildContext = new ProjectBuildContext(settings, HostHelpers.AppServices.HostConnectionFactory, null, null)) {
-                    (buildContext.c as SourceTransferHandler)?.SaveSourceCache();
+                    (buildContext.SourceHandler as SourceTransferHandler)?.SaveSourceCache();
                 }
             } catch {
             }
@@ -613,7 +613,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
             this.wizardState.ImportedSettings.CMake = this.cmakeController.Settings;
             // Specs the CMake page has refined are written back into the toolchain test result.
             if (this.wizardState.TargetSettings.ToolchainTestResult != null && this.cmakeController.SpecsOverride != null)      //Pass back updated specs
-                this.wizardState.TargetSettings.ToolchainTestResult.cyz = this.cmakeController.SpecsOverride;
+                this.wizardState.TargetSettings.ToolchainTestResult.CustomGCCSpecs = this.cmakeController.SpecsOverride;
             this.wizardState.ImportedSettings.SourceMode = this.cmakeController.SourceImportMode;
             // Without a valid build host, the CMake source root becomes the local source
             // directory. Its relative form, when it has one, is stored under $(ProjectDir).

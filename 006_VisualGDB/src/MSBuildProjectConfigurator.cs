@@ -10,7 +10,7 @@ using ZalmeZa.Commands;
 /// it and to the build driver, and debug configurations of devices that need it keep a minimal
 /// optimization. The toolchain's MSBuild profile is generated once, before the first configuration.
 /// </summary>
-public static class MSBuildProjectConfigurator
+public static partial class MSBuildProjectConfigurator
 {
 	const string GeneralRule = "ConfigurationGeneral";
 

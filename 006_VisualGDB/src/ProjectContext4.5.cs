@@ -137,6 +137,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 			PathResolver.Dispose();
 		if (HostShortcuts != null)
 			HostShortcuts.Dispose();
+		(_SourceHandler as IDisposable)?.Dispose();
 		base.Dispose();
 		}
 

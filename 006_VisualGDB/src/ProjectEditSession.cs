@@ -14,6 +14,7 @@ using VisualGDB.Backend.AdvancedProjectHelpers;
 public class ProjectEditSession : IProjectEditContext, IDisposable
 {
 	readonly string _ProjectPath;
+	readonly string _SourceDirectory;
 	readonly Folder _Root = new Folder(null);
 
 	/// <summary>Package information the wizard recorded (BSP and toolchain IDs and versions).</summary>
@@ -95,18 +96,19 @@ public class ProjectEditSession : IProjectEditContext, IDisposable
 	}
 
 	/// <param name="projectPath">The project file the session edits.</param>
-	/// <param name="existingFiles">Files the project already has; null for a new project.</param>
-	public ProjectEditSession(string projectPath, IEnumerable<FlexibleFileReference> existingFiles)
+	/// <param name="sourceDirectory">The directory the sources are kept in when it is not the
+	/// project's own (the wizard's alternative source directory); null or empty for the project
+	/// directory.</param>
+	public ProjectEditSession(string projectPath, string sourceDirectory)
 	{
 		_ProjectPath = projectPath ?? throw new ArgumentNullException(nameof(projectPath));
-		if (existingFiles != null)
-			_Root.Files.AddRange(existingFiles);
+		_SourceDirectory = sourceDirectory;
 	}
 
 	public string FullProjectPath => _ProjectPath;
 
-	/// <summary>Directory that relative file paths start from.</summary>
-	public string BaseDirectory => Path.GetDirectoryName(_ProjectPath);
+	/// <summary>Directory that relative file paths start from: the source directory, else the project's.</summary>
+	public string BaseDirectory => string.IsNullOrEmpty(_SourceDirectory) ? Path.GetDirectoryName(_ProjectPath) : _SourceDirectory;
 
 	/// <summary>Every file of the project, in folder order.</summary>
 	public IEnumerable<FlexibleFileReference> SourceFiles => _Root.AllFiles;
