@@ -35,7 +35,8 @@ internal class KernelWizardSettings
 	public KernelTargetSettings TargetSourceSettings;
 	public SourceSettings KernelSourceSettings;
 	public LinuxSourceDispositionSettings VisualKernelImportedSourceFiles;
-	public LinuxKernelDebugSubsystemSettings DebugSettings;
+	/// <summary>How GDB reaches the kernel, as the debug settings page gives it.</summary>
+	public KernelConnectionSettings DebugSettings;
 	public LinuxWizardCompletionResult Result;
 
 	/// <summary>
@@ -57,8 +58,9 @@ internal class KernelWizardSettings
 		{
 			CrossCompilationSettings = TargetSourceSettings.CrossCompilation,
 		};
-		result.Debug = DebugSettings ?? new LinuxKernelDebugSubsystemSettings
+		result.Debug = new LinuxKernelDebugSubsystemSettings
 		{
+			KernelConnection = DebugSettings,
 			GDBCommandTemplate = TargetSourceSettings.GdbAction,
 			AdditionalGDBSettings = new VisualGDBProjectHelpers.GDBSettings
 			{
