@@ -13,7 +13,7 @@ public partial class AccelerationSettings
 
 	public string UserFriendlyName => PackageDownloader.QemuInstaller.Instance.PlatformName;
 
-	public string MainExecutableName => PackageDownloader.QemuInstaller.MainExecutable;
+	public string MainExecutableName => PackageDownloader.QemuInstaller.Instance.MainExecutable;
 
 	public string VMFileFilter => UserFriendlyName + " virtual machines|*" + QemuVirtualMachineProvider.VmFileExtension;
 

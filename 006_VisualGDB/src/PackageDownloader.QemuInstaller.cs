@@ -5,38 +5,47 @@ using Microsoft.Win32;
 public static partial class PackageDownloader
 {
 	/// <summary>
-	/// Finds the QEMU executables (in a folder the user chose, else the packaged copy under the
-	/// data directory) and installs the packaged QEMU.
+	/// A tool that the add-in can download from the package catalog (QEMU is Instance): its main
+	/// executable is looked up in a folder the user chose, else in the packaged copy under the
+	/// data directory, and the packaged copy is installed on request.
 	/// </summary>
 	public class QemuInstaller
 	{
-		public static readonly QemuInstaller Instance = new QemuInstaller();
+		/// <summary>QEMU, which runs the virtual machines; qemu-img sits beside its emulator.</summary>
+		public static readonly QemuInstaller Instance = new QemuInstaller("QEMU", AuxiliaryPackageType.qemu, "qemu-system-x86_64.exe", "QemuDirectory");
 
-		/// <summary>The emulator that runs the virtual machines; qemu-img sits in the same folder.</summary>
-		public const string MainExecutable = "qemu-system-x86_64.exe";
+		readonly AuxiliaryPackageType _Package;
+		readonly string _DirectoryValueName;
 
-		const string ToolDirectoryValueName = @"QemuDirectory";
-
-		QemuInstaller()
+		/// <param name="platformName">The name the tool shows under in lists and messages.</param>
+		/// <param name="package">The catalog package of the tool.</param>
+		/// <param name="mainExecutable">The file that tells that the tool is in a folder.</param>
+		/// <param name="directoryValueName">The settings value that keeps the folder the user chose.</param>
+		public QemuInstaller(string platformName, AuxiliaryPackageType package, string mainExecutable, string directoryValueName)
 		{
+			PlatformName = platformName;
+			_Package = package;
+			MainExecutable = mainExecutable;
+			_DirectoryValueName = directoryValueName;
 		}
 
-		/// <summary>The name the tool shows under in lists and messages.</summary>
-		public string PlatformName => "QEMU";
+		public string PlatformName { get; }
 
-		/// <summary>Where the packaged QEMU is installed.</summary>
-		public string PackagedDirectory => Path.Combine(HostHelpers.UnnormalizedDataDirectory, "QEMU");
+		public string MainExecutable { get; }
+
+		/// <summary>Where the packaged copy is installed.</summary>
+		public string PackagedDirectory => Path.Combine(HostHelpers.UnnormalizedDataDirectory, _Package.ToString());
 
 		/// <summary>
-		/// The folder the user chose for QEMU, kept in the product's settings key; null when none
-		/// was chosen. Setting null or "" goes back to the packaged copy.
+		/// The folder the user chose for the tool, kept in the product's settings key; null when
+		/// none was chosen. Setting null or "" goes back to the packaged copy.
 		/// </summary>
 		public string CustomDirectory
 		{
 			get
 			{
 				using (RegistryKey key = HostHelpers.OpenLegacySettingsKey())
-					return key?.GetValue(ToolDirectoryValueName) as string;
+					return key?.GetValue(_DirectoryValueName) as string;
 			}
 			set
 			{
@@ -45,27 +54,36 @@ public static partial class PackageDownloader
 					if (key == null)
 						return;
 					if (string.IsNullOrEmpty(value))
-						key.DeleteValue(ToolDirectoryValueName, false);
+						key.DeleteValue(_DirectoryValueName, false);
 					else
-						key.SetValue(ToolDirectoryValueName, value);
+						key.SetValue(_DirectoryValueName, value);
 				}
 			}
 		}
 
+		/// <summary>The main executable in the chosen folder, else the packaged one; false when neither exists.</summary>
+		public bool TryGetPath(out string path)
+		{
+			string custom = CustomDirectory;
+			path = string.IsNullOrEmpty(custom) ? null : Path.Combine(custom, MainExecutable);
+			if (path != null && File.Exists(path))
+				return true;
+			path = Path.Combine(PackagedDirectory, MainExecutable);
+			if (File.Exists(path))
+				return true;
+			path = null;
+			return false;
+		}
+
 		/// <summary>
-		/// The full path of the QEMU emulator: the one in the chosen folder, else the packaged one.
-		/// When neither exists, mode decides whether the package is installed (asking first for
-		/// MaySeekConfirmationFromUser); a declined question, LocateOnly or a failed install give null.
+		/// The full path of the main executable (see TryGetPath). When the tool is missing, mode
+		/// decides whether the package is installed (asking first for MaySeekConfirmationFromUser);
+		/// a declined question, LocateOnly or a failed install give null.
 		/// </summary>
 		public string GetToolPath(AppDirectories.ArduinoToolIds mode)
 		{
-			string custom = CustomDirectory;
-			if (!string.IsNullOrEmpty(custom) && File.Exists(Path.Combine(custom, MainExecutable)))
-				return Path.Combine(custom, MainExecutable);
-
-			string packaged = Path.Combine(PackagedDirectory, MainExecutable);
-			if (File.Exists(packaged))
-				return packaged;
+			if (TryGetPath(out var path))
+				return path;
 
 			if (mode == AppDirectories.ArduinoToolIds.LocateOnly)
 				return null;
@@ -74,27 +92,26 @@ public static partial class PackageDownloader
 
 			try
 			{
-				Install(null);
+				return Install(null);
 			}
 			catch (Exception ex)
 			{
 				MessageDialogs.HandleException(ex);
 				return null;
 			}
-
-			return File.Exists(packaged) ? packaged : null;
 		}
 
 		/// <summary>
-		/// Downloads the packaged QEMU into PackagedDirectory (the owner, the window the install was
-		/// started from, may be null: the download shows its own progress). A failed install
+		/// Downloads the packaged tool into PackagedDirectory and returns the path of its main
+		/// executable (null when the package does not hold it). The owner, the window the install
+		/// was started from, may be null: the download shows its own progress. A failed install
 		/// removes the partly written folder and throws.
 		/// </summary>
-		public void Install(System.Windows.Window owner)
+		public string Install(System.Windows.Window owner)
 		{
 			try
 			{
-				InstallPackage(AuxiliaryPackageType.qemu, PackagedDirectory);
+				InstallPackage(_Package, PackagedDirectory);
 			}
 			catch
 			{
@@ -102,15 +119,17 @@ public static partial class PackageDownloader
 				catch { }
 				throw;
 			}
+
+			string path = Path.Combine(PackagedDirectory, MainExecutable);
+			return File.Exists(path) ? path : null;
 		}
 
 		/// <summary>
-		/// Offers to install QEMU when it is not found; an installed QEMU is only reported.
+		/// Offers to install the tool when it is not found; an installed tool is only reported.
 		/// </summary>
 		public void ShowSetupWindow(System.Windows.Window owner)
 		{
-			string existing = GetToolPath(AppDirectories.ArduinoToolIds.LocateOnly);
-			if (existing != null)
+			if (TryGetPath(out var existing))
 			{
 				MessageDialogs.ShowInfo(PlatformName + " is already installed in " + Path.GetDirectoryName(existing));
 				return;
