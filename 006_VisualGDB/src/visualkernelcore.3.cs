@@ -349,7 +349,7 @@ partial class ArduinoProject : FolderNodeBase
 
         string targetPath = GetTargetPath(e);
         RegisterFiles(targetPath, n);
-        o.ForceReload();
+        o.RefreshProject(false);
        
         // The warning is left out when the caller sets AddOptions.b.
         if (f.Count > 0 && (c & AddOptions.b) == 0)
