@@ -39,6 +39,13 @@ internal class BuildPaths
 
 		public static CMakeVariable a(string definition) => Parse(definition);
 
+		/// <summary>The variable as a cmake argument ("-DNAME=VALUE"); quoted when it holds spaces or quotes and quote is set.</summary>
+		public string ToDefinition(bool quote)
+		{
+			string definition = "-D" + Name + "=" + (Value ?? "");
+			return quote ? Quote(definition) : definition;
+		}
+
 		public override string ToString() => Name + "=" + Value;
 	}
 

@@ -26,8 +26,8 @@ using CMakeIcons = ProjectHost;
 
 internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {
-	CMakeServerProject _ServerLink;
-	f _StatusReporter;
+	CMakeServerSession _ServerLink;
+	IScopedLog _StatusReporter;
 	PipelineTargetItem _StartupTarget;
 	Dictionary<string, CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> _TargetSettings;
 	StartupTargetProperties _StartupTargetProperties;
@@ -79,8 +79,8 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		string path;
 		if (ActiveContext?.HasValidPrimaryHost ?? false)
 		{
-			using (RemoteSession session = HostHelpers.AppServices.HostConnectionFactory.s1(RemoteHost))
-				path = Services.o(new oz1(session.w2), null, null, null, or2.c1.a, false);
+			using (TargetController session = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(RemoteHost, AccessFlags8.None, null))
+				path = RemoteFileDialog.BrowseForFile(new MessageHandler(session.OpenSession), null, null, null, RemoteFileDialog.DialogMode.Open, false);
 		}
 		else
 		{
@@ -89,7 +89,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 				throw new OperationCanceledException();
 			path = Path.GetDirectoryName(dlg.FileName).Replace('\\', '/');
 		}
-		if (type == CommandId.i)
+		if (type == CommandId.AddReference)
 			CMakeSettings.ExtraPrefixDirectories = CMakeSettings.ExtraPrefixDirectories.EnsureNotNull().AppendSlow(path).ToArray();
 		else
 			CMakeSettings.ExtraModuleDirectories = CMakeSettings.ExtraModuleDirectories.EnsureNotNull().AppendSlow(path).ToArray();
@@ -106,7 +106,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		RemoteHostSettings host = ActiveContext.HasValidSecondaryHost ? ActiveContext.AlternateRemoteHost : ActiveContext.DefaultRemoteHost;
 		string path = null;
 		if (RemoteHostSettings.IsValid(host))
-			path = y52.h2(null, host, "/", or2.c1.a);
+			path = PathTextBox.BrowseForFile(null, host, "/", RemoteFileDialog.DialogMode.Open);
 		else
 		{
 			var dlg = new OpenFileDialog { Title = "Locate an executable to debug ", Filter = "All files|*.*" };
@@ -199,7 +199,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		CMakeCodeModel codeModel = cache?.a;
 		codeModel?.DiscoverReferencesAndExtraOutputs(ProjectItemSettings.RedundantTargetMode);
 		if (mode == BuildMode.b && _LastError != null)
-			_StatusReporter?.b_2(_LastError.ToString());
+			_StatusReporter?.Write(_LastError.ToString());
 		CacheProjectInfo(ActiveContext, _BuildDirectoryInfo, mode);
 		if (codeModel != null)
 		{
@@ -251,7 +251,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			bool failed = mode == BuildMode.b;
 			PipelineTargetItem startupTarget = SelectTargetContext(codeModel, failed, state);
 			if (failed)
-				_StatusReporter?.a_2();
+				_StatusReporter?.Flush();
 			// The old startup target is cleared before the new one is flagged, so only one target
 			// ever carries the enabled flag.
 			_StartupTarget?.SetEnabledFlag(false);
@@ -267,7 +267,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 		if (mode == BuildMode.b)
 		{
-			ProjectStateChanged?.Invoke(this, _ServerLink?.k);
+			ProjectStateChanged?.Invoke(this, _LastError);
 			return;
 		}
 		ProjectStateChanged?.Invoke(this, null);
@@ -310,10 +310,10 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		{
 			if ((ActiveContext?.HasValidPrimaryHost ?? false) && RemoteFileSystem == null)
 			{
-				if (!(ActiveContext.n4?.l is LxssTarget))
+				if (!(ActiveContext.DefaultHostContext?.Backend is LxssTargetBackend))
 				{
-					_StatusReporter?.b_2("Uploading " + location.DisplayPath + " to " + location.Path + "...");
-					if (!ActiveContext.n4.x2(location.Path, location.DisplayPath, null))
+					_StatusReporter?.Write("Uploading " + location.DisplayPath + " to " + location.Path + "...");
+					if (!ActiveContext.DefaultHostContext.UploadPair(location.Path, location.DisplayPath, null))
 						throw new Exception("Failed to upload " + location.DisplayPath + " to " + location.Path);
 				}
 			}
@@ -483,7 +483,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		_CodeModelAnalyzer = CreateCodeModelAnalyzer();
 		if (CMakeSettings == null)
 			throw new Exception(ProjectSettings2.SavedFileName + " is not a CMake-based project");
-		_StatusReporter = Services.ConnectionFactory.q?.a2_2(SessionAction.c, true);
+		_StatusReporter = HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, true);
 		_RootNode = new ConfigurationSelector(this);
 		// A project with no GUID gets a new one that is saved right away, so ProjectGuid stays the
 		// same across later loads.
@@ -500,7 +500,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		// later one wins. A null TargetID is stored under the empty key.
 		_TargetSettings = CMakeSettings.ProjectModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
 		base.Configurations = ProjectBase.CreateConfigurationList<IFileSource>(CreateConfigurations());
-		_StatusReporter?.b_2("Loaded " + ProjectSettings2.SavedFileName + ". Waiting for VS to set the active configuration...");
+		_StatusReporter?.Write("Loaded " + ProjectSettings2.SavedFileName + ". Waiting for VS to set the active configuration...");
 		UpdateState(StatusMessage.a(BuildMode.a));
 	}
 
@@ -589,7 +589,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 	protected override void OnDisposeContext()
 	{
-		_ServerLink?.u1();
+		_ServerLink?.RequestRefresh();
 		if (_Status.c == BuildMode.b)
 			HostHelpers.TryBeginInvoke(() => Reload(false, false, 0), false);
 	}
@@ -599,7 +599,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		if (!CMakeSettings.ProjectModeSettings.ProjectItemSettings.UseCMakeUpToDateCheck)
 			return false;
 
-		CMakeServerProject link = _ServerLink;
+		CMakeServerSession link = _ServerLink;
 		if (link == null || _Status.c != BuildMode.e)
 			return false;
 
@@ -608,7 +608,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		if (!link.RequestRefreshAndWait(300))
 			return false;
 
-		if (!link.f)
+		if (!link.RequestTimedOut)
 			return false;
 
 		ProjectContext4 context = ActiveContext;
@@ -631,7 +631,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			return;
 		if (_ActiveConfiguration == configuration)
 			return;
-		_StatusReporter?.b_2(ProjectSettings2?.SavedFileName + ": active configuration changed to " + config.c_2);
+		_StatusReporter?.Write(ProjectSettings2?.SavedFileName + ": active configuration changed to " + config.c_2);
 		_ActiveConfiguration = config;
 		Reload(false, false, 0);
 	}
@@ -696,7 +696,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			if (IsRemoteProject)
 			{
 				info.FirstDependentArtifactIsPrimaryTarget = true;
-				info.DeploymentDirectory = CMakeSettings.ProjectModeSettings.DeploymentDirectory ?? ActiveContext?.t?.c ?? "/tmp";
+				info.DeploymentDirectory = CMakeSettings.ProjectModeSettings.DeploymentDirectory ?? (ActiveContext?.ProjectConfiguration.Debug as VisualGDB.Backend.Subsystems.Debugging.RemoteDebugSubsystemSettings)?.DeploymentTargetPath ?? "/tmp";
 			}
 
 			var libraryPaths = new List<string>();
@@ -814,30 +814,30 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			{
 				// The old link is unhooked and disposed before a new one is made, so only one
 				// CMake session feeds this project at a time.
-				_ServerLink.p -= OnCodeModelDiscovered;
+				_ServerLink.CodeModelReceived -= OnCodeModelDiscovered;
 				_ServerLink.Dispose();
 				_ServerLink = null;
 			}
 
-			_StatusReporter?.a_2();
+			_StatusReporter?.Flush();
 			var projectInfo = new IDELevelProjectInfoForBuilding();
 			PopulateProjectInfo(projectInfo, configuration);
 			ActiveContext?.Dispose();
-			ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.e, projectInfo);
+			ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.e, projectInfo);
 			var bs = ProjectSettings2.Build as BuildSubsystemSettingsWithToolchain;
 			// If the toolchain has no ID yet, one is resolved and saved, and the context is
 			// rebuilt so that it sees the new ID.
 			if (bs?.Toolchain != null && bs.ToolchainID.ID == null)
 			{
-				bs.ToolchainID = Services.h.x.n1(ActiveContext.DefaultRemoteHost, bs.Toolchain, ActiveContext.ToolchainKind);
+				bs.ToolchainID = HostHelpers.BspManager.ToolchainProviders.GetKeyForInlineToolchain(ActiveContext.DefaultRemoteHost, bs.Toolchain, ActiveContext.ToolchainKind);
 				NotifyConfigurationOrPersistentSettingsChanged(false);
-				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
+				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, projectInfo);
 			}
 
 			if (ActiveContext.Toolchain2 == null && ActiveContext.BuildKey.ID != null)
 			{
 				ProjectContext4 context = ActiveContext;
-				ToolchainKey toolchainKey = Services.h.x.l(context.BuildKey, context.DefaultRemoteHost, context.ToolchainKind, null, null);
+				ToolchainKey toolchainKey = HostHelpers.BspManager.ToolchainProviders.SelectToolchainVersionForProject(context.BuildKey, context.DefaultRemoteHost, context.ToolchainKind, null);
 				// The resolved key can differ from the stored one, for example when the toolchain
 				// has moved. In that case the settings are updated and saved before the context is
 				// rebuilt.
@@ -845,40 +845,40 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 				{
 					bs.ToolchainID = toolchainKey;
 					NotifyConfigurationOrPersistentSettingsChanged(false);
-					context.g1<ec2>()?.o(toolchainKey);
+					context.GetBackendAs<EmbeddedProjectSubsystem>()?.ChangeToolchain(toolchainKey);
 				}
-				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.g2.b, DeploymentStage.c, projectInfo);
+				ActiveContext = new ProjectContext4(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, projectInfo);
 			}
 
-			j();
+			UpdateRemoteFileSystem(ActiveContext);
 
 			string buildSubdirectory = ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.BinaryDirectory ?? BuildDirectoryPlaceholderIDE);
-			_BuildDirectory = Path.Combine(ActiveContext.b1 ?? ActiveContext.h, buildSubdirectory);
+			_BuildDirectory = Path.Combine(((ProjectInfo2)ActiveContext).BuildDirectory, buildSubdirectory);
 			Directory.CreateDirectory(_BuildDirectory);
 			// If no cached code model exists on disk, the one already in memory is kept, so the
 			// tree does not go blank while CMake reconfigures.
 			CodeModelCache = LoadCachedCodeModel(_BuildDirectory) ?? CodeModelCache;
 
-			BuildPaths directories = ActiveContext.GetBuildSubsystemAs<CMakeBuildSubsystem>(false).v(ActiveContext, true);
+			BuildPaths directories = ActiveContext.GetBuildSubsystemAs<CMakeBuildSubsystem>(false).CreateInvocation(ActiveContext, OptionFlags.ForceToolchainFileUpdate);
 			_BuildDirectoryInfo = directories;
 			UpdateState(StatusMessage.a(BuildMode.a));
 			if (deleteBuildDirectory)
 			{
-				_StatusReporter?.b_2("Deleting " + directories.g + "...");
-				ActiveContext.n4.r2(directories.g);
+				_StatusReporter?.Write("Deleting " + directories.BuildDirectory + "...");
+				FileSystemExtensions.TryRun(ActiveContext.DefaultHostContext.Provider.DeleteDirectory(directories.BuildDirectory));
 			}
 
 			bool isCygwin = ActiveContext.GetToolchainDefinition()?.IsCygwin ?? false;
 
 			var args = new CMakeServerProject.ConfigureOptions
 			{
-				SourceDirectory = directories.c,
-				BuildDirectory = directories.g,
+				SourceDirectory = directories.SourceDirectory,
+				BuildDirectory = directories.BuildDirectory,
 				Arguments = SizeFormatter.SplitCommandLine(ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Arguments))
 					.Where(arg => arg.StartsWith("-D"))
 					.Select(BuildPaths.CMakeVariable.Parse)
-					.Concat(directories.a)
-					.Select(definition => definition.a(false))
+					.Concat(directories.CacheVariables)
+					.Select(definition => definition.ToDefinition(false))
 					.ToArray(),
 				Generator = CMakeSettings.CMakeMakefileType ?? HostHelpers.AppServices.AppSettings.CMake.DefaultCMakeGenerator,
 				DebugServerPort = debuggerPort
@@ -898,55 +898,55 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			// directory variables are added and the whole set is expanded with the project's
 			// variables.
 			environment = ModifiedEnvirionment.Merge(ActiveContext?.Toolchain2?.ComputedToolchain?.Environment, environment, true);
-			foreach (var v in directories.f.EnsureNotNull())
-				environment.Records.Add(new ModifiedEnvirionment.Record(v.b, v.dvx));
-			environment = ActiveContext.CommandTransformer.g(environment, true);
+			foreach (var v in directories.EnvironmentVariables.EnsureNotNull())
+				environment.Records.Add(new ModifiedEnvirionment.Record(v.Name, v.Value));
+			environment = ActiveContext.CommandTransformer.ExpandVariables(environment, true);
 
-			kx2 link;
+			ServerClientBase link;
 
 			if (ActiveContext.HasValidPrimaryHost)
-				link = new qq2(ActiveContext.n4, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
+				link = new RemoteCMakeServerConnection(ActiveContext.DefaultHostContext, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
 			else if (isCygwin)
-				link = new gq1(ActiveContext.GetToolchainDefinition().Location, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
+				link = new CMakeServerProcess(ActiveContext.GetToolchainDefinition().Location, ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.CMakeCommand.Command), environment);
 			else
-				link = new cv(Services.w1(Services.i.d, false), environment);
+				link = new CMakeServerClient2(AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.ProjectSubsystem, AppDirectories.ArduinoToolIds.MaySeekConfirmationFromUser), environment);
 
-			_ServerLink = new CMakeServerProject(link, args, ActiveContext.HasValidPrimaryHost) { t = g || !ProjectItemSettings.AutoRefreshProject };
-			_ServerLink.b1 += line => _StatusReporter?.b_2(line);
+			_ServerLink = new CMakeServerSession(link, args, ActiveContext.HasValidPrimaryHost) { suspended = debuggerPort > 0 || !ProjectItemSettings.AutoRefreshProject };
+			_ServerLink.OutputReceived += (line, isError, action) => _StatusReporter?.Write(line);
 			var messageRegex = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMakeMessage.Regex;
 			_ServerLink.h2 += (sender, e) =>
 			{
 				e.b = ao.f(messageRegex, ActiveContext, e.a);
 				e.c = true;
 			};
-			_ServerLink.b += OnFileChanged;
-			_ServerLink.a1 += OnServerStateChanged;
-			((CMakeServerClient)_ServerLink).g += (sender, e) => HostHelpers.TryBeginInvoke(() =>
+			_ServerLink.FileChanged += OnFileChanged;
+			_ServerLink.Stopped += OnServerStateChanged;
+			((CMakeServerClient)_ServerLink).ProgressUpdated += (sender, e) => HostHelpers.TryBeginInvoke(() =>
 			{
-				if (!e.b && !string.IsNullOrEmpty(e.d))
+				if (!e.Done && !string.IsNullOrEmpty(e.ProgressMessage))
 				{
-					HostHelpers.AppServices.ProjectRegistry?.SetStatusText("CMake: " + e.d, e.a, e.c);
+					HostHelpers.AppServices.ProjectRegistry?.SetStatusText("CMake: " + e.ProgressMessage, e.Current, e.Maximum);
 					return;
 				}
 				HostHelpers.AppServices.ProjectRegistry?.SetStatusText(null, 0, 0);
 			}, false);
-			_ServerLink.g2 += (server, error, canRetry) =>
+			_ServerLink.ConnectionFailed += (server, error, canRetry) =>
 			{
-				_StatusReporter?.b_2(error.Message);
+				_StatusReporter?.Write(error.Message);
 				if (canRetry)
 				{
-					if (server.i != null)
+					if (server.CMakeVersion != null)
 					{
 						// The warning is shown for CMake versions below 3.8 or when server.p is
 						// set, and at most once per project instance because of
 						// _OldCMakeWarningShown.
-						if (l5.d(server.i, "3.8", false) < 0 || server.p)
+						if (VersionComparer.Compare(server.CMakeVersion, "3.8", false) < 0 || server.HasAvailableCommands)
 						{
 							if (!_OldCMakeWarningShown)
 							{
 								if (ActiveContext?.HasValidPrimaryHost ?? false)
 								{
-									string version = server.i;
+									string version = server.CMakeVersion;
 									_OldCMakeWarningShown = true;
 									HostHelpers.TryBeginInvoke(() =>
 									{
@@ -982,8 +982,8 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 					}).Start();
 				}
 			};
-			_ServerLink.p += OnCodeModelDiscovered;
-			_ServerLink.h1();
+			_ServerLink.CodeModelReceived += OnCodeModelDiscovered;
+			_ServerLink.Attach(null, false, null);
 		}
 		catch (Exception ex)
 		{
@@ -1006,7 +1006,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		if (context?.HasValidPrimaryHost != true)
 			return false;
 
-		_StatusReporter?.b_2("Uploading sources to the build machine to initialize CMake Server...");
+		_StatusReporter?.Write("Uploading sources to the build machine to initialize CMake Server...");
 		var info = new IDELevelProjectInfoForBuilding();
 		PopulateProjectInfo(info, CurrentConfiguration);
 		using (he2 op = new he2(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, info, new ProjectContextOutputHandler(this)))
@@ -1017,14 +1017,14 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		return true;
 	}
 
-	private void OnFileChanged(object sender, CMakeServerClient.s e)
+	private void OnFileChanged(object sender, CMakeServerSession.SignalEventArgs e)
 	{
 		if (e != null)
 		{
-			if (e.a?.path != null)
+			if (e.Signal?.path != null)
 			{
-				if (e.a?.name == "fileChange")
-					_StatusReporter?.b_2(e.a.path + " has changed");
+				if (e.Signal?.name == "fileChange")
+					_StatusReporter?.Write(e.Signal.path + " has changed");
 			}
 		}
 	}
@@ -1141,9 +1141,9 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 								if (source.Recursive)
 									found = RemoteFileSystem.ListFiles(dir).Where(source.IsMatch).Select(file => source.Matcher.b(file)).ToArray();
 								else
-									found = RemoteFileSystem.a_2(new string[] { RemoteFileSystem.UrlPrefix + "/" + dir })[0].b.EnsureNotNull()
-										.Where(entry => source.IsMatch(entry.a))
-										.Select(entry => source.Matcher.b(PathHelper.Combine(dir, entry.a)))
+									found = RemoteFileSystem.GetFileStats(new string[] { RemoteFileSystem.UrlPrefix + "/" + dir })[0].Items.EnsureNotNull()
+										.Where(entry => source.IsMatch(entry.Name))
+										.Select(entry => source.Matcher.b(PathHelper.Combine(dir, entry.Name)))
 										.ToArray();
 								source.Found.AddRange(found);
 							}
@@ -1219,21 +1219,21 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			// A null payload means the reply lacked that part, so any stale cache file is deleted
 			// rather than left to be reloaded next time.
 			if (report)
-				_StatusReporter?.b_2("Deleting " + path + "...");
+				_StatusReporter?.Write("Deleting " + path + "...");
 			if (File.Exists(path))
 				File.Delete(path);
 		}
 		else
 		{
 			if (report)
-				_StatusReporter?.b_2("Saving " + path + "...");
+				_StatusReporter?.Write("Saving " + path + "...");
 			File.WriteAllText(path, contents);
 		}
 	}
 
 	public void Dispose()
 	{
-		_StatusReporter?.b_2("Shutting down CMake project for " + ProjectSettings2.SavedFileName + "...");
+		_StatusReporter?.Write("Shutting down CMake project for " + ProjectSettings2.SavedFileName + "...");
 		_ServerLink?.Dispose();
 		RemoteFileSystem?.Dispose();
 		ActiveContext?.Dispose();
@@ -1380,10 +1380,10 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			// see the same order.
 			SortCodeModel(value?.a);
 			_CodeModelCache = value;
-			IIntelliSenseSetup provider = null;
+			CodeModelBuilderBase provider = null;
 			if (value?.a != null)
 				provider = new CodeModelSourceProvider(this, value.a, ActiveContext);
-			bmk.b(provider);
+			IntelliSense.Update(provider, !_Status.b);
 		}
 	}
 
@@ -1422,9 +1422,9 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		return result;
 	}
 
-	public f GetBuildEngine(bool a = true)
+	public IScopedLog GetBuildEngine(bool a = true)
 	{
-		return Services.ConnectionFactory.q?.a2_2(SessionAction.c, a);
+		return HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, a);
 	}
 
 	public override string ConfigurationName => _ActiveConfiguration?.c_2;
@@ -1549,7 +1549,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		if (_Status.c == BuildMode.b)
 			return false;
-		_ServerLink?.u(context);
+		_ServerLink?.Attach(null, true, context);
 		return true;
 	}
 
@@ -1752,7 +1752,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 		public void HandleProjectContextOutputLine(string line, out bool handled)
 		{
-			_Project._StatusReporter?.b_2(line);
+			_Project._StatusReporter?.Write(line);
 			handled = false;
 		}
 
@@ -1824,7 +1824,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		}
 	}
 
-	private partial class CodeModelSourceProvider : IIntelliSenseSetup
+	private partial class CodeModelSourceProvider : CodeModelBuilderBase
 	{
 		public CodeModelSourceProvider(CMakeProject project, CMakeCodeModel codeModel, ProjectContext4 context)
 		{
@@ -1837,7 +1837,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 				{
 					string hostName;
 					if (RemoteHostSettings.ExtractHostName(context.DefaultRemoteHost, out hostName))
-						_HostInfo = new kf().d(hostName, true);
+						_HostInfo = BuildHelpers.Open(context.DefaultRemoteHost, true);
 				}
 				catch
 				{
@@ -1845,7 +1845,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			}
 		}
 
-		public void f_2(SourceFileCollection files, Dictionary<string, bool> states)
+		public void CollectSourceFiles(SourceFileCollection files, Dictionary<string, bool> states)
 		{
 			foreach (var target in (_CodeModel?.AllTargets).EnsureNotNull())
 			{
@@ -1906,10 +1906,10 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 		public bool c_2(string path)
 		{
-			return _Context?.n3(path, _HostInfo) ?? false;
+			return _Context?.IsToolchainPath(path, _HostInfo) ?? false;
 		}
 
-		public na2 b_2(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> states, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
+		public CodeModelBuildResult BuildCodeModel(CFLAGSFilters filters, SourceFileCollection files, Dictionary<string, bool> states, IntelliSenseSetupProgressObject progress, JalsaVioProfile profile)
 		{
 			var flagSets = new List<ProjectCompilerFlags>();
 			var flagsByFile = new Dictionary<string, ProjectCompilerFlags>(StringComparer.InvariantCultureIgnoreCase);
@@ -1926,12 +1926,12 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 							var flags = new ProjectCompilerFlags(filters) { IsCxx = group.language != "C" };
 							flagSets.Add(flags);
 							foreach (var define in group.defines.EnsureNotNull())
-								flags.h.Add(PreprocessorMacro.FromAEqualsBForm(define, true));
+								flags.GetPrimaryFlags().Macros.Add(PreprocessorMacro.FromAEqualsBForm(define, true));
 							foreach (var include in group.includePath.EnsureNotNull())
-								flags.m.Add(new xh.k { e = PathHelper.NormalizePath(include.path), b = (xh.e)(include.isSystem ? 1 : 0) });
+								flags.GetPrimaryFlags().Entries.Add(new CflagsParser.CflagsEntry { Path = PathHelper.NormalizePath(include.path), Kind = include.isSystem ? CflagsParser.ArgumentKind.SystemInclude : CflagsParser.ArgumentKind.IncludeDirectory });
 							if (!target.sysroot.IsNullOrEmpty())
-								((xh)flags).b.Add("--sysroot=" + target.sysroot);
-							flags.i(SizeFormatter.SplitCommandLine(group.compileFlags), false);
+								flags.GetPrimaryFlags().OtherFlags.Add("--sysroot=" + target.sysroot);
+							flags.AddArguments(SizeFormatter.SplitCommandLine(group.compileFlags), false);
 							foreach (var source in group.sources)
 							{
 								try
@@ -1953,9 +1953,9 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			// Generated sources are added later through Services.y2 instead of inline with the
 			// other sources.
 			if (files != null)
-				Services.y2(() => g(files, states));
+				HostHelpers.TryBeginInvoke(() => g(files, states), false);
 			// The reattach mode is chosen by the status flag _Status.b.
-			return new na2 { d = flagsByFile, e = flagSets, b = _Project._Status.b ? (ExistingFileReattachingMode)1 : (ExistingFileReattachingMode)0 };
+			return new CodeModelBuildResult { FilesByPath = flagsByFile, Files = flagSets, IsComplete = true, Toolchain = _Context?.Toolchain2, ReattachingMode = _Project._Status.b ? (ExistingFileReattachingMode)1 : (ExistingFileReattachingMode)0 };
 		}
 	}
 

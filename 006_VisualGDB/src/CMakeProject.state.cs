@@ -99,6 +99,8 @@ internal partial class CMakeProject
 		readonly CMakeProject _Project;
 		readonly CMakeServerClient.Message.Reply.CodeModel _CodeModel;
 		readonly ProjectContext4 _Context;
+		/// <summary>The local copies of the build machine's directories (null for a local build); tells toolchain headers apart.</summary>
+		readonly BuildHelpers.CacheEntry _HostInfo;
 	}
 
 	/// <summary>

@@ -330,6 +330,16 @@ namespace GalleRio.CppEngine
 		public CompilerFlagsForJalsaVio b(FlagsCache cache, CompilerFlagChunkForJalsaVio extraFlags) => BuildJalsaVioFlags(cache, extraFlags);
 
 		/// <summary>
+		/// Parses a flat list of flags (as a file group of a CMake code model gives them) and
+		/// keeps the result as one more argument set of this file.
+		/// </summary>
+		public void AddArguments(string[] arguments, bool applyFilters)
+		{
+			arguments = arguments ?? new string[0];
+			ParseResults.Add(Parse(arguments, string.Join(" ", arguments), applyFilters));
+		}
+
+		/// <summary>
 		/// Sorts a flat list of flags. Include directories (forced includes excluded) get
 		/// slashes, macros keep their order, and the rest is what the filters keep when
 		/// <paramref name="applyFilters"/> is set.

@@ -175,6 +175,21 @@ namespace VisualGDB.Backend.NewToolchainEngine
 		}
 
 		/// <summary>
+		/// The key a project gets for a toolchain its settings define inline (saved before
+		/// toolchains had IDs): the key of the known toolchain of that kind in the same folder,
+		/// else a new unique ID made from the toolchain's name.
+		/// </summary>
+		public ToolchainKey GetKeyForInlineToolchain(RemoteHostSettings host, VisualGDB.Wizard.Toolchains.ToolchainDefinition toolchain, ToolchainType type)
+		{
+			if (toolchain == null)
+				return default(ToolchainKey);
+			var known = GetAll(host).FirstOrDefault(t => t.Type == type && toolchain.Location != null && string.Equals(t.Location?.TrimEnd('/', '\\'), toolchain.Location.TrimEnd('/', '\\'), StringComparison.InvariantCultureIgnoreCase));
+			if (known != null)
+				return known.Key;
+			return new ToolchainKey(CreateUniqueKey(toolchain.Name, host), default(ToolchainVersion));
+		}
+
+		/// <summary>
 		/// A toolchain ID made from a name that no toolchain known for the host has yet; a
 		/// number is appended when the plain one is taken.
 		/// </summary>
