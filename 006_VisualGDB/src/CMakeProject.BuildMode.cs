@@ -12,5 +12,10 @@ internal partial class CMakeProject
 		b,
 		/// <summary>Loaded: the code model is up to date and the CMake session is live.</summary>
 		e,
+
+		// The names the tree's command handler uses for the three states.
+		None = a,
+		Rebuilding = b,
+		Ready = e,
 	}
 }

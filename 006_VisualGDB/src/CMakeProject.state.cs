@@ -83,6 +83,15 @@ internal partial class CMakeProject
 		return new MissingHeaderLocator(host, entries, context);
 	}
 
+	/// <summary>Saves the settings that were changed in memory but not written yet (tree view options...).</summary>
+	internal void RetryPendingSave()
+	{
+		if (!HasUnsavedChanges)
+			return;
+		RequestConfigurationFileUpdate();
+		HasUnsavedChanges = false;
+	}
+
 	/// <summary>
 	/// The tree view options and the per-target settings this project edits are put back into the
 	/// project-mode settings before the settings file is saved.

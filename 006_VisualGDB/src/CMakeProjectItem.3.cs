@@ -6,6 +6,7 @@ using System.IO;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems.Build.CMake;
 using CMakeIcons = ProjectHost;
+using BuildMode = CMakeProject.BuildMode;
 using BuildTarget = BuildRequest3;
 
 /// <summary>
@@ -224,11 +225,11 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                     case CommandId.StartDebugging:
                         // Reconfigure and debugging are allowed in any mode except None, while
                         // Close is allowed only in None; the two sets never overlap.
-                        return project.BuildState.Mode != BuildMode.None;
+                        return project.LoadStatus.Mode != BuildMode.None;
                     case CommandId.ReconfigureClean:
-                        return project.BuildState.Mode == BuildMode.Rebuilding;
+                        return project.LoadStatus.Mode == BuildMode.Rebuilding;
                     case CommandId.CloseProject:
-                        return project.BuildState.Mode == BuildMode.None;
+                        return project.LoadStatus.Mode == BuildMode.None;
                     case CommandId.NewVirtualFolder:
                     case CommandId.Refresh:
                     case CommandId.AddReference:
@@ -236,7 +237,7 @@ class CMakeProjectItem : SourceItemBase, IRootItem
                     case CommandId.AddDebugOnlyTarget:
                         return true;
                     case CommandId.BuildAll:
-                        return project.BuildState.Mode == BuildMode.Ready;
+                        return project.LoadStatus.Mode == BuildMode.Ready;
                     default:
                         return base.QueryCommandState(arg);
                 }

@@ -20,7 +20,7 @@ internal class CMakeProjectPropertiesEditModel : VisualGDB.Common_GUI.Configurat
 	/// <summary>
 	/// Throws for any configuration whose item is not a CMakeProject or whose c1 is null.
 	/// </summary>
-	ProjectBase TargetProject => ((Configuration.Item as CMakeProject)?.c1 ?? throw new Exception("Cannot create CMake property edit model for a non-CMake project"));
+	ProjectBase TargetProject => ((ProjectBase)(Configuration.Item as CMakeProject) ?? throw new Exception("Cannot create CMake property edit model for a non-CMake project"));
 	protected override EditContext LookupSettingsFile(IProjectConfigurationView configuration) { var project = TargetProject; return new EditContext { savedNameFallback = project.ProjectFilePath, projectSettings = project.ProjectSettings2 }; }
 	/// <summary>
 	/// fileName is ignored; saving always goes through the target project.

@@ -201,6 +201,11 @@ public enum SetupOptions
 	// (None) is denied.
 	Allowed = Move,
 	Denied = None,
+
+	// What a selection dropped on (or removed with) a target holds: targets only, or targets
+	// mixed with other items.
+	MultipleTargets = 8,
+	Mixed = 16,
 }
 
 /// <summary>

@@ -13,6 +13,9 @@ internal struct StatusMessage
 	/// <summary>True when the model comes from a completed configure run.</summary>
 	public readonly bool b;
 
+	/// <summary>The state of the code model (the same as c).</summary>
+	public BuildMode Mode => c;
+
 	public StatusMessage(BuildMode mode, bool final)
 	{
 		c = mode;
