@@ -177,7 +177,7 @@ class EmbeddedCMakeProject : ProjectBase
 
     protected override bool IsFindBspTarget(ProjectModel.BuildTarget t)
     {
-        return t?.Session?.d.d.StatementName == "find_bsp";
+        return t?.Session?.Definition.Target.StatementName == "find_bsp";
     }
 
     /// <summary>
@@ -225,7 +225,7 @@ class EmbeddedCMakeProject : ProjectBase
         }
         // Files outside the BSP go through the TestFramework settings first and reach the base path logic
         // only when that yields null.
-        return TestFramework?.Settings?.e(file.m) ?? base.GetSourceLocation(target, file, allowOutsidePaths);
+        return TestFramework?.Settings?.ResolveVariablePath(file.m) ?? base.GetSourceLocation(target, file, allowOutsidePaths);
     }
 
     public BSPEngine.ToolchainSubtype ToolchainSubtype
@@ -259,7 +259,7 @@ class EmbeddedCMakeProject : ProjectBase
                 // the last one.
                 allTargets[target.Info.name] = target;
                 var name = target.Info.name;
-                var type = target.Session.e?.definition.source;
+                var type = target.Session.RuleEntry?.definition.Name;
                 // Statement types not listed keep whatever Host they already had. They get no
                 // embedded-specific data.
                 switch (type)

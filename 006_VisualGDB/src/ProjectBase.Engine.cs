@@ -428,6 +428,7 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 		RemoteFileSystem?.Dispose();
 		RemoteFileSystem = null;
 		DisposeFileWatcher();
+		DisposeLocationWatchers();
 		StatusChanged = null;
 		RootNodeChanged = null;
 	}
