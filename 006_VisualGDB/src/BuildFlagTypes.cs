@@ -343,14 +343,16 @@ internal class BuildFlagTypes : IDisposable
 		return new CMakeOptions { LinkerFlags = flags };
 	}
 
-	/// <summary>The target of that name the file defines; null when it defines none.</summary>
+	/// <summary>
+	/// The target of that name the file defines (the first target it defines when no name is
+	/// given); null when it defines none.
+	/// </summary>
 	public TargetDefinition u1(string targetName)
 	{
-		if (string.IsNullOrEmpty(targetName))
-			return null;
-		var command = _Commands.FirstOrDefault(c => (c.Name == "add_executable" || c.Name == "add_library") && c.Arguments.Count > 0 && c.Arguments[0] == targetName);
+		var command = _Commands.FirstOrDefault(c => (c.Name == "add_executable" || c.Name == "add_library") && c.Arguments.Count > 0 && (string.IsNullOrEmpty(targetName) || c.Arguments[0] == targetName));
 		if (command == null)
 			return null;
+		targetName = command.Arguments[0];
 		bool shared = command.Name == "add_library" && command.Arguments.Skip(1).Any(a => a == "SHARED" || a == "MODULE");
 		return new TargetDefinition
 		{
@@ -508,6 +510,54 @@ internal class BuildFlagTypes : IDisposable
 		_Lines.AddRange(block);
 		_Modified = true;
 		Parse();
+	}
+
+	static readonly HashSet<string> TargetKeywords = new HashSet<string> { "STATIC", "SHARED", "MODULE", "OBJECT", "INTERFACE", "WIN32", "MACOSX_BUNDLE", "EXCLUDE_FROM_ALL", "IMPORTED", "GLOBAL", "ALIAS" };
+
+	/// <summary>
+	/// Makes the target's definition list exactly the given sources (paths relative to the
+	/// directory of the file, with forward slashes); the kind keywords of the definition are kept.
+	/// </summary>
+	public void k(TargetDefinition target, IEnumerable<string> files)
+	{
+		var command = target?.Command;
+		if (command == null)
+			return;
+		string baseDir = _Path == null ? null : Path.GetDirectoryName(Path.GetFullPath(_Path));
+		var keywords = command.Arguments.Skip(1).Where(a => TargetKeywords.Contains(a));
+		var sources = (files ?? new string[0])
+			.Select(f => baseDir != null && Path.IsPathRooted(f) ? MeldeTia.Tools.PathUtils.GetRelativePath(baseDir, f, true) : f)
+			.Select(f => CMakeNode.QuoteIfNeeded(f.Replace('\\', '/')));
+		string line = command.Name + "(" + string.Join(" ", new[] { CMakeNode.QuoteIfNeeded(command.Arguments[0]) }.Concat(keywords).Concat(sources)) + ")";
+		ReplaceCommands(new[] { command }, new[] { line });
+	}
+
+	/// <summary>
+	/// Gives the target the language standard flags ("-std=c11", "-std=gnu++17") for its C and
+	/// C++ sources, replacing the options written for it before; null flags are left out.
+	/// </summary>
+	public void e1(TargetDefinition target, string cflags, string cxxflags)
+	{
+		if (target?.Name == null)
+			return;
+		var options = new List<string>();
+		if (!string.IsNullOrEmpty(cflags))
+			options.Add("$<$<COMPILE_LANGUAGE:C>:" + cflags + ">");
+		if (!string.IsNullOrEmpty(cxxflags))
+			options.Add("$<$<COMPILE_LANGUAGE:CXX>:" + cxxflags + ">");
+		var existing = Find("target_compile_options").Where(c => c.Arguments.Count > 0 && c.Arguments[0] == target.Name).ToList();
+		ReplaceCommands(existing,
+			options.Count == 0 ? null : new[] { "target_compile_options(" + CMakeNode.QuoteIfNeeded(target.Name) + " PRIVATE " + string.Join(" ", options) + ")" },
+			u1(target.Name)?.Command);
+	}
+
+	/// <summary>
+	/// Removes the test framework block written before: a project converted from a solution
+	/// lists the framework's sources among its own.
+	/// </summary>
+	public void t1()
+	{
+		RemoveTestFrameworkBlock();
 	}
 
 	void RemoveTestFrameworkBlock()

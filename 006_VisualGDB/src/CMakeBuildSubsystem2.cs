@@ -279,7 +279,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
 
         if (storage.Overrides != null)
         {
-            var defaults = context.c.GetReport() as ProjectBase;
+            var defaults = context.Configuration?.GetReport() as ProjectBase;
             if (defaults != null)
             {
                 foreach (var entry in storage.Overrides)
@@ -297,7 +297,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                     if (target == null)
                         throw new Exception("Could not find a target object for " + entry.Key);
 
-                    defaults.EditManager.c1_2(target.Target2, entry.Value);
+                    defaults.EditManager.ApplyLinkerSettings(target.Target2, entry.Value);
                 }
             }
         }
@@ -413,7 +413,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
 
     public BuildSettingsTemplate CreateBuildSettingsTemplate(FileFilterSet b, ProjectSettingsContext context)
     {
-        var flags = ProjectWizardBase.r(GetCMakeCompilerFlags());
+        var flags = ProjectWizardBase.NormalizeFlags(GetCMakeCompilerFlags());
         // Only linker scripts inside the project tree (relative paths not starting with "..") are
         // added to the file filter.
         if (!string.IsNullOrEmpty(flags.LinkerScript) && !Path.IsPathRooted(flags.LinkerScript) && !flags.LinkerScript.StartsWith(".."))

@@ -160,7 +160,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 					{
 						// Only files accepted by ProjectBase.z2 and Qt ".ui" files are synced into
 						// the main target. The extension comparison ignores case.
-						var filesToConvert = solutionProject.f.Select(file => file.ExpandedFullPath).Where(z => ProjectBase.IsSourceFile(z) || Path.GetExtension(z).ToLower() == ".ui").ToList();
+						var filesToConvert = solutionProject.SourceFiles.Select(file => file.ExpandedFullPath).Where(z => ProjectBase.IsSourceFile(z) || Path.GetExtension(z).ToLower() == ".ui").ToList();
 						doc.k(buildTarget, filesToConvert);
 						doc.e1(buildTarget, cflags, cxxflags);
 					}
@@ -297,7 +297,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 				// "cmake --version" check below can succeed.
 				var packages = new TestableLinuxPackage[] { LinuxPackages.BuildEssential, new TestableLinuxPackage { UserFriendlyName = "CMake", DefaultPackageName = "cmake", BinaryToCheck = "cmake" } };
 				var installer = new PackageInstaller(buildHost.RemoteSettings, HostHelpers.AppServices.HostConnectionFactory);
-				installer.InstallMissingPackages(packages, dispatcher);
+				installer.InstallMissingPackages(packages, dispatcher as IBuildTask);
 			}
 
 			string cmakePath = null;

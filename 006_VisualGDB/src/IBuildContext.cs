@@ -9,4 +9,6 @@ internal interface IBuildContext
     ProjectContext4 Project { get; }
     IProjectEditContext EditContext { get; }
     void UpdateToolchainDescriptor(ToolchainDescriptor descriptor);
+    /// <summary>The IDE's project the state is applied to (its loaded project object comes through GetReport).</summary>
+    IProjectConfiguration Configuration { get; }
 }
