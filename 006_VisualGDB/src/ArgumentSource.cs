@@ -91,6 +91,29 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 	public ArgumentList Arguments => _Arguments;
 	public ArgumentList e => _Arguments;
 
+	/// <summary>
+	/// The if() statement the command is nested in (the innermost one); null for a command that
+	/// runs unconditionally at the top level of its file.
+	/// </summary>
+	public ArgumentSource Condition
+	{
+		get
+		{
+			var open = new Stack<ArgumentSource>();
+			foreach (var statement in File.Statements)
+			{
+				if (ReferenceEquals(statement, this))
+					return open.Count > 0 ? open.Peek() : null;
+				string name = statement.Name?.ToLowerInvariant();
+				if (name == "if")
+					open.Push(statement);
+				else if (name == "endif" && open.Count > 0)
+					open.Pop();
+			}
+			return null;
+		}
+	}
+
 	/// <summary>The zero-based line the command starts on; matched against backtrace lines.</summary>
 	public int Revision => Source.Start.Line;
 

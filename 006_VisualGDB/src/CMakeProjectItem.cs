@@ -181,7 +181,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 
 		public ItemReference StartupTarget
 		{
-			get { return _Item.Project.StartupTarget; }
+			get { return _Item.Project.StartupTargetChoice; }
 		}
 
 		[PropertyDisplay("Code Model API", null)]

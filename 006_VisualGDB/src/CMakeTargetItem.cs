@@ -350,7 +350,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 			// target.
 			node = new ItemSet(new DebugOnlyBrowseObject(this), Label, "Debug-only Target Properties")
 			{
-				Entries = new[] { new TypeBinding { Converter = StateChanged = new TargetDebugSettingsObject(this), TargetType = Project.Settings.PropertyCategories.Debug } }
+				Entries = new[] { new TypeBinding { Converter = StateChanged = new TargetDebugSettingsObject(this), TargetType = Project.PropertyEditorTypes.GetOrDefault("Debug") } }
 			};
 		}
 		else
@@ -363,20 +363,20 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 				settingsList.Add(new TypeBinding
 				{
 					Converter = StateChanged = new TargetDebugSettingsObject(this),
-					TargetType = Project.Settings.PropertyCategories.Debug
+					TargetType = Project.PropertyEditorTypes.GetOrDefault("Debug")
 				});
 
 			settingsList.Add(new TypeBinding
 			{
 				Converter = new TargetHeaderSettingsObject(this),
-				TargetType = Project.Settings.PropertyCategories.HeaderFiles
+				TargetType = Project.PropertyEditorTypes.GetOrDefault("HeaderFiles")
 			});
 
 			if (Project.ShowDeploymentSettings)
 				settingsList.Add(new TypeBinding
 				{
 					Converter = new TargetDeploymentSettingsObject(this),
-					TargetType = Project.Settings.PropertyCategories.Deployment,
+					TargetType = Project.PropertyEditorTypes.GetOrDefault("Deployment"),
 				});
 			
 			// Edit-manager pages go after deployment and before the advanced page, which fixes
@@ -386,7 +386,7 @@ internal partial class CMakeTargetItem : ProjectItemNode, IBrowsable, DataItem, 
 			settingsList.Add(new TypeBinding
 			{
 				Converter = new TargetAdvancedSettingsObject(this),
-				TargetType = Project.Settings.PropertyCategories.Advanced
+				TargetType = Project.PropertyEditorTypes.GetOrDefault("Advanced")
 			});
 
 			AddCustomPropertyPages(settingsList);

@@ -465,6 +465,12 @@ where _TargetType : INamedResource
             get { return Location.RelativePath; }
         }
 
+        /// <summary>Points the node at another path under the same root (a renamed file).</summary>
+        public void SetRelativePath(string relativePath)
+        {
+            Location = new ChildItemNode(Location.Root, relativePath);
+        }
+
         public ChildItemNode Location
         {
             get { return _Location; }

@@ -189,13 +189,13 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
         Context = this;
     }
 
-    public object Command => CommandId.t;
+    public object Command => CommandId.ReferencesFolderMenu;
 
     public void HandleCommand(CommandContext b, object a)
     {
         switch (a)
         {
-            case CommandId paction when paction == CommandId.e:
+            case CommandId paction when paction == CommandId.ManageReferences:
                 Project.CodeModelProxy.p1(Underlying.RelatedTarget);
                 break;
         }
@@ -205,7 +205,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
     {
         switch (a)
         {
-            case CommandId paction when paction == CommandId.e:
+            case CommandId paction when paction == CommandId.ManageReferences:
                 return true;
         }
         return null;
@@ -325,7 +325,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
                     newPath = fileName;
                 Underlying.Entries[i] = newPath;
                 // This changes only the stored path. The file on disk is not moved here.
-                item.a(newPath);
+                item.SetRelativePath(newPath);
                 Project.SetExtraFiles(Underlying);
                 return new FileOperation { Source = FilePath.FromRaw(Underlying.Matcher.d(oldPath)), Target = FilePath.FromRaw(Underlying.Matcher.d(newPath)) };
             }

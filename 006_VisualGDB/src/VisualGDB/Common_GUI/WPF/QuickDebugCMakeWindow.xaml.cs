@@ -109,7 +109,7 @@ namespace VisualGDB.Common_GUI.WPF
 				// unchecked.
 				if (!ZalmeZa.Commands.RemoteHostSettings.IsValid(Controller.RemoteHost))
 				{
-					var action = new CommandLineRemapper().RemapXToolCommands(Controller.Action, true);
+					var action = new BuildVariableResolver().ExpandVariables(Controller.Action, true);
 					var cmake = action.Command;
 					if (!File.Exists(cmake))
 						throw new Exception($"Missing CMake executable: {cmake}");
