@@ -105,11 +105,11 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
             this.item = item;
         }
 
-        public object CommandId { get { return global::CommandId.x; } }
+        public object CommandId { get { return global::CommandId.BspItemMenu; } }
 
         /// <summary>
-        /// CommandId values run BSP actions against data.f. A ResultCode of ve is forwarded to the
-        /// project's b1 for the same target. Anything else is ignored.
+        /// CommandId values run BSP actions against data.f. A ResultCode of GoToDeclaration opens the
+        /// statement that defines the same target. Anything else is ignored.
         /// </summary>
         void CommandHandlerBase.HandleCommand(CommandContext context, object command) => Execute(context, command);
 
@@ -125,27 +125,27 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
 
                 switch (id)
                 {
-                    case global::CommandId.k2:
+                    case global::CommandId.RetargetBsp:
                         VisualGDB.Common_GUI.WPF.Embedded.Classic.BSPRetargetWindow.Run(project, this.item.data.f);
                         break;
-                    case global::CommandId.i:
+                    case global::CommandId.ManageFrameworks:
                         VisualGDB.Common_GUI.WPF.Embedded.Classic.ManageFrameworkReferencesWindow.Run(project, this.item.data.f);
                         break;
-                    case global::CommandId.s2:
-                        project.Model.u(this.item.data.f);
+                    case global::CommandId.ConvertToStandaloneProject:
+                        project.Model.ConvertToStandaloneProject(this.item.data.f);
                         break;
-                    case global::CommandId.z1:
-                        project.Model.w(this.item.data.f);
+                    case global::CommandId.ExportBsp:
+                        project.Model.ExportBsp(this.item.data.f);
                         break;
-                    case global::CommandId.e:
-                        project.Model.q(this.item.data.f);
+                    case global::CommandId.CopyUnderSourceControl:
+                        project.Model.CopyBspOrTestFramework(this.item.data.f);
                         break;
                 }
             }
             else if (command is ResultCode)
             {
                 ResultCode code = (ResultCode)command;
-                if (code == ResultCode.ve)
+                if (code == ResultCode.GoToDeclaration)
                 {
                     this.item.Project.OpenFile(new SourcedPath(this.item.data.f), true);
                 }
@@ -164,28 +164,28 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
 
                 switch (id)
                 {
-                    case global::CommandId.k2:
+                    case global::CommandId.RetargetBsp:
                         return !(this.item.data.f.Host is ProjectConfigurations.ManagedConfiguration);
-                    case global::CommandId.i:
+                    case global::CommandId.ManageFrameworks:
                         return true;
-                    case global::CommandId.s2:
-                        // s2 requires the Admin feature and a LoadedConfiguration with no BSP path
+                    case global::CommandId.ConvertToStandaloneProject:
+                        // ConvertToStandaloneProject requires the Admin feature and a LoadedConfiguration with no BSP path
                         // that is not a ManagedConfiguration. When the host is not a
                         // LoadedConfiguration, the ?. yields null and null == false is false.
                         return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && (this.item.data.f.Host as ProjectConfigurations.LoadedConfiguration)?.HasBspPath == false && !(this.item.data.f.Host is ProjectConfigurations.ManagedConfiguration);
-                    case global::CommandId.z1:
-                        // z1 is the counterpart of s2: it needs a LoadedConfiguration that has a
+                    case global::CommandId.ExportBsp:
+                        // ExportBsp is the counterpart of ConvertToStandaloneProject: it needs a LoadedConfiguration that has a
                         // BSP path.
                         return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && (this.item.data.f.Host as ProjectConfigurations.LoadedConfiguration)?.HasBspPath == true;
-                    case global::CommandId.e:
-                        // e additionally requires an empty or null OutputPath.
+                    case global::CommandId.CopyUnderSourceControl:
+                        // CopyUnderSourceControl additionally requires an empty or null OutputPath.
                         return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && this.item.data.f.Host is ProjectConfigurations.LoadedConfiguration config && !config.HasBspPath && string.IsNullOrEmpty(config.OutputPath) && !(config is ProjectConfigurations.ManagedConfiguration);
                 }
             }
             else if (command is ResultCode)
             {
                 ResultCode code = (ResultCode)command;
-                if (code == ResultCode.ve)
+                if (code == ResultCode.GoToDeclaration)
                 {
                     return true;
                 }

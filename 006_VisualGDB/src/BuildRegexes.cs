@@ -403,6 +403,10 @@ public enum ResultCode : int
     Command393 = 393,
     Command396 = 396,
     Command397 = 397,
+    /// <summary>
+    /// Shares 397 with the member above: the Properties command of an item's context menu.
+    /// </summary>
+    Properties = 397,
     Command398 = 398,
     Command399 = 399,
     Command400 = 400,

@@ -10,6 +10,11 @@ partial class ConfigurableItemBase : CMakeTargetItem
 	}
 
 	/// <summary>
+	/// Added to the names of inactive items, the same suffix the BSP node shows.
+	/// </summary>
+	internal const string InactiveSuffix = " (inactive)";
+
+	/// <summary>
 	/// True only when the host is a ConfigurationBase with IsEnabled set; the property-page labels
 	/// treat this state as inactive.
 	/// </summary>
@@ -76,9 +81,9 @@ partial class ConfigurableItemBase : CMakeTargetItem
 			return false;
 		}
 
-		// Appends the d suffix to names of inactive items.
+		// Appends the InactiveSuffix to names of inactive items.
 		if (ShortName != null && IsInactive)
-			ShortName += d;
+			ShortName += InactiveSuffix;
 
 		return true;
 	}
@@ -100,7 +105,8 @@ partial class ConfigurableItemBase : CMakeTargetItem
 		EmbeddedCMakeProject CMakeProject { get { return (EmbeddedCMakeProject)project; } }
 
 		/// <summary>
-		/// x1 is offered only for inactive items. n, m2 and h2 are offered only for active ones.
+		/// EnableForPlatform is offered only for inactive items. DisableForPlatform, EmbedTargetOutput
+		/// and SetLinkerScript are offered only for active ones.
 		/// </summary>
 		public override bool? CanHandleCommand(object command)
 		{
@@ -108,11 +114,11 @@ partial class ConfigurableItemBase : CMakeTargetItem
 			{
 				switch (id)
 				{
-					case CommandId.x1:
+					case CommandId.EnableForPlatform:
 						return this.item.IsInactive;
-					case CommandId.n:
-					case CommandId.m2:
-					case CommandId.h2:
+					case CommandId.DisableForPlatform:
+					case CommandId.EmbedTargetOutput:
+					case CommandId.SetLinkerScript:
 						return !this.item.IsInactive;
 				}
 			}
@@ -126,20 +132,21 @@ partial class ConfigurableItemBase : CMakeTargetItem
 			{
 				switch (id)
 				{
-					case CommandId.x1:
-						// x1 and n call b1 with true and false respectively, and both return
-						// immediately. m2 and h2 instead break, so they also fall through to the
+					case CommandId.EnableForPlatform:
+						// EnableForPlatform and DisableForPlatform call SetPlatformExcluded with
+						// true and false respectively, and both return immediately.
+						// EmbedTargetOutput and SetLinkerScript instead break, so they also fall through to the
 						// base handler.
-						this.CMakeProject.Model.b1(this.d, true, null);
+						this.CMakeProject.Model.SetPlatformExcluded(this.target, true, null);
 						return;
-					case CommandId.n:
-						this.CMakeProject.Model.b1(this.d, false, null);
+					case CommandId.DisableForPlatform:
+						this.CMakeProject.Model.SetPlatformExcluded(this.target, false, null);
 						return;
-					case CommandId.m2:
-						this.CMakeProject.Model.v1(this.d);
+					case CommandId.EmbedTargetOutput:
+						this.CMakeProject.Model.EmbedTargetOutput(this.target);
 						break;
-					case CommandId.h2:
-						this.CMakeProject.Model.d1(this.d);
+					case CommandId.SetLinkerScript:
+						this.CMakeProject.Model.SetLinkerScript(this.target);
 						break;
 					default:
 						break;

@@ -62,7 +62,7 @@ class FrameworkItem : ConfigurableItemBase
 				this.ShortName = this.configuration.FrameworkDefinition?.UserFriendlyName ?? this.configuration.FrameworkPath ?? this.ShortName;
 
 			if (this.IsInactive && this.ShortName != null)
-				this.ShortName += ConfigurableItemBase.d;
+				this.ShortName += ConfigurableItemBase.InactiveSuffix;
 			this.Metadata = (this.IsTestFramework ? ProjectHost.ImageIndex.UnitTest : ProjectHost.ImageIndex.Framework);
 		}
 		return true;
@@ -86,7 +86,7 @@ class FrameworkItem : ConfigurableItemBase
 
 	public override void ApplyDebugTargetChange(bool deleteFiles)
 	{
-		this.Host.Model.u1(this.Target2, this.configuration);
+		this.Host.Model.RemoveFrameworkReferences(this.Target2, this.configuration);
 	}
 
 	protected class FrameworkCommandHandler : ConfigurableItemBase.BaseCommandHandler
@@ -104,30 +104,31 @@ class FrameworkItem : ConfigurableItemBase
 			{
 				switch(id)
 				{
-					case CommandId.h1:
+					case CommandId.ReloadTarget:
 						return true;
-					case CommandId.g:
-						// g is offered only for BSP-type frameworks and only with the Admin
+					case CommandId.ImportStandaloneFramework:
+						// ImportStandaloneFramework is offered only for BSP-type frameworks and only with the Admin
 						// feature.
 						return this.item.configuration.FrameworkType == VisualGDB.Backend.Embedded.CMake.EmbeddedFrameworkType.BSP && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false);
-					case CommandId.l:
+					case CommandId.CustomizeFramework:
 						return this.item.configuration is ProjectConfigurations.StandaloneConfiguration && FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false);
-					case CommandId.y1:
+					case CommandId.EditFrameworkProperties:
 						return !(this.item.configuration is ProjectConfigurations.LoadedConfiguration);
-					case CommandId.b2:
+					case CommandId.RegenerateConfiguration:
 						return this.item.configuration is ProjectConfigurations.ManagedConfiguration;
-					case CommandId.f2:
-						// f2 and n1 ask EditManager.f_2 with false and true respectively.
-						return this.project.EditManager.f_2(this.d, false, null);
-					case CommandId.n1:
-						return this.project.EditManager.f_2(this.d, true, null);
-					case CommandId.e:
+					case CommandId.IncludeInBuild:
+						// IncludeInBuild and ExcludeFromBuild ask EditManager.IsFileIgnored with false
+						// and true respectively.
+						return this.project.EditManager.IsFileIgnored(this.target, false, null);
+					case CommandId.ExcludeFromBuild:
+						return this.project.EditManager.IsFileIgnored(this.target, true, null);
+					case CommandId.CopyUnderSourceControl:
 						return this.item.configuration is ProjectConfigurations.TestConfiguration;
 				}
 			}
 			else if(command is ResultCode code)
 			{
-				if(code == ResultCode.ve)
+				if(code == ResultCode.GoToDeclaration)
 				{
 					return true;
 				}
@@ -145,22 +146,24 @@ class FrameworkItem : ConfigurableItemBase
 			{
 				switch (id)
 				{
-					case CommandId.g:
-						this.item.Host.Model.k1(this.item.Target2, this.item.configuration);
+					case CommandId.ImportStandaloneFramework:
+						this.item.Host.Model.ImportStandaloneFramework(this.item.Target2, this.item.configuration);
 						return;
-					case CommandId.l:
-						this.item.Host.Model.i(this.item.Target2, this.item.configuration);
+					case CommandId.CustomizeFramework:
+						this.item.Host.Model.CustomizeFramework(this.item.Target2, this.item.configuration);
 						return;
-					case CommandId.y1:
-						this.item.Host.Model.y(this.item.Target2, this.item.configuration);
+					case CommandId.EditFrameworkProperties:
+						this.item.Host.Model.EditFrameworkProperties(this.item.Target2, this.item.configuration);
 						return;
-					case CommandId.b2:
-						// b2 and e use break, so the base handler also sees them. g, l and y1
+					case CommandId.RegenerateConfiguration:
+						// RegenerateConfiguration and CopyUnderSourceControl use break, so the base
+						// handler also sees them. ImportStandaloneFramework, CustomizeFramework and
+						// EditFrameworkProperties
 						// return without reaching the base.
 						this.item.Host.UpdateExternalConfiguration(true, this.item.Target2);
 						break;
-					case CommandId.e:
-						this.item.Host.Model.q(this.item.Target2);
+					case CommandId.CopyUnderSourceControl:
+						this.item.Host.Model.CopyBspOrTestFramework(this.item.Target2);
 						break;
 					default:
 						break;

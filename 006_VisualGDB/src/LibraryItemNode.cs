@@ -45,7 +45,7 @@ class LibraryItemNode : ProjectItemNode2, IBrowsable {
         public override bool? CanHandleCommand (object command) {
             if (command is ResultCode) {
                 ResultCode code = (ResultCode)command;
-                if (code == ResultCode.b8)
+                if (code == ResultCode.Properties)
                     return true;
             }
             return base.CanHandleCommand(command);
@@ -58,7 +58,7 @@ class LibraryItemNode : ProjectItemNode2, IBrowsable {
         public override void HandleCommand (CommandContext q, object command) {
             if (command is ResultCode) {
                 ResultCode code = (ResultCode)command;
-                if (code == ResultCode.b8) {
+                if (code == ResultCode.Properties) {
                     ArduinoProject buildContext = _ArduinoProject.BuildContext;
                     Library library = _Item?.a?.a;
                     // Throws when the item or its library chain is null, because there is nothing

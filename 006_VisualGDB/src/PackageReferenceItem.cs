@@ -63,7 +63,7 @@ class PackageReferenceItem : ConfigurableItemBase
 		}
 
 		/// <summary>
-		/// Only h1, l, y1 and ResultCode.ve are offered. Everything else returns null without
+		/// Only ReloadTarget, CustomizeFramework, EditFrameworkProperties and ResultCode.GoToDeclaration are offered. Everything else returns null without
 		/// consulting the base.
 		/// </summary>
 		public override bool? CanHandleCommand(object command)
@@ -72,9 +72,9 @@ class PackageReferenceItem : ConfigurableItemBase
 			{
 				switch (id)
 				{
-					case CommandId.h1:
-					case CommandId.l:
-					case CommandId.y1:
+					case CommandId.ReloadTarget:
+					case CommandId.CustomizeFramework:
+					case CommandId.EditFrameworkProperties:
 						return true;
 					default:
 						break;
@@ -82,7 +82,7 @@ class PackageReferenceItem : ConfigurableItemBase
 			}
 			else if (command is ResultCode code)
 			{
-				if (code == ResultCode.ve)
+				if (code == ResultCode.GoToDeclaration)
 				{
 					return true;
 				}
@@ -97,11 +97,11 @@ class PackageReferenceItem : ConfigurableItemBase
 			{
 				switch (id)
 				{
-					case CommandId.l:
-						this.item.Host.Model.i(this.item.Target2, this.item.configuration);
+					case CommandId.CustomizeFramework:
+						this.item.Host.Model.CustomizeFramework(this.item.Target2, this.item.configuration);
 						return;
-					case CommandId.y1:
-						this.item.Host.Model.y(this.item.Target2, this.item.configuration);
+					case CommandId.EditFrameworkProperties:
+						this.item.Host.Model.EditFrameworkProperties(this.item.Target2, this.item.configuration);
 						return;
 					default:
 						break;

@@ -36,7 +36,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded
 				// A relative-path reference is swapped for the built-in or shared BSP with the
 				// same package ID, picking the first by BspPriorityComparer. If none matches, the
 				// base receives null and HasRegularBSP is false.
-				return bsp.Toolchain.LoadBuiltInBSPs().Concat(HostHelpers.BspManager.LoadSharedBSPs(bsp.Toolchain, bsp.BSP.PackageID)).Where(b => b.BSP.PackageID == bsp.BSP.PackageID).OrderBy(b => b, new BspPriorityComparer()).FirstOrDefault();
+				return bsp.Toolchain.LoadBuiltInBSPs().Concat(HostHelpers.BspManager.GetBspsForToolchain(bsp.Toolchain, bsp.BSP.PackageID)).Where(b => b.BSP.PackageID == bsp.BSP.PackageID).OrderBy(b => b, new BspPriorityComparer.LoadedBspPriorityComparer()).FirstOrDefault();
 			}
 
 			public ControllerImpl(LoadedBSP bsp, string projectDirectory, string relativePath) : base(FindRegularBSP(bsp))

@@ -34,7 +34,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded
                     // The multi-version directory takes precedence over the BSP's own directory,
                     // and both sides are normalized before comparing.
                     var actualDir = Path.GetFullPath(bsp.MultiVersionContext?.Directory ?? bsp.Directory);
-                    var customDir = HostHelpers.BspManager.QueryCustomDirectoryForBuiltInBSP(bsp, true);
+                    var customDir = HostHelpers.BspManager.GetBspInstallPath(bsp, true);
                     // The comparison ignores case, matching Windows paths. When the BSP already
                     // sits in its default location the custom box stays empty; otherwise it shows
                     // the current location.
@@ -73,7 +73,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded
                 // A null newDir means the default location, and ChangeLocation receives that null.
                 // No move happens when the target already equals the current directory, ignoring
                 // case.
-                var targetDir = newDir ?? HostHelpers.BspManager.QueryCustomDirectoryForBuiltInBSP(_BSP, true);
+                var targetDir = newDir ?? HostHelpers.BspManager.GetBspInstallPath(_BSP, true);
                 if (StringComparer.InvariantCultureIgnoreCase.Compare(targetDir, actualDir) != 0)
                     BspLocationManager.ChangeLocation(_BSP, newDir);
             }

@@ -606,7 +606,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 			public void Load3rdPartyImporters()
 			{
 				if (ProjectImporters == null)
-					ProjectImporters = HostHelpers.BspManager.GetProjectImporters();
+					ProjectImporters = HostHelpers.BspManager.LoadProjectImporters();
 
 				OnPropertyChanged(nameof(ProjectImporters));
 			}

@@ -288,7 +288,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 			public FrameworkScanner(BSPEngine.LoadedBSP.ConfiguredMCU mcu, EmbeddedFramework framework)
 			{
 				_MCU = mcu;
-				_SystemDict = mcu.BuildSystemDictionary(HostHelpers.BspManager.SystemDirectories);
+				_SystemDict = mcu.BuildSystemDictionary(HostHelpers.BspManager.Directories);
 				_Framework = framework;
 				_Root = mcu.BSP.Directory;
 				foreach (var pList in new[] { framework?.ConfigurableProperties, mcu?.ExpandedMCU?.ConfigurableProperties })
