@@ -75,13 +75,13 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
     {
         return new ItemSet(new BrowseObject(this), Label, "BSP Properties")
         {
-            Entries = Project.EditManager.d(this, null, out _)
+            Entries = Project.EditManager.Resolve(this, null, out _)
         };
     }
 
     /// <summary>
-    /// If any selected item is not a BspPackageItem the result is e, otherwise c. An empty
-    /// selection therefore gives c.
+    /// If any selected item is not a BspPackageItem the result is Denied, otherwise Allowed. An
+    /// empty selection therefore gives Allowed.
     /// </summary>
     public SetupOptions EvaluateSupport(System.Collections.Generic.IEnumerable<DataItem> items)
     {
@@ -89,10 +89,10 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
 
         if (other != null)
         {
-            return SetupOptions.e;
+            return SetupOptions.Denied;
         }
 
-        return SetupOptions.c;
+        return SetupOptions.Allowed;
     }
 
     private class BspCommandHandler : CommandHandlerBase
@@ -147,7 +147,7 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
                 ResultCode code = (ResultCode)command;
                 if (code == ResultCode.GoToDeclaration)
                 {
-                    this.item.Project.OpenFile(new SourcedPath(this.item.data.f), true);
+                    this.item.Project.GoToDeclaration(this.item.data.f);
                 }
             }
         }

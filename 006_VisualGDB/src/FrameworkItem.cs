@@ -63,7 +63,7 @@ class FrameworkItem : ConfigurableItemBase
 
 			if (this.IsInactive && this.ShortName != null)
 				this.ShortName += ConfigurableItemBase.InactiveSuffix;
-			this.Metadata = (this.IsTestFramework ? ProjectHost.ImageIndex.UnitTest : ProjectHost.ImageIndex.Framework);
+			this.Metadata = (this.IsTestFramework ? ProjectHost.ImageIndex.UnitTest : ProjectHost.ImageIndex.Package);
 		}
 		return true;
 	}

@@ -21,7 +21,7 @@ class LibraryItemNode : ProjectItemNode2, IBrowsable {
     /// Confirms with the user before removing the library's includes. Any exception is shown
     /// through the message dialog instead of being thrown.
     /// </summary>
-    public override void SetLoading (bool value) {
+    public void SetLoading (bool value) {
         try {
             if (MessageDialogs.AskYesNo("This will remove all #include<> statements for headers from '" + Label + "'. Proceed?", new object[0]))
                 _ArduinoProject.BuildContext.UpdateIncludes(null, new string[] { ((LibraryItem)Item).a.a.SourceDirectory });
