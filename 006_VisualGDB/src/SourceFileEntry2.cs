@@ -5,7 +5,7 @@ using System.IO;
 /// a framework): its resource name, the file, the target it belongs to and, for resources, the
 /// header declaring it and the section it is placed in.
 /// </summary>
-internal class SourceFileEntry2
+internal class SourceFileEntry2 : BuildRequest3
 {
 	/// <summary>Name of the resource as the CMake file gives it.</summary>
 	public string Name;
@@ -21,6 +21,9 @@ internal class SourceFileEntry2
 	public string Section;
 
 	public string FileName => Path.GetFileName(FullPath);
+
+	/// <summary>A file node of the tree is keyed by its full path.</summary>
+	public string UniqueID => FullPath;
 
 	public override string ToString() => Name ?? FullPath;
 }

@@ -29,6 +29,11 @@ namespace BSPEngine
 		public MultiVersionContext MultiVersionContext;
 		public LoadedMCU[] MCUs = new LoadedMCU[0];
 		public List<LoadedDebugMethod> KnownDebugMethods = new List<LoadedDebugMethod>();
+		/// <summary>
+		/// $$SYS:...$$ variables this BSP sets for its MCUs (SYS:BSP_ROOT after a move, for
+		/// example); they win over the defaults built from the folders.
+		/// </summary>
+		public Dictionary<string, string> SystemVariables = new Dictionary<string, string>();
 
 		/// <summary>
 		/// The MCU of this BSP with the given ID (compared ignoring case); null when the BSP has no
@@ -206,6 +211,8 @@ namespace BSPEngine
 					result["SYS:TESTFW_BASE"] = directories.TestFWBase;
 				if (directories.EFPBase != null)
 					result["SYS:EFP_BASE"] = directories.EFPBase;
+				foreach (var kv in BSP?.SystemVariables ?? new Dictionary<string, string>())
+					result[kv.Key] = kv.Value;
 				result["SYS:MCU_ID"] = ExpandedMCU?.ID;
 				foreach (var v in ExpandedMCU?.AdditionalSystemVars ?? new SysVarEntry[0])
 					result[v.Key] = v.Value;
