@@ -68,7 +68,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 			mcuDefinitionFile = mcuDefinitionFile.Replace("$$SYS:TOOLCHAIN_ROOT$$", env.Toolchain2.Location);
 		if (mcuDefinitionFile != null && !Path.IsPathRooted(mcuDefinitionFile) && !mcuDefinitionFile.StartsWith("$("))
 		{
-			if (env.ProjectConfiguration.Debug is EspIdfDebugSettings new_compiler)
+			if (env.DebugSubsystem is EspIdfDebugSettings new_compiler)
 				mcuDefinitionFile = Path.Combine(new_compiler.Toolchain.Directory, mcuDefinitionFile);
 		}
 		return mcuDefinitionFile;

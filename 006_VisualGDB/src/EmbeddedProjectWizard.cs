@@ -273,7 +273,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
         {
             using (var context = new ProjectContext3(settings, null, project == null ? null : ProjectInfoFactory.CreatePropertyEditingInfo(project, false), false, null, DeploymentStage.None, null))
             {
-                if (context.BuildSubsystem is ConfigurationRefresher refresher)
+                if (context.BuildContext is ConfigurationRefresher refresher)
                     refresher.RefreshConfiguration(project, editContext, false, null, null);
             }
         }

@@ -51,6 +51,12 @@ internal class EspIdfDebugSettings : ISessionController
 	/// </summary>
 	public LoadedBSP ProjectDir { get; }
 
+	/// <summary>
+	/// The toolchain of the session's BSP; MCU definition files that the profile names relative to
+	/// $$SYS:TOOLCHAIN_ROOT$$ are found in its directory.
+	/// </summary>
+	public LoadedToolchain Toolchain => ProjectDir?.Toolchain;
+
 	public event ChangeHandler SettingsChanged;
 
 	/// <summary>

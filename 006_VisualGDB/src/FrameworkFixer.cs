@@ -50,7 +50,7 @@ class FrameworkFixer
     {
         using (var editContext = new ProjectContext3(((ProjectInfo2)context).ProjectSettings2, null, ((ProjectInfo2)context).BuildInfo as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
         {
-            var session = editContext.d1 as IBspSession;
+            var session = editContext.BuildContext as IBspSession;
             var frameworkConfiguration = session.GetState() as IFrameworkConfiguration;
             (session as ConfigurationRefresher)?.u1(frameworkConfiguration as ConfigurationModel, null);
             Dictionary<string, string> properties = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(session.Frameworks?.Config);
@@ -66,7 +66,7 @@ class FrameworkFixer
                 IDs = (session.Frameworks?.IDs).EnsureNotNull().Concat(frameworkIDs).Distinct().ToArray(),
                 Config = VisualGDBProjectHelpers.PropertyDictionary.MakePropertyDictionary(properties)
             };
-            editContext.z1.c = frameworkConfiguration;
+            editContext.PendingSettings.Model = frameworkConfiguration;
             using (var finalContext = new ProjectContext3(((ProjectInfo2)editContext).ProjectSettings2, editContext, ((ProjectInfo2)editContext).BuildInfo as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
                 finalContext.l(configuration, null);
         }

@@ -606,7 +606,7 @@ internal class RemoteContext : DebugStartServiceBase, IDebugStartService2, IDisp
 		}
 	}
 
-	class DialogService : IBasicGUIService
+	internal class DialogService : IBasicGUIService
 	{
 		public bool Prompt(string text, MessageBoxIcon icon = MessageBoxIcon.Question)
 		{
@@ -642,7 +642,7 @@ internal class RemoteContext : DebugStartServiceBase, IDebugStartService2, IDisp
 		public void LogToDiagnosticsConsole(string line) => Logger.Diagnostics.WriteLine(line);
 	}
 
-	class LogService : IBasicLoggingService
+	internal class LogService : IBasicLoggingService
 	{
 		public void LogLine(string line) => Logger.Log3.WriteLine(line);
 

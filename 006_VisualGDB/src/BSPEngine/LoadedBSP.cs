@@ -240,7 +240,18 @@ namespace BSPEngine
 			{
 				if (flags == null)
 					return null;
-				var vars = BuildSystemDictionary(new SystemDirectories());
+				return ExpandToolFlags(BuildSystemDictionary(new SystemDirectories()), flags);
+			}
+
+			/// <summary>
+			/// A copy of the flags with $$NAME$$ references replaced from the given variables (those
+			/// of BuildSystemDictionary with the project's directories, for example); null flags
+			/// stand for the MCU's own compilation flags, and an MCU without any gives empty flags.
+			/// </summary>
+			public ToolFlags ExpandToolFlags(Dictionary<string, string> vars, ToolFlags flags)
+			{
+				flags = flags ?? ExpandedMCU?.CompilationFlags ?? new ToolFlags();
+				vars = vars ?? BuildSystemDictionary(new SystemDirectories());
 				var result = flags.Merge(null);
 				result.PreprocessorMacros = Expand(flags.PreprocessorMacros, vars);
 				result.IncludeDirectories = Expand(flags.IncludeDirectories, vars);

@@ -38,6 +38,22 @@ namespace BSPEngine
 		public string LinkerScript;
 		public bool EnableLinkerGroups;
 
+		static readonly System.Text.RegularExpressions.Regex LinkerScriptArgumentInLDFLAGS = new System.Text.RegularExpressions.Regex("(^| )-T *(\"[^\"]+\"|[^ ]+)");
+
+		/// <summary>
+		/// The linker script that LDFLAGS names with -T when LinkerScript itself is empty; null when
+		/// LDFLAGS names none.
+		/// </summary>
+		[XmlIgnore]
+		public string ImplicitLinkerScript
+		{
+			get
+			{
+				var m = LDFLAGS == null ? null : LinkerScriptArgumentInLDFLAGS.Match(LDFLAGS);
+				return m?.Success == true ? m.Groups[2].Value.Trim('"') : null;
+			}
+		}
+
 		/// <summary>
 		/// Each call gives a new object, so callers may change it freely. Linker groups are on by
 		/// default so that libraries may refer to each other in any order.

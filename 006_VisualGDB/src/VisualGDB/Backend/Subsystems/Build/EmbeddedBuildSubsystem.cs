@@ -105,7 +105,7 @@ class EmbeddedBuildSubsystem : MakeBuildInstance, IToolchainMapper, IBuildStepHo
 		ConfigurationModel cfg = null;
 
 		if (context is ProjectContext3)
-			cfg = ((ProjectContext3)context).BuildJob.BSP as ConfigurationModel;
+			cfg = ((ProjectContext3)context).PendingSettings.Model as ConfigurationModel;
 
 		var mcu = ProjectSubsystem.ConfigureMcu(Profile.McuID, Profile.MCUProperties, cfg);
 		return new EmbeddedBuildInstance(context, BuildSettings, mcu, this);
