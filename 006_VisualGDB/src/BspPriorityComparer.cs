@@ -500,9 +500,9 @@ internal class BspPriorityComparer : IDisposable
 	public void ExportAllFiles()
 		{
 		foreach(var a in frameworkPackages)
-			so.f(a.Package, a.Directory, true);
+			FrameworkRegistry.RegisterPackage(a.Package, a.Directory, true);
 		foreach(var b in HostHelpers.EnumerateTestFrameworks())
-			so.b(b.Key, b.Value, true);
+			FrameworkRegistry.RegisterTestFramework(b.Key, b.Value, true);
 		}
 
 	/// <summary>

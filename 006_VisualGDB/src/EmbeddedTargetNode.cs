@@ -694,7 +694,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		EmbeddedFramework framework = package.Frameworks.FirstOrDefault((EmbeddedFramework r) => r.ID == frameworkID) ?? throw new Exception($"Could not locate the '{frameworkID}' framework in {directory}");
 		update(framework);
 		XmlTools.SaveObject(package, packageFile, new Type[0]);
-		so.f(package, directory, true);
+		FrameworkRegistry.RegisterPackage(package, directory, true);
 	}
 
 	protected override string BuildLibraryHeader(string name)

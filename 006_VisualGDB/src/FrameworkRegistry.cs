@@ -12,7 +12,7 @@ using VisualGDB.TestEngine;
 /// visualgdb_instantiate_external_frameworks and visualgdb_instantiate_test_framework, so each one
 /// creates the libraries of the frameworks that the project references.
 /// </summary>
-class so : CMakeWriterBase
+class FrameworkRegistry : CMakeWriterBase
 {
 	public const string FrameworkFileName = "framework.cmake";
 
@@ -21,11 +21,11 @@ class so : CMakeWriterBase
 	/// is defined by the project loads its properties and becomes a library. Unless
 	/// forceInvalidation is set, a file whose .ver stamp matches the current header is kept.
 	/// </summary>
-	public static void f(EmbeddedFrameworkPackage package, string directory, bool forceInvalidation)
+	public static void RegisterPackage(EmbeddedFrameworkPackage package, string directory, bool forceInvalidation)
 	{
 		if (!forceInvalidation && IsUpToDate(directory))
 			return;
-		var writer = new so();
+		var writer = new FrameworkRegistry();
 		writer.EmitFrameworks(EmbeddedFrameworkType.EFP, package.Frameworks, ConditionsByPath(package.FileConditions), FrameworkEmitMode.LoadAndEmit);
 		writer.Save(directory);
 	}
@@ -34,7 +34,7 @@ class so : CMakeWriterBase
 	/// Writes framework.cmake for the test framework in directory: its common and embedded build
 	/// settings (merged in that order) become one library named after the framework.
 	/// </summary>
-	public static void b(TestFrameworkDefinition framework, string directory, bool forceInvalidation)
+	public static void RegisterTestFramework(TestFrameworkDefinition framework, string directory, bool forceInvalidation)
 	{
 		if (!forceInvalidation && IsUpToDate(directory))
 			return;
@@ -42,7 +42,7 @@ class so : CMakeWriterBase
 		settings.MergeWith(framework.Common);
 		settings.MergeWith(framework.Embedded);
 
-		var writer = new so();
+		var writer = new FrameworkRegistry();
 		var conditions = ConditionsByPath(framework.FileConditions);
 		writer.EmitConfigurableProperties(settings.ConfigurableProperties);
 		writer.EmitSourceList(conditions, VariableNames.SourcesVar, false, VariableScope.None, settings.AdditionalSourceFiles, settings.AdditionalHeaderFiles);
