@@ -44,15 +44,18 @@ internal class EspIdfComponentGroupNode : CodeModelGroup<ExecutableTarget>
 			.Concat(target.ExtraTargets.Where(IsShown).Cast<BuildTarget>());
 	}
 
-	public override bool CanExpand(object context)
+	public override bool MatchesSource(object context)
 	{
-		return base.CanExpand(context);
+		return base.MatchesSource(context);
 	}
+
+	/// <summary>The ESP-IDF project the group belongs to.</summary>
+	EspIdfProject _prj => (EspIdfProject)Project;
 
 	private bool IsShown(CMakeCodeModel.Target target)
 	{
 		// Targets with no info count as shown; only an explicit IsHidden hides them.
-		return _prj.TargetProcessor.GetTargetInfo(target)?.IsHidden != true;
+		return _prj.CodeModelProxy.GetTargetInfo(target)?.IsHidden != true;
 	}
 
 	private class ComponentGroupActions : CommandHandlerBase
@@ -71,7 +74,7 @@ internal class EspIdfComponentGroupNode : CodeModelGroup<ExecutableTarget>
 				var id = (ContextCommandID)cmdId;
 				// The change is applied only when the target processor is a CMakeComponentManager.
 				if (id == ContextCommandID.SetAsStartupProject || id == ContextCommandID.SetAsDefaultProject)
-					(_owner._prj.TargetProcessor as CMakeComponentManager)?.SetAsStartupProject(id == ContextCommandID.SetAsStartupProject);
+					(_owner._prj.CodeModelProxy as CMakeComponentManager)?.SetAsStartupProject(id == ContextCommandID.SetAsStartupProject);
 			}
 		}
 
@@ -358,9 +361,9 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 	{
 		ModelLoader.UpdateDependentSoftware(null);
 		// A reload already in progress is not restarted; only dependent software is updated then.
-		if (!TargetProcessor.IsReloading)
+		if (!CodeModelProxy.IsReloading)
 		{
-			TargetProcessor.Invalidate();
+			CodeModelProxy.Invalidate();
 			Reload(false, false, 0);
 		}
 	}

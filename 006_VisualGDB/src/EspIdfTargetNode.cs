@@ -62,9 +62,10 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 
 	protected override void PrependPseudoItems(ref IEnumerable<BuildTarget> items)
 	{
-		// Replaces the base items instead of extending them. Order is configuration, components,
-		// main component sources, SDK, then provider nodes.
-		items = new BuildTarget[] { m_Info.ConfigurationNode, m_Info.CustomComponents }
+		// Replaces the base items instead of extending them. Order is the other targets (the
+		// configuration and flashing targets), components, main component sources, SDK, then
+		// provider nodes.
+		items = new BuildTarget[] { m_Info.ExtraTargets, m_Info.CustomComponents }
 			.Concat(m_MainComponent.CollectSourceItems())
 			.Concat(new BuildTarget[] { m_Info.IdfComponents })
 			.Concat(Project.GetSourceFileProviders());
@@ -131,7 +132,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 						return;
 					case CommandId.EditComponent:
 						// Editing acts on the component target, not on the main target.
-						project.Subsystem.EditTarget(m_Target.m_MainComponent.Target);
+						project.CodeModelProxy.EditTarget(m_Target.m_MainComponent.Target);
 						return;
 					case CommandId.StartDebugging:
 						project.StartDebugging();
@@ -150,5 +151,11 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 	}
 
 	private readonly StaticLibraryTargetNode m_MainComponent;
+
+	/// <summary>
+	/// The node of the main component, which stands for the project where a list of targets is
+	/// built or edited (the executable itself has no sources of its own).
+	/// </summary>
+	public StaticLibraryTargetNode PrimaryItem => m_MainComponent;
 	private EspIdfTargetInfo m_Info;
 }

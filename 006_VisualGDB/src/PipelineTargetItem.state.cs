@@ -13,6 +13,12 @@ partial class PipelineTargetItem : IItemExpandable
 	public const string SHARED_LIBRARY = "SHARED_LIBRARY";
 	public const string STATIC_LIBRARY = "STATIC_LIBRARY";
 
+	/// <summary>
+	/// The type of an ESP-IDF component's target: each component builds as a static library, while
+	/// the project's own target is the executable.
+	/// </summary>
+	public const string ComponentTargetType = STATIC_LIBRARY;
+
 	/// <summary>The target last accepted by TrySetTarget (or given to the constructor).</summary>
 	CMakeTarget target;
 

@@ -14,19 +14,19 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 	{
 		// Only component targets get the package icon; other static libraries keep the default.
 		if (target.type == PipelineTargetItem.ComponentTargetType)
-			ImageIndex = CMakeIcons.ImageIndex.Package;
+			Metadata = CMakeIcons.ImageIndex.Package;
 	}
 
 	public override bool TrySetTarget(object obj)
 	{
 		if (!base.TrySetTarget(obj))
 			return false;
-		ItemLocation location = BaseFilePath;
-		string name = PathHelper.GetFileNameWithoutExtension(location.GetFullPath());
+		FilePath location = ItemPath;
+		string name = PathHelper.GetFileNameWithoutExtension(location.Path);
 		// Strips a "lib" prefix, so "libfoo.a" shows as "foo".
 		if (name?.StartsWith("lib") == true)
 			name = name.Substring(3);
-		HardMinimize = name;
+		ShortName = name;
 		return true;
 	}
 
@@ -40,7 +40,7 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 				return ItemStyle.Normal;
 			try
 			{
-				string frameworkDirectory = ((EspIdfProject)Project).Targets?.FrameworkDirectory;
+				string frameworkDirectory = ((EspIdfProject)Project).CachedInfo?.IdfPath;
 				// The comparison ignores case; GetFullPath normalises the source directory first.
 				if (frameworkDirectory != null && Target.sourceDirectory != null && Path.GetFullPath(Target.sourceDirectory).StartsWith(frameworkDirectory, StringComparison.InvariantCultureIgnoreCase))
 					return ItemStyle.Normal;
@@ -55,7 +55,7 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 
 	public override void SetEnabled(bool enabled)
 	{
-		(Project.Subsystem as CMakeComponentManager)?.SetComponentEnabled(Target, enabled);
+		(Project.CodeModelProxy as CMakeComponentManager)?.RemoveComponent(Target, enabled);
 	}
 
 	public override bool HasBacktrace
@@ -97,7 +97,7 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 		// The exported-public page is replaced in place, keeping its position and name.
 		for (int i = 0; i < pages.Count; i++)
 		{
-			if (pages[i].SettingsObject is TargetSettingsObject.ExportedPublic)
+			if (pages[i].Settings is TargetSettingsObject.ExportedPublic)
 				pages[i] = new SettingItem { Name = pages[i].Name, Settings = new ExportedIncludeSettings(this) };
 		}
 	}
@@ -127,7 +127,7 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 			m_Target = target;
 		}
 
-		public override bool? QueryCommandState(object command)
+		public override bool? CanHandleCommand(object command)
 		{
 			// Item commands are decided wholly by the project, bypassing the base.
 			if (command is ItemCommand)
@@ -144,7 +144,7 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 						return false;
 				}
 			}
-			return base.QueryCommandState(command);
+			return base.CanHandleCommand(command);
 		}
 
 		public override void HandleCommand(CommandContext context, object command)
