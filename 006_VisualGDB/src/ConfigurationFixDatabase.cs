@@ -36,6 +36,11 @@ public class ConfigurationFixDatabase
 	public class FrameworkReference
 	{
 		public string ID;
+		/// <summary>
+		/// Framework properties the framework needs to work at all; a fix that adds the framework
+		/// sets those the project does not set yet.
+		/// </summary>
+		public SysVarEntry[] MinimalConfiguration;
 
 		public override string ToString() => ID;
 	}

@@ -112,6 +112,9 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 
 	public ExplorerViewModel ViewModel => _Manager.m;
 
+	/// <summary>The package catalog as last downloaded; the checks look missing packages up in it.</summary>
+	public VisualGDB.Backend.DownloadablePackageCatalog CCHost => PackageCatalogManager.GetPackageCatalog(false, PackageCatalogManager.CatalogFlags.None);
+
 	public void RunUpdateActions()
 	{
 		// Always reloads, so checks see the current settings even if Project loaded them

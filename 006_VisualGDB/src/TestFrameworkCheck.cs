@@ -26,7 +26,7 @@ internal class TestFrameworkCheck : IPathMapper2
 		// nothing.
 		if (context.Project.Toolchain == null)
 		{
-			TFPSummary summary = context.CCHost.GetProgramPackage<TFPSummary>(testFrameworkID);
+			TFPSummary summary = context.CCHost.FindProgramPackage<TFPSummary>(testFrameworkID, null);
 			if (summary == null)
 			{
 				// An ID with no known package cannot be installed, so this throws rather than
