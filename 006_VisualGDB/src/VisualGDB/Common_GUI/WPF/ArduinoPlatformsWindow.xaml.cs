@@ -102,9 +102,9 @@ namespace VisualGDB.Common_GUI.WPF
 					// Boards already used by a configuration, as "vendor:platform:board" keys,
 					// decide which boards start checked.
 					var supportedPlatforms =
-						_Project.b5.Configurations.Select(c => (c.BuildSettingsExtension as ExternalProjectSubsystems.Embedded.Arduino.ArduinoBuildSubsystemSettingsExtension)?.BoardID).WhereNotNull().ToHashSet();
+						_Project.ProjectSettings2.Configurations.Select(c => (c.BuildSettingsExtension as ExternalProjectSubsystems.Embedded.Arduino.ArduinoBuildSubsystemSettingsExtension)?.BoardID).WhereNotNull().ToHashSet();
 
-					using (var context = _Project.y3_2())
+					using (var context = _Project.CreateProjectInfo())
 					{
 						var collection = new ArduinoBoardIndex(context.CommandTransformer, ArduinoSettingsProvider.GetGlobalSettings());
 						foreach (var kv in collection.Platforms)
