@@ -52,7 +52,7 @@ class FrameworkFixer
         {
             var session = editContext.BuildContext as IBspSession;
             var frameworkConfiguration = session.GetState() as IFrameworkConfiguration;
-            (session as ConfigurationRefresher)?.u1(frameworkConfiguration as ConfigurationModel, null);
+            (session as ConfigurationRefresher)?.SetModel(frameworkConfiguration as ConfigurationModel, null);
             Dictionary<string, string> properties = VisualGDBProjectHelpers.PropertyDictionary.ReadPropertyDictionary(session.Frameworks?.Config);
             foreach (var property in requestedProperties)
                 properties[property.Key] = property.Value;

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace BSPEngine
 {
-	public static partial class ConfigurationRefresher
+	public partial class ConfigurationRefresher
 	{
 		/// <summary>
 		/// The embedded frameworks a device can use: those of its own BSP first, then those of the

@@ -7,7 +7,7 @@ namespace BSPEngine
 	/// <summary>
 	/// Writes the configuration files that the frameworks of a project describe.
 	/// </summary>
-	public static partial class ConfigurationRefresher
+	public partial class ConfigurationRefresher
 	{
 		/// <summary>
 		/// Fragments of every framework are generated first (fragments with the same name add up),

@@ -39,6 +39,11 @@ namespace BSPEngine
 		/// frameworks add up.
 		/// </summary>
 		public GeneratedConfigurationFile[] GeneratedConfigurationFragments;
+		/// <summary>
+		/// Configuration files (e.g. a FreeRTOSConfig.h) that a project referencing the framework
+		/// gets a copy of from a template, to edit as its own.
+		/// </summary>
+		public ConfigurationFileTemplate[] ConfigurationFileTemplates;
 
 		/// <summary>
 		/// The package the framework was loaded from, when it came from one.
