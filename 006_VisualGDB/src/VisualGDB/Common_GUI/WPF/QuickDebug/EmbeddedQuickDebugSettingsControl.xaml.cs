@@ -302,7 +302,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             {
                 try
                 {
-                    return FakeMcuFactory.Create(new MCU() { ID = FakeMCUID }, (ToolchainController?.SelectedToolchain as ManagedToolchain)?.BSPToolchain, new PropertyDictionary(), null, null, null);
+                    return VDMClientEmbeddedSupport.CreateConfiguredMCU(new MCU() { ID = FakeMCUID }, (ToolchainController?.SelectedToolchain as ManagedToolchain)?.BSPToolchain, new PropertyDictionary(), null, null, null);
                 }
                 catch { return null; } 
             }
