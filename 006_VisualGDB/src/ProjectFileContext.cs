@@ -84,4 +84,24 @@ internal class ProjectFileContext : IBuildSubsystemFactory
 	}
 
 	public override string ToString() => ProFilePath;
+
+	/// <summary>
+	/// Offers QMake projects to the new-configuration wizard: resolving a target writes a .pro
+	/// file from the template and returns the project built by it.
+	/// </summary>
+	public class QMakeProjectFactory : IProjectTargetResolver
+	{
+		/// <summary>QMake needs no settings page of its own.</summary>
+		public IToolchainValidator Configuration => null;
+
+		public IBuildSubsystemFactory ResolveTarget(IProjectEditContext context, string projectDir, string targetName, ProjectTargetType targetType)
+		{
+			return SettingsSerializers.FindSubsystem<QMakeBuildSubsystem>().CreateProject(context, projectDir, targetName, targetType);
+		}
+
+		public override string ToString()
+		{
+			return "QMake";
+		}
+	}
 }

@@ -141,7 +141,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
 
                 // The line goes to GDB only if the session does not take it as the answer to a
                 // pending command.
-                if (!_Wrapper.Debugger.PendingCommandHandled(line))
+                if (!_Wrapper.Debugger.SendToPendingCommand(line))
                     _Wrapper.Debugger.SendCommandWhenReady(line, true, false);
             }
         }

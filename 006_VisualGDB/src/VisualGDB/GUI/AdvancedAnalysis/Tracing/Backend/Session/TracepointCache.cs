@@ -383,7 +383,7 @@ public class TracepointCache
 				changed = true;
 				// Folder and view data are told of each move; a removed tracepoint maps to the
 				// default location, which the folder code treats as invalid and filters out.
-				FileTracker.f_2(moved.ToOverridingDictionary((p) => p.Key, p => p.Value?.Tracepoint.Location ?? default(PersistentTracepointLocation)));
+				FileTracker.ApplyTracepointMoves(moved.ToOverridingDictionary((p) => p.Key, p => p.Value?.Tracepoint.Location ?? default(PersistentTracepointLocation)));
 			}
 
 		}
