@@ -21,4 +21,10 @@ internal interface IBuildTarget
 	/// The target's own (private) preprocessor macros.
 	/// </summary>
 	CompilerOption GetPreprocessorMacros();
+
+	/// <summary>
+	/// The target's own C/C++ compiler settings (warnings, debug information, code generation
+	/// flags), kept in its private compiler flags.
+	/// </summary>
+	CppBuildSettingsStorage BuildSettingsStorage_CPP();
 }

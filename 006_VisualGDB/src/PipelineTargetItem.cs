@@ -350,6 +350,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode2
 	BuildContext IBuildTarget.GetBuildContext() => GetTargetModel().Context;
 	CompilerOption IBuildTarget.GetIncludeDirectories() => GetTargetModel().GetOption("target_include_directories", "PRIVATE");
 	CompilerOption IBuildTarget.GetPreprocessorMacros() => GetTargetModel().GetOption("target_compile_definitions", "PRIVATE");
+	CppBuildSettingsStorage IBuildTarget.BuildSettingsStorage_CPP() => new CppBuildSettingsStorage(GetTargetModel().GetOption("target_compile_options", "PRIVATE"));
 
 	public partial class BrowseObject
 	{

@@ -91,6 +91,11 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 		return GetTargetModel().GetOption("component_compile_definitions", null, CMakeSettingKinds.ValueKind.StringList);
 	}
 
+	CppBuildSettingsStorage IBuildTarget.BuildSettingsStorage_CPP()
+	{
+		return new CppBuildSettingsStorage(GetTargetModel().GetOption("component_compile_options", null, CMakeSettingKinds.ValueKind.StringList));
+	}
+
 	protected override void AddCustomPropertyPages(List<SettingItem> pages)
 	{
 		base.AddCustomPropertyPages(pages);
