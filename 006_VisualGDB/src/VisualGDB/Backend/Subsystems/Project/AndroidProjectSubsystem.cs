@@ -479,7 +479,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 		// reviews, and returns only compiler options; CPlusPlus selects "c++", any other value
 		// selects "c".
 		if (context.Cache != default(UpdateChannel))
-			return new CompilerProbe.ToolchainTestResult { CompilerOptions = c.GetCompilerOptions(context.Cache == UpdateChannel.CPlusPlus ? "c++" : "c") };
+			return new CompilerProbe.ToolchainTestResult { Specs = c.ParseSpecs(context.Cache == UpdateChannel.CPlusPlus ? "c++" : "c") };
 
 		// Repeats RunToolchainChecks while CompilerProbe.IsOkay asks for it, so the steps below
 		// act on the final probe result.

@@ -44,7 +44,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 		{
 			IProjectConfiguration iprj = null;
 
-			ProjectFileUtils.GetPrimaryMapping(_ProjectContext, (IBspSession)_ProjectContext.BuildEngine);
+			ProjectFileUtils.GetPrimaryMapping(_ProjectContext, (IBspSession)_ProjectContext.BuildContext);
 
 			// The delegate assigns iprj; the check below relies on the transform invoking it
 			// before OneWayTransformRequested returns.
@@ -62,7 +62,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 				throw new Exception("Could get an IDE Project Object for the current project");
 			// The framework is enabled on the IDE project captured inside the transform, after the
 			// transform has finished.
-			ProjectFileUtils.EnableFramework(iprj, (IBspSession)_ProjectContext.BuildEngine, true);
+			ProjectFileUtils.EnableFramework(iprj, (IBspSession)_ProjectContext.BuildContext, true);
 		}
 
 		void EnableRelocationRecords()
@@ -111,7 +111,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 		{
 			// Read before the null check on _ProjectContext, so this line assumes the context is
 			// already set.
-			IBspSession embeddedContext = _ProjectContext.BuildEngine as IBspSession;
+			IBspSession embeddedContext = _ProjectContext.BuildContext as IBspSession;
 
 			// Non-ARM targets stop here, before any settings are loaded onto the page.
 			if (_TargetType != TargetType2.ARM)
@@ -130,7 +130,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 
 			try
 			{
-				var subsystem = _ProjectContext.TryGetTransformSubsystem<DebugSubsystemHandle>();
+				var subsystem = _ProjectContext.TryGetGlobalData<DebugSubsystemHandle>(false);
 				if (subsystem == null)
 					throw new Exception("Embedded debugger settings can only be used with embedded debug subsystem!");
 
@@ -151,7 +151,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 
 			try
 			{
-				var elfFile = _ProjectContext.LaunchImageFile;
+				var elfFile = _ProjectContext.ExecutablePath;
 				if (!File.Exists(elfFile))
 					throw new Exception(Path.GetFileName(elfFile) + " does not exist. Cannot detect RTOS.");
 
@@ -159,7 +159,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 				{
 					// RTOS detection reads symbols from the built image, so an unbuilt project
 					// yields the missing-RTOS message instead of a feature list.
-					var profile = PluginLoader.FindBestRtosProfile(elf.NonEmptySymbols().Select(k => k.Name).ToHashSet(null), elf.Metadata.SymbolBytes);
+					var profile = PluginLoader.FindBestRtosProfile(elf.ReadSymbols(ReadOptions.Default).Select(k => k.Name).ToHashSet(null), elf.Header.Machine);
 					if (profile == null)
 						throw new Exception("No RTOS detected in " + Path.GetFileName(elfFile));
 
@@ -185,7 +185,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 						"Add reference automatically.", ReferenceProfilerFramework);
 				else
 				{
-					_Page.ELFFile = _ProjectContext.LaunchImageFile;
+					_Page.ELFFile = _ProjectContext.ExecutablePath;
 					_Page.InstrumentedFunctionSettings = settings.DynamicAnalysisSettings.InstrumentedFunctions;
 				}
 			}
@@ -196,7 +196,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 
 			try
 			{
-				var files = _ProjectContext.FindStackUsageFiles();
+				var files = _ProjectContext.CreateStackUsageDatabase();
 				Logger.Log3.WriteLine("Stack usage database: " + files.Summary);
 				_Page.StackReportFilesMissing = files.IsEmpty;
 			}
@@ -216,7 +216,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 		{
 			// Throws rather than returning false for non-embedded projects; the page cannot work
 			// without an IBspSession.
-			if (!(newProjectContext.BuildEngine is IBspSession cfg))
+			if (!(newProjectContext.BuildContext is IBspSession cfg))
 				throw new Exception("Embedded debugger can only be used with embedded projects!");
 			_ProjectContext = newProjectContext;
 			_TargetType = DebugSubsystemHandle.GetTargetType(cfg.Target.BSP?.Toolchain?.Toolchain);
