@@ -27,6 +27,16 @@ internal partial class ProjectContext3 : ProjectContext4
     {
         public object Model;
         public object Payload;
+
+        /// <summary>
+        /// What the debug subsystem's pages left pending (the state object its state holder applies).
+        /// </summary>
+        public object DebugState;
+
+        /// <summary>
+        /// Nothing is pending: every change the pages made has been applied to the project.
+        /// </summary>
+        public bool b => Model == null && Payload == null && DebugState == null;
     }
 
     public readonly PendingChangeSet PendingSettings;

@@ -35,7 +35,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     rebuildPages = true;
                 }
 
-                currentSettings.l(project.l, project);
+                currentSettings.l(project.Item, project);
                 if (saveResult.HasValue && saveResult.Value.ToolchainTested)
                 {
                     List<string> list_string;
@@ -52,7 +52,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             // With a transform request and p3 set, the save waits until after the transform has
             // run on rebuilt settings; with no request, the file is saved here only when
             // debuggerSetup is null.
-            if (transformRequest != null && currentSettings.p3)
+            if (transformRequest != null && currentSettings.IsVisualGdbProject)
                 saveDeferred = true;
             else if (debuggerSetup == null)
                 SaveSettingsFile(savedFileName);

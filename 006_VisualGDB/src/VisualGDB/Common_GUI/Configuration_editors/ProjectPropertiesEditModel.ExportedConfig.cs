@@ -43,6 +43,21 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 ToolchainTestRequired = true;
             }
 
+            /// <summary>
+            /// The pending-changes objects the pages asked for (and those handed in beforehand).
+            /// </summary>
+            public IEnumerable<object> PendingChanges => _PendingChanges.Values;
+
+            /// <summary>
+            /// Hands the pages the pending-changes object an earlier export left, so that they
+            /// add to it instead of starting a new one.
+            /// </summary>
+            public void SetPendingChangesObject(object obj)
+            {
+                if (obj != null)
+                    _PendingChanges[obj.GetType()] = obj;
+            }
+
             public _Type GetPendingChangesObject<_Type>() where _Type : class
             {
                 if (!_PendingChanges.TryGetValue(typeof(_Type), out var obj))

@@ -1,0 +1,151 @@
+using System;
+using GalleRio;
+using VisualGDBProjectHelpers;
+
+/// <summary>
+/// The subsystems of the context by kind (for the pages of the project properties) and the
+/// changes their pages leave pending until the properties are committed.
+/// </summary>
+internal partial class ProjectContext3
+{
+	/// <summary>
+	/// The subsystem of the given kind as made for this context; its Apply lists its pages.
+	/// </summary>
+	public IResourceHolder n1(fg3 kind)
+	{
+		switch (kind)
+		{
+			case fg3.a:
+				return PathResolver;
+			case fg3.b:
+				return HostShortcuts;
+			case fg3.c:
+				return extras;
+			default:
+				throw new ArgumentOutOfRangeException(nameof(kind));
+		}
+	}
+
+	/// <summary>
+	/// The factory of the subsystem of the given kind (it makes the subsystem's settings).
+	/// </summary>
+	public IValueConverter2 e(fg3 kind)
+	{
+		switch (kind)
+		{
+			case fg3.a:
+				return subsystemFactory;
+			case fg3.b:
+				return backendFactory;
+			case fg3.c:
+				return ProjectContext;
+			default:
+				throw new ArgumentOutOfRangeException(nameof(kind));
+		}
+	}
+
+	/// <summary>
+	/// What applies the changes that the pages of the given kind leave pending: the build step
+	/// for the build subsystem, the build context for the project subsystem, the debug subsystem
+	/// itself when it keeps such state. Null when the subsystem keeps none.
+	/// </summary>
+	public IStateHolder v1(fg3 kind)
+	{
+		switch (kind)
+		{
+			case fg3.a:
+				return Subsystem;
+			case fg3.b:
+				return BuildContext as IStateHolder;
+			case fg3.c:
+				return extras as IStateHolder;
+			default:
+				throw new ArgumentOutOfRangeException(nameof(kind));
+		}
+	}
+
+	/// <summary>
+	/// The changes the pages made that are not in the project settings themselves.
+	/// </summary>
+	public PendingChangeSet z1 => PendingSettings;
+
+	/// <summary>
+	/// Applies the pending changes of the pages to the project (its makefiles, CMake files,
+	/// framework lists...) through the state holders of the subsystems, while the project is
+	/// locked for editing. What a subsystem cannot apply stays pending, so z1.b tells whether
+	/// everything was applied.
+	/// </summary>
+	public void l(IProjectConfiguration item, IProjectConfigurationView view)
+	{
+		var pending = PendingSettings;
+		if (pending == null || pending.b)
+			return;
+		if (item == null)
+			throw new ArgumentNullException(nameof(item));
+
+		using (IProjectEditContext editContext = item.GetEditContext(view?.Name))
+		{
+			var context = new PendingChangesContext(this, editContext);
+
+			IStateHolder holder;
+			if (pending.Model != null && (holder = v1(fg3.b)) != null)
+			{
+				holder.SetState(context, pending.Model);
+				pending.Model = null;
+			}
+			if (pending.Payload != null && (holder = v1(fg3.a)) != null)
+			{
+				holder.SetState(context, pending.Payload);
+				pending.Payload = null;
+			}
+			if (pending.DebugState != null && (holder = v1(fg3.c)) != null)
+			{
+				holder.SetState(context, pending.DebugState);
+				pending.DebugState = null;
+			}
+		}
+	}
+
+	/// <summary>
+	/// The project being edited while pending changes are applied; a test framework that a
+	/// build step chose is written to the common settings of the project.
+	/// </summary>
+	class PendingChangesContext : IBuildContext
+	{
+		readonly ProjectContext3 _Owner;
+
+		public PendingChangesContext(ProjectContext3 owner, IProjectEditContext editContext)
+		{
+			_Owner = owner;
+			EditContext = editContext;
+		}
+
+		public ProjectContext4 Project => _Owner;
+
+		public IProjectEditContext EditContext { get; }
+
+		public void UpdateToolchainDescriptor(ToolchainDescriptor descriptor)
+		{
+			if (descriptor == null)
+				return;
+
+			var settings = _Owner.ProjectSettings2;
+			var common = _Owner.CommonSettings;
+			if (common == null)
+			{
+				common = new VisualGDB.VisualGDBCommonSettings();
+				if (settings != null && settings.CommonSettingsFile == null)
+					settings.CommonSettings = common;
+				_Owner.CommonSettings = common;
+			}
+
+			common.TestFrameworkID = descriptor.Name;
+			common.TestFrameworkSettings = descriptor.Properties == null ? null : PropertyDictionary.MakePropertyDictionary(descriptor.Properties);
+
+			// Common settings kept in a file of their own are written there; inline ones are
+			// saved with the project settings.
+			if (settings?.CommonSettings == null && !string.IsNullOrEmpty(settings?.CommonSettingsFile) && !string.IsNullOrEmpty(settings.SavedFileName))
+				BSPEngine.XmlTools.SaveObject(common, System.IO.Path.Combine(System.IO.Path.GetDirectoryName(settings.SavedFileName), settings.CommonSettingsFile));
+		}
+	}
+}
