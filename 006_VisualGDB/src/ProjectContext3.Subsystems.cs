@@ -107,6 +107,19 @@ internal partial class ProjectContext3
 	}
 
 	/// <summary>
+	/// Adds the compiler and linker settings (e.g. the relocation records or stack usage presets)
+	/// to the build step's pending changes, for the given configuration (null: all of them). They
+	/// reach the project files when the pending changes are applied (l).
+	/// </summary>
+	public void UpdateRecords(LinkerSettings settings, string configuration)
+	{
+		IToolchainConfigurator step = Subsystem ?? throw new ProjectOperationException("The build subsystem of this project cannot change its compiler and linker flags");
+		object state = PendingSettings.Payload ?? step.GetState();
+		step.ApplyCompilerFlags(settings, configuration, ref state);
+		PendingSettings.Payload = state;
+	}
+
+	/// <summary>
 	/// The project being edited while pending changes are applied; a test framework that a
 	/// build step chose is written to the common settings of the project.
 	/// </summary>

@@ -103,13 +103,19 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     if (projectBackend == null)
                         return result;
 
-                    result.SetPendingChangesObject(PendingState);
+                    // The page adds to what an earlier export left pending; a page may also set
+                    // the context's pending changes itself, which are then kept as they are.
+                    object earlier = PendingState;
+                    result.SetPendingChangesObject(earlier);
                     projectBackend.ExportSettings(GetSettings(s), result);
 
-                    object pending = result.PendingChanges.FirstOrDefault();
-                    if (pending != null && g == null)
-                        throw new Exception("The " + Text + " page made changes that its subsystem cannot apply");
-                    PendingState = pending;
+                    object created = result.PendingChanges.FirstOrDefault(o => o != earlier);
+                    if (created != null)
+                    {
+                        if (g == null)
+                            throw new Exception("The " + Text + " page made changes that its subsystem cannot apply");
+                        PendingState = created;
+                    }
                     return result;
                 }
             }
