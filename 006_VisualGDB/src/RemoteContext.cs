@@ -19,7 +19,7 @@ using ZalmeZa.Commands;
 /// debug host), TCP ports, the built firmware and whether it is already on the device, and the
 /// GUI and log to report to. Dispose ends every tool it launched that is still running.
 /// </summary>
-internal class RemoteContext : DebugStartServiceBase, IDebugStartService2, IDisposable
+internal partial class RemoteContext : DebugStartServiceBase, IDebugStartService2, IDisposable
 {
 	/// <summary>
 	/// The firmware last programmed into each device during this run of the IDE, as the hash of

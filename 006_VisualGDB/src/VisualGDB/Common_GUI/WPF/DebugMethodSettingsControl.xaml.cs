@@ -865,7 +865,7 @@ namespace VisualGDB.Common_GUI.WPF
 				if (ctx == null || ctx.Controller?.SupportsConnectionTesting != true)
 					throw new Exception("Cannot test the current debug method");
 				var cfgArgsProviderx = _Control.TryFindResource("DravidorProjectContextProvider") as IProjectContextSource;
-				using (var dme = new RemoteContext(_MCU.BuildSystemDictionary(HostHelpers.BspManager.BuildContext), _MCU, ctx, null, cfgArgsProviderx?.GetMostRecentProjectContext()))
+				using (var dme = new RemoteContext(_MCU.BuildSystemDictionary(HostHelpers.BspManager.Directories), _MCU, ctx, null, cfgArgsProviderx?.GetMostRecentProjectContext()))
 				{
 					var context = new DebugStartContext() { ResolvedDevices = DebugStateHelper.ResolveDevices(ctx, null, true), Method = ctx, Configuration = ctx.LoadConfigurationObject(ctx.Context.Configuration), RemoteContext = dme.RemoteContext };
 					Logger.Logger6.WriteLine($"Testing debug method with {context.RemoteContext}, remote={ShowRemoteHostSelector}");

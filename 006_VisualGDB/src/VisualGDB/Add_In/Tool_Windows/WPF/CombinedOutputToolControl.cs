@@ -117,8 +117,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 			public ZalmeZa.Commands.CommandLineAction CommandLine
 			{
-				// This returns null when the selected console is not a CommandLineConsole.
-				get { return (_SelectedConsole.console.Info as CommandLineConsole)?.CommandLine; }
+				// This returns null when the selected console is not a ProcessOutputStream.
+				get { return (_SelectedConsole.console.Info as ProcessOutputStream)?.Action; }
 			}
 
 			public bool UseBlackAndWhiteColors
