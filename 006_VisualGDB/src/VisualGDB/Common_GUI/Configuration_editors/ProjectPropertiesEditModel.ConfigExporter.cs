@@ -160,9 +160,10 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             }
 
             /// <summary>
-            /// A page of the build context the pages share (include directories, macros...): it
-            /// reads and writes the context of the page host and tells the other pages when it
-            /// changed it.
+            /// A page of the IntelliSense setup the pages share: the IntelliSense directories page
+            /// reads and writes the build context of the page host (include directories,
+            /// macros...) and tells the other pages when it changed it; the other IntelliSense
+            /// pages edit the IntelliSense settings of the project settings.
             /// </summary>
             public class SettingsPageTag : ConfigExporter
             {
@@ -175,17 +176,22 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
                 public override void Import(ProjectContext4 pc, VisualGDBProjectSettings2 s)
                 {
-                    projectBackend?.ImportSettings(_Host.BuildContext, pc);
+                    if (projectBackend is IntelliSenseDirectoriesPage directories)
+                        directories.LoadSettings(_Host.BuildContext, _Host.Configuration?.Item);
+                    else
+                        projectBackend?.ImportSettings(s, pc);
                 }
 
                 public override ExportedConfig Export(ProjectContext4 pc, VisualGDBProjectSettings2 s)
                 {
                     var result = new ExportedConfig();
-                    if (projectBackend != null)
+                    if (projectBackend is IntelliSenseDirectoriesPage directories)
                     {
-                        projectBackend.ExportSettings(_Host.BuildContext, result);
+                        directories.SaveSettings(_Host.BuildContext);
                         _Host.OnBuildContextChanged(this, ProjectOptionFlags.None);
                     }
+                    else
+                        projectBackend?.ExportSettings(s, result);
                     return result;
                 }
             }

@@ -15,6 +15,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
         {
             public PageHost(IProjectConfigurationView project)
             {
+                Configuration = project;
                 // Only make-based configurations store a build context; others start empty.
                 if (project?.Settings is IMakeConfiguration make && project.Item != null)
                     BuildContext = BuildProjectContext.Create(project.Item, make, out _);
@@ -23,6 +24,11 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             }
 
             public BuildProjectContext BuildContext { get; }
+
+            /// <summary>
+            /// The configuration whose pages these are.
+            /// </summary>
+            public IProjectConfigurationView Configuration { get; }
 
             /// <summary>
             /// Raised when the build context changed, so the pages showing it reload.
