@@ -81,7 +81,7 @@ internal class AndroidProject : CMakeProject
 			{
 				// The launcher always goes into the first shared library found; with several
 				// libraries, which one is picked depends on the order of Targets.
-				var sharedLibraries = Targets.Where(t => t.TargetType == "SHARED_LIBRARY").ToArray();
+				var sharedLibraries = Targets.Where(t => t.Target?.type == "SHARED_LIBRARY").ToArray();
 				if (sharedLibraries.Length == 0)
 					throw new Exception("The project does not contain any shared libraries. gdbserver launcher cannot be added.");
 				target = sharedLibraries[0];
@@ -93,9 +93,9 @@ internal class AndroidProject : CMakeProject
 			if (!File.Exists(filePath))
 				File.Copy(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "gdbserver_launcher.c"), filePath);
 
-			using (var logger = new EditLogger())
+			using (var logger = new BuildSession())
 			{
-				SourceEditor.AddSourceFiles(target.Target, new ChildItemNode[] { new PathMatcher(target.Target.sourceDirectory, Paths.Compilable).ForFile("gdbserver_launcher.c") }, logger, null);
+				CodeModelProxy.AddSourceFiles(target.Target, new ChildItemNode[] { new PathMatcher(target.Target.sourceDirectory, ItemSortOrder.Default).GetChild("gdbserver_launcher.c") }, logger, null);
 			}
 
 			CMakeSubsystemBase.TargetEditSession settings = target.GetTargetModel();
@@ -104,13 +104,13 @@ internal class AndroidProject : CMakeProject
 			// e.g. "" becomes "LAUNCH_GDBSERVER_FROM_APP".
 			if (!flags.Value.Contains("LAUNCH_GDBSERVER_FROM_APP"))
 				flags.Value = (flags.Value + ";LAUNCH_GDBSERVER_FROM_APP").Trim(';');
-			settings.Save();
+			settings.SaveModifiedProjectFile();
 
 			ThreadStart nextAction = () =>
 			{
-				ErrorReporter.LogInfo("Added gdbserver_launcher.c to the " + target.DisplayName + ". Please ensure it is included in your main library.");
+				ErrorReporter.LogInfo("Added gdbserver_launcher.c to the " + target.Name2 + ". Please ensure it is included in your main library.");
 			};
-			Services.InvokeLater(nextAction);
+			ServiceLocator.BeginInvoke(new Action(nextAction));
 		}
 		catch (Exception ex)
 		{
@@ -120,7 +120,7 @@ internal class AndroidProject : CMakeProject
 
 	public override IEnumerable<BuildTarget> GetSourceFileProviders()
 	{
-		string gradleDirectory = GradleProject?.ProjectDirectory;
+		string gradleDirectory = ProjectDirectory;
 		IEnumerable<BuildTarget> providers = base.GetSourceFileProviders();
 		if (gradleDirectory != null)
 		{
@@ -135,9 +135,9 @@ internal class AndroidProject : CMakeProject
 		return providers;
 	}
 
-	private bool ShouldShowItem(FolderItem.FileEntry item)
+	private bool ShouldShowItem(FolderItem.ChildDescriptor item)
 	{
-		if (item.IsDirectory && _IgnoredSubfolders.IsIgnored(item.Name))
+		if (item.IsFolder && _IgnoredSubfolders.IsIgnored(item.Name))
 			return false;
 
 		return true;
@@ -218,7 +218,7 @@ internal class AndroidProject : CMakeProject
 		public CompilerLocator(ProjectContext3 context)
 		{
 			Diagnostics2.Instance.Log("Locating Android GCC/clang from CMake...");
-			string configurationDir = context.Variables.Expand("$(CMakeConfigurationDir)");
+			string configurationDir = context.CommandTransformer.Expand("$(CMakeConfigurationDir)");
 			Diagnostics2.Instance.Log("Configuration directory: " + configurationDir);
 			// Both a null expansion and a folder that does not exist stop the lookup, since there
 			// would be nothing to scan.

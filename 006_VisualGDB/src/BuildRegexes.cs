@@ -992,6 +992,8 @@ public enum ResultCode : int
     Command1125 = 1125,
     Command1126 = 1126,
     Command1500 = 1500,
+    /// <summary>Opens the folder of the selected item in the file manager (Open Folder in File Explorer).</summary>
+    ExplorerLocation = 1635,
     Command1915 = 1915,
     /// <summary>
     /// The large values near the end, such as 24576, 32768, 40960 and 49152, sit far outside the

@@ -675,6 +675,12 @@ internal class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 			return new StatementOption(this, command, scope, CMakeSettingKinds.ValueKind.StringList);
 		}
 
+		/// <summary>The statement "command(target scope ...)" as one ';'-separated list; setting it creates the statement when missing.</summary>
+		public LinkDirective GetOrCreateDirective(string command, string scope)
+		{
+			return new LinkDirective(QueryProperty(command, scope));
+		}
+
 		/// <summary>
 		/// A command's arguments for the target when <paramref name="scope"/> is given (or the
 		/// name is lower-case, as commands are), else the values of the set() variable of that

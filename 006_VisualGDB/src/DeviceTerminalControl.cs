@@ -103,7 +103,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 
 		terminalEmulatorControl1.BackColor = hexTerminalControl1.BackColor = settings.Colors.Background;
 		terminalEmulatorControl1.ForeColor = hexTerminalControl1.ForeColor = settings.Colors.Text;
-		terminalEmulatorControl1.r3 = LineEndingString(settings.LineEnding);
+		terminalEmulatorControl1.EnterSequence = LineEndingString(settings.LineEnding);
 		echoColor = hexTerminalControl1.DisplayBrush = new SolidBrush(this.settings.Colors.Echo);
 		// Any display mode other than ASCII counts as hex.
 		DisplayMode = (this.settings.DisplayMode != DeviceTerminalSettings.DisplayModeType.ASCII);
@@ -136,7 +136,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 
 		this.deviceConnection = null;
 		if (waitingForReconnect)
-			terminalEmulatorControl1.p2_2();
+			terminalEmulatorControl1.Clear();
 		var source = this.deviceConnector.GetGroup();
 		lblConnection.Text = "Connected to " + source.ReadText(true);
 		// The current dispatcher is passed in, so this must run on the UI thread. The connection's
@@ -230,7 +230,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 			string text = System.Text.Encoding.ASCII.GetString(data, 0, length);
 			if (settings != null && settings.TreatLFAsCRLF)
 				text = text.Replace("\n", "\r\n");
-			terminalEmulatorControl1.c3(text);
+			terminalEmulatorControl1.AddText(text);
 		}
 	}
 
@@ -240,7 +240,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 			deviceConnection.Write2(data, data.Length);
 		// Echoes locally in the echo brush, then puts the previous drawing state back so that
 		// device output keeps its own colour.
-		if (settings.EchoTypedCharacters && type != TerminalEmulatorControl2.DataEventArgs.e && !DisplayMode)
+		if (settings.EchoTypedCharacters && type != TerminalEmulatorControl2.DataEventArgs.KeyCode && !DisplayMode)
 		{
 			var oldState = ((ITerminalOptions)terminalEmulatorControl1).e1;
 			var echoState = oldState;
@@ -250,9 +250,9 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 			// A line ending typed alone moves the caret back to column zero and down one row
 			// instead of printing the characters.
 			if (str == "\r" || str == "\n" || str == "\r\n")
-				terminalEmulatorControl1.a4(-((ITerminalOptions)terminalEmulatorControl1).e4.X, 1, true);
+				terminalEmulatorControl1.MoveCursor(-((ITerminalOptions)terminalEmulatorControl1).e4.X, 1, true);
 			else
-				terminalEmulatorControl1.u1(str, true);
+				terminalEmulatorControl1.AddText(str, true);
 			((ITerminalOptions)terminalEmulatorControl1).e1 = oldState;
 		}
 	}
@@ -428,7 +428,7 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 	/// </summary>
 	public void ClearTerminal()
 	{
-		terminalEmulatorControl1.p2_2();
+		terminalEmulatorControl1.Clear();
 		hexTerminalControl1.ClearData();
 	}
 

@@ -174,6 +174,10 @@ public enum RegisterId
     AddArduinoCore = 4183,
     // The menu of the Arduino project's referenced-libraries node.
     Packages = 4184,
+    // The commands and menu of the folder nodes that show a directory of the file system.
+    Refresh = 4185,
+    Subfolder = 4186,
+    FolderImage = 4187,
 }
 
 public enum ErrorSeverity

@@ -46,7 +46,7 @@ class ProjectItemNode4<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBa
 	/// Busy means no edit session is open; Toolchain, ItemType and every create or delete command
 	/// key off this flag.
 	/// </summary>
-	public bool IsBusy { get { return Project.EditSession == null; } }
+	public bool IsBusy { get { return Project.RemoteFileSystem == null; } }
 	public string StatusText { get { return Node.PathInfo.FullPath; } }
 
 	public ProjectItemNode4(_ProjectType project, IProjectBuilder<_ProjectType> store, SourceNodeBase<_ProjectType, _IconIndexType, _TargetType>.VirtualNode data, _IconIndexType smallIcon, _IconIndexType bigIcon) : base(project, store, true)
@@ -90,7 +90,7 @@ class ProjectItemNode4<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBa
 		string rn2 = nd.Label;
 		// The provider may replace both the item path and the display name; without a provider the
 		// project path and label stay as they are.
-		nd.Provider?.MapResourceName(nd, ref rn, ref rn2);
+		nd.Provider?.Resolve(nd, ref rn, ref rn2);
 		ItemPath = rn;
 		ShortName = rn2;
 		UpdateChildren(GetExtraFiles(Node));

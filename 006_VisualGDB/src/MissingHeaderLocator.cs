@@ -157,7 +157,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
         // Keys carry the same _dCache.a prefix that FindMissingItems adds before lookup. Both
         // sides must build keys identically or no directory will match.
-        var candidates = _dCache.g_2(_projectContexts.SelectMany(c => requestedKnownFiles.Select(f => PathHelper.Combine(c.Source, f))).Select(p => _dCache.a + p).ToArray())
+        var candidates = _dCache.GetFileStats(_projectContexts.SelectMany(c => requestedKnownFiles.Select(f => PathHelper.Combine(c.Source, f))).Select(p => _dCache.UrlPrefix + p).ToArray())
             .EnsureNotNull().ToDictionary(d => d.Name);
 
         // Offers directories that contain the requested file remotely but lack it in the local
@@ -215,7 +215,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
             try
             {
-                aptfile = PackageDatabase.a(sshClient);
+                aptfile = PackageDatabase.Create(sshClient);
             }
             catch (PackageDatabase.PackageDatabaseException)
             {
@@ -253,7 +253,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
                 // The lookup is retried after installation. A second failure propagates to the
                 // worker's catch.
-                aptfile = PackageDatabase.a(sshClient);
+                aptfile = PackageDatabase.Create(sshClient);
             }
 
             foreach (var file in files)
@@ -262,7 +262,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
                 // Keyed by the package's remote file path. This lets each project context check
                 // the single path where it would expect the header.
-                var pkgByRemotePath = aptfile.d_2(file).EnsureNotNull().ToDictionary(p => p.cyd);
+                var pkgByRemotePath = aptfile.FindPackages(file).EnsureNotNull().ToDictionary(p => p.FilePath);
                 foreach (var projectContext in _projectContexts)
                 {
                     if (projectContext.Location == null || projectContext.Destination == null || projectContext.Source == null)
@@ -275,7 +275,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
                         // Each package appears once, gathering every file it supplies and every
                         // include location those files map to. The locations are resynchronized
                         // after installation.
-                        var package = result.GetOrInsert(apkg.a, p => new PackageCandidate() { Name3 = p });
+                        var package = result.GetOrInsert(apkg.PackageName, p => new PackageCandidate() { Name3 = p });
                         package.Files.Add(file);
                         package.Entries.Add(projectContext.Location);
                     }
@@ -306,7 +306,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
                 var expectedRemotePath = PathHelper.Combine(projectContext.Source, remoteDir);
 
-                if (candidates.TryGetValue(_dCache.a + expectedRemotePath, out var item))
+                if (candidates.TryGetValue(_dCache.UrlPrefix + expectedRemotePath, out var item))
                 {
                     // The item type's default has a null Name, so a null Name means the file was
                     // not listed in the remote directory.
@@ -525,7 +525,7 @@ internal class MissingHeaderLocator : VelmeNex.WPF.Basics.NotifyPropertyChangedI
 
         public void OnProgressUpdated(ProgressInfo params_)
         {
-            _progress.UpdateProgress("Synchronizing sysroot...", params_.d);
+            _progress.UpdateProgress("Synchronizing sysroot...", params_.Fraction);
         }
 
         public void OnWarning(SyncError params_)
