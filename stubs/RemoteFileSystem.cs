@@ -280,6 +280,23 @@ public class RemoteFileSystem : IDisposable
 	}
 
 	/// <summary>
+	/// Opens an interactive shell on a pseudo-terminal of the type (such as xterm) as a channel:
+	/// its output comes through DataReceived once it listens, what is written to its input is typed
+	/// into the shell. The variables of the environment are set in the shell first.
+	/// </summary>
+	public ISshChannel StartShellChannel(ZalmeZa.Commands.ExpandedEnvironment environment, string terminalType, SortOrder2 outputOrder)
+	{
+		var channel = new SshShellChannel(StartShell(terminalType, 80, 24)) { RedirectStderr = outputOrder != SortOrder2.Unsorted };
+		if (environment?.Records != null)
+			foreach (var record in environment.Records)
+			{
+				byte[] line = System.Text.Encoding.UTF8.GetBytes("export " + record.VariableName + "=" + Quote(record.Value) + "\n");
+				channel.InputStream.Write(line, 0, line.Length);
+			}
+		return channel;
+	}
+
+	/// <summary>
 	/// A remote command that has not been started yet (its caller starts it and reads its output).
 	/// </summary>
 	public SshCommand CreateCommand(string commandText)

@@ -28,6 +28,17 @@ public class SshCommandChannel : ISshChannel
 		remove { dataReceived -= value; }
 	}
 
+	/// <summary>Setting it starts passing the command's output to the handlers (attaching a DataReceived handler does too).</summary>
+	public bool IsListening
+	{
+		get => pumping != 0;
+		set
+		{
+			if (value)
+				StartPumping();
+		}
+	}
+
 	public event DataReceivedHandler ErrorDataReceived;
 	public event EventCallback Closed;
 	public bool RedirectStderr { get; set; }

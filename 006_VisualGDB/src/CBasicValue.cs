@@ -381,7 +381,7 @@ public class SourceSearch
                         throw new Exception(source + " does not contain any entities matching the given names.");
                     msgout("Found the following entities matching the input filters:");
                     foreach (var n in fullNames)
-                        msgout("\t" + ScopeName.ToBold(n, ContextInfo.Bold));
+                        msgout("\t" + ScopeName.Split(n, ContextInfo.Bold));
 
                     var targets = ObjectDeserializer.ReadByNames(cp.ReadMetadata(ast, source, fullNames), fullNames);
                     var evalContext = new ErrorLog();
@@ -501,14 +501,14 @@ public class SourceSearch
                     return;
                 var cc1 = new GeneratorParser(File.ReadAllLines(Title), null, null);
                 var parsedScript = GeneratorParser.FindMainGenerator(cc1.ParseGenerators());
-                var desc = parsedScript.FindFunction("Description")?.AlternationArguments?.FirstOrDefault();
+                var desc = parsedScript.FindFunction("Description")?.Arguments?.FirstOrDefault();
                 // Description must be a string literal; any other first argument leaves Details
                 // null.
                 Details = (desc as Expression.StringDefault)?.Value;
                 var filterStatement = parsedScript.FindFunction("SuggestFor");
                 if (filterStatement != null)
                 {
-                    var filter = filterStatement.AlternationArguments.OfType<Expression.Identifier>().ArraySelect(r => r.Text);
+                    var filter = filterStatement.Arguments.OfType<Expression.Identifier>().ArraySelect(r => r.Text);
                     // Only kind values 0 to KindCount-1 are tested; larger kinds are never marked
                     // as suggested.
                     for (int i = 0; i < IsSuggestedForType.Length; i++)
@@ -544,7 +544,7 @@ public class SourceSearch
 
     private class FileContentProvider : EvaluatorContext
     {
-        public string ReadSegment(string name, int lineIndex, int charIndex)
+        public string ReadSourceRange(string name, int lineIndex, int charIndex)
         {
             // Files are cached by name, ignoring case, for the life of this provider; a null name
             // throws before the cache is touched.
@@ -583,10 +583,11 @@ public class SourceSearch
                     int li = 0;
                     foreach (var t in File.ReadAllLines(tf))
                     {
-                        var sbt = ff.Parse(t, ref st, true);
+                        var sbt = ff.Tokenize(t, ref st, true);
                         // One output line per source line, numbered from 0, with each token
                         // written as symbol:line:char.
-                        w.WriteLine(string.Format("{0} ", li++) + string.Join(" ", sbt.ArraySelect(x => string.Format("{0}:{1}:{2}", (int)x.Symbol, x.FirstLineIndex, x.FirstCharIndex))));
+                        int line = li++;
+                        w.WriteLine(string.Format("{0} ", line) + string.Join(" ", sbt.ArraySelect(x => string.Format("{0}:{1}:{2}", (int)x.Kind, line, x.BeginPos))));
                     }
                 }
             }

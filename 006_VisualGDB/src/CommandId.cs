@@ -103,4 +103,8 @@ internal enum CommandId
 	UnitTests,
 	Unload,
 	WritePartition,
+	// The embedded target's linker-script node and configuration-files node.
+	CopyLinkerScript,
+	LinkerScriptMenu,
+	ConfigFilesMenu,
 }

@@ -72,6 +72,15 @@ public class DatabaseBuilder : IDisposable
 	}
 
 	/// <summary>
+	/// The keyword table a Lexer takes for the engine's language: the C++ keywords, one a line,
+	/// each after its one-character annotation ('k').
+	/// </summary>
+	public string CreateCacheManager()
+	{
+		return string.Join("\n", CodeDatabase.CppKeywords.Select(k => "k" + k));
+	}
+
+	/// <summary>
 	/// Closes one of the databases opened here.
 	/// </summary>
 	public void Close(SourceIndex index)

@@ -1,5 +1,5 @@
 /// <summary>
-/// Search-folder node that offers only the o2 command, which calls p1 for the node's c.
+/// Search-folder node that offers only the CopyLinkerScript command, which copies the linker script of the node's target.
 /// </summary>
 class DefaultCommandSet : SearchFolderNode
 {
@@ -23,30 +23,30 @@ class DefaultCommandSet : SearchFolderNode
 			this.owner = owner;
 		}
 
-		public object CommandId { get { return global::CommandId.s1; } }
+		public object CommandId { get { return global::CommandId.LinkerScriptMenu; } }
 
 		public void HandleCommand(CommandContext context, object command)
 		{
 			if (command is global::CommandId)
 			{
 				global::CommandId id = (global::CommandId)command;
-				if (id == global::CommandId.o2)
+				if (id == global::CommandId.CopyLinkerScript)
 				{
-					((EmbeddedCMakeProject)(object)this.owner.Project).Model.p1(this.owner.c);
+					((EmbeddedCMakeProject)(object)this.owner.Project).Model.CopyLinkerScript(this.owner.Target);
 					return;
 				}
 			}
 		}
 
 		/// <summary>
-		/// Only o2 is claimed. Everything else returns null and is left to other handlers.
+		/// Only CopyLinkerScript is claimed. Everything else returns null and is left to other handlers.
 		/// </summary>
 		public bool? QueryCommandState(object command)
 		{
 			if (command is global::CommandId)
 			{
 				global::CommandId id = (global::CommandId)command;
-				if (id == global::CommandId.o2)
+				if (id == global::CommandId.CopyLinkerScript)
 				{
 					return true;
 				}

@@ -1020,9 +1020,9 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
 
         public RemoteShellPipeReader(SshConnectionWorker connection, string name, string timestampExpression) : base(timestampExpression)
         {
-            m_channel = connection.OpenCommandChannel("echo " + sentinel + " && cat \"" + name + "\"", null, SortOrder2.Unsorted);
+            m_channel = connection.StartCommand("echo " + sentinel + " && cat \"" + name + "\"", null, SortOrder2.Unsorted);
             m_channel.DataReceived += PipeReadCompleted;
-            m_channel.IsReceiving = true;
+            m_channel.IsListening = true;
             Logger.Logger7.Debug("Waiting for '" + sentinel + "' to appear on the remote test status pipe...");
         }
 

@@ -323,11 +323,11 @@ public class GeneratorParser
       default:
         if (token.Kind == Lexer.TokenKind.b)
         {
-          result = new Expression.a()
+          result = new Expression.Identifier()
           {
-            ebb = token.Text,
-            e = location,
-            d = wasAtExpected || this.IsAtExpectedLocation
+            Text = token.Text,
+            Location = location,
+            TraceEnabled = wasAtExpected || this.IsAtExpectedLocation
           };
           break;
         }
@@ -336,11 +336,11 @@ public class GeneratorParser
           Expression operand = this.ParseSubExpression(GeneratorParser.Precedence.Call, false);
           if (operand == null)
             return null;
-          result = new Expression.c()
+          result = new Expression.UnaryExpr()
           {
-            a = token.Text,
-            b = operand,
-            e = location
+            Operator = token.Text,
+            Operand = operand,
+            Location = location
           };
           isUnary = true;
           break;
@@ -351,7 +351,7 @@ public class GeneratorParser
           {
             result = new Expression.StringDefault(SizeFormatter.Unquote(token.Text))
             {
-              e = location
+              Location = location
             };
           }
           catch (Exception ex)
@@ -377,11 +377,11 @@ public class GeneratorParser
         if (precedence < GeneratorParser.Precedence.Call)
           return result;
         List<Expression> arguments = this.ParseArguments();
-        result = new Expression.f()
+        result = new Expression.CallExpr()
         {
-          e = location,
-          a = result,
-          c = arguments
+          Location = location,
+          Function = result,
+          Arguments = arguments
         };
       }
       else
@@ -416,27 +416,27 @@ public class GeneratorParser
             return result;
           // A binary node with an empty identifier on the right stands in for the unfinished
           // operand when the requested position sits there.
-          Expression.d incomplete = new Expression.d()
+          Expression.BinaryExpr incomplete = new Expression.BinaryExpr()
           {
-            c = result,
-            e = new Expression.a()
+            Left = result,
+            Right = new Expression.Identifier()
             {
-              ebb = "",
-              e = location,
-              d = true
+              Text = "",
+              Location = location,
+              TraceEnabled = true
             }
           };
-          ((Expression) incomplete).e = location;
-          incomplete.a = token.Text;
+          ((Expression) incomplete).Location = location;
+          incomplete.Operator = token.Text;
           return incomplete;
         }
-        Expression.d binary = new Expression.d()
+        Expression.BinaryExpr binary = new Expression.BinaryExpr()
         {
-          c = result,
-          e = right
+          Left = result,
+          Right = right
         };
-        ((Expression) binary).e = location;
-        binary.a = token.Text;
+        ((Expression) binary).Location = location;
+        binary.Operator = token.Text;
         result = binary;
       }
       token = this.reader.PeekToken();

@@ -23,5 +23,10 @@ public interface ISshChannel : IDisposable
 	/// </summary>
 	void CloseInput();
 	void WaitForExit();
+	/// <summary>
+	/// While set, output is passed to DataReceived as it arrives; a caller attaches its handlers
+	/// first and then sets it.
+	/// </summary>
+	bool IsListening { get; set; }
 	int ExitCode { get; }
 }

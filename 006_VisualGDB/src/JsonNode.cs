@@ -345,18 +345,18 @@ static class EnvironmentChecker {
         string startMarker="---start-"+Guid.NewGuid().ToString()+"---";
         string endMarker="---end-"+Guid.NewGuid().ToString()+"---";
         Dictionary<string, string> interactiveVariables;
-        using (ISshChannel channel=connection.l2(null,"xterm",SortOrder2.Ascending)) {
+        using (ISshChannel channel=connection.StartShellChannel(null,"xterm",SortOrder2.Ascending)) {
             using (EnvironmentChecker.OutputCollector collector=new EnvironmentChecker.OutputCollector(endMarker)) {
-                channel.c_2+=new DataReceivedHandler(collector.OnDataReceived);
-                channel.h_2+=new EventCallback(collector.OnClosed);
-                channel.d_2=true;
+                channel.DataReceived+=new DataReceivedHandler(collector.OnDataReceived);
+                channel.Closed+=new EventCallback(collector.OnClosed);
+                channel.IsListening=true;
                 string command=string.Format("echo {0} && env && echo {1}\n",startMarker,endMarker);
                 byte[] commandBytes=Encoding.UTF8.GetBytes(command);
                 int attempt;
                 // Sends the same command up to three times, waiting up to the timeout after each
                 // send.
                 for(attempt=0;attempt<3;attempt++) {
-                    channel.b1.Write(commandBytes,0,commandBytes.Length);
+                    channel.InputStream.Write(commandBytes,0,commandBytes.Length);
                     if (collector.WaitForOutput(timeout)) break;
                 }
                 // The event stays set once signalled, so this returns at once if the loop already
@@ -364,7 +364,7 @@ static class EnvironmentChecker {
                 if (!collector.WaitForOutput(timeout)) {
                     // Byte 3 is Ctrl-C, which interrupts whatever the shell is still running
                     // before the channel is closed.
-                    channel.b1.Write(new byte[] {3},0,1);
+                    channel.InputStream.Write(new byte[] {3},0,1);
                     Logger.TraceLog.Log("Environment validation failed");
                     Logger.TraceLog.Log("Environment validation command line: "+command.TrimEnd());
                     string response=collector.Output ?? "";

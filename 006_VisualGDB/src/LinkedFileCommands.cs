@@ -1,5 +1,5 @@
 /// <summary>
-/// Search-folder node whose only context commands are m2 and h2, applied to the node's c.
+/// Search-folder node whose only context commands are EmbedTargetOutput and SetLinkerScript, applied to the node's target.
 /// </summary>
 class LinkedFileCommands : SearchFolderNode
 {
@@ -24,10 +24,10 @@ class LinkedFileCommands : SearchFolderNode
 			this.owner = owner;
 		}
 
-		public object CommandId { get { return global::CommandId.g1; } }
+		public object CommandId { get { return global::CommandId.ConfigFilesMenu; } }
 
 		/// <summary>
-		/// Anything that is not m2 or h2, including any ResultCode, does nothing here.
+		/// Anything that is not EmbedTargetOutput or SetLinkerScript, including any ResultCode, does nothing here.
 		/// </summary>
 		public void HandleCommand(CommandContext context, object command)
 		{
@@ -36,11 +36,11 @@ class LinkedFileCommands : SearchFolderNode
 				global::CommandId id = (global::CommandId)command;
 				switch (id)
 				{
-					case global::CommandId.m2:
-						((EmbeddedCMakeProject)(object)owner.Project).Model.v1(owner.c);
+					case global::CommandId.EmbedTargetOutput:
+						((EmbeddedCMakeProject)(object)owner.Project).Model.EmbedTargetOutput(owner.Target);
 						break;
-					case global::CommandId.h2:
-						((EmbeddedCMakeProject)(object)owner.Project).Model.d1(owner.c);
+					case global::CommandId.SetLinkerScript:
+						((EmbeddedCMakeProject)(object)owner.Project).Model.SetLinkerScript(owner.Target);
 						break;
 					default:
 						break;
@@ -57,8 +57,8 @@ class LinkedFileCommands : SearchFolderNode
 				global::CommandId id = (global::CommandId)command;
 				switch (id)
 				{
-					case global::CommandId.m2:
-					case global::CommandId.h2:
+					case global::CommandId.EmbedTargetOutput:
+					case global::CommandId.SetLinkerScript:
 						return true;
 					default:
 						break;

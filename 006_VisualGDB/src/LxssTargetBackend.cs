@@ -64,8 +64,22 @@ class LxssTargetBackend : ICommandContext, IDisposable
 			};
 		}
 
+		bool started;
+
+		/// <summary>The process's output is passed on from Start; setting this starts a process not started yet.</summary>
+		public bool IsListening
+		{
+			get => started;
+			set
+			{
+				if (value && !started)
+					Start();
+			}
+		}
+
 		public void Start()
 		{
+			started = true;
 			process.Start();
 			var stderr = new Thread(() => Pump(process.StandardError.BaseStream, true)) { IsBackground = true };
 			stderr.Start();
