@@ -15,7 +15,7 @@ using ZalmeZa.Commands;
 /// (LogCat). Commands go to TargetDevice unless a device is given with the call; with neither,
 /// adb picks the only connected device.
 /// </summary>
-public class AdbCommand
+public partial class AdbCommand
 {
 	/// <summary>A device adb reports as connected.</summary>
 	public class DeviceInfo

@@ -61,7 +61,7 @@ public partial class ArchiveReader : IDisposable
 
 	private Stream OpenMemberStream(long b, long a)
 	{
-		return new n(this, b, a);
+		return new BoundedStream(stream, b, a, "archive member", false);
 	}
 	private MemberHeader ReadHeader(long a)
 	{

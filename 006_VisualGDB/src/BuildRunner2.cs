@@ -182,7 +182,7 @@ internal class BuildRunner2 : BuildClientBase
                 throw new Exception("MSBuild projects must have the MSBuild subsystem selected in VisualGDB Project Properties.");
             // The clean runs inside ReloadForCleaning, and its false result is passed straight
             // back as failure.
-            if (!Context.ReloadForCleaning(() => subsystem.RunMakeClean(args.Settings.OutputDirectory, args.Settings.ToolchainPath)))
+            if (!Context.ReloadForCleaning(() => subsystem.CleanRemote(args.Settings.OutputDirectory, args.Settings.ToolchainPath)))
                 return false;
             return true;
         }
@@ -213,7 +213,7 @@ internal class BuildRunner2 : BuildClientBase
             }
 
 
-            return ss.RunMakeBuildPhased(args.Settings.OutputDirectory, args.Settings.ToolchainPath, args.Settings.Toolchain);
+            return ss.BuildRemoteMakefile(args.Settings.OutputDirectory, args.Settings.ToolchainPath, args.Settings.Toolchain);
         }
         else if (buildMode == BuildMode.PreBuild)
         {
@@ -301,7 +301,7 @@ internal class BuildRunner2 : BuildClientBase
         var ret = CustomPerformBuild(buildMode, args);
         Context.PluginListManager?.OnProjectBuildDone(buildMode, ret);
 
-        environment.OnBuildCommandCompleted(ConvertBuildModeToVirtualProjectBuildType(buildMode), ret);
+        environment.SetBuildMode(ConvertBuildModeToVirtualProjectBuildType(buildMode), ret);
         return ret;
     }
 }

@@ -65,7 +65,37 @@ class CCacheHelper
 
         // The records are only appended to the list; the returned string comes from the
         // installer's effective environment for the given scope.
-        return PackageDownloader.QemuInstaller.Instance.GetEffectiveEnvironment(scope);
+        return LocateCCache(scope);
+    }
+
+    /// <summary>
+    /// The full path of ccache.exe: the one set in the tool settings, else one on PATH. No ccache
+    /// package is bundled, so when none is found LocateOnly gives null and the other modes stop
+    /// with an error that says where to set it.
+    /// </summary>
+    public static string LocateCCache(AppDirectories.ArduinoToolIds scope)
+    {
+        string configured = HostHelpers.AppServices.AppSettings.Common.Tools.CCacheLocation;
+        if (!String.IsNullOrEmpty(configured) && File.Exists(configured))
+            return configured;
+
+        foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+        {
+            try
+            {
+                string candidate = Path.Combine(dir.Trim('"'), "ccache.exe");
+                if (dir != "" && File.Exists(candidate))
+                    return candidate;
+            }
+            catch (ArgumentException)
+            {
+                // A PATH entry with characters that a path can't hold is skipped.
+            }
+        }
+
+        if (scope == AppDirectories.ArduinoToolIds.LocateOnly)
+            return null;
+        throw new Exception("ccache.exe was not found. Please specify its location in the global settings (Full path to ccache.exe).");
     }
 
     public static void PrintCacheStatistics(ProjectContext4 output, DateTime timestamp, string cacheFolder)

@@ -386,7 +386,7 @@ class CompilerProbe : ProbeBase
 
             _client.Succeeds("echo", "NewFile > \"" + tmpRemoteDirectory + "/CreatedFile\"", null, null, null, -1, VisualGDBExtensibility.CommandFlags.None);
 
-            var info = HostHelpers.AppServices.HostConnectionFactory.Connections.ListDirectory(host.HostName, tmpRemoteDirectory, null, OverwriteMode.ListOnly, null);
+            var info = HostHelpers.AppServices.HostConnectionFactory.ListDirectory(host.HostName, tmpRemoteDirectory, null, OverwriteMode.ListOnly, null);
             // The remote directory is removed right after listing, before the results are
             // examined.
             _client.Succeeds("rm", "-rf \"" + tmpRemoteDirectory + "\"", null, null, null, -1, VisualGDBExtensibility.CommandFlags.None);

@@ -10,6 +10,15 @@ public partial class ConnectionFactory
     public readonly QuickSyncEngine SyncEngine = new QuickSyncEngine();
 
     /// <summary>
+    /// Lists a folder of the host the SSH connection goes to and the folders below it (those the
+    /// masks let through; null lists all), through the shared synchronization engine.
+    /// </summary>
+    public RemoteFileSet ListDirectory(SshConnectionWorker connection, string directory, IBuildLogHost log, OverwriteMode options, PathMask[] masks)
+    {
+        return SyncEngine.ListRemoteFolders(connection, directory, log, options, masks);
+    }
+
+    /// <summary>
     /// The account that commands on the host run under: the local user for the local machine, the
     /// user named in the settings, or else the user of the one saved connection to that host
     /// (null when there are several or none).

@@ -337,8 +337,11 @@ class CoverageReportBuilder : GcovConverterBase
 
 		if (connection.Backend is IHostConnectionInfo hostInfo)
 		{
-			var res = HostHelpers.AppServices.HostConnectionFactory.FileLocator.LocateFiles(hostInfo.HostName, directory, null, OverwriteMode.Default, PathMask.FromRules(new string[] { filter }, false));
-			return res?.Root?.Files ?? new string[0];
+			// The whole tree is listed and its files are then matched by name, as the local branch
+			// above matches them.
+			var res = HostHelpers.AppServices.HostConnectionFactory.ListDirectory(hostInfo.HostName, directory, null, OverwriteMode.Default, null);
+			var mask = PathMask.FromRules(new string[] { filter }, false)[0];
+			return res?.Root?.AllPaths.Where(mask.Matches).ToArray() ?? new string[0];
 		}
 		throw new Exception($"Don't know how to enumerate {filter} files on non-SSH target ({connection.RemoteSettings?.UserFriendlyHostName})");
 	}

@@ -37,6 +37,11 @@ public enum ItemKind2
 	Kind31 = 31,
 	Kind32 = 32,
 	Kind33 = 33,
+	// The named kinds a validated node of the code model is read by (ValidationResult.IsValid);
+	// the engine's own numbers above stay as they are.
+	FuncGroup = 100,
+	Namespace = 101,
+	Function = 102,
 }
 
 public enum OperationMode

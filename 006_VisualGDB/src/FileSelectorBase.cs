@@ -125,6 +125,30 @@ public abstract class FileSelectorBase : UserControl
 		return string.IsNullOrEmpty(result?.HostName) ? null : result;
 	}
 
+	/// <summary>
+	/// Expands the project's macros in a path about to be browsed, so that the dialog starts in the
+	/// folder it names. Returns the project's variables when the path had macros (CollapseMacros
+	/// then puts them back into the picked path), else null.
+	/// </summary>
+	protected VariableManager ExpandMacros(ref string path)
+	{
+		var variables = AutoResolvePaths ? Project?.CommandTransformer : null;
+		if (variables == null || path == null || !path.Contains("$("))
+			return null;
+		path = variables.ExpandVariables(path);
+		return variables;
+	}
+
+	/// <summary>
+	/// Writes a picked path with the macros of the variables ExpandMacros returned, where the path
+	/// lies under their values; with no variables the path stays as it is.
+	/// </summary>
+	protected void CollapseMacros(VariableManager variables, ref string path)
+	{
+		if (variables != null && !string.IsNullOrEmpty(path))
+			path = variables.ToMacroPath(path);
+	}
+
 	protected override void OnHandleCreated(EventArgs e)
 	{
 		base.OnHandleCreated(e);

@@ -342,8 +342,8 @@ public class FolderSelector: FileSelectorBase
 				string root = null;
 				if (!string.IsNullOrEmpty(currentName))
 					root = PathHelper.GetDirectoryName(currentName);
-				AdbCommand.CommandResult cfg = AdbCommand.CommandResult.d(sessionKey);
-				string selected = HostHelpers.ResolveAndCache(new MessageHandler(cfg.e), _UseRemoteHost, root, cfg.g, null);
+				AdbCommand.CommandResult cfg = AdbCommand.CommandResult.Get(sessionKey);
+				string selected = HostHelpers.ResolveAndCache(new MessageHandler(cfg.Handle), _UseRemoteHost, root, cfg.RootOfMappedFolder, null);
 				// A null result from ResolveAndCache means nothing was picked, so the current text
 				// is kept.
 				if (selected == null)
@@ -414,7 +414,7 @@ public class FolderSelector: FileSelectorBase
 		if (_HostChanging != null)
 			_HostChanging(this, ref _HostSettings);
 
-		VariableManager fileserv = j(ref text);
+		VariableManager fileserv = ExpandMacros(ref text);
 
 		if (_PathChanged != null)
 			_PathChanged(this, ref text);
@@ -435,7 +435,7 @@ public class FolderSelector: FileSelectorBase
 		// Text is assigned only on success, so cancelling keeps the previous value.
 		if (ResolvePath(ref text))
 		{
-			f(fileserv, ref text);
+			CollapseMacros(fileserv, ref text);
 			Text = text;
 		}
 	}

@@ -83,7 +83,7 @@ internal class GcovConverterBase
 		{
 			StartInfo = new ProcessStartInfo
 			{
-				FileName = LinuxProfiler2.v,
+				FileName = LinuxProfiler2.QuickSymbolsPath,
 				Arguments = $"--gcov \"{gcovOutputPath}\" \"{converterOutputPath}\"",
 				UseShellExecute = false,
 				CreateNoWindow = true,

@@ -80,7 +80,7 @@ public interface IDataChannel
 	void Validate(out ValidationResult result);
 	[return: MarshalAs(UnmanagedType.BStr)]
 	string GetSymbolDetails(int index, [MarshalAs(UnmanagedType.IUnknown)] object context, [MarshalAs(UnmanagedType.BStr)] out string name, out int start, out int end, [MarshalAs(UnmanagedType.BStr)] out string text1, [MarshalAs(UnmanagedType.BStr)] out string text2, [MarshalAs(UnmanagedType.BStr)] out string text3);
-	void AnalyzeDataTable(out int count1, out int count2, out int count3, out int count4, out int count5, out int count6, out IndexHeader header);
+	void AnalyzeDataTable(out int count1, out int count2, out int count3, out int count4, out int count5, out int count6, out ScanMode2 header);
 	void GetLibraryEntry(int index, out string name, out string value, out string description, out int flags);
 	string GetExportedFunction(int index, int length, out string suffix);
 	void GetRange(out int start, out int end, out int step, out int count);

@@ -128,7 +128,7 @@ public class LicenseForm : BaseForm2 {
         this.fsInstallDir.Location = new System.Drawing.Point(121, 41);
         this.fsInstallDir.MinimumSize = new System.Drawing.Size(300, 20);
         this.fsInstallDir.ControlName = "fsInstallDir";
-        ((FileSelectorBase)this.fsInstallDir).e = null;
+        ((FileSelectorBase)this.fsInstallDir).DefaultPath = null;
         this.fsInstallDir.Size = new System.Drawing.Size(369, 24);
         this.fsInstallDir.TabIndex = 1;
         label1.AutoSize = true;

@@ -37,7 +37,7 @@ public struct BrowserIndexData
 	public int EndLine;
 	public int ColumnCount;
 	public readonly int TotalCount;
-	public readonly IndexHeader Header;
+	public readonly ScanMode2 Header;
 	public readonly bool IsValid;
 
 	/// <summary>

@@ -1,4 +1,5 @@
 using BSPEngine;
+using System.Linq;
 using BSPEngine.AdvancedPackages;
 using System.IO;
 using System.Xml.Serialization;
@@ -10,6 +11,15 @@ namespace VisualGDB.Backend
 		public PackageSummary[] Packages;
 
 		public string UnsupportedVersionWarning;
+
+		/// <summary>
+		/// The package of the given kind with this ID and (when given) version; null when the
+		/// catalog has none.
+		/// </summary>
+		public T FindProgramPackage<T>(string id, string version) where T : PackageSummary
+		{
+			return Packages?.OfType<T>().FirstOrDefault(p => p.PackageID == id && (version == null || p.PackageVersion == version));
+		}
 
         /// <summary>
         /// XmlSerializer can only read and write the Packages array polymorphically for subclasses
