@@ -54,9 +54,9 @@ internal class CodeDatabaseBuilder
         // Without a pack expression, the path prefix maps to the source folder under OutputPath;
         // with one, the pack is addressed with the fixed values 2 and 7.
         if (PackPathExpression == null)
-            packPathExpression = "pack:" + PackerOptions.Context.PathPrefix + "/=" + OutputPath + "\\source";
+            packPathExpression = "pack:" + PackerOptions.Context.RemoteQualifier + "/=" + OutputPath + "\\source";
         else
-            packPathExpression = string.Format("pack:{0}/={1}:{2},{3}", PackerOptions.Context.PathPrefix, PackPathExpression, 2, 7);
+            packPathExpression = string.Format("pack:{0}/={1}:{2},{3}", PackerOptions.Context.RemoteQualifier, PackPathExpression, 2, 7);
         string packDBDir = Path.Combine(OutputPath, "CodeDB.auto");
         using (var pack = OpenReaderForPack(packDBDir, packPathExpression))
         {

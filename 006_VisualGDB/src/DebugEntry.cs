@@ -87,6 +87,84 @@ public class DebugEntry
 		return result.ToArray();
 	}
 
+	/// <summary>
+	/// Reads one attribute value of the given form from the reader's position (in a unit of this
+	/// header: the size of addresses and offsets come from it). Strings give a StringValue, numbers
+	/// an AttributeValue; blocks and expressions are passed over and give null, as does every form
+	/// when skip is set (the value is read past and dropped).
+	/// </summary>
+	public AttributeList.AttributeValues ReadAttributeValue(ObjectFile.BinaryReadHelper r, AttributeReadContext context, ZalmeZa.ELFParser.DwarfConstants.dwarf_form form, byte[] buffer, bool skip)
+	{
+		AttributeList.AttributeValues value = ReadAttributeValue(r, context, form, buffer);
+		return skip ? null : value;
+	}
+
+	AttributeList.AttributeValues ReadAttributeValue(ObjectFile.BinaryReadHelper r, AttributeReadContext context, ZalmeZa.ELFParser.DwarfConstants.dwarf_form form, byte[] buffer)
+	{
+		int size;
+		switch (form)
+		{
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_string:
+				return new AttributeList.AttributeValues.StringValue(form, r.ReadString());
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_strp:
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_line_strp:
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_strp_sup:
+				return new AttributeList.AttributeValues.StringValue(form, r.ReadAddress(OffsetSize));
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_strx:
+				return new AttributeList.AttributeValues.StringValue(form, context.StringOffsetsBase, r.ReadULEB128());
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_strx1:
+				return new AttributeList.AttributeValues.StringValue(form, context.StringOffsetsBase, r.ReadAddress(1));
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_strx2:
+				return new AttributeList.AttributeValues.StringValue(form, context.StringOffsetsBase, r.ReadAddress(2));
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_strx3:
+				return new AttributeList.AttributeValues.StringValue(form, context.StringOffsetsBase, r.ReadAddress(3));
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_strx4:
+				return new AttributeList.AttributeValues.StringValue(form, context.StringOffsetsBase, r.ReadAddress(4));
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_data1:
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_flag:
+				size = 1;
+				break;
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_data2:
+				size = 2;
+				break;
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_data4:
+				size = 4;
+				break;
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_data8:
+				size = 8;
+				break;
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_addr:
+				size = AddressSize;
+				break;
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_sec_offset:
+				size = OffsetSize;
+				break;
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_udata:
+				return new AttributeList.AttributeValues.AttributeValue(form, r.ReadULEB128());
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_data16:
+				// An MD5 checksum of a file (DW_LNCT_MD5): read and passed over.
+				r.Position += 16;
+				return null;
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_block:
+				r.Position = r.ReadULEB128() + r.Position;
+				return null;
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_block1:
+				r.Position = r.ReadByte() + r.Position;
+				return null;
+			case ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_block2:
+				r.Position = (long)r.ReadAddress(2) + r.Position;
+				return null;
+			default:
+				throw new InvalidDataException(string.Format("Unsupported DWARF form 0x{0:x} in a line table", (int)form));
+		}
+		if (r.Read(buffer, 0, size) != size)
+			throw new IOException("Cannot read a DWARF attribute value");
+		ulong number = 0;
+		for (int i = size - 1; i >= 0; i--)
+			number = (number << 8) | buffer[i];
+		return new AttributeList.AttributeValues.AttributeValue(form, number);
+	}
+
 	public class AttributeList
 	{
 		/// <summary>
@@ -116,6 +194,52 @@ public class DebugEntry
 				}
 
 				public ulong GetValue() => _value;
+			}
+
+			/// <summary>
+			/// A string value: held in the entry itself (DW_FORM_string), at an offset into
+			/// .debug_str or .debug_line_str (DW_FORM_strp, DW_FORM_line_strp), or by its index in
+			/// the unit's string offsets (DW_FORM_strx*).
+			/// </summary>
+			public class StringValue : AttributeValues
+			{
+				readonly string _Text;
+				readonly ulong _Offset;
+				readonly ulong _OffsetsBase;
+				readonly bool _Indexed;
+
+				public StringValue(ZalmeZa.ELFParser.DwarfConstants.dwarf_form form, string text)
+					: base(form)
+				{
+					_Text = text;
+				}
+
+				public StringValue(ZalmeZa.ELFParser.DwarfConstants.dwarf_form form, ulong offset)
+					: base(form)
+				{
+					_Offset = offset;
+				}
+
+				public StringValue(ZalmeZa.ELFParser.DwarfConstants.dwarf_form form, ulong offsetsBase, ulong index)
+					: base(form)
+				{
+					_OffsetsBase = offsetsBase;
+					_Offset = index;
+					_Indexed = true;
+				}
+
+				/// <summary>The text, read from the file's string section when it is not held inline.</summary>
+				public string GetString(DwarfReader dwarf)
+				{
+					if (_Text != null)
+						return _Text;
+					if (_Indexed)
+						throw new InvalidDataException("String index forms need the .debug_str_offsets section, which is not read here");
+					var section = Form == ZalmeZa.ELFParser.DwarfConstants.dwarf_form.DW_FORM_line_strp ? dwarf.LineStringSection : dwarf.StringSection;
+					var strings = section.Read(true);
+					strings.Position = (long)_Offset;
+					return strings.ReadString();
+				}
 			}
 		}
 	}

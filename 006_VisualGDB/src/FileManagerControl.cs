@@ -738,7 +738,7 @@ public class FileManagerControl : DpiAwareUserControl
                     current.FullPath = ((parent != null) ? (parent.Info.FullPath + "/") : "/") + current.Name;
                     FileManagerControl.FolderNode node = new FileManagerControl.FolderNode(current)
                     {
-                        e = true
+                        IsCollapsed = true
                     };
                     if (node.Info.Kind == FileManagerControl.FileEntry2.FileKind.Directory)
                     {
@@ -1018,9 +1018,9 @@ public class FileManagerControl : DpiAwareUserControl
                     else if (list.Count > 1)
                     {
                         FolderBrowser browser = new FolderBrowser();
-                        if (browser.w(true) == System.Windows.Forms.DialogResult.OK)
+                        if (browser.ShowDialog(true) == System.Windows.Forms.DialogResult.OK)
                         {
-                            string targetFolder = browser.i;
+                            string targetFolder = browser.CurrentPath;
                             foreach (FileManagerControl.FolderNode item in list)
                             {
                                 string itemPath = item.Info.FullPath;

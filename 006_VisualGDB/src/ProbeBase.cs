@@ -71,6 +71,29 @@ public class ProbeBase
 		public bool ImpliesCMake;
 
 		public bool IsAppleToolchain => (CompilerVersion?.Target ?? GCCDumpMachineOutput)?.Contains("apple") == true;
+
+		/// <summary>
+		/// Writes what the toolchain test found into a configuration makefile, as comments (make
+		/// ignores them): the versions of the compiler, linker, debugger and make that answered,
+		/// and the target the compiler builds for.
+		/// </summary>
+		public void WriteToMakeFile(System.IO.TextWriter writer)
+		{
+			writer.WriteLine("#Toolchain test results");
+			void WriteVersion(string tool, VersionQueryResult result)
+			{
+				if (!string.IsNullOrEmpty(result?.Version))
+					writer.WriteLine("#" + tool + ": " + result.Version);
+			}
+			WriteVersion("Compiler", CompilerVersion ?? Compiler);
+			WriteVersion("Linker", Linker);
+			WriteVersion("Debugger", Debugger);
+			WriteVersion("Make", Make);
+			string target = CompilerVersion?.Target ?? GCCDumpMachineOutput;
+			if (!string.IsNullOrEmpty(target))
+				writer.WriteLine("#Target: " + target.Trim());
+			writer.WriteLine("");
+		}
 	}
 
 	/// <summary>

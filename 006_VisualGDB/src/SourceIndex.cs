@@ -64,6 +64,20 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 
 		// Initialize receives this object as its callback, so it runs last, after every field the
 		// callbacks read has been assigned.
+		Initialize();
+	}
+
+	bool _Initialized;
+
+	/// <summary>
+	/// Hands the engine this object as its callback; the constructor does it, so a later call
+	/// (after the pack's blobs are read) finds it done.
+	/// </summary>
+	public void Initialize()
+	{
+		if (_Initialized)
+			return;
+		_Initialized = true;
 		Index.Initialize(this);
 	}
 

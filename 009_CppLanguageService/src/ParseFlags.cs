@@ -33,6 +33,8 @@ public enum ParseFlags
 	UseCache = 0x400,
 	/// <summary>Slow checks (static analysis) on top of the parse.</summary>
 	DetailedAnalysis = 0x800,
+	/// <summary>Files are indexed on the engine's worker threads in the background.</summary>
+	BackgroundIndexing = 0x1000,
 	Default = Symbols | Classes | Functions | Scopes | LineTable | ParseTree,
 	All = Default | SymbolTable | NameTypes | StatementOpenBrace | DetailedAnalysis,
 }

@@ -97,6 +97,23 @@ namespace BSPEngine
 		}
 
 		/// <summary>
+		/// Writes the toolchain's tools as makefile variables: ToolchainDir (the folder the tool paths
+		/// start with) and CC, CXX, LD (linking through the C++ driver), AR and OBJCOPY, in the form
+		/// MakeToolName gives, with forward slashes.
+		/// </summary>
+		public void WriteToMakeFile(TextWriter writer)
+		{
+			writer.WriteLine("#Toolchain");
+			writer.WriteLine("ToolchainDir := " + Directory.Replace('\\', '/'));
+			writer.WriteLine("CC := " + MakeToolName("gcc", false, Toolchain.GCCExecutable).Replace('\\', '/'));
+			writer.WriteLine("CXX := " + MakeToolName("g++", false, Toolchain.GXXExecutable).Replace('\\', '/'));
+			writer.WriteLine("LD := $(CXX)");
+			writer.WriteLine("AR := " + MakeToolName("ar", false, null).Replace('\\', '/'));
+			writer.WriteLine("OBJCOPY := " + MakeToolName("objcopy", false, null).Replace('\\', '/'));
+			writer.WriteLine("");
+		}
+
+		/// <summary>
 		/// PATH entries for running the tools: BinaryDirectory first, then AdditionalPathDirectories
 		/// (relative to the toolchain's folder).
 		/// </summary>
