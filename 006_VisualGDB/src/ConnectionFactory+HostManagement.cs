@@ -809,7 +809,8 @@ public partial class ConnectionFactory
                     RefCount = refCount,
                     FirstUsedAt = createdAt,
                     LastUsedAt = releasedAt,
-                    Remote = target.Connection.RemoteInfo
+                    Remote = target.Connection.RemoteInfo,
+                    TrafficCounters = target.Connection.GetTransferredByteCounts()
                 };
             }
         }
@@ -829,6 +830,8 @@ public partial class ConnectionFactory
             public DateTime FirstUsedAt;
             public DateTime LastUsedAt;
             public RemoteFileSystem.HostInfo Remote;
+            /// <summary>Bytes sent and received through the session's channels so far.</summary>
+            public SshConnectionWorker.ByteCounts TrafficCounters;
         }
     }
 }

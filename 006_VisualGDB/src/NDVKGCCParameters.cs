@@ -105,7 +105,7 @@ class KernelGccSpecsDetector
 						int t = HostHelpers.AppServices.AppSettings.Common.Other.EnvironmentCheckTimeout;
 						result.VariableMismatches = EnvironmentChecker.FindEnvironmentMismatches(Host, connection.HostName, t);
 					}
-					result.ToolchainStatus = CompilerProbe.GetToolchainStatus(Host);
+					result.ToolchainStatus = CompilerProbe.MeasureClockOffset(Host);
 					return result;
 				}
 			}

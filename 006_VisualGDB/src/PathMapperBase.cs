@@ -67,7 +67,7 @@ internal class PathMapperBase
 		if (path == null)
 			return null;
 		if (varSource != null)
-			path = varSource.ExpandFileName(path);
+			path = varSource.ResolveFilePath(path);
 
 		string local = path.Replace('/', '\\');
 		foreach (MappedDirectory mapping in _Mappings)
@@ -100,7 +100,7 @@ internal class PathMapperBase
 				string rest = path.Substring(mapping.Source.TrimEnd('/').Length).TrimStart('/').Replace('/', '\\');
 				string local = mapping.Target.TrimEnd('\\', '/');
 				string result = rest.Length == 0 ? local : local + "\\" + rest;
-				return lfs != null ? lfs.ExpandFileName(result) : result;
+				return lfs != null ? lfs.ResolveFilePath(result) : result;
 			}
 		}
 		return path;

@@ -85,7 +85,7 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 		// result is null and callers must check for it.
 		if (project is CMakeProject q)
 		{
-			if (q.b_2() is ProjectBase fullProject)
+			if (project.GetReport() is ProjectBase fullProject)
 				return new ProjectItemContext(fullProject, manager);
 			else
 				return null;

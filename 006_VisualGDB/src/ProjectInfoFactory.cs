@@ -75,7 +75,7 @@ public class ProjectInfoFactory
 				else
 				{
 					coverage.Clear();
-					foreach (var item in project.AllReferencedProjects)
+					foreach (var item in project.ReferencedProjectContexts)
 					{
 						var source = item.GetBuildSubsystemAs<ICodeCoverageSource>(false);
 						if (source != null)

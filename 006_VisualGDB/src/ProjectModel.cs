@@ -905,9 +905,9 @@ internal partial class ProjectModel
 		{
 			get
 			{
-				// Active targets are those whose o1 is null. A null Targets array yields an empty
+				// Active targets are those whose ParentFolder is null (not put in a virtual folder). A null Targets array yields an empty
 				// result.
-				return this.Targets.EnsureNotNull().Where((BuildTarget a) => a.o1 == null).ToArray();
+				return this.Targets.EnsureNotNull().Where((BuildTarget a) => a.ParentFolder == null).ToArray();
 			}
 		}
 

@@ -33,11 +33,11 @@ public class SshDiagnosticsForm : BaseForm2
         // The list is rebuilt from scratch each tick, so row selection and scroll position do not
         // survive a refresh.
         lvSessions.Items.Clear();
-        foreach (SshSessionInfo session in HostHelpers.AppServices.HostConnectionFactory.GetPoolEntries())
+        foreach (ConnectionFactory.ConnectionPool.SshSessionInfo session in HostHelpers.AppServices.HostConnectionFactory.GetPoolEntries())
         {
-            ListViewItem item = new ListViewItem(session.SessionName);
-            item.SubItems.Add(session.IsMainSession.ToString());
-            TimeSpan uptime = DateTime.Now - session.StartTime;
+            ListViewItem item = new ListViewItem(session.Key);
+            item.SubItems.Add(session.IsActive.ToString());
+            TimeSpan uptime = DateTime.Now - session.FirstUsedAt;
             // Minutes are not wrapped into hours: an uptime of 1 h 5 min 7 s shows as "65:07".
             item.SubItems.Add(string.Format("{0}:{1:d2}", (int)uptime.TotalMinutes, (int)uptime.Seconds));
             // Idle time is only meaningful when nothing holds the session; any referenced session
@@ -46,15 +46,15 @@ public class SshDiagnosticsForm : BaseForm2
                 item.SubItems.Add("N/A");
             else
             {
-                TimeSpan idle = DateTime.Now - session.LastActivityTime;
+                TimeSpan idle = DateTime.Now - session.LastUsedAt;
                 item.SubItems.Add(string.Format("{0}:{1:d2}", (int)idle.TotalMinutes, (int)idle.Seconds));
             }
             // Sub-items must be added in the same order as the columns in InitializeComponent, or
             // values land under the wrong headers.
             item.SubItems.Add(session.RefCount.ToString());
             item.SubItems.Add(session.ActiveChannels.ToString());
-            item.SubItems.Add(SizeFormatter.FormatSizeWithSuffix(session.TrafficCounters.TotalBytesSent, false));
-            item.SubItems.Add(SizeFormatter.FormatSizeWithSuffix(session.TrafficCounters.TotalBytesReceived, false));
+            item.SubItems.Add(SizeFormatter.FormatSizeWithSuffix(session.TrafficCounters.BytesSent, false));
+            item.SubItems.Add(SizeFormatter.FormatSizeWithSuffix(session.TrafficCounters.BytesReceived, false));
             lvSessions.Items.Add(item);
         }
     }

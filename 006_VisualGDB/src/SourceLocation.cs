@@ -16,6 +16,10 @@ public struct SourceLocation
     public int FilesDeleted;
     public int Directories;
     public int Symlinks;
+    /// <summary>
+    /// Files that could not be sent or updated (each also gave a warning).
+    /// </summary>
+    public int FailedFiles;
 
     /// <summary>
     /// The size of all files of the synchronized folder: those sent and those already up to date.
@@ -33,6 +37,7 @@ public struct SourceLocation
             FilesDeleted = first.FilesDeleted + second.FilesDeleted,
             Directories = first.Directories + second.Directories,
             Symlinks = first.Symlinks + second.Symlinks,
+            FailedFiles = first.FailedFiles + second.FailedFiles,
         };
     }
 

@@ -39,7 +39,7 @@ public struct SourceFile {
     public LanguageTokenType Kind;
 
     public string DisplayPath {
-        get { return ScopeName.Format(FilePath, ContextInfo.Default); }
+        get { return ScopeName.Normalize(FilePath, ContextInfo.Default); }
     }
 
     /// <summary>

@@ -232,6 +232,7 @@ namespace ManagedLibSSH2.QuickSync
 				catch (Exception ex)
 				{
 					Warn(log, QuickSyncWarningType.CannotCreateTargetFile, target, ex);
+					result.FailedFiles++;
 				}
 			}
 			foreach (var subdir in subdirs)
@@ -316,6 +317,7 @@ namespace ManagedLibSSH2.QuickSync
 				catch (Exception ex)
 				{
 					Warn(log, QuickSyncWarningType.CannotUpdateLocalFile, local.FullName, ex);
+					result.FailedFiles++;
 				}
 			}
 			foreach (var dir in remote.Subdirectories)

@@ -13,5 +13,7 @@ namespace VisualGDB.Backend.Subsystems.Debugging
         public DebugMethodReference DebugMethod;
         public LanlaLix.Logic.EmbeddedDynamicAnalysisSettings DynamicAnalysisSettings;
         public EmbeddedSoftwareTracingSettings SoftwareTracingSettings;
+        /// <summary>Code coverage collection for the device (null when never set up).</summary>
+        public RemoteDebugSubsystemSettings.CodeCoverageSettings CodeCoverage;
     }
 }
