@@ -52,6 +52,15 @@ public class RemoteFileSystem : IDisposable
 	int connectionAttempts;
 	string userName;
 	volatile bool disposed;
+	int activeChannels;
+
+	/// <summary>Channels (commands and shells) opened on the session and not yet disposed.</summary>
+	public int ActiveChannels => Volatile.Read(ref activeChannels);
+
+	/// <summary>Counts a channel opened on the session; ChannelReleased undoes it when the channel is disposed.</summary>
+	protected internal void ChannelOpened() => Interlocked.Increment(ref activeChannels);
+
+	protected internal void ChannelReleased() => Interlocked.Decrement(ref activeChannels);
 
 	public ExpectedEnvironmentStyle EnvironmentStyle;
 	/// <summary>Zero sends no keep-alive messages.</summary>
@@ -176,7 +185,8 @@ public class RemoteFileSystem : IDisposable
 	{
 		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
 		Interlocked.Increment(ref d2.a);
-		return new SshCommandChannel(c.CreateCommand(commandText));
+		ChannelOpened();
+		return new SshCommandChannel(c.CreateCommand(commandText)) { Released = ChannelReleased };
 	}
 
 	/// <summary>

@@ -17,6 +17,10 @@ public class SshCommandChannel : ISshChannel
 
 	DataReceivedHandler dataReceived;
 	int pumping;
+	int released;
+
+	/// <summary>Called once when the channel is disposed (the session counts its open channels by it).</summary>
+	internal Action Released;
 
 	public event DataReceivedHandler DataReceived
 	{
@@ -205,5 +209,7 @@ public class SshCommandChannel : ISshChannel
 	{
 		Interrupt();
 		command.Dispose();
+		if (Interlocked.Exchange(ref released, 1) == 0)
+			Released?.Invoke();
 	}
 }

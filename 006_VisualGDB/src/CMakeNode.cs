@@ -67,7 +67,7 @@ abstract class CMakeNode
 		if (tokens.Current.Line == null)
 			return null;
 
-		if (tokens.Current.Kind == TokenScanner.TokenKind.Bracket)
+		if (tokens.Current.Kind == TokenizerFactory.TokenScanner.TokenKind.Bracket)
 		{
 			char firstChar = tokens.Current.Value.FirstOrDefault();
 			// Closing tokens are returned as nodes so that BracketNode.Parse can check they match
@@ -207,7 +207,7 @@ abstract class CMakeNode
 			if (tokens.Current.Line == null)
 				return null;
 
-			if (tokens.Current.Kind != TokenScanner.TokenKind.Identifier)
+			if (tokens.Current.Kind != TokenizerFactory.TokenScanner.TokenKind.Identifier)
 				throw new ParseException("Unexpected " + tokens.Current.Value, tokens.Current);
 
 			var nameToken = tokens.Current;
@@ -402,7 +402,7 @@ abstract class CMakeNode
 			{
 				if (_Text != null)
 					return _Text;
-				if (Begin.Kind == TokenScanner.TokenKind.QuotedString || Begin.Kind == TokenScanner.TokenKind.MultilineString)
+				if (Begin.Kind == TokenizerFactory.TokenScanner.TokenKind.QuotedString || Begin.Kind == TokenizerFactory.TokenScanner.TokenKind.MultilineString)
 					return Unquote(Begin.Value);
 				// An unquoted token has its escaped quotes turned into plain quotes.
 				if (Begin.Value?.Contains("\\\"") ?? false)
@@ -457,7 +457,7 @@ abstract class CMakeNode
 
 		public static BracketNode Parse(IEnumerator<TokenizerFactory.Token> tokens)
 		{
-			if (tokens.Current.Kind != TokenScanner.TokenKind.Bracket)
+			if (tokens.Current.Kind != TokenizerFactory.TokenScanner.TokenKind.Bracket)
 				throw new ParseException("Unexpected " + tokens.Current.Value, tokens.Current);
 
 			string openText = tokens.Current.Value;

@@ -810,7 +810,8 @@ public partial class ConnectionFactory
                     FirstUsedAt = createdAt,
                     LastUsedAt = releasedAt,
                     Remote = target.Connection.RemoteInfo,
-                    TrafficCounters = target.Connection.GetTransferredByteCounts()
+                    TrafficCounters = target.Connection.GetTransferredByteCounts(),
+                    ActiveChannels = target.Connection.ActiveChannels
                 };
             }
         }
@@ -832,6 +833,8 @@ public partial class ConnectionFactory
             public RemoteFileSystem.HostInfo Remote;
             /// <summary>Bytes sent and received through the session's channels so far.</summary>
             public SshConnectionWorker.ByteCounts TrafficCounters;
+            /// <summary>Channels open on the session.</summary>
+            public int ActiveChannels;
         }
     }
 }

@@ -11,18 +11,41 @@ public class DeviceSession : IConnection
 {
     protected readonly Process s = new Process();
     readonly ControllerBase controller;
-    readonly bool redirectOutput;
+    bool redirectOutput;
     readonly bool viaLauncher;
     readonly ConsoleInterrupts.IInterruptHandler interruptHandler;
     readonly object startLock = new object();
     bool started, disposed;
 
-    public DeviceSession(CommandLineAction action, ControllerBase controller, string launcher = null, bool useCtrlBreak = false, ConsoleInterrupts.IInterruptTarget interruptTarget = null, bool autoStart = true)
-        : this(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, controller, launcher, useCtrlBreak, interruptTarget, true)
+    /// <summary>
+    /// The action's process, not started yet (see Start, StartAndForget); with redirectOutput its
+    /// output lines go to the controller.
+    /// </summary>
+    public DeviceSession(CommandLineAction action, ControllerBase controller, string launcher = null, bool useCtrlBreak = false, ConsoleInterrupts.IInterruptTarget interruptTarget = null, bool redirectOutput = true)
+        : this(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, controller, launcher, useCtrlBreak, interruptTarget, redirectOutput)
     {
-        if (autoStart)
-            Start();
     }
+
+    /// <summary>
+    /// Makes the process run in a console window of its own, where the user sees its output and
+    /// can type its input; its output then does not go to the controller (only its exit does).
+    /// Throws once the process has been started.
+    /// </summary>
+    public void RunInConsoleWindow()
+    {
+        if (started)
+            throw new InvalidOperationException("The process has already been started");
+        redirectOutput = false;
+        var info = s.StartInfo;
+        info.CreateNoWindow = false;
+        info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = false;
+    }
+
+    /// <summary>
+    /// Starts the process without waiting for it: its output and exit reach the controller as
+    /// they come (see Start).
+    /// </summary>
+    public void StartAndForget() => Start();
 
     /// <summary>
     /// With redirectOutput, stdin, stdout and stderr are redirected and the output is passed to

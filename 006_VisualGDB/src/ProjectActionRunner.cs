@@ -485,7 +485,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
         else
         {
             var session = new DeviceSession(action, handler,
-                m_AbortedEvent != null ? ProjectInfo2.GetLocalNonInteractiveEnvironment(true) : null,
+                m_AbortedEvent != null ? ProjectInfo2.FindAgentExecutable(true) : null,
                 true, null, true);
             if ((flags & CommandFlags.RunInSeparateWindow) == CommandFlags.RunInSeparateWindow)
                 session.RunInConsoleWindow();
@@ -911,7 +911,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
         public ActionListRunner(ProjectContext4 ctx, bool runInBackground)
         {
             m_Context = ctx;
-            m_Context.EnsureInitialized();
+            ProjectContext4.EnsureAssembliesLoaded();
             m_RunInBackground = runInBackground;
         }
 

@@ -198,17 +198,18 @@ internal partial class ProjectContext4 : ProjectInfo2
         this.DefaultRemoteHost = HostShortcuts.HostSettings;
         if (this.DefaultRemoteHost != null)
         {
-            // Host settings are first expanded through the variable manager and then passed to c2
-            // along with ccg. The same two steps are applied to both the default and the active
-            // host.
+            // Host settings are first expanded through the variable manager and then have their
+            // alias resolved by the connection factory (without asking the user; OpenTarget
+            // resolves a remaining alias again). The same two steps are applied to both the
+            // default and the active host.
             this.DefaultRemoteHost = CommandTransformer.p(this.DefaultRemoteHost);
-            this.DefaultRemoteHost = g1.c2(this.DefaultRemoteHost, this.ccg);
+            this.DefaultRemoteHost = connectionFactory?.ResolveAlias(this.DefaultRemoteHost, false) ?? this.DefaultRemoteHost;
         }
         AlternateRemoteHost = HostShortcuts.ActiveHostSettings;
         if (AlternateRemoteHost != null)
         {
             AlternateRemoteHost = CommandTransformer.p(AlternateRemoteHost);
-            AlternateRemoteHost = g1.c2(AlternateRemoteHost, this.ccg);
+            AlternateRemoteHost = connectionFactory?.ResolveAlias(AlternateRemoteHost, false) ?? AlternateRemoteHost;
         }
 
         // When no toolchain provider matches the host, key and kind, a toolchain can still be
@@ -227,8 +228,8 @@ internal partial class ProjectContext4 : ProjectInfo2
         }
 
         // The hosts are passed to the variable manager only after both are final, after expansion
-        // and c2.
-        this.CommandTransformer.z(this.DefaultRemoteHost, this.AlternateRemoteHost);
+        // and alias resolution.
+        this.CommandTransformer.SetHosts(this.DefaultRemoteHost, this.AlternateRemoteHost);
 
         //Allows us to support specific cases when the Linux software is executing under Cygwin/MSys and we are compiling it for a completely different platform that needs the MinGW paths
         if (base.ProjectConfiguration.Project.CustomSourceDirectories?.PathStyle == VisualGDBProjectHelpers.GDBPathStyle.CygwinCygdrive)

@@ -546,14 +546,14 @@ class QMakeBuildContext : IToolchainConfigurator, IStateHolder, IDisposable
     #region Build operations
     public BuildSettingsTemplate CreateBuildSettingsTemplate(FileFilterSet c, ProjectSettingsContext context)
     {
-        BSPEngine.ToolFlags toolflags = ProjectWizardBase.ExpandToolFlags(GetToolFlags());
+        BSPEngine.ToolFlags toolflags = ProjectWizardBase.NormalizeFlags(GetToolFlags());
         // Only relative linker scripts that do not point above the source tree are added to the
         // file filter.
         if (!string.IsNullOrEmpty(toolflags.LinkerScript) && !Path.IsPathRooted(toolflags.LinkerScript) && !toolflags.LinkerScript.StartsWith(".."))
             c.Entries.Add(toolflags.LinkerScript);
 
         c.ExcludedFiles["QMake Project files"] = true;
-        c.IncludedFiles[Path.Combine(ProjectContext.ProjectFolder, QMakeBuildSubsystem2.AppendProExtension(c.Owner.ConfigurationName))] = true;
+        c.IncludedFiles[Path.Combine(ProjectContext.ProjectFolder, QMakeBuildSubsystem2.AppendProExtension(c.Owner.DisplayName))] = true;
 
         return new QMakeBuildSettingsTemplate() { Flags = toolflags, BuildSettings = Settings };
     }

@@ -212,11 +212,11 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
         {
             // The cache is saved only for transfers that use it, under a write lock on the
             // local/remote pair.
-            if (_TransferAction?.LocalDirectory != null && _TransferAction.UsesLocalCache && Services.AccessLock != null)
+            if (_TransferAction?.LocalDirectory != null && _TransferAction.UsesLocalCache && Services.SyncCache != null)
             {
                 var local = PathUtils.CanonizeDir(Services.CommandTransformer.NormalizeDir(_TransferAction.LocalDirectory));
                 var remote = Services.CommandTransformer.NormalizeDir(_TransferAction.RemoteDirectory);
-                using (var l = Services.AccessLock.LockForWriting(local, remote, ITransferOptionsSource.TransferMode.LocalToRemote))
+                using (var l = Services.SyncCache.CreateSink(local, remote, ITransferOptionsSource.TransferAction.None))
                 {
                     FileAttributeSetter.SaveStampingCache(l, InstallPath.GetStampCacheFile(local), true);
                 }

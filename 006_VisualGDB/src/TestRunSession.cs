@@ -65,11 +65,11 @@ public class TestRunSession : IDisposable
         // FirstOrDefault returns a default TestCaseInfo when no test has a definition, so the
         // check reads UniqueName instead of comparing the result to null.
         bool hasIntegrationTests = testCases.FirstOrDefault(t => t.TestDefinition != null).UniqueName != null;
-        var ddk = context.FindTestFramework(null, targetInfo);
-        if (ddk?.Framework == null && !hasIntegrationTests)
+        var ddk = context.ResolveUnitTestInfo(null, targetInfo);
+        if (ddk?.Definition == null && !hasIntegrationTests)
             throw new Exception("Test framework unknown or not compatible with this project type");
         // The non-short-circuit & evaluates both sides; the result is the same as with &&.
-        if (ddk?.Framework != null & hasIntegrationTests)
+        if (ddk?.Definition != null & hasIntegrationTests)
             HostHelpers.AppServices.Log("Integration tests inside a unit test project will be ignored. Please add them to a separate application project.");
 
         DiscoveryContext.InitializeCommonFirmware(targetInfo, context);
@@ -80,7 +80,7 @@ public class TestRunSession : IDisposable
         if (eng != null)
             eng.DebugStopped += AllTestsFinished;
 
-        if (ddk?.Framework == null)
+        if (ddk?.Definition == null)
             _Engine = new EmbeddedTestRunner(context, testCases, true);
         else
             _Engine = new GdbTestSession(context, ddk, testCases, true);
@@ -182,7 +182,7 @@ public class TestRunSession : IDisposable
     /// </summary>
     internal static TestFailedPacket.TestObject.CallStack BuildCallStack(MiSession.StackFrame2[] addresses, int skipFrames, ProjectContext4 session)
     {
-        return new TestFailedPacket.TestObject.CallStack(addresses.Skip(skipFrames).ArraySelect(a => new TestFailedPacket.TestObject.CodeLocation(a.Function, session.Symbols.MapRemotePath(a.FullName, null, session.BreakpointManager, SourcePathMapper.SourceLookupMode.AllowDownload), a.Line)));
+        return new TestFailedPacket.TestObject.CallStack(addresses.Skip(skipFrames).ArraySelect(a => new TestFailedPacket.TestObject.CodeLocation(a.Function, session.PathMapper.MapRemotePath(a.FullName, null, session.CommandTransformer, SourcePathMapper.SourceLookupMode.AllowDownload), a.Line)));
     }
 
     private bool FilteringTestFinished(TestCaseInfo arg)

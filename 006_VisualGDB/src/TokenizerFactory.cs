@@ -4,7 +4,7 @@ using MeldeTia.Tools;
 using ZalmeZa;
 
 // a helper for tokenizing source code
-internal class TokenizerFactory
+internal partial class TokenizerFactory
 {
     // Helper for tokenizing supplied 'lines' array. Every line in that array (which represents the source code) has the corresponding number in the 'firstLineIndex' argument.
     public static TokenStream Tokenize(string name, string[] lines, int firstLineIndex = 0)

@@ -124,6 +124,19 @@ public abstract class VariableManager : IStringFormatter
     /// <summary>A file on this machine named with variables: the path with them expanded (see Transform).</summary>
     public string FindLocalFile(string path) => Transform(path);
 
+    /// <summary>
+    /// Takes the build and deployment hosts once they are final (variables expanded, aliases
+    /// resolved): their names are what $(BuildHost) and $(DeployHost) give from then on. A host
+    /// that is not valid leaves its variable as it was.
+    /// </summary>
+    public void SetHosts(ZalmeZa.Commands.RemoteHostSettings buildHost, ZalmeZa.Commands.RemoteHostSettings deployHost)
+    {
+        if (ZalmeZa.Commands.RemoteHostSettings.IsValid(buildHost))
+            SetValue("BuildHost", buildHost.HostName);
+        if (ZalmeZa.Commands.RemoteHostSettings.IsValid(deployHost))
+            SetValue("DeployHost", deployHost.HostName);
+    }
+
     /// <summary>The host settings with their variables expanded (see p).</summary>
     public ZalmeZa.Commands.RemoteHostSettings TranslateProfile(ZalmeZa.Commands.RemoteHostSettings host) => p(host);
 

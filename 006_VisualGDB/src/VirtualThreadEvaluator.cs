@@ -62,7 +62,7 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 
 	public IGDBSession GDBSession
 	{
-		get { return this.debugSession.a3.t; }
+		get { return this.debugSession; }
 	}
 
 	/// <summary>
@@ -372,11 +372,11 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 
 		// Saved plugin settings are applied before the toolbar is built, so the controls reflect
 		// them.
-		var config = (owner.a3.b?.c(false) as DebugPreferencesBase)?.RTOSThreadPluginSettings;
+		var config = (owner.Project?.ProjectSettings2?.GetDebugPreferences(false) as DebugPreferencesBase)?.RTOSThreadPluginSettings;
 		if (config != null)
 			provider.SetConfiguration(PropertyDictionary.ReadPropertyDictionary(config));
 
-		owner.c += OnDebugSessionEvent;
+		owner.ProgramStopped += OnDebugSessionEvent;
 		var items = provider.CreateToolbarContents();
 		if (items == null)
 			return null;
@@ -396,11 +396,11 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 		if (changes == null)
 			return;
 
-		var prefs = ((sender as DebugSession).a3.b.c(true) as DebugPreferencesBase);
+		var prefs = ((sender as DebugSession).Project.ProjectSettings2.GetDebugPreferences(true) as DebugPreferencesBase);
 		if (prefs == null)
 			return;
 		prefs.RTOSThreadPluginSettings = PropertyDictionary.MakePropertyDictionary(changes);
-		(sender as DebugSession).a3.b.d();
+		(sender as DebugSession).Project.ProjectSettings2.SavePerUserSettings();
 	}
 	public GDBSymbolWithOffset TryGetMeaningulSymbolName(ulong addr)
 	{

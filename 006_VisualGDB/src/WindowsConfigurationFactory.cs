@@ -23,7 +23,7 @@ internal class WindowsConfigurationFactory : ISettingsResolver
 		{
 			if (settings.Summary.Factory == null)
 				throw new Exception("Cannot create a new configuration - please select a project type");
-			projectAccessor = settings.Summary.Factory.CreateNewProjectAccessor(context, projectContext.HierarchyObject, Path.GetFileNameWithoutExtension(project.FullPath), VisualGDB.Backend.Subsystems.ProjectTargetType.Executable);
+			projectAccessor = settings.Summary.Factory.ResolveTarget(context, project.FullPath, Path.GetFileNameWithoutExtension(project.FullPath), VisualGDB.Backend.Subsystems.ProjectTargetType.Executable);
 			if (projectAccessor == null)
 				throw new Exception("Cannot create a new configuration - project creation failed");
 		}
@@ -93,7 +93,7 @@ internal class WindowsConfigurationFactory : ISettingsResolver
 			  // Keeps an earlier selection when the user goes back to this page and returns.
 			  if (newSettings.ToolchainInfo != null)
 				  compilerSelectionPage.SelectedToolchain = newSettings.ToolchainInfo;
-			  compilerSelectionPage.SetBuildHelper(newSettings.Summary.Factory == null ? null : newSettings.Summary.Factory.AcceptedProjectType, false);
+			  compilerSelectionPage.SetBuildHelper(newSettings.Summary.Factory == null ? null : newSettings.Summary.Factory.Configuration, false);
 		  };
 
 		compilerSelectionPage.ExportData += delegate

@@ -37,12 +37,14 @@ namespace SSH
 		{
 			_Session = session;
 			_Shell = shell;
+			_Session?.ChannelOpened();
 		}
 
 		internal Channel(SshConnectionWorker session, SshCommand command, bool start)
 		{
 			_Session = session;
 			_Command = command;
+			_Session?.ChannelOpened();
 			if (start)
 				_Running = command.BeginExecute();
 		}
@@ -201,6 +203,7 @@ namespace SSH
 			if (_Disposed)
 				return;
 			_Disposed = true;
+			_Session?.ChannelReleased();
 			try
 			{
 				_Shell?.Dispose();
