@@ -23,5 +23,17 @@ public class ArgumentSpec
 
 	public OptionDefinition[] Options => IntraArrayMatchFormat;
 
+	/// <summary>
+	/// The arguments a new statement of this definition gets after the ones its conditions fill:
+	/// for each positional component limited to a set of values (such as a scope keyword), the
+	/// first value it accepts. Components that take any argument are left to the conditions.
+	/// </summary>
+	public System.Collections.Generic.IEnumerable<string> f()
+	{
+		foreach (var component in IntraArrayMatchFormat ?? new OptionDefinition[0])
+			if (component?.Constraint != null && component.Constraint.Length > 0)
+				yield return component.Constraint[0].Name;
+	}
+
 	public OptionSpec[] Patterns => Right;
 }

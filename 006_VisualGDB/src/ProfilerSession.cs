@@ -38,6 +38,25 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 	private ulong rtosFlagsAddress;
 	private bool flagWriteVerified;
 
+	/// <summary>
+	/// Instruments a copy of the ELF file at <paramref name="path"/> (see InstrumentedBinary, with
+	/// its symbol index loaded) for the dynamic analysis of one debug session. settings say which
+	/// analyses run; stackTopSymbol names the symbol whose address is the stack base when none is
+	/// set explicitly; rtosProfile and rtosObjects (by type name) describe the RTOS whose objects
+	/// are traced (null and empty without one); disableEntryPoints leaves the profiler's entry
+	/// points alone.
+	/// </summary>
+	public ProfilerSession(string path, InstrumentationEngine.IInstrumentationSink host, NonInstrumentableFunctionCollection nonInstrumentableFunctions, EmbeddedDynamicAnalysisSettings settings, string stackTopSymbol, bool disableEntryPoints, EmbeddedRTOSProfile rtosProfile, Dictionary<string, RTOSObject> rtosObjects, AnalysisFeature? analysisFeature, DebugInfoBinding[] bindings = null)
+		: base(path, host, nonInstrumentableFunctions, true, bindings)
+	{
+		this.settings = settings;
+		this.stackTopSymbol = stackTopSymbol;
+		this.disableEntryPoints = disableEntryPoints;
+		this.rtosProfile = rtosProfile;
+		this.rtosObjects = rtosObjects ?? new Dictionary<string, RTOSObject>();
+		this.analysisFeature = analysisFeature;
+	}
+
 	public bool IsRunning
 	{
 		get
@@ -206,7 +225,7 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 			{
 				using (var q = operation.Begin(false))
 				{
-					q.c();
+					q.GetStopInfo();
 					stopEvent.StopReason = GDBController.KnownStopReason.SignalReceived;
 					stopEvent.Message = marker.Message;
 					stepOutBreakpoint = null;
@@ -311,8 +330,8 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 					{
 						// The target resumes until the step-out breakpoint hits, and that stop
 						// carries the message through StackOverflowMarker as a signal stop.
-						gdbController.ResumeStep(MiSession.RegisterLayout.Arm);
-						gdbLock.b_2();
+						gdbController.ResumeContinue(out _);
+						gdbLock.Release();
 					}
 					else
 						stopEvent.Message = message;
@@ -325,7 +344,7 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 		{
 			using (var gdbLock = operation.Begin(false))
 			{
-				gdbLock.c().e = "Real-time analysis has generated enough data to fill the transfer buffer.\nYou have selected to stop when this happens.\nYou can examine the captured data in the Real-time Watch window";
+				gdbLock.GetStopInfo().e = "Real-time analysis has generated enough data to fill the transfer buffer.\nYou have selected to stop when this happens.\nYou can examine the captured data in the Real-time Watch window";
 			}
 		}
 	}

@@ -52,6 +52,12 @@ internal partial class ProjectContext4 : ProjectInfo2
     }
 
     /// <summary>
+    /// The ways the project's backend offers to create a new configuration (Linux, Windows...),
+    /// as the new-configuration dialog lists them; null when it offers none.
+    /// </summary>
+    public System.Collections.Generic.IEnumerable<ISettingsResolver> GetSettingsResolvers() => HostShortcuts?.GetFiles(this);
+
+    /// <summary>
     /// Raised with the final command line of gdb or the gdb server just before it is launched.
     /// </summary>
     public event Action<DebugTool, CommandLineAction> DebugToolLaunching;

@@ -59,9 +59,9 @@ class QtProjectMakeFile : IUpdateableMakeFile
 		string[] items = (mfile.Lines[listIndex] as Makefile.VariableLine).GetValueWords();
 		// Only rewrite the variable when its current words differ from the new list, so an
 		// unchanged project leaves the file untouched.
-		bool changesNeeded = !tl.a1(items, folders);
+		bool changesNeeded = !CollectionUtilities.SequenceEqual(items, folders);
 		if (changesNeeded)
-			(mfile.Lines[listIndex] as Makefile.VariableLine).SetValue(tl.k(folders, maxLineLen));
+			(mfile.Lines[listIndex] as Makefile.VariableLine).SetValue(MakefileFormatter.JoinItems(folders, maxLineLen));
 
 		return changesNeeded;
 	}

@@ -12,15 +12,15 @@ internal class TargetFolderNode : VirtualFolderNode2<CMakeProject, CMakeIcons.Im
     {
     }
 
-    public override DropEffect GetState(IEnumerable<IProjectNode> selection)
+    public override SetupOptions CanDrop(IEnumerable<DataItem> selection)
     {
-        var target = b.Target;
+        var target = Backend.Target;
         // Dropping is refused when any selected item belongs to a different target or is not a
         // target item; it is allowed only when all of them come from this target.
-        if (selection.FirstOrDefault(i => ((i as SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode)?.c as PipelineTargetItem)?.Target != target) != null)
-            return DropEffect.d;
+        if (selection.FirstOrDefault(i => ((i as SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode)?.Category as PipelineTargetItem)?.Target != target) != null)
+            return SetupOptions.None;
 
-        return DropEffect.a;
+        return SetupOptions.Move;
     }
 }
 
@@ -36,7 +36,7 @@ internal class ProjectGroupNode : SourceFilterNode<CMakeProject, CMakeIcons.Imag
         // cleared so no stale handler remains from an earlier update.
         if (group.Target != null)
         {
-            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(Project, group.Target, null) { f = c_4 };
+            var handler = new ItemCommandHandler<CMakeProject, Message.Reply.CodeModel.Target>(Project, group.Target, null) { itemName = Label };
             Context = handler;
             Toolchain = handler;
             return;

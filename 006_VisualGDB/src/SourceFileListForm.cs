@@ -69,10 +69,10 @@ class SourceFileListForm : BaseForm2
         AllFiles.Clear();
         FilteredFiles.Clear();
 
-        if (session == null || session.Symbols == null)
+        if (session == null || session.Debugger == null)
             return;
 
-        AllFiles = session.Symbols.GetAllSourceFiles();
+        AllFiles = session.Debugger.GetVariableNames();
         AllFiles.Sort();
 	}
 

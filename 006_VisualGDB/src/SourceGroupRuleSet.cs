@@ -32,7 +32,7 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 
 	/// <summary>
 	/// Collects every statement that matches the target across all selectors, adding each statement
-	/// once. Statements whose package resolves with the a flag set are skipped.
+	/// once. Statements in files that the resolver reports as not editable are skipped.
 	/// </summary>
 	public ArgumentModel.IEntrySet CreateStatement(StatementFactory<ArgumentSource, QueryDefinition> factory, IPackageResolver resolver, TokenizedValue target, BacktraceContext context, bool flag)
 	{
@@ -45,7 +45,7 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 				MatchState group;
 				if (!added.Contains(statement) && Matches(statement, target, rule, out group))
 				{
-					if (!resolver.ResolvePackage(statement.t.m).a)
+					if (!resolver.ResolvePackage(statement.File.RawFilePath).IsNonEditable)
 					{
 						items.Add(group);
 						added.Add(statement);

@@ -31,7 +31,7 @@ class SourcesFolderNode : ProjectItemNode2 {
             // Takes graph nodes whose Graph is a LibraryInfo with its c flag clear, and sorts them
             // by name, with a null name sorting as an empty string.
             LibraryItem[] libraries = Item.RelatedTargetGroup.BuildGraph.Nodes.Values
-                .Select(n => new LibraryEntryPair<BuildGraph.BuildNode, LibraryInfo>(n, n.Graph as LibraryInfo))
+                .Select(n => new { b = n, c = n.Graph as LibraryInfo })
                 .Where(p => p.c != null && !p.c.c)
                 .OrderBy(p => p.c.a?.Name ?? "")
                 .Select(p => new LibraryItem(sources, p.b, false))
@@ -51,7 +51,7 @@ class SourcesFolderNode : ProjectItemNode2 {
                 // The SPIFFS node is only added when the builder reports a mkspiffs directory.
                 if (builder.MkspiffsDirectory != null) {
                     SpiffsNode spiffsNode = new SpiffsNode(builder);
-                    Project.AddLocalLocation<ConfiguredProject, Images.ImageIndex, BuildTargetNode>(spiffsNode, true);
+                    new SourceFileCollector(Project.RemoteFileSystem, Project.ActiveContext).LoadItems(new SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.VirtualNode[] { spiffsNode });
                     items.Add(spiffsNode);
                 }
             }

@@ -236,7 +236,7 @@ public class TraceDataStore : ITracepointEditor, ITraceReader, IDisposable, Trac
                 m_TraceFileViewState.Preferences = viewState;
 
             using (var stream = m_Store.ReopenSection(TraceFileKind.ViewState))
-                TraceFilePersistence.SerializeToStream(m_TraceFileViewState, stream, m_DataHandler);
+                TraceFileReader.BuildMergedRawData(m_TraceFileViewState, stream, m_DataHandler);
         }
 
         return m_TraceFileViewState;

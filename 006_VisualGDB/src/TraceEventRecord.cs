@@ -48,4 +48,18 @@ public struct TraceEventRecord
 		Index = reader.ReadInt32();
 		ProcessingTimestamp = reader.ReadInt32();
 	}
+
+	/// <summary>
+	/// Reads the fields from an event table held in memory, in the order (and the little-endian
+	/// form) Write stores them; the source moves past the 28 bytes.
+	/// </summary>
+	public void Read(ref ArchiveSource source)
+	{
+		DataOffset = source.ReadLong();
+		PreviousSerial = source.ReadInt();
+		NextSerial = source.ReadInt();
+		TraceIndex = source.ReadInt();
+		Index = source.ReadInt();
+		ProcessingTimestamp = source.ReadInt();
+	}
 }

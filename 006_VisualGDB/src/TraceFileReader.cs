@@ -131,7 +131,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         events = new TraceEventRecord[eventTable.i / 28];
         for (var i = 0; i < events.Length; i++)
         {
-            events[i].h(ref eventTable);
+            events[i].Read(ref eventTable);
         }
 
         traceData = container.d(TraceFileKind.TraceData, "Missing trace data").t(null, false);

@@ -121,7 +121,7 @@ class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifie
 
         // Functions that already have a tracepoint are filtered out, so each marker offers only a
         // new tracepoint.
-        var functions = tracepointSession.SymbolManager.c_4(tracepointSession.FileManager.b_2(file)).ArrayWhere(f => IsTraceableFunction(f));
+        var functions = tracepointSession.SymbolManager.c_4(tracepointSession.FileManager.ReadValue(file)).ArrayWhere(f => IsTraceableFunction(f));
         if (functions.IsNullOrEmpty())
             return default(CodeAnnotationSet);
 

@@ -170,10 +170,10 @@ abstract class VirtualFolderNode2<_ProjectType, _IconIndexType, _TargetType> : S
             if (commandId is RegisterId command)
             {
                 if (command == RegisterId.Folder)
-                    return project.CanAddVirtualFolder(this.target, ProjectBase.FolderType.Folder, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld,
+                    return project.TryGetVirtualFolder(this.target, ProjectBase.FolderType.Folder, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld,
                                                false) && this.folderNode.Backend.Folder.Type == ProjectBase.FolderType.Folder;
                 if (command == RegisterId.Project2)
-                    return project.CanAddVirtualFolder(this.target, ProjectBase.FolderType.Project, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld2,
+                    return project.TryGetVirtualFolder(this.target, ProjectBase.FolderType.Project, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder fld2,
                                               false) && this.folderNode.Backend.Folder.Type == ProjectBase.FolderType.Project;
             }
             return base.CanHandleCommand(commandId);

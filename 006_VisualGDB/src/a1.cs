@@ -256,12 +256,12 @@ class ProjectFileHelper
 
             SolutionFile solution = new SolutionFile(solutionPath);
             string solutionDirectory = Path.GetDirectoryName(solutionPath);
-            SolutionFile.ProjectEntry2 project = solution.FindProjectByFullFilePath(projectPath);
+            SolutionFile.ProjectLink project = solution.FindProjectByFullFilePath(projectPath);
             if (project != null)
             {
                 foreach (Guid dependency in project.Dependencies)
                 {
-                    SolutionFile.ProjectEntry2 referencedProject = solution.FindProjectByGUID(dependency);
+                    SolutionFile.ProjectLink referencedProject = solution.FindProjectByGUID(dependency);
                     if (referencedProject != null)
                     {
                         // Dependencies are resolved by GUID through the solution and made absolute

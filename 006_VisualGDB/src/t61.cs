@@ -102,7 +102,7 @@ class PropertyNode : ArgumentModel.IEntrySet
 				// Removes the leading "${" and the trailing "}", so the length minus 3 keeps only
 				// the inner text before trimming.
 				var propertyName = value.Substring(2, value.Length - 3).Trim();
-				var ret = _properties.Statements[0].Context.c(propertyName, null, ExecutionMode.Parallel, true);
+				var ret = _properties.Statements[0].Context.GetList(propertyName, null, ExecutionMode.Parallel, true);
 				if (ret != null)
 					return ret;
 			}
@@ -482,7 +482,7 @@ class PropertyNode : ArgumentModel.IEntrySet
 			}
 		}
 
-		string ArgumentModel.IEditableNamed.Tag2 => DefaultString;
+		string ArgumentModel.IEditableNamed.Label => DefaultString;
 
 		public char Symbol
 		{

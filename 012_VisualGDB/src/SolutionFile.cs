@@ -41,13 +41,38 @@ internal class SolutionFile
 	private void Parse()
 	{
 		string section = null;
+		ProjectLink currentProject = null;
+		bool inDependencies = false;
 		foreach (string line in _Lines)
 		{
 			var m = ProjectLine.Match(line);
 			if (m.Success)
 			{
 				Guid.TryParse(m.Groups["type"].Value, out var typeGuid);
-				Projects.Add(new ProjectLink { TypeGuid = typeGuid, Name = m.Groups["name"].Value, Path = m.Groups["path"].Value, ProjectGuid = m.Groups["guid"].Value.ToUpperInvariant() });
+				Projects.Add(currentProject = new ProjectLink { TypeGuid = typeGuid, Name = m.Groups["name"].Value, Path = m.Groups["path"].Value, ProjectGuid = m.Groups["guid"].Value.ToUpperInvariant() });
+				continue;
+			}
+
+			// Inside a project block, "ProjectSection(ProjectDependencies)" lists the projects it
+			// is built after, one "{GUID} = {GUID}" line each.
+			if (currentProject != null)
+			{
+				string trimmed = line.Trim();
+				if (trimmed == "EndProject")
+				{
+					currentProject = null;
+					inDependencies = false;
+				}
+				else if (trimmed.StartsWith("ProjectSection(ProjectDependencies)", StringComparison.Ordinal))
+					inDependencies = true;
+				else if (trimmed == "EndProjectSection")
+					inDependencies = false;
+				else if (inDependencies)
+				{
+					int eq = trimmed.IndexOf('=');
+					if (Guid.TryParse((eq < 0 ? trimmed : trimmed.Substring(0, eq)).Trim(), out var dependency))
+						currentProject.Dependencies.Add(dependency);
+				}
 				continue;
 			}
 
@@ -102,6 +127,35 @@ internal class SolutionFile
 		if (!normalized.StartsWith("{"))
 			normalized = "{" + normalized + "}";
 		return Projects.FirstOrDefault(p => string.Equals(p.ProjectGuid, normalized, StringComparison.OrdinalIgnoreCase));
+	}
+
+	/// <summary>The project with the GUID, or null.</summary>
+	public ProjectLink FindProjectByGUID(Guid guid) => FindProject(guid.ToString("B"));
+
+	/// <summary>The project whose file is at the full path (compared without regard to case), or null.</summary>
+	public ProjectLink FindProjectByFullFilePath(string fullPath)
+	{
+		if (string.IsNullOrEmpty(fullPath))
+			return null;
+		string directory = System.IO.Path.GetDirectoryName(_Path);
+		string wanted = System.IO.Path.GetFullPath(fullPath);
+		foreach (var project in Projects)
+		{
+			if (string.IsNullOrEmpty(project.Path))
+				continue;
+			string candidate;
+			try
+			{
+				candidate = System.IO.Path.GetFullPath(System.IO.Path.Combine(directory, project.Path));
+			}
+			catch (ArgumentException)
+			{
+				continue;
+			}
+			if (string.Equals(candidate, wanted, StringComparison.OrdinalIgnoreCase))
+				return project;
+		}
+		return null;
 	}
 
 	/// <summary>
@@ -191,6 +245,11 @@ internal class SolutionFile
 		public string Path;
 		/// <summary>The project's GUID in braces, upper case, as the file lists it.</summary>
 		public string ProjectGuid;
+		/// <summary>The GUIDs of the projects this one depends on (its ProjectDependencies section).</summary>
+		public readonly List<Guid> Dependencies = new List<Guid>();
+
+		/// <summary>The project file's path as the solution lists it, relative to the solution's folder.</summary>
+		public string PathRelativeToSolutionFile => Path;
 	}
 
 	/// <summary>A solution configuration as listed in the file, "Configuration|Platform".</summary>
