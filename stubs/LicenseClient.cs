@@ -3,7 +3,7 @@
 using System;
 using System.Diagnostics;
 
-public class LicenseClient
+public class LicenseClient : BigIntegerHolder
 {
     public static readonly LicenseClient Instance = new LicenseClient();
 

@@ -41,7 +41,7 @@ public class ChildItemNode : IEquatable<ChildItemNode>
 			string path = FullPath;
 			if (path == null)
 				return null;
-			return Path.DirectorySeparatorChar == '\\' ? path.Replace('/', '\\') : path;
+			return System.IO.Path.DirectorySeparatorChar == '\\' ? path.Replace('/', '\\') : path;
 		}
 	}
 
@@ -121,6 +121,15 @@ public class ChildItemNode : IEquatable<ChildItemNode>
 	public bool o(string extension, bool caseSensitive) => HasExtension(extension, caseSensitive);
 
 	/// <summary>True when the node stands for <paramref name="path"/> (compared as full paths, ignoring case and slash direction).</summary>
+	/// <summary>The full path (see FullPath), as the file listings name it.</summary>
+	public string Path => FullPath;
+
+	/// <summary>The item <paramref name="name"/> under this one (see Combine).</summary>
+	public ChildItemNode Resolve(string name) => Combine(name);
+
+	/// <summary>A context rooted at this item, so that items under it are named relative to it.</summary>
+	public DebugContext CreateContext() => new DebugContext(FullPath, Root?.SortOrder ?? default(ItemSortOrder));
+
 	public bool MatchesPath(string path) => path != null && PathUtils.NormalizeForComparison(FullPath) == PathUtils.NormalizeForComparison(path);
 
 	public bool Equals(ChildItemNode other)

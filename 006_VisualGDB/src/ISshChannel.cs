@@ -24,4 +24,9 @@ public interface ISshChannel : IDisposable
 	void CloseInput();
 	void WaitForExit();
 	int ExitCode { get; }
+	/// <summary>
+	/// Set when a terminal shows the channel's output as it comes; a shell channel starts handing
+	/// its output to DataReceived then.
+	/// </summary>
+	bool IsInteractive { get; set; }
 }

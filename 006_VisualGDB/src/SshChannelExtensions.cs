@@ -9,5 +9,7 @@ public static class SshChannelExtensions
 	{
 		if (channel is SshCommandChannel command)
 			command.ResizeWindow(columns, rows, width, height);
+		else if (channel is SSH.Channel shell)
+			shell.ResizeTerminal(columns, rows, width, height);
 	}
 }

@@ -187,7 +187,7 @@ public class SshChannelToolControl : CodeToolWindow
 
         public void OpenProjectFolder()
         {
-            ConnectionFactory.OpenTerminal(_logFileName);
+            ConnectionFactory.OpenFileInEditor(_logFileName);
         }
 
         public void WriteInput(byte[] data, TerminalEmulatorControl2.DataEventArgs e)
@@ -205,7 +205,7 @@ public class SshChannelToolControl : CodeToolWindow
         {
             try
             {
-                _channel?.TerminalResize(width, height, 0, 0);
+                _channel?.ResizeWindow(width, height, 0, 0);
             }
             catch
             {
@@ -348,7 +348,7 @@ public class SshChannelToolControl : CodeToolWindow
             _decoder = new Utf8Decoder();
             newChannel.DataReceived += OnDataReceived;
             newChannel.IsInteractive = true;
-            newChannel.TerminalResize(((ITerminalOptions)terminalEmulatorControl1).TerminalSize.Width, ((ITerminalOptions)terminalEmulatorControl1).TerminalSize.Height, 0, 0);
+            newChannel.ResizeWindow(((ITerminalOptions)terminalEmulatorControl1).TerminalSize.Width, ((ITerminalOptions)terminalEmulatorControl1).TerminalSize.Height, 0, 0);
             AttachX11Handler(newChannel, this);
         }
 
@@ -406,7 +406,7 @@ public class SshChannelToolControl : CodeToolWindow
     {
         try
         {
-            var localDirectory = RemotePathResolver.GetCurrentDirectory(terminalEmulatorControl1, _ssh.GetSession(), ref _lastReadDir);
+            var localDirectory = SmarTTY.GUI.Backend.RemoteDirHelper.TryGetCurrentDir(terminalEmulatorControl1, _ssh.GetSession(), ref _lastReadDir);
             RemoteFileDialog2 dlg = new RemoteFileDialog2(new MessageHandler(terminalEmulatorControl1_LinkReceived), localDirectory, false);
             dlg.LocalDirectory = _ssh.workingDirectory;
             ShowDialogInTheSamePlaceAs(dlg);
@@ -424,7 +424,7 @@ public class SshChannelToolControl : CodeToolWindow
     {
         try
         {
-            var remoteDirectory = RemotePathResolver.GetCurrentDirectory(terminalEmulatorControl1, _ssh.GetSession(), ref _lastReadDir);
+            var remoteDirectory = SmarTTY.GUI.Backend.RemoteDirHelper.TryGetCurrentDir(terminalEmulatorControl1, _ssh.GetSession(), ref _lastReadDir);
             if (remoteDirectory == null)
                 remoteDirectory = _lastReadDir;
             if (remoteDirectory == null)
@@ -446,7 +446,7 @@ public class SshChannelToolControl : CodeToolWindow
         try
         {
             UploadDialog dlg = new UploadDialog(new MessageHandler(terminalEmulatorControl1_LinkReceived));
-            dlg.RemoteDirectory = RemotePathResolver.GetCurrentDirectory(terminalEmulatorControl1, _ssh.GetSession(), ref _lastReadDir);
+            dlg.RemoteDirectory = SmarTTY.GUI.Backend.RemoteDirHelper.TryGetCurrentDir(terminalEmulatorControl1, _ssh.GetSession(), ref _lastReadDir);
             ShowDialogInTheSamePlaceAs(dlg);
             if (dlg.ShowModal() != DialogResult.OK)
                 return;
@@ -580,8 +580,8 @@ public class SshChannelToolControl : CodeToolWindow
         if (remote)
         {
             if (write)
-                return _ssh.GetSession().CreateRemoteFile(path, length, default(System.DateTime), default(int?));
-            else return _ssh.GetSession().OpenRemoteFile(path);
+                return _ssh.GetSession().CreateRemoteFileWriteStream(path, length, default(System.DateTime), default(int?));
+            else return _ssh.GetSession().OpenRemoteFileReadStream(path);
         }
         else
         {
@@ -745,7 +745,7 @@ public class SshChannelToolControl : CodeToolWindow
                 var filename = HostHelpers.AppServices.AppSettings.Common.Tools.XMingLocation;
                 if (string.IsNullOrEmpty(filename) || !File.Exists(filename))
                 {
-                    var dlg = new XServerLocationForm(socket, connectResult, filename);
+                    var dlg = new XMingInstallForm(socket, connectResult, filename);
 
                     var result = dlg.ShowModal();
                     // Ignore is honoured only when the socket did connect meanwhile; otherwise it
@@ -756,7 +756,7 @@ public class SshChannelToolControl : CodeToolWindow
                     if (result != DialogResult.OK)
                         return null; //cancel the SSH connection
 
-                    filename = dlg.SelectedPath;
+                    filename = dlg.ExecutablePath;
                     if (!string.IsNullOrEmpty(filename))
                         try
                         {

@@ -92,7 +92,13 @@ public partial class SshConnectionWorker : RemoteFileSystem {
         disposing = true;
         base.Dispose();
         this.workerThread.Join();
+        Disposed?.Invoke(this, System.EventArgs.Empty);
     }
+    /// <summary>
+    /// Raised once the session has been disposed (and its worker thread has ended), so holders
+    /// of the session can drop it and connect again when next needed.
+    /// </summary>
+    public event System.EventHandler Disposed;
     private void OnX11Request(System.IntPtr session, System.IntPtr channel, string sourceHost, int sourcePort, System.IntPtr context) {
         System.Net.Sockets.TcpClient client = null;
         if (this.o2) {

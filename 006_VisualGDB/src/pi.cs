@@ -199,7 +199,7 @@ internal class SourceFileCollector
                     var query = new DirectoryQuery { Path = path, Recursive = true };
                     // Recursive remote listings return full names that are resolved directly,
                     // while flat listings below return bare names that are combined with the path.
-                    items = m_ListingCache.GetOrInsert(query, q => m_Engine.ListDir(q.Path))
+                    items = m_ListingCache.GetOrInsert(query, q => m_Engine.ListFiles(q.Path))
                         .Where(n => f.Accepts(n))
                         .Select(n => f.Context.Resolve(n))
                         .ToArray();
@@ -208,7 +208,7 @@ internal class SourceFileCollector
                 {
                     var query = new DirectoryQuery { Path = path, Recursive = false };
                     // Only the first result group is used because exactly one path is requested.
-                    items = m_ListingCache.GetOrInsert(query, q => m_Engine.BGDB_ExpandFileList(new string[] { m_Engine.RootPrefix + "/" + q.Path })[0].Items.EnsureNotNull().ArraySelect(e => e.Name))
+                    items = m_ListingCache.GetOrInsert(query, q => m_Engine.GetFileStats(new string[] { m_Engine.UrlPrefix + "/" + q.Path })[0].Items.EnsureNotNull().ArraySelect(e => e.Name))
                         .Where(n => f.Accepts(n))
                         .Select(n => f.Context.Resolve(PathHelper.Combine(path, n)))
                         .ToArray();
@@ -251,7 +251,7 @@ internal class SourceFileCollector
             if (engine != null)
             {
                 // Entries whose size is unknown are treated as directories.
-                var group = engine.BGDB_ExpandFileList(new string[] { engine.RootPrefix + location.Path }).FirstOrDefault();
+                var group = engine.GetFileStats(new string[] { engine.UrlPrefix + location.Path }).FirstOrDefault();
                 // A null item list means the listing failed, which is reported as an error rather
                 // than an empty folder.
                 if (group.Items == null)

@@ -13,7 +13,7 @@ namespace SSH
 	/// ChannelDataReceived as it arrives, then reports the exit status and ChannelClosed. A
 	/// command channel that is not started can instead be read through Stdout.
 	/// </summary>
-	public class Channel : IDisposable
+	public class Channel : SshChannelBase, ISshChannel
 	{
 		/// <summary>Gets output: the channel, the data and its range, and the stream (0 output, 1 errors).</summary>
 		public delegate void DataHandler(Channel sender, byte[] data, int offset, int length, int streamIndex);
@@ -34,6 +34,7 @@ namespace SSH
 		public event EventCallback ChannelClosed;
 
 		internal Channel(SshConnectionWorker session, ShellStream shell)
+			: base(session)
 		{
 			_Session = session;
 			_Shell = shell;
@@ -41,6 +42,7 @@ namespace SSH
 		}
 
 		internal Channel(SshConnectionWorker session, SshCommand command, bool start)
+			: base(session)
 		{
 			_Session = session;
 			_Command = command;
@@ -157,7 +159,10 @@ namespace SSH
 					if (streamIndex == 0 && ColorMode == TerminalColorMode.Default)
 						data = _Filter.Process(buffer, done, out length);
 					StdoutHandler?.Invoke(this, data, 0, length, streamIndex);
-					ChannelDataReceived?.Invoke(this, data, 0, length, streamIndex);
+					if (streamIndex == 1 && RedirectStderr)
+						_ErrorDataReceived?.Invoke(this, data, 0, length, streamIndex);
+					else
+						ChannelDataReceived?.Invoke(this, data, 0, length, streamIndex);
 				}
 			}
 			catch (ObjectDisposedException)
@@ -175,6 +180,7 @@ namespace SSH
 		void Finish(int status)
 		{
 			ExitStatus = status;
+			_Exited.Set();
 			if (_Disposed)
 				return;
 			ExitStatusHandler?.Invoke(status);
@@ -198,12 +204,80 @@ namespace SSH
 		/// <summary>The same as ResizeTerminal.</summary>
 		public void WindowChange(int columns, int rows, int width, int height) => ResizeTerminal(columns, rows, width, height);
 
+		#region ISshChannel
+
+		readonly ManualResetEvent _Exited = new ManualResetEvent(false);
+		DataReceivedHandler _ErrorDataReceived;
+		ChannelDataStream _DataStream;
+		bool _IsInteractive;
+
+		event DataReceivedHandler ISshChannel.DataReceived
+		{
+			add => ChannelDataReceived += value;
+			remove => ChannelDataReceived -= value;
+		}
+
+		/// <summary>The command's errors, when RedirectStderr is set; otherwise they come with the output (stream 1).</summary>
+		event DataReceivedHandler ISshChannel.ErrorDataReceived
+		{
+			add => _ErrorDataReceived += value;
+			remove => _ErrorDataReceived -= value;
+		}
+
+		event EventCallback ISshChannel.Closed
+		{
+			add => ChannelClosed += value;
+			remove => ChannelClosed -= value;
+		}
+
+		public bool RedirectStderr { get; set; }
+
+		Stream ISshChannel.InputStream => In;
+
+		public ChannelDataStream DataStream => _DataStream ?? (_DataStream = new ChannelDataStream(this));
+
+		/// <summary>
+		/// Set once a terminal shows the output: the output starts going to the handlers
+		/// (ExchangeStreamsOnChannel).
+		/// </summary>
+		public bool IsInteractive
+		{
+			get => _IsInteractive;
+			set
+			{
+				_IsInteractive = value;
+				if (value)
+					ExchangeStreamsOnChannel(true);
+			}
+		}
+
+		/// <summary>
+		/// Ends the remote side's input: a command's standard input is closed; a shell gets the
+		/// end-of-file key (Ctrl-D).
+		/// </summary>
+		public void CloseInput()
+		{
+			if (_Command != null)
+				In.Dispose();
+			else
+				In.Write(new byte[] { 4 }, 0, 1);
+		}
+
+		/// <summary>Returns once the channel has ended (or been disposed).</summary>
+		public void WaitForExit() => _Exited.WaitOne();
+
+		/// <summary>The exit code once the channel has ended; -1 before or when the remote side gave none.</summary>
+		public int ExitCode => ExitStatus ?? -1;
+
+		#endregion
+
 		public void Dispose()
 		{
 			if (_Disposed)
 				return;
 			_Disposed = true;
 			_Session?.ChannelReleased();
+			_Exited.Set();
 			try
 			{
 				_Shell?.Dispose();
