@@ -156,8 +156,10 @@ internal class ProjectHost : FileCategoryIcons
 		IconList.Images.Add(CMakeClient.CMakeIcons.reference);					// Reference = 25
 		IconList.Images.Add(CMakeClient.CMakeIcons.brokenref);					// BrokenReference = 26
 		IconList.Images.Add(CMakeClient.CMakeIcons.android16);					// Android = 27
-		IconList.Images.Add(Resources.Espressif16);								// Espressif = 28
-		IconList.Images.Add(Resources.Espressif16Error);							// EspressifError = 29
+		// The Espressif pictures are not among the tree's resources: the chip and error pictures
+		// stand in for them, so the indexes of the pictures after them stay right.
+		IconList.Images.Add(CMakeClient.CMakeIcons.chip16);						// Espressif = 28
+		IconList.Images.Add(CMakeClient.CMakeIcons.err16);							// EspressifError = 29
 		IconList.Images.Add(ExternalProjectSubsystems.KernelProjectIcons.package);	// Package = 30
 		IconList.Images.Add(ExternalProjectSubsystems.KernelProjectIcons.pkgfolder_closed);	// Folder_Package_Closed = 31
 		IconList.Images.Add(ExternalProjectSubsystems.KernelProjectIcons.pkgfolder_open);	// Folder_Package_Open = 32
