@@ -809,7 +809,9 @@ public partial class ConnectionFactory
                     RefCount = refCount,
                     FirstUsedAt = createdAt,
                     LastUsedAt = releasedAt,
-                    Remote = target.Connection.RemoteInfo
+                    Remote = target.Connection.RemoteInfo,
+                    TrafficCounters = target.Connection.GetTransferredByteCounts(),
+                    ActiveChannels = target.Connection.ActiveChannels
                 };
             }
         }
@@ -829,6 +831,10 @@ public partial class ConnectionFactory
             public DateTime FirstUsedAt;
             public DateTime LastUsedAt;
             public RemoteFileSystem.HostInfo Remote;
+            /// <summary>Bytes sent and received through the session's channels so far.</summary>
+            public SshConnectionWorker.ByteCounts TrafficCounters;
+            /// <summary>Channels open on the session.</summary>
+            public int ActiveChannels;
         }
     }
 }
