@@ -94,6 +94,60 @@ namespace Microsoft.VisualStudio.Progression
 		}
 	}
 
+	/// <summary>
+	/// What a code map action handler receives: the nodes the action was invoked on, and the list
+	/// of nodes that some handler has taken care of (the IDE handles the rest itself).
+	/// </summary>
+	public class ActionContext
+	{
+		private readonly List<GraphNode> _Handled = new List<GraphNode>();
+
+		public ActionContext(IEnumerable<GraphNode> inputNodes)
+		{
+			InputNodes = inputNodes ?? new GraphNode[0];
+		}
+
+		public IEnumerable<GraphNode> InputNodes { get; }
+
+		public IEnumerable<GraphNode> HandledNodes => _Handled;
+
+		public void AddHandled(GraphNode node)
+		{
+			if (node != null && !_Handled.Contains(node))
+				_Handled.Add(node);
+		}
+	}
+
+	/// <summary>A handler registered for one of the code map's actions.</summary>
+	public class ActionHandler
+	{
+		public readonly Action<ActionContext> Handler;
+
+		public ActionHandler(Action<ActionContext> handler)
+		{
+			Handler = handler ?? throw new ArgumentNullException(nameof(handler));
+		}
+	}
+
+	/// <summary>One action of the code map (Open...): the handlers it offers its nodes to, in order.</summary>
+	public class GraphAction
+	{
+		public readonly string Name;
+		public readonly List<ActionHandler> ActionHandlers = new List<ActionHandler>();
+
+		public GraphAction(string name)
+		{
+			Name = name;
+		}
+	}
+
+	/// <summary>The code map's standard actions.</summary>
+	public static class Actions
+	{
+		/// <summary>Opening a node (double-click or Go To Definition on a code map node).</summary>
+		public static readonly GraphAction Open = new GraphAction("Open");
+	}
+
 	/// <summary>The DGML schema every code map document uses.</summary>
 	public static class DgmlCommonSchema
 	{

@@ -30,6 +30,15 @@ internal abstract class AddInBase
 
 	public abstract int GetVisualStudioMajorVersion();
 
+	/// <summary>The package that registers and hosts the language services (C/C++, makefiles).</summary>
+	public abstract VisualGDB.VSPackage.VisualGDBPackageCommon GetLanguageServicePackage();
+
+	/// <summary>The package as the code that needs the C/C++ language service reaches it.</summary>
+	public VisualGDB.VSPackage.VisualGDBPackageCommon GetLanguageServiceProvider()
+	{
+		return GetLanguageServicePackage();
+	}
+
 	public VisualGDB.VisualGDBSettings GetOptions()
 	{
 		return GetSettings();

@@ -95,17 +95,17 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		if (periodic && source != null && source.IsDirty && source?.IsAnySessionActive() == false)
 		{
 			var settings = m_SourceTreeWrapper.AdaptiveReparseSettings;
-			if (settings.Enable)
+			if (settings.Enabled)
 			{
 				var lastParse = source.Timing;
 				// The quiet time since the last change must exceed the smaller of
 				// CharsChangedThreshold and the last parse duration times RatioThreshold. For
 				// example, a 200 ms parse with ratio 2 and a threshold of 1000 gives 400 ms.
-				if (lastParse != null && lastParse.MillisecondsSinceChange > Math.Min((double)settings.CharsChangedThreshold, lastParse.ElapsedMilliseconds * settings.RatioThreshold))
+				if (lastParse != null && lastParse.MillisecondsSinceChange > Math.Min((double)settings.MinLines, lastParse.ElapsedMilliseconds * settings.DelayMs))
 				{
 					// TimeSpan.Milliseconds is only the 0–999 millisecond component, not the total
 					// elapsed time.
-					if ((DateTime.Now - source.LastChangeTime).Milliseconds > settings.QuickParseThresholdMS)
+					if ((DateTime.Now - source.LastChangeTime).Milliseconds > settings.MinChars)
 						source.BeginParse();
 				}
 			}

@@ -23,6 +23,11 @@ internal partial class VisualKernelHost
 		return KernelServices;
 	}
 
+	public override VisualGDB.VSPackage.VisualGDBPackageCommon GetLanguageServicePackage()
+	{
+		return package;
+	}
+
 	/// <summary>The package creates the host with the IDE's major version as the first delay value.</summary>
 	public override int GetVisualStudioMajorVersion()
 	{

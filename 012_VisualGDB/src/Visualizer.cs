@@ -260,7 +260,7 @@ public class CodeMapProvider : ICodeMapProvider, IGraphDocumentNotify
 		this.logger = logger;
 		// Registered before the document manager lookup, so the Open handler stays registered even
 		// if the constructor throws below.
-		Microsoft.VisualStudio.Progression.Actions.Open.ActionHandlers.Add(new ActionHandler(HandleDocumentContextMenu));
+		Microsoft.VisualStudio.Progression.Actions.Open.ActionHandlers.Add(new Microsoft.VisualStudio.Progression.ActionHandler(HandleDocumentContextMenu));
 		this.gotoHandler = gotoHandler;
 		this.supportedActions = supportedActions;
 		this.packageGuid = PackageGuid;
@@ -277,7 +277,7 @@ public class CodeMapProvider : ICodeMapProvider, IGraphDocumentNotify
 			OnGraphDocumentCreated(window);
 	}
 
-	void HandleDocumentContextMenu(ActionContext context)
+	void HandleDocumentContextMenu(Microsoft.VisualStudio.Progression.ActionContext context)
 	{
 		if (gotoHandler != null)
 		{

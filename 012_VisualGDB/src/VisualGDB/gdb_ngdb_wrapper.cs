@@ -77,12 +77,12 @@ internal partial class LocalGdbPort : CustomDebugPort
         if (portName.StartsWith("cygwin://"))
         {
             path = ParseLaunchPath(portName.Substring(9), out forced_gdb_path, out autoAttach);
-            toolchain = VisualGDB.Wizard.Toolchains.Cygwin.FindToolchainByPath(path);
+            toolchain = CygwinLocator.CreateToolchainAt(path);
         }
         else if (portName.StartsWith("mingw://"))
         {
             path = ParseLaunchPath(portName.Substring(8), out forced_gdb_path, out autoAttach);
-            toolchain = VisualGDB.Wizard.Toolchains.MinGW.FindToolchainFromBinaryPath(path);
+            toolchain = MinGWLocator.CreateToolchainAt(path);
         }
         else if (portName.Length > 3 && portName[1] == ':' && portName[2] == '\\')
             path = ParseLaunchPath(portName, out forced_gdb_path, out autoAttach);

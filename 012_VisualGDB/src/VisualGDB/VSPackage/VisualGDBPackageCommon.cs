@@ -621,6 +621,39 @@ namespace VisualGDB.VSPackage
             return _CppLanguageService;
         }
 
+        /// <summary>
+        /// The C/C++ language service as the formatting and document code reach it (null until it
+        /// has been created).
+        /// </summary>
+        internal GalleRio.CppEngine.ICppLanguageService GetCppLanguageService()
+        {
+            return _CppLanguageService;
+        }
+
+        /// <summary>
+        /// The host wrapper of the C/C++ language service, whose fonts and colours the tool windows
+        /// paint with; null while the service is not running.
+        /// </summary>
+        internal ILanguageWrapper GetVisualSettings()
+        {
+            return _CppLanguageService?.ServiceWrapper;
+        }
+
+        private bool _LanguageServicesRegistered;
+
+        /// <summary>
+        /// Registers the package's language services with the IDE the first time something needs
+        /// them (an options page of the C/C++ service, an editor); later calls do nothing. Before
+        /// the package has prepared its language service list nothing is registered yet.
+        /// </summary>
+        internal void EnsureInitialized()
+        {
+            if (_LanguageServicesRegistered || _CreatableLanguageServices == null)
+                return;
+            _LanguageServicesRegistered = true;
+            RegisterLanguageServices(DTE);
+        }
+
         internal AddInController EnsureAddInIsInitialized(bool throwOnFailure = false)
         {
             return Host.EnsureKernel(throwOnFailure);
