@@ -14,7 +14,7 @@ class ParseTracker
     public readonly uint commandId, flags;
     public readonly IntPtr owner, parent;
     public bool isActive;
-    public dm1 context;
+    public PostCommandActions context;
     public char keyChar;
     public ScopeInfo(Guid commandSetId, uint commandId, uint flags, IntPtr owner, IntPtr parent)
     {
@@ -64,5 +64,37 @@ class ParseTracker
     if (count == 0)
       return null;
     return this.scopes[count - 1].info;
+  }
+
+  /// <summary>
+  /// The actions queued for the innermost command scope while its command ran, removed from the
+  /// scope so they are replayed once; null when there is no scope or nothing was queued.
+  /// </summary>
+  public PostCommandActions TakePendingActions()
+  {
+    var scope = CurrentScope();
+    if (scope == null)
+      return null;
+    var actions = scope.context;
+    scope.context = null;
+    return actions;
+  }
+
+  /// <summary>
+  /// What the editor does after a command has run (the view filter replays it): type a pending
+  /// character, insert a new line, show parameter info, or skip the default post-processing.
+  /// </summary>
+  public class PostCommandActions
+  {
+    public char PendingChar;
+    public ActionFlags Flags;
+    public bool ShowParameterInfo;
+
+    public struct ActionFlags
+    {
+      public bool InsertNewLine;
+      /// <summary>Skips the rest of the post-processing of the command.</summary>
+      public bool SkipDefault;
+    }
   }
 }

@@ -221,6 +221,24 @@ internal static class ServiceLocator
 	}
 
 	/// <summary>
+	/// Runs the action on the main thread like EnsureCOMThread(action); with logExceptions a failure
+	/// is also written to the log before it reaches the caller.
+	/// </summary>
+	public static T EnsureCOMThread<T>(Func<T> action, bool logExceptions)
+	{
+		try
+		{
+			return EnsureCOMThread(action);
+		}
+		catch (Exception ex)
+		{
+			if (logExceptions)
+				Diagnostics2.Log.LogException(ex, "a call on the COM thread failed");
+			throw;
+		}
+	}
+
+	/// <summary>
 	/// Runs the action on the main thread after the current call has returned, or waits for it when
 	/// synchronous is set.
 	/// </summary>
