@@ -221,6 +221,23 @@ internal static class ServiceLocator
 	}
 
 	/// <summary>
+	/// The configuration block shared with the test host process of the given ID, or null when it
+	/// cannot be opened.
+	/// </summary>
+	public static ProcessHostChannel l1(int processId)
+	{
+		try
+		{
+			return new ProcessHostChannel(HostHelpers.CreateTestHostMapping(processId));
+		}
+		catch (Exception ex)
+		{
+			Diagnostics2.Log.LogException(ex, "failed to open the test host configuration block");
+			return null;
+		}
+	}
+
+	/// <summary>
 	/// Runs the action on the main thread like EnsureCOMThread(action); with logExceptions a failure
 	/// is also written to the log before it reaches the caller.
 	/// </summary>

@@ -32,9 +32,9 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 		processInfo = new ProgramInfo(exe, pid);
 	}
 
-	protected override string ExecutablePath { get { return m_TargetExe; } }
-	public override string DisplayName { get { return m_DisplayName; } }
-	public override string ProjectName { get { return m_ProjectName; } }
+	protected override string ProcessName { get { return m_TargetExe; } }
+	public override string UserName { get { return m_DisplayName; } }
+	public override string EngineName { get { return m_ProjectName; } }
 
 	public override int GetName(enum_GETNAME_TYPE type, out string name)
 	{
