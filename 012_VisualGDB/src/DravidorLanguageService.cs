@@ -518,7 +518,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 					}
 					else
 					{
-						m_SourceTreeWrapper.OnSourceFileWithNoBackendActivated(a, file.MainSource);
+						m_SourceTreeWrapper.OnSourceFileWithNoBackendActivated(a, file.filePath);
 						return;
 					}
 				}
@@ -938,7 +938,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		var file = FindOpenFile(filePath);
 		if (file == null)
 			return false;
-		file.WarmupParser(flag);
+		file.SetFilePath(flag);
 		return true;
 	}
 
@@ -1084,7 +1084,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			// The NavigationBar call is evaluated first, so it runs for every file that has a bar.
 			// A file with no bar is warmed up only when forceRescan is set.
 			if ((file.Value.SourceFileExtension?.AllowShutdownOnTimeout() ?? false) || (forceRescan && file.Value.SourceFileExtension == null))
-				GetCodeFile(file.Key, true)?.WarmupParser(null);
+				GetCodeFile(file.Key, true)?.SetFilePath(null);
 		}
 
 		if (m_LastPreferredView != null)
