@@ -57,4 +57,52 @@ internal interface AdornmentManager
 	IEnumerable<KeyValuePair<TextSpan, string>> ComputeFormattingEdits(IVsTextView view, EditableBuffer buffer, TextSpan span, FormatOptions options, out SourceRange? caretRange);
 
 	SourceRange GetWordRange(IVsTextView view, EditableBuffer buffer, ZalmeZa.SourceCoordinates position);
+
+	// The members below are called by the source object (CodeSource) and the language service
+	// wrapper (DravidorLanguageService) under these names. The engine's per-file handler
+	// (ISourceFileHandler) does the same jobs: d1_2/b1_2 its code map and smart tags, e1_2
+	// TryAdjustSpan, g_2 RequestParse, y_2 ReportChange, f_2 OnPositionChanged,
+	// CheckExternalModifications CheckDirty, OnActivate ShouldHandle, WarmupParser CanApply.
+
+	/// <summary>The file's annotation source (what the over-line adornments show), or null.</summary>
+	IAnnotationSource d1_2();
+
+	/// <summary>The file's smart tag manager, or null when the extension offers no smart tags.</summary>
+	IUniversalSmartTagManager b1_2();
+
+	/// <summary>
+	/// Adjusts the span that is about to be commented (comment set) or uncommented; false leaves
+	/// the span to the editor's default handling.
+	/// </summary>
+	bool e1_2(EditableBuffer buffer, ref TextSpan span, bool comment);
+
+	/// <summary>Tells the extension that a parse for the reason is starting at the position; changeCount is the buffer's change count.</summary>
+	void g_2(Microsoft.VisualStudio.Package.ParseReason reason, int changeCount, int line, int column, EditableBuffer buffer);
+
+	/// <summary>Reports an edit as start, old end and new end; final is false while more parts of the same edit follow.</summary>
+	void y_2(EditableBuffer buffer, ZalmeZa.SourceCoordinates start, ZalmeZa.SourceCoordinates oldEnd, ZalmeZa.SourceCoordinates newEnd, bool final);
+
+	/// <summary>The caret has moved to the position (reported once per command that moved it).</summary>
+	void f_2(IVsTextView view, EditableBuffer buffer, ZalmeZa.SourceCoordinates position);
+
+	/// <summary>True when the extension matches braces itself (through a background parse).</summary>
+	bool q_2();
+
+	/// <summary>
+	/// The indentation for the line when Enter was pressed, or null to leave it to the editor;
+	/// lineToInsert is a line to insert at the caret first (null for none).
+	/// </summary>
+	string w_2(IVsTextView view, EditableBuffer buffer, int line, int indentSize, bool insertTabs, out string lineToInsert);
+
+	/// <summary>Called after the file was saved; rescheduled tells whether the extension wants a reparse.</summary>
+	void CheckExternalModifications(out bool rescheduled);
+
+	/// <summary>The view became active; changed tells whether the file must be parsed again.</summary>
+	void OnActivate(IVsTextView view, out bool changed);
+
+	/// <summary>True when the file may be re-attached to its backend (a reparse of all files asks each).</summary>
+	bool AllowShutdownOnTimeout();
+
+	/// <summary>True when the change (of project settings or sources) concerns this file, so it must be parsed again.</summary>
+	bool WarmupParser(SourceChangeInfo change);
 }

@@ -410,7 +410,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		if (command == VSConstants.VSStd2KCmdID.TYPECHAR || command == VSConstants.VSStd2KCmdID.BACKSPACE)
 		{
 			if (adornments != null)
-				adornments.b_2(textView, command == VSConstants.VSStd2KCmdID.BACKSPACE ? '\b' : ch, this);
+				adornments.AfterTypeChar(textView, command == VSConstants.VSStd2KCmdID.BACKSPACE ? '\b' : ch, this);
 		}
 		OnCmdFilter(textView);
 		try
@@ -488,7 +488,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 				var methods = req.Scope.GetMethods(req.Line, req.Col, null) as MethodList;
 				if (methods != null && methods.GetCount() > 0)
 				{
-					m_method.Refresh(req.View, methods, methods.Position, SignatureFormatter.h(methods.Delimiters.b));
+					m_method.Refresh(req.View, methods, methods.Position, TokenConverters.ToTextSpan(methods.Delimiters.b));
 					return;
 				}
 				DismissCompletor();
@@ -636,7 +636,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 			ErrorHandler.ThrowOnFailure(buffer.GetLineCount(out lineCount));
 
 			SourceRange? selection;
-			IEnumerable<KeyValuePair<TextSpan, string>> edits = adornments.d_2(mgr.TextView, this, span, FormatOptions.Selection, out selection);
+			IEnumerable<KeyValuePair<TextSpan, string>> edits = adornments.ComputeFormattingEdits(mgr.TextView, this, span, FormatOptions.Selection, out selection);
 			foreach (KeyValuePair<TextSpan, string> edit in edits.EnsureNotNull())
 			{
 				TextSpan editSpan = edit.Key;

@@ -691,7 +691,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
         {
             adornments.OnCaretLineChanged(view, (EditableBuffer)source, line);
         }
-        source.UpdateCaretContext(view);
+        source.OnCmdFilter(view);
     }
 
     public override int GetWordExtent(int line, int index, uint flags, TextSpan[] span)
