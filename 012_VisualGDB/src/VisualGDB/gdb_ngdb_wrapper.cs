@@ -279,7 +279,7 @@ internal partial class ProcessListEnumFactory : CustomDebugPort
     }
 }
 
-abstract class GdbPortBase : ComHelperBase, IDebugPort2, IDebugDefaultPort2, IDebugPortRequest2
+abstract partial class GdbPortBase : ComHelperBase, IDebugPort2, IDebugDefaultPort2, IDebugPortRequest2
 {
     public GdbPortBase(GDBPortSupplier parentSupplier, string portName) { this.name = portName; this.portSupplier = parentSupplier; }
     public Guid PortId { get { return id; } }
