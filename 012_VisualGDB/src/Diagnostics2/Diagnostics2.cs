@@ -69,7 +69,7 @@ namespace Diagnostics2
 		/// </summary>
 		public static IDisposable BeginScope(string name, int thresholdMs) { return new Scope(name, thresholdMs); }
 		public static IDisposable Operation(string name, int thresholdMs) { return new Scope(name, thresholdMs); }
-		public static IDisposable StartSection(string name) { return new Scope(name, -1); }
+		public static Section StartSection(string name) { return new Section(name); }
 		public static IDisposable k(string name, int thresholdMs) { return new Scope(name, thresholdMs); }
 		public static IDisposable i(string name, int thresholdMs) { return new Scope(name, thresholdMs); }
 		/// <summary>
@@ -79,6 +79,33 @@ namespace Diagnostics2
 		public static ProgressNotifications.SearchTrace k() { return TraceEnabled ? new ProgressNotifications.SearchTrace(m => Write("trace", m)) : null; }
 		/// <summary>Logs the time from its creation to its disposal.</summary>
 		public static IDisposable CreatePerformanceMarker() { return new Scope(null, -1); }
+
+		/// <summary>
+		/// A logged section of work: its start, the stages reached in it (AddStage, each with the time
+		/// since the section started) and, when disposed, its end with the total duration.
+		/// </summary>
+		public sealed class Section : IDisposable
+		{
+			private readonly Scope _Scope;
+			private readonly string _Name;
+			private readonly Stopwatch _Watch = Stopwatch.StartNew();
+
+			internal Section(string name)
+			{
+				_Name = name;
+				_Scope = new Scope(name, -1);
+			}
+
+			public void AddStage(string stage)
+			{
+				Write(null, string.Format("{0}: {1} (after {2} ms)", _Name ?? "section", stage, _Watch.ElapsedMilliseconds));
+			}
+
+			public void Dispose()
+			{
+				_Scope.Dispose();
+			}
+		}
 
 		private sealed class Scope : IDisposable
 		{
