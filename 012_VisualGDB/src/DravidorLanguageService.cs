@@ -95,17 +95,17 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		if (periodic && source != null && source.IsDirty && source?.IsAnySessionActive() == false)
 		{
 			var settings = m_SourceTreeWrapper.AdaptiveReparseSettings;
-			if (settings.Enable)
+			if (settings.Enabled)
 			{
 				var lastParse = source.Timing;
 				// The quiet time since the last change must exceed the smaller of
 				// CharsChangedThreshold and the last parse duration times RatioThreshold. For
 				// example, a 200 ms parse with ratio 2 and a threshold of 1000 gives 400 ms.
-				if (lastParse != null && lastParse.MillisecondsSinceChange > Math.Min((double)settings.CharsChangedThreshold, lastParse.ElapsedMilliseconds * settings.RatioThreshold))
+				if (lastParse != null && lastParse.MillisecondsSinceChange > Math.Min((double)settings.MinLines, lastParse.ElapsedMilliseconds * settings.DelayMs))
 				{
 					// TimeSpan.Milliseconds is only the 0–999 millisecond component, not the total
 					// elapsed time.
-					if ((DateTime.Now - source.LastChangeTime).Milliseconds > settings.QuickParseThresholdMS)
+					if ((DateTime.Now - source.LastChangeTime).Milliseconds > settings.MinChars)
 						source.BeginParse();
 				}
 			}
@@ -518,7 +518,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 					}
 					else
 					{
-						m_SourceTreeWrapper.OnSourceFileWithNoBackendActivated(a, file.MainSource);
+						m_SourceTreeWrapper.OnSourceFileWithNoBackendActivated(a, file.filePath);
 						return;
 					}
 				}
@@ -938,7 +938,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		var file = FindOpenFile(filePath);
 		if (file == null)
 			return false;
-		file.WarmupParser(flag);
+		file.SetFilePath(flag);
 		return true;
 	}
 
@@ -1084,7 +1084,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 			// The NavigationBar call is evaluated first, so it runs for every file that has a bar.
 			// A file with no bar is warmed up only when forceRescan is set.
 			if ((file.Value.SourceFileExtension?.AllowShutdownOnTimeout() ?? false) || (forceRescan && file.Value.SourceFileExtension == null))
-				GetCodeFile(file.Key, true)?.WarmupParser(null);
+				GetCodeFile(file.Key, true)?.SetFilePath(null);
 		}
 
 		if (m_LastPreferredView != null)
