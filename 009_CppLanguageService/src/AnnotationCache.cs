@@ -108,7 +108,7 @@ class AnnotationCache : CacheBase
 
                 // A Processed provider still needs an adornment set to translate editor positions
                 // even when it supplied no records.
-                if (entry.Adornments == null && (node.Element as IOverLineAnnotationProvider)?.GetMode(_doc.FilePath) == AnnotationMode.Processed)
+                if (entry.Adornments == null && (node.Element as IOverLineAnnotationProvider)?.GetMode(_doc.FilePath) == DisplayMode.Full)
                     entry.Adornments = new AdornmentSet();
                 entry.Version = node.AnnotationChanges;
             }
@@ -313,7 +313,7 @@ class AnnotationCache : CacheBase
             // Direct-mode providers work on editor lines as they are, so they are queried even
             // without an adornment set; Processed mode needs translation and skips ranges that
             // cannot be mapped back.
-            if (entry.Value.Adornments == null && mode != AnnotationMode.Direct)
+            if (entry.Value.Adornments == null && mode != DisplayMode.Fast)
                 continue;
 
             var data = entry.Value;
@@ -321,7 +321,7 @@ class AnnotationCache : CacheBase
             {
                 var start = range.StartSourceCoordinates;
                 var end = range.EndSourceCoordinates;
-                if (mode == AnnotationMode.Processed)
+                if (mode == DisplayMode.Full)
                 {
                     if (!data.Adornments.TranslateCarbonLocationToOriginal(ref start, false, AdornmentSet.ParseOptions.VisualGDB) ||
                         !data.Adornments.TranslateCarbonLocationToOriginal(ref end, false, AdornmentSet.ParseOptions.Clang))

@@ -397,7 +397,7 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 		}
 
 		Services.CodeCompletionLog.Info2("Showing custom completion form");
-		return Services.ServiceObject.ProvideSuggestionListForm().Show(view, completionSet, location, flags, this, images, result, FormHeight, FormWidth);
+		return Services.ServiceObject.ProvideSuggestionListForm().ShowSession(view, completionSet, location, flags, this, images, result, FormHeight, FormWidth);
 	}
 
 	public IEntryCatalog Settings

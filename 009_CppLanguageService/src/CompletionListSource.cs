@@ -91,6 +91,15 @@ public partial class CompletionListSource : ICompletionSource, IDisposable
         return null;
     }
 
+    /// <summary>
+    /// A plain item list has no pop-up of its own: the editor's completion window shows its items
+    /// (Count, GetDisplayText, GetImageIndex...) and commits them itself, so no session is started.
+    /// </summary>
+    public virtual CppLanguageService.CommitResult BuildCompletionSet(IVsTextView view, IVsCompletionSet completionSet, System.Drawing.Point location, int index, System.Windows.Forms.ImageList images, bool filtered)
+    {
+        return null;
+    }
+
     public TextPair GetCurrentEntry()
     {
         return default(TextPair);
