@@ -2,6 +2,6 @@
 /// The code engine of one project, as the components that only need to know which project's
 /// engine something belongs to refer to it.
 /// </summary>
-internal interface IJalsaVioProject
+public interface IJalsaVioProject
 {
 }

@@ -521,6 +521,6 @@ public interface ISourceFileHandler : IDisposable
     /// </summary>
     IResettable ChangeCounter { set; }
     bool HasErrors { get; }
-    bool CanApply(ProjectSettings settings);
+    bool CanApply(IJalsaVioProject project);
     void OnTextLinesLoaded(IVsTextLines lines);
 }

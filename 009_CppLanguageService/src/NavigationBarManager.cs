@@ -156,7 +156,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         {
             (_NavigationBar as ISmartNavigationBar)?.SetTargetList(null);
 
-            if (CppTokenizer.GetTokenCategory(buffer.GetToken(pos.Line, pos.CharOffset).f) == CharClassifier.KeywordCategory.IncludePath)
+            if (CppTokenizer.GetTokenCategory(buffer.GetToken(pos.Line, pos.CharOffset).Line) == CharClassifier.KeywordCategory.IncludePath)
             {
                 var path = CppIntelliSenseSource.ResolveIncludePath(_Filter, view, pos.Line, pos.CharOffset);
                 (_NavigationBar as ISmartNavigationBar)?.SetTargetList(new[] { new SimpleLeafItem(path, _Filter.ServiceObject.MapCustomImageIndex(CppLanguageServiceObject.CustomImageIndex.File), path) });
@@ -378,7 +378,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         {
         }
 
-        dz2.a(ref _SmartNavigationCookie);
+        Disposable.Dispose(ref _SmartNavigationCookie);
 
         try
         {

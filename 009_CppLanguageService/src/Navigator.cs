@@ -62,10 +62,16 @@ internal class Navigator
 			/// <summary>The function's name as the parser wrote it (not normalized).</summary>
 			public string Signature;
 			public OffsetRange Range;
+			/// <summary>The function's entry in the parse data's symbols; its name is formatted for the bar.</summary>
+			public DebugData.SymbolInfo Info;
+			/// <summary>True when Info comes from the engine's symbol table, whose parameter lists are normalized.</summary>
+			public bool NormalizedParameters;
 
 			// Short names under which some callers reach the members above.
 			public SymbolInfo b => Symbol;
 			public string a => Signature;
+			public DebugData.SymbolInfo c => Info;
+			public bool d => NormalizedParameters;
 		}
 
 		/// <summary>
@@ -164,9 +170,12 @@ internal class Navigator
 				if (Encloses(scope, entity) && (owner == null || Encloses(owner, scope)))
 					owner = scope;
 			var target = owner == null ? global : scopes[owner];
+			bool known = _Data.Symbols.TryGetValue(entity.Id, out var info);
 			target.Functions.Add(new FileModel.FunctionSpan
 			{
 				Symbol = entity,
+				Info = known ? info : new DebugData.SymbolInfo(entity.Name),
+				NormalizedParameters = known,
 				Signature = entity.Name,
 				Range = new FileModel.OffsetRange { Start = entity.StartOffset, End = entity.EndOffset },
 			});

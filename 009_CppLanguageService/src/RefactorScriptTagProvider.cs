@@ -50,7 +50,7 @@ class RefactorScriptTagProvider
 					{
 						// NullIfEmpty folds "no scripts" into null, so null alone means no tag
 						// should be shown.
-						scripts = parent.ServiceObject.RefactorScriptManager.GetApplicableScripts(newEntity.GetCallerContext()).NullIfEmpty();
+						scripts = parent.ServiceObject.RefactorScriptManager.FindByKind((LanguageTokenType)newEntity.Kind).NullIfEmpty();
 					}
 
 					// Identical script list on a new entity keeps the old tag; it then still
@@ -192,7 +192,7 @@ class RefactorScriptTagProvider
 			}
 
 			public bool Enabled => true;
-			public string Text => script.GetDescription() ?? PathUtilities.GetFileNameWithoutExtension(script.GetPath());
+			public string Text => script.Details ?? PathUtilities.GetFileNameWithoutExtension(script.Title);
 			public Image Image => null;
 			public IUniversalSmartTagAction[] NestedActions => null;
 

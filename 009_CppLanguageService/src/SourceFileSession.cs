@@ -1212,7 +1212,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 	{
 		backend.HandleActiveDocumentChanged(filePath, MasterTU);
 		hostObject.OnSourceFileActivated(view, openFilesNode);
-		hostObject.CodeExplorerController?.Model.SetSymbolContext(navigationBar);
+		hostObject.CodeExplorerController?.OutlineView.SetSymbolContext(navigationBar);
 		hostObject.Status.UpdateLastKnownTU(MasterTU);
 		result = true;
 		RefreshOutlines();
@@ -3038,7 +3038,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 	{
 		try
 		{
-			context = NativeObjectWrapper.FromPointer(IntPtr.Zero);
+			context = ClipboardHelper.GetText(IntPtr.Zero);
 		}
 		catch
 		{
@@ -3060,7 +3060,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 	{
 		try
 		{
-			backend.BackendObject.ClipboardRing.Paste(context as string);
+			backend.BackendObject.ClipboardRing.RecordClipboard(context as string);
 		}
 		catch
 		{
