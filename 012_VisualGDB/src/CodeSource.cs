@@ -68,6 +68,15 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		}
 	}
 
+	/// <summary>
+	/// True while the language service this source belongs to has its parser (the backend the
+	/// quick-info and peek providers query) running.
+	/// </summary>
+	public bool IsBackendClientAvailable()
+	{
+		return (LanguageService as DravidorLanguageService)?.Wrapper?.Parser != null;
+	}
+
 	public bool CheckParserCapability()
 	{
 		TokenParser parser = (LanguageService as DravidorLanguageService)?.Wrapper?.Parser as TokenParser;

@@ -48,6 +48,13 @@ public class CommandSupport
 	{
 		public string FilePath;
 		public CommentSpanState Location;
+		/// <summary>The fully qualified name of the symbol the request ended at.</summary>
+		public string FQName;
+
+		/// <summary>The file as the peek window names it: a local path, or a URI for a file on a remote machine.</summary>
+		public string RemoteOrStandaloneFilePath => FilePath;
+		/// <summary>The span of the definition found.</summary>
+		public CommentSpanState DefnLocation => Location;
 	}
 
 	/// <summary>

@@ -1,6 +1,7 @@
 /// <summary>
 /// A span of text by line and column, as the language service passes it around (the counterpart
-/// of the editor's TextSpan). StartCol and EndCol are the same values as StartIndex and EndIndex.
+/// of the editor's TextSpan). StartCol/StartColumn and EndCol/EndColumn are the same values as
+/// StartIndex and EndIndex.
 /// </summary>
 public class CommentSpanState
 {
@@ -16,6 +17,18 @@ public class CommentSpanState
 	}
 
 	public int EndCol
+	{
+		get { return EndIndex; }
+		set { EndIndex = value; }
+	}
+
+	public int StartColumn
+	{
+		get { return StartIndex; }
+		set { StartIndex = value; }
+	}
+
+	public int EndColumn
 	{
 		get { return EndIndex; }
 		set { EndIndex = value; }

@@ -35,8 +35,8 @@ class CppQuickInfoSourceProvider : IQuickInfoSourceProvider {
                 return null;
             }
 
-            if (buffer.Properties.ContainsProperty(typeof(CppBackendClient))) {
-                CppBackendClient src = buffer.Properties.GetProperty<CppBackendClient>(typeof(CppBackendClient));
+            if (buffer.Properties.ContainsProperty(typeof(CodeSource))) {
+                CodeSource src = buffer.Properties.GetProperty<CodeSource>(typeof(CodeSource));
                 // No source is created while the backend client is unavailable. It returns null so
                 // the editor can ask again later.
                 if ((src != null) && (src.IsBackendClientAvailable())) {
@@ -59,14 +59,14 @@ class CppQuickInfoSourceProvider : IQuickInfoSourceProvider {
 
 class CppQuickInfoSource : IQuickInfoSource {
     #region Constructors
-    public CppQuickInfoSource(CppBackendClient source, Microsoft.VisualStudio.Text.ITextBuffer buffer, IQuickInfoBroker quickInfoBroker) {
+    public CppQuickInfoSource(CodeSource source, Microsoft.VisualStudio.Text.ITextBuffer buffer, IQuickInfoBroker quickInfoBroker) {
         m_provider = source;
         m_quickInfoBroker = quickInfoBroker;
         m_textBuffer = buffer;
     }
     #endregion
 
-    private CppBackendClient m_provider;
+    private CodeSource m_provider;
     IQuickInfoBroker m_quickInfoBroker;
     private Microsoft.VisualStudio.Text.ITextBuffer m_textBuffer;
     private QuickInfoRequest m_currentJob;
@@ -79,7 +79,7 @@ class CppQuickInfoSource : IQuickInfoSource {
 
     public void AugmentQuickInfoSession(Microsoft.VisualStudio.Language.Intellisense.IQuickInfoSession session, IList<Object> qiContent, out ITrackingSpan applicableToSpan) {
         applicableToSpan = null;
-        CppLanguageService.CppLanguageServiceObject langSvc = (m_provider.LanguageService as CppLanguageServiceHost)?.VisualKernelLanguageServicePackage as CppLanguageService.CppLanguageServiceObject;
+        CppLanguageService.CppLanguageServiceObject langSvc = (m_provider.LanguageService as DravidorLanguageService)?.Wrapper as CppLanguageService.CppLanguageServiceObject;
         if (langSvc?.Settings?.Other.DisableQuickInfo == true)
             return;
 
@@ -99,12 +99,12 @@ class CppQuickInfoSource : IQuickInfoSource {
         // worker is still running, IsWorkerFinished cancels it, and this hover shows nothing
         // extra.
         if (m_currentJob?.IsWorkerFinished() ?? true) {
-            CppParser parser = (m_provider.LanguageService as CppLanguageServiceHost)?.VisualKernelLanguageServicePackage?.Parser as CppParser;
+            TokenParser parser = (m_provider.LanguageService as DravidorLanguageService)?.Wrapper?.Parser as TokenParser;
             if (parser != null) {
                 ITextSnapshotLine line = triggerPoint.GetContainingLine();
                 // LineContents receives the line's start offset, not its text. Column is measured
                 // from the start of the line.
-                ParseResult parseResult = parser.GetTypeSymbolAtPosition(new ParseRequest() { Source = m_provider, Line = line.LineNumber, Column = (triggerPoint.Position - (int)line.Start), LineContents = (int)line.Start, FileContents = m_provider.Document.FileContents });
+                ParseResult parseResult = parser.GetTypeSymbolAtPosition(new ParseRequest() { Source = m_provider, Line = line.LineNumber, Column = (triggerPoint.Position - (int)line.Start), LineContents = (int)line.Start, FileContents = m_provider.GetText() });
                 if (parseResult != null) {
                     m_currentJob = new QuickInfoRequest(this, parseResult, session, triggerPoint);
                     m_currentJob.StartWorker(m_mainThread);

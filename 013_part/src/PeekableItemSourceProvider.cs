@@ -27,8 +27,8 @@ public partial class CppPeekableItemSourceProvider : IPeekableItemSourceProvider
 
             // Unlike quick info, this does not check whether the backend is available. The type
             // lookup happens later, inside AugmentPeekSession.
-            if (buffer.Properties.ContainsProperty(typeof(CppBackendClient))) {
-                CppBackendClient src = buffer.Properties.GetProperty<CppBackendClient>(typeof(CppBackendClient));
+            if (buffer.Properties.ContainsProperty(typeof(CodeSource))) {
+                CodeSource src = buffer.Properties.GetProperty<CodeSource>(typeof(CodeSource));
                 if (src != null) {
                     Diagnostics2.References.LogError("Creating PeekableItemSoruce for " + buffer);
                     return new CppPeekableItemSource(src, buffer, PeekResultFactory);
@@ -47,10 +47,10 @@ public partial class CppPeekableItemSourceProvider : IPeekableItemSourceProvider
 }
 
 internal partial class CppPeekableItemSource : IPeekableItemSource {
-    private CppBackendClient m_provider;
+    private CodeSource m_provider;
     private readonly Microsoft.VisualStudio.Text.ITextBuffer m_buffer;
 
-    public CppPeekableItemSource(CppBackendClient provider, Microsoft.VisualStudio.Text.ITextBuffer buffer, IPeekResultFactory peekResultFactory) {
+    public CppPeekableItemSource(CodeSource provider, Microsoft.VisualStudio.Text.ITextBuffer buffer, IPeekResultFactory peekResultFactory) {
         m_provider = provider;
         m_buffer = buffer;
         PeekResultFactory = peekResultFactory;
@@ -60,7 +60,7 @@ internal partial class CppPeekableItemSource : IPeekableItemSource {
             // The trigger point is mapped to the current snapshot, so the position reflects any
             // edits made since the session started.
             int pos = session.GetTriggerPoint(m_buffer).GetPoint(m_buffer.CurrentSnapshot).Position;
-            PeekTarget basicInfo = m_provider.DoGetTypeInfo(pos);
+            CodeMapAuthoringScope basicInfo = m_provider.ParseSourceAt(pos);
             // An item is added even when basicInfo is null. A lookup failure then shows up in
             // FindResults through ReportFailure.
             peekableItems.Add(new PeekItem(basicInfo, session.RelationshipName, PeekResultFactory));
@@ -73,10 +73,10 @@ internal partial class CppPeekableItemSource : IPeekableItemSource {
     }
 
     private partial class PeekItem : IPeekableItem, IPeekResultSource {
-        private PeekTarget basicInfo;
+        private CodeMapAuthoringScope basicInfo;
         private IEnumerable<IPeekRelationship> rel;
 
-        public PeekItem(PeekTarget basicInfo, string callerName, IPeekResultFactory peekResultFactory) {
+        public PeekItem(CodeMapAuthoringScope basicInfo, string callerName, IPeekResultFactory peekResultFactory) {
             this.basicInfo = basicInfo;
             this.PeekResultFactory = peekResultFactory;
             // Exposes one relationship named after the session's relationship, so any relationship
@@ -101,8 +101,8 @@ internal partial class CppPeekableItemSource : IPeekableItemSource {
             try {
                 // The lookup is synchronous, on the caller's thread. Cancellation and progress
                 // flow through FindResultsProgress.
-                PeekSearch.SearchResult extInfo = basicInfo.DescribeDefaultLinkTarget(VisualStd.GotoDefn, null, -1, -1, new FindResultsProgress(findCallback, cancellationToken));
-                SourceLocation loc = extInfo.DefnLocation;
+                CommandSupport.GoToResult extInfo = basicInfo.ResolveGoTo(VisualStd.GotoDefn, null, -1, -1, new FindResultsProgress(findCallback, cancellationToken));
+                CommentSpanState loc = extInfo.DefnLocation;
 
                 // A path containing a URI scheme is opened with the remote source editor factory,
                 // while plain paths go through the default file editor. In the remote overload,
@@ -129,7 +129,7 @@ internal partial class CppPeekableItemSource : IPeekableItemSource {
             private int startIndexOfTokenInLabel;
             private int lengthOfTokenInLabel;
 
-            public PeekResultDisplay(PeekSearch.SearchResult info) {
+            public PeekResultDisplay(CommandSupport.GoToResult info) {
                 // The title shows only the file name, taken from either a local path or a
                 // URI-style path.
                 Title = Path.GetFileName(info.RemoteOrStandaloneFilePath);
@@ -165,7 +165,7 @@ internal partial class CppPeekableItemSource : IPeekableItemSource {
             #endregion
         }
 
-        private class FindResultsProgress : PeekSearch.SearchProgress {
+        private class FindResultsProgress : CommandSupport.GoToRequest {
             private IFindPeekResultsCallback receiver;
             private readonly CancellationToken ct;
 
