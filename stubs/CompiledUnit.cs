@@ -37,6 +37,8 @@ public class CompiledUnit
 			public int gdi;
 			public int a;
 			public uint f;
+			/// <summary>The column the rule's text starts at on its first line.</summary>
+			public int Column;
 		}
 	}
 

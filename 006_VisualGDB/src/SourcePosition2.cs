@@ -20,6 +20,8 @@ public struct SourcePosition2
 	/// </summary>
 	internal SourcePosition2(SourceText.LineSegment2 s, int addChars) { Coordinates = new SourceCoordinates(s.LineNumber, addChars); additionalChars = s.Start; }
 	public bool IsValid { get { return Coordinates.Valid; } }
+	/// <summary>The same as Coordinates, under the short name some callers use.</summary>
+	public SourceCoordinates g => Coordinates;
 	public override string ToString()
 	{
 		// Stored line and column are zero-based; both are shown one-based, so (0, 4) prints as

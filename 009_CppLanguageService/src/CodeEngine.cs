@@ -5,16 +5,16 @@
 internal class CodeEngine
 {
 	public readonly Navigator Navigator;
-	public readonly OutlineTree.OutlineNode[] OutlineNodes;
+	public readonly Statement[] OutlineNodes;
 	public readonly OutlineBuilder.OutlineRecord[] OutlineRecords;
 	public readonly OutlineBuilder.RuleRecord[] RuleRecords;
 	public readonly yv1 Options;
 	public readonly ParserOptions ParserOptions;
 
-	public CodeEngine(Navigator navigator, OutlineTree.OutlineNode[] outlineNodes, OutlineBuilder.OutlineRecord[] outlineRecords, OutlineBuilder.RuleRecord[] ruleRecords, yv1 options, ParserOptions parserOptions)
+	public CodeEngine(Navigator navigator, Statement[] outlineNodes, OutlineBuilder.OutlineRecord[] outlineRecords, OutlineBuilder.RuleRecord[] ruleRecords, yv1 options, ParserOptions parserOptions)
 	{
 		Navigator = navigator;
-		OutlineNodes = outlineNodes ?? new OutlineTree.OutlineNode[0];
+		OutlineNodes = outlineNodes ?? new Statement[0];
 		OutlineRecords = outlineRecords ?? new OutlineBuilder.OutlineRecord[0];
 		RuleRecords = ruleRecords ?? new OutlineBuilder.RuleRecord[0];
 		Options = options;

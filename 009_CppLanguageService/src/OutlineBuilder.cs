@@ -53,15 +53,15 @@ internal static class OutlineBuilder
 		public LinkedList<LineSpan> CommentBlocks;
 		public OutlineBlock[] Blocks;
 		public OutlineRecord[] Records;
-		/// <summary>The outline tree of the code; this builder reads the text only and leaves it to the code outliner (null).</summary>
-		public OutlineTree.OutlineNode[] Nodes;
+		/// <summary>The foldable blocks the source outliner found in the text (scopes, #if branches, regions, comments...).</summary>
+		public Statement[] Nodes;
 
 		// Short names under which some callers reach the members above.
 		public RuleRecord[] a => Rules;
 		public LinkedList<LineSpan> b => CommentBlocks;
 		public OutlineBlock[] c => Blocks;
 		public OutlineRecord[] d => Records;
-		public OutlineTree.OutlineNode[] e => Nodes;
+		public Statement[] e => Nodes;
 	}
 
 	enum LineClass
@@ -118,7 +118,11 @@ internal static class OutlineBuilder
 			Collapsed = false,
 		}).ToArray();
 
-		return new Result { Rules = rules.ToArray(), CommentBlocks = blocks, Blocks = outlineBlocks, Records = records.ToArray(), Nodes = null };
+		// The outliner reads the text itself; no token data of the parse is handed to it, so no
+		// range of the text counts as skipped by the preprocessor.
+		Statement[] nodes = text == null ? null : Outliner.Outline(path, text, default(NativeResultReader.ResultData), true, settings).Blocks;
+
+		return new Result { Rules = rules.ToArray(), CommentBlocks = blocks, Blocks = outlineBlocks, Records = records.ToArray(), Nodes = nodes };
 	}
 
 	static LineClass[] Classify(string[] lines)
@@ -200,26 +204,22 @@ internal static class OutlineBuilder
 	}
 
 	/// <summary>
-	/// Drops from the outline the child nodes that span exactly the lines of a scope region of the
-	/// parse data, so that a function body is folded once (by its region), not twice.
+	/// Takes out of the folding the brace scopes that span exactly the lines of a scope region of
+	/// the parse data, so that a function body is folded once (by its region), not twice.
 	/// </summary>
-	public static void AdjustFunctionOutlining(OutlineTree.OutlineNode[] nodes, FoldingRegion[] regions)
+	public static void AdjustFunctionOutlining(Statement[] nodes, FoldingRegion[] regions)
 	{
 		if (nodes == null || regions == null || regions.Length == 0)
 			return;
 		var regionLines = new HashSet<KeyValuePair<int, int>>(regions.Select(r => new KeyValuePair<int, int>(r.Start.Line, r.End.Line)));
 		foreach (var node in nodes)
-			RemoveDuplicates(node, regionLines);
-	}
-
-	static void RemoveDuplicates(OutlineTree.OutlineNode node, HashSet<KeyValuePair<int, int>> regionLines)
-	{
-		node.Children.RemoveAll(c => c.Range.IsValid && regionLines.Contains(new KeyValuePair<int, int>(c.Range.Start.Line, c.Range.End.Line)));
-		foreach (var child in node.Children)
-			RemoveDuplicates(child, regionLines);
+		{
+			if (node is Statement.ControlStatement && node.Range.IsValid && regionLines.Contains(new KeyValuePair<int, int>(node.Range.Start.Line, node.Range.End.Line)))
+				node.FoldedElsewhere = true;
+		}
 	}
 
 	// Short names under which some callers reach the members above.
 	public static Result h(string path, SourceText text, nb.b data, bool colorize, StructuralParserSettings settings, ParserOptions options) { return Build(path, text, data, colorize, settings, options); }
-	public static void r(OutlineTree.OutlineNode[] nodes, FoldingRegion[] regions) { AdjustFunctionOutlining(nodes, regions); }
+	public static void r(Statement[] nodes, FoldingRegion[] regions) { AdjustFunctionOutlining(nodes, regions); }
 }

@@ -73,6 +73,12 @@ internal static class ServiceHost
 			return _Host?.GetToolWindow(kind);
 		}
 
+		/// <summary>True once the IDE host has started to shut down; work that would outlive it is not started then.</summary>
+		public bool ShuttingDown()
+		{
+			return _Host != null && _Host.IsShuttingDown;
+		}
+
 		/// <summary>Real-time watch requests go to the IDE host, so they are possible only when there is one.</summary>
 		public bool IsRealtimeWatchAvailable()
 		{

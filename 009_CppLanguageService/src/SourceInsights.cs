@@ -26,7 +26,7 @@ internal class SourceInsights
     public readonly OutlineBlock[] Outlines;
     public readonly SourceInsights.DiagnosticEntry[] Diagnostics;
     private readonly LinkedList<LineSpan>? commentBlocks;
-    private readonly OutlineTree.OutlineNode[]? outlineNodes;
+    private readonly Statement[]? outlineNodes;
     private readonly OutlineBuilder.OutlineRecord[]? outlineRecords;
     private readonly OutlineBuilder.RuleRecord[]? ruleRecords;
     private readonly byte[]? inferenceData;

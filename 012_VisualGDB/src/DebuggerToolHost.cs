@@ -209,6 +209,9 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
  public event ThreadStart Shutdown;
 
+ /// <summary>Set once the host starts to shut down (before Shutdown is raised); it stays set.</summary>
+ public bool IsShuttingDown { get; private set; }
+
  public event ThreadStart RunModeEntered;
 
  public event ThreadStart BreakModeEntered;
@@ -965,6 +968,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  /// </summary>
  public void Dispose()
  {
+  IsShuttingDown = true;
   Shutdown?.Invoke();
   ComReleaser.Release(ref documentTracker);
  }

@@ -84,7 +84,7 @@ class CppQuickInfoSource : IQuickInfoSource {
             return;
 
         SnapshotPoint triggerPoint = session.GetTriggerPoint(m_textBuffer.CurrentSnapshot).Value;
-        if (EnvironmentHost.EnvironmentContext.GetInstance()?.ShuttingDown() ?? false)
+        if (ServiceHost.SettingsManager.GetInstance()?.ShuttingDown() ?? false)
             return;
 
         // This is the second pass: a finished job's content goes into the session that
@@ -104,7 +104,7 @@ class CppQuickInfoSource : IQuickInfoSource {
                 ITextSnapshotLine line = triggerPoint.GetContainingLine();
                 // LineContents receives the line's start offset, not its text. Column is measured
                 // from the start of the line.
-                ParseResult parseResult = parser.GetTypeSymbolAtPosition(new ParseRequest() { Source = m_provider, Line = line.LineNumber, Column = (triggerPoint.Position - (int)line.Start), LineContents = (int)line.Start, FileContents = m_provider.GetText() });
+                TokenParser.ParseResult parseResult = parser.GetTypeSymbolAtPosition(new TokenParser.ParseRequest() { Source = m_provider, Line = line.LineNumber, Column = (triggerPoint.Position - (int)line.Start), LineContents = (int)line.Start, FileContents = m_provider.GetText() });
                 if (parseResult != null) {
                     m_currentJob = new QuickInfoRequest(this, parseResult, session, triggerPoint);
                     m_currentJob.StartWorker(m_mainThread);
@@ -114,7 +114,7 @@ class CppQuickInfoSource : IQuickInfoSource {
     }
 
     class QuickInfoRequest {
-        public QuickInfoRequest(CppQuickInfoSource parent, ParseResult parseResult, Microsoft.VisualStudio.Language.Intellisense.IQuickInfoSession session, SnapshotPoint triggerPoint) {
+        public QuickInfoRequest(CppQuickInfoSource parent, TokenParser.ParseResult parseResult, Microsoft.VisualStudio.Language.Intellisense.IQuickInfoSession session, SnapshotPoint triggerPoint) {
             this.parent = parent;
             this.parseResult = parseResult;
             this.triggerPoint = session.GetTriggerPoint(parent.m_textBuffer);
@@ -123,10 +123,10 @@ class CppQuickInfoSource : IQuickInfoSource {
             this.trackMouse = session.TrackMouse;
         }
 
-        public QuickInfoProvider contentSource;
+        public TokenParser.QuickInfoProvider contentSource;
         readonly CppQuickInfoSource parent;
         ITrackingPoint triggerPoint;
-        ParseResult parseResult;
+        TokenParser.ParseResult parseResult;
         System.Threading.Thread currentThreadOrNull;
         ITextView textView;
         readonly ITextSnapshot mainSnapshot;
