@@ -41,6 +41,8 @@ internal class SourceInsights
     private Navigator.FileModel? fileModel;
 
     public readonly string[] Names;
+    /// <summary>The include directories the parse used (see nb.b.IncludeDirectories).</summary>
+    public readonly string[]? IncludeDirectories;
 
     private CppLanguageServiceSettings serviceSettings;
     private Navigator? navigator;
@@ -77,6 +79,7 @@ internal class SourceInsights
         inferenceData = data.f;
         Diagnostics = BuildDiagnosticEntries(text, data.h, path);
         Names = data.d;
+        IncludeDirectories = data.IncludeDirectories;
         // A failure while parsing the debug block is logged, and the debug-derived fields stay
         // null.
         if (data.DebugBlock != null)

@@ -151,7 +151,23 @@ internal partial class nb
 			DebugBlock = block,
 			Names = inFile.Where(e => e.Declaration && !IsLocal(e)).Select(e => e.QualifiedName).Distinct().ToArray(),
 			ColorizeResults = inFile.Select(e => new ColorizeResult { Kind = e.Kind, Offset = e.Offset }).ToArray(),
+			IncludeDirectories = IncludeDirectoriesOf(unit.Arguments),
 		};
+	}
+
+	/// <summary>The directories of the -I arguments ("-I dir" or "-Idir"), in the order given.</summary>
+	static string[] IncludeDirectoriesOf(string[] arguments)
+	{
+		var result = new List<string>();
+		for (int i = 0; i < (arguments?.Length ?? 0); i++)
+		{
+			string argument = arguments[i];
+			if (argument == "-I" && i + 1 < arguments.Length)
+				result.Add(arguments[++i]);
+			else if (argument != null && argument.StartsWith("-I", StringComparison.Ordinal) && argument.Length > 2)
+				result.Add(argument.Substring(2));
+		}
+		return result.ToArray();
 	}
 
 	/// <summary>

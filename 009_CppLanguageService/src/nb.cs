@@ -29,6 +29,8 @@ internal partial class nb : MarshalByRefObject, IDisposable
 		public byte[] Quotes;
 		/// <summary>The diagnostics with their fix-its.</summary>
 		public DirectoryMatcher.s2[] Diagnostics;
+		/// <summary>The include directories the unit was parsed with (its -I arguments), in order.</summary>
+		public string[] IncludeDirectories;
 
 		// Short names under which some callers reach the members above (the block is reached
 		// as DebugBlock, since a member cannot share the name of its class).
