@@ -6,7 +6,7 @@ using ZalmeZa;
 using LineTokens = System.Collections.Generic.KeyValuePair<CodeModel.LineRecord, CharClassifier.KeywordMatch[]>;
 
 /// <summary>Utility functions for classifying preprocessor directives and enumerating the tokens around a text position</summary>
-internal static class PreprocessorLines
+internal static partial class PreprocessorLines
 {
 	private static SourceCoordinates GetCoordinates(CodeModel.CodeNode node, bool atEnd = false)
 	{
