@@ -138,5 +138,20 @@ public static partial class PackageDownloader
 			if (MessageDialogs.AskYesNo(PlatformName + " is not installed. Download and install it now?"))
 				Install(owner);
 		}
+
+		/// <summary>
+		/// Lets the user pick the main executable by hand ("Locate..." of the tool checks); its
+		/// folder becomes the chosen folder. Cancelling the dialog cancels the action.
+		/// </summary>
+		public string LocateManually()
+		{
+			OpenFileDialog ofd = new OpenFileDialog() { Title = "Locate " + PlatformName, Filter = PlatformName + "|" + MainExecutable };
+			if (ofd.ShowDialog() != true)
+				throw new OperationCanceledException();
+			if (!File.Exists(ofd.FileName))
+				throw new FileNotFoundException("The selected file does not exist", ofd.FileName);
+			CustomDirectory = Path.GetDirectoryName(ofd.FileName);
+			return ofd.FileName;
+		}
 	}
 }
