@@ -161,6 +161,27 @@ namespace Core.Tests.BSPEngine
         }
 
         [Fact]
+        public void MovedBspRootIsWhatTheMcuFlagsExpandTo()
+        {
+            var bsp = LoadedBSP.Load(new BSPSummary(Path.Combine(_Dir, "bsp")), null, LoadedBSP.BSPSource.Package);
+            bsp.SystemVariables["SYS:BSP_ROOT"] = "D:/moved";
+            var configured = new LoadedBSP.ConfiguredMCU(bsp.MCUs[0], new Dictionary<string, string>());
+
+            var flags = configured.ExpandToolFlags(configured.BuildSystemDictionary(new SystemDirectories()), null);
+            Assert.Equal(new[] { "D:/moved/include" }, flags.IncludeDirectories);
+            Assert.Equal("D:/moved/EX1A.lds", flags.LinkerScript);
+        }
+
+        [Fact]
+        public void LinkerScriptGivenInLdflagsIsTheImplicitOne()
+        {
+            Assert.Equal("C:/a b/x.ld", new ToolFlags { LDFLAGS = "-Wl,--gc-sections -T \"C:/a b/x.ld\" -lm" }.ImplicitLinkerScript);
+            Assert.Equal("y.ld", new ToolFlags { LDFLAGS = "-Ty.ld" }.ImplicitLinkerScript);
+            Assert.Null(new ToolFlags { LDFLAGS = "-lm" }.ImplicitLinkerScript);
+            Assert.Null(new ToolFlags().ImplicitLinkerScript);
+        }
+
+        [Fact]
         public void BspForAnotherTargetIsRefusedAndFolderWithoutDefinitionGivesNoToolchain()
         {
             var other = LoadedToolchain.Load(new ToolchainSource.Other(Path.Combine(_Dir, "bsp")), new Toolchain { GNUTargetID = "mips-elf" });

@@ -133,12 +133,12 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
                 settings.UserDefinedVariables = _AllVariables?.Select(v => v.Variable).ToList();
                 // Only MSBuild-based configurations pass variables to the build environment; for
                 // others only the variable list is saved.
-                if (_ProjectContext.ActiveBuildConfiguration is MSBuildProjectConfigurator cfg)
+                if (_ProjectContext.Subsystem is MSBuildProjectConfigurator cfg)
                 {
-                    if (_ProjectContext.BuildSetup.Project == null)
-                        _ProjectContext.BuildSetup.Project = cfg.TryGetVS2012Project();
+                    if (_ProjectContext.PendingSettings.Payload == null)
+                        _ProjectContext.PendingSettings.Payload = cfg.TryGetVS2012Project();
 
-                    if (_ProjectContext.BuildSetup.Project is ToolchainSubsystemSettings subsystemSettings)
+                    if (_ProjectContext.PendingSettings.Payload is ToolchainSubsystemSettings subsystemSettings)
                     {
                         // Only variables with "Pass to the build environment" checked are copied;
                         // null entries are skipped.
