@@ -34,6 +34,7 @@ internal enum CommandId
 	Configure,
 	ConvertToCustomPartitionTable,
 	ConvertToStandaloneProject,
+	CopyLinkerScript,
 	CopyUnderSourceControl,
 	CreateUnitTest,
 	CustomizeFramework,
@@ -59,6 +60,7 @@ internal enum CommandId
 	ImportStandaloneFramework,
 	IncludeInBuild,
 	LaunchTarget,
+	LinkerScriptMenu,
 	ManageConfigurations,
 	ManageDependencies,
 	ManageFrameworks,
@@ -117,4 +119,8 @@ internal enum CommandId
 	UnitTests,
 	Unload,
 	WritePartition,
+	// The embedded target's linker-script node and configuration-files node.
+	CopyLinkerScript,
+	LinkerScriptMenu,
+	ConfigFilesMenu,
 }

@@ -14,8 +14,28 @@ using ZalmeZa.Commands;
 /// sets the output directory and the configuration's compiler and linker flags; this class
 /// writes those files and the build settings that point at them.
 /// </summary>
-internal class ProjectFileContext : IBuildSubsystemFactory
+internal partial class ProjectFileContext : IBuildSubsystemFactory
 {
+	/// <summary>
+	/// Makes the QMake project of a new configuration: a .pro file named after the target, in
+	/// the project's folder.
+	/// </summary>
+	public class QMakeProjectFactory : IProjectTargetResolver
+	{
+		/// <summary>QMake needs no settings page of its own.</summary>
+		public IToolchainValidator Configuration => null;
+
+		public IBuildSubsystemFactory ResolveTarget(IProjectEditContext context, string projectDir, string targetName, ProjectTargetType targetType)
+		{
+			return SettingsSerializers.FindSubsystem<QMakeBuildSubsystem>().CreateProject(context, projectDir, targetName, targetType, QMakeBuildSubsystem2.AppendProExtension(Path.GetFileNameWithoutExtension(targetName)));
+		}
+
+		public override string ToString()
+		{
+			return "QMake";
+		}
+	}
+
 	const string QMakeFilesFolderName = "QMake Project files";
 
 	public readonly string ProjectDirectory;
@@ -84,4 +104,24 @@ internal class ProjectFileContext : IBuildSubsystemFactory
 	}
 
 	public override string ToString() => ProFilePath;
+
+	/// <summary>
+	/// Offers QMake projects to the new-configuration wizard: resolving a target writes a .pro
+	/// file from the template and returns the project built by it.
+	/// </summary>
+	public class QMakeProjectFactory : IProjectTargetResolver
+	{
+		/// <summary>QMake needs no settings page of its own.</summary>
+		public IToolchainValidator Configuration => null;
+
+		public IBuildSubsystemFactory ResolveTarget(IProjectEditContext context, string projectDir, string targetName, ProjectTargetType targetType)
+		{
+			return SettingsSerializers.FindSubsystem<QMakeBuildSubsystem>().CreateProject(context, projectDir, targetName, targetType);
+		}
+
+		public override string ToString()
+		{
+			return "QMake";
+		}
+	}
 }
