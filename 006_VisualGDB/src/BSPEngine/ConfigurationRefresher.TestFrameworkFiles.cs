@@ -6,7 +6,7 @@ using MeldeTia.Tools;
 
 namespace BSPEngine
 {
-	public static partial class ConfigurationRefresher
+	public partial class ConfigurationRefresher
 	{
 		/// <summary>
 		/// Adds a test framework's extra files to a project folder. Each path has its $$...$$
