@@ -151,17 +151,17 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 			var flashArgs = string.Join(" ", flasherArgs.flash_files.EnsureNotNull().SelectMany(h => new[] { h.Key, string.IsNullOrEmpty(h.Value) ? "" : PathHelper.Combine(buildDir.Replace('\\', '/'), h.Value) }).Where(g => g != "").
 											Concat(flasherArgs.write_flash_args.EnsureNotNull()).ToArray());
 			var variables = EmbeddedVariableSet.Parse(flashArgs, "");
-			var subsystem = Project?.GetSubsystem<CMakeBuildSubsystem>(false);
+			var subsystem = ActiveContext?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false);
 			if (subsystem == null)
 				throw new Exception("Failed to locate CMake build subsystem");
-			var makeCmd = subsystem.BuildSubsystemSettings.MakeCommandTemplate.Clone();
+			var makeCmd = subsystem.Settings.MakeCommandTemplate.Clone();
 			makeCmd.AppendArguments("flash");
 			makeCmd.WorkingDirectory = buildDir;
-			makeCmd.Environment = Project?.ResolvedEnvironment?.ComputedToolchain?.Environment;
-			makeCmd = Project.ProcessContext.ModifyLocalCommandLineActionForWorkingDirectory(makeCmd, true);
+			makeCmd.Environment = ActiveContext?.Toolchain2?.ComputedToolchain?.Environment;
+			makeCmd = ActiveContext.CommandTransformer.ConfigureCommandLineAction(makeCmd, true);
 			// The flash arguments are expanded against a make command running the "flash" target
 			// in the build directory with the toolchain environment.
-			debuggingInfo.AdditionalEmbeddedVariables = variables.Expand(Project ?? throw new Exception("Project context not set for ESP-IDF project"), makeCmd, true);
+			debuggingInfo.AdditionalEmbeddedVariables = variables.Expand(ActiveContext ?? throw new Exception("Project context not set for ESP-IDF project"), makeCmd, true);
 		}
 		catch (Exception ex)
 		{
@@ -300,7 +300,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 
 	public string ToGdbSourcePath(string path)
 	{
-		return Project.PathMapper.LocalSourcePathToGDBSourcePath(path, Project.ProcessContext, false);
+		return ActiveContext.DirectoryMapping.LocalSourcePathToGDBSourcePath(path, ActiveContext.CommandTransformer, false);
 	}
 
 	public bool? ShouldEnable(ItemCommand cmd, PipelineTargetItem node)
@@ -324,17 +324,17 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		switch (cmd)
 		{
 			case ItemCommand.ESPIDF_EditConfig:
-				var espSubsystem = Project?.FindSubsystem<ESPIDFProjectSubsystem>();
+				var espSubsystem = ActiveContext?.GetBuildSubsystemAs<ESPIDFProjectSubsystem>(false);
 				if (espSubsystem == null)
 					throw new Exception("Failed to locate ESP-IDF project subsystem");
-				var cmakeSubsystem = Project?.GetSubsystem<CMakeBuildSubsystem>(false);
+				var cmakeSubsystem = ActiveContext?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false);
 				if (cmakeSubsystem == null)
 					throw new Exception("Failed to locate CMake build subsystem");
-				var espSettings = cmakeSubsystem.BuildSubsystemSettings.ProjectModeSettings?.ESPIDFExtension;
+				var espSettings = cmakeSubsystem.Settings.ProjectModeSettings?.ESPIDFExtension;
 				if (espSettings == null)
 					throw new Exception("Failed to load ESP-IDF CMake settings extension");
-				var editor = espSubsystem.OpenConfigurationEditor(Project, espSettings.IDFCheckout, "sdkconfig",
-					Project.ProcessContext.ConvertOSFromXMLToOSOfBuildHost(cmakeSubsystem.BuildSubsystemSettings.BinaryDirectory), false, "");
+				var editor = espSubsystem.OpenConfigurationEditor(ActiveContext, espSettings.IDFCheckout, "sdkconfig",
+					ActiveContext.CommandTransformer.TranslatePath(cmakeSubsystem.Settings.BinaryDirectory), false, "");
 				editor.Save(null);
 				return;
 			case ItemCommand.ESPIDF_Flash:
