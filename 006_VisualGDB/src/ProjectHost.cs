@@ -67,6 +67,8 @@ internal class ProjectHost : FileCategoryIcons
 		Row = 43,
 		STM32CubeMX = 44,
 		RaspberryPi = 45,
+		/// <summary>The ESP-IDF project's root while its code model is a quick (preliminary) one.</summary>
+		EspressifActive = 46,
 	}
 
 
@@ -175,7 +177,9 @@ internal class ProjectHost : FileCategoryIcons
 		IconList.Images.Add(CMakeClient.CMakeIcons.Table_16x);				// Table = 42
 		IconList.Images.Add(CMakeClient.CMakeIcons.row16);					// Row = 43
 		IconList.Images.Add(CMakeClient.CMakeIcons.stm32cubemx16);			// STM32CubeMX = 44
-		// Last entry. New icons go after this line, with RaspberryPi + 1 as the next enum value.
+		// New icons go after the last line, with the last enum value + 1 as the next one.
 		IconList.Images.Add(CMakeClient.CMakeIcons.rpi16);					// RaspberryPi = 45
+		// As for Espressif = 28, the chip picture stands in for the Espressif one.
+		IconList.Images.Add(CMakeClient.CMakeIcons.chip16);					// EspressifActive = 46
 	}
 }
