@@ -47,15 +47,15 @@ abstract class EmbeddedSubsystemBase : IBspBuildContext, IRemoteSession, IResour
             // Writes the path into the registered project storage, not into this instance's
             // Settings; returns true even when no CMake storage is found.
             var storage = HostHelpers.AppServices.ProjectRegistry?.FindProjectBySettingsFile(((ProjectInfo2)resolver).ProjectSettings2.SavedFileName)?.GetReport();
-            var mc = (storage as CMakeProject)?.Model;
+            var mc = storage as CMakeProject;
             if (mc != null)
             {
-                if (mc.SettingsFile.Project is ExternalEmbeddedProjectSubsystemSettings eps)
+                if (mc.ProjectSettings2?.Project is ExternalEmbeddedProjectSubsystemSettings eps)
                 {
                     eps.MCUDefinitionFile = mcuDefinitionFile;
-                    // Closing the storage is the step that follows the assignment; it only runs
-                    // when the settings object has the expected type.
-                    storage.Close();
+                    // Saving the project's settings is the step that follows the assignment; it only
+                    // runs when the settings object has the expected type.
+                    mc.RequestConfigurationFileUpdate();
                 }
             }
             return true;
