@@ -74,17 +74,46 @@ public class CodeModel
 			}
 		}
 		public int CharOffset => Token.Start;
+		/// <summary>Where the token starts: its line number and column, and the text of its line.</summary>
+		public TokenLocation Location => new TokenLocation(Line, Token.Start);
 		/// <summary>Where the token starts (line number and column).</summary>
-		public SourceCoordinates Location => Line == null ? SourceCoordinates.Invalid : new SourceCoordinates(Line.LineNumber, Token.Start);
+		public SourceCoordinates Coordinates => Line == null ? SourceCoordinates.Invalid : new SourceCoordinates(Line.LineNumber, Token.Start);
 		/// <summary>True for a token of code, false for a comment.</summary>
 		public bool IsCode => Token.Category != CharClassifier.KeywordCategory.Comment && Token.Category != CharClassifier.KeywordCategory.DocComment;
+		/// <summary>True when nothing but spaces and tabs stands before the token on its line.</summary>
+		public bool StartsLine => Line != null && LeadingSpace.Length >= Token.Start;
 
-		// Short names under which some callers reach the members above.
+		// Short names under which some callers reach the members above (the statement formatter
+		// compares the whitespace before a token, c, and asks whether it starts its line, d).
 		public LineRecord h => Line;
 		public CharClassifier.KeywordMatch g => Token;
-		public string c => Value;
-		public bool d => IsCode;
-		public SourceCoordinates f() { return Location; }
+		public string c => LeadingSpace;
+		public bool d => StartsLine;
+		public SourceCoordinates f() { return Coordinates; }
+	}
+
+	/// <summary>
+	/// Where a token starts: the line number (-1 for no token), the column and the text of the
+	/// line.
+	/// </summary>
+	public struct TokenLocation
+	{
+		readonly LineRecord _Line;
+		public readonly int Line;
+		public readonly int CharOffset;
+
+		public TokenLocation(LineRecord line, int column)
+		{
+			_Line = line;
+			Line = line?.LineNumber ?? -1;
+			CharOffset = column;
+		}
+
+		public string LineText => _Line?.Text ?? "";
+
+		public bool Valid => _Line != null;
+
+		public static implicit operator SourceCoordinates(TokenLocation location) => location.Valid ? new SourceCoordinates(location.Line, location.CharOffset) : SourceCoordinates.Invalid;
 	}
 
 	readonly CharClassifier _Classifier;
@@ -147,6 +176,12 @@ public class CodeModel
 
 	/// <summary>The same as EnumerateTokens.</summary>
 	public IEnumerable<CodeNode> Annotate(IEnumerable<KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>> lines, bool skipComments, bool skipDirectives)
+	{
+		return EnumerateTokens(lines, skipComments, skipDirectives);
+	}
+
+	/// <summary>The tokens the statement formatter (IndentationRunner) builds its statements from: the same as EnumerateTokens.</summary>
+	public IEnumerable<CodeNode> BuildStatements(IEnumerable<KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>> lines, bool skipComments, bool skipDirectives)
 	{
 		return EnumerateTokens(lines, skipComments, skipDirectives);
 	}

@@ -1066,7 +1066,7 @@ class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolv
 					}
 					else if (inner is DeclarationStatement)
 					{
-						Declaration declaration = ((DeclarationStatement)inner).Declaration;
+						FormattableStatement.Declaration declaration = ((DeclarationStatement)inner).Declaration;
 						body = new StatementBody { Open = ((BodyDeclaration)declaration).Open, Close = ((BodyDeclaration)declaration).Close };
 						addSemicolon = hostObject.Settings.Formatting.AutoFormat.AddSemicolonToTypeBodies;
 						extraNewLine = hostObject.Settings.Formatting.NewLines.TypesExtraNewline;

@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using CppEngine.Statements;
+
+/// <summary>
+/// The definition of a function (or of a constructor with its member initializers): its head
+/// up to the body and the body.
+/// </summary>
+internal class FunctionStatement : FormattableStatement
+{
+	public readonly List<CodeModel.CodeNode> Header;
+	public StatementBody Body;
+
+	public FunctionStatement(List<CodeModel.CodeNode> header, StatementBody body)
+	{
+		Header = header;
+		Body = body;
+	}
+
+	public override CodeModel.CodeNode GetFirstNode() => Header.Count > 0 ? Header[0] : Body?.Open ?? default(CodeModel.CodeNode);
+
+	public override CodeModel.CodeNode GetLastNode() => Body?.GetLastNode() ?? (Header.Count > 0 ? Header[Header.Count - 1] : default(CodeModel.CodeNode));
+
+	public override IEnumerable<FormattableStatement> GetChildren()
+	{
+		if (Body != null)
+			yield return Body;
+	}
+
+	public override void Format(StatementFormattingSettings settings, int level, FormatVisitor visitor)
+	{
+		if (Header.Count > 0)
+		{
+			visitor.MarkLineOverride(Header[0], level);
+			FormatContinuation(Header, 0, Header.Count, settings, level, visitor);
+		}
+		if (Body == null)
+			return;
+		int braceLevel = level + (settings.Indentation.IndentBraces ? 1 : 0);
+		PlaceOpeningBrace(Body.Open, braceLevel, settings.NewLines.Functions, settings.NewLines.NewFunctions, visitor);
+		Body.FormatContents(settings, braceLevel, braceLevel + (settings.Indentation.IndentBlockContents ? 1 : 0), visitor);
+	}
+}
