@@ -6,7 +6,7 @@ using CppEngine.Statements;
 /// </summary>
 internal class DeclarationStatement : FormattableStatement
 {
-	public readonly Declaration Declaration;
+	public new readonly Declaration Declaration;
 
 	public DeclarationStatement(Declaration declaration)
 	{
