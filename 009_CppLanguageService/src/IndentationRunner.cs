@@ -114,6 +114,16 @@ internal class IndentationRunner : IDisposable
 			_Current = _Tokens.Current;
 			if (_SkipComments && !_Current.IsCode)
 				continue;
+			// A preprocessor line (and the lines it continues onto with a trailing backslash) is
+			// no part of a statement: its tokens are passed over.
+			if (_DirectiveLine != null && (ReferenceEquals(_Current.Line, _DirectiveLine) || _DirectiveContinues(_Current.Line)))
+				continue;
+			_DirectiveLine = null;
+			if (IsDirectiveStart(_Current))
+			{
+				_DirectiveLine = _Current.Line;
+				continue;
+			}
 			// Tokens from the end position on are not read when reading stops there.
 			if (t && _End.Valid && _Current.Line != null && _Current.Coordinates >= _End)
 			{
@@ -122,6 +132,29 @@ internal class IndentationRunner : IDisposable
 			}
 			break;
 		}
+	}
+
+	CodeModel.LineRecord _DirectiveLine;
+
+	/// <summary>A '#' (or a directive token) that starts its line opens a preprocessor line.</summary>
+	static bool IsDirectiveStart(CodeModel.CodeNode node)
+	{
+		if (node.Line == null || !node.StartsLine)
+			return false;
+		var category = node.Token.Category;
+		return category == CharClassifier.KeywordCategory.PreprocessorDirective || category == CharClassifier.KeywordCategory.Preprocessor || node.Value == "#";
+	}
+
+	/// <summary>True when the token's line follows the directive line and the lines up to it end in a backslash.</summary>
+	bool _DirectiveContinues(CodeModel.LineRecord line)
+	{
+		if (line == null || _DirectiveLine == null || line.LineNumber <= _DirectiveLine.LineNumber)
+			return false;
+		if (line.LineNumber != _DirectiveLine.LineNumber + 1 || !(_DirectiveLine.IsContinued || (_DirectiveLine.Text ?? "").TrimEnd().EndsWith("\\")))
+			return false;
+		// The continued line becomes the directive line, so a further backslash carries on.
+		_DirectiveLine = line;
+		return true;
 	}
 
 	/// <summary>Takes the current token (reporting it to the hint) and moves to the next one.</summary>

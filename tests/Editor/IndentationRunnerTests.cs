@@ -63,6 +63,14 @@ namespace Core.Tests.Editor
 		}
 
 		[Fact]
+		public void PreprocessorLinesAreNoPartOfTheStatements()
+		{
+			var statements = Read("#include <x.h>\n#define A(x) \\\n  (x + 1)\nvoid setup() {\n}\n");
+			var function = Assert.IsType<FunctionStatement>(Assert.Single(statements));
+			Assert.Equal("void", function.f_2().Value);
+		}
+
+		[Fact]
 		public void ATypeBodyKeepsItsDeclaratorsAndABracedInitializerIsADeclaration()
 		{
 			var statements = Read("struct S {\nint x;\n} s;\nint v[] = {\n1, 2\n};");
