@@ -268,6 +268,19 @@ partial class ProjectHandle
 
 		public IVCConfiguration Settings => _Configuration;
 
+		/// <summary>
+		/// The compiler's additional include directories (expanded), without inherited-value
+		/// placeholders such as %(AdditionalIncludeDirectories); empty for configurations that set
+		/// none (a makefile configuration keeps its own list in IncludePaths).
+		/// </summary>
+		public string[] GetIncludePaths()
+		{
+			string value = _Configuration.GetCustomPropertyValue("CL", "AdditionalIncludeDirectories", true);
+			if (string.IsNullOrEmpty(value))
+				return new string[0];
+			return value.Split(';').Select(d => d.Trim()).Where(d => d.Length > 0 && !d.StartsWith("%(")).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+		}
+
 		public IProjectConfiguration Item => _Owner;
 
 		/// <summary>A VC++ project configuration has no toolchain source of its own.</summary>

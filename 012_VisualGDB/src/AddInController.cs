@@ -111,6 +111,51 @@ internal partial class AddInController : IDisposable
 		}
 	}
 
+	/// <summary>The unique name of the solution's first startup project, or null when there is none.</summary>
+	public string GetStartupProjectName()
+	{
+		var names = HostDte.Solution?.SolutionBuild?.StartupProjects as object[];
+		return names?.FirstOrDefault() as string;
+	}
+
+	/// <summary>A handle of the loaded project with the unique name (case-insensitive), or null when no such project is loaded.</summary>
+	public ProjectHandle GetProjectByUniqueName(string uniqueName)
+	{
+		if (string.IsNullOrEmpty(uniqueName))
+			return null;
+		var project = new DebuggerToolHost.ProjectEnumerator(HostDte).AllProjects.FirstOrDefault(p => string.Equals(p.UniqueName, uniqueName, StringComparison.OrdinalIgnoreCase));
+		return project == null ? null : WrapProject(project, false);
+	}
+
+	/// <summary>A handle of the loaded project whose project file is at the path, or null when it is not loaded.</summary>
+	public ProjectHandle GetProjectInfo(string projectFilePath)
+	{
+		if (string.IsNullOrEmpty(projectFilePath))
+			return null;
+		var project = ProjectSettingsLocator.FindProjectByFullPath(HostDte, projectFilePath);
+		return project == null ? null : WrapProject(project, false);
+	}
+
+	/// <summary>
+	/// Tells the C/C++ language service that the files or settings of the named project changed
+	/// (for instance after include directories were added), so it reloads the project's
+	/// configuration. A name that matches no loaded project is ignored.
+	/// </summary>
+	public void ReportProjectFilesChanged(string projectName)
+	{
+		if (string.IsNullOrEmpty(projectName))
+			return;
+		var project = new DebuggerToolHost.ProjectEnumerator(HostDte).AllProjects.FirstOrDefault(p => string.Equals(p.Name, projectName, StringComparison.OrdinalIgnoreCase) || string.Equals(p.UniqueName, projectName, StringComparison.OrdinalIgnoreCase));
+		if (!string.IsNullOrEmpty(project?.FullName))
+			Package.InvalidateLangaugeServiceSettingsForProject(project.FullName);
+	}
+
+	/// <summary>The package's C/C++ language service, or null while it has not been created.</summary>
+	public GalleRio.CppEngine.ICppLanguageService GetCppLanguageService()
+	{
+		return Package.GetCppLanguageServiceInstance();
+	}
+
 	/// <summary>
 	/// A handle of the project for the build and debug code. Without mustSucceed a project that
 	/// cannot be wrapped gives null instead of an exception.

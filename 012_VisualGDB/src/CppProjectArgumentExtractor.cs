@@ -36,8 +36,8 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 
 			var pi = addIn.WrapProject(p, true);
 			var vcp = pi.GetVcProject();
-			var cfg = pi.GetExistingOrNewVCConfiguration(ConfigurationKey.ParseFromPersistedName(configName), true);
-			var config = cfg.Get();
+			var cfg = pi.GetConfigOptions(ConfigurationKey.ParseFromPersistedName(configName), true);
+			var config = cfg.Settings;
 
 			// Non-makefile configurations are either Android projects or projects pointing to a
 			// settings file through the VisualGDBSettingsFile macro; makefile configurations take
@@ -56,7 +56,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 					if (!ServiceLocator.Instance.GetSettings().Common.IntelliSense.EnableClangIntelliSenseByDefault)
 						return null;
 
-					result = android ? AndroidCompilationAnalyzer.BuildProfileForConfiguration(vcp, config) : AndroidApplicationAnalyzer.BuildProfile(vcp, config);
+					result = android ? VSAndroidJalsaVioProvider.BuildJalsaVioProfile(vcp, config) : MSAndroidJalsaVioProvider.BuildJalsaVioProfile(vcp, config);
 					if (result == null)
 						return null;
 
@@ -122,7 +122,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 		throw new ArgumentException("Unexpected project object type");
 	}
 
-	private JalsaVioProfile applyVisualGDBJalsaVioConfiguration(ProjectHandle projectHandle, ProjectConfiguration configuration, string vgdbSettingsPath, Project project, ICppLanguageService loader, bool requireDebugAgentSettingsPath = false)
+	private JalsaVioProfile applyVisualGDBJalsaVioConfiguration(ProjectHandle projectHandle, IProjectConfigurationView configuration, string vgdbSettingsPath, Project project, ICppLanguageService loader, bool requireDebugAgentSettingsPath = false)
 	{
 		if (!File.Exists(vgdbSettingsPath))
 			throw new Exception("Cannot find " + vgdbSettingsPath);
@@ -279,7 +279,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 			{
 				var settings = ProjectSettingsLoader.GetFileContents(psfi);
 				mps = new ProjectContextInfo(settings, null, projectObject as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.None, null);
-				var info = ServiceLocator.Instance.GetModel().GetProjectInfo(psfi.ProjectFilePath);
+				var info = ServiceLocator.Instance.GetAddIn().GetProjectInfo(psfi.ProjectFilePath);
 				_customAccessor = info?.GetCppProject() as IBuildSettingsAccesor;
 			}
 		}
@@ -322,11 +322,11 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 			ProjectHandle crp = null;
 			if(addContext is DiscoveredHeaderDirectoryAddContext.IntelliSense)
 			{
-				crp = ServiceLocator.Instance.GetModel().GetProjectInfo(psfi.ProjectFilePath);
-				mps.AddIncludeDirectories(locations, crp.GetExistingOrNewVCConfiguration(crp.GetActiveConfigurationName(), true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense);
+				crp = ServiceLocator.Instance.GetAddIn().GetProjectInfo(psfi.ProjectFilePath);
+				mps.AddIncludeDirectories(locations, crp.GetConfigOptions(crp.GetActiveConfigurationName(), true), addContext is DiscoveredHeaderDirectoryAddContext.BuildAndIntelliSense);
 				mps.FinishPendingChanges(crp, null);
 			}
-			ServiceLocator.Instance.GetModel().ReportProjectFilesChanged(crp.GetProjectName());
+			ServiceLocator.Instance.GetAddIn().ReportProjectFilesChanged(crp.GetProjectName());
 		}
 
 		public IRemoteFileLocator TryCreateRemoteFileLocator()
@@ -334,12 +334,12 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 			try
 			{
 				_ensureInitialized();
-				var pi = ServiceLocator.Instance.GetModel().GetProjectInfo(psfi.ProjectFilePath) ?? throw new Exception("Could not find the project for " + psfi.ProjectFilePath);
-				var cfg = pi.GetExistingOrNewVCConfiguration(pi.GetActiveConfigurationName(), true) ?? throw new Exception("Could not find active configuration for " + psfi.ProjectFilePath);
+				var pi = ServiceLocator.Instance.GetAddIn().GetProjectInfo(psfi.ProjectFilePath) ?? throw new Exception("Could not find the project for " + psfi.ProjectFilePath);
+				var cfg = pi.GetConfigOptions(pi.GetActiveConfigurationName(), true) ?? throw new Exception("Could not find active configuration for " + psfi.ProjectFilePath);
 				string[] includePaths = cfg.GetIncludePaths();
 				if (includePaths == null || includePaths.Length == 0)
 				{
-					IMakeConfiguration config = cfg.Get() as IMakeConfiguration;
+					IMakeConfiguration config = cfg.Settings as IMakeConfiguration;
 					if (config == null || config.IncludePaths == null)
 					{
 						return null;
@@ -348,7 +348,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 					// When the configuration reports no include paths, the makefile's
 					// semicolon-separated IncludePaths string is used instead, with the last
 					// argument set to true.
-					var discoveredDirectories = mps.ExtractHeaderDirectoriesWithContext(config.IncludePaths.Split(new char[1]
+					var discoveredDirectories = mps.GetRemoteIncludeDirectories(config.IncludePaths.Split(new char[1]
 					{
 						';'
 					}), out var commandInfo, true);
@@ -362,7 +362,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 				}
 				else
 				{
-					var discoveredDirectories = mps.ExtractHeaderDirectoriesWithContext(includePaths, out var commandInfo, false);
+					var discoveredDirectories = mps.GetRemoteIncludeDirectories(includePaths, out var commandInfo, false);
 					if (discoveredDirectories == null || commandInfo == null)
 					{
 						return null;
@@ -426,7 +426,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 		public void ApplyConfigurationChanges(IEnumerable<SuggestedConfigurationChange> changes)
 		{
 			var pendingFixActions = changes.OfType<FixConfigurationChange>().Select(f => f.Fix).Cast<FixableBuildErrors.FixAction>().ToHashSet(null);
-			var pi = ServiceLocator.Instance.GetModel().GetProjectInfo(psfi.ProjectFilePath) ?? throw new Exception("Could not find the project object");
+			var pi = ServiceLocator.Instance.GetAddIn().GetProjectInfo(psfi.ProjectFilePath) ?? throw new Exception("Could not find the project object");
 			// Each action receives the pending set and may change it, so the loop takes the first
 			// remaining item on each pass instead of enumerating the set.
 			while(pendingFixActions.Count > 0)
@@ -471,7 +471,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 					// The project's header list is fetched lazily, only when a configuration entry
 					// provides the symbol, and paths are compared case-insensitively.
 					if (filesInProject == null)
-						filesInProject = ServiceLocator.Instance.GetModel().GetProjectInfo(psfi.ProjectFilePath)?.GetFilesForProject(".h")?.Select(PathUtils.NormalizePath)?.ToHashSet2(StringComparer.InvariantCultureIgnoreCase);
+						filesInProject = ServiceLocator.Instance.GetAddIn().GetProjectInfo(psfi.ProjectFilePath)?.GetFilesForProject(".h")?.Select(PathUtils.NormalizePath)?.ToHashSet2(StringComparer.InvariantCultureIgnoreCase);
 					// If the header list could not be obtained the entry is still offered;
 					// otherwise it is offered only when the configuration file is part of the
 					// project.
@@ -486,7 +486,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 			VisualGDBProjectSettings2 ps = ProjectSettingsLoader.GetFileContents(psfi);
 			using (ProjectContextInfo mps = new ProjectContextInfo(ps, null, projectObject as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.None, null))
 			{
-				var pi = ServiceLocator.Instance.GetModel().GetProjectInfo(psfi.ProjectFilePath) ?? throw new Exception("Failed to locate the project object");
+				var pi = ServiceLocator.Instance.GetAddIn().GetProjectInfo(psfi.ProjectFilePath) ?? throw new Exception("Failed to locate the project object");
 				var currentMacroSet = mps.GetCurrentMacroSet() as ExtendedBaseMacroSet;
 				var cft = (currentMacroSet.GetConfigurationFileTemplates() ?? throw new Exception("Failed to locate a configuration file template for " + entry.File)).FirstOrDefault(t => t.TargetFileName == entry.File);
 				var files = pi.GetFilesForProject(".h") ?? new string[0];

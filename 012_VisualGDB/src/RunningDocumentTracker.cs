@@ -285,7 +285,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
         // open document.
         try
         {
-            GalleRio.CppEngine.ICppLanguageService languageService = ServiceLocator.d.e1().g2();
+            GalleRio.CppEngine.ICppLanguageService languageService = ServiceLocator.d.GetAddIn().GetCppLanguageService();
             languageService.ReplaceBackendForRenamedFile(oldPath, newPath);
         }
         catch (Exception ex)

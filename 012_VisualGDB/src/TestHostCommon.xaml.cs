@@ -56,12 +56,12 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 			if (ServiceLocator.d.p1().Common.Debug.UseProjectSettingsWhenAttaching != VisualGDBSettings.YesNoAsk.No)
 			{
 				Diagnostics2.Log.b("Checking if we can reuse startup project settings while attaching...");
-				var sln = ServiceLocator.d.e1();
-				var startup = sln.i2(sln.h5());
+				var sln = ServiceLocator.d.GetAddIn();
+				var startup = sln.GetProjectByUniqueName(sln.GetStartupProjectName());
 				if (startup == null)
-					throw new Exception("Could not find startup project: " + sln.h5());
+					throw new Exception("Could not find startup project: " + sln.GetStartupProjectName());
 
-				var psFile = startup.d1((ProjectConfiguration)null);
+				var psFile = startup.GetSettingsFile((IProjectConfigurationView)null);
 				var startupSettings = ProjectSettingsLoader.i(psFile);
 				var linux = startupSettings.Project as LinuxProjectSubsystemSettings;
 				if (linux == null)
@@ -83,7 +83,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 					if (mode == VisualGDBSettings.YesNoAsk.Ask)
 					{
 						bool ask = false;
-						reuse = (AdvancedMessageBox.Show("Do you want to inherit path mappings and other settings from " + System.IO.Path.GetFileNameWithoutExtension(startup.q1()) + "?", AdvancedMessageBox.MessageBoxImageType.Question, "Do not show this message again", ref ask, new[] { System.Windows.Forms.DialogResult.Yes, System.Windows.Forms.DialogResult.No }) == System.Windows.Forms.DialogResult.Yes);
+						reuse = (AdvancedMessageBox.Show("Do you want to inherit path mappings and other settings from " + System.IO.Path.GetFileNameWithoutExtension(startup.GetUniqueName()) + "?", AdvancedMessageBox.MessageBoxImageType.Question, "Do not show this message again", ref ask, new[] { System.Windows.Forms.DialogResult.Yes, System.Windows.Forms.DialogResult.No }) == System.Windows.Forms.DialogResult.Yes);
 						// The checkbox result turns the user's single answer into a permanent Yes
 						// or No, so the prompt is not shown again.
 						if (ask)
