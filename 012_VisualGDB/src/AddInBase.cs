@@ -30,6 +30,12 @@ internal abstract class AddInBase
 
 	public abstract int GetVisualStudioMajorVersion();
 
+	/// <summary>The connections to the build and target machines that project contexts of debug sessions use.</summary>
+	public ConnectionFactory GetStatusTracker()
+	{
+		return HostHelpers.AppServices.HostConnectionFactory;
+	}
+
 	/// <summary>The package that registers and hosts the language services (C/C++, makefiles).</summary>
 	public abstract VisualGDB.VSPackage.VisualGDBPackageCommon GetLanguageServicePackage();
 
