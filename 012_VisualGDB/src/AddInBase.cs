@@ -30,6 +30,14 @@ internal abstract class AddInBase
 
 	public abstract int GetVisualStudioMajorVersion();
 
+	static readonly Telemetry.FeatureCounter _WatchEditTracker = new Telemetry.FeatureCounter("Watch value edit");
+
+	/// <summary>Counts the values the user changed in the debugger's watch and locals windows.</summary>
+	public Telemetry.FeatureCounter GetWatchEditTracker()
+	{
+		return _WatchEditTracker;
+	}
+
 	/// <summary>The connections to the build and target machines that project contexts of debug sessions use.</summary>
 	public ConnectionFactory GetStatusTracker()
 	{

@@ -30,6 +30,22 @@ internal static class Telemetry
 		Record(eventName);
 	}
 
+	/// <summary>The counter of one feature: each Record counts one use of it.</summary>
+	public sealed class FeatureCounter
+	{
+		public readonly string Feature;
+
+		public FeatureCounter(string feature)
+		{
+			Feature = feature;
+		}
+
+		public void Record()
+		{
+			Telemetry.Record(Feature);
+		}
+	}
+
 	/// <summary>How many times a feature was counted so far.</summary>
 	public static int GetCount(string feature)
 	{
