@@ -11,8 +11,14 @@ using ZalmeZa;
 /// <summary>
 /// Shows the annotations attached to a single line of code side by side
 /// </summary>
-class AnnotationRow : AdornmentBase, IAnnotationRow
+class AnnotationRow : AdornmentBase, IAnnotationRow, IDisassemblyAnnotation, IAdornmentContent
 {
+	// The package's editor tags (InterLineAdornmentTagSpan) reserve the row's height and show
+	// its panel under these names.
+	double IDisassemblyAnnotation.GetHeight() => Height2;
+	FrameworkElement IAdornmentContent.CreateElement() => CreatePanel();
+	void IAdornmentContent.ReleaseElement(UIElement element) => DisposeChildren(element);
+
 	readonly CodeAnnotationRecord[] _annotations;
 	readonly SourceCoordinates _location;
 	readonly double _maxHeight;

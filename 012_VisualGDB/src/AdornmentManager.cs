@@ -60,12 +60,12 @@ internal interface AdornmentManager
 
 	// The members below are called by the source object (CodeSource) and the language service
 	// wrapper (DravidorLanguageService) under these names. The engine's per-file handler
-	// (ISourceFileHandler) does the same jobs: d1_2/b1_2 its code map and smart tags, e1_2
+	// (ISourceFileHandler) does the same jobs: d1_2/b1_2 its code map (the annotation cache) and smart tags, e1_2
 	// TryAdjustSpan, g_2 RequestParse, y_2 ReportChange, f_2 OnPositionChanged,
 	// CheckExternalModifications CheckDirty, OnActivate ShouldHandle, WarmupParser CanApply.
 
-	/// <summary>The file's annotation source (what the over-line adornments show), or null.</summary>
-	IAnnotationSource d1_2();
+	/// <summary>The file's annotation cache (what the over-line adornments show), or null.</summary>
+	AnnotationCache d1_2();
 
 	/// <summary>The file's smart tag manager, or null when the extension offers no smart tags.</summary>
 	IUniversalSmartTagManager b1_2();

@@ -126,7 +126,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 		FilePath = this.GetFilePath();
 		ConnectToSmartTagManager();
 		m_ContextTracker = ContextTracker.FromTextLines(textLines);
-		m_ContextTracker?.SetValue<IAnnotationSource>(host?.SourceFileExtension?.d1_2());
+		m_ContextTracker?.SetValue<AnnotationCache>(host?.SourceFileExtension?.d1_2());
 
 		try
 		{
@@ -196,7 +196,7 @@ internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendCli
 	/// </summary>
 	void ConnectToSmartTagManager()
 	{
-		m_ContextTracker?.SetValue<IAnnotationSource>(Host?.SourceFileExtension?.d1_2());
+		m_ContextTracker?.SetValue<AnnotationCache>(Host?.SourceFileExtension?.d1_2());
 
 		if (m_SmartTagBackend != null)
 			return;

@@ -27,8 +27,8 @@ class OverLineAdornmentManager : ISpaceReservationAgent
 	readonly IAdornmentLayer _AdornmentLayer;
 	readonly OverLineAdornmentTagger _Tagger;
 	bool _Added;
-	IAnnotationSource _CodeView;
-	CodeAnnotationSet _MethodBreakpointAnnotations;
+	AnnotationCache _CodeView;
+	IRegionListProvider _MethodBreakpointAnnotations;
 
 	public event EventHandler LostFocus;
 	public event EventHandler GotFocus;
@@ -50,33 +50,34 @@ class OverLineAdornmentManager : ISpaceReservationAgent
 		_Tagger = tagger;
 		IsDisasemblyView = IsDisasembly;
 		view.LayoutChanged += OnLayoutChanged;
-		tracker?.Subscribe<IAnnotationSource>(OnCodeViewChanged,true);
+		tracker?.Subscribe<AnnotationCache>(OnCodeViewChanged,true);
 
 		if (IsDisasemblyView)
 		{
-			CodeAnnotationManager annotationManager = ServiceLocator.Instance.GetDebugService()?.GetActiveSession()?.CodeAnnotationManager as CodeAnnotationManager;
-			annotationManager?.AddAnnotationSetChangedHandler(OnAnnotationSetChanged);
-			OnAnnotationSetChanged(annotationManager?.GetAnnotationSet());
+			AnnotationManager annotationManager = ServiceLocator.Instance.GetLanguageServiceProvider()?.GetCppLanguageService()?.CodeAnnotationManager as AnnotationManager;
+			if (annotationManager != null)
+				annotationManager.CurrentChanged += OnAnnotationSetChanged;
+			OnAnnotationSetChanged(annotationManager?.Current);
 		}
 	}
 
-	void OnCodeViewChanged(IAnnotationSource v)
+	void OnCodeViewChanged(AnnotationCache v)
 	{
 		if(_CodeView!=null)
-			_CodeView.RemoveUpdatedHandler(OnCodeViewUpdated);
+			_CodeView.Changed -= OnCodeViewUpdated;
 		_CodeView = v;
 		if(v!=null)
-			v.AddUpdatedHandler(OnCodeViewUpdated);
+			v.Changed += OnCodeViewUpdated;
 		OnCodeViewUpdated();
 	}
 
-	void OnAnnotationSetChanged(CodeAnnotationSet p)
+	void OnAnnotationSetChanged(IRegionListProvider p)
 	{
 		if(_MethodBreakpointAnnotations!=null)
-			_MethodBreakpointAnnotations.RemoveUpdatedHandler(OnCodeViewUpdated);
+			_MethodBreakpointAnnotations.Changed -= OnCodeViewUpdated;
 		_MethodBreakpointAnnotations=p;
 		if(p!=null)
-			p.AddUpdatedHandler(OnCodeViewUpdated);
+			p.Changed += OnCodeViewUpdated;
 		OnCodeViewUpdated();
 	}
 
@@ -105,7 +106,7 @@ class OverLineAdornmentManager : ISpaceReservationAgent
 		var bAnn = _MethodBreakpointAnnotations;
 		// Nothing to show means no valid annotation source, no method breakpoint set and no
 		// tracked providers.
-		bool nothingToDisplay= ((codeView == null || !codeView.IsValid()) && bAnn == null && !_Tagger.HasTrackedAnnotations);
+		bool nothingToDisplay= ((codeView == null || !codeView.HasEditorEntries) && bAnn == null && !_Tagger.HasTrackedAnnotations);
 
 		// With nothing to show and nothing left on screen, the line's adornments need not be
 		// cleared, so the rebuild is skipped.
@@ -147,10 +148,10 @@ class OverLineAdornmentManager : ISpaceReservationAgent
 				catch
 				{
 				}
-				annotations = bAnn.GetAnnotationsForLine(addr);
+				annotations = bAnn.GetRegions(addr);
 			}
 			else
-				annotations = codeView?.GetOverLineAdornmentsForLine(lineRange);
+				annotations = codeView?.GetOverLineAdornments(lineRange);
 		}
 
 		if (annotations==null)

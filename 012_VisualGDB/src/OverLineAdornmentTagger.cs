@@ -25,7 +25,7 @@ class OverLineAdornmentTagger : ITagger<InterLineAdornmentTag>
 	Microsoft.VisualStudio.Text.ITextBuffer _Buffer;
 	ITextView _View;
 	ContextTracker _ViewService;
-	IAnnotationSource _CodeView;
+	AnnotationCache _CodeView;
 	SynchronizationContext Sync;
 	/// <summary>
 	/// The space reservation manager and adornment layer share one name, which the view uses to
@@ -91,7 +91,7 @@ class OverLineAdornmentTagger : ITagger<InterLineAdornmentTag>
 		bool isDisassemblyView =(buffer.ContentType?.TypeName==DisassemblyContentType);
 
 		_ViewService = ContextTracker.FromTextBuffer(textView, buffer);
-		_ViewService?.Subscribe<IAnnotationSource>(OnSharedViewChanged, true);
+		_ViewService?.Subscribe<AnnotationCache>(OnSharedViewChanged, true);
 
 		if (textView is IWpfTextView wpfView)
 		{
@@ -102,13 +102,13 @@ class OverLineAdornmentTagger : ITagger<InterLineAdornmentTag>
 		}
 	}
 
-	private void OnSharedViewChanged(IAnnotationSource v)
+	private void OnSharedViewChanged(AnnotationCache v)
 	{
 		if (_CodeView!=null)
-			_CodeView.RemoveAnalysisCompletedHandler(OnSourceAnalysisCompleted);
+			_CodeView.Rebuilt -= OnSourceAnalysisCompleted;
 		_CodeView = v;
 		if (v != null)
-			v.AddAnalysisCompletedHandler(OnSourceAnalysisCompleted);
+			v.Rebuilt += OnSourceAnalysisCompleted;
 		OnSourceAnalysisCompleted();
 	}
 
@@ -124,10 +124,10 @@ class OverLineAdornmentTagger : ITagger<InterLineAdornmentTag>
 
 		ITextSnapshot currentSnapshot = _View.TextSnapshot;
 		var tags = new List<ITagSpan<InterLineAdornmentTag>>();
-		foreach (var item in (_CodeView?.GetUIAdornmentsForRanges(intervals)).EnsureNotNull())
+		foreach (var item in (_CodeView?.CollectAnnotations(intervals)).EnsureNotNull().OfType<AnnotationRow>())
 			try
 			{
-				var c = item.GetRange();
+				var c = item.Location2;
 				// Annotations past the end of the current snapshot are dropped rather than
 				// throwing.
 				if (c.Line < currentSnapshot.LineCount)
