@@ -214,6 +214,15 @@ internal partial class AddInController : IDisposable
 		}
 	}
 
+	/// <summary>Saves the project file when it has unsaved changes (for example after its settings were edited).</summary>
+	public void SaveProject(Project project)
+	{
+		if (project == null)
+			throw new ArgumentNullException(nameof(project));
+		if (project.IsDirty || !project.Saved)
+			project.Save("");
+	}
+
 	/// <summary>Saves the solution and its projects.</summary>
 	public void SaveSolutions()
 	{

@@ -37,6 +37,9 @@ internal static class ServiceLocator
 
 	public static AddInBase Current => _Instance;
 
+	/// <summary>The package that created the add-in host, or null before it did.</summary>
+	public static VisualGDB.VSPackage.VisualGDBPackageCommon Package => _Instance?.GetLanguageServicePackage();
+
 	/// <summary>The source file the C/C++ language service last worked on (the active editor's), or null.</summary>
 	public static SourceFileSession Session => CppLanguageService.CppLanguageServiceObject.ActiveService?.ServiceWrapper?.GetDefaultFileHandler() as SourceFileSession;
 	public static AddInBase d => _Instance;

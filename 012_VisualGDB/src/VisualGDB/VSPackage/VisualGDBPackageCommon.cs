@@ -654,6 +654,12 @@ namespace VisualGDB.VSPackage
             RegisterLanguageServices(DTE);
         }
 
+        /// <summary>The add-in's solution-level services (project saving...); the add-in is initialized first, and a failure throws.</summary>
+        internal AddInController GetSolutionService()
+        {
+            return EnsureAddInIsInitialized(true);
+        }
+
         internal AddInController EnsureAddInIsInitialized(bool throwOnFailure = false)
         {
             return Host.EnsureKernel(throwOnFailure);
