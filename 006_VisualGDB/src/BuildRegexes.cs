@@ -403,6 +403,10 @@ public enum ResultCode : int
     Command393 = 393,
     Command396 = 396,
     Command397 = 397,
+    /// <summary>
+    /// Shares 397 with the member above: the Properties command of an item's context menu.
+    /// </summary>
+    Properties = 397,
     Command398 = 398,
     Command399 = 399,
     Command400 = 400,
@@ -992,6 +996,8 @@ public enum ResultCode : int
     Command1125 = 1125,
     Command1126 = 1126,
     Command1500 = 1500,
+    /// <summary>Opens the folder of the selected item in the file manager (Open Folder in File Explorer).</summary>
+    ExplorerLocation = 1635,
     Command1915 = 1915,
     /// <summary>
     /// The large values near the end, such as 24576, 32768, 40960 and 49152, sit far outside the

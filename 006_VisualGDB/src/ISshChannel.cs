@@ -23,6 +23,11 @@ public interface ISshChannel : IDisposable
 	/// </summary>
 	void CloseInput();
 	void WaitForExit();
+	/// <summary>
+	/// While set, output is passed to DataReceived as it arrives; a caller attaches its handlers
+	/// first and then sets it.
+	/// </summary>
+	bool IsListening { get; set; }
 	int ExitCode { get; }
 	/// <summary>
 	/// Set when a terminal shows the channel's output as it comes; a shell channel starts handing
