@@ -47,20 +47,6 @@ public class SshCommandChannel : ISshChannel
 	public event EventCallback Closed;
 	public bool RedirectStderr { get; set; }
 
-	bool isInteractive;
-
-	/// <summary>Set when a terminal shows the output: it starts going to DataReceived at once.</summary>
-	public bool IsInteractive
-	{
-		get => isInteractive;
-		set
-		{
-			isInteractive = value;
-			if (value)
-				StartPumping();
-		}
-	}
-
 	public SshCommandChannel(SshCommand command)
 	{
 		this.command = command;

@@ -20,8 +20,8 @@ public class ChannelLogSession : ILogSession
 		channel.DataReceived += OnData;
 		channel.ErrorDataReceived += OnErrors;
 		channel.Closed += s => _Done.Set();
-		// Setting the channel interactive starts its output (for channels that wait for it).
-		channel.IsInteractive = true;
+		// The handlers are attached, so the channel may start passing its output.
+		channel.IsListening = true;
 	}
 
 	void OnData(object sender, byte[] data, int offset, int count, int streamIndex)

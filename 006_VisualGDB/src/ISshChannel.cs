@@ -29,9 +29,4 @@ public interface ISshChannel : IDisposable
 	/// </summary>
 	bool IsListening { get; set; }
 	int ExitCode { get; }
-	/// <summary>
-	/// Set when a terminal shows the channel's output as it comes; a shell channel starts handing
-	/// its output to DataReceived then.
-	/// </summary>
-	bool IsInteractive { get; set; }
 }

@@ -45,8 +45,6 @@ class LxssTargetBackend : ICommandContext, IDisposable
 		public event DataReceivedHandler ErrorDataReceived;
 		public event EventCallback Closed;
 		public bool RedirectStderr { get; set; }
-		/// <summary>Whether a terminal shows the output; the process's output goes to DataReceived either way.</summary>
-		public bool IsInteractive { get; set; }
 
 		public ProcessHandle(ISourceMapper instance, string commandLine, CommandFlags flags)
 		{

@@ -29,6 +29,22 @@ public static partial class PackageDownloader
 			_DirectoryValueName = directoryValueName;
 		}
 
+		/// <summary>The folders that tools are installed to when the user picks none.</summary>
+		public static class InstallLocations
+		{
+			/// <summary>The X server (XMing): a folder of its own under the 32-bit program files.</summary>
+			public static string n
+			{
+				get
+				{
+					string programs = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
+					if (string.IsNullOrEmpty(programs))
+						programs = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+					return Path.Combine(programs, "Xming");
+				}
+			}
+		}
+
 		public string PlatformName { get; }
 
 		public string MainExecutable { get; }

@@ -16,26 +16,6 @@ using ZalmeZa.Commands;
 /// </summary>
 internal partial class ProjectFileContext : IBuildSubsystemFactory
 {
-	/// <summary>
-	/// Makes the QMake project of a new configuration: a .pro file named after the target, in
-	/// the project's folder.
-	/// </summary>
-	public class QMakeProjectFactory : IProjectTargetResolver
-	{
-		/// <summary>QMake needs no settings page of its own.</summary>
-		public IToolchainValidator Configuration => null;
-
-		public IBuildSubsystemFactory ResolveTarget(IProjectEditContext context, string projectDir, string targetName, ProjectTargetType targetType)
-		{
-			return SettingsSerializers.FindSubsystem<QMakeBuildSubsystem>().CreateProject(context, projectDir, targetName, targetType, QMakeBuildSubsystem2.AppendProExtension(Path.GetFileNameWithoutExtension(targetName)));
-		}
-
-		public override string ToString()
-		{
-			return "QMake";
-		}
-	}
-
 	const string QMakeFilesFolderName = "QMake Project files";
 
 	public readonly string ProjectDirectory;

@@ -347,7 +347,7 @@ public class SshChannelToolControl : CodeToolWindow
         {
             _decoder = new Utf8Decoder();
             newChannel.DataReceived += OnDataReceived;
-            newChannel.IsInteractive = true;
+            newChannel.IsListening = true;
             newChannel.ResizeWindow(((ITerminalOptions)terminalEmulatorControl1).TerminalSize.Width, ((ITerminalOptions)terminalEmulatorControl1).TerminalSize.Height, 0, 0);
             AttachX11Handler(newChannel, this);
         }

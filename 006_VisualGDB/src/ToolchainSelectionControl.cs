@@ -90,7 +90,7 @@ public class ToolchainSelectionControl : UserControl
 	{
 		try
 		{
-			HostHelpers.ShowWindowDialog(new PackageManagerWindow(null, FixedPackageFilter.Toolchains, _Target?.Type ?? default(BSPEngine.ToolchainType)));
+			HostHelpers.ShowWindowDialog(new VisualGDB.GUI.WPF.PackageManagerWindow(null, FixedPackageFilter.Toolchains, _Target?.Type ?? default(BSPEngine.ToolchainType)));
 			Reload();
 		}
 		catch (Exception ex)

@@ -125,6 +125,13 @@ public abstract class VariableManager : IStringFormatter
     public string FindLocalFile(string path) => Transform(path);
 
     /// <summary>
+    /// A path in the form gdb reports paths in: backslashes become forward slashes, so that a path
+    /// of this computer and one that gdb printed compare (and join with a forward-slash root
+    /// prefix) alike. Null stays null.
+    /// </summary>
+    public string ReverseTransformGDBOutput(string path) => path?.Replace('\\', '/');
+
+    /// <summary>
     /// Takes the build and deployment hosts once they are final (variables expanded, aliases
     /// resolved): their names are what $(BuildHost) and $(DeployHost) give from then on. A host
     /// that is not valid leaves its variable as it was.

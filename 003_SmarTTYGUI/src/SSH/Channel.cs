@@ -209,7 +209,7 @@ namespace SSH
 		readonly ManualResetEvent _Exited = new ManualResetEvent(false);
 		DataReceivedHandler _ErrorDataReceived;
 		ChannelDataStream _DataStream;
-		bool _IsInteractive;
+		bool _IsListening;
 
 		event DataReceivedHandler ISshChannel.DataReceived
 		{
@@ -237,15 +237,15 @@ namespace SSH
 		public ChannelDataStream DataStream => _DataStream ?? (_DataStream = new ChannelDataStream(this));
 
 		/// <summary>
-		/// Set once a terminal shows the output: the output starts going to the handlers
+		/// Set once the handlers are attached: the output starts going to them
 		/// (ExchangeStreamsOnChannel).
 		/// </summary>
-		public bool IsInteractive
+		public bool IsListening
 		{
-			get => _IsInteractive;
+			get => _IsListening;
 			set
 			{
-				_IsInteractive = value;
+				_IsListening = value;
 				if (value)
 					ExchangeStreamsOnChannel(true);
 			}

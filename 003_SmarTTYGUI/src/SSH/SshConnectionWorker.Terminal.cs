@@ -193,8 +193,7 @@ public partial class SshConnectionWorker
 	/// <summary>
 	/// Opens a channel: with a terminal type (such as "xterm"), an interactive shell on a
 	/// pseudo-terminal of that type that runs the command in its place when one is given, its
-	/// output passed on as it is for a terminal to show (it starts once the channel is made
-	/// interactive); without one, the command on a channel of its own, whose errors come through
+	/// output passed on as it is for a terminal to show (it starts once the channel listens); without one, the command on a channel of its own, whose errors come through
 	/// DataReceived (as stream 1) with Unsorted output and through ErrorDataReceived otherwise.
 	/// </summary>
 	public ISshChannel OpenChannel(string command, string terminalType, SortOrder2 outputOrder)
