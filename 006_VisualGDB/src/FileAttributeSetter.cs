@@ -8,7 +8,7 @@ using System.Threading;
 /// settings name for the host, or else builds the tool there from its C++ source. The path
 /// mapper gives the configured executable and shows the progress while the work runs.
 /// </summary>
-public class FileAttributeSetter
+public partial class FileAttributeSetter
 {
 	readonly string sourcePath;
 	readonly IPathMapper mapper;

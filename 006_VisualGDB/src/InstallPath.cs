@@ -37,6 +37,15 @@ public struct InstallPath
     }
 
     /// <summary>
+    /// The folder under which a transfer cache keeps the file stamps of a local directory: the
+    /// directory's full path, without a trailing separator (see FileAttributeSetter.SaveStampingCache).
+    /// </summary>
+    public static InstallPath GetStampCacheFile(string localDirectory)
+    {
+        return new InstallPath(Path.GetFullPath(localDirectory).TrimEnd('\\', '/'));
+    }
+
+    /// <summary>
     /// The entry of the given name inside this folder.
     /// </summary>
     public InstallPath Combine(string name)

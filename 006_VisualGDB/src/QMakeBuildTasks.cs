@@ -86,7 +86,7 @@ internal class QMakeBuildTasks : BuildInstanceBase, BuildRunner, IDisposable
                     SourceTransferAction src = Services.CommandTransformer.CreateTransferAction(c.MainSourceTransferCommand);
                     using (IFileSink sink = Services.SyncCache.CreateSink(src.LocalDirectory, src.RemoteDirectory, ITransferOptionsSource.TransferAction.None))
                     {
-                        FileAttributeSetter.UpdateFrom(sink, InstallPath.FromLocal(buildDirOnDevelopmentHost), false);
+                        FileAttributeSetter.UpdateFrom(sink, InstallPath.FromPath(buildDirOnDevelopmentHost), false);
                     }
                 }
             }

@@ -333,7 +333,7 @@ internal class SyncActionList
                         existingRemoteFile.HasAttribute(FileAttributes.Directory) == file.IsDirectory)
                         try
                         {
-                            var absoluteLocalTarget = m2.i(absolutePath.Combine(file.Name).FullPath);
+                            var absoluteLocalTarget = PathUtils.ReadLink(absolutePath.Combine(file.Name).FullPath);
                             if (absoluteLocalTarget.Key == file.Target && absoluteLocalTarget.Value)
                                 continue;
                         }
