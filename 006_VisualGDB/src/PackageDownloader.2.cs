@@ -6,12 +6,6 @@ using VisualGDB.Backend;
 public static partial class PackageDownloader
 {
 	/// <summary>
-	/// Folder that files removed by a toolchain check are moved to (under the user's temporary
-	/// folder), so that a check never loses a file for good.
-	/// </summary>
-	public static string TemporaryTestFile => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "ToolchainTestFiles");
-
-	/// <summary>
 	/// Installs one auxiliary tool from the package catalog into targetDir, or, with no targetDir,
 	/// downloads its installer and runs it.
 	/// </summary>
