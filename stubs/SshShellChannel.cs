@@ -37,13 +37,6 @@ public class SshShellChannel : ISshChannel
 		}
 	}
 
-	/// <summary>A terminal shows the output: it is passed on as when listening.</summary>
-	public bool IsInteractive
-	{
-		get => IsListening;
-		set => IsListening = value;
-	}
-
 	void Pump()
 	{
 		var buffer = new byte[65536];
