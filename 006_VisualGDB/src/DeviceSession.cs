@@ -18,12 +18,14 @@ public class DeviceSession : IConnection
     bool started, disposed;
 
     /// <summary>
-    /// The action's process, not started yet (see Start, StartAndForget); with redirectOutput its
-    /// output lines go to the controller.
+    /// The action's process, its output lines going to the controller; started at once with
+    /// autoStart, else by Start or StartAndForget.
     /// </summary>
-    public DeviceSession(CommandLineAction action, ControllerBase controller, string launcher = null, bool useCtrlBreak = false, ConsoleInterrupts.IInterruptTarget interruptTarget = null, bool redirectOutput = true)
-        : this(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, controller, launcher, useCtrlBreak, interruptTarget, redirectOutput)
+    public DeviceSession(CommandLineAction action, ControllerBase controller, string launcher = null, bool useCtrlBreak = false, ConsoleInterrupts.IInterruptTarget interruptTarget = null, bool autoStart = true)
+        : this(action.Command, action.Arguments, action.WorkingDirectory, action.Environment, controller, launcher, useCtrlBreak, interruptTarget, true)
     {
+        if (autoStart)
+            Start();
     }
 
     /// <summary>

@@ -486,7 +486,7 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
         {
             var session = new DeviceSession(action, handler,
                 m_AbortedEvent != null ? ProjectInfo2.FindAgentExecutable(true) : null,
-                true, null, true);
+                true, null, false);
             if ((flags & CommandFlags.RunInSeparateWindow) == CommandFlags.RunInSeparateWindow)
                 session.RunInConsoleWindow();
             session.StartAndForget();
