@@ -56,6 +56,37 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 
 		public void k(int index) => RemoveAt(index);
 
+		/// <summary>
+		/// Removes every argument whose value is <paramref name="value"/>; returns the index of the
+		/// first one removed, or -1 when there was none.
+		/// </summary>
+		public int RemoveValue(string value)
+		{
+			var items = Items;
+			int first = -1;
+			for (int i = items.Count - 1; i >= 0; i--)
+			{
+				if (items[i].Content == value)
+				{
+					items.RemoveAt(i);
+					first = i;
+				}
+			}
+			if (first >= 0)
+				_Owner.OnArgumentsChanged();
+			return first;
+		}
+
+		/// <summary>Inserts <paramref name="text"/> as a new argument at the index, quoted where CMake needs it.</summary>
+		public CMakeNode.TokenNode InsertValue(int index, string text)
+		{
+			var token = new CMakeNode.TokenNode(text, true);
+			var items = Items;
+			items.Insert(Math.Max(0, Math.Min(index, items.Count)), token);
+			_Owner.OnArgumentsChanged();
+			return token;
+		}
+
 		/// <summary>Replaces all arguments with <paramref name="arguments"/>.</summary>
 		public void Assign(IEnumerable<CMakeNode> arguments)
 		{

@@ -614,7 +614,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		ProjectContext4 context = ActiveContext;
 		if (context?.HasValidPrimaryHost == true)
 		{
-			if (((ProjectContext2)context).s?.f() != true)
+			if (!base.IsUpToDate(currentStateBuilding, config))
 				return false;
 		}
 		return true;
@@ -1009,10 +1009,9 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		_StatusReporter?.Write("Uploading sources to the build machine to initialize CMake Server...");
 		var info = new IDELevelProjectInfoForBuilding();
 		PopulateProjectInfo(info, CurrentConfiguration);
-		using (he2 op = new he2(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, info, new ProjectContextOutputHandler(this)))
+		using (ProjectBuildContext op = new ProjectBuildContext(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, info, new ProjectContextOutputHandler(this)))
 		{
-			bool changed;
-			op.j.n(false, out changed);
+			op.PrepareBuild(false);
 		}
 		return true;
 	}
@@ -1741,7 +1740,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		}
 	}
 
-	private class ProjectContextOutputHandler : e33
+	private partial class ProjectContextOutputHandler : e33
 	{
 		readonly CMakeProject _Project;
 
