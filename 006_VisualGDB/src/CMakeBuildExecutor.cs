@@ -94,7 +94,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         if (Services.BuildInfo?.CMakeInfo?.ExtraBuildEnvironment != null)
             makeAction.Environment = ModifiedEnvirionment.Merge(makeAction.Environment, Services.BuildInfo?.CMakeInfo?.ExtraBuildEnvironment, true);
         
-        makeAction = Services.CommandTransformer.MapToRemoteActionSudoAndUnbuffer(makeAction, true);
+        makeAction = Services.CommandTransformer.ConfigureCommandLineAction(makeAction, true);
         // Without a primary host, a command path with spaces that exists as a local file is
         // escaped so it is not split into separate arguments. Any error from the file check is
         // ignored and the command is left as it is.
@@ -103,7 +103,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             try
             {
                 if(File.Exists(makeAction.Command))
-                    makeAction.Command = PathUtils.Escape(makeAction.Command);
+                    makeAction.Command = PathUtils.Quote(makeAction.Command);
             }
             catch
             {
@@ -372,11 +372,11 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             outputFile = Services.DefaultHostContext.Provider.CombinePath(baseCommand.WorkingDirectory, properOutputFile);
         }
 
-        var opts = SizeFormatter.ParseAndUnescape(buildCommand);
+        var opts = SizeFormatter.ParseCommandLine(buildCommand);
         var fixedCommand = new CommandLineAction
         {
-            Command = opts.ExecutablePath,
-            Arguments = opts.ArgumentTokens,
+            Command = opts.Command,
+            Arguments = opts.Arguments,
             WorkingDirectory = baseCommand.WorkingDirectory,
             Environment = baseCommand.Environment
         };
@@ -425,14 +425,14 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
             cleanAction.WorkingDirectory = Services.BuildInfo?.CMakeInfo?.BuildDirectoryOverride ?? buildFolder.BuildDirectory;
             _engine.ApplyEnvironment(Services, cleanAction, buildFolder);
             cleanAction.AppendArguments("clean");
-            cleanAction = Services.CommandTransformer.MapToRemoteActionSudoAndUnbuffer(cleanAction, true);
+            cleanAction = Services.CommandTransformer.ConfigureCommandLineAction(cleanAction, true);
             if (!Services.ExecuteCommand(cleanAction, BuildCommandKind.Build, CommandFlags.None, true))
                 return false;
             return true;
         }
 
-        string binaryDir = Services.ExecutablePath.TrimEnd('/', '\\') + "/" + Services.CommandTransformer.MapSingleRemotePath(_settings.BinaryDirectory);
-        string sourceDir = Services.CommandTransformer.MapSingleRemotePath("$(SourceDir)");
+        string binaryDir = Services.ExecutablePath.TrimEnd('/', '\\') + "/" + Services.CommandTransformer.ExpandMacros(_settings.BinaryDirectory);
+        string sourceDir = Services.CommandTransformer.ExpandMacros("$(SourceDir)");
         // Both paths are normalized for slashes, trailing slash and case before comparing. An
         // in-source build is refused here, because deleting the binary directory would delete the
         // sources.
@@ -558,7 +558,7 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
 				// Progress is scaled to a 0–1000 range for the status bar, so a completion ratio
 				// of 0.5 shows as 500 of 1000. UI errors are ignored so they cannot abort the
 				// upload.
-				HostHelpers.DefaultContext.ProjectRegistry?.SetStatusText("Uploading to " + _nameToReport + "...", (int)(info.CompletionRatio * 1000), 1000);
+				HostHelpers.DefaultContext.ProjectRegistry?.SetStatusText("Uploading to " + _nameToReport + "...", (int)(info.Fraction * 1000), 1000);
 			}
 			catch
 			{
@@ -582,10 +582,10 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         using var fetchDb = new TargetController(new LocalTarget());
         // If the remote snapshot cannot be read, timestamps is null. The comparison is then
         // skipped and the file is always downloaded.
-        var timestamps = FileSystemExtensions.RunOrDefault<FileSnapshot>(Services.DefaultHostContext.Provider.GetFileSnapshot(ninjaBinary));
+        var timestamps = FileSystemExtensions.RunOrDefault<FileSnapshot>(Services.DefaultHostContext.Provider.StatFile(ninjaBinary));
         if (timestamps != null)
         {
-            var visualgdbCopyTimestamps = FileSystemExtensions.RunOrDefault<FileSnapshot>(fetchDb.Provider.GetFileSnapshot(visualgdbCopy));
+            var visualgdbCopyTimestamps = FileSystemExtensions.RunOrDefault<FileSnapshot>(fetchDb.Provider.StatFile(visualgdbCopy));
             if (visualgdbCopyTimestamps?.ModifiedTime == timestamps.ModifiedTime)
             {
                 if (DebugOutputFlags.IsVerbose)
@@ -602,6 +602,6 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         // The local copy takes the remote modification time, so the next build can compare
         // timestamps and skip an unchanged database. This step runs only after a successful
         // download.
-        FileSystemExtensions.TryRun(fetchDb.Provider.SetLastWriteTime(visualgdbCopy, timestamps.ModifiedTime));
+        FileSystemExtensions.TryRun(fetchDb.Provider.SetFileTime(visualgdbCopy, timestamps.ModifiedTime));
     }
 }

@@ -51,6 +51,11 @@ internal enum SessionState
 {
 	State0 = 0,
 	State1 = 1,
+
+	// The stages of a CMake build at which a project subsystem runs its own steps
+	// (BuildEventHandler.RunPreparationAction): before a reconfigure, after a successful build.
+	PerReconfigure = State0,
+	PerSuccessfulBuild = State1,
 }
 
 public enum VisibilityMode
