@@ -52,6 +52,15 @@ public class RemoteFileSystem : IDisposable
 	int connectionAttempts;
 	string userName;
 	volatile bool disposed;
+	int activeChannels;
+
+	/// <summary>Channels (commands and shells) opened on the session and not yet disposed.</summary>
+	public int ActiveChannels => Volatile.Read(ref activeChannels);
+
+	/// <summary>Counts a channel opened on the session; ChannelReleased undoes it when the channel is disposed.</summary>
+	protected internal void ChannelOpened() => Interlocked.Increment(ref activeChannels);
+
+	protected internal void ChannelReleased() => Interlocked.Decrement(ref activeChannels);
 
 	public ExpectedEnvironmentStyle EnvironmentStyle;
 	/// <summary>Zero sends no keep-alive messages.</summary>
@@ -176,7 +185,8 @@ public class RemoteFileSystem : IDisposable
 	{
 		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
 		Interlocked.Increment(ref d2.a);
-		return new SshCommandChannel(c.CreateCommand(commandText));
+		ChannelOpened();
+		return new SshCommandChannel(c.CreateCommand(commandText)) { Released = ChannelReleased };
 	}
 
 	/// <summary>
@@ -277,6 +287,23 @@ public class RemoteFileSystem : IDisposable
 		SshClient c = client ?? throw new InvalidOperationException("The SSH session is not signed in");
 		Interlocked.Increment(ref d2.a);
 		return c.CreateShellStream(terminalName ?? "xterm", (uint)Math.Max(1, columns), (uint)Math.Max(1, rows), 0, 0, 65536);
+	}
+
+	/// <summary>
+	/// Opens an interactive shell on a pseudo-terminal of the type (such as xterm) as a channel:
+	/// its output comes through DataReceived once it listens, what is written to its input is typed
+	/// into the shell. The variables of the environment are set in the shell first.
+	/// </summary>
+	public ISshChannel StartShellChannel(ZalmeZa.Commands.ExpandedEnvironment environment, string terminalType, SortOrder2 outputOrder)
+	{
+		var channel = new SshShellChannel(StartShell(terminalType, 80, 24)) { RedirectStderr = outputOrder != SortOrder2.Unsorted };
+		if (environment?.Records != null)
+			foreach (var record in environment.Records)
+			{
+				byte[] line = System.Text.Encoding.UTF8.GetBytes("export " + record.VariableName + "=" + Quote(record.Value) + "\n");
+				channel.InputStream.Write(line, 0, line.Length);
+			}
+		return channel;
 	}
 
 	/// <summary>

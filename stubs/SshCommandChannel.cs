@@ -17,6 +17,10 @@ public class SshCommandChannel : ISshChannel
 
 	DataReceivedHandler dataReceived;
 	int pumping;
+	int released;
+
+	/// <summary>Called once when the channel is disposed (the session counts its open channels by it).</summary>
+	internal Action Released;
 
 	public event DataReceivedHandler DataReceived
 	{
@@ -28,9 +32,34 @@ public class SshCommandChannel : ISshChannel
 		remove { dataReceived -= value; }
 	}
 
+	/// <summary>Setting it starts passing the command's output to the handlers (attaching a DataReceived handler does too).</summary>
+	public bool IsListening
+	{
+		get => pumping != 0;
+		set
+		{
+			if (value)
+				StartPumping();
+		}
+	}
+
 	public event DataReceivedHandler ErrorDataReceived;
 	public event EventCallback Closed;
 	public bool RedirectStderr { get; set; }
+
+	bool isInteractive;
+
+	/// <summary>Set when a terminal shows the output: it starts going to DataReceived at once.</summary>
+	public bool IsInteractive
+	{
+		get => isInteractive;
+		set
+		{
+			isInteractive = value;
+			if (value)
+				StartPumping();
+		}
+	}
 
 	public SshCommandChannel(SshCommand command)
 	{
@@ -205,5 +234,7 @@ public class SshCommandChannel : ISshChannel
 	{
 		Interrupt();
 		command.Dispose();
+		if (Interlocked.Exchange(ref released, 1) == 0)
+			Released?.Invoke();
 	}
 }

@@ -45,6 +45,8 @@ class LxssTargetBackend : ICommandContext, IDisposable
 		public event DataReceivedHandler ErrorDataReceived;
 		public event EventCallback Closed;
 		public bool RedirectStderr { get; set; }
+		/// <summary>Whether a terminal shows the output; the process's output goes to DataReceived either way.</summary>
+		public bool IsInteractive { get; set; }
 
 		public ProcessHandle(ISourceMapper instance, string commandLine, CommandFlags flags)
 		{
@@ -64,8 +66,22 @@ class LxssTargetBackend : ICommandContext, IDisposable
 			};
 		}
 
+		bool started;
+
+		/// <summary>The process's output is passed on from Start; setting this starts a process not started yet.</summary>
+		public bool IsListening
+		{
+			get => started;
+			set
+			{
+				if (value && !started)
+					Start();
+			}
+		}
+
 		public void Start()
 		{
+			started = true;
 			process.Start();
 			var stderr = new Thread(() => Pump(process.StandardError.BaseStream, true)) { IsBackground = true };
 			stderr.Start();

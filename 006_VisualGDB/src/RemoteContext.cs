@@ -19,7 +19,7 @@ using ZalmeZa.Commands;
 /// debug host), TCP ports, the built firmware and whether it is already on the device, and the
 /// GUI and log to report to. Dispose ends every tool it launched that is still running.
 /// </summary>
-internal class RemoteContext : DebugStartServiceBase, IDebugStartService2, IDisposable
+internal partial class RemoteContext : DebugStartServiceBase, IDebugStartService2, IDisposable
 {
 	/// <summary>
 	/// The firmware last programmed into each device during this run of the IDE, as the hash of
@@ -606,7 +606,7 @@ internal class RemoteContext : DebugStartServiceBase, IDebugStartService2, IDisp
 		}
 	}
 
-	class DialogService : IBasicGUIService
+	internal class DialogService : IBasicGUIService
 	{
 		public bool Prompt(string text, MessageBoxIcon icon = MessageBoxIcon.Question)
 		{
@@ -642,7 +642,7 @@ internal class RemoteContext : DebugStartServiceBase, IDebugStartService2, IDisp
 		public void LogToDiagnosticsConsole(string line) => Logger.Diagnostics.WriteLine(line);
 	}
 
-	class LogService : IBasicLoggingService
+	internal class LogService : IBasicLoggingService
 	{
 		public void LogLine(string line) => Logger.Log3.WriteLine(line);
 

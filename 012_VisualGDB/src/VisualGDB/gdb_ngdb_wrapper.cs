@@ -77,12 +77,12 @@ internal partial class LocalGdbPort : CustomDebugPort
         if (portName.StartsWith("cygwin://"))
         {
             path = ParseLaunchPath(portName.Substring(9), out forced_gdb_path, out autoAttach);
-            toolchain = VisualGDB.Wizard.Toolchains.Cygwin.FindToolchainByPath(path);
+            toolchain = CygwinLocator.CreateToolchainAt(path);
         }
         else if (portName.StartsWith("mingw://"))
         {
             path = ParseLaunchPath(portName.Substring(8), out forced_gdb_path, out autoAttach);
-            toolchain = VisualGDB.Wizard.Toolchains.MinGW.FindToolchainFromBinaryPath(path);
+            toolchain = MinGWLocator.CreateToolchainAt(path);
         }
         else if (portName.Length > 3 && portName[1] == ':' && portName[2] == '\\')
             path = ParseLaunchPath(portName, out forced_gdb_path, out autoAttach);
@@ -279,7 +279,7 @@ internal partial class ProcessListEnumFactory : CustomDebugPort
     }
 }
 
-abstract class GdbPortBase : ComHelperBase, IDebugPort2, IDebugDefaultPort2, IDebugPortRequest2
+abstract partial class GdbPortBase : ComHelperBase, IDebugPort2, IDebugDefaultPort2, IDebugPortRequest2
 {
     public GdbPortBase(GDBPortSupplier parentSupplier, string portName) { this.name = portName; this.portSupplier = parentSupplier; }
     public Guid PortId { get { return id; } }
