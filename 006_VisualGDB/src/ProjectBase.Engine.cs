@@ -428,7 +428,6 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 		RemoteFileSystem?.Dispose();
 		RemoteFileSystem = null;
 		DisposeFileWatcher();
-		DisposeLocationWatchers();
 		StatusChanged = null;
 		RootNodeChanged = null;
 	}
