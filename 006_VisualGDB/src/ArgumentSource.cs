@@ -122,6 +122,12 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 	public ArgumentList Arguments => _Arguments;
 	public ArgumentList e => _Arguments;
 
+	/// <summary>True when the command is <paramref name="command"/> (CMake command names ignore case).</summary>
+	public bool IsCommand(string command) => string.Equals(Name, command, StringComparison.InvariantCultureIgnoreCase);
+
+	/// <summary>True when the command is a set() of the variable (its first argument).</summary>
+	public bool IsSetStatementFor(string variable) => IsCommand("set") && Arguments.Count > 0 && Arguments[0].Content == variable;
+
 	/// <summary>
 	/// The if() statement the command is nested in (the innermost one); null for a command that
 	/// runs unconditionally at the top level of its file.
@@ -154,6 +160,13 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 	public void Commit(object data) => ApplyEdit(data);
 
 	void OnArgumentsChanged() => MarkDirty();
+
+	/// <summary>Gives a newly written command the layout its file uses for new commands.</summary>
+	internal void SetStyle(CMakeNode.FormatOptions style)
+	{
+		if (style != null)
+			_Style = style;
+	}
 
 	/// <summary>The command in the layout it was read with (indentation, arguments per line).</summary>
 	protected override string[] GetLines()

@@ -103,7 +103,7 @@ internal static class BspCMakeImporter
 
 	private static PropertyRuleSet.RuleEntry BspTargetRule
 	{
-		get { return EmbeddedTargetNode.EmbeddedRootLocation.k.FirstOrDefault(t => t.definition.k == "bsp") ?? throw new Exception("Missing BSP target definition"); }
+		get { return EmbeddedTargetNode.EmbeddedRootLocation.AllRules.FirstOrDefault(t => t.definition.Name == "bsp") ?? throw new Exception("Missing BSP target definition"); }
 	}
 
 	/// <summary>
@@ -123,7 +123,7 @@ internal static class BspCMakeImporter
 
 		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.GetFactory(type) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + type + "'");
 		ParseContext2 model = serializer.c(reference.Location.RawFilePath);
-		var fwStatements = model.e_2.Where(s => s.o(type)).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
+		var fwStatements = model.Statements.Where(s => s.IsCommand(type)).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
 		if (fwStatements.Length == 0)
 		{
 			if (fail)
@@ -237,7 +237,7 @@ internal static class BspCMakeImporter
 			var subsystemSpec = fwStatement.FindGroup("PROJECT_SUBDIR")?.Items.FirstOrDefault()?.Title;
 			// SOURCE_PROJECT is relative to the directory of the file holding the find_bsp
 			// statement.
-			var projectFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fwStatement.Context.m), fwIDValue));
+			var projectFilePath = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fwStatement.Context.RawFilePath), fwIDValue));
 
 			if (!File.Exists(projectFilePath))
 				throw new FileNotFoundException("Missing " + projectFilePath);
@@ -256,7 +256,7 @@ internal static class BspCMakeImporter
 		}
 		else if (fwStatement.FindGroup("SOURCE")?.Items.FirstOrDefault()?.Title is string subdir && !string.IsNullOrEmpty(subdir))
 		{
-			var bspFile = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fwStatement.Context.m), subdir + "\\bsp.cmake"));
+			var bspFile = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fwStatement.Context.RawFilePath), subdir + "\\bsp.cmake"));
 			if (!File.Exists(bspFile))
 				throw new FileNotFoundException("Missing " + bspFile);
 			var bspModel = serializer.c(bspFile);
@@ -272,7 +272,7 @@ internal static class BspCMakeImporter
 		{
 			profile = new ya3(ExecutableReference, BSPReference, TestReference)
 			{
-				BspID = fwStatement.FindGroup("ID")?.Items.FirstOrDefault()?.Title ?? throw new Exception("Could not find a find_bsp statement specifying the BSP ID in " + fwStatement.Context.m),
+				BspID = fwStatement.FindGroup("ID")?.Items.FirstOrDefault()?.Title ?? throw new Exception("Could not find a find_bsp statement specifying the BSP ID in " + fwStatement.Context.RawFilePath),
 				BspVersion = fwStatement.FindGroup("VERSION")?.Items.FirstOrDefault()?.Title,
 				McuID = fwStatement.FindGroup("MCU")?.Items.FirstOrDefault()?.Title,
 				MCUProperties = CombineProperties(fwStatement, "CONFIGURATION"),
@@ -324,7 +324,7 @@ internal static class BspCMakeImporter
 	public static ConfigReader CreateTargetProperties(global::k Loader, string Path, string Name, string Kind, string TargetName)
 	{
 		var reference = new CMakeTargetReference() { Location = new TargetBacktraceEntry() { RawFilePath = Path }, Name = TargetName };
-		var TargetClass = (from t in EmbeddedTargetNode.EmbeddedRootLocation.k where t.definition.k == Kind select t).FirstOrDefault() ?? throw new Exception("Missing target definition for " + Kind);
+		var TargetClass = (from t in EmbeddedTargetNode.EmbeddedRootLocation.AllRules where t.definition.Name == Kind select t).FirstOrDefault() ?? throw new Exception("Missing target definition for " + Kind);
 		// Locates the statement and fixes the reference's line number before the property group is
 		// built against that location.
 		TryLoadStatement(Loader, ref reference, Name, true);
@@ -333,12 +333,7 @@ internal static class BspCMakeImporter
 		ConditionalPropertyGroup group = TargetClass.GetItems(variableNames, null);
 		StatementBuilder<ArgumentSource, QueryDefinition> builder = TargetClass.LoadStatements(variableNames, true);
 
-		var backtrace = new BacktraceContext
-		{
-			c = TargetName,
-			b = new StatementReference2 { Target = reference.Location, IsShared = true },
-			d = new TargetBacktraceEntry[] { reference.Location }
-		};
+		var backtrace = new BacktraceContext(TargetName, new TargetBacktraceEntry[] { reference.Location }, new StatementReference2 { Target = reference.Location, IsShared = true }, null, null, null, null);
 		return group.Build<ArgumentSource, QueryDefinition>(backtrace, Loader, null, builder, EmbeddedTargetNode.EmbeddedPathResolver.Instance2, ListEditorFactory.Instance) ?? throw new Exception("Failed to instantiate structured properties for newly " + Name);
 	}
 
@@ -654,7 +649,7 @@ internal static class BspCMakeImporter
 
 	public static void WriteSetStatements(ParseContext2 CMSM, Dictionary<string, string[]> dict)
 	{
-		using (CMSM.n())
+		using (CMSM.Begin())
 		{
 			foreach (var kv in dict)
 			{
@@ -664,7 +659,7 @@ internal static class BspCMakeImporter
 				// An existing set() statement for the key is rewritten in place. A new one is
 				// appended only when there are values to write, so an empty value never creates a
 				// statement but does clear an existing one.
-				var stmt = CMSM.Statements.FirstOrDefault(s => s.l(kv.Key));
+				var stmt = CMSM.Statements.FirstOrDefault(s => s.IsSetStatementFor(kv.Key));
 				if (stmt == null)
 				{
 					if (kv.Value.IsNullOrEmpty())
@@ -674,7 +669,7 @@ internal static class BspCMakeImporter
 				// The key comes first, then the values. Nulls are dropped, placeholders are
 				// converted and backslashes become forward slashes before each is written as a
 				// token.
-				stmt.e.h(new string[] { kv.Key }.Concat(kv.Value.EnsureNotNull()).WhereNotNull().Select(s => new CMakeNode.TokenNode(ConditionTranslator.ConvertPlaceholders(s).Replace('\\', '/'), true)).ToArray());
+				stmt.e.Assign(new string[] { kv.Key }.Concat(kv.Value.EnsureNotNull()).WhereNotNull().Select(s => new CMakeNode.TokenNode(ConditionTranslator.ConvertPlaceholders(s).Replace('\\', '/'), true)).ToArray());
 				stmt.e1(dict);
 			}
 		}
@@ -686,7 +681,7 @@ internal static class BspCMakeImporter
 		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.GetFactory(AddBspExecutableCommand) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + AddBspExecutableCommand + "'");
 		ParseContext2 model = serializer.c(cmakeFile);
 		// The command name is compared case-insensitively here, following CMake command naming.
-		var statements = model.e_2.Where(s => StringComparer.InvariantCultureIgnoreCase.Compare(AddBspExecutableCommand, s.f) == 0).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
+		var statements = model.Statements.Where(s => StringComparer.InvariantCultureIgnoreCase.Compare(AddBspExecutableCommand, s.f) == 0).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
 		if (statements.Length == 0)
 			return null;
 
@@ -779,8 +774,8 @@ internal static class BspCMakeImporter
 
 		public static void WriteBuildSettings(ConfigReader properties, ImportedExternalProject.InvariantProjectBuildSettings oldSettings, ImportedExternalProject.InvariantProjectBuildSettings newSettings, Dictionary<string, string> variables, string baseDirectory, PathMapping mapping)
 		{
-			ToolFlags oldFlags = oldSettings != null ? iw2.f(oldSettings, variables, baseDirectory, false) : null;
-			ToolFlags newFlags = newSettings != null ? iw2.f(newSettings, variables, baseDirectory, false) : null;
+			ToolFlags oldFlags = oldSettings != null ? ImportedProjectHelper.CreateToolFlags(oldSettings, variables, baseDirectory, false) : null;
+			ToolFlags newFlags = newSettings != null ? ImportedProjectHelper.CreateToolFlags(newSettings, variables, baseDirectory, false) : null;
 
 			MergeList(properties, "cc.includedirs", oldFlags?.IncludeDirectories, newFlags?.IncludeDirectories, s => mapping != null ? mapping.ResolvePath(s, false) : s, true);
 			MergeList(properties, "cc.defines", oldFlags?.PreprocessorMacros, newFlags?.PreprocessorMacros, null, false);

@@ -14,6 +14,9 @@ internal partial class ParseContext2 : StatementSet<ArgumentSource, QueryDefinit
 	{
 	}
 
+	/// <summary>The layout of the commands inserted into the file; null keeps the layout each command is read with.</summary>
+	public CMakeNode.FormatOptions NewStatementStyle;
+
 	/// <summary>Path of the file on disk.</summary>
 	public string RawFilePath => fileKey.Path;
 
@@ -45,7 +48,9 @@ internal partial class ParseContext2 : StatementSet<ArgumentSource, QueryDefinit
 
 		CMakeNode.CommandNode command = CMakeNode.ReadCommands(fileKey.Path, file.Lines).FirstOrDefault(c => c.Span.Start.Line == line)
 			?? throw new Exception("Failed to read back the inserted " + args.correspondingCommand + " statement");
-		return new ArgumentSource(this, command, command.Span, range);
+		var statement = new ArgumentSource(this, command, command.Span, range);
+		statement.SetStyle(NewStatementStyle);
+		return statement;
 	}
 
 	public ArgumentSource GetStatement(int index)
