@@ -160,6 +160,9 @@ internal abstract class CodeModelGroup<_UnderlyingType> : GroupNodeBase<_Underly
     {
 
     }
+
+    /// <summary>The handler of the commands on the group's items (remove, rename); null when its items have none.</summary>
+    public IItemCommands ItemCommands { get; protected set; }
 }
 
 internal class ArtifactListGroup : CodeModelGroup<Message.Reply.CodeModel.ArtifactList>
@@ -237,12 +240,12 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
 
     public NatvisGroup(CMakeProject support, CMakeProject.ExtraSettingsFileSource parent) : base(support, "Natvis Files", CMakeIcons.ImageIndex.Folder_Filter_Closed, CMakeIcons.ImageIndex.Folder_Filter_Open, parent)
     {
-        q_2 = this;
+        ItemCommands = this;
         Context = this;
         ItemPath = new FilePath($"cmake://natvis_files");
     }
 
-    protected override string GetName(CMakeProject.ExtraSettingsFileSource target) => ((ProjectBase)Project).h_2?.c_4;
+    protected override string GetName(CMakeProject.ExtraSettingsFileSource target) => ((ProjectBase)Project).ActiveContext?.ProjectName;
 
     protected override IEnumerable<BuildTarget> LoadChildren(CMakeProject.ExtraSettingsFileSource item) => item.b(this).ToArray();
 
@@ -359,7 +362,7 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
         ItemPath = new FilePath($"cmake://cmake_files");
     }
 
-    protected override string GetName(Message.Reply.BuildFiles item) => ((ProjectBase)Project).h_2?.c_4;
+    protected override string GetName(Message.Reply.BuildFiles item) => ((ProjectBase)Project).ActiveContext?.ProjectName;
 
     SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(Message.Reply.BuildFiles item)
     {
