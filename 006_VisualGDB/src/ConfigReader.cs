@@ -83,6 +83,9 @@ public class ConfigReader
 
 	public ArgumentModel.IListValues a(string name, bool required) => GetProperty(name, required);
 
+	/// <summary>The value of the property as one string (see GetProperty for a missing one).</summary>
+	public string GetMandatoryValue(string name, bool required) => ConfigValueParser.GetString(GetProperty(name, required));
+
 	/// <summary>The option group called <paramref name="name"/>, or null.</summary>
 	public ResolvedDescriptor FindGroup(string name) => Groups.FirstOrDefault(g => g.Name == name);
 

@@ -125,6 +125,36 @@ internal static class ConfigValueParser
 	}
 
 	/// <summary>
+	/// A path as a BSP target file writes it, turned back into the placeholders the project
+	/// settings use (the reverse of ConditionTranslator.ConvertPlaceholders): ${BSP_ROOT} becomes
+	/// $$SYS:BSP_ROOT$$, ${BSP_MCU} $$SYS:MCU_ID$$, ${BSP_MCU_FAMILY} $$SYS:FAMILY_ID$$,
+	/// ${BSP_CONFIGURATION_a__b} $$a:b$$ and $ENV{TOOLCHAIN_ROOT} $(ToolchainDir).
+	/// </summary>
+	public static string ParseBSPVariable(string value)
+	{
+		if (string.IsNullOrEmpty(value) || value.IndexOf('$') < 0)
+			return value;
+		value = value.Replace("$ENV{TOOLCHAIN_ROOT}", "$(ToolchainDir)");
+		return System.Text.RegularExpressions.Regex.Replace(value, @"\$\{([A-Za-z0-9_.]+)\}", m =>
+		{
+			string name = m.Groups[1].Value;
+			switch (name)
+			{
+				case "BSP_ROOT":
+					return "$$SYS:BSP_ROOT$$";
+				case "BSP_MCU":
+					return "$$SYS:MCU_ID$$";
+				case "BSP_MCU_FAMILY":
+					return "$$SYS:FAMILY_ID$$";
+			}
+			const string ConfigurationPrefix = "BSP_CONFIGURATION_";
+			if (name.StartsWith(ConfigurationPrefix))
+				return "$$" + name.Substring(ConfigurationPrefix.Length).Replace("__", ":") + "$$";
+			return m.Value;
+		});
+	}
+
+	/// <summary>
 	/// A CMake truth value: 1, ON, YES, TRUE, Y or a non-zero number are true, anything else (0,
 	/// OFF, NO, FALSE, N, IGNORE, NOTFOUND, *-NOTFOUND or empty) is false.
 	/// </summary>

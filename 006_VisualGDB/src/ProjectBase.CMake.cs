@@ -47,6 +47,9 @@ internal abstract partial class ProjectBase
 	/// <summary>The code model of the last load; null until CMake reported one.</summary>
 	public ProjectModel CodeModel { get; private set; }
 
+	/// <summary>What the last configure reported (code model, CMake files and cache); null until CMake reported one.</summary>
+	public CMakeFileApiData CMakeProcessor { get; private set; }
+
 	/// <summary>The CMake scripts the last configure read (the "CMake files" node of the tree); null when none were reported.</summary>
 	public BuildFileSet CMakeFiles { get; private set; }
 
@@ -425,6 +428,7 @@ internal abstract partial class ProjectBase
 			LastBuildPaths = paths;
 			CodeModel = data?.Model ?? throw new Exception("CMake reported no code model");
 			CMakeFiles = data.Files;
+			CMakeProcessor = data;
 			TestFramework = new CMakeCacheVariables(data.Cache, paths?.SourceDirectory);
 			bool hasErrors = CodeModel.LoadError != null;
 			BuildTargetModel(CodeModel, hasErrors, null, paths);

@@ -209,7 +209,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                 // sees an exception from this method.
                 try
                 {
-                    ConfigurationRefresher.CopyFileToTargetFolder(_Context, LinkerScript, DefaultLinkerScript);
+                    BSPEngine.ConfigurationRefresher.CopyFileToTargetFolder(_Context, LinkerScript, DefaultLinkerScript);
                 }
                 catch (Exception ex)
                 {

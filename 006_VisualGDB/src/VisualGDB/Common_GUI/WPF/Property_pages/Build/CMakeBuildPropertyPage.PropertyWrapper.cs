@@ -124,7 +124,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                         {
                             HasStartupTarget = true;
 
-                            var scriptInstantiator = xpr.Model.DetermineScriptInstantiator(startupTarget);
+                            var scriptInstantiator = xpr.Model.GetBspConfig(startupTarget);
                             // An empty linker script value becomes null.
                             LinkerScript.EffectiveValue = ConfigValueParser.ParseBSPVariable(scriptInstantiator.GetMandatoryValue("ld.script", true)).NullIfEmpty();
                             PreprocessLinkerScript = ConfigValueParser.ParseBSPBool(scriptInstantiator.GetMandatoryValue("ld.script.preprocess", true));
@@ -133,7 +133,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Build
                             // The default script is read from a cache entry named after the BSP
                             // with a "_LINKER_SCRIPT" suffix; a missing cache, entry or empty
                             // value gives null.
-                            DefaultLinkerScript = xpr.CMakeProcessor?.Cache?.entries?.FirstOrDefault(e => e.name == embeddedExtension.BSPReference.Name + "_LINKER_SCRIPT")?.value?.NullIfEmpty();
+                            DefaultLinkerScript = xpr.CMakeProcessor?.Cache?.entries?.FirstOrDefault(e => e.name == embeddedExtension.BSPReference.Name + "_LINKER_SCRIPT").value?.NullIfEmpty();
                         }
                     }
                     catch (Exception ex)
