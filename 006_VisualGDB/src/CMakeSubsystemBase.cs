@@ -16,7 +16,7 @@ using ProjectTreeItem = SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CMa
 /// the settings kept under its old name follow it. Project kinds with their own layout (ESP-IDF
 /// components) derive from it.
 /// </summary>
-internal class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
+internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 {
 	protected readonly CMakeProject Project;
 	readonly Dictionary<string, ComponentEntry> _Entries = new Dictionary<string, ComponentEntry>();

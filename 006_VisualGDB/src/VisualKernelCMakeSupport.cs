@@ -199,7 +199,7 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
         switch (a)
         {
             case CommandId paction when paction == CommandId.ManageReferences:
-                Project.CodeModelProxy.p1(Underlying.RelatedTarget);
+                Project.CodeModelProxy.ManageReferences(Underlying.RelatedTarget);
                 break;
         }
     }
