@@ -61,7 +61,7 @@ class CMakeReferenceItem : SourceItemBase, IFolderActions
         if (rr.RelatedTarget == null)
             throw new Exception("Could not locate a target corresponding to " + rr.FullPath);
 
-        var changes = Project.TargetModel.GetSharedCMakeLists(rr.OwningTarget);
+        var changes = Project.CodeModelProxy.GetSharedCMakeLists(rr.OwningTarget);
         var cmp = changes.TryGetExisting("target_link_libraries", "PRIVATE");
         var targetName = rr.RelatedTarget.name;
         // The bare target name is tried first and the full target path second, since a
@@ -69,7 +69,7 @@ class CMakeReferenceItem : SourceItemBase, IFolderActions
         var direct = cmp.Calls.SelectMany(c => c.Arguments).FirstOrDefault(a => a.ReferencedTargetPath == targetName);
         if (direct == null)
         {
-            var path = Project.TargetModel.GetTargetFullPath(rr.RelatedTarget);
+            var path = Project.CodeModelProxy.GetTargetFullPath(rr.RelatedTarget);
             direct = cmp.Calls.SelectMany(c => c.Arguments).FirstOrDefault(a => a.ReferencedTargetPath == path);
         }
 
@@ -86,7 +86,7 @@ class CMakeReferenceItem : SourceItemBase, IFolderActions
         // written back in a new form.
         direct.SetRawText("");
         direct.DisableCMakeRewrite();
-        var mod = Project.TargetModel.GetTargetFileModificationSet(rr.OwningTarget) ?? throw new Exception("Could not locate changes collection for target");
+        var mod = Project.CodeModelProxy.GetTargetFileModificationSet(rr.OwningTarget) ?? throw new Exception("Could not locate changes collection for target");
         mod.RemovedSourceFiles.Remove(rr.ShortName);
         // The removal is also recorded in the target's modification set before the refresh, so the
         // reloaded tree reflects it.
