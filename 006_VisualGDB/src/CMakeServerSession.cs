@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 
 /// <summary>
@@ -65,6 +66,51 @@ internal class CMakeServerSession : CMakeServerProject
 	/// <summary>The server loop has ended (the session was disposed or the server stopped).</summary>
 	public event EventHandler Stopped;
 
+	/// <summary>
+	/// One line the server printed, offered to be read as a CMake error or warning: a is the line,
+	/// a handler puts the message it read into b and sets c when it took the line.
+	/// </summary>
+	public class OutputLineEventArgs : EventArgs
+	{
+		public readonly string a;
+		public VisualGDB.Builder.ParsedBuildMessage b;
+		public bool c;
+
+		public OutputLineEventArgs(string line)
+		{
+			a = line;
+		}
+	}
+
+	/// <summary>Raised for each line the server prints, so that CMake messages can be read out of it.</summary>
+	public event EventHandler<OutputLineEventArgs> h2;
+
+	readonly List<VisualGDB.Builder.ParsedBuildMessage> _Messages = new List<VisualGDB.Builder.ParsedBuildMessage>();
+
+	/// <summary>The CMake errors and warnings the handlers of h2 read out of the server's output so far.</summary>
+	public VisualGDB.Builder.ParsedBuildMessage[] Messages
+	{
+		get
+		{
+			lock (_Messages)
+				return _Messages.ToArray();
+		}
+	}
+
+	void OnOutputLine(string line, bool isError, ZalmeZa.Commands.CommandLineAction action)
+	{
+		var handler = h2;
+		if (handler == null || line == null)
+			return;
+		var args = new OutputLineEventArgs(line);
+		handler(this, args);
+		if (args.c && args.b.Type != VisualGDB.Builder.BuildMessageType.Invalid)
+		{
+			lock (_Messages)
+				_Messages.Add(args.b);
+		}
+	}
+
 	public CMakeServerSession(ServerClientBase connection, ConfigureOptions options, bool isCustomCMake)
 		: this(connection, options, isCustomCMake, new Replies())
 	{
@@ -74,6 +120,7 @@ internal class CMakeServerSession : CMakeServerProject
 		: base(connection, options, isCustomCMake, replies)
 	{
 		replies.Session = this;
+		OutputReceived += OnOutputLine;
 	}
 
 	protected override void OnSignal(Message.Signal s)
