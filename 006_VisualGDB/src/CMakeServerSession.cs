@@ -43,14 +43,15 @@ internal class CMakeServerSession : CMakeServerProject
 
 		/// <summary>
 		/// A failure of the server loop or of its connection. The project may retry once (after
-		/// uploading the sources), so the handlers are told that a retry is possible.
+		/// uploading the sources), so the handlers are told that a retry is possible, except for a
+		/// configure the session cancelled itself (a CMake without the debugging extensions).
 		/// </summary>
 		public void LogError(Exception exception, string version, bool hasAvailableCommands)
 		{
 			var session = Session;
 			if (session == null)
 				return;
-			session.ConnectionFailed?.Invoke(session, exception, true);
+			session.ConnectionFailed?.Invoke(session, exception, !(exception is OperationCanceledException));
 		}
 	}
 
