@@ -85,7 +85,7 @@ internal partial class ProjectContext3
 
 		using (IProjectEditContext editContext = item.GetEditContext(view?.Name))
 		{
-			var context = new PendingChangesContext(this, editContext);
+			var context = new PendingChangesContext(this, editContext, item);
 
 			IStateHolder holder;
 			if (pending.Model != null && (holder = v1(fg3.b)) != null)
@@ -127,13 +127,16 @@ internal partial class ProjectContext3
 	{
 		readonly ProjectContext3 _Owner;
 
-		public PendingChangesContext(ProjectContext3 owner, IProjectEditContext editContext)
+		public PendingChangesContext(ProjectContext3 owner, IProjectEditContext editContext, IProjectConfiguration configuration)
 		{
 			_Owner = owner;
 			EditContext = editContext;
+			Configuration = configuration;
 		}
 
 		public ProjectContext4 Project => _Owner;
+
+		public IProjectConfiguration Configuration { get; }
 
 		public IProjectEditContext EditContext { get; }
 
