@@ -4,7 +4,7 @@ using VisualGDB;
 
 namespace BSPEngine
 {
-	public static partial class ConfigurationRefresher
+	public partial class ConfigurationRefresher
 	{
 		/// <summary>
 		/// Copies a file the BSP provides (the default linker script of a target) into the project
