@@ -9,7 +9,7 @@ using System.Text;
 /// Cache of the files synchronized with remote hosts. It is kept under the project's build
 /// directory, so each project configuration remembers what it has already sent.
 /// </summary>
-public class ITransferOptionsSource
+public partial class ITransferOptionsSource
 {
     /// <summary>
     /// What a synchronization does beyond the files that the cache shows as changed.
