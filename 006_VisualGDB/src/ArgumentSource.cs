@@ -56,6 +56,37 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 
 		public void k(int index) => RemoveAt(index);
 
+		/// <summary>
+		/// Removes every argument whose value is <paramref name="value"/>; returns the index of the
+		/// first one removed, or -1 when there was none.
+		/// </summary>
+		public int RemoveValue(string value)
+		{
+			var items = Items;
+			int first = -1;
+			for (int i = items.Count - 1; i >= 0; i--)
+			{
+				if (items[i].Content == value)
+				{
+					items.RemoveAt(i);
+					first = i;
+				}
+			}
+			if (first >= 0)
+				_Owner.OnArgumentsChanged();
+			return first;
+		}
+
+		/// <summary>Inserts <paramref name="text"/> as a new argument at the index, quoted where CMake needs it.</summary>
+		public CMakeNode.TokenNode InsertValue(int index, string text)
+		{
+			var token = new CMakeNode.TokenNode(text, true);
+			var items = Items;
+			items.Insert(Math.Max(0, Math.Min(index, items.Count)), token);
+			_Owner.OnArgumentsChanged();
+			return token;
+		}
+
 		/// <summary>Replaces all arguments with <paramref name="arguments"/>.</summary>
 		public void Assign(IEnumerable<CMakeNode> arguments)
 		{
@@ -91,6 +122,12 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 	public ArgumentList Arguments => _Arguments;
 	public ArgumentList e => _Arguments;
 
+	/// <summary>True when the command is <paramref name="command"/> (CMake command names ignore case).</summary>
+	public bool IsCommand(string command) => string.Equals(Name, command, StringComparison.InvariantCultureIgnoreCase);
+
+	/// <summary>True when the command is a set() of the variable (its first argument).</summary>
+	public bool IsSetStatementFor(string variable) => IsCommand("set") && Arguments.Count > 0 && Arguments[0].Content == variable;
+
 	/// <summary>
 	/// The if() statement the command is nested in (the innermost one); null for a command that
 	/// runs unconditionally at the top level of its file.
@@ -123,6 +160,13 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 	public void Commit(object data) => ApplyEdit(data);
 
 	void OnArgumentsChanged() => MarkDirty();
+
+	/// <summary>Gives a newly written command the layout its file uses for new commands.</summary>
+	internal void SetStyle(CMakeNode.FormatOptions style)
+	{
+		if (style != null)
+			_Style = style;
+	}
 
 	/// <summary>The command in the layout it was read with (indentation, arguments per line).</summary>
 	protected override string[] GetLines()
