@@ -277,7 +277,7 @@ abstract class SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType> : S
 	{
 		// Items whose category reports a native path keep their own path with backslashes instead
 		// of being resolved against the project.
-		IItemContext itemContext = (object)item.Category as IItemContext;
+		Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers.IItemContext itemContext = (object)item.Category as Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers.IItemContext;
 		if (itemContext != null && itemContext.HasNativePath(item))
 		{
 			string nativePath = item.FullPath.Replace('/', '\\');

@@ -28,9 +28,9 @@ class AndroidGdbSession : DebuggerSession
 	private readonly AndroidDebugSubsystemSettings.LinkerWorkaroundMode linkerWorkaroundMode;
 	private readonly System.Threading.EventWaitHandle sharedWaitHandle;
 
-	public override bool TimeoutCallback => true;
+	public override bool IsLocal => true;
 
-	public AndroidGdbSession(GDBSettings settings, DeviceActions.LaunchSettings sp, bool useAsynchronousExecution, bool gdbServerIsTrusted, AndroidDebugSubsystemSettings.LinkerWorkaroundMode lwm, EventWaitHandle sharedWaitHandle)
+	public AndroidGdbSession(VisualGDBProjectHelpers.GDBSettings settings, DeviceActions.LaunchSettings sp, bool useAsynchronousExecution, bool gdbServerIsTrusted, AndroidDebugSubsystemSettings.LinkerWorkaroundMode lwm, EventWaitHandle sharedWaitHandle)
 		: base(settings, RegularExpressionCollection.BuildGDBSessionProfile())
 	{
 		this.sp = sp;
@@ -163,7 +163,7 @@ class AndroidGdbSession : DebuggerSession
 			return false;
 
 		workaroundPerformed = true;
-		ReportMessage(TokenKind.Whitespace, "ObraVik for Android is trying to repair your breakpoints...");
+		LogWithKind(TokenKind.Whitespace, "ObraVik for Android is trying to repair your breakpoints...");
 		var inf = ExecuteCliCommand("info shared");
 		if (inf == null || !inf.Succeeded || inf.OutputLines == null)
 			return false;
@@ -279,8 +279,8 @@ class AndroidGdbSession : DebuggerSession
 	{
 		if (!success)
 		{
-			ReportMessage(TokenKind.Literal, error);
-			ReportMessage(TokenKind.Literal, "Please close all background instances of Android Studio, Eclipse and DDMS and try again.");
+			LogWithKind(TokenKind.Literal, error);
+			LogWithKind(TokenKind.Literal, "Please close all background instances of Android Studio, Eclipse and DDMS and try again.");
 		}
 	}
 
@@ -386,7 +386,7 @@ class AndroidGdbSession : DebuggerSession
 		{
 			als = new AndroidDebugLauncher(sp.JavaDebugTarget);
 			als.Manager.ResumeCompleted += ShowErrorIfRequired;
-			GlobalThreadPool.Process(als.Manager);
+			als.Manager.Start();
 		}
 
 		if (linkerBreakpoint != null)

@@ -293,7 +293,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
             bool flag5 = false;
             // The configuration name goes through PathUtils.MakeValidName so it can be part of a make variable
             // name.
-            this.excludedFilesVariable = string.Format("VISUALGDB_VS_EXCLUDED_FILES_{0}", PathUtils.MakeValidName(configurationName, PathUtils.NameKind.b));
+            this.excludedFilesVariable = string.Format("VISUALGDB_VS_EXCLUDED_FILES_{0}", PathUtils.MakeValidName(configurationName, PathUtils.NameKind.Identifier));
             for (int i = 0; i < this.makefile.Lines.Count; i++)
             {
                 Makefile.Line2 line = this.makefile.Lines[i];
@@ -423,8 +423,8 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                 }
                 // Rewrites the source list when either the file list or the exclusion list differs
                 // from what the makefile holds.
-                bool flag14 = !tl.a1((this.currentSourceFiles == null) ? null : this.currentSourceFiles.ToArray(), fileList);
-                flag14 |= !tl.a1(excludedFiles.ToArray(), this.currentExcludedFiles);
+                bool flag14 = !CollectionUtilities.ArraysEqual((this.currentSourceFiles == null) ? null : this.currentSourceFiles.ToArray(), fileList?.ToArray());
+                flag14 |= !CollectionUtilities.ArraysEqual(excludedFiles.ToArray(), this.currentExcludedFiles?.ToArray());
                 bool flag15 = !flag14 && !flag6;
                 if (flag15)
                 {

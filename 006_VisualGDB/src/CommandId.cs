@@ -119,8 +119,6 @@ internal enum CommandId
 	UnitTests,
 	Unload,
 	WritePartition,
-	// The embedded target's linker-script node and configuration-files node.
-	CopyLinkerScript,
-	LinkerScriptMenu,
+	// The menu of the embedded target's configuration-files node.
 	ConfigFilesMenu,
 }

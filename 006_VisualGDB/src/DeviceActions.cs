@@ -32,6 +32,10 @@ internal static class DeviceActions
 		public ec1.LaunchConfiguration JavaDebugTarget;
 		/// <summary>The linker breakpoint of the dynamic library workaround; null when not used.</summary>
 		public LinkerBreakpoint Breakpoint;
+		/// <summary>The program started on the device for the session (gdbserver); the session ends it when it ends.</summary>
+		public ITerminalSession Process;
+		/// <summary>The IDs of the processes the app starts that the session expects to see (its threads are named after them).</summary>
+		public HashSet<int> ExpectedChildProcesses = new HashSet<int>();
 	}
 
 	/// <summary>

@@ -16,5 +16,10 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 		bool RemoveFile(string relativePath);
 		FileOperation Rename(string relativePath, string newRelativeDir, out string newRelativePath);
 		event EventHandler<StatusEventArgs> ItemChanged;
+		/// <summary>
+		/// Whether the item's path is a path of this machine (a Windows path), to be shown as it is
+		/// rather than resolved against the project's (possibly remote) directories.
+		/// </summary>
+		bool HasNativePath(object item);
 	}
 }

@@ -29,6 +29,16 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             return true;
         }
 
+        /// <summary>
+        /// The items are stored under the Context folder, so their paths are paths of this machine
+        /// when that folder is a Windows path (a drive or a network share), not a Unix one.
+        /// </summary>
+        public virtual bool HasNativePath(object item)
+        {
+            string folder = this.Context?.FolderPath;
+            return !string.IsNullOrEmpty(folder) && !folder.StartsWith("/") && System.IO.Path.IsPathRooted(folder);
+        }
+
         public IEnumerable<ChildItemNode> GetChildren()
         {
             return ItemPaths.EnsureNotNull().Select(CreateChildNode);
