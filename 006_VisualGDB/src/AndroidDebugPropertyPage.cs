@@ -244,7 +244,7 @@ internal class AndroidDebugPropertyPage : SettingsPage, IPropertyPage
         {
             // Activity names come from AndroidManifest.xml in the project directory; without that
             // file the list keeps its earlier items and the activity can still be typed.
-            string manifest = System.IO.Path.Combine(ProjectContext.Directory, "AndroidManifest.xml");
+            string manifest = System.IO.Path.Combine(((ProjectInfo2)ProjectContext).ProjectFolder, "AndroidManifest.xml");
             if (System.IO.File.Exists(manifest))
             {
                 AndroidManifest mxml = new AndroidManifest(manifest, false);
@@ -254,7 +254,7 @@ internal class AndroidDebugPropertyPage : SettingsPage, IPropertyPage
             }
 
             {
-                var ndkSubsys = wrapper.GetLoadedSubsystem<AndroidNDKBuildSubsystem>(false);
+                var ndkSubsys = wrapper.TryGetGlobalData<AndroidNDKBuildSubsystem>(false);
                 // A project whose NDK build has an executable module shows the executable section;
                 // otherwise it shows the app section, never both.
                 bool hasExecutableModule = ndkSubsys != null && ndkSubsys.FindExecutableModule(wrapper) != null;

@@ -361,7 +361,7 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
         // keep the index alignment with modules.
         cbModules.Items.Clear();
 
-        var basicTool = activeProject.BuildTool as AndroidBuildTool;
+        var basicTool = activeProject.Subsystem as AndroidBuildTool;
         if(basicTool == null)
             throw new Exception("Expected an Android build settings tool");
 
@@ -414,7 +414,7 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
     {
         activeProject = context;
         txtIncludeDirectories.DefaultValue = ((ProjectInfo2)activeProject).ProjectFolder;
-        makefileManager = new PathMapper(activeProject.EmbeddedBackend, false, this);
+        makefileManager = new PathMapper(activeProject.Toolchain2?.Location, false, this);
 
         cbNDKToolchainVersion.Items.Clear();
         try

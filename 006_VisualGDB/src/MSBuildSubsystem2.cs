@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.MSBuild;
@@ -34,9 +35,9 @@ class MSBuildSubsystem2 : IRequestHandler, IValueConverter2, IProjectInfoApplier
 	{
 		// A result still containing "$(" means the macro was not fully expanded, which is treated
 		// like an empty path.
-		var targetPath = collector.b.i_2("$(TargetPath)");
+		var targetPath = collector.Project.NativeProject?.Configurations?.FirstOrDefault(c => c.NameIncludingPlatform == collector.Project.FullPath)?.ExpandMacros("$(TargetPath)");
 		if (string.IsNullOrEmpty(targetPath) || targetPath.Contains("$("))
-			throw new Exception("Could not evaluate $(TargetPath) for " + collector.b.b1);
+			throw new Exception("Could not evaluate $(TargetPath) for " + collector.Project.DisplayName);
 		projectInfo.TargetPath = targetPath;
 	}
 

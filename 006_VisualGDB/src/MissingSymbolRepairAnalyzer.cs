@@ -247,10 +247,10 @@ internal class MissingSymbolRepairAnalyzer
 				libraryDirs.Distinct().Except(Request.ExcludedDirectories).ToArray(),
 				libraryNames.Distinct().ToArray());
 
-			Request.Errors.Context.ApplyChanges(addedLibs, Request.Errors.SpecificTargetName);
+			Request.Errors.Context.UpdateRecords(addedLibs, Request.Errors.SpecificTargetName);
 
 			using (var dlg = new ProjectContext3(((ProjectInfo2)Request.Errors.Context).ProjectSettings2, Request.Errors.Context, ((ProjectInfo2)Request.Errors.Context).BuildInfo as IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.Build, null))
-				dlg.CommitLibraryListChanges(configuration, null);
+				dlg.l(configuration, null);
 		}
 	}
 

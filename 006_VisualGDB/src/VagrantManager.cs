@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Text;
 using VisualTTY;
 
@@ -26,10 +27,11 @@ public static class VagrantManager
 	/// Runs vagrant and returns its standard output; every output line also goes to onLine. A
 	/// nonzero exit throws with the error output.
 	/// </summary>
-	static string RunVagrant(string arguments, Action<string> onLine = null, Func<bool> aborted = null)
+	static string RunVagrant(string arguments, Action<string> onLine = null, Func<bool> aborted = null, string workingDirectory = null)
 	{
 		var info = new ProcessStartInfo("vagrant", arguments)
 		{
+			WorkingDirectory = workingDirectory ?? "",
 			UseShellExecute = false,
 			CreateNoWindow = true,
 			RedirectStandardOutput = true,
@@ -89,6 +91,20 @@ public static class VagrantManager
 	{
 		task?.ReportTaskProgress("vagrant " + command + " " + (vm.Name ?? vm.Id));
 		RunVagrant(command + " " + vm.Id, line => task?.AppendLogLine(line), () => task?.IsAborted == true);
+	}
+
+	/// <summary>
+	/// Makes a new machine from a box ("ubuntu/jammy64") in an empty folder: "vagrant init" writes
+	/// its Vagrantfile there and "vagrant up" creates and starts it, with the output going to the
+	/// task's log; aborting the task stops it.
+	/// </summary>
+	public static void CreateMachine(string directory, string box, IBuildTask task)
+	{
+		Directory.CreateDirectory(directory);
+		task?.ReportTaskProgress("vagrant init " + box);
+		RunVagrant("init " + box, line => task?.AppendLogLine(line), () => task?.IsAborted == true, directory);
+		task?.ReportTaskProgress("vagrant up");
+		RunVagrant("up", line => task?.AppendLogLine(line), () => task?.IsAborted == true, directory);
 	}
 
 	/// <summary>

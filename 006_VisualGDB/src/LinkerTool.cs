@@ -1,0 +1,57 @@
+using System.IO;
+using System.Linq;
+using GalleRio;
+using VisualGDB.Backend.ProjectLoadChecks;
+
+/// <summary>
+/// Load check of MSBuild projects: the linker script the configuration links with (the Ld
+/// LinkerScript property, else $(DefaultLinkerScript); relative to the output directory) has to
+/// exist, or the build fails at the link step; a missing one is reported when the project loads.
+/// </summary>
+internal class LinkerTool : IPathMapper2
+{
+	class MissingLinkerScriptRepair : IRepairable
+	{
+		readonly ProjectRepairPrompt prompt;
+		public string Title => "Missing Linker Script";
+		public ProjectRepairPrompt Prompt => prompt;
+
+		public MissingLinkerScriptRepair(string path)
+		{
+			prompt = new ProjectRepairPrompt.Simple(ProjectRepairPromptIcon.Warning, "The linker script of this configuration (" + path + ") does not exist. Please select an existing linker script in the linker settings of the project.");
+		}
+
+		/// <summary>Only the user can pick another script, so the prompt is the whole repair.</summary>
+		public void Repair(IDebugSessionCommands context, object property)
+		{
+		}
+	}
+
+	public JobState MapPath(IComponentHost context)
+	{
+		if (!HostHelpers.AppServices.AppSettings.Common.ProjectLoadChecks.CheckMSBuildToolchains)
+			return JobState.Completed;
+
+		var configuration = context.Owner;
+		if (configuration?.NativeProject == null)
+			return JobState.Completed;
+
+		string configName = configuration.FullPath;
+		IVCConfiguration cfg = configuration.NativeProject.Configurations.FirstOrDefault(o => o.NameIncludingPlatform == configName);
+		if (cfg == null || cfg.IsMakefileConfiguration)
+			return JobState.None;
+
+		string script = cfg.GetCustomPropertyValue("Ld", "LinkerScript", true);
+		if (string.IsNullOrEmpty(script))
+			script = cfg.ExpandMacros("$(DefaultLinkerScript)");
+		// Projects that link without a script (e.g. for Linux) have nothing to check.
+		if (string.IsNullOrEmpty(script) || script.Contains("$("))
+			return JobState.None;
+		if (!Path.IsPathRooted(script) && !string.IsNullOrEmpty(configuration.OutputPath))
+			script = Path.Combine(Path.GetDirectoryName(configuration.OutputPath), script);
+
+		if (!File.Exists(script))
+			context.Initialize(script, ErrorCode2.Value5, new MissingLinkerScriptRepair(script), ToggleState3.Off);
+		return JobState.None;
+	}
+}
