@@ -1,15 +1,14 @@
-using System;
+using System.IO;
 using VisualGDB.Backend.Subsystems;
 using VisualGDB.Backend.Subsystems.Build.MSBuild;
-using VisualGDB.Common_GUI.WPF.Property_pages;
-using VisualGDBProjectHelpers;
 
 /// <summary>
-/// The build step host of MSBuild projects: MSBuild builds the project itself (the build runner
-/// is an MSBuildSubsystem), the flags live in the project file, so there is no separate build
-/// step, and the file the build makes is the project's $(TargetPath).
+/// The build back end of projects that MSBuild builds (the IDE's own build of the project file):
+/// MSBuild works out the commands itself, so there is no build step to configure; the build output
+/// is the target path that the IDE reports for the project, and a build runs through
+/// MSBuildSubsystem.
 /// </summary>
-internal class EmbeddedTarget : IBuildStepHost, IResourceHolder, IDisposable
+internal class EmbeddedTarget : IBuildStepHost, IResourceHolder
 {
 	readonly ProjectInfo2 _Project;
 	readonly MSBuildSubsystemSettings _Settings;
@@ -18,18 +17,28 @@ internal class EmbeddedTarget : IBuildStepHost, IResourceHolder, IDisposable
 	public EmbeddedTarget(ProjectInfo2 project, MSBuildSubsystemSettings settings, IRemoteSession session)
 	{
 		_Project = project;
-		_Settings = settings ?? throw new ArgumentNullException(nameof(settings));
+		_Settings = settings;
 		_Session = session;
 	}
 
 	public bool IsEnabled => true;
 
-	public string OutputDirectory => _Project?.BuildDirectory;
-
-	/// <summary>The file the build makes, as MSBuild evaluated $(TargetPath) for the configuration.</summary>
-	public string ComputeCommand(IRemoteSession session, VariableManager variables, SourceDirMapping mapping, IDELevelProjectInfoForBuilding projectInfo)
+	/// <summary>
+	/// The folder of the target that the IDE reports; the project's folder when it reports none.
+	/// </summary>
+	public string OutputDirectory
 	{
-		return projectInfo?.TargetPath ?? _Project?.BuildInfo?.TargetPath;
+		get
+		{
+			string target = _Project?.BuildInfo?.TargetPath;
+			return string.IsNullOrEmpty(target) ? "$(ProjectDir)" : Path.GetDirectoryName(target);
+		}
+	}
+
+	/// <summary>MSBuild names the output itself: it is the target path of the project.</summary>
+	public string ComputeCommand(IRemoteSession session, VariableManager variables, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding projectInfo)
+	{
+		return (projectInfo ?? _Project?.BuildInfo)?.TargetPath;
 	}
 
 	public BSPEngine.ToolchainKey ToolchainKey => _Settings.ToolchainID;
@@ -39,34 +48,31 @@ internal class EmbeddedTarget : IBuildStepHost, IResourceHolder, IDisposable
 		return new MSBuildSubsystem(context, _Settings);
 	}
 
-	/// <summary>MSBuild keeps the compiler and linker flags in the project file, so no build step is made.</summary>
+	/// <summary>MSBuild configures its own build steps.</summary>
 	public IToolchainConfigurator CreateStep(ProjectContext4 context, IBuildContext2 buildContext, object state)
 	{
 		return null;
 	}
 
-	/// <summary>The target path comes from MSBuild, so the command is kept and the step is never skipped.</summary>
-	public void Prepare(VariableManager variables, SourceDirMapping mapping, IDELevelProjectInfoForBuilding projectInfo, ref string command, out bool skipped)
+	/// <summary>The command needs no preparation: MSBuild runs the project file as it is.</summary>
+	public void Prepare(VariableManager variables, VisualGDBProjectHelpers.SourceDirMapping mapping, IDELevelProjectInfoForBuilding projectInfo, ref string command, out bool skipped)
 	{
 		skipped = false;
 	}
 
+	/// <summary>MSBuild chooses its own output folders, so no directory is overridden.</summary>
 	public void Register(BuildDirectoryOption option)
 	{
-		// MSBuild builds in the project's build directory.
-		option.SetDirectoryOverride("$(BuildDir)", false);
 	}
 
-	/// <summary>MSBuild reports its own results, so nothing is left to do after the build.</summary>
+	/// <summary>MSBuild reports the build's messages itself.</summary>
 	public void Finish(IBuildMessageSource messages, ProjectContext4 context)
 	{
 	}
 
+	/// <summary>The MSBuild settings are edited on the project's own property pages.</summary>
 	public void Apply(IDataSink sink)
 	{
-		sink.Add(new MSBuildIntelliSenseSettingsPage.Stub());
-		if (FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && !(_Session is EmbeddedProjectSubsystem) && !TestFrameworkPropertyPage.IsUnsupportedProjectSubsystem(_Session))
-			sink.Add(new TestFrameworkPropertyPage.Stub());
 	}
 
 	public void Dispose()
