@@ -74,7 +74,7 @@ internal class EspIdfComponentGroupNode : CodeModelGroup<ExecutableTarget>
 				var id = (ContextCommandID)cmdId;
 				// The change is applied only when the target processor is a CMakeComponentManager.
 				if (id == ContextCommandID.SetAsStartupProject || id == ContextCommandID.SetAsDefaultProject)
-					(_owner._prj.CodeModelProxy as CMakeComponentManager)?.SetAsStartupProject(id == ContextCommandID.SetAsStartupProject);
+					(_owner._prj.CodeModelProxy as CMakeComponentManager)?.AddComponent(id == ContextCommandID.SetAsStartupProject);
 			}
 		}
 
@@ -348,22 +348,22 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		}
 	}
 
-	public override string GetSourceFolderPath(CMakeCodeModel.Target target, string relativePath, bool resolve)
+	public override string GetTargetName(CMakeCodeModel.Target target, string relativePath, bool resolve)
 	{
 		// The primary executable's sources are resolved through the main component's folder, so
 		// paths for it land under that component.
 		if (target == CurrentModel?.MainTarget)
 			target = CurrentModel.MainComponent ?? throw new Exception("Could not find main component for ESP-IDF project.");
-		return base.GetSourceFolderPath(target, relativePath, resolve);
+		return base.GetTargetName(target, relativePath, resolve);
 	}
 
 	public void Reconfigure()
 	{
 		ModelLoader.UpdateDependentSoftware(null);
 		// A reload already in progress is not restarted; only dependent software is updated then.
-		if (!CodeModelProxy.IsReloading)
+		if (!CodeModelProxy.j)
 		{
-			CodeModelProxy.Invalidate();
+			CodeModelProxy.h2();
 			Reload(false, false, 0);
 		}
 	}
@@ -379,7 +379,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		RaiseBuildEvent(flashTarget, VisualGDB.ProjectEngine.VirtualProjectBuildType.Build, false, true);
 	}
 
-	public override PipelineTargetItem[] ResolvedTargets
+	public override PipelineTargetItem[] Targets
 	{
 		get
 		{

@@ -57,7 +57,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 				childrenList.RemoveAt(i--);
 
 		// Project-wide pages are inserted at index 0 so they come before the target's own pages.
-		childrenList.InsertRange(0, Project.GetPropertyPages());
+		childrenList.InsertRange(0, Project.GetPropertyEntries());
 	}
 
 	public override bool MatchesSource(object newSettings)
