@@ -20,7 +20,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 	{
 		// The component node is created before TrySetTarget, which depends on it.
 		m_MainComponent = new StaticLibraryTargetNode(project, info.MainComponent, false);
-		AutoExpand = true;
+		IsEnabled = true;
 		m_Info = info;
 		Metadata = CMakeIcons.ImageIndex.Espressif;
 		TrySetTarget(info);
@@ -95,15 +95,15 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 				switch ((CommandId)command)
 				{
 					case CommandId.Stop:
-						return project.BuildStatus.Mode == BuildMode.Running;
+						return project.LoadStatus.c == CMakeProject.BuildMode.a;
 					case CommandId.Program:
 						return true;
 					case CommandId.Reconfigure:
 					case CommandId.StartDebugging:
-						return project.BuildStatus.Mode != BuildMode.Running;
+						return project.LoadStatus.c != CMakeProject.BuildMode.a;
 					case CommandId.FullReconfigure:
 						// A full reconfigure needs Idle, which is stricter than not Running.
-						return project.BuildStatus.Mode == BuildMode.Idle;
+						return project.LoadStatus.c == CMakeProject.BuildMode.b;
 				}
 			}
 			else if (command is ItemCommand)
@@ -128,7 +128,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 						project.Reload(true, false, 0);
 						return;
 					case CommandId.Program:
-						Services.ConnectionFactory.Instance?.StartAction(SessionAction.Program, true)?.Dispose();
+						project.Program(false, null);
 						return;
 					case CommandId.EditComponent:
 						// Editing acts on the component target, not on the main target.
