@@ -78,6 +78,18 @@ namespace VisualGDB.WPF.Embedded
 		}
 
 		/// <summary>
+		/// The inverse of Win32PathToRelativeCygwinPath: a cygdrive or MinGW absolute path (e.g.
+		/// "/cygdrive/c/esp/idf" or "/c/esp/idf") becomes "C:\esp\idf", and a path relative to the
+		/// toolchain directory is joined to it.
+		/// </summary>
+		public static string RelativeCygwinPathToWin32Path(string toolchainLocation, string dir)
+		{
+			if (dir.StartsWith("/"))
+				return VisualGDBProjectHelpers.SourceDirMapping.ConvertCygdriveOrMinGWPathToWindowsForm(dir);
+			return System.IO.Path.Combine(toolchainLocation, dir.Replace('/', '\\'));
+		}
+
+		/// <summary>
 		/// Picks how to run git. With standalone tools it uses the git found on the system.
 		/// Otherwise it uses the toolchain's bin\git.exe with bin added at the front of PATH, or,
 		/// if that file is missing, runs git through usr\bin\bash --login. In every case proxy
@@ -312,7 +324,7 @@ namespace VisualGDB.WPF.Embedded
 					if (checkout?.Subdirectory == null)
 						return;
 
-					var windowsPath = CheckoutPathResolver.GetWindowsPath(_Context.ToolchainDir, _Context.IsCygwin, checkout);
+					var windowsPath = IDFCheckoutSelector.RelativeCygwinPathToWin32Path(_Context.ToolchainDir, checkout.Subdirectory);
 					var mb = new VisualGDB.GUI.WPF.AdvancedMessageBox("Remove ESP-IDF checkout in " + windowsPath + "?", "VisualKernel", VisualGDB.GUI.WPF.AdvancedMessageBox.MessageBoxImageType.Question, "Physically delete the checkout directory and all its contents", System.Windows.Forms.DialogResult.Yes, System.Windows.Forms.DialogResult.No);
 					mb.ShowDialog();
 					if (mb.PressedButtonResult is System.Windows.Forms.DialogResult dr && dr == System.Windows.Forms.DialogResult.Yes)

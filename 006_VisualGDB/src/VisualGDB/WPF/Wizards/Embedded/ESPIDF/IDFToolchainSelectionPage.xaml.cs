@@ -22,6 +22,21 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 		public ControllerImpl Controller { get; }
 
 		/// <summary>
+		/// The toolchains the page offers: Espressif toolchains built on this machine (Xtensa
+		/// ones, such as xtensa-esp32-elf or xtensa-lx106-elf, and the RISC-V riscv32-esp-elf).
+		/// Download and import shortcuts are not toolchains yet and stay listed.
+		/// </summary>
+		static BuildTarget EspressifToolchains => new BuildTarget(BSPEngine.ToolchainType.Embedded, (ZalmeZa.Commands.RemoteHostSettings)null) { Filter = IsEspressifToolchain };
+
+		static bool IsEspressifToolchain(ISelectableToolchain toolchain)
+		{
+			if (!(toolchain is ManagedToolchain managed))
+				return true;
+			string target = managed.BSPToolchain?.Toolchain?.GNUTargetID;
+			return target != null && (target.StartsWith("xtensa-") || target.Contains("-esp"));
+		}
+
+		/// <summary>
 		/// Re-checks the environment after installing so the missing-tool flags update right away.
 		/// </summary>
 		void DoGetPython(PackageDownloader.AuxiliaryPackageType type)
@@ -116,7 +131,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 				// The toolchain controller is created once, on the first activation, and reused on
 				// later visits to the page.
 				if (activationMode == PageBase.ActivationMode.Activate && ToolchainController == null)
-					ToolchainController = new Controller(CheckoutPathResolver.Instance, DefaultSettings.Instance, "ESPIDF");
+					ToolchainController = new Controller(EspressifToolchains, DefaultSettings.Instance, "ESPIDF");
 			}
 
 			public override void CommitPage(PageBase.CommitMode commitMode)
