@@ -59,6 +59,8 @@ internal class BuildPaths
 	public string Generator;
 	/// <summary>The toolchain file, when one is generated next to the sources; null otherwise.</summary>
 	public string ToolchainFile;
+	/// <summary>The name of the CMake configure preset the invocation uses; null when it uses none (the settings are passed on the command line).</summary>
+	public string ConfigurePreset;
 	public PythonEnvironment PythonEnvironment;
 
 	public string l { get { return SourceDirectory; } set { SourceDirectory = value; } }

@@ -150,7 +150,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 			// C:/b/bootloader.bin".
 			var flashArgs = string.Join(" ", flasherArgs.flash_files.EnsureNotNull().SelectMany(h => new[] { h.Key, string.IsNullOrEmpty(h.Value) ? "" : PathHelper.Combine(buildDir.Replace('\\', '/'), h.Value) }).Where(g => g != "").
 											Concat(flasherArgs.write_flash_args.EnsureNotNull()).ToArray());
-			var variables = EmbeddedVariableSet.Parse(flashArgs, "");
+			var variables = EsptoolCommand.Parse(flashArgs, "");
 			var subsystem = ActiveContext?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false);
 			if (subsystem == null)
 				throw new Exception("Failed to locate CMake build subsystem");
@@ -161,7 +161,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 			makeCmd = ActiveContext.CommandTransformer.ConfigureCommandLineAction(makeCmd, true);
 			// The flash arguments are expanded against a make command running the "flash" target
 			// in the build directory with the toolchain environment.
-			debuggingInfo.AdditionalEmbeddedVariables = variables.Expand(ActiveContext ?? throw new Exception("Project context not set for ESP-IDF project"), makeCmd, true);
+			debuggingInfo.AdditionalEmbeddedVariables = variables.BuildSysVars(ActiveContext ?? throw new Exception("Project context not set for ESP-IDF project"), makeCmd, true);
 		}
 		catch (Exception ex)
 		{
@@ -324,7 +324,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 		switch (cmd)
 		{
 			case ItemCommand.ESPIDF_EditConfig:
-				var espSubsystem = ActiveContext?.GetBuildSubsystemAs<ESPIDFProjectSubsystem>(false);
+				var espSubsystem = ActiveContext?.GetBackendAs<EspIdfProjectSubsystem>();
 				if (espSubsystem == null)
 					throw new Exception("Failed to locate ESP-IDF project subsystem");
 				var cmakeSubsystem = ActiveContext?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false);
@@ -333,9 +333,9 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 				var espSettings = cmakeSubsystem.Settings.ProjectModeSettings?.ESPIDFExtension;
 				if (espSettings == null)
 					throw new Exception("Failed to load ESP-IDF CMake settings extension");
-				var editor = espSubsystem.OpenConfigurationEditor(ActiveContext, espSettings.IDFCheckout, "sdkconfig",
+				var editor = espSubsystem.CreateBuildInfo(ActiveContext, espSettings.IDFCheckout, "sdkconfig",
 					ActiveContext.CommandTransformer.TranslatePath(cmakeSubsystem.Settings.BinaryDirectory), false, "");
-				editor.Save(null);
+				editor.LaunchShell(null);
 				return;
 			case ItemCommand.ESPIDF_Flash:
 				FlashTarget(true);
@@ -343,7 +343,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 			case ItemCommand.ESPIDF_OpenCMakeLists:
 				// Without a node, the main component's CMakeLists.txt is opened.
 				var target = node?.Target ?? CurrentModel?.MainComponent;
-				ModelLoader.NavigateToResource(CreatePath(target?.sourceDirectory + "/CMakeLists.txt").ToLocalPath(), false);
+				FileLoader?.Select(GetFilePath(target?.sourceDirectory + "/CMakeLists.txt").ToLocation(), false);
 				return;
 		}
 	}
@@ -359,7 +359,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 
 	public void Reconfigure()
 	{
-		ModelLoader.UpdateDependentSoftware(null);
+		FileLoader?.Filter(null);
 		// A reload already in progress is not restarted; only dependent software is updated then.
 		if (!CodeModelProxy.j)
 		{

@@ -39,6 +39,12 @@ internal class ExecutableTarget : BuildRequest3
 
 	public string UniqueID => "espidf-group:" + Type;
 
+	/// <summary>
+	/// The components added to the group whose targets CMake has not reported yet (the names the
+	/// saved component state holds); the tree shows them as loading placeholders.
+	/// </summary>
+	public IEnumerable<string> ExtraExecutables => Model as string[];
+
 	/// <summary>The targets listed under the group's node.</summary>
 	public IEnumerable<CMakeCodeModel.Target> ExtraTargets => Items;
 

@@ -11,6 +11,15 @@ internal class UtilityTarget : BuildRequest3
 		UniqueID = uniqueID;
 	}
 
+	/// <summary>
+	/// A component known only by its name (one added to the project whose target CMake has not
+	/// reported yet): the name is its ID too.
+	/// </summary>
+	public UtilityTarget(string name)
+		: this(name, name)
+	{
+	}
+
 	/// <summary>The component's name.</summary>
 	public string Name { get; }
 
