@@ -247,7 +247,7 @@ class ESPIDFBuildOperation : ProjectTaskBase
 	public override bool RunTask(bool rebuildAll, EventWaitHandle handle)
 	{
 		var env = _Subsystem.GetEnvironment2(_Operation);
-		var compilePear = new CheckoutPathResolver.CompilePear(_Operation);
+		var compilePear = new CompilePear(_Operation);
 		compilePear.RemoveYellowColor();
         
 		var outputDir = Path.Combine(_Operation.ExecutablePath, env.BuildDirName);
