@@ -659,7 +659,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		}
 	}
 
-	public virtual PipelineTargetItem[] Targets => EnumerateTargets(_RootNode).ToArray();
+	public virtual PipelineTargetItem[] Targets => EnumerateTargets(_RootNode).Where(IsListed).ToArray();
 
 	public CMakeBuildSubsystemSettings.CMakeProjectModeSettings ProjectModeSettings => CMakeSettings.ProjectModeSettings;
 

@@ -55,7 +55,7 @@ internal class EspIdfComponentGroupNode : CodeModelGroup<ExecutableTarget>
 	private bool IsShown(CMakeCodeModel.Target target)
 	{
 		// Targets with no info count as shown; only an explicit IsHidden hides them.
-		return _prj.CodeModelProxy.GetTargetInfo(target)?.IsHidden != true;
+		return _prj.CodeModelProxy.g2(target)?.d != true;
 	}
 
 	private class ComponentGroupActions : CommandHandlerBase
