@@ -133,10 +133,11 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
                 settings.UserDefinedVariables = _AllVariables?.Select(v => v.Variable).ToList();
                 // Only MSBuild-based configurations pass variables to the build environment; for
                 // others only the variable list is saved.
-                if (_ProjectContext.Subsystem is MSBuildProjectConfigurator cfg)
+                if (_ProjectContext.Subsystem is IStateHolder cfg)
                 {
-                    if (_ProjectContext.PendingSettings.Payload == null)
-                        _ProjectContext.PendingSettings.Payload = cfg.TryGetVS2012Project();
+                    // Only a build step whose state is the MSBuild toolchain settings takes the variables.
+                    if (_ProjectContext.PendingSettings.Payload == null && cfg.GetState() is ToolchainSubsystemSettings msbuildState)
+                        _ProjectContext.PendingSettings.Payload = msbuildState;
 
                     if (_ProjectContext.PendingSettings.Payload is ToolchainSubsystemSettings subsystemSettings)
                     {
