@@ -103,7 +103,7 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 						return project.LoadStatus.c != CMakeProject.BuildMode.a;
 					case CommandId.FullReconfigure:
 						// A full reconfigure needs Idle, which is stricter than not Running.
-						return project.LoadStatus.c == CMakeProject.BuildMode.b;
+						return project.LoadStatus.c == CMakeProject.BuildMode.e;
 				}
 			}
 			else if (command is ItemCommand)
