@@ -14,7 +14,7 @@ using VisualGDBProjectHelpers;
 /// Owns the gdb stub instance, the instruction tracer and the remote context for one debug session,
 /// and releases them in Dispose.
 /// </summary>
-internal class GdbDebugSession : IDisposable
+internal partial class GdbDebugSession : IDisposable
 {
     ISettingsObjectWithDriverCheckSetting driverSettings;
     public ProjectContext4 project;

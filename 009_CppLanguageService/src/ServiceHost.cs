@@ -99,6 +99,12 @@ internal static class ServiceHost
 			return _Host != null && _Host.IsInBreakMode;
 		}
 
+		/// <summary>The debug session the IDE host runs now (its windows that follow the editor), or null when none runs.</summary>
+		public ActiveDebugSession GetDebugSession()
+		{
+			return _Host?.Session?.Session != null ? new ActiveDebugSession(_Host) : null;
+		}
+
 		/// <summary>Shows a window that is not modal above the IDE's main window.</summary>
 		public void ShowWindowOnTop(Window window)
 		{
