@@ -126,7 +126,7 @@ namespace CppLanguageService
 		List<SymbolItem> Collect(ProjectJalsaVioBackend[] backends, int thisGeneration)
 		{
 			var result = new List<SymbolItem>();
-			var seen = new HashSet<string>();
+			var seen = new Dictionary<string, int>();
 			uint nextID = 0;
 			foreach (var backend in backends)
 			{
@@ -157,12 +157,35 @@ namespace CppLanguageService
 					{
 						var symbol = kv.Value;
 						var fqn = symbol.GetQualifiedName();
-						if (string.IsNullOrEmpty(fqn) || !seen.Add(symbol.Id ?? fqn))
+						if (string.IsNullOrEmpty(fqn))
+							continue;
+						string key = symbol.Id ?? fqn;
+						string file = symbol.Location.FilePath ?? path;
+						seen.TryGetValue(key, out int known);
+						bool isNew = !seen.ContainsKey(key);
+						// The line is known only in the file the symbol is placed in; a symbol first
+						// seen through a reference from another file gets it when that file is read.
+						if (!isNew && (result[known].Line > 0 || !DirectoryMatcher.PathsEqual(result[known].File, path)))
 							continue;
 						int line = 0;
-						if (firstOffsets.TryGetValue(kv.Key, out var offset))
-							line = (backend.GetLineColumn(path, offset)?.StartLine ?? -1) + 1;
-						result.Add(new SymbolItem(this, nextID++, symbol.GetName() ?? fqn, fqn, symbol.Kind, symbol.Location.FilePath ?? path, line));
+						if (DirectoryMatcher.PathsEqual(file, path) && firstOffsets.TryGetValue(kv.Key, out var offset))
+						{
+							// A file whose text cannot be read now still lists its symbols, without a line.
+							try
+							{
+								line = (backend.GetLineColumn(path, offset)?.StartLine ?? -1) + 1;
+							}
+							catch (Exception)
+							{
+							}
+						}
+						if (isNew)
+						{
+							seen[key] = result.Count;
+							result.Add(new SymbolItem(this, nextID++, symbol.GetName() ?? fqn, fqn, symbol.Kind, file, line));
+						}
+						else if (line > 0)
+							result[known] = new SymbolItem(this, result[known].ID, result[known].Name, fqn, result[known].Kind, file, line);
 					}
 				}
 			}
