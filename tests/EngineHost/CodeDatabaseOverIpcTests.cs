@@ -309,5 +309,91 @@ namespace Core.Tests.EngineHost
 			Assert.True(found.Single(e => e.FilePath == _Project.Source).InCallable);
 			Assert.True(found.Single(e => e.Offset == EngineHostProject.OffsetOf(EngineHostProject.HeaderText, "Add(int a")).Entity.IsDefinition);
 		}
+
+		[Fact]
+		public void DataObjectOfAClassHasItsPlaceAndMembers()
+		{
+			var handle = _Project.OpenFile(_Project.Source);
+			var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.h2(handle, _Project.Source, new[] { "Calculator", "NoSuchThing" }), FeatureState.Default2);
+
+			// The layout ObjectDeserializer reads: the file table, then the named values.
+			int o = 0;
+			var files = new string[RawBlock.ReadInt32(data, ref o)];
+			for (int i = 0; i < files.Length; i++)
+			{
+				int index = RawBlock.ReadInt32(data, ref o);
+				files[index] = RawBlock.ReadString(data, ref o);
+			}
+			Assert.Equal(1, RawBlock.ReadInt32(data, ref o));
+			Assert.Equal("Calculator", RawBlock.ReadString(data, ref o));
+			Assert.Equal(6, RawBlock.ReadByte(data, ref o));
+			int groups = RawBlock.ReadInt32(data, ref o);
+			for (int i = 0; i < groups; i++)
+				RawBlock.ReadString(data, ref o);
+			int fields = RawBlock.ReadInt32(data, ref o);
+			var names = new System.Collections.Generic.List<string>();
+			for (int i = 0; i < fields; i++)
+			{
+				string field = RawBlock.ReadString(data, ref o);
+				byte kind = RawBlock.ReadByte(data, ref o);
+				if (field == "$FQN")
+					Assert.Equal("Calculator", RawBlock.ReadString(data, ref o));
+				else if (field == "Location")
+				{
+					Assert.Equal(4, kind);
+					Assert.Equal(_Project.Header, files[RawBlock.ReadInt32(data, ref o)]);
+					Assert.Equal(2, RawBlock.ReadInt32(data, ref o));
+					Assert.Equal(7, RawBlock.ReadInt32(data, ref o));
+				}
+				else if (field == "Members")
+				{
+					Assert.Equal(5, kind);
+					int count = RawBlock.ReadInt32(data, ref o);
+					for (int j = 0; j < count; j++)
+					{
+						names.Add(RawBlock.ReadString(data, ref o));
+						SkipValue(data, ref o);
+					}
+				}
+				else if (kind == 1)
+					RawBlock.ReadInt32(data, ref o);
+				else
+					RawBlock.ReadString(data, ref o);
+			}
+			Assert.Equal(data.Length, o);
+			Assert.Contains("Add", names);
+			Assert.Contains("Twice", names);
+		}
+
+		static void SkipValue(byte[] data, ref int o)
+		{
+			switch (RawBlock.ReadByte(data, ref o))
+			{
+				case 1:
+					RawBlock.ReadInt32(data, ref o);
+					break;
+				case 2:
+					RawBlock.ReadString(data, ref o);
+					break;
+				case 4:
+					o += 12;
+					break;
+				case 5:
+				case 6:
+					if (data[o - 1] == 6)
+					{
+						int groups = RawBlock.ReadInt32(data, ref o);
+						for (int i = 0; i < groups; i++)
+							RawBlock.ReadString(data, ref o);
+					}
+					int count = RawBlock.ReadInt32(data, ref o);
+					for (int i = 0; i < count; i++)
+					{
+						RawBlock.ReadString(data, ref o);
+						SkipValue(data, ref o);
+					}
+					break;
+			}
+		}
 	}
 }
