@@ -13,6 +13,29 @@ public sealed class BuildSession : IDisposable
 
 	public bool IsDisposed { get; private set; }
 
+	/// <summary>The kind of build the session ran, once it has finished (see i_2).</summary>
+	public VisualGDB.ProjectEngine.VirtualProjectBuildType? FinishedBuildType { get; private set; }
+
+	/// <summary>Whether the finished build succeeded; null while the build has not finished.</summary>
+	public bool? Succeeded { get; private set; }
+
+	/// <summary>Raised when the build job reports the end of the build run in this session.</summary>
+	public event Action<VisualGDB.ProjectEngine.VirtualProjectBuildType, bool> BuildFinished;
+
+	/// <summary>
+	/// The build job tells the session that its build has ended and whether it succeeded. The
+	/// result is kept and passed on to the subscribers; a session that is already disposed
+	/// ignores it.
+	/// </summary>
+	public void i_2(VisualGDB.ProjectEngine.VirtualProjectBuildType buildType, bool succeeded)
+	{
+		if (IsDisposed)
+			return;
+		FinishedBuildType = buildType;
+		Succeeded = succeeded;
+		BuildFinished?.Invoke(buildType, succeeded);
+	}
+
 	/// <summary>Runs the queued work; later calls do nothing.</summary>
 	public void Dispose()
 	{

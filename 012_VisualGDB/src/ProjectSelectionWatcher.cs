@@ -20,6 +20,9 @@ internal class ProjectSelectionWatcher : IVsSelectionEvents, IDisposable
     readonly bool primaryEnabled;
     readonly bool secondaryEnabled;
     readonly bool extendedEnabled;
+
+    /// <summary>Whether the main command set is switched on (the session host reports it as CommandsAvailable).</summary>
+    public bool CommandsEnabled => primaryEnabled;
     Action commandInvoking;
 
     public ProjectSelectionWatcher(Microsoft.VisualStudio.Shell.OleMenuCommandService menuCommandService, IVsMonitorSelection selection, CommandDescriptor2[] descriptors)

@@ -105,6 +105,45 @@ internal static class ServiceLocator
 		return Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tmp");
 	}
 
+	private static Type[] _LaunchOptionTypes;
+
+	/// <summary>
+	/// The extra types that launch options XML may hold in its base-typed fields (the session
+	/// parameters and the project information of a launch): every concrete class of the add-in's
+	/// assembly derived from those field types, found once and kept.
+	/// </summary>
+	public static Type[] n()
+	{
+		if (_LaunchOptionTypes == null)
+		{
+			var baseTypes = new[] { typeof(GDBSessionLaunchOptions.HighLevelSessionParameters), typeof(VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging) };
+			var found = new List<Type>();
+			Type[] candidates;
+			try
+			{
+				candidates = typeof(GDBSessionLaunchOptions).Assembly.GetTypes();
+			}
+			catch (System.Reflection.ReflectionTypeLoadException ex)
+			{
+				candidates = Array.FindAll(ex.Types, t => t != null);
+			}
+
+			foreach (var t in candidates)
+			{
+				if (t.IsAbstract || t.IsGenericTypeDefinition || t.GetConstructor(Type.EmptyTypes) == null)
+					continue;
+				foreach (var b in baseTypes)
+					if (t != b && b.IsAssignableFrom(t))
+					{
+						found.Add(t);
+						break;
+					}
+			}
+			_LaunchOptionTypes = found.ToArray();
+		}
+		return _LaunchOptionTypes;
+	}
+
 	/// <summary>Full path of the add-in's main assembly; its folder holds the project templates.</summary>
 	public static string n2()
 	{

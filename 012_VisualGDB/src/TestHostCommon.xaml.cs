@@ -75,7 +75,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 				// A startup project without a deployment host falls back to its build host; if
 				// neither resolves, hostToMatch is null and the comparison fails, so the generic
 				// attach settings are used.
-				var hostToMatch = linux.DeploymentHost ?? ServiceLocator.d.o1().c2(linux.BuildHost, true);
+				var hostToMatch = linux.DeploymentHost ?? ServiceLocator.d.GetStatusTracker().ResolveAlias(linux.BuildHost, true);
 				if (hostToMatch?.HostName == ((CustomActionWithSingleHost)m_Factory.CommandAction).RemoteHost.HostName)
 				{
 					var mode = ServiceLocator.d.p1().Common.Debug.UseProjectSettingsWhenAttaching;

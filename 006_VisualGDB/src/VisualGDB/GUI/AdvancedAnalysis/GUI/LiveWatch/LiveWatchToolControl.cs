@@ -1,7 +1,10 @@
 using System;
+using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using GalleRio.GUI;
+using VelmeNex.WPF.Basics;
 using VisualGDBExtensibility.LiveWatch;
 
 namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
@@ -24,12 +27,63 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 			void OnPopupClosed(object sender, EventArgs e);
 		}
 
+		/// <summary>One live variable: its name, the expression it was added from, its address and the scalar type it is read as.</summary>
+		public class LiveVariableEntry
+		{
+			public string Name { get; set; }
+			public string Expression { get; set; }
+			public ulong Address { get; set; }
+			public ScalarVariableType Type { get; set; }
+
+			public override string ToString()
+			{
+				return string.Format("{0} @ 0x{1:x} ({2})", Name, Address, Type);
+			}
+		}
+
+		/// <summary>Holds the live variables of the window.</summary>
+		public class ControllerImpl : NotifyPropertyChangedImpl
+		{
+			public ObservableCollection<LiveVariableEntry> Variables { get; } = new ObservableCollection<LiveVariableEntry>();
+
+			/// <summary>
+			/// Adds a variable read live from memory at the given address. A variable already
+			/// watched at the same address under the same expression is replaced, so its type can
+			/// be changed by adding it again.
+			/// </summary>
+			public void AddLiveVariable(string name, string expression, ulong address, ScalarVariableType type)
+			{
+				if (string.IsNullOrWhiteSpace(expression) && string.IsNullOrWhiteSpace(name))
+					throw new ArgumentException("The variable has neither a name nor an expression", nameof(expression));
+
+				for (int i = 0; i < Variables.Count; i++)
+				{
+					if (Variables[i].Address == address && Variables[i].Expression == expression)
+					{
+						Variables.RemoveAt(i);
+						break;
+					}
+				}
+
+				Variables.Add(new LiveVariableEntry { Name = name ?? expression, Expression = expression, Address = address, Type = type });
+				OnPropertyChanged(nameof(Variables));
+			}
+		}
+
 		readonly TextBlock _Status = new TextBlock { Margin = new Thickness(4) };
 		bool _Disabled;
 
+		public ControllerImpl Controller { get; } = new ControllerImpl();
+
 		public LiveWatchToolControl()
 		{
-			Content = _Status;
+			var list = new ListBox();
+			list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ControllerImpl.Variables)) { Source = Controller });
+			var panel = new DockPanel();
+			DockPanel.SetDock(_Status, Dock.Top);
+			panel.Children.Add(_Status);
+			panel.Children.Add(list);
+			Content = panel;
 			UpdateStatus(false);
 		}
 
