@@ -41,6 +41,7 @@ internal partial class AddInController : IDisposable
 	internal ToolWindowHost2<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason> codeExplorerWindow;
 	internal ToolWindowHost2<SymbolFindResultsWPFControl, SymbolFindResultsToolWindow, SymbolFindResultsToolWindow.ActivationReason> symbolFindResultsWindow;
 	internal ToolWindowHost2<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason> sshConsoleWindow;
+	internal ToolWindowHost2<AdvancedBuildLogToolControl, AdvancedBuildLogToolWindow, AdvancedBuildLogActivationReason> advancedBuildLogWindow;
 
 	internal TracingHost tracingHost;
 
@@ -80,6 +81,7 @@ internal partial class AddInController : IDisposable
 		codeExplorerWindow = AddWindow(new ToolWindowHost2<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason>(toolWindowHost, Package));
 		symbolFindResultsWindow = AddWindow(new ToolWindowHost2<SymbolFindResultsWPFControl, SymbolFindResultsToolWindow, SymbolFindResultsToolWindow.ActivationReason>(toolWindowHost, Package));
 		sshConsoleWindow = AddWindow(new ToolWindowHost2<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason>(toolWindowHost, Package));
+		advancedBuildLogWindow = AddWindow(new ToolWindowHost2<AdvancedBuildLogToolControl, AdvancedBuildLogToolWindow, AdvancedBuildLogActivationReason>(toolWindowHost, Package));
 
 		// The IDE-side host of panes, documents and the debugger; the add-in's code reaches it as
 		// the session host (HostHelpers.AppServices.ProjectRegistry).
