@@ -292,7 +292,7 @@ internal partial class AddInController : IDisposable
 	/// Connects software tracing to the debug session: the session it works on, and whether the
 	/// debugger is ready for trace requests.
 	/// </summary>
-	internal class TracingHost
+	internal partial class TracingHost
 	{
 		public DebugSession Session { get; private set; }
 		public bool DebuggerReady { get; private set; }
