@@ -45,6 +45,9 @@ internal partial class AddInController : IDisposable
 
 	internal TracingHost tracingHost;
 
+	/// <summary>The build outputs opened for build log requests, by request.</summary>
+	internal readonly BuildOutputTracker solutionEvents = new BuildOutputTracker();
+
 	private readonly List<ProjectSessionListener> _ToolWindows = new List<ProjectSessionListener>();
 	private readonly ProjectLocatorAdapter _ProjectLocator;
 	private bool _Disposed;
