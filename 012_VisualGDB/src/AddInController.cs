@@ -45,6 +45,9 @@ internal partial class AddInController : IDisposable
 
 	internal TracingHost tracingHost;
 
+	/// <summary>The commands that act on the running debug session (made in f3).</summary>
+	internal DebugSessionMenuCommand addVisualWatchCommand, addLiveVariable, stepOverInterruptsCommand, restartDeviceCommand;
+
 	/// <summary>The build outputs opened for build log requests, by request.</summary>
 	internal readonly BuildOutputTracker solutionEvents = new BuildOutputTracker();
 
@@ -86,10 +89,23 @@ internal partial class AddInController : IDisposable
 		sshConsoleWindow = AddWindow(new ToolWindowHost2<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason>(toolWindowHost, Package));
 		advancedBuildLogWindow = AddWindow(new ToolWindowHost2<AdvancedBuildLogToolControl, AdvancedBuildLogToolWindow, AdvancedBuildLogActivationReason>(toolWindowHost, Package));
 
+		addVisualWatchCommand = AddCommand(new DebugSessionMenuCommand(this, DebugSessionMenuCommand.AddVisualWatchId, DebugSessionMenuCommand.AddSelectionToVisualWatch));
+		addLiveVariable = AddCommand(new DebugSessionMenuCommand(this, DebugSessionMenuCommand.AddLiveVariableId, DebugSessionMenuCommand.AddSelectionToLiveWatch));
+		stepOverInterruptsCommand = AddCommand(new DebugSessionMenuCommand(this, DebugSessionMenuCommand.StepOverInterruptsId, DebugSessionMenuCommand.ToggleStepOverInterrupts,
+			s => s.Backend?.StepContext != null, s => s.SupportsStepOverInterrupts));
+		restartDeviceCommand = AddCommand(new DebugSessionMenuCommand(this, DebugSessionMenuCommand.RestartDeviceId, DebugSessionMenuCommand.RestartDevice,
+			s => s.Backend is EspIdfDebugSettings));
+
 		// The IDE-side host of panes, documents and the debugger; the add-in's code reaches it as
 		// the session host (HostHelpers.AppServices.ProjectRegistry).
 		if (outputPaneManager == null)
 			outputPaneManager = new DebuggerToolHost(this, Package);
+	}
+
+	private DebugSessionMenuCommand AddCommand(DebugSessionMenuCommand command)
+	{
+		Package.CommandManager.RegisterGuidCommand(command);
+		return command;
 	}
 
 	private T AddWindow<T>(T window) where T : ProjectSessionListener
