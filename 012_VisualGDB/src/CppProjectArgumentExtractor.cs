@@ -261,7 +261,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 		readonly object projectObject;
 		IBuildSettingsAccesor _customAccessor;
 		bool _symbolFixDatabaseLoaded;
-		PlatformFixDatabase.LoadedDatabase _symbolFixDatabase;
+		FrameworkFixer.FixDatabase _symbolFixDatabase;
 
 		public ProjectSettingsAccessor(ProjectSettingsFileInfo psfi, object projectObject)
 		{
@@ -389,8 +389,8 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 			_symbolFixDatabaseLoaded = true;
 			try
 			{
-				var bspContext = mps?.GetSubsystem<BspContext>();
-				_symbolFixDatabase = PlatformFixDatabase.LoadedDatabase.Load(bspContext, mps);
+				var bspContext = mps?.GetBackendAs<EmbeddedProjectSubsystem>();
+				_symbolFixDatabase = FrameworkFixer.FixDatabase.LoadFor(bspContext, mps);
 			}
 			catch (Exception E)
 			{
@@ -407,20 +407,20 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 				return null;
 
 			// A set collapses several directories that map to the same fix into one suggestion.
-			HashSet<PlatformFixDatabase.ObjectFix> fixes = new HashSet<PlatformFixDatabase.ObjectFix>();
+			HashSet<FrameworkFixer.FixKey> fixes = new HashSet<FrameworkFixer.FixKey>();
 			// The list is walked backwards so RemoveAt does not shift entries still to be visited;
 			// each matched directory is removed from the caller's list, leaving only unresolved
 			// ones.
 			for (int i = detectedMissingDirs.Count - 1; i >= 0; i--)
-				if (_symbolFixDatabase.FileLookup.TryGetValue(Path.GetFullPath(detectedMissingDirs[i]), out var newFix))
+				if (_symbolFixDatabase.IncludeDirectoriesByName.TryGetValue(Path.GetFullPath(detectedMissingDirs[i]), out var newFix))
 				{
-					fixes.Add(new PlatformFixDatabase.ObjectFix(newFix));
+					fixes.Add(new FrameworkFixer.FixKey(newFix));
 					detectedMissingDirs.RemoveAt(i);
 				}
 			if (fixes.Count == 0)
 				return null;
 
-			return _symbolFixDatabase.TranslateToFixes(fixes)?.ArraySelect(f => new FixConfigurationChange(f));
+			return _symbolFixDatabase.CreateFixActions(fixes)?.ArraySelect(f => new FixConfigurationChange(f));
 		}
 
 		public void ApplyConfigurationChanges(IEnumerable<SuggestedConfigurationChange> changes)
@@ -439,7 +439,7 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 
 		partial class FixConfigurationChange : SuggestedConfigurationChange
 		{
-			public readonly PlatformFixDatabase.PlatformFix Fix;
+			public readonly FrameworkFixer.FrameworkFix Fix;
 
 			public override bool IsMatch(SuggestedConfigurationChange other)
 			{
