@@ -8,7 +8,7 @@ using VisualGDB.Backend.Subsystems;
 /// variables): a property-editing context made from the project's settings and the IDE's
 /// information about the project. Its shortcut list (r) runs the project's custom shortcuts.
 /// </summary>
-internal class ProjectContextInfo : ProjectContext3
+internal partial class ProjectContextInfo : ProjectContext3
 {
 	/// <summary>The project's custom shortcuts, by index: their names (c), how many there are (g), and running one (h).</summary>
 	public class ShortcutList
