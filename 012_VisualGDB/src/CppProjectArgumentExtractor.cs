@@ -487,8 +487,8 @@ public partial class CppProjectArgumentExtractor : IProjectArgumentExtractor
 			using (ProjectContextInfo mps = new ProjectContextInfo(ps, null, projectObject as IDELevelProjectInfoForPropertyEditing, false, null, ContextFlags.None, null))
 			{
 				var pi = ServiceLocator.Instance.GetAddIn().GetProjectInfo(psfi.ProjectFilePath) ?? throw new Exception("Failed to locate the project object");
-				var currentMacroSet = mps.GetCurrentMacroSet() as ExtendedBaseMacroSet;
-				var cft = (currentMacroSet.GetConfigurationFileTemplates() ?? throw new Exception("Failed to locate a configuration file template for " + entry.File)).FirstOrDefault(t => t.TargetFileName == entry.File);
+				var currentMacroSet = mps.BuildContext as IBspSession;
+				var cft = (currentMacroSet.GetConfigurationFiles() ?? throw new Exception("Failed to locate a configuration file template for " + entry.File)).FirstOrDefault(t => t.TargetFileName == entry.File);
 				var files = pi.GetFilesForProject(".h") ?? new string[0];
 				// The header is located by file name alone, ignoring case, and the first match
 				// among the project's headers is used.
