@@ -461,7 +461,7 @@ namespace VisualGDB.VSPackage
                     var vsVer = new VisualKernelHost.DelayPair(12, 2013);
                     // The previous locator is kept so Dispose can restore it.
                     _FallbackHost = ServiceLocator.Instance;
-                    ServiceLocator.Instance = Host = new VisualKernelHost(this, vsVer, new HostSettings());
+                    ServiceLocator.Instance = Host = new VisualKernelHost(this, vsVer, HostHelpers.DefaultContext as HostHelpers.HostContext ?? new HostHelpers.HostContext(null));
 
                     if (Host.GuiTestingEnabled)
                     {
@@ -588,9 +588,9 @@ namespace VisualGDB.VSPackage
             var s = obj?.GetText();
             // A null status, or null text, clears the tooltip with -1 counters.
             if (s == null)
-                ServiceLocator.Instance.GetService()?.SetGFTJobTooltip(null, -1, -1);
+                ServiceLocator.Instance.GetDebugInterface()?.SetStatusText(null, -1, -1);
             else
-                ServiceLocator.Instance.GetService()?.SetGFTJobTooltip(s, obj.NumPending, obj.NumProcessed);
+                ServiceLocator.Instance.GetDebugInterface()?.SetStatusText(s, obj.NumPending, obj.NumProcessed);
         }
 
         private static bool IsDTELaunchedInCommandLineMode(env::DTE dte)
