@@ -41,8 +41,15 @@ internal partial class AddInController : IDisposable
 	internal ToolWindowHost2<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason> codeExplorerWindow;
 	internal ToolWindowHost2<SymbolFindResultsWPFControl, SymbolFindResultsToolWindow, SymbolFindResultsToolWindow.ActivationReason> symbolFindResultsWindow;
 	internal ToolWindowHost2<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason> sshConsoleWindow;
+	internal ToolWindowHost2<AdvancedBuildLogToolControl, AdvancedBuildLogToolWindow, AdvancedBuildLogActivationReason> advancedBuildLogWindow;
 
 	internal TracingHost tracingHost;
+
+	/// <summary>The commands that act on the running debug session (made in f3).</summary>
+	internal DebugSessionMenuCommand addVisualWatchCommand, addLiveVariable, stepOverInterruptsCommand, restartDeviceCommand;
+
+	/// <summary>The build outputs opened for build log requests, by request.</summary>
+	internal readonly BuildOutputTracker solutionEvents = new BuildOutputTracker();
 
 	private readonly List<ProjectSessionListener> _ToolWindows = new List<ProjectSessionListener>();
 	private readonly ProjectLocatorAdapter _ProjectLocator;
@@ -80,11 +87,25 @@ internal partial class AddInController : IDisposable
 		codeExplorerWindow = AddWindow(new ToolWindowHost2<CodeExplorerToolControl, CodeExplorerToolWindow, CodeExplorerActivationReason>(toolWindowHost, Package));
 		symbolFindResultsWindow = AddWindow(new ToolWindowHost2<SymbolFindResultsWPFControl, SymbolFindResultsToolWindow, SymbolFindResultsToolWindow.ActivationReason>(toolWindowHost, Package));
 		sshConsoleWindow = AddWindow(new ToolWindowHost2<SshChannelToolControl, SSHChannelToolWindow, SSHConsoleActivationReason>(toolWindowHost, Package));
+		advancedBuildLogWindow = AddWindow(new ToolWindowHost2<AdvancedBuildLogToolControl, AdvancedBuildLogToolWindow, AdvancedBuildLogActivationReason>(toolWindowHost, Package));
+
+		addVisualWatchCommand = AddCommand(new DebugSessionMenuCommand(this, DebugSessionMenuCommand.AddVisualWatchId, DebugSessionMenuCommand.AddSelectionToVisualWatch));
+		addLiveVariable = AddCommand(new DebugSessionMenuCommand(this, DebugSessionMenuCommand.AddLiveVariableId, DebugSessionMenuCommand.AddSelectionToLiveWatch));
+		stepOverInterruptsCommand = AddCommand(new DebugSessionMenuCommand(this, DebugSessionMenuCommand.StepOverInterruptsId, DebugSessionMenuCommand.ToggleStepOverInterrupts,
+			s => s.Backend?.StepContext != null, s => s.SupportsStepOverInterrupts));
+		restartDeviceCommand = AddCommand(new DebugSessionMenuCommand(this, DebugSessionMenuCommand.RestartDeviceId, DebugSessionMenuCommand.RestartDevice,
+			s => s.Backend is EspIdfDebugSettings));
 
 		// The IDE-side host of panes, documents and the debugger; the add-in's code reaches it as
 		// the session host (HostHelpers.AppServices.ProjectRegistry).
 		if (outputPaneManager == null)
 			outputPaneManager = new DebuggerToolHost(this, Package);
+	}
+
+	private DebugSessionMenuCommand AddCommand(DebugSessionMenuCommand command)
+	{
+		Package.CommandManager.RegisterGuidCommand(command);
+		return command;
 	}
 
 	private T AddWindow<T>(T window) where T : ProjectSessionListener
@@ -290,7 +311,7 @@ internal partial class AddInController : IDisposable
 	/// Connects software tracing to the debug session: the session it works on, and whether the
 	/// debugger is ready for trace requests.
 	/// </summary>
-	internal class TracingHost
+	internal partial class TracingHost
 	{
 		public DebugSession Session { get; private set; }
 		public bool DebuggerReady { get; private set; }
