@@ -14,6 +14,9 @@ public static partial class PackageDownloader
 		/// <summary>QEMU, which runs the virtual machines; qemu-img sits beside its emulator.</summary>
 		public static readonly QemuInstaller Instance = new QemuInstaller("QEMU", AuxiliaryPackageType.qemu, "qemu-system-x86_64.exe", "QemuDirectory");
 
+		/// <summary>The Arduino command-line builder (its -compile mode builds the sketches of Arduino projects).</summary>
+		public static readonly QemuInstaller ArduinoCli = new QemuInstaller("Arduino tools", AuxiliaryPackageType.arduino, "arduino-builder.exe", "ArduinoToolsDirectory");
+
 		readonly AuxiliaryPackageType _Package;
 		readonly string _DirectoryValueName;
 

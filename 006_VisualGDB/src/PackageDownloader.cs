@@ -37,6 +37,8 @@ public static partial class PackageDownloader
 		IntelHAXM,
 		cmake,
 		qemu,
+		/// <summary>The Arduino command-line builder that Arduino projects are built with.</summary>
+		arduino,
 	}
 
 	/// <summary>

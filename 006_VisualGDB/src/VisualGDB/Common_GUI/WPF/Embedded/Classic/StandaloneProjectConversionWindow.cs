@@ -1,4 +1,5 @@
-#if ENGINE || REMOTECORE
+using VelmeNex.WPF.Basics;
+
 namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 
 {
@@ -66,4 +67,3 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 		}
 	}
 }
-#endif
