@@ -98,6 +98,26 @@ public class ArduinoSettingsProvider
 	}
 
 	/// <summary>
+	/// Lets the user edit the global Arduino settings (IDE folder, package index sources) in the
+	/// settings window; the window edits a copy, which is saved only when the user clicks OK.
+	/// </summary>
+	public static void ConfigureTools()
+	{
+		var serializer = new System.Xml.Serialization.XmlSerializer(typeof(ArduinoSettings));
+		ArduinoSettings copy;
+		using (var stream = new MemoryStream())
+		{
+			serializer.Serialize(stream, GetGlobalSettings());
+			stream.Position = 0;
+			copy = (ArduinoSettings)serializer.Deserialize(stream);
+		}
+
+		var window = new VisualGDB.Common_GUI.WPF.ArduinoSettingsWindow(copy);
+		if (HostHelpers.ShowWindowDialog(window) == true)
+			Save(window.Settings);
+	}
+
+	/// <summary>
 	/// Writes settings to the file; later GetGlobalSettings calls return them.
 	/// </summary>
 	public static void Save(ArduinoSettings settings)

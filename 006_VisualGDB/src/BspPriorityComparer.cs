@@ -1078,6 +1078,16 @@ internal class BspPriorityComparer : IDisposable
 			}
 		}
 
+	/// <summary>
+	/// Reads the list of installed toolchains again before an operation that lists them (a
+	/// toolchain rescan), so that toolchains installed or removed since the start show up.
+	/// </summary>
+	public void PrepareOperation()
+		{
+		Toolchains = new InstalledToolchains();
+		ToolchainProviders = new ToolchainProviderRegistry(Toolchains);
+		}
+
 	public void Dispose()
 		{
 		}

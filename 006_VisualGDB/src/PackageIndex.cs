@@ -41,6 +41,13 @@ public class PackageIndex
 		public string Title => Package.name + " " + Package.version;
 
 		/// <summary>
+		/// The installer of a platform that is not unpacked from the index's archives but set up
+		/// by its own installer (into a hardware directory outside the Arduino root); null for
+		/// an ordinary package.
+		/// </summary>
+		public VisualGDB.Common_GUI.WPF.ISpecialPlatformInstaller SpecialInstaller { get; internal set; }
+
+		/// <summary>
 		/// The archives to fetch: the platform itself and every tool it depends on that is not
 		/// installed yet, each unpacked into packages/packager/(hardware|tools)/name/version.
 		/// </summary>

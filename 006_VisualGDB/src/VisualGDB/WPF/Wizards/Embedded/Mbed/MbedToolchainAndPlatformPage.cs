@@ -155,7 +155,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.Mbed
             {
                 // A failed rescan is logged and leaves the page as it was, without passing the
                 // exception to the caller.
-                Services.PrepareOperation();
+                HostHelpers.BspManager.PrepareOperation();
                 Controller.RescanToolchains();
                 ErrorReporter.LogInfo("Successfully updated the toolchain list.");
             }
