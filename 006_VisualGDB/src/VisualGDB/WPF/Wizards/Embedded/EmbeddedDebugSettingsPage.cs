@@ -42,9 +42,9 @@ namespace VisualGDB.WPF.Wizards.Embedded
 			/// Lists the debug methods for the device; the given method (else the template's) is
 			/// selected first.
 			/// </summary>
-			public void ApplyState(LoadedBSP.ConfiguredMCU mcu, EmbeddedUserProjectTemplate template, DebugMethodReference existingMethod)
+			public void ApplyState(LoadedBSP.ConfiguredMCU mcu, EmbeddedUserProjectTemplate template, DebugMethodReference? existingMethod)
 			{
-				_Page._Methods.Initialize(mcu, existingMethod ?? template?.DebugSettings?.DebugMethod);
+				_Page._Methods.Initialize(mcu, existingMethod ?? template?.DebugSettings?.DebugMethod ?? default(DebugMethodReference));
 				_Initialized = true;
 				RaiseInputsValidChangedEvent();
 			}

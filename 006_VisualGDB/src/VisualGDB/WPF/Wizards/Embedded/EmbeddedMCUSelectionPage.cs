@@ -7,6 +7,7 @@ using BSPEngine;
 using VisualGDB.Backend;
 using VisualGDB.Backend.NewToolchainEngine;
 using VisualGDB.Wizard.Embedded;
+using VisualGDB.Wizard.Windows;
 
 namespace VisualGDB.WPF.Wizards.Embedded
 {
