@@ -6,14 +6,22 @@ using System.Threading;
 using BSPEngine;
 
 /// <summary>
-/// Runs a programming tool of a debug session (an upload tool) under a progress window: the
-/// tool's lines go to the window's log, and a line matching the progress expression moves the
-/// progress bar (the given group holds the percentage). When the tool exits with another code
-/// than the one that means success, its output is shown in an error window and the debug start
-/// is cancelled.
+/// The advanced debug service of a project whose device is programmed by the debugger itself
+/// (it only holds the session). Its static helper runs a programming tool of a debug session (an
+/// upload tool) under a progress window: the tool's lines go to the window's log, and a line
+/// matching the progress expression moves the progress bar (the given group holds the
+/// percentage). When the tool exits with another code than the one that means success, its
+/// output is shown in an error window and the debug start is cancelled.
 /// </summary>
-internal static class AdvancedDebugService
+internal class AdvancedDebugService : BSPEngine.IAdvancedProjectDebugService
 {
+	public readonly GdbDebugSession Session;
+
+	public AdvancedDebugService(GdbDebugSession session)
+	{
+		Session = session;
+	}
+
 	public static void RunWithErrorWindow(CommandLineToolLaunchInfo info, GdbDebugSession session, Regex progressRegex, int progressGroup, int successExitCode)
 	{
 		string toolName = Path.GetFileName(info.Command ?? "");
