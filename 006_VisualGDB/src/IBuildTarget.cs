@@ -10,7 +10,8 @@ internal interface IBuildTarget
 	/// </summary>
 	void RefreshBuildProperties();
 
-	BuildContext GetBuildContext();
+	/// <summary>The target's C/C++ compiler settings store (the same store BuildSettingsStorage_CPP gives).</summary>
+	CppBuildSettingsStorage GetBuildContext();
 
 	/// <summary>
 	/// The target's own (private) include directories.

@@ -347,7 +347,7 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode2
 	{
 		GetTargetModel().Refresh();
 	}
-	BuildContext IBuildTarget.GetBuildContext() => GetTargetModel().Context;
+	CppBuildSettingsStorage IBuildTarget.GetBuildContext() => ((IBuildTarget)this).BuildSettingsStorage_CPP();
 	CompilerOption IBuildTarget.GetIncludeDirectories() => GetTargetModel().GetOption("target_include_directories", "PRIVATE");
 	CompilerOption IBuildTarget.GetPreprocessorMacros() => GetTargetModel().GetOption("target_compile_definitions", "PRIVATE");
 	CppBuildSettingsStorage IBuildTarget.BuildSettingsStorage_CPP() => new CppBuildSettingsStorage(GetTargetModel().GetOption("target_compile_options", "PRIVATE"));

@@ -114,4 +114,66 @@ public class ProfilerReportFile
 			text += string.Format(CultureInfo.InvariantCulture, " ({0:0.##}%)", value * 100.0 / total);
 		return text;
 	}
+
+	/// <summary>Format version of the report files Write produces.</summary>
+	public const int ReportFileVersion = 1;
+
+	/// <summary>
+	/// Saves a profiling report to fileName: a header (format version, flags: bit 0 when the trees
+	/// carry instrumentation times; then the offset and length of each section), followed by the
+	/// sections: the build description as UTF-8 text, the address information store, the call
+	/// tree and the flat (per-function) statistics tree, each in its own Save format. Each tree is
+	/// locked while it is written, as the profiler updates it from its sampling thread.
+	/// </summary>
+	public static void Write(string fileName, string build, AddressInfoStore addressInfo, CallTreeProfile callTree, CallTreeProfile flatStatistics, bool wantInstrumentationData)
+	{
+		using (var fs = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite))
+		{
+			const int sectionCount = 4;
+			var writer = new System.IO.BinaryWriter(fs);
+			writer.Write(ReportFileVersion);
+			writer.Write(wantInstrumentationData ? 1 : 0);
+			long tableOffset = fs.Position;
+			// The section table is written once the sections' positions are known.
+			for (int i = 0; i < sectionCount * 2; i++)
+				writer.Write(0L);
+			writer.Flush();
+
+			var sections = new (long Offset, long Length)[sectionCount];
+			Action<int, Action> writeSection = (index, save) =>
+			{
+				long start = fs.Position;
+				save();
+				fs.Seek(0, System.IO.SeekOrigin.End);
+				sections[index] = (start, fs.Position - start);
+			};
+
+			writeSection(0, () =>
+			{
+				byte[] text = System.Text.Encoding.UTF8.GetBytes(build ?? "");
+				fs.Write(text, 0, text.Length);
+			});
+			writeSection(1, () => addressInfo?.Save(fs));
+			writeSection(2, () =>
+			{
+				if (callTree != null)
+					lock (callTree)
+						callTree.Save(fs, wantInstrumentationData);
+			});
+			writeSection(3, () =>
+			{
+				if (flatStatistics != null)
+					lock (flatStatistics)
+						flatStatistics.Save(fs, wantInstrumentationData);
+			});
+
+			fs.Seek(tableOffset, System.IO.SeekOrigin.Begin);
+			foreach (var section in sections)
+			{
+				writer.Write(section.Offset);
+				writer.Write(section.Length);
+			}
+			writer.Flush();
+		}
+	}
 }

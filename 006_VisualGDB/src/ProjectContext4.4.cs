@@ -35,7 +35,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 		{
 			// Toolchain verification reports success only if deleting the temporary test files in
 			// the project directory throws nothing.
-			FileHelper.DeleteFiles(ProjectDirectory, PackageDownloader.TemporaryTestFile, true);
+			PackageDownloader.DeleteTemporaryTestFiles(ProjectDirectory, PackageDownloader.TemporaryTestFile, true);
 			return true;
 		}
 		catch

@@ -75,9 +75,9 @@ internal class StaticLibraryTargetNode : PipelineTargetItem, IBuildTarget
 		GetTargetModel().Save();
 	}
 
-	BuildContext IBuildTarget.GetBuildContext()
+	CppBuildSettingsStorage IBuildTarget.GetBuildContext()
 	{
-		return GetTargetModel().Context;
+		return ((IBuildTarget)this).BuildSettingsStorage_CPP();
 	}
 
 	CompilerOption IBuildTarget.GetIncludeDirectories()

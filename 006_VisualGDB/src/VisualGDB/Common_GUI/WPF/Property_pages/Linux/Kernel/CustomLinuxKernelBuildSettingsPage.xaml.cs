@@ -89,7 +89,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			/// <summary>The page applies to projects built by the custom kernel build subsystem only.</summary>
 			public bool TryUpdateProjectContext(ProjectContext3 context, ComponentPair components)
 			{
-				return context?.ProjectConfiguration?.Build is CustomLinuxKernelBuildSubsystemSettings;
+				return context?.ProjectConfiguration.Build is CustomLinuxKernelBuildSubsystemSettings;
 			}
 		}
 	}
