@@ -535,7 +535,7 @@ internal class TargetGroup
     public string ResolveProperty(ChildItemNode node, bool option, ConfiguredProject project)
     {
 
-        return project.i4(node.m).e;
+        return project.GetFilePath(node.m).DisplayPath;
     }
 }
 

@@ -1692,9 +1692,31 @@ public class ITerminalOptions : TextEditor
 		location.X += (int)(Math.Max(0, _Cursor.X - (GetLineText(line)?.Length ?? 0)) * CharSize.Width);
 		if (!TextArea.Contains(location))
 			return;
+		int width = Math.Max(2, (int)CharSize.Width), height = LineHeight, top = location.Y;
+		if (CursorShape == CaretShape.Bar)
+			width = 2;
+		else if (CursorShape == CaretShape.Underline)
+		{
+			height = Math.Max(2, LineHeight / 6);
+			top = location.Y + LineHeight - height;
+		}
 		using (var brush = new SolidBrush(Color.FromArgb(128, CursorColor)))
-			e.Graphics.FillRectangle(brush, location.X, location.Y, Math.Max(2, CharSize.Width), LineHeight);
+			e.Graphics.FillRectangle(brush, location.X, top, width, height);
 	}
+
+	/// <summary>How the cursor cell is drawn.</summary>
+	public enum CaretShape
+	{
+		/// <summary>The whole character cell.</summary>
+		Block,
+		/// <summary>A line under the character.</summary>
+		Underline,
+		/// <summary>A thin bar before the character.</summary>
+		Bar,
+	}
+
+	/// <summary>How the cursor is drawn; a block by default.</summary>
+	public CaretShape CursorShape { get; set; } = CaretShape.Block;
 
 	#endregion
 

@@ -1650,7 +1650,7 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 	[Serializable]
 	public struct CachedBlob
 	{
-		public Diagnostic Key;
+		public BlobDescriptor Key;
 		public byte[] Data;
 	}
 }

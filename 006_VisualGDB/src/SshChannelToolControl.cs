@@ -970,7 +970,7 @@ public class SshChannelToolControl : CodeToolWindow
         this.terminalEmulatorControl1.Location = new System.Drawing.Point(0, 25);
         this.terminalEmulatorControl1.SelectionStyle = highlightStyle1;
         this.terminalEmulatorControl1.Margin = new System.Windows.Forms.Padding(5, 4, 5, 4);
-        this.terminalEmulatorControl1.CursorShape = TerminalEmulatorControl2.CursorStyle.Block;
+        this.terminalEmulatorControl1.CursorShape = TerminalEmulatorControl2.CaretShape.Block;
         this.terminalEmulatorControl1.Name = "terminalEmulatorControl1";
         this.terminalEmulatorControl1.LinkDetector = null;
         this.terminalEmulatorControl1.OverwriteMode = false;

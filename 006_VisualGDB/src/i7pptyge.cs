@@ -75,7 +75,7 @@ public class NativeResultReader : MarhalByRefByRemotingProxy, IDisposable {
     public ResultData ReadAll() {
         ResultData result = default(ResultData);
         try {
-            using (var guard = SourceIndex.Guard<IComEnumerator>(this.engine.Handle)) {
+            using (var guard = SourceIndex.Guard<IComBlobEnumerator>(this.engine.Handle as IComBlobEnumerator)) {
                 if (guard != null) {
                     int count = guard.Target.GetCount();
                     var blobs = new SourceIndex.CachedBlob[count];
