@@ -561,7 +561,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         {
             var fileIndex = source.o();
             var line = source.o();
-            var nodes = rd.g(ref source, values, strings);
+            var nodes = SchemaSerializer.Read(ref source, values, strings);
             // File indices are 1-based, hence the minus one.
             return new PhysicalTracepoint(reader, index, nodes, sourceFiles.TryGet(fileIndex - 1), line, ref source);
         }

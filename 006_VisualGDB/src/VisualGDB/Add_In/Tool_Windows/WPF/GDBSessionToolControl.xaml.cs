@@ -62,7 +62,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			if (hasSession)
 			{
 				EKVisibility = LicenseManager2.Instance.IsLicensed ? Visibility.Collapsed : Visibility.Visible;
-				SettingsFileText = SettingsFileSummary.Text;
+				SettingsFileText = wrapper.Project?.ProjectSettings2?.SavedFileName;
 			}
 			else
 			{
