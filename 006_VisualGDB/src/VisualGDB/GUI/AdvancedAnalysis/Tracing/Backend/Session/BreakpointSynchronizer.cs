@@ -37,6 +37,45 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 			_Tracepoints.Add(tracepoint);
 		}
 
+		readonly List<PersistentTracepointLocation> _ClaimedLocations = new List<PersistentTracepointLocation>();
+
+		/// <summary>
+		/// The locations of the tracepoints that were placed in this folder when they were set, before
+		/// their recorded tracepoints exist.
+		/// </summary>
+		public PersistentTracepointLocation[] ClaimedLocations => _ClaimedLocations.ToArray();
+
+		/// <summary>
+		/// Places the tracepoint set at location in this folder (the folder for new tracepoints).
+		/// A location that some folder of this tree already holds stays where it is unless move is
+		/// set; with move it is taken out of its old folder first.
+		/// </summary>
+		public void z(bool move, PersistentTracepointLocation location)
+		{
+			if (!location.IsValid)
+				return;
+			var root = this;
+			while (root.ParentFolder != null)
+				root = root.ParentFolder;
+			var owner = root.FindFolderOfLocation(location);
+			if (owner == this)
+				return;
+			if (owner != null)
+			{
+				if (!move)
+					return;
+				owner._ClaimedLocations.Remove(location);
+			}
+			_ClaimedLocations.Add(location);
+		}
+
+		BreakpointSynchronizer FindFolderOfLocation(PersistentTracepointLocation location)
+		{
+			if (_ClaimedLocations.Contains(location) || _Tracepoints.Any(t => t.Location.Equals(location)))
+				return this;
+			return _ChildFolders.Select(f => f.FindFolderOfLocation(location)).FirstOrDefault(f => f != null);
+		}
+
 		public BreakpointSynchronizer AddFolder(string name)
 		{
 			var folder = new BreakpointSynchronizer(name) { ParentFolder = this };
