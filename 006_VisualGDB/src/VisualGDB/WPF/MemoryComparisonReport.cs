@@ -164,7 +164,7 @@ namespace VisualGDB.WPF
 				return ((IMemoryAccessor)wrapper.DebuggedEngine).Read(secAddr, secSize, true);
 			}
 
-			return wrapper.InactiveSession.RetrieveMemoryValues(secAddr, secSize, out skippedOffset);
+			return wrapper.Debugger.ReadTrimmedMemory(secAddr, secSize, out skippedOffset);
 		}
 
 		public struct ByteRecord

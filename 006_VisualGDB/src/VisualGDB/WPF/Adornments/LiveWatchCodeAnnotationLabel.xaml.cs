@@ -114,7 +114,7 @@ namespace VisualGDB.WPF.Adornments
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            var wnd = Program.Instance.Services.FindToolWindow(GUIDs.Explorer) as LiveWatchToolControl;
+            var wnd = HostHelpers.AppServices.ProjectRegistry?.InvokeCommand(AnnotationCommandIds.LiveWatch) as LiveWatchToolControl;
             wnd?.GoToTopLevelGlobalVariable(_Node);
         }
     }
