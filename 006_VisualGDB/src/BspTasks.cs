@@ -375,6 +375,8 @@ internal partial class BuildGraph
         public Dictionary<string, Replacement> ByPath = new Dictionary<string, Replacement>();
 
         public bool IsDirty;
+        // Set when the node is hidden from the lists that show it (the component explorer skips it).
+        public bool IsHidden;
         public ConfigReader Tool;
 
         h m_Cache;

@@ -25,6 +25,9 @@ internal class ComponentRecord : BuildGraph.IBuildGraph
 		Root = root;
 	}
 
+	/// <summary>Where the component's sources come from (its folder).</summary>
+	public ComponentSource Source => new ComponentSource(Root?.FullPath);
+
 	public DebugContext Context => Root;
 
 	public DebugContext Toolchain => Root;

@@ -17,6 +17,12 @@ public class ToolchainProbe : ProbeBase, IDisposable
     bool _PrintAllErrors;
     LoadedBSP.ConfiguredMCU _MCU;
 
+    // The headers GCC includes before every source on its own (file name -> why); the probe adds them to the parsed forced includes.
+    static readonly Dictionary<string, string> StandardForcedFileNames = new Dictionary<string, string>
+    {
+        { "stdc-predef.h", "pre-included by GCC on glibc-based targets" },
+    };
+
     public ToolchainProbe(ManagedToolchain toolchainEngine, ToolFlags flags, string[] additionalFiles, string workingDirectory, VariableManager parameters, LoadedBSP.ConfiguredMCU mcu, bool linkingOnly)
         : base(TargetController.Create(), parameters, toolchainEngine, flags, false)
     {
