@@ -1315,13 +1315,13 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		{
 			new Thread(() =>
 			{
-				SessionContext session = null;
+				DebugTarget session = null;
 				try
 				{
-					using (session = new SessionContext(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, options, null, true))
+					using (session = new DebugTarget(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, options, null, true))
 					{
 						var sessionState = session.q;
-						var handler = new j23();
+						var handler = new BackgroundSessionHandler();
 						sessionState.i = handler;
 						session.x(handler);
 					}
@@ -1333,7 +1333,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 					{
 						Logger.LogException(ex);
 						if (!(ex is OperationCanceledException))
-							Services.ShowModal(new DebuggingFailedWindow(ex, failedSessionState));
+							HostHelpers.ShowWindowDialog(new DebuggingFailedWindow(ex, failedSessionState));
 					}, false);
 				}
 			}).Start();

@@ -22,6 +22,23 @@ internal class DebugTarget : ProjectContext4
 		LaunchOptions = launchOptions;
 	}
 
+	/// <summary>What the session run by x() has done so far (its handler and log).</summary>
+	public readonly BackgroundSessionState q = new BackgroundSessionState();
+
+	/// <summary>
+	/// Runs the launch's gdb session here, outside the IDE debugger, and returns once the program
+	/// exits or gdb ends; the handler follows the session and logs into q.
+	/// </summary>
+	public void x(BackgroundSessionHandler handler)
+	{
+		using (var session = new GdbSessionAdapter(LaunchOptions, ProjectSettings2))
+		{
+			handler.Attach(session, q);
+			session.Start();
+			handler.WaitForEnd();
+		}
+	}
+
 	/// <summary>
 	/// The alternate debugger setup the launch options pick by index; a negative index (or no
 	/// options) keeps the project's main setup, an index past the list throws.
