@@ -89,6 +89,16 @@ internal class KdpDebugSession : DebuggerSession
 		LoadDriver();
 	}
 
+	/// <summary>The machine gdb runs on, where the source files its symbols name are.</summary>
+	internal TargetController SourceHost => _Owner?.Target;
+
+	/// <summary>The source files gdb's symbols name, queried again from gdb.</summary>
+	internal string[] QuerySourceFiles()
+	{
+		RefreshSourceFiles();
+		return System.Linq.Enumerable.ToArray(SourceFiles);
+	}
+
 	void LoadDriver()
 	{
 		var console = GetKextConsole();

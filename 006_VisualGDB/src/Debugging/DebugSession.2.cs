@@ -217,6 +217,8 @@ public partial class DebugSession
 
 	partial void OnDisposing()
 	{
+		// A failed save of the preferences must not keep the session from letting go of its resources.
+		try { SavePreferences(); } catch { }
 		ReleaseResources();
 		Project?.Dispose();
 	}

@@ -56,6 +56,12 @@ namespace VisualGDB
             public List<GalleRio.MemoryWindowPreferences> MemoryWindowPreferences = new List<GalleRio.MemoryWindowPreferences>();
             public string RegisterDefinitionFile;
 
+            /// <summary>Extra register definition files whose register sets are added to the main one</summary>
+            public string[] AuxiliaryRegisterDefinitionFiles;
+
+            /// <summary>Embedded debugging preferences (hardware register filters and states, PIO)</summary>
+            public VisualGDB.Backend.Subsystems.Debugging.EmbeddedDebugSubsystemPreferences EmbeddedPreferences;
+
             /// <summary>Settings for currently selected RTOS plugin</summary>
             public VisualGDBProjectHelpers.PropertyDictionary RTOSThreadPluginSettings;
         }

@@ -13,7 +13,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 	/// The Live Watch tool window's control. It shows the load status of the window; the
 	/// breakpoint editor of a node talks to it through IBreakpointEditingContext.
 	/// </summary>
-	public class LiveWatchToolControl : UserControl, IToolWindowBase
+	public partial class LiveWatchToolControl : UserControl, IToolWindowBase
 	{
 		/// <summary>
 		/// The value breakpoint being edited in the popup of a node.
@@ -45,6 +45,19 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 		public class ControllerImpl : NotifyPropertyChangedImpl
 		{
 			public ObservableCollection<LiveVariableEntry> Variables { get; } = new ObservableCollection<LiveVariableEntry>();
+
+			LiveVariableEntry _SelectedVariable;
+
+			/// <summary>The variable selected in the window's list.</summary>
+			public LiveVariableEntry SelectedVariable
+			{
+				get => _SelectedVariable;
+				set
+				{
+					_SelectedVariable = value;
+					OnPropertyChanged(nameof(SelectedVariable));
+				}
+			}
 
 			/// <summary>
 			/// Adds a variable read live from memory at the given address. A variable already
@@ -79,6 +92,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 		{
 			var list = new ListBox();
 			list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ControllerImpl.Variables)) { Source = Controller });
+			list.SetBinding(System.Windows.Controls.Primitives.Selector.SelectedItemProperty, new Binding(nameof(ControllerImpl.SelectedVariable)) { Source = Controller, Mode = BindingMode.TwoWay });
 			var panel = new DockPanel();
 			DockPanel.SetDock(_Status, Dock.Top);
 			panel.Children.Add(_Status);
