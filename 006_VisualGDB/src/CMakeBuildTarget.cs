@@ -32,4 +32,6 @@ internal class CMakeBuildTarget : ConfigurationSettings
 
 	/// <summary>Makes the settings of new configurations of the project.</summary>
 	public CMakeProjectBuilder Builder => _Builder;
+
+	public IBuildSubsystemFactory ProjectContext => _Builder;
 }

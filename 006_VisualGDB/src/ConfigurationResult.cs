@@ -15,18 +15,8 @@ using VisualGDBProjectHelpers;
 /// </summary>
 internal class ConfigurationResult
 {
-	/// <summary>The summary page's choices.</summary>
-	public class ConfigurationSummary
-	{
-		public string ConfigurationName;
-		public bool IsDebugConfiguration;
-		/// <summary>The project type that creates a build subsystem for a project that has none yet.</summary>
-		public IProjectTargetResolver Factory;
-		/// <summary>The build subsystem the project already has; null when the new configuration gets a new one.</summary>
-		public IBuildSubsystemFactory ExistingProject;
-	}
-
-	public ConfigurationSummary Summary = new ConfigurationSummary();
+	/// <summary>The summary page's choices: name, debug or release, and the project type or the existing build subsystem.</summary>
+	public VisualGDB.WPF.Wizards.Common.NewConfigurationSummary Summary;
 	public ManagedToolchain ToolchainInfo;
 	public ToolchainTester2.ToolchainTestOutcome ToolchainTestResult;
 	public IFileTransferSettings BuildSubsystemSettings;

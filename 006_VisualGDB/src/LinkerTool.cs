@@ -27,6 +27,18 @@ internal class LinkerTool : IPathMapper2
 		}
 	}
 
+	/// <summary>
+	/// Gives build settings that carry an inline toolchain definition but no toolchain ID the ID
+	/// the toolchain providers know that toolchain by (as the CMake projects do on load), so the
+	/// property pages find the toolchain; settings with an ID, or without a toolchain, are left.
+	/// </summary>
+	public static void b(ProjectContext3 context, VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain settings)
+	{
+		if (context == null || settings?.Toolchain == null || settings.ToolchainID.ID != null)
+			return;
+		settings.ToolchainID = HostHelpers.BspManager.ToolchainProviders.GetKeyForInlineToolchain(context.DefaultRemoteHost, settings.Toolchain, context.ToolchainKind);
+	}
+
 	public JobState MapPath(IComponentHost context)
 	{
 		if (!HostHelpers.AppServices.AppSettings.Common.ProjectLoadChecks.CheckMSBuildToolchains)

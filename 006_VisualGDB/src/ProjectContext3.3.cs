@@ -51,6 +51,18 @@ internal partial class ProjectContext3
 	}
 
 	/// <summary>
+	/// How the build step of this configuration reads the project's own build files (e.g. a
+	/// CMake target); the new-configuration summary page offers to reuse it. Null when none.
+	/// </summary>
+	public ConfigurationSettings ExtensionSettings => Subsystem?.CreateMakefileReader();
+
+	/// <summary>
+	/// The project types the project subsystem can create a build subsystem for (Make, QMake,
+	/// CMake...); empty when it offers none.
+	/// </summary>
+	public System.Collections.Generic.IEnumerable<IProjectTargetResolver> GetProjectFactories() => HostShortcuts?.GetItems(this) ?? new IProjectTargetResolver[0];
+
+	/// <summary>
 	/// The part of the context of the given type: the project, build or debug subsystem, their
 	/// factories, the build context or the build step, whichever is one. With throwIfMissing an
 	/// exception says that the project has none, else the result is null.

@@ -156,6 +156,17 @@ public abstract class ProjectWizardBase
 			makeConfiguration.MainExecutable = Path.GetFileName(settings.SavedFileName);
 	}
 
+	/// <summary>
+	/// Saves the settings of a configuration added to an existing project as its settings file
+	/// ("project-configuration" beside the project); SavedFileName names the file afterwards.
+	/// </summary>
+	public static void WriteSettingsAndProgramFiles(IMakeConfiguration configuration, VisualGDBProjectSettings2 settings, string projectDirectory, string projectName)
+	{
+		if (settings == null)
+			throw new ArgumentNullException(nameof(settings));
+		settings.SaveAsOrThrow(projectDirectory, projectName, configuration?.Name ?? settings.ConfigurationName);
+	}
+
 	static bool IsDebugConfiguration(IVCConfiguration configuration)
 	{
 		return configuration.Name?.StartsWith("Debug", StringComparison.InvariantCultureIgnoreCase) == true;
