@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using MeldeTia.Tools;
 using VisualGDB.Backend.Subsystems;
+using VisualGDB.TestEngine;
 using VisualGDB.TestEngine.TestReportingProtocolReader;
 
 public class TestRunSession : IDisposable

@@ -13,7 +13,7 @@ namespace VisualGDB.TestEngine
 	/// each code address and the project it was built from. Discoverers hand what they find to
 	/// AddTest, which collects it in Tests.
 	/// </summary>
-	public class DiscoveryContext
+	public partial class DiscoveryContext
 	{
 		public delegate bool TestFilter(TestCaseInfo test);
 
