@@ -52,13 +52,15 @@ internal partial class ProjectContext3
 
 	/// <summary>
 	/// The part of the context of the given type: the project, build or debug subsystem, their
-	/// factories, the build context or the build step, whichever is one. With throwIfMissing an
+	/// factories, the build context, the build step or the embedded debug subsystem handle,
+	/// whichever is one. With throwIfMissing an
 	/// exception says that the project has none, else the result is null.
 	/// </summary>
 	public T TryGetGlobalData<T>(bool throwIfMissing) where T : class
 	{
 		var result = HostShortcuts as T ?? PathResolver as T ?? extras as T ?? ProjectContext as T
-			?? backendFactory as T ?? subsystemFactory as T ?? BuildContext as T ?? Subsystem as T;
+			?? backendFactory as T ?? subsystemFactory as T ?? BuildContext as T ?? Subsystem as T
+			?? EmbeddedDebugSubsystem as T;
 		if (result == null && throwIfMissing)
 			throw new Exception("The project has no " + typeof(T).Name);
 		return result;
