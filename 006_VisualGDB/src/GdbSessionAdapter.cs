@@ -86,6 +86,14 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 	}
 
 	public GdbSessionAdapter(GDBSessionLaunchOptions options, VisualGDBProjectSettings2 project)
+		: this(options, project, null)
+	{
+	}
+
+	/// <summary>
+	/// An adapter that runs the given session (one made around it), or a new one when null.
+	/// </summary>
+	public GdbSessionAdapter(GDBSessionLaunchOptions options, VisualGDBProjectSettings2 project, DebugSession session)
 	{
 		try
 		{
@@ -101,7 +109,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 		{
 		}
 
-		Session = new DebugSession(options, this, project);
+		Session = session ?? new DebugSession(options, this, project);
 		// Startup output is recorded only when an interactive startup or saved commands exist.
 		// Otherwise startupLines stays null and no startup handler is installed.
 		if (options?.QuickDebugPreset?.InteractiveStartup == true || options?.QuickDebugPreset?.SavedStartupCommands != null)

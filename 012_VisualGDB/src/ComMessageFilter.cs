@@ -66,7 +66,7 @@ internal class ComMessageFilter : IDisposable, IMessageFilter
         // While debugger operations are running, calls on the Debugger interface are told to retry
         // later. The IID sits one pointer past the start of interfaceInfo, which is why the offset
         // is IntPtr.Size.
-        if (DebugState.ActiveOperationCount != 0)
+        if (SessionDebugState.ActiveOperationCount != 0)
         {
             Guid iid = (Guid)Marshal.PtrToStructure(new IntPtr(interfaceInfo.ToInt64() + IntPtr.Size), typeof(Guid));
             if (iid == typeof(EnvDTE.Debugger).GUID)

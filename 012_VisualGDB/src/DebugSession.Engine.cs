@@ -42,6 +42,9 @@ public partial class DebugSession
 	/// <summary>Steps the thread (by gdb's thread number) by a line or an instruction, or out of the function.</summary>
 	public void d_4(StepKind kind, int threadId)
 	{
+		// A step-into the package prepared as an instruction step (SessionDebugState) steps by one instruction.
+		if (kind == StepKind.StepInto && ideState != null && ideState.TakeInstructionStep())
+			kind = StepKind.StepIntoInstruction;
 		TaskState2 step;
 		switch (kind)
 		{

@@ -66,7 +66,7 @@ class DebugSessionManager : DebugEventsBase
 	{
 	}
 
-	public void StartSession(NavigationOptions resultingSession, ComScope sessionSettings)
+	public void StartSession(DebugSession resultingSession, DebuggerSession sessionSettings)
 	{
 		ServiceLocator.InvokeOnMainThread(() =>
 		{

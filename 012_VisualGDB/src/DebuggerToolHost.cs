@@ -242,12 +242,12 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
 
   try
   {
-   Session.Session.Debugger.IgnoreNextMessage = nextDirective;
+   Session.Session.PendingResumeCommand = nextDirective;
    DTEHost.HostDte.Debugger.Go(waitForBreakOrEnd);
   }
   finally
   {
-   Session.Session.Debugger.IgnoreNextMessage = null;
+   Session.Session.PendingResumeCommand = null;
   }
  }
 
@@ -514,8 +514,8 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
    {
     // Throws when no session exists; the outer catch reports the error instead of adding the
     // breakpoint.
-    NavigationOptions debugger = Session.Session?.Debugger ?? throw new Exception("No GDB session is active");
-    using (((DebugState)debugger.GetState()).SuppressStopEvents())
+    DebugSession debugger = Session.Session ?? throw new Exception("No GDB session is active");
+    using (debugger.GetState().SuppressStopEvents())
     {
      DTEHost.HostDte.Debugger.Break(true);
      DTEHost.HostDte.Debugger.Breakpoints.Add("", "", 1, 1, "", dbgBreakpointConditionType.dbgBreakpointConditionTypeWhenTrue, "", string.Format("0x{0:x8}", address), 1, "", 0, dbgHitCountType.dbgHitCountTypeNone);
@@ -639,9 +639,9 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
  {
  }
 
- public void StepIntoInstruction(NavigationOptions debugger)
+ public void StepIntoInstruction(DebugSession debugger)
  {
-  ((DebugState)debugger.GetState()).PrepareInstructionStep();
+  debugger.GetState().PrepareInstructionStep();
   DTEHost.HostDte.Debugger.StepInto(true);
  }
 
@@ -839,7 +839,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   GdbDebugSession session = Session?.Session;
   if (session != null)
    session.MemoryWindowShown = true;
-  control.AttachMemoryAccessor(index, Session.Session?.Debugger?.GetMemoryAccessor());
+  control.AttachMemoryAccessor(index, Session.Session?.GetMemoryAccessor());
   return control;
  }
 
@@ -995,7 +995,7 @@ internal partial class DebuggerToolHost : AdvancedControlHostProvider, IDisposab
   DTEHost.advancedBuildLogWindow.ActivateWindow(null, ToolWindowActivationMode.DoNotActivateIfAlreadyVisible, false);
  }
 
- public bool HasActiveGdbSession => Session.Session?.Debugger?.GetState()?.GetSessionInfo().ActiveSession != null;
+ public bool HasActiveGdbSession => Session.Session?.GetState()?.GetSessionInfo().ActiveSession != null;
 
  public ActivationMapper Commands => DTEHost.toolWindowHost;
 

@@ -19,15 +19,15 @@ internal partial class LaunchDebugProgram : GdbDebugProgram, ITestHostSession
         // Failure to work out the executable name is ignored; the display name then stays null.
         try
         {
-            VisualGDBProjectSettings2 settings = NavigationOptions.GetProjectSettings(options);
+            VisualGDBProjectSettings2 settings = DebugSession.GetProjectSettings(options);
 
-            var debuggingProgram = new CrossPlatformTargetInterface(settings, ServiceLocator.Current.GetStatusTracker(), null,
-                                                               CrossPlatformTargetInterface.Mode.Normal, ContextFlags.None, (IDELevelProjectInfoForBuilding)options.ProjectInfo, null);
+            var debuggingProgram = new ProjectContext4(settings, ServiceLocator.Current.GetStatusTracker(), null,
+                                                               ProjectContext4.ConstructionFlags.None, DeploymentStage.None, (IDELevelProjectInfoForBuilding)options.ProjectInfo, null);
 
 
             // Path.GetFileName already drops the directory; the slash search also strips any
             // remaining separators of the other kind from the name.
-            string fullName = Path.GetFileName(debuggingProgram.GetLocalExecutableFileName());
+            string fullName = Path.GetFileName(debuggingProgram.ExecutablePath);
             if (fullName == null)
                 m_DisplayName = "(executable)";
             else
@@ -52,7 +52,7 @@ internal partial class LaunchDebugProgram : GdbDebugProgram, ITestHostSession
 
     public void StartSession(CompletionCallback callback)
     {
-        VisualGDBProjectSettings2 settings = NavigationOptions.GetProjectSettings(m_LaunchOptions);
+        VisualGDBProjectSettings2 settings = DebugSession.GetProjectSettings(m_LaunchOptions);
         // Explicit launch options take precedence over the high-level parameters extension found
         // in the debug settings; with neither, a plain GDB session starts.
         var parameters = m_LaunchOptions?.HighLevelParameters ?? ProjectSettingsLoader.FindExtension<HighLevelParametersProvider>(settings.Debug, true)?.GetParameters(settings.Debug);
@@ -99,6 +99,6 @@ internal abstract partial class AttachDebugProgramBase : GdbDebugProgram, ITestH
         if (options == null)
             throw new Exception("AttachableGDBProcess did not produce GDB session start options");
 
-        callback.Invoke(new GdbDebugSession(options, NavigationOptions.GetProjectSettings(options)), null);
+        callback.Invoke(new GdbDebugSession(options, DebugSession.GetProjectSettings(options)), null);
     }
 }

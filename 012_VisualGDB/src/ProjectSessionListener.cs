@@ -7,7 +7,7 @@
 internal abstract class ProjectSessionListener
 {
 	/// <summary>Offers a started session to the window; false when the window does not take it.</summary>
-	public abstract bool RaiseNavigation(ComScope scope, DebugTarget target, NavigationOptions options);
+	public abstract bool RaiseNavigation(DebuggerSession scope, DebugTarget target, DebugSession options);
 
 	/// <summary>Tells the window's control that it is being disabled and hides the window's command.</summary>
 	public abstract void ForceDisable();

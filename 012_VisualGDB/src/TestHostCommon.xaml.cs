@@ -246,7 +246,7 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 
 		var launchOptions = new GdbLaunchOptions(provider.l) { MainSettingsFile = new ProjectSettingsFileInfo(provider.f) };
 		launchOptions.b = provider;
-		return new GdbDebugSession(launchOptions, NavigationOptions.n(launchOptions));
+		return new GdbDebugSession(launchOptions, DebugSession.GetProjectSettings(launchOptions));
 	}
 
 	private class TestHostCallbacks

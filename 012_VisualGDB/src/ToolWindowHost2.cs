@@ -227,7 +227,7 @@ internal class ToolWindowHost2<_ControlClass, _WindowClass, _ActivationReasonEnu
 		}
 	}
 
-	public override bool RaiseNavigation(ComScope scope, DebugTarget target, NavigationOptions options)
+	public override bool RaiseNavigation(DebuggerSession scope, DebugTarget target, DebugSession options)
 	{
 		var window = _window;
 		// Navigation never creates the window. It only clears a loading flag on a window that
@@ -303,7 +303,7 @@ internal class ToolWindowHost2<_ControlClass, _WindowClass, _ActivationReasonEnu
 		Disabled
 	}
 
-	public delegate bool NavigationHandler(ComScope scope, DebugTarget target, NavigationOptions options);
+	public delegate bool NavigationHandler(DebuggerSession scope, DebugTarget target, DebugSession options);
 
 	private class ToolWindowCommand : ExecutableMenuCommand
 	{
