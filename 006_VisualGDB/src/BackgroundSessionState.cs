@@ -28,4 +28,11 @@ internal class BackgroundSessionState
 				return string.Join(Environment.NewLine, _Log);
 		}
 	}
+
+	/// <summary>The session's log lines so far, oldest first.</summary>
+	public string[] GetLogLines()
+	{
+		lock (_Log)
+			return _Log.ToArray();
+	}
 }

@@ -35,6 +35,12 @@ public class DialogBase : BaseForm
 		base.OnFormClosed(e);
 	}
 
+	/// <summary>Shows the dialog modally and returns how it was closed.</summary>
+	public DialogResult d()
+	{
+		return ShowDialog(GetActiveDialog());
+	}
+
 	protected override void OnAccept(object sender, EventArgs e)
 	{
 		OnConfirm(sender, e);

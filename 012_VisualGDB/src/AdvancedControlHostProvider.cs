@@ -17,6 +17,9 @@ internal interface AdvancedControlHostProvider
 
 	void h1(DebuggerToolHost.CommandDescriptor target, string text, bool newLine);
 
+	/// <summary>The package's debug windows (their stack model follows the starting session).</summary>
+	DebugWindowSet GetDebugWindows();
+
 	/// <summary>Opens the file in the editor, scrolled to the line and column when they are not -1.</summary>
 	IKeyValueStore OpenFile(string path, int line, int column, ReportKind options);
 }

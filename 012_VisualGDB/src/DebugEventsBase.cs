@@ -13,4 +13,10 @@ internal interface DebugEventsBase
 	void OnSessionStopping();
 
 	void OnSessionClosed(bool final);
+
+	/// <summary>
+	/// For the current session: Answer is true once the advanced memory window took over from the
+	/// regular one (reads for the regular window then fail); null without a session.
+	/// </summary>
+	SessionAnswer GetBreakInsteadOfContinue();
 }

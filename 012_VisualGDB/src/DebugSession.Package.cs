@@ -72,4 +72,13 @@ public partial class DebugSession
 			return target;
 		}
 	}
+
+	/// <summary>
+	/// The debugged program as the IDE's process object reports it: the project's executable
+	/// path; the pid is 0 (not known) as gdb does not report its adapter's process id here.
+	/// </summary>
+	public ProgramInfo s1_2()
+	{
+		return new ProgramInfo(Project?.ExecutablePath, 0);
+	}
 }

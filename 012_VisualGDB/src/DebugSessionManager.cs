@@ -62,6 +62,12 @@ class DebugSessionManager : DebugEventsBase
 		_Package.GetCppLanguageServiceInstance()?.SetCurrentlyDebuggedProject(null);
 	}
 
+	public SessionAnswer GetBreakInsteadOfContinue()
+	{
+		var session = Session;
+		return session == null ? null : new SessionAnswer(session.MemoryWindowShown);
+	}
+
 	public void OnSessionStopping()
 	{
 	}

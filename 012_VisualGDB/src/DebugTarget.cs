@@ -22,6 +22,13 @@ internal class DebugTarget : ProjectContext4
 		LaunchOptions = launchOptions;
 	}
 
+	/// <summary>
+	/// True for sessions that look at a program rather than run it to its breakpoints: an attach, a
+	/// core dump, or a high-level (CMake, trace) session. The engine does not warn when such a
+	/// session ends with no breakpoint hit.
+	/// </summary>
+	public bool IsInspectionSession => LaunchOptions != null && (LaunchOptions.EmbeddedAttach || LaunchOptions.DebuggedDumpFile != null || LaunchOptions.HighLevelParameters != null);
+
 	/// <summary>What the session run by x() has done so far (its handler and log).</summary>
 	public readonly BackgroundSessionState q = new BackgroundSessionState();
 

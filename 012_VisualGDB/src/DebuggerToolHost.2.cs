@@ -18,6 +18,14 @@ internal partial class DebuggerToolHost
 		WriteToPane(target, text, newLine);
 	}
 
+	readonly DebugWindowSet _DebugWindows = new DebugWindowSet();
+
+	/// <summary>The package's debug windows; one set for the host's lifetime.</summary>
+	DebugWindowSet AdvancedControlHostProvider.GetDebugWindows()
+	{
+		return _DebugWindows;
+	}
+
 	IKeyValueStore AdvancedControlHostProvider.OpenFile(string path, int line, int column, ReportKind options)
 	{
 		return OpenDocumentAt(path, line, column, options);

@@ -14,6 +14,17 @@ using VisualGDBExtensibility;
 internal class GdbDebugProgram : GdbProcessBase
 {
     internal int m_ID;
+    /// <summary>
+    /// The program's resume-on-stop flag: while b is set, the engine takes the next stop of the
+    /// program silently (clearing b) and resumes it instead of reporting a break.
+    /// </summary>
+    internal readonly ResumeOnStop q = new ResumeOnStop();
+
+    internal class ResumeOnStop
+    {
+        public volatile bool b;
+    }
+
     private GDBDebugEngine m_EngineToAttachTo;
     /// <summary>
     /// Code paths last resolved for cachedOldCallstackLocation; an empty array marks a failed

@@ -265,7 +265,7 @@ namespace VisualGDB
             if (ex is ToolStartupException displayedException)
                 DetailedErrorWindow.Run(displayedException);
             else if (!(ex is OperationCanceledException))
-                ServiceLocator.s(new DebuggingFailedWindow(ex, (session as DebugSessionHost)?.b()?.s));
+                ServiceLocator.s(new DebuggingFailedWindow(ex, (session as GdbDebugSession)?.Target?.q));
 
             EndDebuggingSession(true, TerminationKind.Terminate, true);
         }
@@ -524,8 +524,8 @@ namespace VisualGDB
                 }
                 else
                 {
-                    var libraries = (session as DebugSessionHost)?.b()?.s?.k((Exception)null) ?? new LibraryInfo();
-                    var diagnostics = new DiagnosticsInfo("Failed to start GDB session", "GDB has reported the following error:", ex.Message, "(gdb begin)", libraries?.c() ?? new string[0], "http://support.example/KB/startdiag.php", new string[0]);
+                    var sessionLog = (session as GdbDebugSession)?.Target?.q;
+                    var diagnostics = new DiagnosticsInfo("Failed to start GDB session", "GDB has reported the following error:", ex.Message, "(gdb begin)", sessionLog?.GetLogLines() ?? new string[0], "http://support.example/KB/startdiag.php", new string[0]);
                     ((DialogBase)diagnostics).d();
                     return false;
                 }
@@ -672,14 +672,14 @@ namespace VisualGDB
             {
                 if (!suppressWarning && (handler == null || !handler.StopRequested))
                 {
-                    var target = (session as DebugSessionHost)?.b();
-                    if (target == null || !target.e())
+                    var target = (session as GdbDebugSession)?.Target;
+                    if (target == null || !target.IsInspectionSession)
                     {
                         // This is set before the dialog is queued, so later calls for the same
                         // engine do not queue a second warning.
                         sessionNotInitialized = true;
-                        var launchConfig = target?.s;
-                        var hostSettings = ((w33)target)?.f();
+                        var launchConfig = target?.q;
+                        var hostSettings = target?.DefaultRemoteHost;
                         var projectSettings = ((ProjectInfo2)target)?.ProjectSettings2;
                         ServiceLocator.u1(new Action(() => ShowWarningWindow(launchConfig, hostSettings, projectSettings, gdbCrashed)), false);
                     }
@@ -698,7 +698,7 @@ namespace VisualGDB
             new Thread(() => CleanupAfterSessionEnd(false, kind, handler, session)).Start();
         }
 
-        private void ShowWarningWindow(LaunchConfiguration launchConfig, RemoteHostSettings hostSettings, VisualGDBProjectSettings2 projectSettings, bool isCrashWarning)
+        private void ShowWarningWindow(BackgroundSessionState launchConfig, RemoteHostSettings hostSettings, VisualGDBProjectSettings2 projectSettings, bool isCrashWarning)
         {
             // Each kind of warning has its own "don't show again" setting. With that setting off,
             // nothing is shown at all.
@@ -706,8 +706,7 @@ namespace VisualGDB
             {
                 if (projectSettings?.Debug is RemoteDebugSubsystemSettings remoteDebug)
                 {
-                    var log = launchConfig?.l(LaunchConfiguration.b.SessionLog).a ?? launchConfig?.l(LaunchConfiguration.b.StartupLog).a;
-                    string text = log?.AllText;
+                    string text = launchConfig?.LogText;
 
                     var missingLibraries = new List<string>();
                     // The session log, or the startup log if there is no session log, is scanned
