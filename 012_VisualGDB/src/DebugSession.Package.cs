@@ -69,6 +69,8 @@ public partial class DebugSession
 		{
 			if (target == null)
 				target = new DebugTarget(settings, HostHelpers.AppServices.HostConnectionFactory, LaunchOptions, null, true);
+			// The device session exists once gdb has started, so it is taken again on each use.
+			target.Device = host?.ActiveDevice;
 			return target;
 		}
 	}
@@ -80,5 +82,18 @@ public partial class DebugSession
 	public ProgramInfo s1_2()
 	{
 		return new ProgramInfo(Project?.ExecutablePath, 0);
+	}
+
+	SessionMemoryAccessor memoryAccessor;
+
+	/// <summary>The session's memory as the advanced memory windows use it; one accessor per session.</summary>
+	internal GalleRio.IBackgroundMemoryAccessorEx GetMemoryAccessor()
+	{
+		lock (this)
+		{
+			if (memoryAccessor == null)
+				memoryAccessor = new SessionMemoryAccessor(this);
+			return memoryAccessor;
+		}
 	}
 }

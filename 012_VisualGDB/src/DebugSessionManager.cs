@@ -129,7 +129,7 @@ class DebugSessionManager : DebugEventsBase
 		}
 
 		_PkgInstance.addVisualWatchCommand.Available = sessionSettings != null;
-		_PkgInstance.addLiveVariable.Available = target?.Device is DeviceSessionInfo;
+		_PkgInstance.addLiveVariable.Available = target?.Device is IRunnableService;
 		_PkgInstance.stepOverInterruptsCommand.SessionWrapper = sessionInfo;
 		_PkgInstance.restartDeviceCommand.SessionWrapper = sessionInfo;
 

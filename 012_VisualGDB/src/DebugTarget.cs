@@ -22,6 +22,9 @@ internal class DebugTarget : ProjectContext4
 		LaunchOptions = launchOptions;
 	}
 
+	/// <summary>The backend's device session of the debug session (see GdbSessionAdapter.ActiveDevice); null when there is none.</summary>
+	public ITracingSession Device { get; internal set; }
+
 	/// <summary>
 	/// True for sessions that look at a program rather than run it to its breakpoints: an attach, a
 	/// core dump, or a high-level (CMake, trace) session. The engine does not warn when such a
