@@ -62,7 +62,7 @@ internal partial class LaunchDebugProgram : GdbDebugProgram, ITestHostSession
 
             if (parameters is GDBSessionLaunchOptions.CMakeDebugParameters cmake)
             {
-                callback.Invoke(new CMakeDebugSession(targetInterface, cmake), null);
+                callback.Invoke(new LaunchSession(targetInterface, cmake), null);
                 return;
             }
             else if (parameters is GDBSessionLaunchOptions.TraceDebugParameters trace)
