@@ -62,11 +62,17 @@ class DebugSessionManager : DebugEventsBase
 		_Package.GetCppLanguageServiceInstance()?.SetCurrentlyDebuggedProject(null);
 	}
 
+	public SessionAnswer GetBreakInsteadOfContinue()
+	{
+		var session = Session;
+		return session == null ? null : new SessionAnswer(session.MemoryWindowShown);
+	}
+
 	public void OnSessionStopping()
 	{
 	}
 
-	public void StartSession(NavigationOptions resultingSession, ComScope sessionSettings)
+	public void StartSession(DebugSession resultingSession, DebuggerSession sessionSettings)
 	{
 		ServiceLocator.InvokeOnMainThread(() =>
 		{
@@ -123,7 +129,7 @@ class DebugSessionManager : DebugEventsBase
 		}
 
 		_PkgInstance.addVisualWatchCommand.Available = sessionSettings != null;
-		_PkgInstance.addLiveVariable.Available = target?.Device is DeviceSessionInfo;
+		_PkgInstance.addLiveVariable.Available = target?.Device is IRunnableService;
 		_PkgInstance.stepOverInterruptsCommand.SessionWrapper = sessionInfo;
 		_PkgInstance.restartDeviceCommand.SessionWrapper = sessionInfo;
 
