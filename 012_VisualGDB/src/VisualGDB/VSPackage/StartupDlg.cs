@@ -14,7 +14,28 @@ namespace VisualGDB.VSPackage
         /// <summary>
         /// Parameterless constructor needed so the host can create the window itself.
         /// </summary>
-        public TreeBrowserToolWindow() : base() { }
+        public TreeBrowserToolWindow() : base(GalleRio.GUI.ToolWindowIcon.Tree, "Tree Browser", () => new TreeBrowserModel(), false) { }
+
+        private TreeBrowserModel control;
+
+        /// <summary>Returns the window's content, creating it on first use when asked to.</summary>
+        public override TreeBrowserModel GetControl(bool create)
+        {
+            if (control == null && create)
+                control = controlFactory();
+            return control;
+        }
+
+        /// <summary>The content is WPF, so there is no WinForms control.</summary>
+        protected override System.Windows.Forms.Control CreateWinFormsControl()
+        {
+            return null;
+        }
+
+        protected override System.Windows.FrameworkElement CreateWpfElement()
+        {
+            return GetControl(true);
+        }
     }
 
     /// <summary>
