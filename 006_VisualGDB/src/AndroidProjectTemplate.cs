@@ -15,6 +15,7 @@ public class AndroidProjectTemplate : ProjectWizardBase
 	{
 		Directory.CreateDirectory(projectDirectory);
 		IProjectConfiguration project = projectService.Create(projectDirectory, projectName, null) ?? throw new Exception("Failed to create " + projectName);
+		projectService.Open(null); // opens the new project, as the Linux wizard does
 		return project.NativeProject;
 	}
 }

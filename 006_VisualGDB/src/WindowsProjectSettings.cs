@@ -15,6 +15,7 @@ public class WindowsProjectSettings : ProjectWizardBase
 	{
 		Directory.CreateDirectory(projectDirectory);
 		IProjectConfiguration project = projectService.Create(projectDirectory, projectName, new MSBuildSystemOptions()) ?? throw new Exception("Failed to create " + projectName);
+		projectService.Open(null); // opens the new project, as the Linux wizard does
 		// A plain Windows application has no settings file of its own: the MSBuild properties set
 		// by the base are all it needs, so the callback creates no settings and none are saved.
 		CreateMSBuildProject(project, null, (configuration, debug) => null, projectService, new BuildRequest { ConfigurationType = "" }, false, null);

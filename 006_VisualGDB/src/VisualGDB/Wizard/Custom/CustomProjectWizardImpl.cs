@@ -17,6 +17,7 @@ namespace VisualGDB.Wizard.Custom
 		{
 			Directory.CreateDirectory(projectDirectory);
 			IProjectConfiguration project = projectService.Create(projectDirectory, projectName, null) ?? throw new Exception("Failed to create " + projectName);
+			projectService.Open(null); // opens the new project, as the Linux wizard does
 			return project.NativeProject;
 		}
 	}
