@@ -10,7 +10,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 /// detaches it), g1_2 tells it that the buffer was loaded with unsaved changes, j1_2 reports the
 /// completion trigger for the text before the caret and h_2 gives word suggestions.
 /// </summary>
-internal interface AdornmentManager
+internal interface AdornmentManager : ISourceFileHandler
 {
 	void a_2(IFileExtensionHost host);
 

@@ -38,6 +38,18 @@ public class ColorSpan
 		set { Color = value; }
 	}
 
+	/// <summary>The engine tokenizer's token as a coloured span: its modifier bits are the trigger bits, and End is inclusive.</summary>
+	public static explicit operator ColorSpan(Token token)
+	{
+		return new ColorSpan { StartIndex = token.Start, EndIndex = token.Start + token.Length - 1, Color = token.Color, Trigger = (FilterState)(int)token.Modifiers, Type = token.Kind };
+	}
+
+	/// <summary>The span as the engine's token on the given line (the inverse of the conversion above).</summary>
+	public Token ToToken(int line)
+	{
+		return new Token { Start = StartIndex, Length = EndIndex - StartIndex + 1, Line = line, Color = Color, Modifiers = (TokenModifiers)(int)Trigger, Kind = Type };
+	}
+
 	public override string ToString()
 	{
 		return string.Format("[{0}..{1}] {2} ({3})", StartIndex, EndIndex, Type, Color);

@@ -18,7 +18,7 @@ class ColorizeContext : IDisposable
         closed = closedCallback;
         filePath = editor.GetFilePath(t);
         if (filePath == null) language.LogEvent("Created a source file object without a valid path. Possibly using unsupported WSL paths.");
-        extension = language.CreateSourceFileExtension(filePath);
+        extension = (AdornmentManager)language.CreateSourceFileExtension(filePath);
         //initialize the language service if available
         if (extension != null)
         {
@@ -49,7 +49,7 @@ class ColorizeContext : IDisposable
     {
         DetachExtension();
         // A null path falls back to the path found at construction. filePath itself never changes.
-        extension = parser.CreateSourceFileExtension(path ?? filePath); if (extension != null) extension.a_2(new TextBufferAdapter(buffer));
+        extension = (AdornmentManager)parser.CreateSourceFileExtension(path ?? filePath); if (extension != null) extension.a_2(new TextBufferAdapter(buffer));
         RequestParse();
         var handler = PathChanged; if (handler != null) handler(this, EventArgs.Empty);
     }

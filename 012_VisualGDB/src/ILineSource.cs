@@ -1,6 +1,6 @@
 /// <summary>
 /// Source of the text lines that the colorizer's tokenizer reads.
 /// </summary>
-public interface ILineSource
+public interface ILineSource : ITokenSource
 {
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.VisualStudio.Package;
 using Microsoft.VisualStudio.TextManager.Interop;
 
@@ -46,7 +47,7 @@ internal class TokenScanner : IScanner, IDisposable
             }
             // The parser may update the line state here; that state is carried into the next
             // line's scan.
-            this.tokens = this.Parser.f_2(this.textSource, this.Source, ref state, this.colorizeContext.SourceFileExtension);
+            this.tokens = this.Parser.Tokenize(this.textSource, this.Source, ref state, this.colorizeContext.SourceFileExtension)?.Select(t => (ColorSpan)t);
             if (this.tokens == null)
             {
                 return false;
