@@ -11,7 +11,7 @@ using MeldeTia.Tools;
 using ZalmeZa;
 using GalleRio;
 
-internal class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendClient
+internal partial class CodeSource : Source, EditableBuffer, IUniversalSmartTagBackendClient
 {
 	protected CommentInfo CommentFormat;
 	private EventHandler DisposedEvent;

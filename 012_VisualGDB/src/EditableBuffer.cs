@@ -4,7 +4,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 /// Read access to the text of an open source buffer as the language service's components use it
 /// (parsing, adornments, declaration lookup), together with the colouring of its tokens.
 /// </summary>
-public interface EditableBuffer
+public interface EditableBuffer : ITextBuffer
 {
 	ColorSpan GetTokenColorInfo(int line, int col);
 
