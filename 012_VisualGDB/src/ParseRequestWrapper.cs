@@ -6,7 +6,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Dravidor.LanguageServices.Interfaces;
 using System;
 
-internal class ParseRequestWrapper : IParseInput
+internal partial class ParseRequestWrapper : IParseInput
 {
 	public string FileName { get { return request.FileName; } }
 	public string Text { get { return request.Text; } }
