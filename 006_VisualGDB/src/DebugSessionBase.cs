@@ -274,6 +274,12 @@ public abstract class DebugSessionBase : DebugSession, IDisposable
             case "initialized":
                 try
                 {
+                    // Breakpoints set before the adapter was ready are sent now, one set per kind and file.
+                    Breakpoint[] earlier;
+                    lock (_breakpoints)
+                        earlier = _breakpoints.GroupBy(b => b.Kind + "|" + b.File).Select(g => g.First()).ToArray();
+                    foreach (var bp in earlier)
+                        SyncBreakpoints(bp);
                     OnLaunched();
                     SendRequestAndWait("configurationDone", new JObject());
                     if (ShouldBreakInitially())
