@@ -46,7 +46,7 @@ namespace Core.Tests.Editor
 		public void EachDocumentKeepsOneTracker()
 		{
 			var properties = new PropertyCollection();
-			var buffer = FakeObject<ITextBuffer>.Create((m, a) => m == "get_Properties" ? properties : throw new NotSupportedException(m));
+			var buffer = FakeObject<Microsoft.VisualStudio.Text.ITextBuffer>.Create((m, a) => m == "get_Properties" ? properties : throw new NotSupportedException(m));
 			var tracker = ContextTracker.FromTextBuffer(null, buffer);
 			Assert.Same(tracker, ContextTracker.FromTextBuffer(null, buffer));
 			properties.RemoveProperty(typeof(ContextTracker));
