@@ -1,0 +1,88 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Core.Tests.CommandLine
+{
+    // The command-line program (VisualGDB.exe, beside the core library) run under Mono on a make
+    // project of two C files: its settings file gives "make" and "make clean" as the build and
+    // clean commands of the custom build subsystem, run on this computer with its gcc.
+    public class CommandLineBuildTests : IDisposable
+    {
+        const string Makefile = "demo: main.o util.o\n\tgcc -o demo main.o util.o\n\n%.o: %.c util.h\n\tgcc -c -o $@ $<\n\nclean:\n\trm -f demo main.o util.o\n";
+        const string Main = "#include <stdio.h>\n#include \"util.h\"\n\nint main(void)\n{\n    printf(\"twice 21 is %d\\n\", twice(21));\n    return 0;\n}\n";
+        const string Util = "#include \"util.h\"\n\nint twice(int v)\n{\n    return v * 2;\n}\n";
+        const string Settings = @"<?xml version=""1.0""?>
+<VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <ConfigurationName>Debug</ConfigurationName>
+  <Project xsi:type=""com.visualgdb.project.windows"" />
+  <Build xsi:type=""com.visualgdb.build.custom"">
+    <BuildCommand><Command>make</Command><WorkingDirectory>$(ProjectDir)</WorkingDirectory></BuildCommand>
+    <CleanCommand><Command>make</Command><Arguments>clean</Arguments><WorkingDirectory>$(ProjectDir)</WorkingDirectory></CleanCommand>
+    <MainBuildDirectory>$(ProjectDir)</MainBuildDirectory>
+  </Build>
+  <Debug xsi:type=""com.visualgdb.debug.local"" />
+</VisualGDBProjectSettings2>";
+
+        readonly string dir = Path.Combine(Path.GetTempPath(), "cmdline-" + Guid.NewGuid().ToString("N"));
+        readonly string settingsFile;
+
+        public CommandLineBuildTests()
+        {
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "Makefile"), Makefile);
+            File.WriteAllText(Path.Combine(dir, "main.c"), Main);
+            File.WriteAllText(Path.Combine(dir, "util.c"), Util);
+            File.WriteAllText(Path.Combine(dir, "util.h"), "int twice(int v);\n");
+            settingsFile = Path.Combine(dir, "demo-Debug.vgdbsettings");
+            File.WriteAllText(settingsFile, Settings);
+        }
+
+        public void Dispose() => Directory.Delete(dir, true);
+
+        // The program stands beside the core library, in the test's own folder or in the core
+        // project's output folder (the test folder, not the shadow copy that xunit loads from).
+        static string Program()
+        {
+            string own = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            string exe = Path.Combine(own, "VisualGDB.exe");
+            if (File.Exists(exe))
+                return exe;
+            string configuration = Path.GetFileName(Path.GetDirectoryName(own));
+            return Path.GetFullPath(Path.Combine(own, "..", "..", "..", "..", "build", "Core", "bin", configuration, "net48", "VisualGDB.exe"));
+        }
+
+        int Run(out string output, params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Program() + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+            {
+                WorkingDirectory = dir,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (var process = Process.Start(start))
+            {
+                var text = process.StandardOutput.ReadToEndAsync();
+                var error = process.StandardError.ReadToEndAsync();
+                bool ended = process.WaitForExit(120000);
+                if (!ended)
+                    process.Kill();
+                output = text.Result + error.Result;
+                Assert.True(ended, "the program did not end: " + output);
+                return process.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void AWrongArgumentIsRefusedBeforeAnythingRuns()
+        {
+            string output;
+            Assert.Equal(2, Run(out output, "/build", settingsFile, "/frobnicate"));
+
+            Assert.Contains("error: Unknown switch '/frobnicate'.", output);
+            Assert.False(File.Exists(Path.Combine(dir, "main.o")));
+        }
+    }
+}
