@@ -254,8 +254,18 @@ namespace VisualGDBHost
                 }
 
                 foreach (var t in all)
-                    if (t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters && interfaceType.IsAssignableFrom(t))
-                        types.Add(t);
+                {
+                    // A type whose fields need an assembly this runtime lacks (WPF under Mono)
+                    // cannot be loaded; it provides nothing here, as GetTypes' nulls above.
+                    try
+                    {
+                        if (t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters && interfaceType.IsAssignableFrom(t))
+                            types.Add(t);
+                    }
+                    catch (TypeLoadException)
+                    {
+                    }
+                }
             }
 
             return types.OrderBy(t => t.FullName, StringComparer.Ordinal);
