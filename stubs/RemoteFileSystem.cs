@@ -271,8 +271,17 @@ public class RemoteFileSystem : IDisposable
 		return new SshChannelStream(this, LibSsh2.Add(new LibSsh2.Channel(c.CreateCommand(commandText))), false, length);
 	}
 
+	DateTime lastKeepalive;
+
+	/// <summary>
+	/// Sends a keep-alive message once KeepaliveInterval has passed since the last one, as the
+	/// native library does, so callers may call it often; with no interval set it sends none.
+	/// </summary>
 	public void SendKeepalive()
 	{
+		if (KeepaliveInterval <= TimeSpan.Zero || DateTime.UtcNow - lastKeepalive < KeepaliveInterval)
+			return;
+		lastKeepalive = DateTime.UtcNow;
 		client?.SendKeepAlive();
 	}
 
