@@ -44,25 +44,34 @@ namespace Core.Tests.Terminal
             using (var session = server.Connect())
             {
                 // As MainWindowController.CreateNewTerminal and SessionWrapper.AttachChannelToControl
-                // open a tab; the keys typed go to the channel's input.
+                // open a tab: the shell's output goes to the terminal control, the keys typed to
+                // the channel's input.
                 var channel = session.OpenShellChannel(null, "xterm", TerminalColorMode.Default);
                 channel.SetColorMode(TerminalColorMode.TrueColor);
+                var terminal = new TerminalEmulatorControl2 { Width = 1200, Height = 600 };
                 var decoder = new Utf8Decoder();
-                var output = new StringBuilder();
-                ManualResetEvent printed = new ManualResetEvent(false), exited = new ManualResetEvent(false);
                 channel.StdoutHandler = (s, data, offset, length, stream) =>
                 {
-                    lock (output)
-                        if (output.Append(decoder.Decode(data, offset, length)).ToString().Contains("sum=42"))
-                            printed.Set();
+                    terminal.AppendCaptureText(decoder.Decode(data, offset, length));
+                    terminal.FeedData(data, offset, length);
                 };
                 // The tab closes when its shell ends.
+                var exited = new ManualResetEvent(false);
                 channel.ExitStatusHandler = status => exited.Set();
                 channel.ExchangeStreamsOnChannel(true);
-                channel.ResizeTerminal(120, 40, 0, 0);
+                channel.ResizeTerminal(terminal.GetSizeInChars().Width, terminal.GetSizeInChars().Height, 0, 0);
                 byte[] keys = Encoding.UTF8.GetBytes("echo sum=$((40+2))\r");
                 channel.In.Write(keys, 0, keys.Length);
-                Assert.True(printed.WaitOne(20000), output.ToString());
+
+                // The control shows queued output on its own thread, here the test's.
+                string screen = "";
+                for (int i = 0; i < 200 && !screen.Contains("sum=42"); i++)
+                {
+                    Thread.Sleep(100);
+                    terminal.FlushOutput();
+                    screen = string.Join("\n", Enumerable.Range(0, terminal.TopLine + terminal.CursorPosition.Y + 1).Select(terminal.GetLineText));
+                }
+                Assert.Contains("echo sum=$((40+2))\nsum=42\n", screen);
 
                 keys = Encoding.UTF8.GetBytes("exit\r");
                 channel.In.Write(keys, 0, keys.Length);
