@@ -9,10 +9,10 @@ namespace SmarTTY.GUI
 	/// <summary>
 	/// The terminal program. It starts on the connection list (ConnectionSelectionWindow), which
 	/// reads the command line itself: /ssh:file connects with the settings saved in the file
-	/// (/host:name overriding its host), /job:file runs a job file's connection, and a bare
-	/// argument names a saved connection. An SSH connection opens the main window; a serial or
-	/// telnet connection opens a raw terminal window. The program ends when its last window
-	/// closes.
+	/// (/host:name overriding its host), /job:file opens a job file's connection and runs its
+	/// command in the first terminal, and a bare argument names a saved connection. An SSH
+	/// connection opens the main window; a serial or telnet connection opens a raw terminal
+	/// window. The program ends when its last window closes.
 	/// </summary>
 	public class App : Application
 	{
@@ -32,7 +32,7 @@ namespace SmarTTY.GUI
 			var controller = selection.Controller;
 			Window main = null;
 			if (controller.CreatedSession != null)
-				main = new MainWindow(controller.CreatedSession, controller.SelectedSettings);
+				main = new MainWindow(controller.CreatedSession, controller.SelectedSettings, controller.Job);
 			else if (controller.PendingRawConnectionSettings != null)
 				main = CreateRawTerminalWindow(controller.PendingRawConnectionSettings);
 

@@ -31,11 +31,17 @@ namespace SmarTTY.GUI
 			Controller.OnLastSessionClosed += () => Dispatcher.BeginInvoke(new Action(Close));
 		}
 
-		/// <summary>Opens the window on a connected session, with one terminal tab.</summary>
-		public MainWindow(SshConnectionWorker session, SSHConnectionSettings settings)
+		/// <summary>
+		/// Opens the window on a connected session, with one terminal tab; a job's command runs in
+		/// that tab (echoed there when the job asks for it).
+		/// </summary>
+		public MainWindow(SshConnectionWorker session, SSHConnectionSettings settings, SmarTTYJob job = null)
 			: this()
 		{
-			Controller.AddSession(session, settings, createFirstPage: true);
+			bool runsCommand = !string.IsNullOrEmpty(job?.Command);
+			var wrapper = Controller.AddSession(session, settings, createFirstPage: !runsCommand);
+			if (runsCommand)
+				wrapper.CreateNewTerminalPage(false, new InitialCommand(job.Command, job.EchoInitialCommand));
 		}
 
 		protected override void OnClosing(CancelEventArgs e)
