@@ -111,8 +111,10 @@ namespace VisualTTY.Backend
 					UseProxy(session, settings, proxyAuth);
 
 				Report("Authenticating as " + settings.UserName + "...", null);
-				// A password not given by the caller is asked for through AskForPassword.
+				// A password not given by the caller is the saved one, else asked for through AskForPassword.
 				bool usesKey = settings.AuthenticationType != AuthType.Password;
+				if (!usesKey && password == null && settings.EncryptedSavedPassword != null)
+					password = PasswordProtector.DecryptPassword(settings.EncryptedSavedPassword, "com.dravidor.smartty.passwords");
 
 				string keyFile = usesKey ? GetKeyFile(settings) : null;
 				for (bool askedProxy = false; ; )
