@@ -134,12 +134,22 @@ class MessageDialogs
 
 		try
 		{
-			new AdvancedMessageBox(args.Length == 0 ? message : string.Format(message, args), ProductName, AdvancedMessageBox.MessageBoxImageType.Error, null, (AdvancedMessageBox.ButtonDescription)DialogResult.OK).ShowDialog();
+			ShowErrorBox(args.Length == 0 ? message : string.Format(message, args));
 		}
 		catch
 		{
 			MessageBox.Show(string.Format(message, args), ProductName, MessageBoxButtons.OK, MessageBoxIcon.Hand);
 		}
+	}
+
+	/// <summary>
+	/// The WPF box stands in a method of its own: a runtime without WPF (Mono) cannot compile a
+	/// method that names it, so ShowError's console branch runs there and only this call fails,
+	/// into ShowError's fallback.
+	/// </summary>
+	static void ShowErrorBox(string text)
+	{
+		new AdvancedMessageBox(text, ProductName, AdvancedMessageBox.MessageBoxImageType.Error, null, (AdvancedMessageBox.ButtonDescription)DialogResult.OK).ShowDialog();
 	}
 
 	/// <summary>

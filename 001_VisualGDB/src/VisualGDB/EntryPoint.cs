@@ -21,13 +21,15 @@ namespace VisualGDB
         public const int ExitError = 3;
 
         /// <summary>
-        /// Runs the command line and returns its exit code, which it also sets as the process's
-        /// exit code (the programs' Main methods return nothing).
+        /// Runs the command line and ends the process with its exit code (the programs' Main
+        /// methods return nothing). The process is ended here because the connection service
+        /// threads of the host contexts are foreground threads that stop only when the main thread
+        /// has died, which a runtime waiting for foreground threads at exit (Mono) never sees.
         /// </summary>
         public static int Main(string[] args)
         {
             int result = Run(args, Console.Out, Console.Error);
-            Environment.ExitCode = result;
+            Environment.Exit(result);
             return result;
         }
 
