@@ -6,8 +6,9 @@ using Xunit;
 namespace Core.Tests.CommandLine
 {
     // The command-line program (VisualGDB.exe, beside the core library) run under Mono on a make
-    // project of two C files: its settings file gives "make" and "make clean" as the build and
-    // clean commands of the custom build subsystem, run on this computer with its gcc.
+    // project of two C files: its settings file (a Linux project with no build host, so built on
+    // this computer) gives "make" and "make clean" as the build and clean commands of the custom
+    // build subsystem, run with this computer's gcc.
     public class CommandLineBuildTests : IDisposable
     {
         const string Makefile = "demo: main.o util.o\n\tgcc -o demo main.o util.o\n\n%.o: %.c util.h\n\tgcc -c -o $@ $<\n\nclean:\n\trm -f demo main.o util.o\n";
@@ -16,13 +17,13 @@ namespace Core.Tests.CommandLine
         const string Settings = @"<?xml version=""1.0""?>
 <VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
   <ConfigurationName>Debug</ConfigurationName>
-  <Project xsi:type=""com.visualgdb.project.windows"" />
+  <Project xsi:type=""com.visualgdb.project.linux"" />
   <Build xsi:type=""com.visualgdb.build.custom"">
     <BuildCommand><Command>make</Command><WorkingDirectory>$(ProjectDir)</WorkingDirectory></BuildCommand>
     <CleanCommand><Command>make</Command><Arguments>clean</Arguments><WorkingDirectory>$(ProjectDir)</WorkingDirectory></CleanCommand>
     <MainBuildDirectory>$(ProjectDir)</MainBuildDirectory>
   </Build>
-  <Debug xsi:type=""com.visualgdb.debug.local"" />
+  <Debug xsi:type=""com.visualgdb.debug.remote"" />
 </VisualGDBProjectSettings2>";
 
         readonly string dir = Path.Combine(Path.GetTempPath(), "cmdline-" + Guid.NewGuid().ToString("N"));
@@ -62,6 +63,10 @@ namespace Core.Tests.CommandLine
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
+            // The unattended-build variable (the default of the settings' UnattendedBuildVariable)
+            // tells the program that no user is there: its messages, the licence notice among
+            // them, go to the console instead of message boxes.
+            start.EnvironmentVariables["AGENT_WORKFOLDER"] = dir;
             using (var process = Process.Start(start))
             {
                 var text = process.StandardOutput.ReadToEndAsync();
@@ -73,6 +78,48 @@ namespace Core.Tests.CommandLine
                 Assert.True(ended, "the program did not end: " + output);
                 return process.ExitCode;
             }
+        }
+
+        [Fact]
+        public void BuildsTheProjectWithGcc()
+        {
+            string output;
+            Assert.True(Run(out output, "/build", settingsFile, "/config:Debug", "/noinline") == 0, output);
+
+            Assert.Contains("gcc -o demo main.o util.o", output);
+            Assert.Contains("========== Build: succeeded ==========", output);
+            using (var demo = Process.Start(new ProcessStartInfo(Path.Combine(dir, "demo")) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                Assert.Equal("twice 21 is 42", demo.StandardOutput.ReadLine());
+                demo.WaitForExit();
+            }
+        }
+
+        [Fact]
+        public void CleanRemovesWhatTheBuildMade()
+        {
+            string output;
+            Assert.True(Run(out output, "/build", settingsFile, "/config:Debug", "/noinline") == 0, output);
+            Assert.True(File.Exists(Path.Combine(dir, "util.o")));
+
+            Assert.True(Run(out output, "/clean", settingsFile, "/config:Debug", "/noinline") == 0, output);
+            Assert.Contains("rm -f demo main.o util.o", output);
+            Assert.False(File.Exists(Path.Combine(dir, "demo")));
+            Assert.False(File.Exists(Path.Combine(dir, "util.o")));
+            Assert.True(File.Exists(Path.Combine(dir, "util.c")));
+        }
+
+        [Fact]
+        public void ABuildThatFailsOnASourceErrorShowsTheCompilersMessage()
+        {
+            File.WriteAllText(Path.Combine(dir, "util.c"), "#include \"util.h\"\n\nint twice(int v)\n{\n    return v * 2\n}\n");
+
+            string output;
+            Assert.Equal(1, Run(out output, "/build", settingsFile, "/config:Debug", "/noinline"));
+
+            Assert.Contains("util.c(5,17): error: expected", output);
+            Assert.Contains("========== Build: failed ==========", output);
+            Assert.False(File.Exists(Path.Combine(dir, "demo")));
         }
 
         [Fact]
