@@ -23,8 +23,9 @@ namespace VisualGDB
         /// <summary>
         /// Runs the command line and ends the process with its exit code (the programs' Main
         /// methods return nothing). The process is ended here because the connection service
-        /// threads of the host contexts are foreground threads that stop only when the main thread
-        /// has died, which a runtime waiting for foreground threads at exit (Mono) never sees.
+        /// threads of the host contexts (the default one and ours) are foreground threads that,
+        /// outside MSBuild and undisposed, stop only when the main thread has died, which a runtime
+        /// waiting for foreground threads at exit (Mono) never reports.
         /// </summary>
         public static int Main(string[] args)
         {
