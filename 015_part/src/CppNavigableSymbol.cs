@@ -18,7 +18,7 @@ internal class CppNavigableSymbol : INavigableSymbol
 		}
 	}
 
-	public CppNavigableSymbol(CppAuthoringScope scope, IVsTextView textView, SnapshotSpan symbolSpan)
+	public CppNavigableSymbol(CodeMapAuthoringScope scope, IVsTextView textView, SnapshotSpan symbolSpan)
 	{
 		this.scope = scope;
 		this.symbolSpan = symbolSpan;
@@ -48,7 +48,7 @@ internal class CppNavigableSymbol : INavigableSymbol
 		this.scope.Goto(VSConstants.VSStd97CmdID.GotoDefn, this.textView, line, column, out span);
 	}
 
-	private readonly CppAuthoringScope scope;
+	private readonly CodeMapAuthoringScope scope;
 	private readonly IVsTextView textView;
 	private readonly SnapshotSpan symbolSpan;
 	private readonly IEnumerable<INavigableRelationship> relationships;

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel.Composition;
 using System.Threading;
 using System.Threading.Tasks;
-using DiagnosticLogs;
+using Diagnostics2;
 using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Package;
@@ -16,7 +16,7 @@ using Microsoft.VisualStudio.Utilities;
 [ContentTypeAttribute("C/C++ (VisualKernel)")]
 public class CppNavigableSymbolSourceProvider : INavigableSymbolSourceProvider
 {
-	public INavigableSymbolSource TryCreateNavigableSymbolSource(ITextView textView, ITextBuffer buffer)
+	public INavigableSymbolSource TryCreateNavigableSymbolSource(ITextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer)
 	{
 		INavigableSymbolSource result;
 		try
@@ -52,7 +52,7 @@ public class CppNavigableSymbolSourceProvider : INavigableSymbolSourceProvider
 
 internal class CppNavigableSymbolSource : INavigableSymbolSource, IDisposable
 {
-	public CppNavigableSymbolSource(IVsTextView textView, ITextBuffer buffer)
+	public CppNavigableSymbolSource(IVsTextView textView, Microsoft.VisualStudio.Text.ITextBuffer buffer)
 	{
 		this.textView = textView;
 		this.buffer = buffer;
@@ -70,13 +70,13 @@ internal class CppNavigableSymbolSource : INavigableSymbolSource, IDisposable
 	{
 		try
 		{
-			if (!this.buffer.Properties.ContainsProperty(typeof(CompletionHost)))
+			if (!this.buffer.Properties.ContainsProperty(typeof(CodeSource)))
 			{
 				TraceLog.b("No backend client found. Could not create the PeekableItemSource");
 			}
 			else
 			{
-				CompletionHost host = this.buffer.Properties.GetProperty<CompletionHost>(typeof(CompletionHost));
+				CodeSource host = this.buffer.Properties.GetProperty<CodeSource>(typeof(CodeSource));
 				if (host == null)
 				{
 					TraceLog.b("No source associated with " + this.buffer?.ToString() + ". Cannot create a peekable item source.");
@@ -87,14 +87,14 @@ internal class CppNavigableSymbolSource : INavigableSymbolSource, IDisposable
 					// The trigger span may come from an older snapshot, so it is moved to the
 					// current one before positions are used.
 					SnapshotSpan snapshotSpan = triggerSpan.TranslateTo(this.buffer.CurrentSnapshot, SpanTrackingMode.EdgeInclusive);
-					CompletionHost.ParseResultSpan symbolRange;
-					ParseRequest parseRequest = host.c1(snapshotSpan.Start.Position, out symbolRange);
+					CodeSource.CharRange symbolRange;
+					ParseRequest parseRequest = host.CreateParseRequestAt(snapshotSpan.Start.Position, out symbolRange);
 					// Parsing runs on the thread pool so the caller's thread is not blocked.
 					AuthoringScope scope = await Task.Run(() => host.LanguageService.ParseSource(parseRequest));
-					// The range ends are inclusive: b = 10 and a = 14 give length 5. The span is
+					// The range ends are inclusive: Start = 10 and End = 14 give length 5. The span is
 					// built on the current snapshot, which may be newer than the one translated
 					// above.
-					return new CppNavigableSymbol(scope as CppAuthoringScope, this.textView, new SnapshotSpan(this.buffer.CurrentSnapshot, symbolRange.b, symbolRange.a - symbolRange.b + 1));
+					return new CppNavigableSymbol(scope as CodeMapAuthoringScope, this.textView, new SnapshotSpan(this.buffer.CurrentSnapshot, symbolRange.Start, symbolRange.End - symbolRange.Start + 1));
 				}
 			}
 		}
@@ -107,5 +107,5 @@ internal class CppNavigableSymbolSource : INavigableSymbolSource, IDisposable
 
 	private readonly IVsTextView textView;
 
-	private ITextBuffer buffer;
+	private Microsoft.VisualStudio.Text.ITextBuffer buffer;
 }
