@@ -88,7 +88,7 @@ internal class CppNavigableSymbolSource : INavigableSymbolSource, IDisposable
 					// current one before positions are used.
 					SnapshotSpan snapshotSpan = triggerSpan.TranslateTo(this.buffer.CurrentSnapshot, SpanTrackingMode.EdgeInclusive);
 					CodeSource.CharRange symbolRange;
-					ParseRequest parseRequest = host.CreateParseRequestAt(snapshotSpan.Start.Position, out symbolRange);
+					Microsoft.VisualStudio.Package.ParseRequest parseRequest = host.CreateParseRequestAt(snapshotSpan.Start.Position, out symbolRange);
 					// Parsing runs on the thread pool so the caller's thread is not blocked.
 					AuthoringScope scope = await Task.Run(() => host.LanguageService.ParseSource(parseRequest));
 					// The range ends are inclusive: Start = 10 and End = 14 give length 5. The span is
