@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using MeldeTia.Tools;
 using VelmeNex.WPF.Basics;
-using VisualGDB.Backend.Embedded.MemoryExplorer.MemoryExplorerStackAnalyzerController.ExplicitRuleDatabase;
+using static VisualGDB.Backend.Embedded.MemoryExplorer.MemoryExplorerStackAnalyzerController.ExplicitRuleDatabase;
 using VisualGDB.GUI.WPF;
 
 namespace VisualGDB.Add_In.Tool_Windows.WPF.PopupWindows
