@@ -65,7 +65,7 @@ internal partial class AddInController : IDisposable
 		_Host = host;
 		toolWindowHost = new ActivationMapper();
 		_ProjectLocator = new ProjectLocatorAdapter(new ConfigurationResolver());
-		tracingHost = new TracingHost();
+		tracingHost = new TracingHost(this);
 
 		if (package.ProjectLoadMonitor != null)
 			package.ProjectLoadMonitor.ProjectClosing += OnProjectClosing;
