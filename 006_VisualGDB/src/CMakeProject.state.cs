@@ -23,12 +23,6 @@ internal partial class CMakeProject
 	public const string SelectedTargetArgsVariable = "SelectedCMakeTargetArgs";
 	public const string SelectedTargetLaunchDirVariable = "SelectedCMakeTargetLaunchDir";
 
-	/// <summary>
-	/// The root of the project tree: the configuration selector until a code model is loaded, then
-	/// the project item that shows it.
-	/// </summary>
-	IProjectNode2 _RootNode;
-
 	/// <summary>The configuration VS has made active; null until it sets one.</summary>
 	CMakeBuildConfiguration _ActiveConfiguration;
 

@@ -19,7 +19,7 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompatibleProjectHost
 {
 	StatusUpdate _Status = new StatusUpdate(BuildState.NotStarted, false);
-	IProjectNode2 _RootNode;
+	protected IProjectNode2 _RootNode;
 	ProjectIntelliSense _IntelliSense;
 	ITopSourceBarModel _TopSourceBarModel;
 	SccInformation _SourceControlInfo;
@@ -42,6 +42,7 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 		{
 			_Status = value ?? new StatusUpdate(BuildState.NotStarted, false);
 			StatusChanged?.Invoke(this, EventArgs.Empty);
+			NotifyLoadStatusChanged();
 		}
 	}
 
@@ -92,6 +93,7 @@ internal abstract partial class ProjectBase : IDisposable, IClangJalsaVioCompati
 				return;
 			_RootNode = value;
 			RootNodeChanged?.Invoke(this, EventArgs.Empty);
+			NotifyLoadStatusChanged();
 		}
 	}
 

@@ -28,5 +28,18 @@ namespace ObraVik.VSPackage
 		{
 			Settings = options ?? throw new ArgumentNullException(nameof(options));
 		}
+
+		ProjectHost _Icons;
+
+		/// <summary>The icons and property editors of the CMake projects' trees.</summary>
+		internal ProjectHost Icons => _Icons ?? (_Icons = new ProjectHost(new ProjectHost.ImageTypeSet
+		{
+			PrimaryImageType = Settings.ItemsPageType,
+			ProviderImageType = Settings.DebugPageType,
+			BuildImageType = Settings.HeadersPageType,
+			DefaultImageType = Settings.AdvancedPageType,
+			ExtraImageType = Settings.DeploymentPageType,
+			TypeByName = Settings.PageTypes
+		}));
 	}
 }

@@ -21,5 +21,10 @@ namespace ObraVik.VSPackage
 		{
 			Settings = options ?? throw new ArgumentNullException(nameof(options));
 		}
+
+		ProjectImageList _Icons;
+
+		/// <summary>The icons of the kernel projects' trees, which also carry the designer type the projects report.</summary>
+		internal ProjectImageList Icons => _Icons ?? (_Icons = new ProjectImageList(new ProjectImageList.ImageTypeHandle { ImageType = Settings.DesignerFactoryType }));
 	}
 }

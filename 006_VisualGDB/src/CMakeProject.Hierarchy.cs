@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using VisualGDB.Common_GUI.WPF;
+
+/// <summary>
+/// What the project hierarchy reads of a CMake project beyond ProjectBase: its GUID and how far
+/// loading its code model has come (the project's own state, which ProjectStateChanged reports).
+/// </summary>
+internal partial class CMakeProject
+{
+	public override Guid GetProjectGuid() => ProjectGuid;
+
+	/// <summary>Loading while CMake configures, failed with the last error, finished with nothing to show once the code model is loaded.</summary>
+	public override ProjectLoadStatus GetLoadStatus()
+	{
+		string name = Path.GetFileNameWithoutExtension(ProjectFilePath);
+		switch (_Status.c)
+		{
+			case BuildMode.a:
+				return new ProjectLoadStatus(false, false, new BasicStatusMessage("Loading " + name + "...", -1.0));
+			case BuildMode.b:
+				return new ProjectLoadStatus(true, true, new BasicStatusMessage(StatusReportType.Error, "Failed to load " + name + (_LastError == null ? "" : ": " + _LastError.Message), _LastError));
+			default:
+				return new ProjectLoadStatus(true, false, null);
+		}
+	}
+}
