@@ -461,7 +461,7 @@ namespace VisualGDB.VSPackage
                     var vsVer = new VisualKernelHost.DelayPair(12, 2013);
                     // The previous locator is kept so Dispose can restore it.
                     _FallbackHost = ServiceLocator.Instance;
-                    ServiceLocator.Instance = Host = new VisualKernelHost(this, vsVer, HostHelpers.DefaultContext as HostHelpers.HostContext ?? new HostHelpers.HostContext(null));
+                    ServiceLocator.Instance = Host = new VisualKernelHost(this, vsVer, new HostSettings());
 
                     if (Host.GuiTestingEnabled)
                     {

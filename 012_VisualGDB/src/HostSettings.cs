@@ -1,0 +1,14 @@
+/// <summary>
+/// The host context of the add-in inside the IDE. Its session host finds the subsystems (and with
+/// them the types of the settings files) in the add-in's library, as the command-line program's
+/// host does; it becomes the process's context, so that settings read anywhere in the add-in
+/// (HostHelpers.AppServices) know those types.
+/// </summary>
+internal class HostSettings : HostHelpers.HostContext
+{
+	public HostSettings()
+		: base(new VisualGDBHost.CommandLineHost())
+	{
+		HostHelpers.DefaultContext = this;
+	}
+}
