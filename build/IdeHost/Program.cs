@@ -11,8 +11,10 @@ namespace IdeHost
     /// The example IDE host: creates the add-in's package, sites it with the IDE services of
     /// stubs/IdeHost (IVsPackage.SetSite, which initializes it), and invokes a command of the
     /// package's command group through the package's own command service, as the IDE does when a
-    /// menu item is clicked. IdeHost.exe &lt;command id or name&gt;. Exit code: 0 the command ran,
-    /// 2 a wrong argument, 3 the package did not initialize, 4 no handler has the command.
+    /// menu item is clicked. IdeHost.exe &lt;command id or name&gt; [project file...];
+    /// the project files are opened in the host's solution first. Exit code: 0 the command ran,
+    /// 2 a wrong argument, 3 the package did not initialize, 4 no handler has the command, 5 the
+    /// command failed in a way the package could not report.
     /// </summary>
     static class Program
     {
@@ -20,14 +22,14 @@ namespace IdeHost
         static int Main(string[] args)
         {
             CommandGroupId command;
-            if (args.Length != 1 || !Enum.TryParse(args[0], out command))
+            if (args.Length < 1 || !Enum.TryParse(args[0], out command))
             {
-                Console.Error.WriteLine("usage: IdeHost.exe <command id or name>");
+                Console.Error.WriteLine("usage: IdeHost.exe <command id or name> [project file...]");
                 return 2;
             }
             AppDomain.CurrentDomain.AssemblyResolve += ResolveStandIn;
             // The IDE's process ends with its main window, whatever threads the package started.
-            Environment.Exit(Run(command));
+            Environment.Exit(Run(command, args.Skip(1).ToArray()));
             return 0;
         }
 
@@ -39,11 +41,21 @@ namespace IdeHost
             return File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
         }
 
-        static int Run(CommandGroupId command)
+        static int Run(CommandGroupId command, string[] projectFiles)
         {
+            // The package's log (Diagnostics2) goes to the trace listeners, here the error stream.
+            System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener(true));
             var ide = new IdeServiceProvider();
             ide.Add(typeof(SVsActivityLog), new ActivityLog());
             ide.Add(typeof(SVsShellMonitorSelection), new MonitorSelection());
+            ide.Add(typeof(Microsoft.VisualStudio.OLE.Interop.SOleComponentManager), new OleComponentManager());
+            var solution = new Solution();
+            solution.AddProjectTypesOf(typeof(VisualKernelPackage));
+            ide.Add(typeof(SVsSolution), solution);
+            ide.Add(typeof(SVsRegisterProjectTypes), solution);
+            ide.Add(typeof(SVsRegisterEditors), new EditorRegistry());
+            // No one answers dialogs here: the package reports to the console, as on a build agent.
+            Environment.SetEnvironmentVariable(HostHelpers.DefaultContext.AppSettings.Common.Build.UnattendedBuildVariable, Environment.CurrentDirectory);
             var package = new VisualKernelPackage();
             try
             {
@@ -58,9 +70,33 @@ namespace IdeHost
             }
             Console.WriteLine("package: initialized: " + package.Initialized);
 
+            foreach (var file in projectFiles)
+            {
+                try
+                {
+                    solution.OpenProject(Path.GetFullPath(file));
+                    Console.WriteLine("solution: opened " + file);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("solution: cannot open " + file + ": " + ex.Message);
+                }
+            }
+
             var commands = (IMenuCommandService)((IServiceProvider)package).GetService(typeof(IMenuCommandService));
             var id = new CommandID(typeof(CommandGroupId).GUID, (int)command);
-            if (commands == null || !commands.GlobalInvoke(id))
+            bool found;
+            try
+            {
+                found = commands != null && commands.GlobalInvoke(id);
+            }
+            catch (Exception ex)
+            {
+                // The package reports its errors in WPF dialogs, which cannot be loaded here.
+                Console.WriteLine("command " + (int)command + ": failed: " + ex.GetType().Name + ": " + ex.Message);
+                return 5;
+            }
+            if (!found)
             {
                 Console.WriteLine("command " + (int)command + ": no handler is registered");
                 return package.Initialized ? 4 : 3;
