@@ -37,7 +37,8 @@ namespace IdeHost
         {
             Guid type, iid = typeof(IVsHierarchy).GUID;
             IntPtr project;
-            ErrorHandler.ThrowOnFailure(GetProjectTypeGuid(0, path, out type));
+            if (ErrorHandler.Failed(GetProjectTypeGuid(0, path, out type)))
+                throw new Exception("no project type is registered for " + Path.GetExtension(path) + " files");
             ErrorHandler.ThrowOnFailure(CreateProject(ref type, path, Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path), (uint)__VSCREATEPROJFLAGS.CPF_OPENFILE, ref iid, out project));
             try
             {

@@ -1,0 +1,57 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Core.Tests.IdeHost
+{
+    // The example IDE host (IdeHost.exe, beside the core library) run under Mono: it sites the
+    // package with the IDE stand-ins, the package initializes and registers its commands, and a
+    // command id of its command table reaches the package's handler (which then loads the add-in),
+    // while an id that the package did not register has no handler.
+    public class IdeHostTests
+    {
+        // The host stands in the core project's output folder, with its WPF stand-ins beside it
+        // (not in the test's folder, where the reference copies the program alone).
+        static string Program()
+        {
+            string own = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            string configuration = Path.GetFileName(Path.GetDirectoryName(own));
+            return Path.GetFullPath(Path.Combine(own, "..", "..", "..", "..", "build", "Core", "bin", configuration, "net48", "IdeHost.exe"));
+        }
+
+        static int Run(string command, out string output)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Program() + "\" " + command)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (var process = Process.Start(start))
+            {
+                var text = process.StandardOutput.ReadToEndAsync();
+                var error = process.StandardError.ReadToEndAsync();
+                bool ended = process.WaitForExit(120000);
+                if (!ended)
+                    process.Kill();
+                output = text.Result;
+                Assert.True(ended, "the host did not end: " + output + error.Result);
+                return process.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void ThePackageInitializesAndACommandOfItsTableReachesItsHandler()
+        {
+            string output;
+            int registered = Run("4150", out output);
+            Assert.Contains("package: initialized: True", output);
+            Assert.NotEqual(4, registered);
+            Assert.DoesNotContain("no handler is registered", output);
+
+            Assert.Equal(4, Run("4151", out output));
+            Assert.Contains("command 4151: no handler is registered", output);
+        }
+    }
+}
