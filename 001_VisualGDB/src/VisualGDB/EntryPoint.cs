@@ -21,13 +21,16 @@ namespace VisualGDB
         public const int ExitError = 3;
 
         /// <summary>
-        /// Runs the command line and returns its exit code, which it also sets as the process's
-        /// exit code (the programs' Main methods return nothing).
+        /// Runs the command line and ends the process with its exit code (the programs' Main
+        /// methods return nothing). The process is ended here because the connection service
+        /// threads of the host contexts (the default one and ours) are foreground threads that,
+        /// outside MSBuild and undisposed, stop only when the main thread has died, which a runtime
+        /// waiting for foreground threads at exit (Mono) never reports.
         /// </summary>
         public static int Main(string[] args)
         {
             int result = Run(args, Console.Out, Console.Error);
-            Environment.ExitCode = result;
+            Environment.Exit(result);
             return result;
         }
 
