@@ -3,28 +3,41 @@ using System.Linq;
 using BSPEngine;
 using MeldeTia.Tools;
 using VelmeNex.WPF.FilesAndLists;
+using ZalmeZa.Commands;
 
 internal partial class RemoteContext
 {
 	/// <summary>
 	/// A machine the debug method's tools run on, as the debug method settings see it while it is
-	/// being configured: the connection to it, the remote hosting parameters chosen for the
-	/// method, file browsing and listing, and remote commands. With ownsController, disposing the
-	/// context closes the connection.
+	/// being configured (or the project's debug host, as the debug method's tools see it): the
+	/// connection to it, the remote hosting parameters chosen for the method, file browsing and
+	/// listing, and remote commands. With ownsController, disposing the context closes the connection.
 	/// </summary>
 	public class RemoteHostingContext : IRemoteHostingContext, IDisposable
 	{
-		readonly TargetController _Controller;
+		readonly RemoteHostSettings _Host;
+		readonly Func<TargetController> _Connect;
+		TargetController _Controller;
 		readonly bool _OwnsController;
 
 		public RemoteHostingContext(TargetController controller, RemoteHostingParameters parameters, bool ownsController)
+			: this((controller ?? throw new ArgumentNullException(nameof(controller))).RemoteSettings, () => controller, parameters, ownsController)
 		{
-			_Controller = controller ?? throw new ArgumentNullException(nameof(controller));
+			_Controller = controller;
+		}
+
+		/// <summary>A context that connects to the host the first time a command needs it.</summary>
+		public RemoteHostingContext(RemoteHostSettings host, Func<TargetController> connect, RemoteHostingParameters parameters, bool ownsController)
+		{
+			_Host = host;
+			_Connect = connect;
 			Parameters = parameters ?? new RemoteHostingParameters { Mode = RemoteToolMode.Auto };
 			_OwnsController = ownsController;
 		}
 
-		public string HostName => _Controller.RemoteSettings?.HostName;
+		public TargetController Controller => _Controller ?? (_Controller = _Connect());
+
+		public string HostName => _Host?.HostName;
 
 		public RemoteHostingParameters Parameters { get; }
 
@@ -34,13 +47,13 @@ internal partial class RemoteContext
 		public string BrowseForFiles(string initialDirectory, string title, string filter)
 		{
 			var request = new FileBrowseRequest { InitialDir = initialDirectory, Title = title ?? "Select a file on " + HostName, Filter = filter };
-			return HostHelpers.InvokeWithResult(() => new RemoteFSAccessor(_Controller.RemoteSettings).BrowseFile(request));
+			return HostHelpers.InvokeWithResult(() => new RemoteFSAccessor(_Host).BrowseFile(request));
 		}
 
 		public string[] GetFilesInDirectory(string directory, bool recursive)
 		{
 			string args = "\"" + directory.Replace("\"", "\\\"") + "\"" + (recursive ? "" : " -maxdepth 1") + " -type f";
-			var lines = _Controller.ExecuteArray(out int code, "find", args);
+			var lines = Controller.ExecuteArray(out int code, "find", args);
 			if (code != 0 || lines == null)
 				throw new Exception("Cannot list " + directory + " on " + HostName);
 			return lines.Where(l => !string.IsNullOrWhiteSpace(l)).ToArray();
@@ -53,11 +66,11 @@ internal partial class RemoteContext
 			switch (command)
 			{
 				case RemoteCommand.Shell shell:
-					output = _Controller.ExecuteArray(out exitCode, "sh", "-c \"" + shell.CommandLine.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
+					output = Controller.ExecuteArray(out exitCode, "sh", "-c \"" + shell.CommandLine.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
 					break;
 				case RemoteCommand.Script script:
-					string path = _Controller.UploadTempFile("debug-method-script.sh", script.Text);
-					output = _Controller.ExecuteArray(out exitCode, "sh", "\"" + path + "\"");
+					string path = Controller.UploadTempFile("debug-method-script.sh", script.Text);
+					output = Controller.ExecuteArray(out exitCode, "sh", "\"" + path + "\"");
 					break;
 				default:
 					throw new NotSupportedException("Unknown remote command: " + command);
@@ -79,7 +92,7 @@ internal partial class RemoteContext
 		public void Dispose()
 		{
 			if (_OwnsController)
-				_Controller.Dispose();
+				_Controller?.Dispose();
 		}
 	}
 }

@@ -45,7 +45,7 @@ internal partial class RemoteContext : DebugStartServiceBase, IDebugStartService
 
 		// The project's alternate (debug) host, when it has one, is where the tools run.
 		if (project != null && RemoteHostSettings.IsValid(project.AlternateRemoteHost))
-			RemoteContext = new HostContext(project.AlternateRemoteHost, project);
+			RemoteContext = new RemoteHostingContext(project.AlternateRemoteHost, () => project.GetRemoteHost(project.AlternateRemoteHost, true) ?? throw new Exception("Cannot connect to " + project.AlternateRemoteHost.UserFriendlyHostName), null, false);
 	}
 
 	public Dictionary<string, string> SystemDictionary { get; }
@@ -181,7 +181,7 @@ internal partial class RemoteContext : DebugStartServiceBase, IDebugStartService
 	/// </summary>
 	public IExternalToolInstance LaunchCommandLineTool(CommandLineToolLaunchInfo info)
 	{
-		if (info.RemoteHost is HostContext host)
+		if (info.RemoteHost is RemoteHostingContext host)
 			return Track(ExternalTool.StartRemote(info, host.Controller));
 		return Track(ExternalTool.StartLocal(info));
 	}
@@ -459,74 +459,6 @@ internal partial class RemoteContext : DebugStartServiceBase, IDebugStartService
 		{
 			_Process?.Dispose();
 			_Session?.Dispose();
-		}
-	}
-
-	/// <summary>The project's debug host, as the debug method's tools see it.</summary>
-	class HostContext : IRemoteHostingContext
-	{
-		readonly RemoteHostSettings _Host;
-		readonly ProjectContext4 _Project;
-		TargetController _Controller;
-
-		public HostContext(RemoteHostSettings host, ProjectContext4 project)
-		{
-			_Host = host;
-			_Project = project;
-		}
-
-		public TargetController Controller => _Controller ?? (_Controller = _Project.GetRemoteHost(_Host, true) ?? throw new Exception("Cannot connect to " + _Host.UserFriendlyHostName));
-
-		public string HostName => _Host.HostName;
-
-		public RemoteHostingParameters Parameters { get; } = new RemoteHostingParameters { Mode = RemoteToolMode.Auto };
-
-		/// <summary>
-		/// Lets the user pick a file on the host in the remote file browser; null when cancelled.
-		/// </summary>
-		public string BrowseForFiles(string initialDirectory, string title, string filter)
-		{
-			var request = new FileBrowseRequest { InitialDir = initialDirectory, Title = title ?? "Select a file on " + HostName, Filter = filter };
-			return HostHelpers.InvokeWithResult(() => new RemoteFSAccessor(_Host).BrowseFile(request));
-		}
-
-		public string[] GetFilesInDirectory(string directory, bool recursive)
-		{
-			string args = "\"" + directory.Replace("\"", "\\\"") + "\"" + (recursive ? "" : " -maxdepth 1") + " -type f";
-			var lines = Controller.ExecuteArray(out int code, "find", args);
-			if (code != 0 || lines == null)
-				throw new Exception("Cannot list " + directory + " on " + HostName);
-			return lines.Where(l => !string.IsNullOrWhiteSpace(l)).ToArray();
-		}
-
-		public RemoteCommandRunResult RunRemoteCommand(RemoteCommand command)
-		{
-			string[] output;
-			int exitCode;
-			switch (command)
-			{
-				case RemoteCommand.Shell shell:
-					output = Controller.ExecuteArray(out exitCode, "sh", "-c \"" + shell.CommandLine.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
-					break;
-				case RemoteCommand.Script script:
-					string path = Controller.UploadTempFile("debug-method-script.sh", script.Text);
-					output = Controller.ExecuteArray(out exitCode, "sh", "\"" + path + "\"");
-					break;
-				default:
-					throw new NotSupportedException("Unknown remote command: " + command);
-			}
-			return new RemoteCommandRunResult { ExitCode = exitCode, Output = output ?? new string[0], IsMatch = exitCode == 0 };
-		}
-
-		/// <summary>Runs the commands in order, stopping at the first that fails.</summary>
-		public void RunRemoteCommandSequence(string title, RemoteCommand[] commands)
-		{
-			foreach (var command in commands.EnsureNotNull())
-			{
-				var result = RunRemoteCommand(command);
-				if (result.ExitCode != 0)
-					throw new Exception((title ?? "Remote command") + " failed on " + HostName + ":\r\n" + string.Join("\r\n", result.Output));
-			}
 		}
 	}
 
