@@ -8,8 +8,8 @@ using ZalmeZa.Commands;
 internal static class RemoteUploader
 {
 	/// <summary>
-	/// The ARM compilers are Windows programs, so the toolchain file names them by Windows paths: a
-	/// project that builds on a primary (remote) host other than the Windows subsystem cannot run them and
+	/// An ARM compiler toolchain of Windows programs (not a Unix one) names them by Windows paths: a
+	/// project that builds on a primary (remote) host other than the Linux subsystem cannot run them and
 	/// is stopped here with a plain message instead of a failing CMake run.
 	/// </summary>
 	public static void a(ProjectContext4 config)
@@ -17,7 +17,7 @@ internal static class RemoteUploader
 		if (config == null || !config.HasValidPrimaryHost)
 			return;
 		var transport = config.DefaultRemoteHost?.Transport ?? default(TransportType);
-		if (transport == TransportType.LinuxSubsystem)
+		if (transport == TransportType.LinuxSubsystem || config.Toolchain2?.ComputedToolchain?.UnixSystem == true)
 			return;
 		throw new Exception("The ARM compiler toolchain (" + config.Toolchain2?.ToString() + ") runs on the Windows machine only and cannot build the project on its remote host " + config.DefaultRemoteHost + ".");
 	}
