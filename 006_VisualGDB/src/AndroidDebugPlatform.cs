@@ -32,17 +32,5 @@ internal class AndroidDebugPlatform
 		{
 			this.exception = exception;
 		}
-
-		/// <summary>Records one line of adb output, starting the log on the first line.</summary>
-		public void AddAdbLine(string line)
-		{
-			(ADBLog ?? (ADBLog = new List<string>())).Add(line);
-		}
-
-		/// <summary>Records one line of the gdb console, starting the log on the first line.</summary>
-		public void AddGdbLine(string line)
-		{
-			(GDBLog ?? (GDBLog = new List<string>())).Add(line);
-		}
 	}
 }

@@ -54,9 +54,6 @@ public class ChartSettingsHost : UserControl
 		set { _LogScaleY = value; ResetZoom(); }
 	}
 
-	/// <summary>True while a zoomed-in part of the data is shown.</summary>
-	public bool IsZoomed => _Zoomed;
-
 	#region Data range
 	/// <summary>
 	/// The range of the data: <paramref name="range0"/> in data values, <paramref name="range1"/>
@@ -191,15 +188,6 @@ public class ChartSettingsHost : UserControl
 			px = Math.Max(graphArea.Left, Math.Min(graphArea.Right, px));
 		double value = viewBounds.MinX + (px - graphArea.Left) * viewBounds.Width / Math.Max(1, graphArea.Width);
 		return _LogScaleX ? Math.Pow(10, value) : value;
-	}
-
-	/// <summary>The Y data value at a pixel row.</summary>
-	public double VertVirt2Real(int py, bool clip)
-	{
-		if (clip)
-			py = Math.Max(graphArea.Top, Math.Min(graphArea.Bottom, py));
-		double value = viewBounds.MinY + (graphArea.Bottom - py) * viewBounds.Height / Math.Max(1, graphArea.Height);
-		return _LogScaleY ? Math.Pow(10, value) : value;
 	}
 
 	/// <summary>How much of the X axis a number of pixels covers (in axis values).</summary>

@@ -71,9 +71,6 @@ public static class CommandLog2
 
 		public CodeTagLocation FindRanges(string file, string tagName) => FindTag(file, tagName);
 
-		/// <summary>The names of the tags in <paramref name="file"/>.</summary>
-		public IEnumerable<string> GetTagNames(string file) => GetTags(file).Keys;
-
 		/// <summary>Forgets what was read from <paramref name="file"/>, so that it is read again on the next lookup.</summary>
 		public void CloseFile(string file)
 		{

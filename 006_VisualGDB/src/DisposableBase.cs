@@ -13,13 +13,4 @@ public abstract class DisposableBase : IDisposable
 		IsDisposed = true;
 		GC.SuppressFinalize(this);
 	}
-
-	/// <summary>
-	/// Throws when the object has already been disposed.
-	/// </summary>
-	protected void ThrowIfDisposed()
-	{
-		if (IsDisposed)
-			throw new ObjectDisposedException(GetType().Name);
-	}
 }

@@ -130,14 +130,6 @@ public partial class ITransferOptionsSource
             Modified = true;
         }
 
-        /// <summary>Keeps a link as synchronized.</summary>
-        public void SetLink(string name, string target)
-        {
-            Links[name] = target;
-            Files.Remove(name);
-            Modified = true;
-        }
-
         /// <summary>Forgets every entry of the folder.</summary>
         public void Clear()
         {

@@ -105,8 +105,6 @@ public class KConfigWithValues
 		_BuiltInValues[name] = new KConfigValue(rawValue);
 	}
 
-	public bool HasUncommittedChanges => _Changed.Count > 0;
-
 	static string FormatLine(string name, KConfigValue value)
 	{
 		if (value.RawValue == "n")

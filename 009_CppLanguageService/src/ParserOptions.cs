@@ -9,6 +9,4 @@ public class ParserOptions
 {
 	/// <summary>Blocks shorter than this many lines are not made foldable.</summary>
 	public int MinimumFoldedLines = 2;
-	/// <summary>Whether code the preprocessor excludes still gets regions.</summary>
-	public bool IncludeInactiveCode;
 }

@@ -25,9 +25,6 @@ public class SessionDebugState
 	/// <summary>The session this state belongs to.</summary>
 	public DebugSession Session { get; }
 
-	/// <summary>True while an operation holds back this session's stop events (see SuppressStopEvents).</summary>
-	public bool StopEventsSuppressed => Volatile.Read(ref suppressedStops) > 0;
-
 	/// <summary>
 	/// Marks an operation (a break, a change, a resume) whose temporary stop is not a
 	/// user-visible break; it counts as running until the returned object is disposed.

@@ -59,8 +59,6 @@ namespace SSH
 		/// <summary>The same as SetColorMode.</summary>
 		public void SetStream(TerminalColorMode mode) => SetColorMode(mode);
 
-		public bool IsShell => _Shell != null;
-
 		/// <summary>The exit status once the channel has ended; null before.</summary>
 		public int? ExitStatus { get; private set; }
 

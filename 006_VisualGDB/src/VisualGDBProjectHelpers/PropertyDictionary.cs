@@ -31,15 +31,6 @@ namespace VisualGDBProjectHelpers {
                 return Key + "=" + Value;
             }
 
-            /// <summary>
-            /// Empty values yield just the key, as in a bare "-DNAME" style define.
-            /// </summary>
-            public string ToGCCSyntax() {
-                if (string.IsNullOrEmpty(Value))
-                    return Key;
-                return Key + "=" + Value;
-            }
-
             public override bool Equals(object obj)
             {
                 KeyValue other = obj as KeyValue;

@@ -194,7 +194,6 @@ namespace MeldeTia.Tools
 		public static string PathToRelative(string baseDir, string path, bool forwardSlashes) => GetRelativePath(baseDir, path, forwardSlashes);
 		public static string GetPathRelativeToBaseDir(string baseDir, string path, bool forwardSlashes) => GetRelativePath(baseDir, path, forwardSlashes);
 		public static string GetRelativeNameWithParentTraversal(string baseDir, string path, bool forwardSlashes) => GetRelativePath(baseDir, path, forwardSlashes);
-		public static string MakePathRelative(string baseDir, string path) => GetRelativePath(baseDir, path, false);
 
 		/// <summary>Relative when <paramref name="path"/> lies inside <paramref name="baseDir"/>, else the path as given.</summary>
 		public static string GetSmartRelativeToDir(string baseDir, string path, bool forwardSlashes)

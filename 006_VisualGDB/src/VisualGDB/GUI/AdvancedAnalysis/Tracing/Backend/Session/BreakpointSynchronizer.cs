@@ -32,18 +32,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 			return _Tracepoints.Concat(_ChildFolders.SelectMany(f => f.GetAllTracepoints()));
 		}
 
-		public void AddTracepoint(ITracepointInfo2 tracepoint)
-		{
-			_Tracepoints.Add(tracepoint);
-		}
-
 		readonly List<PersistentTracepointLocation> _ClaimedLocations = new List<PersistentTracepointLocation>();
-
-		/// <summary>
-		/// The locations of the tracepoints that were placed in this folder when they were set, before
-		/// their recorded tracepoints exist.
-		/// </summary>
-		public PersistentTracepointLocation[] ClaimedLocations => _ClaimedLocations.ToArray();
 
 		/// <summary>
 		/// Places the tracepoint set at location in this folder (the folder for new tracepoints).
