@@ -11,7 +11,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 	/// The Code Explorer tool window's control. It shows the active view of the language
 	/// service's code explorer controller, following the controller as the service replaces it
 	/// (a solution with projects gets one, closing the solution drops it), and tells the
-	/// controller when the window is shown or hidden.
+	/// controller when the window is shown or hidden. The Code Explorer Details window's control is
+	/// the same over the details of the active view, and does not tell the controller.
 	/// </summary>
 	public class CodeExplorerToolControl : UserControl, IToolWindowBase, ICodeExplorerToolControl
 	{
@@ -20,9 +21,19 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 		CppLanguageServiceObject _Service;
 		ICodeExplorerController _Controller;
 		bool _Disabled;
+		readonly string _ViewPath, _UnavailableText;
+		readonly bool _TellsController;
 
 		public CodeExplorerToolControl()
+			: this(nameof(ICodeExplorerController.ActiveView), "Code Explorer is not available.", true)
 		{
+		}
+
+		protected CodeExplorerToolControl(string viewPath, string unavailableText, bool tellsController)
+		{
+			_ViewPath = viewPath;
+			_UnavailableText = unavailableText;
+			_TellsController = tellsController;
 			var panel = new DockPanel();
 			DockPanel.SetDock(_Status, Dock.Top);
 			panel.Children.Add(_Status);
@@ -52,7 +63,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 			if (controller == null)
 				BindingOperations.ClearBinding(_View, ContentPresenter.ContentProperty);
 			else
-				_View.SetBinding(ContentPresenter.ContentProperty, new Binding(nameof(ICodeExplorerController.ActiveView)) { Source = controller });
+				_View.SetBinding(ContentPresenter.ContentProperty, new Binding(_ViewPath) { Source = controller });
 			UpdateStatus(false);
 		}
 
@@ -65,7 +76,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 		void UpdateStatus(bool loadInProgress)
 		{
 			if (_Disabled)
-				_Status.Text = "Code Explorer is not available.";
+				_Status.Text = _UnavailableText;
 			else if (loadInProgress)
 				_Status.Text = "Loading...";
 			else
@@ -76,7 +87,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 		void SetVisible(bool visible)
 		{
 			IsToolWindowVisible = visible;
-			_Controller?.OnStateChanged(visible ? CodeExplorerState.Visible : CodeExplorerState.Hidden);
+			if (_TellsController)
+				_Controller?.OnStateChanged(visible ? CodeExplorerState.Visible : CodeExplorerState.Hidden);
 		}
 
 		public void OnToolWindowActivating()

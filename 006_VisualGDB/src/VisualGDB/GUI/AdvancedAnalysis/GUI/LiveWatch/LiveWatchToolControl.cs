@@ -13,7 +13,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 	/// The Live Watch tool window's control. It shows the load status of the window; the
 	/// breakpoint editor of a node talks to it through IBreakpointEditingContext.
 	/// </summary>
-	public partial class LiveWatchToolControl : UserControl, IToolWindowBase
+	public partial class LiveWatchToolControl : StatusToolControl
 	{
 		/// <summary>
 		/// The value breakpoint being edited in the popup of a node.
@@ -83,12 +83,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 			}
 		}
 
-		readonly TextBlock _Status = new TextBlock { Margin = new Thickness(4) };
-		bool _Disabled;
-
 		public ControllerImpl Controller { get; } = new ControllerImpl();
 
 		public LiveWatchToolControl()
+			: base("Live Watch is not available.")
 		{
 			var list = new ListBox();
 			list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ControllerImpl.Variables)) { Source = Controller });
@@ -101,46 +99,6 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.LiveWatch
 			UpdateStatus(false);
 		}
 
-		public event EventHandler<TitleChangedEventArgs> TitleChanged;
-
-		bool IToolWindowBase.IsEnabled => !_Disabled && IsEnabled;
-
-		public bool IsToolWindowVisible { get; private set; }
-
-		void UpdateStatus(bool loadInProgress)
-		{
-			_Status.Text = _Disabled ? "Live Watch is not available." : loadInProgress ? "Loading..." : "Start debugging to see the live variables.";
-		}
-
-		public void OnToolWindowActivating()
-		{
-			Focus();
-		}
-
-		public void OnWindowDisablingFromArbitraryThread()
-		{
-			_Disabled = true;
-			Dispatcher.BeginInvoke(new Action(() => UpdateStatus(false)));
-		}
-
-		public void OnShownViaMenuCommand()
-		{
-			IsToolWindowVisible = true;
-		}
-
-		public void OnToolWindowClosed()
-		{
-			IsToolWindowVisible = false;
-		}
-
-		public void OnToolWindowVisibilityChanged(bool isVisible)
-		{
-			IsToolWindowVisible = isVisible;
-		}
-
-		public void SetLoadInProgressStatus(bool loadInProgress)
-		{
-			UpdateStatus(loadInProgress);
-		}
+		protected override string StatusText => "Start debugging to see the live variables.";
 	}
 }

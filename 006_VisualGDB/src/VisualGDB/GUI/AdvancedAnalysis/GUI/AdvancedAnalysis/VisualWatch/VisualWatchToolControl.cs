@@ -14,7 +14,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch
 	/// debugger adds expressions through the controller; the list shows each one with the type it
 	/// is plotted as.
 	/// </summary>
-	public class VisualWatchToolControl : UserControl, IToolWindowBase
+	public class VisualWatchToolControl : StatusToolControl
 	{
 		/// <summary>One watched expression and the scalar type its values are read as.</summary>
 		public class WatchEntry
@@ -61,12 +61,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch
 			}
 		}
 
-		readonly TextBlock _Status = new TextBlock { Margin = new Thickness(4) };
-		bool _Disabled;
-
 		public ControllerImpl Controller { get; } = new ControllerImpl();
 
 		public VisualWatchToolControl()
+			: base("Visual Watch is not available.")
 		{
 			var list = new ListBox();
 			list.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(ControllerImpl.Watches)) { Source = Controller });
@@ -78,46 +76,6 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.VisualWatch
 			UpdateStatus(false);
 		}
 
-		public event EventHandler<TitleChangedEventArgs> TitleChanged;
-
-		bool IToolWindowBase.IsEnabled => !_Disabled && IsEnabled;
-
-		public bool IsToolWindowVisible { get; private set; }
-
-		void UpdateStatus(bool loadInProgress)
-		{
-			_Status.Text = _Disabled ? "Visual Watch is not available." : loadInProgress ? "Loading..." : "Add an expression from the debugger to plot its values.";
-		}
-
-		public void OnToolWindowActivating()
-		{
-			Focus();
-		}
-
-		public void OnWindowDisablingFromArbitraryThread()
-		{
-			_Disabled = true;
-			Dispatcher.BeginInvoke(new Action(() => UpdateStatus(false)));
-		}
-
-		public void OnShownViaMenuCommand()
-		{
-			IsToolWindowVisible = true;
-		}
-
-		public void OnToolWindowClosed()
-		{
-			IsToolWindowVisible = false;
-		}
-
-		public void OnToolWindowVisibilityChanged(bool isVisible)
-		{
-			IsToolWindowVisible = isVisible;
-		}
-
-		public void SetLoadInProgressStatus(bool loadInProgress)
-		{
-			UpdateStatus(loadInProgress);
-		}
+		protected override string StatusText => "Add an expression from the debugger to plot its values.";
 	}
 }

@@ -10,9 +10,9 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 	/// <summary>
 	/// The Trace Data tool window's control: the data that the tracepoints of the tracing session recorded. It is
 	/// attached to a session by Initialize; the tracing GUI host brings it up through the
-	/// controller's ApplyView.
+	/// controller's ApplyView. The Tracepoints window's control is the same with its own texts.
 	/// </summary>
-	public class TraceDataToolControl : UserControl, IToolWindowBase
+	public class TraceDataToolControl : StatusToolControl
 	{
 		/// <summary>The session the window shows and the last request that brought it up.</summary>
 		public class ControllerImpl : NotifyPropertyChangedImpl
@@ -45,13 +45,19 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 			}
 		}
 
-		readonly TextBlock _Status = new TextBlock { Margin = new Thickness(4) };
-		bool _Disabled;
+		readonly string _NoSessionText;
 
 		public ControllerImpl Controller { get; } = new ControllerImpl();
 
 		public TraceDataToolControl()
+			: this("Trace Data is not available.", "Start a tracing session to see the traced data.")
 		{
+		}
+
+		protected TraceDataToolControl(string unavailableText, string noSessionText)
+			: base(unavailableText)
+		{
+			_NoSessionText = noSessionText;
 			Content = _Status;
 			Controller.ViewRequested += (s, e) => UpdateStatus(false);
 			UpdateStatus(false);
@@ -64,53 +70,6 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 			UpdateStatus(false);
 		}
 
-		public event EventHandler<TitleChangedEventArgs> TitleChanged;
-
-		bool IToolWindowBase.IsEnabled => !_Disabled && IsEnabled;
-
-		public bool IsToolWindowVisible { get; private set; }
-
-		void UpdateStatus(bool loadInProgress)
-		{
-			if (_Disabled)
-				_Status.Text = "Trace Data is not available.";
-			else if (loadInProgress)
-				_Status.Text = "Loading...";
-			else if (Controller.Session == null)
-				_Status.Text = "Start a tracing session to see the traced data.";
-			else
-				_Status.Text = "Tracing session: " + Controller.Session;
-		}
-
-		public void OnToolWindowActivating()
-		{
-			Focus();
-		}
-
-		public void OnWindowDisablingFromArbitraryThread()
-		{
-			_Disabled = true;
-			Dispatcher.BeginInvoke(new Action(() => UpdateStatus(false)));
-		}
-
-		public void OnShownViaMenuCommand()
-		{
-			IsToolWindowVisible = true;
-		}
-
-		public void OnToolWindowClosed()
-		{
-			IsToolWindowVisible = false;
-		}
-
-		public void OnToolWindowVisibilityChanged(bool isVisible)
-		{
-			IsToolWindowVisible = isVisible;
-		}
-
-		public void SetLoadInProgressStatus(bool loadInProgress)
-		{
-			UpdateStatus(loadInProgress);
-		}
+		protected override string StatusText => Controller.Session == null ? _NoSessionText : "Tracing session: " + Controller.Session;
 	}
 }
