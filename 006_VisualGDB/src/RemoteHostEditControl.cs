@@ -92,23 +92,6 @@ public class RemoteHostEditControl : UserControl
 			_Hosts.SelectedIndex = 0;
 	}
 
-	IEnumerable<RemoteHostSettings> SavedHosts()
-	{
-		IEnumerable<SSHConnectionSettings> hosts;
-		try
-		{
-			hosts = HostHelpers.AppServices.HostConnectionFactory.ConnectionStore.Hosts;
-		}
-		catch
-		{
-			// Without the connection store (e.g. in the designer) only the local entry is offered.
-			hosts = null;
-		}
-
-		foreach (SSHConnectionSettings host in hosts ?? new SSHConnectionSettings[0])
-			yield return new RemoteHostSettings { HostName = host.HostName, UserName = host.UserName, Transport = TransportType.SSH };
-	}
-
 	void ReloadHosts(RemoteHostSettings selection)
 	{
 		_Updating = true;
@@ -118,7 +101,7 @@ public class RemoteHostEditControl : UserControl
 			if (_Mode == RemoteHostSelector.RemoteHostSelectorMode.NormalWithLocalHost && _HostFilter == null)
 				_Hosts.Items.Add(new HostEntry());
 
-			foreach (RemoteHostSettings host in SavedHosts())
+			foreach (RemoteHostSettings host in RemoteHostSelector.SavedHosts())
 				if (_HostFilter == null || string.Equals(host.HostName, _HostFilter, StringComparison.InvariantCultureIgnoreCase))
 					_Hosts.Items.Add(new HostEntry { Settings = host });
 		}

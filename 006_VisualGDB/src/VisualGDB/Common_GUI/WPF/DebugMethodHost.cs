@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Ports;
 using System.Linq;
 using System.Text;
 using System.Windows;
@@ -45,21 +44,7 @@ namespace VisualGDB.Common_GUI.WPF
 		/// <summary>
 		/// The serial ports of the machine, in name order.
 		/// </summary>
-		public static COMPortInfo[] EnumerateCOMPorts()
-		{
-			try
-			{
-				return SerialPort.GetPortNames().Distinct(StringComparer.InvariantCultureIgnoreCase)
-					.OrderBy(p => p.Length).ThenBy(p => p, StringComparer.InvariantCultureIgnoreCase)
-					.Select(p => new COMPortInfo { Port = p })
-					.ToArray();
-			}
-			catch (Exception ex)
-			{
-				Logger.Instance.Trace("Failed to list the COM ports: " + ex.Message);
-				return new COMPortInfo[0];
-			}
-		}
+		public static COMPortInfo[] EnumerateCOMPorts() => PortEnumerator.GetAvailablePorts();
 
 		/// <summary>
 		/// Gives a configurator's control the styles of the page, so that it looks like the page.

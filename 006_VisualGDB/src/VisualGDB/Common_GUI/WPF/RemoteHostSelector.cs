@@ -82,7 +82,8 @@ namespace VisualGDB.Common_GUI.WPF
 			return true;
 		}
 
-		IEnumerable<RemoteHostSettings> SavedHosts()
+		/// <summary>The SSH connections saved in the connection store.</summary>
+		internal static IEnumerable<RemoteHostSettings> SavedHosts()
 		{
 			IEnumerable<SSHConnectionSettings> hosts;
 			try
