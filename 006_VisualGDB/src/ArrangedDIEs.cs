@@ -71,20 +71,5 @@ public class ArrangedDIEs
 		return result;
 	}
 
-	internal static long ReadSignedLEB128(ObjectFile.BinaryReadHelper r)
-	{
-		long value = 0;
-		int shift = 0;
-		byte b;
-		do
-		{
-			b = r.ReadByte();
-			if (shift < 64)
-				value |= (long)(b & 0x7f) << shift;
-			shift += 7;
-		} while ((b & 0x80) != 0);
-		if (shift < 64 && (b & 0x40) != 0)
-			value |= -1L << shift;
-		return value;
-	}
+	internal static long ReadSignedLEB128(ObjectFile.BinaryReadHelper r) => (long)ObjectFile.BinaryReadHelper.DecodeLEB128(r.ReadByte, true);
 }

@@ -444,20 +444,7 @@ public class DebugInfo
 			return new DebugEntry.AttributeList.AttributeValues.AttributeValue(form, value);
 		}
 
-		private static ulong ReadUnsignedLEB128(ObjectFile.BinaryReadHelper r)
-		{
-			ulong value = 0;
-			int shift = 0;
-			byte b;
-			do
-			{
-				b = r.ReadByte();
-				if (shift < 64)
-					value |= (ulong)(b & 0x7f) << shift;
-				shift += 7;
-			} while ((b & 0x80) != 0);
-			return value;
-		}
+		private static ulong ReadUnsignedLEB128(ObjectFile.BinaryReadHelper r) => ObjectFile.BinaryReadHelper.DecodeLEB128(r.ReadByte, false);
 
 		public void Dispose()
 		{

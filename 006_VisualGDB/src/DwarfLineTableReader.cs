@@ -48,37 +48,9 @@ internal class DwarfLineTableReader
 		return value;
 	}
 
-	private ulong ReadULEB()
-	{
-		ulong value = 0;
-		int shift = 0;
-		byte b;
-		do
-		{
-			b = (byte)ReadUInt(1);
-			if (shift < 64)
-				value |= (ulong)(b & 0x7f) << shift;
-			shift += 7;
-		} while ((b & 0x80) != 0);
-		return value;
-	}
+	private ulong ReadULEB() => ObjectFile.BinaryReadHelper.DecodeLEB128(() => (byte)ReadUInt(1), false);
 
-	private long ReadSLEB()
-	{
-		long value = 0;
-		int shift = 0;
-		byte b;
-		do
-		{
-			b = (byte)ReadUInt(1);
-			if (shift < 64)
-				value |= (long)(b & 0x7f) << shift;
-			shift += 7;
-		} while ((b & 0x80) != 0);
-		if (shift < 64 && (b & 0x40) != 0)
-			value |= -1L << shift;
-		return value;
-	}
+	private long ReadSLEB() => (long)ObjectFile.BinaryReadHelper.DecodeLEB128(() => (byte)ReadUInt(1), true);
 
 	private static string ReadCString(byte[] data, ref int pos)
 	{

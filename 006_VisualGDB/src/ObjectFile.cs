@@ -620,19 +620,35 @@ public partial class ObjectFile : IDisposable
 		/// <summary>
 		/// Reads an unsigned LEB128 value; values that do not fit 32 bits throw.
 		/// </summary>
-		public uint ReadULEB128()
+		public uint ReadULEB128() => checked((uint)DecodeLEB128(ReadByte, false));
+
+		/// <summary>
+		/// Decodes a LEB128 value from the bytes next gives; a signed one is sign-extended (cast
+		/// the result to long).
+		/// </summary>
+		internal static ulong DecodeLEB128(Func<byte> next, bool signed)
 		{
 			ulong value = 0;
 			int shift = 0;
 			byte b;
 			do
 			{
-				b = ReadByte();
+				b = next();
 				if (shift < 64)
 					value |= (ulong)(b & 0x7f) << shift;
 				shift += 7;
 			} while ((b & 0x80) != 0);
-			return checked((uint)value);
+			if (signed && shift < 64 && (b & 0x40) != 0)
+				value |= ulong.MaxValue << shift;
+			return value;
+		}
+
+		static byte NextByte(Stream stream)
+		{
+			int b = stream.ReadByte();
+			if (b < 0)
+				throw new EndOfStreamException();
+			return (byte)b;
 		}
 
 		/// <summary>
@@ -652,41 +668,11 @@ public partial class ObjectFile : IDisposable
 		/// <summary>
 		/// Reads an unsigned LEB128 value from a stream.
 		/// </summary>
-		public static ulong ReadULEB128(Stream stream)
-		{
-			ulong value = 0;
-			int shift = 0, b;
-			do
-			{
-				b = stream.ReadByte();
-				if (b < 0)
-					throw new EndOfStreamException();
-				if (shift < 64)
-					value |= (ulong)(b & 0x7f) << shift;
-				shift += 7;
-			} while ((b & 0x80) != 0);
-			return value;
-		}
+		public static ulong ReadULEB128(Stream stream) => DecodeLEB128(() => NextByte(stream), false);
 
 		/// <summary>
 		/// Reads a signed LEB128 value from a stream, as StreamExtensions.WriteVarint writes it.
 		/// </summary>
-		public static long ReadSignedLeb128(Stream stream)
-		{
-			long value = 0;
-			int shift = 0, b;
-			do
-			{
-				b = stream.ReadByte();
-				if (b < 0)
-					throw new EndOfStreamException();
-				if (shift < 64)
-					value |= (long)(b & 0x7f) << shift;
-				shift += 7;
-			} while ((b & 0x80) != 0);
-			if (shift < 64 && (b & 0x40) != 0)
-				value |= -1L << shift;
-			return value;
-		}
+		public static long ReadSignedLeb128(Stream stream) => (long)DecodeLEB128(() => NextByte(stream), true);
 	}
 }
