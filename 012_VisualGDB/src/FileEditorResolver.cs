@@ -9,13 +9,7 @@ internal static class FileEditorResolver
 	static readonly char[] Separators = { '/', '\\' };
 
 	/// <summary>The last component of a path (the part after the last separator).</summary>
-	public static string GetFileName(string path)
-	{
-		if (path == null)
-			return null;
-		int idx = path.LastIndexOfAny(Separators);
-		return idx < 0 ? path : path.Substring(idx + 1);
-	}
+	public static string GetFileName(string path) => MeldeTia.Tools.PathUtils.GetFileName(path);
 
 	/// <summary>The name to show for a document: its file name.</summary>
 	public static string e(string path)

@@ -123,30 +123,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 
 			public ITracedDataValueView[] InterchangeableViews { get; set; } = new ITracedDataValueView[0];
 
-			int Size
-			{
-				get
-				{
-					switch (_Type)
-					{
-						case ScalarVariableType.UInt8:
-						case ScalarVariableType.SInt8:
-						case ScalarVariableType.HexInt8:
-							return 1;
-						case ScalarVariableType.UInt16:
-						case ScalarVariableType.SInt16:
-						case ScalarVariableType.HexInt16:
-							return 2;
-						case ScalarVariableType.UInt32:
-						case ScalarVariableType.SInt32:
-						case ScalarVariableType.HexInt32:
-						case ScalarVariableType.Float32:
-							return 4;
-						default:
-							return 8;
-					}
-				}
-			}
+			/// <summary>The bytes one value takes; 8 for the types with no fixed size.</summary>
+			int Size => ScalarVariableTypeConverter.Instance.GetTypeSizeInBytes(_Type) is int size && size > 0 ? size : 8;
 
 			public double ToNumber(TraceData data)
 			{
