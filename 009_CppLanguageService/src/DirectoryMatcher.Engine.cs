@@ -1048,45 +1048,37 @@ internal partial class DirectoryMatcher
 
 		internal d3(DirectoryMatcher database, k4[] groups, SearchFlags flags)
 		{
-			_Progress.b = SymbolSearchPhase.sspCreatingFileList;
-			var thread = new Thread(() =>
+			Start("C++ engine search", () =>
 			{
-				try
-				{
-					var results = database.Search(groups, flags, this);
-					lock (_SyncRoot)
-						_Results = results;
-				}
-				catch (Exception ex)
-				{
-					lock (_SyncRoot)
-						_Error = ex;
-				}
-				finally
-				{
-					lock (_SyncRoot)
-						_Progress.b = SymbolSearchPhase.sspDone;
-					_Done.Set();
-				}
-			})
-			{ IsBackground = true, Name = "C++ engine search" };
-			thread.Start();
+				var results = database.Search(groups, flags, this);
+				lock (_SyncRoot)
+					_Results = results;
+			});
 		}
 
 		/// <summary>Starts a search of the relations among the given entities (see DirectoryMatcher.k1).</summary>
 		internal d3(DirectoryMatcher database, NodeDescriptor[] nodes, SearchFlags flags)
+		{
+			Start("C++ engine relation search", () =>
+			{
+				var records = database.Relations(nodes, flags, this);
+				lock (_SyncRoot)
+				{
+					_Records = records;
+					_Results = new SourceEntity[0][];
+				}
+			});
+		}
+
+		/// <summary>Runs the search on a background thread; its error is kept, and the search is done either way.</summary>
+		void Start(string threadName, Action search)
 		{
 			_Progress.b = SymbolSearchPhase.sspCreatingFileList;
 			var thread = new Thread(() =>
 			{
 				try
 				{
-					var records = database.Relations(nodes, flags, this);
-					lock (_SyncRoot)
-					{
-						_Records = records;
-						_Results = new SourceEntity[0][];
-					}
+					search();
 				}
 				catch (Exception ex)
 				{
@@ -1100,7 +1092,7 @@ internal partial class DirectoryMatcher
 					_Done.Set();
 				}
 			})
-			{ IsBackground = true, Name = "C++ engine relation search" };
+			{ IsBackground = true, Name = threadName };
 			thread.Start();
 		}
 
