@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using VisualGDB;
 using VisualGDB.Backend.Subsystems.Debugging;
@@ -61,6 +63,45 @@ namespace Core.Tests.Projects
                 var debug = Assert.IsType<LocalDebugSubsystem>(context.DebugDeployer);
                 // The licence-client stand-in refuses every key, so starting a session is cancelled.
                 Assert.Throws<OperationCanceledException>(() => debug.CreateDebugSession(context, null));
+            }
+        }
+
+        // Behind the licence check the local subsystem's session is the plain gdb session: it starts
+        // this computer's gdb with the launch settings of the file, on the program in the project
+        // directory, with no deployment; the first stop is its own one at main.
+        [Fact]
+        public void TheSessionBehindTheLicenceCheckStartsGdbOnTheBuiltProgramAndStopsAtABreakpoint()
+        {
+            File.WriteAllText(Path.Combine(dir, "demo.c"), "int twice(int v)\n{\n    return v * 2;\n}\n\nint main(void)\n{\n    return twice(21) - 42;\n}\n");
+            using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-g -O0 -o demo demo.c") { WorkingDirectory = dir, UseShellExecute = false }))
+            {
+                gcc.WaitForExit();
+                Assert.Equal(0, gcc.ExitCode);
+            }
+            string file = Path.Combine(dir, "demo-Debug.vgdbsettings");
+            File.WriteAllText(file, Settings.Replace(@"<Debug xsi:type=""com.visualgdb.debug.local"" />", @"<Debug xsi:type=""com.visualgdb.debug.local"">
+    <LaunchGDBSettings xsi:type=""GDBLaunchParametersNewInstance""><GDBExe>gdb</GDBExe><DebuggedProgram>$(ProjectDir)/demo</DebuggedProgram></LaunchGDBSettings>
+  </Debug>"));
+
+            VisualGDBProjectSettings2 settings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(file));
+            using (var context = new ProjectContext4(settings, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, null))
+            using (var session = new DebugSubsystemBase(context, (LocalDebugSubsystemSettings)settings.Debug, null))
+            {
+                session.ApplySettings(null, false);
+                Assert.True(session.IsReady);
+                var stops = new BlockingCollection<StopRecord>();
+                session.Current.StopReported += (s, r) => stops.Add(r);
+                Assert.True(session.Current.ExecuteCommand("-break-insert twice").Succeeded);
+                string error;
+                Assert.True(session.Current.Run(out error), error);
+                StopRecord stop;
+                Assert.True(stops.TryTake(out stop, 20000), "no stop reported");
+                Assert.Equal("main", stop.d);
+                Assert.True(session.Current.ResumeContinue(out error), error);
+                Assert.True(stops.TryTake(out stop, 20000), "no stop reported");
+                Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.c);
+                Assert.Equal("twice", stop.d);
+                session.Current.Shutdown();
             }
         }
     }
