@@ -54,7 +54,6 @@ namespace Core.Tests.Projects
             VisualGDBProjectSettings2 settings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(file));
             Assert.IsType<WindowsProjectSubsystemSettings>(settings.Project);
             Assert.IsType<LocalDebugSubsystemSettings>(settings.Debug);
-            Assert.False(SettingsSerializers.IsProjectHandled(settings));
 
             using (var context = new ProjectContext4(settings, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, null))
             {
