@@ -23,9 +23,9 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
     class ImageCache
     {
         readonly IImageHandle[] handles;
-        public ImageCache(LanguageServiceBridge package)
+        public ImageCache(DravidorLanguageService package)
         {
-            using (IImageListHolder list = package.CreateSuggestionIcons())
+            using (IImageListHolder list = package.CreateImageListHolder())
             {
                 handles = new IImageHandle[list.ImageCount];
                 var imageLibrary = ImageLibrary.Default;
@@ -42,8 +42,8 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
     }
 
     readonly ImageCache _imageCache;
-    private CompletionHost package;
-    private readonly ITextBuffer _textBuffer;
+    private CodeSource package;
+    private readonly Microsoft.VisualStudio.Text.ITextBuffer _textBuffer;
     private readonly IVsEditorAdaptersFactoryService _editorFactory;
     readonly IEnumerable<char> _potentialCommitCharacters;
 
@@ -51,7 +51,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
 
     private object _suggestionIndexKey = new object();
 
-    public CompletionSource(CompletionHost package,
+    public CompletionSource(CodeSource package,
         Microsoft.VisualStudio.Text.ITextBuffer textBuffer, IVsEditorAdaptersFactoryService editorFactory)
     {
         this.package = package;
@@ -63,13 +63,13 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
         _potentialCommitCharacters = (from c in Enumerable.Range(32, 0x7e - 0x20) select (char)c).Where(
             c => (c < 'a' || c > 'z') && (c < 'A' || c > 'Z')).ToArray();
 
-        var bridge = package.LanguageService as LanguageServiceBridge
+        var bridge = package.LanguageService as DravidorLanguageService
             ?? throw new Exception("Failed to locate theh language service object");
         // The icon cache is kept on the language service object, so the suggestion icons are
         // registered with the image library once and every source created later reuses them.
-        _imageCache = bridge.completionImageCache as ImageCache;
+        _imageCache = bridge.Tag as ImageCache;
         if (_imageCache == null)
-            bridge.completionImageCache = _imageCache = new ImageCache(bridge);
+            bridge.Tag = _imageCache = new ImageCache(bridge);
 
         _usageCounter = new CompletionLogger(this);
     }
@@ -82,7 +82,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
 
         public void Log(string name)
         {
-            (_source?.package.LanguageService as LanguageServiceBridge)?.debugHost?.LogEvent(name);
+            (_source?.package.LanguageService as DravidorLanguageService)?.Wrapper?.LogEvent(name);
         }
     }
 
@@ -119,7 +119,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
         // Scans backwards from the caret over word characters only. The token always ends at the
         // caret, and the scan stops at the start of the line. Example: "foo.ba|" gives a token
         // starting at "b", with length 2.
-        for (int i = textBeforeCaret.Length - 1; i >= 0 && WordChars.IsWordChar(textBeforeCaret[i]); i--)
+        for (int i = textBeforeCaret.Length - 1; i >= 0 && CodeSource.IsIdentifierChar(textBeforeCaret[i]); i--)
             tokenStart--;
 
         return new CompletionPosition()
@@ -144,12 +144,12 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
         var view = _editorFactory.GetViewAdapter(session.TextView);
         // The last argument is false only for backspace triggers, and it is passed on to the
         // document buffer.
-        var document = package.CreateDocumentBuffer(position.LineNumber, position.StartColumn, view, trigger.Reason != CompletionTriggerReason.Backspace);
+        var document = package.StartCompletionParse(position.LineNumber, position.StartColumn, view, trigger.Reason != CompletionTriggerReason.Backspace);
 
         // Parsing runs on a thread-pool thread so the editor stays responsive while the background
         // parser works.
-        var result = await Task.Run(() => (package.LanguageService as LanguageServiceBridge).debugHost.Parser.Parse(document, false, false));
-        var completionSet = result.Provider?.CreateCompletionSet(view, position.LineNumber, position.StartColumn, package);
+        var result = await Task.Run(() => (package.LanguageService as DravidorLanguageService).Wrapper.Parser.Parse(document, false, false));
+        var completionSet = result.CompletionProvider?.CreateCompletionSource(view, position.LineNumber, position.StartColumn, package);
         if (completionSet == null)
         {
             _usageCounter?.Log(string.Format("GetCompletionContextAsync({0}) -> empty", position));
@@ -159,27 +159,27 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
         _usageCounter?.Log("GetCompletionContextAsync() before switch to GUI thread");
         _usageCounter?.Log("GetCompletionContextAsync() switched to GUI thread");
 
-        var itemsSnapshot = completionSet.GetItemsSnapshot();
+        var itemsSnapshot = completionSet.GetCurrentEntry();
         try
         {
             // If the parser asks for text before the token to be rewritten, that text is replaced
             // only when the buffer still holds the exact original. The token offsets are then
             // shifted by the length difference, and the line is re-read from the new snapshot.
             // Example: replacing "." (1 char) with "->" (2 chars) moves start and end by +1.
-            if (itemsSnapshot.OriginalText != null && itemsSnapshot.ReplacementText != null)
+            if (itemsSnapshot.Key != null && itemsSnapshot.Value != null)
             {
-                int delta = itemsSnapshot.ReplacementText.Length - itemsSnapshot.OriginalText.Length;
-                // The replaced span ends where the token starts. With OriginalText "." and the
+                int delta = itemsSnapshot.Value.Length - itemsSnapshot.Key.Length;
+                // The replaced span ends where the token starts. With the original text "." and the
                 // token starting at 20, the span covers [19, 20).
-                var replacedSpan = new Span(position.startPosition - itemsSnapshot.OriginalText.Length, itemsSnapshot.OriginalText.Length);
+                var replacedSpan = new Span(position.startPosition - itemsSnapshot.Key.Length, itemsSnapshot.Key.Length);
                 string existingText = session.TextView.TextBuffer.CurrentSnapshot.GetText(replacedSpan);
-                if (existingText == itemsSnapshot.OriginalText)
+                if (existingText == itemsSnapshot.Key)
                 {
-                    session.TextView.TextBuffer.Replace(replacedSpan, itemsSnapshot.ReplacementText);
+                    session.TextView.TextBuffer.Replace(replacedSpan, itemsSnapshot.Value);
                     position.startPosition += delta;
                     position.endPosition += delta;
                     position.line = session.TextView.TextSnapshot.GetLineFromLineNumber(position.line.LineNumber);
-                    completionSet.ApplyPrefixReplacement(itemsSnapshot.OriginalText, itemsSnapshot.ReplacementText);
+                    completionSet.ApplyText(itemsSnapshot.Key, itemsSnapshot.Value);
                 }
             }
         }
@@ -189,20 +189,20 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
 
         // The session state must be attached before any items are returned, because description,
         // commit and dismiss handling all look it up from the session properties.
-        new CompletionSession(session, completionSet, position, package, package.LanguageService as LanguageServiceBridge).RegisterInSession();
+        new CompletionSession(session, completionSet, position, package, package.LanguageService as DravidorLanguageService).RegisterInSession();
 
-        var items = new CompletionItem[completionSet.GetItemCount()];
+        var items = new Microsoft.VisualStudio.Language.Intellisense.AsyncCompletion.Data.CompletionItem[completionSet.Count];
         // Placeholder items hold only their index as text. Real items come from
         // CreateCompletionItem, which stores the index under _suggestionIndexKey. Items without
         // that property get an empty description and cancel on commit.
         for (int i = 0; i < items.Length; i++)
-            items[i] = new CompletionItem("#" + i.ToString(), this);
+            items[i] = new Microsoft.VisualStudio.Language.Intellisense.AsyncCompletion.Data.CompletionItem("#" + i.ToString(), this);
 
         _usageCounter?.Log(string.Format("GetCompletionContextAsync({0}) -> {1} results", position, items.Length));
         return new CompletionContext(ImmutableArray.Create(items), null, InitialSelectionHint.RegularSelection);
     }
 
-    public async Task<object> GetDescriptionAsync(IAsyncCompletionSession session, CompletionItem item, CancellationToken token)
+    public async Task<object> GetDescriptionAsync(IAsyncCompletionSession session, Microsoft.VisualStudio.Language.Intellisense.AsyncCompletion.Data.CompletionItem item, CancellationToken token)
     {
         try
         {
@@ -212,9 +212,9 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
             if (!item.Properties.TryGetProperty<int>(_suggestionIndexKey, out int index))
                 return "";
 
-            if (ext.completionSet is SuggestionSource suggestions)
+            if (ext.completionSet is CompletionListBase suggestions)
             {
-                string declaration = suggestions.GetDescription(index, true, out string summary, out string details, out EventHandler clickHandler);
+                string declaration = suggestions.GetItemInfo(index, true, out string summary, out string details, out EventHandler clickHandler);
                 if (string.IsNullOrEmpty(declaration))
                     return "";
 
@@ -223,7 +223,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
                 return new SuggestionDescriptionPopup(declaration, summary, details, clickHandler);
             }
 
-            return ext.completionSet.GetDescriptionObject(index) ?? throw new Exception("No description available");
+            return ext.completionSet.GetDescription(index) ?? throw new Exception("No description available");
         }
         catch
         {
@@ -236,7 +236,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
     {
         try
         {
-            if (!package.IsLoaded)
+            if (!package.IsBackendClientAvailable())
                 return new CompletionStartData(CompletionParticipation.DoesNotProvideItems,
                     default(SnapshotSpan));
             // Only trigger reasons in the range from Invoke to Backspace take part. Anything
@@ -271,7 +271,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
         }
         catch (Exception failedToCreateCompletionSession)
         {
-            DiagnosticLogs.Diagnostics2.LogException(failedToCreateCompletionSession, "failed to create completion session");
+            Diagnostics2.TraceLog.LogException(failedToCreateCompletionSession, "failed to create completion session");
             return new CompletionStartData(CompletionParticipation.DoesNotProvideItems, default(SnapshotSpan));
         }
     }
@@ -281,51 +281,52 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
         if (word == null)
             return false;
         foreach (var c in word)
-            if (!WordChars.IsWordChar(c))
+            if (!CodeSource.IsIdentifierChar(c))
                 return true;
         return false;
     }
 
-    CompletionFilterWithState GetFilterState(FilterModel filter)
+    CompletionFilterWithState GetFilterState(IColorItem filter)
     {
-        var state = (filter.GetCachedState() as CompletionFilterWithState) ?? new CompletionFilterWithState(
-            new CompletionFilter(filter.GetDisplayText(), new string(filter.GetAccessKey(), 1), _imageCache.GetIcon(filter.GetImageIndex())), true, filter.IsSelected());
+        var state = (filter.Tag as CompletionFilterWithState) ?? new CompletionFilterWithState(
+            new CompletionFilter(filter.DisplayText, new string(filter.Shortcut, 1), _imageCache.GetIcon(filter.Order)), true, filter.IsEnabled);
         // The cached filter state is refreshed with the current selection on every call, so a
         // toggled filter is never reported with a stale selection.
-        filter.SetCachedState(state = state.WithSelected(filter.IsSelected()));
+        filter.Tag = state = state.WithSelected(filter.IsEnabled);
         return state;
     }
 
-    CompletionItemWithHighlight CreateCompletionItem(CompletionSet completionSet, int index, bool highlightAll = false)
+    CompletionItemWithHighlight CreateCompletionItem(ICompletionSource completionSet, int index, bool highlightAll = false)
     {
         int image = completionSet.GetImageIndex(index);
-        string text = completionSet.GetItemText(index);
-        var item = new CompletionItem(text, this, _imageCache.GetIcon(image));
+        string text = completionSet.GetDisplayText(index);
+        var item = new Microsoft.VisualStudio.Language.Intellisense.AsyncCompletion.Data.CompletionItem(text, this, _imageCache.GetIcon(image));
         item.Properties[_suggestionIndexKey] = index;
         if (highlightAll)
             return new CompletionItemWithHighlight(item, ImmutableArray.Create(new Span(0, text.Length)));
         return new CompletionItemWithHighlight(item);
     }
 
-    public async Task<ImmutableArray<CompletionItem>> SortCompletionListAsync(IAsyncCompletionSession session, AsyncCompletionSessionInitialDataSnapshot data, CancellationToken token)
+    public async Task<ImmutableArray<Microsoft.VisualStudio.Language.Intellisense.AsyncCompletion.Data.CompletionItem>> SortCompletionListAsync(IAsyncCompletionSession session, AsyncCompletionSessionInitialDataSnapshot data, CancellationToken token)
     {
         return data.InitialList;
     }
 
-    class CompletionSession : CompletionHost.SessionState
+    class CompletionSession : CodeSource.ISessionState
     {
-        public readonly CompletionSet completionSet;
+        public readonly ICompletionSource completionSet;
         public readonly IAsyncCompletionSession session;
         public CompletionPosition position;
 
-        CompletionHost host;
+        CodeSource host;
         IDisposable supression;
 
         public bool isOpen { get; private set; } = true;
+        bool CodeSource.ISessionState.IsActive => isOpen;
         public int selectedIndex = -1;
 
-        public CompletionSession(IAsyncCompletionSession session, CompletionSet completionSet,
-            CompletionPosition position, CompletionHost host, LanguageServiceBridge package)
+        public CompletionSession(IAsyncCompletionSession session, ICompletionSource completionSet,
+            CompletionPosition position, CodeSource host, DravidorLanguageService package)
         {
             this.session = session;
             this.completionSet = completionSet;
@@ -337,18 +338,18 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
             this.host = host;
             // Only one session is active per host at a time; a newly created session replaces the
             // previous one.
-            host.activeSession = this;
+            host.SessionState = this;
 
-            this.supression = package?.debugHost?.SuppressTopLevelBarChanges();
+            this.supression = package?.Wrapper?.SuppressTopLevelBarChanges();
         }
 
         void ReleaseSession()
         {
-            Disposal.DisposeAndClear(ref supression);
+            ActionDisposable.DisposeAndClear(ref supression);
             isOpen = false;
             // The active session is cleared only if it is still this one, so closing an older
             // session cannot clear a newer session that has replaced it.
-            Interlocked.CompareExchange<CompletionHost.SessionState>(ref host.activeSession, null, this);
+            Interlocked.CompareExchange<CodeSource.ISessionState>(ref host.SessionState, null, this);
         }
 
         void OnCommitted(object sender, CompletionItemEventArgs e)
@@ -393,7 +394,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
             var word = ext.GetTypedText();
             // When the completion set gives no answer, any non-word character commits and word
             // characters keep typing.
-            bool commit = ext.completionSet.ShouldCommit(word, ext.selectedIndex, typedChar) ?? !WordChars.IsWordChar(typedChar);
+            bool commit = ext.completionSet.ShouldCommit(word, ext.selectedIndex, typedChar) ?? !CodeSource.IsIdentifierChar(typedChar);
             _usageCounter?.Log($"ShouldCommitCompletion('{typedChar}', {token.IsCancellationRequested}) -> {commit}");
             return commit;
         }
@@ -405,7 +406,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
         }
     }
 
-    public CommitResult TryCommit(IAsyncCompletionSession session, ITextBuffer buffer, CompletionItem item, char typedChar, CancellationToken token)
+    public CommitResult TryCommit(IAsyncCompletionSession session, Microsoft.VisualStudio.Text.ITextBuffer buffer, Microsoft.VisualStudio.Language.Intellisense.AsyncCompletion.Data.CompletionItem item, char typedChar, CancellationToken token)
     {
 
         var ext = CompletionSession.GetFromSession(session);
@@ -428,7 +429,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
 
         // If the completion set did not insert the item itself, the applicable span is replaced
         // with the fallback text when there is any. If there is none, the buffer is left as it is.
-        if (!ext.completionSet.OnCommit(view, wordMatched, selection, addParens ? 1 : 0, typedChar, out string fallbackCommit))
+        if (!ext.completionSet.TryComplete(view, wordMatched, selection, addParens ? 1 : 0, typedChar, out string fallbackCommit))
         {
             _usageCounter?.Log($"TryCommit(): fallback commit of '{fallbackCommit}'");
             if (!string.IsNullOrEmpty(fallbackCommit))

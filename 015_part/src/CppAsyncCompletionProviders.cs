@@ -5,7 +5,7 @@ using Microsoft.VisualStudio.Utilities;
 
 /// <summary>
 /// Three providers share one CompletionSource type for the source, item manager and commit manager
-/// roles, each made for a buffer and its CompletionHost.
+/// roles, each made for a buffer and its CodeSource (the per-buffer source of the language service).
 /// </summary>
 [Export(typeof(IAsyncCompletionSourceProvider))]
 [NameAttribute("VisualKernel IAsyncCompletionSource Provider")]
@@ -19,7 +19,7 @@ internal class CppAsyncCompletionSourceProvider : CppProviderBase<IAsyncCompleti
 	{
 	}
 
-	protected override IAsyncCompletionSource CreateSource(ITextBuffer buffer, CompletionHost host)
+	protected override IAsyncCompletionSource CreateSource(Microsoft.VisualStudio.Text.ITextBuffer buffer, CodeSource host)
 	{
 		// A new CompletionSource object is built on each call; the roles are not handed one shared
 		// object.
@@ -36,7 +36,7 @@ internal class CppAsyncCompletionItemManagerProvider : CppProviderBase<IAsyncCom
 	{
 	}
 
-	protected override IAsyncCompletionItemManager CreateItemManager(ITextBuffer buffer, CompletionHost host)
+	protected override IAsyncCompletionItemManager CreateItemManager(Microsoft.VisualStudio.Text.ITextBuffer buffer, CodeSource host)
 	{
 		return new CompletionSource(host, buffer, this.b);
 	}
@@ -51,7 +51,7 @@ internal class CppAsyncCompletionCommitManagerProvider : CppProviderBase<IAsyncC
 	{
 	}
 
-	protected override IAsyncCompletionCommitManager CreateCommitManager(ITextBuffer buffer, CompletionHost host)
+	protected override IAsyncCompletionCommitManager CreateCommitManager(Microsoft.VisualStudio.Text.ITextBuffer buffer, CodeSource host)
 	{
 		return new CompletionSource(host, buffer, this.b);
 	}
