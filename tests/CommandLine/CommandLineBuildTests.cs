@@ -6,9 +6,9 @@ using Xunit;
 namespace Core.Tests.CommandLine
 {
     // The command-line program (VisualGDB.exe, beside the core library) run under Mono on a make
-    // project of two C files: its settings file (a Linux project with no build host, so built on
-    // this computer) gives "make" and "make clean" as the build and clean commands of the custom
-    // build subsystem, run with this computer's gcc.
+    // project of two C files: its settings file (the default project kind, built on this computer)
+    // gives "make" and "make clean" as the build and clean commands of the custom build subsystem,
+    // run with this computer's gcc.
     public class CommandLineBuildTests : IDisposable
     {
         const string Makefile = "demo: main.o util.o\n\tgcc -o demo main.o util.o\n\n%.o: %.c util.h\n\tgcc -c -o $@ $<\n\nclean:\n\trm -f demo main.o util.o\n";
@@ -17,13 +17,13 @@ namespace Core.Tests.CommandLine
         const string Settings = @"<?xml version=""1.0""?>
 <VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
   <ConfigurationName>Debug</ConfigurationName>
-  <Project xsi:type=""com.visualgdb.project.linux"" />
+  <Project xsi:type=""com.visualgdb.project.windows"" />
   <Build xsi:type=""com.visualgdb.build.custom"">
     <BuildCommand><Command>make</Command><WorkingDirectory>$(ProjectDir)</WorkingDirectory></BuildCommand>
     <CleanCommand><Command>make</Command><Arguments>clean</Arguments><WorkingDirectory>$(ProjectDir)</WorkingDirectory></CleanCommand>
     <MainBuildDirectory>$(ProjectDir)</MainBuildDirectory>
   </Build>
-  <Debug xsi:type=""com.visualgdb.debug.remote"" />
+  <Debug xsi:type=""com.visualgdb.debug.local"" />
 </VisualGDBProjectSettings2>";
 
         readonly string dir = Path.Combine(Path.GetTempPath(), "cmdline-" + Guid.NewGuid().ToString("N"));
