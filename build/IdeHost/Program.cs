@@ -54,6 +54,7 @@ namespace IdeHost
             ide.Add(typeof(SVsSolution), solution);
             ide.Add(typeof(SVsRegisterProjectTypes), solution);
             ide.Add(typeof(SVsRegisterEditors), new EditorRegistry());
+            ide.Add(typeof(EnvDTE.DTE), Dte.Create());
             // No one answers dialogs here: the package reports to the console, as on a build agent.
             Environment.SetEnvironmentVariable(HostHelpers.DefaultContext.AppSettings.Common.Build.UnattendedBuildVariable, Environment.CurrentDirectory);
             var package = new VisualKernelPackage();

@@ -7,8 +7,11 @@ namespace Core.Tests.IdeHost
 {
     // The example IDE host (IdeHost.exe, beside the core library) run under Mono: it sites the
     // package with the IDE stand-ins, the package initializes and registers its commands, and a
-    // command id of its command table reaches the package's handler (which then loads the add-in),
-    // while an id that the package did not register has no handler.
+    // command id of its command table reaches the package's handler, which then starts the add-in:
+    // its controller class (whose fields are the package's WPF tool-window hosts) loads with the WPF
+    // stand-ins, is made with the host's automation object and sets up its tool windows and
+    // commands, up to the IDE-side host, whose COM message filter needs the Windows Forms thread
+    // context and ole32 that Mono lacks. An id that the package did not register has no handler.
     public class IdeHostTests
     {
         // The host stands in the core project's output folder, with its WPF stand-ins beside it
@@ -35,8 +38,8 @@ namespace Core.Tests.IdeHost
                 bool ended = process.WaitForExit(120000);
                 if (!ended)
                     process.Kill();
-                output = text.Result;
-                Assert.True(ended, "the host did not end: " + output + error.Result);
+                output = text.Result + error.Result;
+                Assert.True(ended, "the host did not end: " + output);
                 return process.ExitCode;
             }
         }
@@ -49,6 +52,8 @@ namespace Core.Tests.IdeHost
             Assert.Contains("package: initialized: True", output);
             Assert.NotEqual(4, registered);
             Assert.DoesNotContain("no handler is registered", output);
+            Assert.DoesNotContain("Could not load type of field 'AddInController", output);
+            Assert.Contains("at DebuggerToolHost..ctor", output);
 
             Assert.Equal(4, Run("4151", out output));
             Assert.Contains("command 4151: no handler is registered", output);

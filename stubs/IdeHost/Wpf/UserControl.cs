@@ -1,9 +1,13 @@
-// Stands for the base classes of WPF's controls (PresentationFramework's FrameworkElement, Control,
-// ContentControl and UserControl), which Mono lacks, so that the package's control classes can be
-// loaded in the example IDE host; no control is shown there.
+// Stands for the base classes of WPF's controls and windows (PresentationFramework's
+// FrameworkElement, Control, ContentControl, UserControl and Window), which Mono lacks, so that the
+// package's control classes can be loaded in the example IDE host; nothing is shown there.
 namespace System.Windows
 {
     public class FrameworkElement : UIElement
+    {
+    }
+
+    public class Window : Controls.ContentControl
     {
     }
 }
