@@ -33,7 +33,7 @@ internal class CMakeBuildSystemDefinition : IRequestHandler
 
 	public string Name => SubsystemId;
 
-	public Type[] SupportedTypes => new Type[] { typeof(CMakeBuildSubsystemSettings) };
+	public Type[] SupportedTypes => new Type[] { typeof(CMakeBuildSubsystemSettings), typeof(ESPIDFCMakeBuildSubsystemSettingsExtension), typeof(NRFConnectCMakeBuildSubsystemSettingsExtension), typeof(MergeableCMakeBuildSubsystemSettingsExtension) };
 
 	public Type TargetType => null;
 
