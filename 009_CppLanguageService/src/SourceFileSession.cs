@@ -17,7 +17,7 @@ using Dravidor.LanguageServices.Interfaces;
 using VisualGDB.Backend.AdvancedAnalysis;
 using KeywordCategory = CharClassifier.KeywordCategory;
 
-class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolver
+partial class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymbolResolver
 {
 	private ProjectJalsaVioBackend backend;
 	private readonly CppLanguageServiceObject hostObject;

@@ -107,9 +107,12 @@ class ColorizeContext : IDisposable
     public void ColorizeLine(LineColorizedArgs args) { if (source != null) source.ReportColors(args); }
 
     //docData argument is an IVsUserData-derived buffer
-    class TextBufferAdapter : IFileExtensionHost
+    class TextBufferAdapter : IFileExtensionHost, IResettable
     {
         readonly IVsTextLines buf;
+        // The engine's session keeps the host as its change counter: the revision is the code page.
+        int IResettable.Revision { get { return CodePage; } set { CodePage = value; } }
+        void IResettable.Reset() { NormalizeLineEndings(); }
         public TextBufferAdapter(IVsTextLines buffer) { buf = buffer; }
         public int CodePage
         {

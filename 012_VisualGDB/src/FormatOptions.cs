@@ -1,5 +1,5 @@
 /// <summary>
-/// What a formatting request covers: text changed by typing (Default), an inserted snippet, or an
+/// What a formatting request covers: pasted text (Default), an inserted snippet, or an
 /// explicit selection.
 /// </summary>
 public enum FormatOptions

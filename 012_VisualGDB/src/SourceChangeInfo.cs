@@ -3,4 +3,6 @@
 /// </summary>
 public class SourceChangeInfo
 {
+	/// <summary>The project engine whose sources changed (null: none named).</summary>
+	public IJalsaVioProject Project;
 }
