@@ -17,7 +17,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Media.Imaging;
 
-internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
+internal class CppIntelliSenseSource : ILexerProvider, IParserProvider, TokenParser {
 	private readonly CppLanguageService.CppLanguageServiceObject m_Service;
 	private readonly EngineLogger.ILogScope m_CppLog;
 
@@ -887,6 +887,19 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		return new QuickInfoRequest(this, t);
 	}
 
+	// The package's quick-info source asks through TokenParser: its request names the buffer's
+	// source (its text and its per-file session), the line and the column.
+	bool TokenParser.w() {
+		return IsCaseSensitive;
+	}
+
+	TokenParser.ParseResult TokenParser.GetTypeSymbolAtPosition(TokenParser.ParseRequest a) {
+		var session = a.Source?.Host?.SourceFileExtension as SourceFileSession;
+		if (session == null)
+			return null;
+		return new QuickInfoRequest(this, new ParseRequest { Context = a.Source, StartIndex = a.Line, EndIndex = a.Column, ParseState = session });
+	}
+
 	private abstract class ParseContextBase {
 		protected readonly SourceFileSession Backend;
 		protected readonly int LineIndex;
@@ -1455,7 +1468,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		}
 	}
 
-	private class CodeJumpTarget : LanguageServiceProviders.IHoverProvider, IPosition
+	private class CodeJumpTarget : TokenParser.QuickInfoProvider, LanguageServiceProviders.IHoverProvider, IPosition
     {
 		readonly ProjectJalsaVioBackend m_Backend;
 		public readonly QuickInfo.Content Declaration;
@@ -1494,6 +1507,11 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		public KeyValuePair<string, LineColumnRange> GetHover(IVsTextView c, int b, int a) {
 			return new KeyValuePair<string, LineColumnRange>(Declaration?.ToString(), Span);
 		}
+
+		// Line and Column are the token's start in its line and its length.
+		public override object GetContent() { return GetTag(); }
+		public override int GetStartOffset() { return Line; }
+		public override int GetLength() { return Column; }
 	}
 
 	private class LineTokenCache
@@ -1582,7 +1600,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 		}
 	}
 
-	private class QuickInfoRequest : IQuickInfoSession
+	private class QuickInfoRequest : TokenParser.ParseResult, IQuickInfoSession
     {
 		CppIntelliSenseSource m_Owner;
 		ParseRequest m_Request;
@@ -1594,6 +1612,9 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider {
 
 		public void CloseSession() {
 		}
+
+		public override TokenParser.QuickInfoProvider RetrieveExtendedQuickInfo() { return OpenSession() as TokenParser.QuickInfoProvider; }
+		public override void Cancel() { CloseSession(); }
 
 		public IPosition OpenSession() {
 			// Quick info is made clickable only when the quick-info tooltip replacement setting is
