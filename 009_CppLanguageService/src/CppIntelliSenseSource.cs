@@ -1455,7 +1455,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider, TokenPar
 		}
 	}
 
-	private class CommandHandler : ITextViewFilter
+	private class CommandHandler : ITextViewFilter, SpanHighlight
     {
 		SourceFileSession m_Session;
 		public CommandHandler(SourceFileSession a) {
@@ -1466,6 +1466,9 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider, TokenPar
 			m_Session.ReportParseResults(b, a);
 			return true;
 		}
+
+		// The package's source hands the finished check parse on as its highlights.
+		bool SpanHighlight.a(CodeSource source, IVsTextView view) { return MatchesView(source, view); }
 	}
 
 	private class CodeJumpTarget : TokenParser.QuickInfoProvider, LanguageServiceProviders.IHoverProvider, IPosition

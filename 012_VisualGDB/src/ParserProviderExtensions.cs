@@ -3,7 +3,7 @@ using System.Linq;
 /// <summary>
 /// The engine parser's result in the package's form: CreateParseInfo parses the request and turns
 /// the span groups into brace matches, the folding markers into hidden regions and the annotated
-/// spans into smart-tag items.
+/// spans into smart-tag items; a check parse's own reporter (Source) becomes the highlights.
 /// </summary>
 internal static class ParserProviderExtensions
 {
@@ -15,6 +15,7 @@ internal static class ParserProviderExtensions
 			BraceMatches = parsed.SpanGroups?.Select(g => g.Select(r => new CommentSpanState { StartLine = r.StartLine, StartIndex = r.StartColumn, EndLine = r.EndLine, EndIndex = r.EndColumn }).ToArray()).ToList(),
 			RegionStructure = parsed.Markers?.Select(m => new CommandSupport.HiddenRegionInfo { a = m.IsHidden, b = m.Span, c = m.Text, d = m.IsDefault }).ToList(),
 			Declarations = parsed.Items?.Select(s => new ErrorItem { Text = s.Message, FileName = s.FilePath, Span = s.Span }).ToArray(),
+			MarkersOfInterest = parsed.Source as SpanHighlight,
 		};
 	}
 }
