@@ -12,7 +12,7 @@ namespace CppLanguageService.CodeExplorer
 	/// language service's global symbol lookup, marks favorites in the favorites list, follows the
 	/// caret of the outline when the settings ask for it and reloads after a multi-file search.
 	/// </summary>
-	internal class CodeExplorerGlobalsView : NotifyPropertyChangedImpl, ICodeExplorerWindow
+	internal class CodeExplorerGlobalsView : NotifyPropertyChangedImpl, ICodeExplorerWindow, ICodeExplorerGlobalView
 	{
 		/// <summary>Keeps the favorite flags of the symbols in the favorites list.</summary>
 		class FavoritesPersistence : IGlobalSymbolPersistenceManager, IFilterPersistenceManager
@@ -106,6 +106,16 @@ namespace CppLanguageService.CodeExplorer
 		}
 
 		public string OutdatedMessage => outdated && lookup != null ? "The symbol list may be out of date" : null;
+
+		/// <summary>The display settings are the lookup's.</summary>
+		public IGlobalSymbolViewSettings ViewSettings => lookup?.ViewSettings;
+
+		/// <summary>The lookup has one selected item: of several selected symbols, the first.</summary>
+		public void OnMultipleItemsSelected(IGlobalSymbolItem[] items)
+		{
+			if (lookup != null && items != null && items.Length > 0)
+				lookup.SelectedItem = items[0];
+		}
 
 		public void Reload()
 		{
