@@ -1,6 +1,6 @@
 /// <summary>
 /// A language service that knows where the words of its language start and end (for instance
-/// a C++ identifier with its scope operators), which the editor then selects on double-click.
+/// a C++ identifier), which the editor then selects on double-click.
 /// </summary>
 public interface WordBoundaryProvider
 {

@@ -34,7 +34,7 @@ using VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer;
 namespace CppLanguageService
 {
     [GuidAttribute("63A3135F-717F-465B-B256-6ACE424DA1B5")]
-	public class CppLanguageServiceObject : ILanguageService, IDisposable, ICompilerFlagsSessionFactory, IVsExpansionEvents, ICppLanguageService, ICFLAGSDisplayer
+	public class CppLanguageServiceObject : ILanguageService, IDisposable, ICompilerFlagsSessionFactory, IVsExpansionEvents, ICppLanguageService, ICFLAGSDisplayer, IExtendedLanguageService, WordBoundaryProvider
 	{
 		public const string NormalReferenceColorableItem = "DravidorCppNormalRef";
 		public const string WriteReferenceColorableItem = "DravidorCppWriteRef";
@@ -704,6 +704,24 @@ namespace CppLanguageService
 			bool rs;
 			return SupportedFileExtensions.TryGetValue(extensionWithDot, out rs) && rs;
 		}
+
+		/// <summary>
+		/// The identifier around offset in the line (offset may be just past its end); false when
+		/// there is none there. The editor selects it when the file has no per-file session.
+		/// </summary>
+		public bool TryLocate(string text, int offset, out int start, out int end)
+		{
+			start = end = offset;
+			if (text == null || offset < 0 || offset > text.Length)
+				return false;
+			while (start > 0 && CharClassifier.IsIdentifierChar(text[start - 1]))
+				start--;
+			while (end < text.Length && CharClassifier.IsIdentifierChar(text[end]))
+				end++;
+			return end > start;
+		}
+
+		bool WordBoundaryProvider.TryFindWordBounds(string line, int index, out int wordStart, out int wordEnd) { return TryLocate(line, index, out wordStart, out wordEnd); }
 
 		public IParserProvider Parser { get { return _Parser; } }
 
