@@ -11,7 +11,7 @@ using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend;
 using VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session;
 using VisualGDB.WPF.Adornments;
 
-class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifier, IAnnotationFactory, IDisposable
+class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifier, IAnnotationFactory, AnnotationProvider, IDisposable
 {
     private bool AreCachedResultsValid;
     private readonly ITracepointCreatingSession tracepointSession;
@@ -131,6 +131,9 @@ class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifie
             Records = functions.ArraySelect(ToAnnotationRecord),
         };
     }
+
+    // The annotation cache offers each line's extendable annotations to the manager's elements.
+    ICodeAnnotation AnnotationProvider.TryHandleNewCodeAnnotation(string filePath, int line, IExtendableCodeAnnotation[] annotations) => CreateAnnotation(filePath, line, annotations);
 
     public ICodeAnnotation CreateAnnotation(string file, int line, IExtendableCodeAnnotation[] otherAnnotations) {
         // The "show traceable functions" prompt is offered only while symbols are not ready, and
