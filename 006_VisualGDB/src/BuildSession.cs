@@ -13,6 +13,9 @@ public sealed class BuildSession : IDisposable
 
 	public bool IsDisposed { get; private set; }
 
+	/// <summary>Where a build the IDE runs in the session writes its output; disposed with the session.</summary>
+	public IBuildOutputSink Output { get; set; }
+
 	/// <summary>The kind of build the session ran, once it has finished (see i_2).</summary>
 	public VisualGDB.ProjectEngine.VirtualProjectBuildType? FinishedBuildType { get; private set; }
 
@@ -45,5 +48,6 @@ public sealed class BuildSession : IDisposable
 		var handlers = StartParsingSourceFiles;
 		StartParsingSourceFiles = null;
 		handlers?.Invoke();
+		Output?.Dispose();
 	}
 }

@@ -4,9 +4,11 @@ using VisualGDB.Common_GUI.WPF;
 
 /// <summary>
 /// What the project hierarchy reads of a CMake project beyond ProjectBase: its GUID and how far
-/// loading its code model has come (the project's own state, which ProjectStateChanged reports).
+/// loading its code model has come (the project's own state, which ProjectStateChanged reports);
+/// the start of its configurations (a debug session of the startup target, or its run without the
+/// debugger).
 /// </summary>
-internal partial class CMakeProject
+internal partial class CMakeProject : IDebugLauncher
 {
 	public override Guid GetProjectGuid() => ProjectGuid;
 
@@ -24,4 +26,8 @@ internal partial class CMakeProject
 				return new ProjectLoadStatus(true, false, null);
 		}
 	}
+
+	void IDebugLauncher.k_6(BuildConfiguration configuration, bool noDebug) => StartDebuggingWithOptions(GetConfiguration(configuration), false, noDebug, null);
+
+	bool IDebugLauncher.j1_2(BuildConfiguration configuration) => IsCMakeConfiguration(GetConfiguration(configuration));
 }

@@ -594,7 +594,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			HostHelpers.TryBeginInvoke(() => Reload(false, false, 0), false);
 	}
 
-	public bool IsUpToDate(bool currentStateBuilding, IFileSource config)
+	public override bool IsUpToDate(bool currentStateBuilding, IFileSource config)
 	{
 		if (!CMakeSettings.ProjectModeSettings.ProjectItemSettings.UseCMakeUpToDateCheck)
 			return false;

@@ -1,13 +1,15 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
+using VisualGDB.Backend.Subsystems.Build.CMake;
 using VisualGDB.Common_GUI.WPF;
 
 /// <summary>
 /// The project as the package's project hierarchy shows it: its file, its tree (the current root
-/// node, shown through ProjectNodeItem), its configurations and how far it has loaded.
+/// node, shown through ProjectNodeItem), its configurations and how far it has loaded; its
+/// source control binding and the save of its settings file, which the hierarchy asks for.
 /// </summary>
-internal abstract partial class ProjectBase : HierarchyItemInfo
+internal abstract partial class ProjectBase : HierarchyItemInfo, ISccInfoProvider, IPersistableProject
 {
 	ProjectNodeItem _RootItem;
 	ProjectConfigurationList _ConfigurationList;
@@ -44,6 +46,30 @@ internal abstract partial class ProjectBase : HierarchyItemInfo
 	public virtual ProjectLoadStatus GetLoadStatus() => new ProjectLoadStatus(Status.IsFinal, Status.State == BuildState.Failed, Status.Message);
 
 	public ConfigurationManager2 k2_2() => _ConfigurationList ?? (_ConfigurationList = new ProjectConfigurationList(this));
+
+	/// <summary>The project's configuration that the hierarchy lists as <paramref name="configuration"/>.</summary>
+	protected IFileSource GetConfiguration(BuildConfiguration configuration) => ((ProjectConfigurationList)k2_2()).GetSource(configuration);
+
+	SccInformation ISccInfoProvider.GetSccInformation() => SourceControlInfo;
+
+	void ISccInfoProvider.SetSccInformation(SccInformation information) => SourceControlInfo = information;
+
+	bool IPersistableProject.HasUnsavedChanges() => HasUnsavedChanges;
+
+	/// <summary>The factory opened the project from its file; the IDE's load reads its code model again unless a load runs.</summary>
+	void IPersistableProject.Load(string path) => RefreshIfNotReady();
+
+	/// <summary>Writes the settings file (to another file when a path is given); CMake projects first copy in the tree settings they keep in memory.</summary>
+	void IPersistableProject.Save(string path, bool remember)
+	{
+		if (this is IProjectFeature feature)
+			feature.SaveProjectSettings(path ?? ProjectFilePath, remember);
+		else if (path == null)
+			RequestConfigurationFileUpdate();
+		else
+			ProjectSettings2.SaveAsOrThrow(path, remember);
+		HasUnsavedChanges = false;
+	}
 
 	/// <summary>The projects of this engine edit their settings through their designer or their items' property pages.</summary>
 	public void o_6(BuildConfiguration configuration)

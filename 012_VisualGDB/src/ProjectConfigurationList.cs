@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -28,5 +29,12 @@ internal class ProjectConfigurationList : ConfigurationManager2
 				return listed;
 			}).ToArray();
 		}
+	}
+
+	/// <summary>The project's configuration that is listed as <paramref name="listed"/>.</summary>
+	public IFileSource GetSource(BuildConfiguration listed)
+	{
+		lock (_Listed)
+			return _Listed.FirstOrDefault(p => p.Value == listed).Key ?? throw new ArgumentException(listed + " is not a configuration of " + _Project.ProjectFilePath);
 	}
 }
