@@ -3,9 +3,10 @@ using VisualGDB.LinuxKernel.Subsystems;
 
 /// <summary>
 /// The debug subsystem of Linux kernel projects (com.visualgdb.debug.linux.kernel): it makes a
-/// KernelBuildInfo, which accepts only kernel project sessions and kernel build subsystems.
+/// KernelBuildInfo, which accepts only kernel project sessions and kernel build subsystems. A
+/// trace-only connection starts a trace session instead of gdb (HighLevelParametersProvider).
 /// </summary>
-internal class LinuxKernelDebugPlugin : IAddressResolver2, IValueConverter2
+internal class LinuxKernelDebugPlugin : IAddressResolver2, IValueConverter2, HighLevelParametersProvider
 {
 	public const string KernelDebugSettingsTypeName = "com.visualgdb.debug.linux.kernel";
 
@@ -18,6 +19,10 @@ internal class LinuxKernelDebugPlugin : IAddressResolver2, IValueConverter2
 
 		return new KernelBuildInfo(parameters, settings, session, buildHost);
 	}
+
+	/// <summary>The trace parameters of a trace-only connection; null for the connections that gdb debugs.</summary>
+	public VisualGDB.GDBSessionLaunchOptions.HighLevelSessionParameters GetParameters(object debugSettings)
+		=> ((debugSettings as LinuxKernelDebugSubsystemSettings)?.KernelConnection as KernelConnectionSettings.TraceOnly)?.Parameters;
 
 	public string Name => KernelDebugSettingsTypeName;
 	public Type[] SupportedTypes => new[] { typeof(LinuxKernelDebugSubsystemSettings) };

@@ -36,12 +36,20 @@ internal abstract partial class ProjectBase : BuildService
 	{
 		IFileSource source = GetConfiguration(configuration);
 		var args = new BuildEventArgs { BuildType = buildType };
-		WaitForCodeModel(buildType, source, session.Output, cancelEvent, args);
-		using (var client = new IdeBuildClient(ProjectSettings2, GetBuildInfo(source, args), session.Output))
+		bool built = false;
+		try
 		{
-			if (client.RunBuild(buildType == VirtualProjectBuildType.Clean ? BuildMode.Clean : buildType == VirtualProjectBuildType.Rebuild ? BuildMode.Rebuild : BuildMode.Build))
-				return;
+			WaitForCodeModel(buildType, source, session.Output, cancelEvent, args);
+			using (var client = new IdeBuildClient(ProjectSettings2, GetBuildInfo(source, args), session.Output))
+				built = client.RunBuild(buildType == VirtualProjectBuildType.Clean ? BuildMode.Clean : buildType == VirtualProjectBuildType.Rebuild ? BuildMode.Rebuild : BuildMode.Build);
 		}
+		catch (OperationCanceledException) when (cancelEvent.WaitOne(0))
+		{
+			throw new BuildCancelledException();
+		}
+		if (built)
+			return;
+		// The job shows a cancelled build as such, not as a failure.
 		if (cancelEvent.WaitOne(0))
 			throw new BuildCancelledException();
 		throw new Exception(buildType + " of " + System.IO.Path.GetFileNameWithoutExtension(ProjectFilePath) + " (" + source.Title + ") failed");
