@@ -10,7 +10,8 @@ using VisualGDBExtensibility;
 /// The build, rebuild and clean the IDE runs for a project of this engine (the hierarchy's build
 /// job): the output goes through a build log sink to the job, the build waits for a running load
 /// of the code model and then runs in a build context made with the build information of the
-/// configuration; the up-to-date check is the project's own.
+/// configuration (as BuildRunner2 runs a command-line build); the up-to-date check is the
+/// project's own.
 /// </summary>
 internal abstract partial class ProjectBase : BuildService
 {
@@ -47,6 +48,8 @@ internal abstract partial class ProjectBase : BuildService
 		{
 			throw new BuildCancelledException();
 		}
+		// As after a command-line build: pending messages are flushed, a failure with no error shown gets one.
+		session.Output.SetBuildMode(buildType, built);
 		if (built)
 			return;
 		// The job shows a cancelled build as such, not as a failure.
