@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel.Design;
 using System.IO;
 using System.Linq;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using VisualGDB.VSPackage;
 
@@ -41,6 +42,22 @@ namespace IdeHost
             return File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
         }
 
+        // The items under an item of a project's hierarchy, at every depth.
+        static int CountItems(IVsHierarchy project, uint parent)
+        {
+            int count = 0;
+            object child;
+            int hr = project.GetProperty(parent, (int)__VSHPROPID.VSHPROPID_FirstChild, out child);
+            // Item ids come as int or uint; VSITEMID_NIL (-1 as int) ends a list.
+            while (ErrorHandler.Succeeded(hr) && child != null && unchecked((uint)Convert.ToInt64(child)) != VSConstants.VSITEMID_NIL)
+            {
+                uint item = unchecked((uint)Convert.ToInt64(child));
+                count += 1 + CountItems(project, item);
+                hr = project.GetProperty(item, (int)__VSHPROPID.VSHPROPID_NextSibling, out child);
+            }
+            return count;
+        }
+
         static int Run(CommandGroupId command, string[] projectFiles)
         {
             // The package's log (Diagnostics2) goes to the trace listeners, here the error stream.
@@ -54,6 +71,7 @@ namespace IdeHost
             ide.Add(typeof(SVsSolution), solution);
             ide.Add(typeof(SVsRegisterProjectTypes), solution);
             ide.Add(typeof(SVsRegisterEditors), new EditorRegistry());
+            ide.Add(typeof(SVsRunningDocumentTable), new RunningDocumentTable());
             ide.Add(typeof(EnvDTE.DTE), Dte.Create());
             // No one answers dialogs here: the package reports to the console, as on a build agent.
             Environment.SetEnvironmentVariable(HostHelpers.DefaultContext.AppSettings.Common.Build.UnattendedBuildVariable, Environment.CurrentDirectory);
@@ -75,8 +93,10 @@ namespace IdeHost
             {
                 try
                 {
-                    solution.OpenProject(Path.GetFullPath(file));
-                    Console.WriteLine("solution: opened " + file);
+                    var project = solution.OpenProject(Path.GetFullPath(file));
+                    object name;
+                    ErrorHandler.ThrowOnFailure(project.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_Name, out name));
+                    Console.WriteLine("solution: opened " + file + ": project " + name + ", " + CountItems(project, VSConstants.VSITEMID_ROOT) + " items");
                 }
                 catch (Exception ex)
                 {
