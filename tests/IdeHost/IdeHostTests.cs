@@ -11,7 +11,9 @@ namespace Core.Tests.IdeHost
     // its controller class (whose fields are the package's WPF tool-window hosts) loads with the WPF
     // stand-ins, is made with the host's automation object and sets up its tool windows and
     // commands, up to the IDE-side host, whose COM message filter needs the Windows Forms thread
-    // context and ole32 that Mono lacks. An id that the package did not register has no handler.
+    // context and ole32 that Mono lacks. A kernel-module project given on the command line opens
+    // through the package's project factory into the host's solution first. An id that the package
+    // did not register has no handler.
     public class IdeHostTests
     {
         // The host stands in the core project's output folder, with its WPF stand-ins beside it
@@ -44,12 +46,37 @@ namespace Core.Tests.IdeHost
             }
         }
 
+        // A kernel module's settings as the kernel wizard makes them (tests/Projects/KernelModuleProjectTests.cs).
+        const string KernelModule = @"<?xml version=""1.0""?>
+<VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <ConfigurationName>Debug</ConfigurationName>
+  <Project xsi:type=""com.visualgdb.project.linux.kernel"">
+    <DirectAccessDirectory>/home/user/module</DirectAccessDirectory>
+  </Project>
+  <Build xsi:type=""com.visualgdb.build.linux.kernel.module"">
+    <MakeFilePathRelativeToSourceDir>Makefile</MakeFilePathRelativeToSourceDir>
+  </Build>
+</VisualGDBProjectSettings2>";
+
         [Fact]
         public void ThePackageInitializesAndACommandOfItsTableReachesItsHandler()
         {
             string output;
-            int registered = Run("4150", out output);
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            string project = Path.Combine(dir, "demo.vkrnlproj");
+            File.WriteAllText(project, KernelModule);
+            int registered;
+            try
+            {
+                registered = Run("4150 \"" + project + "\"", out output);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
             Assert.Contains("package: initialized: True", output);
+            Assert.Contains("demo.vkrnlproj: project demo, ", output);
             Assert.NotEqual(4, registered);
             Assert.DoesNotContain("no handler is registered", output);
             Assert.DoesNotContain("Could not load type of field 'AddInController", output);
