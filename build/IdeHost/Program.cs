@@ -72,6 +72,7 @@ namespace IdeHost
             ide.Add(typeof(SVsRegisterProjectTypes), solution);
             ide.Add(typeof(SVsRegisterEditors), new EditorRegistry());
             ide.Add(typeof(SVsRunningDocumentTable), new RunningDocumentTable());
+            ide.Add(typeof(SVsUIShell), new UIShell());
             ide.Add(typeof(EnvDTE.DTE), Dte.Create());
             // No one answers dialogs here: the package reports to the console, as on a build agent.
             Environment.SetEnvironmentVariable(HostHelpers.DefaultContext.AppSettings.Common.Build.UnattendedBuildVariable, Environment.CurrentDirectory);
