@@ -191,32 +191,9 @@ namespace IdeHost
         }
 
         /// <summary>The cookies of the documents open when the enumeration was asked for.</summary>
-        class Cookies : IEnumRunningDocuments
+        class Cookies : ArrayEnumerator<uint>, IEnumRunningDocuments
         {
-            readonly uint[] _Items;
-            int _Next;
-
-            public Cookies(uint[] items) { _Items = items; }
-
-            public int Next(uint celt, uint[] rgelt, out uint pceltFetched)
-            {
-                pceltFetched = 0;
-                while (pceltFetched < celt && _Next < _Items.Length)
-                    rgelt[pceltFetched++] = _Items[_Next++];
-                return pceltFetched == celt ? VSConstants.S_OK : VSConstants.S_FALSE;
-            }
-
-            public int Skip(uint celt)
-            {
-                _Next = (int)Math.Min(_Items.Length, _Next + celt);
-                return _Next < _Items.Length ? VSConstants.S_OK : VSConstants.S_FALSE;
-            }
-
-            public int Reset()
-            {
-                _Next = 0;
-                return VSConstants.S_OK;
-            }
+            public Cookies(uint[] items) : base(items) { }
 
             public int Clone(out IEnumRunningDocuments ppenum)
             {

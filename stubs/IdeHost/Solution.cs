@@ -104,32 +104,9 @@ namespace IdeHost
         }
 
         /// <summary>The opened projects, one after another.</summary>
-        class Hierarchies : IEnumHierarchies
+        class Hierarchies : ArrayEnumerator<IVsHierarchy>, IEnumHierarchies
         {
-            readonly IVsHierarchy[] _Items;
-            int _Next;
-
-            public Hierarchies(IVsHierarchy[] items) { _Items = items; }
-
-            public int Next(uint celt, IVsHierarchy[] rgelt, out uint pceltFetched)
-            {
-                pceltFetched = 0;
-                while (pceltFetched < celt && _Next < _Items.Length)
-                    rgelt[pceltFetched++] = _Items[_Next++];
-                return pceltFetched == celt ? VSConstants.S_OK : VSConstants.S_FALSE;
-            }
-
-            public int Skip(uint celt)
-            {
-                _Next = (int)Math.Min(_Items.Length, _Next + celt);
-                return _Next < _Items.Length ? VSConstants.S_OK : VSConstants.S_FALSE;
-            }
-
-            public int Reset()
-            {
-                _Next = 0;
-                return VSConstants.S_OK;
-            }
+            public Hierarchies(IVsHierarchy[] items) : base(items) { }
 
             public int Clone(out IEnumHierarchies ppenum)
             {

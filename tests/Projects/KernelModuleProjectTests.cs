@@ -8,7 +8,7 @@ namespace Core.Tests.Projects
 {
     // A kernel module's settings file as the kernel wizard makes it (kernel project, module build,
     // kernel debugging) read as the command-line program reads it.
-    public class KernelModuleProjectTests : IDisposable
+    public class KernelModuleProjectTests : UnattendedHost
     {
         const string Settings = @"<?xml version=""1.0""?>
 <VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
@@ -24,26 +24,6 @@ namespace Core.Tests.Projects
     <KernelConnection xsi:type=""com.visualgdb.debug.linux.kernel.connection.custom""><Host>localhost</Host></KernelConnection>
   </Debug>
 </VisualGDBProjectSettings2>";
-
-        readonly string dir = Path.Combine(Path.GetTempPath(), "kmod-" + Guid.NewGuid().ToString("N"));
-        readonly IHostServices original = HostHelpers.DefaultContext;
-        readonly string unattended;
-
-        public KernelModuleProjectTests()
-        {
-            Directory.CreateDirectory(dir);
-            // No user is there: the licence notices go to the console, not to message boxes.
-            unattended = Environment.GetEnvironmentVariable("AGENT_WORKFOLDER");
-            Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", dir);
-            HostHelpers.DefaultContext = new HostHelpers.HostContext(new VisualGDBHost.CommandLineHost());
-        }
-
-        public void Dispose()
-        {
-            HostHelpers.DefaultContext = original;
-            Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", unattended);
-            Directory.Delete(dir, true);
-        }
 
         [Fact]
         public void TheModuleOpensWithTheKernelSubsystemsAndItsDebugSessionStopsAtTheEditionCheck()

@@ -12,7 +12,7 @@ namespace Core.Tests.Projects
     // A settings file of a project built and debugged on this computer (the default settings: a
     // Windows project, custom build, local debugging) read as the command-line program reads it:
     // the subsystems are those that its host finds in the core library.
-    public class WindowsProjectSubsystemTests : IDisposable
+    public class WindowsProjectSubsystemTests : UnattendedHost
     {
         const string Settings = @"<?xml version=""1.0""?>
 <VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
@@ -24,26 +24,6 @@ namespace Core.Tests.Projects
   </Build>
   <Debug xsi:type=""com.visualgdb.debug.local"" />
 </VisualGDBProjectSettings2>";
-
-        readonly string dir = Path.Combine(Path.GetTempPath(), "winproj-" + Guid.NewGuid().ToString("N"));
-        readonly IHostServices original = HostHelpers.DefaultContext;
-        readonly string unattended;
-
-        public WindowsProjectSubsystemTests()
-        {
-            Directory.CreateDirectory(dir);
-            // No user is there: the licence notices go to the console, not to message boxes.
-            unattended = Environment.GetEnvironmentVariable("AGENT_WORKFOLDER");
-            Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", dir);
-            HostHelpers.DefaultContext = new HostHelpers.HostContext(new VisualGDBHost.CommandLineHost());
-        }
-
-        public void Dispose()
-        {
-            HostHelpers.DefaultContext = original;
-            Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", unattended);
-            Directory.Delete(dir, true);
-        }
 
         [Fact]
         public void TheProjectIsBuiltHereAndDebuggedWithTheLocalSubsystemWhichStopsAtTheLicenceCheck()
