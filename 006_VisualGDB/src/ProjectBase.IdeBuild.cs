@@ -36,7 +36,8 @@ internal abstract partial class ProjectBase : BuildService
 	void BuildService.i1_2(VirtualProjectBuildType buildType, BuildConfiguration configuration, BuildSession session, ManualResetEvent cancelEvent, BuildLogger logger)
 	{
 		IFileSource source = GetConfiguration(configuration);
-		var args = new BuildEventArgs { BuildType = buildType };
+		// A build the project's tree asked for carries its request (a target, a file); the IDE's own builds have none.
+		var args = logger?.Request ?? new BuildEventArgs { BuildType = buildType };
 		bool built = false;
 		try
 		{

@@ -52,7 +52,22 @@ internal partial class ProjectHierarchy
 
         manager.LoadStatusChanged += (sender, e) => GetService4();
         GetService4();
+
+        // The builds the project's tree asks for (the project, a target, one file, programming the
+        // device) run as the IDE's build of this hierarchy, with the request pending for the job.
+        if (manager is ProjectBase project)
+            project.BuildRequested += OnBuildRequested;
+        if (manager is CMakeProject cmakeProject)
+            cmakeProject.BuildRequested += OnBuildRequested;
+        if (manager is KernelProject kernelProject)
+            kernelProject.Progress += OnBuildRequested;
     }
+
+    /// <summary>
+    /// The up-to-date check is the whole project's and cannot tell whether the requested target or
+    /// file is, so the request is built as out of date (the build tool still skips what is current).
+    /// </summary>
+    void OnBuildRequested(object sender, BuildEventArgs e) => StartBuildOperation(sender, new BuildLogger(e, true));
 
     /// <summary>The project this hierarchy shows.</summary>
     public HierarchyItemInfo ItemInfo => m_Manager;
