@@ -89,6 +89,24 @@ internal abstract class FormattableStatement
 			visitor.MarkLineOverride(brace, braceLevel);
 	}
 
+	/// <summary>
+	/// Formats a head (its first line at the statement's level, the rest as a continuation) and
+	/// the braced body after it, the brace placed as the given new-line settings ask.
+	/// </summary>
+	protected static void FormatHeaderAndBody(List<CodeModel.CodeNode> header, StatementBody body, StatementFormattingSettings.NewLineMode existing, StatementFormattingSettings.NewLineMode typed, StatementFormattingSettings settings, int level, FormatVisitor visitor)
+	{
+		if (header.Count > 0)
+		{
+			visitor.MarkLineOverride(header[0], level);
+			FormatContinuation(header, 0, header.Count, settings, level, visitor);
+		}
+		if (body == null)
+			return;
+		int braceLevel = level + (settings.Indentation.IndentBraces ? 1 : 0);
+		PlaceOpeningBrace(body.Open, braceLevel, existing, typed, visitor);
+		body.FormatContents(settings, braceLevel, braceLevel + (settings.Indentation.IndentBlockContents ? 1 : 0), visitor);
+	}
+
 	// Short names under which some callers reach the members above.
 	public CodeModel.CodeNode f_2() { return GetFirstNode(); }
 	public CodeModel.CodeNode g_2() { return GetLastNode(); }

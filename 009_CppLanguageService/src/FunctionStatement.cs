@@ -28,15 +28,6 @@ internal class FunctionStatement : FormattableStatement
 
 	public override void Format(StatementFormattingSettings settings, int level, FormatVisitor visitor)
 	{
-		if (Header.Count > 0)
-		{
-			visitor.MarkLineOverride(Header[0], level);
-			FormatContinuation(Header, 0, Header.Count, settings, level, visitor);
-		}
-		if (Body == null)
-			return;
-		int braceLevel = level + (settings.Indentation.IndentBraces ? 1 : 0);
-		PlaceOpeningBrace(Body.Open, braceLevel, settings.NewLines.Functions, settings.NewLines.NewFunctions, visitor);
-		Body.FormatContents(settings, braceLevel, braceLevel + (settings.Indentation.IndentBlockContents ? 1 : 0), visitor);
+		FormatHeaderAndBody(Header, Body, settings.NewLines.Functions, settings.NewLines.NewFunctions, settings, level, visitor);
 	}
 }

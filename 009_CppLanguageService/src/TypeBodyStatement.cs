@@ -30,16 +30,9 @@ internal class TypeBodyStatement : FormattableStatement
 	/// <summary>The members go one level in; access specifiers as IndentAccessSpecifiers asks.</summary>
 	public override void Format(StatementFormattingSettings settings, int level, FormatVisitor visitor)
 	{
-		if (Header.Count > 0)
-		{
-			visitor.MarkLineOverride(Header[0], level);
-			FormatContinuation(Header, 0, Header.Count, settings, level, visitor);
-		}
+		FormatHeaderAndBody(Header, Body, settings.NewLines.Types, settings.NewLines.NewTypes, settings, level, visitor);
 		if (Body == null)
 			return;
-		int braceLevel = level + (settings.Indentation.IndentBraces ? 1 : 0);
-		PlaceOpeningBrace(Body.Open, braceLevel, settings.NewLines.Types, settings.NewLines.NewTypes, visitor);
-		Body.FormatContents(settings, braceLevel, braceLevel + (settings.Indentation.IndentBlockContents ? 1 : 0), visitor);
 		if (Trailer.Count > 0)
 			FormatContinuation(Trailer, 0, Trailer.Count, settings, level, visitor);
 	}
