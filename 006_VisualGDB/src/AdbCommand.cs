@@ -307,6 +307,12 @@ public partial class AdbCommand
 		return Run(DeviceArguments((DeviceInfo)null) + "forward tcp:" + localPort + " localabstract:" + socketName) == 0;
 	}
 
+	/// <summary>Forwards the local TCP port to a TCP port on the device ("adb forward tcp:L tcp:R").</summary>
+	public bool ForwardTcpPort(int localPort, int remotePort)
+	{
+		return Run(DeviceArguments((DeviceInfo)null) + "forward tcp:" + localPort + " tcp:" + remotePort) == 0;
+	}
+
 	/// <summary>The level of a LogCat priority letter (V, D, I, W, E, F or A); unknown letters count as verbose.</summary>
 	public static LogLevel ParseLogLevel(string text)
 	{

@@ -29,6 +29,17 @@ public class NdkTools {
             return null;
         }
     }
+    /// <summary>
+    /// Returns the NDK's gdbserver for devices of the architecture ("arm", "arm64", "x86"...)
+    /// without checking that it exists.
+    /// </summary>
+    public static string BuildGdbServerPath(string ndkPath, string arch) {
+        try {
+            return System.IO.Path.Combine(ndkPath, "prebuilt\\android-" + arch + "\\gdbserver\\gdbserver");
+        } catch {
+            return null;
+        }
+    }
     public NdkTools() {
     }
 }

@@ -7,6 +7,7 @@ namespace VisualGDB.Backend.Subsystems.Debugging
     /// Debug settings of an Android project: how gdbserver is started on the device and reached
     /// through a forwarded port. Defaults match those of the older single-object settings.
     /// </summary>
+    [XmlType("com.visualgdb.debug.android")]
     public class AndroidDebugSubsystemSettings : DirectDebugSubsystemSettingsBase
     {
         public int RemotePort = 5039, LocalPort = 5039;
@@ -30,7 +31,7 @@ namespace VisualGDB.Backend.Subsystems.Debugging
         public string LaunchAMStartParameters;
         /// <summary>Extra flags of "pm install".</summary>
         public string ExtraInstallFlags;
-        /// <summary>gdbserver is started through run-as, for devices whose run-as is broken.</summary>
+        /// <summary>The app starts gdbserver itself (gdbserver_launcher.c) instead of run-as, for devices whose run-as is broken.</summary>
         public bool EnableRunAsWorkaround;
         public LinkerWorkaroundMode SharedLibraryBreakpointWorkaroundMode;
         /// <summary>The app_process binary the debugger loads symbols of.</summary>
