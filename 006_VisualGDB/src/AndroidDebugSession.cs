@@ -56,9 +56,9 @@ class AndroidDebugSession : ISessionController, IDisposable
 		return adb;
 	}
 
-	AndroidManifest LoadManifest()
+	AndroidManifest LoadManifest(out string path)
 	{
-		string path = _Context.BuildSettings?.GetManifestPath(_Context.CommandTransformer);
+		path = _Context.BuildSettings?.GetManifestPath(_Context.CommandTransformer);
 		if (string.IsNullOrEmpty(path) || !File.Exists(path))
 			throw new Exception("Cannot find AndroidManifest.xml of the project" + (string.IsNullOrEmpty(path) ? "" : " at " + path));
 		return new AndroidManifest(path, false);
@@ -210,7 +210,8 @@ class AndroidDebugSession : ISessionController, IDisposable
 		if (string.IsNullOrEmpty(abi))
 			throw new Exception("Cannot read the ABI of " + _Device.Name);
 
-		var manifest = LoadManifest();
+		string manifestPath;
+		var manifest = LoadManifest(out manifestPath);
 		string package = manifest.PackageName;
 		if (!manifest.HasPermission("android.permission.INTERNET"))
 			Log("AndroidManifest.xml does not ask for android.permission.INTERNET, so gdbserver may not be able to listen on a port in the app's user.", OutputLineType.Warning);
@@ -230,7 +231,7 @@ class AndroidDebugSession : ISessionController, IDisposable
 		var cache = new DeviceCache(_Device.SerialNumber, abi, api);
 		foreach (string file in new[] { "/system/bin/" + appProcess, is64 ? "/system/bin/linker64" : "/system/bin/linker", (is64 ? "/system/lib64" : "/system/lib") + "/libc.so" })
 			cache.EnsureDownloaded(file, adb);
-		string projectDir = Path.GetDirectoryName(_Context.BuildSettings.GetManifestPath(_Context.CommandTransformer));
+		string projectDir = Path.GetDirectoryName(manifestPath);
 		var launch = new DeviceActions.LaunchSettings
 		{
 			Device = _Device,
@@ -290,7 +291,8 @@ class AndroidDebugSession : ISessionController, IDisposable
 	{
 		_Device = DeviceActions.GetDeviceFromAndroidTargetName(_Settings.PreferredDevice);
 		var adb = new AdbCommand(FindAdb(), _Device);
-		LaunchApp(adb, LoadManifest());
+		string manifestPath;
+		LaunchApp(adb, LoadManifest(out manifestPath));
 		log?.AddLine(null, ToggleState.Off, TokenKind.String, "Started on " + _Device.Name, null, DateTime.Now);
 	}
 

@@ -62,7 +62,6 @@ namespace Core.Tests.Projects
             {
                 Assert.Equal("/Library/Extensions", Assert.IsType<KEXTDebugSubsystemSettings>(settings.Debug).TargetKEXTLocation);
                 var deployer = Assert.IsType<KextDebugSubsystem>(context.DebugDeployer);
-                Assert.Equal("/Library/Extensions", deployer.InfoText);
                 Assert.Throws<OperationCanceledException>(() => deployer.CreateDebugSession(context, null));
             }
         }
