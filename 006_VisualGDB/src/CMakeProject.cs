@@ -1361,7 +1361,8 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 	}
 
-	public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get; private set; }
+	/// <summary>The view options of the tree, kept in the project-mode settings (where the project node's page saves them).</summary>
+	public CMakeBuildSubsystemSettings.CMakeProjectModeSettings.CMakeProjectItemSettings ProjectItemSettings { get => CMakeSettings.ProjectModeSettings.ProjectItemSettings; private set => CMakeSettings.ProjectModeSettings.ProjectItemSettings = value; }
 
 	public HandlerFactory ProjectFeatures { get; protected set; }
 

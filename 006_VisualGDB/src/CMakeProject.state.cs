@@ -87,12 +87,11 @@ internal partial class CMakeProject
 	}
 
 	/// <summary>
-	/// The tree view options and the per-target settings this project edits are put back into the
-	/// project-mode settings before the settings file is saved.
+	/// The per-target settings this project edits are put back into the project-mode settings
+	/// before the settings file is saved (the tree view options are kept there already).
 	/// </summary>
 	public override void RequestConfigurationFileUpdate()
 	{
-		CMakeSettings.ProjectModeSettings.ProjectItemSettings = ProjectItemSettings;
 		CMakeSettings.ProjectModeSettings.TargetSpecificSettings = _TargetSettings.Values.ToArray();
 		base.RequestConfigurationFileUpdate();
 	}

@@ -371,7 +371,7 @@ public partial class PropertyDescriptorProvider : ICustomTypeDescriptor
 
 	public IDisposable BeginCommit()
 	{
-		return (_OriginalObject as IObjectCommitter)?.CreateCommitScope();
+		return (_OriginalObject as ICommitScopeProvider)?.CreateCommitScope();
 	}
 
 	public void CommitPending()

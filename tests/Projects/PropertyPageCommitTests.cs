@@ -1,0 +1,40 @@
+using System.IO;
+using System.Linq;
+using VisualGDB;
+using VisualGDB.Backend.Subsystems.Build.CMake;
+using Xunit;
+
+namespace Core.Tests.Projects
+{
+    // A settings object shown in the properties window (here the tree view page of a CMake
+    // project's node) as the property page wraps it: a descriptor provider holds the edits back,
+    // and Apply opens the object's commit scope, writes the held values and closes the scope.
+    public class PropertyPageCommitTests : UnattendedHost
+    {
+        const string Settings = @"<?xml version=""1.0""?>
+<VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <ConfigurationName>Debug</ConfigurationName>
+  <Project xsi:type=""com.visualgdb.project.windows"" />
+  <Build xsi:type=""com.visualgdb.build.cmake"">
+    <ProjectModeSettings><TargetSpecificSettings /></ProjectModeSettings>
+  </Build>
+</VisualGDBProjectSettings2>";
+
+        [Fact]
+        public void AnEditAppliedThroughThePageReachesTheProjectsSettingsFile()
+        {
+            string path = Path.Combine(dir, "demo-Debug.vgdbsettings");
+            File.WriteAllText(path, Settings);
+            var file = new ProjectSettingsFileInfo(path);
+            var project = (ProjectBase)CMakeProject.CreateProject(new ProjectHost(new ProjectHost.ImageTypeSet()), SettingsSerializers.LoadProjectSettings(file));
+
+            var page = new PropertyDescriptorProvider(new ObjectMetadata { ObjectType = project.GetPropertyEntries().Single().Converter }, true, null);
+            page.GetProperties()["SortTargetsByName"].SetValue(page, false);
+            using (page.BeginCommit())
+                page.CommitPending();
+
+            var saved = (CMakeBuildSubsystemSettings)SettingsSerializers.LoadProjectSettings(file).Build;
+            Assert.False(saved.ProjectModeSettings.ProjectItemSettings.SortTargetsByName);
+        }
+    }
+}
