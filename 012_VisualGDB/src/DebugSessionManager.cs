@@ -4,7 +4,7 @@ using VisualGDB.Add_In.Tool_Windows.WPF;
 using VisualGDB.Backend;
 using VisualGDB.VSPackage;
 
-class DebugSessionManager : DebugEventsBase
+class DebugSessionManager : DebugEventsBase, IDebugSessionObserver
 {
 	public static bool IsSessionActive;
 	private readonly VisualGDBPackageCommon _Package;
@@ -71,6 +71,9 @@ class DebugSessionManager : DebugEventsBase
 	public void OnSessionStopping()
 	{
 	}
+
+	/// <summary>Told by the gdb session adapter (HostHelpers.DefaultContext.SessionObserver) of each session that attached to its gdb.</summary>
+	void IDebugSessionObserver.OnSessionStarted(DebugSession session, DebuggerSession gdb) => StartSession(session, gdb);
 
 	public void StartSession(DebugSession resultingSession, DebuggerSession sessionSettings)
 	{
