@@ -498,7 +498,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		ProjectItemSettings = CMakeSettings.ProjectModeSettings.ProjectItemSettings;
 		// An overriding dictionary is used, so when two settings entries share a TargetID the
 		// later one wins. A null TargetID is stored under the empty key.
-		_TargetSettings = CMakeSettings.ProjectModeSettings.TargetSpecificSettings.ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
+		_TargetSettings = CMakeSettings.ProjectModeSettings.TargetSpecificSettings.EnsureNotNull().ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
 		base.Configurations = ProjectBase.CreateConfigurationList<IFileSource>(CreateConfigurations());
 		_StatusReporter?.Write("Loaded " + ProjectSettings2.SavedFileName + ". Waiting for VS to set the active configuration...");
 		UpdateState(StatusMessage.a(BuildMode.a));

@@ -285,7 +285,7 @@ public partial class PropertyDescriptorProvider : ICustomTypeDescriptor
 
 	public void NotifyBeforeLoad()
 	{
-		(_OriginalObject as ITypedValueLoader)?.BeforeLoad();
+		(_OriginalObject as IBeforeLoadHook)?.BeforeLoad();
 	}
 
 	public class ChangeEventArgs : EventArgs

@@ -15,9 +15,7 @@ namespace Core.Tests.Projects
 <VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
   <ConfigurationName>Debug</ConfigurationName>
   <Project xsi:type=""com.visualgdb.project.windows"" />
-  <Build xsi:type=""com.visualgdb.build.cmake"">
-    <ProjectModeSettings><TargetSpecificSettings /></ProjectModeSettings>
-  </Build>
+  <Build xsi:type=""com.visualgdb.build.cmake"" />
 </VisualGDBProjectSettings2>";
 
         [Fact]
