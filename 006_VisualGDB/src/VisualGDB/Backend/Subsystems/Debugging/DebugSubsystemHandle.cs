@@ -20,7 +20,7 @@ namespace VisualGDB.Backend.Subsystems.Debugging
 		/// those the host adds) with its saved configuration; null when the settings select none,
 		/// or no loaded method has that ID.
 		/// </summary>
-		public ConfiguredDebugMethod TryGetActiveDebugMethod(ProjectContext3 context, LoadedBSP.ConfiguredMCU mcu)
+		public ConfiguredDebugMethod TryGetActiveDebugMethod(ProjectContext4 context, LoadedBSP.ConfiguredMCU mcu)
 		{
 			if (context == null || !(context.ProjectConfiguration.Debug is EmbeddedDebugSubsystemSettings settings) || mcu?.BSP == null)
 				return null;

@@ -8,12 +8,19 @@ namespace VisualGDB.Backend.Subsystems.Debugging
     /// node) that connects gdb to the device, the dynamic analysis settings and the software
     /// tracing settings (null when tracing was never set up).
     /// </summary>
-    public class EmbeddedDebugSubsystemSettings : DebugSubsystemSettingsBase
+    [XmlType("com.visualgdb.debug.embedded")]
+    public class EmbeddedDebugSubsystemSettings : DebugSubsystemSettingsBase, ISettingsObjectWithDriverCheckSetting
     {
         public DebugMethodReference DebugMethod;
         public LanlaLix.Logic.EmbeddedDynamicAnalysisSettings DynamicAnalysisSettings;
         public EmbeddedSoftwareTracingSettings SoftwareTracingSettings;
         /// <summary>Code coverage collection for the device (null when never set up).</summary>
         public RemoteDebugSubsystemSettings.CodeCoverageSettings CodeCoverage;
+
+        /// <summary>
+        /// Whether a session checks that the debug interface's device and driver are there; on
+        /// by default, so settings saved without it still check.
+        /// </summary>
+        public bool CheckInterfaceDrivers { get; set; } = true;
     }
 }
