@@ -345,8 +345,20 @@ public static class HostHelpers
         return OpenKernelRegistryKey("Settings", createIfMissing);
     }
 
+    /// <summary>
+    /// Forgets what was read from the installed packages and toolchains (the BSP manager), so
+    /// that the next use reads them again and sees what was installed, imported or removed since.
+    /// </summary>
     internal static void InitializeStatics()
     {
+        lock (lockBSPManager)
+        {
+            // A manager still being made on the helper thread is let finish first.
+            m_ManagerThread?.Join();
+            m_ManagerThread = null;
+            m_Manager?.Dispose();
+            m_Manager = null;
+        }
     }
 
     /// <summary>

@@ -16,10 +16,11 @@ namespace VisualGDB.Common_GUI.WPF
 	/// </summary>
 	internal class DebugMethodHost : IBSPConfiguratorHost2
 	{
-		readonly DebugMethodSettingsControl _Control;
+		// The page, as the source of its styles; null for a host without a page (a debug session's).
+		readonly IConfiguratorResources _Control;
 		readonly ProjectContext4 _ProjectContext;
 
-		public DebugMethodHost(LoadedBSP.ConfiguredMCU mcu, DebugMethodSettingsControl control, IAdvancedProjectDebugContext context, ProjectContext4 optionalProjectContext)
+		public DebugMethodHost(LoadedBSP.ConfiguredMCU mcu, IConfiguratorResources control, IAdvancedProjectDebugContext context, ProjectContext4 optionalProjectContext)
 		{
 			MCU = mcu;
 			_Control = control;
