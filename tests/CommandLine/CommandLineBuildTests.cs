@@ -95,6 +95,33 @@ namespace Core.Tests.CommandLine
             }
         }
 
+        // An embedded project (its device in device.xml) builds with the same make commands; its
+        // toolchain is this computer's gcc, registered as a toolchain profile in the per-user data
+        // folder (here the test's own).
+        [Fact]
+        public void BuildsAnEmbeddedProjectWithThisComputersGccAsItsToolchain()
+        {
+            string toolchain = Path.Combine(dir, "data", "VisualGDB", "VisualKernel", "ToolchainProfiles", "localhost", "host-gcc");
+            Directory.CreateDirectory(toolchain);
+            File.WriteAllText(Path.Combine(toolchain, "toolchain.xml"), "<Toolchain><ToolchainID>com.example.host-gcc</ToolchainID><ToolchainType>Embedded</ToolchainType><BinaryDirectory>bin</BinaryDirectory></Toolchain>");
+            File.WriteAllText(Path.Combine(toolchain, "ToolchainLink.txt"), "/usr");
+            File.WriteAllText(Path.Combine(dir, "device.xml"), "<EmbeddedProfile><ToolchainID>com.example.host-gcc</ToolchainID><BspID>com.visualgdb.bsp.in-place</BspID><McuID>demo</McuID><InPlaceMCU><ID>demo</ID></InPlaceMCU></EmbeddedProfile>");
+            File.WriteAllText(settingsFile, Settings.Replace(@"<Project xsi:type=""com.visualgdb.project.windows"" />", @"<Project xsi:type=""com.visualgdb.project.embedded""><EmbeddedProfileFile>device.xml</EmbeddedProfileFile></Project>").Replace("com.visualgdb.debug.local", "com.visualgdb.debug.embedded"));
+
+            string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME"), output;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
+            try
+            {
+                Assert.True(Run(out output, "/build", settingsFile, "/config:Debug", "/noinline") == 0, output);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            }
+            Assert.Contains("========== Build: succeeded ==========", output);
+            Assert.True(File.Exists(Path.Combine(dir, "demo")));
+        }
+
         [Fact]
         public void CleanRemovesWhatTheBuildMade()
         {
