@@ -26,7 +26,7 @@
 		/// scans only defaultDir, and its items are marked IsFallback. The first item found with a
 		/// given display name wins, so earlier directories and earlier passes shadow later ones.
 		/// </summary>
-		public static List<IncludeFileItem> GetIncludeItems(FileSystemAccessor fileSystem, string[] iap, string relativeTo, CppLanguageServiceObject llo, string defaultDir)
+		public static List<IncludeFileItem> GetIncludeItems(RemoteFileIndex fileSystem, string[] iap, string relativeTo, CppLanguageServiceObject llo, string defaultDir)
 			{
 			List<IncludeFileItem> res = new List<IncludeFileItem>();
 			// Full directory paths already scanned, compared case-insensitively, so a folder
@@ -76,11 +76,11 @@
 							return Path.Combine(s, relativeTo);
 						}).ToArray();
 
-					Dictionary<string, SourceFolderInfo> indexResults = null;
-					// All URL folders are requested in one call and keyed by SourcePath for the
+					Dictionary<string, ProjectGroup2> indexResults = null;
+					// All URL folders are requested in one call and keyed by Name (the URL) for the
 					// loop below.
 					if (fileSystem != null)
-						indexResults = fileSystem.GetSourceFolders(effectiveIncludePath.Where(ProjectJalsaVioBackend.IsUrl).ToArray()).ToOverridingDictionary<string, SourceFolderInfo>(f => f.SourcePath, null);
+						indexResults = fileSystem.GetFileStats(effectiveIncludePath.Where(ProjectJalsaVioBackend.IsUrl).ToArray()).ToOverridingDictionary<string, ProjectGroup2>(f => f.Name, null);
 
 					foreach (var origDir in effectiveIncludePath)
 						{
@@ -107,11 +107,11 @@
 							string[] files, dirs;
 							if (ProjectJalsaVioBackend.IsUrl(origDir))
 								{
-								var indexData = indexResults != null ? indexResults.GetOrDefault(origDir).Entries : null;
+								var indexData = indexResults != null ? indexResults.GetOrDefault(origDir).Items : null;
 								if (indexData == null)
 									continue;
-								files = indexData.Where(f => !f.IsFolder() && f.InRepoPath != null).Select(f => origDir + "/" + f.InRepoPath).ToArray();
-								dirs = indexData.Where(f => f.IsFolder() && f.InRepoPath != null).Select(f => origDir + "/" + f.InRepoPath).ToArray();
+								files = indexData.Where(f => !f.IsSizeUnknown && f.Name != null).Select(f => origDir + "/" + f.Name).ToArray();
+								dirs = indexData.Where(f => f.IsSizeUnknown && f.Name != null).Select(f => origDir + "/" + f.Name).ToArray();
 								}
 							else
 								{

@@ -418,7 +418,7 @@ class IncludeResolver : IHierarchyNode
                     string[] files;
                     if (session.CodeEngine.RemoteFileSystem != null)
                     {
-                        files = session.CodeEngine.RemoteFileSystem.e_4(dir, missingSymbol, exts);
+                        files = session.CodeEngine.RemoteFileSystem.FindFiles(dir, missingSymbol, exts);
                     }
                     else
                     {

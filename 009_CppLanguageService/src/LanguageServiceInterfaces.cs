@@ -95,7 +95,7 @@ internal interface ICompilerFlagsSessionFactory
     /// Opens a compiler-flags session for one project configuration; the session is disposable and
     /// owned by the caller.
     /// </summary>
-    ICompilerFlagsSession CreateSession(string projectPath, string configuration, SourceFileCollection sources, JalsaVioProfile profile, FileSystemAccessor fileSystem, IClangJalsaVioCompatibleProject project);
+    ICompilerFlagsSession CreateSession(string projectPath, string configuration, SourceFileCollection sources, JalsaVioProfile profile, RemoteFileIndex fileSystem, IClangJalsaVioCompatibleProject project);
 }
 
 internal interface IFileEventSink

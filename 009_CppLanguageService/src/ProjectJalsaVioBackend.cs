@@ -99,7 +99,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public bool ContainsFile(string path)
     {
-        var root = remoteFileCache?.k?.b_2();
+        var root = remoteFileCache?.k?.RootDirectory;
         if (root == null)
         {
             return false;
@@ -108,7 +108,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return path?.StartsWith(root) ?? false;
     }
 
-    public ProjectJalsaVioBackend(CppLanguageService.CppLanguageServiceObject service, string projectFilePath, string databaseDir, SourceFileCollection sources, JalsaVioProfile profile, FileSystemAccessor fileSystem, IClangJalsaVioCompatibleProject project)
+    public ProjectJalsaVioBackend(CppLanguageService.CppLanguageServiceObject service, string projectFilePath, string databaseDir, SourceFileCollection sources, JalsaVioProfile profile, RemoteFileIndex fileSystem, IClangJalsaVioCompatibleProject project)
     {
         languageExtension = project?.LanguageExtension;
         clangProject = project;
@@ -1900,7 +1900,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return path?.Contains("://") ?? false;
     }
 
-    public FileSystemAccessor RemoteFileSystem => remoteFileCache?.k;
+    public RemoteFileIndex RemoteFileSystem => remoteFileCache?.k;
 
     public string i2(string[] directories, string relativePath)
     {
@@ -1917,11 +1917,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 fileName = relativePath.Substring(slash + 1);
                 remoteDirs = remoteDirs.Select(k => k + "/" + relativePath.Substring(0, slash)).ToArray<string>();
             }
-            foreach (var folder in remoteFileCache.k.g_2(remoteDirs))
+            foreach (var folder in remoteFileCache.k.GetFileStats(remoteDirs))
             {
-                if (folder.b?.FirstOrDefault(k => k.a == fileName).a != null)
+                if (folder.Items?.FirstOrDefault(k => k.Name == fileName).Name != null)
                 {
-                    return folder.a + "/" + fileName;
+                    return folder.Name + "/" + fileName;
                 }
             }
         }
@@ -2507,14 +2507,14 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
         public CachedDirectorySnapshot[] CachedDirectories => _Backend.remoteFileCache.h().Select(d => new CachedDirectorySnapshot
         {
-            Path = d.b.a,
+            Path = d.b.Name,
             LastUpdateTime = d.f,
-            Files = d.b.b?.Select(f => new CachedDirectorySnapshot.CachedFileSnapsnot
+            Files = d.b.Items?.Select(f => new CachedDirectorySnapshot.CachedFileSnapsnot
             {
-                Name = f.a,
-                Size = (long)f.e,
-                IsFolder = f.f(),
-                LastUpdateTime = DateTime.FromFileTime((long)f.g)
+                Name = f.Name,
+                Size = (long)f.Size,
+                IsFolder = f.IsSizeUnknown,
+                LastUpdateTime = DateTime.FromFileTime((long)f.LastWriteTime)
             }).ToArray()
         }).ToArray();
 

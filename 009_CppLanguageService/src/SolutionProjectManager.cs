@@ -356,7 +356,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 								{
 									solutionFile = projectPath;
 								}
-								session = sessionFactory.CreateSession(project.GetCodeDatabaseDirectory(Path.GetDirectoryName(solutionFile), languageService.Settings.Indexing.Other.CodeDBFolderName), projectPath, sourceFileCollection, jalsaVioProfile, project.RemoteFSAccessor as FileSystemAccessor, project);
+								session = sessionFactory.CreateSession(project.GetCodeDatabaseDirectory(Path.GetDirectoryName(solutionFile), languageService.Settings.Indexing.Other.CodeDBFolderName), projectPath, sourceFileCollection, jalsaVioProfile, project.RemoteFSAccessor as RemoteFileIndex, project);
 							}
 							wrapper = new CompatibleProjectWrapper(this, hierarchy, project, projectPath, session, sourceFileCollection, jalsaVioProfile);
 						}

@@ -9,11 +9,11 @@ using System.Threading;
 /// </summary>
 internal class bq1 : IDisposable
 {
-	readonly FileSystemAccessor _FileSystem;
+	readonly RemoteFileIndex _FileSystem;
 	readonly Timer _Timer;
 	readonly object _Lock = new object();
 	readonly List<ThreadStart> _Listeners = new List<ThreadStart>();
-	readonly Dictionary<string, SourceFolderInfo> _Folders = new Dictionary<string, SourceFolderInfo>(StringComparer.Ordinal);
+	readonly Dictionary<string, ProjectGroup2> _Folders = new Dictionary<string, ProjectGroup2>(StringComparer.Ordinal);
 	DateTime _LastRefresh = DateTime.MinValue;
 	readonly Dictionary<string, DateTime> _FolderTimes = new Dictionary<string, DateTime>(StringComparer.Ordinal);
 	readonly List<ThreadStart> _PendingUntilLoaded = new List<ThreadStart>();
@@ -26,13 +26,13 @@ internal class bq1 : IDisposable
 	public class CachedFolder
 	{
 		/// <summary>The folder as it was listed.</summary>
-		public SourceFolderInfo b;
+		public ProjectGroup2 b;
 		/// <summary>When it was read.</summary>
 		public DateTime f;
 	}
 
 	/// <param name="refreshPeriodSeconds">How often the cached folders are read again; 0 or less turns the periodic refresh off.</param>
-	public bq1(FileSystemAccessor fileSystem, int refreshPeriodSeconds)
+	public bq1(RemoteFileIndex fileSystem, int refreshPeriodSeconds)
 	{
 		_FileSystem = fileSystem;
 		if (refreshPeriodSeconds > 0)
@@ -40,7 +40,7 @@ internal class bq1 : IDisposable
 	}
 
 	/// <summary>The file system the cache reads.</summary>
-	public FileSystemAccessor k => _FileSystem;
+	public RemoteFileIndex k => _FileSystem;
 
 	/// <summary>Adds a listener called (on a worker thread) after each refresh.</summary>
 	public void a(ThreadStart onRefreshed)
@@ -50,23 +50,23 @@ internal class bq1 : IDisposable
 	}
 
 	/// <summary>The cached folders by URL, read now when the cache is empty.</summary>
-	public Dictionary<string, SourceFolderInfo> GetFolders(string[] urls)
+	public Dictionary<string, ProjectGroup2> GetFolders(string[] urls)
 	{
 		lock (_Lock)
 		{
 			if (_Folders.Count == 0)
 				Load(urls);
-			return new Dictionary<string, SourceFolderInfo>(_Folders);
+			return new Dictionary<string, ProjectGroup2>(_Folders);
 		}
 	}
 
 	void Load(string[] urls)
 	{
 		var now = DateTime.Now;
-		foreach (var folder in _FileSystem.GetSourceFolders(urls) ?? new SourceFolderInfo[0])
+		foreach (var folder in _FileSystem.GetFileStats(urls))
 		{
-			_Folders[folder.SourcePath] = folder;
-			_FolderTimes[folder.SourcePath] = now;
+			_Folders[folder.Name] = folder;
+			_FolderTimes[folder.Name] = now;
 		}
 		_LastRefresh = now;
 		_UpdateCount++;

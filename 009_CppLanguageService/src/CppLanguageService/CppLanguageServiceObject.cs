@@ -1704,7 +1704,7 @@ namespace CppLanguageService
 			return CodeDatabase.ReadHeaderDiscoveryState(sd);
 		}
 
-		ICompilerFlagsSession ICompilerFlagsSessionFactory.CreateSession(string codeDatabaseDirectory, string projectFullPath, SourceFileCollection allSourceFiles, JalsaVioProfile profile, FileSystemAccessor fsAccessor, IClangJalsaVioCompatibleProject advancedProject)
+		ICompilerFlagsSession ICompilerFlagsSessionFactory.CreateSession(string codeDatabaseDirectory, string projectFullPath, SourceFileCollection allSourceFiles, JalsaVioProfile profile, RemoteFileIndex fsAccessor, IClangJalsaVioCompatibleProject advancedProject)
 		{
 			return new ProjectJalsaVioBackend(this, projectFullPath, codeDatabaseDirectory, allSourceFiles, profile, fsAccessor, advancedProject);
 		}
