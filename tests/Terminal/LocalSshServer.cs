@@ -16,6 +16,7 @@ namespace Core.Tests.Terminal
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly int port;
+        public int Port => port;
         readonly Process sshd;
 
         public LocalSshServer()
