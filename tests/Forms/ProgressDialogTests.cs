@@ -14,12 +14,12 @@ namespace Core.Tests.Forms
 		[InlineData(1500, false)]
 		public void DialogShowsForLongTasksAndClosesWhenTheTaskEnds(int taskMilliseconds, bool stayedHidden)
 		{
+			var clock = Stopwatch.StartNew();
 			using (var cancel = new CancellationTokenSource())
 			using (var dialog = new ProgressDialog(Task.Delay(taskMilliseconds), "Copying files...", cancel))
 			{
 				bool? hiddenAtClose = null;
 				dialog.FormClosed += (s, e) => hiddenAtClose = dialog.Region != null;
-				var clock = Stopwatch.StartNew();
 				dialog.ShowDialog();
 				Assert.InRange(clock.ElapsedMilliseconds, taskMilliseconds, 30000);
 				Assert.Equal(stayedHidden, hiddenAtClose);
