@@ -50,9 +50,10 @@ internal abstract partial class ProjectBase
 	ProjectContext4 _ActiveContext;
 
 	/// <summary>
-	/// The IDE hierarchy that shows the project: it refreshes the tree nodes a predicate picks
-	/// (Filter), selects items and hands out the current text of the files the project edits. The
-	/// hierarchy sets it when it takes the project; null before that.
+	/// The IDE hierarchy that shows the project: it saves the open documents of the tree nodes a
+	/// predicate picks (Filter), opens files in the editor (Select) and hands out the current text
+	/// of the files the project edits. The hierarchy sets it when it takes the project; null
+	/// before that.
 	/// </summary>
 	public IDeviceCatalog FileLoader { get; set; }
 

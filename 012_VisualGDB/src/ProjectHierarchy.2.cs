@@ -56,7 +56,10 @@ internal partial class ProjectHierarchy
         // The builds the project's tree asks for (the project, a target, one file, programming the
         // device) run as the IDE's build of this hierarchy, with the request pending for the job.
         if (manager is ProjectBase project)
+        {
             project.BuildRequested += OnBuildRequested;
+            project.FileLoader = this;
+        }
         if (manager is CMakeProject cmakeProject)
             cmakeProject.BuildRequested += OnBuildRequested;
         if (manager is KernelProject kernelProject)

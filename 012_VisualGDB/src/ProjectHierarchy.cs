@@ -22,7 +22,7 @@ using VisualGDB.ProjectEngine;
 using VsOle = Microsoft.VisualStudio.OLE.Interop;
 
 [ComVisible(true)]
-internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject, IVsGetCfgProvider, IPersistFileFormat, VsOle.IPersist, IClangJalsaVioCompatibleProjectHost, ITextBufferProvider, IBuildRequestHost, IVsSccProject2, IVsProject3, ISolutionProjectHost
+internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject, IVsGetCfgProvider, IPersistFileFormat, VsOle.IPersist, IClangJalsaVioCompatibleProjectHost, IDeviceCatalog, IBuildRequestHost, IVsSccProject2, IVsProject3, ISolutionProjectHost
 {
     public void GetService4()
     {
@@ -683,6 +683,25 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
             return File.ReadAllText(tempFile.FilePath);
         }
     }
+
+    // The project's side of the hierarchy (ProjectBase.FileLoader), under the names the project
+    // code uses: its files' editable text and saved copy, their text, saving the open documents
+    // of the tree nodes a predicate picks, opening a file and its lines in the editor.
+    FileState FileStateProvider.GetFileState(SourcedPath file, bool create) => m_TextBuffers.GetFileState(this, Locate(file), create);
+
+    ContentSnapshot FileStateProvider.GetSnapshot(SourcedPath file) => GetDocumentData(Locate(file)) is DocumentEntry entry ? new ContentSnapshot(entry.Lines) : null;
+
+    string IDeviceCatalog.GetName(SourcedPath path) => ReadFileText(Locate(path));
+
+    void IDeviceCatalog.Filter(Func<IProjectNode2, bool> predicate) => NotifyMatchingItems(predicate == null ? null : new Func<ProjectItem2, bool>(item => item is ProjectNodeItem node && predicate(node.Node)));
+
+    void IDeviceCatalog.Select(SourcedPath path, bool flag) => ShowFileInEditor(Locate(path), flag);
+
+    string IDeviceCatalog.Label => GetUniqueProjectName();
+
+    ObservableCollection<string> IDeviceCatalog.GetNames(SourcedPath path) => CreateTextLinesCollection(Locate(path));
+
+    static DocumentLocator Locate(SourcedPath path) => new DocumentLocator(path.Path, path.Origin == PathKind.Remote ? DocumentKind.Remote : DocumentKind.Local);
 
     public void NotifyMatchingItems(Func<ProjectItem2, bool> filter)
     {

@@ -97,6 +97,15 @@ internal class RunningDocumentCache : IVsRunningDocTableEvents
 		return buffers[someV] = new EditableBuffer(locator.Path, textLines, docCookie);
 	}
 
+	/// <summary>
+	/// The document's editor text as a version that the project's statement edits write to; see
+	/// EditableBuffer.GetState.
+	/// </summary>
+	public FileState GetFileState(ProjectHierarchy hierarchy, DocumentLocator locator, bool physicalAccess)
+	{
+		return ((EditableBuffer)GetEditableBuffer(hierarchy, locator, physicalAccess)).GetState();
+	}
+
 	public DocumentEntry CreateDocumentEntry(ProjectHierarchy vssolution, DocumentLocator locator)
 	{
 		string someV = GetKey(locator);
@@ -279,7 +288,49 @@ internal class RunningDocumentCache : IVsRunningDocTableEvents
 		public void Dispose()
 		{
 			disposed = true;
+			state?.Invalidate();
 			connectionPoint?.Unadvise(connectionCookie);
+		}
+
+		FileState state;
+		int stateChangeCount;
+		bool stateEndsWithLineBreak;
+
+		/// <summary>
+		/// The current text as a file version for the project's edits (its lines, as a file read
+		/// line by line gives them): each edit of the version is written over the editor's text,
+		/// so it shows there and is saved with the document. An edit made in the editor since, or
+		/// the buffer's close, ends the version, and the next call gives a new one.
+		/// </summary>
+		public FileState GetState()
+		{
+			if (state != null && state.IsValid && stateChangeCount == changeCount)
+				return state;
+			state?.Invalidate();
+			string[] current = ReadRange(WholeText);
+			stateEndsWithLineBreak = current[current.Length - 1] == "";
+			var text = new ConfigEditorOptions.LineBuffer(filePath, stateEndsWithLineBreak ? current.Take(current.Length - 1) : current);
+			var version = state = new FileState(text, (state?.Version ?? 0) + 1);
+			stateChangeCount = changeCount;
+			text.Changed += (s, e) =>
+			{
+				if (!version.IsValid)
+					return;
+				if (lineEnding == null)
+					lineEnding = LineEndings.f(textBuffer, 0);
+				ReplaceRange(WholeText, stateEndsWithLineBreak ? text.Lines.AppendSlow("").ToArray() : text.Lines);
+				stateChangeCount = changeCount;
+			};
+			return state;
+		}
+
+		SourceRange WholeText
+		{
+			get
+			{
+				int last = CurrentLineCount - 1;
+				return new SourceRange(new SourceCoordinates(0, 0), new SourceCoordinates(last, GetLineLength(last)));
+			}
 		}
 
 		public bool TryMapRange(SourceRange range)
