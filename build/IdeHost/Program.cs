@@ -17,7 +17,7 @@ namespace IdeHost
     /// 2 a wrong argument, 3 the package did not initialize, 4 no handler has the command, 5 the
     /// command failed in a way the package could not report.
     /// </summary>
-    static class Program
+    public static class Program
     {
         [STAThread]
         static int Main(string[] args)
@@ -42,6 +42,28 @@ namespace IdeHost
             return File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
         }
 
+        /// <summary>
+        /// The IDE's services as the host serves them to the package it sites (the stand-ins of
+        /// stubs/IdeHost), with the solution that opens projects.
+        /// </summary>
+        public static IdeServiceProvider CreateIde(Solution solution)
+        {
+            var ide = new IdeServiceProvider();
+            ide.Add(typeof(SVsActivityLog), new ActivityLog());
+            ide.Add(typeof(SVsShellMonitorSelection), new MonitorSelection());
+            ide.Add(typeof(Microsoft.VisualStudio.OLE.Interop.SOleComponentManager), new OleComponentManager());
+            solution.AddProjectTypesOf(typeof(VisualKernelPackage));
+            ide.Add(typeof(SVsSolution), solution);
+            ide.Add(typeof(SVsRegisterProjectTypes), solution);
+            ide.Add(typeof(SVsRegisterEditors), new EditorRegistry());
+            var documents = new RunningDocumentTable();
+            ide.Add(typeof(SVsRunningDocumentTable), documents);
+            ide.Add(typeof(SVsUIShellOpenDocument), new OpenDocumentService(documents));
+            ide.Add(typeof(SVsUIShell), new UIShell());
+            ide.Add(typeof(EnvDTE.DTE), Dte.Create());
+            return ide;
+        }
+
         // The items under an item of a project's hierarchy, at every depth.
         static int CountItems(IVsHierarchy project, uint parent)
         {
@@ -62,18 +84,8 @@ namespace IdeHost
         {
             // The package's log (Diagnostics2) goes to the trace listeners, here the error stream.
             System.Diagnostics.Trace.Listeners.Add(new System.Diagnostics.ConsoleTraceListener(true));
-            var ide = new IdeServiceProvider();
-            ide.Add(typeof(SVsActivityLog), new ActivityLog());
-            ide.Add(typeof(SVsShellMonitorSelection), new MonitorSelection());
-            ide.Add(typeof(Microsoft.VisualStudio.OLE.Interop.SOleComponentManager), new OleComponentManager());
             var solution = new Solution();
-            solution.AddProjectTypesOf(typeof(VisualKernelPackage));
-            ide.Add(typeof(SVsSolution), solution);
-            ide.Add(typeof(SVsRegisterProjectTypes), solution);
-            ide.Add(typeof(SVsRegisterEditors), new EditorRegistry());
-            ide.Add(typeof(SVsRunningDocumentTable), new RunningDocumentTable());
-            ide.Add(typeof(SVsUIShell), new UIShell());
-            ide.Add(typeof(EnvDTE.DTE), Dte.Create());
+            var ide = CreateIde(solution);
             // No one answers dialogs here: the package reports to the console, as on a build agent.
             Environment.SetEnvironmentVariable(HostHelpers.DefaultContext.AppSettings.Common.Build.UnattendedBuildVariable, Environment.CurrentDirectory);
             var package = new VisualKernelPackage();

@@ -1,8 +1,9 @@
 // Stands for the IDE's running document table (SVsRunningDocumentTable): the documents open in the
 // IDE, each under a cookie with its moniker (path), owning hierarchy and item, document data and
 // read and edit lock counts. The IDE's document windows register and release their documents here
-// (the host opens none, so its table starts empty); packages find, lock, rename and save them and
-// advise sinks, which the table tells of first locks, last unlocks, renames and saves.
+// (the host's open-document service, for text files), and tell when they are shown and hidden;
+// packages find, lock, rename and save them and advise sinks, which the table tells of first
+// locks, last unlocks, renames, saves and the windows shown and hidden.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -174,6 +175,12 @@ namespace IdeHost
             }
             return VSConstants.S_OK;
         }
+
+        // The document windows (WindowFrame) tell the table when they are shown and hidden; the
+        // table tells its sinks.
+        public void ShowWindow(uint cookie, IVsWindowFrame frame, bool first) => Notify(s => s.OnBeforeDocumentWindowShow(cookie, first ? 1 : 0, frame));
+
+        public void HideWindow(uint cookie, IVsWindowFrame frame) => Notify(s => s.OnAfterDocumentWindowHide(cookie, frame));
 
         public int AdviseRunningDocTableEvents(IVsRunningDocTableEvents pSink, out uint pdwCookie)
         {

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using IdeHost;
+using Microsoft.VisualStudio.Shell.Interop;
+using VisualGDB;
+using VisualGDB.LinuxKernel.Subsystems;
+using VisualGDB.VSPackage;
+using Xunit;
+
+namespace Core.Tests.IdeHost
+{
+    // Projects opened as the example IDE host opens them (its IDE stand-ins, the package sited with
+    // them, the project file opened through the package's factory into the host's solution): the
+    // hierarchy that shows a project is the project's FileLoader, so the project's edits of its
+    // files go through the IDE's open documents (the host's text buffers) and are saved with them.
+    public class ProjectFileEditTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "ide-" + Guid.NewGuid().ToString("N"));
+        readonly string unattended = Environment.GetEnvironmentVariable("AGENT_WORKFOLDER");
+        readonly Solution solution = new Solution();
+        readonly VisualKernelPackage package;
+
+        // The WPF stand-ins that the host loads from its folder (tests/IdeHost/IdeHostTests.cs).
+        static System.Reflection.Assembly ResolveStandIn(object sender, ResolveEventArgs e)
+        {
+            string own = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            string path = Path.Combine(own, "..", "..", "..", "..", "build", "Core", "bin", Path.GetFileName(Path.GetDirectoryName(own)), "net48", "IdeHost", new System.Reflection.AssemblyName(e.Name).Name + ".dll");
+            return File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
+        }
+
+        public ProjectFileEditTests()
+        {
+            Directory.CreateDirectory(dir);
+            Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", dir);
+            AppDomain.CurrentDomain.AssemblyResolve += ResolveStandIn;
+            package = new VisualKernelPackage();
+            ((IVsPackage)package).SetSite(Program.CreateIde(solution));
+        }
+
+        public void Dispose()
+        {
+            ((IVsPackage)package).Close();
+            AppDomain.CurrentDomain.AssemblyResolve -= ResolveStandIn;
+            Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", unattended);
+            Directory.Delete(dir, true);
+        }
+
+        // A module's source file added as the add-item command adds it once its dialog is answered
+        // (ItemCommandHandler: the project's file handler writes the file to the module, in the
+        // project's file scope), then renamed as the tree renames it. The module's model is made
+        // here: its configuration needs the add-in's IDE-side host, which the example host lacks.
+        [Fact]
+        public void AFileAddedToAKernelModuleEntersItsObjectListAndARenameRenamesTheEntry()
+        {
+            string makefile = Path.Combine(dir, "Makefile");
+            using (var writer = new StreamWriter(makefile))
+                LinuxKernelModuleBuilder.WriteMakefile(writer, "demo", "main.o", null);
+            string file = Path.Combine(dir, "demo.vkrnlproj");
+            File.WriteAllText(file, @"<?xml version=""1.0""?>
+<VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <Project xsi:type=""com.visualgdb.project.linux.kernel""><DirectAccessDirectory>" + dir + @"</DirectAccessDirectory></Project>
+  <Build xsi:type=""com.visualgdb.build.linux.kernel.module""><MakeFilePathRelativeToSourceDir>Makefile</MakeFilePathRelativeToSourceDir></Build>
+  <Debug xsi:type=""com.visualgdb.debug.linux.kernel""><KernelConnection xsi:type=""com.visualgdb.debug.linux.kernel.connection.custom""><Host>localhost</Host></KernelConnection></Debug>
+</VisualGDBProjectSettings2>");
+            var project = (KernelProject)((ProjectHierarchy)solution.OpenProject(file)).ItemInfo;
+
+            ItemNode.KernelModuleItem module;
+            using (var context = new ProjectContext4(project.ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, null))
+                module = new ItemNode.KernelModuleItem(null, null, context, null);
+            var added = new DebugContext(dir, ItemSortOrder.NewFile).CreateItem("extra.c");
+            using (project.CreatePathScope(PathTransform.ToRemote, new[] { added.FullPath }))
+            using (var session = new BuildSession())
+                ((ITargetAdapter<ItemNode>)project).Handler.WriteFolders(module, new[] { added }, session, null, AddOptions.Target);
+            Assert.Contains("KERNEL_MODULE_OBJECT_FILE_LIST := main.o extra.o", File.ReadAllText(makefile));
+
+            using (project.Rename(new SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode(added, module), "renamed.c").Scope)
+            {
+            }
+            Assert.Contains("KERNEL_MODULE_OBJECT_FILE_LIST := main.o renamed.o", File.ReadAllText(makefile));
+        }
+    }
+}
