@@ -373,7 +373,8 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			throw new Exception("Cannot add CMake include directory without a known target");
 
 		var vprops = new VisualGDB.Backend.AdvancedProjectHelpers.StructuredPropertyPages.CppGeneral(target);
-		string original = vprops.IncludeDirectories.Value?.ToString() ?? "";
+		var includes = new LinkDirective(vprops.IncludeDirectories);
+		string original = includes.Value;
 		var lst = new List<string> { original };
 		foreach (var d in directories)
 		{
@@ -411,7 +412,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		// The existing value and each new directory are joined with ';', and empty entries are
 		// dropped, so an empty original does not leave a leading separator.
 		original = string.Join(";", lst.ToArray().Where(str => !string.IsNullOrEmpty(str)));
-		vprops.IncludeDirectories.Value = original;
+		includes.Value = original;
 		vprops.BeginCommit();
 		vprops.EndCommit();
 		FileLoader.Filter(a => true);

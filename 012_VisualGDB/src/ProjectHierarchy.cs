@@ -685,11 +685,12 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
     }
 
     // The project's side of the hierarchy (ProjectBase.FileLoader), under the names the project
-    // code uses: its files' editable text and saved copy, their text, saving the open documents
-    // of the tree nodes a predicate picks, opening a file and its lines in the editor.
+    // code uses: its files' editable text (GetTextBufferForFile's buffer) and saved copy
+    // (GetDocumentData's), their text, saving the open documents of the tree nodes a predicate
+    // picks, opening a file and its lines in the editor.
     FileState FileStateProvider.GetFileState(SourcedPath file, bool create) => m_TextBuffers.GetFileState(this, Locate(file), create);
 
-    ContentSnapshot FileStateProvider.GetSnapshot(SourcedPath file) => GetDocumentData(Locate(file)) is DocumentEntry entry ? new ContentSnapshot(entry.Lines) : null;
+    ContentSnapshot FileStateProvider.GetSnapshot(SourcedPath file) => GetDocumentData(Locate(file)) is DocumentEntry entry ? new ContentSnapshot(RunningDocumentCache.FileLines(entry.Lines)) : null;
 
     string IDeviceCatalog.GetName(SourcedPath path) => ReadFileText(Locate(path));
 

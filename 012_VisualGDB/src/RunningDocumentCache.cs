@@ -106,6 +106,15 @@ internal class RunningDocumentCache : IVsRunningDocTableEvents
 		return ((EditableBuffer)GetEditableBuffer(hierarchy, locator, physicalAccess)).GetState();
 	}
 
+	/// <summary>
+	/// A text's lines as a file read line by line gives them (no empty line after the last line
+	/// break), as GetFileState gives them and the project's statements are read from.
+	/// </summary>
+	public static string[] FileLines(string[] lines)
+	{
+		return lines.Length > 0 && lines[lines.Length - 1] == "" ? lines.Take(lines.Length - 1).ToArray() : lines;
+	}
+
 	public DocumentEntry CreateDocumentEntry(ProjectHierarchy vssolution, DocumentLocator locator)
 	{
 		string someV = GetKey(locator);
@@ -309,7 +318,7 @@ internal class RunningDocumentCache : IVsRunningDocTableEvents
 			state?.Invalidate();
 			string[] current = ReadRange(WholeText);
 			stateEndsWithLineBreak = current[current.Length - 1] == "";
-			var text = new ConfigEditorOptions.LineBuffer(filePath, stateEndsWithLineBreak ? current.Take(current.Length - 1) : current);
+			var text = new ConfigEditorOptions.LineBuffer(filePath, FileLines(current));
 			var version = state = new FileState(text, (state?.Version ?? 0) + 1);
 			stateChangeCount = changeCount;
 			text.Changed += (s, e) =>

@@ -1,5 +1,5 @@
 // Stands for the IDE's text buffer (IVsTextLines), the document data of a text editor: the text of
-// one file, read when the editor opens it. Its lines are read and replaced; each replacement is
+// one file (its name taken case-insensitively, as the IDE's are), read when the editor opens it. Its lines are read and replaced; each replacement is
 // told to the sinks advised on its IVsTextLinesEvents connection point and leaves the buffer
 // changed, and saving it (IVsPersistDocData.SaveDocData) writes the text back to the file. It has
 // no markers, undo or language service.
@@ -27,8 +27,24 @@ namespace IdeHost
 
         public TextBuffer(string path)
         {
-            _Path = path;
-            _Text = File.Exists(path) ? File.ReadAllText(path) : "";
+            _Path = Locate(path);
+            _Text = File.Exists(_Path) ? File.ReadAllText(_Path) : "";
+        }
+
+        // The IDE's file names are case-insensitive (packages may key a document by its lower-case
+        // path); here the file is found whatever the case of its path's parts.
+        static string Locate(string path)
+        {
+            if (File.Exists(path) || !Path.IsPathRooted(path))
+                return path;
+            string found = Path.GetPathRoot(path);
+            foreach (string part in path.Substring(found.Length).Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                found = Directory.Exists(found) ? Directory.EnumerateFileSystemEntries(found).FirstOrDefault(e => string.Equals(Path.GetFileName(e), part, StringComparison.OrdinalIgnoreCase)) : null;
+                if (found == null)
+                    return path;
+            }
+            return found;
         }
 
         // Where each line starts; a line ends before its "\n", and before the "\r" of a "\r\n".

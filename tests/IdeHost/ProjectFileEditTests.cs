@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
+using GalleRio.CppEngine;
 using IdeHost;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell.Interop;
 using VisualGDB;
 using VisualGDB.LinuxKernel.Subsystems;
@@ -18,6 +21,7 @@ namespace Core.Tests.IdeHost
         readonly string dir = Path.Combine(Path.GetTempPath(), "ide-" + Guid.NewGuid().ToString("N"));
         readonly string unattended = Environment.GetEnvironmentVariable("AGENT_WORKFOLDER");
         readonly Solution solution = new Solution();
+        readonly IdeServiceProvider ide;
         readonly VisualKernelPackage package;
 
         // The WPF stand-ins that the host loads from its folder (tests/IdeHost/IdeHostTests.cs).
@@ -34,7 +38,8 @@ namespace Core.Tests.IdeHost
             Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", dir);
             AppDomain.CurrentDomain.AssemblyResolve += ResolveStandIn;
             package = new VisualKernelPackage();
-            ((IVsPackage)package).SetSite(Program.CreateIde(solution));
+            ide = Program.CreateIde(solution);
+            ((IVsPackage)package).SetSite(ide);
         }
 
         public void Dispose()
@@ -77,6 +82,36 @@ namespace Core.Tests.IdeHost
             {
             }
             Assert.Contains("KERNEL_MODULE_OBJECT_FILE_LIST := main.o renamed.o", File.ReadAllText(makefile));
+        }
+
+        // An include directory added to a CMake target as the header discovery bar adds it (the
+        // language service's IBuildSettingsAccesor). The project opens through the package's CMake
+        // project factory, which the package registers for no file extension, so the host's
+        // solution has no factory for it; the target is the one its code model would list.
+        [Fact]
+        public void AnIncludeDirectoryAddedToACMakeTargetIsWrittenToItsCMakeLists()
+        {
+            string lists = Path.Combine(dir, "CMakeLists.txt");
+            File.WriteAllText(lists, "cmake_minimum_required(VERSION 3.10)\nproject(demo C)\nadd_executable(demo main.c)\n");
+            string file = Path.Combine(dir, "demo.vgdbcmake");
+            File.WriteAllText(file, @"<?xml version=""1.0""?>
+<VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <Project xsi:type=""com.visualgdb.project.windows"" />
+  <Build xsi:type=""com.visualgdb.build.cmake""><ProjectModeSettings><TargetSpecificSettings /></ProjectModeSettings></Build>
+</VisualGDBProjectSettings2>");
+            Guid iid = typeof(IVsHierarchy).GUID;
+            IntPtr unknown;
+            int canceled;
+            ErrorHandler.ThrowOnFailure(new ObraVik.VSPackage.AdvancedProjectFactory(package).CreateProject(file, dir, "demo", (uint)__VSCREATEPROJFLAGS.CPF_OPENFILE, ref iid, out unknown, out canceled));
+            var hierarchy = (ProjectHierarchy)Marshal.GetObjectForIUnknown(unknown);
+            Marshal.Release(unknown);
+            var project = (CMakeProject)hierarchy.ItemInfo;
+
+            var target = new PipelineTargetItem(project, new CMakeServerClient.Message.Reply.CodeModel.Target { name = "demo", fullName = "demo", sourceDirectory = dir, type = "EXECUTABLE" });
+            project.AddIncludeDirectories(new[] { new AutoDiscoveredDirectory { BuildPath = Path.Combine(dir, "inc") } }, new DiscoveredHeaderDirectoryAddContext.SpecificTarget(DiscoveredHeaderDirectoryAddContext.TargetType.CMake, new object[] { target }, target));
+            // The edit is in the IDE's open document, which the IDE's Save All writes.
+            ErrorHandler.ThrowOnFailure(((IVsRunningDocumentTable)ide.GetService(typeof(SVsRunningDocumentTable))).SaveDocuments(0, hierarchy, VSConstants.VSITEMID_ROOT, 0));
+            Assert.Contains("target_include_directories(demo PRIVATE inc)", File.ReadAllText(lists));
         }
     }
 }
