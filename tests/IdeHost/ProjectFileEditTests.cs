@@ -16,38 +16,50 @@ namespace Core.Tests.IdeHost
     // them, the project file opened through the package's factory into the host's solution): the
     // hierarchy that shows a project is the project's FileLoader, so the project's edits of its
     // files go through the IDE's open documents (the host's text buffers) and are saved with them.
-    public class ProjectFileEditTests : IDisposable
+    // Each test runs in an application domain of its own, whose WPF stand-ins resolve before the
+    // core library first asks for them, as in the host's process: in the test process an earlier
+    // test may have asked and been refused, which the runtime keeps. The domain stays until the
+    // process ends (Mono aborts unloading a domain the package's threads ran in).
+    public class ProjectFileEditTests
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "ide-" + Guid.NewGuid().ToString("N"));
-        readonly string unattended = Environment.GetEnvironmentVariable("AGENT_WORKFOLDER");
-        readonly Solution solution = new Solution();
-        readonly IdeServiceProvider ide;
-        readonly VisualKernelPackage package;
-
-        // The WPF stand-ins that the host loads from its folder (tests/IdeHost/IdeHostTests.cs).
-        static System.Reflection.Assembly ResolveStandIn(object sender, ResolveEventArgs e)
+        static void InHost(CrossAppDomainDelegate test)
         {
-            string own = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            string path = Path.Combine(own, "..", "..", "..", "..", "build", "Core", "bin", Path.GetFileName(Path.GetDirectoryName(own)), "net48", "IdeHost", new System.Reflection.AssemblyName(e.Name).Name + ".dll");
-            return File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
+            AppDomain.CreateDomain("IdeHost", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }).DoCallBack(test);
         }
 
-        public ProjectFileEditTests()
+        // The package sited with the host's IDE services, in a folder of its own.
+        sealed class Host : IDisposable
         {
-            Directory.CreateDirectory(dir);
-            Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", dir);
-            AppDomain.CurrentDomain.AssemblyResolve += ResolveStandIn;
-            package = new VisualKernelPackage();
-            ide = Program.CreateIde(solution);
-            ((IVsPackage)package).SetSite(ide);
-        }
+            public readonly string dir = Path.Combine(Path.GetTempPath(), "ide-" + Guid.NewGuid().ToString("N"));
+            readonly string unattended = Environment.GetEnvironmentVariable("AGENT_WORKFOLDER");
+            public readonly Solution solution = new Solution();
+            public readonly IdeServiceProvider ide;
+            public readonly VisualKernelPackage package;
 
-        public void Dispose()
-        {
-            ((IVsPackage)package).Close();
-            AppDomain.CurrentDomain.AssemblyResolve -= ResolveStandIn;
-            Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", unattended);
-            Directory.Delete(dir, true);
+            // The WPF stand-ins that the host loads from its folder (tests/IdeHost/IdeHostTests.cs).
+            static System.Reflection.Assembly ResolveStandIn(object sender, ResolveEventArgs e)
+            {
+                string own = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+                string path = Path.Combine(own, "..", "..", "..", "..", "build", "Core", "bin", Path.GetFileName(Path.GetDirectoryName(own)), "net48", "IdeHost", new System.Reflection.AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
+            }
+
+            public Host()
+            {
+                AppDomain.CurrentDomain.AssemblyResolve += ResolveStandIn;
+                Directory.CreateDirectory(dir);
+                Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", dir);
+                package = new VisualKernelPackage();
+                ide = Program.CreateIde(solution);
+                ((IVsPackage)package).SetSite(ide);
+            }
+
+            public void Dispose()
+            {
+                ((IVsPackage)package).Close();
+                Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", unattended);
+                Directory.Delete(dir, true);
+            }
         }
 
         // A module's source file added as the add-item command adds it once its dialog is answered
@@ -55,8 +67,12 @@ namespace Core.Tests.IdeHost
         // project's file scope), then renamed as the tree renames it. The module's model is made
         // here: its configuration needs the add-in's IDE-side host, which the example host lacks.
         [Fact]
-        public void AFileAddedToAKernelModuleEntersItsObjectListAndARenameRenamesTheEntry()
+        public void AFileAddedToAKernelModuleEntersItsObjectListAndARenameRenamesTheEntry() => InHost(AddAndRenameAKernelModuleFile);
+
+        static void AddAndRenameAKernelModuleFile()
         {
+            using var host = new Host();
+            string dir = host.dir;
             string makefile = Path.Combine(dir, "Makefile");
             using (var writer = new StreamWriter(makefile))
                 LinuxKernelModuleBuilder.WriteMakefile(writer, "demo", "main.o", null);
@@ -67,7 +83,7 @@ namespace Core.Tests.IdeHost
   <Build xsi:type=""com.visualgdb.build.linux.kernel.module""><MakeFilePathRelativeToSourceDir>Makefile</MakeFilePathRelativeToSourceDir></Build>
   <Debug xsi:type=""com.visualgdb.debug.linux.kernel""><KernelConnection xsi:type=""com.visualgdb.debug.linux.kernel.connection.custom""><Host>localhost</Host></KernelConnection></Debug>
 </VisualGDBProjectSettings2>");
-            var project = (KernelProject)((ProjectHierarchy)solution.OpenProject(file)).ItemInfo;
+            var project = (KernelProject)((ProjectHierarchy)host.solution.OpenProject(file)).ItemInfo;
 
             ItemNode.KernelModuleItem module;
             using (var context = new ProjectContext4(project.ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, null))
@@ -89,8 +105,12 @@ namespace Core.Tests.IdeHost
         // project factory, which the package registers for no file extension, so the host's
         // solution has no factory for it; the target is the one its code model would list.
         [Fact]
-        public void AnIncludeDirectoryAddedToACMakeTargetIsWrittenToItsCMakeLists()
+        public void AnIncludeDirectoryAddedToACMakeTargetIsWrittenToItsCMakeLists() => InHost(AddACMakeIncludeDirectory);
+
+        static void AddACMakeIncludeDirectory()
         {
+            using var host = new Host();
+            string dir = host.dir;
             string lists = Path.Combine(dir, "CMakeLists.txt");
             File.WriteAllText(lists, "cmake_minimum_required(VERSION 3.10)\nproject(demo C)\nadd_executable(demo main.c)\n");
             string file = Path.Combine(dir, "demo.vgdbcmake");
@@ -102,7 +122,7 @@ namespace Core.Tests.IdeHost
             Guid iid = typeof(IVsHierarchy).GUID;
             IntPtr unknown;
             int canceled;
-            ErrorHandler.ThrowOnFailure(new ObraVik.VSPackage.AdvancedProjectFactory(package).CreateProject(file, dir, "demo", (uint)__VSCREATEPROJFLAGS.CPF_OPENFILE, ref iid, out unknown, out canceled));
+            ErrorHandler.ThrowOnFailure(new ObraVik.VSPackage.AdvancedProjectFactory(host.package).CreateProject(file, dir, "demo", (uint)__VSCREATEPROJFLAGS.CPF_OPENFILE, ref iid, out unknown, out canceled));
             var hierarchy = (ProjectHierarchy)Marshal.GetObjectForIUnknown(unknown);
             Marshal.Release(unknown);
             var project = (CMakeProject)hierarchy.ItemInfo;
@@ -110,7 +130,7 @@ namespace Core.Tests.IdeHost
             var target = new PipelineTargetItem(project, new CMakeServerClient.Message.Reply.CodeModel.Target { name = "demo", fullName = "demo", sourceDirectory = dir, type = "EXECUTABLE" });
             project.AddIncludeDirectories(new[] { new AutoDiscoveredDirectory { BuildPath = Path.Combine(dir, "inc") } }, new DiscoveredHeaderDirectoryAddContext.SpecificTarget(DiscoveredHeaderDirectoryAddContext.TargetType.CMake, new object[] { target }, target));
             // The edit is in the IDE's open document, which the IDE's Save All writes.
-            ErrorHandler.ThrowOnFailure(((IVsRunningDocumentTable)ide.GetService(typeof(SVsRunningDocumentTable))).SaveDocuments(0, hierarchy, VSConstants.VSITEMID_ROOT, 0));
+            ErrorHandler.ThrowOnFailure(((IVsRunningDocumentTable)host.ide.GetService(typeof(SVsRunningDocumentTable))).SaveDocuments(0, hierarchy, VSConstants.VSITEMID_ROOT, 0));
             Assert.Contains("target_include_directories(demo PRIVATE inc)", File.ReadAllText(lists));
         }
     }
