@@ -97,6 +97,24 @@ internal class RunningDocumentCache : IVsRunningDocTableEvents
 		return buffers[someV] = new EditableBuffer(locator.Path, textLines, docCookie);
 	}
 
+	/// <summary>
+	/// The document's editor text as a version that the project's statement edits write to; see
+	/// EditableBuffer.GetState.
+	/// </summary>
+	public FileState GetFileState(ProjectHierarchy hierarchy, DocumentLocator locator, bool physicalAccess)
+	{
+		return ((EditableBuffer)GetEditableBuffer(hierarchy, locator, physicalAccess)).GetState();
+	}
+
+	/// <summary>
+	/// A text's lines as a file read line by line gives them (no empty line after the last line
+	/// break), as GetFileState gives them and the project's statements are read from.
+	/// </summary>
+	public static string[] FileLines(string[] lines)
+	{
+		return lines.Length > 0 && lines[lines.Length - 1] == "" ? lines.Take(lines.Length - 1).ToArray() : lines;
+	}
+
 	public DocumentEntry CreateDocumentEntry(ProjectHierarchy vssolution, DocumentLocator locator)
 	{
 		string someV = GetKey(locator);
@@ -279,7 +297,49 @@ internal class RunningDocumentCache : IVsRunningDocTableEvents
 		public void Dispose()
 		{
 			disposed = true;
+			state?.Invalidate();
 			connectionPoint?.Unadvise(connectionCookie);
+		}
+
+		FileState state;
+		int stateChangeCount;
+		bool stateEndsWithLineBreak;
+
+		/// <summary>
+		/// The current text as a file version for the project's edits (its lines, as a file read
+		/// line by line gives them): each edit of the version is written over the editor's text,
+		/// so it shows there and is saved with the document. An edit made in the editor since, or
+		/// the buffer's close, ends the version, and the next call gives a new one.
+		/// </summary>
+		public FileState GetState()
+		{
+			if (state != null && state.IsValid && stateChangeCount == changeCount)
+				return state;
+			state?.Invalidate();
+			string[] current = ReadRange(WholeText);
+			stateEndsWithLineBreak = current[current.Length - 1] == "";
+			var text = new ConfigEditorOptions.LineBuffer(filePath, FileLines(current));
+			var version = state = new FileState(text, (state?.Version ?? 0) + 1);
+			stateChangeCount = changeCount;
+			text.Changed += (s, e) =>
+			{
+				if (!version.IsValid)
+					return;
+				if (lineEnding == null)
+					lineEnding = LineEndings.f(textBuffer, 0);
+				ReplaceRange(WholeText, stateEndsWithLineBreak ? text.Lines.AppendSlow("").ToArray() : text.Lines);
+				stateChangeCount = changeCount;
+			};
+			return state;
+		}
+
+		SourceRange WholeText
+		{
+			get
+			{
+				int last = CurrentLineCount - 1;
+				return new SourceRange(new SourceCoordinates(0, 0), new SourceCoordinates(last, GetLineLength(last)));
+			}
 		}
 
 		public bool TryMapRange(SourceRange range)
