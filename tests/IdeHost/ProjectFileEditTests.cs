@@ -16,17 +16,8 @@ namespace Core.Tests.IdeHost
     // them, the project file opened through the package's factory into the host's solution): the
     // hierarchy that shows a project is the project's FileLoader, so the project's edits of its
     // files go through the IDE's open documents (the host's text buffers) and are saved with them.
-    // Each test runs in an application domain of its own, whose WPF stand-ins resolve before the
-    // core library first asks for them, as in the host's process: in the test process an earlier
-    // test may have asked and been refused, which the runtime keeps. The domain stays until the
-    // process ends (Mono aborts unloading a domain the package's threads ran in).
     public class ProjectFileEditTests
     {
-        static void InHost(CrossAppDomainDelegate test)
-        {
-            AppDomain.CreateDomain("IdeHost", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }).DoCallBack(test);
-        }
-
         // The package sited with the host's IDE services, in a folder of its own.
         sealed class Host : IDisposable
         {
@@ -36,17 +27,8 @@ namespace Core.Tests.IdeHost
             public readonly IdeServiceProvider ide;
             public readonly VisualKernelPackage package;
 
-            // The WPF stand-ins that the host loads from its folder (tests/IdeHost/IdeHostTests.cs).
-            static System.Reflection.Assembly ResolveStandIn(object sender, ResolveEventArgs e)
-            {
-                string own = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-                string path = Path.Combine(own, "..", "..", "..", "..", "build", "Core", "bin", Path.GetFileName(Path.GetDirectoryName(own)), "net48", "IdeHost", new System.Reflection.AssemblyName(e.Name).Name + ".dll");
-                return File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
-            }
-
             public Host()
             {
-                AppDomain.CurrentDomain.AssemblyResolve += ResolveStandIn;
                 Directory.CreateDirectory(dir);
                 Environment.SetEnvironmentVariable("AGENT_WORKFOLDER", dir);
                 package = new VisualKernelPackage();
@@ -67,9 +49,7 @@ namespace Core.Tests.IdeHost
         // project's file scope), then renamed as the tree renames it. The module's model is made
         // here: its configuration needs the add-in's IDE-side host, which the example host lacks.
         [Fact]
-        public void AFileAddedToAKernelModuleEntersItsObjectListAndARenameRenamesTheEntry() => InHost(AddAndRenameAKernelModuleFile);
-
-        static void AddAndRenameAKernelModuleFile()
+        public void AFileAddedToAKernelModuleEntersItsObjectListAndARenameRenamesTheEntry()
         {
             using var host = new Host();
             string dir = host.dir;
@@ -105,9 +85,7 @@ namespace Core.Tests.IdeHost
         // project factory, which the package registers for no file extension, so the host's
         // solution has no factory for it; the target is the one its code model would list.
         [Fact]
-        public void AnIncludeDirectoryAddedToACMakeTargetIsWrittenToItsCMakeLists() => InHost(AddACMakeIncludeDirectory);
-
-        static void AddACMakeIncludeDirectory()
+        public void AnIncludeDirectoryAddedToACMakeTargetIsWrittenToItsCMakeLists()
         {
             using var host = new Host();
             string dir = host.dir;
