@@ -290,7 +290,20 @@ namespace SmarTTY.GUI.Backend
 
                 // Started outside the lock because opening the channel can call back into
                 // ProcessListResult, which takes the same lock.
-                op.Start();
+                try
+                {
+                    op.Start();
+                }
+                catch
+                {
+                    lock (_PendingListLock)
+                    {
+                        if (_PendingList == op)
+                            _PendingList = null;
+                    }
+                    ProgressText = null;
+                    throw;
+                }
             }
             catch (Exception ex)
             {
