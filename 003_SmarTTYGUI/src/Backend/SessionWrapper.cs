@@ -433,7 +433,7 @@ public class SessionWrapper : INotifyPropertyChanged, IDisposable, ICloseableEle
 		return dialog;
 	}
 
-	int FirstPseudoPage => Enumerable.Range(0, Tabs.Count).FirstOrDefault(i => Tabs[i] is PseudoTabContext);
+	int FirstPseudoPage => Tabs.TakeWhile(t => !(t is PseudoTabContext)).Count();
 
 	/// <summary>
 	/// Gets or sets whether last element on Tabs list should be the 'connect new session' placeholder
