@@ -402,6 +402,8 @@ namespace SmarTTY.GUI
 			MainWindow.ApplyTheme(this, _Theme, ref resDict);
 			this.DataContext = Controller = new ControllerImpl(Dispatcher, showRawConnections, cmdlineArgs, CommonGUIPreferences.Get());
 			Controller.SessionCreated += Controller_SessionCreated;
+			if (Controller.PendingRawConnectionSettings != null)
+				Controller_SessionCreated();
 			try
 			{
 				var prefs = CommonGUIPreferences.Get();
