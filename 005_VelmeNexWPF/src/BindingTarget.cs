@@ -102,7 +102,7 @@ public class BindingTarget
 		}
 		// A TypeConverter declared on the value's own type converts it to the target property type
 		// first.
-		if (value?.GetType()?.GetCustomAttributes(typeof(TypeConverterAttribute), inherit: false)?.FirstOrDefault() is TypeConverterAttribute typeConverterAttribute)
+		if (value?.GetType()?.GetCustomAttributes(typeof(TypeConverterAttribute), inherit: false)?.FirstOrDefault() is TypeConverterAttribute typeConverterAttribute && !TargetProperty.PropertyType.IsInstanceOfType(value))
 		{
 			if (!(Activator.CreateInstance(Type.GetType(typeConverterAttribute.ConverterTypeName)) is TypeConverter typeConverter))
 			{

@@ -99,7 +99,7 @@ public class DependencyPropertyHelper
 		// A converter is looked up only on the value's own type; a null value skips conversion and
 		// is assigned as is.
 		var attr = value?.GetType()?.GetCustomAttributes(typeof(TypeConverterAttribute), false)?.FirstOrDefault() as TypeConverterAttribute;
-		if(attr != null)
+		if(attr != null && !Property.PropertyType.IsInstanceOfType(value))
 		{
 			// Type.GetType needs an assembly-qualified name for types outside this assembly or
 			// mscorlib.
