@@ -341,9 +341,9 @@ namespace VelmeNex.WPF.FilesAndLists
                 if (sender is FrameworkElement elt)
                 {
                     (elt as TextBox)?.SelectAll();
-                    // Focus is moved into the edit box only when its focus scope already names it
+                    // Focus is moved into the edit box unless its focus scope already names it
                     // as the focused element.
-                    if (VisualTreeHelper.GetParent(elt) is DependencyObject parent && FocusManager.GetFocusedElement(parent) == elt)
+                    if (!(VisualTreeHelper.GetParent(elt) is DependencyObject parent && FocusManager.GetFocusedElement(parent) == elt))
                         elt.Focus();
                 }
             }
