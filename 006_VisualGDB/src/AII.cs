@@ -50,6 +50,7 @@ public class AddressInfoStore : ITextLookup, IAddressResolver
         {
             _files.Clear();
             _funcs.Clear();
+            _addrs.Clear();
         }
     }
 
@@ -425,6 +426,7 @@ public class FileAddressInfoStore : ITextLookup, IAddressResolver
     readonly long _lStrTblStart;
     readonly int _nStrTblLen;
     readonly int _nAddrStoreSize;
+    readonly int _nHeaderSize;
 
     /// <summary>
     /// Always 24 bytes, the Version2 header size. For Version1 data, the last 8 bytes read belong
@@ -462,6 +464,8 @@ public class FileAddressInfoStore : ITextLookup, IAddressResolver
         _nFuncs = BitConverter.ToInt32(bHeader, 8);
         _nAddrs = BitConverter.ToInt32(bHeader, 12);
 
+        _nHeaderSize = nMagic == AddressInfoStore.Version1 ? 16 : HeaderSize;
+
         // In Version1, Flags and _nAddrStoreSize keep their default of zero.
         if (nMagic == AddressInfoStore.Version2)
         {
@@ -474,9 +478,9 @@ public class FileAddressInfoStore : ITextLookup, IAddressResolver
 
         // The table starts after the header, the indexed area and its 4-byte length. For example,
         // with 1 file, 2 functions and 3 addresses: start + 24 + 4 + 24 + 60 + 4 = start + 116.
-        _lStrTblStart = _lFileStart + bHeader.Length + (long)_nFiles * 4 + (long)_nFuncs * 12 + (long)_nAddrs * 20 + 4 /*4 bytes length*/;
+        _lStrTblStart = _lFileStart + _nHeaderSize + (long)_nFiles * 4 + (long)_nFuncs * 12 + (long)_nAddrs * 20 + 4 /*4 bytes length*/;
 
-        if (_lStrTblStart > (long)n64AddrInfoSize)
+        if (_lStrTblStart - _lFileStart > (long)n64AddrInfoSize)
             throw new Exception("String table too large");
 
         // Steps back over the 4-byte length prefix to read it.
@@ -495,7 +499,7 @@ public class FileAddressInfoStore : ITextLookup, IAddressResolver
 
     public string Translate(int iFile)
     {
-        long lFileDataStart = _lFileStart + HeaderSize;
+        long lFileDataStart = _lFileStart + _nHeaderSize;
 
         if (iFile < 0 || iFile >= _nFiles)
             throw new Exception("Invalid file number: " + iFile.ToString());
@@ -516,7 +520,7 @@ public class FileAddressInfoStore : ITextLookup, IAddressResolver
         if (addr >= (ulong)_nAddrs)
             throw new ArgumentException(string.Format("Invalid address: {0:x} >= {1:x}", addr, _nAddrs));
 
-        long lFileDataStart = _lFileStart + HeaderSize;
+        long lFileDataStart = _lFileStart + _nHeaderSize;
         long lFuncOffsetStart = lFileDataStart + _nFiles * 4;
         long lAddrInfStart = lFuncOffsetStart + _nFuncs * 12;
 
