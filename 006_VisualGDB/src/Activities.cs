@@ -800,8 +800,9 @@ public class PersistentTextComboBox : ComboBox {
     protected override void OnTextChanged(System.EventArgs e) {
         base.OnTextChanged(e);
         // Remember the last text, so it can be put back when the control becomes visible again, in
-        // case it was lost while hidden.
-        m_storedText = Text;
+        // case it was lost while hidden; a text cleared while hidden is not remembered.
+        if (Visible || !string.IsNullOrEmpty(Text))
+            m_storedText = Text;
     }
     protected override void OnVisibleChanged(System.EventArgs e) {
         base.OnVisibleChanged(e);
