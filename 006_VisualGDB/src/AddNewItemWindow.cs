@@ -317,7 +317,7 @@ abstract class SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType> : S
 		if (ItemPath.DisplayPath?.EndsWith(".ui", StringComparison.InvariantCultureIgnoreCase) ?? false)
 		{
 			// The prompt appears only when no designer location is stored; if the user answers No,
-			// Process.Start is still called with the empty location.
+			// the designer is not launched.
 			if (string.IsNullOrEmpty(HostHelpers.AppServices.AppSettings.Common.Tools.QtDesignerLocation) &&
 				MessageDialogs.AskYesNo("In order to edit the .ui files, please install Qt Designer. Would you like to specify its location now?", new object[0]))
 			{
@@ -330,6 +330,8 @@ abstract class SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType> : S
 				HostHelpers.AppServices.AppSettings.Common.Tools.QtDesignerLocation = ofd.FileName;
 				HostHelpers.AppServices.AppSettings.Save();
 			}
+			if (string.IsNullOrEmpty(HostHelpers.AppServices.AppSettings.Common.Tools.QtDesignerLocation))
+				return false;
 			// The path is quoted so spaces in it survive as one argument.
 			Process.Start(HostHelpers.AppServices.AppSettings.Common.Tools.QtDesignerLocation, "\"" + ItemPath.DisplayPath + "\"");
 			return true;
