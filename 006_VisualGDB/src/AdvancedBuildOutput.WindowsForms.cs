@@ -230,7 +230,7 @@ internal class BuildLogOutputView : ConsoleTextOperations
 				if (badgeColor != null || textColor != null || info.Data.HyperlinkLength != 0)
 				{
 					if (info.Data.HyperlinkLength == 0)
-						return new[] { new TextBrowserControl.ColoringSpan { Start = 0, End = info.Data.Text.Length, ForegroundBrush = textColor, BackgroundBrush = badgeColor } };
+						return new[] { new TextBrowserControl.ColoringSpan { Start = 0, End = info.Data.Text?.Length ?? 0, ForegroundBrush = textColor, BackgroundBrush = badgeColor } };
 
 					// Splits the line into before, link and after spans; spans of zero width are
 					// dropped. With a 40-character line and a link at 0 of length 12, only 0..12
