@@ -173,6 +173,13 @@ internal class AndroidDebugPropertyPage : SettingsPage, IPropertyPage
                 catch
                 {
                 }
+            else if (!string.IsNullOrEmpty(node.ToolchainWithGDB))
+            {
+                int toolchainIndex = cbGDBToolchain.Items.IndexOf(node.ToolchainWithGDB);
+                if (toolchainIndex < 0)
+                    toolchainIndex = cbGDBToolchain.Items.Add(node.ToolchainWithGDB);
+                cbGDBToolchain.SelectedIndex = toolchainIndex;
+            }
 
             txtInstallArgs.Text = node.ExtraInstallFlags;
         }
