@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 /// <summary>
-/// The control exposes the device serial through a property named ScaleMode, which reads and writes
+/// The control exposes the device serial through properties named AndroidDeviceName and ScaleMode, which read and write
 /// the text box directly, and raises SettingsChanged whenever that text changes.
 /// </summary>
 [DefaultEvent("SettingsChanged"), DefaultProperty("AndroidDeviceName")]
@@ -19,6 +19,9 @@ public class AndroidDeviceSelector : UserControlBase
 
 	[DefaultValue("")]
 	public string ScaleMode { get { return txtDeviceName.Text; } set { txtDeviceName.Text = value; } }
+
+	[DefaultValue("")]
+	public string AndroidDeviceName { get { return txtDeviceName.Text; } set { txtDeviceName.Text = value; } }
 
 	protected override Control ContentControl { get { return txtDeviceName; } }
 
