@@ -14,7 +14,7 @@ class AndroidFrameworkInstallForm : BaseForm2
         try
         {
             System.Net.WebClient client = HostHelpers.CreateWebClient();
-            byte[] data = client.DownloadData("http://packages.example/android/frameworks/?action=list");
+            byte[] data = client.DownloadData("https://packages.example/android/frameworks/?action=list");
             AndroidFrameworkPackageList packageList = XmlTools.LoadObject<AndroidFrameworkPackageList>(data);
             if (packageList.Packages == null || packageList.Packages.Length == 0)
             {
