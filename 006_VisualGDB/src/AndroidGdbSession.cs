@@ -358,13 +358,13 @@ class AndroidGdbSession : DebuggerSession
 		if (ver.IsTagged)
 		{
 			var qsRes = ExecuteCliCommand("platform select remote-android");
-			var availTargetsSupportRA = qsRes.OutputLines?.FirstOrDefault(m => m.Contains("Platform: remote-android"));
+			var availTargetsSupportRA = qsRes?.OutputLines?.FirstOrDefault(m => m.Contains("Platform: remote-android"));
 			if (availTargetsSupportRA == null)
 				return false;
 
 			qsRes = ExecuteCliCommand($"platform connect connect://localhost:{sp.Port}");
 
-			var connectionOK = qsRes.OutputLines?.FirstOrDefault(m => m.Contains("Connected: yes"));
+			var connectionOK = qsRes?.OutputLines?.FirstOrDefault(m => m.Contains("Connected: yes"));
 			if (connectionOK == null)
 				return false;
 
