@@ -516,7 +516,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                                             prebuilt.LocalSourceFiles = new string[] { string.Format("{0}/obj/local/$(TARGET_ARCH_ABI)/lib{1}.a", this.GetRelativeDirectory(current4.LibraryName), current5.Name) };
                                         }
                                         string directory = this.GetRelativeDirectory(current4.LibraryName);
-                                        prebuilt.LocalExportIncludes = new string[] { string.Format("{0}/jni", Path.IsPathRooted(directory) ? directory : "$(LOCAL_PATH)../" + directory) };
+                                        prebuilt.LocalExportIncludes = new string[] { string.Format("{0}/jni", Path.IsPathRooted(directory) ? directory : "$(LOCAL_PATH)/" + directory) };
                                         this.makefile.WriteNewModule(prebuilt);
                                         bool flag22 = prebuilt.OutputType == AndroidModuleType.PREBUILT_SHARED_LIBRARY;
                                         if (flag22)
