@@ -339,12 +339,14 @@ internal class AndroidMakefilePropertyPage : SettingsPage, IPropertyPage, IBuild
             if (cbModules.SelectedIndex - 1 >= 0)
                 cbModules.SelectedIndex--;
             else
-                if (cbModules.SelectedIndex + 1 < modules.Count)
-                cbModules.SelectedIndex++;
+                if (cbModules.SelectedIndex < modules.Count)
+                cbModules.SelectedIndex = -1;
             else
                 ResetFields();
         }
         finally { cbModules.Items.RemoveAt(oldIndex); }
+        if (oldIndex == 0 && modules.Count > 0)
+            cbModules.SelectedIndex = 0;
     }
 
     public Control Control => this;
