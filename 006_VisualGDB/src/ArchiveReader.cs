@@ -111,7 +111,7 @@ public partial class ArchiveReader : IDisposable
 					archive = this,
 					header = header
 				};
-				offset = header.EndOffset;
+				offset = header.EndOffset + (header.EndOffset & 1L);
 			}
 		}
 	}
