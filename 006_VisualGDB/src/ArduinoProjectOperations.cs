@@ -150,9 +150,9 @@ class ArduinoProjectOperations : ProjectOperationsBase
             return;
         }
 
-        // The new name is combined with the old directory itself, so the folder ends up nested
-        // under its old location rather than beside it.
-        Directory.Move(dirname, FileSystemPath.Combine(dirname, FileSystemPath.GetFileName(__newPath)));
+        // The new name is combined with the parent of the old directory, so the folder ends up
+        // beside its old location.
+        Directory.Move(dirname, FileSystemPath.Combine(Path.GetDirectoryName(dirname), FileSystemPath.GetFileName(__newPath)));
     }
 
     protected override string GetItemFullPath(ProjectItem __target)

@@ -320,7 +320,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 		if (newName == null)
 			m52.z(fullPath);
 		else
-			Directory.Move(fullPath, PathUtils.Combine(fullPath, PathUtils.GetFileName(newName)));
+			Directory.Move(fullPath, PathUtils.Combine(PathUtils.GetDirectoryName(fullPath), PathUtils.GetFileName(newName)));
 
 		string[] values = srcDirs.Values;
 		bool changed = false;

@@ -61,7 +61,7 @@ partial class MbedLibrariesNode : ProjectOperationsBase
 		}
 
 		// Renaming moves the folder to a sibling named after the last part of the new name.
-		Directory.Move(directory, PathUtils.Combine(directory, PathUtils.GetFileName(newName)));
+		Directory.Move(directory, PathUtils.Combine(PathUtils.GetDirectoryName(directory), PathUtils.GetFileName(newName)));
 	}
 
 	public void SelectPlatforms()
