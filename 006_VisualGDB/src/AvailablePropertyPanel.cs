@@ -86,12 +86,13 @@ public class AvailablePropertyPanel : DpiAwareUserControl
 	}
 
 	/// <summary>
-	/// A null or empty list leaves propertyList null and returns before layout or scroll size are
-	/// touched.
+	/// A null or empty list leaves propertyList null, clears the layout and returns before scroll
+	/// size is touched.
 	/// </summary>
 	public void SetPropertyList(PropertyList list)
 	{
 		propertyList = null;
+		layoutItems.Clear();
 		if (list == null || list.PropertyGroups.Count == 0)
 			return;
 		propertyList = list;
@@ -284,9 +285,10 @@ public class AvailablePropertyPanel : DpiAwareUserControl
 
 	protected void PaintGroup(Graphics g, PropertyGroup group, LayoutItem vpg, int canvasX, int canvasWidth, int minVisible, int maxVisible)
 	{
+		Bitmap background = null;
 		try
 		{
-			Bitmap background = new Bitmap(canvasWidth, vpg.Height);
+			background = new Bitmap(canvasWidth, vpg.Height);
 			groupHeader.Size = background.Size;
 			groupHeader.Text = group.Name;
 			groupHeader.DrawToBitmap(background, new Rectangle(new Point(), background.Size));
@@ -311,6 +313,10 @@ public class AvailablePropertyPanel : DpiAwareUserControl
 		}
 		catch (Exception)
 		{ }
+		finally
+		{
+			background?.Dispose();
+		}
 	}
 
 	protected void PaintEntry(Bitmap target, PropertyEntry entry, LayoutItem visibleEntry, int controlX, int maxWidth, int controlWidth, bool focused)
@@ -522,11 +528,13 @@ public class AvailablePropertyPanel : DpiAwareUserControl
 
 	private void DummyPropertyListEditor_MouseMove(object sender, MouseEventArgs e)
 	{
-		if (isDragging)
+		if (isDragging && dragData != null)
 		{
 			// Any move with the button held starts the drag. DoDragDrop blocks until the drop
 			// ends.
 			DoDragDrop(dragData, DragDropEffects.Copy);
+			isDragging = false;
+			dragData = null;
 			return;
 		}
 		int lastFocusedGroup = selectedGroup, lastFocusedEntry = selectedEntry;
