@@ -736,13 +736,13 @@ namespace BSPEngine.Eclipse
             if (fileNotFound)
             {
                 string tmpPath = translated;
-                // Handlers may supply a replacement path through the ref parameter. The recheck
-                // below then looks at translated rather than the replacement, and the returned
-                // value is always translated.
+                // Handlers may supply a replacement path through the ref parameter. A replacement
+                // is adopted as translated, rechecked below, and returned.
                 FileNotFound?.Invoke(ref tmpPath);
 
                 if (tmpPath != translated)
                 {
+                    translated = tmpPath;
                     if (File.Exists(translated) || Directory.Exists(translated))
                     {
                         fileNotFound = false;
