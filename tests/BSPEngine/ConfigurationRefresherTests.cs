@@ -70,5 +70,28 @@ namespace Core.Tests.BSPEngine
             Assert.Equal(new[] { header }, written);
             Assert.Equal(new[] { "void irq_a(void);", "void irq_b(void);", "#define HANDLERS 2", "#define MCU \"EX1\" 0" }, File.ReadAllLines(header));
         }
+
+        [Fact]
+        public void FormattedLineConditionsSeeFrameworkParametersBesideExtraVariables()
+        {
+            var fragment = new GeneratedConfigurationFile.Fragment.FormattedFragment
+            {
+                ExtraVariables = new GeneratedConfigurationFile.Fragment.FormattedFragment.IntermediateVariableAssignment[]
+                {
+                    new GeneratedConfigurationFile.Fragment.FormattedFragment.IntermediateVariableAssignment.FormattedVariable { Variable = "SIZE", InputVariables = new[] { "com.example.size" } },
+                },
+                Lines = new[]
+                {
+                    new GeneratedConfigurationFile.Fragment.FormattedFragment.AdvancedFormattedLine { Format = "#define SIZE $$SIZE$$" },
+                    new GeneratedConfigurationFile.Fragment.FormattedFragment.AdvancedFormattedLine { Format = "#define DEBUG 1", Condition = new Condition.Equals { Expression = "$$com.example.debug$$", ExpectedValue = "1" } },
+                },
+            };
+            var framework = new EmbeddedFramework { ID = "com.example", GeneratedConfigurationFiles = new[] { new GeneratedConfigurationFile { Name = "config.h", Contents = new GeneratedConfigurationFile.Fragment[] { fragment } } } };
+
+            ConfigurationRefresher.GenerateConfigurationFiles(_Dir, new[] { framework }, new Dictionary<string, string>(),
+                new Dictionary<string, string> { ["com.example.size"] = "64", ["com.example.debug"] = "1" });
+
+            Assert.Equal(new[] { "#define SIZE 64", "#define DEBUG 1" }, File.ReadAllLines(Path.Combine(_Dir, "config.h")));
+        }
     }
 }

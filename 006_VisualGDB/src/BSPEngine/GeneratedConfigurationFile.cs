@@ -155,8 +155,16 @@ namespace BSPEngine
 								dic[item.Variable] = v;
 						}
 					}
+					var condDic = dic;
+					if (dic != null && ctx.OverrideDictionary != null)
+					{
+						condDic = new System.Collections.Generic.Dictionary<string, string>(dic);
+						foreach (var kv in ctx.OverrideDictionary)
+							if (!dic.ContainsKey(kv.Key))
+								condDic[kv.Key] = kv.Value;
+					}
 					foreach (var item in Lines)
-						if (item.Condition?.IsTrue(ctx.SystemDictionary, dic ?? ctx.OverrideDictionary) != false)
+						if (item.Condition?.IsTrue(ctx.SystemDictionary, condDic ?? ctx.OverrideDictionary) != false)
 							ctx.AppendLine(item.Format, dic);
 				}
 				public struct AdvancedFormattedLine
