@@ -4,8 +4,8 @@ using System.Linq;
 using CppEngine.Statements;
 
 /// <summary>
-/// Statement for a try block followed by zero or more catch clauses; GetChildren yields only the
-/// catch clauses.
+/// Statement for a try block followed by zero or more catch clauses; GetChildren yields the try
+/// block and then the catch clauses.
 /// </summary>
 public class TryStatement: Statement
 {
@@ -85,6 +85,8 @@ public class TryStatement: Statement
 
 	public override IEnumerable<Statement> GetChildren()
 	{
+		yield return tryBlock;
+
 		foreach(var x in catchClauses)
 			yield return x;
 	}
