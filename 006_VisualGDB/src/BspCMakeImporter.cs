@@ -409,7 +409,15 @@ internal static class BspCMakeImporter
 		{
 			var recipe = model.ImportedProject.Configurations.FirstOrDefault()?.Settings;
 			if (recipe != null)
+			{
 				BuildSettingsWriter.WriteBuildSettings(execInstance, null, recipe, settings.MacroVariables, Path.GetDirectoryName(ProjectPath), remapper);
+				// The imported settings may replace self.ldflags, so the static libraries are
+				// added back if they are no longer listed.
+				var ldList = execInstance.a("self.ldflags", true);
+				var missingLibs = fileLibs.Except(ConfigValueParser.GetList(ldList)).ToArray();
+				if (missingLibs.Length > 0)
+					ConfigValueParser.AddValues(ldList, missingLibs);
+			}
 
 			var projectPath = GetImportedProjectPath(ProjectPath, TargetName);
 			XmlTools.SaveObject(model.ImportedProject, projectPath, new Type[0]);
