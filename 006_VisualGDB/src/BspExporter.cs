@@ -91,8 +91,8 @@ internal class BspExporter
 				{
 					var targetPath = Path.Combine(sampleDir, f.RelativePath);
 					Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
-					// File.Copy throws if two sample files map to the same virtual path.
-					File.Copy(f.FullPath, targetPath);
+					// A file already at the virtual path (e.g. copied with the existing package) is overwritten.
+					File.Copy(f.FullPath, targetPath, true);
 				}
 			}
 
