@@ -122,8 +122,11 @@ public static class BspLocationManager
 
 
         // Runs even when no files moved, so a case-only difference still updates the stored paths.
-        bsp.Directory = targetDirectory;
-        bsp.SystemVariables["SYS:BSP_ROOT"] = targetDirectory;
+        string bspDirectory = bsp.MultiVersionContext == null ? targetDirectory : targetDirectory + bsp.Directory.Substring(sourceDirectory.Length);
+        if (bsp.MultiVersionContext != null)
+            bsp.MultiVersionContext.Directory = targetDirectory;
+        bsp.Directory = bspDirectory;
+        bsp.SystemVariables["SYS:BSP_ROOT"] = bspDirectory;
         // MCU definition paths under the old root are rebased by swapping the prefix, e.g.
         // "C:\\Old\\mcu.xml" becomes "D:\\New\\mcu.xml" when moving C:\\Old to D:\\New.
         foreach (var mcu in bsp.MCUs.EnsureNotNull())
@@ -211,5 +214,7 @@ public static class BspLocationManager
 
         // The marker goes last, after the active version sits directly in the container.
         File.Delete(Path.Combine(bsp.MultiVersionContext.Directory, "MultipleBSPVersions.txt"));
+        bsp.Directory = newDir;
+        bsp.MultiVersionContext = null;
     }
 }
