@@ -31,7 +31,7 @@ internal class BuildHelper
             // one cached output.
             string localLibrary = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetFileName(libraryName)) + ".dll";
             if (!buildHost.PathExists(localLibrary))
-                Build(buildHost, sourcePath, localLibrary, extraArgs, toolchainDefinition.GenerateCustomBuildCommand(toolchainDefinition.GCC, null, true));
+                Build(buildHost, sourcePath, localLibrary, extraArgs, command);
             return localLibrary;
         }
         TargetController deviceAPI = project.AlternateHostContext ?? project.DefaultHostContext;
@@ -49,7 +49,7 @@ internal class BuildHelper
             string result;
             try
             {
-                Build(buildHost, sourcePath, builtLibrary, extraArgs, toolchainDefinition.GenerateCustomBuildCommand(toolchainDefinition.GCC, null, true));
+                Build(buildHost, sourcePath, builtLibrary, extraArgs, command);
                 if (!buildHost.IsLocal)
                 {
                     uploadSource = HostHelpers.CreateTempFilePath();
