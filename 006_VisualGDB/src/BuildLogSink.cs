@@ -204,6 +204,8 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 					if (progress.a || line == null)
 						return;
 				}
+				if (line == null)
+					return;
 			}
 
 			// An explicit scope wins over the active context's scope. Channels are cached in the
@@ -290,6 +292,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 		{
 			activeContext = null;
 			activeScope?.Dispose();
+			activeScope = null;
 			activeContextPriority = 0;
 		}
 
