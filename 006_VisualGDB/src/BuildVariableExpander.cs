@@ -219,6 +219,8 @@ internal class BuildVariableExpander : VariableManager, IVariableExpander2
 				var val = kv.Value;
 				if (val == null)
 					continue;
+				if (ignoredVariables != null && ignoredVariables.Contains(kv.Key, StringComparer.CurrentCultureIgnoreCase))
+					continue;
 				if (text.StartsWith(val, StringComparison.InvariantCultureIgnoreCase))
 					if (val.Length > longestMatchLength)
 					{
