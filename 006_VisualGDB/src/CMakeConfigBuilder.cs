@@ -417,7 +417,7 @@ internal class CMakeConfigBuilder
             string defaultMake = cmdLine.Command.Trim(' ', '"');
             // For a "cmd /c X" template, the command after "/c " is taken as make. Any other cmd
             // arguments, or a command that isn't cmd, keep the command itself.
-            var extractedCmdLine = defaultMake.EndsWith("cmd", StringComparison.InvariantCultureIgnoreCase) || defaultMake.EndsWith("cmd.exe", StringComparison.InvariantCultureIgnoreCase) ? cmdLine.Arguments.Trim().StartsWith("/c ", StringComparison.InvariantCultureIgnoreCase) ? cmdLine.Arguments.TrimStart().Substring(3).Trim(' ', '"') : cmdLine.Command : cmdLine.Command;
+            var extractedCmdLine = defaultMake.EndsWith("cmd", StringComparison.InvariantCultureIgnoreCase) || defaultMake.EndsWith("cmd.exe", StringComparison.InvariantCultureIgnoreCase) ? cmdLine.Arguments.Trim().StartsWith("/c ", StringComparison.InvariantCultureIgnoreCase) ? cmdLine.Arguments.TrimStart().Substring(3).Trim(' ', '"') : defaultMake : defaultMake;
 
             return extractedCmdLine.Replace('\\', '/');
         }
