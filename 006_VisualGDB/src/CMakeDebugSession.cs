@@ -161,11 +161,11 @@ class LaunchSession : DebugSessionBase
             _host.ReceiveTimeout = timeoutMs;
 
             int nReceived = 0;
-            // Reads until the buffer is full or the stream reports no more data; the total read
+            // Reads until expLen bytes arrive or the stream reports no more data; the total read
             // must then equal expLen or an exception is thrown.
-            while (nReceived < dst.Length)
+            while (nReceived < expLen)
             {
-                var recv = _host.GetStream().Read(dst, nReceived, dst.Length - nReceived);
+                var recv = _host.GetStream().Read(dst, nReceived, expLen - nReceived);
                 if (recv <= 0)
                     break;
                 nReceived += recv;
