@@ -1098,9 +1098,9 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 								else if (state.Deleted)
 									source.Path = null;
 
-								// Source.Enabled takes the ExcludedFromBuild value unchanged.
+								// Source.Enabled takes the inverse of the ExcludedFromBuild value.
 								if (state.ExcludedFromBuild.HasValue)
-									source.Enabled = state.ExcludedFromBuild.Value;
+									source.Enabled = !state.ExcludedFromBuild.Value;
 							}
 						}
 					}
