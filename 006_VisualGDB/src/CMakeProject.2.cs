@@ -1631,8 +1631,8 @@ internal partial class CMakeProject : BuildMessageParserBase, x22, rl, IDisposab
 
 					// Discovered headers are replaced only when some were found, so a failed scan
 					// keeps the earlier list.
-					if (HeaderDiscovery?.a?.Count > 0)
-						t.DiscoveredHeaders = HeaderDiscovery.a.ToArray();
+					if (((HeaderDiscoveryBase)HeaderDiscovery)?.a?.Count > 0)
+						t.DiscoveredHeaders = ((HeaderDiscoveryBase)HeaderDiscovery).a.ToArray();
 					t.ResourceDirectories = sz.OfType<RegexHeaderDiscovery>().Select(o => o.b()).ToArray();
 				}
 				catch (Exception cz)
