@@ -201,7 +201,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 
 	public CommandLineAction CreateMakeCommand(ManagedToolchain managed)
 	{
-		if (SuggestedMakeFileLocation != null)
+		if (!string.IsNullOrEmpty(SuggestedMakeFileLocation))
 			return new CommandLineAction
 			{
 				Command = SuggestedMakeFileLocation,
@@ -321,6 +321,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 					}
 					if (string.IsNullOrEmpty(cmakePath))
 						throw new Exception("Cannot detect CMake location. Please specify it via CMake settings.");
+					m_Settings.CMakePath = cmakePath;
 				}
 			}
 			else if (toolchain == null || !toolchain.ComputedToolchain.IsCygwin)
