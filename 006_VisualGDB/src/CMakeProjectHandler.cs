@@ -1230,7 +1230,13 @@ internal partial class CMakeProject : IProjectHost, b81, IAsyncLifecycle, System
         {
             this._Project = project;
             this._Settings = this._Project.ItemSettings;
+            this._Original = this.Snapshot();
 
+        }
+        private string _Original;
+        private string Snapshot()
+        {
+            return string.Join("|", GroupSourcesByTypes, GroupSourcesByPaths, GroupTargetsByPaths, SortTargetsByNames, SortSourcesByNames, AutoRefreshProject, UseCMakeUpToDateCheck, RedundantTargetMode);
         }
         public void BeginCommit()
         {
@@ -1238,7 +1244,7 @@ internal partial class CMakeProject : IProjectHost, b81, IAsyncLifecycle, System
         public void EndCommit()
         {
             // Nothing is refreshed or saved when the settings are unchanged.
-            if (this._Settings.Equals(this._Project.ItemSettings)) {
+            if (this.Snapshot() == this._Original) {
                 return;
             } //if
             this._Project.ItemSettings = _Settings;
