@@ -106,10 +106,10 @@ class CMakeReference : FileItemBase, IProjectNodeExtension
 
 			var changes = _Sps.CMakeUserChanges.GetDirectoryChanges(_Reference.OwningTarget) ?? throw new Exception("Could not locate changes collection for target");
 
-			// The short name leaves the imported-library list and the target's full path is added
-			// to dependencies, so the saved user changes record the removal.
+			// The short name leaves the imported-library list and the target's full path leaves
+			// the dependencies, so the saved user changes record the removal.
 			changes.ImportedLibraries.Remove(_Reference.ShortName);
-			changes.Dependencies.Add(_Reference.RelatedTarget.FullPath);
+			changes.Dependencies.Remove(_Reference.RelatedTarget.FullPath);
 			_Sps.SaveCMakeUserChangesAsync(false);
 		}
 	}
