@@ -222,6 +222,7 @@ internal abstract partial class CMakeServerClient : IDisposable
         try
         {
             isDisposed = true;
+            mTimer.Stop();
             connection.AbortWaitForInputData();
             connection.Dispose();
         }
