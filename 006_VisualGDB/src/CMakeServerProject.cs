@@ -287,6 +287,7 @@ internal class CMakeServerProject : CMakeServerClient, IDebugEventSource, IDispo
                     // A failed install removes the partly written directory.
                     try { System.IO.Directory.Delete(cmakeRoot, true); }
                     catch { }
+                    throw;
                 }
                 HostHelpers.AppServices.AppSettings.Common.Tools.CMakeLocation = Path.Combine(cmakeRoot, @"bin\cmake.exe");
                 HostHelpers.AppServices.AppSettings.Save();
