@@ -11,9 +11,9 @@ public class CMakeSourceFolder : VirtualSourceFolder
     public CMakeSourceFolder(CMakeSourceFolder parent = null) => this.parent = parent;
     /// <summary>
     /// With no parent, or a parent with an empty name, the path is the folder's own name; otherwise
-    /// parent and child are joined, as "src" and "lib" give "src\lib".
+    /// the parent's full path and the child's name are joined, as "src" and "lib" give "src\lib".
     /// </summary>
-    public string FullPath => string.IsNullOrEmpty(parent?.Name) ? this.Name : parent.Name + "\\" + this.Name;
+    public string FullPath => string.IsNullOrEmpty(parent?.Name) ? this.Name : parent.FullPath + "\\" + this.Name;
 
     protected override VirtualSourceFolder CreateChildWithName(string name) => new CMakeSourceFolder(this) { Name = name };
     internal override ProjectHost.ImageIndex ClosedImage => ProjectHost.ImageIndex.Folder_CMake_Closed;
