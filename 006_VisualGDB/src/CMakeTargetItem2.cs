@@ -18,6 +18,7 @@ internal class CMakeTargetItem2 : ProjectItemNode
 		Source = ItemCategory.Project;
 		Metadata = ProjectHost.ImageIndex.CMake;
 		ExpandedIconIndex = ProjectHost.ImageIndex.CMake;
+		_ProjectNode = node;
 		MatchesSource(node);
 	}
 
@@ -27,11 +28,11 @@ internal class CMakeTargetItem2 : ProjectItemNode
 		if (node == null)
 			return false;
 
-		// The node is stored before the path check, so the property page shows the newest
-		// directories even when false is returned.
-		_ProjectNode = node;
+		// The node is stored after the path check, so the property page shows the newest
+		// directories of this subproject only.
 		if (!ItemPath.IsSamePath(node.SourceDirectory))
 			return false;
+		_ProjectNode = node;
 
 		_ProjectNode.AssignBuildPaths();
 		UpdateChildren(BuildItems(Project.ViewSettings.GroupTargetsByPaths, _ProjectNode.SourceDirectory, node.ActiveTargets, null, null));
