@@ -69,8 +69,8 @@ internal class ClangFormatYamlParser
             string line = lines[i];
 
             int comIndex = line.IndexOf('#');
-            if (comIndex >= 0)
-                line = line.Substring(0, comIndex);     //Ignore comments
+            if (comIndex >= 0 && line.Substring(0, comIndex).Trim() == "")
+                line = line.Substring(0, comIndex);     //Ignore comment lines
 
             int valueSep = line.IndexOf(':');
             bool isListEntry = line.Trim().StartsWith("-");
@@ -89,6 +89,8 @@ internal class ClangFormatYamlParser
                 {
                     key = line.Substring(0, valueSep).Trim();
                     content = line.Substring(valueSep + 1).Trim();
+                    if (content.StartsWith("#"))
+                        content = "";
                 }
                 else
                 {
@@ -295,7 +297,7 @@ internal class ClangFormatYamlParser
                     if (simple.Value == Value)
                         return true;
 
-                    issues.Add(new ValidationMessage() { Line = LineNumber, Kind = MessageKind.Changed, Text = Indent + Key + ": " + simple.Value + Comment });
+                    issues.Add(new ValidationMessage() { Line = LineNumber, Kind = MessageKind.Changed, Text = Indent + Key + ": " + simple.Value + (Comment == null ? "" : " " + Comment) });
                     // A changed value still counts as matched, so the key is not reported as added
                     // as well. The original comment is kept on the changed line.
                     return true;

@@ -59,6 +59,17 @@ namespace Core.Tests.Tools
         }
 
         [Fact]
+        public void AHashInAQuotedValueStaysAndATrailingCommentIsKeptOnAChangedLine()
+        {
+            var parser = new ClangFormatYamlParser(WriteAndRead("---", "CommentPragmas: '^ #pragma'", "IndentWidth: 4 # four", "..."));
+            var doc = parser.ToDocument();
+            Assert.Equal("'^ #pragma'", ((Entry.ScalarEntry)doc.Entries[0]).Value);
+
+            ((Entry.ScalarEntry)doc.Entries[1]).Value = "2";
+            Assert.Equal(new[] { "Changed@2:IndentWidth: 2 # four" }, parser.Validate(doc).Select(m => m.Kind + "@" + m.Line + ":" + m.Text));
+        }
+
+        [Fact]
         public void AnOverlayKeepsOnlyValuesThatDifferFromTheBase()
         {
             var baseStyle = new ClangFormatYamlParser(WriteAndRead("---", "IndentWidth: 4", "UseTab: Never",
