@@ -223,12 +223,23 @@ class XzCodec : IFileParser, IPayloadReader
                 // The whole input stream is copied, up to its Length. Closing stdin afterwards
                 // signals end of input so xz can finish.
                 StreamCopier.Copy(Unmangled, process.StandardInput.BaseStream, null, Unmangled.Length);
-                process.StandardInput.Close();
             }
             catch (Exception ex)
             {
                 // A failure on the worker is kept and rethrown on the next Read.
                 ExceptionInThread = ex;
+            }
+            finally
+            {
+                try
+                {
+                    process.StandardInput.Close();
+                }
+                catch (Exception ex)
+                {
+                    if (ExceptionInThread == null)
+                        ExceptionInThread = ex;
+                }
             }
         }
 
@@ -249,6 +260,14 @@ class XzCodec : IFileParser, IPayloadReader
             // ReadFully is used so a short pipe read does not look like the end of data before xz
             // has finished.
             int read = StreamExtensions.ReadFully(process.StandardOutput.BaseStream, bytes, pos, size);
+            if (read < size)
+            {
+                process.WaitForExit();
+                if (ExceptionInThread != null)
+                    throw new TargetInvocationException(ExceptionInThread);
+                if (process.ExitCode != 0)
+                    throw new Exception("xz executable exited with an error");
+            }
             return read;
         }
     }
@@ -330,6 +349,8 @@ class XzCodec : IFileParser, IPayloadReader
             // The output copier is joined before the exit code is read, so all compressed bytes
             // reach the target first.
             ProcessingThread.Join();
+            if (ExceptionInThread != null)
+                throw new TargetInvocationException(ExceptionInThread);
             if (terminated || process.ExitCode != 0)
                 throw new Exception("xz executable exited with an error");
         }
