@@ -88,14 +88,21 @@ class CoverageReportBuilder : GcovConverterBase
 			if (!File.Exists(resultFile))
 				throw new Exception("Coverage report file was not created");
 
-			// The log is written only on success. On failure the response file usually does not
-			// exist, so no log is opened.
+			// The log is written here on success; on failure it is written in the catch block
+			// together with the error message.
 			File.WriteAllText(responseFile, outputBuilder.ToString());
 			jobLog = resultFile;
 		}
 		catch (Exception ex)
 		{
 			outputBuilder.AppendLine("Failed to create the report: " + ex.ToString());
+			try
+			{
+				File.WriteAllText(responseFile, outputBuilder.ToString());
+			}
+			catch
+			{
+			}
 			Logger.Log2.ReportExceptionWithoutDialog(ex, "failed to build code coverage report");
 		}
 
