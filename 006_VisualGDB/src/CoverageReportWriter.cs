@@ -99,7 +99,7 @@ public class CoverageReportWriter : IDisposable
     var lastOffset = annotated.LastOrDefault();
     // Iteration covers lines that carry only function declarations, even past the end of the
     // coverage data.
-    var max        = Math.Max(lineCount, lastOffset.Key);
+    var max        = Math.Max(lineCount, lastOffset.Key + 1);
 
     int annotationBucketIdx = 0, lastInsertedLine = 0;
     for (int i = 0; i < max; i++)
