@@ -24,7 +24,13 @@ public class DataGridCellClipboard
         {
             return;
         }
-        Clipboard.SetText(cell.Value.ToString());
+        string text = cell.Value.ToString();
+        // The clipboard does not accept empty text, so there is nothing to copy.
+        if (string.IsNullOrEmpty(text))
+        {
+            return;
+        }
+        Clipboard.SetText(text);
     }
 
     public static DataGridViewCell GetCellAtMenuLocation(ContextMenuStrip owner)
