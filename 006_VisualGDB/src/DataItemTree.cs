@@ -313,7 +313,7 @@ public class DataItemTree
                     var size = mt?.b_2() ?? -1;
                     // Members flagged by member.u are named after their type in brackets, and a
                     // member with no name at all is named after its offset.
-                    var mname = member.u ? "[" + mt.e + "]" : member.p;
+                    var mname = member.u ? "[" + mt?.e + "]" : member.p;
                     if (mname == null)
                         mname = string.Format("<anonymous member at offset {0}>", member.z);
 

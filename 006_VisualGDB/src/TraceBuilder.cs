@@ -93,7 +93,7 @@ public partial class TraceBuilder
 
 					// Members with flag l get the type name in brackets; other members use their
 					// own name, and a null name falls back to the offset.
-					string name = member.l ? "[" + memberType.k + "]" : member.s;
+					string name = member.l ? "[" + memberType?.k + "]" : member.s;
 					if (name == null)
 						name = string.Format("<anonymous member at offset {0}>", member.v);
 
