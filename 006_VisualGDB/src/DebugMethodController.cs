@@ -231,7 +231,7 @@ class DebugMethodController : IDebugMethodController
                                         if (match.Success)
                                         {
                                             var innerDic = new Dictionary<string, string> { { "RESULT", match.Groups[1].Value } };
-                                            failed = !step.ResultCheckCondition.IsTrue(innerDic);
+                                            failed = step.ResultCheckCondition != null && !step.ResultCheckCondition.IsTrue(innerDic);
                                             break;
                                         }
                                     }
