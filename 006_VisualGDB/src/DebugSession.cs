@@ -117,16 +117,16 @@ public partial class DebugSession : SessionBase
             this.client.Close();
         }
         /// <summary>
-        /// Fills the whole buffer until the peer closes or the timeout (ms) throws, then requires
+        /// Reads until count bytes arrive, the peer closes or the timeout (ms) throws, then requires
         /// the byte total to equal count.
         /// </summary>
         public void Receive(byte[] buffer, int count, int timeout)
         {
             this.client.ReceiveTimeout = timeout;
             int done = 0;
-            while (done < buffer.Length)
+            while (done < count)
             {
-                int read = this.client.GetStream().Read(buffer, done, buffer.Length - done);
+                int read = this.client.GetStream().Read(buffer, done, count - done);
                 if (read <= 0)
                     break;
 
