@@ -87,8 +87,9 @@ public partial class DebuggerSession : GdbSessionBase
             }
         }
 
-        // This runs on every call that gets this far, so repeated calls subscribe Resolve more
-        // than once.
+        // This runs on every call that gets this far; any earlier subscription is removed first so
+        // Resolve is subscribed only once.
+        AfterStop -= new GdbStopHandler(Resolve);
         AfterStop += new GdbStopHandler(Resolve);
     }
 }
