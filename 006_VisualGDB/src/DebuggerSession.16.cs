@@ -337,7 +337,7 @@ public partial class DebuggerSession : GdbSessionBase
                 other.Number = this.Number;
                 this.Number = otherNumber;
                 DebuggerSession.BreakpointManager.BreakpointLocation2[] otherLocations = other.ResolvedLocations;
-                other.ResolvedLocations = this.Locations;
+                other.ResolvedLocations = this.ResolvedLocations;
                 this.ResolvedLocations = otherLocations;
             }
 
@@ -1239,14 +1239,14 @@ public partial class DebuggerSession : GdbSessionBase
                 }
             }
 
-            if (index <= 0 || this.frames[index].Address >= address)
+            if (index <= 0 || this.frames[index].Address != address)
             {
                 return false;
             }
 
             int step = Math.Min((int)(-delta), index);
             delta += (long)step;
-            address = this.frames[index].Address;
+            address = this.frames[index - step].Address;
             return delta == 0L;
         }
 
