@@ -81,7 +81,7 @@ public partial class DebuggerSession : GdbSessionBase
 		MiResultParser.MiRecord record;
 		if (!this.Version.IsTagged)
 		{
-			expression = Regex.Escape(expression);
+			expression = expression.Replace("\\", "\\\\").Replace("\"", "\\\"");
 		}
 		if ((record = this.ExecuteFrameSensitiveCommand2(string.Format("-data-evaluate-expression \"{0}\"", expression), context, frame, out varId, flag, true)) != null)
 		{
