@@ -59,7 +59,7 @@ public partial class DebuggerSession : GdbSessionBase
             execState.IsLocked = true;
         }
 
-        if (execState.IsLocked)
+        if (execState.IsLocked && !removeDisplayHint)
             expressionPosition = 0;
         var list = new List<VariableObject>();
 
