@@ -163,10 +163,10 @@ public partial class DebuggerSession : GdbSessionBase
 		CommandSending += Options.AdjustStepCommand;
 		// Signals stays null when signals are disabled. stopWorkaround exists only with smart
 		// stepping.
-		if (!settings.DisableSignals)
+		if (settings == null || !settings.DisableSignals)
 			Signals = new SignalManager(this);
 		Steps = new StackFrameCache(this);
-		if (settings.EnableSmartStepping)
+		if (settings != null && settings.EnableSmartStepping)
 			stopWorkaround = new StopWorkaround();
 	}
 }
