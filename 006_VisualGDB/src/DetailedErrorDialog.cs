@@ -95,7 +95,10 @@ internal class DetailedErrorDialog : BaseForm2
         _KnowledgeBaseQueryUrl = bugReportingUrlTemplate;
         // Without a URL the checkbox is hidden and unchecked, so QueryKnowledgeBase returns early.
         if (bugReportingUrlTemplate == null)
+        {
+            chbSearchKnowledgeBase.CheckedChanged -= OnSearchKnowledgeBaseCheckedChanged;
             chbSearchKnowledgeBase.Checked = chbSearchKnowledgeBase.Visible = false;
+        }
         else
             chbSearchKnowledgeBase.Checked = HostHelpers.AppServices.AppSettings.Android.Tweaking.SubmitBugreportsByDefault;
     }
