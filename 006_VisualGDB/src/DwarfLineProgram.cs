@@ -227,7 +227,7 @@ public static class DwarfLineProgram
 			long end = unit.ProgramStart + (long)unit.Header.length + unit.OffsetSize;
 			LineRowState state = new LineRowState(unit, callback);
 
-			while (offset < end)
+			while (offset < end && offset < reader.GetLength())
 			{
 				byte opcode = reader.ReadByte(ref offset);
 				if (opcode == 0)

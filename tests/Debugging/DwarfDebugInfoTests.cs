@@ -83,5 +83,16 @@ namespace Core.Tests.Debugging
             byte[] truncated = { 0x40, 0, 0, 0, 4, 0 };
             Assert.Throws<InvalidDataException>(() => DebugEntry.GetAllCompilationUnitInfos(new ObjectFile.BinaryReadHelper(truncated, false), 4));
         }
+
+        [Fact]
+        public void ALineProgramCutShortOfItsHeaderLengthEnds()
+        {
+            // The header claims 100 bytes of program, but the section ends after one DW_LNS_copy.
+            var unit = new DebugLineUnit { Header = new DwarfLineNumberProgramHeader { length = 100, version = 4, default_is_stmt = 1, line_range = 14, opcode_base = 13, minimum_instruction_length = 1 } };
+            int rows = 0;
+            var run = System.Threading.Tasks.Task.Run(() => DwarfLineProgram.Execute(unit, new ObjectFile.BinaryReadHelper(new byte[] { 1 }, false), (evt, offset, state) => { if (evt == DwarfLineProgram.LineStateMachine.LineRowEvent.Row) rows++; }));
+            Assert.True(run.Wait(10000));
+            Assert.Equal(1, rows);
+        }
     }
 }
