@@ -290,7 +290,7 @@ public class EditTracker
             if (r.Node == null || Position.IsGreaterThan(r.Origin, current))
             {
                 if (locateAt == Bias.Trailing)
-                    return r.Origin;
+                    return r.Node != null ? r.Node.Value.Start : segments.First.Value.Start;
                 return Position.Invalid;
             }
 
@@ -302,7 +302,7 @@ public class EditTracker
             if(r.Node.Next == null)
             {
                 if (locateAt == Bias.Trailing)
-                    return r.End;
+                    return Position.Add(r.Node.Value.Start, r.Node.Value.OriginalLength);
                 return Position.Invalid;
             }
 
