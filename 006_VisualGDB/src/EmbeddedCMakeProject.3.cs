@@ -392,7 +392,7 @@ internal class EmbeddedCMakeProject : ProjectBase
 		}
 		else
 		{
-			yd3.h oi = c as yd3.h;
+			yd3.h oi = f as yd3.h;
 			if (oi == null)
 			{
 				throw new Exception("Unexpected property type: " + ((f != null) ? f.GetType().ToString() : null));
@@ -408,7 +408,7 @@ internal class EmbeddedCMakeProject : ProjectBase
 			}
 			else
 			{
-				yd3.h oi2 = c as yd3.h;
+				yd3.h oi2 = f as yd3.h;
 				if (oi2 != null)
 				{
 					oi2.h = true;
@@ -833,7 +833,7 @@ internal class EmbeddedCMakeProject : ProjectBase
 				{
 					b = "add_bsp_based_library(NAME $$TARGETNAME$$\r\n\tSOURCES $$TARGETSOURCES$$)",
 					c = "int $$TARGETNAME$$Function()\n{\n\treturn 123;\n}\n",
-					a = "#pragma once\r\n\r\n#ifdef __cplusplus\r\nextern \"C\"\r\n{\r\n#endif\rn\r\nint $$TARGETNAME$$Function();\r\n\r\n#ifdef __cplusplus\r\n}\r\n#endif\r\n\r\n"
+					a = "#pragma once\r\n\r\n#ifdef __cplusplus\r\nextern \"C\"\r\n{\r\n#endif\r\n\r\nint $$TARGETNAME$$Function();\r\n\r\n#ifdef __cplusplus\r\n}\r\n#endif\r\n\r\n"
 				}
 			}
 

@@ -193,10 +193,10 @@ class EmbeddedCMakeProject : ProjectBase
         var bspRunner = Model.GetTargetPropertyList(bsp);
         var instrProp = bspRunner.a("cc.instrumentation.coverage", true);
         // The property is read as a named value ("1" means on) when it supports that. Otherwise
-        // the property list itself is treated as a toggle.
+        // it is treated as a toggle.
         if (instrProp is ArgumentModel.IEditableNamed tpd)
             wasEnabled = tpd.FirstValue == "1";
-        else if (bspRunner is ArgumentModel.IToggleable tsp)
+        else if (instrProp is ArgumentModel.IToggleable tsp)
             wasEnabled = tsp.IsEnabled;
         else
             throw new Exception("Unexpected property type: "+ instrProp?.GetType());
@@ -206,7 +206,7 @@ class EmbeddedCMakeProject : ProjectBase
         {
             if (instrProp is ArgumentModel.IEditableNamed tp)
                 tp.FirstValue = "1";
-            else if (bspRunner is ArgumentModel.IToggleable toggle)
+            else if (instrProp is ArgumentModel.IToggleable toggle)
                 toggle.IsEnabled = true;
         }
     }
