@@ -875,7 +875,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
         {
             // The linker script is used when it is selected as the source or the MCU has no memory
             // layout of its own; load failures fall through to the MCU memory map.
-            if (ProjectSettings.MemoryListSource == VisualGDB.Backend.Subsystems.Project.EmbeddedMemoryListSource.LinkerScript || !selectedMCU.HasMemoryLayout)
+            if (ProjectSettings.MemoryListSource == VisualGDB.Backend.Subsystems.Project.EmbeddedMemoryListSource.LinkerScript || selectedMCU == null || !selectedMCU.HasMemoryLayout)
             {
                 if (linkerScript.IsValid)
                 {
