@@ -763,7 +763,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
             if (sample != null && sample.CPPLanguageStandard != null)
                 flags.CXXFLAGS += " -std=" + sample.CPPLanguageStandard;
             if (!string.IsNullOrEmpty(sample?.LinkerScript))
-                flags.LinkerScript += TranslateBspRoot(sample.LinkerScript);
+                flags.LinkerScript = TranslateBspRoot(sample.LinkerScript);
             if (sample?.LibrarySearchDirectories != null)
                 flags.AdditionalLibraryDirectories = LoadedBSP.Combine(flags.AdditionalLibraryDirectories, VariableHelper.ExpandVariables(sample.LibrarySearchDirectories, dictionaryForComputingDefaultValues, null));
             if (sample?.AdditionalIncludeDirectories != null)
@@ -779,7 +779,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
                 if (m.Imported3rdPartyProject.Configurations?.Length == 1)
                     importedSettings = m.Imported3rdPartyProject.Configurations[0].Settings;
                 else
-                    importedSettings = m.Imported3rdPartyProject.Configurations.FirstOrDefault(c => c.Name == cfg.Name)?.Settings;
+                    importedSettings = m.Imported3rdPartyProject.Configurations?.FirstOrDefault(c => c.Name == cfg.Name)?.Settings;
 
                 if (importedSettings != null)
                     flags = flags.Merge(ImportedProjectHelper.CreateToolFlags(importedSettings, dictionaryForComputingDefaultValues, projectDir, true));
