@@ -175,7 +175,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			// directory leaves the previous marker untouched.
 			if (text != null && a.d != null && b == BuildState.Ready)
 			{
-				File.WriteAllText(Path.Combine(a.d, m), text);
+				File.WriteAllText(Path.Combine(a.d, m), Path.GetFullPath(text));
 			}
 		}
 		catch (Exception ex)
