@@ -86,7 +86,7 @@ class EspIdfComponentManager : TargetManagerBase
 		{
 			var selectedFiles = _Project.SelectFiles(_Project.MakeAbsolute(listsLocation.Combine("components")), "CMake files|CMakeLists.txt", _Project.MakeAbsolute(listsLocation.Root), out string[] actualFilters);
 			// Cancelling the file dialog aborts the whole operation.
-			dirName = selectedFiles?.FirstOrDefault()?.FileName ?? throw new OperationCanceledException();
+			dirName = Path.GetDirectoryName(selectedFiles?.FirstOrDefault()?.FileName ?? throw new OperationCanceledException());
 			dirName = PathUtils.TrimTrailingSeparator(dirName).Replace('\\', '/');
 		}
 
