@@ -266,7 +266,7 @@ partial class EspIdfComponentManager : FolderNodeBase
 			converted = (TargetGroup[])targets.Clone();
 		}
 
-		foreach (var newTarget in targets.OfType<IdfTargetGroup>())
+		foreach (var newTarget in converted.OfType<IdfTargetGroup>())
 			newTarget.CompilerTargetNames = KnownComponentCompileDirectories.ToArray();
 
 		return converted;
