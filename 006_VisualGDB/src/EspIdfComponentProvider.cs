@@ -332,7 +332,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 				values[i] = newName;
 			else
 			{
-				if (!values[i].StartsWith(folder.d + "/"))
+				if (!values[i].StartsWith(oldName + "/"))
 					continue;
 				// Subdirectories keep their tail; renaming "net" to "io" turns "net/tcp" into
 				// "io/tcp".

@@ -363,7 +363,7 @@ internal partial class EspIdfComponents : ProjectOperationsBase
 			// "lib/util".
 			if (values[i] == oldPath)
 				values[i] = newPath;
-			else if (values[i].StartsWith(folder.Name + "/"))
+			else if (values[i].StartsWith(oldPath + "/"))
 				values[i] = newPath == null ? null : newPath + values[i].Substring(oldPath.Length);
 			else
 				continue;
