@@ -9,7 +9,7 @@ internal class EspIdfProjectInstance : ProjectInstanceBase, ICommandHandler
 
     public void CommitConfig(KConfigWithValues obj)
     {
-        obj.CommitChanges();
+        obj?.CommitChanges();
     }
 
     public void Process(SettingsHolderBase obj)
