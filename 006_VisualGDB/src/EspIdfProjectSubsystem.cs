@@ -181,7 +181,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
 
     public string EspIdfHelpers(ProjectContext4 context, IDFCheckoutDatabase.IDFCheckout checkout, bool convertPath)
     {
-        var actualPath = TryResolveIDFCheckoutPath(context, checkout) ?? checkout.Subdirectory;
+        var actualPath = TryResolveIDFCheckoutPath(context, checkout) ?? checkout?.Subdirectory;
         if (convertPath)
         {
             var toolchainLoc = context?.Toolchain2?.ComputedToolchain?.Location ?? throw new Exception("ESP32 toolchain location is not defined");
@@ -198,7 +198,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         {
             // Without conversion the path always starts with "/", e.g. "esp-idf" becomes
             // "/esp-idf".
-            if (!actualPath.StartsWith("/"))
+            if (actualPath != null && !actualPath.StartsWith("/"))
                 actualPath = "/" + actualPath;
 
             return actualPath;
