@@ -77,8 +77,11 @@ public class ExpressionPart
             // never reach the bracket stack.
             if( token.m_Token == "{" && last.m_Token == "=" )
             {
-                if( BraceInitializer.ParseBraceInitializer( last, parser ) == null )
+                object initializer = BraceInitializer.ParseBraceInitializer( last, parser );
+                if( initializer == null )
                     return null;
+                if( initializer is ExpressionPart )
+                    last = ( (ExpressionPart)initializer ).LastToken;
             }
             else
             {
