@@ -52,9 +52,10 @@ public class ExpressionStatement : Statement2
         if (p.CurrentToken.Text == ";" || p.CurrentToken.Text == "else")
         {
             // Before "else" there is no ";", so the expression's last token becomes the terminator
-            // and the "else" is consumed here.
+            // and the "else" is left for the enclosing statement.
             Token statementEnd = (p.CurrentToken.Text == ";" ? p.CurrentToken : declarator.LastToken);
-            p.Advance();
+            if (p.CurrentToken.Text == ";")
+                p.Advance();
             return new ExpressionStatement(declarator, statementEnd, p.IsExhausted ? default(Token) : p.CurrentToken);
         }
 
