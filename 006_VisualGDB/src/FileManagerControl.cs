@@ -581,7 +581,10 @@ public class FileManagerControl : DpiAwareUserControl
             // every completion callback.
             foreach (ILogSession current in batch.results)
             {
-                current.Dispose();
+                if (current != null)
+                {
+                    current.Dispose();
+                }
             }
         }
     }
@@ -630,7 +633,10 @@ public class FileManagerControl : DpiAwareUserControl
         {
             foreach (ILogSession current in batch.results)
             {
-                current.Dispose();
+                if (current != null)
+                {
+                    current.Dispose();
+                }
             }
         }
     }
@@ -661,7 +667,10 @@ public class FileManagerControl : DpiAwareUserControl
         {
             foreach (ILogSession current in batch.results)
             {
-                current.Dispose();
+                if (current != null)
+                {
+                    current.Dispose();
+                }
             }
         }
     }
