@@ -81,12 +81,24 @@ class FileSystem : IFileStore, IDisposable
 
 	public void Copy(string fromPath, string toPath)
 	{
-		System.IO.Directory.Move(fromPath, toPath);
+		if (System.IO.Directory.Exists(fromPath))
+			CopyDirectory(fromPath, toPath);
+		else
+			System.IO.File.Copy(fromPath, toPath);
+	}
+
+	private static void CopyDirectory(string fromPath, string toPath)
+	{
+		System.IO.Directory.CreateDirectory(toPath);
+		foreach (var file in System.IO.Directory.GetFiles(fromPath))
+			System.IO.File.Copy(file, System.IO.Path.Combine(toPath, System.IO.Path.GetFileName(file)));
+		foreach (var dir in System.IO.Directory.GetDirectories(fromPath))
+			CopyDirectory(dir, System.IO.Path.Combine(toPath, System.IO.Path.GetFileName(dir)));
 	}
 
 	public string GetFullPath(string path)
 	{
-		return System.IO.Path.GetDirectoryName(path);
+		return System.IO.Path.GetFullPath(path);
 	}
 
 	public string[] FindFiles(string directory, params string[] extensions)
