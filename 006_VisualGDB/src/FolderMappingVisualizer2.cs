@@ -309,8 +309,8 @@ public partial class FolderMappingVisualizer2 : DpiAwareUserControl
 		}
 
 		int top = Height - Margin.Bottom - embeddedHead.Bounds.Height;
-		// Moves the chain so its bottom lands at the old top: shift = top - Bottom.
-		RepositionTree(embeddedHead, 0, top - embeddedHead.Bounds.Bottom);
+		// Moves the chain so its top lands at the computed top: shift = top - Top.
+		RepositionTree(embeddedHead, 0, top - embeddedHead.Bounds.Top);
 	}
 
 
