@@ -111,11 +111,11 @@ public class FolderSelector: FileSelectorBase
 	{
 		set
 		{
-			// Setting this also disables the Browse button, and setting it back to false does not
-			// re-enable it.
+			// Setting this also disables the Browse button, and setting it back to false
+			// re-enables it.
 			_AllowBrowsing = !value;
 			_Cbitems.DropDownStyle = value ? ComboBoxStyle.DropDownList : ComboBoxStyle.DropDown;
-			BrowseEnabled = false;
+			BrowseEnabled = !value;
 			UpdateControlVisibility();
 		}
 	}
