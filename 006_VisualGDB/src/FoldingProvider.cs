@@ -473,10 +473,21 @@ class FoldingProvider : TextBrowserControl.IVirtualLineSource
 			}
 		}
 
+		int num = -1;
+
 		foreach (LineTokenizer.Segment segment in this.tokenizer.GetSegments(line))
 		{
+			num++;
+
 			if (segment.style != null && segment.isOpening && segment.Pair != null && segment.Pair.LineNumber != segment.LineNumber)
 			{
+				// A stretching opener at the start of a line is skipped here because the line
+				// above already owns it.
+				if (num == 0 && segment.style.stretchesEnd)
+				{
+					continue;
+				}
+
 				this.folds[line] = new FoldRecord(segment, segment.Pair, this, false, this.CountTrailingBlankLines(segment.Pair.LineNumber, segment.style.weight));
 				end = segment.Pair;
 
@@ -555,7 +566,7 @@ class FoldingProvider : TextBrowserControl.IVirtualLineSource
 
 		foreach (KeyValuePair<int, FoldRecord> item in this.folds)
 		{
-			if (item.Value.FoldStartLine == -1 || item.Value.EndSpan.LineNumber == -1)
+			if (item.Value.FoldStartLine == -1 || item.Value.StartLine == -1 || item.Value.EndSpan.LineNumber == -1)
 			{
 				list.Add(item.Key);
 			}
