@@ -46,7 +46,7 @@ public class FunctionLocationTable
 				GlobalFunctions[m.Groups[3].Value] = size;
 				// Only the lower-cased file name is kept, so the lookup in GetFromLocation must
 				// strip directories the same way to match.
-				var loc = new TextCount() { Text = m.Groups[1].Value.ToLower(), Count = int.Parse(m.Groups[2].Value) };
+				var loc = new TextCount() { Text = m.Groups[1].Value.Substring(m.Groups[1].Value.LastIndexOfAny(new char[] { '\\', '/' }) + 1).ToLower(), Count = int.Parse(m.Groups[2].Value) };
 				int oldSize;
 				if (!LocalFunctions.TryGetValue(loc, out oldSize))
 					LocalFunctions[loc] = size;

@@ -27,5 +27,14 @@ namespace Core.Tests.Build
 			Assert.Equal(8, table.GetFromLocation("/proj/util.c", 3));
 			Assert.Null(table.GetFromLocation("/proj/util.c", 4));
 		}
+
+		[Fact]
+		public void StackUsageIsFoundForSourcesListedWithADirectory()
+		{
+			File.WriteAllLines(Path.Combine(_dir, "c.su"), new[] { "src/drivers/uart.c:21:6:uart_init\t24\tstatic" });
+			var table = new FunctionLocationTable(_dir);
+
+			Assert.Equal(24, table.GetFromLocation("/proj/src/drivers/uart.c", 21));
+		}
 	}
 }
