@@ -21,7 +21,7 @@ internal class RemoteHostExecutableForm : BaseForm, IProjectContextSource
 		this.remote.Settings = project;
 		// Runs the host handler once so the path box gets a host before any change event. The
 		// handler ignores its arguments, so nulls are fine.
-		this.remote.Enabled = !enableRemoteSetting;
+		this.remote.Enabled = enableRemoteSetting;
 		OnRemoteHostChanged(null, null);
 	}
 
