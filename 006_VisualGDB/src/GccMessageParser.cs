@@ -194,11 +194,13 @@ class GccMessageParser : BuildMessageParserBase, IOutputProvider
 					_AdditionalChain.InsertRange(0, fileInfo.AdditionalChainHead);
 				else
 					_AdditionalChain = fileInfo.AdditionalChainHead?.ToList();
+				fileInfo.Reset(GccMessageContext.GccContextKind.Inclusion);
+				fileInfo.Reset(GccMessageContext.GccContextKind.Disambiguation);
 				// A trailing bracketed suffix becomes the error code; e.g. "unused x [-Wunused]"
 				// gives code "-Wunused" and body "unused x".
 				if (_Result.Body.EndsWith("]"))
 				{
-					int groupStart = _Result.Body.IndexOf('[');
+					int groupStart = _Result.Body.LastIndexOf('[');
 					if(groupStart != -1)
 					{
 						_Result.ErrorCode = _Result.Body.Substring(groupStart + 1, _Result.Body.Length - groupStart - 2);
