@@ -73,7 +73,7 @@ public partial class GcovDetacher
         // Counters are 64-bit, so n counters take n*8 bytes. Example: 5 counters give 40 bytes. A
         // symbol of unknown size (0) is accepted.
         var size = (int)nCounters * 8;
-        if (valuesSymbol.Size != 0 && (int)valuesSymbol.Size > size)
+        if (valuesSymbol.Size != 0 && (int)valuesSymbol.Size < size)
         {
             Error(string.Format("Mismatching counter symbol size: {0}, expected {1}", valuesSymbol.Size, size));
             return false;
