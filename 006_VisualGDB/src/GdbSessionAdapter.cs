@@ -40,6 +40,7 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 	string lastMissingFile;
 	string lastMissingMapping;
 	List<string> ignoredPaths = new List<string>();
+	TimedLogWriter gdbLog;
 
 	DebuggerSession Debugger { get { return Session?.Debugger; } }
 	DebuggerSession RequiredDebugger
@@ -168,8 +169,8 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 
 				var log = new TimedLogWriter(logFile);
 				gdb.OutputReceived += log.WriteEntry;
-				// The log is closed on the first target pause.
-				gdb.TargetPaused += s => log.Dispose();
+				// The log is closed when the adapter is disposed.
+				gdbLog = log;
 			}
 			catch
 			{
@@ -506,7 +507,14 @@ public class GdbSessionAdapter : IDebugSession2, IDisposable, IProjectSource, IB
 		// The exchange makes disposal happen once, even when threads race or SetSuspended has
 		// already disposed.
 		if (Interlocked.Exchange(ref disposed, 1) == 0)
+		{
+			var gdb = Debugger;
+			if (gdb != null && gdbLog != null)
+				gdb.OutputReceived -= gdbLog.WriteEntry;
 			Session?.Dispose();
+			gdbLog?.Dispose();
+			gdbLog = null;
+		}
 	}
 
 	public CodeLocation GetCurrentFrame()
