@@ -598,7 +598,7 @@ public class GeneratorParser
       if (token.Text != ")" && token.Text != ",")
         this.ReportError("Expected a ')' or ','");
     }
-    while (token.Text != ")");
+    while (token.Text != ")" && !this.reader.IsAtEnd);
     this.reader.NextToken();
     return arguments;
   }
