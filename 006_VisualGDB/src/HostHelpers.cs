@@ -260,9 +260,10 @@ public static class HostHelpers
 
             lock (lockBSPManager)
             {
-                // Disposes a manager that another thread may have assigned after the unlocked
+                // Returns a manager that another thread may have assigned after the unlocked
                 // check above.
-                m_Manager?.Dispose();
+                if (m_Manager != null)
+                    return m_Manager;
 
                 // Without a session host, or with IsAvailable true, the manager is built inline on
                 // this thread. Otherwise it is built on the STA helper thread.
