@@ -252,9 +252,9 @@ public class HostManagerForm : BaseForm2
 
     private void MainTabControl_SelectedIndexChanged(object sender, EventArgs e)
     {
-        // Host settings and aliases are picked by fixed tab position, while the Vagrant page is
-        // matched by reference, so reordering or removing tabs changes which branch runs.
-        if (MainTabControl.SelectedIndex == 1)
+        // Every page is matched by reference, so reordering or removing tabs does not change
+        // which branch runs.
+        if (MainTabControl.SelectedTab == HostSettingsPage)
         {
             // The wrappers are built once, on first visit, and kept so unsaved edits survive
             // switching tabs; OnFormClosed writes them back only when this collection exists.
@@ -268,7 +268,7 @@ public class HostManagerForm : BaseForm2
             }
             HostSettingsEditor.DataContext = hostSettingsWrappers;
         }
-        else if (MainTabControl.SelectedIndex == 2)
+        else if (MainTabControl.SelectedTab == AliasesPage)
         {
             AliasesGrid.Rows.Clear();
             this.TargetConnectionColumn.Items.Clear();
@@ -400,8 +400,14 @@ public class HostManagerForm : BaseForm2
 
     private void AliasesGrid_UserDeletingRow(object sender, DataGridViewRowCancelEventArgs e)
     {
-        // Runs before the grid removes the row, so the alias is dropped from the store and saved
-        // even though the row tag is not checked.
+        // Runs before the grid removes the row; shared aliases are kept and the deletion is
+        // cancelled, otherwise the alias is dropped from the store and saved.
+        if (((ConnectionAliasStore.AliasRecord)e.Row.Tag).IsShared)
+        {
+            MessageDialogs.ShowError(new UserFacingException("Cannot delete an alias that is shared via Team Settings. Please stop sharing it first.").Message, new object[0]);
+            e.Cancel = true;
+            return;
+        }
         HostHelpers.AppServices.HostConnectionFactory.Aliases.RemoveAlias((string)e.Row.Cells[0].Value);
         HostHelpers.AppServices.HostConnectionFactory.Aliases.Save();
     }
