@@ -198,6 +198,10 @@ public class FolderSelector: FileSelectorBase
 		set { sessionKey = value; }
 	}
 
+	/// <summary>The directory remote browsing starts in while the box is empty; null for the default.</summary>
+	[DefaultValue(null)]
+	public string RemoteDirectory { get; set; }
+
 	public event RemoteHostHandler HostChanging
 	{
 		add
@@ -339,7 +343,7 @@ public class FolderSelector: FileSelectorBase
 			// itself.
 			if (_UseRemoteHost)
 			{
-				string root = null;
+				string root = RemoteDirectory;
 				if (!string.IsNullOrEmpty(currentName))
 					root = PathHelper.GetDirectoryName(currentName);
 				AdbCommand.CommandResult cfg = AdbCommand.CommandResult.Get(sessionKey);

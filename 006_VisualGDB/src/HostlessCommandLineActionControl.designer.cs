@@ -85,7 +85,7 @@ public class HostlessCommandLineActionControl : DpiAwareUserControl
                 fsDirectory.UseRemoteHost = true;
             }
             fsProgram.RemoteDirectory = value;
-            fsDirectory.SessionKey = value;
+            fsDirectory.RemoteDirectory = value;
         }
     }
 
