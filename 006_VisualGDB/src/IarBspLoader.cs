@@ -362,12 +362,12 @@ internal class IarBspLoader
 	private class MemoryRegionBounds
 	{
 		/// <summary>
-		/// End minus Start, so an end of 0x20001000 and a start of 0x20000000 give a size of
-		/// 0x1000.
+		/// End minus Start plus one, since End is the last valid address, so an end of 0x20000FFF
+		/// and a start of 0x20000000 give a size of 0x1000.
 		/// </summary>
-		public ulong Size => End - Start;
+		public ulong Size => End - Start + 1;
 
-		public bool IsValid => Start != ulong.MaxValue && End != ulong.MaxValue && Size != 0;
+		public bool IsValid => Start != ulong.MaxValue && End != ulong.MaxValue && End != Start;
 
 		/// <summary>
 		/// ulong.MaxValue marks a bound the linker script never set.
