@@ -542,16 +542,19 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
         if (!MessageDialogs.AskYesNo("Do you want to convert local directory paths stored in .vcxproj files to remote paths? This will only work if your project is using Clang IntelliSense."))
             return;
         int Updated = 0;
+        int Row = -1;
         for (int i = 0; i < m_Dirs.Count; i++)
         {
             string d = m_Dirs[i];
+            if (d != "" && d != null)
+                Row++;
             if (d != "" && d != null && m_Remote != null)
             {
                 string LocalMapped = m_Remote.ResolvePath(d);
                 if (LocalMapped != null)
                 {
                     m_Dirs[i] = "vgdb://remote" + LocalMapped;
-                    lvDirectories.Items[i].ImageIndex = (int)DirectoryKind.Remote;
+                    lvDirectories.Items[Row].ImageIndex = (int)DirectoryKind.Remote;
                     Updated++;
                 }
             }
