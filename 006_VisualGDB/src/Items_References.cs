@@ -183,7 +183,7 @@ internal class ProjectItemsNode : ContainerNodeBase<ak2>, ICommandTarget, b9, Ad
 
 	protected override string GetNodeName(ak2 _object)
 	{
-		return ((mm3)cdk).g_4?.r_2;
+		return _object.c;
 	}
 
 	protected override IEnumerable<BuildRequest3> LoadChildren(ak2 _object)
