@@ -84,6 +84,8 @@ internal class JavaDebugPortManager : IDisposable
             return;
         // A zero exit code alone is not success: the attach marker must also have been seen,
         // otherwise the exit is reported as a timeout.
+        // Waits until the redirected output has been fully read, so the attach marker is seen.
+        this.process.WaitForExit();
         if (this.process.ExitCode != 0)
             handler(false, "VisualGDB cannot resume the app process: error code " + this.process.ExitCode.ToString());
         else if (!this.attached)
