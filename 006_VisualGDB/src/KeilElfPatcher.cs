@@ -34,7 +34,7 @@ internal class KeilElfPatcher
   }
 
   /// <summary>
-  /// Walks back from the list start to the previous terminator; a base-address entry there means
+  /// Walks back from the list end to the previous terminator; a base-address entry there means
   /// the list's addresses are relative and cannot be compared directly.
   /// </summary>
   private static bool IsAnyRangeBaseSelect(DebugRange[] ranges, int end2)
@@ -122,7 +122,7 @@ internal class KeilElfPatcher
       // sorted.
       referencedRanges.Sort((a, b) => a.Start.CompareTo(b.Start));
 
-      if (IsAnyRangeBaseSelect(_DebugRanges, startItem))
+      if (IsAnyRangeBaseSelect(_DebugRanges, offset))
       {
         Trace(_ElfPath + ": TU " + unit.Index + " references a range with unsupported base encoding. Skipping it.");
         SkippedCount++;
