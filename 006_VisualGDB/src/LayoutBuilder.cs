@@ -65,7 +65,7 @@ public partial class LayoutBuilder
 				// allocation throws.
 				elements = new GroupEntry[(int)count];
 				for (uint i = 0; i < count; i++)
-					elements[(int)i] = new GroupEntry(i * this.elementSize, g);
+					elements[(int)i] = new GroupEntry(i * this.elementSize, this.elementSize);
 			}
 
 			public override string ToString() => string.Format("[+{0} + {1} x {2}]", h, elements.Length, elementSize);
