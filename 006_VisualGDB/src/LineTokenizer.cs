@@ -87,7 +87,7 @@ public class LineTokenizer
             lines[LineIndex] = TokenizeLine(LineIndex, matcher, document.GetLine(LineIndex), ref state);
         }
 
-        RepairPairs(firstLine, lastLine, unmatched);
+        RepairPairs(firstLine, LineIndex - 1, unmatched);
         return LineIndex - firstLine;
     }
 
@@ -114,10 +114,11 @@ public class LineTokenizer
         else if (oldCount < newCount)
         {
             int added = newCount - oldCount;
-            // Inserted placeholders start with state 0; Retokenize replaces them.
+            // Inserted placeholders start with the state of the line they displace; Retokenize replaces them.
+            int seed = firstLine < lines.Count ? lines[firstLine].generation : 0;
             lines.InsertRange(firstLine, new LineInfo[added]);
             for (int i = firstLine; i < firstLine + added; i++)
-                lines[i] = new LineInfo(i, 0);
+                lines[i] = new LineInfo(i, seed);
         }
 
         for (int i = firstLine; i < lines.Count; i++)
@@ -321,7 +322,7 @@ public class LineTokenizer
             if (segment.Pair == null && segment.LineNumber != -1 && !FindPairAcrossLines(segment, queue))
             {
                 unmatched.Add(segment);
-                return;
+                continue;
             }
         }
     }
