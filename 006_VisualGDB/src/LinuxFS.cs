@@ -109,9 +109,9 @@ static class FileSystemExtensions
 	public static bool DirectoryExists(this IRemoteFileOps s, string path)
 	{
 		if (s.IsLocal)
-			return PathUtils.IsAbsolute(path);
+			return PathUtils.IsAbsolute(path) && s.CheckDirectoryExists(path).RunOrDefault();
 		else
-			return !PathHelper.IsRelative(path);
+			return !PathHelper.IsRelative(path) && s.CheckDirectoryExists(path).RunOrDefault();
 	}
 
 	public static string CombinePath(this IRemoteFileOps s, string folder, string fileName)
