@@ -409,7 +409,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 // When the template was built with QMake, the extra mode flag is added on top of
                 // the default.
                 CMakeBuildSystemDefinition.l mode = CMakeBuildSystemDefinition.l.c;
-                if (state.NewProjectTemplate.BuildSystem == VisualGDB.Wizard.ExternalBuildSystemType.QMake)
+                if (state.NewProjectTemplate?.BuildSystem == VisualGDB.Wizard.ExternalBuildSystemType.QMake)
                     mode |= CMakeBuildSystemDefinition.l.a;
                 return SettingsSerializers.FindSubsystem<CMakeBuildSystemDefinition>().e(editContext, temp, projectName + state.ProjectOutputExtension, state.MakefileTargetType, state.ExtraFlags, state.EffectiveNinjaPath, mode);
             } else
