@@ -46,7 +46,7 @@ public class ListEditControl : DpiAwareUserControl {
 
             if (MoveButtonsShown) {
                 DownButton.Visible = UpButton.Visible = true;
-                int rightMargin = UpButton.Right + DeleteButton.Margin.Right;
+                int rightMargin = DownButton.Right - UpButton.Left + DownButton.Left - UpButton.Right;
                 AddButton.Left -= rightMargin;
                 EditButton.Left -= rightMargin;
                 DeleteButton.Left -= rightMargin;
