@@ -110,13 +110,13 @@ public class LiveMemoryManager : ILiveMemoryService, ILiveMemoryManager, IDispos
 
                 if (_IsTargetStopped)
                 {
-                    // Suspended while stopped if the setting turns stopped-updates off, or if the
+                    // Suspended while stopped if the setting turns stopped-updates off, unless the
                     // host was created with keepUpdatingWhenStopped set.
                     if (!HostHelpers.AppServices.AppSettings.Embedded.LiveVariables.UpdateWhenStopped)
                         isSuspended = true;
 
                     if (_Host.keepUpdatingWhenStopped)
-                        isSuspended = true;
+                        isSuspended = false;
                 }
 
                 ManagedLiveVariable[] liveVariables;
@@ -249,6 +249,7 @@ public class LiveMemoryManager : ILiveMemoryService, ILiveMemoryManager, IDispos
         bool _SuspendUpdating;
         bool _IsDisposed;
         readonly DateTime _Created;
+        DateTime _LastChangeTime;
         LiveVariableValue _LastValue;
         byte[] _PartialUpdateBuffer;
         int _AlignedBlocks;
@@ -284,7 +285,7 @@ public class LiveMemoryManager : ILiveMemoryService, ILiveMemoryManager, IDispos
         public bool SuspendUpdating { get { return _SuspendUpdating; } set { _SuspendUpdating = value; if (!value) _Owner._LoopEvent.Set(); } }
         public bool IsReadOnly => false;
         public bool IsDisposed { get => _IsDisposed; private set { _IsDisposed = value; } }
-        public DateTime LastChangeTime => _Created;
+        public DateTime LastChangeTime => _LastChangeTime;
 
         public void Dispose()
         {
@@ -351,6 +352,8 @@ public class LiveMemoryManager : ILiveMemoryService, ILiveMemoryManager, IDispos
             }
 
             _LastValue = new LiveVariableValue(timestamp, generation, data);
+            if (changed)
+                _LastChangeTime = timestamp;
             return changed;
         }
 
