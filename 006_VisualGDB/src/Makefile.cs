@@ -108,7 +108,11 @@ class Makefile
                     prevTargetLine = false;
                 }
             }
-        } catch { }
+        } catch
+        {
+            for (int n = Lines.Count > 0 ? LastEndline + 1 : 0; n < rawLines.Length; ++n)
+                Lines.Add(new PlainLine(rawLines[n], n, n));
+        }
     }
 
     public Makefile(List<Line2> l, string sourceFile)
@@ -156,7 +160,7 @@ class Makefile
 
     #region Util functions
     /// <summary>
-    /// Maps a physical line number to an index in Lines. The search starts at index == line, which
+    /// Maps a physical line number to an index in Lines. The search starts at index == line, capped at the last index, which
     /// works because each entry covers at least one physical line, so an entry's index is never
     /// greater than its StartLine. Out-of-range numbers map to Lines.Count, and an empty list gives
     /// 0.
@@ -166,10 +170,10 @@ class Makefile
         if (Lines.Count == 0)
             return 0;
 
-        if (line >= Lines.Count)
+        if (line > LastEndline)
             return Lines.Count;
 
-        for (int n = line; n >= 0; --n)
+        for (int n = Math.Min(line, Lines.Count - 1); n >= 0; --n)
         {
             if (Lines[n].StartLine <= line && Lines[n].Endline >= line)
                 return n;
@@ -231,7 +235,9 @@ class Makefile
         if (s == null)
             s = "";
 
-        return s.Trim('\'');
+        if (s.Length >= 2 && s[0] == '\'' && s[s.Length - 1] == '\'' && s.Contains("|") && s.IndexOf('\'', 1) == s.Length - 1)
+            return s.Substring(1, s.Length - 2);
+        return s;
     }
 
     public void SetExtendedLinkerFlags(BSPEngine.ToolFlagsExtendedLinkerGroups flags)
@@ -480,7 +486,7 @@ class Makefile
     /// </summary>
     public void SetAndroidModules(List<VisualGDB.Android.AndroidModule> modules)
     {
-        foreach (var m in modules)
+        foreach (var m in modules.OrderByDescending(x => x?.StartLine ?? -1))
         {
             WriteModule(m);
         }
@@ -505,9 +511,9 @@ class Makefile
                     toMerge.Add(oldModule);
             }
 
-            // After each removal the line numbers shift, while the modules still to be removed
-            // keep the numbers from the earlier scan.
-            foreach (var m in toMerge)
+            // Removal runs from the last module back, so the line shifts it causes never touch
+            // the modules still to be removed.
+            foreach (var m in toMerge.OrderByDescending(x => x.StartLine))
                 RemoveModule(m);
         }
     }
@@ -515,8 +521,7 @@ class Makefile
     /// <summary>
     /// Removes the module's entries and shifts the later entries back by the module's physical line
     /// count. When the removal leaves two blank lines next to each other, or a blank line at the
-    /// end, one of them is also dropped. The line numbers of any entries dropped this way are not
-    /// shifted further.
+    /// end, one of them is also dropped, and the later entries shift back by that line too.
     /// </summary>
     protected void RemoveModule(VisualGDB.Android.AndroidModule module)
     {
@@ -533,6 +538,8 @@ class Makefile
             Lines[start_line - 1].Text.Trim() == "" && Lines[start_line].Text.Trim() == "")
         {
             Lines.RemoveAt(start_line - 1);
+            --start_line;
+            ++num_lines;
         }
         else if (start_line == Lines.Count && start_line - 1 >= 0 &&
             Lines[start_line - 1].Text != null && Lines[start_line - 1].Text.Trim() == "")
@@ -726,7 +733,7 @@ class Makefile
             return;
         if (!UpdateVariable(entryName, entryValue, 0, -1))
         {
-            int newLine = Lines.Count;
+            int newLine = Lines.Count > 0 ? LastEndline + 1 : 0;
             if (extraSafety)
                 newLine = Enumerable.Range(0, Lines.Count).FirstOrDefault(x => IsPotentialDefinitionStart(x));
             InsertLine(new VariableLine(entryName, entryValue, AssignmentKind.Simple, 0, 0), newLine);
@@ -852,7 +859,7 @@ class Makefile
             return;
 
         if (!UpdateVariable(entryName, entryValue, 0, -1))
-            InsertLine(new VariableLine(entryName, entryValue, op, 0, 0), Lines.Count);
+            InsertLine(new VariableLine(entryName, entryValue, op, 0, 0), Lines.Count > 0 ? LastEndline + 1 : 0);
     }
 
     protected void AddLine(Line2 newEntry)
@@ -889,7 +896,7 @@ class Makefile
     public int FindLineStartingWith(string prefix, int start_line = 0)
     {
         start_line = FindLineIndex(start_line);
-        for (int n = start_line; n >= 0; --n)
+        for (int n = Math.Min(start_line, Lines.Count - 1); n >= 0; --n)
             if (Lines[n].ToString().StartsWith(prefix))
                 return Lines[n].StartLine;
         return -1;
