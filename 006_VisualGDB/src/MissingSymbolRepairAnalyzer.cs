@@ -796,7 +796,10 @@ internal class MissingSymbolRepairAnalyzer
 					// Returns when the script finishes or Cancel signals m_Stop.
 					var rc = WaitHandle.WaitAny(new WaitHandle[] { parser.Finished, m_Stop });
 					if (rc != 0)
+					{
 						inst.TryOpen();
+						throw new OperationCanceledException();
+					}
 				}
 			}
 			finally
