@@ -159,7 +159,7 @@ class MsBuildPropsWriter : IToolchainSession, IDisposable
 			WriteBSPSettings(indentation + "\t\t", "ForcedIncludeFiles", "ClCompile", compilerSettings.ForcedIncludes.Select(FixProjectDirMacro).ToArray(), ";");
 		// Only flags that no rule mapped are left here, and they are emitted as space-separated
 		// raw options.
-		WriteBSPSettingsAsRawFlags(indentation + "\t\t", "AdditionalOptions", "ClCompile", gccFlags, commonFlags);
+		WriteBSPSettingsAsRawFlags(indentation + "\t\t", "AdditionalOptions", "ClCompile", cFlags, gccFlags, commonFlags);
 
 		_Writer.WriteLine(indentation + "\t</ClCompile>");
 		_Writer.WriteLine(indentation + "</ItemDefinitionGroup>");
@@ -202,7 +202,7 @@ class MsBuildPropsWriter : IToolchainSession, IDisposable
 				_Writer.WriteLine(indentation + "\t<" + pg.Key + ">");
 
 				// This is true only when a value switch's text is exactly "-scatter".
-				bool hasScatterSwitch = this._ValueSwitches?.FirstOrDefault(e => e.Value == "-scatter") != null;
+				bool hasScatterSwitch = this._ValueSwitches?.Any(e => e.Value == "-scatter") ?? false;
 
 				foreach (var prop in pg.Value)
 				{
