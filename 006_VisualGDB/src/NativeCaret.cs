@@ -39,6 +39,7 @@ internal class NativeCaret : IWindowState
   private bool showOutOfFocus;
   private int underlineOffset;
   private bool isVisible;
+  private bool retryingShow;
 
 
   public NativeCaret(IResizableHost host,int caretPosZ,int caretPosY)
@@ -287,13 +288,24 @@ internal class NativeCaret : IWindowState
       caretCreated=true;
     }
 
-    // If ShowCaret fails, the caret is rebuilt and shown again. The retry has no limit, so it
-    // keeps calling itself while ShowCaret keeps failing.
+    // If ShowCaret fails, the caret is rebuilt and shown again. The retry happens only once, so
+    // a caret that keeps failing to show is left destroyed.
     if (!ShowCaret(hostControl.Handle))
     {
       DestroyCaret();
       caretCreated=false;
-      CreateAndShowCaret();
+      if (!retryingShow)
+      {
+        retryingShow=true;
+        try
+        {
+          CreateAndShowCaret();
+        }
+        finally
+        {
+          retryingShow=false;
+        }
+      }
     }
   }
 }
