@@ -75,6 +75,14 @@ class GdbToolchainProvider : IToolchainProvider2
 				Identifier = toolchain.Prefix
 			};
 		}
+		if (Path.GetFileName(detectedPath).ToLower() == "customtoolchain.xml")
+		{
+			CustomToolchain toolchain = XmlTools.LoadObject<CustomToolchain>(detectedPath);
+			return new ToolchainImportSource {
+				Directory = Path.GetDirectoryName(detectedPath),
+				Identifier = toolchain.Name
+			};
+		}
 
 		string filename = Path.GetFileName(detectedPath);
 		int idx = filename.ToLower().LastIndexOf("gdb", StringComparison.InvariantCultureIgnoreCase);		//Cannot take "bin" folder into account to handle toolchains without gdb
