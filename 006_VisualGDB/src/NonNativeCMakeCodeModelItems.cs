@@ -435,7 +435,7 @@ internal class SourceFileItem2 : AggregateProjectItemBase<ProjectContext, TreeIc
 					// there.
 					return IsRegularFile && (_Item.Node?.HasFlag(EntryFlags.Disabled) ?? false) && _Item.OuterProject.BuildSubsystem.CanSetDisabled(_Item.Node.Data, false, _Item.Node.Location);
 				case CommandId.DisableEntry:
-					return IsRegularFile && _Item.Node?.HasFlag(EntryFlags.Disabled) == false && _Item.OuterProject.BuildSubsystem.CanSetDisabled(_Item.Node.Data, false, _Item.Node.Location);
+					return IsRegularFile && _Item.Node?.HasFlag(EntryFlags.Disabled) == false && _Item.OuterProject.BuildSubsystem.CanSetDisabled(_Item.Node.Data, true, _Item.Node.Location);
 				default:
 					return null;
 				}
