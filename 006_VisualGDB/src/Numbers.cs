@@ -92,8 +92,8 @@ public partial class Numbers {
 				int offset = 3;
 				byte[] Bytes = decoder.ReadBytes(offset + 12);
 				if(Bytes==null) return null;
-				uint value = BitConverter.ToUInt32(Bytes, offset);
-				int timeDelta = BitConverter.ToInt32(Bytes, offset + 4);
+				uint value = BitConverter.ToUInt32(Bytes, offset + 4);
+				int timeDelta = BitConverter.ToInt32(Bytes, offset);
 				uint sequence = BitConverter.ToUInt32(Bytes, offset + 8);
 				// The running timestamp is changed only after every byte of the record is present.
 				// A retried partial record therefore never applies its delta twice. Example:
