@@ -24,6 +24,7 @@ namespace ObraVik.Add_In.Tool_Windows.WPF.HardwareRegisters
 
     public HardwareRegisterValueEditor()
     {
+      Controller.BitCount = MaxBitCount;
       InitializeComponent();
 
       Controller.RequestUnsavedUpdate += (v) =>
