@@ -24,7 +24,7 @@ public class ObservableRangeCollection<T> : System.Collections.ObjectModel.Obser
         // end throws.
         for (int i = 0; i < count; i++) Items.RemoveAt(index);
 
-        // Remove notice carries no index, so listeners get only the removed items.
-        OnCollectionChanged(new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Remove, items));
+        // One Remove notice for the whole range, starting at index, with the removed items.
+        OnCollectionChanged(new System.Collections.Specialized.NotifyCollectionChangedEventArgs(System.Collections.Specialized.NotifyCollectionChangedAction.Remove, items.ToList(), index));
     }
 }
