@@ -374,6 +374,9 @@ public partial class OutlineTree
 						nodes[i].Children.Add(_Wrapper(_Ranges[_CurrentRangeIndex++]));
 				}
 			}
+			if (depth == 0)
+				while (_CurrentRangeIndex < _Ranges.Length)
+					nodes.Add(_Wrapper(_Ranges[_CurrentRangeIndex++]));
 		}
 	}
 
