@@ -271,14 +271,14 @@ class PartitionTable
 
         /// <summary>
         /// Returns null when the CSV type text is not a known enum name. A CSV entry with no type
-        /// would throw here, because ToLower is called on null.
+        /// also returns null.
         /// </summary>
         public PartitionType? Type
         {
             get
             {
                 if (Csv.IsValid)
-                    return EnumConverter<PartitionType>.TryParse(Csv.Type.ToLower());
+                    return Csv.Type == null ? (PartitionType?)null : EnumConverter<PartitionType>.TryParse(Csv.Type.ToLower());
 
                 if (Binary.IsValid)
                     return (PartitionType)Binary.Type;
