@@ -59,14 +59,15 @@ class PointerGraphSerializer
                 if (!context.IsValid)
                     throw new Exception("Invalid context");
 
-                // Only the bytes actually read are appended, so a short read makes the packet
-                // shorter than the layout describes.
+                // A short read throws, so the packet always matches the layout.
                 var bytesRead = _memoryAccessor.ReadMemory(context.Address + context.Offset, getReadBuffer((int)constant._size), 0, (int)constant._size);
+                if (bytesRead != (int)constant._size)
+                    throw new Exception(string.Format("Failed to read memory at 0x{0:x8}", context.Address + context.Offset));
 
                 for (var i = 0; i < bytesRead; i++)
                     this._packetData.Add(this._readMemoryBuffer[i]);
 
-                // Offset moves by the full item size even when fewer bytes were read.
+                // Offset moves by the full item size.
                 context.Offset += constant._size;
 
             }
@@ -102,10 +103,12 @@ class PointerGraphSerializer
                     };
 
                     // Each repeat rewinds to the same first item, so the group is walked once per
-                    // element; with zero repeats the group is never walked and the index is not
-                    // moved past its items.
+                    // element; with zero repeats the group's items are skipped instead.
                     this.SerializeComponentGroup(subContext);
                 }
+
+                if (repeat._numRepeats == 0)
+                    this.SkipInvalidPointerData();
             }
             else if (currentComponent is LayoutItem.PointerItem)
             {
