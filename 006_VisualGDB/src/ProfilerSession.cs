@@ -437,6 +437,8 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 			throw new System.Exception("Live memory engine not set to RTOS analyzer");
 		// The flag mask is updated even when no memory accessor exists, so it is still correct
 		// when OnBeforeStop writes it at the next start.
+		if (rtosFlagsAddress == 0)
+			return;
 		memory.Write(rtosFlagsAddress, BitConverter.GetBytes(rtosFlags));
 	}
 
