@@ -112,9 +112,10 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
             {
                 m_Resolver = resolver;
                 m_Path = path;
-                // The set records the files currently being run, compared case-insensitively. Add
-                // ignores a duplicate, and Remove then takes out the only copy.
-                m_Resolver.m_HashSet.Add(m_Path);
+                // The set records the files currently being run, compared case-insensitively. A
+                // file that is already running cannot be entered again.
+                if (!m_Resolver.m_HashSet.Add(m_Path))
+                    throw new InvalidOperationException("Action list " + m_Path + " is already running");
                 m_Resolver.m_Stack.Push(m_Resolver.m_Prefix);
                 m_Resolver.m_Prefix = Path.GetDirectoryName(path);
             }
