@@ -221,7 +221,7 @@ class BuildActionsNode : u02
 		{
 			// The object returned by k2_2 is disposed at once; the action only needs the call, and
 			// always reports success.
-			using (th.q1.k1.k2_2(yk3.d, true))
+			using (th.q1.k1?.k2_2(yk3.d, true))
 			{
 			}
 			return true;
