@@ -10,7 +10,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 	{
 		// A toolchain-supplied ninja path wins; otherwise Unix systems rely on ninja from PATH and
 		// others use the copy under VISUALGDB_DIR.
-		string ninja = Toolchain2?.ComputedToolchain.Ninja;
+		string ninja = Toolchain2?.ComputedToolchain?.Ninja;
 		if (ninja != null)
 			return Toolchain2?.ComputedToolchain?.ConvertPathForExecution(ninja);
 
