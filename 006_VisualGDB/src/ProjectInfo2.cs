@@ -119,7 +119,10 @@ class ProjectInfo2 : IDisposable
         // returning false and any exception are both treated as unusable: the entry is dropped and
         // its controller disposed, so the next GetRemoteHost opens a new one. Backends that are
         // not IHostConnectionInfo are kept.
-        foreach (var entry in mCachedExecutionEnvironments.ToArray())
+        KeyValuePair<RemoteHostSettings, TargetController>[] snapshot;
+        lock (mCachedExecutionEnvironments)
+            snapshot = mCachedExecutionEnvironments.ToArray();
+        foreach (var entry in snapshot)
         {
             try
             {
@@ -128,7 +131,8 @@ class ProjectInfo2 : IDisposable
             }
             catch
             {
-                mCachedExecutionEnvironments.Remove(entry.Key);
+                lock (mCachedExecutionEnvironments)
+                    mCachedExecutionEnvironments.Remove(entry.Key);
                 entry.Value.Dispose();
             }
         }
