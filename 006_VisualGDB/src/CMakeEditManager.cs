@@ -1088,7 +1088,7 @@ internal partial class CMakeEditManager : PropertyResolver<ProjectModel.BuildTar
 				{
 					foreach (var source in target.Sources.Sources.EnsureNotNull())
 					{
-						if (source.Path != null)
+						if (source?.Path != null)
 						{
 							var state = settings.FileStates.GetOrDefault(source.Path.RelativePath);
 							if (state != null)

@@ -280,7 +280,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 
 		string testFile = "test_" + componentName;
 		// The test uses .cpp if the component has any C++ source, and .c otherwise.
-		if (target.Sources.Sources?.FirstOrDefault(s => s.Path?.HasExtension(".cpp", true) ?? false) != null)
+		if (target.Sources.Sources?.FirstOrDefault(s => s?.Path?.HasExtension(".cpp", true) ?? false) != null)
 			testFile += ".cpp";
 		else
 			testFile += ".c";

@@ -219,7 +219,7 @@ internal partial class ProjectModel : BuildRequest3
 			{
 				// A source whose path equals an object-library output is tagged with that library,
 				// and a single object-library link is added for it.
-				if (objectLibrariesByOutput.TryGetValue(source.Path.m, out BuildTarget objectLibrary))
+				if (source != null && objectLibrariesByOutput.TryGetValue(source.Path.m, out BuildTarget objectLibrary))
 				{
 					source.ObjectLibraryTarget = objectLibrary;
 					if (!visited.Contains(objectLibrary))
@@ -655,7 +655,7 @@ internal partial class ProjectModel
 			}
 		}
 
-		public IEnumerable<TargetSources.SourceFile> CompiledSources => this.Sources.Sources.EnsureNotNull().Where((TargetSources.SourceFile a) => a.Path != null && !a.IsGenerated);
+		public IEnumerable<TargetSources.SourceFile> CompiledSources => this.Sources.Sources.EnsureNotNull().Where((TargetSources.SourceFile a) => a != null && a.Path != null && !a.IsGenerated);
 
 		public IEnumerable<ChildItemNode> SourcePaths => this.CompiledSources.Select((TargetSources.SourceFile a) => a.Path);
 
@@ -941,6 +941,11 @@ internal partial class ProjectModel
 			this.Name = project.name;
 			this.SourceDirectory = project.sourceDirectory;
 			this.BuildDirectory = project.buildDirectory;
+			this.Paths = new CMakeFileAPIModel.CodeModel.CodeModelPaths
+			{
+				source = project.sourceDirectory,
+				build = project.buildDirectory
+			};
 			this.Targets = project.targets.EnsureNotNull().ArraySelect(new Func<CMakeServerClient.Message.Reply.CodeModel.Target, BuildTarget>(CreateTarget));
 		}
 

@@ -270,7 +270,7 @@ static class UnitTestProjectPatcher
 			// With exactly one source file it is taken as the main file without being read.
 			var sources = project.ProjectModel.MainTarget?.Sources.Sources;
 			if (sources != null && sources.Length == 1)
-				return sources[0].Path.FileName;
+				return sources[0]?.Path.FileName;
 
 			//We need to auto-detect the main source file.
 			var appMain = RegularExpressionCollection.Instance.ESPIDF.APPMainFunction;
