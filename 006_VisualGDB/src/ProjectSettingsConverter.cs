@@ -119,7 +119,7 @@ class ProjectSettingsConverter
 					IsDebugConfiguration = android.IsDebugConfiguration,
 					AdditionalBuildArguments = android.AdditionalBuildArguments,
 					JNIOnlyBuild = android.JNIOnlyBuild,
-					AdditionalDirectoriesToDeleteOnClean = android.AdditionalBuildArguments,
+					AdditionalDirectoriesToDeleteOnClean = android.AdditionalDirectoriesToDeleteOnClean,
 					DeleteANTFilesOnClean = android.DeleteANTFilesOnClean,
 					CustomActions = android.CustomActions
 				};
