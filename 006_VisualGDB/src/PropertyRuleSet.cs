@@ -32,6 +32,7 @@ class PropertyRuleSet
 		// Rules are cleared before the directory check, so a missing directory leaves this set
 		// with no rules of its own.
 		m_Extensions.Clear();
+		m_DependentFiles.Clear();
 		if (!System.IO.Directory.Exists(Directory))
 			return;
 		foreach (string file in System.IO.Directory.GetFiles(Directory, "*.tgt"))
@@ -41,8 +42,7 @@ class PropertyRuleSet
 				RuleFileParser result = new RuleFileParser(m_Features, null, false);
 				RuleDefinition[] statements = result.ParseRuleFile(file);
 				m_Extensions.AddRange(statements.Select(TransformStatement));
-				// Dependent files are appended on every load and never cleared, so repeated loads
-				// accumulate entries.
+				// Dependent files are cleared at the start of each load and appended per file.
 				m_DependentFiles.Add(Condition2.FromFile(file));
 			}
 			catch (Exception error)
@@ -255,7 +255,7 @@ class PropertyRuleSet
 			// A rule with no match names applies to any target, anchored at the first backtrace
 			// frame, or at none if the backtrace is empty.
 			if (definition.MatchNames.IsNullOrEmpty())
-				return new RuleMatch(this, macro.Backtrace.FirstOrDefault());
+				return new RuleMatch(this, macro.Backtrace == null ? default(TargetBacktraceEntry) : macro.Backtrace.FirstOrDefault());
 
 			return new RuleMatch();
 		}
