@@ -239,7 +239,7 @@ partial class PythonDebugSession : GDBDebugSession
 		// matching the upload layout. e.g. C:\s\a\b.py with directory C:\s gives
 		// $(DeployDir)/a/b.py.
 		if (scriptPath != null && resovedScriptDir != null && scriptPath.Replace('/', '\\').StartsWith(resovedScriptDir + "\\", StringComparison.InvariantCultureIgnoreCase))
-			scriptPath = "$(DeployDir)/" + scriptPath.Substring(resovedScriptDir.Length + 1);
+			scriptPath = "$(DeployDir)/" + scriptPath.Substring(resovedScriptDir.Length + 1).Replace('\\', '/');
 
 		CommandLineAction res = new CommandLineAction()
 		{
@@ -306,7 +306,7 @@ partial class PythonDebugSession : GDBDebugSession
 			if (!string.IsNullOrEmpty(L.CoreDumpFile))
 				gdbSettings.Arguments = string.Format("{2} -c \"{0}\" \"{1}\"", L.CoreDumpFile, L.PythonExecutable, isLLDB ? "" : "--interpreter mi");
 			else
-				gdbSettings.Arguments = string.Format("{4} \"{0}\" {1}{2} {3}", L.PythonExecutable, m_BreakpointScriptParameters.ToQuotedArguments(), L.DebuggedProgram, L.ProgramArguments, isLLDB ? "" : "--interpreter mi --args");
+				gdbSettings.Arguments = string.Format("{4} \"{0}\" {1}\"{2}\" {3}", L.PythonExecutable, m_BreakpointScriptParameters.ToQuotedArguments(), L.DebuggedProgram, L.ProgramArguments, isLLDB ? "" : "--interpreter mi --args");
 		}
 		else
 			gdbSettings.Arguments = string.Format("{0}\"{1}\"", isLLDB ? "" : "--interpreter mi ", v3_interpreterPath ?? L.PythonExecutable);

@@ -233,7 +233,7 @@ partial class PythonDebugSession : GdbSessionBase
         // done on backslash form and ignores case.
         if (debuggedProgram != null && scriptDir != null && 
             debuggedProgram.Replace('/', '\\').StartsWith(scriptDir + "\\", StringComparison.InvariantCultureIgnoreCase))
-                debuggedProgram = "$(DeployDir)/" + debuggedProgram.Substring(scriptDir.Length + 1);
+                debuggedProgram = "$(DeployDir)/" + debuggedProgram.Substring(scriptDir.Length + 1).Replace('\\', '/');
 
         return new CommandLineAction
         {
@@ -354,7 +354,7 @@ partial class PythonDebugSession : GdbSessionBase
             if (!String.IsNullOrEmpty(Settings.CoreDumpFile))
                 startupParams.Arguments = $"{(useTextArgument ? "" : "--interpreter mi")} -c \"{Settings.CoreDumpFile}\" \"{Settings.PythonExecutable}\"";
             else
-                startupParams.Arguments = $"{(useTextArgument ? "" : "--interpreter mi --args")} \"{Settings.PythonExecutable}\" {stackAndStepUtilities.ToCommandArgs()}{Settings.DebuggedProgram} {Settings.ProgramArguments}";
+                startupParams.Arguments = $"{(useTextArgument ? "" : "--interpreter mi --args")} \"{Settings.PythonExecutable}\" {stackAndStepUtilities.ToCommandArgs()}\"{Settings.DebuggedProgram}\" {Settings.ProgramArguments}";
         }
         else
             startupParams.Arguments = $"{(useTextArgument ? "" : "--interpreter mi ")}\"{Symbols.PythonExecutableFile ?? Settings.PythonExecutable}\"";
