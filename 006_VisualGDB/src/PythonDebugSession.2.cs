@@ -148,9 +148,9 @@ partial class PythonDebugSession : GDBDebugSession
                         }
 
 						localFiles.EnsureParentDirectoryExists(PathHelper.GetDirectoryName(localSymbolPath));
-						// Downloaded even when a local copy exists, so the sysroot copy matches
-						// the target.
-						if (!coordinator.ChrootContext.DownloadFile(lastKnownSymbols, localSymbolPath, out var dbgError))
+						// Downloaded whenever the target has it, even when a local copy exists, so
+						// the sysroot copy matches the target.
+						if (coordinator.ChrootContext.Exists(lastKnownSymbols) && !coordinator.ChrootContext.DownloadFile(lastKnownSymbols, localSymbolPath, out var dbgError))
 							throw new Exception("Cannot download " + lastKnownSymbols + " to " + localSymbolPath + ": " + dbgError);
 
 						ExtensionHost.Log("Full path of Python symbol file: " + localSymbolPath);

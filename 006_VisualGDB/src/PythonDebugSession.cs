@@ -124,7 +124,7 @@ partial class PythonDebugSession : GdbSessionBase
                         }
 
                         localFS.CreateDirectory(Path.GetDirectoryName(localDebugInfoFile), null);
-                        if (!p.DebugHost.DownloadFileViaSymlinkOrCopy(debugInfoFile, localDebugInfoFile, out var whyNot, null))
+                        if (p.DebugHost.FileExists(debugInfoFile) && !p.DebugHost.DownloadFileViaSymlinkOrCopy(debugInfoFile, localDebugInfoFile, out var whyNot, null))
                             throw new Exception($"Cannot download {debugInfoFile} to {localDebugInfoFile}: {whyNot}");
 
                         DebugLog.DevLog($"Full path of Python symbol file: {localDebugInfoFile}");
@@ -257,30 +257,30 @@ partial class PythonDebugSession : GdbSessionBase
 
         public override string MapLocalToRemotePath(string path, IRemoteFileAccessManager target, PathResolver varSource, PathMapperBase.PathMappingMode flags = PathMapperBase.PathMappingMode.DefaultFlags)
         {
-            if (path != null && path.EndsWith(".py"))
+            if (path != null && path.EndsWith(".py", StringComparison.CurrentCultureIgnoreCase))
             {
-                string scriptDirectoryName = varSource.ExpandFileName("$(DeployDir)").TrimEnd('/', '\\');
-
-                // This maps a remote deployed script back to its local copy. For example,
-                // "/home/u/deploy/a.py" under "/home/u/deploy" becomes "<local root>\a.py". Only
-                // files directly under $(DeployDir) with a '/' separator match; anything else
-                // falls through to the base mapper.
-                if (path.StartsWith(scriptDirectoryName + "/"))
-                    return (varSource.ExpandFileName(LocalRootPath) + "/" + path.Substring(scriptDirectoryName.Length + 1)).Replace('/', '\\');
+                string remoteScriptDir = varSource.ExpandFileName(LocalRootPath).TrimEnd('/', '\\');
+                // The path is normalized to backslashes before matching, so local paths with
+                // either separator match. The suffix is turned back into '/' form under
+                // $(DeployDir).
+                if (path.Replace('/', '\\').StartsWith(remoteScriptDir + "\\", StringComparison.InvariantCultureIgnoreCase))
+                    return varSource.ExpandFileName("$(DeployDir)/" + path.Substring(remoteScriptDir.Length + 1).Replace('\\', '/'));
             }
             return base.MapLocalToRemotePath(path, target, varSource, flags);
         }
 
         public override string MapRemoteToLocalPath(string path, PathResolver lfs)
         {
-            if (path != null && path.EndsWith(".py", StringComparison.CurrentCultureIgnoreCase))
+            if (path != null && path.EndsWith(".py"))
             {
-                string remoteScriptDir = lfs.ExpandFileName(LocalRootPath).TrimEnd('/', '\\');
-                // The path is normalized to backslashes before matching, so local paths with
-                // either separator match. The suffix is turned back into '/' form under
-                // $(DeployDir).
-                if (path.Replace('/', '\\').StartsWith(remoteScriptDir + "\\", StringComparison.InvariantCultureIgnoreCase))
-                    return lfs.ExpandFileName("$(DeployDir)/" + path.Substring(remoteScriptDir.Length + 1).Replace('\\', '/'));
+                string scriptDirectoryName = lfs.ExpandFileName("$(DeployDir)").TrimEnd('/', '\\');
+
+                // This maps a remote deployed script back to its local copy. For example,
+                // "/home/u/deploy/a.py" under "/home/u/deploy" becomes "<local root>\a.py". Only
+                // files directly under $(DeployDir) with a '/' separator match; anything else
+                // falls through to the base mapper.
+                if (path.StartsWith(scriptDirectoryName + "/"))
+                    return (lfs.ExpandFileName(LocalRootPath) + "/" + path.Substring(scriptDirectoryName.Length + 1)).Replace('/', '\\');
             }
             return base.MapRemoteToLocalPath(path, lfs);
         }
