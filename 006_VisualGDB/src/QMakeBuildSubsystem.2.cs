@@ -375,7 +375,7 @@ class QMakeBuildContext : IToolchainConfigurator, IStateHolder, IDisposable
             catch { }
         }
 
-        if (ret != null)
+        if (ret != null && ret.RawIncludeDirs != null)
         {
             Dictionary<string, bool> map = new Dictionary<string, bool>();
 
