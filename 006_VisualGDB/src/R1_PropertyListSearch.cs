@@ -190,9 +190,21 @@ public class JsonDeserializer
 			return;
 		}
 		var t = obj.GetType();
-		if (t == typeof(int))
+		if (t == typeof(int) || t == typeof(uint))
 		{
 			sb.Append(obj.ToString());
+			return;
+		}
+
+		if (t == typeof(bool))
+		{
+			sb.Append((bool)obj ? "true" : "false");
+			return;
+		}
+
+		if (t == typeof(double))
+		{
+			sb.Append(((double)obj).ToString("R", System.Globalization.CultureInfo.InvariantCulture));
 			return;
 		}
 
@@ -305,7 +317,7 @@ public class JsonDeserializer
 					sb.Append("\\\"");
 					continue;
 				case '\'':
-					sb.Append("\\'");
+					sb.Append("'");
 					continue;
 				default:
 					sb.Append(ch);
