@@ -124,7 +124,7 @@ class RealtimeDataProviderRegistry
 			// After the swap the highest occupied index drops by one; with one remaining slot at
 			// index 0, oldMaxSlot becomes -1 and the count written below is 0.
 			--oldMaxSlot;
-			BitConverter.GetBytes(0U).CopyTo(buf, removedSlot * 4);
+			BitConverter.GetBytes(0U).CopyTo(buf, (oldMaxSlot + 1) * 4);
 		}
 
 		if(!session.WriteMemory(vectorAddr, buf, buf.Length))
