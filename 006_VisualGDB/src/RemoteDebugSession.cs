@@ -131,11 +131,11 @@ internal partial class RemoteDebugSession : o13
 			// ReceiveTimeout is in milliseconds and applies to each Read call.
 			client.ReceiveTimeout = timeout;
 			int total = 0;
-			// Reads until the buffer is full or Read returns 0. It throws unless the total equals
+			// Reads until count bytes have arrived or Read returns 0. It throws unless the total equals
 			// count.
-			while(total < buffer.Length)
+			while(total < count)
 			{
-				int done = client.GetStream().Read(buffer, total, buffer.Length - total);
+				int done = client.GetStream().Read(buffer, total, count - total);
 				if(done <= 0)
 					break;
 				total += done;
