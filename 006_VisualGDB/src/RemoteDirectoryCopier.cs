@@ -578,6 +578,10 @@ public class RemoteDirectoryCopier
               {
                 UploadFile(remotePath + "/" + entry.FileName, ref filesTransferred, ref bytesTransferred, fullPath);
               }
+              catch (OperationCanceledException)
+              {
+                throw;
+              }
               catch (Exception ex)
               {
                 if (MessageLogged != null)
