@@ -71,7 +71,7 @@ public class RemoteDirectoryReader
         // The trailing "." makes stat run at least once even when the listing is empty, so xargs
         // still receives an argument.
         if (Dialect == ShellDialect.BsdStat)
-            return sudoPrefix + "cd \"" + dir + "\" && ls -1A" + followMarker + " | xargs -d \"\\n\" stat -" + followMarker + "f \"StatEntryB:|%N|%Dm|%d|%z|%Xp|%Y\" .";
+            return sudoPrefix + "cd \"" + dir + "\" && ls -1A" + followMarker + " | tr '\\n' '\\0' | xargs -0 stat -" + followMarker + "f \"StatEntryB:|%N|%Dm|%d|%z|%Xp|%Y\" .";
         if(Dialect == ShellDialect.NullXargs)
             return sudoPrefix + "cd \"" + dir + "\" && find . " + followParameter + " -maxdepth 1 -print0 | xargs -0 stat -" + followMarker + "c \"StatEntryL:|%N|%Y|%d|%s|%f\"";
         if (Dialect == ShellDialect.PlainXargs)
@@ -97,6 +97,8 @@ public class RemoteDirectoryReader
         if (line.Length < 6)
             return new StatEntry();
         var parts = line.Split('|');
+        if (parts.Length < 6)
+            return new StatEntry();
         // Fields 2 to 5 are at the same positions in both formats: time, device or mode, size,
         // then the hex raw mode.
         if (!long.TryParse(parts[2], out result.ModifiedTime))

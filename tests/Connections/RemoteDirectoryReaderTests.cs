@@ -18,6 +18,13 @@ namespace Core.Tests.Connections
         }
 
         [Fact]
+        public void StatErrorLineGivesAnUnparsableEntry()
+        {
+            var reader = new RemoteDirectoryReader(RemoteDirectoryReader.ShellDialect.GnuNewlineXargs, default(RemoteSession));
+            Assert.Null(reader.ParseStatLine("stat: cannot stat 'x': Permission denied").Name);
+        }
+
+        [Fact]
         public void DialectFallsBackToBsdStatWhenGnuStatFails()
         {
             var commands = new List<string>();
@@ -28,7 +35,7 @@ namespace Core.Tests.Connections
             });
             Assert.Equal(RemoteDirectoryReader.ShellDialect.BsdStat, dialect);
             Assert.Equal(2, commands.Count);
-            Assert.StartsWith("cd \".\" && ls -1A | xargs -d \"\\n\" stat -f", new RemoteDirectoryReader(dialect, default(RemoteSession)).BuildListCommand("."));
+            Assert.StartsWith("cd \".\" && ls -1A | tr '\\n' '\\0' | xargs -0 stat -f", new RemoteDirectoryReader(dialect, default(RemoteSession)).BuildListCommand("."));
         }
     }
 }
