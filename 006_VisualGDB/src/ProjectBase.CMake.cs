@@ -350,7 +350,7 @@ internal abstract partial class ProjectBase
 			string index;
 			if (context.HasValidPrimaryHost)
 			{
-				var files = RemoteFileSystem?.ListFiles(RemoteFileSystem.UrlPrefix + replyDir) ?? new string[0];
+				var files = RemoteFileSystem?.ListFiles(replyDir) ?? new string[0];
 				index = files.Select(Path.GetFileName).Where(f => f.StartsWith("index-") && f.EndsWith(".json")).OrderBy(f => f, StringComparer.Ordinal).LastOrDefault();
 				if (index == null)
 					return false;
