@@ -549,9 +549,9 @@ internal abstract class CompileCommandParser
                     if (commandsByOutput.TryGetValue(input.Input, out input.Rule)) { node.Inputs.Add(input); }
                 }
             }
-            // && binds tighter than ||, so keepUnmatched alone is enough to reach the add, even
-            // with no output or matched input.
-            if (node.Output != null && node.Inputs.Count > 0 || keepUnmatched) { graph.Nodes[node.Output] = node; foreach (var nodeInput in node.Inputs) { if (nodeInput.Rule != null) { this.pendingCommands.Remove(nodeInput.Rule); } } return node; }
+            // An output is required; with keepUnmatched set, the node is added even with no
+            // matched input.
+            if (node.Output != null && (node.Inputs.Count > 0 || keepUnmatched)) { graph.Nodes[node.Output] = node; foreach (var nodeInput in node.Inputs) { if (nodeInput.Rule != null) { this.pendingCommands.Remove(nodeInput.Rule); } } return node; }
         }
         return null;
     }
