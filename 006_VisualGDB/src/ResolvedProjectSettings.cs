@@ -88,9 +88,9 @@ public struct ResolvedProjectSettings
         if (alternateDebugger?.DebugSettings != null)
             Debug = alternateDebugger.DebugSettings;
 
-        // If the project has no CustomDebug, the alternate one is dropped and the result is null.
+        // If the project has no CustomDebug, the alternate one is used as it is.
         if (alternateDebugger?.CustomDebug != null)
-            CustomDebug = settings.CustomDebug?.OverrideWith(alternateDebugger.CustomDebug);
+            CustomDebug = settings.CustomDebug?.OverrideWith(alternateDebugger.CustomDebug) ?? alternateDebugger.CustomDebug;
         else
             CustomDebug = settings.CustomDebug;
     }
