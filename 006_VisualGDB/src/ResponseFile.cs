@@ -243,8 +243,9 @@ internal class ResponseFile
 
     static public string UnquoteArgument(string input)
     {
-        // Undoes shell quoting: '\'' becomes ' and \" becomes ", then outer double quotes are
-        // stripped.
-        return input.Replace("'\\''", "'").Replace("\\\"", "\"").Trim('"');
+        // Undoes shell quoting: one pair of outer double quotes is stripped, then '\'' becomes '
+        // and \" becomes ".
+        string inner = input.Length >= 2 && input[0] == '"' && input[input.Length - 1] == '"' ? input.Substring(1, input.Length - 2) : input;
+        return inner.Replace("'\\''", "'").Replace("\\\"", "\"");
     }
 }
