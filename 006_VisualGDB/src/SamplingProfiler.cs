@@ -82,7 +82,7 @@ public class SamplingProfiler : IProfilerHost, IBufferWriter, IDisposable
 			{
 				Height = m_SamplingCount == 0 ? 0 : (int)(m_ReceivedPayloadSize / m_SamplingCount),
 				X = (int)(DateTime.Now - m_AnalysisStart).TotalMilliseconds,
-				Width = ((int)(m_SamplingCount * 1000L) / ms),
+				Width = (int)(m_SamplingCount * 1000L / ms),
 				Size = m_ReceivedPayloadSize,
 				Offset = m_SamplingCount,
 				Y = m_RecordsToProcess.Count
