@@ -152,9 +152,9 @@ internal class SectionHeader32 : BreakpointSource
 	}
 
 	/// <summary>
-	/// Bit 0x2 of the flags marks the section as writable.
+	/// Bit 0x1 of the flags marks the section as writable.
 	/// </summary>
-	public bool IsWritable => (SectionFlags & 2u) != 0;
+	public bool IsWritable => (SectionFlags & 1u) != 0;
 
 	/// <summary>
 	/// Type 8 sections occupy memory but have no bytes in the file, so their offset and size must
