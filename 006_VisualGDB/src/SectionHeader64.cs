@@ -158,7 +158,7 @@ internal class SectionHeader64 : BreakpointSource
 	/// <summary>
 	/// Same writable bit as the 32-bit header, tested on the 64-bit flags field.
 	/// </summary>
-	public bool IsWritable => (SectionFlags & 2) != 0;
+	public bool IsWritable => (SectionFlags & 1) != 0;
 
 	/// <summary>
 	/// Type 8 sections have no file contents even though they have a size.
