@@ -90,6 +90,11 @@ public class SerialSettingsDialog : BaseForm {
     /// <param name="sender"></param>
     /// <param name="e"></param>
     protected override void OnAccept(object sender, EventArgs e) {
+        if (rbDefault.Checked) {
+            this.settings = null;
+            base.OnAccept(sender, e);
+            return;
+        }
         int newBitsPerSecond;
         if (!int.TryParse( cbBitsPerSecond.Text, out newBitsPerSecond)) {
             MessageBox.Show("Invalid baud rate. Should be an integer!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);

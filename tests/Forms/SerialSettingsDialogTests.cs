@@ -27,6 +27,20 @@ namespace Core.Tests.Forms
         }
 
         [Fact]
+        public void DefaultChoiceComesBackAsNoSettings()
+        {
+            using (var dlg = new SerialSettingsDialog(new AdvancedSerialPortSettings(), "COM3"))
+            {
+                dlg.Show();
+                Find<RadioButton>(dlg, "rbDefault").Checked = true;
+                ((Button)dlg.AcceptButton).PerformClick();
+
+                Assert.Equal(DialogResult.OK, dlg.DialogResult);
+                Assert.Null(dlg.SelectedSettings);
+            }
+        }
+
+        [Fact]
         public void WithoutSettingsOrPortNameTheDefaultChoiceIsShown()
         {
             using (var dlg = new SerialSettingsDialog(null, null))
