@@ -99,9 +99,9 @@ public class SettingsControl : DpiAwareUserControl
             // else return a reference to the actual page
             return this.pageCollection[selectedIndices[this.settingsPageList1.SelectedIndex]];
         }
-        // IndexOfPage returns a position in Pages, not in the shown list, so the two only agree
-        // while every page is shown in order. A page not in the collection gives -1.
-        set { this.SelectedIndex = this.pageCollection.IndexOfPage(value); }
+        // IndexOfPage returns a position in Pages, which selectedIndices maps to a position in the
+        // shown list. A page not in the collection or not shown gives -1.
+        set { this.SelectedIndex = this.selectedIndices.IndexOf(this.pageCollection.IndexOfPage(value)); }
     }
 
     /// <summary>
@@ -303,6 +303,8 @@ public class SettingsControl : DpiAwareUserControl
         if (index < 0) return;
 
         // add it to the list control
+        for (int k = 0; k < this.selectedIndices.Count; k++)
+            if (this.selectedIndices[k] >= index) this.selectedIndices[k]++;
         if (!this.selectedIndices.Contains(index)) 
         {
             // A new page is shown by default; duplicates are not added.
@@ -311,10 +313,11 @@ public class SettingsControl : DpiAwareUserControl
         }
 
         // update the list control
-        if (index >= this.settingsPageList1.Count)
+        int listPos = this.selectedIndices.IndexOf(index);
+        if (listPos >= this.settingsPageList1.Count)
             this.settingsPageList1.AddListItem(title, imageListIndex);
         else 
-            this.settingsPageList1.InsertListItem(index, title, imageListIndex);
+            this.settingsPageList1.InsertListItem(listPos, title, imageListIndex);
 
         // update some references
         pageCollection[index].HeaderImageList = PageImages;
@@ -327,14 +330,18 @@ public class SettingsControl : DpiAwareUserControl
     protected void RemovePageAt(int index)
     {
         // make sure we have a valid index
-        if (index < 0 || index >= this.settingsPageList1.Count) return;
+        if (index < 0) return;
 
         // remove it from the index mapping
-        if (this.selectedIndices.Contains(index))
-            this.selectedIndices.Remove(index);
+        int listPos = this.selectedIndices.IndexOf(index);
+        if (listPos >= 0)
+            this.selectedIndices.RemoveAt(listPos);
+        for (int k = 0; k < this.selectedIndices.Count; k++)
+            if (this.selectedIndices[k] > index) this.selectedIndices[k]--;
 
         // update some references
-        this.settingsPageList1.RemoveListItem(index);
+        if (listPos >= 0 && listPos < this.settingsPageList1.Count)
+            this.settingsPageList1.RemoveListItem(listPos);
     }
 
     /// <summary>
@@ -843,15 +850,14 @@ public class SettingsControl : DpiAwareUserControl
             SettingsControl settingsControl = this.Control as SettingsControl;
             if (settingsControl == null) return;
             
-            PageHeaderPanel page = (PageHeaderPanel)host.CreateComponent(typeof(PageHeaderPanel));
+            PageHeaderPanel page = settingsControl.SelectedPage;
 
             // Let VS know that we are making a change to the settings control. This
             // causes the undo logic to be invoked and the Save command to be enabled
             MemberDescriptor pr = TypeDescriptor.GetProperties(settingsControl)["SettingsPages"];
             RaiseComponentChanging(pr);
-            // Removes by shown position, which equals the collection index only while all pages
-            // are shown in order; -1 throws.
-            settingsControl.Pages.RemoveAt(settingsControl.SelectedIndex);
+            // Removes the selected page; with no selected page this throws.
+            settingsControl.Pages.RemovePage(page);
             RaiseComponentChanged(pr, null, null);
         }
 
