@@ -1074,13 +1074,16 @@ public class SharedFolderManager
 				if (path == null)
 					return null;
 
+				string bestKey = null;
 				foreach (KeyValuePair<string, string> kv in this._mappedPaths)
 				{
 					// Appending "/" lets an exact mount-point path match a key that ends in "/".
-					// The first matching key wins in dictionary order, not the longest one.
-					if ((path + "/").StartsWith(kv.Key))
-						return (kv.Value + "\\" + path.Substring(Math.Min(path.Length, kv.Key.Length)).Replace('/', '\\')).TrimEnd('\\');
+					// The longest matching key wins, so the deepest mount is used.
+					if ((path + "/").StartsWith(kv.Key) && (bestKey == null || kv.Key.Length > bestKey.Length))
+						bestKey = kv.Key;
 				}
+				if (bestKey != null)
+					return (this._mappedPaths[bestKey] + "\\" + path.Substring(Math.Min(path.Length, bestKey.Length)).Replace('/', '\\')).TrimEnd('\\');
 			}
 			catch
 			{
