@@ -344,16 +344,16 @@ public class SmartScrollBar : TextBrowserControl
 			return;
 		}
 
-		if (this.speed == 0)
+		if (this.speed == 0 && !this.fastButtonUsed)
 		{
 			return;
 		}
 
 		int num = (this.activePart == SmartScrollBar.ScrollPart.Bottom) ? 1 : -1;
 		double num2;
-		if (this.fastButtonPart != ScrollPart.None)
+		if (this.fastButtonUsed)
 		{
-			num2 = (double)num;
+			num2 = Math.Exp((double)SmartScrollBar.MaxSpeed / 120.0) / 2.0;
 		}
 		else
 		{
