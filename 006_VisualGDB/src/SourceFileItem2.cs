@@ -171,9 +171,9 @@ class SourceFileItem2 : SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, 
 					case ItemCommand.MakePrivate:
 						return CanModify && (_Item.Entry?.HasAttribute(ItemAttributes.Public) ?? false) && _Item._Engine.ProjectEditor.CanSetFileVisibility(_Item.Entry.Component, false, _Item.Entry.Target);
 					case ItemCommand.MakePublic:
-						// The visibility check is asked with false here, the same value as for
-						// MakePrivate.
-						return CanModify && _Item.Entry?.HasAttribute(ItemAttributes.Public) == false && _Item._Engine.ProjectEditor.CanSetFileVisibility(_Item.Entry.Component, false, _Item.Entry.Target);
+						// The visibility check is asked with true here, the same value as the
+						// MakePublic action passes.
+						return CanModify && _Item.Entry?.HasAttribute(ItemAttributes.Public) == false && _Item._Engine.ProjectEditor.CanSetFileVisibility(_Item.Entry.Component, true, _Item.Entry.Target);
 					default:
 						return null;
 				}
