@@ -234,6 +234,7 @@ class SourceFileListForm : BaseForm2
 	    // An empty pattern restores the full list; matching is a case-sensitive substring test.
 	    if(String.IsNullOrEmpty(pattern))
 	    {
+            lvFiles.SelectedIndices.Clear();
             _isFiltered = false;
             lvFiles.VirtualListSize = AllFiles.Count;
 		    return;
@@ -324,7 +325,7 @@ class SourceFileListForm : BaseForm2
 		var fileList = new List<string>();
 
 		if (CurrentView == ViewMode.Tree)
-			fileList.Add(tvFiles.SelectedNode.FullPath);
+			fileList.Add(tvFiles.SelectedNode.FullPath.StartsWith("//") ? tvFiles.SelectedNode.FullPath.Substring(1) : tvFiles.SelectedNode.FullPath);
 		else if (CurrentView == ViewMode.List)
 			foreach (int idx in lvFiles.SelectedIndices)
 				fileList.Add(lvFiles.Items[idx].Text);
