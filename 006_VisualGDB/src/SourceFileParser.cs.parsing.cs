@@ -1072,7 +1072,7 @@ public static class Outliner
                 {
                     // The multi-line define block starts at the value token, or right after the
                     // name when there is none.
-                    pendingDefine = new Statement.DefineBlock(new SourcePosition2(line, valueIndex < tokens.Length ? tokens[valueIndex].BeginPos : tokens[1].End), name);
+                    pendingDefine = new Statement.DefineBlock(new SourcePosition2(line, valueIndex >= 0 && valueIndex < tokens.Length ? tokens[valueIndex].BeginPos : tokens[1].End), name);
                     logView?.Write(LogLevel2.Preprocessor, string.Format("Multi-line #define starting at line {0}", groupStart.LineNumber + 1));
                     return;
                 }
