@@ -223,15 +223,15 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 
 	public void OnBackgroundOperation(CppEngine.BackgroundIndexOperation operation, CppEngine.BackgroundOperationStatus status, string fileName, int done, int total)
 	{
-		// Only the default operation drives IndexingGate. A finished status resets the gate and
-		// any other status sets it, so waiters on the gate are blocked exactly while that
-		// operation reports finished.
+		// Only the default operation drives IndexingGate. A finished status sets the gate and
+		// any other status resets it, so waiters on the gate are blocked exactly while that
+		// operation is running.
 		if (operation == default(CppEngine.BackgroundIndexOperation))
 		{
 			if (status == CppEngine.BackgroundOperationStatus.bosFinished)
-				IndexingGate.Reset();
-			else
 				IndexingGate.Set();
+			else
+				IndexingGate.Reset();
 		}
 		if (StatusChanged != null)
 			StatusChanged(this, new ProgressItem.IndexProgress(ProjectPath, operation, status, fileName, done, total));
@@ -355,12 +355,13 @@ public class SourceIndex : DisposableBase, IIndexingCallback
 	{
 		if (paths == null)
 			paths = new string[0];
+		paths = (string[])paths.Clone();
 		for (int i = 0; i < paths.Length; i++)
 		{
 			// Only the text after the last colon is kept. For example, "sys:C:\inc" becomes
-			// "\inc", which also cuts a drive letter off a plain rooted path.
+			// "\inc". A plain rooted path such as "C:\inc" keeps its drive letter.
 			int colonPos = paths[i].LastIndexOf(':');
-			if (colonPos != -1)
+			if (colonPos != -1 && !(colonPos == 1 && char.IsLetter(paths[i][0])))
 				paths[i] = paths[i].Substring(colonPos + 1);
 		}
 		Index.SetSearchPathList((LogLevel)kind, paths, paths.Length);
