@@ -193,8 +193,9 @@ where _TargetType : INamedResource
                 if (!foundNode)
                 {
                     IProjectNode2 nodeFound = _FileItemFactory.Build(Project, item);
-                    if (nodeFound != null)
-                        _FileItem.Insert(childrenPos, nodeFound);
+                    if (nodeFound == null)
+                        continue;
+                    _FileItem.Insert(childrenPos, nodeFound);
                 }
                 childrenPos++;
             }
