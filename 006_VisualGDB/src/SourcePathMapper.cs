@@ -125,11 +125,11 @@ class SourcePathMapper : IDisposable
         // Only paths under the remote root are changed, and the comparison is case-insensitive.
         if (_BinaryBaseDirFwdSlashLower != null && doubleSlashWorkaround && s.ToLower().StartsWith(_BinaryBaseDirFwdSlashLower))
         {
-            // The suffix is lowercased, but the root part keeps its original case. For root "/a"
+            // Both the root part and the suffix keep their original case. For root "/a"
             // and path "/A/jni/x.c" the result is "/A//jni/x.c".
-            var adjusted = s.ToLower().Substring(_BinaryBaseDirFwdSlashLower.Length);
+            var adjusted = s.Substring(_BinaryBaseDirFwdSlashLower.Length);
 
-            if (adjusted.StartsWith("/jni"))
+            if (adjusted.ToLower().StartsWith("/jni"))
                 adjusted = "/" + adjusted;
 
             return s.Substring(0, _BinaryBaseDirFwdSlashLower.Length) + adjusted;
