@@ -47,7 +47,7 @@ public class SourceRangeMapper
 			else
 				nextLineStart++;
 
-			while (idx < items.Count && addresses[idx] < nextLineStart)
+			while (idx < items.Count && (addresses[idx] < nextLineStart || (addresses[idx] == nextLineStart && nextLineStart == text.Text.Length && text.Text[nextLineStart - 1] != '\n')))
 				rv.Add(new AddressedItem<KeyValuePair<SourceCoordinates, int>, _DataTy>(new KeyValuePair<SourceCoordinates, int>(new SourceCoordinates(line, addresses[idx] - lineStart), addresses[idx]), items[idx++].Data));
 
 			// Stops scanning once every item is placed, so long files are not fully read.
@@ -56,8 +56,8 @@ public class SourceRangeMapper
 			lineStart = nextLineStart;
 			line++;
 		}
-		// An offset equal to the text length lands on the line after the last one scanned, at
-		// column 0. Offsets beyond the length are dropped.
+		// An offset equal to the text length that was not placed above lands on the line after the
+		// last one scanned, at column 0. Offsets beyond the length are dropped.
 		while (idx < items.Count && addresses[idx] == text.Text.Length)
 			rv.Add(new AddressedItem<KeyValuePair<SourceCoordinates, int>, _DataTy>(new KeyValuePair<SourceCoordinates, int>(new SourceCoordinates(line, 0), addresses[idx]), items[idx++].Data));
 		return rv;

@@ -46,5 +46,12 @@ namespace Core.Tests.Utilities
             Assert.False(TextRange.Empty.IsValid);
             Assert.Equal("(5, 3) - (5, 7)", range.DisplayText);
         }
+
+        [Fact]
+        public void TheEndOfATextWithoutAFinalNewlineIsOnItsLastLine()
+        {
+            Assert.Equal(new SourceCoordinates(1, 2), SourceRangeMapper.LocateOffset(new SourceText("a\ncd"), 4));
+            Assert.Equal(new SourceCoordinates(1, 0), SourceRangeMapper.LocateOffset(new SourceText("a\n"), 2));
+        }
     }
 }
