@@ -267,8 +267,8 @@ public partial class SourceText
             while (i < byteCount)
             {
                 int charLength = OffsetAdjuster.k(this.Bytes[startOffset + i]);
-                // Math.Min caps each step at one byte, so this loop takes one step per byte.
-                i += Math.Min(1, charLength);
+                // Math.Max keeps each step at least one byte, so this loop takes one step per character.
+                i += Math.Max(1, charLength);
                 charCount++;
             }
         }

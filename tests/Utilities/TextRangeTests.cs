@@ -53,5 +53,11 @@ namespace Core.Tests.Utilities
             Assert.Equal(new SourceCoordinates(1, 2), SourceRangeMapper.LocateOffset(new SourceText("a\ncd"), 4));
             Assert.Equal(new SourceCoordinates(1, 0), SourceRangeMapper.LocateOffset(new SourceText("a\n"), 2));
         }
+
+        [Fact]
+        public void ALineIsCutAfterTheTokenUnderTheCursorPastMultiByteText()
+        {
+            Assert.Equal("\u00e9x.y", new SourceText("\u00e9x.y.z").GetTrimmedLineSegment(0, 4, new Lexer(null, false)));
+        }
     }
 }
