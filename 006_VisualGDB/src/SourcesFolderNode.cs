@@ -72,12 +72,13 @@ class SourcesFolderNode : ProjectItemNode2 {
 
     protected override IEnumerable<BuildRequest3> GroupEntries (IEnumerable<SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode> entries) {
         // When two entries share a key, the later one replaces the earlier. Entries without a
-        // target output all share the empty key, so only the last of them survives.
-        Dictionary<string, SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode> entriesByPath = MeldeTia.Tools.DataExtensions.ToOverridingDictionary<string, SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode>(entries, GetSourceKey, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer.Instance);
+        // target output are kept aside and appended after the others.
+        List<SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode> entryList = entries.ToList();
+        Dictionary<string, SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode> entriesByPath = MeldeTia.Tools.DataExtensions.ToOverridingDictionary<string, SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode>(entryList.Where(e => Project.GetTargetOutput(e) != null), GetSourceKey, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer.Instance);
         VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<ConfiguredProject, Images.ImageIndex, BuildTargetNode> root = (Project as ArduinoProject2).SketchSettings.RootSketchFolder.CreateBackendObjectRecursively<ConfiguredProject, Images.ImageIndex, BuildTargetNode>(Project, Item, entriesByPath, null);
         // Entries taken into the sketch folder tree are expected to leave the dictionary. Whatever
         // remains is appended flat after the tree's children.
-        return root.Children.Concat(entriesByPath.Values.Cast<BuildRequest3>());
+        return root.Children.Concat(entriesByPath.Values.Cast<BuildRequest3>()).Concat(entryList.Where(e => Project.GetTargetOutput(e) == null).Cast<BuildRequest3>());
     }
 
     protected override object CreateBrowseObject () {
