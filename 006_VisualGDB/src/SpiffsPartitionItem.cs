@@ -169,7 +169,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 				ArgumentModel.INamed entry = list.Commands.FirstOrDefault(t => t.Title == FLASH_IN_PROJECT);
 				// Only an existing option is acted on; when it is absent nothing changes.
 				if (entry != null)
-					list.Contains(entry);
+					ConfigValueParser.RemoveValue(list, entry.Title);
 			}
 		}
 	}
