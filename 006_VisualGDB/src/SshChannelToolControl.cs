@@ -48,6 +48,8 @@ public class SshChannelToolControl : CodeToolWindow
 
         public void Dispose()
         {
+            Channel = null;
+            Controller = null;
         }
 
         /// <summary>
@@ -164,6 +166,8 @@ public class SshChannelToolControl : CodeToolWindow
 
             if (Channel == null)
                 Open();
+            if (Channel == null)
+                return;
 
             string text = request.Text;
             if (text != null)
@@ -363,7 +367,11 @@ public class SshChannelToolControl : CodeToolWindow
         // The same host keeps its existing session and channel; any other host replaces the
         // session entirely.
         if (_ssh?.MatchesSettings(rs1) ?? false)
+        {
+            if (text != null)
+                _ssh.SendText(text);
             return;
+        }
 
         ActionDisposable.DisposeAndClear(ref _ssh);
 
