@@ -15,6 +15,7 @@ public class StatementReader : IDisposable
     private readonly int endColumn;
     private readonly bool skipIgnorableTokens;
     private Queue<TokenTypes.Token> lookahead = new Queue<TokenTypes.Token>();
+    private bool sourceExhausted;
     private Stack<FlowKeywordCollector> flowCollectors = new Stack<FlowKeywordCollector>();
     public bool IsTracing = true;
 
@@ -53,8 +54,8 @@ public class StatementReader : IDisposable
     }
 
     /// <summary>
-    /// Returns false once exhausted and stays false, because hasCurrent is only ever set back from
-    /// FetchNext. Queued tokens are consumed first without touching the enumerator.
+    /// Returns false once exhausted and stays false, because hasCurrent is never set back to true.
+    /// Queued tokens are consumed first without touching the enumerator.
     /// </summary>
     public bool Advance()
     {
@@ -63,6 +64,8 @@ public class StatementReader : IDisposable
         if (lookahead.Count > 0)
         {
             lookahead.Dequeue();
+            if (lookahead.Count == 0 && sourceExhausted)
+                return hasCurrent = false;
             return true;
         }
         return hasCurrent = FetchNext();
@@ -115,14 +118,17 @@ public class StatementReader : IDisposable
         foreach (TokenTypes.Token queued in lookahead.ToArray())
             yield return queued;
 
-        if (!hasCurrent)
+        if (!hasCurrent || sourceExhausted)
             yield break;
 
         while (true)
         {
             lookahead.Enqueue(tokens.Current);
             if (!FetchNext())
+            {
+                sourceExhausted = true;
                 yield break;
+            }
             yield return tokens.Current;
         }
     }
