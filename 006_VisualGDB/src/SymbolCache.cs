@@ -109,8 +109,8 @@ class SymbolCache : IDisposable
 		if (desc.Version != FormatVersion)
 			throw new Exception(string.Format("Mismatching format version for {0}: {1}", path, desc.Version));
 
-		// The library list is read with ExtraSize bytes from LibraryListOffset.
-		data = new byte[desc.ExtraSize];
+		// The library list is read with LibraryListSize bytes from LibraryListOffset.
+		data = new byte[desc.LibraryListSize];
 		_Data.Seek(desc.LibraryListOffset, SeekOrigin.Begin);
 		if (_Data.Read(data, 0, data.Length) != data.Length)
 			throw new Exception("Failed to read library list from " + path);
