@@ -375,6 +375,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 						case RemoteDirectoryReader.EntryKind.RegularFile:
 							if(current.IsIncluded && MatchesFilters(entry.Name, plan.Excludes))
 							{
+								entry.ModifiedTime -= plan.Timeout.b;
 								current.Result.Files.Add(new RemoteFileSet.RemoteFile { Id = Results.Count, Name = entry.Name, Size = entry.Size, TimeOffset = entry.ModifiedTimeInt32 }); 
 								Results.Add(new SyncItem { Path = fullName, Size = entry.ModifiedTimeInt32 });
 							}
