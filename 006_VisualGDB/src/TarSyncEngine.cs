@@ -305,7 +305,7 @@ internal class TarSyncEngine : SyncEngine2
 			{
 				for (int i = 0; i < actionsData.Count; i++)
 				{
-					if (results[i].Failed)
+					if (!results[i].Failed)
 						this.sessionSettings.OnFileProcessed(i, results[i]);
 				}
 			}
