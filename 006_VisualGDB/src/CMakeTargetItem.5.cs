@@ -454,12 +454,12 @@ internal partial class CMakeTargetItem : FileItemBase, IPropertySource, IBrowseN
             {
                 if (c == ItemActionKind.e01)
                 {
-                    // Without cross-references the CMake version warning is shown first, yet the
-                    // navigation call that follows still dereferences them.
+                    // Without cross-references the CMake version warning is shown instead of
+                    // navigating.
                     if (h.crossReferences == null)
                         CMakeProject.ShowCMakeVersionWarning();
-
-                    _Item.NavigateToBacktrace(h.crossReferences.backtrace);
+                    else
+                        _Item.NavigateToBacktrace(h.crossReferences.backtrace);
                 }
             }
 

@@ -664,11 +664,12 @@ internal partial class TargetItem : BaseProjectItem, IProjectConfig, IBrowseItem
 			{
 				if (editorCommand == EditorCommand.GoToDefinition)
 				{
-					// Old CMake versions give no cross references; the warning is shown, and the
-					// next line then reads crossReferences while it is still null.
+					// Old CMake versions give no cross references; the warning is shown instead of
+					// navigating.
 					if (Target.crossReferences == null)
 						CMakeProject.ShowCMakeVersionWarning();
-					_Item.NavigateToDefinition(Target.crossReferences.backtrace);
+					else
+						_Item.NavigateToDefinition(Target.crossReferences.backtrace);
 				}
 			}
 
