@@ -486,6 +486,8 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 		try
 		{
 			var str = ClipboardHelper.GetText(this.Handle);
+			if (str == null)
+				return;
 			var data = Encoding.ASCII.GetBytes(str);
 			deviceConnection.Write2(data, data.Length);
 			if (DisplayMode && this.settings.EchoTypedCharacters)

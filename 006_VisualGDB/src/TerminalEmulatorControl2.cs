@@ -782,7 +782,7 @@ public partial class TerminalEmulatorControl2 : ITerminalOptions {
     }
 
     private void SendMouseMotion(MouseEventArgs a) {
-        int num = 0;
+        int num = 3;
         switch (a.Button) {
             case MouseButtons.Left:
                 num = 0;
@@ -991,8 +991,8 @@ public partial class TerminalEmulatorControl2 : ITerminalOptions {
             string text = ClipboardHelper.GetText(this.Handle);
             if (text != null) {
                 text = text.Replace("\r", "");
+                this.SendText(text, DataEventArgs.Paste);
             }
-            this.SendText(text, DataEventArgs.Paste);
         } catch (Exception ex) {
             MessageBox.Show(ex.ToString(), "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
         }

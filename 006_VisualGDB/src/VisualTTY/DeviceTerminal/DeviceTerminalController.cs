@@ -659,6 +659,8 @@ namespace VisualTTY.DeviceTerminal
 			try
 			{
 				var text = ClipboardHelper.GetText(HexMode ? _HexTerminalControl.Handle : _ANSITerminalControl.Handle);
+				if (text == null)
+					return;
 				var bytes = ASCIIEncoding.ASCII.GetBytes(text);
 				_ConnectionWrapper.Write2(bytes, bytes.Length);
 
