@@ -200,7 +200,7 @@ public partial class TextEditor
                         // The cut is clamped to the line's real length, so removal never reaches
                         // the sentinel characters.
                         if (position >= text.Length - 2)
-                            position = text.Length - 1 - 2;
+                            position = text.Length - 2;
 
                         removedPrefixes[line - range.Start] = editor.editor2.ReplaceInLine(line, 0, position, "", TextBuffer.EditKind.Normal);
                         editor.OnSingleLineChanged(line, 0, position, 0);
@@ -259,7 +259,7 @@ public partial class TextEditor
                     else
                     {
                         firstLine = anchor.Line;
-                        lastLine = caret.Column == 0 ? caret.Line - 1 : caret.Line;
+                        lastLine = caret.Column == 0 && caret.Line > anchor.Line ? caret.Line - 1 : caret.Line;
                     }
                 }
                 else
@@ -308,7 +308,7 @@ public partial class TextEditor
                     else
                     {
                         firstLine = anchor.Line;
-                        lastLine = caret.Column == 0 ? caret.Line - 1 : caret.Line;
+                        lastLine = caret.Column == 0 && caret.Line > anchor.Line ? caret.Line - 1 : caret.Line;
                     }
                 }
                 else
