@@ -276,7 +276,7 @@ class ToolchainLocator
 
                     foreach (var current in allDetected.EnsureNotNull())
                         if (current?.IsValid == true)
-                            if (!foundToolchains.Contains(current.Directory))
+                            if (!foundToolchains.Contains(current.Directory) && !ToolchainsByDirectory.ContainsKey(current.Directory))
                             {
                                 var effectiveLoader = t as Toolchain;
                                 if (effectiveLoader != null)
