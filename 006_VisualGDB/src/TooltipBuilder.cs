@@ -148,7 +148,7 @@ public class TooltipBuilder {
       new[] { '\r', '\n' },
       StringSplitOptions.RemoveEmptyEntries)) {
       var fragment = fragmentTemp;
-      while (fragment.Length > this._maxLengthLabel) {
+      while (this._maxLengthLabel >= 0 && fragment.Length > this._maxLengthLabel) {
         // Splits at the last space or tab at or before _maxLengthLabel, or else at the first one
         // after it, and drops that character. With a limit of 10, "alpha beta gamma" becomes
         // "alpha beta" and "gamma".
