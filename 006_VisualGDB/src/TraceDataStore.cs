@@ -130,6 +130,7 @@ public class TraceDataStore : ITracepointEditor, ITraceReader, IDisposable, Trac
         string file = location.File;
         // A missing location, or one without a file, gives no snapshot, and the line stays at its
         // default.
+        lock (m_Lock)
         if (file != null)
         {
             int index;
@@ -215,9 +216,12 @@ public class TraceDataStore : ITracepointEditor, ITraceReader, IDisposable, Trac
         using (var output = m_Store.CreateSafeOverwriteSection(null, TraceFileKind.SourceFiles))
         {
             var stream = new BinaryDataWriter(output, false);
-            stream.WriteInt32(m_SourceFiles.Count);
-            foreach (var sf in m_SourceFiles)
-                sf.Write(stream);
+            lock (m_Lock)
+            {
+                stream.WriteInt32(m_SourceFiles.Count);
+                foreach (var sf in m_SourceFiles)
+                    sf.Write(stream);
+            }
         }
 
         // An empty ViewState section is always created, so the section exists even when no view
@@ -287,8 +291,11 @@ public class TraceDataStore : ITracepointEditor, ITraceReader, IDisposable, Trac
             try
             {
                 m_TraceDataStream.Position = offset;
-                // A single Read must return the whole length, otherwise an exception is thrown.
-                if (m_TraceDataStream.Read(buffer, 0, length) != length)
+                // Reads are repeated until the whole length arrives, otherwise an exception is thrown.
+                int read = 0, n;
+                while (read < length && (n = m_TraceDataStream.Read(buffer, read, length - read)) > 0)
+                    read += n;
+                if (read != length)
                     throw new Exception("Incomplete trace data");
                 return buffer;
             }

@@ -365,7 +365,10 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         lock (traceData)
         {
             traceData.Position = offset;
-            if (traceData.Read(data, 0, length) != length)
+            int read = 0, n;
+            while (read < length && (n = traceData.Read(data, read, length - read)) > 0)
+                read += n;
+            if (read != length)
             {
                 throw new Exception("Incomplete trace data");
             }
