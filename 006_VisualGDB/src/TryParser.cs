@@ -111,10 +111,11 @@ public class TryParser : Statement2
   }
 
   /// <summary>
-  /// Yields only the catch clauses. TryBlock is not enumerated.
+  /// Yields the try block, then the catch clauses.
   /// </summary>
   public override IEnumerable<Statement2> EnumerateChildren()
   {
+    yield return TryBlock;
     foreach (CatchStatement block in CatchBlocks)
     {
       yield return block;
