@@ -62,9 +62,11 @@ public class TranslationUnitSession : SourceIndex
 	public IComFolderItems CompleteAt(FileLocation info, string symbol, int line, int column)
 	{
 		var engine = OpenUnit(info);
+		if (engine == null)
+			return null;
 		IDebugHost2 tu;
 		// The engine is released in finally, but the returned unit is not. If OpenUnit returns
-		// null, the call above throws before the try.
+		// null, null is returned above before the try.
 		engine.GetStatus(TranslationUnitFlags.DetailedPreprocessingRecord, true, out tu);
 		try
 		{
@@ -90,8 +92,11 @@ public class TranslationUnitSession : SourceIndex
 
 	public IComFolderItems GetResults(FileLocation fileInfo)
 	{
+		var engine = OpenUnit(fileInfo);
+		if (engine == null)
+			return null;
 		IDebugHost2 tu;
-		OpenUnit(fileInfo).GetStatus(TranslationUnitFlags.DetailedPreprocessingRecord, true, out tu);
+		engine.GetStatus(TranslationUnitFlags.DetailedPreprocessingRecord, true, out tu);
 		try
 		{
 			return tu.GetState();
