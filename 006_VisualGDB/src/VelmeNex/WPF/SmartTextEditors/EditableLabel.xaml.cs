@@ -401,11 +401,11 @@ namespace VelmeNex.WPF.SmartTextEditors
 			if (handler != null)
 				handler(this, a);
 
-			if (!a.SuppressListBoxUpdate)
+			if (!a.SuppressListBoxUpdate && (trigger != EditEndTrigger.LostFocus || commit))
 			{
-				// Assumes a parent list item exists. Handlers can set SuppressListBoxUpdate to
-				// keep focus where it is.
-				var lb = _ParentItem.FindVisualParent<ListBox>();
+				// Skipped when there is no parent list item or focus left the list. Handlers can
+				// set SuppressListBoxUpdate to keep focus where it is.
+				var lb = _ParentItem?.FindVisualParent<ListBox>();
 				if (lb != null)
 				{
 					// The target row is clamped to the list. Example: Down on the last of 5 rows
