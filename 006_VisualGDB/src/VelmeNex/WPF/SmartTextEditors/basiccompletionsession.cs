@@ -43,10 +43,10 @@ namespace VelmeNex.WPF.SmartTextEditors
 			{
 				if(index >= change.Offset)
 				{
-					// An index sitting right after a replaced span stays put when it marks the
+					// An index sitting right at a pure insertion point stays put when it marks the
 					// start of a range. For example, with a change at offset 2 that removes 1 and
 					// adds 3, an end index of 5 becomes 7.
-					if(index == change.Offset+change.RemovedLength && !isEndOfRange)
+					if(index == change.Offset+change.RemovedLength && change.RemovedLength == 0 && !isEndOfRange)
 					{
 						//	We are inserting something before the current selection, so the selection remains valid
 						continue;
