@@ -145,7 +145,7 @@ class VirtualThreadEvaluator : ThreadPluginBase, IGlobalExpressionEvaluator
 	{
 		// Skips loading the thread list when the provider's reported active thread is the one
 		// requested and nothing has been switched yet.
-		if (threads == null && this.activeThreadIdQueried)
+		if (threads == null && this.activeThreadIdQueried && this.savedRegisters.Count == 0)
 			if (activeThreadId != null)
 				if (threadId == activeThreadId.Value)
 					return;
