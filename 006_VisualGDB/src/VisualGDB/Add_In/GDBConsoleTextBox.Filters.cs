@@ -78,6 +78,7 @@ namespace VisualGDB.Add_In
                             }
                         }
 
+                        commandLine = -1;
                         for (int j = 0; j < AllLines.Count; j++)
                         {
                             string line = TranslateLineToDocumentLine(AllLines[j]);
