@@ -34,7 +34,8 @@ namespace VisualGDB.Add_In
             // The document is rebuilt when filtering is switched on or off. Without the rebuild,
             // switching it off would leave the filtered lines in place.
             if (showOnlyMatchingCommands || oldShowOnlyMatchingCommands)
-                RebuildUnderlyingDocument();
+                lock (_SyncContext)
+                    RebuildUnderlyingDocument();
 
             FindText(_SearchStartLocation, searchedText, false, _CaseInsensitiveSearch, true, TextBrowserControl.SearchMode.SelectOnly);
 
