@@ -215,8 +215,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
 
         protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
         {
-            // Any failure while asking to save is swallowed so closing is never blocked by an
-            // exception.
+            // A failed save is reported and keeps the window open; any other failure while asking
+            // to save is swallowed so closing is never blocked by an exception.
             base.OnClosing(e);
             try
             {
@@ -230,7 +230,15 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.CodeExplorer
                     }
                     else if (res == System.Windows.Forms.DialogResult.Yes)
                     {
-                        Controller.SelectedScript.Save(txtScript.Text, false);
+                        try
+                        {
+                            Controller.SelectedScript.Save(txtScript.Text, false);
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageDialogs.HandleException(ex);
+                            e.Cancel = true;
+                        }
                     }
                 }
 
