@@ -91,7 +91,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 			{
 				while (!activeReporter.IsAborted && !activeReporter.IsDisposed)
 				{
-					if (ctx.CompletedEvent.WaitOne(100))
+					if (ctx.CompletedEvent == null)
+						Thread.Sleep(100);
+					else if (ctx.CompletedEvent.WaitOne(100))
 						break;
 				}
 				return true;
