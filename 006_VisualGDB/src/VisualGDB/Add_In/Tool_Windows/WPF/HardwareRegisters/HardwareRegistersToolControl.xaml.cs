@@ -145,7 +145,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                     // Sign-extends from the register width. For example, an 8-bit 0xFF has bit 7
                     // set, so every bit above bit 7 is filled and the value prints as -1.
                     long tmp = unchecked((long)value);
-                    if ((tmp & (1L << (sizeInBits - 1))) != 0)
+                    if (sizeInBits < 64 && (tmp & (1L << (sizeInBits - 1))) != 0)
                         tmp |= ~((1L << (sizeInBits)) - 1);
                     return InsertGroupSeparator(tmp.ToString(), 10);
                 case VisualGDBSettings.EmbeddedSettings.NumberFormat.UnsignedDecimal:
@@ -781,7 +781,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                     {
                         subregisterNode.IsFavorite = state.IsFavorite;
                         subregisterNode.IsLive = state.IsLive;
-                        registerNode.IsRecent = state.LastUsed > 0;
+                        subregisterNode.IsRecent = state.LastUsed > 0;
                     }
 
                     registerNode.Nodes.Add(subregisterNode);
@@ -1327,7 +1327,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                             var newValue = HardwareRegistersToolControl.ParseValueFromUser(value, _Controller.ValueFormat);
                             // The parsed value is masked to the node width before writing. For
                             // example, "0x1FF" typed into an 8-bit register writes 0xFF.
-                            newValue &= ((1ul << SizeInBits) - 1);
+                            if (SizeInBits < 64)
+                                newValue &= ((1ul << SizeInBits) - 1);
                             TrySetValueWithCheck(_Controller.RegisterAccessor, newValue);
                         }
                         catch (Exception ex)
@@ -1566,8 +1567,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                         _PreviousValue = _LastFetchResult.Value;
 
                         // The previous result is appended only if it was a real reading, because a
-                        // default timestamp marks the empty initial record.
-                        if (_LastFetchResult.Timestamp != default(DateTime))
+                        // default timestamp marks the empty initial record, and only before a
+                        // change when it is not stored yet.
+                        if (_LastFetchResult.Timestamp != default(DateTime) && value != _LastFetchResult.Value && _Changes.Last?.Value.Timestamp != _LastFetchResult.Timestamp)
                             _Changes.AddLast(_LastFetchResult);
 
                         _LastFetchResult = new ChangeRecord(_Controller, value, _Register.SizeInBits);
