@@ -119,15 +119,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
                 if (!xStartTrimmed)
                     drawingContext.DrawLine(pen, new Point(xStart, 0), new Point(xStart, ActualHeight));
 
-                // An empty span draws only its start line.
-                if (!highlightedSpan.Value.IsEmpty)
+                double xEnd = (long)(highlightedSpan.Value.Start + highlightedSpan.Value.Size - visibleSpan.Start) * _VirtualToScreenRatio;
+                // An empty span draws only its start line. Nothing more of the range is drawn when
+                // it is entirely outside the view or has no width after scaling.
+                if (!highlightedSpan.Value.IsEmpty && !(xEnd <= xStart || xStart > ActualWidth || xEnd < 0))
                 {
-                    double xEnd = (long)(highlightedSpan.Value.Start + highlightedSpan.Value.Size - visibleSpan.Start) * _VirtualToScreenRatio;
-                    // Nothing more is drawn when the range is entirely outside the view or has no
-                    // width after scaling.
-                    if (xEnd <= xStart || xStart > ActualWidth || xEnd < 0)
-                        return;
-
                     bool xEndTrimmed = false;
                     if (xEnd > ActualWidth)
                     {
