@@ -58,6 +58,9 @@ namespace Core.Tests.LiveWatch
             view.FilterNewSpan += (RealTimeSpanController sender, ref RealTimeSpan span) => span = Span(span.Start, 50);
             view.ScrollToEnd(5000);
             Assert.Equal(Span(4990, 50), view.Span);
+            // With less data than one span, the view starts at 0.
+            view.ScrollToEnd(20);
+            Assert.Equal(Span(0, 50), view.Span);
         }
     }
 }

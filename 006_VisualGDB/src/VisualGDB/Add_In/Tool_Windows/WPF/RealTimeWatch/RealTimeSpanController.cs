@@ -126,7 +126,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
 
         public void ScrollToEnd(ulong maxTime)
         {
-            this.Span = new RealTimeSpan(maxTime - this.Span.Size, this.Span.Size);
+            this.Span = new RealTimeSpan(maxTime > this.Span.Size ? maxTime - this.Span.Size : 0, this.Span.Size);
         }
 
         public delegate void SpanFilter(RealTimeSpanController sender, ref RealTimeSpan span);
