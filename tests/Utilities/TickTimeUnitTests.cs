@@ -17,5 +17,11 @@ namespace Core.Tests.Utilities
             var unit = shortForm ? TickTimeUnit.ShortTicks : TickTimeUnit.FullTicks;
             Assert.Equal(expected, unit.FormatValue(value));
         }
+
+        [Fact]
+        public void TwelveTrailingZeroesKeepTheLargestSuffix()
+        {
+            Assert.Equal("7000G ticks", VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.TicksTimeUnit.Short.FormatValue(7000000000000L));
+        }
     }
 }

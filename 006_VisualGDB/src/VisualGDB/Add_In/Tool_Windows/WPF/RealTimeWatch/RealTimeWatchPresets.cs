@@ -111,7 +111,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
             char[] suffices = new char[] { 'K', 'M', 'G' };
 
             // Only whole groups of three zeroes count, e.g. 45000 gives 1 and prints "45K ticks".
-            int decimalPlaces = CountTrailingDecimalZeroes(number) / 3;
+            int decimalPlaces = Math.Min(CountTrailingDecimalZeroes(number) / 3, suffices.Length);
             if (decimalPlaces > 0)
                 return String.Format("{0}{1} ticks", number / Math.Pow(10, decimalPlaces * 3), suffices[decimalPlaces - 1]);
             else if (ShortForm && number >= 10000)
