@@ -144,7 +144,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
                     scalePen = new Pen(scaleColor, 1);
                 }
 
-                long powerOf10 = (long)Math.Pow(10, Math.Round(Math.Log10(visibleSpan.Size)) - 1);
+                long powerOf10 = Math.Max(1, (long)Math.Pow(10, Math.Round(Math.Log10(visibleSpan.Size)) - 1));
                 long minorScaleSize = powerOf10;
                 foreach (int divisor in new[] { 10, 5, 2, 1 })
                 {
