@@ -47,8 +47,10 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
         public RealtimeWatchBarBase()
         {
             DataContextChanged += RealtimeWatchBarBase_DataContextChanged;
-            _Timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300), IsEnabled = true };
+            _Timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300), IsEnabled = false };
             _Timer.Tick += _Timer_Tick;
+            Loaded += (s, e) => _Timer.Start();
+            Unloaded += (s, e) => _Timer.Stop();
         }
 
         /// <summary>
