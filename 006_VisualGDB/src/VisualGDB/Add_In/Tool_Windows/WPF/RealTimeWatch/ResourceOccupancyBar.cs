@@ -99,9 +99,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
                             startMessage = bar.OriginalRecord.Tag + "\n";
 
                         // A record longer than the visible span cannot be fully shown. Its hint
-                        // gives the shown percentage and offers zoom out. With no span, the size
-                        // is treated as 0, so any record with nonzero length takes this branch.
-                        if (bar.OriginalRecord.Length > (ulong)(VisibleSpan?.Span.Size ?? 0))
+                        // gives the shown percentage and offers zoom out. With no span, the plain
+                        // duration hint is shown instead.
+                        if (VisibleSpan != null && bar.OriginalRecord.Length > (ulong)(VisibleSpan?.Span.Size ?? 0))
                             FloatingHint.Hint = new BasicFloatingHint(startMessage + string.Format("Duration: {0} ({1:f0}% shown)",
                                 SafeTimeUnit.FormatValue((long)bar.OriginalRecord.Length),
                                 VisibleSpan.Span.Size * 100.0 / bar.OriginalRecord.Length), "Double-click to zoom out");
@@ -145,11 +145,12 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
                             var firstStart = bar.OriginalRecords[1].Start;
                             var firstEnd = bar.OriginalRecords[0].End;
 
-                            var pixelWidth = (firstStart - firstEnd);
+                            var pixelWidth = firstStart > firstEnd ? (firstStart - firstEnd) : 0;
                             // ActualWidth / 16 scales the gap so that it spans about a quarter of
                             // a quarter of the new view. For example, a gap of 100 ticks at 800 px
                             // width gives a span of 5000 ticks.
-                            var newSize = (ulong)(pixelWidth * (ActualWidth / 4 / 4));
+                            // With no gap between the first two records, the view covers all merged records instead.
+                            var newSize = pixelWidth > 0 ? (ulong)(pixelWidth * (ActualWidth / 4 / 4)) : bar.OriginalRecords.Max(rec => rec.End) - bar.LogicalStart;
 
                             VisibleSpan.OnVisibleSpanChangingExplicitly();
                             // Math.Min keeps the start from going below zero in unsigned
