@@ -58,11 +58,13 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
                         double sum = 0, timeSum = 0;
                         for (int i = 0; i < OriginalRecords.Count; i++)
                         {
-                            // Weights each merged value by its duration, measured from the
-                            // previous record's timestamp or, for the first record, from
-                            // LogicalStart. If the durations add up to 0, the result is NaN, and
-                            // rendering treats NaN as a zero height.
-                            var duration = OriginalRecords[i].Timestamp - (i == 0 ? LogicalStart : OriginalRecords[i - 1].Timestamp);
+                            // Weights each merged value by its duration, measured from its own
+                            // timestamp (clipped to LogicalStart) to the next record's timestamp
+                            // or, for the last record, to LogicalEnd. If the durations add up to 0,
+                            // the result is NaN, and rendering treats NaN as a zero height.
+                            var start = Math.Max(OriginalRecords[i].Timestamp, LogicalStart);
+                            var end = i + 1 < OriginalRecords.Count ? OriginalRecords[i + 1].Timestamp : LogicalEnd;
+                            var duration = end - start;
                             sum += OriginalRecords[i].Value * duration;
                             timeSum += duration;
                         }
