@@ -143,9 +143,12 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 			}
 			catch (Exception ex)
 			{
-				// Without a usable debug method the remaining sections are skipped and the page
-				// keeps its previous values.
+				// Without a usable debug method the remaining sections are skipped; the saved
+				// settings are still loaded so that exporting keeps them.
 				_Page.RealTimeAnalysisError = ex.Message;
+				_Page.InstrumentedFunctionSettings = settings.DynamicAnalysisSettings.InstrumentedFunctions;
+				_Page.StackVerifierSettings = settings.DynamicAnalysisSettings.StackVerifier ?? new LanlaLix.Logic.StackVerifierSettings();
+				_Page.RealTimeWatchSettings = settings.DynamicAnalysisSettings.RealTimeWatch ?? new LanlaLix.Logic.RealTimeWatchSettings();
 				return;
 			}
 
