@@ -532,7 +532,10 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 			// Choosing the current mode again reverses the direction; choosing a new mode resets
 			// it to ascending.
 			if (mode == MessageSortMode.OriginalOrder)
+			{
 				_SortBackwards = false;
+				_SortMode = mode;
+			}
 			else if (mode == _SortMode)
 				_SortBackwards = !_SortBackwards;
 			else
@@ -632,7 +635,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 				else
 					ctx.TemporaryLines = _UncommittedLines.ArrayWhere(l=>_SelectedProjectScope?.IsMatch(l.Project) ?? true);
 
-				foreach (var l in _UncommittedLines)
+				foreach (var l in ctx.TemporaryLines ?? Array.Empty<Line>())
 				{
 					var line = l;
 					doc.AppendLine(line.Data.Text);
@@ -655,8 +658,9 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 			lock (_LineSync)
 			{
 				// LastPermanentLineCount counts source lines examined, so with a project filter
-				// the index can exceed FilteredLines; the bound check below covers that case.
-				if (index < documentCookie.LastPermanentLineCount)
+				// the committed rows are counted by FilteredLines instead.
+				int permanentRows = documentCookie.FilteredLines?.Count ?? documentCookie.LastPermanentLineCount;
+				if (index < permanentRows)
 				{
 					var lines = documentCookie.FilteredLines ?? _PermanentLines;
 					if (index >= lines.Count)
@@ -664,7 +668,7 @@ namespace VisualGDB.Backend.AdvancedBuildLogs
 					return lines[index];
 				}
 				
-				index -= documentCookie.LastPermanentLineCount;
+				index -= permanentRows;
 				if (documentCookie.TemporaryLines == null || index >= documentCookie.TemporaryLines.Length)
 					return default(Line);
 				return documentCookie.TemporaryLines[index];
