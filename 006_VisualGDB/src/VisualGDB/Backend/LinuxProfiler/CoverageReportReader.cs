@@ -22,6 +22,7 @@ namespace VisualGDB.Backend.LinuxProfiler
     public readonly  string              Name;
     private readonly byte[]              _FunctionTable;
     private readonly byte[]              _StringTable;
+    private readonly FunctionEntry[]     _FunctionsByIndex;
     public const     int                 FunctionEntrySize = 32;
     public readonly  string              FullPath;
     public           string              Summary => $"Covered {_Header.LineTotals} lines in {_Header.FunctionTotals} functions.";
@@ -62,6 +63,7 @@ namespace VisualGDB.Backend.LinuxProfiler
 
       AllFunctions = new List<FunctionEntry>(functionCount);
       for (int i = 0; i < functionCount; i++) AllFunctions.Add(new FunctionEntry(this, i));
+      _FunctionsByIndex = AllFunctions.ToArray();
       ApplyFilter();
     }
 
@@ -554,8 +556,8 @@ namespace VisualGDB.Backend.LinuxProfiler
                   // Function references hold the index shifted left by one. Bit 0 marks the last
                   // entry. Indices past the function table are dropped, not reported as errors.
                   idx = (uint) (rec >> 1);
-                  if ((long) idx < AllFunctions.Count)
-                    indices.Add(AllFunctions[(int) idx]);
+                  if ((long) idx < _FunctionsByIndex.Length)
+                    indices.Add(_FunctionsByIndex[(int) idx]);
                 } while ((rec & 1) == 0);
                 line.DeclaredFunctions = indices.ToArray();
               }
