@@ -70,5 +70,15 @@ namespace Core.Tests.Commands
             Assert.Equal("\"ls -l\"", Builder.Build("ls -l", null, null, null, CommandFlags.None).Text);
             Assert.Equal("CC=gcc make", Builder.Build("CC=gcc make", null, null, null, CommandFlags.None).Text);
         }
+
+        [Fact]
+        public void AnInteractiveCygwinBashEntersAFolderWithSpaces()
+        {
+            var definition = new VisualGDB.Wizard.Toolchains.ToolchainDefinition(false) { SourceDirMapping = new VisualGDBProjectHelpers.SourceDirMapping { PathStyle = VisualGDBProjectHelpers.GDBPathStyle.flgCygwin } };
+            var toolchain = new VisualGDB.Backend.NewToolchainEngine.ManagedToolchain(new VisualGDB.Backend.NewToolchainEngine.CustomToolchain { Toolchain = definition }, new global::BSPEngine.ToolchainSource.Other(dir), new HostFormatter.HostIdentity { Id = "local" });
+            var action = new CommandLineAction { Command = "make", Arguments = "all", WorkingDirectory = "/home/my dir" };
+            toolchain.AdjustCommandLineAction(action, VisualGDBProjectHelpers.CygwinShellMode.InteractiveBash);
+            Assert.Equal("--login -c \"cd '/home/my dir' && make all\"", action.Arguments);
+        }
     }
 }

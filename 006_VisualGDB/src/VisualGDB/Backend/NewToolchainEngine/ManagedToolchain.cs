@@ -258,7 +258,7 @@ namespace VisualGDB.Backend.NewToolchainEngine
 					// to cygdrive or MinGW form.
 					if (!initialDir.StartsWith("/"))
 						initialDir = SourceDirMapping.ConvertWindowsLikePathToCygdriveOrMinGWForm(action.WorkingDirectory, true);
-					command = "cd " + initialDir + " && ";
+					command = "cd '" + initialDir + "' && ";
 					action.WorkingDirectory = null;
 				}
 
@@ -270,7 +270,7 @@ namespace VisualGDB.Backend.NewToolchainEngine
 									   .Replace("\"", "\\\"") + "\"";
 
 				// --login must come before the -c script argument.
-				if (ComputedToolchain.ShellMode == CygwinShellMode.InteractiveBash)
+				if (shellMode == CygwinShellMode.InteractiveBash)
 					action.Arguments = "--login " + action.Arguments;
 
 				action.Command = ComputedToolchain.Location + @"\bin\bash.exe";
