@@ -61,9 +61,9 @@ namespace VisualGDB.Backend.Subsystems.Build
 			
 			public struct SectionRecord
 			{
-				public readonly ObjectFile.ElfEncoding Section;
+				public readonly ObjectFile.LoadedSection Section;
 				public readonly bool UsingLMA;
-				public SectionRecord(ObjectFile.ElfEncoding section, bool usingLMA)
+				public SectionRecord(ObjectFile.LoadedSection section, bool usingLMA)
 				{
 					this.Section = section;
 					this.UsingLMA = usingLMA;
