@@ -355,7 +355,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 	/// </summary>
 	static string ResolveLocalDirectoryMismatches(ProjectInfo2 project, MountedDirectoryEntry dir, VariableManager variables, ref bool settingsWereUpdated, RemoteHostSettings targetHost, bool makeCaseInsensitiveComparisons)
 	{
-		var localDir = dir.LocalDirectory.TrimEnd('/', '\\'); //Avoid false mismatches
+		var localDir = (dir.LocalDirectory ?? "").TrimEnd('/', '\\'); //Avoid false mismatches
 		localDir = variables.ExpandVariables(localDir);
 
 		// With no explicit host the mount's own RemoteHost is used, and a mount with neither host
@@ -390,6 +390,7 @@ class LinuxProjectSubsystem : IRemoteSession, IResourceHolder, IDisposable
 				if(!dir.SuppressPathChangeWarnings)
 					project.WriteLine($"The mounted path for {dir.RemoteDirectory} on {targetHost.HostName} has changed from {dir.LocalDirectory} to {updated}. Open VisualKernel Project Properties to verify the settings.", OutputLineType.Warning);
 				dir.LocalDirectory = updated;
+				localDir = variables.ExpandVariables(updated);
 				settingsWereUpdated = true;
 			}
 		}
