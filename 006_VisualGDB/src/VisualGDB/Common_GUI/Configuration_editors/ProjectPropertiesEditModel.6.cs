@@ -75,7 +75,11 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
             // Drops trailing slots when the new list is shorter than the old one.
             while (pages.Count > newPages.Count)
+            {
+                var removedPage = pages[pages.Count - 1] as ConfigExporter;
                 pages.RemoveAt(pages.Count - 1);
+                removedPage?.Dispose();
+            }
         }
 
         public void Dispose()
@@ -135,7 +139,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                         f.Resources["DravidorProjectContextProvider"] = null;
                         f.Resources["DravidorProjectContextProvider"] = c;
                         projectContextSource = c;
-                        canCreateProjectContext = c.CanCreateProjectContext;
+                        canCreateProjectContext = c?.CanCreateProjectContext ?? false;
                     }
                 }
             }
