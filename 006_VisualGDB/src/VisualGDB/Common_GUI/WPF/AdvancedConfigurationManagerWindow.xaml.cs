@@ -731,7 +731,7 @@ namespace VisualGDB.Common_GUI.WPF
 					UpdateSingleField(cfgObj, components, ConfigurationComponents.DebugSettings, c => c.DebugSettingsOverride, (c, v) => c.DebugSettingsOverride = v, s => s.Debug, originalConfig, originalPlatform);
 					UpdateSingleField(cfgObj, components, ConfigurationComponents.ProjectExtension, c => c.ProjectSettingsExtension, (c, v) => c.ProjectSettingsExtension = v, null, originalConfig, originalPlatform);
 					UpdateSingleField(cfgObj, components, ConfigurationComponents.BuildExtension, c => c.BuildSettingsExtension, (c, v) => c.BuildSettingsExtension = v, null, originalConfig, originalPlatform);
-					UpdateSingleField(cfgObj, components, ConfigurationComponents.DebugSettings, c => c.DebugSettingsExtension, (c, v) => c.DebugSettingsExtension = v, null, originalConfig, originalPlatform);
+					UpdateSingleField(cfgObj, components, ConfigurationComponents.DebugExtension, c => c.DebugSettingsExtension, (c, v) => c.DebugSettingsExtension = v, null, originalConfig, originalPlatform);
 					// If the platform requires another settings type, the copied override is
 					// replaced by a new default instance of that type, and the copied values are
 					// lost.
