@@ -385,7 +385,7 @@ namespace VisualGDB.Common_GUI.WPF
 				{
 					foreach(var b in p.FilteredBoards)
 					{
-						if (fqn == b.QualifiedID)
+						if (fqn != null && fqn == b.QualifiedID)
 							return b;
 					}
 				}
