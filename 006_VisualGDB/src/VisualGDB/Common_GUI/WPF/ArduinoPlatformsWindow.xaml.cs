@@ -76,7 +76,7 @@ namespace VisualGDB.Common_GUI.WPF
 			public BoardWrapper[] GetChangedBoards()
 
 			{
-				return Categories.FirstOrDefault()?.AllBoards.Where(b => b.InitiallyChecked != b.IsChecked).ToArray() ?? new BoardWrapper[0];
+				return Categories?.FirstOrDefault()?.AllBoards.Where(b => b.InitiallyChecked != b.IsChecked).ToArray() ?? new BoardWrapper[0];
 			}
 
 			public ControllerImpl(ArduinoProject2 prj)
