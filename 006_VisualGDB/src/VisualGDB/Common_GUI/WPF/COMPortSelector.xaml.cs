@@ -76,9 +76,9 @@ namespace VisualGDB.Common_GUI.WPF
             if (port != COMPort)
                 BindingTarget.SetValueOrBind(this, COMPortProperty, port, SetValueOptions.Current);
 
-            // Compares raw port names ignoring case. An empty or null choice is never flagged as
+            // Compares raw and displayed port names ignoring case. An empty or null choice is never flagged as
             // missing.
-            bool isMissing = !string.IsNullOrEmpty(port) && _COMPorts.FirstOrDefault(p => p.Port.Port?.ToLower() == port?.ToLower()) == null;
+            bool isMissing = !string.IsNullOrEmpty(port) && _COMPorts.FirstOrDefault(p => p.Port.Port?.ToLower() == port?.ToLower() || p.ToString()?.ToLower() == port?.ToLower()) == null;
             BindingTarget.SetValueOrBind(this, COMPortIsMissingProperty, isMissing, SetValueOptions.Current);
         }
 
