@@ -40,7 +40,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
 				get => new VisualGDBProjectHelpers.AndroidSourceTransferAction
 				{
 					AndroidDeviceName = DeviceName,
-					LocalDirectory = LocalDirectory,
+					LocalDirectory = UseProjectDirectory ? "$(ProjectDir)" : LocalDirectory,
 					AndroidDirectory = AndroidDirectory,
 					FileMasks = _FileMasks?.ToList() ?? new List<string>(),
 					TransferNewFilesOnly = !RetransferAll,
