@@ -205,6 +205,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
                             _Action.Condition = new CustomActionCondition();
                         else
                             _Action.Condition = null;
+                        _Controller.OnActionEdited(this);
                         OnPropertyChanged(nameof(HasCondition));
                         OnPropertyChanged(nameof(ConditionValue));
                         OnPropertyChanged(nameof(ConditionalExpression));
@@ -219,6 +220,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
                         var c = _Action?.Condition;
                         if (c != null)
                             c.Expression = value;
+                        _Controller.OnActionEdited(this);
                         OnPropertyChanged(nameof(ConditionalExpression));
                     }
                 }
@@ -231,6 +233,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
                         var c = _Action?.Condition;
                         if (c != null)
                             c.Value = value;
+                        _Controller.OnActionEdited(this);
                         OnPropertyChanged(nameof(ConditionValue));
                     }
                 }
@@ -338,6 +341,7 @@ namespace VisualGDB.Common_GUI.WPF.CustomActions
                     catch (Exception ex)
                     {
                         Error = ex.Message;
+                        _LoadedPath = null;
                         ActionList = null;
                     }
                 }
