@@ -596,6 +596,7 @@ namespace VisualGDB.Common_GUI.WPF
 					// previous item and the notifications below still fire, so the ComboBox shows
 					// it again.
 					_SelectedItem = prevValue;
+					_LastNonNullSelectedItem = prevValue;
 				}
 				catch (Exception ex)
 				{
