@@ -133,11 +133,12 @@ namespace VisualGDB.Common_GUI.WPF
 						// Bytes before the first '$', such as '+' acks, are skipped.
 						for (int i = -1; i != 0; i--)
 						{
-							// ReadByte returns -1 at end of stream, which the cast turns into
-							// 0xFF. That byte never matches '$' or '#', so a closed stream before
-							// the reply keeps the loop spinning unless the stream is closed from
-							// OnClosed.
-							byte b = (byte)stream.ReadByte();
+							// ReadByte returns -1 at end of stream, so a stream that ends before
+							// the full reply has arrived stops the test with an error.
+							int readResult = stream.ReadByte();
+							if (readResult == -1)
+								throw new Exception("The gdb stub closed the connection before sending a complete reply");
+							byte b = (byte)readResult;
 							if (!hasData)
 							{
 								if (b != '$')
