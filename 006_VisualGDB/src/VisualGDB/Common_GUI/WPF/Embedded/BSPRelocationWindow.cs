@@ -72,9 +72,9 @@ namespace VisualGDB.Common_GUI.WPF.Embedded
                         else
                         {
                             var settings = HostHelpers.DefaultContext.TeamSettings?.TeamSettings;
-                            // Reading .ID after FirstOrDefault throws a NullReferenceException
-                            // when no shared package matches. A non-null result means the package
-                            // is shared via Team Settings.
+                            // SharedPackageID is a struct, so with no match FirstOrDefault gives an
+                            // entry whose ID is null. A non-null result means the package is shared
+                            // via Team Settings.
                             var packageID = settings?.SharedPackages?.FirstOrDefault(p => p.ID == _BSP.BSP.PackageID).ID;
                             if (packageID != null)
                                 throw new UserFacingException("Cannot disable multi-version mode for a BSP that is shared via Team Settings. Please stop sharing it first.");
