@@ -22,8 +22,8 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 		}
 
 		/// <summary>
-		/// Validation failure does not set e.Cancel, so the dialog can still close with an invalid
-		/// toolchain; Run then returns a null Toolchain.
+		/// Validation failure sets e.Cancel, so the dialog stays open while the selected
+		/// toolchain is invalid.
 		/// </summary>
 		private void OKCancelBar_OKClicked(object sender, OKCancelBar.CancellableEventArgs e)
         {
@@ -34,6 +34,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
             catch (Exception ex)
             {
                 MessageDialogs.HandleException(ex);
+                e.Cancel = true;
             }
         }
 
