@@ -377,7 +377,7 @@ namespace VisualGDB.Common_GUI.WPF.Embedded.Classic
 					string normalized = values[i].Replace("$$SYS:BSP_ROOT$$", _Root);
 					// Slashes are compared as backslashes, but the unconverted string is what gets
 					// rewritten.
-					if (!normalized.Replace('/', '\\').StartsWith(commonRoot + "\\", StringComparison.InvariantCultureIgnoreCase))
+					if (!normalized.Replace('/', '\\').Equals(commonRoot, StringComparison.InvariantCultureIgnoreCase) && !normalized.Replace('/', '\\').StartsWith(commonRoot + "\\", StringComparison.InvariantCultureIgnoreCase))
 						throw new Exception(normalized + " does not start with " + commonRoot);
 					// With root C:\BSP\fw, the value C:\BSP\fw\src\a.c becomes
 					// $$SYS:FRAMEWORK_ROOT$$\src\a.c.
