@@ -425,7 +425,7 @@ namespace VisualGDB.Common_GUI.WPF
                     return;
                 _GDBHost = value;
                 OnPropertyChanged(nameof(GDBHost));
-                if (AllowChangingRemoteHost && value != null && NeedsDeployment)
+                if (updateDebuggerSettings && AllowChangingRemoteHost && value != null && NeedsDeployment)
                     _Dispatcher.BeginInvoke((Action)UpdateDebuggerSettingsWhenChangingHost);
                 using (var gate = _GDBHostPropagator.Enter())
                 {
@@ -515,10 +515,8 @@ namespace VisualGDB.Common_GUI.WPF
                                     // mode still switches to Custom, but no conversion is applied.
                                     var context = _Context as ProjectContext3 ?? throw new Exception("No project context");
                                     var converter = GdbDebugSession2.LaunchStrategy.Create(RebuildValue(), context, false, null);
-                                    if (converter == null)
-                                        return;
-
-                                    DoApplyCustomLaunchParameters(converter.TryCreateCustomParameters(context));
+                                    if (converter != null)
+                                        DoApplyCustomLaunchParameters(converter.TryCreateCustomParameters(context));
                                 }
                                 catch (Exception ex)
                                 {
