@@ -395,7 +395,7 @@ namespace VisualGDB.Common_GUI.WPF
 					ExtraSymbolFiles = value.AdditionalModuleSymbolFiles == null ? null : string.Join(";", value.AdditionalModuleSymbolFiles);
 					ModuleList = value.EnabledInTreeModules == null ? null : string.Join(";", value.EnabledInTreeModules);
 					LoadInTreeModuleSymbols = (LinuxKernelSymbolLoadMode.LoadNone != value.InTreeModuleMode);
-					LoadAllInTreeModules = (value.InTreeModuleMode == LinuxKernelSymbolLoadMode.LoadSelected);
+					LoadAllInTreeModules = (value.InTreeModuleMode == LinuxKernelSymbolLoadMode.LoadAll);
 				}
 			}
 			#endregion
