@@ -79,7 +79,10 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 					try
 					{
 						Status = new BasicStatusMessage("Querying mbed configuration...", -1);
-						Configuration = MbedConfiguration.GetConfiguration(request, cancelEvent);
+						var configuration = MbedConfiguration.GetConfiguration(request, cancelEvent);
+						if (cancelEvent.WaitOne(0))
+							return;
+						Configuration = configuration;
 						// A value or target-specific flag edited in any entry is forwarded as a
 						// settings change by E_PropertyChanged.
 						foreach(var e in Configuration.EnsureNotNull())
@@ -88,7 +91,8 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 					}
 					catch (Exception ex)
 					{
-						Status = new BasicStatusMessage(ex);
+						if (!cancelEvent.WaitOne(0))
+							Status = new BasicStatusMessage(ex);
 					}
 				}
 
@@ -144,10 +148,12 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 				{
 					// A new shared checkout is created only when the ID has changed, so an
 					// unchanged selection keeps its existing object. Clearing UsesSharedCheckout
-					// never removes settings.SharedCheckout here.
+					// removes settings.SharedCheckout.
 					if (SharedCheckoutID != settings.SharedCheckout?.ID)
 						settings.SharedCheckout = SharedCheckoutResolver.Create(SharedCheckoutID, ((ProjectContext2)_ProjectContext).ProjectDirectory);
 				}
+				else
+					settings.SharedCheckout = null;
 
 				// A toolchain that is not a ManagedToolchain, or no selection at all, leaves
 				// ToolchainID unchanged.
@@ -157,7 +163,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 
 				// Configuration entries and macros go into the pending-changes object, not the
 				// settings. If the background query has not finished, Configuration is null and
-				// nothing is stored, so edited macros are dropped as well.
+				// only edited macros are stored.
 				var cfg = ConfigurationLoader.Configuration;
 				if (cfg != null)
 				{
@@ -168,6 +174,8 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 					if(_PreprocessorMacrosChanged)
 						pending.PreprocessorMacros = PreprocessorMacros;
 				}
+				else if (_PreprocessorMacrosChanged)
+					ectx.GetPendingChangesObject<PendingMbedChanges>().PreprocessorMacros = PreprocessorMacros;
 			}
 
 			public void ImportSettings(object settingsObject, object pendingChanges)
@@ -192,7 +200,14 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 					// Entries still pending from an earlier edit are reused instead of querying
 					// the target again.
 					if (pc?.ConfigurationEntries != null)
+					{
 						ConfigurationLoader.Configuration = pc.ConfigurationEntries;
+						foreach (var entry in pc.ConfigurationEntries)
+						{
+							entry.PropertyChanged -= ConfigurationEntry_PropertyChanged;
+							entry.PropertyChanged += ConfigurationEntry_PropertyChanged;
+						}
+					}
 					else
 					{
 						var sharedCheckoutDir = SharedCheckoutResolver.GetOutputDirectory(settings.SharedCheckout, ((ProjectContext2)_ProjectContext).ProjectDirectory, false);
@@ -223,6 +238,12 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 			private void ToolchainController_PropertyChanged1(object sender, PropertyChangedEventArgs e)
 			{
 				SettingsChanged?.Invoke(this, SettingsEventArgs.Empty);
+			}
+
+			private void ConfigurationEntry_PropertyChanged(object sender, PropertyChangedEventArgs e)
+			{
+				if (e.PropertyName == nameof(MbedConfiguration.ConfigurationEntry.Value) || e.PropertyName == nameof(MbedConfiguration.ConfigurationEntry.IsTargetSpecific))
+					SettingsChanged?.Invoke(this, SettingsEventArgs.Empty);
 			}
 
 			void OnSettingsPropertyChanged(string name)
