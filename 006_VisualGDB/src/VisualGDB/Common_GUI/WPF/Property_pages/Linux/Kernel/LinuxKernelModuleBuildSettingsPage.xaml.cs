@@ -75,8 +75,8 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 				b.AdditionalMakeArguments = ExtraMakeArgs;
 				b.CrossCompilationSettings = CrossCompilerController?.Settings;
 
-				// CFLAGS are sent only as pending changes. They are not saved into b, and in the
-				// code shown _MakefileUpdatePending is only ever set to false.
+				// CFLAGS are sent only as pending changes. They are not saved into b, and
+				// _MakefileUpdatePending is set whenever CFLAGS is edited.
 				if (_MakefileUpdatePending)
 				{
 					var pendingChanges = ectx.GetPendingChangesObject<CompilerFlagsChanges>();
@@ -175,7 +175,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Linux.Kernel
 			public bool AutoDetectKernelDirectory { get => _AutoDetectKernelDirectory; set { _AutoDetectKernelDirectory = value; OnPropertyChanged("AutoDetectKernelDirectory"); } }
 			public string CustomHeaderDirectory { get => _CustomHeaderDirectory; set { _CustomHeaderDirectory = value; OnPropertyChanged("CustomHeaderDirectory"); } }
 			public string ExtraMakeArgs { get => _ExtraMakeArgs; set { _ExtraMakeArgs = value; OnPropertyChanged("ExtraMakeArgs"); } }
-			public string CFLAGS { get => _CFLAGS; set { _CFLAGS = value; OnPropertyChanged("CFLAGS"); } }
+			public string CFLAGS { get => _CFLAGS; set { _CFLAGS = value; _MakefileUpdatePending = true; OnPropertyChanged("CFLAGS"); } }
 			public bool IsAutoKernel { get => _IsAutoKernel; set { _IsAutoKernel = value; OnPropertyChanged("IsAutoKernel"); } }
 
 			public CrossCompilerSettingsController CrossCompilerController
