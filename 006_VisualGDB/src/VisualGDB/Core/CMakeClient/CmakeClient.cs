@@ -78,8 +78,8 @@ internal class CMakeApiClient : IDebugEventSource, IDisposable
 
     /// <summary>
     /// Waits up to 500 ms for the mutex, then reports waiting and also wakes on disposal or
-    /// cancellation. Any handle other than the mutex throws OperationCanceledException, which the
-    /// catch below logs.
+    /// cancellation. Any handle other than the mutex logs an OperationCanceledException and ends
+    /// the run.
     /// </summary>
     private void RunInner(EventWaitHandle cancellationEvent, object completionHint)
     {
@@ -94,12 +94,13 @@ internal class CMakeApiClient : IDebugEventSource, IDisposable
                 case 0:
                     break;
                 default:
-                    throw new OperationCanceledException();
+                    Logger.Logger4.LogException(new OperationCanceledException(), "failed to query CMake code model");
+                    return;
             }
         }
 
-        // The finally releases the mutex even on failure. If the wait above threw, the catch is
-        // never reached and the exception leaves this method.
+        // The finally releases the mutex even on failure. If the wait above ended early, the run
+        // returned before this point, so the mutex it never took is not released.
         try
         {
             using (var activeInstance = new ConfigureSession(this))
