@@ -117,10 +117,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 					// 40 and screenX2 140.
 					double screenX2 = (long)(highlightedSpan.Value.Start + highlightedSpan.Value.Size - visibleSpan.Start) * _VirtualToScreenRatio;
 
-					// Nothing more is drawn when the range lies entirely off screen or maps to
-					// zero width.
-					if (screenX2 <= screenX || screenX > ActualWidth || screenX2 < 0)
-						return;
+					// Nothing more of the range is drawn when it lies entirely off screen or maps
+					// to zero width.
+					if (!(screenX2 <= screenX || screenX > ActualWidth || screenX2 < 0))
+					{
 
 					bool lineVisible2 = false;
 					// An end beyond the right edge is clamped and its line and arrow are
@@ -167,6 +167,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 							drawingContext.DrawLine(pen, new Point(screenX, central), new Point(textStart, central));
 							drawingContext.DrawLine(pen, new Point(textStart + paddedTextWidth, central), new Point(screenX2, central));
 						}
+					}
 					}
 
 				}
