@@ -176,7 +176,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 					}
 				}
 
-				if (highlightedSpan != null)
+				if (highlightedSpan != null && typeface != null)
 				{
 					double fromX = (long)(highlightedSpan.Value.Start - visibleSpan.Start) * _VirtualToScreenRatio;
 					FitX(ref fromX);
