@@ -83,6 +83,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 			IRealTimeWatchDataSource source = DataContext as IRealTimeWatchDataSource;
 			if (source != null)
 				source.DataUpdated -= Source_DataUpdated;
+			_Timer.Stop();
 		}
 
 		void RealtimeWatchBarBase_Loaded(object sender, RoutedEventArgs e)
@@ -90,6 +91,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 			IRealTimeWatchDataSource source = DataContext as IRealTimeWatchDataSource;
 			if (source != null)
 				source.DataUpdated += Source_DataUpdated;
+			_Timer.Start();
 		}
 
 
