@@ -108,15 +108,21 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 				{
 					// A merged bar always holds at least two records, since merging adds the
 					// second record straight after creating the list.
-					ulong spaceBetween = bar.OriginalRecords[1].Start - bar.OriginalRecords[0].End;
+					ulong spaceBetween = bar.OriginalRecords[1].Start > bar.OriginalRecords[0].End
+						? bar.OriginalRecords[1].Start - bar.OriginalRecords[0].End
+						: 0;
 					// The new span is the gap between the first two records times a quarter of the
 					// pixel width in ticks; e.g. a gap of 10 at 800 px gives 10 * 50 = 500.
 					ulong addLength = (ulong)(spaceBetween * (ActualWidth / virtualTicksPerPixel / 4));
 
 					VisibleSpan.OnVisibleSpanChangingExplicitly();
-					// Math.Min keeps the start from underflowing below zero when the first record
-					// ends near the origin.
-					VisibleSpan.SetSpan(bar.OriginalRecords[0].End - Math.Min(bar.OriginalRecords[0].End, addLength / 2), addLength, Watch.TimedWatchScaleController.SpanSetReason.Explicit);
+					// Records that touch or overlap leave no gap, so the view then covers all
+					// merged records instead. Otherwise Math.Min keeps the start from underflowing
+					// below zero when the first record ends near the origin.
+					if (addLength == 0)
+						VisibleSpan.SetSpan(bar.OriginalRecords[0].Start, bar.OriginalRecords.Max(r => r.End) - bar.OriginalRecords[0].Start, Watch.TimedWatchScaleController.SpanSetReason.Explicit);
+					else
+						VisibleSpan.SetSpan(bar.OriginalRecords[0].End - Math.Min(bar.OriginalRecords[0].End, addLength / 2), addLength, Watch.TimedWatchScaleController.SpanSetReason.Explicit);
                     
                 }
                 else if (bar.OriginalRecord.Length > VisibleSpan.Span.Size)
