@@ -176,7 +176,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 
             /// <summary>
             /// For merged bars this is a duration-weighted average. Each record is weighted by the
-            /// time from the previous record's timestamp, or from LogicalStart for the first.
+            /// time it stays current, up to the next record's timestamp or LogicalEnd for the last,
+            /// counted from no earlier than LogicalStart.
             /// </summary>
             public double Value
             {
@@ -189,11 +190,13 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.RealTimeWatch
 
                         for (int i = 0; i < OriginalRecords.Count; i++)
                         {
-                            // Example: with LogicalStart 100 and records at 100 (value 2) and 130
-                            // (value 5), the durations are 0 and 30, so the average is 5. If every
-                            // duration is zero, the result is NaN, and OnRender later treats NaN
-                            // as zero height.
-                            double duration = OriginalRecords[i].Timestamp - (i == 0 ? LogicalStart : OriginalRecords[i - 1].Timestamp);
+                            // Example: with LogicalStart 100, LogicalEnd 160 and records at 100
+                            // (value 2) and 130 (value 5), the durations are 30 and 30, so the
+                            // average is 3.5. If every duration is zero, the result is NaN, and
+                            // OnRender later treats NaN as zero height.
+                            ulong recordStart = Math.Max(OriginalRecords[i].Timestamp, LogicalStart);
+                            ulong recordEnd = i == OriginalRecords.Count - 1 ? LogicalEnd : OriginalRecords[i + 1].Timestamp;
+                            double duration = recordEnd > recordStart ? recordEnd - recordStart : 0;
                             sum += OriginalRecords[i].Value * duration;
                             total += duration;
                         }
