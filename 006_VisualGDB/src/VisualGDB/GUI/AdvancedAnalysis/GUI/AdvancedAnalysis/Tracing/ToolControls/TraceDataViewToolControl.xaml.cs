@@ -534,11 +534,10 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 						double lastXIndex = 0;
 						int xIndexColumn = -1;
 						var xIdx = XIndex?.Index;
-						// The X column is looked up in the full index list while cells are read by
-						// enabled-index position, so the two agree only while no index before it
-						// is disabled.
+						// The X column is looked up among the enabled indexes, matching the
+						// position cells are read by; a suspended X index falls back to row number.
 						if (xIdx != null)
-							xIndexColumn = _Data.Indexes.IndexOf(i => i == xIdx) ?? -1;
+							xIndexColumn = Array.IndexOf(indexes, xIdx);
 						for (int i = 0; i < table.Length; i++)
 						{
 							var row = table[i];
