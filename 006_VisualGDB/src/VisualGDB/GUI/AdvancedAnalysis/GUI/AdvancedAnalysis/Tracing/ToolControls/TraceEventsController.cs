@@ -32,6 +32,7 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 				_TraceEvents = value;
 				OnPropertyChanged("EmptyHint");
 				OnPropertyChanged("EventList");
+				OnPropertyChanged("Filter");
 				OnPropertyChanged("TraceEvents");
 			}
 		}
