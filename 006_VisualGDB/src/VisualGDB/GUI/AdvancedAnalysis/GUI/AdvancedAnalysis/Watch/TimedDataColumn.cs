@@ -69,6 +69,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch
 			public void Dispose()
 			{
 				_Data.TimedDataSourceChanged -= _Data_TimedDataSourceChanged;
+				ActiveDataSource = null;
 			}
 		}
 		/// <summary>
@@ -96,7 +97,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch
 		{
 			ITimedDataSource[] sources;
 			lock (_LoadedRows)
-				sources = _LoadedRows.Select(r => r.Value.ActiveDataSource).AppendSlow(source).Distinct().WhereNotNullArray();
+				sources = _LoadedRows.Select(r => r.Value?.ActiveDataSource).AppendSlow(source).Distinct().WhereNotNullArray();
 			scaleController.OnActiveDataSourcesUpdated(sources);
 		}
 
