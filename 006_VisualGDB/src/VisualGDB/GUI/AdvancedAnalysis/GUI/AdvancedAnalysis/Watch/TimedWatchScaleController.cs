@@ -81,7 +81,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Watch
             // These edge tests use the clamped span, so a user move that hits the data edge counts
             // as being at that edge.
             bool atLeft = newSpan.Start == bounds.Minimum;
-            bool atRight = newSpan.Limit == bounds.Maximum;
+            bool atRight = newSpan.Limit >= bounds.Maximum;
 
             // User navigation away from the newest data suspends auto-scroll, and any view
             // narrower than all data suspends auto-zoom; the _Had flags remember what was
