@@ -81,6 +81,7 @@ public class TracepointCache
 	}
 	private void LoadPreferences()
 	{
+		preferencesTimestamp = FileHelper.GetLastWriteTimeOrDefault(this.preferencesFile);
 		if (File.Exists(preferencesFile))
 		{
 			try
@@ -97,6 +98,7 @@ public class TracepointCache
 	}
 	private void LoadTracepoints()
 	{
+		tracepointsTimestamp = FileHelper.GetLastWriteTimeOrDefault(this.tracepointsFile);
 		if (File.Exists(tracepointsFile))
 		{
 			try
