@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
@@ -85,14 +86,28 @@ namespace VisualGDB.LinuxKernel
                 releaseDirectory = Directory;
             if (releaseDirectory == null)
                 throw new Exception("Kernel release path is unknown");
-            // The clone is shallow. CrossCompiler is the same object in both releases, so setting
-            // its Prefix also changes the original.
+            // The clone is shallow, so CrossCompiler is copied before its Prefix is changed
+            // to keep the original untouched.
             var result = (KernelRelease)MemberwiseClone();
             result.LocalSourceDirectory = cacheTarget.GetRelativePath(releaseDirectory, result.LocalSourceDirectory);
             result.KernelBinary = cacheTarget.GetRelativePath(releaseDirectory, result.KernelBinary);
             if (CrossCompiler?.Prefix?.Contains("/") == true)
+            {
+                result.CrossCompiler = CloneViaXml(CrossCompiler);
                 result.CrossCompiler.Prefix = cacheTarget.GetRelativePath(releaseDirectory, CrossCompiler.Prefix);
+            }
             return result;
+        }
+
+        private static T CloneViaXml<T>(T obj)
+        {
+            var serializer = new XmlSerializer(typeof(T));
+            using (var writer = new StringWriter())
+            {
+                serializer.Serialize(writer, obj);
+                using (var reader = new StringReader(writer.ToString()))
+                    return (T)serializer.Deserialize(reader);
+            }
         }
 
     }
