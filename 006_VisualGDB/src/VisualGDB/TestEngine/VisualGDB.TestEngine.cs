@@ -74,7 +74,7 @@ namespace VisualGDB.TestEngine
 				TestDiscoverers = LoadedBSP.Combine(TestDiscoverers, other.TestDiscoverers);
 				TestHooks = LoadedBSP.Combine(TestHooks, other.TestHooks);
 
-				ProjectSubdirectory = LoadedBSP.Combine(ProjectSubdirectory, other.ProjectSubdirectory, " ");
+				ProjectSubdirectory = other.ProjectSubdirectory ?? ProjectSubdirectory;
 
 				AdvancedTestDiscoverers = LoadedBSP.Combine(AdvancedTestDiscoverers, other.AdvancedTestDiscoverers);
 				AttributeDiscoverers = LoadedBSP.Combine(AttributeDiscoverers, other.AttributeDiscoverers);
