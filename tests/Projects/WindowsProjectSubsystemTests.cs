@@ -83,5 +83,22 @@ namespace Core.Tests.Projects
                 session.Current.Shutdown();
             }
         }
+
+        // A property sheet's unconditioned user macros hold for every configuration; conditioned
+        // ones only for the sheet's own condition.
+        [Fact]
+        public void AnImportedPropertySheetGivesItsUnconditionedMacros()
+        {
+            File.WriteAllText(Path.Combine(dir, "macros.props"), @"<Project xmlns=""http://schemas.microsoft.com/developer/msbuild/2003""><PropertyGroup Label=""UserMacros"">
+  <Board>f4</Board><Opt Condition=""'$(Configuration)'=='Release'"">2</Opt></PropertyGroup></Project>");
+            string file = Path.Combine(dir, "demo-Debug.vgdbsettings");
+            File.WriteAllText(file, Settings.Replace("<Project ", @"<ImportedPropertySheets><ImportedPropertySheet><Path>macros.props</Path>
+    <MatchingCondition>'$(Configuration)'=='Debug'</MatchingCondition></ImportedPropertySheet></ImportedPropertySheets>
+  <Project "));
+
+            var values = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(file)).ImportedPropertySheets[0].Values;
+            Assert.Equal("f4", values["Board"]);
+            Assert.False(values.ContainsKey("Opt"));
+        }
     }
 }

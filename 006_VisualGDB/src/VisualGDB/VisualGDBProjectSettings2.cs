@@ -597,10 +597,10 @@ namespace VisualGDB
                                     //Exact matched condition
                                     var cond = ((XmlElement)prop).GetAttribute("Condition");
                                     // A property with a Condition is taken only when it equals
-                                    // MatchingCondition exactly. GetAttribute returns empty, not
-                                    // null, when absent, so unconditioned properties match only a
-                                    // null or empty MatchingCondition.
-                                    if (cond == null || s.MatchingCondition == null || cond == s.MatchingCondition)
+                                    // MatchingCondition exactly, or when MatchingCondition is null.
+                                    // GetAttribute returns empty, not null, when absent, and
+                                    // unconditioned properties are always taken.
+                                    if (string.IsNullOrEmpty(cond) || s.MatchingCondition == null || cond == s.MatchingCondition)
                                         s.Values[prop.Name] = prop.InnerText;
                                 }
                             }
