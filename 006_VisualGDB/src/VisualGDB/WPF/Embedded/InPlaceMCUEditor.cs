@@ -36,7 +36,15 @@ namespace VisualGDB.WPF.Embedded
 			public void SetBSPRoot(string value)
 			{
 				_BSPRoot = value?.Replace('/', '\\');
-				ApplyMCU();
+				try
+				{
+					_SettingsLoadInProgress++;
+					ApplyMCU();
+				}
+				finally
+				{
+					_SettingsLoadInProgress--;
+				}
 			}
 
 			/// <summary>
@@ -164,9 +172,12 @@ namespace VisualGDB.WPF.Embedded
 				ldFlags.LinkerScript = null;
 				var ldFlagsStr = ldFlags.LDFLAGS;
 				// The "same as CFLAGS" flags are set before the flag text. Matching text only
-				// ticks the box and leaves the old LDFLAGS or ASFLAGS value in place.
+				// ticks the box and also copies the matching text into LDFLAGS or ASFLAGS.
 				if (ldFlagsStr == mcu.CompilationFlags.CFLAGS)
+				{
 					LDFLAGSSameAsCFLAGS = true;
+					LDFLAGS = ldFlagsStr;
+				}
 				else
 				{
 					LDFLAGSSameAsCFLAGS = false;
@@ -174,7 +185,10 @@ namespace VisualGDB.WPF.Embedded
 				}
 
 				if (mcu.CompilationFlags.ASFLAGS == mcu.CompilationFlags.CFLAGS)
+				{
 					ASFLAGSSameAsCFLAGS = true;
+					ASFLAGS = mcu.CompilationFlags.ASFLAGS;
+				}
 				else
 				{
 					ASFLAGSSameAsCFLAGS = false;
@@ -207,14 +221,14 @@ namespace VisualGDB.WPF.Embedded
 			}
 
 			/// <summary>
-			/// Every property change raises SettingsChanged directly, without checking the load
-			/// counter. Changing CFLAGS then copies it into LDFLAGS and ASFLAGS while their "same
+			/// Every property change raises SettingsChanged through OnSettingsChanged, which checks
+			/// the load counter. Changing CFLAGS then copies it into LDFLAGS and ASFLAGS while their "same
 			/// as" boxes are ticked.
 			/// </summary>
 			protected override void OnPropertyChanged(string name)
 			{
 				base.OnPropertyChanged(name);
-				SettingsChanged?.Invoke(this, EventArgs.Empty);
+				OnSettingsChanged(this, EventArgs.Empty);
 
 				if (name == "CFLAGS")
 				{
