@@ -130,13 +130,17 @@ namespace VisualGDB.WPF.IntegrationTests
 
         private void Steps_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
-            // Incremental updates only add numbers from inserted CreateBreakpoint steps; removed
-            // or replaced steps leave their numbers in the list until the next full rebuild.
+            // Incremental updates only add numbers from inserted CreateBreakpoint and CreateTimeLabel
+            // steps; removed or replaced steps leave their numbers in the list until the next full rebuild.
             if (e != null)
             {
                 foreach (var s in e.NewItems.EnsureNotNull().OfType<TestStep.CreateBreakpoint>())
                 {
                     AllBreakpointNumbers.Add(s.BreakpointNumber);
+                }
+                foreach (var s in e.NewItems.EnsureNotNull().OfType<TestStep.CreateTimeLabel>())
+                {
+                    AllTimeLabelNumbers.Add(s.LabelNumber);
                 }
             }
             else
