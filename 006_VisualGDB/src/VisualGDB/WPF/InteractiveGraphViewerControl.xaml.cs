@@ -362,12 +362,12 @@ namespace VisualGDB.WPF
                         if (tokens.Length < 1)
                             continue;
                         // A numeric time is used as is; otherwise a TimeSpan such as "00:01:30" is
-                        // used in milliseconds (90000), and rows with neither form are skipped.
+                        // used in seconds (90), and rows with neither form are skipped.
                         if (!double.TryParse(tokens[0].Trim(), out var time))
                         {
                             if (!TimeSpan.TryParse(tokens[0].Trim(), out var ts))
                                 continue;
-                            time = ts.TotalMilliseconds;
+                            time = ts.TotalSeconds;
                         }
 
                         const string linePrefix = "line ";
