@@ -72,7 +72,7 @@ namespace VisualGDB.WPF
 								skippedOffset = so;
 							else
 							{
-								slice = Enumerable.Repeat((byte)0, (int)skippedOffset).Concat(slice).ToArray();
+								slice = Enumerable.Repeat((byte)0, (int)so).Concat(slice).ToArray();
 							}
 						}
 						progress?.ReportTaskProgress(start, size, null);
