@@ -57,6 +57,7 @@ namespace VisualGDB.WPF.Profiler
 			readonly AnnotationSource _AnnotationSource;
 			ProjectContext4 _MappingContext;
 			bool _ShortenCppNames;
+			CallTreeProfile.Reader _DisplayedTree;
 
 			public ControllerImpl(FunctionTreeViewerWrapper functionTreeViewerWrapper, ProfilerReportFile file)
 			{
@@ -101,7 +102,7 @@ namespace VisualGDB.WPF.Profiler
 				// instrumented lines.
 				HasInterruptHandlers = file.IsInstrumentationReport && !file.HasInstrumentedLines;
 
-				_TreeViewer.SortModeChanged += (mode) => { OnPropertyChanged(nameof(CurrentSortMode)); };
+				_TreeViewer.SortModeChanged += OnSortModeChanged;
 
 				// Time-based sort modes apply only to instrumentation reports; the two
 				// sample-count modes are always offered.
@@ -121,6 +122,11 @@ namespace VisualGDB.WPF.Profiler
 				// Setting ViewMode rebuilds the list again with the main-function filter.
 				if (_File.FunctionLevelTree.HasMainFunction)
 					ViewMode = ProfilingReportViewMode.TreeFromMain;
+			}
+
+			void OnSortModeChanged(FunctionTreeSortMode mode)
+			{
+				OnPropertyChanged(nameof(CurrentSortMode));
 			}
 
 			public void GoToNodeByInternalIndex(int nodeIndex)
@@ -262,7 +268,7 @@ namespace VisualGDB.WPF.Profiler
 				{
 					CallTreeProfile.Reader.Node selectedNode = _TreeViewer.SelectedNode as CallTreeProfile.Reader.Node;
 					if (selectedNode != null)
-						selection = EffectiveTree.GetNodeStack(selectedNode.Index);
+						selection = (_DisplayedTree ?? EffectiveTree).GetNodeStack(selectedNode.Index);
 				}
 
 				INodeFilter filter = null;
@@ -280,6 +286,7 @@ namespace VisualGDB.WPF.Profiler
 
 				var tree = EffectiveTree;
 				_TreeViewer.SetNodeList(tree, _ShowLineNodes, false, filter, tree.HasNoInclusiveSamples, _ShortenCppNames);
+				_DisplayedTree = tree;
 
 				if (selection != null)
 					_TreeViewer.ExpandAndSelectNode(selection);
@@ -300,6 +307,7 @@ namespace VisualGDB.WPF.Profiler
 
 			public void Dispose()
 			{
+				_TreeViewer.SortModeChanged -= OnSortModeChanged;
 				_AnnotationSource?.Dispose();
 				_MappingContext?.Dispose();
 			}
@@ -433,7 +441,7 @@ namespace VisualGDB.WPF.Profiler
 
 		private void TreeViewer_FormatTime(object s, FunctionTreeViewer.FormatTimeEventArgs e)
 		{
-			Controller.FormatTime(e);
+			Controller?.FormatTime(e);
 		}
 
 		public void Dispose()
