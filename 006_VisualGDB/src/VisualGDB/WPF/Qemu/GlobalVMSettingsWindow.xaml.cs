@@ -152,7 +152,9 @@ namespace VisualGDB.WPF.Qemu
 					var curVMBase = Engine.BaseVMDirectory;
 					// A change is reported only when a previous base folder existed and differs,
 					// ignoring case. A first-time setting does not count as a change.
-					if (curVMBase != null && !PathUtils.FilesAreEqual_IgnoreCase(curVMBase, VMBaseDirectory))
+					if (curVMBase == null)
+						Engine.BaseVMDirectory = VMBaseDirectory;
+					else if (!PathUtils.FilesAreEqual_IgnoreCase(curVMBase, VMBaseDirectory))
 					{
 						changed = true;
 						Engine.BaseVMDirectory = VMBaseDirectory;
