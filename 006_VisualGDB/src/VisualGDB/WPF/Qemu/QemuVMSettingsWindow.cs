@@ -87,7 +87,7 @@ namespace VisualGDB.WPF.Qemu
 					Acceleration = EnumConverter<AccelerationEnum>.Default.ParseOrNull(_ExistingSettings.Acceleration) ?? AccelerationEnum.Auto;
 					// The saved ID is matched against KnownVideoDrivers. A null ID matches the
 					// "(default)" entry.
-					VideoDriver = KnownVideoDrivers.First(d => d.ID == _ExistingSettings.VideoDriver);
+					VideoDriver = KnownVideoDrivers.FirstOrDefault(d => d.ID == _ExistingSettings.VideoDriver) ?? new KnownVideoDriver(_ExistingSettings.VideoDriver);
 
 					foreach (var disk in _ExistingSettings.Disks.EnsureNotNull())
 						StorageDevices.Add(new StorageDevice(disk));
@@ -648,11 +648,11 @@ namespace VisualGDB.WPF.Qemu
 
 				public NewHDDController(string vmDir, string vmName, QemuVirtualMachineProvider mgr, HashSet<string> pendingImageFiles)
 				{
+					_PendingImageFiles = pendingImageFiles;
 					_VMManager = mgr;
 					KnownFormat = KnownFormats[0];
 					_VMName = vmName;
 					Directory = vmDir;
-					_PendingImageFiles = pendingImageFiles;
 				}
 
 				public string WindowTitle => "New Disk Image...";
@@ -935,6 +935,7 @@ namespace VisualGDB.WPF.Qemu
 							if (!osDisk.IsEdited)
 							{
 								osDisk.ImagePath = PathUtils.Combine(VMDirectory, OSDiscPath, false);
+								osDisk.IsEdited = false;
 								var index = StorageDevices.IndexOf(osDisk);
 								// The installer disc is kept first in the list.
 								if (index != 0)
