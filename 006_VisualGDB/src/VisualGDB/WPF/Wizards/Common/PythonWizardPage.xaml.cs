@@ -287,6 +287,8 @@ namespace VisualGDB.WPF.Wizards.Common
 				base.OnPropertyChanged(name);
 				if (name == nameof(PythonExe) || name == nameof(IncludeDirectory))
 					_WizardSettings = null;
+				else if (name == nameof(CppAndPython) && _WizardSettings != null)
+					_WizardSettings.StepAndBreakpointSupport = CppAndPython;
 			}
 
 			internal void MapPath(MapPathEventArgs e)
