@@ -161,6 +161,7 @@ namespace VisualGDB.WPF.Wizards.Common
 				// session, and a null result is treated as a read failure.
 				if (!ZalmeZa.Commands.RemoteHostSettings.IsValid(_BuildHost))
 				{
+					path = PathUtils.ResolveAgainstDirectory(SourceDirectory, path, false);
 					if (!System.IO.File.Exists(path))
 						throw new System.Exception("Missing toolchain file: " + path);
 					contents = System.IO.File.ReadAllText(path);
