@@ -214,7 +214,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 			private void ToolchainController_PropertyChanged(object sender, PropertyChangedEventArgs e)
 			{
 				RaiseInputsValidChangedEvent();
-				if (_Preferences.DefaultIDFVersion != null)
+				if (_Preferences.DefaultIDFVersion != null && SelectedCheckout == null)
 					SelectedCheckout = new IDFCheckout(){Version= _Preferences.DefaultIDFVersion };
 
 				// Built even when SelectedToolchain is null. Code that reads _ToolchainInfo relies
@@ -275,6 +275,7 @@ namespace VisualGDB.WPF.Wizards.Embedded.ESPIDF
 				{
 					_UsesCMake = value;
 					OnPropertyChanged(nameof(UsesCMake));
+					OnPropertyChanged(nameof(ShowCMakeWarning));
 					// Toggling CMake re-runs the whole toolchain refresh, because the warning text
 					// for stand-alone toolchains depends on UsesCMake.
 					ToolchainController_PropertyChanged(ToolchainController, new PropertyChangedEventArgs(nameof(ToolchainController.SelectedToolchain)));
