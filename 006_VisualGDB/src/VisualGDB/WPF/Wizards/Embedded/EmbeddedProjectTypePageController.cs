@@ -218,7 +218,7 @@ namespace VisualGDB.WPF.Wizards.Embedded
 				NewProjectSubsystem = (NewEmbeddedProjectSubsystem)ps;
 				// Presets the existing-project sub-choice from the remembered subsystem.
 				RadioButtons.ExistingMake = ((NewEmbeddedProjectSubsystem)ps) == NewEmbeddedProjectSubsystem.Make;
-				RadioButtons.ExistingMSBuild = ((NewEmbeddedProjectSubsystem)ps) == NewEmbeddedProjectSubsystem.CMake;
+				RadioButtons.ExistingMSBuild = ((NewEmbeddedProjectSubsystem)ps) == NewEmbeddedProjectSubsystem.MSBuild;
 				// The language standard list depends on the test framework, so both are refreshed
 				// after the subsystem is set.
 				UpdateLanguageStandard();
