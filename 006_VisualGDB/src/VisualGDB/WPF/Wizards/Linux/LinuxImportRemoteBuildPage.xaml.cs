@@ -316,6 +316,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 					}
 					else
 					{
+						path = ReplaceKnownVars(path);
 						if(string.IsNullOrEmpty(path) || System.IO.Path.IsPathRooted(path))
 							return;
 						path = System.IO.Path.Combine(ReplaceKnownVars(BuildDirectory), path);
