@@ -44,12 +44,11 @@ namespace VisualGDB.WPF.Wizards.Linux
 				else
 					return "Please select how to bulid your project";
 
-				// The gdbserver checks run after every build mode, so they also apply when
-				// building on Windows.
-				if (UseGdbserver && !RemoteHostSettings.IsValid(DeploymentComputer))
+				// The gdbserver checks do not apply when building on Windows.
+				if (!BuildOnWindows && UseGdbserver && !RemoteHostSettings.IsValid(DeploymentComputer))
 					return "Please select a deployment computer";
 
-				if (UseGdbserver && string.IsNullOrEmpty(RemoteDeploymentPath))
+				if (!BuildOnWindows && UseGdbserver && string.IsNullOrEmpty(RemoteDeploymentPath))
 					return "Please specify a deployment directory";
 
 				return null;
