@@ -262,7 +262,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
       public override string CheckInputsAndReturnErrorIfAny()
       {
         // Direct SSH access needs no verified mapping, so it passes without the checks below.
-        if (UseDirectSSHAccess)
+        if (StoreOnLinux && UseDirectSSHAccess)
           return null;
 
         if (!StoreOnWindows && !StoreOnLinux && !UseCustomPaths)
