@@ -429,6 +429,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 						catch (Exception ex)
 						{
 							MessageDialogs.HandleException(ex);
+							throw new OperationCanceledException();
 						}
 					}
 				}
