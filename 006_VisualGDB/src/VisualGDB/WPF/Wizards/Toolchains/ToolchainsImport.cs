@@ -78,7 +78,7 @@ namespace VisualGDB.WPF.Wizards.Toolchains
 					var path = System.IO.Path.Combine(_Location.Directory, "CustomToolchain.xml");
 					XmlTools.SaveObject(MutableToolchain, path);
 				}
-				catch (IOException)
+				catch (System.Exception ex) when (ex is IOException || ex is System.UnauthorizedAccessException)
 				{
 					// If the build directory cannot be written, the link is created with this flag
 					// set, and the toolchain keeps its absolute location.
