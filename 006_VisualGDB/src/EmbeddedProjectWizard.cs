@@ -779,7 +779,7 @@ public class EmbeddedProjectWizard : ProjectWizardBase
                 if (m.Imported3rdPartyProject.Configurations?.Length == 1)
                     importedSettings = m.Imported3rdPartyProject.Configurations[0].Settings;
                 else
-                    importedSettings = m.Imported3rdPartyProject.Configurations?.FirstOrDefault(c => c.Name == cfg.Name)?.Settings;
+                    importedSettings = m.Imported3rdPartyProject.Configurations?.FirstOrDefault(c => c.Name == cfg?.Name)?.Settings;
 
                 if (importedSettings != null)
                     flags = flags.Merge(ImportedProjectHelper.CreateToolFlags(importedSettings, dictionaryForComputingDefaultValues, projectDir, true));
@@ -859,6 +859,8 @@ public class EmbeddedProjectWizard : ProjectWizardBase
             result.Imported3rdPartyProject = projectTypePage.ImportedProject;
             result.PlaceAllObjectFilesTogether = projectTypePage.PlaceAllObjectFilesTogether;
 
+            result.VSProjectDirectory = solutionPath;
+            result.ProjectNameBase = projectPath;
             if (result.Imported3rdPartyProject != null)
             {
                 if (result.ProjectType == EmbeddedProjectType.Imported3rdParty)

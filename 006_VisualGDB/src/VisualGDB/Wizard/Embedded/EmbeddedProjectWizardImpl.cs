@@ -581,7 +581,7 @@ namespace VisualGDB.Wizard.Embedded
                 {
                     // With several imported configurations, this expects a configuration object
                     // for the name match. A single configuration applies to all.
-                    var cfg = data.Imported3rdPartyProject.Configurations?.Length == 1 ? data.Imported3rdPartyProject.Configurations[0] : data.Imported3rdPartyProject.Configurations.FirstOrDefault(x => x.Name == c.GetConfigurationName());
+                    var cfg = data.Imported3rdPartyProject.Configurations?.Length == 1 ? data.Imported3rdPartyProject.Configurations[0] : data.Imported3rdPartyProject.Configurations?.FirstOrDefault(x => x.Name == c?.GetConfigurationName());
                     if (cfg?.Settings != null)
                         flags = flags.Merge(ImportedProjectHelpers.ToMSBuildResultToolFlags(cfg.Settings, vars, dir));
                 }
@@ -642,6 +642,11 @@ namespace VisualGDB.Wizard.Embedded
                         data.ProjectNameBase = data.Imported3rdPartyProject.ProjectName ?? Path.GetFileNameWithoutExtension(data.Imported3rdPartyProject.OriginalProjectFile);
                     else
                         data.ProjectNameBase = ProjectNameBase;
+                }
+                else
+                {
+                    data.VSProjectDirectory = vsProjectDirectory;
+                    data.ProjectNameBase = ProjectNameBase;
                 }
             };
 
