@@ -166,6 +166,9 @@ namespace VisualGDB.Wizard.Embedded
 		/// <summary>Generated directory recordset for source project sources (if any).</summary>
 		private VirtualDirRecord _AllSourceFiles;
 
+		/// <summary>GUID shared by all configurations of the generated CMake project.</summary>
+		private Guid _CMakeProjectGUID;
+
 		/// <summary>Target project template (if using project template).</summary>
 		public EmbeddedUserProjectTemplate ProjectTemplate;
 
@@ -262,15 +265,17 @@ namespace VisualGDB.Wizard.Embedded
 
 			BuildSubsystemSettingsBase bld;
 
-			// Each CMake project gets a fresh GUID, so calling this once per configuration
-			// produces different GUIDs for Debug and Release.
+			// The CMake project GUID is generated once and reused, so Debug and Release
+			// share the same GUID.
 			if (EffectiveProjectSubsystem == NewEmbeddedProjectSubsystem.CMake)
 			{
+				if (_CMakeProjectGUID == Guid.Empty)
+					_CMakeProjectGUID = Guid.NewGuid();
 				bld = new CMakeBuildSubsystemSettings
 				{
 					ProjectModeSettings = new CMakeBuildSubsystemSettings.CMakeProjectModeSettings
 					{
-						ProjectGUID = Guid.NewGuid(),
+						ProjectGUID = _CMakeProjectGUID,
 					},
 					ToolchainID = MCUSettings.SelectedMCU.BSP.Toolchain.Key,
 					BinaryDirectory = ProjectBase.BuildDirectoryPlaceholderIDE,
