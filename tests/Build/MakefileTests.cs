@@ -10,5 +10,15 @@ namespace Core.Tests.Build
             var makefile = new Makefile("Makefile", new[] { "A := 1", "  = x", "B := 2" });
             Assert.Equal("A := 1\r\n  = x\r\nB := 2\r\n", makefile.ToString());
         }
+
+        [Fact]
+        public void OnlyToolsInsideTheToolchainFolderUseTheRootVariable()
+        {
+            var toolchain = new VisualGDB.Wizard.Toolchains.ToolchainDefinition(false) { Location = @"C:\gcc" };
+            Assert.Equal("$(TOOLCHAIN_ROOT)/bin/gcc.exe", toolchain.FixSlashesAndSubstituteRoot(@"C:\gcc\bin\gcc.exe"));
+            Assert.Equal("C:/gcc-arm/bin/gcc.exe", toolchain.FixSlashesAndSubstituteRoot(@"C:\gcc-arm\bin\gcc.exe"));
+            toolchain.Location = null;
+            Assert.Equal("C:/gcc/bin/gcc.exe", toolchain.FixSlashesAndSubstituteRoot(@"C:\gcc\bin\gcc.exe"));
+        }
     }
 }

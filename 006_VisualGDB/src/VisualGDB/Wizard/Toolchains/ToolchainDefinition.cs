@@ -209,7 +209,7 @@ namespace VisualGDB.Wizard.Toolchains
 			// Non-short-circuit '&'; both operands are plain bools, so the result equals '&&'.
 			if (!UnixSystem & defineToolchainRootVariable)
 			{
-				string wizLoc = Location;
+				string wizLoc = Location ?? "";
 				// Quoting happens before the slash conversion, so the quoted value is what ends up
 				// in TOOLCHAIN_ROOT and in ToolchainDirMarker substitutions below.
 				if (wizLoc.Contains(" "))
@@ -418,7 +418,8 @@ namespace VisualGDB.Wizard.Toolchains
 			if (!UnixSystem)
 			{
 				string possibleRoot = Location?.Replace('\\', '/') ?? "";
-				if (toolPath.StartsWith(possibleRoot, StringComparison.InvariantCultureIgnoreCase))
+				if (possibleRoot != "" && toolPath.StartsWith(possibleRoot, StringComparison.InvariantCultureIgnoreCase) &&
+					(possibleRoot.EndsWith("/") || toolPath.Length == possibleRoot.Length || toolPath[possibleRoot.Length] == '/'))
 					toolPath = substPrefix + toolPath.Substring(possibleRoot.Length);
 			}
 
