@@ -110,14 +110,14 @@ namespace VisualGDBProjectHelpers
 		}
 
 		/// <summary>
-		/// Registers each extra variable under its per-user value, which is null unless a per-user
-		/// override has been loaded.
+		/// Registers each extra variable under its effective value: the per-user override when one
+		/// has been loaded, otherwise the stored value.
 		/// </summary>
 		public virtual void RegisterVariables(IVariableExpander2 varAdder)
 		{
 			if (AdditionalBuildVariables != null)
 				foreach (var v in AdditionalBuildVariables)
-					varAdder.AddVariable(v.Name, v.PerUserValue);
+					varAdder.AddVariable(v.Name, v.EffectiveValue);
 		}
 	}
 
