@@ -56,7 +56,7 @@ internal class FolderItem : FileItemBase
 				// A null filter admits every entry; only an explicit false from the filter hides
 				// one.
 				if (_Descriptor.Filter?.Invoke(new FolderEntryInfo { IsDirectory = true, Name = System.IO.Path.GetFileName(path) }) != false)
-					childFolders.Add(new FolderDescriptor { Filter = _Descriptor.Filter, Location = path });
+					childFolders.Add(new FolderDescriptor { Filter = _Descriptor.Filter, Location = path, DisplayName = System.IO.Path.GetFileName(path) });
 			}
 		}
 		catch { }

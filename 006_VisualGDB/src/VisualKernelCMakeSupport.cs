@@ -82,7 +82,7 @@ internal class FolderItem : SourceItemBase
                 // The same filter is passed down to each subfolder entry, so it applies at every
                 // depth; a null filter admits everything.
                 if (entry.Filter == null || entry.Filter(new ChildDescriptor { IsFolder = true, Name = System.IO.Path.GetFileName(path) }))
-                    item.Add(new FolderEntry { Filter = entry.Filter, Path = path });
+                    item.Add(new FolderEntry { Filter = entry.Filter, Path = path, Name = System.IO.Path.GetFileName(path) });
             }
         }
         catch { }
