@@ -46,6 +46,8 @@ namespace VisualTTY.Backend
 			// The UI flags start from the stored settings. UpdateSettingsFieldsOrThrow writes them
 			// back on Connect.
 			UseConnectProxy = !string.IsNullOrEmpty(_Settings.ProxyServer);
+			if (UseConnectProxy)
+				Proxy = (string.IsNullOrEmpty(_Settings.ProxyAuth) ? "" : _Settings.ProxyAuth + "@") + _Settings.ProxyServer + ":" + _Settings.ProxyPort;
 			ConnectionAlias = _Settings.ConnectionAlias;
 			HasAlias = !string.IsNullOrEmpty(_Settings.ConnectionAlias);
 			HasCustomSSHKeyFile = !string.IsNullOrEmpty(_Settings.ExplicitKeyFile);
@@ -138,7 +140,7 @@ namespace VisualTTY.Backend
 				throw new Exception("'localhost' is not a valid name for a remote Linux machine.\nIf you are using containers/WSL, consider using the IP address instead, or specifying the port explicitly (e.g. 'localhost:22')");
 			if(String.IsNullOrEmpty(_Settings.UserName))
 				throw new Exception("The user name cannot be empty!");
-			if (!string.IsNullOrEmpty(_Settings.ExplicitKeyFile) && !File.Exists(_Settings.ExplicitKeyFile))
+			if (HasCustomSSHKeyFile && !string.IsNullOrEmpty(CustomSSHKeyFile) && !File.Exists(CustomSSHKeyFile))
 				throw new Exception("The specified OpenSSH key file does not exist!");
 
 			// This can throw, for example when the proxy is enabled but empty, before any progress
