@@ -53,7 +53,7 @@ using MeldeTia.Tools;
 					if (lvFiles.SelectedItems == null || lvFiles.SelectedItems.Count == 0)
 						return null;
 					if (CurrentDirectory == "/")
-						return lvFiles.SelectedItems[0].Text;
+						return "/" + lvFiles.SelectedItems[0].Text;
 					else
 						return CurrentDirectory + "/" + lvFiles.SelectedItems[0].Text;
 				}
@@ -119,6 +119,8 @@ using MeldeTia.Tools;
 			{
 				ILogSession session = null;
 				handler.Invoke ("pwd", "", ref session);
+				if (session == null)
+					return null;
 
 				using (session) {
 					if (session.TryWrite (5000)) {
@@ -617,6 +619,7 @@ using MeldeTia.Tools;
 
 				string newDir = CurrentDirectory + "/" + lvFiles.SelectedItems[0].Text;
 				
+				DialogResult = DialogResult.None;
 				LoadDirectory (newDir);
 			}
 
