@@ -21,6 +21,7 @@ public class WizardPageList : DpiAwareUserControl
 	{
 		public int PageIndex;
 		public PageBase Page;
+		public PageBase.PageEventHandler StatusHandler;
 		private bool m_bHighlighted;
 
 		/// <summary>
@@ -108,6 +109,8 @@ public class WizardPageList : DpiAwareUserControl
 		// Create the child items
 		foreach( PageLinkLabel item in m_vecPages )
 		{
+			item.Page.ValidityChanged -= new EventHandler(OnPageValidityChanged);
+			item.Page.StatusChanged -= item.StatusHandler;
 			item.Dispose();
 		}
 		m_vecPages.Clear();
@@ -147,7 +150,8 @@ public class WizardPageList : DpiAwareUserControl
 			item.ValidityChanged += new EventHandler(OnPageValidityChanged);
 
 			theListener.pageIndex = i;
-			item.StatusChanged += new PageBase.PageEventHandler(theListener.HandleStatusChanged);
+			tmp.StatusHandler = new PageBase.PageEventHandler(theListener.HandleStatusChanged);
+			item.StatusChanged += tmp.StatusHandler;
 
 			nLastBottom = tmp.Bottom + 1;
 
