@@ -122,7 +122,7 @@ public class AutoCompleteTextBox: TextBox, IWindowHost
             }
             else if (selectionStart < i)
             {
-                SelectionStart = i;
+                SelectionStart = value.Length;
             }
             else
             {
@@ -149,6 +149,7 @@ public class AutoCompleteTextBox: TextBox, IWindowHost
             {
                 hintPopup.Hide();
             }
+            base.OnTextChanged(e);
             return;
         }
 
