@@ -98,6 +98,7 @@ class ClangFormatConfiguration
       public override ConfigEntry Clone() =>
         (ConfigEntry) new SectionEntry()
         {
+          Key = this.Key,
           Children = ((IEnumerable<ConfigEntry>) this.Children).Select<ConfigEntry, ConfigEntry>((Func<ConfigEntry, ConfigEntry>)(e => e.Clone())).ToArray<ConfigEntry>()
         };
 

@@ -87,5 +87,14 @@ namespace Core.Tests.Tools
             Assert.Equal("AfterEnum : true", ((Entry.SectionEntry)resolved[1]).Children.Single().ToString());
             Assert.Throws<ArgumentNullException>(() => user.CreateOverlay(null));
         }
+
+        [Fact]
+        public void ASectionInsideASectionTheUserLeftOutKeepsItsKey()
+        {
+            var baseStyle = new ClangFormatConfiguration();
+            baseStyle.Entries.Add(new Entry.SectionEntry { Key = "Outer", Children = new Entry[] { new Entry.SectionEntry { Key = "Inner", Children = new Entry[] { Scalar("A", "1") } } } });
+            var overlay = new ClangFormatConfiguration().CreateOverlay(baseStyle);
+            Assert.Equal("Inner", ((Entry.SectionEntry)overlay.Entries.Single()).Children.Single().Key);
+        }
     }
 }
