@@ -423,10 +423,12 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
             // A new configuration starts only after the previous one reports that it was
             // cancelled, through ScheduleConfiguration, so two processes never share the working
             // directory.
+            restartPending = true;
             previous.Cancel(ScheduleConfiguration);
             return;
         }
-        StartConfiguration();
+        if (!restartPending)
+            StartConfiguration();
     }
 
     private void StartConfiguration()
@@ -606,11 +608,13 @@ internal partial class KernelProject : CommonProjectImpl, IUnderlyingProjectEx, 
     {
     }
 
+    bool restartPending;
+
     private void ScheduleConfiguration()
     {
         // Called from the cancel callback of the old process, so the restart is moved to the UI
         // thread.
-        IdeHost.BeginInvoke(StartConfiguration, false);
+        IdeHost.BeginInvoke(() => { restartPending = false; StartConfiguration(); }, false);
     }
 
     public class DefaultConfigOption : ProjectOption

@@ -604,9 +604,10 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IAsyncLifecycle, 
 		{
 			o1?.k("Cancelling previous configuration process...");
 			sk.l -= new EventHandler<sk2.h>(OnConfigurationProgress);
+			restartPending = true;
 			sk.k(new Action(RestartConfiguration));
 		}
-		else
+		else if (!restartPending)
 		{
 			StartConfiguration();
 		}
@@ -675,13 +676,15 @@ internal partial class LinuxKernelProject : IProjectHost, b81, IAsyncLifecycle, 
 		q1(a, b);
 	}
 
+	bool restartPending;
+
 	/// <summary>
 	/// Marshals the restart back through ExtensionHost.w1, since the cancellation callback may
 	/// arrive on another thread.
 	/// </summary>
 	private void RestartConfiguration()
 	{
-		ExtensionHost.w1(new System.Threading.ThreadStart(StartConfiguration), false);
+		ExtensionHost.w1(new System.Threading.ThreadStart(() => { restartPending = false; StartConfiguration(); }), false);
 	}
 
 	public override string[] GetExtraFiles(string a)

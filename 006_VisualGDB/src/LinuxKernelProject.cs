@@ -683,11 +683,13 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IAsyncL
             generation.GenerationCompleted -= generation_CheckAutogenStatus;
             // Returning here avoids starting a second run while the old one is still shutting
             // down.
+            restartPending = true;
             generation.Cancel(StartConfigurationOnThread);
             return;
         }
 
-        RegenerateUnderlyingProjectImpl();
+        if (!restartPending)
+            RegenerateUnderlyingProjectImpl();
     }
 
     /// <summary>
@@ -864,8 +866,10 @@ internal partial class LinuxKernelProject : ProjectBase, ICommandSource, IAsyncL
         DownloadKernel(_osVersionInfo, true);
     }
 
+    bool restartPending;
+
     private void StartConfigurationOnThread()
     {
-        DebugLog.StartThread(RegenerateUnderlyingProjectImpl, false);
+        DebugLog.StartThread(() => { restartPending = false; RegenerateUnderlyingProjectImpl(); }, false);
     }
 }

@@ -493,13 +493,15 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IAsyncLi
             previous.Completed -= DoneBuilding;
             // A new context is only created after the previous process has finished cancelling, so
             // two configuration runs never share the context.
+            restartPending = true;
             previous.CancelAndThen(RestartInBackground);
             // Returns early because RestartInBackground creates the context and build process
             // itself.
             return;
         }
 
-        CreateProjectContextAndBuildManager();
+        if (!restartPending)
+            CreateProjectContextAndBuildManager();
     }
 
     /// <summary>Creates a project context and a build process from it using the current VisualGDB project settings.</summary>
@@ -674,9 +676,11 @@ internal partial class KernelProject : ProjectBase, IProjectDescriptor, IAsyncLi
         DownloadKernel(_projectContext, true);
     }
 
+    bool restartPending;
+
     void RestartInBackground()
     {
-        Services.RunInBackground(CreateProjectContextAndBuildManager, false);
+        Services.RunInBackground(() => { restartPending = false; CreateProjectContextAndBuildManager(); }, false);
     }
 
     public class DefaultConfiguration : IFileSource

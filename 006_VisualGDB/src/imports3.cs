@@ -108,8 +108,8 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 				MessageDialogs.ShowInfo("The kernel tree has been downloaded successfully");
 			}else
 			{
-				// The image is saved under a relative local path built from the project name,
-				// while the remote path uses forward slashes.
+				// The image is saved in the local source directory (ProjectName), while the remote
+				// path uses forward slashes.
 				string a0=c.ProjectName+@"\vmlinux",a1=c.ProjectPath+"/vmlinux";
 				HostHelpers.AppServices.ExecuteSafe<int>(new IOperationCallback<int>(a2=>
 				{
@@ -346,8 +346,9 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 			// state for the new configuration; its completion callback starts the next run instead
 			// of starting one now, so two loaders never work at once.
 			a.CodeModelLoaded-=OnCodeModelLoaded;
+			restartPending=true;
 			a.SetCompletionCallback(RestartConfiguration);
-		}else
+		}else if(!restartPending)
 			StartConfiguration();
 	}
 	void StartConfiguration()
@@ -474,8 +475,13 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	public override void OnUnloaded()
 	{
 	}
+	bool restartPending;
 	void RestartConfiguration()
-		=>HostHelpers.TryBeginInvoke(StartConfiguration,false);
+		=>HostHelpers.TryBeginInvoke(new Action(()=>
+		{
+			restartPending=false;
+			StartConfiguration();
+		}),false);
 	public class DefaultConfiguration:IFileSource
 	{
 		readonly string title;
