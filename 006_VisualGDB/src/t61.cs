@@ -403,8 +403,8 @@ class PropertyNode : ArgumentModel.IEntrySet
 		{
 			get
 			{
-				// Always reports the last choice, whatever the current value is.
-				return Choices.LastOrDefault();
+				// Reports the first choice ("Yes") when enabled and the last choice ("No") otherwise.
+				return IsEnabled ? Choices.FirstOrDefault() : Choices.LastOrDefault();
 			}
 		}
 
