@@ -960,7 +960,12 @@ internal class ClangProjectRegistry : IDisposable, IVsUpdateSolutionEvents, IMul
 					changed = true;
 					// Removed overrides pass null flags so the back end falls back to the project
 					// defaults.
-					changedFiles.Add(new KeyValuePair<string, CompilerFlagsForJalsaVio>(Path.Combine(dir, kv.Key), null));
+					string fullPath;
+					if (JalsaVioBackend.IsUrl(kv.Key))
+						fullPath = kv.Key;
+					else
+						fullPath = Path.GetFullPath(Path.Combine(dir, kv.Key));
+					changedFiles.Add(new KeyValuePair<string, CompilerFlagsForJalsaVio>(fullPath, null));
 				}
 			}
 

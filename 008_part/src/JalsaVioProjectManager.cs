@@ -1038,7 +1038,7 @@ internal class JalsaVioProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 				if (kv.Value != null)
 				{
 					changed = true;
-					changes.Add(new KeyValuePair<string, CompilerFlagsForJalsaVio>(Path.Combine(projectDir, kv.Key), null));
+					changes.Add(new KeyValuePair<string, CompilerFlagsForJalsaVio>(NativeProjectBackEnd.IsAbsolutePath(kv.Key) ? kv.Key : Path.GetFullPath(Path.Combine(projectDir, kv.Key)), null));
 				}
 			}
 

@@ -1159,9 +1159,9 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 				if (entry.Value != null)
 				{
 					changed = true;
-					// A dropped override is sent with null flags to clear it; these keys are not
-					// URL-checked or made full paths, unlike the changed entries above.
-					changes.Add(new KeyValuePair<string, CompilerFlagsForJalsaVio>(Path.Combine(projectDirectory, entry.Key), null));
+					// A dropped override is sent with null flags to clear it; its key becomes a path
+					// the same way as for the changed entries above.
+					changes.Add(new KeyValuePair<string, CompilerFlagsForJalsaVio>(ProjectJalsaVioBackend.IsUrl(entry.Key) ? entry.Key : Path.GetFullPath(Path.Combine(projectDirectory, entry.Key)), null));
 				}
 			}
 			// Per-file flag changes are pushed to the engine only when no reattach is pending; a
