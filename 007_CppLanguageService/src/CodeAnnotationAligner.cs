@@ -193,12 +193,6 @@ class CodeAnnotationAligner : AnnotationSourceBase
                 if (clangLoc.Valid)
                     records[i] = new CodeAnnotationRecord() { Annotation = ann.Annotation, Location = clangLoc };
             }
-
-            // The cursor advances after each record, so at most one record per function is
-            // realigned; a second record in the same function is checked against the next
-            // function.
-            if (currentFunction < functionAndEnd.Length)
-                currentFunction++;
         }
     }
 

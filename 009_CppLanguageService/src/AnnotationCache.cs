@@ -151,11 +151,6 @@ class AnnotationCache : CacheBase
                 if (pos.Valid)
                     records[i] = new CodeAnnotationRecord { Annotation = records[i].Annotation, Location = pos };
             }
-
-            // Advancing after each record lets each function claim at most one record; a second
-            // record inside the same function is left where it was.
-            if (functionIndex < functions.Length)
-                functionIndex++;
         }
 
     }
