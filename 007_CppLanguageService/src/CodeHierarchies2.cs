@@ -156,12 +156,12 @@ internal class UsageTree : SymbolTreeBase
 	}
 
 	/// <summary>
-	/// Callable leaves list their users, and other leaves list what uses them forward.
+	/// Callable leaves list what they use, and other leaves list their users.
 	/// </summary>
 	protected override CodeMapLinkKind GetLeafFlags(SymbolKind kind)
 	{
-		if (CallHierarchyTree.IsCallRelevant(kind)) return CodeMapLinkKind.Usages | CodeMapLinkKind.Reverse;
-		return CodeMapLinkKind.Usages;
+		if (CallHierarchyTree.IsCallRelevant(kind)) return CodeMapLinkKind.Usages;
+		return CodeMapLinkKind.Usages | CodeMapLinkKind.Reverse;
 	}
 }
 

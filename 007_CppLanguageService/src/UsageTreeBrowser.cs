@@ -52,11 +52,11 @@ internal class UsageTreeBrowser : TreeBrowserBase
     }
 
     /// <summary>
-    /// Callables default to StepOut. Macros and variables do not.
+    /// Macros and variables default to StepOut. Callables do not.
     /// </summary>
     protected override TreeNodeFlags GetDefaultFlags(CursorKind u)
     {
-        if (CallHierarchyBrowser.IsCallable(u))
+        if (!CallHierarchyBrowser.IsCallable(u))
             return TreeNodeFlags.ShowOnlyForComplexItems | TreeNodeFlags.Expanded | TreeNodeFlags.ShowToTheRight | TreeNodeFlags.StepOut;
         return TreeNodeFlags.ShowOnlyForComplexItems | TreeNodeFlags.Expanded | TreeNodeFlags.ShowToTheRight;
     }
