@@ -470,6 +470,7 @@ public class CodeJumpsManager
 
 			outdated = primary.NeedsRefresh;
 			plane = primary.Plane2;
+			Version = primary.Depth;
 		}
 
 		public void UpdateLabel(CodeJumpPlane plane, int version, bool searching)
