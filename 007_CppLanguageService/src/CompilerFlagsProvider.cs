@@ -187,14 +187,14 @@ class CompilerFlagsProvider
 				lst.Add("-Wno-deprecated-register");
 
 			string dstd = forCSource ? s.ErrorReporting.DefaultCStandard : s.ErrorReporting.DefaultCXXStandard;
-			if (!string.IsNullOrEmpty(dstd))
+			if (!string.IsNullOrEmpty(dstd) || Standard != null)
 			{
 				// The project's standard is kept unless the Force setting for this language
-				// applies; no default standard means no -std at all.
+				// applies; with neither a project nor a default standard there is no -std at all.
 				string std = Standard;
 				if (std == null)
 					std = dstd;
-				else if(forCSource ? s.ErrorReporting.ForceCStandard : s.ErrorReporting.ForceCPPStandard)
+				else if(!string.IsNullOrEmpty(dstd) && (forCSource ? s.ErrorReporting.ForceCStandard : s.ErrorReporting.ForceCPPStandard))
 					std = dstd;
 
 				lst.Add("-std=" + std);

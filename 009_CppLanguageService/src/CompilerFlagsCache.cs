@@ -83,12 +83,12 @@ class CompilerFlagsCache
             }
 
             var std = isC ? settings.ErrorReporting.DefaultCStandard : settings.ErrorReporting.DefaultCXXStandard;
-            if (!string.IsNullOrEmpty(std))
+            if (!string.IsNullOrEmpty(std) || StandardOverride != null)
             {
                 var actualStd = StandardOverride ?? std;
                 // When forcing is on, the configured default replaces any -std= found in the
                 // project flags.
-                if ((isC ? settings.ErrorReporting.ForceCStandard : settings.ErrorReporting.ForceCPPStandard))
+                if (!string.IsNullOrEmpty(std) && (isC ? settings.ErrorReporting.ForceCStandard : settings.ErrorReporting.ForceCPPStandard))
                     actualStd = std;
                 flags.Add("-std=" + actualStd);
             }
