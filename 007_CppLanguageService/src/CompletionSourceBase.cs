@@ -388,7 +388,7 @@ abstract class CompletionSourceBase : CompletionResult3, IDisposable
 
 	/// <summary>
 	/// Commits directly without a popup only when exactly one prefix-or-better match exists,
-	/// allowFast is set and OnCommit succeeds. A main match at position 0 is not fast-committed.
+	/// allowFast is set and OnCommit succeeds. A main match at any position may be fast-committed.
 	/// Otherwise, or on any failure, the completion form is shown with whatever search result was
 	/// obtained.
 	/// </summary>
@@ -423,7 +423,7 @@ abstract class CompletionSourceBase : CompletionResult3, IDisposable
 			if (search_status.Matches != null &&
 				search_status.IsUnique &&
 				allowFast &&
-				search_status.MainIndex > 0 && search_status.MainIndex < search_status.Matches.Count &&
+				search_status.MainIndex >= 0 && search_status.MainIndex < search_status.Matches.Count &&
 				set.OnCommit(initial_filter, search_status.Matches[search_status.MainIndex].ItemIndex, 1, 0, out replacement) == VSConstants.S_OK)
 			{
 				if (!string.IsNullOrEmpty(replacement))
