@@ -579,7 +579,7 @@ internal partial class CppCompletionSource
 				GraphModel.ResolvedSymbol declaration = this.candidates[0].Parameters[0];
 				return new CompletionResult2.o(declaration.d, this.session.ParserBackend.GetPositionInfo(declaration.d, declaration.a), null);
 			}
-			if (mode == CompletionResult2.j.b && this.candidates.Length == 1 && this.candidates[0].Item.g != null)
+			if (mode == CompletionResult2.j.b && this.candidates.Length == 1 && this.candidates[0].Item.g != null && this.candidates[0].Parameters != null)
 			{
 				NodeUpdate item = this.candidates[0].Item;
 				GraphModel.ResolvedSymbol[] others = this.candidates[0].Parameters.Where((GraphModel.ResolvedSymbol symbol) => symbol.d != item.g || symbol.a != item.e).ToArray();

@@ -1391,7 +1391,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider, TokenPar
 				return new LanguageServiceProviders.SourceLocation(jm.FilePath, m_Session.CodeEngine.GetLineColumn(jm.FilePath, jm.Offset), null);
 			}
 			else if (c == LanguageServiceProviders.TriggerKind.Declaration) {
-				if (m_Definitions.Length == 1 && m_Definitions[0].Symbol.FilePath != null) {
+				if (m_Definitions.Length == 1 && m_Definitions[0].Symbol.FilePath != null && m_Definitions[0].Overloads != null) {
 					var matches = m_Definitions[0].Overloads.Where(o => o.FilePath != m_Definitions[0].Symbol.FilePath || o.Offset != m_Definitions[0].Symbol.Offset).ToArray();
 					if (matches.Length == 1) {
 						var jk = matches[0];
