@@ -159,9 +159,13 @@ internal partial class CppCompletionSource
 					{
 						depth++;
 					}
-					else if (text == opening && depth == 0)
+					else if (text == opening)
 					{
-						break;
+						if (depth == 0)
+						{
+							break;
+						}
+						depth--;
 					}
 				}
 				SourceCoordinates start = enumerator.Current.Start;
