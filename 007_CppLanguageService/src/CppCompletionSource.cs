@@ -244,7 +244,7 @@ internal partial class CppCompletionSource : su2, IParser
 				}
 				int column = useTokenStart ? tokenInfo.d : request.e;
 				// Note that lineText can still be null here when the UI read failed.
-				if (lineText.Length > 4)
+				if (lineText != null && lineText.Length > 4)
 				{
 					string prefix = lineText.Substring(0, Math.Min(tokenInfo.d, lineText.Length)).Trim();
 					// prefix must be exactly "goto" or end in "goto" preceded by whitespace. For
@@ -595,16 +595,16 @@ internal partial class CppCompletionSource : su2, IParser
 		}
 		// Errors are visited in order, grouped by file and then by line, so one cache can tokenize
 		// each file forward only once. This comparer checks iStartLine against the other error's
-		// iEndLine.
+		// iStartLine.
 		indices.Sort(delegate(int x, int y)
 		{
 			if (errors[x].d != errors[y].d)
 			{
 				return errors[x].d.CompareTo(errors[y].d);
 			}
-			if (errors[x].c.iStartLine != errors[y].c.iEndLine)
+			if (errors[x].c.iStartLine != errors[y].c.iStartLine)
 			{
-				return errors[x].c.iStartLine.CompareTo(errors[y].c.iEndLine);
+				return errors[x].c.iStartLine.CompareTo(errors[y].c.iStartLine);
 			}
 			return errors[x].c.iStartIndex.CompareTo(errors[y].c.iStartIndex);
 		});
