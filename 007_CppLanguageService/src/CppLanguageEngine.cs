@@ -198,10 +198,10 @@ public class CppLanguageEngine : ILanguageService, IDisposable, CodeDbBackEndFac
         #region Initialize Token Descriptors
         AddLegacyItem(SemanticTokenKind.Identifier, "Identifier", ColorCode.r, ColorCode.y);
         AddLegacyItem(SemanticTokenKind.Keyword, "Keyword", ColorCode.q, ColorCode.y);
-        AddLegacyItem(SemanticTokenKind.Comment, "Preprocessor Keyword", ColorCode.q, ColorCode.y);
+        AddLegacyItem(SemanticTokenKind.Comment, "Comment", ColorCode.p, ColorCode.y);
         AddLegacyItem(SemanticTokenKind.XmlDocComment, "XML Doc Comment", ColorCode.p, ColorCode.y);
         AddLegacyItem(SemanticTokenKind.Number, "Number", ColorCode.r, ColorCode.y);
-        AddLegacyItem(SemanticTokenKind.PreprocessorKeyword, "Comment", ColorCode.p, ColorCode.y);
+        AddLegacyItem(SemanticTokenKind.PreprocessorKeyword, "Preprocessor Keyword", ColorCode.q, ColorCode.y);
         AddLegacyItem(SemanticTokenKind.String, "String", ColorCode.s, ColorCode.y);
         AddLegacyItem(SemanticTokenKind.Operator, "Operator", ColorCode.r, ColorCode.y);
         AddLegacyItem(SemanticTokenKind.ExcludedCode, "Excluded Code", ColorCode.i, ColorCode.y);
@@ -458,7 +458,10 @@ public class CppLanguageEngine : ILanguageService, IDisposable, CodeDbBackEndFac
         if (reservedWords == null)
         {
             Dictionary<string, bool> words = new Dictionary<string, bool>();
-            foreach (string line in GetReservedWordsText().Split(new char[] { '\n' }))
+            string text = GetReservedWordsText();
+            if (text == null)
+                return false;
+            foreach (string line in text.Split(new char[] { '\n' }))
             {
                 // Each line's first character is dropped. Lines shorter than two characters are
                 // skipped.

@@ -495,6 +495,8 @@ namespace CppLanguageService
 		public bool IsKeyword(string keyword)
 		{
 			// Built lazily on first use and never rebuilt afterwards.
+			if (_Keywords == null && GetAnnotatedKeywords() == null)
+				return false;
 			if (_Keywords == null)
 				_Keywords = GetAnnotatedKeywordSet();
 			return _Keywords.ContainsKey(keyword);
