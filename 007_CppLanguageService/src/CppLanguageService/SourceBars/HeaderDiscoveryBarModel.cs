@@ -385,7 +385,11 @@ namespace CppLanguageService.SourceBars
                     if (impl == null)
                         return;
                     using (var bs = impl.BorrowBuildSettings())
+                    {
+                        if (bs.GetValue().JalsaVio.ExtraSettings.DiscoverySettings == null)
+                            bs.GetValue().JalsaVio.ExtraSettings.DiscoverySettings = new HeaderDiscoverySettings();
                         bs.GetValue().JalsaVio.ExtraSettings.DiscoverySettings.Mode = HeaderDiscoveryMode.Disabled;
+                    }
                     file.DiscoveryMode = HeaderDiscoveryMode.Disabled;
                     return ;
                 }

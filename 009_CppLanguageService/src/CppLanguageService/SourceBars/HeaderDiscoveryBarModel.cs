@@ -372,7 +372,11 @@ namespace CppLanguageService.SourceBars
 					if (hProject == null)
 						return;
 					using (var accessor = hProject.GetAccessor(true))
+					{
+						if (accessor.GetSettings().JalsaVio.ExtraSettings.DiscoverySettings == null)
+							accessor.GetSettings().JalsaVio.ExtraSettings.DiscoverySettings = new HeaderDiscoverySettings();
 						accessor.GetSettings().JalsaVio.ExtraSettings.DiscoverySettings.Mode = HeaderDiscoveryMode.Disabled;
+					}
 					handler.DiscoveryMode = HeaderDiscoveryMode.Disabled;
 				}
 				else
