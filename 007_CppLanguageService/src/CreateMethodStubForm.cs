@@ -412,7 +412,7 @@ internal class CreateMethodStubForm: DialogBase
 			this.cbStatic.Checked = this.cbStatic.Enabled = false;
 		// Const and virtual are cleared and disabled for static methods, non-class scopes, or when
 		// the generator's modifiers lack the tested flag.
-		if (this.cbStatic.Checked || !isClassScope || (impliesMods & MethodFlags.Static) != MethodFlags.Static)
+		if (this.cbStatic.Checked || !isClassScope || (impliesMods & MethodFlags.Const) != MethodFlags.Const)
 			this.cbConst.Enabled = this.cbConst.Checked = false;
 		else
 			this.cbConst.Enabled = true;

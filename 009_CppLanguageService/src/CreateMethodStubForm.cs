@@ -457,7 +457,7 @@ internal class CreateMethodStubForm : DialogBase
             cbStatic.Checked = cbStatic.Enabled = false;
 		// Const and virtual are only offered for type or class scopes and only when static is off.
 		// A disabled box is also unchecked, so its flag never reaches the preview.
-		if (cbStatic.Checked || !candConst || (afs & ReloadOptions.Refresh) != ReloadOptions.Refresh)
+		if (cbStatic.Checked || !candConst || (afs & ReloadOptions.Force) != ReloadOptions.Force)
             cbConst.Enabled = cbConst.Checked = false;
         else
             cbConst.Enabled = true;
