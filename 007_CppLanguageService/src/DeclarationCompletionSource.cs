@@ -400,7 +400,7 @@ partial class DeclarationCompletionSource : CompletionListBase
             {
                 selectedLine -= extraItems.Length;
                 // If preferredCommitChar is 0 and there is no tab, the commit is refused.
-                if (selectedLine < 0 || selectedLine > context.Items.Length || preferredCommitChar == 0)
+                if (selectedLine < 0 || selectedLine >= context.Items.Length || preferredCommitChar == 0)
                 {
                     insertedText = null;
                     return false;
