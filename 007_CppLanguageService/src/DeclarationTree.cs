@@ -26,10 +26,10 @@ internal class DeclarationTree
         List<CallGraph.EntityRangeBlock.EntityRange> ranges = new List<CallGraph.EntityRangeBlock.EntityRange>();
         foreach (KeyValuePair<uint, CallGraph.EntityRangeBlock.EntityRange> pair in graph.m.a)
             ranges.Add(pair.Value);
-        // Sorting by start offset, then by end offset, puts every enclosing range before the
+        // Sorting by start offset, then by descending end offset, puts every enclosing range before the
         // ranges it contains, which the stack walk below depends on. Example: ranges [10,50] and
         // [20,30] start at different offsets, so [10,50] comes first.
-        ranges.Sort((x, y) => x.b != y.b ? x.b.CompareTo(y.b) : x.a.CompareTo(y.a));
+        ranges.Sort((x, y) => x.b != y.b ? x.b.CompareTo(y.b) : y.a.CompareTo(x.a));
 
         Stack<DeclarationNode> stack = new Stack<DeclarationNode>();
         foreach (CallGraph.EntityRangeBlock.EntityRange range in ranges)
