@@ -47,6 +47,7 @@ static class DirectiveUtilities
 	public class LineTokenizer : IDisposable
 	{
 		readonly Tokenizer.TokenKind m_InitialKind;
+		readonly Tokenizer.TokenKind m_FinalKind;
 		readonly Tokenizer.Token[] m_Tokens;
 		readonly int m_Column;
 		readonly int m_LineIndex;
@@ -108,6 +109,7 @@ static class DirectiveUtilities
 				throw new Exception("Cannot tokenize line" + line);
 
 			m_Tokens = tokens;
+			m_FinalKind = kind;
 			m_LineIndex = line;
 			m_Column = column;
 			m_TokenSource = tokenSource;
@@ -176,7 +178,10 @@ static class DirectiveUtilities
 			for (int line = startLine; line >= 0 && line < m_LineCount; line += step)
 			{
 				if (line == m_LineIndex)
+				{
 					tokens = m_Tokens;
+					kind = m_FinalKind;
+				}
 				else
 				{
 					// Going backwards, the state carried from the previous iteration belongs to

@@ -52,7 +52,7 @@ internal static partial class PreprocessorLines
 	/// <summary>Helper type which collects all tokens on one of the lines, containing a given text position</summary>
 	public class LineTokenizer : IDisposable, ITokenTextSource
 	{
-		readonly CharClassifier.KeywordCategory initialState;
+		readonly CharClassifier.KeywordCategory initialState, finalState;
 		readonly CharClassifier.KeywordMatch[] lineTokens;
 		readonly int position, lineIndex;
 		readonly string[] lines;
@@ -106,6 +106,7 @@ internal static partial class PreprocessorLines
 			if (tokens == null)
 				throw new Exception("Cannot tokenize line" + lineIndex);
 			lineTokens = tokens;
+			finalState = state;
 			this.lineIndex = lineIndex;
 			this.position = position;
 			tokenizer = t;
@@ -175,7 +176,10 @@ internal static partial class PreprocessorLines
 			{
 				CharClassifier.KeywordMatch[] lot;
 				if (line == lineIndex)
+				{
 					lot = lineTokens;
+					state = finalState;
+				}
 				else
 				{
 					// Going backwards, the state from the line before cannot be carried, so each

@@ -1,0 +1,24 @@
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using CppLanguageService;
+using Xunit;
+
+namespace Core.Tests.Editor
+{
+    public class PreprocessorLinesTests
+    {
+        [Fact]
+        public void ALineOpeningABlockCommentCarriesItOntoTheNextLine()
+        {
+            var service = (CppLanguageServiceObject)FormatterServices.GetUninitializedObject(typeof(CppLanguageServiceObject));
+            typeof(CppLanguageServiceObject).GetField("Settings").SetValue(service, new CppLanguageServiceSettings());
+            var session = (SourceFileSession)FormatterServices.GetUninitializedObject(typeof(SourceFileSession));
+            typeof(SourceFileSession).GetField("hostObject", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(session, service);
+
+            var tokenizer = new PreprocessorLines.LineTokenizer(session, new[] { "int a; /* open", "b */ int c;" }, 0, 0, null);
+            var next = tokenizer.EnumerateTokens(true, 0).First(t => t.Line == 1);
+            Assert.Equal("b */", tokenizer.GetTokenText(next));
+        }
+    }
+}
