@@ -269,7 +269,7 @@ internal class GlobalSymbolLookupView : IGlobalSymbolLookup, IDisposable, INotif
 			RemoteSymbolService.SymbolInfo[] items = QueryItems(FetchMode.FromEnd, -1, -CacheBlockSize);
 			// Loads the last block backwards; with 50 items of 1000, startIndex is 950 and
 			// loadedOffset 49, the last item's position.
-			m_Cache = new ItemCache { items = items.ToList(), reachedEnd = true, startIndex = totalCount - items.Length, loadedOffset = items.Length - 1 };
+			m_Cache = new ItemCache { items = items.Reverse().ToList(), reachedEnd = true, startIndex = totalCount - items.Length, loadedOffset = items.Length - 1 };
 		}
 		else
 		{
