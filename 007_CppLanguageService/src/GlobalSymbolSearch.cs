@@ -101,7 +101,7 @@ class GlobalSymbolSearch
 
 						if (cur.Group.Definition.Kind == CodeMapLinkKind.Enum)
 						{
-							var arr = syms.m(0);
+							var arr = syms.m(i);
 							// Each record is 12 bytes: file id, line and column as three 32-bit
 							// integers. Data of any other length is ignored.
 							if (arr != null && arr.Length % 12 == 0)
