@@ -64,7 +64,6 @@ internal class HeaderDiscoveryController
 			AssertMainThread();
 			if (value == mCurrentTopBarModel)
 				return;
-			mCurrentTopBarModel?.Dispose();
 			mCurrentTopBarModel = value;
 			log.LogInfo("Active top source bar model is now " + (ActiveModel?.GetType()?.ToString() ?? "(null)"));
 			ActiveModelChanged?.Invoke(this, value);

@@ -27,9 +27,6 @@ class TopSourceBarManager
 			{
 				return;
 			}
-			// The previous model is disposed on replacement, so a model handed in here must not be
-			// reused after another one takes over.
-			activeModel?.Dispose();
 			activeModel = value;
 			log.Info2("Active top source bar model is now " + (ActiveTopSourceBarModel?.GetType()?.ToString() ?? "(null)"));
 			ActiveTopSourceBarModelChanged?.Invoke(this, value);
