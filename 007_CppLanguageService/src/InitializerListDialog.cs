@@ -88,7 +88,7 @@ internal partial class InitializerListDialog : DialogBase
 
 					panel.Controls.Add(radioBtn);
 
-					int strLen = cls.ctors[ic].arguments.Length;
+					int strLen = cls.ctors[ic].arguments == null ? 0 : cls.ctors[ic].arguments.Length;
 					// Preselects the overload with the fewest arguments; on ties the later-added
 					// one, i.e. lower index, wins.
 					if (strLen < shortest)
@@ -290,7 +290,8 @@ internal partial class InitializerListDialog : DialogBase
 		for (int wid = 0; wid < this.mapper.Length; wid++)
 		{
 			string forcedName = this.mapper[wid].SelectedItem == null ? null : this.mapper[wid].SelectedItem.ToString();
-			bool foundMatch = false;
+			bool wasIgnored = this.mapper[wid].SelectedItem is IgnoreItem;
+			bool foundMatch = wasIgnored;
 			this.mapper[wid].Items.Clear();
 
 			// at first clear and list all possibilities
@@ -343,6 +344,8 @@ internal partial class InitializerListDialog : DialogBase
 				this.mapper[wid].SelectedIndex = this.mapper[wid].Items.Count - 1;
 
 			this.mapper[wid].Items.Add(new IgnoreItem());
+			if (wasIgnored)
+				this.mapper[wid].SelectedIndex = this.mapper[wid].Items.Count - 1;
 		}
 
 		try

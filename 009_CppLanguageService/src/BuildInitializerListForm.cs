@@ -84,7 +84,7 @@ internal class BuildInitializerListForm : DialogBase
 					rbb.CheckedChanged += (object a2, EventArgs a3) => this.UpdateArgumentSources(a2, a3);
 					clsPanel.Controls.Add(rbb);
 
-					int len = bc.Options[h].Parameters.Length;
+					int len = bc.Options[h].Parameters == null ? 0 : bc.Options[h].Parameters.Length;
 					// The option with the fewest parameters is preselected. With h descending and
 					// a strict comparison, a tie goes to the highest index. Checking it fires
 					// CheckedChanged, which records the choice in chosenOptions.
