@@ -131,19 +131,18 @@ public class Makefile
 	protected int LineIndexAt(int il)
 	{
 		// Maps a physical file line number to an index into Lines. Example: entries spanning lines
-		// 0, 1-3 and 4 give index 1 for line 2. Numbers past the list count return Count, which
+		// 0, 1-3 and 4 give index 1 for line 2. Numbers past the last line return Count, which
 		// callers use as "append at end".
 		if (this.Lines.Count == 0)
 			return 0;
 
-		// This compares a physical line number with the entry count, so with multi-line entries a
-		// valid line number near the end can still return Count.
-		if (il >= this.Lines.Count)
+		// Line numbers past the last physical line of the last entry are past the end.
+		if (il > this.LastLineNumber)
 			return this.Lines.Count;
 
-		// Scanning starts at index il because an entry's index can never exceed its first physical
-		// line number; lines not found in any entry give 0.
-		for (int i = il; i >= 0; i--)
+		// Scanning starts at index il (or the last entry) because an entry's index can never exceed
+		// its first physical line number; lines not found in any entry give 0.
+		for (int i = Math.Min(il, this.Lines.Count - 1); i >= 0; i--)
 		{
 			if ((this.Lines[i].FirstLine <= il) && (this.Lines[i].LastLine >= il))
 				return i;
@@ -228,7 +227,7 @@ public class Makefile
 		// Existing assignments are replaced whatever their operator. New ones are appended with :=
 		// and placeholder line numbers that InsertLine overwrites.
 		if (!TrySetValue(n, v))
-			InsertLine(new Assignment(n, v, Makefile.AssignOp.Immediate, 0, 0), this.Lines.Count);
+			InsertLine(new Assignment(n, v, Makefile.AssignOp.Immediate, 0, 0), (this.Lines.Count == 0) ? 0 : this.LastLineNumber + 1);
 	}
 
 	/// <summary>
@@ -379,7 +378,7 @@ public class Makefile
 		// The operator o is used only when a new line is created; an existing assignment keeps its
 		// own operator.
 		if (!TrySetValue(n, v))
-			InsertLine(new Assignment(n, v, o, 0, 0), this.Lines.Count);
+			InsertLine(new Assignment(n, v, o, 0, 0), (this.Lines.Count == 0) ? 0 : this.LastLineNumber + 1);
 	}
 
 	/// <summary>
@@ -1255,7 +1254,7 @@ public class Makefile
 			// The first "=" decides the split; later "=" signs stay in the value.
 			int eq = l.IndexOf('=');
 
-			string k = null;
+			string k = "";
 
 			if (eq >= 0)
 			{
