@@ -11,7 +11,7 @@ class NativeVariantBuffer : IDisposable
     static extern int VariantClear(IntPtr variant);
     public NativeVariantBuffer()
     {
-        Handle = Marshal.AllocCoTaskMem(16);
+        Handle = Marshal.AllocCoTaskMem(8 + 2 * IntPtr.Size);
         VariantInit(Handle);
     }
     public void Dispose()
