@@ -68,6 +68,10 @@ internal class NavigationBarController : IDisposable
 			// dispose it twice.
 			var v = System.Threading.Interlocked.Exchange(ref Smart1, null);
 			((IDisposable)v)?.Dispose();
+			if (v != null)
+			{
+				try { this.manager?.RemoveDropdownBar(); } catch { }
+			}
 		}
 	}
 

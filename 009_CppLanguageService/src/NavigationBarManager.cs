@@ -71,7 +71,16 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
             // disposes the old bar.
             var existing = Interlocked.Exchange(ref _NavigationBar, null);
             if (existing != null)
+            {
                 existing.Dispose();
+                try
+                {
+                    _DropdownBarManager?.RemoveDropdownBar();
+                }
+                catch
+                {
+                }
+            }
         }
     }
 
