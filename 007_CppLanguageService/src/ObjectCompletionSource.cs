@@ -97,7 +97,7 @@ internal partial class ObjectCompletionSource : CompletionListBase
             preferredCommitChar = 1;
         insertedText = null;
 
-        if (selectedLine < 0 || selectedLine > Choices.Count || preferredCommitChar == 0)
+        if (selectedLine < 0 || selectedLine >= Choices.Count || preferredCommitChar == 0)
             return false;
 
         bool cancel = false, moveCaret = false;
