@@ -81,10 +81,14 @@ class ParsedSignature
 						}
 						if (tok.e == idToTreatAsName)
 						{
-							// Drops a preceding "~" so a destructor name is kept as one NameToken.
+							// Merges a preceding "~" into the name so a destructor name is kept as one NameToken.
+							string namePrefix = "";
 							if (toks.Count > 0 && toks[toks.Count - 1] is ExpressionToken && (toks[toks.Count - 1] as ExpressionToken).Text == "~")
+							{
 								toks.RemoveAt(toks.Count - 1);
-							toks.Add(new NameToken { Coordinates = coordinates, Text = tok.e });
+								namePrefix = "~";
+							}
+							toks.Add(new NameToken { Coordinates = coordinates, Text = namePrefix + tok.e });
 						}
 						else
 							toks.Add(new ExpressionToken { Text = tok.e, StartsName = !possibleStatic && tok.c.d == Tokenizer.TokenKind.Identifier, Coordinates = coordinates, LeadingSpace = tok.g });

@@ -84,11 +84,15 @@ class DeclarationParts
 
 						if (t.Value == name)
 						{
-							// A '~' just before the name is dropped, so a destructor name comes
-							// out without the tilde.
+							// A '~' just before the name is merged into it, so a destructor name
+							// keeps its tilde.
+							string tilde = "";
 							if (s.Count > 0 && s[s.Count - 1] is Word && ((Word)s[s.Count - 1]).Text == "~")
+							{
 								s.RemoveAt(s.Count - 1);
-							s.Add(new NameToken { Location = location, Text = t.Value });
+								tilde = "~";
+							}
+							s.Add(new NameToken { Location = location, Text = tilde + t.Value });
 						}
 						else
 							s.Add(new Word { Text = t.Value, IsTypeName = !afterScope && t.Token.Category == CharClassifier.KeywordCategory.Identifier, Location = location, LeadingSpace = t.LeadingSpace });
