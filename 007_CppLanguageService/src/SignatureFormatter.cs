@@ -111,6 +111,8 @@ static class SignatureFormatter
 		string[] arrBeforeFormatting = new string[nClosingLine + 1];
 		for (int n = 0; n <= nClosingLine; ++n)
 			arrBeforeFormatting[n] = textBeforeEdit[n];
+		if (nClosingLine == tokBracket.a.c)
+			arrBeforeFormatting[nClosingLine] = arrBeforeFormatting[nClosingLine].Substring(0, tokBracket.c.b);
 		// Turns the header into a declaration, e.g. "void A::f() {" is cut to the lines before the
 		// brace and "void A::f()" becomes "void A::f();".
 		arrBeforeFormatting[nClosingLine] = arrBeforeFormatting[nClosingLine].TrimEnd() + ";";

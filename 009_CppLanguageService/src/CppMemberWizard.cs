@@ -275,6 +275,8 @@ internal static class StubTextBuilder
 		var patchedBeforeBrace = new string[updatedOpenBrace + 1];
 		for (int i = 0; i <= updatedOpenBrace; i++)
 			patchedBeforeBrace[i] = methodImpl[i];
+		if (updatedOpenBrace == first.Line.Index)
+			patchedBeforeBrace[updatedOpenBrace] = patchedBeforeBrace[updatedOpenBrace].Substring(0, first.Token.Offset);
 		patchedBeforeBrace[updatedOpenBrace] = patchedBeforeBrace[updatedOpenBrace].TrimEnd() + ";";
 
 		int begin = 0;
