@@ -90,7 +90,8 @@ class SignatureFormatter2
 
 		// Subtracts the leading indent, which is added back on each wrapped line. For example,
 		// indent "\t" and "\tint foo(" give 8, so continuation lines get "\t" plus 8 spaces.
-		totalLen -= indent.Length;
+		if (!string.IsNullOrEmpty(indent))
+			totalLen -= indent.Length;
 
 		string indentAtUsualLocation = m_Language.Settings.Formatting.Indentation.EnableParenthesisBasedIndentation ? new string(' ', totalLen) : extraIndent;
 

@@ -78,7 +78,8 @@ internal class FunctionSignatureBuilder
 		int width = 0;
 		foreach (CodeSegment segment in line.Segments)
 			width += segment.Text.Length;
-		width -= prefix.Length;
+		if (!string.IsNullOrEmpty(prefix))
+			width -= prefix.Length;
 
 		string continuationIndent = LanguageService.Settings.Formatting.Indentation.EnableParenthesisBasedIndentation ? new string(' ', width) : indent;
 
