@@ -368,7 +368,7 @@ internal class SmartSuggestionListForm : DisplayHelper
                 Screen screen = Screen.FromPoint(anchorPoint);
                 if (screen != null)
                 {
-                    if (displayRectangle.Bottom < screen.WorkingArea.Bottom)
+                    if (this.anchorPoint.Y + this.lineHeight + size.Height <= screen.WorkingArea.Bottom)
                     {
                         displayRectangle.Y = this.anchorPoint.Y + this.lineHeight;
                     }

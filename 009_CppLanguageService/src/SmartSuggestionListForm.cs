@@ -1135,10 +1135,10 @@ class SmartSuggestionListForm : CompletionFormBase
 				Screen screen = Screen.FromPoint(m_Position);
 				if (screen != null)
 				{
-					// When the current rectangle reaches the bottom of the working area, the list
-					// goes above the anchor point; otherwise it goes below the anchor plus the
-					// vertical offset.
-					if (aL.Bottom >= screen.WorkingArea.Bottom)
+					// When the list placed below the anchor plus the vertical offset would pass the
+					// bottom of the working area, it goes above the anchor point; otherwise it goes
+					// below.
+					if (m_Position.Y + m_OffsetY + total.Height > screen.WorkingArea.Bottom)
 						aL.Y = m_Position.Y - total.Height;
 					else
 						aL.Y = m_Position.Y + m_OffsetY;
