@@ -170,14 +170,14 @@ public class SourceChangeTracker
 		{
 			if (cursor.Node == null || ParseSession.IsAfter(cursor.Position, position))
 			{
-				if (mode == MappingMode.Nearest) return cursor.Position;
+				if (mode == MappingMode.Nearest) return cursor.Node != null ? cursor.Node.Value.Start : _spans.First.Value.Start;
 				return ParseSession.Invalid;
 			}
 			if (ParseSession.IsAtOrAfter(position, cursor.Position) && ParseSession.IsBefore(position, cursor.EndPosition))
 				return ParseSession.Offset(cursor.Node.Value.Start, ParseSession.Subtract(position, cursor.Position));
 			if (cursor.Node.Next == null)
 			{
-				if (mode == MappingMode.Nearest) return cursor.EndPosition;
+				if (mode == MappingMode.Nearest) return ParseSession.Offset(cursor.Node.Value.Start, cursor.Node.Value.Length);
 				return ParseSession.Invalid;
 			}
 			cursor = cursor.Next();
