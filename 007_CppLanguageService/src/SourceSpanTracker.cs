@@ -12,16 +12,16 @@ internal class SourceSpanTracker
     public SourceSpanTracker(SourceSpan span)
     {
         ZalmeZa.SourceCoordinates start, end;
-        if (span.i < span.c)
+        if (span.i <= span.c)
         {
             start = span.i;
             end = span.c;
-            IsReversed = true;
         }
         else
         {
             end = span.i;
             start = span.c;
+            IsReversed = true;
         }
         Endpoints = new TrackedPoint[]
         {
@@ -53,7 +53,7 @@ internal class SourceSpanTracker
         int newLines = text.Count(c => c == '\n');
         int lastNewLine = text.LastIndexOf('\n');
         int tailLength = 0;
-        if (lastNewLine == 0)
+        if (lastNewLine == text.Length - 1)
             tailLength = 0;
         else
             tailLength = text.Substring(lastNewLine + 1).Trim(new char[] { '\r' }).Length;

@@ -595,16 +595,16 @@ internal class SpanEditor
     public SpanEditor(SourceRange a)
     {
         SourceCoordinates c1, c2;
-        // isReversed is set when Start comes before End, and GetSpan then returns the boundaries
+        // isReversed is set when End comes before Start, and GetSpan then returns the boundaries
         // in swapped order; Boundaries[0] always holds the smaller coordinate and is the one
         // marked IsStart.
-        if (a.Start < a.End) {
+        if (a.Start <= a.End) {
             c1 = a.Start;
             c2 = a.End;
-            isReversed = true;
         } else {
             c2 = a.Start;
             c1 = a.End;
+            isReversed = true;
         }
         Boundaries = new [] { new EditBoundary() { Position = c1, IsStart = true }, new EditBoundary() { Position = c2, IsStart = false } };
     }
@@ -628,11 +628,11 @@ internal class SpanEditor
         int nlcount = data.Count(d => d == '\n');
         int lastpos = data.LastIndexOf('\n');
         int suffixLength = 0;
-        // When the only newline is the first character, the suffix after it is skipped and the
-        // offset becomes 0; in every other case the text after the last newline (or all of the
-        // text when there is none, since lastpos is -1) counts as columns. Trailing carriage
-        // returns are trimmed so "\r\n" line endings add no column.
-        if (lastpos == 0)
+        // When the text ends with a newline there is no suffix and the offset becomes 0; in
+        // every other case the text after the last newline (or all of the text when there is
+        // none, since lastpos is -1) counts as columns. Trailing carriage returns are trimmed so
+        // "\r\n" line endings add no column.
+        if (lastpos == data.Length - 1)
             suffixLength = 0;
         else suffixLength = data.Substring(lastpos + 1).Trim('\r').Length;
         // Text containing newlines moves the position down by that many lines and restarts the

@@ -59,5 +59,11 @@ namespace Core.Tests.Utilities
         {
             Assert.Equal("\u00e9x.y", new SourceText("\u00e9x.y.z").GetTrimmedLineSegment(0, 4, new Lexer(null, false)));
         }
+
+        [Fact]
+        public void InsertedTextThatStartsWithANewlineEndsAfterItsLastLine()
+        {
+            Assert.Equal(new SourceCoordinates(4, 2), SpanEditor.AdvancePosition(new SourceCoordinates(3, 5), "\n  "));
+        }
     }
 }
