@@ -397,11 +397,13 @@ public class SuggestionListControl : UserControl
     protected override void OnMouseWheel(MouseEventArgs e)
     {
         base.OnMouseWheel(e);
-        // Each 40 wheel units scroll one row, so a 120-unit notch moves 3. The limit counts a
-        // partly visible row: 30 items, Height 205 and itemHeight 20 give an upper bound of 20.
+        if (itemHeight == 0)
+            return;
+        // Each 40 wheel units scroll one row, so a 120-unit notch moves 3. The limit counts only
+        // fully visible rows: 30 items, Height 205 and itemHeight 20 give an upper bound of 20.
         int num = FirstVisibleIndex - e.Delta / 40;
-        int rows = (Height + itemHeight - 1) / itemHeight;
-        var num2 = Math.Max(0, ItemCount - rows + 1);
+        int rows = Height / itemHeight;
+        var num2 = Math.Max(0, ItemCount - rows);
         if (num < 0)
             num = 0;
         else if (num >= num2)

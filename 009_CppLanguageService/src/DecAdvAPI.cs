@@ -357,10 +357,12 @@ public class SuggestionListControl : UserControl
 	protected override void OnMouseWheel(MouseEventArgs e)
 	{
 		base.OnMouseWheel(e);
+		if (itemHeight == 0)
+			return;
 		// The standard wheel notch of 120 divided by 40 gives 3 rows per notch.
 		int newVal = scrollBar.Value - (e.Delta / 40);
-		int visible = (this.Height + itemHeight -1) / itemHeight;
-		int maxAllowed = Math.Max(0, ItemCount - visible + 1);
+		int visible = this.Height / itemHeight;
+		int maxAllowed = Math.Max(0, ItemCount - visible);
 		if (newVal < 0)
 			newVal = 0;
 		else if (newVal >= maxAllowed)
