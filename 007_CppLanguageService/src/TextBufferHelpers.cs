@@ -61,10 +61,13 @@ public static class TextBufferHelpers
 
 	public static SourceCoordinates MapPosition(SourceCoordinates c, ISourceText change)
 	{
-		// Positions before the edit stay as they are; otherwise the position keeps its offset from
-		// the edit's old end, applied to the new end.
+		// Positions before the edit stay as they are; positions inside the old range are clamped to
+		// the new end; otherwise the position keeps its offset from the edit's old end, applied to
+		// the new end.
 		if (change.OldStart > c)
 			return c;
+		if (change.OldEnd > c)
+			return change.NewEnd > c ? c : change.NewEnd;
 		var l = c - change.OldEnd;
 		return change.NewEnd + l;
 	}

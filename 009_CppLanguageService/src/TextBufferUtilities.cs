@@ -79,11 +79,15 @@ public static class TextBufferUtilities
 
 	public static SourceCoordinates MapCoordinates(SourceCoordinates position, TextChange change)
 	{
-		// A position before the edit start stays put; otherwise it keeps its offset from the
-		// edit's old end, moved to the new end.
+		// A position before the edit start stays put; one inside the old range is clamped to the
+		// new end; otherwise it keeps its offset from the edit's old end, moved to the new end.
 		if (change.g > position)
 		{
 			return position;
+		}
+		if (change.c > position)
+		{
+			return change.e > position ? position : change.e;
 		}
 		TextDelta delta = position - change.c;
 		return change.e + delta;

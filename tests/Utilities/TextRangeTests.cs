@@ -65,5 +65,12 @@ namespace Core.Tests.Utilities
         {
             Assert.Equal(new SourceCoordinates(4, 2), SpanEditor.AdvancePosition(new SourceCoordinates(3, 5), "\n  "));
         }
+
+        [Fact]
+        public void APositionInsideADeletedRangeMapsToTheEndOfTheEdit()
+        {
+            var change = new TextChange(new SourceCoordinates(0, 2), new SourceCoordinates(0, 8), new SourceCoordinates(0, 3));
+            Assert.Equal(new SourceCoordinates(0, 3), TextBufferUtilities.MapCoordinates(new SourceCoordinates(0, 5), change));
+        }
     }
 }
