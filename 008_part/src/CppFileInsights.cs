@@ -337,7 +337,7 @@ internal class CppFileInsights
 				if (entry.a.Key != lastPosition)
 				{
 					lastPosition = entry.a.Key;
-					lastPriority = 0;
+					lastPriority = int.MinValue;
 				}
 
 				int kind = (int)entry.b.a;

@@ -322,7 +322,7 @@ internal class SourceInsights
                 if (at.a.Key != pc)
                 {
                     pc = at.a.Key;
-                    maxPrio = 0;
+                    maxPrio = int.MinValue;
                 }
                 if ((int)at.b.a >= 0 && (int)at.b.a < prio.Length)
                 {
