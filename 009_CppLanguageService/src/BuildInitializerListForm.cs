@@ -193,7 +193,8 @@ internal class BuildInitializerListForm : DialogBase
 			// The previous choice is kept by matching its display text. "(create new field)" is
 			// excluded so that it can instead be re-derived from names.
 			string selectedValue = Combos[i].SelectedItem?.ToString();
-			bool foundOption = false;
+			bool wasIgnored = Combos[i].SelectedItem is IgnoreItem;
+			bool foundOption = wasIgnored;
 
 			Combos[i].Items.Clear();
 			foreach (object o in objects)
@@ -237,6 +238,8 @@ internal class BuildInitializerListForm : DialogBase
 			if (!foundOption)
 				Combos[i].SelectedIndex = Combos[i].Items.Count - 1;
 			Combos[i].Items.Add(new IgnoreItem());
+			if (wasIgnored)
+				Combos[i].SelectedIndex = Combos[i].Items.Count - 1;
 		}
 
 		//Call CompleteResultBuild to update warning icons
