@@ -518,6 +518,7 @@ public class CodeJumpsManager
 
 			m_Canceled = res.IsDone;
 			m_CurrentMarkdownPlane = res.Plane3;
+			revision = res.Index;
 		}
 
 		public void Render(ICodeJumpPlaneEx requestedPlane, int newCookie, bool willUpdate)
