@@ -182,7 +182,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider, TokenPar
 					// end of a longer name.
 					if (line != null && line.Length > 4) {
 						string updatedPrefix = line.Substring(0, Math.Min(cp.Start, line.Length)).Trim();
-						if (updatedPrefix.EndsWith("goto") && (updatedPrefix.Length == 4 || char.IsWhiteSpace(updatedPrefix[updatedPrefix.Length - 4]))) {
+						if (updatedPrefix.EndsWith("goto") && (updatedPrefix.Length == 4 || char.IsWhiteSpace(updatedPrefix[updatedPrefix.Length - 5]))) {
 							Regex rx = new Regex("^[ \t]*([a-zA-Z0-9_]+):[ \t]*");
 							int lines = state.TextAccessor.GetLineCount();
 							List<string> LabelNames = new List<string>();
