@@ -56,8 +56,9 @@ namespace Core.Tests.Debugging
             string dir = Path.GetDirectoryName(DwarfDebugInfoTests.BuildProgram()), source = Path.Combine(dir, "r.c"), binary = Path.Combine(dir, "r");
             File.WriteAllText(source, "int add(int a, int b) { return a + b; }\nint main(void) { return add(1, 2); }\n");
             Run("-g -gdwarf-4 -O0 -S -o \"" + binary + ".s\" \"" + source + "\"");
-            // The abbreviation of the function with children (add) takes DW_AT_ranges for its pc pair.
-            string asm = Regex.Replace(File.ReadAllText(binary + ".s"), @"(\.uleb128 0x2e\n\t\.byte\t0x1\n(?:.*\n)*?)\t\.uleb128 0x11\n\t\.uleb128 0x1\n\t\.uleb128 0x12\n\t\.uleb128 0x7\n", "$1\t.uleb128 0x55\n\t.uleb128 0x17\n")
+            // The abbreviation of the function with children (add) takes DW_AT_ranges for its pc pair
+            // (x86-64 writes .quad and .long where other targets write .8byte and .4byte).
+            string asm = Regex.Replace(File.ReadAllText(binary + ".s").Replace("\t.quad\t", "\t.8byte\t").Replace("\t.long\t", "\t.4byte\t"), @"(\.uleb128 0x2e\n\t\.byte\t0x1\n(?:.*\n)*?)\t\.uleb128 0x11\n\t\.uleb128 0x1\n\t\.uleb128 0x12\n\t\.uleb128 0x7\n", "$1\t.uleb128 0x55\n\t.uleb128 0x17\n")
                 .Replace("\t.8byte\t.LFB0\n\t.8byte\t.LFE0-.LFB0\n", "\t.4byte\t.Lr0\n").Replace("\t.section\t.debug_abbrev", ".Linfo_end:\n\t.section\t.debug_abbrev");
             asm = Regex.Replace(asm, @"(\.Ldebug_info0:\n\t\.4byte\t)0x[0-9a-f]+", "$1.Linfo_end-.Ldebug_info0-4");
             File.WriteAllText(binary + ".s", asm + "\t.section\t.debug_ranges,\"\",@progbits\n.Lr0:\n\t.8byte\t.LFB0-.Ltext0\n\t.8byte\t.LFE0-.Ltext0\n\t.8byte\t0\n\t.8byte\t0\n");
