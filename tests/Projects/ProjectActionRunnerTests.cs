@@ -9,24 +9,13 @@ namespace Core.Tests.Projects
 {
     public class ProjectActionRunnerTests : UnattendedHost
     {
-        const string Settings = @"<?xml version=""1.0""?>
-<VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
-  <ConfigurationName>Debug</ConfigurationName>
-  <Project xsi:type=""com.visualgdb.project.windows"" />
-  <Build xsi:type=""com.visualgdb.build.custom"">
-    <BuildCommand><Command>make</Command><WorkingDirectory>$(ProjectDir)</WorkingDirectory></BuildCommand>
-    <MainBuildDirectory>$(ProjectDir)</MainBuildDirectory>
-  </Build>
-  <Debug xsi:type=""com.visualgdb.debug.local"" />
-</VisualGDBProjectSettings2>";
-
         // An action list that references itself is run once; the nested reference is reported as a
         // warning and the outer list still succeeds.
         [Fact]
         public void AnActionListThatReferencesItselfIsNotEnteredAgain()
         {
             string file = Path.Combine(dir, "demo-Debug.vgdbsettings");
-            File.WriteAllText(file, Settings);
+            File.WriteAllText(file, WindowsProjectSubsystemTests.Settings);
             File.WriteAllText(Path.Combine(dir, "loop.xml"), @"<?xml version=""1.0""?>
 <ReusableCustomActionList xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
   <Actions>

@@ -14,7 +14,7 @@ namespace Core.Tests.Projects
     // the subsystems are those that its host finds in the core library.
     public class WindowsProjectSubsystemTests : UnattendedHost
     {
-        const string Settings = @"<?xml version=""1.0""?>
+        internal const string Settings = @"<?xml version=""1.0""?>
 <VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
   <ConfigurationName>Debug</ConfigurationName>
   <Project xsi:type=""com.visualgdb.project.windows"" />
