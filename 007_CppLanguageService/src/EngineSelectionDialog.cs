@@ -24,6 +24,7 @@ public class EngineSelectionDialog : DialogBase2
         base.OnShown(e);
         // Cleared on every show, so a value set through UseClang beforehand is discarded.
         clangRadioButton.Checked = vaxRadioButton.Checked = false;
+        clangRadioButton_CheckedChanged(this, System.EventArgs.Empty);
     }
 
     public bool UseClang

@@ -477,6 +477,7 @@ public class EngineSelectionDialog : FormBase
 		base.OnShown(e);
 		// Both choices start cleared so Continue stays disabled until the user picks one.
 		rbClang.Checked = rbVax.Checked = false;
+		onChange(this, EventArgs.Empty);
 	}
 
 	public bool UseClangEngine
