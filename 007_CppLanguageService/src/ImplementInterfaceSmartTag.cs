@@ -151,15 +151,15 @@ class ImplementInterfaceSmartTag : ActiveSmartTag, ISmartTagHost, IUniversalSmar
 				throw new Exception("Cannot determine full class name");
 			int startingPoint = closeBrace - 1;
 			int endingPoint = -1;
-			// Walks back from just before the closing brace to the start of its line; endingPoint
-			// becomes the last non-blank character before the brace, and the post-increment
-			// cancels the decrement so the scan still advances one step per iteration.
+			// Walks back from just before the closing brace to the start of its line; a non-blank
+			// character before the brace means the brace shares its line with other text, so
+			// endingPoint becomes the brace itself.
 			while (startingPoint > 0 && text.Text[startingPoint] != '\n')
 			{
 				if (text.Text[startingPoint] != ' '
 					&& text.Text[startingPoint] != '\t'
 					&& endingPoint == -1)
-					endingPoint = startingPoint++;
+					endingPoint = closeBrace;
 				startingPoint--;
 			}
 			// When only blanks precede the brace on its line, insertion goes at the start of that

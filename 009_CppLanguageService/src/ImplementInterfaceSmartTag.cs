@@ -131,11 +131,11 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 
 			// Locate the beginning of the line containing the closing brace. This is needed to determine the baseline indentation of the class
 			int baseIndentationEnd = -1;
-			// The first non-blank character met is recorded and the index is stepped back by one,
-			// so that character is scanned again before the loop moves on.
+			// A non-blank character before the brace means the brace shares its line with other
+			// text, so the insertion point is the brace itself.
 			for (; indexOfLastOffset > 0 && fileContents.r[indexOfLastOffset] != '\n'; indexOfLastOffset--)
 			    if (fileContents.r[indexOfLastOffset] != ' ' && fileContents.r[indexOfLastOffset] != '\t' && baseIndentationEnd == -1)
-			        baseIndentationEnd = indexOfLastOffset++;
+			        baseIndentationEnd = insertFooterAt;
 			// When only whitespace precedes the brace, the insertion point is the start of its
 			// line.
 			if (baseIndentationEnd == -1)
@@ -232,8 +232,8 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 
 			int lineToInsertAt, colToInsertAt;
 			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(textView.GetLineAndColumn(baseIndentationEnd, out lineToInsertAt, out colToInsertAt));
-			// Lines are inserted at the first non-blank character of the closing brace's line,
-			// pushing the brace down below them.
+			// Lines are inserted at the start of the closing brace's line, or at the brace when
+			// other text shares its line, pushing the brace down below them.
 			TextBufferUtilities.InsertLinesIntoView(service.ServiceObject, service.FilePath, lineToInsertAt, code.ToArray(), colToInsertAt);
 
 			if (!inline)
