@@ -476,8 +476,8 @@
 
 			if (from.StartsWith(src))
 				{
-				// This takes the tail of from with src's length, not the part beyond src.
-				var toRemove = from.Substring(from.Length - src.Length);
+				// This takes the part of from beyond src.
+				var toRemove = from.Substring(src.Length);
 				if (dest.EndsWith(toRemove))
 					return dest.Substring(0, dest.Length - toRemove.Length);
 				}

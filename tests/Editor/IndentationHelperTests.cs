@@ -37,6 +37,14 @@ namespace Core.Tests.Editor
 			Assert.Equal(expected, IndentationHelper.ConvertIndent(oldAbove, line, newAbove, 4, tabs));
 		}
 
+		// RebaseIndent (the smart indenter's copy) cuts the part of the line above's old indent
+		// beyond the line's own indent off the line above's new indent.
+		[Fact]
+		public void RebaseIndentCutsTheMissingTailOfAShallowerLine()
+		{
+			Assert.Equal("      ", IndentationHelper.RebaseIndent("\t  ", "\t", "        ", 4, false));
+		}
+
 		[Fact]
 		public void LeadingWhitespaceAndApplyIndent()
 		{
