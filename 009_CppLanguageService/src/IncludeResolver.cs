@@ -559,6 +559,8 @@ class IncludeResolver : IHierarchyNode
         private bool ContainsSymbol(string text)
         {
             int nextIndex = 0;
+            if (missingSymbol.Length == 0)
+                return false;
             // The search resumes past the current match, so overlapping occurrences are not
             // examined.
             for (int index = text.IndexOf(missingSymbol); index >= 0; index = text.IndexOf(missingSymbol, nextIndex))
