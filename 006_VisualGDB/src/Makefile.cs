@@ -1164,7 +1164,7 @@ class Makefile
         {
             string rawVar = this.Content;
             int assignIndex = rawVar.IndexOf('=');
-            string key = null;
+            string key = "";
 
             // With no '=' present, Name and value keep their empty defaults. IsVariableAssignment
             // only lets through lines with '=' after index 0, which keeps this path unused during
@@ -1194,9 +1194,8 @@ class Makefile
                     }
                 }
 
-                // key is still null when '=' is at index 0. Parsing never builds such a line
-                // because IsVariableAssignment rejects it, so this constructor is only reached
-                // with assignIndex > 0.
+                // An indented line whose text starts with '=' passes IsVariableAssignment and
+                // keeps an empty name here.
                 Name = key.Trim();
                 if (key.Length > Name.Length)
                     NamePadding = key.Substring(Name.Length);

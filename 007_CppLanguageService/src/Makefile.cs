@@ -245,7 +245,7 @@ public class Makefile
 			return null;
 
 		// Empty words are dropped, so repeated separators do not produce blank entries.
-		return x.Split(new string[] { s }, StringSplitOptions.RemoveEmptyEntries);
+		return System.Text.RegularExpressions.Regex.Replace(x, @"\s*\\\r\n\s*", s.Replace("$", "$$")).Split(new string[] { s }, StringSplitOptions.RemoveEmptyEntries);
 	}
 
 	/// <summary>
@@ -753,19 +753,22 @@ public class Makefile
 
 			// Walks back to the first line of a continued group, then forward to its last line,
 			// building ms from the physical lines along the way.
-			while (((i - 1) >= 0) && ls.EndsWith("\\"))
+			while ((i - 1) >= 0)
 			{
+				le = ln.i(i - 1);
+				if (!ln.c(SourceSpan.g(i - 1, 0, i - 1, le)).EndsWith("\\"))
+					break;
+
 				b1 = true;
 
 				i--;
-
-				le = ln.i(i);
-				ls = ln.c(SourceSpan.g(i, 0, i, le));
 			}
 
 			if (b1)
 			{
-				ie = (i + 1);
+				ie = i;
+
+				i--;
 
 				le = ln.i(ie);
 				ls = ln.c(SourceSpan.g(ie, 0, ie, le));

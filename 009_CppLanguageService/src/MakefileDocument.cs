@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 
 /// <summary>
@@ -112,16 +113,16 @@ public class MakefileDocument
     /// <summary>
     /// Turns a physical line number into an index in Lines. The search starts at index lineNumber
     /// because a logical line never spans fewer than one physical line, so its index can never be
-    /// greater than its line number. A number at or past Lines.Count maps to Lines.Count, which
-    /// means append.
+    /// greater than its line number. A number past the last physical line maps to Lines.Count,
+    /// which means append.
     /// </summary>
     protected int IndexOfLineAt(int lineNumber)
     {
         if (Lines.Count == 0)
             return 0;
-        if (lineNumber >= Lines.Count)
+        if (lineNumber > LastLineNumber)
             return Lines.Count;
-        for (int i = lineNumber; i >= 0; i--)
+        for (int i = Math.Min(lineNumber, Lines.Count - 1); i >= 0; i--)
         {
             if (Lines[i].StartLine <= lineNumber && Lines[i].EndLine >= lineNumber)
                 return i;
@@ -171,7 +172,7 @@ public class MakefileDocument
         if (value == null)
             return;
         if (!TrySetVariable(name, value, 0, -1))
-            InsertLine(new AssignmentLine(name, value, AssignmentOperator.Immediate, 0, 0), Lines.Count);
+            InsertLine(new AssignmentLine(name, value, AssignmentOperator.Immediate, 0, 0), Lines.Count == 0 ? 0 : LastLineNumber + 1);
     }
 
     public string[] GetVariableWords(string name, string separator = " ", int startLine = 0, int endLine = -1)
@@ -179,7 +180,7 @@ public class MakefileDocument
         string value = GetVariableValue(name, startLine, endLine);
         if (value == null)
             return null;
-        return value.Split(new string[] { separator }, StringSplitOptions.RemoveEmptyEntries);
+        return Regex.Replace(value, @"\s*\\\r\n\s*", separator.Replace("$", "$$")).Split(new string[] { separator }, StringSplitOptions.RemoveEmptyEntries);
     }
 
     /// <summary>
@@ -265,7 +266,7 @@ public class MakefileDocument
         if (value == null || name == null)
             return;
         if (!TrySetVariable(name, value, 0, -1))
-            InsertLine(new AssignmentLine(name, value, op, 0, 0), Lines.Count);
+            InsertLine(new AssignmentLine(name, value, op, 0, 0), Lines.Count == 0 ? 0 : LastLineNumber + 1);
     }
 
     protected void AddLineAtEnd(MakefileLine line)
@@ -307,7 +308,7 @@ public class MakefileDocument
     public int FindLineNumberOfPrefix(string prefix, int lineNumber = 0)
     {
         lineNumber = IndexOfLineAt(lineNumber);
-        for (int i = lineNumber; i >= 0; i--)
+        for (int i = Math.Min(lineNumber, Lines.Count - 1); i >= 0; i--)
         {
             if (Lines[i].ToString().StartsWith(prefix))
                 return Lines[i].StartLine;
@@ -551,17 +552,19 @@ public class MakefileDocument
             string originalText = text;
             bool hasEscLine = false;
 
-            while (lineIndex - 1 >= 0 && currentLine.EndsWith(EscapeNewLine))
+            while (lineIndex - 1 >= 0)
             {
+                length = source.Advance(lineIndex - 1);
+                if (!source.GetTextFor(SourceRange.FromBounds(lineIndex - 1, 0, lineIndex - 1, length)).EndsWith(EscapeNewLine))
+                    break;
                 hasEscLine = true;
                 lineIndex--;
-                length = source.Advance(lineIndex);
-                currentLine = source.GetTextFor(SourceRange.FromBounds(lineIndex, 0, lineIndex, length));
             }
 
             if (hasEscLine)
             {
-                firstLineIndex = lineIndex + 1;
+                firstLineIndex = lineIndex;
+                lineIndex--;
                 length = source.Advance(firstLineIndex);
                 currentLine = source.GetTextFor(SourceRange.FromBounds(firstLineIndex, 0, firstLineIndex, length));
                 lastLineIndex = firstLineIndex;
@@ -696,7 +699,7 @@ public class MakefileDocument
         {
             var tempLine = Code;
             var eq = tempLine.IndexOf('=');
-            string clean = null;
+            string clean = "";
             if (eq >= 0)
             {
                 if (eq > 0)

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Xunit;
 
 namespace Core.Tests.Build
@@ -9,6 +11,23 @@ namespace Core.Tests.Build
         {
             var makefile = new Makefile("Makefile", new[] { "A := 1", "  = x", "B := 2" });
             Assert.Equal("A := 1\r\n  = x\r\nB := 2\r\n", makefile.ToString());
+        }
+
+        [Fact]
+        public void DocumentKeepsLinesAfterAnIndentedEqualsSign()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "makefile-" + Guid.NewGuid().ToString("N") + ".mk");
+            File.WriteAllLines(file, new[] { "A := 1", "  = x", "B := 2" });
+            try
+            {
+                var makefile = new MakefileDocument(file);
+                Assert.Equal("A := 1\r\n  = x\r\nB := 2\r\n", makefile.ToString());
+                Assert.Equal("2", makefile.GetVariableValue("B"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         [Fact]
