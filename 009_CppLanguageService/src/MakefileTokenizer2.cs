@@ -89,7 +89,7 @@ public class MakefileTokenizer2 : ITokenizer
                            (vLine != null && vLine.Target != null ? vLine.Target.Length : 0) - 1;
             if (endIndex >= increment)
             {
-                info.Kind = TokenKind.Assignment;
+                info.Kind = TokenKind.Target;
                 info.EndIndex = endIndex;
                 return info;
             }
@@ -102,7 +102,7 @@ public class MakefileTokenizer2 : ITokenizer
                            (cLine != null && cLine.Name != null ? cLine.Name.Length : 0) - 1;
             if (endIndex >= increment)
             {
-                info.Kind=TokenKind.Target;
+                info.Kind=TokenKind.Assignment;
                 info.EndIndex = endIndex;
                 return info;
             }
