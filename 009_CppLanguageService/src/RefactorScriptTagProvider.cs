@@ -53,8 +53,8 @@ class RefactorScriptTagProvider
 						scripts = parent.ServiceObject.RefactorScriptManager.FindByKind((LanguageTokenType)newEntity.Kind).NullIfEmpty();
 					}
 
-					// Identical script list on a new entity keeps the old tag; it then still
-					// points at the previous entity.
+					// The old tag is kept only when it was built for the current entity with an
+					// identical script list.
 					if (currentOutlines?.HasSameScripts(scripts) ?? false)
 					{
 						return;
@@ -177,7 +177,7 @@ class RefactorScriptTagProvider
 		/// </summary>
 		public bool HasSameScripts(IErrorInfo[] refactorScripts)
 		{
-			return refactorScripts != null && refactorScripts.Length == scripts.Length && refactorScripts.SequenceEqual(scripts);
+			return ReferenceEquals(entity, parent.currentTag) && refactorScripts != null && refactorScripts.Length == scripts.Length && refactorScripts.SequenceEqual(scripts);
 		}
 
 		private class RunScriptAction : IUniversalSmartTagAction
