@@ -41,7 +41,7 @@ internal class ScopeNode
 			if (analysis == null || analysis.j == null || analysis.j.l == null || analysis.j.m == null || analysis.j.q == null)
 				throw new Exception("Failed to parse " + session.FilePath);
 
-			boundaries = new List<Boundary>();
+			List<Boundary> result = new List<Boundary>();
 			Dictionary<uint, bool> linkedIds = new Dictionary<uint, bool>();
 			CallGraph.BlockData.BlockInfo block;
 			if (Source.b == null)
@@ -95,32 +95,33 @@ internal class ScopeNode
 					{
 						// Only the first accepted range adds a start; each accepted range adds an
 						// end.
-						if (boundaries.Count == 0)
+						if (result.Count == 0)
 						{
 							if (!isCompanionFile || entity.b < limit)
-								boundaries.Add(new Boundary { Position = entity.b, IsStart = true });
+								result.Add(new Boundary { Position = entity.b, IsStart = true });
 						}
 						if (!isCompanionFile || entity.a < limit)
-							boundaries.Add(new Boundary { Position = entity.a, IsStart = false });
+							result.Add(new Boundary { Position = entity.a, IsStart = false });
 					}
 				}
 			}
 
-			if (boundaries.Count == 0)
+			if (result.Count == 0)
 			{
 				// Global scope with no ranges is open to the end of the file.
 				if (Source.b == null)
-					boundaries.Add(new Boundary { Position = int.MaxValue, IsStart = false });
+					result.Add(new Boundary { Position = int.MaxValue, IsStart = false });
 				else
 				{
 					foreach (CallGraph.EntityRangeBlock.EntityRange entity in analysis.j.m.e)
 					{
 						if (entity.d == block.c)
-							boundaries.Add(new Boundary { Position = entity.a, IsStart = true });
+							result.Add(new Boundary { Position = entity.a, IsStart = true });
 					}
 				}
 			}
 
+			boundaries = result;
 			return new KeyValuePair<List<Boundary>, CallGraph.EntityRangeBlock.EntityRange>(boundaries, range);
 		}
 	}

@@ -49,7 +49,7 @@ internal class ScopeNode
             if (insights == null || insights.rdbInfo == null || insights.rdbInfo.Classes == null || insights.rdbInfo.Lines == null || insights.rdbInfo.Symbols == null)
                 throw new Exception("Failed to parse " + session.FilePath);
 
-            stops = new List<StopPoint>();
+            List<StopPoint> result = new List<StopPoint>();
             Dictionary<uint, bool> ownedScopes = new Dictionary<uint, bool>();
             DebugData.ClassInfo.ClassMember scope;
             bool sameFile;
@@ -103,34 +103,35 @@ internal class ScopeNode
                     end = lineRange.End;
                     if (Source.QualifiedName == null || lineRange.Start >= Source.Line && (range.ScopeId == uint.MaxValue || lineRange.Start >= range.Start && lineRange.End <= range.End))
                     {
-                        if (stops.Count == 0)
+                        if (result.Count == 0)
                         {
                             // In the current file, stops are kept only before limit, so code is
                             // not offered below that position; in other files every stop counts.
                             if (!sameFile || lineRange.Start < limit)
-                                stops.Add(new StopPoint { Position = lineRange.Start, IsStart = true });
+                                result.Add(new StopPoint { Position = lineRange.Start, IsStart = true });
                         }
                         if (!sameFile || lineRange.End < limit)
-                            stops.Add(new StopPoint { Position = lineRange.End, IsStart = false });
+                            result.Add(new StopPoint { Position = lineRange.End, IsStart = false });
                     }
                 }
             }
 
-            if (stops.Count == 0)
+            if (result.Count == 0)
             {
                 // With no stops found, the global scope falls back to end-of-file (int.MaxValue),
                 // and a class falls back to the ends of its own ranges.
                 if (Source.QualifiedName == null)
-                    stops.Add(new StopPoint { Position = int.MaxValue, IsStart = false });
+                    result.Add(new StopPoint { Position = int.MaxValue, IsStart = false });
                 else
                 {
                     foreach (DebugData.LineTable.LineRange lineRange in insights.rdbInfo.Lines.Ranges)
                     {
                         if (lineRange.ScopeId == scope.ScopeId)
-                            stops.Add(new StopPoint { Position = lineRange.End, IsStart = true });
+                            result.Add(new StopPoint { Position = lineRange.End, IsStart = true });
                     }
                 }
             }
+            stops = result;
             return new KeyValuePair<List<StopPoint>, DebugData.LineTable.LineRange>(stops, range);
         }
     }
