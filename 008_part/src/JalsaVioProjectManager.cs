@@ -1312,7 +1312,7 @@ internal class JalsaVioProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 							if (recheckOpenFiles)
 								owner._languageService.RecheckProjectsForOpenFiles(true);
 							if (args.ReparseOpenFiles)
-								BackEnd.ReparseOpenFiles();
+								BackEnd?.ReparseOpenFiles();
 						});
 					}
 				}

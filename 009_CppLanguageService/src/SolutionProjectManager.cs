@@ -1346,10 +1346,10 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 				string filePath = GetPhysicalFilePath(itemid);
 				if (filePath != null && owner.languageService.IsSourceFileExtension(Path.GetExtension(filePath)))
 				{
-					// A file that can no longer be found is treated as excluded. Note that the
-					// stored value here is the excluded state, whereas elsewhere true means
+					// A file that can no longer be found is treated as excluded. As elsewhere, the
+					// stored value is true when the file is
 					// included in the build.
-					bool newState = projectContext.GetVcProject().TryGetFileByName(filePath)?.IsExcludedFromBuild(configurationName) ?? true;
+					bool newState = !(projectContext.GetVcProject().TryGetFileByName(filePath)?.IsExcludedFromBuild(configurationName) ?? true);
 					lock (filesIncluded)
 					{
 						bool oldState;
@@ -1467,7 +1467,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 							}
 							if (args.ReparseOpenFiles)
 							{
-								Engine.Invalidate();
+								Engine?.Invalidate();
 							}
 						});
 					}
