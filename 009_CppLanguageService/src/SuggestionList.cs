@@ -445,7 +445,7 @@ internal partial class SuggestionList : CompletionListBase
         if (ch == '\t' || (ch == '\r' && n != null))
         {
             VsExpansion value;
-            if (n.TryGetValue(str, out value))
+            if (n != null && n.TryGetValue(str, out value))
             {
                 c1.d1(value, new TextSpan() { iStartLine = coords.Line, iEndLine = coords.Line, iStartIndex = coords.CharOffset - str.Length, iEndIndex = coords.CharOffset });
                 // Sends an extra Tab for the user unless the setting asks the user to press it.
