@@ -822,8 +822,9 @@ class ExpansionViewFilter : Microsoft.VisualStudio.Package.ViewFilter
 		// A pending snippet request is consumed once and cleared, so it is inserted only one time.
 		if (is_.m != null)
 		{
-			pasteSnippet(is_.m);
+			var request = is_.m;
 			is_.m = null;
+			pasteSnippet(request);
 		}
 	}
 

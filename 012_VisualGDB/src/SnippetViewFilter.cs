@@ -550,12 +550,13 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                 }
             }
         }
-        // A pending reformat is applied once and then cleared, so later commands do not apply it
-        // again.
+        // A pending reformat is cleared before it is applied, so later commands do not apply it
+        // again, even when applying it throws.
         if (source.PendingReformat != null)
         {
-            ApplyPendingReformat(source.PendingReformat);
+            CodeSource.ReformatEdit edit = source.PendingReformat;
             source.PendingReformat = null;
+            ApplyPendingReformat(edit);
         }
     }
 
