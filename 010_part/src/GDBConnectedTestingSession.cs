@@ -61,6 +61,7 @@ internal class GDBConnectedTestingSession : GDBLiveSession, ISession
 		GDBConnectedTestingSession owner;
 		string outputText;
 		OutputPipe pipeBacking;
+		Exception readError;
 
 		public string OutputText
 		{
@@ -122,8 +123,8 @@ internal class GDBConnectedTestingSession : GDBLiveSession, ISession
 			}
 			catch (System.Exception e)
 			{
-				// The error is stored on the owner and rethrown by BuildLaunchConfiguration; with
-				// no owner yet it is not kept.
+				// The error is kept here and on the owner and rethrown by BuildLaunchConfiguration.
+				readError = e;
 				WorkerQueue.QueueUserWorkItem(delegate
 				{
 					try
@@ -166,7 +167,7 @@ internal class GDBConnectedTestingSession : GDBLiveSession, ISession
 		/// </summary>
 		public void Shutdown(GDBConnectedTestingSession thread)
 		{
-			if (rawOutput == null)
+			if (rawOutput == null && readError == null)
 			{
 				if (this.owner == null || this.owner.pendingError == null)
 				{
@@ -189,6 +190,8 @@ internal class GDBConnectedTestingSession : GDBLiveSession, ISession
 
 		public LaunchConfiguration BuildConfig()
 		{
+			if (readError != null)
+				throw readError;
 			// Null until the host message has been read.
 			if (rawOutput == null)
 				return null;
