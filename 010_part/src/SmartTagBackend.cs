@@ -339,6 +339,8 @@ class SmartTagBackend : IUniversalSmartTagBackend
 		public void AddDynamicTag(IUniversalSmartTag a, FlatSpan b)
 		{
 			var t = CreateMarker(b, a);
+			if (t == null)
+				return;
 			bool existed = false;
 			// The first marker registered for a tag wins; a duplicate add disposes the newly
 			// created marker.
