@@ -20,9 +20,8 @@ using System;
 		{
 			return of.h(srcLines);
 		}
-		private readonly int length;
 		public int Length
 		{
-			get { return length; }
+			get { return GetText().Length; }
 		}
 	}
