@@ -56,6 +56,7 @@ class TestHostProgram : GdbDebugProgram
 		readonly StartableConnectionManager _Worker;
 		TestHostProgram _PendingOwner;
 		string _LastOutput;
+		Exception _Error;
 
 		public string Output { get; private set; }
 		public ProcessConnection Source { get; private set; }
@@ -108,7 +109,7 @@ class TestHostProgram : GdbDebugProgram
 		{
 			// With no output and no recorded error yet, the owner is remembered and released later
 			// by OnOutputReceived or ReportFailure.
-			if (_LastOutput == null && _PendingOwner?._DispatcherError == null)
+			if (_LastOutput == null && _Error == null)
 			{
 				_PendingOwner = owner;
 				return;
@@ -123,6 +124,8 @@ class TestHostProgram : GdbDebugProgram
 			{
 			}
 			_PendingOwner = null;
+			if (_Error != null)
+				owner._DispatcherError = _Error;
 			owner.InvokeBase();
 		}
 
@@ -160,9 +163,9 @@ class TestHostProgram : GdbDebugProgram
 		{
 			try
 			{
+				_Error = ex;
 				if (_PendingOwner != null)
 				{
-					_PendingOwner._DispatcherError = ex;
 					Release(_PendingOwner);
 				}
 			}
