@@ -246,6 +246,8 @@ partial class VsProjectNode : ProjectHierarchyBase
 		else if (_SourceEntity.GetRemoteFileAccess()?.FileExists(pszMkDocument) ?? false)
 		{
 			pfFound = 1;
+			if (pdwPriority != null)
+				pdwPriority[0] = VSDOCUMENTPRIORITY.DP_CanAddAsExternal;
 			pitemid = EnsureFileNodeIDValid(new ProjectFileDirectory(pszMkDocument, ProjectFileDirectory.Types.RemoteFile));
 			return VSConstants.S_OK;
 		}
@@ -690,11 +692,11 @@ partial class VsProjectNode : ProjectHierarchyBase
 	{
 		try
 		{
-			// Content from the moniker sink wins; any failure there falls back to reading the file
-			// directly.
+			// The file named by the moniker sink is read first; any failure there falls back to
+			// reading the file directly.
 			string mk = _Hierarchy.GetFileNameForMonikerSink(fi);
 			if (mk != null)
-				return mk;
+				return System.IO.File.ReadAllText(mk);
 		}
 		catch
 		{

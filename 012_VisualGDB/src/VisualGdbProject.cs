@@ -367,6 +367,8 @@ internal partial class VisualGdbProject : ProjectBase, IVsProject2, IVsProject, 
         {
             pfFound = 1;
             pitemid = RegisterExternalDocument(new DocumentReference(pszMkDocument, DocumentLocation.Remote));
+            if (pdwPriority != null)
+                pdwPriority[0] = VSDOCUMENTPRIORITY.DP_CanAddAsExternal;
             return VSConstants.S_OK;
         }
 
