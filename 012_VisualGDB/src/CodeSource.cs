@@ -663,6 +663,8 @@ internal partial class CodeSource : Source, EditableBuffer, IUniversalSmartTagBa
 					ErrorHandler.ThrowOnFailure(buffer.GetLengthOfLine(lineCount - 1, out lastLineLength));
 					editSpan.iStartLine = lineCount - 1;
 					editSpan.iStartIndex = lastLineLength;
+					editSpan.iEndLine = lineCount - 1;
+					editSpan.iEndIndex = lastLineLength;
 					text = newLine + text;
 				}
 
