@@ -80,7 +80,7 @@ internal class DebugCodeContext : DebugMemoryContext, IDebugCodeContext2, IDebug
         {
             return default(CodeLocation);
         }
-        return session.GetSymbols().FindBreakpointLocationAtSourceLocation(location.SourceLocation);
+        return session.GetSymbols()?.FindBreakpointLocationAtSourceLocation(location.SourceLocation) ?? default(CodeLocation);
     }
 
     public int GetLanguageInfo(ref string pbstrLanguage, ref Guid pguidLanguage)
