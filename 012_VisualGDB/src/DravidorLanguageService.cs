@@ -794,10 +794,10 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		if (pCmdWinView == null)
 			return VSConstants.E_POINTER;
 
-		// A nonzero fInitialEnable installs a new filter and replaces any existing one. Otherwise
+		// A nonzero fInstall installs a new filter and replaces any existing one. Otherwise
 		// the view's filter is removed and disposed, and E_INVALIDARG is returned if there is
 		// none.
-		if (fInitialEnable != 0)
+		if (fInstall != 0)
 		{
 			var filter = new CommandFilter(this, pCmdWinView);
 			m_commandFilters[pCmdWinView] = filter;
