@@ -87,7 +87,7 @@ public abstract class DocumentPane : WindowPane, IVsPersistDocData, IPersistFile
 
 	public int IsDocDataReloadable(out int pfReloadable)
 	{
-		// The pane reports itself reloadable, but ReloadDocData here does nothing.
+		// The pane reports itself reloadable, and ReloadDocData loads the current file again.
 		pfReloadable = 1;
 		return VSConstants.S_OK;
 	}
@@ -125,7 +125,7 @@ public abstract class DocumentPane : WindowPane, IVsPersistDocData, IPersistFile
 
 	public int ReloadDocData(uint grfFlags)
 	{
-		return VSConstants.S_OK;
+		return LoadDocData(_FileName);
 	}
 
 	public int RenameDocData(uint grfAttribs, IVsHierarchy pHierNew, uint itemidNew, string pszMkDocumentNew)

@@ -49,6 +49,8 @@ public class TraceToolWindowFactory : EditorFactoryBase
         protected override void LoadFile(string view)
         {
             // The view string passed as the file name selects which trace points to subscribe to.
+            // A reload drops the subscription taken by the previous load first.
+            ComReleaser.Release(ref _Subscription);
             _Subscription = _TracingHost.GUIProcessor.SubscribeToTracePoints(view, Control.Controller);
         }
 
