@@ -236,6 +236,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			string path = node.Item.g_2().DisplayName;
 			if (!String.IsNullOrEmpty(path))
 			{
+				path = ServiceLocator.b2(path, false);
 				var entry = m_PathToNode.GetOrDefault(path);
 				entry?.Remove(node);
 				if (entry?.Count == 0)
@@ -342,7 +343,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			var removedItems = e.OldItems.OfType<ProjectItem2>().ToArray();
 			if (removedItems.Length == e.OldItems.Count)
 			{
-				if (AnnounceRemovedItemEvents(removedItems))
+				if (AnnounceRemovedItemEvents(removedItems) && e.NewItems == null)
 					return;
 			}
 		}
@@ -1102,11 +1103,20 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		if (pguidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID)
 		{
 			if (nCmdID == (uint)VSConstants.VSStd97CmdID.Cut)
+			{
 				HandleCutOrCopy(GetSelectedItems(), true);
+				return SuccessCode;
+			}
 			else if (nCmdID == (uint)VSConstants.VSStd97CmdID.Copy)
+			{
 				HandleCutOrCopy(GetSelectedItems(), false);
+				return SuccessCode;
+			}
 			else if (nCmdID == (uint)VSConstants.VSStd97CmdID.Paste)
+			{
 				HandlePaste(GetSelectedItems());
+				return SuccessCode;
+			}
 		}
 		return (int)OleConstants.OLECMDERR_E_NOTSUPPORTED;
 	}
