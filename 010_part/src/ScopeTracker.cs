@@ -64,8 +64,12 @@ internal class ScopeTracker {
                 return;
             }
 
-            // Pops from the top down to and including this handle. If this handle is no longer on
-            // the stack, every entry is removed.
+            // Pops from the top down to and including this handle. A handle already popped by an
+            // outer scope leaves the stack unchanged.
+            if (!mOwner.mStack.Contains(this)) {
+                return;
+            }
+
             while (mOwner.mStack.Count > 0) {
                 var removed = mOwner.mStack[mOwner.mStack.Count - 1];
                 mOwner.mStack.RemoveAt(mOwner.mStack.Count - 1);

@@ -42,6 +42,8 @@ class ParseTracker
       // one, so disposing an outer scope also ends inner scopes still open.
       if (Interlocked.Exchange(ref disposed, 1) != 0)
         return;
+      if (!tracker.scopes.Contains(this))
+        return;
       while (tracker.scopes.Count > 0)
       {
         var last = tracker.scopes[tracker.scopes.Count - 1];
