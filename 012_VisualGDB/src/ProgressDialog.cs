@@ -33,7 +33,14 @@ public partial class ProgressDialog : Form
   protected override async void OnShown(EventArgs e)
   {
     base.OnShown(e);
-    await task;
+    try
+    {
+      await task;
+    }
+    catch (Exception)
+    {
+      // The caller still holds the task and can observe its outcome.
+    }
     completed = true;
     Close();
   }

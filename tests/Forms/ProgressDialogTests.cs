@@ -38,5 +38,30 @@ namespace Core.Tests.Forms
 				Assert.True(dialog.IsClosing);
 			}
 		}
+
+		[Fact]
+		public void FailedTaskClosesTheDialogAndLeavesTheErrorToTheCaller()
+		{
+			System.Exception escaped = null;
+			System.Threading.ThreadExceptionEventHandler onThreadException = (s, e) => escaped = e.Exception;
+			System.Windows.Forms.Application.ThreadException += onThreadException;
+			try
+			{
+				using (var cancel = new CancellationTokenSource())
+				using (var dialog = new ProgressDialog(Task.FromException(new System.InvalidOperationException("Build failed")), "Copying files...", cancel))
+				using (var timeout = new System.Windows.Forms.Timer { Interval = 10000 })
+				{
+					timeout.Tick += (s, e) => dialog.Close();
+					timeout.Start();
+					dialog.ShowDialog();
+					Assert.Null(escaped);
+					Assert.False(dialog.IsClosing);
+				}
+			}
+			finally
+			{
+				System.Windows.Forms.Application.ThreadException -= onThreadException;
+			}
+		}
 	}
 }
