@@ -1232,9 +1232,9 @@ internal class ProjectEditContext : IProjectEditContext, IDisposable
 				if (!string.IsNullOrEmpty(relativePath))
 				{
 					var cleanedUpPath = relativePath;
-					// The verbatim literal is two characters plus a backslash, so the prefix
-					// stripped is ".\\\\" written literally, not ".\\".
-					if(cleanedUpPath.StartsWith(@".\\"))//double-quoting is intentional
+					// The ".\" prefix is stripped, so entries are keyed by the plain relative
+					// name.
+					if(cleanedUpPath.StartsWith(".\\"))//double-quoting is intentional
 						cleanedUpPath=cleanedUpPath.Substring(2);
 
 					var rFile = new LegacyFile(file);
