@@ -72,6 +72,7 @@ internal class ProjectSettingsLocator
 			projects = (object[])d.Solution.SolutionBuild.StartupProjects;
 			if (projects == null || projects.Length < 1)
 				return null;
+			return projects[0] as Project ?? FindProjectByName(d.Solution, projects[0]);
 		}
 
 		Project p = projects[0] as Project;
