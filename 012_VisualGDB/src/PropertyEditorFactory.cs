@@ -194,7 +194,7 @@ static class PropertyEditorFactory
 			_ValueLookup = provider.Suggestions.EnsureNotNull().Where(s => s.Key != null).ToOverridingDictionary(s => s.Key);
 		}
 
-		public object[] SuggestedValues => _Provider.Suggestions.Cast<object>().ToArray();
+		public object[] SuggestedValues => _Provider.Suggestions.EnsureNotNull().Cast<object>().ToArray();
 
 		public object Value
 		{
