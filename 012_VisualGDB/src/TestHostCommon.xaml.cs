@@ -257,6 +257,7 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 		private readonly TestHostPipe m_Pipe;
 		private string m_Details;
 		private TestHostSession m_PendingSession;
+		private volatile Exception m_Error;
 
 		public string Output { get { return m_Output; } private set { m_Output = value; } }
 		public ByteReader ChannelReader { get { return m_ChannelReader; } private set { m_ChannelReader = value; } }
@@ -295,9 +296,9 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 			}
 			catch (Exception ex)
 			{
-				// Errors are marshalled through u1 and stored on the pending session, so
-				// GetRunDetails rethrows them; if no session is pending yet the error is not
-				// recorded.
+				// The error is kept for a session that is not pending yet, and marshalled through u1
+				// to the pending session, so GetRunDetails rethrows it.
+				m_Error = ex;
 				ServiceLocator.u1(new Action(() =>
 				{
 					try
@@ -325,7 +326,7 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 		{
 			// Until details arrive or an error is recorded, the session is only parked; a later
 			// call from OnDetailsReceived or the error path releases it.
-			if (m_Details == null && m_PendingSession?.m_Exception == null)
+			if (m_Details == null && m_Error == null && m_PendingSession?.m_Exception == null)
 			{
 				m_PendingSession = session;
 				return;
@@ -343,6 +344,8 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 		{
 			if (m_Details == null && timeout > 0)
 				m_DetailsParsed.WaitOne(timeout);
+			if (m_Details == null && m_Error != null)
+				throw m_Error;
 			if (m_Details == null)
 				return null;
 			// The first line is the main value and every following line becomes an argument, each

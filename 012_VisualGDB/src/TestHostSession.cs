@@ -145,6 +145,7 @@ class TestHostSession : UnderlyingGDBSession, ITestHostSession
             }
             catch (Exception ex)
             {
+                m_receiveFailed = true;
                 CommonHelpers.SafeInvoke(() =>
                 {
                     try
@@ -176,9 +177,9 @@ class TestHostSession : UnderlyingGDBSession, ITestHostSession
             // recorded here and carried out later by ReleasePendingOwner or by the error path.
             if (ReceivedMessage == null)
             {
-                // Once a receive error has been stored on the pending owner, the release goes
+                // Once a receive error has occurred, the release goes
                 // ahead right away instead of waiting for a message that will not come.
-                if (m_pendingOwner?.m_testHostError == null)
+                if (!m_receiveFailed && m_pendingOwner?.m_testHostError == null)
                 {
                     m_pendingOwner = owner;
                     return;
@@ -230,6 +231,8 @@ class TestHostSession : UnderlyingGDBSession, ITestHostSession
         public string ReceivedMessage;
 
         private TestHostSession m_pendingOwner;
+
+        private volatile bool m_receiveFailed;
     }
 
     private bool m_isSpecialTestSession;
