@@ -58,7 +58,7 @@ internal class ToolWindowHost2<_ControlClass, _WindowClass, _ActivationReasonEnu
 			return default(_ControlClass);
 
 		// The pending action is taken atomically, so only one caller ever receives it.
-		var callback = Interlocked.Exchange(ref _window.pendingControlAction, null);
+		var callback = invokePendingAction ? Interlocked.Exchange(ref _window.pendingControlAction, null) : null;
 
 		var frame = (IVsWindowFrame)_window.Frame;
 		if (requestedMode == ToolWindowActivationMode.ForceShow)
@@ -102,7 +102,7 @@ internal class ToolWindowHost2<_ControlClass, _WindowClass, _ActivationReasonEnu
 			return null;
 		}
 
-		if (_window.pendingControlAction == null)
+		if (_window.pendingControlAction == null || _window.pendingControlAction != reinitializeAction)
 		{
 			control.OnToolWindowActivating();
 			if (reinitializeAction != null)
