@@ -266,10 +266,11 @@ internal class UniversalSmartTagBackend : ITagger<SpanSmartTag>, IUniversalSmart
         {
             foreach(var tag in smartTags)
             {
+                int start = Math.Min(tag.InitialOffset, snapshot.Length);
                 int len = tag.InitialLength;
-                if (tag.InitialOffset + tag.InitialLength > snapshot.Length)
-                    len = snapshot.Length - tag.InitialOffset;
-                BackendSmartTag t =new BackendSmartTag(new SnapshotSpan(snapshot, tag.InitialOffset, len), tag);
+                if (start + tag.InitialLength > snapshot.Length)
+                    len = snapshot.Length - start;
+                BackendSmartTag t =new BackendSmartTag(new SnapshotSpan(snapshot, start, len), tag);
                 // Removal from the backend both marks the tag hidden and schedules a refresh on
                 // the GUI thread.
                 tag.TagRemoved += t.OnTagRemoved;

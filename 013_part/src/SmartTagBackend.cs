@@ -33,13 +33,13 @@ class SmartTagBackend : IUniversalSmartTagBackend {
 
         ITextSnapshot snapshot = textView.TextSnapshot;
         if (tags != null) foreach (IStaticSmartTag tag in tags) {
+            int start = Math.Min(tag.InitialOffset, snapshot.Length);
             int len = tag.InitialLength;
             // Clamps a tag that runs past the end of the current snapshot. For example, offset 90
             // and length 20 on a 100-char snapshot gives length 10. An offset beyond the snapshot
-            // length still makes the SnapshotSpan constructor throw, which lands in the catch
-            // below.
-            if (tag.InitialOffset + tag.InitialLength > snapshot.Length) len = snapshot.Length - tag.InitialOffset;
-            TrackedTag trackedTag = new TrackedTag(tag, snapshot.CreateTrackingSpan(new SnapshotSpan(snapshot, tag.InitialOffset, len).Span, SpanTrackingMode.EdgeInclusive));
+            // length is moved to its end, giving an empty span.
+            if (start + tag.InitialLength > snapshot.Length) len = snapshot.Length - start;
+            TrackedTag trackedTag = new TrackedTag(tag, snapshot.CreateTrackingSpan(new SnapshotSpan(snapshot, start, len).Span, SpanTrackingMode.EdgeInclusive));
 
             // The handler order matters: the tag is marked removed first, so the refresh that
             // follows already hides it.
