@@ -98,9 +98,9 @@ namespace VisualGDB.Editors
         		if (ErrorHandler.Succeeded(IsDocDataDirty(out int dirty)) && (dirty == 0))
                     return VSConstants.S_OK;//Ignore save requests if the buffer is not dirty
 
-                // SaveCopyAs writes the buffer to its current file, the temporary copy. The upload
+                // A silent save writes the buffer to its current file, the temporary copy. The upload
                 // runs only when this succeeds, so a failed write is never sent.
-                int result = (Buffer as IVsPersistDocData).SaveDocData(VSSAVEFLAGS.VSSAVE_SaveCopyAs, out string _, out pfSaveCanceled);
+                int result = (Buffer as IVsPersistDocData).SaveDocData(VSSAVEFLAGS.VSSAVE_SilentSave, out string _, out pfSaveCanceled);
                 if (ErrorHandler.Failed(result))
                     return result;
 
