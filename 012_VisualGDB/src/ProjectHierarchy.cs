@@ -1064,7 +1064,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
             Line = Message.Location.Position.Line;
             Document = Message.Location.File;
             // An error or warning type sets the matching priority and list category. Any other
-            // type leaves the defaults in place.
+            // type keeps the default priority and is listed as a message.
             IsTextEditable = IsCheckedEditable = CanDelete = false;
             Category = TaskCategory.BuildCompile;
             switch (Message.MessageType)
@@ -1076,6 +1076,9 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
                 case ParsedBuildMessageType.Warning:
                     Priority = TaskPriority.Normal;
                     m_VSCategory = __VSERRORCATEGORY.EC_WARNING;
+                    break;
+                default:
+                    m_VSCategory = __VSERRORCATEGORY.EC_MESSAGE;
                     break;
             }
         }

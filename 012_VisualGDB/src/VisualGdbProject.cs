@@ -354,8 +354,8 @@ internal partial class VisualGdbProject : ProjectBase, IVsProject2, IVsProject, 
         // The path is normalized in place, so the later checks and registrations use the
         // normalized form.
         ProjectBase.NormalizePath(ref pszMkDocument);
-        int result = ParseCanonicalName(pszMkDocument, out pitemid);
-        if (Microsoft.VisualStudio.ErrorHandler.Succeeded(result))
+        pitemid = FindItemByPath(pszMkDocument);
+        if (pitemid != 0)
         {
             pfFound = 1;
             if (pdwPriority != null)
@@ -1014,8 +1014,8 @@ internal partial class VisualGdbProject : ProjectBase, IVsProject2, IVsProject, 
             CanDelete = false;
             Category = (TaskCategory)30;
 
-            // Any type other than error, fatal error or warning keeps the default priority and
-            // category.
+            // Any type other than error, fatal error or warning keeps the default priority and is
+            // listed as a message.
             switch (message.Type)
             {
                 case BuildMessageType.Error:
@@ -1026,6 +1026,9 @@ internal partial class VisualGdbProject : ProjectBase, IVsProject2, IVsProject, 
                 case BuildMessageType.Warning:
                     Priority = TaskPriority.Normal;
                     m_Category = __VSERRORCATEGORY.EC_WARNING;
+                    break;
+                default:
+                    m_Category = __VSERRORCATEGORY.EC_MESSAGE;
                     break;
             }
         }

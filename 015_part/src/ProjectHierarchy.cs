@@ -843,9 +843,10 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
                     Priority = TaskPriority.Normal;
                     category = __VSERRORCATEGORY.EC_WARNING;
                     break;
-                // Message types other than error and warning keep the default priority, and the
-                // category stays at its zero value.
+                // Message types other than error and warning keep the default priority and are
+                // listed as messages.
                 default:
+                    category = __VSERRORCATEGORY.EC_MESSAGE;
                     break;
             }
         }
