@@ -158,6 +158,7 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 					this.Lifetime.x();
 				}
 			} catch (System.Exception ex) {
+				this.addIn = null;
 				Diagnostics2.VsLog.h(ex, "failed to initialize add-in");
 				if (throwOnError) {
 					throw;
