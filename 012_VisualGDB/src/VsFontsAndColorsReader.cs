@@ -245,11 +245,11 @@ internal class VsFontsAndColorsReader : IFontsAndColorsReader
 
 	public Color GetThemedColor(Guid color, string element, bool background)
 	{
-		// The shell is looked up once and cached. The cast to IVsUIShell5 throws on shells without
-		// theming; TryGetThemedColor does not catch that.
+		// The shell is looked up once and cached. On shells without theming the IVsUIShell5 lookup
+		// gives null, and TryGetThemedColor then returns Color.Empty.
 		if (_shell == null)
 			_shell = GetService(typeof(SVsUIShell)) as IVsUIShell;
-		return TryGetThemedColor((IVsUIShell5)_shell, color, element, background);
+		return TryGetThemedColor(_shell as IVsUIShell5, color, element, background);
 	}
 
 	public readonly static Guid DefaultTextCategory = new Guid("{58E96763-1D3B-4E05-B6BA-FF7115FD0B7B}");
