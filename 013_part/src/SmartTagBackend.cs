@@ -151,9 +151,9 @@ class SmartTagBackend : IUniversalSmartTagBackend {
         }
 
         bool wasHidden = (existingUI != null && existingUI.IsHidden);
-        // Disposing the old wrapper disposes the token itself, and that same token is then wrapped
-        // again below.
-        if (existingUI != null) existingUI.Dispose();
+        // Disposing the old wrapper would dispose the token itself, and that same token is then
+        // wrapped again below, so the old wrapper is disposed only if it holds a different tag.
+        if (existingUI != null && existingUI.Tag != token) existingUI.Dispose();
         ITextSnapshot snapshot = textView.TextSnapshot;
         TrackedTag uie = new TrackedTag(token, snapshot.CreateTrackingSpan(new SnapshotSpan(snapshot, span.Start, span.Length).Span, SpanTrackingMode.EdgeInclusive), isHidden);
         dynamicTagElements[token] = uie;
