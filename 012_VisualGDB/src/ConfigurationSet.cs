@@ -185,15 +185,15 @@ class ConfigurationSet : GalleRio.IVCProject
     }
 
     /// <summary>
-    /// The lookup uses the file name only, so a file with the same name in another directory is
-    /// returned instead of adding path. A lookup that throws falls through to AddFile.
+    /// The lookup uses the file name, and the found file is returned only when its full path is
+    /// path. A lookup that throws falls through to AddFile.
     /// </summary>
     public IProjectFile GetOrAddFile(string path)
     {
       try
       {
         VCFile existing = (owner.vcProject.Files as IVCCollection).Item(System.IO.Path.GetFileName(path)) as VCFile;
-        if (existing != null)
+        if (existing != null && string.Equals(existing.FullPath, System.IO.Path.GetFullPath(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(owner.vcProject.ProjectFile), path)), StringComparison.OrdinalIgnoreCase))
           return new VcProjectFile(existing);
       }
       catch

@@ -240,10 +240,10 @@ class VcProjectAdapter : IVCProject
     {
       try
       {
-        // The lookup uses only the file name, so an existing file with the same name in another
-        // directory is returned instead of adding the given path.
+        // The lookup uses the file name, and the found file is returned only when its full path is
+        // the given path.
         var existing = ((IVCCollection)_project.vcxp.Files).Item(Path.GetFileName(path)) as VCFile;
-        if (existing != null)
+        if (existing != null && string.Equals(existing.FullPath, Path.GetFullPath(Path.Combine(Path.GetDirectoryName(_project.vcxp.ProjectFile), path)), StringComparison.OrdinalIgnoreCase))
           return new ProjectFileWrapper(existing);
       }
       catch { }
