@@ -157,6 +157,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
         }
 
         _usageCounter?.Log("GetCompletionContextAsync() before switch to GUI thread");
+        await SwitchToMainThreadAsync(token);
         _usageCounter?.Log("GetCompletionContextAsync() switched to GUI thread");
 
         var itemsSnapshot = completionSet.GetCurrentEntry();
