@@ -177,7 +177,7 @@ public class DocumentTracker : IDisposable, IVsRunningDocTableEvents
                 {
                     // For remote files ending in .ino the text buffer is switched to the C++
                     // language service; other extensions keep whatever service the editor chose.
-                    if (info.Kind == FileSystemObjectKind.RemoteDirectory)
+                    if (info.Kind != FileSystemObjectKind.File)
                     {
                         string path = SourceFileHelper.GetFileName(info.FilePath);
                         Guid? nullable = new Guid?();
