@@ -74,10 +74,10 @@ public partial class PropertyDescriptorProvider : ICustomTypeDescriptor
                     // the same letter.
                     if (i > 0 && char.IsUpper(name[i]))
                     {
-                        // In a run of capitals the last character of the whole name is
-                        // upper-cased, not the current one.
+                        // In a run of capitals the capital before this one is upper-cased
+                        // again, so an acronym keeps its first letter.
                         if (prevUpper)
-                            name = name.Substring(0, name.Length - 1) + char.ToUpper(name[name.Length - 1]);
+                            name = name.Substring(0, i - 1) + char.ToUpper(name[i - 1]) + name.Substring(i);
                         else if (!char.IsUpper(name[i - 1]))
                         {
                             name = name.Insert(i++, " ");

@@ -74,7 +74,7 @@ public partial class ConfigTypeDescriptor : ICustomTypeDescriptor
                     {
                         if (wasUpper)
                         {
-                            name = name.Substring(0, name.Length - 1) + char.ToUpper(name[name.Length - 1]);
+                            name = name.Substring(0, i - 1) + char.ToUpper(name[i - 1]) + name.Substring(i);
                         }
                         else if (!char.IsUpper(name[i - 1]))
                         {

@@ -34,5 +34,19 @@ namespace Core.Tests.Projects
             var saved = (CMakeBuildSubsystemSettings)SettingsSerializers.LoadProjectSettings(file).Build;
             Assert.False(saved.ProjectModeSettings.ProjectItemSettings.SortTargetsByName);
         }
+
+        public class AcronymSettings
+        {
+            public int MaxCPUCount { get; set; }
+        }
+
+        // A property with no display name is shown under its name split into words; an acronym
+        // in it keeps its capitals.
+        [Fact]
+        public void APropertyNameWithAnAcronymKeepsItsCapitalsOnThePage()
+        {
+            var page = new PropertyDescriptorProvider(new ObjectMetadata { ObjectType = new AcronymSettings() });
+            Assert.Equal("Max CPUCount", page.GetProperties()["MaxCPUCount"].DisplayName);
+        }
     }
 }
