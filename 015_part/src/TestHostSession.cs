@@ -104,6 +104,8 @@ internal partial class TestHostSession : DebugSessionBase, ITestSession
 
 	private partial class HostOutputReader
 	{
+		private volatile Exception readFailure;
+
 		public string CommandLine
 		{
 			get => commandLine;
@@ -154,6 +156,7 @@ internal partial class TestHostSession : DebugSessionBase, ITestSession
 			}
 			catch (Exception e)
 			{
+				readFailure = e;
 				PackageHelpers.ExecuteInForeground(() =>
 				{
 					try
@@ -185,7 +188,7 @@ internal partial class TestHostSession : DebugSessionBase, ITestSession
 			// Stopping is deferred while no details have arrived and no error is recorded: the
 			// session is parked and released later by ReleasePending or the error path, so the
 			// host is not stopped before it reports.
-			if (word == null && pendingSession?.connectionException == null)
+			if (word == null && readFailure == null && pendingSession?.connectionException == null)
 			{
 				pendingSession = process;
 				return;
@@ -206,6 +209,9 @@ internal partial class TestHostSession : DebugSessionBase, ITestSession
 			// blocking.
 			if (word == null && timeoutMs > 0)
 				waitHandle.WaitOne(timeoutMs);
+
+			if (word == null && readFailure != null)
+				throw readFailure;
 
 			if (word == null)
 				return null;
