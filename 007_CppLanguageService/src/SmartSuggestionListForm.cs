@@ -975,6 +975,7 @@ internal class SmartSuggestionListForm : DisplayHelper
         // The session registers as a command filter in its constructor. When the handle already
         // exists the filter is refreshed now; otherwise OnHandleCreated does it.
         CompletionSession session = this.activeSession = new CompletionSession(textView, completionSet, point, lineHeight, source, imageList, initialResult, startLine, startColumn);
+        this.typeButtonsCreated = false;
 
         if (this.IsHandleCreated)
         {

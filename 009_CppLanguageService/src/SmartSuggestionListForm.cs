@@ -280,6 +280,7 @@ class SmartSuggestionListForm : CompletionFormBase
 			tsbtnNonInheritedFirst.Text = "Show non-inherited members first (F1)";
 
 		CompletionSession session = Help = new CompletionSession(view, completionSet, position, offsetY, list, images, initialResult, startLine, startColumn);
+		DynamicFiltersCreated = false;
 		if (IsHandleCreated)
 			RefreshList();
 		Show();
