@@ -5,7 +5,7 @@ using MeldeTia.Tools;
 /// One gdb debug session as its adapter sees it: the running debugger, the startup hooks that
 /// run when gdb is up and when the target first stops, and the symbol and address helpers that
 /// go through the debugger. The parts that need the launch options and the project backend are
-/// in DebugSession.2.cs.
+/// in DebugSession.Backend.cs.
 /// </summary>
 public partial class DebugSession : IDisposable
 {
