@@ -10,9 +10,9 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
 	public class EventSelectionEventArgs : EventArgs
 	{
 		public readonly ITraceEvent[] SelectedEvents;
-		public readonly LogLevel3 Reason;
+		public readonly EventSelectionReason Reason;
 
-		public EventSelectionEventArgs(ITraceEvent[] selectedEvents, LogLevel3 reason)
+		public EventSelectionEventArgs(ITraceEvent[] selectedEvents, EventSelectionReason reason)
 		{
 			SelectedEvents = selectedEvents;
 			Reason = reason;
