@@ -128,7 +128,7 @@ public enum ExportFlags
 }
 
 [Flags]
-public enum AccessFlags6
+public enum ListDirectoryFlags
 {
 	None = 0,
 	Recursive = 1,
