@@ -11,7 +11,7 @@ public partial class GdbSession {
     /// at the prompt that follows the result record.
     /// </summary>
     private class CommandResponseChannel : CommandChannel {
-        private static readonly iq StreamLexer = new MiResultParser().Lexer;
+        private static readonly MiOutputLexer StreamLexer = new MiResultParser().Lexer;
 
         private readonly IConnection connection;
         private readonly ManualResetEvent done = new ManualResetEvent(false);
@@ -92,9 +92,9 @@ public partial class GdbSession {
         // The text of a stream record (~"..." or &"...") with its escapes decoded.
         private static string StreamText(string line) {
             bool hasErrors = false;
-            iq.d[] tokens = StreamLexer.c(line.Substring(1), ref hasErrors, false, true);
-            if (tokens != null && tokens.Length == 1 && tokens[0].f == iq.e.g) {
-                return tokens[0].h;
+            MiOutputLexer.Token[] tokens = StreamLexer.Tokenize(line.Substring(1), ref hasErrors, false, true);
+            if (tokens != null && tokens.Length == 1 && tokens[0].Kind == MiOutputLexer.TokenKind.g) {
+                return tokens[0].Text;
             }
             return line.Substring(1);
         }

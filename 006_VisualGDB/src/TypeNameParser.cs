@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 
 public class TypeNameParser {
-	iq lexer = new iq(new TokenSets());
+	MiOutputLexer lexer = new MiOutputLexer(new TokenSets());
 
 	public abstract class ValueFormat {
 		protected ValueFormat() {
@@ -75,7 +75,7 @@ public class TypeNameParser {
 	/// <summary>
 	/// Both bracket strings list their pairs at matching positions.
 	/// </summary>
-	class TokenSets : iq.k {
+	class TokenSets : MiOutputLexer.ILexerRules {
 		public string AllowedNameChars {
 			get {
 				return "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789_";
@@ -104,41 +104,41 @@ public class TypeNameParser {
 	/// Checks run in a fixed order: parentheses, trailing ']', '&amp;', '*', then keywords, so
 	/// "char*&amp;" is a reference and "char*[4]" an array.
 	/// </summary>
-	ValueFormat ParseTokens(iq.d[] tokens, int start, int end, DebuggerSession.RegisterState state) {
-		int index = iq.m(tokens, start, end, t => t.dwf('('));
+	ValueFormat ParseTokens(MiOutputLexer.Token[] tokens, int start, int end, DebuggerSession.RegisterState state) {
+		int index = MiOutputLexer.FindTopLevelMatch(tokens, start, end, t => t.IsPunctuationChar('('));
 
-		// Only the tokens after the '(' found, up to the one before tokens[index].e, are parsed;
+		// Only the tokens after the '(' found, up to the one before tokens[index].PairIndex, are parsed;
 		// everything else is dropped.
 		if (index != -1)
-			return ParseTokens(tokens, index + 1, tokens[index].e - 1, state);
+			return ParseTokens(tokens, index + 1, tokens[index].PairIndex - 1, state);
 
 		ValueFormat.ArrayType array;
 
-		if (tokens[end].dwf(']')) {
+		if (tokens[end].IsPunctuationChar(']')) {
 			array = new ValueFormat.ArrayType() { ElementKind = ValueFormat.CharKind.Default };
 
 			// A non-numeric token before ']' leaves Dimension at 0.
 			if (end - 1 >= start)
-				int.TryParse(tokens[end - 1].h, out array.Dimension);
+				int.TryParse(tokens[end - 1].Text, out array.Dimension);
 
-			index = tokens[end].e - 1;
+			index = tokens[end].PairIndex - 1;
 
 			if (index >= start) {
-				if (tokens[index].h == "char")
+				if (tokens[index].Text == "char")
 					array.ElementKind = ValueFormat.CharKind.Char;
-				else if (tokens[index].h == "wchar_t")
+				else if (tokens[index].Text == "wchar_t")
 					array.ElementKind = ValueFormat.CharKind.WChar;
 			}
 
 			return array;
 		}
 
-		index = iq.m(tokens, start, end, t => t.h.Contains("&"));
+		index = MiOutputLexer.FindTopLevelMatch(tokens, start, end, t => t.Text.Contains("&"));
 
 		if (index != -1)
 			return new ValueFormat.SimpleReferenceType { Size = state.PointerSize };
 
-		index = iq.m(tokens, start, end, t => t.h.Contains("*"));
+		index = MiOutputLexer.FindTopLevelMatch(tokens, start, end, t => t.Text.Contains("*"));
 
 		ValueFormat.CharKind kind;
 
@@ -147,9 +147,9 @@ public class TypeNameParser {
 
 			// Only the token right before '*' sets the kind, so "char const*" gives Default.
 			if (index > start) {
-				if (tokens[index - 1].h == "char") {
+				if (tokens[index - 1].Text == "char") {
 					kind = ValueFormat.CharKind.Char;
-				} else if (tokens[index - 1].h == "wchar_t") {
+				} else if (tokens[index - 1].Text == "wchar_t") {
 					kind = ValueFormat.CharKind.WChar;
 				}
 			}
@@ -163,13 +163,13 @@ public class TypeNameParser {
 		int longCount = 0;
 		int shortCount = 0;
 		
-		// Any token whose f is not iq.e.e makes the whole name a UserDefinedType. The last token
+		// Any token whose Kind is not MiOutputLexer.TokenKind.e makes the whole name a UserDefinedType. The last token
 		// picks the base type, and "short" and "long" are counted across all tokens.
 		for (int j = start; j <= end; j++) {
-			if (tokens[j].f != iq.e.e)
+			if (tokens[j].Kind != MiOutputLexer.TokenKind.e)
 				return new ValueFormat.UserDefinedType ();
-			ll.Add (tokens [j].h);
-			s = tokens [j].h;
+			ll.Add (tokens [j].Text);
+			s = tokens [j].Text;
 
 			if (s == "short")
 				shortCount++;
@@ -242,7 +242,7 @@ public class TypeNameParser {
 
 		// Any exception from lexing or parsing is turned into UnknownType.
 		try {
-			var dm = lexer.c(text, ref t, false, true);
+			var dm = lexer.Tokenize(text, ref t, false, true);
 
 			if (dm == null)
 				return new ValueFormat.UnknownType();

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 
 public class MiResultParser {
-    public iq Lexer {
+    public MiOutputLexer Lexer {
         get {
             return this.lexer;
         }
@@ -33,7 +33,7 @@ public class MiResultParser {
         bool hasErrors = false;
         // The flag reaches the lexer inverted: with true, as the session passes it, constants come
         // out decoded. A null token array means the lexer gave up, and the whole record is dropped.
-        iq.d[] tokens = this.lexer.c(rest, ref hasErrors, !keepEscapes, tolerant);
+        MiOutputLexer.Token[] tokens = this.lexer.Tokenize(rest, ref hasErrors, !keepEscapes, tolerant);
         if (tokens == null) {
             return null;
         }
@@ -43,13 +43,13 @@ public class MiResultParser {
         return record;
     }
 
-    private MiResultParser.MiTuple ParseTuple(iq.d[] tokens, int first, int last, ref bool hasErrors) {
+    private MiResultParser.MiTuple ParseTuple(MiOutputLexer.Token[] tokens, int first, int last, ref bool hasErrors) {
         MiResultParser.MiTuple tuple = new MiResultParser.MiTuple();
         int next;
         // Scans one comma-separated item per pass; next is the token after the comma, or last + 1
         // when no comma remains, so the loop ends after the final item.
         for (int pos = first; pos <= last && pos != -1; pos = next) {
-            next = iq.l(tokens, pos, last, ",");
+            next = MiOutputLexer.FindTopLevel(tokens, pos, last, ",");
             int end;
             if (next != -1) {
                 end = next - 1;
@@ -62,7 +62,7 @@ public class MiResultParser {
             MiResultParser.MiValue value;
             // A brace whose matching close is the item's last token is an unnamed nested tuple,
             // kept in OrderedPairs with a null name.
-            if (tokens[pos].dwf('{') && tokens[pos].e == end) {
+            if (tokens[pos].IsPunctuationChar('{') && tokens[pos].PairIndex == end) {
                 name = null;
                 value = this.ParseValue(tokens, pos, end, ref hasErrors);
             } else if (pos == end) {
@@ -71,15 +71,15 @@ public class MiResultParser {
             } else {
                 // A named item needs at least a name token, "=" and one value token; anything
                 // shorter sets hasErrors and the item is skipped rather than aborting the tuple.
-                if (tokens[pos].f != iq.e.e || pos + 2 > last) {
+                if (tokens[pos].Kind != MiOutputLexer.TokenKind.e || pos + 2 > last) {
                     hasErrors = true;
                     continue;
                 }
-                if (!tokens[pos + 1].b("=")) {
+                if (!tokens[pos + 1].IsPunctuation("=")) {
                     hasErrors = true;
                     continue;
                 }
-                name = tokens[pos].h;
+                name = tokens[pos].Text;
                 value = this.ParseValue(tokens, pos + 2, end, ref hasErrors);
             }
             // Duplicate names keep every pair in OrderedPairs, but Entries holds only the last
@@ -94,13 +94,13 @@ public class MiResultParser {
         return tuple;
     }
 
-    private MiResultParser.MiList ParseList(iq.d[] tokens, int first, int last, ref bool hasErrors) {
+    private MiResultParser.MiList ParseList(MiOutputLexer.Token[] tokens, int first, int last, ref bool hasErrors) {
         MiResultParser.MiList list = new MiResultParser.MiList();
         int next;
         for (int pos = first; pos <= last && pos != -1; pos = next) {
             // The comma matcher delegate is created once and cached in a static field, so later
             // lists reuse it.
-            next = iq.m(tokens, pos, last, MiResultParser.DelimiterHelpers.Matcher ?? (MiResultParser.DelimiterHelpers.Matcher = new iq.g(MiResultParser.DelimiterHelpers.Instance.IsComma)));
+            next = MiOutputLexer.FindTopLevelMatch(tokens, pos, last, MiResultParser.DelimiterHelpers.Matcher ?? (MiResultParser.DelimiterHelpers.Matcher = new MiOutputLexer.TokenMatcher(MiResultParser.DelimiterHelpers.Instance.IsComma)));
             int end;
             if (next != -1) {
                 end = next - 1;
@@ -121,53 +121,53 @@ public class MiResultParser {
     /// Parses the tokens from first to last as one value; when several adjacent values appear, they
     /// are folded into a list in order, e.g. {a}{b} becomes [{a}, {b}].
     /// </summary>
-    private MiResultParser.MiValue ParseValue(iq.d[] tokens, int first, int last, ref bool hasErrors) {
+    private MiResultParser.MiValue ParseValue(MiOutputLexer.Token[] tokens, int first, int last, ref bool hasErrors) {
         MiResultParser.MiValue result = null;
         MiResultParser.MiList combined = null;
         int next;
         for (int pos = first; pos != -1 && pos <= last; pos = next) {
             MiResultParser.MiValue value;
-            if (tokens[pos].dwf('{')) {
+            if (tokens[pos].IsPunctuationChar('{')) {
                 // An open bracket with no matching close (e = -1) makes the whole value null and
                 // marks the parse as failed.
-                if (tokens[pos].e == -1) {
+                if (tokens[pos].PairIndex == -1) {
                     hasErrors = true;
                     return null;
                 }
-                next = tokens[pos].e + 1;
-                value = this.ParseTuple(tokens, pos + 1, tokens[pos].e - 1, ref hasErrors);
-            } else if (tokens[pos].dwf('[')) {
-                if (tokens[pos].e == -1) {
+                next = tokens[pos].PairIndex + 1;
+                value = this.ParseTuple(tokens, pos + 1, tokens[pos].PairIndex - 1, ref hasErrors);
+            } else if (tokens[pos].IsPunctuationChar('[')) {
+                if (tokens[pos].PairIndex == -1) {
                     hasErrors = true;
                     return null;
                 }
-                next = tokens[pos].e + 1;
-                value = this.ParseList(tokens, pos + 1, tokens[pos].e - 1, ref hasErrors);
+                next = tokens[pos].PairIndex + 1;
+                value = this.ParseList(tokens, pos + 1, tokens[pos].PairIndex - 1, ref hasErrors);
             } else {
                 // The token kind is read at first, not at pos, so every loose token in the span is
                 // treated by the kind of the span's first token.
-                switch (tokens[first].f) {
-                    case iq.e.e: {
+                switch (tokens[first].Kind) {
+                    case MiOutputLexer.TokenKind.e: {
                         int equalsPos = pos + 1;
                         // name=value inside a list becomes a named value that takes the rest of
                         // the span; a word not followed by "=" is kept as a bare word.
-                        if (equalsPos < last && tokens[equalsPos].b("=")) {
+                        if (equalsPos < last && tokens[equalsPos].IsPunctuation("=")) {
                             MiResultParser.MiValue inner = this.ParseValue(tokens, equalsPos + 1, last, ref hasErrors);
                             if (inner == null) {
                                 return null;
                             }
-                            value = new MiResultParser.MiNamedValue(tokens[pos].h, inner);
+                            value = new MiResultParser.MiNamedValue(tokens[pos].Text, inner);
                             next = last + 1;
                         } else {
                             next = pos + 1;
-                            value = new MiResultParser.MiBareWord(tokens[pos].h);
+                            value = new MiResultParser.MiBareWord(tokens[pos].Text);
                         }
                         break;
                     }
-                    case iq.e.g:
-                    case iq.e.h:
+                    case MiOutputLexer.TokenKind.g:
+                    case MiOutputLexer.TokenKind.h:
                         next = pos + 1;
-                        value = new MiResultParser.MiConstant(tokens[pos].h);
+                        value = new MiResultParser.MiConstant(tokens[pos].Text);
                         break;
                     // Any other token kind ends parsing with null and no error flag.
                     default:
@@ -192,7 +192,7 @@ public class MiResultParser {
         return result;
     }
 
-    private iq lexer = new iq(new MiResultParser.LexerRules());
+    private MiOutputLexer lexer = new MiOutputLexer(new MiResultParser.LexerRules());
 
     public class MiValue {
         public virtual string AsString() {
@@ -402,7 +402,7 @@ public class MiResultParser {
         public MiResultParser.MiTuple Results;
     }
     
-    private class LexerRules : iq.k {
+    private class LexerRules : MiOutputLexer.ILexerRules {
         public string AllowedNameChars {
             get {
                 // Characters that may make up a bare name; '-' is included so names like thread-id
@@ -426,10 +426,10 @@ public class MiResultParser {
     [Serializable]
     private sealed class DelimiterHelpers {
         public static readonly MiResultParser.DelimiterHelpers Instance = new MiResultParser.DelimiterHelpers();
-        public static iq.g Matcher;
+        public static MiOutputLexer.TokenMatcher Matcher;
 
-        internal bool IsComma(iq.d token) {
-            return token.b(",");
+        internal bool IsComma(MiOutputLexer.Token token) {
+            return token.IsPunctuation(",");
         }
     }
 }

@@ -7,23 +7,23 @@ using System.Text;
 /// tokens: names, quoted constants and single punctuation characters. Open and close delimiters
 /// are paired, so a parser can jump from an opening token straight past its group.
 /// </summary>
-public class iq {
-    private readonly iq.k rules;
+public class MiOutputLexer {
+    private readonly MiOutputLexer.ILexerRules rules;
 
-    public iq(iq.k rules) {
+    public MiOutputLexer(MiOutputLexer.ILexerRules rules) {
         this.rules = rules;
     }
 
     /// <summary>
     /// The characters that make up names and which characters open and close groups.
     /// </summary>
-    public interface k {
+    public interface ILexerRules {
         string AllowedNameChars { get; }
         string OpenDelimiters { get; }
         string CloseDelimiters { get; }
     }
 
-    public enum e {
+    public enum TokenKind {
         /// <summary>A single punctuation or delimiter character such as = , { ].</summary>
         a,
         /// <summary>A run of name characters.</summary>
@@ -34,36 +34,36 @@ public class iq {
         h,
     }
 
-    public delegate bool g(iq.d token);
+    public delegate bool TokenMatcher(MiOutputLexer.Token token);
 
-    public class d {
-        public iq.e f;
+    public class Token {
+        public MiOutputLexer.TokenKind Kind;
         /// <summary>The name, the punctuation character, or the constant without its quotes.</summary>
-        public string h;
+        public string Text;
         /// <summary>For a paired delimiter, the index of its partner; otherwise -1.</summary>
-        public int e = -1;
+        public int PairIndex = -1;
 
-        public bool b(string text) {
-            return this.f == iq.e.a && this.h == text;
+        public bool IsPunctuation(string text) {
+            return this.Kind == MiOutputLexer.TokenKind.a && this.Text == text;
         }
 
-        public bool dwf(char c) {
-            return this.f == iq.e.a && this.h.Length == 1 && this.h[0] == c;
+        public bool IsPunctuationChar(char c) {
+            return this.Kind == MiOutputLexer.TokenKind.a && this.Text.Length == 1 && this.Text[0] == c;
         }
 
         public override string ToString() {
-            return this.h;
+            return this.Text;
         }
     }
 
     /// <summary>
     /// Tokenizes text. An unterminated constant or a close delimiter that does not match the
     /// innermost open one sets hasErrors; unless tolerant, the lexer then gives up and returns null.
-    /// Open delimiters left without a partner keep e = -1. Unless keepEscapes, C escapes in constants
+    /// Open delimiters left without a partner keep PairIndex = -1. Unless keepEscapes, C escapes in constants
     /// (\n, \", \\, \NNN octal...) are decoded; with it the constant keeps them as written.
     /// </summary>
-    public iq.d[] c(string text, ref bool hasErrors, bool keepEscapes, bool tolerant) {
-        List<iq.d> tokens = new List<iq.d>();
+    public MiOutputLexer.Token[] Tokenize(string text, ref bool hasErrors, bool keepEscapes, bool tolerant) {
+        List<MiOutputLexer.Token> tokens = new List<MiOutputLexer.Token>();
         Stack<int> open = new Stack<int>();
         int pos = 0;
         while (pos < text.Length) {
@@ -74,26 +74,26 @@ public class iq {
                 int start = pos;
                 while (pos < text.Length && this.rules.AllowedNameChars.IndexOf(text[pos]) != -1)
                     pos++;
-                tokens.Add(new iq.d() { f = iq.e.e, h = text.Substring(start, pos - start) });
+                tokens.Add(new MiOutputLexer.Token() { Kind = MiOutputLexer.TokenKind.e, Text = text.Substring(start, pos - start) });
             } else if (ch == '"' || ch == '\'') {
                 bool terminated;
-                string value = iq.ReadConstant(text, ref pos, !keepEscapes, out terminated);
+                string value = MiOutputLexer.ReadConstant(text, ref pos, !keepEscapes, out terminated);
                 if (!terminated) {
                     hasErrors = true;
                     if (!tolerant)
                         return null;
                 }
-                tokens.Add(new iq.d() { f = ch == '"' ? iq.e.g : iq.e.h, h = value });
+                tokens.Add(new MiOutputLexer.Token() { Kind = ch == '"' ? MiOutputLexer.TokenKind.g : MiOutputLexer.TokenKind.h, Text = value });
             } else {
-                iq.d token = new iq.d() { f = iq.e.a, h = ch.ToString() };
+                MiOutputLexer.Token token = new MiOutputLexer.Token() { Kind = MiOutputLexer.TokenKind.a, Text = ch.ToString() };
                 int closeKind = this.rules.CloseDelimiters.IndexOf(ch);
                 if (this.rules.OpenDelimiters.IndexOf(ch) != -1) {
                     open.Push(tokens.Count);
                 } else if (closeKind != -1) {
-                    if (open.Count > 0 && this.rules.OpenDelimiters.IndexOf(tokens[open.Peek()].h[0]) == closeKind) {
+                    if (open.Count > 0 && this.rules.OpenDelimiters.IndexOf(tokens[open.Peek()].Text[0]) == closeKind) {
                         int partner = open.Pop();
-                        tokens[partner].e = tokens.Count;
-                        token.e = partner;
+                        tokens[partner].PairIndex = tokens.Count;
+                        token.PairIndex = partner;
                     } else {
                         hasErrors = true;
                         if (!tolerant)
@@ -155,19 +155,19 @@ public class iq {
     /// Index of the first token from first to last that is the punctuation text, not counting
     /// tokens inside paired groups; -1 when there is none.
     /// </summary>
-    public static int l(iq.d[] tokens, int first, int last, string text) {
-        return iq.m(tokens, first, last, t => t.b(text));
+    public static int FindTopLevel(MiOutputLexer.Token[] tokens, int first, int last, string text) {
+        return MiOutputLexer.FindTopLevelMatch(tokens, first, last, t => t.IsPunctuation(text));
     }
 
     /// <summary>
-    /// Like l, with a predicate instead of fixed text.
+    /// Like FindTopLevel, with a predicate instead of fixed text.
     /// </summary>
-    public static int m(iq.d[] tokens, int first, int last, iq.g matcher) {
+    public static int FindTopLevelMatch(MiOutputLexer.Token[] tokens, int first, int last, MiOutputLexer.TokenMatcher matcher) {
         for (int i = first; i <= last && i < tokens.Length; i++) {
             if (matcher(tokens[i]))
                 return i;
-            if (tokens[i].e > i)
-                i = tokens[i].e;
+            if (tokens[i].PairIndex > i)
+                i = tokens[i].PairIndex;
         }
         return -1;
     }
