@@ -30,9 +30,9 @@ namespace VisualGDB.LinuxKernel.KConfig
             Console.WriteLine(string.Format("{0} errors", _ErrorCount));
         }
 
-        void Parser_ErrorHandler(ir1.i line, string message)
+        void Parser_ErrorHandler(KConfigReader.LogicalLine line, string message)
         {
-            Console.WriteLine(string.Format("{0}({1}): {2}", line.a, line.g, message));
+            Console.WriteLine(string.Format("{0}({1}): {2}", line.File, line.LineNumber, message));
             Console.WriteLine(string.Format("    {0}", line));
             Console.WriteLine();
             _ErrorCount++;
