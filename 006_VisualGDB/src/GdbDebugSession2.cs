@@ -408,10 +408,10 @@ internal partial class GdbDebugSession2 : global::o
     private void SetupGDBCommandLine(out ModifiedEnvirionment environment, out TargetController gdbHost)
     {
         ((ProjectInfo2)CurrentSession).WriteLine("Launching gdb", OutputLineType.Info);
-        // The ae3 session type is used only when Apple extensions are enabled and the local
+        // The AppleGdbSession session type is used only when Apple extensions are enabled and the local
         // connection is not on this machine. All other cases use the standard DebuggerSession.
         if (LocalConnection != null && !LocalConnection.IsLocal && m_ProjectDebugSettings.AdditionalGDBSettings.UseAppleExtensions)
-            CurrentDriver = new ae3(m_ProjectDebugSettings.AdditionalGDBSettings);
+            CurrentDriver = new AppleGdbSession(m_ProjectDebugSettings.AdditionalGDBSettings);
         else
             CurrentDriver = new DebuggerSession(m_ProjectDebugSettings.AdditionalGDBSettings, RegularExpressionCollection.BuildGDBSessionProfile());
 

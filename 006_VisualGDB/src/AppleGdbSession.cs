@@ -3,9 +3,9 @@
 /// Apple-specific parts of the MI dialect from the settings' UseAppleExtensions flag, which is
 /// always on here.
 /// </summary>
-public class ae3 : DebuggerSession
+public class AppleGdbSession : DebuggerSession
 {
-	public ae3(VisualGDBProjectHelpers.GDBSettings settings)
+	public AppleGdbSession(VisualGDBProjectHelpers.GDBSettings settings)
 		: base(WithAppleExtensions(settings), VisualGDB.Backend.RegularExpressionCollection.BuildGDBSessionProfile())
 	{
 	}
