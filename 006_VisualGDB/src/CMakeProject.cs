@@ -917,7 +917,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			var messageRegex = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMakeMessage.Regex;
 			_ServerLink.h2 += (sender, e) =>
 			{
-				e.b = ao.f(messageRegex, ActiveContext, e.a);
+				e.b = CMakeServerMessageParser.ParseLine(messageRegex, ActiveContext, e.a);
 				e.c = true;
 			};
 			_ServerLink.FileChanged += OnFileChanged;

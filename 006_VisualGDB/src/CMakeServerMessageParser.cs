@@ -6,14 +6,14 @@ using VisualGDB.Builder;
 /// message pattern of the build message rules (as the CMake message parser reads it: group 1 the
 /// kind, "Error" or "Warning", group 3 the script and group 4 its line).
 /// </summary>
-internal static class ao
+internal static class CMakeServerMessageParser
 {
 	/// <summary>
 	/// The message the line starts, with the script path as the project sees it (mapped from the
 	/// build machine for a remote project); a message of type Invalid when the line is no CMake
 	/// message.
 	/// </summary>
-	public static VisualGDB.Builder.ParsedBuildMessage f(SerializableRegex regex, ProjectContext4 context, string line)
+	public static VisualGDB.Builder.ParsedBuildMessage ParseLine(SerializableRegex regex, ProjectContext4 context, string line)
 	{
 		var match = regex?.Match(line ?? "");
 		if (match == null || !match.Success)
