@@ -18,7 +18,7 @@ internal class ArduinoCFlagsSubsystem : StatementBuilder<ProjectFlagsEntry, Proj
         {
             // Assumes the definition is a FlagsDefinition and throws InvalidCastException
             // otherwise. Only its first entry, or null if there is none, is passed on.
-            FlagsDefinition definition = (FlagsDefinition)((c7)factory).GetDefinition(null);
+            FlagsDefinition definition = (FlagsDefinition)((ArduinoCFlagsStatementFactory)factory).GetDefinition(null);
             return new FlagsEntrySet(definition.Entries.FirstOrDefault(), definition.Flags);
         }
     }

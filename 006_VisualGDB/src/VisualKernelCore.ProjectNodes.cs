@@ -238,13 +238,13 @@ partial class ArduinoProject : FolderNodeBase
     /// <summary>The Arduino project whose sketch and libraries this handler edits.</summary>
     readonly ArduinoProject2 o;
     /// <summary>Gives the flags definition of the project's board to the statement builder.</summary>
-    readonly c7 l;
+    readonly ArduinoCFlagsStatementFactory l;
 
     public ArduinoProject(ArduinoProject2 a) : base(a)
     {
         e = new ArduinoCFlagsSubsystem();
         o = a;
-        l = new c7(a);
+        l = new ArduinoCFlagsStatementFactory(a);
     }
     /// <summary>
     /// Only .c, .cxx and .cpp count, compared in lower case; .ino and headers are handled

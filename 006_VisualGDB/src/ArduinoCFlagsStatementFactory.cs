@@ -9,7 +9,7 @@ using VisualGDBProjectHelpers;
 /// into the loaded code model's build properties, and gives it to the statement builder as the
 /// one statement of its set.
 /// </summary>
-internal class c7 : StatementFactory<ProjectFlagsEntry, ProjectFlagsEntry.Settings>
+internal class ArduinoCFlagsStatementFactory : StatementFactory<ProjectFlagsEntry, ProjectFlagsEntry.Settings>
 {
     /// <summary>The build properties whose values make up the board's compiler flags, in command-line order.</summary>
     static readonly string[] FlagProperties = { "compiler.c.flags", "compiler.cpp.flags", "build.extra_flags" };
@@ -18,7 +18,7 @@ internal class c7 : StatementFactory<ProjectFlagsEntry, ProjectFlagsEntry.Settin
 
     readonly ArduinoProject2 _Project;
 
-    public c7(ArduinoProject2 project)
+    public ArduinoCFlagsStatementFactory(ArduinoProject2 project)
     {
         _Project = project;
     }
