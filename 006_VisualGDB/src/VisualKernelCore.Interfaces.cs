@@ -264,7 +264,7 @@ public enum ItemFlags2
 [ComSourceInterfaces("Shell32.DShellFolderViewEvents")]
 [Guid("9BA05971-F6A8-11CF-A442-00A0C90A8F39")]
 [ComVisible(true)]
-public class ShellFolderView : IFolderViewAutomation, cl3, EventSinkBase
+public class ShellFolderView : IFolderViewAutomation, IShellFolderViewControl, EventSinkBase
 {
     /// <summary>
     /// The runtime provides this extern virtual. The folder is passed as an IDispatch pointer, so

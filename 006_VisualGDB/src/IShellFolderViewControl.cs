@@ -9,6 +9,6 @@ using System.Runtime.InteropServices;
 [ComImport]
 [Guid("9BA05970-F6A8-11CF-A442-00A0C90A8F39")]
 [CoClass(typeof(ShellFolderView))]
-public interface cl3 : IFolderViewAutomation, EventSinkBase
+public interface IShellFolderViewControl : IFolderViewAutomation, EventSinkBase
 {
 }
