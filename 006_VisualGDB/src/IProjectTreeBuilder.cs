@@ -2,6 +2,6 @@
 /// The builder a project hands out as its tree source (ITreeSource.a): it keeps the project tree
 /// of <typeparamref name="T"/> items in step with the project model.
 /// </summary>
-public interface dc2<T>
+public interface IProjectTreeBuilder<T>
 {
 }
