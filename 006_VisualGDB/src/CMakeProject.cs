@@ -1742,7 +1742,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		}
 	}
 
-	private partial class ProjectContextOutputHandler : e33
+	private partial class ProjectContextOutputHandler : IProjectContextOutputHandler
 	{
 		readonly CMakeProject _Project;
 

@@ -4,7 +4,7 @@ using System.Threading;
 /// Receives the output lines of a project context's commands (e.g. a CMake run) and tells the
 /// context when to abort them.
 /// </summary>
-internal interface e33
+internal interface IProjectContextOutputHandler
 {
 	/// <summary>Takes one output line; <paramref name="handled"/> tells whether it should not be shown further.</summary>
 	void HandleProjectContextOutputLine(string line, out bool handled);
