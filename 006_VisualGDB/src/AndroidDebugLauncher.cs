@@ -25,7 +25,7 @@ internal class AndroidDebugLauncher : IDisposable
 		return true;
 	}
 
-	public AndroidDebugLauncher(ec1.LaunchConfiguration config)
+	public AndroidDebugLauncher(AndroidDebugLaunch.LaunchConfiguration config)
 	{
 		string javaPath = SigningTools.JavaPath;
 		string toolsJar = SigningTools.SignerJarPath;

@@ -29,7 +29,7 @@ internal static class DeviceActions
 		public string ApplicationSymbolsPath;
 		public string ExecutablesDir;
 		/// <summary>The Java side to resume once the native side is attached; null when none waits.</summary>
-		public ec1.LaunchConfiguration JavaDebugTarget;
+		public AndroidDebugLaunch.LaunchConfiguration JavaDebugTarget;
 		/// <summary>The linker breakpoint of the dynamic library workaround; null when not used.</summary>
 		public LinkerBreakpoint Breakpoint;
 		/// <summary>The program started on the device for the session (gdbserver); the session ends it when it ends.</summary>

@@ -1,7 +1,7 @@
 /// <summary>
 /// How an Android app was launched for debugging, as the Java debug launcher needs it.
 /// </summary>
-internal class ec1
+internal class AndroidDebugLaunch
 {
 	/// <summary>
 	/// The app to attach the Java debugger to and the ID of its process on the device.
