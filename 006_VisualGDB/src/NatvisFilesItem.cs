@@ -85,7 +85,7 @@ class NatvisFilesItem: GroupItem<ze1.p3>, ICommandHandler, nj1, AddNewProjectIte
 		}
 	}
 
-	public eg2 RenameNatvisFile(TreeItemRecord from, string newFileName)
+	public FileRename RenameNatvisFile(TreeItemRecord from, string newFileName)
 	{
 		for(int i=0;i<_RepresentedItem.NatvisFiles.Count; i++)
 			if (StringComparer.InvariantCulture.Compare(_RepresentedItem.NatvisFiles[i], from.Path) == 0)
@@ -105,14 +105,14 @@ class NatvisFilesItem: GroupItem<ze1.p3>, ICommandHandler, nj1, AddNewProjectIte
 				from.ChangePath(path);
 				// Saved only after both the list and the tree record hold the new path.
 				_owner.SaveNatvisFiles(_RepresentedItem);
-				return new eg2
+				return new FileRename
 				{
 					OldRelativePath = ProjectPath.FromAbsolutePath(_RepresentedItem.References.Resolve(oldPath)),
 					NewRelativePath = ProjectPath.FromAbsolutePath(_RepresentedItem.References.Resolve(path)),
 				};
 			}
 		// Default result means no stored path matched and nothing changed.
-		return default(eg2);
+		return default(FileRename);
 	}
 
 	public bool NatvisFileExists(string absolutePath)
