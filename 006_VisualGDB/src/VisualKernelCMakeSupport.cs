@@ -35,7 +35,7 @@ internal class FolderItem : SourceItemBase
 
         public BrowseObject(FolderItem item) { _Item = item; }
 
-        [f8(DescriptionKey = "AbsolutePath", DisplayNameKey = "AbsolutePath", Order = -100, ReadOnly = true, PropertyNameKey = "Path", ValueKey = "Path")]
+        [LocalizedProperty(DescriptionKey = "AbsolutePath", DisplayNameKey = "AbsolutePath", Order = -100, ReadOnly = true, PropertyNameKey = "Path", ValueKey = "Path")]
         public string Path
         {
             get => _Item.entry.Path;
@@ -423,7 +423,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
 
         public BrowseObject(ResourceDirectoryItem item) : base(item) { _Item = item; }
 
-        [f8(ValueKey = "Name", PropertyNameKey = "Name", Order = 15, DescriptionKey = "ResourceDirectoryName", DisplayNameKey = "ResourceDirectoryName")]
+        [LocalizedProperty(ValueKey = "Name", PropertyNameKey = "Name", Order = 15, DescriptionKey = "ResourceDirectoryName", DisplayNameKey = "ResourceDirectoryName")]
         public string Name
         {
             get => _Item.ResourceDirectory.Name;
@@ -436,7 +436,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
             }
         }
 
-        [f8(ValueKey = "RelativePath", PropertyNameKey = "RelativePath", Order = 20, DescriptionKey = "RelativePath", DisplayNameKey = "RelativePath")]
+        [LocalizedProperty(ValueKey = "RelativePath", PropertyNameKey = "RelativePath", Order = 20, DescriptionKey = "RelativePath", DisplayNameKey = "RelativePath")]
         public string RelativePath
         {
             get => _Item.ResourceDirectory.RelativePath;
@@ -447,7 +447,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
             }
         }
 
-        [f8(ValueKey = "FileMasks", PropertyNameKey = "FileMasks", Order = 25, DescriptionKey = "FileMasks", DisplayNameKey = "FileMasks")]
+        [LocalizedProperty(ValueKey = "FileMasks", PropertyNameKey = "FileMasks", Order = 25, DescriptionKey = "FileMasks", DisplayNameKey = "FileMasks")]
         public string FileMasks
         {
             get => _Item.ResourceDirectory.FileMasks;
@@ -458,7 +458,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderA
             }
         }
 
-        [f8(ValueKey = "IncludeSubdirectories", PropertyNameKey = "IncludeSubdirectories", Order = 30, DescriptionKey = "IncludeSubdirectories", DisplayNameKey = "IncludeSubdirectories")]
+        [LocalizedProperty(ValueKey = "IncludeSubdirectories", PropertyNameKey = "IncludeSubdirectories", Order = 30, DescriptionKey = "IncludeSubdirectories", DisplayNameKey = "IncludeSubdirectories")]
         public bool IncludeSubdirectories
         {
             get => _Item.ResourceDirectory.IncludeSubdirectories;

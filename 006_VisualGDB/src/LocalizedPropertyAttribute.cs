@@ -6,7 +6,7 @@ using System;
 /// its value, and Order places it among the other properties.
 /// </summary>
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false)]
-public class f8Attribute : Attribute
+public class LocalizedPropertyAttribute : Attribute
 {
 	public string ValueKey { get; set; }
 	public string PropertyNameKey { get; set; }
