@@ -11,15 +11,15 @@ internal partial class ProjectContext3
 	/// <summary>
 	/// The subsystem of the given kind as made for this context; its Apply lists its pages.
 	/// </summary>
-	public IResourceHolder n1(fg3 kind)
+	public IResourceHolder n1(SubsystemKind kind)
 	{
 		switch (kind)
 		{
-			case fg3.a:
+			case SubsystemKind.a:
 				return PathResolver;
-			case fg3.b:
+			case SubsystemKind.b:
 				return HostShortcuts;
-			case fg3.c:
+			case SubsystemKind.c:
 				return extras;
 			default:
 				throw new ArgumentOutOfRangeException(nameof(kind));
@@ -29,15 +29,15 @@ internal partial class ProjectContext3
 	/// <summary>
 	/// The factory of the subsystem of the given kind (it makes the subsystem's settings).
 	/// </summary>
-	public IValueConverter2 e(fg3 kind)
+	public IValueConverter2 e(SubsystemKind kind)
 	{
 		switch (kind)
 		{
-			case fg3.a:
+			case SubsystemKind.a:
 				return subsystemFactory;
-			case fg3.b:
+			case SubsystemKind.b:
 				return backendFactory;
-			case fg3.c:
+			case SubsystemKind.c:
 				return ProjectContext;
 			default:
 				throw new ArgumentOutOfRangeException(nameof(kind));
@@ -49,15 +49,15 @@ internal partial class ProjectContext3
 	/// for the build subsystem, the build context for the project subsystem, the debug subsystem
 	/// itself when it keeps such state. Null when the subsystem keeps none.
 	/// </summary>
-	public IStateHolder v1(fg3 kind)
+	public IStateHolder v1(SubsystemKind kind)
 	{
 		switch (kind)
 		{
-			case fg3.a:
+			case SubsystemKind.a:
 				return Subsystem;
-			case fg3.b:
+			case SubsystemKind.b:
 				return BuildContext as IStateHolder;
-			case fg3.c:
+			case SubsystemKind.c:
 				return extras as IStateHolder;
 			default:
 				throw new ArgumentOutOfRangeException(nameof(kind));
@@ -88,17 +88,17 @@ internal partial class ProjectContext3
 			var context = new PendingChangesContext(this, editContext, item);
 
 			IStateHolder holder;
-			if (pending.Model != null && (holder = v1(fg3.b)) != null)
+			if (pending.Model != null && (holder = v1(SubsystemKind.b)) != null)
 			{
 				holder.SetState(context, pending.Model);
 				pending.Model = null;
 			}
-			if (pending.Payload != null && (holder = v1(fg3.a)) != null)
+			if (pending.Payload != null && (holder = v1(SubsystemKind.a)) != null)
 			{
 				holder.SetState(context, pending.Payload);
 				pending.Payload = null;
 			}
-			if (pending.DebugState != null && (holder = v1(fg3.c)) != null)
+			if (pending.DebugState != null && (holder = v1(SubsystemKind.c)) != null)
 			{
 				holder.SetState(context, pending.DebugState);
 				pending.DebugState = null;

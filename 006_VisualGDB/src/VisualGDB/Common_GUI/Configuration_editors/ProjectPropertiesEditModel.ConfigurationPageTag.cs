@@ -22,7 +22,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 /// <summary>
                 /// The kind of subsystem the page belongs to.
                 /// </summary>
-                public fg3 i;
+                public SubsystemKind i;
 
                 /// <summary>
                 /// Applies what the page leaves pending; null when the subsystem keeps no such state.
@@ -44,11 +44,11 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 {
                     switch (i)
                     {
-                        case fg3.a:
+                        case SubsystemKind.a:
                             return s.Build ?? (s.Build = h?.Convert(null) as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsBase);
-                        case fg3.b:
+                        case SubsystemKind.b:
                             return s.Project ?? (s.Project = h?.Convert(null) as VisualGDB.Backend.Subsystems.ProjectSubsystemSettingsBase);
-                        case fg3.c:
+                        case SubsystemKind.c:
                             if (_DebugSetup != null)
                                 return _DebugSetup.DebugSettings ?? (_DebugSetup.DebugSettings = h?.Convert(null) as VisualGDB.Backend.Subsystems.DebugSubsystemSettingsBase);
                             return s.Debug ?? (s.Debug = h?.Convert(null) as VisualGDB.Backend.Subsystems.DebugSubsystemSettingsBase);
@@ -65,9 +65,9 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                             return null;
                         switch (i)
                         {
-                            case fg3.a:
+                            case SubsystemKind.a:
                                 return _Pending.Payload;
-                            case fg3.b:
+                            case SubsystemKind.b:
                                 return _Pending.Model;
                             default:
                                 return _Pending.DebugState;
@@ -79,10 +79,10 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                             return;
                         switch (i)
                         {
-                            case fg3.a:
+                            case SubsystemKind.a:
                                 _Pending.Payload = value;
                                 break;
-                            case fg3.b:
+                            case SubsystemKind.b:
                                 _Pending.Model = value;
                                 break;
                             default:

@@ -73,9 +73,9 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
             // Per-configuration pages are collected for three scopes in this order; with a
             // debugger setup only scope c is used.
-            foreach (fg3 s in new[] { fg3.b, fg3.a, fg3.c })
+            foreach (SubsystemKind s in new[] { SubsystemKind.b, SubsystemKind.a, SubsystemKind.c })
             {
-                if (debugSetup != null && s != fg3.c)
+                if (debugSetup != null && s != SubsystemKind.c)
                     continue;
 
                 IResourceHolder propertyPages = settings.n1(s);

@@ -3,7 +3,7 @@
 /// the project settings, its property pages and the state holder that applies what those pages
 /// leave pending.
 /// </summary>
-internal enum fg3
+internal enum SubsystemKind
 {
 	/// <summary>The build subsystem (its settings are VisualGDBProjectSettings2.Build).</summary>
 	a,
