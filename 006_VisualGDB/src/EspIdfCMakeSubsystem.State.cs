@@ -27,7 +27,7 @@ internal partial class EspIdfCMakeSubsystem
 	bool v1;
 
 	/// <summary>The ESP-IDF model of the last load (ProjectModel).</summary>
-	g81 l;
+	EspIdfCMakeProjectModel l;
 
 	/// <summary>The partition table node of the tree; reloaded when the file watcher stops.</summary>
 	PartitionTableItem g;

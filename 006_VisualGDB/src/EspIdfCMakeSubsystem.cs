@@ -184,7 +184,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		}
 	}
 
-	public g81 ProjectModel
+	public EspIdfCMakeProjectModel ProjectModel
 	{
 		get
 		{
@@ -211,7 +211,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	{
 		try
 		{
-			g81 g = ParseProjectModel(c, d, a, b1);
+			EspIdfCMakeProjectModel g = ParseProjectModel(c, d, a, b1);
 			ProjectModel = g;
 			PopulateSpiffsNodes(g);
 			// The existing main target is reused while it still matches the parsed model, so it is
@@ -246,7 +246,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		}
 	}
 
-	private void PopulateSpiffsNodes(g81 a)
+	private void PopulateSpiffsNodes(EspIdfCMakeProjectModel a)
 	{
 		foreach (ProjectSelection item in a.SpiffsImages.Values)
 		{
@@ -292,14 +292,14 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		return (ESPIDFFlasherArgs)JsonDeserializer.ReadValue(typeof(ESPIDFFlasherArgs), JsonParser.Parse(File.ReadAllText(path)), false);
 	}
 
-	private static g81 ParseProjectModel(ProjectModel d, BuildRequest2 a, BuildPaths b, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.ESPIDFSettings c)
+	private static EspIdfCMakeProjectModel ParseProjectModel(ProjectModel d, BuildRequest2 a, BuildPaths b, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.ESPIDFSettings c)
 	{
 		string a2 = b.h?.FirstOrDefault((BuildPaths.CMakeVariable x) => x.c == "IDF_PATH")?.d;
 		if (a2 != null)
 		{
 			a2 = Path.GetFullPath(a2);
 		}
-		g81 g = new g81
+		EspIdfCMakeProjectModel g = new EspIdfCMakeProjectModel
 		{
 			BuildDirectory = b.d,
 			ProjectDirectory = b.l

@@ -11,7 +11,7 @@ using System.Linq;
 internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependenciesNode
 {
 	readonly StaticLibraryItem Components;
-	g81 ProjectSettings;
+	EspIdfCMakeProjectModel ProjectSettings;
 
 	/// <summary>The node of the main component that this target node wraps.</summary>
 	public StaticLibraryItem MainComponentNode => Components;
@@ -20,7 +20,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 	/// The base node is bound to the CMake target, while edits are redirected to the main component
 	/// elsewhere, so both must be present or construction fails.
 	/// </summary>
-	public EspIdfMainTarget(EspIdfCMakeSubsystem VSNode, g81 mainTarget) : base(VSNode, mainTarget.MainTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
+	public EspIdfMainTarget(EspIdfCMakeSubsystem VSNode, EspIdfCMakeProjectModel mainTarget) : base(VSNode, mainTarget.MainTarget ?? throw new Exception("Missing main ESP-IDF target"), false)
 	{
 		Components = new StaticLibraryItem(VSNode, mainTarget.MainComponent, false);
 		IsEnabled = true;
@@ -62,7 +62,7 @@ internal class EspIdfMainTarget : StaticLibraryItem, IEmbeddedTargetDependencies
 
 	public override bool MatchesSource(object newSettings)
 	{
-		if (!(newSettings is g81 newGDBSettings))
+		if (!(newSettings is EspIdfCMakeProjectModel newGDBSettings))
 			return false;
 
 		// The settings are stored even when the match fails below, so later child building uses

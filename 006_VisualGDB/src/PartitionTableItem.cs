@@ -54,7 +54,7 @@ partial class PartitionTableItem : ProjectItemNode
 				throw new FileNotFoundException(part_table_csv + " does not exist");
 			// If the build directory is unknown, the path still gets built under a placeholder
 			// name, so loading the table does not fail for that reason alone.
-			string bin_file = Path.Combine(_PartitionTableProject.ProjectModel?.e ?? "Unknown build directory", "partition_table\\partition-table.bin");
+			string bin_file = Path.Combine(_PartitionTableProject.ProjectModel?.BuildDirectory ?? "Unknown build directory", "partition_table\\partition-table.bin");
 			string[] lines = HostHelpers.AppServices.ProjectRegistry.OpenFile(part_table_csv, -1, -1, ExportFlags.c)?.ListNames();
 			// Unhook the previous table before replacing it, so a stale table cannot raise change
 			// events against this node.
@@ -81,7 +81,7 @@ partial class PartitionTableItem : ProjectItemNode
 
 	void SetKConfigValue(string option, KConfigValue value, bool commit = false)
 	{
-		var vals = _PartitionTableProject.ProjectModel.f;
+		var vals = _PartitionTableProject.ProjectModel.SDKConfig;
 		if (vals == null)
 			throw new Exception("Missing SDKConfig values");
 		vals.SetValue(option, value);
@@ -90,7 +90,7 @@ partial class PartitionTableItem : ProjectItemNode
 	}
 	void Commit()
 	{
-		_PartitionTableProject.ProjectModel.f?.CommitChanges();
+		_PartitionTableProject.ProjectModel.SDKConfig?.CommitChanges();
 	}
 	void SetBoolKConfigValue(string option, bool value)
 	{
@@ -141,8 +141,8 @@ partial class PartitionTableItem : ProjectItemNode
 			throw new Exception("Could not locate the existing CSV file (" + TableSource.a + ")");
 		// Reuses the configured custom file name if there is one; otherwise it falls back to the
 		// default.
-		string filename = _PartitionTableProject.ProjectModel?.f?.TryGetValue("PARTITION_TABLE_CUSTOM_FILENAME")?.j() ?? DefaultCustomFilename;
-		string newPath = Path.Combine(_PartitionTableProject.ProjectModel.m, filename);
+		string filename = _PartitionTableProject.ProjectModel?.SDKConfig?.TryGetValue("PARTITION_TABLE_CUSTOM_FILENAME")?.j() ?? DefaultCustomFilename;
+		string newPath = Path.Combine(_PartitionTableProject.ProjectModel.ProjectDirectory, filename);
 		// If the user declines to overwrite, the existing file is kept, but the project still
 		// switches to it below.
 		if (!File.Exists(newPath) || MessageDialogs.AskYesNo("Overwrite " + filename + "?", new object[0]))
@@ -290,7 +290,7 @@ partial class PartitionTableItem : ProjectItemNode
 					return;
 				case global::CommandId.AddSpiffsPartition:
 					owner.RequestCustomLayout();
-					string pth = owner._PartitionTableProject.ProjectModel?.m;
+					string pth = owner._PartitionTableProject.ProjectModel?.ProjectDirectory;
 					if (pth == null)
 						throw new Exception("Unknown source directory");
 					var dlg = NewSPIFFSPartitionWindow.Run(pth);

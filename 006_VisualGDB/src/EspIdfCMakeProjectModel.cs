@@ -11,7 +11,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 /// the main component, the SDK's components, the project's other components, the other targets
 /// and the SPIFFS images.
 /// </summary>
-internal class g81
+internal class EspIdfCMakeProjectModel
 {
 	/// <summary>
 	/// A group of targets, each listed once, in the order they were found.
@@ -96,11 +96,6 @@ internal class g81
 	}
 
 	/// <summary>The main component's directory in this system's path form; null when unknown.</summary>
-	// The names the partition table node reads the model by.
-	public string e => BuildDirectory;
-	public KConfigWithValues f => SDKConfig;
-	public string m => ProjectDirectory;
-
 	public string SystemSpecificMainDirectory
 	{
 		get
