@@ -100,7 +100,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
             }
         }
 
-        public event EventHandler<gy> ConfigurationChanged;
+        public event EventHandler<ConfigurationChangedEventArgs> ConfigurationChanged;
 
         public ConfigurationSet(ArduinoProject a)
         {
@@ -144,7 +144,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
                 g.Remove(c);
                 this.b.cdb.Configurations.Remove(c.l);
                 this.b.p1();
-                ConfigurationChanged?.Invoke(this, new gy { a = c.ConfigurationKey, b = n43.a });
+                ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { ConfigurationKey = c.ConfigurationKey, Change = n43.a });
                 a.Add(c.VariantIdentity);
             }
         }
@@ -152,7 +152,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
         private void AddVariant(ConfigurationVariant b, List<mg3> a)
         {
             g.Add(b);
-            ConfigurationChanged?.Invoke(this, new gy { a = b.ConfigurationKey, b = n43.e });
+            ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { ConfigurationKey = b.ConfigurationKey, Change = n43.e });
             a.Add(b.VariantIdentity);
         }
 

@@ -1,5 +1,5 @@
 /// <summary>
-/// How a configuration of a configuration set changed (gy.b): it was removed (a) or added (e).
+/// How a configuration of a configuration set changed (ConfigurationChangedEventArgs.Change): it was removed (a) or added (e).
 /// </summary>
 public enum n43
 {

@@ -1,0 +1,13 @@
+using System;
+
+/// <summary>
+/// Tells the listeners of a configuration set which configuration changed (ConfigurationKey, its
+/// "build type|platform" key) and how (Change: added, removed...).
+/// </summary>
+public class ConfigurationChangedEventArgs : EventArgs
+{
+	public string ConfigurationKey;
+	public n43 Change;
+
+	public override string ToString() => Change + " " + ConfigurationKey;
+}
