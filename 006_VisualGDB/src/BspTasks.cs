@@ -379,8 +379,8 @@ internal partial class BuildGraph
         public bool IsHidden;
         public ConfigReader Tool;
 
-        h m_Cache;
-        public h Cache
+        FileOverridesCache m_Cache;
+        public FileOverridesCache Cache
         {
             get { return m_Cache; }
             private set { m_Cache = value; }
@@ -390,7 +390,7 @@ internal partial class BuildGraph
         /// The cache holds a single object. Asking for a different type replaces it with a new
         /// instance of that type.
         /// </summary>
-        public _Ty GetOrCreate<_Ty>() where _Ty : h, new()
+        public _Ty GetOrCreate<_Ty>() where _Ty : FileOverridesCache, new()
         {
             var old = Cache;
             if (old is _Ty)
