@@ -164,12 +164,12 @@ public static class TaskFactory
 				callback.Invoke();
 		}
 
-		public void ReportMessage(string message, j71 details = null)
+		public void ReportMessage(string message, MessageDetails details = null)
 		{
 			this._Reporter?.a_2(message, details);
 		}
 
-		void ld.a_2(string message, j71 details) => ReportMessage(message, details);
+		void ld.a_2(string message, MessageDetails details) => ReportMessage(message, details);
 
 		public void Execute()
 		{

@@ -4,5 +4,5 @@
 /// </summary>
 public interface ld
 {
-	void a_2(string message, j71 details);
+	void a_2(string message, MessageDetails details);
 }

@@ -8,5 +8,5 @@ using System;
 public interface zd2 : IProgressReporter2
 {
 	void OnCancel(Action callback);
-	void ReportMessage(string message, j71 details = null);
+	void ReportMessage(string message, MessageDetails details = null);
 }

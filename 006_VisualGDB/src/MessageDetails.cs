@@ -4,12 +4,12 @@ using System;
 /// The details attached to a message that a threaded task's worker reports (zd2.ReportMessage):
 /// a longer text shown with the message and, for a failure, the exception behind it.
 /// </summary>
-public class j71
+public class MessageDetails
 {
 	public readonly string Text;
 	public readonly Exception Error;
 
-	public j71(string text, Exception error = null)
+	public MessageDetails(string text, Exception error = null)
 	{
 		Text = text;
 		Error = error;
