@@ -11,16 +11,16 @@ public static class TaskFactory
 	/// Starts the worker thread at once; the returned task cannot be started again, since a thread
 	/// can be started only once.
 	/// </summary>
-	public static IObservableTask<ResultType> StartTask<ResultType>(Func<zd2, ResultType> worker, ld reporter = null) => new ThreadedTask<ResultType>(worker, reporter, true);
+	public static IObservableTask<ResultType> StartTask<ResultType>(Func<zd2, ResultType> worker, IMessageReporter reporter = null) => new ThreadedTask<ResultType>(worker, reporter, true);
 
 	/// <summary>
 	/// Returns an unstarted task; Execute must be called exactly once to run the worker.
 	/// </summary>
-	public static IProgressTask<ResultType> CreateTask<ResultType>(Func<zd2, ResultType> worker, ld reporter = null) => new ThreadedTask<ResultType>(worker, reporter, false);
+	public static IProgressTask<ResultType> CreateTask<ResultType>(Func<zd2, ResultType> worker, IMessageReporter reporter = null) => new ThreadedTask<ResultType>(worker, reporter, false);
 
-	class ThreadedTask<ResultType> : IProgressTask<ResultType>, IObservableTask<ResultType>, MeldeTia.Tasks.ITaskWithProgress, INotifyPropertyChanged, zd2, IProgressReporter2, ld
+	class ThreadedTask<ResultType> : IProgressTask<ResultType>, IObservableTask<ResultType>, MeldeTia.Tasks.ITaskWithProgress, INotifyPropertyChanged, zd2, IProgressReporter2, IMessageReporter
 	{
-		public ThreadedTask(Func<zd2, ResultType> worker, ld reporter, bool startImmediately)
+		public ThreadedTask(Func<zd2, ResultType> worker, IMessageReporter reporter, bool startImmediately)
 		{
 			this._Worker = worker;
 			this._Reporter = reporter;
@@ -38,7 +38,7 @@ public static class TaskFactory
 		private int _AbortFlag;
 		private readonly Func<zd2, ResultType> _Worker;
 		private readonly Thread _Thread;
-		private ld _Reporter;
+		private IMessageReporter _Reporter;
 
 		/// <summary>
 		/// True from construction, so a task created but not yet executed already reports itself as
@@ -166,10 +166,10 @@ public static class TaskFactory
 
 		public void ReportMessage(string message, MessageDetails details = null)
 		{
-			this._Reporter?.a_2(message, details);
+			this._Reporter?.ReportMessage(message, details);
 		}
 
-		void ld.a_2(string message, MessageDetails details) => ReportMessage(message, details);
+		void IMessageReporter.ReportMessage(string message, MessageDetails details) => ReportMessage(message, details);
 
 		public void Execute()
 		{

@@ -2,7 +2,7 @@
 /// Where a threaded task (TaskFactory) sends the messages its worker reports while it runs, with
 /// their optional details.
 /// </summary>
-public interface ld
+public interface IMessageReporter
 {
-	void a_2(string message, MessageDetails details);
+	void ReportMessage(string message, MessageDetails details);
 }
