@@ -648,7 +648,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
             {
                 foreach (string header in Directory.GetFiles(StripQuotes(a.SourceDirectory), "*.*", SearchOption.AllDirectories))
                 {
-                    if (l03.o1(header))
+                    if (IProjectHierarchyHost.o1(header))
                         headers.Add(c.g(header));
                 }
             }
@@ -938,9 +938,9 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
         a.u(new ProgressOutputParser());
     }
 
-    public override bool TryGetRootFolder(INamedResource d, l03.o2 a, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder c, bool b = false)
+    public override bool TryGetRootFolder(INamedResource d, IProjectHierarchyHost.o2 a, out VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder c, bool b = false)
     {
-        if (a != l03.o2.i)
+        if (a != IProjectHierarchyHost.o2.i)
         {
             c = null;
             return false;

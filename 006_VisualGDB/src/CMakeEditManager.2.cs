@@ -109,7 +109,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
 
     public void AddProjectReference(ProjectModel.BuildTarget target)
     {
-        FilePath dir = ((l03)a4).o(target?.p ?? a4.s1.h);
+        FilePath dir = ((IProjectHierarchyHost)a4).o(target?.p ?? a4.s1.h);
         string path;
         if (a4.a_6 != null)
         {
@@ -134,7 +134,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
 
     protected string AddSubdirectoryStatement(string path, ProjectModel.BuildTarget target)
     {
-        FilePath dir = ((l03)a4).o(target?.p ?? a4.s1.h);
+        FilePath dir = ((IProjectHierarchyHost)a4).o(target?.p ?? a4.s1.h);
         string relative;
         if (a4.a_6 != null)
             relative = PathNames.c(dir.h, PathNames.n(path), true);
@@ -142,7 +142,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
             relative = PathUtils.GetRelativePath(dir.n, Path.GetDirectoryName(path), false).Replace('\\', '/');
 
         IDeviceCatalog model = a4.c_2;
-        FilePath listsFile = ((l03)a4).o(dir.h + "/CMakeLists.txt");
+        FilePath listsFile = ((IProjectHierarchyHost)a4).o(dir.h + "/CMakeLists.txt");
         c8 list = ((dp1)model).a_4(listsFile.p(), true);
 
         // CMake needs an explicit binary directory when add_subdirectory points outside the
@@ -453,7 +453,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
 
     protected virtual bool ShouldSkipHeader(wm2 a, ProjectModel.BuildTarget b, EditableTarget d, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode c)
     {
-        if (l03.o1(a.c) && c != VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None)
+        if (IProjectHierarchyHost.o1(a.c) && c != VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None)
             return true;
         return false;
     }
@@ -474,11 +474,11 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         z11.h existing = FindSourceFileToken(c, baseName, stripped, sources);
 
         VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder parent;
-        if (a4.x6(c, l03.o2.b, out parent, false) && parent != null)
+        if (a4.x6(c, IProjectHierarchyHost.o2.b, out parent, false) && parent != null)
             parent.RemoveOrRenameAllReferencesToFileRecursively(r.f, k);
         // Source-group statements are rewritten only when the file has an explicit token in the
         // target's source list.
-        if (a4.x6(c, l03.o2.c, out parent, false) && existing != null)
+        if (a4.x6(c, IProjectHierarchyHost.o2.c, out parent, false) && existing != null)
         {
             var prevTokenName = existing.b_2;
             EditableTarget groupTarget;
@@ -509,8 +509,8 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
             newReference.c = k;
 
             rv = default(FileOperation);
-            rv.c = ((l03)a4).o(c.p + "/" + baseName);
-            rv.b = ((l03)a4).o(c.p + "/" + newReference.ToString());
+            rv.c = ((IProjectHierarchyHost)a4).o(c.p + "/" + baseName);
+            rv.b = ((IProjectHierarchyHost)a4).o(c.p + "/" + newReference.ToString());
             if (a4.a_6 == null)
                 rv.d = a4.p2(rv.c.n, rv.b.n);
 
@@ -530,7 +530,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         else
         {
             rv = default(FileOperation);
-            rv.c = ((l03)a4).o(c.p + "/" + baseName);
+            rv.c = ((IProjectHierarchyHost)a4).o(c.p + "/" + baseName);
             rv.b = default(FilePath);
             if (a4.a_6 == null)
                 rv.d = a4.k1(m91.d, new string[] { rv.c.n });
@@ -572,7 +572,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         // found without being listed. The method then returns null.
         if (y.Length == 0)
         {
-            if (!l03.o1(sourceName) || a4.r1.DefaultHeaderDiscoveryMode == VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None)
+            if (!IProjectHierarchyHost.o1(sourceName) || a4.r1.DefaultHeaderDiscoveryMode == VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None)
                 throw new Exception(sourceName + " is not explicitly referenced in the CMakeLists.txt and cannot be removed");
         }
         return y.TryGet(0);
@@ -1369,7 +1369,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         File.WriteAllText(cmakeFile, "");
 
         IDeviceCatalog model = a4.c_2;
-        FilePath listsFile = ((l03)a4).o(cmakeFile);
+        FilePath listsFile = ((IProjectHierarchyHost)a4).o(cmakeFile);
         c8 listOfCMakeStatements = ((dp1)model).a_4(listsFile.p(), true);
         var files = w.Contents.AllFilesRecursively.ArraySelect(t => PathUtils.GetRelativePath(w.FinalPath, t, false).Replace('\\', '/'));
         var includeDirs = files.Select(t => PathNames.n(t)).Distinct().ToArray();

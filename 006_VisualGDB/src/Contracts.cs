@@ -94,7 +94,7 @@ public interface IReadyState
     }
 }
 
-public interface IDeviceCatalog : l03, FileStateProvider
+public interface IDeviceCatalog : IProjectHierarchyHost, FileStateProvider
 {
     string GetName(SourcedPath path);
     void Filter(Func<IProjectNode2, bool> predicate);

@@ -79,10 +79,10 @@ internal class IdfComponentManager : CMakeEditManager
             // exists on disk, falling back to "components" otherwise.
             string baseDir = existingDirs?
                 .Where(d => !d.Contains("$"))
-                .Select(d => ((l03)_context).o(mainDir.c(d)).n)
+                .Select(d => ((IProjectHierarchyHost)_context).o(mainDir.c(d)).n)
                 .FirstOrDefault(DirectoryExists);
             if (baseDir == null)
-                baseDir = ((l03)_context).o(mainDir.c("components")).n;
+                baseDir = ((IProjectHierarchyHost)_context).o(mainDir.c("components")).n;
 
             if (mode == ComponentAddMode.NewComponent)
             {
@@ -111,7 +111,7 @@ internal class IdfComponentManager : CMakeEditManager
                 else
                     File.WriteAllText(cmakeFile, header + "\nset(COMPONENT_SRCS \"" + result.FinalName + ".cpp\")\nset(COMPONENT_ADD_INCLUDEDIRS \".\")\n\nregister_component()\n");
 
-                componentPath = ToRelativeCMakePath(((l03)_context).o(mainDir.b).n, componentDir);
+                componentPath = ToRelativeCMakePath(((IProjectHierarchyHost)_context).o(mainDir.b).n, componentDir);
             }
             else
             {
@@ -126,13 +126,13 @@ internal class IdfComponentManager : CMakeEditManager
                 if (MessageService.v("ESP32 Arduino core cloned and referenced successfully. Do you want to view the instructions on integrating it into the project?", new object[0]))
                     cb.c(cb.b.v1);
 
-                componentPath = ToRelativeCMakePath(((l03)_context).o(mainDir.b).n, arduinoDir);
+                componentPath = ToRelativeCMakePath(((IProjectHierarchyHost)_context).o(mainDir.b).n, arduinoDir);
             }
         }
         else
         {
             string[] unused;
-            wu[] selected = _context.r(((l03)_context).o(mainDir.c("components")), "CMake files|CMakeLists.txt", ((l03)_context).o(mainDir.b), out unused);
+            wu[] selected = _context.r(((IProjectHierarchyHost)_context).o(mainDir.c("components")), "CMake files|CMakeLists.txt", ((IProjectHierarchyHost)_context).o(mainDir.b), out unused);
             string selectedPath = selected?.FirstOrDefault()?.s;
             // An empty file selection cancels the whole add.
             if (selectedPath == null)
@@ -233,8 +233,8 @@ internal class IdfComponentManager : CMakeEditManager
             throw new Exception("Unknown main source directory");
         qd3 mainDir = new qd3(mainSourceDir, xj.a);
         wd project = LoadCMakeProject(string.Format("{0}/{1}", mainDir, "CMakeLists.txt"));
-        string componentDir = ((l03)_context).o(component.p).n;
-        string componentsDir = PathNames.n(ToRelativeCMakePath(((l03)_context).o(mainDir.b).n, componentDir));
+        string componentDir = ((IProjectHierarchyHost)_context).o(component.p).n;
+        string componentsDir = PathNames.n(ToRelativeCMakePath(((IProjectHierarchyHost)_context).o(mainDir.b).n, componentDir));
         z11.o extraDirs = project.c("EXTRA_COMPONENT_DIRS", null, h11.c, false);
         IEnumerable<z11.h> entries = extraDirs.b_2;
         // The entry is matched by the component's parent directory, relative to the main source
@@ -340,7 +340,7 @@ internal class IdfComponentManager : CMakeEditManager
 
         _testComponents.Add(componentName);
         _context.a(new string[] { componentName }, true);
-        ((l03)_context).p();
+        ((IProjectHierarchyHost)_context).p();
         _context.h3();
     }
 

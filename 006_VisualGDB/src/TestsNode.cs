@@ -85,7 +85,7 @@ internal class TestsNode : ProjectItemBase
                     {
                         var current = IdeHost.h2.a1.b2_2.c_2(default(mg3)) ?? throw new Exception("Unable to locate active solution configuration");
                         mg3 testConfiguration = current.e;
-                        testConfiguration = new mg3(l03.m(testConfiguration.d), testConfiguration.g);
+                        testConfiguration = new mg3(IProjectHierarchyHost.m(testConfiguration.d), testConfiguration.g);
                         // Declining the prompt leaves the active configuration untouched.
                         if (!MessageService.v("This will switch the active solution configuration to '" + testConfiguration.d + "'.\nTo get back to building/debugging the main project, switch the solution configuration back to '" + current.e.d + "'.\nProceed?", new object[0]))
                             return;

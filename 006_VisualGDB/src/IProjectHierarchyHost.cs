@@ -3,6 +3,6 @@
 /// holding a project's tree gives besides its file states. The project's code reaches the host
 /// only through IDeviceCatalog's own members, so nothing is called through this one.
 /// </summary>
-public interface l03
+public interface IProjectHierarchyHost
 {
 }
