@@ -209,7 +209,7 @@ partial class GdbDebugSession2
             if (host == null || host.IsLocal)
                 builtProcessList = new vs2();
             else
-                builtProcessList = new mi3(host);
+                builtProcessList = new RemoteProcessSource(host);
             // A full-path match is tried first, then a match on the file name alone. Both ignore
             // case. If neither matches, or the mode is something else, the user picks the process,
             // and cancelling throws OperationCanceledException.

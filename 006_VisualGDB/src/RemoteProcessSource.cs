@@ -3,11 +3,11 @@ using System.Collections.Generic;
 /// <summary>
 /// The processes of a remote machine, read with ps.
 /// </summary>
-internal class mi3 : ProcessSource
+internal class RemoteProcessSource : ProcessSource
 {
 	readonly TargetController _Host;
 
-	public mi3(TargetController host)
+	public RemoteProcessSource(TargetController host)
 	{
 		_Host = host;
 	}
