@@ -16,7 +16,7 @@ public abstract partial class Statement
 
 		public override string CollapsedText => "/* ... */";
 
-		public override bool IsDefinitionFold(ml3 options) => options != null && options.a;
+		public override bool IsDefinitionFold(FoldingOptions options) => options != null && options.CollapseToDefinitionsAffectsComments;
 	}
 
 	/// <summary>The lines between "#pragma region name" and "#pragma endregion".</summary>
@@ -176,7 +176,7 @@ public abstract partial class Statement
 
 		public override string CollapsedText => GroupName;
 
-		public override bool IsDefinitionFold(ml3 options) => options != null && options.a;
+		public override bool IsDefinitionFold(FoldingOptions options) => options != null && options.CollapseToDefinitionsAffectsComments;
 	}
 
 	/// <summary>
@@ -200,7 +200,7 @@ public abstract partial class Statement
 
 		public override string CollapsedText => "{...}";
 
-		public override bool IsDefinitionFold(ml3 options) => true;
+		public override bool IsDefinitionFold(FoldingOptions options) => true;
 	}
 
 	/// <summary>
@@ -246,7 +246,7 @@ public abstract partial class Statement
 		/// A scope headed by a name with parameters that is no control keyword (a function
 		/// definition) folds with "Collapse to Definitions".
 		/// </summary>
-		public override bool IsDefinitionFold(ml3 options)
+		public override bool IsDefinitionFold(FoldingOptions options)
 		{
 			var conditional = Header as ConditionalBlock;
 			if (conditional == null)

@@ -42,7 +42,7 @@ public abstract partial class Statement
 	/// True for the blocks that "Collapse to Definitions" folds: the bodies of definitions, and
 	/// comments when the options say so.
 	/// </summary>
-	public virtual bool IsDefinitionFold(ml3 options) => false;
+	public virtual bool IsDefinitionFold(FoldingOptions options) => false;
 
 	/// <summary>A block can be folded when it is closed and spans more than one line.</summary>
 	public bool IsFoldable => !FoldedElsewhere && Start.IsValid && End.IsValid && End.Coordinates.Line > Start.Coordinates.Line;
@@ -70,5 +70,5 @@ public abstract partial class Statement
 	public TextRange x => Range;
 	public bool t() { return IsFoldable; }
 	public string e_2() { return CollapsedText; }
-	public bool f(ml3 options) { return IsDefinitionFold(options); }
+	public bool f(FoldingOptions options) { return IsDefinitionFold(options); }
 }

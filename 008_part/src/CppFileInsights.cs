@@ -384,7 +384,7 @@ internal class CppFileInsights
 		lock (syncRoot)
 		{
 			List<kj.p> result = new List<kj.p>();
-			ml3 options = new ml3 { a = settings.Other.CollapseToDefinitionsAffectsComments };
+			FoldingOptions options = new FoldingOptions { CollapseToDefinitionsAffectsComments = settings.Other.CollapseToDefinitionsAffectsComments };
 			// A null outlineNodes gives an empty result. Regions whose ends no longer resolve are
 			// omitted.
 			foreach (k2 node in outlineNodes.EnsureNotNull())

@@ -363,7 +363,7 @@ internal class SourceInsights
         lock (syncRoot)
         {
             List<LanguageServiceProviders.MarkerEntry> r = new List<LanguageServiceProviders.MarkerEntry>();
-            ml3 at = new ml3 { a = serviceSettings.Other.CollapseToDefinitionsAffectsComments };
+            FoldingOptions at = new FoldingOptions { CollapseToDefinitionsAffectsComments = serviceSettings.Other.CollapseToDefinitionsAffectsComments };
             foreach (var node in outlineNodes.EnsureNotNull())
             {
                 if (!node.t())
