@@ -647,10 +647,10 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		info.ProjectSpecificInfo = cmakeInfo;
 		foreach (var variable in CMakeCacheVariables.EnsureNotNull())
 		{
-			if (variable.a.ToUpper() == "CMAKE_INSTALL_PREFIX")
-				cmakeInfo.InstallPrefix = variable.b;
-			else if (variable.a.ToUpper() == "CMAKE_STAGING_PREFIX")
-				cmakeInfo.StagingPrefix = variable.b;
+			if (variable.Name.ToUpper() == "CMAKE_INSTALL_PREFIX")
+				cmakeInfo.InstallPrefix = variable.Value;
+			else if (variable.Name.ToUpper() == "CMAKE_STAGING_PREFIX")
+				cmakeInfo.StagingPrefix = variable.Value;
 		}
 
 		if (_StartupTarget != null)
@@ -1434,14 +1434,14 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 	public override RemoteHostSettings RemoteHost => ActiveContext.DefaultRemoteHost;
 
-	public mu1[] CMakeCacheVariables
+	public CMakeCacheVariable[] CMakeCacheVariables
 	{
 		get
 		{
 			CMakeServerClient.Message.Reply.Cache cache = _CodeModelCache?.c;
 			if (cache?.cache == null)
 				return null;
-			return cache.cache.Select(v => new mu1 { a = v.key, b = v.value }).Where(v => v.a != null).ToArray();
+			return cache.cache.Select(v => new CMakeCacheVariable { Name = v.key, Value = v.value }).Where(v => v.Name != null).ToArray();
 		}
 	}
 

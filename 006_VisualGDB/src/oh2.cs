@@ -10,5 +10,5 @@ internal interface oh2
 
 	RemoteHostSettings RemoteHost { get; }
 
-	mu1[] CMakeCacheVariables { get; }
+	CMakeCacheVariable[] CMakeCacheVariables { get; }
 }
