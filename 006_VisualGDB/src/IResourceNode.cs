@@ -5,7 +5,7 @@
 /// </summary>
 internal interface IResourceNode
 {
-	mz2 NodeKind { get; }
+	ResourceNodeKind NodeKind { get; }
 
 	string Description { get; }
 

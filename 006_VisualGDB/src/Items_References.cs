@@ -387,7 +387,7 @@ internal class ResourceDirectoryNode : ContainerNodeBase<ProjectModel.a>, IResou
 
 	public ResourceDirectoryReference ResourceDirectory => cdj.b;
 
-	public mz2 NodeKind => mz2.b;
+	public ResourceNodeKind NodeKind => ResourceNodeKind.b;
 
 	public string Description => null;
 
@@ -571,7 +571,7 @@ internal class ReferenceNode : ProjectItemBase, IResourceNode
 		return new u42(new BrowseObject(this), r_2, "CMake Reference");
 	}
 
-	public virtual mz2 NodeKind => mz2.b;
+	public virtual ResourceNodeKind NodeKind => ResourceNodeKind.b;
 
 	public string Description => null;
 

@@ -3,7 +3,7 @@
 /// the project holds itself (a), or one that it only refers to, such as a resource directory or
 /// a referenced target (b).
 /// </summary>
-internal enum mz2
+internal enum ResourceNodeKind
 {
 	a = 0,
 	b = 1,
