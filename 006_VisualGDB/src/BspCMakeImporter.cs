@@ -112,7 +112,7 @@ internal static class BspCMakeImporter
 	/// case throws. On success the reference is updated in place with the chosen statement's line
 	/// and name.
 	/// </summary>
-	private static ArgumentBinder TryLoadStatement(global::k serializer, ref CMakeTargetReference reference, string type, bool fail)
+	private static ArgumentBinder TryLoadStatement(StandaloneCMakeFiles serializer, ref CMakeTargetReference reference, string type, bool fail)
 	{
 		if (reference.Location.RawFilePath == null)
 		{
@@ -122,7 +122,7 @@ internal static class BspCMakeImporter
 		}
 
 		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.GetFactory(type) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + type + "'");
-		ParseContext2 model = serializer.c(reference.Location.RawFilePath);
+		ParseContext2 model = serializer.OpenFile(reference.Location.RawFilePath);
 		var fwStatements = model.Statements.Where(s => s.IsCommand(type)).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
 		if (fwStatements.Length == 0)
 		{
@@ -223,7 +223,7 @@ internal static class BspCMakeImporter
 
 	public static VisualGDB.Backend.Subsystems.Project.EmbeddedProfile BuildBspProfile(CMakeTargetReference ExecutableReference, CMakeTargetReference BSPReference, CMakeTargetReference TestReference)
 	{
-		var serializer = new global::k();
+		var serializer = new StandaloneCMakeFiles();
 		var fwStatement = TryLoadStatement(serializer, ref BSPReference, FindBspCommand, true);
 
 		ya3 profile;
@@ -259,7 +259,7 @@ internal static class BspCMakeImporter
 			var bspFile = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(fwStatement.Context.RawFilePath), subdir + "\\bsp.cmake"));
 			if (!File.Exists(bspFile))
 				throw new FileNotFoundException("Missing " + bspFile);
-			var bspModel = serializer.c(bspFile);
+			var bspModel = serializer.OpenFile(bspFile);
 			var bsp = ReadMcuDefinition(bspModel);
 			profile = new ya3(ExecutableReference, BSPReference, TestReference)
 			{
@@ -313,7 +313,7 @@ internal static class BspCMakeImporter
 
 	public static TestFrameworkReference ReadTestFrameworkReference(string filePath)
 	{
-		var serializer = new global::k();
+		var serializer = new StandaloneCMakeFiles();
 		var testLocation = new CMakeTargetReference() { Location = new TargetBacktraceEntry() { RawFilePath = filePath } };
 		var testStatement = TryLoadStatement(serializer, ref testLocation, FindTestFrameworkCommand, false);
 		if (testStatement != null)
@@ -321,7 +321,7 @@ internal static class BspCMakeImporter
 		return null;
 	}
 
-	public static ConfigReader CreateTargetProperties(global::k Loader, string Path, string Name, string Kind, string TargetName)
+	public static ConfigReader CreateTargetProperties(StandaloneCMakeFiles Loader, string Path, string Name, string Kind, string TargetName)
 	{
 		var reference = new CMakeTargetReference() { Location = new TargetBacktraceEntry() { RawFilePath = Path }, Name = TargetName };
 		var TargetClass = (from t in EmbeddedTargetNode.EmbeddedRootLocation.AllRules where t.definition.Name == Kind select t).FirstOrDefault() ?? throw new Exception("Missing target definition for " + Kind);
@@ -348,9 +348,9 @@ internal static class BspCMakeImporter
 	public static void WriteBspTargetFile(VisualGDB.Backend.Subsystems.Project.EmbeddedProfile model, string ProjectPath, string TargetName, ProjectEditSession session, TargetBuildOptions settings, PathMapping remapper)
 	{
 		var formatting = new CMakeNode.FormatOptions { FirstLineArgs = 1, ArgsPerLine = 1, Indent = "\t" };
-		var serializer = new global::k { a = formatting };
+		var serializer = new StandaloneCMakeFiles { StatementFormat = formatting };
 		var qb = CreateTargetProperties(serializer, ProjectPath, FindBspCommand, "bsp", "BSP");
-		WriteBspProperties(qb, model, Path.GetDirectoryName(ProjectPath), serializer.c, settings.SourceProjectPath);
+		WriteBspProperties(qb, model, Path.GetDirectoryName(ProjectPath), serializer.OpenFile, settings.SourceProjectPath);
 
 		var execInstance = CreateTargetProperties(serializer, ProjectPath, settings.BuildAsLibrary ? AddBspLibraryCommand : AddBspExecutableCommand, settings.BuildAsLibrary ? "bsp_lib" : "bsp_exe", TargetName);
 
@@ -431,7 +431,7 @@ internal static class BspCMakeImporter
 
 	public static void UpdateBspVersion(ya3 m)
 	{
-		var serializer = new global::k();
+		var serializer = new StandaloneCMakeFiles();
 		var fwLocation = m.c;
 		var fwStatement = TryLoadStatement(serializer, ref fwLocation, FindBspCommand, true);
 		var versionStatement = fwStatement.FindGroup("VERSION") ?? throw new Exception("Could not find the BSP version field");
@@ -685,9 +685,9 @@ internal static class BspCMakeImporter
 
 	public static ImportedProjectEntry[] ReadImportedProjects(string cmakeFile)
 	{
-		var serializer = new global::k();
+		var serializer = new StandaloneCMakeFiles();
 		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.GetFactory(AddBspExecutableCommand) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + AddBspExecutableCommand + "'");
-		ParseContext2 model = serializer.c(cmakeFile);
+		ParseContext2 model = serializer.OpenFile(cmakeFile);
 		// The command name is compared case-insensitively here, following CMake command naming.
 		var statements = model.Statements.Where(s => StringComparer.InvariantCultureIgnoreCase.Compare(AddBspExecutableCommand, s.f) == 0).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
 		if (statements.Length == 0)

@@ -4,25 +4,25 @@ using System.IO;
 
 /// <summary>
 /// CMake files opened from disk for editing outside a loaded project (the BSP importer writes
-/// find_bsp() and target statements with it): c(path) opens a file once and gives the same
-/// statements on later calls, and every edit of a file is written back to disk at once. a is the
+/// find_bsp() and target statements with it): OpenFile(path) opens a file once and gives the same
+/// statements on later calls, and every edit of a file is written back to disk at once. StatementFormat is the
 /// layout the importer chose for the statements it writes.
 /// </summary>
-internal class k : FileStateProvider, StatementFactory<ArgumentSource, QueryDefinition>
+internal class StandaloneCMakeFiles : FileStateProvider, StatementFactory<ArgumentSource, QueryDefinition>
 {
 	readonly Dictionary<string, ParseContext2> _Files = new Dictionary<string, ParseContext2>(StringComparer.InvariantCultureIgnoreCase);
 	readonly Dictionary<string, FileState> _States = new Dictionary<string, FileState>(StringComparer.InvariantCultureIgnoreCase);
 
 	/// <summary>The layout of the statements written through this set (arguments per line, indent).</summary>
-	public CMakeNode.FormatOptions a;
+	public CMakeNode.FormatOptions StatementFormat;
 
 	/// <summary>The statements of the CMake file at the path.</summary>
-	public ParseContext2 c(string path)
+	public ParseContext2 OpenFile(string path)
 	{
 		string fullPath = Path.GetFullPath(path);
 		if (!_Files.TryGetValue(fullPath, out var file))
 			_Files[fullPath] = file = new ParseContext2(this, new SourcedPath(fullPath, PathKind.Local));
-		file.NewStatementStyle = a;
+		file.NewStatementStyle = StatementFormat;
 		return file;
 	}
 
@@ -58,5 +58,5 @@ internal class k : FileStateProvider, StatementFactory<ArgumentSource, QueryDefi
 		return new ContentSnapshot(() => File.ReadAllLines(path));
 	}
 
-	IStatementContainer<ArgumentSource, QueryDefinition> StatementFactory<ArgumentSource, QueryDefinition>.CreateStatement(string name) => c(name);
+	IStatementContainer<ArgumentSource, QueryDefinition> StatementFactory<ArgumentSource, QueryDefinition>.CreateStatement(string name) => OpenFile(name);
 }
