@@ -118,7 +118,7 @@ public class DataItemTree
             private ITraceableDataItemView[] views;
             private ITraceableDataItemView selectedView;
             public abstract nf2 Owner { get; }
-            private ze1 schema;
+            private ValueLocation schema;
             private bool schemaChanged = true;
 
             protected DataItemBase(DataItemTree context, DataType type, string name, ViewOptions flags, SchemaFactory ax)
@@ -170,7 +170,7 @@ public class DataItemTree
 
             public ITracedDataValueView ValueView => SelectedView as ITracedDataValueView;
 
-            public ze1 Value
+            public ValueLocation Value
             {
                 get => schema;
                 private set
@@ -325,17 +325,17 @@ public class DataItemTree
                         result.Add(new ErrorItem(Owner2, null, mname, "cannot trace '" + mname + "' because sizeof(" + mt?.e + ") == 0"));
                     else
                     {
-                        ze1 memberSchema;
+                        ValueLocation memberSchema;
                         // A negative value in member.y marks a plain member at a byte offset;
                         // otherwise the member is a bitfield, and FromDWARFTag may move the
                         // offset, which is why off is passed by ref.
                         if (member.y < 0)
-                            memberSchema = new ze1.g(member.z);
+                            memberSchema = new ValueLocation.MemberAtOffset(member.z);
                         else
                         {
                             int off = member.z;
                             var info = VisualGDBExtensibility.LiveWatch.BitfieldMemberInfo.FromDWARFTag(member.h, member.j, member.y, size, ref off);
-                            memberSchema = new ze1.l(off, info);
+                            memberSchema = new ValueLocation.Bitfield(off, info);
                         }
 
                         var dec = new SchemaFactory(_ => memberSchema);
@@ -410,7 +410,7 @@ public class DataItemTree
                 // subrange; a view change rebuilds them because the SelectedView setter clears
                 // childrenLoaded.
                 var subrange = arrayType.b(arrayInfo.c);
-                ze1 dec(ITraceItemResolver _) => new ze1.bbk(arrayInfo.e, subrange.d);
+                ValueLocation dec(ITraceItemResolver _) => new ValueLocation.FixedRun(arrayInfo.e, subrange.d);
                 if (SelectedView is ValueProvider.d)
                 {
                     return null;
@@ -426,7 +426,7 @@ public class DataItemTree
                         var name = string.Format("[{0}]", idx);
                         // Element offsets are idx times the stride: with a stride of 4, element
                         // [3] sits at offset 12 from the array start.
-                        var elementSchema = new ze1.g(idx * arrayInfo.e);
+                        var elementSchema = new ValueLocation.MemberAtOffset(idx * arrayInfo.e);
                         result[i] = CreateElement(name, new SchemaFactory(_ => elementSchema));
                         if (result[i] == null)
                             hasNulls = true;
@@ -549,7 +549,7 @@ public class DataItemTree
                     return UserFriendlyName;
                 }
 
-                public ze1 CreateSchema(ITraceItemResolver resolver, int stride)
+                public ValueLocation CreateSchema(ITraceItemResolver resolver, int stride)
                 {
                     // All three references must be set; a missing or short References array makes
                     // schema creation throw instead of tracing a half-configured dynamic array.
@@ -560,9 +560,9 @@ public class DataItemTree
                     // maximum of 1024 gives 40 elements. The product is cast to int and may wrap
                     // if the values are large.
                     if (References[0].IsConstant)
-                        return new ze1.bbk(stride, Math.Min((int)(References[0].ToConstant() * References[1].ToConstant()), (int)References[2].ToConstant()));
+                        return new ValueLocation.FixedRun(stride, Math.Min((int)(References[0].ToConstant() * References[1].ToConstant()), (int)References[2].ToConstant()));
                     else
-                        return new ze1.j(stride, resolver.Resolve(References[0]), (int)References[1].ToConstant(), (int)References[2].ToConstant());
+                        return new ValueLocation.CountedRun(stride, resolver.Resolve(References[0]), (int)References[1].ToConstant(), (int)References[2].ToConstant());
                 }
             }
         }
@@ -609,13 +609,13 @@ public class DataItemTree
                 // The string view records no pointee layout of its own; the child's Owner of -1
                 // marks a size that is not fixed.
                 if (SelectedView is ValueProvider.d)
-                    dest = new EmptyPointerItem(Owner2, this.pointerType, "[string]", ViewOptions.None, new SchemaFactory(_ => new ze1.m()));
+                    dest = new EmptyPointerItem(Owner2, this.pointerType, "[string]", ViewOptions.None, new SchemaFactory(_ => new ValueLocation.Pointee()));
                 else
                 {
                     var partial = SelectedView as ArrayItem.DynamicArrayView;
                     if (partial != null)
                     {
-                        ze1 dec1(ITraceItemResolver _)
+                        ValueLocation dec1(ITraceItemResolver _)
                         {
                             // The target size is checked only when the schema is built, so an
                             // unknown size surfaces as an exception from the factory and not while
@@ -629,7 +629,7 @@ public class DataItemTree
                         var sub = Create(Owner2, this.targetType, "[*]", ViewOptions.None, new SchemaFactory(dec1));
                         // The dynamic array is wrapped in a "[i]" container so the element node
                         // "[*]" sits one level below the pointer.
-                        dest = new ValueItem(Owner2, this.pointerType, "[i]", ViewOptions.Option8 | ViewOptions.Option32, new SchemaFactory(_ => new ze1.m()), sub);
+                        dest = new ValueItem(Owner2, this.pointerType, "[i]", ViewOptions.Option8 | ViewOptions.Option32, new SchemaFactory(_ => new ValueLocation.Pointee()), sub);
                     }
                     else
                     {
@@ -638,14 +638,14 @@ public class DataItemTree
                         // Modified.
                         if (this.targetType is DataType.DebugStructType)
                             flags |= ViewOptions.Option32;
-                        dest = Create(Owner2, this.targetType, "[0]", flags, new SchemaFactory(_ => new ze1.m()));
+                        dest = Create(Owner2, this.targetType, "[0]", flags, new SchemaFactory(_ => new ValueLocation.Pointee()));
                     }
                 }
 
                 // The pointer's own value is always the first child, recorded at offset 0, ahead
                 // of the pointee node.
                 return new[] {
-                    new ScalarDataItem(Owner2, this.pointerType, "[pointer value]", ViewOptions.Option64, new SchemaFactory(_ => new ze1.g(0)), this.pointerType.a, GetPointerValueType(this.pointerType)),
+                    new ScalarDataItem(Owner2, this.pointerType, "[pointer value]", ViewOptions.Option64, new SchemaFactory(_ => new ValueLocation.MemberAtOffset(0)), this.pointerType.a, GetPointerValueType(this.pointerType)),
                     dest
                 };
             }
@@ -662,6 +662,6 @@ public class DataItemTree
                 }
             }
         }
-        public delegate ze1 SchemaFactory(ITraceItemResolver resolver);
+        public delegate ValueLocation SchemaFactory(ITraceItemResolver resolver);
     }
 }

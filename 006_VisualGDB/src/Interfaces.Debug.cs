@@ -10,7 +10,7 @@ public interface IDebugValueInfo
     string UniqueID { get; }
     string TypeName { get; }
     ChangeFlags Source { get; }
-    ze1 Value { get; }
+    ValueLocation Value { get; }
     nf2 Owner { get; }
     VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.ITracedDataValueView ValueView { get; }
 }

@@ -2,4 +2,4 @@
 /// Makes the accessor that reads a trace node's value within the given read context (e.g. an
 /// offset into the parent structure, or an element of a dynamic array).
 /// </summary>
-public delegate ze1 NodeAccess(ReadContext context);
+public delegate ValueLocation NodeAccess(ReadContext context);

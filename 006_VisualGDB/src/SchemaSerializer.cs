@@ -80,34 +80,34 @@ internal static class SchemaSerializer
 		return index < 0 ? null : strings.LookupName(index);
 	}
 
-	static void WriteLocation(BinaryDataWriter wr, ze1 location)
+	static void WriteLocation(BinaryDataWriter wr, ValueLocation location)
 	{
 		switch (location)
 		{
-			case ze1.g member:
+			case ValueLocation.MemberAtOffset member:
 				wr.WriteByte((byte)LocationKind.Offset);
 				wr.WriteInt32(member.Offset);
 				break;
-			case ze1.l bitfield:
+			case ValueLocation.Bitfield bitfield:
 				wr.WriteByte((byte)LocationKind.Bitfield);
 				wr.WriteInt32(bitfield.Offset);
 				wr.WriteInt32(bitfield.Info.BitOffset);
 				wr.WriteInt32(bitfield.Info.BitSize);
 				wr.WriteInt32(bitfield.Info.StorageSize);
 				break;
-			case ze1.bbk run:
+			case ValueLocation.FixedRun run:
 				wr.WriteByte((byte)LocationKind.FixedRun);
 				wr.WriteInt32(run.Stride);
 				wr.WriteInt32(run.Count);
 				break;
-			case ze1.j counted:
+			case ValueLocation.CountedRun counted:
 				wr.WriteByte((byte)LocationKind.CountedRun);
 				wr.WriteInt32(counted.Stride);
 				wr.WriteInt32(counted.CountRegister);
 				wr.WriteInt32(counted.Multiplier);
 				wr.WriteInt32(counted.MaxCount);
 				break;
-			case ze1.m _:
+			case ValueLocation.Pointee _:
 				wr.WriteByte((byte)LocationKind.Pointee);
 				break;
 			default:
@@ -116,30 +116,30 @@ internal static class SchemaSerializer
 		}
 	}
 
-	static ze1 ReadLocation(ref ArchiveSource source)
+	static ValueLocation ReadLocation(ref ArchiveSource source)
 	{
 		switch ((LocationKind)source.ReadByte())
 		{
 			case LocationKind.Offset:
-				return new ze1.g(source.ReadInt());
+				return new ValueLocation.MemberAtOffset(source.ReadInt());
 			case LocationKind.Bitfield:
 				{
 					int offset = source.ReadInt();
 					int bitOffset = source.ReadInt(), bitSize = source.ReadInt(), storageSize = source.ReadInt();
-					return new ze1.l(offset, new BitfieldMemberInfo(bitOffset, bitSize, storageSize));
+					return new ValueLocation.Bitfield(offset, new BitfieldMemberInfo(bitOffset, bitSize, storageSize));
 				}
 			case LocationKind.FixedRun:
 				{
 					int stride = source.ReadInt();
-					return new ze1.bbk(stride, source.ReadInt());
+					return new ValueLocation.FixedRun(stride, source.ReadInt());
 				}
 			case LocationKind.CountedRun:
 				{
 					int stride = source.ReadInt(), countRegister = source.ReadInt(), multiplier = source.ReadInt();
-					return new ze1.j(stride, countRegister, multiplier, source.ReadInt());
+					return new ValueLocation.CountedRun(stride, countRegister, multiplier, source.ReadInt());
 				}
 			case LocationKind.Pointee:
-				return new ze1.m();
+				return new ValueLocation.Pointee();
 			default:
 				return null;
 		}
@@ -190,7 +190,7 @@ internal static class SchemaSerializer
 	/// <summary>A traced value as a trace file describes it: no live expression stands behind it.</summary>
 	class StoredValueInfo : IDebugValueInfo
 	{
-		public StoredValueInfo(string name, string uniqueID, string typeName, ChangeFlags source, ze1 value, nf2 owner, ITracedDataValueView view)
+		public StoredValueInfo(string name, string uniqueID, string typeName, ChangeFlags source, ValueLocation value, nf2 owner, ITracedDataValueView view)
 		{
 			Name = name;
 			UniqueID = uniqueID;
@@ -205,7 +205,7 @@ internal static class SchemaSerializer
 		public string UniqueID { get; }
 		public string TypeName { get; }
 		public ChangeFlags Source { get; }
-		public ze1 Value { get; }
+		public ValueLocation Value { get; }
 		public nf2 Owner { get; }
 		public ITracedDataValueView ValueView { get; }
 	}

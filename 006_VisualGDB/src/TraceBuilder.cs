@@ -103,16 +103,16 @@ public partial class TraceBuilder
 						result.Add(new ErrorNode(s, null, name, "cannot trace '" + name + "' because sizeof(" + memberType?.k + ") == 0"));
 					else
 					{
-						ze1 accessor;
+						ValueLocation accessor;
 						// A negative q means a plain member reached by byte offset; otherwise it
 						// is a bitfield, and offset may be changed by FromDWARFTag.
 						if (member.q < 0)
-							accessor = new ze1.g(member.v);
+							accessor = new ValueLocation.MemberAtOffset(member.v);
 						else
 						{
 							int offset = member.v;
 							var bitfield = BitfieldMemberInfo.FromDWARFTag(member.a, member.e, member.q, size, ref offset);
-							accessor = new ze1.l(offset, bitfield);
+							accessor = new ValueLocation.Bitfield(offset, bitfield);
 						}
 
 						var node = NodeFactory.e(s, memberType, name, NodeFlags.d, new NodeAccess(context => accessor));
@@ -187,7 +187,7 @@ public partial class TraceBuilder
 						string name = string.Format("[{0}]", i);
 						// Each element is reached at i times the element size, e.g. element 5 of a
 						// 4-byte element starts at offset 20.
-						ze1 accessor = new ze1.g(i * layout.b);
+						ValueLocation accessor = new ValueLocation.MemberAtOffset(i * layout.b);
 						result[i] = CreateElementNode(name, new NodeAccess(context => accessor));
 						if (result[i] == null)
 							hadFailures = true;
@@ -208,7 +208,7 @@ public partial class TraceBuilder
 				}
 
 				// The default view uses one shared "[*]" node covering every element.
-				var node = CreateElementNode("[*]", new NodeAccess(context => new ze1.bbk(layout.b, elementInfo.f)));
+				var node = CreateElementNode("[*]", new NodeAccess(context => new ValueLocation.FixedRun(layout.b, elementInfo.f)));
 				if (node == null)
 					return null;
 				return new TraceNodeBase[] { node };
@@ -300,7 +300,7 @@ public partial class TraceBuilder
 
 				public override string ToString() => UserFriendlyName;
 
-				public ze1 CreateAccessor(ReadContext context, int elementSize)
+				public ValueLocation CreateAccessor(ReadContext context, int elementSize)
 				{
 					// All three references (count, multiplier, maximum) must be set before an
 					// accessor can be built.
@@ -308,11 +308,11 @@ public partial class TraceBuilder
 						throw new Exception("Invalid parameters for a dynamic array");
 
 					if (References[0].IsConstant)
-						return new ze1.bbk(elementSize, Math.Min((int)(References[0].ToConstant() * References[1].ToConstant()), (int)References[2].ToConstant()));
+						return new ValueLocation.FixedRun(elementSize, Math.Min((int)(References[0].ToConstant() * References[1].ToConstant()), (int)References[2].ToConstant()));
 
 					// For a non-constant count, the value is read at run time and the multiplier
 					// and maximum are passed along.
-					return new ze1.j(elementSize, context.a_2(References[0]), (int)References[1].ToConstant(), (int)References[2].ToConstant());
+					return new ValueLocation.CountedRun(elementSize, context.a_2(References[0]), (int)References[1].ToConstant(), (int)References[2].ToConstant());
 				}
 
 				public DynamicArrayView()
@@ -374,7 +374,7 @@ public partial class TraceBuilder
 				TraceNodeBase content;
 				if (SelectedView is bp3.StringView)
 				{
-					content = new StringNode(s, pointerType, "[string]", NodeFlags.d, new NodeAccess(context => new ze1.m()));
+					content = new StringNode(s, pointerType, "[string]", NodeFlags.d, new NodeAccess(context => new ValueLocation.Pointee()));
 				}
 				else if (SelectedView is ArrayElementsNode.DynamicArrayView dynamicView)
 				{
@@ -387,7 +387,7 @@ public partial class TraceBuilder
 							throw new Exception("Unknown size for " + targetType?.ToString());
 						return dynamicView.CreateAccessor(context, size.Value);
 					}));
-					content = new WrapperNode(s, pointerType, "[i]", NodeFlags.b | NodeFlags.a, new NodeAccess(context => new ze1.m()), element);
+					content = new WrapperNode(s, pointerType, "[i]", NodeFlags.b | NodeFlags.a, new NodeAccess(context => new ValueLocation.Pointee()), element);
 				}
 				else
 				{
@@ -395,14 +395,14 @@ public partial class TraceBuilder
 					if (targetType is TypeDescriptor.StructType)
 						flags |= NodeFlags.a;
 					// Struct targets get flag a added to the "[0]" node.
-					content = NodeFactory.e(s, targetType, "[0]", flags, new NodeAccess(context => new ze1.m()));
+					content = NodeFactory.e(s, targetType, "[0]", flags, new NodeAccess(context => new ValueLocation.Pointee()));
 				}
 
 				// The raw pointer value always comes first, before the content for the selected
 				// view.
 				return new TraceNodeBase[]
 				{
-					new PointerValueNode(s, pointerType, "[pointer value]", NodeFlags.f, new NodeAccess(context => new ze1.g(0)), pointerType.b, NodeFactory.g(pointerType)),
+					new PointerValueNode(s, pointerType, "[pointer value]", NodeFlags.f, new NodeAccess(context => new ValueLocation.MemberAtOffset(0)), pointerType.b, NodeFactory.g(pointerType)),
 					content
 				};
 			}

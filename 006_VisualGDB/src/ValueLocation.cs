@@ -2,19 +2,19 @@ using VisualGDBExtensibility.LiveWatch;
 
 /// <summary>
 /// Where a traced value is read from, relative to the value of its parent node in the capture
-/// schema (IDebugValueInfo.Value): a member at a byte offset (g), a bitfield member (l), a fixed
-/// run of array elements (bbk), a run whose length is read from another traced value at capture
-/// time (j), or the memory a pointer points to (m). The tracepoint's capture program is built by
+/// schema (IDebugValueInfo.Value): a member at a byte offset (MemberAtOffset), a bitfield member (Bitfield), a fixed
+/// run of array elements (FixedRun), a run whose length is read from another traced value at capture
+/// time (CountedRun), or the memory a pointer points to (Pointee). The tracepoint's capture program is built by
 /// walking these from the traced variable down.
 /// </summary>
-public abstract class ze1
+public abstract class ValueLocation
 {
 	/// <summary>A member (or array element) at a fixed byte offset from the parent's start.</summary>
-	public class g : ze1
+	public class MemberAtOffset : ValueLocation
 	{
 		public readonly int Offset;
 
-		public g(int offset)
+		public MemberAtOffset(int offset)
 		{
 			Offset = offset;
 		}
@@ -23,12 +23,12 @@ public abstract class ze1
 	}
 
 	/// <summary>A bitfield member: the bytes at Offset, narrowed to the bits Info gives.</summary>
-	public class l : ze1
+	public class Bitfield : ValueLocation
 	{
 		public readonly int Offset;
 		public readonly BitfieldMemberInfo Info;
 
-		public l(int offset, BitfieldMemberInfo info)
+		public Bitfield(int offset, BitfieldMemberInfo info)
 		{
 			Offset = offset;
 			Info = info;
@@ -38,12 +38,12 @@ public abstract class ze1
 	}
 
 	/// <summary>Count elements of Stride bytes each, all traced with the same settings.</summary>
-	public class bbk : ze1
+	public class FixedRun : ValueLocation
 	{
 		public readonly int Stride;
 		public readonly int Count;
 
-		public bbk(int stride, int count)
+		public FixedRun(int stride, int count)
 		{
 			Stride = stride;
 			Count = count;
@@ -59,14 +59,14 @@ public abstract class ze1
 	/// Elements of Stride bytes behind a pointer, as many as the value captured into register
 	/// CountRegister times Multiplier, but no more than MaxCount.
 	/// </summary>
-	public class j : ze1
+	public class CountedRun : ValueLocation
 	{
 		public readonly int Stride;
 		public readonly int CountRegister;
 		public readonly int Multiplier;
 		public readonly int MaxCount;
 
-		public j(int stride, int countRegister, int multiplier, int maxCount)
+		public CountedRun(int stride, int countRegister, int multiplier, int maxCount)
 		{
 			Stride = stride;
 			CountRegister = countRegister;
@@ -87,7 +87,7 @@ public abstract class ze1
 	}
 
 	/// <summary>The memory the parent pointer points to.</summary>
-	public class m : ze1
+	public class Pointee : ValueLocation
 	{
 		public override string ToString() => "*";
 	}
