@@ -117,7 +117,7 @@ public class DataItemTree
             private DataSize size;
             private ITraceableDataItemView[] views;
             private ITraceableDataItemView selectedView;
-            public abstract nf2 Owner { get; }
+            public abstract ValueStorage Owner { get; }
             private ValueLocation schema;
             private bool schemaChanged = true;
 
@@ -208,28 +208,28 @@ public class DataItemTree
 
         class ScalarDataItem : DataItemBase
         {
-            private readonly nf2 owner;
+            private readonly ValueStorage owner;
 
             public ScalarDataItem(DataItemTree context, DataType type, string name, ViewOptions flags, SchemaFactory ax, int fixedSize, ScalarVariableType primitive) : base(context, type, name, flags, ax)
             {
                 this.Views = context.valueProvider.h(fixedSize, primitive);
-                this.owner = new nf2.FixedSizeVariableType(fixedSize);
+                this.owner = new ValueStorage.FixedSizeVariableType(fixedSize);
             }
 
-            public override nf2 Owner => owner;
+            public override ValueStorage Owner => owner;
         }
 
         class EmptyPointerItem : DataItemBase
         {
-            private readonly nf2 owner;
+            private readonly ValueStorage owner;
 
             public EmptyPointerItem(DataItemTree context, DataType type, string name, ViewOptions flags, SchemaFactory ax) : base(context, type, name, flags, ax)
             {
                 this.SelectedView = context.valueProvider.a;
-                this.owner = new nf2.b(-1);
+                this.owner = new ValueStorage.RawBlock(-1);
             }
 
-            public override nf2 Owner => owner;
+            public override ValueStorage Owner => owner;
         }
 
         class ErrorItem : DataItemBase
@@ -239,7 +239,7 @@ public class DataItemTree
                 this.ReasonIfUntraceable = comment;
             }
 
-            public override nf2 Owner => null;
+            public override ValueStorage Owner => null;
         }
 
         public class ContainerItem : DataItemBase
@@ -251,7 +251,7 @@ public class DataItemTree
             {
             }
 
-            public override nf2 Owner => null;
+            public override ValueStorage Owner => null;
 
             protected override DataItemBase[] LoadChildrenCore(bool cachedOnly)
             {
@@ -389,7 +389,7 @@ public class DataItemTree
             /// </summary>
             bool IsInnermostDimension => arrayInfo.c >= arrayType.d.Count - 1;
 
-            public override nf2 Owner
+            public override ValueStorage Owner
             {
                 get
                 {
@@ -397,7 +397,7 @@ public class DataItemTree
                     // times arrayInfo.e bytes instead of as children, which is also why
                     // CreateChildren returns null for this view.
                     if (SelectedView is ValueProvider.d)
-                        return new nf2.b(arrayInfo.a * arrayInfo.e);
+                        return new ValueStorage.RawBlock(arrayInfo.a * arrayInfo.e);
                     else
                         return base.Owner;
                 }
@@ -570,7 +570,7 @@ public class DataItemTree
         class ValueItem : ContainerItem
         {
             private readonly DataItemBase child;
-            private readonly nf2 owner;
+            private readonly ValueStorage owner;
 
             public ValueItem(DataItemTree context, DataType type, string name, ViewOptions flags, SchemaFactory ax, DataItemBase child) : base(context, type, name, flags, ax)
             {
@@ -582,7 +582,7 @@ public class DataItemTree
                 return new[] { this.child };
             }
 
-            public override nf2 Owner => this.owner;
+            public override ValueStorage Owner => this.owner;
         }
 
         class PointerItem : ContainerItem

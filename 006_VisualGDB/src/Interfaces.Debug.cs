@@ -11,7 +11,7 @@ public interface IDebugValueInfo
     string TypeName { get; }
     ChangeFlags Source { get; }
     ValueLocation Value { get; }
-    nf2 Owner { get; }
+    ValueStorage Owner { get; }
     VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.ITracedDataValueView ValueView { get; }
 }
 

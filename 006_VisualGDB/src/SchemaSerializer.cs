@@ -145,14 +145,14 @@ internal static class SchemaSerializer
 		}
 	}
 
-	static void WriteStorage(BinaryDataWriter wr, nf2 storage)
+	static void WriteStorage(BinaryDataWriter wr, ValueStorage storage)
 	{
-		if (storage is nf2.FixedSizeVariableType scalar)
+		if (storage is ValueStorage.FixedSizeVariableType scalar)
 		{
 			wr.WriteByte((byte)StorageKind.Scalar);
 			wr.WriteInt32(scalar.Size);
 		}
-		else if (storage is nf2.b block)
+		else if (storage is ValueStorage.RawBlock block)
 		{
 			wr.WriteByte((byte)StorageKind.Block);
 			wr.WriteInt32(block.Size);
@@ -161,20 +161,20 @@ internal static class SchemaSerializer
 			wr.WriteByte((byte)StorageKind.None);
 	}
 
-	static nf2 ReadStorage(ref ArchiveSource source)
+	static ValueStorage ReadStorage(ref ArchiveSource source)
 	{
 		switch ((StorageKind)source.ReadByte())
 		{
 			case StorageKind.Scalar:
-				return new nf2.FixedSizeVariableType(source.ReadInt());
+				return new ValueStorage.FixedSizeVariableType(source.ReadInt());
 			case StorageKind.Block:
-				return new nf2.b(source.ReadInt());
+				return new ValueStorage.RawBlock(source.ReadInt());
 			default:
 				return null;
 		}
 	}
 
-	static ITracedDataValueView FindView(ValueProvider values, string id, nf2 storage)
+	static ITracedDataValueView FindView(ValueProvider values, string id, ValueStorage storage)
 	{
 		if (id == null || values == null)
 			return null;
@@ -190,7 +190,7 @@ internal static class SchemaSerializer
 	/// <summary>A traced value as a trace file describes it: no live expression stands behind it.</summary>
 	class StoredValueInfo : IDebugValueInfo
 	{
-		public StoredValueInfo(string name, string uniqueID, string typeName, ChangeFlags source, ValueLocation value, nf2 owner, ITracedDataValueView view)
+		public StoredValueInfo(string name, string uniqueID, string typeName, ChangeFlags source, ValueLocation value, ValueStorage owner, ITracedDataValueView view)
 		{
 			Name = name;
 			UniqueID = uniqueID;
@@ -206,7 +206,7 @@ internal static class SchemaSerializer
 		public string TypeName { get; }
 		public ChangeFlags Source { get; }
 		public ValueLocation Value { get; }
-		public nf2 Owner { get; }
+		public ValueStorage Owner { get; }
 		public ITracedDataValueView ValueView { get; }
 	}
 }

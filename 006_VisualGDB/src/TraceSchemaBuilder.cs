@@ -114,7 +114,7 @@ class TraceSchemaBuilder
 			// value.
 			if(idx >= 0)
 			{
-				if(!(sc?.Owner is nf2.FixedSizeVariableType))
+				if(!(sc?.Owner is ValueStorage.FixedSizeVariableType))
 					throw new TraceItemException("'" + item.UserFriendlyFullPath + "' is not a regular fixed-size variable and cannot be used as a count expression", item);
 			}
 

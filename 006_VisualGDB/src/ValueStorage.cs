@@ -4,7 +4,7 @@
 /// pointee whose size is not known yet). Values that are stored only through their children
 /// have none.
 /// </summary>
-public abstract class nf2
+public abstract class ValueStorage
 {
 	/// <summary>The number of bytes stored for the value; -1 when it is known only at capture time.</summary>
 	public abstract int Size { get; }
@@ -15,7 +15,7 @@ public abstract class nf2
 	/// <summary>
 	/// A scalar read whole from the target: an integer, a float, a pointer or an enum.
 	/// </summary>
-	public class FixedSizeVariableType : nf2
+	public class FixedSizeVariableType : ValueStorage
 	{
 		readonly int _Size;
 
@@ -33,11 +33,11 @@ public abstract class nf2
 	/// A block of raw bytes copied from the target; a length of -1 marks a block whose length is
 	/// found when the value is captured (e.g. a zero-terminated string behind a pointer).
 	/// </summary>
-	public class b : nf2
+	public class RawBlock : ValueStorage
 	{
 		readonly int _Length;
 
-		public b(int length)
+		public RawBlock(int length)
 		{
 			_Length = length;
 		}
