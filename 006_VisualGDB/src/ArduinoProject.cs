@@ -144,7 +144,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
                 g.Remove(c);
                 this.b.cdb.Configurations.Remove(c.l);
                 this.b.p1();
-                ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { ConfigurationKey = c.ConfigurationKey, Change = n43.a });
+                ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { ConfigurationKey = c.ConfigurationKey, Change = ConfigurationChangeKind.a });
                 a.Add(c.VariantIdentity);
             }
         }
@@ -152,7 +152,7 @@ internal partial class ArduinoProject : ProjectBase, GalleRio.CppEngine.IHighLev
         private void AddVariant(ConfigurationVariant b, List<mg3> a)
         {
             g.Add(b);
-            ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { ConfigurationKey = b.ConfigurationKey, Change = n43.e });
+            ConfigurationChanged?.Invoke(this, new ConfigurationChangedEventArgs { ConfigurationKey = b.ConfigurationKey, Change = ConfigurationChangeKind.e });
             a.Add(b.VariantIdentity);
         }
 

@@ -7,7 +7,7 @@ using System;
 public class ConfigurationChangedEventArgs : EventArgs
 {
 	public string ConfigurationKey;
-	public n43 Change;
+	public ConfigurationChangeKind Change;
 
 	public override string ToString() => Change + " " + ConfigurationKey;
 }

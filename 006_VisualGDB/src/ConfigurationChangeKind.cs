@@ -1,7 +1,7 @@
 /// <summary>
 /// How a configuration of a configuration set changed (ConfigurationChangedEventArgs.Change): it was removed (a) or added (e).
 /// </summary>
-public enum n43
+public enum ConfigurationChangeKind
 {
 	a = 0,
 	Removed = a,
