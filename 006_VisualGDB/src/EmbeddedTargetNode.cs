@@ -186,7 +186,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 	{
 		// With this flag set, linker settings go to the owning BSP target instead of the target
 		// itself, and a missing owner is an error.
-		if (settings.Flag?.b ?? false)
+		if (settings.Flag?.ApplyToBspTarget ?? false)
 		{
 			target = (target.Host as ProjectConfigurations.ConfigurationBase)?.ConfigOwner ?? throw new Exception($"Could not find a BSP target for {target.Info?.name}");
 		}

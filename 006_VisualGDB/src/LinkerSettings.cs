@@ -6,7 +6,7 @@ internal struct LinkerSettings
     public TargetCompilerOptions CompilerOptions;
     public ProjectRecord[] Items;
     public ToggleFlags ExtraOptions;
-    public pa Flag;
+    public TargetPropertyPreset Flag;
 
     public static LinkerSettings Create(string[] linkerInputs, string[] librarySearchDirectories, string[] libraryNames)
     {
@@ -36,7 +36,7 @@ internal struct LinkerSettings
     {
         CompilerOptions = new TargetCompilerOptions { CommonFlags = "-fstack-usage" },
         Items = new ProjectRecord[] { new ProjectRecord { Name = "Gcc", Path = "DumpStackUsage", Version = "true", Settings = VerificationMode.Mode2 } },
-        Flag = new pa("cc.dumpstack", true) { b = true }
+        Flag = new TargetPropertyPreset("cc.dumpstack", true) { ApplyToBspTarget = true }
     };
 
     /// <summary>
@@ -46,6 +46,6 @@ internal struct LinkerSettings
     {
         CompilerOptions = new TargetCompilerOptions { LdFlags = "-Wl,-q" },
         Items = new ProjectRecord[] { new ProjectRecord { Name = "Ld", Path = "ProduceRelocationRecords", Version = "true", Settings = VerificationMode.Mode2 } },
-        Flag = new pa("ld.relocs", true)
+        Flag = new TargetPropertyPreset("ld.relocs", true)
     };
 }

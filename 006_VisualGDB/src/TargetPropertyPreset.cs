@@ -2,9 +2,9 @@ using System.Collections.Generic;
 
 /// <summary>
 /// Target properties that a linker settings preset sets by name (e.g. "ld.relocs" = true), with
-/// whether they go to the owning BSP target instead of the target itself (b).
+/// whether they go to the owning BSP target instead of the target itself (ApplyToBspTarget).
 /// </summary>
-internal class pa
+internal class TargetPropertyPreset
 {
     public class Setting
     {
@@ -13,9 +13,9 @@ internal class pa
     }
 
     public readonly List<Setting> Items = new List<Setting>();
-    public bool b;
+    public bool ApplyToBspTarget;
 
-    public pa(string name, bool value)
+    public TargetPropertyPreset(string name, bool value)
     {
         Items.Add(new Setting { Name = name, Value = value });
     }
