@@ -6,9 +6,9 @@ using System.IO;
 /// </summary>
 public class PipeStream : Stream
 {
-	readonly zn pipe;
+	readonly IBytePipe pipe;
 
-	public PipeStream(zn pipe)
+	public PipeStream(IBytePipe pipe)
 	{
 		this.pipe = pipe;
 	}
@@ -48,10 +48,10 @@ public class PipeStream : Stream
 		// The pipe calls take data from index 0, so a nonzero offset goes through a temporary
 		// copy.
 		if(offset == 0)
-			return (int)pipe.d(buffer, count);
+			return (int)pipe.Read(buffer, count);
 
 		byte[] temp = new byte[count];
-		int read = (int)pipe.d(temp, count);
+		int read = (int)pipe.Read(temp, count);
 		Array.Copy(temp, 0, buffer, offset, read);
 		return read;
 	}
@@ -74,7 +74,7 @@ public class PipeStream : Stream
 		{
 			int written;
 			if(offset == 0)
-				written = (int)pipe.b(buffer, count);
+				written = (int)pipe.Write(buffer, count);
 			else
 			{
 				if(temp == null)
@@ -82,7 +82,7 @@ public class PipeStream : Stream
 				// Copies only what is still unwritten, since offset and count advance after each
 				// partial write.
 				Array.Copy(buffer, offset, temp, 0, count);
-				written = (int)pipe.b(temp, count);
+				written = (int)pipe.Write(temp, count);
 			}
 
 			if(written == 0)
@@ -95,7 +95,7 @@ public class PipeStream : Stream
 
 	public override void Close()
 	{
-		pipe.a();
+		pipe.Close();
 	}
 
 	protected override void Dispose(bool disposing)
