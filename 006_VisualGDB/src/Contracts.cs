@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 
 public interface IFileCopier
 {
-    void CopyFile(p7 operation);
+    void CopyFile(FileCopyOperation operation);
 }
 
 /// <summary>
