@@ -1,5 +1,5 @@
 /// <summary>
-/// Declares no members; everything comes from vf1.
+/// Declares no members; everything comes from MathHelperBase.
 /// </summary>
-sealed class ExtendedMathHelper : vf1 {
+sealed class ExtendedMathHelper : MathHelperBase {
 }

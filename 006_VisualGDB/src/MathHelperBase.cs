@@ -2,6 +2,6 @@
 /// Base of the math helper classes; the helpers take everything from it and declare nothing of
 /// their own.
 /// </summary>
-class vf1
+class MathHelperBase
 {
 }
