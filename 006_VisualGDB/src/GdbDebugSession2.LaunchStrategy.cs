@@ -207,7 +207,7 @@ partial class GdbDebugSession2
 
             ProcessSource builtProcessList;
             if (host == null || host.IsLocal)
-                builtProcessList = new vs2();
+                builtProcessList = new LocalProcessSource();
             else
                 builtProcessList = new RemoteProcessSource(host);
             // A full-path match is tried first, then a match on the file name alone. Both ignore

@@ -4,7 +4,7 @@ using System.Diagnostics;
 /// <summary>
 /// The processes of this computer.
 /// </summary>
-public class vs2 : ProcessSource
+public class LocalProcessSource : ProcessSource
 {
 	public override string MachineName => System.Environment.MachineName;
 
