@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-public partial class SshChannel : SshChannelStream, v62, ISshChannel
+public partial class SshChannel : SshChannelStream, IChannelReader, ISshChannel
 {
 	public bool IsOpen
 	{
@@ -27,7 +27,7 @@ public partial class SshChannel : SshChannelStream, v62, ISshChannel
 		}
 	}
 
-	void v62.g(ref byte[] buffer, ref bool socketError, ref int activity, List<ThreadStart> deferredActions)
+	void IChannelReader.Poll(ref byte[] buffer, ref bool socketError, ref int activity, List<ThreadStart> deferredActions)
 	{
 		int read = boj.y(bok, 0, buffer);
 		// -43 flags a socket error. The handler still gets called for zero-byte reads, and its

@@ -170,7 +170,7 @@ public partial class SshChannel : SshChannelStream, IChannelReader, ISshChannel
             }
         }
     }
-    void IChannelReader.g(ref byte[] buffer, ref bool receiveError, ref int eventCount, List<ThreadStart> deferred)
+    void IChannelReader.Poll(ref byte[] buffer, ref bool receiveError, ref int eventCount, List<ThreadStart> deferred)
     {
         int read = owner.x3(channel, 0, buffer);
         // -43 is flagged as a receive error; the EOF check below still runs.
