@@ -154,10 +154,10 @@ partial class MbedLibrariesNode : ProjectOperationsBase
 		return base.SetIncludedFolders(folders);
 	}
 
-	public void UpdateLibraryVersion(vy library)
+	public void UpdateLibraryVersion(MbedLibrary library)
 	{
 		this.f();
-		if (MbedLibraryVersionWindow.RunOrThrow(library.a))
+		if (MbedLibraryVersionWindow.RunOrThrow(library.Folder))
 		{
 			m();
 			_Host.t(false);

@@ -4,7 +4,7 @@ using System.Linq;
 
 class MbedLibraryNode : ProjectNode, IProjectNodeExtension
 {
-	public vy Library { get => (h as c81).f?.h as vy; }
+	public MbedLibrary Library { get => (h as c81).f?.h as MbedLibrary; }
 
 	public MbedLibraryNode(ProjectHost host, c81 library) : base(host, library, true, false)
 	{
@@ -27,7 +27,7 @@ class MbedLibraryNode : ProjectNode, IProjectNodeExtension
 		get
 		{
 			// A library with no path is reported as u51.a, and deleting it is refused.
-			if (Library?.a == null)
+			if (Library?.Folder == null)
 				return u51.a;
 			return u51.c;
 		}
@@ -35,7 +35,7 @@ class MbedLibraryNode : ProjectNode, IProjectNodeExtension
 
 	public override void Delete(bool deleteFiles)
 	{
-		var path = Library?.a;
+		var path = Library?.Folder;
 		if (path == null)
 			throw new Exception("Cannot delete a library");
 
@@ -53,7 +53,7 @@ class MbedLibraryNode : ProjectNode, IProjectNodeExtension
 			this._Node = node;
 		}
 
-		public string LibraryPath { get => this._Node?.Library?.a; }
+		public string LibraryPath { get => this._Node?.Library?.Folder; }
 
 		public string Description
 		{
@@ -102,8 +102,8 @@ class MbedLibraryNode : ProjectNode, IProjectNodeExtension
 		{
 			if (command is ProjectDisplayMode mode && mode == ProjectDisplayMode.a)
 			{
-				// The command fails with an error when the library data is not a vy.
-				_Host.o.UpdateLibraryVersion(_Library.f.h as vy ?? throw new Exception("Invalid mbed library"));
+				// The command fails with an error when the library data is not a MbedLibrary.
+				_Host.o.UpdateLibraryVersion(_Library.f.h as MbedLibrary ?? throw new Exception("Invalid mbed library"));
 				return;
 			}
 			base.Execute(sender, command);
