@@ -426,7 +426,7 @@ internal partial class EspIdfComponentProvider : ProjectOperationsBase
 		host.l1();
 	}
 
-	public override bool GetItemCategory(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, out u51 info)
+	public override bool GetItemCategory(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, out ItemEditPolicy info)
 	{
 		if (!base.GetItemCategory(item, out info))
 			return false;

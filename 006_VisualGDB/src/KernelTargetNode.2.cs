@@ -146,7 +146,7 @@ class KernelTargetNode : KernelNodeBase, IBrowsable, IProjectNodeExtension
 
 	public bool CanAcceptDrop(object obj) => false;
 
-	public u51 NodeKind => u51.a;
+	public ItemEditPolicy NodeKind => ItemEditPolicy.a;
 
 	public string DisplayName => u.q1.i(_Item);
 

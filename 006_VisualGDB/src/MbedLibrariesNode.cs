@@ -120,14 +120,14 @@ partial class MbedLibrariesNode : ProjectOperationsBase
 		handled = false;
 	}
 
-	public override bool GetItemCategory(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, out u51 state)
+	public override bool GetItemCategory(SourceNodeBase<ProjectSettings, Images.ImageIndex, ProjectItem>.FileNode item, out ItemEditPolicy state)
 	{
 		// The base result decides whether the item has a state at all; known items are then always
-		// reported as u51.c.
+		// reported as ItemEditPolicy.c.
 		if (!base.GetItemCategory(item, out state))
 			return false;
 
-		state = u51.c;
+		state = ItemEditPolicy.c;
 		return true;
 	}
 

@@ -22,14 +22,14 @@ class MbedLibraryNode : ProjectNode, IProjectNodeExtension
 		return new MbedLibraryBrowseObject((ProjectHost)this.u, this);
 	}
 
-	public override u51 Kind
+	public override ItemEditPolicy Kind
 	{
 		get
 		{
-			// A library with no path is reported as u51.a, and deleting it is refused.
+			// A library with no path is reported as ItemEditPolicy.a, and deleting it is refused.
 			if (Library?.Folder == null)
-				return u51.a;
-			return u51.c;
+				return ItemEditPolicy.a;
+			return ItemEditPolicy.c;
 		}
 	}
 

@@ -28,7 +28,7 @@ partial class ResourceDirectoryItem : GroupItem<ProjectModel.ResourceDirectory>,
 	}
 
 	public ResourceDirectoryReference ResourceDirectory => _RepresentedItem.Definition;
-	public u51 CommandGroup => u51.b;
+	public ItemEditPolicy CommandGroup => ItemEditPolicy.b;
 	public string Label => null;
 	public bool IsReadOnly => false;
 

@@ -3,7 +3,7 @@
 /// library that came with the platform, which cannot be removed or renamed); b, run the
 /// commands of its group; c, edit it like any user item (rename, remove).
 /// </summary>
-public enum u51
+public enum ItemEditPolicy
 {
 	a,
 	b,
