@@ -253,8 +253,8 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 						bspModel.dvo = j22.d(b_12, id, "MCU");
 						((bg3.i)bspModel).b = t;
 						bspModel.k = cds?.v1;
-						var desc = new w81(j22.d(b_12, id, "ID"), j22.d(b_12, id, "SOURCE"));
-						if (!string.IsNullOrEmpty(desc.b))
+						var desc = new BspDescriptor(j22.d(b_12, id, "ID"), j22.d(b_12, id, "SOURCE"));
+						if (!string.IsNullOrEmpty(desc.ID))
 							m_PackageManager.LoadBspInto(cds?.v1?.BSPToolchain, desc, bspModel);
 						t.f1 = bspModel;
 						break;
@@ -602,25 +602,25 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 	}
 
 	/// <summary>
-	/// Caches loaded BSPs per w81 descriptor for the lifetime of the project model. It also caches
+	/// Caches loaded BSPs per BspDescriptor descriptor for the lifetime of the project model. It also caches
 	/// parsed EFP.xml files per path.
 	/// </summary>
 	private class BspPackageCache
 	{
 		public BspPackageCache()
 		{
-			m_Map = new Dictionary<w81, LoadedBSP>();
+			m_Map = new Dictionary<BspDescriptor, LoadedBSP>();
 			m_EflCache = new Dictionary<string, EflFile>();
 		}
 
-		public void LoadBspInto(LoadedToolchain toolchain, w81 desc, bg3.g model)
+		public void LoadBspInto(LoadedToolchain toolchain, BspDescriptor desc, bg3.g model)
 		{
 			if (toolchain == null)
 				return;
 
 			// A null result from loading is stored too, so a BSP that failed to load is not
 			// retried.
-			var bsp = m_Map.GetOrInsert(desc, key => th.r2.q1(toolchain, desc.b, desc.a));
+			var bsp = m_Map.GetOrInsert(desc, key => th.r2.q1(toolchain, desc.ID, desc.Source));
 			if (bsp == null)
 				return;
 
@@ -659,7 +659,7 @@ internal class EmbeddedCMakeProjectModel : ProjectContext
 			public DateTime LastWriteTime;
 		}
 
-		Dictionary<w81, LoadedBSP> m_Map;
+		Dictionary<BspDescriptor, LoadedBSP> m_Map;
 		Dictionary<string, EflFile> m_EflCache;
 	}
 }
