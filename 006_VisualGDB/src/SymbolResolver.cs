@@ -4,26 +4,26 @@ public partial class SymbolResolver : SymbolSourceBase
 	{
 		public partial class ScopeSymbolResolver : SymbolResolverBase
 		{
-			readonly yd3.SymbolScope scope;
+			readonly ResolverSymbols.SymbolScope scope;
 
 			/// <summary>
 			/// Passes a null name without the flag set to get the scope's own result.
 			/// </summary>
-			public override yd3.SymbolResult Result => scope.g_4(null, false);
+			public override ResolverSymbols.SymbolResult Result => scope.Find(null, false);
 
-			public ScopeSymbolResolver(ResolverContext context, yd3.SymbolScope scope)
+			public ScopeSymbolResolver(ResolverContext context, ResolverSymbols.SymbolScope scope)
 				: base(context)
 			{
 				this.scope = scope;
 			}
 
-			public yd3.SymbolResult Lookup(string name)
+			public ResolverSymbols.SymbolResult Lookup(string name)
 			{
 				// An empty or null name falls back to i.i when i is set; otherwise the scope is
 				// searched by name.
 				if (string.IsNullOrEmpty(name) && i != null)
 					return i.i;
-				return scope?.g_4(name, true);
+				return scope?.Find(name, true);
 			}
 		}
 
@@ -35,7 +35,7 @@ public partial class SymbolResolver : SymbolSourceBase
 			/// <summary>
 			/// Resolved again on each read, so the result follows any change in the parent's scope.
 			/// </summary>
-			public override yd3.SymbolResult Result => parent.Lookup(name);
+			public override ResolverSymbols.SymbolResult Result => parent.Lookup(name);
 
 			public DerivedSymbolResolver(ResolverContext context, ScopeSymbolResolver parent, string name)
 				: base(context)

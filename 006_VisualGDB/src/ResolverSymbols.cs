@@ -3,10 +3,10 @@ using System.Collections.Generic;
 
 /// <summary>
 /// The symbols the settings resolvers look names up in: a result, and a scope that is a result
-/// holding named child results. g_4(name, true) finds a child by name; g_4(null, false) gives
+/// holding named child results. Find(name, true) finds a child by name; Find(null, false) gives
 /// the scope itself.
 /// </summary>
-public class yd3
+public class ResolverSymbols
 {
 	public class SymbolResult
 	{
@@ -34,7 +34,7 @@ public class yd3
 			_Children[child.Name ?? ""] = child;
 		}
 
-		public SymbolResult g_4(string name, bool byName)
+		public SymbolResult Find(string name, bool byName)
 		{
 			if (!byName)
 				return this;
