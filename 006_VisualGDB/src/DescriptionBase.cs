@@ -25,7 +25,7 @@ public abstract class DescriptionBase
 	public virtual string Summary => DisplayText;
 
 	/// <summary>The block's header as source text.</summary>
-	public abstract string Render(xd1.RenderContext context);
+	public abstract string Render(DescriptionRendering.RenderContext context);
 
 	public override string ToString() => Summary;
 }

@@ -31,7 +31,7 @@ public abstract partial class SourceDescription
 
 			public override string Name => name;
 
-			public override string Render(xd1.RenderContext context) => Signature;
+			public override string Render(DescriptionRendering.RenderContext context) => Signature;
 		}
 
 		public class ExternDescription : DescriptionBase
@@ -52,7 +52,7 @@ public abstract partial class SourceDescription
 
 			public override string Keyword => "extern";
 
-			public override string Render(xd1.RenderContext context) => "extern " + name;
+			public override string Render(DescriptionRendering.RenderContext context) => "extern " + name;
 		}
 	}
 }

@@ -1,7 +1,7 @@
 /// <summary>
 /// Holder of the context that source descriptions are rendered into text with.
 /// </summary>
-public class xd1
+public class DescriptionRendering
 {
 	/// <summary>
 	/// Where a description is rendered to; the descriptions rendered so far need nothing from it.
