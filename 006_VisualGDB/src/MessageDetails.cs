@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// The details attached to a message that a threaded task's worker reports (zd2.ReportMessage):
+/// The details attached to a message that a threaded task's worker reports (ITaskContext.ReportMessage):
 /// a longer text shown with the message and, for a failure, the exception behind it.
 /// </summary>
 public class MessageDetails

@@ -11,16 +11,16 @@ public static class TaskFactory
 	/// Starts the worker thread at once; the returned task cannot be started again, since a thread
 	/// can be started only once.
 	/// </summary>
-	public static IObservableTask<ResultType> StartTask<ResultType>(Func<zd2, ResultType> worker, IMessageReporter reporter = null) => new ThreadedTask<ResultType>(worker, reporter, true);
+	public static IObservableTask<ResultType> StartTask<ResultType>(Func<ITaskContext, ResultType> worker, IMessageReporter reporter = null) => new ThreadedTask<ResultType>(worker, reporter, true);
 
 	/// <summary>
 	/// Returns an unstarted task; Execute must be called exactly once to run the worker.
 	/// </summary>
-	public static IProgressTask<ResultType> CreateTask<ResultType>(Func<zd2, ResultType> worker, IMessageReporter reporter = null) => new ThreadedTask<ResultType>(worker, reporter, false);
+	public static IProgressTask<ResultType> CreateTask<ResultType>(Func<ITaskContext, ResultType> worker, IMessageReporter reporter = null) => new ThreadedTask<ResultType>(worker, reporter, false);
 
-	class ThreadedTask<ResultType> : IProgressTask<ResultType>, IObservableTask<ResultType>, MeldeTia.Tasks.ITaskWithProgress, INotifyPropertyChanged, zd2, IProgressReporter2, IMessageReporter
+	class ThreadedTask<ResultType> : IProgressTask<ResultType>, IObservableTask<ResultType>, MeldeTia.Tasks.ITaskWithProgress, INotifyPropertyChanged, ITaskContext, IProgressReporter2, IMessageReporter
 	{
-		public ThreadedTask(Func<zd2, ResultType> worker, IMessageReporter reporter, bool startImmediately)
+		public ThreadedTask(Func<ITaskContext, ResultType> worker, IMessageReporter reporter, bool startImmediately)
 		{
 			this._Worker = worker;
 			this._Reporter = reporter;
@@ -36,7 +36,7 @@ public static class TaskFactory
 		private sf2<Action<TaskOutcome<ResultType>>> _CompletionCallbacks = new sf2<Action<TaskOutcome<ResultType>>>();
 		private sf2<Action> _CancelCallbacks = new sf2<Action>();
 		private int _AbortFlag;
-		private readonly Func<zd2, ResultType> _Worker;
+		private readonly Func<ITaskContext, ResultType> _Worker;
 		private readonly Thread _Thread;
 		private IMessageReporter _Reporter;
 
@@ -117,7 +117,7 @@ public static class TaskFactory
 			TaskOutcome<ResultType> outcome;
 			try
 			{
-				outcome = new TaskOutcome<ResultType>(_Worker((zd2)this));
+				outcome = new TaskOutcome<ResultType>(_Worker((ITaskContext)this));
 			}
 			catch (Exception ex)
 			{

@@ -5,7 +5,7 @@ using System;
 /// callback run when the task is cancelled (at once if it already is), and messages passed on
 /// to the task's reporter.
 /// </summary>
-public interface zd2 : IProgressReporter2
+public interface ITaskContext : IProgressReporter2
 {
 	void OnCancel(Action callback);
 	void ReportMessage(string message, MessageDetails details = null);
