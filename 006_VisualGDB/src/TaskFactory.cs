@@ -33,8 +33,8 @@ public static class TaskFactory
 				_Thread.Start();
 		}
 
-		private sf2<Action<TaskOutcome<ResultType>>> _CompletionCallbacks = new sf2<Action<TaskOutcome<ResultType>>>();
-		private sf2<Action> _CancelCallbacks = new sf2<Action>();
+		private ClosableCallbackList<Action<TaskOutcome<ResultType>>> _CompletionCallbacks = new ClosableCallbackList<Action<TaskOutcome<ResultType>>>();
+		private ClosableCallbackList<Action> _CancelCallbacks = new ClosableCallbackList<Action>();
 		private int _AbortFlag;
 		private readonly Func<ITaskContext, ResultType> _Worker;
 		private readonly Thread _Thread;

@@ -6,17 +6,17 @@ using System.Collections.Generic;
 /// one and returns the subscription that removes it again; Close takes all registered ones and
 /// refuses later registrations, so Add then returns null and the caller runs its callback itself.
 /// </summary>
-internal class sf2<T> where T : class
+internal class ClosableCallbackList<T> where T : class
 {
 	readonly List<T> _Items = new List<T>();
 	bool _Closed;
 
 	class Subscription : IDisposable
 	{
-		sf2<T> _Owner;
+		ClosableCallbackList<T> _Owner;
 		readonly T _Item;
 
-		public Subscription(sf2<T> owner, T item)
+		public Subscription(ClosableCallbackList<T> owner, T item)
 		{
 			_Owner = owner;
 			_Item = item;
