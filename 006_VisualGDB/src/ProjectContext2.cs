@@ -21,7 +21,7 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 	public class ProjectFileContext : ProjectContext2
 	{
 		public readonly IProjectConfiguration SourceInfo;
-		public ProjectFileContext(IProjectConfiguration sourceInfo, re1 manager) : base(manager) { SourceInfo = sourceInfo; }
+		public ProjectFileContext(IProjectConfiguration sourceInfo, ProjectUpdateManager manager) : base(manager) { SourceInfo = sourceInfo; }
 
 		protected override IDELevelProjectInfoForBuilding GetBuildProjectInfo() => ProjectInfoFactory.CreatePropertyEditingInfo(SourceInfo, false);
 
@@ -44,7 +44,7 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 	public class ProjectItemContext : ProjectContext2
 	{
 		public readonly ProjectBase Item;
-		public ProjectItemContext(ProjectBase item, re1 manager) : base(manager) { Item = item; }
+		public ProjectItemContext(ProjectBase item, ProjectUpdateManager manager) : base(manager) { Item = item; }
 
 		protected override IDELevelProjectInfoForBuilding GetBuildProjectInfo() => Item.GetProjectInfoForPropertyEditing(null);
 
@@ -57,7 +57,7 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 		public override string ProjectName => Item.ProjectFilePath;
 	}
 
-	private readonly re1 _Manager;
+	private readonly ProjectUpdateManager _Manager;
 
 	private VisualGDBProjectSettings2 _ProjectSettings;
 
@@ -73,13 +73,13 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 
 	public abstract string ProjectName { get; }
 
-	protected ProjectContext2(re1 manager) { _Manager = manager; }
+	protected ProjectContext2(ProjectUpdateManager manager) { _Manager = manager; }
 	public void Dispose()
 	{
 		_Selection?.Dispose();
 	}
 
-	public static ProjectContext2 CreateFor(IProjectConfiguration project, re1 manager)
+	public static ProjectContext2 CreateFor(IProjectConfiguration project, ProjectUpdateManager manager)
 	{
 		// A CMake project gets a context only when it resolves to a ProjectBase; otherwise the
 		// result is null and callers must check for it.
@@ -110,7 +110,7 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 		}
 	}
 
-	public ExplorerViewModel ViewModel => _Manager.m;
+	public ExplorerViewModel ViewModel => _Manager.ViewModel;
 
 	/// <summary>The package catalog as last downloaded; the checks look missing packages up in it.</summary>
 	public VisualGDB.Backend.DownloadablePackageCatalog CCHost => PackageCatalogManager.GetPackageCatalog(false, PackageCatalogManager.CatalogFlags.None);
@@ -136,16 +136,16 @@ abstract class ProjectContext2 : IDisposable, IComponentHost, IDetailsHost
 		// Checks run in insertion order, so the directory sync and toolchain checks always come
 		// first.
 		foreach (var ch in updateChecks)
-			_Manager.k(this, ch, out _);
+			_Manager.RunCheck(this, ch, out _);
 	}
 
 	public void Initialize(object source, ErrorCode2 code, IRepairable repairable, ToggleState3 state)
 	{
-		_Manager.p(source, code, repairable, state, this);
+		_Manager.AddAction(source, code, repairable, state, this);
 	}
 
 	public T Create<T>() where T : IProjectSource2, new()
 	{
-		return _Manager.q<T>();
+		return _Manager.GetSharedSource<T>();
 	}
 }

@@ -9,7 +9,7 @@ namespace VisualGDB.Backend.ProjectLoadChecks
 	public class ProjectUpdateActionGroup : NotifyPropertyChangedImpl
 	{
 		internal ErrorCode2 Order;
-		internal re1.g[] Actions;
+		internal ProjectUpdateManager.UpdateAction[] Actions;
 
 		object _SelectedConfigurationChoice;
 
@@ -17,7 +17,7 @@ namespace VisualGDB.Backend.ProjectLoadChecks
 
 		public string AffectedProjectsText { get; private set; }
 
-		internal ProjectUpdateActionGroup(ErrorCode2 order, re1.g[] actions, bool multipleProjectsHaveActions)
+		internal ProjectUpdateActionGroup(ErrorCode2 order, ProjectUpdateManager.UpdateAction[] actions, bool multipleProjectsHaveActions)
 		{
 			Order = order;
 			Actions = actions;
@@ -28,13 +28,13 @@ namespace VisualGDB.Backend.ProjectLoadChecks
 			// The project list is built only when several projects have actions, with each project
 			// listed once; otherwise the property stays null.
 			if (multipleProjectsHaveActions)
-				AffectedProjectsText = string.Join(", ", actions.Select(action => PathHelper.GetFileNameWithoutExtension(action.c)).Distinct().ToArray());
+				AffectedProjectsText = string.Join(", ", actions.Select(action => PathHelper.GetFileNameWithoutExtension(action.ProjectPath)).Distinct().ToArray());
 		}
 
 		/// <summary>
 		/// Whether a group is shown, its title and its prompt all come from the first action.
 		/// </summary>
-		public bool ShowInGUI => Actions[0].a.Prompt != null;
+		public bool ShowInGUI => Actions[0].Repairable.Prompt != null;
 
 		public object SelectedConfigurationChoice
 		{
@@ -47,8 +47,8 @@ namespace VisualGDB.Backend.ProjectLoadChecks
 			}
 		}
 
-		public string Text => Actions[0].a.Title;
+		public string Text => Actions[0].Repairable.Title;
 
-		public ProjectRepairPrompt Prompt => Actions.FirstOrDefault().a?.Prompt;
+		public ProjectRepairPrompt Prompt => Actions.FirstOrDefault().Repairable?.Prompt;
 	}
 }

@@ -5,49 +5,49 @@ using VisualGDB.Backend.ProjectLoadChecks;
 
 /// <summary>
 /// Collects the update actions that the load checks find in a set of projects. Each project is
-/// wrapped in a ProjectContext2 that runs its checks through k; a check that finds something to
-/// repair reports it through the context, which lands in p as one action (g). Actions that name
+/// wrapped in a ProjectContext2 that runs its checks through RunCheck; a check that finds something to
+/// repair reports it through the context, which lands in AddAction as one action (UpdateAction). Actions that name
 /// the same source (the same missing toolchain, the same missing package) are shown as one group.
 /// </summary>
-internal class re1
+internal class ProjectUpdateManager
 {
 	/// <summary>The view model that the checks' repairs report to.</summary>
-	public readonly ExplorerViewModel m;
+	public readonly ExplorerViewModel ViewModel;
 
-	readonly List<g> _Actions = new List<g>();
+	readonly List<UpdateAction> _Actions = new List<UpdateAction>();
 	readonly Dictionary<Type, IProjectSource2> _SharedSources = new Dictionary<Type, IProjectSource2>();
 
-	public re1(ExplorerViewModel viewModel)
+	public ProjectUpdateManager(ExplorerViewModel viewModel)
 	{
-		m = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
+		ViewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
 	}
 
 	/// <summary>
 	/// One thing to repair in one project.
 	/// </summary>
-	public class g
+	public class UpdateAction
 	{
 		/// <summary>The repair, with its title and prompt.</summary>
-		public IRepairable a;
+		public IRepairable Repairable;
 		/// <summary>What needs the repair; equal sources in several projects form one group.</summary>
-		public object b;
+		public object Source;
 		/// <summary>The project's path.</summary>
-		public string c;
+		public string ProjectPath;
 		/// <summary>Where the group comes in the list; lower values come first.</summary>
-		public ErrorCode2 d;
+		public ErrorCode2 Order;
 		/// <summary>Whether the repair is chosen by default.</summary>
-		public ToggleState3 e;
+		public ToggleState3 DefaultState;
 		/// <summary>The project the repair applies to.</summary>
-		public ProjectContext2 f;
+		public ProjectContext2 Context;
 
-		public override string ToString() => (a?.Title ?? "?") + " (" + c + ")";
+		public override string ToString() => (Repairable?.Title ?? "?") + " (" + ProjectPath + ")";
 	}
 
 	/// <summary>
 	/// Runs one load check on a project. A check that throws is logged and counts as having
 	/// found nothing; the result is false then.
 	/// </summary>
-	public bool k(ProjectContext2 context, IPathMapper2 check, out JobState state)
+	public bool RunCheck(ProjectContext2 context, IPathMapper2 check, out JobState state)
 	{
 		try
 		{
@@ -66,23 +66,23 @@ internal class re1
 	/// Records a repair that a check asked for. The same source reported twice for one project is
 	/// kept once.
 	/// </summary>
-	public void p(object source, ErrorCode2 code, IRepairable repairable, ToggleState3 state, ProjectContext2 context)
+	public void AddAction(object source, ErrorCode2 code, IRepairable repairable, ToggleState3 state, ProjectContext2 context)
 	{
 		if (repairable == null)
 			throw new ArgumentNullException(nameof(repairable));
 
 		string project = context?.ProjectName;
-		if (_Actions.Any(a => Equals(a.b, source) && a.f == context && a.a.GetType() == repairable.GetType()))
+		if (_Actions.Any(a => Equals(a.Source, source) && a.Context == context && a.Repairable.GetType() == repairable.GetType()))
 			return;
 
-		_Actions.Add(new g { a = repairable, b = source, c = project, d = code, e = state, f = context });
+		_Actions.Add(new UpdateAction { Repairable = repairable, Source = source, ProjectPath = project, Order = code, DefaultState = state, Context = context });
 	}
 
 	/// <summary>
 	/// Returns the one instance of a repair source that all projects of this check run share, so
 	/// that a repair chosen once applies to every project that needs it.
 	/// </summary>
-	public T q<T>() where T : IProjectSource2, new()
+	public T GetSharedSource<T>() where T : IProjectSource2, new()
 	{
 		lock (_SharedSources)
 		{
@@ -98,12 +98,12 @@ internal class re1
 	/// </summary>
 	public ProjectUpdateActionGroup[] CreateGroups()
 	{
-		bool multipleProjects = _Actions.Select(a => a.c).Distinct(StringComparer.InvariantCultureIgnoreCase).Count() > 1;
+		bool multipleProjects = _Actions.Select(a => a.ProjectPath).Distinct(StringComparer.InvariantCultureIgnoreCase).Count() > 1;
 		return _Actions
-			.GroupBy(a => new KeyValuePair<object, Type>(a.b, a.a.GetType()))
+			.GroupBy(a => new KeyValuePair<object, Type>(a.Source, a.Repairable.GetType()))
 			.Select(grp => grp.ToArray())
-			.OrderBy(actions => actions.Min(a => a.d))
-			.Select(actions => new ProjectUpdateActionGroup(actions.Min(a => a.d), actions, multipleProjects))
+			.OrderBy(actions => actions.Min(a => a.Order))
+			.Select(actions => new ProjectUpdateActionGroup(actions.Min(a => a.Order), actions, multipleProjects))
 			.ToArray();
 	}
 }
