@@ -131,12 +131,12 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 		class PendingDirectory
 		{
 			public RemoteFileSet.RemoteDirectory Result;
-			public ud RemotePath;
+			public RelativeSyncPath RemotePath;
 			public int Generation;
 			public string FullPath;
 			public bool IsIncluded;
-			public PendingDirectory(RemoteFileSet.RemoteDirectory result, ud remotePath, string fullPath, int generation=0){Result=result; Generation=generation; RemotePath=remotePath; FullPath=fullPath;}
-			public PendingDirectory CreateChild(string name, int generation, string fullPath=null){return new PendingDirectory(new RemoteFileSet.RemoteDirectory(Result,name), RemotePath.c(name), fullPath??FullPath.TrimEnd(new[]{'/'})+"/"+name, generation);}
+			public PendingDirectory(RemoteFileSet.RemoteDirectory result, RelativeSyncPath remotePath, string fullPath, int generation=0){Result=result; Generation=generation; RemotePath=remotePath; FullPath=fullPath;}
+			public PendingDirectory CreateChild(string name, int generation, string fullPath=null){return new PendingDirectory(new RemoteFileSet.RemoteDirectory(Result,name), RemotePath.GetChild(name), fullPath??FullPath.TrimEnd(new[]{'/'})+"/"+name, generation);}
 		}
 		struct PendingLink
 		{
@@ -192,7 +192,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 				kr = part1.Select(ku => pps.ParseStatLine(ku)).FirstOrDefault(t => t.Name != null);
 			var rootEntry = kr;
 			var working = new List<PendingDirectory>(
-				) { new PendingDirectory(root, new ud(""), rootPath, rootEntry.Mode) };
+				) { new PendingDirectory(root, new RelativeSyncPath(""), rootPath, rootEntry.Mode) };
 			var pending = new List<PendingLink>();
 
 			// The walk runs breadth-first, one script per level. Links are resolved only after no
@@ -254,7 +254,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 						int iBadLinkIndex;
 						if(line.StartsWith("badlink:") && int.TryParse(line.Substring(8), out iBadLinkIndex) && iBadLinkIndex == iLink)
 						{
-							owner.reporter?.OnWarning(new SyncError{Warning=new SyncWarning(ManagedLibSSH2.QuickSync.QuickSyncWarningType.UnreadableSourceSymlink, files[iBadLinkIndex].Directory.RemotePath.c(files[iBadLinkIndex].Name).d, 0)});
+							owner.reporter?.OnWarning(new SyncError{Warning=new SyncWarning(ManagedLibSSH2.QuickSync.QuickSyncWarningType.UnreadableSourceSymlink, files[iBadLinkIndex].Directory.RemotePath.GetChild(files[iBadLinkIndex].Name).Text, 0)});
 							continue;
 						}
 						var file = files[iLink];
@@ -264,7 +264,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 						info.ModifiedTime -= plan.Timeout.b;
 						if(info.Kind == RemoteDirectoryReader.EntryKind.Directory)
 						{
-							if(MatchesFilters(file.Directory.RemotePath.c(file.Name).d, plan.Includes))
+							if(MatchesFilters(file.Directory.RemotePath.GetChild(file.Name).Text, plan.Includes))
 							{
 								PendingDirectory existingDir;
 								// When uploading, a directory link is kept as a link with its
@@ -360,7 +360,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 						// while no known directory is current.
 						current = directoriesByPath.GetOrDefault(w.Substring(6).Trim());
 						if(current != null)
-							current.IsIncluded = MatchesFilters((current.RemotePath.d + "/.").TrimStart(new[] { '/' }), plan.Includes);
+							current.IsIncluded = MatchesFilters((current.RemotePath.Text + "/.").TrimStart(new[] { '/' }), plan.Includes);
 						continue;
 					}
 					if(current == null)
@@ -381,7 +381,7 @@ abstract class SyncEngine2 : IScanPlanner, IDisposable
 							}
 							break;
 						case RemoteDirectoryReader.EntryKind.Directory:
-							if(MatchesFilters(current.RemotePath.c(entry.Name).d, plan.Includes))
+							if(MatchesFilters(current.RemotePath.GetChild(entry.Name).Text, plan.Includes))
 							{
 								PendingDirectory existing;
 								if(directoriesByPath.TryGetValue(fullName, out existing))
