@@ -605,13 +605,13 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 	{
 	}
 
-	public yc2[] GetDebuggerSetupItems()
+	public IDynamicMenuItem[] GetDebuggerSetupItems()
 	{
 		if (ProjectSettings2.DebuggerSetups.IsNullOrEmpty())
 		{
 			return null;
 		}
-		List<yc2> list = new List<yc2>();
+		List<IDynamicMenuItem> list = new List<IDynamicMenuItem>();
 		for (int i = 0; i < ProjectSettings2.DebuggerSetups.Length; i++)
 		{
 			list.Add(new DebuggerSetupCommand(this, ProjectSettings2.DebuggerSetups[i], i));
@@ -985,7 +985,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 		}
 	}
 
-	private class DebuggerSetupCommand : yc2
+	private class DebuggerSetupCommand : IDynamicMenuItem
 	{
 		private ConfiguredProject project;
 

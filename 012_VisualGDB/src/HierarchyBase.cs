@@ -1641,7 +1641,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	{
 		private List<HierarchyNode> m_Nodes;
 		private HierarchyBase m_Owner;
-		private yc2[] m_CachedItems;
+		private IDynamicMenuItem[] m_CachedItems;
 		private object m_CachedKey;
 
 		public CommandTarget(List<HierarchyNode> nodes, HierarchyBase owner)
@@ -1687,11 +1687,11 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 						handledAtLeastOneCommand = true;
 					else if (commandKey is ItemCookie cookie)
 					{
-						yc2[] items = GetDynamicItems(cookie.target);
+						IDynamicMenuItem[] items = GetDynamicItems(cookie.target);
 						prgCmds[i].cmdf = 0;
 						if (items != null && items.Length != 0)
 						{
-							yc2 item = items.TryGet((int)(prgCmds[i].cmdID - cookie.baseId));
+							IDynamicMenuItem item = items.TryGet((int)(prgCmds[i].cmdID - cookie.baseId));
 							if (item != null)
 							{
 								handledAtLeastOneCommand = true;
@@ -1734,9 +1734,9 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			return (int)OleConstants.OLECMDERR_E_NOTSUPPORTED;
 		}
 
-		private yc2[] GetDynamicItems(object key)
+		private IDynamicMenuItem[] GetDynamicItems(object key)
 		{
-			yc2[] result = null;
+			IDynamicMenuItem[] result = null;
 			if (m_CachedKey?.Equals(key) ?? false)
 				result = m_CachedItems;
 			else
@@ -1763,7 +1763,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			{
 				try
 				{
-					yc2 item = GetDynamicItems(cookie.target)?.TryGet((int)(nCmdID - cookie.baseId));
+					IDynamicMenuItem item = GetDynamicItems(cookie.target)?.TryGet((int)(nCmdID - cookie.baseId));
 					if (item == null)
 						return (int)OleConstants.OLECMDERR_E_NOTSUPPORTED;
 					item.Start();

@@ -2,5 +2,5 @@
 public interface rm : sr3
 {
 	/// <summary>The entries of the dynamic menu that starts at the given command; null when the item has none for it.</summary>
-	yc2[] a_2(object key);
+	IDynamicMenuItem[] a_2(object key);
 }

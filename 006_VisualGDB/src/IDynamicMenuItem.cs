@@ -3,6 +3,6 @@
 /// project): the name its package-side callers use for a <see cref="CommandDescriptor"/>; its
 /// ToString is the menu text and Start runs it.
 /// </summary>
-public interface yc2 : CommandDescriptor
+public interface IDynamicMenuItem : CommandDescriptor
 {
 }
