@@ -167,7 +167,7 @@ internal static class BspCMakeImporter
 			ConfigValueParser.SetString(QueryBuilder.a("bsp.hwregister_list_file", true), LoadedProject.MCUDefinitionFile?.Replace('\\', '/') ?? "");
 			ConfigValueParser.SetString(QueryBuilder.a("bsp.armclang_processor", true), LoadedProject.ARMClangProcessor?.Replace('\\', '/') ?? "");
 
-			var InPlaceRoot = InPlaceBspNameOverride ?? (LoadedProject as ya3)?.b;
+			var InPlaceRoot = InPlaceBspNameOverride ?? (LoadedProject as CMakeEmbeddedProfile)?.SourceProject;
 			// In-place mode, set by an inline MCU or a source project, clears the version, MCU and
 			// MCU configuration fields of a packaged BSP reference. Those fields are only cleared
 			// if they already exist.
@@ -226,7 +226,7 @@ internal static class BspCMakeImporter
 		var serializer = new StandaloneCMakeFiles();
 		var fwStatement = TryLoadStatement(serializer, ref BSPReference, FindBspCommand, true);
 
-		ya3 profile;
+		CMakeEmbeddedProfile profile;
 		// find_bsp is decided in a fixed order: a SOURCE_PROJECT value means a BSP derived from
 		// another project, then a SOURCE subdirectory means an in-place bsp.cmake, and only
 		// otherwise is a packaged BSP ID required.
@@ -245,12 +245,12 @@ internal static class BspCMakeImporter
 			IReconfigurableProjectImporter importer = HostHelpers.DefaultContext.Session.FindFile(id)?.Importer ?? throw new Exception("Missing importer");
 			var mcuDef = importer.GenerateMCUDefinitionFromProject(new ReconfigurableProjectImportParameters() { ProjectFile = projectFilePath, TargetSubdirectory = subsystemSpec }, new ProjectImportContext(ProjectImporterInvocationContext.AdvancedProjectLoad, null));
 
-			profile = new ya3(ExecutableReference, BSPReference, TestReference)
+			profile = new CMakeEmbeddedProfile(ExecutableReference, BSPReference, TestReference)
 			{
 				BspID = id,
 				BSPSubdirectory = ".",
 				InPlaceMCU = mcuDef.MCU,
-				b = fwIDValue,
+				SourceProject = fwIDValue,
 				MCUProperties = CombineProperties(fwStatement, "CONFIGURATION")
 			};
 		}
@@ -261,7 +261,7 @@ internal static class BspCMakeImporter
 				throw new FileNotFoundException("Missing " + bspFile);
 			var bspModel = serializer.OpenFile(bspFile);
 			var bsp = ReadMcuDefinition(bspModel);
-			profile = new ya3(ExecutableReference, BSPReference, TestReference)
+			profile = new CMakeEmbeddedProfile(ExecutableReference, BSPReference, TestReference)
 			{
 				BspID = "com.visualgdb.bsp.in-place",
 				BSPSubdirectory = subdir,
@@ -270,7 +270,7 @@ internal static class BspCMakeImporter
 		}
 		else
 		{
-			profile = new ya3(ExecutableReference, BSPReference, TestReference)
+			profile = new CMakeEmbeddedProfile(ExecutableReference, BSPReference, TestReference)
 			{
 				BspID = fwStatement.FindGroup("ID")?.Items.FirstOrDefault()?.Title ?? throw new Exception("Could not find a find_bsp statement specifying the BSP ID in " + fwStatement.Context.RawFilePath),
 				BspVersion = fwStatement.FindGroup("VERSION")?.Items.FirstOrDefault()?.Title,
@@ -301,10 +301,10 @@ internal static class BspCMakeImporter
 			}
 
 			profile.EditableLinkerScriptFile = exeStatement.FindGroup("LINKER_SCRIPT")?.Items.FirstOrDefault()?.Title;
-			profile.a = exeStatement.FindGroup("MEMORY_LIST_FILE")?.Items.FirstOrDefault()?.Title;
+			profile.MemoryListFile = exeStatement.FindGroup("MEMORY_LIST_FILE")?.Items.FirstOrDefault()?.Title;
 			// Extra memories are loaded from an XML file next to the main target's CMakeLists.txt,
 			// named after MEMORY_LIST_FILE with ".xml" appended.
-			if (profile.a != null)
+			if (profile.MemoryListFile != null)
 				profile.ExtraMemories = XmlTools.LoadObject<ExtraMemoryDefinition[]>(GetExtraMemoryPath(profile), new Type[0]);
 		}
 
@@ -429,26 +429,26 @@ internal static class BspCMakeImporter
 			ConfigValueParser.AddValues(execInstance.a("self.ldflags", true), settings.ExtraLinkFlags.Split(' '));
 	}
 
-	public static void UpdateBspVersion(ya3 m)
+	public static void UpdateBspVersion(CMakeEmbeddedProfile m)
 	{
 		var serializer = new StandaloneCMakeFiles();
-		var fwLocation = m.c;
+		var fwLocation = m.BSPReference;
 		var fwStatement = TryLoadStatement(serializer, ref fwLocation, FindBspCommand, true);
 		var versionStatement = fwStatement.FindGroup("VERSION") ?? throw new Exception("Could not find the BSP version field");
 		// All existing VERSION values are replaced by the single version from m.
 		versionStatement.ReplaceValues(new ArgumentBinder.ArgumentValue[] { versionStatement.CreateValue(m.BspVersion, false) });
 	}
 
-	public static string GetExtraMemoryPath(ya3 m)
+	public static string GetExtraMemoryPath(CMakeEmbeddedProfile m)
 	{
-		if (m.f.Location.RawFilePath == null)
+		if (m.ExecutableReference.Location.RawFilePath == null)
 			throw new Exception("Location of main target is not specified");
 
-		if (m.a == null)
+		if (m.MemoryListFile == null)
 			throw new Exception("Extra memory file name is unspecified");
 		// The XML file sits in the directory of the main target's CMake file, for example "mem"
 		// next to "C:/p/CMakeLists.txt" gives "C:/p/mem.xml".
-		return Path.Combine(Path.GetDirectoryName(m.f.Location.RawFilePath), m.a + ".xml");
+		return Path.Combine(Path.GetDirectoryName(m.ExecutableReference.Location.RawFilePath), m.MemoryListFile + ".xml");
 	}
 
 	private static VisualGDBProjectHelpers.PropertyDictionary CombineProperties(ArgumentBinder statement, string key)

@@ -236,7 +236,7 @@ internal class CMakeConfigBuilder
             outputVariables.Add(new BuildPaths.CMakeVariable("LOCALAPPDATA", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).Replace('\\', '/')));
             if (m_Project.Toolchain2?.BSPToolchain?.Toolchain?.Subtype == BSPEngine.ToolchainSubtype.ARMClang)
             {
-                if (creg.Profile is ya3 ap && !string.IsNullOrEmpty(ap.ARMClangProcessor))
+                if (creg.Profile is CMakeEmbeddedProfile ap && !string.IsNullOrEmpty(ap.ARMClangProcessor))
                     outputVariables.Add(new BuildPaths.CMakeVariable("CMAKE_SYSTEM_PROCESSOR", ap.ARMClangProcessor));
             }
         }

@@ -303,7 +303,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 
         // Imported profiles keep their version through the CMake importer and skip the framework
         // expansion and profile save below.
-        if (Profile is ya3 elem)
+        if (Profile is CMakeEmbeddedProfile elem)
         {
             BspCMakeImporter.UpdateBspVersion(elem);
             return;
@@ -833,7 +833,7 @@ class EmbeddedProjectSubsystem : IBspBuildContext, IRemoteSession, IResourceHold
 
             if (ProfileFilePath != null)
 				SaveProfile();
-			else if(Profile is ya3 lp)
+			else if(Profile is CMakeEmbeddedProfile lp)
             {
                 IProjectConfiguration cq = HostHelpers.AppServices.ProjectRegistry.FindProjectBySettingsFile(((ProjectInfo2)wizardContext).ProjectSettings2.SavedFileName);
 				if(cq?.GetReport() is EmbeddedCMakeProject cs)

@@ -82,8 +82,8 @@ internal class EmbeddedTargetNode : CMakeEditManager
 	{
 		// Only profiles built from CMake carry the BSP and test-framework target references used
 		// below.
-		var cmakeProfile = profile as ya3 ?? throw new Exception("Cannot commit embedded profile that was not derived from CMake");
-		var bspTarget = FindTarget(cmakeProfile.c, "bsp", "standalone_bsp") ?? throw new Exception($"No BSP target matches {cmakeProfile.c.Location.RawFilePath}:{cmakeProfile.c.Location.LineNumber}");
+		var cmakeProfile = profile as CMakeEmbeddedProfile ?? throw new Exception("Cannot commit embedded profile that was not derived from CMake");
+		var bspTarget = FindTarget(cmakeProfile.BSPReference, "bsp", "standalone_bsp") ?? throw new Exception($"No BSP target matches {cmakeProfile.BSPReference.Location.RawFilePath}:{cmakeProfile.BSPReference.Location.LineNumber}");
 		var bspScope = CreateScope(bspTarget, null);
 		BspCMakeImporter.WriteBspProperties(bspScope, profile, project.CMakeProjectRoot.ToLocation().Path, LoadCMakeFile, null);
 		var mainTarget = project.GetStartupTarget(false);
@@ -95,10 +95,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			ConfigValueParser.SetString(config.a("ld.script", true), profile.EditableLinkerScriptFile);
 
 		if (config != null)
-			ConfigValueParser.SetString(config.a("target.memlist_file", true), cmakeProfile.a);
+			ConfigValueParser.SetString(config.a("target.memlist_file", true), cmakeProfile.MemoryListFile);
 
 		// Extra memories are saved only when the profile has a memory-list path as well.
-		if (profile.ExtraMemories != null && cmakeProfile.a != null)
+		if (profile.ExtraMemories != null && cmakeProfile.MemoryListFile != null)
 			XmlTools.SaveObject(cmakeProfile.ExtraMemories, BspCMakeImporter.GetExtraMemoryPath(cmakeProfile), new Type[0]);
 
 		// A null TestFrameworkID turns tests off on the main target and leaves any framework
@@ -114,9 +114,9 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			// The framework reference is written to the dedicated test-framework target when the
 			// profile points at one that can be found; otherwise it goes on the main target.
 			var testConfig = config;
-			if (cmakeProfile.e.IsValid)
+			if (cmakeProfile.TestReference.IsValid)
 			{
-				var testTarget = FindTarget(cmakeProfile.e, "testfw", null);
+				var testTarget = FindTarget(cmakeProfile.TestReference, "testfw", null);
 				if (testTarget != null)
 					testConfig = CreateScope(testTarget, null);
 			}
