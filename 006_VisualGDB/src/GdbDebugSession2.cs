@@ -22,7 +22,7 @@ using VisualGDB.GUI.WPF;
 using VisualGDB.Wizard.Toolchains;
 using VisualGDBExtensibility;
 
-internal partial class GdbDebugSession2 : global::o
+internal partial class GdbDebugSession2 : GdbSessionControllerBase
 {
     protected TargetController LocalConnection;
     protected TargetController RemoteConnection;
@@ -221,7 +221,7 @@ internal partial class GdbDebugSession2 : global::o
             // which interrupts through the MI session. Last is the subclass's own break command.
             // If all of these give null, the session keeps its default stop handler.
             if (customization != null && customization.BreakMode != VisualGDBProjectHelpers.InferiorBreakMode.Default)
-                stopHandler = k(customization.BreakMode, customization.CustomBreakCommand);
+                stopHandler = CreateStopHandler(customization.BreakMode, customization.CustomBreakCommand);
             else if (m_ProjectDebugSettings.AdditionalGDBSettings.EnableAsyncExecutionMode)
                 stopHandler = new InterruptCommand(CurrentDriver);
             else
@@ -341,7 +341,7 @@ internal partial class GdbDebugSession2 : global::o
         VisualGDBProjectHelpers.CommonGDBServerSettings settings = m_Helper.GetServerSettings();
         if (settings == null)
             settings = new VisualGDBProjectHelpers.CommonGDBServerSettings();
-        b(new LaunchResult(host?.RemoteSettings)
+        SetGdbServer(new LaunchResult(host?.RemoteSettings)
         {
             tool = gdbServerProcess,
             settings = settings

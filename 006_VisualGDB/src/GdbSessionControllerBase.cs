@@ -8,7 +8,7 @@ using ZalmeZa.Commands;
 /// has been launched, and the gdb server (or stub) it started. It stops the server when the
 /// controller is disposed, as the server's settings ask.
 /// </summary>
-internal abstract class o : IDisposable
+internal abstract class GdbSessionControllerBase : IDisposable
 {
     /// <summary>
     /// The project context of the session: variables, hosts, toolchain and consoles.
@@ -31,7 +31,7 @@ internal abstract class o : IDisposable
     /// </summary>
     protected ConsoleManager.MessageSource DebuggerProcessSource { get; private set; }
 
-    protected o(ProjectContext4 session)
+    protected GdbSessionControllerBase(ProjectContext4 session)
     {
         CurrentSession = session;
     }
@@ -40,7 +40,7 @@ internal abstract class o : IDisposable
     /// Takes the gdb server that was just started as the session's server; the source tells where
     /// its output comes from.
     /// </summary>
-    protected void b(LaunchResult server, ConsoleManager.MessageSource source)
+    protected void SetGdbServer(LaunchResult server, ConsoleManager.MessageSource source)
     {
         DebuggerProcess = server;
         DebuggerProcessSource = source;
@@ -51,7 +51,7 @@ internal abstract class o : IDisposable
     /// runs that command; Ctrl+C is sent to gdb otherwise. Default keeps the session's handler
     /// (null).
     /// </summary>
-    protected AsyncStopHandler k(InferiorBreakMode mode, CommandLineAction customBreakCommand)
+    protected AsyncStopHandler CreateStopHandler(InferiorBreakMode mode, CommandLineAction customBreakCommand)
     {
         if (!string.IsNullOrEmpty(customBreakCommand?.Command))
             return new CustomCommandStopHandler(CurrentSession, CurrentSession.CommandTransformer.ExpandVariables(customBreakCommand, true));
