@@ -1,7 +1,7 @@
 using System.Numerics;
 
 /// <summary>
-/// The divider of multi-word integers (s73) that MergeFlags uses: a one-word divisor goes
+/// The divider of multi-word integers (MultiWordInteger) that MergeFlags uses: a one-word divisor goes
 /// through the word routines of IntegerDivider, a longer one through long division of the
 /// magnitudes.
 /// </summary>

@@ -2,7 +2,7 @@
 /// Merges flag sets, and multi-word buffers that pass a carry along.
 /// </summary>
 internal interface IBuildFlagsMerger {
-    s73 MergeFlags(s73 left, s73 right, out s73 result, MergeOptions options);
+    MultiWordInteger MergeFlags(MultiWordInteger left, MultiWordInteger right, out MultiWordInteger result, MergeOptions options);
     /// <summary>
     /// carry goes in and comes back by ref, so chained calls can feed one carry into the next;
     /// count gives the number of words.

@@ -12,64 +12,64 @@ abstract class IntegerDivider : IBuildFlagsMerger {
 	/// Flag MergeOptions.b asks for the quotient and MergeOptions.c for the remainder; any result not asked for is
 	/// null.
 	/// </summary>
-	public virtual s73 MergeFlags(s73 dividend, s73 divisor, out s73 remainder, MergeOptions flags) {
+	public virtual MultiWordInteger MergeFlags(MultiWordInteger dividend, MultiWordInteger divisor, out MultiWordInteger remainder, MergeOptions flags) {
 		if (dividend == null)
 			throw new ArgumentNullException("int1", "Can't be null");
 
 		if (divisor == null)
 			throw new ArgumentNullException("int2", "Can't be null");
 
-		if (divisor.s1 == 0)
+		if (divisor.Length == 0)
 			throw new DivideByZeroException();
 
 		bool wantQuotient = (flags & MergeOptions.b) != 0;
 		bool wantRemainder = (flags & MergeOptions.c) != 0;
 
-		if (dividend.s1 == 0) {
-			remainder = wantRemainder ? new s73() : null;
-			return wantQuotient ? new s73() : null;
+		if (dividend.Length == 0) {
+			remainder = wantRemainder ? new MultiWordInteger() : null;
+			return wantQuotient ? new MultiWordInteger() : null;
 		}
 
-		if (divisor.s1 == 1 && divisor.o2[0] == 1) {
-			remainder = wantRemainder ? new s73() : null;
+		if (divisor.Length == 1 && divisor.Words[0] == 1) {
+			remainder = wantRemainder ? new MultiWordInteger() : null;
 
 			if (!wantQuotient)
 				return null;
 
-			return divisor.n1 ? s73.l1(dividend) : s73.h(dividend);
+			return divisor.IsNegative ? MultiWordInteger.Negate(dividend) : MultiWordInteger.Copy(dividend);
 		}
 
 		// The quotient sign is the XOR of both signs, while the remainder keeps the sign of the
 		// dividend.
-		bool negative = dividend.n1 ^ divisor.n1;
-		int comparison = xn.d(dividend.o2, dividend.s1, divisor.o2, divisor.s1);
+		bool negative = dividend.IsNegative ^ divisor.IsNegative;
+		int comparison = xn.d(dividend.Words, dividend.Length, divisor.Words, divisor.Length);
 
 		if (comparison < 0) {
-			remainder = wantRemainder ? new s73(dividend) : null;
-			return wantQuotient ? new s73() : null;
+			remainder = wantRemainder ? new MultiWordInteger(dividend) : null;
+			return wantQuotient ? new MultiWordInteger() : null;
 		}
 
 		if (comparison == 0) {
-			remainder = wantRemainder ? new s73() : null;
-			return wantQuotient ? new s73(negative ? -1 : 1) : null;
+			remainder = wantRemainder ? new MultiWordInteger() : null;
+			return wantQuotient ? new MultiWordInteger(negative ? -1 : 1) : null;
 		}
 
-		// With dividend.s1 of 5 and divisor.s1 of 2, the quotient gets 4 slots and the remainder
+		// With dividend.Length of 5 and divisor.Length of 2, the quotient gets 4 slots and the remainder
 		// 6.
-		s73 quotient = wantQuotient ? new s73(dividend.s1 - divisor.s1 + 1, negative) : null;
-		remainder = wantRemainder ? new s73(dividend.s1 + 1, dividend.n1) : null;
+		MultiWordInteger quotient = wantQuotient ? new MultiWordInteger(dividend.Length - divisor.Length + 1, negative) : null;
+		remainder = wantRemainder ? new MultiWordInteger(dividend.Length + 1, dividend.IsNegative) : null;
 
-		uint remainderLength = dividend.s1;
-		uint quotientLength = MergeBuffers(dividend.o2, wantRemainder ? remainder.o2 : null, ref remainderLength, divisor.o2, null, divisor.s1, wantQuotient ? quotient.o2 : null, flags, comparison);
+		uint remainderLength = dividend.Length;
+		uint quotientLength = MergeBuffers(dividend.Words, wantRemainder ? remainder.Words : null, ref remainderLength, divisor.Words, null, divisor.Length, wantQuotient ? quotient.Words : null, flags, comparison);
 
 		if (wantQuotient) {
-			quotient.s1 = quotientLength;
-			quotient.n();
+			quotient.Length = quotientLength;
+			quotient.Normalize();
 		}
 
 		if (wantRemainder) {
-			remainder.s1 = remainderLength;
-			remainder.n();
+			remainder.Length = remainderLength;
+			remainder.Normalize();
 		}
 
 		return quotient;

@@ -1,5 +1,5 @@
 /// <summary>
-/// Copying of word blocks for the multi-word integer routines (s73, xn).
+/// Copying of word blocks for the multi-word integer routines (MultiWordInteger, xn).
 /// </summary>
 internal static class op2
 {

@@ -1,5 +1,5 @@
 /// <summary>
-/// Word-level routines on the magnitudes of multi-word integers (s73): comparison and division
+/// Word-level routines on the magnitudes of multi-word integers (MultiWordInteger): comparison and division
 /// by a single word. Magnitudes are 32-bit words, least significant first, with a length that
 /// has no leading zero words.
 /// </summary>
