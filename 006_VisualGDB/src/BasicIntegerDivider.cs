@@ -34,7 +34,7 @@ sealed partial class BasicIntegerDivider
 		}
 
 		if (comparison == -2)
-			comparison = xn.d(dividend, dividendLength, divisor, divisorLength);
+			comparison = WordArithmetic.Compare(dividend, dividendLength, divisor, divisorLength);
 
 		if (comparison < 0)
 		{

@@ -42,7 +42,7 @@ abstract class IntegerDivider : IBuildFlagsMerger {
 		// The quotient sign is the XOR of both signs, while the remainder keeps the sign of the
 		// dividend.
 		bool negative = dividend.IsNegative ^ divisor.IsNegative;
-		int comparison = xn.d(dividend.Words, dividend.Length, divisor.Words, divisor.Length);
+		int comparison = WordArithmetic.Compare(dividend.Words, dividend.Length, divisor.Words, divisor.Length);
 
 		if (comparison < 0) {
 			remainder = wantRemainder ? new MultiWordInteger(dividend) : null;
@@ -108,7 +108,7 @@ abstract class IntegerDivider : IBuildFlagsMerger {
 
 		// -2 marks a comparison that has not been made yet.
 		if (comparison == -2)
-			comparison = xn.f(dividend, dividendLength, divisor, divisorLength);
+			comparison = WordArithmetic.ComparePointers(dividend, dividendLength, divisor, divisorLength);
 
 		if (comparison < 0) {
 			if (wantRemainder)
@@ -131,9 +131,9 @@ abstract class IntegerDivider : IBuildFlagsMerger {
 			uint rest;
 
 			if (wantQuotient)
-				divisorLength = xn.l(dividend, dividendLength, *divisor, quotient, out rest);
+				divisorLength = WordArithmetic.DivideByWord(dividend, dividendLength, *divisor, quotient, out rest);
 			else
-				rest = xn.k(dividend, dividendLength, *divisor);
+				rest = WordArithmetic.RemainderByWord(dividend, dividendLength, *divisor);
 
 			if (wantRemainder) {
 				if (rest != 0) {

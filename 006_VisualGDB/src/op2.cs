@@ -1,5 +1,5 @@
 /// <summary>
-/// Copying of word blocks for the multi-word integer routines (MultiWordInteger, xn).
+/// Copying of word blocks for the multi-word integer routines (MultiWordInteger, WordArithmetic).
 /// </summary>
 internal static class op2
 {

@@ -3,19 +3,19 @@
 /// by a single word. Magnitudes are 32-bit words, least significant first, with a length that
 /// has no leading zero words.
 /// </summary>
-internal static class xn
+internal static class WordArithmetic
 {
 	/// <summary>
 	/// Compares two magnitudes: -1 when the first is smaller, 0 when equal, 1 when larger.
 	/// </summary>
-	public static unsafe int d(uint[] left, uint leftLength, uint[] right, uint rightLength)
+	public static unsafe int Compare(uint[] left, uint leftLength, uint[] right, uint rightLength)
 	{
 		fixed (uint* l = left, r = right)
-			return f(l, leftLength, r, rightLength);
+			return ComparePointers(l, leftLength, r, rightLength);
 	}
 
-	/// <summary>Compares two magnitudes given by pointers; the result is as for d.</summary>
-	public static unsafe int f(uint* left, uint leftLength, uint* right, uint rightLength)
+	/// <summary>Compares two magnitudes given by pointers; the result is as for Compare.</summary>
+	public static unsafe int ComparePointers(uint* left, uint leftLength, uint* right, uint rightLength)
 	{
 		if (leftLength != rightLength)
 			return leftLength < rightLength ? -1 : 1;
@@ -32,7 +32,7 @@ internal static class xn
 	/// Divides a magnitude by one word, writing the quotient words. Returns the quotient's length
 	/// without leading zero words and gives the remainder in rest.
 	/// </summary>
-	public static unsafe uint l(uint* dividend, uint length, uint divisor, uint* quotient, out uint rest)
+	public static unsafe uint DivideByWord(uint* dividend, uint length, uint divisor, uint* quotient, out uint rest)
 	{
 		ulong remainder = 0;
 		for (long i = (long)length - 1; i >= 0; i--)
@@ -50,7 +50,7 @@ internal static class xn
 	}
 
 	/// <summary>The remainder of a magnitude divided by one word.</summary>
-	public static unsafe uint k(uint* dividend, uint length, uint divisor)
+	public static unsafe uint RemainderByWord(uint* dividend, uint length, uint divisor)
 	{
 		ulong remainder = 0;
 		for (long i = (long)length - 1; i >= 0; i--)
