@@ -112,7 +112,7 @@ abstract class IntegerDivider : IBuildFlagsMerger {
 
 		if (comparison < 0) {
 			if (wantRemainder)
-				op2.c(dividend, remainder, dividendLength);
+				WordBlocks.Copy(dividend, remainder, dividendLength);
 
 			return 0;
 		}

@@ -1,10 +1,10 @@
 /// <summary>
 /// Copying of word blocks for the multi-word integer routines (MultiWordInteger, WordArithmetic).
 /// </summary>
-internal static class op2
+internal static class WordBlocks
 {
 	/// <summary>Copies count words from source to destination; the blocks may overlap.</summary>
-	public static unsafe void c(uint* source, uint* destination, uint count)
+	public static unsafe void Copy(uint* source, uint* destination, uint count)
 	{
 		if (destination < source)
 		{
