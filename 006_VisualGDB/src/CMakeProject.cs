@@ -24,7 +24,7 @@ using ProjectTreeItem = SourceNodeBase<CMakeProject, ProjectHost.ImageIndex, CMa
 using BuildTarget = BuildRequest3;
 using CMakeIcons = ProjectHost;
 
-internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle, IDisposable, IProjectFeature, IProjectLifecycle, oh2, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
+internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle, IDisposable, IProjectFeature, IProjectLifecycle, ICMakeProjectLocation, ITargetAdapter<CMakeServerClient.Message.Reply.CodeModel.Target>, IAdvancedProjectWithHeaderDiscoverySupport, IBuildSettingsAccesor
 {
 	CMakeServerSession _ServerLink;
 	IScopedLog _StatusReporter;

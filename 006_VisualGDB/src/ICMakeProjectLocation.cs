@@ -4,7 +4,7 @@ using ZalmeZa.Commands;
 /// What a CMake project tells about where and how it is configured: whether it is built on
 /// another machine and which one, and the variables of its CMake cache.
 /// </summary>
-internal interface oh2
+internal interface ICMakeProjectLocation
 {
 	bool IsRemoteProject { get; }
 
