@@ -11,11 +11,11 @@ partial class GdbDebugSession2
         /// deploys to another machine, or by gdb itself otherwise. The process ID is found by
         /// ResolveAttachPid before the server command is built.
         /// </summary>
-        private class j : LaunchStrategy
+        private class AttachStrategy : LaunchStrategy
         {
             readonly GDBLaunchParametersAttach m_Settings;
 
-            public j(GDBLaunchParametersAttach settings, ProjectContext4 context, bool updateActiveExecutable) : base(context)
+            public AttachStrategy(GDBLaunchParametersAttach settings, ProjectContext4 context, bool updateActiveExecutable) : base(context)
             {
                 m_Settings = settings;
             }
@@ -73,11 +73,11 @@ partial class GdbDebugSession2
         /// Connects gdb to a gdb stub that the launch settings start (or that already runs) and
         /// lets the target go on.
         /// </summary>
-        private class l : LaunchStrategy
+        private class GdbStubStrategy : LaunchStrategy
         {
             readonly GDBLaunchParametersGDBStub m_Settings;
 
-            public l(GDBLaunchParametersGDBStub settings, ProjectContext4 context, bool updateActiveExecutable) : base(context)
+            public GdbStubStrategy(GDBLaunchParametersGDBStub settings, ProjectContext4 context, bool updateActiveExecutable) : base(context)
             {
                 m_Settings = settings;
             }
@@ -119,11 +119,11 @@ partial class GdbDebugSession2
         /// Runs gdb with the user's own command line, gdb server command and target selection
         /// command, and starts the session the way the settings say.
         /// </summary>
-        private class n : LaunchStrategy
+        private class CustomStrategy : LaunchStrategy
         {
             readonly GDBLaunchParametersCustom m_Settings;
 
-            public n(GDBLaunchParametersCustom settings, ProjectContext4 context, bool updateActiveExecutable) : base(context)
+            public CustomStrategy(GDBLaunchParametersCustom settings, ProjectContext4 context, bool updateActiveExecutable) : base(context)
             {
                 m_Settings = settings;
             }
@@ -171,11 +171,11 @@ partial class GdbDebugSession2
         /// when the project deploys to another machine. A core dump is opened together with the
         /// interpreter that wrote it.
         /// </summary>
-        private class c3 : LaunchStrategy
+        private class PythonStrategy : LaunchStrategy
         {
             readonly GDBLaunchParametersPython m_Settings;
 
-            public c3(GDBLaunchParametersPython settings, ProjectContext4 context, bool updateActiveExecutable) : base(context)
+            public PythonStrategy(GDBLaunchParametersPython settings, ProjectContext4 context, bool updateActiveExecutable) : base(context)
             {
                 m_Settings = settings;
             }

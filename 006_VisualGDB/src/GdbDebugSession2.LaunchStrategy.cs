@@ -81,13 +81,13 @@ partial class GdbDebugSession2
             if (parameters is VisualGDBProjectHelpers.GDBLaunchParametersNewInstance)
                 return new NewInstanceStrategy(parameters as VisualGDBProjectHelpers.GDBLaunchParametersNewInstance, context, updateActiveExecutable);
             else if (parameters is VisualGDBProjectHelpers.GDBLaunchParametersAttach)
-                return new j(parameters as VisualGDBProjectHelpers.GDBLaunchParametersAttach, context, updateActiveExecutable);
+                return new AttachStrategy(parameters as VisualGDBProjectHelpers.GDBLaunchParametersAttach, context, updateActiveExecutable);
             else if (parameters is VisualGDBProjectHelpers.GDBLaunchParametersGDBStub)
-                return new l(parameters as VisualGDBProjectHelpers.GDBLaunchParametersGDBStub, context, updateActiveExecutable);
+                return new GdbStubStrategy(parameters as VisualGDBProjectHelpers.GDBLaunchParametersGDBStub, context, updateActiveExecutable);
             else if (parameters is VisualGDBProjectHelpers.GDBLaunchParametersCustom)
-                return new n(parameters as VisualGDBProjectHelpers.GDBLaunchParametersCustom, context, updateActiveExecutable);
+                return new CustomStrategy(parameters as VisualGDBProjectHelpers.GDBLaunchParametersCustom, context, updateActiveExecutable);
             else if (parameters is VisualGDBProjectHelpers.GDBLaunchParametersPython)
-                return new c3(parameters as VisualGDBProjectHelpers.GDBLaunchParametersPython, context, updateActiveExecutable);
+                return new PythonStrategy(parameters as VisualGDBProjectHelpers.GDBLaunchParametersPython, context, updateActiveExecutable);
             else
                 throw new Exception("Unsupported GDBLaunchParameters type: " + parameters.GetType().ToString());
         }
