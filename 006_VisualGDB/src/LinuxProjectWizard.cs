@@ -306,7 +306,7 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 using (TargetController handle = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(generator.wizardState.TargetSettings.BuildHost, AccessFlags8.None, null)) {
                     ProjectWizardBase.BuildRequest request = new ProjectWizardBase.BuildRequest();
                     // When there is no toolchain test result, the flag is passed as false.
-                    request.Configurator = new MSBuildProjectConfigurator.r(generator.wizardState.TargetSettings.ManagedToolchain, handle, generator.wizardState.TargetSettings.BuildHost, new BuildVariableResolver(), generator.wizardState.TargetSettings.ToolchainTestResult?.HaveSpecs ?? false, generator.wizardState.UseNinja);
+                    request.Configurator = new MSBuildProjectConfigurator.LinuxConfigurationHandler(generator.wizardState.TargetSettings.ManagedToolchain, handle, generator.wizardState.TargetSettings.BuildHost, new BuildVariableResolver(), generator.wizardState.TargetSettings.ToolchainTestResult?.HaveSpecs ?? false, generator.wizardState.UseNinja);
                     request.ConfigurationType = generator.wizardState.MSBuildTargetType;
                     request.CLanguageStandard = generator.wizardState.CLanguageStandardFlags?.MSBuildOption;
                     // Template MSBuild settings are applied only when a FromTemplate project's

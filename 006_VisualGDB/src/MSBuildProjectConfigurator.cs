@@ -93,9 +93,9 @@ public static partial class MSBuildProjectConfigurator
 	/// <summary>
 	/// The handler as the Linux wizard creates it, with nothing added to the base setup.
 	/// </summary>
-	public class r : ConfigurationHandler
+	public class LinuxConfigurationHandler : ConfigurationHandler
 	{
-		public r(ManagedToolchain toolchain, TargetController target, RemoteHostSettings host, VariableManager variableManager, bool toolchainTested, bool useNinja)
+		public LinuxConfigurationHandler(ManagedToolchain toolchain, TargetController target, RemoteHostSettings host, VariableManager variableManager, bool toolchainTested, bool useNinja)
 			: base(toolchain, target, host, variableManager, toolchainTested, useNinja)
 		{
 		}
