@@ -1812,9 +1812,9 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			return false;
 		}
 
-		public FallbackHandler CreateReference()
+		public DiscoveredResourceDirectory CreateReference()
 		{
-			return new FallbackHandler { b = Found.ToArray(), a = _Directory, c = _Target };
+			return new DiscoveredResourceDirectory { Files = Found.ToArray(), Definition = _Directory, Target = _Target };
 		}
 	}
 
