@@ -779,7 +779,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				}).ToList() ?? new List<BuildGraph.BuildInput>(),
 				Graph = new LibraryInfo
 				{
-					c = isCore,
+					IsCore = isCore,
 					a = library,
 					Outputs = headers.ToArray()
 				},

@@ -11,7 +11,7 @@ public partial class LibraryInfo
 	public ArduinoCodeModel.Library Definition;
 
 	/// <summary>Set for the Arduino core, which the tree shows apart from the other libraries.</summary>
-	public bool c;
+	public bool IsCore;
 
 	public LibraryInfo()
 	{

@@ -28,11 +28,11 @@ class SourcesFolderNode : ProjectItemNode2 {
             if (sources.a != null)
                 items.Add(new LibraryItem(sources, sources.a, true));
 
-            // Takes graph nodes whose Graph is a LibraryInfo with its c flag clear, and sorts them
+            // Takes graph nodes whose Graph is a LibraryInfo with its IsCore flag clear, and sorts them
             // by name, with a null name sorting as an empty string.
             LibraryItem[] libraries = Item.RelatedTargetGroup.BuildGraph.Nodes.Values
                 .Select(n => new { b = n, c = n.Graph as LibraryInfo })
-                .Where(p => p.c != null && !p.c.c)
+                .Where(p => p.c != null && !p.c.IsCore)
                 .OrderBy(p => p.c.a?.Name ?? "")
                 .Select(p => new LibraryItem(sources, p.b, false))
                 .ToArray();
