@@ -34,7 +34,7 @@ public class SourceRangeMapper
 		for (int i = 0; i < items.Count; i++)
 			addresses[i] = items[i].Address;
 		if (text.IsMultiByte)
-			OffsetAdjuster.h(text.Bytes, addresses);
+			OffsetAdjuster.ConvertOffsets(text.Bytes, addresses);
 
 		int idx = 0, line = 0, lineStart = 0;
 		while (lineStart < text.Text.Length)

@@ -69,9 +69,9 @@ public partial class SourceText
     public IEnumerable<LineSegment2> EnumerateSegments()
     {
         int lineIdx = 0, endOfLine;
-        // Scanning begins after any leading bytes that OffsetAdjuster.j skips, so segment offsets
+        // Scanning begins after any leading bytes that OffsetAdjuster.GetBomLength skips, so segment offsets
         // stay raw byte offsets into Bytes.
-        for (int startOfLine = OffsetAdjuster.j(Bytes); startOfLine < Bytes.Length; startOfLine = endOfLine + 1, lineIdx++)
+        for (int startOfLine = OffsetAdjuster.GetBomLength(Bytes); startOfLine < Bytes.Length; startOfLine = endOfLine + 1, lineIdx++)
         {
             endOfLine = DataExtensions.IndexOf(Bytes, (byte)'\n', startOfLine, int.MaxValue);
             if (endOfLine == -1)
@@ -115,7 +115,7 @@ public partial class SourceText
         if (!this.IsMultiByte)
             return offset;
         int[] offsets = new[]{offset};
-        OffsetAdjuster.h(this.Bytes, offsets);
+        OffsetAdjuster.ConvertOffsets(this.Bytes, offsets);
         return offsets[0];
     }
 
@@ -266,7 +266,7 @@ public partial class SourceText
             int i = 0;
             while (i < byteCount)
             {
-                int charLength = OffsetAdjuster.k(this.Bytes[startOffset + i]);
+                int charLength = OffsetAdjuster.GetSequenceLength(this.Bytes[startOffset + i]);
                 // Math.Max keeps each step at least one byte, so this loop takes one step per character.
                 i += Math.Max(1, charLength);
                 charCount++;
