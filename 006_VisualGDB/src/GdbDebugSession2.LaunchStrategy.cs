@@ -222,16 +222,16 @@ partial class GdbDebugSession2
                 entryList.AddRange(builtProcessList.a_2());
                 foreach (ProcessInfo entry in entryList)
                 {
-                    if (StringComparer.InvariantCultureIgnoreCase.Compare(entry.a, str) == 0)
-                        return entry.b;
+                    if (StringComparer.InvariantCultureIgnoreCase.Compare(entry.Path, str) == 0)
+                        return entry.ProcessId;
                 }
                 str = Path.GetFileName(str);
                 foreach (ProcessInfo entry2 in entryList)
                 {
                     try
                     {
-                        if (StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(entry2.a), str) == 0)
-                            return entry2.b;
+                        if (StringComparer.InvariantCultureIgnoreCase.Compare(Path.GetFileName(entry2.Path), str) == 0)
+                            return entry2.ProcessId;
                     }
                     catch
                     {
@@ -244,7 +244,7 @@ partial class GdbDebugSession2
                 throw new OperationCanceledException();
             }
 
-            return selector.SelectedProcess.b;
+            return selector.SelectedProcess.ProcessId;
         }
 
         protected void StartSession(DebuggerSession gdb, VisualGDBProjectHelpers.SessionStartMode settings, int pid = 0, bool restartTarget = false)

@@ -1,17 +1,17 @@
 /// <summary>
-/// A process that a debugger can attach to: a is the program's path (or command line when the
-/// path is not known), b its process ID.
+/// A process that a debugger can attach to: Path is the program's path (or command line when the
+/// path is not known), ProcessId its process ID.
 /// </summary>
 public class ProcessInfo
 {
-	public readonly string a;
-	public readonly int b;
+	public readonly string Path;
+	public readonly int ProcessId;
 
 	public ProcessInfo(string path, int pid)
 	{
-		a = path;
-		b = pid;
+		Path = path;
+		ProcessId = pid;
 	}
 
-	public override string ToString() => b + " " + a;
+	public override string ToString() => ProcessId + " " + Path;
 }

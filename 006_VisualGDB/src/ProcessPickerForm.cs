@@ -68,7 +68,7 @@ internal class ProcessPickerForm : Form
 	{
 		try
 		{
-			_Processes = _Source.a_2().OrderBy(p => p.b).ToArray();
+			_Processes = _Source.a_2().OrderBy(p => p.ProcessId).ToArray();
 		}
 		catch (Exception ex)
 		{
@@ -86,9 +86,9 @@ internal class ProcessPickerForm : Form
 		// The filter matches the program path or the PID, ignoring case.
 		foreach (var process in _Processes)
 		{
-			if (filter.Length > 0 && (process.a ?? "").IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) == -1 && process.b.ToString() != filter)
+			if (filter.Length > 0 && (process.Path ?? "").IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) == -1 && process.ProcessId.ToString() != filter)
 				continue;
-			var item = new ListViewItem(new[] { process.b.ToString(), process.a ?? "" }) { Tag = process };
+			var item = new ListViewItem(new[] { process.ProcessId.ToString(), process.Path ?? "" }) { Tag = process };
 			_List.Items.Add(item);
 		}
 		_List.EndUpdate();
