@@ -9,11 +9,11 @@ using ZalmeZa;
 public class OutlineDocument
 {
 	/// <summary>The top-level items, ordered by position.</summary>
-	public OutlineNode[] e;
+	public OutlineNode[] Nodes;
 
 	public OutlineDocument(OutlineNode[] nodes)
 	{
-		e = nodes ?? new OutlineNode[0];
+		Nodes = nodes ?? new OutlineNode[0];
 	}
 
 	/// <summary>
@@ -22,38 +22,38 @@ public class OutlineDocument
 	public class OutlineNode
 	{
 		/// <summary>Where the item stands in the file.</summary>
-		public Extent q;
+		public Extent Location;
 
 		/// <summary>The nested items, ordered by position.</summary>
-		public List<OutlineNode> g = new List<OutlineNode>();
+		public List<OutlineNode> Children = new List<OutlineNode>();
 
 		/// <summary>The scope the item declares (e.g. the class or namespace name); null for none.</summary>
-		public ScopeName r;
+		public ScopeName Scope;
 
 		public OutlineNode(SourceCoordinates start, SourceCoordinates end, ScopeName scope)
 		{
-			q = new Extent(start, end);
-			r = scope;
+			Location = new Extent(start, end);
+			Scope = scope;
 		}
 
-		public override string ToString() => (r?.ToString() ?? "(item)") + " " + q.m.DisplayText;
+		public override string ToString() => (Scope?.ToString() ?? "(item)") + " " + Location.Range.DisplayText;
 	}
 
 	/// <summary>
-	/// The extent of an outline item: its first point (n), the point after its end (a) and the
-	/// range between them (m).
+	/// The extent of an outline item: its first point (Start), the point after its end (End) and the
+	/// range between them (Range).
 	/// </summary>
 	public struct Extent
 	{
-		public readonly SourceCoordinates n;
-		public readonly SourceCoordinates a;
+		public readonly SourceCoordinates Start;
+		public readonly SourceCoordinates End;
 
 		public Extent(SourceCoordinates start, SourceCoordinates end)
 		{
-			n = start;
-			a = end;
+			Start = start;
+			End = end;
 		}
 
-		public TextRange m => new TextRange(n, a);
+		public TextRange Range => new TextRange(Start, End);
 	}
 }

@@ -3,51 +3,51 @@ using ZalmeZa;
 public partial class OutlineTree
 {
 	/// <summary>
-	/// An outline node for an item of the code outline (a function, a class, a namespace...): f is
+	/// An outline node for an item of the code outline (a function, a class, a namespace...): Item is
 	/// the item; the node's children are its nested items, merged with the blocks inside it.
 	/// </summary>
 	public class OutlineItemNode : OutlineNode
 	{
-		public readonly OutlineDocument.OutlineNode f;
+		public readonly OutlineDocument.OutlineNode Item;
 
 		public OutlineItemNode(OutlineDocument.OutlineNode item)
 		{
-			f = item;
+			Item = item;
 		}
 
-		public override TextRange Range => f.q.m;
+		public override TextRange Range => Item.Location.Range;
 
 		/// <summary>
 		/// The scope by which the item's name is qualified beyond the given enclosing scope (for
 		/// "ns::A::Run" defined at file level, "ns::A"); null when the item stands in that scope
 		/// directly.
 		/// </summary>
-		public ScopeName c(ScopeName enclosingScope)
+		public ScopeName GetQualifyingScope(ScopeName enclosingScope)
 		{
-			return f.r?.RelativeTo(enclosingScope)?.Parent;
+			return Item.Scope?.RelativeTo(enclosingScope)?.Parent;
 		}
 
 		public override string Describe(DescribeOptions options)
 		{
 			if (options.Detailed)
-				return f.ToString();
-			return f.r?.ToString() ?? "(item)";
+				return Item.ToString();
+			return Item.Scope?.ToString() ?? "(item)";
 		}
 
-		public override string Label => f.r?.Name ?? "(item)";
+		public override string Label => Item.Scope?.Name ?? "(item)";
 	}
 
 	/// <summary>
-	/// Groups a run of sibling item nodes that are all qualified by the same scope (c): the run
+	/// Groups a run of sibling item nodes that are all qualified by the same scope (Scope): the run
 	/// nodes[first..last] become its children.
 	/// </summary>
 	public class GroupNode2 : OutlineNode
 	{
-		public readonly ScopeName c;
+		public readonly ScopeName Scope;
 
 		public GroupNode2(ScopeName scope, System.Collections.Generic.List<OutlineNode> nodes, int first, int last)
 		{
-			c = scope;
+			Scope = scope;
 			for (int i = first; i <= last; i++)
 				Children.Add(nodes[i]);
 		}
@@ -62,9 +62,9 @@ public partial class OutlineTree
 			}
 		}
 
-		public override string Describe(DescribeOptions options) => c?.ToString() ?? "";
+		public override string Describe(DescribeOptions options) => Scope?.ToString() ?? "";
 
-		public override string Label => c?.ToString() ?? "";
+		public override string Label => Scope?.ToString() ?? "";
 	}
 
 	/// <summary>An outline node for a #define of the file.</summary>

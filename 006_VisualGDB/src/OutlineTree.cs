@@ -49,10 +49,10 @@ public partial class OutlineTree
 				{
 					var node = sortedNodes[i];
 					if (_Log != null)
-						_Log.Write(LogLevel2.OutlineMerging,string.Format("Processing outline node #{0} - {1} ({2} .. {3})", i, node, node.q.n.OneBasedText, node.q.a.OneBasedText));
+						_Log.Write(LogLevel2.OutlineMerging,string.Format("Processing outline node #{0} - {1} ({2} .. {3})", i, node, node.Location.Start.OneBasedText, node.Location.End.OneBasedText));
 					// Blocks that end before the outline node starts become siblings placed ahead
 					// of it.
-					AddRealNodesBetweenFileBoundaries(curPos, node.q.n, tree, "Inserting blocks before the node...", true);
+					AddRealNodesBetweenFileBoundaries(curPos, node.Location.Start, tree, "Inserting blocks before the node...", true);
 					if (_Log != null)
 						_Log.Write(LogLevel2.OutlineMerging,"Skipping overlapping blocks...");
 
@@ -61,10 +61,10 @@ public partial class OutlineTree
 						var thisBlock = CurrentRealNode;
 						// A block that only partly overlaps the node cannot be a parent or a child
 						// of it, so it is dropped.
-						if (RangeExtensions.IsOverlapping(thisBlock.x.Compare(node.q.m)))
+						if (RangeExtensions.IsOverlapping(thisBlock.x.Compare(node.Location.Range)))
 						{
 							if (_Log != null)
-								_Log.Write(LogLevel2.OutlineMerging,string.Format("Skipping block {0} because it overlaps {1}", CurrentRealNode, node.q.m.DisplayText));
+								_Log.Write(LogLevel2.OutlineMerging,string.Format("Skipping block {0} because it overlaps {1}", CurrentRealNode, node.Location.Range.DisplayText));
 							NextNode();
 							continue;
 						}
@@ -72,7 +72,7 @@ public partial class OutlineTree
 						var cb = CurrentRealNode as Statement.ControlStatement;
 						// A bracket block ending exactly where the node ends belongs to that node
 						// and would show twice if kept.
-						if (cb != null && cb.p.Coordinates == node.q.a)
+						if (cb != null && cb.p.Coordinates == node.Location.End)
 						{
 							if (_Log != null)
 								_Log.Write(LogLevel2.OutlineMerging,string.Format("Skipping block {0} because it's a curly bracket block ending at the same location as {1}", CurrentRealNode, node));
@@ -89,7 +89,7 @@ public partial class OutlineTree
 						// Counts how many consecutive outline nodes, starting at i, lie fully
 						// inside the current block; those become its children.
 						for (k = i; k < sortedEnd; k++)
-							if (!CurrentRealNode.x.Contains(sortedNodes[k].q.m)) break;
+							if (!CurrentRealNode.x.Contains(sortedNodes[k].Location.Range)) break;
 						if (k > i)
 						{
 							if (_Log != null)
@@ -108,9 +108,9 @@ public partial class OutlineTree
 					// With no enclosing block, the node keeps its own children, which are merged
 					// against the same block cursor.
 					var actualNode = new OutlineItemNode(sortedNodes[i]);
-					MergeRegular(actualNode.f.g, 0, actualNode.f.g.Count, actualNode.Children, actualNode.Range, nestingLevel + 1);
+					MergeRegular(actualNode.Item.Children, 0, actualNode.Item.Children.Count, actualNode.Children, actualNode.Range, nestingLevel + 1);
 					tree.Add(actualNode);
-					curPos = actualNode.f.q.a;
+					curPos = actualNode.Item.Location.End;
 				}
 				// Blocks left over inside the context are placed after the last outline node.
 				AddRealNodesBetweenFileBoundaries(curPos, context.End, tree,"Inserting blocks after last node...", false);
@@ -188,9 +188,9 @@ public partial class OutlineTree
 		//Perform a mergesort-like algorithm - scan both lists, inserting nodes from one of them between nodes of another one
 
 		if (ranges == null || 0 == (options & ProcessingFlags.MergeStatements))
-			MergeRegularOutlineTree(outline.e, Roots);
+			MergeRegularOutlineTree(outline.Nodes, Roots);
 		else
-			new OutlineMerger(log, ranges).MergeRegular(outline.e.ToList(), 0, outline.e.Length, Roots, new TextRange(new SourceCoordinates(0, 0), new SourceCoordinates(Int32.MaxValue, Int32.MaxValue)), 0);
+			new OutlineMerger(log, ranges).MergeRegular(outline.Nodes.ToList(), 0, outline.Nodes.Length, Roots, new TextRange(new SourceCoordinates(0, 0), new SourceCoordinates(Int32.MaxValue, Int32.MaxValue)), 0);
 
 		if (includes != null && (options & ProcessingFlags.ShowIncludes) != 0)
 			new NodeInserter<Outliner.IncludeDirective>(includes, i => new IncludeNode(i)).InsertInto(Roots);
@@ -212,7 +212,7 @@ public partial class OutlineTree
 		if (log != null)
 			log.Write(LogLevel2.ScopeGrouping, string.Format("Grouping nodes within '{0}' by scope...", curScope));
 		foreach (var node in nodes)
-			GroupNodesByScope(node.Children, (node as OutlineItemNode)?.f?.r ?? curScope, log);
+			GroupNodesByScope(node.Children, (node as OutlineItemNode)?.Item?.Scope ?? curScope, log);
 
 		using (log != null ? log.BeginScope() : null)
 		{
@@ -222,11 +222,11 @@ public partial class OutlineTree
 				if (cur == null)
 					continue;
 
-				var externalScope = cur.c(curScope);
+				var externalScope = cur.GetQualifyingScope(curScope);
 				if (externalScope == null)
 					continue;
 				if (log != null)
-					log.Write(LogLevel2.ScopeGrouping, string.Format("{0} got extra '{1}' scope. Checking subsequent nodes...", cur.f.r, externalScope));
+					log.Write(LogLevel2.ScopeGrouping, string.Format("{0} got extra '{1}' scope. Checking subsequent nodes...", cur.Item.Scope, externalScope));
 				int lastMatchingCandidate = -1;
 				int matchingCount = 1;
 				for (int j = i + 1; j < nodes.Count; j++)
@@ -235,18 +235,18 @@ public partial class OutlineTree
 					// Non-item nodes such as includes are passed over without breaking the run.
 					if (candidate == null)
 						continue;
-					var candidateScope = candidate.c(curScope);
+					var candidateScope = candidate.GetQualifyingScope(curScope);
 					if (candidateScope == externalScope)
 					{
 						if (log != null)
-							log.Write(LogLevel2.ScopeGrouping, string.Format("{0}: extra scope '{1} matches", candidate.f.r, candidateScope));
+							log.Write(LogLevel2.ScopeGrouping, string.Format("{0}: extra scope '{1} matches", candidate.Item.Scope, candidateScope));
 						lastMatchingCandidate = j;
 						matchingCount++;
 					}
 					else
 					{
 						if (log != null)
-							log.Write(LogLevel2.ScopeGrouping, string.Format("{0}: extra scope '{1} doesn't match", candidate.f.r, candidateScope));
+							log.Write(LogLevel2.ScopeGrouping, string.Format("{0}: extra scope '{1} doesn't match", candidate.Item.Scope, candidateScope));
 						break;
 					}
 				}
@@ -257,7 +257,7 @@ public partial class OutlineTree
 
 				var wrapper = new GroupNode2(externalScope, nodes, i, lastMatchingCandidate);
 				if (log != null)
-					log.Write(LogLevel2.ScopeGrouping, string.Format("Inserting a node for '{0}' with {1} children instead of {2}", wrapper.c, lastMatchingCandidate - i + 1, cur.f.r));
+					log.Write(LogLevel2.ScopeGrouping, string.Format("Inserting a node for '{0}' with {1} children instead of {2}", wrapper.Scope, lastMatchingCandidate - i + 1, cur.Item.Scope));
 
 				// The run is swapped for the wrapper in place, so i then points at the wrapper and
 				// the loop goes on after it.
@@ -321,7 +321,7 @@ public partial class OutlineTree
 		foreach (var e in nodeStarts)
 		{
 			var wrapper = new OutlineItemNode(e);
-			MergeRegularOutlineTree(wrapper.f.g, wrapper.Children);
+			MergeRegularOutlineTree(wrapper.Item.Children, wrapper.Children);
 			rv.Add(wrapper);
 		}
 	}
