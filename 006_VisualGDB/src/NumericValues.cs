@@ -5,15 +5,15 @@ public partial class NumericValues
 		public partial class DoubleValue : NumericValueBase
 		{
 			// The stored number
-			public double b;
+			public double Value;
 
 			/// <summary>
 			/// Number and Text both read the same stored field; Text uses the current culture's
 			/// formatting.
 			/// </summary>
-			public override double Number => b;
+			public override double Number => Value;
 
-			public override string Text => b.ToString();
+			public override string Text => Value.ToString();
 
 			public DoubleValue()
 			{
@@ -23,11 +23,11 @@ public partial class NumericValues
 		public partial class ConstantValue : NumericValueBase
 		{
 			// The constant's value
-			public double gez;
+			public double Value;
 
-			public override double Number => gez;
+			public override double Number => Value;
 
-			public override string Text => gez.ToString();
+			public override string Text => Value.ToString();
 
 			public ConstantValue()
 			{
@@ -37,11 +37,11 @@ public partial class NumericValues
 		public partial class ComputedValue : NumericValueBase
 		{
 			// The last computed result
-			public double a;
+			public double Value;
 
-			public override double Number => a;
+			public override double Number => Value;
 
-			public override string Text => a.ToString();
+			public override string Text => Value.ToString();
 
 			public ComputedValue()
 			{
