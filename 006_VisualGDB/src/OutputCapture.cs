@@ -33,7 +33,7 @@ public class OutputCapture
 	/// far out of the total go to the task's progress bar; a total the server did not give (-1)
 	/// shows the received bytes alone.
 	/// </summary>
-	public void f(object sender, System.Net.DownloadProgressChangedEventArgs e)
+	public void OnDownloadProgressChanged(object sender, System.Net.DownloadProgressChangedEventArgs e)
 	{
 		if (m_Task == null || e == null)
 			return;

@@ -74,7 +74,7 @@ public class XMingInstallForm : BaseForm {
     private bool InstallXMingLocal(IBuildTask task, string destDir) {
         System.Net.WebClient w = HostHelpers.CreateWebClient();
         OutputCapture helper = new OutputCapture(task);
-        w.DownloadProgressChanged += helper.f;
+        w.DownloadProgressChanged += helper.OnDownloadProgressChanged;
 
         string downloadPath = HostHelpers.CreateTempFilePath();
         try {
