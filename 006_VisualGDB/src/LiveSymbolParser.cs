@@ -54,8 +54,8 @@ public partial class LiveSymbolParser : ILiveSymbolParser, IValueProvider, IDisp
 
 		public IPinnedVariable[] LookupChildren(ulong offset)
 		{
-			var array = this.array.e<TypeDescriptor.ArrayType>();
-			var elementType = Constructor.e<TypeDescriptor>();
+			var array = this.array.GetItem<TypeDescriptor.ArrayType>();
+			var elementType = Constructor.GetItem<TypeDescriptor>();
 
 
 			// Elements at this dimension level; derivedRange.f is the count and also the size of

@@ -3,7 +3,7 @@ using System;
 /// <summary>
 /// A handle that a live watch variable keeps on an item of the debug symbol model (a type
 /// descriptor of an array or of its elements) instead of the item itself: the item is reached
-/// through e&lt;T&gt;(), typed as the holder expects it, and a handle made from a loader resolves
+/// through GetItem&lt;T&gt;(), typed as the holder expects it, and a handle made from a loader resolves
 /// the item on first use.
 /// </summary>
 public class ModelAccessor
@@ -27,7 +27,7 @@ public class ModelAccessor
 	/// The model item, as <typeparamref name="T"/>. Throws when the item is of another kind; null
 	/// when the handle holds none.
 	/// </summary>
-	public T e<T>() where T : class
+	public T GetItem<T>() where T : class
 	{
 		object item;
 		lock (this)
