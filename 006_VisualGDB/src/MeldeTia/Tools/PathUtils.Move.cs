@@ -7,7 +7,7 @@ namespace MeldeTia.Tools
 		/// joined with the file's name (an empty or null directory leaves the bare name). The
 		/// separator follows the directory's own style.
 		/// </summary>
-		public static string d(string path, string newDirectory)
+		public static string GetMovedPath(string path, string newDirectory)
 		{
 			string name = GetFileName(path);
 			if (string.IsNullOrEmpty(newDirectory))

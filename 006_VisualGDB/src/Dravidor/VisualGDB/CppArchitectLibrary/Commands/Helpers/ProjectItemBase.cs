@@ -84,7 +84,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
                 return new FileOperation();
             var _ProjectDir = this.Context.f;
             var oldFullPath = PathUtils.GetRelativePath(_ProjectDir, _Relative, false);
-            newRelativePath = PathUtils.d(oldFullPath, newRelativeDir);
+            newRelativePath = PathUtils.GetMovedPath(oldFullPath, newRelativeDir);
             if (ApplyPathChange(oldFullPath, newRelativePath))
                 return FileOperation.Create(_Relative, newRelativeDir);
             else
