@@ -32,7 +32,7 @@ internal class LinkerTool : IPathMapper2
 	/// the toolchain providers know that toolchain by (as the CMake projects do on load), so the
 	/// property pages find the toolchain; settings with an ID, or without a toolchain, are left.
 	/// </summary>
-	public static void b(ProjectContext3 context, VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain settings)
+	public static void AssignInlineToolchainID(ProjectContext3 context, VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain settings)
 	{
 		if (context == null || settings?.Toolchain == null || settings.ToolchainID.ID != null)
 			return;
