@@ -9,23 +9,23 @@ public abstract partial class Node2
 			public class NamedElement : ElementBase
 			{
 				// The prefix the property names start with, and the token that may follow it
-				public readonly string a;
-				public readonly string b;
+				public readonly string Prefix;
+				public readonly string PreToken;
 
 				public override NodeKind Kind
 				{
 					get
 					{
-						// A NamedElement always reports the List category, whatever its title and
-						// description are.
+						// A NamedElement always reports the List category, whatever its prefix and
+						// pretoken are.
 						return NodeKind.List;
 					}
 				}
 
-				public NamedElement(string title, string description)
+				public NamedElement(string prefix, string preToken)
 				{
-					this.a = title;
-					this.b = description;
+					this.Prefix = prefix;
+					this.PreToken = preToken;
 				}
 			}
 		}

@@ -102,7 +102,7 @@ public class TokenListView
 		{
 			var cp = item.Filter as Node2.ElementNode.ElementBase.NamedElement;
 			if (cp != null)
-				filter = new ExactOrPrefixFilter(this, cp.a, cp.b);
+				filter = new ExactOrPrefixFilter(this, cp.Prefix, cp.PreToken);
 			else
 				throw new NotSupportedException("Could not create a property filter of type " + item.Filter?.GetType());
 		}
