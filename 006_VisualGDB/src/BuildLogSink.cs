@@ -224,7 +224,7 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 			// Error and RawStderr lines use a separate pending message. A multi-line message on
 			// one stream is then not cut short by lines interleaved from the other.
 			PendingMessage pending = channels.ChannelFor(type);
-			line = OutputDecoder.d(line);
+			line = OutputDecoder.Decode(line);
 			// Directory and context tracking run before parsing, so path resolution for this line
 			// already sees any directory change it reports.
 			TrackDirectoryChange(line);

@@ -113,7 +113,4 @@ public static class OutputDecoder
 				return i + 1;
 		return 0;
 	}
-
-	/// <summary>The same as Decode.</summary>
-	public static string d(string text) => Decode(text);
 }

@@ -33,7 +33,7 @@ namespace Core.Tests.Terminal
         [Fact]
         public void PlainTextIsReturnedAsItIs()
         {
-            Assert.Equal("plain text", OutputDecoder.d("plain text"));
+            Assert.Equal("plain text", OutputDecoder.Decode("plain text"));
         }
 
         [Fact]
