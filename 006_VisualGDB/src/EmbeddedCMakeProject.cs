@@ -320,7 +320,7 @@ class EmbeddedCMakeProject : ProjectBase
                         {
                             ToolchainName = ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_ID"),
                             FrameworkPath = ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_CAPTION"),
-                            FrameworkType = EnumConverter<EmbeddedFrameworkType>.a(ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_TYPE")).GetValueOrDefault(),
+                            FrameworkType = EnumConverter<EmbeddedFrameworkType>.Parse(ExtensionsJoin.JoinSuffixed(TestFramework, name, "FRAMEWORK_TYPE")).GetValueOrDefault(),
                         };
                         break;
                     case "standalone_framework":

@@ -20,9 +20,4 @@ public class EnumConverter<T> where T : struct
 	}
 
 	public static T? TryParse(string text) => Parse(text);
-
-	/// <summary>
-	/// The same as Parse.
-	/// </summary>
-	public static T? a(string text) => Parse(text);
 }
