@@ -363,7 +363,7 @@ internal partial class GdbDebugSession2 : GdbSessionControllerBase
                 Nullable<int> currentPort = m_ProjectDebugSettings.LaunchGDBSettings is VisualGDBProjectHelpers.GDBLaunchParametersWithMainEXEAndOptionalGDBServer ? (Nullable<int>)(m_ProjectDebugSettings.LaunchGDBSettings as VisualGDBProjectHelpers.GDBLaunchParametersWithMainEXEAndOptionalGDBServer).GDBServerPort : new Nullable<int>();
                 using (GdbListenErrorForm form = new GdbListenErrorForm(currentPort))
                 {
-                    if (form.d() != DialogResult.OK)
+                    if (form.ShowDialog() != DialogResult.OK)
                         throw new OperationCanceledException();
                     Nullable<int> newPort = form.ChosenPort;
                     if (newPort.HasValue)

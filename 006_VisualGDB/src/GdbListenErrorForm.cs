@@ -5,7 +5,7 @@ using System.Windows.Forms;
 /// <summary>
 /// Shown when gdbserver cannot listen on its port because the port is in use: the user either
 /// picks another port (ChosenPort) or asks for the running gdbserver instances to be ended
-/// (ChosenPort is null then). d shows the dialog.
+/// (ChosenPort is null then).
 /// </summary>
 internal class GdbListenErrorForm : Form
 {
@@ -58,6 +58,4 @@ internal class GdbListenErrorForm : Form
 	/// The new port; null when the running instances are to be terminated.
 	/// </summary>
 	public int? ChosenPort => _ChangePort.Checked ? (int?)(int)_Port.Value : null;
-
-	public DialogResult d() => ShowDialog();
 }
