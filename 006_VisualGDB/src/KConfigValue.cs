@@ -49,8 +49,5 @@ public class KConfigValue
 		}
 	}
 
-	/// <summary>The name the partition table node reads the string value by.</summary>
-	public string j() => StringValue;
-
 	public override string ToString() => RawValue;
 }

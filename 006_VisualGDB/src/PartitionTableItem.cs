@@ -141,7 +141,7 @@ partial class PartitionTableItem : ProjectItemNode
 			throw new Exception("Could not locate the existing CSV file (" + TableSource.a + ")");
 		// Reuses the configured custom file name if there is one; otherwise it falls back to the
 		// default.
-		string filename = _PartitionTableProject.ProjectModel?.SDKConfig?.TryGetValue("PARTITION_TABLE_CUSTOM_FILENAME")?.j() ?? DefaultCustomFilename;
+		string filename = _PartitionTableProject.ProjectModel?.SDKConfig?.TryGetValue("PARTITION_TABLE_CUSTOM_FILENAME")?.StringValue ?? DefaultCustomFilename;
 		string newPath = Path.Combine(_PartitionTableProject.ProjectModel.ProjectDirectory, filename);
 		// If the user declines to overwrite, the existing file is kept, but the project still
 		// switches to it below.
