@@ -636,8 +636,6 @@ public class ITerminalOptions : TextEditor
 
 	public Size TerminalSize => ScreenSize;
 
-	public Size c2 => ScreenSize;
-
 	/// <summary>The line of the text shown in the screen's first row.</summary>
 	public int TopLine
 	{

@@ -263,7 +263,7 @@ internal class LinuxTargetAccessor : IBuildSettingsAccess, IGuiDispatcher
                 if (session is ConnectedTarget.CommandPipe && terminalEmulation)
                 {
                     var channel = (session as ConnectedTarget.CommandPipe).Channel as SshCommandChannel;
-                    var size = ((ITerminalOptions)this.terminal).c2;
+                    var size = ((ITerminalOptions)this.terminal).ScreenSize;
                     channel.ResizeWindow(size.Width, size.Height, 0, 0);
                 }
             }
