@@ -169,9 +169,9 @@ public partial class SmartTerminal : TerminalEmulatorControl2
         base.OnMouseMove(e);
     }
 
-    ITerminalOptions.LinkInfo2 HitTestLink(int visibleLine, Point p)
+    TerminalScreen.LinkInfo2 HitTestLink(int visibleLine, Point p)
     {
-        ITerminalOptions.LinkData? line = Viewport?.Lines?.GetLine(visibleLine);
+        TerminalScreen.LinkData? line = Viewport?.Lines?.GetLine(visibleLine);
         var rects = line.GetValueOrDefault();
         if (rects.Cells != null)
         {
@@ -821,7 +821,7 @@ public partial class SmartTerminal : TerminalEmulatorControl2
         return true;
     }
 
-    internal override ITerminalOptions.LinkSource CreateHighlighter()
+    internal override TerminalScreen.LinkSource CreateHighlighter()
     {
         // No link source is created when no auto-link extensions are configured.
         if (string.IsNullOrEmpty(this.Settings.AutoLinkExtensions))

@@ -352,7 +352,7 @@ public class SshChannelToolControl : CodeToolWindow
             _decoder = new Utf8Decoder();
             newChannel.DataReceived += OnDataReceived;
             newChannel.IsListening = true;
-            newChannel.ResizeWindow(((ITerminalOptions)terminalEmulatorControl1).TerminalSize.Width, ((ITerminalOptions)terminalEmulatorControl1).TerminalSize.Height, 0, 0);
+            newChannel.ResizeWindow(((TerminalScreen)terminalEmulatorControl1).TerminalSize.Width, ((TerminalScreen)terminalEmulatorControl1).TerminalSize.Height, 0, 0);
             AttachX11Handler(newChannel, this);
         }
 
@@ -952,9 +952,9 @@ public class SshChannelToolControl : CodeToolWindow
         // 
         // terminalEmulatorControl1
         // 
-        ((ITerminalOptions)this.terminalEmulatorControl1).ScrollbackLines = 0;
+        ((TerminalScreen)this.terminalEmulatorControl1).ScrollbackLines = 0;
         this.terminalEmulatorControl1.AutoScroll = true;
-        ((ITerminalOptions)this.terminalEmulatorControl1).AutoWrap = true;
+        ((TerminalScreen)this.terminalEmulatorControl1).AutoWrap = true;
         this.terminalEmulatorControl1.BackColor = System.Drawing.Color.Black;
         this.terminalEmulatorControl1.BeepBehavior = TerminalEmulatorControl2.BeepMode.None;
         this.terminalEmulatorControl1.CustomKeyMap = null;

@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
-public partial class TerminalEmulatorControl2 : ITerminalOptions {
+public partial class TerminalEmulatorControl2 : TerminalScreen {
     private KeySequenceTable keyMap;
     public const string TermName = "xterm";
     public VisualTTY.GlobalSettings settings;
@@ -377,20 +377,20 @@ public partial class TerminalEmulatorControl2 : ITerminalOptions {
 
             case 'J':
                 if (d != null) {
-                    d.NoteResult($"Erase terminal {(ITerminalOptions.EraseMode) result}");
+                    d.NoteResult($"Erase terminal {(TerminalScreen.EraseMode) result}");
                 }
                 if ((result >= 0) && (result <= 2)) {
-                    this.EraseDisplay((ITerminalOptions.EraseMode) result);
+                    this.EraseDisplay((TerminalScreen.EraseMode) result);
                 }
                 this.RefreshLines();
                 return true;
 
             case 'K':
                 if (d != null) {
-                    d.NoteResult($"Erase line {(ITerminalOptions.EraseMode) result}");
+                    d.NoteResult($"Erase line {(TerminalScreen.EraseMode) result}");
                 }
                 if ((result >= 0) && (result <= 2)) {
-                    this.EraseInLine((ITerminalOptions.EraseMode) result);
+                    this.EraseInLine((TerminalScreen.EraseMode) result);
                 }
                 this.RefreshLines();
                 return true;
@@ -485,7 +485,7 @@ public partial class TerminalEmulatorControl2 : ITerminalOptions {
                         continue;
                     }
                     if (num6 == 0) {
-                        base.CurrentAttributes = new ITerminalOptions.InputState();
+                        base.CurrentAttributes = new TerminalScreen.InputState();
                         continue;
                     }
                     if (num6 == 1) {

@@ -17,7 +17,7 @@ using TextPosition = TextBuffer.TextPosition;
 /// the editor's buffer, so selection, searching and copying work on it as on any text; the
 /// attributes color it, and a margin can show when each line arrived.
 /// </summary>
-public class ITerminalOptions : TextEditor
+public class TerminalScreen : TextEditor
 {
 	#region Nested types
 
@@ -107,10 +107,10 @@ public class ITerminalOptions : TextEditor
 	/// </summary>
 	public class TabStopList
 	{
-		readonly ITerminalOptions _Owner;
+		readonly TerminalScreen _Owner;
 		SortedSet<int> _Stops;
 
-		internal TabStopList(ITerminalOptions owner)
+		internal TabStopList(TerminalScreen owner)
 		{
 			_Owner = owner;
 		}
@@ -231,9 +231,9 @@ public class ITerminalOptions : TextEditor
 	/// <summary>The lines of the terminal as cells, for hit-testing links.</summary>
 	public class LineAccessor
 	{
-		readonly ITerminalOptions _Owner;
+		readonly TerminalScreen _Owner;
 
-		internal LineAccessor(ITerminalOptions owner)
+		internal LineAccessor(TerminalScreen owner)
 		{
 			_Owner = owner;
 		}
@@ -245,9 +245,9 @@ public class ITerminalOptions : TextEditor
 	/// <summary>Where the terminal's screen is in its text, and the text's lines as cells.</summary>
 	public class TerminalViewport
 	{
-		readonly ITerminalOptions _Owner;
+		readonly TerminalScreen _Owner;
 
-		internal TerminalViewport(ITerminalOptions owner)
+		internal TerminalViewport(TerminalScreen owner)
 		{
 			_Owner = owner;
 			Lines = new LineAccessor(owner);
@@ -292,9 +292,9 @@ public class ITerminalOptions : TextEditor
 	/// <summary>The margin element that shows when each visible line arrived.</summary>
 	class TimingBar : ICellRenderer
 	{
-		readonly ITerminalOptions _Owner;
+		readonly TerminalScreen _Owner;
 
-		public TimingBar(ITerminalOptions owner)
+		public TimingBar(TerminalScreen owner)
 		{
 			_Owner = owner;
 		}
@@ -377,7 +377,7 @@ public class ITerminalOptions : TextEditor
 	/// <summary>How the characters written next look.</summary>
 	public InputState CurrentAttributes;
 
-	public ITerminalOptions()
+	public TerminalScreen()
 	{
 		_TimingBar = new TimingBar(this);
 		TabStops = new TabStopList(this);
