@@ -1083,8 +1083,8 @@ public class FileManagerControl : DpiAwareUserControl
         {
             TextInputDialog dialog = new TextInputDialog();
             dialog.Text = "New Folder Name";
-            dialog.p = "New folder name:";
-            dialog.m = "NewFolder";
+            dialog.Prompt = "New folder name:";
+            dialog.InputText = "NewFolder";
             TextInputDialog.ValidationDelegate handler;
             // The delegate is created once and cached in a static field, so every dialog shares
             // the same instance.
@@ -1092,13 +1092,13 @@ public class FileManagerControl : DpiAwareUserControl
             {
                 handler = (FileManagerControl.FolderNameValidator.ValidationHandler = new TextInputDialog.ValidationDelegate(FileManagerControl.FolderNameValidator.Instance.ValidateFolderName));
             }
-            dialog.b += handler;
-            if (dialog.d() == System.Windows.Forms.DialogResult.OK)
+            dialog.TextValidating += handler;
+            if (dialog.ShowModal() == System.Windows.Forms.DialogResult.OK)
             {
                 System.Collections.Generic.List<FileManagerControl.FolderNode> nodes = new System.Collections.Generic.List<FileManagerControl.FolderNode>();
                 nodes.Add(parentNode);
                 // The dialog's validator has already rejected names containing '/'.
-                this.CreateFolder(parentPath + "/" + dialog.m, nodes);
+                this.CreateFolder(parentPath + "/" + dialog.InputText, nodes);
             }
         }
     }

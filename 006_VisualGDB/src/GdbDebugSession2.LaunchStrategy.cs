@@ -239,7 +239,7 @@ partial class GdbDebugSession2
                 }
             }
             ProcessPickerForm selector = new ProcessPickerForm(builtProcessList);
-            if ((selector.d() != System.Windows.Forms.DialogResult.OK) || (selector.SelectedProcess == null))
+            if ((selector.ShowModal() != System.Windows.Forms.DialogResult.OK) || (selector.SelectedProcess == null))
             {
                 throw new OperationCanceledException();
             }

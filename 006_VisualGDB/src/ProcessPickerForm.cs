@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 
 /// <summary>
-/// Lets the user choose the process to attach to from the processes of a machine. d shows the
+/// Lets the user choose the process to attach to from the processes of a machine. ShowModal shows the
 /// dialog; SelectedProcess is the chosen process after OK.
 /// </summary>
 internal class ProcessPickerForm : Form
@@ -62,7 +62,7 @@ internal class ProcessPickerForm : Form
 		ReloadProcesses();
 	}
 
-	public DialogResult d() => ShowDialog();
+	public DialogResult ShowModal() => ShowDialog();
 
 	void ReloadProcesses()
 	{

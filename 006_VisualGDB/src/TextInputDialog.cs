@@ -3,16 +3,16 @@ using System.Drawing;
 using System.Windows.Forms;
 
 /// <summary>
-/// A small dialog asking for one line of text: p is the prompt above the box, m the text (the
-/// initial value before showing, the entered one after). Handlers of b check the text when OK is
-/// pressed and return an error message to keep the dialog open, or null to accept it. d shows
+/// A small dialog asking for one line of text: Prompt is the prompt above the box, InputText the text (the
+/// initial value before showing, the entered one after). Handlers of TextValidating check the text when OK is
+/// pressed and return an error message to keep the dialog open, or null to accept it. ShowModal shows
 /// the dialog.
 /// </summary>
 public class TextInputDialog : Form
 {
 	public delegate string ValidationDelegate(object sender, string text);
 
-	public event ValidationDelegate b;
+	public event ValidationDelegate TextValidating;
 
 	readonly Label _Prompt = new Label();
 	readonly TextBox _Text = new TextBox();
@@ -40,23 +40,23 @@ public class TextInputDialog : Form
 		CancelButton = _Cancel;
 	}
 
-	public string p
+	public string Prompt
 	{
 		get => _Prompt.Text;
 		set => _Prompt.Text = value;
 	}
 
-	public string m
+	public string InputText
 	{
 		get => _Text.Text;
 		set => _Text.Text = value;
 	}
 
-	public DialogResult d() => ShowDialog();
+	public DialogResult ShowModal() => ShowDialog();
 
 	void OnOK(object sender, EventArgs e)
 	{
-		var handlers = b;
+		var handlers = TextValidating;
 		if (handlers != null)
 		{
 			foreach (ValidationDelegate handler in handlers.GetInvocationList())
