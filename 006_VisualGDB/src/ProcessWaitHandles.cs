@@ -12,7 +12,7 @@ public static class ProcessWaitHandles
 	/// A handle that is signaled once the process has exited. It shares the process handle, so it
 	/// must not outlive the Process object.
 	/// </summary>
-	public static WaitHandle a(Process process)
+	public static WaitHandle GetExitHandle(Process process)
 	{
 		return new ManualResetEvent(false) { SafeWaitHandle = new SafeWaitHandle(process.Handle, false) };
 	}

@@ -244,7 +244,7 @@ public class CoverageClient : IDisposable
 		this.serverJob = new JobObject(true, new Process[] { this.serverProcess });
 		// Index 0 means the server signalled the response semaphore; index 1 (process exited) or a
 		// timeout means it never initialized.
-		if (WaitHandle.WaitAny(new WaitHandle[] { this.responseSemaphore, ProcessWaitHandles.a(this.serverProcess) }, this.options.InitTimeout) != 0)
+		if (WaitHandle.WaitAny(new WaitHandle[] { this.responseSemaphore, ProcessWaitHandles.GetExitHandle(this.serverProcess) }, this.options.InitTimeout) != 0)
 		{
 			throw new Exception("Coverage server failed to initialize correctly");
 		}
