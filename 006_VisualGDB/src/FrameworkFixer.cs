@@ -68,7 +68,7 @@ class FrameworkFixer
             };
             editContext.PendingSettings.Model = frameworkConfiguration;
             using (var finalContext = new ProjectContext3(((ProjectInfo2)editContext).ProjectSettings2, editContext, ((ProjectInfo2)editContext).BuildInfo as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
-                finalContext.l(configuration, null);
+                finalContext.ApplyPendingChanges(configuration, null);
         }
     }
 

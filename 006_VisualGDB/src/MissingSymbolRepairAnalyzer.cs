@@ -250,7 +250,7 @@ internal class MissingSymbolRepairAnalyzer
 			Request.Errors.Context.UpdateRecords(addedLibs, Request.Errors.SpecificTargetName);
 
 			using (var dlg = new ProjectContext3(((ProjectInfo2)Request.Errors.Context).ProjectSettings2, Request.Errors.Context, ((ProjectInfo2)Request.Errors.Context).BuildInfo as IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.Build, null))
-				dlg.l(configuration, null);
+				dlg.ApplyPendingChanges(configuration, null);
 		}
 	}
 

@@ -11,7 +11,7 @@ internal partial class ProjectContext3
 	/// <summary>
 	/// The subsystem of the given kind as made for this context; its Apply lists its pages.
 	/// </summary>
-	public IResourceHolder n1(SubsystemKind kind)
+	public IResourceHolder GetSubsystemByKind(SubsystemKind kind)
 	{
 		switch (kind)
 		{
@@ -29,7 +29,7 @@ internal partial class ProjectContext3
 	/// <summary>
 	/// The factory of the subsystem of the given kind (it makes the subsystem's settings).
 	/// </summary>
-	public IValueConverter2 e(SubsystemKind kind)
+	public IValueConverter2 GetFactoryByKind(SubsystemKind kind)
 	{
 		switch (kind)
 		{
@@ -49,7 +49,7 @@ internal partial class ProjectContext3
 	/// for the build subsystem, the build context for the project subsystem, the debug subsystem
 	/// itself when it keeps such state. Null when the subsystem keeps none.
 	/// </summary>
-	public IStateHolder v1(SubsystemKind kind)
+	public IStateHolder GetStateHolder(SubsystemKind kind)
 	{
 		switch (kind)
 		{
@@ -67,18 +67,18 @@ internal partial class ProjectContext3
 	/// <summary>
 	/// The changes the pages made that are not in the project settings themselves.
 	/// </summary>
-	public PendingChangeSet z1 => PendingSettings;
+	public PendingChangeSet PendingChanges => PendingSettings;
 
 	/// <summary>
 	/// Applies the pending changes of the pages to the project (its makefiles, CMake files,
 	/// framework lists...) through the state holders of the subsystems, while the project is
-	/// locked for editing. What a subsystem cannot apply stays pending, so z1.b tells whether
+	/// locked for editing. What a subsystem cannot apply stays pending, so PendingChanges.IsEmpty tells whether
 	/// everything was applied.
 	/// </summary>
-	public void l(IProjectConfiguration item, IProjectConfigurationView view)
+	public void ApplyPendingChanges(IProjectConfiguration item, IProjectConfigurationView view)
 	{
 		var pending = PendingSettings;
-		if (pending == null || pending.b)
+		if (pending == null || pending.IsEmpty)
 			return;
 		if (item == null)
 			throw new ArgumentNullException(nameof(item));
@@ -88,17 +88,17 @@ internal partial class ProjectContext3
 			var context = new PendingChangesContext(this, editContext, item);
 
 			IStateHolder holder;
-			if (pending.Model != null && (holder = v1(SubsystemKind.b)) != null)
+			if (pending.Model != null && (holder = GetStateHolder(SubsystemKind.b)) != null)
 			{
 				holder.SetState(context, pending.Model);
 				pending.Model = null;
 			}
-			if (pending.Payload != null && (holder = v1(SubsystemKind.a)) != null)
+			if (pending.Payload != null && (holder = GetStateHolder(SubsystemKind.a)) != null)
 			{
 				holder.SetState(context, pending.Payload);
 				pending.Payload = null;
 			}
-			if (pending.DebugState != null && (holder = v1(SubsystemKind.c)) != null)
+			if (pending.DebugState != null && (holder = GetStateHolder(SubsystemKind.c)) != null)
 			{
 				holder.SetState(context, pending.DebugState);
 				pending.DebugState = null;
@@ -109,7 +109,7 @@ internal partial class ProjectContext3
 	/// <summary>
 	/// Adds the compiler and linker settings (e.g. the relocation records or stack usage presets)
 	/// to the build step's pending changes, for the given configuration (null: all of them). They
-	/// reach the project files when the pending changes are applied (l).
+	/// reach the project files when the pending changes are applied (ApplyPendingChanges).
 	/// </summary>
 	public void UpdateRecords(LinkerSettings settings, string configuration)
 	{

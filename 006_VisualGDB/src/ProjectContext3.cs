@@ -36,7 +36,7 @@ internal partial class ProjectContext3 : ProjectContext4
         /// <summary>
         /// Nothing is pending: every change the pages made has been applied to the project.
         /// </summary>
-        public bool b => Model == null && Payload == null && DebugState == null;
+        public bool IsEmpty => Model == null && Payload == null && DebugState == null;
     }
 
     public readonly PendingChangeSet PendingSettings;

@@ -141,6 +141,6 @@ internal partial class ProjectContextInfo
 	/// <summary>Applies the pending changes (AddIncludeDirectories and others) to the project files.</summary>
 	public void FinishPendingChanges(IProjectConfiguration project, IProjectConfigurationView configuration)
 	{
-		l(project, configuration);
+		ApplyPendingChanges(project, configuration);
 	}
 }

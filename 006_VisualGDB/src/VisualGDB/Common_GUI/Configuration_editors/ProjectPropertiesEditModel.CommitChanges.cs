@@ -30,12 +30,12 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     using (EditScope scope = new EditScope(this))
                         saveResult = SaveSettings(selectedPageItem, scope);
                 }
-                else if (!currentSettings.z1.b)
+                else if (!currentSettings.PendingChanges.IsEmpty)
                 {
                     rebuildPages = true;
                 }
 
-                currentSettings.l(project.Item, project);
+                currentSettings.ApplyPendingChanges(project.Item, project);
                 if (saveResult.HasValue && saveResult.Value.ToolchainTested)
                 {
                     List<string> list_string;
@@ -62,7 +62,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             {
                 // The transform runs on settings rebuilt from the pre-edit snapshot, so any edits
                 // still pending in z1 would be lost; stop instead of dropping them silently.
-                if (currentSettings != null && currentSettings.z1 != null && !currentSettings.z1.b)
+                if (currentSettings != null && currentSettings.PendingChanges != null && !currentSettings.PendingChanges.IsEmpty)
                     throw new Exception("Internal error: cannot commit some of the pending changes. Please re-open the properties dialog.");
 
                 CompletionFlag completion = new CompletionFlag();

@@ -78,14 +78,14 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 if (debugSetup != null && s != SubsystemKind.c)
                     continue;
 
-                IResourceHolder propertyPages = settings.n1(s);
-                IValueConverter2 converter = settings.e(s);
-                IStateHolder state = settings.v1(s);
+                IResourceHolder propertyPages = settings.GetSubsystemByKind(s);
+                IValueConverter2 converter = settings.GetFactoryByKind(s);
+                IStateHolder state = settings.GetStateHolder(s);
                 var collector = new PageCollector(settings);
                 propertyPages.Apply(collector);
 
                 foreach (IPropertyPageProvider2 wellKnownPage in collector)
-                    rv.Add(new ConfigExporter.ConfigurationPageTag(settings.z1, debugSetup) { i = s, g = state, h = converter, pageSettings = wellKnownPage });
+                    rv.Add(new ConfigExporter.ConfigurationPageTag(settings.PendingChanges, debugSetup) { i = s, g = state, h = converter, pageSettings = wellKnownPage });
             }
 
             if (FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))

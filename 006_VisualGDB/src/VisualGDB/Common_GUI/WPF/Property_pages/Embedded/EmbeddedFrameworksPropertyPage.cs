@@ -17,7 +17,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 			AddNote("The list is stored in the project's embedded profile.");
 		}
 
-		EmbeddedProjectSubsystem Subsystem => ProjectContext?.n1(SubsystemKind.b) as EmbeddedProjectSubsystem;
+		EmbeddedProjectSubsystem Subsystem => ProjectContext?.GetSubsystemByKind(SubsystemKind.b) as EmbeddedProjectSubsystem;
 
 		protected override void Import(VisualGDBProjectSettings2 settings)
 		{

@@ -21,7 +21,7 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages.Embedded
 			AddNote("Lines that cannot be read are ignored.");
 		}
 
-		EmbeddedProjectSubsystem Subsystem => ProjectContext?.n1(SubsystemKind.b) as EmbeddedProjectSubsystem;
+		EmbeddedProjectSubsystem Subsystem => ProjectContext?.GetSubsystemByKind(SubsystemKind.b) as EmbeddedProjectSubsystem;
 
 		static string Format(ExtraMemoryDefinition mem) => string.Format("{0} 0x{1:X} 0x{2:X}", mem.Name, mem.Address, mem.Size);
 

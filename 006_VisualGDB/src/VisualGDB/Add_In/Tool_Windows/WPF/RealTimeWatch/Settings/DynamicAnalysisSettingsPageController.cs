@@ -53,7 +53,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 				iprj = icfg.Item;
 
 				newContext.UpdateRecords(LinkerSettings.RelocationSettings, null);
-				newContext.l(icfg.Item, null);
+				newContext.ApplyPendingChanges(icfg.Item, null);
 
 				fctx.MarkCompleted();
 			});
@@ -72,7 +72,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 			OneWayTransformRequested(this, delegate (IProjectConfigurationView icfg, ProjectContext3 newContext, CompletionFlag fctx)
 			{
 				newContext.UpdateRecords(LinkerSettings.RelocationSettings, null);
-				newContext.l(icfg.Item, null);
+				newContext.ApplyPendingChanges(icfg.Item, null);
 			});
 
 			MessageDialogs.ShowInfo("Project properties updated. Please build your project and reopen this window.");
@@ -81,7 +81,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch.Settings
 		void FixStackUsage(IProjectConfigurationView icfg, ProjectContext3 newContext, CompletionFlag fctx)
 		{
 			newContext.UpdateRecords(LinkerSettings.StackUsageSettings, null);
-			newContext.l(icfg.Item, null);
+			newContext.ApplyPendingChanges(icfg.Item, null);
 
 			MessageDialogs.ShowInfo("Project properties updated. Please build your project and reopen this window.");
 		}
