@@ -108,7 +108,7 @@ internal class EspIdfDebugSettings : ISessionController
 		}, true);
 		if (string.IsNullOrEmpty(gdbCommand.Command))
 			throw new Exception("Cannot find the gdb of the project's toolchain");
-		_Context.v(DebugTool.GDB, gdbCommand);
+		_Context.OnDebugToolLaunching(DebugTool.GDB, gdbCommand);
 		_GDB.LogInfo(gdbCommand.CommandLine);
 		var process = new AsyncCommandRunner(gdbCommand, _GDB, ProjectInfo2.FindAgentExecutable(false), _Method?.Method?.GenerateCtrlBreakInsteadOfCtrlC ?? false, _Context, false);
 		process.Start();

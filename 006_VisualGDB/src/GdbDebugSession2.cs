@@ -293,7 +293,7 @@ internal partial class GdbDebugSession2 : GdbSessionControllerBase
         CommandLineAction gdbserverFixed = CurrentSession.CommandTransformer.ExpandVariables(gdbServerCommand, true);
         ConfigureEnvironment(DebugTool.GDBServer, gdbserverFixed);
         if (CurrentSession != null)
-            CurrentSession.v(DebugTool.GDBServer, gdbserverFixed);
+            CurrentSession.OnDebugToolLaunching(DebugTool.GDBServer, gdbserverFixed);
 
         ITerminalSession gdbServerProcess;
         if (host == null || host.IsLocal)
@@ -423,7 +423,7 @@ internal partial class GdbDebugSession2 : GdbSessionControllerBase
         ConfigureEnvironment(DebugTool.GDB, gdbFixed);
         CurrentSession.Toolchain2?.AdjustCommandLineAction(gdbFixed, null);
         if (CurrentSession != null)
-            CurrentSession.v(DebugTool.GDB, gdbFixed);
+            CurrentSession.OnDebugToolLaunching(DebugTool.GDB, gdbFixed);
         CurrentDriver.LogInfo(gdbFixed.CommandLine);
         // gdb's host is chosen from the command's RemoteHost. An invalid host means gdb runs
         // locally. The default host reuses LocalConnection, and any other host gets its own

@@ -66,7 +66,7 @@ internal partial class ProjectContext4 : ProjectInfo2
     /// Reports that a debug tool is about to be launched with the given, fully expanded command
     /// line.
     /// </summary>
-    public void v(DebugTool tool, CommandLineAction command)
+    public void OnDebugToolLaunching(DebugTool tool, CommandLineAction command)
     {
         DebugToolLaunching?.Invoke(tool, command);
     }

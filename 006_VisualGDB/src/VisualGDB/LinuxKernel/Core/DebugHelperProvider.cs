@@ -74,7 +74,7 @@ namespace VisualGDB.LinuxKernel.Core
 				_GDB.ReplaceStopHandler(new GdbServerTargetStub());
 
 				CommandLineAction gdbCommand = _Context.CommandTransformer.ExpandVariables(BuildGdbCommand(), true);
-				_Context.v(DebugTool.GDB, gdbCommand);
+				_Context.OnDebugToolLaunching(DebugTool.GDB, gdbCommand);
 				_GDB.LogInfo(gdbCommand.CommandLine);
 				if (_GDBHost.IsLocal)
 				{
@@ -196,7 +196,7 @@ namespace VisualGDB.LinuxKernel.Core
 				if (string.IsNullOrEmpty(stubCommand?.Command))
 					return;
 				var command = _Context.CommandTransformer.ExpandVariables(stubCommand, true);
-				_Context.v(DebugTool.GDBServer, command);
+				_Context.OnDebugToolLaunching(DebugTool.GDBServer, command);
 				var host = _Context.GetRemoteHost(command.RemoteHost, true);
 				_Stub = host.OpenConsole(command, CommandFlags.EnableTerminalEmulation);
 				if (_Stub == null)
