@@ -443,8 +443,8 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
                 {
                     plan.c(FlatList, true);
                     if (((TargetEditState)dd).d == null)
-                        ((TargetEditState)dd).d = new ProjectModel.l();
-                    ((TargetEditState)dd).d.a.Add(new ProjectModel.g(ProjectModel.v.a, plan.i) { c = f.Select(t => t.s).ToArray() });
+                        ((TargetEditState)dd).d = new ProjectModel.SourceGroupEditList();
+                    ((TargetEditState)dd).d.Edits.Add(new ProjectModel.SourceGroupEdit(ProjectModel.SourceGroupEditKind.a, plan.i) { Files = f.Select(t => t.s).ToArray() });
                 }
             }
         }
@@ -484,18 +484,18 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
             EditableTarget groupTarget;
             au2 rs = GetSourceGroupEditor(c, out groupTarget);
             if (((TargetEditState)groupTarget).d == null)
-                ((TargetEditState)groupTarget).d = new ProjectModel.l();
+                ((TargetEditState)groupTarget).d = new ProjectModel.SourceGroupEditList();
             foreach (au2.b plan in rs.c)
             {
                 var files = plan.d;
                 if (files != null && files.Contains(prevTokenName))
                 {
                     plan.a(prevTokenName, k, true);
-                    ((TargetEditState)groupTarget).d.a.Add(new ProjectModel.g(ProjectModel.v.d, plan.i) { c = new string[] { r.f } });
+                    ((TargetEditState)groupTarget).d.Edits.Add(new ProjectModel.SourceGroupEdit(ProjectModel.SourceGroupEditKind.d, plan.i) { Files = new string[] { r.f } });
                     // A null new name means a delete, so only the removal from the group is
                     // recorded.
                     if (k != null)
-                        ((TargetEditState)groupTarget).d.a.Add(new ProjectModel.g(ProjectModel.v.a, plan.i) { c = new string[] { PathNames.k(r.f, k) } });
+                        ((TargetEditState)groupTarget).d.Edits.Add(new ProjectModel.SourceGroupEdit(ProjectModel.SourceGroupEditKind.a, plan.i) { Files = new string[] { PathNames.k(r.f, k) } });
                 }
             }
         }
@@ -1269,8 +1269,8 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
             a = f.b + "/" + k;
         e.e(a, true);
         if (((TargetEditState)dd).d == null)
-            ((TargetEditState)dd).d = new ProjectModel.l();
-        ((TargetEditState)dd).d.a.Add(new ProjectModel.g(ProjectModel.v.c, f?.b) { a = k });
+            ((TargetEditState)dd).d = new ProjectModel.SourceGroupEditList();
+        ((TargetEditState)dd).d.Edits.Add(new ProjectModel.SourceGroupEdit(ProjectModel.SourceGroupEditKind.c, f?.b) { NewName = k });
         a4.j5();
         return a;
     }
@@ -1283,7 +1283,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         EditableTarget dd;
         au2 src = GetSourceGroupEditor(p, out dd);
         if (((TargetEditState)dd).d == null)
-            ((TargetEditState)dd).d = new ProjectModel.l();
+            ((TargetEditState)dd).d = new ProjectModel.SourceGroupEditList();
 
         foreach (au2.b v in src.c)
         {
@@ -1306,7 +1306,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
                 ((e3<al2.i, wd>)v.g).h(this);
             }
         }
-        ((TargetEditState)dd).d.a.Add(new ProjectModel.g(ProjectModel.v.b, a) { a = k });
+        ((TargetEditState)dd).d.Edits.Add(new ProjectModel.SourceGroupEdit(ProjectModel.SourceGroupEditKind.b, a) { NewName = k });
     }
 
     public void AddFilesToSourceGroup(ProjectModel.BuildTarget c, cq1 p, wu[] f)
@@ -1314,7 +1314,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         EditableTarget dd;
         au2 e = GetSourceGroupEditor(c, out dd);
         if (((TargetEditState)dd).d == null)
-            ((TargetEditState)dd).d = new ProjectModel.l();
+            ((TargetEditState)dd).d = new ProjectModel.SourceGroupEditList();
 
         wm2[] toks = f.ArraySelect(file => new wm2(file.s, GetSourcePath(c, file, true)));
 
@@ -1322,9 +1322,9 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
         if (!item.hbb)
             throw new Exception("Could not find any source_group statements for " + p.Name);
         item.c(toks.Select(tok => tok.b ?? tok.ToString()), true);
-        ProjectModel.g command = new ProjectModel.g(ProjectModel.v.a, item.i);
-        command.c = toks.ArraySelect(u => u.ToString());
-        ((TargetEditState)dd).d.a.Add(command);
+        ProjectModel.SourceGroupEdit command = new ProjectModel.SourceGroupEdit(ProjectModel.SourceGroupEditKind.a, item.i);
+        command.Files = toks.ArraySelect(u => u.ToString());
+        ((TargetEditState)dd).d.Edits.Add(command);
 
         // A file belongs to one group at a time, so it is removed from every other group that
         // lists it.
@@ -1340,9 +1340,9 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
                     {
                         g.a(name, null, false);
                         removed = true;
-                        command = new ProjectModel.g(ProjectModel.v.d, g.i);
-                        command.c = new string[] { d.ToString() };
-                        ((TargetEditState)dd).d.a.Add(command);
+                        command = new ProjectModel.SourceGroupEdit(ProjectModel.SourceGroupEditKind.d, g.i);
+                        command.Files = new string[] { d.ToString() };
+                        ((TargetEditState)dd).d.Edits.Add(command);
                     }
                 }
                 if (removed)
@@ -1491,7 +1491,7 @@ internal partial class CMakeEditManager : kr<ProjectModel.BuildTarget, CMakeStat
             f = new HashSet<string>();
             a = new HashSet<string>();
             h = new Dictionary<string, ProjectModel.TargetReference>();
-            d = new ProjectModel.l();
+            d = new ProjectModel.SourceGroupEditList();
         }
     }
 

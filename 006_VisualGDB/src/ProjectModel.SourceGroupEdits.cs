@@ -5,15 +5,15 @@ internal partial class ProjectModel
 	/// <summary>
 	/// What a queued source-group edit does.
 	/// </summary>
-	public enum v
+	public enum SourceGroupEditKind
 	{
-		/// <summary>Adds the files (g.c) to the group.</summary>
+		/// <summary>Adds the files (SourceGroupEdit.Files) to the group.</summary>
 		a,
-		/// <summary>Renames the group to g.a, or deletes it when g.a is null.</summary>
+		/// <summary>Renames the group to SourceGroupEdit.NewName, or deletes it when SourceGroupEdit.NewName is null.</summary>
 		b,
-		/// <summary>Creates a group named g.a under the group.</summary>
+		/// <summary>Creates a group named SourceGroupEdit.NewName under the group.</summary>
 		c,
-		/// <summary>Removes the files (g.c) from the group.</summary>
+		/// <summary>Removes the files (SourceGroupEdit.Files) from the group.</summary>
 		d,
 	}
 
@@ -21,17 +21,17 @@ internal partial class ProjectModel
 	/// One source-group edit made through the project tree, kept so that the target's model can
 	/// be updated without reloading the CMake project.
 	/// </summary>
-	public class g
+	public class SourceGroupEdit
 	{
-		public readonly v Kind;
+		public readonly SourceGroupEditKind Kind;
 		/// <summary>The group path the edit applies to (the parent group for a new group).</summary>
 		public readonly string Group;
 		/// <summary>The new group name.</summary>
-		public string a;
+		public string NewName;
 		/// <summary>The files added or removed.</summary>
-		public string[] c;
+		public string[] Files;
 
-		public g(v kind, string group)
+		public SourceGroupEdit(SourceGroupEditKind kind, string group)
 		{
 			Kind = kind;
 			Group = group;
@@ -43,8 +43,8 @@ internal partial class ProjectModel
 	/// <summary>
 	/// The source-group edits queued for a target, in the order they were made.
 	/// </summary>
-	public class l
+	public class SourceGroupEditList
 	{
-		public readonly List<g> a = new List<g>();
+		public readonly List<SourceGroupEdit> Edits = new List<SourceGroupEdit>();
 	}
 }
