@@ -39,7 +39,7 @@ public static class ProjectSettingsLoader
 	}
 
 	/// <summary>Reads the settings file of the startup project (the same as LoadSettings).</summary>
-	public static VisualGDBProjectSettings2 i(ProjectSettingsFileInfo info)
+	public static VisualGDBProjectSettings2 LoadStartupProjectSettings(ProjectSettingsFileInfo info)
 	{
 		return Load(info, false);
 	}

@@ -62,7 +62,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 					throw new Exception("Could not find startup project: " + sln.GetStartupProjectName());
 
 				var psFile = startup.GetSettingsFile((IProjectConfigurationView)null);
-				var startupSettings = ProjectSettingsLoader.i(psFile);
+				var startupSettings = ProjectSettingsLoader.LoadStartupProjectSettings(psFile);
 				var linux = startupSettings.Project as LinuxProjectSubsystemSettings;
 				if (linux == null)
 					throw new Exception("Startup project is not a Linux project");
