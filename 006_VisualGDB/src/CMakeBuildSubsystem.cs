@@ -326,7 +326,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         CMakeBuildSystemDefinition.g(tempLocal, config.Toolchain2, config.ToolchainKind, config.DefaultRemoteHost?.Transport ?? default(TransportType), BuildSettings.CMakeSystemName, config.IsEmbeddedProject2, testFramework);
         File.WriteAllText(hashFile, toolchainHash);
         if (BspPriorityComparer.IsArmToolchain(config.Toolchain2))
-            RemoteUploader.a(config);
+            RemoteUploader.CheckToolchainHost(config);
         
         if (config.HasValidPrimaryHost)
         {

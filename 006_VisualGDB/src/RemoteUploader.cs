@@ -12,7 +12,7 @@ internal static class RemoteUploader
 	/// project that builds on a primary (remote) host other than the Linux subsystem cannot run them and
 	/// is stopped here with a plain message instead of a failing CMake run.
 	/// </summary>
-	public static void a(ProjectContext4 config)
+	public static void CheckToolchainHost(ProjectContext4 config)
 	{
 		if (config == null || !config.HasValidPrimaryHost)
 			return;
