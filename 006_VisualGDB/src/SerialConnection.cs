@@ -14,48 +14,48 @@ class SerialConnection : IContentSource, IDisposable
     /// <summary>
     /// The open port's stream; null while the port is closed.
     /// </summary>
-    public SerialPortStream g;
+    public SerialPortStream PortStream;
 
     /// <summary>
     /// Name of the port (COM3 and the like).
     /// </summary>
-    public string b;
+    public string PortName;
 
     public SerialConnection(Serial settings)
     {
         Settings = settings;
-        b = settings?.ComPortName;
+        PortName = settings?.ComPortName;
     }
 
     /// <summary>
     /// Used as the progress caption while connecting.
     /// </summary>
-    public string Name { get { return "Opening " + b + "..."; } }
+    public string Name { get { return "Opening " + PortName + "..."; } }
 
     public void Save(IStringFormatter formatter)
     {
         // The port name may hold variables of the project, which the formatter expands.
-        string portName = formatter?.Format(b) ?? b;
+        string portName = formatter?.Format(PortName) ?? PortName;
         var advanced = Settings?.AdvancedSettings ?? new Serial.AdvancedSerialPortSettings();
         var port = new SerialPort(portName, advanced.BaudRate, advanced.Parity, advanced.DataBits, advanced.StopBits) { Handshake = advanced.FlowControl };
-        g = new SerialPortStream(port);
-        b = portName;
+        PortStream = new SerialPortStream(port);
+        PortName = portName;
     }
 
     public void Close()
     {
-        g?.Dispose();
-        g = null;
+        PortStream?.Dispose();
+        PortStream = null;
     }
 
     public Stream Open()
     {
-        return g ?? throw new InvalidOperationException(b + " is not open");
+        return PortStream ?? throw new InvalidOperationException(PortName + " is not open");
     }
 
     public string ReadText(bool header)
     {
-        return b;
+        return PortName;
     }
 
     public void Dispose()

@@ -55,7 +55,7 @@ internal class TerminalConnection : IDisposable
 		get
 		{
 			SerialConnection serial = this.device as SerialConnection;
-			return serial != null ? serial.g : null;
+			return serial != null ? serial.PortStream : null;
 		}
 	}
 
@@ -261,7 +261,7 @@ internal class TerminalConnection : IDisposable
 			return true;
 		}
 		SerialConnection serial = this.device as SerialConnection;
-		return serial != null && serial.b == name;
+		return serial != null && serial.PortName == name;
 	}
 
 	private void OnConnecting()
