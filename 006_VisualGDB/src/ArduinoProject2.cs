@@ -454,9 +454,9 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					// The linker script can come as a separate argument ("-T", "x.ld") or glued to
 					// the flag ("-Tx.ld"). Both forms are stored in entry.e.
 					if (chunk == "-T")
-						entry.e = linkerCommandLine[i + 1].Trim(' ', '\"');
+						entry.LinkerScript = linkerCommandLine[i + 1].Trim(' ', '\"');
 					else if (chunk.StartsWith("-T"))
-						entry.e = chunk.Substring(2).Trim();
+						entry.LinkerScript = chunk.Substring(2).Trim();
 				}
 				if (targetFile == null)
 					targetFile = GetDefaultTargetFile();
@@ -541,7 +541,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				{
 					var core = CreateLibraryNode(data.Core, true);
 					entry.BuildGraph.Nodes[core.Output] = core;
-					entry.a = core;
+					entry.CoreNode = core;
 				}
 
 				foreach (var lib in data.Libraries.EnsureNotNull())
@@ -566,7 +566,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 						}
 					}
 				}
-				entry.h = !hasDebugInfo;
+				entry.NoDebugInfo = !hasDebugInfo;
 
 				try
 				{
@@ -1023,7 +1023,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			result.ProjectSpecificInfo = info;
 			if (result is IDELevelProjectInfoForDebugging withExecutable)
 				withExecutable.RawTerminalResetSequence = ArduinoProjectSubsystem.b(info);
-			result.KnownLinkerScript = new LinkerScriptInfo(prop.e, null);
+			result.KnownLinkerScript = new LinkerScriptInfo(prop.LinkerScript, null);
 		}
 	}
 
@@ -1212,7 +1212,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			if (!prop.OutdatedPackages.IsNullOrEmpty())
 				return new OutdatedPackagesBarModel(this, prop.OutdatedPackages);
 
-			if (prop.h)
+			if (prop.NoDebugInfo)
 				return new FixBuildSettingsBarModel(this);
 		}
 		return base.CreateSourceBarModel(a);

@@ -25,8 +25,8 @@ class SourcesFolderNode : ProjectItemNode2 {
         List<BuildRequest3> items = new List<BuildRequest3>();
         SourcesInfo sources = Item.RelatedTargetGroup as SourcesInfo;
         if (sources != null) {
-            if (sources.a != null)
-                items.Add(new LibraryItem(sources, sources.a, true));
+            if (sources.CoreNode != null)
+                items.Add(new LibraryItem(sources, sources.CoreNode, true));
 
             // Takes graph nodes whose Graph is a LibraryInfo with its IsCore flag clear, and sorts them
             // by name, with a null name sorting as an empty string.

@@ -15,11 +15,11 @@ class SourcesInfo : TargetGroup
     public string StatusText;
     public ArduinoDependencyCollection Dependencies;
     /// <summary>The linker script the sketch's link command names (-T); null when none.</summary>
-    public string e;
+    public string LinkerScript;
     /// <summary>The node of the Arduino core library; null when the model has no core.</summary>
-    public BuildGraph.BuildNode a;
+    public BuildGraph.BuildNode CoreNode;
     /// <summary>Set when no compile command of the sketch asks for debug information (-g...).</summary>
-    public bool h;
+    public bool NoDebugInfo;
 
     /// <summary>
     /// A null model still gets an empty BuildVariables dictionary, so lookups never hit a null
