@@ -16,7 +16,7 @@ internal partial class CMakeProject : IDebugLauncher
 	public override ProjectLoadStatus GetLoadStatus()
 	{
 		string name = Path.GetFileNameWithoutExtension(ProjectFilePath);
-		switch (_Status.c)
+		switch (_Status.ModelState)
 		{
 			case BuildMode.a:
 				return new ProjectLoadStatus(false, false, new BasicStatusMessage("Loading " + name + "...", -1.0));

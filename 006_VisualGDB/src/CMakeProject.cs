@@ -137,7 +137,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		// If the CMake session is already live and the reload is not forced, the link is asked to
 		// refresh in place instead of starting a new session.
-		if (_Status.c == BuildMode.e && _ServerLink != null && !force)
+		if (_Status.ModelState == BuildMode.e && _ServerLink != null && !force)
 		{
 			_ServerLink.RequestRefresh();
 			return;
@@ -194,7 +194,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		if (newState.HasValue)
 			_Status = newState.Value;
-		BuildMode mode = _Status.c;
+		BuildMode mode = _Status.ModelState;
 		CMakeServerProject.aka cache = CodeModelCache;
 		CMakeCodeModel codeModel = cache?.a;
 		codeModel?.DiscoverReferencesAndExtraOutputs(ProjectItemSettings.RedundantTargetMode);
@@ -502,7 +502,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		_TargetSettings = CMakeSettings.ProjectModeSettings.TargetSpecificSettings.EnsureNotNull().ToOverridingDictionary(s => s.TargetID ?? "", (IEqualityComparer<string>)null);
 		base.Configurations = ProjectBase.CreateConfigurationList<IFileSource>(CreateConfigurations());
 		_StatusReporter?.Write("Loaded " + ProjectSettings2.SavedFileName + ". Waiting for VS to set the active configuration...");
-		UpdateState(StatusMessage.a(BuildMode.a));
+		UpdateState(StatusMessage.FromMode(BuildMode.a));
 	}
 
 	protected virtual IFileSource[] CreateConfigurations()
@@ -591,7 +591,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	protected override void OnDisposeContext()
 	{
 		_ServerLink?.RequestRefresh();
-		if (_Status.c == BuildMode.b)
+		if (_Status.ModelState == BuildMode.b)
 			HostHelpers.TryBeginInvoke(() => Reload(false, false, 0), false);
 	}
 
@@ -601,7 +601,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			return false;
 
 		CMakeServerSession link = _ServerLink;
-		if (link == null || _Status.c != BuildMode.e)
+		if (link == null || _Status.ModelState != BuildMode.e)
 			return false;
 
 		// Waits at most 300 ms for the link. If it does not respond in that time, the project is
@@ -862,7 +862,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 			BuildPaths directories = ActiveContext.GetBuildSubsystemAs<CMakeBuildSubsystem>(false).CreateInvocation(ActiveContext, OptionFlags.ForceToolchainFileUpdate);
 			_BuildDirectoryInfo = directories;
-			UpdateState(StatusMessage.a(BuildMode.a));
+			UpdateState(StatusMessage.FromMode(BuildMode.a));
 			if (deleteBuildDirectory)
 			{
 				_StatusReporter?.Write("Deleting " + directories.BuildDirectory + "...");
@@ -989,7 +989,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		catch (Exception ex)
 		{
 			_LastError = ex;
-			UpdateState(StatusMessage.a(BuildMode.b));
+			UpdateState(StatusMessage.FromMode(BuildMode.b));
 		}
 	}
 
@@ -1058,7 +1058,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 	private void ReportError()
 	{
-		UpdateState(StatusMessage.a(BuildMode.b));
+		UpdateState(StatusMessage.FromMode(BuildMode.b));
 	}
 
 	public void Dispose2()
@@ -1068,7 +1068,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			_ServerLink.Dispose();
 			_ServerLink = null;
 		}
-		UpdateState(StatusMessage.a(BuildMode.b));
+		UpdateState(StatusMessage.FromMode(BuildMode.b));
 	}
 
 	private void DiscoverExtraHeaderFiles(CMakeCodeModel codeModel)
@@ -1206,7 +1206,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			catch (Exception updateError)
 			{
 				_LastError = updateError;
-				UpdateState(StatusMessage.a(BuildMode.b));
+				UpdateState(StatusMessage.FromMode(BuildMode.b));
 			}
 		}, false);
 	}
@@ -1384,7 +1384,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			CodeModelBuilderBase provider = null;
 			if (value?.a != null)
 				provider = new CodeModelSourceProvider(this, value.a, ActiveContext);
-			IntelliSense.Update(provider, !_Status.b);
+			IntelliSense.Update(provider, !_Status.IsFinal);
 		}
 	}
 
@@ -1548,7 +1548,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 	private bool ContinueWithConfiguration(ProjectContext4 context)
 	{
-		if (_Status.c == BuildMode.b)
+		if (_Status.ModelState == BuildMode.b)
 			return false;
 		_ServerLink?.Attach(null, true, context);
 		return true;
@@ -1956,7 +1956,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			if (files != null)
 				HostHelpers.TryBeginInvoke(() => g(files, states), false);
 			// The reattach mode is chosen by the status flag _Status.b.
-			return new CodeModelBuildResult { FilesByPath = flagsByFile, Files = flagSets, IsComplete = true, Toolchain = _Context?.Toolchain2, ReattachingMode = _Project._Status.b ? (ExistingFileReattachingMode)1 : (ExistingFileReattachingMode)0 };
+			return new CodeModelBuildResult { FilesByPath = flagsByFile, Files = flagSets, IsComplete = true, Toolchain = _Context?.Toolchain2, ReattachingMode = _Project._Status.IsFinal ? (ExistingFileReattachingMode)1 : (ExistingFileReattachingMode)0 };
 		}
 	}
 

@@ -95,15 +95,15 @@ internal class EspIdfTargetNode : StaticLibraryTargetNode, IEspressifTarget
 				switch ((CommandId)command)
 				{
 					case CommandId.Stop:
-						return project.LoadStatus.c == CMakeProject.BuildMode.a;
+						return project.LoadStatus.ModelState == CMakeProject.BuildMode.a;
 					case CommandId.Program:
 						return true;
 					case CommandId.Reconfigure:
 					case CommandId.StartDebugging:
-						return project.LoadStatus.c != CMakeProject.BuildMode.a;
+						return project.LoadStatus.ModelState != CMakeProject.BuildMode.a;
 					case CommandId.FullReconfigure:
 						// A full reconfigure needs Idle, which is stricter than not Running.
-						return project.LoadStatus.c == CMakeProject.BuildMode.e;
+						return project.LoadStatus.ModelState == CMakeProject.BuildMode.e;
 				}
 			}
 			else if (command is ItemCommand)

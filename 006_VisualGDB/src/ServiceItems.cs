@@ -184,14 +184,14 @@ internal class ConfigurationSelector : ProjectTreeNode
                         // StopBuild is available only in mode a, while Reload and StartDebugging
                         // are available in every other mode. Reconfigure requires mode b exactly,
                         // so a third mode would allow Reload and StartDebugging but not it.
-                        return project.LoadStatus.c == BuildMode.a;
+                        return project.LoadStatus.ModelState == BuildMode.a;
                     case CommandId.OpenLog:
                         return true;
                     case CommandId.Reload:
                     case CommandId.StartDebugging:
-                        return project.LoadStatus.c != BuildMode.a;
+                        return project.LoadStatus.ModelState != BuildMode.a;
                     case CommandId.Reconfigure:
-                        return project.LoadStatus.c == BuildMode.b;
+                        return project.LoadStatus.ModelState == BuildMode.b;
                     default:
                         // Returning null means this handler does not decide the command, as
                         // opposed to returning false.
