@@ -67,11 +67,11 @@ public partial class DebuggerSession : GdbSessionBase
         // is not called for it.
         if (HasQueuedContinue())
         {
-            stopWorkaround.StartWatch(this, record.h);
+            stopWorkaround.StartWatch(this, record.StoppedThreadId);
             return;
         }
 
-        stopWorkaround.OnStopped(this, record.h, record.c, stopEvent.Index);
+        stopWorkaround.OnStopped(this, record.StoppedThreadId, record.StopReason, stopEvent.Index);
     }
 
     public static string TrimAfterLastQuote(string text)

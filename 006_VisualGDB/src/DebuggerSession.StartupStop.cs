@@ -51,8 +51,8 @@ public partial class DebuggerSession : GdbSessionBase
                 return;
         }
 
-        StopRecord stopRecord = StopRecord.a(stopEvent.Thread.Id, GDBController.KnownStopReason.EntryPoint);
-        stopRecord.b = current;
+        StopRecord stopRecord = StopRecord.ForThread(stopEvent.Thread.Id, GDBController.KnownStopReason.EntryPoint);
+        stopRecord.StopBreakpoint = current;
         stopEvent.StopReason = GDBController.KnownStopReason.EntryPoint;
         this.SetPendingStop(stopRecord);
     }

@@ -389,9 +389,9 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 }
                 this.ReportStop(new StopRecord
                 {
-                    h = this.CurrentThreadId,
-                    c = GDBController.KnownStopReason.SignalReceived,
-                    e = message
+                    StoppedThreadId = this.CurrentThreadId,
+                    StopReason = GDBController.KnownStopReason.SignalReceived,
+                    Message = message
                 });
             }
             this.HandleAsyncRecord(line, true, TokenKind.Number, context, DateTime.Now);
@@ -469,9 +469,9 @@ public partial class GdbSession : ControllerBase, IDisposable {
             {
                 this.ReportStop(new StopRecord
                 {
-                    h = this.CurrentThreadId,
-                    c = GDBController.KnownStopReason.SignalReceived,
-                    e = "GDB has stopped without reporting a stop reason. Please check the GDB Session window for details."
+                    StoppedThreadId = this.CurrentThreadId,
+                    StopReason = GDBController.KnownStopReason.SignalReceived,
+                    Message = "GDB has stopped without reporting a stop reason. Please check the GDB Session window for details."
                 });
             }
             if (line.Contains("You may have requested too many hardware breakpoints"))
@@ -728,12 +728,12 @@ public partial class GdbSession : ControllerBase, IDisposable {
 
         StopRecord stop = new StopRecord
         {
-            g = record,
-            c = stopReason,
-            h = threadId,
-            e = message,
-            f = reason,
-            d = record.Results?.GetValueText("frame.func")
+            Record = record,
+            StopReason = stopReason,
+            StoppedThreadId = threadId,
+            Message = message,
+            ReasonText = reason,
+            FunctionName = record.Results?.GetValueText("frame.func")
         };
         this.ReportStop(stop);
     }
@@ -747,11 +747,11 @@ public partial class GdbSession : ControllerBase, IDisposable {
     }
 
     internal void ReportStop(StopRecord stop) {
-        this.CurrentFrameFunction = ((stop != null) ? stop.d : null);
+        this.CurrentFrameFunction = ((stop != null) ? stop.FunctionName : null);
 
         this.state.BeginStopAnalysis(stop);
-        StopEvent stopEvent = new StopEvent(stop.c, stop.g, ThreadId.FromId(stop.h), stopLockProvider, stop.b);
-        stopEvent.Index = stop.g?.Results?.GetIntOrDefault("bkptno", -1) ?? -1;
+        StopEvent stopEvent = new StopEvent(stop.StopReason, stop.Record, ThreadId.FromId(stop.StoppedThreadId), stopLockProvider, stop.StopBreakpoint);
+        stopEvent.Index = stop.Record?.Results?.GetIntOrDefault("bkptno", -1) ?? -1;
         this.PopulateStopInfo(stop, stopEvent);
         ExecutionState.ResumeRequest request = this.state.TakeNextStop();
         if (request == null) {
@@ -779,9 +779,9 @@ public partial class GdbSession : ControllerBase, IDisposable {
     private void FinishStop(StopRecord stop, bool force = false) {
         if (stop == null)
         {
-            stop = new StopRecord(){h = 1};
+            stop = new StopRecord(){StoppedThreadId = 1};
         }
-        if (stop.c == GDBController.KnownStopReason.EntryPoint)
+        if (stop.StopReason == GDBController.KnownStopReason.EntryPoint)
         {
             this.EntryPointReached = true;
         }
@@ -792,7 +792,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
         this.state.NoCommandReceived(out noCommandReceived);
         if (!noCommandReceived | force)
         {
-            if (stop.g != null && stop.g.Results == null)
+            if (stop.Record != null && stop.Record.Results == null)
             {
                 new Thread(() => this.ReportThreadInfoStop(stop)).Start();
                 return;
@@ -854,16 +854,16 @@ public partial class GdbSession : ControllerBase, IDisposable {
     private void ReportVirtualThreadStop(StopRecord stop) {
         ThreadPluginBase plugin = this.VirtualThreads;
         if (plugin != null) {
-            stop.h = plugin.GetCurrentThreadId();
-            this.virtualStopThreadId = new int?(stop.h);
+            stop.StoppedThreadId = plugin.GetCurrentThreadId();
+            this.virtualStopThreadId = new int?(stop.StoppedThreadId);
             lock (this.knownThreads)
             {
-                if (!this.knownThreads.ContainsKey(stop.h))
+                if (!this.knownThreads.ContainsKey(stop.StoppedThreadId))
                 {
-                    this.knownThreads[stop.h] = true;
+                    this.knownThreads[stop.StoppedThreadId] = true;
 
                     if (this.threadCreated != null) {
-                        threadCreated(this, stop.h, "i1");
+                        threadCreated(this, stop.StoppedThreadId, "i1");
                     }
                 }
             }
@@ -931,7 +931,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
 
         if (record != null && record.Results != null)
         {
-            stop.h = record.Results.GetIntOrDefault("current-thread-id", -1);
+            stop.StoppedThreadId = record.Results.GetIntOrDefault("current-thread-id", -1);
         }
 
         ManualResetEvent hiddenStep = Interlocked.Exchange<ManualResetEvent>(ref this.hiddenStepEvent, (ManualResetEvent)null);
@@ -964,10 +964,10 @@ public partial class GdbSession : ControllerBase, IDisposable {
             this.stopFinalizing(this, stopEvent);
         }
 
-        stop.c = stopEvent.StopReason;
-        stop.b = stopEvent.Context;
+        stop.StopReason = stopEvent.StopReason;
+        stop.StopBreakpoint = stopEvent.Context;
         if (stopEvent.Message != null) {
-            stop.e = stopEvent.Message;
+            stop.Message = stopEvent.Message;
         }
     }
 
@@ -1532,14 +1532,14 @@ public partial class GdbSession : ControllerBase, IDisposable {
     public void ReportForcedStop(StopRecord stop = null) {
         StopRecord record = stop;
         if (stop == null) {
-            record = StopRecord.a(this.CurrentThreadId, (GDBController.KnownStopReason)(this.breakInRequested ? 7 : 9));
+            record = StopRecord.ForThread(this.CurrentThreadId, (GDBController.KnownStopReason)(this.breakInRequested ? 7 : 9));
         }
         this.FinishStop(record, true);
         this.breakInRequested = false;
     }
     public void ReportEntryPoint() {
         if (this.hiddenStepEvent == null) {
-            this.PublishStop(StopRecord.a(this.CurrentThreadId, GDBController.KnownStopReason.EntryPoint));
+            this.PublishStop(StopRecord.ForThread(this.CurrentThreadId, GDBController.KnownStopReason.EntryPoint));
         }
 
         this.breakInRequested = false;
@@ -2556,8 +2556,8 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 {
                     request.StopRecord = new StopRecord
                     {
-                        h = 1,
-                        c = GDBController.KnownStopReason.Other
+                        StoppedThreadId = 1,
+                        StopReason = GDBController.KnownStopReason.Other
                     };
                 }
                 current = MainState.Stopped;

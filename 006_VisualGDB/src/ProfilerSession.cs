@@ -344,7 +344,7 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 		{
 			using (var gdbLock = operation.Begin(false))
 			{
-				gdbLock.GetStopInfo().e = "Real-time analysis has generated enough data to fill the transfer buffer.\nYou have selected to stop when this happens.\nYou can examine the captured data in the Real-time Watch window";
+				gdbLock.GetStopInfo().Message = "Real-time analysis has generated enough data to fill the transfer buffer.\nYou have selected to stop when this happens.\nYou can examine the captured data in the Real-time Watch window";
 			}
 		}
 	}

@@ -9,7 +9,7 @@ public class SignalFilter
 {
     public void FilterSignal(StopRecord record, ref StopReason reason)
     {
-        var signal = record?.g?.Results?.GetValueText("signal-name");
+        var signal = record?.Record?.Results?.GetValueText("signal-name");
         if (signal != null && RegularExpressionCollection.Instance.GDB.BreakpointSignal.IsMatch(signal))
             reason = new StopReason.Stopped(record.ThreadId);
     }

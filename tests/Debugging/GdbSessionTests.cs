@@ -80,27 +80,27 @@ namespace Core.Tests.Debugging
             string error;
             Assert.True(session.Run(out error), error);
             StopRecord first = NextStop();
-            Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, first.c);
-            Assert.Equal("main", first.d);
+            Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, first.StopReason);
+            Assert.Equal("main", first.FunctionName);
 
             // The first stop is the session's own breakpoint at main; it is deleted on resume and
             // later stops must still be reported.
             Assert.True(session.ResumeContinue(out error), error);
             StopRecord stop = NextStop();
-            Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.c);
-            Assert.Equal("twice", stop.d);
+            Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.StopReason);
+            Assert.Equal("twice", stop.FunctionName);
             // The stop event carries the number of the breakpoint hit (2), not the thread (1).
             lock (stopIndexes)
                 Assert.Equal(2, stopIndexes.Last());
 
             Assert.Equal("^done,value=\"21\"", session.ExecuteCommand("-data-evaluate-expression v").RawOutput);
-            MiSession.StackFrame2[] frames = session.GetThreadFrames(stop.h, false, false);
+            MiSession.StackFrame2[] frames = session.GetThreadFrames(stop.StoppedThreadId, false, false);
             Assert.Equal(new[] { "twice:3", "main:10" }, frames.Select(f => f.Function + ":" + f.Line));
             Assert.Equal(Path.Combine(dir, "demo.c"), frames[1].FullName);
 
             // Registers are read for the frame asked for: the caller's pc is its return site.
-            Assert.Equal(frames[0].Address, Pc(session.GetRegisterValues(stop.h, 0, 16)));
-            Assert.Equal(frames[1].Address, Pc(session.GetRegisterValues(stop.h, 1, 16)));
+            Assert.Equal(frames[0].Address, Pc(session.GetRegisterValues(stop.StoppedThreadId, 0, 16)));
+            Assert.Equal(frames[1].Address, Pc(session.GetRegisterValues(stop.StoppedThreadId, 1, 16)));
 
             session.Shutdown();
             lock (output)
@@ -168,10 +168,10 @@ namespace Core.Tests.Debugging
                 StopRecord stop = NextStop();
                 Assert.True(session.ExecuteCommand("-gdb-set stop-on-solib-events 1").Succeeded);
 
-                Assert.True(session.ExecuteStep(MiSession.StepKind2.Next, stop.h, false, out error), error);
+                Assert.True(session.ExecuteStep(MiSession.StepKind2.Next, stop.StoppedThreadId, false, out error), error);
                 stop = NextStop();
-                Assert.Equal("main", stop.d);
-                Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.c);
+                Assert.Equal("main", stop.FunctionName);
+                Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.StopReason);
                 Assert.DoesNotContain("bkpt=", session.ExecuteCommand("-break-list").RawOutput);
                 session.Shutdown();
             }
@@ -199,10 +199,10 @@ namespace Core.Tests.Debugging
                     string error;
                     Assert.True(session.Attach(target.Id, out error, true), error);
                     StopRecord stop = NextStop();
-                    Assert.Equal("tick", stop.d);
+                    Assert.Equal("tick", stop.FunctionName);
 
                     MiSession.ThreadInfo thread = Assert.Single(((MiSession)session).GetThreads());
-                    Assert.Equal(stop.h, thread.Id);
+                    Assert.Equal(stop.StoppedThreadId, thread.Id);
                     Assert.Equal("tick", thread.Location);
 
                     Assert.True(session.ExecuteCommand("-gdb-set var go=1").Succeeded);

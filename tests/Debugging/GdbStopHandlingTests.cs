@@ -32,9 +32,9 @@ namespace Core.Tests.Debugging
 
             gdb.Feed(record);
             StopRecord stop = Assert.Single(stops);
-            Assert.Equal(reason, stop.c);
-            Assert.Equal(message, stop.e);
-            Assert.Equal(thread, stop.h);
+            Assert.Equal(reason, stop.StopReason);
+            Assert.Equal(message, stop.Message);
+            Assert.Equal(thread, stop.StoppedThreadId);
             Assert.False(gdb.Session.IsTargetRunning);
         }
 
@@ -50,8 +50,8 @@ namespace Core.Tests.Debugging
             gdb.Feed("^error,msg=\"Command aborted.\"");
 
             StopRecord stop = Assert.Single(stops);
-            Assert.Equal(Reason.SignalReceived, stop.c);
-            Assert.Equal(message, stop.e);
+            Assert.Equal(Reason.SignalReceived, stop.StopReason);
+            Assert.Equal(message, stop.Message);
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace Core.Tests.Debugging
         {
             var stops = new List<StopRecord>();
             StartRunning(stops, "^error,msg=\"The program is not being run.\"");
-            Assert.Equal(Reason.Other, Assert.Single(stops).c);
+            Assert.Equal(Reason.Other, Assert.Single(stops).StopReason);
         }
 
         [Fact]

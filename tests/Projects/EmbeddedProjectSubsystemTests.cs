@@ -117,12 +117,12 @@ namespace Core.Tests.Projects
                         session.Reset();
                         StopRecord stop;
                         Assert.True(stops.TryTake(out stop, 20000), "no stop reported");
-                        Assert.Equal("main", stop.d);
+                        Assert.Equal("main", stop.FunctionName);
                         string error;
                         Assert.True(session.Current.ResumeContinue(out error), error);
                         Assert.True(stops.TryTake(out stop, 20000), "no stop reported");
-                        Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.c);
-                        Assert.Equal("twice", stop.d);
+                        Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.StopReason);
+                        Assert.Equal("twice", stop.FunctionName);
                         session.Current.Shutdown();
                     }
                 }

@@ -75,11 +75,11 @@ namespace Core.Tests.Projects
                 Assert.True(session.Current.Run(out error), error);
                 StopRecord stop;
                 Assert.True(stops.TryTake(out stop, 20000), "no stop reported");
-                Assert.Equal("main", stop.d);
+                Assert.Equal("main", stop.FunctionName);
                 Assert.True(session.Current.ResumeContinue(out error), error);
                 Assert.True(stops.TryTake(out stop, 20000), "no stop reported");
-                Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.c);
-                Assert.Equal("twice", stop.d);
+                Assert.Equal(global::GDBController.KnownStopReason.Breakpoint, stop.StopReason);
+                Assert.Equal("twice", stop.FunctionName);
                 session.Current.Shutdown();
             }
         }
