@@ -179,6 +179,6 @@ public static class TaskFactory
 		/// <summary>
 		/// Converts the typed outcome to an object outcome by copying its two fields.
 		/// </summary>
-		IDisposable MeldeTia.Tasks.ITaskWithProgress.WhenDone(Action<TaskOutcome<object>> callback, System.Windows.Threading.Dispatcher dispatcher) => this.Subscribe(result => callback(new TaskOutcome<object>() { b = result.b, a = result.a }), dispatcher);
+		IDisposable MeldeTia.Tasks.ITaskWithProgress.WhenDone(Action<TaskOutcome<object>> callback, System.Windows.Threading.Dispatcher dispatcher) => this.Subscribe(result => callback(new TaskOutcome<object>() { Error = result.Error, Result = result.Result }), dispatcher);
 	}
 }

@@ -1,22 +1,22 @@
 using System;
 
 /// <summary>
-/// What a finished task produced: its result in a, or in b the exception that stopped its worker.
+/// What a finished task produced: its result in Result, or in Error the exception that stopped its worker.
 /// </summary>
 public struct TaskOutcome<ResultType>
 {
-	public ResultType a;
-	public Exception b;
+	public ResultType Result;
+	public Exception Error;
 
 	public TaskOutcome(ResultType result)
 	{
-		a = result;
-		b = null;
+		Result = result;
+		Error = null;
 	}
 
 	public TaskOutcome(Exception error)
 	{
-		a = default(ResultType);
-		b = error;
+		Result = default(ResultType);
+		Error = error;
 	}
 }
