@@ -1493,7 +1493,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			{
 				// The progress value arrives as a percentage and is scaled to 0..1, e.g. [42.5]
 				// becomes 0.425.
-				info = new TransformState { d = true, c = progress / 100d, a = true };
+				info = new TransformState { HasProgress = true, Progress = progress / 100d, SkipLine = true };
 				return;
 			}
 

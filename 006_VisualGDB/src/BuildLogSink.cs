@@ -186,22 +186,22 @@ internal class BuildLogSink : IProjectBuildSink, IBuildOutputSink, IDisposable
 					if (line == null)
 						break;
 				}
-				if (progress.d)
+				if (progress.HasProgress)
 				{
 					HostHelpers.TryPostToDispatcher(() =>
 					{
-						if (progress.c >= 0)
+						if (progress.Progress >= 0)
 						{
 							// The value is scaled by 1000 against a maximum of 1000, so 0.25 shows
 							// as 250 of 1000. Negative values post nothing.
-							HostHelpers.AppServices.ProjectRegistry.SetStatusText(progress.b ?? "Building...", (int)(progress.c * 1000), 1000);
+							HostHelpers.AppServices.ProjectRegistry.SetStatusText(progress.ProgressText ?? "Building...", (int)(progress.Progress * 1000), 1000);
 							// Set on the dispatcher. Dispose clears the progress display only when
 							// this ran.
 							progressShown = true;
 						}
 					});
 
-					if (progress.a || line == null)
+					if (progress.SkipLine || line == null)
 						return;
 				}
 				if (line == null)
