@@ -7,9 +7,8 @@ using System.Windows.Forms;
 /// <summary>
 /// The drop-down list of suggestions under a text box (or another IWindowHost). It shows the
 /// items of a suggestion list with their images, narrows them to those starting with the typed
-/// word (k), and hands the item the user picks back to the host through ProcessKey. Keys typed
+/// word (FilterItems), and hands the item the user picks back to the host through ProcessKey. Keys typed
 /// while the list has the focus go on to the host, so typing is not interrupted.
-/// The one-letter members are the names the text box and the controller use.
 /// </summary>
 public class SuggestionPopup : Form
 {
@@ -33,7 +32,7 @@ public class SuggestionPopup : Form
 
 	/// <summary>
 	/// A list over a suggestion source, narrowed to the words that start with text (all words when
-	/// text is null); k narrows it again as the user types.
+	/// text is null); FilterItems narrows it again as the user types.
 	/// </summary>
 	public SuggestionPopup(SuggestionSource source, string text, IWindowHost host, bool closeOnPick)
 		: this(host, closeOnPick)
@@ -68,14 +67,14 @@ public class SuggestionPopup : Form
 	}
 
 	/// <summary>The list's background color; the default window color when not set.</summary>
-	public Color b
+	public Color ListBackColor
 	{
 		get => _List.BackColor;
 		set => _List.BackColor = value.IsEmpty ? SystemColors.Window : value;
 	}
 
 	/// <summary>True while the list is shown.</summary>
-	public bool f => Visible;
+	public bool IsShown => Visible;
 
 	protected override bool ShowWithoutActivation => true;
 
@@ -109,7 +108,7 @@ public class SuggestionPopup : Form
 	}
 
 	/// <summary>Hides the list.</summary>
-	public void e()
+	public void HideList()
 	{
 		if (Visible)
 			Hide();
@@ -119,7 +118,7 @@ public class SuggestionPopup : Form
 	/// Shows the list under the host, or above it when there is no room below. With focus set
 	/// the list takes the keyboard; otherwise the host keeps it.
 	/// </summary>
-	public void o(bool focus)
+	public void ShowList(bool focus)
 	{
 		Rectangle anchor = _Host.Bounds;
 		int width = Math.Max(anchor.Width, 200);
@@ -146,22 +145,22 @@ public class SuggestionPopup : Form
 	/// Narrows the list to the items starting with text and selects the first. When nothing
 	/// matches, the list is hidden, unless keepOpen is set.
 	/// </summary>
-	public void k(string text, bool keepOpen)
+	public void FilterItems(string text, bool keepOpen)
 	{
 		if (_Source != null)
 			SetList(_Source.CreateList(null));
 		ApplyFilter(text);
 		if (_List.Items.Count == 0 && !keepOpen)
-			e();
+			HideList();
 		else if (Visible)
-			o(false);
+			ShowList(false);
 	}
 
 	/// <summary>
 	/// Completes a partial word: the one matching word, or else the longest start that all the
 	/// matching words share. Returns null when no word matches or nothing would be added.
 	/// </summary>
-	public string l(string prefix)
+	public string CompleteWord(string prefix)
 	{
 		prefix = prefix ?? "";
 		var names = _AllItems.Select(i => i.Name).Where(n => n != null && n.StartsWith(prefix, StringComparison.Ordinal)).ToArray();
@@ -182,7 +181,7 @@ public class SuggestionPopup : Form
 	}
 
 	/// <summary>Reloads the items from the suggestion list and redraws them.</summary>
-	public void m()
+	public void Reload()
 	{
 		SetList(_Source != null ? _Source.CreateList(null) : _Suggestions);
 		_List.Invalidate();
@@ -193,7 +192,7 @@ public class SuggestionPopup : Form
 		if (!(_List.SelectedItem is IProjectInfo item))
 			return;
 		if (_CloseOnPick)
-			e();
+			HideList();
 		_Host.ProcessKey(item, key);
 	}
 
@@ -207,7 +206,7 @@ public class SuggestionPopup : Form
 				args.Handled = true;
 				return;
 			case Keys.Escape:
-				e();
+				HideList();
 				_Host.HostControl?.Focus();
 				args.Handled = true;
 				return;

@@ -141,9 +141,9 @@ public class AutoCompleteTextBox: TextBox, IWindowHost
             currentSuggestion = null;
             HidePopups(); 
 
-            if (popup != null && popup.f) 
+            if (popup != null && popup.IsShown) 
             {
-                popup.e();
+                popup.HideList();
             }
             if (hintPopup.Visible) 
             {
@@ -156,7 +156,7 @@ public class AutoCompleteTextBox: TextBox, IWindowHost
         bool suppressPopup = false;
         // While ProcessKey is writing a chosen word, or when auto-show is off and no list is
         // already open, the text change must not open or refresh the suggestion list.
-        if (isCompleting || (!autoShowPopup && (popup == null || !popup.f)))
+        if (isCompleting || (!autoShowPopup && (popup == null || !popup.IsShown)))
         {
             suppressPopup = true;
         }
@@ -174,7 +174,7 @@ public class AutoCompleteTextBox: TextBox, IWindowHost
                 currentSuggestion = suggestions.Get(word);
                 if (popup != null && !suppressPopup) 
                 {
-                    popup.e();
+                    popup.HideList();
                 }
                 if (showListOnChange)
                 {
@@ -268,7 +268,7 @@ public class AutoCompleteTextBox: TextBox, IWindowHost
             {
                 if (popup != null && tabCompletes && currentSuggestion == null) 
                 {
-                    String completion = popup.l(CurrentWord);
+                    String completion = popup.CompleteWord(CurrentWord);
                     if (completion != null) 
                     {
                         CurrentWord = completion;
@@ -307,8 +307,8 @@ public class AutoCompleteTextBox: TextBox, IWindowHost
         }
         if (popup != null)
         {
-            popup.o(false);
-            popup.k(CurrentWord, false);
+            popup.ShowList(false);
+            popup.FilterItems(CurrentWord, false);
         }
     }
 
@@ -446,13 +446,13 @@ public class AutoCompleteController
     {
         if (popup != null)
         {
-            popup.e();
+            popup.HideList();
         }
         popup = new SuggestionPopup(list, this.host, flag);
-        popup.b = PopupColor;
+        popup.ListBackColor = PopupColor;
         if (popup != null)
         {
-            popup.o(focus);
+            popup.ShowList(focus);
         }
     }
 
@@ -460,7 +460,7 @@ public class AutoCompleteController
     {
         if (popup != null)
         {
-            popup.e();
+            popup.HideList();
         }
     }
 
@@ -468,7 +468,7 @@ public class AutoCompleteController
     {
         get
         {
-            return (popup != null) && popup.f;
+            return (popup != null) && popup.IsShown;
         }
     }
     
@@ -476,7 +476,7 @@ public class AutoCompleteController
     {
         if (popup != null && text != null)
         {
-            popup.k(text, flag);
+            popup.FilterItems(text, flag);
         }
     }
 
@@ -486,7 +486,7 @@ public class AutoCompleteController
         {
             return;
         }
-        popup.m();
+        popup.Reload();
     }
 }
 
