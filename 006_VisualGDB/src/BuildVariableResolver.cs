@@ -92,8 +92,8 @@ internal class BuildVariableResolver : VariableManager, IStringTransformer
 		SetVariable("VISUALKERNEL_DIR", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
 		// For example, with 8 hardware threads the value is "-j8".
 		SetVariable("LocalMultiThreadedBuildFlags", "-j" + s_ProcessorCount.ToString());
-		SetVariable(VariableManager.m, "$(VISUALKERNEL_DIR)\\lldb-mi.exe");
-		SetProviderVariable(VariableManager.f1, context => AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Default, context.IsEnvironmentScoped ? AppDirectories.ArduinoToolIds.LocateOnly : AppDirectories.ArduinoToolIds.InstallIfMissing), false);
+		SetVariable(VariableManager.LldbMiVariable, "$(VISUALKERNEL_DIR)\\lldb-mi.exe");
+		SetProviderVariable(VariableManager.CMakePathVariable, context => AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Default, context.IsEnvironmentScoped ? AppDirectories.ArduinoToolIds.LocateOnly : AppDirectories.ArduinoToolIds.InstallIfMissing), false);
 
 		string arduinoDir = ArduinoSettingsProvider.GetGlobalSettings()?.IDEDirectory;
 		// Falls back to the bundled Arduino folder when no IDE directory is configured or the

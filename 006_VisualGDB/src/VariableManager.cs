@@ -14,12 +14,12 @@ public abstract class VariableManager : IStringFormatter
     /// <summary>
     /// Name of the variable that holds the path of the LLDB machine interface tool.
     /// </summary>
-    public const string m = "LLDB_MI";
+    public const string LldbMiVariable = "LLDB_MI";
 
     /// <summary>
     /// Name of the variable that holds the path of cmake.exe; wizards store it as the CMake command.
     /// </summary>
-    public const string f1 = "DRAVIDOR_CMAKE_PATH";
+    public const string CMakePathVariable = "DRAVIDOR_CMAKE_PATH";
 
     /// <summary>
     /// Variables that are also exported to the environment of the build tools.
