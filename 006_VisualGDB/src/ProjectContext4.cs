@@ -221,7 +221,7 @@ internal partial class ProjectContext4 : ProjectInfo2
             if (BuildInfo?.ProjectSpecificInfo is VisualGDB.Backend.Subsystems.ExternalEmbeddedSpecificIDEInfo externalInfo && externalInfo.ToolchainBinaryDir != null &&
                  externalInfo.ToolchainPrefix != null)
             {
-                LoadedToolchain toolchain = HostHelpers.BspManager.ToolchainProviders.m(externalInfo);
+                LoadedToolchain toolchain = HostHelpers.BspManager.ToolchainProviders.GetExternalToolchain(externalInfo);
                 if (toolchain != null)
                     Toolchain2 = new ManagedToolchain(toolchain);
             }

@@ -209,7 +209,7 @@ namespace VisualGDB.Backend.NewToolchainEngine
 		/// one, else a definition built from the gcc and gdb found there. Null when the folder
 		/// has no gcc with that prefix.
 		/// </summary>
-		public LoadedToolchain m(ExternalEmbeddedSpecificIDEInfo info)
+		public LoadedToolchain GetExternalToolchain(ExternalEmbeddedSpecificIDEInfo info)
 		{
 			if (info?.ToolchainBinaryDir == null || info.ToolchainPrefix == null)
 				return null;
