@@ -73,7 +73,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             /// when both come from the same kind of provider and the page accepts the new context,
             /// so a rebuilt list does not make its pages again.
             /// </summary>
-            public void a(ConfigExporter oldPage, ProjectContext3 settings, ComponentPair context)
+            public void TakeOverPage(ConfigExporter oldPage, ProjectContext3 settings, ComponentPair context)
             {
                 if (oldPage?.projectBackend == null || projectBackend != null)
                     return;

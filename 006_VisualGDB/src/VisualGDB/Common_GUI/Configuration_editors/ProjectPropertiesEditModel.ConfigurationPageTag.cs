@@ -22,17 +22,17 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 /// <summary>
                 /// The kind of subsystem the page belongs to.
                 /// </summary>
-                public SubsystemKind i;
+                public SubsystemKind Kind;
 
                 /// <summary>
                 /// Applies what the page leaves pending; null when the subsystem keeps no such state.
                 /// </summary>
-                public IStateHolder g;
+                public IStateHolder StateHolder;
 
                 /// <summary>
                 /// The subsystem's factory, which makes its settings when the project has none yet.
                 /// </summary>
-                public IValueConverter2 h;
+                public IValueConverter2 Factory;
 
                 public ConfigurationPageTag(ProjectContext3.PendingChangeSet pending, AlternateDebuggerSetup debugSetup)
                 {
@@ -42,18 +42,18 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
                 object GetSettings(VisualGDBProjectSettings2 s)
                 {
-                    switch (i)
+                    switch (Kind)
                     {
                         case SubsystemKind.a:
-                            return s.Build ?? (s.Build = h?.Convert(null) as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsBase);
+                            return s.Build ?? (s.Build = Factory?.Convert(null) as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsBase);
                         case SubsystemKind.b:
-                            return s.Project ?? (s.Project = h?.Convert(null) as VisualGDB.Backend.Subsystems.ProjectSubsystemSettingsBase);
+                            return s.Project ?? (s.Project = Factory?.Convert(null) as VisualGDB.Backend.Subsystems.ProjectSubsystemSettingsBase);
                         case SubsystemKind.c:
                             if (_DebugSetup != null)
-                                return _DebugSetup.DebugSettings ?? (_DebugSetup.DebugSettings = h?.Convert(null) as VisualGDB.Backend.Subsystems.DebugSubsystemSettingsBase);
-                            return s.Debug ?? (s.Debug = h?.Convert(null) as VisualGDB.Backend.Subsystems.DebugSubsystemSettingsBase);
+                                return _DebugSetup.DebugSettings ?? (_DebugSetup.DebugSettings = Factory?.Convert(null) as VisualGDB.Backend.Subsystems.DebugSubsystemSettingsBase);
+                            return s.Debug ?? (s.Debug = Factory?.Convert(null) as VisualGDB.Backend.Subsystems.DebugSubsystemSettingsBase);
                         default:
-                            throw new ArgumentOutOfRangeException(nameof(i));
+                            throw new ArgumentOutOfRangeException(nameof(Kind));
                     }
                 }
 
@@ -63,7 +63,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     {
                         if (_Pending == null)
                             return null;
-                        switch (i)
+                        switch (Kind)
                         {
                             case SubsystemKind.a:
                                 return _Pending.Payload;
@@ -77,7 +77,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     {
                         if (_Pending == null)
                             return;
-                        switch (i)
+                        switch (Kind)
                         {
                             case SubsystemKind.a:
                                 _Pending.Payload = value;
@@ -112,7 +112,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     object created = result.PendingChanges.FirstOrDefault(o => o != earlier);
                     if (created != null)
                     {
-                        if (g == null)
+                        if (StateHolder == null)
                             throw new Exception("The " + Text + " page made changes that its subsystem cannot apply");
                         PendingState = created;
                     }

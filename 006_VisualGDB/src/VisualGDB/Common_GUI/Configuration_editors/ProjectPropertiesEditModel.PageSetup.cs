@@ -62,7 +62,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 {
                     var oldPage = pages[i] as ConfigExporter;
                     using (oldPage)
-                        page.a(oldPage, currentSettings, Context);
+                        page.TakeOverPage(oldPage, currentSettings, Context);
 
                     // The swap happens inside the scope returned for the old and new pages, so
                     // whatever that scope tracks covers the replacement.
@@ -192,7 +192,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             private string pageTitle;
             private PropertyChangedEventHandler propertyChangedHandler;
 
-            private IEnumerable<string> Lines { get { return new PropertyPageEnumerator(-2) { g = this }; } }
+            private IEnumerable<string> Lines { get { return new PropertyPageEnumerator(-2) { Page = this }; } }
 
             public abstract void Import(ProjectContext4 pc, VisualGDBProjectSettings2 s);
             public abstract ExportedConfig Export(ProjectContext4 pc, VisualGDBProjectSettings2 s);

@@ -14,14 +14,14 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             /// <summary>
             /// The text lines a page shows, for searching the pages: the page title, then the
             /// captions, labels and headings of its controls (a page not made yet gives only its
-            /// title). g is the page; each enumeration walks the page as it is at that time.
+            /// title). Page is the page; each enumeration walks the page as it is at that time.
             /// </summary>
             private class PropertyPageEnumerator : IEnumerable<string>
             {
                 /// <summary>
                 /// The page whose lines are listed.
                 /// </summary>
-                public ConfigExporter g;
+                public ConfigExporter Page;
 
                 /// <summary>
                 /// state is -2 for a sequence that is not being enumerated yet (the only state a new
@@ -35,7 +35,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
                 public IEnumerator<string> GetEnumerator()
                 {
-                    var page = g;
+                    var page = Page;
                     if (page == null)
                         yield break;
                     if (!string.IsNullOrEmpty(page.Text))

@@ -85,7 +85,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 propertyPages.Apply(collector);
 
                 foreach (IPropertyPageProvider2 wellKnownPage in collector)
-                    rv.Add(new ConfigExporter.ConfigurationPageTag(settings.PendingChanges, debugSetup) { i = s, g = state, h = converter, pageSettings = wellKnownPage });
+                    rv.Add(new ConfigExporter.ConfigurationPageTag(settings.PendingChanges, debugSetup) { Kind = s, StateHolder = state, Factory = converter, pageSettings = wellKnownPage });
             }
 
             if (FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
