@@ -16,7 +16,7 @@ internal class CMakeProjectPropertiesEditModel : VisualGDB.Common_GUI.Configurat
 	/// <summary>
 	/// Clones keep the close request w1 and are flagged as clones.
 	/// </summary>
-	protected override VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel CreateModelForClonedConfiguration(IProjectConfigurationView configuration) => new CMakeProjectPropertiesEditModel(configuration, true, w1);
+	protected override VisualGDB.Common_GUI.Configuration_editors.ProjectPropertiesEditModel CreateModelForClonedConfiguration(IProjectConfigurationView configuration) => new CMakeProjectPropertiesEditModel(configuration, true, windowCloseRequest);
 	/// <summary>
 	/// Throws for any configuration whose item is not a CMakeProject or whose c1 is null.
 	/// </summary>

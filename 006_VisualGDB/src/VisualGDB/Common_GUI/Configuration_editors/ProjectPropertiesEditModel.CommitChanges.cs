@@ -98,7 +98,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 if (currentSettings != null)
                 {
                     PageSelector selector = new PageSelector();
-                    selector.b = selectedPageItem?.Text;
+                    selector.Title = selectedPageItem?.Text;
                     if (rebuildPages)
                     {
                         using (EditScope scope = new EditScope(this))
@@ -106,7 +106,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     }
                     // Restores the previously selected page by its text, or the first page when it
                     // no longer exists.
-                    SelectedPage = pages.FirstOrDefault<IOnDemandPropertyPage>(selector.a) ?? pages[0];
+                    SelectedPage = pages.FirstOrDefault<IOnDemandPropertyPage>(selector.Matches) ?? pages[0];
                 }
             }
 

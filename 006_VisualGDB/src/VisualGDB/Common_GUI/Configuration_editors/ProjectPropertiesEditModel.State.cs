@@ -15,7 +15,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
         /// Lets a page close the properties window and run an action on the project; clones of
         /// this model keep it.
         /// </summary>
-        protected readonly IWindowCloseRequest w1;
+        protected readonly IWindowCloseRequest windowCloseRequest;
 
         /// <summary>
         /// The model edits a configuration made as a copy of another one.
@@ -66,7 +66,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
         {
             project = configuration ?? throw new ArgumentNullException(nameof(configuration));
             this.isClone = isClone;
-            w1 = closeRequest;
+            windowCloseRequest = closeRequest;
             this.debuggerSetup = debuggerSetup;
             currentSettings = previousSettings;
             editContext = LookupSettingsFile(configuration);
@@ -115,13 +115,13 @@ namespace VisualGDB.Common_GUI.Configuration_editors
         }
 
         /// <summary>
-        /// Finds the page whose title is b (the page selected before the list was rebuilt).
+        /// Finds the page whose title is Title (the page selected before the list was rebuilt).
         /// </summary>
         private class PageSelector
         {
-            public string b;
+            public string Title;
 
-            public bool a(IOnDemandPropertyPage page) => page != null && page.Text == b;
+            public bool Matches(IOnDemandPropertyPage page) => page != null && page.Text == Title;
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
         /// </summary>
         protected virtual ProjectPropertiesEditModel CreateModelForClonedConfiguration(IProjectConfigurationView configuration)
         {
-            return new ProjectPropertiesEditModel(configuration, true, w1, debuggerSetup, null);
+            return new ProjectPropertiesEditModel(configuration, true, windowCloseRequest, debuggerSetup, null);
         }
     }
 }
