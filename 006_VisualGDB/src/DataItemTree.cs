@@ -212,7 +212,7 @@ public class DataItemTree
 
             public ScalarDataItem(DataItemTree context, DataType type, string name, ViewOptions flags, SchemaFactory ax, int fixedSize, ScalarVariableType primitive) : base(context, type, name, flags, ax)
             {
-                this.Views = context.valueProvider.h(fixedSize, primitive);
+                this.Views = context.valueProvider.GetScalarViews(fixedSize, primitive);
                 this.owner = new ValueStorage.FixedSizeVariableType(fixedSize);
             }
 
@@ -225,7 +225,7 @@ public class DataItemTree
 
             public EmptyPointerItem(DataItemTree context, DataType type, string name, ViewOptions flags, SchemaFactory ax) : base(context, type, name, flags, ax)
             {
-                this.SelectedView = context.valueProvider.a;
+                this.SelectedView = context.valueProvider.StringView;
                 this.owner = new ValueStorage.RawBlock(-1);
             }
 
@@ -373,7 +373,7 @@ public class DataItemTree
                 if (this.IsInnermostDimension)
                     if (itemType is DataType.c c && c.i == 1)
                     {
-                        Views = new ITraceableDataItemView[] { new SharedSizeView(elementCount), new PerItemView(elementCount), Owner2.valueProvider.a };
+                        Views = new ITraceableDataItemView[] { new SharedSizeView(elementCount), new PerItemView(elementCount), Owner2.valueProvider.StringView };
                         ViewPersistenceKey = "com.dravidor.string.array";
                         return;
                     }
@@ -396,7 +396,7 @@ public class DataItemTree
                     // Under the string view the array is recorded as one block of arrayInfo.a
                     // times arrayInfo.e bytes instead of as children, which is also why
                     // CreateChildren returns null for this view.
-                    if (SelectedView is ValueProvider.d)
+                    if (SelectedView is ValueProvider.StringValueView)
                         return new ValueStorage.RawBlock(arrayInfo.a * arrayInfo.e);
                     else
                         return base.Owner;
@@ -411,7 +411,7 @@ public class DataItemTree
                 // childrenLoaded.
                 var subrange = arrayType.b(arrayInfo.c);
                 ValueLocation dec(ITraceItemResolver _) => new ValueLocation.FixedRun(arrayInfo.e, subrange.d);
-                if (SelectedView is ValueProvider.d)
+                if (SelectedView is ValueProvider.StringValueView)
                 {
                     return null;
                 }
@@ -596,7 +596,7 @@ public class DataItemTree
                 this.targetType = dest;
                 if (dest is DataType.c c && c.i == 1)
                 {
-                    Views = new ITraceableDataItemView[] { new PointerNormalView(), Owner2.valueProvider.a, new ArrayItem.DynamicArrayView() };
+                    Views = new ITraceableDataItemView[] { new PointerNormalView(), Owner2.valueProvider.StringView, new ArrayItem.DynamicArrayView() };
                     ViewPersistenceKey = "com.dravidor.string.ptr";
                     return;
                 }
@@ -608,7 +608,7 @@ public class DataItemTree
                 DataItemBase dest;
                 // The string view records no pointee layout of its own; the child's Owner of -1
                 // marks a size that is not fixed.
-                if (SelectedView is ValueProvider.d)
+                if (SelectedView is ValueProvider.StringValueView)
                     dest = new EmptyPointerItem(Owner2, this.pointerType, "[string]", ViewOptions.None, new SchemaFactory(_ => new ValueLocation.Pointee()));
                 else
                 {

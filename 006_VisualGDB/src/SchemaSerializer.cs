@@ -178,12 +178,12 @@ internal static class SchemaSerializer
 	{
 		if (id == null || values == null)
 			return null;
-		if (values.a.ID == id)
-			return values.a;
+		if (values.StringView.ID == id)
+			return values.StringView;
 		if (storage == null || storage.Size <= 0)
 			return null;
 		// The scalar views of one size are interchangeable: the stored ID picks the one in use.
-		var views = values.h(storage.Size, default(ScalarVariableType)).OfType<ITracedDataValueView>().ToList();
+		var views = values.GetScalarViews(storage.Size, default(ScalarVariableType)).OfType<ITracedDataValueView>().ToList();
 		return views.FirstOrDefault(v => v.ID == id) ?? views.SelectMany(v => v.InterchangeableViews).FirstOrDefault(v => v.ID == id);
 	}
 

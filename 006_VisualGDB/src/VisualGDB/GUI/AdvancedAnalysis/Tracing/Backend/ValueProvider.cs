@@ -10,7 +10,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 	/// <summary>
 	/// The views a trace session offers for recorded values: for a scalar of a given size, the
 	/// view of its own type first and then the other ways to read the same bytes (signed,
-	/// unsigned, hex, floating point); for a character pointer or array, the string view (a).
+	/// unsigned, hex, floating point); for a character pointer or array, the string view (StringView).
 	/// One instance serves a session, so equal views are the same objects and a choice made for
 	/// one item matches the views of the others.
 	/// </summary>
@@ -21,17 +21,17 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 
 		public ValueProvider()
 		{
-			a = new d();
+			StringView = new StringValueView();
 		}
 
 		/// <summary>Shows the recorded bytes as text, up to the first zero byte.</summary>
-		public d a { get; }
+		public StringValueView StringView { get; }
 
 		/// <summary>
 		/// The views for a scalar of the given size in bytes. The view of the scalar's own type
 		/// comes first; a size with no scalar type of its own gives the hex view only.
 		/// </summary>
-		public ITraceableDataItemView[] h(int size, ScalarVariableType type)
+		public ITraceableDataItemView[] GetScalarViews(int size, ScalarVariableType type)
 		{
 			var key = new KeyValuePair<int, ScalarVariableType>(size, type);
 			lock (_ScalarViews)
@@ -197,8 +197,8 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 			public override string ToString() => UserFriendlyName;
 		}
 
-		/// <summary>The string view: the recorded bytes as text (see a).</summary>
-		public class d : ITracedDataValueView
+		/// <summary>The string view: the recorded bytes as text (see StringView).</summary>
+		public class StringValueView : ITracedDataValueView
 		{
 			public string ID => "string";
 
