@@ -39,7 +39,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		/// A location that some folder of this tree already holds stays where it is unless move is
 		/// set; with move it is taken out of its old folder first.
 		/// </summary>
-		public void z(bool move, PersistentTracepointLocation location)
+		public void ClaimLocation(bool move, PersistentTracepointLocation location)
 		{
 			if (!location.IsValid)
 				return;

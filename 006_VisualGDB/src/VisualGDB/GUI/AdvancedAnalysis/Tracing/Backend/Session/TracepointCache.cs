@@ -219,7 +219,7 @@ public class TracepointCache
 				{
 					if (tracepoint.State != 0)
 					{
-						synchronizer?.z(false, tracepoint.Location);
+						synchronizer?.ClaimLocation(false, tracepoint.Location);
 					}
 				}
 				if (record == null)
