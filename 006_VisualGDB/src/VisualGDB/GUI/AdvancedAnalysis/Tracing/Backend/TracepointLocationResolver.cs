@@ -15,7 +15,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 		/// Splits a source-line location into the file and line, and the line's text. False when the
 		/// location is not a source-line location.
 		/// </summary>
-		public static bool t(PersistentTracepointLocation persistentLocation, out SourceLocation2 location, out string lineText)
+		public static bool TryParseSourceLine(PersistentTracepointLocation persistentLocation, out SourceLocation2 location, out string lineText)
 		{
 			location = default(SourceLocation2);
 			lineText = null;
@@ -36,7 +36,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend
 		/// <summary>
 		/// The persistent location of a tracepoint on the given source line with the given text.
 		/// </summary>
-		public static PersistentTracepointLocation c(SourceLocation2 location, string lineText)
+		public static PersistentTracepointLocation FromSourceLine(SourceLocation2 location, string lineText)
 		{
 			if (!location.IsValid)
 				throw new ArgumentException("A tracepoint location needs a file and a line number");

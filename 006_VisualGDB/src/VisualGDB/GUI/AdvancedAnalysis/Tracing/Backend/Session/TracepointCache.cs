@@ -334,7 +334,7 @@ public class TracepointCache
 				}
 				string line;
 				SourceLocation2 location;
-				if (TracepointLocationResolver.t(pair.Value.Tracepoint.Location, out location, out line))
+				if (TracepointLocationResolver.TryParseSourceLine(pair.Value.Tracepoint.Location, out location, out line))
 				{
 					if (PathsEqual(location.FilePath, fileName))
 					{
@@ -358,7 +358,7 @@ public class TracepointCache
 							// The location is rebuilt from the new line and the resolved line
 							// text, and assigned to the shared record, so the record found under
 							// the old key already carries its new location.
-							var loc = TracepointLocationResolver.c(new SourceLocation2(location.FilePath, newLine + 1), line);
+							var loc = TracepointLocationResolver.FromSourceLine(new SourceLocation2(location.FilePath, newLine + 1), line);
 							pair.Value.Tracepoint.Location = loc;
 							moved[pair.Key] = pair.Value;
 						}
