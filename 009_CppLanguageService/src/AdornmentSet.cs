@@ -155,10 +155,4 @@ public class AdornmentSet
 		position = newEnd + (position - oldEnd);
 		return true;
 	}
-
-	// Short names under which some callers reach the members above.
-	public void o(SourceCoordinates start, SourceCoordinates oldEnd, SourceCoordinates newEnd) { RecordEdit(start, oldEnd, newEnd); }
-	public bool t(ref SourceCoordinates position, bool snapInsideEdits, ParseOptions options) { return TranslateCarbonLocationToOriginal(ref position, snapInsideEdits, options); }
-	public SourceCoordinates u(SourceCoordinates position, ParseOptions options, bool snapInsideEdits, bool strictBoundaries) { return TranslateFromAlignedLocationToOriginal(position, options, snapInsideEdits, strictBoundaries); }
-	public bool c(SourceCoordinates start, SourceCoordinates end) { return IsRangeUnchanged(start, end); }
 }

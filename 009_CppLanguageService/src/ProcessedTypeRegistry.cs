@@ -5,12 +5,12 @@ internal class ProcessedTypeRegistry
 {
 	public void RefreshTag(ITextBuffer buffer, TextChange change)
 	{
-		adornments.o(change.g, change.c, change.e);
+		adornments.RecordEdit(change.g, change.c, change.e);
 	}
 
 	public bool IsValidRange(SourceRange range)
 	{
-		return adornments.c(range.k, range.n);
+		return adornments.IsRangeUnchanged(range.k, range.n);
 	}
 
 	public void MarkProcessed(DebugData.SymbolInfo symbol)

@@ -340,13 +340,13 @@ internal class SourceInsights
     public bool TryResolve(ref ZalmeZa.SourceCoordinates position, AdornmentSet.ParseOptions options)
     {
         lock (syncRoot)
-            return adornments.t(ref position, false, options);
+            return adornments.TranslateCarbonLocationToOriginal(ref position, false, options);
     }
     public bool TryMapCoordinates(ref ZalmeZa.SourceCoordinates position, AdornmentSet.ParseOptions options)
     {
         lock (syncRoot)
         {
-            var mapped = adornments.u(position, options, false, false);
+            var mapped = adornments.TranslateFromAlignedLocationToOriginal(position, options, false, false);
             if (!mapped.Valid)
                 return false;
             position = mapped;
@@ -545,7 +545,7 @@ internal class SourceInsights
             // adornment tracker.
             if (oldEnd.Line != newEnd.Line)
                 ShiftCommentBlocks(changeStart.Line, oldEnd.Line, newEnd.Line - oldEnd.Line);
-            adornments.o(changeStart, oldEnd, newEnd);
+            adornments.RecordEdit(changeStart, oldEnd, newEnd);
         }
     }
     /// <summary>
@@ -612,7 +612,7 @@ internal class SourceInsights
     {
         lock (syncRoot)
         {
-            if (!adornments.t(ref position, false, 0))
+            if (!adornments.TranslateCarbonLocationToOriginal(ref position, false, 0))
                 return default;
             colorizeResults.TryGetValue(position, out var result);
             return result;
@@ -621,7 +621,7 @@ internal class SourceInsights
     public SourceCoordinates MapSourceCoordinates(SourceCoordinates position, AdornmentSet.ParseOptions options)
     {
         lock (syncRoot)
-            return adornments.u(position, options, true, false);
+            return adornments.TranslateFromAlignedLocationToOriginal(position, options, true, false);
     }
     public SourceCoordinates GetPositionCoordinates(int offset)
     {
@@ -679,7 +679,7 @@ internal class SourceInsights
 
     internal int GetOffset(SourceCoordinates position, AdornmentSet.ParseOptions options)
     {
-        if (!adornments.t(ref position, false, options))
+        if (!adornments.TranslateCarbonLocationToOriginal(ref position, false, options))
             return -1;
         if (lineOffsets == null)
             lineOffsets = LineMarker.m(sourceText.n);
