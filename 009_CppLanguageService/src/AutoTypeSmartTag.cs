@@ -72,16 +72,16 @@ class AutoTypeSmartTag : ISmartTagResolver, ISmartTagProvider, IUniversalSmartTa
 				if (line != null)
 				{
 					CharClassifier.KeywordCategory initialState = CppTokenizer.GetTokenCategory(buffer.GetLineLength(start.Line));
-					CharClassifier.KeywordMatch[] array = new CharClassifier(null, false).n(line, ref initialState, true);
+					CharClassifier.KeywordMatch[] array = new CharClassifier(null, false).Tokenize(line, ref initialState, true);
 					int num = -1;
 					if (array != null)
 					{
 						CharClassifier.KeywordMatch[] array2 = array;
 						foreach (CharClassifier.KeywordMatch match in array2)
 						{
-							if (match.g > start.CharOffset && match.f == CharClassifier.KeywordCategory.Keyword && match.d() == 4 && line.Substring(match.g, match.d()) == "auto")
+							if (match.Start > start.CharOffset && match.Category == CharClassifier.KeywordCategory.Keyword && match.GetLength() == 4 && line.Substring(match.Start, match.GetLength()) == "auto")
 							{
-								num = match.g;
+								num = match.Start;
 								break;
 							}
 						}
@@ -123,7 +123,7 @@ class AutoTypeSmartTag : ISmartTagResolver, ISmartTagProvider, IUniversalSmartTa
 	{
 		span = default(FlatSpan);
 		CharClassifier.KeywordCategory initialState = CppTokenizer.GetTokenCategory(buffer.GetLineLength(position.Line));
-		CharClassifier.KeywordMatch[] array = new CharClassifier(null, false).n(lineText, ref initialState, true);
+		CharClassifier.KeywordMatch[] array = new CharClassifier(null, false).Tokenize(lineText, ref initialState, true);
 		int num = -1;
 		int num2 = -1;
 		if (array != null)
@@ -133,16 +133,16 @@ class AutoTypeSmartTag : ISmartTagResolver, ISmartTagProvider, IUniversalSmartTa
 			{
 				// Keeps the last 'auto' at or before the caret as the tag start and the first one
 				// after the caret as its end.
-				if (match.f != CharClassifier.KeywordCategory.Keyword || match.d() != 4 || !(lineText.Substring(match.g, match.d()) == "auto"))
+				if (match.Category != CharClassifier.KeywordCategory.Keyword || match.GetLength() != 4 || !(lineText.Substring(match.Start, match.GetLength()) == "auto"))
 				{
 					continue;
 				}
-				if (match.g > position.CharOffset)
+				if (match.Start > position.CharOffset)
 				{
-					num2 = match.g;
+					num2 = match.Start;
 					break;
 				}
-				num = match.g;
+				num = match.Start;
 			}
 		}
 		if (num != -1)
@@ -217,7 +217,7 @@ class AutoTypeSmartTag : ISmartTagResolver, ISmartTagProvider, IUniversalSmartTa
 						{
 							isReference = text[i] == '&';
 						}
-						if (CharClassifier.b(text[i]))
+						if (CharClassifier.IsIdentifierChar(text[i]))
 						{
 							throw new Exception("Unexpected '" + text + "' between 'auto' and variable name");
 						}
@@ -227,7 +227,7 @@ class AutoTypeSmartTag : ISmartTagResolver, ISmartTagProvider, IUniversalSmartTa
 				char lastChar = typeName[typeName.Length - 1];
 				// A space keeps the type from running into the variable name; for example
 				// "vector<int>" becomes "vector<int> ".
-				if (CharClassifier.b(lastChar) || lastChar == '>' || lastChar == ')' || lastChar == ']')
+				if (CharClassifier.IsIdentifierChar(lastChar) || lastChar == '>' || lastChar == ')' || lastChar == ']')
 				{
 					typeName += " ";
 				}

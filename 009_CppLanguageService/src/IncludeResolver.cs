@@ -200,7 +200,7 @@ class IncludeResolver : IHierarchyNode
             int end = annotation.Span.iStartIndex;
             // Extend from the start column while CharClassifier.b accepts the character; the name
             // may be empty.
-            for (; end < line.Length && CharClassifier.b(line[end]); end++) ;
+            for (; end < line.Length && CharClassifier.IsIdentifierChar(line[end]); end++) ;
             name = line.Substring(annotation.Span.iStartIndex, end - annotation.Span.iStartIndex);
         }
 
@@ -566,7 +566,7 @@ class IncludeResolver : IHierarchyNode
             for (int index = text.IndexOf(missingSymbol); index >= 0; index = text.IndexOf(missingSymbol, nextIndex))
             {
                 //to ensure the match is not part of a larger symbol
-                if(index > 0 && index + missingSymbol.Length < text.Length - 1 && !CharClassifier.b(text[index - 1]) && !CharClassifier.b(text[index + missingSymbol.Length]))
+                if(index > 0 && index + missingSymbol.Length < text.Length - 1 && !CharClassifier.IsIdentifierChar(text[index - 1]) && !CharClassifier.IsIdentifierChar(text[index + missingSymbol.Length]))
                     return true;
 
                 nextIndex = index + missingSymbol.Length;

@@ -435,7 +435,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     };
                     foreach (var line in GetSourceText(file.Key).m())
                     {
-                        var matches = classifier.n(line.b, ref state, true);
+                        var matches = classifier.Tokenize(line.b, ref state, true);
                         if (matches == null)
                         {
                             continue;
@@ -444,17 +444,17 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         {
                             return;
                         }
-                        foreach (var match in matches.Where(k => k.f == CharClassifier.KeywordCategory.Comment))
+                        foreach (var match in matches.Where(k => k.Category == CharClassifier.KeywordCategory.Comment))
                         {
-                            var comment = line.b.Substring(match.g, match.d());
+                            var comment = line.b.Substring(match.Start, match.GetLength());
                             int wordStart = -1, wordEnd = comment.Length;
                             for (int pos = 0; pos < comment.Length; pos++)
                             {
-                                if (wordStart == -1 && CharClassifier.b(comment[pos]))
+                                if (wordStart == -1 && CharClassifier.IsIdentifierChar(comment[pos]))
                                 {
                                     wordStart = pos;
                                 }
-                                if (wordStart != -1 && !CharClassifier.b(comment[pos]))
+                                if (wordStart != -1 && !CharClassifier.IsIdentifierChar(comment[pos]))
                                 {
                                     wordEnd = pos;
                                     break;
@@ -468,7 +468,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                                     collection.Tasks.Add(new CommentBasedTaskCollection.Task()
                                     {
                                         Line = line.c,
-                                        Character = wordStart + match.g,
+                                        Character = wordStart + match.Start,
                                         Text = comment.Trim(' ', '\t', '*', '/')
                                     });
                                     taskCount++;
@@ -1252,7 +1252,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         public string GetTokenText(PreprocessorLines.TokenSpan span)
         {
-            return span.Token.b(text);
+            return span.Token.GetText(text);
         }
 
         public IEnumerable<PreprocessorLines.TokenSpan> Tokens => tokens.Select(k => new PreprocessorLines.TokenSpan()
@@ -1266,7 +1266,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
         public TokenSource(string text, CharClassifier.KeywordCategory category)
         {
-            tokens = new CharClassifier((string)null, false).n(text, ref category, false);
+            tokens = new CharClassifier((string)null, false).Tokenize(text, ref category, false);
             this.text = text;
         }
     }
@@ -1444,7 +1444,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                                             {
                                                 continue;
                                             }
-                                            end = new SourceCoordinates(token.Line, token.Token.g);
+                                            end = new SourceCoordinates(token.Line, token.Token.Start);
                                             break;
                                         }
                                         // At depth zero, the first token that is not a parenthesis
@@ -1452,7 +1452,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                                         // bare "M" at the next token.
                                         if (depth <= 0)
                                         {
-                                            end = new SourceCoordinates(token.Line, token.Token.g);
+                                            end = new SourceCoordinates(token.Line, token.Token.Start);
                                             break;
                                         }
                                     }
@@ -2062,7 +2062,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 // characters. For "abc+" at offset 0 it is 3.
                 for (; (start + length) < text.r.Length; length++)
                 {
-                    if (!CharClassifier.b(text.r[start + length]))
+                    if (!CharClassifier.IsIdentifierChar(text.r[start + length]))
                     {
                         break;
                     }

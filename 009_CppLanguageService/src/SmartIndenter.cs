@@ -42,13 +42,13 @@ internal class SmartIndenter
 			foreach (var statement in statements)
 			{
 				var firstNode = statement.f_2();
-				var statementStart = new SourceCoordinates(firstNode.h.c, firstNode.g.g);
+				var statementStart = new SourceCoordinates(firstNode.h.c, firstNode.g.Start);
 				// Statements that begin before the range are skipped, but the first one that ends
 				// past the range stops the walk, because statements arrive in source order.
 				if (start.Valid && statementStart < start)
 					continue;
 				var lastNode = statement.g_2();
-				var statementEnd = new SourceCoordinates(lastNode.h.c, lastNode.g.g);
+				var statementEnd = new SourceCoordinates(lastNode.h.c, lastNode.g.Start);
 				if (end.Valid && statementEnd > end)
 					break;
 				result.Add(statement);
@@ -63,7 +63,7 @@ internal class SmartIndenter
 		// A node with no line information maps to the origin, so it sorts first.
 		if (node.h == null)
 			return new SourceCoordinates(0, 0);
-		return new SourceCoordinates(node.h.c, useStart ? node.g.a : node.g.g);
+		return new SourceCoordinates(node.h.c, useStart ? node.g.End : node.g.Start);
 	}
 
 	public static BlockContext FindBlockContext(PreprocessorLines.LineTokenizer tokenizer, int offsetFromBeginningOfFile, int startLine)
@@ -75,8 +75,8 @@ internal class SmartIndenter
 			while (true)
 			{
 				if (!tokens.MoveNext())
-					return new BlockContext { Kind = BlockKind.Global, Name = "", Position = new SourceCoordinates(previous.Line, previous.Token.g) };
-				if (tokens.Current.Token.f == CharClassifier.KeywordCategory.Punctuation)
+					return new BlockContext { Kind = BlockKind.Global, Name = "", Position = new SourceCoordinates(previous.Line, previous.Token.Start) };
+				if (tokens.Current.Token.Category == CharClassifier.KeywordCategory.Punctuation)
 				{
 					string tokenText = tokenizer.GetTokenText(tokens.Current);
 					if (tokenText == "}")
@@ -95,7 +95,7 @@ internal class SmartIndenter
 
 			string indent = IndentationHelper.GetLeadingWhitespace(tokenizer.GetLine(tokens.Current.Line));
 
-			var result = new BlockContext { Kind = BlockKind.Block, Position = new SourceCoordinates(tokens.Current.Line, tokens.Current.Token.g), Name = indent, IsOpen = tokens.Current.Token.g != indent.Length };
+			var result = new BlockContext { Kind = BlockKind.Block, Position = new SourceCoordinates(tokens.Current.Line, tokens.Current.Token.Start), Name = indent, IsOpen = tokens.Current.Token.Start != indent.Length };
 
 			if (!tokens.MoveNext())
 				return result;
@@ -108,7 +108,7 @@ internal class SmartIndenter
 				{
 					if (!tokens.MoveNext())
 						return result;
-					if (tokens.Current.Token.f == CharClassifier.KeywordCategory.Punctuation)
+					if (tokens.Current.Token.Category == CharClassifier.KeywordCategory.Punctuation)
 					{
 						string tokenText = tokenizer.GetTokenText(tokens.Current);
 						if (tokenText == ")")
@@ -137,12 +137,12 @@ internal class SmartIndenter
 			{
 				if (!tokens.MoveNext())
 					return result;
-				if (tokens.Current.Token.f == CharClassifier.KeywordCategory.Comment)
+				if (tokens.Current.Token.Category == CharClassifier.KeywordCategory.Comment)
 					continue;
-				if (tokens.Current.Token.f != CharClassifier.KeywordCategory.Identifier && tokens.Current.Token.f != CharClassifier.KeywordCategory.Operator)
+				if (tokens.Current.Token.Category != CharClassifier.KeywordCategory.Identifier && tokens.Current.Token.Category != CharClassifier.KeywordCategory.Operator)
 					break;
 				string tokenText = tokenizer.GetTokenText(tokens.Current);
-				if (tokens.Current.Token.f == CharClassifier.KeywordCategory.Operator && tokenText != "::")
+				if (tokens.Current.Token.Category == CharClassifier.KeywordCategory.Operator && tokenText != "::")
 					break;
 				if (tokenText == "namespace")
 				{
@@ -665,8 +665,8 @@ internal class SmartIndenter
 
 			public IndentScope(CodeModel.CodeNode start, CodeModel.CodeNode end, bool isBlockScope)
 			{
-				StartPosition = new SourceCoordinates(start.h.c, start.g.a);
-				EndPosition = new SourceCoordinates(end.h.c, end.g.g);
+				StartPosition = new SourceCoordinates(start.h.c, start.g.End);
+				EndPosition = new SourceCoordinates(end.h.c, end.g.Start);
 				startNode = start;
 				endNode = end;
 				IsBlockScope = isBlockScope;

@@ -79,7 +79,7 @@ public partial class SourceText
 		if (cursorOffset > startOffset && cursorOffset < Bytes.Length)
 			charCount = System.Text.Encoding.UTF8.GetCharCount(Bytes, startOffset, cursorOffset - startOffset);
 		CharClassifier.KeywordCategory state = CharClassifier.KeywordCategory.Default;
-		foreach (CharClassifier.KeywordMatch token in classifier.n(str, ref state, true))
+		foreach (CharClassifier.KeywordMatch token in classifier.Tokenize(str, ref state, true))
 			if (token.Start > charCount)
 				return str.Substring(0, token.Start).Trim();
 		return str.Trim();

@@ -93,7 +93,7 @@ internal class TokenSpanIndex
 			int value2 = value;
 			// The token length is the run of characters CharClassifier.b accepts; a zero-length
 			// run gets no span.
-			while (value2 < length && CharClassifier.b(doc.r[value2]))
+			while (value2 < length && CharClassifier.IsIdentifierChar(doc.r[value2]))
 			{
 				value2++;
 			}
@@ -131,7 +131,7 @@ internal class TokenSpanIndex
 				continue;
 			}
 			int num3 = num2;
-			while (num3 < doc.n.Length && CharClassifier.b((char)doc.n[num3]))
+			while (num3 < doc.n.Length && CharClassifier.IsIdentifierChar((char)doc.n[num3]))
 			{
 				num3++;
 			}
