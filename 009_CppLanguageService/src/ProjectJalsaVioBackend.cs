@@ -305,7 +305,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 clangFormatFile = languageService.Host.ClangFormatSettingsSynchronizer.SettingsFile;
             return new ClangFormatConfig(languageService, database.executionManager, clangFormatFile, () =>
             {
-                CppLanguageService.CompletionContext context = languageService.CodeDBFactory.ExecuteWithRetry<CppLanguageService.CompletionContext>(k => k.f(), FeatureState.Default2);
+                CppLanguageService.CompletionContext context = languageService.CodeDBFactory.ExecuteWithRetry<CppLanguageService.CompletionContext>(k => k.CreateClangFormatter(), FeatureState.Default2);
                 try
                 {
                     if (clangFormatFile != null && File.Exists(clangFormatFile))

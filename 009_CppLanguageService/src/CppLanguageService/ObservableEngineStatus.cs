@@ -203,16 +203,16 @@ namespace CppLanguageService
 			#region Memory usage
 			var stats = _Service.GetPerformanceStatistics();
 			string txt;
-			if (stats.a == 0)
+			if (stats.MemoryBytes == 0)
 				txt = "Clang IntelliSense unloaded";
 			else
 			{
 				// Despite the name, this is megabytes: bytes / 1048576, so 3145728 bytes shows 3.
-				int Kb = (int) (stats.a / 1048576);
+				int Kb = (int) (stats.MemoryBytes / 1048576);
 				var corrXX = "";
-				if (stats.c)
+				if (stats.Is64Bit)
 					corrXX = " (64-bit)";
-				txt = string.Format("Memory usage" + corrXX + ": {0} MB ({1} loaded RDBs)", Kb, stats.b.a);
+				txt = string.Format("Memory usage" + corrXX + ": {0} MB ({1} loaded RDBs)", Kb, stats.Rdbs.LoadedCount);
 			}
 			// Raises the property change only when the text actually changed.
 			if (txt != MemoryUsage)
