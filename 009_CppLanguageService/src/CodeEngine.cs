@@ -20,7 +20,4 @@ internal class CodeEngine
 		Options = options;
 		ParserOptions = parserOptions;
 	}
-
-	// Short names under which some callers reach the members above.
-	public yv1 d => Options;
 }

@@ -658,7 +658,7 @@ internal class SourceInsights
     public CodeEngine? GetOrCreateEngine(yv1 flags)
     {
         // An engine is reused only when it was built with the same flags.
-        if (engine?.d == flags)
+        if (engine?.Options == flags)
             return engine;
         var ze = outlineRecords;
         if ((flags & yv1.d1_2) != 0 && ze != null)
