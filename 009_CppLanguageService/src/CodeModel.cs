@@ -23,9 +23,6 @@ public class CodeModel
 
 		/// <summary>The line number (the same as LineNumber).</summary>
 		public int Line => LineNumber;
-
-		// Short names under which some callers reach the members above.
-		public int c => LineNumber;
 	}
 
 	/// <summary>
@@ -82,14 +79,6 @@ public class CodeModel
 		public bool IsCode => Token.Category != CharClassifier.KeywordCategory.Comment && Token.Category != CharClassifier.KeywordCategory.DocComment;
 		/// <summary>True when nothing but spaces and tabs stands before the token on its line.</summary>
 		public bool StartsLine => Line != null && LeadingSpace.Length >= Token.Start;
-
-		// Short names under which some callers reach the members above (the statement formatter
-		// compares the whitespace before a token, c, and asks whether it starts its line, d).
-		public LineRecord h => Line;
-		public CharClassifier.KeywordMatch g => Token;
-		public string c => LeadingSpace;
-		public bool d => StartsLine;
-		public SourceCoordinates f() { return Coordinates; }
 	}
 
 	/// <summary>
@@ -186,7 +175,5 @@ public class CodeModel
 		return EnumerateTokens(lines, skipComments, skipDirectives);
 	}
 
-	// Short names under which some callers reach the members above.
 	public IEnumerable<KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>> EnumerateLines(string text, CharClassifier.KeywordCategory? state, int firstLine, int lastLine) { return SplitLines(text, state, firstLine, lastLine); }
-	public IEnumerable<CodeNode> e(IEnumerable<KeyValuePair<LineRecord, CharClassifier.KeywordMatch[]>> lines, bool skipComments, bool skipDirectives) { return EnumerateTokens(lines, skipComments, skipDirectives); }
 }

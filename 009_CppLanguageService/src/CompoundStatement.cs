@@ -33,9 +33,9 @@ internal class CompoundStatement : FormattableStatement
 			if (i > 0 && (visitor.Options == EditorOptions.None || visitor.Options == EditorOptions.ElseKeyword))
 			{
 				bool afterBrace = (Statements[i - 1] as ControlStatement)?.Body is StatementBody previous && previous.Close.IsValid();
-				if (settings.NewLines.Else && !keyword.d)
+				if (settings.NewLines.Else && !keyword.StartsLine)
 					visitor.QueueIndentLevels(keyword, level);
-				else if (!settings.NewLines.Else && keyword.d && afterBrace)
+				else if (!settings.NewLines.Else && keyword.StartsLine && afterBrace)
 					visitor.QueueIndentEdit(keyword, " ");
 			}
 			branch.Format(settings, level, visitor);

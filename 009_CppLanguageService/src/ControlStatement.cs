@@ -86,9 +86,9 @@ internal class ControlStatement : FormattableStatement
 			// setting asks, when the code is formatted.
 			if (visitor.Options == EditorOptions.None && body != null && body.Close.IsValid())
 			{
-				if (settings.NewLines.While && !keyword.d)
+				if (settings.NewLines.While && !keyword.StartsLine)
 					visitor.QueueIndentLevels(keyword, level);
-				else if (!settings.NewLines.While && keyword.d)
+				else if (!settings.NewLines.While && keyword.StartsLine)
 					visitor.QueueIndentEdit(keyword, " ");
 			}
 			visitor.MarkLineOverride(keyword, level);

@@ -80,7 +80,7 @@ internal abstract class FormattableStatement
 		if (!brace.IsValid())
 			return;
 		var mode = visitor.Options == EditorOptions.OpeningBrace ? typed : existing;
-		bool startsLine = brace.d;
+		bool startsLine = brace.StartsLine;
 		if (mode == StatementFormattingSettings.NewLineMode.Add && !startsLine)
 			visitor.QueueIndentLevels(brace, braceLevel);
 		else if (mode == StatementFormattingSettings.NewLineMode.Remove && startsLine)

@@ -2166,7 +2166,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             }
             else if (definitionLine is CodeModel.c)
             {
-                target = new SelectionInfo() { Text = path, Line = definitionLine.c };
+                target = new SelectionInfo() { Text = path, Line = definitionLine.LineNumber };
             }
             else
             {

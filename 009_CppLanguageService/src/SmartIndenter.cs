@@ -24,7 +24,7 @@ internal class SmartIndenter
 	{
 		var directives = tokenizer.EnumerateDirectives(context.Position.Line, context.Position.CharOffset, lines);
 		var result = new List<FormattableStatement>();
-		using (var runner = new IndentationRunner(model.e(directives, flag, true), flag, settings, null, stopAtEnd ? end.Line : -1, stopAtEnd ? end.CharOffset : -1))
+		using (var runner = new IndentationRunner(model.EnumerateTokens(directives, flag, true), flag, settings, null, stopAtEnd ? end.Line : -1, stopAtEnd ? end.CharOffset : -1))
 		{
 			runner.t = stopAtEnd;
 			runner.f = stopAtEnd;
@@ -42,13 +42,13 @@ internal class SmartIndenter
 			foreach (var statement in statements)
 			{
 				var firstNode = statement.f_2();
-				var statementStart = new SourceCoordinates(firstNode.h.c, firstNode.g.Start);
+				var statementStart = new SourceCoordinates(firstNode.Line.LineNumber, firstNode.Token.Start);
 				// Statements that begin before the range are skipped, but the first one that ends
 				// past the range stops the walk, because statements arrive in source order.
 				if (start.Valid && statementStart < start)
 					continue;
 				var lastNode = statement.g_2();
-				var statementEnd = new SourceCoordinates(lastNode.h.c, lastNode.g.Start);
+				var statementEnd = new SourceCoordinates(lastNode.Line.LineNumber, lastNode.Token.Start);
 				if (end.Valid && statementEnd > end)
 					break;
 				result.Add(statement);
@@ -61,9 +61,9 @@ internal class SmartIndenter
 	private static SourceCoordinates GetCoordinates(CodeModel.CodeNode node, bool useStart = false)
 	{
 		// A node with no line information maps to the origin, so it sorts first.
-		if (node.h == null)
+		if (node.Line == null)
 			return new SourceCoordinates(0, 0);
-		return new SourceCoordinates(node.h.c, useStart ? node.g.End : node.g.Start);
+		return new SourceCoordinates(node.Line.LineNumber, useStart ? node.Token.End : node.Token.Start);
 	}
 
 	public static BlockContext FindBlockContext(PreprocessorLines.LineTokenizer tokenizer, int offsetFromBeginningOfFile, int startLine)
@@ -212,14 +212,14 @@ internal class SmartIndenter
 
 		public void QueueIndentEdit(CodeModel.CodeNode node, string text)
 		{
-			if (node.h == null)
+			if (node.Line == null)
 				return;
 			// A node already on its own line with the right leading text needs no edit.
-			if (!node.d && node.c == text)
+			if (!node.StartsLine && node.LeadingSpace == text)
 				return;
 			// A node flagged d is moved into a different line layout: it is joined onto the
 			// previous line instead of having its leading text replaced.
-			if (node.d)
+			if (node.StartsLine)
 				operations.Add(new IndentOperation { Kind = IndentKind.InsertLine, Position = GetCoordinates(node), IsLeading = true, Text = text });
 			else
 				operations.Add(new IndentOperation { Kind = IndentKind.Replace, Position = GetCoordinates(node), IsLeading = true, Text = text });
@@ -227,18 +227,18 @@ internal class SmartIndenter
 
 		public void QueueDedentEdit(CodeModel.CodeNode node, string text)
 		{
-			if (node.h == null)
+			if (node.Line == null)
 				return;
 			operations.Add(new IndentOperation { Kind = IndentKind.Replace, Position = GetCoordinates(node, true), IsLeading = false, Text = text });
 		}
 
 		public void QueueIndentLevels(CodeModel.CodeNode node, int count)
 		{
-			if (node.h == null)
+			if (node.Line == null)
 				return;
 			// For such nodes the level is recorded as a whole-line override instead of queuing a
 			// split.
-			if (node.d)
+			if (node.StartsLine)
 			{
 				MarkLineOverride(node, count);
 				return;
@@ -262,9 +262,9 @@ internal class SmartIndenter
 
 		public void MarkLineOverride(CodeModel.CodeNode node, int level)
 		{
-			if (node.h == null || !node.d)
+			if (node.Line == null || !node.StartsLine)
 				return;
-			SetLineOverride(node.h.c, level);
+			SetLineOverride(node.Line.LineNumber, level);
 		}
 
 		public List<KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>> ComputeEdits(ITextBuffer buffer, string baseIndent, int indentSize, bool useTabs, bool useNewEngine)
@@ -665,8 +665,8 @@ internal class SmartIndenter
 
 			public IndentScope(CodeModel.CodeNode start, CodeModel.CodeNode end, bool isBlockScope)
 			{
-				StartPosition = new SourceCoordinates(start.h.c, start.g.End);
-				EndPosition = new SourceCoordinates(end.h.c, end.g.Start);
+				StartPosition = new SourceCoordinates(start.Line.LineNumber, start.Token.End);
+				EndPosition = new SourceCoordinates(end.Line.LineNumber, end.Token.Start);
 				startNode = start;
 				endNode = end;
 				IsBlockScope = isBlockScope;

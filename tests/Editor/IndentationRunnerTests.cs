@@ -17,7 +17,7 @@ namespace Core.Tests.Editor
 			public void QueueIndentLevels(CodeModel.CodeNode node, int count) => MarkLineOverride(node, count);
 			public void MarkLineOverride(CodeModel.CodeNode node, int level)
 			{
-				if (node.IsValid() && node.d)
+				if (node.IsValid() && node.StartsLine)
 					SetLineOverride(node.Location.Line, level);
 			}
 			public void SetLineOverride(int line, int level) => Levels[line] = level;
