@@ -579,7 +579,7 @@ public class CodeJumpsManager
 				PlaneResult opposite = null;
 				// For these kinds the reverse relation is queried as well, and its count goes into
 				// the label text.
-				if (CodeQueries.l(kind))
+				if (CodeQueries.HasReverseRelation(kind))
 				{
 					opposite = new PlaneResult(context, request, kind | CodeMapRelationKind.Reverse, cookie, plane);
 					op.Register(context, opposite);
@@ -742,7 +742,7 @@ public class CodeJumpsManager
 				CodeMapRelationKind kind = self.Targets;
 				m_PrimaryResult = new PlaneResult(context, Target, kind, m_Owner.m_GlobalCookie, m_Owner.m_ConfiguredPlane);
 				op.Register(context, m_PrimaryResult);
-				if (CodeQueries.l(kind))
+				if (CodeQueries.HasReverseRelation(kind))
 				{
 					m_OppositeResult = new PlaneResult(context, Target, kind | CodeMapRelationKind.Reverse, m_Owner.m_GlobalCookie, m_Owner.m_ConfiguredPlane);
 					op.Register(context, m_OppositeResult);
@@ -809,11 +809,11 @@ public class CodeJumpsManager
 		FoundRelations.Entity CreateEntity(DirectoryMatcher.LocationKey key, SymbolKind kind)
 		{
 			FoundRelations.IconType icon = FoundRelations.IconType.Generic;
-			if (CodeQueries.h(kind))
+			if (CodeQueries.IsFunctionKind(kind))
 				icon = FoundRelations.IconType.Function;
-			else if (CodeQueries.k(kind))
+			else if (CodeQueries.IsClassKind(kind))
 				icon = FoundRelations.IconType.Variable;
-			else if (CodeQueries.m(kind))
+			else if (CodeQueries.IsType(kind))
 				icon = FoundRelations.IconType.Type;
 
 			return new ClickableJumpEntity(context, key, icon, Target.EntityRef);

@@ -133,13 +133,4 @@ internal static class CodeQueries
 	{
 		return GetReferenceKind(flags);
 	}
-
-	// Short names under which some callers reach the members above.
-	public static bool h(SymbolKind kind) { return IsFunctionKind(kind); }
-	public static bool k(SymbolKind kind) { return IsClassKind(kind); }
-	public static bool m(SymbolKind kind) { return IsType(kind); }
-	public static bool l(CodeMapRelationKind kind) { return HasReverseRelation(kind); }
-	public static bool j(TokenFlags flags) { return IsDefinition(flags); }
-	public static ReferenceKind g(TokenFlags flags) { return GetDefinitionKind(flags); }
-	public static ModifierKind e(TokenFlags flags) { return GetUsageKind(flags); }
 }

@@ -10,7 +10,7 @@ public static class ErrorTextExtensions
 	{
 		// Decides whether the token counts as a property; which query gives the kind depends on
 		// CodeQueries.j.
-		bool flag = CodeQueries.j(flags) ? (CodeQueries.g(flags) == ReferenceKind.Property) : (CodeQueries.e(flags) == ModifierKind.Property);
+		bool flag = CodeQueries.IsDefinition(flags) ? (CodeQueries.GetDefinitionKind(flags) == ReferenceKind.Property) : (CodeQueries.GetUsageKind(flags) == ModifierKind.Property);
 		// Picks one of four brushes, combining static or instance with field or property.
 		if (!flags.HasFlag(TokenFlags.Static))
 		{

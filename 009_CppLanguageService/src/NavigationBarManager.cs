@@ -572,7 +572,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
             {
                 // Scopes for which both checks hold use the fixed image 84 instead of the
                 // category-based index.
-                if (_Functions.e && CodeQueries.k(_Functions.g))
+                if (_Functions.e && CodeQueries.IsClassKind(_Functions.g))
                     return 84;
                 return (int)CppCompletionSet.MapTokenCategory(_Functions.g) * 6;
             }

@@ -377,7 +377,7 @@ internal class TokenSpanIndex
 				return null;
 			}
 			// The enclosing symbol must pass CodeQueries.k and have a non-null i.
-			if (!CodeQueries.k(insights.rdbInfo.i(r.f).f))
+			if (!CodeQueries.IsClassKind(insights.rdbInfo.i(r.f).f))
 			{
 				return null;
 			}

@@ -32,7 +32,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 		tagSpan = default(FlatSpan);
 		try
 		{
-			if (!CodeQueries.h(sb.Symbol.k()))
+			if (!CodeQueries.IsFunctionKind(sb.Symbol.k()))
 				return null;
 			SourceCoordinates callOp = sb.Source.GetPositionCoordinates(sb.Symbol.f());
 			// The text manager is asked for the token that starts one column past the recorded
@@ -289,7 +289,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 				throw new Exception("The specified entity no longer exists in the source file");
 
 			var entityToken = def.i(entity.f);
-			if (!CodeQueries.h(entityToken.f))
+			if (!CodeQueries.IsFunctionKind(entityToken.f))
 				throw new Exception("The specified entity is not a function/method");
 
 			DebugData.SymbolInfo entityName;
@@ -339,10 +339,10 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 					if (ct != null && ct.IsTypeName)
 					{
 						var nestedLoc = ct.Location;
-						if (CodeQueries.k(m_CppLanguageService.GetSymbolInfo(nestedLoc).a))
+						if (CodeQueries.IsClassKind(m_CppLanguageService.GetSymbolInfo(nestedLoc).a))
 						{
 							var nestedLocDefs = m_CppLanguageService.FindEntityReferences(nestedLoc, CharClassifier.KeywordCategory.Type, null, true, CodeCompletionMode.Definition, ExpressionMode.Default, true, SourceFileSession.ParseTrigger.Forced);
-							if (nestedLocDefs != null && nestedLocDefs.Length == 1 && nestedLocDefs[0].Symbol.i != null && CodeQueries.k(nestedLocDefs[0].Symbol.g))
+							if (nestedLocDefs != null && nestedLocDefs.Length == 1 && nestedLocDefs[0].Symbol.i != null && CodeQueries.IsClassKind(nestedLocDefs[0].Symbol.g))
 							{
 								string nestedTypeName = nestedLocDefs[0].SymbolText;
 								int lastDoubleColon = nestedTypeName.LastIndexOf("::");
