@@ -10,8 +10,4 @@ public struct ColorizeResult
 	public SymbolKind Kind;
 	/// <summary>The offset of the token in the parsed text.</summary>
 	public int Offset;
-
-	// Short names under which some callers reach the members above.
-	public SymbolKind a => Kind;
-	public int b => Offset;
 }

@@ -298,7 +298,7 @@ internal class SourceInsights
         }
         List<PairUtilities.Pair<int, ColorizeResult>> es = new List<PairUtilities.Pair<int, ColorizeResult>>();
         foreach (var at in results)
-            es.Add(new PairUtilities.Pair<int, ColorizeResult>(at.b, at));
+            es.Add(new PairUtilities.Pair<int, ColorizeResult>(at.Offset, at));
         var ts = PairUtilities.e(sourceText, es);
         ZalmeZa.SourceCoordinates pc = ZalmeZa.SourceCoordinates.Invalid;
         int maxPrio = 0;
@@ -324,9 +324,9 @@ internal class SourceInsights
                     pc = at.a.Key;
                     maxPrio = int.MinValue;
                 }
-                if ((int)at.b.a >= 0 && (int)at.b.a < prio.Length)
+                if ((int)at.b.Kind >= 0 && (int)at.b.Kind < prio.Length)
                 {
-                    int newPrio = prio[(int)at.b.a];
+                    int newPrio = prio[(int)at.b.Kind];
                     if (newPrio < maxPrio)
                         continue;
                     maxPrio = newPrio;

@@ -339,7 +339,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 					if (ct != null && ct.IsTypeName)
 					{
 						var nestedLoc = ct.Location;
-						if (CodeQueries.IsClassKind(m_CppLanguageService.GetSymbolInfo(nestedLoc).a))
+						if (CodeQueries.IsClassKind(m_CppLanguageService.GetSymbolInfo(nestedLoc).Kind))
 						{
 							var nestedLocDefs = m_CppLanguageService.FindEntityReferences(nestedLoc, CharClassifier.KeywordCategory.Type, null, true, CodeCompletionMode.Definition, ExpressionMode.Default, true, SourceFileSession.ParseTrigger.Forced);
 							if (nestedLocDefs != null && nestedLocDefs.Length == 1 && nestedLocDefs[0].Symbol.i != null && CodeQueries.IsClassKind(nestedLocDefs[0].Symbol.g))
