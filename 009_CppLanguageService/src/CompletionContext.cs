@@ -236,10 +236,5 @@ namespace CppLanguageService
 		{
 			return null;
 		}
-
-		// Short names under which some callers reach the members above.
-		public bool a() { return IsUsable(); }
-		public void c(string clangFormatContents) { SetStyle(clangFormatContents); }
-		public byte[] e(string path, byte[] data, int start, int length, ref int cursor, out byte[] replacementData, int flags) { return Format(path, data, start, length, ref cursor, out replacementData, flags); }
 	}
 }

@@ -192,7 +192,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 return formatter.ExecuteWithRetry<byte[]>(k =>
                 {
-                    if (!k.a())
+                    if (!k.IsUsable())
                     {
                         throw new RemoteObjectUnusableException();
                     }
@@ -206,14 +206,14 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                             if (timestamp != lastWriteTime)
                             {
                                 lastWriteTime = timestamp; //Update the field
-                                k.c(languageService.PreprocessClangFormatFile(File.ReadAllText(FormatFilePath)));
+                                k.SetStyle(languageService.PreprocessClangFormatFile(File.ReadAllText(FormatFilePath)));
                             }
                         }
                         catch
                         {
                         }
                     }
-                    return k.e(path, data, start, length, ref cursorValue, out output, flags);
+                    return k.Format(path, data, start, length, ref cursorValue, out output, flags);
                 }, FeatureState.Default2);
             }
             finally
@@ -311,7 +311,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     if (clangFormatFile != null && File.Exists(clangFormatFile))
                     {
                         string text = GetSourceText(clangFormatFile).r;
-                        context.c(languageService.PreprocessClangFormatFile(text));
+                        context.SetStyle(languageService.PreprocessClangFormatFile(text));
                     }
                 }
                 catch (Exception ex)
