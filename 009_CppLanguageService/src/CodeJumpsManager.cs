@@ -458,8 +458,8 @@ public class CodeJumpsManager
 		public SearchRequest(DebugData.SymbolInfo ctx, DocumentHandle fn, uint flags, string ht, SymbolKind scope)
 		{
 			_displayName = ctx.ToString();
-			Label = ctx.b();
-			Symbol = ctx.e();
+			Label = ctx.GetName();
+			Symbol = ctx.GetLocationKey();
 			EntityRef = fn;
 			// Only flags whose top two bits are both clear count as a global id. For example,
 			// 0x00000010 gives true and 0x40000000 gives false.

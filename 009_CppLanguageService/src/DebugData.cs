@@ -70,13 +70,6 @@ internal class DebugData
 		{
 			return NameFormatter.Format(Name, flags);
 		}
-
-		// Short names under which some callers reach the members above.
-		public string f() { return Name; }
-		public string i => Name;
-		public string b() { return DisplayName ?? Name; }
-		public string c() { return Name; }
-		public DirectoryMatcher.LocationKey e() { return Location; }
 	}
 
 	/// <summary>
@@ -106,11 +99,6 @@ internal class DebugData
 				return ScopeId != uint.MaxValue && End > Start;
 			}
 
-			// Short names under which some callers reach the members above.
-			public int e { get { return Start; } set { Start = value; } }
-			public int a { get { return End; } set { End = value; } }
-			public uint f => ScopeId;
-			public bool d() { return IsValid(); }
 			public int StartPoint => Start;
 		}
 
@@ -157,12 +145,6 @@ internal class DebugData
 			{
 				return (Flags & 1) != 0;
 			}
-
-			// Short names under which some callers reach the members above.
-			public int j => Offset;
-			public uint c => SymbolId;
-			public bool i() { return IsReadOnly(); }
-			public SymbolKind h() { return Kind; }
 		}
 
 		[Serializable]
@@ -172,18 +154,10 @@ internal class DebugData
 			public int Offset;
 			/// <summary>The ids of the interface methods the class does not implement yet; null for no site.</summary>
 			public uint[] MissingMethods;
-
-			// Short names under which some callers reach the members above.
-			public int a => Offset;
-			public uint[] b => MissingMethods;
 		}
 
 		public List<ParseNode> Nodes = new List<ParseNode>();
 		public List<ImplementationSite> Sites = new List<ImplementationSite>();
-
-		// Short names under which some callers reach the members above.
-		public List<ParseNode> d => Nodes;
-		public List<ImplementationSite> e => Sites;
 	}
 
 	/// <summary>
@@ -196,10 +170,6 @@ internal class DebugData
 		/// <summary>The id of the owning class; uint.MaxValue for none.</summary>
 		public uint OwnerId;
 		public SymbolKind Kind;
-
-		// Short names under which some callers reach the members above.
-		public uint b => OwnerId;
-		public SymbolKind f => Kind;
 	}
 
 	/// <summary>
@@ -221,10 +191,7 @@ internal class DebugData
 
 				public SymbolKind Kind => m_CursorKind;
 
-				// Short names under which some callers reach the members above.
 				public uint SymbolId => m_NameID;
-				public SymbolKind p => m_CursorKind;
-				public uint e => m_NameID;
 			}
 
 			/// <summary>The id of the class (its scope).</summary>
@@ -233,7 +200,6 @@ internal class DebugData
 			public List<MemberEntry> Members = new List<MemberEntry>();
 
 			public List<MemberEntry> Entries => Members;
-			public List<MemberEntry> b => Members;
 			// The names under which the code map commands read a class and its members.
 			public List<MemberEntry> m_NameIDs => Members;
 			public uint m_NodeIndex => ScopeId;
@@ -242,7 +208,6 @@ internal class DebugData
 
 		/// <summary>Each class by its id.</summary>
 		public Dictionary<uint, ClassMember> Members = new Dictionary<uint, ClassMember>();
-		public Dictionary<uint, ClassMember> h => Members;
 		/// <summary>The classes by the id of their symbol (the same as Members).</summary>
 		public Dictionary<uint, ClassMember> NameInformationByClmLink => Members;
 		/// <summary>Each class by its qualified name.</summary>
@@ -265,19 +230,10 @@ internal class DebugData
 			public bool Suppressed;
 			public int Offset;
 			public uint SymbolId;
-
-			// Short names under which some callers reach the members above.
-			public bool c => Suppressed;
-			public int e => Offset;
-			public uint f => SymbolId;
 		}
 
 		public List<JumpRecord> Records = new List<JumpRecord>();
 		public Dictionary<uint, LineTable.LineRange> Scopes = new Dictionary<uint, LineTable.LineRange>();
-
-		// Short names under which some callers reach the members above.
-		public List<JumpRecord> d => Records;
-		public Dictionary<uint, LineTable.LineRange> c => Scopes;
 	}
 
 	public Dictionary<uint, SymbolInfo> Symbols = new Dictionary<uint, SymbolInfo>();
@@ -365,14 +321,4 @@ internal class DebugData
 		}
 		return best;
 	}
-
-	// Short names under which some callers reach the members above.
-	public static DebugData r(byte[] data) { return Read(data); }
-	public Dictionary<uint, SymbolInfo> g => Symbols;
-	public ParseTreeNodes s => ParseTree;
-	public JumpTable x => Jumps;
-	public ClassInfo u => Classes;
-	public SymbolInfo t(uint id) { return GetSymbol(id); }
-	public FunctionInfo i(uint id) { return GetFunction(id); }
-	public LineTable.LineRange c(int offset) { return FindScope(offset); }
 }

@@ -89,7 +89,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 		try
 		{
 			DebugData refFile = service.GetSemanticInfo(ParseFlags.Symbols | ParseFlags.Functions | ParseFlags.ParseTree | ParseFlags.LineTables, true);
-			if (refFile == null || refFile.x == null || refFile.u == null || refFile.s == null)
+			if (refFile == null || refFile.Jumps == null || refFile.Classes == null || refFile.ParseTree == null)
 				throw new Exception("Cannot fetch entity range information block");
 			
 			SourceText fileContents = service.CodeEngine.GetSourceText(service.FilePath); 
@@ -106,15 +106,15 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 
 			// Semantic info is fetched again rather than reusing the constructor's snapshot,
 			// because the file may have changed since the tag was created.
-			var ifaceBind = CollectionHelpers.y<DebugData.ParseTreeNodes.ImplementationSite>(refFile.s.e, x => x.a == offset, default(DebugData.ParseTreeNodes.ImplementationSite));
-			if (ifaceBind.b == null)
+			var ifaceBind = CollectionHelpers.y<DebugData.ParseTreeNodes.ImplementationSite>(refFile.ParseTree.Sites, x => x.Offset == offset, default(DebugData.ParseTreeNodes.ImplementationSite));
+			if (ifaceBind.MissingMethods == null)
 				throw new Exception("Interface reference no longer exists");
 
-			DebugData.LineTable.LineRange classBlock = refFile.c(offset);
-			if (!classBlock.d())
+			DebugData.LineTable.LineRange classBlock = refFile.FindScope(offset);
+			if (!classBlock.IsValid())
 				throw new Exception("Cannot locate class bounds");
 
-			int insertFooterAt = fileContents.j(classBlock.a);
+			int insertFooterAt = fileContents.j(classBlock.End);
 			if (insertFooterAt >= fileContents.r.Length)
 				throw new Exception("Cannot locate end of class");
 			// The inserted declarations go just before this brace, so anything else here means the
@@ -122,8 +122,8 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 			if (fileContents.r[insertFooterAt] != '}')
 				throw new Exception("Class declaration does not end with '}'");
 
-			DebugData.SymbolInfo className = refFile.t(classBlock.f);
-			if (className.i == null)
+			DebugData.SymbolInfo className = refFile.GetSymbol(classBlock.ScopeId);
+			if (className.Name == null)
 				throw new Exception("Cannot determine full class name");
 
 			// Scans backwards from just before the closing brace to the start of its line.
@@ -153,23 +153,23 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 				= new System.Collections.Generic.Dictionary<uint, InterfaceGroup>();
 			System.Collections.Generic.Dictionary<string, SourceFileInfo> requestedInterfaces = new System.Collections.Generic.Dictionary<string, SourceFileInfo>();
 			//First, collect all interface methods that are being re-implemented and divide them into files that they are defined in
-			foreach (uint token in ifaceBind.b)
+			foreach (uint token in ifaceBind.MissingMethods)
 			{
-				DebugData.FunctionInfo methods = refFile.i(token);
+				DebugData.FunctionInfo methods = refFile.GetFunction(token);
 				// uint.MaxValue marks a method with no owning interface; such methods are skipped.
-				if (methods.b == uint.MaxValue)
+				if (methods.OwnerId == uint.MaxValue)
 					continue;
 
 				InterfaceGroup ifaceClassData;
-				if (!requestedInterfaceClasses.TryGetValue(methods.b, out ifaceClassData))
+				if (!requestedInterfaceClasses.TryGetValue(methods.OwnerId, out ifaceClassData))
 				{
-					DebugData.SymbolInfo ifaceRefEntry = refFile.t(methods.b);
-					if (ifaceRefEntry.i == null)
+					DebugData.SymbolInfo ifaceRefEntry = refFile.GetSymbol(methods.OwnerId);
+					if (ifaceRefEntry.Name == null)
 						continue;
 
 					// Interfaces whose metadata or declaring file cannot be resolved are silently
 					// dropped.
-					SymbolLookup file = service.GetEntityMetadata(methods.b, ifaceRefEntry.i, false);
+					SymbolLookup file = service.GetEntityMetadata(methods.OwnerId, ifaceRefEntry.Name, false);
 					if (file.c == null)
 						continue;
 
@@ -177,11 +177,11 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 					if (!requestedInterfaces.TryGetValue(file.c, out existingInterface))
 						existingInterface = requestedInterfaces[file.c] = new SourceFileInfo(file.c);
 
-					ifaceClassData = requestedInterfaceClasses[methods.b] = new InterfaceGroup(file, existingInterface);
+					ifaceClassData = requestedInterfaceClasses[methods.OwnerId] = new InterfaceGroup(file, existingInterface);
 				}
 
-				DebugData.SymbolInfo method = refFile.t(token); // And this interface method's name
-				if (method.i != null) // Add it to the list of interface methods to be re-implemented
+				DebugData.SymbolInfo method = refFile.GetSymbol(token); // And this interface method's name
+				if (method.Name != null) // Add it to the list of interface methods to be re-implemented
 					ifaceClassData.AddMember(method);
 			}
 
@@ -223,7 +223,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 					// This mutates the declaration after it has been emitted in the class, so the
 					// out-of-line stub carries ClassName:: qualifiers and the in-class one does
 					// not.
-					method.PrefixNames(className.f() + "::");
+					method.PrefixNames(className.GetFullName() + "::");
 					DeclarationParts.StubWriter output2 = method.Format(service.ServiceObject, method.IsMultiline, service.IndentSize, service.UseTabs, DeclarationParts.RenderMode.Implementation, "");
 					AddDoubleNewline(output2);
 					drivers.AddRange(output2.ToLines());
@@ -311,29 +311,29 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 			{
 				data = backend.GetRdbDataBlock(document, FileName, ParseFlags.Symbols | ParseFlags.Functions | ParseFlags.LineTables, true);
 				contents = backend.GetSourceText(FileName);
-				if (data.g == null || data.x == null)
+				if (data.Symbols == null || data.Jumps == null)
 					throw new Exception("Cannot extract advanced RDB info for " + FileName);
 
 				// Symbols sharing a name overwrite each other, so the last token seen for a name
 				// wins.
-				foreach (KeyValuePair<uint, DebugData.SymbolInfo> pair in data.g)
-					tokensByName[pair.Value.i] = pair.Key;
+				foreach (KeyValuePair<uint, DebugData.SymbolInfo> pair in data.Symbols)
+					tokensByName[pair.Value.Name] = pair.Key;
 			}
 		}
 
 		public DeclarationParts FindImplementation(DebugData.SymbolInfo symbol)
 		{
 			uint token;
-			if (!tokensByName.TryGetValue(symbol.i, out token))
+			if (!tokensByName.TryGetValue(symbol.Name, out token))
 				return null;
 
 			DebugData.LineTable.LineRange range;
-			if (!data.x.c.TryGetValue(token, out range) || !range.d())
+			if (!data.Jumps.Scopes.TryGetValue(token, out range) || !range.IsValid())
 				return null;
 
 			// The declaration's text is decoded as UTF-8 from the byte range that the line table
 			// gives for this token.
-			return DeclarationParts.Parse(Encoding.UTF8.GetString(contents.n, range.e, range.a - range.e), new SourceCoordinates(0, 0), symbol.c(), false, false);
+			return DeclarationParts.Parse(Encoding.UTF8.GetString(contents.n, range.Start, range.End - range.Start), new SourceCoordinates(0, 0), symbol.GetQualifiedName(), false, false);
 		}
 	}
 
@@ -363,7 +363,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 				// Sorting happens lazily on read, and any AddMember afterwards forces the next
 				// read to sort again.
 				if (!sorted)
-					members.Sort((x, y) => x.f().CompareTo(y.f()));
+					members.Sort((x, y) => x.GetFullName().CompareTo(y.GetFullName()));
 				sorted = true;
 				return members;
 			}

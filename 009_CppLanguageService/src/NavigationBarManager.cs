@@ -123,7 +123,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
     {
         // The full parse context and ProjectItem are replaced only when all three parts of the
         // parse result are present. The smart bar context below is refreshed in any case.
-        if (parsed?.rdbInfo?.u != null && parsed?.rdbInfo?.x != null && parsed?.rdbInfo.g != null)
+        if (parsed?.rdbInfo?.Classes != null && parsed?.rdbInfo?.Jumps != null && parsed?.rdbInfo.Symbols != null)
         {
             _ActiveFullParseContext = parsed.Locator;
             ProjectItem = parsed;

@@ -20,7 +20,7 @@ internal class ProcessedTypeRegistry
 		lock (processed)
 		{
 			// Entries are keyed by name only, so symbols with the same name count as one.
-			processed[symbol.i] = true;
+			processed[symbol.Name] = true;
 		}
 	}
 

@@ -2282,7 +2282,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 throw new Exception("Cannot fetch extended RDB data block - no further information available");
             }
-            return DebugData.r(data);
+            return DebugData.Read(data);
         }
         catch (Exception ex)
         {
@@ -2469,19 +2469,19 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             if (index == 0)
             {
-                return range.e;
+                return range.Start;
             }
-            return range.a;
+            return range.End;
         }
 
         public void b(ref DebugData.LineTable.LineRange range, int index, int value)
         {
             if (index == 0)
             {
-                range.e = value;
+                range.Start = value;
                 return;
             }
-            range.a = value;
+            range.End = value;
         }
     }
 

@@ -86,13 +86,13 @@ internal class SourceInsights
         {
             try
             {
-                rdbInfo = DebugData.r(data.DebugBlock);
+                rdbInfo = DebugData.Read(data.DebugBlock);
                 FoldingRegions = PairUtilities.c(rdbInfo, text, parserOptions);
-                if (rdbInfo.s != null)
+                if (rdbInfo.ParseTree != null)
                     codeJumpsProvider = new TokenSpanIndex(text, rdbInfo, this);
                 // Function outlining is adjusted only when the debug data has annotation records
                 // and the setting allows it.
-                if (rdbInfo.x != null && outlineNodes != null && (this.serviceSettings.Other.AdjustFunctionOutlining))
+                if (rdbInfo.Jumps != null && outlineNodes != null && (this.serviceSettings.Other.AdjustFunctionOutlining))
                     OutlineBuilder.r(outlineNodes, FoldingRegions);
             }
             catch (Exception ex)
@@ -146,7 +146,7 @@ internal class SourceInsights
 
         // Annotations need the annotation records from the debug data, so a failed parse above
         // skips them too.
-        if (rdbInfo?.x != null && this.serviceSettings.CodeJumps.EnableCodeAnnotations)
+        if (rdbInfo?.Jumps != null && this.serviceSettings.CodeJumps.EnableCodeAnnotations)
         {
             try
             {
@@ -163,34 +163,34 @@ internal class SourceInsights
 
     public CodeJumpsManager.SearchRequest CreateCodeJump(uint id, bool strict)
     {
-        var ta = rdbInfo.i(id);
+        var ta = rdbInfo.GetFunction(id);
         // A zero kind, a missing target or a setting that rejects the kind all return default,
         // which callers treat as invalid.
-        if (ta.f == 0)
+        if (ta.Kind == 0)
             return default;
-        var sa = rdbInfo.t(id);
-        if (sa.f() == null)
+        var sa = rdbInfo.GetSymbol(id);
+        if (sa.GetFullName() == null)
             return default;
 
-        if (!CppLanguageServiceObject.IsCompatibleWithCodeJumps(serviceSettings, ta.f, strict))
+        if (!CppLanguageServiceObject.IsCompatibleWithCodeJumps(serviceSettings, ta.Kind, strict))
             return default;
-        return new CodeJumpsManager.SearchRequest(sa, document, id, filePath, ta.f);
+        return new CodeJumpsManager.SearchRequest(sa, document, id, filePath, ta.Kind);
     }
 
     private AnnotationCursor? BuildCodeAnnotations(ProjectJalsaVioBackend backend)
     {
         var inlinedAnnotations = new List<PairUtilities.Pair<int, ICodeAnnotation>>();
 
-        foreach (var t in rdbInfo.x!.d)
+        foreach (var t in rdbInfo.Jumps!.Records)
         {
             // Flagged records are skipped; only jumps that are valid and carry a global ID become
             // annotations.
-            if (t.c)
+            if (t.Suppressed)
                 continue;
 
-            var ta = CreateCodeJump(t.f, false);
+            var ta = CreateCodeJump(t.SymbolId, false);
             if (ta.IsValid && ta.HasGlobalId)
-                inlinedAnnotations.Add(new PairUtilities.Pair<int, ICodeAnnotation>(t.e, new CodeJumpAnnotation(backend, ta)));
+                inlinedAnnotations.Add(new PairUtilities.Pair<int, ICodeAnnotation>(t.Offset, new CodeJumpAnnotation(backend, ta)));
         }
 
         return new AnnotationCursor(PairUtilities.e(sourceText, inlinedAnnotations).Select(z => new CodeAnnotationRecord { Location = z.a.Key, Annotation = z.b }).ToList());

@@ -33,7 +33,7 @@ internal class TokenSpanIndex
 
 		public override string ToString()
 		{
-			return string.Format("{0}: {1} = {2}", this.Text, this.Token.h(), this.Symbol.f());
+			return string.Format("{0}: {1} = {2}", this.Text, this.Token.GetKind(), this.Symbol.GetFullName());
 		}
 	}
 
@@ -76,9 +76,9 @@ internal class TokenSpanIndex
 	{
 		insights = sd;
 		List<PairUtilities.Pair<int, DebugData.ParseTreeNodes.ParseNode>> list = new List<PairUtilities.Pair<int, DebugData.ParseTreeNodes.ParseNode>>();
-		foreach (DebugData.ParseTreeNodes.ParseNode e_constructor in parse.s.d)
+		foreach (DebugData.ParseTreeNodes.ParseNode e_constructor in parse.ParseTree.Nodes)
 		{
-			list.Add(new PairUtilities.Pair<int, DebugData.ParseTreeNodes.ParseNode>(e_constructor.j, e_constructor));
+			list.Add(new PairUtilities.Pair<int, DebugData.ParseTreeNodes.ParseNode>(e_constructor.Offset, e_constructor));
 		}
 		int length = doc.r.Length;
 		// Each parse node comes paired with its source coordinates and a character offset into
@@ -105,11 +105,11 @@ internal class TokenSpanIndex
 			DebugData.SymbolInfo value3;
 			// A builtin whose id is uint.MaxValue has no symbol entry, so it gets a symbol made
 			// from its own text.
-			if (item.b.h() == SymbolKind.Builtin && item.b.c == uint.MaxValue)
+			if (item.b.GetKind() == SymbolKind.Builtin && item.b.SymbolId == uint.MaxValue)
 			{
 				value3 = new DebugData.SymbolInfo(doc.r.Substring(value, num));
 			}
-			else if (!parse.g.TryGetValue(item.b.c, out value3))
+			else if (!parse.Symbols.TryGetValue(item.b.SymbolId, out value3))
 			{
 				continue;
 			}
@@ -123,9 +123,9 @@ internal class TokenSpanIndex
 		}
 		// Sites are keyed by byte offset into doc.n, and the identifier is decoded as UTF-8; a
 		// duplicate offset overwrites the earlier stub.
-		foreach (DebugData.ParseTreeNodes.ImplementationSite item2 in parse.s.e)
+		foreach (DebugData.ParseTreeNodes.ImplementationSite item2 in parse.ParseTree.Sites)
 		{
-			int num2 = item2.a;
+			int num2 = item2.Offset;
 			if (num2 >= doc.n.Length)
 			{
 				continue;
@@ -138,7 +138,7 @@ internal class TokenSpanIndex
 			int num4 = num3 - num2;
 			if (num4 != 0)
 			{
-				stubs[item2.a] = new ImplementStub(item2, Encoding.UTF8.GetString(doc.n, num2, num4));
+				stubs[item2.Offset] = new ImplementStub(item2, Encoding.UTF8.GetString(doc.n, num2, num4));
 			}
 		}
 	}
@@ -272,7 +272,7 @@ internal class TokenSpanIndex
 		}
 		DebugData.ParseTreeNodes.ParseNode constructor = spans[currentIndex].Token;
 		// Tokens for which i() is true cannot be renamed.
-		if (constructor.i())
+		if (constructor.IsReadOnly())
 		{
 			return null;
 		}
@@ -366,23 +366,23 @@ internal class TokenSpanIndex
 		}
 		if (stubs.TryGetValue(num, out var value))
 		{
-			if (insights.rdbInfo == null || insights.rdbInfo.x == null)
+			if (insights.rdbInfo == null || insights.rdbInfo.Jumps == null)
 			{
 				return null;
 			}
-			DebugData.SymbolInfo[] symbols = CollectionHelpers.q1<uint, DebugData.SymbolInfo>(value.Site.b, new CollectionHelpers.Projection<uint, DebugData.SymbolInfo>(GetSymbol));
-			DebugData.LineTable.LineRange r = insights.rdbInfo.c(num);
-			if (!r.d())
+			DebugData.SymbolInfo[] symbols = CollectionHelpers.q1<uint, DebugData.SymbolInfo>(value.Site.MissingMethods, new CollectionHelpers.Projection<uint, DebugData.SymbolInfo>(GetSymbol));
+			DebugData.LineTable.LineRange r = insights.rdbInfo.FindScope(num);
+			if (!r.IsValid())
 			{
 				return null;
 			}
 			// The enclosing symbol must pass CodeQueries.k and have a non-null i.
-			if (!CodeQueries.IsClassKind(insights.rdbInfo.i(r.f).f))
+			if (!CodeQueries.IsClassKind(insights.rdbInfo.GetFunction(r.ScopeId).Kind))
 			{
 				return null;
 			}
-			DebugData.SymbolInfo w = insights.rdbInfo.t(r.f);
-			if (w.i == null)
+			DebugData.SymbolInfo w = insights.rdbInfo.GetSymbol(r.ScopeId);
+			if (w.Name == null)
 			{
 				return null;
 			}
@@ -394,6 +394,6 @@ internal class TokenSpanIndex
 
 	private DebugData.SymbolInfo GetSymbol(uint idx)
 	{
-		return insights.rdbInfo.t(idx);
+		return insights.rdbInfo.GetSymbol(idx);
 	}
 }

@@ -51,7 +51,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			// parsed, and when this symbol has no entry already in the change tracker.
 			if (!cppLanguageService.changeTracker.IsValidRange(spanStart))
 				return null;
-			if (cppLanguageService.changeTracker.IsProcessed(sb.Info.i))
+			if (cppLanguageService.changeTracker.IsProcessed(sb.Info.Name))
 				return null;
 
 			string spanStr;
@@ -80,7 +80,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			if (!nextSemicolon.Valid)
 				return null;
 
-			string methodName = sb.Info.c();
+			string methodName = sb.Info.GetQualifiedName();
 			bool deltaOper = false;
 
 			// A leading '~' is taken off before parsing, so the parser matches the bare class
@@ -269,7 +269,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 		try
 		{
 			DebugData def = m_CppLanguageService.GetSemanticInfo(ParseFlags.StatementOpenBrace, true);
-			if (def == null || def.x == null || def.u == null)
+			if (def == null || def.Jumps == null || def.Classes == null)
 				throw new Exception("Cannot fetch entity range information block");
 
 			SourceText file = m_CppLanguageService.CodeEngine.GetSourceText(m_CppLanguageService.FilePath);
@@ -284,22 +284,22 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 
 			// The start and end offsets of the found entity being equal means the entity no longer
 			// exists at this position in the freshly parsed data.
-			var entity = def.c(pos);
-			if (entity.a == entity.e)
+			var entity = def.FindScope(pos);
+			if (entity.End == entity.Start)
 				throw new Exception("The specified entity no longer exists in the source file");
 
-			var entityToken = def.i(entity.f);
-			if (!CodeQueries.IsFunctionKind(entityToken.f))
+			var entityToken = def.GetFunction(entity.ScopeId);
+			if (!CodeQueries.IsFunctionKind(entityToken.Kind))
 				throw new Exception("The specified entity is not a function/method");
 
 			DebugData.SymbolInfo entityName;
-			if (!def.g.TryGetValue(entity.f, out entityName))
+			if (!def.Symbols.TryGetValue(entity.ScopeId, out entityName))
 				throw new Exception("Cannot determine entity name");
 
 			int startLine, startIdx, endLine, endIdx;
 
-			int startOffset = file.j(entity.e);
-			int endOffset = file.j(entity.a);
+			int startOffset = file.j(entity.Start);
+			int endOffset = file.j(entity.End);
 
 			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetLineAndColumn(startOffset, out startLine, out startIdx));
 			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetLineAndColumn(endOffset, out endLine, out endIdx));
@@ -314,7 +314,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 
 			string str;
 			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetTextStream(startLine, startIdx, endLine, endIdx, out str));
-			string methodName = entityName.c();
+			string methodName = entityName.GetQualifiedName();
 			if (methodName.StartsWith("~"))
 				methodName = methodName.Substring(1);
 			var parsed = DeclarationParts.Parse(str, new SourceCoordinates(startLine, startIdx), methodName, true, true);
@@ -361,7 +361,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			var newDef = parsed.Format(m_CppLanguageService.ServiceObject, oneArgumentPerLine, m_CppLanguageService.IndentSize, m_CppLanguageService.UseTabs, DeclarationParts.RenderMode.Implementation, "");
 			// A value of uint.MaxValue in b means the constructor has no class member record. In
 			// that case no initializer list is added, even if one was requested.
-			if (createInitList && entityToken.f == SymbolKind.Constructor && entityToken.b != uint.MaxValue)
+			if (createInitList && entityToken.Kind == SymbolKind.Constructor && entityToken.OwnerId != uint.MaxValue)
 			{
 				bool initListDelim = true;
 
@@ -370,16 +370,16 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 				newDef.Indent();
 
 				DebugData.ClassInfo.ClassMember ctor;
-				if (def.u.h.TryGetValue(entityToken.b, out ctor) && ctor.b != null)
+				if (def.Classes.Members.TryGetValue(entityToken.OwnerId, out ctor) && ctor.Members != null)
 				{
-					foreach (var h in ctor.b)
+					foreach (var h in ctor.Members)
 					{
-						if (h.p == SymbolKind.Field || h.p == SymbolKind.BaseClass)
+						if (h.Kind == SymbolKind.Field || h.Kind == SymbolKind.BaseClass)
 						{
 							DebugData.SymbolInfo initName;
-							if (def.g.TryGetValue(h.e, out initName))
+							if (def.Symbols.TryGetValue(h.SymbolId, out initName))
 							{
-								string initVal = initName.b();
+								string initVal = initName.GetName();
 
 								// In single-line layout, each initializer starts on a new line
 								// with a leading space before ':' or ','. In multiline layout the
