@@ -188,7 +188,7 @@ class AutoTypeSmartTag : ISmartTagResolver, ISmartTagProvider, IUniversalSmartTa
 			try
 			{
 				SourceFileSession.AutoExpressionInfo info = owner.session.ResolveAutoExpression(owner.start.Line, owner.start.CharOffset, owner.buffer);
-				if (string.IsNullOrEmpty(info.Result.b))
+				if (string.IsNullOrEmpty(info.Result.Type))
 				{
 					throw new Exception("Cannot determine the 'auto' type. Check source code for errors.");
 				}
@@ -223,7 +223,7 @@ class AutoTypeSmartTag : ISmartTagResolver, ISmartTagProvider, IUniversalSmartTa
 						}
 					}
 				}
-				string typeName = info.Result.b;
+				string typeName = info.Result.Type;
 				char lastChar = typeName[typeName.Length - 1];
 				// A space keeps the type from running into the variable name; for example
 				// "vector<int>" becomes "vector<int> ".

@@ -252,7 +252,7 @@ public class CodeJumpsManager
 		private readonly DocumentHandle _document;
 
 		internal ClickableJumpEntity(ProjectJalsaVioBackend owner, DirectoryMatcher.LocationKey data, FoundRelations.IconType icon, DocumentHandle document)
-			: base(data.b, NameFormatter.b(data.b, MemberFlags.None))
+			: base(data.Id, NameFormatter.b(data.Id, MemberFlags.None))
 		{
 			Data = data;
 			Icon = icon;
@@ -268,7 +268,7 @@ public class CodeJumpsManager
 			_owner.BackendObject.BeginInvoke(new ThreadStart(() =>
 			{
 				// d selects whether the lookup targets the definition or the declaration.
-				var lookup = new SymbolLookup { i = Data.b, e = Data.d ? SymbolSourceKind.Definition : SymbolSourceKind.Declaration };
+				var lookup = new SymbolLookup { i = Data.Id, e = Data.IsDefinition ? SymbolSourceKind.Definition : SymbolSourceKind.Declaration };
 				_owner.BackendObject.SymbolFindController.StartMultiProjectSearch(_owner, search, lookup, request, SymbolFindResultsManager.ActivationReason.GoToCodeJumpsEntity, false);
 			}));
 		}
@@ -277,23 +277,23 @@ public class CodeJumpsManager
 		{
 			try
 			{
-				SymbolLookup lookup = _owner.GetSymbolAt(_document, Data.e(), 0, false);
+				SymbolLookup lookup = _owner.GetSymbolAt(_document, Data.FilePath, 0, false);
 				bool success = false;
 				if (lookup.i != null)
 				{
 					ProjectJalsaVioBackend.ResolvedSymbol resolved = _owner.ResolveSymbol(_document, lookup, ExpressionMode.Definition, false);
 					// With no matching overload, GetValueOrDefault yields a default value whose d
 					// is null, and that case is reported as not found.
-					DirectoryMatcher.Occurrence match = (resolved?.Overloads?.FirstOrDefault(o => o.c())).GetValueOrDefault();
-					if (match.d != null)
+					DirectoryMatcher.Occurrence match = (resolved?.Overloads?.FirstOrDefault(o => o.IsDefinition())).GetValueOrDefault();
+					if (match.File != null)
 					{
-						LineColumnRange range = _owner.GetLineColumn(match.d, match.f);
-						_owner.ShowDocument(match.d, range);
+						LineColumnRange range = _owner.GetLineColumn(match.File, match.Offset);
+						_owner.ShowDocument(match.File, range);
 						success = true;
 					}
 				}
 				if (!success)
-					throw new Exception("Could not locate the definition of " + Data.f());
+					throw new Exception("Could not locate the definition of " + Data.GetPrettifiedName());
 			}
 			catch (Exception e)
 			{
@@ -435,7 +435,7 @@ public class CodeJumpsManager
 
 		public void GoToCodeExplorer()
 		{
-			CppLanguageServiceObject.ShowEntityInCodeExplorer(_target.Symbol.b);
+			CppLanguageServiceObject.ShowEntityInCodeExplorer(_target.Symbol.Id);
 		}
 
 		public bool SearchEntireSolution
@@ -601,7 +601,7 @@ public class CodeJumpsManager
 		PlaneResult m_PrimaryResult;
 
 		/// <summary>The searched entity as the find-references window takes it over.</summary>
-		internal SymbolLookup TargetLookup => new SymbolLookup { i = Target.Symbol.b, e = Target.Symbol.d ? SymbolSourceKind.Definition : SymbolSourceKind.Declaration, g = Target.Scope, m_symbol = Target.Label };
+		internal SymbolLookup TargetLookup => new SymbolLookup { i = Target.Symbol.Id, e = Target.Symbol.IsDefinition ? SymbolSourceKind.Definition : SymbolSourceKind.Declaration, g = Target.Scope, m_symbol = Target.Label };
 		PlaneResult m_OppositeResult;
 		HighlightBrushes[] m_Brushes;
 		private readonly Typeface m_SourceCodeFont;
@@ -803,7 +803,7 @@ public class CodeJumpsManager
 
 		FoundRelations.Entity ToEntity(GlobalSymbolSearch.ProjectSymbol symbol)
 		{
-			return CreateEntity(symbol.Location.e(), symbol.Location.i);
+			return CreateEntity(symbol.Location.GetLocationKey(), symbol.Location.Kind);
 		}
 
 		FoundRelations.Entity CreateEntity(DirectoryMatcher.LocationKey key, SymbolKind kind)
@@ -848,19 +848,19 @@ public class CodeJumpsManager
 					var references = new FoundReferences();
 					// Paths are grouped case-insensitively. Each group is sorted by f so that line
 					// info i matches sorted[i].
-					foreach (var group in primary.GroupBy(s => s.Location.h.ToLower()))
+					foreach (var group in primary.GroupBy(s => s.Location.FilePath.ToLower()))
 					{
 						try
 						{
-							var sorted = group.OrderBy(s => s.Location.f).ToArray();
-							IncludeLocation[] lines = group.First().Project.GetLineInfos(group.First().Location.h, sorted.Select(s => s.Location.f).ToArray());
-							string path = group.First().Location.h;
+							var sorted = group.OrderBy(s => s.Location.Offset).ToArray();
+							IncludeLocation[] lines = group.First().Project.GetLineInfos(group.First().Location.FilePath, sorted.Select(s => s.Location.Offset).ToArray());
+							string path = group.First().Location.FilePath;
 							string fileName = PathUtilities.e(path);
 							var record = references.AddFileRecord(path);
 							for (int i = 0; i < lines.Length; i++)
 							{
 								IncludeLocation line = lines[i];
-								record.AddQuote(line.b, line.a, FormatQuote(fileName, sorted[i].Location.l, line));
+								record.AddQuote(line.b, line.a, FormatQuote(fileName, sorted[i].Location.ReferenceType, line));
 							}
 						}
 						catch (Exception ex)

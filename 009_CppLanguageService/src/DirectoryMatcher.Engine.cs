@@ -1006,10 +1006,6 @@ internal partial class DirectoryMatcher
 			Hash = hash;
 			Occurrences = occurrences ?? new Occurrence[0];
 		}
-
-		// Short names under which the callers reach the members above.
-		public uint a() { return Hash; }
-		public Occurrence[] d() { return Occurrences; }
 	}
 
 	/// <summary>

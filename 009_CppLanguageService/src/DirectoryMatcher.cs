@@ -124,12 +124,6 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 		{
 			return GetPrettifiedName() ?? "(no entity)";
 		}
-
-		// Short names under which some callers reach the members above.
-		public string b => m_EntityID;
-		public bool d => IsDefinition;
-		public string e() { return FilePath; }
-		public string f() { return GetPrettifiedName(); }
 	}
 
 	/// <summary>
@@ -219,13 +213,6 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 		{
 			return (FilePath ?? "").ToLowerInvariant().GetHashCode() ^ Offset;
 		}
-
-		// Short names under which some callers reach the members above.
-		public string h { get { return FilePath; } set { FilePath = value; } }
-		public int f { get { return Offset; } set { Offset = value; } }
-		public SymbolKind i => Kind;
-		public TokenFlags l => ReferenceType;
-		public LocationKey e() { return Entity; }
 	}
 
 	/// <summary>
@@ -258,12 +245,6 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 		{
 			return new SymbolReference { m_File = File, m_Position = Offset, m_Flags = Flags };
 		}
-
-		// Short names under which some callers reach the members above.
-		public string d => File;
-		public int f => Offset;
-		public TokenFlags b => Flags;
-		public bool c() { return Definition; }
 	}
 
 	/// <summary>
@@ -317,8 +298,5 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 	{
 		public string Type;
 		public string Description;
-
-		// Short names under which some callers reach the members above.
-		public string b => Type;
 	}
 }

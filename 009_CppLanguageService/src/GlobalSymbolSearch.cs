@@ -321,7 +321,7 @@ internal class GlobalSymbolSearch
 				if (Locations.Count == 0)
 				{
 					foreach (var source in request.Sources.EnsureNotNull())
-						Locations.Add(new ProjectSymbol { Location = new DirectoryMatcher.SourceEntity { h = source.d, f = source.f }, Project = null });
+						Locations.Add(new ProjectSymbol { Location = new DirectoryMatcher.SourceEntity { FilePath = source.File, Offset = source.Offset }, Project = null });
 				}
 				request.Locations = Locations.Distinct(new SymbolLocationComparer()).ToArray();
 				request.Records = Records.Keys;

@@ -114,7 +114,7 @@ internal class LinkReferencesCommand : CodeMapCommandBase2, GalleRio.ICodeMapCom
 							foreach (GlobalSymbolSearch.ProjectSymbol symbol in locations)
 							{
 								DirectoryMatcher.SourceEntity entity = symbol.Location;
-								DirectoryMatcher.LocationKey key = entity.e();
+								DirectoryMatcher.LocationKey key = entity.GetLocationKey();
 								// FindOrCreateNode may return null, in which case that result gets
 								// no link.
 								GalleRio.ICodeMapNode relatedNode = CodeMapBackend.FindOrCreateNode(transaction, key, targetNodeType, provider.Service.Settings.CodeMap.StripScopeFromNodeNames);

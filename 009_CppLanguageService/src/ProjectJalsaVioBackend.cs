@@ -1371,10 +1371,10 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             for (int index = 0; index < symbols.Length; index++)
             {
                 var details = engine.GetEngine().h(symbols[index], path, includeOverloads, (int)expressionMode);
-                result[index] = new ResolvedSymbol(symbols[index], details.a());
+                result[index] = new ResolvedSymbol(symbols[index], details.Hash);
                 if (details != null)
                 {
-                    result[index].Overloads = details.d();
+                    result[index].Overloads = details.Occurrences;
                 }
             }
             return result;
@@ -1386,12 +1386,12 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return database.ExecuteWithRetry<ResolvedSymbol>(k =>
         {
             var details = k.j3(document, null, symbol, false, (int)mode, flag);
-            var overloads = details?.d();
+            var overloads = details?.Occurrences;
             if (overloads == null || overloads.Length < 1)
             {
                 return null;
             }
-            return new ResolvedSymbol(symbol, details.a()) { Overloads = overloads };
+            return new ResolvedSymbol(symbol, details.Hash) { Overloads = overloads };
         }, FeatureState.Default2);
     }
 

@@ -36,22 +36,22 @@ internal class ReferenceSet
 		{
 			any = true;
 			List<ReferenceLocation> fileLocations;
-			if (!ReferencesByFile.TryGetValue(reference.d, out fileLocations))
+			if (!ReferencesByFile.TryGetValue(reference.File, out fileLocations))
 			{
-				ReferencesByFile[reference.d] = fileLocations = new List<ReferenceLocation>();
+				ReferencesByFile[reference.File] = fileLocations = new List<ReferenceLocation>();
 			}
 			List<ReferenceLocation> groupLocations;
-			if (!group.ReferencesByFile.TryGetValue(reference.d, out groupLocations))
+			if (!group.ReferencesByFile.TryGetValue(reference.File, out groupLocations))
 			{
-				group.ReferencesByFile[reference.d] = groupLocations = new List<ReferenceLocation>();
+				group.ReferencesByFile[reference.File] = groupLocations = new List<ReferenceLocation>();
 			}
-			KeyValuePair<string, int> key = new KeyValuePair<string, int>(reference.d, reference.f);
+			KeyValuePair<string, int> key = new KeyValuePair<string, int>(reference.File, reference.Offset);
 			// A duplicate (file, offset) pair from a later group is dropped, so every offset is
 			// renamed only once. A reference left out by skipExcluded is not recorded in
 			// locationsByKey, so a later group can still add it.
 			if (!locationsByKey.ContainsKey(key))
 			{
-				ReferenceLocation location = new ReferenceLocation { Index = reference.f, Group = group, Flags = reference.b };
+				ReferenceLocation location = new ReferenceLocation { Index = reference.Offset, Group = group, Flags = reference.Flags };
 				if (!skipExcluded || !location.IsExcluded)
 				{
 					locationsByKey[key] = location;

@@ -117,7 +117,7 @@ internal class SearchEngineHandle : IDisposable
 			if (file == null)
 				return null;
 
-			return new ProjectJalsaVioBackend.ResolvedSymbol(ProjectFile, file.a()) { Overloads = file.d() };
+			return new ProjectJalsaVioBackend.ResolvedSymbol(ProjectFile, file.Hash) { Overloads = file.Occurrences };
 		}
 	}
 }

@@ -261,7 +261,7 @@ namespace Core.Tests.EngineHost
 				Assert.Equal("Calculator::Add(int, int)", symbol.DescribeSymbol());
 
 				var details = _Project.Database.ExecuteWithRetry<DirectoryMatcher.SymbolDefinitions>(k => parsed.h(symbol, _Project.Source, false, (int)ExpressionMode.Definition), FeatureState.Default2);
-				var definition = Assert.Single(details.d());
+				var definition = Assert.Single(details.Occurrences);
 				Assert.True(definition.IsDefinition());
 				Assert.Equal(_Project.Header, definition.FilePath);
 				Assert.Equal(EngineHostProject.OffsetOf(EngineHostProject.HeaderText, "Add(int a"), definition.Offset);
