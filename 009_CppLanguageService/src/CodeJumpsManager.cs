@@ -480,7 +480,7 @@ public class CodeJumpsManager
 			Scope = cmd.g;
 		}
 
-		public bool IsValid => EntityRef.f() && Text != null && Scope != 0;
+		public bool IsValid => EntityRef.IsValid() && Text != null && Scope != 0;
 
 		public override string ToString()
 		{

@@ -73,9 +73,4 @@ public struct DocumentHandle : IEquatable<DocumentHandle>
 	{
 		return Id;
 	}
-
-	// Short names under which some callers reach the members above.
-	public string a => SourceFile;
-	public bool f() { return IsValid(); }
-	public string b(bool preferSourceFile) { return GetFileName(preferSourceFile); }
 }

@@ -1157,7 +1157,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             lookup.v(100, out handle, out wasCreated);
             return lookup;
         }, FeatureState.Default2);
-        if (!handle.f() && worker.x())
+        if (!handle.IsValid() && worker.x())
         {
             HeaderLookupProgressForm.ShowProgress(path, worker);
             worker.v(100, out handle, out wasCreated);

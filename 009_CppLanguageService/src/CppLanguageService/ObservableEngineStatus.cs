@@ -179,8 +179,8 @@ namespace CppLanguageService
 		{
 			try
 			{
-				if (tu.a != null)
-					ActiveTULabel = Path.GetFileName(tu.ToString()) + " (" + Path.GetFileName(tu.a) + ")";
+				if (tu.SourceFile != null)
+					ActiveTULabel = Path.GetFileName(tu.ToString()) + " (" + Path.GetFileName(tu.SourceFile) + ")";
 				else
 					ActiveTULabel = Path.GetFileName(tu.ToString());
 			}

@@ -159,7 +159,7 @@ namespace Microsoft.VisualStudio
 					break;
 				case EntryKind.TranslationUnit:
 					if (this.translationUnits != null && a >= 0 && a < this.translationUnits.Length)
-						text = this.translationUnits[a].Key.b(true);
+						text = this.translationUnits[a].Key.GetFileName(true);
 					else
 						text = null;
 					break;
