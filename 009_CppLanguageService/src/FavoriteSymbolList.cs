@@ -85,11 +85,6 @@ internal class FavoriteSymbolList : IDisposable
 		Changed?.Invoke(this, EventArgs.Empty);
 	}
 
-	// Short names under which some callers reach the members above.
-	public void c() { Clear(); }
-	public void r(string path) { Load(path); }
-	public void d(string path) { SaveAs(path); }
-
 	/// <summary>Stops telling listeners about changes (the list is saved on each change, so nothing is left to write).</summary>
 	public void Dispose()
 	{

@@ -217,7 +217,7 @@ namespace CppLanguageService.CodeExplorer
 			switch (action)
 			{
 				case (Severity)2:
-					favorites.c();
+					favorites.Clear();
 					return;
 				case (Severity)1:
 					{
@@ -229,7 +229,7 @@ namespace CppLanguageService.CodeExplorer
 						// treated as not accepted.
 						if (accepted == true)
 						{
-							favorites.r(openFileDialog.FileName);
+							favorites.Load(openFileDialog.FileName);
 						}
 						break;
 					}
@@ -241,7 +241,7 @@ namespace CppLanguageService.CodeExplorer
 						bool? accepted = saveFileDialog.ShowDialog();
 						if (accepted == true)
 						{
-							favorites.d(saveFileDialog.FileName);
+							favorites.SaveAs(saveFileDialog.FileName);
 						}
 						break;
 					}
