@@ -765,29 +765,29 @@ public class CodeJumpsManager
 		{
 			// The header adds 1 to the line and column, so zero-based values 9 and 3 show as "(10,
 			// 4)".
-			var header = CreateTextBlock(string.Format("{0} ({1}, {2})", fileName, location.a + 1, location.f + 1), HighlightBrushType.Normal, false);
+			var header = CreateTextBlock(string.Format("{0} ({1}, {2})", fileName, location.Line + 1, location.Column + 1), HighlightBrushType.Normal, false);
 			// A highlight that starts or ends outside the line is reduced to an empty one at
 			// column 0, so the quote still shows with nothing highlighted.
-			if (location.f < 0 || location.f >= location.b.Length || location.f + location.e > location.b.Length)
+			if (location.Column < 0 || location.Column >= location.LineText.Length || location.Column + location.Length > location.LineText.Length)
 			{
-				location.f = 0;
-				location.e = 0;
+				location.Column = 0;
+				location.Length = 0;
 			}
 
 			try
 			{
-				string trimmed = location.b.Trim();
+				string trimmed = location.LineText.Trim();
 				// The column in f counts from the start of the untrimmed line, so the leading
 				// whitespace removed by Trim is subtracted. For "    foo(x)" with f = 4 the offset
 				// is 0, and the highlight starts at the first character of the trimmed text.
-				int offset = location.f - (location.b.Length - location.b.TrimStart().Length);
+				int offset = location.Column - (location.LineText.Length - location.LineText.TrimStart().Length);
 				return new[]
 				{
 					header,
 					CreateTextBlock(": ", HighlightBrushType.Normal, false),
 					CreateTextBlock(trimmed.Substring(0, offset), HighlightBrushType.Normal, true),
-					CreateTextBlock(trimmed.Substring(offset, location.e), ErrorTextExtensions.GetHighlightBrush(flags), true),
-					CreateTextBlock(trimmed.Substring(offset + location.e), HighlightBrushType.Normal, true)
+					CreateTextBlock(trimmed.Substring(offset, location.Length), ErrorTextExtensions.GetHighlightBrush(flags), true),
+					CreateTextBlock(trimmed.Substring(offset + location.Length), HighlightBrushType.Normal, true)
 				};
 			}
 			catch
@@ -796,7 +796,7 @@ public class CodeJumpsManager
 				{
 					header,
 					CreateTextBlock(": ", HighlightBrushType.Normal, false),
-					CreateTextBlock(location.b, HighlightBrushType.Normal, true)
+					CreateTextBlock(location.LineText, HighlightBrushType.Normal, true)
 				};
 			}
 		}
@@ -860,7 +860,7 @@ public class CodeJumpsManager
 							for (int i = 0; i < lines.Length; i++)
 							{
 								IncludeLocation line = lines[i];
-								record.AddQuote(line.b, line.a, FormatQuote(fileName, sorted[i].Location.ReferenceType, line));
+								record.AddQuote(line.LineText, line.Line, FormatQuote(fileName, sorted[i].Location.ReferenceType, line));
 							}
 						}
 						catch (Exception ex)

@@ -53,36 +53,36 @@ public static class ErrorTextExtensions
 
 	public static GalleRio.IntelliSense.ColoredTextBlockCollection HighlightSpan(this IncludeLocation doc, GalleRio.IntelliSense.ColoredTextBlock prefix, GalleRio.IntelliSense.HighlightBrushType highlight_type)
 	{
-		if (string.IsNullOrEmpty(doc.b))
+		if (string.IsNullOrEmpty(doc.LineText))
 		{
 			return new GalleRio.IntelliSense.ColoredTextBlockCollection(new GalleRio.IntelliSense.ColoredTextBlock[1] { prefix });
 		}
 		// An out-of-range start or length falls back to an empty highlight at offset 0 rather than
 		// failing.
-		if (doc.f < 0 || doc.f >= doc.b.Length || doc.f + doc.e > doc.b.Length)
+		if (doc.Column < 0 || doc.Column >= doc.LineText.Length || doc.Column + doc.Length > doc.LineText.Length)
 		{
-			doc.f = 0;
-			doc.e = 0;
+			doc.Column = 0;
+			doc.Length = 0;
 		}
 		try
 		{
-			string text = doc.b.Trim();
+			string text = doc.LineText.Trim();
 			// The start is shifted left by the leading whitespace removed by Trim; for "   foo",
 			// start 3 becomes 0.
-			int num = doc.f - (doc.b.Length - doc.b.TrimStart().Length);
+			int num = doc.Column - (doc.LineText.Length - doc.LineText.TrimStart().Length);
 			return new GalleRio.IntelliSense.ColoredTextBlockCollection(new GalleRio.IntelliSense.ColoredTextBlock[4]
 			{
 				prefix,
 				new GalleRio.IntelliSense.ColoredTextBlock(text.Substring(0, num)),
-				new GalleRio.IntelliSense.ColoredTextBlock(text.Substring(num, doc.e), highlight_type),
-				new GalleRio.IntelliSense.ColoredTextBlock(text.Substring(num + doc.e))
+				new GalleRio.IntelliSense.ColoredTextBlock(text.Substring(num, doc.Length), highlight_type),
+				new GalleRio.IntelliSense.ColoredTextBlock(text.Substring(num + doc.Length))
 			});
 		}
 		catch
 		{
 			// Substring throws when the shifted start is negative, so the catch falls back to the
 			// prefix text, ": " and the raw line.
-			return new GalleRio.IntelliSense.ColoredTextBlockCollection(prefix.Text + ": " + doc.b);
+			return new GalleRio.IntelliSense.ColoredTextBlockCollection(prefix.Text + ": " + doc.LineText);
 		}
 	}
 }

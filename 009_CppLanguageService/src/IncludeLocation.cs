@@ -26,11 +26,4 @@ public struct IncludeLocation
 	public int LineNumber => Line;
 	public int Start => Column;
 	public int End => Column + Length;
-
-	// Short names under which some callers reach the members above.
-	public int a { get { return Line; } set { Line = value; } }
-	public string b { get { return LineText; } set { LineText = value; } }
-	public int e { get { return Length; } set { Length = value; } }
-	public int f { get { return Column; } set { Column = value; } }
-	public string d() { return GetFragment(); }
 }

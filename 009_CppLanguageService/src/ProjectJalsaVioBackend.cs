@@ -2053,9 +2053,9 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             // ascending. Entries past the text end keep default values.
             while (offsets[index] < lineEnd)
             {
-                result[index].a = line;
-                result[index].f = offsets[index] - lineStart;
-                result[index].b = text.r.Substring(lineStart, lineEnd - lineStart).TrimEnd();
+                result[index].Line = line;
+                result[index].Column = offsets[index] - lineStart;
+                result[index].LineText = text.r.Substring(lineStart, lineEnd - lineStart).TrimEnd();
                 int start = offsets[index];
                 int length = 1;
                 // The reported length is at least 1, then grows over following identifier
@@ -2067,7 +2067,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         break;
                     }
                 }
-                result[index].e = length;
+                result[index].Length = length;
                 if (++index >= offsets.Length)
                 {
                     return result;

@@ -94,7 +94,7 @@ internal class ReferenceSet
 					IncludeLocation mapping = entry.Value[i].Mapping = mappings[i];
 					// A reference is flagged as mismatched when its text differs from the group's
 					// NewName.
-					if (mapping.d() != entry.Value[i].Group.NewName)
+					if (mapping.GetFragment() != entry.Value[i].Group.NewName)
 					{
 						entry.Value[i].Mismatched = true;
 						if (!IsSkippedKind(entry.Value[i].Group.Kind))
@@ -137,7 +137,7 @@ internal class ReferenceSet
 				if (location.Included && !location.Mismatched && location.Index != lastIndex)
 				{
 					lastIndex = location.Index;
-					edits.Add(new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = location.Mapping.a, iEndLine = location.Mapping.a, iStartIndex = location.Mapping.f, iEndIndex = location.Mapping.f + location.Mapping.e }, newName));
+					edits.Add(new KeyValuePair<Microsoft.VisualStudio.TextManager.Interop.TextSpan, string>(new Microsoft.VisualStudio.TextManager.Interop.TextSpan { iStartLine = location.Mapping.Line, iEndLine = location.Mapping.Line, iStartIndex = location.Mapping.Column, iEndIndex = location.Mapping.Column + location.Mapping.Length }, newName));
 				}
 			}
 			buffer.ApplySpanEdits(edits, view, default(SourceRange?));

@@ -192,7 +192,7 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 				// Markers are created while the text still shows the old names, because each span
 				// is Mapping.e characters long from column Mapping.f. Marker type 34 is the
 				// inactive style, and SetActiveMarker switches one marker to 33.
-				if (Microsoft.VisualStudio.ErrorHandler.Succeeded(ppBuffer.CreateLineMarker(34, item.Mapping.a, item.Mapping.f, item.Mapping.a, item.Mapping.f + item.Mapping.e, this, array)) && array[0] != null)
+				if (Microsoft.VisualStudio.ErrorHandler.Succeeded(ppBuffer.CreateLineMarker(34, item.Mapping.Line, item.Mapping.Column, item.Mapping.Line, item.Mapping.Column + item.Mapping.Length, this, array)) && array[0] != null)
 				{
 					item.Marker = array[0];
 					markedLocations.Add(item);
@@ -206,7 +206,7 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 				ReferenceSet.ReferenceLocation location = value[num];
 				if (location.Included && !location.Mismatched)
 				{
-					view.ReplaceTextOnLine(location.Mapping.a, location.Mapping.f, location.Mapping.e, newName, newName.Length);
+					view.ReplaceTextOnLine(location.Mapping.Line, location.Mapping.Column, location.Mapping.Length, newName, newName.Length);
 				}
 			}
 		}
@@ -592,9 +592,9 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 			this.file = file;
 		}
 
-		public string DisplayText => location.Mapping.b;
+		public string DisplayText => location.Mapping.LineText;
 
-		public string ToolTipText => location.Mapping.b;
+		public string ToolTipText => location.Mapping.LineText;
 
 		/// <summary>
 		/// Mismatched references show a different icon, and CheckState shows them without a
@@ -618,7 +618,7 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 			}
 		}
 
-		public KeyValuePair<int, int> HighlightSpan => new KeyValuePair<int, int>(location.Mapping.f, location.Mapping.e);
+		public KeyValuePair<int, int> HighlightSpan => new KeyValuePair<int, int>(location.Mapping.Column, location.Mapping.Length);
 
 		public void ShowInView(IVsTextView view)
 		{
