@@ -152,9 +152,5 @@ public static class LineMarker
 				accessor.WriteOffset(ref data[i], f, offsets[k] < 0 ? offsets[k] : converted[k]);
 	}
 
-	// Short names under which some callers reach the members above.
-	public static void h(byte[] utf8, int[] offsets) { ByteToCharOffsets(utf8, offsets); }
 	public static void AdjustOffsets(byte[] utf8, int[] offsets) { ByteToCharOffsets(utf8, offsets); }
-	public static int[] m(byte[] utf8) { return GetLineStarts(utf8); }
-	public static int k(byte leadByte) { return GetSequenceLength(leadByte); }
 }

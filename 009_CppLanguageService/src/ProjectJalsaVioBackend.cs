@@ -2035,7 +2035,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         offsets = (int[])offsets.Clone();
         if (text.p)
         {
-            LineMarker.h(text.n, offsets);
+            LineMarker.ByteToCharOffsets(text.n, offsets);
         }
         int lineStart = 0;
         while (lineStart < text.r.Length)

@@ -682,7 +682,7 @@ internal class SourceInsights
         if (!adornments.TranslateCarbonLocationToOriginal(ref position, false, options))
             return -1;
         if (lineOffsets == null)
-            lineOffsets = LineMarker.m(sourceText.n);
+            lineOffsets = LineMarker.GetLineStarts(sourceText.n);
         // -1 means the position cannot be mapped or lies past the last line.
         if (lineOffsets == null || position.Line >= lineOffsets.Length)
             return -1;
@@ -693,7 +693,7 @@ internal class SourceInsights
         {
             if (offset >= sourceText.n.Length)
                 break;
-            int step = LineMarker.k(sourceText.n[offset]);
+            int step = LineMarker.GetSequenceLength(sourceText.n[offset]);
             offset += step;
         }
         return offset;
