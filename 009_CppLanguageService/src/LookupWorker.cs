@@ -146,8 +146,4 @@ public class LookupWorker : MarshalByRefObject, ILookupTask
 		// Lives as long as the engine keeps it.
 		return null;
 	}
-
-	// Short names under which some callers reach the members above.
-	public bool x() { return IsRunning; }
-	public bool v(int timeoutMs, out DocumentHandle handle, out bool withoutMasterTU) { return TryGetResult(timeoutMs, out handle, out withoutMasterTU); }
 }

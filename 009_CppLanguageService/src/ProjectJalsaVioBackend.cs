@@ -1154,13 +1154,13 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             var lookup = k.z2(path, true, !background, false, document, true, true);
             // Waits up to 100 for the lookup. If no valid handle arrives and the worker is still
             // busy, a progress form is shown and the wait is repeated.
-            lookup.v(100, out handle, out wasCreated);
+            lookup.TryGetResult(100, out handle, out wasCreated);
             return lookup;
         }, FeatureState.Default2);
-        if (!handle.IsValid() && worker.x())
+        if (!handle.IsValid() && worker.IsRunning)
         {
             HeaderLookupProgressForm.ShowProgress(path, worker);
-            worker.v(100, out handle, out wasCreated);
+            worker.TryGetResult(100, out handle, out wasCreated);
         }
         created = wasCreated;
         return handle;

@@ -74,7 +74,7 @@ namespace Core.Tests.EngineHost
 		internal DocumentHandle OpenFile(string path)
 		{
 			var worker = Database.ExecuteWithRetry<LookupWorker>(k => k.z2(path, true, true, false, default(DocumentHandle), true, true), FeatureState.Default2);
-			Assert.True(worker.v(60000, out DocumentHandle handle, out _));
+			Assert.True(worker.TryGetResult(60000, out DocumentHandle handle, out _));
 			Assert.True(handle.IsValid());
 			return handle;
 		}
