@@ -89,8 +89,8 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         var container = ((ILeafItem)scope).Tag as Navigator.FileModel.FileFunctions;
         // Leaf indexes from the bar are checked against the function list, because the list may
         // have been replaced since the bar was filled.
-        if (container != null && leafIndex >= 0 && container.f != null && leafIndex < container.f.Count)
-            _Filter.NavigateToOffset(container.f[leafIndex].b.p(), ProjectItem);
+        if (container != null && leafIndex >= 0 && container.Functions != null && leafIndex < container.Functions.Count)
+            _Filter.NavigateToOffset(container.Functions[leafIndex].Symbol.StartOffset, ProjectItem);
     }
 
     private void ScopeBarSelectionChanged(IBaseNavigationBar sender, IScopeItem scope)
@@ -98,10 +98,10 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         var container = ((ILeafItem)scope).Tag as Navigator.FileModel.FileFunctions;
         // A container whose start and end are both zero has no real location, so the jump is
         // skipped.
-        if (container == null || (container.d == 0 && container.b == 0))
+        if (container == null || (container.StartOffset == 0 && container.EndOffset == 0))
             return;
 
-        _Filter.NavigateToOffset(container.d, ProjectItem);
+        _Filter.NavigateToOffset(container.StartOffset, ProjectItem);
     }
 
     public NavigationLocation CurrentLocation => _CurrentLevelInformation;
@@ -150,7 +150,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
 
         // Scope items are rebuilt on every refresh. The view configuration keeps the same array so
         // that toggling a display flag re-renders exactly these leaves.
-        var scopeList = full.d.ArraySelect(x => new ScopeItem(x, _LevelConfig));
+        var scopeList = full.Scopes.ArraySelect(x => new ScopeItem(x, _LevelConfig));
         _LevelConfig.SetLeaves(scopeList);
         scopeBar.SetScopeList(scopeList, _LevelConfig);
         _CurrentLevelInformation = FindCurrentLevelInformation(new SourceCoordinates(l, c), pView, true, true);
@@ -189,11 +189,11 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         // Choose the innermost scope whose span holds the caret: among scopes containing the
         // offset, the one with the largest start wins. This index is only a fallback, used when no
         // function span matches below.
-        for (var i = 0; i < nsc.d.Length; i++)
+        for (var i = 0; i < nsc.Scopes.Length; i++)
         {
-            var cur = nsc.d[i];
-            if (cur.d <= absoluteOffset && cur.b >= absoluteOffset)
-                if (newActiveScope == -1 || nsc.d[newActiveScope].d < nsc.d[i].d) //If there is an enclosing scope - always display the most specific level candidate
+            var cur = nsc.Scopes[i];
+            if (cur.StartOffset <= absoluteOffset && cur.EndOffset >= absoluteOffset)
+                if (newActiveScope == -1 || nsc.Scopes[newActiveScope].StartOffset < nsc.Scopes[i].StartOffset) //If there is an enclosing scope - always display the most specific level candidate
                     newActiveScope = i;
         }
         int activeScope = -1, activeLevel = -1;
@@ -203,19 +203,19 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         // first non-blank character on the line.
         for (var pass = 0; pass < 2; pass++)
         {
-            for (var i = 0; i < nsc.d.Length; i++)
+            for (var i = 0; i < nsc.Scopes.Length; i++)
             {
-                var cur = nsc.d[i];
+                var cur = nsc.Scopes[i];
 
-                for (var j = 0; j < cur.f.Count; j++)
+                for (var j = 0; j < cur.Functions.Count; j++)
                 {
-                    var l = cur.f[j];
+                    var l = cur.Functions[j];
 
-                    if (l.b.p() <= absoluteOffset && l.b.f() >= absoluteOffset)
+                    if (l.Symbol.StartOffset <= absoluteOffset && l.Symbol.EndOffset >= absoluteOffset)
                     {
                         activeScope = i;
                         activeLevel = j;
-                        entity = l.b;
+                        entity = l.Symbol;
                         break;
                     }
                 }
@@ -257,7 +257,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         // With no matching function, fall back to the innermost enclosing scope. If no scope
         // encloses the caret either, use the last scope; on an empty scope list that gives -1.
         if (activeScope == -1)
-            activeScope = (newActiveScope != -1 ? newActiveScope : nsc.d.Length - 1);
+            activeScope = (newActiveScope != -1 ? newActiveScope : nsc.Scopes.Length - 1);
         Refreshed?.Invoke(this, new ChangeEventArgs.LocationEventArgs(coords, absoluteOffset, entity));
         var pane = _NavigationBar;
         if (pane != null)
@@ -272,9 +272,9 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         }
         // A location is returned only when a function span matched and its symbol is found in the
         // lookup table. Every other case returns null, though the bar has still been updated.
-        if (entity != null && nsc.c != null)
+        if (entity != null && nsc.Symbols != null)
         {
-            if (nsc.c.TryGetValue(entity.a(), out var sourceCode))
+            if (nsc.Symbols.TryGetValue(entity.Id, out var sourceCode))
                 return new NavigationLocation
                 {
                     Symbol = entity,
@@ -492,17 +492,17 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         /// </summary>
         public string GetLeafText(Navigator.FileModel.FunctionSpan f)
         {
-            if (_ShowNonNormalizedSignatures.IsChecked && f.a != null)
-                return f.a;
+            if (_ShowNonNormalizedSignatures.IsChecked && f.Signature != null)
+                return f.Signature;
 
             var flags = MemberFlags.None;
-            if (f.d)
+            if (f.NormalizedParameters)
                 flags |= MemberFlags.UseNormalizedParametersFromConsumer;
             if (!_ShowTemplateArguments.IsChecked)
                 flags |= MemberFlags.NoTemplateArguments;
             if (!_ShowFunctionArguments.IsChecked)
                 flags |= MemberFlags.NoParameters;
-            var icr = f.c;
+            var icr = f.Info;
             return icr.g(flags);
         }
 
@@ -544,7 +544,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
             _Parent = levelViewConfiguration;
         }
 
-        public int ImageIndex => (int)CppCompletionSet.MapTokenCategory(_Span.b.k()) * 6;
+        public int ImageIndex => (int)CppCompletionSet.MapTokenCategory(_Span.Symbol.Kind) * 6;
         public string Text => _Parent.GetLeafText(_Span);
         public object Tag => _Span;
 
@@ -561,7 +561,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         public ScopeItem(Navigator.FileModel.FileFunctions functions, ViewConfiguration levelViewConfiguration)
         {
             _Functions = functions;
-            Leaves = functions.f.ArraySelect(x => new EntityLeafItem(x, levelViewConfiguration));
+            Leaves = functions.Functions.ArraySelect(x => new EntityLeafItem(x, levelViewConfiguration));
         }
 
         public ILeafItem[] Leaves { get; }
@@ -572,13 +572,13 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
             {
                 // Scopes for which both checks hold use the fixed image 84 instead of the
                 // category-based index.
-                if (_Functions.e && CodeQueries.IsClassKind(_Functions.g))
+                if (_Functions.HasScope && CodeQueries.IsClassKind(_Functions.Kind))
                     return 84;
-                return (int)CppCompletionSet.MapTokenCategory(_Functions.g) * 6;
+                return (int)CppCompletionSet.MapTokenCategory(_Functions.Kind) * 6;
             }
         }
 
-        public string Text => _Functions.a;
+        public string Text => _Functions.Name;
         public object Tag => _Functions;
     }
 

@@ -33,12 +33,6 @@ internal class Navigator
 		{
 			return Name ?? "";
 		}
-
-		// Short names under which some callers reach the members above.
-		public uint a() { return Id; }
-		public int p() { return StartOffset; }
-		public int f() { return EndOffset; }
-		public SymbolKind k() { return Kind; }
 	}
 
 	/// <summary>
@@ -66,12 +60,6 @@ internal class Navigator
 			public DebugData.SymbolInfo Info;
 			/// <summary>True when Info comes from the engine's symbol table, whose parameter lists are normalized.</summary>
 			public bool NormalizedParameters;
-
-			// Short names under which some callers reach the members above.
-			public SymbolInfo b => Symbol;
-			public string a => Signature;
-			public DebugData.SymbolInfo c => Info;
-			public bool d => NormalizedParameters;
 		}
 
 		/// <summary>
@@ -89,13 +77,7 @@ internal class Navigator
 			public SymbolKind Kind => Scope?.Kind ?? default(SymbolKind);
 			public bool IsGlobal => Scope == null;
 
-			// Short names under which some callers reach the members above.
-			public string a => Name;
-			public int d => StartOffset;
-			public int b => EndOffset;
-			public List<FunctionSpan> f => Functions;
-			public SymbolKind g => Kind;
-			public bool e => !IsGlobal;
+			public bool HasScope => !IsGlobal;
 		}
 
 		public FileFunctions[] Scopes;
@@ -103,10 +85,6 @@ internal class Navigator
 		public Dictionary<uint, DebugData.SymbolInfo> Symbols;
 
 		public IEnumerable<FileFunctions> AllFiles => Scopes ?? new FileFunctions[0];
-
-		// Short names under which some callers reach the members above.
-		public FileFunctions[] d => Scopes;
-		public Dictionary<uint, DebugData.SymbolInfo> c => Symbols;
 	}
 
 	readonly DebugData _Data;
@@ -204,8 +182,4 @@ internal class Navigator
 		}
 		return best;
 	}
-
-	// Short names under which some callers reach the members above.
-	public static bool i(DebugData data) { return CanNavigate(data); }
-	public FileModel d(SourceText text) { return BuildFileModel(text); }
 }

@@ -641,7 +641,7 @@ internal class SourceInsights
                 return fileModel;
             var at = Navigator;
             if (at != null)
-                fileModel = at.d(sourceText);
+                fileModel = at.BuildFileModel(sourceText);
             return fileModel;
         }
     }
@@ -650,7 +650,7 @@ internal class SourceInsights
         get
         {
             // The navigator is created lazily, and only when the debug data supports it.
-            if (navigator == null && Navigator.i(rdbInfo))
+            if (navigator == null && Navigator.CanNavigate(rdbInfo))
                 navigator = new Navigator(rdbInfo, FoldingRegions);
             return navigator;
         }

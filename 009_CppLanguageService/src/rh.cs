@@ -32,9 +32,9 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 		tagSpan = default(FlatSpan);
 		try
 		{
-			if (!CodeQueries.IsFunctionKind(sb.Symbol.k()))
+			if (!CodeQueries.IsFunctionKind(sb.Symbol.Kind))
 				return null;
-			SourceCoordinates callOp = sb.Source.GetPositionCoordinates(sb.Symbol.f());
+			SourceCoordinates callOp = sb.Source.GetPositionCoordinates(sb.Symbol.EndOffset);
 			// The text manager is asked for the token that starts one column past the recorded
 			// position. When that token's end comes before its start, no token is there and no tag
 			// is offered.
@@ -46,7 +46,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			// range includes the whole token.
 			callOp.CharOffset = beforeCallOp.Length + 1;
 
-			SourceRange spanStart = new SourceRange(sb.Source.GetPositionCoordinates(sb.Symbol.p()), callOp);
+			SourceRange spanStart = new SourceRange(sb.Source.GetPositionCoordinates(sb.Symbol.StartOffset), callOp);
 			// The tag is offered only when the declaration range has not been edited since it was
 			// parsed, and when this symbol has no entry already in the change tracker.
 			if (!cppLanguageService.changeTracker.IsValidRange(spanStart))
@@ -102,7 +102,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			ImplementationMode action;
 			// Destructors also report SymbolKind.Constructor here, so the flag set above is the
 			// only thing that tells the two apart.
-			if (sb.Symbol.k() == SymbolKind.Constructor)
+			if (sb.Symbol.Kind == SymbolKind.Constructor)
 				action = deltaOper ? ImplementationMode.Destructor : ImplementationMode.Constructor;
 			else
 				action = parsed.HasBracketedGroup ? ImplementationMode.ConstFunction : ImplementationMode.Function;
