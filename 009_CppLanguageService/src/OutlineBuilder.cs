@@ -55,13 +55,6 @@ internal static class OutlineBuilder
 		public OutlineRecord[] Records;
 		/// <summary>The foldable blocks the source outliner found in the text (scopes, #if branches, regions, comments...).</summary>
 		public Statement[] Nodes;
-
-		// Short names under which some callers reach the members above.
-		public RuleRecord[] a => Rules;
-		public LinkedList<LineSpan> b => CommentBlocks;
-		public OutlineBlock[] c => Blocks;
-		public OutlineRecord[] d => Records;
-		public Statement[] e => Nodes;
 	}
 
 	enum LineClass
@@ -218,8 +211,4 @@ internal static class OutlineBuilder
 				node.FoldedElsewhere = true;
 		}
 	}
-
-	// Short names under which some callers reach the members above.
-	public static Result h(string path, SourceText text, nb.b data, bool colorize, StructuralParserSettings settings, ParserOptions options) { return Build(path, text, data, colorize, settings, options); }
-	public static void r(Statement[] nodes, FoldingRegion[] regions) { AdjustFunctionOutlining(nodes, regions); }
 }

@@ -70,12 +70,12 @@ internal class SourceInsights
             CommentGroupingRules = cti.CommentGroupingRules?.ArrayWhere(cgr => cgr.ID != null && disabledRules?.Contains(cgr.ID) != true)
         };
 
-        var result = OutlineBuilder.h(FilePath, text, data, colorize, settings, parserOptions);
-        Outlines = result.c;
-        commentBlocks = result.b;
-        outlineNodes = result.e;
-        this.outlineRecords = result.d;
-        ruleRecords = result.a;
+        var result = OutlineBuilder.Build(FilePath, text, data, colorize, settings, parserOptions);
+        Outlines = result.Blocks;
+        commentBlocks = result.CommentBlocks;
+        outlineNodes = result.Nodes;
+        this.outlineRecords = result.Records;
+        ruleRecords = result.Rules;
         inferenceData = data.f;
         Diagnostics = BuildDiagnosticEntries(text, data.h, path);
         Names = data.d;
@@ -93,7 +93,7 @@ internal class SourceInsights
                 // Function outlining is adjusted only when the debug data has annotation records
                 // and the setting allows it.
                 if (rdbInfo.Jumps != null && outlineNodes != null && (this.serviceSettings.Other.AdjustFunctionOutlining))
-                    OutlineBuilder.r(outlineNodes, FoldingRegions);
+                    OutlineBuilder.AdjustFunctionOutlining(outlineNodes, FoldingRegions);
             }
             catch (Exception ex)
             {
