@@ -18,10 +18,6 @@ internal static class PairUtilities
 			First = first;
 			Second = second;
 		}
-
-		// Short names under which some callers reach the members above.
-		public TFirst a => First;
-		public TSecond b => Second;
 	}
 
 	/// <summary>
@@ -71,8 +67,4 @@ internal static class PairUtilities
 		}
 		return regions.ToArray();
 	}
-
-	// Short names under which some callers reach the members above.
-	public static List<Pair<KeyValuePair<SourceCoordinates, int>, T>> e<T>(SourceText text, List<Pair<int, T>> items) { return MapToCoordinates(text, items); }
-	public static FoldingRegion[] c(DebugData data, SourceText text, ParserOptions options) { return GetFoldingRegions(data, text, options); }
 }

@@ -87,7 +87,7 @@ internal class SourceInsights
             try
             {
                 rdbInfo = DebugData.Read(data.DebugBlock);
-                FoldingRegions = PairUtilities.c(rdbInfo, text, parserOptions);
+                FoldingRegions = PairUtilities.GetFoldingRegions(rdbInfo, text, parserOptions);
                 if (rdbInfo.ParseTree != null)
                     codeJumpsProvider = new TokenSpanIndex(text, rdbInfo, this);
                 // Function outlining is adjusted only when the debug data has annotation records
@@ -193,7 +193,7 @@ internal class SourceInsights
                 inlinedAnnotations.Add(new PairUtilities.Pair<int, ICodeAnnotation>(t.Offset, new CodeJumpAnnotation(backend, ta)));
         }
 
-        return new AnnotationCursor(PairUtilities.e(sourceText, inlinedAnnotations).Select(z => new CodeAnnotationRecord { Location = z.a.Key, Annotation = z.b }).ToList());
+        return new AnnotationCursor(PairUtilities.MapToCoordinates(sourceText, inlinedAnnotations).Select(z => new CodeAnnotationRecord { Location = z.First.Key, Annotation = z.Second }).ToList());
     }
 
     private static SourceInsights.DiagnosticEntry[]? BuildDiagnosticEntries(SourceText text, DirectoryMatcher.s2[]? records, string path)
@@ -241,16 +241,16 @@ internal class SourceInsights
             }
         }
 
-        var wordPositions = PairUtilities.e(text, words);
+        var wordPositions = PairUtilities.MapToCoordinates(text, words);
         foreach (var w in wordPositions)
         {
             // The marker flags pick the slot: isEnd=true means current range (replacement target),
             // isEnd=false means the original range of a move; isStart picks index 0 (start) or 1
             // (end). Both markers of one range share a LocationPair, so coordinates land in place.
-            if (w.b.isEnd)
-                w.b.span.currentCoords[w.b.isStart ? 0 : 1] = w.a.Key;
+            if (w.Second.isEnd)
+                w.Second.span.currentCoords[w.Second.isStart ? 0 : 1] = w.First.Key;
             else
-                w.b.span.originalCoords[w.b.isStart ? 0 : 1] = w.a.Key;
+                w.Second.span.originalCoords[w.Second.isStart ? 0 : 1] = w.First.Key;
         }
 
         foreach (var g in r)
@@ -299,7 +299,7 @@ internal class SourceInsights
         List<PairUtilities.Pair<int, ColorizeResult>> es = new List<PairUtilities.Pair<int, ColorizeResult>>();
         foreach (var at in results)
             es.Add(new PairUtilities.Pair<int, ColorizeResult>(at.Offset, at));
-        var ts = PairUtilities.e(sourceText, es);
+        var ts = PairUtilities.MapToCoordinates(sourceText, es);
         ZalmeZa.SourceCoordinates pc = ZalmeZa.SourceCoordinates.Invalid;
         int maxPrio = 0;
         int[] prio = new int[32];
@@ -319,19 +319,19 @@ internal class SourceInsights
             {
                 // Results come grouped by position, so the running maximum resets at each new
                 // position.
-                if (at.a.Key != pc)
+                if (at.First.Key != pc)
                 {
-                    pc = at.a.Key;
+                    pc = at.First.Key;
                     maxPrio = int.MinValue;
                 }
-                if ((int)at.b.Kind >= 0 && (int)at.b.Kind < prio.Length)
+                if ((int)at.Second.Kind >= 0 && (int)at.Second.Kind < prio.Length)
                 {
-                    int newPrio = prio[(int)at.b.Kind];
+                    int newPrio = prio[(int)at.Second.Kind];
                     if (newPrio < maxPrio)
                         continue;
                     maxPrio = newPrio;
                 }
-                colorizeResults[at.a.Key] = at.b;
+                colorizeResults[at.First.Key] = at.Second;
             }
         }
     }
@@ -355,7 +355,7 @@ internal class SourceInsights
     }
     public List<PairUtilities.Pair<KeyValuePair<ZalmeZa.SourceCoordinates, int>, _DataTy>> MapToCoordinates<_DataTy>(List<PairUtilities.Pair<int, _DataTy>> items)
     {
-        return PairUtilities.e(sourceText, items);
+        return PairUtilities.MapToCoordinates(sourceText, items);
     }
 
     public List<LanguageServiceProviders.MarkerEntry> GetFoldingItems()
@@ -626,10 +626,10 @@ internal class SourceInsights
     public SourceCoordinates GetPositionCoordinates(int offset)
     {
         List<PairUtilities.Pair<int, int>> offsets = new List<PairUtilities.Pair<int, int>> { new PairUtilities.Pair<int, int>(offset, 0) };
-        var mapped = PairUtilities.e(sourceText, offsets);
+        var mapped = PairUtilities.MapToCoordinates(sourceText, offsets);
         if (mapped == null || mapped.Count == 0)
             return SourceCoordinates.Invalid;
-        var first = mapped[0].a;
+        var first = mapped[0].First;
         return MapSourceCoordinates(first.Key, (AdornmentSet.ParseOptions)1);
     }
     public string FilePath => filePath;

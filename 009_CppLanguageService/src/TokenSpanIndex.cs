@@ -83,9 +83,9 @@ internal class TokenSpanIndex
 		int length = doc.r.Length;
 		// Each parse node comes paired with its source coordinates and a character offset into
 		// doc.r.
-		foreach (PairUtilities.Pair<KeyValuePair<SourceCoordinates, int>, DebugData.ParseTreeNodes.ParseNode> item in PairUtilities.e<DebugData.ParseTreeNodes.ParseNode>(doc, list))
+		foreach (PairUtilities.Pair<KeyValuePair<SourceCoordinates, int>, DebugData.ParseTreeNodes.ParseNode> item in PairUtilities.MapToCoordinates<DebugData.ParseTreeNodes.ParseNode>(doc, list))
 		{
-			int value = item.a.Value;
+			int value = item.First.Value;
 			if (value >= length)
 			{
 				continue;
@@ -105,21 +105,21 @@ internal class TokenSpanIndex
 			DebugData.SymbolInfo value3;
 			// A builtin whose id is uint.MaxValue has no symbol entry, so it gets a symbol made
 			// from its own text.
-			if (item.b.GetKind() == SymbolKind.Builtin && item.b.SymbolId == uint.MaxValue)
+			if (item.Second.GetKind() == SymbolKind.Builtin && item.Second.SymbolId == uint.MaxValue)
 			{
 				value3 = new DebugData.SymbolInfo(doc.r.Substring(value, num));
 			}
-			else if (!parse.Symbols.TryGetValue(item.b.SymbolId, out value3))
+			else if (!parse.Symbols.TryGetValue(item.Second.SymbolId, out value3))
 			{
 				continue;
 			}
-			SourceRange span = new SourceRange(item.a.Key, item.a.Key + new TextDelta
+			SourceRange span = new SourceRange(item.First.Key, item.First.Key + new TextDelta
 			{
 				Lines = 0,
 				Chars = num
 			});
 			// The seek logic assumes spans are added in source order.
-			spans.Add(new ResolvedSpan(item.b, span, doc.r.Substring(value, num), value3));
+			spans.Add(new ResolvedSpan(item.Second, span, doc.r.Substring(value, num), value3));
 		}
 		// Sites are keyed by byte offset into doc.n, and the identifier is decoded as UTF-8; a
 		// duplicate offset overwrites the earlier stub.
