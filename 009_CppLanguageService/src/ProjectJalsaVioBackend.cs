@@ -49,7 +49,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     private PerProjectJalsaVioSettings settings;
     private string[] systemDirectoryPrefixes;
     private readonly bool isVcppBased;
-    private bq1 remoteFileCache;
+    private RemoteFileCache remoteFileCache;
 
     public CppLanguageService.CppLanguageServiceObject BackendObject => languageService;
 
@@ -99,7 +99,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public bool ContainsFile(string path)
     {
-        var root = remoteFileCache?.k?.RootDirectory;
+        var root = remoteFileCache?.FileSystem?.RootDirectory;
         if (root == null)
         {
             return false;
@@ -135,8 +135,8 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         projectFile = projectFilePath;
         if (fileSystem != null)
         {
-            remoteFileCache = new bq1(fileSystem, languageService.Settings.Other.RemoteDirectoryRefreshPeriod);
-            remoteFileCache.a(new ThreadStart(OnRemoteDirectoriesUpdated));
+            remoteFileCache = new RemoteFileCache(fileSystem, languageService.Settings.Other.RemoteDirectoryRefreshPeriod);
+            remoteFileCache.AddListener(new ThreadStart(OnRemoteDirectoriesUpdated));
             statisticsObject = new StatisticsObject(this);
         }
         downloadablePackageRoots = profile?.DownloadablePackageRoots;
@@ -412,7 +412,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     DateTime timestamp;
                     if (remoteFileCache != null && file.Key.Contains("://"))
                     {
-                        timestamp = remoteFileCache.u(file.Key);
+                        timestamp = remoteFileCache.GetFileTimestamp(file.Key);
                     }
                     else
                     {
@@ -567,7 +567,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return languageService.IsSourceFileExtension(Path.GetExtension(path));
     }
 
-    private DirectoryMatcher CreateDatabase(CodeDatabase factory, bq1 remoteCache)
+    private DirectoryMatcher CreateDatabase(CodeDatabase factory, RemoteFileCache remoteCache)
     {
         // External source lists are read before the factory call because an "args=" line replaces
         // cFlags and cxxFlags. Those replaced flags are the ones passed to i below.
@@ -577,7 +577,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         // status. Each rejected instance is disposed before the next try.
         for (int attempt = 0; attempt < 5; attempt++)
         {
-            db = factory.i(packedDatabaseUrl ?? databaseDirectory, cFlags?.Flags, cxxFlags?.Flags, remoteCache?.g1(), Path.GetFileNameWithoutExtension(projectFile), languageService.RouteDatabaseLogEvents, languageExtension is DomainSpecificLanguageExtension.Arduino);
+            db = factory.i(packedDatabaseUrl ?? databaseDirectory, cFlags?.Flags, cxxFlags?.Flags, remoteCache?.GetEngineObject(), Path.GetFileNameWithoutExtension(projectFile), languageService.RouteDatabaseLogEvents, languageExtension is DomainSpecificLanguageExtension.Arduino);
             if (db.q1() != 0)
             {
                 ((IDisposable)db).Dispose();
@@ -686,7 +686,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
         else
         {
-            remoteCache.c1(new ThreadStart(db.a4));
+            remoteCache.RunWhenLoaded(new ThreadStart(db.a4));
         }
         // Extra keywords come from a semicolon-separated setting with empty entries removed.
         db.o1((languageService.Settings.CodeCompletion.ExtraSuggestedCPPKeywords ?? "").Split(new char[] { ';' }).ArrayWhere<string>(s => !string.IsNullOrEmpty(s)));
@@ -1900,7 +1900,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return path?.Contains("://") ?? false;
     }
 
-    public RemoteFileIndex RemoteFileSystem => remoteFileCache?.k;
+    public RemoteFileIndex RemoteFileSystem => remoteFileCache?.FileSystem;
 
     public string i2(string[] directories, string relativePath)
     {
@@ -1917,7 +1917,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 fileName = relativePath.Substring(slash + 1);
                 remoteDirs = remoteDirs.Select(k => k + "/" + relativePath.Substring(0, slash)).ToArray<string>();
             }
-            foreach (var folder in remoteFileCache.k.GetFileStats(remoteDirs))
+            foreach (var folder in remoteFileCache.FileSystem.GetFileStats(remoteDirs))
             {
                 if (folder.Items?.FirstOrDefault(k => k.Name == fileName).Name != null)
                 {
@@ -2492,7 +2492,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         public StatisticsObject(ProjectJalsaVioBackend mgr)
         {
             _Backend = mgr;
-            mgr.remoteFileCache.l(new EventHandler(_FSAccessServer_CachedDirectoriesUpdated));
+            mgr.remoteFileCache.AddUpdatedHandler(new EventHandler(_FSAccessServer_CachedDirectoriesUpdated));
         }
 
         private void _FSAccessServer_CachedDirectoriesUpdated(object sender, EventArgs e)
@@ -2505,11 +2505,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Metrics"));
         }
 
-        public CachedDirectorySnapshot[] CachedDirectories => _Backend.remoteFileCache.h().Select(d => new CachedDirectorySnapshot
+        public CachedDirectorySnapshot[] CachedDirectories => _Backend.remoteFileCache.GetCachedFolders().Select(d => new CachedDirectorySnapshot
         {
-            Path = d.b.Name,
-            LastUpdateTime = d.f,
-            Files = d.b.Items?.Select(f => new CachedDirectorySnapshot.CachedFileSnapsnot
+            Path = d.Folder.Name,
+            LastUpdateTime = d.ReadTime,
+            Files = d.Folder.Items?.Select(f => new CachedDirectorySnapshot.CachedFileSnapsnot
             {
                 Name = f.Name,
                 Size = (long)f.Size,
@@ -2525,7 +2525,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 ft2 stats = _Backend.database.ExecuteWithRetry<ft2>(db => db.g(), FeatureState.Default2);
                 return ((_Backend.RemoteFileSystem as IRemoteFSServerStatisticsProvider)?.Metrics).EnsureNotNull().Concat(new RemoteFSServerStatisticalMetric[]
                 {
-                    new RemoteFSServerStatisticalMetric("Total cache updates", RemoteFSServerStatisticalMetric.FormatCountAndTime(_Backend.remoteFileCache.s(), _Backend.remoteFileCache.q())),
+                    new RemoteFSServerStatisticalMetric("Total cache updates", RemoteFSServerStatisticalMetric.FormatCountAndTime(_Backend.remoteFileCache.GetUpdateCount(), _Backend.remoteFileCache.GetLastRefreshTime())),
                     new RemoteFSServerStatisticalMetric("Low-level download requests", string.Format("{0} ({1} msec total)", stats.a, stats.b / 10000ul)),
                     new RemoteFSServerStatisticalMetric("Low-level list requests", string.Format("{0} ({1} msec total)", stats.d, stats.c / 10000ul))
                 }).ToArray();

@@ -7,7 +7,7 @@ using System.Threading;
 /// telling the listener when a refresh is done; the code database reads remote include paths
 /// through it instead of asking the remote machine each time.
 /// </summary>
-internal class bq1 : IDisposable
+internal class RemoteFileCache : IDisposable
 {
 	readonly RemoteFileIndex _FileSystem;
 	readonly Timer _Timer;
@@ -26,13 +26,13 @@ internal class bq1 : IDisposable
 	public class CachedFolder
 	{
 		/// <summary>The folder as it was listed.</summary>
-		public ProjectGroup2 b;
+		public ProjectGroup2 Folder;
 		/// <summary>When it was read.</summary>
-		public DateTime f;
+		public DateTime ReadTime;
 	}
 
 	/// <param name="refreshPeriodSeconds">How often the cached folders are read again; 0 or less turns the periodic refresh off.</param>
-	public bq1(RemoteFileIndex fileSystem, int refreshPeriodSeconds)
+	public RemoteFileCache(RemoteFileIndex fileSystem, int refreshPeriodSeconds)
 	{
 		_FileSystem = fileSystem;
 		if (refreshPeriodSeconds > 0)
@@ -40,10 +40,10 @@ internal class bq1 : IDisposable
 	}
 
 	/// <summary>The file system the cache reads.</summary>
-	public RemoteFileIndex k => _FileSystem;
+	public RemoteFileIndex FileSystem => _FileSystem;
 
 	/// <summary>Adds a listener called (on a worker thread) after each refresh.</summary>
-	public void a(ThreadStart onRefreshed)
+	public void AddListener(ThreadStart onRefreshed)
 	{
 		lock (_Lock)
 			_Listeners.Add(onRefreshed);
@@ -80,7 +80,7 @@ internal class bq1 : IDisposable
 	/// Runs the action once the cache has been read (on a worker thread): now when it already was,
 	/// else after the first read.
 	/// </summary>
-	public void c1(ThreadStart action)
+	public void RunWhenLoaded(ThreadStart action)
 	{
 		lock (_Lock)
 		{
@@ -94,32 +94,32 @@ internal class bq1 : IDisposable
 	}
 
 	/// <summary>Adds a handler called after each refresh of the cached folders.</summary>
-	public void l(EventHandler handler)
+	public void AddUpdatedHandler(EventHandler handler)
 	{
 		CachedDirectoriesUpdated += handler;
 	}
 
 	/// <summary>The cached folders with the time each was read.</summary>
-	public CachedFolder[] h()
+	public CachedFolder[] GetCachedFolders()
 	{
 		lock (_Lock)
 		{
 			var result = new List<CachedFolder>();
 			foreach (var folder in _Folders)
-				result.Add(new CachedFolder { b = folder.Value, f = _FolderTimes.TryGetValue(folder.Key, out var time) ? time : _LastRefresh });
+				result.Add(new CachedFolder { Folder = folder.Value, ReadTime = _FolderTimes.TryGetValue(folder.Key, out var time) ? time : _LastRefresh });
 			return result.ToArray();
 		}
 	}
 
 	/// <summary>How many times the cache was read.</summary>
-	public long s()
+	public long GetUpdateCount()
 	{
 		lock (_Lock)
 			return _UpdateCount;
 	}
 
 	/// <summary>When the cache was last read.</summary>
-	public DateTime q()
+	public DateTime GetLastRefreshTime()
 	{
 		lock (_Lock)
 			return _LastRefresh;
@@ -154,14 +154,14 @@ internal class bq1 : IDisposable
 	/// The time a remote file is taken to have changed at: the time of the last refresh of the
 	/// cache, so that files are read again once the cache was refreshed.
 	/// </summary>
-	public DateTime u(string url)
+	public DateTime GetFileTimestamp(string url)
 	{
 		lock (_Lock)
 			return _LastRefresh;
 	}
 
 	/// <summary>The object handed to the engine as the remote file cache.</summary>
-	public object g1()
+	public object GetEngineObject()
 	{
 		return this;
 	}
