@@ -25,7 +25,7 @@ internal partial class DirectoryMatcher
 	DocumentHandle _ActiveDocument;
 	string _InjectionFile;
 	string _InjectionOriginal;
-	ft2 _RemoteStatistics;
+	RemoteAccessStatistics _RemoteStatistics;
 
 	/// <summary>
 	/// Sets the sources from a pre-built configuration block (JalsaVioData.CompilerFlagsTable:
@@ -279,7 +279,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>How often remote files were read and how long it took.</summary>
-	public ft2 g()
+	public RemoteAccessStatistics g()
 	{
 		lock (_Lock)
 			return _RemoteStatistics;
@@ -303,8 +303,8 @@ internal partial class DirectoryMatcher
 		byte[] data = File.ReadAllBytes(file);
 		lock (_Lock)
 		{
-			_RemoteStatistics.a++;
-			_RemoteStatistics.b += (ulong)(DateTime.Now - started).Ticks;
+			_RemoteStatistics.DownloadCount++;
+			_RemoteStatistics.DownloadTime += (ulong)(DateTime.Now - started).Ticks;
 		}
 		return data;
 	}

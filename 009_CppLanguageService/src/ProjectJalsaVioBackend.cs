@@ -2522,12 +2522,12 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             get
             {
-                ft2 stats = _Backend.database.ExecuteWithRetry<ft2>(db => db.g(), FeatureState.Default2);
+                RemoteAccessStatistics stats = _Backend.database.ExecuteWithRetry<RemoteAccessStatistics>(db => db.g(), FeatureState.Default2);
                 return ((_Backend.RemoteFileSystem as IRemoteFSServerStatisticsProvider)?.Metrics).EnsureNotNull().Concat(new RemoteFSServerStatisticalMetric[]
                 {
                     new RemoteFSServerStatisticalMetric("Total cache updates", RemoteFSServerStatisticalMetric.FormatCountAndTime(_Backend.remoteFileCache.GetUpdateCount(), _Backend.remoteFileCache.GetLastRefreshTime())),
-                    new RemoteFSServerStatisticalMetric("Low-level download requests", string.Format("{0} ({1} msec total)", stats.a, stats.b / 10000ul)),
-                    new RemoteFSServerStatisticalMetric("Low-level list requests", string.Format("{0} ({1} msec total)", stats.d, stats.c / 10000ul))
+                    new RemoteFSServerStatisticalMetric("Low-level download requests", string.Format("{0} ({1} msec total)", stats.DownloadCount, stats.DownloadTime / 10000ul)),
+                    new RemoteFSServerStatisticalMetric("Low-level list requests", string.Format("{0} ({1} msec total)", stats.ListingCount, stats.ListingTime / 10000ul))
                 }).ToArray();
             }
         }

@@ -5,14 +5,14 @@ using System;
 /// took (in 100 ns ticks).
 /// </summary>
 [Serializable]
-public struct ft2
+public struct RemoteAccessStatistics
 {
 	/// <summary>The number of file downloads.</summary>
-	public ulong a;
+	public ulong DownloadCount;
 	/// <summary>The time spent downloading, in ticks.</summary>
-	public ulong b;
+	public ulong DownloadTime;
 	/// <summary>The time spent listing directories, in ticks.</summary>
-	public ulong c;
+	public ulong ListingTime;
 	/// <summary>The number of directory listings.</summary>
-	public ulong d;
+	public ulong ListingCount;
 }
