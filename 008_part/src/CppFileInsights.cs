@@ -425,19 +425,19 @@ internal class CppFileInsights
 				string prefix = "";
 				switch (diagnostic.f)
 				{
-					case ha1.Fatal:
+					case DiagnosticSeverity.Fatal:
 						severity = x72.d;
 						prefix = "Error: ";
 						break;
-					case ha1.Error:
+					case DiagnosticSeverity.Error:
 						severity = x72.e;
 						prefix = "Error: ";
 						break;
-					case ha1.Warning:
+					case DiagnosticSeverity.Warning:
 						severity = x72.a;
 						prefix = "Warning: ";
 						break;
-					case ha1.Note:
+					case DiagnosticSeverity.Note:
 						severity = x72.b;
 						break;
 					// Any other severity is left out of the list entirely.

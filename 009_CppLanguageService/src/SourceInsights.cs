@@ -405,19 +405,19 @@ internal class SourceInsights
                 // Severities outside the four known ones produce no error entry.
                 switch (lc.f)
                 {
-                    case ha1.HINT:
+                    case DiagnosticSeverity.HINT:
                         bc1 = ExplorerSort.Custom;
                         prefix = "Error: ";
                         break;
-                    case ha1.ERROR:
+                    case DiagnosticSeverity.ERROR:
                         bc1 = ExplorerSort.Descending;
                         prefix = "Error: ";
                         break;
-                    case ha1.WARNING:
+                    case DiagnosticSeverity.WARNING:
                         bc1 = ExplorerSort.Ascending;
                         prefix = "Warning: ";
                         break;
-                    case ha1.NOTE:
+                    case DiagnosticSeverity.NOTE:
                         bc1 = ExplorerSort.None;
                         break;
                     default:

@@ -12,7 +12,7 @@ public struct kc
 	public int i;
 	/// <summary>The 1-based column.</summary>
 	public int h;
-	public ha1 f;
+	public DiagnosticSeverity f;
 	/// <summary>The message text.</summary>
 	public string e;
 	/// <summary>The diagnostic's code in the low 24 bits and its option flags in the high 8.</summary>

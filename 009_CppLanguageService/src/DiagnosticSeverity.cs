@@ -1,7 +1,7 @@
 /// <summary>
 /// The severity of a diagnostic reported by the engine's parser.
 /// </summary>
-public enum ha1
+public enum DiagnosticSeverity
 {
 	NOTE = 1,
 	WARNING = 2,
