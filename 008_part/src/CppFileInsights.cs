@@ -412,10 +412,10 @@ internal class CppFileInsights
 		{
 			foreach (DiagnosticEntry entry in DiagnosticEntries)
 			{
-				kc diagnostic = entry.Diagnostic;
-				string path = CppLanguageServiceObject.GetPathWithCorrectCasing(diagnostic.c);
+				ParserDiagnostic diagnostic = entry.Diagnostic;
+				string path = CppLanguageServiceObject.GetPathWithCorrectCasing(diagnostic.File);
 				// Diagnostic line and column are 1-based; SourceCoordinates are 0-based.
-				SourceCoordinates position = new SourceCoordinates(diagnostic.i - 1, diagnostic.h - 1);
+				SourceCoordinates position = new SourceCoordinates(diagnostic.Line - 1, diagnostic.Column - 1);
 				TextSpan span = default(TextSpan);
 				// Without a path the span stays zero-width at 0,0.
 				if (!string.IsNullOrEmpty(path))
@@ -423,7 +423,7 @@ internal class CppFileInsights
 
 				x72 severity;
 				string prefix = "";
-				switch (diagnostic.f)
+				switch (diagnostic.Severity)
 				{
 					case DiagnosticSeverity.Fatal:
 						severity = x72.d;
@@ -448,12 +448,12 @@ internal class CppFileInsights
 				records.Add(new gc3
 				{
 					d = path,
-					e = "[Clang IntelliSense] " + prefix + diagnostic.e,
+					e = "[Clang IntelliSense] " + prefix + diagnostic.Message,
 					f = span,
 					b = severity,
 					g = entry,
-					a = diagnostic.d & 0xFFFFFF,
-					c = (uint)diagnostic.d >> 24
+					a = diagnostic.Code & 0xFFFFFF,
+					c = (uint)diagnostic.Code >> 24
 				});
 			}
 		}
@@ -500,8 +500,8 @@ internal class CppFileInsights
 						entry = (DiagnosticEntry)result[i].g;
 
 					List<IStaticSmartTag> entryTags = new List<IStaticSmartTag>();
-					if (!string.IsNullOrEmpty(entry.Diagnostic.g))
-						entryTags.Add(new r22(result[i], entry, textLines, textStream, entry.Diagnostic.g, session.x1, this));
+					if (!string.IsNullOrEmpty(entry.Diagnostic.WarningOption))
+						entryTags.Add(new r22(result[i], entry, textLines, textStream, entry.Diagnostic.WarningOption, session.x1, this));
 					if (entry.PrimaryFixes != null || lineFix != null || extraFix != null)
 						entryTags.Add(new jt1(result[i], entry, textLines, textStream, this, new v6[] { lineFix, extraFix }));
 
@@ -866,7 +866,7 @@ internal class CppFileInsights
 
 	public struct DiagnosticEntry
 	{
-		public kc Diagnostic;
+		public ParserDiagnostic Diagnostic;
 		public List<FixIt> AdditionalFixes;
 		public List<FixIt> PrimaryFixes;
 	}

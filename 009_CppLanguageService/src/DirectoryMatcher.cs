@@ -285,7 +285,7 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 	[Serializable]
 	public struct s2
 	{
-		public kc a;
+		public ParserDiagnostic a;
 		public byte[] b;
 	}
 

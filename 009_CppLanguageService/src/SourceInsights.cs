@@ -389,11 +389,11 @@ internal class SourceInsights
             foreach (var at in Diagnostics)
             {
                 var lc = at.diagnostic;
-                string path = lc.c;
+                string path = lc.File;
                 path = CppLanguageServiceObject.GetPathWithCorrectCasing(path);
                 // The diagnostic holds 1-based line and column; the editor coordinates are
                 // 0-based.
-                var wc = new SourceCoordinates(lc.i - 1, lc.h - 1);
+                var wc = new SourceCoordinates(lc.Line - 1, lc.Column - 1);
 
                 var bc = new Microsoft.VisualStudio.TextManager.Interop.TextSpan();
                 // With no path, the span stays empty (all zero).
@@ -403,7 +403,7 @@ internal class SourceInsights
                 ExplorerSort bc1;
                 string prefix = "";
                 // Severities outside the four known ones produce no error entry.
-                switch (lc.f)
+                switch (lc.Severity)
                 {
                     case DiagnosticSeverity.HINT:
                         bc1 = ExplorerSort.Custom;
@@ -426,12 +426,12 @@ internal class SourceInsights
                 uc.Add(new AnnotatedSpan()
                 {
                     FilePath = path,
-                    Message = "[Clang IntelliSense] " + prefix + lc.e,
+                    Message = "[Clang IntelliSense] " + prefix + lc.Message,
                     Span = bc,
                     Owner = bc1,
                     Tag = at,  //For smart tags
-                    ErrorCode = lc.d & 0xFFFFFF,
-                    Options = (uint)lc.d >> 24,
+                    ErrorCode = lc.Code & 0xFFFFFF,
+                    Options = (uint)lc.Code >> 24,
                 });
             }
         try
@@ -476,8 +476,8 @@ internal class SourceInsights
 
                     List<IStaticSmartTag> mc = new List<IStaticSmartTag>();
 
-                    if (!string.IsNullOrEmpty(e2g.diagnostic.g))
-                        mc.Add(new IgnoreWarningSmartTag(fc[i], e2g, lines, vc, e2g.diagnostic.g, session.CodeEngine, this));
+                    if (!string.IsNullOrEmpty(e2g.diagnostic.WarningOption))
+                        mc.Add(new IgnoreWarningSmartTag(fc[i], e2g, lines, vc, e2g.diagnostic.WarningOption, session.CodeEngine, this));
 
                     if (e2g.PrimaryEdits != null || nc != null || hc != null)
                         mc.Add(new FixItSmartTag(fc[i], e2g, lines, vc, this, new IHierarchyNode[] { nc, hc }));
@@ -767,7 +767,7 @@ internal class SourceInsights
     public struct DiagnosticEntry
     {
         public List<FixItEdit>? SecondaryEdits, PrimaryEdits;
-        public kc diagnostic;
+        public ParserDiagnostic diagnostic;
     }
     private struct RangeMarker
     {
