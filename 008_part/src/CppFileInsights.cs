@@ -219,30 +219,30 @@ internal class CppFileInsights
 			if (diagnostics[index].b == null)
 				continue;
 
-			wl[] fixIts = wl.b(diagnostics[index].b);
+			DiagnosticFixIt[] fixIts = DiagnosticFixIt.Read(diagnostics[index].b);
 			if (fixIts == null)
 				continue;
 
-			foreach (wl fixIt in fixIts)
+			foreach (DiagnosticFixIt fixIt in fixIts)
 			{
-				if (!dj.j1(fixIt.k, filePath))
+				if (!dj.j1(fixIt.File, filePath))
 					continue;
 
 				PendingFixRange range = new PendingFixRange { SourceIndex = index, Record = fixIt };
 				// All offsets are gathered into one list so the text is converted to coordinates
 				// in a single pass over sourceText.
-				boundaries.Add(new np1.f<int, RangeBoundary>(fixIt.l, new RangeBoundary { Entry = range, IsStart = true, IsOpening = true }));
-				boundaries.Add(new np1.f<int, RangeBoundary>(fixIt.l + fixIt.j, new RangeBoundary { Entry = range, IsStart = true }));
+				boundaries.Add(new np1.f<int, RangeBoundary>(fixIt.Offset, new RangeBoundary { Entry = range, IsStart = true, IsOpening = true }));
+				boundaries.Add(new np1.f<int, RangeBoundary>(fixIt.Offset + fixIt.Length, new RangeBoundary { Entry = range, IsStart = true }));
 
 				// A second range marks a move fix-it. If that range lies in another file, the
 				// whole fix-it is dropped, because continue skips ranges.Add.
-				if (fixIt.h != null && fixIt.i != -1)
+				if (fixIt.MovedFromFile != null && fixIt.MovedFromOffset != -1)
 				{
-					if (!dj.j1(fixIt.h, filePath))
+					if (!dj.j1(fixIt.MovedFromFile, filePath))
 						continue;
 
-					boundaries.Add(new np1.f<int, RangeBoundary>(fixIt.i, new RangeBoundary { Entry = range, IsStart = false, IsOpening = true }));
-					boundaries.Add(new np1.f<int, RangeBoundary>(fixIt.i + fixIt.f, new RangeBoundary { Entry = range, IsStart = false }));
+					boundaries.Add(new np1.f<int, RangeBoundary>(fixIt.MovedFromOffset, new RangeBoundary { Entry = range, IsStart = false, IsOpening = true }));
+					boundaries.Add(new np1.f<int, RangeBoundary>(fixIt.MovedFromOffset + fixIt.MovedLength, new RangeBoundary { Entry = range, IsStart = false }));
 				}
 
 				ranges.Add(range);
@@ -251,7 +251,7 @@ internal class CppFileInsights
 
 		foreach (np1.f<KeyValuePair<SourceCoordinates, int>, RangeBoundary> located in np1.e<RangeBoundary>(text, boundaries))
 		{
-			// IsStart marks the fix-it's own range (l, l+j); the other pair (i, i+f) is the
+			// IsStart marks the fix-it's own range (Offset, Offset+Length); the other pair (MovedFromOffset, MovedFromOffset+MovedLength) is the
 			// moved-from range. Index 0 holds the opening offset and index 1 the closing offset.
 			SourceCoordinates[] positions = located.b.IsStart ? located.b.Entry.EndPositions : located.b.Entry.BeginPositions;
 			positions[located.b.IsOpening ? 0 : 1] = located.a.Key;
@@ -266,21 +266,21 @@ internal class CppFileInsights
 
 			hw1 span = new hw1(range.EndPositions[0], range.EndPositions[1]);
 			FixIt fix;
-			if (range.Record.h != null)
+			if (range.Record.MovedFromFile != null)
 			{
 				if (!range.BeginPositions[0].Valid || !range.BeginPositions[1].Valid)
 					continue;
 
-				fix = new FixIt.MoveFixIt(new hw1(range.BeginPositions[0], range.BeginPositions[1]), span, text.h(range.Record.i, range.Record.f), text.h(range.Record.l, range.Record.j));
+				fix = new FixIt.MoveFixIt(new hw1(range.BeginPositions[0], range.BeginPositions[1]), span, text.h(range.Record.MovedFromOffset, range.Record.MovedLength), text.h(range.Record.Offset, range.Record.Length));
 			}
 			else
 			{
-				fix = new FixIt.TextFixIt(span, text.h(range.Record.l, range.Record.j), range.Record.a);
+				fix = new FixIt.TextFixIt(span, text.h(range.Record.Offset, range.Record.Length), range.Record.Replacement);
 			}
 
-			// Record.d sends the fix into AdditionalFixes; all others go into PrimaryFixes. Only
+			// Record.IsSecondary sends the fix into AdditionalFixes; all others go into PrimaryFixes. Only
 			// PrimaryFixes decides whether a fix-it smart tag is offered.
-			if (range.Record.d)
+			if (range.Record.IsSecondary)
 			{
 				if (entries[range.SourceIndex].AdditionalFixes == null)
 					entries[range.SourceIndex].AdditionalFixes = new List<FixIt>();
@@ -852,7 +852,7 @@ internal class CppFileInsights
 	private class PendingFixRange
 	{
 		public int SourceIndex;
-		public wl Record;
+		public DiagnosticFixIt Record;
 		public SourceCoordinates[] BeginPositions = new SourceCoordinates[] { SourceCoordinates.Invalid, SourceCoordinates.Invalid };
 		public SourceCoordinates[] EndPositions = new SourceCoordinates[] { SourceCoordinates.Invalid, SourceCoordinates.Invalid };
 	}

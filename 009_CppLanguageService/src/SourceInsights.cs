@@ -211,30 +211,30 @@ internal class SourceInsights
         {
             if (records[i].b == null)
                 continue;
-            var v = wl.b(records[i].b);
+            var v = DiagnosticFixIt.Read(records[i].b);
             if (v == null)
                 continue;
 
             foreach (var at in v)
             {
-                if (DirectoryMatcher.j1(at.k, path))
+                if (DirectoryMatcher.j1(at.File, path))
                 {
                     var p = new SourceInsights.LocationPair { lineIndex = i, diagnostic = at };
                     // Start and end offsets of the replaced range; both go into currentCoords. The
                     // end is start plus length, e.g. offset 40 with length 5 gives an end of 45.
-                    words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.l, new SourceInsights.RangeMarker { span = p, isEnd = true, isStart = true }));
-                    words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.l + at.j, new SourceInsights.RangeMarker { span = p, isEnd = true }));
+                    words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.Offset, new SourceInsights.RangeMarker { span = p, isEnd = true, isStart = true }));
+                    words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.Offset + at.Length, new SourceInsights.RangeMarker { span = p, isEnd = true }));
                     // A move fix also carries a source range; -1 marks that no source offset is
                     // given.
-                    if (at.h != null && at.i != -1)
+                    if (at.MovedFromFile != null && at.MovedFromOffset != -1)
                     {
                         // A move whose source lies in another file is skipped, leaving its
                         // current-range markers without a LocationPair in r. So it never becomes
                         // an edit.
-                        if (!DirectoryMatcher.j1(at.h, path))
+                        if (!DirectoryMatcher.j1(at.MovedFromFile, path))
                             continue;
-                        words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.i, new SourceInsights.RangeMarker { span = p, isEnd = false, isStart = true }));
-                        words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.i + at.f, new SourceInsights.RangeMarker { span = p, isEnd = false }));
+                        words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.MovedFromOffset, new SourceInsights.RangeMarker { span = p, isEnd = false, isStart = true }));
+                        words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.MovedFromOffset + at.MovedLength, new SourceInsights.RangeMarker { span = p, isEnd = false }));
                     }
                     r.Add(p);
                 }
@@ -261,18 +261,18 @@ internal class SourceInsights
                 continue;
             SourceRange rng = new SourceRange(g.currentCoords[0], g.currentCoords[1]);
             SourceInsights.FixItEdit val;
-            if (g.diagnostic.h != null)
+            if (g.diagnostic.MovedFromFile != null)
             {
                 if (!g.originalCoords[0].Valid || !g.originalCoords[1].Valid)
                     continue;
-                val = new SourceInsights.FixItEdit.MoveEdit(new SourceRange(g.originalCoords[0], g.originalCoords[1]), rng, text.h(g.diagnostic.i, g.diagnostic.f), text.h(g.diagnostic.l, g.diagnostic.j));
+                val = new SourceInsights.FixItEdit.MoveEdit(new SourceRange(g.originalCoords[0], g.originalCoords[1]), rng, text.h(g.diagnostic.MovedFromOffset, g.diagnostic.MovedLength), text.h(g.diagnostic.Offset, g.diagnostic.Length));
             }
             else
-                val = new SourceInsights.FixItEdit.TextEdit(rng, text.h(g.diagnostic.l, g.diagnostic.j), g.diagnostic.a);
+                val = new SourceInsights.FixItEdit.TextEdit(rng, text.h(g.diagnostic.Offset, g.diagnostic.Length), g.diagnostic.Replacement);
 
             // The flag routes the edit into SecondaryEdits or PrimaryEdits. Only PrimaryEdits
             // decides whether a FixItSmartTag is offered below.
-            if (g.diagnostic.d)
+            if (g.diagnostic.IsSecondary)
             {
                 if (f2g[g.lineIndex].SecondaryEdits == null)
                     f2g[g.lineIndex].SecondaryEdits = new List<SourceInsights.FixItEdit>();
@@ -762,7 +762,7 @@ internal class SourceInsights
         public SourceCoordinates[] originalCoords = new[] { SourceCoordinates.Invalid, SourceCoordinates.Invalid };
         public SourceCoordinates[] currentCoords = new[] { SourceCoordinates.Invalid, SourceCoordinates.Invalid };
         public int lineIndex;
-        public wl diagnostic;
+        public DiagnosticFixIt diagnostic;
     }
     public struct DiagnosticEntry
     {
