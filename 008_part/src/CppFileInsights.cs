@@ -728,7 +728,7 @@ internal class CppFileInsights
 		{
 			try
 			{
-				hn1 cachedData = cv2.f<hn1>(engineData, 0, default(t4.d));
+				TypeInferenceData cachedData = cv2.f<TypeInferenceData>(engineData, 0, default(t4.d));
 				items = vo1.d(filePath, parsedItems, cachedData, (hz)parseContext);
 			}
 			catch

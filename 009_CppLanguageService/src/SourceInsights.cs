@@ -666,7 +666,7 @@ internal class SourceInsights
             try
             {
                 // If reprocessing the outline records fails, the unprocessed records are used.
-                var ne = RawBlockReader.Deserialize<hn1>(inferenceData, 0);
+                var ne = RawBlockReader.Deserialize<TypeInferenceData>(inferenceData, 0);
                 ze = vo1.d(filePath, outlineRecords, ne, parserOptions);
             }
             catch

@@ -5,7 +5,7 @@ using System;
 /// each macro or variable it could type, where it is defined and the type it found.
 /// </summary>
 [Serializable]
-public class hn1
+public class TypeInferenceData
 {
 	/// <summary>One inferred type.</summary>
 	[Serializable]
