@@ -729,7 +729,7 @@ internal class CppFileInsights
 			try
 			{
 				TypeInferenceData cachedData = cv2.f<TypeInferenceData>(engineData, 0, default(t4.d));
-				items = vo1.d(filePath, parsedItems, cachedData, (hz)parseContext);
+				items = OutlineTypeAnnotator.AddInferredTypes(filePath, parsedItems, cachedData, (hz)parseContext);
 			}
 			catch
 			{

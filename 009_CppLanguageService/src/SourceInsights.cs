@@ -667,7 +667,7 @@ internal class SourceInsights
             {
                 // If reprocessing the outline records fails, the unprocessed records are used.
                 var ne = RawBlockReader.Deserialize<TypeInferenceData>(inferenceData, 0);
-                ze = vo1.d(filePath, outlineRecords, ne, parserOptions);
+                ze = OutlineTypeAnnotator.AddInferredTypes(filePath, outlineRecords, ne, parserOptions);
             }
             catch
             {

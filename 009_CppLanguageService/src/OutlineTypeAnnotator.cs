@@ -6,13 +6,13 @@ using System.Linq;
 /// Refines the outline records of a file with the types the parser inferred (TypeInferenceData): a folded run of
 /// #define lines shows the types of the macros it defines.
 /// </summary>
-internal static class vo1
+internal static class OutlineTypeAnnotator
 {
 	/// <summary>
 	/// The records with the inferred types added to the folded text of each #define run that defines
 	/// typed macros; the other records are returned as they are.
 	/// </summary>
-	public static OutlineBuilder.OutlineRecord[] d(string filePath, OutlineBuilder.OutlineRecord[] records, TypeInferenceData inferred, ParserOptions options)
+	public static OutlineBuilder.OutlineRecord[] AddInferredTypes(string filePath, OutlineBuilder.OutlineRecord[] records, TypeInferenceData inferred, ParserOptions options)
 	{
 		if (records == null || inferred?.Types == null || inferred.Types.Length == 0)
 			return records;
