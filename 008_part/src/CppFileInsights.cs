@@ -714,7 +714,7 @@ internal class CppFileInsights
 		}
 	}
 
-	public z2 GetEngine(yv1 mode)
+	public z2 GetEngine(CodeEngineOptions mode)
 	{
 		// Only one engine is cached; asking for a different mode rebuilds it and replaces the
 		// cache.

@@ -8,10 +8,10 @@ internal class CodeEngine
 	public readonly Statement[] OutlineNodes;
 	public readonly OutlineBuilder.OutlineRecord[] OutlineRecords;
 	public readonly OutlineBuilder.RuleRecord[] RuleRecords;
-	public readonly yv1 Options;
+	public readonly CodeEngineOptions Options;
 	public readonly ParserOptions ParserOptions;
 
-	public CodeEngine(Navigator navigator, Statement[] outlineNodes, OutlineBuilder.OutlineRecord[] outlineRecords, OutlineBuilder.RuleRecord[] ruleRecords, yv1 options, ParserOptions parserOptions)
+	public CodeEngine(Navigator navigator, Statement[] outlineNodes, OutlineBuilder.OutlineRecord[] outlineRecords, OutlineBuilder.RuleRecord[] ruleRecords, CodeEngineOptions options, ParserOptions parserOptions)
 	{
 		Navigator = navigator;
 		OutlineNodes = outlineNodes ?? new Statement[0];

@@ -655,13 +655,13 @@ internal class SourceInsights
             return navigator;
         }
     }
-    public CodeEngine? GetOrCreateEngine(yv1 flags)
+    public CodeEngine? GetOrCreateEngine(CodeEngineOptions flags)
     {
         // An engine is reused only when it was built with the same flags.
         if (engine?.Options == flags)
             return engine;
         var ze = outlineRecords;
-        if ((flags & yv1.d1_2) != 0 && ze != null)
+        if ((flags & CodeEngineOptions.d1_2) != 0 && ze != null)
         {
             try
             {
