@@ -61,9 +61,9 @@ public class CodeJumpsManager
 		defaultPlane = new FallbackPlane();
 		m_ConfiguredPlane = defaultPlane;
 		ICodeJumpPlaneEx[] items = JumpNode.y.Select(n => new CodeJumpItem(n)).ToArray();
-		// The order matters to ResolvePlane, which takes the first match: nh2 first, then the
+		// The order matters to ResolvePlane, which takes the first match: QuickInfoPlane first, then the
 		// fallback, then one plane per JumpNode.y entry.
-		planes = new ICodeJumpPlaneEx[] { new nh2(), defaultPlane }.Concat(items).ToArray();
+		planes = new ICodeJumpPlaneEx[] { new QuickInfoPlane(), defaultPlane }.Concat(items).ToArray();
 	}
 
 	internal ICodeJumpPlaneEx ResolvePlane(SymbolKind scope, ICodeJumpPlaneEx preferred)
@@ -392,7 +392,7 @@ public class CodeJumpsManager
 
 		public SearchStarter(CodeJumpsManager owner, ProjectJalsaVioBackend backend, SearchRequest target, bool activateMarkdown)
 		{
-			_quickInfoPlane = new nh2();
+			_quickInfoPlane = new QuickInfoPlane();
 			_owner = owner;
 			_backend = backend;
 			_activateMarkdown = activateMarkdown;
@@ -414,7 +414,7 @@ public class CodeJumpsManager
 
 		public ICodeJumpsSearchOperation StartSearch(ICodeJumpPlane plane)
 		{
-			if (plane is nh2)
+			if (plane is QuickInfoPlane)
 			{
 				// Picking the quick info plane starts no search and returns hover popups to it
 				// next time.

@@ -1,7 +1,7 @@
 /// <summary>
 /// The quick info plane of a CodeJumps popup: it shows the symbol's tooltip and starts no search.
 /// </summary>
-internal class nh2 : ICodeJumpPlaneEx
+internal class QuickInfoPlane : ICodeJumpPlaneEx
 {
 	public string Name => "Quick Info";
 
