@@ -5,10 +5,10 @@
 /// </summary>
 public static class NavigationLabels
 {
-    public static readonly tb2 JumpsTitle = new tb2(y12.Console, "CodeJumps");
-    public static readonly tb2 NavigationTitle = new tb2(y12.Console, "CodeJumps Navigation");
-    public static readonly tb2 GoToTitle = new tb2(y12.Console, "Go to");
-    public static readonly tb2 CodeMapTitle = new tb2(y12.Console, "Code Map");
-    public static readonly tb2 TreeExplorerTitle = new tb2(y12.Console, "Tree Explorer");
-    public static readonly tb2 RefactoringTitle = new tb2(y12.Console, "Refactoring");
+    public static readonly tb2 JumpsTitle = new tb2(LogCategory.Console, "CodeJumps");
+    public static readonly tb2 NavigationTitle = new tb2(LogCategory.Console, "CodeJumps Navigation");
+    public static readonly tb2 GoToTitle = new tb2(LogCategory.Console, "Go to");
+    public static readonly tb2 CodeMapTitle = new tb2(LogCategory.Console, "Code Map");
+    public static readonly tb2 TreeExplorerTitle = new tb2(LogCategory.Console, "Tree Explorer");
+    public static readonly tb2 RefactoringTitle = new tb2(LogCategory.Console, "Refactoring");
 }

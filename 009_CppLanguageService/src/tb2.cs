@@ -5,10 +5,10 @@
 [System.Serializable]
 public class tb2
 {
-	public readonly y12 Category;
+	public readonly LogCategory Category;
 	public readonly string Name;
 
-	public tb2(y12 category, string name)
+	public tb2(LogCategory category, string name)
 	{
 		Category = category;
 		Name = name;

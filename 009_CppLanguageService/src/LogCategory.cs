@@ -1,7 +1,7 @@
 /// <summary>
 /// The log an operation of the language service writes to.
 /// </summary>
-public enum y12
+public enum LogCategory
 {
 	/// <summary>The language service's own log window.</summary>
 	Console,
