@@ -60,7 +60,7 @@ internal class ActiveSearch
         // A popup search keeps its results with the engine, so the find-references window can
         // take the search over when the popup closes.
         SearchFlags flags = HasSink ? SearchFlags.Persistent : SearchFlags.None;
-        GlobalSymbolSearch search = new GlobalSymbolSearch(lookupBackend, lookupBackend.BackendObject.Settings.Indexing.Search.CodeJumpScope, flags, new tb2(LogCategory.Console, "CodeJumps"), groups.ToArray());
+        GlobalSymbolSearch search = new GlobalSymbolSearch(lookupBackend, lookupBackend.BackendObject.Settings.Indexing.Search.CodeJumpScope, flags, new OperationTitle(LogCategory.Console, "CodeJumps"), groups.ToArray());
 
         for (;;)
         {

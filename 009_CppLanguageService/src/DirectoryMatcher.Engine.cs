@@ -546,7 +546,7 @@ internal partial class DirectoryMatcher
 	/// Starts a search of the project for each group: the entity (by its id) and the relation to
 	/// follow from it. The search runs in the background; d3 reports its progress and results.
 	/// </summary>
-	public d3 x1(SearchFlags flags, k4[] groups, tb2 operation)
+	public d3 x1(SearchFlags flags, k4[] groups, OperationTitle operation)
 	{
 		CheckNotDisposed();
 		return new d3(this, groups ?? new k4[0], flags);

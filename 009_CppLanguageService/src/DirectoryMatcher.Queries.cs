@@ -285,7 +285,7 @@ internal partial class DirectoryMatcher
 	/// function that calls another (Calls) or uses a variable or field (RefersTo) in its body.
 	/// An entity's Relations, when set, limits the relations searched from it.
 	/// </summary>
-	public d3 k1(SearchFlags flags, NodeDescriptor[] nodes, tb2 operation)
+	public d3 k1(SearchFlags flags, NodeDescriptor[] nodes, OperationTitle operation)
 	{
 		CheckNotDisposed();
 		return new d3(this, nodes ?? new NodeDescriptor[0], flags);

@@ -24,12 +24,12 @@ internal class GlobalSymbolSearch
 	private CppLanguageServiceSettings.ProjectSearchMode _SearchMode;
 	public ProjectJalsaVioBackend SearchRoot { get { return _ActiveProject; } }
 	ProjectJalsaVioBackend _ActiveProject, _ResultProject;
-	private readonly tb2 _Callbacks;
+	private readonly OperationTitle _Callbacks;
 	#endregion
 
 	readonly object SyncRoot = new object();
 
-	public GlobalSymbolSearch(ProjectJalsaVioBackend defaultProject, CppLanguageServiceSettings.ProjectSearchMode mode, SearchFlags flags, tb2 callbacks, params SearchRequest[] requests)
+	public GlobalSymbolSearch(ProjectJalsaVioBackend defaultProject, CppLanguageServiceSettings.ProjectSearchMode mode, SearchFlags flags, OperationTitle callbacks, params SearchRequest[] requests)
 	{
 		// Requests with equal keys share one group and one result list, so duplicate requests are
 		// searched only once.
@@ -44,7 +44,7 @@ internal class GlobalSymbolSearch
 		_SearchMode = mode;
 	}
 
-	public GlobalSymbolSearch(ProjectJalsaVioBackend defaultProject, CppLanguageServiceSettings.ProjectSearchMode mode, tb2 callbacks, params SearchRequest[] requests)
+	public GlobalSymbolSearch(ProjectJalsaVioBackend defaultProject, CppLanguageServiceSettings.ProjectSearchMode mode, OperationTitle callbacks, params SearchRequest[] requests)
 		: this(defaultProject, mode, default(SearchFlags), callbacks, requests)
 	{
 	}

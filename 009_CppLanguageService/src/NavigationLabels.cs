@@ -5,10 +5,10 @@
 /// </summary>
 public static class NavigationLabels
 {
-    public static readonly tb2 JumpsTitle = new tb2(LogCategory.Console, "CodeJumps");
-    public static readonly tb2 NavigationTitle = new tb2(LogCategory.Console, "CodeJumps Navigation");
-    public static readonly tb2 GoToTitle = new tb2(LogCategory.Console, "Go to");
-    public static readonly tb2 CodeMapTitle = new tb2(LogCategory.Console, "Code Map");
-    public static readonly tb2 TreeExplorerTitle = new tb2(LogCategory.Console, "Tree Explorer");
-    public static readonly tb2 RefactoringTitle = new tb2(LogCategory.Console, "Refactoring");
+    public static readonly OperationTitle JumpsTitle = new OperationTitle(LogCategory.Console, "CodeJumps");
+    public static readonly OperationTitle NavigationTitle = new OperationTitle(LogCategory.Console, "CodeJumps Navigation");
+    public static readonly OperationTitle GoToTitle = new OperationTitle(LogCategory.Console, "Go to");
+    public static readonly OperationTitle CodeMapTitle = new OperationTitle(LogCategory.Console, "Code Map");
+    public static readonly OperationTitle TreeExplorerTitle = new OperationTitle(LogCategory.Console, "Tree Explorer");
+    public static readonly OperationTitle RefactoringTitle = new OperationTitle(LogCategory.Console, "Refactoring");
 }

@@ -2242,7 +2242,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }, e => PreprocessorLog.LogException(e, "while trying to preprocess selected text"), default(c4));
     }
 
-    internal DirectoryMatcher.d3 SearchEntities(SearchFlags flags, IEnumerable<GlobalSymbolSearch.SearchGroupKey> groups, tb2 callback)
+    internal DirectoryMatcher.d3 SearchEntities(SearchFlags flags, IEnumerable<GlobalSymbolSearch.SearchGroupKey> groups, OperationTitle callback)
     {
         languageService.OnGlobalEntitySearchStarting(this, flags);
         if (database == null)

@@ -291,7 +291,7 @@ namespace Core.Tests.EngineHost
 			// As GlobalSymbolSearch runs a references search of the project: start, poll, read.
 			var search = _Project.Database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.x1(SearchFlags.None,
 				new[] { new DirectoryMatcher.k4 { a = CodeMapRelationKind.References, b = symbol.ToLocationKey() } },
-				new tb2(LogCategory.Console, "Find all references")), FeatureState.Default2);
+				new OperationTitle(LogCategory.Console, "Find all references")), FeatureState.Default2);
 			for (int i = 0; i < 600 && !search.e(100); i++)
 			{
 			}

@@ -3,12 +3,12 @@
 /// under, with the log category it belongs to.
 /// </summary>
 [System.Serializable]
-public class tb2
+public class OperationTitle
 {
 	public readonly LogCategory Category;
 	public readonly string Name;
 
-	public tb2(LogCategory category, string name)
+	public OperationTitle(LogCategory category, string name)
 	{
 		Category = category;
 		Name = name;
