@@ -862,7 +862,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         options.a.a = languageService.Settings.Indexing.PrecompiledHeaders.MaxPrecompiledHeadersPerFile;
         options.a.e = languageService.Settings.Indexing.PrecompiledHeaders.PrecompiledHeaderRefThreshold;
         options.a.c = languageService.Settings.Indexing.PrecompiledHeaders.PreambleThresholdInSeconds;
-        options.a.d = ya2.UntilReparse;
+        options.a.d = PreambleLifetime.UntilReparse;
         options.d.c = languageService.Settings.Indexing.GlobalCache.EnableMultithreadedParsing;
         options.d.f = languageService.Settings.Indexing.GlobalCache.MinValidFileFractionPerChunk;
         options.d.a = languageService.Settings.Indexing.GlobalCache.MinCoverageForFirstChunk;

@@ -18,7 +18,7 @@ public struct wq1
 		/// <summary>How long (in seconds) a parse must take before its preamble is precompiled.</summary>
 		public int c;
 		/// <summary>How long a precompiled preamble is kept.</summary>
-		public ya2 d;
+		public PreambleLifetime d;
 		/// <summary>How many files must include a header before it is precompiled.</summary>
 		public int e;
 	}
@@ -53,7 +53,7 @@ public struct wq1
 	/// <summary>The defaults, before the settings are applied.</summary>
 	public static wq1 b => new wq1
 	{
-		a = new PrecompiledHeaderOptions { d = ya2.UntilReparse },
+		a = new PrecompiledHeaderOptions { d = PreambleLifetime.UntilReparse },
 		d = new GlobalCacheOptions
 		{
 			a = IndexingDefaults.MinCoverageForFirstChunk,
