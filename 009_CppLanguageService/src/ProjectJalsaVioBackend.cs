@@ -882,11 +882,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexIndirectTypeInstances, RelationKind.flNoLocalVariables);
         SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexTypeLifecycle, RelationKind.flNoTypeFields);
         SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexLocalVariables, RelationKind.flNoLocalVariables);
-        options.c(yb2.bReportUnverifiedCalls, languageService.Settings.Indexing.GlobalCache.RecordUnverifiedCalls);
-        options.c(yb2.bHideMessagesInSystemHeaderFiles, settings.HideErrorsInSystemHeaders);
-        options.c(yb2.bReportVariableSizes, settings.ShowVariableSizes);
-        options.c(yb2.bQuietParseMode, suppressClangMacros);
-        options.c(yb2.bEvaluateConstantExpressions, languageService.Settings.Other.ShowEvaluatedConstantValues);
+        options.c(DatabaseSwitches.bReportUnverifiedCalls, languageService.Settings.Indexing.GlobalCache.RecordUnverifiedCalls);
+        options.c(DatabaseSwitches.bHideMessagesInSystemHeaderFiles, settings.HideErrorsInSystemHeaders);
+        options.c(DatabaseSwitches.bReportVariableSizes, settings.ShowVariableSizes);
+        options.c(DatabaseSwitches.bQuietParseMode, suppressClangMacros);
+        options.c(DatabaseSwitches.bEvaluateConstantExpressions, languageService.Settings.Other.ShowEvaluatedConstantValues);
         db.e(options, languageService.Settings.Indexing.Other.EnableHeaderFileOptimization, languageService.Settings.Other.DiagnoseTULookup);
         // A missing IntelliSense-only PCH is logged, and the rest of the settings stay applied.
         if (!settings.IntelliSenseOnlyPCH.IsNullOrEmpty())

@@ -4,7 +4,7 @@ using CppLanguageService;
 /// <summary>
 /// The options the language service sets on each code database (DirectoryMatcher.e): how
 /// precompiled preambles are kept, how the global cache indexes, which relations are left out
-/// (f) and the on/off switches of yb2.
+/// (f) and the on/off switches of DatabaseSwitches.
 /// </summary>
 [Serializable]
 public struct wq1
@@ -48,7 +48,7 @@ public struct wq1
 	/// <summary>The relations the index leaves out (the fl... flags of RelationKind).</summary>
 	public RelationKind f;
 	/// <summary>The switches turned on.</summary>
-	public yb2 Switches;
+	public DatabaseSwitches Switches;
 
 	/// <summary>The defaults, before the settings are applied.</summary>
 	public static wq1 b => new wq1
@@ -67,7 +67,7 @@ public struct wq1
 	};
 
 	/// <summary>Turns a switch on or off.</summary>
-	public void c(yb2 flag, bool on)
+	public void c(DatabaseSwitches flag, bool on)
 	{
 		if (on)
 			Switches |= flag;
@@ -76,7 +76,7 @@ public struct wq1
 	}
 
 	/// <summary>True when the switch is on.</summary>
-	public bool IsSet(yb2 flag)
+	public bool IsSet(DatabaseSwitches flag)
 	{
 		return (Switches & flag) != 0;
 	}

@@ -4,7 +4,7 @@ using System;
 /// On/off switches of a code database (wq1.c).
 /// </summary>
 [Flags]
-public enum yb2
+public enum DatabaseSwitches
 {
 	None = 0,
 	/// <summary>Calls the engine could not verify are recorded too.</summary>
