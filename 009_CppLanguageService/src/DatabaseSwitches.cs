@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// On/off switches of a code database (wq1.c).
+/// On/off switches of a code database (CodeDatabaseOptions.SetSwitch).
 /// </summary>
 [Flags]
 public enum DatabaseSwitches

@@ -19,7 +19,7 @@ internal partial class DirectoryMatcher
 	readonly HashSet<string> _IgnoredDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 	string[] _SmartPointers = new string[0], _Allocators = new string[0], _Deallocators = new string[0];
 	string[] _ExtraKeywords = new string[0];
-	wq1 _Options = wq1.b;
+	CodeDatabaseOptions _Options = CodeDatabaseOptions.Default;
 	bool _HeaderFileOptimization, _DiagnoseUnitLookup;
 	string _IntelliSensePch;
 	DocumentHandle _ActiveDocument;
@@ -382,7 +382,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Sets the engine options, whether headers are parsed in their sources' units and whether unit lookups are logged.</summary>
-	public void e(wq1 options, bool headerFileOptimization, bool diagnoseUnitLookup)
+	public void e(CodeDatabaseOptions options, bool headerFileOptimization, bool diagnoseUnitLookup)
 	{
 		lock (_Lock)
 		{

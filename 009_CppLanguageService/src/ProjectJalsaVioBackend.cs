@@ -858,35 +858,35 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     private void ApplyEngineSettings(DirectoryMatcher db)
     {
-        var options = wq1.b;
-        options.a.a = languageService.Settings.Indexing.PrecompiledHeaders.MaxPrecompiledHeadersPerFile;
-        options.a.e = languageService.Settings.Indexing.PrecompiledHeaders.PrecompiledHeaderRefThreshold;
-        options.a.c = languageService.Settings.Indexing.PrecompiledHeaders.PreambleThresholdInSeconds;
-        options.a.d = PreambleLifetime.UntilReparse;
-        options.d.c = languageService.Settings.Indexing.GlobalCache.EnableMultithreadedParsing;
-        options.d.f = languageService.Settings.Indexing.GlobalCache.MinValidFileFractionPerChunk;
-        options.d.a = languageService.Settings.Indexing.GlobalCache.MinCoverageForFirstChunk;
-        options.d.i = languageService.Settings.Indexing.GlobalCache.MinFilesInLinkedChunk;
-        options.d.g = languageService.Settings.Indexing.GlobalCache.DefinitionLinkerMemorySoftLimitMB;
-        options.d.b = languageService.Settings.Indexing.GlobalCache.MaxParseThreads;
-        options.d.e = languageService.Settings.Indexing.GlobalCache.MultiThreadParserMemoryLimit;
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexSymbolDefinitions, RelationKind.flNoSymbolDefinitions);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexSymbolReferences, RelationKind.flNoSymbolReferences);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexMacroReferences, RelationKind.flNoSymbolReferences);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexInheritanceTree, RelationKind.flNoInheritanceTree);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexOverrideTree, RelationKind.flNoOverrideTree);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexDataUses, RelationKind.flNoDataUses);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexCallTree, RelationKind.flNoCallTree);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexFunctionPointerAssignments, RelationKind.flNoFunctionPointerAssignments);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexTypeLifecycle, RelationKind.flNoTypeSourceBuffers);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexIndirectTypeInstances, RelationKind.flNoLocalVariables);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexTypeLifecycle, RelationKind.flNoTypeFields);
-        SetFlag(ref options.f, languageService.Settings.Indexing.GlobalCache.IndexLocalVariables, RelationKind.flNoLocalVariables);
-        options.c(DatabaseSwitches.bReportUnverifiedCalls, languageService.Settings.Indexing.GlobalCache.RecordUnverifiedCalls);
-        options.c(DatabaseSwitches.bHideMessagesInSystemHeaderFiles, settings.HideErrorsInSystemHeaders);
-        options.c(DatabaseSwitches.bReportVariableSizes, settings.ShowVariableSizes);
-        options.c(DatabaseSwitches.bQuietParseMode, suppressClangMacros);
-        options.c(DatabaseSwitches.bEvaluateConstantExpressions, languageService.Settings.Other.ShowEvaluatedConstantValues);
+        var options = CodeDatabaseOptions.Default;
+        options.PrecompiledHeaders.MaxPrecompiledHeadersPerFile = languageService.Settings.Indexing.PrecompiledHeaders.MaxPrecompiledHeadersPerFile;
+        options.PrecompiledHeaders.PrecompiledHeaderRefThreshold = languageService.Settings.Indexing.PrecompiledHeaders.PrecompiledHeaderRefThreshold;
+        options.PrecompiledHeaders.PreambleThresholdInSeconds = languageService.Settings.Indexing.PrecompiledHeaders.PreambleThresholdInSeconds;
+        options.PrecompiledHeaders.PreambleLifetime = PreambleLifetime.UntilReparse;
+        options.GlobalCache.EnableMultithreadedParsing = languageService.Settings.Indexing.GlobalCache.EnableMultithreadedParsing;
+        options.GlobalCache.MinValidFileFractionPerChunk = languageService.Settings.Indexing.GlobalCache.MinValidFileFractionPerChunk;
+        options.GlobalCache.MinCoverageForFirstChunk = languageService.Settings.Indexing.GlobalCache.MinCoverageForFirstChunk;
+        options.GlobalCache.MinFilesInLinkedChunk = languageService.Settings.Indexing.GlobalCache.MinFilesInLinkedChunk;
+        options.GlobalCache.DefinitionLinkerMemorySoftLimitMB = languageService.Settings.Indexing.GlobalCache.DefinitionLinkerMemorySoftLimitMB;
+        options.GlobalCache.MaxParseThreads = languageService.Settings.Indexing.GlobalCache.MaxParseThreads;
+        options.GlobalCache.MultiThreadParserMemoryLimit = languageService.Settings.Indexing.GlobalCache.MultiThreadParserMemoryLimit;
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexSymbolDefinitions, RelationKind.flNoSymbolDefinitions);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexSymbolReferences, RelationKind.flNoSymbolReferences);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexMacroReferences, RelationKind.flNoSymbolReferences);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexInheritanceTree, RelationKind.flNoInheritanceTree);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexOverrideTree, RelationKind.flNoOverrideTree);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexDataUses, RelationKind.flNoDataUses);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexCallTree, RelationKind.flNoCallTree);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexFunctionPointerAssignments, RelationKind.flNoFunctionPointerAssignments);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexTypeLifecycle, RelationKind.flNoTypeSourceBuffers);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexIndirectTypeInstances, RelationKind.flNoLocalVariables);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexTypeLifecycle, RelationKind.flNoTypeFields);
+        SetFlag(ref options.ExcludedRelations, languageService.Settings.Indexing.GlobalCache.IndexLocalVariables, RelationKind.flNoLocalVariables);
+        options.SetSwitch(DatabaseSwitches.bReportUnverifiedCalls, languageService.Settings.Indexing.GlobalCache.RecordUnverifiedCalls);
+        options.SetSwitch(DatabaseSwitches.bHideMessagesInSystemHeaderFiles, settings.HideErrorsInSystemHeaders);
+        options.SetSwitch(DatabaseSwitches.bReportVariableSizes, settings.ShowVariableSizes);
+        options.SetSwitch(DatabaseSwitches.bQuietParseMode, suppressClangMacros);
+        options.SetSwitch(DatabaseSwitches.bEvaluateConstantExpressions, languageService.Settings.Other.ShowEvaluatedConstantValues);
         db.e(options, languageService.Settings.Indexing.Other.EnableHeaderFileOptimization, languageService.Settings.Other.DiagnoseTULookup);
         // A missing IntelliSense-only PCH is logged, and the rest of the settings stay applied.
         if (!settings.IntelliSenseOnlyPCH.IsNullOrEmpty())

@@ -4,23 +4,23 @@ using CppLanguageService;
 /// <summary>
 /// The options the language service sets on each code database (DirectoryMatcher.e): how
 /// precompiled preambles are kept, how the global cache indexes, which relations are left out
-/// (f) and the on/off switches of DatabaseSwitches.
+/// (ExcludedRelations) and the on/off switches of DatabaseSwitches.
 /// </summary>
 [Serializable]
-public struct wq1
+public struct CodeDatabaseOptions
 {
 	/// <summary>Precompiled header and preamble options.</summary>
 	[Serializable]
 	public struct PrecompiledHeaderOptions
 	{
 		/// <summary>The most precompiled headers kept for one file.</summary>
-		public int a;
+		public int MaxPrecompiledHeadersPerFile;
 		/// <summary>How long (in seconds) a parse must take before its preamble is precompiled.</summary>
-		public int c;
+		public int PreambleThresholdInSeconds;
 		/// <summary>How long a precompiled preamble is kept.</summary>
-		public PreambleLifetime d;
+		public PreambleLifetime PreambleLifetime;
 		/// <summary>How many files must include a header before it is precompiled.</summary>
-		public int e;
+		public int PrecompiledHeaderRefThreshold;
 	}
 
 	/// <summary>Options of the global cache (the index of the whole project).</summary>
@@ -28,46 +28,46 @@ public struct wq1
 	public struct GlobalCacheOptions
 	{
 		/// <summary>The least coverage (percent) the first chunk must reach.</summary>
-		public int a;
+		public int MinCoverageForFirstChunk;
 		/// <summary>The most parse threads.</summary>
-		public int b;
+		public int MaxParseThreads;
 		/// <summary>Sources are parsed on several threads.</summary>
-		public bool c;
+		public bool EnableMultithreadedParsing;
 		/// <summary>The memory limit (MB) of the multithreaded parser.</summary>
-		public int e;
+		public int MultiThreadParserMemoryLimit;
 		/// <summary>The least fraction (percent) of valid files per chunk.</summary>
-		public int f;
+		public int MinValidFileFractionPerChunk;
 		/// <summary>The soft memory limit (MB) of the definition linker.</summary>
-		public int g;
+		public int DefinitionLinkerMemorySoftLimitMB;
 		/// <summary>The least number of files in a linked chunk.</summary>
-		public int i;
+		public int MinFilesInLinkedChunk;
 	}
 
-	public PrecompiledHeaderOptions a;
-	public GlobalCacheOptions d;
+	public PrecompiledHeaderOptions PrecompiledHeaders;
+	public GlobalCacheOptions GlobalCache;
 	/// <summary>The relations the index leaves out (the fl... flags of RelationKind).</summary>
-	public RelationKind f;
+	public RelationKind ExcludedRelations;
 	/// <summary>The switches turned on.</summary>
 	public DatabaseSwitches Switches;
 
 	/// <summary>The defaults, before the settings are applied.</summary>
-	public static wq1 b => new wq1
+	public static CodeDatabaseOptions Default => new CodeDatabaseOptions
 	{
-		a = new PrecompiledHeaderOptions { d = PreambleLifetime.UntilReparse },
-		d = new GlobalCacheOptions
+		PrecompiledHeaders = new PrecompiledHeaderOptions { PreambleLifetime = PreambleLifetime.UntilReparse },
+		GlobalCache = new GlobalCacheOptions
 		{
-			a = IndexingDefaults.MinCoverageForFirstChunk,
-			b = IndexingDefaults.MaxParseThreads,
-			c = IndexingDefaults.EnableMultithreadedParsing,
-			e = IndexingDefaults.MultiThreadParserMemoryLimit,
-			f = IndexingDefaults.MinValidFileFractionPerChunk,
-			g = IndexingDefaults.DefinitionLinkerMemorySoftLimitMB,
-			i = IndexingDefaults.MinFilesInLinkedChunk,
+			MinCoverageForFirstChunk = IndexingDefaults.MinCoverageForFirstChunk,
+			MaxParseThreads = IndexingDefaults.MaxParseThreads,
+			EnableMultithreadedParsing = IndexingDefaults.EnableMultithreadedParsing,
+			MultiThreadParserMemoryLimit = IndexingDefaults.MultiThreadParserMemoryLimit,
+			MinValidFileFractionPerChunk = IndexingDefaults.MinValidFileFractionPerChunk,
+			DefinitionLinkerMemorySoftLimitMB = IndexingDefaults.DefinitionLinkerMemorySoftLimitMB,
+			MinFilesInLinkedChunk = IndexingDefaults.MinFilesInLinkedChunk,
 		},
 	};
 
 	/// <summary>Turns a switch on or off.</summary>
-	public void c(DatabaseSwitches flag, bool on)
+	public void SetSwitch(DatabaseSwitches flag, bool on)
 	{
 		if (on)
 			Switches |= flag;
