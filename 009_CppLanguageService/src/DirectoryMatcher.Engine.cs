@@ -323,11 +323,11 @@ internal partial class DirectoryMatcher
 
 	/// <summary>
 	/// The code completion suggestions at a 0-based line and column of a file. immediateText, when
-	/// set, is the text of the file to complete in instead of its buffer. flags are tp3 values.
+	/// set, is the text of the file to complete in instead of its buffer. flags are CompletionFlags values.
 	/// </summary>
 	public ne m4(DocumentHandle document, string path, int line, int column, int flags, string immediateText)
 	{
-		var options = (tp3)flags;
+		var options = (CompletionFlags)flags;
 		string file = NormalizePath(path);
 		string main = document.IsValid() ? NormalizePath(document.GetFileName(true)) : file;
 		var unit = GetUnit(main, false);
@@ -343,11 +343,11 @@ internal partial class DirectoryMatcher
 				int clangColumn = ByteColumn(text, line, column, out string prefix);
 
 				uint clangOptions = 0;
-				if ((options & tp3.IncludeMacros) != 0)
+				if ((options & CompletionFlags.IncludeMacros) != 0)
 					clangOptions |= LibClang.CompleteIncludeMacros;
-				if ((options & tp3.IncludeCodePatterns) != 0)
+				if ((options & CompletionFlags.IncludeCodePatterns) != 0)
 					clangOptions |= LibClang.CompleteIncludeCodePatterns;
-				if ((options & tp3.IncludeBriefComments) != 0)
+				if ((options & CompletionFlags.IncludeBriefComments) != 0)
 					clangOptions |= LibClang.CompleteIncludeBriefComments;
 
 				var found = LibClang.CodeComplete(unit.Handle, file, line + 1, clangColumn, buffers, clangOptions);
@@ -358,9 +358,9 @@ internal partial class DirectoryMatcher
 					if (string.IsNullOrEmpty(completion.TypedText))
 						continue;
 					bool keyword = completion.CursorKind == LibClang.CursorNotImplemented && completion.Text == completion.TypedText;
-					if (keyword && (options & tp3.IncludeKeywords) == 0)
+					if (keyword && (options & CompletionFlags.IncludeKeywords) == 0)
 						continue;
-					if ((options & tp3.ExactMatch) != 0 && !completion.TypedText.StartsWith(prefix, StringComparison.Ordinal))
+					if ((options & CompletionFlags.ExactMatch) != 0 && !completion.TypedText.StartsWith(prefix, StringComparison.Ordinal))
 						continue;
 					// Overloads and repeated declarations give one entry per signature.
 					if (!seen.Add(completion.TypedText + "\0" + completion.Text))

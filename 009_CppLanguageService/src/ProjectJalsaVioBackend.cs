@@ -1192,18 +1192,18 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     internal ParseResult2 CreateCompletionList(DocumentHandle document, string path, int line, int column, CodeReference reference, bool includeGlobals, bool includeKeywords, bool exactMatch, ImmediateCompletionPoint immediate)
     {
-        tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments;
+        CompletionFlags flags = CompletionFlags.IncludeMacros | CompletionFlags.IncludeCodePatterns | CompletionFlags.IncludeBriefComments;
         if (includeGlobals)
         {
-            flags |= tp3.IncludeGlobals;
+            flags |= CompletionFlags.IncludeGlobals;
         }
         if (includeKeywords)
         {
-            flags |= tp3.IncludeKeywords;
+            flags |= CompletionFlags.IncludeKeywords;
         }
         if (exactMatch)
         {
-            flags |= tp3.ExactMatch;
+            flags |= CompletionFlags.ExactMatch;
         }
         NoOpUtilities.DoNothing();
         string immediateText = null;
@@ -1226,7 +1226,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     var chain = CppIntelliSenseSource.ExpressionChainReader.ReadChain(tokens, tokens.Tokens.Reverse<PreprocessorLines.TokenSpan>(), true);
                     if (chain != null)
                     {
-                        flags |= tp3.TemplateBrackets;
+                        flags |= CompletionFlags.TemplateBrackets;
                         chainSpan = new qc(chain.GetSpan());
                     }
                 }
@@ -1737,12 +1737,12 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     internal vn2.d GetOverloadTip(string path, int line, int column, bool includeGlobals, ParseResult2 completions, int index, bool h, out SnippetExpansionRef expansion, string qualifiedName = null, bool f = false)
     {
-        tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments | tp3.TooltipMode;
+        CompletionFlags flags = CompletionFlags.IncludeMacros | CompletionFlags.IncludeCodePatterns | CompletionFlags.IncludeBriefComments | CompletionFlags.TooltipMode;
         if (includeGlobals)
         {
-            flags |= tp3.IncludeGlobals;
+            flags |= CompletionFlags.IncludeGlobals;
         }
-        flags |= tp3.TemplateBrackets;
+        flags |= CompletionFlags.TemplateBrackets;
         string itemName = completions.GetName(index);
         ItemFlagsKind kind = completions.Items[index].Kind;
         int commentLines = completions.Items[index].CommentLines;
@@ -1762,7 +1762,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public DirectoryMatcher.TypeQueryResult QueryDeclarationInfo(DocumentHandle document, string path, int line, int column, string b, string c)
     {
-        tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments | tp3.DeclarationInfo;
+        CompletionFlags flags = CompletionFlags.IncludeMacros | CompletionFlags.IncludeCodePatterns | CompletionFlags.IncludeBriefComments | CompletionFlags.DeclarationInfo;
         return database.ExecuteWithRetry<DirectoryMatcher.TypeQueryResult>(k => k.v(document, path, line, column, (int)flags, b, c), FeatureState.Default2);
     }
 

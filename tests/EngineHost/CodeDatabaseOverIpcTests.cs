@@ -152,7 +152,7 @@ namespace Core.Tests.EngineHost
 		{
 			var handle = _Project.OpenFile(_Project.Source);
 			// Line 5 (0-based) is "\treturn c.Add(2, 3);": complete right after "c.".
-			tp3 flags = tp3.IncludeMacros | tp3.IncludeCodePatterns | tp3.IncludeBriefComments | tp3.IncludeGlobals;
+			CompletionFlags flags = CompletionFlags.IncludeMacros | CompletionFlags.IncludeCodePatterns | CompletionFlags.IncludeBriefComments | CompletionFlags.IncludeGlobals;
 			var list = _Project.Database.ExecuteWithRetry<ne>(k => k.m4(handle, _Project.Source, 5, "\treturn c.".Length, (int)flags, null), FeatureState.Default2);
 
 			Assert.Contains(list.Items, i => i.Name == "Add" && i.Text == "int Add(int a, int b)");

@@ -4,7 +4,7 @@ using System;
 /// Options of a code completion request to the engine.
 /// </summary>
 [Flags]
-public enum tp3
+public enum CompletionFlags
 {
 	None = 0,
 	/// <summary>Preprocessor macros are suggested.</summary>
