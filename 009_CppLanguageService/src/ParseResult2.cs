@@ -70,7 +70,7 @@ internal class ParseResult2
 	/// <summary>The line and column the immediate text was placed at (-1 without it).</summary>
 	public readonly int l, c;
 	/// <summary>The span of the expression before "." or "->" (the argument of a matched C function).</summary>
-	public qc g;
+	public ColumnSpan g;
 	/// <summary>Shortcuts of code snippets shown along with the engine's suggestions.</summary>
 	public readonly string[] SnippetShortcuts;
 	/// <summary>The names of all items, one after the other.</summary>
@@ -135,7 +135,7 @@ internal class ParseResult2
 	public string SourceText => n;
 
 	/// <summary>The span of the expression a matched C function takes as its first argument.</summary>
-	public qc FunctionMatch => g;
+	public ColumnSpan FunctionMatch => g;
 
 	public CompletionTimings Timings => k == null ? default(CompletionTimings) : new CompletionTimings
 	{

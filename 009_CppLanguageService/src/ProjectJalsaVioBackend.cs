@@ -1213,7 +1213,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             immediateText = BuildImmediateCompletionText(path, ref line, ref column, immediate, out lineShift, out columnShift);
         }
-        qc chainSpan = default(qc);
+        ColumnSpan chainSpan = default(ColumnSpan);
         if (languageService.Settings.CodeCompletion.AutoInsertTemplateBrackets && immediateText == null && reference.Text != null)
         {
             try
@@ -1227,7 +1227,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     if (chain != null)
                     {
                         flags |= CompletionFlags.TemplateBrackets;
-                        chainSpan = new qc(chain.GetSpan());
+                        chainSpan = new ColumnSpan(chain.GetSpan());
                     }
                 }
             }

@@ -5,13 +5,13 @@ using System;
 /// that a code completion list was made for.
 /// </summary>
 [Serializable]
-public struct qc
+public struct ColumnSpan
 {
 	public int Offset;
 	public int Length;
 	bool _Valid;
 
-	public qc(SourceRange span)
+	public ColumnSpan(SourceRange span)
 	{
 		Offset = span.Start.CharOffset;
 		Length = span.End.Line == span.Start.Line ? span.End.CharOffset - span.Start.CharOffset : 0;
