@@ -2239,7 +2239,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 return;
             }
             PreprocessSelection(document, path, session, range, null);
-        }, e => PreprocessorLog.LogException(e, "while trying to preprocess selected text"), default(c4));
+        }, e => PreprocessorLog.LogException(e, "while trying to preprocess selected text"), default(BackgroundWorkMode));
     }
 
     internal DirectoryMatcher.d3 SearchEntities(SearchFlags flags, IEnumerable<GlobalSymbolSearch.SearchGroupKey> groups, OperationTitle callback)

@@ -206,7 +206,7 @@ internal static class ServiceHost
 	/// Runs the action in the background: on a worker thread of the pool, or on a thread of its
 	/// own for long-running work; an exception it throws goes to onError (reported when null).
 	/// </summary>
-	public static void m1(Action action, Action<Exception> onError, c4 options)
+	public static void m1(Action action, Action<Exception> onError, BackgroundWorkMode options)
 	{
 		Action guarded = () =>
 		{
@@ -222,7 +222,7 @@ internal static class ServiceHost
 					CppLanguageService.CppLanguageServiceObject.ReportException(ex, true);
 			}
 		};
-		if (options == c4.LongRunning)
+		if (options == BackgroundWorkMode.LongRunning)
 			new Thread(() => guarded()) { IsBackground = true, Name = "Language service background work" }.Start();
 		else
 			ThreadPool.QueueUserWorkItem(_ => guarded());

@@ -1,7 +1,7 @@
 /// <summary>
 /// How background work of the language service is run (ServiceHost.m1).
 /// </summary>
-public enum c4
+public enum BackgroundWorkMode
 {
 	/// <summary>On a worker thread of the pool.</summary>
 	Pooled,
