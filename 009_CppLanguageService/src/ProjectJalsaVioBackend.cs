@@ -2409,9 +2409,9 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return RawBlockReader.Deserialize<ClassDeclaration>(database.ExecuteWithRetry<byte[]>(k => k.o(document, path, offset), FeatureState.Default2), 0);
     }
 
-    public int GetTuState(vf3 state)
+    public int GetTuState(IUnitStateQuery state)
     {
-        return database.ExecuteWithRetry<int>(k => state.q(k, SearchFlags.Persistent), FeatureState.Default2);
+        return database.ExecuteWithRetry<int>(k => state.Query(k, SearchFlags.Persistent), FeatureState.Default2);
     }
 
     private void LogFlagReparse(string path)

@@ -2,7 +2,7 @@
 /// A query about the state of a translation unit that runs against a project's code database
 /// (e.g. how far its indexing got).
 /// </summary>
-internal interface vf3
+internal interface IUnitStateQuery
 {
-	int q(DirectoryMatcher database, SearchFlags flags);
+	int Query(DirectoryMatcher database, SearchFlags flags);
 }
