@@ -34,7 +34,7 @@ public class CodeJumpsManager
 		return Color.FromArgb(c.A, c.R, c.G, c.B);
 	}
 
-	internal object FormatValue(vn2.d value)
+	internal object FormatValue(TooltipFormatter.Tooltip value)
 	{
 		if (value == null)
 			return null;

@@ -30,7 +30,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     public readonly EngineLogger.ILogScope HeaderDiscoveryLog;
     public readonly EngineLogger.ILogScope CodeGenerationLog;
     public readonly EngineLogger.ILogScope PreprocessorLog;
-    private readonly vn2 tooltipFormatter;
+    private readonly TooltipFormatter tooltipFormatter;
     private readonly List<string> externalSourceSetFiles;
     private readonly JalsaVioProfile.JalsaVioDataBlock rawDataBlock;
     public HeaderDiscoveryMode DiscoveryMode;
@@ -113,7 +113,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         languageExtension = project?.LanguageExtension;
         clangProject = project;
         flagsCache = new CompilerFlagsCache(service);
-        tooltipFormatter = new vn2(service.Settings.CodeCompletion.MaxHintLineLength, service.Settings.CodeCompletion.MaxPrecedingCommentLines, service.Settings.CodeCompletion.MaxFollowingCommentLines, service.Settings.CodeCompletion.MaxDeclarationLines);
+        tooltipFormatter = new TooltipFormatter(service.Settings.CodeCompletion.MaxHintLineLength, service.Settings.CodeCompletion.MaxPrecedingCommentLines, service.Settings.CodeCompletion.MaxFollowingCommentLines, service.Settings.CodeCompletion.MaxDeclarationLines);
         systemDirectoryPrefixes = profile?.SystemTUDirectoryPrefixes?.Select(AppendDirectorySeparator).ToArray();
         isVcppBased = profile.IsVCPPBased;
         ProjectBackendLog = service.LogManager.CreateContext(EngineLogger.Component.ProjectBackend, null, false);
@@ -1395,7 +1395,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }, FeatureState.Default2);
     }
 
-    public vn2.d GetTooltip(DocumentHandle document, string path, SearchEngineHandle engine, SourceCoordinates position, CharClassifier.KeywordCategory category, string name, SourceFileSession session, ITextBuffer buffer, out ResolvedSymbol[] symbols)
+    public TooltipFormatter.Tooltip GetTooltip(DocumentHandle document, string path, SearchEngineHandle engine, SourceCoordinates position, CharClassifier.KeywordCategory category, string name, SourceFileSession session, ITextBuffer buffer, out ResolvedSymbol[] symbols)
     {
         symbols = ResolveSymbols(document, path, engine, position, category, name, true, default(CodeCompletionMode), default(ExpressionMode));
         NoOpUtilities.DoNothing();
@@ -1414,7 +1414,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         var nodes = Preprocess(engine, path, text, lineRange, null, false);
                         if (nodes != null && nodes.Length > 0)
                         {
-                            return vn2.d.b(PreprocessedTextWriter.d(nodes, false));
+                            return TooltipFormatter.Tooltip.FromText(PreprocessedTextWriter.d(nodes, false));
                         }
                     }
                     break;
@@ -1465,7 +1465,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         }, false);
                         if (expression != null)
                         {
-                            return vn2.d.b(languageService.TryPreprocessDebuggerExpression(expression, path, position.Line, session, false));
+                            return TooltipFormatter.Tooltip.FromText(languageService.TryPreprocessDebuggerExpression(expression, path, position.Line, session, false));
                         }
                     }
                     break;
@@ -1488,7 +1488,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                                     break;
                             }
                         }
-                        return vn2.d.b(definition.ToString().TrimEnd('\r', '\n'));
+                        return TooltipFormatter.Tooltip.FromText(definition.ToString().TrimEnd('\r', '\n'));
                     }
                 }
             }
@@ -1565,7 +1565,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 }
             }
         }
-        vn2.d tip = null;
+        TooltipFormatter.Tooltip tip = null;
         int count = completions.GetCount();
         for (int index = 0; index < count; index++)
         {
@@ -1595,7 +1595,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 }
                 else
                 {
-                    tip.a(itemTip);
+                    tip.Append(itemTip);
                 }
             }
         }
@@ -1735,7 +1735,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
     }
 
-    internal vn2.d GetOverloadTip(string path, int line, int column, bool includeGlobals, ParseResult2 completions, int index, bool h, out SnippetExpansionRef expansion, string qualifiedName = null, bool f = false)
+    internal TooltipFormatter.Tooltip GetOverloadTip(string path, int line, int column, bool includeGlobals, ParseResult2 completions, int index, bool h, out SnippetExpansionRef expansion, string qualifiedName = null, bool f = false)
     {
         CompletionFlags flags = CompletionFlags.IncludeMacros | CompletionFlags.IncludeCodePatterns | CompletionFlags.IncludeBriefComments | CompletionFlags.TooltipMode;
         if (includeGlobals)
@@ -1757,7 +1757,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             commentLines = 0;
         }
         expansion = database.ExecuteWithRetry<SnippetExpansionRef>(k => k.q4(completions.k, path, line, column, (int)flags, itemName, (int)kind, completions.n, qualifiedName), FeatureState.Default2);
-        return tooltipFormatter.h(expansion, commentLines, h, languageService.Settings.CodeCompletion.ParseStructuredCommentsInTooltips, languageService.Settings.CodeCompletion.ShowFunctionDeclarationInTooltips);
+        return tooltipFormatter.Format(expansion, commentLines, h, languageService.Settings.CodeCompletion.ParseStructuredCommentsInTooltips, languageService.Settings.CodeCompletion.ShowFunctionDeclarationInTooltips);
     }
 
     public DirectoryMatcher.TypeQueryResult QueryDeclarationInfo(DocumentHandle document, string path, int line, int column, string b, string c)

@@ -8,25 +8,25 @@ using System.Text;
 /// limits the settings give: the longest line, how many comment lines before and after the
 /// declaration, and how many declaration lines.
 /// </summary>
-internal class vn2
+internal class TooltipFormatter
 {
 	/// <summary>
 	/// The text of a tooltip, made of sections separated by blank lines.
 	/// </summary>
-	public class d
+	public class Tooltip
 	{
 		readonly List<string> _Sections = new List<string>();
 
-		public static d b(string text)
+		public static Tooltip FromText(string text)
 		{
-			var tip = new d();
+			var tip = new Tooltip();
 			if (!string.IsNullOrEmpty(text))
 				tip._Sections.Add(text);
 			return tip;
 		}
 
 		/// <summary>Appends the sections of another tooltip (e.g. of another overload).</summary>
-		public void a(d other)
+		public void Append(Tooltip other)
 		{
 			if (other != null)
 				_Sections.AddRange(other._Sections);
@@ -38,13 +38,13 @@ internal class vn2
 		}
 
 		/// <summary>The tooltip as the quick info shows it (its text as the description lines).</summary>
-		public static implicit operator QuickInfo.Content(d tip)
+		public static implicit operator QuickInfo.Content(Tooltip tip)
 		{
 			return tip == null ? null : QuickInfo.Content.FromDescription(tip.ToString());
 		}
 
 		/// <summary>A quick info text as a tooltip: its title (when set) and its lines as one section.</summary>
-		public static implicit operator d(QuickInfo.Content content)
+		public static implicit operator Tooltip(QuickInfo.Content content)
 		{
 			if (content == null)
 				return null;
@@ -52,13 +52,13 @@ internal class vn2
 			if (!string.IsNullOrEmpty(content.Title))
 				lines.Add(content.Title);
 			lines.AddRange(content.Lines ?? new List<string>());
-			return b(string.Join(Environment.NewLine, lines));
+			return FromText(string.Join(Environment.NewLine, lines));
 		}
 	}
 
 	readonly int _MaxLineLength, _MaxPrecedingCommentLines, _MaxFollowingCommentLines, _MaxDeclarationLines;
 
-	public vn2(int maxLineLength, int maxPrecedingCommentLines, int maxFollowingCommentLines, int maxDeclarationLines)
+	public TooltipFormatter(int maxLineLength, int maxPrecedingCommentLines, int maxFollowingCommentLines, int maxDeclarationLines)
 	{
 		_MaxLineLength = maxLineLength;
 		_MaxPrecedingCommentLines = maxPrecedingCommentLines;
@@ -72,7 +72,7 @@ internal class vn2
 	/// parseStructuredComments, "@brief"/"\brief" markers and comment delimiters are stripped;
 	/// without showDeclaration only the comments are shown.
 	/// </summary>
-	public d h(SnippetExpansionRef expansion, int commentLines, bool compact, bool parseStructuredComments, bool showDeclaration)
+	public Tooltip Format(SnippetExpansionRef expansion, int commentLines, bool compact, bool parseStructuredComments, bool showDeclaration)
 	{
 		if (expansion == null)
 			return null;
@@ -88,7 +88,7 @@ internal class vn2
 		if (!compact)
 			foreach (var line in comments.Skip(before).Take(Limit(_MaxFollowingCommentLines)))
 				text.AppendLine(Clip(line));
-		return d.b(text.ToString().TrimEnd());
+		return Tooltip.FromText(text.ToString().TrimEnd());
 	}
 
 	static int Limit(int value)
