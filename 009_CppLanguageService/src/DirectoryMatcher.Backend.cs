@@ -35,7 +35,7 @@ internal partial class DirectoryMatcher
 	/// </summary>
 	public int f4(c1 block)
 	{
-		var files = new List<r1.SourceFile>();
+		var files = new List<SourceFileList.SourceFile>();
 		byte[] strings = block.b ?? new byte[0], arguments = block.a ?? new byte[0], data = block.c ?? new byte[0];
 		for (int record = 0; record + 8 <= data.Length; record += 8)
 		{
@@ -45,9 +45,9 @@ internal partial class DirectoryMatcher
 			var flags = new string[count];
 			for (int i = 0; i < count; i++)
 				flags[i] = ReadTableString(strings, BitConverter.ToInt32(arguments, argumentOffset + 4 + 4 * i));
-			files.Add(new r1.SourceFile { Path = path, Flags = flags });
+			files.Add(new SourceFileList.SourceFile { Path = path, Flags = flags });
 		}
-		return f4(new r1(files.ToArray()));
+		return f4(new SourceFileList(files.ToArray()));
 	}
 
 	static string ReadTableString(byte[] table, int offset)

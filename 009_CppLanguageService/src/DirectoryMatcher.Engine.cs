@@ -162,14 +162,14 @@ internal partial class DirectoryMatcher
 	/// Sets the project's sources and their flags (replacing the ones set before); returns how
 	/// many there are now. Units parsed with other flags are parsed again when next needed.
 	/// </summary>
-	public int f4(r1 sources)
+	public int f4(SourceFileList sources)
 	{
 		lock (_Lock)
 		{
 			CheckNotDisposed();
 			_Sources.Clear();
 			_SourceOrder.Clear();
-			foreach (var file in sources?.Files ?? new r1.SourceFile[0])
+			foreach (var file in sources?.Files ?? new SourceFileList.SourceFile[0])
 			{
 				if (string.IsNullOrEmpty(file.Path) || file.Path.Contains("://"))
 					continue;

@@ -618,7 +618,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             using (ProjectBackendLog.BeginOperation(string.Format("Reporting {0} + {1} extra sources to Clang engine...", sourceFiles?.Count ?? 0, externalSources?.Count ?? 0), Array.Empty<object>()))
             {
                 CFLAGSFilters filters = flagsCache.GetCurrentFilters();
-                var sources = new r1.a();
+                var sources = new SourceFileList.Builder();
                 if (sourceFiles != null)
                 {
                     foreach (KeyValuePair<string, bool> file in sourceFiles)
@@ -635,7 +635,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                                 flags = flagsCache.FilterFlags(flags, file.Key.EndsWith(".c", StringComparison.CurrentCultureIgnoreCase), filters);
                                 if (IsSourceFile(file.Key))
                                 {
-                                    sources.j(file.Key, flags);
+                                    sources.Add(file.Key, flags);
                                 }
                             }
                         }
@@ -650,10 +650,10 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     });
                     foreach (var source in externalSources)
                     {
-                        sources.j(source.Key, source.Value);
+                        sources.Add(source.Key, source.Value);
                     }
                 }
-                var submitted = db.f4(sources.b());
+                var submitted = db.f4(sources.Build());
                 ProjectBackendLog.Info2("Code model submitted to Clang engine: " + submitted.ToString());
             }
         }

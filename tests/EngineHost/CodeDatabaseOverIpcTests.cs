@@ -62,9 +62,9 @@ namespace Core.Tests.EngineHost
 			{
 				var db = factory.i(Path.Combine(Dir, "db"), new[] { "-std=c11" }, new[] { "-std=c++11", "-I" + Dir }, null, "calc", false, false);
 				Assert.Equal(0, db.q1());
-				var sources = new r1.a();
-				sources.j(Source, null);
-				Assert.Equal(1, db.f4(sources.b()));
+				var sources = new SourceFileList.Builder();
+				sources.Add(Source, null);
+				Assert.Equal(1, db.f4(sources.Build()));
 				db.a4();
 				return db;
 			}, FeatureState.Default2), true);

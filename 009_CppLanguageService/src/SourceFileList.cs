@@ -4,10 +4,10 @@ using GalleRio.CppEngine;
 
 /// <summary>
 /// The source files of a project with their compiler flags, as handed to the engine in one call
-/// (DirectoryMatcher.f4). Built with r1.a.
+/// (DirectoryMatcher.f4). Built with SourceFileList.Builder.
 /// </summary>
 [Serializable]
-public class r1
+public class SourceFileList
 {
 	[Serializable]
 	public struct SourceFile
@@ -19,7 +19,7 @@ public class r1
 
 	public readonly SourceFile[] Files;
 
-	public r1(SourceFile[] files)
+	public SourceFileList(SourceFile[] files)
 	{
 		Files = files ?? new SourceFile[0];
 	}
@@ -27,13 +27,13 @@ public class r1
 	/// <summary>
 	/// Collects the sources one by one; a file added twice keeps the flags it was added with last.
 	/// </summary>
-	public class a
+	public class Builder
 	{
 		readonly List<SourceFile> _Files = new List<SourceFile>();
 		readonly Dictionary<string, int> _Index = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>Adds a source file with its flags (null for the defaults).</summary>
-		public void j(string path, CompilerFlagsForJalsaVio flags)
+		public void Add(string path, CompilerFlagsForJalsaVio flags)
 		{
 			var file = new SourceFile { Path = path, Flags = flags?.AllFlags };
 			if (_Index.TryGetValue(path, out int index))
@@ -46,9 +46,9 @@ public class r1
 		}
 
 		/// <summary>The list built so far.</summary>
-		public r1 b()
+		public SourceFileList Build()
 		{
-			return new r1(_Files.ToArray());
+			return new SourceFileList(_Files.ToArray());
 		}
 	}
 }
