@@ -325,7 +325,7 @@ internal partial class DirectoryMatcher
 	/// The code completion suggestions at a 0-based line and column of a file. immediateText, when
 	/// set, is the text of the file to complete in instead of its buffer. flags are CompletionFlags values.
 	/// </summary>
-	public ne m4(DocumentHandle document, string path, int line, int column, int flags, string immediateText)
+	public CompletionSuggestions m4(DocumentHandle document, string path, int line, int column, int flags, string immediateText)
 	{
 		var options = (CompletionFlags)flags;
 		string file = NormalizePath(path);
@@ -351,7 +351,7 @@ internal partial class DirectoryMatcher
 					clangOptions |= LibClang.CompleteIncludeBriefComments;
 
 				var found = LibClang.CodeComplete(unit.Handle, file, line + 1, clangColumn, buffers, clangOptions);
-				var items = new List<ne.Item>();
+				var items = new List<CompletionSuggestions.Item>();
 				var seen = new HashSet<string>();
 				foreach (var completion in found)
 				{
@@ -365,7 +365,7 @@ internal partial class DirectoryMatcher
 					// Overloads and repeated declarations give one entry per signature.
 					if (!seen.Add(completion.TypedText + "\0" + completion.Text))
 						continue;
-					items.Add(new ne.Item
+					items.Add(new CompletionSuggestions.Item
 					{
 						Name = completion.TypedText,
 						Text = completion.Text,
@@ -380,7 +380,7 @@ internal partial class DirectoryMatcher
 					int byPriority = a.Priority.CompareTo(b.Priority);
 					return byPriority != 0 ? byPriority : string.Compare(a.Name, b.Name, StringComparison.Ordinal);
 				});
-				return new ne(items.ToArray(), prefix);
+				return new CompletionSuggestions(items.ToArray(), prefix);
 			}
 		}
 		finally

@@ -350,9 +350,9 @@ internal partial class DirectoryMatcher
 	/// declares it, with the comment lines right above it; failing that, the item's own text and
 	/// brief comment.
 	/// </summary>
-	public SnippetExpansionRef q4(ne completions, string path, int line, int column, int flags, string itemName, int kind, string sourceText, string qualifiedName)
+	public SnippetExpansionRef q4(CompletionSuggestions completions, string path, int line, int column, int flags, string itemName, int kind, string sourceText, string qualifiedName)
 	{
-		var item = completions?.Items?.FirstOrDefault(i => i.Name == itemName) ?? default(ne.Item);
+		var item = completions?.Items?.FirstOrDefault(i => i.Name == itemName) ?? default(CompletionSuggestions.Item);
 		var result = new SnippetExpansionRef { Declaration = item.Text ?? itemName, Comments = string.IsNullOrEmpty(item.Comment) ? new string[0] : item.Comment.Replace("\r\n", "\n").Split('\n') };
 		string file = NormalizePath(path);
 		var handle = k3(file);

@@ -64,7 +64,7 @@ internal class ParseResult2
 	}
 
 	/// <summary>The engine's suggestion list.</summary>
-	public readonly ne k;
+	public readonly CompletionSuggestions k;
 	/// <summary>The text the list was made for when it is not in the buffer yet, else null.</summary>
 	public readonly string n;
 	/// <summary>The line and column the immediate text was placed at (-1 without it).</summary>
@@ -78,7 +78,7 @@ internal class ParseResult2
 	public readonly ParsedItem[] Items;
 	public readonly ParseOptions2 Options;
 
-	public ParseResult2(ne list, string immediateText, int line, int column)
+	public ParseResult2(CompletionSuggestions list, string immediateText, int line, int column)
 	{
 		k = list;
 		n = immediateText;
@@ -88,7 +88,7 @@ internal class ParseResult2
 		Options = list?.Options ?? new ParseOptions2();
 		var text = new StringBuilder();
 		var items = new List<ParsedItem>();
-		foreach (var item in list?.Items ?? new ne.Item[0])
+		foreach (var item in list?.Items ?? new CompletionSuggestions.Item[0])
 		{
 			items.Add(new ParsedItem
 			{

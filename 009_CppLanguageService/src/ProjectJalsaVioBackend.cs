@@ -1207,7 +1207,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
         NoOpUtilities.DoNothing();
         string immediateText = null;
-        ne list;
+        CompletionSuggestions list;
         int lineShift = 0, columnShift = 0;
         if (immediate != null)
         {
@@ -1235,7 +1235,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
             }
         }
-        list = database.ExecuteWithRetry<ne>(k => k.m4(document, path, line, column, (int)flags, immediateText), FeatureState.Default2);
+        list = database.ExecuteWithRetry<CompletionSuggestions>(k => k.m4(document, path, line, column, (int)flags, immediateText), FeatureState.Default2);
         if (list == null)
         {
             return null;

@@ -153,7 +153,7 @@ namespace Core.Tests.EngineHost
 			var handle = _Project.OpenFile(_Project.Source);
 			// Line 5 (0-based) is "\treturn c.Add(2, 3);": complete right after "c.".
 			CompletionFlags flags = CompletionFlags.IncludeMacros | CompletionFlags.IncludeCodePatterns | CompletionFlags.IncludeBriefComments | CompletionFlags.IncludeGlobals;
-			var list = _Project.Database.ExecuteWithRetry<ne>(k => k.m4(handle, _Project.Source, 5, "\treturn c.".Length, (int)flags, null), FeatureState.Default2);
+			var list = _Project.Database.ExecuteWithRetry<CompletionSuggestions>(k => k.m4(handle, _Project.Source, 5, "\treturn c.".Length, (int)flags, null), FeatureState.Default2);
 
 			Assert.Contains(list.Items, i => i.Name == "Add" && i.Text == "int Add(int a, int b)");
 			Assert.Contains(list.Items, i => i.Name == "Twice" && i.ResultType == "int");

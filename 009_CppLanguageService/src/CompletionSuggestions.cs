@@ -5,7 +5,7 @@ using System;
 /// priority (most likely first).
 /// </summary>
 [Serializable]
-public class ne
+public class CompletionSuggestions
 {
 	[Serializable]
 	public struct Item
@@ -45,7 +45,7 @@ public class ne
 	/// <summary>How long parsing, asking the parser, sorting and filtering took, in milliseconds.</summary>
 	public int ParseTime, QueryTime, SortTime, FilterTime;
 
-	public ne(Item[] items, string prefix)
+	public CompletionSuggestions(Item[] items, string prefix)
 	{
 		Items = items ?? new Item[0];
 		Prefix = prefix;
