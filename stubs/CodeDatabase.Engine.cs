@@ -1,5 +1,5 @@
 // Stand-in for the parts of the C++ engine that the libclang-based engine
-// (009_CppLanguageService/src/CodeDatabase.Engine.cs, DirectoryMatcher.Engine.cs, nb.Engine.cs)
+// (009_CppLanguageService/src/CodeDatabase.Engine.cs, DirectoryMatcher.Engine.cs, ParsedTranslationUnit.Engine.cs)
 // does not provide: header discovery (finding include folders for missing headers) and the static
 // code analyzer's settings. These operations refuse with NotSupportedException, which the language
 // service reports as an engine failure.

@@ -43,13 +43,13 @@ internal class CppFileInsights
 	private jg1 navigatorProvider;
 	private z2 cachedEngine;
 
-	public CppFileInsights(gi3 workspace, string filePath, dc1 sourceText, nb.b cacheData, bool parseOption, zw jumpContext, wq3.a log)
+	public CppFileInsights(gi3 workspace, string filePath, dc1 sourceText, ParsedTranslationUnit.ParseResults cacheData, bool parseOption, zw jumpContext, wq3.a log)
 	{
 		settings = workspace.x3.Settings;
 		this.sourceText = sourceText;
 		this.filePath = filePath;
 		this.jumpContext = jumpContext;
-		LoadErrorMarkers(cacheData.e);
+		LoadErrorMarkers(cacheData.ColorizeResults);
 		ClangEngineTuningInfo tuning = ClangEngineTuningInfo.Load(pc1.h3());
 		// An empty set is turned into null so the filter below skips the lookup entirely.
 		HashSet<string> ignoredRuleIds = (settings.CodeExplorer.DisabledCommentRules ?? "").Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToHashSet<string>(null);
@@ -71,18 +71,18 @@ internal class CppFileInsights
 		outlineNodes = parseResult.e;
 		parsedItems = parseResult.d;
 		parsedGroups = parseResult.a;
-		engineData = cacheData.f;
-		DiagnosticEntries = BuildDiagnosticEntries(sourceText, cacheData.h, filePath);
-		ExtraTags = cacheData.d;
+		engineData = cacheData.InferenceData;
+		DiagnosticEntries = BuildDiagnosticEntries(sourceText, cacheData.Diagnostics, filePath);
+		ExtraTags = cacheData.Names;
 
 		// Debug-info parsing is best effort. If it throws, the fields assigned so far stay set and
 		// the others stay null, so later members must check DebugInfo, Outlines and CodeMapper for
 		// null.
-		if (cacheData.b != null)
+		if (cacheData.DebugBlock != null)
 		{
 			try
 			{
-				DebugInfo = gm.r(cacheData.b);
+				DebugInfo = gm.r(cacheData.DebugBlock);
 				Outlines = np1.c(DebugInfo, sourceText, parseContext);
 				if (DebugInfo.s != null)
 					CodeMapper = new yz2(sourceText, DebugInfo, this);
@@ -95,11 +95,11 @@ internal class CppFileInsights
 			}
 		}
 
-		if (cacheData.g != null)
+		if (cacheData.Quotes != null)
 		{
 			try
 			{
-				nb.s quoteData = nb.a(cacheData.g);
+				ParsedTranslationUnit.s quoteData = ParsedTranslationUnit.ReadQuotes(cacheData.Quotes);
 				if (quoteData?.a != null)
 				{
 					List<CodeQuote> quotes = new List<CodeQuote>();
@@ -163,7 +163,7 @@ internal class CppFileInsights
 			}
 		}
 
-		Checksum = cacheData.c;
+		Checksum = cacheData.Payload;
 	}
 
 	public qd2.h GetJumpTarget(uint address, bool strict)

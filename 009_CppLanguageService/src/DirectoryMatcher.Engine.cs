@@ -44,7 +44,7 @@ internal partial class DirectoryMatcher
 
 	/// <summary>
 	/// A parsed translation unit with what was indexed from it. Shared by the database's cache and
-	/// the parse results (nb) handed out; libclang's unit is disposed when the last one lets go.
+	/// the parse results (ParsedTranslationUnit) handed out; libclang's unit is disposed when the last one lets go.
 	/// </summary>
 	internal sealed class ParsedUnit
 	{
@@ -313,12 +313,12 @@ internal partial class DirectoryMatcher
 	/// Parses a file (in the unit of the document when it has one) and returns its parse results,
 	/// which stay valid while the caller holds them.
 	/// </summary>
-	public nb l1(DocumentHandle document, string path, bool reparse, ParseFlags flags)
+	public ParsedTranslationUnit l1(DocumentHandle document, string path, bool reparse, ParseFlags flags)
 	{
 		string file = NormalizePath(path ?? document.FilePath);
 		string main = document.IsValid() ? NormalizePath(document.GetFileName(true)) : file;
 		var unit = GetUnit(main, reparse);
-		return new nb(this, unit, file, flags);
+		return new ParsedTranslationUnit(this, unit, file, flags);
 	}
 
 	/// <summary>
@@ -417,7 +417,7 @@ internal partial class DirectoryMatcher
 	/// The entity at an offset of a parsed file: the declaration a reference or call there refers
 	/// to, or the declaration itself. Null when the offset names nothing.
 	/// </summary>
-	public SymbolLookup[] q2(DocumentHandle document, string path, int offset, string macroName, int mode, nb engine, int bufferOffset)
+	public SymbolLookup[] q2(DocumentHandle document, string path, int offset, string macroName, int mode, ParsedTranslationUnit engine, int bufferOffset)
 	{
 		ParsedUnit unit = engine != null ? engine.Unit : null;
 		if (unit != null)

@@ -49,7 +49,7 @@ internal partial class DirectoryMatcher
 	public byte[] p2(DocumentHandle document, string path, ParseFlags flags, bool extended)
 	{
 		using (var parse = l1(document, path, false, flags))
-			return parse.j().DebugBlock;
+			return parse.ExportResults().DebugBlock;
 	}
 
 	/// <summary>The entity at a byte offset of a file (its id, kind and declaration); an empty lookup when the offset names nothing.</summary>

@@ -71,7 +71,7 @@ internal static class OutlineBuilder
 	/// foldable blocks; runs of #include / #define lines become foldable once they reach the
 	/// thresholds of the settings (0 turns the grouping off).
 	/// </summary>
-	public static Result Build(string path, SourceText text, nb.b data, bool colorize, StructuralParserSettings settings, ParserOptions options)
+	public static Result Build(string path, SourceText text, ParsedTranslationUnit.ParseResults data, bool colorize, StructuralParserSettings settings, ParserOptions options)
 	{
 		string[] lines = (text?.Text ?? "").Split('\n');
 		var classes = Classify(lines);

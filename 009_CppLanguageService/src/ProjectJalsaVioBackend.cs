@@ -1370,7 +1370,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             ResolvedSymbol[] result = new ResolvedSymbol[symbols.Length];
             for (int index = 0; index < symbols.Length; index++)
             {
-                var details = engine.GetEngine().h(symbols[index], path, includeOverloads, (int)expressionMode);
+                var details = engine.GetEngine().FindOccurrences(symbols[index], path, includeOverloads, (int)expressionMode);
                 result[index] = new ResolvedSymbol(symbols[index], details.Hash);
                 if (details != null)
                 {
@@ -1845,23 +1845,23 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             return null;
         }
         NoOpUtilities.DoNothing();
-        nb parsed = null;
+        ParsedTranslationUnit parsed = null;
         try
         {
-            parsed = database.ExecuteWithRetry<nb>(k => k.l1(document, path, true, flags), FeatureState.Default2);
+            parsed = database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(document, path, true, flags), FeatureState.Default2);
             if (parsed == null)
             {
                 return null;
             }
-            nb.b results;
+            ParsedTranslationUnit.ParseResults results;
             using (ProjectBackendLog.BeginOperation("Exporting parse results", Array.Empty<object>()))
             {
-                results = database.ExecuteWithRetry<nb.b>(k => parsed.j(), FeatureState.Default2);
+                results = database.ExecuteWithRetry<ParsedTranslationUnit.ParseResults>(k => parsed.ExportResults(), FeatureState.Default2);
             }
             ProjectBackendLog.Log("Checked {0}: {1} error records", new object[]
             {
                 path,
-                results.h?.Length ?? 0
+                results.Diagnostics?.Length ?? 0
             });
             SourceInsights insights = new SourceInsights(this, path, text, results, outlineBrackets, document, ProjectBackendLog);
             SearchEngineHandle handle = new SearchEngineHandle(this, insights, parsed);
@@ -2188,7 +2188,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 position = 0;
             }
             // The macro definition is looked up at the start of the target line.
-            DirectoryMatcher.s3 definition = database.ExecuteWithRetry<DirectoryMatcher.s3>(k => engine.GetEngine().r(target.Text, position, macroName), FeatureState.Default2);
+            DirectoryMatcher.s3 definition = database.ExecuteWithRetry<DirectoryMatcher.s3>(k => engine.GetEngine().FindMacroDefinition(target.Text, position, macroName), FeatureState.Default2);
             if (definition.a == null)
             {
                 return null;
@@ -2392,11 +2392,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         return false;
     }
 
-    public bool IsTuValid(nb tu)
+    public bool IsTuValid(ParsedTranslationUnit tu)
     {
         try
         {
-            return database.ExecuteWithRetry<bool>(k => tu.u(), FeatureState.Default2);
+            return database.ExecuteWithRetry<bool>(k => tu.HasUnit(), FeatureState.Default2);
         }
         catch
         {

@@ -13,7 +13,7 @@ internal class SearchEngineHandle : IDisposable
 {
 	public readonly SourceInsights Context;
 	private int _Refs;
-	private nb _RDB;
+	private ParsedTranslationUnit _RDB;
 	private readonly ProjectJalsaVioBackend _Parent;
 	private static int _OwnerCounter;
 	public readonly int Id;
@@ -23,7 +23,7 @@ internal class SearchEngineHandle : IDisposable
 	/// Id comes from a static counter shared by all instances, so each handle has a different Id
 	/// for the life of the process.
 	/// </summary>
-	public SearchEngineHandle(ProjectJalsaVioBackend parent, SourceInsights table, nb rDB)
+	public SearchEngineHandle(ProjectJalsaVioBackend parent, SourceInsights table, ParsedTranslationUnit rDB)
 	{
 		Context = table;
 		_Parent = parent;
@@ -48,7 +48,7 @@ internal class SearchEngineHandle : IDisposable
 		return new HandleReference(source);
 	}
 
-	internal nb GetEngine()
+	internal ParsedTranslationUnit GetEngine()
 	{
 		return _RDB;
 	}
@@ -66,12 +66,12 @@ internal class SearchEngineHandle : IDisposable
 			//Coalesces frequent checks
 			return true;
 
-		if (!rdb.o())
+		if (!rdb.IsCurrent())
 			return false;
 
 		// The update is attempted only when allowUpdates is set. Failed checks leave the serial
 		// untouched, so the next call checks again.
-		if (allowUpdates && !rdb.q())
+		if (allowUpdates && !rdb.Update())
 			return false;
 
 		_RDBModificationSerial = t;
@@ -113,7 +113,7 @@ internal class SearchEngineHandle : IDisposable
 		public ProjectJalsaVioBackend.ResolvedSymbol FindSymbol(SymbolLookup ProjectFile, string RelativeOriginalPath, bool IgnoreCase, ExpressionMode ResolutionMode)
 		{
 			// A disposed reference has a null owner and returns null.
-			var file = _Owner?.GetEngine()?.h(ProjectFile, RelativeOriginalPath, IgnoreCase, (int)ResolutionMode);
+			var file = _Owner?.GetEngine()?.FindOccurrences(ProjectFile, RelativeOriginalPath, IgnoreCase, (int)ResolutionMode);
 			if (file == null)
 				return null;
 

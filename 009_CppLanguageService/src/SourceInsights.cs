@@ -41,7 +41,7 @@ internal class SourceInsights
     private Navigator.FileModel? fileModel;
 
     public readonly string[] Names;
-    /// <summary>The include directories the parse used (see nb.b.IncludeDirectories).</summary>
+    /// <summary>The include directories the parse used (see ParsedTranslationUnit.ParseResults.IncludeDirectories).</summary>
     public readonly string[]? IncludeDirectories;
 
     private CppLanguageServiceSettings serviceSettings;
@@ -49,13 +49,13 @@ internal class SourceInsights
     public readonly byte[]? Payload;
 
     private CodeEngine? engine;
-    public SourceInsights(ProjectJalsaVioBackend backend, string path, SourceText text, nb.b data, bool colorize, DocumentHandle document, EngineLogger.ILogScope log)
+    public SourceInsights(ProjectJalsaVioBackend backend, string path, SourceText text, ParsedTranslationUnit.ParseResults data, bool colorize, DocumentHandle document, EngineLogger.ILogScope log)
     {
         this.serviceSettings = backend.BackendObject.Settings;
         sourceText = text;
         filePath = path;
         this.document = document;
-        UpdateColorizeResults(data.e);
+        UpdateColorizeResults(data.ColorizeResults);
 
         var cti = CppEngine.ClangEngineTuningInfo.Load(ServiceHost.h3());
         // An empty rule set becomes null so the filter below keeps every rule that has an ID.
@@ -76,9 +76,9 @@ internal class SourceInsights
         outlineNodes = result.Nodes;
         this.outlineRecords = result.Records;
         ruleRecords = result.Rules;
-        inferenceData = data.f;
-        Diagnostics = BuildDiagnosticEntries(text, data.h, path);
-        Names = data.d;
+        inferenceData = data.InferenceData;
+        Diagnostics = BuildDiagnosticEntries(text, data.Diagnostics, path);
+        Names = data.Names;
         IncludeDirectories = data.IncludeDirectories;
         // A failure while parsing the debug block is logged, and the debug-derived fields stay
         // null.
@@ -101,20 +101,20 @@ internal class SourceInsights
             }
         }
 
-        if (data.g != null)
+        if (data.Quotes != null)
         {
             try
             {
-                var ad = nb.a(data.g);
-                if (ad?.a != null)
+                var ad = ParsedTranslationUnit.ReadQuotes(data.Quotes);
+                if (ad?.References != null)
                 {
                     List<CodeQuote> quotes = new List<CodeQuote>();
-                    foreach (var at in ad.a)
+                    foreach (var at in ad.References)
                     {
                         // Quotes in this file use the current text; others are loaded through the
                         // backend.
-                        var src = DirectoryMatcher.j1(at.a, path) ? text : backend.GetSourceText(at.a);
-                        int so = src.j(at.b);
+                        var src = DirectoryMatcher.j1(at.File, path) ? text : backend.GetSourceText(at.File);
+                        int so = src.j(at.Offset);
                         // Walk back to the start of the line holding the quoted offset.
                         for (; so > 0 && src.r[so - 1] != '\n'; so--)
                             ;
@@ -133,7 +133,7 @@ internal class SourceInsights
                             if (src.r[i] == '\n')
                                 lineNo++;
 
-                        quotes.Add(new CodeQuote() { FileName = at.a, LineContent = lineText, LineNumber = lineNo });
+                        quotes.Add(new CodeQuote() { FileName = at.File, LineContent = lineText, LineNumber = lineNo });
                     }
 
                     Quotes = quotes.ToArray();
@@ -158,7 +158,7 @@ internal class SourceInsights
             }
         }
 
-        Payload = data.c;
+        Payload = data.Payload;
     }
 
     public CodeJumpsManager.SearchRequest CreateCodeJump(uint id, bool strict)

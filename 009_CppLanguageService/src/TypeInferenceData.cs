@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// The types the parser inferred for a file (nb.b.InferenceData, read with RawBlockReader): for
+/// The types the parser inferred for a file (ParsedTranslationUnit.ParseResults.InferenceData, read with RawBlockReader): for
 /// each macro or variable it could type, where it is defined and the type it found.
 /// </summary>
 [Serializable]

@@ -134,8 +134,8 @@ namespace Core.Tests.EngineHost
 		{
 			var handle = _Project.OpenFile(_Project.Header);
 			Assert.Equal(_Project.Source, handle.SourceFile);
-			var parsed = _Project.Database.ExecuteWithRetry<nb>(k => k.l1(handle, _Project.Header, true, ParseFlags.All), FeatureState.Default2);
-			var results = _Project.Database.ExecuteWithRetry<nb.b>(k => parsed.j(), FeatureState.Default2);
+			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(handle, _Project.Header, true, ParseFlags.All), FeatureState.Default2);
+			var results = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit.ParseResults>(k => parsed.ExportResults(), FeatureState.Default2);
 			parsed.Dispose();
 
 			Assert.Equal(new[] { "Calculator", "Calculator::Add", "Calculator::Twice" }, results.Names.OrderBy(n => n).ToArray());
@@ -164,8 +164,8 @@ namespace Core.Tests.EngineHost
 		public void FunctionTableGivesTheParameterNamesOfEachFunction()
 		{
 			var handle = _Project.OpenFile(_Project.Header);
-			var parsed = _Project.Database.ExecuteWithRetry<nb>(k => k.l1(handle, _Project.Header, false, ParseFlags.All), FeatureState.Default2);
-			var results = _Project.Database.ExecuteWithRetry<nb.b>(k => parsed.j(), FeatureState.Default2);
+			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(handle, _Project.Header, false, ParseFlags.All), FeatureState.Default2);
+			var results = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit.ParseResults>(k => parsed.ExportResults(), FeatureState.Default2);
 			parsed.Dispose();
 
 			// As the doxygen comment generator reads it.
@@ -251,7 +251,7 @@ namespace Core.Tests.EngineHost
 		public void DefinitionOfACallIsTheMethodInTheHeader()
 		{
 			var handle = _Project.OpenFile(_Project.Source);
-			var parsed = _Project.Database.ExecuteWithRetry<nb>(k => k.l1(handle, _Project.Source, true, ParseFlags.All), FeatureState.Default2);
+			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(handle, _Project.Source, true, ParseFlags.All), FeatureState.Default2);
 			try
 			{
 				int call = EngineHostProject.OffsetOf(EngineHostProject.SourceText, "Add(2, 3)");
@@ -260,7 +260,7 @@ namespace Core.Tests.EngineHost
 				var symbol = Assert.Single(symbols);
 				Assert.Equal("Calculator::Add(int, int)", symbol.DescribeSymbol());
 
-				var details = _Project.Database.ExecuteWithRetry<DirectoryMatcher.SymbolDefinitions>(k => parsed.h(symbol, _Project.Source, false, (int)ExpressionMode.Definition), FeatureState.Default2);
+				var details = _Project.Database.ExecuteWithRetry<DirectoryMatcher.SymbolDefinitions>(k => parsed.FindOccurrences(symbol, _Project.Source, false, (int)ExpressionMode.Definition), FeatureState.Default2);
 				var definition = Assert.Single(details.Occurrences);
 				Assert.True(definition.IsDefinition());
 				Assert.Equal(_Project.Header, definition.FilePath);
@@ -277,7 +277,7 @@ namespace Core.Tests.EngineHost
 		{
 			var handle = _Project.OpenFile(_Project.Source);
 			int call = EngineHostProject.OffsetOf(EngineHostProject.SourceText, "Add(2, 3)");
-			var parsed = _Project.Database.ExecuteWithRetry<nb>(k => k.l1(handle, _Project.Source, false, ParseFlags.All), FeatureState.Default2);
+			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(handle, _Project.Source, false, ParseFlags.All), FeatureState.Default2);
 			SymbolLookup symbol;
 			try
 			{

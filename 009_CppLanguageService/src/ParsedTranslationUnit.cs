@@ -5,15 +5,15 @@ using System.Runtime.Serialization.Formatters.Binary;
 /// <summary>
 /// A parsed translation unit held by the engine: the language service asks it for its parse
 /// results and runs queries on it while the file stays open. This part holds the records it
-/// hands out; the queries, which need the parser, are in nb.Engine.cs.
+/// hands out; the queries, which need the parser, are in ParsedTranslationUnit.Engine.cs.
 /// </summary>
-internal partial class nb : MarshalByRefObject, IDisposable
+internal partial class ParsedTranslationUnit : MarshalByRefObject, IDisposable
 {
 	/// <summary>
 	/// Everything the engine exports about one parse of a file at once.
 	/// </summary>
 	[Serializable]
-	public class b
+	public class ParseResults
 	{
 		/// <summary>The semantic data block (read with DebugData.Read), or null.</summary>
 		public byte[] DebugBlock;
@@ -25,21 +25,12 @@ internal partial class nb : MarshalByRefObject, IDisposable
 		public ColorizeResult[] ColorizeResults;
 		/// <summary>The types the parser inferred, serialized.</summary>
 		public byte[] InferenceData;
-		/// <summary>The code quotes block (read with nb.a), or null.</summary>
+		/// <summary>The code quotes block (read with ReadQuotes), or null.</summary>
 		public byte[] Quotes;
 		/// <summary>The diagnostics with their fix-its.</summary>
 		public DirectoryMatcher.s2[] Diagnostics;
 		/// <summary>The include directories the unit was parsed with (its -I arguments), in order.</summary>
 		public string[] IncludeDirectories;
-
-		// Short names under which some callers reach the members above (the block is reached
-		// as DebugBlock, since a member cannot share the name of its class).
-		public byte[] c => Payload;
-		public string[] d => Names;
-		public ColorizeResult[] e => ColorizeResults;
-		public byte[] f => InferenceData;
-		public byte[] g => Quotes;
-		public DirectoryMatcher.s2[] h => Diagnostics;
 	}
 
 	/// <summary>
@@ -50,21 +41,21 @@ internal partial class nb : MarshalByRefObject, IDisposable
 	public struct QuoteReference
 	{
 		/// <summary>The file.</summary>
-		public string a;
+		public string File;
 		/// <summary>The offset in the file.</summary>
-		public int b;
+		public int Offset;
 	}
 
 	[Serializable]
 	public class QuoteBlock
 	{
-		public QuoteReference[] a;
+		public QuoteReference[] References;
 	}
 
 	/// <summary>
 	/// Reads the code quotes block of a parse result; null for no data.
 	/// </summary>
-	public static QuoteBlock a(byte[] data)
+	public static QuoteBlock ReadQuotes(byte[] data)
 	{
 		if (data == null || data.Length == 0)
 			return null;

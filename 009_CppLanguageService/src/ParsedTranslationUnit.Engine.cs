@@ -8,14 +8,14 @@ using System.Runtime.Serialization.Formatters.Binary;
 /// The engine side of a parsed file: it holds the translation unit the file was parsed in (so
 /// that queries on it see the same parse) and exports what the parse found in the file.
 /// </summary>
-internal partial class nb
+internal partial class ParsedTranslationUnit
 {
 	readonly DirectoryMatcher _Owner;
 	DirectoryMatcher.ParsedUnit _Unit;
 	readonly string _FilePath;
 	readonly ParseFlags _Flags;
 
-	internal nb(DirectoryMatcher owner, DirectoryMatcher.ParsedUnit unit, string filePath, ParseFlags flags)
+	internal ParsedTranslationUnit(DirectoryMatcher owner, DirectoryMatcher.ParsedUnit unit, string filePath, ParseFlags flags)
 	{
 		_Owner = owner;
 		_Unit = unit;
@@ -33,7 +33,7 @@ internal partial class nb
 	internal string FilePath => _FilePath;
 
 	/// <summary>True while the parse results still hold their translation unit.</summary>
-	public bool u()
+	public bool HasUnit()
 	{
 		var unit = _Unit;
 		return unit != null && unit.Handle != IntPtr.Zero;
@@ -49,7 +49,7 @@ internal partial class nb
 	/// the semantic data block (its symbols, the tokens naming them, its scopes, functions and
 	/// classes).
 	/// </summary>
-	public b j()
+	public ParseResults ExportResults()
 	{
 		var unit = CheckUnit();
 		var inFile = unit.Entries.Where(e => DirectoryMatcher.PathsEqual(e.File, _FilePath)).OrderBy(e => e.Offset).ToList();
@@ -146,7 +146,7 @@ internal partial class nb
 			new BinaryFormatter().Serialize(stream, data);
 			block = stream.ToArray();
 		}
-		return new b
+		return new ParseResults
 		{
 			DebugBlock = block,
 			Names = inFile.Where(e => e.Declaration && !IsLocal(e)).Select(e => e.QualifiedName).Distinct().ToArray(),
@@ -174,7 +174,7 @@ internal partial class nb
 	/// The places of an entity that a lookup in this file found (see DirectoryMatcher.j3):
 	/// expressionMode is an ExpressionMode value.
 	/// </summary>
-	public DirectoryMatcher.SymbolDefinitions h(SymbolLookup symbol, string path, bool includeOverloads, int expressionMode)
+	public DirectoryMatcher.SymbolDefinitions FindOccurrences(SymbolLookup symbol, string path, bool includeOverloads, int expressionMode)
 	{
 		CheckUnit();
 		return _Owner.CollectOccurrences(symbol, includeOverloads, (ExpressionMode)expressionMode);
@@ -220,7 +220,7 @@ internal partial class nb
 	/// last #define of it before the use in that file, else one in the other files of the parse.
 	/// An empty answer (no file) when the parse has no such macro.
 	/// </summary>
-	public DirectoryMatcher.s3 r(string file, int position, string macroName)
+	public DirectoryMatcher.s3 FindMacroDefinition(string file, int position, string macroName)
 	{
 		var unit = CheckUnit();
 		var definitions = unit.Entries.Where(e => e.CursorKind == LibClang.CursorMacroDefinition && e.Declaration && e.Name == macroName).Select(e => (DirectoryMatcher.IndexEntry?)e).ToList();
@@ -235,7 +235,7 @@ internal partial class nb
 	/// True while the parse is current: its unit is held, and none of the files it is made of (nor
 	/// their editor buffers, nor the flags) changed since.
 	/// </summary>
-	public bool o()
+	public bool IsCurrent()
 	{
 		var unit = _Unit;
 		return unit != null && unit.Handle != IntPtr.Zero && _Owner.IsUnitCurrent(unit);
@@ -245,7 +245,7 @@ internal partial class nb
 	/// Brings the parse up to date: a unit that is no longer current is replaced by a new parse of
 	/// the same main file. False when the results were released or the parse failed.
 	/// </summary>
-	public bool q()
+	public bool Update()
 	{
 		var unit = _Unit;
 		if (unit == null)
