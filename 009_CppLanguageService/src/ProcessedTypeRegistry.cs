@@ -10,7 +10,7 @@ internal class ProcessedTypeRegistry
 
 	public bool IsValidRange(SourceRange range)
 	{
-		return adornments.IsRangeUnchanged(range.k, range.n);
+		return adornments.IsRangeUnchanged(range.Start, range.End);
 	}
 
 	public void MarkProcessed(DebugData.SymbolInfo symbol)

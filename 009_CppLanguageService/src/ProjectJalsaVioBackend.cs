@@ -1459,8 +1459,8 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                                 }
                             }
                             var span = new SourceRange(position, end);
-                            int startOffset = text.b(span.k.Line) + span.k.CharOffset;
-                            int endOffset = text.b(span.n.Line) + span.n.CharOffset;
+                            int startOffset = text.b(span.Start.Line) + span.Start.CharOffset;
+                            int endOffset = text.b(span.End.Line) + span.End.CharOffset;
                             return text.r.Substring(startOffset, endOffset - startOffset);
                         }, false);
                         if (expression != null)
@@ -2143,10 +2143,10 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         int start, end;
         // A selection is widened to whole lines. The end is the start of the line after the last
         // selected line.
-        if (range.d())
+        if (range.IsValid())
         {
-            start = text.b(range.k.Line);
-            end = text.b(range.n.Line + 1);
+            start = text.b(range.Start.Line);
+            end = text.b(range.End.Line + 1);
         }
         else
         {

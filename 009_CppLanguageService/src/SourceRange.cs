@@ -69,13 +69,6 @@ public struct SourceRange : IEquatable<SourceRange>
 	public SourceCoordinates StartSourceCoordinates { get { return Start; } }
 	public SourceCoordinates EndSourceCoordinates { get { return End; } }
 
-	// Short names under which some callers reach the members above.
-	public SourceCoordinates k { get { return Start; } }
-	public SourceCoordinates n { get { return End; } }
-	public bool d() { return IsValid(); }
-	public bool l(SourceCoordinates point) { return Contains(point); }
-	public static SourceRange g(SourceCoordinates point) { return FromPoint(point); }
-
 	public bool Equals(SourceRange other)
 	{
 		return Start == other.Start && End == other.End;

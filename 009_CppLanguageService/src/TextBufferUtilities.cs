@@ -66,11 +66,11 @@ public static class TextBufferUtilities
 	{
 		// Edits starting at or after the range end count as After; edits ending at or before the
 		// range start count as Within.
-		if (change.g >= range.n)
+		if (change.g >= range.End)
 		{
 			return SpanPosition.After;
 		}
-		if (change.c <= range.k)
+		if (change.c <= range.Start)
 		{
 			return SpanPosition.Within;
 		}

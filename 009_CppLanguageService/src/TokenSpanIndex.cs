@@ -188,20 +188,20 @@ internal class TokenSpanIndex
 			currentIndex = 0;
 			lastPosition = new SourceCoordinates(0, 0);
 		}
-		if (position < spans[currentIndex].Span.k)
+		if (position < spans[currentIndex].Span.Start)
 		{
-			while (position < spans[currentIndex].Span.k && currentIndex > 0)
+			while (position < spans[currentIndex].Span.Start && currentIndex > 0)
 			{
 				currentIndex--;
 			}
 		}
 		else
 		{
-			if (!(position > spans[currentIndex].Span.n))
+			if (!(position > spans[currentIndex].Span.End))
 			{
 				return;
 			}
-			while (position > spans[currentIndex].Span.n && currentIndex < spans.Count - 1)
+			while (position > spans[currentIndex].Span.End && currentIndex < spans.Count - 1)
 			{
 				currentIndex++;
 			}
@@ -224,15 +224,15 @@ internal class TokenSpanIndex
 		}
 		SeekTo(refPos);
 		SourceRange span = spans[currentIndex].Span;
-		if (!span.d())
+		if (!span.IsValid())
 		{
 			return default(ResolvedSpan);
 		}
-		if (refPos < span.k || refPos > span.n)
+		if (refPos < span.Start || refPos > span.End)
 		{
 			return default(ResolvedSpan);
 		}
-		if (span.n.Line != span.k.Line)
+		if (span.End.Line != span.Start.Line)
 		{
 			return default(ResolvedSpan);
 		}
@@ -258,15 +258,15 @@ internal class TokenSpanIndex
 		}
 		SeekTo(refPos);
 		SourceRange span = spans[currentIndex].Span;
-		if (!span.d())
+		if (!span.IsValid())
 		{
 			return null;
 		}
-		if (refPos < span.k || refPos > span.n)
+		if (refPos < span.Start || refPos > span.End)
 		{
 			return null;
 		}
-		if (span.n.Line != span.k.Line)
+		if (span.End.Line != span.Start.Line)
 		{
 			return null;
 		}
@@ -278,9 +278,9 @@ internal class TokenSpanIndex
 		}
 		// num is the span length, num2 the net growth of the edit, and num3 the caret offset
 		// within the span.
-		int num = span.n.CharOffset - span.k.CharOffset;
+		int num = span.End.CharOffset - span.Start.CharOffset;
 		int num2 = change.e.CharOffset - change.c.CharOffset;
-		int num3 = refPos.CharOffset - span.k.CharOffset;
+		int num3 = refPos.CharOffset - span.Start.CharOffset;
 		if (num3 < 0)
 		{
 			return null;
@@ -332,7 +332,7 @@ internal class TokenSpanIndex
 			break;
 		}
 		// Deleting at the span end leaves the identifier unchanged and gives no suggestion.
-		if (refPos == span.n && num2 <= 0)
+		if (refPos == span.End && num2 <= 0)
 		{
 			return null;
 		}

@@ -55,7 +55,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 				return null;
 
 			string spanStr;
-			if (!Microsoft.VisualStudio.ErrorHandler.Succeeded(textView.GetTextStream(spanStart.k.Line, spanStart.k.CharOffset, spanStart.n.Line, spanStart.n.CharOffset, out spanStr)))
+			if (!Microsoft.VisualStudio.ErrorHandler.Succeeded(textView.GetTextStream(spanStart.Start.Line, spanStart.Start.CharOffset, spanStart.End.Line, spanStart.End.CharOffset, out spanStr)))
 				return null;
 
 			SourceCoordinates nextSemicolon = SourceCoordinates.Invalid;
@@ -91,7 +91,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 				methodName = methodName.Substring(1);
 			}
 
-			DeclarationParts parsed = DeclarationParts.Parse(spanStr, spanStart.k, methodName, true, true);
+			DeclarationParts parsed = DeclarationParts.Parse(spanStr, spanStart.Start, methodName, true, true);
 			if (parsed == null || parsed.Parts == null)
 				return null;
 
@@ -134,7 +134,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 	{
 		// Each stored coordinate is remapped through the same change so that the three positions
 		// stay consistent with one another.
-		m_RpSpan = new SourceRange(TextBufferUtilities.MapCoordinates(m_RpSpan.k, change), TextBufferUtilities.MapCoordinates(m_RpSpan.n, change));
+		m_RpSpan = new SourceRange(TextBufferUtilities.MapCoordinates(m_RpSpan.Start, change), TextBufferUtilities.MapCoordinates(m_RpSpan.End, change));
 		m_CallOperator = TextBufferUtilities.MapCoordinates(m_CallOperator, change);
 		m_NameEnd = TextBufferUtilities.MapCoordinates(m_NameEnd, change);
 	}
@@ -145,7 +145,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 		// trailing semicolon stays outside it, which matches CanResolveAt. An edit after that
 		// range leaves the tag unchanged, and an edit inside it is tracked by shifting the stored
 		// coordinates.
-		TextBufferUtilities.SpanPosition position = TextBufferUtilities.ClassifySpanPosition(new SourceRange(m_RpSpan.k, m_CallOperator), change);
+		TextBufferUtilities.SpanPosition position = TextBufferUtilities.ClassifySpanPosition(new SourceRange(m_RpSpan.Start, m_CallOperator), change);
 		switch (position)
 		{
 			case TextBufferUtilities.SpanPosition.After:
@@ -162,13 +162,13 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			case TextBufferUtilities.SpanPosition.Before:
 				// Each offset of -1 checks the last character inside the range, not the exclusive
 				// end.
-				if (!change.a().l(m_RpSpan.k) && !change.a().l(m_RpSpan.n + new TextDelta(0, -1)) && !change.a().l(m_CallOperator + new TextDelta(0, -1)))
+				if (!change.a().Contains(m_RpSpan.Start) && !change.a().Contains(m_RpSpan.End + new TextDelta(0, -1)) && !change.a().Contains(m_CallOperator + new TextDelta(0, -1)))
 				{
 					ShiftBy(change);
 					string text;
-					if (Microsoft.VisualStudio.ErrorHandler.Succeeded(m_TextView.GetTextStream(m_RpSpan.k.Line, m_RpSpan.k.CharOffset, m_CallOperator.Line, m_CallOperator.CharOffset, out text)))
+					if (Microsoft.VisualStudio.ErrorHandler.Succeeded(m_TextView.GetTextStream(m_RpSpan.Start.Line, m_RpSpan.Start.CharOffset, m_CallOperator.Line, m_CallOperator.CharOffset, out text)))
 					{
-						DeclarationParts parsed = DeclarationParts.Parse(text, m_RpSpan.k, m_MethodName, true, true);
+						DeclarationParts parsed = DeclarationParts.Parse(text, m_RpSpan.Start, m_MethodName, true, true);
 						if (parsed != null && parsed.Parts != null)
 						{
 							result = new SpanResult { Span = TextBufferUtilities.CreateFlatSpanBetween(m_NameEnd, m_CallOperator, buffer) };
@@ -188,7 +188,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 	public bool CanResolveAt(SourceCoordinates pos)
 	{
 		//We intentionally do not extend the span to include the trailing semicolon because it's very likely to interfere with unsaved changes. Let's restrict the area of interest to what we certainly know about.
-		return pos >= m_RpSpan.k && pos <= m_CallOperator;
+		return pos >= m_RpSpan.Start && pos <= m_CallOperator;
 	}
 
 	class ImplementationAction : IUniversalSmartTagAction
@@ -278,7 +278,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 
 			int line;
 			int index;
-			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetNearestPosition(m_RpSpan.k.Line, m_RpSpan.k.CharOffset, out line, out index));
+			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetNearestPosition(m_RpSpan.Start.Line, m_RpSpan.Start.CharOffset, out line, out index));
 
 			int pos = file.s(line);
 
@@ -583,8 +583,8 @@ class IgnoreWarningSmartTag : IStaticSmartTag
 
 		string newLine = TextBufferUtilities.GetLineEnding(m_Buffer, spanStart.Line);
 
-		TextSpanExtensions.ReplaceText(m_Buffer, SourceRange.g(new SourceCoordinates(spanStart.Line, 0)), indent + "#pragma GCC diagnostic push" + newLine + indent + "#pragma GCC diagnostic ignored \"-W" + m_WarningName + "\"" + newLine);
-		TextSpanExtensions.ReplaceText(m_Buffer, SourceRange.g(new SourceCoordinates(spanStart.Line + 3, 0)), indent + "#pragma GCC diagnostic pop" + newLine);
+		TextSpanExtensions.ReplaceText(m_Buffer, SourceRange.FromPoint(new SourceCoordinates(spanStart.Line, 0)), indent + "#pragma GCC diagnostic push" + newLine + indent + "#pragma GCC diagnostic ignored \"-W" + m_WarningName + "\"" + newLine);
+		TextSpanExtensions.ReplaceText(m_Buffer, SourceRange.FromPoint(new SourceCoordinates(spanStart.Line + 3, 0)), indent + "#pragma GCC diagnostic pop" + newLine);
 	}
 
 	private class IgnoreWarningAction : IUniversalSmartTagAction
@@ -724,8 +724,8 @@ class FixItSmartTag : IStaticSmartTag
 		// FixIt spans refer to the text as it was when it was parsed. Mapping them through the
 		// insights gives the current coordinates, and an invalid result means later edits overlap
 		// the span, so nothing is changed.
-		SourceCoordinates c1 = m_CppLanguageService.MapSourceCoordinates(fixIt.Span.k, AdornmentSet.ParseOptions.None);
-		SourceCoordinates c2 = m_CppLanguageService.MapSourceCoordinates(fixIt.Span.n, AdornmentSet.ParseOptions.None);
+		SourceCoordinates c1 = m_CppLanguageService.MapSourceCoordinates(fixIt.Span.Start, AdornmentSet.ParseOptions.None);
+		SourceCoordinates c2 = m_CppLanguageService.MapSourceCoordinates(fixIt.Span.End, AdornmentSet.ParseOptions.None);
 		if (!c1.Valid || !c2.Valid)
 			throw new Exception("The edits made to the source file conflict with FixIt actions");
 
@@ -737,8 +737,8 @@ class FixItSmartTag : IStaticSmartTag
 		else if (fixIt is SourceInsights.FixItEdit.MoveEdit)
 		{
 			var t = fixIt as SourceInsights.FixItEdit.MoveEdit;
-			SourceCoordinates c1b = m_CppLanguageService.MapSourceCoordinates(t.SourceSpan.k, AdornmentSet.ParseOptions.None);
-			SourceCoordinates c2b = m_CppLanguageService.MapSourceCoordinates(t.SourceSpan.n, AdornmentSet.ParseOptions.None);
+			SourceCoordinates c1b = m_CppLanguageService.MapSourceCoordinates(t.SourceSpan.Start, AdornmentSet.ParseOptions.None);
+			SourceCoordinates c2b = m_CppLanguageService.MapSourceCoordinates(t.SourceSpan.End, AdornmentSet.ParseOptions.None);
 			if (!c1b.Valid || !c2b.Valid)
 				throw new Exception("The edits made to the source file conflict with FixIt actions");
 

@@ -687,8 +687,8 @@ internal partial class CodeSource : Source, EditableBuffer, IUniversalSmartTagBa
 
 	private static void ApplySelection(IVsTextView textView, SourceRange range)
 	{
-		if (range.d())
-			textView.SetSelection(range.k.Line, range.k.CharOffset, range.n.Line, range.n.CharOffset);
+		if (range.IsValid())
+			textView.SetSelection(range.Start.Line, range.Start.CharOffset, range.End.Line, range.End.CharOffset);
 	}
 
 	public void ApplyTextEdits(IEnumerable<KeyValuePair<TextSpan, string>> edits, IVsTextView textView, SourceRange? selection = null)
