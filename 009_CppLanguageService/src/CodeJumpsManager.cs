@@ -268,7 +268,7 @@ public class CodeJumpsManager
 			_owner.BackendObject.BeginInvoke(new ThreadStart(() =>
 			{
 				// d selects whether the lookup targets the definition or the declaration.
-				var lookup = new SymbolLookup { i = Data.Id, e = Data.IsDefinition ? SymbolSourceKind.Definition : SymbolSourceKind.Declaration };
+				var lookup = new SymbolLookup { m_EntityID = Data.Id, m_DefinitionKind = Data.IsDefinition ? SymbolSourceKind.Definition : SymbolSourceKind.Declaration };
 				_owner.BackendObject.SymbolFindController.StartMultiProjectSearch(_owner, search, lookup, request, SymbolFindResultsManager.ActivationReason.GoToCodeJumpsEntity, false);
 			}));
 		}
@@ -279,7 +279,7 @@ public class CodeJumpsManager
 			{
 				SymbolLookup lookup = _owner.GetSymbolAt(_document, Data.FilePath, 0, false);
 				bool success = false;
-				if (lookup.i != null)
+				if (lookup.m_EntityID != null)
 				{
 					ProjectJalsaVioBackend.ResolvedSymbol resolved = _owner.ResolveSymbol(_document, lookup, ExpressionMode.Definition, false);
 					// With no matching overload, GetValueOrDefault yields a default value whose d
@@ -470,14 +470,14 @@ public class CodeJumpsManager
 
 		public SearchRequest(SymbolLookup cmd, DocumentHandle fn, string ht)
 		{
-			_displayName = cmd.f().ToString();
-			Label = NameFormatter.b(cmd.i, MemberFlags.IncludeScope);
-			Symbol = cmd.j();
+			_displayName = cmd.GetQualifiedName().ToString();
+			Label = NameFormatter.b(cmd.m_EntityID, MemberFlags.IncludeScope);
+			Symbol = cmd.ToLocationKey();
 			EntityRef = fn;
 			// Here only the lowest bit of e decides; an even value means a local id.
-			HasGlobalId = ((int)cmd.e & 1) == 1;
+			HasGlobalId = ((int)cmd.m_DefinitionKind & 1) == 1;
 			Text = ht;
-			Scope = cmd.g;
+			Scope = cmd.Kind;
 		}
 
 		public bool IsValid => EntityRef.IsValid() && Text != null && Scope != 0;
@@ -601,7 +601,7 @@ public class CodeJumpsManager
 		PlaneResult m_PrimaryResult;
 
 		/// <summary>The searched entity as the find-references window takes it over.</summary>
-		internal SymbolLookup TargetLookup => new SymbolLookup { i = Target.Symbol.Id, e = Target.Symbol.IsDefinition ? SymbolSourceKind.Definition : SymbolSourceKind.Declaration, g = Target.Scope, m_symbol = Target.Label };
+		internal SymbolLookup TargetLookup => new SymbolLookup { m_EntityID = Target.Symbol.Id, m_DefinitionKind = Target.Symbol.IsDefinition ? SymbolSourceKind.Definition : SymbolSourceKind.Declaration, Kind = Target.Scope, m_symbol = Target.Label };
 		PlaneResult m_OppositeResult;
 		HighlightBrushes[] m_Brushes;
 		private readonly Typeface m_SourceCodeFont;

@@ -170,12 +170,12 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 					// Interfaces whose metadata or declaring file cannot be resolved are silently
 					// dropped.
 					SymbolLookup file = service.GetEntityMetadata(methods.OwnerId, ifaceRefEntry.Name, false);
-					if (file.c == null)
+					if (file.File == null)
 						continue;
 
 					SourceFileInfo existingInterface;
-					if (!requestedInterfaces.TryGetValue(file.c, out existingInterface))
-						existingInterface = requestedInterfaces[file.c] = new SourceFileInfo(file.c);
+					if (!requestedInterfaces.TryGetValue(file.File, out existingInterface))
+						existingInterface = requestedInterfaces[file.File] = new SourceFileInfo(file.File);
 
 					ifaceClassData = requestedInterfaceClasses[methods.OwnerId] = new InterfaceGroup(file, existingInterface);
 				}
@@ -371,7 +371,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 
 		public override string ToString()
 		{
-			return Declaration.f();
+			return Declaration.GetQualifiedName();
 		}
 	}
 }

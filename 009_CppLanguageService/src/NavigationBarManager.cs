@@ -343,7 +343,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         // as a file path to open.
         if (type == QuickButtonType.CodeExplorer)
         {
-            ShowEntityInCodeExplorer(ctx?.Symbol.i);
+            ShowEntityInCodeExplorer(ctx?.Symbol.m_EntityID);
         }
         else if (ctx != null)
         {
@@ -361,7 +361,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
         _Filter.ServiceObject.BeginInvoke(new ThreadStart(() =>
         {
             if (_NavigationBar is ISmartNavigationBar smart)
-                smart.SetTargetList(entities.ArraySelect(x => new SimpleLeafItem(x.SymbolText, (int)CppCompletionSet.MapTokenCategory(x.Symbol.g) * 6, x)));
+                smart.SetTargetList(entities.ArraySelect(x => new SimpleLeafItem(x.SymbolText, (int)CppCompletionSet.MapTokenCategory(x.Symbol.Kind) * 6, x)));
             Refreshed?.Invoke(this, new ChangeEventArgs.TargetsEventArgs(entities));
         }));
     }

@@ -1183,11 +1183,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             Hash = hash;
         }
 
-        public string SymbolText => Symbol.f();
+        public string SymbolText => Symbol.GetQualifiedName();
         /// <summary>
         /// A definition is a symbol whose low four bits of e equal 5.
         /// </summary>
-        public bool IsDefinition => ((int)Symbol.e & 15) == 5;
+        public bool IsDefinition => ((int)Symbol.m_DefinitionKind & 15) == 5;
     }
 
     internal ParseResult2 CreateCompletionList(DocumentHandle document, string path, int line, int column, CodeReference reference, bool includeGlobals, bool includeKeywords, bool exactMatch, ImmediateCompletionPoint immediate)
@@ -1402,8 +1402,8 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         if (languageService.Settings.CodeCompletion.PreprocessorMacroTipMode != CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.TargetEntityDescription && !string.IsNullOrEmpty(name))
         {
             var candidates = symbols;
-            ResolvedSymbol macro = candidates != null ? candidates.FirstOrDefault(k => k.IsDefinition && k.Symbol.i == name) : null;
-            if (macro != null && macro.Symbol.c != null)
+            ResolvedSymbol macro = candidates != null ? candidates.FirstOrDefault(k => k.IsDefinition && k.Symbol.m_EntityID == name) : null;
+            if (macro != null && macro.Symbol.File != null)
             {
                 SourceText text = GetSourceText(path);
                 switch (languageService.Settings.CodeCompletion.PreprocessorMacroTipMode)
@@ -1471,8 +1471,8 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     break;
                     case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.MacroDefinition:
                     {
-                        var definitionText = GetSourceText(macro.Symbol.c);
-                        var definitionOffset = definitionText.j(macro.Symbol.k);
+                        var definitionText = GetSourceText(macro.Symbol.File);
+                        var definitionOffset = definitionText.j(macro.Symbol.Offset);
                         var definition = new StringBuilder();
                         bool found = false;
                         foreach (var sourceLine in definitionText.m())
@@ -1583,7 +1583,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 if (!nameIndex.TryGetValue(completions.GetName(index), out var matchedIndex))
                     continue;
-                qualifiedName = symbols[matchedIndex].Symbol.i;
+                qualifiedName = symbols[matchedIndex].Symbol.m_EntityID;
             }
             SnippetExpansionRef expansion;
             var itemTip = GetOverloadTip(path, position.Line, position.CharOffset, false, completions, index, false, out expansion, qualifiedName, false);

@@ -90,13 +90,4 @@ internal struct SymbolLookup
 	{
 		return new DirectoryMatcher.NodeDescriptor { EntityID = m_EntityID, UseAdvancedSearch = m_DefinitionKind == SymbolSourceKind.ByLookupKey };
 	}
-
-	// Short names under which some callers reach the members above.
-	public int k => Offset;
-	public string i { get { return m_EntityID; } set { m_EntityID = value; } }
-	public SymbolSourceKind e { get { return m_DefinitionKind; } set { m_DefinitionKind = value; } }
-	public string c { get { return File; } set { File = value; } }
-	public SymbolKind g { get { return Kind; } set { Kind = value; } }
-	public string f() { return m_symbol ?? m_EntityID; }
-	public DirectoryMatcher.LocationKey j() { return ToLocationKey(); }
 }

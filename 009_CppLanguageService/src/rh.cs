@@ -342,7 +342,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 						if (CodeQueries.IsClassKind(m_CppLanguageService.GetSymbolInfo(nestedLoc).Kind))
 						{
 							var nestedLocDefs = m_CppLanguageService.FindEntityReferences(nestedLoc, CharClassifier.KeywordCategory.Type, null, true, CodeCompletionMode.Definition, ExpressionMode.Default, true, SourceFileSession.ParseTrigger.Forced);
-							if (nestedLocDefs != null && nestedLocDefs.Length == 1 && nestedLocDefs[0].Symbol.i != null && CodeQueries.IsClassKind(nestedLocDefs[0].Symbol.g))
+							if (nestedLocDefs != null && nestedLocDefs.Length == 1 && nestedLocDefs[0].Symbol.m_EntityID != null && CodeQueries.IsClassKind(nestedLocDefs[0].Symbol.Kind))
 							{
 								string nestedTypeName = nestedLocDefs[0].SymbolText;
 								int lastDoubleColon = nestedTypeName.LastIndexOf("::");
