@@ -497,12 +497,12 @@ class IncludeResolver : IHierarchyNode
                         var enclosingType = GetContainerInfo(candidates[i].FullPath);
                         // Only entries passing e() are kept; they are recorded in the cache even
                         // when none matches the symbol.
-                        var allSymbols = session.b2(candidates[i].FullPath, namespaces)?.ArrayWhere(a => a.e());
+                        var allSymbols = session.b2(candidates[i].FullPath, namespaces)?.ArrayWhere(a => a.IsDefined);
                         if (!allSymbols.IsNullOrEmpty() && scope != null)
-                            scope.AddSymbolEntry(enclosingType, allSymbols.ArraySelect(a => a.b));
+                            scope.AddSymbolEntry(enclosingType, allSymbols.ArraySelect(a => a.Name));
 
                         // A result whose b is null means no entry passed IsExactMatch.
-                        if (allSymbols != null && allSymbols.FirstOrDefault(IsExactMatch).b != null)
+                        if (allSymbols != null && allSymbols.FirstOrDefault(IsExactMatch).Name != null)
                         {
                             // The candidate's own relative path is the fallback, so a match always
                             // yields a suggestion even outside every directory.
@@ -601,7 +601,7 @@ class IncludeResolver : IHierarchyNode
             IsRelevant = false;
         }
 
-        private bool IsExactMatch(SymbolMatch match) => match.b == missingSymbol && match.e();
+        private bool IsExactMatch(SymbolMatch match) => match.Name == missingSymbol && match.IsDefined;
     }
 
     private class IncludeFileComparer : IEqualityComparer<PossibleIncludedFile>

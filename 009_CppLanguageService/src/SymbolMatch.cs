@@ -9,8 +9,4 @@ public struct SymbolMatch
 {
 	public string Name;
 	public bool IsDefined;
-
-	// Short names under which some callers reach the members above.
-	public string b => Name;
-	public bool e() { return IsDefined; }
 }
