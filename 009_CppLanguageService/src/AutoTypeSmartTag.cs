@@ -66,7 +66,7 @@ class AutoTypeSmartTag : ISmartTagResolver, ISmartTagProvider, IUniversalSmartTa
 		case TextBufferUtilities.SpanPosition.After:
 			// An edit after the keyword on the same line can add or remove a later 'auto', so the
 			// span end is computed again.
-			if (change.g.Line == start.Line)
+			if (change.Start.Line == start.Line)
 			{
 				string line = buffer.GetLine(start.Line);
 				if (line != null)

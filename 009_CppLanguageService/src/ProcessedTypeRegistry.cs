@@ -5,7 +5,7 @@ internal class ProcessedTypeRegistry
 {
 	public void RefreshTag(ITextBuffer buffer, TextChange change)
 	{
-		adornments.RecordEdit(change.g, change.c, change.e);
+		adornments.RecordEdit(change.Start, change.OldEnd, change.NewEnd);
 	}
 
 	public bool IsValidRange(SourceRange range)

@@ -66,11 +66,11 @@ public static class TextBufferUtilities
 	{
 		// Edits starting at or after the range end count as After; edits ending at or before the
 		// range start count as Within.
-		if (change.g >= range.End)
+		if (change.Start >= range.End)
 		{
 			return SpanPosition.After;
 		}
-		if (change.c <= range.Start)
+		if (change.OldEnd <= range.Start)
 		{
 			return SpanPosition.Within;
 		}
@@ -81,16 +81,16 @@ public static class TextBufferUtilities
 	{
 		// A position before the edit start stays put; one inside the old range is clamped to the
 		// new end; otherwise it keeps its offset from the edit's old end, moved to the new end.
-		if (change.g > position)
+		if (change.Start > position)
 		{
 			return position;
 		}
-		if (change.c > position)
+		if (change.OldEnd > position)
 		{
-			return change.e > position ? position : change.e;
+			return change.NewEnd > position ? position : change.NewEnd;
 		}
-		TextDelta delta = position - change.c;
-		return change.e + delta;
+		TextDelta delta = position - change.OldEnd;
+		return change.NewEnd + delta;
 	}
 
 	public static void ReplaceText(IVsTextLines lines, SourceCoordinates start, SourceCoordinates end, string text)

@@ -73,12 +73,6 @@ namespace ZalmeZa
 		/// </summary>
 		public int Count { get { return System.Math.Abs(NewEnd.Line - OldEnd.Line); } }
 
-		// Short names under which some callers reach the members above.
-		public SourceCoordinates g { get { return Start; } }
-		public SourceCoordinates c { get { return OldEnd; } }
-		public SourceCoordinates e { get { return NewEnd; } }
-		public SourceRange a() { return GetOldSpan(); }
-
 		public override string ToString()
 		{
 			return Start.ShortForm + ", [" + OldEnd.ShortForm + " -> " + NewEnd.ShortForm + "]";

@@ -247,11 +247,11 @@ internal class TokenSpanIndex
 			return null;
 		}
 		// Only edits confined to a single line are considered.
-		if (change.g.Line != change.e.Line || change.g.Line != change.c.Line)
+		if (change.Start.Line != change.NewEnd.Line || change.Start.Line != change.OldEnd.Line)
 		{
 			return null;
 		}
-		SourceCoordinates refPos = change.g;
+		SourceCoordinates refPos = change.Start;
 		if (!TryLocateToken(ref refPos, out var drift))
 		{
 			return null;
@@ -279,7 +279,7 @@ internal class TokenSpanIndex
 		// num is the span length, num2 the net growth of the edit, and num3 the caret offset
 		// within the span.
 		int num = span.End.CharOffset - span.Start.CharOffset;
-		int num2 = change.e.CharOffset - change.c.CharOffset;
+		int num2 = change.NewEnd.CharOffset - change.OldEnd.CharOffset;
 		int num3 = refPos.CharOffset - span.Start.CharOffset;
 		if (num3 < 0)
 		{
@@ -289,7 +289,7 @@ internal class TokenSpanIndex
 		// end of an adjacent token does not count.
 		if (num3 == num)
 		{
-			SourceCoordinates pos = change.g + new TextDelta
+			SourceCoordinates pos = change.Start + new TextDelta
 			{
 				Lines = 0,
 				Chars = -1
@@ -337,7 +337,7 @@ internal class TokenSpanIndex
 			return null;
 		}
 		// Steps back to the token start; for a caret 3 characters in, this is change.g minus 3.
-		SourceCoordinates coords = change.g + new TextDelta
+		SourceCoordinates coords = change.Start + new TextDelta
 		{
 			Lines = 0,
 			Chars = -num3

@@ -162,7 +162,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			case TextBufferUtilities.SpanPosition.Before:
 				// Each offset of -1 checks the last character inside the range, not the exclusive
 				// end.
-				if (!change.a().Contains(m_RpSpan.Start) && !change.a().Contains(m_RpSpan.End + new TextDelta(0, -1)) && !change.a().Contains(m_CallOperator + new TextDelta(0, -1)))
+				if (!change.GetOldSpan().Contains(m_RpSpan.Start) && !change.GetOldSpan().Contains(m_RpSpan.End + new TextDelta(0, -1)) && !change.GetOldSpan().Contains(m_CallOperator + new TextDelta(0, -1)))
 				{
 					ShiftBy(change);
 					string text;
