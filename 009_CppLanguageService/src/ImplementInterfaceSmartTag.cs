@@ -102,7 +102,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 
 			// The view position is converted to a file offset before matching it against
 			// parse-tree implementation sites.
-			offset = fileContents.s(offset);
+			offset = fileContents.CharToByteIndex(offset);
 
 			// Semantic info is fetched again rather than reusing the constructor's snapshot,
 			// because the file may have changed since the tag was created.
@@ -114,12 +114,12 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 			if (!classBlock.IsValid())
 				throw new Exception("Cannot locate class bounds");
 
-			int insertFooterAt = fileContents.j(classBlock.End);
-			if (insertFooterAt >= fileContents.r.Length)
+			int insertFooterAt = fileContents.ByteToCharIndex(classBlock.End);
+			if (insertFooterAt >= fileContents.Text.Length)
 				throw new Exception("Cannot locate end of class");
 			// The inserted declarations go just before this brace, so anything else here means the
 			// class bounds are stale.
-			if (fileContents.r[insertFooterAt] != '}')
+			if (fileContents.Text[insertFooterAt] != '}')
 				throw new Exception("Class declaration does not end with '}'");
 
 			DebugData.SymbolInfo className = refFile.GetSymbol(classBlock.ScopeId);
@@ -133,15 +133,15 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 			int baseIndentationEnd = -1;
 			// A non-blank character before the brace means the brace shares its line with other
 			// text, so the insertion point is the brace itself.
-			for (; indexOfLastOffset > 0 && fileContents.r[indexOfLastOffset] != '\n'; indexOfLastOffset--)
-			    if (fileContents.r[indexOfLastOffset] != ' ' && fileContents.r[indexOfLastOffset] != '\t' && baseIndentationEnd == -1)
+			for (; indexOfLastOffset > 0 && fileContents.Text[indexOfLastOffset] != '\n'; indexOfLastOffset--)
+			    if (fileContents.Text[indexOfLastOffset] != ' ' && fileContents.Text[indexOfLastOffset] != '\t' && baseIndentationEnd == -1)
 			        baseIndentationEnd = insertFooterAt;
 			// When only whitespace precedes the brace, the insertion point is the start of its
 			// line.
 			if (baseIndentationEnd == -1)
 				baseIndentationEnd = indexOfLastOffset + 1;
 
-			string baseIndentation = IndentationHelper.GetLeadingWhitespace(fileContents.r.Substring(indexOfLastOffset + 1));
+			string baseIndentation = IndentationHelper.GetLeadingWhitespace(fileContents.Text.Substring(indexOfLastOffset + 1));
 			// With contents indented but braces not, the brace's own indentation is one level
 			// short for members, so one level is added.
 			if (service.ServiceObject.Settings.Formatting.Indentation.IndentBlockContents && !service.ServiceObject.Settings.Formatting.Indentation.IndentBraces)
@@ -333,7 +333,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 
 			// The declaration's text is decoded as UTF-8 from the byte range that the line table
 			// gives for this token.
-			return DeclarationParts.Parse(Encoding.UTF8.GetString(contents.n, range.Start, range.End - range.Start), new SourceCoordinates(0, 0), symbol.GetQualifiedName(), false, false);
+			return DeclarationParts.Parse(Encoding.UTF8.GetString(contents.Bytes, range.Start, range.End - range.Start), new SourceCoordinates(0, 0), symbol.GetQualifiedName(), false, false);
 		}
 	}
 

@@ -310,7 +310,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 {
                     if (clangFormatFile != null && File.Exists(clangFormatFile))
                     {
-                        string text = GetSourceText(clangFormatFile).r;
+                        string text = GetSourceText(clangFormatFile).Text;
                         context.SetStyle(languageService.PreprocessClangFormatFile(text));
                     }
                 }
@@ -433,9 +433,9 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         Matched = true,
                         Timestamp = timestamp
                     };
-                    foreach (var line in GetSourceText(file.Key).m())
+                    foreach (var line in GetSourceText(file.Key).EnumerateLines())
                     {
-                        var matches = classifier.Tokenize(line.b, ref state, true);
+                        var matches = classifier.Tokenize(line.Text, ref state, true);
                         if (matches == null)
                         {
                             continue;
@@ -446,7 +446,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         }
                         foreach (var match in matches.Where(k => k.Category == CharClassifier.KeywordCategory.Comment))
                         {
-                            var comment = line.b.Substring(match.Start, match.GetLength());
+                            var comment = line.Text.Substring(match.Start, match.GetLength());
                             int wordStart = -1, wordEnd = comment.Length;
                             for (int pos = 0; pos < comment.Length; pos++)
                             {
@@ -467,7 +467,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                                 {
                                     collection.Tasks.Add(new CommentBasedTaskCollection.Task()
                                     {
-                                        Line = line.c,
+                                        Line = line.LineNumber,
                                         Character = wordStart + match.Start,
                                         Text = comment.Trim(' ', '\t', '*', '/')
                                     });
@@ -548,7 +548,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 throw new Exception("Failed to load " + path);
             }
-            return text.d(start, end, classifier);
+            return text.GetTrimmedLineSegment(start, end, classifier);
         }
     }
 
@@ -1285,16 +1285,16 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             insertLine = point.Column;
             insertColumn = 0;
         }
-        int offset = text.b(insertLine) + insertColumn;
+        int offset = text.GetLineStart(insertLine) + insertColumn;
         // An offset past the text end means the insert position does not belong to this buffer.
-        if (offset > text.r.Length)
+        if (offset > text.Text.Length)
         {
             throw new Exception("Invalid immediate completion location");
         }
         // The immediate text is the buffer up to the insert point, then the typed text, then three
         // blank CRLF lines. For example, offset 40 and FilePath "foo" give 40 chars + "foo" +
         // "\r\n\r\n\r\n".
-        string result = text.r.Substring(0, offset) + point.FilePath + "\r\n\r\n\r\n";
+        string result = text.Text.Substring(0, offset) + point.FilePath + "\r\n\r\n\r\n";
         line = insertLine;
         // The caret is moved inside the inserted text but never past its end. With insertColumn 4,
         // an original column 10 and a 3-char FilePath, the column becomes 7.
@@ -1361,7 +1361,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             int offset = engine.Context.GetOffset(coordinates, default(AdornmentSet.ParseOptions));
             // The open buffer's offset is preferred. The engine offset is used when the file
             // cannot be loaded.
-            int bufferOffset = GetSourceText(path)?.f(coordinates) ?? offset;
+            int bufferOffset = GetSourceText(path)?.CoordinatesToByteOffset(coordinates) ?? offset;
             SymbolLookup[] symbols = k.q2(document, path, offset, macroName, (int)mode, engine.GetEngine(), bufferOffset);
             if (symbols == null || symbols.Length < 1)
             {
@@ -1423,7 +1423,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         var expression = ServiceHost.u2<string>(() =>
                         {
                             SourceCoordinates end = position.AddChars(name.Length);
-                            using (var tokenizer = new PreprocessorLines.LineTokenizer(session, text.r.Split(new char[] { '\n' }), position.Line, position.CharOffset, buffer))
+                            using (var tokenizer = new PreprocessorLines.LineTokenizer(session, text.Text.Split(new char[] { '\n' }), position.Line, position.CharOffset, buffer))
                             {
                                 int depth = 0;
                                 foreach (var token in tokenizer.EnumerateTokens(true, position.CharOffset, -1, false).Skip(1))
@@ -1459,9 +1459,9 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                                 }
                             }
                             var span = new SourceRange(position, end);
-                            int startOffset = text.b(span.Start.Line) + span.Start.CharOffset;
-                            int endOffset = text.b(span.End.Line) + span.End.CharOffset;
-                            return text.r.Substring(startOffset, endOffset - startOffset);
+                            int startOffset = text.GetLineStart(span.Start.Line) + span.Start.CharOffset;
+                            int endOffset = text.GetLineStart(span.End.Line) + span.End.CharOffset;
+                            return text.Text.Substring(startOffset, endOffset - startOffset);
                         }, false);
                         if (expression != null)
                         {
@@ -1472,19 +1472,19 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.MacroDefinition:
                     {
                         var definitionText = GetSourceText(macro.Symbol.File);
-                        var definitionOffset = definitionText.j(macro.Symbol.Offset);
+                        var definitionOffset = definitionText.ByteToCharIndex(macro.Symbol.Offset);
                         var definition = new StringBuilder();
                         bool found = false;
-                        foreach (var sourceLine in definitionText.m())
+                        foreach (var sourceLine in definitionText.EnumerateLines())
                         {
                             // The definition starts at the line holding the macro's offset. It
                             // continues while each line ends in a backslash continuation.
-                            if (!found && definitionOffset >= sourceLine.a && definitionOffset < (sourceLine.a + sourceLine.b.Length))
+                            if (!found && definitionOffset >= sourceLine.Offset && definitionOffset < (sourceLine.Offset + sourceLine.Text.Length))
                                 found = true;
                             if (found)
                             {
-                                definition.AppendLine(sourceLine.b.TrimEnd());
-                                if (!sourceLine.b.TrimEnd().EndsWith("\\"))
+                                definition.AppendLine(sourceLine.Text.TrimEnd());
+                                if (!sourceLine.Text.TrimEnd().EndsWith("\\"))
                                     break;
                             }
                         }
@@ -1991,14 +1991,14 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
         SourceText text = GetSourceText(path);
         int line = 0;
-        offset = text.j(offset);
+        offset = text.ByteToCharIndex(offset);
         int lineStart = 0;
-        while (lineStart < text.r.Length)
+        while (lineStart < text.Text.Length)
         {
-            int lineEnd = text.r.IndexOf('\n', lineStart);
+            int lineEnd = text.Text.IndexOf('\n', lineStart);
             if (lineEnd == -1)
             {
-                lineEnd = text.r.Length;
+                lineEnd = text.Text.Length;
             }
             else
             {
@@ -2033,17 +2033,17 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         int index = 0;
         // The offsets are copied so LineMarker.h adjustments never change the caller's array.
         offsets = (int[])offsets.Clone();
-        if (text.p)
+        if (text.IsMultiByte)
         {
-            LineMarker.ByteToCharOffsets(text.n, offsets);
+            LineMarker.ByteToCharOffsets(text.Bytes, offsets);
         }
         int lineStart = 0;
-        while (lineStart < text.r.Length)
+        while (lineStart < text.Text.Length)
         {
-            int lineEnd = text.r.IndexOf('\n', lineStart);
+            int lineEnd = text.Text.IndexOf('\n', lineStart);
             if (lineEnd == -1)
             {
-                lineEnd = text.r.Length;
+                lineEnd = text.Text.Length;
             }
             else
             {
@@ -2055,14 +2055,14 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 result[index].Line = line;
                 result[index].Column = offsets[index] - lineStart;
-                result[index].LineText = text.r.Substring(lineStart, lineEnd - lineStart).TrimEnd();
+                result[index].LineText = text.Text.Substring(lineStart, lineEnd - lineStart).TrimEnd();
                 int start = offsets[index];
                 int length = 1;
                 // The reported length is at least 1, then grows over following identifier
                 // characters. For "abc+" at offset 0 it is 3.
-                for (; (start + length) < text.r.Length; length++)
+                for (; (start + length) < text.Text.Length; length++)
                 {
-                    if (!CharClassifier.IsIdentifierChar(text.r[start + length]))
+                    if (!CharClassifier.IsIdentifierChar(text.Text[start + length]))
                     {
                         break;
                     }
@@ -2137,7 +2137,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public CodeModel.CodeNode[] Preprocess(SearchEngineHandle engine, string path, SourceText text, SourceRange range, SelectionInfo selection, bool f = false)
     {
-        PreprocessedTextWriter.i source = new PreprocessedTextWriter.i(path, text.r);
+        PreprocessedTextWriter.i source = new PreprocessedTextWriter.i(path, text.Text);
         PreprocessedTextWriter writer = new PreprocessedTextWriter();
         NoOpUtilities.DoNothing();
         int start, end;
@@ -2145,13 +2145,13 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         // selected line.
         if (range.IsValid())
         {
-            start = text.b(range.Start.Line);
-            end = text.b(range.End.Line + 1);
+            start = text.GetLineStart(range.Start.Line);
+            end = text.GetLineStart(range.End.Line + 1);
         }
         else
         {
             start = 0;
-            end = text.r.Length;
+            end = text.Text.Length;
         }
         List<CodeModel.CodeNode> nodes = writer.h(source, start, end, f, true);
         // Each definition file is loaded once per Preprocess call, however many macros point into
@@ -2181,7 +2181,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             }
             else if (text != null && target.Text != null)
             {
-                position = text.f(new SourceCoordinates(target.Line, 0));
+                position = text.CoordinatesToByteOffset(new SourceCoordinates(target.Line, 0));
             }
             else
             {
@@ -2198,13 +2198,13 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 if (!loadedFiles.TryGetValue(definition.a, out var loaded))
                 {
                     SourceText definitionText = GetSourceText(definition.a);
-                    loaded = new KeyValuePair<SourceText, PreprocessedTextWriter.i>(definitionText, new PreprocessedTextWriter.i(definition.a, definitionText.r));
+                    loaded = new KeyValuePair<SourceText, PreprocessedTextWriter.i>(definitionText, new PreprocessedTextWriter.i(definition.a, definitionText.Text));
                     loadedFiles[definition.a] = loaded;
                 }
                 // The definition offset is converted into the loaded text's coordinates before
                 // reading it.
                 engine.Context.TryConvertPosition(definition.a, ref definition.b, loaded.Key);
-                return writer.m(loaded.Value, loaded.Key.j(definition.b), macroName);
+                return writer.m(loaded.Value, loaded.Key.ByteToCharIndex(definition.b), macroName);
             }
             catch (Exception ex)
             {

@@ -182,7 +182,7 @@ internal class RenamePreviewEngine : IVsPreviewChangesEngine, IVsTextMarkerClien
 		ppBuffer.GetLengthOfLine(plLineCount - 1, out lastLineLength);
 		// Replaces everything from (0,0) to the end of the last line, so the buffer then holds
 		// exactly the source text.
-		TextBufferUtilities.ReplaceText(ppBuffer, new SourceCoordinates(0, 0), new SourceCoordinates(plLineCount - 1, lastLineLength), sourceText.r);
+		TextBufferUtilities.ReplaceText(ppBuffer, new SourceCoordinates(0, 0), new SourceCoordinates(plLineCount - 1, lastLineLength), sourceText.Text);
 		currentFile = file;
 		if (references.ReferencesByFile.TryGetValue(file, out var value))
 		{

@@ -114,15 +114,15 @@ internal class SourceInsights
                         // Quotes in this file use the current text; others are loaded through the
                         // backend.
                         var src = DirectoryMatcher.j1(at.File, path) ? text : backend.GetSourceText(at.File);
-                        int so = src.j(at.Offset);
+                        int so = src.ByteToCharIndex(at.Offset);
                         // Walk back to the start of the line holding the quoted offset.
-                        for (; so > 0 && src.r[so - 1] != '\n'; so--)
+                        for (; so > 0 && src.Text[so - 1] != '\n'; so--)
                             ;
                         int eo = so;
                         // Stop at CR or LF, so the quoted line never includes its line ending.
-                        for (; eo < src.r.Length && src.r[eo] != '\r' && src.r[eo] != '\n'; eo++)
+                        for (; eo < src.Text.Length && src.Text[eo] != '\r' && src.Text[eo] != '\n'; eo++)
                             ;
-                        string lineText = src.r.Substring(so, eo - so);
+                        string lineText = src.Text.Substring(so, eo - so);
 
                         int lineNo = 0;
 
@@ -130,7 +130,7 @@ internal class SourceInsights
                         // starts at so, so the number starts at 1 for a line after the first and
                         // stays 0 for the first line.
                         for (int i = so; i >= 0; i--)
-                            if (src.r[i] == '\n')
+                            if (src.Text[i] == '\n')
                                 lineNo++;
 
                         quotes.Add(new CodeQuote() { FileName = at.File, LineContent = lineText, LineNumber = lineNo });
@@ -265,10 +265,10 @@ internal class SourceInsights
             {
                 if (!g.originalCoords[0].Valid || !g.originalCoords[1].Valid)
                     continue;
-                val = new SourceInsights.FixItEdit.MoveEdit(new SourceRange(g.originalCoords[0], g.originalCoords[1]), rng, text.h(g.diagnostic.MovedFromOffset, g.diagnostic.MovedLength), text.h(g.diagnostic.Offset, g.diagnostic.Length));
+                val = new SourceInsights.FixItEdit.MoveEdit(new SourceRange(g.originalCoords[0], g.originalCoords[1]), rng, text.GetTextRange(g.diagnostic.MovedFromOffset, g.diagnostic.MovedLength), text.GetTextRange(g.diagnostic.Offset, g.diagnostic.Length));
             }
             else
-                val = new SourceInsights.FixItEdit.TextEdit(rng, text.h(g.diagnostic.Offset, g.diagnostic.Length), g.diagnostic.Replacement);
+                val = new SourceInsights.FixItEdit.TextEdit(rng, text.GetTextRange(g.diagnostic.Offset, g.diagnostic.Length), g.diagnostic.Replacement);
 
             // The flag routes the edit into SecondaryEdits or PrimaryEdits. Only PrimaryEdits
             // decides whether a FixItSmartTag is offered below.
@@ -465,7 +465,7 @@ internal class SourceInsights
                     if (TryMapCoordinates(ref sc, 0) && TryMapCoordinates(ref ec2, 0))
                         fc[i].Span = TextSpanExtensions.ToTextSpanFromRange(new SourceRange(sc, ec2));
 
-                    string[] contents = sourceText.r.Split('\n');
+                    string[] contents = sourceText.Text.Split('\n');
 
                     CreateFromUsageAction nc = CreateFromUsageAction.Create(fc[i], session, buffer, contents);
                     IHierarchyNode hc = IncludeResolver.TryCreate(fc[i], session, buffer, contents);
@@ -682,7 +682,7 @@ internal class SourceInsights
         if (!adornments.TranslateCarbonLocationToOriginal(ref position, false, options))
             return -1;
         if (lineOffsets == null)
-            lineOffsets = LineMarker.GetLineStarts(sourceText.n);
+            lineOffsets = LineMarker.GetLineStarts(sourceText.Bytes);
         // -1 means the position cannot be mapped or lies past the last line.
         if (lineOffsets == null || position.Line >= lineOffsets.Length)
             return -1;
@@ -691,9 +691,9 @@ internal class SourceInsights
         // step, stopping at the end of the text.
         for (int i = 0; i < position.CharOffset; i++)
         {
-            if (offset >= sourceText.n.Length)
+            if (offset >= sourceText.Bytes.Length)
                 break;
-            int step = LineMarker.GetSequenceLength(sourceText.n[offset]);
+            int step = LineMarker.GetSequenceLength(sourceText.Bytes[offset]);
             offset += step;
         }
         return offset;
@@ -708,7 +708,7 @@ internal class SourceInsights
         var cd = GetPositionCoordinates(offset);
         if (!cd.Valid)
             return false;
-        offset = target.f(cd);
+        offset = target.CoordinatesToByteOffset(cd);
         return true;
     }
 

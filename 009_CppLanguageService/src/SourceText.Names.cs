@@ -7,12 +7,6 @@ using ZalmeZa;
 /// </summary>
 public partial class SourceText
 {
-	/// <summary>Text.</summary>
-	public string r => Text;
-
-	/// <summary>Bytes.</summary>
-	public byte[] n => Bytes;
-
 	public byte[] Content => Bytes;
 
 	/// <summary>
@@ -21,16 +15,7 @@ public partial class SourceText
 	/// </summary>
 	public byte[] PendingEdits => Bytes;
 
-	/// <summary>IsMultiByte: byte and character offsets differ.</summary>
-	public bool p => IsMultiByte;
-
 	public bool HasPendingEdits => IsMultiByte;
-
-	/// <summary>GetLineStart: the character offset where the line starts.</summary>
-	public int b(int line) { return GetLineStart(line); }
-
-	/// <summary>CoordinatesToByteOffset.</summary>
-	public int f(SourceCoordinates coordinates) { return CoordinatesToByteOffset(coordinates); }
 
 	/// <summary>The byte offset (as the engine counts) of line and column coordinates.</summary>
 	public int GetOffset(SourceCoordinates coordinates) { return CoordinatesToByteOffset(coordinates); }
@@ -38,13 +23,7 @@ public partial class SourceText
 	/// <summary>The raw bytes of the text, which offset conversions (LineMarker.AdjustOffsets) read.</summary>
 	public byte[] Lines => Bytes;
 
-	/// <summary>ByteToCharIndex: a byte offset as a character offset.</summary>
-	public int j(int byteOffset) { return ByteToCharIndex(byteOffset); }
-
 	public int ToCharOffset(int byteOffset) { return ByteToCharIndex(byteOffset); }
-
-	/// <summary>CharToByteIndex: a character offset as a byte offset.</summary>
-	public int s(int charOffset) { return CharToByteIndex(charOffset); }
 
 	public int ToByteOffset(int charOffset) { return CharToByteIndex(charOffset); }
 
@@ -56,18 +35,12 @@ public partial class SourceText
 		return GetLineStart(coordinates.Line) + coordinates.CharOffset;
 	}
 
-	/// <summary>GetTextRange: the text of a range of raw bytes.</summary>
-	public string h(int byteOffset, int length) { return GetTextRange(byteOffset, length); }
-
-	/// <summary>EnumerateLines.</summary>
-	public System.Collections.Generic.IEnumerable<LineInfo> m() { return EnumerateLines(); }
-
 	/// <summary>
 	/// The trimmed text of the line from a byte offset up to and including the token under the
 	/// cursor (a byte offset too; negative for none), cut with the classifier as GetTrimmedLineSegment
 	/// cuts it with a lexer.
 	/// </summary>
-	public string d(int startOffset, int cursorOffset, CharClassifier classifier)
+	public string GetTrimmedLineSegment(int startOffset, int cursorOffset, CharClassifier classifier)
 	{
 		if (startOffset < 0)
 			return "";
@@ -83,15 +56,5 @@ public partial class SourceText
 			if (token.Start > charCount)
 				return str.Substring(0, token.Start).Trim();
 		return str.Trim();
-	}
-
-	public partial struct LineInfo
-	{
-		/// <summary>Text.</summary>
-		public string b => Text;
-		/// <summary>LineNumber.</summary>
-		public int c => LineNumber;
-		/// <summary>Offset (of the line's start in the text).</summary>
-		public int a => Offset;
 	}
 }

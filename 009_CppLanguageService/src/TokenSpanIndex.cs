@@ -80,7 +80,7 @@ internal class TokenSpanIndex
 		{
 			list.Add(new PairUtilities.Pair<int, DebugData.ParseTreeNodes.ParseNode>(e_constructor.Offset, e_constructor));
 		}
-		int length = doc.r.Length;
+		int length = doc.Text.Length;
 		// Each parse node comes paired with its source coordinates and a character offset into
 		// doc.r.
 		foreach (PairUtilities.Pair<KeyValuePair<SourceCoordinates, int>, DebugData.ParseTreeNodes.ParseNode> item in PairUtilities.MapToCoordinates<DebugData.ParseTreeNodes.ParseNode>(doc, list))
@@ -93,7 +93,7 @@ internal class TokenSpanIndex
 			int value2 = value;
 			// The token length is the run of characters CharClassifier.b accepts; a zero-length
 			// run gets no span.
-			while (value2 < length && CharClassifier.IsIdentifierChar(doc.r[value2]))
+			while (value2 < length && CharClassifier.IsIdentifierChar(doc.Text[value2]))
 			{
 				value2++;
 			}
@@ -107,7 +107,7 @@ internal class TokenSpanIndex
 			// from its own text.
 			if (item.Second.GetKind() == SymbolKind.Builtin && item.Second.SymbolId == uint.MaxValue)
 			{
-				value3 = new DebugData.SymbolInfo(doc.r.Substring(value, num));
+				value3 = new DebugData.SymbolInfo(doc.Text.Substring(value, num));
 			}
 			else if (!parse.Symbols.TryGetValue(item.Second.SymbolId, out value3))
 			{
@@ -119,26 +119,26 @@ internal class TokenSpanIndex
 				Chars = num
 			});
 			// The seek logic assumes spans are added in source order.
-			spans.Add(new ResolvedSpan(item.Second, span, doc.r.Substring(value, num), value3));
+			spans.Add(new ResolvedSpan(item.Second, span, doc.Text.Substring(value, num), value3));
 		}
 		// Sites are keyed by byte offset into doc.n, and the identifier is decoded as UTF-8; a
 		// duplicate offset overwrites the earlier stub.
 		foreach (DebugData.ParseTreeNodes.ImplementationSite item2 in parse.ParseTree.Sites)
 		{
 			int num2 = item2.Offset;
-			if (num2 >= doc.n.Length)
+			if (num2 >= doc.Bytes.Length)
 			{
 				continue;
 			}
 			int num3 = num2;
-			while (num3 < doc.n.Length && CharClassifier.IsIdentifierChar((char)doc.n[num3]))
+			while (num3 < doc.Bytes.Length && CharClassifier.IsIdentifierChar((char)doc.Bytes[num3]))
 			{
 				num3++;
 			}
 			int num4 = num3 - num2;
 			if (num4 != 0)
 			{
-				stubs[item2.Offset] = new ImplementStub(item2, Encoding.UTF8.GetString(doc.n, num2, num4));
+				stubs[item2.Offset] = new ImplementStub(item2, Encoding.UTF8.GetString(doc.Bytes, num2, num4));
 			}
 		}
 	}

@@ -280,7 +280,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			int index;
 			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetNearestPosition(m_RpSpan.Start.Line, m_RpSpan.Start.CharOffset, out line, out index));
 
-			int pos = file.s(line);
+			int pos = file.CharToByteIndex(line);
 
 			// The start and end offsets of the found entity being equal means the entity no longer
 			// exists at this position in the freshly parsed data.
@@ -298,8 +298,8 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 
 			int startLine, startIdx, endLine, endIdx;
 
-			int startOffset = file.j(entity.Start);
-			int endOffset = file.j(entity.End);
+			int startOffset = file.ByteToCharIndex(entity.Start);
+			int endOffset = file.ByteToCharIndex(entity.End);
 
 			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetLineAndColumn(startOffset, out startLine, out startIdx));
 			Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(m_TextView.GetLineAndColumn(endOffset, out endLine, out endIdx));
