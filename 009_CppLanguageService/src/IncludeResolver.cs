@@ -385,8 +385,8 @@ class IncludeResolver : IHierarchyNode
                     var fi = new System.IO.FileInfo(path);
                     // Size and timestamp are filled only when e6 is null and the file exists;
                     // otherwise only Path is set. The timestamp is whole seconds since
-                    // TimeReference.a, cast to int.
-                    return new SymbolContainerInfo { Path = path, Size = fi.Length, Timestamp = (int)(fi.LastWriteTime - TimeReference.a).TotalSeconds };
+                    // TimeReference.Epoch, cast to int.
+                    return new SymbolContainerInfo { Path = path, Size = fi.Length, Timestamp = (int)(fi.LastWriteTime - TimeReference.Epoch).TotalSeconds };
                 }
             }
             catch

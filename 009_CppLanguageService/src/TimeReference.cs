@@ -6,5 +6,5 @@ using System;
 /// </summary>
 internal static class TimeReference
 {
-	public static readonly DateTime a = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Local);
+	public static readonly DateTime Epoch = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Local);
 }
