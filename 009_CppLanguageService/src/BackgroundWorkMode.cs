@@ -1,5 +1,5 @@
 /// <summary>
-/// How background work of the language service is run (ServiceHost.m1).
+/// How background work of the language service is run (ServiceHost.RunInBackground).
 /// </summary>
 public enum BackgroundWorkMode
 {

@@ -213,7 +213,7 @@ class IncludeResolver : IHierarchyNode
         {
             // The setting is a ';' list. Each entry is made to end with exactly one '/', so "bits"
             // and "bits/" both match "bits/x.h".
-            var src = (ServiceHost.SettingsManager.p1().Common.IntelliSense.RedundantHeaderSearchSubdirectories ?? "").Split(';').ArraySelect(m => m.TrimEnd('/') + "/");
+            var src = (ServiceHost.SettingsManager.GetSettings().Common.IntelliSense.RedundantHeaderSearchSubdirectories ?? "").Split(';').ArraySelect(m => m.TrimEnd('/') + "/");
             var filtered = a.Where(p => !StartsWithAny(p.RelativePath, src)).ToArray();
             // The filter only applies when something survives it, so a non-empty list never
             // becomes empty. It is skipped entirely for a single result.
@@ -402,14 +402,14 @@ class IncludeResolver : IHierarchyNode
             {
                 List<PossibleIncludedFile> candidates = new List<PossibleIncludedFile>();
                 State = DeclarationSearchState.Searching;
-                var extsSrc = (ServiceHost.SettingsManager.p1().Common.IntelliSense.HeaderExtensionsForSymbolSearch ?? "").Split(';');
+                var extsSrc = (ServiceHost.SettingsManager.GetSettings().Common.IntelliSense.HeaderExtensionsForSymbolSearch ?? "").Split(';');
                 var exts = extsSrc.ToHashSet2(StringComparer.InvariantCultureIgnoreCase);
                 // An empty entry in the list stands for files without an extension. Such files get
                 // "." below, so both sides use "." as that marker.
                 if (exts.Contains(""))
                     exts.Add(".");
 
-                string[] namespaces = (ServiceHost.SettingsManager.p1().Common.IntelliSense.NamespacesForSymbolSearch ?? "").Split(';');
+                string[] namespaces = (ServiceHost.SettingsManager.GetSettings().Common.IntelliSense.NamespacesForSymbolSearch ?? "").Split(';');
                 foreach (var dir in directories)
                 {
                     StatusText = "Scanning " + dir + "...";

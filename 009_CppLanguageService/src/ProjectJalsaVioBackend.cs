@@ -497,7 +497,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
             }
             languageService.LogEvent(string.Format("Found {0} tasks after scanning {1} files.", taskCount, fileCount));
-            ServiceHost.u1(() =>
+            ServiceHost.BackgroundInvoke(() =>
             {
                 try
                 {
@@ -677,7 +677,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             db.v2(true, discovery.IgnoredHeaders, false);
             db.v2(false, discovery.IgnoredDirs, false);
         }
-        var tuning = CppEngine.ClangEngineTuningInfo.Load(ServiceHost.h3());
+        var tuning = CppEngine.ClangEngineTuningInfo.Load(ServiceHost.GetUserDataFolder());
         db.i3(tuning.SmartPointers, tuning.Allocators, tuning.Deallocators);
         // Without a remote cache a4 runs now. Otherwise it is handed to the cache as a callback.
         if (remoteCache == null)
@@ -1420,7 +1420,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                     break;
                     case CppLanguageService.CppLanguageServiceSettings.PreprocessorMacroTipMode.PreprocessedValue:
                     {
-                        var expression = ServiceHost.u2<string>(() =>
+                        var expression = ServiceHost.EvaluateOnUIThread<string>(() =>
                         {
                             SourceCoordinates end = position.AddChars(name.Length);
                             using (var tokenizer = new PreprocessorLines.LineTokenizer(session, text.Text.Split(new char[] { '\n' }), position.Line, position.CharOffset, buffer))
@@ -2232,7 +2232,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         // Only the most recently scheduled request runs. Older ones see a newer id and return, so
         // fast selection changes do not queue up work.
         int requestId = Interlocked.Increment(ref preprocessRequestId);
-        ServiceHost.m1(() =>
+        ServiceHost.RunInBackground(() =>
         {
             if (preprocessRequestId != requestId || disposed)
             {

@@ -21,13 +21,8 @@ internal static class ServiceHost
 			return new IdeServices(ServiceLocator.Instance?.GetIdeServices() as DebuggerToolHost);
 		}
 
-		public static IdeServices e1()
-		{
-			return GetInstance();
-		}
-
 		/// <summary>The global VisualGDB settings.</summary>
-		public static VisualGDB.VisualGDBSettings p1()
+		public static VisualGDB.VisualGDBSettings GetSettings()
 		{
 			return ServiceLocator.Instance?.GetSettings();
 		}
@@ -60,11 +55,6 @@ internal static class ServiceHost
 			if (_Host == null || string.IsNullOrEmpty(projectPath))
 				return null;
 			return _Host.GetProjectEntry(projectPath);
-		}
-
-		public ProjectHandle i2(string projectPath)
-		{
-			return GetHierarchyForFile(projectPath);
 		}
 
 		/// <summary>The tool window of the kind, shown if it was not; null without an IDE host.</summary>
@@ -133,14 +123,14 @@ internal static class ServiceHost
 	}
 
 	/// <summary>The add-in's folder for user data (user copies of the tuning files are there).</summary>
-	public static string h3()
+	public static string GetUserDataFolder()
 	{
 		return ServiceLocator.GetAppDataDirectory();
 	}
 
 	public static string GetPrimaryAttachedProject()
 	{
-		return h3();
+		return GetUserDataFolder();
 	}
 
 	/// <summary>A sub-folder of the add-in's user data folder, created when missing.</summary>
@@ -163,17 +153,11 @@ internal static class ServiceHost
 		ServiceLocator.Invoke(action, true);
 	}
 
-	/// <summary>Runs the action on the main thread; waits for it when wait is set.</summary>
-	public static void u1(Action action, bool wait)
-	{
-		ServiceLocator.Invoke(action, wait);
-	}
-
 	/// <summary>
 	/// Runs the function on the main thread and returns its result; without throwOnError an
 	/// exception the function throws gives the default value instead.
 	/// </summary>
-	public static T u2<T>(Func<T> function, bool throwOnError)
+	public static T EvaluateOnUIThread<T>(Func<T> function, bool throwOnError)
 	{
 		try
 		{
@@ -191,22 +175,17 @@ internal static class ServiceHost
 		ServiceLocator.BeginInvoke(action);
 	}
 
-	public static void k1(Action action)
-	{
-		PostToUIThread(action);
-	}
-
 	/// <summary>Runs the action on a worker thread of the pool.</summary>
-	public static void m1(Action action)
+	public static void RunInBackground(Action action)
 	{
-		ThreadPoolQueue.e(action);
+		ThreadPoolQueue.Enqueue(action);
 	}
 
 	/// <summary>
 	/// Runs the action in the background: on a worker thread of the pool, or on a thread of its
 	/// own for long-running work; an exception it throws goes to onError (reported when null).
 	/// </summary>
-	public static void m1(Action action, Action<Exception> onError, BackgroundWorkMode options)
+	public static void RunInBackground(Action action, Action<Exception> onError, BackgroundWorkMode options)
 	{
 		Action guarded = () =>
 		{
@@ -231,7 +210,7 @@ internal static class ServiceHost
 	/// <summary>Work for the thread pool; an exception the work throws is reported, not lost.</summary>
 	public static class ThreadPoolQueue
 	{
-		public static void e(Action action)
+		public static void Enqueue(Action action)
 		{
 			ThreadPool.QueueUserWorkItem(_ =>
 			{

@@ -683,7 +683,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 		{
 			// Reattaching disposes and recreates sessions, so it is queued off the polling thread
 			// rather than run inline.
-			ServiceHost.ThreadPoolQueue.e(() => ReattachPending(pendingReattaches));
+			ServiceHost.ThreadPoolQueue.Enqueue(() => ReattachPending(pendingReattaches));
 		}
 	}
 
@@ -1168,7 +1168,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 			// pending reattach rebuilds the session with the new profile anyway.
 			if (changes.Count > 0 && PendingRequest == null)
 			{
-				ServiceHost.ThreadPoolQueue.e(() => Engine.SetProjectFlags(changes));
+				ServiceHost.ThreadPoolQueue.Enqueue(() => Engine.SetProjectFlags(changes));
 			}
 			// The profile is replaced even when a reattach is pending, so the next comparison runs
 			// against the new profile and the same change is not reported twice.
@@ -1459,7 +1459,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 					}
 					if (reopenFiles || args.ReparseOpenFiles)
 					{
-						ServiceHost.k1(() =>
+						ServiceHost.PostToUIThread(() =>
 						{
 							if (reopenFiles)
 							{

@@ -57,7 +57,7 @@ internal class SourceInsights
         this.document = document;
         UpdateColorizeResults(data.ColorizeResults);
 
-        var cti = CppEngine.ClangEngineTuningInfo.Load(ServiceHost.h3());
+        var cti = CppEngine.ClangEngineTuningInfo.Load(ServiceHost.GetUserDataFolder());
         // An empty rule set becomes null so the filter below keeps every rule that has an ID.
         HashSet<string>? disabledRules = Enumerable.ToHashSet((this.serviceSettings.CodeExplorer.DisabledCommentRules ?? "").Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries));
         if (disabledRules.Count == 0)

@@ -202,7 +202,7 @@ class TopSourceBarManager
 	{
 		if (e.PropertyName == "RepairStatus")
 		{
-			ServiceHost.k1(OnRepairStatusChanged);
+			ServiceHost.PostToUIThread(OnRepairStatusChanged);
 		}
 	}
 

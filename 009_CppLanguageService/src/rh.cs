@@ -513,7 +513,7 @@ class IgnoreWarningSmartTag : IStaticSmartTag
 		case IgnoreScope.Project:
 			try
 			{
-				ProjectHandle project = ServiceHost.SettingsManager.e1().i2(m_Source.ProjectPath);
+				ProjectHandle project = ServiceHost.SettingsManager.GetInstance().GetHierarchyForFile(m_Source.ProjectPath);
 				if (project == null)
 					throw new Exception("Could not find " + m_Source.ProjectPath);
 
