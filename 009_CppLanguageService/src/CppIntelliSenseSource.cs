@@ -360,7 +360,7 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider, TokenPar
 		string[] x1 = backend.GetIncludeSearchPath();
 		if (x1 == null)
 			throw new Exception(string.Format("Cannot query include path for {0} in {1}", backend.FilePath, backend.CodeEngine.ProjectPath));
-		string resultingFile = backend.CodeEngine.i2(x1, f);
+		string resultingFile = backend.CodeEngine.FindInDirectories(x1, f);
 		if (resultingFile != null)
 			return resultingFile;
 		// The error lists every location tried, including the local one for quoted includes.

@@ -1902,7 +1902,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public RemoteFileIndex RemoteFileSystem => remoteFileCache?.FileSystem;
 
-    public string i2(string[] directories, string relativePath)
+    public string FindInDirectories(string[] directories, string relativePath)
     {
         // Remote directories are searched before local ones. Any folder part of the relative path
         // is added to each remote base, and the file name is matched in the listing.
