@@ -273,7 +273,7 @@ class CompilerFlagsCache
     public CFLAGSFilters GetCurrentFilters()
     {
         var filters = _cachedFilters;
-        var tuningInfo = CppEngine.ClangEngineTuningInfo.Load(ServiceHost.GetPrimaryAttachedProject());
+        var tuningInfo = CppEngine.ClangEngineTuningInfo.Load(ServiceHost.GetUserDataFolder());
         if ((filters != null) && filters.CacheHint == tuningInfo)
             return filters;
         // Filters changed, so every cached parse and glue chunk built with the old ones is

@@ -128,11 +128,6 @@ internal static class ServiceHost
 		return ServiceLocator.GetAppDataDirectory();
 	}
 
-	public static string GetPrimaryAttachedProject()
-	{
-		return GetUserDataFolder();
-	}
-
 	/// <summary>A sub-folder of the add-in's user data folder, created when missing.</summary>
 	public static string GetSettingsSubfolder(string name)
 	{
