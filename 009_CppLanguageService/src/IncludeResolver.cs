@@ -497,7 +497,7 @@ class IncludeResolver : IHierarchyNode
                         var enclosingType = GetContainerInfo(candidates[i].FullPath);
                         // Only entries passing e() are kept; they are recorded in the cache even
                         // when none matches the symbol.
-                        var allSymbols = session.b2(candidates[i].FullPath, namespaces)?.ArrayWhere(a => a.IsDefined);
+                        var allSymbols = session.GetHeaderSymbols(candidates[i].FullPath, namespaces)?.ArrayWhere(a => a.IsDefined);
                         if (!allSymbols.IsNullOrEmpty() && scope != null)
                             scope.AddSymbolEntry(enclosingType, allSymbols.ArraySelect(a => a.Name));
 

@@ -309,7 +309,7 @@ partial class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymb
 	/// use; names in other scopes are listed as not matching (IsDefined unset). Null when the
 	/// header could not be parsed.
 	/// </summary>
-	public SymbolMatch[] b2(string headerPath, string[] namespaces)
+	public SymbolMatch[] GetHeaderSymbols(string headerPath, string[] namespaces)
 	{
 		var handle = backend.LookupTranslationUnit(headerPath, false, default(DocumentHandle), out _);
 		SourceText text = backend.GetSourceText(headerPath);
