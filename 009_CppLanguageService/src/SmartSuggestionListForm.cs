@@ -170,7 +170,7 @@ class SmartSuggestionListForm : CompletionFormBase
 
 	private IContainer components;
 	private SuggestionListControl mylist;
-	private ToolStrip ts;
+	private ToolStrip tsNormalCodeBar;
 	private ToolStripButton tsbtnNonInheritedFirst;
 	private ToolStripButton tsbtnCompatibleFirst;
 	private ToolStripButton tsbtnFilter;
@@ -254,7 +254,7 @@ class SmartSuggestionListForm : CompletionFormBase
 		if (settings.SelectedTextColor != Color.Empty)
 			mylist.SelectedTextColor = settings.SelectedTextColor;
 		if (settings.ListColor != Color.Empty)
-			this.BackColor = ts.BackColor = settings.ListColor;
+			this.BackColor = tsNormalCodeBar.BackColor = settings.ListColor;
 		if (settings.ListTextColor != Color.Empty)
 			this.ForeColor = settings.ListTextColor;
 		if (settings.ToolTipColor != Color.Empty)
@@ -347,7 +347,7 @@ class SmartSuggestionListForm : CompletionFormBase
 	{
 		get
 		{
-			return ts.Items.Count * tsbtnFilter.Width;
+			return tsNormalCodeBar.Items.Count * tsbtnFilter.Width;
 		}
 	}
 
@@ -367,7 +367,7 @@ class SmartSuggestionListForm : CompletionFormBase
 		if (!IsHandleCreated)
 			CreateHandle();
 
-		Rectangle rc = Help.ComputeBounds(DisplayRectangle, mylist, ButtonBarWidth, ts.Height);
+		Rectangle rc = Help.ComputeBounds(DisplayRectangle, mylist, ButtonBarWidth, tsNormalCodeBar.Height);
 		if (Left != rc.X)
 			Left = rc.X;
 		if (Top != rc.Y)
@@ -433,7 +433,7 @@ class SmartSuggestionListForm : CompletionFormBase
 						btn.Checked = true;
 					RegisterFunctionKey(NumCommonButtons+nCustomFilterCounter++, btn);
 					btn.CheckedChanged += DynamicFilter_CheckedChanged;
-					ts.Items.Add(btn);
+					tsNormalCodeBar.Items.Add(btn);
 					DynamicFilters.Add(btn);
 				}
 			LastFilterMask = uFlags;
@@ -470,7 +470,7 @@ class SmartSuggestionListForm : CompletionFormBase
 		if (IsHandleCreated)
 		{
 			int b = ButtonBarWidth;
-			ToolStrip ts = this.ts;
+			ToolStrip ts = this.tsNormalCodeBar;
 			Region X = new Region(new Rectangle(0, 0, Width, Height));
 			X.Exclude(new Rectangle(b, ts.Top, Width - b, ts.Height));
 			Region = X;
@@ -711,7 +711,7 @@ class SmartSuggestionListForm : CompletionFormBase
 	{
 		components = new Container();
 		ComponentResourceManager resources = new ComponentResourceManager(typeof(SmartSuggestionListForm));
-		ts = new ToolStrip();
+		tsNormalCodeBar = new ToolStrip();
 		tsbtnAsIType = new ToolStripButton();
 		tsbtnNonInheritedFirst = new ToolStripButton();
 		tsbtnCompatibleFirst = new ToolStripButton();
@@ -719,20 +719,20 @@ class SmartSuggestionListForm : CompletionFormBase
 		tbtnInacces = new ToolStripButton();
 		timer1 = new System.Windows.Forms.Timer(components);
 		mylist = new SuggestionListControl();
-		ts.SuspendLayout();
+		tsNormalCodeBar.SuspendLayout();
 		SuspendLayout();
 		// 
 		// tsNormalCodeBar
 		// 
-		ts.Dock = DockStyle.Bottom;
-		ts.Items.AddRange(new ToolStripItem[] { tsbtnAsIType, tsbtnNonInheritedFirst, tsbtnCompatibleFirst, tsbtnFilter, tbtnInacces });
-		ts.LayoutStyle = ToolStripLayoutStyle.Flow;
-		ts.Location = new Point(0, 246);
-		ts.Name = "tsNormalCodeBar";
-		ts.RenderMode = ToolStripRenderMode.System;
-		ts.Size = new Size(395, 23);
-		ts.TabIndex = 1;
-		ts.Text = "toolStrip1";
+		tsNormalCodeBar.Dock = DockStyle.Bottom;
+		tsNormalCodeBar.Items.AddRange(new ToolStripItem[] { tsbtnAsIType, tsbtnNonInheritedFirst, tsbtnCompatibleFirst, tsbtnFilter, tbtnInacces });
+		tsNormalCodeBar.LayoutStyle = ToolStripLayoutStyle.Flow;
+		tsNormalCodeBar.Location = new Point(0, 246);
+		tsNormalCodeBar.Name = "tsNormalCodeBar";
+		tsNormalCodeBar.RenderMode = ToolStripRenderMode.System;
+		tsNormalCodeBar.Size = new Size(395, 23);
+		tsNormalCodeBar.TabIndex = 1;
+		tsNormalCodeBar.Text = "toolStrip1";
 		// 
 		// tsbtnSuggestAsYouType
 		// 
@@ -807,7 +807,7 @@ class SmartSuggestionListForm : CompletionFormBase
 		AutoScaleDimensions = new SizeF(6F, 13F);
 		ClientSize = new Size(395, 269);
 		Controls.Add(mylist);
-		Controls.Add(ts);
+		Controls.Add(tsNormalCodeBar);
 		FormBorderStyle = FormBorderStyle.None;
 		KeyPreview = true;
 		MaximizeBox = false;
@@ -817,8 +817,8 @@ class SmartSuggestionListForm : CompletionFormBase
 		ShowInTaskbar = false;
 		StartPosition = FormStartPosition.Manual;
 		Text = "SmartSuggestionListForm";
-		ts.ResumeLayout(false);
-		ts.PerformLayout();
+		tsNormalCodeBar.ResumeLayout(false);
+		tsNormalCodeBar.PerformLayout();
 		ResumeLayout(false);
 		PerformLayout();
 	}
