@@ -724,8 +724,8 @@ internal class CppIntelliSenseSource : ILexerProvider, IParserProvider, TokenPar
 									// Stored offsets can predate unsaved edits, so they are
 									// shifted through the pending edits before being mapped to
 									// line and column.
-									if (f1.HasPendingEdits)
-										LineMarker.AdjustOffsets(f1.PendingEdits, offsets);
+									if (f1.IsMultiByte)
+										LineMarker.AdjustOffsets(f1.Bytes, offsets);
 									for (int i = 0; i < allMatches.Count; i++) {
 										int l, cc;
 										if (Microsoft.VisualStudio.ErrorHandler.Failed(a.TextView.GetLineAndColumn(offsets[i], out l, out cc)))

@@ -335,7 +335,7 @@ internal class CreateMethodStubForm : DialogBase
                 // open-ended, up to int.MaxValue.
                 if (textRange[1] < textRange[0])
                     textRange[1] = int.MaxValue;
-                LineMarker.AdjustOffsets(doc.Lines, textRange);
+                LineMarker.AdjustOffsets(doc.Bytes, textRange);
                 var applyIndentation = SymbolEntry.Source.FullName != null && currentPoint.ServiceObject.Settings.Formatting.Indentation.IndentBlockContents && !currentPoint.ServiceObject.Settings.Formatting.Indentation.IndentBraces;
                 codeEditor.SetText(doc.Text);
                 impl = codeEditor.FindIndent(textRange[0], !points[currentAlt].IsStart, textRange[1], applyIndentation, currentPoint.IndentSize, currentPoint.UseTabs);

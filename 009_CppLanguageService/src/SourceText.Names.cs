@@ -9,19 +9,8 @@ public partial class SourceText
 {
 	public byte[] Content => Bytes;
 
-	/// <summary>
-	/// Bytes, for converting offsets that count the raw bytes (as the engine does) into offsets in
-	/// Text when HasPendingEdits (IsMultiByte) is set.
-	/// </summary>
-	public byte[] PendingEdits => Bytes;
-
-	public bool HasPendingEdits => IsMultiByte;
-
 	/// <summary>The byte offset (as the engine counts) of line and column coordinates.</summary>
 	public int GetOffset(SourceCoordinates coordinates) { return CoordinatesToByteOffset(coordinates); }
-
-	/// <summary>The raw bytes of the text, which offset conversions (LineMarker.AdjustOffsets) read.</summary>
-	public byte[] Lines => Bytes;
 
 	public int ToCharOffset(int byteOffset) { return ByteToCharIndex(byteOffset); }
 
