@@ -1345,8 +1345,8 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			return null;
 
 		var result = new e41();
-		result.c(gi2.e, sb, true);
-		result.c(gi2.d, new StringBuilder(RootItem.g_2().DisplayName), true);
+		result.c(ProjectClipboardFormat.e, sb, true);
+		result.c(ProjectClipboardFormat.d, new StringBuilder(RootItem.g_2().DisplayName), true);
 		return result;
 	}
 

@@ -22,7 +22,7 @@ public class e41 : IDataObject, IDisposable
 	/// Adds the text in the format. asFileList stores it as a DROPFILES block: the text must
 	/// then be a list of '\0'-terminated entries.
 	/// </summary>
-	public void c(gi2 format, StringBuilder text, bool asFileList)
+	public void c(ProjectClipboardFormat format, StringBuilder text, bool asFileList)
 	{
 		ushort id = iq3.GetFormatId(format);
 		byte[] chars = Encoding.Unicode.GetBytes(text.ToString() + "\0");

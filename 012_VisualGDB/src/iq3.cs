@@ -14,13 +14,13 @@ internal static class iq3
 	public static extern uint RegisterClipboardFormat(string format);
 
 	/// <summary>The clipboard format ID of a format.</summary>
-	public static ushort GetFormatId(gi2 format)
+	public static ushort GetFormatId(ProjectClipboardFormat format)
 	{
 		return (ushort)RegisterClipboardFormat(GetFormatName(format));
 	}
 
-	public static string GetFormatName(gi2 format)
+	public static string GetFormatName(ProjectClipboardFormat format)
 	{
-		return format == gi2.e ? "CF_VSREFPROJECTITEMS" : "CF_VISUALKERNEL_PROJECTNAME";
+		return format == ProjectClipboardFormat.e ? "CF_VSREFPROJECTITEMS" : "CF_VISUALKERNEL_PROJECTNAME";
 	}
 }

@@ -1,5 +1,5 @@
 /// <summary>The clipboard formats the project tree puts its items on the clipboard in.</summary>
-public enum gi2
+public enum ProjectClipboardFormat
 {
 	/// <summary>The display name of the project the items come from.</summary>
 	d,
