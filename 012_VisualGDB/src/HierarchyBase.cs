@@ -103,7 +103,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		TrackNodeRecursively(m_RootNode);
 
 		m_CommandMaps = new Dictionary<Guid, Dictionary<uint, object>>();
-		foreach (Type type in new Type[] { typeof(h01), typeof(kz1), typeof(lc3) }.Concat(m_CommandTypes.EnsureNotNull()))
+		foreach (Type type in new Type[] { typeof(ClipboardCommand), typeof(kz1), typeof(lc3) }.Concat(m_CommandTypes.EnsureNotNull()))
 		{
 			var map = m_CommandMaps[type.GUID] = new Dictionary<uint, object>();
 			foreach (object value in Enum.GetValues(type))
@@ -971,19 +971,19 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 
 					bool avoidRouting = false;
 
-					if (cmdenum is h01 builtinCmd)
+					if (cmdenum is ClipboardCommand builtinCmd)
 					{
 						switch (builtinCmd)
 						{
-							case h01.Copy:
-							case h01.Cut:
+							case ClipboardCommand.Copy:
+							case ClipboardCommand.Cut:
 								if (!CanCutCopySelectedItems(GetSelectedItems()))
 									break;
 								prgCmds[i].cmdf = (uint)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
 								avoidRouting = true;
 								break;
 
-							case h01.Paste:
+							case ClipboardCommand.Paste:
 								if (CanPasteCommand(GetSelectedItems()))
 								{
 									prgCmds[i].cmdf = (uint)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
@@ -1661,19 +1661,19 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					object commandKey = cmds.GetOrDefault(prgCmds[i].cmdID);
 					bool avoidRouting = false;
 
-					if (commandKey is h01 builtinCmd)
+					if (commandKey is ClipboardCommand builtinCmd)
 					{
 						switch (builtinCmd)
 						{
-							case h01.Copy:
-							case h01.Cut:
+							case ClipboardCommand.Copy:
+							case ClipboardCommand.Cut:
 								if (!m_Owner.CanCutCopySelectedItems(m_Nodes))
 									break;
 								prgCmds[i].cmdf = (uint)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
 								avoidRouting = true;
 								break;
 
-							case h01.Paste:
+							case ClipboardCommand.Paste:
 								if (m_Owner.CanPasteCommand(m_Nodes))
 								{
 									prgCmds[i].cmdf = (uint)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED);
@@ -1777,17 +1777,17 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 
 			if (commandKey != null)
 			{
-				if (commandKey is h01 builtinCmd)
+				if (commandKey is ClipboardCommand builtinCmd)
 				{
 					switch (builtinCmd)
 					{
-						case h01.Cut:
+						case ClipboardCommand.Cut:
 							m_Owner.HandleCutOrCopy(m_Nodes, true);
 							return SuccessCode;
-						case h01.Copy:
+						case ClipboardCommand.Copy:
 							m_Owner.HandleCutOrCopy(m_Nodes, false);
 							return SuccessCode;
-						case h01.Paste:
+						case ClipboardCommand.Paste:
 							m_Owner.HandlePaste(m_Nodes);
 							return SuccessCode;
 					}
