@@ -675,7 +675,7 @@ internal partial class SuggestionList : CompletionListBase
     public override o61 GetMemberAccessOperator()
     {
         // For this access kind, "." is offered with "->" as its alternative.
-        if (k.a.d == (hg2)11)
+        if (k.a.d == (HierarchyItemType)11)
             return new o61() { b = ".", a = "->" };
         return base.GetMemberAccessOperator();
     }

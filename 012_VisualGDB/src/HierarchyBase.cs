@@ -451,24 +451,24 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		}
 	}
 
-	internal static Guid GetGuidForItemType(hg2 type)
+	internal static Guid GetGuidForItemType(HierarchyItemType type)
 	{
 		switch (type)
 		{
-			case hg2.File:
-			case hg2.NonproductFile:
+			case HierarchyItemType.File:
+			case HierarchyItemType.NonproductFile:
 				return Microsoft.VisualStudio.VSConstants.GUID_ItemType_PhysicalFile;
 
-			case hg2.RealFolder:
+			case HierarchyItemType.RealFolder:
 				return Microsoft.VisualStudio.VSConstants.GUID_ItemType_PhysicalFolder;
 
-			case hg2.VirtualFolder:
+			case HierarchyItemType.VirtualFolder:
 				return Microsoft.VisualStudio.VSConstants.GUID_ItemType_VirtualFolder;
 
-			case hg2.Subproject:
+			case HierarchyItemType.Subproject:
 				return Microsoft.VisualStudio.VSConstants.GUID_ItemType_SubProject;
 
-			case hg2.LinkedFile:
+			case HierarchyItemType.LinkedFile:
 				return SpecialFolderGuid;
 
 			default:
@@ -620,7 +620,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					pvar = editable.h_4() ?? entry.Item.b_2();
 					return SuccessCode;
 				case __VSHPROPID.VSHPROPID_IsNonSearchable:
-					pvar = entry.Item.o_2() != hg2.File;
+					pvar = entry.Item.o_2() != HierarchyItemType.File;
 					return SuccessCode;
 			}
 
@@ -707,7 +707,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			{
 				if (tags[0] == null || (tags[0] is int && (int)tags[0] == 0))
 				{
-					if (nodes.FirstOrDefault(n => n.Item.o_2() == hg2.VirtualFolder || n.Item.o_2() == hg2.RealFolder) != null)
+					if (nodes.FirstOrDefault(n => n.Item.o_2() == HierarchyItemType.VirtualFolder || n.Item.o_2() == HierarchyItemType.RealFolder) != null)
 						menuId = FolderNodeMenuId;
 					else
 						menuId = ProjectItemMenuId;

@@ -25,7 +25,7 @@ public abstract class ProjectItem2
 	public abstract DocumentLocator g_2();
 
 	/// <summary>The kind of the item, as the hierarchy reports it to the IDE.</summary>
-	public abstract hg2 o_2();
+	public abstract HierarchyItemType o_2();
 
 	/// <summary>The handler of the item's commands and context menu; null when it has none.</summary>
 	public abstract sr3 f_2();

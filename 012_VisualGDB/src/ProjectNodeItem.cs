@@ -81,12 +81,12 @@ internal class ProjectNodeItem : ProjectItem2
 	}
 
 	/// <summary>A node without a child list is a file; one with children is a real folder when its path is a local directory, a virtual one otherwise.</summary>
-	public override hg2 o_2()
+	public override HierarchyItemType o_2()
 	{
 		if (_Node?.Items == null)
-			return hg2.File;
+			return HierarchyItemType.File;
 		DocumentLocator location = g_2();
-		return location.Kind == DocumentKind.Local && Directory.Exists(location.Path) ? hg2.RealFolder : hg2.VirtualFolder;
+		return location.Kind == DocumentKind.Local && Directory.Exists(location.Path) ? HierarchyItemType.RealFolder : HierarchyItemType.VirtualFolder;
 	}
 
 	public override sr3 f_2()

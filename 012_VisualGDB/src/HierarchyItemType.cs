@@ -2,7 +2,7 @@
 /// Kind of an item of the project tree, as the hierarchy reports it to the IDE (physical file or
 /// folder, virtual folder, sub-project, linked file).
 /// </summary>
-public enum hg2
+public enum HierarchyItemType
 {
 	File,
 	NonproductFile,
