@@ -1526,7 +1526,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		tm2 allSupportedFlags;
 		e41 dataObject = GetDropIfPossible(out allSupportedFlags);
 
-		ErrorHandler.ThrowOnFailure(iq3.OleSetClipboard(dataObject));
+		ErrorHandler.ThrowOnFailure(OleClipboard.OleSetClipboard(dataObject));
 
 		if (cut)
 		{
@@ -1556,7 +1556,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			return;
 
 		IDataObject dataObject;
-		iq3.OleGetClipboard(out dataObject);
+		OleClipboard.OleGetClipboard(out dataObject);
 		if (dataObject == null)
 			return;
 

@@ -24,7 +24,7 @@ public class e41 : IDataObject, IDisposable
 	/// </summary>
 	public void c(ProjectClipboardFormat format, StringBuilder text, bool asFileList)
 	{
-		ushort id = iq3.GetFormatId(format);
+		ushort id = OleClipboard.GetFormatId(format);
 		byte[] chars = Encoding.Unicode.GetBytes(text.ToString() + "\0");
 		int header = asFileList ? 20 : 0;
 		IntPtr block = Marshal.AllocHGlobal(header + chars.Length + (asFileList ? 2 : 0));

@@ -33,7 +33,7 @@ public class rx1
 		if (data == null || solution == null)
 			return result;
 
-		var format = new FORMATETC[] { new FORMATETC { cfFormat = iq3.GetFormatId(ProjectClipboardFormat.e), dwAspect = (uint)DVASPECT.DVASPECT_CONTENT, lindex = -1, tymed = (uint)TYMED.TYMED_HGLOBAL } };
+		var format = new FORMATETC[] { new FORMATETC { cfFormat = OleClipboard.GetFormatId(ProjectClipboardFormat.e), dwAspect = (uint)DVASPECT.DVASPECT_CONTENT, lindex = -1, tymed = (uint)TYMED.TYMED_HGLOBAL } };
 		if (data.QueryGetData(format) != VSConstants.S_OK)
 			return result;
 

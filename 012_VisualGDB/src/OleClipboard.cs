@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using IDataObject = Microsoft.VisualStudio.OLE.Interop.IDataObject;
 
 /// <summary>The OLE clipboard functions.</summary>
-internal static class iq3
+internal static class OleClipboard
 {
 	[DllImport("ole32.dll")]
 	public static extern int OleSetClipboard(IDataObject dataObject);
