@@ -1313,7 +1313,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		return ((HierarchyNode)o.n_2()).id;
 	}
 
-	private e41 GetDropIfPossible(out tm2 supportedEffects)
+	private e41 GetDropIfPossible(out ItemDropEffects supportedEffects)
 	{
 		var solution = GetService4<SVsSolution, IVsSolution>();
 		if (solution == null)
@@ -1376,7 +1376,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	/// <summary>
 	/// If at least one of the drop sources supports the current dropEffects, handle the drag.
 	/// </summary>
-	private tm2 ProcessDragDrop(rx1 g, uint itemid)
+	private ItemDropEffects ProcessDragDrop(rx1 g, uint itemid)
 	{
 		//Encapsulating copy and move
 		if (g.j != null)
@@ -1432,7 +1432,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			if (target is p33 dropTarget)
 			{
 				AfterDragEnter(g);
-				dropTarget.b_6(g.b.OfType<l7>(), (tm2)(int)pdwEffect);
+				dropTarget.b_6(g.b.OfType<l7>(), (ItemDropEffects)(int)pdwEffect);
 				return SuccessCode;
 			}
 		}
@@ -1491,7 +1491,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 
 	private bool CanCutCopySelectedItems(IEnumerable<HierarchyNode> selectedNodes)
 	{
-		tm2 allSupportedFlags = 0;
+		ItemDropEffects allSupportedFlags = 0;
 		var nodeList = new List<l7>();
 		foreach (var item in selectedNodes)
 		{
@@ -1523,7 +1523,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	// Cuts or copies the selected items of current hierarchy
 	private void HandleCutOrCopy(IEnumerable<HierarchyNode> selectedNodes, bool cut)
 	{
-		tm2 allSupportedFlags;
+		ItemDropEffects allSupportedFlags;
 		e41 dataObject = GetDropIfPossible(out allSupportedFlags);
 
 		ErrorHandler.ThrowOnFailure(OleClipboard.OleSetClipboard(dataObject));

@@ -7,5 +7,5 @@ public interface l7
 	/// The drop effects the item allows when dragged together with the items already picked
 	/// (None when it cannot go with them).
 	/// </summary>
-	tm2 b_2(List<l7> alreadySelected);
+	ItemDropEffects b_2(List<l7> alreadySelected);
 }

@@ -5,7 +5,7 @@ using System;
 /// passes as pdwEffect.
 /// </summary>
 [Flags]
-public enum tm2
+public enum ItemDropEffects
 {
 	None = 0,
 	Copy = 1,
