@@ -1264,14 +1264,14 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	}
 	#endregion
 
-	wn1 RemovableItemsFromMask(uint objectID)
+	DeleteItemOperations RemovableItemsFromMask(uint objectID)
 	{
-		wn1 mask = wn1.None;
+		DeleteItemOperations mask = DeleteItemOperations.None;
 
 		if ((objectID & 1) != 0)
-			mask |= wn1.DeleteFromDisk;
+			mask |= DeleteItemOperations.DeleteFromDisk;
 		if ((objectID & 2) != 0)
-			mask |= wn1.RemoveFromProject;
+			mask |= DeleteItemOperations.RemoveFromProject;
 
 		return mask;
 	}
@@ -1280,8 +1280,8 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	{
 		ProjectItem2 item = GetItem(itemID, true);
 		pfCanDelete = 0;
-		wn1 cmdMask = RemovableItemsFromMask(dwDelItemOp);
-		wn1 nodeMaks = ((item as sq1)?.d_2()) ?? wn1.None;
+		DeleteItemOperations cmdMask = RemovableItemsFromMask(dwDelItemOp);
+		DeleteItemOperations nodeMaks = ((item as sq1)?.d_2()) ?? DeleteItemOperations.None;
 		if ((nodeMaks & cmdMask) != 0)
 			pfCanDelete = 1;
 		return SuccessCode;
@@ -1292,8 +1292,8 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		try
 		{
 			ProjectItem2 child = GetItem(itemID, true);
-			wn1 nodeMaks = ((child as sq1)?.d_2()) ?? wn1.None;
-			wn1 cmdMask = RemovableItemsFromMask(dwDelItemOp);
+			DeleteItemOperations nodeMaks = ((child as sq1)?.d_2()) ?? DeleteItemOperations.None;
+			DeleteItemOperations cmdMask = RemovableItemsFromMask(dwDelItemOp);
 			if ((nodeMaks & cmdMask) != 0)
 			{
 				documentManager.CloseProjectDocument(child.g_2().DisplayName, this, GetService4<SVsSolution, IVsSolution>());

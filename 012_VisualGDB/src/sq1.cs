@@ -17,7 +17,7 @@ public interface sq1
 	void e_4(string savedPath);
 
 	/// <summary>The ways the item can be removed.</summary>
-	wn1 d_2();
+	DeleteItemOperations d_2();
 
 	/// <summary>Removes the item from the project, and its file from disk when deleteFromDisk is set.</summary>
 	void e_2(bool deleteFromDisk);

@@ -5,7 +5,7 @@ using System;
 /// __VSDELETEITEMOPERATION values (1 deletes from disk, 2 removes from the project).
 /// </summary>
 [Flags]
-public enum wn1
+public enum DeleteItemOperations
 {
 	None = 0,
 	DeleteFromDisk = 1,
