@@ -1637,7 +1637,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		}
 	}
 
-	private class CommandTarget : IOleCommandTarget, uj1
+	private class CommandTarget : IOleCommandTarget, ISelectionCommandTarget
 	{
 		private List<HierarchyNode> m_Nodes;
 		private HierarchyBase m_Owner;

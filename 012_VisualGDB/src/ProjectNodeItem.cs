@@ -117,6 +117,6 @@ internal class ProjectNodeItem : ProjectItem2
 		/// <summary>The nodes name no menu of their own: the hierarchy shows its default menu of the item's kind.</summary>
 		public object b_6() => null;
 
-		public void d_4(uj1 target, object command) => _Handler.HandleCommand(new CommandContext(), command);
+		public void d_4(ISelectionCommandTarget target, object command) => _Handler.HandleCommand(new CommandContext(), command);
 	}
 }

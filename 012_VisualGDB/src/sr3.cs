@@ -11,5 +11,5 @@ public interface sr3
 	object b_6();
 
 	/// <summary>Runs the command on the item; target is the command target of the selected items.</summary>
-	void d_4(uj1 target, object command);
+	void d_4(ISelectionCommandTarget target, object command);
 }

@@ -4,5 +4,5 @@
 /// </summary>
 public interface wy : sr3
 {
-	void a_2(uj1 target, object command, sr3[] handlers, out sr3[] processed);
+	void a_2(ISelectionCommandTarget target, object command, sr3[] handlers, out sr3[] processed);
 }

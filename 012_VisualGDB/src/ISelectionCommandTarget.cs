@@ -1,6 +1,6 @@
 /// <summary>
 /// A command target that serves the commands of the selected project tree items.
 /// </summary>
-public interface uj1
+public interface ISelectionCommandTarget
 {
 }
