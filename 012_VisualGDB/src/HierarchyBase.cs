@@ -192,7 +192,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			r73 observable = node.Item as r73;
 			if (observable != null)
 			{
-				observable.d1(new wh2(OnItemPropertyChanged));
+				observable.d1(new ItemPropertyChangedHandler(OnItemPropertyChanged));
 				if (observable.n1())
 					SetItemBold(node.id, observable.n1());
 			}

@@ -6,7 +6,7 @@
 /// </summary>
 public interface r73
 {
-	void d1(wh2 handler);
+	void d1(ItemPropertyChangedHandler handler);
 
 	bool n1();
 
