@@ -103,7 +103,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		TrackNodeRecursively(m_RootNode);
 
 		m_CommandMaps = new Dictionary<Guid, Dictionary<uint, object>>();
-		foreach (Type type in new Type[] { typeof(ClipboardCommand), typeof(kz1), typeof(UIHierarchyWindowCommand) }.Concat(m_CommandTypes.EnsureNotNull()))
+		foreach (Type type in new Type[] { typeof(ClipboardCommand), typeof(IncludeExcludeCommand), typeof(UIHierarchyWindowCommand) }.Concat(m_CommandTypes.EnsureNotNull()))
 		{
 			var map = m_CommandMaps[type.GUID] = new Dictionary<uint, object>();
 			foreach (object value in Enum.GetValues(type))
