@@ -1321,14 +1321,14 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 
 		StringBuilder sb = new StringBuilder();
 		supportedEffects = 0;
-		var dragSources = new List<l7>();
+		var dragSources = new List<IDraggableItem>();
 		foreach (var item in GetSelectedItems())
 		{
-			var node = item.Item as l7;
+			var node = item.Item as IDraggableItem;
 			if (node == null)
 				continue;
 
-			supportedEffects = node.b_2(dragSources);
+			supportedEffects = node.GetDragEffects(dragSources);
 			if (supportedEffects == 0)
 				return null;
 			dragSources.Add(node);
@@ -1370,7 +1370,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	private void AfterDragEnter(rx1 g)
 	{
 		if (g.b == null)
-			g.b = g.j.Where(z => z.a is HierarchyBase).Select(z => ((HierarchyBase)z.a).GetItemRecord(z.b, false)).Select(n => n?.Item as l7).Where(z => z != null).ToArray();
+			g.b = g.j.Where(z => z.a is HierarchyBase).Select(z => ((HierarchyBase)z.a).GetItemRecord(z.b, false)).Select(n => n?.Item as IDraggableItem).Where(z => z != null).ToArray();
 	}
 
 	/// <summary>
@@ -1385,7 +1385,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			if (target is p33 dropTarget)
 			{
 				AfterDragEnter(g);
-				return dropTarget.a_6(g.b.OfType<l7>());
+				return dropTarget.a_6(g.b.OfType<IDraggableItem>());
 			}
 		}
 		return 0;
@@ -1432,7 +1432,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			if (target is p33 dropTarget)
 			{
 				AfterDragEnter(g);
-				dropTarget.b_6(g.b.OfType<l7>(), (ItemDropEffects)(int)pdwEffect);
+				dropTarget.b_6(g.b.OfType<IDraggableItem>(), (ItemDropEffects)(int)pdwEffect);
 				return SuccessCode;
 			}
 		}
@@ -1492,14 +1492,14 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	private bool CanCutCopySelectedItems(IEnumerable<HierarchyNode> selectedNodes)
 	{
 		ItemDropEffects allSupportedFlags = 0;
-		var nodeList = new List<l7>();
+		var nodeList = new List<IDraggableItem>();
 		foreach (var item in selectedNodes)
 		{
-			var node = item.Item as l7;
+			var node = item.Item as IDraggableItem;
 			if (node == null)
 				continue;
 
-			allSupportedFlags = node.b_2(nodeList);
+			allSupportedFlags = node.GetDragEffects(nodeList);
 			if (allSupportedFlags == 0)
 				return false;
 			nodeList.Add(node);
@@ -1572,7 +1572,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		if (g.j != null)
 		{
 			AfterDragEnter(g);
-			(currentSelectedNode.Item as p33).b_6(g.b.OfType<l7>(), destination);
+			(currentSelectedNode.Item as p33).b_6(g.b.OfType<IDraggableItem>(), destination);
 		}
 	}
 	private static readonly Guid SpecialFolderGuid = new Guid("7AC8028F-AEC1-405D-9DB9-9E81BE2A623B");

@@ -4,8 +4,8 @@ using System.Collections.Generic;
 public interface p33
 {
 	/// <summary>The effects a drop of the items would have here (None when they cannot be dropped).</summary>
-	ItemDropEffects a_6(IEnumerable<l7> sources);
+	ItemDropEffects a_6(IEnumerable<IDraggableItem> sources);
 
 	/// <summary>Drops the items here with the given effect (copy or move).</summary>
-	void b_6(IEnumerable<l7> sources, ItemDropEffects effect);
+	void b_6(IEnumerable<IDraggableItem> sources, ItemDropEffects effect);
 }

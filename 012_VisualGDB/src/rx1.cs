@@ -24,7 +24,7 @@ public class rx1
 	public List<Entry> j;
 
 	/// <summary>The dragged items that are items of this add-in's projects; set by the drop target.</summary>
-	public l7[] b;
+	public IDraggableItem[] b;
 
 	/// <summary>Reads the project references of a data object and asks the solution which items they name.</summary>
 	public static rx1 i(IDataObject data, IVsSolution solution)
