@@ -1382,10 +1382,10 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		if (g.j != null)
 		{
 			ProjectItem2 target = GetItem(itemid, false);
-			if (target is p33 dropTarget)
+			if (target is IItemDropTarget dropTarget)
 			{
 				AfterDragEnter(g);
-				return dropTarget.a_6(g.b.OfType<IDraggableItem>());
+				return dropTarget.GetDropEffects(g.b.OfType<IDraggableItem>());
 			}
 		}
 		return 0;
@@ -1429,10 +1429,10 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		if (g.j != null)
 		{
 			ProjectItem2 target = GetItem(itemid, false);
-			if (target is p33 dropTarget)
+			if (target is IItemDropTarget dropTarget)
 			{
 				AfterDragEnter(g);
-				dropTarget.b_6(g.b.OfType<IDraggableItem>(), (ItemDropEffects)(int)pdwEffect);
+				dropTarget.Drop(g.b.OfType<IDraggableItem>(), (ItemDropEffects)(int)pdwEffect);
 				return SuccessCode;
 			}
 		}
@@ -1486,7 +1486,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	// Returns whether we can paste from clipboard
 	private bool CanPasteCommand(IEnumerable<HierarchyNode> selectedNodes)
 	{
-		return selectedNodes.FirstOrDefault(v => v.Item is p33) != null;
+		return selectedNodes.FirstOrDefault(v => v.Item is IItemDropTarget) != null;
 	}
 
 	private bool CanCutCopySelectedItems(IEnumerable<HierarchyNode> selectedNodes)
@@ -1551,7 +1551,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	// Pastes the selected items
 	private void HandlePaste(IEnumerable<HierarchyNode> selectedNodes)
 	{
-		HierarchyNode currentSelectedNode = selectedNodes.FirstOrDefault(v => v.Item is p33);
+		HierarchyNode currentSelectedNode = selectedNodes.FirstOrDefault(v => v.Item is IItemDropTarget);
 		if (currentSelectedNode == null)
 			return;
 
@@ -1572,7 +1572,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		if (g.j != null)
 		{
 			AfterDragEnter(g);
-			(currentSelectedNode.Item as p33).b_6(g.b.OfType<IDraggableItem>(), destination);
+			(currentSelectedNode.Item as IItemDropTarget).Drop(g.b.OfType<IDraggableItem>(), destination);
 		}
 	}
 	private static readonly Guid SpecialFolderGuid = new Guid("7AC8028F-AEC1-405D-9DB9-9E81BE2A623B");

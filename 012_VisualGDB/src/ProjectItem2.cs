@@ -6,7 +6,7 @@ using System.Collections.ObjectModel;
 /// folders and files). The hierarchy keeps its own node for each item in the item's tag (n_2/e_2)
 /// and follows the item's child list, so items added or removed there show up at once.
 /// The other interfaces an item may implement add what it supports: r73 (changing state), sq1
-/// (rename, save, delete) and p33 (drop target).
+/// (rename, save, delete) and IItemDropTarget (drop target).
 /// </summary>
 public abstract class ProjectItem2
 {
