@@ -189,24 +189,24 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					TrackNodeRecursively(new HierarchyNode(this, child, m_LastItemID++, node));
 			}
 
-			r73 observable = node.Item as r73;
+			IObservableTreeItem observable = node.Item as IObservableTreeItem;
 			if (observable != null)
 			{
-				observable.d1(new ItemPropertyChangedHandler(OnItemPropertyChanged));
-				if (observable.n1())
-					SetItemBold(node.id, observable.n1());
+				observable.AddPropertyChangedHandler(new ItemPropertyChangedHandler(OnItemPropertyChanged));
+				if (observable.IsBold())
+					SetItemBold(node.id, observable.IsBold());
 			}
 		}
 	}
 
-	private void OnItemPropertyChanged(r73 sender, string propertyName)
+	private void OnItemPropertyChanged(IObservableTreeItem sender, string propertyName)
 	{
 		HierarchyNode entry = ((ProjectItem2)sender).n_2() as HierarchyNode;
 		if (entry != null)
 		{
 			if (propertyName == "IsBold")
 			{
-				SetItemBold(entry.id, sender.n1());
+				SetItemBold(entry.id, sender.IsBold());
 			}
 			else
 			{
@@ -600,7 +600,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					pvar = this;
 					return SuccessCode;
 				case __VSHPROPID.VSHPROPID_ExpandByDefault:
-					pvar = (node as r73)?.q() ?? false;
+					pvar = (node as IObservableTreeItem)?.IsExpandedByDefault() ?? false;
 					return SuccessCode;
 				case __VSHPROPID.VSHPROPID_ReloadableProjectFile:
 					pvar = false;
@@ -1086,7 +1086,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 
 			if (cmd == VSConstants.VsUIHierarchyWindowCmdIds.UIHWCMDID_DoubleClick || cmd == VSConstants.VsUIHierarchyWindowCmdIds.UIHWCMDID_EnterKey)
 			{
-				if (node != null && (node.Item as r73)?.c_2() != true)
+				if (node != null && (node.Item as IObservableTreeItem)?.HandlesOpen() != true)
 				{
 					DocumentLocator location = node.Item?.g_2() ?? default(DocumentLocator);
 					if (itemid != RootItemId)

@@ -1,4 +1,4 @@
 /// <summary>
 /// Reports that a property of a project tree item changed, with the property's name.
 /// </summary>
-public delegate void ItemPropertyChangedHandler(r73 sender, string propertyName);
+public delegate void ItemPropertyChangedHandler(IObservableTreeItem sender, string propertyName);
