@@ -614,10 +614,10 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					pvar = (IntPtr)entry.flags;
 					return SuccessCode;
 				case __VSHPROPID.VSHPROPID_EditLabel:
-					var editable = entry.Item as sq1;
-					if (editable == null || !editable.h_6())
+					var editable = entry.Item as IEditableTreeItem;
+					if (editable == null || !editable.CanEditLabel())
 						break;
-					pvar = editable.h_4() ?? entry.Item.b_2();
+					pvar = editable.GetEditLabel() ?? entry.Item.b_2();
 					return SuccessCode;
 				case __VSHPROPID.VSHPROPID_IsNonSearchable:
 					pvar = entry.Item.o_2() != HierarchyItemType.File;
@@ -777,14 +777,14 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			case __VSHPROPID.VSHPROPID_EditLabel:
 				{
 					HierarchyNode entry = GetItemRecord(itemid, true);
-					sq1 editlabel = entry.Item as sq1;
+					IEditableTreeItem editlabel = entry.Item as IEditableTreeItem;
 					if (editlabel == null)
 						break;
 
-					if (editlabel.h_6())
+					if (editlabel.CanEditLabel())
 					{
 						string oldCanonicalName = entry.Item.g_2().DisplayName;
-						editlabel.a_2(value.ToString());
+						editlabel.Rename(value.ToString());
 						if (oldCanonicalName != null)
 						{
 							string newCanonicalName = entry.Item.g_2().DisplayName;
@@ -1216,7 +1216,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 
 	protected virtual void OnItemSaved(uint itemId, ProjectItem2 item, DocumentLocator location, string path)
 	{
-		(item as sq1)?.e_4(path);
+		(item as IEditableTreeItem)?.OnSaved(path);
 	}
 
 	public int IsItemReloadable(uint itemid, out int pfReloadable)
@@ -1281,7 +1281,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		ProjectItem2 item = GetItem(itemID, true);
 		pfCanDelete = 0;
 		DeleteItemOperations cmdMask = RemovableItemsFromMask(dwDelItemOp);
-		DeleteItemOperations nodeMaks = ((item as sq1)?.d_2()) ?? DeleteItemOperations.None;
+		DeleteItemOperations nodeMaks = ((item as IEditableTreeItem)?.GetDeleteOperations()) ?? DeleteItemOperations.None;
 		if ((nodeMaks & cmdMask) != 0)
 			pfCanDelete = 1;
 		return SuccessCode;
@@ -1292,12 +1292,12 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		try
 		{
 			ProjectItem2 child = GetItem(itemID, true);
-			DeleteItemOperations nodeMaks = ((child as sq1)?.d_2()) ?? DeleteItemOperations.None;
+			DeleteItemOperations nodeMaks = ((child as IEditableTreeItem)?.GetDeleteOperations()) ?? DeleteItemOperations.None;
 			DeleteItemOperations cmdMask = RemovableItemsFromMask(dwDelItemOp);
 			if ((nodeMaks & cmdMask) != 0)
 			{
 				documentManager.CloseProjectDocument(child.g_2().DisplayName, this, GetService4<SVsSolution, IVsSolution>());
-				(child as sq1)?.e_2((dwDelItemOp & 1) != 0);
+				(child as IEditableTreeItem)?.Remove((dwDelItemOp & 1) != 0);
 			}
 
 			return SuccessCode;

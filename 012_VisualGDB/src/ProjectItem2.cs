@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 /// An item of a project tree that a project hierarchy of the add-in shows (the project node, its
 /// folders and files). The hierarchy keeps its own node for each item in the item's tag (n_2/e_2)
 /// and follows the item's child list, so items added or removed there show up at once.
-/// The other interfaces an item may implement add what it supports: IObservableTreeItem (changing state), sq1
+/// The other interfaces an item may implement add what it supports: IObservableTreeItem (changing state), IEditableTreeItem
 /// (rename, save, delete) and IItemDropTarget (drop target).
 /// </summary>
 public abstract class ProjectItem2
