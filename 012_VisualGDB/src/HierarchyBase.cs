@@ -702,7 +702,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			menuId = ProjectNodeMenuId;
 		else
 		{
-			object[] tags = nodes.Select(n => (object)n.Item.f_2()?.b_6() ?? 0).Distinct().ToArray();
+			object[] tags = nodes.Select(n => (object)n.Item.f_2()?.GetContextMenu() ?? 0).Distinct().ToArray();
 			if (tags.Length == 1)
 			{
 				if (tags[0] == null || (tags[0] is int && (int)tags[0] == 0))
@@ -997,7 +997,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 						handledAtLeastOneCommand = true;
 					else if (cmdenum != null)
 					{
-						bool? canRecurse = node.f_2()?.c_6(cmdenum);
+						bool? canRecurse = node.f_2()?.QueryCommandState(cmdenum);
 						if (canRecurse.HasValue)
 						{
 							if (!canRecurse.Value)
@@ -1716,7 +1716,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					}
 					else if (commandKey != null)
 					{
-						bool?[] states = m_Nodes.Select(n => n.Item.f_2()?.c_6(commandKey)).Distinct().Where(s => s.HasValue).ToArray();
+						bool?[] states = m_Nodes.Select(n => n.Item.f_2()?.QueryCommandState(commandKey)).Distinct().Where(s => s.HasValue).ToArray();
 						if (states.Length != 0)
 						{
 							if (states.Contains(false))
@@ -1793,24 +1793,24 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					}
 				}
 
-				var handlers = new List<sr3>();
+				var handlers = new List<IItemCommandHandler>();
 				foreach (HierarchyNode node in m_Nodes)
 				{
-					sr3 handler = node.Item.f_2();
-					if (handler != null && handler.c_6(commandKey) == true)
+					IItemCommandHandler handler = node.Item.f_2();
+					if (handler != null && handler.QueryCommandState(commandKey) == true)
 						handlers.Add(node.Item.f_2());
 				}
 
 				bool handled = handlers.Count > 0;
 				while (handlers.Count > 0)
 				{
-					sr3 handler = handlers.First();
+					IItemCommandHandler handler = handlers.First();
 					try
 					{
 						bool processedByGroup = false;
 						if (handler is wy groupHandler)
 						{
-							sr3[] processed;
+							IItemCommandHandler[] processed;
 							groupHandler.a_2(this, commandKey, handlers.ToArray(), out processed);
 							if (!processed.IsNullOrEmpty())
 							{
@@ -1820,7 +1820,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 						}
 
 						if (!processedByGroup)
-							handler.d_4(this, commandKey);
+							handler.HandleCommand(this, commandKey);
 					}
 					catch (Exception ex)
 					{

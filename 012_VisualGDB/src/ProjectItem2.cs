@@ -28,7 +28,7 @@ public abstract class ProjectItem2
 	public abstract HierarchyItemType o_2();
 
 	/// <summary>The handler of the item's commands and context menu; null when it has none.</summary>
-	public abstract sr3 f_2();
+	public abstract IItemCommandHandler f_2();
 
 	/// <summary>The property pages the item's browse object shows; null when it has none.</summary>
 	internal abstract ProjectPageSource b_4();

@@ -89,7 +89,7 @@ internal class ProjectNodeItem : ProjectItem2
 		return location.Kind == DocumentKind.Local && Directory.Exists(location.Path) ? HierarchyItemType.RealFolder : HierarchyItemType.VirtualFolder;
 	}
 
-	public override sr3 f_2()
+	public override IItemCommandHandler f_2()
 	{
 		if (_Node?.Context == null)
 			return null;
@@ -103,7 +103,7 @@ internal class ProjectNodeItem : ProjectItem2
 	public override void RefreshState() => SyncChildren();
 
 	/// <summary>The commands of the node, handled by the node's own handler.</summary>
-	class CommandHandler : sr3
+	class CommandHandler : IItemCommandHandler
 	{
 		readonly CommandHandlerBase _Handler;
 
@@ -112,11 +112,11 @@ internal class ProjectNodeItem : ProjectItem2
 			_Handler = handler;
 		}
 
-		public bool? c_6(object command) => _Handler.QueryCommandState(command);
+		public bool? QueryCommandState(object command) => _Handler.QueryCommandState(command);
 
 		/// <summary>The nodes name no menu of their own: the hierarchy shows its default menu of the item's kind.</summary>
-		public object b_6() => null;
+		public object GetContextMenu() => null;
 
-		public void d_4(ISelectionCommandTarget target, object command) => _Handler.HandleCommand(new CommandContext(), command);
+		public void HandleCommand(ISelectionCommandTarget target, object command) => _Handler.HandleCommand(new CommandContext(), command);
 	}
 }
