@@ -1744,7 +1744,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 				foreach (HierarchyNode node in m_Nodes)
 				{
 					if (result == null)
-						result = (node.Item.f_2() as rm)?.a_2(key);
+						result = (node.Item.f_2() as IDynamicMenuHandler)?.GetDynamicMenuItems(key);
 					if (result != null)
 						break;
 				}
