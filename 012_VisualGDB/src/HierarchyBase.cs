@@ -1808,10 +1808,10 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					try
 					{
 						bool processedByGroup = false;
-						if (handler is wy groupHandler)
+						if (handler is IGroupCommandHandler groupHandler)
 						{
 							IItemCommandHandler[] processed;
-							groupHandler.a_2(this, commandKey, handlers.ToArray(), out processed);
+							groupHandler.Process(this, commandKey, handlers.ToArray(), out processed);
 							if (!processed.IsNullOrEmpty())
 							{
 								handlers = handlers.Except(processed).ToList();
