@@ -60,7 +60,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	/// </summary>
 	protected readonly Microsoft.VisualStudio.Shell.Package package;
 
-	rx1 m_CurrentDrag;
+	DraggedItems m_CurrentDrag;
 	IVsUIHierWinClipboardHelper m_ClipboardHelper;
 	uint m_NotifyClipboardChangedCookie;
 
@@ -1367,25 +1367,25 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 
 	#endregion
 
-	private void AfterDragEnter(rx1 g)
+	private void AfterDragEnter(DraggedItems g)
 	{
-		if (g.b == null)
-			g.b = g.j.Where(z => z.a is HierarchyBase).Select(z => ((HierarchyBase)z.a).GetItemRecord(z.b, false)).Select(n => n?.Item as IDraggableItem).Where(z => z != null).ToArray();
+		if (g.Items == null)
+			g.Items = g.Entries.Where(z => z.Hierarchy is HierarchyBase).Select(z => ((HierarchyBase)z.Hierarchy).GetItemRecord(z.ItemId, false)).Select(n => n?.Item as IDraggableItem).Where(z => z != null).ToArray();
 	}
 
 	/// <summary>
 	/// If at least one of the drop sources supports the current dropEffects, handle the drag.
 	/// </summary>
-	private ItemDropEffects ProcessDragDrop(rx1 g, uint itemid)
+	private ItemDropEffects ProcessDragDrop(DraggedItems g, uint itemid)
 	{
 		//Encapsulating copy and move
-		if (g.j != null)
+		if (g.Entries != null)
 		{
 			ProjectItem2 target = GetItem(itemid, false);
 			if (target is IItemDropTarget dropTarget)
 			{
 				AfterDragEnter(g);
-				return dropTarget.GetDropEffects(g.b.OfType<IDraggableItem>());
+				return dropTarget.GetDropEffects(g.Items.OfType<IDraggableItem>());
 			}
 		}
 		return 0;
@@ -1395,7 +1395,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	public int DragEnter(IDataObject pDataObject, uint grfKeyState, uint itemid, ref uint pdwEffect)
 	{
 		//First check whether this is a supported drag
-		rx1 g = rx1.i(pDataObject, GetService4<SVsSolution, IVsSolution>());
+		DraggedItems g = DraggedItems.FromDataObject(pDataObject, GetService4<SVsSolution, IVsSolution>());
 		var supportedEffect = ProcessDragDrop(g, itemid);
 		if (supportedEffect != 0)
 			m_CurrentDrag = g;
@@ -1424,15 +1424,15 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		//First check whether this is a supported drag
 		m_CurrentDrag = null;
 
-		rx1 g = rx1.i(pDataObject, GetService4<SVsSolution, IVsSolution>());
+		DraggedItems g = DraggedItems.FromDataObject(pDataObject, GetService4<SVsSolution, IVsSolution>());
 		//Encapsulating copy and move
-		if (g.j != null)
+		if (g.Entries != null)
 		{
 			ProjectItem2 target = GetItem(itemid, false);
 			if (target is IItemDropTarget dropTarget)
 			{
 				AfterDragEnter(g);
-				dropTarget.Drop(g.b.OfType<IDraggableItem>(), (ItemDropEffects)(int)pdwEffect);
+				dropTarget.Drop(g.Items.OfType<IDraggableItem>(), (ItemDropEffects)(int)pdwEffect);
 				return SuccessCode;
 			}
 		}
@@ -1560,7 +1560,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		if (dataObject == null)
 			return;
 
-		rx1 g = rx1.i(dataObject, GetService4<SVsSolution, IVsSolution>());
+		DraggedItems g = DraggedItems.FromDataObject(dataObject, GetService4<SVsSolution, IVsSolution>());
 
 		var destination = ProcessDragDrop(g, currentSelectedNode.id);
 		if (destination == 0)
@@ -1569,10 +1569,10 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		ClipboardHelper.Paste(dataObject, (uint)destination);
 
 		//Encapsulating copy and move
-		if (g.j != null)
+		if (g.Entries != null)
 		{
 			AfterDragEnter(g);
-			(currentSelectedNode.Item as IItemDropTarget).Drop(g.b.OfType<IDraggableItem>(), destination);
+			(currentSelectedNode.Item as IItemDropTarget).Drop(g.Items.OfType<IDraggableItem>(), destination);
 		}
 	}
 	private static readonly Guid SpecialFolderGuid = new Guid("7AC8028F-AEC1-405D-9DB9-9E81BE2A623B");

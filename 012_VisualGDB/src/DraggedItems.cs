@@ -8,28 +8,28 @@ using Microsoft.VisualStudio.Shell.Interop;
 
 /// <summary>
 /// Project tree items being dragged or pasted: the items that the data object names by project
-/// reference (j: each item's hierarchy and item ID), and, once the target resolved them, the
-/// items themselves (b).
+/// reference (Entries: each item's hierarchy and item ID), and, once the target resolved them, the
+/// items themselves (Items).
 /// </summary>
-public class rx1
+public class DraggedItems
 {
-	/// <summary>One dragged item: its hierarchy (a) and its item ID in it (b).</summary>
+	/// <summary>One dragged item: its hierarchy (Hierarchy) and its item ID in it (ItemId).</summary>
 	public struct Entry
 	{
-		public object a;
-		public uint b;
+		public object Hierarchy;
+		public uint ItemId;
 	}
 
 	/// <summary>The dragged items; null when the data object holds no project items.</summary>
-	public List<Entry> j;
+	public List<Entry> Entries;
 
 	/// <summary>The dragged items that are items of this add-in's projects; set by the drop target.</summary>
-	public IDraggableItem[] b;
+	public IDraggableItem[] Items;
 
 	/// <summary>Reads the project references of a data object and asks the solution which items they name.</summary>
-	public static rx1 i(IDataObject data, IVsSolution solution)
+	public static DraggedItems FromDataObject(IDataObject data, IVsSolution solution)
 	{
-		var result = new rx1();
+		var result = new DraggedItems();
 		if (data == null || solution == null)
 			return result;
 
@@ -53,9 +53,9 @@ public class rx1
 			{
 				var reason = new VSUPDATEPROJREFREASON[1];
 				if (Microsoft.VisualStudio.ErrorHandler.Succeeded(solution.GetItemOfProjref(projref, out IVsHierarchy hierarchy, out uint itemId, out string updated, reason)) && hierarchy != null)
-					entries.Add(new Entry { a = hierarchy, b = itemId });
+					entries.Add(new Entry { Hierarchy = hierarchy, ItemId = itemId });
 			}
-			result.j = entries;
+			result.Entries = entries;
 		}
 		finally
 		{
