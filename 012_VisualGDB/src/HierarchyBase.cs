@@ -1313,7 +1313,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		return ((HierarchyNode)o.n_2()).id;
 	}
 
-	private e41 GetDropIfPossible(out ItemDropEffects supportedEffects)
+	private ProjectItemsDataObject GetDropIfPossible(out ItemDropEffects supportedEffects)
 	{
 		var solution = GetService4<SVsSolution, IVsSolution>();
 		if (solution == null)
@@ -1344,9 +1344,9 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		if (supportedEffects == 0 || sb.Length == 0)
 			return null;
 
-		var result = new e41();
-		result.c(ProjectClipboardFormat.e, sb, true);
-		result.c(ProjectClipboardFormat.d, new StringBuilder(RootItem.g_2().DisplayName), true);
+		var result = new ProjectItemsDataObject();
+		result.AddText(ProjectClipboardFormat.e, sb, true);
+		result.AddText(ProjectClipboardFormat.d, new StringBuilder(RootItem.g_2().DisplayName), true);
 		return result;
 	}
 
@@ -1524,7 +1524,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 	private void HandleCutOrCopy(IEnumerable<HierarchyNode> selectedNodes, bool cut)
 	{
 		ItemDropEffects allSupportedFlags;
-		e41 dataObject = GetDropIfPossible(out allSupportedFlags);
+		ProjectItemsDataObject dataObject = GetDropIfPossible(out allSupportedFlags);
 
 		ErrorHandler.ThrowOnFailure(OleClipboard.OleSetClipboard(dataObject));
 

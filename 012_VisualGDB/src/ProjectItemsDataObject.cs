@@ -10,7 +10,7 @@ using Microsoft.VisualStudio.OLE.Interop;
 /// clipboard format, handed to the IDE through the OLE data object interface. The items'
 /// project references are stored as a DROPFILES list, as the IDE's project trees exchange them.
 /// </summary>
-public class e41 : IDataObject, IDisposable
+public class ProjectItemsDataObject : IDataObject, IDisposable
 {
 	const int DV_E_FORMATETC = unchecked((int)0x80040064);
 	const int OLE_E_ADVISENOTSUPPORTED = unchecked((int)0x80040003);
@@ -22,7 +22,7 @@ public class e41 : IDataObject, IDisposable
 	/// Adds the text in the format. asFileList stores it as a DROPFILES block: the text must
 	/// then be a list of '\0'-terminated entries.
 	/// </summary>
-	public void c(ProjectClipboardFormat format, StringBuilder text, bool asFileList)
+	public void AddText(ProjectClipboardFormat format, StringBuilder text, bool asFileList)
 	{
 		ushort id = OleClipboard.GetFormatId(format);
 		byte[] chars = Encoding.Unicode.GetBytes(text.ToString() + "\0");
