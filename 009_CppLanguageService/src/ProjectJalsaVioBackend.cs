@@ -2121,10 +2121,10 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 try
                 {
-                    fg2 display = fg2.c?.Invoke();
+                    PreprocessorLensView display = PreprocessorLensView.Factory?.Invoke();
                     if (display != null)
                     {
-                        display.h(nodes, GetCodeVisualSettings(), languageService);
+                        display.RefreshPreview(nodes, GetCodeVisualSettings(), languageService);
                     }
                 }
                 catch (Exception ex)

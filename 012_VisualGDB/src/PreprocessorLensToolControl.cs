@@ -1,9 +1,9 @@
 using System.Windows.Forms;
 
 /// <summary>
-/// Tool control whose content is an fg2 instance, created and docked by ControlHost.
+/// Tool control whose content is a PreprocessorLensView instance, created and docked by ControlHost.
 /// </summary>
-public class PreprocessorLensToolControl : ControlHost<fg2>
+public class PreprocessorLensToolControl : ControlHost<PreprocessorLensView>
 {
     public PreprocessorLensToolControl()
     {

@@ -8,23 +8,23 @@ using GalleRio.CppEngine;
 /// <summary>
 /// The Preprocessor Lens view: the selected code after preprocessing, one line of tokens per
 /// source line, in the editor's colours. The language service reaches the view that is on screen
-/// through c (set by whoever shows the tool window) and hands it the preprocessed tokens (h).
+/// through Factory (set by whoever shows the tool window) and hands it the preprocessed tokens (RefreshPreview).
 /// </summary>
-public class fg2 : UserControl
+public class PreprocessorLensView : UserControl
 {
 	/// <summary>Returns the view that preprocessing results go to, showing its window; null when there is none.</summary>
-	public static Func<fg2> c;
+	public static Func<PreprocessorLensView> Factory;
 
 	readonly RichTextBox _Text = new RichTextBox { ReadOnly = true, Dock = DockStyle.Fill, WordWrap = false, BorderStyle = BorderStyle.None };
 
-	public fg2()
+	public PreprocessorLensView()
 	{
 		Text = "Preprocessor Lens";
 		Controls.Add(_Text);
 	}
 
 	/// <summary>Shows the preprocessed tokens: each source line's tokens on one line, code in the normal colour and comments in the comment colour.</summary>
-	public void h(CodeModel.CodeNode[] nodes, CodeVisualSettings visual, object languageService)
+	public void RefreshPreview(CodeModel.CodeNode[] nodes, CodeVisualSettings visual, object languageService)
 	{
 		if (visual.TextEditorBackground != default(Color))
 			_Text.BackColor = visual.TextEditorBackground;
