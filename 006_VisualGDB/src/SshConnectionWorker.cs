@@ -1,14 +1,14 @@
 public partial class SshConnectionWorker : RemoteFileSystem {
     private System.Threading.Thread workerThread;
     private bool disposing;
-    private tx1.SessionCallback x11Callback;
+    private LibSsh2Native.SessionCallback x11Callback;
     public readonly bool ReuseConnection;
     internal string Label;
     private byte[] buffer;
     public SshConnectionWorker.TcpClientFactory ConnectionFactory;
     public SshConnectionWorker(System.Net.Sockets.Socket socket, string host, int port, bool option, bool reuseConnection) : base(socket, host, port, option) {
-        this.x11Callback = new tx1.SessionCallback(this.OnX11Request);
-        tx1.s(h2, 4, this.x11Callback);
+        this.x11Callback = new LibSsh2Native.SessionCallback(this.OnX11Request);
+        LibSsh2Native.libssh2_session_callback_set(h2, 4, this.x11Callback);
         this.o2 = true;
         this.ReuseConnection = reuseConnection;
         this.workerThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.WorkerLoop));

@@ -4,7 +4,7 @@
 using System;
 using System.Collections.Generic;
 
-public static class tx1
+public static class LibSsh2Native
 {
 	public delegate void SessionCallback(IntPtr session, IntPtr channel, string sourceHost, int sourcePort, IntPtr context);
 
@@ -14,7 +14,7 @@ public static class tx1
 	/// Sets the callback of the given type (4: X11 channel request) for a session and returns the
 	/// one it replaces, or null.
 	/// </summary>
-	public static SessionCallback s(IntPtr session, int type, SessionCallback callback)
+	public static SessionCallback libssh2_session_callback_set(IntPtr session, int type, SessionCallback callback)
 	{
 		lock (callbacks)
 		{
