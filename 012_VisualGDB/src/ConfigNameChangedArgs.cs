@@ -1,17 +1,17 @@
 using System;
 
 /// <summary>
-/// A configuration or platform name was added to or removed from a project: a is the name, b what
+/// A configuration or platform name was added to or removed from a project: Name is the name, Kind what
 /// happened to it.
 /// </summary>
 public class ConfigNameChangedArgs : EventArgs
 {
-	public readonly string a;
-	public readonly ConfigNameChangeKind b;
+	public readonly string Name;
+	public readonly ConfigNameChangeKind Kind;
 
 	public ConfigNameChangedArgs(string name, ConfigNameChangeKind kind)
 	{
-		a = name;
-		b = kind;
+		Name = name;
+		Kind = kind;
 	}
 }

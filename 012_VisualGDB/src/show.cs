@@ -248,19 +248,19 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 			for (int i = 0; i < sinks.Length; i++)
 			{
 				Microsoft.VisualStudio.Shell.Interop.IVsCfgProviderEvents vsCfgProviderEvents = sinks[i];
-				switch (args.b)
+				switch (args.Kind)
 				{
 					case ConfigNameChangeKind.ConfigNameAdded:
-						vsCfgProviderEvents.OnCfgNameAdded(args.a);
+						vsCfgProviderEvents.OnCfgNameAdded(args.Name);
 						break;
 					case ConfigNameChangeKind.ConfigNameDeleted:
-						vsCfgProviderEvents.OnCfgNameDeleted(args.a);
+						vsCfgProviderEvents.OnCfgNameDeleted(args.Name);
 						break;
 					case ConfigNameChangeKind.PlatformNameAdded:
-						vsCfgProviderEvents.OnPlatformNameAdded(args.a);
+						vsCfgProviderEvents.OnPlatformNameAdded(args.Name);
 						break;
 					case ConfigNameChangeKind.PlatformNameDeleted:
-						vsCfgProviderEvents.OnPlatformNameDeleted(args.a);
+						vsCfgProviderEvents.OnPlatformNameDeleted(args.Name);
 						break;
 				}
 			}
