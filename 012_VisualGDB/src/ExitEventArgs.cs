@@ -1,15 +1,15 @@
 using System;
 
 /// <summary>
-/// Raised when the debugged program or the debugger exits; a tells whether the stop was requested
+/// Raised when the debugged program or the debugger exits; RequestedByUser tells whether the stop was requested
 /// by the user.
 /// </summary>
 public class ExitEventArgs : EventArgs
 {
-	public readonly bool a;
+	public readonly bool RequestedByUser;
 
 	public ExitEventArgs(bool requested)
 	{
-		a = requested;
+		RequestedByUser = requested;
 	}
 }

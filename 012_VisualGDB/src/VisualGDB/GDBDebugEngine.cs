@@ -1242,7 +1242,7 @@ namespace VisualGDB
 
             private void OnExit(object sender, ExitEventArgs e)
             {
-                NotifyStop(e.a);
+                NotifyStop(e.RequestedByUser);
             }
 
             private void OnThreadListChanged(object sender, BreakpointsChangedEventArgs e)
