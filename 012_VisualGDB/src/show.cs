@@ -1073,9 +1073,9 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 				return -2147467259;
 			}
 
-			// A pending request whose flag a is set forces the project to be treated as out of
+			// A pending request whose flag ForceOutOfDate is set forces the project to be treated as out of
 			// date.
-			if (this.config.Provider.a.GetPendingBuildRequest()?.a ?? false)
+			if (this.config.Provider.a.GetPendingBuildRequest()?.ForceOutOfDate ?? false)
 			{
 				return -2147467259;
 			}
