@@ -2,12 +2,12 @@ using System;
 using System.Runtime.InteropServices;
 
 /// <summary>
-/// Holds a COM pointer that an IDE call hands out (a, passed as an out argument), or that is made
+/// Holds a COM pointer that an IDE call hands out (Pointer, passed as an out argument), or that is made
 /// for an object to pass to one, and releases it when disposed, so the reference is not leaked when the caller does not need the object.
 /// </summary>
 internal sealed class ComPointer : IDisposable
 {
-	public IntPtr a;
+	public IntPtr Pointer;
 
 	/// <summary>Empty: the pointer is filled in by the call it is passed to.</summary>
 	public ComPointer()
@@ -18,15 +18,15 @@ internal sealed class ComPointer : IDisposable
 	public ComPointer(object obj, Type interfaceType)
 	{
 		if (obj != null)
-			a = Marshal.GetComInterfaceForObject(obj, interfaceType);
+			Pointer = Marshal.GetComInterfaceForObject(obj, interfaceType);
 	}
 
 	public void Dispose()
 	{
-		if (a != IntPtr.Zero)
+		if (Pointer != IntPtr.Zero)
 		{
-			Marshal.Release(a);
-			a = IntPtr.Zero;
+			Marshal.Release(Pointer);
+			Pointer = IntPtr.Zero;
 		}
 	}
 }

@@ -62,7 +62,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
             uint itemId, docCookie;
             // Passing 0 as lock type looks the document up without adding a lock; docData is still
             // released by the ComPointer.
-            ErrorHandler.ThrowOnFailure(runningDocumentTable.FindAndLockDocument(0u, path, out docHierarchy, out itemId, out docData.a, out docCookie));
+            ErrorHandler.ThrowOnFailure(runningDocumentTable.FindAndLockDocument(0u, path, out docHierarchy, out itemId, out docData.Pointer, out docCookie));
             return docCookie;
         }
     }
@@ -73,7 +73,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
         {
             IVsHierarchy docHierarchy;
             uint itemId, docCookie;
-            if (ErrorHandler.Failed(runningDocumentTable.FindAndLockDocument(0u, path, out docHierarchy, out itemId, out docData.a, out docCookie)))
+            if (ErrorHandler.Failed(runningDocumentTable.FindAndLockDocument(0u, path, out docHierarchy, out itemId, out docData.Pointer, out docCookie)))
                 return null;
             return docCookie;
         }
@@ -92,12 +92,12 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
         {
             IVsHierarchy docHierarchy;
             uint itemId, docCookie;
-            ErrorHandler.ThrowOnFailure(runningDocumentTable.FindAndLockDocument(0u, document.a, out docHierarchy, out itemId, out docData.a, out docCookie));
+            ErrorHandler.ThrowOnFailure(runningDocumentTable.FindAndLockDocument(0u, document.a, out docHierarchy, out itemId, out docData.Pointer, out docCookie));
             // A document with no doc data yields null rather than an exception.
-            if (docData.a == IntPtr.Zero)
+            if (docData.Pointer == IntPtr.Zero)
                 return null;
 
-            object docDataObject = Marshal.GetObjectForIUnknown(docData.a);
+            object docDataObject = Marshal.GetObjectForIUnknown(docData.Pointer);
             IVsTextLines lines = docDataObject as IVsTextLines;
             if (lines == null)
                 (docDataObject as IVsTextBufferProvider)?.GetTextBuffer(out lines);
@@ -138,7 +138,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                 uint existingItemId, existingCookie;
                 // The lookup result is passed on as existing doc data, so an already loaded
                 // document is shown in the new editor instead of being loaded again.
-                ErrorHandler.ThrowOnFailure(runningDocumentTable.FindAndLockDocument(0u, document.a, out existingHierarchy, out existingItemId, out docData.a, out existingCookie));
+                ErrorHandler.ThrowOnFailure(runningDocumentTable.FindAndLockDocument(0u, document.a, out existingHierarchy, out existingItemId, out docData.Pointer, out existingCookie));
 
                 IVsWindowFrame frame;
                 string caption;
@@ -157,9 +157,9 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                 {
                     caption = Path.GetFileName(document.a);
                     if (options != null)
-                        ErrorHandler.ThrowOnFailure(openDocumentService.OpenSpecificEditor(options.Flags, document.a, ref options.EditorType, options.PhysicalView, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.a, oleServiceProvider, out frame));
+                        ErrorHandler.ThrowOnFailure(openDocumentService.OpenSpecificEditor(options.Flags, document.a, ref options.EditorType, options.PhysicalView, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
                     else
-                        ErrorHandler.ThrowOnFailure(openDocumentService.OpenStandardEditor((uint)__VSOSEFLAGS.OSE_ChooseBestStdEditor, document.a, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.a, oleServiceProvider, out frame));
+                        ErrorHandler.ThrowOnFailure(openDocumentService.OpenStandardEditor((uint)__VSOSEFLAGS.OSE_ChooseBestStdEditor, document.a, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
                 }
                 else
                 {
@@ -167,7 +167,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                     // than a standard editor.
                     Guid editorType = typeof(VisualGDB.Editors.RemoteSourceFileEditorFactory).GUID;
                     caption = FileEditorResolver.e(document.a);
-                    ErrorHandler.ThrowOnFailure(openDocumentService.OpenSpecificEditor(0u, document.a, ref editorType, null, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.a, oleServiceProvider, out frame));
+                    ErrorHandler.ThrowOnFailure(openDocumentService.OpenSpecificEditor(0u, document.a, ref editorType, null, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
                 }
 
                 if (frame != null)
@@ -252,7 +252,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                 string moniker;
                 IVsHierarchy docHierarchy;
                 uint itemId;
-                ErrorHandler.ThrowOnFailure(runningDocumentTable.GetDocumentInfo(docCookie, out flags, out readLocks, out editLocks, out moniker, out docHierarchy, out itemId, out docData.a));
+                ErrorHandler.ThrowOnFailure(runningDocumentTable.GetDocumentInfo(docCookie, out flags, out readLocks, out editLocks, out moniker, out docHierarchy, out itemId, out docData.Pointer));
                 // Reference comparison keeps documents owned by other hierarchies out of the map.
                 if ((object)docHierarchy == (object)hierarchy)
                     documents[docCookie] = new DocumentEntry(moniker, itemId, docCookie);
@@ -273,7 +273,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
             using (ComPointer hierarchyPointer = new ComPointer((object)hierarchy, typeof(IVsHierarchy)))
             {
                 // Same old and new path: only the owning item id changes, not the moniker.
-                ErrorHandler.ThrowOnFailure(runningDocumentTable.RenameDocument(entry.FilePath, entry.FilePath, hierarchyPointer.a, itemId));
+                ErrorHandler.ThrowOnFailure(runningDocumentTable.RenameDocument(entry.FilePath, entry.FilePath, hierarchyPointer.Pointer, itemId));
             }
         }
         entry.ItemId = itemId;
@@ -299,17 +299,17 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
             uint oldItemId, docCookie;
             // Files not open in the table are not renamed; only the language service hears about
             // them.
-            if (ErrorHandler.Succeeded(runningDocumentTable.FindAndLockDocument(0u, oldPath, out docHierarchy, out oldItemId, out docData.a, out docCookie)))
+            if (ErrorHandler.Succeeded(runningDocumentTable.FindAndLockDocument(0u, oldPath, out docHierarchy, out oldItemId, out docData.Pointer, out docCookie)))
             {
                 using (ComPointer hierarchyPointer = new ComPointer((object)hierarchy, typeof(IVsHierarchy)))
                 {
-                    runningDocumentTable.RenameDocument(oldPath, newPath, hierarchyPointer.a, itemId);
+                    runningDocumentTable.RenameDocument(oldPath, newPath, hierarchyPointer.Pointer, itemId);
                 }
                 // Replaces the entry because FilePath is readonly.
                 documents[docCookie] = new DocumentEntry(newPath, itemId, docCookie);
                 // Frame captions are not updated by the table rename, so every window showing this
                 // doc data is renamed by hand.
-                RenameWindowFrames(docData.a, Path.GetFileName(newPath));
+                RenameWindowFrames(docData.Pointer, Path.GetFileName(newPath));
             }
         }
     }
@@ -373,7 +373,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                 string moniker;
                 IVsHierarchy docHierarchy;
                 uint itemId;
-                if (ErrorHandler.Failed(runningDocumentTable.GetDocumentInfo(cookies[0], out flags, out readLocks, out editLocks, out moniker, out docHierarchy, out itemId, out docData.a)))
+                if (ErrorHandler.Failed(runningDocumentTable.GetDocumentInfo(cookies[0], out flags, out readLocks, out editLocks, out moniker, out docHierarchy, out itemId, out docData.Pointer)))
                     continue;
                 hr = runningDocumentTable.SaveDocuments(0u, docHierarchy, itemId, cookies[0]);
             }
@@ -386,7 +386,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
         {
             IVsHierarchy docHierarchy;
             uint itemId, docCookie;
-            if (ErrorHandler.Succeeded(runningDocumentTable.FindAndLockDocument(0u, path, out docHierarchy, out itemId, out docData.a, out docCookie)))
+            if (ErrorHandler.Succeeded(runningDocumentTable.FindAndLockDocument(0u, path, out docHierarchy, out itemId, out docData.Pointer, out docCookie)))
             {
                 // A document open under another hierarchy is left alone.
                 if ((object)docHierarchy != (object)projectHierarchy)
