@@ -39,7 +39,7 @@ internal partial class CodeSource
 	// Folding markers become hidden regions: hidden ones start collapsed, default ones are kept for CollapseRegions.
 	void ITextBuffer.AddRanges(List<LanguageServiceProviders.MarkerEntry> markers)
 	{
-		ApplyHiddenRegions(markers?.Select(m => new CommandSupport.HiddenRegionInfo { a = m.IsHidden, b = m.Span, c = m.Text, d = m.IsDefault }).ToList());
+		ApplyHiddenRegions(markers?.Select(m => new CommandSupport.HiddenRegionInfo { IsHidden = m.IsHidden, Span = m.Span, Banner = m.Text, IsDefault = m.IsDefault }).ToList());
 	}
 
 	// After a parse the view's braces are matched again at the caret.

@@ -497,7 +497,7 @@ internal partial class CodeSource : Source, EditableBuffer, IUniversalSmartTagBa
 				var methods = req.Scope.GetMethods(req.Line, req.Col, null) as MethodList;
 				if (methods != null && methods.GetCount() > 0)
 				{
-					m_method.Refresh(req.View, methods, methods.Position, TokenConverters.ToTextSpan(methods.Delimiters.b));
+					m_method.Refresh(req.View, methods, methods.Position, TokenConverters.ToTextSpan(methods.Delimiters.CallSpan));
 					return;
 				}
 				DismissCompletor();
@@ -812,9 +812,9 @@ internal partial class CodeSource : Source, EditableBuffer, IUniversalSmartTagBa
 			{
 				// State 0 means collapsed and 1 expanded, based on region.a. Regions flagged d are
 				// also kept for CollapseRegions. Clearing first drops marks from the earlier set.
-				regionSet.AddHiddenRegion(new NewHiddenRegion { dwBehavior = 0, dwState = region.a ? 0u : 1u, iType = 1, pszBanner = region.c, tsHiddenText = region.b, dwClient = (IntPtr)HiddenCookie });
-				if (region.d)
-					m_HiddenRegionsToCollapse.Add(region.b);
+				regionSet.AddHiddenRegion(new NewHiddenRegion { dwBehavior = 0, dwState = region.IsHidden ? 0u : 1u, iType = 1, pszBanner = region.Banner, tsHiddenText = region.Span, dwClient = (IntPtr)HiddenCookie });
+				if (region.IsDefault)
+					m_HiddenRegionsToCollapse.Add(region.Span);
 			}
 		}
 
@@ -973,9 +973,9 @@ internal partial class CodeSource : Source, EditableBuffer, IUniversalSmartTagBa
 				foreach (CommandSupport.HiddenRegionInfo region in regions)
 				{
 					this.ProcessHiddenRegions = true;
-					this.AddHiddenRegion(new NewHiddenRegion { dwBehavior = 0, dwState = region.a ? 0u : 1u, iType = 1, pszBanner = region.c, tsHiddenText = region.b, dwClient = (IntPtr)Owner.HiddenCookie });
-					if (region.d)
-						Owner.m_HiddenRegionsToCollapse?.Add(region.b);
+					this.AddHiddenRegion(new NewHiddenRegion { dwBehavior = 0, dwState = region.IsHidden ? 0u : 1u, iType = 1, pszBanner = region.Banner, tsHiddenText = region.Span, dwClient = (IntPtr)Owner.HiddenCookie });
+					if (region.IsDefault)
+						Owner.m_HiddenRegionsToCollapse?.Add(region.Span);
 				}
 			}
 			catch

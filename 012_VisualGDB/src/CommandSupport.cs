@@ -20,27 +20,27 @@ public class CommandSupport
 	}
 
 	/// <summary>
-	/// The brackets of a method tip: the opening one (a), the span of the call the tip is shown
-	/// for (b) and the closing one (c). A zero character means the editor's default bracket.
+	/// The brackets of a method tip: the opening one (OpenBracket), the span of the call the tip is shown
+	/// for (CallSpan) and the closing one (CloseBracket). A zero character means the editor's default bracket.
 	/// </summary>
 	public struct DelimiterSet
 	{
-		public char a;
-		public CommentSpanState b;
-		public char c;
+		public char OpenBracket;
+		public CommentSpanState CallSpan;
+		public char CloseBracket;
 	}
 
 	/// <summary>
-	/// A collapsible region of the file: whether it starts collapsed (a), the text it covers (b),
-	/// the banner shown while it is collapsed (c) and whether the editor must collapse it again
-	/// after it was added (d).
+	/// A collapsible region of the file: whether it starts collapsed (IsHidden), the text it covers (Span),
+	/// the banner shown while it is collapsed (Banner) and whether the editor must collapse it again
+	/// after it was added (IsDefault).
 	/// </summary>
 	public class HiddenRegionInfo
 	{
-		public bool a;
-		public Microsoft.VisualStudio.TextManager.Interop.TextSpan b;
-		public string c;
-		public bool d;
+		public bool IsHidden;
+		public Microsoft.VisualStudio.TextManager.Interop.TextSpan Span;
+		public string Banner;
+		public bool IsDefault;
 	}
 
 	/// <summary>The place a go-to request ends at: a file and the span in it. FilePath is null when nothing was found.</summary>

@@ -30,9 +30,9 @@ internal class MethodList : Methods
         {
             // A zero character means no custom bracket was configured, so the base class bracket
             // is used.
-            if (this.Delimiters.a != 0)
+            if (this.Delimiters.OpenBracket != 0)
             {
-                return new string(this.Delimiters.a, 1);
+                return new string(this.Delimiters.OpenBracket, 1);
             }
             return base.OpenBracket;
         }
@@ -43,9 +43,9 @@ internal class MethodList : Methods
         get
         {
             // Zero falls back to the base close bracket, as for the open bracket.
-            if (this.Delimiters.c != 0)
+            if (this.Delimiters.CloseBracket != 0)
             {
-                return new string(this.Delimiters.c, 1);
+                return new string(this.Delimiters.CloseBracket, 1);
             }
             return base.CloseBracket;
         }

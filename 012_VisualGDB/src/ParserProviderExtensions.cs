@@ -13,7 +13,7 @@ internal static class ParserProviderExtensions
 		return new CommandSupport
 		{
 			BraceMatches = parsed.SpanGroups?.Select(g => g.Select(r => new CommentSpanState { StartLine = r.StartLine, StartIndex = r.StartColumn, EndLine = r.EndLine, EndIndex = r.EndColumn }).ToArray()).ToList(),
-			RegionStructure = parsed.Markers?.Select(m => new CommandSupport.HiddenRegionInfo { a = m.IsHidden, b = m.Span, c = m.Text, d = m.IsDefault }).ToList(),
+			RegionStructure = parsed.Markers?.Select(m => new CommandSupport.HiddenRegionInfo { IsHidden = m.IsHidden, Span = m.Span, Banner = m.Text, IsDefault = m.IsDefault }).ToList(),
 			Declarations = parsed.Items?.Select(s => new ErrorItem { Text = s.Message, FileName = s.FilePath, Span = s.Span }).ToArray(),
 			MarkersOfInterest = parsed.Source as SpanHighlight,
 		};
