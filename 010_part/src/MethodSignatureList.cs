@@ -53,34 +53,34 @@ using System.Diagnostics.CodeAnalysis;
 
 		public override string GetName(int index)
 		{
-			return methodList[index].b;
+			return methodList[index].Name;
 		}
 
 		public override string GetDescription(int index)
 		{
-			return methodList[index].a;
+			return methodList[index].Description;
 		}
 
 		public override string GetType(int index)
 		{
-			return methodList[index].c;
+			return methodList[index].ReturnType;
 		}
 
 		public override void GetParameterInfo(int index, int iParam, out string pszName, out string pszDisplay, out string pszDescription)
 		{
 			// index and iParam are not range-checked here; callers must stay within GetCount and
 			// GetParameterCount.
-			MethodEntry.ParameterEntry p = methodList[index].e[iParam];
-			pszName = p.a;
-			pszDisplay = p.b;
-			pszDescription = p.c;
+			MethodEntry.ParameterEntry p = methodList[index].Parameters[iParam];
+			pszName = p.Name;
+			pszDisplay = p.Display;
+			pszDescription = p.Description;
 		}
 
 		public override int GetParameterCount(int index)
 		{
 			// A null parameter array counts as zero parameters.
-			if (methodList[index].e != null)
-				return methodList[index].e.Length;
+			if (methodList[index].Parameters != null)
+				return methodList[index].Parameters.Length;
 			else
 				return 0;
 		}

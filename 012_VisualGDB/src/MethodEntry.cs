@@ -1,21 +1,21 @@
 /// <summary>
-/// One overload shown in a method tip: its name (b), description (a), return type (c) and
-/// parameters (e).
+/// One overload shown in a method tip: its name (Name), description (Description), return type (ReturnType) and
+/// parameters (Parameters).
 /// </summary>
 public class MethodEntry
 {
 	/// <summary>
-	/// One parameter: its name (a), how it is shown (b) and its description (c).
+	/// One parameter: its name (Name), how it is shown (Display) and its description (Description).
 	/// </summary>
 	public class ParameterEntry
 	{
-		public string a;
-		public string b;
-		public string c;
+		public string Name;
+		public string Display;
+		public string Description;
 	}
 
-	public string a;
-	public string b;
-	public string c;
-	public ParameterEntry[] e;
+	public string Description;
+	public string Name;
+	public string ReturnType;
+	public ParameterEntry[] Parameters;
 }

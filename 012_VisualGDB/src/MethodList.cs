@@ -58,34 +58,34 @@ internal class MethodList : Methods
 
     public override string GetName(int index)
     {
-        return this.methods[index].b;
+        return this.methods[index].Name;
     }
 
     public override string GetDescription(int index)
     {
-        return this.methods[index].a;
+        return this.methods[index].Description;
     }
 
     public override string GetType(int index)
     {
-        return this.methods[index].c;
+        return this.methods[index].ReturnType;
     }
 
     public override void GetParameterInfo(int index, int parameter, out string name, out string display, out string description)
     {
-        MethodEntry.ParameterEntry parameterEntry = this.methods[index].e[parameter];
-        name = parameterEntry.a;
-        display = parameterEntry.b;
-        description = parameterEntry.c;
+        MethodEntry.ParameterEntry parameterEntry = this.methods[index].Parameters[parameter];
+        name = parameterEntry.Name;
+        display = parameterEntry.Display;
+        description = parameterEntry.Description;
     }
 
     public override int GetParameterCount(int index)
     {
         // A method whose parameter array is null reports zero parameters; GetParameterInfo indexes
         // the array directly and expects a valid index.
-        if (this.methods[index].e != null)
+        if (this.methods[index].Parameters != null)
         {
-            return this.methods[index].e.Length;
+            return this.methods[index].Parameters.Length;
         }
         return 0;
     }
