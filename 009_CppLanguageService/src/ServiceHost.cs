@@ -119,7 +119,7 @@ internal static class ServiceHost
 	/// <summary>The full path of the add-in's main assembly.</summary>
 	public static string GetPackagePath()
 	{
-		return ServiceLocator.n2();
+		return ServiceLocator.GetMainAssemblyPath();
 	}
 
 	/// <summary>The add-in's folder for user data (user copies of the tuning files are there).</summary>

@@ -38,10 +38,10 @@ public class ConfigurationResolver : IVcProjectResolver
     bool isNMakeTemplate = false;
     if(options != null)
     {
-      templatePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(ServiceLocator.n2()), string.Format("ProjectTemplates\\vs{0}.vcxproj", ServiceLocator.SettingsAccess.o_2()));
+      templatePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(ServiceLocator.GetMainAssemblyPath()), string.Format("ProjectTemplates\\vs{0}.vcxproj", ServiceLocator.SettingsAccess.o_2()));
     } else
     {
-      string candidate = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(ServiceLocator.n2()), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", ServiceLocator.SettingsAccess.o_2()));
+      string candidate = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(ServiceLocator.GetMainAssemblyPath()), string.Format("ProjectTemplates\\vs{0}-NMake.vcxproj", ServiceLocator.SettingsAccess.o_2()));
       if (System.IO.File.Exists(candidate))
       {
         templatePath = candidate;

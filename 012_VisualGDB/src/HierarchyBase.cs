@@ -144,7 +144,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 				continue;
 			try
 			{
-				string path = ServiceLocator.b2(doc.FilePath, false);
+				string path = ServiceLocator.GetPathKey(doc.FilePath, false);
 
 				if (m_PathToNode.TryGetValue(path, out var hs) && hs.Count > 0)
 					documentManager.UpdateItemId(doc, hs.First().id);
@@ -178,7 +178,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			m_IDToNode[node.id] = node;
 			string path = node.Item.g_2().DisplayName;
 			if (!string.IsNullOrEmpty(path))
-				m_PathToNode.GetOrInsertNew(ServiceLocator.b2(path, false)).Add(node);
+				m_PathToNode.GetOrInsertNew(ServiceLocator.GetPathKey(path, false)).Add(node);
 
 			node.Item.e_2(node);
 
@@ -236,7 +236,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			string path = node.Item.g_2().DisplayName;
 			if (!String.IsNullOrEmpty(path))
 			{
-				path = ServiceLocator.b2(path, false);
+				path = ServiceLocator.GetPathKey(path, false);
 				var entry = m_PathToNode.GetOrDefault(path);
 				entry?.Remove(node);
 				if (entry?.Count == 0)
@@ -857,7 +857,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 
 	protected void ExpandAndStartRename(DocumentLocator path, bool select)
 	{
-		if (m_PathToNode.TryGetValue(ServiceLocator.b2(path.DisplayName, false), out var nodes) && nodes.Count > 0)
+		if (m_PathToNode.TryGetValue(ServiceLocator.GetPathKey(path.DisplayName, false), out var nodes) && nodes.Count > 0)
 		{
 			IVsUIHierarchyWindow uiHierarchyWindow = VsShellUtilities.GetUIHierarchyWindow(package,
 			new Guid("3AE79031-E1BC-11D0-8F78-00A0C9110057"));

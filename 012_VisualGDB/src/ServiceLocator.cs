@@ -112,7 +112,7 @@ internal static class ServiceLocator
 	/// parameters and the project information of a launch): every concrete class of the add-in's
 	/// assembly derived from those field types, found once and kept.
 	/// </summary>
-	public static Type[] n()
+	public static Type[] GetLaunchOptionTypes()
 	{
 		if (_LaunchOptionTypes == null)
 		{
@@ -145,7 +145,7 @@ internal static class ServiceLocator
 	}
 
 	/// <summary>Full path of the add-in's main assembly; its folder holds the project templates.</summary>
-	public static string n2()
+	public static string GetMainAssemblyPath()
 	{
 		return typeof(ServiceLocator).Assembly.Location;
 	}
@@ -155,7 +155,7 @@ internal static class ServiceLocator
 	/// separator, lowercased unless caseSensitive is set. URLs and other non-rooted paths only get
 	/// their separators unified.
 	/// </summary>
-	public static string b2(string path, bool caseSensitive)
+	public static string GetPathKey(string path, bool caseSensitive)
 	{
 		if (string.IsNullOrEmpty(path))
 			return path;
@@ -266,7 +266,7 @@ internal static class ServiceLocator
 	/// The configuration block shared with the test host process of the given ID, or null when it
 	/// cannot be opened.
 	/// </summary>
-	public static ProcessHostChannel l1(int processId)
+	public static ProcessHostChannel OpenTestHostChannel(int processId)
 	{
 		try
 		{
@@ -315,7 +315,7 @@ internal static class ServiceLocator
 	}
 
 	/// <summary>
-	/// Queues work for the end of the package's initialization round (see y1); once that round is
+	/// Queues work for the end of the package's initialization round (see RunInitializationRoundTasks); once that round is
 	/// over, the work is posted to the main thread right away.
 	/// </summary>
 	public static void ScheduleMainThreadInitializationRoundTask(Action action)
@@ -332,7 +332,7 @@ internal static class ServiceLocator
 	}
 
 	/// <summary>Ends the initialization round: the queued tasks run now, in the order they were queued.</summary>
-	public static void y1()
+	public static void RunInitializationRoundTasks()
 	{
 		List<Action> tasks;
 		lock (_InitLock)
@@ -421,7 +421,7 @@ internal static class ServiceLocator
 	}
 
 	/// <summary>Writes debugger output to the diagnostic log.</summary>
-	public static void f(string text)
+	public static void LogDebuggerOutput(string text)
 	{
 		Diagnostics2.DebugLog.b(text?.TrimEnd('\r', '\n'));
 	}

@@ -176,7 +176,7 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 		// channel immediately; if no channel is found for the PID, nothing is sent.
 		if (synchronous)
 		{
-			m_TestHost = ServiceLocator.l1(testHostProcess.Id);
+			m_TestHost = ServiceLocator.OpenTestHostChannel(testHostProcess.Id);
 			m_TestHost?.e(0, System.Text.Encoding.ASCII.GetBytes(exe + "\0"), 0, -1);
 		}
 	}

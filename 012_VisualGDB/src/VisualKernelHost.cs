@@ -154,7 +154,7 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 					this.pendingInitActions.Clear();
 					this.addIn.f3();
 					this.package.CommandManager.RefreshStartupProject();
-					ServiceLocator.y1();
+					ServiceLocator.RunInitializationRoundTasks();
 					this.Lifetime.x();
 				}
 			} catch (System.Exception ex) {

@@ -293,7 +293,7 @@ namespace VisualGDB
         {
             try
             {
-                ServiceLocator.f("Creating pending breakpoint...\r\n");
+                ServiceLocator.LogDebuggerOutput("Creating pending breakpoint...\r\n");
 
                 BP_REQUEST_INFO[] bpRequestInfo = new BP_REQUEST_INFO[1];
                 ppPendingBP = null;
@@ -447,7 +447,7 @@ namespace VisualGDB
             {
                 // Any other launch requires XML options. A parse failure is reported and returns
                 // E_FAIL with no process.
-                var options = XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(pszOptions, ServiceLocator.n());
+                var options = XmlTools.LoadObjectFromString<GDBSessionLaunchOptions>(pszOptions, ServiceLocator.GetLaunchOptionTypes());
                 ppProcess = new LaunchDebugProgram(xportXch, options);
                 return VSConstants.S_OK;
             }
