@@ -78,7 +78,7 @@ internal partial class AddInController : IDisposable
 	/// Second part of the setup: creates the tool window hosts, which register their activation
 	/// reasons with the activation mapper.
 	/// </summary>
-	internal void f3()
+	internal void CreateToolWindowHosts()
 	{
 		gdbSessionWindow = AddWindow(new ToolWindowHost2<GDBSessionToolControl, GDBSessionToolWindow, GDBSessionActivationReason>(toolWindowHost, Package));
 		liveWatchWindow = AddWindow(new ToolWindowHost2<LiveWatchToolControl, LiveWatchToolWindow, LiveWatchActivationReason>(toolWindowHost, Package));

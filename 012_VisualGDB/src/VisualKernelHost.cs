@@ -152,7 +152,7 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 						}
 					}
 					this.pendingInitActions.Clear();
-					this.addIn.f3();
+					this.addIn.CreateToolWindowHosts();
 					this.package.CommandManager.RefreshStartupProject();
 					ServiceLocator.RunInitializationRoundTasks();
 					this.Lifetime.x();
