@@ -65,7 +65,7 @@ internal static class AddressParser
 	}
 
 	/// <summary>Joins the non-empty parts with the separator (for instance directories of a search path).</summary>
-	public static string w(string separator, IEnumerable<string> parts)
+	public static string JoinNonEmpty(string separator, IEnumerable<string> parts)
 	{
 		return string.Join(separator, (parts ?? Enumerable.Empty<string>()).Where(p => !string.IsNullOrEmpty(p)));
 	}

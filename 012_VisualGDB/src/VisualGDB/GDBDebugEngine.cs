@@ -731,7 +731,7 @@ namespace VisualGDB
                             {
                                 // The new path is joined onto LdLibraryPath with ':'. The user
                                 // must restart, so the generic failure dialog is skipped.
-                                remoteDebug.LdLibraryPath = AddressParser.w(":", new[] { remoteDebug.LdLibraryPath, wnd.AddedPath });
+                                remoteDebug.LdLibraryPath = AddressParser.JoinNonEmpty(":", new[] { remoteDebug.LdLibraryPath, wnd.AddedPath });
                                 projectSettings.SaveOrThrow();
                                 ErrorReporter2.d1("Settings updated. Please start debugging again.");
                                 return;
