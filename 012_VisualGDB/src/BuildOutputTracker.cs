@@ -39,7 +39,7 @@ internal class BuildOutputTracker
 	}
 
 	/// <summary>The open output of the request, or null when none is open.</summary>
-	public ServiceItem e(BuildLogRequest request)
+	public ServiceItem FindOutput(BuildLogRequest request)
 	{
 		lock (_Lock)
 			return _Outputs.TryGetValue(KeyOf(request), out var output) ? output : null;

@@ -247,7 +247,7 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 		this.Lifetime?.Dispose();
 	}
 	public ServiceItem ResolveCommand(BuildLogRequest key) {
-		return this.addIn?.solutionEvents.e(key);
+		return this.addIn?.solutionEvents.FindOutput(key);
 	}
 	public CommandRegistry Registry {
 		get {
