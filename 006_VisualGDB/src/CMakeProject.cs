@@ -1321,15 +1321,15 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 				{
 					using (session = new DebugTarget(ProjectSettings2, HostHelpers.AppServices.HostConnectionFactory, options, null, true))
 					{
-						var sessionState = session.q;
+						var sessionState = session.StandaloneState;
 						var handler = new BackgroundSessionHandler();
 						sessionState.i = handler;
-						session.x(handler);
+						session.RunStandalone(handler);
 					}
 				}
 				catch (Exception ex)
 				{
-					var failedSessionState = session?.q;
+					var failedSessionState = session?.StandaloneState;
 					HostHelpers.TryBeginInvoke(() =>
 					{
 						Logger.LogException(ex);

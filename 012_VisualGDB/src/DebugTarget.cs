@@ -32,18 +32,18 @@ internal class DebugTarget : ProjectContext4
 	/// </summary>
 	public bool IsInspectionSession => LaunchOptions != null && (LaunchOptions.EmbeddedAttach || LaunchOptions.DebuggedDumpFile != null || LaunchOptions.HighLevelParameters != null);
 
-	/// <summary>What the session run by x() has done so far (its handler and log).</summary>
-	public readonly BackgroundSessionState q = new BackgroundSessionState();
+	/// <summary>What the session run by RunStandalone() has done so far (its handler and log).</summary>
+	public readonly BackgroundSessionState StandaloneState = new BackgroundSessionState();
 
 	/// <summary>
 	/// Runs the launch's gdb session here, outside the IDE debugger, and returns once the program
-	/// exits or gdb ends; the handler follows the session and logs into q.
+	/// exits or gdb ends; the handler follows the session and logs into StandaloneState.
 	/// </summary>
-	public void x(BackgroundSessionHandler handler)
+	public void RunStandalone(BackgroundSessionHandler handler)
 	{
 		using (var session = new GdbSessionAdapter(LaunchOptions, ProjectSettings2))
 		{
-			handler.Attach(session, q);
+			handler.Attach(session, StandaloneState);
 			session.Start();
 			handler.WaitForEnd();
 		}

@@ -265,7 +265,7 @@ namespace VisualGDB
             if (ex is ToolStartupException displayedException)
                 DetailedErrorWindow.Run(displayedException);
             else if (!(ex is OperationCanceledException))
-                ServiceLocator.s(new DebuggingFailedWindow(ex, (session as GdbDebugSession)?.Target?.q));
+                ServiceLocator.s(new DebuggingFailedWindow(ex, (session as GdbDebugSession)?.Target?.StandaloneState));
 
             EndDebuggingSession(true, TerminationKind.Terminate, true);
         }
@@ -524,7 +524,7 @@ namespace VisualGDB
                 }
                 else
                 {
-                    var sessionLog = (session as GdbDebugSession)?.Target?.q;
+                    var sessionLog = (session as GdbDebugSession)?.Target?.StandaloneState;
                     var diagnostics = new DiagnosticsInfo("Failed to start GDB session", "GDB has reported the following error:", ex.Message, "(gdb begin)", sessionLog?.GetLogLines() ?? new string[0], "http://support.example/KB/startdiag.php", new string[0]);
                     ((DialogBase)diagnostics).d();
                     return false;
@@ -678,7 +678,7 @@ namespace VisualGDB
                         // This is set before the dialog is queued, so later calls for the same
                         // engine do not queue a second warning.
                         sessionNotInitialized = true;
-                        var launchConfig = target?.q;
+                        var launchConfig = target?.StandaloneState;
                         var hostSettings = target?.DefaultRemoteHost;
                         var projectSettings = ((ProjectInfo2)target)?.ProjectSettings2;
                         ServiceLocator.u1(new Action(() => ShowWarningWindow(launchConfig, hostSettings, projectSettings, gdbCrashed)), false);
