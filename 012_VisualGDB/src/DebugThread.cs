@@ -62,7 +62,7 @@ internal class DebugThread : ComHelperBase, IDebugThread2
 	private object _ExtractedThreadInfo;
 
 	/// <summary>Marks the reported information as out of date, so the next query refreshes it.</summary>
-	public void v()
+	public void MarkInfoStale()
 	{
 		_InfoStale = true;
 	}

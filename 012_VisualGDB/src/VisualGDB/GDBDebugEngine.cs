@@ -886,7 +886,7 @@ namespace VisualGDB
                 {
                     // v() is called on each thread that is deferred, before it joins the pending
                     // set.
-                    thread.v();
+                    thread.MarkInfoStale();
                     lock (pendingThreads)
                     {
                         pendingThreads.Add(thread);
