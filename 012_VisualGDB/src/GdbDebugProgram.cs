@@ -15,14 +15,14 @@ internal class GdbDebugProgram : GdbProcessBase
 {
     internal int m_ID;
     /// <summary>
-    /// The program's resume-on-stop flag: while b is set, the engine takes the next stop of the
-    /// program silently (clearing b) and resumes it instead of reporting a break.
+    /// The program's resume-on-stop flag: while Pending is set, the engine takes the next stop of the
+    /// program silently (clearing Pending) and resumes it instead of reporting a break.
     /// </summary>
-    internal readonly ResumeOnStop q = new ResumeOnStop();
+    internal readonly ResumeOnStop ResumeOnNextStop = new ResumeOnStop();
 
     internal class ResumeOnStop
     {
-        public volatile bool b;
+        public volatile bool Pending;
     }
 
     private GDBDebugEngine m_EngineToAttachTo;

@@ -1163,9 +1163,9 @@ namespace VisualGDB
                 // If the q flag was set, this stop is consumed silently: the flag is cleared, and
                 // the session is resumed on a new thread instead of reporting a break. A failed
                 // resume is reported as an exception event.
-                if (process != null && process.q?.b == true)
+                if (process != null && process.ResumeOnNextStop?.Pending == true)
                 {
-                    process.q.b = false;
+                    process.ResumeOnNextStop.Pending = false;
                     new Thread(() =>
                     {
                         try
