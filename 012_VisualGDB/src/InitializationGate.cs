@@ -2,16 +2,16 @@ using System;
 using System.Threading;
 
 /// <summary>
-/// Lets exactly one caller at a time run an initialization: b() hands out a token whose b is true
+/// Lets exactly one caller at a time run an initialization: TryEnter() hands out a token whose Entered is true
 /// only for the caller that entered; a caller that comes in while another holds the gate (for
-/// example re-entrantly from the initialization itself) gets a token with b false. Disposing the
+/// example re-entrantly from the initialization itself) gets a token with Entered false. Disposing the
 /// entered token opens the gate again.
 /// </summary>
 internal class InitializationGate
 {
 	private int _Busy;
 
-	public InitializationToken b()
+	public InitializationToken TryEnter()
 	{
 		bool entered = Interlocked.CompareExchange(ref _Busy, 1, 0) == 0;
 		return new InitializationToken(this, entered);
@@ -22,18 +22,18 @@ internal class InitializationGate
 		private InitializationGate _Owner;
 
 		/// <summary>True when this token holds the gate.</summary>
-		public readonly bool b;
+		public readonly bool Entered;
 
 		internal InitializationToken(InitializationGate owner, bool entered)
 		{
 			_Owner = owner;
-			b = entered;
+			Entered = entered;
 		}
 
 		public void Dispose()
 		{
 			var owner = Interlocked.Exchange(ref _Owner, null);
-			if (owner != null && b)
+			if (owner != null && Entered)
 				Interlocked.Exchange(ref owner._Busy, 0);
 		}
 	}

@@ -121,8 +121,8 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 				}
 				// Only a call that gets a token with b set may build the controller; any other
 				// call returns null instead of building it twice.
-				using (InitializationGate.InitializationToken token = this.initializationGate.b()) {
-					if (!(token.b)) {
+				using (InitializationGate.InitializationToken token = this.initializationGate.TryEnter()) {
+					if (!(token.Entered)) {
 						return null;
 					}
 					Microsoft.Win32.RegistryKey registryKey = ServiceLocator.b1(true);
