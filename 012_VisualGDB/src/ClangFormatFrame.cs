@@ -91,7 +91,7 @@ internal class ClangFormatFrame : DocumentPane, IVsTextLinesEvents, ClangFormatE
                         {
                             // Inserting at the end of line x.Line places the new text after the
                             // original content of that line.
-                            LineEndings.ReplaceLines(_TextLines, new SourceCoordinates(x.Line, oldLines[x.Line].Length), new SourceCoordinates(x.Line, oldLines[x.Line].Length), LineEndings.f(_TextLines, x.Line) + leadingSpace + x.Text);
+                            LineEndings.ReplaceLines(_TextLines, new SourceCoordinates(x.Line, oldLines[x.Line].Length), new SourceCoordinates(x.Line, oldLines[x.Line].Length), LineEndings.GetLineEnding(_TextLines, x.Line) + leadingSpace + x.Text);
                             break;
                         }
                 }

@@ -658,7 +658,7 @@ internal partial class CodeSource : Source, EditableBuffer, IUniversalSmartTagBa
 					if (lineCount == 0)
 						continue;
 
-					string newLine = LineEndings.f(buffer, lineCount - 1);
+					string newLine = LineEndings.GetLineEnding(buffer, lineCount - 1);
 					int lastLineLength;
 					ErrorHandler.ThrowOnFailure(buffer.GetLengthOfLine(lineCount - 1, out lastLineLength));
 					editSpan.iStartLine = lineCount - 1;

@@ -68,7 +68,7 @@ internal static class LineEndings
 	}
 
 	/// <summary>The line ending to use after the given line: the one of that line or of the one before it, "\r\n" when the buffer has none.</summary>
-	public static string f(IVsTextLines buffer, int line)
+	public static string GetLineEnding(IVsTextLines buffer, int line)
 	{
 		return Detect(buffer, line) ?? Detect(buffer, line - 1) ?? "\r\n";
 	}
@@ -103,7 +103,7 @@ internal static class LineEndings
 		if (newLines == null || newLines.Length == 0)
 			return;
 		Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(buffer.GetLineCount(out int count));
-		string ending = lineEnding ?? f(buffer, Math.Max(0, Math.Min(lineIndex, count - 1)));
+		string ending = lineEnding ?? GetLineEnding(buffer, Math.Max(0, Math.Min(lineIndex, count - 1)));
 		if (lineIndex >= count)
 		{
 			// After the last line: the new lines start with a line ending instead of ending with one.

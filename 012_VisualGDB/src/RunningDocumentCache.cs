@@ -326,7 +326,7 @@ internal class RunningDocumentCache : IVsRunningDocTableEvents
 				if (!version.IsValid)
 					return;
 				if (lineEnding == null)
-					lineEnding = LineEndings.f(textBuffer, 0);
+					lineEnding = LineEndings.GetLineEnding(textBuffer, 0);
 				ReplaceRange(WholeText, stateEndsWithLineBreak ? text.Lines.AppendSlow("").ToArray() : text.Lines);
 				stateChangeCount = changeCount;
 			};
@@ -389,7 +389,7 @@ internal class RunningDocumentCache : IVsRunningDocTableEvents
 			// The line ending is detected once, on first use, and then reused for every later edit
 			// of this buffer.
 			if (lineEnding == null)
-				lineEnding = LineEndings.f(textBuffer, range.Start.Line);
+				lineEnding = LineEndings.GetLineEnding(textBuffer, range.Start.Line);
 			string text = String.Join(lineEnding, lines);
 			// ReplaceLines takes a BSTR pointer, which must be freed even when the call fails.
 			var blah = Marshal.StringToBSTR(text);
