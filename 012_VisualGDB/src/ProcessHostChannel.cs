@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// The configuration block shared with a test host process (the mapping named after its process
 /// ID, see HostHelpers.CreateTestHostMapping): the package writes the test executable's path into
-/// it, and clears it when it detaches. i is the size of the block; e writes bytes into it.
+/// it, and clears it when it detaches. Size is the size of the block; Write writes bytes into it.
 /// </summary>
 internal class ProcessHostChannel : IDisposable
 {
@@ -16,13 +16,13 @@ internal class ProcessHostChannel : IDisposable
 	}
 
 	/// <summary>The size of the shared block in bytes (0 once the channel is closed).</summary>
-	public int i => _Block?.Size ?? 0;
+	public int Size => _Block?.Size ?? 0;
 
 	/// <summary>
 	/// Writes count bytes of data, starting at data[start], at offset in the block; a negative count
 	/// writes the rest of data. Data that does not fit in the block throws.
 	/// </summary>
-	public void e(int offset, byte[] data, int start, int count)
+	public void Write(int offset, byte[] data, int start, int count)
 	{
 		var block = _Block ?? throw new ObjectDisposedException(nameof(ProcessHostChannel));
 		if (data == null)

@@ -177,7 +177,7 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 		if (synchronous)
 		{
 			m_TestHost = ServiceLocator.OpenTestHostChannel(testHostProcess.Id);
-			m_TestHost?.e(0, System.Text.Encoding.ASCII.GetBytes(exe + "\0"), 0, -1);
+			m_TestHost?.Write(0, System.Text.Encoding.ASCII.GetBytes(exe + "\0"), 0, -1);
 		}
 	}
 
@@ -194,7 +194,7 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 		{
 			// Writes a zero-filled block sized by the channel before disposing it; failures are
 			// ignored so Detach still reaches base.Detach.
-			m_TestHost?.e(0, new byte[m_TestHost?.i ?? 0], 0, -1);
+			m_TestHost?.Write(0, new byte[m_TestHost?.Size ?? 0], 0, -1);
 		}
 		catch
 		{
