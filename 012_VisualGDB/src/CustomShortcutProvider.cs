@@ -52,7 +52,7 @@ internal class CustomShortcutProvider
                 info = context.GetProjectContext(false);
                 // A missing context info or shortcut list counts as zero shortcuts, and that
                 // project is skipped.
-                shortcutCount = (info?.r?.g()).GetValueOrDefault();
+                shortcutCount = (info?.CustomShortcuts?.GetCount()).GetValueOrDefault();
             }
             catch (Exception ex)
             {
@@ -145,7 +145,7 @@ internal class CustomShortcutProvider
             this.index = index;
             // The name is captured once so the shortcut can be found again after the list is
             // reordered.
-            name = contextInfo.r.c(index);
+            name = contextInfo.CustomShortcuts.GetName(index);
             this.contextInfo = contextInfo;
         }
 
@@ -157,13 +157,13 @@ internal class CustomShortcutProvider
         /// </summary>
         public bool TryResolveShortcut(ProjectContextInfo info, out string error)
         {
-            string currentName = info.r.c(index);
+            string currentName = info.CustomShortcuts.GetName(index);
             if (currentName != name)
             {
                 int foundIndex = -1;
-                for (int count = info.r.g(), i = 0; i < count; i++)
+                for (int count = info.CustomShortcuts.GetCount(), i = 0; i < count; i++)
                 {
-                    if (info.r.c(i) == name)
+                    if (info.CustomShortcuts.GetName(i) == name)
                     {
                         if (foundIndex >= 0)
                         {
@@ -200,7 +200,7 @@ internal class CustomShortcutProvider
             if (!TryResolveShortcut(info, out error))
                 throw new Exception(error);
 
-            info.r.h(index);
+            info.CustomShortcuts.Run(index);
         }
 
         public bool IsEnabled

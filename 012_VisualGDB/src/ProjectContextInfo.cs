@@ -23,7 +23,7 @@ internal partial class ProjectContextInfo : ProjectContext3
 		List<VisualGDBProjectHelpers.NamedCustomActionList> Shortcuts => _Owner.ProjectSettings2?.CustomShortcuts?.Shortcuts;
 
 		/// <summary>The name of the shortcut at the index; null when there is no such shortcut.</summary>
-		public string c(int index)
+		public string GetName(int index)
 		{
 			var list = Shortcuts;
 			if (list == null || index < 0 || index >= list.Count)
@@ -32,13 +32,13 @@ internal partial class ProjectContextInfo : ProjectContext3
 		}
 
 		/// <summary>How many shortcuts the project defines.</summary>
-		public int g()
+		public int GetCount()
 		{
 			return Shortcuts?.Count ?? 0;
 		}
 
 		/// <summary>Runs the actions of the shortcut at the index.</summary>
-		public void h(int index)
+		public void Run(int index)
 		{
 			var list = Shortcuts;
 			if (list == null || index < 0 || index >= list.Count)
@@ -54,5 +54,5 @@ internal partial class ProjectContextInfo : ProjectContext3
 	{
 	}
 
-	public ShortcutList r => _Shortcuts ?? (_Shortcuts = new ShortcutList(this));
+	public ShortcutList CustomShortcuts => _Shortcuts ?? (_Shortcuts = new ShortcutList(this));
 }
