@@ -42,7 +42,7 @@ internal class ResourceScope : IDisposable
 	}
 
 	/// <summary>Activates the scope (the add-in is fully initialized); a disposed scope cannot be activated again.</summary>
-	public void x()
+	public void Activate()
 	{
 		if (_Disposed)
 			throw new ObjectDisposedException(nameof(ResourceScope));

@@ -155,7 +155,7 @@ internal partial class VisualKernelHost : AddInBase, System.IDisposable {
 					this.addIn.CreateToolWindowHosts();
 					this.package.CommandManager.RefreshStartupProject();
 					ServiceLocator.RunInitializationRoundTasks();
-					this.Lifetime.x();
+					this.Lifetime.Activate();
 				}
 			} catch (System.Exception ex) {
 				this.addIn = null;
