@@ -265,7 +265,7 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 		public TestHostCallbacks(string unixPath)
 		{
 			m_DetailsParsed = new System.Threading.ManualResetEvent(false);
-			m_Pipe = new TestHostPipe(unixPath, new TestHostPipe.ReadHandler(OnDataReceived), false) { d = false };
+			m_Pipe = new TestHostPipe(unixPath, new TestHostPipe.ReadHandler(OnDataReceived), false) { AcceptFurtherConnections = false };
 		}
 
 		void ReadTestHostDetails(ByteReader reader)

@@ -5,7 +5,7 @@ using System.Threading;
 
 /// <summary>
 /// The pipe a test host connects to: it is created under the given path, waits for the host on a
-/// background thread and hands each connection's data to the read handler. With d set it waits for
+/// background thread and hands each connection's data to the read handler. With AcceptFurtherConnections set it waits for
 /// the next connection after one ends; otherwise it serves one connection.
 /// </summary>
 public class TestHostPipe : IDisposable
@@ -13,7 +13,7 @@ public class TestHostPipe : IDisposable
 	public delegate void ReadHandler(ByteReader reader);
 
 	/// <summary>Accept further connections after the first one ends.</summary>
-	public bool d = true;
+	public bool AcceptFurtherConnections = true;
 
 	private readonly string _PipeName;
 	private readonly ReadHandler _Handler;
@@ -59,7 +59,7 @@ public class TestHostPipe : IDisposable
 			else
 				ThreadPool.QueueUserWorkItem(s => Serve((NamedPipeServerStream)s), server);
 
-			if (!d)
+			if (!AcceptFurtherConnections)
 				return;
 		}
 	}
