@@ -244,7 +244,7 @@ internal partial class TestHostSession : GdbDebugProgram, ITestHostSession
 		if (provider == null)
 			throw new Exception("The test host process did not send the test run details");
 
-		var launchOptions = new GdbLaunchOptions(provider.l) { MainSettingsFile = new ProjectSettingsFileInfo(provider.f) };
+		var launchOptions = new GdbLaunchOptions(provider.ProjectInfo) { MainSettingsFile = new ProjectSettingsFileInfo(provider.SettingsFile) };
 		launchOptions.b = provider;
 		return new GdbDebugSession(launchOptions, DebugSession.GetProjectSettings(launchOptions));
 	}

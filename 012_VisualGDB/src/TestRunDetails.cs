@@ -4,23 +4,23 @@ using System.Reflection;
 using VisualGDB.Backend.Subsystems;
 
 /// <summary>
-/// What a test host reported about the test run it was started for: the project settings file (f)
-/// on the first line, then "Name=Value" lines with the IDE-level project information (l), and the
+/// What a test host reported about the test run it was started for: the project settings file (SettingsFile)
+/// on the first line, then "Name=Value" lines with the IDE-level project information (ProjectInfo), and the
 /// reader of the channel the host keeps talking on.
 /// </summary>
 public class TestRunDetails
 {
 	public readonly ByteReader Reader;
-	public readonly string f;
+	public readonly string SettingsFile;
 	public readonly string[] Arguments;
-	public readonly IDELevelProjectInfoForDebugging l;
+	public readonly IDELevelProjectInfoForDebugging ProjectInfo;
 
 	public TestRunDetails(ByteReader reader, string settingsFile, string[] arguments)
 	{
 		Reader = reader;
-		f = settingsFile;
+		SettingsFile = settingsFile;
 		Arguments = arguments ?? new string[0];
-		l = ParseProjectInfo(Arguments);
+		ProjectInfo = ParseProjectInfo(Arguments);
 	}
 
 	/// <summary>
