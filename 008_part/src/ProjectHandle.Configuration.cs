@@ -211,7 +211,7 @@ partial class ProjectHandle
 	/// <summary>The project's VisualGDB settings; with load they are read in at once.</summary>
 	public IProjectSettingsHolder GetOptions(bool load = true)
 	{
-		return new SettingsHolder(s(true), load);
+		return new SettingsHolder(OpenSettings(true), load);
 	}
 
 	public bool IsDirty()

@@ -44,7 +44,7 @@ partial class ProjectHandle : IProjectConfiguration
     /// The project's VisualGDB settings (the settings file of its active configuration); a writable
     /// handle saves them when disposed.
     /// </summary>
-    public ProjectSettingsHandle s(bool writable)
+    public ProjectSettingsHandle OpenSettings(bool writable)
     {
         LaunchSettings launch = ProjectSettingsLocator.GetLaunchSettings(GetDteProject(), true);
         return new ProjectSettingsHandle(LaunchSettings.GetSettingsFileInfo(launch), writable);
@@ -56,7 +56,7 @@ partial class ProjectHandle : IProjectConfiguration
     }
     public ProjectSettingsHandle GetAccessor(bool writable)
     {
-        return s(writable);
+        return OpenSettings(writable);
     }
     EnvDTE.DTE _DTE;
     string _projectUniqueName;

@@ -517,7 +517,7 @@ class IgnoreWarningSmartTag : IStaticSmartTag
 				if (project == null)
 					throw new Exception("Could not find " + m_Source.ProjectPath);
 
-				using (ProjectSettingsHandle projInfo = project.s(true))
+				using (ProjectSettingsHandle projInfo = project.OpenSettings(true))
 				{
 					VisualGDB.JalsaVioSettings jalsaVio = projInfo.b_2().JalsaVio;
 
