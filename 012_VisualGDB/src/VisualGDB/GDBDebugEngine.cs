@@ -508,7 +508,7 @@ namespace VisualGDB
                 session.b1_2();
                 return true;
             }
-            catch (NavigationOptions.l2)
+            catch (NavigationOptions.SessionStartCancelledException)
             {
                 throw;
             }
