@@ -12,7 +12,7 @@ internal static class FileEditorResolver
 	public static string GetFileName(string path) => MeldeTia.Tools.PathUtils.GetFileName(path);
 
 	/// <summary>The name to show for a document: its file name.</summary>
-	public static string e(string path)
+	public static string GetDisplayName(string path)
 	{
 		return GetFileName(path);
 	}

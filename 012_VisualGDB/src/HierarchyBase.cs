@@ -666,10 +666,10 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		{
 			case __VSHPROPID.VSHPROPID_Name:
 			case __VSHPROPID.VSHPROPID_SaveName:
-				return FileEditorResolver.e(location.DisplayName?.Replace('\\', '/'));
+				return FileEditorResolver.GetDisplayName(location.DisplayName?.Replace('\\', '/'));
 			case __VSHPROPID.VSHPROPID_Caption:
 				if (m_ItemName == null)
-					return FileEditorResolver.e(location.DisplayName?.Replace('\\', '/'));
+					return FileEditorResolver.GetDisplayName(location.DisplayName?.Replace('\\', '/'));
 				return m_ItemName;
 		}
 		return null;

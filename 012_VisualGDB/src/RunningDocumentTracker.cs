@@ -166,7 +166,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                     // Non-local documents always go to the remote source editor factory rather
                     // than a standard editor.
                     Guid editorType = typeof(VisualGDB.Editors.RemoteSourceFileEditorFactory).GUID;
-                    caption = FileEditorResolver.e(document.a);
+                    caption = FileEditorResolver.GetDisplayName(document.a);
                     ErrorHandler.ThrowOnFailure(openDocumentService.OpenSpecificEditor(0u, document.a, ref editorType, null, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
                 }
 
@@ -174,7 +174,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                 {
                     if (document.d == DocumentKind.Remote)
                     {
-                        string fileName = FileEditorResolver.e(document.a);
+                        string fileName = FileEditorResolver.GetDisplayName(document.a);
                         Guid? languageService = null;
                         // Remote .ino files get the C++ language service explicitly, since other
                         // remote files are left with whatever the editor chose.
