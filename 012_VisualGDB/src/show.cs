@@ -22,7 +22,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 	private ConfigProvider.IConfigSource configSource;
 
-	private ProjectHierarchy a;
+	private ProjectHierarchy project;
 
 	private CallbackRegistry<Microsoft.VisualStudio.Shell.Interop.IVsCfgProviderEvents> providerEvents;
 
@@ -32,7 +32,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		// so the next call rebuilds it from the configuration manager.
 		if (configs == null)
 		{
-			System.Collections.Generic.IEnumerable<BuildConfiguration> allConfigs = this.a.ItemInfo.k2_2().c_4();
+			System.Collections.Generic.IEnumerable<BuildConfiguration> allConfigs = this.project.ItemInfo.k2_2().c_4();
 			System.Func<BuildConfiguration, ConfigProvider.ProjectConfig> factory = new System.Func<BuildConfiguration, ConfigProvider.ProjectConfig>(CreateConfig);
 			configs = System.Linq.Enumerable.ToArray<ConfigProvider.ProjectConfig>(System.Linq.Enumerable.Select<BuildConfiguration, ConfigProvider.ProjectConfig>(allConfigs, factory));
 		}
@@ -43,9 +43,9 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 	public ConfigProvider(ProjectHierarchy project, ConfigProvider.IConfigSource source)
 	{
 		this.providerEvents = new CallbackRegistry<Microsoft.VisualStudio.Shell.Interop.IVsCfgProviderEvents>();
-		this.a = project;
+		this.project = project;
 		this.configSource = source;
-		ConfigurationManager2 manager = this.a.ItemInfo.k2_2();
+		ConfigurationManager2 manager = this.project.ItemInfo.k2_2();
 		if (manager != null)
 		{
 			ObservableConfigurationManager observableManager = manager as ObservableConfigurationManager;
@@ -152,7 +152,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 	public int AddCfgsOfCfgName(string cfgName, string cloneCfgName, int isPrivate)
 	{
-		object manager = this.a.ItemInfo.k2_2();
+		object manager = this.project.ItemInfo.k2_2();
 		IConfigNameEditor editor = manager as IConfigNameEditor;
 		if (editor != null)
 		{
@@ -166,7 +166,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 	public int DeleteCfgsOfCfgName(string cfgName)
 	{
-		object manager = this.a.ItemInfo.k2_2();
+		object manager = this.project.ItemInfo.k2_2();
 		IConfigNameEditor editor = manager as IConfigNameEditor;
 		if (editor != null)
 		{
@@ -205,10 +205,10 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		switch (num)
 		{
 			case -16002:
-				value = (this.a.ItemInfo.k2_2() is IConfigNameEditor);
+				value = (this.project.ItemInfo.k2_2() is IConfigNameEditor);
 				break;
 			case -16003:
-				value = (this.a.ItemInfo.k2_2() is IConfigNameEditor);
+				value = (this.project.ItemInfo.k2_2() is IConfigNameEditor);
 				break;
 			case -16004:
 				value = false;
@@ -348,7 +348,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 		private readonly BuildSession session;
 
-		private readonly ProjectHierarchy p;
+		private readonly ProjectHierarchy project;
 
 		private int completionPending;
 
@@ -380,7 +380,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 			this.logger = logger;
 			this.outputPane = pane;
 			this.projectName = project.GetUniqueProjectName();
-			this.p = project;
+			this.project = project;
 			this.buildService = service;
 			this.configuration = configuration;
 			this.buildType = buildType;
@@ -416,7 +416,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 		internal void Start()
 		{
-			this.p.ClearErrorTasks();
+			this.project.ClearErrorTasks();
 			this.tickTimer.Start();
 			this.thread.Start();
 		}
@@ -544,7 +544,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 						// When AddErrorTask accepts the message, the task is already in the error
 						// list, so only the text goes to the pane. Otherwise the pane itself
 						// creates the task. Line and column are cast straight to uint.
-						if (ServiceLocator.d.p1().Common.GUI.SpecialErrorReportingForRemoteFiles && this.p.AddErrorTask(queued.Message, priority))
+						if (ServiceLocator.d.p1().Common.GUI.SpecialErrorReportingForRemoteFiles && this.project.AddErrorTask(queued.Message, priority))
 						{
 							this.outputPane.OutputString(queued.Text);
 						}
@@ -807,7 +807,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 			get
 			{
 				Microsoft.VisualStudio.OLE.Interop.IServiceProvider result;
-				this.Provider.a.GetSite(out result);
+				this.Provider.project.GetSite(out result);
 				return result;
 			}
 		}
@@ -866,7 +866,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		public int DebugLaunch(uint launchFlags)
 		{
 			Microsoft.VisualStudio.Shell.Interop.__VSDBGLAUNCHFLAGS dBGLAUNCHFLAGS = (Microsoft.VisualStudio.Shell.Interop.__VSDBGLAUNCHFLAGS)launchFlags;
-			IDebugLauncher launcher = this.Provider.a.ItemInfo as IDebugLauncher;
+			IDebugLauncher launcher = this.Provider.project.ItemInfo as IDebugLauncher;
 			if (launcher == null)
 			{
 				return -2147467259;
@@ -887,14 +887,14 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 		public int QueryDebugLaunch(uint launchFlags, out int canLaunch)
 		{
-			IDebugLauncher launcher = this.Provider.a.ItemInfo as IDebugLauncher;
+			IDebugLauncher launcher = this.Provider.project.ItemInfo as IDebugLauncher;
 			canLaunch = ((launcher != null) ? (launcher.j1_2(this.Config) ? 1 : 0) : 0);
 			return 0;
 		}
 
 		public void ShowProjectSettings()
 		{
-			this.Provider.a.ItemInfo.o_6(this.Config);
+			this.Provider.project.ItemInfo.o_6(this.Config);
 		}
 	}
 
@@ -1004,7 +1004,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		{
 			get
 			{
-				return this.config.Provider.a.ItemInfo as BuildService;
+				return this.config.Provider.project.ItemInfo as BuildService;
 			}
 		}
 
@@ -1013,7 +1013,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 			ConfigProvider.BuildableConfig.BuildContext context = new ConfigProvider.BuildableConfig.BuildContext();
 			context.OutputPane = pane;
 			context.Owner = this;
-			((HierarchyBase)this.config.Provider.a).documentManager.SaveAllDocuments();
+			((HierarchyBase)this.config.Provider.project).documentManager.SaveAllDocuments();
 			int num = 1;
 			Microsoft.VisualStudio.Shell.Interop.IVsBuildStatusCallback[] callbacks = this.statusCallbacks.Snapshot;
 			for (int i = 0; i < callbacks.Length; i++)
@@ -1030,7 +1030,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 			// Taking the pending build request consumes it, so the logger attached to it is used
 			// by this build only.
-			context.Build = new ConfigProvider.BuildJob(builder, this.config.Config, buildType, context.OutputPane, this.config.Provider.a, this.config.Provider.a.TakePendingBuildRequest());
+			context.Build = new ConfigProvider.BuildJob(builder, this.config.Config, buildType, context.OutputPane, this.config.Provider.project, this.config.Provider.project.TakePendingBuildRequest());
 			context.Build.BuildFailed += new System.Action<System.Exception>(context.NotifyBuildEnd);
 			context.Build.Completed += new System.Threading.ThreadStart(context.OnTick);
 			// The job is stored on the provider, not on this configuration, so only one build,
@@ -1075,7 +1075,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 			// A pending request whose flag ForceOutOfDate is set forces the project to be treated as out of
 			// date.
-			if (this.config.Provider.a.GetPendingBuildRequest()?.ForceOutOfDate ?? false)
+			if (this.config.Provider.project.GetPendingBuildRequest()?.ForceOutOfDate ?? false)
 			{
 				return -2147467259;
 			}
@@ -1087,7 +1087,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 			// When the project is up to date, the pending request is consumed so that it does not
 			// carry into a later build.
-			this.config.Provider.a.TakePendingBuildRequest();
+			this.config.Provider.project.TakePendingBuildRequest();
 			return 0;
 		}
 
