@@ -353,7 +353,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 					// target is used. Every target is still added to allTargets.
 					if (GetFilePath(t.Target.sourceDirectory + "/" + s).DisplayPath.ToLower() == headerPath.ToLower())
 					{
-						Diagnostics2.z.h("Found " + headerPath + " in the source file list for " + t.Label + ".");
+						Diagnostics2.CMakeLog.h("Found " + headerPath + " in the source file list for " + t.Label + ".");
 
 						firstMatchingTarget = t;
 						break;
@@ -1051,7 +1051,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.z.m(ex, "Failed to load cached code model");
+			Diagnostics2.CMakeLog.m(ex, "Failed to load cached code model");
 			return null;
 		}
 	}
@@ -1076,7 +1076,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		if (codeModel == null)
 			return;
 
-		using (Diagnostics2.z.k("Locating headers for CMake targets...", -1))
+		using (Diagnostics2.CMakeLog.k("Locating headers for CMake targets...", -1))
 		{
 			foreach (var t in codeModel.AllTargets)
 			{
@@ -1160,7 +1160,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 				}
 				catch (Exception ex)
 				{
-					Diagnostics2.z.m(ex, "failed to discover headers for " + t.name);
+					Diagnostics2.CMakeLog.m(ex, "failed to discover headers for " + t.name);
 				}
 			}
 		}
@@ -1176,7 +1176,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.z.m(ex, "failed to discover headers for targets");
+			Diagnostics2.CMakeLog.m(ex, "failed to discover headers for targets");
 		}
 
 		HostHelpers.TryBeginInvoke(() =>
@@ -1196,7 +1196,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 				}
 				catch (Exception saveError)
 				{
-					Diagnostics2.z.m(saveError, "Failed to store CMake code model");
+					Diagnostics2.CMakeLog.m(saveError, "Failed to store CMake code model");
 				}
 				_Status = new StatusMessage(BuildMode.e, true);
 				CodeModelCache = cache;
@@ -1538,7 +1538,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		}
 		catch (Exception ex)
 		{
-			Diagnostics2.z.m(ex, "failed to discover headers for targets");
+			Diagnostics2.CMakeLog.m(ex, "failed to discover headers for targets");
 		}
 		finally
 		{

@@ -225,7 +225,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
                             message += "no output detected";
                         else
                             message += "report conversion started";
-                        Diagnostics2.r1.h(message);
+                        Diagnostics2.ProfilerLog.h(message);
                         // Reaching here without output lets the next attempt reopen the FIFO;
                         // after 5 such attempts the check below throws.
                         continue;
@@ -239,10 +239,10 @@ partial class CallgrindProfiler : ValgrindProfilerBase
             // Closing stdin marks end of input so the converter can finish; WaitForExit before
             // this would hang.
             converter.StandardInput.BaseStream.Close();
-            Diagnostics2.r1.h("Finished sending data to profiler report converter");
+            Diagnostics2.ProfilerLog.h("Finished sending data to profiler report converter");
             HostHelpers.InvokeBlocking(new ThreadStart(this.ReportBuilding));
             converter.WaitForExit();
-            Diagnostics2.r1.h("Profiler report converter exited with code " + converter.ExitCode);
+            Diagnostics2.ProfilerLog.h("Profiler report converter exited with code " + converter.ExitCode);
             if (converter.ExitCode != 0)
                 MessageDialogs.ShowError(@"Failed to convert profiler report. Use View->Other Windows->VisualKernel Diagnostics Console to view details.");
             HostHelpers.InvokeBlocking(new ThreadStart(ReportCreated));
@@ -270,7 +270,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
             RedirectStandardError = true,
             RedirectStandardOutput = true
         };
-        Diagnostics2.r1.h("Starting profiling report converter: " + process.StartInfo.FileName + " " + process.StartInfo.Arguments);
+        Diagnostics2.ProfilerLog.h("Starting profiling report converter: " + process.StartInfo.FileName + " " + process.StartInfo.Arguments);
         process.Start();
         // Handlers are attached after Start; BeginOutputReadLine and BeginErrorReadLine come after
         // them, so no line is missed.
@@ -284,7 +284,7 @@ partial class CallgrindProfiler : ValgrindProfilerBase
     {
         if (e.Data != null)
         {
-            Diagnostics2.r1.h(e.Data);
+            Diagnostics2.ProfilerLog.h(e.Data);
         }
     }
     public void ShowProgressWindow()

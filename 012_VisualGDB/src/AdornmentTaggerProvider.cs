@@ -61,7 +61,7 @@ public class AdornmentTaggerProvider : IViewTaggerProvider, IVsTrackProjectDocum
         }
         catch (Exception ex)
         {
-            Diagnostics2.l1.h(ex, "failed to create adornment manager");
+            Diagnostics2.EditorExtensionLog.h(ex, "failed to create adornment manager");
             return null;
         }
     }

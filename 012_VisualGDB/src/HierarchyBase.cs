@@ -153,7 +153,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 			}
 			catch (Exception ex)
 			{
-				Diagnostics2.r.h(ex, "Failed to update ItemID for an open document");
+				Diagnostics2.DocumentTableLog.h(ex, "Failed to update ItemID for an open document");
 			}
 		}
 	}

@@ -290,7 +290,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
         }
         catch (Exception ex)
         {
-            Diagnostics2.r.h(ex, "failed to pass file rename notification to Clang IntelliSense");
+            Diagnostics2.DocumentTableLog.h(ex, "failed to pass file rename notification to Clang IntelliSense");
         }
 
         using (ComPointer docData = new ComPointer())

@@ -489,7 +489,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 				return;
 			}
 
-			Diagnostics2.s1.b("ReportQueuedMessages()");
+			Diagnostics2.TaskListLog.b("ReportQueuedMessages()");
 			int remaining;
 			try
 			{
@@ -512,7 +512,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 						queued = this.messageQueue.Dequeue();
 					}
 
-					Diagnostics2.s1.b(string.Format("ReportQueuedMessages() - {0} queued messages", count));
+					Diagnostics2.TaskListLog.b(string.Format("ReportQueuedMessages() - {0} queued messages", count));
 					try
 					{
 						VisualGDB.Backend.AdvancedBuildLogs.ParsedBuildMessageType messageType = queued.Message.MessageType;
@@ -534,7 +534,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 							continue;
 						}
 
-						Diagnostics2.s1.b(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", new object[]
+						Diagnostics2.TaskListLog.b(string.Format("ReportQueuedMessages() - reporting: {0}:{1} - {2} ({3})", new object[]
 						{
 							queued.Message.Location.File,
 							queued.Message.Location.Position,
@@ -558,7 +558,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 					}
 					catch (System.Exception ex)
 					{
-						Diagnostics2.s1.h(ex, "OutputTaskItemStringEx2() failed");
+						Diagnostics2.TaskListLog.h(ex, "OutputTaskItemStringEx2() failed");
 					}
 				}
 
@@ -566,9 +566,9 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 				// per drain rather than once per message.
 				if (reported > 0)
 				{
-					Diagnostics2.s1.b("FlushToTaskList()");
+					Diagnostics2.TaskListLog.b("FlushToTaskList()");
 					this.outputPane.FlushToTaskList();
-					Diagnostics2.s1.b("FlushToTaskList() - done");
+					Diagnostics2.TaskListLog.b("FlushToTaskList() - done");
 				}
 			}
 			finally
@@ -594,7 +594,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 			if (remaining > 0)
 			{
-				Diagnostics2.s1.b(string.Format("Exiting ReportQueuedMessages() with {0} messages already queued up", remaining));
+				Diagnostics2.TaskListLog.b(string.Format("Exiting ReportQueuedMessages() with {0} messages already queued up", remaining));
 			}
 		}
 

@@ -20,7 +20,7 @@ public class RenameHighlightTaggerProvider : IViewTaggerProvider
 		try
 		{
 			string ct = buffer.ContentType.TypeName;
-			Diagnostics2.l1.Debug("RenameHighlightSmartTaggerProvider: creating tagger for " + ct + "...");
+			Diagnostics2.EditorExtensionLog.Debug("RenameHighlightSmartTaggerProvider: creating tagger for " + ct + "...");
 			// Only buffers with this exact content type get a tagger; the broad "text" export just
 			// lets the check run here.
 			if (ct != "C/C++ (VisualKernel)")
@@ -28,12 +28,12 @@ public class RenameHighlightTaggerProvider : IViewTaggerProvider
 			// The cast gives null when T is not RefactorTag, which the editor treats as no tagger.
 			var tagger = RefactorTaggerFactory.CreateTagger(textView, buffer) as ITagger<T>;
 			if (tagger != null)
-				Diagnostics2.l1.Debug("RenameHighlightSmartTaggerProvider: created tagger for " + ct + "...");
+				Diagnostics2.EditorExtensionLog.Debug("RenameHighlightSmartTaggerProvider: created tagger for " + ct + "...");
 			return tagger;
 		}
 		catch (Exception Ex)
 		{
-			Diagnostics2.l1.Error(Ex, "RenameHighlightSmartTaggerProvider: failed to create a smart tagger");
+			Diagnostics2.EditorExtensionLog.Error(Ex, "RenameHighlightSmartTaggerProvider: failed to create a smart tagger");
 			return null;
 		}
 	}

@@ -26,17 +26,17 @@ public class SuggestedActionsProvider : ISuggestedActionsSourceProvider
 			// source.
 			if (ct != "C/C++ (VisualKernel)")
 			{
-				Diagnostics2.l1.Debug("DravidorSuggestedActionsProvider: Not a CppEngine source. Skipping SuggestedActionsSource creation");
+				Diagnostics2.EditorExtensionLog.Debug("DravidorSuggestedActionsProvider: Not a CppEngine source. Skipping SuggestedActionsSource creation");
 				return null;
 			}
 
-			Diagnostics2.l1.Debug("DravidorSuggestedActionsProvider: Creating a SuggestedActionsSource for " + SuggestedActionsFactory.GetDocumentPath(textBuffer) + "...");
+			Diagnostics2.EditorExtensionLog.Debug("DravidorSuggestedActionsProvider: Creating a SuggestedActionsSource for " + SuggestedActionsFactory.GetDocumentPath(textBuffer) + "...");
 			var outcome = SuggestedActionsFactory.CreateSuggestedActionsSource(textView, textBuffer) as ISuggestedActionsSource;
 			return outcome;
 		}
 		catch (Exception e)
 		{
-			Diagnostics2.l1.Error(e, "DravidorSuggestedActionsProvider: Failed to create a SuggestedActionsSource");
+			Diagnostics2.EditorExtensionLog.Error(e, "DravidorSuggestedActionsProvider: Failed to create a SuggestedActionsSource");
 			return null;
 		}
 	}
@@ -65,7 +65,7 @@ internal class SuggestedActionsFactory
 		var ctx = SmartTagBackend.GetOrCreate(textView, textBuffer);
 
 
-		Diagnostics2.l1.Debug("Creating a SuggestedActionsProvider for " + GetDocumentPath(textBuffer) + "...");
+		Diagnostics2.EditorExtensionLog.Debug("Creating a SuggestedActionsProvider for " + GetDocumentPath(textBuffer) + "...");
 		// The source is built before the client is told, and returned even if notifying the client
 		// fails.
 		var outcome = new SuggestedActionsSource(ctx);
@@ -77,15 +77,15 @@ internal class SuggestedActionsFactory
 			if (textBuffer.Properties.ContainsProperty(typeof(IUniversalSmartTagBackendClient)))
 			{
 				var p = textBuffer.Properties.GetProperty<IUniversalSmartTagBackendClient>(typeof(IUniversalSmartTagBackendClient));
-				Diagnostics2.l1.Debug("Backend client " + (p == null ? "missing" : "found"));
+				Diagnostics2.EditorExtensionLog.Debug("Backend client " + (p == null ? "missing" : "found"));
 				p?.OnBackendAvailable(ctx);
 			}
 			else
-				Diagnostics2.l1.Debug("No backend client found. Could not create the SuggestedActionsProvider");
+				Diagnostics2.EditorExtensionLog.Debug("No backend client found. Could not create the SuggestedActionsProvider");
 		}
 		catch (Exception e)
 		{
-			Diagnostics2.l1.Error(e, "Failed to create a SuggestedActionsProvider");
+			Diagnostics2.EditorExtensionLog.Error(e, "Failed to create a SuggestedActionsProvider");
 		}
 		return outcome;
 	}

@@ -151,11 +151,11 @@ namespace Diagnostics2
 	public sealed class MethodLog : LogChannel<MethodLog> { }
 	public sealed class Diagnostics2 : LogChannel<Diagnostics2> { }
 	public sealed class h1 : LogChannel<h1> { }
-	public sealed class l1 : LogChannel<l1> { }
-	public sealed class r : LogChannel<r> { }
-	public sealed class r1 : LogChannel<r1> { }
-	public sealed class s1 : LogChannel<s1> { }
+	public sealed class EditorExtensionLog : LogChannel<EditorExtensionLog> { }
+	public sealed class DocumentTableLog : LogChannel<DocumentTableLog> { }
+	public sealed class ProfilerLog : LogChannel<ProfilerLog> { }
+	public sealed class TaskListLog : LogChannel<TaskListLog> { }
 	public sealed class v : LogChannel<v> { }
-	public sealed class v1 : LogChannel<v1> { }
-	public sealed class z : LogChannel<z> { }
+	public sealed class StopEventLog : LogChannel<StopEventLog> { }
+	public sealed class CMakeLog : LogChannel<CMakeLog> { }
 }

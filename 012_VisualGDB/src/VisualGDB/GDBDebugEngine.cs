@@ -1095,7 +1095,7 @@ namespace VisualGDB
 
             private void OnStop(object sender, StopEventArgs e)
             {
-                Diagnostics2.v1.b("GDB stop event received");
+                Diagnostics2.StopEventLog.b("GDB stop event received");
                 var reason = e.Reason;
                 if (reason is StopReason.ProcessExited)
                 {
@@ -1111,14 +1111,14 @@ namespace VisualGDB
                 var cache = threadCache;
                 if (cache == null)
                 {
-                    Diagnostics2.v1.b("ERROR: No thread cache");
+                    Diagnostics2.StopEventLog.b("ERROR: No thread cache");
                     return;
                 }
 
                 var thread = cache.GetOrCreateThread(reason.ThreadId, true);
                 if (thread == null)
                 {
-                    Diagnostics2.v1.b("Failed to lookup thread object for ID = " + reason.ThreadId.ToString());
+                    Diagnostics2.StopEventLog.b("Failed to lookup thread object for ID = " + reason.ThreadId.ToString());
                     return;
                 }
 
@@ -1126,7 +1126,7 @@ namespace VisualGDB
                 {
                     if (hit.UserData is PendingBreakpoint2 pending)
                     {
-                        Diagnostics2.v1.b("Sending a breakpoint hit event for " + pending.Target);
+                        Diagnostics2.StopEventLog.b("Sending a breakpoint hit event for " + pending.Target);
                         var hitEvent = new BreakpointHitEvent(thread);
                         hitEvent.boundBreakpoints = pending.FindBreakpoints(hit.Address);
                         Send(hitEvent, false);
