@@ -24,7 +24,7 @@ public struct DocumentLocator
 	public string DisplayName => a;
 
 	/// <summary>True when the locator names a document.</summary>
-	public bool b()
+	public bool IsValid()
 	{
 		return !string.IsNullOrEmpty(a) && d != DocumentKind.None;
 	}

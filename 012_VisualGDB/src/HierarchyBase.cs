@@ -843,7 +843,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 		}
 
 		DocumentLocator cpath = node.g_2();
-		if (cpath.b())
+		if (cpath.IsValid())
 		{
 			pbstrName = cpath.DisplayName;
 			return SuccessCode;
@@ -1091,7 +1091,7 @@ public abstract class HierarchyBase : IVsUIHierarchy, IVsPersistHierarchyItem2, 
 					DocumentLocator location = node.Item?.g_2() ?? default(DocumentLocator);
 					if (itemid != RootItemId)
 					{
-						if (location.d == DocumentKind.Local && location.b() && File.Exists(node.Item.g_2().DisplayName))
+						if (location.d == DocumentKind.Local && location.IsValid() && File.Exists(node.Item.g_2().DisplayName))
 							documentManager.OpenDocument(new ItemKey(this, node.id), node.Item.g_2(), RunningDocumentTracker.OpenMode.Default, true, default(Guid), null);
 						else if (location.d == DocumentKind.Remote && HierarchyRoot != null)
 							documentManager.OpenDocument(new ItemKey(this, node.id), node.Item.g_2(), RunningDocumentTracker.OpenMode.Default, true, default(Guid), null);
