@@ -102,7 +102,7 @@ class NavigationBarClient : IVsDropdownBarClient, IBaseNavigationBar, System.IDi
 				break;
 			default:
 				pbstrTipText = null;
-				return unchecked((int)0x80070057);  // E_INVALIDARG
+				return Microsoft.VisualStudio.VSConstants.E_INVALIDARG;
 		}
 		return Microsoft.VisualStudio.VSConstants.S_OK;
 	}
@@ -134,7 +134,7 @@ class NavigationBarClient : IVsDropdownBarClient, IBaseNavigationBar, System.IDi
 				break;
 			default:
 				piImageIndex = -1;
-				return unchecked((int)0x80004005);  // E_FAIL
+				return Microsoft.VisualStudio.VSConstants.E_FAIL;
 		}
 		return Microsoft.VisualStudio.VSConstants.S_OK;
 	}
@@ -179,7 +179,7 @@ class NavigationBarClient : IVsDropdownBarClient, IBaseNavigationBar, System.IDi
 				break;
 			default:
 				ppszText = null;
-				return unchecked((int)0x80004005);  // E_FAIL
+				return Microsoft.VisualStudio.VSConstants.E_FAIL;
 		}
 		return Microsoft.VisualStudio.VSConstants.S_OK;
 	}
