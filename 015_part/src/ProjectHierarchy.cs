@@ -333,8 +333,8 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
         a = n1(b).c;
         if (a != null)
             return 0;
-        // This value is E_INVALIDARG, returned when neither lookup yields a path for the item id.
-        return -2147024809;
+        // Returned when neither lookup yields a path for the item id.
+        return VSConstants.E_INVALIDARG;
     }
     public int OpenItem(uint d, ref Guid e, nint f, out IVsWindowFrame g) => OpenItemInFrame(d, ref e, f, y9.m.c, out g, null);
     internal int OpenItemInFrame(uint a, ref Guid b, nint c, y9.m d, out IVsWindowFrame e, y9.b f = null)
