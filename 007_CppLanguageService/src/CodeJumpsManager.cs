@@ -30,7 +30,7 @@ public class CodeJumpsManager
 	const FoundRelations.IconType IconChild = (FoundRelations.IconType)2;
 	const FoundRelations.IconType IconSelf = (FoundRelations.IconType)3;
 
-	const HighlightBrushType DefaultBrush = (HighlightBrushType)0;
+	const HighlightBrushType DefaultBrush = HighlightBrushType.None;
 
 	private bool popupSearchActive;
 	public Func<ICodeJumpsSearchStarter, object, ICodeJumpsPopup> PopupFactory;
@@ -573,7 +573,7 @@ public class CodeJumpsManager
 			highlightColors = new HighlightColors[0];
 			// The array is grown to the largest brush index, so index 0 stays default-coloured. It
 			// is used as the fallback in CreateHighlightedText.
-			foreach (HighlightBrushType type in new HighlightBrushType[] { (HighlightBrushType)1, (HighlightBrushType)2, (HighlightBrushType)3, (HighlightBrushType)4 })
+			foreach (HighlightBrushType type in new HighlightBrushType[] { HighlightBrushType.Normal, HighlightBrushType.Write, HighlightBrushType.Macro, HighlightBrushType.MacroWrite })
 			{
 				int index = (int)type;
 				if (index >= highlightColors.Length)
