@@ -54,9 +54,8 @@ public class BindingTarget
 
 	public static void SetValueOrBind(FrameworkElement element, DependencyProperty property, object value, SetValueOptions options = SetValueOptions.Current)
 	{
-		bool flag = (options & SetValueOptions.Forced) != 0;
 		// The element's DataContext stands in for a missing data item only when Forced is set.
-		BindingTarget target = new BindingTarget(element.GetBindingExpression(property), flag ? element.DataContext : null);
+		BindingTarget target = new BindingTarget(element.GetBindingExpression(property), (options & SetValueOptions.Forced) != 0 ? element.DataContext : null);
 		// With neither flag set, an unbound property is left unchanged.
 		if (!target.TrySetValue(value) && (options & SetValueOptions.Current) != 0)
 		{
@@ -108,8 +107,7 @@ public class BindingTarget
 			{
 				throw new Exception("Failed to create a type converter for " + typeConverterAttribute.ConverterTypeName);
 			}
-			object obj2 = typeConverter.ConvertTo(value, TargetProperty.PropertyType);
-			value = obj2;
+			value = typeConverter.ConvertTo(value, TargetProperty.PropertyType);
 		}
 		TargetProperty.SetValue(Source, value);
 		return true;
