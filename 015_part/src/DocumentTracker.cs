@@ -324,7 +324,7 @@ public class DocumentTracker : IDisposable, IVsRunningDocTableEvents
                 try
                 {
                     if (iunknownForObject == punkDocData)
-                        ErrorHandler.ThrowOnFailure(vsWindowFrame.SetProperty((int)__VSFPROPID.VSFPROPID_OwnerCaption, (object) newCaption));
+                        ErrorHandler.ThrowOnFailure(vsWindowFrame.SetProperty((int)__VSFPROPID.VSFPROPID_OwnerCaption, newCaption));
                 }
                 finally
                 {
