@@ -221,8 +221,7 @@ internal class JalsaVioBackend : CodeDatabaseBackEnd, IDisposable
                 {
                     if (explicitClangFormatFile != null && File.Exists(explicitClangFormatFile))
                     {
-                        string text = LoadSourceText(explicitClangFormatFile).Text;
-                        formatter.a(text);
+                        formatter.a(LoadSourceText(explicitClangFormatFile).Text);
                     }
                 }
                 catch (Exception ex)
