@@ -531,7 +531,7 @@ class ExpansionViewFilter : Microsoft.VisualStudio.Package.ViewFilter
 				if (autoPopLists_ && processTypedChar(c))
 					return true;
 			}
-			else if (cmdGuid == VSConstants.VSStd2K && cmdID == 107 && is_.j)
+			else if (cmdGuid == VSConstants.VSStd2K && cmdID == (uint)VSConstants.VSStd2KCmdID.COMPLETEWORD && is_.j)
 			{
 				return false;
 			}
