@@ -26,7 +26,7 @@ class RenamePreview : IVsPreviewChangesEngine, IVsTextMarkerClient
 	/// Returned from toggling an occurrence so the tree redraws the item after its check state
 	/// changes.
 	/// </summary>
-	const _VSTREESTATECHANGEREFRESH RefreshAfterToggle = (_VSTREESTATECHANGEREFRESH)8;
+	const _VSTREESTATECHANGEREFRESH RefreshAfterToggle = _VSTREESTATECHANGEREFRESH.TSCR_PARENTSCHILDREN;
 
 	RenameSession refs;
 	readonly string oldFullName, oldName, newName;
