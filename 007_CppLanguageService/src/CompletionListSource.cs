@@ -609,9 +609,9 @@ internal partial class CompletionListSource : CompletionSourceBase
     {
         // A value or typed character that starts with a digit always commits. Other cases defer to
         // the base rule.
-        if (!string.IsNullOrEmpty(val) && (int)val[0] >= (int)'0' && (int)val[0] <= (int)'9')
+        if (!string.IsNullOrEmpty(val) && val[0] >= '0' && val[0] <= '9')
             return true;
-        else if (string.IsNullOrEmpty(val) && (int)ch >= (int)'0' && (int)ch <= (int)'9')
+        else if (string.IsNullOrEmpty(val) && ch >= '0' && ch <= '9')
             return true;
         return base.ShouldCommitOnDigit(val, iterating, ch);
     }
