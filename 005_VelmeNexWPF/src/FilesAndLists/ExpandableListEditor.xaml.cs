@@ -281,7 +281,7 @@ namespace VelmeNex.WPF.FilesAndLists
         public static readonly DependencyProperty CustomItemTemplateProperty = DependencyProperty.Register("CustomItemTemplate", typeof(DataTemplate), typeof(ExpandableListEditor));
 
         public char Separator { get { return (char)GetValue(SeparatorProperty); } set { SetValue(SeparatorProperty, value); } }
-        public static readonly DependencyProperty SeparatorProperty = DependencyProperty.Register("Separator", typeof(char), typeof(ExpandableListEditor), new PropertyMetadata((char)';'));
+        public static readonly DependencyProperty SeparatorProperty = DependencyProperty.Register("Separator", typeof(char), typeof(ExpandableListEditor), new PropertyMetadata(';'));
 
         ListContext List { get { return ListDataContext; } }
 
