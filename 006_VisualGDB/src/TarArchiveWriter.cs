@@ -68,18 +68,18 @@ class TarArchiveWriter
 
 	public class TarProgressTracker
 	{
-		private readonly TransferProgressHandler ph;
-		private readonly int PheaderSize;
-		private readonly long PtotalSize;
+		private readonly TransferProgressHandler Handler;
+		private readonly int HeaderSize;
+		private readonly long TotalSize;
 
 		private int CurrentFileIndex;
 		private long TotalCurrentSize;
 
-		public TarProgressTracker(TransferProgressHandler ph, int headerSize, long totalSize)
+		public TarProgressTracker(TransferProgressHandler handler, int headerSize, long totalSize)
 		{
-			this.ph = ph;
-			PheaderSize = headerSize;
-			this.PtotalSize = totalSize;
+			this.Handler = handler;
+			HeaderSize = headerSize;
+			this.TotalSize = totalSize;
 		}
 
 		/// <summary>
@@ -88,16 +88,16 @@ class TarArchiveWriter
 		/// </summary>
 		public void ReportPartial(long currentFileBytesCopiedSoFar, long curentFileSize)
 		{
-			if (ph != null)
-				ph(CurrentFileIndex, PheaderSize, TotalCurrentSize + currentFileBytesCopiedSoFar, PtotalSize);
+			if (Handler != null)
+				Handler(CurrentFileIndex, HeaderSize, TotalCurrentSize + currentFileBytesCopiedSoFar, TotalSize);
 		}
 
 		public void ReportFile(long curentFileSize)
 		{
 			CurrentFileIndex++;
 			TotalCurrentSize += curentFileSize;
-			if (ph != null)
-				ph(CurrentFileIndex, PheaderSize, TotalCurrentSize, PtotalSize);
+			if (Handler != null)
+				Handler(CurrentFileIndex, HeaderSize, TotalCurrentSize, TotalSize);
 		}
 	}
 
