@@ -9,7 +9,7 @@ public class ParseException : Exception
     public readonly TokenTypes.Token Token;
 
     public ParseException(TokenTypes.Token token, string message)
-        : base(token.h != null ? string.Format("{0}, line {1}, col {2}", message, token.h.c + 1, token.g.g + 1) : message)
+        : base(token.h != null ? string.Format("{0}, line {1}, col {2}", message, token.h.Number + 1, token.g.g + 1) : message)
     {
         Token = token;
     }

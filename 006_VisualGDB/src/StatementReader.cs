@@ -88,9 +88,9 @@ public class StatementReader : IDisposable
         // without position data are never cut off.
         if (moved && endLine != -1 && endColumn != -1 && tokens.Current.h != null)
         {
-            if (tokens.Current.h.c > endLine)
+            if (tokens.Current.h.Number > endLine)
                 moved = false;
-            else if (tokens.Current.h.c == endLine && tokens.Current.g.g > endColumn)
+            else if (tokens.Current.h.Number == endLine && tokens.Current.g.g > endColumn)
                 moved = false;
         }
 

@@ -32,6 +32,6 @@ public static class TokenTypes
     public class Line
     {
         // Line number in the source
-        public int c;
+        public int Number;
     }
 }
