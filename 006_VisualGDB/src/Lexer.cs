@@ -95,7 +95,7 @@ public class Lexer
     /// Angle brackets: lexed as brackets only when asked for, so parsers may still read them as
     /// comparison or shift operators.
     /// </summary>
-    public static bool i(char c) => c == '<' || c == '>';
+    public static bool IsAngleBracket(char c) => c == '<' || c == '>';
 
     /// <summary>
     /// Opening brackets, angle brackets included.

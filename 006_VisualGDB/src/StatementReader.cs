@@ -291,10 +291,10 @@ public class StatementReader : IDisposable
 
             // Operator names are either a run of operator tokens, such as "operator <<", or "()" /
             // "[]"; any other bracket pair throws.
-            bool isOperator = CurrentToken.g.f == Lexer.TokenKind.o || (CurrentToken.g.f == Lexer.TokenKind.k && Lexer.i(CurrentToken.e[0]));
+            bool isOperator = CurrentToken.g.f == Lexer.TokenKind.o || (CurrentToken.g.f == Lexer.TokenKind.k && Lexer.IsAngleBracket(CurrentToken.e[0]));
             if (isOperator)
             {
-                while (!IsExhausted && (CurrentToken.g.f == Lexer.TokenKind.o || (CurrentToken.g.f == Lexer.TokenKind.k && Lexer.i(CurrentToken.e[0]))))
+                while (!IsExhausted && (CurrentToken.g.f == Lexer.TokenKind.o || (CurrentToken.g.f == Lexer.TokenKind.k && Lexer.IsAngleBracket(CurrentToken.e[0]))))
                 {
                     parts.Add(CurrentToken);
                     Advance();
@@ -357,7 +357,7 @@ public class StatementReader : IDisposable
             return node;
         }
 
-        if (CurrentToken.g.f == Lexer.TokenKind.k && !Lexer.i(CurrentToken.e[0]))
+        if (CurrentToken.g.f == Lexer.TokenKind.k && !Lexer.IsAngleBracket(CurrentToken.e[0]))
         {
             if (CurrentToken.e == "{")
                 return BraceInitializer.ParseBraceInitializer(default(TokenTypes.Token), this);
