@@ -158,7 +158,7 @@ public class ArgumentIndexResolver
                  currentIsPlain = true;
 
             foreach (string segment in segments)
-                foreach (Lexer.JsonToken token in lexer.n(segment, ref state, !allowAngleBrackets))
+                foreach (Lexer.JsonToken token in lexer.Tokenize(segment, ref state, !allowAngleBrackets))
                 {
                     // This remembers whether the token before the current one was plain; the '('
                     // case uses it to decide on the flag.

@@ -7,7 +7,7 @@ public class BspCommentDetector : ICommentDetector
 		// The result reflects the state before this line is processed. The line then advances the
 		// state for the next call.
 		bool wasPlummyBrace = _state == Lexer.TokenKind.Done2;
-		var parsed = _lexer.n(line, ref _state, false);
+		var parsed = _lexer.Tokenize(line, ref _state, false);
 		return wasPlummyBrace;
 	}
 

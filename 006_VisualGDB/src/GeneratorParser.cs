@@ -696,7 +696,7 @@ public class GeneratorParser
 				else
 				{
 					this.formatParts = null;
-					this.tokens = this.lexer.n(line, ref this.lexerState, false);
+					this.tokens = this.lexer.Tokenize(line, ref this.lexerState, false);
 					this.current.LineKindValue = GeneratorParser.LineKind.Default;
 					this.LineEvent?.Invoke(this, new DiagnosticEventArgs() { Line = this.lineIndex, Spans = DataExtensions.ArraySelect<Lexer.JsonToken, SourceSpan2>(this.tokens, rawToken =>
 					{

@@ -289,7 +289,7 @@ public class JsonParser {
         // Newlines become spaces for the lexer only, and the original text is still passed to
         // ParseValue. This works because Replace swaps one character for one, so token offsets
         // stay valid in both strings.
-        IList<Lexer.JsonToken> tokens=new Lexer(null,false).n(text.Replace('\n',' ').Replace('\r',' '),ref state,false);
+        IList<Lexer.JsonToken> tokens=new Lexer(null,false).Tokenize(text.Replace('\n',' ').Replace('\r',' '),ref state,false);
         // A null token list gives a null result, not an exception.
         if (tokens==null) return null;
         using (IEnumerator<Lexer.JsonToken> enumerator=tokens.GetEnumerator()) {

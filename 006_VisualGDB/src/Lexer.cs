@@ -104,12 +104,10 @@ public class Lexer
 
     public static bool IsOpenBracket(char c) => h(c);
 
+    public JsonToken[] FormatText(string line, ref TokenKind state, bool angleBrackets) => Tokenize(line, ref state, angleBrackets);
+
     /// <param name="angleBrackets">Whether '&lt;' and '&gt;' are brackets rather than operators.</param>
-    public JsonToken[] Tokenize(string line, ref TokenKind state, bool angleBrackets) => n(line, ref state, angleBrackets);
-
-    public JsonToken[] FormatText(string line, ref TokenKind state, bool angleBrackets) => n(line, ref state, angleBrackets);
-
-    public JsonToken[] n(string line, ref TokenKind state, bool angleBrackets)
+    public JsonToken[] Tokenize(string line, ref TokenKind state, bool angleBrackets)
     {
         var result = new List<JsonToken>();
         int pos = 0;

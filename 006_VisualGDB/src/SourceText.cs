@@ -273,7 +273,7 @@ public partial class SourceText
             }
         }
         Lexer.TokenKind state = Lexer.TokenKind.Initial;
-        Lexer.JsonToken[] tokens = lexer.n(str, ref state, true);
+        Lexer.JsonToken[] tokens = lexer.Tokenize(str, ref state, true);
         for (int i = 0; i < tokens.Length; i++)
         {
             // Cuts the line at the first token starting past the cursor, keeping text up to and

@@ -609,7 +609,7 @@ partial class ArduinoProject : FolderNodeBase
         for (int l = 0; l < f.Count; l++)
         {
             string m = f[l];
-            Lexer.JsonToken[] n = g.n(m, ref h, true);
+            Lexer.JsonToken[] n = g.Tokenize(m, ref h, true);
 
             if (n != null && n.Length > 0)
             {
