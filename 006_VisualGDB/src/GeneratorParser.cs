@@ -788,7 +788,7 @@ public class GeneratorParser
 						int end = pos + 1;
 						// Each '$' is followed by a run of characters accepted by Lexer.b; a '.'
 						// after the run starts another segment of the same path.
-						while (end < line.Length && Lexer.b(line[end]))
+						while (end < line.Length && Lexer.IsIdentifierChar(line[end]))
 							++end;
 						if (end > pos + 1)
 						{

@@ -87,9 +87,7 @@ public class Lexer
                     _Keywords.Add(line.Trim().Substring(1));
     }
 
-    public static bool b(char c) => char.IsLetterOrDigit(c) || c == '_';
-
-    public static bool IsIdentifierChar(char c) => b(c);
+    public static bool IsIdentifierChar(char c) => char.IsLetterOrDigit(c) || c == '_';
 
     /// <summary>
     /// Angle brackets: lexed as brackets only when asked for, so parsers may still read them as
@@ -126,7 +124,7 @@ public class Lexer
                 int end = start + 1;
                 while (end < line.Length && char.IsWhiteSpace(line[end]))
                     end++;
-                while (end < line.Length && b(line[end]))
+                while (end < line.Length && IsIdentifierChar(line[end]))
                     end++;
                 result.Add(new JsonToken { f = TokenKind.f, g = start, a = end });
                 int argEnd = end;
@@ -167,10 +165,10 @@ public class Lexer
                 result.Add(new JsonToken { f = c == '"' ? TokenKind.l : TokenKind.d, g = start, a = pos });
                 continue;
             }
-            if (b(c))
+            if (IsIdentifierChar(c))
             {
                 bool number = char.IsDigit(c);
-                while (pos < line.Length && (b(line[pos]) || (number && line[pos] == '.')))
+                while (pos < line.Length && (IsIdentifierChar(line[pos]) || (number && line[pos] == '.')))
                     pos++;
                 bool keyword = !number && _Keywords.Contains(line.Substring(start, pos - start));
                 result.Add(new JsonToken { f = keyword ? TokenKind.i : TokenKind.b, g = start, a = pos });

@@ -229,7 +229,7 @@ public partial class SourceText
                     int k = Math.Min(coords.CharOffset + 1, current.Text.Length - 1);
                     while ((k >= 0) && (k < current.Text.Length))
                     {
-                        if (!Lexer.b(current.Text[k]))
+                        if (!Lexer.IsIdentifierChar(current.Text[k]))
                         {
                             break;
                         }
