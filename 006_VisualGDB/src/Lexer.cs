@@ -98,9 +98,7 @@ public class Lexer
     /// <summary>
     /// Opening brackets, angle brackets included.
     /// </summary>
-    public static bool h(char c) => c == '(' || c == '[' || c == '{' || c == '<';
-
-    public static bool IsOpenBracket(char c) => h(c);
+    public static bool IsOpenBracket(char c) => c == '(' || c == '[' || c == '{' || c == '<';
 
     public JsonToken[] FormatText(string line, ref TokenKind state, bool angleBrackets) => Tokenize(line, ref state, angleBrackets);
 

@@ -362,7 +362,7 @@ public class StatementReader : IDisposable
             if (CurrentToken.e == "{")
                 return BraceInitializer.ParseBraceInitializer(default(TokenTypes.Token), this);
 
-            if (CurrentToken.e.Length > 0 && Lexer.h(CurrentToken.e[0]))
+            if (CurrentToken.e.Length > 0 && Lexer.IsOpenBracket(CurrentToken.e[0]))
             {
                 BracketNode bracket = BracketNode.Parse(this, context);
                 if (IsExhausted || CurrentToken.g.f != Lexer.TokenKind.k || Lexer.i(CurrentToken.e[0]) || bracket == null)
