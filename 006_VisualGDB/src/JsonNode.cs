@@ -35,7 +35,7 @@ abstract public class JsonNode {
                     return new JsonNode.JsonObject() { Members=members };
                 }
                 if (tokens.Current.f!=Lexer.TokenKind.l) throw new JsonParseException("Expected a string within a JSON list at offset "+tokens.Current.g);
-                string name=JsonParser.Unquote(text.Substring(tokens.Current.g,tokens.Current.gzv));
+                string name=JsonParser.Unquote(text.Substring(tokens.Current.g,tokens.Current.Length));
                 if(!tokens.MoveNext() || tokens.Current.f!=Lexer.TokenKind.o || text[tokens.Current.g]!=':') throw new JsonParseException("Expected a ':' within a JSON list at offset "+tokens.Current.g);
                 if(!tokens.MoveNext()) throw new JsonParseException("Unexpected end of JSON stream at offset "+tokens.Current.g);
                 JsonNode value=JsonParser.ParseValue(tokens,text);
@@ -188,10 +188,10 @@ public class JsonParser {
         JsonNode result;
         if (tokens.Current.f==Lexer.TokenKind.l) {
             JsonNode.JsonString str=new JsonNode.JsonString();
-            str.Value=JsonParser.Unquote(text.Substring(tokens.Current.g,tokens.Current.gzv));
+            str.Value=JsonParser.Unquote(text.Substring(tokens.Current.g,tokens.Current.Length));
             result=str;
         } else if (tokens.Current.f==Lexer.TokenKind.b) {
-            string word=text.Substring(tokens.Current.g,tokens.Current.gzv);
+            string word=text.Substring(tokens.Current.g,tokens.Current.Length);
             ulong unsignedValue;
             // Only words starting with a digit are tried as integers. "0x1F" parses as hex to 31,
             // and "12 abc" is cut at the space to 12.
@@ -220,7 +220,7 @@ public class JsonParser {
                     else throw new JsonParseException("Cannot negate "+result);
                 }
                 return result;
-            } else throw new JsonParseException("Unexpected JSON element: "+text.Substring(tokens.Current.g,tokens.Current.gzv)+" at position " +tokens.Current.g);
+            } else throw new JsonParseException("Unexpected JSON element: "+text.Substring(tokens.Current.g,tokens.Current.Length)+" at position " +tokens.Current.g);
         }
         // Scalars advance past their own token here; objects and arrays advance past their closing
         // bracket themselves.

@@ -54,8 +54,6 @@ public class Lexer
         public int g;
         public int a;
 
-        public int gzv => a - g;
-
         public TokenKind Type => f;
         public int BeginPos => g;
         public int End => a;
