@@ -10,7 +10,7 @@ public class ActivityTimestamp
 	public double SecondsElapsed => sinceCreated.Elapsed.TotalSeconds;
 
 	/// <summary>The milliseconds that have passed since the activity.</summary>
-	public long e()
+	public long GetElapsedMilliseconds()
 	{
 		return sinceCreated.ElapsedMilliseconds;
 	}

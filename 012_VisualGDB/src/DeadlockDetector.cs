@@ -87,7 +87,7 @@ internal class DeadlockDetector : IDisposable, IDeadlockInfoProvider
         {
             if (ServiceLocator.SettingsAccess.p1().Common.Other.DeadlockCheckTimeout != 0)
             {
-                if (lastActivity.e() > ServiceLocator.SettingsAccess.p1().Common.Other.DeadlockCheckTimeout)
+                if (lastActivity.GetElapsedMilliseconds() > ServiceLocator.SettingsAccess.p1().Common.Other.DeadlockCheckTimeout)
                 {
                     // At least two consecutive polls over the timeout are needed before a report,
                     // filtering out single slow ticks.
