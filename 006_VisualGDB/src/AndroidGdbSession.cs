@@ -16,13 +16,13 @@ using GDBController;
 /// </summary>
 class AndroidGdbSession : DebuggerSession
 {
-	private DeviceActions.LaunchSettings sp;
+	private DeviceActions.LaunchSettings launchSettings;
 	private ThreadNamePoller adbReader;
 	private readonly bool gdbServerIsTrusted;
 	private bool performDynamicLibMonitorWorkaround = false;
 	private bool isWaitingForLaunchpad = false;
 	private bool workaroundPerformed = false;
-	private AndroidDebugLauncher als;
+	private AndroidDebugLauncher javaLauncher;
 	private uint linkerBreakpointAddress;
 	private DebuggerSession.BreakpointManager.Breakpoint2 linkerBreakpoint;
 	private readonly AndroidDebugSubsystemSettings.LinkerWorkaroundMode linkerWorkaroundMode;
@@ -30,17 +30,17 @@ class AndroidGdbSession : DebuggerSession
 
 	public override bool IsLocal => true;
 
-	public AndroidGdbSession(VisualGDBProjectHelpers.GDBSettings settings, DeviceActions.LaunchSettings sp, bool useAsynchronousExecution, bool gdbServerIsTrusted, AndroidDebugSubsystemSettings.LinkerWorkaroundMode lwm, EventWaitHandle sharedWaitHandle)
+	public AndroidGdbSession(VisualGDBProjectHelpers.GDBSettings settings, DeviceActions.LaunchSettings launchSettings, bool useAsynchronousExecution, bool gdbServerIsTrusted, AndroidDebugSubsystemSettings.LinkerWorkaroundMode lwm, EventWaitHandle sharedWaitHandle)
 		: base(settings, RegularExpressionCollection.BuildGDBSessionProfile())
 	{
-		this.sp = sp;
+		this.launchSettings = launchSettings;
 		this.sharedWaitHandle = sharedWaitHandle;
 		this.gdbServerIsTrusted = gdbServerIsTrusted;
 		this.linkerWorkaroundMode = lwm;
 		// Thread names are polled only in asynchronous mode and only when a positive adb process
 		// id is known.
-		if(useAsynchronousExecution && sp != null && sp.AdbProcessID > 0)
-			adbReader = new ThreadNamePoller(sp.AdbProcessID);
+		if(useAsynchronousExecution && launchSettings != null && launchSettings.AdbProcessID > 0)
+			adbReader = new ThreadNamePoller(launchSettings.AdbProcessID);
 
 		if (!gdbServerIsTrusted)
 			this.Settings.StepIntoNewInstanceEntry = null;
@@ -49,7 +49,7 @@ class AndroidGdbSession : DebuggerSession
 		BeforeStop += GDBSession_OnAsyncNotification;
 	}
 
-	public AdbCommand.DeviceInfo TargetDevice { get { return sp.Device; } }
+	public AdbCommand.DeviceInfo TargetDevice { get { return launchSettings.Device; } }
 
 	private void GDBSession_OnAsyncNotification(GdbSession sender, StopEvent e)
 	{
@@ -159,7 +159,7 @@ class AndroidGdbSession : DebuggerSession
 	protected override bool TryParseLine(ref string lastCommand)
 	{
 		// Runs at most once between stops, and never for sessions with a Java debug target.
-		if (workaroundPerformed || (sp != null && sp.JavaDebugTarget != null))
+		if (workaroundPerformed || (launchSettings != null && launchSettings.JavaDebugTarget != null))
 			return false;
 
 		workaroundPerformed = true;
@@ -201,13 +201,13 @@ class AndroidGdbSession : DebuggerSession
 
 
 		List<string> nameList = new List<string>();
-		if (sp == null)
+		if (launchSettings == null)
 			return false;
 
 		string dir = null;
 		try
 		{
-			dir = sp.ExecutablesDir;
+			dir = launchSettings.ExecutablesDir;
 			foreach (var f in Directory.GetFiles(dir, "*.so"))
 			{
 				var ff = Path.GetFileName(f);
@@ -251,7 +251,7 @@ class AndroidGdbSession : DebuggerSession
 		if (e.Origin?.Results == null)
 			return;
 
-		if (sp == null || sp.Breakpoint == null)
+		if (launchSettings == null || launchSettings.Breakpoint == null)
 			return;
 
 		ulong addr = e.Origin.Results.GetULong("frame.addr");
@@ -293,9 +293,9 @@ class AndroidGdbSession : DebuggerSession
 		if(adbReader != null)
 			adbReader.Dispose();
 		base.Dispose();
-		if(als != null)
-			als.Dispose();
-		var p = sp?.Process;
+		if(javaLauncher != null)
+			javaLauncher.Dispose();
+		var p = launchSettings?.Process;
 		if (p != null)
 		{
 			try
@@ -312,13 +312,13 @@ class AndroidGdbSession : DebuggerSession
 	{
 		get
 		{
-			if (sp == null)
+			if (launchSettings == null)
 				return null;
-			return sp.Device;
+			return launchSettings.Device;
 		}
 	}
 
-	public HashSet<int> ThreadIds { get { return sp?.ExpectedChildProcesses; } }
+	public HashSet<int> ThreadIds { get { return launchSettings?.ExpectedChildProcesses; } }
 
 	public override void OnBreakpointUpdated(int threadID, ref string name)
 	{
@@ -339,10 +339,10 @@ class AndroidGdbSession : DebuggerSession
 
 	public override DebuggerSession.SourceLocation ParseSymbolInfo()
 	{
-		if (sp == null)
+		if (launchSettings == null)
 			return base.ParseSymbolInfo();
 
-		return new DebuggerSession.SourceLocation() { File = sp.ApplicationSymbolsPath, Line = sp.AdbProcessID };
+		return new DebuggerSession.SourceLocation() { File = launchSettings.ApplicationSymbolsPath, Line = launchSettings.AdbProcessID };
 	}
 
 
@@ -352,8 +352,8 @@ class AndroidGdbSession : DebuggerSession
 		if (!ver.IsTagged && ver.Major==6)
 			MessageDialogs.ShowWarning("You are using an old Android NDK with GDB " + ver.ToString() + "that does not track dynamic library loading. Please update to NDK r8c or later and fully rebuild your project."); 
 
-		// Tagged versions connect through the remote-android platform, first to sp.Port and then
-		// to sp.AdbPort; success requires at least one thread frame. Untagged versions attach with
+		// Tagged versions connect through the remote-android platform, first to launchSettings.Port and then
+		// to launchSettings.AdbPort; success requires at least one thread frame. Untagged versions attach with
 		// -target-select on the given port after setting up the linker workaround.
 		if (ver.IsTagged)
 		{
@@ -362,13 +362,13 @@ class AndroidGdbSession : DebuggerSession
 			if (availTargetsSupportRA == null)
 				return false;
 
-			qsRes = ExecuteCliCommand($"platform connect connect://localhost:{sp.Port}");
+			qsRes = ExecuteCliCommand($"platform connect connect://localhost:{launchSettings.Port}");
 
 			var connectionOK = qsRes?.OutputLines?.FirstOrDefault(m => m.Contains("Connected: yes"));
 			if (connectionOK == null)
 				return false;
 
-			var subprocStartRes = ExecuteCliCommand($"process connect connect://localhost:{sp.AdbPort} -p gdb-remote");
+			var subprocStartRes = ExecuteCliCommand($"process connect connect://localhost:{launchSettings.AdbPort} -p gdb-remote");
 			var frames = GetThreadFrames(-1, false, false, 1, 0);
 			if (frames == null || frames.Length == 0)
 				return false;
@@ -382,11 +382,11 @@ class AndroidGdbSession : DebuggerSession
 				return false;
 		}
 
-		if (sp != null && sp.JavaDebugTarget != null)
+		if (launchSettings != null && launchSettings.JavaDebugTarget != null)
 		{
-			als = new AndroidDebugLauncher(sp.JavaDebugTarget);
-			als.Manager.ResumeCompleted += ShowErrorIfRequired;
-			als.Manager.Start();
+			javaLauncher = new AndroidDebugLauncher(launchSettings.JavaDebugTarget);
+			javaLauncher.Manager.ResumeCompleted += ShowErrorIfRequired;
+			javaLauncher.Manager.Start();
 		}
 
 		if (linkerBreakpoint != null)
@@ -416,19 +416,19 @@ class AndroidGdbSession : DebuggerSession
 	}
 
 	/// <summary>
-	/// Translates the file offsets stored in sp.Breakpoint into runtime addresses by matching
+	/// Translates the file offsets stored in launchSettings.Breakpoint into runtime addresses by matching
 	/// /system/bin/linker mappings from the process memory map. Example: mapping start 0x40000000
 	/// with offset 0x1000 and an offset of 0x1234 gives 0x40000234.
 	/// </summary>
 	private void ActivateLinkerWorkaround()
 	{
-		if (linkerWorkaroundMode == AndroidDebugSubsystemSettings.LinkerWorkaroundMode.Disabled || sp.Breakpoint == null)
+		if (linkerWorkaroundMode == AndroidDebugSubsystemSettings.LinkerWorkaroundMode.Disabled || launchSettings.Breakpoint == null)
 			return;
 
 		HandleAsyncRecord("Activating library load breakpoint bug workaround...", true, TokenKind.Whitespace, null, DateTime.Now);
 
-		AdbCommand adb = new AdbCommand(System.IO.Path.Combine(HostHelpers.AppServices.AppSettings.Android.Tools.SDKPath, "platform-tools\\adb.exe"), null) { TargetDevice = sp.Device };
-		var map = adb.GetProcessMemoryMap(sp.PackageName, sp.AdbProcessID, "maps");
+		AdbCommand adb = new AdbCommand(System.IO.Path.Combine(HostHelpers.AppServices.AppSettings.Android.Tools.SDKPath, "platform-tools\\adb.exe"), null) { TargetDevice = launchSettings.Device };
+		var map = adb.GetProcessMemoryMap(launchSettings.PackageName, launchSettings.AdbProcessID, "maps");
 
 		if (map != null)
 		{
@@ -449,15 +449,15 @@ class AndroidGdbSession : DebuggerSession
 
 						// Only the first mapping containing each offset is used; an offset equal
 						// to fileOffset + size lies outside the mapping.
-						if (!foundMain && sp.Breakpoint.original >= fileOffset && sp.Breakpoint.original < (fileOffset + size))
+						if (!foundMain && launchSettings.Breakpoint.original >= fileOffset && launchSettings.Breakpoint.original < (fileOffset + size))
 						{
-							sp.Breakpoint.main = (addrStart + (sp.Breakpoint.original - fileOffset));
+							launchSettings.Breakpoint.main = (addrStart + (launchSettings.Breakpoint.original - fileOffset));
 							foundMain = true;
 						}
 
-						if (!foundSub && sp.Breakpoint.subProgramStart >= fileOffset && sp.Breakpoint.subProgramStart < (fileOffset + size))
+						if (!foundSub && launchSettings.Breakpoint.subProgramStart >= fileOffset && launchSettings.Breakpoint.subProgramStart < (fileOffset + size))
 						{
-							sp.Breakpoint.subprogram = (addrStart + (sp.Breakpoint.subProgramStart - fileOffset));
+							launchSettings.Breakpoint.subprogram = (addrStart + (launchSettings.Breakpoint.subProgramStart - fileOffset));
 							foundSub = true;
 						}
 					}
@@ -466,9 +466,9 @@ class AndroidGdbSession : DebuggerSession
 
 			linkerBreakpointAddress = 0;
 			if (foundSub)
-				linkerBreakpointAddress = sp.Breakpoint.subprogram;
+				linkerBreakpointAddress = launchSettings.Breakpoint.subprogram;
 			if (!foundMain)
-				sp.Breakpoint.main = 0U;
+				launchSettings.Breakpoint.main = 0U;
 		}
 
 		// This mode forces an even address, which also removes the Thumb bit.
