@@ -4,8 +4,7 @@ using System.Text;
 /// <summary>
 /// Reads the little-endian numbers, byte blocks and strings that <see cref="BinaryDataWriter"/>
 /// wrote, from a byte array starting at an offset. It is a struct that the record readers take by
-/// reference, so each read moves the caller's position. Reading past the end throws. The
-/// one-letter members are the names older readers use.
+/// reference, so each read moves the caller's position. Reading past the end throws.
 /// </summary>
 public struct ArchiveSource
 {
@@ -96,9 +95,4 @@ public struct ArchiveSource
 		}
 		return probe.Read(probe.ReadInt());
 	}
-
-	public int o() => ReadInt();
-	public long a() => ReadLong();
-	public byte d() => ReadByte();
-	public int i => Length;
 }

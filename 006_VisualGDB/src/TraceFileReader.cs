@@ -82,21 +82,21 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         // Only format version 1 is accepted. The version is the first int in the header, so it
         // must be read before the counts.
         var header = new ArchiveSource(container.d(TraceFileKind.Header, "Missing primary header").b(null), 0);
-        if (header.o() != 1)
+        if (header.ReadInt() != 1)
         {
             throw new Exception("Unexpected format version");
         }
 
-        eventCount2 = header.o();
-        tracepointCount = header.o();
-        timestamp = DateTime.FromFileTime(header.a());
+        eventCount2 = header.ReadInt();
+        tracepointCount = header.ReadInt();
+        timestamp = DateTime.FromFileTime(header.ReadLong());
 
         // The shared string table is loaded first because both tracepoint lists resolve names
         // through it.
         var strings = new ResourceLookups.ByteTextReader(container.d(TraceFileKind.Strings, "Missing shared data").b(null));
 
         var fileList = new ArchiveSource(container.d(TraceFileKind.SourceFiles, "Missing file list").b(null), 0);
-        sourceFiles = new TraceNavigator.SourceFileSnapshot[fileList.o()];
+        sourceFiles = new TraceNavigator.SourceFileSnapshot[fileList.ReadInt()];
         for (var i = 0; i < sourceFiles.Length; i++)
         {
             // Source file identifiers are 1-based, matching the fileIndex - 1 lookup in
@@ -107,14 +107,14 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         // Physical tracepoints must be built before logical ones, because each logical tracepoint
         // indexes this array and binds itself to its entries.
         var physicalList = new ArchiveSource(container.d(TraceFileKind.StoredTracepoints, "Missing physical tracepoint list").b(null), 0);
-        physicalTracepoints = new PhysicalTracepoint[physicalList.o()];
+        physicalTracepoints = new PhysicalTracepoint[physicalList.ReadInt()];
         for (var i = 0; i < physicalTracepoints.Length; i++)
         {
             physicalTracepoints[i] = PhysicalTracepoint.Read(this, i, ref physicalList, strings, sourceFiles, values);
         }
 
         var logicalList = new ArchiveSource(container.d(TraceFileKind.Tracepoints, "Missing logical tracepoint list").b(null), 0);
-        logicalTracepoints = new LogicalTracepoint2[logicalList.o()];
+        logicalTracepoints = new LogicalTracepoint2[logicalList.ReadInt()];
         for (var i = 0; i < logicalTracepoints.Length; i++)
         {
             logicalTracepoints[i] = new LogicalTracepoint2(this, i, ref logicalList, strings, sourceFiles, values);
@@ -123,12 +123,12 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         var eventTable = new ArchiveSource(container.e(TraceFileKind.Fragments).b(null), 0);
         // Each event record takes exactly 28 bytes, so any other table size means the stream
         // cannot be decoded.
-        if (eventTable.i % 28 != 0)
+        if (eventTable.Length % 28 != 0)
         {
-            throw new Exception("Unexpected event table size: " + eventTable.i);
+            throw new Exception("Unexpected event table size: " + eventTable.Length);
         }
 
-        events = new TraceEventRecord[eventTable.i / 28];
+        events = new TraceEventRecord[eventTable.Length / 28];
         for (var i = 0; i < events.Length; i++)
         {
             events[i].Read(ref eventTable);
@@ -553,17 +553,17 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         public PhysicalTracepoint(TraceFileReader reader, int index, TraceItemNode[] nodes, TraceNavigator.SourceFileSnapshot sourceFile, int line, ref ArchiveSource source) : base(index, nodes, sourceFile, line)
         {
             this.reader = reader;
-            index2 = source.o();
-            kind = source.o();
-            EventCount = source.o();
-            DataCollected = source.a();
+            index2 = source.ReadInt();
+            kind = source.ReadInt();
+            EventCount = source.ReadInt();
+            DataCollected = source.ReadLong();
         }
 
         public static PhysicalTracepoint Read(TraceFileReader reader, int index, ref ArchiveSource source, ResourceLookups.ByteTextReader strings,
                     TraceNavigator.SourceFileSnapshot[] sourceFiles, ValueProvider values)
         {
-            var fileIndex = source.o();
-            var line = source.o();
+            var fileIndex = source.ReadInt();
+            var line = source.ReadInt();
             var nodes = SchemaSerializer.Read(ref source, values, strings);
             // File indices are 1-based, hence the minus one.
             return new PhysicalTracepoint(reader, index, nodes, sourceFiles.TryGet(fileIndex - 1), line, ref source);
@@ -597,18 +597,18 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
             // Fields are read in the exact order they were written. Moving any read shifts
             // everything after it.
             location = PersistentTracepointLocation.Deserialize(ref source, strings);
-            label = strings.LookupName(source.o());
-            icon = (TracepointTypeIcon)source.d();
-            firstSerial = source.o();
-            lastSerial = source.o();
-            eventCount = source.o();
+            label = strings.LookupName(source.ReadInt());
+            icon = (TracepointTypeIcon)source.ReadByte();
+            firstSerial = source.ReadInt();
+            lastSerial = source.ReadInt();
+            eventCount = source.ReadInt();
             settings = TraceSettings.Deserialize(ref source, strings);
 
-            var cursor = new KeyFrameCursor(source.o());
-            var indices = new int[source.o()];
+            var cursor = new KeyFrameCursor(source.ReadInt());
+            var indices = new int[source.ReadInt()];
             for (int j = 0; j < indices.Length; j++)
             {
-                indices[j] = source.o();
+                indices[j] = source.ReadInt();
             }
 
             // Each listed physical tracepoint index refers to the array built before this
