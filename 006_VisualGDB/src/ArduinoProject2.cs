@@ -1022,7 +1022,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			var info = BuildIdeInfo(prop.BuildVariables, prop.ManagedTool);
 			result.ProjectSpecificInfo = info;
 			if (result is IDELevelProjectInfoForDebugging withExecutable)
-				withExecutable.RawTerminalResetSequence = ArduinoProjectSubsystem.b(info);
+				withExecutable.RawTerminalResetSequence = ArduinoProjectSubsystem.GetTerminalResetSequence(info);
 			result.KnownLinkerScript = new LinkerScriptInfo(prop.LinkerScript, null);
 		}
 	}

@@ -103,6 +103,4 @@ internal class ArduinoProjectSubsystem : IRemoteSession, IResourceHolder, IDispo
 			return "!DTR;RTS;WAIT;!RTS";
 		return "DTR;WAIT;!DTR";
 	}
-
-	public static string b(ArduinoProjectIDEInfo info) => GetTerminalResetSequence(info);
 }
