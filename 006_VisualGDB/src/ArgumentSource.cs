@@ -7,8 +7,7 @@ using System.Linq;
 /// One CMake command of a CMakeLists.txt file that the structured property editors read and
 /// change, e.g. "add_executable(app main.c)" or "source_group(Sources FILES a.c)". Changes to its
 /// arguments are written back over the command's own lines in its original layout, when
-/// ApplyEdit is called or when the file's edit block closes. The one-letter members are the
-/// names older callers use (f and n_2 for Name, e for the argument list, e1 for ApplyEdit).
+/// ApplyEdit is called or when the file's edit block closes.
 /// </summary>
 internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseContext2>
 {
@@ -25,7 +24,6 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 		List<CMakeNode> Items => _Owner.rawStatement?.Arguments ?? new List<CMakeNode>();
 
 		public int Count => Items.Count;
-		public int d => Count;
 
 		public CMakeNode this[int index]
 		{
@@ -46,15 +44,11 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 			return token;
 		}
 
-		public CMakeNode.TokenNode e(string text) => Add(text);
-
 		public void RemoveAt(int index)
 		{
 			Items.RemoveAt(index);
 			_Owner.OnArgumentsChanged();
 		}
-
-		public void k(int index) => RemoveAt(index);
 
 		/// <summary>
 		/// Removes every argument whose value is <paramref name="value"/>; returns the index of the
@@ -116,11 +110,8 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 
 	/// <summary>The command's name as written (e.g. "add_library").</summary>
 	public string Name => rawStatement?.Name;
-	public string f => Name;
-	public string n_2 => Name;
 
 	public ArgumentList Arguments => _Arguments;
-	public ArgumentList e => _Arguments;
 
 	/// <summary>True when the command is <paramref name="command"/> (CMake command names ignore case).</summary>
 	public bool IsCommand(string command) => string.Equals(Name, command, StringComparison.InvariantCultureIgnoreCase);
@@ -156,7 +147,6 @@ internal class ArgumentSource : EditableStatement<CMakeNode.CommandNode, ParseCo
 
 	public override string Text => rawStatement?.ToString();
 
-	public void e1(object data) => ApplyEdit(data);
 	public void Commit(object data) => ApplyEdit(data);
 
 	void OnArgumentsChanged() => MarkDirty();

@@ -526,11 +526,11 @@ internal static class BspCMakeImporter
 	{
 		var dict = new Dictionary<string, string[]>();
 		foreach (ArgumentSource q in CMSM.Statements)
-			if (q.n_2 == "set" && q.e.d > 0)
+			if (q.Name == "set" && q.Arguments.Count > 0)
 			{
 				var values = new List<string>();
 				string key = null;
-				foreach (CMakeNode arg in q.e)
+				foreach (CMakeNode arg in q.Arguments)
 				{
 					var str = arg.Content;
 					if (str != null)
@@ -677,8 +677,8 @@ internal static class BspCMakeImporter
 				// The key comes first, then the values. Nulls are dropped, placeholders are
 				// converted and backslashes become forward slashes before each is written as a
 				// token.
-				stmt.e.Assign(new string[] { kv.Key }.Concat(kv.Value.EnsureNotNull()).WhereNotNull().Select(s => new CMakeNode.TokenNode(ConditionTranslator.ConvertPlaceholders(s).Replace('\\', '/'), true)).ToArray());
-				stmt.e1(dict);
+				stmt.Arguments.Assign(new string[] { kv.Key }.Concat(kv.Value.EnsureNotNull()).WhereNotNull().Select(s => new CMakeNode.TokenNode(ConditionTranslator.ConvertPlaceholders(s).Replace('\\', '/'), true)).ToArray());
+				stmt.Commit(dict);
 			}
 		}
 	}
@@ -689,7 +689,7 @@ internal static class BspCMakeImporter
 		var valueDef = BspTargetRule.LoadStatements(new HashSet<string>(), false)?.GetFactory(AddBspExecutableCommand) as SourceGroupRuleSet ?? throw new Exception("Missing property descriptor for '" + AddBspExecutableCommand + "'");
 		ParseContext2 model = serializer.OpenFile(cmakeFile);
 		// The command name is compared case-insensitively here, following CMake command naming.
-		var statements = model.Statements.Where(s => StringComparer.InvariantCultureIgnoreCase.Compare(AddBspExecutableCommand, s.f) == 0).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
+		var statements = model.Statements.Where(s => StringComparer.InvariantCultureIgnoreCase.Compare(AddBspExecutableCommand, s.Name) == 0).Select(s => new ArgumentBinder(s, valueDef.definition, 0, default(OptionalFlag))).ToArray();
 		if (statements.Length == 0)
 			return null;
 

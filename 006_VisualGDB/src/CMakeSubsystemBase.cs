@@ -372,35 +372,35 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		/// <summary>Puts <paramref name="text"/> in place of the first argument (the variable or target name).</summary>
 		public void ReplaceFirst(string text)
 		{
-			if (_Statement.e.Count == 0)
-				_Statement.e.Add(text);
+			if (_Statement.Arguments.Count == 0)
+				_Statement.Arguments.Add(text);
 			else
-				_Statement.e[0] = new CMakeNode.TokenNode(text, true);
+				_Statement.Arguments[0] = new CMakeNode.TokenNode(text, true);
 		}
 
 		/// <summary>Keeps the first <paramref name="keep"/> arguments and puts <paramref name="values"/> after them.</summary>
 		public void ReplaceValues(int keep, string[] values)
 		{
-			while (_Statement.e.Count > keep)
-				_Statement.e.RemoveAt(_Statement.e.Count - 1);
+			while (_Statement.Arguments.Count > keep)
+				_Statement.Arguments.RemoveAt(_Statement.Arguments.Count - 1);
 			foreach (var value in values)
-				_Statement.e.Add(value);
+				_Statement.Arguments.Add(value);
 		}
 
 		public StatementArguments q => new StatementArguments(_Statement.Arguments.Select((a, index) => index == 0 ? new CMakeCommand(a.Content) : new CMakeCommandSource(a.Content)).ToArray());
 
 		public void j(string value)
 		{
-			_Statement.e.Add(value);
+			_Statement.Arguments.Add(value);
 		}
 
 		/// <summary>The first argument (the variable or target name) is never removed.</summary>
 		public void d(string value)
 		{
-			for (int index = _Statement.e.Count - 1; index > 0; index--)
+			for (int index = _Statement.Arguments.Count - 1; index > 0; index--)
 			{
-				if (_Statement.e[index].Content == value)
-					_Statement.e.RemoveAt(index);
+				if (_Statement.Arguments[index].Content == value)
+					_Statement.Arguments.RemoveAt(index);
 			}
 		}
 

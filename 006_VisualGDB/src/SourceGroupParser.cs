@@ -19,21 +19,21 @@ class SourceGroupParser
 	/// </summary>
 	public SourceGroup2 ToSourceGroup(ArgumentSource statement)
 	{
-		if (StringComparer.InvariantCultureIgnoreCase.Compare(statement.f, SourceGroup) != 0)
+		if (StringComparer.InvariantCultureIgnoreCase.Compare(statement.Name, SourceGroup) != 0)
 			return default(SourceGroup2);
-		if (statement.e.d < 2)
+		if (statement.Arguments.Count < 2)
 			return default(SourceGroup2);
-		if (StringComparer.InvariantCultureIgnoreCase.Compare(statement.e[1].Content, "FILES") != 0)
+		if (StringComparer.InvariantCultureIgnoreCase.Compare(statement.Arguments[1].Content, "FILES") != 0)
 			return default(SourceGroup2);
 
-		return new SourceGroup2 { name = statement.e[0].Content, files = statement.e.Skip(2).Select(i => i.Content).WhereNotNullArray(), entry = statement };
+		return new SourceGroup2 { name = statement.Arguments[0].Content, files = statement.Arguments.Skip(2).Select(i => i.Content).WhereNotNullArray(), entry = statement };
 	}
 
 	public IEnumerable<SourceGroup2> SourceGroups
 	{
 		get
 		{
-			return _mfActual.Statements.Where(i => StringComparer.InvariantCultureIgnoreCase.Compare(i.f, SourceGroup) == 0).Select(ToSourceGroup);
+			return _mfActual.Statements.Where(i => StringComparer.InvariantCultureIgnoreCase.Compare(i.Name, SourceGroup) == 0).Select(ToSourceGroup);
 		}
 	}
 
@@ -75,7 +75,7 @@ class SourceGroupParser
 
 		public void SetName(string newName)
 		{
-			entry.e[0] = new CMakeNode.TokenNode(newName, true);
+			entry.Arguments[0] = new CMakeNode.TokenNode(newName, true);
 		}
 
 		/// <summary>
@@ -84,32 +84,32 @@ class SourceGroupParser
 		/// </summary>
 		public void AddFiles(IEnumerable<string> values, bool updateDocument)
 		{
-			var existing = entry.e.Skip(2).Select(i => i.Content).WhereNotNull().ToHashSet();
+			var existing = entry.Arguments.Skip(2).Select(i => i.Content).WhereNotNull().ToHashSet();
 			foreach (var value in values)
 			{
 				if (!existing.Contains(value))
-					entry.e.e(value);
+					entry.Arguments.Add(value);
 			}
 			if (updateDocument)
-				entry.e1(this);
+				entry.Commit(this);
 		}
 
 
 		public void ReplaceFile(string name, string value, bool alwaysUpdateDocument = true)
 		{
 			// Scanning starts at index 2, past the name and FILES tokens.
-			for (int i = 2; i < entry.e.d; i++)
+			for (int i = 2; i < entry.Arguments.Count; i++)
 			{
-				if (entry.e[i].Content == name)
+				if (entry.Arguments[i].Content == name)
 				{
 					if (value == null)
-						entry.e.k(i);
+						entry.Arguments.RemoveAt(i);
 					else
-						entry.e[i] = new CMakeNode.TokenNode(PathHelper.ReplaceFileName(name, value), true);
+						entry.Arguments[i] = new CMakeNode.TokenNode(PathHelper.ReplaceFileName(name, value), true);
 				}
 			}
 			if (alwaysUpdateDocument)
-				entry.e1(this);
+				entry.Commit(this);
 		}
 	}
 }

@@ -76,13 +76,13 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 	private bool Matches(ArgumentSource statement, TokenizedValue target, StatementSelector rule, out MatchState group)
 	{
 		group = default(MatchState);
-		if (StringComparer.InvariantCultureIgnoreCase.Compare(statement?.f, groupKey) != 0)
+		if (StringComparer.InvariantCultureIgnoreCase.Compare(statement?.Name, groupKey) != 0)
 			return false;
 
-		for (int i = 0; i < conditions.Length && group.index < statement.e.d; i++, group.index++)
+		for (int i = 0; i < conditions.Length && group.index < statement.Arguments.Count; i++, group.index++)
 		{
 			bool didNotMatch;
-			if (!conditions[i].Matches(statement.e[group.index], target, rule, i, ref group.state, out didNotMatch))
+			if (!conditions[i].Matches(statement.Arguments[group.index], target, rule, i, ref group.state, out didNotMatch))
 				return false;
 			if (didNotMatch)
 				group.index--;
