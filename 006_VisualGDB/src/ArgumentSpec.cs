@@ -28,7 +28,7 @@ public class ArgumentSpec
 	/// for each positional component limited to a set of values (such as a scope keyword), the
 	/// first value it accepts. Components that take any argument are left to the conditions.
 	/// </summary>
-	public System.Collections.Generic.IEnumerable<string> f()
+	public System.Collections.Generic.IEnumerable<string> GetDefaultArguments()
 	{
 		foreach (var component in IntraArrayMatchFormat ?? new OptionDefinition[0])
 			if (component?.Constraint != null && component.Constraint.Length > 0)

@@ -61,7 +61,7 @@ class SourceGroupRuleSet : IStatementFactory<ArgumentSource, QueryDefinition>
 			correspondingCommand = groupKey,
 			parameters = conditions
 				.Select(i => i.GetValue(target))
-				.Concat(definition.f())
+				.Concat(definition.GetDefaultArguments())
 				.ToArray()
 		};
 		var configProvider = new StatementCollection(items.ToArray(), definition, layout, factory, context, properties, resolver);
