@@ -8,7 +8,7 @@ using System.Collections.Generic;
 internal class BackgroundSessionState
 {
 	/// <summary>The handler following the session; null before the session runs.</summary>
-	public BackgroundSessionHandler i;
+	public BackgroundSessionHandler Handler;
 
 	readonly List<string> _Log = new List<string>();
 

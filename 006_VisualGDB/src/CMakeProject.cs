@@ -1323,7 +1323,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 					{
 						var sessionState = session.StandaloneState;
 						var handler = new BackgroundSessionHandler();
-						sessionState.i = handler;
+						sessionState.Handler = handler;
 						session.RunStandalone(handler);
 					}
 				}
