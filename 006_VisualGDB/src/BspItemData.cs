@@ -3,7 +3,7 @@ using System.Collections.Generic;
 /// <summary>
 /// One BSP of an embedded CMake project as the project tree lists it: the alias the project refers
 /// to it by, the CMake target that loads it, and the items shown under it (its frameworks and
-/// components). The one-letter members are the names the tree node uses.
+/// components).
 /// </summary>
 internal class BspItemData : BuildRequest3
 {
@@ -16,10 +16,6 @@ internal class BspItemData : BuildRequest3
 		Alias = alias;
 		Target = target;
 	}
-
-	public string b => Alias;
-	public ProjectModel.BuildTarget f => Target;
-	public List<BuildRequest3> g => Children;
 
 	public string UniqueID => "bsp:" + Alias;
 

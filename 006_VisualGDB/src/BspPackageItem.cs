@@ -15,7 +15,7 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
     {
         get
         {
-            return data.f;
+            return data.Target;
         }
     }
     public BspPackageItem(ProjectBase defaults, BspItemData itemData)
@@ -39,18 +39,18 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
 
         // When source is not a BspItemData, other is null and other?.b is null. Unless data.b is
         // also null, this comparison rejects the source.
-        if (other?.b != data.b)
+        if (other?.Alias != data.Alias)
         {
             return false;
         }
 
         data = other;
         ItemPath = new FilePath(other.UniqueID);
-        this.ShortName = other.b;
+        this.ShortName = other.Alias;
         // The suffix depends on the state of the LoadedConfiguration, checked in this order:
         // IsEnabled adds " (inactive)", then HasBspPath adds " (Stand-alone)", then a non-null
         // DisplayName is added in parentheses. Only the first match applies.
-        if (other.f.Host is ProjectConfigurations.LoadedConfiguration config)
+        if (other.Target.Host is ProjectConfigurations.LoadedConfiguration config)
         {
             if (config.IsEnabled)
             {
@@ -67,7 +67,7 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
         }
         Metadata = ProjectHost.ImageIndex.Chip;
         // Children are rebuilt from a snapshot of data.g each time the node is rebound.
-        UpdateChildren(data.g.ToArray());
+        UpdateChildren(data.Children.ToArray());
         return true;
     }
 
@@ -126,19 +126,19 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
                 switch (id)
                 {
                     case global::CommandId.RetargetBsp:
-                        VisualGDB.Common_GUI.WPF.Embedded.Classic.BSPRetargetWindow.Run(project, this.item.data.f);
+                        VisualGDB.Common_GUI.WPF.Embedded.Classic.BSPRetargetWindow.Run(project, this.item.data.Target);
                         break;
                     case global::CommandId.ManageFrameworks:
-                        VisualGDB.Common_GUI.WPF.Embedded.Classic.ManageFrameworkReferencesWindow.Run(project, this.item.data.f);
+                        VisualGDB.Common_GUI.WPF.Embedded.Classic.ManageFrameworkReferencesWindow.Run(project, this.item.data.Target);
                         break;
                     case global::CommandId.ConvertToStandaloneProject:
-                        project.Model.ConvertToStandaloneProject(this.item.data.f);
+                        project.Model.ConvertToStandaloneProject(this.item.data.Target);
                         break;
                     case global::CommandId.ExportBsp:
-                        project.Model.ExportBsp(this.item.data.f);
+                        project.Model.ExportBsp(this.item.data.Target);
                         break;
                     case global::CommandId.CopyUnderSourceControl:
-                        project.Model.CopyBspOrTestFramework(this.item.data.f);
+                        project.Model.CopyBspOrTestFramework(this.item.data.Target);
                         break;
                 }
             }
@@ -147,7 +147,7 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
                 ResultCode code = (ResultCode)command;
                 if (code == ResultCode.GoToDeclaration)
                 {
-                    this.item.Project.GoToDeclaration(this.item.data.f);
+                    this.item.Project.GoToDeclaration(this.item.data.Target);
                 }
             }
         }
@@ -165,21 +165,21 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
                 switch (id)
                 {
                     case global::CommandId.RetargetBsp:
-                        return !(this.item.data.f.Host is ProjectConfigurations.ManagedConfiguration);
+                        return !(this.item.data.Target.Host is ProjectConfigurations.ManagedConfiguration);
                     case global::CommandId.ManageFrameworks:
                         return true;
                     case global::CommandId.ConvertToStandaloneProject:
                         // ConvertToStandaloneProject requires the Admin feature and a LoadedConfiguration with no BSP path
                         // that is not a ManagedConfiguration. When the host is not a
                         // LoadedConfiguration, the ?. yields null and null == false is false.
-                        return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && (this.item.data.f.Host as ProjectConfigurations.LoadedConfiguration)?.HasBspPath == false && !(this.item.data.f.Host is ProjectConfigurations.ManagedConfiguration);
+                        return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && (this.item.data.Target.Host as ProjectConfigurations.LoadedConfiguration)?.HasBspPath == false && !(this.item.data.Target.Host is ProjectConfigurations.ManagedConfiguration);
                     case global::CommandId.ExportBsp:
                         // ExportBsp is the counterpart of ConvertToStandaloneProject: it needs a LoadedConfiguration that has a
                         // BSP path.
-                        return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && (this.item.data.f.Host as ProjectConfigurations.LoadedConfiguration)?.HasBspPath == true;
+                        return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && (this.item.data.Target.Host as ProjectConfigurations.LoadedConfiguration)?.HasBspPath == true;
                     case global::CommandId.CopyUnderSourceControl:
                         // CopyUnderSourceControl additionally requires an empty or null OutputPath.
-                        return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && this.item.data.f.Host is ProjectConfigurations.LoadedConfiguration config && !config.HasBspPath && string.IsNullOrEmpty(config.OutputPath) && !(config is ProjectConfigurations.ManagedConfiguration);
+                        return FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false) && this.item.data.Target.Host is ProjectConfigurations.LoadedConfiguration config && !config.HasBspPath && string.IsNullOrEmpty(config.OutputPath) && !(config is ProjectConfigurations.ManagedConfiguration);
                 }
             }
             else if (command is ResultCode)
@@ -207,8 +207,8 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
         {
             _Item = item;
         }
-        public string Alias { get { return _Item.data.b; } }
-        private ProjectConfigurations.LoadedConfiguration Extension { get { return _Item.data.f?.Host as ProjectConfigurations.LoadedConfiguration; } }
+        public string Alias { get { return _Item.data.Alias; } }
+        private ProjectConfigurations.LoadedConfiguration Extension { get { return _Item.data.Target?.Host as ProjectConfigurations.LoadedConfiguration; } }
         public string ID { get { return Extension?.LoadedBsp?.BSP?.PackageID; } }
         public string Name { get { return Extension?.LoadedBsp?.BSP?.PackageDescription; } }
         public string Version { get { return Extension?.LoadedBsp?.BSP?.PackageVersion; } }
