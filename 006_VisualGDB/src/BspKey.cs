@@ -3,8 +3,7 @@ using System;
 /// <summary>
 /// Which BSP a CMake BSP target uses: its ID and the location it was found at (the target's SOURCE
 /// setting). Loaded BSPs are cached by it, so targets sharing a BSP load it once. IDs compare
-/// exactly, locations without regard to case. The one-letter members are the names the BSP
-/// loaders use.
+/// exactly, locations without regard to case.
 /// </summary>
 public struct BspKey : IEquatable<BspKey>
 {
@@ -16,9 +15,6 @@ public struct BspKey : IEquatable<BspKey>
 		ID = id;
 		Source = source;
 	}
-
-	public string a => ID;
-	public string b => Source;
 
 	public bool Equals(BspKey other) => ID == other.ID && string.Equals(Source, other.Source, StringComparison.InvariantCultureIgnoreCase);
 

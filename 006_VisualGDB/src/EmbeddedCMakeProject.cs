@@ -294,7 +294,7 @@ class EmbeddedCMakeProject : ProjectBase
                         var bspAlias = new BspKey(ExtensionsJoin.JoinSurrounded(TestFramework, name, "ID"), ExtensionsJoin.JoinSurrounded(TestFramework, name, "SOURCE"));
                         // The BSP package is loaded only when the key has a value. Otherwise
                         // LoadedBsp and LoadedMcu stay unset.
-                        if (!string.IsNullOrEmpty(bspAlias.a))
+                        if (!string.IsNullOrEmpty(bspAlias.ID))
                             BSPFramework.ApplyBspToConfiguration(ActiveContext?.Toolchain2?.BSPToolchain, bspAlias, hw);
 
                         target.Host = hw;
@@ -674,7 +674,7 @@ class EmbeddedCMakeProject : ProjectBase
                 return;
             // BSPs are cached per key for the life of this loader, so later model rebuilds reuse
             // the loaded package.
-            var bsp = bspCache.GetOrInsert(bspId, id => HostHelpers.BspManager.FindBsp(toolchain, bspId.a, bspId.b));
+            var bsp = bspCache.GetOrInsert(bspId, id => HostHelpers.BspManager.FindBsp(toolchain, bspId.ID, bspId.Source));
             if (bsp == null)
                 return;
             configuration.LoadedBsp = bsp;
