@@ -3,8 +3,7 @@ using VisualGDB.Core.CMakeClient;
 /// <summary>
 /// The files CMake read while configuring a project (its CMakeLists.txt files, included scripts,
 /// toolchain files), with the project's source directory that relative paths start from. The
-/// project tree shows them under "CMake Files". The one-letter members are the names older callers
-/// use. The tree shows the set as a node of its own (BuildRequest3), and its file nodes name the
+/// project tree shows them under "CMake Files". The tree shows the set as a node of its own (BuildRequest3), and its file nodes name the
 /// set as their category (IItemExpandable).
 /// </summary>
 public class BuildFileSet : BuildRequest3, IItemExpandable
@@ -17,9 +16,6 @@ public class BuildFileSet : BuildRequest3, IItemExpandable
 		SourceDirectory = sourceDirectory;
 		Inputs = inputs ?? new CMakeFileAPIModel.Files.Input[0];
 	}
-
-	public CMakeFileAPIModel.Files.Input[] a => Inputs;
-	public string b => SourceDirectory;
 
 	public string UniqueID => "cmake-files:" + SourceDirectory;
 

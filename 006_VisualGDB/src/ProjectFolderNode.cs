@@ -313,13 +313,13 @@ class CMakeFilesNode : CMakeFolderNode<BuildFileSet>, INamed
     {
         // A null set or a null b yields null, and GetChildItems passes that null on instead of an
         // empty array.
-        if (files == null || files.b == null)
+        if (files == null || files.SourceDirectory == null)
             return null;
 
         DebugContext conv = new DebugContext(files.SourceDirectory, Project.SortOrder);
         // Duplicates are removed before building nodes, and entries flagged isCMake are skipped.
         // Each remaining path is converted through DebugContext and given order 24.
-        return (from f in files.a.EnsureNotNull().Distinct() where !f.isCMake select f).ArraySelect(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(conv.g(f.path), source, AccessFlags4.None) { Order = 24 });
+        return (from f in files.Inputs.EnsureNotNull().Distinct() where !f.isCMake select f).ArraySelect(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(conv.g(f.path), source, AccessFlags4.None) { Order = 24 });
     }
 
     protected override IEnumerable<BuildRequest3> GetChildItems(BuildFileSet chld)
