@@ -9,7 +9,7 @@ using System.Text;
 /// commands: the common flags (set(CMAKE_C_FLAGS ...), set(CMAKE_CXX_FLAGS ...),
 /// include_directories, add_definitions, link_directories), the flags of each build type
 /// (set(CMAKE_C_FLAGS_DEBUG ...)...), the libraries of a target (target_link_libraries) and the
-/// targets the file defines (add_executable, add_library). Changes are written back by d1;
+/// targets the file defines (add_executable, add_library). Changes are written back by Save;
 /// the file is only rewritten when something changed.
 /// </summary>
 internal class BuildFlagTypes : IDisposable
@@ -23,13 +23,6 @@ internal class BuildFlagTypes : IDisposable
 		public string LinkerFlags;
 		public string[] IncludeDirectories;
 		public string[] PreprocessorMacros;
-
-		// The same fields under the short names some callers use.
-		public string a { get => CXXFlags; set => CXXFlags = value; }
-		public string b { get => CFlags; set => CFlags = value; }
-		public string[] c { get => IncludeDirectories; set => IncludeDirectories = value; }
-		public string[] d { get => PreprocessorMacros; set => PreprocessorMacros = value; }
-		public string e { get => LinkerFlags; set => LinkerFlags = value; }
 	}
 
 	/// <summary>The extra flags of one build type (Debug, Release...).</summary>
@@ -40,8 +33,6 @@ internal class BuildFlagTypes : IDisposable
 
 		public string CFLAGS { get => CFlags; set => CFlags = value; }
 		public string CXXFLAGS { get => CXXFlags; set => CXXFlags = value; }
-		public string a { get => CFlags; set => CFlags = value; }
-		public string b { get => CXXFlags; set => CXXFlags = value; }
 	}
 
 	/// <summary>The link settings of one target: what target_link_libraries lists for it.</summary>
@@ -50,7 +41,6 @@ internal class BuildFlagTypes : IDisposable
 		public string[] LinkerFlags;
 
 		public IEnumerable<string> TargetLinkLibrariesConstraints => LinkerFlags ?? new string[0];
-		public string[] a { get => LinkerFlags; set => LinkerFlags = value; }
 	}
 
 	/// <summary>One command of the file, with the lines it spans.</summary>
@@ -68,9 +58,6 @@ internal class BuildFlagTypes : IDisposable
 			LastLine = lastLine;
 		}
 
-		/// <summary>The command name, lower case.</summary>
-		public string a => Name;
-
 		public override string ToString() => Name + "(" + string.Join(" ", Arguments) + ")";
 	}
 
@@ -83,10 +70,6 @@ internal class BuildFlagTypes : IDisposable
 		/// <summary>The output name: OUTPUT_NAME when the file sets it, else the target name.</summary>
 		public string OutputName;
 		public ParsedCommand Command;
-
-		public bool a => IsShared;
-		public string c => OutputName;
-		public ParsedCommand f => Command;
 	}
 
 	const string TestFrameworkMarker = "# Test framework settings (generated; edited by the property pages)";
@@ -126,7 +109,7 @@ internal class BuildFlagTypes : IDisposable
 	}
 
 	/// <summary>The file's lines as they are now, with the changes made so far.</summary>
-	public string[] r() => _Lines.ToArray();
+	public string[] GetLines() => _Lines.ToArray();
 
 	#region Parsing
 	void Parse()
@@ -306,7 +289,7 @@ internal class BuildFlagTypes : IDisposable
 	}
 
 	/// <summary>The common flags.</summary>
-	public CMakeCommandInfo q()
+	public CMakeCommandInfo GetCommonFlags()
 	{
 		var includeKeywords = new[] { "SYSTEM", "BEFORE", "AFTER" };
 		return new CMakeCommandInfo
@@ -320,7 +303,7 @@ internal class BuildFlagTypes : IDisposable
 	}
 
 	/// <summary>The flags of a build type, e.g. "Debug" reads CMAKE_C_FLAGS_DEBUG and CMAKE_CXX_FLAGS_DEBUG.</summary>
-	public CMakeArgumentList w(string buildType)
+	public CMakeArgumentList GetBuildTypeFlags(string buildType)
 	{
 		string suffix = (buildType ?? "").ToUpperInvariant();
 		return new CMakeArgumentList
@@ -333,7 +316,7 @@ internal class BuildFlagTypes : IDisposable
 	static readonly string[] LinkKeywords = { "PUBLIC", "PRIVATE", "INTERFACE", "LINK_PUBLIC", "LINK_PRIVATE", "LINK_INTERFACE_LIBRARIES" };
 
 	/// <summary>What target_link_libraries lists for the target, without the scope keywords.</summary>
-	public CMakeOptions b(string targetName)
+	public CMakeOptions GetTargetLinkSettings(string targetName)
 	{
 		var flags = Find("target_link_libraries")
 			.Where(c => c.Arguments.Count > 0 && c.Arguments[0] == targetName)
@@ -347,7 +330,7 @@ internal class BuildFlagTypes : IDisposable
 	/// The target of that name the file defines (the first target it defines when no name is
 	/// given); null when it defines none.
 	/// </summary>
-	public TargetDefinition u1(string targetName)
+	public TargetDefinition FindTarget(string targetName)
 	{
 		var command = _Commands.FirstOrDefault(c => (c.Name == "add_executable" || c.Name == "add_library") && c.Arguments.Count > 0 && (string.IsNullOrEmpty(targetName) || c.Arguments[0] == targetName));
 		if (command == null)
@@ -382,7 +365,7 @@ internal class BuildFlagTypes : IDisposable
 	/// The complete output file name the file gives its first target, when it sets both the
 	/// OUTPUT_NAME and the SUFFIX properties; otherwise null and the name follows the target.
 	/// </summary>
-	public string g
+	public string OutputFileName
 	{
 		get
 		{
@@ -437,7 +420,7 @@ internal class BuildFlagTypes : IDisposable
 	/// Writes the settings that are given: the common flags, the flags of the build type, and the
 	/// link settings of the target.
 	/// </summary>
-	public void h1(CMakeCommandInfo? common, string buildType, CMakeArgumentList buildTypeFlags, string targetName, CMakeOptions? targetSettings)
+	public void WriteSettings(CMakeCommandInfo? common, string buildType, CMakeArgumentList buildTypeFlags, string targetName, CMakeOptions? targetSettings)
 	{
 		if (common.HasValue)
 		{
@@ -467,7 +450,7 @@ internal class BuildFlagTypes : IDisposable
 		{
 			var flags = targetSettings.Value.LinkerFlags ?? new string[0];
 			var existing = Find("target_link_libraries").Where(cmd => cmd.Arguments.Count > 0 && cmd.Arguments[0] == targetName).ToList();
-			var definition = u1(targetName)?.Command;
+			var definition = FindTarget(targetName)?.Command;
 			ReplaceCommands(existing,
 				flags.Length == 0 ? null : new[] { "target_link_libraries(" + CMakeNode.QuoteIfNeeded(targetName) + " " + string.Join(" ", flags.Select(CMakeNode.QuoteIfNeeded)) + ")" },
 				definition);
@@ -479,7 +462,7 @@ internal class BuildFlagTypes : IDisposable
 	/// marked block, replacing the block written before. <paramref name="mapPaths"/> turns the
 	/// framework's paths into the ones the project uses. Without a framework the block is removed.
 	/// </summary>
-	public void g1(TestFrameworkInfo framework, ResultCallback<IEnumerable<string>, IEnumerable<string>, Dictionary<string, string>, TestFrameworkInfo> mapPaths)
+	public void WriteTestFramework(TestFrameworkInfo framework, ResultCallback<IEnumerable<string>, IEnumerable<string>, Dictionary<string, string>, TestFrameworkInfo> mapPaths)
 	{
 		RemoveTestFrameworkBlock();
 		var platform = framework?.Platform;
@@ -518,7 +501,7 @@ internal class BuildFlagTypes : IDisposable
 	/// Makes the target's definition list exactly the given sources (paths relative to the
 	/// directory of the file, with forward slashes); the kind keywords of the definition are kept.
 	/// </summary>
-	public void k(TargetDefinition target, IEnumerable<string> files)
+	public void SetTargetSources(TargetDefinition target, IEnumerable<string> files)
 	{
 		var command = target?.Command;
 		if (command == null)
@@ -536,7 +519,7 @@ internal class BuildFlagTypes : IDisposable
 	/// Gives the target the language standard flags ("-std=c11", "-std=gnu++17") for its C and
 	/// C++ sources, replacing the options written for it before; null flags are left out.
 	/// </summary>
-	public void e1(TargetDefinition target, string cflags, string cxxflags)
+	public void SetLanguageStandards(TargetDefinition target, string cflags, string cxxflags)
 	{
 		if (target?.Name == null)
 			return;
@@ -548,14 +531,14 @@ internal class BuildFlagTypes : IDisposable
 		var existing = Find("target_compile_options").Where(c => c.Arguments.Count > 0 && c.Arguments[0] == target.Name).ToList();
 		ReplaceCommands(existing,
 			options.Count == 0 ? null : new[] { "target_compile_options(" + CMakeNode.QuoteIfNeeded(target.Name) + " PRIVATE " + string.Join(" ", options) + ")" },
-			u1(target.Name)?.Command);
+			FindTarget(target.Name)?.Command);
 	}
 
 	/// <summary>
 	/// Removes the test framework block written before: a project converted from a solution
 	/// lists the framework's sources among its own.
 	/// </summary>
-	public void t1()
+	public void RemoveTestFramework()
 	{
 		RemoveTestFrameworkBlock();
 	}
@@ -580,7 +563,7 @@ internal class BuildFlagTypes : IDisposable
 	}
 
 	/// <summary>Writes the file when something was changed.</summary>
-	public void d1()
+	public void Save()
 	{
 		if (!_Modified || _Path == null)
 			return;

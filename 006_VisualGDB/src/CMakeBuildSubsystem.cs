@@ -113,17 +113,17 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
     {
         using (var txt = new BuildFlagTypes(cmakeListsTxt, null))
         {
-            if (!string.IsNullOrEmpty(txt.g))
-                return txt.g;
+            if (!string.IsNullOrEmpty(txt.OutputFileName))
+                return txt.OutputFileName;
 
             string targetFileName = "";
-            var proj = txt.u1(cmakeTargetName);
+            var proj = txt.FindTarget(cmakeTargetName);
             if (proj!=null)
             {
-                targetFileName = proj.c;
-                if (proj.a)
+                targetFileName = proj.OutputName;
+                if (proj.IsShared)
                     targetFileName = "lib" + targetFileName + (isLinux ? ".so" : ".dll");
-                else if (StringComparer.InvariantCultureIgnoreCase.Compare(proj.f.a, "add_executable") == 0)
+                else if (StringComparer.InvariantCultureIgnoreCase.Compare(proj.Command.Name, "add_executable") == 0)
                     targetFileName += isLinux ? "" : ".exe";
                 else
                     targetFileName = "lib" + targetFileName + ".a";

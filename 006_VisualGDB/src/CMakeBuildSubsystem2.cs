@@ -58,15 +58,15 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
             // Each value from the stored toolchain settings takes priority; CMake is queried only
             // for the ones that were not set.
             config.Command = toolchainSettings != null && toolchainSettings.OptionalPlatform.HasValue ?
-                toolchainSettings.OptionalPlatform.Value : executor.q();
+                toolchainSettings.OptionalPlatform.Value : executor.GetCommonFlags();
 
             config.Arguments = toolchainSettings != null && toolchainSettings.BuildType.HasValue ?
-                toolchainSettings.Configuration : executor.w(buildSettings.ConfigurationType.ToString());
+                toolchainSettings.Configuration : executor.GetBuildTypeFlags(buildSettings.ConfigurationType.ToString());
 
             config.Options = toolchainSettings != null && toolchainSettings.OptionalRevision.HasValue ?
-                toolchainSettings.OptionalRevision.Value : executor.b(buildSettings.MainCMakeTarget);
+                toolchainSettings.OptionalRevision.Value : executor.GetTargetLinkSettings(buildSettings.MainCMakeTarget);
 
-            config.Lines = executor.r();
+            config.Lines = executor.GetLines();
 
             return config;
         }
@@ -80,7 +80,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
             return toolchainSettings.Configuration;
 
         using (var executor = CreateExecutor())
-            return executor.w(configurationType.ToString());
+            return executor.GetBuildTypeFlags(configurationType.ToString());
     }
 
     public BuildFlagTypes.CMakeOptions GetTargetInfo(string name)
@@ -89,7 +89,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
             return toolchainSettings.OptionalRevision.Value;
 
         using (var executor = CreateExecutor())
-            return executor.b(name);
+            return executor.GetTargetLinkSettings(name);
     }
 
     private static string MapPath(string path, IEnumerable<KeyValuePair<string, string>> mapping)
@@ -130,7 +130,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         else
             buildType = buildSettings.ConfigurationType;
 
-        string cflags = parameters.Command.b, cxxflags = parameters.Command.a;
+        string cflags = parameters.Command.CFlags, cxxflags = parameters.Command.CXXFlags;
         // Every build type except Debug defines NDEBUG, matching the usual CMake behaviour for
         // release-style configurations.
         if (buildType != CMakeBuildSubsystemSettings.CMakeBuildType.DEBUG)
@@ -142,16 +142,16 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         // Removes the "${CMAKE_SOURCE_DIR}/" prefix so that linker arguments and library
         // directories become relative to the project source directory.
         var pathMaps = new Dictionary<string, string> { { "${CMAKE_SOURCE_DIR}/", "" } };
-        string[] linkFlags = CollectionUtilities.SelectToArray<string, string>(parameters.Options.a, s => MapPath(s, pathMaps));
+        string[] linkFlags = CollectionUtilities.SelectToArray<string, string>(parameters.Options.LinkerFlags, s => MapPath(s, pathMaps));
 
-        string addlibdirs = MapPath(parameters.Command.e, pathMaps);
+        string addlibdirs = MapPath(parameters.Command.LinkerFlags, pathMaps);
 
         var result = new ToolFlags();
 
-        result.CFLAGS = LoadedBSP.Combine(cflags, parameters.Arguments.a, " ");
-        result.CXXFLAGS = LoadedBSP.Combine(cxxflags, parameters.Arguments.b, " ");
-        result.IncludeDirectories = CollectionUtilities.SelectToArray<string, string>(parameters.Command.c, s => NormalizeSysroot(s.Trim('"')));
-        result.PreprocessorMacros = parameters.Command.d;
+        result.CFLAGS = LoadedBSP.Combine(cflags, parameters.Arguments.CFlags, " ");
+        result.CXXFLAGS = LoadedBSP.Combine(cxxflags, parameters.Arguments.CXXFlags, " ");
+        result.IncludeDirectories = CollectionUtilities.SelectToArray<string, string>(parameters.Command.IncludeDirectories, s => NormalizeSysroot(s.Trim('"')));
+        result.PreprocessorMacros = parameters.Command.PreprocessorMacros;
 
         // The library directories arrive as one space-separated string; a directory whose path
         // contains a space would be split into pieces here.
@@ -194,14 +194,14 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         ProjectTargetType kind = ProjectTargetType.Executable;
         using (var cfgExec = CreateExecutor())
         {
-            var target = cfgExec.u1(buildSettings.MainCMakeTarget);
+            var target = cfgExec.FindTarget(buildSettings.MainCMakeTarget);
             if (null != target)
             {
                 // Shared library takes precedence; any non-shared target not created with
                 // add_executable (compared ignoring case) is treated as a static library.
-                if (target.a)
+                if (target.IsShared)
                     kind = ProjectTargetType.SharedLibrary;
-                else if (StringComparer.InvariantCultureIgnoreCase.Compare(target.f.a, "add_executable") != 0)
+                else if (StringComparer.InvariantCultureIgnoreCase.Compare(target.Command.Name, "add_executable") != 0)
                     kind = ProjectTargetType.StaticLibrary;
             }
         }
@@ -226,19 +226,19 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
             {
                 // Include directories are stored in "=" form; they are expanded back to
                 // "${CMAKE_SYSROOT}" form before being written to CMake.
-                if (storage.OptionalPlatform?.c != null)
+                if (storage.OptionalPlatform?.IncludeDirectories != null)
                 {
                     BuildFlagTypes.CMakeCommandInfo platform = storage.OptionalPlatform.Value;
-                    platform.c = platform.c.Select(ExpandSysroot).ToArray();
+                    platform.IncludeDirectories = platform.IncludeDirectories.Select(ExpandSysroot).ToArray();
                     storage.OptionalPlatform = platform;
                 }
 
                 // The platform, build type, configuration, settings file and revision are written
                 // through one executor before the cache file is regenerated.
-                executor.h1(storage.OptionalPlatform, storage.BuildType.HasValue ? storage.BuildType.Value.ToString() : null, storage.Configuration, storage.SettingsFile, storage.OptionalRevision);
+                executor.WriteSettings(storage.OptionalPlatform, storage.BuildType.HasValue ? storage.BuildType.Value.ToString() : null, storage.Configuration, storage.SettingsFile, storage.OptionalRevision);
                 if (storage.Descriptor != null && !projectInfo.IsVisualGdbProject)
-                    executor.g1(projectInfo.Toolchain, new ResultCallback<IEnumerable<string>, IEnumerable<string>, Dictionary<string, string>, TestFrameworkInfo>(RewriteTestFrameworkPaths));
-                executor.d1();
+                    executor.WriteTestFramework(projectInfo.Toolchain, new ResultCallback<IEnumerable<string>, IEnumerable<string>, Dictionary<string, string>, TestFrameworkInfo>(RewriteTestFrameworkPaths));
+                executor.Save();
             }
 
             if (storage.Toolchain != null)
@@ -464,10 +464,10 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
             config = new CMakeToolchainSettings();
 
         var parameters = ResolveBuildParameters();
-        Dictionary<string, bool> existing = CollectionUtilities.ToDictionaryByName<bool>(parameters.Command.c, false, null);
+        Dictionary<string, bool> existing = CollectionUtilities.ToDictionaryByName<bool>(parameters.Command.IncludeDirectories, false, null);
         // Only folders not already listed are appended, so calling this repeatedly does not pile
         // up duplicates.
-        parameters.Command.c = LoadedBSP.Combine(parameters.Command.c, CollectionUtilities.WhereSelectToArray<string, string>(exportedFolderMappings, s => s, s => !existing.ContainsKey(s)));
+        parameters.Command.IncludeDirectories = LoadedBSP.Combine(parameters.Command.IncludeDirectories, CollectionUtilities.WhereSelectToArray<string, string>(exportedFolderMappings, s => s, s => !existing.ContainsKey(s)));
         (config as CMakeToolchainSettings).OptionalPlatform = parameters.Command;
     }
 
@@ -484,9 +484,9 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         {
             var parameters = ResolveBuildParameters();
             if (!string.IsNullOrEmpty(options.CFlags))
-                parameters.Command.b += " " + options.CFlags;
+                parameters.Command.CFlags += " " + options.CFlags;
             if (!string.IsNullOrEmpty(options.CxxFlags))
-                parameters.Command.a += " " + options.CxxFlags;
+                parameters.Command.CXXFlags += " " + options.CxxFlags;
 
             storage.OptionalPlatform = parameters.Command;
             return;

@@ -150,19 +150,19 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 					var conf = isDebug ? "DEBUG" : "RELEASE";
 					// The -std flags are applied per build type, so a Debug configuration only
 					// touches the DEBUG flags.
-					doc.h1(null, conf, new BuildFlagTypes.CMakeArgumentList { a = cflags, b = cxxflags }, null, null);
+					doc.WriteSettings(null, conf, new BuildFlagTypes.CMakeArgumentList { CFlags = cflags, CXXFlags = cxxflags }, null, null);
 				}
 
 				if (solutionProject != null)
 				{
-					var buildTarget = doc.u1(null);
+					var buildTarget = doc.FindTarget(null);
 					if (buildTarget != null)
 					{
 						// Only files accepted by ProjectBase.z2 and Qt ".ui" files are synced into
 						// the main target. The extension comparison ignores case.
 						var filesToConvert = solutionProject.SourceFiles.Select(file => file.ExpandedFullPath).Where(z => ProjectBase.IsSourceFile(z) || Path.GetExtension(z).ToLower() == ".ui").ToList();
-						doc.k(buildTarget, filesToConvert);
-						doc.e1(buildTarget, cflags, cxxflags);
+						doc.SetTargetSources(buildTarget, filesToConvert);
+						doc.SetLanguageStandards(buildTarget, cflags, cxxflags);
 					}
 				}
 
@@ -170,11 +170,11 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 				{
 					if (solutionProject != null)
 					{
-						doc.t1();
+						doc.RemoveTestFramework();
 					}
 					else
 					{
-						doc.g1(testFramework, new ResultCallback<IEnumerable<string>, IEnumerable<string>, Dictionary<string, string>, TestFrameworkInfo>((cfls, map, framework) =>
+						doc.WriteTestFramework(testFramework, new ResultCallback<IEnumerable<string>, IEnumerable<string>, Dictionary<string, string>, TestFrameworkInfo>((cfls, map, framework) =>
 						{
 							if (RemoteHostSettings.IsValid(hostSettings))
 							{
@@ -191,7 +191,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 				}
 				// Edits are written only here. Any exception before this point discards them
 				// silently.
-				doc.d1();
+				doc.Save();
 			}
 			catch { }
 		}

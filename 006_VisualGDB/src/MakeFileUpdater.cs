@@ -96,7 +96,7 @@ internal class MakeFileUpdater : IMakeFileUpdater
 		{
 			if (!_Owner._ModifyMakefiles)
 				return false;
-			var target = _File.u1(_Owner._MainTarget);
+			var target = _File.FindTarget(_Owner._MainTarget);
 			if (target == null)
 			{
 				DiagnosticLineReceived?.Invoke("No target " + (_Owner._MainTarget ?? "") + " is defined in " + _Path + "; its sources are left as they are.");
@@ -115,8 +115,8 @@ internal class MakeFileUpdater : IMakeFileUpdater
 			if (listed.SequenceEqual(wanted, StringComparer.InvariantCultureIgnoreCase))
 				return false;
 
-			_File.k(target, wanted);
-			_File.d1();
+			_File.SetTargetSources(target, wanted);
+			_File.Save();
 			DiagnosticLineReceived?.Invoke(string.Format("Updated the sources of {0} in {1} ({2} files).", target.Name, _Path, wanted.Count));
 			return true;
 		}
