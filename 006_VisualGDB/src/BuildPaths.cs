@@ -6,7 +6,7 @@ using System.Text;
 /// One CMake configure run as CMakeConfigBuilder works it out: the source and build directories,
 /// the generator, the cache variables passed with -D, the environment variables, the toolchain
 /// file and the Python environment. Arguments gives the command line that runs it from the build
-/// directory. The one-letter members are the names the builder and older callers use.
+/// directory.
 /// </summary>
 internal class BuildPaths
 {
@@ -22,9 +22,6 @@ internal class BuildPaths
 			Value = value;
 		}
 
-		public string c { get { return Name; } set { Name = value; } }
-		public string d { get { return Value; } set { Value = value; } }
-
 		/// <summary>Parses "NAME=VALUE" (a definition as the user types it); text without '=' is a name with an empty value.</summary>
 		public static CMakeVariable Parse(string definition)
 		{
@@ -36,8 +33,6 @@ internal class BuildPaths
 				return new CMakeVariable(definition, "");
 			return new CMakeVariable(definition.Substring(0, pos), definition.Substring(pos + 1));
 		}
-
-		public static CMakeVariable a(string definition) => Parse(definition);
 
 		/// <summary>The variable as a cmake argument ("-DNAME=VALUE"); quoted when it holds spaces or quotes and quote is set.</summary>
 		public string ToDefinition(bool quote)
@@ -62,15 +57,6 @@ internal class BuildPaths
 	/// <summary>The name of the CMake configure preset the invocation uses; null when it uses none (the settings are passed on the command line).</summary>
 	public string ConfigurePreset;
 	public PythonEnvironment PythonEnvironment;
-
-	public string l { get { return SourceDirectory; } set { SourceDirectory = value; } }
-	public string d { get { return BuildDirectory; } set { BuildDirectory = value; } }
-	public string k { get { return RelativeSourceDirectory; } set { RelativeSourceDirectory = value; } }
-	public List<CMakeVariable> e { get { return CacheVariables; } set { CacheVariables = value; } }
-	public List<CMakeVariable> h { get { return EnvironmentVariables; } set { EnvironmentVariables = value; } }
-	public string c { get { return Generator; } set { Generator = value; } }
-	public string i { get { return ToolchainFile; } set { ToolchainFile = value; } }
-	public PythonEnvironment b { get { return PythonEnvironment; } set { PythonEnvironment = value; } }
 
 	static string Quote(string arg)
 	{
@@ -108,6 +94,4 @@ internal class BuildPaths
 			return sb.ToString();
 		}
 	}
-
-	public string g => Arguments;
 }

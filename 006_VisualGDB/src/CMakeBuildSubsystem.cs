@@ -62,7 +62,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
 
         // The working directory is the build path joined with BinaryDirectory, resolved through
         // the command transformer.
-        cmd.AppendArguments(cfg.g);
+        cmd.AppendArguments(cfg.Arguments);
         ApplyEnvironment(config, cmd, cfg);
 
         // The command transformer is applied last, after the environment is fully set.
@@ -92,10 +92,10 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         // Toolchain variables are merged first, and per-invocation records from cfg.h are merged
         // last so they can override them.
         cmd.Environment = ModifiedEnvirionment.Merge(config?.Toolchain2?.ComputedToolchain?.GetEnvironment(IsPlainCMakeProject, config?.DefaultRemoteHost?.Transport ?? default(TransportType)), cmd.Environment, true);
-        if (cfg.h != null)
+        if (cfg.EnvironmentVariables != null)
             cmd.Environment = ModifiedEnvirionment.Merge(cmd.Environment, new ModifiedEnvirionment()
             {
-                Records = cfg.h.Select(r => new ModifiedEnvirionment.Record(r.c, r.d)).ToList()
+                Records = cfg.EnvironmentVariables.Select(r => new ModifiedEnvirionment.Record(r.Name, r.Value)).ToList()
             }, true);
     }
 

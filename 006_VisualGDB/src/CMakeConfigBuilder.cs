@@ -113,7 +113,7 @@ internal class CMakeConfigBuilder
             if (mrs.BuildTypeOverride != null)
                 buildType = mrs.BuildTypeOverride;
             foreach (var d in mrs.AdditionalDefinitions.EnsureNotNull())
-                outputVariables.Add(BuildPaths.CMakeVariable.a(d));
+                outputVariables.Add(BuildPaths.CMakeVariable.Parse(d));
         }
 
         outputVariables.Add(new BuildPaths.CMakeVariable("CMAKE_BUILD_TYPE", buildType));
@@ -225,7 +225,7 @@ internal class CMakeConfigBuilder
 
         foreach (var kv in m_Settings.ExtraConfigurationVariables.EnsureNotNull())
             if (!string.IsNullOrEmpty(kv))
-                outputVariables.Add(BuildPaths.CMakeVariable.a(kv));
+                outputVariables.Add(BuildPaths.CMakeVariable.Parse(kv));
 
         if (m_Project.IsEmbeddedProject2 && m_Project.BuildInfo != null)
             outputVariables.Add(new BuildPaths.CMakeVariable("PLATFORM", m_Project.BuildInfo.ExplicitPlatformName));
@@ -255,14 +255,14 @@ internal class CMakeConfigBuilder
 
         return new BuildPaths()
         {
-            l = sourceDir,
-            d = buildDir,
-            k = relativeToolchainRootDir,
-            e = outputVariables,
-            h = environmentVars,
-            c = makefileType,
-            i = resolvedToolchainPath.EffectivePath,
-            b = pythonEnvironment
+            SourceDirectory = sourceDir,
+            BuildDirectory = buildDir,
+            RelativeSourceDirectory = relativeToolchainRootDir,
+            CacheVariables = outputVariables,
+            EnvironmentVariables = environmentVars,
+            Generator = makefileType,
+            ToolchainFile = resolvedToolchainPath.EffectivePath,
+            PythonEnvironment = pythonEnvironment
         };
     }
 

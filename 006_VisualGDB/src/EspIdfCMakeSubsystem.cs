@@ -64,8 +64,8 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		{
 			// The marker file is written by SaveCachedProjectInfo and holds the IDF_PATH from the
 			// last saved state.
-			string path = Path.Combine(b.d, m);
-			string text = b.h?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.c == "IDF_PATH")?.d;
+			string path = Path.Combine(b.BuildDirectory, m);
+			string text = b.EnvironmentVariables?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.Name == "IDF_PATH")?.Value;
 			if (text != null)
 			{
 				text = Path.GetFullPath(text);
@@ -75,12 +75,12 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 				string text2 = File.ReadAllText(path).Trim();
 				// The path comparison ignores case. The length check keeps a very short or
 				// root-like build directory from being deleted when the recorded IDF_PATH differs.
-				if (StringComparer.InvariantCultureIgnoreCase.Compare(text, text2) != 0 && b.d.Length > 5)
+				if (StringComparer.InvariantCultureIgnoreCase.Compare(text, text2) != 0 && b.BuildDirectory.Length > 5)
 				{
-					a?.Write("ESP-IDF path changed from " + text2 + " to " + text + ". Deleting " + b.d + "...", false, null);
+					a?.Write("ESP-IDF path changed from " + text2 + " to " + text + ". Deleting " + b.BuildDirectory + "...", false, null);
 					// Deleting the whole build directory forces a fresh configure against the new
 					// ESP-IDF tree.
-					ConfigurationProcess.p(Path.GetFullPath(b.d), 5d);
+					ConfigurationProcess.p(Path.GetFullPath(b.BuildDirectory), 5d);
 				}
 			}
 		}
@@ -170,12 +170,12 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		base.SaveCachedProjectInfo(c, a, b);
 		try
 		{
-			string text = a.h?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.c == "IDF_PATH")?.d;
+			string text = a.EnvironmentVariables?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.Name == "IDF_PATH")?.Value;
 			// The IDF_PATH is recorded only in build state c. A missing variable or build
 			// directory leaves the previous marker untouched.
-			if (text != null && a.d != null && b == BuildState.Ready)
+			if (text != null && a.BuildDirectory != null && b == BuildState.Ready)
 			{
-				File.WriteAllText(Path.Combine(a.d, m), Path.GetFullPath(text));
+				File.WriteAllText(Path.Combine(a.BuildDirectory, m), Path.GetFullPath(text));
 			}
 		}
 		catch (Exception ex)
@@ -294,24 +294,24 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 
 	private static EspIdfCMakeProjectModel ParseProjectModel(ProjectModel d, BuildRequest2 a, BuildPaths b, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.ESPIDFSettings c)
 	{
-		string a2 = b.h?.FirstOrDefault((BuildPaths.CMakeVariable x) => x.c == "IDF_PATH")?.d;
+		string a2 = b.EnvironmentVariables?.FirstOrDefault((BuildPaths.CMakeVariable x) => x.Name == "IDF_PATH")?.Value;
 		if (a2 != null)
 		{
 			a2 = Path.GetFullPath(a2);
 		}
 		EspIdfCMakeProjectModel g = new EspIdfCMakeProjectModel
 		{
-			BuildDirectory = b.d,
-			ProjectDirectory = b.l
+			BuildDirectory = b.BuildDirectory,
+			ProjectDirectory = b.SourceDirectory
 		};
 		g.EspIDFPath = a2;
 		try
 		{
-			ESPIDFProjectDescription eSPIDFProjectDescription = LoadProjectDescription(b.d);
+			ESPIDFProjectDescription eSPIDFProjectDescription = LoadProjectDescription(b.BuildDirectory);
 			string text = eSPIDFProjectDescription.config_file;
 			if (!Path.IsPathRooted(text))
 			{
-				text = Path.Combine(b.l, text);
+				text = Path.Combine(b.SourceDirectory, text);
 			}
 			g.SDKConfigFile = Path.GetFullPath(text);
 			g.ProjectDescription = eSPIDFProjectDescription;
@@ -398,7 +398,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 		}
 		try
 		{
-			g.FlasherArgs = LoadFlasherArgs(b.d);
+			g.FlasherArgs = LoadFlasherArgs(b.BuildDirectory);
 		}
 		catch (Exception ex3)
 		{
@@ -486,13 +486,13 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 	{
 		CMakeBuildSubsystem fz = ActiveContext?.GetBuildSubsystemAs<CMakeBuildSubsystem>(false) ?? throw new Exception("Failed to locate CMake build subsystem");
 		BuildPaths paths = fz.CreateInvocation(ActiveContext, OptionFlags.Build);
-		string text = paths.h?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.c == "IDF_PATH")?.d ?? throw new Exception("Unknown ESP-IDF location");
+		string text = paths.EnvironmentVariables?.FirstOrDefault((BuildPaths.CMakeVariable kx) => kx.Name == "IDF_PATH")?.Value ?? throw new Exception("Unknown ESP-IDF location");
 		string text2 = Path.Combine(text, "components\\esptool_py\\esptool\\esptool.py");
 		if (!File.Exists(text2))
 		{
 			throw new Exception("Missing " + text2);
 		}
-		PythonEnvironment pw = paths.b ?? PythonEnvironments.GetConfiguredPython() ?? throw new Exception("Missing Python");
+		PythonEnvironment pw = paths.PythonEnvironment ?? PythonEnvironments.GetConfiguredPython() ?? throw new Exception("Missing Python");
 		if (c == CommandId.ReadPartition)
 		{
 			SaveFileDialog saveFileDialog = new SaveFileDialog
