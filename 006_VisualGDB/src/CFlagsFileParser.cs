@@ -26,11 +26,8 @@ internal class CFlagsFileParser
 			Arguments = arguments ?? new string[0];
 		}
 
-		/// <summary>The source as the entry names it.</summary>
-		public string g => File;
-
 		/// <summary>The full path of the source (a relative one is taken from the compiler's directory).</summary>
-		public string gzh
+		public string FullPath
 		{
 			get
 			{
@@ -46,7 +43,7 @@ internal class CFlagsFileParser
 		/// flags put in their place; without readFile (the file is on another machine) they are
 		/// kept as they are.
 		/// </summary>
-		public CflagsParser i(Func<string, string> readFile, CFLAGSFilters filters)
+		public CflagsParser ParseFlags(Func<string, string> readFile, CFLAGSFilters filters)
 		{
 			var flags = new List<string>();
 			for (int n = 1; n < Arguments.Length; n++)
@@ -59,7 +56,7 @@ internal class CFlagsFileParser
 					n++;
 					continue;
 				}
-				if (arg == File || arg == gzh)
+				if (arg == File || arg == FullPath)
 					continue;
 				if (arg.StartsWith("@") && readFile != null)
 				{
@@ -79,9 +76,6 @@ internal class CFlagsFileParser
 	}
 
 	public readonly List<ParsedCommand> Commands = new List<ParsedCommand>();
-
-	/// <summary>The entries, in the order of the file.</summary>
-	public List<ParsedCommand> f => Commands;
 
 	public CFlagsFileParser(string path)
 	{

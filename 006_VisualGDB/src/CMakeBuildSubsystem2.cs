@@ -336,17 +336,17 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
 
                 using (var cache = new CflagsParser.FlagsCache(false))
                 {
-                    foreach (CFlagsFileParser.ParsedCommand unit in parser.f)
+                    foreach (CFlagsFileParser.ParsedCommand unit in parser.Commands)
                     {
                         try
                         {
-                            string target = resolver.ResolveLocalPath(unit.gzh);
+                            string target = resolver.ResolveLocalPath(unit.FullPath);
 
                             string rel = PathUtils.GetRelativePath(projectInfo.ProjectFolder, target, false);
                             // Files ending in ".c" (any case) get the default C flags appended;
                             // every other extension, including headers, gets the C++ defaults.
                             bool isCSource = rel.EndsWith(".c", StringComparison.CurrentCultureIgnoreCase);
-                            CflagsParser sample = unit.i(fileReader, filters);
+                            CflagsParser sample = unit.ParseFlags(fileReader, filters);
                             foreach (CflagsParser.CflagsParseResult c in sample.n)
                             {
                                 // Each parsed argument's path is remapped to a local path;
@@ -373,7 +373,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                         {
                             // A failure on one compile-command entry is only logged; the loop goes
                             // on with the remaining entries.
-                            languageService.ReportLogLine(true, "Failed to parse CMake CFLAGS for " + unit.g + ": " + ex1.Message);
+                            languageService.ReportLogLine(true, "Failed to parse CMake CFLAGS for " + unit.File + ": " + ex1.Message);
                         }
                     }
                 }
