@@ -4,7 +4,6 @@ using VisualGDB.Backend.Subsystems.Build.CMake;
 /// One build type of a CMake project as the IDE shows it among the solution configurations
 /// (Debug, Release, RelWithDebInfo, MinSizeRel). Its name becomes CMAKE_BUILD_TYPE, written in the
 /// case the project mode asks for. Project kinds derive their own (the Android one adds the ABI).
-/// The one-letter members are the names the project uses.
 /// </summary>
 internal class CMakeBuildConfiguration : IFileSource
 {
@@ -44,10 +43,6 @@ internal class CMakeBuildConfiguration : IFileSource
 				return char.ToUpperInvariant(Name[0]) + Name.Substring(1).ToLowerInvariant();
 		}
 	}
-
-	public string c_2 => Name;
-	public string f_2 => PlatformName;
-	public string k(CMakeBuildSubsystemSettings.ConfigurationTypeCase nameCase) => GetBuildTypeName(nameCase);
 
 	public override string ToString() => Name;
 }

@@ -632,7 +632,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			return;
 		if (_ActiveConfiguration == configuration)
 			return;
-		_StatusReporter?.Write(ProjectSettings2?.SavedFileName + ": active configuration changed to " + config.c_2);
+		_StatusReporter?.Write(ProjectSettings2?.SavedFileName + ": active configuration changed to " + config.Name);
 		_ActiveConfiguration = config;
 		Reload(false, false, 0);
 	}
@@ -641,9 +641,9 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		if (configuration == null)
 			return;
-		info.ConfigurationNameOverride = configuration.c_2;
-		info.ExplicitPlatformName = configuration.f_2;
-		var cmakeInfo = new CMakeSpecificIDEInfo { CurrentConfiguration = configuration.k(CMakeSettings.ProjectModeSettings.ConfigurationNameCase) };
+		info.ConfigurationNameOverride = configuration.Name;
+		info.ExplicitPlatformName = configuration.PlatformName;
+		var cmakeInfo = new CMakeSpecificIDEInfo { CurrentConfiguration = configuration.GetBuildTypeName(CMakeSettings.ProjectModeSettings.ConfigurationNameCase) };
 		info.ProjectSpecificInfo = cmakeInfo;
 		foreach (var variable in CMakeCacheVariables.EnsureNotNull())
 		{
@@ -1428,7 +1428,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		return HostHelpers.AppServices.ProjectRegistry?.GetOutputPane(ProjectSettingsKeys.CMake, a);
 	}
 
-	public override string ConfigurationName => _ActiveConfiguration?.c_2;
+	public override string ConfigurationName => _ActiveConfiguration?.Name;
 
 	public bool IsRemoteProject => ActiveContext?.HasValidSecondaryHost ?? false;
 
