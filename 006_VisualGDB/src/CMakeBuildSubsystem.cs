@@ -323,7 +323,7 @@ class CMakeBuildSubsystem : IBuildStepHost, IResourceHolder, IDisposable, IPostI
         if (File.Exists(tempLocal) && !(config.HasValidPrimaryHost && computeFastHash) && File.Exists(hashFile) && File.ReadAllText(hashFile)==toolchainHash)
             return;
 
-        CMakeBuildSystemDefinition.g(tempLocal, config.Toolchain2, config.ToolchainKind, config.DefaultRemoteHost?.Transport ?? default(TransportType), BuildSettings.CMakeSystemName, config.IsEmbeddedProject2, testFramework);
+        CMakeBuildSystemDefinition.WriteToolchainFile(tempLocal, config.Toolchain2, config.ToolchainKind, config.DefaultRemoteHost?.Transport ?? default(TransportType), BuildSettings.CMakeSystemName, config.IsEmbeddedProject2, testFramework);
         File.WriteAllText(hashFile, toolchainHash);
         if (BspPriorityComparer.IsArmToolchain(config.Toolchain2))
             RemoteUploader.CheckToolchainHost(config);

@@ -245,7 +245,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
             {
                 if (!CMakeBuildSubsystem.IsFlagSet(projectInfo))
                 {
-                    string cacheFileName = CMakeBuildSystemDefinition.d(projectInfo.ProjectSettings2.ConfigurationName, projectInfo.BuildInfo?.CMakeInfo != null);
+                    string cacheFileName = CMakeBuildSystemDefinition.GetToolchainFileName(projectInfo.ProjectSettings2.ConfigurationName, projectInfo.BuildInfo?.CMakeInfo != null);
                     string configCacheFilePath = Path.Combine(context.Project.ProjectDirectory, cacheFileName);
                     IProjectEditContext editContext = context.EditContext;
 
@@ -254,7 +254,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                     editContext.CategorizedFolders.Sources.RemoveFileByName(cacheFileName);
                     // For toolchains this check accepts, no cache file is kept, and a stale one on
                     // disk is deleted.
-                    if (CMakeBuildSystemDefinition.c(storage.Toolchain.ComputedToolchain))
+                    if (CMakeBuildSystemDefinition.HasOwnToolchainFile(storage.Toolchain.ComputedToolchain))
                     {
                         if (File.Exists(configCacheFilePath))
                             File.Delete(configCacheFilePath);
@@ -263,7 +263,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
                     {
                         RemoteHostSettings host = context.Project.DefaultRemoteHost;
                         TransportType transport = host == null ? default(TransportType) : host.Transport;
-                        CMakeBuildSystemDefinition.g(configCacheFilePath, storage.Toolchain, context.Project.ToolchainKind, transport, buildSettings.CMakeSystemName, projectInfo.IsEmbeddedProject2, null);
+                        CMakeBuildSystemDefinition.WriteToolchainFile(configCacheFilePath, storage.Toolchain, context.Project.ToolchainKind, transport, buildSettings.CMakeSystemName, projectInfo.IsEmbeddedProject2, null);
                         editContext.CategorizedFolders.Sources.AddFile(cacheFileName, null, false);
                     }
                 }
@@ -434,11 +434,11 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
     {
         if (cmakeSettings == null || editContext == null || toolchain == null) return;
 
-        var configCacheFileName = CMakeBuildSystemDefinition.d(cacheFileName, false);
+        var configCacheFileName = CMakeBuildSystemDefinition.GetToolchainFileName(cacheFileName, false);
         string configCacheFilePath = Path.Combine(Path.GetDirectoryName(editContext.FullProjectPath), configCacheFileName);
-        if (!CMakeBuildSystemDefinition.c(toolchain.ComputedToolchain))
+        if (!CMakeBuildSystemDefinition.HasOwnToolchainFile(toolchain.ComputedToolchain))
         {
-            CMakeBuildSystemDefinition.g(configCacheFilePath, toolchain, toolchainType, transportType, cmakeSettings.CMakeSystemName, false, null);
+            CMakeBuildSystemDefinition.WriteToolchainFile(configCacheFilePath, toolchain, toolchainType, transportType, cmakeSettings.CMakeSystemName, false, null);
             // If the folder cannot be created or the file cannot be added to it, the cache file is
             // added at the project root instead.
             try

@@ -25,7 +25,7 @@ internal class CMakeBuildSystemDefinition : IRequestHandler
 	/// sources come from a qmake template, so moc, uic and rcc run on them automatically.
 	/// </summary>
 	[Flags]
-	public enum l
+	public enum ProjectCreationMode
 	{
 		c = 1,
 		a = 2,
@@ -56,7 +56,7 @@ internal class CMakeBuildSystemDefinition : IRequestHandler
 	/// True when the toolchain brings its own CMake toolchain file, so none is generated for it.
 	/// A null toolchain has none.
 	/// </summary>
-	public static bool c(ToolchainDefinition toolchain)
+	public static bool HasOwnToolchainFile(ToolchainDefinition toolchain)
 	{
 		return !string.IsNullOrEmpty(toolchain?.CMakeToolchainFile);
 	}
@@ -66,7 +66,7 @@ internal class CMakeBuildSystemDefinition : IRequestHandler
 	/// configuration ("toolchain-Debug.cmake"), or a single "toolchain.cmake" when there is no
 	/// configuration name or the configurations share it.
 	/// </summary>
-	public static string d(string configurationName, bool sharedByAllConfigurations)
+	public static string GetToolchainFileName(string configurationName, bool sharedByAllConfigurations)
 	{
 		if (sharedByAllConfigurations || string.IsNullOrEmpty(configurationName))
 			return CMakeBuildSubsystem.ToolchainFileName;
@@ -83,7 +83,7 @@ internal class CMakeBuildSystemDefinition : IRequestHandler
 	/// Embedded toolchains test the compilers by building a static library, since their programs
 	/// need a linker script to link. The file is only rewritten when its text changes.
 	/// </summary>
-	public static void g(string path, ManagedToolchain toolchain, ToolchainType toolchainType, TransportType transport, string cmakeSystemName, bool isEmbedded, TestFrameworkInfo testFramework)
+	public static void WriteToolchainFile(string path, ManagedToolchain toolchain, ToolchainType toolchainType, TransportType transport, string cmakeSystemName, bool isEmbedded, TestFrameworkInfo testFramework)
 	{
 		if (toolchain == null)
 			throw new ArgumentNullException(nameof(toolchain));
@@ -162,15 +162,15 @@ internal class CMakeBuildSystemDefinition : IRequestHandler
 	/// include directories and libraries) is written and added to the project. Returns the
 	/// factory that makes the CMake settings of each configuration.
 	/// </summary>
-	public IBuildSubsystemFactory e(IProjectEditContext context, string projectDir, string targetName, ProjectTargetType targetType, ToolFlags extraFlags, string ninjaPath, l mode)
+	public IBuildSubsystemFactory CreateProject(IProjectEditContext context, string projectDir, string targetName, ProjectTargetType targetType, ToolFlags extraFlags, string ninjaPath, ProjectCreationMode mode)
 	{
-		if ((mode & l.c) != 0)
+		if ((mode & ProjectCreationMode.c) != 0)
 		{
 			string listsFile = Path.Combine(projectDir, "CMakeLists.txt");
 			if (!File.Exists(listsFile))
 			{
 				Directory.CreateDirectory(projectDir);
-				File.WriteAllText(listsFile, CreateListsFile(projectDir, targetName, targetType, extraFlags, (mode & l.a) != 0));
+				File.WriteAllText(listsFile, CreateListsFile(projectDir, targetName, targetType, extraFlags, (mode & ProjectCreationMode.a) != 0));
 			}
 			context?.AddFile(listsFile);
 		}

@@ -379,8 +379,8 @@ internal class CMakeConfigBuilder
             // when a test framework is set, or when the toolchain needs one and it isn't disabled.
             if (!string.IsNullOrEmpty(m_Settings.ExistingToolchainFile))
                 toolchainPath = new ToolchainFileInfo(m_Project.CommandTransformer.ExpandMacros(m_Settings.ExistingToolchainFile), false);
-            else if (m_Project.ProjectSettings2.CommonSettings?.TestFrameworkID != null || (!CMakeBuildSystemDefinition.c(m_Project.Toolchain2?.ComputedToolchain) && !m_Settings.DisableToolchainFile))
-                toolchainPath = new ToolchainFileInfo(CMakeBuildSystemDefinition.d(m_Project.BuildInfo?.ConfigurationNameOverride ?? m_Project.ProjectSettings2.ConfigurationName, m_Project.IsVisualGdbProject), true);
+            else if (m_Project.ProjectSettings2.CommonSettings?.TestFrameworkID != null || (!CMakeBuildSystemDefinition.HasOwnToolchainFile(m_Project.Toolchain2?.ComputedToolchain) && !m_Settings.DisableToolchainFile))
+                toolchainPath = new ToolchainFileInfo(CMakeBuildSystemDefinition.GetToolchainFileName(m_Project.BuildInfo?.ConfigurationNameOverride ?? m_Project.ProjectSettings2.ConfigurationName, m_Project.IsVisualGdbProject), true);
         }
 
         var extension = new CMakeSettingsHolder()

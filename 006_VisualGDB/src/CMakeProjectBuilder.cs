@@ -219,13 +219,13 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 	{
 		// Toolchains accepted by c need no generated toolchain file, so nothing is written or
 		// added to the project.
-		if (CMakeBuildSystemDefinition.c(Toolchain.ComputedToolchain))
+		if (CMakeBuildSystemDefinition.HasOwnToolchainFile(Toolchain.ComputedToolchain))
 			return;
 
 		// The file name depends on the configuration name, so each configuration gets its own
 		// toolchain file.
-		var cmakePath = Path.Combine(m_ProjectDir, CMakeBuildSystemDefinition.d(config?.Name, false));
-		CMakeBuildSystemDefinition.g(cmakePath, Toolchain, targetToolchainType, transportType, null, false, null);
+		var cmakePath = Path.Combine(m_ProjectDir, CMakeBuildSystemDefinition.GetToolchainFileName(config?.Name, false));
+		CMakeBuildSystemDefinition.WriteToolchainFile(cmakePath, Toolchain, targetToolchainType, transportType, null, false, null);
 
 		try
 		{
@@ -244,7 +244,7 @@ internal class CMakeProjectBuilder : IBuildSubsystemFactory
 
 		public IBuildSubsystemFactory ResolveTarget(IProjectEditContext effectiveProjectEditContext, string projectDir, string suggestedLocation, ProjectTargetType targetType)
 		{
-			return SettingsSerializers.FindSubsystem<CMakeBuildSystemDefinition>().e(effectiveProjectEditContext, projectDir, Path.GetFileNameWithoutExtension(suggestedLocation), targetType, null, null, CMakeBuildSystemDefinition.l.c);
+			return SettingsSerializers.FindSubsystem<CMakeBuildSystemDefinition>().CreateProject(effectiveProjectEditContext, projectDir, Path.GetFileNameWithoutExtension(suggestedLocation), targetType, null, null, CMakeBuildSystemDefinition.ProjectCreationMode.c);
 		}
 
 		public override string ToString()

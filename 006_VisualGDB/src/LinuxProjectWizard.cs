@@ -408,10 +408,10 @@ public class LinuxProjectWizard : ProjectWizardBase {
                 string temp = state.SourceDispositionSettings.GetLocalSourceDirectory(state.VSProjectDirectory);
                 // When the template was built with QMake, the extra mode flag is added on top of
                 // the default.
-                CMakeBuildSystemDefinition.l mode = CMakeBuildSystemDefinition.l.c;
+                CMakeBuildSystemDefinition.ProjectCreationMode mode = CMakeBuildSystemDefinition.ProjectCreationMode.c;
                 if (state.NewProjectTemplate?.BuildSystem == VisualGDB.Wizard.ExternalBuildSystemType.QMake)
-                    mode |= CMakeBuildSystemDefinition.l.a;
-                return SettingsSerializers.FindSubsystem<CMakeBuildSystemDefinition>().e(editContext, temp, projectName + state.ProjectOutputExtension, state.MakefileTargetType, state.ExtraFlags, state.EffectiveNinjaPath, mode);
+                    mode |= CMakeBuildSystemDefinition.ProjectCreationMode.a;
+                return SettingsSerializers.FindSubsystem<CMakeBuildSystemDefinition>().CreateProject(editContext, temp, projectName + state.ProjectOutputExtension, state.MakefileTargetType, state.ExtraFlags, state.EffectiveNinjaPath, mode);
             } else
                 return null;
         }
