@@ -4,7 +4,7 @@ using VisualGDB.ExternalProjectSubsystems.Embedded.ESPIDF.CMake;
 /// <summary>
 /// A group of an ESP-IDF CMake project's tree: the components (the project's own or the SDK's)
 /// or the other targets, with the source files listed directly under the group and the targets in
-/// it. The one-letter members are the names older nodes use.
+/// it.
 /// </summary>
 internal class CMakeComponentDescription : BuildRequest3
 {
@@ -20,11 +20,6 @@ internal class CMakeComponentDescription : BuildRequest3
 	}
 
 	public string UniqueID => "idfgroup:" + Type + ":" + Name;
-
-	public string a => Name;
-	public string[] c => SourceFiles;
-	public TargetType e => Type;
-	public List<ProjectModel.BuildTarget> f => Targets;
 
 	public override string ToString() => Name;
 }
