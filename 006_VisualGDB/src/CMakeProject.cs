@@ -195,8 +195,8 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		if (newState.HasValue)
 			_Status = newState.Value;
 		BuildMode mode = _Status.ModelState;
-		CMakeServerProject.aka cache = CodeModelCache;
-		CMakeCodeModel codeModel = cache?.a;
+		CMakeServerProject.ConfigureReport cache = CodeModelCache;
+		CMakeCodeModel codeModel = cache?.CodeModel;
 		codeModel?.DiscoverReferencesAndExtraOutputs(ProjectItemSettings.RedundantTargetMode);
 		if (mode == BuildMode.b && _LastError != null)
 			_StatusReporter?.Write(_LastError.ToString());
@@ -519,7 +519,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 	public virtual IEnumerable<BuildTarget> GetSourceFileProviders()
 	{
-		return new BuildTarget[] { CodeModelCache.b, new ExtraSettingsFileSource(Path.GetDirectoryName(ProjectSettings2.SavedFileName), CMakeSettings.ProjectModeSettings.ExtraFiles) };
+		return new BuildTarget[] { CodeModelCache.BuildFiles, new ExtraSettingsFileSource(Path.GetDirectoryName(ProjectSettings2.SavedFileName), CMakeSettings.ProjectModeSettings.ExtraFiles) };
 	}
 
 	public static void ReportMissingCMakeSourceLocations()
@@ -915,10 +915,10 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			_ServerLink = new CMakeServerSession(link, args, ActiveContext.HasValidPrimaryHost) { suspended = debuggerPort > 0 || !ProjectItemSettings.AutoRefreshProject };
 			_ServerLink.OutputReceived += (line, isError, action) => _StatusReporter?.Write(line);
 			var messageRegex = VisualGDB.Backend.RegularExpressionCollection.Instance.BuildMessages.CMakeMessage.Regex;
-			_ServerLink.h2 += (sender, e) =>
+			_ServerLink.OutputLineReceived += (sender, e) =>
 			{
-				e.b = CMakeServerMessageParser.ParseLine(messageRegex, ActiveContext, e.a);
-				e.c = true;
+				e.ParsedMessage = CMakeServerMessageParser.ParseLine(messageRegex, ActiveContext, e.Line);
+				e.Handled = true;
 			};
 			_ServerLink.FileChanged += OnFileChanged;
 			_ServerLink.Stopped += OnServerStateChanged;
@@ -1029,7 +1029,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		}
 	}
 
-	private CMakeServerProject.aka LoadCachedCodeModel(string directory)
+	private CMakeServerProject.ConfigureReport LoadCachedCodeModel(string directory)
 	{
 		try
 		{
@@ -1046,7 +1046,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			if (File.Exists(cachePath))
 				cache = JsonDeserializer.ReadValue(typeof(CMakeServerClient.Message.Reply.Cache), JsonParser.Parse(File.ReadAllText(cachePath))) as CMakeServerClient.Message.Reply.Cache;
 			if (codeModel != null)
-				return new CMakeServerProject.aka(codeModel, buildFiles, cache);
+				return new CMakeServerProject.ConfigureReport(codeModel, buildFiles, cache);
 			return null;
 		}
 		catch (Exception ex)
@@ -1166,13 +1166,13 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		}
 	}
 
-	private void OnCodeModelDiscovered(object sender, CMakeServerProject.aka cache)
+	private void OnCodeModelDiscovered(object sender, CMakeServerProject.ConfigureReport cache)
 	{
 		try
 		{
 			// Header discovery runs on the calling thread before the UI update, and a failure
 			// there does not block applying the code model.
-			DiscoverExtraHeaderFiles(cache?.a);
+			DiscoverExtraHeaderFiles(cache?.CodeModel);
 		}
 		catch (Exception ex)
 		{
@@ -1190,9 +1190,9 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 					return;
 				try
 				{
-					SaveCacheFile("CodeModel.json", cache.a?.OriginalText, true);
-					SaveCacheFile("BuildFiles.json", cache.b?.OriginalText, false);
-					SaveCacheFile("Cache.json", cache.c?.OriginalText, false);
+					SaveCacheFile("CodeModel.json", cache.CodeModel?.OriginalText, true);
+					SaveCacheFile("BuildFiles.json", cache.BuildFiles?.OriginalText, false);
+					SaveCacheFile("Cache.json", cache.Cache?.OriginalText, false);
 				}
 				catch (Exception saveError)
 				{
@@ -1369,7 +1369,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 	public FilePath MainSourceFile => GetFilePath(_SourceDirectory);
 
-	internal CMakeServerProject.aka CodeModelCache
+	internal CMakeServerProject.ConfigureReport CodeModelCache
 	{
 		get
 		{
@@ -1379,11 +1379,11 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		{
 			// Targets are sorted before the provider is rebuilt, so the tree and the source list
 			// see the same order.
-			SortCodeModel(value?.a);
+			SortCodeModel(value?.CodeModel);
 			_CodeModelCache = value;
 			CodeModelBuilderBase provider = null;
-			if (value?.a != null)
-				provider = new CodeModelSourceProvider(this, value.a, ActiveContext);
+			if (value?.CodeModel != null)
+				provider = new CodeModelSourceProvider(this, value.CodeModel, ActiveContext);
 			IntelliSense.Update(provider, !_Status.IsFinal);
 		}
 	}
@@ -1438,7 +1438,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		get
 		{
-			CMakeServerClient.Message.Reply.Cache cache = _CodeModelCache?.c;
+			CMakeServerClient.Message.Reply.Cache cache = _CodeModelCache?.Cache;
 			if (cache?.cache == null)
 				return null;
 			return cache.cache.Select(v => new CMakeCacheVariable { Name = v.key, Value = v.value }).Where(v => v.Name != null).ToArray();
@@ -1532,7 +1532,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 	{
 		try
 		{
-			var codeModel = _CodeModelCache?.a;
+			var codeModel = _CodeModelCache?.CodeModel;
 			if (codeModel != null)
 				DiscoverExtraHeaderFiles(codeModel);
 		}

@@ -39,7 +39,7 @@ internal partial class CMakeProject
 	CMakeSubsystemBase _CodeModelAnalyzer;
 
 	/// <summary>The code model last loaded (from CMake or from the cache); see CodeModelCache.</summary>
-	CMakeServerProject.aka _CodeModelCache;
+	CMakeServerProject.ConfigureReport _CodeModelCache;
 
 	/// <summary>The per-target settings (debug, deployment, headers), keyed by target name; the target nodes' settings pages edit them.</summary>
 	public Dictionary<string, VisualGDB.Backend.Subsystems.Build.CMake.CMakeBuildSubsystemSettings.CMakeTargetSpecificSettings> TargetSettings => _TargetSettings;
@@ -61,7 +61,7 @@ internal partial class CMakeProject
 		if (context == null || !context.HasValidPrimaryHost)
 			return null;
 
-		string[] includeDirectories = (CodeModelCache?.a?.AllTargets).EnsureNotNull()
+		string[] includeDirectories = (CodeModelCache?.CodeModel?.AllTargets).EnsureNotNull()
 			.SelectMany(t => t.fileGroups.EnsureNotNull())
 			.SelectMany(g => g.includePath.EnsureNotNull())
 			.Select(i => i.path)

@@ -300,21 +300,21 @@ internal class CMakeServerProject : CMakeServerClient, IDebugEventSource, IDispo
     }
 
     /// <summary>
-    /// What one configure run reports about the project: its code model (a), the CMake files it
-    /// read (b) and its cache (c). The project keeps the last one, and also saves and reloads it
+    /// What one configure run reports about the project: its code model, the CMake files it
+    /// read and its cache. The project keeps the last one, and also saves and reloads it
     /// with the build directory so the tree shows before CMake has run again.
     /// </summary>
-    public class aka
+    public class ConfigureReport
     {
-        public readonly Message.Reply.CodeModel a;
-        public readonly Message.Reply.BuildFiles b;
-        public readonly Message.Reply.Cache c;
+        public readonly Message.Reply.CodeModel CodeModel;
+        public readonly Message.Reply.BuildFiles BuildFiles;
+        public readonly Message.Reply.Cache Cache;
 
-        public aka(Message.Reply.CodeModel codeModel, Message.Reply.BuildFiles buildFiles, Message.Reply.Cache cache)
+        public ConfigureReport(Message.Reply.CodeModel codeModel, Message.Reply.BuildFiles buildFiles, Message.Reply.Cache cache)
         {
-            a = codeModel;
-            b = buildFiles;
-            c = cache;
+            CodeModel = codeModel;
+            BuildFiles = buildFiles;
+            Cache = cache;
         }
     }
 

@@ -35,7 +35,7 @@ internal class CMakeServerSession : CMakeServerProject
 			var session = Session;
 			if (session == null || codeModel == null)
 				return;
-			session.CodeModelReceived?.Invoke(session, new aka(codeModel, buildFiles, cache));
+			session.CodeModelReceived?.Invoke(session, new ConfigureReport(codeModel, buildFiles, cache));
 		}
 
 		/// <summary>A server session writes no report files: the code model comes as a reply.</summary>
@@ -56,7 +56,7 @@ internal class CMakeServerSession : CMakeServerProject
 	}
 
 	/// <summary>The code model, build files and cache of a configure run.</summary>
-	public event EventHandler<aka> CodeModelReceived;
+	public event EventHandler<ConfigureReport> CodeModelReceived;
 
 	/// <summary>The server could not be reached or failed; the flag tells whether a retry may help.</summary>
 	public event ConnectionErrorHandler ConnectionFailed;
@@ -68,23 +68,23 @@ internal class CMakeServerSession : CMakeServerProject
 	public event EventHandler Stopped;
 
 	/// <summary>
-	/// One line the server printed, offered to be read as a CMake error or warning: a is the line,
-	/// a handler puts the message it read into b and sets c when it took the line.
+	/// One line the server printed, offered to be read as a CMake error or warning: Line is the line,
+	/// a handler puts the message it read into ParsedMessage and sets Handled when it took the line.
 	/// </summary>
 	public class OutputLineEventArgs : EventArgs
 	{
-		public readonly string a;
-		public VisualGDB.Builder.ParsedBuildMessage b;
-		public bool c;
+		public readonly string Line;
+		public VisualGDB.Builder.ParsedBuildMessage ParsedMessage;
+		public bool Handled;
 
 		public OutputLineEventArgs(string line)
 		{
-			a = line;
+			Line = line;
 		}
 	}
 
 	/// <summary>Raised for each line the server prints, so that CMake messages can be read out of it.</summary>
-	public event EventHandler<OutputLineEventArgs> h2;
+	public event EventHandler<OutputLineEventArgs> OutputLineReceived;
 
 	readonly List<VisualGDB.Builder.ParsedBuildMessage> _Messages = new List<VisualGDB.Builder.ParsedBuildMessage>();
 
@@ -100,15 +100,15 @@ internal class CMakeServerSession : CMakeServerProject
 
 	void OnOutputLine(string line, bool isError, ZalmeZa.Commands.CommandLineAction action)
 	{
-		var handler = h2;
+		var handler = OutputLineReceived;
 		if (handler == null || line == null)
 			return;
 		var args = new OutputLineEventArgs(line);
 		handler(this, args);
-		if (args.c && args.b.Type != VisualGDB.Builder.BuildMessageType.Invalid)
+		if (args.Handled && args.ParsedMessage.Type != VisualGDB.Builder.BuildMessageType.Invalid)
 		{
 			lock (_Messages)
-				_Messages.Add(args.b);
+				_Messages.Add(args.ParsedMessage);
 		}
 	}
 

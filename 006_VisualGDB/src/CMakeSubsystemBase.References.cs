@@ -24,7 +24,7 @@ internal partial class CMakeSubsystemBase
 
 		var session = new TargetEditSession(this, target);
 		var linked = (session.ReadStatement(LinkCommand, LinkScope, out _) ?? new string[0]).ToList();
-		var candidates = (Project.CodeModelCache?.a?.AllTargets).EnsureNotNull()
+		var candidates = (Project.CodeModelCache?.CodeModel?.AllTargets).EnsureNotNull()
 			.Where(t => !ReferenceEquals(t, target) && !string.IsNullOrEmpty(t.name) && t.type != "EXECUTABLE" && !IsUtilityTarget(t))
 			.GroupBy(t => t.name)
 			.Select(g => g.First())

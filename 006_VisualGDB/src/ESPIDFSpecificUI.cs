@@ -370,7 +370,7 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 
 	public void FlashTarget(bool? updateSettings)
 	{
-		CMakeCodeModel model = CodeModelCache.a;
+		CMakeCodeModel model = CodeModelCache.CodeModel;
 		// Flashing builds the "flash" target of the cached code model; with no model or no such
 		// target it throws.
 		CMakeCodeModel.Target flashTarget = model == null ? null : model.AllTargets?.FirstOrDefault(f => f.name == "flash");
