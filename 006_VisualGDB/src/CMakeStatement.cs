@@ -58,12 +58,6 @@ internal static class CMakeStatement
 		public string FilePath;
 		public int Line;
 
-		/// <summary>The line, under the short name some callers use.</summary>
-		public int a => Line;
-
-		/// <summary>The file, under the short name some callers use.</summary>
-		public string b => FilePath;
-
 		public override string ToString() => FilePath + ":" + Line;
 	}
 
@@ -100,11 +94,6 @@ internal static class CMakeStatement
 		};
 
 		public string FilePath => Source.FilePath;
-
-		// The same data under the short names some callers use.
-		public StatementLocation c => Source;
-		public StatementReference2 d => Definition;
-		public PropertyRuleSet.RuleEntry e => RuleEntry;
 
 		public PropertyRuleSet.RuleEntry MatchingRule => RuleEntry;
 

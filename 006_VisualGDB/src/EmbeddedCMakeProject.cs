@@ -541,8 +541,8 @@ class EmbeddedCMakeProject : ProjectBase
             return conf.StandaloneName ?? throw new Exception("Could not locate the directory for " + t.Info.name);
         if (t.Host is FileConfiguration2 || t.Host is BasicConfiguration)
         {
-            if (t.Session?.c.b != null)
-                return Path.GetDirectoryName(t.Session.c.b);
+            if (t.Session?.Source.FilePath != null)
+                return Path.GetDirectoryName(t.Session.Source.FilePath);
         }
         return base.GetTargetName(t, originalLocation, AllowToCreateProjectFromBSP);
     }

@@ -68,7 +68,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				// With a kind given, items whose defining command is neither kind nor
 				// alternativeKind are skipped. A null alternativeKind can still match commands
 				// with no kind.
-				if (kind != null && !((command.e?.definition.Name == kind) || (command.e?.definition.Name == alternativeKind)))
+				if (kind != null && !((command.RuleEntry?.definition.Name == kind) || (command.RuleEntry?.definition.Name == alternativeKind)))
 					continue;
 
 				if (command.Definition.Target.LineNumber == reference.Location.LineNumber && PathUtils.ArePathsEqual(command.Definition.Target.RawFilePath, reference.Location.RawFilePath))
@@ -343,7 +343,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		if (!FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
 			return;
 		var mainTarget = project.GetStartupTarget(false)?.Target2;
-		var cmakeFile = mainTarget?.Session?.c.b;
+		var cmakeFile = mainTarget?.Session?.Source.FilePath;
 		if (cmakeFile == null)
 			cmakeFile = Path.Combine(project.CMakeProjectRoot.DisplayPath, "CMakeLists.txt");
 		LoadProfile(((ProjectConfigurations.ConfigurationBase)framework).ConfigOwner, out var profile, out var mcu);
@@ -354,8 +354,8 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		var parser = LoadCMakeFile(cmakeFile) ?? throw new Exception($"Failed to start editing {cmakeFile}. Try saving all files.");
 		ArgumentSource insertionPoint = null;
 		if (mainTarget != null)
-			if (mainTarget.Session?.c.b != null)
-				insertionPoint = parser.GetStatement(mainTarget.Session.c.a - 1);
+			if (mainTarget.Session?.Source.FilePath != null)
+				insertionPoint = parser.GetStatement(mainTarget.Session.Source.Line - 1);
 
 		// The path is stored relative to the CMake file's directory, using forward slashes.
 		var args = new List<string> { "NAME", summary.LibraryName, "PATH", PathUtils.GetRelativePath(Path.GetDirectoryName(cmakeFile), summary.Location, false).Replace('\\', '/') };
@@ -780,7 +780,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		var files = project.BrowseForFiles(project.GetFilePath(target.SourceDirectory), "All Files|*.*", project.GetFilePath(project.GetTargetName(target, null, false)), out selectedPaths);
 		if (!files.IsNullOrEmpty())
 		{
-			var parser = LoadCMakeFile(target.Session.c.b) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.c.b}");
+			var parser = LoadCMakeFile(target.Session.Source.FilePath) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.Source.FilePath}");
 			var usedNames = project.CodeModel?.AllTargets?.Select(r => r.Info.name ?? "").ToHashSet(null) ?? new HashSet<string>();
 			foreach (var file in files)
 			{
@@ -814,7 +814,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		if (candidates.IsNullOrEmpty())
 			throw new Exception("The project does not contain other executable targets. Please add it via project context menu first.");
 		EmbedTargetOutputWindow.Result result = EmbedTargetOutputWindow.Run(candidates.ArraySelect(r => r.Info.name), target.Info.name);
-		var parser = LoadCMakeFile(target.Session.c.b) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.c.b}");
+		var parser = LoadCMakeFile(target.Session.Source.FilePath) ?? throw new Exception($"Failed to start editing CMakeLists.txt file: {target.Session.Source.FilePath}");
 		var query = new QueryDefinition("embed_target_output", new[] { "FROM_TARGET", result.SourceTarget ?? throw new Exception("Missing source target"), "IN_TARGETS", GetTargetDisplayName(target), "SECTION", result.SectionName }) { IsExtensionCommand = true };
 		parser.InsertStatement(ExecutionMode.Parallel, null, query, out int _);
 		project.ReloadCodeModel(false);

@@ -373,7 +373,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 			}
 			try
 			{
-				if (c2.Info.type == "UTILITY" && c2.Session?.e?.definition.Name == "spiffs_target")
+				if (c2.Info.type == "UTILITY" && c2.Session?.RuleEntry?.definition.Name == "spiffs_target")
 				{
 					string name = c2.Info.name;
 					RegexMatch match = RegularExpressionCollection.Instance.ESPIDF.SPIFFSBuildTarget.Match(name);
