@@ -33,14 +33,14 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		}
 
 		PathMatcher mainDirectory = new PathMatcher(mainSourceDirectory, ItemSortOrder.d);
-		CMakeFile topLevelCMakeListsTxt = v1(string.Format("{0}/CMakeLists.txt", mainDirectory));
-		CMakeVariable extraComponentDirs = topLevelCMakeListsTxt.g("EXTRA_COMPONENT_DIRS", false, 0);
+		CMakeFile topLevelCMakeListsTxt = GetFile(string.Format("{0}/CMakeLists.txt", mainDirectory));
+		CMakeVariable extraComponentDirs = topLevelCMakeListsTxt.GetSetStatement("EXTRA_COMPONENT_DIRS", false, 0);
 		string[] componentDirectories;
 		if (extraComponentDirs == null) {
 			componentDirectories = null;
 		}
 		else {
-			IEnumerable<CMakeCommand> values = extraComponentDirs.o;
+			IEnumerable<CMakeCommand> values = extraComponentDirs.AllArguments;
 			if (values == null) {
 				componentDirectories = null;
 			}
@@ -48,7 +48,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 				// The first value of set(EXTRA_COMPONENT_DIRS ...) is the variable name itself, so
 				// only the values after it are directory entries. Null values are dropped.
 				IEnumerable<CMakeCommand> extraComponentDirValues = values.Skip(1);
-				componentDirectories = (extraComponentDirValues == null) ? null : extraComponentDirValues.Select((CMakeCommand v) => v.q).WhereNotNull().ToArray();
+				componentDirectories = (extraComponentDirValues == null) ? null : extraComponentDirValues.Select((CMakeCommand v) => v.Text).WhereNotNull().ToArray();
 			}
 		}
 
@@ -124,14 +124,14 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 			// is inserted at the first include statement. If there is no include statement, the
 			// method stops with an error.
 			if (extraComponentDirs == null) {
-				CMakeArgument includeStatement = topLevelCMakeListsTxt.f.FirstOrDefault((CMakeArgument v) => v.b == "include");
+				CMakeArgument includeStatement = topLevelCMakeListsTxt.Statements.FirstOrDefault((CMakeArgument v) => v.Name == "include");
 				if (includeStatement == null) {
-					throw new Exception("Failed to locate the first 'include' statement in " + topLevelCMakeListsTxt.d);
+					throw new Exception("Failed to locate the first 'include' statement in " + topLevelCMakeListsTxt.FilePath);
 				}
-				extraComponentDirs = topLevelCMakeListsTxt.g("EXTRA_COMPONENT_DIRS", true, includeStatement.i.b);
+				extraComponentDirs = topLevelCMakeListsTxt.GetSetStatement("EXTRA_COMPONENT_DIRS", true, includeStatement.Position.Line);
 			}
-			extraComponentDirs.j(items);
-			extraComponentDirs.a();
+			extraComponentDirs.AddValue(items);
+			extraComponentDirs.Commit();
 		}
 		// The component is remembered until the next reset. This keeps HasPendingChanges true and
 		// is reported by GetSavedComponents.
@@ -159,22 +159,22 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		}
 
 		PathMatcher mainDirectory = new PathMatcher(mainSourceDirectory, ItemSortOrder.d);
-		CMakeFile cMakeListsTxt = v1(string.Format("{0}/CMakeLists.txt", mainDirectory));
+		CMakeFile cMakeListsTxt = GetFile(string.Format("{0}/CMakeLists.txt", mainDirectory));
 		string componentDirectory = Env.GetFilePath(target.sourceDirectory).DisplayPath;
 		string componentPath = PathHelper.GetParentPath(PathLocal(Env.GetFilePath(mainDirectory.f).DisplayPath, componentDirectory));
-		CMakeVariable extraComponentDirs = cMakeListsTxt.g("EXTRA_COMPONENT_DIRS", false, 0);
+		CMakeVariable extraComponentDirs = cMakeListsTxt.GetSetStatement("EXTRA_COMPONENT_DIRS", false, 0);
 		string[] componentDirectories;
 		if (extraComponentDirs == null) {
 			componentDirectories = null;
 		}
 		else {
-			IEnumerable<CMakeCommand> values = extraComponentDirs.o;
+			IEnumerable<CMakeCommand> values = extraComponentDirs.AllArguments;
 			if (values == null) {
 				componentDirectories = null;
 			}
 			else {
 				IEnumerable<CMakeCommand> enumerable = values.Skip(1);
-				componentDirectories = (enumerable == null) ? null : enumerable.Select((CMakeCommand v) => v.q).WhereNotNull().ToArray();
+				componentDirectories = (enumerable == null) ? null : enumerable.Select((CMakeCommand v) => v.Text).WhereNotNull().ToArray();
 			}
 		}
 
@@ -225,26 +225,26 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 			}
 
 			if (okay) {
-				extraComponentDirs.d(componentPath);
-				extraComponentDirs.a();
+				extraComponentDirs.RemoveValue(componentPath);
+				extraComponentDirs.Commit();
 			}
 		}
 
-		ComponentEntry entry = o1(target, false);
-		((ChangeSet)entry).d = true;
+		ComponentEntry entry = GetEntry(target, false);
+		((ChangeSet)entry).Removed = true;
 		Env.Reconfigure();
 	}
 
 	private CMakeVariable GetOrCreateSourceList(ref CMakeServerClient.Message.Reply.CodeModel.Target target) {
 		ResolveMainComponent(ref target);
-		CMakeFile topLevelCMakeListsTxt = v1(PathHelper.Combine(target.sourceDirectory, "CMakeLists.txt"));
+		CMakeFile topLevelCMakeListsTxt = GetFile(PathHelper.Combine(target.sourceDirectory, "CMakeLists.txt"));
 
 		// Adding or removing sources needs an explicit COMPONENT_SRCS list. A component that uses
 		// COMPONENT_SRCDIRS or has no list is converted only after the user agrees; declining
 		// cancels the operation.
-		CMakeVariable srcList = topLevelCMakeListsTxt.g("COMPONENT_SRCS", false, 0);
+		CMakeVariable srcList = topLevelCMakeListsTxt.GetSetStatement("COMPONENT_SRCS", false, 0);
 		if (srcList == null) {
-			CMakeVariable dirList = topLevelCMakeListsTxt.g("COMPONENT_SRCDIRS", false, 0);
+			CMakeVariable dirList = topLevelCMakeListsTxt.GetSetStatement("COMPONENT_SRCDIRS", false, 0);
 
 			string msg;
 			if (dirList != null) {
@@ -258,15 +258,15 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 				throw new OperationCanceledException();
 			}
 
-			srcList = topLevelCMakeListsTxt.g("COMPONENT_SRCS", true, 0);
+			srcList = topLevelCMakeListsTxt.GetSetStatement("COMPONENT_SRCS", true, 0);
 			// The new list is filled with the target's current sources so the component keeps
 			// building the same files. The COMPONENT_SRCDIRS variable is then removed so only one
 			// mechanism stays.
 			foreach (string file in target.AllSources) {
-				srcList.j(file);
+				srcList.AddValue(file);
 			}
 
-			dirList?.c();
+			dirList?.Delete();
 		}
 
 		return srcList;
@@ -274,11 +274,11 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 
 	public override void AddSourceFiles(CMakeServerClient.Message.Reply.CodeModel.Target target, ChildItemNode[] inputs, BuildSession lockBehavior, VirtualSourceFolder parentFolder) {
 		CMakeVariable srcList = GetOrCreateSourceList(ref target);
-		ComponentEntry entry = o1(target, false);
+		ComponentEntry entry = GetEntry(target, false);
 
 		// Null entries become "" so the set holds only strings. Inputs that are already listed are
 		// skipped, which avoids duplicates.
-		HashSet<string> fileNames = srcList.o.Select(v => v.q ?? "").ToHashSet(null);
+		HashSet<string> fileNames = srcList.AllArguments.Select(v => v.Text ?? "").ToHashSet(null);
 		List<ChildItemNode> newInputs = new List<ChildItemNode>();
 		foreach (ChildItemNode input in inputs) {
 			if (!fileNames.Contains(input.RelativePath)) {
@@ -286,14 +286,14 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 
 				//When auto-detection is enabled, header files won't be added to the project file
 				if (!ProjectBase.IsHeaderFile(input.FullPath) || Env.ProjectModeSettings.DefaultHeaderDiscoveryMode == CMakeBuildSubsystemSettings.TargetHeaderDiscoveryMode.None) {
-					srcList.j(input.RelativePath);
+					srcList.AddValue(input.RelativePath);
 				}
 			}
 		}
 
-		srcList.a();
+		srcList.Commit();
 
-		((ChangeSet)entry).c.AddRange(newInputs.Select(input => input.RelativePath));
+		((ChangeSet)entry).AddedSources.AddRange(newInputs.Select(input => input.RelativePath));
 
 		if (parentFolder != null) {
 			// Every input is placed in the folder, including inputs that were already in the
@@ -338,15 +338,15 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 
 		public SourceFileProvider(CMakeComponentManager bs, ref CMakeServerClient.Message.Reply.CodeModel.Target target) {
 			cMakeListsTxt = bs.GetOrCreateSourceList(ref target);
-			ComponentEntry entry = bs.o1(target, false);
-			entry.m();
+			ComponentEntry entry = bs.GetEntry(target, false);
+			entry.MarkEdited();
 		}
 
 		public override SourceFileItem[] GetSourceFiles(Predicate<string> allow) {
 			// The first value is the variable name, so it is skipped. Only source entries are
 			// returned, filtered by the caller's predicate.
-			return cMakeListsTxt.q.g.Skip(1).OfType<CMakeCommandSource>().Where(g => allow(g.c)).Select(g => new SourceFileItem {
-				b = cMakeListsTxt, a = g
+			return cMakeListsTxt.ArgumentsWithSources.Items.Skip(1).OfType<CMakeCommandSource>().Where(g => allow(g.Text)).Select(g => new SourceFileItem {
+				Statement = cMakeListsTxt, Argument = g
 			}).ToArray();
 		}
 	}

@@ -14,6 +14,6 @@ internal partial class CMakeProject
 	{
 		if (!NodeFilterEnabled || item?.Target == null)
 			return true;
-		return _CodeModelAnalyzer?.g2(item.Target)?.d != true;
+		return _CodeModelAnalyzer?.GetPendingChanges(item.Target)?.Removed != true;
 	}
 }

@@ -230,21 +230,21 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			var renamedTarget = _CodeModelAnalyzer.GetSavedComponents(codeModel, out state);
 			if (renamedTarget != null)
 			{
-				if (CMakeSettings.MainCMakeTarget == PipelineTargetItem.GetTargetNameOrNull(renamedTarget.c))
+				if (CMakeSettings.MainCMakeTarget == PipelineTargetItem.GetTargetNameOrNull(renamedTarget.OldTarget))
 				{
-					CMakeSettings.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(renamedTarget.a);
+					CMakeSettings.MainCMakeTarget = PipelineTargetItem.GetTargetNameOrNull(renamedTarget.NewTarget);
 					RequestConfigurationFileUpdate();
 				}
-				if (_TargetSettings.TryGetValue(PipelineTargetItem.GetTargetName(renamedTarget.c), out var targetSettings))
+				if (_TargetSettings.TryGetValue(PipelineTargetItem.GetTargetName(renamedTarget.OldTarget), out var targetSettings))
 				{
 					// The settings are added under the new key before the old key is removed. If
 					// the old and new names were the same, this order would remove the entry that
 					// was just added.
-					_TargetSettings[PipelineTargetItem.GetTargetName(renamedTarget.a)] = targetSettings;
-					_TargetSettings.Remove(PipelineTargetItem.GetTargetName(renamedTarget.c));
+					_TargetSettings[PipelineTargetItem.GetTargetName(renamedTarget.NewTarget)] = targetSettings;
+					_TargetSettings.Remove(PipelineTargetItem.GetTargetName(renamedTarget.OldTarget));
 					RequestConfigurationFileUpdate();
 				}
-				if (renamedTarget.b(CMakeSettings.ProjectModeSettings.VirtualFolders))
+				if (renamedTarget.RenameInFolders(CMakeSettings.ProjectModeSettings.VirtualFolders))
 					RequestConfigurationFileUpdate();
 			}
 
@@ -334,7 +334,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			{
 				_Refreshing = false;
 			}
-			_CodeModelAnalyzer.h2();
+			_CodeModelAnalyzer.OnRefreshStarted();
 			Reload(false, false, 0);
 		}
 	}
@@ -431,7 +431,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		if (file.Category is NatvisGroup group)
 			result = group.RenameItem(file, newFilePath);
 		else if (file.Category is PipelineTargetItem target)
-			result = _CodeModelAnalyzer.t1(target.Target, file, newFilePath);
+			result = _CodeModelAnalyzer.RenameOrRemoveSource(target.Target, file, newFilePath);
 		else
 			throw new NotSupportedException("Don't know how to rename a source file from " + file.Category);
 		return result;
@@ -450,7 +450,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		if (item.Category is NatvisGroup group)
 			group.RemoveItem(item);
 		else if (item.Category is PipelineTargetItem target)
-			result = _CodeModelAnalyzer.t1(target.Target, item, null);
+			result = _CodeModelAnalyzer.RenameOrRemoveSource(target.Target, item, null);
 		else
 			throw new NotSupportedException("Don't know how to delete a source file from " + item.Category);
 		return result;
@@ -1200,7 +1200,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 				}
 				_Status = new StatusMessage(BuildMode.e, true);
 				CodeModelCache = cache;
-				_CodeModelAnalyzer.q();
+				_CodeModelAnalyzer.OnCodeModelReceived();
 				UpdateState();
 			}
 			catch (Exception updateError)
@@ -1877,7 +1877,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 		public void g(SourceFileCollection files, Dictionary<string, bool> states)
 		{
-			if (!_Project._CodeModelAnalyzer.j)
+			if (!_Project._CodeModelAnalyzer.IsRefreshing)
 			{
 				foreach (var target in (_CodeModel?.AllTargets).EnsureNotNull())
 					AddGeneratedSources(files, target, states);
@@ -1886,20 +1886,20 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 		private void AddGeneratedSources(SourceFileCollection files, CMakeCodeModel.Target target, Dictionary<string, bool> states)
 		{
-			CMakeSubsystemBase.ChangeSet changes = _Project._CodeModelAnalyzer.g2(target);
+			CMakeSubsystemBase.ChangeSet changes = _Project._CodeModelAnalyzer.GetPendingChanges(target);
 			if (changes == null)
 				return;
-			foreach (var source in changes.c)
+			foreach (var source in changes.AddedSources)
 			{
 				string path = _Project.GetFilePath(target.sourceDirectory + "/" + source).DisplayPath;
 				((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathHelper.NormalizeForDictionaryKey(path)) : true;
 			}
-			foreach (var renamed in changes.e)
+			foreach (var renamed in changes.ChangedSources)
 			{
 				((Dictionary<string, bool>)files).Remove(_Project.GetFilePath(target.sourceDirectory + "/" + renamed.Key).DisplayPath);
-				if (renamed.Value.a != null)
+				if (renamed.Value.NewPath != null)
 				{
-					string path = _Project.GetFilePath(target.sourceDirectory + "/" + renamed.Value.a).DisplayPath;
+					string path = _Project.GetFilePath(target.sourceDirectory + "/" + renamed.Value.NewPath).DisplayPath;
 					((Dictionary<string, bool>)files)[path] = states != null ? states.GetOrDefault(PathHelper.NormalizeForDictionaryKey(path)) : true;
 				}
 			}

@@ -49,20 +49,20 @@ internal partial class CMakeSubsystemBase
 		session.WriteStatement(LinkCommand, LinkScope, values);
 		session.SaveModifiedProjectFile();
 
-		var pending = o1(target, false);
+		var pending = GetEntry(target, false);
 		foreach (var reference in changed)
 		{
 			var related = (CMakeCodeModel.Target)reference.Tag;
 			string path = related.FullPath ?? related.name;
 			if (reference.IsSelected)
 			{
-				pending.g.Remove(path);
-				pending.f[path] = new CMakeCodeModel.ReconstructedReference(target, related, related.name, path);
+				pending.RemovedReferences.Remove(path);
+				pending.AddedReferences[path] = new CMakeCodeModel.ReconstructedReference(target, related, related.name, path);
 			}
 			else
 			{
-				pending.f.Remove(path);
-				pending.g.Add(path);
+				pending.AddedReferences.Remove(path);
+				pending.RemovedReferences.Add(path);
 			}
 		}
 		Project.RefreshProject(false);
@@ -84,7 +84,7 @@ internal partial class CMakeSubsystemBase
 	{
 		if (target == null)
 			return null;
-		return new ReferenceChanges(o1(target, false));
+		return new ReferenceChanges(GetEntry(target, false));
 	}
 
 	/// <summary>
@@ -103,7 +103,7 @@ internal partial class CMakeSubsystemBase
 
 		public AddedReferenceNames RemovedSourceFiles => new AddedReferenceNames(_Changes);
 
-		public ICollection<string> AutoLibraryReferences => _Changes.g;
+		public ICollection<string> AutoLibraryReferences => _Changes.RemovedReferences;
 	}
 
 	/// <summary>The references added since the last code model, by their short names.</summary>
@@ -119,9 +119,9 @@ internal partial class CMakeSubsystemBase
 		/// <summary>Forgets the added references called <paramref name="shortName"/>; false when there was none.</summary>
 		public bool Remove(string shortName)
 		{
-			var keys = _Changes.f.Where(kv => (kv.Value as CMakeCodeModel.ReconstructedReference)?.ShortName == shortName).Select(kv => kv.Key).ToArray();
+			var keys = _Changes.AddedReferences.Where(kv => (kv.Value as CMakeCodeModel.ReconstructedReference)?.ShortName == shortName).Select(kv => kv.Key).ToArray();
 			foreach (var key in keys)
-				_Changes.f.Remove(key);
+				_Changes.AddedReferences.Remove(key);
 			return keys.Length > 0;
 		}
 	}
@@ -141,8 +141,8 @@ internal partial class CMakeSubsystemBase
 		/// <summary>The "command(target scope ...)" statements of the file (none when there are none).</summary>
 		public LinkStatementGroup TryGetExisting(string command, string scope)
 		{
-			var file = _Owner.v1(System.IO.Path.Combine(_Target.sourceDirectory, "CMakeLists.txt"));
-			var calls = file.f.Select(s => file.StatementAtLine(s.i.b))
+			var file = _Owner.GetFile(System.IO.Path.Combine(_Target.sourceDirectory, "CMakeLists.txt"));
+			var calls = file.Statements.Select(s => file.StatementAtLine(s.Position.Line))
 				.Where(s => s != null && s.Name == command && s.Arguments.FirstOrDefault() == _Target.name && (scope == null || s.Arguments.ElementAtOrDefault(1) == scope))
 				.Select(s => new LinkCall(file, s, scope == null ? 1 : 2))
 				.ToArray();
@@ -191,7 +191,7 @@ internal partial class CMakeSubsystemBase
 
 		internal void Write()
 		{
-			_Statement.a();
+			_Statement.Commit();
 			_File.Save();
 		}
 	}

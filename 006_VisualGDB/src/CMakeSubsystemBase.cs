@@ -32,30 +32,30 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	#region Pending edits
 
 	/// <summary>
-	/// The edits of one target that CMake has not reported yet: sources added (c, relative to the
-	/// target's source directory), the target removed (d), sources renamed or removed (e, by old
-	/// relative path; the value's a is the new path, or null for a removed source), and references
-	/// added (f, by path) or removed (g).
+	/// The edits of one target that CMake has not reported yet: sources added (AddedSources, relative to the
+	/// target's source directory), the target removed (Removed), sources renamed or removed (ChangedSources, by old
+	/// relative path; the value's NewPath is the new path, or null for a removed source), and references
+	/// added (AddedReferences, by path) or removed (RemovedReferences).
 	/// </summary>
 	public class ChangeSet
 	{
-		public readonly List<string> c = new List<string>();
-		public bool d;
-		public readonly Dictionary<string, SourceChange> e = new Dictionary<string, SourceChange>(StringComparer.InvariantCultureIgnoreCase);
-		public readonly Dictionary<string, BuildRequest3> f = new Dictionary<string, BuildRequest3>(StringComparer.InvariantCultureIgnoreCase);
-		public readonly HashSet<string> g = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+		public readonly List<string> AddedSources = new List<string>();
+		public bool Removed;
+		public readonly Dictionary<string, SourceChange> ChangedSources = new Dictionary<string, SourceChange>(StringComparer.InvariantCultureIgnoreCase);
+		public readonly Dictionary<string, BuildRequest3> AddedReferences = new Dictionary<string, BuildRequest3>(StringComparer.InvariantCultureIgnoreCase);
+		public readonly HashSet<string> RemovedReferences = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
 
-		public bool IsEmpty => c.Count == 0 && !d && e.Count == 0 && f.Count == 0 && g.Count == 0;
+		public bool IsEmpty => AddedSources.Count == 0 && !Removed && ChangedSources.Count == 0 && AddedReferences.Count == 0 && RemovedReferences.Count == 0;
 	}
 
-	/// <summary>What became of a source: its new path (a), or null when it was removed.</summary>
+	/// <summary>What became of a source: its new path (NewPath), or null when it was removed.</summary>
 	public class SourceChange
 	{
-		public string a;
+		public string NewPath;
 	}
 
 	/// <summary>
-	/// The pending edits of one target, as the subsystem keeps them. m marks the target's
+	/// The pending edits of one target, as the subsystem keeps them. MarkEdited marks the target's
 	/// CMakeLists.txt as being edited, so the target counts as changed even before an edit is
 	/// recorded in the change set.
 	/// </summary>
@@ -63,7 +63,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	{
 		public bool IsEdited { get; private set; }
 
-		public void m()
+		public void MarkEdited()
 		{
 			IsEdited = true;
 		}
@@ -74,25 +74,25 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	{
 	}
 
-	/// <summary>A target that the last code model shows under a new name: c is the old target, a the new one.</summary>
+	/// <summary>A target that the last code model shows under a new name: OldTarget is the old target, NewTarget the new one.</summary>
 	public class CMakeSettingsResult
 	{
-		public readonly CMakeCodeModel.Target c;
-		public readonly CMakeCodeModel.Target a;
+		public readonly CMakeCodeModel.Target OldTarget;
+		public readonly CMakeCodeModel.Target NewTarget;
 
 		public CMakeSettingsResult(CMakeCodeModel.Target oldTarget, CMakeCodeModel.Target newTarget)
 		{
-			c = oldTarget;
-			a = newTarget;
+			OldTarget = oldTarget;
+			NewTarget = newTarget;
 		}
 
 		/// <summary>
 		/// Puts the new name in place of the old one throughout the virtual folder tree and tells
 		/// whether anything changed.
 		/// </summary>
-		public bool b(IEnumerable<CMakeBuildSubsystemSettings.VirtualProjectItemFolder> folders)
+		public bool RenameInFolders(IEnumerable<CMakeBuildSubsystemSettings.VirtualProjectItemFolder> folders)
 		{
-			string oldName = PipelineTargetItem.GetTargetNameOrNull(c), newName = PipelineTargetItem.GetTargetNameOrNull(a);
+			string oldName = PipelineTargetItem.GetTargetNameOrNull(OldTarget), newName = PipelineTargetItem.GetTargetNameOrNull(NewTarget);
 			if (oldName == null || newName == null || oldName == newName)
 				return false;
 
@@ -105,7 +105,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 					folder.Contents[index] = newName;
 					changed = true;
 				}
-				changed |= b(folder.Subfolders);
+				changed |= RenameInFolders(folder.Subfolders);
 			}
 			return changed;
 		}
@@ -134,7 +134,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	/// The pending edits of a target. With <paramref name="existingOnly"/> a target that has none
 	/// gives null; otherwise an empty set is made for it.
 	/// </summary>
-	protected ComponentEntry o1(CMakeCodeModel.Target target, bool existingOnly)
+	protected ComponentEntry GetEntry(CMakeCodeModel.Target target, bool existingOnly)
 	{
 		if (target == null)
 			return null;
@@ -145,21 +145,21 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	}
 
 	/// <summary>The edits of the target that CMake has not reported yet; null when there are none.</summary>
-	public ChangeSet g2(CMakeCodeModel.Target target)
+	public ChangeSet GetPendingChanges(CMakeCodeModel.Target target)
 	{
-		return o1(target, true);
+		return GetEntry(target, true);
 	}
 
 	protected virtual bool HasPendingChanges => _PendingRename != null || _Entries.Values.Any(e => e.IsEdited || !e.IsEmpty);
 
 	/// <summary>
-	/// True from a refresh that started while edits were pending (h2) until the next code model
-	/// arrives (q): the new model holds those edits, so they are not added on top of it again.
+	/// True from a refresh that started while edits were pending (OnRefreshStarted) until the next code model
+	/// arrives (OnCodeModelReceived): the new model holds those edits, so they are not added on top of it again.
 	/// </summary>
-	public bool j => _Refreshing;
+	public bool IsRefreshing => _Refreshing;
 
 	/// <summary>A refresh of the code model starts.</summary>
-	public void h2()
+	public void OnRefreshStarted()
 	{
 		if (HasPendingChanges)
 			_Refreshing = true;
@@ -169,7 +169,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	/// A new code model arrived: it shows every edit made so far, so the pending edits are
 	/// dropped. A pending target rename stays until GetSavedComponents has found the new name.
 	/// </summary>
-	public void q()
+	public void OnCodeModelReceived()
 	{
 		_Refreshing = false;
 		ResetState();
@@ -220,7 +220,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	/// The CMakeLists.txt (or other CMake script) at <paramref name="path"/>, read once until the
 	/// pending edits are dropped.
 	/// </summary>
-	protected CMakeFile v1(string path)
+	protected CMakeFile GetFile(string path)
 	{
 		string key = PathHelper.NormalizePath(path);
 		if (!_Files.TryGetValue(key, out var file))
@@ -228,7 +228,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		return file;
 	}
 
-	/// <summary>One CMake script: its path (d), its statements (f), and its set() variables (g).</summary>
+	/// <summary>One CMake script: its path (FilePath), its statements (Statements), and its set() variables (GetSetStatement).</summary>
 	public class CMakeFile
 	{
 		readonly ParseContext2 _File;
@@ -238,9 +238,9 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 			_File = file;
 		}
 
-		public string d => _File.RawFilePath;
+		public string FilePath => _File.RawFilePath;
 
-		public IEnumerable<CMakeArgument> f => _File.Statements.Select(s => new CMakeArgument(s)).ToArray();
+		public IEnumerable<CMakeArgument> Statements => _File.Statements.Select(s => new CMakeArgument(s)).ToArray();
 
 		/// <summary>The statement at a zero-based line of the file; null when none starts there.</summary>
 		public CMakeVariable StatementAtLine(int line)
@@ -254,7 +254,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		/// <paramref name="create"/> is set, an empty one is inserted before the statement at
 		/// <paramref name="line"/> (at the top of the file for line 0).
 		/// </summary>
-		public CMakeVariable g(string name, bool create, int line)
+		public CMakeVariable GetSetStatement(string name, bool create, int line)
 		{
 			var existing = _File.Statements.FirstOrDefault(s => string.Equals(s.Name, "set", StringComparison.InvariantCultureIgnoreCase) && s.Arguments.FirstOrDefault()?.Content == name);
 			if (existing != null)
@@ -284,7 +284,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		}
 	}
 
-	/// <summary>A statement of a CMake script: its command name (b) and where it starts (i).</summary>
+	/// <summary>A statement of a CMake script: its command name (Name) and where it starts (Position).</summary>
 	public class CMakeArgument
 	{
 		readonly ArgumentSource _Statement;
@@ -294,35 +294,35 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 			_Statement = statement;
 		}
 
-		public string b => _Statement.Name;
+		public string Name => _Statement.Name;
 
-		public StatementPosition i => new StatementPosition(_Statement.Source.Start.Line);
+		public StatementPosition Position => new StatementPosition(_Statement.Source.Start.Line);
 
 		public override string ToString() => _Statement.Text;
 	}
 
-	/// <summary>The zero-based line (b) a statement starts at.</summary>
+	/// <summary>The zero-based line (Line) a statement starts at.</summary>
 	public struct StatementPosition
 	{
-		public readonly int b;
+		public readonly int Line;
 
 		public StatementPosition(int line)
 		{
-			b = line;
+			Line = line;
 		}
 	}
 
-	/// <summary>One argument of a statement: its text (q; c for a source).</summary>
+	/// <summary>One argument of a statement: its text (Text).</summary>
 	public class CMakeCommand
 	{
-		public readonly string q;
+		public readonly string Text;
 
 		public CMakeCommand(string text)
 		{
-			q = text;
+			Text = text;
 		}
 
-		public override string ToString() => q;
+		public override string ToString() => Text;
 	}
 
 	/// <summary>An argument that names a source file.</summary>
@@ -331,26 +331,24 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		public CMakeCommandSource(string text) : base(text)
 		{
 		}
-
-		public string c => q;
 	}
 
-	/// <summary>The arguments of a statement as its editors see them (g).</summary>
+	/// <summary>The arguments of a statement as its editors see them (Items).</summary>
 	public class StatementArguments
 	{
-		public readonly CMakeCommand[] g;
+		public readonly CMakeCommand[] Items;
 
 		public StatementArguments(CMakeCommand[] arguments)
 		{
-			g = arguments;
+			Items = arguments;
 		}
 	}
 
 	/// <summary>
 	/// A statement whose arguments are a list after a first, fixed argument: set(NAME values...)
-	/// or add_executable(TARGET sources...). o lists every argument (the first one included), j
-	/// adds a value, d removes every argument equal to a value, a writes the statement, c deletes
-	/// it, and q gives its arguments with the values as sources.
+	/// or add_executable(TARGET sources...). AllArguments lists every argument (the first one included), AddValue
+	/// adds a value, RemoveValue removes every argument equal to a value, Commit writes the statement, Delete deletes
+	/// it, and ArgumentsWithSources gives its arguments with the values as sources.
 	/// </summary>
 	public class CMakeVariable
 	{
@@ -367,7 +365,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		/// <summary>The text of every argument, the first one included.</summary>
 		public IEnumerable<string> Arguments => _Statement.Arguments.Select(a => a.Content).ToArray();
 
-		public IEnumerable<CMakeCommand> o => _Statement.Arguments.Select(a => new CMakeCommand(a.Content)).ToArray();
+		public IEnumerable<CMakeCommand> AllArguments => _Statement.Arguments.Select(a => new CMakeCommand(a.Content)).ToArray();
 
 		/// <summary>Puts <paramref name="text"/> in place of the first argument (the variable or target name).</summary>
 		public void ReplaceFirst(string text)
@@ -387,15 +385,15 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 				_Statement.Arguments.Add(value);
 		}
 
-		public StatementArguments q => new StatementArguments(_Statement.Arguments.Select((a, index) => index == 0 ? new CMakeCommand(a.Content) : new CMakeCommandSource(a.Content)).ToArray());
+		public StatementArguments ArgumentsWithSources => new StatementArguments(_Statement.Arguments.Select((a, index) => index == 0 ? new CMakeCommand(a.Content) : new CMakeCommandSource(a.Content)).ToArray());
 
-		public void j(string value)
+		public void AddValue(string value)
 		{
 			_Statement.Arguments.Add(value);
 		}
 
 		/// <summary>The first argument (the variable or target name) is never removed.</summary>
-		public void d(string value)
+		public void RemoveValue(string value)
 		{
 			for (int index = _Statement.Arguments.Count - 1; index > 0; index--)
 			{
@@ -404,22 +402,22 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 			}
 		}
 
-		public void a()
+		public void Commit()
 		{
 			_Statement.ApplyEdit(null);
 		}
 
-		public void c()
+		public void Delete()
 		{
 			_Statement.Delete();
 		}
 	}
 
-	/// <summary>A source entry of a target: the statement that lists it (b) and the argument itself (a).</summary>
+	/// <summary>A source entry of a target: the statement that lists it (Statement) and the argument itself (Argument).</summary>
 	public class SourceFileItem
 	{
-		public CMakeVariable b;
-		public CMakeCommandSource a;
+		public CMakeVariable Statement;
+		public CMakeCommandSource Argument;
 	}
 
 	/// <summary>Where the sources of a target are listed in its CMake scripts.</summary>
@@ -445,9 +443,9 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 
 		public override SourceFileItem[] GetSourceFiles(Predicate<string> allow)
 		{
-			return _Definition.q.g.Skip(1).OfType<CMakeCommandSource>()
-				.Where(s => s.c != null && !Keywords.Contains(s.c) && allow(s.c))
-				.Select(s => new SourceFileItem { b = _Definition, a = s })
+			return _Definition.ArgumentsWithSources.Items.Skip(1).OfType<CMakeCommandSource>()
+				.Where(s => s.Text != null && !Keywords.Contains(s.Text) && allow(s.Text))
+				.Select(s => new SourceFileItem { Statement = _Definition, Argument = s })
 				.ToArray();
 		}
 	}
@@ -461,7 +459,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		var definition = target.crossReferences?.backtrace?.FirstOrDefault();
 		if (definition?.path == null)
 			throw new Exception("CMake did not report where " + target.name + " is defined");
-		return v1(definition.path).StatementAtLine(Math.Max(0, definition.lineNumber - 1)) ?? throw new Exception("Could not locate the definition of " + target.name + " in " + definition.path);
+		return GetFile(definition.path).StatementAtLine(Math.Max(0, definition.lineNumber - 1)) ?? throw new Exception("Could not locate the definition of " + target.name + " in " + definition.path);
 	}
 
 	protected virtual SourceProviderBase CreateSourceProvider(ref CMakeCodeModel.Target target)
@@ -488,19 +486,19 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 			throw new Exception(target.name + " has no source list that files can be added to");
 
 		var definition = GetDefinition(target);
-		var listed = new HashSet<string>(definition.o.Skip(1).Select(v => v.q).WhereNotNull(), StringComparer.InvariantCultureIgnoreCase);
-		var entry = o1(target, false);
+		var listed = new HashSet<string>(definition.AllArguments.Skip(1).Select(v => v.Text).WhereNotNull(), StringComparer.InvariantCultureIgnoreCase);
+		var entry = GetEntry(target, false);
 		foreach (var input in inputs)
 		{
 			string path = GetRelativePath(target, input.FullPath);
 			if (listed.Add(path))
 			{
-				definition.j(path);
-				entry.c.Add(path);
+				definition.AddValue(path);
+				entry.AddedSources.Add(path);
 			}
 			parentFolder?.Files.Add(path);
 		}
-		definition.a();
+		definition.Commit();
 	}
 
 	/// <summary>
@@ -508,7 +506,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	/// statement that lists it, and records the change as pending. The file itself is moved by
 	/// the caller, through the returned operation.
 	/// </summary>
-	public FileOperation t1(CMakeCodeModel.Target target, ProjectTreeItem file, string newPath)
+	public FileOperation RenameOrRemoveSource(CMakeCodeModel.Target target, ProjectTreeItem file, string newPath)
 	{
 		string fullPath = file.FullPath;
 		string oldPath = GetRelativePath(target, fullPath);
@@ -519,13 +517,13 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 			throw new Exception(oldPath + " is not listed explicitly in the CMake scripts of " + target.name);
 		foreach (var item in entries)
 		{
-			item.b.d(item.a.c);
+			item.Statement.RemoveValue(item.Argument.Text);
 			if (newRelativePath != null)
-				item.b.j(newRelativePath);
-			item.b.a();
+				item.Statement.AddValue(newRelativePath);
+			item.Statement.Commit();
 		}
 
-		o1(target, false).e[oldPath] = new SourceChange { a = newRelativePath };
+		GetEntry(target, false).ChangedSources[oldPath] = new SourceChange { NewPath = newRelativePath };
 		return FileOperation.Create(fullPath, newPath);
 	}
 
@@ -537,11 +535,11 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	{
 		var backtrace = target.crossReferences?.backtrace?.FirstOrDefault();
 		var definition = GetDefinition(target);
-		var arguments = definition.o.ToArray();
-		if (arguments.Length == 0 || arguments[0].q != target.name)
+		var arguments = definition.AllArguments.ToArray();
+		if (arguments.Length == 0 || arguments[0].Text != target.name)
 			throw new Exception("The definition of " + target.name + " does not start with its name");
 		definition.ReplaceFirst(newName);
-		definition.a();
+		definition.Commit();
 		_PendingRename = new PendingRename { Target = target, DefinitionFile = backtrace.path, DefinitionLine = backtrace.lineNumber };
 	}
 
@@ -630,15 +628,15 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	/// <summary>Deletes the statement that defines the target and records the target as removed.</summary>
 	public void RemoveTarget(CMakeCodeModel.Target target)
 	{
-		GetDefinition(target).c();
-		o1(target, false).d = true;
+		GetDefinition(target).Delete();
+		GetEntry(target, false).Removed = true;
 	}
 
 	public void WriteTarget(CMakeCodeModel.Target target, ChangeInfo change)
 	{
 		if (change == ChangeInfo.Added && IsUtilityTarget(target))
 			throw new Exception(target.name + " has no source list that files can be added to");
-		o1(target, false).m();
+		GetEntry(target, false).MarkEdited();
 	}
 
 	public void WriteFolders(CMakeCodeModel.Target target, ChildItemNode[] nodes, BuildSession session, VirtualSourceFolder folder, AddOptions options = AddOptions.Default)
@@ -667,7 +665,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 			_Target = target;
 		}
 
-		CMakeFile ListsFile => _Owner.v1(Path.Combine(_Target.sourceDirectory, "CMakeLists.txt"));
+		CMakeFile ListsFile => _Owner.GetFile(Path.Combine(_Target.sourceDirectory, "CMakeLists.txt"));
 
 		/// <summary>The arguments of "command(target scope ...)", e.g. the PUBLIC definitions of the target.</summary>
 		public CompilerOption QueryProperty(string command, string scope)
@@ -703,7 +701,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		/// <summary>Marks the target as edited, so its edits count as pending until CMake reports them.</summary>
 		public void Save()
 		{
-			_Owner.o1(_Target, false).m();
+			_Owner.GetEntry(_Target, false).MarkEdited();
 		}
 
 		/// <summary>Writes every script edited through this session back to disk.</summary>
@@ -717,7 +715,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 		internal string[] ReadStatement(string command, string scope, out CMakeVariable statement)
 		{
 			var file = ListsFile;
-			statement = file.f.Select(s => file.StatementAtLine(s.i.b))
+			statement = file.Statements.Select(s => file.StatementAtLine(s.Position.Line))
 				.FirstOrDefault(s => s != null && s.Name == command && s.Arguments.FirstOrDefault() == _Target.name && (scope == null || s.Arguments.ElementAtOrDefault(1) == scope));
 			if (statement == null)
 				return new string[0];
@@ -736,24 +734,24 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 				statement = file.Append(command, args);
 			}
 			statement.ReplaceValues(scope == null ? 1 : 2, values);
-			statement.a();
+			statement.Commit();
 			_Touched.Add(file);
 		}
 
 		internal string[] ReadVariable(string name)
 		{
-			var variable = ListsFile.g(name, false, 0);
+			var variable = ListsFile.GetSetStatement(name, false, 0);
 			return variable == null ? new string[0] : variable.Arguments.Skip(1).ToArray();
 		}
 
 		internal void WriteVariable(string name, string[] values)
 		{
 			var file = ListsFile;
-			var variable = file.g(name, values.Length > 0, 0);
+			var variable = file.GetSetStatement(name, values.Length > 0, 0);
 			if (variable == null)
 				return;
 			variable.ReplaceValues(1, values);
-			variable.a();
+			variable.Commit();
 			_Touched.Add(file);
 		}
 	}

@@ -55,7 +55,7 @@ internal class EspIdfComponentGroupNode : CodeModelGroup<ExecutableTarget>
 	private bool IsShown(CMakeCodeModel.Target target)
 	{
 		// Targets with no info count as shown; only an explicit IsHidden hides them.
-		return _prj.CodeModelProxy.g2(target)?.d != true;
+		return _prj.CodeModelProxy.GetPendingChanges(target)?.Removed != true;
 	}
 
 	private class ComponentGroupActions : CommandHandlerBase
@@ -361,9 +361,9 @@ internal partial class EspIdfProject : CMakeProject, IGDBPathRetriever
 	{
 		FileLoader?.Filter(null);
 		// A reload already in progress is not restarted; only dependent software is updated then.
-		if (!CodeModelProxy.j)
+		if (!CodeModelProxy.IsRefreshing)
 		{
-			CodeModelProxy.h2();
+			CodeModelProxy.OnRefreshStarted();
 			Reload(false, false, 0);
 		}
 	}

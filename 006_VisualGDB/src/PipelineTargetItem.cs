@@ -144,9 +144,9 @@ partial class PipelineTargetItem : SourceItemBase, IFolderActions, IProjectNode2
 				SelectMany(g => g.sources.Select(s => new ItemDescriptor(sourceFolder.b(s), this))).ToArray();
 		}
 
-		var changes = Project.CodeModelProxy.g2(Target);
-		if ((changes?.c?.Count ?? 0) > 0)
-			items = items.Concat(changes.c.Select(a => new ItemDescriptor(sourceFolder.b(a), this))).ToArray();
+		var changes = Project.CodeModelProxy.GetPendingChanges(Target);
+		if ((changes?.AddedSources?.Count ?? 0) > 0)
+			items = items.Concat(changes.AddedSources.Select(a => new ItemDescriptor(sourceFolder.b(a), this))).ToArray();
 
 		if (Target.DiscoveredHeaders != null)
 		{

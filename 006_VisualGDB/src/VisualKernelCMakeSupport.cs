@@ -224,13 +224,13 @@ internal class ReferenceListGroup : CodeModelGroup<Message.Reply.CodeModel.Refer
     {
         // With no override data from g2, the raw reference list is shown as is, and a null list or
         // parent yields null.
-        var g = Project.CodeModelProxy.g2(a.RelatedTarget);
+        var g = Project.CodeModelProxy.GetPendingChanges(a.RelatedTarget);
         if (g == null)
             return a?.References?.ToArray();
 
         // References whose path appears in g.g are hidden, and the entries in g.f are appended, so
         // replaced references show up once under their new form.
-        return a.References.EnsureNotNull().Where(r => !g.g.Contains(r.FullPath)).Concat(g.f.Values)?.ToArray();
+        return a.References.EnsureNotNull().Where(r => !g.RemovedReferences.Contains(r.FullPath)).Concat(g.AddedReferences.Values)?.ToArray();
     }
 }
 
