@@ -522,7 +522,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 						var file = entry.Toolchain.g(project.SketchSettings.SketchSubdirectory + "/" + PathHelper.GetFileName(inv.InputFile));
 						// Invocations whose source does not exist under the sketch subdirectory,
 						// such as generated files, are skipped.
-						if (!File.Exists(file.m))
+						if (!File.Exists(file.FullPath))
 							continue;
 						var compiler = new BuildGraph.BuildCommand(file, entry.Toolchain.g(inv.InputFile + ".o"), inv.Arguments);
 						target.Inputs.Add(new BuildGraph.BuildInput(compiler));
@@ -742,12 +742,12 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					var entry = new BuildGraph.BuildInput
 					{
 						Input = input,
-						Rule = new BuildGraph.BuildCommand(input, input.k(input.q + ".o"), new[] { "-include", compilerInputFile }.Concat((firstInvocation?.Arguments).EnsureNotNull())),
+						Rule = new BuildGraph.BuildCommand(input, input.WithFileName(input.FileName + ".o"), new[] { "-include", compilerInputFile }.Concat((firstInvocation?.Arguments).EnsureNotNull())),
 					};
 					Logger.ErrorLog.Log($"Attaching {compilerInputFile} to {input}...");
 					result.Add(entry);
 					WriteIfChanged(file, compilerInputFile);
-					file.WriteLine("#include \"" + input.m.Replace('\\', '/') + "\"");
+					file.WriteLine("#include \"" + input.FullPath.Replace('\\', '/') + "\"");
 					index++;
 				}
 			}
@@ -1274,7 +1274,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file && file.Category is ProjectItemInfo)
 		{
 			var node = new DebugContext(ProjectLocation.DisplayPath, ItemSortOrder.c).g(file.FullPath);
-			return node.l;
+			return node.RelativePath;
 		}
 		return base.GetTargetOutput(item);
 	}

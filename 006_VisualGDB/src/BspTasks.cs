@@ -189,7 +189,7 @@ internal partial class BuildGraph
 
                 // Commands whose input node reports "assembler" are dropped entirely; they never
                 // reach either map.
-                if (sub.Input?.l == "assembler")
+                if (sub.Input?.RelativePath == "assembler")
                     continue; 
 
                 if (sub.Input != null && sub.Output != null)
@@ -197,8 +197,8 @@ internal partial class BuildGraph
                     // A ".tmp_" prefix on the output name is stripped, e.g. ".tmp_main.o" becomes
                     // "main.o". The link line then names "main.o", so the lookup has to use that
                     // key.
-                    if(sub.Output.q.StartsWith(".tmp_"))
-                        sub.Output = sub.Output.k(sub.Output.q.Substring(5));
+                    if(sub.Output.FileName.StartsWith(".tmp_"))
+                        sub.Output = sub.Output.WithFileName(sub.Output.FileName.Substring(5));
                     outputToSubtracter[sub.Output] = sub;
                     subtracters.Add(sub);
                 }
@@ -241,7 +241,7 @@ internal partial class BuildGraph
                     // Links producing "built-in.o" and links with no recognised compiled inputs
                     // are not recorded as nodes. A later link with the same output replaces an
                     // earlier one.
-                    if (target.Output != null && !target.Output.m.EndsWith("built-in.o") && target.Inputs.Count > 0)
+                    if (target.Output != null && !target.Output.FullPath.EndsWith("built-in.o") && target.Inputs.Count > 0)
                     {
                         dto.Nodes[target.Output] = target;
                         // Compile commands consumed by a recorded link are removed, so each
@@ -356,7 +356,7 @@ internal partial class BuildGraph
 
         public override string ToString()
         {
-            return Rule?.Input?.m ?? "???";
+            return Rule?.Input?.FullPath ?? "???";
         }
     }
 
@@ -411,7 +411,7 @@ internal partial class BuildGraph
         {
             foreach (var _ in files)
             {
-                ByPath.Remove(_.m);
+                ByPath.Remove(_.FullPath);
                 if (!Files.Contains(_))
                     Files.Add(_);
             }
@@ -456,7 +456,7 @@ internal partial class BuildGraph
                 FileOverrides.Replacement node;
                 // A ByPath entry either redirects a file or, when its Target is null, removes it.
                 // Files without an entry pass through unchanged.
-                if (Overrides.ByPath.TryGetValue(_.Rule.Input.m, out node))
+                if (Overrides.ByPath.TryGetValue(_.Rule.Input.FullPath, out node))
                 {
                     if(node.Target != null)
                     {
@@ -487,7 +487,7 @@ internal partial class BuildGraph
             foreach (var _ in jInputs)
             {
                 FileOverrides.Replacement node;
-                if (Overrides.ByPath.TryGetValue(_.m, out node))
+                if (Overrides.ByPath.TryGetValue(_.FullPath, out node))
                 {
                     if (node.Target != null)
                         rv.Add(node.Target);
@@ -501,7 +501,7 @@ internal partial class BuildGraph
 
         public string Title
         {
-            get { return Output?.m; }
+            get { return Output?.FullPath; }
         }
 
         public string UniqueID
@@ -537,7 +537,7 @@ internal class TargetGroup
     public string ResolveProperty(ChildItemNode node, bool option, ConfiguredProject project)
     {
 
-        return project.GetFilePath(node.m).DisplayPath;
+        return project.GetFilePath(node.FullPath).DisplayPath;
     }
 }
 

@@ -7,7 +7,6 @@ using MeldeTia.Tools;
 /// <see cref="DebugContext"/> it was made from. Nodes are immutable: renaming, descending into a
 /// child or re-basing onto another folder gives a new node. Two nodes are equal when their full
 /// paths are (case and separators ignored), so they serve as keys of the build graph.
-/// The one-letter members are the names that node classes of other versions call.
 /// </summary>
 public class ChildItemNode : IEquatable<ChildItemNode>
 {
@@ -111,14 +110,6 @@ public class ChildItemNode : IEquatable<ChildItemNode>
 			return false;
 		return name.EndsWith(extension, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
 	}
-
-	public string m => FullPath;
-	public string l => RelativePath;
-	public string q => FileName;
-	public string t => FullPath;
-	public ChildItemNode k(string fileName) => WithFileName(fileName);
-	public ChildItemNode i(DebugContext newRoot) => RelativeTo(newRoot);
-	public bool o(string extension, bool caseSensitive) => HasExtension(extension, caseSensitive);
 
 	/// <summary>True when the node stands for <paramref name="path"/> (compared as full paths, ignoring case and slash direction).</summary>
 	/// <summary>The full path (see FullPath), as the file listings name it.</summary>

@@ -681,7 +681,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 				{
 					try
 					{
-						FilePath n = project.GetFilePath(eventArgs.c.m);
+						FilePath n = project.GetFilePath(eventArgs.c.FullPath);
 						SourcedPath item = n.ToLocation();
 						project.FileLoader?.Select(item, false);
 						project.OpenFile(item, false);

@@ -218,14 +218,14 @@ class EmbeddedCMakeProject : ProjectBase
             // Example: with BspPath C:\bsp and file C:\bsp\src\main.c this returns
             // ${BSP_ROOT}/src/main.c, so the CMake file keeps a path relative to the BSP root with
             // forward slashes. Comparison ignores case to match Windows paths.
-            var full = Path.GetFullPath(file.m);
+            var full = Path.GetFullPath(file.FullPath);
             var bsp = Path.GetFullPath(bspImport.BspPath);
             if (full.StartsWith(bsp, StringComparison.InvariantCultureIgnoreCase))
                 return "${BSP_ROOT}" + full.Substring(bsp.Length).Replace('\\', '/');
         }
         // Files outside the BSP go through the TestFramework settings first and reach the base path logic
         // only when that yields null.
-        return TestFramework?.Settings?.ResolveVariablePath(file.m) ?? base.GetSourceLocation(target, file, allowOutsidePaths);
+        return TestFramework?.Settings?.ResolveVariablePath(file.FullPath) ?? base.GetSourceLocation(target, file, allowOutsidePaths);
     }
 
     public BSPEngine.ToolchainSubtype ToolchainSubtype
@@ -418,7 +418,7 @@ class EmbeddedCMakeProject : ProjectBase
                                 res = new SourceFileEntry2
                                 {
                                     Name = referenced,
-                                    FullPath = loc.g(PathUtils.NormalizePath(rawLocation)).m,
+                                    FullPath = loc.g(PathUtils.NormalizePath(rawLocation)).FullPath,
                                     Target = target,
                                     Owner = allTargets.GetOrDefault(referenced),
                                     HeaderFile = ExtensionsJoin.JoinPair(TestFramework, referenced, "RESOURCE_HEADER"),
@@ -565,19 +565,19 @@ class EmbeddedCMakeProject : ProjectBase
 
 		var exe = AllTargets.FirstOrDefault(t => t.Host is FileConfiguration2 f && f.ConfigOwner == source) ?? throw new Exception("No executables reference " + source.Info.name);
         var location = Path.GetFullPath(exe.SourceDirectory);
-        var destFile = Path.Combine(location, w.Location.q);
+        var destFile = Path.Combine(location, w.Location.FileName);
         string note = null;
         // The user is warned when the copy will replace an existing file, because the copy always
         // overwrites.
         if (File.Exists(destFile))
             note = "\r\nTHE ORIGINAL CONTENTS OF " + destFile + " WILL BE OVERWRITTEN.";
-        if (!MessageDialogs.AskYesNo(w.Location.q + " will be copied to " + location + " and added directly to " + exe.Info.name + " so that you can edit it." + note + "\r\nThe original file will be excluded from building. Proceed?"))
+        if (!MessageDialogs.AskYesNo(w.Location.FileName + " will be copied to " + location + " and added directly to " + exe.Info.name + " so that you can edit it." + note + "\r\nThe original file will be excluded from building. Proceed?"))
             throw new OperationCanceledException();
         // The file is copied before the CMake edit so the added source exists when the project is
         // reloaded.
         File.Copy(w.FullPath, destFile, overwrite: true);
         using (BuildSession session = new BuildSession())
-            Model.WriteFolders(exe, new ChildItemNode[] { new DebugContext(exe.SourceDirectory, ItemSortOrder.c).g(w.Location.q) }, session, null, AddOptions.c);
+            Model.WriteFolders(exe, new ChildItemNode[] { new DebugContext(exe.SourceDirectory, ItemSortOrder.c).g(w.Location.FileName) }, session, null, AddOptions.c);
         HostHelpers.AppServices.ProjectRegistry.OpenFile(destFile, -1, -1, ExportFlags.b);
     }
 

@@ -471,7 +471,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			var sources = new List<string>();
 			foreach (ChildItemNode file in files)
 			{
-				var relativePath = PathUtils.GetRelativePath(baseDir, file.m, false);
+				var relativePath = PathUtils.GetRelativePath(baseDir, file.FullPath, false);
 				// Anything that resolves outside the framework directory is rejected, because
 				// entries are stored relative to FRAMEWORK_ROOT.
 				if (Path.IsPathRooted(relativePath) || relativePath.StartsWith(".."))
@@ -482,10 +482,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			UpdateFrameworkPackage(baseDir, framework.ToolchainName, fw => fw.AdditionalSourceFiles = fw.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
 
 			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.SourceList, CMakeEditManager.TargetEditFlags.AllowIncompleteProperties);
-			((CMakeEditManager.TargetEditSettings)editable).AddedSources.AddRange(files.Select(r => r.m));
+			((CMakeEditManager.TargetEditSettings)editable).AddedSources.AddRange(files.Select(r => r.FullPath));
 			if (folder != null)
 				foreach (ChildItemNode file in files)
-					folder.Files.Add(file.l);
+					folder.Files.Add(file.RelativePath);
 			// The flag makes OnRefreshed start one more refresh after the current one finishes, so
 			// the package edit is picked up.
 			pendingRefresh = true;
@@ -784,7 +784,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			var usedNames = project.CodeModel?.AllTargets?.Select(r => r.Info.name ?? "").ToHashSet(null) ?? new HashSet<string>();
 			foreach (var file in files)
 			{
-				var name = PathUtils.MakeValidName(file.q, PathUtils.NameKind.CMakeIdentifier);
+				var name = PathUtils.MakeValidName(file.FileName, PathUtils.NameKind.CMakeIdentifier);
 
 				// Tries name, then name2 through name98. If all are taken, the base name is used
 				// even though it clashes.
@@ -800,7 +800,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 						break;
 					}
 				}
-				var query = new QueryDefinition("add_embedded_resource", new[] { "NAME", name, "SOURCE", file.l.Replace('\\', '/'), "TARGETS", GetTargetDisplayName(target) }) { IsExtensionCommand = true };
+				var query = new QueryDefinition("add_embedded_resource", new[] { "NAME", name, "SOURCE", file.RelativePath.Replace('\\', '/'), "TARGETS", GetTargetDisplayName(target) }) { IsExtensionCommand = true };
 				parser.InsertStatement(ExecutionMode.Parallel, null, query, out int _);
 				// A refresh is started after each resource is added, not once after the loop.
 				project.ReloadCodeModel(false);
@@ -824,7 +824,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 	{
 		string[] selectedPaths;
 		var files = project.BrowseForFiles(project.GetFilePath(target.SourceDirectory), "Linker Scripts|*.ld;*.lds", project.GetFilePath(project.GetTargetName(target, null, false)), out selectedPaths);
-		string script = files.FirstOrDefault()?.l;
+		string script = files.FirstOrDefault()?.RelativePath;
 		if (script != null)
 		{
 			ConfigReader config = GetTargetPropertyList(target);

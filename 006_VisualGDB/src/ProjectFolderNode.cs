@@ -33,7 +33,7 @@ class SourceFileNode : ProjectItemNode
         Source = ItemCategory.Reference;
         Metadata = ProjectHost.ImageIndex.File_Gear;
         // A null artifact path reaches i4 as null, so the node may be created with no item path.
-        ItemPath = host.GetFilePath(output.Path?.m);
+        ItemPath = host.GetFilePath(output.Path?.FullPath);
         Output = output;
         // Runs the same identity check used on refresh once against its own artifact, so
         // construction and refresh follow one path.
@@ -50,7 +50,7 @@ class SourceFileNode : ProjectItemNode
         if (input == null)
             return false;
 
-        if (input.Path?.m != Output.Path?.m)
+        if (input.Path?.FullPath != Output.Path?.FullPath)
             return false;
         return true;
     }
@@ -73,7 +73,7 @@ class SourceFileNode : ProjectItemNode
             _Item = sourceFileItem;
         }
 
-        public string FullPath => _Item.Output?.Path?.m;
+        public string FullPath => _Item.Output?.Path?.FullPath;
     }
 }
 

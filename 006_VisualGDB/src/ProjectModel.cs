@@ -121,7 +121,7 @@ internal partial class ProjectModel : BuildRequest3
 					// Object-library outputs are indexed by path so that a consumer's source list
 					// can later be matched against them. If two object libraries list the same
 					// output, the last one wins.
-					objectLibrariesByOutput[output.Path.m] = target;
+					objectLibrariesByOutput[output.Path.FullPath] = target;
 				}
 			}
 		}
@@ -219,7 +219,7 @@ internal partial class ProjectModel : BuildRequest3
 			{
 				// A source whose path equals an object-library output is tagged with that library,
 				// and a single object-library link is added for it.
-				if (source != null && objectLibrariesByOutput.TryGetValue(source.Path.m, out BuildTarget objectLibrary))
+				if (source != null && objectLibrariesByOutput.TryGetValue(source.Path.FullPath, out BuildTarget objectLibrary))
 				{
 					source.ObjectLibraryTarget = objectLibrary;
 					if (!visited.Contains(objectLibrary))
@@ -316,13 +316,13 @@ internal partial class ProjectModel
 			// IsInternal holds when the artifact's q value equals what PathHelper.e derives from
 			// the target's full name. OutputList.HasExternalOutput looks for artifacts where it
 			// does not hold.
-			this.IsInternal = path.q == PathHelper.GetFileName(fullName);
+			this.IsInternal = path.FileName == PathHelper.GetFileName(fullName);
 		}
 		public string UniqueID
 		{
 			get
 			{
-				return this.Path.m;
+				return this.Path.FullPath;
 			}
 		}
 	}
@@ -482,7 +482,7 @@ internal partial class ProjectModel
 						// re-based onto the target's own source directory. Group indices that are
 						// out of range or missing resolve through TryGet, with -1 standing for a
 						// missing compile group.
-						this.Sources[i] = new SourceFile(node.i(targetResolver), this.SourceGroups.TryGet(source.sourceGroupIndex), this.CompileGroups.TryGet(source.compileGroupIndex ?? (-1)), source.isGenerated, true);
+						this.Sources[i] = new SourceFile(node.RelativeTo(targetResolver), this.SourceGroups.TryGet(source.sourceGroupIndex), this.CompileGroups.TryGet(source.compileGroupIndex ?? (-1)), source.isGenerated, true);
 					}
 				}
 			}
@@ -702,7 +702,7 @@ internal partial class ProjectModel
 				};
 				if (this.Outputs.Outputs.Length != 0)
 				{
-					this.OutputOverride = this.Outputs.Outputs[0].Path.m;
+					this.OutputOverride = this.Outputs.Outputs[0].Path.FullPath;
 				}
 			}
 		}

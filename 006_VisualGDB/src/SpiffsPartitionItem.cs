@@ -20,7 +20,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 	{
 		get
 		{
-			return _Selection?.b?.PathInfo?.m;
+			return _Selection?.b?.PathInfo?.FullPath;
 		}
 	}
 

@@ -57,7 +57,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 			{
 				// A node's output path is preferred over its key, so overrides recorded for the
 				// output reach the node; nodes without a matching entry get the map's default.
-				var path = node.Value.Output?.m ?? node.Key.m;
+				var path = node.Value.Output?.FullPath ?? node.Key.FullPath;
 				node.Value.Overrides = m_FolderData.GetOrDefault(path);
 			}
 		}
@@ -135,7 +135,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 			// PrepareTransfer runs before the override is stored and decides whether a full reload
 			// or a lighter update follows.
 			PrepareTransfer(file, newName, recursive, out refreshRequired);
-			GetOrCreateFolderData(root).ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(path).Target = newName == null ? null : file.Location.k(newName);
+			GetOrCreateFolderData(root).ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(path).Target = newName == null ? null : file.Location.WithFileName(newName);
 			if (newName != null)
 			{
 				res.Target = m_Project.GetFilePath(PathHelper.ReplaceFileName(file.FullPath, newName));
@@ -193,7 +193,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		{
 			targetModel.FileSet.Remove(folder.PathInfo);
 			if (name != null)
-				targetModel.FileSet.Add(folder.PathInfo.k(name));
+				targetModel.FileSet.Add(folder.PathInfo.WithFileName(name));
 		}
 
 		List<FileOperation> deletedFolders = new List<FileOperation>();
@@ -202,23 +202,23 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 		{
 			var deleting = new FileOperation()
 			{
-				Source = m_Project.GetFilePath(c.m)
+				Source = m_Project.GetFilePath(c.FullPath)
 			};
 			if (name != null)
 			{
 				// The part after the prefix is kept and placed under the new folder:
 				// "C:/src/a/x.c" renamed to b becomes "C:/src/b/x.c".
-				var nf = c.Root.g(newFullPath + "/" + c.m.Substring(prefix.Length));
-				deleting.Target = m_Project.GetFilePath(nf.m);
+				var nf = c.Root.g(newFullPath + "/" + c.FullPath.Substring(prefix.Length));
+				deleting.Target = m_Project.GetFilePath(nf.FullPath);
 				deleting.Scope = m_Project.CreateRenameScope(deleting.Source.DisplayPath, deleting.Target.DisplayPath);
-				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.m).Target = nf;
+				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.FullPath).Target = nf;
 			}
 			else
 			{
 				deleting.Scope = m_Project.CreatePathScope(PathTransform.Delete, new[] { deleting.Source.DisplayPath });
 
 				// Deletion
-				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.m).Target = null;
+				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.FullPath).Target = null;
 			}
 			deletedFolders.Add(deleting);
 		}

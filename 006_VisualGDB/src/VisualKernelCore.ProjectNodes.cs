@@ -274,37 +274,37 @@ partial class ArduinoProject : FolderNodeBase
                 // Files are made relative to the sketch directory; a relative path that still
                 // contains a separator lies outside it and goes to the warning list instead of
                 // being added.
-                if (file.o(".ino", false) || IsSourceFile(file.q))
+                if (file.HasExtension(".ino", false) || IsSourceFile(file.FileName))
                 {
-                    ChildItemNode newParam = file.i(h);
-                    if (newParam.l.IndexOfAny(new char[]{'\\', '/'}) != -1)
+                    ChildItemNode newParam = file.RelativeTo(h);
+                    if (newParam.RelativePath.IndexOfAny(new char[]{'\\', '/'}) != -1)
                     {
-                        f.Add(newParam.l);
+                        f.Add(newParam.RelativePath);
                     }
-                    else if (file.o(".ino", false))
+                    else if (file.HasExtension(".ino", false))
                     {
                         n.Add(newParam);
                         // A plain .ino file is listed in the given virtual folder, or in the root
                         // sketch folder when none is given, and only once, using path comparison.
                         VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder newParam0 = a ?? o.SketchSettings.RootSketchFolder;
-                        if (!newParam0.Files.Contains(newParam.l, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer.Instance))
-                            newParam0.Files.Add(newParam.l);
+                        if (!newParam0.Files.Contains(newParam.RelativePath, VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer.Instance))
+                            newParam0.Files.Add(newParam.RelativePath);
                     }
                     else
                     {
                         // Sources in the sketch directory are registered relative to the project
                         // file's directory, not the sketch directory.
-                        n.Add(newParam.i(g));
+                        n.Add(newParam.RelativeTo(g));
                     }
                 }
                 else
                 {
-                    string i =  g.b(file.m);
+                    string i =  g.b(file.FullPath);
                     // Other files are stored in OtherFiles relative to the project directory, and
                     // a path already listed is skipped, so no duplicate is added.
                     if (!o.SketchSettings.OtherFiles.Contains(i))
                     {
-                        n.Add(file.i(g));
+                        n.Add(file.RelativeTo(g));
                         o.SketchSettings.OtherFiles.Add(i);
                     }
                 }
@@ -319,10 +319,10 @@ partial class ArduinoProject : FolderNodeBase
             for (int k = 0; k < d.Length; k++)
             {
                 ChildItemNode l = d[k];
-                ChildItemNode m = l.i(newParam1.SourceDirectory);
+                ChildItemNode m = l.RelativeTo(newParam1.SourceDirectory);
                 // A relative path starting with ".." lies outside the library folder; if the user
                 // declines, that file is skipped and not added.
-                if (m.l.StartsWith(".."))
+                if (m.RelativePath.StartsWith(".."))
                 {
                     if (j == null)
                     {
@@ -332,8 +332,8 @@ partial class ArduinoProject : FolderNodeBase
                     if (!j.Value)
                         continue;
 
-                    ChildItemNode p = newParam1.SourceDirectory.g(m.q);
-                    System.IO.File.Copy(m.m, p.m);
+                    ChildItemNode p = newParam1.SourceDirectory.g(m.FileName);
+                    System.IO.File.Copy(m.FullPath, p.FullPath);
                     // The array entry is replaced so the copy inside the library, not the outside
                     // original, is what gets added.
                     d[k] = p;
@@ -419,18 +419,18 @@ partial class ArduinoProject : FolderNodeBase
             if (PathHelper.GetExtension(a.FullPath).ToLower() == ".ino")
             {
                 ChildItemNode i = k.g(a.FullPath);
-                o.SketchSettings.RootSketchFolder.RemoveOrRenameAllReferencesToFileRecursively(i.l, c);
+                o.SketchSettings.RootSketchFolder.RemoveOrRenameAllReferencesToFileRecursively(i.RelativePath, c);
             }
             else
             {
                 ChildItemNode l = h.g(a.FullPath);
-                int? m = o.SketchSettings.OtherFiles.IndexOf(n => VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer.Instance.Equals(n, l.l));
+                int? m = o.SketchSettings.OtherFiles.IndexOf(n => VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer.Instance.Equals(n, l.RelativePath));
                 // Files not listed in OtherFiles are left alone.
                 if (m != null)
                 {
                     if (c != null)
                     {
-                        o.SketchSettings.OtherFiles[m.Value] =  l.k(c).l;
+                        o.SketchSettings.OtherFiles[m.Value] =  l.WithFileName(c).RelativePath;
                     }
                     else
                     {
