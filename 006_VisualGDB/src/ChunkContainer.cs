@@ -3,8 +3,8 @@ using System.IO;
 
 /// <summary>
 /// A pack file (see KernelPackStore) opened to read its sections, as a recorded trace is read
-/// back: a section of a kind is asked for (e, or d when it must be there) and then read whole
-/// (b) or as a stream (t). A section can also be rewritten in place through a writable stream;
+/// back: a section of a kind is asked for (TryGetChunk, or GetChunk when it must be there) and then read whole
+/// (ReadAll) or as a stream (OpenStream). A section can also be rewritten in place through a writable stream;
 /// the pack is then reopened for writing and the new contents replace the section when the
 /// stream is closed.
 /// </summary>
@@ -24,16 +24,16 @@ public class ChunkContainer<TKind> : IDisposable where TKind : struct
 	public string FilePath => _Path;
 
 	/// <summary>The section of the given kind; null when the file has none.</summary>
-	public Chunk e(TKind kind)
+	public Chunk TryGetChunk(TKind kind)
 	{
 		lock (_Lock)
 			return _Store.GetStreamSize(kind) < 0 ? null : new Chunk(this, kind);
 	}
 
 	/// <summary>The section of the given kind; a file without it is reported with <paramref name="errorMessage"/>.</summary>
-	public Chunk d(TKind kind, string errorMessage)
+	public Chunk GetChunk(TKind kind, string errorMessage)
 	{
-		return e(kind) ?? throw new Exception(errorMessage + " in " + _Path);
+		return TryGetChunk(kind) ?? throw new Exception(errorMessage + " in " + _Path);
 	}
 
 	Stream OpenForReading(TKind kind)
@@ -84,7 +84,7 @@ public class ChunkContainer<TKind> : IDisposable where TKind : struct
 		/// sections refer to outside data; the sections of a trace file hold their data
 		/// themselves and are read without one.
 		/// </summary>
-		public byte[] b(IResolver resolver)
+		public byte[] ReadAll(IResolver resolver)
 		{
 			using (var stream = _Owner.OpenForReading(Kind))
 			{
@@ -98,12 +98,12 @@ public class ChunkContainer<TKind> : IDisposable where TKind : struct
 		/// A seekable stream over the section. A writable one starts with the section's contents;
 		/// what it holds when it is closed becomes the section's new contents.
 		/// </summary>
-		public Stream t(IResolver resolver, bool writable)
+		public Stream OpenStream(IResolver resolver, bool writable)
 		{
 			if (!writable)
 				return _Owner.OpenForReading(Kind);
 			var buffer = new RewriteStream(this);
-			var contents = b(resolver);
+			var contents = ReadAll(resolver);
 			buffer.Write(contents, 0, contents.Length);
 			buffer.Position = 0;
 			return buffer;

@@ -17,7 +17,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         {
             using (var container = new ChunkContainer<TraceFileKind>(path))
             {
-                using (var stream = container.e(TraceFileKind.ViewState)?.t(null, false))
+                using (var stream = container.TryGetChunk(TraceFileKind.ViewState)?.OpenStream(null, false))
                 {
                     if (stream != null && stream.Length >= 16)
                     {
@@ -81,7 +81,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
 
         // Only format version 1 is accepted. The version is the first int in the header, so it
         // must be read before the counts.
-        var header = new ArchiveSource(container.d(TraceFileKind.Header, "Missing primary header").b(null), 0);
+        var header = new ArchiveSource(container.GetChunk(TraceFileKind.Header, "Missing primary header").ReadAll(null), 0);
         if (header.ReadInt() != 1)
         {
             throw new Exception("Unexpected format version");
@@ -93,9 +93,9 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
 
         // The shared string table is loaded first because both tracepoint lists resolve names
         // through it.
-        var strings = new ResourceLookups.ByteTextReader(container.d(TraceFileKind.Strings, "Missing shared data").b(null));
+        var strings = new ResourceLookups.ByteTextReader(container.GetChunk(TraceFileKind.Strings, "Missing shared data").ReadAll(null));
 
-        var fileList = new ArchiveSource(container.d(TraceFileKind.SourceFiles, "Missing file list").b(null), 0);
+        var fileList = new ArchiveSource(container.GetChunk(TraceFileKind.SourceFiles, "Missing file list").ReadAll(null), 0);
         sourceFiles = new TraceNavigator.SourceFileSnapshot[fileList.ReadInt()];
         for (var i = 0; i < sourceFiles.Length; i++)
         {
@@ -106,21 +106,21 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
 
         // Physical tracepoints must be built before logical ones, because each logical tracepoint
         // indexes this array and binds itself to its entries.
-        var physicalList = new ArchiveSource(container.d(TraceFileKind.StoredTracepoints, "Missing physical tracepoint list").b(null), 0);
+        var physicalList = new ArchiveSource(container.GetChunk(TraceFileKind.StoredTracepoints, "Missing physical tracepoint list").ReadAll(null), 0);
         physicalTracepoints = new PhysicalTracepoint[physicalList.ReadInt()];
         for (var i = 0; i < physicalTracepoints.Length; i++)
         {
             physicalTracepoints[i] = PhysicalTracepoint.Read(this, i, ref physicalList, strings, sourceFiles, values);
         }
 
-        var logicalList = new ArchiveSource(container.d(TraceFileKind.Tracepoints, "Missing logical tracepoint list").b(null), 0);
+        var logicalList = new ArchiveSource(container.GetChunk(TraceFileKind.Tracepoints, "Missing logical tracepoint list").ReadAll(null), 0);
         logicalTracepoints = new LogicalTracepoint2[logicalList.ReadInt()];
         for (var i = 0; i < logicalTracepoints.Length; i++)
         {
             logicalTracepoints[i] = new LogicalTracepoint2(this, i, ref logicalList, strings, sourceFiles, values);
         }
 
-        var eventTable = new ArchiveSource(container.e(TraceFileKind.Fragments).b(null), 0);
+        var eventTable = new ArchiveSource(container.TryGetChunk(TraceFileKind.Fragments).ReadAll(null), 0);
         // Each event record takes exactly 28 bytes, so any other table size means the stream
         // cannot be decoded.
         if (eventTable.Length % 28 != 0)
@@ -134,12 +134,12 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
             events[i].Read(ref eventTable);
         }
 
-        traceData = container.d(TraceFileKind.TraceData, "Missing trace data").t(null, false);
+        traceData = container.GetChunk(TraceFileKind.TraceData, "Missing trace data").OpenStream(null, false);
         // The key frame stream is only required when TracepointCount is positive. Otherwise
         // keyFrames stays null and FindKeyFrame returns -1 before touching it.
         if (TracepointCount > 0)
         {
-            keyFrames = container.e(TraceFileKind.Indexes)?.t(null, false) ?? throw new Exception("Missing key frame stream");
+            keyFrames = container.TryGetChunk(TraceFileKind.Indexes)?.OpenStream(null, false) ?? throw new Exception("Missing key frame stream");
             // Each cursor's limit is the next tracepoint's origin, so this runs only after all
             // logical tracepoints exist. The last one ends at the number of 4-byte entries: a
             // 400-byte stream gives 100.
@@ -149,7 +149,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
             }
         }
 
-        tailData = container.e(TraceFileKind.ViewState)?.t(null, false);
+        tailData = container.TryGetChunk(TraceFileKind.ViewState)?.OpenStream(null, false);
 
         if (tailData != null)
         {
@@ -248,7 +248,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
         // SetIndexClient calls map the new index location.
         lock (tailData)
         {
-            using (var stream = container.e(TraceFileKind.ViewState)?.t(null, true))
+            using (var stream = container.TryGetChunk(TraceFileKind.ViewState)?.OpenStream(null, true))
             {
                 indexSegment = BuildMergedRawData(ViewState, stream, indexClient);
             }
