@@ -30,8 +30,6 @@ public class Condition2
 		return new Condition2(path, GetTimestamp(path));
 	}
 
-	public static Condition2 c(string path) => FromFile(path);
-
 	/// <summary>True while the file has not been written, created or deleted since it was read.</summary>
 	public bool IsCurrent => GetTimestamp(FilePath) == Timestamp;
 

@@ -96,7 +96,7 @@ public class PropertySchemaReader : ConditionalFileParser
 			i--;
 		}
 		TargetBacktraceEntry backtrace = new TargetBacktraceEntry() { RawFilePath = relativePath, LineNumber = 0 };
-		return new ConditionalPropertyGroup(backtrace, entries.ArraySelect(x => x.ToGroup()), Errors.ToArray(), new Condition2[] { Condition2.c(relativePath) });
+		return new ConditionalPropertyGroup(backtrace, entries.ArraySelect(x => x.ToGroup()), Errors.ToArray(), new Condition2[] { Condition2.FromFile(relativePath) });
 	}
 
 	private static Regex _testMacroFunctionRegex = new Regex(@"[ \t]*([0-9a-zA-Z_]+)[ \t]*\((.*)\)[ \t]*$");
