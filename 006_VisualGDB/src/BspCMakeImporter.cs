@@ -159,13 +159,13 @@ internal static class BspCMakeImporter
 
 	public static void WriteBspProperties(ConfigReader QueryBuilder, VisualGDB.Backend.Subsystems.Project.EmbeddedProfile LoadedProject, string ProjectDirectory, Func<string, ParseContext2> QueryLoader, string InPlaceBspNameOverride = null)
 	{
-		using (QueryBuilder.q())
+		using (QueryBuilder.StartBlockEdit())
 		{
-			ConfigValueParser.SetList(QueryBuilder.a("bsp.frameworks", true), LoadedProject.ReferencedFrameworks ?? new string[] { });
-			ConfigValueParser.SetList(QueryBuilder.a("bsp.frameworks.configuration", true), FlattenProperties(LoadedProject.FrameworkProperties));
+			ConfigValueParser.SetList(QueryBuilder.GetProperty("bsp.frameworks", true), LoadedProject.ReferencedFrameworks ?? new string[] { });
+			ConfigValueParser.SetList(QueryBuilder.GetProperty("bsp.frameworks.configuration", true), FlattenProperties(LoadedProject.FrameworkProperties));
 
-			ConfigValueParser.SetString(QueryBuilder.a("bsp.hwregister_list_file", true), LoadedProject.MCUDefinitionFile?.Replace('\\', '/') ?? "");
-			ConfigValueParser.SetString(QueryBuilder.a("bsp.armclang_processor", true), LoadedProject.ARMClangProcessor?.Replace('\\', '/') ?? "");
+			ConfigValueParser.SetString(QueryBuilder.GetProperty("bsp.hwregister_list_file", true), LoadedProject.MCUDefinitionFile?.Replace('\\', '/') ?? "");
+			ConfigValueParser.SetString(QueryBuilder.GetProperty("bsp.armclang_processor", true), LoadedProject.ARMClangProcessor?.Replace('\\', '/') ?? "");
 
 			var InPlaceRoot = InPlaceBspNameOverride ?? (LoadedProject as CMakeEmbeddedProfile)?.SourceProject;
 			// In-place mode, set by an inline MCU or a source project, clears the version, MCU and
@@ -177,26 +177,26 @@ internal static class BspCMakeImporter
 				// sees it after this call.
 				LoadedProject.BSPSubdirectory = LoadedProject.BSPSubdirectory ?? "bsp";
 				ArgumentModel.IListValues stmt;
-				if ((stmt = QueryBuilder.a("bsp.version", false)) != null)
+				if ((stmt = QueryBuilder.GetProperty("bsp.version", false)) != null)
 					ConfigValueParser.SetString(stmt, "");
-				if ((stmt = QueryBuilder.a("bsp.mcu", false)) != null)
+				if ((stmt = QueryBuilder.GetProperty("bsp.mcu", false)) != null)
 					ConfigValueParser.SetString(stmt, "");
-				if ((stmt = QueryBuilder.a("bsp.mcu.configuration", false)) != null)
+				if ((stmt = QueryBuilder.GetProperty("bsp.mcu.configuration", false)) != null)
 					ConfigValueParser.SetList(stmt, new string[0]);
 
 				if (InPlaceRoot != null)
 				{
-					if ((stmt = QueryBuilder.a("bsp.id", false)) != null)
+					if ((stmt = QueryBuilder.GetProperty("bsp.id", false)) != null)
 						ConfigValueParser.SetString(stmt, LoadedProject.BspID);
 
-					ConfigValueParser.SetString(QueryBuilder.a("bsp.source_project", true), InPlaceRoot.Replace('\\', '/'));
-					ConfigValueParser.SetList(QueryBuilder.a("bsp.mcu.configuration", true), FlattenProperties(LoadedProject.MCUProperties));
+					ConfigValueParser.SetString(QueryBuilder.GetProperty("bsp.source_project", true), InPlaceRoot.Replace('\\', '/'));
+					ConfigValueParser.SetList(QueryBuilder.GetProperty("bsp.mcu.configuration", true), FlattenProperties(LoadedProject.MCUProperties));
 				}
 				else
 				{
-					if ((stmt = QueryBuilder.a("bsp.id", false)) != null)
+					if ((stmt = QueryBuilder.GetProperty("bsp.id", false)) != null)
 						ConfigValueParser.SetString(stmt, "");
-					ConfigValueParser.SetString(QueryBuilder.a("bsp.definition", true), LoadedProject.BSPSubdirectory.Replace('\\', '/'));
+					ConfigValueParser.SetString(QueryBuilder.GetProperty("bsp.definition", true), LoadedProject.BSPSubdirectory.Replace('\\', '/'));
 					var bspMake = Path.Combine(ProjectDirectory, LoadedProject.BSPSubdirectory + "\\bsp.cmake");
 					// An empty bsp.cmake is created first so that QueryLoader has a file to parse
 					// before the MCU set() statements are written into it.
@@ -211,12 +211,12 @@ internal static class BspCMakeImporter
 			}
 			else
 			{
-				ConfigValueParser.SetString(QueryBuilder.a("bsp.id", true), LoadedProject.BspID ?? throw new Exception("Undefined BSP ID"));
-				ConfigValueParser.SetString(QueryBuilder.a("bsp.version", true), LoadedProject.BspVersion ?? "");
+				ConfigValueParser.SetString(QueryBuilder.GetProperty("bsp.id", true), LoadedProject.BspID ?? throw new Exception("Undefined BSP ID"));
+				ConfigValueParser.SetString(QueryBuilder.GetProperty("bsp.version", true), LoadedProject.BspVersion ?? "");
 				// A missing MCU ID is written as the literal text "Undefined MCU ID" rather than
 				// left empty. A missing BSP ID throws instead.
-				ConfigValueParser.SetString(QueryBuilder.a("bsp.mcu", true), LoadedProject.McuID ?? "Undefined MCU ID");
-				ConfigValueParser.SetList(QueryBuilder.a("bsp.mcu.configuration", true), FlattenProperties(LoadedProject.MCUProperties));
+				ConfigValueParser.SetString(QueryBuilder.GetProperty("bsp.mcu", true), LoadedProject.McuID ?? "Undefined MCU ID");
+				ConfigValueParser.SetList(QueryBuilder.GetProperty("bsp.mcu.configuration", true), FlattenProperties(LoadedProject.MCUProperties));
 			}
 		}
 	}
@@ -354,7 +354,7 @@ internal static class BspCMakeImporter
 
 		var execInstance = CreateTargetProperties(serializer, ProjectPath, settings.BuildAsLibrary ? AddBspLibraryCommand : AddBspExecutableCommand, settings.BuildAsLibrary ? "bsp_lib" : "bsp_exe", TargetName);
 
-		ConfigValueParser.SetString(execInstance.a("target.name", true), TargetName);
+		ConfigValueParser.SetString(execInstance.GetProperty("target.name", true), TargetName);
 
 		var primaryFiles = new List<string>();
 		var fileLibs = new List<string>();
@@ -369,41 +369,41 @@ internal static class BspCMakeImporter
 				primaryFiles.Add(fileRef);
 		}
 
-		ConfigValueParser.SetList(execInstance.a("target.sources", true), primaryFiles.ToArray());
+		ConfigValueParser.SetList(execInstance.GetProperty("target.sources", true), primaryFiles.ToArray());
 
 		if (fileLibs.Count > 0)
-			ConfigValueParser.SetList(execInstance.a("self.ldflags", true), fileLibs.ToArray());
+			ConfigValueParser.SetList(execInstance.GetProperty("self.ldflags", true), fileLibs.ToArray());
 
 		if (!string.IsNullOrEmpty(settings.LinkerScript))
-			ConfigValueParser.SetString(execInstance.a("ld.script", true), ConditionTranslator.ConvertPlaceholders(settings.LinkerScript));
+			ConfigValueParser.SetString(execInstance.GetProperty("ld.script", true), ConditionTranslator.ConvertPlaceholders(settings.LinkerScript));
 
 		if (model.TestFrameworkID != null)
 		{
-			ConfigValueParser.SetBool(execInstance.a("tests.enable", true), true);
-			ConfigValueParser.SetString(execInstance.a("tests.fwref.id", true), model.TestFrameworkID);
+			ConfigValueParser.SetBool(execInstance.GetProperty("tests.enable", true), true);
+			ConfigValueParser.SetString(execInstance.GetProperty("tests.fwref.id", true), model.TestFrameworkID);
 		}
 
 		if (!settings.BuildAsLibrary)
 		{
-			ConfigValueParser.SetBool(execInstance.a("target.output.bin", true), settings.OutputBinary);
-			ConfigValueParser.SetBool(execInstance.a("target.output.hex", true), settings.OutputHex);
-			ConfigValueParser.SetBool(execInstance.a("ld.map", true), settings.GenerateMapFile);
+			ConfigValueParser.SetBool(execInstance.GetProperty("target.output.bin", true), settings.OutputBinary);
+			ConfigValueParser.SetBool(execInstance.GetProperty("target.output.hex", true), settings.OutputHex);
+			ConfigValueParser.SetBool(execInstance.GetProperty("ld.map", true), settings.GenerateMapFile);
 		}
 
 		if (!settings.IncludeDirectories.IsNullOrEmpty())
-			ConfigValueParser.SetList(qb.a("cc.includedirs", true), settings.IncludeDirectories.ArraySelect(ConditionTranslator.ConvertPlaceholders));
+			ConfigValueParser.SetList(qb.GetProperty("cc.includedirs", true), settings.IncludeDirectories.ArraySelect(ConditionTranslator.ConvertPlaceholders));
 		if (!settings.Defines.IsNullOrEmpty())
-			ConfigValueParser.SetList(qb.a("bsp.defines", true), settings.Defines);
+			ConfigValueParser.SetList(qb.GetProperty("bsp.defines", true), settings.Defines);
 		if (!settings.CFlags.IsNullOrEmpty())
-			ConfigValueParser.SetList(qb.a("self.cflags", true), settings.CFlags.Split(' '));
+			ConfigValueParser.SetList(qb.GetProperty("self.cflags", true), settings.CFlags.Split(' '));
 		if (!settings.LinkFlags.IsNullOrEmpty())
-			ConfigValueParser.SetList(qb.a("self.ldflags", true), settings.LinkFlags.Split(' '));
+			ConfigValueParser.SetList(qb.GetProperty("self.ldflags", true), settings.LinkFlags.Split(' '));
 		if (!string.IsNullOrEmpty(settings.CStandard))
-			ConfigValueParser.SetString(qb.a("cc.std.c", true), settings.CStandard);
+			ConfigValueParser.SetString(qb.GetProperty("cc.std.c", true), settings.CStandard);
 		if (!string.IsNullOrEmpty(settings.CxxStandard))
-			ConfigValueParser.SetString(qb.a("cc.std.cxx", true), settings.CxxStandard);
+			ConfigValueParser.SetString(qb.GetProperty("cc.std.cxx", true), settings.CxxStandard);
 		// The no-extensions setting is written on every call, whatever standards were given.
-		ConfigValueParser.SetBool(qb.a("cc.std.noext", true), true);
+		ConfigValueParser.SetBool(qb.GetProperty("cc.std.noext", true), true);
 
 		if (model.ImportedProject != null)
 		{
@@ -413,7 +413,7 @@ internal static class BspCMakeImporter
 				BuildSettingsWriter.WriteBuildSettings(execInstance, null, recipe, settings.MacroVariables, Path.GetDirectoryName(ProjectPath), remapper);
 				// The imported settings may replace self.ldflags, so the static libraries are
 				// added back if they are no longer listed.
-				var ldList = execInstance.a("self.ldflags", true);
+				var ldList = execInstance.GetProperty("self.ldflags", true);
 				var missingLibs = fileLibs.Except(ConfigValueParser.GetList(ldList)).ToArray();
 				if (missingLibs.Length > 0)
 					ConfigValueParser.AddValues(ldList, missingLibs);
@@ -426,7 +426,7 @@ internal static class BspCMakeImporter
 		// This runs after the imported project settings so that ExtraLinkFlags are applied last to
 		// the executable's self.ldflags.
 		if (!settings.ExtraLinkFlags.IsNullOrEmpty())
-			ConfigValueParser.AddValues(execInstance.a("self.ldflags", true), settings.ExtraLinkFlags.Split(' '));
+			ConfigValueParser.AddValues(execInstance.GetProperty("self.ldflags", true), settings.ExtraLinkFlags.Split(' '));
 	}
 
 	public static void UpdateBspVersion(CMakeEmbeddedProfile m)
@@ -759,13 +759,13 @@ internal static class BspCMakeImporter
 			{
 				if (!mappedNew.IsNullOrEmpty())
 				{
-					ArgumentModel.IListValues list = properties.a(key, true);
+					ArgumentModel.IListValues list = properties.GetProperty(key, true);
 					ConfigValueParser.SetList(list, mappedNew);
 				}
 			}
 			else
 			{
-				ArgumentModel.IListValues list = properties.a(key, true);
+				ArgumentModel.IListValues list = properties.GetProperty(key, true);
 				string[] mappedOld = oldValues.ArraySelect(transform);
 				// When old values exist, newValues is expected to be non-null here, because Except
 				// is given mappedNew.
@@ -793,11 +793,11 @@ internal static class BspCMakeImporter
 			// COMMONFLAGS and effective LDFLAGS replace the whole self.cflags and self.ldflags
 			// values rather than merging them.
 			if (!commonFlags.IsNullOrEmpty())
-				ConfigValueParser.SetString(properties.a("self.cflags", true), commonFlags);
+				ConfigValueParser.SetString(properties.GetProperty("self.cflags", true), commonFlags);
 			if (!ldFlags.IsNullOrEmpty())
-				ConfigValueParser.SetString(properties.a("self.ldflags", true), ldFlags);
+				ConfigValueParser.SetString(properties.GetProperty("self.ldflags", true), ldFlags);
 			if (!string.IsNullOrEmpty(newSettings.LinkerScript))
-				ConfigValueParser.SetString(properties.a("ld.script", true), mapping != null ? mapping.ResolvePath(newSettings.LinkerScript, false) : ConditionTranslator.ConvertPlaceholders(newSettings.LinkerScript));
+				ConfigValueParser.SetString(properties.GetProperty("ld.script", true), mapping != null ? mapping.ResolvePath(newSettings.LinkerScript, false) : ConditionTranslator.ConvertPlaceholders(newSettings.LinkerScript));
 		}
 
 		private class NormalizingTransform

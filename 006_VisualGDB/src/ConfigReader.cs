@@ -6,8 +6,7 @@ using Dravidor.PropertyEngine;
 /// <summary>
 /// The structured properties of one target, as built from its property groups: the editable
 /// values by property name, the option groups with their bound parameters for the property pages,
-/// the statements behind them, and the files they were loaded from. The one-letter members are
-/// the names older callers use.
+/// the statements behind them, and the files they were loaded from.
 /// </summary>
 public class ConfigReader
 {
@@ -81,8 +80,6 @@ public class ConfigReader
 		return result;
 	}
 
-	public ArgumentModel.IListValues a(string name, bool required) => GetProperty(name, required);
-
 	/// <summary>The value of the property as one string (see GetProperty for a missing one).</summary>
 	public string GetMandatoryValue(string name, bool required) => ConfigValueParser.GetString(GetProperty(name, required));
 
@@ -112,8 +109,6 @@ public class ConfigReader
 			.ToArray();
 		return new BlockEdit(owners.Select(o => o.Begin()).Where(d => d != null).ToArray());
 	}
-
-	public IDisposable q() => StartBlockEdit();
 
 	/// <summary>The scope that the property pages commit their changes in.</summary>
 	public IDisposable CreateCommitScope() => StartBlockEdit();

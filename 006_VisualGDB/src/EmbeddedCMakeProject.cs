@@ -191,7 +191,7 @@ class EmbeddedCMakeProject : ProjectBase
             throw new Exception("Failed to locate the BSP target for the startup target");
 
         var bspRunner = Model.GetTargetPropertyList(bsp);
-        var instrProp = bspRunner.a("cc.instrumentation.coverage", true);
+        var instrProp = bspRunner.GetProperty("cc.instrumentation.coverage", true);
         // The property is read as a named value ("1" means on) when it supports that. Otherwise
         // it is treated as a toggle.
         if (instrProp is ArgumentModel.IEditableNamed tpd)

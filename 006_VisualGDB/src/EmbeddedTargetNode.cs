@@ -92,10 +92,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		// The linker script and memory list are written only when the main target exists; the BSP
 		// properties above are written regardless.
 		if (!string.IsNullOrEmpty(profile.EditableLinkerScriptFile) && config != null)
-			ConfigValueParser.SetString(config.a("ld.script", true), profile.EditableLinkerScriptFile);
+			ConfigValueParser.SetString(config.GetProperty("ld.script", true), profile.EditableLinkerScriptFile);
 
 		if (config != null)
-			ConfigValueParser.SetString(config.a("target.memlist_file", true), cmakeProfile.MemoryListFile);
+			ConfigValueParser.SetString(config.GetProperty("target.memlist_file", true), cmakeProfile.MemoryListFile);
 
 		// Extra memories are saved only when the profile has a memory-list path as well.
 		if (profile.ExtraMemories != null && cmakeProfile.MemoryListFile != null)
@@ -105,12 +105,12 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		// reference settings in place.
 		if (profile.TestFrameworkID == null)
 		{
-			if (config != null) ConfigValueParser.SetBool(config.a("tests.enable", true), false);
+			if (config != null) ConfigValueParser.SetBool(config.GetProperty("tests.enable", true), false);
 		}
 		else
 		{
 			if (config != null)
-				ConfigValueParser.SetBool(config.a("tests.enable", true), true);
+				ConfigValueParser.SetBool(config.GetProperty("tests.enable", true), true);
 			// The framework reference is written to the dedicated test-framework target when the
 			// profile points at one that can be found; otherwise it goes on the main target.
 			var testConfig = config;
@@ -121,10 +121,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 					testConfig = CreateScope(testTarget, null);
 			}
 			if (testConfig != null)
-				using (testConfig.q())
+				using (testConfig.StartBlockEdit())
 				{
-					ConfigValueParser.SetString(testConfig.a("tests.fwref.id", true), profile.TestFrameworkID);
-					ConfigValueParser.SetList(testConfig.a("tests.fwref.configuration", true), BspCMakeImporter.FlattenProperties(profile.TestFrameworkProperties));
+					ConfigValueParser.SetString(testConfig.GetProperty("tests.fwref.id", true), profile.TestFrameworkID);
+					ConfigValueParser.SetList(testConfig.GetProperty("tests.fwref.configuration", true), BspCMakeImporter.FlattenProperties(profile.TestFrameworkProperties));
 				}
 		}
 		return mainTarget;
@@ -155,11 +155,11 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		if (properties == null)
 			return;
 		var config = GetBspConfig(target);
-		using (config.q())
+		using (config.StartBlockEdit())
 		{
 			foreach (var pair in properties)
 			{
-				var entry = config.a(pair.Key, true);
+				var entry = config.GetProperty(pair.Key, true);
 				var value = pair.Value;
 				// Booleans are stored as flags and every other value as its string form; a null
 				// value is written as null.
@@ -227,7 +227,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		var config = GetTargetPropertyList(target);
 		// The active platform is used when none is given.
 		var platformName = platform ?? project.SelectedConfiguration?.Description ?? throw new Exception("Could not determine the active platform name");
-		ArgumentModel.ICommandSet excludedPlatforms = config.a("target.excluded_platforms", false) as ArgumentModel.ICommandSet ?? throw new Exception("This target type does not support per-platform flags.");
+		ArgumentModel.ICommandSet excludedPlatforms = config.GetProperty("target.excluded_platforms", false) as ArgumentModel.ICommandSet ?? throw new Exception("This target type does not support per-platform flags.");
 		var isExcluded = ConfigValueParser.GetList(excludedPlatforms).Contains(platformName);
 		var shouldBeExcluded = !included;
 		// Does nothing and skips the refresh when the platform is already in the requested state.
@@ -303,7 +303,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				var newBsp = ex.BspReferences.SingleOrDefault(r => r.IsSelected)?.Tag as ProjectModel.BuildTarget ?? throw new Exception("Failed to locate new BSP");
 				var bspName = newBsp.Info.name;
 				// The default BSP name is written as an empty alias.
-				ConfigValueParser.SetString(editable.Properties.a("bsp.alias", true), bspName == "BSP" ? "" : bspName);
+				ConfigValueParser.SetString(editable.Properties.GetProperty("bsp.alias", true), bspName == "BSP" ? "" : bspName);
 				changed = true;
 			}
 			if (ex.TestFrameworkReferences.FirstOrDefault(r => r.HasChanged) != null)
@@ -312,10 +312,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				// Only for this target kind does selecting or clearing a test framework also
 				// toggle tests.enable.
 				if (target.Host is ProjectConfigurations.FileConfiguration2)
-					ConfigValueParser.SetBool(editable.Properties.a("tests.enable", true), testFrameworkName != null);
+					ConfigValueParser.SetBool(editable.Properties.GetProperty("tests.enable", true), testFrameworkName != null);
 				// The default test-framework name is written as an empty alias, and clearing the
 				// selection writes null.
-				ConfigValueParser.SetString(editable.Properties.a("tests.alias", true), testFrameworkName == "TESTFW" ? "" : testFrameworkName);
+				ConfigValueParser.SetString(editable.Properties.GetProperty("tests.alias", true), testFrameworkName == "TESTFW" ? "" : testFrameworkName);
 				changed = true;
 			}
 		}
@@ -416,7 +416,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 				var job = new BspCopyJob(bspConfig.LoadedBsp.Directory, bsp);
 				HostHelpers.RunWithProgress(job.RunCopy, "Copying BSP", "Copying BSP...", true, job.RequestCancel);
 				var config = GetTargetPropertyList(target);
-				ConfigValueParser.SetString(config.a("bsp.explicit_path", true), PathUtils.GetRelativePath(project.CMakeProjectRoot.DisplayPath, bsp, false).Replace('\\', '/'));
+				ConfigValueParser.SetString(config.GetProperty("bsp.explicit_path", true), PathUtils.GetRelativePath(project.CMakeProjectRoot.DisplayPath, bsp, false).Replace('\\', '/'));
 			}
 			else
 			{
@@ -430,7 +430,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 					var job = new BspCopyJob(testConfig.TestName, tfw);
 					HostHelpers.RunWithProgress(job.RunCopy, "Copying Test Framework", "Copying Test Framework...", true, job.RequestCancel);
 					var config = GetTargetPropertyList(target);
-					ConfigValueParser.SetString(config.a("tests.fwref.explicit_path", true), PathUtils.GetRelativePath(project.CMakeProjectRoot.DisplayPath, tfw, false).Replace('\\', '/'));
+					ConfigValueParser.SetString(config.GetProperty("tests.fwref.explicit_path", true), PathUtils.GetRelativePath(project.CMakeProjectRoot.DisplayPath, tfw, false).Replace('\\', '/'));
 				}
 				else
 					throw new Exception("Don't know how to copy this type of target under source control");
@@ -527,13 +527,13 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		if (framework is ProjectConfigurations.StandaloneConfiguration)
 		{
 			config = GetTargetPropertyList(target);
-			values = config.a("self.configuration", true);
+			values = config.GetProperty("self.configuration", true);
 		}
 		else
 		{
 			var bspTarget = ((ProjectConfigurations.ConfigurationBase)framework).ConfigOwner ?? throw new Exception("Failed to locate the BSP");
 			config = GetTargetPropertyList(bspTarget);
-			values = config.a("bsp.frameworks.configuration", true);
+			values = config.GetProperty("bsp.frameworks.configuration", true);
 		}
 		var entries = ConfigValueParser.GetList(values);
 		// Stored entries use the form key=value; when a key repeats, the later entry overrides the
@@ -602,7 +602,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		}
 
 		ConfigReader config = GetTargetPropertyList(bspTarget);
-		ArgumentModel.ICommandSet references = config.a("bsp.frameworks", true) as ArgumentModel.ICommandSet ?? throw new Exception("Framework references are not a list property");
+		ArgumentModel.ICommandSet references = config.GetProperty("bsp.frameworks", true) as ArgumentModel.ICommandSet ?? throw new Exception("Framework references are not a list property");
 		// Iterates over a copy because matching entries are dropped from the same collection
 		// inside the loop.
 		foreach (ArgumentModel.INamed reference in references.Commands.ToArray())
@@ -828,7 +828,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		if (script != null)
 		{
 			ConfigReader config = GetTargetPropertyList(target);
-			ConfigValueParser.SetString(config.a("ld.script", true), script);
+			ConfigValueParser.SetString(config.GetProperty("ld.script", true), script);
 			project.ReloadCodeModel(false);
 		}
 	}
@@ -885,7 +885,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		ConfigReader config = GetTargetPropertyList(target);
 		// Only the file name is stored, so the reference is resolved against the target's
 		// directory.
-		ConfigValueParser.SetString(config.a("ld.script", true), Path.GetFileName(text2));
+		ConfigValueParser.SetString(config.GetProperty("ld.script", true), Path.GetFileName(text2));
 		project.ReloadCodeModel(false);
 	}
 
@@ -935,12 +935,12 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		ArgumentModel.IListValues list;
 		if (file == null)
 		{
-			list = bspProperties.a("bsp.coverage.exclude.targets", true);
+			list = bspProperties.GetProperty("bsp.coverage.exclude.targets", true);
 			value = target.Info.name;
 		}
 		else
 		{
-			list = bspProperties.a("bsp.coverage.exclude.files", true);
+			list = bspProperties.GetProperty("bsp.coverage.exclude.files", true);
 			ChildItemNode node = new DebugContext(target.SourceDirectory, ItemSortOrder.b).g(file);
 			value = project.GetSourceLocation(target, node, false);
 		}

@@ -255,7 +255,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 				if (item.Project != null)
 				{
 					ConfigReader ns = ProjectModelCache.GetTargetPropertyList(item.Project);
-					string text = ConfigValueParser.GetString(ns.a("spiffs.source", true));
+					string text = ConfigValueParser.GetString(ns.GetProperty("spiffs.source", true));
 					if (text != null)
 					{
 						string text2 = GetTargetName(item.Project, null, false);

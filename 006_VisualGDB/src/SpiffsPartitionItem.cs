@@ -41,7 +41,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 	public string GetSourceDirectory()
 	{
 		ConfigReader v = Project.EditManager.GetTargetPropertyList(_Selection.Project);
-		string part_source_dir = ConfigValueParser.GetString(v.a("spiffs.source", true));
+		string part_source_dir = ConfigValueParser.GetString(v.GetProperty("spiffs.source", true));
 		// When no source directory is set, the result is an empty string rather than null.
 		if (part_source_dir == null)
 			return "";
@@ -54,7 +54,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 		base.Rename(name);
 		ConfigReader v = Project.EditManager.GetTargetPropertyList(_Selection.Project);
 		// The build target is renamed too, so the CSV row and the target name stay in step.
-		ConfigValueParser.SetString(v.a("target.name", true), name);
+		ConfigValueParser.SetString(v.GetProperty("target.name", true), name);
 	}
 
 	protected override PartitionItem.BrowseObject CreateBrowseObject()
@@ -145,7 +145,7 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 				// Stored relative to the component's source directory with forward slashes, so it
 				// can go into a CMake file.
 				string rel = PathUtils.GetRelativePath(baseDir, value, false).Replace('\\', '/');
-				ConfigValueParser.SetString(v.a("spiffs.source", true), rel);
+				ConfigValueParser.SetString(v.GetProperty("spiffs.source", true), rel);
 			}
 		}
 		[PropertyDisplay("Program Automatically", null)]
@@ -154,13 +154,13 @@ partial class SpiffsPartitionItem : PartitionItem, IStatusSource
 			get
 			{
 				ConfigReader v = _Item.Project.EditManager.GetTargetPropertyList(_Item._Selection.Project);
-				var opts = ConfigValueParser.GetList(v.a("spiffs.options", true));
+				var opts = ConfigValueParser.GetList(v.GetProperty("spiffs.options", true));
 				return opts.Contains(FLASH_IN_PROJECT);
 			}
 			set
 			{
 				ConfigReader v = _Item.Project.EditManager.GetTargetPropertyList(_Item._Selection.Project);
-				ArgumentModel.ICommandSet list = v.a("spiffs.options", true) as ArgumentModel.ICommandSet ?? throw new Exception("Not a list property");
+				ArgumentModel.ICommandSet list = v.GetProperty("spiffs.options", true) as ArgumentModel.ICommandSet ?? throw new Exception("Not a list property");
 				if (value)
 				{
 					ConfigValueParser.AddValues(list, new string[] { FLASH_IN_PROJECT });

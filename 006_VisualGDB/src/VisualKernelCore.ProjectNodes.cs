@@ -90,7 +90,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
 
         // Clearing the "ld.script" property comes before the file delete, so the target stops
         // pointing at the script even if the delete then throws.
-        ConfigValueParser.SetString(Configuration.GetTargetPropertyList(Info.Project).a("ld.script", true), "");
+        ConfigValueParser.SetString(Configuration.GetTargetPropertyList(Info.Project).GetProperty("ld.script", true), "");
 
         // Only when the caller passes true is the script file itself deleted; otherwise it stays
         // on disk and only the project reference is dropped.
@@ -141,7 +141,7 @@ partial class LinkerScriptItem : ProjectItemNode, ITargetHolder<ProjectModel.Bui
     {
         // The new name is written to "ld.script" before the file is moved; if the move fails, the
         // property already holds the new name.
-        ConfigValueParser.SetString(Configuration.GetTargetPropertyList(Info.Project).a("ld.script", true), a);
+        ConfigValueParser.SetString(Configuration.GetTargetPropertyList(Info.Project).GetProperty("ld.script", true), a);
         
         string c = PathHelper.ReplaceFileName(Info.Name, a);
         System.IO.File.Move(Info.Name, c);
