@@ -47,11 +47,6 @@ public struct ConfigurationId
 	public string NameIncludingPlatform => ToString();
 
 	/// <summary>
-	/// The configuration as messages name it: the same as NameIncludingPlatform.
-	/// </summary>
-	public string a => ToString();
-
-	/// <summary>
 	/// The name of the target platform as the IDE shows it (e.g. "Android", "ARM").
 	/// </summary>
 	public string TargetFriendlyName => Platform;

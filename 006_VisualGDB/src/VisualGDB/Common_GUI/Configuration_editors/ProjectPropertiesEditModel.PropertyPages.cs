@@ -40,7 +40,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
             // compiler and linker settings; declining leaves everything unchanged.
             if (project.Settings?.IsMakefileConfiguration != true)
             {
-                if (!MessageDialogs.AskWarning("The " + project.Project.a + " configuration will be converted to a make-based configuration. All Microsoft Compiler/Linker settings will be lost. Do you want to continue?", new object[0]))
+                if (!MessageDialogs.AskWarning("The " + project.Project.NameIncludingPlatform + " configuration will be converted to a make-based configuration. All Microsoft Compiler/Linker settings will be lost. Do you want to continue?", new object[0]))
                     return;
             }
 
