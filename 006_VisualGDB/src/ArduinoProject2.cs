@@ -364,7 +364,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		{
 			this.project = project;
 			buildSubsystem = project.ActiveContext.GetBuildSubsystemAs<ArduinoBuildSubsystem>(false) ?? throw new Exception("Unexpected build subsystem for the advanced Arduino project");
-			codeModelFile = cek.BuildDirectory + "\\CodeModel.json";
+			codeModelFile = Context.BuildDirectory + "\\CodeModel.json";
 		}
 
 		private class SketchDependencyInliner
@@ -436,7 +436,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				var data = (ArduinoCodeModel)JsonDeserializer.ReadValue(typeof(ArduinoCodeModel), JsonParser.Parse(File.ReadAllText(codeModelFile)), false);
 				new SketchDependencyInliner().Process(data);
 				var entry = new SourcesInfo(data);
-				entry.Toolchain = new DebugContext(cek.ProjectFolder, ItemSortOrder.c);
+				entry.Toolchain = new DebugContext(Context.ProjectFolder, ItemSortOrder.c);
 				var targetFile = (string)null;
 
 				var linkerCommandLine = SizeFormatter.SplitCommandLine(data.LinkerCommandLine);
@@ -486,7 +486,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					}
 					catch { }
 					if (patch)
-						throw new ConfigurationProcess.api();
+						throw new ConfigurationProcess.RerunRequiredException();
 					throw new Exception("Arduino code model did not report any sketch sources");
 				}
 
@@ -550,7 +550,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					entry.BuildGraph.Nodes[core.Output] = core;
 				}
 
-				entry.ManagedTool = ArduinoProject2.CreateToolchain(data, cek.ProjectFolder);
+				entry.ManagedTool = ArduinoProject2.CreateToolchain(data, Context.ProjectFolder);
 				// The sketch counts as debuggable if any of its compile invocations carries an
 				// argument starting with "-g". Otherwise entry.h is set, and that flag makes the
 				// top bar offer to add -ggdb.
@@ -602,22 +602,22 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 
 				return new[] { entry };
 			}
-			catch (ConfigurationProcess.api)
+			catch (ConfigurationProcess.RerunRequiredException)
 			{
 				throw;
 			}
 			catch (Exception ex)
 			{
-				cej?.Write("Failed to parse code model from " + codeModelFile + ":" + ex.ToString(), false, null);
-				if (cej != null)
+				Output?.Write("Failed to parse code model from " + codeModelFile + ":" + ex.ToString(), false, null);
+				if (Output != null)
 				{
-					cej.Write("Compiler output:", false, null);
+					Output.Write("Compiler output:", false, null);
 					foreach (var l in output)
 						if (!l.StartsWith("==="))
-							cej.Write(l, false, null);
+							Output.Write(l, false, null);
 				}
 				var failed = new SourcesInfo(null);
-				failed.Toolchain = new DebugContext(cek.ProjectFolder, ItemSortOrder.c);
+				failed.Toolchain = new DebugContext(Context.ProjectFolder, ItemSortOrder.c);
 				failed.LoadException = ex;
 				try
 				{
@@ -664,14 +664,14 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			// unreadable. Callers skip such entries.
 			return default;
 		}
-		protected override ConfigurationProcess.apf CreateBuildCommand(ControllerBase controller)
+		protected override ConfigurationProcess.RunningCommand CreateBuildCommand(ControllerBase controller)
 		{
-			Directory.CreateDirectory(cek.BuildDirectory);
-			var runner = buildSubsystem.CreateBuildCommand(cek, codeModelFile, true);
-			runner = cek.CommandTransformer.t(runner, true);
+			Directory.CreateDirectory(Context.BuildDirectory);
+			var runner = buildSubsystem.CreateBuildCommand(Context, codeModelFile, true);
+			runner = Context.CommandTransformer.t(runner, true);
 			var runnerObj = new AsyncCommandRunner(runner, controller, null, false, null, false);
 
-			var b = cej?.Execute(runner, null);
+			var b = Output?.Execute(runner, null);
 			if (b != null)
 			{
 				// Build output is forwarded to the output window, with stderr flagged. The sink is
@@ -681,12 +681,12 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 			}
 
 			runnerObj.Start();
-			return new ConfigurationProcess.apg(runnerObj);
+			return new ConfigurationProcess.LocalRunningCommand(runnerObj);
 		}
 		string GetDefaultTargetFile()
 		{
-			var budSettings = (((ProjectInfo2)cek).ProjectConfiguration.Build as ArduinoBuildSubsystemSettings) ?? throw new Exception("The project configuration is missing the Arduino build settings");
-			var actionRoot = Path.Combine(cek.ProjectFolder, cek.CommandTransformer.ExpandMacros(budSettings.OutputSubdirectory));
+			var budSettings = (((ProjectInfo2)Context).ProjectConfiguration.Build as ArduinoBuildSubsystemSettings) ?? throw new Exception("The project configuration is missing the Arduino build settings");
+			var actionRoot = Path.Combine(Context.ProjectFolder, Context.CommandTransformer.ExpandMacros(budSettings.OutputSubdirectory));
 			var mainSketch = project.SketchSettings.MainSketchFile;
 			// Falls back to "output.elf" when no main sketch file is set.
 			var targetFile = Path.Combine(actionRoot, (PathHelper.GetFileName(mainSketch) ?? "output") + ".elf");
@@ -706,7 +706,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 		List<BuildGraph.BuildInput> CreateSketchInputs(DebugContext context, ArduinoCodeModel.GCCInvocation firstInvocation, ArduinoCodeModel data)
 		{
 			var result = new List<BuildGraph.BuildInput>();
-			var actionDir = cek.BuildDirectory;
+			var actionDir = Context.BuildDirectory;
 			var headerFile = Path.Combine(actionDir, "GeneratedPrototypes.h");
 			using (var file = new StringWriter())
 			{

@@ -9,7 +9,7 @@ using System.Threading;
 /// command ends the subclass reads the code model into target groups. Listeners of
 /// <see cref="Updated"/> get one final event with the groups or the error. A subclass that finds
 /// the command must simply run again (for example after creating a file the tool wanted) throws
-/// <see cref="api"/> from <see cref="LoadCodeModel"/>; the command is then run once more.
+/// <see cref="RerunRequiredException"/> from <see cref="LoadCodeModel"/>; the command is then run once more.
 /// </summary>
 internal abstract class ConfigurationProcess : IDisposable
 {
@@ -27,11 +27,6 @@ internal abstract class ConfigurationProcess : IDisposable
 
 		/// <summary>Why the run failed; null on success.</summary>
 		public Exception Error;
-
-		public bool a => IsFinal;
-		public TargetGroup[] b => Groups;
-		public ChildItemNode c => FileToShow;
-		public Exception d => Error;
 	}
 
 	/// <summary>Build-wide settings of a configuration that the environment of its commands depends on.</summary>
@@ -45,7 +40,7 @@ internal abstract class ConfigurationProcess : IDisposable
 	}
 
 	/// <summary>A command started by <see cref="CreateBuildCommand"/>, which the process can stop.</summary>
-	public abstract class apf : IDisposable
+	public abstract class RunningCommand : IDisposable
 	{
 		/// <summary>Stops the command if it still runs; its exit is then reported as usual.</summary>
 		public abstract void Abort();
@@ -56,11 +51,11 @@ internal abstract class ConfigurationProcess : IDisposable
 	}
 
 	/// <summary>A command run on this computer by an <see cref="AsyncCommandRunner"/>.</summary>
-	public class apg : apf
+	public class LocalRunningCommand : RunningCommand
 	{
 		private readonly AsyncCommandRunner runner;
 
-		public apg(AsyncCommandRunner runner)
+		public LocalRunningCommand(AsyncCommandRunner runner)
 		{
 			this.runner = runner;
 		}
@@ -77,9 +72,9 @@ internal abstract class ConfigurationProcess : IDisposable
 	}
 
 	/// <summary>Thrown by <see cref="LoadCodeModel"/> when the command has to run once more.</summary>
-	public class api : Exception
+	public class RerunRequiredException : Exception
 	{
-		public api()
+		public RerunRequiredException()
 			: base("The configure command has to be run again")
 		{
 		}
@@ -121,13 +116,10 @@ internal abstract class ConfigurationProcess : IDisposable
 
 	private readonly object sync = new object();
 	private Thread worker;
-	private apf runningCommand;
+	private RunningCommand runningCommand;
 	private OutputCollector runningCollector;
 	private bool cancelled, disposed;
 	private Action afterCancel;
-
-	protected ProjectContext4 cek => Context;
-	protected ICommandOutput cej => Output;
 
 	protected ConfigurationProcess(ProjectContext4 context, IScopedLog log, ICommandOutput output, object host, object reserved)
 	{
@@ -147,7 +139,7 @@ internal abstract class ConfigurationProcess : IDisposable
 	}
 
 	/// <summary>Starts the command that writes the code model, with <paramref name="controller"/> receiving its output and exit.</summary>
-	protected abstract apf CreateBuildCommand(ControllerBase controller);
+	protected abstract RunningCommand CreateBuildCommand(ControllerBase controller);
 
 	/// <summary>Reads the code model the command wrote; <paramref name="output"/> holds the command's output lines.</summary>
 	protected abstract TargetGroup[] LoadCodeModel(IEnumerable<string> output);
@@ -165,8 +157,6 @@ internal abstract class ConfigurationProcess : IDisposable
 		}
 		worker.Start();
 	}
-
-	public void n() => Start();
 
 	/// <summary>
 	/// Stops the run. <paramref name="whenStopped"/> is called once the command has exited and
@@ -193,8 +183,6 @@ internal abstract class ConfigurationProcess : IDisposable
 		}
 	}
 
-	public void o(Action whenStopped) => Cancel(whenStopped);
-
 	private void Run()
 	{
 		ConfigureProcessEventArgs result = new ConfigureProcessEventArgs { IsFinal = true };
@@ -204,7 +192,7 @@ internal abstract class ConfigurationProcess : IDisposable
 			for (int attempt = 0; ; attempt++)
 			{
 				OutputCollector collector = new OutputCollector();
-				apf command;
+				RunningCommand command;
 				lock (sync)
 				{
 					if (cancelled)
@@ -244,7 +232,7 @@ internal abstract class ConfigurationProcess : IDisposable
 					{
 						result.Groups = LoadCodeModel(lines);
 					}
-					catch (api)
+					catch (RerunRequiredException)
 					{
 						throw;
 					}
@@ -254,7 +242,7 @@ internal abstract class ConfigurationProcess : IDisposable
 					}
 					break;
 				}
-				catch (api) when (attempt == 0)
+				catch (RerunRequiredException) when (attempt == 0)
 				{
 					Log?.Write("Running the configure command again...");
 				}
@@ -317,8 +305,6 @@ internal abstract class ConfigurationProcess : IDisposable
 			}
 		}
 	}
-
-	public static void p(string folder, double timeoutSeconds) => ClearFolder(folder, timeoutSeconds);
 
 	/// <summary>Stops the command without a callback and raises no more events.</summary>
 	public void Dispose()

@@ -411,7 +411,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			// With a previous process, the new configuration starts only from the cancellation
 			// callback, which posts it to the UI thread. This keeps two processes from writing to
 			// the same output folder at once.
-			previous.o(context.RunOnUiThread);
+			previous.Cancel(context.RunOnUiThread);
 		}
 		else
 		{
@@ -440,7 +440,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			// The handler is attached before the process starts, so the first event cannot be
 			// missed.
 			configurationProcess.r += OnConfigurationProcessEvent;
-			configurationProcess.n();
+			configurationProcess.Start();
 		}
 		catch (Exception e)
 		{
@@ -662,26 +662,26 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 				}
 				// eventArgs.a marks the final event of a run. Only then is the current process
 				// cleared, so IsConfiguring stays true while intermediate progress events arrive.
-				if (eventArgs.a)
+				if (eventArgs.IsFinal)
 				{
 					project.configurationProcess = null;
 				}
-				project.Handler.CompleteRefresh(eventArgs.a);
+				project.Handler.CompleteRefresh(eventArgs.IsFinal);
 				// A non-final event refreshes the tree in the in-progress state, and the final one
 				// settles it as ready or failed.
-				project.UpdateState(eventArgs.b, eventArgs.d, !eventArgs.a);
-				if (eventArgs.a)
+				project.UpdateState(eventArgs.Groups, eventArgs.Error, !eventArgs.IsFinal);
+				if (eventArgs.IsFinal)
 				{
 					project.configurationChanged?.Invoke(project, EventArgs.Empty);
 					// OnBuildError is called after the finally block, so it runs only once the
 					// command output has been released.
-					ex = eventArgs.d;
+					ex = eventArgs.Error;
 				}
-				if (eventArgs.c != null)
+				if (eventArgs.FileToShow != null)
 				{
 					try
 					{
-						FilePath n = project.GetFilePath(eventArgs.c.FullPath);
+						FilePath n = project.GetFilePath(eventArgs.FileToShow.FullPath);
 						SourcedPath item = n.ToLocation();
 						project.FileLoader?.Select(item, false);
 						project.OpenFile(item, false);
@@ -700,9 +700,9 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 			{
 				// The log sink is released only on the final event. Its contents are cleared first
 				// when the run ended without an error, so a failed run keeps its output.
-				if (eventArgs.a)
+				if (eventArgs.IsFinal)
 				{
-					if (eventArgs.d == null)
+					if (eventArgs.Error == null)
 					{
 						project.commandOutput?.Clear();
 					}

@@ -80,7 +80,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 					a?.Write("ESP-IDF path changed from " + text2 + " to " + text + ". Deleting " + b.BuildDirectory + "...", false, null);
 					// Deleting the whole build directory forces a fresh configure against the new
 					// ESP-IDF tree.
-					ConfigurationProcess.p(Path.GetFullPath(b.BuildDirectory), 5d);
+					ConfigurationProcess.ClearFolder(Path.GetFullPath(b.BuildDirectory), 5d);
 				}
 			}
 		}
