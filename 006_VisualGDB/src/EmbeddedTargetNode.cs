@@ -391,7 +391,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 
 			(projectInfo.CMakeInfo?.Extension as EmbeddedCMakeExtension ?? throw new Exception("Failed to locate target extension")).BSPReference = new CMakeTargetReference(target ?? throw new Exception("Missing BSP target"));
 			using (ProjectContext3 context = new ProjectContext3(((ProjectBase)project).ProjectSettings2, null, projectInfo, false, null, DeploymentStage.c, null))
-				(context.BuildContext as ConfigurationRefresher).v2(null, parameters.CopyFiles, parameters.BSPSubdirectory, project);
+				(context.BuildContext as ConfigurationRefresher).MakeStandalone(null, parameters.CopyFiles, parameters.BSPSubdirectory, project);
 			project.ReloadCodeModel(false);
 		}
 		catch (Exception ex)

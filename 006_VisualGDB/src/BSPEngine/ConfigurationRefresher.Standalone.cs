@@ -14,7 +14,7 @@ namespace BSPEngine
 		/// at them by a path relative to the project. The profile is saved (a profile the project
 		/// keeps only in memory is changed in memory). The task, if given, shows the progress.
 		/// </summary>
-		internal void v2(IBuildTask task, bool copyFiles, string bspSubdirectory, ProjectBase project)
+		internal void MakeStandalone(IBuildTask task, bool copyFiles, string bspSubdirectory, ProjectBase project)
 		{
 			var mcu = Target ?? throw new Exception("The device of the project could not be configured from its BSP");
 			string bspDirectory = mcu.BSP?.Directory ?? throw new Exception("The project's device has no BSP directory");
