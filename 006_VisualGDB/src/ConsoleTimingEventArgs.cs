@@ -5,7 +5,7 @@ using System;
 /// </summary>
 public class ConsoleTimingEventArgs : EventArgs
 {
-	public TimeSpan? a;
+	public TimeSpan? Duration;
 	/// <summary>The thread the output belonged to.</summary>
-	public string b;
+	public string ThreadName;
 }

@@ -405,8 +405,8 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 if (this.consoleTiming != null)
                     this.consoleTiming(this, new ConsoleTimingEventArgs
                     {
-                        a = new TimeSpan?(DateTime.Now - this.consoleStreamStart),
-                        b = this.consoleStreamThread
+                        Duration = new TimeSpan?(DateTime.Now - this.consoleStreamStart),
+                        ThreadName = this.consoleStreamThread
                     });
                 this.consoleStreamThread = null;
             }

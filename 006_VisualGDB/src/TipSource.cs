@@ -66,14 +66,14 @@ public class TipSource
 		/// </summary>
 		public void OnOutputProcessed(object sender, ConsoleTimingEventArgs e)
 		{
-			if (e?.a == null)
+			if (e?.Duration == null)
 				return;
 			string tip;
 			lock (_Lock)
 			{
 				if (_Stopped || _Reported)
 					return;
-				_Spent += e.a.Value;
+				_Spent += e.Duration.Value;
 				if (_Spent < SlowStartThreshold)
 					return;
 				_Reported = true;

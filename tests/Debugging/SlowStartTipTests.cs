@@ -22,10 +22,10 @@ namespace Core.Tests.Debugging
             gdb.Feed("=thread-group-started,id=\"i1\",pid=\"4242\"");
             Assert.Equal(4242, watcher.ProcessId);
 
-            watcher.OnOutputProcessed(gdb.Session, new ConsoleTimingEventArgs { a = TimeSpan.FromSeconds(4) });
+            watcher.OnOutputProcessed(gdb.Session, new ConsoleTimingEventArgs { Duration = TimeSpan.FromSeconds(4) });
             Assert.Empty(received);
-            watcher.OnOutputProcessed(gdb.Session, new ConsoleTimingEventArgs { a = TimeSpan.FromSeconds(7) });
-            watcher.OnOutputProcessed(gdb.Session, new ConsoleTimingEventArgs { a = TimeSpan.FromSeconds(9) });
+            watcher.OnOutputProcessed(gdb.Session, new ConsoleTimingEventArgs { Duration = TimeSpan.FromSeconds(7) });
+            watcher.OnOutputProcessed(gdb.Session, new ConsoleTimingEventArgs { Duration = TimeSpan.FromSeconds(9) });
 
             string tip = Assert.Single(received);
             Assert.StartsWith("gdb spent 11 seconds loading shared library symbols for demo.", tip);
