@@ -507,11 +507,11 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				{
 					Arguments = linkerCommandLine.ToArray(),
 					IsVisited = false,
-					Output = entry.Toolchain.g(StripQuotes(targetFile)),
+					Output = entry.Toolchain.GetChild(StripQuotes(targetFile)),
 					Inputs = CreateSketchInputs(entry.Toolchain, data.Sketch.Invocations.First(), data) ?? new List<BuildGraph.BuildInput>(),
 					Graph = new SketchBuildGraph
 					{
-						Outputs = project.SketchSettings.OtherFiles.Select(a => entry.Toolchain.g(a)).ToArray(),
+						Outputs = project.SketchSettings.OtherFiles.Select(a => entry.Toolchain.GetChild(a)).ToArray(),
 					}
 				};
 
@@ -519,12 +519,12 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				{
 					try
 					{
-						var file = entry.Toolchain.g(project.SketchSettings.SketchSubdirectory + "/" + PathHelper.GetFileName(inv.InputFile));
+						var file = entry.Toolchain.GetChild(project.SketchSettings.SketchSubdirectory + "/" + PathHelper.GetFileName(inv.InputFile));
 						// Invocations whose source does not exist under the sketch subdirectory,
 						// such as generated files, are skipped.
 						if (!File.Exists(file.FullPath))
 							continue;
-						var compiler = new BuildGraph.BuildCommand(file, entry.Toolchain.g(inv.InputFile + ".o"), inv.Arguments);
+						var compiler = new BuildGraph.BuildCommand(file, entry.Toolchain.GetChild(inv.InputFile + ".o"), inv.Arguments);
 						target.Inputs.Add(new BuildGraph.BuildInput(compiler));
 					}
 					catch (Exception ex)
@@ -635,11 +635,11 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				{
 					Arguments = new string[0],
 					IsVisited = false,
-					Output = failed.Toolchain.g(GetDefaultTargetFile()),
+					Output = failed.Toolchain.GetChild(GetDefaultTargetFile()),
 					Inputs = CreateSketchInputs(failed.Toolchain, null, null) ?? new List<BuildGraph.BuildInput>(),
 					Graph = new SketchBuildGraph
 					{
-						Outputs = project.SketchSettings.OtherFiles.Select(a => failed.Toolchain.g(a)).ToArray(),
+						Outputs = project.SketchSettings.OtherFiles.Select(a => failed.Toolchain.GetChild(a)).ToArray(),
 					}
 				};
 
@@ -735,7 +735,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				// only the prototypes, and context_01 also includes sketch 0.
 				foreach (var sketch in project.SketchSettings.GetAllSketchFiles())
 				{
-					var input = context.g(project.SketchSettings.SketchSubdirectory + "/" + sketch);
+					var input = context.GetChild(project.SketchSettings.SketchSubdirectory + "/" + sketch);
 					// The index is formatted with two digits, e.g. "context_03_Foo.h", which keeps
 					// the names unique and sorted when sketch file names share a base name.
 					var compilerInputFile = Path.Combine(actionDir, string.Format("context_{0:d2}_{1}.h", index, PathHelper.GetFileNameWithoutExtension(sketch)));
@@ -763,7 +763,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				// so the node is still created with no headers.
 				foreach (var f in Directory.GetFiles(StripQuotes(library.SourceDirectory), "*.*", SearchOption.AllDirectories))
 					if (ProjectBase.IsHeaderFile(f))
-						headers.Add(context.g(f));
+						headers.Add(context.GetChild(f));
 			}
 			catch (Exception ex)
 			{
@@ -774,8 +774,8 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 				IsVisited = true,
 				Inputs = library.Invocations?.Select(inv => new BuildGraph.BuildInput
 				{
-					Input = context.g(inv.InputFile),
-					Rule = new BuildGraph.BuildCommand(context.g(StripQuotes(inv.InputFile)), context.g(StripQuotes(inv.ObjectFile)), inv.Arguments.EnsureNotNull())
+					Input = context.GetChild(inv.InputFile),
+					Rule = new BuildGraph.BuildCommand(context.GetChild(StripQuotes(inv.InputFile)), context.GetChild(StripQuotes(inv.ObjectFile)), inv.Arguments.EnsureNotNull())
 				}).ToList() ?? new List<BuildGraph.BuildInput>(),
 				Graph = new LibraryInfo
 				{
@@ -783,7 +783,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 					a = library,
 					Outputs = headers.ToArray()
 				},
-				Output = string.IsNullOrEmpty(library.ArchiveFile) ? context.g("__implicit_" + library.Name + ".a") : context.g(StripQuotes(library.ArchiveFile))
+				Output = string.IsNullOrEmpty(library.ArchiveFile) ? context.GetChild("__implicit_" + library.Name + ".a") : context.GetChild(StripQuotes(library.ArchiveFile))
 			};
 			return result;
 		}
@@ -1273,7 +1273,7 @@ internal partial class ArduinoProject2 : ConfiguredProject, IHighLevelHeaderDisc
 	{
 		if (item is SourceNodeBase<ConfiguredProject, Images.ImageIndex, BuildTargetNode>.FileNode file && file.Category is ProjectItemInfo)
 		{
-			var node = new DebugContext(ProjectLocation.DisplayPath, ItemSortOrder.c).g(file.FullPath);
+			var node = new DebugContext(ProjectLocation.DisplayPath, ItemSortOrder.c).GetChild(file.FullPath);
 			return node.RelativePath;
 		}
 		return base.GetTargetOutput(item);

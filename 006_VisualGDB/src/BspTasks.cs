@@ -173,10 +173,10 @@ internal partial class BuildGraph
                     if (parts[i] == "-o" && i < parts.Count - 1)
                     {
                         outputIndex = i;
-                        outputPath = proj.g(parts[++i]);
+                        outputPath = proj.GetChild(parts[++i]);
                     }
                     else if (outputPath != null && inputPath == null && !parts[i].StartsWith("-"))
-                        inputPath = proj.g(parts[i]);
+                        inputPath = proj.GetChild(parts[i]);
                     if (parts[i] == "|" || parts[i] == ">")
                         break;
                 }
@@ -230,10 +230,10 @@ internal partial class BuildGraph
                     // as the argument after "-T". Only those found in outputToSubtracter are kept.
                     for (int i = 0; i < parts.Count; i++)
                         if (parts[i] == "-o" && i < parts.Count - 1)
-                            target.Output = proj.g(parts[++i]);
+                            target.Output = proj.GetChild(parts[++i]);
                         else if (!parts[i].StartsWith("-"))
                         {
-                            var j = new BuildInput() { Input = proj.g(parts[i]) };
+                            var j = new BuildInput() { Input = proj.GetChild(parts[i]) };
                             if (outputToSubtracter.TryGetValue(j.Input, out j.Rule))
                                 target.Inputs.Add(j);
                         }

@@ -94,11 +94,11 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 			// The generated file is named explicitly in COMPONENT_SRCS, so later source edits find
 			// an explicit list and don't need conversion.
 			File.WriteAllText(cMakeListsTxt, "#Created by VisualGDB. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n\nset(COMPONENT_SRCS \"" + result.FinalName + ".cpp\")\nset(COMPONENT_ADD_INCLUDEDIRS \".\")\n\nregister_component()\n");
-			componentPath = PathLocal(Env.GetFilePath(mainDirectory.f).DisplayPath, componentDirectory);
+			componentPath = PathLocal(Env.GetFilePath(mainDirectory.FolderPath).DisplayPath, componentDirectory);
 		}
 		else {
 			string[] selectedPaths;
-			ChildItemNode[] array = Env.BrowseForExistingFiles(Env.GetFilePath(mainDirectory.d("components")), "CMake files|CMakeLists.txt", Env.GetFilePath(mainDirectory.f), out selectedPaths);
+			ChildItemNode[] array = Env.BrowseForExistingFiles(Env.GetFilePath(mainDirectory.d("components")), "CMake files|CMakeLists.txt", Env.GetFilePath(mainDirectory.FolderPath), out selectedPaths);
 			string selectedFile;
 			if (array == null) {
 				selectedFile = null;
@@ -161,7 +161,7 @@ internal class CMakeComponentManager : CMakeSubsystemBase {
 		PathMatcher mainDirectory = new PathMatcher(mainSourceDirectory, ItemSortOrder.d);
 		CMakeFile cMakeListsTxt = GetFile(string.Format("{0}/CMakeLists.txt", mainDirectory));
 		string componentDirectory = Env.GetFilePath(target.sourceDirectory).DisplayPath;
-		string componentPath = PathHelper.GetParentPath(PathLocal(Env.GetFilePath(mainDirectory.f).DisplayPath, componentDirectory));
+		string componentPath = PathHelper.GetParentPath(PathLocal(Env.GetFilePath(mainDirectory.FolderPath).DisplayPath, componentDirectory));
 		CMakeVariable extraComponentDirs = cMakeListsTxt.GetSetStatement("EXTRA_COMPONENT_DIRS", false, 0);
 		string[] componentDirectories;
 		if (extraComponentDirs == null) {

@@ -1105,7 +1105,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 						// With no header directories configured, the target's own source directory
 						// is scanned.
 						if (headerDirectories == null || headerDirectories.Length == 0)
-							headerDirectories = new string[] { matcher.f };
+							headerDirectories = new string[] { matcher.FolderPath };
 						else
 							headerDirectories = headerDirectories.Select(dir => matcher.d(dir)).ToArray();
 

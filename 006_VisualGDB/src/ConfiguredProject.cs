@@ -953,7 +953,7 @@ internal abstract partial class ConfiguredProject : ProjectBase, IVirtualProject
 							if (PathHelper.IsRelative(parsed.j[j].f))
 							{
 								CflagsParser.CflagsEntry entry = parsed.j[j];
-								entry.f = group.Toolchain.c(entry.f);
+								entry.f = group.Toolchain.Combine(entry.f);
 								parsed.j[j] = entry;
 							}
 						}

@@ -21,7 +21,6 @@ public class DebugContext
 	}
 
 	public string FullPath => FolderPath;
-	public string f => FolderPath;
 
 	/// <summary>
 	/// The full path of <paramref name="path"/>: a rooted path stays as it is, a relative one is
@@ -37,7 +36,6 @@ public class DebugContext
 	}
 
 	public string FindRelative(string path) => Combine(path);
-	public string c(string path) => Combine(path);
 
 	/// <summary>
 	/// <paramref name="path"/> as seen from the folder (with ".." for levels above it); a path on
@@ -50,8 +48,6 @@ public class DebugContext
 		return PathUtils.GetRelativePath(FolderPath, path, FolderPath == null || FolderPath.IndexOf('\\') < 0);
 	}
 
-	public string b(string path) => GetRelativePath(path);
-
 	/// <summary>
 	/// The child item node for <paramref name="path"/>, given relative to the folder or as a full
 	/// path (kept relative when it lies inside the folder).
@@ -63,7 +59,6 @@ public class DebugContext
 		return new ChildItemNode(this, GetRelativePath(path));
 	}
 
-	public ChildItemNode g(string path) => GetChild(path);
 	public ChildItemNode GetItem(string path) => GetChild(path);
 	public ChildItemNode CreateItem(string path) => GetChild(path);
 	public ChildItemNode GetChildItem(string path) => GetChild(path);

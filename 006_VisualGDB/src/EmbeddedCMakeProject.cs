@@ -418,7 +418,7 @@ class EmbeddedCMakeProject : ProjectBase
                                 res = new SourceFileEntry2
                                 {
                                     Name = referenced,
-                                    FullPath = loc.g(PathUtils.NormalizePath(rawLocation)).FullPath,
+                                    FullPath = loc.GetChild(PathUtils.NormalizePath(rawLocation)).FullPath,
                                     Target = target,
                                     Owner = allTargets.GetOrDefault(referenced),
                                     HeaderFile = ExtensionsJoin.JoinPair(TestFramework, referenced, "RESOURCE_HEADER"),
@@ -577,7 +577,7 @@ class EmbeddedCMakeProject : ProjectBase
         // reloaded.
         File.Copy(w.FullPath, destFile, overwrite: true);
         using (BuildSession session = new BuildSession())
-            Model.WriteFolders(exe, new ChildItemNode[] { new DebugContext(exe.SourceDirectory, ItemSortOrder.c).g(w.Location.FileName) }, session, null, AddOptions.c);
+            Model.WriteFolders(exe, new ChildItemNode[] { new DebugContext(exe.SourceDirectory, ItemSortOrder.c).GetChild(w.Location.FileName) }, session, null, AddOptions.c);
         HostHelpers.AppServices.ProjectRegistry.OpenFile(destFile, -1, -1, ExportFlags.b);
     }
 

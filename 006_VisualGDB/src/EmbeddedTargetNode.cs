@@ -941,7 +941,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		else
 		{
 			list = bspProperties.GetProperty("bsp.coverage.exclude.files", true);
-			ChildItemNode node = new DebugContext(target.SourceDirectory, ItemSortOrder.b).g(file);
+			ChildItemNode node = new DebugContext(target.SourceDirectory, ItemSortOrder.b).GetChild(file);
 			value = project.GetSourceLocation(target, node, false);
 		}
 		// The list must already be in the opposite state, so asking for the current state raises

@@ -261,7 +261,7 @@ internal partial class EspIdfCMakeSubsystem : ProjectBase, IFlagHolder
 						string text2 = GetTargetName(item.Project, null, false);
 						// The SPIFFS source path is resolved relative to the component's source
 						// folder. The node shows it under that image entry.
-						item.b = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode(new DebugContext(text2, ItemSortOrder.c).g(text), null, item)
+						item.b = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode(new DebugContext(text2, ItemSortOrder.c).GetChild(text), null, item)
 						{
 							OverlayIcon = ProjectHost.ImageIndex.File_Generic
 						};

@@ -319,7 +319,7 @@ class CMakeFilesNode : CMakeFolderNode<BuildFileSet>, INamed
         DebugContext conv = new DebugContext(files.SourceDirectory, Project.SortOrder);
         // Duplicates are removed before building nodes, and entries flagged isCMake are skipped.
         // Each remaining path is converted through DebugContext and given order 24.
-        return (from f in files.Inputs.EnsureNotNull().Distinct() where !f.isCMake select f).ArraySelect(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(conv.g(f.path), source, AccessFlags4.None) { Order = 24 });
+        return (from f in files.Inputs.EnsureNotNull().Distinct() where !f.isCMake select f).ArraySelect(f => new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(conv.GetChild(f.path), source, AccessFlags4.None) { Order = 24 });
     }
 
     protected override IEnumerable<BuildRequest3> GetChildItems(BuildFileSet chld)

@@ -406,7 +406,7 @@ internal partial class ProjectModel
 			DebugContext artifactResolver = new DebugContext(target.sourceDirectory, ItemSortOrder.d);
 			// Duplicate artifact strings are removed before wrapping. Artifacts is null when the
 			// reply has none, and BuildTarget then creates no OutputList and no OutputOverride.
-			this.Artifacts = target.artifacts?.Distinct().ArraySelect((string a) => new OutputArtifact(artifactResolver.g(a), target.fullName));
+			this.Artifacts = target.artifacts?.Distinct().ArraySelect((string a) => new OutputArtifact(artifactResolver.GetChild(a), target.fullName));
 			List<SourceFile> list = new List<SourceFile>();
 			List<CompileGroupNode> list2 = new List<CompileGroupNode>();
 			DebugContext sourceResolver = new DebugContext(target.sourceDirectory, ItemSortOrder.d);
@@ -447,7 +447,7 @@ internal partial class ProjectModel
 						// not line up with the reply's per-group source arrays.
 						if (!text.IsNullOrEmpty())
 						{
-							list.Add(new SourceFile(sourceResolver.g(text), null, compileGroup, isGenerated: false, register: true));
+							list.Add(new SourceFile(sourceResolver.GetChild(text), null, compileGroup, isGenerated: false, register: true));
 						}
 					}
 				}
@@ -462,7 +462,7 @@ internal partial class ProjectModel
 		public TargetSources(VisualGDB.Core.CMakeClient.CMakeFileAPIModel.Target target, VisualGDB.Core.CMakeClient.CMakeFileAPIModel.CodeModel.CodeModelPaths paths, string targetSourceDirectory)
 		{
 			DebugContext artifactResolver = new DebugContext(paths.build, ItemSortOrder.d);
-			this.Artifacts = target.artifacts?.Distinct().ArraySelect((VisualGDB.Core.CMakeClient.CMakeFileAPIModel.TargetBase.Artifact a) => new OutputArtifact(artifactResolver.g(a.path), target.nameOnDisk));
+			this.Artifacts = target.artifacts?.Distinct().ArraySelect((VisualGDB.Core.CMakeClient.CMakeFileAPIModel.TargetBase.Artifact a) => new OutputArtifact(artifactResolver.GetChild(a.path), target.nameOnDisk));
 			this.SourceGroups = target.sourceGroups.EnsureNotNull().ArraySelect((VisualGDB.Core.CMakeClient.CMakeFileAPIModel.TargetBase.SourceGroup a) => new SourceGroupNode(a));
 			this.CompileGroups = target.compileGroups.EnsureNotNull().ArraySelect((VisualGDB.Core.CMakeClient.CMakeFileAPIModel.TargetBase.CompileGroup a) => new CompileGroupNode(a));
 			// Sources is sized to match target.sources so that index i keeps its meaning. Entries
@@ -476,7 +476,7 @@ internal partial class ProjectModel
 				{
 					if (!target.sources[i].path.IsNullOrEmpty())
 					{
-						ChildItemNode node = sourceResolver.g(target.sources[i].path);
+						ChildItemNode node = sourceResolver.GetChild(target.sources[i].path);
 						VisualGDB.Core.CMakeClient.CMakeFileAPIModel.TargetBase.Source source = target.sources[i];
 						// Paths are resolved against the top-level source directory and then
 						// re-based onto the target's own source directory. Group indices that are
@@ -930,7 +930,7 @@ internal partial class ProjectModel
 					// Location is a synthetic path under the target's source directory; a nameless
 					// target uses "(target)". Nothing is assigned when the project has no source
 					// directory.
-					target.Location = resolver.g(target.SourceDirectory + "/" + (target.Info.name ?? "(target)"));
+					target.Location = resolver.GetChild(target.SourceDirectory + "/" + (target.Info.name ?? "(target)"));
 				}
 			}
 		}

@@ -522,10 +522,10 @@ internal abstract class CompileCommandParser
             string[] arguments = commandLine.Arguments.ToArray();
             if (arguments.Length >= 2)
             {
-                var node = new BuildGraph.BuildNode { Arguments = arguments, IsVisited = true, Output = context.g(arguments[1]) };
+                var node = new BuildGraph.BuildNode { Arguments = arguments, IsVisited = true, Output = context.GetChild(arguments[1]) };
                 foreach (string argument in arguments.Skip(1))
                 {
-                    var input = new BuildGraph.BuildInput { Input = context.g(argument) };
+                    var input = new BuildGraph.BuildInput { Input = context.GetChild(argument) };
                     if (commandsByOutput.TryGetValue(input.Input, out input.Rule)) { node.Inputs.Add(input); }
                 }
                 if (node.Output != null && node.Inputs.Count > 0) { graph.Nodes[node.Output] = node; foreach (var nodeInput in node.Inputs) { if (nodeInput.Rule != null) { this.pendingCommands.Remove(nodeInput.Rule); } } return node; }
@@ -541,11 +541,11 @@ internal abstract class CompileCommandParser
             {
                 if (arguments[k] == "-o" && k < arguments.Length - 1)
                 {
-                    node.Output = context.g(arguments[k = k + 1]);
+                    node.Output = context.GetChild(arguments[k = k + 1]);
                 }
                 else if (!arguments[k].StartsWith("-"))
                 {
-                    var input = new BuildGraph.BuildInput { Input = context.g(arguments[k]) };
+                    var input = new BuildGraph.BuildInput { Input = context.GetChild(arguments[k]) };
                     if (commandsByOutput.TryGetValue(input.Input, out input.Rule)) { node.Inputs.Add(input); }
                 }
             }
@@ -570,7 +570,7 @@ internal abstract class CompileCommandParser
             foreach (string argument in arguments)
             {
                 if (argument == ">") { break; }
-                if (previous == "-o") { command.Output = context.g(argument); } else if (!argument.StartsWith("-")) { if (previous == null || !CompileCommandParser.IsFlagWithValue(previous)) { command.Input = context.g(argument); } }
+                if (previous == "-o") { command.Output = context.GetChild(argument); } else if (!argument.StartsWith("-")) { if (previous == null || !CompileCommandParser.IsFlagWithValue(previous)) { command.Input = context.GetChild(argument); } }
                 previous = argument;
             }
             if (command.Input != null && command.Output != null) { break; }

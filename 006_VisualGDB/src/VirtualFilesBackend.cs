@@ -208,7 +208,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 			{
 				// The part after the prefix is kept and placed under the new folder:
 				// "C:/src/a/x.c" renamed to b becomes "C:/src/b/x.c".
-				var nf = c.Root.g(newFullPath + "/" + c.FullPath.Substring(prefix.Length));
+				var nf = c.Root.GetChild(newFullPath + "/" + c.FullPath.Substring(prefix.Length));
 				deleting.Target = m_Project.GetFilePath(nf.FullPath);
 				deleting.Scope = m_Project.CreateRenameScope(deleting.Source.DisplayPath, deleting.Target.DisplayPath);
 				targetModel.ByPath.GetOrInsertNew<string, BuildGraph.FileOverrides.Replacement>(c.FullPath).Target = nf;
@@ -260,7 +260,7 @@ internal abstract class FolderNodeBase : PropertyResolver<BuildTargetNode, Folde
 
 		// The new folder goes into FileSet so it stays listed although no build input refers to it
 		// yet.
-		GetOrCreateFolderData(GetTargetPath(target)).FileSet.Add(target.Toolchain.g(subdirectory).Combine(n));
+		GetOrCreateFolderData(GetTargetPath(target)).FileSet.Add(target.Toolchain.GetChild(subdirectory).Combine(n));
 
 		m_Project.ReloadTree();
 	}

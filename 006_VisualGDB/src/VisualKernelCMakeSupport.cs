@@ -91,7 +91,7 @@ internal class FolderItem : SourceItemBase
         try
         {
             var matcher = new PathMatcher(entry.Path, ItemSortOrder.c);
-            foreach (var path in System.IO.Directory.GetFiles(matcher.f))
+            foreach (var path in System.IO.Directory.GetFiles(matcher.FolderPath))
             {
                 if (entry.Filter == null || entry.Filter(new ChildDescriptor { IsFolder = false, Name = System.IO.Path.GetFileName(path) }))
                 {

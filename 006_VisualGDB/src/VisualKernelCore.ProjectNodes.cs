@@ -299,7 +299,7 @@ partial class ArduinoProject : FolderNodeBase
                 }
                 else
                 {
-                    string i =  g.b(file.FullPath);
+                    string i =  g.GetRelativePath(file.FullPath);
                     // Other files are stored in OtherFiles relative to the project directory, and
                     // a path already listed is skipped, so no duplicate is added.
                     if (!o.SketchSettings.OtherFiles.Contains(i))
@@ -332,7 +332,7 @@ partial class ArduinoProject : FolderNodeBase
                     if (!j.Value)
                         continue;
 
-                    ChildItemNode p = newParam1.SourceDirectory.g(m.FileName);
+                    ChildItemNode p = newParam1.SourceDirectory.GetChild(m.FileName);
                     System.IO.File.Copy(m.FullPath, p.FullPath);
                     // The array entry is replaced so the copy inside the library, not the outside
                     // original, is what gets added.
@@ -418,12 +418,12 @@ partial class ArduinoProject : FolderNodeBase
             // the entry and a non-null c renames it.
             if (PathHelper.GetExtension(a.FullPath).ToLower() == ".ino")
             {
-                ChildItemNode i = k.g(a.FullPath);
+                ChildItemNode i = k.GetChild(a.FullPath);
                 o.SketchSettings.RootSketchFolder.RemoveOrRenameAllReferencesToFileRecursively(i.RelativePath, c);
             }
             else
             {
-                ChildItemNode l = h.g(a.FullPath);
+                ChildItemNode l = h.GetChild(a.FullPath);
                 int? m = o.SketchSettings.OtherFiles.IndexOf(n => VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.PathComparer.Instance.Equals(n, l.RelativePath));
                 // Files not listed in OtherFiles are left alone.
                 if (m != null)

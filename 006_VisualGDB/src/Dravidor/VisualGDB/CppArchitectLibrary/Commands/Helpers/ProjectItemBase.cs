@@ -50,7 +50,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
         /// </summary>
         public void AddFiles(IEnumerable<string> paths)
         {
-            var _ProjectDir = this.Context.f;
+            var _ProjectDir = this.Context.FolderPath;
             foreach (var p in paths)
                 ApplyPathChange(null, PathUtils.GetRelativePath(_ProjectDir, p, false));
         }
@@ -62,7 +62,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             if (ItemPaths == null)
                 return false;
 
-            var full = PathUtils.GetRelativePath(this.Context.f, _Relative, false);
+            var full = PathUtils.GetRelativePath(this.Context.FolderPath, _Relative, false);
             if (!ApplyPathChange(full, null))
                 return false;
 
@@ -82,7 +82,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
             newRelativePath = null;
             if (ItemPaths == null)
                 return new FileOperation();
-            var _ProjectDir = this.Context.f;
+            var _ProjectDir = this.Context.FolderPath;
             var oldFullPath = PathUtils.GetRelativePath(_ProjectDir, _Relative, false);
             newRelativePath = PathUtils.GetMovedPath(oldFullPath, newRelativeDir);
             if (ApplyPathChange(oldFullPath, newRelativePath))
@@ -93,7 +93,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
 
         private ChildItemNode CreateChildNode(string path)
         {
-            return this.Context.g(path);
+            return this.Context.GetChild(path);
         }
 
         public abstract int SortOrder { get; }

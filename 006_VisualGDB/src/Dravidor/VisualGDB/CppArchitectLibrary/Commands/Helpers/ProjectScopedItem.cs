@@ -31,7 +31,7 @@ namespace Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers
         /// </summary>
         protected override bool ApplyPathChange(string oldPath, string newPath)
         {
-            var _ProjectDir = this.Context.f;
+            var _ProjectDir = this.Context.FolderPath;
             if (oldPath == null) //Insert
             {
                 // Distinct drops exact duplicate strings, so adding a path already present still
