@@ -12,8 +12,8 @@ public class AsyncCommandRunner : DeviceSession {
     protected override void StartReaders() {
         stdoutThread = new System.Threading.Thread(ReadStream);
         stderrThread = new System.Threading.Thread(ReadStream);
-        stdoutThread.Start(new AsyncCommandRunner.OutputReaderState { reader = s.StandardOutput, source = ReceiveSource.Stdout });
-        stderrThread.Start(new AsyncCommandRunner.OutputReaderState { reader = s.StandardError, source = ReceiveSource.Stderr2 });
+        stdoutThread.Start(new AsyncCommandRunner.OutputReaderState { reader = process.StandardOutput, source = ReceiveSource.Stdout });
+        stderrThread.Start(new AsyncCommandRunner.OutputReaderState { reader = process.StandardError, source = ReceiveSource.Stderr2 });
     }
     private void ReadStream(object state) {
         AsyncCommandRunner.OutputReaderState readerState = (AsyncCommandRunner.OutputReaderState)state;
@@ -25,7 +25,7 @@ public class AsyncCommandRunner : DeviceSession {
             // An exception from the line handler is swallowed, so one bad line does not stop the
             // pump and leave the pipe undrained.
             try {
-                l(readerState.source, line);
+                ReportLine(readerState.source, line);
             } catch {
             }
         }
@@ -35,7 +35,7 @@ public class AsyncCommandRunner : DeviceSession {
     /// caller continues.
     /// </summary>
     public override void WaitForStreams() {
-        s.WaitForExit();
+        process.WaitForExit();
         stdoutThread.Join();
         stderrThread.Join();
     }

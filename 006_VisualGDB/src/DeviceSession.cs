@@ -9,7 +9,7 @@ using ZalmeZa.Commands;
 /// </summary>
 public class DeviceSession : IConnection
 {
-    protected readonly Process s = new Process();
+    protected readonly Process process = new Process();
     readonly ControllerBase controller;
     bool redirectOutput;
     readonly bool viaLauncher;
@@ -38,7 +38,7 @@ public class DeviceSession : IConnection
         if (started)
             throw new InvalidOperationException("The process has already been started");
         redirectOutput = false;
-        var info = s.StartInfo;
+        var info = process.StartInfo;
         info.CreateNoWindow = false;
         info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = false;
     }
@@ -58,7 +58,7 @@ public class DeviceSession : IConnection
     {
         this.controller = controller;
         this.redirectOutput = redirectOutput;
-        var info = s.StartInfo;
+        var info = process.StartInfo;
         info.FileName = command;
         info.Arguments = arguments ?? "";
         if (!string.IsNullOrEmpty(workingDirectory))
@@ -81,8 +81,8 @@ public class DeviceSession : IConnection
         viaLauncher = ConsoleInterrupts.PrependLauncher(launcher, background, info);
         if (interruptTarget != null)
             interruptHandler = ConsoleInterrupts.CreateInterruptHandler(useCtrlBreak, interruptTarget);
-        s.EnableRaisingEvents = true;
-        s.Exited += (sender, e) => OnExited();
+        process.EnableRaisingEvents = true;
+        process.Exited += (sender, e) => OnExited();
     }
 
     /// <summary>
@@ -96,7 +96,7 @@ public class DeviceSession : IConnection
         // The exit handler waits on this lock, so it never runs before the readers exist.
         lock (startLock)
         {
-            s.Start();
+            process.Start();
             if (redirectOutput)
                 StartReaders();
         }
@@ -104,10 +104,10 @@ public class DeviceSession : IConnection
 
     protected virtual void StartReaders()
     {
-        s.OutputDataReceived += (sender, e) => { if (e.Data != null) l(ReceiveSource.Stdout, e.Data); };
-        s.ErrorDataReceived += (sender, e) => { if (e.Data != null) l(ReceiveSource.Stderr2, e.Data); };
-        s.BeginOutputReadLine();
-        s.BeginErrorReadLine();
+        process.OutputDataReceived += (sender, e) => { if (e.Data != null) ReportLine(ReceiveSource.Stdout, e.Data); };
+        process.ErrorDataReceived += (sender, e) => { if (e.Data != null) ReportLine(ReceiveSource.Stderr2, e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public class DeviceSession : IConnection
     /// </summary>
     public virtual void WaitForStreams()
     {
-        s.WaitForExit();
+        process.WaitForExit();
     }
 
     /// <summary>Raised for each output line, after the controller got it.</summary>
@@ -124,7 +124,7 @@ public class DeviceSession : IConnection
     /// <summary>Raised once the process has exited and its output was passed on, with its exit code (null when unknown).</summary>
     public event Action<int?> ProcessExited;
 
-    protected void l(ReceiveSource source, string line)
+    protected void ReportLine(ReceiveSource source, string line)
     {
         controller?.OnTextReceived(this, source, line);
         LineReceived?.Invoke(source, line);
@@ -140,7 +140,7 @@ public class DeviceSession : IConnection
             WaitForStreams();
         interruptHandler?.OnProcessExited();
         int? exitCode = null;
-        try { exitCode = s.ExitCode; } catch (InvalidOperationException) { }
+        try { exitCode = process.ExitCode; } catch (InvalidOperationException) { }
         controller?.OnPipeClosed(this, exitCode);
         ProcessExited?.Invoke(exitCode);
     }
@@ -153,7 +153,7 @@ public class DeviceSession : IConnection
     {
         if (!IsOpen || !viaLauncher)
             return false;
-        if (!ConsoleInterrupts.SendBreakSignal(s.Id))
+        if (!ConsoleInterrupts.SendBreakSignal(process.Id))
             return false;
         interruptHandler?.OnSignalSent();
         return true;
@@ -161,8 +161,8 @@ public class DeviceSession : IConnection
 
     public void Send(string text)
     {
-        s.StandardInput.WriteLine(text);
-        s.StandardInput.Flush();
+        process.StandardInput.WriteLine(text);
+        process.StandardInput.Flush();
     }
 
     /// <summary>
@@ -170,11 +170,11 @@ public class DeviceSession : IConnection
     /// </summary>
     public void Close()
     {
-        if (started && redirectOutput && !s.HasExited)
-            s.StandardInput.Close();
+        if (started && redirectOutput && !process.HasExited)
+            process.StandardInput.Close();
     }
 
-    public bool IsOpen { get { return started && !disposed && !s.HasExited; } }
+    public bool IsOpen { get { return started && !disposed && !process.HasExited; } }
 
     /// <summary>
     /// Kills the process if it still runs.
@@ -189,13 +189,13 @@ public class DeviceSession : IConnection
         }
         try
         {
-            if (started && !s.HasExited)
-                s.Kill();
+            if (started && !process.HasExited)
+                process.Kill();
         }
         catch (InvalidOperationException) { }
         // The process may exit between the check and the kill.
         catch (System.ComponentModel.Win32Exception) { }
         interruptHandler?.Dispose();
-        s.Dispose();
+        process.Dispose();
     }
 }
