@@ -1875,7 +1875,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			}
 		}
 
-		public void g(SourceFileCollection files, Dictionary<string, bool> states)
+		public void CollectGeneratedSources(SourceFileCollection files, Dictionary<string, bool> states)
 		{
 			if (!_Project._CodeModelAnalyzer.IsRefreshing)
 			{
@@ -1905,7 +1905,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			}
 		}
 
-		public bool c_2(string path)
+		public bool IsToolchainPath(string path)
 		{
 			return _Context?.IsToolchainPath(path, _HostInfo) ?? false;
 		}
@@ -1954,7 +1954,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			// Generated sources are added later through Services.y2 instead of inline with the
 			// other sources.
 			if (files != null)
-				HostHelpers.TryBeginInvoke(() => g(files, states), false);
+				HostHelpers.TryBeginInvoke(() => CollectGeneratedSources(files, states), false);
 			// The reattach mode is chosen by the status flag _Status.b.
 			return new CodeModelBuildResult { FilesByPath = flagsByFile, Files = flagSets, IsComplete = true, Toolchain = _Context?.Toolchain2, ReattachingMode = _Project._Status.IsFinal ? (ExistingFileReattachingMode)1 : (ExistingFileReattachingMode)0 };
 		}
@@ -1976,7 +1976,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		/// <summary>Resolves the entries (relative to the project directory) to full paths.</summary>
 		public PathMatcher Matcher => _Matcher;
 
-		public List<ProjectTreeItem> b(ProjectTreeNode rootNode)
+		public List<ProjectTreeItem> GetFileNodes(ProjectTreeNode rootNode)
 		{
 			return Entries.EnsureNotNull().Select(e => new ProjectTreeItem(_Matcher.b(e), rootNode as IItemExpandable) { Order = 15 }).ToList();
 		}

@@ -247,7 +247,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
 
     protected override string GetName(CMakeProject.ExtraSettingsFileSource target) => ((ProjectBase)Project).ActiveContext?.ProjectName;
 
-    protected override IEnumerable<BuildTarget> LoadChildren(CMakeProject.ExtraSettingsFileSource item) => item.b(this).ToArray();
+    protected override IEnumerable<BuildTarget> LoadChildren(CMakeProject.ExtraSettingsFileSource item) => item.GetFileNodes(this).ToArray();
 
     public bool? QueryCommandState(object a)
     {
