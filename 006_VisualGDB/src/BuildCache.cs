@@ -242,7 +242,7 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 		private readonly BuildCache cache;
 
 		public UnitOptions Options => options;
-		public object Tag5 => tag;
+		public object Tag => tag;
 		public string Name => source.Url;
 		public string Path => source.FileName;
 
@@ -508,6 +508,6 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 	public TrackedUnit FindByTag<Tag>()
 	{
 		lock (units)
-			return units.FirstOrDefault(unit => unit.Tag5 is Tag);
+			return units.FirstOrDefault(unit => unit.Tag is Tag);
 	}
 }
