@@ -34,7 +34,7 @@ public class CodeModel
 	}
 
 	/// <summary>
-	/// A line of the text being preprocessed (PreprocessedTextWriter.h), as opposed to a line of a
+	/// A line of the text being preprocessed (PreprocessedTextWriter.ReadTokens), as opposed to a line of a
 	/// macro's definition.
 	/// </summary>
 	public class c : PositionedLine

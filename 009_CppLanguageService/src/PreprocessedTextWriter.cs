@@ -5,22 +5,22 @@ using System.Text;
 
 /// <summary>
 /// Expands the macros of a piece of C/C++ code as the preprocessor would, for the preprocessor
-/// lens and the macro tooltips: h reads the tokens of a range of a source, c replaces each macro
+/// lens and the macro tooltips: ReadTokens reads the tokens of a range of a source, ExpandMacros replaces each macro
 /// use by its definition (object-like and function-like macros, with '#' and '##'), asking a
-/// resolver for the definition of each name, and d, WriteExpression and
+/// resolver for the definition of each name, and WriteText, WriteExpression and
 /// AssembleSourceFragments write the result as text. Conditional blocks (#if) are not evaluated:
 /// every line of the range is read.
 /// </summary>
 public class PreprocessedTextWriter
 {
 	/// <summary>A source being read: its path and its text.</summary>
-	public class i
+	public class SourceDocument
 	{
 		public readonly string Path;
 		public readonly string Text;
 		readonly List<int> _LineStarts = new List<int> { 0 };
 
-		public i(string path, string text)
+		public SourceDocument(string path, string text)
 		{
 			Path = path;
 			Text = text ?? "";
@@ -54,7 +54,7 @@ public class PreprocessedTextWriter
 	/// Gives the definition of a name used on a line (a line of the expanded source is a
 	/// CodeModel.c; one of a macro body is not), or null when the name is no macro there.
 	/// </summary>
-	public delegate Macro j(string macroName, CodeModel.LineRecord useLine);
+	public delegate Macro MacroResolver(string macroName, CodeModel.LineRecord useLine);
 
 	readonly CodeModel _Model = new CodeModel(null, true);
 
@@ -63,7 +63,7 @@ public class PreprocessedTextWriter
 	/// left out when skipComments is set; preprocessor lines are left out unless expressionOnly
 	/// says the text is a lone expression.
 	/// </summary>
-	public List<CodeModel.CodeNode> h(i source, int start, int end, bool expressionOnly, bool skipComments)
+	public List<CodeModel.CodeNode> ReadTokens(SourceDocument source, int start, int end, bool expressionOnly, bool skipComments)
 	{
 		int firstLine = source.LineOf(start), lastLine = source.LineOf(Math.Max(start, end - 1));
 		string[] lines = source.Lines;
@@ -85,7 +85,7 @@ public class PreprocessedTextWriter
 	}
 
 	/// <summary>Reads the #define of macroName on the line holding charOffset (with its continuation lines); null when that line defines no such macro.</summary>
-	public Macro m(i source, int charOffset, string macroName)
+	public Macro ReadMacroDefinition(SourceDocument source, int charOffset, string macroName)
 	{
 		string[] lines = source.Lines;
 		int n = source.LineOf(charOffset);
@@ -146,7 +146,7 @@ public class PreprocessedTextWriter
 	}
 
 	/// <summary>The nodes with every macro use replaced by its expansion (macros that expand to themselves stop there, as in C).</summary>
-	public CodeModel.CodeNode[] c(CodeModel.CodeNode[] nodes, j resolver)
+	public CodeModel.CodeNode[] ExpandMacros(CodeModel.CodeNode[] nodes, MacroResolver resolver)
 	{
 		var cache = new Dictionary<string, Macro>();
 		var output = new List<CodeModel.CodeNode>();
@@ -160,7 +160,7 @@ public class PreprocessedTextWriter
 		return !string.IsNullOrEmpty(value) && (char.IsLetter(value[0]) || value[0] == '_') && value.All(ch => char.IsLetterOrDigit(ch) || ch == '_');
 	}
 
-	Macro Resolve(CodeModel.CodeNode node, j resolver, Dictionary<string, Macro> cache)
+	Macro Resolve(CodeModel.CodeNode node, MacroResolver resolver, Dictionary<string, Macro> cache)
 	{
 		if (!cache.TryGetValue(node.Value, out var macro))
 		{
@@ -170,7 +170,7 @@ public class PreprocessedTextWriter
 		return macro;
 	}
 
-	void Expand(IList<CodeModel.CodeNode> nodes, j resolver, Dictionary<string, Macro> cache, HashSet<string> active, List<CodeModel.CodeNode> output)
+	void Expand(IList<CodeModel.CodeNode> nodes, MacroResolver resolver, Dictionary<string, Macro> cache, HashSet<string> active, List<CodeModel.CodeNode> output)
 	{
 		for (int k = 0; k < nodes.Count; k++)
 		{
@@ -242,7 +242,7 @@ public class PreprocessedTextWriter
 		return null;
 	}
 
-	List<CodeModel.CodeNode> Substitute(Macro macro, List<List<CodeModel.CodeNode>> arguments, j resolver, Dictionary<string, Macro> cache, HashSet<string> active)
+	List<CodeModel.CodeNode> Substitute(Macro macro, List<List<CodeModel.CodeNode>> arguments, MacroResolver resolver, Dictionary<string, Macro> cache, HashSet<string> active)
 	{
 		// The variadic parameter takes the remaining arguments with their commas.
 		if (macro.IsVariadic && arguments.Count > macro.Parameters.Length)
@@ -346,7 +346,7 @@ public class PreprocessedTextWriter
 	}
 
 	/// <summary>The nodes as one line of text (keepLines puts the tokens of each source line on a line of its own).</summary>
-	public static string d(CodeModel.CodeNode[] nodes, bool keepLines)
+	public static string WriteText(CodeModel.CodeNode[] nodes, bool keepLines)
 	{
 		return keepLines ? AssembleSourceFragments(nodes, false) : Write(nodes, false);
 	}

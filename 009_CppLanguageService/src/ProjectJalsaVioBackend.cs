@@ -1414,7 +1414,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         var nodes = Preprocess(engine, path, text, lineRange, null, false);
                         if (nodes != null && nodes.Length > 0)
                         {
-                            return TooltipFormatter.Tooltip.FromText(PreprocessedTextWriter.d(nodes, false));
+                            return TooltipFormatter.Tooltip.FromText(PreprocessedTextWriter.WriteText(nodes, false));
                         }
                     }
                     break;
@@ -2137,7 +2137,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public CodeModel.CodeNode[] Preprocess(SearchEngineHandle engine, string path, SourceText text, SourceRange range, SelectionInfo selection, bool f = false)
     {
-        PreprocessedTextWriter.i source = new PreprocessedTextWriter.i(path, text.Text);
+        PreprocessedTextWriter.SourceDocument source = new PreprocessedTextWriter.SourceDocument(path, text.Text);
         PreprocessedTextWriter writer = new PreprocessedTextWriter();
         NoOpUtilities.DoNothing();
         int start, end;
@@ -2153,11 +2153,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             start = 0;
             end = text.Text.Length;
         }
-        List<CodeModel.CodeNode> nodes = writer.h(source, start, end, f, true);
+        List<CodeModel.CodeNode> nodes = writer.ReadTokens(source, start, end, f, true);
         // Each definition file is loaded once per Preprocess call, however many macros point into
         // it.
-        var loadedFiles = new Dictionary<string, KeyValuePair<SourceText, PreprocessedTextWriter.i>>();
-        return writer.c(nodes.ToArray(), new PreprocessedTextWriter.j((macroName, definitionLine) =>
+        var loadedFiles = new Dictionary<string, KeyValuePair<SourceText, PreprocessedTextWriter.SourceDocument>>();
+        return writer.ExpandMacros(nodes.ToArray(), new PreprocessedTextWriter.MacroResolver((macroName, definitionLine) =>
         {
             SelectionInfo target = selection;
             if (target?.Text != null)
@@ -2198,13 +2198,13 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 if (!loadedFiles.TryGetValue(definition.a, out var loaded))
                 {
                     SourceText definitionText = GetSourceText(definition.a);
-                    loaded = new KeyValuePair<SourceText, PreprocessedTextWriter.i>(definitionText, new PreprocessedTextWriter.i(definition.a, definitionText.Text));
+                    loaded = new KeyValuePair<SourceText, PreprocessedTextWriter.SourceDocument>(definitionText, new PreprocessedTextWriter.SourceDocument(definition.a, definitionText.Text));
                     loadedFiles[definition.a] = loaded;
                 }
                 // The definition offset is converted into the loaded text's coordinates before
                 // reading it.
                 engine.Context.TryConvertPosition(definition.a, ref definition.b, loaded.Key);
-                return writer.m(loaded.Value, loaded.Key.ByteToCharIndex(definition.b), macroName);
+                return writer.ReadMacroDefinition(loaded.Value, loaded.Key.ByteToCharIndex(definition.b), macroName);
             }
             catch (Exception ex)
             {
