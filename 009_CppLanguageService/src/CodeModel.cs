@@ -37,7 +37,7 @@ public class CodeModel
 	/// A line of the text being preprocessed (PreprocessedTextWriter.ReadTokens), as opposed to a line of a
 	/// macro's definition.
 	/// </summary>
-	public class c : PositionedLine
+	public class PreprocessedLine : PositionedLine
 	{
 	}
 

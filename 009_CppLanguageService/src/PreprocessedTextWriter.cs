@@ -52,7 +52,7 @@ public class PreprocessedTextWriter
 
 	/// <summary>
 	/// Gives the definition of a name used on a line (a line of the expanded source is a
-	/// CodeModel.c; one of a macro body is not), or null when the name is no macro there.
+	/// CodeModel.PreprocessedLine; one of a macro body is not), or null when the name is no macro there.
 	/// </summary>
 	public delegate Macro MacroResolver(string macroName, CodeModel.LineRecord useLine);
 
@@ -75,7 +75,7 @@ public class PreprocessedTextWriter
 			var tokens = _Model.GetClassifier().Tokenize(lines[n], ref state, true);
 			if (n >= firstLine)
 			{
-				var line = new CodeModel.c { Index = n - firstLine, LineNumber = n, Text = lines[n], StartOffset = offset };
+				var line = new CodeModel.PreprocessedLine { Index = n - firstLine, LineNumber = n, Text = lines[n], StartOffset = offset };
 				var pair = new KeyValuePair<CodeModel.LineRecord, CharClassifier.KeywordMatch[]>(line, tokens);
 				result.AddRange(_Model.EnumerateTokens(new[] { pair }, skipComments, !expressionOnly));
 			}
@@ -399,7 +399,7 @@ public class PreprocessedTextWriter
 		{
 			// Tokens of the source start a new line when their line changes; tokens a macro
 			// expanded to stay on the line of the macro's use.
-			if (node.Line is CodeModel.c && !ReferenceEquals(node.Line, current))
+			if (node.Line is CodeModel.PreprocessedLine && !ReferenceEquals(node.Line, current))
 			{
 				flush();
 				current = node.Line;

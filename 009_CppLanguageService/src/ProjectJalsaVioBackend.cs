@@ -2164,7 +2164,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 path = selection.Text;
             }
-            else if (definitionLine is CodeModel.c)
+            else if (definitionLine is CodeModel.PreprocessedLine)
             {
                 target = new SelectionInfo() { Text = path, Line = definitionLine.LineNumber };
             }
