@@ -33,7 +33,7 @@ internal partial class DirectoryMatcher
 	/// offset into the string table) and its flag list (an offset into the argument table: a count
 	/// and the string offsets of the flags).
 	/// </summary>
-	public int f4(c1 block)
+	public int SetSources(c1 block)
 	{
 		var files = new List<SourceFileList.SourceFile>();
 		byte[] strings = block.b ?? new byte[0], arguments = block.a ?? new byte[0], data = block.c ?? new byte[0];
@@ -47,7 +47,7 @@ internal partial class DirectoryMatcher
 				flags[i] = ReadTableString(strings, BitConverter.ToInt32(arguments, argumentOffset + 4 + 4 * i));
 			files.Add(new SourceFileList.SourceFile { Path = path, Flags = flags });
 		}
-		return f4(new SourceFileList(files.ToArray()));
+		return SetSources(new SourceFileList(files.ToArray()));
 	}
 
 	static string ReadTableString(byte[] table, int offset)
@@ -62,14 +62,14 @@ internal partial class DirectoryMatcher
 	/// The number of files the database knows (sources and parsed units). A pre-packed database
 	/// that this engine cannot read knows none, so the backend builds a regular one instead.
 	/// </summary>
-	public int o2()
+	public int GetFileCount()
 	{
 		lock (_Lock)
 			return _SourceOrder.Count + _Units.Count;
 	}
 
 	/// <summary>Sets the default C and C++ flags; units parsed with other flags are parsed again when next needed.</summary>
-	public void v3(string[] cFlags, string[] cxxFlags)
+	public void SetDefaultFlags(string[] cFlags, string[] cxxFlags)
 	{
 		lock (_Lock)
 		{
@@ -79,7 +79,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Sets the flags of one source; false when the file is not a source of the project.</summary>
-	public bool n4(string path, string[] flags)
+	public bool SetSourceFlags(string path, string[] flags)
 	{
 		lock (_Lock)
 		{
@@ -92,7 +92,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Adds a source to the project (null flags for the defaults).</summary>
-	public void j(string path, string[] flags)
+	public void AddSource(string path, string[] flags)
 	{
 		lock (_Lock)
 		{
@@ -106,7 +106,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Removes a source from the project and drops its parsed unit.</summary>
-	public void c2(string path)
+	public void RemoveSource(string path)
 	{
 		lock (_Lock)
 		{
@@ -127,7 +127,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Drops every parsed unit, so that each is parsed again when next needed.</summary>
-	public void e4()
+	public void Invalidate()
 	{
 		lock (_Lock)
 		{
@@ -138,11 +138,11 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Drops the parsed units and the translation units files were looked up in.</summary>
-	public void l3()
+	public void ClearCache()
 	{
 		lock (_Lock)
 		{
-			e4();
+			Invalidate();
 			_Handles.Clear();
 		}
 	}
@@ -151,16 +151,16 @@ internal partial class DirectoryMatcher
 	/// The remote directories were read again: the units are parsed again when next needed, so
 	/// that they see the files as they are now.
 	/// </summary>
-	public void w1()
+	public void OnRemoteDirectoriesUpdated()
 	{
-		e4();
+		Invalidate();
 	}
 
 	/// <summary>
 	/// A file's editor buffer was closed or saved: its text is read from the file again; unless
 	/// keepParsed is set, its unit is dropped too.
 	/// </summary>
-	public void t2(string path, bool keepParsed)
+	public void ClearOpenBuffer(string path, bool keepParsed)
 	{
 		lock (_Lock)
 		{
@@ -176,7 +176,7 @@ internal partial class DirectoryMatcher
 	/// document is parsed again when next needed; on a close the unit of a file parsed on its own
 	/// is dropped.
 	/// </summary>
-	public void q(DocumentHandle document, string path, bool changed)
+	public void ReportTuChange(DocumentHandle document, string path, bool changed)
 	{
 		lock (_Lock)
 		{
@@ -187,7 +187,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>A file of a translation unit was renamed: its handle follows it under the new path.</summary>
-	public void n(DocumentHandle document, string path)
+	public void NotifyTuRenamed(DocumentHandle document, string path)
 	{
 		lock (_Lock)
 		{
@@ -206,14 +206,14 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>The document the user works in now; its unit is parsed first.</summary>
-	public void y(DocumentHandle document)
+	public void SetActiveDocument(DocumentHandle document)
 	{
 		lock (_Lock)
 			_ActiveDocument = document;
 	}
 
 	/// <summary>True when the file of the document is in a parsed unit.</summary>
-	public bool a2(DocumentHandle document)
+	public bool IsFileInIndex(DocumentHandle document)
 	{
 		lock (_Lock)
 		{
@@ -226,7 +226,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>The translation unit a file is parsed in (looked up now when it was not yet).</summary>
-	public DocumentHandle g2(string path, DocumentHandle preferred)
+	public DocumentHandle GetTranslationUnit(string path, DocumentHandle preferred)
 	{
 		var worker = z2(path, true, true, false, preferred, true, true);
 		worker.TryGetResult(0, out var handle, out _);
@@ -237,7 +237,7 @@ internal partial class DirectoryMatcher
 	/// The directories the #include lines of the document's unit are searched in, in search
 	/// order: the -iquote, -I, -isystem and -idirafter arguments it is parsed with.
 	/// </summary>
-	public string[] o4(DocumentHandle document)
+	public string[] GetIncludeDirectories(DocumentHandle document)
 	{
 		string main = NormalizePath(document.GetFileName(true));
 		if (string.IsNullOrEmpty(main))
@@ -263,7 +263,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Where the background indexing stands: the sources not parsed yet and the ones parsed.</summary>
-	public DatabaseLogEntry.DatabaseStatus m()
+	public DatabaseLogEntry.DatabaseStatus GetDatabaseStatus()
 	{
 		lock (_Lock)
 		{
@@ -279,7 +279,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>How often remote files were read and how long it took.</summary>
-	public RemoteAccessStatistics g()
+	public RemoteAccessStatistics GetRemoteStatistics()
 	{
 		lock (_Lock)
 			return _RemoteStatistics;
@@ -289,7 +289,7 @@ internal partial class DirectoryMatcher
 	/// The contents of a file as the engine parses it: its editor buffer when one is open, else the
 	/// file. Remote files are read only through their open buffers here.
 	/// </summary>
-	public byte[] b(string path)
+	public byte[] GetFileContents(string path)
 	{
 		string file = NormalizePath(path);
 		lock (_Lock)
@@ -313,7 +313,7 @@ internal partial class DirectoryMatcher
 	/// Turns header discovery on (with the directories to search, whether to search beside the
 	/// sources and below the include directories, and the roots of downloadable packages) or off.
 	/// </summary>
-	public void m2(bool enable, string[] searchDirs, bool searchInSourceDirs, bool searchInIncludeSubdirs, string[] packageRoots)
+	public void SetHeaderDiscovery(bool enable, string[] searchDirs, bool searchInSourceDirs, bool searchInIncludeSubdirs, string[] packageRoots)
 	{
 		lock (_Lock)
 		{
@@ -326,7 +326,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Adds a directory to the ones header discovery searches.</summary>
-	public void j2(string directory, bool recursive)
+	public void AddHeaderDiscoveryDirectory(string directory, bool recursive)
 	{
 		lock (_Lock)
 		{
@@ -341,7 +341,7 @@ internal partial class DirectoryMatcher
 	/// Sets the headers (headers set) or directories that header discovery leaves out: the entries
 	/// replace the list with replace set, else they are added to it.
 	/// </summary>
-	public void v2(bool headers, string[] entries, bool replace)
+	public void UpdateIgnoredHeaders(bool headers, string[] entries, bool replace)
 	{
 		lock (_Lock)
 		{
@@ -355,7 +355,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>The names of the project's smart pointer types, allocators and deallocators.</summary>
-	public void i3(string[] smartPointers, string[] allocators, string[] deallocators)
+	public void SetSmartPointersAndAllocators(string[] smartPointers, string[] allocators, string[] deallocators)
 	{
 		lock (_Lock)
 		{
@@ -366,7 +366,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Keywords that code completion suggests besides the language's own.</summary>
-	public void o1(string[] keywords)
+	public void SetExtraKeywords(string[] keywords)
 	{
 		lock (_Lock)
 			_ExtraKeywords = keywords ?? new string[0];
@@ -382,7 +382,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>Sets the engine options, whether headers are parsed in their sources' units and whether unit lookups are logged.</summary>
-	public void e(CodeDatabaseOptions options, bool headerFileOptimization, bool diagnoseUnitLookup)
+	public void SetEngineOptions(CodeDatabaseOptions options, bool headerFileOptimization, bool diagnoseUnitLookup)
 	{
 		lock (_Lock)
 		{
@@ -393,7 +393,7 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>A header every file of the project is parsed with first (an IntelliSense-only precompiled header).</summary>
-	public void f1(string pchFile)
+	public void SetPrecompiledHeader(string pchFile)
 	{
 		lock (_Lock)
 			_IntelliSensePch = pchFile;
@@ -428,7 +428,7 @@ internal partial class DirectoryMatcher
 	/// Inserts the generated prototypes of an Arduino sketch (content) at a byte offset of its
 	/// main file, in the text the engine parses; a null file removes the ones inserted before.
 	/// </summary>
-	public void a3(string file, int byteOffset, string content)
+	public void ApplyArduinoPrototypes(string file, int byteOffset, string content)
 	{
 		lock (_Lock)
 		{

@@ -162,7 +162,7 @@ internal partial class DirectoryMatcher
 	/// Sets the project's sources and their flags (replacing the ones set before); returns how
 	/// many there are now. Units parsed with other flags are parsed again when next needed.
 	/// </summary>
-	public int f4(SourceFileList sources)
+	public int SetSources(SourceFileList sources)
 	{
 		lock (_Lock)
 		{

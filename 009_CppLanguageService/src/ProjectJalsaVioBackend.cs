@@ -518,7 +518,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         try
         {
-            database?.Execute(k => k.w1(), FeatureState.Default2);
+            database?.Execute(k => k.OnRemoteDirectoriesUpdated(), FeatureState.Default2);
         }
         catch
         {
@@ -559,7 +559,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public bool IsFileInIndex(DocumentHandle document)
     {
-        return database.ExecuteWithRetry<bool>(k => k.a2(document), FeatureState.Default2);
+        return database.ExecuteWithRetry<bool>(k => k.IsFileInIndex(document), FeatureState.Default2);
     }
 
     private bool IsSourceFile(string path)
@@ -586,7 +586,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             }
             // A packed database with zero o2 is treated as a failed load, and a regular database
             // is built instead.
-            if (packedDatabaseUrl != null && db.o2() == 0)
+            if (packedDatabaseUrl != null && db.GetFileCount() == 0)
             {
                 languageService.LogManager.WriteAt(EngineLogger.EntryType.Warning, EngineLogger.Component.CodeDatabase, "Failed to load pre-packed code database from " + packedDatabaseUrl + ". Will create a regular code database instead.", DateTime.Now);
                 packedDatabaseUrl = null;
@@ -605,7 +605,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             using (ProjectBackendLog.BeginOperation("Reporting pre-built source configuration block to Clang engine...", Array.Empty<object>()))
             {
-                db.f4(new DirectoryMatcher.c1()
+                db.SetSources(new DirectoryMatcher.c1()
                 {
                     a = rawDataBlock.ArgumentTable,
                     b = rawDataBlock.StringTable,
@@ -653,7 +653,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         sources.Add(source.Key, source.Value);
                     }
                 }
-                var submitted = db.f4(sources.Build());
+                var submitted = db.SetSources(sources.Build());
                 ProjectBackendLog.Info2("Code model submitted to Clang engine: " + submitted.ToString());
             }
         }
@@ -673,12 +673,12 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 searchDirs.AddRange(discovery.ExtraSearchDirs);
             }
-            db.m2(true, searchDirs.ToArray(), discovery.SearchInSourceDirs, discovery.SearchInIncludeSubdirs, downloadablePackageRoots);
-            db.v2(true, discovery.IgnoredHeaders, false);
-            db.v2(false, discovery.IgnoredDirs, false);
+            db.SetHeaderDiscovery(true, searchDirs.ToArray(), discovery.SearchInSourceDirs, discovery.SearchInIncludeSubdirs, downloadablePackageRoots);
+            db.UpdateIgnoredHeaders(true, discovery.IgnoredHeaders, false);
+            db.UpdateIgnoredHeaders(false, discovery.IgnoredDirs, false);
         }
         var tuning = CppEngine.ClangEngineTuningInfo.Load(ServiceHost.GetUserDataFolder());
-        db.i3(tuning.SmartPointers, tuning.Allocators, tuning.Deallocators);
+        db.SetSmartPointersAndAllocators(tuning.SmartPointers, tuning.Allocators, tuning.Deallocators);
         // Without a remote cache a4 runs now. Otherwise it is handed to the cache as a callback.
         if (remoteCache == null)
         {
@@ -689,7 +689,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             remoteCache.RunWhenLoaded(new ThreadStart(db.a4));
         }
         // Extra keywords come from a semicolon-separated setting with empty entries removed.
-        db.o1((languageService.Settings.CodeCompletion.ExtraSuggestedCPPKeywords ?? "").Split(new char[] { ';' }).ArrayWhere<string>(s => !string.IsNullOrEmpty(s)));
+        db.SetExtraKeywords((languageService.Settings.CodeCompletion.ExtraSuggestedCPPKeywords ?? "").Split(new char[] { ';' }).ArrayWhere<string>(s => !string.IsNullOrEmpty(s)));
         return db;
     }
 
@@ -787,7 +787,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             languageService.CodeDBFactory.Execute(k => k.f1(), FeatureState.Default2);
             if (disableDiscovery)
             {
-                database.Execute(k => k.m2(false, null, false, false, null), FeatureState.Default2);
+                database.Execute(k => k.SetHeaderDiscovery(false, null, false, false, null), FeatureState.Default2);
             }
         }
         catch (Exception ex)
@@ -802,7 +802,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             database.ExecuteWithRetry<int>(k =>
             {
-                k.v2(headers, entries, replace);
+                k.UpdateIgnoredHeaders(headers, entries, replace);
                 return 0;
             }, FeatureState.Default2);
         }
@@ -818,7 +818,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             database.ExecuteWithRetry<int>(k =>
             {
-                k.j2(directory, recursive);
+                k.AddHeaderDiscoveryDirectory(directory, recursive);
                 return 0;
             }, FeatureState.Default2);
         }
@@ -834,7 +834,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             database.ExecuteWithRetry<int>(k =>
             {
-                k.q(document, path, true);
+                k.ReportTuChange(document, path, true);
                 return 0;
             }, FeatureState.Default2);
         }
@@ -887,7 +887,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         options.SetSwitch(DatabaseSwitches.bReportVariableSizes, settings.ShowVariableSizes);
         options.SetSwitch(DatabaseSwitches.bQuietParseMode, suppressClangMacros);
         options.SetSwitch(DatabaseSwitches.bEvaluateConstantExpressions, languageService.Settings.Other.ShowEvaluatedConstantValues);
-        db.e(options, languageService.Settings.Indexing.Other.EnableHeaderFileOptimization, languageService.Settings.Other.DiagnoseTULookup);
+        db.SetEngineOptions(options, languageService.Settings.Indexing.Other.EnableHeaderFileOptimization, languageService.Settings.Other.DiagnoseTULookup);
         // A missing IntelliSense-only PCH is logged, and the rest of the settings stay applied.
         if (!settings.IntelliSenseOnlyPCH.IsNullOrEmpty())
         {
@@ -897,7 +897,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 languageService.LogEvent("IntelliSense-only PCH file (" + pchFile + ") does not exist", EngineLogger.EntryType.Error);
                 return;
             }
-            db.f1(pchFile);
+            db.SetPrecompiledHeader(pchFile);
         }
     }
 
@@ -911,7 +911,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             newCxxFlags = flagsCache.FilterChunk(newCxxFlags, false, null);
             cFlags = newCFlags;
             cxxFlags = newCxxFlags;
-            k.v3(newCFlags?.Flags, newCxxFlags?.Flags);
+            k.SetDefaultFlags(newCFlags?.Flags, newCxxFlags?.Flags);
             return 0;
         }, FeatureState.Default2);
         Invalidate();
@@ -919,7 +919,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public void Invalidate()
     {
-        database?.Execute(k => k.e4(), FeatureState.Default2);
+        database?.Execute(k => k.Invalidate(), FeatureState.Default2);
         languageService.BeginInvoke(new ThreadStart(ReparseOpenFiles));
     }
 
@@ -964,7 +964,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                         fileFlags = flagsCache.FilterFlags(fileFlags, isCFile, null);
                         // Per-file flags keep the filtered value, which later lookups reuse.
                         perFileFlags[path] = fileFlags;
-                        if (!k.n4(path, fileFlags?.AllFlags))
+                        if (!k.SetSourceFlags(path, fileFlags?.AllFlags))
                         {
                             ProjectBackendLog.LogWarning("Cannot update arguments for {0}: file not in project", new object[]
                             {
@@ -1003,7 +1003,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 database.ExecuteWithRetry<int>(k =>
                 {
-                    k.j(path, null);
+                    k.AddSource(path, null);
                     return 0;
                 }, FeatureState.Default2);
             }
@@ -1020,7 +1020,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             database.ExecuteWithRetry<int>(k =>
             {
-                k.c2(path);
+                k.RemoveSource(path);
                 return 0;
             }, FeatureState.Default2);
         }
@@ -1098,11 +1098,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 if (enabled && IsSourceFile(path))
                 {
-                    k.j(path, null);
+                    k.AddSource(path, null);
                 }
                 else
                 {
-                    k.c2(path);
+                    k.RemoveSource(path);
                 }
                 return 0;
             }, FeatureState.Default2);
@@ -1633,7 +1633,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
         database?.ExecuteWithRetry<int>(k =>
         {
-            k.t2(path, keepParsed);
+            k.ClearOpenBuffer(path, keepParsed);
             // Prototypes are reapplied after t2 so they match the buffer state the engine now
             // holds.
             ApplyArduinoPrototypes(k);
@@ -1648,12 +1648,12 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             var point = arduinoInjectionPoint;
             if (point != null)
             {
-                db.a3(point.FilePath, point.ByteOffset, point.Content);
+                db.ApplyArduinoPrototypes(point.FilePath, point.ByteOffset, point.Content);
             }
             else
             {
                 // A null path with offset -1 tells the engine to remove injected prototypes.
-                db.a3(null, -1, null);
+                db.ApplyArduinoPrototypes(null, -1, null);
             }
         }
     }
@@ -1768,12 +1768,12 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     internal string[] GetSuggestedNames(DocumentHandle document)
     {
-        return database.ExecuteWithRetry<string[]>(k => k.o4(document), FeatureState.Default2);
+        return database.ExecuteWithRetry<string[]>(k => k.GetIncludeDirectories(document), FeatureState.Default2);
     }
 
     public DocumentHandle GetTranslationUnitByPath(string path)
     {
-        return database.ExecuteWithRetry<DocumentHandle>(k => k.g2(path, default(DocumentHandle)), FeatureState.Default2);
+        return database.ExecuteWithRetry<DocumentHandle>(k => k.GetTranslationUnit(path, default(DocumentHandle)), FeatureState.Default2);
     }
 
     internal void HandleSourceFileClosed(DocumentHandle document, SourceFileSession session)
@@ -1794,7 +1794,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             ClearOpenBuffer(session, false);
             database.ExecuteWithRetry<int>(k =>
             {
-                k.q(document, path, false);
+                k.ReportTuChange(document, path, false);
                 return 0;
             }, FeatureState.Default2);
         }
@@ -1812,7 +1812,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
         database.ExecuteWithRetry<int>(k =>
         {
-            k.n(document, path);
+            k.NotifyTuRenamed(document, path);
             return 0;
         }, FeatureState.Default2);
     }
@@ -1827,7 +1827,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             RefreshOpenBuffers();
             database.ExecuteWithRetry<int>(k =>
             {
-                k.y(document);
+                k.SetActiveDocument(document);
                 return 0;
             }, FeatureState.Default2);
         }
@@ -1892,7 +1892,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public void ClearCache()
     {
-        database?.Execute(k => k.l3(), FeatureState.Default2);
+        database?.Execute(k => k.ClearCache(), FeatureState.Default2);
     }
 
     public static bool IsUrl(string path)
@@ -1967,7 +1967,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
                 }
                 return owner.GetSourceText(path);
             }
-            byte[] data = database.ExecuteWithRetry<byte[]>(k => k.b(path), FeatureState.Default2);
+            byte[] data = database.ExecuteWithRetry<byte[]>(k => k.GetFileContents(path), FeatureState.Default2);
             return new SourceText(data);
         }
         return new SourceText(File.ReadAllBytes(path));
@@ -2335,7 +2335,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     /// <summary>
     /// Only cached data is used here, so reading the summary does not wait on engine work.
     /// </summary>
-    public DatabaseLogEntry.DatabaseStatus CodeModelSummary => database?.ExecuteWithRetry<DatabaseLogEntry.DatabaseStatus>(k => k.m(), FeatureState.CachedOnly);
+    public DatabaseLogEntry.DatabaseStatus CodeModelSummary => database?.ExecuteWithRetry<DatabaseLogEntry.DatabaseStatus>(k => k.GetDatabaseStatus(), FeatureState.CachedOnly);
     public bool IsOpenInProject => languageService.ProjectManager.GetProjectWrapper(projectFile, false) != null;
     public string[] IncludePaths => cxxFlags?.Flags;
     public bool SupportsLightweightAnalysis => settings.SupportLightweightReferenceAnalysis;
@@ -2522,7 +2522,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             get
             {
-                RemoteAccessStatistics stats = _Backend.database.ExecuteWithRetry<RemoteAccessStatistics>(db => db.g(), FeatureState.Default2);
+                RemoteAccessStatistics stats = _Backend.database.ExecuteWithRetry<RemoteAccessStatistics>(db => db.GetRemoteStatistics(), FeatureState.Default2);
                 return ((_Backend.RemoteFileSystem as IRemoteFSServerStatisticsProvider)?.Metrics).EnsureNotNull().Concat(new RemoteFSServerStatisticalMetric[]
                 {
                     new RemoteFSServerStatisticalMetric("Total cache updates", RemoteFSServerStatisticalMetric.FormatCountAndTime(_Backend.remoteFileCache.GetUpdateCount(), _Backend.remoteFileCache.GetLastRefreshTime())),

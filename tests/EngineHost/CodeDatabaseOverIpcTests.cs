@@ -64,7 +64,7 @@ namespace Core.Tests.EngineHost
 				Assert.Equal(0, db.q1());
 				var sources = new SourceFileList.Builder();
 				sources.Add(Source, null);
-				Assert.Equal(1, db.f4(sources.Build()));
+				Assert.Equal(1, db.SetSources(sources.Build()));
 				db.a4();
 				return db;
 			}, FeatureState.Default2), true);
