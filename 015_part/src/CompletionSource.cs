@@ -30,7 +30,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
                 handles = new IImageHandle[list.ImageCount];
                 var imageLibrary = ImageLibrary.Default;
                 for (int i = 0; i < handles.Length; i++)
-                    handles[i] = imageLibrary.AddCustomImage((ImageSource)list.GetImage(i), false);
+                    handles[i] = imageLibrary.AddCustomImage(list.GetImage(i), false);
             }
         }
 
@@ -363,7 +363,7 @@ internal partial class CompletionSource : IAsyncCompletionSource, IAsyncCompleti
         }
         public static CompletionSession GetFromSession(IAsyncCompletionSession session)
         {
-            ((IPropertyOwner)session).Properties.TryGetProperty(typeof(CompletionSession), out CompletionSession result);
+            session.Properties.TryGetProperty(typeof(CompletionSession), out CompletionSession result);
             return result;
         }
 
