@@ -205,7 +205,7 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
             // The request is stored before the build starts so a consumer can pick it up during
             // the update. If the start fails it is cleared again so it does not linger.
             j1 = h;
-            Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(n.StartUpdateProjectConfigurations(1, new IVsHierarchy[] { ((IVsHierarchy)this) }, (uint)o, 0));
+            Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(n.StartUpdateProjectConfigurations(1, new IVsHierarchy[] { this }, (uint)o, 0));
         }
         catch
         {
@@ -217,7 +217,7 @@ internal partial class ProjectHierarchy : qy2, IVsProject2, IVsProject, IVsGetCf
     {
         var l = base.h2.v(q1.f_2());
         IVsSolution n = (IVsSolution)e3.GetService(typeof(SVsSolution));
-        n.SaveSolutionElement(0, (IVsHierarchy)this, l);
+        n.SaveSolutionElement(0, this, l);
     }
     private static bool IsRemotePath(string u) => u?.Contains("://") ?? false;
     public bool AddBuildTask(p52 u, VSTASKPRIORITY v)
