@@ -36,7 +36,7 @@ public class DocumentTracker : IDisposable, IVsRunningDocTableEvents
         this._table = this._serviceProvider.GetService(typeof (SVsRunningDocumentTable)) as IVsRunningDocumentTable;
         if (this._table == null)
             throw new NullReferenceException("Failed to get the running document table");
-        this._table.AdviseRunningDocTableEvents((IVsRunningDocTableEvents) this, out this._tableCookie);
+        this._table.AdviseRunningDocTableEvents(this, out this._tableCookie);
         this._uiShellOpenDocument = this._serviceProvider.GetService(typeof (SVsUIShellOpenDocument)) as IVsUIShellOpenDocument;
     }
 
