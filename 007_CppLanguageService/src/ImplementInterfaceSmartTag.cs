@@ -265,7 +265,7 @@ class ImplementInterfaceSmartTag : ActiveSmartTag, ISmartTagHost, IUniversalSmar
 				TextBufferHelpers.InsertLinesIntoFile(mySession.Host, fileName2, -1, lDnotInline.ToArray(), 0);
 			}
 
-			mySession.SmartTagManager.RemoveDynamicTag((IUniversalSmartTag)this);
+			mySession.SmartTagManager.RemoveDynamicTag(this);
 		}
 		catch (Exception EE)
 		{
