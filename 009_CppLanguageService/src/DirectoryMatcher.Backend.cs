@@ -228,7 +228,7 @@ internal partial class DirectoryMatcher
 	/// <summary>The translation unit a file is parsed in (looked up now when it was not yet).</summary>
 	public DocumentHandle GetTranslationUnit(string path, DocumentHandle preferred)
 	{
-		var worker = z2(path, true, true, false, preferred, true, true);
+		var worker = FindTranslationUnit(path, true, true, false, preferred, true, true);
 		worker.TryGetResult(0, out var handle, out _);
 		return handle;
 	}

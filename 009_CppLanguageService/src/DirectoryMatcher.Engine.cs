@@ -152,7 +152,7 @@ internal partial class DirectoryMatcher
 	/// <summary>
 	/// The state of the database: 0 when it can be used, 1 once it has been disposed.
 	/// </summary>
-	public int q1()
+	public int GetState()
 	{
 		lock (_Lock)
 			return _Disposed || _ClangIndex == IntPtr.Zero ? 1 : 0;
@@ -187,7 +187,7 @@ internal partial class DirectoryMatcher
 	/// Starts indexing the project's sources in the background, so that later searches find the
 	/// units parsed.
 	/// </summary>
-	public void a4()
+	public void StartIndexing()
 	{
 		lock (_Lock)
 		{
@@ -213,7 +213,7 @@ internal partial class DirectoryMatcher
 	/// <summary>
 	/// Replaces the text the engine parses a file with by the text of its editor buffer.
 	/// </summary>
-	public void y1(string path, string text)
+	public void SetBufferText(string path, string text)
 	{
 		lock (_Lock)
 		{
@@ -230,7 +230,7 @@ internal partial class DirectoryMatcher
 	/// source of the project that includes it, else (when create is set) the header on its own.
 	/// With wait set the call returns once the lookup is done.
 	/// </summary>
-	public LookupWorker z2(string path, bool searchSources, bool foreground, bool refresh, DocumentHandle preferred, bool wait, bool create)
+	public LookupWorker FindTranslationUnit(string path, bool searchSources, bool foreground, bool refresh, DocumentHandle preferred, bool wait, bool create)
 	{
 		var worker = new LookupWorker(w => FindUnit(w, path, searchSources, refresh, preferred, create));
 		if (wait)
@@ -242,7 +242,7 @@ internal partial class DirectoryMatcher
 	/// The handle of the translation unit a file was last looked up in; an invalid handle when it
 	/// was not looked up yet.
 	/// </summary>
-	public DocumentHandle k3(string path)
+	public DocumentHandle GetLastTranslationUnit(string path)
 	{
 		lock (_Lock)
 		{
@@ -313,7 +313,7 @@ internal partial class DirectoryMatcher
 	/// Parses a file (in the unit of the document when it has one) and returns its parse results,
 	/// which stay valid while the caller holds them.
 	/// </summary>
-	public ParsedTranslationUnit l1(DocumentHandle document, string path, bool reparse, ParseFlags flags)
+	public ParsedTranslationUnit Parse(DocumentHandle document, string path, bool reparse, ParseFlags flags)
 	{
 		string file = NormalizePath(path ?? document.FilePath);
 		string main = document.IsValid() ? NormalizePath(document.GetFileName(true)) : file;
@@ -325,7 +325,7 @@ internal partial class DirectoryMatcher
 	/// The code completion suggestions at a 0-based line and column of a file. immediateText, when
 	/// set, is the text of the file to complete in instead of its buffer. flags are CompletionFlags values.
 	/// </summary>
-	public CompletionSuggestions m4(DocumentHandle document, string path, int line, int column, int flags, string immediateText)
+	public CompletionSuggestions GetCompletions(DocumentHandle document, string path, int line, int column, int flags, string immediateText)
 	{
 		var options = (CompletionFlags)flags;
 		string file = NormalizePath(path);
@@ -417,7 +417,7 @@ internal partial class DirectoryMatcher
 	/// The entity at an offset of a parsed file: the declaration a reference or call there refers
 	/// to, or the declaration itself. Null when the offset names nothing.
 	/// </summary>
-	public SymbolLookup[] q2(DocumentHandle document, string path, int offset, string macroName, int mode, ParsedTranslationUnit engine, int bufferOffset)
+	public SymbolLookup[] LookupEntity(DocumentHandle document, string path, int offset, string macroName, int mode, ParsedTranslationUnit engine, int bufferOffset)
 	{
 		ParsedUnit unit = engine != null ? engine.Unit : null;
 		if (unit != null)
@@ -480,7 +480,7 @@ internal partial class DirectoryMatcher
 	/// The places of an entity by its id: the ones the mode asks for (ExpressionMode values), with
 	/// the other overloads of a function when includeOverloads is set.
 	/// </summary>
-	public SymbolDefinitions j3(DocumentHandle document, string path, SymbolLookup symbol, bool reparse, int mode, bool includeOverloads)
+	public SymbolDefinitions FindDefinitions(DocumentHandle document, string path, SymbolLookup symbol, bool reparse, int mode, bool includeOverloads)
 	{
 		return CollectOccurrences(symbol, includeOverloads, (ExpressionMode)mode);
 	}
@@ -546,7 +546,7 @@ internal partial class DirectoryMatcher
 	/// Starts a search of the project for each group: the entity (by its id) and the relation to
 	/// follow from it. The search runs in the background; d3 reports its progress and results.
 	/// </summary>
-	public d3 x1(SearchFlags flags, k4[] groups, OperationTitle operation)
+	public d3 StartSearch(SearchFlags flags, k4[] groups, OperationTitle operation)
 	{
 		CheckNotDisposed();
 		return new d3(this, groups ?? new k4[0], flags);

@@ -48,7 +48,7 @@ internal partial class DirectoryMatcher
 	/// <summary>The semantic data block (a serialized DebugData) of a file as it is parsed now.</summary>
 	public byte[] p2(DocumentHandle document, string path, ParseFlags flags, bool extended)
 	{
-		using (var parse = l1(document, path, false, flags))
+		using (var parse = Parse(document, path, false, flags))
 			return parse.ExportResults().DebugBlock;
 	}
 
@@ -355,7 +355,7 @@ internal partial class DirectoryMatcher
 		var item = completions?.Items?.FirstOrDefault(i => i.Name == itemName) ?? default(CompletionSuggestions.Item);
 		var result = new SnippetExpansionRef { Declaration = item.Text ?? itemName, Comments = string.IsNullOrEmpty(item.Comment) ? new string[0] : item.Comment.Replace("\r\n", "\n").Split('\n') };
 		string file = NormalizePath(path);
-		var handle = k3(file);
+		var handle = GetLastTranslationUnit(file);
 		var unit = UnitOf(handle, file);
 		try
 		{

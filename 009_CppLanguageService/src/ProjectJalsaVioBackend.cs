@@ -578,7 +578,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         for (int attempt = 0; attempt < 5; attempt++)
         {
             db = factory.i(packedDatabaseUrl ?? databaseDirectory, cFlags?.Flags, cxxFlags?.Flags, remoteCache?.GetEngineObject(), Path.GetFileNameWithoutExtension(projectFile), languageService.RouteDatabaseLogEvents, languageExtension is DomainSpecificLanguageExtension.Arduino);
-            if (db.q1() != 0)
+            if (db.GetState() != 0)
             {
                 ((IDisposable)db).Dispose();
                 Thread.Sleep(100);
@@ -682,11 +682,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         // Without a remote cache a4 runs now. Otherwise it is handed to the cache as a callback.
         if (remoteCache == null)
         {
-            db.a4();
+            db.StartIndexing();
         }
         else
         {
-            remoteCache.RunWhenLoaded(new ThreadStart(db.a4));
+            remoteCache.RunWhenLoaded(new ThreadStart(db.StartIndexing));
         }
         // Extra keywords come from a semicolon-separated setting with empty entries removed.
         db.SetExtraKeywords((languageService.Settings.CodeCompletion.ExtraSuggestedCPPKeywords ?? "").Split(new char[] { ';' }).ArrayWhere<string>(s => !string.IsNullOrEmpty(s)));
@@ -1111,7 +1111,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public LookupWorker OpenTranslationUnit(string path, bool background, DocumentHandle document, bool wait = true, bool create = true)
     {
-        return database.ExecuteWithRetry<LookupWorker>(k => k.z2(path, true, !background, false, document, wait, create), FeatureState.Default2);
+        return database.ExecuteWithRetry<LookupWorker>(k => k.FindTranslationUnit(path, true, !background, false, document, wait, create), FeatureState.Default2);
     }
 
     public ISourceFileHandler CreateTuHandle(string path, bool background)
@@ -1151,7 +1151,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         bool wasCreated = false;
         var worker = database.ExecuteWithRetry<LookupWorker>(k =>
         {
-            var lookup = k.z2(path, true, !background, false, document, true, true);
+            var lookup = k.FindTranslationUnit(path, true, !background, false, document, true, true);
             // Waits up to 100 for the lookup. If no valid handle arrives and the worker is still
             // busy, a progress form is shown and the wait is repeated.
             lookup.TryGetResult(100, out handle, out wasCreated);
@@ -1168,7 +1168,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public DocumentHandle GetTranslationUnit(string path)
     {
-        return database.ExecuteWithRetry<DocumentHandle>(k => k.k3(path), FeatureState.Default2);
+        return database.ExecuteWithRetry<DocumentHandle>(k => k.GetLastTranslationUnit(path), FeatureState.Default2);
     }
 
     public class ResolvedSymbol
@@ -1235,7 +1235,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
             }
         }
-        list = database.ExecuteWithRetry<CompletionSuggestions>(k => k.m4(document, path, line, column, (int)flags, immediateText), FeatureState.Default2);
+        list = database.ExecuteWithRetry<CompletionSuggestions>(k => k.GetCompletions(document, path, line, column, (int)flags, immediateText), FeatureState.Default2);
         if (list == null)
         {
             return null;
@@ -1362,7 +1362,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             // The open buffer's offset is preferred. The engine offset is used when the file
             // cannot be loaded.
             int bufferOffset = GetSourceText(path)?.CoordinatesToByteOffset(coordinates) ?? offset;
-            SymbolLookup[] symbols = k.q2(document, path, offset, macroName, (int)mode, engine.GetEngine(), bufferOffset);
+            SymbolLookup[] symbols = k.LookupEntity(document, path, offset, macroName, (int)mode, engine.GetEngine(), bufferOffset);
             if (symbols == null || symbols.Length < 1)
             {
                 return null;
@@ -1385,7 +1385,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         return database.ExecuteWithRetry<ResolvedSymbol>(k =>
         {
-            var details = k.j3(document, null, symbol, false, (int)mode, flag);
+            var details = k.FindDefinitions(document, null, symbol, false, (int)mode, flag);
             var overloads = details?.Occurrences;
             if (overloads == null || overloads.Length < 1)
             {
@@ -1727,7 +1727,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             {
                 foreach (var updated in updatedTexts)
                 {
-                    k.y1(updated.Key, updated.Value);
+                    k.SetBufferText(updated.Key, updated.Value);
                 }
                 ApplyArduinoPrototypes(k);
                 return 0;
@@ -1848,7 +1848,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         ParsedTranslationUnit parsed = null;
         try
         {
-            parsed = database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(document, path, true, flags), FeatureState.Default2);
+            parsed = database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.Parse(document, path, true, flags), FeatureState.Default2);
             if (parsed == null)
             {
                 return null;
@@ -2263,7 +2263,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
         else
         {
-            return database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.x1(flags, groups.Select(g => new DirectoryMatcher.k4()
+            return database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.StartSearch(flags, groups.Select(g => new DirectoryMatcher.k4()
             {
                 b = g.ProjectId,
                 a = g.Kind

@@ -61,11 +61,11 @@ namespace Core.Tests.EngineHost
 			Database = new RemoteObjectHolder<DirectoryMatcher>(Factory.executionManager, () => Factory.ExecuteWithRetry<DirectoryMatcher>(factory =>
 			{
 				var db = factory.i(Path.Combine(Dir, "db"), new[] { "-std=c11" }, new[] { "-std=c++11", "-I" + Dir }, null, "calc", false, false);
-				Assert.Equal(0, db.q1());
+				Assert.Equal(0, db.GetState());
 				var sources = new SourceFileList.Builder();
 				sources.Add(Source, null);
 				Assert.Equal(1, db.SetSources(sources.Build()));
-				db.a4();
+				db.StartIndexing();
 				return db;
 			}, FeatureState.Default2), true);
 		}
@@ -73,7 +73,7 @@ namespace Core.Tests.EngineHost
 		/// <summary>The translation unit a file is parsed in, looked up as the language service opens a file.</summary>
 		internal DocumentHandle OpenFile(string path)
 		{
-			var worker = Database.ExecuteWithRetry<LookupWorker>(k => k.z2(path, true, true, false, default(DocumentHandle), true, true), FeatureState.Default2);
+			var worker = Database.ExecuteWithRetry<LookupWorker>(k => k.FindTranslationUnit(path, true, true, false, default(DocumentHandle), true, true), FeatureState.Default2);
 			Assert.True(worker.TryGetResult(60000, out DocumentHandle handle, out _));
 			Assert.True(handle.IsValid());
 			return handle;
@@ -134,7 +134,7 @@ namespace Core.Tests.EngineHost
 		{
 			var handle = _Project.OpenFile(_Project.Header);
 			Assert.Equal(_Project.Source, handle.SourceFile);
-			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(handle, _Project.Header, true, ParseFlags.All), FeatureState.Default2);
+			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.Parse(handle, _Project.Header, true, ParseFlags.All), FeatureState.Default2);
 			var results = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit.ParseResults>(k => parsed.ExportResults(), FeatureState.Default2);
 			parsed.Dispose();
 
@@ -153,7 +153,7 @@ namespace Core.Tests.EngineHost
 			var handle = _Project.OpenFile(_Project.Source);
 			// Line 5 (0-based) is "\treturn c.Add(2, 3);": complete right after "c.".
 			CompletionFlags flags = CompletionFlags.IncludeMacros | CompletionFlags.IncludeCodePatterns | CompletionFlags.IncludeBriefComments | CompletionFlags.IncludeGlobals;
-			var list = _Project.Database.ExecuteWithRetry<CompletionSuggestions>(k => k.m4(handle, _Project.Source, 5, "\treturn c.".Length, (int)flags, null), FeatureState.Default2);
+			var list = _Project.Database.ExecuteWithRetry<CompletionSuggestions>(k => k.GetCompletions(handle, _Project.Source, 5, "\treturn c.".Length, (int)flags, null), FeatureState.Default2);
 
 			Assert.Contains(list.Items, i => i.Name == "Add" && i.Text == "int Add(int a, int b)");
 			Assert.Contains(list.Items, i => i.Name == "Twice" && i.ResultType == "int");
@@ -164,7 +164,7 @@ namespace Core.Tests.EngineHost
 		public void FunctionTableGivesTheParameterNamesOfEachFunction()
 		{
 			var handle = _Project.OpenFile(_Project.Header);
-			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(handle, _Project.Header, false, ParseFlags.All), FeatureState.Default2);
+			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.Parse(handle, _Project.Header, false, ParseFlags.All), FeatureState.Default2);
 			var results = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit.ParseResults>(k => parsed.ExportResults(), FeatureState.Default2);
 			parsed.Dispose();
 
@@ -181,7 +181,7 @@ namespace Core.Tests.EngineHost
 			var handle = _Project.OpenFile(_Project.Source);
 			string text = EngineHostProject.SourceText + "Calculator Make()\n{\n\treturn Calculator(2, 3.5);\n}\n";
 			int end = EngineHostProject.OffsetOf(text, "3.5)") + "3.5)".Length;
-			_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, text); return 0; }, FeatureState.Default2);
+			_Project.Database.ExecuteWithRetry<int>(k => { k.SetBufferText(_Project.Source, text); return 0; }, FeatureState.Default2);
 			try
 			{
 				// As ProjectJalsaVioBackend.GetFunctionStubSource reads it for the constructor wizard.
@@ -194,7 +194,7 @@ namespace Core.Tests.EngineHost
 			}
 			finally
 			{
-				_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, null); return 0; }, FeatureState.Default2);
+				_Project.Database.ExecuteWithRetry<int>(k => { k.SetBufferText(_Project.Source, null); return 0; }, FeatureState.Default2);
 			}
 		}
 
@@ -206,7 +206,7 @@ namespace Core.Tests.EngineHost
 			int name = EngineHostProject.OffsetOf(text, "Missing(");
 			int end = EngineHostProject.OffsetOf(text, "3.5)") + "3.5".Length;
 			int statement = EngineHostProject.OffsetOf(text, "int r");
-			_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, text); return 0; }, FeatureState.Default2);
+			_Project.Database.ExecuteWithRetry<int>(k => { k.SetBufferText(_Project.Source, text); return 0; }, FeatureState.Default2);
 			try
 			{
 				// As ProjectJalsaVioBackend.GetFunctionStubInfo reads it for the create-from-use fix.
@@ -218,7 +218,7 @@ namespace Core.Tests.EngineHost
 			}
 			finally
 			{
-				_Project.Database.ExecuteWithRetry<int>(k => { k.y1(_Project.Source, null); return 0; }, FeatureState.Default2);
+				_Project.Database.ExecuteWithRetry<int>(k => { k.SetBufferText(_Project.Source, null); return 0; }, FeatureState.Default2);
 			}
 		}
 
@@ -251,12 +251,12 @@ namespace Core.Tests.EngineHost
 		public void DefinitionOfACallIsTheMethodInTheHeader()
 		{
 			var handle = _Project.OpenFile(_Project.Source);
-			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(handle, _Project.Source, true, ParseFlags.All), FeatureState.Default2);
+			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.Parse(handle, _Project.Source, true, ParseFlags.All), FeatureState.Default2);
 			try
 			{
 				int call = EngineHostProject.OffsetOf(EngineHostProject.SourceText, "Add(2, 3)");
 				// As ProjectJalsaVioBackend.ResolveSymbols asks for it on go-to-definition.
-				var symbols = _Project.Database.ExecuteWithRetry<SymbolLookup[]>(k => k.q2(handle, _Project.Source, call, null, (int)CodeCompletionMode.Navigation, parsed, call), FeatureState.Default2);
+				var symbols = _Project.Database.ExecuteWithRetry<SymbolLookup[]>(k => k.LookupEntity(handle, _Project.Source, call, null, (int)CodeCompletionMode.Navigation, parsed, call), FeatureState.Default2);
 				var symbol = Assert.Single(symbols);
 				Assert.Equal("Calculator::Add(int, int)", symbol.DescribeSymbol());
 
@@ -277,11 +277,11 @@ namespace Core.Tests.EngineHost
 		{
 			var handle = _Project.OpenFile(_Project.Source);
 			int call = EngineHostProject.OffsetOf(EngineHostProject.SourceText, "Add(2, 3)");
-			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.l1(handle, _Project.Source, false, ParseFlags.All), FeatureState.Default2);
+			var parsed = _Project.Database.ExecuteWithRetry<ParsedTranslationUnit>(k => k.Parse(handle, _Project.Source, false, ParseFlags.All), FeatureState.Default2);
 			SymbolLookup symbol;
 			try
 			{
-				symbol = _Project.Database.ExecuteWithRetry<SymbolLookup[]>(k => k.q2(handle, _Project.Source, call, null, (int)CodeCompletionMode.References, parsed, call), FeatureState.Default2)[0];
+				symbol = _Project.Database.ExecuteWithRetry<SymbolLookup[]>(k => k.LookupEntity(handle, _Project.Source, call, null, (int)CodeCompletionMode.References, parsed, call), FeatureState.Default2)[0];
 			}
 			finally
 			{
@@ -289,7 +289,7 @@ namespace Core.Tests.EngineHost
 			}
 
 			// As GlobalSymbolSearch runs a references search of the project: start, poll, read.
-			var search = _Project.Database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.x1(SearchFlags.None,
+			var search = _Project.Database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.StartSearch(SearchFlags.None,
 				new[] { new DirectoryMatcher.k4 { a = CodeMapRelationKind.References, b = symbol.ToLocationKey() } },
 				new OperationTitle(LogCategory.Console, "Find all references")), FeatureState.Default2);
 			for (int i = 0; i < 600 && !search.e(100); i++)
