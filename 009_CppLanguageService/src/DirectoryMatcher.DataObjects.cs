@@ -15,7 +15,7 @@ internal partial class DirectoryMatcher
 	/// definition place and members (the entities it holds, one level down). Names that name no
 	/// entity of the file are left out. Serialized in the format that ObjectDeserializer reads.
 	/// </summary>
-	public byte[] h2(DocumentHandle document, string path, string[] names)
+	public byte[] GetDataObjects(DocumentHandle document, string path, string[] names)
 	{
 		var unit = UnitOf(document, path);
 		try

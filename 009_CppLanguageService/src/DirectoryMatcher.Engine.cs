@@ -1052,7 +1052,7 @@ internal partial class DirectoryMatcher
 			});
 		}
 
-		/// <summary>Starts a search of the relations among the given entities (see DirectoryMatcher.k1).</summary>
+		/// <summary>Starts a search of the relations among the given entities (see DirectoryMatcher.StartRelationSearch).</summary>
 		internal d3(DirectoryMatcher database, NodeDescriptor[] nodes, SearchFlags flags)
 		{
 			Start("C++ engine relation search", () =>

@@ -20,7 +20,7 @@ internal partial class DirectoryMatcher
 	/// For each name, whether it is a macro defined where the file is parsed: by a #define the
 	/// parse indexed, or by a -D flag of the unit. Returned serialized (ObjectSerializer).
 	/// </summary>
-	public byte[] w(DocumentHandle document, string path, string[] names)
+	public byte[] CheckMacros(DocumentHandle document, string path, string[] names)
 	{
 		var unit = UnitOf(document, path);
 		try
@@ -46,14 +46,14 @@ internal partial class DirectoryMatcher
 	}
 
 	/// <summary>The semantic data block (a serialized DebugData) of a file as it is parsed now.</summary>
-	public byte[] p2(DocumentHandle document, string path, ParseFlags flags, bool extended)
+	public byte[] GetDebugBlock(DocumentHandle document, string path, ParseFlags flags, bool extended)
 	{
 		using (var parse = Parse(document, path, false, flags))
 			return parse.ExportResults().DebugBlock;
 	}
 
 	/// <summary>The entity at a byte offset of a file (its id, kind and declaration); an empty lookup when the offset names nothing.</summary>
-	public SymbolLookup h4(DocumentHandle document, string path, uint offset, bool flag)
+	public SymbolLookup GetSymbolAt(DocumentHandle document, string path, uint offset, bool flag)
 	{
 		var unit = UnitOf(document, path);
 		try
@@ -72,7 +72,7 @@ internal partial class DirectoryMatcher
 	/// with the argument the caret is in. i and b give the 1-based line and the column of the
 	/// list's '(', f and h those of the start of the current argument.
 	/// </summary>
-	public ArgumentHintResult d4(DocumentHandle document, string path, int line, int column, bool resolveTemplateTypes, bool qualifyTypedefs, string immediateText)
+	public ArgumentHintResult GetArgumentHints(DocumentHandle document, string path, int line, int column, bool resolveTemplateTypes, bool qualifyTypedefs, string immediateText)
 	{
 		string file = NormalizePath(path);
 		var unit = UnitOf(document, path);
@@ -242,7 +242,7 @@ internal partial class DirectoryMatcher
 	/// declaration was deduced to), found by parsing that text; the description is the
 	/// declaration as clang names it. Empty when no such declaration is found.
 	/// </summary>
-	public TypeQueryResult v(DocumentHandle document, string path, int line, int column, int flags, string name, string text)
+	public TypeQueryResult GetDeclarationType(DocumentHandle document, string path, int line, int column, int flags, string name, string text)
 	{
 		string file = NormalizePath(path);
 		string main = document.IsValid() ? NormalizePath(document.GetFileName(true)) : file;
@@ -285,7 +285,7 @@ internal partial class DirectoryMatcher
 	/// function that calls another (Calls) or uses a variable or field (RefersTo) in its body.
 	/// An entity's Relations, when set, limits the relations searched from it.
 	/// </summary>
-	public d3 k1(SearchFlags flags, NodeDescriptor[] nodes, OperationTitle operation)
+	public d3 StartRelationSearch(SearchFlags flags, NodeDescriptor[] nodes, OperationTitle operation)
 	{
 		CheckNotDisposed();
 		return new d3(this, nodes ?? new NodeDescriptor[0], flags);
@@ -350,7 +350,7 @@ internal partial class DirectoryMatcher
 	/// declares it, with the comment lines right above it; failing that, the item's own text and
 	/// brief comment.
 	/// </summary>
-	public SnippetExpansionRef q4(CompletionSuggestions completions, string path, int line, int column, int flags, string itemName, int kind, string sourceText, string qualifiedName)
+	public SnippetExpansionRef GetCompletionTooltip(CompletionSuggestions completions, string path, int line, int column, int flags, string itemName, int kind, string sourceText, string qualifiedName)
 	{
 		var item = completions?.Items?.FirstOrDefault(i => i.Name == itemName) ?? default(CompletionSuggestions.Item);
 		var result = new SnippetExpansionRef { Declaration = item.Text ?? itemName, Comments = string.IsNullOrEmpty(item.Comment) ? new string[0] : item.Comment.Replace("\r\n", "\n").Split('\n') };
@@ -422,7 +422,7 @@ internal partial class DirectoryMatcher
 	/// parameters of their constructors. Scope is empty when the class is not found. Returned
 	/// serialized (ObjectSerializer).
 	/// </summary>
-	public byte[] h3(DocumentHandle document, string path, int offset)
+	public byte[] GetConstructorFromUse(DocumentHandle document, string path, int offset)
 	{
 		string file = NormalizePath(path);
 		var unit = UnitOf(document, path);
@@ -584,7 +584,7 @@ internal partial class DirectoryMatcher
 	/// their types and the result type the use expects (the declared type of a variable it
 	/// initializes, else void). Returned serialized (ObjectSerializer).
 	/// </summary>
-	public byte[] u1(DocumentHandle document, string path, int exprStart, int exprLength, int argumentsEnd, int statementStart)
+	public byte[] GetFunctionFromUse(DocumentHandle document, string path, int exprStart, int exprLength, int argumentsEnd, int statementStart)
 	{
 		string file = NormalizePath(path);
 		var unit = UnitOf(document, path);
@@ -681,7 +681,7 @@ internal partial class DirectoryMatcher
 	/// member, the scopes it can go to (innermost last) and the types it could have (the assigned
 	/// value's, best first). Returned serialized (ObjectSerializer).
 	/// </summary>
-	public byte[] f3(DocumentHandle document, string path, int exprStart, int exprLength, int statementStart, int assignStart, int assignLength)
+	public byte[] GetVariableFromUse(DocumentHandle document, string path, int exprStart, int exprLength, int statementStart, int assignStart, int assignLength)
 	{
 		string file = NormalizePath(path);
 		var unit = UnitOf(document, path);
@@ -805,7 +805,7 @@ internal partial class DirectoryMatcher
 	/// declare, nearest base first, each with its parameters and its declaration as written; bit 0
 	/// of Flags marks the ones the class already declares. Returned serialized (ObjectSerializer).
 	/// </summary>
-	public byte[] o(DocumentHandle document, string path, int offset)
+	public byte[] GetVirtualMethods(DocumentHandle document, string path, int offset)
 	{
 		string file = NormalizePath(path);
 		var unit = UnitOf(document, path);

@@ -173,7 +173,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public SymbolMatch[] GetSourceFileInfos(DocumentHandle document, string path, string[] files)
     {
-        return RawBlockReader.Deserialize<SymbolMatch[]>(database.ExecuteWithRetry<byte[]>(k => k.w(document, path, files), FeatureState.Default2), 0, default(ObjectSerializer.SerializerOptions));
+        return RawBlockReader.Deserialize<SymbolMatch[]>(database.ExecuteWithRetry<byte[]>(k => k.CheckMacros(document, path, files), FeatureState.Default2), 0, default(ObjectSerializer.SerializerOptions));
     }
 
     public class ClangFormatConfig : IDisposable
@@ -554,7 +554,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public Value[] QueryHeaderInfos(DocumentHandle document, string path, string[] headers)
     {
-        return ObjectDeserializer.ReadByNames(database.ExecuteWithRetry<byte[]>(k => k.h2(document, path, headers), FeatureState.Default2) ?? throw new Exception("Failed to query data object"), headers);
+        return ObjectDeserializer.ReadByNames(database.ExecuteWithRetry<byte[]>(k => k.GetDataObjects(document, path, headers), FeatureState.Default2) ?? throw new Exception("Failed to query data object"), headers);
     }
 
     public bool IsFileInIndex(DocumentHandle document)
@@ -1319,7 +1319,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         {
             immediateText = BuildImmediateCompletionText(path, ref line, ref column, immediate, out lineShift, out columnShift);
         }
-        ArgumentHintResult hints = database.ExecuteWithRetry<ArgumentHintResult>(k => k.d4(document, path, line, column, resolveTemplateTypes, qualifyTypedefs, immediateText), FeatureState.Default2);
+        ArgumentHintResult hints = database.ExecuteWithRetry<ArgumentHintResult>(k => k.GetArgumentHints(document, path, line, column, resolveTemplateTypes, qualifyTypedefs, immediateText), FeatureState.Default2);
         if (immediateText != null)
         {
             // Hint positions are moved back by the insert line. The column shift applies only to
@@ -1756,14 +1756,14 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             // With a qualified name, preceding comment lines are not counted.
             commentLines = 0;
         }
-        expansion = database.ExecuteWithRetry<SnippetExpansionRef>(k => k.q4(completions.k, path, line, column, (int)flags, itemName, (int)kind, completions.n, qualifiedName), FeatureState.Default2);
+        expansion = database.ExecuteWithRetry<SnippetExpansionRef>(k => k.GetCompletionTooltip(completions.k, path, line, column, (int)flags, itemName, (int)kind, completions.n, qualifiedName), FeatureState.Default2);
         return tooltipFormatter.Format(expansion, commentLines, h, languageService.Settings.CodeCompletion.ParseStructuredCommentsInTooltips, languageService.Settings.CodeCompletion.ShowFunctionDeclarationInTooltips);
     }
 
     public DirectoryMatcher.TypeQueryResult QueryDeclarationInfo(DocumentHandle document, string path, int line, int column, string b, string c)
     {
         CompletionFlags flags = CompletionFlags.IncludeMacros | CompletionFlags.IncludeCodePatterns | CompletionFlags.IncludeBriefComments | CompletionFlags.DeclarationInfo;
-        return database.ExecuteWithRetry<DirectoryMatcher.TypeQueryResult>(k => k.v(document, path, line, column, (int)flags, b, c), FeatureState.Default2);
+        return database.ExecuteWithRetry<DirectoryMatcher.TypeQueryResult>(k => k.GetDeclarationType(document, path, line, column, (int)flags, b, c), FeatureState.Default2);
     }
 
     internal string[] GetSuggestedNames(DocumentHandle document)
@@ -2259,7 +2259,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
         if (relationSearch)
         {
-            return database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.k1(flags, groups.SelectMany<GlobalSymbolSearch.SearchGroupKey, DirectoryMatcher.NodeDescriptor>(g => g.Filters.EnsureNotNull()).ToArray(), callback), FeatureState.Default2);
+            return database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.StartRelationSearch(flags, groups.SelectMany<GlobalSymbolSearch.SearchGroupKey, DirectoryMatcher.NodeDescriptor>(g => g.Filters.EnsureNotNull()).ToArray(), callback), FeatureState.Default2);
         }
         else
         {
@@ -2277,7 +2277,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         try
         {
-            var data = database.ExecuteWithRetry<byte[]>(k => k.p2(document, path, flags, extended), FeatureState.Default2);
+            var data = database.ExecuteWithRetry<byte[]>(k => k.GetDebugBlock(document, path, flags, extended), FeatureState.Default2);
             if (data == null)
             {
                 throw new Exception("Cannot fetch extended RDB data block - no further information available");
@@ -2293,14 +2293,14 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public SymbolLookup GetSymbolAt(DocumentHandle document, string path, uint offset, bool flag = false)
     {
-        return database.ExecuteWithRetry<SymbolLookup>(k => k.h4(document, path, offset, flag), FeatureState.Default2);
+        return database.ExecuteWithRetry<SymbolLookup>(k => k.GetSymbolAt(document, path, offset, flag), FeatureState.Default2);
     }
 
     public CodeModel2 GetFunctionStubInfo(DocumentHandle document, string path, int a, int d, int b, int c)
     {
         // Open buffer text is pushed to the engine before stub data is gathered.
         RefreshOpenBuffers();
-        byte[] data = database.ExecuteWithRetry<byte[]>(k => k.u1(document, path, a, d, b, c), FeatureState.Default2);
+        byte[] data = database.ExecuteWithRetry<byte[]>(k => k.GetFunctionFromUse(document, path, a, d, b, c), FeatureState.Default2);
         if (data == null)
         {
             throw new Exception("Failed to collect information required to build a function/method stub");
@@ -2311,7 +2311,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     public ClassSymbol GetFunctionStubSource(DocumentHandle document, string path, int offset)
     {
         RefreshOpenBuffers();
-        byte[] data = database.ExecuteWithRetry<byte[]>(k => k.h3(document, path, offset), FeatureState.Default2);
+        byte[] data = database.ExecuteWithRetry<byte[]>(k => k.GetConstructorFromUse(document, path, offset), FeatureState.Default2);
         if (data == null)
         {
             throw new Exception("Failed to collect information required to build a function/method stub");
@@ -2322,7 +2322,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     internal VariableInfo GetMethodStubInfo(DocumentHandle document, string path, int d, int f, int a, int b, int g)
     {
         RefreshOpenBuffers();
-        byte[] data = database.ExecuteWithRetry<byte[]>(k => k.f3(document, path, d, f, a, b, g), FeatureState.Default2);
+        byte[] data = database.ExecuteWithRetry<byte[]>(k => k.GetVariableFromUse(document, path, d, f, a, b, g), FeatureState.Default2);
         if (data == null)
         {
             throw new Exception("Failed to collect information required to build a function/method stub");
@@ -2406,7 +2406,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public ClassDeclaration GetIncludeInfo(DocumentHandle document, string path, int offset)
     {
-        return RawBlockReader.Deserialize<ClassDeclaration>(database.ExecuteWithRetry<byte[]>(k => k.o(document, path, offset), FeatureState.Default2), 0);
+        return RawBlockReader.Deserialize<ClassDeclaration>(database.ExecuteWithRetry<byte[]>(k => k.GetVirtualMethods(document, path, offset), FeatureState.Default2), 0);
     }
 
     public int GetTuState(IUnitStateQuery state)

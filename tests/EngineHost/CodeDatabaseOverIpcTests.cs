@@ -185,7 +185,7 @@ namespace Core.Tests.EngineHost
 			try
 			{
 				// As ProjectJalsaVioBackend.GetFunctionStubSource reads it for the constructor wizard.
-				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.h3(handle, _Project.Source, end), FeatureState.Default2);
+				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.GetConstructorFromUse(handle, _Project.Source, end), FeatureState.Default2);
 				var symbol = RawBlockReader.Deserialize<ClassSymbol>(data, 0);
 				Assert.Equal("Calculator", symbol.Scope.QualifiedName);
 				Assert.Equal(_Project.Header, symbol.Scope.FilePath);
@@ -210,7 +210,7 @@ namespace Core.Tests.EngineHost
 			try
 			{
 				// As ProjectJalsaVioBackend.GetFunctionStubInfo reads it for the create-from-use fix.
-				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.u1(handle, _Project.Source, name, "Missing".Length, end, statement), FeatureState.Default2);
+				var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.GetFunctionFromUse(handle, _Project.Source, name, "Missing".Length, end, statement), FeatureState.Default2);
 				var model = RawBlockReader.Deserialize<CodeModel2>(data, 0);
 				Assert.Equal(CodeModel2.TargetKind.None, model.Kind);
 				Assert.Equal(new[] { "int", "double" }, model.Arguments.Select(a => a.Types[0]).ToArray());
@@ -227,7 +227,7 @@ namespace Core.Tests.EngineHost
 		{
 			var handle = _Project.OpenFile(_Project.Source);
 			// Line 5 (0-based) is "\treturn c.Add(2, 3);": the caret is on the second argument.
-			var hints = _Project.Database.ExecuteWithRetry<ArgumentHintResult>(k => k.d4(handle, _Project.Source, 5, "\treturn c.Add(2, ".Length, false, false, null), FeatureState.Default2);
+			var hints = _Project.Database.ExecuteWithRetry<ArgumentHintResult>(k => k.GetArgumentHints(handle, _Project.Source, 5, "\treturn c.Add(2, ".Length, false, false, null), FeatureState.Default2);
 
 			var add = Assert.Single(hints.Entries, e => e.Name == "Add");
 			Assert.Equal(new[] { "a", "b" }, add.Parameters.Select(p => p.Name).ToArray());
@@ -243,7 +243,7 @@ namespace Core.Tests.EngineHost
 			var handle = _Project.OpenFile(_Project.Source);
 			string text = EngineHostProject.SourceText.Replace("\tCalculator c;\n", "\tCalculator c;\n\tauto sum_1 = c.Add(1, 2);\n");
 			// As SourceFileSession.ResolveAutoExpression asks for it, with the variable renamed in a copy of the text.
-			var result = _Project.Database.ExecuteWithRetry<DirectoryMatcher.TypeQueryResult>(k => k.v(handle, _Project.Source, 5, 0, 0, "sum_1", text), FeatureState.Default2);
+			var result = _Project.Database.ExecuteWithRetry<DirectoryMatcher.TypeQueryResult>(k => k.GetDeclarationType(handle, _Project.Source, 5, 0, 0, "sum_1", text), FeatureState.Default2);
 			Assert.Equal("int", result.Type);
 		}
 
@@ -314,7 +314,7 @@ namespace Core.Tests.EngineHost
 		public void DataObjectOfAClassHasItsPlaceAndMembers()
 		{
 			var handle = _Project.OpenFile(_Project.Source);
-			var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.h2(handle, _Project.Source, new[] { "Calculator", "NoSuchThing" }), FeatureState.Default2);
+			var data = _Project.Database.ExecuteWithRetry<byte[]>(k => k.GetDataObjects(handle, _Project.Source, new[] { "Calculator", "NoSuchThing" }), FeatureState.Default2);
 
 			// The layout ObjectDeserializer reads: the file table, then the named values.
 			int o = 0;
