@@ -242,7 +242,7 @@ public class CodeJumpsManager
 
 	bool ObjectIsCurrent(JumpLabel a)
 	{
-		return DirectoryMatcher.j1(a.request.Text, m_QuickFilter);
+		return DirectoryMatcher.IsSameFile(a.request.Text, m_QuickFilter);
 	}
 
 	internal class ClickableJumpEntity : FoundRelations.Entity, IClickableEntity

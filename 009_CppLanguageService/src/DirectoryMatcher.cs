@@ -24,11 +24,6 @@ internal partial class DirectoryMatcher : MarshalByRefObject, IDisposable
 		return PathsEqual(left, right);
 	}
 
-	public static bool j1(string left, string right)
-	{
-		return PathsEqual(left, right);
-	}
-
 	static string Normalize(string path)
 	{
 		if (path.Contains("://"))

@@ -2175,7 +2175,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
             int position;
             // When the target is the parsed file, the engine's own offset mapping is used.
             // Otherwise the offset comes from this buffer's text, or is 0.
-            if (DirectoryMatcher.j1(target.Text, engine.Context.FilePath))
+            if (DirectoryMatcher.IsSameFile(target.Text, engine.Context.FilePath))
             {
                 position = engine.Context.GetOffset(new SourceCoordinates(target.Line, 0), default(AdornmentSet.ParseOptions));
             }

@@ -113,7 +113,7 @@ internal class SourceInsights
                     {
                         // Quotes in this file use the current text; others are loaded through the
                         // backend.
-                        var src = DirectoryMatcher.j1(at.File, path) ? text : backend.GetSourceText(at.File);
+                        var src = DirectoryMatcher.IsSameFile(at.File, path) ? text : backend.GetSourceText(at.File);
                         int so = src.ByteToCharIndex(at.Offset);
                         // Walk back to the start of the line holding the quoted offset.
                         for (; so > 0 && src.Text[so - 1] != '\n'; so--)
@@ -217,7 +217,7 @@ internal class SourceInsights
 
             foreach (var at in v)
             {
-                if (DirectoryMatcher.j1(at.File, path))
+                if (DirectoryMatcher.IsSameFile(at.File, path))
                 {
                     var p = new SourceInsights.LocationPair { lineIndex = i, diagnostic = at };
                     // Start and end offsets of the replaced range; both go into currentCoords. The
@@ -231,7 +231,7 @@ internal class SourceInsights
                         // A move whose source lies in another file is skipped, leaving its
                         // current-range markers without a LocationPair in r. So it never becomes
                         // an edit.
-                        if (!DirectoryMatcher.j1(at.MovedFromFile, path))
+                        if (!DirectoryMatcher.IsSameFile(at.MovedFromFile, path))
                             continue;
                         words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.MovedFromOffset, new SourceInsights.RangeMarker { span = p, isEnd = false, isStart = true }));
                         words.Add(new PairUtilities.Pair<int, SourceInsights.RangeMarker>(at.MovedFromOffset + at.MovedLength, new SourceInsights.RangeMarker { span = p, isEnd = false }));
@@ -455,7 +455,7 @@ internal class SourceInsights
                 {
                     // Smart tags are built only for errors in this file; the rest are still
                     // returned.
-                    if (!DirectoryMatcher.j1(fc[i].FilePath, filePath))
+                    if (!DirectoryMatcher.IsSameFile(fc[i].FilePath, filePath))
                         continue;
 
                     var sc = new SourceCoordinates(fc[i].Span.iStartLine, fc[i].Span.iStartIndex);
@@ -702,7 +702,7 @@ internal class SourceInsights
     public bool TryConvertPosition(string path, ref int offset, SourceText target)
     {
         // Only offsets within this file are converted.
-        if (!DirectoryMatcher.j1(path, filePath))
+        if (!DirectoryMatcher.IsSameFile(path, filePath))
             return false;
 
         var cd = GetPositionCoordinates(offset);

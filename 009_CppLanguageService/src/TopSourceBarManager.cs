@@ -146,7 +146,7 @@ class TopSourceBarManager
 		string text = null;
 		// A header model exists only when the active file matches the discovery status and at
 		// least one missing header is reported.
-		if (sourceFile != null && DirectoryMatcher.j1(headerDiscoveryStatus.b, sourceFile.FilePath) && headerDiscoveryStatus.f.HasData())
+		if (sourceFile != null && DirectoryMatcher.IsSameFile(headerDiscoveryStatus.b, sourceFile.FilePath) && headerDiscoveryStatus.f.HasData())
 		{
 			text = $"Active source file has {headerDiscoveryStatus.f?.Length} missing header files";
 			// A model built for another file is dropped rather than updated, because its content
