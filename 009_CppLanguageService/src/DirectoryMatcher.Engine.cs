@@ -544,18 +544,18 @@ internal partial class DirectoryMatcher
 
 	/// <summary>
 	/// Starts a search of the project for each group: the entity (by its id) and the relation to
-	/// follow from it. The search runs in the background; d3 reports its progress and results.
+	/// follow from it. The search runs in the background; EngineSearch reports its progress and results.
 	/// </summary>
-	public d3 StartSearch(SearchFlags flags, k4[] groups, OperationTitle operation)
+	public EngineSearch StartSearch(SearchFlags flags, k4[] groups, OperationTitle operation)
 	{
 		CheckNotDisposed();
-		return new d3(this, groups ?? new k4[0], flags);
+		return new EngineSearch(this, groups ?? new k4[0], flags);
 	}
 
 	/// <summary>
 	/// The places of each group's relation, in the group order, from all indexed units.
 	/// </summary>
-	internal SourceEntity[][] Search(k4[] groups, SearchFlags flags, d3 progress)
+	internal SourceEntity[][] Search(k4[] groups, SearchFlags flags, EngineSearch progress)
 	{
 		var entries = new List<IndexEntry>();
 		EnsureIndexed(null, () => progress.IsAborted, unit => entries.AddRange(unit.Entries), progress);
@@ -905,7 +905,7 @@ internal partial class DirectoryMatcher
 	/// Parses every source of the project whose last parse is out of date, reporting progress to
 	/// the worker or search; calls visit for each unit (the sources, then the other units parsed).
 	/// </summary>
-	void EnsureIndexed(LookupWorker worker, Func<bool> cancelled, Action<ParsedUnit> visit = null, d3 search = null)
+	void EnsureIndexed(LookupWorker worker, Func<bool> cancelled, Action<ParsedUnit> visit = null, EngineSearch search = null)
 	{
 		string[] sources = SourceFiles;
 		var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -1010,14 +1010,14 @@ internal partial class DirectoryMatcher
 
 	/// <summary>
 	/// A global search running in the engine: it parses what is out of date, then collects the
-	/// places of each group. The language service polls it (e), reads its progress (c) and, once
-	/// done, each group's places (f).
+	/// places of each group. The language service polls it (WaitForCompletion), reads its progress (GetProgress) and, once
+	/// done, each group's places (GetResults).
 	/// </summary>
-	public class d3 : MarshalByRefObject, IDisposable
+	public class EngineSearch : MarshalByRefObject, IDisposable
 	{
 		/// <summary>How far a search got.</summary>
 		[Serializable]
-		public struct g
+		public struct SearchProgress
 		{
 			/// <summary>The number of files to go through.</summary>
 			public int a;
@@ -1036,13 +1036,13 @@ internal partial class DirectoryMatcher
 
 		readonly ManualResetEvent _Done = new ManualResetEvent(false);
 		readonly object _SyncRoot = new object();
-		g _Progress;
+		SearchProgress _Progress;
 		SourceEntity[][] _Results;
 		byte[] _Records;
 		Exception _Error;
 		volatile bool _Aborted;
 
-		internal d3(DirectoryMatcher database, k4[] groups, SearchFlags flags)
+		internal EngineSearch(DirectoryMatcher database, k4[] groups, SearchFlags flags)
 		{
 			Start("C++ engine search", () =>
 			{
@@ -1053,7 +1053,7 @@ internal partial class DirectoryMatcher
 		}
 
 		/// <summary>Starts a search of the relations among the given entities (see DirectoryMatcher.StartRelationSearch).</summary>
-		internal d3(DirectoryMatcher database, NodeDescriptor[] nodes, SearchFlags flags)
+		internal EngineSearch(DirectoryMatcher database, NodeDescriptor[] nodes, SearchFlags flags)
 		{
 			Start("C++ engine relation search", () =>
 			{
@@ -1102,16 +1102,16 @@ internal partial class DirectoryMatcher
 		internal void Report(SymbolSearchPhase phase, string file, int done, int total)
 		{
 			lock (_SyncRoot)
-				_Progress = new g { a = total, b = phase, c = file, d = done };
+				_Progress = new SearchProgress { a = total, b = phase, c = file, d = done };
 		}
 
 		/// <summary>Waits up to timeoutMs for the search; true once it is done.</summary>
-		public bool e(int timeoutMs)
+		public bool WaitForCompletion(int timeoutMs)
 		{
 			return _Done.WaitOne(Math.Max(0, timeoutMs));
 		}
 
-		public g c()
+		public SearchProgress GetProgress()
 		{
 			lock (_SyncRoot)
 				return _Progress;
@@ -1121,7 +1121,7 @@ internal partial class DirectoryMatcher
 		/// The places found for group i; complete is set when the search went through the whole
 		/// project. A failed search throws its error.
 		/// </summary>
-		public SourceEntity[] f(int i, out bool complete)
+		public SourceEntity[] GetResults(int i, out bool complete)
 		{
 			lock (_SyncRoot)
 			{
@@ -1136,14 +1136,14 @@ internal partial class DirectoryMatcher
 		/// The relation records a relation search found (12 bytes each: the RelationKind, the
 		/// index of the target entity, the index of the source entity); null for other searches.
 		/// </summary>
-		public byte[] n(int i)
+		public byte[] GetRelationRecords(int i)
 		{
 			lock (_SyncRoot)
 				return i == 0 ? _Records : null;
 		}
 
 		/// <summary>Stops the search.</summary>
-		public void a()
+		public void Abort()
 		{
 			_Aborted = true;
 		}

@@ -285,13 +285,13 @@ internal partial class DirectoryMatcher
 	/// function that calls another (Calls) or uses a variable or field (RefersTo) in its body.
 	/// An entity's Relations, when set, limits the relations searched from it.
 	/// </summary>
-	public d3 StartRelationSearch(SearchFlags flags, NodeDescriptor[] nodes, OperationTitle operation)
+	public EngineSearch StartRelationSearch(SearchFlags flags, NodeDescriptor[] nodes, OperationTitle operation)
 	{
 		CheckNotDisposed();
-		return new d3(this, nodes ?? new NodeDescriptor[0], flags);
+		return new EngineSearch(this, nodes ?? new NodeDescriptor[0], flags);
 	}
 
-	internal byte[] Relations(NodeDescriptor[] nodes, SearchFlags flags, d3 progress)
+	internal byte[] Relations(NodeDescriptor[] nodes, SearchFlags flags, EngineSearch progress)
 	{
 		var entries = new List<IndexEntry>();
 		EnsureIndexed(null, () => progress.IsAborted, unit => entries.AddRange(unit.Entries), progress);

@@ -14,7 +14,7 @@ using System.Linq;
 internal class GlobalSymbolSearch
 {
 	#region Simple fields
-	private DirectoryMatcher.d3 _Search;
+	private DirectoryMatcher.EngineSearch _Search;
 	private bool _Completed;
 	private readonly SearchGroup[] _Groups;
 	private readonly ProjectJalsaVioBackend _DefaultProject;
@@ -74,7 +74,7 @@ internal class GlobalSymbolSearch
 		_Projects.Remove(_DefaultProject.ProjectPath);
 	}
 
-	DirectoryMatcher.d3 Start(ProjectJalsaVioBackend project)
+	DirectoryMatcher.EngineSearch Start(ProjectJalsaVioBackend project)
 	{
 		_ActiveProject = project;
 		var search = project.SearchEntities(_Flags, _Groups.Select(g => g.Key), _Callbacks);
@@ -96,7 +96,7 @@ internal class GlobalSymbolSearch
 			{
 				// Runs outside the lock so that Cancel is not blocked while work is done; the lock
 				// below then checks whether Cancel replaced the search meanwhile.
-				bool done = search.e(maxCount);
+				bool done = search.WaitForCompletion(maxCount);
 				lock (SyncRoot)
 				{
 					// The search was cancelled or replaced during e(), so its results are dropped
@@ -105,14 +105,14 @@ internal class GlobalSymbolSearch
 						return default(SearchProgress);
 
 					if (!done)
-						return new SearchProgress(search.c(), CurrentFilePrefix);
+						return new SearchProgress(search.GetProgress(), CurrentFilePrefix);
 
 					for (int i = 0; i < _Groups.Length; i++)
 					{
 						var group = _Groups[i];
 						// Group index i must match the key order passed to SearchEntities in
 						// Start, because both come from _Groups.
-						var entities = search.f(i, out bool fullSnapshot);
+						var entities = search.GetResults(i, out bool fullSnapshot);
 						if (entities != null)
 							group.Locations.AddRange(entities.Select(MakeSymbol));
 						if (fullSnapshot)
@@ -123,7 +123,7 @@ internal class GlobalSymbolSearch
 						// entirely; for example, 36 bytes give 3 records.
 						if (group.Key.Kind == CodeMapRelationKind.CachedRecords)
 						{
-							var data = search.n(0);
+							var data = search.GetRelationRecords(0);
 							if (data != null && data.Length % 12 == 0)
 							{
 								int count = data.Length / 12;
@@ -168,7 +168,7 @@ internal class GlobalSymbolSearch
 							_Search = newSearch;
 							_ResultProject = project;
 						}
-						return new SearchProgress(_Search.c(), CurrentFilePrefix);
+						return new SearchProgress(_Search.GetProgress(), CurrentFilePrefix);
 					}
 				}
 			}
@@ -194,7 +194,7 @@ internal class GlobalSymbolSearch
 				{
 					// Abort and dispose failures are swallowed so that cancelling always leaves
 					// the object completed.
-					_Search.a();
+					_Search.Abort();
 					_Search.Dispose();
 				}
 				catch
@@ -338,12 +338,12 @@ internal class GlobalSymbolSearch
 	public struct SearchProgress
 	{
 		public bool IsComplete;
-		public DirectoryMatcher.d3.g Progress;
+		public DirectoryMatcher.EngineSearch.SearchProgress Progress;
 		public double Fraction;
 		public string Message;
 		public string Details;
 
-		public SearchProgress(DirectoryMatcher.d3.g progress, string prefix)
+		public SearchProgress(DirectoryMatcher.EngineSearch.SearchProgress progress, string prefix)
 		{
 			Progress = progress;
 			IsComplete = false;

@@ -2242,7 +2242,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }, e => PreprocessorLog.LogException(e, "while trying to preprocess selected text"), default(BackgroundWorkMode));
     }
 
-    internal DirectoryMatcher.d3 SearchEntities(SearchFlags flags, IEnumerable<GlobalSymbolSearch.SearchGroupKey> groups, OperationTitle callback)
+    internal DirectoryMatcher.EngineSearch SearchEntities(SearchFlags flags, IEnumerable<GlobalSymbolSearch.SearchGroupKey> groups, OperationTitle callback)
     {
         languageService.OnGlobalEntitySearchStarting(this, flags);
         if (database == null)
@@ -2259,11 +2259,11 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         }
         if (relationSearch)
         {
-            return database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.StartRelationSearch(flags, groups.SelectMany<GlobalSymbolSearch.SearchGroupKey, DirectoryMatcher.NodeDescriptor>(g => g.Filters.EnsureNotNull()).ToArray(), callback), FeatureState.Default2);
+            return database.ExecuteWithRetry<DirectoryMatcher.EngineSearch>(k => k.StartRelationSearch(flags, groups.SelectMany<GlobalSymbolSearch.SearchGroupKey, DirectoryMatcher.NodeDescriptor>(g => g.Filters.EnsureNotNull()).ToArray(), callback), FeatureState.Default2);
         }
         else
         {
-            return database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.StartSearch(flags, groups.Select(g => new DirectoryMatcher.k4()
+            return database.ExecuteWithRetry<DirectoryMatcher.EngineSearch>(k => k.StartSearch(flags, groups.Select(g => new DirectoryMatcher.k4()
             {
                 b = g.ProjectId,
                 a = g.Kind

@@ -289,13 +289,13 @@ namespace Core.Tests.EngineHost
 			}
 
 			// As GlobalSymbolSearch runs a references search of the project: start, poll, read.
-			var search = _Project.Database.ExecuteWithRetry<DirectoryMatcher.d3>(k => k.StartSearch(SearchFlags.None,
+			var search = _Project.Database.ExecuteWithRetry<DirectoryMatcher.EngineSearch>(k => k.StartSearch(SearchFlags.None,
 				new[] { new DirectoryMatcher.k4 { a = CodeMapRelationKind.References, b = symbol.ToLocationKey() } },
 				new OperationTitle(LogCategory.Console, "Find all references")), FeatureState.Default2);
-			for (int i = 0; i < 600 && !search.e(100); i++)
+			for (int i = 0; i < 600 && !search.WaitForCompletion(100); i++)
 			{
 			}
-			var found = search.f(0, out bool complete);
+			var found = search.GetResults(0, out bool complete);
 			search.Dispose();
 
 			Assert.True(complete);
