@@ -56,13 +56,8 @@ internal static class CollectionHelpers
 		return items == null ? new T[0] : items.ToArray();
 	}
 
-	public static T[] p1<T>(IEnumerable<T> items)
-	{
-		return ToArray(items);
-	}
-
 	/// <summary>The first item the predicate accepts, or defaultValue when none does.</summary>
-	public static T y<T>(IEnumerable<T> items, Predicate<T> predicate, T defaultValue)
+	public static T Find<T>(IEnumerable<T> items, Predicate<T> predicate, T defaultValue)
 	{
 		if (items != null)
 			foreach (T item in items)
@@ -89,7 +84,7 @@ internal static class CollectionHelpers
 	/// True when both arrays hold equal items in the same order (two nulls are equal; null and an
 	/// array are not). A null comparer uses the default equality.
 	/// </summary>
-	public static bool n1<T>(T[] left, T[] right, IEqualityComparer<T> comparer)
+	public static bool ArraysEqual<T>(T[] left, T[] right, IEqualityComparer<T> comparer)
 	{
 		if (left == null || right == null)
 			return left == right;

@@ -106,7 +106,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 
 			// Semantic info is fetched again rather than reusing the constructor's snapshot,
 			// because the file may have changed since the tag was created.
-			var ifaceBind = CollectionHelpers.y<DebugData.ParseTreeNodes.ImplementationSite>(refFile.ParseTree.Sites, x => x.Offset == offset, default(DebugData.ParseTreeNodes.ImplementationSite));
+			var ifaceBind = CollectionHelpers.Find<DebugData.ParseTreeNodes.ImplementationSite>(refFile.ParseTree.Sites, x => x.Offset == offset, default(DebugData.ParseTreeNodes.ImplementationSite));
 			if (ifaceBind.MissingMethods == null)
 				throw new Exception("Interface reference no longer exists");
 

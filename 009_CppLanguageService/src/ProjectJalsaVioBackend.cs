@@ -937,7 +937,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     public string[] GetOpenFilePaths()
     {
-        return CollectionHelpers.p1<string>(CollectionHelpers.r<KeyValuePair<string, bool>, string>(sourceFiles, kvp => kvp.Key, kvp => kvp.Value));
+        return CollectionHelpers.ToArray<string>(CollectionHelpers.r<KeyValuePair<string, bool>, string>(sourceFiles, kvp => kvp.Key, kvp => kvp.Value));
     }
 
     public void SetProjectFlags(List<KeyValuePair<string, CompilerFlagsForJalsaVio>> flags)

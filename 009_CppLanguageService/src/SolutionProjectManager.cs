@@ -1123,7 +1123,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 				changed = true;
 				PendingRequest = new ReattachRequest(ReattachReason.ProjectSettingsUpdated, newProfile, newFiles);
 			}
-			if (!CollectionHelpers.n1<string>(newProfile.ExternalSourceSetFiles, Profile.ExternalSourceSetFiles, null))
+			if (!CollectionHelpers.ArraysEqual<string>(newProfile.ExternalSourceSetFiles, Profile.ExternalSourceSetFiles, null))
 			{
 				PendingRequest = new ReattachRequest(ReattachReason.ExternalSourcesUpdated, newProfile, newFiles);
 				changed = true;

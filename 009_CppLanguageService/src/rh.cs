@@ -95,7 +95,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			if (parsed == null || parsed.Parts == null)
 				return null;
 
-			DeclarationParts.NameToken method = CollectionHelpers.y<DeclarationParts.Part>(parsed.Parts, _ => _ is DeclarationParts.NameToken, null) as DeclarationParts.NameToken;
+			DeclarationParts.NameToken method = CollectionHelpers.Find<DeclarationParts.Part>(parsed.Parts, _ => _ is DeclarationParts.NameToken, null) as DeclarationParts.NameToken;
 			if (method == null || !method.Location.Valid)
 				return null;
 

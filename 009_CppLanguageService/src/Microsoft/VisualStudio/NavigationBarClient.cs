@@ -244,7 +244,7 @@ namespace Microsoft.VisualStudio
 		}
 		public void SetScopeList(IEnumerable<IScopeItem> scopes, IViewConfiguration view)
 		{
-			this.scopes = CollectionHelpers.p1(scopes);
+			this.scopes = CollectionHelpers.ToArray(scopes);
 		}
 		public void UpdateActiveScope(int iScope, int iFunc)
 		{
