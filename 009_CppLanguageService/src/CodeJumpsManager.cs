@@ -855,7 +855,7 @@ public class CodeJumpsManager
 							var sorted = group.OrderBy(s => s.Location.Offset).ToArray();
 							IncludeLocation[] lines = group.First().Project.GetLineInfos(group.First().Location.FilePath, sorted.Select(s => s.Location.Offset).ToArray());
 							string path = group.First().Location.FilePath;
-							string fileName = PathUtilities.e(path);
+							string fileName = PathUtilities.GetFileName(path);
 							var record = references.AddFileRecord(path);
 							for (int i = 0; i < lines.Length; i++)
 							{

@@ -37,7 +37,7 @@ public static class ErrorTextExtensions
 		{
 			// Line and offset are zero-based, so both get +1; a caret at line 0, offset 4 prints
 			// as "(1, 5): ".
-			prefix = new GalleRio.IntelliSense.ColoredTextBlock(((target_lang == ListMode.FullPath) ? text : PathUtilities.g(text)) + $"({span.f().Line + 1}, {span.f().CharOffset + 1}): ");
+			prefix = new GalleRio.IntelliSense.ColoredTextBlock(((target_lang == ListMode.FullPath) ? text : PathUtilities.GetFileName(text)) + $"({span.f().Line + 1}, {span.f().CharOffset + 1}): ");
 		}
 		// A hint string skips the source highlighting and is shown as given after the prefix.
 		if (dont_parse_just_to_hint != null)

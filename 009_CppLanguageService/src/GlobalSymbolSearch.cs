@@ -387,7 +387,7 @@ internal class GlobalSymbolSearch
 			// Every branch sets Message, so the prefix is always added.
 			if (Message != null)
 				Message = prefix + Message;
-			Details = PathUtilities.e(progress.c);
+			Details = PathUtilities.GetFileName(progress.c);
 		}
 	}
 

@@ -54,7 +54,7 @@ class IncludeResolver : IHierarchyNode
     {
         foreach (var t in directories)
         {
-            if (PathUtilities.l(fullPath, t, true))
+            if (PathUtilities.IsInsideDirectory(fullPath, t, true))
             {
                 // The relative path is whatever follows the include directory, minus leading
                 // separators. For example, "/usr/include/sys/stat.h" under "/usr/include" gives
@@ -446,7 +446,7 @@ class IncludeResolver : IHierarchyNode
                             }
                             else if (session.CodeEngine.RemoteFileSystem != null)
                             {
-                                candidates.Add(new PossibleIncludedFile(PathUtilities.d(dir, file), file));
+                                candidates.Add(new PossibleIncludedFile(PathUtilities.MakeAbsolute(dir, file), file));
                             }
                             else
                             {

@@ -14,7 +14,7 @@ internal static class PathUtilities
 	}
 
 	/// <summary>The last component of the path (the file name).</summary>
-	public static string e(string path)
+	public static string GetFileName(string path)
 	{
 		if (string.IsNullOrEmpty(path))
 			return path;
@@ -22,14 +22,9 @@ internal static class PathUtilities
 		return index < 0 ? path : path.Substring(index + 1).TrimEnd('/', '\\');
 	}
 
-	public static string g(string path)
-	{
-		return e(path);
-	}
-
 	public static string GetFileNameWithoutExtension(string path)
 	{
-		string name = e(path);
+		string name = GetFileName(path);
 		if (string.IsNullOrEmpty(name))
 			return name;
 		int dot = name.LastIndexOf('.');
@@ -43,7 +38,7 @@ internal static class PathUtilities
 	}
 
 	/// <summary>A path relative to a directory made full (a rooted relative path is kept).</summary>
-	public static string d(string baseDir, string relativePath)
+	public static string MakeAbsolute(string baseDir, string relativePath)
 	{
 		if (string.IsNullOrEmpty(baseDir) || IsUrl(relativePath) || (!IsUrl(baseDir) && Path.IsPathRooted(relativePath)))
 			return relativePath;
@@ -62,7 +57,7 @@ internal static class PathUtilities
 	}
 
 	/// <summary>True when the path lies inside the directory (or is the directory itself).</summary>
-	public static bool l(string path, string directory, bool ignoreCase)
+	public static bool IsInsideDirectory(string path, string directory, bool ignoreCase)
 	{
 		if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(directory))
 			return false;

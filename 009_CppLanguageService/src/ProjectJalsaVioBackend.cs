@@ -763,7 +763,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         if (isUrl)
         {
-            return PathUtilities.d(baseDir, relativePath);
+            return PathUtilities.MakeAbsolute(baseDir, relativePath);
         }
         return Path.Combine(baseDir, relativePath);
     }
