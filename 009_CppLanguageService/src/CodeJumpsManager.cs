@@ -252,7 +252,7 @@ public class CodeJumpsManager
 		private readonly DocumentHandle _document;
 
 		internal ClickableJumpEntity(ProjectJalsaVioBackend owner, DirectoryMatcher.LocationKey data, FoundRelations.IconType icon, DocumentHandle document)
-			: base(data.Id, NameFormatter.b(data.Id, MemberFlags.None))
+			: base(data.Id, NameFormatter.Format(data.Id, MemberFlags.None))
 		{
 			Data = data;
 			Icon = icon;
@@ -471,7 +471,7 @@ public class CodeJumpsManager
 		public SearchRequest(SymbolLookup cmd, DocumentHandle fn, string ht)
 		{
 			_displayName = cmd.GetQualifiedName().ToString();
-			Label = NameFormatter.b(cmd.m_EntityID, MemberFlags.IncludeScope);
+			Label = NameFormatter.Format(cmd.m_EntityID, MemberFlags.IncludeScope);
 			Symbol = cmd.ToLocationKey();
 			EntityRef = fn;
 			// Here only the lowest bit of e decides; an even value means a local id.

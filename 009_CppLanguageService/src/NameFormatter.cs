@@ -23,11 +23,6 @@ public static class NameFormatter
 		return result;
 	}
 
-	public static string b(string entityID, MemberFlags flags)
-	{
-		return Format(entityID, flags);
-	}
-
 	public static string GetNameByEntityID(string entityID, MemberFlags flags)
 	{
 		return Format(entityID, flags);
