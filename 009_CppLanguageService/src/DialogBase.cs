@@ -36,7 +36,7 @@ public class DialogBase : BaseForm
 	}
 
 	/// <summary>Shows the dialog modally and returns how it was closed.</summary>
-	public DialogResult d()
+	public DialogResult ShowModal()
 	{
 		return ShowDialog(GetActiveDialog());
 	}

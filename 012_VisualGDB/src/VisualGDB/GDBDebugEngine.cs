@@ -526,7 +526,7 @@ namespace VisualGDB
                 {
                     var sessionLog = (session as GdbDebugSession)?.Target?.StandaloneState;
                     var diagnostics = new DiagnosticsInfo("Failed to start GDB session", "GDB has reported the following error:", ex.Message, "(gdb begin)", sessionLog?.GetLogLines() ?? new string[0], "http://support.example/KB/startdiag.php", new string[0]);
-                    ((DialogBase)diagnostics).d();
+                    ((DialogBase)diagnostics).ShowModal();
                     return false;
                 }
                 return false;
