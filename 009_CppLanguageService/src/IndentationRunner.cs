@@ -15,13 +15,13 @@ internal class IndentationRunner : IDisposable
 	public delegate void RunnerHint(CodeModel.CodeNode node);
 
 	/// <summary>Reading stops at the end position given to the constructor (when there is one).</summary>
-	public bool t;
+	public bool StopAtEnd;
 
 	/// <summary>
 	/// A statement that the end position cuts off is still returned (as far as it was read);
 	/// without it such a statement is dropped.
 	/// </summary>
-	public bool f;
+	public bool KeepCutStatement;
 
 	readonly IEnumerator<CodeModel.CodeNode> _Tokens;
 	readonly bool _SkipComments;
@@ -125,7 +125,7 @@ internal class IndentationRunner : IDisposable
 				continue;
 			}
 			// Tokens from the end position on are not read when reading stops there.
-			if (t && _End.Valid && _Current.Line != null && _Current.Coordinates >= _End)
+			if (StopAtEnd && _End.Valid && _Current.Line != null && _Current.Coordinates >= _End)
 			{
 				_HasCurrent = false;
 				_StoppedAtEnd = true;
@@ -211,7 +211,7 @@ internal class IndentationRunner : IDisposable
 	}
 
 	/// <summary>Every statement at the top level, in order.</summary>
-	public IEnumerable<FormattableStatement> e1()
+	public IEnumerable<FormattableStatement> ReadStatements()
 	{
 		for (var statement = Next(); statement != null; statement = Next())
 			yield return statement;
@@ -221,7 +221,7 @@ internal class IndentationRunner : IDisposable
 	/// The block that starts at the first token (the '{' of the block the reading begins in), or
 	/// null when the text does not start with a '{'.
 	/// </summary>
-	public FormattableStatement g()
+	public FormattableStatement ReadLeadingBlock()
 	{
 		if (!Is("{"))
 			return null;
@@ -520,7 +520,7 @@ internal class IndentationRunner : IDisposable
 			if (depth == 0 && text == ";")
 				break;
 		}
-		if (!close.IsValid() && _StoppedAtEnd && !f)
+		if (!close.IsValid() && _StoppedAtEnd && !KeepCutStatement)
 			return null;
 		return new DeclarationStatement(new BodyDeclaration(tokens, open, close));
 	}
@@ -530,7 +530,7 @@ internal class IndentationRunner : IDisposable
 	{
 		if (tokens.Count == 0)
 			return null;
-		if (_StoppedAtEnd && !f)
+		if (_StoppedAtEnd && !KeepCutStatement)
 			return null;
 		return new TokenStatement(tokens, TokenStatement.StatementKind.Plain);
 	}

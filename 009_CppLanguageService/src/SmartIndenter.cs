@@ -26,14 +26,14 @@ internal class SmartIndenter
 		var result = new List<FormattableStatement>();
 		using (var runner = new IndentationRunner(model.EnumerateTokens(directives, flag, true), flag, settings, null, stopAtEnd ? end.Line : -1, stopAtEnd ? end.CharOffset : -1))
 		{
-			runner.t = stopAtEnd;
-			runner.f = stopAtEnd;
+			runner.StopAtEnd = stopAtEnd;
+			runner.KeepCutStatement = stopAtEnd;
 			IEnumerable<FormattableStatement> statements;
 			if (context.Kind == BlockKind.Global)
-				statements = runner.e1();
+				statements = runner.ReadStatements();
 			else
 			{
-				var root = runner.g();
+				var root = runner.ReadLeadingBlock();
 				if (root == null)
 					return result;
 				statements = root.c_2();

@@ -28,7 +28,7 @@ namespace Core.Tests.Editor
 		{
 			var model = new CodeModel(null, false);
 			using (var runner = new IndentationRunner(model.BuildStatements(model.EnumerateLines(text, null, 0, int.MaxValue), true, true), true, StatementFormattingSettings.Default, null, -1, -1))
-				return runner.e1().ToList();
+				return runner.ReadStatements().ToList();
 		}
 
 		[Fact]
