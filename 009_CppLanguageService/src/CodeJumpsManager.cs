@@ -60,9 +60,9 @@ public class CodeJumpsManager
 		m_AdvHost = advHost;
 		defaultPlane = new FallbackPlane();
 		m_ConfiguredPlane = defaultPlane;
-		ICodeJumpPlaneEx[] items = JumpNode.y.Select(n => new CodeJumpItem(n)).ToArray();
+		ICodeJumpPlaneEx[] items = JumpNode.All.Select(n => new CodeJumpItem(n)).ToArray();
 		// The order matters to ResolvePlane, which takes the first match: QuickInfoPlane first, then the
-		// fallback, then one plane per JumpNode.y entry.
+		// fallback, then one plane per JumpNode.All entry.
 		planes = new ICodeJumpPlaneEx[] { new QuickInfoPlane(), defaultPlane }.Concat(items).ToArray();
 	}
 

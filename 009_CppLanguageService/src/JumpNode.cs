@@ -19,7 +19,7 @@ internal class JumpNode
 		_AppliesTo = appliesTo;
 	}
 
-	public static readonly JumpNode[] y = new JumpNode[]
+	public static readonly JumpNode[] All = new JumpNode[]
 	{
 		new JumpNode("Calls", JumpKind.CrossReference, CodeMapRelationKind.Calls, CodeQueries.IsFunctionKind),
 		new JumpNode("Overrides", JumpKind.Reimplementations, CodeMapRelationKind.Overrides, IsOverridable),
@@ -32,7 +32,7 @@ internal class JumpNode
 	};
 
 	/// <summary>The kind that follows data (variables and fields): the data uses.</summary>
-	public static JumpNode Variable => y[3];
+	public static JumpNode Variable => All[3];
 
 	public bool Matches(SymbolKind kind)
 	{
