@@ -16,10 +16,10 @@ public partial class CodeDatabase
 
 	/// <summary>
 	/// Creates the code database of one project: its default C and C++ flags, the folder it may
-	/// keep data in and its name. Sources are added with f4. Remote files (remoteFileCache) are not
+	/// keep data in and its name. Sources are added with SetSources. Remote files (remoteFileCache) are not
 	/// parsed by this engine; Arduino sketches are parsed as C++ like other sources.
 	/// </summary>
-	internal DirectoryMatcher i(string databaseDirectory, string[] cFlags, string[] cxxFlags, object remoteFileCache, string projectName, bool routeLogEvents, bool isArduino)
+	internal DirectoryMatcher CreateDatabase(string databaseDirectory, string[] cFlags, string[] cxxFlags, object remoteFileCache, string projectName, bool routeLogEvents, bool isArduino)
 	{
 		if (!string.IsNullOrEmpty(databaseDirectory) && !databaseDirectory.Contains("://"))
 			Directory.CreateDirectory(databaseDirectory);

@@ -577,7 +577,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
         // status. Each rejected instance is disposed before the next try.
         for (int attempt = 0; attempt < 5; attempt++)
         {
-            db = factory.i(packedDatabaseUrl ?? databaseDirectory, cFlags?.Flags, cxxFlags?.Flags, remoteCache?.GetEngineObject(), Path.GetFileNameWithoutExtension(projectFile), languageService.RouteDatabaseLogEvents, languageExtension is DomainSpecificLanguageExtension.Arduino);
+            db = factory.CreateDatabase(packedDatabaseUrl ?? databaseDirectory, cFlags?.Flags, cxxFlags?.Flags, remoteCache?.GetEngineObject(), Path.GetFileNameWithoutExtension(projectFile), languageService.RouteDatabaseLogEvents, languageExtension is DomainSpecificLanguageExtension.Arduino);
             if (db.GetState() != 0)
             {
                 ((IDisposable)db).Dispose();

@@ -60,7 +60,7 @@ namespace Core.Tests.EngineHost
 			// As ProjectJalsaVioBackend.CreateDatabase does it.
 			Database = new RemoteObjectHolder<DirectoryMatcher>(Factory.executionManager, () => Factory.ExecuteWithRetry<DirectoryMatcher>(factory =>
 			{
-				var db = factory.i(Path.Combine(Dir, "db"), new[] { "-std=c11" }, new[] { "-std=c++11", "-I" + Dir }, null, "calc", false, false);
+				var db = factory.CreateDatabase(Path.Combine(Dir, "db"), new[] { "-std=c11" }, new[] { "-std=c++11", "-I" + Dir }, null, "calc", false, false);
 				Assert.Equal(0, db.GetState());
 				var sources = new SourceFileList.Builder();
 				sources.Add(Source, null);
