@@ -82,7 +82,7 @@ public class GdbLocatorToolchainProvider : BasicToolchainProviderBase
     // cancellation.
     if (!(nullable.GetValueOrDefault() == flag & nullable.HasValue))
       throw new OperationCanceledException();
-    LoadedToolchain loadedToolchain1 = (LoadedToolchain) null;
+    LoadedToolchain loadedToolchain1 = null;
     bool forceBackup;
     string path;
     string directoryName;
@@ -108,8 +108,8 @@ public class GdbLocatorToolchainProvider : BasicToolchainProviderBase
         // below reports it.
         Toolchain toolchain = XmlTools.LoadObject<Toolchain>(path);
         // A toolchain.xml that the user picked directly is reused without asking.
-        if (!forceBackup || MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", (object) path))
-          loadedToolchain1 = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (Toolchain) null);
+        if (!forceBackup || MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", path))
+          loadedToolchain1 = LoadedToolchain.Load(new ToolchainSource.Other(Path.GetDirectoryName(path)), null);
       }
     }
     catch (Exception ex)
@@ -158,7 +158,7 @@ public class IarKeilToolchainProvider : BasicToolchainProviderBase
   public override ToolchainKey Run()
   {
     // Keys ignore case, so file names match whatever casing is on disk.
-    Dictionary<string, Toolchain> dictionary = new Dictionary<string, Toolchain>((IEqualityComparer<string>) StringComparer.InvariantCultureIgnoreCase);
+    Dictionary<string, Toolchain> dictionary = new Dictionary<string, Toolchain>(StringComparer.InvariantCultureIgnoreCase);
     using (IEnumerator<object> enumerator = KnownFiles.KnownToolchains.TryLoad().EnsureNotNull().OfType<Toolchain>().GetEnumerator())
     {
       while (enumerator.MoveNext())
@@ -182,7 +182,7 @@ public class IarKeilToolchainProvider : BasicToolchainProviderBase
     int num = 0;
     // Climbs one directory per path separator in ValidityTestFile. For example, "bin/iccarm.exe"
     // has one separator, so the root is the parent of the picked file's folder.
-    while (num < toolchain.ValidityTestFile.Count<char>((Func<char, bool>) (c => c == '\\' || c == '/')))
+    while (num < toolchain.ValidityTestFile.Count<char>(c => c == '\\' || c == '/'))
     {
       directoryName = Path.GetDirectoryName(directoryName);
       ++num;
@@ -230,8 +230,8 @@ public class PackageManagerToolchainProvider : BasicToolchainProviderBase
   /// </summary>
   public override ToolchainKey Run()
   {
-    PackageManagerWindow packageManagerWindow = new PackageManagerWindow((IWin32Window) null, FixedPackageFilter.Toolchains, this.toolchainType);
-    HostHelpers.ShowWindowDialog((Window) packageManagerWindow);
+    PackageManagerWindow packageManagerWindow = new PackageManagerWindow(null, FixedPackageFilter.Toolchains, this.toolchainType);
+    HostHelpers.ShowWindowDialog(packageManagerWindow);
     return new ToolchainKey();
   }
 }
@@ -255,7 +255,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
     this.Importer = importer;
   }
 
-  public override ToolchainKey Run() => this.Import((string) null);
+  public override ToolchainKey Run() => this.Import(null);
 
   /// <summary>
   /// With a null path, the user is asked for a file, either on the remote host if valid settings
@@ -296,7 +296,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
       // prompt.
       isXmlFile = str.EndsWith(".xml", StringComparison.InvariantCultureIgnoreCase);
     }
-    CustomToolchain source = (CustomToolchain) null;
+    CustomToolchain source = null;
     // Existing summary files are only looked for locally; for a remote host, File.Exists would
     // check this machine.
     if (!RemoteHostSettings.IsValid(remoteHostSettings))
@@ -307,9 +307,9 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
         if (File.Exists(path1))
         {
           Toolchain toolchain = XmlTools.LoadObject<Toolchain>(path1);
-          if (isXmlFile || MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", (object) path1))
+          if (isXmlFile || MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", path1))
           {
-            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path1)), (Toolchain) null);
+            LoadedToolchain loadedToolchain = LoadedToolchain.Load(new ToolchainSource.Other(Path.GetDirectoryName(path1)), null);
             ManagedToolchain managedToolchain = new ManagedToolchain(loadedToolchain);
             managedToolchain.CreateLinkUnderLocalAppData(false);
             // Reusing toolchain.xml returns straight away, so no definition is generated and
@@ -329,7 +329,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
         if (isXmlFile || File.Exists(path))
         {
           CustomToolchain customToolchain = XmlTools.LoadObject<CustomToolchain>(path);
-          if (MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", (object) path))
+          if (MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", path))
             source = customToolchain;
         }
       }
@@ -353,7 +353,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
       // The user edits a clone, so cancelling leaves source.Toolchain unchanged.
       ToolchainDefinition toolchainDefinition2 = source.Toolchain.Clone();
       CustomToolchainEditWindow toolchainEditWindow = new CustomToolchainEditWindow(toolchainDefinition2, remoteHostSettings, true);
-      bool? nullable1 = HostHelpers.ShowWindowDialog((Window) toolchainEditWindow);
+      bool? nullable1 = HostHelpers.ShowWindowDialog(toolchainEditWindow);
       bool flag4 = true;
       if (!(nullable1.GetValueOrDefault() == flag4 & nullable1.HasValue))
         throw new OperationCanceledException();
@@ -384,7 +384,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
         }
       }
     }
-    ManagedToolchain managedToolchain1 = new ManagedToolchain(source, (ToolchainSource) new ToolchainSource.Imported(selectedPath), HostFormatter.GetIdentity(remoteHostSettings));
+    ManagedToolchain managedToolchain1 = new ManagedToolchain(source, new ToolchainSource.Imported(selectedPath), HostFormatter.GetIdentity(remoteHostSettings));
     managedToolchain1.CreateLinkUnderLocalAppData(flag3);
     // Runs after the link is created, presumably so static toolchain lists pick up the new entry.
     HostHelpers.InitializeStatics();
@@ -404,7 +404,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
     {
       using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(rss, AccessFlags8.None, null))
       {
-        ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetIdentity(rss)), new ToolFlags(), true);
+        ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, new ToolchainSource.Other(path), HostFormatter.GetIdentity(rss)), new ToolFlags(), true);
         ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.ExecuteSafe<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
         c.Version.GCC = gccAndGdbVersions.CompilerVersion?.Version;
         c.Version.GDB = gccAndGdbVersions.Debugger?.Version;
@@ -441,7 +441,7 @@ public class MultiStepToolchainImporter :
     this.Importer = importer;
   }
 
-  public override ToolchainKey Run() => this.Import((string) null);
+  public override ToolchainKey Run() => this.Import(null);
 
   /// <summary>
   /// Same flow as CustomToolchainImporter.Import, but split across an ImportToken so the lookup can
@@ -482,7 +482,7 @@ public class MultiStepToolchainImporter :
     bool forceBackup = false;
     // Generates a new definition when no summary exists, or when the user declines reuse of one
     // found from a non-XML pick.
-    if (token.ExistingDefinitionFile == null || !token.IsXmlFile && !MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", (object) token.ExistingDefinitionFile))
+    if (token.ExistingDefinitionFile == null || !token.IsXmlFile && !MessageDialogs.AskYesNo("Reuse toolchain summary from {0}?", token.ExistingDefinitionFile))
     {
       token.ImportToolchain();
       CustomToolchain customToolchain = (token.Toolchain as ImportedCustomToolchainContainer)?.MutableToolchain;
@@ -491,7 +491,7 @@ public class MultiStepToolchainImporter :
       CustomToolchain source = customToolchain;
       ToolchainDefinition toolchain = source.Toolchain.Clone();
       CustomToolchainEditWindow toolchainEditWindow = new CustomToolchainEditWindow(toolchain, remoteHostSettings, true);
-      bool? nullable = HostHelpers.ShowWindowDialog((Window) toolchainEditWindow);
+      bool? nullable = HostHelpers.ShowWindowDialog(toolchainEditWindow);
       bool flag3 = true;
       if (!(nullable.GetValueOrDefault() == flag3 & nullable.HasValue))
         throw new OperationCanceledException();
@@ -511,7 +511,7 @@ public class MultiStepToolchainImporter :
     {
       using (TargetController targetController = HostHelpers.AppServices.HostConnectionFactory.OpenTarget(rss, AccessFlags8.None, null))
       {
-        ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, (ToolchainSource) new ToolchainSource.Other(path), HostFormatter.GetIdentity(rss)), new ToolFlags(), true);
+        ProbeBase probe = new ProbeBase(targetController, new BuildVariableResolver(), new ManagedToolchain(c, new ToolchainSource.Other(path), HostFormatter.GetIdentity(rss)), new ToolFlags(), true);
         ProbeBase.CompilerFlagsInfo gccAndGdbVersions = HostHelpers.AppServices.ExecuteSafe<ProbeBase.CompilerFlagsInfo>(new IOperationCallback<ProbeBase.CompilerFlagsInfo>(probe.ProbeVersions), "Testing toolchain", 500, ProbeBase.ProgressHandler);
         c.Version.GCC = gccAndGdbVersions.CompilerVersion?.Version;
         c.Version.GDB = gccAndGdbVersions.Debugger?.Version;
@@ -533,7 +533,7 @@ public class MultiStepToolchainImporter :
   public IImportableToolchainToken Load(string path)
   {
     RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveAlias(this.hostSettings, true);
-    return (IImportableToolchainToken) this.CreateToken(path, remoteHostSettings);
+    return this.CreateToken(path, remoteHostSettings);
   }
 
   /// <summary>
@@ -567,8 +567,8 @@ public class MultiStepToolchainImporter :
           if (File.Exists(path))
           {
             Toolchain toolchain = XmlTools.LoadObject<Toolchain>(path);
-            LoadedToolchain loadedToolchain = LoadedToolchain.Load((ToolchainSource) new ToolchainSource.Other(Path.GetDirectoryName(path)), (Toolchain) null);
-            this.Toolchain = (IImportedToolchainContainer) new ImportedBSPToolchainContainer(loadedToolchain, false);
+            LoadedToolchain loadedToolchain = LoadedToolchain.Load(new ToolchainSource.Other(Path.GetDirectoryName(path)), null);
+            this.Toolchain = new ImportedBSPToolchainContainer(loadedToolchain, false);
             this.existingDefinitionFile = path;
           }
         }
@@ -585,7 +585,7 @@ public class MultiStepToolchainImporter :
             if (File.Exists(path))
             {
               CustomToolchain mutableToolchain = XmlTools.LoadObject<CustomToolchain>(path);
-              this.Toolchain = (IImportedToolchainContainer) new ImportedCustomToolchainContainer(mutableToolchain, this.hostSettings, this.Definition, false);
+              this.Toolchain = new ImportedCustomToolchainContainer(mutableToolchain, this.hostSettings, this.Definition, false);
               this.existingDefinitionFile = path;
             }
           }
@@ -620,7 +620,7 @@ public class MultiStepToolchainImporter :
       };
       RemoteHostSettings remoteHostSettings = HostHelpers.AppServices.HostConnectionFactory.ResolveAlias(this.parent.hostSettings, true);
       candidate.Toolchain.UniqueID = !RemoteHostSettings.IsValid(remoteHostSettings) ? HostHelpers.BspManager.ToolchainProviders.CreateUniqueKey(candidate.Name, remoteHostSettings) : HostHelpers.BspManager.ToolchainProviders.CreateUniqueKey(PathHelper.MakeSafeName(this.Definition.Identifier.TrimEnd('/')).TrimEnd('-'), remoteHostSettings);
-      this.Toolchain = (IImportedToolchainContainer) new ImportedCustomToolchainContainer(candidate, this.hostSettings, this.Definition, true);
+      this.Toolchain = new ImportedCustomToolchainContainer(candidate, this.hostSettings, this.Definition, true);
     }
   }
 }
