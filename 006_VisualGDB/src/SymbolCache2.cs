@@ -120,7 +120,7 @@ public class SymbolCache2
         if (this._metadataStripped)
             symbols = this.Symbols;
         else
-            symbols = (SymbolRecord[])null;
+            symbols = null;
         return this._metadataStripped && symbols != null;
     }
 
@@ -173,7 +173,7 @@ public class SymbolCache2
             CompilationUnit unit = this.DebugInfo.CompilationUnits[unitIndex];
             for (int entryIndex = 0; entryIndex < unit.Entries.Length; ++entryIndex)
             {
-                CacheEntry.EntryNode node = (CacheEntry.EntryNode)null;
+                CacheEntry.EntryNode node = null;
                 CompilationUnit.DebugEntry debugEntry = unit.Entries[entryIndex];
                 if ((options & Options2.Flag1) != 0 || !debugEntry.IsExternal)
                 {
@@ -257,7 +257,7 @@ public class SymbolCache2
         }
         // Ranges can overlap. Sorting by Start alone is what the lower-bound search and the
         // backward scan in FindEntryForAddress assume.
-        ds.Sort((Comparison<AddressRange>)((x, y) => x.Start.CompareTo(y.Start)));
+        ds.Sort((x, y) => x.Start.CompareTo(y.Start));
         return ds.ToArray();
     }
 
@@ -381,7 +381,7 @@ public class SymbolCache2
         for (int index = 0; index < symbols.Length; ++index)
             symbols[index].Read(ref cursor, strings);
         DebugInfo debugInfo = global::DebugInfo.Load(binaryReader);
-        global::AddressRange[] extraRanges = (global::AddressRange[])null;
+        global::AddressRange[] extraRanges = null;
         if (extraRangeCount != 0)
         {
             extraRanges = new global::AddressRange[extraRangeCount];
@@ -390,7 +390,7 @@ public class SymbolCache2
             for (int index = 0; index < extraRangeCount; ++index)
                 extraRanges[index] = global::AddressRange.Read(stream, ref previousAddress, ref previousOffset);
         }
-        AddressRange[] ranges = (AddressRange[])null;
+        AddressRange[] ranges = null;
         if (rangeCount != 0)
         {
             ranges = new AddressRange[rangeCount];
@@ -404,7 +404,7 @@ public class SymbolCache2
         byte[] source = binaryReader.ReadBytes(buffer.Length);
         // A file counts as statically stripped when no record carries a nonzero Base. Such a file
         // is relocated only if overrides are supplied, otherwise its addresses are used as saved.
-        bool isMetadataStrippedStatically = !((IEnumerable<SymbolRecord>)records).Any<SymbolRecord>((Func<SymbolRecord, bool>)(i => i.Base != 0UL));
+        bool isMetadataStrippedStatically = !((IEnumerable<SymbolRecord>)records).Any<SymbolRecord>(i => i.Base != 0UL);
         // records keeps the saved addresses and relocated receives the new ones. AddressFixer
         // needs both arrays to work out each section's shift.
         SymbolRecord[] relocated = (SymbolRecord[])records.Clone();
@@ -413,7 +413,7 @@ public class SymbolCache2
         {
             // With duplicate names in overrides, the last one wins. A null name is keyed as "",
             // which a record with a null Name never looks up.
-            Dictionary<string, ulong> dictionary = overrides != null ? overrides.ToOverridingDictionary<string, ulong, NamedAddress>((Func<NamedAddress, string>)(x => x.Name ?? ""), (Func<NamedAddress, ulong>)(x => x.Address), (IEqualityComparer<string>)null) : (Dictionary<string, ulong>)null;
+            Dictionary<string, ulong> dictionary = overrides != null ? overrides.ToOverridingDictionary<string, ulong, NamedAddress>(x => x.Name ?? "", x => x.Address, null) : (Dictionary<string, ulong>)null;
             for (int index = 0; index < relocated.Length; ++index)
             {
                 // TryGetValue writes straight into the record's Address. On a miss it has already
@@ -432,11 +432,11 @@ public class SymbolCache2
         // Relocation moves different sections by different deltas, so ranges sorted at save time
         // may be out of order now. FindEntryForAddress depends on them being sorted by Start.
         if (!IsSorted(ranges))
-            ranges = ((IEnumerable<AddressRange>)ranges).OrderBy<AddressRange, ulong>((Func<AddressRange, ulong>)(o => o.Start)).ToArray<AddressRange>();
+            ranges = ((IEnumerable<AddressRange>)ranges).OrderBy<AddressRange, ulong>(o => o.Start).ToArray<AddressRange>();
         // Passing entries stops the constructor from rebuilding them. Only a statically stripped
         // file loaded without overrides is flagged as stripped, which is what TryGetSymbols
         // reports.
-        return new SymbolCache2(debugInfo, (IEnumerable<SymbolEntry>)symbols, options, revision, relocated, entries, extraRanges, ranges, (IRecordEnumerator)null, metadataStrippedDynamically);
+        return new SymbolCache2(debugInfo, symbols, options, revision, relocated, entries, extraRanges, ranges, null, metadataStrippedDynamically);
     }
 
     private static bool IsSorted(AddressRange[] ranges)
@@ -479,7 +479,7 @@ public class SymbolCache2
     {
         // Only type entries are indexed, grouped by name with null grouped under "".
         // Built once and cached.
-        return this._symbolsByName ?? (this._symbolsByName = this.DebugInfo.CompilationUnits.SelectMany<CompilationUnit, ResolvedSymbol>((Func<CompilationUnit, IEnumerable<ResolvedSymbol>>)(d => (IEnumerable<ResolvedSymbol>)d.Symbols)).Where<ResolvedSymbol>((Func<ResolvedSymbol, bool>)(x => x.Entry.IsType)).GroupBy<ResolvedSymbol, string>((Func<ResolvedSymbol, string>)(p => p.Entry.Name ?? "")).ToOverridingDictionary<string, ResolvedSymbol[], IGrouping<string, ResolvedSymbol>>((Func<IGrouping<string, ResolvedSymbol>, string>)(k => k.Key), (Func<IGrouping<string, ResolvedSymbol>, ResolvedSymbol[]>)(t => ((IEnumerable<ResolvedSymbol>)t).ToArray<ResolvedSymbol>()), (IEqualityComparer<string>)null));
+        return this._symbolsByName ?? (this._symbolsByName = this.DebugInfo.CompilationUnits.SelectMany<CompilationUnit, ResolvedSymbol>(d => (IEnumerable<ResolvedSymbol>)d.Symbols).Where<ResolvedSymbol>(x => x.Entry.IsType).GroupBy<ResolvedSymbol, string>(p => p.Entry.Name ?? "").ToOverridingDictionary<string, ResolvedSymbol[], IGrouping<string, ResolvedSymbol>>(k => k.Key, t => ((IEnumerable<ResolvedSymbol>)t).ToArray<ResolvedSymbol>(), null));
     }
 
     /// <summary>
@@ -520,22 +520,22 @@ public class SymbolCache2
     {
         int num1 = this.DebugInfo.IndexOfType(typeName);
         if (num1 < 0)
-            return (CacheEntry[])null;
+            return null;
         if (this._entriesByType == null)
             this._entriesByType = this.BuildEntryIndexByType();
         int[] arr = this._entriesByType.TryGet<int[]>(num1);
-        return arr == null ? (CacheEntry[])null : arr.ArraySelect<int, CacheEntry>(new Func<int, CacheEntry>(this.GetEntryAt));
+        return arr == null ? null : arr.ArraySelect<int, CacheEntry>(new Func<int, CacheEntry>(this.GetEntryAt));
     }
 
     public ResolvedSymbol[] GetReferencingSymbols(string typeName)
     {
         int num = this.DebugInfo.IndexOfType(typeName);
         if (num < 0)
-            return (ResolvedSymbol[])null;
+            return null;
         if (this._symbolRefsByType == null)
             this._symbolRefsByType = this.BuildSymbolIndexByType();
         ulong[] arr = this._symbolRefsByType.TryGet<ulong[]>(num);
-        return arr == null ? (ResolvedSymbol[])null : arr.ArraySelect<ulong, ResolvedSymbol>(new Func<ulong, ResolvedSymbol>(this.MakeSymbol));
+        return arr == null ? null : arr.ArraySelect<ulong, ResolvedSymbol>(new Func<ulong, ResolvedSymbol>(this.MakeSymbol));
     }
 
     private int[][] BuildEntryIndexByType()
@@ -600,7 +600,7 @@ public class SymbolCache2
 
         public override string ToString()
         {
-            return !this.IsValid ? "(invalid)" : string.Format("{0}:{1}", (object)this._unitIndex, (object)this._entryIndex);
+            return !this.IsValid ? "(invalid)" : string.Format("{0}:{1}", this._unitIndex, this._entryIndex);
         }
 
         internal ResolvedSymbol GetSymbol(DebugInfo debugInfo)
@@ -756,7 +756,7 @@ public class SymbolCache2
 
         public override string ToString()
         {
-            return string.Format("{0} @0x{1:x8}", (object)this.Name, (object)this.Address);
+            return string.Format("{0} @0x{1:x8}", this.Name, this.Address);
         }
 
         internal void SetOwner(SymbolCache2 owner)
@@ -886,14 +886,14 @@ public class SymbolCache2
             public EntryNode FindUniqueMatch(string prefix)
             {
                 if (prefix == null)
-                    return (EntryNode)null;
-                EntryNode match = (EntryNode)null;
+                    return null;
+                EntryNode match = null;
                 for (EntryNode node = this; node != null; node = node.Alias)
                 {
                     if (node.Name?.StartsWith(prefix) ?? false)
                     {
                         if (match != null)
-                            return (EntryNode)null;
+                            return null;
                         match = node;
                     }
                 }
@@ -919,7 +919,7 @@ public class SymbolCache2
 
         public override string ToString()
         {
-            return string.Format("{0}+0x{1}", (object)this.Entry.Name, (object)this.Offset);
+            return string.Format("{0}+0x{1}", this.Entry.Name, this.Offset);
         }
     }
 
@@ -941,7 +941,7 @@ public class SymbolCache2
             }
             // The sweep assumes sections are ordered by their saved start. Where sections overlap,
             // an address is shifted by the first one still open.
-            this._ranges.Sort((Comparison<PatchRange>)((x, y) => x.Start.CompareTo(y.Start)));
+            this._ranges.Sort((x, y) => x.Start.CompareTo(y.Start));
         }
 
         public void Apply(SymbolEntry[] records, CompilationUnit[] modules, global::AddressRange[] extras, AddressRange[] ranges)
@@ -971,7 +971,7 @@ public class SymbolCache2
             int rangeIndex = 0;
             // GetValue is recomputed inside the comparer. Values are read before any are set, so
             // the sort sees only saved addresses.
-            targets.Sort((Comparison<PatchTarget>)((x, y) => x.GetValue(records, modules, extras, ranges).CompareTo(y.GetValue(records, modules, extras, ranges))));
+            targets.Sort((x, y) => x.GetValue(records, modules, extras, ranges).CompareTo(y.GetValue(records, modules, extras, ranges)));
             foreach (PatchTarget target in targets)
             {
                 ulong value = target.GetValue(records, modules, extras, ranges);
@@ -1072,7 +1072,7 @@ public class SymbolCache2
 
         public override string ToString()
         {
-            return string.Format("0x{0:x8}..0x{1:x8} => #{2}", (object)this.Start, (object)(this.Start + this.Length), (object)this.EntryIndex);
+            return string.Format("0x{0:x8}..0x{1:x8} => #{2}", this.Start, this.Start + this.Length, this.EntryIndex);
         }
 
         public void Write(Stream stream, ref ulong previousStart)
