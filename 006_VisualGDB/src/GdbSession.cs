@@ -806,7 +806,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
                 return;
             }
 
-            ManualResetEvent hiddenStep = Interlocked.Exchange<ManualResetEvent>(ref this.hiddenStepEvent, (ManualResetEvent)null);
+            ManualResetEvent hiddenStep = Interlocked.Exchange<ManualResetEvent>(ref this.hiddenStepEvent, null);
             if (hiddenStep != null)
             {
                 try {
@@ -869,7 +869,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             }
         }
 
-        ManualResetEvent hiddenStep = Interlocked.Exchange<ManualResetEvent>(ref this.hiddenStepEvent, (ManualResetEvent)null);
+        ManualResetEvent hiddenStep = Interlocked.Exchange<ManualResetEvent>(ref this.hiddenStepEvent, null);
         if (hiddenStep != null)
         {
             hiddenStep.Set();
@@ -934,7 +934,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             stop.StoppedThreadId = record.Results.GetIntOrDefault("current-thread-id", -1);
         }
 
-        ManualResetEvent hiddenStep = Interlocked.Exchange<ManualResetEvent>(ref this.hiddenStepEvent, (ManualResetEvent)null);
+        ManualResetEvent hiddenStep = Interlocked.Exchange<ManualResetEvent>(ref this.hiddenStepEvent, null);
         if (hiddenStep != null)
         {
             hiddenStep.Set();
@@ -1041,8 +1041,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             this.commandSending(this, ref command, ref isStep);
         }
         bool interrupted = false;
-        object obj = this.interruptLock;
-        lock (obj) {
+        lock (this.interruptLock) {
             if (this.interruptRequests != 0) {
                 interrupted = true;
                 Interlocked.Decrement(ref this.interruptRequests);
@@ -2066,7 +2065,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             return false;
         }
         this.pollingThread = new Thread(new ParameterizedThreadStart(PollLoop));
-        this.pollingThread.Start((object)interval);
+        this.pollingThread.Start(interval);
         return true;
     }
     private void PollLoop(object parameter) {
@@ -2799,7 +2798,7 @@ public partial class GdbSession : ControllerBase, IDisposable {
             return new ThreadContext(id, true);
         }
         public override string ToString() {
-            return string.Format("{0}", (object)this.Id);
+            return string.Format("{0}", this.Id);
         }
     }
 
