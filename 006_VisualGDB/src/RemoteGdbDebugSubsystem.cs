@@ -55,7 +55,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         List<string> ldLibraryPath = new List<string>();
         if (!string.IsNullOrEmpty(_Settings.LdLibraryPath))
             ldLibraryPath.AddRange(CurrentSession.CommandTransformer.ResolveMacros(_Settings.LdLibraryPath).Split(';'));
-        var prj = (object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging;
+        var prj = ((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging;
 
         if (prj != null && prj.ExtraLibrariesForLDLibraryPath != null)
         {
@@ -103,7 +103,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         string binary = CurrentSession.CommandTransformer.ResolveMacros("$(TargetPath)");
         // The binary's directory is placed first; empty entries and duplicates are dropped before
         // joining.
-        string[] additional = (((object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging)?.DependentArtifacts).EnsureNotNull().Where(_IsLocalArtifact).Select(_GetArtifactLocation).PrependSlow(_GetDirectoryPath(binary)).Where(d => !string.IsNullOrEmpty(d)).Distinct().ToArray();
+        string[] additional = ((((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging)?.DependentArtifacts).EnsureNotNull().Where(_IsLocalArtifact).Select(_GetArtifactLocation).PrependSlow(_GetDirectoryPath(binary)).Where(d => !string.IsNullOrEmpty(d)).Distinct().ToArray();
         if (additional.Length > 0)
         {
             // With a primary host the list is colon-joined Unix paths; otherwise it is
@@ -379,7 +379,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
             return null;
 
         var result = new List<CoverageDirectorySet>();
-        var codeCoverageTools = ((object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging)?.CodeCoverage;
+        var codeCoverageTools = (((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging)?.CodeCoverage;
         foreach (var coverageInfo in codeCoverageTools.EnsureNotNull())
         {
             if (coverageInfo != null && coverageInfo.Directories.BuildTimeDirectoryOnBuildMachine != null)
@@ -390,7 +390,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
             }
         }
 
-        if (((object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging)?.CodeCoverageForMainProjectQueried != true)
+        if ((((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging)?.CodeCoverageForMainProjectQueried != true)
         {
             var bt = CurrentSession.GetBuildSubsystemAs<ICodeCoverageSource>(false);
             if (bt != null)
@@ -444,7 +444,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
 
         var artifacts = new List<DependentArtifact>();
 
-        var prj = (object)((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging;
+        var prj = ((ProjectInfo2)CurrentSession).BuildInfo as IDELevelProjectInfoForDebugging;
         if (prj?.FirstDependentArtifactIsPrimaryTarget != true)
         {
             try
@@ -492,7 +492,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         dep.BuildPath = bp;
         dep.DeploymentHost = sessionImpl.AlternateRemoteHost;
         dep.DeploymentPath = dp;
-        dep.DeploymentCondition = ((object)((ProjectInfo2)sessionImpl).ProjectConfiguration.Debug as RemoteDebugSubsystemSettings)?.DeploymentMode;
+        dep.DeploymentCondition = (((ProjectInfo2)sessionImpl).ProjectConfiguration.Debug as RemoteDebugSubsystemSettings)?.DeploymentMode;
         dep.MachineToRunGDBServer = sessionImpl.EffectiveHostSettings;
         dep.ShortProjectName = sessionImpl.ProjectName;
         return dep;
@@ -612,7 +612,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         foreach (var rec in CollectionUtilities.Concat(new IEnumerable<ModifiedEnvirionment.Record>[] { bs.Environment?.Records, defaultAction.Environment?.Records }))
         {
             string val = CurrentSession.CommandTransformer.ResolveMacros(rec.Value);
-            RemoteSession? remoteSession = ((object)client.Backend as IHostConnectionInfo)?.HostName?.Provider;
+            RemoteSession? remoteSession = (client.Backend as IHostConnectionInfo)?.HostName?.Provider;
             quotedEnv.Append(RemoteFileSystem.GetModifiedEnvironmentExecCommand(remoteSession.GetValueOrDefault(), rec.VariableName, val));
         }
 
@@ -627,8 +627,8 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         public TargetController Session;
         public void Run()
         {
-            SshConnectionWorker worker = ((object)Session.Backend as IHostConnectionInfo).HostName;
-            SmarTTYLauncher.LaunchSmarTTYJob(worker, ((object)Session.Backend as IHostConnectionInfo).SshSettings, Prefix + Command, DebugOutputFlags.IsVerbose);
+            SshConnectionWorker worker = (Session.Backend as IHostConnectionInfo).HostName;
+            SmarTTYLauncher.LaunchSmarTTYJob(worker, (Session.Backend as IHostConnectionInfo).SshSettings, Prefix + Command, DebugOutputFlags.IsVerbose);
         }
     }
 
