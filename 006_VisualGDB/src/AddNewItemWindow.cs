@@ -204,7 +204,7 @@ class ItemCommandHandler<ProjectType, TargetType> : ProjectItemCallbacks<Project
 			((ITargetAdapter<TargetType>)project).Handler.WriteTarget(target, ChangeInfo.Added);
 
 			FolderImportWindow.CMakeContext cmakeContext = new FolderImportWindow.CMakeContext { CreateNewTarget = false, HideIncludeSetting = true };
-			FolderImportWindow.Parameters parameters = FolderImportWindow.Run(((object)project as ProjectBase)?.RemoteHost, DefaultFolder, null, cmakeContext);
+			FolderImportWindow.Parameters parameters = FolderImportWindow.Run((project as ProjectBase)?.RemoteHost, DefaultFolder, null, cmakeContext);
 
 			string[] files = parameters.Contents.AllFilesRecursively;
 			DebugContext itemContext = new DebugContext(DefaultFolder, ItemSortOrder.ImportedFolder);
@@ -277,7 +277,7 @@ abstract class SourceFileItemBase<_ProjectType, _IconIndexType, _TargetType> : S
 	{
 		// Items whose category reports a native path keep their own path with backslashes instead
 		// of being resolved against the project.
-		Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers.IItemContext itemContext = (object)item.Category as Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers.IItemContext;
+		Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers.IItemContext itemContext = item.Category as Dravidor.VisualGDB.CppArchitectLibrary.Commands.Helpers.IItemContext;
 		if (itemContext != null && itemContext.HasNativePath(item))
 		{
 			string nativePath = item.FullPath.Replace('/', '\\');
