@@ -121,7 +121,7 @@ class BspPackageItem : ProjectItemNode, ITargetHolder<ProjectModel.BuildTarget>,
             {
                 global::CommandId id = (global::CommandId)command;
                 // This cast throws if the item's project is not an EmbeddedCMakeProject.
-                EmbeddedCMakeProject project = (EmbeddedCMakeProject)(object)this.item.Project;
+                EmbeddedCMakeProject project = (EmbeddedCMakeProject)this.item.Project;
 
                 switch (id)
                 {

@@ -32,7 +32,7 @@ class DefaultCommandSet : SearchFolderNode
 				global::CommandId id = (global::CommandId)command;
 				if (id == global::CommandId.CopyLinkerScript)
 				{
-					((EmbeddedCMakeProject)(object)this.owner.Project).Model.CopyLinkerScript(this.owner.Target);
+					((EmbeddedCMakeProject)this.owner.Project).Model.CopyLinkerScript(this.owner.Target);
 					return;
 				}
 			}

@@ -37,10 +37,10 @@ class LinkedFileCommands : SearchFolderNode
 				switch (id)
 				{
 					case global::CommandId.EmbedTargetOutput:
-						((EmbeddedCMakeProject)(object)owner.Project).Model.EmbedTargetOutput(owner.Target);
+						((EmbeddedCMakeProject)owner.Project).Model.EmbedTargetOutput(owner.Target);
 						break;
 					case global::CommandId.SetLinkerScript:
-						((EmbeddedCMakeProject)(object)owner.Project).Model.SetLinkerScript(owner.Target);
+						((EmbeddedCMakeProject)owner.Project).Model.SetLinkerScript(owner.Target);
 						break;
 					default:
 						break;
