@@ -526,7 +526,7 @@ internal partial class GdbDebugSession2 : GdbSessionControllerBase
             if (sourceHost == null)
                 throw new Exception("Failed to create target for " + item.Action2.SourceHost);
 
-            string str = string.Format("Checking if {0} needs deployment {1} on {2}...", (object)item.Action2.SourceFilePath, (object)item.Action2.DestinationFilePath, (object)RemoteHostSettings.GetUserFriendlyComputerName(item.Action2.DestinationHost));
+            string str = string.Format("Checking if {0} needs deployment {1} on {2}...", item.Action2.SourceFilePath, item.Action2.DestinationFilePath, RemoteHostSettings.GetUserFriendlyComputerName(item.Action2.DestinationHost));
 
             logger?.Log(str);
             ((ProjectInfo2)CurrentSession).WriteLine(str, OutputLineType.Info);
@@ -550,7 +550,7 @@ internal partial class GdbDebugSession2 : GdbSessionControllerBase
                         {
                             if (Math.Abs((stat.ModifiedTime - targetStat.ModifiedTime).TotalSeconds) < 1)
                             {
-                                ((ProjectInfo2)CurrentSession).WriteLine(string.Format("Skipping deployment of {1} on {2} as its size/timestamp match the built version.", (object)item.Action2.SourceFilePath, (object)item.Action2.DestinationFilePath, (object)RemoteHostSettings.GetUserFriendlyComputerName(item.Action2.DestinationHost)), OutputLineType.Info);
+                                ((ProjectInfo2)CurrentSession).WriteLine(string.Format("Skipping deployment of {1} on {2} as its size/timestamp match the built version.", item.Action2.SourceFilePath, item.Action2.DestinationFilePath, RemoteHostSettings.GetUserFriendlyComputerName(item.Action2.DestinationHost)), OutputLineType.Info);
                                 break;
                             }
                         }

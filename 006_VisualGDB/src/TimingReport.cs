@@ -3,7 +3,7 @@ public struct TimingReport
     /// <summary>
     /// 10000 ticks per millisecond, truncated: 25000 ticks gives 2 msec.
     /// </summary>
-    public struct TimingSample{public TimingReport.SampleKind SampleKind;public string SampleLabel;public ulong StartTicks;public ulong EndTicks;public int ElapsedMsec{get{return (int)((EndTicks - this.StartTicks)/10000);}}public override string ToString(){return string.Format("{0} ({1}) => {2} msec", (object)this.SampleKind, (object)SampleLabel, (object)this.ElapsedMsec);}}
+    public struct TimingSample{public TimingReport.SampleKind SampleKind;public string SampleLabel;public ulong StartTicks;public ulong EndTicks;public int ElapsedMsec{get{return (int)((EndTicks - this.StartTicks)/10000);}}public override string ToString(){return string.Format("{0} ({1}) => {2} msec", this.SampleKind, SampleLabel, this.ElapsedMsec);}}
     public enum SampleKind: int
 {
     Unknown = 0,
