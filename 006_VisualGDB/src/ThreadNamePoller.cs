@@ -45,14 +45,12 @@ internal class ThreadNamePoller : IDisposable
                     string arguments = string.Format("shell \"sh -c 'for thr in `ls /proc/{0}/task`; do echo $thr=`cat /proc/{0}/task/$thr/comm`; done'\"", this.processId);
                     ProcessRunner processLauncher = new ProcessRunner(text, arguments, Path.GetDirectoryName(text), null, null, false);
                     List<string> source = processLauncher.GetResult(true, false);
-                    bool flag2 = source == null;
-                    if (flag2)
+                    if (source == null)
                     {
                         // After more than three failed adb runs in a row the poller stops for
                         // good; a success resets the count. A failed run still waits for the poll
                         // period.
-                        bool flag3 = num++ >= 3;
-                        if (flag3)
+                        if (num++ >= 3)
                         {
                             return;
                         }
@@ -65,13 +63,11 @@ internal class ThreadNamePoller : IDisposable
                     {
                         int num3 = current.IndexOf('=');
                         int pid = 0;
-                        bool flag4 = num3 != -1 && int.TryParse(current.Substring(0, num3), out pid);
-                        if (flag4)
+                        if (num3 != -1 && int.TryParse(current.Substring(0, num3), out pid))
                         {
                             string text2 = current.Substring(num3 + 1);
                             dictionary[pid] = text2;
-                            bool flag5 = text2 != "";
-                            if (flag5)
+                            if (text2 != "")
                             {
                                 num2++;
                             }
@@ -80,25 +76,21 @@ internal class ThreadNamePoller : IDisposable
                     // When no comm file gave a name, names are taken from /proc/.../stat, where
                     // the name sits in parentheses after the thread id, e.g. "123 (worker) S ..."
                     // gives worker.
-                    bool flag6 = num2 == 0;
-                    if (flag6)
+                    if (num2 == 0)
                     {
                         arguments = string.Format("shell \"sh -c 'for thr in `ls /proc/{0}/task`; do echo `cat /proc/{0}/task/$thr/stat`; done'\"", this.processId);
                         processLauncher = new ProcessRunner(text, arguments, Path.GetDirectoryName(text), null, null, false);
                         source = processLauncher.GetResult(true, false);
-                        bool flag7 = source != null;
-                        if (flag7)
+                        if (source != null)
                         {
                             foreach (string current2 in source)
                             {
                                 int num4 = current2.IndexOf(" (");
                                 int pid = 0;
-                                bool flag8 = num4 != -1 && int.TryParse(current2.Substring(0, num4), out pid);
-                                if (flag8)
+                                if (num4 != -1 && int.TryParse(current2.Substring(0, num4), out pid))
                                 {
                                     int num5 = current2.IndexOf(") ", num4);
-                                    bool flag9 = num5 != -1;
-                                    if (flag9)
+                                    if (num5 != -1)
                                     {
                                         string value = current2.Substring(num4 + 2, num5 - num4 - 2);
                                         dictionary[pid] = value;
