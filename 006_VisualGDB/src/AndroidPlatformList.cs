@@ -15,8 +15,7 @@ public class AndroidPlatformList
         try
         {
             this.platforms = KnownFiles.AndroidResources.Platforms.TryLoad();
-            bool flag = this.platforms == null;
-            if (flag)
+            if (this.platforms == null)
             {
                 throw new Exception();
             }
@@ -41,14 +40,12 @@ public class AndroidPlatformList
             string text = Path.GetFileName(current).ToLower();
             foreach (AndroidPlatformInfo current2 in this.platforms)
             {
-                bool flag = text == current2.DirectoryName;
-                if (flag)
+                if (text == current2.DirectoryName)
                 {
                     list.Add(current2);
                     break;
                 }
-                bool flag2 = text == current2.NewStyleDirectoryName;
-                if (flag2)
+                if (text == current2.NewStyleDirectoryName)
                 {
                     current2.MatchedByNewStyleDirectoryName = true;
                     list.Add(current2);
@@ -68,8 +65,7 @@ public class AndroidPlatformList
     {
         foreach (AndroidPlatformInfo current in this.platforms)
         {
-            bool flag = current.SDKVersion == sdkVersion;
-            if (flag)
+            if (current.SDKVersion == sdkVersion)
             {
                 return current.NDKVersion;
             }
