@@ -18,11 +18,9 @@ internal class ProjectTargetFile
             foreach (string input in lines)
             {
                 Match match = ProjectTargetFile.TargetRegex.Match(input);
-                bool success = match.Success;
-                if (success)
+                if (match.Success)
                 {
-                    result = int.Parse(match.Groups[1].ToString());
-                    return result;
+                    return int.Parse(match.Groups[1].ToString());
                 }
             }
             result = 0;
@@ -48,13 +46,11 @@ internal class ProjectTargetFile
             {
                 string text = array[i];
                 Match match = ProjectTargetFile.TargetRegex.Match(text);
-                bool success = match.Success;
-                if (success)
+                if (match.Success)
                 {
                     array[i] = string.Format("target=android-{0}", sdkVersion);
                     File.WriteAllLines(path, array);
-                    result = true;
-                    return result;
+                    return true;
                 }
             }
             result = false;
