@@ -212,13 +212,11 @@ public class FileManagerControl : DpiAwareUserControl
                 return null;
             }
             System.Collections.Generic.List<string> block = new System.Collections.Generic.List<string>();
-            System.Collections.Generic.List<System.Collections.Generic.List<string>> result;
             foreach (ILogSession current in this.results)
             {
                 if (current.Entries == null)
                 {
-                    result = null;
-                    return result;
+                    return null;
                 }
                 string[] entries = current.Entries.ToArray();
                 for (int i = 0; i < entries.Length; i++)
@@ -248,8 +246,7 @@ public class FileManagerControl : DpiAwareUserControl
                 blocks.Add(block);
                 block = new System.Collections.Generic.List<string>();
             }
-            result = blocks;
-            return result;
+            return blocks;
         }
 
         /// <summary>
