@@ -187,8 +187,7 @@ public partial class ArchiveReader2 : IDisposable
         {
             throw new Exception(string.Format("Invalid index {0} from hash table", index));
         }
-        StorageFormat.EntryRecord record = StorageFormat.EntryRecord.Read(buffer, 0);
-        return record;
+        return StorageFormat.EntryRecord.Read(buffer, 0);
     }
     public ArchiveReader2.ArchiveEntry FindEntry(string fullPath, ArchiveReader2.SearchOptions options = ArchiveReader2.SearchOptions.Default)
     {
