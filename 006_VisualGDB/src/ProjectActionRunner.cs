@@ -852,8 +852,8 @@ internal class ProjectActionRunner : IBuildOutputSink, IDisposable
         {
             if (line == null)
                 return;
-            // Standard output and standard error map to the two line types 5 and 4.
-            m_Output?.Invoke(line, source == ReceiveSource.Stdout ? (OutputLineType)5 : (OutputLineType)4);
+            // Standard output and standard error map to the two line types RawStderr and Raw.
+            m_Output?.Invoke(line, source == ReceiveSource.Stdout ? OutputLineType.RawStderr : OutputLineType.Raw);
         }
 
         public void OnPipeClosed(IConnection connection, int? code)
