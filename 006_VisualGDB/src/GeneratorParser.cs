@@ -426,7 +426,7 @@ public class GeneratorParser
               TraceEnabled = true
             }
           };
-          ((Expression) incomplete).Location = location;
+          incomplete.Location = location;
           incomplete.Operator = token.Text;
           return incomplete;
         }
@@ -435,7 +435,7 @@ public class GeneratorParser
           Left = result,
           Right = right
         };
-        ((Expression) binary).Location = location;
+        binary.Location = location;
         binary.Operator = token.Text;
         result = binary;
       }
