@@ -19,7 +19,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             162, 42, 17, 98, 228, 235, 207, 17, 165, 251, 0, 32, 175, 231, 41, 45
         });
         ((System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)this.containerReference.Target).FindConnectionPoint(ref guid, out point);
-        this.connectionPoint = (System.Runtime.InteropServices.ComTypes.IConnectionPoint)(object)point;
+        this.connectionPoint = point;
         // Starts a new list each time the connection opens, because closing the connection sets
         // the list to null.
         this.sinks = new System.Collections.ArrayList();
@@ -30,7 +30,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
         try {
             // lockTaken makes the finally block exit the monitor only if Enter actually acquired
             // it.
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             // connectionPoint is null before first use and again after the last handler is removed
             // or after Dispose, so adding a handler reopens the connection.
             if (this.connectionPoint == null) {
@@ -42,14 +42,14 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             int cookie = 0;
             // If Advise throws, the entry is never stored, but a connection opened by Init just
             // above stays open.
-            this.connectionPoint.Advise((object)(object)entry, out cookie);
+            this.connectionPoint.Advise(entry, out cookie);
             // Stores the cookie, because Unadvise needs it to end this entry's connection.
             entry.Flags = cookie;
             entry.SelectionChangedHandler = handler;
-            this.sinks.Add((object)(object)entry);
+            this.sinks.Add(entry);
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -57,7 +57,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void remove_SelectionChanged(SelectionChangedHandler handler) {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             // sinks is null when the connection was never opened or has been released. Removing a
             // handler then does nothing, and so does removing one that was never added.
             if (this.sinks != null) {
@@ -70,7 +70,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
                         // for other events sharing the list are left alone. Delegate.Equals
                         // compares both target and method, and the first match is the only one
                         // removed.
-                        if (entry.SelectionChangedHandler != null && ((System.Delegate)entry.SelectionChangedHandler).Equals((object)handler)) {
+                        if (entry.SelectionChangedHandler != null && entry.SelectionChangedHandler.Equals(handler)) {
                             // count was read before this removal, so count > 1 means at least one
                             // other entry is still advised and the connection must stay open.
                             this.sinks.RemoveAt(index);
@@ -80,7 +80,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
                             }
                             // This was the only entry, so the connection point is released and
                             // both fields are cleared, which makes the next add call Init again.
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject((object)this.connectionPoint);
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(this.connectionPoint);
                             this.connectionPoint = null;
                             this.sinks = null;
                             break;
@@ -91,7 +91,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             }
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -99,19 +99,19 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void add_EnumDone(EnumDoneHandler handler) {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             if (this.connectionPoint == null) {
                 Init();
             }
             SinkEntry entry = new SinkEntry();
             int cookie = 0;
-            this.connectionPoint.Advise((object)(object)entry, out cookie);
+            this.connectionPoint.Advise(entry, out cookie);
             entry.Flags = cookie;
             entry.EnumDoneHandler = handler;
-            this.sinks.Add((object)(object)entry);
+            this.sinks.Add(entry);
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -119,20 +119,20 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void remove_EnumDone(EnumDoneHandler handler) {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             if (this.sinks != null) {
                 int count = this.sinks.Count;
                 int index = 0;
                 if (0 < count) {
                     do {
                         SinkEntry entry = (SinkEntry)this.sinks[index];
-                        if (entry.EnumDoneHandler != null && ((System.Delegate)entry.EnumDoneHandler).Equals((object)handler)) {
+                        if (entry.EnumDoneHandler != null && entry.EnumDoneHandler.Equals(handler)) {
                             this.sinks.RemoveAt(index);
                             this.connectionPoint.Unadvise(entry.Flags);
                             if (count > 1) {
                                 break;
                             }
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject((object)this.connectionPoint);
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(this.connectionPoint);
                             this.connectionPoint = null;
                             this.sinks = null;
                             break;
@@ -143,7 +143,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             }
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -151,19 +151,19 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void add_VerbInvoked(ConfirmHandler handler) {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             if (this.connectionPoint == null) {
                 Init();
             }
             SinkEntry entry = new SinkEntry();
             int cookie = 0;
-            this.connectionPoint.Advise((object)(object)entry, out cookie);
+            this.connectionPoint.Advise(entry, out cookie);
             entry.Flags = cookie;
             entry.VerbInvokedHandler = handler;
-            this.sinks.Add((object)(object)entry);
+            this.sinks.Add(entry);
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -171,20 +171,20 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void remove_VerbInvoked(ConfirmHandler handler) {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             if (this.sinks != null) {
                 int count = this.sinks.Count;
                 int index = 0;
                 if (0 < count) {
                     do {
                         SinkEntry entry = (SinkEntry)this.sinks[index];
-                        if (entry.VerbInvokedHandler != null && ((System.Delegate)entry.VerbInvokedHandler).Equals((object)handler)) {
+                        if (entry.VerbInvokedHandler != null && entry.VerbInvokedHandler.Equals(handler)) {
                             this.sinks.RemoveAt(index);
                             this.connectionPoint.Unadvise(entry.Flags);
                             if (count > 1) {
                                 break;
                             }
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject((object)this.connectionPoint);
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(this.connectionPoint);
                             this.connectionPoint = null;
                             this.sinks = null;
                             break;
@@ -195,7 +195,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             }
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -203,19 +203,19 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void add_DefaultVerbInvoked(ConditionCheck handler) {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             if (this.connectionPoint == null) {
                 Init();
             }
             SinkEntry entry = new SinkEntry();
             int cookie = 0;
-            this.connectionPoint.Advise((object)(object)entry, out cookie);
+            this.connectionPoint.Advise(entry, out cookie);
             entry.Flags = cookie;
             entry.DefaultVerbHandler = handler;
-            this.sinks.Add((object)(object)entry);
+            this.sinks.Add(entry);
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -223,20 +223,20 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void remove_DefaultVerbInvoked(ConditionCheck handler) {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             if (this.sinks != null) {
                 int count = this.sinks.Count;
                 int index = 0;
                 if (0 < count) {
                     do {
                         SinkEntry entry = (SinkEntry)this.sinks[index];
-                        if (entry.DefaultVerbHandler != null && ((System.Delegate)entry.DefaultVerbHandler).Equals((object)handler)) {
+                        if (entry.DefaultVerbHandler != null && entry.DefaultVerbHandler.Equals(handler)) {
                             this.sinks.RemoveAt(index);
                             this.connectionPoint.Unadvise(entry.Flags);
                             if (count > 1) {
                                 break;
                             }
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject((object)this.connectionPoint);
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(this.connectionPoint);
                             this.connectionPoint = null;
                             this.sinks = null;
                             break;
@@ -247,7 +247,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             }
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -255,19 +255,19 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void add_BeginDrag(BeginDragHandler handler) {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             if (this.connectionPoint == null) {
                 Init();
             }
             SinkEntry entry = new SinkEntry();
             int cookie = 0;
-            this.connectionPoint.Advise((object)(object)entry, out cookie);
+            this.connectionPoint.Advise(entry, out cookie);
             entry.Flags = cookie;
             entry.BeginDragHandler = handler;
-            this.sinks.Add((object)(object)entry);
+            this.sinks.Add(entry);
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -275,20 +275,20 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void remove_BeginDrag(BeginDragHandler handler) {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             if (this.sinks != null) {
                 int count = this.sinks.Count;
                 int index = 0;
                 if (0 < count) {
                     do {
                         SinkEntry entry = (SinkEntry)this.sinks[index];
-                        if (entry.BeginDragHandler != null && ((System.Delegate)entry.BeginDragHandler).Equals((object)handler)) {
+                        if (entry.BeginDragHandler != null && entry.BeginDragHandler.Equals(handler)) {
                             this.sinks.RemoveAt(index);
                             this.connectionPoint.Unadvise(entry.Flags);
                             if (count > 1) {
                                 break;
                             }
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject((object)this.connectionPoint);
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(this.connectionPoint);
                             this.connectionPoint = null;
                             this.sinks = null;
                             break;
@@ -299,7 +299,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
             }
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
     }
@@ -308,7 +308,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
         // The cast throws InvalidCastException at construction if the container does not implement
         // IConnectionPointContainer. Holding it weakly means this object does not keep the
         // container alive.
-        this.containerReference = new System.WeakReference((object)(System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)container, false);
+        this.containerReference = new System.WeakReference((System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)container, false);
     }
 
     /// <summary>
@@ -319,7 +319,7 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
     public void Dispose() {
         bool lockTaken = default;
         try {
-            System.Threading.Monitor.Enter((object)this, ref lockTaken);
+            System.Threading.Monitor.Enter(this, ref lockTaken);
             if (this.connectionPoint != null) {
                 // sinks and connectionPoint are set and cleared together, so this check only
                 // guards against the list being absent.
@@ -329,15 +329,15 @@ internal sealed class ComEventSink : EventSinkBase, System.IDisposable {
                     }
                     this.sinks = null;
                 }
-                System.Runtime.InteropServices.Marshal.ReleaseComObject((object)this.connectionPoint);
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(this.connectionPoint);
                 this.connectionPoint = null;
             }
         } finally {
             if (lockTaken) {
-                System.Threading.Monitor.Exit((object)this);
+                System.Threading.Monitor.Exit(this);
             }
         }
         // Called outside the lock because it touches no shared state.
-        System.GC.SuppressFinalize((object)this);
+        System.GC.SuppressFinalize(this);
     }
 }
