@@ -14,7 +14,7 @@ internal partial class KernelNodeFactory : IProjectBuilder<KernelProject>
   {
     // Each check is an "as" cast, so a request matching several types gets the first match; if any
     // of these types derive from one another, keep derived types above their bases.
-    ItemNode itemNode = (object) request as ItemNode;
+    ItemNode itemNode = request as ItemNode;
     if (itemNode != null)
     {
       // Only item nodes get no factory reference, so their handler cannot create handlers for
@@ -22,37 +22,37 @@ internal partial class KernelNodeFactory : IProjectBuilder<KernelProject>
       return new KernelTargetNode(project, itemNode, false);
     }
 
-    SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode fileNode = (object) request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode;
+    SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode fileNode = request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FileNode;
     if (fileNode != null)
     {
       return new LeafHandler(project, fileNode, this);
     }
 
-    SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FilterCategoryNode filterNode = (object) request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FilterCategoryNode;
+    SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FilterCategoryNode filterNode = request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FilterCategoryNode;
     if (filterNode != null)
     {
       return new ProjectFolderTree(project, filterNode, this);
     }
 
-    SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FolderGroupNode folderNode = (object) request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FolderGroupNode;
+    SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FolderGroupNode folderNode = request as SourceNodeBase<KernelProject, ProjectImageList.ImageIndex, ItemNode>.FolderGroupNode;
     if (folderNode != null)
     {
       return new RangeHandler(project, folderNode, this);
     }
 
-    ReferenceListNode referenceListNode = (object) request as ReferenceListNode;
+    ReferenceListNode referenceListNode = request as ReferenceListNode;
     if (referenceListNode != null)
     {
       return new ReferencedKernelNode(project, referenceListNode);
     }
 
-    ModuleReferenceNode moduleReferenceNode = (object) request as ModuleReferenceNode;
+    ModuleReferenceNode moduleReferenceNode = request as ModuleReferenceNode;
     if (moduleReferenceNode != null)
     {
       return new ModulesNode(project, moduleReferenceNode);
     }
 
-    KernelReleaseNode releaseNode = (object) request as KernelReleaseNode;
+    KernelReleaseNode releaseNode = request as KernelReleaseNode;
     if (releaseNode != null)
     {
       return new SequenceHandler(project, releaseNode);
