@@ -420,16 +420,16 @@ public partial class DebuggerSession : GdbSessionBase
                         // The breakpoint table comes back in one of two shapes: a "body" list, or
                         // a tuple of named rows. Both are read the same way.
                         MiResultParser.MiValue table = record.GetResult("BreakpointTable.body");
-                        if ((object)table is MiResultParser.MiList)
+                        if (table is MiResultParser.MiList)
                         {
-                            rows = ((object)table as MiResultParser.MiList).Items;
+                            rows = (table as MiResultParser.MiList).Items;
                         }
                         else if (table == null)
                         {
                             table = record.GetResult("BreakpointTable");
-                            if ((object)table is MiResultParser.MiTuple)
+                            if (table is MiResultParser.MiTuple)
                             {
-                                rows = ((object)table as MiResultParser.MiTuple).OrderedPairs;
+                                rows = (table as MiResultParser.MiTuple).OrderedPairs;
                             }
                         }
 
@@ -444,7 +444,7 @@ public partial class DebuggerSession : GdbSessionBase
                                 }
                                 else
                                 {
-                                    tuple = (object)(row as MiResultParser.MiNamedValue).Value as MiResultParser.MiTuple;
+                                    tuple = (row as MiResultParser.MiNamedValue).Value as MiResultParser.MiTuple;
                                 }
 
                                 // Only the first row that is a tuple is read. A missing "times"
