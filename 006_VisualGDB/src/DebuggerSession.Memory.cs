@@ -21,7 +21,7 @@ public partial class DebuggerSession : GdbSessionBase
             return true;
         }
 
-        inf = this.ExecuteCliCommand("add-symbol-file {0}", new object[1] { (object)path });
+        inf = this.ExecuteCliCommand("add-symbol-file {0}", new object[1] { path });
         if (inf == null)
         {
             return false;

@@ -412,7 +412,7 @@ class MessageDialogs
 			sb.AppendLine("------------------ " + current.GetType().FullName + " ------------------");
 			sb.AppendLine(ConvertExceptionToString(current));
 
-			if (((object)current as System.Reflection.ReflectionTypeLoadException)?.LoaderExceptions != null)
+			if ((current as System.Reflection.ReflectionTypeLoadException)?.LoaderExceptions != null)
 			{
 				foreach (var ex2 in ((current as System.Reflection.ReflectionTypeLoadException).LoaderExceptions))
 				{

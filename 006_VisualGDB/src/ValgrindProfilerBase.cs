@@ -167,7 +167,7 @@ abstract class ValgrindProfilerBase : Analyzer, IDisposable
         };
         HostHelpers.WaitForCondition(ctx);
 
-        if ((object)settingsObject is ProjectContext4 context)
+        if (settingsObject is ProjectContext4 context)
         {
             context.Consoles.RegisterConsole(ConsoleManager.ConsoleType.DebugOutput, ConsoleManager.MessageSource.RelativeToStandardGDBDataSource, RemoteConsole, null);
             context.Consoles.RegisterConsole(ConsoleManager.ConsoleType.Output, ConsoleManager.MessageSource.RelativeToStandardGDBDataSource, ValgrindConsole, null);
