@@ -329,16 +329,14 @@ partial class ProjectContext4 : ProjectInfo2
 
 		public string ExpandVariables(string text)
 		{
-			string result = this.owner.CommandTransformer.Transform(text);
-			return result;
+			return this.owner.CommandTransformer.Transform(text);
 		}
 
 		public string GetVariableValue(string Name)
 		{
 			// Reads a variable by expanding the "$(Name)" form through the same transformer that
 			// ExpandVariables uses.
-			string result = this.owner.CommandTransformer.Transform("$(" + Name + ")");
-			return result;
+			return this.owner.CommandTransformer.Transform("$(" + Name + ")");
 		}
 
 		public void AddVariable(string Name, string Value)
