@@ -209,8 +209,7 @@ public class TraceFileReader : ITraceReader, IDisposable, TraceNavigator.ITraceS
     {
         get
         {
-            ITracepointInfo2[] result = logicalTracepoints;
-            return result;
+            return logicalTracepoints;
         }
     }
 
