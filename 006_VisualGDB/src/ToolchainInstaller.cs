@@ -230,8 +230,7 @@ public class ToolchainInstallForm : BaseForm2, IBuildTask, IGuiDispatcher
 					status = processHandle.ExitCode;
 				if (innerStatus.MessageLength == 0)
 					return new Win32Exception(status).Message;
-				string error = new string(innerStatus.Message, 0, innerStatus.MessageLength);
-				return error;
+				return new string(innerStatus.Message, 0, innerStatus.MessageLength);
 			}
 		}
 
