@@ -279,8 +279,7 @@ public class SourceSearch
     public IErrorInfo[] FindByKind(LanguageTokenType targetType)
     {
         // Sorted by the script's Description, or by its file name when it has none.
-        IErrorInfo[] m = ScanEntries(false).OfType<SourceFileEntry>().Where(a => a.HasKind(targetType)).OrderBy(a => a.Details ?? PathUtils.GetFileName(a.Title)).ToArray();
-        return m;
+        return ScanEntries(false).OfType<SourceFileEntry>().Where(a => a.HasKind(targetType)).OrderBy(a => a.Details ?? PathUtils.GetFileName(a.Title)).ToArray();
     }
 
     public string PrimaryPath
