@@ -507,8 +507,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 
 	protected virtual IFileSource[] CreateConfigurations()
 	{
-		IFileSource[] configs = new CMakeBuildConfiguration[] { new CMakeBuildConfiguration(this, "Debug", true), new CMakeBuildConfiguration(this, "Release", false), new CMakeBuildConfiguration(this, "RelWithDebInfo", false), new CMakeBuildConfiguration(this, "MinSizeRel", false) };
-		return configs;
+		return new CMakeBuildConfiguration[] { new CMakeBuildConfiguration(this, "Debug", true), new CMakeBuildConfiguration(this, "Release", false), new CMakeBuildConfiguration(this, "RelWithDebInfo", false), new CMakeBuildConfiguration(this, "MinSizeRel", false) };
 	}
 
 	public void SetExtraFiles(ExtraSettingsFileSource source)
@@ -1574,8 +1573,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 		{
 			get
 			{
-				object[] targets = _Project.Targets.Where(t => t.IsExecutable).ToArray();
-				return targets;
+				return _Project.Targets.Where(t => t.IsExecutable).ToArray();
 			}
 		}
 
