@@ -121,17 +121,14 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
             }
             else
             {
-                bool flag2 = this.LibraryModules != null && this.LibraryModules.Count != 0;
-                if (flag2)
+                if (this.LibraryModules != null && this.LibraryModules.Count != 0)
                 {
                     text += " modules";
                     foreach (AndroidModule current in this.LibraryModules)
                     {
-                        bool flag3 = current != null;
-                        if (flag3)
+                        if (current != null)
                         {
-                            bool flag4 = !string.IsNullOrEmpty(current.Name);
-                            if (flag4)
+                            if (!string.IsNullOrEmpty(current.Name))
                             {
                                 text = text + " " + current.Name;
                             }
@@ -210,8 +207,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
 
         public bool IsSupportedMakeFile(string fileName)
         {
-            bool flag = string.IsNullOrEmpty(fileName);
-            if (flag)
+            if (string.IsNullOrEmpty(fileName))
             {
                 return false;
             }
@@ -224,8 +220,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
         /// </summary>
         public IUpdateableMakeFile BeginUpdating(string srcListPath, string makeFileDirectory, string configurationName)
         {
-            bool flag = this.references != null && this.references.Count > 0 && !string.IsNullOrEmpty(this.projectPropertiesPath);
-            if (flag)
+            if (this.references != null && this.references.Count > 0 && !string.IsNullOrEmpty(this.projectPropertiesPath))
             {
                 try
                 {
@@ -273,18 +268,15 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
             this.prebuiltModules = new List<AndroidModule>();
             foreach (AndroidModule current in this.modules)
             {
-                bool flag = current.OutputType == AndroidModuleType.PREBUILT_SHARED_LIBRARY || current.OutputType == AndroidModuleType.PREBUILT_STATIC_LIBRARY;
-                if (flag)
+                if (current.OutputType == AndroidModuleType.PREBUILT_SHARED_LIBRARY || current.OutputType == AndroidModuleType.PREBUILT_STATIC_LIBRARY)
                 {
                     this.prebuiltModules.Add(current);
                 }
-                bool flag2 = current.Flags != null && current.Flags.SharedLibraries != null;
-                if (flag2)
+                if (current.Flags != null && current.Flags.SharedLibraries != null)
                 {
                     this.sharedLibraries.AddRange(current.Flags.SharedLibraries);
                 }
-                bool flag3 = current.Flags != null && current.Flags.StaticLibraries != null;
-                if (flag3)
+                if (current.Flags != null && current.Flags.StaticLibraries != null)
                 {
                     this.staticLibraries.AddRange(current.Flags.StaticLibraries);
                 }
@@ -301,23 +293,20 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                 // that is what lets the following LOCAL_SRC_FILES be picked.
                 flag5 = flag4;
                 flag4 = line.IsPrefixedBy("#VisualGDBAndroid: AutoUpdateSourcesInNextLine");
-                bool flag6 = line.IsPrefixedBy("#VisualGDBAndroid: VSExcludeListLocation");
-                if (flag6)
+                if (line.IsPrefixedBy("#VisualGDBAndroid: VSExcludeListLocation"))
                 {
                     this.excludeListMarkerLine = i;
                 }
                 else
                 {
-                    bool flag7 = line is Makefile.VariableLine && (line as Makefile.VariableLine).Name == this.excludedFilesVariable;
-                    if (flag7)
+                    if (line is Makefile.VariableLine && (line as Makefile.VariableLine).Name == this.excludedFilesVariable)
                     {
                         this.excludedFilesLine = i;
                         this.currentExcludedFiles = (line as Makefile.VariableLine).GetValueList();
                     }
                     else
                     {
-                        bool flag8 = line is Makefile.VariableLine && (line as Makefile.VariableLine).Name == "LOCAL_SRC_FILES" && flag5;
-                        if (flag8)
+                        if (line is Makefile.VariableLine && (line as Makefile.VariableLine).Name == "LOCAL_SRC_FILES" && flag5)
                         {
                             this.sourceListLine = i;
                             this.currentSourceFiles = (line as Makefile.VariableLine).GetValueList();
@@ -348,11 +337,9 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
         }
         else
         {
-            bool flag2 = this.sourceListLine == -1;
-            if (flag2)
+            if (this.sourceListLine == -1)
             {
-                bool flag3 = this.diagnosticLineHandler != null;
-                if (flag3)
+                if (this.diagnosticLineHandler != null)
                 {
                     this.diagnosticLineHandler("Warning: Could not find the auto-update marker in " + this.makefile.FilePath + ". Source list will not be updated.");
                 }
@@ -360,8 +347,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
             }
             else
             {
-                bool flag4 = excludedFiles == null;
-                if (flag4)
+                if (excludedFiles == null)
                 {
                     excludedFiles = new List<string>();
                 }
@@ -383,37 +369,31 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                     {
                         ReferencedProjectLibrary library = current2 as ReferencedProjectLibrary;
                         List<AndroidModule> list3 = (library == null) ? null : library.LibraryModules;
-                        bool flag7 = list3 != null;
-                        if (flag7)
+                        if (list3 != null)
                         {
                             bool flag8 = true;
                             foreach (AndroidModule current3 in list3)
                             {
-                                bool flag9 = current3 != null;
-                                if (flag9)
+                                if (current3 != null)
                                 {
-                                    bool flag10 = list2.Contains(current3.Name);
-                                    if (flag10)
+                                    if (list2.Contains(current3.Name))
                                     {
                                         flag8 = false;
                                         break;
                                     }
-                                    bool flag11 = this.sharedLibraries.Contains(current3.Name);
-                                    if (flag11)
+                                    if (this.sharedLibraries.Contains(current3.Name))
                                     {
                                         flag8 = false;
                                         break;
                                     }
-                                    bool flag12 = this.staticLibraries.Contains(current3.Name);
-                                    if (flag12)
+                                    if (this.staticLibraries.Contains(current3.Name))
                                     {
                                         flag8 = false;
                                         break;
                                     }
                                 }
                             }
-                            bool flag13 = flag8;
-                            if (flag13)
+                            if (flag8)
                             {
                                 list.Add(library);
                             }
@@ -425,8 +405,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                 // from what the makefile holds.
                 bool flag14 = !CollectionUtilities.ArraysEqual((this.currentSourceFiles == null) ? null : this.currentSourceFiles.ToArray(), fileList?.ToArray());
                 flag14 |= !CollectionUtilities.ArraysEqual(excludedFiles.ToArray(), this.currentExcludedFiles?.ToArray());
-                bool flag15 = !flag14 && !flag6;
-                if (flag15)
+                if (!flag14 && !flag6)
                 {
                     result = false;
                 }
@@ -437,12 +416,10 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                         this.makefile.Lines[this.sourceListLine] = new Makefile.VariableLine("LOCAL_SRC_FILES ", " " + string.Join(" ", fileList.ToArray()), Makefile.AssignmentKind.Simple, this.makefile.Lines[this.sourceListLine].StartLine, this.makefile.Lines[this.sourceListLine].Endline);
                         // The exclusion variable is written when there is something to exclude, or
                         // when the makefile already has one that may need clearing.
-                        bool flag16 = (excludedFiles != null && excludedFiles.Count > 0) || this.currentExcludedFiles != null;
-                        if (flag16)
+                        if ((excludedFiles != null && excludedFiles.Count > 0) || this.currentExcludedFiles != null)
                         {
                             int num;
-                            bool flag17 = this.excludeListMarkerLine == -1;
-                            if (flag17)
+                            if (this.excludeListMarkerLine == -1)
                             {
                                 // Without a marker the filter block goes before the first "include
                                 // $(BUILD_" line, or before the last line if there is none. The
@@ -451,8 +428,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                                 num = this.makefile.Lines.Count - 1;
                                 for (int i = 0; i < this.makefile.Lines.Count; i++)
                                 {
-                                    bool flag18 = this.makefile.Lines[i] is Makefile.DirectiveLine && this.makefile.Lines[i].IsPrefixedBy(IncludeBuildPrefix);
-                                    if (flag18)
+                                    if (this.makefile.Lines[i] is Makefile.DirectiveLine && this.makefile.Lines[i].IsPrefixedBy(IncludeBuildPrefix))
                                     {
                                         num = i;
                                         break;
@@ -467,8 +443,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                                 num = this.excludeListMarkerLine;
                             }
                             string excludedValue = (excludedFiles == null) ? "" : string.Join(" ", excludedFiles.ToArray());
-                            bool flag19 = this.excludedFilesLine == -1;
-                            if (flag19)
+                            if (this.excludedFilesLine == -1)
                             {
                                 // num + 1 is the line just after the marker, so the variable is
                                 // defined ahead of the filter-out that uses it.
@@ -485,13 +460,11 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                         foreach (ReferencedProjectLibrary current4 in list)
                         {
                             List<AndroidModule> list4 = (current4 == null) ? null : current4.LibraryModules;
-                            bool flag20 = list4 != null;
-                            if (flag20)
+                            if (list4 != null)
                             {
                                 foreach (AndroidModule current5 in list4)
                                 {
-                                    bool flag21 = current5 != null && current5.OutputType != AndroidModuleType.PREBUILT_SHARED_LIBRARY && current5.OutputType != AndroidModuleType.PREBUILT_STATIC_LIBRARY;
-                                    if (flag21)
+                                    if (current5 != null && current5.OutputType != AndroidModuleType.PREBUILT_SHARED_LIBRARY && current5.OutputType != AndroidModuleType.PREBUILT_STATIC_LIBRARY)
                                     {
                                         // Each built library becomes an "<name>-prebuilt" module
                                         // that points at the output of the referenced project,
@@ -518,21 +491,18 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                                         string directory = this.GetRelativeDirectory(current4.LibraryName);
                                         prebuilt.LocalExportIncludes = new string[] { string.Format("{0}/jni", Path.IsPathRooted(directory) ? directory : "$(LOCAL_PATH)/" + directory) };
                                         this.makefile.WriteNewModule(prebuilt);
-                                        bool flag22 = prebuilt.OutputType == AndroidModuleType.PREBUILT_SHARED_LIBRARY;
-                                        if (flag22)
+                                        if (prebuilt.OutputType == AndroidModuleType.PREBUILT_SHARED_LIBRARY)
                                         {
                                             for (int j = 0; j < this.modules.Count; j++)
                                             {
                                                 AndroidModule module = this.modules[j];
-                                                bool flag23 = module.OutputType != AndroidModuleType.PREBUILT_SHARED_LIBRARY && module.OutputType != AndroidModuleType.PREBUILT_STATIC_LIBRARY;
-                                                if (flag23)
+                                                if (module.OutputType != AndroidModuleType.PREBUILT_SHARED_LIBRARY && module.OutputType != AndroidModuleType.PREBUILT_STATIC_LIBRARY)
                                                 {
                                                     // When a flag line is added to a module, that module
                                                     // grows by one line and every later module moves
                                                     // down by one, so the stored line ranges still match
                                                     // the file.
-                                                    bool flag24 = this.makefile.TryAddModuleFlag(module, "LOCAL_SHARED_LIBRARIES", prebuilt.Name, " ");
-                                                    if (flag24)
+                                                    if (this.makefile.TryAddModuleFlag(module, "LOCAL_SHARED_LIBRARIES", prebuilt.Name, " "))
                                                     {
                                                         this.modules[j].Endline++;
                                                         for (int k = j + 1; k < this.modules.Count; k++)
@@ -549,8 +519,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                             }
                         }
                     }
-                    bool flag25 = this.diagnosticLineHandler != null;
-                    if (flag25)
+                    if (this.diagnosticLineHandler != null)
                     {
                         this.diagnosticLineHandler("Updating " + this.makefile.FilePath);
                     }
@@ -657,15 +626,13 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
             else
             {
                 match = regex.Match(text);
-                bool flag2 = !match.Success;
-                if (flag2)
+                if (!match.Success)
                 {
                     list.Add(new ProjectPropertyLine.PlainPropertyLine
                     {
                         Text = text
                     });
-                    bool flag3 = !string.IsNullOrEmpty(text);
-                    if (flag3)
+                    if (!string.IsNullOrEmpty(text))
                     {
                         // A non-empty line breaks the link between an owner comment and the next
                         // reference; blank lines keep it.
@@ -680,15 +647,13 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                         ReferenceMatch = match,
                         ReferenceValue = match.Groups[2].ToString().Trim()
                     };
-                    bool flag4 = pendingOwner != null;
-                    if (flag4)
+                    if (pendingOwner != null)
                     {
                         referenceLine.ReferenceOwner = pendingOwner;
                         pendingOwner = null;
                         ReferenceState value;
                         // A reference tagged with an owner that is no longer wanted is dropped.
-                        bool flag5 = !dictionary.TryGetValue(referenceLine.ReferenceOwner, out value);
-                        if (flag5)
+                        if (!dictionary.TryGetValue(referenceLine.ReferenceOwner, out value))
                         {
                             referenceLine.IsUnresolved = true;
                             flag = true;
@@ -706,8 +671,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
         foreach (ReferenceState current2 in dictionary.Values)
         {
             Dictionary<string, bool> dictionary2 = new Dictionary<string, bool>();
-            bool flag6 = current2.ProjectEntry.Values != null;
-            if (flag6)
+            if (current2.ProjectEntry.Values != null)
             {
                 string[] values = current2.ProjectEntry.Values;
                 for (int j = 0; j < values.Length; j++)
@@ -720,8 +684,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
             // An owner's references are rewritten when their count or any value differs from the
             // wanted set. Existing lines take the new values in order, extra values are added at
             // the end of the file, and leftover lines are dropped.
-            bool flag7 = current2.ReferenceEntries.Count != dictionary2.Count;
-            if (flag7)
+            if (current2.ReferenceEntries.Count != dictionary2.Count)
             {
                 flag8 = true;
             }
@@ -729,16 +692,14 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
             {
                 foreach (ProjectPropertyLine.ReferencePropertyLine current3 in current2.ReferenceEntries)
                 {
-                    bool flag9 = !dictionary2.ContainsKey(current3.ReferenceValue);
-                    if (flag9)
+                    if (!dictionary2.ContainsKey(current3.ReferenceValue))
                     {
                         flag8 = true;
                         break;
                     }
                 }
             }
-            bool flag10 = flag8;
-            if (flag10)
+            if (flag8)
             {
                 int k = 0;
                 bool flag11 = current2.ProjectEntry.Values == null;
@@ -746,8 +707,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                 {
                     for (; k < current2.ProjectEntry.Values.Length; k++)
                     {
-                        bool flag12 = k < current2.ReferenceEntries.Count;
-                        if (flag12)
+                        if (k < current2.ReferenceEntries.Count)
                         {
                             current2.ReferenceEntries[k].ReferenceValue = current2.ProjectEntry.Values[k];
                             current2.ReferenceEntries[k].IsReplaced = true;
@@ -770,30 +730,25 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                 flag = true;
             }
         }
-        bool flag14 = flag;
-        if (flag14)
+        if (flag)
         {
             List<string> list3 = new List<string>();
             int i = 1;
             foreach (ProjectPropertyLine current4 in list)
             {
-                bool flag15 = current4 is ProjectPropertyLine.PlainPropertyLine;
-                if (flag15)
+                if (current4 is ProjectPropertyLine.PlainPropertyLine)
                 {
                     list3.Add((current4 as ProjectPropertyLine.PlainPropertyLine).Text);
                 }
                 else
                 {
-                    bool flag16 = current4 is ProjectPropertyLine.ReferencePropertyLine;
-                    if (flag16)
+                    if (current4 is ProjectPropertyLine.ReferencePropertyLine)
                     {
                         ProjectPropertyLine.ReferencePropertyLine propertyLine = current4 as ProjectPropertyLine.ReferencePropertyLine;
-                        bool flag17 = propertyLine.IsUnresolved;
-                        if (!flag17)
+                        if (!propertyLine.IsUnresolved)
                         {
                             string text2 = propertyLine.Line;
-                            bool flag18 = propertyLine.IsReplaced;
-                            if (flag18)
+                            if (propertyLine.IsReplaced)
                             {
                                 text2 = text2.Substring(0, propertyLine.ReferenceMatch.Groups[2].Index) + propertyLine.ReferenceValue + text2.Substring(propertyLine.ReferenceMatch.Groups[2].Index + propertyLine.ReferenceMatch.Groups[2].Length);
                             }
@@ -801,8 +756,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
                             // value's stored offsets are still right.
                             text2 = text2.Substring(0, propertyLine.ReferenceMatch.Groups[1].Index) + i.ToString() + text2.Substring(propertyLine.ReferenceMatch.Groups[1].Index + propertyLine.ReferenceMatch.Groups[1].Length);
                             i++;
-                            bool flag19 = propertyLine.ReferenceOwner != null;
-                            if (flag19)
+                            if (propertyLine.ReferenceOwner != null)
                             {
                                 list3.Add(string.Format("#VisualGDB reference: {0}", propertyLine.ReferenceOwner));
                             }
