@@ -78,8 +78,7 @@ internal class AbiAndSourceFileHelper
         string result;
         try
         {
-            bool flag = !File.Exists(path);
-            if (flag)
+            if (!File.Exists(path))
             {
                 result = null;
             }
@@ -129,8 +128,7 @@ internal class AbiAndSourceFileHelper
                     }
                 }
                 // When there is no APP_ABI line one is added at the end, unless abi is empty.
-                bool flag3 = !flag2 && !string.IsNullOrEmpty(abi);
-                if (flag3)
+                if (!flag2 && !string.IsNullOrEmpty(abi))
                 {
                     list.Add("APP_ABI := " + abi);
                 }
