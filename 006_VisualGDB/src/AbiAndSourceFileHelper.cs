@@ -20,8 +20,7 @@ internal class AbiAndSourceFileHelper
             foreach (string input in lines)
             {
                 Match match = SourceFilesRegex.Match(input);
-                bool success = match.Success;
-                if (success)
+                if (match.Success)
                 {
                     num++;
                 }
@@ -49,8 +48,7 @@ internal class AbiAndSourceFileHelper
             {
                 string input = list[i];
                 Match match = SourceFilesRegex.Match(input);
-                bool success = match.Success;
-                if (success)
+                if (match.Success)
                 {
                     list.Insert(i, "#VisualGDBAndroid: AutoUpdateSourcesInNextLine");
                     File.WriteAllLines(path, list.ToArray());
@@ -88,8 +86,7 @@ internal class AbiAndSourceFileHelper
                 foreach (string input in lines)
                 {
                     Match match = AppAbiRegex.Match(input);
-                    bool success = match.Success;
-                    if (success)
+                    if (match.Success)
                     {
                         result = match.Groups[2].Value.Trim();
                         return result;
@@ -117,8 +114,7 @@ internal class AbiAndSourceFileHelper
                 for (int i = 0; i < list.Count; i++)
                 {
                     Match match = AppAbiRegex.Match(list[i]);
-                    bool success = match.Success;
-                    if (success)
+                    if (match.Success)
                     {
                         // Only the value is replaced, so the operator and what comes before it
                         // stay as they were.
