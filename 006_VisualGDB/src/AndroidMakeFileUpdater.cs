@@ -618,8 +618,7 @@ internal class AndroidMakeFileUpdater : IUpdateableMakeFile, IDisposable
         {
             string text = array[i];
             Match match = regex2.Match(text);
-            bool success = match.Success;
-            if (success)
+            if (match.Success)
             {
                 pendingOwner = match.Groups[1].ToString().Trim();
             }
