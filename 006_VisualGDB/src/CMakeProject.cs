@@ -1954,7 +1954,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			if (files != null)
 				HostHelpers.TryBeginInvoke(() => CollectGeneratedSources(files, states), false);
 			// The reattach mode is chosen by the status flag _Status.b.
-			return new CodeModelBuildResult { FilesByPath = flagsByFile, Files = flagSets, IsComplete = true, Toolchain = _Context?.Toolchain2, ReattachingMode = _Project._Status.IsFinal ? (ExistingFileReattachingMode)1 : (ExistingFileReattachingMode)0 };
+			return new CodeModelBuildResult { FilesByPath = flagsByFile, Files = flagSets, IsComplete = true, Toolchain = _Context?.Toolchain2, ReattachingMode = _Project._Status.IsFinal ? ExistingFileReattachingMode.Always : ExistingFileReattachingMode.None };
 		}
 	}
 
