@@ -43,7 +43,7 @@ class AndroidDebugSession : ISessionController, IDisposable
 
 	public BSPEngine.StepOverInterruptsContext StepContext => null;
 
-	void Log(string text, OutputLineType type = OutputLineType.Info) => ((ProjectInfo2)_Context).WriteLine(text, type);
+	void Log(string text, OutputLineType type = OutputLineType.Info) => _Context.WriteLine(text, type);
 
 	/// <summary>adb of the configured SDK; throws naming the SDK location when it is not there.</summary>
 	static string FindAdb()
@@ -250,7 +250,7 @@ class AndroidDebugSession : ISessionController, IDisposable
 		SettingsChanged?.Invoke(_Session);
 		var command = new CommandLineAction { Command = gdb, Arguments = "--interpreter mi", WorkingDirectory = projectDir, Environment = _Settings.LaunchGDBSettings?.GDBEnvironment };
 		Log(command.Command + " " + command.Arguments);
-		var gdbProcess = new AsyncCommandRunner(command, _Session, ProjectInfo2.FindAgentExecutable(false), _Settings.GenerateCtrlBreakInsteadOfCtrlC, (ConsoleInterrupts.IInterruptTarget)_Context, false);
+		var gdbProcess = new AsyncCommandRunner(command, _Session, ProjectInfo2.FindAgentExecutable(false), _Settings.GenerateCtrlBreakInsteadOfCtrlC, _Context, false);
 		gdbProcess.Start();
 		_Session.AttachTransport(gdbProcess, false);
 		if (gdbSettings.EnableAsyncExecutionMode)
@@ -275,7 +275,7 @@ class AndroidDebugSession : ISessionController, IDisposable
 		}
 		foreach (string c in startup.GDBStartupCommands ?? new string[0])
 			_Session.ExecuteUserCommand(_Context.CommandTransformer.ResolveMacros(c));
-		((MiSession)_Session).StartupCommands = startup.GDBFinalizationCommands;
+		_Session.StartupCommands = startup.GDBFinalizationCommands;
 	}
 
 	/// <summary>gdbserver stops the app when it attaches; the session goes on from there.</summary>
