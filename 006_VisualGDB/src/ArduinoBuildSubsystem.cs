@@ -148,7 +148,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 	/// </summary>
 	public CommandLineAction CreateBuildCommand(ProjectContext4 bhal, string codeModelPath = null, bool createOutputDir = true)
 	{
-		var customization = ((ProjectInfo2)bhal).ProjectConfiguration.Extensions.BuildExtension as ArduinoBuildSubsystemSettingsExtension ?? throw new Exception("The project configuration is missing the Arduino build settings extension");
+		var customization = bhal.ProjectConfiguration.Extensions.BuildExtension as ArduinoBuildSubsystemSettingsExtension ?? throw new Exception("The project configuration is missing the Arduino build settings extension");
 
 		var pathToExe = EnsureArduinoTools(AppDirectories.ArduinoToolIds.LocateOnly) ?? throw new Exception("Missing Arduino tools. Please try creating a new Arduino project via the project wizard to install them.");
 		if (!File.Exists(pathToExe))
@@ -173,7 +173,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 		
 		// Case-insensitive match on the configuration name override only; any other name counts as
 		// release.
-		var isDebugConfiguration = ((ProjectInfo2)bhal).BuildInfo?.ConfigurationNameOverride?.ToLower() == "debug";
+		var isDebugConfiguration = bhal.BuildInfo?.ConfigurationNameOverride?.ToLower() == "debug";
 		if (isDebugConfiguration)
 		{
 			var unoptimized = new List<string>();
@@ -206,7 +206,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 		
 		args.AddRange(ArduinoSettingsProvider.EnumerateDirectoriesForCommandLine(bhal.CommandTransformer, "-libraries", Settings.AdditionalLibraryDirectories.EnsureNotNull().Select(d => ResolveProjectPath(bhal, d)), null));
 
-		var projectModeSettings = (((ProjectInfo2)bhal).ProjectSettings2.Project as ArduinoProjectSubsystemSettings)?.ProjectModeSettings;
+		var projectModeSettings = (bhal.ProjectSettings2.Project as ArduinoProjectSubsystemSettings)?.ProjectModeSettings;
 		var explicitSources = projectModeSettings?.GetAllSketchFiles() ?? new List<string>();
 		var mainSketch = projectModeSettings?.MainSketchFile;
 		// Moves the main sketch to the front only if it is already in the list; it is never added.
@@ -305,7 +305,7 @@ class ArduinoBuildSubsystem : ToolchainProjectBase, IPostInitializable
 		{
 			SpiffsSource = spiffsPlatform,
 			ImagePath = Path.Combine(bhal.ExecutablePath, Path.ChangeExtension(spiffsPlatform.FileName, ".bin")),
-			MkspiffsDirectory = (properties != null ? properties.GetOrDefault("runtime.tools.mkspiffs.path") : null) ?? (((ProjectInfo2)bhal).BuildInfo?.ProjectSpecificInfo as ArduinoProjectIDEInfo)?.MKSPIFFSDirectory,
+			MkspiffsDirectory = (properties != null ? properties.GetOrDefault("runtime.tools.mkspiffs.path") : null) ?? (bhal.BuildInfo?.ProjectSpecificInfo as ArduinoProjectIDEInfo)?.MKSPIFFSDirectory,
 		};
 		if (answer.MkspiffsDirectory != null && Directory.Exists(spiffsPlatform.FullPath))
 		{
