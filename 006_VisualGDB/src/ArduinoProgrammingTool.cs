@@ -38,7 +38,7 @@ class ArduinoProgrammingTool : IExternallyProgrammedProjectDebugService, IAdvanc
                 break;
         }
 
-        var props = (((ProjectInfo2)_Session.project).BuildInfo?.ProjectSpecificInfo as ArduinoProjectIDEInfo)?.ArduinoVariables;
+        var props = (_Session.project.BuildInfo?.ProjectSpecificInfo as ArduinoProjectIDEInfo)?.ArduinoVariables;
         if (props == null)
             throw new Exception("Failed to determine Arduino-specific build variables");
 
