@@ -98,7 +98,7 @@ public static class BspLocationManager
                             {
                                 // The error box runs through the GUI dispatcher because this
                                 // lambda runs inside the progress task.
-                                switch (((IGuiDispatcher)w).InvokeGUIAction<System.Windows.Forms.DialogResult>(() => System.Windows.Forms.MessageBox.Show(ex.Message, "VisualKernel", System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore, System.Windows.Forms.MessageBoxIcon.Error)))
+                                switch (w.InvokeGUIAction<System.Windows.Forms.DialogResult>(() => System.Windows.Forms.MessageBox.Show(ex.Message, "VisualKernel", System.Windows.Forms.MessageBoxButtons.AbortRetryIgnore, System.Windows.Forms.MessageBoxIcon.Error)))
                                 {
                                     case System.Windows.Forms.DialogResult.Abort: throw;
                                     case System.Windows.Forms.DialogResult.Retry: break;
