@@ -548,13 +548,13 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
     {
         if (projectInfo.HasValidPrimaryHost)
         {
-            if (((ProjectInfo2)projectInfo).CommonSettings.TestFrameworkSubdirectory == null)
+            if (projectInfo.CommonSettings.TestFrameworkSubdirectory == null)
                 throw new Exception("Internal error: test framework subdir undefined");
 
             // Paths under the host test-framework base directory for this framework are redirected
             // to the project's test-framework subdirectory.
             string token = variables["SYS:TESTFW_BASE"] + "/" + framework.Definition.ID;
-            paths = paths.Select(p => p.Replace(token, ((ProjectInfo2)projectInfo).CommonSettings.TestFrameworkSubdirectory));
+            paths = paths.Select(p => p.Replace(token, projectInfo.CommonSettings.TestFrameworkSubdirectory));
         }
         return paths;
     }
