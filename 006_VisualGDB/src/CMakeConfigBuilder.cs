@@ -108,7 +108,7 @@ internal class CMakeConfigBuilder
 
         // Mergeable extensions may override the build type, and the last one with an override
         // wins. Their extra definitions are added before CMAKE_BUILD_TYPE.
-        foreach (var mrs in ((ProjectInfo2)m_Project).ProjectConfiguration.Extensions.MergeableExtensions.EnsureNotNull().OfType<VisualGDB.Backend.Subsystems.Build.CMake.MergeableCMakeBuildSubsystemSettingsExtension>())
+        foreach (var mrs in m_Project.ProjectConfiguration.Extensions.MergeableExtensions.EnsureNotNull().OfType<VisualGDB.Backend.Subsystems.Build.CMake.MergeableCMakeBuildSubsystemSettingsExtension>())
         {
             if (mrs.BuildTypeOverride != null)
                 buildType = mrs.BuildTypeOverride;
@@ -280,7 +280,7 @@ internal class CMakeConfigBuilder
 
         m_Project.GetBackendAs<BuildEventHandler>()?.b(m_Project, outputVariables, environmentVars);
 
-        if (((ProjectInfo2)m_Project).ProjectConfiguration.Extensions.BuildExtension is VisualGDB.Backend.Subsystems.Build.CMake.NRFConnectCMakeBuildSubsystemSettingsExtension nconnect)
+        if (m_Project.ProjectConfiguration.Extensions.BuildExtension is VisualGDB.Backend.Subsystems.Build.CMake.NRFConnectCMakeBuildSubsystemSettingsExtension nconnect)
         {
             if (!string.IsNullOrEmpty(nconnect.ConfigurationFile))
                 outputVariables.Add(new BuildPaths.CMakeVariable("CONF_FILE", nconnect.ConfigurationFile));
