@@ -27,7 +27,7 @@ class LaunchSession : DebugSessionBase
         _parameters = parameters;
     }
 
-    public override string GetLocalPath(RawSourceFilePath raw) => _context.PathMapper.MapRemotePath(raw.Path, ((ProjectContext4)_context).DefaultHostContext, _context.CommandTransformer, SourcePathMapper.SourceLookupMode.AllowDownload);
+    public override string GetLocalPath(RawSourceFilePath raw) => _context.PathMapper.MapRemotePath(raw.Path, _context.DefaultHostContext, _context.CommandTransformer, SourcePathMapper.SourceLookupMode.AllowDownload);
 
     public override DebugLanguageInfo LanguageInfo => default(DebugLanguageInfo);
 
@@ -35,7 +35,7 @@ class LaunchSession : DebugSessionBase
     {
         // Without a remote host or cygdrive paths, only backslashes change: "C:\src\a.cmake"
         // becomes "C:/src/a.cmake", and null stays null.
-        if (RemoteHostSettings.IsValid(((ProjectContext4)_context).DefaultRemoteHost) || _context.DirectoryMapping.PathStyle == GDBPathStyle.CygwinCygdrive)
+        if (RemoteHostSettings.IsValid(_context.DefaultRemoteHost) || _context.DirectoryMapping.PathStyle == GDBPathStyle.CygwinCygdrive)
             return new RawSourceFilePath(_context.PathMapper.MapLocalPath(remote, _context.CommandTransformer));
         else
             return new RawSourceFilePath(remote?.Replace('\\', '/'));
