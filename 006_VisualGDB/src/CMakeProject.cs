@@ -853,7 +853,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			UpdateRemoteFileSystem(ActiveContext);
 
 			string buildSubdirectory = ActiveContext.CommandTransformer.ExpandMacros(CMakeSettings.BinaryDirectory ?? BuildDirectoryPlaceholderIDE);
-			_BuildDirectory = Path.Combine(((ProjectInfo2)ActiveContext).BuildDirectory, buildSubdirectory);
+			_BuildDirectory = Path.Combine(ActiveContext.BuildDirectory, buildSubdirectory);
 			Directory.CreateDirectory(_BuildDirectory);
 			// If no cached code model exists on disk, the one already in memory is kept, so the
 			// tree does not go blank while CMake reconfigures.
@@ -921,7 +921,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			};
 			_ServerLink.FileChanged += OnFileChanged;
 			_ServerLink.Stopped += OnServerStateChanged;
-			((CMakeServerClient)_ServerLink).ProgressUpdated += (sender, e) => HostHelpers.TryBeginInvoke(() =>
+			_ServerLink.ProgressUpdated += (sender, e) => HostHelpers.TryBeginInvoke(() =>
 			{
 				if (!e.Done && !string.IsNullOrEmpty(e.ProgressMessage))
 				{
@@ -1894,7 +1894,7 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			}
 			foreach (var renamed in changes.ChangedSources)
 			{
-				((Dictionary<string, bool>)files).Remove(_Project.GetFilePath(target.sourceDirectory + "/" + renamed.Key).DisplayPath);
+				files.Remove(_Project.GetFilePath(target.sourceDirectory + "/" + renamed.Key).DisplayPath);
 				if (renamed.Value.NewPath != null)
 				{
 					string path = _Project.GetFilePath(target.sourceDirectory + "/" + renamed.Value.NewPath).DisplayPath;
