@@ -34,7 +34,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 	public ModelSnapshot(ProjectBase root, ProjectModel model)
 		: base(root, true)
 	{
-		ItemPath = new FilePath(((ProjectBase)root).ProjectFilePath, ((ProjectBase)root).ProjectFilePath, false);
+		ItemPath = new FilePath(root.ProjectFilePath, root.ProjectFilePath, false);
 		Source = ItemCategory.Project;
 		Metadata = ProjectHost.ImageIndex.CMake;
 		HasFailed = false;
@@ -167,7 +167,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 
 		CMakeTargetItem target = items.OfType<CMakeTargetItem>().FirstOrDefault();
 		if (target != null)
-			Project.FileLoader?.Select(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath.ToLocation(), false);
+			Project.FileLoader?.Select(target.ItemPath.ToLocation(), false);
 	}
 
 	public class BrowseObject
@@ -176,7 +176,7 @@ internal class ModelSnapshot : ProjectItemNode, IBrowsableItem
 
 		public string FullPath
 		{
-			get { return ((ProjectBase)_Item.Project).ProjectFilePath; }
+			get { return _Item.Project.ProjectFilePath; }
 		}
 
 		public ItemReference StartupTarget
