@@ -224,7 +224,7 @@ internal partial class CMakeSubsystemBase : ITargetWriter<CMakeCodeModel.Target>
 	{
 		string key = PathHelper.NormalizePath(path);
 		if (!_Files.TryGetValue(key, out var file))
-			_Files[key] = file = new CMakeFile(new ParseContext2(((ProjectBase)Project).FileLoader, new SourcedPath(path)));
+			_Files[key] = file = new CMakeFile(new ParseContext2(Project.FileLoader, new SourcedPath(path)));
 		return file;
 	}
 
