@@ -244,7 +244,7 @@ class CompilerProbe : ProbeBase
                 // The prompt appears only when the directory is not writable and there is
                 // something to report. Cancelling it aborts the whole test with
                 // OperationCanceledException.
-                if (!string.IsNullOrEmpty(permissions.Text) && !permissions.SkipReport && !((IGuiDispatcher)_monitor).InvokeGUIAction<bool>(() => ShowOwnershipPrompt(permissions)))
+                if (!string.IsNullOrEmpty(permissions.Text) && !permissions.SkipReport && !_monitor.InvokeGUIAction<bool>(() => ShowOwnershipPrompt(permissions)))
                     throw new System.OperationCanceledException();
             }
 
@@ -529,7 +529,7 @@ class CompilerProbe : ProbeBase
             {
                 // Declining the offer continues the test anyway; accepting opens the instructions
                 // and cancels the test.
-                if (((IGuiDispatcher)_monitor).InvokeGUIAction<bool>(() => MessageDialogs.AskWarning("Warning: your Linux machine appears to produce some extra output on SSH sessions that can confuse VisualKernel. Do you want to see instructions on fixing it?", new object[0])))
+                if (_monitor.InvokeGUIAction<bool>(() => MessageDialogs.AskWarning("Warning: your Linux machine appears to produce some extra output on SSH sessions that can confuse VisualKernel. Do you want to see instructions on fixing it?", new object[0])))
                 {
                     Process.Start("http://support.example/KB/?ProblemID=motd");
                     throw new System.OperationCanceledException();
