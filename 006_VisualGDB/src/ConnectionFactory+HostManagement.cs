@@ -78,7 +78,7 @@ public partial class ConnectionFactory
             // validates, or creates one with the factory. Each returned reference holds one pool
             // count, which SshTargetReference gives back when disposed.
             var record = Connections.AcquireRecord(hostId, x => GetTargetForConnectionSettings(x, behavior, connectionHandler));
-            return new TargetController((ICommandContext)new SshTargetReference(this, record), hostId, IsConsoleMode);
+            return new TargetController(new SshTargetReference(this, record), hostId, IsConsoleMode);
         }
         else if (hostId.Transport == TransportType.Alias)
             return OpenTarget(ResolveAlias(hostId, true), AccessFlags8.None, null);
@@ -86,7 +86,7 @@ public partial class ConnectionFactory
         else if (hostId.Transport == TransportType.LinuxSubsystem)
         {
             var host = HostHelpers.GlobalServices.GetHostSettings(hostId, LinuxSubsystemDistributions.SourceSettings.Default);
-            return new TargetController((ICommandContext)new LxssTargetBackend(host), hostId, IsConsoleMode);
+            return new TargetController(new LxssTargetBackend(host), hostId, IsConsoleMode);
         }
         else if (hostId.Transport == TransportType.CustomTarget)
         {
@@ -99,7 +99,7 @@ public partial class ConnectionFactory
             var target = mult.CreateTarget(new CustomTargetConnectionParameters(hostId.HostName));
             if (target == null)
                 throw new Exception("Failed to create a custom target");
-            return new TargetController((ICommandContext)new CustomRemoteTargetWrapper(target), hostId, IsConsoleMode);
+            return new TargetController(new CustomRemoteTargetWrapper(target), hostId, IsConsoleMode);
         }
         else
             throw new Exception("Invalid remote connection transport");
