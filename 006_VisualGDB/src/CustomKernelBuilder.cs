@@ -112,7 +112,7 @@ internal class CustomKernelBuilder : EmbeddedReleaseInfo, IStepHost, IBuildStepH
     {
         string kernelBinary = context.CommandTransformer.ExpandVariables(KernelBinaryPath);
 
-        string cacheFile = Path.Combine(((ProjectInfo2)context).BuildDirectory, kKnownModuleSettings);
+        string cacheFile = Path.Combine(context.BuildDirectory, kKnownModuleSettings);
         string indexedSourceDir = null;
         InTreeKernelModule[] tempAlreadyIndexed = null;
 
@@ -163,7 +163,7 @@ internal class CustomKernelBuilder : EmbeddedReleaseInfo, IStepHost, IBuildStepH
                         KernelLocation = m_ProjectSubsystem.ProjectPath,
                         IndexedModules = tempAlreadyIndexed,
                     };
-                    Directory.CreateDirectory(((ProjectInfo2)context).BuildDirectory);
+                    Directory.CreateDirectory(context.BuildDirectory);
                     XmlTools.SaveObject(cache, cacheFile);
                 }
                 catch
