@@ -273,7 +273,7 @@ public class DwarfReader : ObjectFile
 					CallFrameReader.FrameDescriptionEntry fde = entry as CallFrameReader.FrameDescriptionEntry;
 					// FDEs whose initial location is 0 are left out.
 					if (fde != null && fde.InitialLocation != 0)
-						ranges.Add(new AddressRange(fde.InitialLocation, ((CallFrameReader.FrameEntry)fde).RangeLength));
+						ranges.Add(new AddressRange(fde.InitialLocation, fde.RangeLength));
 				}
 				catch
 				{
