@@ -46,7 +46,7 @@ abstract class EmbeddedSubsystemBase : IBspBuildContext, IRemoteSession, IResour
         {
             // Writes the path into the registered project storage, not into this instance's
             // Settings; returns true even when no CMake storage is found.
-            var storage = HostHelpers.AppServices.ProjectRegistry?.FindProjectBySettingsFile(((ProjectInfo2)resolver).ProjectSettings2.SavedFileName)?.GetReport();
+            var storage = HostHelpers.AppServices.ProjectRegistry?.FindProjectBySettingsFile(resolver.ProjectSettings2.SavedFileName)?.GetReport();
             var mc = storage as CMakeProject;
             if (mc != null)
             {
@@ -148,7 +148,7 @@ abstract class EmbeddedSubsystemBase : IBspBuildContext, IRemoteSession, IResour
                 throw new FileNotFoundException("Missing " + selectedLinkerScript);
 
 			return LinkerScriptParser.PopulateEmbeddedMemoryMap(
-				selectedLinkerScript.Path, selectedLinkerScript.SearchPath, new OutputLineHandler2(((ProjectInfo2)projectPropertyCache).WriteLine));
+				selectedLinkerScript.Path, selectedLinkerScript.SearchPath, new OutputLineHandler2(projectPropertyCache.WriteLine));
 		}
 		catch (Exception ex)
 		{
