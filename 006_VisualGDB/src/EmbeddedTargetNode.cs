@@ -346,7 +346,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		var cmakeFile = mainTarget?.Session?.Source.FilePath;
 		if (cmakeFile == null)
 			cmakeFile = Path.Combine(project.CMakeProjectRoot.DisplayPath, "CMakeLists.txt");
-		LoadProfile(((ProjectConfigurations.ConfigurationBase)framework).ConfigOwner, out var profile, out var mcu);
+		LoadProfile(framework.ConfigOwner, out var profile, out var mcu);
 		var summary = StandaloneFrameworkWindow.Run(mcu, framework.ToolchainName, Path.GetDirectoryName(cmakeFile));
 		if (summary.Location == null)
 			return;
@@ -360,10 +360,10 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		// The path is stored relative to the CMake file's directory, using forward slashes.
 		var args = new List<string> { "NAME", summary.LibraryName, "PATH", PathUtils.GetRelativePath(Path.GetDirectoryName(cmakeFile), summary.Location, false).Replace('\\', '/') };
 		// BSP_ALIAS is needed only when the owner is not named with the default name BSP.
-		if (((ProjectConfigurations.ConfigurationBase)framework).ConfigOwner.Info.name != "BSP")
+		if (framework.ConfigOwner.Info.name != "BSP")
 		{
 			args.Add("BSP_ALIAS");
-			args.Add(((ProjectConfigurations.ConfigurationBase)framework).ConfigOwner.Info.name);
+			args.Add(framework.ConfigOwner.Info.name);
 		}
 		foreach (KeyValuePair<string, string> pair in summary.Configuration.EnsureNotNull<KeyValuePair<string, string>>())
 			args.Add(pair.Key + "=" + pair.Value);
@@ -390,7 +390,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			var projectInfo = project.GetProjectInfoForPropertyEditing(null);
 
 			(projectInfo.CMakeInfo?.Extension as EmbeddedCMakeExtension ?? throw new Exception("Failed to locate target extension")).BSPReference = new CMakeTargetReference(target ?? throw new Exception("Missing BSP target"));
-			using (ProjectContext3 context = new ProjectContext3(((ProjectBase)project).ProjectSettings2, null, projectInfo, false, null, DeploymentStage.c, null))
+			using (ProjectContext3 context = new ProjectContext3(project.ProjectSettings2, null, projectInfo, false, null, DeploymentStage.c, null))
 				(context.BuildContext as ConfigurationRefresher).MakeStandalone(null, parameters.CopyFiles, parameters.BSPSubdirectory, project);
 			project.ReloadCodeModel(false);
 		}
@@ -482,7 +482,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			UpdateFrameworkPackage(baseDir, framework.ToolchainName, fw => fw.AdditionalSourceFiles = fw.AdditionalSourceFiles.EnsureNotNull().Concat(sources).Distinct().ToArray());
 
 			CMakeEditManager.EditableTarget editable = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.SourceList, CMakeEditManager.TargetEditFlags.AllowIncompleteProperties);
-			((CMakeEditManager.TargetEditSettings)editable).AddedSources.AddRange(files.Select(r => r.FullPath));
+			editable.AddedSources.AddRange(files.Select(r => r.FullPath));
 			if (folder != null)
 				foreach (ChildItemNode file in files)
 					folder.Files.Add(file.RelativePath);
@@ -531,7 +531,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 		}
 		else
 		{
-			var bspTarget = ((ProjectConfigurations.ConfigurationBase)framework).ConfigOwner ?? throw new Exception("Failed to locate the BSP");
+			var bspTarget = framework.ConfigOwner ?? throw new Exception("Failed to locate the BSP");
 			config = GetTargetPropertyList(bspTarget);
 			values = config.GetProperty("bsp.frameworks.configuration", true);
 		}
@@ -546,7 +546,7 @@ internal class EmbeddedTargetNode : CMakeEditManager
 
 	public void RemoveFrameworkReferences(ProjectModel.BuildTarget target, ProjectConfigurations.EmbeddedConfiguration framework)
 	{
-		var bspTarget = ((ProjectConfigurations.ConfigurationBase)framework).ConfigOwner ?? throw new Exception("Failed to locate the BSP");
+		var bspTarget = framework.ConfigOwner ?? throw new Exception("Failed to locate the BSP");
 		LoadProfile(bspTarget, out var profile, out var mcu);
 		var frameworks = new Dictionary<string, EmbeddedFramework>();
 
@@ -663,14 +663,14 @@ internal class EmbeddedTargetNode : CMakeEditManager
 			if (!string.IsNullOrEmpty(newName))
 			{
 				string newRelativePath = PathHelper.ReplaceFileName(file.RelativePath, newName);
-				((CMakeEditManager.TargetEditSettings)editable).FileStates.GetOrInsertNew(file.RelativePath).NewName = newRelativePath;
+				editable.FileStates.GetOrInsertNew(file.RelativePath).NewName = newRelativePath;
 				file.ExtendPath(newRelativePath, true);
-				((CMakeEditManager.TargetEditSettings)editable).RemovedSources.Add(newRelativePath);
+				editable.RemovedSources.Add(newRelativePath);
 				operation.Scope = project.CreateRenameScope(operation.Source.DisplayPath, operation.Target.DisplayPath);
 			}
 			else
 			{
-				((CMakeEditManager.TargetEditSettings)editable).FileStates.GetOrInsertNew(file.RelativePath).Deleted = true;
+				editable.FileStates.GetOrInsertNew(file.RelativePath).Deleted = true;
 				operation.Scope = project.CreatePathScope(PathTransform.Delete, new string[]
 				{
 						operation.Source.DisplayPath
