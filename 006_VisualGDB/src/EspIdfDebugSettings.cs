@@ -131,7 +131,7 @@ internal class EspIdfDebugSettings : ISessionController
 
 		foreach (var cmd in _Settings.AdditionalStartupCommands.GDBStartupCommands ?? new string[0])
 			_GDB.ExecuteUserCommand(_Context.CommandTransformer.ResolveMacros(cmd));
-		((MiSession)_GDB).StartupCommands = _Settings.AdditionalStartupCommands.GDBFinalizationCommands;
+		_GDB.StartupCommands = _Settings.AdditionalStartupCommands.GDBFinalizationCommands;
 	}
 
 	/// <summary>
