@@ -51,14 +51,14 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
     public override TestFrameworkInfo CreateTestHost(ProjectContext4 context, object contextPropertyObject, TestFrameworkDefinition framework)
     {
         // Without unit tests reported by CMake there is no test host, and callers get null.
-        if (((ProjectInfo2)context).BuildInfo?.CMakeInfo?.HasUnitTests != true)
+        if (context.BuildInfo?.CMakeInfo?.HasUnitTests != true)
             return null;
 
         var testDescription = KnownFiles.EspIdfTestFramework.Value;
         Dictionary<string, string> properties = new Dictionary<string, string>();
         // Projects without stored test settings fall back to a fresh ESPIDFTestSettings, so its
         // default timeout is the one used.
-        var settings = (((ProjectInfo2)context).ProjectConfiguration.Project as ESPIDFProjectSubsystemSettings)?.TestSettings ?? new ESPIDFTestSettings();
+        var settings = (context.ProjectConfiguration.Project as ESPIDFProjectSubsystemSettings)?.TestSettings ?? new ESPIDFTestSettings();
         properties["com.dravidor.testsettings.timeout"] = settings.DefaultTestTimeout.ToString();
 
         return new TestFrameworkInfo { Definition = testDescription, Platform = TestFrameworkInfo.CreateTestPlatform(testDescription, ToolchainType.Embedded), Variables = properties };
@@ -90,7 +90,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
     {
         // Variables are computed once per debugging info object. A non-null
         // AdditionalEmbeddedVariables is left as it is, even if the flasher arguments change.
-        if (((ProjectInfo2)context).BuildInfo is IDELevelProjectInfoForDebugging ctx && ctx.AdditionalEmbeddedVariables == null)
+        if (context.BuildInfo is IDELevelProjectInfoForDebugging ctx && ctx.AdditionalEmbeddedVariables == null)
         {
             // Symlinks are resolved first, so the flasher arguments and the working directory
             // point at the real source directory.
@@ -221,7 +221,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         Dictionary<string, string> properties = new Dictionary<string, string>();
         properties["com.dravidor.esp32.idf.sdkconfig"] = sdkConfigPath;
 
-        var info = ((ProjectInfo2)context).BuildInfo;
+        var info = context.BuildInfo;
         // With no target path, targetDir is empty and the file properties become root-relative
         // such as "/bootloader/bootloader.bin".
         string targetDir = info?.TargetPath == null ? "" : Path.GetDirectoryName(info.TargetPath);
@@ -255,7 +255,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         }
         else
         {
-            ((ProjectInfo2)context).WriteLine("Missing " + sdkConfigPath + ". Project configuration will be inaccurate.", OutputLineType.Warning);
+            context.WriteLine("Missing " + sdkConfigPath + ". Project configuration will be inaccurate.", OutputLineType.Warning);
             // Without sdkconfig, a single-app partition table and a 0x10000 app offset are assumed
             // and a warning is reported.
             properties["com.dravidor.esp32.partition_table_file"] = targetDir + "/partitions_singleapp.bin";
@@ -285,7 +285,7 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
     {
         var toolchain = context.Toolchain2?.BSPToolchain ?? throw new Exception("Could not load the ESP32 MCU definition for a project witn no toolchain");
         var allMCus = toolchain.LoadBuiltInBSPs().SelectMany(bsp => bsp.MCUs.EnsureNotNull()).ToList();
-        var deviceID = ((((ProjectInfo2)context).ProjectConfiguration.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.EffectiveExtension as CMakeBuildSubsystemSettings.ESPIDFSettings)?.DeviceID;
+        var deviceID = ((context.ProjectConfiguration.Build as CMakeBuildSubsystemSettings)?.ProjectModeSettings?.EffectiveExtension as CMakeBuildSubsystemSettings.ESPIDFSettings)?.DeviceID;
         // An empty device ID matches the first MCU. An unknown ID falls back to the first MCU, so
         // the result is null only when no BSP has MCUs.
         var device = allMCus.FirstOrDefault(m => string.IsNullOrEmpty(deviceID) || m.ExpandedMCU?.ID == deviceID);
