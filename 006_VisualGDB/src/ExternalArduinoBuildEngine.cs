@@ -54,7 +54,7 @@ class ExternalArduinoBuildEngine : BuildInstanceBase, BuildRunner, IDisposable
 		}
 		catch (Exception ex)
 		{
-			((ProjectInfo2)Services).WriteLine("Failed to delete " + outputDir + ": " + ex.Message, OutputLineType.Error);
+			Services.WriteLine("Failed to delete " + outputDir + ": " + ex.Message, OutputLineType.Error);
 			return false;
 		}
 	}
