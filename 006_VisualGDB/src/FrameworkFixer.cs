@@ -48,7 +48,7 @@ class FrameworkFixer
     }
     private static void ApplyConfiguration(IProjectConfiguration configuration, ProjectContext4 context, HashSet<string> frameworkIDs, Dictionary<string, string> requestedProperties, Dictionary<string, string> minimalProperties)
     {
-        using (var editContext = new ProjectContext3(((ProjectInfo2)context).ProjectSettings2, null, ((ProjectInfo2)context).BuildInfo as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
+        using (var editContext = new ProjectContext3(context.ProjectSettings2, null, context.BuildInfo as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
         {
             var session = editContext.BuildContext as IBspSession;
             var frameworkConfiguration = session.GetState() as IFrameworkConfiguration;
@@ -67,7 +67,7 @@ class FrameworkFixer
                 Config = VisualGDBProjectHelpers.PropertyDictionary.MakePropertyDictionary(properties)
             };
             editContext.PendingSettings.Model = frameworkConfiguration;
-            using (var finalContext = new ProjectContext3(((ProjectInfo2)editContext).ProjectSettings2, editContext, ((ProjectInfo2)editContext).BuildInfo as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
+            using (var finalContext = new ProjectContext3(editContext.ProjectSettings2, editContext, editContext.BuildInfo as VisualGDB.Backend.Subsystems.IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.c, null))
                 finalContext.ApplyPendingChanges(configuration, null);
         }
     }
