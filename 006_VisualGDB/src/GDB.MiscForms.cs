@@ -88,7 +88,7 @@ internal class RemoteHostExecutableForm : BaseForm, IProjectContextSource
 				ProjectContext3 cntx = browser.GetMostRecentProjectContext();
 				// A context that is not a ProjectContext4 makes this cast throw, and the catch
 				// below reports it.
-				var transformer = cntx != null ? ((ProjectContext4)cntx).CommandTransformer : null;
+				var transformer = cntx != null ? cntx.CommandTransformer : null;
 				remote = (transformer != null ? transformer.cloneForRemoteHost(remote) : null) ?? remote;
 			}
 		}
