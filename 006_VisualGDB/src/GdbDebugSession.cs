@@ -57,7 +57,7 @@ internal partial class GdbDebugSession : IDisposable
         if (checkState.Timestamp != driverSettings.CheckInterfaceDrivers)
         {
             driverSettings.CheckInterfaceDrivers = checkState.Timestamp;
-            ((ProjectInfo2)project).ProjectSettings2.SaveOrThrow();
+            project.ProjectSettings2.SaveOrThrow();
         }
 
         var config = method.LoadConfigurationObject(method.Context.Configuration);
@@ -215,12 +215,12 @@ internal partial class GdbDebugSession : IDisposable
             {
                 try
                 {
-                    ((GdbSession)gdb).TimeoutCallback = delegate (GdbSession.TimeoutEventArgs ctx) { ctx.Decision = (launch?.tool?.IsRunning == false) ? GDBController.GDBTimeoutDecision.None : GDBController.GDBTimeoutDecision.AbortCommand; };
+                    gdb.TimeoutCallback = delegate (GdbSession.TimeoutEventArgs ctx) { ctx.Decision = (launch?.tool?.IsRunning == false) ? GDBController.GDBTimeoutDecision.None : GDBController.GDBTimeoutDecision.AbortCommand; };
                     return RunDebuggerCommandWithInfo(gdb, launch, command, allowNoResponse);
                 }
                 finally
                 {
-                    ((GdbSession)gdb).TimeoutCallback = null;
+                    gdb.TimeoutCallback = null;
                 }
             }
         }
@@ -619,7 +619,7 @@ internal partial class GdbDebugSession : IDisposable
         public SimpleGDBCommandResult RunGDBCommand(string gdbCommand, bool performVariableExpansion = true)
         {
             // An inactive session returns an empty result instead of throwing.
-            if (!((GdbSession)gdb).IsSessionActive)
+            if (!gdb.IsSessionActive)
                 return default(SimpleGDBCommandResult);
 
             if (gdb.HasGdbExited)
