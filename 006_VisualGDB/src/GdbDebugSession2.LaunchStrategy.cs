@@ -53,7 +53,7 @@ partial class GdbDebugSession2
                 if(newPortString != null && int.TryParse(newPortString, out int newPort))
                 {
                     attachedPid = newPort;
-                    ((ProjectInfo2)context).WriteLine("Full custom configuration: $(AttachPID) provided. Will attach to PID " + newPort, OutputLineType.Info);
+                    context.WriteLine("Full custom configuration: $(AttachPID) provided. Will attach to PID " + newPort, OutputLineType.Info);
                 }
             }
         }
@@ -283,8 +283,8 @@ partial class GdbDebugSession2
         {
             try
             {
-                VisualGDBProjectHelpers.GDBLaunchParametersCustom parameters = VisualGDBProjectHelpers.GDBLaunchParametersCustom.FromCommandLineAction(BuildGdbCommand((ProjectContext4)a), VisualGDBProjectHelpers.SessionStartMode.UsingRun);
-                parameters.GDBServerCommand = BuildServerCommand(new LaunchContext((ProjectContext4)a, null));
+                VisualGDBProjectHelpers.GDBLaunchParametersCustom parameters = VisualGDBProjectHelpers.GDBLaunchParametersCustom.FromCommandLineAction(BuildGdbCommand(a), VisualGDBProjectHelpers.SessionStartMode.UsingRun);
+                parameters.GDBServerCommand = BuildServerCommand(new LaunchContext(a, null));
                 parameters.GDBServerSettings = GetServerSettings();
                 if (parameters.GDBServerSettings == null)
                     parameters.GDBServerSettings = new VisualGDBProjectHelpers.CommonGDBServerSettings();
