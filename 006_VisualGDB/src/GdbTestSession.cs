@@ -87,14 +87,14 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             (m_Context.DebugSubsystem as EspIdfDebugSettings)?.SetAngelHandlerToNotify();
         }
 
-        ((ProjectInfo2)m_Context).ProjectConfiguration.Debug.AdditionalGDBSettings.ExamineMemoryWithXCommand = true;
+        m_Context.ProjectConfiguration.Debug.AdditionalGDBSettings.ExamineMemoryWithXCommand = true;
 
         TestSelectionModeBase ca = m_test.TestSelection;
 
         var argumentSelection = ca as ArgumentBasedTestSelection;
         if (argumentSelection != null)
         {
-            var dcq = ((ProjectInfo2)m_Context).ProjectConfiguration.Debug as DirectDebugSubsystemSettingsBase;
+            var dcq = m_Context.ProjectConfiguration.Debug as DirectDebugSubsystemSettingsBase;
             if (dcq == null)
                 throw new Exception("Argument-based test selection only works with debug subsystems based on DirectDebugSubsystemSettingsBase");
             var argumentBuilder = new BuildVariableResolver();
@@ -116,7 +116,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             if (argumentSelection.ResponseFileFormat != null && argumentSelection.CommandLineLengthLimit > 0 && dcs.Length > argumentSelection.CommandLineLengthLimit)
             {
                 //The command line is too long - use a response file
-                var dcu = m_Context.AlternateHostContext ?? ((ProjectContext4)m_Context).DefaultHostContext;
+                var dcu = m_Context.AlternateHostContext ?? m_Context.DefaultHostContext;
                 if (dcu?.IsLocal == false)
                 {
                     m_genericTempFileName = dcu.TempDirectory + "/vgdb-" + Guid.NewGuid().ToString() + ".args";
@@ -136,13 +136,13 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
 
         if (m_test.TestReportChannel is PipeBasedTestChannelBase)
         {
-            var dct = m_Context.AlternateHostContext ?? ((ProjectContext4)m_Context).DefaultHostContext;
+            var dct = m_Context.AlternateHostContext ?? m_Context.DefaultHostContext;
             // For socket channels the name is only a GUID used as the abstract socket name that is
             // forwarded over ADB, so Android toolchains are required.
             if (m_test.TestReportChannel is LocalSocketTestChannelWithEnv || m_test.TestReportChannel is LocalSocketTestChannelWithHook)
             {
                 m_PipeName = Guid.NewGuid().ToString();
-                if (((ProjectContext4)m_Context).ToolchainKind != ToolchainType.AndroidApp && ((ProjectContext4)m_Context).ToolchainKind != ToolchainType.AndroidTool)
+                if (m_Context.ToolchainKind != ToolchainType.AndroidApp && m_Context.ToolchainKind != ToolchainType.AndroidTool)
                     throw new Exception("Socket-based test reporting is only supported on Android");
             }
             else if (dct?.IsLocal ?? true)
@@ -162,7 +162,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
             var envChannel = m_test.TestReportChannel as PipeBasedTestChannelWithEnv;
             if (envChannel != null)
             {
-                var dcw = ((ProjectInfo2)m_Context).ProjectConfiguration.Debug as DirectDebugSubsystemSettingsBase;
+                var dcw = m_Context.ProjectConfiguration.Debug as DirectDebugSubsystemSettingsBase;
                 if (dcw == null)
                     throw new Exception("Pipe-based test reporting only works with debug subsystems based on DirectDebugSubsystemSettingsBase");
                 var dcx = dcw.LaunchGDBSettings as GDBLaunchParametersNewInstance;
@@ -307,7 +307,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
                 }
                 else
                 {
-                    var des = m_Context.AlternateHostContext ?? ((ProjectContext4)m_Context).DefaultHostContext;
+                    var des = m_Context.AlternateHostContext ?? m_Context.DefaultHostContext;
                     ICommandContext backend = des?.Backend;
                     var lxss = backend as LxssTargetBackend;
                     if (lxss != null)
@@ -711,7 +711,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
         {
             try
             {
-                var dct = m_Context.AlternateHostContext ?? ((ProjectContext4)m_Context).DefaultHostContext;
+                var dct = m_Context.AlternateHostContext ?? m_Context.DefaultHostContext;
                 if (m_PipeName != null)
                     dct.IsDirectory(m_PipeName);
                 if (m_genericTempFileName != null)
@@ -1226,7 +1226,7 @@ internal class GdbTestSession : TestRunnerBase, IConsoleListener, IDisposable
         {
             m_socketName = socketName;
             string hookbf;
-            var forwardingBasedPipeNameBreakpoint = ((DebuggerSession)session).Options.TryCreateBreakpoint(forwardingHook, out hookbf, false);
+            var forwardingBasedPipeNameBreakpoint = session.Options.TryCreateBreakpoint(forwardingHook, out hookbf, false);
             if (forwardingBasedPipeNameBreakpoint == null)
                 throw new Exception("Failed to create a breakpoint on the 'socket ready' hook");
 
