@@ -323,7 +323,7 @@ public class HexTerminalControl : DpiAwareUserControl {
     /// <summary>
     /// Vertical scroll bar of the text view
     /// </summary>
-    public bool TextViewReadOnly { get { return ((TextBrowserControl)termText).VerticalScrollBarVisible; } set { ((TextBrowserControl)termText).VerticalScrollBarVisible = value; } }
+    public bool TextViewReadOnly { get { return termText.VerticalScrollBarVisible; } set { termText.VerticalScrollBarVisible = value; } }
 
     /// <summary>
     /// Brush of the text that Reset grays out (gray when none is set)
