@@ -91,7 +91,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 
 				string sourceFile = Path.Combine(componentDir, result.FinalName + ".cpp");
 				File.WriteAllText(sourceFile, "//TODO: add code for your component here");
-				((ProjectBase)_Subsystem).OpenFile(new SourcedPath(sourceFile), true);
+				_Subsystem.OpenFile(new SourcedPath(sourceFile), true);
 
 				string header = "#Created by VisualKernel. Right-click on the component in Solution Explorer to edit properties using convenient GUI.\n";
 				// The new script uses idf_component_register only when some existing target was
@@ -239,7 +239,7 @@ internal partial class IdfComponentManager : CMakeEditManager
 
 		// The target is also marked as removed so the tree hides it before the reload catches up.
 		var editableTarget = PrepareEditableTarget(ref target, CMakeEditManager.TargetAccessKind.Removal, CMakeEditManager.TargetEditFlags.None);
-		((CMakeEditManager.TargetEditSettings)editableTarget).IsRemoved = true;
+		editableTarget.IsRemoved = true;
 		_Subsystem.Reload();
 	}
 
