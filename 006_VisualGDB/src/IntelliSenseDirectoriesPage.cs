@@ -512,9 +512,9 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
         if (manager != null)
         {
             m_Hst = manager.DefaultRemoteHost;
-            m_Map = ((ProjectContext4)manager).DirectoryMapping;
-            m_Macros = ((ProjectContext4)manager).CommandTransformer;
-            m_HostProjectDirPath = ((ProjectInfo2)manager).ProjectFolder;
+            m_Map = manager.DirectoryMapping;
+            m_Macros = manager.CommandTransformer;
+            m_HostProjectDirPath = manager.ProjectFolder;
         }
         return true;
     }
