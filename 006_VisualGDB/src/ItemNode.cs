@@ -140,7 +140,7 @@ internal abstract class ItemNode : INamedResource
 			: base(module, graph)
 		{
 			BaseDirectory = SourceDirectory = context.ProjectDirectory;
-			ProjectFilePath = ((ProjectInfo2)context).ProjectSettings2.SavedFileName;
+			ProjectFilePath = context.ProjectSettings2.SavedFileName;
 		}
 	}
 
