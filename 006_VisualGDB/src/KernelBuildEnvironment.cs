@@ -417,7 +417,7 @@ internal abstract class KernelBuildEnvironment
     /// </summary>
     public static bool TryUpdateKernel(IBuildSettingsAccess linux, string important = @"symbols/headers")
     {
-        if (!((IGuiDispatcher)linux).InvokeGUIAction<bool>(() => MessageDialogs.AskWarning(@"Looks like the " + important + @" package(s) for the current kernel are missing. " +
+        if (!linux.InvokeGUIAction<bool>(() => MessageDialogs.AskWarning(@"Looks like the " + important + @" package(s) for the current kernel are missing. " +
                                                                   @"Do you want to update the kernel on your Linux machine?")))
             return false;
 
@@ -428,7 +428,7 @@ internal abstract class KernelBuildEnvironment
             return false;
         }
 
-        ((IGuiDispatcher)linux).InvokeGUIAction<int>(() =>
+        linux.InvokeGUIAction<int>(() =>
         {
             MessageDialogs.ShowInfo(@"The kernel has been updated. Please reboot your Linux machine into the new kernel and continue with the wizard.");
             return 0;
