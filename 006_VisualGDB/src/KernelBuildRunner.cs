@@ -84,12 +84,12 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         var kernelSrc = Services.CommandTransformer.ExpandVariables(m_Subsystem.ProjectPath).TrimEnd('/');
 
         DateTime startBuildTime = DateTime.Now;
-        ((ProjectInfo2)Services).WriteLine(@"Kernel build started. Note that building the entire kernel may take up to several hours.", OutputLineType.Info);
+        Services.WriteLine(@"Kernel build started. Note that building the entire kernel may take up to several hours.", OutputLineType.Info);
 
         var buildCmd = new KernelBuildCommandArguments { Context = Services, Clean = false };
         string installCmd = null;
 
-        switch ((((ProjectInfo2)Services).BuildInfo as KernelProject.BuildProjectInfo)?.InstallMode)
+        switch ((Services.BuildInfo as KernelProject.BuildProjectInfo)?.InstallMode)
         {
             case KernelProject.KernelInstallMode.InstallKernelAndModules:
                 installCmd = @"modules_install install";
@@ -116,7 +116,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         bool succeeded = Services.ExecuteCommand(result, BuildCommandKind.Build, useSudo ? CommandFlags.UseSUDO : 0, true);
 
         TimeSpan fcf = DateTime.Now - startBuildTime;
-        ((ProjectInfo2)Services).WriteLine($"Kernel build {(succeeded ? "completed" : "failed")}. Elapsed time: {(int)fcf.TotalHours}:{fcf.Minutes:d2}:{fcf.Seconds:d2}", OutputLineType.Info);
+        Services.WriteLine($"Kernel build {(succeeded ? "completed" : "failed")}. Elapsed time: {(int)fcf.TotalHours}:{fcf.Minutes:d2}:{fcf.Seconds:d2}", OutputLineType.Info);
         if (!succeeded)
             return false;
 
@@ -130,11 +130,11 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
 
             if (m_Settings.AutoDownloadKernel && installCmd == null)
             {
-                ((ProjectInfo2)Services).WriteLine("Downloading built kernel image...", OutputLineType.Info);
+                Services.WriteLine("Downloading built kernel image...", OutputLineType.Info);
 
                 if (localMachine == null)
                 {
-                    ((ProjectInfo2)Services).WriteLine("Cannot connect to build machine", OutputLineType.Error);
+                    Services.WriteLine("Cannot connect to build machine", OutputLineType.Error);
                     return false;
                 }
 
@@ -142,7 +142,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                 string message;
                 if (!localMachine.TryDownload(Services.ExecutablePath + @"/vmlinux", topLocalDir, out message, null))
                 {
-                    ((ProjectInfo2)Services).WriteLine($@"Cannot download {Services.ExecutablePath}/vmlinux: {message}", OutputLineType.Error);
+                    Services.WriteLine($@"Cannot download {Services.ExecutablePath}/vmlinux: {message}", OutputLineType.Error);
                     return false;
                 }
 
@@ -154,13 +154,13 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                     DateTime t = DateTime.Now;
                     int modulesDownloaded = 0;
 
-                    ((ProjectInfo2)Services).WriteLine($@"Downloading {modulesToDownload.Count} modules to local machine", OutputLineType.Info);
+                    Services.WriteLine($@"Downloading {modulesToDownload.Count} modules to local machine", OutputLineType.Info);
                     foreach (var m in modulesToDownload)
                     {
                         var localPath = Path.Combine(windowsKernelDir, m);
                         if (!localMachine.TryDownload(kernelSrc + "/" + m, localPath, out message, null))
                         {
-                            ((ProjectInfo2)Services).WriteLine($@"Cannot download {m}", OutputLineType.Error);
+                            Services.WriteLine($@"Cannot download {m}", OutputLineType.Error);
                             return false;
                         }
 
@@ -184,7 +184,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                         // output pane.
                         if ((DateTime.Now - t).TotalSeconds > 2)
                         {
-                            ((ProjectInfo2)Services).WriteLine($@"[{modulesDownloaded}/{modulesToDownload.Count} modules downloaded ({modulesDownloaded * 100 / modulesToDownload.Count}%)]", OutputLineType.Info);
+                            Services.WriteLine($@"[{modulesDownloaded}/{modulesToDownload.Count} modules downloaded ({modulesDownloaded * 100 / modulesToDownload.Count}%)]", OutputLineType.Info);
                             t = DateTime.Now;
                         }
                     }
@@ -216,7 +216,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                     result = CreateModulesInstallCommand();
                     if (!Services.ExecuteCommand(result, BuildCommandKind.Build, CommandFlags.UseSUDO, true))
                     {
-                        ((ProjectInfo2)Services).WriteLine($@"Failed installing your kernel modules. Please ensure you are connecting as root.", OutputLineType.Error);
+                        Services.WriteLine($@"Failed installing your kernel modules. Please ensure you are connecting as root.", OutputLineType.Error);
                         return false;
                     }
                 }
@@ -224,28 +224,28 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                 result = CreateInstallCommand();
                 if (!Services.ExecuteCommand(result, BuildCommandKind.Build, CommandFlags.UseSUDO, true))
                 {
-                    ((ProjectInfo2)Services).WriteLine($@"Failed installing your kernel. Please ensure you are connecting as root.", OutputLineType.Error);
+                    Services.WriteLine($@"Failed installing your kernel. Please ensure you are connecting as root.", OutputLineType.Error);
                     return false;
                 }
             }
         }
 
-        ((ProjectInfo2)Services).WriteLine(@"----------------------------------------------", OutputLineType.Raw);
+        Services.WriteLine(@"----------------------------------------------", OutputLineType.Raw);
 
         if (installCmd == null)
         {
-            ((ProjectInfo2)Services).WriteLine(@"Your kernel has been built. Before you can debug it please don't forget to:", OutputLineType.Info);
+            Services.WriteLine(@"Your kernel has been built. Before you can debug it please don't forget to:", OutputLineType.Info);
 
             if (m_Subsystem.HasBuildHost || !m_Settings.AutoInstallKernel)
-                ((ProjectInfo2)Services).WriteLine(@"    * Install the kernel", OutputLineType.Info);
+                Services.WriteLine(@"    * Install the kernel", OutputLineType.Info);
 
             if (!m_Subsystem.HasBuildHost && !m_Settings.AutoDownloadKernel)
-                ((ProjectInfo2)Services).WriteLine(@"    * Download the kernel file to the Windows machine", OutputLineType.Info);
+                Services.WriteLine(@"    * Download the kernel file to the Windows machine", OutputLineType.Info);
         }
         else
-            ((ProjectInfo2)Services).WriteLine(@"Your kernel has been installed. Before you can debug it please don't forget to:", OutputLineType.Info);
+            Services.WriteLine(@"Your kernel has been installed. Before you can debug it please don't forget to:", OutputLineType.Info);
 
-        ((ProjectInfo2)Services).WriteLine(@"    * Reboot your Linux machine", OutputLineType.Info);
+        Services.WriteLine(@"    * Reboot your Linux machine", OutputLineType.Info);
         return true;
     }
 
@@ -260,7 +260,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         switch (m_Settings.ModuleHandlingMode)
         {
             case ModuleHandlingMode.AllModules:
-                ((ProjectInfo2)Services).WriteLine(@"Downloading all kernel modules to the Windows machine...", OutputLineType.Info);
+                Services.WriteLine(@"Downloading all kernel modules to the Windows machine...", OutputLineType.Info);
                 return ListAllModules(localMachine, remoteKernelDir);
             case ModuleHandlingMode.NoModules:
                 return new List<string>();
@@ -322,14 +322,14 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
         {
             string releaseStr = localMachine.DownloadText(kernelSrc + @"/include/config/kernel.release");
             if (builtModules == null)
-                ((ProjectInfo2)Services).WriteLine("Warning: cannot create a list of all built modules. Will reinstall all modules.", OutputLineType.Warning);
+                Services.WriteLine("Warning: cannot create a list of all built modules. Will reinstall all modules.", OutputLineType.Warning);
             else if (releaseStr == null)
-                ((ProjectInfo2)Services).WriteLine($"Warning: cannot detect the kernel release version. Will reinstall all modules.", OutputLineType.Warning);
+                Services.WriteLine($"Warning: cannot detect the kernel release version. Will reinstall all modules.", OutputLineType.Warning);
             else
             {
                 string releaseDir = @"/lib/modules/" + releaseStr.Trim();
 
-                ((ProjectInfo2)Services).WriteLine($"Checking already installed modules in {releaseDir}...", OutputLineType.Info);
+                Services.WriteLine($"Checking already installed modules in {releaseDir}...", OutputLineType.Info);
 
                 // The build and kernel entries under /lib/modules/<release> are required as
                 // evidence of an earlier modules_install. Without them, all modules are
@@ -343,15 +343,15 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
                         return false;
 
                     if (changedModules == null)
-                        ((ProjectInfo2)Services).WriteLine(@"Cannot determine which modules were rebuilt. Will reinstall kernel modules.", OutputLineType.Warning);
+                        Services.WriteLine(@"Cannot determine which modules were rebuilt. Will reinstall kernel modules.", OutputLineType.Warning);
                     else
                     {
-                        ((ProjectInfo2)Services).WriteLine(@"Found " + changedModules.Count + " modified modules. Will reinstall kernel modules.", OutputLineType.Info);
+                        Services.WriteLine(@"Found " + changedModules.Count + " modified modules. Will reinstall kernel modules.", OutputLineType.Info);
                         if (changedModules.Count < 10)
                         {
-                            ((ProjectInfo2)Services).WriteLine(@"Modified modules:", OutputLineType.Info);
+                            Services.WriteLine(@"Modified modules:", OutputLineType.Info);
                             foreach (var m in changedModules)
-                                ((ProjectInfo2)Services).WriteLine(@"    " + m, OutputLineType.Info);
+                                Services.WriteLine(@"    " + m, OutputLineType.Info);
                         }
                     }
                 }
@@ -391,7 +391,7 @@ internal class KernelBuildRunner : BuildInstanceBase, BuildRunner, IDisposable
 
     public bool Clean(EventWaitHandle cancellationEvent)
     {
-        ((ProjectInfo2)Services).WriteLine("Kernel projects should be cleaned manually. Run 'make clean' in your kernel source directory.", OutputLineType.Warning);
+        Services.WriteLine("Kernel projects should be cleaned manually. Run 'make clean' in your kernel source directory.", OutputLineType.Warning);
         return false;
     }
 
