@@ -80,7 +80,7 @@ class LocalTarget : ICommandContext, IDisposable
 
 	public IConnection StartProcess(ControllerBase controller, string command, string arguments, string workingDirectory, ExpandedEnvironment envOverride, CommandFlags flags)
 	{
-		var ret = new DeviceSession(command, arguments, workingDirectory, (ModifiedEnvirionment)envOverride, controller, null, false, null, true);
+		var ret = new DeviceSession(command, arguments, workingDirectory, envOverride, controller, null, false, null, true);
 		ret.Start();
 		return ret;
 	}
