@@ -190,8 +190,8 @@ internal class MakeBuildSubsystem2 : IPathResolver2, IToolchainConfigurator, ISt
 		string projectDir = Path.GetDirectoryName(context.EditContext.FullProjectPath);
 		if (state.OutputName != null)
 		{
-			string oldPath = MakeBuildInstance.CombineMakefilePath(context.Project.ProjectDirectory, state.OutputName, ((ProjectContext4)context.Project).CommandTransformer);
-			string newPath = MakeBuildInstance.CombineMakefilePath(context.Project.ProjectDirectory, Settings.MakeFilePathRelativeToSourceDir, ((ProjectContext4)context.Project).CommandTransformer);
+			string oldPath = MakeBuildInstance.CombineMakefilePath(context.Project.ProjectDirectory, state.OutputName, context.Project.CommandTransformer);
+			string newPath = MakeBuildInstance.CombineMakefilePath(context.Project.ProjectDirectory, Settings.MakeFilePathRelativeToSourceDir, context.Project.CommandTransformer);
 			// A missing source only warns, and a declined overwrite skips the rename while the
 			// other settings still apply.
 			if (!File.Exists(oldPath))
@@ -277,7 +277,7 @@ internal class MakeBuildSubsystem2 : IPathResolver2, IToolchainConfigurator, ISt
 
 			TestFrameworkInfo framework = Project.Toolchain;
 			string testMakefile = Path.Combine(Path.GetDirectoryName(makefile.FilePath), MakefileName);
-			WriteTestFrameworkMakefile(framework, testMakefile, Project.HasValidPrimaryHost, ((ProjectInfo2)Project).CommonSettings?.TestFrameworkSubdirectory);
+			WriteTestFrameworkMakefile(framework, testMakefile, Project.HasValidPrimaryHost, Project.CommonSettings?.TestFrameworkSubdirectory);
 		}
 	}
 
