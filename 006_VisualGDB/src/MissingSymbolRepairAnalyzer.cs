@@ -62,7 +62,7 @@ internal class MissingSymbolRepairAnalyzer
 		var key = new AdvancedBuildRepairController.Cache.HostDirectoryKey { Host = hostName, Location = toolchain.Location };
 		// Toolchain library directories are queried once per host and toolchain location and kept
 		// in the shared cache.
-		var toolchainContext = m_Cache.ToolchainCache.GetOrInsert(key, k => QueryToolchainContext(host, toolchain, ((ProjectContext4)errors.Context).CommandTransformer));
+		var toolchainContext = m_Cache.ToolchainCache.GetOrInsert(key, k => QueryToolchainContext(host, toolchain, errors.Context.CommandTransformer));
 		var helpers = new BuildHelpers();
 
 		string[] libraryDirs = toolchainContext.LibraryDirectories.EnsureNotNull().Concat(inputs.LibraryDirectories.EnsureNotNull()).WhereNotNullArray();
@@ -249,7 +249,7 @@ internal class MissingSymbolRepairAnalyzer
 
 			Request.Errors.Context.UpdateRecords(addedLibs, Request.Errors.SpecificTargetName);
 
-			using (var dlg = new ProjectContext3(((ProjectInfo2)Request.Errors.Context).ProjectSettings2, Request.Errors.Context, ((ProjectInfo2)Request.Errors.Context).BuildInfo as IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.Build, null))
+			using (var dlg = new ProjectContext3(Request.Errors.Context.ProjectSettings2, Request.Errors.Context, Request.Errors.Context.BuildInfo as IDELevelProjectInfoForPropertyEditing, false, null, DeploymentStage.Build, null))
 				dlg.ApplyPendingChanges(configuration, null);
 		}
 	}
