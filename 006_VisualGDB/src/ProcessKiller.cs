@@ -46,7 +46,7 @@ static class ProcessKiller
 		}
 		// When a build task is given, the question is asked through its GUI dispatcher; otherwise
 		// it is asked directly on the current thread.
-		if (onConfirmation != null ? ((IGuiDispatcher)onConfirmation).InvokeGUIAction<bool>(delegate
+		if (onConfirmation != null ? onConfirmation.InvokeGUIAction<bool>(delegate
 									{
 										return MessageDialogs.AskWarning("{0} cannot be overwritten because it's already running ({1}). Do you want to try terminating it?", processname, text2);
 									}) : MessageDialogs.AskWarning("{0} cannot be overwritten because it's already running ({1}). Do you want to try terminating it?", processname, text2))
