@@ -215,14 +215,14 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
             return;
         var cmd = (ResultCode)b;
         if (cmd == ResultCode.AddNewItem)
-            OncreateNewOtherFile(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(source.Templates, Path.GetDirectoryName(((ProjectBase)Project).ProjectFilePath), this));
+            OncreateNewOtherFile(VisualGDB.Common_GUI.WPF.AddNewProjectItemWindow.Run(source.Templates, Path.GetDirectoryName(Project.ProjectFilePath), this));
         else if (cmd == ResultCode.AddExistingItem)
         {
             ItemIcon icon = source.Icon;
             // Multiselect lets one dialog add several files through a single call to
             // OnNewFilesCreated.
             var dlg = new Microsoft.Win32.OpenFileDialog { Filter = icon.FileFilter, 
-                InitialDirectory = Path.GetDirectoryName(((ProjectBase)Project).ProjectFilePath),
+                InitialDirectory = Path.GetDirectoryName(Project.ProjectFilePath),
                 Title = icon.DialogTitle,
                 Multiselect = true };
             if (dlg.ShowDialog() == true )
@@ -294,7 +294,7 @@ internal class SourceFolderNode : CMakeFolderNode<IItemBase>, CommandHandlerBase
 
     public string BrowseForFolder(string a)
     {
-        return ((ProjectBase)Project).BrowseForFolder(new FilePath(a, a, false)).Path;
+        return Project.BrowseForFolder(new FilePath(a, a, false)).Path;
     }
 }
 
@@ -638,9 +638,9 @@ class ProjectNodeActions : ProjectTreeNode
                 break;
             case BuildState.Failed:
                 Items.Add(new SecondaryAction(handler));
-                BuildFileSet files = ((ProjectBase)project).CMakeFiles;
+                BuildFileSet files = project.CMakeFiles;
                 if (files != null)
-                    Items.Add(new CMakeFilesNode((ProjectBase)project, files));
+                    Items.Add(new CMakeFilesNode(project, files));
                 break;
         }
     }
