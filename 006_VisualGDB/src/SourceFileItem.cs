@@ -131,7 +131,7 @@ partial class SourceFileItem : ProjectItemNode, IBrowsable, Decoration, IBrowsab
 		// Only the first dragged target is reselected, after RefreshTree has rebuilt the nodes.
 		CMakeTargetItem target = items.OfType<CMakeTargetItem>().FirstOrDefault();
 		if (target != null)
-			Project.FileLoader?.Select(((SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>)target).ItemPath.ToLocation(), false);
+			Project.FileLoader?.Select(target.ItemPath.ToLocation(), false);
 	}
 
 	/// <summary>
