@@ -352,7 +352,7 @@ public class SshChannelToolControl : CodeToolWindow
             _decoder = new Utf8Decoder();
             newChannel.DataReceived += OnDataReceived;
             newChannel.IsListening = true;
-            newChannel.ResizeWindow(((TerminalScreen)terminalEmulatorControl1).TerminalSize.Width, ((TerminalScreen)terminalEmulatorControl1).TerminalSize.Height, 0, 0);
+            newChannel.ResizeWindow(terminalEmulatorControl1.TerminalSize.Width, terminalEmulatorControl1.TerminalSize.Height, 0, 0);
             AttachX11Handler(newChannel, this);
         }
 
