@@ -14,7 +14,7 @@ internal class SyncDirectoriesCheck : IPathMapper2
 		// default host and transfer options.
 		if (!HostHelpers.AppServices.AppSettings.Common.Other.DisableLoadTriggeredSynchronizedFolders)
 			foreach (var d in context.Project.GetSynchronizedDirectories(DirectorySyncTriggers.ProjectLoad).EnsureNotNull())
-				context.Create<SyncDirectoriesRepair>().Enqueue(d, context.Project.DefaultRemoteHost, ((ProjectInfo2)context.Project).SyncCache);
+				context.Create<SyncDirectoriesRepair>().Enqueue(d, context.Project.DefaultRemoteHost, context.Project.SyncCache);
 		return JobState.None;
 	}
 
