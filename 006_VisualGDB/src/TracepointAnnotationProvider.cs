@@ -85,7 +85,7 @@ class TracepointAnnotationProvider : IAnnotationSource, IAnnotationChangeNotifie
     /// </summary>
     private void RequestHandleUpdate() {
         _isUpdateRequested = true;
-        ((ITracingSession)tracepointSession).Start(false);
+        tracepointSession.Start(false);
         tracepointSession.EditController.BeginAddingNewTracepoints(new AddTracepointOptions(true, default(SourceLocation2)));
         AnnotationsChanged?.Invoke();
     }
