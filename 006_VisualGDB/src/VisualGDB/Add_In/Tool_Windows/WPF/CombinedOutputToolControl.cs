@@ -271,12 +271,12 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF
 
 		private void CopyToClipboard_Click(object sender, RoutedEventArgs e)
 		{
-			((ConsoleTextOperations)programConsoleControl1).Copy();
+			programConsoleControl1.Copy();
 		}
 
 		private void Paste_Click(object sender, RoutedEventArgs e)
 		{
-			((ConsoleTextOperations)programConsoleControl1).Paste();
+			programConsoleControl1.Paste();
 		}
 
 		private void SaveToFile_Click(object sender, RoutedEventArgs e)
