@@ -1919,7 +1919,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                             if (dlg.FileName.EndsWith(".xml.gz", StringComparison.InvariantCultureIgnoreCase) || dlg.FileName.EndsWith(".xml", StringComparison.InvariantCultureIgnoreCase))
                             {
                                 def = XmlTools.LoadObject<MCUDefinition>(dlg.FileName);
-                                relativePath = PathUtils.MakeRelativePath(((ProjectInfo2)cache).ProjectFolder, dlg.FileName, false);
+                                relativePath = PathUtils.MakeRelativePath(cache.ProjectFolder, dlg.FileName, false);
                             }
                             else
                             {
@@ -1929,11 +1929,11 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                                 // Without a project directory, the converted file goes next to the
                                 // source file. Otherwise it goes into the project directory and is
                                 // referenced relative to it.
-                                if (((ProjectInfo2)cache).ProjectFolder == null)
+                                if (cache.ProjectFolder == null)
                                     actualPath = relativePath = Path.Combine(Path.GetDirectoryName(dlg.FileName), defName);
                                 else
                                 {
-                                    actualPath = Path.Combine(((ProjectInfo2)cache).ProjectFolder, defName);
+                                    actualPath = Path.Combine(cache.ProjectFolder, defName);
                                     relativePath = defName;
                                 }
 
