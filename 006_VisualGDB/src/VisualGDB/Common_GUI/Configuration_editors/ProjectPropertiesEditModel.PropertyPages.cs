@@ -105,7 +105,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                     rv.Add(new ConfigExporter.StandalonePageTag(new CustomShortcutsPropertyPage.Stub()));
                 }
 
-                if (((ProjectContext4)settings).UsesSpecialToolchain)
+                if (settings.UsesSpecialToolchain)
                     rv.Add(new ConfigExporter.StandalonePageTag(new RawTerminalSettingsPage.Stub(true)));
                 else if (FeatureGate.IsFeatureEnabled(FeatureGate.FeatureFlag.Admin, false))
                     rv.Add(new ConfigExporter.StandalonePageTag(new RawTerminalSettingsPage.Stub(false)));
@@ -114,7 +114,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 // MSBuild page only with a valid primary host and a settings file or CMake.
                 if (isMakeBased)
                     rv.Add(new ConfigExporter.SettingsPageTag(model) { pageSettings = new IntelliSenseDirectoriesPage.PageFactory() });
-                else if (((ProjectContext4)settings).HasValidPrimaryHost && (hasSettingsFile || isCMake))
+                else if (settings.HasValidPrimaryHost && (hasSettingsFile || isCMake))
                     rv.Add(new ConfigExporter.SettingsPageTag(model) { pageSettings = new MSBuildIntelliSenseSettingsPage.Stub() });
 
                 rv.Add(new ConfigExporter.SettingsPageTag(model) { pageSettings = new IntelliSenseSettingsPage.Stub() });
