@@ -79,12 +79,12 @@ namespace VisualGDB.Common_GUI.WPF.Property_pages
 			string id = _Framework.SelectedFrameworkID;
 			string subdirectory = string.IsNullOrWhiteSpace(_Subdirectory.Text) ? TestFrameworkDefinition.DefaultTestFrameworkSubdirectory : _Subdirectory.Text.Trim();
 
-			var settings = ((ProjectInfo2)_Context).ProjectSettings2;
+			var settings = _Context.ProjectSettings2;
 			var common = CommonSettings;
 			if (common == null && settings != null && (id != null || subdirectory != TestFrameworkDefinition.DefaultTestFrameworkSubdirectory))
 			{
 				common = settings.CommonSettings = new VisualGDBCommonSettings();
-				((ProjectInfo2)_Context).CommonSettings = common;
+				_Context.CommonSettings = common;
 			}
 			if (common != null)
 				common.TestFrameworkSubdirectory = subdirectory;
