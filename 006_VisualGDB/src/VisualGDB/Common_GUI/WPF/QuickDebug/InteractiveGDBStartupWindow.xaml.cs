@@ -28,7 +28,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
             // These subscriptions are removed in Window_Unloaded.
             wrapper.Debugger.OutputReceived += _GdbSessionObject_LineTransferred;
             wrapper.Debugger.StopReported += _GdbSessionObject_SessionStopped;
-            ((GdbSession)wrapper.Debugger).CommandIntercepted += Session_SessionResuming;
+            wrapper.Debugger.CommandIntercepted += Session_SessionResuming;
 
             VisualGDB.Common_GUI.CommonGUIPreferences.ManageWindowLocation(this, PreferenceKeys.WindowKeys.ConfigurationManagerKey, WindowLocationKeys.ConfigurationWindowKey);
         }
@@ -90,7 +90,7 @@ namespace VisualGDB.Common_GUI.WPF.QuickDebug
                 {
                     session.OutputReceived -= _GdbSessionObject_LineTransferred;
                     session.StopReported -= _GdbSessionObject_SessionStopped;
-                    ((GdbSession)session).CommandIntercepted -= Session_SessionResuming;
+                    session.CommandIntercepted -= Session_SessionResuming;
                 }
             }
             catch
