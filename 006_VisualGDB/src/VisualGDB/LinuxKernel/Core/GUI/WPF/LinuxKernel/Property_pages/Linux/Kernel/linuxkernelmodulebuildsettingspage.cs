@@ -63,7 +63,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 				// file, so the pair can be moved together. It is dropped whenever auto kernel is
 				// selected.
 				if (!IsAutoKernel && !string.IsNullOrEmpty(ReferencedKernelProject))
-					config.CustomKernelProjectReference = PathUtils.MakeRelativePath(Path.GetDirectoryName(((ProjectInfo2)_Context).ProjectSettings2.SavedFileName), ReferencedKernelProject, false);
+					config.CustomKernelProjectReference = PathUtils.MakeRelativePath(Path.GetDirectoryName(_Context.ProjectSettings2.SavedFileName), ReferencedKernelProject, false);
 				else
 					config.CustomKernelProjectReference = null;
 
@@ -126,7 +126,7 @@ namespace VisualGDB.LinuxKernel.Core.GUI.WPF.LinuxKernel.Property_pages.Linux.Ke
 					// The stored reference is relative to the project file's folder. Normalizing
 					// it with GetFullPath is best effort, and on failure the combined path is
 					// kept.
-					ReferencedKernelProject = Path.Combine(Path.GetDirectoryName(((ProjectInfo2)_Context).ProjectSettings2.SavedFileName), settings.CustomKernelProjectReference);
+					ReferencedKernelProject = Path.Combine(Path.GetDirectoryName(_Context.ProjectSettings2.SavedFileName), settings.CustomKernelProjectReference);
 					try
 					{
 						ReferencedKernelProject = Path.GetFullPath(ReferencedKernelProject);
