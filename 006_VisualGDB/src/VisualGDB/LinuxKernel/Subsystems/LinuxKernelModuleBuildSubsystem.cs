@@ -406,8 +406,8 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
             var ai = ak.GetKernelSourceInfo(provider);
             // Macros in the custom project's values are flattened against that project's context,
             // not this one.
-            ai.Host = ((ProjectContext4)m_AdvProject).CommandTransformer.ExpandVariables(ai.Host);
-            ai.UserName = ((ProjectContext4)m_AdvProject).CommandTransformer.ExpandVariables(ai.UserName);
+            ai.Host = m_AdvProject.CommandTransformer.ExpandVariables(ai.Host);
+            ai.UserName = m_AdvProject.CommandTransformer.ExpandVariables(ai.UserName);
             return ai;
         }
         var rel = provider.GetFullSettings(m_Settings.KernelVersion, true);
@@ -494,7 +494,7 @@ internal class LinuxKernelModuleBuilder : EmbeddedReleaseInfo, IStepHost, IBuild
         // A missing kernel build directory only gives a warning; make still runs and reports its
         // own error.
         if (!buildContext.DefaultHostContext.Succeeds("test", string.Format("-d \"{0}\"", kernelFilesDir), null, null, null, -1, CommandFlags.None))
-            ((ProjectInfo2)buildContext).WriteLine("Kernel module build directory (" + kernelFilesDir + ") for the selected kernel release does not exist!", OutputLineType.Warning);
+            buildContext.WriteLine("Kernel module build directory (" + kernelFilesDir + ") for the selected kernel release does not exist!", OutputLineType.Warning);
         string env = BuildCrossCompileArguments(m_Settings.CrossCompilationSettings, ref ret.Environment);
         ret.AppendArguments(string.Format("-C \"{0}\" M=\"$(BuildDir)\"{1} {2}", kernelFilesDir, env, context.IsCleanOperation ? "clean" : "modules"));
         // An explicit true or false for this build overrides the saved VerboseBuild; a null value
@@ -542,18 +542,18 @@ internal class LinuxKernelModuleBuildAction : BuildInstanceBase, BuildRunner, ID
 
     bool ExecuteDownloadOperation()
     {
-        if (string.IsNullOrEmpty(((ProjectInfo2)Services).BuildDirectory))
+        if (string.IsNullOrEmpty(Services.BuildDirectory))
             throw new Exception("Build context directory is unknown!");
 
         string moduleName = m_BSS.GetModuleName(Services.CommandTransformer);
         if (string.IsNullOrEmpty(moduleName))
         {
-            ((ProjectInfo2)Services).WriteLine("Makefile : Error: Cannot read current kernel module name from Makefile. Please add the \"" + LinuxKernelModuleBuilder.KernelModuleNameKey + " := <module name without extension>\" line to Makefile and rebuild your project.", OutputLineType.Raw);
+            Services.WriteLine("Makefile : Error: Cannot read current kernel module name from Makefile. Please add the \"" + LinuxKernelModuleBuilder.KernelModuleNameKey + " := <module name without extension>\" line to Makefile and rebuild your project.", OutputLineType.Raw);
             return false;
         }
 
         // With a build host only the .ko is fetched; otherwise the .o is fetched before the .ko.
-        Directory.CreateDirectory(((ProjectInfo2)Services).BuildDirectory);
+        Directory.CreateDirectory(Services.BuildDirectory);
         if (m_ProjectSubsystem.HasBuildHost)
         {
             if (!DownloadFile(moduleName + ".ko")) return false;  
@@ -569,11 +569,11 @@ internal class LinuxKernelModuleBuildAction : BuildInstanceBase, BuildRunner, ID
 
     bool DownloadFile(string fileName)
     {
-        ((ProjectInfo2)Services).WriteLine("Downloading " + fileName + " ...", OutputLineType.Info);
+        Services.WriteLine("Downloading " + fileName + " ...", OutputLineType.Info);
         string srcPath = Services.ExecutablePath + "/" + fileName;
-        if (!Services.DefaultHostContext.TryDownload(srcPath, Path.Combine(((ProjectInfo2)Services).BuildDirectory, fileName), out var output, null))
+        if (!Services.DefaultHostContext.TryDownload(srcPath, Path.Combine(Services.BuildDirectory, fileName), out var output, null))
         {
-            ((ProjectInfo2)Services).WriteLine("Cannot download " + srcPath + ": " + output, OutputLineType.Error);
+            Services.WriteLine("Cannot download " + srcPath + ": " + output, OutputLineType.Error);
             return false;
         }
         // Records the last downloaded file name; after a full download it names the .ko, which
@@ -664,7 +664,7 @@ internal class LinuxKernelModuleBuildEnvironment : IToolchainConfigurator, IStat
         PendingBuildChanges cs = TypedCast.Cast<PendingBuildChanges>(fileSettings);
         if (cs.CompilationFlags != null)
         {
-            Makefile makeFile = m_LKM.LoadMakefile(((ProjectContext4)props.Project).CommandTransformer);
+            Makefile makeFile = m_LKM.LoadMakefile(props.Project.CommandTransformer);
             // A null flag value keeps the existing ccflags-y line, but the Makefile is still
             // saved.
             if (cs.CompilationFlags.m_Value != null)
