@@ -245,7 +245,7 @@ internal class NatvisGroup : CodeModelGroup<CMakeProject.ExtraSettingsFileSource
         ItemPath = new FilePath($"cmake://natvis_files");
     }
 
-    protected override string GetName(CMakeProject.ExtraSettingsFileSource target) => ((ProjectBase)Project).ActiveContext?.ProjectName;
+    protected override string GetName(CMakeProject.ExtraSettingsFileSource target) => Project.ActiveContext?.ProjectName;
 
     protected override IEnumerable<BuildTarget> LoadChildren(CMakeProject.ExtraSettingsFileSource item) => item.GetFileNodes(this).ToArray();
 
@@ -362,7 +362,7 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
         ItemPath = new FilePath($"cmake://cmake_files");
     }
 
-    protected override string GetName(Message.Reply.BuildFiles item) => ((ProjectBase)Project).ActiveContext?.ProjectName;
+    protected override string GetName(Message.Reply.BuildFiles item) => Project.ActiveContext?.ProjectName;
 
     SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(Message.Reply.BuildFiles item)
     {
