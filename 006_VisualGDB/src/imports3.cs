@@ -17,7 +17,7 @@ partial class KernelProject:ProjectBase,IVirtualProjectBuild,IAsyncLifecycle,IDi
 	public Type[ ]SupportedModelTypes
 		=>new Type[ ]{typeof(CommandId2)};
 	public System.Windows.Forms.ImageList ProjectImageList
-		=>((FileCategoryIcons)imageList).IconList;
+		=>imageList.IconList;
 	public override VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging GetProjectInfoForDebuggingForIDEBackend()
 		=>new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForDebugging
 		{
