@@ -718,19 +718,19 @@ public class SettingsDialog : BaseForm2
 	        // fsDirectory
 	        //
 	        this.fsDirectory.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
-	        ((FileSelectorBase)this.fsDirectory).ShowPlaceholder = false;
+	        this.fsDirectory.ShowPlaceholder = false;
 	        this.fsDirectory.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(186)));
 	        this.fsDirectory.Location = new System.Drawing.Point(153, 134);
 	        this.fsDirectory.MinimumSize = new System.Drawing.Size(350, 20);
 	        this.fsDirectory.ControlName = "fsDirectory";
-	        ((FileSelectorBase)this.fsDirectory).Placeholder = null;
+	        this.fsDirectory.Placeholder = null;
 	        this.fsDirectory.Size = new System.Drawing.Size(369, 24);
 	        this.fsDirectory.TabIndex = 4;
 	        //
 	        // fsAPKFile
 	        //
 	        this.fsAPKFile.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
-	        ((FileSelectorBase)this.fsAPKFile).ShowPlaceholder = false;
+	        this.fsAPKFile.ShowPlaceholder = false;
 	        this.fsAPKFile.Filter = "APK files|*.apk";
 	        this.fsAPKFile.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(186)));
 	        this.fsAPKFile.Location = new System.Drawing.Point(268, 73);
