@@ -58,7 +58,7 @@ class CacheFile
 			// allItems adds every module's child items and command inputs.
 			var rootItems = ((ItemNode.CodeModelHolder) codeModel).Graph.Commands.Select(x => x.Input).Concat(((ItemNode) codeModel).ChildItems).ToList();
 
-			var allItems = rootItems.Concat(codeModel.Modules.SelectMany(x => ((ItemNode) x).ChildItems.Concat(x.Command.Inputs.Select(y => y.Rule.Input)))).ToList();
+			var allItems = rootItems.Concat(codeModel.Modules.SelectMany(x => x.ChildItems.Concat(x.Command.Inputs.Select(y => y.Rule.Input)))).ToList();
 
 			return new CachedProfile(paths) {PrimaryNodes = BuildNodeSet(rootItems), SecondaryNodes = BuildNodeSet(allItems), ExternalNodes = BuildModuleNodes(codeModel.Modules), SourceDirectory = codeModel.KernelRelease.LocalSourceDirectory, DataBlock = new JalsaVioDataBlock() {Data = flagsTable.Data.ToArray(), ArgumentTable = flagsTable.Arguments.ToArray(), StringTable = flagsTable.Strings.ToArray()}, CompilerFlags = this.compilerFlags?.AllFlags};
 		}
@@ -125,7 +125,7 @@ class CacheFile
 					var modulePath = module.Command.Output.FullPath;
 					// A module becomes a file node whose children are its command inputs plus its
 					// child items, each grouped by category.
-					return new CachedProfile.CacheFileNode() {Name = modulePath, Children = BuildNodeSet(module.Command.Inputs.Select(x => x.Rule.Input).Concat(((ItemNode) module).ChildItems), PathHelper.GetDirectoryName(modulePath))};
+					return new CachedProfile.CacheFileNode() {Name = modulePath, Children = BuildNodeSet(module.Command.Inputs.Select(x => x.Rule.Input).Concat(module.ChildItems), PathHelper.GetDirectoryName(modulePath))};
 			}
 
 			// Only source items, folder groups and modules can be serialized. Any other type ends
