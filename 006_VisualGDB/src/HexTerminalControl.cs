@@ -96,7 +96,7 @@ public class HexTerminalControl : DpiAwareUserControl {
                 value = new HexTerminalSettings();
             this.settings = value;
             termText.Visible = value.ShowTextView;
-            ((TextBrowserControl)this.termHex).VerticalScrollBarVisible = !value.ShowTextView;
+            this.termHex.VerticalScrollBarVisible = !value.ShowTextView;
 
             // Showing or hiding the text view changes how the width is split, and therefore how
             // many bytes fit on a row.
@@ -380,26 +380,26 @@ public class HexTerminalControl : DpiAwareUserControl {
         this.termHex.ForeColor = System.Drawing.Color.LightGray;
         this.termHex.CaretLocked = true;
         this.termHex.CaretHidden = false;
-        ((TextBrowserControl)this.termHex).MarginsHidden = true;
-        ((TextBrowserControl)this.termHex).HorizontalScrollBarVisible = false;
-        ((TextBrowserControl)this.termHex).ShowLineNumbers = true;
+        this.termHex.MarginsHidden = true;
+        this.termHex.HorizontalScrollBarVisible = false;
+        this.termHex.ShowLineNumbers = true;
         this.termHex.ScrollRow = 0;
         this.termHex.Location = new System.Drawing.Point(0, 0);
         this.termHex.SelectionStyle = hexSelectionStyle;
         this.termHex.Margin = new System.Windows.Forms.Padding(5, 4, 5, 4);
         this.termHex.Name = "termHex";
         this.termHex.OverwriteMode = false;
-        ((TextEditor)this.termHex).IsReadOnly = true;
+        this.termHex.IsReadOnly = true;
         this.termHex.ScrollFromTop = false;
         this.termHex.SingleLine = false;
         this.termHex.Size = new System.Drawing.Size(481, 231);
-        ((SmartScrollBar)this.termHex).ScaleMode = false;
+        this.termHex.ScaleMode = false;
         this.termHex.TabIndex = 0;
         this.termHex.WheelScroll = Int32.MaxValue;
         this.termHex.Buffer2 = null;
-        ((TextEditor)this.termHex).IsModified = false;
-        ((TextBrowserControl)this.termHex).VerticalScrollBarVisible = false;
-        ((TextBrowserControl)this.termHex).CursorMoved += new TextBrowserControl.CursorMovedHandler(this.termHex_CursorMoved);
+        this.termHex.IsModified = false;
+        this.termHex.VerticalScrollBarVisible = false;
+        this.termHex.CursorMoved += new TextBrowserControl.CursorMovedHandler(this.termHex_CursorMoved);
         this.termHex.Scroll += new System.Windows.Forms.ScrollEventHandler(this.termHex_VerticalScroll_Scrolled);
         this.termHex.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.Terminal_ControlKeyPressed);
         // 
@@ -418,26 +418,26 @@ public class HexTerminalControl : DpiAwareUserControl {
         this.termText.ForeColor = System.Drawing.Color.LightGray;
         this.termText.CaretLocked = true;
         this.termText.CaretHidden = false;
-        ((TextBrowserControl)this.termText).MarginsHidden = true;
-        ((TextBrowserControl)this.termText).HorizontalScrollBarVisible = false;
-        ((TextBrowserControl)this.termText).ShowLineNumbers = true;
+        this.termText.MarginsHidden = true;
+        this.termText.HorizontalScrollBarVisible = false;
+        this.termText.ShowLineNumbers = true;
         this.termText.ScrollRow = 0;
         this.termText.Location = new System.Drawing.Point(485, 0);
         this.termText.SelectionStyle = textSelectionStyle;
         this.termText.Margin = new System.Windows.Forms.Padding(5, 4, 5, 4);
         this.termText.Name = "termText";
         this.termText.OverwriteMode = false;
-        ((TextEditor)this.termText).IsReadOnly = true;
+        this.termText.IsReadOnly = true;
         this.termText.ScrollFromTop = false;
         this.termText.SingleLine = false;
         this.termText.Size = new System.Drawing.Size(157, 231);
-        ((SmartScrollBar)this.termText).ScaleMode = false;
+        this.termText.ScaleMode = false;
         this.termText.TabIndex = 0;
         this.termText.WheelScroll = Int32.MaxValue;
         this.termText.Buffer2 = null;
-        ((TextEditor)this.termText).IsModified = false;
-        ((TextBrowserControl)this.termText).VerticalScrollBarVisible = true;
-        ((TextBrowserControl)this.termText).CursorMoved += new TextBrowserControl.CursorMovedHandler(this.termText_CursorMoved);
+        this.termText.IsModified = false;
+        this.termText.VerticalScrollBarVisible = true;
+        this.termText.CursorMoved += new TextBrowserControl.CursorMovedHandler(this.termText_CursorMoved);
         this.termText.Scroll += new System.Windows.Forms.ScrollEventHandler(this.termText_VerticalScroll_Scrolled);
         this.termText.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.Terminal_ControlKeyPressed);
         // 
@@ -512,7 +512,7 @@ public class HexTerminalControl : DpiAwareUserControl {
                 start.Column = (start.Column + 1) / 3;
                 end.Column = (end.Column + 2) / 3;
             }
-            this.termText.SetSelection(((TextBrowserControl)this.termHex).HasSelection, new TextBuffer.TextPosition(start.Column, start.Line));
+            this.termText.SetSelection(this.termHex.HasSelection, new TextBuffer.TextPosition(start.Column, start.Line));
             this.termText.SetSelectionEnd(new TextBuffer.TextPosition(end.Column, end.Line));
         }
         finally {
@@ -542,7 +542,7 @@ public class HexTerminalControl : DpiAwareUserControl {
                 start.Column = start.Column * 3;
                 end.Column = Math.Max(0, end.Column * 3 - 1);
             }
-            this.termHex.SetSelection(((TextBrowserControl)this.termText).HasSelection, new TextBuffer.TextPosition(start.Column, start.Line));
+            this.termHex.SetSelection(this.termText.HasSelection, new TextBuffer.TextPosition(start.Column, start.Line));
             this.termHex.SetSelectionEnd(new TextBuffer.TextPosition(end.Column, end.Line));
         }
         finally {
