@@ -264,18 +264,18 @@ partial class ProjectContext4 : ProjectInfo2
 		{
 			get
 			{
-				return ((ProjectInfo2)this.owner).ProjectSettings2.SavedFileName;
+				return this.owner.ProjectSettings2.SavedFileName;
 			}
 		}
 
 		public void OutputLine(string message)
 		{
-			((ProjectInfo2)this.owner).WriteLine(message, OutputLineType.Raw);
+			this.owner.WriteLine(message, OutputLineType.Raw);
 		}
 
 		public void OutputLine(string format, params object[] args)
 		{
-			((ProjectInfo2)this.owner).WriteLine(string.Format(format, args), OutputLineType.Raw);
+			this.owner.WriteLine(string.Format(format, args), OutputLineType.Raw);
 		}
 
 		public bool VerboseMode
@@ -348,7 +348,7 @@ partial class ProjectContext4 : ProjectInfo2
 		{
 			get
 			{
-				return ((ProjectInfo2)this.owner).ProjectSettings2;
+				return this.owner.ProjectSettings2;
 			}
 		}
 
