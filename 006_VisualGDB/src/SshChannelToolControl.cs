@@ -952,9 +952,9 @@ public class SshChannelToolControl : CodeToolWindow
         // 
         // terminalEmulatorControl1
         // 
-        ((TerminalScreen)this.terminalEmulatorControl1).ScrollbackLines = 0;
+        this.terminalEmulatorControl1.ScrollbackLines = 0;
         this.terminalEmulatorControl1.AutoScroll = true;
-        ((TerminalScreen)this.terminalEmulatorControl1).AutoWrap = true;
+        this.terminalEmulatorControl1.AutoWrap = true;
         this.terminalEmulatorControl1.BackColor = System.Drawing.Color.Black;
         this.terminalEmulatorControl1.BeepBehavior = TerminalEmulatorControl2.BeepMode.None;
         this.terminalEmulatorControl1.CustomKeyMap = null;
