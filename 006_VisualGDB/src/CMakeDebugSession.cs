@@ -69,7 +69,7 @@ class LaunchSession : DebugSessionBase
 
         try
         {
-            var prefs = _context.UserPreferences.Get(true) as DebugPreferencesBase;
+            var prefs = _context.UserPreferences.Get(true);
             if (prefs != null)
             {
                 // No handler, a null result and no stored list all count as empty, so preferences
@@ -94,7 +94,7 @@ class LaunchSession : DebugSessionBase
     /// <summary>
     /// Null when no debug preferences or no breakpoints are stored.
     /// </summary>
-    public CMakeBreakpoint[] GetCMakeBreakpoints() => (_context.UserPreferences.Get(false) as DebugPreferencesBase)?.CMakeBreakpoints;
+    public CMakeBreakpoint[] GetCMakeBreakpoints() => _context.UserPreferences.Get(false)?.CMakeBreakpoints;
 
     /// <summary>
     /// Raised when the server sends output text. The text is included in the event arguments. 
