@@ -63,7 +63,7 @@ internal abstract partial class ProjectBase
 		{
 			var settings = ProjectSettings2 ?? throw new Exception("The project has no settings file");
 			var terminal = settings.DeviceTerminalSettings ?? throw new Exception("No device terminal is configured for " + Path.GetFileName(ProjectFilePath) + ". Please set it up on the project properties.");
-			HostHelpers.AppServices.ProjectRegistry.ConfigureTerminal(terminal, settings, Path.GetFileNameWithoutExtension(ProjectFilePath), ActiveContext?.CommandTransformer as IStringFormatter);
+			HostHelpers.AppServices.ProjectRegistry.ConfigureTerminal(terminal, settings, Path.GetFileNameWithoutExtension(ProjectFilePath), ActiveContext?.CommandTransformer);
 		}
 		catch (Exception ex)
 		{
