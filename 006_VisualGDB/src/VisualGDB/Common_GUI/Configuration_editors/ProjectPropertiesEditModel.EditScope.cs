@@ -66,7 +66,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 if (_SelectionReplaced)
                 {
                     _SelectionReplaced = false;
-                    _Model.SetSelectedPageItem(_Model.selectedPageItem as ConfigExporter);
+                    _Model.SetSelectedPageItem(_Model.selectedPageItem);
                 }
             }
         }
