@@ -700,7 +700,7 @@ public partial class ConnectionFactory
                             entry.Current = null;
                         }
                         else if (entry.Current?.target?.Connection?.NeedsKeepalive == true)
-                            keepaliveTargets.Add((RemoteFileSystem)entry.Current?.target?.Connection);
+                            keepaliveTargets.Add(entry.Current?.target?.Connection);
 
                         for (int i = 0; i < entry.IdleRecords.Count; i++)
                         {
@@ -714,7 +714,7 @@ public partial class ConnectionFactory
                                 entry.IdleRecords.RemoveAt(i--);
                             }
                             else if (entry.IdleRecords[i]?.target?.Connection?.NeedsKeepalive == true)
-                                keepaliveTargets.Add((RemoteFileSystem)entry.IdleRecords[i]?.target?.Connection);
+                                keepaliveTargets.Add(entry.IdleRecords[i]?.target?.Connection);
                         }
                     }
                 }
