@@ -278,7 +278,7 @@ class DebugMethodController : IDebugMethodController
                 }
 
                 reporter.ReportTaskCompletion(true);
-                gdbSession.SendInformationalOutput("Loaded image in " + ((int)(int)(DateTime.Now - startTime).TotalMilliseconds) + " ms");
+                gdbSession.SendInformationalOutput("Loaded image in " + ((int)(DateTime.Now - startTime).TotalMilliseconds) + " ms");
             }
 
             if (!string.IsNullOrEmpty(sequence.InitialHardBreakpointExpression))
