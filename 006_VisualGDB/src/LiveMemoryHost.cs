@@ -102,7 +102,7 @@ public class LiveMemoryHost : IDisposable, EvaluationResult, IMemoryAccessor, IB
         {
             // Sums words done up to and including the first short request; later requests are not
             // counted.
-            bytesDone += (int)(rq.WordsDone * rq.WordSize);
+            bytesDone += rq.WordsDone * rq.WordSize;
             if (rq.WordsDone != rq.WordCount)
             {
                 error = rq.ErrorDetails;
