@@ -479,7 +479,7 @@ public class ProfilerSession : InstrumentedBinary, InstrumentationEngine.IAnalys
 		uint bitMask = 1U << (functionIndex & 0x1F);
 		this.functionFlags[blockIdx].IsDirty = true;
 		if (instrumented)
-			this.functionFlags[blockIdx].Flags |= (uint)bitMask;
+			this.functionFlags[blockIdx].Flags |= bitMask;
 		else
 			this.functionFlags[blockIdx].Flags &= ~bitMask;
 	}
