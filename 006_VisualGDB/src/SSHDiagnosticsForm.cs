@@ -39,7 +39,7 @@ public class SshDiagnosticsForm : BaseForm2
             item.SubItems.Add(session.IsActive.ToString());
             TimeSpan uptime = DateTime.Now - session.FirstUsedAt;
             // Minutes are not wrapped into hours: an uptime of 1 h 5 min 7 s shows as "65:07".
-            item.SubItems.Add(string.Format("{0}:{1:d2}", (int)uptime.TotalMinutes, (int)uptime.Seconds));
+            item.SubItems.Add(string.Format("{0}:{1:d2}", (int)uptime.TotalMinutes, uptime.Seconds));
             // Idle time is only meaningful when nothing holds the session; any referenced session
             // shows "N/A" instead.
             if (session.RefCount != 0)
@@ -47,7 +47,7 @@ public class SshDiagnosticsForm : BaseForm2
             else
             {
                 TimeSpan idle = DateTime.Now - session.LastUsedAt;
-                item.SubItems.Add(string.Format("{0}:{1:d2}", (int)idle.TotalMinutes, (int)idle.Seconds));
+                item.SubItems.Add(string.Format("{0}:{1:d2}", (int)idle.TotalMinutes, idle.Seconds));
             }
             // Sub-items must be added in the same order as the columns in InitializeComponent, or
             // values land under the wrong headers.
