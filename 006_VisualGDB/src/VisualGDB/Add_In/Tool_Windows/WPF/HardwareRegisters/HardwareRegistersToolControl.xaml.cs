@@ -95,7 +95,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                 case VisualGDBSettings.EmbeddedSettings.NumberFormat.SignedDecimal:
                     return unchecked((ulong)long.Parse(value));
                 case VisualGDBSettings.EmbeddedSettings.NumberFormat.UnsignedDecimal:
-                    return unchecked((ulong)ulong.Parse(value));
+                    return unchecked(ulong.Parse(value));
                 case VisualGDBSettings.EmbeddedSettings.NumberFormat.Octal:
                     return BitFieldHelper.ParseOctal(value);
                 case VisualGDBSettings.EmbeddedSettings.NumberFormat.Hexadecimal:
@@ -108,7 +108,7 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.HardwareRegisters
                         var idx = value.IndexOf(' ');
                         if (idx != -1)
                             value = value.Substring(0, idx);
-                        return unchecked((ulong)ulong.Parse(value));
+                        return unchecked(ulong.Parse(value));
                     }
             }
         }
