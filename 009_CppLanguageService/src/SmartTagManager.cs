@@ -114,14 +114,14 @@ class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 				if (updatingResult == SmartTagAction.Navigate)
 				{
 					if (myBackend != null)
-						myBackend.RemoveDynamicTag((IUniversalSmartTag)m_CurrentTag);
-					((IDisposable)m_CurrentTag).Dispose();
+						myBackend.RemoveDynamicTag(m_CurrentTag);
+					m_CurrentTag.Dispose();
 					m_CurrentTag = null;
 				}
 				else if (updatingResult == SmartTagAction.Insert || updatingResult == SmartTagAction.Rename)
 				{
 					if (myBackend != null)
-						myBackend.UpdateDynamicTag((IUniversalSmartTag)m_CurrentTag, mappingResult.Span, updatingResult == SmartTagAction.Rename);
+						myBackend.UpdateDynamicTag(m_CurrentTag, mappingResult.Span, updatingResult == SmartTagAction.Rename);
 				}
 			}
 			catch (Exception e) { m_Log.LogException(e, "while committing smart tag update"); }
@@ -154,20 +154,20 @@ class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 					if (r == SmartTagAction.Navigate)
 					{
 						if (myBackend != null)
-							myBackend.RemoveDynamicTag((IUniversalSmartTag)cur.Value);
+							myBackend.RemoveDynamicTag(cur.Value);
 						toRemove.Add(cur);
 					}
 					else if (r == SmartTagAction.Insert || r == SmartTagAction.Rename)
 					{
 						if (myBackend != null)
-							myBackend.UpdateDynamicTag((IUniversalSmartTag)cur.Value, mappingResult.Span, r == SmartTagAction.Rename);
+							myBackend.UpdateDynamicTag(cur.Value, mappingResult.Span, r == SmartTagAction.Rename);
 					}
 				}
 				// Removal is deferred until after the walk, so the linked list is not changed
 				// while it is being traversed.
 				foreach (var r in toRemove)
 				{
-					((IDisposable)r.Value).Dispose();
+					r.Value.Dispose();
 					m_HighlightTags.Remove(r);
 				}
 			}
@@ -183,7 +183,7 @@ class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 				if (newHyperlink != null)
 				{
 					if (myBackend != null)
-						myBackend.AddDynamicTag((IUniversalSmartTag)newHyperlink, newSpan);
+						myBackend.AddDynamicTag(newHyperlink, newSpan);
 
 					m_HighlightTags.AddLast(newHyperlink);
 					// Evicts the oldest tags first, so at most MaxChangeDrivenTags are kept.
@@ -192,8 +192,8 @@ class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 						ISmartTagSession ht = m_HighlightTags.First.Value;
 						m_HighlightTags.RemoveFirst();
 						if (myBackend != null)
-							myBackend.RemoveDynamicTag((IUniversalSmartTag)ht);
-						((IDisposable)ht).Dispose();
+							myBackend.RemoveDynamicTag(ht);
+						ht.Dispose();
 					}
 				}
 			}
@@ -213,8 +213,8 @@ class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 			if (!m_CurrentTag.CanResolveAt(mouse))
 			{
 				if (m_Backend != null)
-					m_Backend.RemoveDynamicTag((IUniversalSmartTag)m_CurrentTag);
-				((IDisposable)m_CurrentTag).Dispose();
+					m_Backend.RemoveDynamicTag(m_CurrentTag);
+				m_CurrentTag.Dispose();
 				m_CurrentTag = null;
 			}
 		}
@@ -226,7 +226,7 @@ class SmartTagManager : IUniversalSmartTagManager, ISmartTagProvider2
 			if (newTag != null)
 			{
 				if (m_Backend != null)
-					m_Backend.AddDynamicTag((IUniversalSmartTag)newTag, newSpan);
+					m_Backend.AddDynamicTag(newTag, newSpan);
 				m_CurrentTag = newTag;
 			}
 		}
