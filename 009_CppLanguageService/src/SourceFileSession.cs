@@ -796,7 +796,7 @@ partial class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymb
 			return false;
 
 		CodeModel model = new CodeModel(hostObject.GetAnnotatedKeywords(), false);
-		using (var tokenizer = new PreprocessorLines.LineTokenizer(this, (string[])null, startLine, 0, buffer))
+		using (var tokenizer = new PreprocessorLines.LineTokenizer(this, null, startLine, 0, buffer))
 		{
 			int depth = 0;
 			foreach (CodeModel.CodeNode node in model.Annotate(tokenizer.EnumerateDirectives(startLine, 0, null), true, false))
@@ -996,7 +996,7 @@ partial class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymb
 	{
 		try
 		{
-			using (var tokenizer = new PreprocessorLines.LineTokenizer(this, (string[])null, line, column, buffer))
+			using (var tokenizer = new PreprocessorLines.LineTokenizer(this, null, line, column, buffer))
 			{
 				bool followedByCode = false;
 				// Only the first token after the trigger is looked at. An operator, bracket or
@@ -1584,7 +1584,7 @@ partial class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymb
 	{
 		autoName = null;
 		nameStart = SourceCoordinates.Invalid;
-		using (var tokenizer = new PreprocessorLines.LineTokenizer(this, (string[])null, line, column, buffer))
+		using (var tokenizer = new PreprocessorLines.LineTokenizer(this, null, line, column, buffer))
 		{
 			int brackets = 0, braces = 0;
 
@@ -1980,7 +1980,7 @@ partial class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymb
 				}
 			}
 
-			using (var tokenizer = new PreprocessorLines.LineTokenizer(this, (string[])null, line, 0, buffer))
+			using (var tokenizer = new PreprocessorLines.LineTokenizer(this, null, line, 0, buffer))
 			{
 				KeywordCategory lineCategory = CppTokenizer.GetTokenCategory(buffer.GetLineLength(line));
 				// Inside comments and literals, code structure does not apply, so the previous
@@ -2531,7 +2531,7 @@ partial class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymb
 				int lineCount = buffer.GetLineCount();
 				int startingLine = span.iStartLine, endingLine = span.iEndLine;
 				CodeModel model = new CodeModel(hostObject.GetAnnotatedKeywords(), false);
-				using (var tokenizer = new PreprocessorLines.LineTokenizer(this, (string[])null, 0, 0, buffer))
+				using (var tokenizer = new PreprocessorLines.LineTokenizer(this, null, 0, 0, buffer))
 				{
 					List<FormattableStatement> statements;
 					SmartIndenter.BlockContext context = new SmartIndenter.BlockContext() { Kind = SmartIndenter.BlockKind.Global, Name = "" };
@@ -2992,7 +2992,7 @@ partial class SourceFileSession : ISourceFileHandler, IDisposable, ISmartTagSymb
 
 			if (ServiceObject.Settings.CodeMap.FetchConnectionsToExistingNodes)
 			{
-				ICodeMapNode[] nodes = ((ICodeMapTransaction)transaction).GetAllGraphNodes();
+				ICodeMapNode[] nodes = transaction.GetAllGraphNodes();
 				if (nodes != null && nodes.Length > 1)
 				{
 					GlobalSymbolSearch.SearchGroupKey key = default(GlobalSymbolSearch.SearchGroupKey);

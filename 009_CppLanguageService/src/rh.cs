@@ -62,7 +62,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 			// The tokenizer scans forward from the call operator to the first ';'. A '{' or '}'
 			// found first means the declaration already has a body, or the cursor is not on a
 			// plain declaration, so no tag is offered.
-			using (PreprocessorLines.LineTokenizer tokenizer = new PreprocessorLines.LineTokenizer(cppLanguageService, (string[])null, callOp.Line, callOp.CharOffset, textManager))
+			using (PreprocessorLines.LineTokenizer tokenizer = new PreprocessorLines.LineTokenizer(cppLanguageService, null, callOp.Line, callOp.CharOffset, textManager))
 			{
 				foreach (PreprocessorLines.TokenSpan e in tokenizer.EnumerateTokens(true, callOp.CharOffset, -1, false))
 				{
