@@ -10,7 +10,7 @@ internal class MakefileTokenizer : ITokenizer
     const int AnnotatedBlockFlag = 0x40000000;
 
     private CharClassifier _AnnotatedClassifier;
-    private CharClassifier _Classifier = new CharClassifier((string)null, false);
+    private CharClassifier _Classifier = new CharClassifier(null, false);
 
     private CharClassifier GetAnnotatedClassifier()
     {

@@ -365,7 +365,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     {
         try
         {
-            var classifier = new CharClassifier((string)null, false);
+            var classifier = new CharClassifier(null, false);
             var keywords = (languageService.Settings.Comments.TaskKeywords ?? "").Split(new[] { ';' }).ToHashSet2<string>(StringComparer.InvariantCultureIgnoreCase);
             var cacheFile = Path.Combine(databaseDirectory, "CommentTasks.dat");
             var collections = new Dictionary<string, CommentBasedTaskCollection>();
@@ -533,7 +533,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
     private class SourceTextProvider : EvaluatorContext
     {
         private ProjectJalsaVioBackend backend;
-        private CharClassifier classifier = new CharClassifier((string)null, false);
+        private CharClassifier classifier = new CharClassifier(null, false);
         private Dictionary<string, SourceText> cache = new Dictionary<string, SourceText>(StringComparer.InvariantCultureIgnoreCase);
 
         public SourceTextProvider(ProjectJalsaVioBackend owner)
@@ -1266,7 +1266,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
         public TokenSource(string text, CharClassifier.KeywordCategory category)
         {
-            tokens = new CharClassifier((string)null, false).Tokenize(text, ref category, false);
+            tokens = new CharClassifier(null, false).Tokenize(text, ref category, false);
             this.text = text;
         }
     }
