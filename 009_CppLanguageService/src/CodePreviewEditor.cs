@@ -15,7 +15,7 @@ public partial class CodePreviewEditor : CodeEditorBase
 
 	string GetRowContent()
 	{ if (nextInsertPosition == -1 || logContentLength == 0) return null;
-		else return Document.GetText(new TextDocument.TextPosition(0, nextInsertPosition), new TextDocument.TextPosition(0, nextInsertPosition + logContentLength), (TextDocument.TextOptions)null);
+		else return Document.GetText(new TextDocument.TextPosition(0, nextInsertPosition), new TextDocument.TextPosition(0, nextInsertPosition + logContentLength), null);
 	}
 
 

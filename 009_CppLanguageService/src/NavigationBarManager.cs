@@ -86,7 +86,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
 
     private void LeafBarSelectionChanged(IBaseNavigationBar sender, IScopeItem scope, int leafIndex)
     {
-        var container = ((ILeafItem)scope).Tag as Navigator.FileModel.FileFunctions;
+        var container = scope.Tag as Navigator.FileModel.FileFunctions;
         // Leaf indexes from the bar are checked against the function list, because the list may
         // have been replaced since the bar was filled.
         if (container != null && leafIndex >= 0 && container.Functions != null && leafIndex < container.Functions.Count)
@@ -95,7 +95,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
 
     private void ScopeBarSelectionChanged(IBaseNavigationBar sender, IScopeItem scope)
     {
-        var container = ((ILeafItem)scope).Tag as Navigator.FileModel.FileFunctions;
+        var container = scope.Tag as Navigator.FileModel.FileFunctions;
         // A container whose start and end are both zero has no real location, so the jump is
         // skipped.
         if (container == null || (container.StartOffset == 0 && container.EndOffset == 0))

@@ -38,7 +38,7 @@ internal static class PrototypeInjector
 						// then converted to a byte offset because the consumer works in bytes.
 						var include_in = line.StartOffset + el.GetFirstNode().Token.Start;
 						var pos_to_insert = source.GetByteOffset(include_in);
-						logger.Info2(string.Format("Injecting function prototypes in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePathAndName, pos_to_insert, include_in, ((CodeModel.LineRecord)line).LineNumber + 1));
+						logger.Info2(string.Format("Injecting function prototypes in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePathAndName, pos_to_insert, include_in, line.LineNumber + 1));
 						return new InjectionPoint { FilePath = filePathAndName, ByteOffset = pos_to_insert, Content = content };
 					}
 				}
@@ -57,7 +57,7 @@ internal static class PrototypeInjector
 						break;
 					var include_in = line.StartOffset + first.Start;
 					var pos_to_insert = source.GetByteOffset(include_in);
-					logger.Info2(string.Format("Injecting function prototypes at fallback location in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePathAndName, pos_to_insert, include_in, ((CodeModel.LineRecord)line).LineNumber + 1));
+					logger.Info2(string.Format("Injecting function prototypes at fallback location in {0} at byte offset {1} (global char offset {2}, line #{3})...", filePathAndName, pos_to_insert, include_in, line.LineNumber + 1));
 					return new InjectionPoint { FilePath = filePathAndName, ByteOffset = pos_to_insert, Content = content };
 				}
 				logger.Info2("Could not locate any functions in " + filePathAndName);

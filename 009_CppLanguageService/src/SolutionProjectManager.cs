@@ -1488,7 +1488,7 @@ internal class SolutionProjectManager : IDisposable, IVsUpdateSolutionEvents, IM
 		public override void Dispose()
 		{
 			clangProject.IntelliSenseConfigurationChanged -= OnIntelliSenseConfigurationChanged;
-			((IDisposable)clangProject).Dispose();
+			clangProject.Dispose();
 			base.Dispose();
 		}
 

@@ -202,7 +202,7 @@ internal class CppCompletionSet : CompletionListBase
     {
         get
         {
-            return (SourceFileSession)this.Services;
+            return this.Services;
         }
     }
 
