@@ -79,13 +79,13 @@ class OutOfLineMethodDefinition : CompletionListBase {
 
 			// Flag bit 1 set means no base call is written, so the body stays an empty pair of
 			// braces.
-			if (((int)this.Info.Flags & 1) != 1) {
+			if ((this.Info.Flags & 1) != 1) {
 				writer.Indent();
 
 				writer.NewLine();
 				// Flag bit 2 clear means the base result is returned; when set, the base call is a
 				// bare statement.
-				if (((int)this.Info.Flags & 2) != 2) {
+				if ((this.Info.Flags & 2) != 2) {
 					writer.Append(null, "return");
 					writer.Append(" ", this.Info.ClassName);
 				} else writer.Append(null, this.Info.ClassName);

@@ -429,7 +429,7 @@ class SmartSuggestionListForm : CompletionFormBase
 					btn.Tag = i;
 					// The initial checked state comes from the session's FilterFlags, not from the
 					// current search options.
-					if ((Help.FilterFlags & (1 << (int)i)) != 0)
+					if ((Help.FilterFlags & (1 << i)) != 0)
 						btn.Checked = true;
 					RegisterFunctionKey(NumCommonButtons+nCustomFilterCounter++, btn);
 					btn.CheckedChanged += DynamicFilter_CheckedChanged;
