@@ -170,12 +170,12 @@ namespace CppLanguageService.CodeExplorer
 			// set on activation.
 			viewModes = new ICodeExplorerModeHandler[3]
 			{
-				CreateViewMode(OutlineView, (CodeExplorerViewIcon)0, null),
-				CreateViewMode(globalsView, (CodeExplorerViewIcon)1, delegate(CodeExplorerGlobalsView view)
+				CreateViewMode(OutlineView, CodeExplorerViewIcon.File, null),
+				CreateViewMode(globalsView, CodeExplorerViewIcon.List, delegate(CodeExplorerGlobalsView view)
 				{
 					view.n1 = false;
 				}),
-				CreateViewMode(globalsView, (CodeExplorerViewIcon)2, delegate(CodeExplorerGlobalsView view)
+				CreateViewMode(globalsView, CodeExplorerViewIcon.Tree, delegate(CodeExplorerGlobalsView view)
 				{
 					view.n1 = true;
 				})
