@@ -648,8 +648,7 @@ namespace CppLanguageService
 
 		public ICommentRule[] GetCommentRules()
 		{
-			var rs = ClangEngineTuningInfo.Load(ServiceHost.GetBinariesFolder()).CommentGroupingRules.ArraySelect(r => (ICommentRule)(new CommentRuleImpl(this, r)));
-			return rs;
+			return ClangEngineTuningInfo.Load(ServiceHost.GetBinariesFolder()).CommentGroupingRules.ArraySelect(r => (ICommentRule)(new CommentRuleImpl(this, r)));
 		}
 
 		private class CommentRuleImpl : ICommentRule

@@ -108,8 +108,7 @@ namespace CppLanguageService.CodeExplorer
 		{
 			get
 			{
-				ICodeExplorerViewMode[] modes = viewModes;
-				return modes;
+				return viewModes;
 			}
 		}
 
