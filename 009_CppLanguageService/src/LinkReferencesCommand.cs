@@ -167,19 +167,19 @@ internal class LinkReferencesCommand : CodeMapCommandBase2, GalleRio.ICodeMapCom
 			// shown.
 			switch (relationKind)
 			{
-				case (CodeMapRelationKind)6:
+				case CodeMapRelationKind.Calls:
 					indexingEnabled = backend.BackendObject.Settings.Indexing.GlobalCache.IndexCallTree;
 					treeName = "call";
 					break;
-				case (CodeMapRelationKind)5:
+				case CodeMapRelationKind.BaseTypes:
 					indexingEnabled = backend.BackendObject.Settings.Indexing.GlobalCache.IndexInheritanceTree;
 					treeName = "inheritance";
 					break;
-				case (CodeMapRelationKind)7:
+				case CodeMapRelationKind.Overrides:
 					indexingEnabled = backend.BackendObject.Settings.Indexing.GlobalCache.IndexOverrideTree;
 					treeName = "override";
 					break;
-				case (CodeMapRelationKind)8:
+				case CodeMapRelationKind.References:
 					indexingEnabled = backend.BackendObject.Settings.Indexing.GlobalCache.IndexDataUses;
 					treeName = "data use";
 					break;
