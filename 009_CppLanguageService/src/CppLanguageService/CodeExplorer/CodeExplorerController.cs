@@ -80,7 +80,7 @@ namespace CppLanguageService.CodeExplorer
 				// The selection is read before the switch so it can be carried over to the new
 				// view.
 				string selectionFQN = activeView?.SelectionFQN;
-				(activeView as ICodeExplorerWindow)?.OnStateChanged((CodeExplorerState)1);
+				(activeView as ICodeExplorerWindow)?.OnStateChanged(CodeExplorerState.Hidden);
 				activeView = value;
 				OnPropertyChanged("ActiveView");
 				// A hidden controller does not pass its state on, so the new view is not told it
