@@ -630,7 +630,7 @@ internal class SourceInsights
         if (mapped == null || mapped.Count == 0)
             return SourceCoordinates.Invalid;
         var first = mapped[0].First;
-        return MapSourceCoordinates(first.Key, (AdornmentSet.ParseOptions)1);
+        return MapSourceCoordinates(first.Key, AdornmentSet.ParseOptions.Clang);
     }
     public string FilePath => filePath;
     public Navigator.FileModel? Locator
