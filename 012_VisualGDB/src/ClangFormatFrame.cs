@@ -30,7 +30,7 @@ internal class ClangFormatFrame : DocumentPane, IVsTextLinesEvents, ClangFormatE
         Guid g = typeof(IVsTextLinesEvents).GUID;
         ((IConnectionPointContainer)textLines).FindConnectionPoint(ref g, out var cp);
         cp.Advise(this, out var dwCookie);
-        _PersistDocData = (IVsPersistDocData)(textLines as IVsPersistDocData)
+        _PersistDocData = textLines as IVsPersistDocData
             ?? throw new Exception("Cannot create clang-format frame without a document data object");
 
         // Polls every 100 ms until the buffer reports a file path, meaning the file has been
