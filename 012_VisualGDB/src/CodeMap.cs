@@ -366,9 +366,7 @@ class CodeMapAuthoringScope : AuthoringScope
 				case ParseReason.MemberSelectAndHighlightBraces:
 				case ParseReason.CompleteWord:
 				case ParseReason.DisplayMemberList:
-					// The parse cache is cast to EditableBuffer, so it must be one whenever a
-					// declaration provider is present.
-					decls = engine.DeclarationProvider.FindDeclarationsAtPosition(vTextView, line, col, (EditableBuffer)parseCache);
+					decls = engine.DeclarationProvider.FindDeclarationsAtPosition(vTextView, line, col, parseCache);
 					break;
 				default:
 					// Only member-list and word-completion requests are served; any other reason
