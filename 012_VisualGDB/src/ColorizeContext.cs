@@ -43,7 +43,7 @@ class ColorizeContext : IDisposable
     public event EventHandler PathChanged;
     public void DetachExtension()
     {
-        if (extension != null) ((IDisposable)extension).Dispose(); if (extension != null) extension.a_2((IFileExtensionHost)null); extension = null;
+        if (extension != null) extension.Dispose(); if (extension != null) extension.a_2(null); extension = null;
     }
     public void SetFilePath(string path)
     {
@@ -76,7 +76,7 @@ class ColorizeContext : IDisposable
     {
         // The source is not disposed here, and closed is not called.
         if (colorizer != null) { colorizer.Dispose(); colorizer = null; }
-        if (extension != null) { ((IDisposable)extension).Dispose(); extension = null; }
+        if (extension != null) { extension.Dispose(); extension = null; }
     }
     public AdornmentManager SourceFileExtension { get { return extension; } }
     public void RequestParse() { if (source != null) source.BeginParse(); }
