@@ -32,7 +32,7 @@ internal class CompletionSetSession : CompletionSet, ICompletionHost
 
 
     public CompletionSetSession(ImageList imageList, CodeSource source)
-        : base(imageList, (Source)source)
+        : base(imageList, source)
     {
         _imageList = imageList;
 
