@@ -1013,7 +1013,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 			ConfigProvider.BuildableConfig.BuildContext context = new ConfigProvider.BuildableConfig.BuildContext();
 			context.OutputPane = pane;
 			context.Owner = this;
-			((HierarchyBase)this.config.Provider.project).documentManager.SaveAllDocuments();
+			this.config.Provider.project.documentManager.SaveAllDocuments();
 			int num = 1;
 			Microsoft.VisualStudio.Shell.Interop.IVsBuildStatusCallback[] callbacks = this.statusCallbacks.Snapshot;
 			for (int i = 0; i < callbacks.Length; i++)
