@@ -49,10 +49,10 @@ public abstract class EditorFactoryBase : VisualGDB.ComHelperBase, IVsEditorFact
 
 		Microsoft.VisualStudio.Shell.WindowPane wp = CreateWindowPane2(ServiceProvider);
 
-		ppunkDocView = Marshal.GetIUnknownForObject((object)wp);
+		ppunkDocView = Marshal.GetIUnknownForObject(wp);
 		// The same pane is handed back as doc data, so its IVsPersistDocData handles load and
 		// save.
-		ppunkDocData = Marshal.GetIUnknownForObject((object)wp);
+		ppunkDocData = Marshal.GetIUnknownForObject(wp);
 
 		pbstrEditorCaption = "";
 		return VSConstants.S_OK;
