@@ -40,7 +40,7 @@ internal class CppColorizer : Colorizer
 				try
 				{
 					string text = Marshal.PtrToStringUni(ptr, length);
-					foreach (ColorSpan span in tokenizer.TokenizeWithState((ILineSource)_textSource, line, text, ref state, _context?.SourceFileExtension, _tokenizerFlag))
+					foreach (ColorSpan span in tokenizer.TokenizeWithState(_textSource, line, text, ref state, _context?.SourceFileExtension, _tokenizerFlag))
 					{
 						if (attrs != null)
 						{
