@@ -240,32 +240,32 @@ internal class DebugCodeContext : DebugMemoryContext, IDebugCodeContext2, IDebug
     {
         ResolveLocation();
         enum_CONTEXT_INFO_FIELDS requested = dwFields;
-        enum_CONTEXT_INFO_FIELDS filled = (enum_CONTEXT_INFO_FIELDS)0;
+        enum_CONTEXT_INFO_FIELDS filled = 0;
         // The module URL is reported only when known, which is only after the frame path in
         // ResolveLocation.
-        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL) != (enum_CONTEXT_INFO_FIELDS)0 && location.Module != null)
+        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL) != 0 && location.Module != null)
         {
             filled |= enum_CONTEXT_INFO_FIELDS.CIF_MODULEURL;
             pInfo[0].bstrModuleUrl = location.Module;
         }
-        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION) != (enum_CONTEXT_INFO_FIELDS)0)
+        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION) != 0)
         {
             filled |= enum_CONTEXT_INFO_FIELDS.CIF_FUNCTION;
             pInfo[0].bstrFunction = location.Function.Name;
         }
-        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != (enum_CONTEXT_INFO_FIELDS)0)
+        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != 0)
         {
             filled |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE;
             // Unlike the base class, formats with argument 8 and shows "???" when no symbols are
             // loaded.
             pInfo[0].bstrAddressAbsolute = session.GetSymbols()?.GetAddressString(currentAddress, 8) ?? "???";
         }
-        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET) != (enum_CONTEXT_INFO_FIELDS)0)
+        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET) != 0)
         {
             filled |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET;
             pInfo[0].bstrAddressOffset = session.GetSymbols()?.GetAddressString(currentAddress, 8) ?? "???";
         }
-        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS) != (enum_CONTEXT_INFO_FIELDS)0)
+        if ((requested & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS) != 0)
         {
             filled |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS;
             pInfo[0].bstrAddress = session.GetSymbols()?.GetAddressString(currentAddress, 8) ?? "???";
