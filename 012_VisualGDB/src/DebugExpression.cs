@@ -138,7 +138,7 @@ internal partial class DebugExpression : ComHelperBase, IDebugExpression2, IDebu
 		if (Value is VisualGDBExpressions.ExpressionValue.Integral)
 		{
 			var memoryContext = new DebugCodeContext(session, (Value as VisualGDBExpressions.ExpressionValue.Integral).Value, null, null, default(BreakpointLocationInfo));
-			((DebugMemoryContext)memoryContext).ExecutionState = this;
+			memoryContext.ExecutionState = this;
 			ppMemory = memoryContext;
 			return VSConstants.S_OK;
 		}
@@ -158,7 +158,7 @@ internal partial class DebugExpression : ComHelperBase, IDebugExpression2, IDebu
 					if (ltPos != -1 && GDBController.GDBWorkaroundDatabase.ParseAddr(v.Substring(ampPos, ltPos - ampPos), out addr))
 					{
 						var memoryContext = new DebugCodeContext(session, addr, null, null, default(BreakpointLocationInfo));
-						((DebugMemoryContext)memoryContext).ExecutionState = this;
+						memoryContext.ExecutionState = this;
 						ppMemory = memoryContext;
 						return VSConstants.S_OK;
 					}
