@@ -70,7 +70,7 @@ internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
     public int Compare(enum_CONTEXT_COMPARE contextCompare, IDebugMemoryContext2[] compareToItems, uint compareToLength, out uint foundIndex)
     {
         enum_CONTEXT_COMPARE comparison = contextCompare;
-        ComGuard.Check((ComScope)null);
+        ComGuard.Check(null);
         for (uint index = 0u; index < compareToLength; index++)
         {
             DebugCodeContext other = compareToItems[index] as DebugCodeContext;
@@ -140,12 +140,12 @@ internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
 
     public virtual int GetInfo(enum_CONTEXT_INFO_FIELDS dwFields, CONTEXT_INFO[] pinfo)
     {
-        if ((dwFields & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != (enum_CONTEXT_INFO_FIELDS)0)
+        if ((dwFields & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE) != 0)
         {
             pinfo[0].dwFields |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSABSOLUTE;
             pinfo[0].bstrAddressAbsolute = session.GetSymbols().GetAddressString(currentAddress, 0);
         }
-        if ((dwFields & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS) != (enum_CONTEXT_INFO_FIELDS)0)
+        if ((dwFields & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS) != 0)
         {
             pinfo[0].dwFields |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESS;
             // Address and offset fields already filled by the caller are left as they are.
@@ -154,7 +154,7 @@ internal class DebugMemoryContext : ComHelperBase, IDebugMemoryContext2
                 pinfo[0].bstrAddress = session.GetSymbols().GetAddressString(currentAddress, 0);
             }
         }
-        if ((dwFields & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET) != (enum_CONTEXT_INFO_FIELDS)0)
+        if ((dwFields & enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET) != 0)
         {
             pinfo[0].dwFields |= enum_CONTEXT_INFO_FIELDS.CIF_ADDRESSOFFSET;
             if (pinfo[0].bstrAddressOffset == null)
