@@ -297,7 +297,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		}
 
 		base.Dispose();
-		((IDisposable)m_SourceTreeWrapper).Dispose();
+		m_SourceTreeWrapper.Dispose();
 
 		foreach (ColorizeContext cf in m_openFiles.Values)
 		{
@@ -1119,7 +1119,7 @@ internal partial class DravidorLanguageService : LanguageService, LanguageServic
 		// A default point means no position was given, so the current mouse position is used.
 		if (p == default(Point))
 			pt = System.Windows.Input.Mouse.GetPosition(null);
-		return VisualGDB.WPF.EntitySelectionPopupWindow.Show(pt, (System.Collections.IEnumerable)items) as ISimpleSelectableEntity;
+		return VisualGDB.WPF.EntitySelectionPopupWindow.Show(pt, items) as ISimpleSelectableEntity;
 	}
 
 	static readonly Guid completionContextGuid = new Guid("{117EA35A-A5F7-459A-ADE3-AF94B500AD83}");
