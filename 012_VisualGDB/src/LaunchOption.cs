@@ -22,7 +22,7 @@ internal partial class LaunchDebugProgram : GdbDebugProgram, ITestHostSession
             VisualGDBProjectSettings2 settings = DebugSession.GetProjectSettings(options);
 
             var debuggingProgram = new ProjectContext4(settings, ServiceLocator.Current.GetStatusTracker(), null,
-                                                               ProjectContext4.ConstructionFlags.None, DeploymentStage.None, (IDELevelProjectInfoForBuilding)options.ProjectInfo, null);
+                                                               ProjectContext4.ConstructionFlags.None, DeploymentStage.None, options.ProjectInfo, null);
 
 
             // Path.GetFileName already drops the directory; the slash search also strips any
