@@ -132,7 +132,7 @@ class PendingBreakpoint : VisualGDB.ComHelperBase, IDebugPendingBreakpoint2, IDe
 	{
 		// Error resolution is always a general warning with a fixed message; only the requested
 		// fields are filled and flagged.
-		enum_BPERESI_FIELDS validFields = (enum_BPERESI_FIELDS)0;
+		enum_BPERESI_FIELDS validFields = 0;
 
 		if ((dwFields & enum_BPERESI_FIELDS.BPERESI_PROGRAM) != 0)
 		{
@@ -215,7 +215,7 @@ class PendingBreakpoint : VisualGDB.ComHelperBase, IDebugPendingBreakpoint2, IDe
 		if (helper == null)
 			return E_BP_DELETED;
 
-		enum_BPRESI_FIELDS validFields = (enum_BPRESI_FIELDS)0;
+		enum_BPRESI_FIELDS validFields = 0;
 
 		if ((dwFields & enum_BPRESI_FIELDS.BPRESI_BPRESLOCATION) != 0)
 		{
