@@ -292,7 +292,7 @@ class ProjectContextTracker : IDisposable
 			else if (realProjectInfo != null)
 			{
 				Diagnostics2.Verbose.Log("Recomputing IDE-level info for a cached project context...");
-				((ProjectInfo2)_CachedProjectContext).UpdateIDEProjectInfo(realProjectInfo);
+				_CachedProjectContext.UpdateIDEProjectInfo(realProjectInfo);
 			}
 
 			return _CachedProjectContext;
