@@ -273,7 +273,7 @@ internal partial class ProjectHierarchy : HierarchyBase, IVsProject2, IVsProject
             return false;
 
         if (m_SourceTaskProvider == null)
-            m_SourceTaskProvider = new TaskProvider((System.IServiceProvider)package);
+            m_SourceTaskProvider = new TaskProvider(package);
 
         m_SourceTaskProvider.Tasks.Add(new CategorizedBuildTask(this, msg));
         return true;
