@@ -33,7 +33,7 @@ internal class ProjectItemAdapter : EnvDTE.ProjectItem
         // by ProjectItemsCollection.
         var hierarchy = (ProjectHierarchy) ContainingProject.Object;
         var varFrame =
-            ((HierarchyBase)hierarchy).documentManager.OpenDocument(new ItemKey(hierarchy, hierarchy.GetItemId(_Item)),
+            hierarchy.documentManager.OpenDocument(new ItemKey(hierarchy, hierarchy.GetItemId(_Item)),
                 _Item.GetFile(),
                 RunningDocumentTracker.OpenMode.Default, false,
                 new Guid(ViewKind.Trim(new[] {'{', '}'})), null);
