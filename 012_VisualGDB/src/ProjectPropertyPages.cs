@@ -336,7 +336,7 @@ public class ProjectPropertyPages
         /// The cast to string picks the base constructor overload whose category parameter is a
         /// string, which a bare null may not resolve to.
         /// </summary>
-        public RootGeneralPage() : base("General", (string)null)
+        public RootGeneralPage() : base("General", null)
         {
         }
     }
@@ -345,7 +345,7 @@ public class ProjectPropertyPages
     [ComVisible(true)]
     public class ExportedSettingsPage : NamedCategoryPageBase
     {
-        public ExportedSettingsPage() : base("Exported Settings", (string)null)
+        public ExportedSettingsPage() : base("Exported Settings", null)
         {
         }
     }
@@ -387,21 +387,21 @@ public class ProjectPropertyPages
     [ComVisible(true)]
     public class EmbeddedProjectPage : NamedCategoryPageBase
     {
-        public EmbeddedProjectPage() : base("Embedded Project", (string)null)
+        public EmbeddedProjectPage() : base("Embedded Project", null)
         {
         }
     }
     [ComVisible(true)]
     public class UnitTestsPage : NamedCategoryPageBase
     {
-        public UnitTestsPage() : base("Unit Tests", (string)null)
+        public UnitTestsPage() : base("Unit Tests", null)
         {
         }
     }
     [ComVisible(true)]
     public class EmbeddedLibraryPage : NamedCategoryPageBase
     {
-        public EmbeddedLibraryPage() : base("Embedded Library", (string)null)
+        public EmbeddedLibraryPage() : base("Embedded Library", null)
         {
         }
     }
@@ -415,7 +415,7 @@ public class ProjectPropertyPages
     [ComVisible(true)]
     public class EmbeddedResourcePage : NamedCategoryPageBase
     {
-        public EmbeddedResourcePage() : base("Embedded Resource", (string)null)
+        public EmbeddedResourcePage() : base("Embedded Resource", null)
         {
         }
     }
@@ -445,7 +445,7 @@ public class ProjectPropertyPages
     [ComVisible(true)]
     public class RootAdvancedPage : NamedCategoryPageBase
     {
-        public RootAdvancedPage() : base("Advanced", (string)null)
+        public RootAdvancedPage() : base("Advanced", null)
         {
         }
     }
@@ -454,7 +454,7 @@ public class ProjectPropertyPages
     [ComVisible(true)]
     public class CustomPage : NamedCategoryPageBase
     {
-        public CustomPage() : base("Custom", (string)null)
+        public CustomPage() : base("Custom", null)
         {
         }
     }
