@@ -492,7 +492,7 @@ internal class ProjectSettingsLocator
 
 			// First throws when no configuration has this exact "Config|Platform" name. The catch
 			// below turns that into null.
-			var config = ((IEnumerable<IVCConfiguration>)configSet.Configurations).First(c => c.NameIncludingPlatform == desiredConfig);
+			var config = configSet.Configurations.First(c => c.NameIncludingPlatform == desiredConfig);
 
 			if (config is IMakeConfiguration)
 				return config.ExpandMacros((config as IMakeConfiguration).MainExecutable);
