@@ -77,7 +77,7 @@ public class NamedCategoryPageBase : Microsoft.VisualStudio.OLE.Interop.IPropert
 		{
 			var browser = new Microsoft.VisualStudio.Shell.ServiceProvider(_OleServiceProvider).GetService(typeof(IVSMDPropertyBrowser)) as IVSMDPropertyBrowser;
 			_Grid = browser.CreatePropertyGrid();
-			_GridControl = System.Windows.Forms.Control.FromHandle((IntPtr)_Grid.Handle);
+			_GridControl = System.Windows.Forms.Control.FromHandle(_Grid.Handle);
 			if (_GridControl == null)
 				throw new Exception("Failed to get a WinFOrms control from a control handle returned by IVSMDPropertyBrowser");
 		}
@@ -89,7 +89,7 @@ public class NamedCategoryPageBase : Microsoft.VisualStudio.OLE.Interop.IPropert
 		_Grid.GridSort = _PROPERTYGRIDSORT.PGSORT_ALPHABETICAL | _PROPERTYGRIDSORT.PGSORT_CATEGORIZED;
 		// Control.FromHandle returns null for a window not created by Windows Forms, so this
 		// native call does the reparenting in that case.
-		SetParent((IntPtr)_Grid.Handle, parent);
+		SetParent(_Grid.Handle, parent);
 		RefreshGrid();
 	}
 
