@@ -149,7 +149,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                     IVsUIHierarchy openHierarchy;
                     // Only an existing frame that is reported open and non-null is reused;
                     // otherwise a new editor is opened below.
-                    if (ErrorHandler.Succeeded(openDocumentService.IsDocumentOpen((IVsUIHierarchy)item.Host, item.Id, document.a, ref logicalView, 2u, out openHierarchy, openItemIds, out frame, out isOpen)) && isOpen != 0 && frame != null)
+                    if (ErrorHandler.Succeeded(openDocumentService.IsDocumentOpen(item.Host, item.Id, document.a, ref logicalView, 2u, out openHierarchy, openItemIds, out frame, out isOpen)) && isOpen != 0 && frame != null)
                         return frame;
                 }
 
@@ -157,9 +157,9 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                 {
                     caption = Path.GetFileName(document.a);
                     if (options != null)
-                        ErrorHandler.ThrowOnFailure(openDocumentService.OpenSpecificEditor(options.Flags, document.a, ref options.EditorType, options.PhysicalView, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
+                        ErrorHandler.ThrowOnFailure(openDocumentService.OpenSpecificEditor(options.Flags, document.a, ref options.EditorType, options.PhysicalView, ref logicalView, caption, item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
                     else
-                        ErrorHandler.ThrowOnFailure(openDocumentService.OpenStandardEditor((uint)__VSOSEFLAGS.OSE_ChooseBestStdEditor, document.a, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
+                        ErrorHandler.ThrowOnFailure(openDocumentService.OpenStandardEditor((uint)__VSOSEFLAGS.OSE_ChooseBestStdEditor, document.a, ref logicalView, caption, item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
                 }
                 else
                 {
@@ -167,7 +167,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                     // than a standard editor.
                     Guid editorType = typeof(VisualGDB.Editors.RemoteSourceFileEditorFactory).GUID;
                     caption = FileEditorResolver.GetDisplayName(document.a);
-                    ErrorHandler.ThrowOnFailure(openDocumentService.OpenSpecificEditor(0u, document.a, ref editorType, null, ref logicalView, caption, (IVsUIHierarchy)item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
+                    ErrorHandler.ThrowOnFailure(openDocumentService.OpenSpecificEditor(0u, document.a, ref editorType, null, ref logicalView, caption, item.Host, item.Id, docData.Pointer, oleServiceProvider, out frame));
                 }
 
                 if (frame != null)
@@ -270,7 +270,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
         // records the new value.
         if (itemId != uint.MaxValue)
         {
-            using (ComPointer hierarchyPointer = new ComPointer((object)hierarchy, typeof(IVsHierarchy)))
+            using (ComPointer hierarchyPointer = new ComPointer(hierarchy, typeof(IVsHierarchy)))
             {
                 // Same old and new path: only the owning item id changes, not the moniker.
                 ErrorHandler.ThrowOnFailure(runningDocumentTable.RenameDocument(entry.FilePath, entry.FilePath, hierarchyPointer.Pointer, itemId));
@@ -301,7 +301,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
             // them.
             if (ErrorHandler.Succeeded(runningDocumentTable.FindAndLockDocument(0u, oldPath, out docHierarchy, out oldItemId, out docData.Pointer, out docCookie)))
             {
-                using (ComPointer hierarchyPointer = new ComPointer((object)hierarchy, typeof(IVsHierarchy)))
+                using (ComPointer hierarchyPointer = new ComPointer(hierarchy, typeof(IVsHierarchy)))
                 {
                     runningDocumentTable.RenameDocument(oldPath, newPath, hierarchyPointer.Pointer, itemId);
                 }
@@ -391,7 +391,7 @@ public class RunningDocumentTracker : IDisposable, IVsRunningDocTableEvents
                 // A document open under another hierarchy is left alone.
                 if ((object)docHierarchy != (object)projectHierarchy)
                     return;
-                ErrorHandler.ThrowOnFailure(solution.CloseSolutionElement(30u, (IVsHierarchy)projectHierarchy, docCookie));
+                ErrorHandler.ThrowOnFailure(solution.CloseSolutionElement(30u, projectHierarchy, docCookie));
             }
         }
     }
