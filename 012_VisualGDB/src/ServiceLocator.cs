@@ -242,7 +242,7 @@ internal static class ServiceLocator
 	{
 		if (IsMainThread)
 			return func();
-		return (T)MainDispatcher.Invoke(func);
+		return MainDispatcher.Invoke(func);
 	}
 
 	/// <summary>Runs the action on the main thread and waits for it.</summary>
@@ -259,7 +259,7 @@ internal static class ServiceLocator
 	{
 		if (IsMainThread)
 			return action();
-		return (T)MainDispatcher.Invoke(action);
+		return MainDispatcher.Invoke(action);
 	}
 
 	/// <summary>
