@@ -84,7 +84,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                 }
                 if (adornments != null)
                 {
-                    adornments.BeforeTypeChar(TextView, '\n', (EditableBuffer)source, ref handled);
+                    adornments.BeforeTypeChar(TextView, '\n', source, ref handled);
                 }
             }
             if (expansionSession != null)
@@ -120,7 +120,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
         }
         else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == 655u || guidCmdGroup == ClipboardCommandSet && nCmdId == 1u)
         {
-            if (adornments != null && adornments.TryHandleClipboardCommand(TextView, (EditableBuffer)source, new System.Threading.ThreadStart(PasteFromClipboard)))
+            if (adornments != null && adornments.TryHandleClipboardCommand(TextView, source, new System.Threading.ThreadStart(PasteFromClipboard)))
             {
                 return true;
             }
@@ -135,7 +135,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                 char typedChar = Convert.ToChar(variant);
                 if (adornments != null)
                 {
-                    adornments.BeforeTypeChar(TextView, typedChar, (EditableBuffer)source, ref handled);
+                    adornments.BeforeTypeChar(TextView, typedChar, source, ref handled);
                 }
                 if (surroundSelectionWithBraces && TrySurroundSelection(typedChar))
                 {
@@ -218,13 +218,13 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
     protected override int QueryCommandStatus(ref Guid guidCmdGroup, uint nCmdId)
     {
         AdornmentManager adornments = source.Host.SourceFileExtension;
-        if (guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && nCmdId == 35113u && adornments != null && adornments.IsActionAvailable(EditorAction.SwitchHeader, TextView, (EditableBuffer)source))
+        if (guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && nCmdId == 35113u && adornments != null && adornments.IsActionAvailable(EditorAction.SwitchHeader, TextView, source))
         {
             return CommandSupportedAndEnabled;
         }
         if (guidCmdGroup == VSConstants.VSStd2K)
         {
-            if (nCmdId == 138u && adornments != null && adornments.IsActionAvailable(EditorAction.Navigate, TextView, (EditableBuffer)source))
+            if (nCmdId == 138u && adornments != null && adornments.IsActionAvailable(EditorAction.Navigate, TextView, source))
             {
                 return CommandSupportedAndEnabled;
             }
@@ -239,7 +239,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                     return CommandSupportedAndEnabled;
                 }
             }
-            if (nCmdId == 1550u && adornments != null && adornments.IsActionAvailable(EditorAction.Comment, TextView, (EditableBuffer)source))
+            if (nCmdId == 1550u && adornments != null && adornments.IsActionAvailable(EditorAction.Comment, TextView, source))
             {
                 return CommandSupportedAndEnabled;
             }
@@ -280,7 +280,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                 {
                     return 0;
                 }
-                if (adornments != null && adornments.IsActionAvailable(EditorAction.ShowCodeMap, TextView, (EditableBuffer)source))
+                if (adornments != null && adornments.IsActionAvailable(EditorAction.ShowCodeMap, TextView, source))
                 {
                     return CommandSupportedAndEnabled;
                 }
@@ -288,7 +288,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             }
             if (adornments != null)
             {
-                return adornments.QueryOwnCommandStatus(TextView, (EditableBuffer)source, nCmdId);
+                return adornments.QueryOwnCommandStatus(TextView, source, nCmdId);
             }
         }
         if (guidCmdGroup == CodeMapCommandSet && nCmdId == CodeMapCommandId)
@@ -296,7 +296,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             // Records that the fixed code-map command was queried, which hides the duplicate in
             // the package's own command set.
             codeMapStatusQueried = true;
-            if (adornments != null && adornments.IsActionAvailable(EditorAction.ShowCodeMap, TextView, (EditableBuffer)source))
+            if (adornments != null && adornments.IsActionAvailable(EditorAction.ShowCodeMap, TextView, source))
             {
                 return CommandSupportedAndEnabled;
             }
@@ -359,12 +359,12 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             AdornmentManager adornments = source.Host.SourceFileExtension;
             if (adornments != null && guidCmdGroup == new Guid("6cd672f5-9c1a-11d1-ade3-00c04fb6be4c") && nCmdId == 35113u)
             {
-                adornments.ExecuteAction(EditorAction.SwitchHeader, TextView, (EditableBuffer)source, (ICodeMapProvider)null);
+                adornments.ExecuteAction(EditorAction.SwitchHeader, TextView, source, null);
                 return 0;
             }
             if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 138u && adornments != null)
             {
-                adornments.ExecuteAction(EditorAction.Navigate, TextView, (EditableBuffer)source, (ICodeMapProvider)null);
+                adornments.ExecuteAction(EditorAction.Navigate, TextView, source, null);
                 return 0;
             }
             if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 133u && adornments != null)
@@ -374,7 +374,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             }
             if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == 1550u && adornments != null)
             {
-                adornments.ExecuteAction(EditorAction.Comment, TextView, (EditableBuffer)source, (ICodeMapProvider)null);
+                adornments.ExecuteAction(EditorAction.Comment, TextView, source, null);
                 return 0;
             }
             uint codeMapCommand;
@@ -427,7 +427,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                     ICodeMapProvider codeMapProvider = (source.LanguageService as DravidorLanguageService).codeMapProvider;
                     if (codeMapProvider != null)
                     {
-                        adornments.ExecuteAction(EditorAction.ShowCodeMap, TextView, (EditableBuffer)source, codeMapProvider);
+                        adornments.ExecuteAction(EditorAction.ShowCodeMap, TextView, source, codeMapProvider);
                         return 0;
                     }
                 }
@@ -438,7 +438,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                 {
                     if (adornments != null)
                     {
-                        return adornments.ExecuteOwnCommand(TextView, (EditableBuffer)source, nCmdId, nCmdexecopt, pvaIn, pvaOut);
+                        return adornments.ExecuteOwnCommand(TextView, source, nCmdId, nCmdexecopt, pvaIn, pvaOut);
                     }
                 }
                 else if (guidCmdGroup == typeof(VSConstants.VSStd97CmdID).GUID && nCmdId == 1915u)
@@ -527,7 +527,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             AdornmentManager adornments = source.Host.SourceFileExtension;
             if (adornments != null)
             {
-                adornments.AfterTypeChar(TextView, '\n', (EditableBuffer)source);
+                adornments.AfterTypeChar(TextView, '\n', source);
             }
         }
         else if (guidCmdGroup == VSConstants.VSStd2K && nCmdId == (uint)VSConstants.VSStd2KCmdID.PASTE || guidCmdGroup == VSConstants.GUID_VSStandardCommandSet97 && nCmdId == (uint)VSConstants.VSStd97CmdID.Paste)
@@ -542,7 +542,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                 {
                     IEnumerable<KeyValuePair<TextSpan, string>> edits;
                     Nullable<SourceRange> caretRange;
-                    edits = adornments.ComputeFormattingEdits(TextView, (EditableBuffer)source, new TextSpan() { iStartLine = changes[0].iStartLine, iStartIndex = changes[0].iStartIndex, iEndLine = changes[0].iNewEndLine, iEndIndex = changes[0].iNewEndIndex }, FormatOptions.Default, out caretRange);
+                    edits = adornments.ComputeFormattingEdits(TextView, source, new TextSpan() { iStartLine = changes[0].iStartLine, iStartIndex = changes[0].iStartIndex, iEndLine = changes[0].iNewEndLine, iEndIndex = changes[0].iNewEndIndex }, FormatOptions.Default, out caretRange);
                     if (edits != null)
                     {
                         source.ApplyTextEdits(edits, TextView, caretRange);
@@ -690,7 +690,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
         AdornmentManager adornments = source.Host.SourceFileExtension;
         if (adornments != null)
         {
-            adornments.OnCaretLineChanged(view, (EditableBuffer)source, line);
+            adornments.OnCaretLineChanged(view, source, line);
         }
         source.OnCmdFilter(view);
     }
@@ -705,7 +705,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             if (adornments != null)
             {
                 ZalmeZa.SourceCoordinates position = new ZalmeZa.SourceCoordinates(line, index);
-                SourceRange range = adornments.GetWordRange(TextView, (EditableBuffer)source, position);
+                SourceRange range = adornments.GetWordRange(TextView, source, position);
                 // The range is used only when it is valid and contains the position; otherwise the
                 // base extent is used.
                 if (range.IsValid() && range.Contains(position))
@@ -815,7 +815,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             {
                 IEnumerable<KeyValuePair<TextSpan, string>> edits;
                 Nullable<SourceRange> caretRange;
-                edits = adornments.ComputeFormattingEdits(view, (EditableBuffer)source, spans[0], FormatOptions.Snippet, out caretRange);
+                edits = adornments.ComputeFormattingEdits(view, source, spans[0], FormatOptions.Snippet, out caretRange);
                 if (edits != null)
                 {
                     source.ApplyTextEdits(edits, view, caretRange);
@@ -903,7 +903,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
                 throw new Exception("Failed to load snippet contents");
             }
             insertingSnippet = true;
-            expansion.InsertSpecificExpansion((MSXML.IXMLDOMNode)document.documentElement, span, this, languageGuid, "snippet", out session);
+            expansion.InsertSpecificExpansion(document.documentElement, span, this, languageGuid, "snippet", out session);
         }
 
         public void ReindentLines(int firstLine, int lastLine)
