@@ -73,11 +73,11 @@ class SolutionEventSink : IProjectEvents, IVsSolutionEvents, IDisposable
 
             // The HRESULT is ignored; on failure g is expected to stay Guid.Empty, so the
             // comparison below fails and nothing is raised but ProjectOpenFinished.
-            Guid g; pHierarchy.GetGuidProperty((uint)VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_TypeGuid, out g);
+            Guid g; pHierarchy.GetGuidProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_TypeGuid, out g);
             if (g == ProjectTypeGuid)
             {
                 object o = null;
-                pHierarchy.GetProperty((uint)VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out o);
+                pHierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out o);
                 var proj = o as Project;
                 if (proj != null)
                 {
