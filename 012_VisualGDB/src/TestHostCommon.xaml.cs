@@ -61,7 +61,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 				if (startup == null)
 					throw new Exception("Could not find startup project: " + sln.GetStartupProjectName());
 
-				var psFile = startup.GetSettingsFile((IProjectConfigurationView)null);
+				var psFile = startup.GetSettingsFile(null);
 				var startupSettings = ProjectSettingsLoader.LoadStartupProjectSettings(psFile);
 				var linux = startupSettings.Project as LinuxProjectSubsystemSettings;
 				if (linux == null)
@@ -76,7 +76,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 				// neither resolves, hostToMatch is null and the comparison fails, so the generic
 				// attach settings are used.
 				var hostToMatch = linux.DeploymentHost ?? ServiceLocator.d.GetStatusTracker().ResolveAlias(linux.BuildHost, true);
-				if (hostToMatch?.HostName == ((CustomActionWithSingleHost)m_Factory.CommandAction).RemoteHost.HostName)
+				if (hostToMatch?.HostName == m_Factory.CommandAction.RemoteHost.HostName)
 				{
 					var mode = ServiceLocator.d.p1().Common.Debug.UseProjectSettingsWhenAttaching;
 					bool reuse = mode == VisualGDBSettings.YesNoAsk.Yes;
@@ -128,7 +128,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 
 		settings = new VisualGDBProjectSettings2
 		{
-			Project = new LinuxProjectSubsystemSettings { BuildHost = ((CustomActionWithSingleHost)m_Factory.CommandAction).RemoteHost },
+			Project = new LinuxProjectSubsystemSettings { BuildHost = m_Factory.CommandAction.RemoteHost },
 			Build = new DummyBuildSubsystemSettings { AbsoluteTargetPath = m_TargetExe, ToolchainID = new BSPEngine.ToolchainKey() { ID = "com.dravidor.toolchain.default-gcc" } },
 			Debug = new RemoteDebugSubsystemSettings { RunGDBUnderSudo = m_Factory.StopOnLaunch }
 		};
@@ -136,7 +136,7 @@ internal class AttachLaunchSession : AttachDebugProgramBase
 		// Clearing the new-instance entry keeps this session from stepping into a fresh program
 		// entry, since it attaches to a process that is already running.
 		settings.Debug.AdditionalGDBSettings.StepIntoNewInstanceEntry = null;
-		var launchOptions = new GdbLaunchOptions((IDELevelProjectInfoForDebugging)null) { CookedSettings = settings };
+		var launchOptions = new GdbLaunchOptions(null) { CookedSettings = settings };
 		launchOptions.a = new AttachCallback(PerformPostAttachActions);
 		return launchOptions;
 	}
