@@ -60,7 +60,7 @@ internal class TestHostTitleUpdater : IDisposable
                 titleProperty.SetValue(wpfWindow, "Microsoft Visual Studio - Dravidor Test Host", new object[0]);
             }
             else
-                SetWindowText((IntPtr)mainWindow.HWnd, "Microsoft Visual Studio - Dravidor Test Host");
+                SetWindowText(mainWindow.HWnd, "Microsoft Visual Studio - Dravidor Test Host");
 
             // The session window is hidden only outside a debug session and once the active
             // package instance is initialized.
