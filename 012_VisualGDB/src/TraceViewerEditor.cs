@@ -17,7 +17,7 @@ public class TraceFileEditorFactory : ControlEditorFactory<TraceFileViewerPaneCo
 	{
 		base.ConfigureControl(pane);
 		// The tracing host is obtained after making sure the add-in is initialized.
-		pane.Controller.GUIHost = (ITracingGUIHost)package.EnsureAddInIsInitialized(true).tracingHost;
+		pane.Controller.GUIHost = package.EnsureAddInIsInitialized(true).tracingHost;
 	}
 }
 
