@@ -502,7 +502,7 @@ namespace VisualGDB
         private bool StartSession()
         {
             var session = gdbSession ?? throw new Exception("Missing session wrapper");
-            ComGuard.a((ComScope)null);
+            ComGuard.a(null);
             try
             {
                 session.b1_2();
@@ -526,7 +526,7 @@ namespace VisualGDB
                 {
                     var sessionLog = (session as GdbDebugSession)?.Target?.StandaloneState;
                     var diagnostics = new DiagnosticsInfo("Failed to start GDB session", "GDB has reported the following error:", ex.Message, "(gdb begin)", sessionLog?.GetLogLines() ?? new string[0], "http://support.example/KB/startdiag.php", new string[0]);
-                    ((DialogBase)diagnostics).ShowModal();
+                    diagnostics.ShowModal();
                     return false;
                 }
                 return false;
@@ -1006,7 +1006,7 @@ namespace VisualGDB
             void DoSendActual(IDebugEventCallback2 callback, IDebugProgram2 program, DebugEventBase item)
             {
                 Guid riidEvent = item.EventInterface.GUID;
-                callback.Event(owner, null, program, item.thread, (IDebugEvent2)item, ref riidEvent, item.Attributes);
+                callback.Event(owner, null, program, item.thread, item, ref riidEvent, item.Attributes);
             }
 
             public bool SubmitRequest(SyncDebugEvent eventObject, bool sendImmediately = false)
