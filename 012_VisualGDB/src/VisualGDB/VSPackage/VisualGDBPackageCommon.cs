@@ -892,7 +892,7 @@ namespace VisualGDB.VSPackage
 
             IVsWindowFrame windowFrame = (IVsWindowFrame)window.Frame;
             windowFrame.Show();
-            return ((ToolWindowBase<TControl>)window).GetControl(true);
+            return window.GetControl(true);
         }
 
         public env::DTE DTE
