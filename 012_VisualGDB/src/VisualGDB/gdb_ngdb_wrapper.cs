@@ -222,7 +222,7 @@ internal partial class ProcessListEnumFactory : CustomDebugPort
         hlp.owner = this;
         try
         {
-            using (var remote = portSupplier.DesignerInterface.OpenRemoteProcess((CommandAction as CustomActionWithSingleHost).RemoteHost, default(RemoteProcessMode), null))
+            using (var remote = portSupplier.DesignerInterface.OpenRemoteProcess(CommandAction.RemoteHost, default(RemoteProcessMode), null))
             {
                 hlp.architecture = null;
 
