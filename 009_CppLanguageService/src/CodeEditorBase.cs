@@ -277,7 +277,7 @@ public class CodeEditorBase : UserControl
 		{
 			if (Brushes == null || Brushes.Length == 0)
 				return;
-			Runs.Add(new CodeEditorBase2.LineColoring { cr = Brushes[Math.Max(0, Math.Min(kind, Brushes.Length - 1))], pos = start, endOfLine = start + length });
+			Runs.Add(new CodeEditorBase2.LineColoring { Brush = Brushes[Math.Max(0, Math.Min(kind, Brushes.Length - 1))], pos = start, endOfLine = start + length });
 		}
 	}
 
@@ -435,7 +435,7 @@ public class CodeEditorBase : UserControl
 				var brushes = new Brush[text.Length];
 				foreach (var run in GetLineColoringInfo(line))
 					for (int i = Math.Max(0, run.pos); i < Math.Min(text.Length, run.endOfLine); i++)
-						brushes[i] = run.cr;
+						brushes[i] = run.Brush;
 				int start = 0;
 				while (start < text.Length)
 				{

@@ -16,7 +16,7 @@ public static class CodeEditorBase2
 	/// <summary>A run of a line drawn with one brush: from pos up to (not including) endOfLine.</summary>
 	public class LineColoring
 	{
-		public Brush cr;
+		public Brush Brush;
 		public int pos;
 		public int endOfLine;
 	}

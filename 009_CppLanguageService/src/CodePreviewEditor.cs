@@ -128,7 +128,7 @@ public partial class CodePreviewEditor : CodeEditorBase
 	/// <summary>Grays out the lines outside the range being edited</summary>
 	protected override CodeEditorBase2.LineColoring[] GetLineColoringInfo(int n)
 		=> n < nextInsertPosition || n >= this.nextInsertPosition + this.logContentLength ?
-			new[] { new CodeEditorBase2.LineColoring() { cr = Brushes.Gray, pos = 0, endOfLine = int.MaxValue } } :
+			new[] { new CodeEditorBase2.LineColoring() { Brush = Brushes.Gray, pos = 0, endOfLine = int.MaxValue } } :
 			base.GetLineColoringInfo(n);
 
 	/// <summary>Do not let user to move out the range being edited</summary>
