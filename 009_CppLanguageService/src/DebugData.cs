@@ -66,7 +66,7 @@ internal class DebugData
 		}
 
 		/// <summary>The name formatted as the flags ask (see NameFormatter).</summary>
-		public string g(MemberFlags flags)
+		public string GetFormattedName(MemberFlags flags)
 		{
 			return NameFormatter.Format(Name, flags);
 		}

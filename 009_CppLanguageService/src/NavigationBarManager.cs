@@ -503,7 +503,7 @@ class NavigationBarManager : IDisposable, IJalsaVioHost
             if (!_ShowFunctionArguments.IsChecked)
                 flags |= MemberFlags.NoParameters;
             var icr = f.Info;
-            return icr.g(flags);
+            return icr.GetFormattedName(flags);
         }
 
         private class ViewFlag : NotifyPropertyChangedImpl, IViewFlag

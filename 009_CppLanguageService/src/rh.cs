@@ -325,7 +325,7 @@ class CreateImplementationSmartTag : ISmartTagResolver, ISmartTagProvider, IUniv
 
 			// The qualified name is used so the generated definition can be placed outside the
 			// class body.
-			parsed.SetNameText(entityName.g(MemberFlags.QualifiedName));
+			parsed.SetNameText(entityName.GetFormattedName(MemberFlags.QualifiedName));
 
 			try
 			{
