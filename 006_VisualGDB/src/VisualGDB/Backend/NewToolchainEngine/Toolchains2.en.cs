@@ -77,10 +77,9 @@ public class GdbLocatorToolchainProvider : BasicToolchainProviderBase
       Title = "Locate GDB from the toolchain"
     };
     bool? nullable = openFileDialog.ShowDialog();
-    bool flag = true;
     // ShowDialog returns a nullable bool, and anything other than true, including null, counts as
     // cancellation.
-    if (!(nullable.GetValueOrDefault() == flag & nullable.HasValue))
+    if (nullable != true)
       throw new OperationCanceledException();
     LoadedToolchain loadedToolchain1 = null;
     bool forceBackup;
@@ -174,8 +173,7 @@ public class IarKeilToolchainProvider : BasicToolchainProviderBase
       Title = "Locate an IAR/Keil/CXSTM8 toolchain"
     };
     bool? nullable = openFileDialog.ShowDialog();
-    bool flag = true;
-    if (!(nullable.GetValueOrDefault() == flag & nullable.HasValue))
+    if (nullable != true)
       throw new OperationCanceledException();
     Toolchain toolchain = dictionary.GetOrDefault<string, Toolchain>(Path.GetFileName(openFileDialog.FileName)) ?? throw new Exception("Could not determine the toolchain type for " + Path.GetFileName(openFileDialog.FileName));
     string directoryName = Path.GetDirectoryName(openFileDialog.FileName);
@@ -285,8 +283,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
           Title = this.Importer.Id
         };
         bool? nullable = openFileDialog.ShowDialog();
-        bool flag2 = true;
-        if (!(nullable.GetValueOrDefault() == flag2 & nullable.HasValue))
+        if (nullable != true)
           throw new OperationCanceledException();
         str = openFileDialog.FileName;
       }
@@ -354,8 +351,7 @@ public class CustomToolchainImporter : BasicToolchainProviderBase
       ToolchainDefinition toolchainDefinition2 = source.Toolchain.Clone();
       CustomToolchainEditWindow toolchainEditWindow = new CustomToolchainEditWindow(toolchainDefinition2, remoteHostSettings, true);
       bool? nullable1 = HostHelpers.ShowWindowDialog(toolchainEditWindow);
-      bool flag4 = true;
-      if (!(nullable1.GetValueOrDefault() == flag4 & nullable1.HasValue))
+      if (nullable1 != true)
         throw new OperationCanceledException();
       source.Toolchain = toolchainDefinition2;
       // Testing comes after the edit so that the probe runs on the user's final settings.
@@ -470,8 +466,7 @@ public class MultiStepToolchainImporter :
           Title = this.Importer.Id
         };
         bool? nullable = openFileDialog.ShowDialog();
-        bool flag2 = true;
-        if (!(nullable.GetValueOrDefault() == flag2 & nullable.HasValue))
+        if (nullable != true)
           throw new OperationCanceledException();
         path = openFileDialog.FileName;
       }
@@ -492,8 +487,7 @@ public class MultiStepToolchainImporter :
       ToolchainDefinition toolchain = source.Toolchain.Clone();
       CustomToolchainEditWindow toolchainEditWindow = new CustomToolchainEditWindow(toolchain, remoteHostSettings, true);
       bool? nullable = HostHelpers.ShowWindowDialog(toolchainEditWindow);
-      bool flag3 = true;
-      if (!(nullable.GetValueOrDefault() == flag3 & nullable.HasValue))
+      if (nullable != true)
         throw new OperationCanceledException();
       source.Toolchain = toolchain;
       // Freshly generated definitions are always saved with backup here.
