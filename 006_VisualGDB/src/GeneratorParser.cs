@@ -649,8 +649,7 @@ public class GeneratorParser
 		{
 			this.lines = lines;
 			string keywords = "-if\n-else\n-for\n-foreach\n-generator\n-function\n-set\n-throw\n-is\n-string\n-bool\n-int\n-return";
-			bool flag = false;
-			this.lexer = new Lexer(keywords, flag);
+			this.lexer = new Lexer(keywords, false);
 			this.ResetLine();
 		}
 
