@@ -44,8 +44,7 @@ internal class ProjectTargetFile
             string[] array = File.ReadAllLines(path);
             for (int i = 0; i < array.Length; i++)
             {
-                string text = array[i];
-                Match match = ProjectTargetFile.TargetRegex.Match(text);
+                Match match = ProjectTargetFile.TargetRegex.Match(array[i]);
                 if (match.Success)
                 {
                     array[i] = string.Format("target=android-{0}", sdkVersion);
