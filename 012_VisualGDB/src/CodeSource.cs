@@ -1047,8 +1047,7 @@ internal partial class CodeSource : Source, EditableBuffer, IUniversalSmartTagBa
 					{
 						try
 						{
-							object service = getMethod.Invoke(props, new object[] { key });
-							return service;
+							return getMethod.Invoke(props, new object[] { key });
 						}
 						catch
 						{
