@@ -75,8 +75,7 @@ internal class ProjectSettingsLocator
 			return projects[0] as Project ?? FindProjectByName(d.Solution, projects[0]);
 		}
 
-		Project p = projects[0] as Project;
-		return p;
+		return projects[0] as Project;
 	}
 
 	static EnvDTE.Project FindProjectByName(Solution s, object name)
