@@ -232,8 +232,7 @@ public class NamedCategoryPageBase : Microsoft.VisualStudio.OLE.Interop.IPropert
 		{
 			return 1;
 		}
-		int result = IsDialogMessageA(_GridControl.Handle, ref msg) ? VSConstants.S_OK : VSConstants.S_FALSE;
-		return result;
+		return IsDialogMessageA(_GridControl.Handle, ref msg) ? VSConstants.S_OK : VSConstants.S_FALSE;
 	}
 
 	/// <summary>
@@ -360,8 +359,7 @@ public partial class PropertyDescriptorProvider : ICustomTypeDescriptor
 	}
 	public PropertyDescriptorCollection GetProperties(Attribute[] attributes)
 	{
-		var result  = GetProperties();
-		return result;
+		return GetProperties();
 	}
 
 	public object GetPropertyOwner(PropertyDescriptor pd)
