@@ -191,8 +191,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             {
                 return -2147467259;
             }
-            int result = hierarchy.ExecCommand(itemId, ref commandGroup, commandId, 0u, IntPtr.Zero, IntPtr.Zero);
-            return result;
+            return hierarchy.ExecCommand(itemId, ref commandGroup, commandId, 0u, IntPtr.Zero, IntPtr.Zero);
         }
     }
 
@@ -887,8 +886,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
         public int OnItemChosen(string title, string path)
         {
             PrepareInsertion();
-            int result = expansion.InsertNamedExpansion(title, path, span, this, languageGuid, 0, out session);
-            return result;
+            return expansion.InsertNamedExpansion(title, path, span, this, languageGuid, 0, out session);
         }
 
         public void InsertSnippet(string snippetXml)
