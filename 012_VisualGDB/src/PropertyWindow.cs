@@ -230,7 +230,7 @@ public class NamedCategoryPageBase : Microsoft.VisualStudio.OLE.Interop.IPropert
 		// return 1 (S_FALSE), meaning not handled.
 		if (((msg.message < WM_KEYFIRST) || (msg.message > WM_KEYLAST)) && ((msg.message < WM_MOUSEFIRST) || (msg.message > WM_MOUSEWHEEL)))
 		{
-			return 1;
+			return VSConstants.S_FALSE;
 		}
 		return IsDialogMessageA(_GridControl.Handle, ref msg) ? VSConstants.S_OK : VSConstants.S_FALSE;
 	}
