@@ -39,12 +39,12 @@ internal class CommandFilter : IOleCommandTarget, IVsTextViewFilter, IDisposable
         {
             switch((VSConstants.VSStd2KCmdID)commandID)
             {
-                case (VSConstants.VSStd2KCmdID)104 :
+                case VSConstants.VSStd2KCmdID.PARAMINFO :
                     d.Trigger.ShowCompletionOrTip ( d, FilterState.Enter );
                     // These commands are handled here and never reach the next target.
                     return VSConstants.S_OK;
-                case (VSConstants.VSStd2KCmdID)107 :
-                case (VSConstants.VSStd2KCmdID)108 :
+                case VSConstants.VSStd2KCmdID.COMPLETEWORD :
+                case VSConstants.VSStd2KCmdID.SHOWMEMBERLIST :
                     d.Trigger.ShowCompletionOrTip ( d, FilterState.ShowSession );
                     return VSConstants.S_OK;
                 default:
@@ -78,7 +78,7 @@ internal class CommandFilter : IOleCommandTarget, IVsTextViewFilter, IDisposable
             {
                 var id = (VSConstants.VSStd2KCmdID)prgCmds[i].cmdID;
         
-                if ( id == (VSConstants.VSStd2KCmdID)104 || id == (VSConstants.VSStd2KCmdID)107 || id == (VSConstants.VSStd2KCmdID)108 )
+                if ( id == VSConstants.VSStd2KCmdID.PARAMINFO || id == VSConstants.VSStd2KCmdID.COMPLETEWORD || id == VSConstants.VSStd2KCmdID.SHOWMEMBERLIST )
                 {
                     prgCmds[i].cmdf = (uint)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED); 
                 }
