@@ -121,8 +121,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		System.Collections.Generic.IEnumerable<string> selected = System.Linq.Enumerable.Select<ConfigProvider.ProjectConfig, string>(allConfigs, selector);
 		// Configurations are name and platform pairs, so names repeat across platforms. Distinct
 		// collapses them; for example Debug|x86 and Debug|x64 give one "Debug".
-		string[] array = System.Linq.Enumerable.ToArray<string>(System.Linq.Enumerable.Distinct<string>(selected));
-		return ConfigProvider.CopyOut<string, string>(array, celt, names, actual);
+		return ConfigProvider.CopyOut<string, string>(System.Linq.Enumerable.ToArray<string>(System.Linq.Enumerable.Distinct<string>(selected)), celt, names, actual);
 	}
 
 	public int GetPlatformNames(uint celt, string[] names, uint[] actual)
@@ -135,8 +134,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 		}
 
 		System.Collections.Generic.IEnumerable<string> selected = System.Linq.Enumerable.Select<ConfigProvider.ProjectConfig, string>(allConfigs, selector);
-		string[] array = System.Linq.Enumerable.ToArray<string>(System.Linq.Enumerable.Distinct<string>(selected));
-		return ConfigProvider.CopyOut<string, string>(array, celt, names, actual);
+		return ConfigProvider.CopyOut<string, string>(System.Linq.Enumerable.ToArray<string>(System.Linq.Enumerable.Distinct<string>(selected)), celt, names, actual);
 	}
 
 	public int GetCfgOfName(string cfgName, string platformName, out Microsoft.VisualStudio.Shell.Interop.IVsCfg cfg)
@@ -201,8 +199,7 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 	{
 		// Property IDs not listed here report false.
 		value = false;
-		int num = propid;
-		switch (num)
+		switch (propid)
 		{
 			case -16002:
 				value = (this.project.ItemInfo.k2_2() is IConfigNameEditor);
@@ -674,16 +671,14 @@ internal partial class ConfigProvider : Microsoft.VisualStudio.Shell.Interop.IVs
 
 		public int get_IsDebugOnly(out int isDebugOnly)
 		{
-			bool? flag = this.Config.IsEnabled;
 			// An unknown value (null) reports as neither debug-only nor release-only.
-			isDebugOnly = ((flag == true) ? 1 : 0);
+			isDebugOnly = ((this.Config.IsEnabled == true) ? 1 : 0);
 			return 0;
 		}
 
 		public int get_IsReleaseOnly(out int isReleaseOnly)
 		{
-			bool? flag = this.Config.IsEnabled;
-			isReleaseOnly = ((flag == false) ? 1 : 0);
+			isReleaseOnly = ((this.Config.IsEnabled == false) ? 1 : 0);
 			return 0;
 		}
 
