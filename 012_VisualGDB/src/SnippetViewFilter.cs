@@ -768,7 +768,7 @@ partial class SnippetViewFilter : Microsoft.VisualStudio.Package.ViewFilter
             return -2147467259;
         }
         DravidorLanguageService languageService = source.LanguageService as DravidorLanguageService;
-        if (languageService != null && languageService.Wrapper.ShouldCancelParse((Dravidor.LanguageServices.Interfaces.ParseReasonWrapper)8))
+        if (languageService != null && languageService.Wrapper.ShouldCancelParse(Dravidor.LanguageServices.Interfaces.ParseReasonWrapper.QuickInfo))
         {
             text = null;
             return -2147467260;
