@@ -43,6 +43,6 @@ class MSBuildSubsystem2 : IRequestHandler, IValueConverter2, IProjectInfoApplier
 
 	public IPathMapper2[] GetSettings(VisualGDBProjectSettings2 attachedProject)
 	{
-		return new IPathMapper2[] { new MsBuildToolchainCheck(), new LinkerScriptCheck(), new Stm8BspCheck() };
+		return new IPathMapper2[] { new MsBuildToolchainCheck(), new LinkerTool(), new Stm8BspCheck() };
 	}
 }

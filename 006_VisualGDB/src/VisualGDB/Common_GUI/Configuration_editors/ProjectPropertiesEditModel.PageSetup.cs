@@ -23,7 +23,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
                 // With no context given, a default one is built from the saved project settings
                 // and the current IDE-level info.
                 context = new ProjectContext3(editContext.projectSettings, currentSettings, CollectIDELevelInfo(), false, null, DeploymentStage.c, debuggerSetup);
-                LinkerScriptCheck.AssignInlineToolchainID(context, ((ProjectInfo2)context).ProjectSettings2.Build as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain);
+                LinkerTool.AssignInlineToolchainID(context, ((ProjectInfo2)context).ProjectSettings2.Build as VisualGDB.Backend.Subsystems.BuildSubsystemSettingsWithToolchain);
             }
 
             currentSettings = context;

@@ -8,7 +8,7 @@ using VisualGDB.Backend.ProjectLoadChecks;
 /// LinkerScript property, else $(DefaultLinkerScript); relative to the output directory) has to
 /// exist, or the build fails at the link step; a missing one is reported when the project loads.
 /// </summary>
-internal class LinkerScriptCheck : IPathMapper2
+internal class LinkerTool : IPathMapper2
 {
 	class MissingLinkerScriptRepair : IRepairable
 	{
