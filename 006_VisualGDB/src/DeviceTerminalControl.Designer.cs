@@ -335,9 +335,9 @@ partial class DeviceTerminalControl
 		//
 		// terminalEmulatorControl1
 		//
-		((TerminalScreen)this.terminalEmulatorControl1).t3 = 0;
+		((ITerminalOptions)this.terminalEmulatorControl1).t3 = 0;
 		this.terminalEmulatorControl1.AutoScroll = true;
-		((TerminalScreen)this.terminalEmulatorControl1).z = true;
+		((ITerminalOptions)this.terminalEmulatorControl1).z = true;
 		this.terminalEmulatorControl1.BackColor = System.Drawing.Color.Black;
 		this.terminalEmulatorControl1.BellMode = TerminalEmulatorControl2.BeepMode.None;
 		this.terminalEmulatorControl1.BellWaveFile = null;

@@ -242,18 +242,18 @@ public partial class DeviceTerminalControl : DpiAwareUserControl
 		// device output keeps its own colour.
 		if (settings.EchoTypedCharacters && type != TerminalEmulatorControl2.DataEventArgs.KeyCode && !DisplayMode)
 		{
-			var oldState = ((TerminalScreen)terminalEmulatorControl1).e1;
+			var oldState = ((ITerminalOptions)terminalEmulatorControl1).e1;
 			var echoState = oldState;
-			echoState.a = new TerminalScreen.InputState.DrawBrushState { a = echoColor };
-			((TerminalScreen)terminalEmulatorControl1).e1 = echoState;
+			echoState.a = new ITerminalOptions.InputState.DrawBrushState { a = echoColor };
+			((ITerminalOptions)terminalEmulatorControl1).e1 = echoState;
 			string str = Encoding.ASCII.GetString(data);
 			// A line ending typed alone moves the caret back to column zero and down one row
 			// instead of printing the characters.
 			if (str == "\r" || str == "\n" || str == "\r\n")
-				terminalEmulatorControl1.MoveCursor(-((TerminalScreen)terminalEmulatorControl1).e4.X, 1, true);
+				terminalEmulatorControl1.MoveCursor(-((ITerminalOptions)terminalEmulatorControl1).e4.X, 1, true);
 			else
 				terminalEmulatorControl1.AddText(str, true);
-			((TerminalScreen)terminalEmulatorControl1).e1 = oldState;
+			((ITerminalOptions)terminalEmulatorControl1).e1 = oldState;
 		}
 	}
 

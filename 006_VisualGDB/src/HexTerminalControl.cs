@@ -218,8 +218,8 @@ public class HexTerminalControl : DpiAwareUserControl {
             if (fromMaster) {
                 // Echo bytes are drawn with DisplayBrush. The finally block restores the plain
                 // state even if a write throws, so later data is not highlighted.
-                termText.DrawState = this.termHex.DrawState = new TerminalScreen.InputState() {
-                    BrushState = new TerminalScreen.InputState.DrawBrushState() { Brush = DisplayBrush }
+                termText.DrawState = this.termHex.DrawState = new ITerminalOptions.InputState() {
+                    BrushState = new ITerminalOptions.InputState.DrawBrushState() { Brush = DisplayBrush }
                 };
             }
 
@@ -258,7 +258,7 @@ public class HexTerminalControl : DpiAwareUserControl {
             termText.Write(rowTxt.ToString(), true);
         }
         finally {
-            termText.DrawState = termHex.DrawState = new TerminalScreen.InputState();
+            termText.DrawState = termHex.DrawState = new ITerminalOptions.InputState();
         }
     }
     #endregion
@@ -360,8 +360,8 @@ public class HexTerminalControl : DpiAwareUserControl {
         this.components = new System.ComponentModel.Container();
         HighlightStyle hexSelectionStyle = new HighlightStyle();
         HighlightStyle textSelectionStyle = new HighlightStyle();
-        this.termHex = new TerminalScreen();
-        this.termText = new TerminalScreen();
+        this.termHex = new ITerminalOptions();
+        this.termText = new ITerminalOptions();
         this.updateTimer = new System.Windows.Forms.Timer(this.components);
         this.SuspendLayout();
         // 
@@ -455,8 +455,8 @@ public class HexTerminalControl : DpiAwareUserControl {
         this.ResumeLayout(false);
 
     }
-    private TerminalScreen termHex;
-    private TerminalScreen termText;
+    private ITerminalOptions termHex;
+    private ITerminalOptions termText;
 
     #region control-behaviour
 

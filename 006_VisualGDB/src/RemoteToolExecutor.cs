@@ -114,7 +114,7 @@ internal class LinuxTargetAccessor : IBuildSettingsAccess, IGuiDispatcher
     {
         set
         {
-            terminal.BeginInvoke(new ThreadStart(delegate { ((TerminalScreen)this.terminal).z = value; }));
+            terminal.BeginInvoke(new ThreadStart(delegate { ((ITerminalOptions)this.terminal).z = value; }));
         }
     }
 
@@ -263,7 +263,7 @@ internal class LinuxTargetAccessor : IBuildSettingsAccess, IGuiDispatcher
                 if (session is ConnectedTarget.CommandPipe && terminalEmulation)
                 {
                     var channel = (session as ConnectedTarget.CommandPipe).Channel as SshCommandChannel;
-                    var size = ((TerminalScreen)this.terminal).ScreenSize;
+                    var size = ((ITerminalOptions)this.terminal).ScreenSize;
                     channel.ResizeWindow(size.Width, size.Height, 0, 0);
                 }
             }

@@ -29,12 +29,12 @@ public partial class SmartTerminal
 		/// A link source for the terminal's lines: names of files whose extension is one of the
 		/// auto-link extensions become links; clicking one puts its full path into the prompt.
 		/// </summary>
-		public TerminalScreen.LinkSource CreateLinkSource() => new OutputLinkSource(Owner);
+		public ITerminalOptions.LinkSource CreateLinkSource() => new OutputLinkSource(Owner);
 
 		public override string ToString() => WorkingDirectory + "$ " + CommandLine;
 	}
 
-	class OutputLinkSource : TerminalScreen.LinkSource
+	class OutputLinkSource : ITerminalOptions.LinkSource
 	{
 		readonly SmartTerminal _Owner;
 
@@ -57,7 +57,7 @@ public partial class SmartTerminal
 
 		static bool IsPathChar(char c) => char.IsLetterOrDigit(c) || c == '/' || c == '.' || c == '_' || c == '-' || c == '~' || c == '+';
 
-		public override TerminalScreen.LinkInfo2[] FindLinks(int line, string text)
+		public override ITerminalOptions.LinkInfo2[] FindLinks(int line, string text)
 		{
 			if (string.IsNullOrEmpty(text))
 				return null;
@@ -65,7 +65,7 @@ public partial class SmartTerminal
 			if (log == null)
 				return null;
 
-			TerminalScreen.LinkInfo2[] links = null;
+			ITerminalOptions.LinkInfo2[] links = null;
 			int i = 0;
 			while (i < text.Length)
 			{
@@ -90,9 +90,9 @@ public partial class SmartTerminal
 					continue;
 
 				string fullPath = ResolvePath(log, word);
-				var link = new TerminalScreen.LinkInfo2 { Target = fullPath, OpenAction = () => _Owner.InsertPathIntoPrompt(fullPath) };
+				var link = new ITerminalOptions.LinkInfo2 { Target = fullPath, OpenAction = () => _Owner.InsertPathIntoPrompt(fullPath) };
 				if (links == null)
-					links = new TerminalScreen.LinkInfo2[text.Length];
+					links = new ITerminalOptions.LinkInfo2[text.Length];
 				for (int j = start; j < end; j++)
 					links[j] = link;
 			}

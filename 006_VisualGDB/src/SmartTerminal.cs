@@ -169,9 +169,9 @@ public partial class SmartTerminal : TerminalEmulatorControl2
         base.OnMouseMove(e);
     }
 
-    TerminalScreen.LinkInfo2 HitTestLink(int visibleLine, Point p)
+    ITerminalOptions.LinkInfo2 HitTestLink(int visibleLine, Point p)
     {
-        TerminalScreen.LinkData? line = Viewport?.Lines?.GetLine(visibleLine);
+        ITerminalOptions.LinkData? line = Viewport?.Lines?.GetLine(visibleLine);
         var rects = line.GetValueOrDefault();
         if (rects.Cells != null)
         {
@@ -821,7 +821,7 @@ public partial class SmartTerminal : TerminalEmulatorControl2
         return true;
     }
 
-    internal override TerminalScreen.LinkSource CreateHighlighter()
+    internal override ITerminalOptions.LinkSource CreateHighlighter()
     {
         // No link source is created when no auto-link extensions are configured.
         if (string.IsNullOrEmpty(this.Settings.AutoLinkExtensions))

@@ -8,7 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
-public partial class TerminalEmulatorControl2 : TerminalScreen {
+public partial class TerminalEmulatorControl2 : ITerminalOptions {
     private KeySequenceTable keyMap;
     public const string TermName = "xterm";
     public VisualTTY.GlobalSettings settings;
@@ -377,20 +377,20 @@ public partial class TerminalEmulatorControl2 : TerminalScreen {
 
             case 'J':
                 if (d != null) {
-                    d.NoteResult($"Erase terminal {(TerminalScreen.EraseMode) result}");
+                    d.NoteResult($"Erase terminal {(ITerminalOptions.EraseMode) result}");
                 }
                 if ((result >= 0) && (result <= 2)) {
-                    this.EraseDisplay((TerminalScreen.EraseMode) result);
+                    this.EraseDisplay((ITerminalOptions.EraseMode) result);
                 }
                 this.RefreshLines();
                 return true;
 
             case 'K':
                 if (d != null) {
-                    d.NoteResult($"Erase line {(TerminalScreen.EraseMode) result}");
+                    d.NoteResult($"Erase line {(ITerminalOptions.EraseMode) result}");
                 }
                 if ((result >= 0) && (result <= 2)) {
-                    this.EraseInLine((TerminalScreen.EraseMode) result);
+                    this.EraseInLine((ITerminalOptions.EraseMode) result);
                 }
                 this.RefreshLines();
                 return true;
@@ -485,7 +485,7 @@ public partial class TerminalEmulatorControl2 : TerminalScreen {
                         continue;
                     }
                     if (num6 == 0) {
-                        base.CurrentAttributes = new TerminalScreen.InputState();
+                        base.CurrentAttributes = new ITerminalOptions.InputState();
                         continue;
                     }
                     if (num6 == 1) {

@@ -107,7 +107,7 @@ namespace VisualTTY.DeviceTerminal
 		public bool HexMode { get => _HexMode; set { _HexMode = value; OnPropertyChanged("HexMode"); OnPropertyChanged("TerminalControl"); } }
 		public bool EchoTypedCharacters { get => _Settings?.EchoTypedCharacters ?? false; set { if (_Settings != null) _Settings.EchoTypedCharacters = value; OnPropertyChanged("EchoTypedCharacters"); } }
 		public bool ShowTimingBar { get => !((TextBrowserControl)_ANSITerminalControl).MarginsHidden; set { ((TextBrowserControl)_ANSITerminalControl).MarginsHidden = !value; OnPropertyChanged("ShowTimingBar"); } }
-		public string TimingLabelFormat { get => ((TerminalScreen)_ANSITerminalControl).TimeLabelFormat; set { ((TerminalScreen)_ANSITerminalControl).TimeLabelFormat = value; OnPropertyChanged("TimingLabelFormat"); } }
+		public string TimingLabelFormat { get => ((ITerminalOptions)_ANSITerminalControl).TimeLabelFormat; set { ((ITerminalOptions)_ANSITerminalControl).TimeLabelFormat = value; OnPropertyChanged("TimingLabelFormat"); } }
 		public bool IsCOMPort => _Settings?.Connection is DeviceTerminalSettings.ConnectionSettings.Serial;
 		public bool IsTCPConnection => _Settings?.Connection is DeviceTerminalSettings.ConnectionSettings.Tcp;
 		public string COMPortName => (_Settings?.Connection as DeviceTerminalSettings.ConnectionSettings.Serial)?.ComPortName;
@@ -451,18 +451,18 @@ namespace VisualTTY.DeviceTerminal
 			if (_Settings.EchoTypedCharacters && type != TerminalEmulatorControl2.DataEventArgs.Paste && !_HexMode)
 			{
 				// Temporarily switch the foreground to the echo color
-				var oldFormat = ((TerminalScreen)_ANSITerminalControl).CurrentAppearance;
+				var oldFormat = ((ITerminalOptions)_ANSITerminalControl).CurrentAppearance;
 				var echoFormat = oldFormat;
-				echoFormat.Colors = new TerminalScreen.InputState.DrawBrushState() { Foreground = _EchoBrush };
-				((TerminalScreen)_ANSITerminalControl).CurrentAppearance = echoFormat;
+				echoFormat.Colors = new ITerminalOptions.InputState.DrawBrushState() { Foreground = _EchoBrush };
+				((ITerminalOptions)_ANSITerminalControl).CurrentAppearance = echoFormat;
 				string text = ASCIIEncoding.ASCII.GetString(input);
 
 				// Special case for CR and LF: move the cursor to the start of the next line
 				if (text == "\r" || text == "\n" || text == "\r\n")
-					_ANSITerminalControl.SendASCIINewline(-((TerminalScreen)_ANSITerminalControl).CursorPosition.X, 1, true);
+					_ANSITerminalControl.SendASCIINewline(-((ITerminalOptions)_ANSITerminalControl).CursorPosition.X, 1, true);
 				else
 					_ANSITerminalControl.AddText(text, true);
-				((TerminalScreen)_ANSITerminalControl).CurrentAppearance = oldFormat;
+				((ITerminalOptions)_ANSITerminalControl).CurrentAppearance = oldFormat;
 			}
 		}
 

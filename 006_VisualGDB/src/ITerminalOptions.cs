@@ -17,7 +17,7 @@ using TextPosition = TextBuffer.TextPosition;
 /// the editor's buffer, so selection, searching and copying work on it as on any text; the
 /// attributes color it, and a margin can show when each line arrived.
 /// </summary>
-public class TerminalScreen : TextEditor
+public class ITerminalOptions : TextEditor
 {
 	#region Nested types
 
@@ -107,10 +107,10 @@ public class TerminalScreen : TextEditor
 	/// </summary>
 	public class TabStopList
 	{
-		readonly TerminalScreen _Owner;
+		readonly ITerminalOptions _Owner;
 		SortedSet<int> _Stops;
 
-		internal TabStopList(TerminalScreen owner)
+		internal TabStopList(ITerminalOptions owner)
 		{
 			_Owner = owner;
 		}
@@ -231,9 +231,9 @@ public class TerminalScreen : TextEditor
 	/// <summary>The lines of the terminal as cells, for hit-testing links.</summary>
 	public class LineAccessor
 	{
-		readonly TerminalScreen _Owner;
+		readonly ITerminalOptions _Owner;
 
-		internal LineAccessor(TerminalScreen owner)
+		internal LineAccessor(ITerminalOptions owner)
 		{
 			_Owner = owner;
 		}
@@ -245,9 +245,9 @@ public class TerminalScreen : TextEditor
 	/// <summary>Where the terminal's screen is in its text, and the text's lines as cells.</summary>
 	public class TerminalViewport
 	{
-		readonly TerminalScreen _Owner;
+		readonly ITerminalOptions _Owner;
 
-		internal TerminalViewport(TerminalScreen owner)
+		internal TerminalViewport(ITerminalOptions owner)
 		{
 			_Owner = owner;
 			Lines = new LineAccessor(owner);
@@ -292,9 +292,9 @@ public class TerminalScreen : TextEditor
 	/// <summary>The margin element that shows when each visible line arrived.</summary>
 	class TimingBar : ICellRenderer
 	{
-		readonly TerminalScreen _Owner;
+		readonly ITerminalOptions _Owner;
 
-		public TimingBar(TerminalScreen owner)
+		public TimingBar(ITerminalOptions owner)
 		{
 			_Owner = owner;
 		}
@@ -377,7 +377,7 @@ public class TerminalScreen : TextEditor
 	/// <summary>How the characters written next look.</summary>
 	public InputState CurrentAttributes;
 
-	public TerminalScreen()
+	public ITerminalOptions()
 	{
 		_TimingBar = new TimingBar(this);
 		TabStops = new TabStopList(this);
