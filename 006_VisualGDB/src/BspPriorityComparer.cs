@@ -728,7 +728,7 @@ internal class BspPriorityComparer : IDisposable
 
 		b.Write("<PropertyGroup>");
 		b.IncreaseIndent();
-		foreach(ISourceMapper bx in HostHelpers.GlobalServices.GetDistributions(true))
+		foreach(ISourceMapper bx in HostHelpers.GlobalServices.i(true))
 			{
 			string ck = bx.WindowsPathToWSL(HostHelpers.TestFrameworksRoot);
 			// No override is written where the call returns null, so TESTFW_BASE keeps the local

@@ -223,7 +223,7 @@ class BuildHelpers
         // WSL paths are reachable directly, so nothing is downloaded or cached.
         if (rhs.Transport == TransportType.LinuxSubsystem)
         {
-            var sh       = HostHelpers.GlobalServices.GetHostSettings(rhs, LinuxSubsystemDistributions.SourceSettings.Default);
+            var sh       = HostHelpers.GlobalServices.GetHostSettings(rhs, HostRoles.SourceSettings.Default);
             return rds.Select(x => sh.GetCachedPath(x)).ToList();
         }
 

@@ -85,7 +85,7 @@ public partial class ConnectionFactory
 
         else if (hostId.Transport == TransportType.LinuxSubsystem)
         {
-            var host = HostHelpers.GlobalServices.GetHostSettings(hostId, LinuxSubsystemDistributions.SourceSettings.Default);
+            var host = HostHelpers.GlobalServices.GetHostSettings(hostId, HostRoles.SourceSettings.Default);
             return new TargetController(new LxssTargetBackend(host), hostId, IsConsoleMode);
         }
         else if (hostId.Transport == TransportType.CustomTarget)

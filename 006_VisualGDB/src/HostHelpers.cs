@@ -875,7 +875,7 @@ public static class HostHelpers
     /// The services of the current host: its settings, projects and connections.
     /// </summary>
     public static IHostServices AppServices => DefaultContext;
-    public static readonly LinuxSubsystemDistributions GlobalServices = new LinuxSubsystemDistributions();
+    public static readonly HostRoles GlobalServices = new HostRoles();
     public static MessageRelay Messages = new MessageRelay();
     private static readonly RegistryStore m_DefaultRemoteDirectories = new RegistryStore("DefaultRemoteDirectories");
 

@@ -71,7 +71,7 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
         // for an empty selection. The handler reads only lvDirectories, so null arguments are
         // enough.
         lvDirectories_ItemSelectionChanged(null, null);
-        ISourceMapper lfs = HostHelpers.GlobalServices.GetHostSettings(m_Hst, LinuxSubsystemDistributions.SourceSettings.Allow);
+        ISourceMapper lfs = HostHelpers.GlobalServices.GetHostSettings(m_Hst, HostRoles.SourceSettings.Allow);
         // Becomes true only when some stored path resolves through the remote cache. It decides
         // whether converting to remote paths is offered.
         bool AnyMapped = false;
@@ -441,7 +441,7 @@ partial class IntelliSenseDirectoriesPage : SettingsPage, IPropertyPage
             // the remote cache is consulted, if one is loaded.
             if (m_Hst != null && m_Hst.Transport == TransportType.LinuxSubsystem)
             {
-                SymlinkTarget = HostHelpers.GlobalServices.GetHostSettings(m_Hst, LinuxSubsystemDistributions.SourceSettings.Block).GetLocalPath(PathToOpen);
+                SymlinkTarget = HostHelpers.GlobalServices.GetHostSettings(m_Hst, HostRoles.SourceSettings.Block).GetLocalPath(PathToOpen);
             } else {
                 if(m_Remote != null)
                    SymlinkTarget = m_Remote.GetLocalDirectory(PathToOpen, false);

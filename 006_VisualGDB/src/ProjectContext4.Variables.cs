@@ -49,7 +49,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 			var rsd = HostShortcuts.ProjectPath;
 			vars.SetVariable("RemoteSourceDir", rsd);
 			vars.SetVariable("SourceDir", rsd);
-			var mapper = HostHelpers.GlobalServices.GetHostSettings(HostShortcuts.HostSettings, LinuxSubsystemDistributions.SourceSettings.DefaultSettings);
+			var mapper = HostHelpers.GlobalServices.GetHostSettings(HostShortcuts.HostSettings, HostRoles.SourceSettings.DefaultSettings);
 			if (mapper != null)
 				vars.SetTransformedVariable("LocalSourceDirLxssStyle", mapper.WindowsPathToWSL, "LocalSourceDir");
 		}

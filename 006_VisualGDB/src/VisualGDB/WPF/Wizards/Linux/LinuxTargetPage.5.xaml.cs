@@ -40,7 +40,7 @@ namespace VisualGDB.WPF.Wizards.Linux
             /// tries again. SelectedWSLDistro becomes the first entry, or null when none were
             /// found.
             /// </summary>
-            public bool UseLXSS { get => _UseLXSS; set { _UseLXSS = value; if (value && WSLDistros == null) { var lib = HostHelpers.GlobalServices; try { WSLDistros = lib.GetDistributions(true); } catch { WSLDistros = null; } if (WSLDistros?.Length == 0) WSLDistros = null; SelectedWSLDistro = WSLDistros?.FirstOrDefault(); } OnPropertyChanged("UseLXSS"); } }
+            public bool UseLXSS { get => _UseLXSS; set { _UseLXSS = value; if (value && WSLDistros == null) { var lib = HostHelpers.GlobalServices; try { WSLDistros = lib.i(true); } catch { WSLDistros = null; } if (WSLDistros?.Length == 0) WSLDistros = null; SelectedWSLDistro = WSLDistros?.FirstOrDefault(); } OnPropertyChanged("UseLXSS"); } }
             /// <summary>
             /// Null rather than empty when no distributions are available, so bindings can test for
             /// null alone.

@@ -56,7 +56,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
           // The status is refreshed once at the end, after all fields agree.
           _SuppressStateVisualization = true;
 
-          var windowsShare = HostHelpers.GlobalServices.GetHostSettings(host, LinuxSubsystemDistributions.SourceSettings.DefaultSettings);
+          var windowsShare = HostHelpers.GlobalServices.GetHostSettings(host, HostRoles.SourceSettings.DefaultSettings);
 
           // File masks from the template win over the caller's masks, which win over the
           // application default. The template list is joined with ';', for example {"*.c","*.h"}

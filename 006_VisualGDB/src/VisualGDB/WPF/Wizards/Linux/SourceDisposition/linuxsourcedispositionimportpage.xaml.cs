@@ -184,7 +184,7 @@ namespace VisualGDB.WPF.Wizards.Linux.SourceDisposition
 			{
 				try
 				{
-					var sfs = HostHelpers.GlobalServices.GetHostSettings(host, LinuxSubsystemDistributions.SourceSettings.DefaultSettings);
+					var sfs = HostHelpers.GlobalServices.GetHostSettings(host, HostRoles.SourceSettings.DefaultSettings);
 					DirectSSHModeSupported = supportsDirectAccess;
 	
 					var userFriendlyName = RemoteHostSettings.GetUserFriendlyComputerName(host) ?? "remote computer";

@@ -7,7 +7,7 @@ using ZalmeZa.Commands;
 /// The Linux subsystem distributions installed for the current user, as Windows registers them
 /// under the Lxss key (one subkey a distribution, with its name and base folder).
 /// </summary>
-public class LinuxSubsystemDistributions
+public class HostRoles
 {
     const string LxssKey = @"Software\Microsoft\Windows\CurrentVersion\Lxss";
     ISourceMapper[] m_Distributions;
@@ -16,7 +16,7 @@ public class LinuxSubsystemDistributions
     /// Returns the installed distributions, read from the registry on the first call or when
     /// reload is set. An empty array means none are installed.
     /// </summary>
-    public ISourceMapper[] GetDistributions(bool reload)
+    public ISourceMapper[] i(bool reload)
     {
         if (m_Distributions != null && !reload)
             return m_Distributions;
@@ -40,7 +40,7 @@ public class LinuxSubsystemDistributions
     /// </summary>
     public ISourceMapper GetDefaultSourceMapper()
     {
-        var all = GetDistributions(false);
+        var all = i(false);
         string defaultName = null;
         using (var key = Registry.CurrentUser.OpenSubKey(LxssKey))
             if (key?.GetValue("DefaultDistribution") is string id)
@@ -81,7 +81,7 @@ public class LinuxSubsystemDistributions
         if (string.IsNullOrEmpty(host.HostName))
             result = GetDefaultSourceMapper();
         else
-            foreach (var d in GetDistributions(false))
+            foreach (var d in i(false))
                 if (StringComparer.InvariantCultureIgnoreCase.Equals(d.Name, host.HostName))
                     result = d;
 
