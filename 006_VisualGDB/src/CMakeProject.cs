@@ -1810,9 +1810,9 @@ internal partial class CMakeProject : ProjectBase, IProjectHost, IAsyncLifecycle
 			return false;
 		}
 
-		public DiscoveredResourceDirectory CreateReference()
+		public FallbackHandler CreateReference()
 		{
-			return new DiscoveredResourceDirectory { Files = Found.ToArray(), Definition = _Directory, Target = _Target };
+			return new FallbackHandler { b = Found.ToArray(), a = _Directory, c = _Target };
 		}
 	}
 

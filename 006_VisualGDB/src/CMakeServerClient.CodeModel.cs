@@ -206,7 +206,7 @@ internal abstract partial class CMakeServerClient
                     /// <summary>The artifact that is the target's own output, when known.</summary>
                     public string MatchingArtifactFullPath;
                     public ChildItemNode[] DiscoveredHeaders;
-                    public DiscoveredResourceDirectory[] ResourceDirectories;
+                    public FallbackHandler[] ResourceDirectories;
                     public SourceFilterItem.VirtualFolderNode ClaimingVirtualFolder;
                     public ReferenceList ParsedReferences;
                     public ArtifactList ExtraOutputs;

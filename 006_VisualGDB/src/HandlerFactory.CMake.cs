@@ -27,7 +27,7 @@ internal partial class HandlerFactory : IProjectBuilder<CMakeProject> {
 			case SourceFilterItem.VirtualFolderNode virtualFolder:									return new SourceFilterItem (project, virtualFolder);
 			case FolderItem.FolderEntry folderEntry:												return new FolderItem (project, folderEntry);
 			case VisualGDB.Backend.AdvancedProjectHelpers.VirtualSourceFolder.BackendObject<CMakeProject, CMakeIcons.ImageIndex, CMakeServerClient.Message.Reply.CodeModel.Target> sourceFolder:	return new TargetFolderNode (project, sourceFolder, this);
-			case DiscoveredResourceDirectory fallback:															return new ResourceDirectoryItem (project, fallback);
+			case FallbackHandler fallback:															return new ResourceDirectoryItem (project, fallback);
 			// Type patterns never match null, so a null target always lands here.
 			default:																				return null;
 		}

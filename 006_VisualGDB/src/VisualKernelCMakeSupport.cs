@@ -389,35 +389,35 @@ internal class CMakeFilesGroup : CodeModelGroup<Message.Reply.BuildFiles>
     public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetBuildFileItems() => CreateItems(Underlying);
 }
 
-internal class ResourceDirectoryItem : CodeModelGroup<DiscoveredResourceDirectory>, IFolderActions
+internal class ResourceDirectoryItem : CodeModelGroup<FallbackHandler>, IFolderActions
 {
-    public ResourceDirectoryItem(CMakeProject support, DiscoveredResourceDirectory parent) : base(support, parent.Definition?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
+    public ResourceDirectoryItem(CMakeProject support, FallbackHandler parent) : base(support, parent.a?.Name, CMakeIcons.ImageIndex.Folder_Resource_Closed, CMakeIcons.ImageIndex.Folder_Resource_Open, parent)
     {
         ItemPath = new FilePath(parent.UniqueID);
     }
 
     public override bool MatchesSource(object a)
     {
-        if (!(a is DiscoveredResourceDirectory ci))
+        if (!(a is FallbackHandler ci))
             return false;
 
         // Groups are told apart by name first, so renaming a directory makes the old node stop
         // matching.
-        if (ShortName != ci.Definition.Name)
+        if (ShortName != ci.a.Name)
             return false;
         return base.MatchesSource(a);
     }
 
-    public VisualGDB.Core.CMakeClient.ResourceDirectoryReference ResourceDirectory => Underlying.Definition;
+    public VisualGDB.Core.CMakeClient.ResourceDirectoryReference ResourceDirectory => Underlying.a;
     public ItemStyle Category => ItemStyle.c;
     public string Tooltip => null;
     public bool IsReadOnly => false;
 
-    protected override string GetName(DiscoveredResourceDirectory a) => a.Definition.Name;
+    protected override string GetName(FallbackHandler a) => a.a.Name;
 
-    protected override GroupNodeBase<DiscoveredResourceDirectory, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
+    protected override GroupNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject CreateBrowseObject() => new BrowseObject(this);
 
-    public class BrowseObject : GroupNodeBase<DiscoveredResourceDirectory, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
+    public class BrowseObject : GroupNodeBase<FallbackHandler, CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.BrowseObject
     {
         public readonly ResourceDirectoryItem _Item;
 
@@ -472,12 +472,12 @@ internal class ResourceDirectoryItem : CodeModelGroup<DiscoveredResourceDirector
 
     public void RemoveFromTarget(bool a)
     {
-        var settings = Project.TargetSettings.GetOrDefault(PipelineTargetItem.GetTargetName(Underlying.Target));
+        var settings = Project.TargetSettings.GetOrDefault(PipelineTargetItem.GetTargetName(Underlying.c));
         // GetOrDefault may return settings without a directory list; in that case nothing is
         // removed and no reload happens.
         if (settings.ResourceDirectories != null)
         {
-            settings.ResourceDirectories.Remove(Underlying.Definition);
+            settings.ResourceDirectories.Remove(Underlying.a);
             ApplyChanges();
         }
     }
@@ -496,7 +496,7 @@ internal class ResourceDirectoryItem : CodeModelGroup<DiscoveredResourceDirector
     public void Rename(string a) => throw new NotSupportedException();
     public void SetLabel(string a) { }
 
-    protected override IEnumerable<BuildTarget> LoadChildren(DiscoveredResourceDirectory item)
+    protected override IEnumerable<BuildTarget> LoadChildren(FallbackHandler item)
     {
         var children = GetItems();
         if (children == null)
@@ -506,8 +506,8 @@ internal class ResourceDirectoryItem : CodeModelGroup<DiscoveredResourceDirector
     }
 
     public SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] GetItems() => CreateItems(Underlying);
-    SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(DiscoveredResourceDirectory item)
+    SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode[] CreateItems(FallbackHandler item)
     {
-        return item.Files.Select(e => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(e, this) {Order = (int)CMakeIcons.ImageIndex.File_Generic}).ToArray();
+        return item.b.Select(e => new SourceNodeBase<CMakeProject, CMakeIcons.ImageIndex, Message.Reply.CodeModel.Target>.FileNode(e, this) {Order = (int)CMakeIcons.ImageIndex.File_Generic}).ToArray();
     }
 }
