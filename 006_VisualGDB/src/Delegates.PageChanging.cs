@@ -1,1 +1,1 @@
-public delegate void PageChangingEventHandler(object sender, PageChangingEventArgs e);
+public delegate void EventCallback2(object sender, PageChangingEventArgs e);

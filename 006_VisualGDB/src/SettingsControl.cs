@@ -133,7 +133,7 @@ public class SettingsControl : DpiAwareUserControl
     /// Fires when a settings page is about to change.
     /// </summary>
     [Category("Behavior"), Description("Occurs before a page is deselected, enabling a handler to cancel the page change.")]
-    public event PageChangingEventHandler PageDeselecting;
+    public event EventCallback2 PageDeselecting;
 
     /// <summary>
     /// Fires the PageDeselecting event handler.
