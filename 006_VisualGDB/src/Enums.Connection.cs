@@ -12,7 +12,7 @@ internal enum LoadMode
 /// access kind is set.
 /// </summary>
 [Flags]
-public enum KernelPackageFlags
+public enum TraceFlags2
 {
     None = 0,
     Read = 1,

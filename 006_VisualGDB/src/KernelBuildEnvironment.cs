@@ -682,7 +682,7 @@ internal abstract class KernelBuildEnvironment
             string variant;
             // A package matches when this version starts with the package version followed by a
             // dot, and both agree on whether it is a debug kernel.
-            return this.value.ToString().StartsWith(pkg.PackageVersion.ToString() + ".") && IsDebugKernelName(this.value.Suffix, out variant) == pkg.HasFlags(KernelPackageFlags.Execute);
+            return this.value.ToString().StartsWith(pkg.PackageVersion.ToString() + ".") && IsDebugKernelName(this.value.Suffix, out variant) == pkg.HasFlags(TraceFlags2.Execute);
         }
 
         public override string ToString()
@@ -719,15 +719,15 @@ internal abstract class KernelBuildEnvironment
 
                 var v = global::StructuredVersion.Parse(this.MainPackage.Version);
 
-                var options = KernelPackageFlags.None;
+                var options = TraceFlags2.None;
 
                 if (this.MainPackage.State != LinuxPackageInfo.PackageState.Available)
-                    options |= KernelPackageFlags.Read;
+                    options |= TraceFlags2.Read;
 
                 if (this.MainPackage.Name.Contains(@"kernel-debug."))
-                    options |= KernelPackageFlags.Execute;
+                    options |= TraceFlags2.Execute;
                 else
-                    options |= KernelPackageFlags.Trace;
+                    options |= TraceFlags2.Trace;
 
                 return new KernelPackage(v,
                     TrimID(MainPackage.ID),

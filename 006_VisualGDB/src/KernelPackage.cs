@@ -12,9 +12,9 @@ public struct KernelPackage
 	public readonly string Version;
 	public readonly string DebugPackageID;
 	public readonly SymbolPackageMatch SymbolPackage;
-	public readonly KernelPackageFlags Flags;
+	public readonly TraceFlags2 Flags;
 
-	public KernelPackage(StructuredVersion packageVersion, string packageID, string version, string debugPackageID, SymbolPackageMatch symbolPackage, KernelPackageFlags flags)
+	public KernelPackage(StructuredVersion packageVersion, string packageID, string version, string debugPackageID, SymbolPackageMatch symbolPackage, TraceFlags2 flags)
 	{
 		PackageVersion = packageVersion;
 		PackageID = packageID;
@@ -30,5 +30,5 @@ public struct KernelPackage
 	/// </summary>
 	public string Flavor => PackageVersion.Suffix == null ? null : PackageVersion.ReleaseTag;
 
-	public bool HasFlags(KernelPackageFlags flags) => (Flags & flags) == flags;
+	public bool HasFlags(TraceFlags2 flags) => (Flags & flags) == flags;
 }

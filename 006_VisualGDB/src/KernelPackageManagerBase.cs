@@ -17,7 +17,7 @@ internal abstract class KernelPackageManagerBase
 	protected abstract void PrepareEnvironment(IBuildSettingsAccess host, bool launchAsync = true);
 
 	protected abstract string GetSourcePackageName(string section);
-	protected abstract void ApplyPackageFlags(string name, ref KernelPackageFlags flags);
+	protected abstract void ApplyPackageFlags(string name, ref TraceFlags2 flags);
 
 	protected void EnsureAptUpdated(IBuildSettingsAccess host)
 	{
@@ -110,13 +110,13 @@ internal abstract class KernelPackageManagerBase
                 else
                     source = null;
 
-                var flags = KernelPackageFlags.None;
+                var flags = TraceFlags2.None;
                 // Read marks an image that is installed or otherwise not merely available; Write
                 // marks the unsigned variant.
                 if (pi.State != LinuxPackageInfo.PackageState.Available)
-                    flags |= KernelPackageFlags.Read;
+                    flags |= TraceFlags2.Read;
                 if (m.Groups[1].Length > 0)
-                    flags |= KernelPackageFlags.Write;
+                    flags |= TraceFlags2.Write;
                 ApplyPackageFlags(pi.Name, ref flags);
 
                 var result = new KernelPackage(info, pi.ID, pi.Version,
@@ -187,7 +187,7 @@ internal abstract class KernelPackageManagerBase
             foreach (var kernel in installedKernels)
             {
                 // Only installed kernels other than the one matching SourceKey are removed.
-                if (!kernel.HasFlags(KernelPackageFlags.Read) || SourceKey.Matches(kernel))
+                if (!kernel.HasFlags(TraceFlags2.Read) || SourceKey.Matches(kernel))
                     continue;
 				var image = kernelPackages.FirstOrDefault(p => p.Name == kernel.PackageID);
                 // Images apt marked "automatic" are kept; only explicitly installed ones and their

@@ -142,7 +142,7 @@ class LinuxKernelManager : IDisposable
 
         // Only packages with the Trace flag and an associated symbol package count. Without at
         // least one of them, kernel debugging on the VM is impossible, so preparation stops here.
-        var at = preparer.ListKernelPackages(session, false).Where(x => x.HasFlags(KernelPackageFlags.Trace) && x.SymbolPackage != null).ToArray();
+        var at = preparer.ListKernelPackages(session, false).Where(x => x.HasFlags(TraceFlags2.Trace) && x.SymbolPackage != null).ToArray();
         if (at.Length < 1)
             throw new Exception("Could not find any kernel packages with symbols");
 
@@ -152,7 +152,7 @@ class LinuxKernelManager : IDisposable
             // flag, it goes through InstallOrRemovePackage, and the caller is told the kernel was
             // replaced.
             var best = at.OrderByDescending(x => x.Version, new VersionComparer(false)).First();
-            if (!best.HasFlags(KernelPackageFlags.Read))
+            if (!best.HasFlags(TraceFlags2.Read))
             {
                 preparer.InstallOrRemovePackage(session, best, Mode2.Off);
                 result.KernelReplaced = true;
