@@ -128,7 +128,7 @@ public enum ExportFlags
 }
 
 [Flags]
-public enum ListDirectoryFlags
+public enum AccessFlags6
 {
 	None = 0,
 	Recursive = 1,

@@ -17,5 +17,5 @@ public interface IRemoteFileOps
 	IAsyncOperation2<Unit> DeleteFile(string filename);
 	IAsyncOperation2<bool> CheckFileExists(string filename);
 	IAsyncOperation2<bool> CheckDirectoryExists(string name);
-	IAsyncOperation2<RemoteDirectoryReader.StatEntry[]> ListDirectory(string path, ListDirectoryFlags flags);
+	IAsyncOperation2<RemoteDirectoryReader.StatEntry[]> ListDirectory(string path, AccessFlags6 flags);
 }

@@ -202,7 +202,7 @@ class LocalFileSystem : IRemoteFileOps
 		return Wrap(() => Directory.Exists(name));
 	}
 
-	public IAsyncOperation2<RemoteDirectoryReader.StatEntry[]> ListDirectory(string path, ListDirectoryFlags flags)
+	public IAsyncOperation2<RemoteDirectoryReader.StatEntry[]> ListDirectory(string path, AccessFlags6 flags)
 	{
 		return Wrap(() =>
 		{

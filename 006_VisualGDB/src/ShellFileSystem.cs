@@ -112,9 +112,9 @@ class ShellFileSystem : IRemoteFileOps
 		return CreateTestCommand("test", "-d " + Quote(name));
 	}
 
-	public IAsyncOperation2<RemoteDirectoryReader.StatEntry[]> ListDirectory(string path, ListDirectoryFlags flags)
+	public IAsyncOperation2<RemoteDirectoryReader.StatEntry[]> ListDirectory(string path, AccessFlags6 flags)
 	{
-		return new ListFilesCommand(this, path, (flags & ListDirectoryFlags.Recursive) != 0);
+		return new ListFilesCommand(this, path, (flags & AccessFlags6.Recursive) != 0);
 	}
 
 	private static Unit RunVoid(IShellCommandContext context, List<string> lines)

@@ -32,11 +32,11 @@ namespace Core.Tests.FilesAndLists
             FileSnapshot info = fs.GetFileInfo(file);
             Assert.Equal(5, info.Size);
             Assert.Equal(stamp, info.ModifiedTime);
-            var entry = fs.ListDirectory(sub, ListDirectoryFlags.None).RunOrDefault().Single();
+            var entry = fs.ListDirectory(sub, AccessFlags6.None).RunOrDefault().Single();
             Assert.Equal("a.txt", entry.Name);
             Assert.Equal(5, entry.Size);
             Assert.Equal((long)(stamp - FileSnapshot.UnixEpoch).TotalSeconds, entry.ModifiedTime);
-            Assert.Equal(RemoteDirectoryReader.EntryKind.Directory, fs.ListDirectory(m_Dir, ListDirectoryFlags.None).RunOrDefault().Single().Kind);
+            Assert.Equal(RemoteDirectoryReader.EntryKind.Directory, fs.ListDirectory(m_Dir, AccessFlags6.None).RunOrDefault().Single().Kind);
 
             Assert.True(fs.DeleteFile(file).TryRun());
             Assert.False(fs.FileExists(file));
