@@ -104,7 +104,7 @@ public enum AccessMask : uint
 /// Numeric order does not rise with severity, so compare levels by name rather than with &lt; or
 /// &gt;.
 /// </summary>
-public enum EventSelectionReason : int
+public enum LogLevel3 : int
 {
 	None = 0,
 	Info = 1,

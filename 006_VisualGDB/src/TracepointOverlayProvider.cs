@@ -165,7 +165,7 @@ public class TracepointOverlayProvider : AdornmentProviderBase
 				owner.m_EditorContext.Viewer.Navigator.SelectedEventsChanged += Navigator_SelectedEventsChanged;
 				// Sets the initial selection state at once instead of waiting for the next
 				// selection change.
-				Navigator_SelectedEventsChanged(null, new EventSelectionEventArgs(owner.m_EditorContext.Viewer.Navigator.SelectedEvents, EventSelectionReason.None));
+				Navigator_SelectedEventsChanged(null, new EventSelectionEventArgs(owner.m_EditorContext.Viewer.Navigator.SelectedEvents, LogLevel3.None));
 			}
 		}
 

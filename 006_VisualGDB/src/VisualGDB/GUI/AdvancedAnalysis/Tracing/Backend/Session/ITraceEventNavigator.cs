@@ -19,7 +19,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.Session
 		ITraceEvent[] SelectedEvents { get; }
 		bool SelectedTracepointsHaveNoEvents { get; }
 		void SetSelectedTracepoints(ConsoleColorMode reason, params ITracepointInfo2[] tracepoints);
-		void SetSelectedEvents(EventSelectionReason reason, bool selectedTracepointsHaveNoEvents, params ITraceEvent[] events);
+		void SetSelectedEvents(LogLevel3 reason, bool selectedTracepointsHaveNoEvents, params ITraceEvent[] events);
 		event EventHandler<TracepointSelectionEventArgs> SelectedTracepointsChanged;
 		event EventHandler<EventSelectionEventArgs> SelectedEventsChanged;
 

@@ -10,9 +10,9 @@ namespace VisualGDB.GUI.AdvancedAnalysis.Tracing.Backend.TraceFiles
 	public class EventSelectionEventArgs : EventArgs
 	{
 		public readonly ITraceEvent[] SelectedEvents;
-		public readonly EventSelectionReason Reason;
+		public readonly LogLevel3 Reason;
 
-		public EventSelectionEventArgs(ITraceEvent[] selectedEvents, EventSelectionReason reason)
+		public EventSelectionEventArgs(ITraceEvent[] selectedEvents, LogLevel3 reason)
 		{
 			SelectedEvents = selectedEvents;
 			Reason = reason;

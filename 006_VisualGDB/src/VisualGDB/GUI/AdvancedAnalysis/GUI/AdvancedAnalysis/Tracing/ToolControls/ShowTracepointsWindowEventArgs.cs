@@ -10,9 +10,9 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 	{
 		public readonly TracepointListView View;
 		public readonly RequestedEventIndex RequestedEvent;
-		public readonly EventSelectionReason EventSelectionReason;
+		public readonly LogLevel3 EventSelectionReason;
 
-		public ShowTracepointsWindowEventArgs(TracepointListView view, RequestedEventIndex requestedEvent = RequestedEventIndex.None, EventSelectionReason eventSelectionReason = EventSelectionReason.None)
+		public ShowTracepointsWindowEventArgs(TracepointListView view, RequestedEventIndex requestedEvent = RequestedEventIndex.None, LogLevel3 eventSelectionReason = LogLevel3.None)
 			: base(global::Mode.Tracepoints, ToolWindowActivationMode.Explicit)
 		{
 			View = view;

@@ -772,7 +772,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.GUI.AdvancedAnalysis.Tracing.ToolContro
 				if (evt == null)
 					return;
 				// Selecting the event in the session navigator is what moves the user to it.
-				Manager?.Session?.Navigator?.SetSelectedEvents(EventSelectionReason.Silent, false, new[] { evt });
+				Manager?.Session?.Navigator?.SetSelectedEvents(LogLevel3.Silent, false, new[] { evt });
 			}
 
 			void GraphView_MouseDoubleClick(ChartSource sender, ChartMouseEventArgs e)

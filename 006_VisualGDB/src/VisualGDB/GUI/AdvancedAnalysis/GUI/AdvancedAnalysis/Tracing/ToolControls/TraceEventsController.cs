@@ -58,11 +58,11 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 		}
 		set
 		{
-			SetSelectedEvent(value, EventSelectionReason.Info);
+			SetSelectedEvent(value, LogLevel3.Info);
 		}
 	}
 
-	internal void SetSelectedEvent(ITraceEvent evt, EventSelectionReason reason, bool pulseNull = false)
+	internal void SetSelectedEvent(ITraceEvent evt, LogLevel3 reason, bool pulseNull = false)
 	{
 		// Passing null first forces bindings to see a change even when the same event is selected
 		// again.
@@ -75,7 +75,7 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 		_Session?.Navigator?.SetSelectedEvents(reason, TraceEvents?.IsEmpty ?? false, evt);
 		OnPropertyChanged("SelectedEvent");
 		// Notice-level selections, and clearing the selection, never bring up the event data view.
-		if (reason != EventSelectionReason.Notice && evt != null)
+		if (reason != LogLevel3.Notice && evt != null)
 		{
 			_Session?.Host?.DisplayView(new ShowTraceDataWindowEventArgs(TracepointDataView.EventData));
 		}
@@ -85,7 +85,7 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 	{
 		// Info-level selections come from this controller itself, so they are ignored here to
 		// avoid echoing them back.
-		if (e.Reason != EventSelectionReason.Info)
+		if (e.Reason != LogLevel3.Info)
 		{
 			_SelectedEvent = e.SelectedEvent;
 			OnPropertyChanged("SelectedEvent");
@@ -155,7 +155,7 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 				ITraceEvent iTraceEvent = TraceEvents?.Events?.LastOrDefault();
 				if (iTraceEvent != null)
 				{
-					SetSelectedEvent(iTraceEvent, EventSelectionReason.Verbose);
+					SetSelectedEvent(iTraceEvent, LogLevel3.Verbose);
 				}
 			}
 		}
@@ -163,7 +163,7 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 
 	internal void EventsSelected(ITraceEvent[] events)
 	{
-		_Session?.Navigator?.SetSelectedEvents(EventSelectionReason.Info, TraceEvents?.IsEmpty ?? false, events);
+		_Session?.Navigator?.SetSelectedEvents(LogLevel3.Info, TraceEvents?.IsEmpty ?? false, events);
 	}
 
 	internal void EventsDoubleClicked(ITraceEvent[] events)
@@ -225,7 +225,7 @@ public class TraceEventsController : NotifyPropertyChangedImpl, IDisposableFacto
 			ITraceEvent iTraceEvent = TraceEvents?.Events?.FirstOrDefault((ITraceEvent e) => e.SerialNumber == serialNumber);
 			if (iTraceEvent != null)
 			{
-				SetSelectedEvent(iTraceEvent, EventSelectionReason.Detail);
+				SetSelectedEvent(iTraceEvent, LogLevel3.Detail);
 			}
 		});
 	}
