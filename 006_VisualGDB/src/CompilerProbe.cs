@@ -258,7 +258,7 @@ class CompilerProbe : ProbeBase
                 // Early returns here and at 237 and 272 leave the remaining steps unreported.
                 return res;
             }
-            if (!RemoteHost.Succeeds("chmod", "a+wx '" + toolPath + "'", null, null, null, -1, VisualGDBExtensibility.CommandFlags.None))
+            if (!RemoteHost.Succeeds("chmod", "a+x '" + toolPath + "'", null, null, null, -1, VisualGDBExtensibility.CommandFlags.None))
             {
                 res.Exception = new Exception("Cannot flag " + toolPath + " as executable. Please check your access rights.");
                 return res;
