@@ -457,7 +457,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
 
             cmdSign.Command = jarSigner;
             cmdSign.WorkingDirectory = Path.Combine(fileSystemProjectDirectory, "bin");
-            cmdSign.Arguments = string.Format("-sigalg {5} -digestalg SHA1 -keystore \"{0}\" {1} {2} -storepass {3} -keypass {4}", fullKeystorePath, GetApkName(ApkKind.ReleaseUnsigned), QuoteArgument(form.KeyAlias), QuoteArgument(form.KeystorePassword), QuoteArgument(form.KeyPassword), signatureAlgorithm);
+            cmdSign.Arguments = string.Format("-sigalg {5} -digestalg SHA1 -keystore \"{0}\" {1} {2} -storepass {3} -keypass {4}", fullKeystorePath, QuoteArgument(GetApkName(ApkKind.ReleaseUnsigned)), QuoteArgument(form.KeyAlias), QuoteArgument(form.KeystorePassword), QuoteArgument(form.KeyPassword), signatureAlgorithm);
 
             if (DebugOutputFlags.IsVerbose)
                 cmdSign.AppendArguments("-verbose");
@@ -491,7 +491,7 @@ class AndroidBuildSubsystem : NdkBuildRunner, BuildRunner, IDisposable
         ca.WorkingDirectory = Path.Combine(fileSystemProjectDirectory, "bin");
         // -f overwrites an existing release APK, 4 is the alignment in bytes, and the verbose flag
         // is empty unless verbose output is on.
-        ca.Arguments = string.Format("-f {2} 4 {0} {1}", GetApkName(ApkKind.ReleaseUnsigned), GetApkName(ApkKind.Release), DebugOutputFlags.IsVerbose ? "-v" : "");
+        ca.Arguments = string.Format("-f {2} 4 {0} {1}", QuoteArgument(GetApkName(ApkKind.ReleaseUnsigned)), QuoteArgument(GetApkName(ApkKind.Release)), DebugOutputFlags.IsVerbose ? "-v" : "");
         return Services.ExecuteCommand(ca, BuildCommandKind.AfterMake, VisualGDBExtensibility.CommandFlags.None, true);
     }
 
