@@ -457,7 +457,8 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         }
         else
         {
-            Services.DefaultHostContext.IsFile(binaryDir);
+            if (!Services.DefaultHostContext.Succeeds("rm", "-rf '" + binaryDir.Replace("'", "'\\''") + "'", null, null, null, -1, CommandFlags.None))
+                Services.WriteLine("Failed to delete the build directory: " + binaryDir, OutputLineType.Warning);
             try
             {
                 string db = _engine.GetCompileCommandsPath(Services);
