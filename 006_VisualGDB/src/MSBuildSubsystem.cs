@@ -71,7 +71,7 @@ class MSBuildSubsystem : BuildInstanceBase, BuildRunner, IDisposable
 		if (remoteMakeFile == null)
 			throw new Exception("No remote path corresponds to " + makefile + ". Please check your source file transfer settings and path mapping settings.");
 
-		Services.DefaultHostContext.ExecuteCommand("mkdir", "-p \"" + PathHelper.ToOctalEscapedString(remoteMakeFile) + "\"", null, null, null, -1, CommandFlags.None);		//Ensure that the uploaded directory exists
+		Services.DefaultHostContext.ExecuteCommand("mkdir", "-p \"" + PathHelper.ToOctalEscapedString(PathHelper.GetUnixDirectoryName(remoteMakeFile)) + "\"", null, null, null, -1, CommandFlags.None);		//Ensure that the uploaded directory exists
 		List<string> md5sum = Services.DefaultHostContext.ExecuteLines("md5sum", "\"" + remoteMakeFile + "\"", null, null, -1, true);
 		bool uploaded = false;
 
@@ -93,7 +93,7 @@ class MSBuildSubsystem : BuildInstanceBase, BuildRunner, IDisposable
 
 		if (!uploaded)
 		{
-			Services.DefaultHostContext.ExecuteCommand("mkdir", "-p \"" + PathHelper.ToOctalEscapedString(remoteMakeFile) + "\"", null, null, null, -1, CommandFlags.None);		//Ensure that the uploaded directory exists
+			Services.DefaultHostContext.ExecuteCommand("mkdir", "-p \"" + PathHelper.ToOctalEscapedString(PathHelper.GetUnixDirectoryName(remoteMakeFile)) + "\"", null, null, null, -1, CommandFlags.None);		//Ensure that the uploaded directory exists
 			Logger.Instance.LogMessage("Uploading generated " + makefile + " to " + remoteMakeFile + "...");
 			if (!Services.DefaultHostContext.UploadPair(remoteMakeFile, makefile, new OutputLineHandler2(Services.WriteLine)))
 				throw new Exception("Failed to upload " + makefile + " to " + remoteMakeFile);
