@@ -514,7 +514,7 @@ internal class CMakeBuildSubsystem2 : IDebugStateReader, IToolchainConfigurator,
         // Targets without link information produce an empty default value rather than an
         // exception.
         if (target?.Target2?.Info == null)
-            return default(LinkerInputs);
+            return new LinkerInputs();
 
         var libraries = new List<string>();
         var libraryDirectories = new List<string>();

@@ -35,6 +35,19 @@ namespace Core.Tests.Projects
             Assert.False(saved.ProjectModeSettings.ProjectItemSettings.SortTargetsByName);
         }
 
+        // The linker inputs read for a name that no target of the project has are empty, not null,
+        // so a missing-symbol check on them does not throw.
+        [Fact]
+        public void LinkerInputsForAnUnknownTargetAreEmptyNotNull()
+        {
+            string path = Path.Combine(dir, "demo-Debug.vgdbsettings");
+            File.WriteAllText(path, Settings);
+            var project = CMakeProject.CreateProject(new ProjectHost(new ProjectHost.ImageTypeSet()), SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(path)));
+            var configuration = FakeObject<IProjectConfiguration>.Create((name, args) => name == "GetReport" ? project : null);
+
+            Assert.NotNull(new CMakeBuildSubsystem2(null, null, null, null, null).ReadValue(configuration, "app"));
+        }
+
         public class AcronymSettings
         {
             public int MaxCPUCount { get; set; }
