@@ -490,11 +490,11 @@ namespace SmarTTY.GUI.Backend
 			}
 			if (Settings.InterceptCtrlClipboardShortcuts)
 			{
-				// The clipboard keys are handled here only when the editor has no selection. With
-				// a selection, Ctrl+C/X/V reach the control's own handling. The cast would throw
-				// if the sender were not an EditorControl, but the null-conditional test already
-				// yields false for that case.
-				if((sender as TextEditor)?.HasSelectedText() != true && e.Control && !e.Alt && !e.Shift)
+				// The clipboard keys are handled here only when the editor has a selection.
+				// Without one, Ctrl+C/X/V reach the control's own handling (Ctrl+C interrupts the
+				// shell). The cast would throw if the sender were not an EditorControl, but the
+				// null-conditional test already yields false for that case.
+				if((sender as TextEditor)?.HasSelectedText() == true && e.Control && !e.Alt && !e.Shift)
 				{
 					switch (e.KeyCode)
 					{ 

@@ -88,7 +88,7 @@ namespace VisualTTY
 		public bool AutoCloseTabs = true;
 		public bool CopyOnSelection = true;
 		public bool UseCtrlShortcuts = true;
-		/// <summary>Ctrl+C, Ctrl+X and Ctrl+V work on the clipboard instead of reaching the session.</summary>
+		/// <summary>With text selected, Ctrl+C, Ctrl+X and Ctrl+V work on the clipboard instead of reaching the session.</summary>
 		public bool InterceptCtrlClipboardShortcuts;
 		public bool ShowUnrecognizedCharactersAsHex;
 		/// <summary>Output blocks longer than this many bytes are cut short; 0 shows them whole.</summary>
