@@ -145,11 +145,11 @@ internal class CMakeSourceFileItem : SourceFileItemBase<ProjectBase, ProjectHost
 					case CommandId.IncludeInBuild:
 						return IsBuildable && _Item.Item?.HasFlag(AccessFlags4.Read) == true;
 					case CommandId.RemoveOverride:
-						// The Write flag marks an existing override. Both branches check the
-						// override change with false.
+						// The Write flag marks an existing override. Each branch checks the
+						// override change with the same flag its command passes.
 						return IsBuildable && (_Item.Item?.HasFlag(AccessFlags4.Write) ?? false) && _Item.Project.EditManager.IsFileIgnored(_Item.Item.Category, false, _Item.Item.FullPath);
 					case CommandId.AddOverride:
-						return IsBuildable && _Item.Item?.HasFlag(AccessFlags4.Write) == false && _Item.Project.EditManager.IsFileIgnored(_Item.Item.Category, false, _Item.Item.FullPath);
+						return IsBuildable && _Item.Item?.HasFlag(AccessFlags4.Write) == false && _Item.Project.EditManager.IsFileIgnored(_Item.Item.Category, true, _Item.Item.FullPath);
 					default:
 						return null;
 				}

@@ -1,3 +1,7 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
 using Xunit;
 
 namespace Core.Tests.CMake
@@ -15,6 +19,29 @@ namespace Core.Tests.CMake
             root.ApplyChangesRecursive(changes);
 
             Assert.Equal(new[] { "usb.c" }, usb.Files);
+        }
+
+        // Answers the override query only when asked about adding the override.
+        class AddingOverrideManager : CMakeEditManager
+        {
+            AddingOverrideManager(ProjectBase project) : base(project) { }
+            public override bool IsFileIgnored(IItemExpandable target, bool isEnabled, string sourceFileName) => isEnabled;
+        }
+
+        [Fact]
+        public void AddOverrideIsOfferedByTheQueryForAddingIt()
+        {
+            // The file node of a CMake project, with the fields its constructor would set.
+            var project = (CMakeProject)FormatterServices.GetUninitializedObject(typeof(CMakeProject));
+            typeof(ProjectBase).GetField("_EditManager", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(project, FormatterServices.GetUninitializedObject(typeof(AddingOverrideManager)));
+            var target = (ProjectModel.BuildTarget)FormatterServices.GetUninitializedObject(typeof(ProjectModel.BuildTarget));
+            var item = (CMakeSourceFileItem)FormatterServices.GetUninitializedObject(typeof(CMakeSourceFileItem));
+            typeof(SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>).GetField("Project", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(item, project);
+            typeof(SourceFileItemBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>).GetField("projectItem", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(item,
+                new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.FileNode(new DebugContext(Path.GetTempPath(), ItemSortOrder.NewFile).CreateItem("main.c"), target));
+
+            var commands = (CommandHandlerBase)Activator.CreateInstance(typeof(CMakeSourceFileItem).GetNestedType("CMakeSourceFileCommands", BindingFlags.NonPublic), item);
+            Assert.True(commands.QueryCommandState(CommandId.AddOverride));
         }
     }
 }
