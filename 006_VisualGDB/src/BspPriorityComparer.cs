@@ -666,7 +666,7 @@ internal class BspPriorityComparer : IDisposable
 			foreach(var a in frameworkPackages)
 				{
 				string list = string.Join(" OR ", a.Package.Frameworks.EnsureNotNull().Select(c => c.ID).WhereNotNull().Select(c => "(" + ConditionTranslator.ToDefinedTest(c) + ")").ToArray());
-				foreach(var efp in a.Package.Frameworks.EnsureNotNull())
+				if(a.Package.Frameworks.EnsureNotNull().Any())
 					{
 					b.Write("if(" + list + ")");
 					b.IncreaseIndent();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BSPEngine;
 using Xunit;
 
@@ -92,6 +93,34 @@ namespace Core.Tests.BSPEngine
                 new Dictionary<string, string> { ["com.example.size"] = "64", ["com.example.debug"] = "1" });
 
             Assert.Equal(new[] { "#define SIZE 64", "#define DEBUG 1" }, File.ReadAllLines(Path.Combine(_Dir, "config.h")));
+        }
+
+        [Fact]
+        public void APackageOfTwoFrameworksIsIncludedOnceByTheFrameworksCMakeFile()
+        {
+            // The packages are found under the local data folder, where the CMake file is written too.
+            string oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            string pkg = Path.Combine(_Dir, "VisualGDB", "EmbeddedEFPs", "pkg");
+            Directory.CreateDirectory(pkg);
+            File.WriteAllText(Path.Combine(pkg, "EFP.xml"), @"<?xml version=""1.0""?>
+<EmbeddedFrameworkPackage>
+  <Frameworks>
+    <EmbeddedFramework><ID>com.example.a</ID></EmbeddedFramework>
+    <EmbeddedFramework><ID>com.example.b</ID></EmbeddedFramework>
+  </Frameworks>
+</EmbeddedFrameworkPackage>");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _Dir);
+            try
+            {
+                using (var comparer = new BspPriorityComparer(false, false))
+                    typeof(BspPriorityComparer).GetMethod("WriteFrameworksCmakeFile", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(comparer, null);
+                string text = File.ReadAllText(Path.Combine(_Dir, "VisualGDB", BspPriorityComparer.FrameworksCmakeFileName));
+                Assert.Single(text.Split('\n'), l => l.Contains("pkg/framework.cmake"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData);
+            }
         }
     }
 }
