@@ -410,14 +410,14 @@ public class BuildCache : ReportingBase, IUnitContainer, IDisposable
 			IMessageChannel[] array;
 			lock (cache.handlers)
 				array = cache.handlers.ToArray();
-			// Only a reopen with a config asks the channels for flags. Each answer without full
+			// Only a reopen with a config asks the channels for flags. Each answer with full
 			// Write adds Write, and any answer lacking Read clears Read so the session loads
 			// symbols.
 			if (ff == ChannelContext.Loaded || ff == ChannelContext.Reloaded)
 				foreach (var item in array)
 				{
 					ConnectionFlags2 onCreating = item.Send(this, ff);
-					if ((onCreating & ConnectionFlags2.Write) != ConnectionFlags2.Write)
+					if ((onCreating & ConnectionFlags2.Write) == ConnectionFlags2.Write)
 					{
 						pl |= ConnectionFlags2.Write;
 					}

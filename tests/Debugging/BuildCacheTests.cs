@@ -42,18 +42,18 @@ namespace Core.Tests.Debugging
             var sink = new DiagnosticSink();
             using (var cache = new BuildCache(sink))
             {
-                var channel = new Channel();
+                var channel = new Channel { Answer = ConnectionFlags2.Write };
                 cache.AddHandler(channel);
                 var unit = (BuildCache.TrackedUnit)cache.BeginUnit(new FileSource { Url = _binary }, new CommandRequest(), UnitOptions.None, "tag");
 
-                // A channel that keeps neither flag gets the full symbols, with the frame index.
+                // A channel that asks for Write gets the full symbols, with the frame index.
                 Assert.Equal(new[] { "Loaded:add+frames" }, channel.Events);
                 Assert.Same(unit, Assert.Single(cache.UnitsSnapshot));
                 Assert.Same(unit, cache.FindByTag<string>());
                 Assert.Null(cache.FindByTag<Version>());
 
-                // Keeping Write asks only for the basic symbols, keeping Read for none.
-                channel.Answer = ConnectionFlags2.Write;
+                // Asking for neither flag gets only the basic symbols, asking for Read none.
+                channel.Answer = ConnectionFlags2.None;
                 ((ICommandSink)unit).Handle(new CommandRequest());
                 channel.Answer = ConnectionFlags2.Read | ConnectionFlags2.Write;
                 ((ICommandSink)unit).Handle(new CommandRequest());
