@@ -352,12 +352,12 @@ public class SourceSearch
 
     public static void Execute(string cmd, string script, string source, string inputCFLags, string outputFile, string extraArgs, string[] names, Action<string> msgout, bool reportTokens)
     {
+        // cmd is a scratch directory for the caching pipeline. It must not exist beforehand,
+        // and it is created only after the inputs are checked.
+        if (Directory.Exists(cmd))
+            throw new Exception(cmd + " already exists");
         try
         {
-            // cmd is a scratch directory for the caching pipeline. It must not exist beforehand,
-            // and it is created only after the inputs are checked.
-            if (Directory.Exists(cmd))
-                throw new Exception(cmd + " already exists");
             msgout("Processing " + script + "...");
             string[] cflags = new string[0];
             // "-" means no CFLAGS file; otherwise each line is one flag, trimmed.

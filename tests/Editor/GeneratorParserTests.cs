@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 namespace Core.Tests.Editor
@@ -15,6 +16,24 @@ namespace Core.Tests.Editor
 			parser.ParseGenerators();
 			Assert.NotEmpty(log.Errors);
 			Assert.True(log.Errors.Length < 10);
+		}
+
+		[Fact]
+		public void RunningAScriptWithAnExistingScratchDirectoryLeavesItsFilesAlone()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "refscript-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			string kept = Path.Combine(dir, "kept.txt");
+			File.WriteAllText(kept, "data");
+			try
+			{
+				Assert.Throws<Exception>(() => SourceSearch.Execute(dir, "a.refscript", "a.c", "-", "-", "-", new[] { "f" }, m => { }, false));
+				Assert.True(File.Exists(kept));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
 		}
 	}
 }
