@@ -385,10 +385,11 @@ internal class EspIdfProjectSubsystem : EmbeddedSubsystemBase, IAdvancedDebugHos
         if (deviceSubdir == null)
             return null;
 
-        // A device counts as supported only if at least one configured device-specific directory
-        // exists under the root. With no patterns configured, only the root itself is checked.
+        // A device counts as supported only if its subdirectory exists under at least one
+        // configured device-specific directory. With no patterns configured, it is looked for
+        // directly under the root.
         foreach (var devDir in (RegularExpressionCollection.Instance.ESPIDF.DeviceSpecificDirectories ?? "").Split(';'))
-            if (Directory.Exists(Path.Combine(idfRoot, devDir)))
+            if (Directory.Exists(Path.Combine(idfRoot, devDir, deviceSubdir)))
                 return deviceSubdir;
 
         return null;

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Reflection;
 using BSPEngine;
+using VisualGDB.Backend;
 using VisualGDB.WPF.Embedded;
 using Xunit;
 using static VisualGDB.WPF.Embedded.IDFCheckoutDatabase;
@@ -66,6 +68,24 @@ namespace Core.Tests.Projects
             Assert.Equal(SDKType.ESPADF, DetectSDKType(Path.Combine(dir, "adf")));
             Assert.Equal(SDKType.ESPIDF, DetectSDKType(Path.Combine(dir, "idf")));
             Assert.Equal(SDKType.ESPIDF, DetectSDKType(Path.Combine(dir, "missing")));
+        }
+
+        [Fact]
+        public void OnlyDevicesWithTheirOwnDirectoryInTheCheckoutAreSupported()
+        {
+            var rules = typeof(RegularExpressionCollection).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static);
+            object original = rules.GetValue(null);
+            rules.SetValue(null, new RegularExpressionCollection { ESPIDF = new RegularExpressionCollection.ESPIDFRegexes { DeviceSpecificDirectories = "components" } });
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(dir, "components", "esp32"));
+                Assert.Equal("esp32", EspIdfProjectSubsystem.ResolveDeviceVariant("ESP32", dir));
+                Assert.Null(EspIdfProjectSubsystem.ResolveDeviceVariant("ESP32C3", dir));
+            }
+            finally
+            {
+                rules.SetValue(null, original);
+            }
         }
     }
 }
