@@ -38,6 +38,7 @@ public partial class KernelPackCache : IDisposable
 	{
 		RootDirectory = rootDirectory;
 		Logger = logger;
+		Release = new KernelRelease { Directory = rootDirectory, Version = version };
 		// All sections for a release are kept in one pack file in the release directory.
 		string packFile = Path.Combine(RootDirectory, "KernelRelease.kpack");
 		pack = new KernelPackStore<ToolchainFlags>(packFile, version.Release, BuildState3.Ready);

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using VisualGDB.LinuxKernel;
 using Xunit;
 
 namespace Core.Tests.LinuxKernel
@@ -19,6 +22,24 @@ namespace Core.Tests.LinuxKernel
         {
             Assert.Equal("a.o b.o c.o", MakefileFormatter.JoinItems(new[] { "a.o", "b.o", "c.o" }, 0));
             Assert.Equal("a.o b.o \\\n\tc.o", MakefileFormatter.JoinItems(new[] { "a.o", "b.o", "c.o" }, 2));
+        }
+
+        [Fact]
+        public void APackMadeForAKernelVersionRecordsItsReleaseInTheMetadata()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "kpack-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                using (var cache = new KernelPackCache(dir, new KernelVersion { Release = "5.4.0-42-generic", Version = "#46-Ubuntu SMP" }))
+                    cache.EnsureMetadata(true);
+                using (var pack = new KernelBinaryInspector(Path.Combine(dir, KernelBinaryInspector.PackFileName), false))
+                    Assert.Equal("5.4.0-42-generic", pack.ReadMetadata()[ProcessorMode.KernelRelease]);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
     }
 }
