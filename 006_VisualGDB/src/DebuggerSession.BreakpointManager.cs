@@ -613,7 +613,7 @@ public partial class DebuggerSession : GdbSessionBase
 
             // The notification is sent only after GDB confirmed the deletion and the entry was
             // removed from the registry.
-            breakpointStateChangedHandlers?.Invoke(this, new BreakpointEventArgs { Breakpoint = breakpoint, ChangeKind = BreakpointChangeKind.Added });
+            breakpointStateChangedHandlers?.Invoke(this, new BreakpointEventArgs { Breakpoint = breakpoint, ChangeKind = BreakpointChangeKind.Removed });
             return true;
         }
 

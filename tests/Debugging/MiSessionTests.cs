@@ -104,6 +104,18 @@ namespace Core.Tests.Debugging
         }
 
         [Fact]
+        public void DeletedBreakpointIsReportedAsRemoved()
+        {
+            DebuggerSession session = Start(c => null);
+            var kinds = new List<string>();
+            session.Options.BreakpointStateChanged += (s, e) => kinds.Add(e.ChangeKind.ToString());
+            var breakpoint = FakeObject<DebuggerSession.BreakpointManager.Breakpoint2>.Create((member, args) => member == "get_Number" ? (object)2 : null);
+            Assert.True(session.Options.DeleteBreakpoint(breakpoint));
+            Assert.Equal("-break-delete 2", sent.Single());
+            Assert.Equal(new[] { "Removed" }, kinds);
+        }
+
+        [Fact]
         public void UnknownThreadIsAskedAgainWithoutTheThreadOption()
         {
             DebuggerSession session = Start(c =>
