@@ -582,7 +582,7 @@ public partial class DebuggerSession : GdbSessionBase
             else
                 location.Enabled = enabled;
 
-            breakpointStateChangedHandlers?.Invoke(this, new BreakpointEventArgs { Breakpoint = breakpoint, ChangeKind = (BreakpointChangeKind)(enabled ? 1 : 2) });
+            breakpointStateChangedHandlers?.Invoke(this, new BreakpointEventArgs { Breakpoint = breakpoint, ChangeKind = BreakpointChangeKind.Changed });
             return true;
         }
 

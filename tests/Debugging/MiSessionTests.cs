@@ -116,6 +116,19 @@ namespace Core.Tests.Debugging
         }
 
         [Fact]
+        public void EnablingOrDisablingABreakpointIsReportedAsAChange()
+        {
+            DebuggerSession session = Start(c => c.StartsWith("-break-watch") ? new[] { "^done,wpt={number=\"3\",exp=\"x\"}" } : null);
+            var kinds = new List<string>();
+            session.Options.BreakpointStateChanged += (s, e) => kinds.Add(e.ChangeKind.ToString());
+            DebuggerSession.BreakpointManager.Breakpoint2 watch = session.Options.CreateWatchpoint("x", false, true);
+            Assert.True(session.Options.SetBreakpointEnabled(watch, false, null));
+            Assert.True(session.Options.SetBreakpointEnabled(watch, true, null));
+            Assert.Equal(new[] { "-break-watch x", "-break-disable 3", "-break-enable 3" }, sent);
+            Assert.Equal(new[] { "Changed", "Changed" }, kinds);
+        }
+
+        [Fact]
         public void UnknownThreadIsAskedAgainWithoutTheThreadOption()
         {
             DebuggerSession session = Start(c =>
