@@ -39,9 +39,7 @@ internal partial class GdbDebugSession2 : GdbSessionControllerBase
 
     protected void NotifySessionConfigured(DebuggerSession session)
     {
-        // This raises the event directly with no null check. If no handler is subscribed, this
-        // throws NullReferenceException.
-        SettingsChanged(session);
+        SettingsChanged?.Invoke(session);
     }
 
     private DirectDebugSubsystemSettingsBase m_ProjectDebugSettings;

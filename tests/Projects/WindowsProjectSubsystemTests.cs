@@ -84,6 +84,19 @@ namespace Core.Tests.Projects
             }
         }
 
+        class Controller : GdbDebugSession2
+        {
+            public Controller() : base(null, null, null) { }
+            public void Configured(DebuggerSession session) => NotifySessionConfigured(session);
+        }
+
+        // The configured session is announced whether or not anyone listens for it.
+        [Fact]
+        public void TheConfiguredSessionIsAnnouncedWithNoListener()
+        {
+            new Controller().Configured(null);
+        }
+
         // A property sheet's unconditioned user macros hold for every configuration; conditioned
         // ones only for the sheet's own condition.
         [Fact]
