@@ -53,6 +53,8 @@ public class LocationListReader : ISampleReader
                     if (Stream.Read(data, 0, data.Length) != data.Length)
                         throw new IOException(string.Format("Failed to read {0} bytes from {1}", data.Length, Stream));
                 }
+                else
+                    Stream.Position += length;
 
                 result.Add(new LocationListEntry(startPC + minPC, startPC + maxPC, pos, length, data));
             }

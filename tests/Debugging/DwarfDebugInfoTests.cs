@@ -94,5 +94,15 @@ namespace Core.Tests.Debugging
             Assert.True(run.Wait(10000));
             Assert.Equal(1, rows);
         }
+
+        [Fact]
+        public void ALocationListReadWithoutProgramsSkipsTheirBytes()
+        {
+            // Two 4-byte entries, each with a 2-byte program, then the end pair.
+            byte[] list = { 0x10, 0, 0, 0, 0x20, 0, 0, 0, 2, 0, 0x50, 0x9f, 0x20, 0, 0, 0, 0x30, 0, 0, 0, 2, 0, 0x51, 0x9f, 0, 0, 0, 0, 0, 0, 0, 0 };
+            var entries = new LocationListReader(new ObjectFile.BinaryReadHelper(list, false), 4).ReadSamples(0, 0x1000, false);
+            Assert.Equal(new[] { 0x1010UL, 0x1020UL }, entries.Select(e => e.StartOffset));
+            Assert.Equal(new[] { 10L, 22L }, entries.Select(e => e.Position));
+        }
     }
 }
