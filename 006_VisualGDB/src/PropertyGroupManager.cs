@@ -11,7 +11,6 @@ public class TokenListView
 {
 	private readonly ArgumentModel.ICommandSet _upstream;
 	public readonly ArgumentModel.ICommandSet view;
-	private TokenEntry[] _rawEntries;
 	private readonly List<PropertyFilter> _subgroups = new List<PropertyFilter>();
 	public TokenListView(ArgumentModel.ICommandSet upstream)
 	{
@@ -22,32 +21,28 @@ public class TokenListView
 	{
 		get
 		{
-			// Cached on first use; filters added later via CreateFilter do not change an already
-			// built cache.
-			if (_rawEntries == null)
+			// Rebuilt on every read, so edits of the list and filters added later via CreateFilter
+			// are seen.
+			int hiddenProps = 0;
+			List<TokenEntry> entries = new List<TokenEntry>();
+			PropertyFilter lastHeader = null;
+
+			foreach (var item in _upstream.Names.EnsureNotNull())
 			{
-				int hiddenProps = 0;
-				List<TokenEntry> entries = new List<TokenEntry>();
-				PropertyFilter lastHeader = null;
-
-				foreach (var item in _upstream.Names.EnsureNotNull())
+				// Tokens following a matched header are attributed to it without being tested
+				// as headers themselves.
+				if (hiddenProps > 0)
 				{
-					// Tokens following a matched header are attributed to it without being tested
-					// as headers themselves.
-					if (hiddenProps > 0)
-					{
-						entries.Add(new TokenEntry(item, lastHeader));
-						hiddenProps--;
-						continue;
-					}
-
-					lastHeader = FindGroup(item, out hiddenProps);
 					entries.Add(new TokenEntry(item, lastHeader));
+					hiddenProps--;
+					continue;
 				}
-				_rawEntries = entries.ToArray();
+
+				lastHeader = FindGroup(item, out hiddenProps);
+				entries.Add(new TokenEntry(item, lastHeader));
 			}
 
-			return _rawEntries;
+			return entries.ToArray();
 		}
 	}
 

@@ -61,5 +61,24 @@ namespace Core.Tests.Projects
             var page = new PropertyDescriptorProvider(new ObjectMetadata { ObjectType = new AcronymSettings() });
             Assert.Equal("Max CPUCount", page.GetProperties()["MaxCPUCount"].DisplayName);
         }
+
+        // The names a list property's view shows follow a later edit of the list, not the first
+        // read of it.
+        [Fact]
+        public void AListViewsNamesFollowALaterEditOfTheList()
+        {
+            string[] names = { "-O2" };
+            var list = FakeObject<ArgumentModel.ICommandSet>.Create((name, args) =>
+            {
+                if (name == "SetNames")
+                    names = (string[])args[0];
+                return name == "get_Names" ? names : null;
+            });
+            var view = new TokenListView(list).view;
+
+            Assert.Equal(new[] { "-O2" }, view.Names);
+            list.SetNames(new[] { "-O2", "-g" });
+            Assert.Equal(new[] { "-O2", "-g" }, view.Names);
+        }
     }
 }
