@@ -293,23 +293,25 @@ internal class SourceTransferHandler : BuildInstanceBase, ComponentBase, IDispos
         if (path.Contains(".."))
             path = Path.GetFullPath(path);
 
-        if (_InstanceSourceDir != null && path.Replace('\\', '/').StartsWith(_InstanceSourceDir, StringComparison.InvariantCultureIgnoreCase))
+        // The prefix matches only as a whole directory: the path is the directory itself or lies
+        // below it, not in a sibling whose name merely starts with the framework ID.
+        if (_InstanceSourceDir != null && (path.Replace('\\', '/') + "/").StartsWith(_InstanceSourceDir + "/", StringComparison.InvariantCultureIgnoreCase))
         {
             if (Services.CommonSettings?.TestFrameworkSubdirectory == null)
                 throw new Exception("Test framework subdirectory not set. Please recheck your test framework settings");
 
-            // Substring skips the prefix plus the separator after it, so the prefix must be
-            // followed by a slash.
-            path = Path.Combine(sourceDir, Services.CommonSettings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstanceSourceDir.Length + 1));
+            // Substring skips the prefix plus the separator after it; the directory itself leaves
+            // nothing after the subdirectory.
+            path = Path.Combine(sourceDir, Services.CommonSettings?.TestFrameworkSubdirectory + "/" + path.Substring(Math.Min(path.Length, _InstanceSourceDir.Length + 1)));
             return;
         }
 
-        if (_InstancePlaceholderForLocal != null && path.Replace('\\', '/').StartsWith(_InstancePlaceholderForLocal, StringComparison.InvariantCultureIgnoreCase))
+        if (_InstancePlaceholderForLocal != null && (path.Replace('\\', '/') + "/").StartsWith(_InstancePlaceholderForLocal + "/", StringComparison.InvariantCultureIgnoreCase))
         {
             if (Services.CommonSettings?.TestFrameworkSubdirectory == null)
                 throw new Exception("Test framework subdirectory not set. Please recheck your test framework settings");
 
-            path = Path.Combine(sourceDir, Services.CommonSettings?.TestFrameworkSubdirectory + "/" + path.Substring(_InstancePlaceholderForLocal.Length + 1));
+            path = Path.Combine(sourceDir, Services.CommonSettings?.TestFrameworkSubdirectory + "/" + path.Substring(Math.Min(path.Length, _InstancePlaceholderForLocal.Length + 1)));
         }
     }
 
