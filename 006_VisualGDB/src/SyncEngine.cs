@@ -111,8 +111,14 @@ internal class SyncEngine : IDisposable, IScanPlanner
 						}
 						if (marker == OutputMarker.Padding)
 						{
-							// Padding occupies 4 bytes and carries nothing.
+							// Padding occupies 4 bytes and carries nothing. If fewer than 4 bytes
+							// remain, the record is left for the next chunk.
 							position += 4;
+							if (position > pending.Count)
+							{
+								position -= 4;
+								break;
+							}
 							continue;
 						}
 						corrupted = true;
