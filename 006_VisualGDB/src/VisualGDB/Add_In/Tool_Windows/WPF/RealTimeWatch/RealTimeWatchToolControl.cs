@@ -472,8 +472,8 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
         }
 
         /// <summary>
-        /// Disposes the old data providers before clearing, then adds the empty trailing row back.
-        /// The applied preset counts as saved.
+        /// Disposes the old data providers before clearing, then adds the empty trailing row back
+        /// and rebuilds the rows of the active dynamic presets. The applied preset counts as saved.
         /// </summary>
         private void ApplyPreset(RealTimeWatchPreset preset)
         {
@@ -485,6 +485,9 @@ namespace VisualGDB.Add_In.Tool_Windows.WPF.RealTimeWatch
                 foreach (var w in preset.Watches)
                     TryAddSavedWatch(w);
             Items.Add(new RealTimeWatchItem());
+            foreach (var p in DynamicPresets.EnsureNotNull())
+                if (p.IsActive)
+                    UpdateItemsFromDynamicPreset(p);
 
             if (preset != null)
                 preset.IsUnsaved = false;
