@@ -178,6 +178,7 @@ namespace VisualGDB.Common_GUI.Configuration_editors
 
         var oldModel = ActiveConfigurationModel.GetCurrentSettings();
         oldModel.VerifyLockIsActive(writeLock);
+        currentConfiguration.Configuration.Settings.Remove();
         currentConfiguration.Configuration.Save();
         Configurations.Remove(currentConfiguration);
       }
