@@ -494,6 +494,7 @@ namespace VisualGDB.GUI.AdvancedAnalysis.LiveWatch
                     foreach (var v in this.Nodes.OfType<IDisposable>())
                         v.Dispose();
                     this.Nodes.Clear();
+                    _LastKnownChildren = null;
                     ChildProvider = new ChildProvider(DynamicChildProviderImpl);
                 }
                 else
