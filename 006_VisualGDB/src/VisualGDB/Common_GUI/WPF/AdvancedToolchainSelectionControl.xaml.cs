@@ -104,11 +104,10 @@ namespace VisualGDB.Common_GUI.WPF
 					else
 						PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedToolchain)));
 
-					// Evaluated for the value passed in, not the final selection; after a shortcut
-					// the recursive call has already set these flags, and this pass sets them
-					// again from the shortcut, giving false.
-					ShowEditButton = (value as ManagedToolchain)?.CustomToolchain != null;
-					ShowSDCardButton = !string.IsNullOrEmpty((value as ManagedToolchain)?.BSPToolchain?.Toolchain?.CompatibleSDCardImage);
+					// Evaluated for the final selection, so after a shortcut they match the
+					// toolchain that the recursive call selected.
+					ShowEditButton = (_SelectedToolchain as ManagedToolchain)?.CustomToolchain != null;
+					ShowSDCardButton = !string.IsNullOrEmpty((_SelectedToolchain as ManagedToolchain)?.BSPToolchain?.Toolchain?.CompatibleSDCardImage);
 					PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowEditButton)));
 					PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowSDCardButton)));
 					PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NoToolchainSelected)));
