@@ -431,7 +431,7 @@ class RemoteGdbDebugSubsystem : DebugSubsystemBase
         }
     }
 
-    public GdbDebugSession2.DeployedItemSummary[] GetDeployedItems() => GetDeploymentItems(false).Select(i => i.ToSummary()).ToArray();
+    public GdbDebugSession2.DeployedItemSummary[] GetDeployedItems() => GetDeploymentItems(false).EnsureNotNull().Select(i => i.ToSummary()).ToArray();
 
     /// <summary>
     /// Returns null when there is no valid secondary host or deployment is disabled; otherwise the

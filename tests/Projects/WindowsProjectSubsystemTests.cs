@@ -97,6 +97,19 @@ namespace Core.Tests.Projects
             new Controller().Configured(null);
         }
 
+        // Debugging on the build computer itself has no deployment host, so nothing is deployed.
+        [Fact]
+        public void ARemoteDebugSessionWithNoDeploymentHostListsNoDeployedItems()
+        {
+            string file = Path.Combine(dir, "demo-Debug.vgdbsettings");
+            File.WriteAllText(file, Settings.Replace("com.visualgdb.debug.local", "com.visualgdb.debug.remote"));
+
+            VisualGDBProjectSettings2 settings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(file));
+            using (var context = new ProjectContext4(settings, HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, null))
+            using (var session = new RemoteGdbDebugSubsystem(context, (RemoteDebugSubsystemSettings)settings.Debug, null))
+                Assert.Empty(session.GetDeployedItems());
+        }
+
         // A property sheet's unconditioned user macros hold for every configuration; conditioned
         // ones only for the sheet's own condition.
         [Fact]
