@@ -277,9 +277,9 @@ public class VariableLocator
             debug.WriteLine($"{logPadding}Loaded FDE for 0x{location.TargetAddress:x8} from offset {location.UnwindDataOffset}");
             fde.DumpTo(debug, logPadding + "\t");
         }
-        // An FDE whose address lies below the code offset makes the caller try the previous range,
-        // while one at or after it is searched for a CFI row.
-        if (fde.TargetAddress < codeOffset)
+        // An FDE whose range ends at or below the code offset makes the caller try the previous
+        // range, while one that covers it is searched for a CFI row.
+        if (fde.TargetAddress + fde.RangeLength <= codeOffset)
         {
             if (debug != null)
                 debug.WriteLine(logPadding + "FDE ends before PC. Continuing...");
