@@ -22,7 +22,7 @@ namespace VisualGDB.VM.ManualVMWizard
 		public class ControllerImpl : VisualGDB.WPF.Wizards.WPFWizardPageController
 		{
 			/// <summary>
-			/// The VM configuration file whose name is shown and which is edited on finish.
+			/// The VM configuration file whose name is shown and which is edited on leaving this page.
 			/// </summary>
 			readonly BuildOptions _Request;
 			bool _MachineSuspended;
@@ -52,9 +52,9 @@ namespace VisualGDB.VM.ManualVMWizard
 
 			public override void CommitPage(PageBase.CommitMode commitMode)
 			{
-				// The file is edited only when the wizard finishes, not when merely moving between
-				// pages.
-				if (commitMode == PageBase.CommitMode.Finish)
+				// The file is edited when moving on to the next page, so the VM is resumed and
+				// verified with debugging enabled.
+				if (commitMode == PageBase.CommitMode.Advance)
 					VMWareHelpers.Install(_Request);
 
 				base.CommitPage(commitMode);
