@@ -124,11 +124,12 @@ namespace VisualGDB.WPF.LinuxKernel
 				{
 					_PresetLoadInProgress++;
 					CanEditPresetName = false;
-					GDBMachine = preset.BuildHost;
-					TargetMachine = preset.KernelDebugHost;
-					// New editors are made for each preset. When several accept the connection
+					// New editors are made for each preset before GDBMachine is set, so they get its
+					// debug context before their settings. When several accept the connection
 					// settings, the last one that matches stays selected.
 					AllDebugConnectionEditors = VisualGDB.WPF.Wizards.Linux.Kernel.LinuxKernelDebugSettingsPage.CreateSettingsEditors();
+					GDBMachine = preset.BuildHost;
+					TargetMachine = preset.KernelDebugHost;
 					foreach (var e in AllDebugConnectionEditors)
 						if (e.IsSupported(preset.KernelConnection))
 						{
@@ -217,8 +218,8 @@ namespace VisualGDB.WPF.LinuxKernel
 						_Window.Resources[ModelTransformerKeys.DefaultFSAccessor] = new RemoteFSAccessor(value);
 					else
 						_Window.Resources[ModelTransformerKeys.DefaultFSAccessor] = null;
-					// Editors are null until the first preset is applied; the constructor sets
-					// GDBMachine before creating them.
+					// Editors are null until the first preset is applied; applying a preset creates
+					// them before setting GDBMachine.
 					if (AllDebugConnectionEditors != null)
 						foreach (var e in AllDebugConnectionEditors)
 							e.SetDebugContext(new KernelDebugContext
