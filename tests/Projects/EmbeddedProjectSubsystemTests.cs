@@ -7,7 +7,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using VisualGDB;
+using VisualGDB.Backend.Subsystems.Build;
 using VisualGDB.Backend.Subsystems.Debugging;
+using VisualGDB.Backend.Subsystems.Project;
 using Xunit;
 
 namespace Core.Tests.Projects
@@ -71,6 +73,28 @@ namespace Core.Tests.Projects
             for (int i = 0; i < 50 && IsRunning(commandLinePart); i++)
                 Thread.Sleep(100);
             return !IsRunning(commandLinePart);
+        }
+
+        // The program's section headers list the higher section of the extra memory first.
+        [Fact]
+        public void AnExtraMemoryBinHoldsASectionListedAfterAHigherOne()
+        {
+            File.WriteAllText(Path.Combine(dir, "m.s"), ".section .hi,\"a\"\n.byte 1,2,3,4\n.section .lo,\"a\"\n.byte 5,6,7,8\n");
+            File.WriteAllText(Path.Combine(dir, "m.ld"), "SECTIONS { .hi 0x20000010 : { *(.hi) } .lo 0x20000000 : { *(.lo) } }\n");
+            using (var gcc = Process.Start(new ProcessStartInfo("gcc", "-nostdlib -no-pie -T m.ld -o m.elf m.s") { WorkingDirectory = dir, UseShellExecute = false }))
+            {
+                gcc.WaitForExit();
+                Assert.Equal(0, gcc.ExitCode);
+            }
+            string file = Path.Combine(dir, "demo-Debug.vgdbsettings");
+            File.WriteAllText(file, WindowsProjectSubsystemTests.Settings);
+            var profile = new EmbeddedProfile { ExtraMemories = new[] { new ExtraMemoryDefinition { Name = "EXT", Address = 0x20000000, Size = 0x100, GenerateBinFile = true } } };
+            using (var context = new ProjectContext4(SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(file)), HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, null))
+            {
+                context.SetOverridePath(Path.Combine(dir, "m.elf"));
+                EmbeddedBuildInstance.ExportExtraMemories(context, null, profile);
+            }
+            Assert.Equal(new byte[] { 5, 6, 7, 8, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 1, 2, 3, 4 }, File.ReadAllBytes(Path.Combine(dir, "m-EXT.bin")));
         }
 
         [Fact]

@@ -270,21 +270,21 @@ class EmbeddedBuildInstance : MakeCommandRunner
 						if (s.HasFileLocation && def.ContainsAddress(s.Address))
 						{
 							int offset = (int)(s.Address - def.Address);
-							// Data is only copied when a section extends the buffer past its
-							// current end. A section wholly inside the data already placed is
-							// skipped.
+							// The buffer grows when a section extends past its current end; every
+							// section's data is copied, so a lower section listed after a higher
+							// one fills its part of the gap.
 							if (offset + (long)s.Size > buffer.Length)
 							{
 								int oldLen = buffer.Length;
 								Array.Resize(ref buffer, offset + (int)s.Size);
 								for (int i = oldLen; i < offset; i++)
 									buffer[i] = 0xFF;
+							}
 
-								using (var stream = reader.OpenSection(s.Name, true))
-								{
-									if (stream.Read(buffer, offset, (int)s.Size) != (int)s.Size)
-										throw new Exception("Failed to extract the contents of " + s.Name);
-								}
+							using (var stream = reader.OpenSection(s.Name, true))
+							{
+								if (stream.Read(buffer, offset, (int)s.Size) != (int)s.Size)
+									throw new Exception("Failed to extract the contents of " + s.Name);
 							}
 						}
 					}
