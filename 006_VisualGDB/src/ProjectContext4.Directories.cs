@@ -93,7 +93,7 @@ internal partial class ProjectContext4 : ProjectInfo2
 			var project = HostHelpers.AppServices.ProjectRegistry?.FindProjectBySettingsFile(base.ProjectSettings2.SavedFileName);
 			if (project != null)
 				{
-				var name = project.FullPath;
+				var name = project.Kind.NameIncludingPlatform;
 				Logger.Log3.LogInfo("Current configuration name: " + name);
 				var configuration = project.NativeProject.Configurations.FirstOrDefault(config => config.NameIncludingPlatform == name);
 				if (configuration != null)

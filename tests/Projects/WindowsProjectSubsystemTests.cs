@@ -110,6 +110,32 @@ namespace Core.Tests.Projects
                 Assert.Empty(session.GetDeployedItems());
         }
 
+        // The IDE names the project by its file and its active configuration with the platform.
+        [Fact]
+        public void AnMSBuildProjectsIntermediateDirectoryIsThatOfItsActiveConfiguration()
+        {
+            string file = Path.Combine(dir, "demo-Debug.vgdbsettings");
+            File.WriteAllText(file, Settings.Replace(@"<Build xsi:type=""com.visualgdb.build.custom"">", @"<Build xsi:type=""com.visualgdb.build.msbuild"">").Replace("<BuildCommand><Command>make</Command><WorkingDirectory>$(ProjectDir)</WorkingDirectory></BuildCommand>", ""));
+            var debug = FakeObject<global::GalleRio.IVCConfiguration>.Create((name, args) => name == "get_NameIncludingPlatform" ? "Debug|VisualGDB" : name == "ExpandMacros" ? "/obj/Debug/" : null);
+            var vcProject = FakeObject<global::GalleRio.IVCProject>.Create((name, args) => name == "get_Configurations" ? new[] { debug } : null);
+            var project = FakeObject<IProjectConfiguration>.Create((name, args) => name == "get_FullPath" ? Path.Combine(dir, "demo.vcxproj") : name == "get_Kind" ? new ConfigurationId("Debug", "VisualGDB") : name == "get_NativeProject" ? (object)vcProject : null);
+            var registry = FakeObject<IGdbSessionHost>.Create((name, args) => name == "FindProjectBySettingsFile" ? project : null);
+            var host = HostHelpers.DefaultContext;
+            using (var context = new ProjectContext4(SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(file)), HostHelpers.AppServices.HostConnectionFactory, null, ProjectContext4.ConstructionFlags.None, DeploymentStage.c, null))
+            {
+                Assert.True(context.IsEmbeddedTarget);
+                HostHelpers.DefaultContext = FakeObject<IHostServices>.Create((name, args) => name == "get_ProjectRegistry" ? registry : null);
+                try
+                {
+                    Assert.Equal("/obj/Debug/", context.GetIntermediateDirectory());
+                }
+                finally
+                {
+                    HostHelpers.DefaultContext = host;
+                }
+            }
+        }
+
         // A property sheet's unconditioned user macros hold for every configuration; conditioned
         // ones only for the sheet's own condition.
         [Fact]
