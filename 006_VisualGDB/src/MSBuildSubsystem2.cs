@@ -35,7 +35,7 @@ class MSBuildSubsystem2 : IRequestHandler, IValueConverter2, IProjectInfoApplier
 	{
 		// A result still containing "$(" means the macro was not fully expanded, which is treated
 		// like an empty path.
-		var targetPath = collector.Project.NativeProject?.Configurations?.FirstOrDefault(c => c.NameIncludingPlatform == collector.Project.FullPath)?.ExpandMacros("$(TargetPath)");
+		var targetPath = collector.Project.NativeProject?.Configurations?.FirstOrDefault(c => c.NameIncludingPlatform == collector.Project.Kind.NameIncludingPlatform)?.ExpandMacros("$(TargetPath)");
 		if (string.IsNullOrEmpty(targetPath) || targetPath.Contains("$("))
 			throw new Exception("Could not evaluate $(TargetPath) for " + collector.Project.DisplayName);
 		projectInfo.TargetPath = targetPath;

@@ -52,7 +52,7 @@ internal class MsBuildToolchainCheck : IPathMapper2
 					return;
 
 			var project = context.Project;
-			string configName = context.CurrentSession?.FullPath;
+			string configName = context.CurrentSession?.Kind.NameIncludingPlatform;
 			IVCConfiguration cfg = context.CurrentSession?.NativeProject.Configurations.FirstOrDefault(o => o.NameIncludingPlatform == configName);
 			if (project == null || cfg == null)
 				return;
@@ -82,7 +82,7 @@ internal class MsBuildToolchainCheck : IPathMapper2
 		if (configuration == null)
 			return JobState.Completed;
 
-		string configName = configuration.FullPath;
+		string configName = configuration.Kind.NameIncludingPlatform;
 		var cfg = configuration.NativeProject.Configurations.FirstOrDefault(o => o.NameIncludingPlatform == configName);
 
 		if (cfg != null)

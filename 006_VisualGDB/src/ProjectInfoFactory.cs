@@ -133,7 +133,7 @@ public class ProjectInfoFactory
 		if (cfg == null)
 			return null;
 
-		var expectedName = cfg.FullPath;
+		var expectedName = cfg.Kind.NameIncludingPlatform;
 
 		//For backward compatibility, try the MSBuild configuration
 		var matchedConfig = cfg.NativeProject?.Configurations?.FirstOrDefault(c => c.NameIncludingPlatform == expectedName);

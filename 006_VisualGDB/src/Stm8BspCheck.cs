@@ -48,7 +48,7 @@ internal class Stm8BspCheck : IPathMapper2
 		if (configuration == null)
 			return JobState.Completed;
 
-		string configName = configuration.FullPath;
+		string configName = configuration.Kind.NameIncludingPlatform;
 		IVCConfiguration cfg = configuration.NativeProject.Configurations.FirstOrDefault(o => o.NameIncludingPlatform == configName);
 		if (cfg != null)
 		{

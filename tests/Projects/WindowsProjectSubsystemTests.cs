@@ -136,6 +136,18 @@ namespace Core.Tests.Projects
             }
         }
 
+        // The program an MSBuild project builds is that of its active configuration.
+        [Fact]
+        public void AnMSBuildProjectsTargetIsThatOfItsActiveConfiguration()
+        {
+            var debug = FakeObject<global::GalleRio.IVCConfiguration>.Create((name, args) => name == "get_NameIncludingPlatform" ? "Debug|VisualGDB" : name == "ExpandMacros" ? "/out/demo" : null);
+            var vcProject = FakeObject<global::GalleRio.IVCProject>.Create((name, args) => name == "get_Configurations" ? new[] { debug } : null);
+            var project = FakeObject<IProjectConfiguration>.Create((name, args) => name == "get_FullPath" ? Path.Combine(dir, "demo.vcxproj") : name == "get_Kind" ? new ConfigurationId("Debug", "VisualGDB") : name == "get_NativeProject" ? (object)vcProject : null);
+            var info = new VisualGDB.Backend.Subsystems.IDELevelProjectInfoForBuilding();
+            new MSBuildSubsystem2().ApplyProjectInfo(new DebugInfoCollector(project), info);
+            Assert.Equal("/out/demo", info.TargetPath);
+        }
+
         // A property sheet's unconditioned user macros hold for every configuration; conditioned
         // ones only for the sheet's own condition.
         [Fact]
