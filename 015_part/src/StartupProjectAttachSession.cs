@@ -121,7 +121,7 @@ internal class StartupProjectAttachSession : AttachSessionBase
 						// Clone LaunchGDBSettings from the startup project
 						dd.LaunchGDBSettings = new GDBLaunchParametersAttach
 						{
-							AttachMode = AutoAttachMode.AttachToKernelMode,
+							AttachMode = AutoAttachMode.AttachByPID,
 							AutoAttachPID = _pid,
 							DebuggedProgram = (currentLaunch as GDBLaunchParametersWithMainEXE)?.DebuggedProgram,
 							GDBEnvironment = currentLaunch.GDBEnvironment,
