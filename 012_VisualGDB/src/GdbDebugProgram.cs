@@ -380,8 +380,7 @@ internal class GdbDebugProgram : GdbProcessBase
     {
         get
         {
-            // Counts as running from attachment until the session terminates, including while
-            // stopped.
+            // True from attachment until the session terminates, including while stopped.
             return (m_EngineToAttachTo != null) && (m_EngineToAttachTo.State != SessionStatus.Terminated);
         }
     }

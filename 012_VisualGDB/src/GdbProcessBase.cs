@@ -105,12 +105,12 @@ abstract class GdbProcessBase : ComHelperBase, IDebugProcess2, IDebugProgram2, I
 
 		if ((Fields & enum_PROCESS_INFO_FIELDS.PIF_FLAGS) != 0)
 		{
-			// These flags are taken from the StopsOnLaunch and UsesSudo properties, and exactly
-			// one of RUNNING or STOPPED is always set.
+			// These flags are taken from the StopsOnLaunch property (true while the session is
+			// stopped), and exactly one of RUNNING or STOPPED is always set.
 			if (this.StopsOnLaunch)
 				InfoBuffer[0].Flags |= enum_PROCESS_INFO_FLAGS.PIFLAG_DEBUGGER_ATTACHED;
 
-			if (UsesSudo)
+			if (!this.StopsOnLaunch)
 				InfoBuffer[0].Flags |= enum_PROCESS_INFO_FLAGS.PIFLAG_PROCESS_RUNNING;
 			else
 				InfoBuffer[0].Flags |= enum_PROCESS_INFO_FLAGS.PIFLAG_PROCESS_STOPPED;
