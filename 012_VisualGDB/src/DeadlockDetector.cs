@@ -33,7 +33,7 @@ internal class DeadlockDetector : IDisposable, IDeadlockInfoProvider
         activityTimer = new System.Windows.Forms.Timer();
         // Each tick refreshes lastActivity, so a blocked UI thread stops refreshing it and the
         // watchdog sees the gap grow.
-        activityTimer.Interval = 5000;
+        activityTimer.Interval = 100;
         activityTimer.Tick += new EventHandler(OnTimerTick);
         activityTimer.Enabled = true;
         // STA is required for the WPF report window created on this thread.
