@@ -191,7 +191,14 @@ namespace VisualGDB.WPF.Wizards.Controls
                 public CommonToolAction[] Actions { get; } = new CommonToolAction[]
                 {
                     new CommonToolAction("Install CMake...", ()=> AppDirectories.GetToolPath(AppDirectories.BuildTypeFlag.Default, AppDirectories.ArduinoToolIds.InstallIfMissing)),
-                    new CommonToolAction("Locate...", ()=>PackageDownloader.QemuInstaller.Instance.LocateManually())
+                    new CommonToolAction("Locate...", ()=>
+                    {
+                        var ofd = new Microsoft.Win32.OpenFileDialog() { Title = "Locate CMake", Filter = "CMake|cmake.exe" };
+                        if (ofd.ShowDialog() != true)
+                            throw new OperationCanceledException();
+                        HostHelpers.AppServices.AppSettings.Common.Tools.CMakeLocation = ofd.FileName;
+                        HostHelpers.AppServices.AppSettings.Save();
+                    })
                 };
             }
 
