@@ -27,7 +27,7 @@ namespace VisualGDB.WPF.Wizards.Linux
 
 				// With no saved folder, a non-empty defaultText wins; only when it is null or
 				// empty is the host's temporary folder resolved, which needs settings.HostName.
-				return string.IsNullOrEmpty(defaultText) ? HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.GetSettings(settings.HostName).TemporaryDirectory : defaultText;
+				return string.IsNullOrEmpty(defaultText) ? HostHelpers.AppServices.HostConnectionFactory.HostDirectoryResolver.GetSettings(settings?.HostName).TemporaryDirectory : defaultText;
 			}
 
 			private void UpdateDebuggingScheme()
