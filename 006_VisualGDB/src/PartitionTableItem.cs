@@ -129,8 +129,8 @@ partial class PartitionTableItem : ProjectItemNode
 		if (dataFile != null)
 		{
 			_PartitionTableProject.ProjectModelCache.CreateSpiffsImage(info.Name, dataFile, autoProgram);
-			HostHelpers.AppServices.ProjectRegistry.SaveAllDocuments();
 		}
+		HostHelpers.AppServices.ProjectRegistry.SaveAllDocuments();
 
 		Refresh();
 	}

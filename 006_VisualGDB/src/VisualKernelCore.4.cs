@@ -127,13 +127,13 @@ partial class PartitionTableItem : po
 		// Appends the serialized entry at the end of the CSV.
 		lines.f(-1, entry.a());
 
-		// File-system partitions also record their source folder and auto-programming flag. That
-		// change is saved before the table is reloaded.
+		// File-system partitions also record their source folder and auto-programming flag. Both
+		// changes are saved before the table is reloaded.
 		if (newFileName != null)
 		{
 			mModule.l.c(entry.d, newFileName, autoProgram);
-			df.k1.j_2.g1();
 		}
+		df.k1.j_2.g1();
 		// Reloads the table so the tree reflects the file just written.
 		LoadTable();
 	}
