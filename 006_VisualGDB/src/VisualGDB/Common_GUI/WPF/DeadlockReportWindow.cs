@@ -54,7 +54,7 @@ namespace VisualGDB.Common_GUI.WPF
                 // A stored timeout of zero means hang detection is off, so the checkbox state is
                 // derived from it.
                 _Enabled = HostHelpers.AppServices.AppSettings.Common.Other.DeadlockCheckTimeout != 0;
-                _Period = HostHelpers.AppServices.AppSettings.Common.Other.DeadlockCheckTimeout;
+                _Period = HostHelpers.AppServices.AppSettings.Common.Other.DeadlockCheckTimeout / 1000;
                 _Provider = provider;
                 // Prefixes the trace with the product version string.
                 Backtrace = "VisualKernel version " + VersionInfo.GetVersion() + "\r\n" + trace.ToString();
@@ -81,10 +81,10 @@ namespace VisualGDB.Common_GUI.WPF
 
             void Update()
             {
-                // When disabled, zero is stored in place of the period, but _Period is kept so
-                // re-enabling restores it.
+                // The period is shown in seconds and stored in milliseconds. When disabled, zero is
+                // stored in place of the period, but _Period is kept so re-enabling restores it.
                 if (_Enabled)
-                    HostHelpers.AppServices.AppSettings.Common.Other.DeadlockCheckTimeout = _Period;
+                    HostHelpers.AppServices.AppSettings.Common.Other.DeadlockCheckTimeout = _Period * 1000;
                 else
                     HostHelpers.AppServices.AppSettings.Common.Other.DeadlockCheckTimeout = 0;
                 HostHelpers.AppServices.AppSettings.Save();
