@@ -271,10 +271,10 @@ class NavigationBarClient : IVsDropdownBarClient, IBaseNavigationBar, System.IDi
 
 	public void UpdateActiveScope(int scope, int method)
 	{
+		// The scope is stored before the refresh, so the method combo's refresh counts the
+		// entries of the new scope.
+		selectedScope = scope;
 		RefreshCombo(ComboLevel.Scope, scope);
 		RefreshCombo(ComboLevel.Method, method);
-		// The scope is stored after the refresh, so the method combo's refresh still counts
-		// entries from the previous scope.
-		selectedScope = scope;
 	}
 }
