@@ -41,7 +41,7 @@ internal class IncludeFileCompletion : CompletionListBase
 
         // The first search directory that is a remote path is treated as the remote root;
         // absolute prefixes starting with "/" are resolved against its scheme and host part only.
-        string remoteDir = searchDirs.FirstOrDefault(PathHelper.IsRemotePath);
+        string remoteDir = searchDirs?.FirstOrDefault(PathHelper.IsRemotePath);
         // Pass 0 scans the configured search directories and pass 1 scans only fallbackDir; names
         // already found in pass 0 are not added again, so configured directories win over the
         // fallback.
