@@ -248,11 +248,11 @@ namespace Microsoft.VisualStudio
 		}
 		public void UpdateActiveScope(int iScope, int iFunc)
 		{
-			// The stored index is updated only after both refreshes, so any callback made during
-			// them still sees the previous scope.
+			// The stored index is updated before both refreshes, so the callbacks made during
+			// them see the new scope.
+			this.selectedScopeIndex = iScope;
 			this.RefreshCombo(EntryKind.Scope, iScope);
 			this.RefreshCombo(EntryKind.Method, iFunc);
-			this.selectedScopeIndex = iScope;
 		}
 		public event ScopeChangedEventHandler SelectedScopeChanged;
 		public event QuickButtonPressedHandler QuickButtonPressed;
