@@ -22,7 +22,9 @@ internal partial class DravidorLanguageService : ILanguageWrapper
 
 	IVsTextView ILanguageWrapper.CreateTextView(string filePath, LineColumnRange range, bool activate)
 	{
-		var span = range == null ? null : new CommentSpanState { StartLine = range.StartLine, StartIndex = range.StartColumn, EndLine = range.EndLine, EndIndex = range.EndColumn };
+		// The engine's ranges hold the start column in EndLine and the end line in StartColumn, as
+		// the LineColumnRange(line, column) constructor and GetLineColumn fill them.
+		var span = range == null ? null : new CommentSpanState { StartLine = range.StartLine, StartIndex = range.EndLine, EndLine = range.StartColumn, EndIndex = range.EndColumn };
 		return OpenDocumentAt(filePath, span, activate);
 	}
 

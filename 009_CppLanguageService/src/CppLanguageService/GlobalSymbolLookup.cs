@@ -370,7 +370,7 @@ namespace CppLanguageService
 			var backend = languageService.ProjectManager?.GetEngineProjects()?.FirstOrDefault();
 			if (backend == null)
 				throw new InvalidOperationException("No project is loaded");
-			backend.ShowDocument(location.File, new LineColumnRange { StartLine = location.Line - 1, EndLine = location.Line - 1 });
+			backend.ShowDocument(location.File, new LineColumnRange { StartLine = location.Line - 1, StartColumn = location.Line - 1 });
 		}
 
 		public void ExpandPathToFilterMatches()
