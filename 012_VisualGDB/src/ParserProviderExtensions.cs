@@ -12,7 +12,7 @@ internal static class ParserProviderExtensions
 		var parsed = parser.Parse(request, braceMatching, hiddenRegions);
 		return new CommandSupport
 		{
-			BraceMatches = parsed.SpanGroups?.Select(g => g.Select(r => new CommentSpanState { StartLine = r.StartLine, StartIndex = r.StartColumn, EndLine = r.EndLine, EndIndex = r.EndColumn }).ToArray()).ToList(),
+			BraceMatches = parsed.SpanGroups?.Select(g => g.Select(r => new CommentSpanState { StartLine = r.StartLine, StartIndex = r.EndLine, EndLine = r.StartColumn, EndIndex = r.EndColumn }).ToArray()).ToList(),
 			RegionStructure = parsed.Markers?.Select(m => new CommandSupport.HiddenRegionInfo { IsHidden = m.IsHidden, Span = m.Span, Banner = m.Text, IsDefault = m.IsDefault }).ToList(),
 			Declarations = parsed.Items?.Select(s => new ErrorItem { Text = s.Message, FileName = s.FilePath, Span = s.Span }).ToArray(),
 			MarkersOfInterest = parsed.Source as SpanHighlight,
