@@ -111,5 +111,26 @@ namespace Core.Tests.IdeHost
             ErrorHandler.ThrowOnFailure(((IVsRunningDocumentTable)host.ide.GetService(typeof(SVsRunningDocumentTable))).SaveDocuments(0, hierarchy, VSConstants.VSITEMID_ROOT, 0));
             Assert.Contains("target_include_directories(demo PRIVATE inc)", File.ReadAllText(lists));
         }
+
+        // An Arduino sketch's project (an embedded external project whose build is not CMake)
+        // opened through the same factory: it opens as an Arduino project.
+        [Fact]
+        public void AnEmbeddedProjectWithoutACMakeBuildOpensAsAnArduinoProject()
+        {
+            using var host = new Host();
+            string file = Path.Combine(host.dir, "sketch.vgdbproj");
+            File.WriteAllText(file, @"<?xml version=""1.0""?>
+<VisualGDBProjectSettings2 xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <Project xsi:type=""com.visualgdb.project.external.arduino"" />
+  <Build xsi:type=""com.visualgdb.build.external.arduino"" />
+</VisualGDBProjectSettings2>");
+            Guid iid = typeof(IVsHierarchy).GUID;
+            IntPtr unknown;
+            int canceled;
+            ErrorHandler.ThrowOnFailure(new ObraVik.VSPackage.AdvancedProjectFactory(host.package).CreateProject(file, host.dir, "sketch", (uint)__VSCREATEPROJFLAGS.CPF_OPENFILE, ref iid, out unknown, out canceled));
+            var hierarchy = (ProjectHierarchy)Marshal.GetObjectForIUnknown(unknown);
+            Marshal.Release(unknown);
+            Assert.IsType<ArduinoProject2>(hierarchy.ItemInfo);
+        }
     }
 }

@@ -26,5 +26,16 @@ namespace ObraVik.VSPackage
 		{
 			Settings = options ?? throw new ArgumentNullException(nameof(options));
 		}
+
+		Images _Icons;
+
+		/// <summary>The icons and property editors of the code-model projects' trees.</summary>
+		internal Images Icons => _Icons ?? (_Icons = new Images(new Images.ImageListSetup
+		{
+			FirstType = Settings.DesignerFactoryType,
+			SecondType = Settings.ExportedSettingsPageType,
+			ThirdType = Settings.DebugPageType,
+			TypeMap = Settings.PageTypes
+		}));
 	}
 }

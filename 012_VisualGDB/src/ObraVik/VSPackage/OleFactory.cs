@@ -122,8 +122,8 @@ namespace ObraVik.VSPackage
 
             var emb = ProjectSettingsLoader.LoadSettings(new ProjectSettingsFileInfo(pszFilename));
 
-            // Embedded external projects that do not use a CMake build are rejected. The
-            // code-model service is still created and cached before the exception is thrown.
+            // Embedded external projects that do not use a CMake build (Arduino sketches) are
+            // opened through the code-model service, which is created once and cached.
             if (emb.Project is VisualGDB.ExternalProjectSubsystems.Embedded.ExternalEmbeddedProjectSubsystemSettings &&
                 !(emb.Build is CMakeBuildSubsystemSettings))
             {
@@ -137,7 +137,10 @@ namespace ObraVik.VSPackage
                         PageTypes = ProjectPropertyPages.PageTypesByName
                     });
                 }
-                throw new Exception("Unknown project settings type: " + emb.Project?.GetType());
+                var codeModelHierarchy = new ProjectHierarchy(new ArduinoProject2(_CodeModelProjectService.Icons, emb), typeof(AdvancedProjectFactory).GUID, _Package,
+                   _EditMgr);
+                ppvProject = Marshal.GetIUnknownForObject(codeModelHierarchy);
+                return VSConstants.S_OK;
             }
 
             if (_CmakeService == null)
