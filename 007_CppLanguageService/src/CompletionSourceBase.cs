@@ -339,17 +339,16 @@ abstract class CompletionSourceBase : CompletionResult3, IDisposable
 							kind = MatchKind.Exact;
 					}
 
-					// Matches are counted before the mask check, so IsUnique also counts items
-					// that the mask filters out. FlagMask likewise records every kind that was
-					// seen, even ones filtered out.
-					if (kind <= MatchKind.PrefixCaseless)
-						matches++;
-
+					// FlagMask records every kind that was seen, even ones filtered out; matches
+					// are counted after the mask check, so IsUnique counts only items it lets through.
 					int imgind = GetItemBitIndex(index);
 					search_status.FlagMask |= (1 << imgind);
 
 					if ((filter.AllowedMask & (1 << imgind)) == 0)
 						continue;
+
+					if (kind <= MatchKind.PrefixCaseless)
+						matches++;
 
 					if (kind < highest_match_kind)
 					{

@@ -294,11 +294,6 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 							match = MatchKind.Exact;
 					}
 
-					// PrefixIgnoreCase and anything better count toward uniqueness (Exact, Prefix
-					// and PrefixIgnoreCase are 0..2), so infix hits never block fast completion;
-					// IsSingleMatch is true only when exactly one such item survived the filters.
-					if (match <= MatchKind.PrefixIgnoreCase)
-						uniqueMatches++;
 					// Flags are collected from every matched item before the EnabledFlags test, so
 					// FlagMask reports kinds that exist even when they are switched off.
 					int flag = 1 << GetItemBitIndex(i);
@@ -306,6 +301,11 @@ public abstract class CompletionListBase : ICompletionSource, IDisposable
 					res.FlagMask |= flag;
 					if ((o.EnabledFlags & flag) != 0)
 					{
+						// PrefixIgnoreCase and anything better count toward uniqueness (Exact, Prefix
+						// and PrefixIgnoreCase are 0..2), so infix hits never block fast completion;
+						// IsSingleMatch is true only when exactly one such item survived the filters.
+						if (match <= MatchKind.PrefixIgnoreCase)
+							uniqueMatches++;
 						// Strict less-than keeps the first item of the best kind in sorted order,
 						// so the grouping and inheritance ordering decides ties; MainIndex indexes
 						// tmp, not the raw suggestion list.
