@@ -184,7 +184,8 @@ internal interface IJumpPlaneResolver : ICodeJumpPlaneEx, VisualGDB.Backend.Jals
 }
 
 /// <summary>
-/// Snapshot of a parse request; ChangeNumber identifies which buffer revision the parse applies to.
+/// Snapshot of a parse request; the parser reads ChangeNumber as its line and LineNumber as its
+/// column.
 /// </summary>
 public interface IParseContext
 {
@@ -194,7 +195,7 @@ public interface IParseContext
     int LineNumber { get; }
     int ColumnNumber { get; }
     /// <summary>
-    /// Lets the parser record the revision it actually parsed.
+    /// Lets the parser move the request's column (up to the caret).
     /// </summary>
     void SetRevision(int revision);
     ISourceFileHandler FileHandler { get; }

@@ -2,16 +2,17 @@ using Microsoft.VisualStudio.TextManager.Interop;
 
 /// <summary>
 /// The request as the engine's parser reads it (IParseContext): each member goes to the wrapper's
-/// own member under its package name.
+/// own member under its package name. The parser reads ChangeNumber as the request's line and
+/// LineNumber as its column.
 /// </summary>
 internal partial class ParseRequestWrapper : IParseContext
 {
 	string IParseContext.SourceText { get { return Text; } }
-	int IParseContext.ChangeNumber { get { return Timestamp; } }
-	int IParseContext.LineNumber { get { return Line; } }
+	int IParseContext.ChangeNumber { get { return Line; } }
+	int IParseContext.LineNumber { get { return Column; } }
 	int IParseContext.ColumnNumber { get { return Column; } }
-	// The parser stamps the request with the buffer revision it parsed.
-	void IParseContext.SetRevision(int revision) { request.Timestamp = revision; }
+	// The parser moves the request's column up to the caret when it extends the word there.
+	void IParseContext.SetRevision(int revision) { SetColumn(revision); }
 	ISourceFileHandler IParseContext.FileHandler { get { return SourceContext; } }
 	IVsTextView IParseContext.TextView { get { return View; } }
 	Token IParseContext.Token { get { var token = TokenData; return token != null ? token.ToToken(Line) : default(Token); } }
