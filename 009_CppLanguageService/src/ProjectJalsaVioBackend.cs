@@ -846,7 +846,7 @@ internal partial class ProjectJalsaVioBackend : ICompilerFlagsSession, IDisposab
 
     private static void SetFlag(ref RelationKind flags, bool clear, RelationKind flag)
     {
-        if (clear)
+        if (!clear)
         {
             flags |= flag;
         }
