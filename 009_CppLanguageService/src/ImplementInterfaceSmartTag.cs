@@ -42,9 +42,9 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 		// The tracked span covers the interface token, starting at cursorPosition and running
 		// ifaceToken.Length characters.
 		TextBufferUtilities.SpanPosition position = TextBufferUtilities.ClassifySpanPosition(new SourceRange(cursorPosition, cursorPosition.AddChars(ifaceToken.Length)), change);
-		// An edit before the token only shifts it, so the position is remapped and the tag is
-		// re-inserted at the new span.
-		if (position == TextBufferUtilities.SpanPosition.Before)
+		// An edit before the token (Within, as ClassifySpanPosition names it) only shifts it, so
+		// the position is remapped and the tag is re-inserted at the new span.
+		if (position == TextBufferUtilities.SpanPosition.Within)
 		{
 			cursorPosition = TextBufferUtilities.MapCoordinates(cursorPosition, change);
 			result = new SpanResult { Span = TextBufferUtilities.CreateFlatSpan(cursorPosition, ifaceToken.Length, textBuffer) };

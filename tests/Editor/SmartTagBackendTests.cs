@@ -11,6 +11,24 @@ namespace Core.Tests.Editor
 	public class SmartTagBackendTests
 	{
 		[Fact]
+		public void AnEditOnALineAboveAnInterfaceTagMovesTheTagDown()
+		{
+			var lines = FakeObject<Microsoft.VisualStudio.TextManager.Interop.IVsTextLines>.Create((m, a) =>
+			{
+				// Every line is 20 characters long.
+				a[1] = m == "GetPositionOfLine" ? (int)a[0] * 21 : 20;
+				return 0;
+			});
+			var buffer = FakeObject<ITextBuffer>.Create((m, a) => m == "GetTextLines" ? lines : throw new NotSupportedException(m));
+			var tag = new ImplementInterfaceSmartTag(buffer, null, new ZalmeZa.SourceCoordinates(2, 6), default, default, "IFoo", null, null);
+
+			// A new line typed at the end of line 0.
+			var action = tag.Resolve(buffer, new ZalmeZa.TextChange(new ZalmeZa.SourceCoordinates(0, 20), new ZalmeZa.SourceCoordinates(0, 20), new ZalmeZa.SourceCoordinates(1, 0)), out var result);
+			Assert.Equal(SmartTagAction.Insert, action);
+			Assert.Equal(3 * 21 + 6, result.Span.Start);
+		}
+
+		[Fact]
 		public void MovingADynamicTagKeepsItAliveUntilItIsRemoved()
 		{
 			var snapshot = FakeObject<ITextSnapshot>.Create((m, a) =>
