@@ -36,9 +36,9 @@ public class MakefileDocument
     public MakefileDocument(string filePath)
     {
         FilePath = filePath;
+        string[] lines = File.ReadAllLines(filePath);
         try
         {
-            string[] lines = File.ReadAllLines(filePath);
             bool afterRule = false;
             for (int i = 0; i < lines.Length; i++)
             {
@@ -87,6 +87,8 @@ public class MakefileDocument
         }
         catch
         {
+            for (int i = Lines.Count > 0 ? LastLineNumber + 1 : 0; i < lines.Length; i++)
+                Lines.Add(new TextLine(lines[i], i, i));
         }
     }
 

@@ -31,6 +31,13 @@ namespace Core.Tests.Build
         }
 
         [Fact]
+        public void AMakefileThatCannotBeReadIsNotTakenForAnEmptyOne()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "makefile-" + Guid.NewGuid().ToString("N") + ".mk");
+            Assert.ThrowsAny<IOException>(() => new MakefileDocument(file));
+        }
+
+        [Fact]
         public void OnlyToolsInsideTheToolchainFolderUseTheRootVariable()
         {
             var toolchain = new VisualGDB.Wizard.Toolchains.ToolchainDefinition(false) { Location = @"C:\gcc" };
