@@ -8,13 +8,20 @@ namespace Core.Tests.Editor
 {
     public class PreprocessorLinesTests
     {
-        [Fact]
-        public void ALineOpeningABlockCommentCarriesItOntoTheNextLine()
+        // A session whose language service holds default settings, as the tokenizer reads them.
+        static SourceFileSession Session()
         {
             var service = (CppLanguageServiceObject)FormatterServices.GetUninitializedObject(typeof(CppLanguageServiceObject));
             typeof(CppLanguageServiceObject).GetField("Settings").SetValue(service, new CppLanguageServiceSettings());
             var session = (SourceFileSession)FormatterServices.GetUninitializedObject(typeof(SourceFileSession));
             typeof(SourceFileSession).GetField("hostObject", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(session, service);
+            return session;
+        }
+
+        [Fact]
+        public void ALineOpeningABlockCommentCarriesItOntoTheNextLine()
+        {
+            var session = Session();
 
             var tokenizer = new PreprocessorLines.LineTokenizer(session, new[] { "int a; /* open", "b */ int c;" }, 0, 0, null);
             var next = tokenizer.EnumerateTokens(true, 0).First(t => t.Line == 1);
@@ -24,10 +31,7 @@ namespace Core.Tests.Editor
         [Fact]
         public void ATokenizerForAParseRequestReadsTheRequestsLineAndColumn()
         {
-            var service = (CppLanguageServiceObject)FormatterServices.GetUninitializedObject(typeof(CppLanguageServiceObject));
-            typeof(CppLanguageServiceObject).GetField("Settings").SetValue(service, new CppLanguageServiceSettings());
-            var session = (SourceFileSession)FormatterServices.GetUninitializedObject(typeof(SourceFileSession));
-            typeof(SourceFileSession).GetField("hostObject", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(session, service);
+            var session = Session();
             var request = new Microsoft.VisualStudio.Package.ParseRequest(1, 4, new Microsoft.VisualStudio.Package.TokenInfo(), "int a;\nint b;", "a.c", Microsoft.VisualStudio.Package.ParseReason.None, null, null, true);
 
             var tokenizer = new PreprocessorLines.LineTokenizer(new ParseRequestWrapper(null, request), session);
