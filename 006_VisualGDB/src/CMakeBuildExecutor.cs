@@ -602,7 +602,8 @@ class CMakeBuildExecutor : BuildInstanceBase, BuildRunner, IDisposable
         }
         // The local copy takes the remote modification time, so the next build can compare
         // timestamps and skip an unchanged database. This step runs only after a successful
-        // download.
-        FileSystemExtensions.TryRun(fetchDb.Provider.SetFileTime(visualgdbCopy, timestamps.ModifiedTime));
+        // download, and only when the remote snapshot could be read.
+        if (timestamps != null)
+            FileSystemExtensions.TryRun(fetchDb.Provider.SetFileTime(visualgdbCopy, timestamps.ModifiedTime));
     }
 }
