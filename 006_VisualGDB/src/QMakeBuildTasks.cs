@@ -31,10 +31,11 @@ internal class QMakeBuildTasks : BuildInstanceBase, BuildRunner, IDisposable
     /// </summary>
     public bool Build(bool catchBuildWarnings, System.Threading.EventWaitHandle stopEvent)
     {
+        CommandLineAction qmakeCmd = settings.QMakeCommand?.Clone();
         if (settings.QMakeAdditionalArguments != null)
-            settings.QMakeCommand.AppendArguments(settings.QMakeAdditionalArguments);
+            qmakeCmd.AppendArguments(settings.QMakeAdditionalArguments);
 
-        if (!Services.ExecuteCommand(settings.QMakeCommand, BuildCommandKind.Build, CommandFlags.None, true))
+        if (!Services.ExecuteCommand(qmakeCmd, BuildCommandKind.Build, CommandFlags.None, true))
             return false;
 
         // Cloned so that setting the working directory leaves the shared template unchanged.

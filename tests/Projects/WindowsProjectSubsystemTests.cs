@@ -148,6 +148,26 @@ namespace Core.Tests.Projects
             Assert.Equal("/out/demo", info.TargetPath);
         }
 
+        // Each qmake build of the same settings passes the additional qmake arguments once.
+        [Fact]
+        public void EachQMakeBuildPassesTheAdditionalArgumentsOnce()
+        {
+            File.WriteAllText(Path.Combine(dir, "qmake.sh"), "echo \"$@\" >> qmake.log\n");
+            string file = Path.Combine(dir, "demo-Debug.vgdbsettings");
+            File.WriteAllText(file, Settings.Replace(@"<Build xsi:type=""com.visualgdb.build.custom"">
+    <BuildCommand><Command>make</Command><WorkingDirectory>$(ProjectDir)</WorkingDirectory></BuildCommand>
+    <MainBuildDirectory>$(ProjectDir)</MainBuildDirectory>", @"<Build xsi:type=""com.visualgdb.build.qmake"">
+    <MakeCommandTemplate><Command>true</Command></MakeCommandTemplate>
+    <QMakeCommand><Command>sh</Command><Arguments>qmake.sh</Arguments><WorkingDirectory>$(ProjectDir)</WorkingDirectory></QMakeCommand>
+    <QMakeAdditionalArguments>CONFIG+=debug</QMakeAdditionalArguments>"));
+
+            VisualGDBProjectSettings2 settings = SettingsSerializers.LoadProjectSettings(new ProjectSettingsFileInfo(file));
+            for (int i = 0; i < 2; i++)
+                using (var context = new ProjectBuildContext(settings, HostHelpers.AppServices.HostConnectionFactory, null, null))
+                    Assert.True(context.Subsystem.Build(false, null));
+            Assert.Equal(new[] { "CONFIG+=debug", "CONFIG+=debug" }, File.ReadAllLines(Path.Combine(dir, "qmake.log")));
+        }
+
         // A property sheet's unconditioned user macros hold for every configuration; conditioned
         // ones only for the sheet's own condition.
         [Fact]
