@@ -30,9 +30,10 @@ internal class BuildRunner2 : BuildClientBase
         private static string Serialize(params string[] tokens)
         {
             StringBuilder result = new StringBuilder();
+            int count = 0;
             foreach (var t in tokens)
             {
-                if (result.Length != 0)
+                if (count++ != 0)
                     result.Append(RecordSeparator);
                 if (!string.IsNullOrEmpty(t))
                     result.Append(t);

@@ -158,5 +158,18 @@ namespace Core.Tests.CommandLine
             Assert.Contains("error: Unknown switch '/frobnicate'.", output);
             Assert.False(File.Exists(Path.Combine(dir, "main.o")));
         }
+
+        // The job handed to a running host keeps each field in its place when the leading job id is empty.
+        [Fact]
+        public void ABuildJobWithAnEmptyJobIdKeepsItsFieldsInPlace()
+        {
+            var job = new BuildRunner2.BuildJob { JobId = "", ProjectPath = settingsFile, Settings = new BuildRunner2.BuildJobSettings { ProjectRoot = dir, Configuration = "Debug", Toolchain = "gcc" } };
+
+            var read = BuildRunner2.BuildJob.Deserialize(job.Serialize());
+
+            Assert.Equal(settingsFile, read.ProjectPath);
+            Assert.Equal("Debug", read.Settings.Configuration);
+            Assert.Equal("gcc", read.Settings.Toolchain);
+        }
     }
 }
