@@ -177,14 +177,14 @@ public static class CollectionUtilities
   }
 
   /// <summary>
-  /// defaultData is never returned. Both the null-source case and the no-match case return default.
+  /// Both the null-source case and the no-match case return defaultData.
   /// A null predicate returns the first item.
   /// </summary>
   public static _SrcType FirstWhereOrDefault<_SrcType> (IEnumerable<_SrcType> source, Projection<_SrcType, bool> predicate, _SrcType defaultData = default(_SrcType))
   {
     if (source == null)
     {
-      return default(_SrcType);
+      return defaultData;
     }
 
     foreach (var item in source)
@@ -197,7 +197,7 @@ public static class CollectionUtilities
       return item;
     }
 
-    return default(_SrcType);
+    return defaultData;
   }
 
   public static int IndexOfArray<_SrcType> (_SrcType[] source, Projection<_SrcType, bool> predicate)

@@ -47,5 +47,11 @@ namespace Core.Tests.Utilities
             Assert.Equal(3, byName["KEY"]);
             Assert.False(CollectionUtilities.ToDictionaryByName<int>(new[] { "Key" }, true).ContainsKey("KEY"));
         }
+
+        [Fact]
+        public void FirstWhereOrDefaultGivesTheCallersFallbackWhenNothingMatches()
+        {
+            Assert.Equal("none", CollectionUtilities.FirstWhereOrDefault(new[] { "a", "b" }, s => s == "c", "none"));
+        }
     }
 }
