@@ -103,8 +103,8 @@ public class ConditionalPropertyGroup : PropertyGroupBase
 	}
 
 	/// <summary>
-	/// Exposes a single editable value together with a fixed choice list. Selected always returns
-	/// the first choice, or null when there are no choices.
+	/// Exposes a single editable value together with a fixed choice list. Selected returns the
+	/// choice whose name is the current value, or an empty one when no choice matches.
 	/// </summary>
 	private class ArrayPropertyWrapper : ArgumentModel.IValueHolder, ArgumentModel.IListValues
 	{
@@ -130,7 +130,7 @@ public class ConditionalPropertyGroup : PropertyGroupBase
 
 		public ArgumentModel.ParsedName Selected
 		{
-			get { return Choices.FirstOrDefault(); }
+			get { return Choices.FirstOrDefault(x => x.Name == FirstValue); }
 		}
 
 		public bool IsReadOnly

@@ -457,8 +457,8 @@ class PropertyNode : ArgumentModel.IEntrySet
 		{
 			get
 			{
-				// Always reports the first choice, whatever the current value is.
-				return Choices.FirstOrDefault();
+				// Reports the choice whose name is the current value, or none when no choice matches.
+				return Choices.FirstOrDefault(x => x.Name == FirstValue);
 			}
 		}
 	}

@@ -80,5 +80,17 @@ namespace Core.Tests.Projects
             list.SetNames(new[] { "-O2", "-g" });
             Assert.Equal(new[] { "-O2", "-g" }, view.Names);
         }
+
+        // A sub-property with a choice list reports the choice that the statement holds as selected.
+        [Fact]
+        public void AChoicePropertySelectsTheChoiceTheStatementHolds()
+        {
+            var command = CMakeNode.ReadCommands("CMakeLists.txt", new[] { "target_link_libraries(app PRIVATE m)" }).Single();
+            var spec = new ArgumentSpec { IntraArrayMatchFormat = new[] { new OptionDefinition { Variable = "scope", Constraint = ArgumentModel.ParsedName.ParseAll("PUBLIC|PRIVATE|INTERFACE") } } };
+            var match = new SourceGroupRuleSet.MatchState { statement = new ArgumentSource(null, command, command.Span), index = 1 };
+            var node = new PropertyNode("target_link_libraries", new SourceGroupRuleSet.StatementCollection(new[] { match }, spec, null, null, null, null, null), spec);
+
+            Assert.Equal("PRIVATE", ((ArgumentModel.IValueHolder)node.FindEntry("scope", true)).Selected.Name);
+        }
     }
 }
