@@ -203,6 +203,8 @@ internal class SyncEngine : IDisposable, IScanPlanner
 
 		public Dictionary<int, KeyValuePair<string, string>> symlinks;
 
+		public HashSet<int> failedFiles = new HashSet<int>();
+
 		public WarningRelay()
 		{
 		}
@@ -233,9 +235,11 @@ internal class SyncEngine : IDisposable, IScanPlanner
 				{
 					if (actions[itemIndex].Type == SyncActionList.ActionType.TransferFile)
 					{
-						// A failed transfer clears its result slot, so that file is not passed to
-						// fileSink later.
+						// A failed transfer clears its result slot and is remembered, so that file
+						// is not passed to fileSink later even if its TransferFile call returns
+						// after this and fills the slot again.
 						results[actions[itemIndex].NumericID] = default(FileOperationRunner.RemoteOperation);
+						failedFiles.Add(actions[itemIndex].NumericID);
 					}
 					else if (actions[itemIndex].Type == SyncActionList.ActionType.CreateRemoteSymlink)
 					{
@@ -701,7 +705,7 @@ internal class SyncEngine : IDisposable, IScanPlanner
 		}
 		for (int i = 0; i < relay.results.Length; i++)
 		{
-			if (relay.results[i].i)
+			if (relay.results[i].i && !relay.failedFiles.Contains(i))
 			{
 				fileSink.b_2(i, relay.results[i]);
 			}
