@@ -77,7 +77,10 @@ namespace VisualGDB.Common_GUI.WPF
 					{
 						var form = new ToolchainInstallForm(shortcut.Toolchain);
 						if (form.ShowModal() != System.Windows.Forms.DialogResult.OK)
+						{
+							RevertToolchainSelection(previousToolchain);
 							return;
+						}
 						var targetDir = form.installDirectory;
 						HostHelpers.InitializeStatics();
 						// Reselects by install folder, compared case-insensitively; if nothing
