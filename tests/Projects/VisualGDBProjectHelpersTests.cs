@@ -72,5 +72,32 @@ namespace Core.Tests.Projects
             Assert.Equal("/opt/demo", launch.WorkingDirectory);
             Assert.Equal(new[] { "set pagination off" }, settings.AdditionalStartupCommands.GDBStartupCommands);
         }
+
+        // A settings file of the older format with both a gdb command and a gdb server command
+        // keeps the gdb command, and gets the server command and its start delay as server
+        // settings, which save again.
+        [Fact]
+        public void OldGdbServerCommandIsReadBesideTheGdbCommand()
+        {
+            string file = Path.Combine(dir, "old-server-Debug.vgdbsettings");
+            File.WriteAllText(file, @"<?xml version=""1.0""?>
+<VisualGDBProjectSettings xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <Settings xsi:type=""BasicBuildSettings"">
+    <LaunchGDBCommand><Command>arm-none-eabi-gdb</Command><Arguments>-x init.gdb</Arguments></LaunchGDBCommand>
+    <GDBServerCommand><Command>openocd</Command><Arguments>-f board.cfg</Arguments></GDBServerCommand>
+    <DelayAfterGDBServerCommand>3000</DelayAfterGDBServerCommand>
+  </Settings>
+</VisualGDBProjectSettings>");
+
+            VisualGDBProjectSettings settings = VisualGDBProjectSettings.Load(file);
+
+            var launch = Assert.IsType<GDBLaunchParametersCustom>(settings.Settings.LaunchGDBSettings);
+            Assert.Equal("arm-none-eabi-gdb", launch.GDBExe);
+            Assert.Equal("-x init.gdb", launch.GDBArguments);
+            Assert.Equal("openocd", launch.GDBServerCommand.Command);
+            Assert.Equal("-f board.cfg", launch.GDBServerCommand.Arguments);
+            Assert.Equal(3000, launch.GDBServerSettings.StartTimeout);
+            Assert.True(settings.SaveAs(file));
+        }
     }
 }

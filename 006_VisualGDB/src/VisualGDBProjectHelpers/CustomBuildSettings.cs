@@ -92,14 +92,13 @@ namespace VisualGDBProjectHelpers
 						{
 							if (customParams.GDBServerSettings == null)
 								customParams.GDBServerSettings = new CommonGDBServerSettings();
-							var ser = new XmlSerializer(typeof(GDBServerCommand));
-							var v2Settings = (GDBServerCommand)ser.Deserialize(new XmlNodeReader(elt));
+							// Read as a plain CommandLineAction: the GDBServerCommand field can be
+							// saved again only with that type.
+							var ser = new XmlSerializer(typeof(CommandLineAction), new XmlRootAttribute("GDBServerCommand"));
+							var v2Settings = (CommandLineAction)ser.Deserialize(new XmlNodeReader(elt));
 							if (v2Settings == null)
 								return;
-							// This replaces LaunchGDBSettings with a new object, so customParams
-							// and any StartTimeout set on it from an earlier element in this array
-							// no longer apply to the result.
-							LaunchGDBSettings = GDBLaunchParametersCustom.FromCommandLineAction(v2Settings, SessionStartMode.UsingRun);
+							customParams.GDBServerCommand = v2Settings;
 						}
 						catch { }
 					}
