@@ -9,8 +9,9 @@ using System.Drawing.Imaging;
 public class ErrorMarkerProvider : TextBrowserControl.IVirtualLineSource
 {
     /// <summary>
-    /// firstLine and lastLine only grow while markers are added. Removing or shifting markers
-    /// leaves them unchanged, so they are only bounds for the search.
+    /// firstLine and lastLine only grow while markers are added, and lastLine also when a marker is
+    /// shifted below it. Removing markers or shifting them up leaves them unchanged, so they are
+    /// only bounds for the search.
     /// </summary>
     private int firstLine;
     private int lastLine;
@@ -139,6 +140,10 @@ public class ErrorMarkerProvider : TextBrowserControl.IVirtualLineSource
             if (value2.Line != -1)
             {
                 this.markers[value2.Line] = value2;
+                if (value2.Line > this.lastLine)
+                {
+                    this.lastLine = value2.Line;
+                }
             }
         }
     }
