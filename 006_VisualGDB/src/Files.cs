@@ -137,7 +137,7 @@ class ProjectItemNode4<_ProjectType, _IconIndexType, _TargetType> : SourceNodeBa
 	{
 		string newPath = PathHelper.GetSiblingPath(Node.PathInfo.FullPath, rawName);
 		Directory.Move(Node.PathInfo.FullPath, newPath);
-		Node.AppendSegment(rawName);
+		Node.SetFileName(rawName);
 		MatchesSource(Node);
 		Refresh();
 	}

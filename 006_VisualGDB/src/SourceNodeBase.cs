@@ -569,9 +569,9 @@ where _TargetType : INamedResource
             return Provider?.Check(this, path, flag) ?? true;
         }
 
-        public void AppendSegment(string segment)
+        public void SetFileName(string name)
         {
-            PathInfo = PathInfo.AppendSegment(segment);
+            PathInfo = PathInfo.WithFileName(name);
         }
 
         public string UniqueID

@@ -21,6 +21,28 @@ namespace Core.Tests.CMake
             Assert.Equal(new[] { "usb.c" }, usb.Files);
         }
 
+        // A folder of the project's directory renamed in the tree: the folder is renamed on disk and
+        // its node then names the renamed folder.
+        [Fact]
+        public void ARenamedFolderNodeNamesTheRenamedFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "folders-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "src", "old"));
+            try
+            {
+                var project = (CMakeProject)FormatterServices.GetUninitializedObject(typeof(CMakeProject));
+                var node = new SourceNodeBase<ProjectBase, ProjectHost.ImageIndex, ProjectModel.BuildTarget>.VirtualNode(new DebugContext(dir, ItemSortOrder.Default).GetChild("src/old"));
+                new ProjectFolderNode(project, node).Rename("new");
+
+                Assert.True(Directory.Exists(Path.Combine(dir, "src", "new")));
+                Assert.True(node.PathInfo.MatchesPath(Path.Combine(dir, "src", "new")), node.PathInfo.FullPath);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
         // Answers the override query only when asked about adding the override.
         class AddingOverrideManager : CMakeEditManager
         {
