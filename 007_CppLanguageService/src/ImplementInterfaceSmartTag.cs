@@ -343,15 +343,15 @@ class ImplementInterfaceSmartTag : ActiveSmartTag, ISmartTagHost, IUniversalSmar
 
 			// Add members of that class
 			foreach (KeyValuePair<uint, CallGraph.IdentifierName> pair in rdb.Names)
-				members[pair.Value.Name] = pair.Key;
+				members[pair.Value.Key] = pair.Key;
 		}
 
 		public ParsedSignature BuildMember(CallGraph.IdentifierName method)
 		{
 			uint pu_id;
-			// Returns null for names absent from the interface or without a valid range, and the
+			// Returns null for members absent from the interface or without a valid range, and the
 			// caller skips these.
-			if (!members.TryGetValue(method.Name, out pu_id)) return null;
+			if (!members.TryGetValue(method.Key, out pu_id)) return null;
 			CallGraph.EntityRangeBlock.EntityRange range;
 			if (!rdb.EntityRanges.Ranges.TryGetValue(pu_id, out range) || !range.IsValid()) return null;
 			// The signature text is the member's byte range decoded as UTF-8.

@@ -292,7 +292,7 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 		public string FileName;
 		private DebugData data;
 		private SourceText contents;
-		private Dictionary<string, uint> tokensByName = new Dictionary<string, uint>();
+		private Dictionary<string, uint> tokensById = new Dictionary<string, uint>();
 
 		public SourceFileInfo(string fileName)
 		{
@@ -314,17 +314,17 @@ internal class ImplementInterfaceSmartTag : ISmartTagResolver, ISmartTagProvider
 				if (data.Symbols == null || data.Jumps == null)
 					throw new Exception("Cannot extract advanced RDB info for " + FileName);
 
-				// Symbols sharing a name overwrite each other, so the last token seen for a name
-				// wins.
+				// Keyed by the symbol's unique id, so overloads sharing a name each keep their own
+				// token.
 				foreach (KeyValuePair<uint, DebugData.SymbolInfo> pair in data.Symbols)
-					tokensByName[pair.Value.Name] = pair.Key;
+					tokensById[pair.Value.Id] = pair.Key;
 			}
 		}
 
 		public DeclarationParts FindImplementation(DebugData.SymbolInfo symbol)
 		{
 			uint token;
-			if (!tokensByName.TryGetValue(symbol.Name, out token))
+			if (!tokensById.TryGetValue(symbol.Id, out token))
 				return null;
 
 			DebugData.LineTable.LineRange range;
