@@ -9,9 +9,9 @@ using System.Drawing.Imaging;
 public class ErrorMarkerProvider : TextBrowserControl.IVirtualLineSource
 {
     /// <summary>
-    /// firstLine and lastLine only grow while markers are added, and lastLine also when a marker is
-    /// shifted below it. Removing markers or shifting them up leaves them unchanged, so they are
-    /// only bounds for the search.
+    /// firstLine and lastLine only widen: when markers are added, and when a marker is shifted past
+    /// them. Removing markers, or moving them inwards, leaves them unchanged, so they are only bounds
+    /// for the search.
     /// </summary>
     private int firstLine;
     private int lastLine;
@@ -140,6 +140,10 @@ public class ErrorMarkerProvider : TextBrowserControl.IVirtualLineSource
             if (value2.Line != -1)
             {
                 this.markers[value2.Line] = value2;
+                if (value2.Line < this.firstLine)
+                {
+                    this.firstLine = value2.Line;
+                }
                 if (value2.Line > this.lastLine)
                 {
                     this.lastLine = value2.Line;
@@ -167,8 +171,8 @@ public class ErrorMarkerProvider : TextBrowserControl.IVirtualLineSource
         return 0;
     }
     /// <summary>
-    /// Returns -1 past the last marker. Because firstLine is never lowered, it may return a line
-    /// that no longer holds a marker.
+    /// Returns -1 past the last marker. Because firstLine is not raised when markers are removed or
+    /// moved down, it may return a line that no longer holds a marker.
     /// </summary>
     public int FindNextFoldLine(int lne)
     {
