@@ -14,6 +14,19 @@ namespace Core.Tests.Projects
 
         public void Dispose() => Directory.Delete(dir, true);
 
+        // Writes a settings file of the older format with the given Settings content (and what
+        // follows it) and loads it.
+        VisualGDBProjectSettings LoadOldFormat(string settings, string rest = "")
+        {
+            string file = Path.Combine(dir, "old-Debug.vgdbsettings");
+            File.WriteAllText(file, @"<?xml version=""1.0""?>
+<VisualGDBProjectSettings xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
+  <Settings xsi:type=""BasicBuildSettings"">" + settings + @"
+  </Settings>" + rest + @"
+</VisualGDBProjectSettings>");
+            return VisualGDBProjectSettings.Load(file);
+        }
+
         // A "set variable from command" action takes the first non-blank line of the output, or
         // the first group of the first line its expression matches; merged lists run in order.
         [Fact]
@@ -54,16 +67,9 @@ namespace Core.Tests.Projects
         [Fact]
         public void OldGdbCommandLineIsReadAsANewInstanceLaunch()
         {
-            string file = Path.Combine(dir, "old-Debug.vgdbsettings");
-            File.WriteAllText(file, @"<?xml version=""1.0""?>
-<VisualGDBProjectSettings xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
-  <Settings xsi:type=""BasicBuildSettings"">
-    <LaunchGDBCommand><Command>gdb</Command><Arguments>--interpreter mi --args ""/opt/demo/my app"" -v 2</Arguments><WorkingDirectory>/opt/demo</WorkingDirectory></LaunchGDBCommand>
-  </Settings>
-  <GDBStartup><GDBStartupCommands><string>set pagination off</string></GDBStartupCommands><SessionStartMode>AutoDetect</SessionStartMode></GDBStartup>
-</VisualGDBProjectSettings>");
-
-            VisualGDBProjectSettings settings = VisualGDBProjectSettings.Load(file);
+            VisualGDBProjectSettings settings = LoadOldFormat(@"
+    <LaunchGDBCommand><Command>gdb</Command><Arguments>--interpreter mi --args ""/opt/demo/my app"" -v 2</Arguments><WorkingDirectory>/opt/demo</WorkingDirectory></LaunchGDBCommand>", @"
+  <GDBStartup><GDBStartupCommands><string>set pagination off</string></GDBStartupCommands><SessionStartMode>AutoDetect</SessionStartMode></GDBStartup>");
 
             var launch = Assert.IsType<GDBLaunchParametersNewInstance>(settings.Settings.LaunchGDBSettings);
             Assert.Equal("gdb", launch.GDBExe);
@@ -79,17 +85,10 @@ namespace Core.Tests.Projects
         [Fact]
         public void OldGdbServerCommandIsReadBesideTheGdbCommand()
         {
-            string file = Path.Combine(dir, "old-server-Debug.vgdbsettings");
-            File.WriteAllText(file, @"<?xml version=""1.0""?>
-<VisualGDBProjectSettings xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">
-  <Settings xsi:type=""BasicBuildSettings"">
+            VisualGDBProjectSettings settings = LoadOldFormat(@"
     <LaunchGDBCommand><Command>arm-none-eabi-gdb</Command><Arguments>-x init.gdb</Arguments></LaunchGDBCommand>
     <GDBServerCommand><Command>openocd</Command><Arguments>-f board.cfg</Arguments></GDBServerCommand>
-    <DelayAfterGDBServerCommand>3000</DelayAfterGDBServerCommand>
-  </Settings>
-</VisualGDBProjectSettings>");
-
-            VisualGDBProjectSettings settings = VisualGDBProjectSettings.Load(file);
+    <DelayAfterGDBServerCommand>3000</DelayAfterGDBServerCommand>");
 
             var launch = Assert.IsType<GDBLaunchParametersCustom>(settings.Settings.LaunchGDBSettings);
             Assert.Equal("arm-none-eabi-gdb", launch.GDBExe);
@@ -97,7 +96,7 @@ namespace Core.Tests.Projects
             Assert.Equal("openocd", launch.GDBServerCommand.Command);
             Assert.Equal("-f board.cfg", launch.GDBServerCommand.Arguments);
             Assert.Equal(3000, launch.GDBServerSettings.StartTimeout);
-            Assert.True(settings.SaveAs(file));
+            Assert.True(settings.SaveAs(Path.Combine(dir, "saved-Debug.vgdbsettings")));
         }
     }
 }
